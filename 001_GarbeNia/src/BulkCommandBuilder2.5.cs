@@ -1,0 +1,478 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using GarbeNia;
+using GarbeNia.Internal.InformationSchema;
+
+internal partial class BulkCommandBuilder2
+{
+    /// <summary>
+    /// Builds the staging-table DDL once and caches it in CreateTableSql. Later calls return the
+    /// cached text and ignore both flags, so each builder instance must serve a single column
+    /// layout. @(Model.TemporaryTableName) is left in place here for the caller to substitute.
+    /// </summary>
+    public string BuildTempTableCreateSql(BulkBatch bulk, bool includeDeletedColumns, bool includeInsertedColumns)
+    {
+        // CREATE
+        if (string.IsNullOrEmpty(this.CreateTableSql))
+        {
+            // Three variants. The IsSqlAzure branch adds a clustered primary key on ZZZ_Index. The
+            // jbp branch declares a table variable, where the extra leading @ makes the
+            // substituted name a variable name. Otherwise a plain table is created.
+            string sql = (bulk.Operation.eci.isk.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" :
+                         (bulk.Operation.eci.isk.jbp) ? "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
+                         "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );";
+
+            List<string> columns = new List<string>();
+
+            // Column order is fixed: [$action] first, then ZZZ_Index, then the deleted and
+            // inserted output columns.
+            columns.Add("[$action] VARCHAR(100) NULL");
+
+            // ZZZ_Index
+            columns.Add("ZZZ_Index INT NULL");
+
+            // No deleted columns are added when iqk is null, even if the flag is set.
+            if (includeDeletedColumns)
+            {
+                if (bulk.Operation.eci.iqk != null)
+                {
+                    // When iqh is set, a single ZZZ_Deleted marker is used even if iqk lists
+                    // columns. An empty iqk also falls back to that marker.
+                    if (bulk.Operation.eci.iqh)
+                    {
+                        columns.Add("ZZZ_Deleted INT NULL");
+                    }
+                    else if (bulk.Operation.eci.iqk.Count > 0)
+                    {
+                        columns.AddRange(bulk.Operation.eci.iqk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grq));
+                    }
+                    else
+                    {
+                        columns.Add("ZZZ_Deleted INT NULL");
+                    }
+                }
+            }
+
+            if (includeInsertedColumns)
+            {
+                if (bulk.Operation.eci.iql != null)
+                {
+                    // When iqh is set, the inserted columns come from iqi rather than from the iql
+                    // mappings.
+                    if (bulk.Operation.eci.iqh)
+                    {
+                        columns.AddRange(bulk.Operation.eci.iqi.Select<Column, string>(DelegateCache.SelectorFactory.grr));
+                    }
+                    else if (bulk.Operation.eci.iql.Count > 0)
+                    {
+                        columns.AddRange(bulk.Operation.eci.iql.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grs));
+                    }
+                    else
+                    {
+                        columns.Add("ZZZ_Inserted INT NULL");
+                    }
+                }
+            }
+
+            // The columns are joined with ", ". With no output columns this gives "[$action]
+            // VARCHAR(100) NULL, ZZZ_Index INT NULL".
+            sql = sql.Replace("@(Model.TemporaryTableColumnCreate)", string.Join(", ", columns));
+            this.CreateTableSql = sql;
+        }
+
+        return this.CreateTableSql;
+    }
+
+    public string BuildTempTableCleanupSql(BulkBatch bulk)
+    {
+        // DROP
+        if (string.IsNullOrEmpty(this.CleanupSql))
+        {
+            // A table variable cannot be dropped, so in the jbp case its rows are deleted instead.
+            string sql = (bulk.Operation.eci.isk.jbp) ? "DELETE FROM @@(Model.TemporaryTableName);" : "DROP TABLE @(Model.TemporaryTableName);";
+            this.CleanupSql = sql;
+        }
+        return this.CleanupSql;
+    }
+
+    /// <summary>
+    /// Returns the key-matching condition for the current action, cached per action. The cache test
+    /// is IsNullOrEmpty, so a key list that yields "" is rebuilt on every call.
+    /// </summary>
+    public string BuildPrimaryKeyCondition(BulkBatch bulk)
+    {
+        PrimaryKeyClosure closure = new PrimaryKeyClosure();
+        closure.gsp = bulk;
+        closure.gso = this;
+
+        // $IDENTIFIER with Primary Key
+        if (bulk.Operation.ecf == BulkOperationActionType.Insert)
+        {
+            if (string.IsNullOrEmpty(this.InsertPrimaryKeyCondition))
+            {
+                // The null-aware selector is used only for composite keys, and only when
+                // DisablePrimaryKeyNullCheck is off. A single key column always uses the plain
+                // selector.
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                {
+                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gsq));
+                }
+                else
+                {
+                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grt));
+                }
+
+                // The user formula is wrapped in parentheses so an OR inside it cannot escape the
+                // AND chain. With two key columns and formula "X > 0" the result is "<key1> AND
+                // <key2> AND ( X > 0 )".
+                if (!string.IsNullOrEmpty(bulk.Operation.InsertPrimaryKeyAndFormula))
+                {
+                    this.InsertPrimaryKeyCondition += " AND ( " + bulk.Operation.InsertPrimaryKeyAndFormula + " )";
+                }
+            }
+
+            return this.InsertPrimaryKeyCondition;
+        }
+        else if (bulk.Operation.ecf == BulkOperationActionType.Update)
+        {
+            if (string.IsNullOrEmpty(this.SpareText19))
+            {
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                {
+                    this.SpareText19 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gsr));
+                }
+                else
+                {
+                    this.SpareText19 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gru));
+                }
+
+                if (!string.IsNullOrEmpty(bulk.Operation.UpdatePrimaryKeyAndFormula))
+                {
+                    this.SpareText19 += " AND ( " + bulk.Operation.UpdatePrimaryKeyAndFormula + " )";
+                }
+            }
+
+            return this.SpareText19;
+        }
+        else if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+        {
+            if (string.IsNullOrEmpty(this.DeletePrimaryKeyCondition))
+            {
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                {
+                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gss));
+                }
+                else
+                {
+                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grv));
+                }
+
+                if (!string.IsNullOrEmpty(bulk.Operation.DeletePrimaryKeyAndFormula))
+                {
+                    this.DeletePrimaryKeyCondition += " AND ( " + bulk.Operation.DeletePrimaryKeyAndFormula + " )";
+                }
+            }
+
+            return this.DeletePrimaryKeyCondition;
+        }
+        else if (bulk.Operation.ecf == BulkOperationActionType.Merge)
+        {
+            if (string.IsNullOrEmpty(this.MergePrimaryKeyCondition))
+            {
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                {
+                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gst));
+                }
+                else
+                {
+                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grw));
+                }
+
+                if (!string.IsNullOrEmpty(bulk.Operation.MergePrimaryKeyAndFormula))
+                {
+                    this.MergePrimaryKeyCondition += " AND ( " + bulk.Operation.MergePrimaryKeyAndFormula + " )";
+                }
+            }
+
+            return this.MergePrimaryKeyCondition;
+        }
+        else if (bulk.Operation.ecf == BulkOperationActionType.Synchronize)
+        {
+            // Synchronize has no user AND-formula, unlike the other actions.
+            if (string.IsNullOrEmpty(this.SpareText20))
+            {
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                {
+                    this.SpareText20 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gsu));
+                }
+                else
+                {
+                    this.SpareText20 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grx));
+                }
+            }
+
+            return this.SpareText20;
+        }
+
+        // Any action other than Insert, Update, Delete, Merge or Synchronize throws.
+        throw new Exception("Unsupported Action!!!");
+    }
+
+    /// <summary>
+    /// Insert has no per-property formula branch, so for Insert this always falls back to isx.
+    /// </summary>
+    public string GetPrimaryKeyFormula(BulkBatch bulk, ColumnMapping2 property)
+    {
+        string jsonIdentifierKeyFormula = "";
+
+        if (property.ipc != null)
+        {
+            if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+            {
+                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeyDelete;
+            }
+            else if (bulk.Operation.ecf == BulkOperationActionType.Merge)
+            {
+                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeyMerge;
+            }
+            else if (bulk.Operation.ecf == BulkOperationActionType.Update)
+            {
+                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeyUpdate;
+            }
+            else if (bulk.Operation.ecf == BulkOperationActionType.Synchronize)
+            {
+                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeySynchronize;
+            }
+        }
+
+        string syntax;
+
+        if (string.IsNullOrEmpty(jsonIdentifierKeyFormula))
+        {
+            syntax = ColumnNameFormatter.isx(property);
+        }
+        else
+        {
+            // A per-action formula replaces the default comparison and is compared against the
+            // destination column named by ipi.
+            syntax = $"DestinationTable.{property.ipi} = {jsonIdentifierKeyFormula}";
+        }
+
+        return syntax;
+    }
+
+    public string BuildSourceKeyCondition(BulkBatch bulk)
+    {
+        SourceKeyClosure closure = new SourceKeyClosure();
+        closure.gsv = this;
+        closure.gsw = bulk;
+
+        // Valid only for Synchronize. The check runs before the cache lookup, so even a cached
+        // condition is never returned for another action.
+        if (bulk.Operation.ecf != BulkOperationActionType.Synchronize)
+        {
+            throw new Exception("Unsupported Action!!!");
+        }
+
+        if (string.IsNullOrEmpty(this.SourceKeyCondition))
+        {
+            // A non-empty dyv replaces the generated condition entirely.
+            if (!string.IsNullOrEmpty(bulk.Operation.dyv))
+            {
+                this.SourceKeyCondition = bulk.Operation.dyv;
+            }
+            else if (bulk.Operation.eci.irl.Count > 1)
+            {
+                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.eci.irl.Select<ColumnMapping2, string>(closure.gsx));
+            }
+            else
+            {
+                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.eci.irl.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gry));
+            }
+        }
+
+        return this.SourceKeyCondition;
+    }
+
+    public string BuildColumnList(BulkBatch bulk)
+    {
+        if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+        {
+            if (string.IsNullOrEmpty(this.DeleteColumnList))
+            {
+                // Explicit delete columns in irv take precedence. iru is used only when irv is
+                // empty.
+                List<ColumnMapping2> deleteColumns = bulk.Operation.eci.irv.Count > 0 ? bulk.Operation.eci.irv : bulk.Operation.eci.iru;
+                this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grz));
+            }
+
+            return this.DeleteColumnList;
+        }
+
+        if (string.IsNullOrEmpty(this.InsertColumnList2))
+        {
+            this.InsertColumnList2 = string.Join(", ", bulk.Operation.eci.irt.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsa));
+        }
+
+        return this.InsertColumnList2;
+    }
+
+    /// <summary>
+    /// Shares the DeleteColumnList and InsertColumnList2 cache fields with BuildColumnList.
+    /// Whichever method runs first on an instance fixes the text both return, even though their
+    /// selectors differ.
+    /// </summary>
+    public string BuildColumnListCopy(BulkBatch bulk)
+    {
+        if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+        {
+            if (string.IsNullOrEmpty(this.DeleteColumnList))
+            {
+                List<ColumnMapping2> deleteColumns = bulk.Operation.eci.irv.Count > 0 ? bulk.Operation.eci.irv : bulk.Operation.eci.iru;
+                this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsb));
+            }
+
+            return this.DeleteColumnList;
+        }
+
+        if (string.IsNullOrEmpty(this.InsertColumnList2))
+        {
+            this.InsertColumnList2 = string.Join(", ", bulk.Operation.eci.irt.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsc));
+        }
+
+        return this.InsertColumnList2;
+    }
+
+    public string BuildNotMatchedCondition(BulkBatch bulk)
+    {
+        if (bulk.Operation.ecf == BulkOperationActionType.Insert)
+        {
+            // The cache test is null, not empty, because "" is a valid cached result meaning no
+            // extra filter.
+            if (this.InsertNotMatchedFilter == null)
+            {
+                // The row-number filter is emitted only when eac is set, there is at least one key
+                // column, and every key column satisfies the closure predicate. Otherwise only the
+                // user formula, if any, is used.
+                if (bulk.Operation.eac && bulk.Operation.eci.irk.Count > 0)
+                {
+                    MatchClosure closure = new MatchClosure();
+                    // ear selects iqz instead of iqy as the set the key columns are tested
+                    // against.
+                    closure.gsy = (bulk.Operation.ecf == BulkOperationActionType.Insert && bulk.Operation.ear) ? bulk.Operation.eci.iqz : bulk.Operation.eci.iqy;
+
+                    if (bulk.Operation.eci.irk.All(closure.gsz))
+                    {
+                        StringBuilder sb = new StringBuilder();
+                        // The filter starts with " AND" so it can be appended directly to an
+                        // existing WHERE clause. It keeps the first row per ZZZ_Row_Number, plus
+                        // later rows that satisfy the key comparison.
+                        sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsd)));
+                        sb.AppendLine("))");
+                        this.InsertNotMatchedFilter = sb.ToString();
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(bulk.Operation.InsertNotMatchedAndFormula))
+                {
+                    this.InsertNotMatchedFilter = this.InsertNotMatchedFilter + " AND ( " + bulk.Operation.InsertNotMatchedAndFormula + " ) ";
+                }
+                else
+                {
+                    // Stores "" instead of null so the next call hits the cache and skips
+                    // rebuilding.
+                    this.InsertNotMatchedFilter = this.InsertNotMatchedFilter ?? "";
+                }
+            }
+
+            return this.InsertNotMatchedFilter;
+        }
+
+        if (bulk.Operation.ecf == BulkOperationActionType.Merge)
+        {
+            if (this.MergeNotMatchedFilter == null)
+            {
+                if (bulk.Operation.eac && bulk.Operation.eci.irk.Count > 0)
+                {
+                    MergeMatchClosure closure = new MergeMatchClosure();
+                    // eas selects iqz for Merge, the same way ear does for Insert.
+                    closure.gtc = (bulk.Operation.ecf == BulkOperationActionType.Merge && bulk.Operation.eas) ? bulk.Operation.eci.iqz : bulk.Operation.eci.iqy;
+
+                    if (bulk.Operation.eci.irk.All(closure.gtd))
+                    {
+                        StringBuilder sb = new StringBuilder();
+                        sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gse)));
+                        sb.AppendLine("))");
+                        this.MergeNotMatchedFilter = sb.ToString();
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(bulk.Operation.MergeNotMatchedAndFormula))
+                {
+                    this.MergeNotMatchedFilter = this.MergeNotMatchedFilter + " AND ( " + bulk.Operation.MergeNotMatchedAndFormula + " ) ";
+                }
+                else
+                {
+                    this.MergeNotMatchedFilter = this.MergeNotMatchedFilter ?? "";
+                }
+            }
+
+            return this.MergeNotMatchedFilter;
+        }
+
+        if (bulk.Operation.ecf == BulkOperationActionType.Synchronize)
+        {
+            if (this.SpareText15 == null)
+            {
+                if (bulk.Operation.eac && bulk.Operation.eci.irk.Count > 0)
+                {
+                    SynchronizeMatchClosure closure = new SynchronizeMatchClosure();
+                    // eat selects iqz for Synchronize, the same way ear does for Insert.
+                    closure.gtg = (bulk.Operation.ecf == BulkOperationActionType.Synchronize && bulk.Operation.eat) ? bulk.Operation.eci.iqz : bulk.Operation.eci.iqy;
+
+                    if (bulk.Operation.eci.irk.All(closure.gth))
+                    {
+                        StringBuilder sb = new StringBuilder();
+                        sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsf)));
+                        sb.AppendLine("))");
+                        this.SpareText15 = sb.ToString();
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(bulk.Operation.SynchronizeNotMatchedAndFormula))
+                {
+                    this.SpareText15 = this.SpareText15 + " AND ( " + bulk.Operation.SynchronizeNotMatchedAndFormula + " ) ";
+                }
+                else
+                {
+                    this.SpareText15 = this.SpareText15 ?? "";
+                }
+            }
+
+            return this.SpareText15;
+        }
+
+        // Update and Delete have no not-matched filter and throw here, like unknown actions.
+        throw new Exception("Unsupported Action!!!");
+    }
+
+    public string BuildComputedColumnList(BulkBatch bulk)
+    {
+        ComputedColumnClosure closure = new ComputedColumnClosure();
+        closure.gtk = bulk;
+
+        // Only mappings passing the gtl filter are listed. An empty result is not cached and is
+        // recomputed on each call.
+        if (string.IsNullOrEmpty(this.ComputedColumnList))
+        {
+            this.ComputedColumnList = string.Join(", ", bulk.Operation.eci.irw.Where<ColumnMapping2>(closure.gtl).Select<ColumnMapping2, string>(closure.gtm));
+        }
+
+        return this.ComputedColumnList;
+    }
+}

@@ -1,0 +1,528 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Update;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using GarbeNia;
+using Z.EntityFramework.Extensions;
+
+internal static partial class BulkOperationDispatcher
+{
+    /// <summary>
+    /// Inserts a list of entities for one entity type and returns the operations run. The legacy
+    /// graph path, the update and merge redirects, the CLR-type-mismatch path and a direct insert
+    /// are tried in that order, and the first that applies returns.
+    /// </summary>
+    internal static List<BulkOperation> BulkInsert<T>(this DbContext @this, IEntityType entityType, IEnumerable<object> list, Action<BulkOperation<T>>? options, SavingSelector? savingSelector = null, bool forceSpecificTypeMapping = false, bool isOptimized = false) where T : class
+    {
+        List<BulkOperation>? bulkOperations;
+
+        using (var optionsInstance = new BulkOperation<T>())
+        {
+            optionsInstance.OriginalContext = @this;
+            optionsInstance.SavingSelector = savingSelector;
+            // User options run after the context and saving selector are set, so they can read or
+            // override them; ForceUseSpecificType is set afterwards, so the argument always wins.
+            options?.Invoke(optionsInstance);
+
+            optionsInstance.ForceUseSpecificType = forceSpecificTypeMapping;
+
+            if (optionsInstance.LegacyIncludeGraph)
+            {
+                if (optionsInstance.InternalBulkAction is not null)
+                {
+                    optionsInstance.InternalBulkAction.SetShowWarningForLegacyIncludeGraph(false);
+                    optionsInstance.InternalBulkAction.WarningForLegacyIncludeGraph(typeof(T), "The option `IncludeGraphLegacy` uses an older and less efficient strategy, resulting in a considerable performance penalty. You can learn more about the improved performance of the new `IncludeGraph` option here: https://docs.example/v7-100-0-0-include-graph", false);
+                }
+
+                var includeGraphOperationBuilder = optionsInstance.IncludeGraphOperationBuilder;
+
+                DbContextExtensions.BulkExecuteLegacyIncludeGraph(EntityFrameworkManager.ToLegacyIncludeGraphList(@this, optionsInstance, list), action =>
+                {
+                    action.BulkOptions = optionsInstance;
+                    action.IncludeGraphOperationBuilder = includeGraphOperationBuilder;
+                }, @this);
+                // The legacy graph path runs the whole graph itself and returns null despite the
+                // non-nullable return type, so callers must handle a null list.
+                return null!;
+            }
+
+            if (isOptimized)
+            {
+                // The optimized insert turns off output mapping and foreign-key value propagation
+                // only when nothing later needs values read back: no include graph, no forced
+                // select output, no multi-group saving selector, and no concurrency check.
+                if (!(optionsInstance.InternalIncludeGraph ||
+                      optionsInstance.HasIncludeGraphOperationBuilder ||
+                      optionsInstance.ForceSelectOutput ||
+                      (optionsInstance.SavingSelector is not null && optionsInstance.SavingSelector.SelectorSet.Threshold > 1) ||
+                      optionsInstance.EnableConcurrencyForBulkOperation))
+                {
+                    optionsInstance.AutoMapOutputDirection = false;
+                    optionsInstance.InternalDisableSetUsedValueForForeignKey = true;
+                }
+            }
+
+            if (optionsInstance.BulkUpdateType)
+            {
+                // This cast assumes the caller passed a sequence whose runtime type is
+                // IEnumerable<T>; a list typed only as object elements throws InvalidCastException
+                // here.
+                var entities = (IEnumerable<T>)list;
+
+                if (EntityFrameworkManager.PreBulkUpdate is not null)
+                {
+                    EntityFrameworkManager.PreBulkUpdate.Invoke(@this, entities);
+                }
+
+                // The user options delegate is passed on again, so BulkUpdate configures its own
+                // options instance from it instead of reusing this one.
+                bulkOperations = BulkUpdate<T>(@this, entities, null, options, true);
+
+                if (EntityFrameworkManager.PostBulkUpdate is not null)
+                {
+                    EntityFrameworkManager.PostBulkUpdate.Invoke(@this, entities);
+                }
+
+                return bulkOperations;
+            }
+
+            if (optionsInstance.BulkMergeType)
+            {
+                var entities = (IEnumerable<T>)list;
+
+                if (EntityFrameworkManager.PreBulkMerge is not null)
+                {
+                    EntityFrameworkManager.PreBulkMerge.Invoke(@this, entities);
+                }
+
+                bulkOperations = BulkMerge<T>(@this, entities, null, options, true);
+
+                if (EntityFrameworkManager.PostBulkMerge is not null)
+                {
+                    EntityFrameworkManager.PostBulkMerge.Invoke(@this, entities);
+                }
+
+                return bulkOperations;
+            }
+
+
+            // Audit graph setup runs only for selector-driven saves without modification commands,
+            // and only when the selector set asks for overwrite.
+            if (optionsInstance.ModificationCommands is null)
+            {
+                if (optionsInstance.SavingSelector is not null)
+                {
+                    if (optionsInstance.SavingSelector.SelectorSet.ShouldOverwrite)
+                    {
+                        optionsInstance.InitializeAuditIncludeGraph();
+                    }
+                }
+            }
+
+            // EntityType must be assigned before the graph builder is invoked and before Prepare,
+            // since both work from the options instance.
+            optionsInstance.EntityType = entityType;
+
+            if (optionsInstance.IncludeGraphOperationBuilder is not null)
+            {
+                var entityClrType = ((IReadOnlyTypeBase)entityType).ClrType;
+                // When the mapped CLR type differs from T, such as a derived type, the insert is
+                // re-dispatched through a generic method closed over the real CLR type, because
+                // the generic argument cannot be chosen at compile time.
+                if (entityClrType != typeof(T))
+                {
+                    bulkOperations = null;
+                    // The saving-selector variant is used only for a top-level plain insert;
+                    // nested calls or those flagged as insert type fall through to the plain cast.
+                    if (optionsInstance.BulkInsertType is false)
+                    {
+                        if (optionsInstance.ParentSavingSelector is null)
+                        {
+                            var method = typeof(PublicInternalBulkOperationManager)
+                                .GetMethod(nameof(PublicInternalBulkOperationManager.BulkInsertCastWithSavingSelector),
+                                    System.Reflection.BindingFlags.Static |
+                                    System.Reflection.BindingFlags.Public)!
+                                .MakeGenericMethod(entityClrType, typeof(T));
+                            try
+                            {
+                                bulkOperations = (List<BulkOperation>?)method.Invoke(null, [optionsInstance, @this, entityType, list, savingSelector, forceSpecificTypeMapping]);
+                                return bulkOperations!;
+                            }
+                            catch (System.Reflection.TargetInvocationException ex)
+                            {
+                                if (ex.InnerException is DbBulkOperationConcurrencyException)
+                                {
+                                    // Unwraps the reflection wrapper so callers catch the
+                                    // concurrency exception type directly; any other failure is
+                                    // rethrown still wrapped in TargetInvocationException.
+                                    throw ex.InnerException;
+                                }
+                                else
+                                {
+                                    throw;
+                                }
+                            }
+                        }
+                    }
+
+                    var method2 = typeof(PublicInternalBulkOperationManager)
+                        .GetMethod(nameof(PublicInternalBulkOperationManager.BulkInsertCast),
+                            System.Reflection.BindingFlags.Static |
+                            System.Reflection.BindingFlags.Public)!
+                        .MakeGenericMethod(entityClrType);
+
+                    try
+                    {
+                        bulkOperations = (List<BulkOperation>?)method2.Invoke(null, [optionsInstance, @this, list]);
+                    }
+                    catch (System.Reflection.TargetInvocationException ex)
+                    {
+                        if (ex.InnerException is DbBulkOperationConcurrencyException)
+                        {
+                            throw ex.InnerException;
+                        }
+                        else
+                        {
+                            throw;
+                        }
+                    }
+
+                    return bulkOperations!;
+                }
+
+                // With matching types, the graph builder configures this same options instance
+                // before the insert is prepared.
+                optionsInstance.IncludeGraphOperationBuilder.Invoke(optionsInstance);
+            }
+
+
+            BulkOperationExtensions2.Prepare(optionsInstance, @this, entityType, list, BulkOperationActionType.Insert);
+
+            // An in-memory provider gets a wrapper connection over its context; otherwise the
+            // internal connection is opened for the scope and released when the using block ends.
+            using var conn = optionsInstance.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(optionsInstance.InMemoryContext), false) : new OpenedConnectionScope(optionsInstance.InternalConnection, false);
+            optionsInstance.Connection = conn.connection;
+
+            // Checked after Prepare and connection setup, so the parameter limit is judged on the
+            // prepared columns and rows.
+            BulkTarget.ThrowIfHasMoreThanVariableLimit(optionsInstance);
+
+            optionsInstance.BulkInsert();
+            bulkOperations = [optionsInstance];
+        }
+
+        return bulkOperations;
+    }
+
+    /// <summary>
+    /// Merges entities of type T. An empty input returns an empty list without touching the
+    /// database, and an options instance created here is disposed before any downstream call builds
+    /// its own.
+    /// </summary>
+    internal static List<BulkOperation> BulkMerge<T>(this DbContext @this, IEnumerable<object> entities, BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options, bool isBulkSaveChanges = false) where T : class
+    {
+        List<BulkOperation> bulkOperations = new();
+
+        // The input is materialized once so its count, type resolution and descriptor all see the
+        // same items.
+        var list = entities.ToList();
+
+        if (list.Count == 0)
+        {
+            return bulkOperations;
+        }
+
+        var disposeOptionsInstance = false;
+        BulkOperation<T>? optionsInstanceToUse;
+
+        if (optionsInstance is not null)
+        {
+            optionsInstanceToUse = optionsInstance;
+        }
+        else
+        {
+            optionsInstanceToUse = new();
+
+            options?.Invoke(optionsInstanceToUse);
+            disposeOptionsInstance = true;
+        }
+
+        #pragma warning disable CS0618 // Type or member is obsolete
+        var includeGraph = optionsInstanceToUse.LegacyIncludeGraph;
+        #pragma warning restore CS0618 // Type or member is obsolete
+
+        var isBulkMergeType = optionsInstanceToUse.BulkMergeType;
+        var modificationCommands = optionsInstanceToUse.ModificationCommands;
+        var equalityComparer = optionsInstanceToUse.DictionaryEqualityComparer;
+        var supportMySqlReturning = optionsInstanceToUse.IncludeGraph;
+        var isBulkInsertDeferred = optionsInstanceToUse.BulkInsertDeferred;
+
+        var includeGraphOperationBuilder = optionsInstanceToUse.IncludeGraphOperationBuilder is not null;
+
+        optionsInstanceToUse.OriginalContext = @this;
+
+        var tableMapping = BulkOperationExtensions2.ResolveEntityType<T>(@this, list, modificationCommands);
+        var entityTypeZInfo = tableMapping.ToZInfo();
+
+        // For TPT in merge-type mode, the concrete type is taken from the first modification
+        // command, so modificationCommands must be non-empty here.
+        var isTPT = isBulkMergeType && entityTypeZInfo.IsTPT;
+        if (isTPT)
+        {
+            entityTypeZInfo = entityTypeZInfo.GetEntityTypeInfoFromModificationCommandForTpt(modificationCommands[0]);
+            tableMapping = entityTypeZInfo.InnerEntityType;
+        }
+
+        // Save-changes, legacy graph and TPT merges skip selector grouping and go straight to the
+        // per-type overload.
+        if (isBulkSaveChanges || includeGraph || isTPT)
+        {
+            if (disposeOptionsInstance)
+            {
+                optionsInstanceToUse.Dispose();
+                optionsInstanceToUse = null;
+            }
+
+            List<BulkOperation>? results = BulkMerge(@this, tableMapping, list, options: options, savingSelector: null, forceSpecificTypeMapping: false);
+
+            if (results is not null)
+            {
+                bulkOperations.AddRange(results);
+            }
+        }
+        else
+        {
+            var descriptor = BulkOperationFactory.Create(
+                @this,
+                entityTypeZInfo,
+                equalityComparer,
+                list,
+                BulkOperationActionType.Merge,
+                optionsInstanceToUse,
+                supportMySqlReturning,
+                isBulkMergeType && modificationCommands is not null,
+                false
+            );
+
+            if (disposeOptionsInstance)
+            {
+                optionsInstanceToUse.Dispose();
+                optionsInstanceToUse = null;
+            }
+
+            var isSingleSelectorMerged = false;
+
+            // A single selector group holding one selector is merged directly. With include graph
+            // and a builder, this happens only when that selector's CLR type is T.
+            if (descriptor.Threshold == 1 && descriptor.SelectorGroups[0].Count() == 1)
+            {
+                if (!(supportMySqlReturning && includeGraphOperationBuilder) ||
+                    ((IReadOnlyTypeBase)descriptor.SelectorGroups[0].Single().EntityType).ClrType == typeof(T))
+                {
+                    var savingSelector = descriptor.SelectorGroups[0].Single();
+                    var results = BulkMerge(@this, savingSelector.EntityType, savingSelector.ListEntities, options: options, savingSelector: savingSelector, forceSpecificTypeMapping: false);
+
+                    if (results is not null)
+                    {
+                        bulkOperations.AddRange(results);
+                    }
+
+                    isSingleSelectorMerged = true;
+                }
+            }
+
+            if (!isSingleSelectorMerged)
+            {
+                // Merge-type or deferred-insert calls are expected to resolve to a single
+                // selector; reaching the general dispatch with them is reported as an internal
+                // error.
+                if (isBulkMergeType || isBulkInsertDeferred)
+                {
+                    throw new Exception("ERROR_32: Oops! the error occured in the bulk operations." + ExceptionMessage.PleaseReportTheIssue39());
+                }
+
+                // If the options were created here, optionsInstanceToUse is already null at this
+                // point, and the dispatcher works from the options delegate instead.
+                BulkOperationRunner2.DispatchBulkOperation<T>(@this, descriptor, BulkOperationActionType.Merge, optionsInstanceToUse, options, false);
+            }
+
+            // Clears the per-selector row mapping caches and group references so the mapped rows
+            // can be collected once the merge is done.
+            descriptor.Selectors.ForEach(x => x.DataReader.RowMappingCacheList = null);
+            descriptor.SelectorGroups = null;
+            descriptor = null;
+        }
+
+        return bulkOperations;
+    }
+
+
+    /// <summary>
+    /// Does the same as the insert overload for a merge, without the update and merge redirects or
+    /// the optimization switch. The same order applies: legacy graph, audit setup, type-mismatch
+    /// redirect, then a direct merge.
+    /// </summary>
+    internal static List<BulkOperation> BulkMerge<T>(this DbContext @this, IEntityType entityType, IEnumerable<object> list, Action<BulkOperation<T>>? options, SavingSelector? savingSelector = null, bool forceSpecificTypeMapping = false) where T : class
+    {
+        List<BulkOperation>? bulkOperations;
+
+        using (var optionsInstance = new BulkOperation<T>())
+        {
+            optionsInstance.OriginalContext = @this;
+            optionsInstance.SavingSelector = savingSelector;
+            options?.Invoke(optionsInstance);
+
+            optionsInstance.ForceUseSpecificType = forceSpecificTypeMapping;
+
+            if (optionsInstance.LegacyIncludeGraph)
+            {
+                var includeGraphOperationBuilder = optionsInstance.IncludeGraphOperationBuilder;
+
+                DbContextExtensions.BulkExecuteLegacyIncludeGraph(EntityFrameworkManager.ToLegacyIncludeGraphList(@this, optionsInstance, list), action =>
+                {
+                    action.BulkOptions = optionsInstance;
+                    action.IncludeGraphOperationBuilder = includeGraphOperationBuilder;
+                }, @this);
+                // Like the insert path, this returns null after the legacy graph runs.
+                return null!;
+            }
+
+            if (optionsInstance.ModificationCommands is null)
+            {
+                if (optionsInstance.SavingSelector is not null)
+                {
+                    if (optionsInstance.SavingSelector.SelectorSet.ShouldOverwrite)
+                    {
+                        optionsInstance.InitializeAuditIncludeGraph();
+                    }
+                }
+            }
+
+            optionsInstance.EntityType = entityType;
+
+            if (optionsInstance.IncludeGraphOperationBuilder is not null)
+            {
+                var entityClrType = ((IReadOnlyTypeBase)entityType).ClrType;
+                if (entityClrType != typeof(T))
+                {
+                    bulkOperations = null;
+                    // The saving-selector variant is skipped when the options are already merge
+                    // type, which avoids routing a nested merge back through selector handling.
+                    if (optionsInstance.BulkMergeType is false)
+                    {
+                        if (optionsInstance.ParentSavingSelector is null)
+                        {
+                            var method = typeof(PublicInternalBulkOperationManager)
+                                .GetMethod(nameof(PublicInternalBulkOperationManager.BulkMergeCastWithSavingSelector),
+                                    System.Reflection.BindingFlags.Static |
+                                    System.Reflection.BindingFlags.Public)!
+                                .MakeGenericMethod(entityClrType, typeof(T));
+                            try
+                            {
+                                bulkOperations = (List<BulkOperation>?)method.Invoke(null, [optionsInstance, @this, entityType, list, savingSelector, forceSpecificTypeMapping]);
+                                return bulkOperations!;
+                            }
+                            catch (System.Reflection.TargetInvocationException ex)
+                            {
+                                if (ex.InnerException is DbBulkOperationConcurrencyException)
+                                {
+                                    // The concurrency exception is rethrown unwrapped, as on the
+                                    // insert path.
+                                    throw ex.InnerException;
+                                }
+                                else
+                                {
+                                    throw;
+                                }
+                            }
+                        }
+                    }
+
+                    var method2 = typeof(PublicInternalBulkOperationManager)
+                        .GetMethod(nameof(PublicInternalBulkOperationManager.BulkMergeCast),
+                            System.Reflection.BindingFlags.Static |
+                            System.Reflection.BindingFlags.Public)!
+                        .MakeGenericMethod(entityClrType);
+
+                    try
+                    {
+                        bulkOperations = (List<BulkOperation>?)method2.Invoke(null, [optionsInstance, @this, list]);
+                    }
+                    catch (System.Reflection.TargetInvocationException ex)
+                    {
+                        if (ex.InnerException is DbBulkOperationConcurrencyException)
+                        {
+                            throw ex.InnerException;
+                        }
+                        else
+                        {
+                            throw;
+                        }
+                    }
+
+                    return bulkOperations!;
+                }
+
+                optionsInstance.IncludeGraphOperationBuilder.Invoke(optionsInstance);
+            }
+
+
+            BulkOperationExtensions2.Prepare(optionsInstance, @this, entityType, list, BulkOperationActionType.Merge);
+
+            using var conn = optionsInstance.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(optionsInstance.InMemoryContext), false) : new OpenedConnectionScope(optionsInstance.InternalConnection, false);
+            optionsInstance.Connection = conn.connection;
+
+            BulkTarget.ThrowIfHasMoreThanVariableLimit(optionsInstance);
+
+            optionsInstance.BulkMerge();
+            bulkOperations = [optionsInstance];
+        }
+
+        return bulkOperations;
+    }
+
+    /// <summary>
+    /// Synchronizes the table with the given entities. It rejects in-memory providers, and an empty
+    /// list returns without any database work.
+    /// </summary>
+    internal static void BulkSynchronize<T>(this DbContext @this, IEnumerable<object> entities, BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options) where T : class
+    {
+        BulkOperationExtensions2.ThrowIfInMemory(@this);
+
+        var list = entities.ToList();
+
+        if (list.Count == 0)
+        {
+            return;
+        }
+
+        var entityType = BulkOperationExtensions2.ResolveEntityType<T>(@this, list, null);
+        var propertyMappings = entityType.ToZInfo().PropertiesWithDerivedFalse;
+
+        // ToZInfo is called for each check; TPT and TPC are rejected outright whatever the
+        // property names.
+        var isTPTOrTPC = entityType.ToZInfo().IsTPT ||
+                         entityType.ToZInfo().IsTPC;
+
+        var errorMessage = "Oops! The BulkSynchronize is not compatible with TPH, TPT and TPC when the same property name is mapped more than once in different entity type.";
+
+        // A property name that appears more than once across the hierarchy, for example two
+        // derived types each mapping "Name", is also rejected, because synchronize cannot tell the
+        // columns apart.
+        if (isTPTOrTPC ||
+            propertyMappings
+                .GroupBy(x => x.Name)
+                .Any(x => x.Count() > 1))
+        {
+            throw new Exception(errorMessage);
+        }
+
+        // The final false is passed positionally to the synchronize overload; its meaning comes
+        // from that overload's signature.
+        BulkSynchronize(@this, entityType, list, options, false);
+    }
+}

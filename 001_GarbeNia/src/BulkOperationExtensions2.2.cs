@@ -1,0 +1,313 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Update;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using GarbeNia;
+using Z.EntityFramework.Extensions;
+
+internal static partial class BulkOperationExtensions2
+{
+	/// <summary>
+	/// Points the operation's DataSource at a lazy row reader over the given entities. When
+	/// ModificationCommands is set, the command-based reader from PrepareDataSource is used and no
+	/// value generators or state managers are set up.
+	/// </summary>
+	public static void ExecuteBulkOperation<T>(this BulkOperation<T> bulkOperation, DbContext db, IEntityType entityType, IEnumerable<object> entities, BulkOperationActionType actionType) where T : class
+	{
+		var bulkContext = new BulkContext<T>();
+		bulkContext.Context = db;
+		bulkContext.Operation = bulkOperation;
+		bulkContext.ActionType = actionType;
+		bulkContext.EntityType = entityType;
+		bulkContext.Operation.IsOracle = IsOracleProvider(bulkContext.Context);
+		bulkContext.Operation.IsMySql = IsMySqlProvider(bulkContext.Context);
+		bulkContext.Operation.IsPostgreSql = IsNpgsqlProvider(bulkContext.Context);
+		bulkContext.Operation.IsSqlite = IsSqliteProvider(bulkContext.Context);
+		bulkContext.Operation.IsInMemory = IsInMemoryProvider(bulkContext.Context);
+
+		// Provider flags are set before this branch so that both data-source paths see them.
+		if (bulkContext.Operation.ModificationCommands != null)
+		{
+			PrepareDataSource(bulkContext.Operation, bulkContext.Context, bulkContext.EntityType, entities);
+			return;
+		}
+
+		// The entities are materialized once, so the reader's row count and the later reads use
+		// the same list even if the source is a deferred query.
+		bulkContext.Values = entities.ToList();
+		bulkContext.ValueGenerators = null;
+		bulkContext.StateManagerCache = null;
+		bulkContext.StateTracker = null;
+		bulkContext.EntityZInfo = PublicExtensions.ToZInfo(bulkContext.EntityType);
+
+		bool requiresValueGeneration = bulkContext.Operation.RequiresValueGeneration();
+		foreach (var item in bulkContext.Operation.PropertyResolvers)
+		{
+			// ValueGenerators is passed by ref, so each resolver may create or extend the shared
+			// generator collection.
+			item.Value.ResolvePropertyState<T>(bulkContext.Operation, bulkContext.Context, bulkContext.EntityType, bulkContext.ActionType, requiresValueGeneration, ref bulkContext.ValueGenerators);
+		}
+
+		bulkContext.HasOwnedNavigation = false;
+		bulkContext.IsResolved = false;
+		bool hasKindThreeOrSix = false;
+		bulkContext.IsInitialized = false;
+
+		// Only the first matching kind in this chain is recorded. A kind-one resolver is ignored
+		// when a kind-ten or kind-two resolver is present.
+		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindTenOrTwo))
+		{
+			bulkContext.HasOwnedNavigation = true;
+		}
+		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindOne))
+		{
+			bulkContext.IsResolved = true;
+		}
+		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindThreeOrSix))
+		{
+			hasKindThreeOrSix = true;
+		}
+
+		// This check is separate from the chain above, so it can be true together with any of
+		// those flags.
+		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindTwentyOrTwentyOne))
+		{
+			bulkContext.IsInitialized = true;
+		}
+
+		if (bulkContext.IsInitialized)
+		{
+			// This reads from OriginalContext rather than Context, because the two may differ and
+			// the state of the original context is the one needed here.
+			bulkContext.StateTracker = (StateManager)bulkContext.Operation.OriginalContext.Database.GetService<IStateManager>();
+		}
+
+		// When tracking is requested, the context's own state manager is used so that the entries
+		// become visible to the caller's change tracker.
+		if (bulkContext.Operation.UseContextStateManager || bulkContext.Operation.TrackInsertedEntities || bulkContext.Operation.TrackUpdatedEntities)
+		{
+			bulkContext.StateManagerCache = (StateManager)bulkContext.Context.Database.GetService<IStateManager>();
+		}
+		else if (bulkContext.HasOwnedNavigation | bulkContext.IsResolved | hasKindThreeOrSix)
+		{
+			var stateManager = (StateManager)bulkContext.Context.Database.GetService<IStateManager>();
+			// In the other cases a detached StateManager built from the same dependencies is used,
+			// so temporary entries never reach the context's tracker.
+			bulkContext.StateManagerCache = new StateManager(stateManager.Dependencies);
+		}
+
+		ChangeTracker changeTracker = BulkOperationDispatcher.ChangeTrackerAccessor.Invoke(bulkContext.Operation.OriginalContext);
+		// Only a non-default orphan-deletion timing is copied. The state manager is left alone
+		// when the timing is Immediate or when no state manager was chosen.
+		if (bulkContext.StateManagerCache != null && changeTracker != null && changeTracker.DeleteOrphansTiming != CascadeTiming.Immediate)
+		{
+			bulkContext.StateManagerCache.DeleteOrphansTiming = changeTracker.DeleteOrphansTiming;
+		}
+
+		bulkContext.ModelInfo = null;
+		bulkContext.PropertyReader = new EntityDataReader(bulkContext.Values.Count);
+
+		var contextState = new ContextState<T>();
+		contextState.Batch = bulkContext;
+		// The position starts at -1 because no row has been read yet. The first advance moves it
+		// to row 0.
+		contextState.Position = -1;
+		contextState.CurrentEntity = null;
+		contextState.CurrentEntry = null;
+		contextState.ExistingEntry = null;
+		contextState.HasPendingChange = false;
+		contextState.CurrentEntityEntry = null;
+		contextState.IsFirst = false;
+		contextState.LastIndex = -1;
+		contextState.IsEnabled = true;
+		contextState.GeneratorCache = new Dictionary<int, ValueGenerator>();
+		contextState.Batch.PropertyReader.ValueReader = contextState.ReadPropertyValue;
+		contextState.CachedIndex = -1;
+		contextState.CachedItem = null;
+		contextState.Batch.PropertyReader.ValueSetter = contextState.WritePropertyValue;
+		contextState.Batch.PropertyReader.ValueGetter = contextState.Batch.GetValue2;
+		contextState.Batch.Operation.DataSource = contextState.Batch.PropertyReader;
+	}
+
+	/// <summary>
+	/// Walks reference entries to find propertyName on an owned entity that shares the table of
+	/// entityTypeZInfo, and returns its provider-converted value. The walk continues into nested
+	/// references through recursion. It returns false and leaves dependentValue as null when
+	/// nothing matches, and it skips entries whose target is null, not owned, or mapped to another
+	/// table.
+	/// </summary>
+	public static bool TryGetReferencedValue(DbContext context, BulkOperation bulkOperation, List<ReferenceEntry> properties, ref object dependentValue, string propertyName, EntityTypeZInfo entityTypeZInfo, EntityTypeZInfo dependentEntityTypeZInfo)
+	{
+		dependentValue = null;
+		bool parentPropertyFound = false;
+		foreach (var property in properties)
+		{
+			EntityTypeZInfo parentEntityTypeZInfo = property.TargetEntry?.GetInfrastructure()?.EntityType is { } e ? PublicExtensions.ToZInfo((IEntityType)e) : null;
+
+			if (property.TargetEntry is not null)
+			{
+				if (parentEntityTypeZInfo is not null)
+				{
+					if (parentEntityTypeZInfo.IsOwned)
+					{
+						if (parentEntityTypeZInfo.TableNameWithSchema == entityTypeZInfo.TableNameWithSchema)
+						{
+							var properties2 = property.TargetEntry.Metadata.GetProperties();
+							foreach (IProperty parentProperty in properties2)
+							{
+								var propZInfo = PublicExtensions.ToZInfo(parentProperty);
+								// Key columns are skipped because the dependent row already
+								// carries them. Only non-key values are taken from the owner.
+								if (!propZInfo.IsKey && propZInfo.GetFlatternHierarchyPath(dependentEntityTypeZInfo.InnerEntityType) == propertyName)
+								{
+									var propertyEntry = property.TargetEntry.Property(parentProperty);
+
+									parentPropertyFound = true;
+									dependentValue = propertyEntry.CurrentValue;
+									// The value is converted to its provider form so that it
+									// matches the raw column values written in bulk.
+									dependentValue = propZInfo.ConvertValueToProvider(context, bulkOperation, dependentValue);
+									break;
+								}
+							}
+
+							if (!parentPropertyFound)
+							{
+								var parentProperties = property.TargetEntry.References.ToList();
+
+								if (parentProperties.Count > 0)
+								{
+									// The search recurses with the owned type as the new table
+									// reference, so deeper owned chains must still map to the same
+									// table.
+									parentPropertyFound = TryGetReferencedValue(context, bulkOperation, parentProperties, ref dependentValue, propertyName, parentEntityTypeZInfo, dependentEntityTypeZInfo);
+								}
+							}
+
+							if (parentPropertyFound)
+							{
+								break;
+							}
+						}
+					}
+				}
+			}
+		}
+
+		return parentPropertyFound;
+	}
+
+	public static void PrepareDataSource<T>(this BulkOperation<T> bulkOperation, DbContext db, IEntityType entityType, IEnumerable<object> entities) where T : class
+	{
+		var binder = new CommandParameterBinder<T>();
+		binder.EntityType = entityType;
+		binder.Context = db;
+		binder.Operation = bulkOperation;
+		binder.Keys = entities.ToList();
+		// A custom comparer is used when supplied, because root entities that override Equals or
+		// GetHashCode could otherwise collide as keys.
+		binder.Commands = (binder.Operation.DictionaryEqualityComparer is null) ? new Dictionary<object, ModificationCommand>() : new Dictionary<object, ModificationCommand>(binder.Operation.DictionaryEqualityComparer);
+		binder.PropertiesByName = new Dictionary<string, PropertyZInfo>();
+
+		var entityTypeZInfo = PublicExtensions.ToZInfo(binder.EntityType);
+		foreach (var item in binder.Operation.ModificationCommands)
+		{
+			var x = ResolveOwnedEntry(item.Entries).ToEntityEntry().Entity;
+			// The same command listed for several entries is added only once. A different command
+			// for an entity that is already present is treated as an error.
+			if (!binder.Commands.ContainsKey(x))
+			{
+				binder.Commands.Add(x, item);
+			}
+			else if (!ReferenceEquals(binder.Commands[x], item))
+			{
+				if (OverridesEquality.HasCustomEquality(x.GetType()))
+				{
+					throw new Exception("Oops! An issue happened when trying to find the root entity. That issue happened because you override the `GetHashCode` or `Equals` method. You can fix this issue by specifying a custom comparer in the option `DictionaryEqualityComparer` and using the `UnsafeMode = true`." + GarbeNia.ExceptionMessage.ContactUsForMoreInformation());
+				}
+
+				throw new Exception("Oops! A different modification command will be set for the same root entity." + GarbeNia.ExceptionMessage.PleaseReportTheIssue29());
+			}
+		}
+
+		binder.Entry = new EntityDataReader(binder.Keys.Count);
+		var collector = new ColumnValueCollector<T>();
+		collector.Binder = binder;
+
+		foreach (var item in entityTypeZInfo.AllPathWithProperties)
+		{
+			collector.Binder.PropertiesByName.Add(item.Key, PublicExtensions.ToZInfo(item.Value));
+		}
+
+		// The loop iterates over a snapshot because the dictionary gains entries inside it.
+		foreach (var item in collector.Binder.PropertiesByName.ToList())
+		{
+			var clrType = item.Value.ClrType;
+			collector.Binder.Entry.Columns.Add(new ColumnInfo(item.Key, clrType));
+
+			if (item.Value.IsConcurrencyToken)
+			{
+				// Each concurrency token gets a second column under a prefixed name. For example,
+				// a token named "Version" also gets "ZZZPredicate_Version", which can carry the
+				// value used in the predicate separately from the value being set.
+				var customKey = "ZZZPredicate_" + item.Key;
+				collector.Binder.PropertiesByName.Add(customKey, item.Value);
+				collector.Binder.Entry.Columns.Add(new ColumnInfo(customKey, clrType));
+			}
+		}
+
+		collector.LastIndex = -1;
+		collector.CurrentKey = null;
+		collector.Command = null;
+		collector.Binder.Entry.RowFactory = collector.BuildColumnValues;
+		collector.Binder.Entry.ValueSetter = collector.Binder.BindParameterValue;
+		collector.Binder.Entry.ValueGetter = collector.Binder.GetKey;
+		collector.Binder.Operation.DataSource = collector.Binder.Entry;
+	}
+
+	public static void SetDestinationTableName(this BulkOperation bulkOperation, IEntityType entityType, DbContext db)
+	{
+		if (string.IsNullOrEmpty(bulkOperation.DestinationTableName))
+		{
+			bool usesModificationCommands = bulkOperation.UsesModificationCommands();
+
+			if (usesModificationCommands)
+			{
+				// All commands are taken to target one table, so the first command decides the
+				// name. With an empty schema the result is just the table name, for example
+				// "Orders"; otherwise it is "dbo.Orders".
+				var item = bulkOperation.ModificationCommands[0];
+				bulkOperation.DestinationTableName = string.IsNullOrEmpty(item.Schema)
+					? item.TableName ?? ""
+					: item.Schema + "." + item.TableName;
+			}
+
+			if (IsSqliteProvider(db))
+			{
+				if (!usesModificationCommands)
+				{
+					DbConnection c = GetProviderDbConnection(db);
+					// In-memory SQLite connection strings contain "=:memory:". For these,
+					// GetFullTableName is called with its second argument set to true.
+					if (c != null && c.ConnectionString is not null && c.ConnectionString.ToLowerInvariant().Contains("=:memory:"))
+					{
+						bulkOperation.DestinationTableName = GetFullTableName(entityType, true);
+					}
+				}
+			}
+
+			// The default full table name is used only when no earlier step produced a name.
+			if (string.IsNullOrEmpty(bulkOperation.DestinationTableName))
+			{
+				bulkOperation.DestinationTableName = GetFullTableName(entityType, false);
+			}
+		}
+	}
+}

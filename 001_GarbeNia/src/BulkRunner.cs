@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using GarbeNia;
+
+/// <summary>
+/// Plans batches with parallel execution turned off, while direct copy and the temporary table stay
+/// enabled.
+/// </summary>
+internal class BulkRunner
+{
+    public List<BulkBatch> Execute(BulkOperation bulkOperation)
+    {
+        return new BatchActionPlanner
+        {
+            Operation = bulkOperation,
+            DisableDirectCopy = false,
+            DisableParallel = true,
+            SkipTemporaryTable = false
+        }.Execute();
+    }
+}

@@ -1,0 +1,814 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using GarbeNia;
+
+internal class BulkSqlBuilder {
+    internal const string AuditSelect = "SELECT * FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.AuditPK)";
+    internal const string DeletedOutputSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedOutputSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedRowIdSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
+    internal const string InsertedRowSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
+    internal const string InsertedRowOrStagingSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string DeleteByKey = "DELETE  FROM @(Model.DestinationTableName)  AS DestinationTable\r\nWHERE @(Model.PrimaryKeyWhere)\r\n;";
+    internal const string DeleteFromStagingJoin = "SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
+    internal const string InsertFromStaging = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\n@(Model.StagingTable)\r\n";
+    internal const string InsertReturning = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\nVALUES (@(Model.InsertValues)) RETURNING @(Model.Returning)\r\n";
+    internal const string InsertEmptyValues = "INSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList)\r\n;";
+    internal const string InsertIdentityMySql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
+    internal const string InsertIdentityLockedMySql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
+    internal const string MergeUpdateOnly = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n";
+    internal const string UpdateReturning = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nSET @(Model.UpdateSetStagingNames)\r\nWHERE @(Model.PrimaryKeyStagingJoin) RETURNING @(Model.Returning)\r\n";
+    internal const string UpdateFromStagingJoin = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
+    internal const string MergeUpsert = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
+    internal const string UpdateOrInsertFirebird = "UPDATE or INSERT INTO @(Model.DestinationTableName) \r\n(@(Model.MergeColumnNames))\r\nVALUES (@(Model.MergeValues))\r\nMATCHING (@(Model.MergeMatching)) RETURNING @(Model.Returning)";
+    internal const string MergeInsertOnly = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
+    internal const string MergeInsertWithOutput = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
+
+    private enum FirebirdDbType {
+        BigInt = 1,
+        Binary = 2,
+        Boolean = 3,
+        Char = 4,
+        Date = 5,
+        Decimal = 6,
+        Double = 7,
+        Float = 8,
+        Guid = 9,
+        Integer = 10,
+        Numeric = 11,
+        SmallInt = 12,
+        Text = 13,
+        Time = 14,
+        TimeStamp = 15,
+        VarChar = 16
+    }
+
+    public void SetAuditCommand(BulkBatch batch, DbCommand command) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        string t = AuditSelect
+            .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+            .Replace("@(Model.AuditPK)", BuildKeyAssignments(batch));
+
+        command.CommandText = t;
+    }
+
+    public string AddReturningParameters(BulkBatch batch, DbCommand command, string query) {
+        // With no returning columns, "RETURNING 1" keeps the statement valid and no output
+        // parameters are added.
+        if (batch.Operation.Context.ReturningColumns.Count == 0) {
+            return query.Replace("@(Model.Returning)", "1");
+        }
+
+        var item = batch.Operation.Context.ReturningColumns;
+        var names = new List<string>();
+
+        for (int j = 0; j < item.Count; j++) {
+            ColumnMapping2 columnInfo = item[j];
+
+            // Output parameter names are "@out_" followed by the column name. Readers of the
+            // returned keys must use the same names.
+            string parameterName = "@out_" + columnInfo.PropertyColumnName;
+
+            DbParameter dbParameter = command.CreateParameter();
+            dbParameter.ParameterName = parameterName;
+            ParameterBinding.SetDbType(dbParameter, columnInfo.ParameterInformation.DbType);
+            dbParameter.Direction = ParameterDirection.Output;
+            command.Parameters.Add(dbParameter);
+
+            names.Add(columnInfo.PropertyColumnName);
+        }
+
+        return query.Replace("@(Model.Returning)", string.Join(", ", names));
+    }
+
+    public string BuildKeyAssignments(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        var uis = bulkOperation.Context.PrimaryKeys;
+        List<string> parts = new();
+
+        for (int j = 0; j < uis.Count; j++) {
+            ColumnMapping2 columnInfo = uis[j];
+            // The column index comes from OperationColumns, not from the key list. That matches
+            // the numbering of staging parameters built over OperationColumns for Update and
+            // Merge.
+            var indexOf = bulkOperation.Context.OperationColumns.IndexOf(columnInfo);
+
+            // DRALAVEL_Index is skipped here, just as it is skipped when staging parameters are
+            // created.
+            if (columnInfo.PropertyName != "DRALAVEL_Index") {
+                string columnName = $"@{bulkOperation.ParameterPrefix}0_{indexOf}{bulkOperation.CommandParameterSuffix}";
+                parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnName}");
+            }
+        }
+
+        // Pairs are joined with ", ", so a key of two or more columns gives a comma-separated
+        // WHERE clause in the audit select.
+        return string.Join(", ", parts);
+    }
+
+    public string BuildMergeMatchingList(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        var columns = String.Join(", ", bulkOperation.Context.PrimaryKeys.Select(i => i.PropertyColumnName));
+
+        return columns;
+    }
+
+    public string BuildMergeValues(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        var values = bulkOperation.Context.OperationColumns.Where(x => x.PropertyName != "DRALAVEL_Index").ToList();
+        List<string> parts = new();
+
+        int i = 0;
+        for (int j = 0; j < values.Count; j++) {
+            // i stays 0, so every column gets row index 0, or -RowCount when UseAbsoluteIndex is
+            // false. The values map to the first row's staging parameters only.
+            string columnName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+            parts.Add(columnName);
+        }
+
+        return string.Join(", ", parts);
+    }
+
+    public string BuildConcurrencyCondition(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        // An empty condition stays empty. Otherwise it is prefixed with " AND " so it can follow
+        // "WHEN MATCHED" directly.
+        string condition = string.Join(" AND ", bulkOperation.Context.ConcurrencyColumns.Select(x => ColumnNameFormatter.FormatEqualityCondition(x)));
+        if (!string.IsNullOrEmpty(condition)) {
+            condition = " AND " + condition;
+        }
+
+        // Merge conditions are added only for Merge and are appended after the concurrency
+        // columns. OR conditions are grouped in parentheses so they do not bind with the AND
+        // terms.
+        if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
+            if (bulkOperation.Context.MergeConditionColumns.Count > 0) {
+                condition = condition + " AND " + string.Join(" AND ", bulkOperation.Context.MergeConditionColumns.Select(x => ColumnNameFormatter.FormatEqualityCondition(x)));
+            }
+
+            if (bulkOperation.Context.MergeOrConditionColumns.Count > 0) {
+                condition = condition + " AND (" + string.Join(" OR ", bulkOperation.Context.MergeOrConditionColumns.Select(x => ColumnNameFormatter.FormatOrCondition(x))) + ")";
+            }
+        }
+
+        return condition;
+    }
+
+    public string BuildPrimaryKeyWhere(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
+            var uis = bulkOperation.Context.PrimaryKeys;
+            List<string> rows = new();
+
+            // Builds one parenthesised AND group per row and joins the groups with OR, so deleting
+            // two rows by a single key gives "(k = @p0_0) OR (k = @p1_0)".
+            for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
+                List<string> parts = new();
+
+                for (int j = 0; j < uis.Count; j++) {
+                    ColumnMapping2 columnInfo = uis[j];
+
+                    if (columnInfo.PropertyName != "DRALAVEL_Index") {
+                        // These names use the same row and column indices as
+                        // BuildStagingUnionQuery over PrimaryKeys. That lets the WHERE reuse the
+                        // parameters that BindStagingSource creates.
+                        string columnName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                        parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnName}");
+                    }
+                }
+
+                rows.Add("(" + string.Join(" AND ", parts) + ")");
+            }
+
+            return string.Join(" OR ", rows);
+        }
+
+        // For actions other than Delete this builds a single-row condition whose names start with
+        // @PK_.
+        var keys = bulkOperation.Context.PrimaryKeys;
+        List<string> keyParts = new();
+
+        for (int j = 0; j < keys.Count; j++) {
+            // i is fixed at 0, so with UseAbsoluteIndex false the row part is -RowCount. It is 0
+            // only for the first batch.
+            int i = 0;
+            ColumnMapping2 columnInfo = keys[j];
+
+            if (columnInfo.PropertyName != "DRALAVEL_Index") {
+                string columnName = $"@PK_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                keyParts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnName}");
+            }
+        }
+
+        return string.Join(" AND ", keyParts);
+    }
+
+    public string BuildInsertValues(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        List<string> values = new();
+
+        var infos = bulkOperation.Context.InsertColumns;
+        if (bulkOperation.InsertKeepIdentity) {
+            infos = bulkOperation.Context.InsertColumnsWithIdentity;
+        }
+
+        int i = 0;
+        for (int j = 0; j < infos.Count; j++) {
+            // i is fixed at 0, so the VALUES list refers only to the first row's parameters in the
+            // batch.
+            string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+            values.Add(parameterName);
+        }
+
+        return string.Join(", ", values);
+    }
+
+    public string BuildMergeColumnNames(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        var columns = String.Join(", ", bulkOperation.Context.OperationColumns.Where(i => i.PropertyName != "DRALAVEL_Index").Select(i => i.PropertyColumnName));
+
+        return columns;
+    }
+
+    public void PrepareDeleteCommand(BulkBatch batch, DbCommand command) {
+        var sb = batch.Operation;
+
+        string t = DeleteByKey
+            .Replace("@(Model.DestinationTableName)", sb.Context.DestinationTableName)
+            .Replace("@(Model.PrimaryKeyWhere)", BuildPrimaryKeyWhere(batch));
+
+        t = this.BindStagingSource(batch, command, t);
+
+        command.CommandText = t;
+
+    }
+
+    public void PrepareInsertCommand(BulkBatch batch, DbCommand command) {
+        var sb = batch.Operation;
+
+        string t;
+        // Audit forces the staging INSERT…SELECT form. The else branch uses single-row INSERT …
+        // RETURNING with output parameters.
+        if ((sb.UseAudit || sb.Context.AuditColumns.Count > 0)) {
+            t = InsertFromStaging
+                .Replace("@(Model.DestinationTableName)", sb.Context.DestinationTableName)
+                .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch));
+
+            t = this.BindStagingSource(batch, command, t);
+            command.CommandText = t;
+        }
+        else {
+            t = InsertReturning
+                .Replace("@(Model.DestinationTableName)", sb.Context.DestinationTableName)
+                .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
+                .Replace("@(Model.InsertValues)", BuildInsertValues(batch))
+                .Replace("@(Model.Returning)", BuildReturningList(batch));
+
+            t = this.BindStagingSource(batch, command, t);
+            // The RETURNING placeholder is already replaced just above, so this call only adds the
+            // output parameters.
+            t = AddReturningParameters(batch, command, t);
+
+            command.CommandText = t;
+        }
+
+    }
+
+    public void PrepareMergeCommand(BulkBatch batch, DbCommand command) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        string t;
+
+        // With audit on, MERGE runs over the staging union. It falls back to insert-only when
+        // there are no columns to update, because an empty SET is invalid.
+        if ((bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0)) {
+            t = (bulkOperation.Context.UpdateSetColumns.Count > 0
+                ? MergeUpsert
+                : MergeInsertOnly)
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.PrimaryKeyStagingJoin)", BuildStagingJoinCondition(batch))
+                .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetList(batch))
+                .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
+                .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
+                .Replace("@(Model.InsertStagingNames)", BuildInsertStagingNames(batch));
+
+            t = this.BindStagingSource(batch, command, t);
+            command.CommandText = t;
+        }
+        else {
+            // Without audit, Firebird's UPDATE OR INSERT … MATCHING is used. The keys in MATCHING
+            // decide whether a row is updated or inserted.
+            t = UpdateOrInsertFirebird
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.MergeColumnNames)", BuildMergeColumnNames(batch))
+                .Replace("@(Model.MergeValues)", BuildMergeValues(batch))
+                .Replace("@(Model.MergeMatching)", BuildMergeMatchingList(batch));
+
+            t = this.BindStagingSource(batch, command, t);
+            t = AddReturningParameters(batch, command, t);
+
+            command.CommandText = t;
+        }
+
+    }
+
+    public string BindStagingSource(BulkBatch batch, DbCommand command, string query) {
+        query = ResolveStagingSource(batch, command, query);
+
+        return query;
+    }
+
+    /// <summary>
+    /// Picks the column list used to build the staging parameters for each action. The order of
+    /// this list must match BindRowValues for the same action type, because both index parameters
+    /// by j.
+    /// </summary>
+    public string ResolveStagingSource(BulkBatch batch, DbCommand command, string query) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Insert) {
+            var infos = bulkOperation.Context.InsertColumns;
+            if (bulkOperation.InsertKeepIdentity) {
+                infos = bulkOperation.Context.InsertColumnsWithIdentity;
+            }
+
+            return BuildStagingUnionQuery(batch, command, infos, query);
+        }
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
+            return BuildStagingUnionQuery(batch, command, bulkOperation.Context.PrimaryKeys, query);
+        }
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Update) {
+            return BuildStagingUnionQuery(batch, command, bulkOperation.Context.OperationColumns, query);
+        }
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
+            var infos = bulkOperation.Context.OperationColumns;
+            return BuildStagingUnionQuery(batch, command, infos, query);
+        }
+
+        // Any other action type adds no parameters and returns the query unchanged.
+        return query;
+    }
+
+    public void ReserveStagingRows(BulkBatch batch, DbCommand command, List<ColumnMapping2> columns) {
+    }
+
+    public string BuildStagingUnionQuery(BulkBatch batch, DbCommand command, List<ColumnMapping2> infos, string vm) {
+        var sb = batch.Operation;
+
+        var selects = new List<string>();
+
+        // Rows RowCount through BatchNumber inclusive each become one SELECT, so a batch with
+        // RowCount 10 and BatchNumber 12 yields three SELECTs joined by UNION ALL.
+        for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
+            var singleSelectLines = new List<string>();
+
+            for (int j = 0; j < infos.Count; j++) {
+
+                var item = infos[j];
+                if (item.PropertyName != "DRALAVEL_Index") {
+
+                    // Parameter names are "@" + prefix + row + "_" + column index + suffix. With
+                    // UseAbsoluteIndex false the row part is i - RowCount, so the first row of
+                    // every batch is 0; with it true, row 10 stays 10.
+                    string parameterName = $"@{sb.ParameterPrefix}{(sb.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{sb.CommandParameterSuffix}";
+                    // The DbType value is cast straight to the private FirebirdDbType enum by its
+                    // number. A DbType value that matches no member gets no CAST and is emitted as
+                    // a bare parameter.
+                    var dbType = (FirebirdDbType)(int)item.ParameterInformation.DbType;
+                    string columnValue = $"{parameterName}";
+
+                    if (dbType == FirebirdDbType.BigInt) {
+                        columnValue = $"CAST({columnValue} AS BIGINT)";
+                    }
+                    else if (dbType == FirebirdDbType.Binary) {
+                        // A size of int.MaxValue marks an unbounded binary column, which gets
+                        // BLOB. Any other size is cast to CHAR of that length.
+                        if (item.ParameterInformation.Size == int.MaxValue) {
+                            columnValue = $"CAST({columnValue} AS BLOB)";
+                        }
+                        else {
+                            columnValue = $"CAST({columnValue} AS CHAR({item.ParameterInformation.Size}))";
+                        }
+                    }
+                    else if (dbType == FirebirdDbType.Boolean) {
+                        columnValue = $"CAST({columnValue} AS BOOLEAN)";
+                    }
+                    else if (dbType == FirebirdDbType.Char) {
+                        columnValue = $"CAST({columnValue} AS CHAR({item.ParameterInformation.Size}))";
+                    }
+                    else if (dbType == FirebirdDbType.Date) {
+                        columnValue = $"CAST({columnValue} AS DATE)";
+                    }
+                    else if (dbType == FirebirdDbType.Decimal) {
+                        columnValue = $"CAST({columnValue} AS DECIMAL({item.ParameterInformation.Precision}, {item.ParameterInformation.Scale}))";
+                    }
+                    else if (dbType == FirebirdDbType.Double) {
+                        columnValue = $"CAST({columnValue} AS DOUBLE PRECISION)";
+                    }
+                    else if (dbType == FirebirdDbType.Float) {
+                        columnValue = $"CAST({columnValue} AS FLOAT)";
+                    }
+                    else if (dbType == FirebirdDbType.Guid) {
+                        columnValue = $"CAST({columnValue} AS GUID)";
+                    }
+                    else if (dbType == FirebirdDbType.Integer) {
+                        columnValue = $"CAST({columnValue} AS INT)";
+                    }
+                    else if (dbType == FirebirdDbType.Numeric) {
+                        columnValue = $"CAST({columnValue} AS NUMERIC({item.ParameterInformation.Precision}, {item.ParameterInformation.Scale}))";
+                    }
+                    else if (dbType == FirebirdDbType.SmallInt) {
+                        columnValue = $"CAST({columnValue} AS SMALLINT)";
+                    }
+                    else if (dbType == FirebirdDbType.Text) {
+                        columnValue = $"CAST({columnValue} AS BLOB SUB_TYPE TEXT)";
+                    }
+                    else if (dbType == FirebirdDbType.Time) {
+                        columnValue = $"CAST({columnValue} AS TIME)";
+                    }
+                    else if (dbType == FirebirdDbType.TimeStamp) {
+                        columnValue = $"CAST({columnValue} AS TIMESTAMP)";
+                    }
+                    else if (dbType == FirebirdDbType.VarChar) {
+                        columnValue = $"CAST({columnValue} AS VARCHAR({item.ParameterInformation.Size}))";
+                    }
+
+                    // Each value is aliased to its StagingColumnName so the joins and SET lists
+                    // can refer to StagingTable.<name>.
+                    singleSelectLines.Add($"{columnValue} AS {item.StagingColumnName}");
+
+                    // A parameter is created for every row and column here, with no value yet. The
+                    // Bind*Parameters methods fill the values later, so this method has to run
+                    // first on the same command.
+                    DbParameter dbParameter = command.CreateParameter();
+                    dbParameter.ParameterName = parameterName;
+
+                    ParameterBinding.SetDbType(dbParameter, item.ParameterInformation.DbType);
+                    dbParameter.Size = item.ParameterInformation.Size;
+
+                    command.Parameters.Add(dbParameter);
+                }
+            }
+
+            // Firebird needs a FROM clause even for constant rows. RDB$DATABASE is its one-row
+            // system table, so each SELECT yields exactly one staging row.
+            var singleSelect = $"SELECT " + string.Join(", ", singleSelectLines) + " FROM RDB$DATABASE";
+            selects.Add(singleSelect);
+        }
+
+        // An empty batch (BatchNumber < RowCount) yields an empty staging source, which leaves
+        // invalid SQL wherever the placeholder appears.
+        var vaues = string.Join(Environment.NewLine + "UNION ALL ", selects);
+        // Templates with no staging placeholder pass through unchanged here, yet the parameters
+        // above are still added to the command.
+        vm = vm.Replace("@(Model.StagingTable)", vaues);
+
+        return vm;
+    }
+
+    public void ThrowUnsupported(BulkBatch batch, DbCommand command) {
+        throw new Exception("Unsupported");
+    }
+
+    public void PrepareUpdateCommand(BulkBatch batch, DbCommand command) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        string t;
+
+        // With audit on, the update is a MERGE with only a WHEN MATCHED branch. This lets the
+        // concurrency condition ride on the match.
+        if ((bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0)) {
+            t = MergeUpdateOnly
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.PrimaryKeyStagingJoin)", BuildStagingJoinCondition(batch))
+                .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetList(batch))
+                .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch));
+
+            t = this.BindStagingSource(batch, command, t);
+
+            command.CommandText = t;
+        }
+        else {
+            t = UpdateReturning
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.PrimaryKeyStagingJoin)", BuildStagingJoinCondition(batch))
+                .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetList(batch));
+
+            t = this.BindStagingSource(batch, command, t);
+            t = AddReturningParameters(batch, command, t);
+
+            command.CommandText = t;
+        }
+    }
+
+    public void BindInsertParameters(BulkBatch batch, DbCommand command) {
+        this.BindRowParameters(batch, command);
+    }
+
+    public void BindDeleteParameters(BulkBatch batch, DbCommand command) {
+        this.BindRowParameters(batch, command);
+    }
+
+    public void BindUpdateParameters(BulkBatch batch, DbCommand command) {
+        this.BindRowParameters(batch, command);
+    }
+
+    public void BindRowParameters(BulkBatch batch, DbCommand command) {
+        this.BindRowValues(batch, command);
+    }
+
+    /// <summary>
+    /// This must run after the staging parameters exist, since it assigns by name. It calls Read()
+    /// once per row, so the reader has to be positioned just before the batch's first row.
+    /// </summary>
+    public void BindRowValues(BulkBatch batch, DbCommand command) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Insert) {
+            var item = bulkOperation.Context.InsertColumns;
+            if (bulkOperation.InsertKeepIdentity) {
+                item = bulkOperation.Context.InsertColumnsWithIdentity;
+            }
+
+            for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
+                batch.Destination.Read();
+                for (int j = 0; j < item.Count; j++) {
+                    ColumnMapping2 columnInfo = item[j];
+
+                    string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+
+                    var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                    // A null value becomes DBNull.Value, because ADO.NET does not send a null
+                    // parameter Value as SQL NULL.
+                    command.Parameters[parameterName].Value = value ?? DBNull.Value;
+                }
+            }
+        }
+        else if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
+            for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
+                batch.Destination.Read();
+                var item = bulkOperation.Context.PrimaryKeys;
+                for (int j = 0; j < item.Count; j++) {
+                    ColumnMapping2 columnInfo = item[j];
+
+                    string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+
+                    var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                    command.Parameters[parameterName].Value = value ?? DBNull.Value;
+                }
+            }
+        }
+        else if (bulkOperation.ActionType == BulkOperationActionType.Update) {
+            var item = bulkOperation.Context.OperationColumns;
+            for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
+                batch.Destination.Read();
+                for (int j = 0; j < item.Count; j++) {
+                    ColumnMapping2 columnInfo = item[j];
+
+                    // Update skips DRALAVEL_Index but keeps j from the full list, matching the
+                    // gaps in the staging numbering.
+                    if (columnInfo.PropertyName != "DRALAVEL_Index") {
+                        string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+
+                        var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                        command.Parameters[parameterName].Value = value ?? DBNull.Value;
+                    }
+                }
+            }
+        }
+        else if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
+            // Merge filters DRALAVEL_Index out first, so j here counts the filtered list. That
+            // differs from the unfiltered staging numbering used by BuildStagingUnionQuery.
+            var item = bulkOperation.Context.OperationColumns.Where(x => x.PropertyName != "DRALAVEL_Index").ToList();
+            for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
+                batch.Destination.Read();
+                for (int j = 0; j < item.Count; j++) {
+                    ColumnMapping2 columnInfo = item[j];
+
+                    string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+
+                    var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                    command.Parameters[parameterName].Value = value ?? DBNull.Value;
+                }
+            }
+        }
+    }
+
+    public void BindIdentityRange(BulkBatch batch, DbCommand command) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        // With UseAbsoluteIndex true, the batch's RowCount goes between the prefix and
+        // IndexStart/IndexEnd. For example, RowCount 10 gives "@<prefix>10_IndexStart<suffix>".
+        string parameterStart = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? batch.RowCount + "_" : "")}IndexStart{bulkOperation.CommandParameterSuffix}";
+        string parameterEnd = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? batch.RowCount + "_" : "")}IndexEnd{bulkOperation.CommandParameterSuffix}";
+
+        // The range is set from 0 to int.MaxValue, so it covers every index. These parameters must
+        // already exist on the command, or the indexer lookup fails.
+        command.Parameters[parameterStart].Value = 0;
+        command.Parameters[parameterEnd].Value = int.MaxValue;
+    }
+
+    public void BindMergeParameters(BulkBatch batch, DbCommand command) {
+        this.BindRowParameters(batch, command);
+    }
+
+    public string BuildInsertColumnNames(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        var infos = bulkOperation.Context.InsertColumns;
+        if (bulkOperation.InsertKeepIdentity) {
+            infos = bulkOperation.Context.InsertColumnsWithIdentity;
+        }
+
+        return string.Join(", ", infos.Select(i => i.PropertyColumnName));
+    }
+
+    public string BuildInsertStagingNames(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        var infos = bulkOperation.Context.InsertColumns;
+        if (bulkOperation.InsertKeepIdentity) {
+            infos = bulkOperation.Context.InsertColumnsWithIdentity;
+        }
+
+        // A non-empty FormulaInsert replaces the staging column in the insert values. Otherwise
+        // StagingTable's column is used.
+        return string.Join(", ", infos.Select(s => s.Mapping != null && !string.IsNullOrEmpty(s.Mapping.FormulaInsert)
+            ? s.Mapping.FormulaInsert
+            : s.StagingColumnName));
+    }
+
+    public string BuildReturningColumns(BulkBatch batch) {
+        var returning = string.Join(", ", batch.Operation.Context.OutputColumns.Select(s => $"DestinationTable.{s.PropertyColumnName} AS {s.StagingColumnName}"));
+        if (string.IsNullOrEmpty(returning)) {
+            returning = "1";
+        }
+
+        return returning;
+    }
+
+    public string BuildReturningList(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        if (bulkOperation.Context.ReturningColumns.Count == 0) {
+            return "1";
+        }
+
+        // For Insert the RETURNING list uses bare column names, because that statement has no
+        // DestinationTable alias.
+        if (bulkOperation.ActionType == BulkOperationActionType.Insert) {
+            return string.Join(", ", bulkOperation.Context.ReturningColumns.Select(s => s.PropertyColumnName));
+        }
+
+        return string.Join(", ", bulkOperation.Context.ReturningColumns.Select(s => $"DestinationTable.{s.PropertyColumnName} AS {s.StagingColumnName}"));
+    }
+
+    public string BuildStagingJoinCondition(BulkBatch batch) {
+        var sb = batch.Operation;
+
+        // In audit mode the Update join compares key columns with row-0 parameters indexed by
+        // their OperationColumns position, instead of with StagingTable columns.
+        bool uas = sb.UseAudit || sb.Context.AuditColumns.Count > 0;
+        if (sb.ActionType == BulkOperationActionType.Update) {
+            if (uas) {
+                List<string> parts = new();
+
+                var uis = sb.Context.PrimaryKeys;
+
+                for (int j = 0; j < uis.Count; j++) {
+                    int i = 0;
+                    ColumnMapping2 columnInfo = uis[j];
+                    var indexOf = sb.Context.OperationColumns.IndexOf(columnInfo);
+
+                    if (columnInfo.PropertyName != "DRALAVEL_Index") {
+
+                        string columnName = $"@{sb.ParameterPrefix}{(sb.UseAbsoluteIndex ? i : i - batch.RowCount)}_{indexOf}{sb.CommandParameterSuffix}";
+                        string columnValue = $"{columnName}";
+
+                        parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnValue}");
+                    }
+                }
+
+                return string.Join(" AND ", parts);
+            }
+            else {
+                var uis = sb.Context.PrimaryKeys;
+                // With more than one key column, each term goes through ColumnNameFormatter; a
+                // single key uses a plain equality on StagingTable. A non-empty per-action formula
+                // overrides either form.
+                if (uis.Count > 1) {
+                    return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
+                        ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdate}"
+                        : ColumnNameFormatter.FormatEqualityCondition(i)));
+                }
+
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
+                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdate}"
+                    : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+            }
+        }
+        else if (sb.ActionType == BulkOperationActionType.Delete) {
+            var uis = sb.Context.PrimaryKeys;
+            if (uis.Count > 1) {
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaDelete)
+                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaDelete}"
+                    : ColumnNameFormatter.FormatEqualityCondition(i)));
+            }
+
+            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaDelete)
+                ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaDelete}"
+                : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+        }
+        else if (sb.ActionType == BulkOperationActionType.Merge) {
+            var uis = sb.Context.PrimaryKeys;
+            if (uis.Count > 1) {
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaMerge)
+                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaMerge}"
+                    : ColumnNameFormatter.FormatEqualityCondition(i)));
+            }
+
+            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaMerge)
+                ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaMerge}"
+                : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+        }
+        else if (sb.ActionType == BulkOperationActionType.Synchronize) {
+            var uis = sb.Context.PrimaryKeys;
+            if (uis.Count > 1) {
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaSynchronize)
+                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaSynchronize}"
+                    : ColumnNameFormatter.FormatEqualityCondition(i)));
+            }
+
+            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaSynchronize)
+                ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaSynchronize}"
+                : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+        }
+
+        // Any action type not handled above throws, so Insert callers must not ask for a join
+        // condition.
+        throw new Exception("Unsupport Action!!!");
+    }
+
+    public string BuildUpdateSetList(BulkBatch batch) {
+        BulkOperation bulkOperation = batch.Operation;
+
+        if (bulkOperation.ActionType == BulkOperationActionType.Update) {
+            if (bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0) {
+                // In audit mode, SET values are row-0 parameters found through
+                // OperationColumns.IndexOf. A column missing from OperationColumns gives index -1.
+                var values = bulkOperation.Context.UpdateSetColumns.Where(i => i.PropertyName != "DRALAVEL_Index").ToList();
+                List<string> parts = new();
+
+                for (int j = 0; j < values.Count; j++) {
+                    int i = 0;
+                    ColumnMapping2 columnInfo = values[j];
+
+                    var indexOf = bulkOperation.Context.OperationColumns.IndexOf(columnInfo);
+
+                    string columnName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{indexOf}{bulkOperation.CommandParameterSuffix}";
+                    string columnValue = $"{columnName}";
+
+                    parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnValue}");
+                }
+
+                return string.Join(", ", parts);
+            }
+            else {
+                var eops = bulkOperation.Context.UpdateSetColumns;
+
+                // UpdateIfNotNull keeps the existing value when the staging value is NULL; this
+                // takes priority over FormulaUpdateSet.
+                return string.Join(", ", eops.Select(i => i.Mapping != null && i.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
+                    ? $"DestinationTable.{i.PropertyColumnName} = IFNULL(StagingTable.{i.StagingColumnName}, DestinationTable.{i.PropertyColumnName})"
+                    : i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdateSet)
+                        ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdateSet}"
+                        : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+            }
+        }
+        else {
+            var eops = bulkOperation.Context.UpdateSetColumns;
+
+            return string.Join(", ", eops.Select(i => i.Mapping != null && i.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
+                ? $"DestinationTable.{i.PropertyColumnName} = IFNULL(StagingTable.{i.StagingColumnName}, DestinationTable.{i.PropertyColumnName})"
+                : i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdateSet)
+                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdateSet}"
+                    : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+        }
+    }
+}

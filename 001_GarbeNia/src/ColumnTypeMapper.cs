@@ -1,0 +1,11 @@
+internal class ColumnTypeMapper : BulkCommandBuilder3
+{
+    public ColumnTypeMapper()
+    {
+        ParameterBinder = ParameterBinding.jkt;
+        // Parameter names in commands get a ":" prefix.
+        ParameterPrefix = ":";
+        // The output type is set to provider code 112.
+        OutputDbType = 112;
+    }
+}

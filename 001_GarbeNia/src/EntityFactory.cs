@@ -1,0 +1,9 @@
+/// <summary>
+/// Pairs the base-connection executor with its options in the base slots.
+/// </summary>
+internal class EntityFactory : RetryPolicy {
+	public EntityFactory() {
+		gtn = new EntityBatchExecutor();
+		gto = new EntityExecutorOptions();
+	}
+}

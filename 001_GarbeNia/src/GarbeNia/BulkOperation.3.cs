@@ -1,0 +1,512 @@
+namespace GarbeNia
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Linq.Expressions;
+    using System.Reflection;
+    using GarbeNia.Internal;
+    using GarbeNia.Internal.InformationSchema;
+
+    public partial class BulkOperation : IDisposable
+    {
+        internal bool CaseSensitive2;
+        internal LambdaExpression ColumnInputExpression3;
+        internal LambdaExpression ColumnInputOutputExpression2;
+        internal LambdaExpression ColumnOutputExpression2;
+        internal LambdaExpression KeyOutputExpression;
+        internal LambdaExpression RowFilterExpression;
+        internal LambdaExpression KeyExpression;
+        internal LambdaExpression MatchedExpression;
+        internal LambdaExpression NotMatchedExpression;
+        internal LambdaExpression DeleteExpression;
+        internal LambdaExpression InsertExpression;
+        internal LambdaExpression ColumnBindExpression;
+        internal LambdaExpression ColumnSelectExpression;
+        internal LambdaExpression OrderExpression;
+        internal LambdaExpression CountExpression;
+        internal LambdaExpression AppendIreSelector;
+        internal LambdaExpression AppendIrfSelector;
+        internal LambdaExpression AppendIrgSelector;
+        internal LambdaExpression AppendIrhSelector;
+        internal LambdaExpression AppendIriSelector;
+        internal LambdaExpression AppendIrjSelector;
+        internal LambdaExpression PruneIrcSource;
+        internal LambdaExpression PruneIrdSource;
+        internal LambdaExpression PruneIrgSource;
+        internal LambdaExpression PruneIrhSource;
+        internal LambdaExpression IdentityExpression;
+        internal LambdaExpression PruneIrfSource;
+        internal LambdaExpression PruneIriSource;
+        internal LambdaExpression OutputColumnExpression2;
+        internal LambdaExpression DefaultExpression;
+        internal LambdaExpression NullExpression;
+        internal LambdaExpression UpdateColumnExpression;
+        internal LambdaExpression UpdateKeyExpression;
+        internal LambdaExpression InsertColumnExpression;
+        internal LambdaExpression MatchColumnExpression;
+        internal LambdaExpression MergeUpdateExpression;
+        internal LambdaExpression MergeInsertExpression;
+        internal LambdaExpression SynchronizeUpdateExpression;
+        internal LambdaExpression SynchronizeInsertExpression;
+        internal LambdaExpression ColumnInputExpression2;
+        internal bool IgnoreErrors;
+        internal bool ThrowOnError;
+        internal MappingContext Context;
+        /// <summary>
+        /// Gets or sets the update input expression.
+        /// </summary>
+        /// <value>
+        /// The update input expression.
+        /// </value>
+        public Expression<Func<object,object>> OnMergeUpdateInputExpression { get; set; }
+
+        /// <summary>
+        /// Gets or sets the inset input expression.
+        /// </summary>
+        /// <value>
+        /// The inset input expression.
+        /// </value>
+        public Expression<Func<object,object>> OnMergeInsertInputExpression { get; set; }
+        /// <summary>
+        /// Gets or sets the update input expression.
+        /// </summary>
+        /// <value>
+        /// The update input expression.
+        /// </value>
+        public Expression<Func<object,object>> OnSynchronizeUpdateInputExpression { get; set; }
+
+        /// <summary>
+        /// Gets or sets the inset input expression.
+        /// </summary>
+        /// <value>
+        /// The inset input expression.
+        /// </value>
+        public Expression<Func<object,object>> OnSynchronizeInsertInputExpression { get; set; }
+        /// <summary>
+        /// Resolves each member path of ColumnInputExpression2 to a SQL column and appends the
+        /// descriptors to ColumnInputListSort in expression order. Any failure is wrapped in one
+        /// generic exception whose inner exception holds the cause.
+        /// </summary>
+        void ResolveColumnInputs()
+        {
+            Column sqlColumn = null;
+            bool isOk = false;
+            Exception exception = null;
+
+            try
+            {
+                foreach (var column in ExpressionParser.ToMemberPaths(ColumnInputExpression2))
+                {
+                    // A path that already has descriptors is not resolved again. Its existing
+                    // descriptors are appended to the sort list once more, so the sort order
+                    // follows this expression and no new descriptor is created.
+                    if (Context.ColumnInputList.Any(c => c.PropertyInfo == column))
+                    {
+                        foreach (var existingColumn in Context.ColumnInputList.Where(c => c.PropertyInfo == column))
+                        {
+                            Context.ColumnInputListSort.Add(existingColumn);
+                        }
+                        continue;
+                    }
+
+                    string mappingPath = column.ToString();
+                    MemberInfo propMemberInfo = column.PropertyChain.Last();
+                    string sqlColumnInput = null;
+
+                    // Check if any column mapping
+                    if (_columnInputMapping != null && _columnInputMapping.ContainsKey(mappingPath))
+                    {
+                        // An explicit mapping keyed by the full path text wins over both the
+                        // attribute name and the path itself.
+                        sqlColumnInput = _columnInputMapping[mappingPath];
+                    }
+                    else if (!TryGetAttributeName(propMemberInfo, out sqlColumnInput) || !TryFindColumn(sqlColumnInput, Context.UseSchemaInfo, CaseSensitive2, false))
+                    {
+                        // Falls back to the path text when there is no attribute name or the
+                        // attribute name matches no column.
+                        sqlColumnInput = mappingPath;
+                    }
+
+                    try
+                    {
+                        // Any exception from the lookup, or from reading SqlColumn below, goes to
+                        // the catch, which may expand the member instead of failing.
+                        sqlColumn = FindColumn(sqlColumnInput, Context.UseSchemaInfo, CaseSensitive2, false);
+
+                        var columnMapping = new ColumnDescriptor()
+                        {
+                            PropertyInfo = Context.MappingExpressionVisitor.GetMemberExpression(column),
+                            SqlColumn = sqlColumn,
+                            OutputDirectionType = ColumnMappingDirectionType.None,
+                        };
+                        columnMapping.Name = columnMapping.SqlColumn.Name;
+                        columnMapping.EscapedName = columnMapping.SqlColumn.EscapedName;
+                        columnMapping.DestinationName = columnMapping.EscapedName;
+                        columnMapping.TypeDeclaration = columnMapping.SqlColumn.TypeDeclaration;
+
+                        // Deduplicates on SQL column name only. If two paths resolve to the same
+                        // column, only the first descriptor is kept, and the second is added to
+                        // neither list.
+                        if (!Context.ColumnInputList.Any(c => c.SqlColumn != null && c.SqlColumn.Name == sqlColumn.Name))
+                        {
+                            Context.ColumnInputList.Add(columnMapping);
+                            Context.ColumnInputListSort.Add(columnMapping);
+                        }
+                    }
+                    catch
+                    {
+                        // With IgnoreErrors set, a class-typed property other than string is
+                        // expanded into its public properties. Each one is tried as its own column
+                        // named after the parent path plus "." plus the sub-property name.
+                        if (IgnoreErrors && column.PropertyChain != null && column.PropertyChain.Length > 0 && column.PropertyChain.Last() is PropertyInfo && ((PropertyInfo)column.PropertyChain.Last()).PropertyType.IsClassCore() && ((PropertyInfo)column.PropertyChain.Last()).PropertyType != typeof(string))
+                        {
+                            foreach (var subProperty in ((PropertyInfo)column.PropertyChain.Last()).PropertyType.GetProperties())
+                            {
+                                // Sub-properties carrying a key attribute never become input
+                                // columns.
+                                if (HasKeyAttribute(subProperty)) continue;
+
+                                var subProperty2 = "";
+
+
+                                string subMappingKey = column.ToString() + "." + subProperty.Name;
+                                if (_columnInputMapping != null && _columnInputMapping.ContainsKey(subMappingKey))
+                                {
+                                    // An explicit mapping for the sub-path wins, as at the top
+                                    // level.
+                                    subProperty2 = _columnInputMapping[subMappingKey];
+                                }
+                                else if (!TryGetAttributeName(propMemberInfo, out subProperty2) || !TryFindColumn(subProperty2, Context.UseSchemaInfo, CaseSensitive2, false))
+                                {
+                                    subProperty2 = column.ToString() + "." + subProperty.Name;
+                                    // A sub-property with no matching column is skipped silently
+                                    // rather than failing the whole resolve.
+                                    if (!TryFindColumn(subProperty2, Context.UseSchemaInfo, CaseSensitive2, false))
+                                        continue;
+                                }
+
+                                var sqlColumn2 = new ColumnDescriptor()
+                                {
+                                    PropertyInfo = Context.MappingExpressionVisitor.GetMemberExpression(subMappingKey),
+                                    SqlColumn = FindColumn(subProperty2, Context.UseSchemaInfo, CaseSensitive2, false),
+                                    OutputDirectionType = ColumnMappingDirectionType.None,
+                                };
+                                sqlColumn2.Name = sqlColumn2.SqlColumn.Name;
+                                sqlColumn2.EscapedName = sqlColumn2.SqlColumn.EscapedName;
+                                sqlColumn2.DestinationName = sqlColumn2.EscapedName;
+                                sqlColumn2.TypeDeclaration = sqlColumn2.SqlColumn.TypeDeclaration;
+
+                                // Unlike the top-level check, a duplicate here needs both the same
+                                // SQL column name and the same last member. Two different members
+                                // that share one column name are both kept.
+                                if (!Context.ColumnInputList.Any(c => c.SqlColumn != null && c.SqlColumn.Name == sqlColumn2.SqlColumn.Name
+                                    && c.PropertyInfo != null && c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == sqlColumn2.PropertyInfo.PropertyChain.ElementAt(sqlColumn2.PropertyInfo.PropertyChain.Length - 1)))
+                                {
+                                    Context.ColumnInputList.Add(sqlColumn2);
+                                    Context.ColumnInputListSort.Add(sqlColumn2);
+                                }
+                            }
+                            // Once expansion is attempted, the original lookup error is discarded
+                            // even if no sub-property matched.
+                            continue;
+                        }
+
+                        // When ThrowOnError is false, the error is rethrown and ends the whole
+                        // resolve. When it is true, this column is skipped and the loop goes on.
+                        if (!ThrowOnError)
+                        {
+                            throw;
+                        }
+                    }
+                }
+
+                // Reached only when every path was processed. Any exception above leaves isOk
+                // false.
+                isOk = true;
+            }
+            catch (Exception ex)
+            {
+                exception = ex;
+            }
+
+            // Wraps whatever escaped the loop, so callers always see this message with the real
+            // cause as the inner exception.
+            if (!isOk)
+                throw new Exception("An error occured while resolving ColumnInput expression or name. See the inner exception for details.", exception);
+        }
+        /// <summary>
+        /// Each predicate is true only when the field it reads is non-null. Check that field, not
+        /// the predicate name, to see which option a predicate covers.
+        /// </summary>
+        bool HasColumnInputExpression() => ColumnInputExpression2 != null;
+        bool HasUpdateKeyExpression() => UpdateKeyExpression != null;
+        bool HasMatchColumnExpression() => MatchColumnExpression != null;
+        bool HasUpdateColumnExpression() => UpdateColumnExpression != null;
+        bool HasInsertColumnExpression() => InsertColumnExpression != null;
+        bool HasColumnBindExpression() => ColumnBindExpression != null;
+        bool HasIdentityExpression() => DefaultExpression != null;
+        bool HasTimestampExpression() => NullExpression != null;
+        bool HasKeyDeleteExpression() => PruneIrgSource != null;
+        bool HasKeyInsertExpression() => PruneIrhSource != null;
+        bool HasMergeInsertExpression() => MergeInsertExpression != null;
+        bool HasSynchronizeUpdateExpression() => SynchronizeUpdateExpression != null;
+        bool HasSynchronizeInsertExpression() => SynchronizeInsertExpression != null;
+        bool HasMergeUpdateExpression() => MergeUpdateExpression != null;
+        bool HasKeyMatchExpression() => IdentityExpression != null;
+        bool HasVersionExpression() => PruneIrfSource != null;
+        bool HasColumnSelectExpression() => ColumnSelectExpression != null;
+        bool HasDeleteExpression() => DeleteExpression != null;
+        bool HasInsertExpression() => InsertExpression != null;
+        bool HasMatchedExpression() => ColumnInputOutputExpression2 != null;
+        bool HasSortExpression() => PruneIrcSource != null;
+        bool HasTargetExpression() => PruneIrdSource != null;
+        bool HasOutputColumnExpression() => PruneIriSource != null;
+        bool HasProjectExpression() => AppendIrgSelector != null;
+        bool HasSkipExpression() => AppendIreSelector != null;
+        bool HasHavingExpression() => AppendIrhSelector != null;
+        bool HasTakeExpression() => AppendIrfSelector != null;
+        bool HasJoinExpression() => AppendIriSelector != null;
+        bool HasDefaultExpression() => OutputColumnExpression2 != null;
+        bool HasCountExpression() => AppendIrjSelector != null;
+        bool HasOrderExpression() => CountExpression != null;
+        bool HasResultExpression() => OrderExpression != null;
+        bool HasSourceExpression() => MatchedExpression != null;
+        bool HasNotMatchedExpression() => NotMatchedExpression != null;
+        bool HasKeyMatchLambda() => ColumnInputExpression3 != null;
+        bool HasGroupExpression() => ColumnOutputExpression2 != null;
+        internal bool HasKeyOutputExpression() => KeyOutputExpression != null;
+        bool HasRowFilterExpression() => RowFilterExpression != null;
+        /// <summary>
+        /// Flags as update keys the input columns whose property path text equals a path in
+        /// UpdateKeyExpression. Paths with no descriptor are ignored silently. This must run after
+        /// ColumnInputList is filled.
+        /// </summary>
+        void MarkUpdateKeyColumns()
+        {
+            foreach (var columnName in ExpressionParser.ToMemberPaths(UpdateKeyExpression))
+            {
+                //Try to get column
+                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                {
+                    //Set property flag
+                    column.IsUpdateKey = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Same pattern as the update keys, for match columns. Unknown paths are ignored and flags
+        /// are only ever set, never cleared.
+        /// </summary>
+        void MarkMatchedColumns()
+        {
+            foreach (var columnName in ExpressionParser.ToMemberPaths(MatchColumnExpression))
+            {
+                //Try to get column
+                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                {
+                    //Set property flag
+                    column.IsMatchColumn = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Same pattern, flagging update columns from UpdateColumnExpression.
+        /// </summary>
+        void MarkUpdateColumns()
+        {
+            foreach (var columnName in ExpressionParser.ToMemberPaths(UpdateColumnExpression))
+            {
+                //Try to get column
+                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                {
+                    //Set property flag
+                    column.IsUpdateColumn = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Same pattern, flagging insert columns from InsertColumnExpression.
+        /// </summary>
+        void MarkInsertColumns()
+        {
+            foreach (var columnName in ExpressionParser.ToMemberPaths(InsertColumnExpression))
+            {
+                //Try to get column
+                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                {
+                    //Set property flag
+                    column.IsInsertColumn = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Drops the descriptors named by KeyExpression from SelectedColumnList only.
+        /// ColumnInputList keeps them, so the flags set by the other passes still apply.
+        /// </summary>
+        void RemoveExcludedColumns()
+        {
+            foreach (var columnName in ExpressionParser.ToMemberPaths(KeyExpression))
+            {
+                //Try to get column
+                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                {
+                    Context.SelectedColumnList.Remove(column);
+                }
+            }
+        }
+        /// <summary>
+        /// Same pattern, flagging column binds from ColumnBindExpression.
+        /// </summary>
+        void MarkColumnBinds()
+        {
+            foreach (var columnName in ExpressionParser.ToMemberPaths(ColumnBindExpression))
+            {
+                //Try to get column
+                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                {
+                    //Set property flag
+                    column.IsColumnBind = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Treats MergeInsertExpression as a whitelist. Every input column it does not name gets
+        /// IgnoreOnMergeInsertInput. Example: with inputs A, B and C and an expression selecting B,
+        /// both A and C are flagged. If the expression names no paths, every column is flagged.
+        /// </summary>
+        void ResolveMergeInsertColumns()
+        {
+            var columns = new List<ColumnDescriptor>();
+
+            foreach (var columnName in ExpressionParser.ToMemberPaths(MergeInsertExpression))
+            {
+                // Every descriptor in ColumnInputList needs a non-null PropertyInfo here, because
+                // this filter calls ToString on it without a check.
+                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                // Validity is checked against the insert input columns by last member only. Any
+                // insert column ending in the same member satisfies it, even on a different path.
+                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+
+                // A path with no input descriptor fails the whole call before any ignore flag is
+                // set.
+                if (listGivenColumns.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was not found for the option 'OnMergeInsertInputExpression'.");
+                }
+                if (givenColumn == null)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was invalid  for the option 'OnMergeInsertInputExpression'.");
+                }
+                foreach (var column in listGivenColumns)
+                {
+                    columns.Add(column);
+                }
+            }
+            // Only sets the flag to true and never clears it, so flags from an earlier call
+            // remain.
+            var temp = Context.ColumnInputList;
+            foreach (var column in temp.Where(c => !columns.Contains(c)))
+            {
+                column.IgnoreOnMergeInsertInput = true;
+            }
+        }
+        /// <summary>
+        /// Same whitelist rule as the merge insert, for OnSynchronizeUpdateInputExpression.
+        /// Validity is checked against the update input columns.
+        /// </summary>
+        void ResolveSynchronizeUpdateColumns()
+        {
+            var columns = new List<ColumnDescriptor>();
+
+            foreach (var columnName in ExpressionParser.ToMemberPaths(SynchronizeUpdateExpression))
+            {
+                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                // Matches on last member only, as in the merge insert.
+                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+
+                if (listGivenColumns.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was not found for the option 'OnSynchronizeUpdateInputExpression'.");
+                }
+                if (givenColumn == null)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was invalid  for the option 'OnSynchronizeUpdateInputExpression'.");
+                }
+                foreach (var column in listGivenColumns)
+                {
+                    columns.Add(column);
+                }
+            }
+            var temp = Context.ColumnInputList;
+            foreach (var column in temp.Where(c => !columns.Contains(c)))
+            {
+                column.IgnoreOnSynchronizeUpdateInput = true;
+            }
+        }
+        /// <summary>
+        /// Same whitelist rule, for OnSynchronizeInsertInputExpression. Validity is checked against
+        /// the insert input columns.
+        /// </summary>
+        void ResolveSynchronizeInsertColumns()
+        {
+            var columns = new List<ColumnDescriptor>();
+
+            foreach (var columnName in ExpressionParser.ToMemberPaths(SynchronizeInsertExpression))
+            {
+                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+
+                if (listGivenColumns.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was not found for the option 'OnSynchronizeInsertInputExpression'.");
+                }
+                if (givenColumn == null)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was invalid  for the option 'OnSynchronizeInsertInputExpression'.");
+                }
+                foreach (var column in listGivenColumns)
+                {
+                    columns.Add(column);
+                }
+            }
+            var temp = Context.ColumnInputList;
+            foreach (var column in temp.Where(c => !columns.Contains(c)))
+            {
+                column.IgnoreOnSynchronizeInsertInput = true;
+            }
+        }
+        /// <summary>
+        /// Same whitelist rule, for OnMergeUpdateInputExpression. Validity is checked against the
+        /// update input columns. Unnamed columns get IgnoreOnMergeUpdateInput.
+        /// </summary>
+        void ResolveMergeUpdateColumns()
+        {
+            var columns = new List<ColumnDescriptor>();
+
+            foreach (var columnName in ExpressionParser.ToMemberPaths(MergeUpdateExpression))
+            {
+                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+
+                if (listGivenColumns.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was not found for the option 'OnMergeUpdateInputExpression'.");
+                }
+                if (givenColumn == null)
+                {
+                    throw new Exception("Oops! a column `" + columnName.ToString() + "` has been specified but was invalid  for the option 'OnMergeUpdateInputExpression'.");
+                }
+                foreach (var column in listGivenColumns)
+                {
+                    columns.Add(column);
+                }
+            }
+            var temp = Context.ColumnInputList;
+            foreach (var column in temp.Where(c => !columns.Contains(c)))
+            {
+                column.IgnoreOnMergeUpdateInput = true;
+            }
+        }
+    }
+}

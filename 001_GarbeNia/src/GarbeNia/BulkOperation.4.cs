@@ -1,0 +1,410 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+
+// ReSharper disable once CheckNamespace
+
+namespace GarbeNia
+{
+    public partial class BulkOperation : IDisposable
+    {
+        /// <summary>
+        /// Each selector below is used only for the member names ExpressionParser.ToMemberPaths
+        /// yields from it; columns are matched to those names by PropertyInfo.Name.
+        /// </summary>
+        internal LambdaExpression DeleteExpression ;
+        internal LambdaExpression InsertExpression ;
+        internal LambdaExpression ColumnSelectExpression ;
+        internal LambdaExpression AppendIreSelector ;
+        internal LambdaExpression AppendIrfSelector ;
+        internal LambdaExpression AppendIrgSelector ;
+        internal LambdaExpression AppendIrhSelector ;
+        internal LambdaExpression AppendIriSelector ;
+        internal LambdaExpression AppendIrjSelector ;
+        internal LambdaExpression PruneIrcSource ;
+        internal LambdaExpression PruneIrdSource ;
+        internal LambdaExpression PruneIrgSource ;
+        internal LambdaExpression PruneIrhSource ;
+        internal LambdaExpression IdentityExpression ;
+        internal LambdaExpression PruneIrfSource ;
+        internal LambdaExpression PruneIriSource ;
+        internal LambdaExpression OutputColumnExpression2 ;
+        internal LambdaExpression DefaultExpression ;
+        internal LambdaExpression NullExpression ;
+
+
+        internal MappingContext Context;
+        /// <summary>
+        /// Rebuilds IrgColumns from scratch. It starts from every column in AllColumns without
+        /// IsIptFlagged, then drops any column named by PruneIrgSource. Example: AllColumns {Id,
+        /// Name, Price}, Id flagged, PruneIrgSource selects Price, result {Name}. FlagIptMatches
+        /// must run first, since it sets the flag read here.
+        /// </summary>
+        private void RebuildIrgAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(PruneIrgSource);
+            // Clearing first discards anything AppendIrgMatches added earlier, so appends must run
+            // after this rebuild.
+            Context.IrgColumns.Clear();
+
+            Context.IrgColumns.AddRange(Context.AllColumns.Where(column => !column.IsIptFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                // Matching is by property name only, so one selected member removes every column
+                // in AllColumns that has that name.
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrgColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IrhColumns, filtered on IsIpwFlagged, which FlagIpwMatches sets from
+        /// DeleteExpression.
+        /// </summary>
+        private void RebuildIrhAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(PruneIrhSource);
+            Context.IrhColumns.Clear();
+
+            Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpwFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrhColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IreColumns, filtered on IsIpxFlagged (set from InsertExpression) and
+        /// pruned by IdentityExpression.
+        /// </summary>
+        private void RebuildIreAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(IdentityExpression);
+            Context.IreColumns.Clear();
+
+            Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpxFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IreColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IrfColumns, filtered on IsIqcFlagged (set from NullExpression) and
+        /// pruned by PruneIrfSource.
+        /// </summary>
+        private void RebuildIrfAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(PruneIrfSource);
+            Context.IrfColumns.Clear();
+
+            Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqcFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrfColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Sets IsIptFlagged on each column whose property name matches a member of
+        /// ColumnSelectExpression. Flags are only ever set to true here, so repeated calls add to
+        /// earlier flags and never clear them.
+        /// </summary>
+        private void FlagIptMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(ColumnSelectExpression);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    property.IsIptFlagged = true;
+                }
+            }
+        }
+        private void FlagIpwMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(DeleteExpression);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    property.IsIpwFlagged = true;
+                }
+            }
+        }
+        private void FlagIpxMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(InsertExpression);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    property.IsIpxFlagged = true;
+                }
+            }
+        }
+        private void FlagIqcMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(NullExpression);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    property.IsIqcFlagged = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Sets IsIqbFlagged from DefaultExpression by property name, in the same way as
+        /// FlagIptMatches.
+        /// </summary>
+        private void FlagIqbMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(DefaultExpression);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    property.IsIqbFlagged = true;
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IrcColumns, filtered on IsIprFlagged and pruned by PruneIrcSource.
+        /// </summary>
+        private void RebuildIrcAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(PruneIrcSource);
+            Context.IrcColumns.Clear();
+
+            Context.IrcColumns.AddRange(Context.AllColumns.Where(column => !column.IsIprFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrcColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IrdColumns, filtered on IsIpuFlagged and pruned by PruneIrdSource.
+        /// </summary>
+        private void RebuildIrdAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(PruneIrdSource);
+            Context.IrdColumns.Clear();
+
+            Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpuFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrdColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IriColumns, filtered on IsIqaFlagged and pruned by PruneIriSource.
+        /// </summary>
+        private void RebuildIriAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(PruneIriSource);
+            Context.IriColumns.Clear();
+
+            Context.IriColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqaFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IriColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Adds every column named by AppendIrgSelector and ignores both the IsIptFlagged filter
+        /// and the prune step, so it can bring back a pruned column. There is no duplicate check: a
+        /// column already in IrgColumns is added again.
+        /// </summary>
+        private void AppendIrgMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(AppendIrgSelector);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrgColumns.Add(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Wraps any failure of MapInputMembers in one exception. A false return with no exception
+        /// also throws, and then the inner exception is null.
+        /// </summary>
+        private void ValidateColumnAddOrUpdateInput()
+        {
+            bool success = false;
+            Exception innerException = null;
+            try
+            {
+                success = MapInputMembers(ColumnAddOrUpdateInputMembers);
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+            if (!success)
+            {
+                throw new Exception("An error occured while resolving ColumnAddOrUpdateInput expression or name (Bulk). See the inner exception for details.", innerException);
+            }
+        }
+        private void ValidateColumnAddOrUpdateInputOutput()
+        {
+            bool success = false;
+            Exception innerException = null;
+            try
+            {
+                success = AddInputMappings(ColumnAddOrUpdateInputOutputMembers);
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+            if (!success)
+            {
+                throw new Exception("An error occured while resolving ColumnAddOrUpdateInputOutput expression or name (Bulk). See the inner exception for details.", innerException);
+            }
+            // The output mapping is tried only after the input mapping has succeeded. Each step
+            // throws its own wrapped exception, so the inner exception shows which step failed.
+            bool outputSuccess = false;
+            Exception outputException = null;
+            try
+            {
+                outputSuccess = AddOutputMappings(ColumnAddOrUpdateInputOutputMembers);
+            }
+            catch (Exception ex)
+            {
+                outputException = ex;
+            }
+            if (!outputSuccess)
+            {
+                throw new Exception("An error occured while resolving ColumnAddOrUpdateInputOutput expression or name (Bulk). See the inner exception for details.", outputException);
+            }
+        }
+        /// <summary>
+        /// Same wrapping for MapOutputMembers, including the throw on a plain false return.
+        /// </summary>
+        private void ValidateColumnAddOrUpdateOutput()
+        {
+            bool success = false;
+            Exception innerException = null;
+            try
+            {
+                success = MapOutputMembers(ColumnAddOrUpdateOutputMembers);
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+            if (!success)
+            {
+                throw new Exception("An error occured while resolving ColumnAddOrUpdateOutput expression or name (EFE). See the inner exception for details.", innerException);
+            }
+        }
+        /// <summary>
+        /// Like AppendIrgMatches, but for IreColumns. It must run after RebuildIreAndPrune, and it
+        /// can add a column twice.
+        /// </summary>
+        private void AppendIreMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(AppendIreSelector);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IreColumns.Add(property);
+                }
+            }
+        }
+        private void AppendIrhMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(AppendIrhSelector);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrhColumns.Add(property);
+                }
+            }
+        }
+        private void AppendIrfMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(AppendIrfSelector);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrfColumns.Add(property);
+                }
+            }
+        }
+        private void AppendIriMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(AppendIriSelector);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IriColumns.Add(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Same rebuild for IrjColumns, filtered on IsIpvFlagged and pruned by
+        /// OutputColumnExpression2.
+        /// </summary>
+        private void RebuildIrjAndPrune()
+        {
+            var properties = ExpressionParser.ToMemberPaths(OutputColumnExpression2);
+            Context.IrjColumns.Clear();
+
+            Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpvFlagged));
+
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrjColumns.Remove(property);
+                }
+            }
+        }
+        /// <summary>
+        /// Like AppendIrgMatches, but for IrjColumns. It must run after RebuildIrjAndPrune, or the
+        /// Clear there discards these additions.
+        /// </summary>
+        private void AppendIrjMatches()
+        {
+            var properties = ExpressionParser.ToMemberPaths(AppendIrjSelector);
+            foreach (var memberPath in properties)
+            {
+                foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
+                {
+                    Context.IrjColumns.Add(property);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,621 @@
+using System;
+using System.Collections.Generic;
+
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation : IDisposable
+
+    {
+        private void CollectInsertColumns()
+        {
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(CountExpression))
+            {
+                InsertClosure closure = new InsertClosure();
+                closure.Path = item;
+
+                // Every comparable column the closure matches is added, so one member path can
+                // contribute several columns.
+                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                {
+                    Context.InsertColumns.Add(column);
+                }
+            }
+        }
+
+        private void CollectOutputColumns()
+        {
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(OrderExpression))
+            {
+                OutputClosure closure = new OutputClosure();
+                closure.Path = item;
+
+                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                {
+                    Context.OutputColumns.Add(column);
+                }
+            }
+        }
+
+        private void MarkUpdateColumns2()
+        {
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(MatchedExpression))
+            {
+                UpdateClosure closure = new UpdateClosure();
+                closure.Path = item;
+
+                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                {
+                    // This only sets the flag. Columns flagged earlier keep it.
+                    column.IsUpdateColumn = true;
+                }
+            }
+        }
+
+        private void MarkSetColumns()
+        {
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(NotMatchedExpression))
+            {
+                SetClosure closure = new SetClosure();
+                closure.Path = item;
+
+                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                {
+                    column.IsSetColumn = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Input mappings must succeed before output mappings are attempted. The expression is
+        /// expanded once for each pass.
+        /// </summary>
+        private void ResolveColumnInputOutput()
+        {
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputOutputExpression2);
+                success = AddInputMappings(columns);
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            // This also throws when the mapping returns false without an exception, and then the
+            // inner exception is null.
+            if (success != true)
+            {
+                throw new Exception("An error occured while resolving ColumnInputOutput expression or name. See the inner exception for details.", ex);
+            }
+
+            bool outputSuccess = false;
+            Exception outputEx = null;
+
+            try
+            {
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputOutputExpression2);
+                outputSuccess = AddOutputMappings(columns);
+            }
+            catch (Exception exception)
+            {
+                outputEx = exception;
+            }
+
+            if (outputSuccess != true)
+            {
+                throw new Exception("An error occured while resolving ColumnInputOutput expression or name. See the inner exception for details.", outputEx);
+            }
+        }
+
+        private void ResolveColumnInput()
+        {
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputExpression3);
+                success = MapInputMembers(columns);
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new Exception("An error occured while resolving ColumnInput expression or name. See the inner exception for details.", ex);
+            }
+        }
+
+        private void ResolveColumnOutput()
+        {
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnOutputExpression2);
+                success = MapOutputMembers(columns);
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new Exception("An error occured while resolving ColumnOutput expression or name. See the inner exception for details.", ex);
+            }
+        }
+
+        private void ResolvePrimaryKey()
+        {
+            string columnName;
+            MemberInfo property;
+            Column tableColumn;
+            bool find;
+
+
+            // Any failure inside the try, including one from expanding the expression, is rethrown
+            // with this message and the original error as the inner exception.
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(KeyOutputExpression);
+                foreach (PropertyAccessor item in columns)
+                {
+                    NameLookupState lookup = new NameLookupState();
+                    PropertyAccessor path = item;
+
+                    lookup.Name = path.ToString();
+                    property = path.Members.Last();
+                    columnName = null;
+
+                    // The column name is chosen in this order: an exact MergeColumnMappingBy key,
+                    // then the one key that matches loosely, then a mapping attribute name that
+                    // resolves to a column, and finally the member path itself.
+                    if (MergeColumnMappingBy != null && MergeColumnMappingBy.ContainsKey(lookup.Name))
+                    {
+                        columnName = MergeColumnMappingBy[lookup.Name];
+                    }
+                    else if (MergeColumnMappingBy != null && MergeColumnMappingBy.Keys.Count(lookup.MatchesKey) == 1)
+                    {
+                        // Single uses a different predicate from the Count above. If it does not
+                        // find exactly one key, it throws and the wrapper below reports the error.
+                        string key = MergeColumnMappingBy.Keys.Single(lookup.MatchesSingleKey);
+                        // The binding is then resolved from the matched mapping key, not from the
+                        // expression path.
+                        path = new PropertyAccessor(key);
+                        columnName = MergeColumnMappingBy[key];
+                    }
+                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false))
+                    {
+                        columnName = lookup.Name;
+                    }
+
+                    global::ColumnBinding binding = Context.MemberBindings.Resolve(path);
+                    // FindColumn is called with returnNullIfNotFound false, so it throws on a miss
+                    // and tableColumn is never null below.
+                    tableColumn = FindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false);
+
+                    find = false;
+                    foreach (ColumnMapping2 column in Context.EntityColumns)
+                    {
+                        // An existing mapping is reused only when it points to the same schema
+                        // column object and its binding text is equal.
+                        if (ReferenceEquals(column.TableColumn, tableColumn) && column.Binding.ToString() == binding.ToString())
+                        {
+                            find = true;
+
+                            // A key named twice is neither flagged nor added a second time.
+                            if (column.IsPrimaryKey)
+                            {
+                                break;
+                            }
+
+                            column.IsPrimaryKey = true;
+                            Context.ColumnPrimaryKeys.Add(column);
+                            AddSelfHierarchyKey(lookup.Name, true, false);
+                            break;
+                        }
+                    }
+
+                    if (find != true)
+                    {
+                        // When no entity column matches, a mapping with no direction is created
+                        // just for comparison. It joins the entity columns only when identity
+                        // columns are not excluded.
+                        ColumnMapping2 columnMapping = new ColumnMapping2()
+                        {
+                            Binding = binding,
+                            TableColumn = tableColumn,
+                            ColumnDirection = ColumnMappingDirectionType.None
+                        };
+                        columnMapping.ColumnName = columnMapping.TableColumn.Name;
+                        columnMapping.EscapedName = columnMapping.TableColumn.EscapedName;
+                        columnMapping.SourceName = columnMapping.EscapedName;
+                        columnMapping.ColumnType = columnMapping.TableColumn.TypeDeclaration;
+                        Context.ComparableColumns.Add(columnMapping);
+
+                        // With identity columns excluded, the key is still compared on and still
+                        // counted as a primary key.
+                        if (!ExcludeIdentityColumns)
+                        {
+                            Context.EntityColumns.Add(columnMapping);
+                        }
+
+                        Context.ColumnPrimaryKeys.Add(columnMapping);
+                        AddSelfHierarchyKey(lookup.Name, true, true);
+                    }
+                }
+                success = true;
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new Exception("An error occured while resolving ColumnPrimaryKey expression or name. See the inner exception for details.", ex);
+            }
+        }
+
+        private void ResolveSynchronizeDeleteKey()
+        {
+            string columnName;
+            MemberInfo property;
+            Column tableColumn;
+            bool find;
+
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(RowFilterExpression);
+                foreach (PropertyAccessor item in columns)
+                {
+                    string itemName = item.ToString();
+                    property = item.Members.Last();
+                    columnName = null;
+
+                    // Unlike the primary key, only an exact MergeColumnMappingBy key is used here.
+                    // There is no loose key match.
+                    if (MergeColumnMappingBy != null && MergeColumnMappingBy.ContainsKey(itemName))
+                    {
+                        columnName = MergeColumnMappingBy[itemName];
+                    }
+                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false))
+                    {
+                        columnName = itemName;
+                    }
+
+                    global::ColumnBinding binding = Context.MemberBindings.Resolve(item);
+                    tableColumn = FindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false);
+
+                    find = false;
+                    foreach (ColumnMapping2 column in Context.EntityColumns)
+                    {
+                        if (ReferenceEquals(column.TableColumn, tableColumn) && column.Binding.ToString() == binding.ToString())
+                        {
+                            find = true;
+
+                            // This keeps a column from being listed twice as a sync-delete key.
+                            if (Context.ComparableColumnsSynchronizeDelete.Contains(column))
+                            {
+                                break;
+                            }
+
+                            Context.ComparableColumnsSynchronizeDelete.Add(column);
+                            break;
+                        }
+                    }
+
+                    if (find != true)
+                    {
+                        ColumnMapping2 comparableColumn = new ColumnMapping2()
+                        {
+                            Binding = binding,
+                            TableColumn = tableColumn,
+                            ColumnDirection = ColumnMappingDirectionType.None
+                        };
+                        comparableColumn.ColumnName = comparableColumn.TableColumn.Name;
+                        comparableColumn.EscapedName = comparableColumn.TableColumn.EscapedName;
+                        comparableColumn.SourceName = comparableColumn.EscapedName;
+                        comparableColumn.ColumnType = comparableColumn.TableColumn.TypeDeclaration;
+                        Context.ComparableColumns.Add(comparableColumn);
+
+                        if (!ExcludeIdentityColumns)
+                        {
+                            Context.EntityColumns.Add(comparableColumn);
+                        }
+
+                        Context.ComparableColumnsSynchronizeDelete.Add(comparableColumn);
+                    }
+                }
+                success = true;
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new Exception("An error occured while resolving SynchronizeDeletekey expression. See the inner exception for details.", ex);
+            }
+        }
+
+        private bool HasUpdateColumns()
+        {
+            return Context.ComparableColumnsColumnInput.Count > 0;
+        }
+
+        private bool HasInsertColumns()
+        {
+            return Context.ComparableColumnsColumnInputOutput.Count > 0;
+        }
+
+        private bool HasSetColumns()
+        {
+            return Context.ComparableColumnsColumnOutput.Count > 0;
+        }
+
+        /// <summary>
+        /// True when the user named no columns.
+        /// </summary>
+        private bool HasNoKeyColumns()
+        {
+            return Context.ColumnUserInputs.Count == 0;
+        }
+
+        private void ResolveColumnsByName()
+        {
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                // Lookup is exact and case-sensitive. Two schema columns with the same name make
+                // Add throw, and that error is wrapped below.
+                Dictionary<string, Column> columnsDict = new Dictionary<string, Column>();
+                foreach (Column item in Context.SourceTable.Columns)
+                {
+                    columnsDict.Add(item.Name, item);
+                }
+
+                foreach (ColumnMapping2 columnZInfo in Context.ColumnNameInputs)
+                {
+                    if (!columnsDict.ContainsKey(columnZInfo.ColumnName))
+                    {
+                        throw new Exception(string.Format("The following column could not be found in the table schema: '{0}'", columnZInfo.ColumnName));
+                    }
+
+                    Column column = columnsDict[columnZInfo.ColumnName];
+                    columnZInfo.TableColumn = column;
+                }
+
+                success = true;
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new InvalidOperationException("An error occured while resolving a column expression. See the inner exception for details.", ex);
+            }
+        }
+
+        private void ResolveColumnsIgnoringCase()
+        {
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                Dictionary<string, Column> columnsDict = new Dictionary<string, Column>();
+                // Names are lowercased with the invariant culture. For "Name" and "NAME", the
+                // first column is kept under "name" and "name" is recorded as a conflict.
+                HashSet<string> columnMultipleConflicts = new HashSet<string>();
+                foreach (Column item in Context.SourceTable.Columns)
+                {
+                    string itemNameLower = GarbeNia.Internal.CoreExtensions.ToLower_InvariantCulture_Core(item.Name);
+                    if (columnsDict.ContainsKey(itemNameLower))
+                    {
+                        columnMultipleConflicts.Add(itemNameLower);
+                    }
+                    else
+                    {
+                        columnsDict.Add(itemNameLower, item);
+                    }
+                }
+
+                foreach (ColumnMapping2 columnUserInput in Context.ColumnUserInputs)
+                {
+                    string columnName = GarbeNia.Internal.CoreExtensions.ToLower_InvariantCulture_Core(columnUserInput.ColumnName);
+                    // A conflicting name is rejected even though the dictionary holds an entry for
+                    // it, because that entry could be the wrong column.
+                    if (columnMultipleConflicts.Contains(columnName))
+                    {
+                        throw new Exception(string.Format("The following column could not be found or has been found more than once in the table schema: '{0}'", columnUserInput.ColumnName));
+                    }
+
+                    if (!columnsDict.ContainsKey(columnName))
+                    {
+                        throw new Exception(string.Format("The following column could not be found or has been found more than once in the table schema: '{0}'", columnUserInput.ColumnName));
+                    }
+
+                    Column column = columnsDict[columnName];
+                    columnUserInput.TableColumn = column;
+                }
+
+                success = true;
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new InvalidOperationException("An error occured while resolving a column expression. See the inner exception for details.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Any exception from FindColumn, including a name conflict, is reported as false.
+        /// </summary>
+        private bool TryFindColumn(string name, bool caseSensitive, bool fallbackToInsensitive, bool returnNullIfNotFound)
+        {
+            try
+            {
+                return FindColumn(name, caseSensitive, fallbackToInsensitive, returnNullIfNotFound) != null;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Resolves a name to a schema column. A case-sensitive search either returns a column or
+        /// throws. When not case-sensitive, only a final miss can return null, and only with
+        /// returnNullIfNotFound. A name whose normalized form is in the case-insensitive conflict
+        /// set throws rather than picking one of the clashing columns.
+        /// </summary>
+        private Column FindColumn(string name, bool caseSensitive, bool fallbackToInsensitive, bool returnNullIfNotFound)
+        {
+            // With smart matching, dots, underscores and spaces are dropped, so "Address.City"
+            // becomes "AddressCity". Otherwise dots become underscores, so it becomes
+            // "Address_City".
+            string nameSmart = UseSmartMatchNames ? name.Replace(".", "").Replace("_", "").Replace(" ", "") : name.Replace(".", "_");
+
+            Dictionary<string, Column> columnsSensitive = Context.SourceTable.GetSchemaColumnSensitiveDictionary(this);
+            Dictionary<string, Column> columns = Context.SourceTable.GetSchemaColumnInsensitiveDictionary(this);
+            HashSet<string> columnConflictsInsensitive = Context.SourceTable.GetSchemaColumnConflictsInsensitiveList(this);
+
+            if (caseSensitive)
+            {
+                if (columnsSensitive.ContainsKey(name))
+                {
+                    return columnsSensitive[name];
+                }
+
+                if (columnsSensitive.ContainsKey(nameSmart))
+                {
+                    return columnsSensitive[nameSmart];
+                }
+
+                // The fallback checks the normalized name against the conflict set, but looks up
+                // only the raw name in the case-insensitive dictionary.
+                if (fallbackToInsensitive)
+                {
+                    if (columnConflictsInsensitive.Contains(nameSmart))
+                    {
+                        throw new Exception(BuildMissingColumnMessage(name));
+                    }
+
+                    if (!columns.ContainsKey(name))
+                    {
+                        throw new Exception(BuildMissingColumnMessage(name));
+                    }
+
+                    return columns[name];
+                }
+
+                throw new Exception(BuildMissingColumnMessage(name));
+            }
+
+            if (columns.ContainsKey(name))
+            {
+                if (columnConflictsInsensitive.Contains(nameSmart))
+                {
+                    throw new Exception(BuildMissingColumnMessage(name));
+                }
+
+                return columns[name];
+            }
+
+            if (UseSmartMatchNames && columns.ContainsKey(nameSmart))
+            {
+                if (columnConflictsInsensitive.Contains(nameSmart))
+                {
+                    throw new Exception(BuildMissingColumnMessage(name));
+                }
+
+                return columns[nameSmart];
+            }
+
+            if (returnNullIfNotFound)
+            {
+                return null;
+            }
+
+            throw new Exception(BuildMissingColumnMessage(name));
+        }
+
+        /// <summary>
+        /// Example result: "Missing Column : Id\nOn entity : Order\nOn Table : Orders". The entity
+        /// and table lines are left out when those values are absent.
+        /// </summary>
+        private string BuildMissingColumnMessage(string columnName)
+        {
+            string message = "Missing Column : " + columnName;
+            if (EntityType != null)
+            {
+                message += "\nOn entity : " + EntityType.Name;
+            }
+
+            if (!string.IsNullOrEmpty(Context.TableName))
+            {
+                message += "\nOn Table : " + Context.TableName;
+            }
+
+            return message;
+        }
+
+        private void ResolveMappingNames()
+        {
+            bool success = false;
+            Exception ex = null;
+
+            try
+            {
+                foreach (ColumnMapping2 columnZInfo in Context.ComparableColumnMappingProperty)
+                {
+                    // An empty or null source column name falls back to the table column name.
+                    columnZInfo.SourceName = !string.IsNullOrEmpty(columnZInfo.SourceColumn.Name) ? columnZInfo.SourceColumn.Name : columnZInfo.TableColumn.Name;
+
+                    columnZInfo.ColumnType = columnZInfo.TableColumn.TypeDeclaration;
+
+                }
+
+                success = true;
+            }
+            catch (Exception exception)
+            {
+                ex = exception;
+            }
+
+            if (success != true)
+            {
+                throw new InvalidOperationException("An error occured while resolving mapping by expression. See the inner exception for details.", ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+
+namespace GarbeNia
+{
+    /// <summary>
+    /// A class representing options to customize a bulk operation such as bulk insert, bulk update, bulk delete, bulk merge, or bulk synchronize.
+    ///
+    /// Each option setter also queues an action so the bulk operation can be customized when it runs.
+    /// </summary>
+    public partial class BulkOperationOptions : IDisposable
+    {
+        #region Other properties
+
+        #region TemporaryTable
+
+        /// <summary>
+        /// Each assignment queues a new callback and never removes earlier ones. Setting this twice
+        /// queues two appliers, run in the order added, so the last assignment is applied last.
+        /// </summary>
+        public string TemporaryTableAppendSql { get { return SettingText34; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSql2 = value; SettingText34 = capture.TemporaryTableAppendSql2; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
+
+        /// <summary>
+        /// The setter stores the value and queues an applier holding its own copy. Changing the
+        /// property again queues another applier and leaves the first one queued.
+        /// </summary>
+        public bool DisableSqlBulkCopyDirect { get { return OptionFlag79; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirect2 = value; OptionFlag79 = state.DisableSqlBulkCopyDirect2; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
+
+        /// <summary>
+        /// Like every setter here, assigning false still queues a callback, so resetting to the
+        /// default is recorded as a step too.
+        /// </summary>
+        public bool ForceOutputFromUnmodifiedRow { get { return OptionFlag78; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRow2 = value; OptionFlag78 = state.ForceOutputFromUnmodifiedRow2; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
+
+        /// <summary>
+        /// Add the AutoTruncate
+        /// </summary>
+        public bool? AutoTruncate { get { return NullableFlag02; } set { var setter = new AutoTruncateSetter(); setter.AutoTruncateValue = value; NullableFlag02 = setter.AutoTruncateValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Set the IsReadOnly property.
+        /// </summary>
+        public bool IsReadOnly { get { return OptionFlag73; } set { var setter = new IsReadOnlySetter(); setter.IsReadOnlyValue = value; OptionFlag73 = setter.IsReadOnlyValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Allow the bypass of the check constraint on insert.
+        /// </summary>
+        public bool IsCheckConstraintOnInsertDisabled { get { return OptionFlag77; } set { var state = new CheckConstraintOnInsertState(); state.IsCheckConstraintOnInsertDisabledValue = value; OptionFlag77 = state.IsCheckConstraintOnInsertDisabledValue; Callbacks.Add(state.Apply); } }
+
+        /// <summary>
+        /// Add the SqlBulkCopyOptions for the insert
+        /// </summary>
+        public int? SqlBulkCopyOptions { get { return NullableCount; } set { var setter = new SqlBulkCopyOptionsSetter(); setter.SqlBulkCopyOptionsValue = value; NullableCount = setter.SqlBulkCopyOptionsValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Control the KeepIdentity flag for the Merge.
+        /// </summary>
+        public bool MergeKeepIdentity { get { return OptionFlag71; } set { var setter = new MergeKeepIdentitySetter(); setter.MergeKeepIdentityValue = value; OptionFlag71 = setter.MergeKeepIdentityValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Control the KeepIdentity flag for the Synchronize.
+        /// </summary>
+        public bool SynchronizeKeepidentity { get { return OptionFlag72; } set { var setter = new SynchronizeKeepIdentitySetter(); setter.SynchronizeKeepIdentityValue = value; OptionFlag72 = setter.SynchronizeKeepIdentityValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Control the KeepIdentity flag for the Insert.
+        /// </summary>
+        public bool InsertKeepIdentity { get { return OptionFlag70; } set { var setter = new InsertKeepIdentitySetter(); setter.InsertKeepIdentityValue = value; OptionFlag70 = setter.InsertKeepIdentityValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Control if the Encrypted Column are handled by the bulk operation.
+        /// </summary>
+        public bool HasColumnEncrypted { get { return OptionFlag68; } set { var setter = new HasColumnEncryptedSetter(); setter.HasColumnEncryptedValue = value; OptionFlag68 = setter.HasColumnEncryptedValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Control if a temporary table is used when processing Encrypted Column.
+        /// </summary>
+        public bool UseTempDbForColumnEncrypted { get { return OptionFlag69; } set { var setter = new UseTempDbForColumnEncryptedSetter(); setter.UseTempDbForColumnEncryptedValue = value; OptionFlag69 = setter.UseTempDbForColumnEncryptedValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Only perform the delete part of the synchronize method.
+        /// </summary>
+        public bool SynchronizeOnlyDelete { get { return OptionFlag74; } set { var setter = new SynchronizeOnlyDeleteSetter(); setter.SynchronizeOnlyDeleteValue = value; OptionFlag74 = setter.SynchronizeOnlyDeleteValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Pass over the update part of the synchronize methods.
+        /// </summary>
+        public bool SynchronizeIgnoreUpdate { get { return OptionFlag75; } set { var setter = new SynchronizeIgnoreUpdateSetter(); setter.SynchronizeIgnoreUpdateValue = value; OptionFlag75 = setter.SynchronizeIgnoreUpdateValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Pass over the insert part of the synchronize methods.
+        /// </summary>
+        public bool SynchronizeIgnoreInsert { get { return OptionFlag76; } set { var setter = new SynchronizeIgnoreInsertSetter(); setter.SynchronizeIgnoreInsertValue = value; OptionFlag76 = setter.SynchronizeIgnoreInsertValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Allow to specify a query hint for the internal bulk operation query.
+        /// </summary>
+        public string QueryHint { get { return SettingText35; } set { var setter = new QueryHintSetter(); setter.QueryHintValue = value; SettingText35 = setter.QueryHintValue; Callbacks.Add(setter.Apply); } }
+        #endregion
+
+        #region TemporaryTable
+
+        /// <summary>
+        /// No range check is made here, so zero or a negative value is stored and queued unchanged.
+        /// </summary>
+        public int TemporaryTableBatchByTable { get { return CounterC; } set { var setter = new TemporaryTableBatchByTableSetter(); setter.TemporaryTableBatchByTableValue = value; CounterC = setter.TemporaryTableBatchByTableValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Like the property above, any int is accepted as is, including zero and negatives.
+        /// </summary>
+        public int TemporaryTableInsertBatchSize { get { return CounterD; } set { var setter = new TemporaryTableInsertBatchSizeSetter(); setter.TemporaryTableInsertBatchSizeValue = value; CounterD = setter.TemporaryTableInsertBatchSizeValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Stored in the field named commandTimeout, so reading that field yields this
+        /// minimum-record value and writing it changes what this property returns.
+        /// </summary>
+        public int TemporaryTableMinRecord { get { return commandTimeout; } set { var setter = new TemporaryTableMinRecordSetter(); setter.TemporaryTableMinRecordValue = value; commandTimeout = setter.TemporaryTableMinRecordValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Stored in the field named logEnabled; the getter and setter share it, so anything else
+        /// that writes logEnabled also changes this property.
+        /// </summary>
+        public bool TemporaryTableUseTableLock { get { return logEnabled; } set { var setter = new TemporaryTableUseTableLockSetter(); setter.TemporaryTableUseTableLockValue = value; logEnabled = setter.TemporaryTableUseTableLockValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Kept apart from TemporaryTableUseTableLock; each flag has its own field and its own
+        /// queued step.
+        /// </summary>
+        public bool UseTableLock { get { return OptionFlag82; } set { var setter = new UseTableLockSetter(); setter.UseTableLockValue = value; OptionFlag82 = setter.UseTableLockValue; Callbacks.Add(setter.Apply); } }
+
+        /// <summary>
+        /// Null or empty text is stored and queued as given; no validation is made here.
+        /// </summary>
+        public string TableHintSql { get { return SettingText37; } set { var setter = new TableHintSqlSetter(); setter.TableHintSqlValue = value; SettingText37 = setter.TableHintSqlValue; Callbacks.Add(setter.Apply); } }
+        #endregion
+
+        #endregion
+    }
+}

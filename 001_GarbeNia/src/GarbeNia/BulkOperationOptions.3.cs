@@ -1,0 +1,318 @@
+using System;
+using System.Linq.Expressions;
+
+namespace GarbeNia
+{
+    public partial class BulkOperationOptions : IDisposable
+    {
+        /// <summary>
+        /// The getter reads ExpressionSlot18, which holds only the most recent assignment.
+        /// Callbacks may still hold earlier values, so the getter is not a full record of what will
+        /// be applied.
+        /// </summary>
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
+        {
+            get { return this.ExpressionSlot18; }
+            // A null assignment still creates a setter and appends a callback. Clearing the
+            // property therefore adds a callback that applies null, rather than removing callbacks
+            // that were registered earlier.
+            set
+            {
+                // A new setter is created on every assignment. Each registered callback captures
+                // the value in force when it was added, so a later assignment does not change
+                // callbacks that were added earlier.
+                var setter = new LambdaMergeMatchedAndOneNotConditionExpressionSetter();
+                setter.LambdaMergeMatchedAndOneNotConditionExpressionValue = value;
+                // The backing slot is filled from the setter's property, not from value, so the
+                // getter returns whatever the setter stores. If the setter ever changed the value
+                // on assignment, the getter and the callback would still agree with each other.
+                this.ExpressionSlot18 = setter.LambdaMergeMatchedAndOneNotConditionExpressionValue;
+                // The callback is appended and never replaces an earlier one, so assigning this
+                // property twice leaves two callbacks in Callbacks. Each holds its own setter
+                // object with its own value, and both run against the BulkOperation in list order.
+                // Code that reassigns options should expect every earlier value to be applied as
+                // well, not just the latest one.
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>
+        /// This property follows the same pattern as the one above: store the value, then append
+        /// one callback per assignment, backed by ExpressionSlot19.
+        /// </summary>
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression
+        {
+            get { return this.ExpressionSlot19; }
+            set
+            {
+                var setter = new LambdaUpdateMatchedAndConditionExpressionSetter();
+                setter.LambdaUpdateMatchedAndConditionExpressionValue = value;
+                this.ExpressionSlot19 = setter.LambdaUpdateMatchedAndConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
+        {
+            get { return this.ExpressionSlot20; }
+            set
+            {
+                var setter = new LambdaUpdateMatchedAndOneNotConditionExpressionSetter();
+                setter.LambdaUpdateMatchedAndOneNotConditionExpressionValue = value;
+                this.ExpressionSlot20 = setter.LambdaUpdateMatchedAndOneNotConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>
+        /// This property stores its value in a named field (DeleteMatchedAndConditionLambda)
+        /// instead of a numbered slot. The setter rules are the same: every assignment, null
+        /// included, appends a callback.
+        /// </summary>
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression
+        {
+            get { return this.DeleteMatchedAndConditionLambda; }
+            set
+            {
+                // The state object is the only place the callback can read the value from. Reusing
+                // one instance across assignments would make all earlier callbacks apply the
+                // newest expression.
+                var state = new DeleteMatchedState();
+                state.LambdaDeleteMatchedAndConditionExpressionValue = value;
+                this.DeleteMatchedAndConditionLambda = state.LambdaDeleteMatchedAndConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        /// <summary>
+        /// This property is paired with LambdaDeleteMatchedAndConditionExpression. The two are
+        /// stored in separate fields and register separate callbacks, so setting one never clears
+        /// the other.
+        /// </summary>
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
+        {
+            get { return this.DeleteMatchedAndOneNotLambda; }
+            set
+            {
+                var state = new DeleteMatchedOneNotState();
+                state.LambdaDeleteMatchedAndOneNotConditionExpressionValue = value;
+                this.DeleteMatchedAndOneNotLambda = state.LambdaDeleteMatchedAndOneNotConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
+        {
+            get { return this.ExpressionSlot23; }
+            set
+            {
+                var setter = new LambdaSynchronizeMatchedAndConditionExpressionSetter();
+                setter.LambdaSynchronizeMatchedAndConditionExpressionValue = value;
+                this.ExpressionSlot23 = setter.LambdaSynchronizeMatchedAndConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression
+        {
+            get { return this.ExpressionSlot24; }
+            set
+            {
+                var setter = new LambdaSynchronizeMatchedAndOneNotConditionExpressionSetter();
+                setter.LambdaSynchronizeMatchedAndOneNotConditionExpressionValue = value;
+                this.ExpressionSlot24 = setter.LambdaSynchronizeMatchedAndOneNotConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>
+        /// The ignore expressions for merge, delete and synchronize each have a condition variant
+        /// and a one-not variant. Every variant keeps its own slot and callback, and they are all
+        /// applied independently.
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression
+        {
+            get { return this.ExpressionSlot25; }
+            set
+            {
+                var state = new IgnoreOnMergeMatchedState();
+                state.LambdaIgnoreOnMergeMatchedAndConditionExpressionValue = value;
+                this.ExpressionSlot25 = state.LambdaIgnoreOnMergeMatchedAndConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression
+        {
+            get { return this.ExpressionSlot26; }
+            set
+            {
+                var state = new IgnoreOnMergeMatchedOneNotState();
+                state.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value;
+                this.ExpressionSlot26 = state.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression
+        {
+            get { return this.ExpressionSlot27; }
+            set
+            {
+                var state = new IgnoreOnDeleteMatchedState();
+                state.LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue = value;
+                this.ExpressionSlot27 = state.LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression
+        {
+            get { return this.ExpressionSlot28; }
+            set
+            {
+                var state = new IgnoreOnDeleteMatchedOneNotState();
+                state.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value;
+                this.ExpressionSlot28 = state.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression
+        {
+            get { return this.ExpressionSlot31; }
+            set
+            {
+                var state = new IgnoreOnSynchronizeMatchedState();
+                state.LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue = value;
+                this.ExpressionSlot31 = state.LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
+        {
+            get { return this.ExpressionSlot32; }
+            set
+            {
+                var state = new IgnoreOnSynchronizeMatchedOneNotState();
+                state.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value;
+                this.ExpressionSlot32 = state.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        /// <summary>
+        /// The coalesce expressions are split by operation (merge update, synchronize update, plain
+        /// update) and by side (source or destination). Six properties below each register their
+        /// own callback. Setting one does not affect the others.
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression
+        {
+            get { return this.CoalesceOnMergeUpdateLambda; }
+            set
+            {
+                var state = new CoalesceOnMergeUpdateState();
+                state.LambdaCoalesceOnMergeUpdateExpressionValue = value;
+                this.CoalesceOnMergeUpdateLambda = state.LambdaCoalesceOnMergeUpdateExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression
+        {
+            get { return this.CoalesceDestinationOnMergeUpdateLambda; }
+            set
+            {
+                var state = new CoalesceDestinationOnMergeUpdateState();
+                state.LambdaCoalesceDestinationOnMergeUpdateExpressionValue = value;
+                this.CoalesceDestinationOnMergeUpdateLambda = state.LambdaCoalesceDestinationOnMergeUpdateExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression
+        {
+            get { return this.CoalesceOnSynchronizeUpdateLambda; }
+            set
+            {
+                var state = new CoalesceOnSynchronizeUpdateState();
+                state.LambdaCoalesceOnSynchronizeUpdateExpressionValue = value;
+                this.CoalesceOnSynchronizeUpdateLambda = state.LambdaCoalesceOnSynchronizeUpdateExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression
+        {
+            get { return this.CoalesceDestinationOnSynchronizeUpdateLambda; }
+            set
+            {
+                var state = new CoalesceDestinationOnSynchronizeUpdateState();
+                state.LambdaCoalesceDestinationOnSynchronizeUpdateExpressionValue = value;
+                this.CoalesceDestinationOnSynchronizeUpdateLambda = state.LambdaCoalesceDestinationOnSynchronizeUpdateExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        public LambdaExpression LambdaCoalesceOnUpdateExpression
+        {
+            get { return this.CoalesceOnUpdateLambda; }
+            set
+            {
+                var state = new CoalesceOnUpdateState();
+                state.LambdaCoalesceOnUpdateExpressionValue = value;
+                this.CoalesceOnUpdateLambda = state.LambdaCoalesceOnUpdateExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        /// <summary>
+        /// This property is backed by ExpressionSlot38, unlike its sibling coalesce properties,
+        /// which use named fields. The behaviour is otherwise the same.
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression
+        {
+            get { return this.ExpressionSlot38; }
+            set
+            {
+                var state = new CoalesceDestinationOnUpdateState();
+                state.LambdaCoalesceDestinationOnUpdateExpressionValue = value;
+                this.ExpressionSlot38 = state.LambdaCoalesceDestinationOnUpdateExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
+            }
+        }
+
+        /// <summary>
+        /// The merge update-input and insert-input expressions are kept apart, so the update branch
+        /// and the insert branch of a merge can be given different inputs.
+        /// </summary>
+        public LambdaExpression LambdaOnMergeUpdateInputExpression
+        {
+            get { return this.ExpressionSlot39; }
+            set
+            {
+                var setter = new LambdaOnMergeUpdateInputExpressionSetter();
+                setter.LambdaOnMergeUpdateInputExpressionValue = value;
+                this.ExpressionSlot39 = setter.LambdaOnMergeUpdateInputExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>
+        /// This property has the same append-on-every-assignment rule as the rest. Its value is
+        /// read back from the setter before being stored in ExpressionSlot40.
+        /// </summary>
+        public LambdaExpression LambdaOnMergeInsertInputExpression
+        {
+            get { return this.ExpressionSlot40; }
+            set
+            {
+                var setter = new LambdaOnMergeInsertInputExpressionSetter();
+                setter.LambdaOnMergeInsertInputExpressionValue = value;
+                this.ExpressionSlot40 = setter.LambdaOnMergeInsertInputExpressionValue;
+                this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+    }
+}

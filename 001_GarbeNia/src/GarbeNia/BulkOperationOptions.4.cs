@@ -1,0 +1,333 @@
+using System;
+using System.Linq.Expressions;
+
+namespace GarbeNia
+{
+    /// <summary>
+    /// A class representing all options for performing BulkOperation.
+    /// </summary>
+    public partial class BulkOperationOptions : IDisposable
+    {
+        /// <summary>Gets or sets the lambda expression to filter the properties used into the staging table as a formula.</summary>
+        /// <value>The lambda expression.</value>
+        public LambdaExpression LambdaColumnStagingTableFormulaExpression
+        {
+            get { return columnStagingTableFormulaExpression; }
+            set
+            {
+                // A new setter object is created on every assignment so that each queued callback
+                // keeps the value from its own assignment; reusing one shared instance would make
+                // all earlier callbacks see the last value.
+                var setter = new LambdaColumnStagingTableFormulaExpressionSetter();
+                setter.LambdaColumnStagingTableFormulaExpressionValue = value;
+                // The field is read back from the setter rather than copied from value, so the
+                // getter returns whatever the setter object holds after the assignment. Keep this
+                // order: assign the setter first, then read it, or the field and the queued
+                // callback can disagree.
+                columnStagingTableFormulaExpression = setter.LambdaColumnStagingTableFormulaExpressionValue;
+                // Each assignment queues one more callback and nothing here removes earlier ones,
+                // so assigning this property twice leaves two callbacks in Callbacks, each holding
+                // its own setter object with its own captured value. The field keeps only the
+                // latest value, but both callbacks still run against the operation in the order
+                // they were added.
+                Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the lambda expression to filter the property used on SynchronizeUpdate insert merge.</summary>
+        /// <value>The lambda expression.</value>
+        public LambdaExpression LambdaOnSynchronizeUpdateInputExpression
+        {
+            // The getter reads the slot directly and does not touch Callbacks, so reading never
+            // queues work. Only the setter below changes what the operation will receive.
+            get { return ExpressionSlot41; }
+            set
+            {
+                // This follows the same pattern as the formula expression above: a fresh holder
+                // per assignment, the value read back from the holder, then one callback queued.
+                var setter = new LambdaOnSynchronizeUpdateInputExpressionSetter();
+                setter.LambdaOnSynchronizeUpdateInputExpressionValue = value;
+                ExpressionSlot41 = setter.LambdaOnSynchronizeUpdateInputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the lambda expression to filter the property used on SynchronizeInsert merge.</summary>
+        /// <value>The lambda expression.</value>
+        public LambdaExpression LambdaOnSynchronizeInsertInputExpression
+        {
+            // This slot sits next to the SynchronizeUpdate slot but is independent of it. Setting
+            // one does not clear or overwrite the other.
+            get { return ExpressionSlot42; }
+            set
+            {
+                var setter = new LambdaOnSynchronizeInsertInputExpressionSetter();
+                setter.LambdaOnSynchronizeInsertInputExpressionValue = value;
+                ExpressionSlot42 = setter.LambdaOnSynchronizeInsertInputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(setter.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column input expression.</summary>
+        /// <value>The column input expression.</value>
+        public Expression<Func<object, object>> ColumnInputExpression
+        {
+            // The slot is typed more loosely than this property, so this cast throws
+            // InvalidCastException if the slot was filled with an expression of another delegate
+            // type. A null slot casts to null without error.
+            get { return (Expression<Func<object, object>>)ExpressionSlot05; }
+            set
+            {
+                // Nothing here rejects a null value. Null is stored and a callback is still queued
+                // for it, so clearing the property does not undo an earlier queued callback; it
+                // adds another one carrying null.
+                var context = new ColumnInputContext();
+                context.ColumnInputExpressionValue = value;
+                // The slot numbers do not follow property order. ColumnInputExpression uses slot
+                // 05, while ColumnAddOrUpdateInputExpression uses slot 01, so check the slot name,
+                // not its position, when adding or moving a property.
+                ExpressionSlot05 = context.ColumnInputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column input output expression.</summary>
+        /// <value>The column input output expression.</value>
+        public Expression<Func<object, object>> ColumnInputOutputExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot06; }
+            set
+            {
+                // The pattern is the same as ColumnInputExpression, but the value goes to its own
+                // slot, so input, input-output and output selections can all be set at once
+                // without overwriting each other.
+                var context = new ColumnInputOutputContext();
+                context.ColumnInputOutputExpressionValue = value;
+                ExpressionSlot06 = context.ColumnInputOutputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column output expression.</summary>
+        /// <value>The column output expression.</value>
+        public Expression<Func<object, object>> ColumnOutputExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot07; }
+            set
+            {
+                var context = new ColumnOutputContext();
+                context.ColumnOutputExpressionValue = value;
+                ExpressionSlot07 = context.ColumnOutputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column "add or update" input expression.</summary>
+        /// <value>The column "add or update" input expression.</value>
+        public Expression<Func<object, object>> ColumnAddOrUpdateInputExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot01; }
+            set
+            {
+                // The add-or-update column expressions use slots 01 to 03, apart from the plain
+                // column slots 05 to 07, so setting one family leaves the other unchanged.
+                var context = new ColumnAddOrUpdateInputContext();
+                context.ColumnAddOrUpdateInputExpressionValue = value;
+                ExpressionSlot01 = context.ColumnAddOrUpdateInputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column "add or update" input output expression.</summary>
+        /// <value>The column "add or update" input output expression.</value>
+        public Expression<Func<object, object>> ColumnAddOrUpdateInputOutputExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot02; }
+            set
+            {
+                var context = new ColumnAddOrUpdateInputOutputContext();
+                context.ColumnAddOrUpdateInputOutputExpressionValue = value;
+                ExpressionSlot02 = context.ColumnAddOrUpdateInputOutputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column "add or update" output expression.</summary>
+        /// <value>The column "add or update" output expression.</value>
+        public Expression<Func<object, object>> ColumnAddOrUpdateOutputExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot03; }
+            set
+            {
+                var context = new ColumnAddOrUpdateOutputContext();
+                context.ColumnAddOrUpdateOutputExpressionValue = value;
+                ExpressionSlot03 = context.ColumnAddOrUpdateOutputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the query filter primary key expression.</summary>
+        /// <value>The query filter primary key expression.</value>
+        public Expression<Func<object, object>> QueryFilterPrimaryKeyExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot04; }
+            set
+            {
+                // The primary key filter uses slot 04, between the add-or-update slots and the
+                // column slots; only this property reads and writes it here.
+                var context = new QueryFilterPrimaryKeyContext();
+                context.QueryFilterPrimaryKeyExpressionValue = value;
+                ExpressionSlot04 = context.QueryFilterPrimaryKeyExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column primary key expression.</summary>
+        /// <value>The column primary key expression.</value>
+        public Expression<Func<object, object>> ColumnPrimaryKeyExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot08; }
+            set
+            {
+                // The column primary key uses slot 08, separate from the query filter primary key
+                // in slot 04, so the two may hold different expressions.
+                var context = new ColumnPrimaryKeyContext();
+                context.ColumnPrimaryKeyExpressionValue = value;
+                ExpressionSlot08 = context.ColumnPrimaryKeyExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the column synchronize delete key subset expression.</summary>
+        /// <value>The column synchronize delete key subset expression.</value>
+        public Expression<Func<object, object>> ColumnSynchronizeDeleteKeySubsetExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot09; }
+            set
+            {
+                var context = new ColumnSynchronizeDeleteKeySubsetContext();
+                context.ColumnSynchronizeDeleteKeySubsetExpressionValue = value;
+                ExpressionSlot09 = context.ColumnSynchronizeDeleteKeySubsetExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore column output expression.</summary>
+        /// <value>The ignore column output expression.</value>
+        public Expression<Func<object, object>> IgnoreColumnOutputExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot10; }
+            set
+            {
+                var context = new IgnoreColumnOutputContext();
+                context.IgnoreColumnOutputExpressionValue = value;
+                ExpressionSlot10 = context.IgnoreColumnOutputExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore on insert expression.</summary>
+        /// <value>The ignore on insert expression.</value>
+        public Expression<Func<object, object>> IgnoreOnInsertExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot15; }
+            set
+            {
+                // The ignore-on-insert and ignore-on-update expressions use slots 15 and 16,
+                // numbered after the merge and synchronize ignore slots 11 to 14, even though they
+                // appear first in this file.
+                var context = new IgnoreOnInsertContext();
+                context.IgnoreOnInsertExpressionValue = value;
+                ExpressionSlot15 = context.IgnoreOnInsertExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore on update expression.</summary>
+        /// <value>The ignore on update expression.</value>
+        public Expression<Func<object, object>> IgnoreOnUpdateExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot16; }
+            set
+            {
+                var context = new IgnoreOnUpdateContext();
+                context.IgnoreOnUpdateExpressionValue = value;
+                ExpressionSlot16 = context.IgnoreOnUpdateExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore on merge insert expression.</summary>
+        /// <value>The ignore on merge insert expression.</value>
+        public Expression<Func<object, object>> IgnoreOnMergeInsertExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot11; }
+            set
+            {
+                var context = new IgnoreOnMergeInsertContext();
+                context.IgnoreOnMergeInsertExpressionValue = value;
+                ExpressionSlot11 = context.IgnoreOnMergeInsertExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore on merge update expression.</summary>
+        /// <value>The ignore on merge update expression.</value>
+        public Expression<Func<object, object>> IgnoreOnMergeUpdateExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot12; }
+            set
+            {
+                var context = new IgnoreOnMergeUpdateContext();
+                context.IgnoreOnMergeUpdateExpressionValue = value;
+                ExpressionSlot12 = context.IgnoreOnMergeUpdateExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore on synchronize insert expression.</summary>
+        /// <value>The ignore on synchronize insert expression.</value>
+        public Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot13; }
+            set
+            {
+                var context = new IgnoreOnSynchronizeInsertContext();
+                context.IgnoreOnSynchronizeInsertExpressionValue = value;
+                ExpressionSlot13 = context.IgnoreOnSynchronizeInsertExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the ignore on synchronize update expression.</summary>
+        /// <value>The ignore on synchronize update expression.</value>
+        public Expression<Func<object, object>> IgnoreOnSynchronizeUpdateExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot14; }
+            set
+            {
+                var context = new IgnoreOnSynchronizeUpdateContext();
+                context.IgnoreOnSynchronizeUpdateExpressionValue = value;
+                ExpressionSlot14 = context.IgnoreOnSynchronizeUpdateExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+
+        /// <summary>Gets or sets the merge matched and condition expression.</summary>
+        /// <value>The merge matched and condition expression.</value>
+        public Expression<Func<object, object>> MergeMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)ExpressionSlot17; }
+            set
+            {
+                // The merge matched condition uses slot 17, the highest numbered slot in this
+                // file. Like the others, every assignment queues a further callback rather than
+                // replacing the previous one.
+                var context = new MergeMatchedAndConditionContext();
+                context.MergeMatchedAndConditionExpressionValue = value;
+                ExpressionSlot17 = context.MergeMatchedAndConditionExpressionValue;
+                Callbacks.Add(new Action<BulkOperation>(context.Apply));
+            }
+        }
+    }
+}

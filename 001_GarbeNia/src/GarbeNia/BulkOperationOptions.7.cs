@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+
+namespace GarbeNia
+{
+    public partial class BulkOperationOptions : IDisposable
+    {
+        /// <summary>
+        /// Gets or sets a list of column names used by the ignore-on-delete "matched and one not" condition.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames { get { return DeleteMatchedOneNotConditions; } set { IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2 = value; DeleteMatchedOneNotConditions = binder.IgnoreOnDeleteMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnDeleteMatchedAndOneNotConditionNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names used by the ignore-on-update "matched and" condition.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get { return NameList28; } set { IgnoreOnUpdateMatchedAndConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndConditionNames2 = value; NameList28 = binder.IgnoreOnUpdateMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndConditionNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names used by the ignore-on-update "matched and one not" condition.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get { return NameList29; } set { IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2 = value; NameList29 = binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndOneNotConditionNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names used by the ignore-on-synchronize "matched and" condition.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get { return NameList30; } set { IgnoreOnSynchronizeMatchedAndConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndConditionNames2 = value; NameList30 = binder.IgnoreOnSynchronizeMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndConditionNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names used by the ignore-on-synchronize "matched and one not" condition.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get { return NameList31; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2 = value; NameList31 = binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names to coalesce on merge update.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> CoalesceOnMergeUpdateNames { get { return CoalesceOnMergeUpdate; } set { CoalesceOnMergeUpdateNamesBinder binder = new CoalesceOnMergeUpdateNamesBinder(); binder.CoalesceOnMergeUpdateNames2 = value; CoalesceOnMergeUpdate = binder.CoalesceOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnMergeUpdateNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of destination column names to coalesce on merge update.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> CoalesceDestinationOnMergeUpdateNames { get { return CoalesceDestinationOnMergeUpdate; } set { CoalesceDestinationOnMergeUpdateNamesBinder binder = new CoalesceDestinationOnMergeUpdateNamesBinder(); binder.CoalesceDestinationOnMergeUpdateNames2 = value; CoalesceDestinationOnMergeUpdate = binder.CoalesceDestinationOnMergeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnMergeUpdateNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names to coalesce on synchronize update.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> CoalesceOnSynchronizeUpdateNames { get { return CoalesceOnSynchronizeUpdate; } set { CoalesceOnSynchronizeUpdateNamesBinder binder = new CoalesceOnSynchronizeUpdateNamesBinder(); binder.CoalesceOnSynchronizeUpdateNames2 = value; CoalesceOnSynchronizeUpdate = binder.CoalesceOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnSynchronizeUpdateNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of destination column names to coalesce on synchronize update.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> CoalesceDestinationOnSynchronizeUpdateNames { get { return CoalesceDestinationOnSynchronizeUpdate; } set { CoalesceDestinationOnSynchronizeUpdateNamesBinder binder = new CoalesceDestinationOnSynchronizeUpdateNamesBinder(); binder.CoalesceDestinationOnSynchronizeUpdateNames2 = value; CoalesceDestinationOnSynchronizeUpdate = binder.CoalesceDestinationOnSynchronizeUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnSynchronizeUpdateNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names to coalesce on update.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> CoalesceOnUpdateNames { get { return CoalesceOnUpdate; } set { CoalesceOnUpdateNamesBinder binder = new CoalesceOnUpdateNamesBinder(); binder.CoalesceOnUpdateNames2 = value; CoalesceOnUpdate = binder.CoalesceOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceOnUpdateNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of destination column names to coalesce on update.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> CoalesceDestinationOnUpdateNames { get { return CoalesceDestinationOnUpdate; } set { CoalesceDestinationOnUpdateNamesBinder binder = new CoalesceDestinationOnUpdateNamesBinder(); binder.CoalesceDestinationOnUpdateNames2 = value; CoalesceDestinationOnUpdate = binder.CoalesceDestinationOnUpdateNames2; Callbacks.Add(binder.AssignCoalesceDestinationOnUpdateNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of the column names to use when merge matched input.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> OnMergeUpdateInputNames { get { return NameList38; } set { OnMergeUpdateInputNamesBinder binder = new OnMergeUpdateInputNamesBinder(); binder.OnMergeUpdateInputNames2 = value; NameList38 = binder.OnMergeUpdateInputNames2; Callbacks.Add(binder.AssignOnMergeUpdateInputNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of the column names to use when merge not matched by target input.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> OnMergeInsertInputNames { get { return NameList39; } set { OnMergeInsertInputNamesBinder binder = new OnMergeInsertInputNamesBinder(); binder.OnMergeInsertInputNames2 = value; NameList39 = binder.OnMergeInsertInputNames2; Callbacks.Add(binder.AssignOnMergeInsertInputNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of the column names to use when update matched.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> OnSynchronizeUpdateInputNames { get { return NameList40; } set { OnSynchronizeUpdateInputNamesBinder binder = new OnSynchronizeUpdateInputNamesBinder(); binder.OnSynchronizeUpdateInputNames2 = value; NameList40 = binder.OnSynchronizeUpdateInputNames2; Callbacks.Add(binder.AssignOnSynchronizeUpdateInputNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of the column names to use when insert not matched by target.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> OnSynchronizeInsertInputNames { get { return NameList41; } set { OnSynchronizeInsertInputNamesBinder binder = new OnSynchronizeInsertInputNamesBinder(); binder.OnSynchronizeInsertInputNames2 = value; NameList41 = binder.OnSynchronizeInsertInputNames2; Callbacks.Add(binder.AssignOnSynchronizeInsertInputNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of the column names that use a staging table formula.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> ColumnStagingTableFormulaNames { get { return ColumnStagingTableFormula; } set { ColumnStagingTableFormulaNamesBinder binder = new ColumnStagingTableFormulaNamesBinder(); binder.ColumnStagingTableFormulaNames2 = value; ColumnStagingTableFormula = binder.ColumnStagingTableFormulaNames2; Callbacks.Add(binder.AssignColumnStagingTableFormulaNames); } }
+
+        /// <summary>
+        /// Gets or sets a list of column names to exclude from the output.
+        /// </summary>
+        /// <value>
+        /// A list of the column names instead.
+        /// </value>
+        public List<string> IgnoreColumnOutputNames { get { return IgnoreColumnOutput; } set { IgnoreColumnOutputNamesBinder binder = new IgnoreColumnOutputNamesBinder(); binder.IgnoreColumnOutputNames2 = value; IgnoreColumnOutput = binder.IgnoreColumnOutputNames2; Callbacks.Add(binder.AssignIgnoreColumnOutputNames); } }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether BulkOperation must add or not a parameter for the row index.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if a parameter must be add for the row index; otherwise, <c>false</c>.
+        /// </value>
+        public bool CommandParameterAddRowIndex { get { return AddRowIndexEnabled; } set { CommandParameterAddRowIndexBinder binder = new CommandParameterAddRowIndexBinder(); binder.CommandParameterAddRowIndex2 = value; AddRowIndexEnabled = binder.CommandParameterAddRowIndex2; Callbacks.Add(binder.AssignCommandParameterAddRowIndex); } }
+
+        /// <summary>
+        /// Gets or sets the prefix to use for the parameter name of a command.
+        /// </summary>
+        /// <value>
+        /// The prefix of the parameter instead.
+        /// </value>
+        public string CommandParameterPrefix { get { return CommandPrefixText; } set { CommandParameterPrefixBinder binder = new CommandParameterPrefixBinder(); binder.CommandParameterPrefix2 = value; CommandPrefixText = binder.CommandParameterPrefix2; Callbacks.Add(binder.AssignCommandParameterPrefix); } }
+
+        /// <summary>
+        /// Gets or sets the suffix to use for the parameter name of a command.
+        /// </summary>
+        /// <value>
+        /// The suffix of the parameter instead.
+        /// </value>
+        public string CommandParameterSuffix { get { return CommandSuffixText; } set { CommandParameterSuffixBinder binder = new CommandParameterSuffixBinder(); binder.CommandParameterSuffix2 = value; CommandSuffixText = binder.CommandParameterSuffix2; Callbacks.Add(binder.AssignCommandParameterSuffix); } }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to compile or not.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if compile; otherwise, <c>false</c>.
+        /// </value>
+        public bool UseCompile { get { return OptionFlag12; } set { UseCompileBinder binder = new UseCompileBinder(); binder.UseCompile2 = value; OptionFlag12 = binder.UseCompile2; Callbacks.Add(binder.AssignUseCompile); } }
+    }
+}

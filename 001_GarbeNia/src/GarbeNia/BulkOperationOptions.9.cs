@@ -1,0 +1,379 @@
+#pragma warning disable 1591
+
+namespace GarbeNia
+{
+
+    using System;
+    using System.Collections.Generic;
+    using Microsoft.EntityFrameworkCore;
+    using Microsoft.EntityFrameworkCore.Update;
+
+    /// <summary>
+    /// Define BulkOperation options
+    /// </summary>
+    public partial class BulkOperationOptions : IDisposable
+    {
+
+        /// <summary>
+        /// Allow setting the column value of a foreign key by their navigation property. Default true. This is an advanced option that should probably be not used externally.
+        /// </summary>
+        /// <value><c>true</c> if you want to set column value of a foreign key by navigation property; otherwise, <c>false</c>.</value>
+        public bool InternalDisableSetUsedValueForForeignKey
+        {
+            get => OptionFlag40;
+            set
+            {
+                var binder = new InternalDisableSetUsedValueForForeignKeyBinder();
+                binder.InternalDisableSetUsedValueForForeignKey2 = value;
+                OptionFlag40 = binder.InternalDisableSetUsedValueForForeignKey2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignInternalDisableSetUsedValueForForeignKey));
+            }
+        }
+
+        /// <summary>
+        /// Allow setting how to resolve explicit value like Identity, Computed ...
+        /// </summary>
+        /// <value>The mode to resolve explicit value.</value>
+        public Z.EntityFramework.Extensions.ExplicitValueResolutionMode ExplicitValueResolutionMode
+        {
+            get => ExplicitValueMode;
+            set
+            {
+                var binder = new ExplicitResolutionState();
+                binder.ExplicitValueResolutionMode2 = value;
+                ExplicitValueMode = binder.ExplicitValueResolutionMode2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignExplicitValueResolutionMode));
+            }
+        }
+
+        /// <summary>
+        /// Automatically detect computed properties, disable value generated on update/insert and refresh computed property after.
+        /// </summary>
+        /// <value><c>true</c> if disable value generated; otherwise, <c>false</c>.</value>
+        public bool DisableValueGenerated
+        {
+            get => OptionFlag41;
+            set
+            {
+                var binder = new DisableValueGeneratedBinder();
+                binder.DisableValueGenerated2 = value;
+                OptionFlag41 = binder.DisableValueGenerated2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignDisableValueGenerated));
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether accept all changes if there is no exception.
+        /// </summary>
+        /// <value><c>true</c> if accept all changes on success; otherwise, <c>false</c>.</value>
+        public bool AcceptAllChangesOnSuccess
+        {
+            get => acceptAllChanges;
+            set
+            {
+                var binder = new AcceptAllChangesOnSuccessBinder();
+                binder.AcceptAllChangesOnSuccess2 = value;
+                acceptAllChanges = binder.AcceptAllChangesOnSuccess2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignAcceptAllChangesOnSuccess));
+            }
+        }
+
+        /// <summary>
+        /// Allows customizing BatchDelete build.
+        /// </summary>
+        /// <value>The delegate builder used to build the action.</value>
+        public Action<global::Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilder
+        {
+            get => BatchDeleteCallback;
+            set
+            {
+                var binder = new BatchDeleteBuilderBinder();
+                binder.BatchDeleteBuilder2 = value;
+                BatchDeleteCallback = binder.BatchDeleteBuilder2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignBatchDeleteBuilder));
+            }
+        }
+
+        /// <summary>
+        /// Allows customizing BatchUpdate build.
+        /// </summary>
+        /// <value>The delegate builder used to build the action.</value>
+        public Action<global::Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateBuilder
+        {
+            get => BatchUpdateCallback;
+            set
+            {
+                var binder = new BatchUpdateBuilderBinder();
+                binder.BatchUpdateBuilder2 = value;
+                BatchUpdateCallback = binder.BatchUpdateBuilder2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignBatchUpdateBuilder));
+            }
+        }
+
+#if !Z_EXPRESSION
+        /// <summary>
+        /// Gets or sets a value indicating whether this instance is the in-memory bulk extensions.
+        /// </summary>
+        /// <value><c>true</c> if this instance is designed for use with an in memory database otherwise, <c>false</c>.</value>
+        public bool IsEFCoreInMemory
+        {
+            get => OptionFlag42;
+            set
+            {
+                var binder = new InMemoryFlagState();
+                binder.IsEFCoreInMemory2 = value;
+                OptionFlag42 = binder.IsEFCoreInMemory2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignIsEFCoreInMemory));
+            }
+        }
+#endif
+
+        /// <summary>
+        /// Allow to define an in memory database to work when using BulkSaveChanges/BulkSaveChangesAsync
+        /// </summary>
+        /// <value>A DbContext with an in memory database assigned to it</value>
+        public DbContext InMemoryContext
+        {
+            get => ContextForBulk;
+            set
+            {
+                var binder = new InMemoryContextBinder();
+                binder.InMemoryContext2 = value;
+                ContextForBulk = binder.InMemoryContext2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignInMemoryContext));
+            }
+        }
+        internal bool StagingEnabled { get => contextFlag; set => contextFlag = value; }
+        internal DbContext StagingContext { get => ContextPrimary; set => ContextPrimary = value; }
+        internal DbContext TransactionContext { get => ContextSecondary; set => ContextSecondary = value; }
+        internal Z.EntityFramework.Extensions.SavingSelector SelectorForSaving { get => SavingSelectorValue; set => SavingSelectorValue = value; }
+
+        internal List<ModificationCommand> ModificationCommands
+        {
+            get => InsertCommands;
+            set
+            {
+                InsertCommands = value;
+                UpdateCommands = value;
+            }
+        }
+
+#if !Z_EXPRESSION
+        /// <summary>
+        /// Gets or sets the delegate used to create a temporary context when required.
+        /// </summary>
+        /// <value>The delegate used to create a temporary context when required.</value>
+        public Func<DbContext, DbContext> ContextFactory
+        {
+            get => ContextFactory2;
+            set
+            {
+                var binder = new ContextFactoryBinder();
+                binder.ContextFactory3 = value;
+                ContextFactory2 = binder.ContextFactory3;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignContextFactory));
+            }
+        }
+#endif
+
+        /// <summary>
+        /// Gets or sets the action executed after the configuration of the bulk operation.
+        /// </summary>
+        /// <value>The action executed after the configuration of the bulk operation.</value>
+        public Action<BulkOperation> PostConfiguration
+        {
+            set
+            {
+                var binder = new PostConfigurationBinder();
+                binder.PostConfiguration2 = value;
+                SyncRoot = binder.PostConfiguration2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignPostConfiguration));
+            }
+            get => (Action<BulkOperation>)SyncRoot;
+        }
+
+        /// <summary>
+        /// This property allow concurrency on Bulk<em>XXX</em> methods or BulkSaveChanges/BulkSaveChangesAsync. Default is false.
+        /// When this options is enabled, it can slightly decrease performance. Do not use this option in singe transaction (e.g, BulkSaveChanges, BulkInsert, BulkMerge).
+        /// </summary>
+        /// <value><c>true</c> if concurrency is allowed on the bulk operation; otherwise, <c>false</c>.</value>
+        public bool AllowConcurrency
+        {
+            set
+            {
+                var binder = new AllowConcurrencyBinder();
+                binder.AllowConcurrency2 = value;
+                concurrencyDisabled = binder.AllowConcurrency2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignAllowConcurrency));
+            }
+            get => concurrencyDisabled && !IsReadOnly;
+        }
+
+        /// <summary>
+        /// Determines the number of items held in memory in each batch while enimerating IEnumerable/IQuerybale (default: 0).
+        /// When 0, the stream size is based on StreamItemSize and StreamMemoryAvailable.
+        /// When using AUTO Increment column with EF Provider, this option is disabled.
+        /// </summary>
+        /// <value>The stream size used to control the number of items held in memory.</value>
+        public int StreamSize
+        {
+            get => batchCapacity;
+            set
+            {
+                var binder = new StreamSizeBinder();
+                binder.StreamSize2 = value;
+                batchCapacity = binder.StreamSize2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignStreamSize));
+            }
+        }
+
+        /// <summary>
+        /// (v9.1.0.0) Use stream to enumerate the list.
+        /// </summary>
+        /// <value><c>true</c> if use stream enumeration; otherwise, <c>false</c>.</value>
+        public bool UseStream
+        {
+            get => OptionFlag43;
+            set
+            {
+                var binder = new UseStreamBinder();
+                binder.UseStream2 = value;
+                OptionFlag43 = binder.UseStream2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignUseStream));
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the way error is handled during a bulk operation.
+        /// </summary>
+        /// <value>The error mode to use during bulk operation.</value>
+        public ErrorModeType ErrorMode
+        {
+            get => ErrorModeValue;
+            set
+            {
+                var binder = new ErrorModeBinder();
+                binder.ErrorMode2 = value;
+                ErrorModeValue = binder.ErrorMode2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignErrorMode));
+            }
+        }
+
+#if !Z_EXPRESSION
+        /// <summary>
+        /// Gets or sets the errors that happened during the bulk operation.
+        /// </summary>
+        /// <value>The list of errors.</value>
+        public List<BulkOperationError> Errors
+        {
+            get => ErrorList;
+            set
+            {
+                var binder = new ErrorsBinder();
+                binder.Errors2 = value;
+                ErrorList = binder.Errors2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignErrors));
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the action executing just before the bulk operation.
+        /// </summary>
+        /// <value>The action to execute just before the bulk operation.</value>
+        public Action<BulkOperation> BulkOperationExecuting
+        {
+            set
+            {
+                var binder = new BulkOperationExecutingBinder();
+                binder.BulkOperationExecuting2 = value;
+                PostOperationCallback = binder.BulkOperationExecuting2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignBulkOperationExecuting));
+            }
+            get => PostOperationCallback;
+        }
+
+        /// <summary>
+        /// Gets or sets the action executed just after the bulk operation.
+        /// </summary>
+        /// <value>The action to execute just after the bulk operation.</value>
+        public Action<BulkOperation> BulkOperationExecuted
+        {
+            get => PreOperationCallback;
+            set
+            {
+                var binder = new BulkOperationExecutedBinder();
+                binder.BulkOperationExecuted2 = value;
+                PreOperationCallback = binder.BulkOperationExecuted2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignBulkOperationExecuted));
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the action executed just after the delete from query operation.
+        /// </summary>
+        /// <value>The action to execute after the delete from query operation.</value>
+        public Action<BulkOperation> DeleteFromQueryExecuted
+        {
+            get => FinalOperationCallback;
+            set
+            {
+                var binder = new DeleteFromQueryExecutedBinder();
+                binder.DeleteFromQueryExecuted2 = value;
+                FinalOperationCallback = binder.DeleteFromQueryExecuted2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignDeleteFromQueryExecuted));
+            }
+        }
+#endif
+
+        internal bool SkipRowsAffectedCheck { get => errorFlag; set => errorFlag = value; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether force the validation of the rows affected by a SQL statement.
+        /// </summary>
+        /// <value><c>true</c> if you want to force the validation of the rows affected;otherwise, <c>false</c>.</value>
+        public bool ForceRowsAffectedValidation
+        {
+            set
+            {
+                var binder = new ForceRowsAffectedValidationBinder();
+                binder.ForceRowsAffectedValidation2 = value;
+                OptionFlag44 = binder.ForceRowsAffectedValidation2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignForceRowsAffectedValidation));
+            }
+            get => OptionFlag44;
+        }
+
+        /// <summary>
+        /// Gets or sets the formula used in the merge when matching data.
+        /// </summary>
+        /// <value>The formula used in the merge when matching data.</value>
+        public string MergeStagingTableFilterFormula
+        {
+            set
+            {
+                var binder = new MergeFilterFormulaState();
+                binder.MergeStagingTableFilterFormula2 = value;
+                SettingText22 = binder.MergeStagingTableFilterFormula2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignMergeStagingTableFilterFormula));
+            }
+            get => SettingText22;
+        }
+
+        /// <summary>
+        /// Gets or sets the formula used in the insert when matching data.
+        /// </summary>
+        /// <value>The formula used in the insert when matching data.</value>
+        public string InsertStagingTableFilterFormula
+        {
+            set
+            {
+                var binder = new InsertFilterFormulaState();
+                binder.InsertStagingTableFilterFormula2 = value;
+                SettingText23 = binder.InsertStagingTableFilterFormula2;
+                Callbacks.Add(new Action<BulkOperation>(binder.AssignInsertStagingTableFilterFormula));
+            }
+            get => SettingText23;
+        }
+    }
+}
+#pragma warning restore 1591

@@ -1,0 +1,581 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation
+    {
+        #region ResolveColumnMapping
+        /// <summary>
+        /// Adds a provider-specific row-index column to both temp column lists so that rows can be
+        /// matched by position.
+        /// </summary>
+        private void AddIndexColumns()
+        {
+            // Oracle targets get an upper-case index column with a double-quoted name and a
+            // NUMBER(38) type. The DbType code differs only for the DevArt Oracle provider. The
+            // same descriptor instance is added to both temp lists, so a change made through one
+            // list is seen through the other.
+            if (Provider == ProviderType.Oracle
+                || Provider == ProviderType.OracleManaged
+                || Provider == ProviderType.OracleDevArt
+                || Provider == ProviderType.HibernatingRhinosAppenderOracle
+                || Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt
+                || Provider == ProviderType.HibernatingRhinosAppenderOracleManaged
+                )
+            {
+                ColumnDescriptor columnMappingInfoIndex = new ColumnDescriptor
+                {
+                    NameRules = new ColumnNameRules(),
+                    DestinationName = "ZZZ_INDEX",
+                    SourceName = "ZZZ_INDEX",
+                    DestinationPropertyNameEscaped = "\"ZZZ_INDEX\"",
+                    DestinationPropertyName = "ZZZ_INDEX",
+                    Column = new Column
+                    {
+                        PropertyName = "ZZZ_INDEX",
+                        Name = "ZZZ_INDEX",
+                        ColumnTypeSql = "NUMBER(38)",
+                        DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
+                    },
+                    IncludeInAll = true
+                };
+                Context.ColumnMappingInfoColumnsTemp.Add(columnMappingInfoIndex);
+                Context.ColumnMappingInfoColumnsTempInsert.Add(columnMappingInfoIndex);
+            }
+            else if (activeProvider is ProviderType.SqlServer or ProviderType.GlimpseSqlServer or ProviderType.HibernatingRhinosAppenderSqlServer or ProviderType.MiniProfilerSqlServer)
+            {
+                object dataType = System.Data.SqlDbType.Int;
+
+                ColumnDescriptor columnMappingInfoIndex = new ColumnDescriptor
+                {
+                    NameRules = new ColumnNameRules(),
+                    DestinationName = "ZZZ_Index",
+                    SourceName = "ZZZ_Index",
+                    DestinationPropertyNameEscaped = "[ZZZ_Index]",
+                    Column = new Column
+                    {
+                        Name = "ZZZ_Index",
+                        ColumnTypeSql = "[INT] NOT NULL",
+                        DbType = dataType
+                    },
+                    IncludeInAll = true
+                };
+                Context.ColumnMappingInfoColumnsTemp.Add(columnMappingInfoIndex);
+                Context.ColumnMappingInfoColumnsTempInsert.Add(columnMappingInfoIndex);
+            }
+            else
+            {
+                // Every provider not matched above falls here and gets the Int default. Only the
+                // two PostgreSQL providers replace it with their own numeric codes.
+                object dataType = System.Data.SqlDbType.Int;
+
+                if (activeProvider == ProviderType.PostgreSql)
+                {
+                    dataType = 9;
+                }
+
+                else if (activeProvider == ProviderType.PostgreSqlDevArt)
+                {
+                    dataType = 23;
+                }
+
+                ColumnDescriptor columnMappingInfoIndex = new ColumnDescriptor
+                {
+                    NameRules = new ColumnNameRules(),
+                    DestinationName = "ZZZ_Index",
+                    SourceName = "ZZZ_Index",
+                    DestinationPropertyNameEscaped = "[ZZZ_Index]",
+                    Column = new Column
+                    {
+                        Name = "ZZZ_Index",
+                        ColumnTypeSql = "int",
+                        DbType = dataType
+                    },
+                    IncludeInAll = true
+                };
+
+                // Only the non-DevArt PostgreSQL provider also gets NpgsqlDbType set. DevArt keeps
+                // just its DbType.
+                if (activeProvider == ProviderType.PostgreSql)
+                {
+                    columnMappingInfoIndex.Column.NpgsqlDbType = 9;
+                }
+
+                Context.ColumnMappingInfoColumnsTemp.Add(columnMappingInfoIndex);
+                Context.ColumnMappingInfoColumnsTempInsert.Add(columnMappingInfoIndex);
+            }
+        }
+
+        /// <summary>
+        /// Create manual Column Mapping from user defined column mapping and properties
+        /// </summary>
+        private void ResolveColumnMappings()
+        {
+            // Any failure while gathering mappings is rethrown as one general exception carrying
+            // the original as its inner exception, so callers see a single message type.
+            bool isSuccess = false;
+            Exception innerException = null;
+
+            try
+            {
+                // Mappings are appended in a fixed order: explicit mappings, then object sources,
+                // then basic name/direction pairs, then source mappings. Source mappings are
+                // always marked as primary keys. Later steps go through this list in this order.
+                Context.ColumnMappingUserDefined.AddRange(columnMappings.Select(x => x));
+                // Cast throws InvalidCastException if an element of objectSources is not a
+                // ColumnMapping. That is caught below and wrapped.
+                if (objectSources != null) Context.ColumnMappingUserDefined.AddRange(objectSources.Cast<ColumnMapping>());
+                if (basicMappings != null) Context.ColumnMappingUserDefined.AddRange(basicMappings.Select(x => new ColumnMapping(x.Name, x.Direction)));
+                if (sourceMappings != null) Context.ColumnMappingUserDefined.AddRange(sourceMappings.Select(x => new ColumnMapping(x) { IsPrimaryKey = true }));
+                isSuccess = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (!isSuccess)
+                throw new Exception("An error occured while resolving column mapping. See the inner exception for details.", innerException);
+        }
+
+        private void CheckDefaultValueResolution()
+        {
+            // Under the Null mode, any input column whose default-value lookup failed is rejected,
+            // whether or not a default value was found.
+            if (DefaultValueResolution == DefaultValueResolutionType.Null)
+            {
+                if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValueError))
+                {
+                    throw new Exception("Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
+                }
+            }
+
+            // This check runs under every resolution mode. A column with a default value whose
+            // definition could not be read always fails, while one without a default value passes
+            // unless the Null mode above applies.
+            if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueError) == true)
+            {
+                throw new Exception("Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
+            }
+
+            // The same two-level rule applies to defaults whose presence could not be determined:
+            // under the Null mode all of them are rejected, otherwise only those that also report
+            // a default value.
+            if (DefaultValueResolution == DefaultValueResolutionType.Null)
+            {
+                if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValueUnresolved))
+                {
+                    throw new Exception("Oops! You have enabled default value resolution, but it's currently impossible for the library to determine if the table have default value or not. It might be caused by security access.");
+                }
+            }
+
+            if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueUnresolved))
+            {
+                throw new Exception("Oops! You have enabled default value resolution, but it's currently impossible for the library to determine if the table have default value or not. It might be caused by security access.");
+            }
+        }
+
+        private void CollectIdentityColumns()
+        {
+            // Identity columns and columns ignored on insert stay out of the available insert set,
+            // but every input column still goes into the input-all set.
+            foreach (var columnMappingInfo in Context.ColumnMappingInfoColumnsAllInsert)
+            {
+                if (!columnMappingInfo.Column.IsIdentity)
+                {
+                    if (!columnMappingInfo.IgnoreOnInsert)
+                    {
+                        Context.ColumnMappingInfoColumnsAvailableInsert.Add(columnMappingInfo);
+                    }
+                }
+
+                Context.ColumnMappingInfoColumnsInputAll.Add(columnMappingInfo);
+            }
+        }
+
+        /// <summary>
+        /// Builds one descriptor per user-defined mapping and files it into every category list it
+        /// qualifies for. A single descriptor can sit in several lists at once, so editing it
+        /// changes it in all of them.
+        /// </summary>
+        private void ClassifyColumnMappings()
+        {
+            ColumnDescriptor columnMappingInfo = null;
+            bool isSuccess = false;
+            Exception innerException = null;
+
+            try
+            {
+                foreach (var columnMapping in Context.ColumnMappingUserDefined)
+                {
+                    columnMappingInfo = new ColumnDescriptor
+                    {
+                        ColumnMapping = columnMapping,
+                        Direction = columnMapping.Direction,
+                        IsPrimaryKey = columnMapping.IsPrimaryKey,
+                        IsOptional = columnMapping.IsOptional,
+                        DefaultValueSql = columnMapping.DefaultValueSql,
+                    };
+                    Context.ColumnMappingInfoColumnsAll.Add(columnMappingInfo);
+
+                    if (columnMapping.HasFormula)
+                    {
+                        Context.HasFormulaColumns = true;
+                        Context.ColumnMappingInfoColumnsWithFormula.Add(columnMappingInfo);
+                        // An input formula column is added to the merge list here unless its
+                        // output is skipped. A later direction check never adds Input to merge, so
+                        // there is no double entry.
+                        if (columnMapping.Direction == ColumnMappingDirectionType.Input)
+                        {
+                            Context.ColumnMappingInfoColumnsFormula.Add(columnMappingInfo);
+                            if (!columnMapping.SkipFormulaOutput)
+                            {
+                                Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                            }
+                        }
+                    }
+
+                    // Only the first matching expression kind is used. A column name wins over a
+                    // number, and -1 means no number was set.
+                    if (!string.IsNullOrEmpty(columnMapping.ExpressionColumn))
+                    {
+                        Context.ColumnMappingInfoExpressionColumns.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.ExpressionNumber != -1)
+                    {
+                        Context.ColumnMappingInfoExpressionNumbers.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.ExpressionString != null)
+                    {
+                        Context.ColumnMappingInfoExpressionStrings.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.ExpressionDateTime != null)
+                    {
+                        Context.ColumnMappingInfoExpressionDateTimes.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.ExpressionGuid != null)
+                    {
+                        Context.ColumnMappingInfoExpressionGuids.Add(columnMappingInfo);
+                    }
+
+                    // Same priority rule for default values, with -1 again meaning no number.
+                    if (!string.IsNullOrEmpty(columnMapping.DefaultValueColumn))
+                    {
+                        Context.ColumnMappingInfoDefaultValueColumns.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.DefaultValueNumber != -1)
+                    {
+                        Context.ColumnMappingInfoDefaultValueNumbers.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.DefaultValueString != null)
+                    {
+                        Context.ColumnMappingInfoDefaultValueStrings.Add(columnMappingInfo);
+                    }
+
+                    if (columnMapping.AuditMode == ColumnMappingAuditModeType.Exclude)
+                    {
+                        Context.ColumnMappingInfoColumnsAuditExclude.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.AuditMode == ColumnMappingAuditModeType.Include)
+                    {
+                        Context.ColumnMappingInfoColumnsAuditInclude.Add(columnMappingInfo);
+                    }
+
+                    // Input and InputOutput feed the insert list, while Output, InputOutput and
+                    // FormulaOutput feed the merge list. Any other direction, such as None, goes
+                    // into neither.
+                    if (columnMapping.Direction == ColumnMappingDirectionType.Input)
+                    {
+                        Context.ColumnMappingInfoColumnsAllInsert.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.Direction == ColumnMappingDirectionType.Output)
+                    {
+                        Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.Direction == ColumnMappingDirectionType.InputOutput)
+                    {
+                        Context.ColumnMappingInfoColumnsAllInsert.Add(columnMappingInfo);
+                        Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.Direction == ColumnMappingDirectionType.Formula)
+                    {
+                        Context.ColumnMappingInfoColumnsFormula.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.Direction == ColumnMappingDirectionType.FormulaOutput)
+                    {
+                        Context.ColumnMappingInfoColumnsFormula.Add(columnMappingInfo);
+                        Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                    }
+
+                    if (columnMapping.IsOutput)
+                    {
+                        columnMappingInfo.IsOutput = true;
+                    }
+
+                    if (columnMapping.IsIdentityColumn)
+                    {
+                        columnMappingInfo.IsIdentityColumn = true;
+                    }
+
+                    if (columnMapping.ForceOutput)
+                    {
+                        Context.ColumnMappingInfoColumnsAllOutput.Add(columnMappingInfo);
+                    }
+
+                    if (columnMapping.IgnoreOnInsert)
+                    {
+                        columnMappingInfo.IgnoreOnInsert = true;
+                    }
+
+                    // An explicit case setting overrides the context defaults. Sensitive makes
+                    // both sides case-sensitive. DestinationInsensitive leaves the destination
+                    // sensitive and the source insensitive, and SourceInsensitive is the reverse.
+                    // Any other non-default value makes both sides insensitive.
+                    bool caseSensitiveDestination = Context.CaseSensitiveDestinationDefault;
+                    bool caseSensitiveSource = Context.CaseSensitiveSourceDefault;
+
+                    if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Default)
+                    {
+                        caseSensitiveDestination = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive
+                                || columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
+                        caseSensitiveSource = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive
+                                || columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.SourceInsensitive;
+                    }
+                    columnMappingInfo.CaseSensitiveDestination = caseSensitiveDestination;
+                    columnMappingInfo.CaseSensitiveSource = caseSensitiveSource;
+
+                    // Every descriptor lands in exactly one destination list and exactly one
+                    // source list.
+                    if (caseSensitiveDestination)
+                    {
+                        Context.ColumnMappingInfosCaseSensitiveDestination.Add(columnMappingInfo);
+                    }
+                    else
+                    {
+                        Context.ColumnMappingInfosCaseInsensitiveDestination.Add(columnMappingInfo);
+                    }
+
+                    if (caseSensitiveSource)
+                    {
+                        Context.ColumnMappingInfosCaseSensitiveSource.Add(columnMappingInfo);
+                    }
+                    else
+                    {
+                        Context.ColumnMappingInfosCaseInsensitiveSource.Add(columnMappingInfo);
+                    }
+                }
+
+                isSuccess = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (!isSuccess)
+                throw new Exception("An error occured while resolving column mapping. See the inner exception for details.", innerException);
+        }
+
+        /// <summary>
+        /// Builds the column list kept for deleted rows. Each audited column gets a quoted source
+        /// alias made of its name plus "_zzzdeleted", for example Price becomes the quoted form of
+        /// Price_zzzdeleted.
+        /// </summary>
+        private void BuildDeleteColumns()
+        {
+            // With IncludeAll, every table column is captured except those the user excluded from
+            // auditing. This compares by Column reference, so an excluded mapping must point at
+            // the same Column instance as the table.
+            if (IsAuditDisabled && auditMode == AuditModeType.IncludeAll)
+            {
+                foreach (var columnInfo in Context.Table.Columns)
+                {
+                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    {
+                        continue;
+                    }
+
+                    Context.ColumnMappingInfosTempDelete.Add(new ColumnDescriptor
+                    {
+                        Column = columnInfo,
+                        DestinationName = columnInfo.Name,
+                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
+                        DestinationPropertyName = columnInfo.PropertyName
+                    });
+                }
+            }
+            else if (IsAuditDisabled && AuditMode == AuditModeType.IncludeInputAndKey)
+            {
+                List<ColumnDescriptor> columnMappingInfos = new List<ColumnDescriptor>();
+
+                // Merge with updates, Synchronize with deletes and Insert with all rows included
+                // can affect rows beyond the inserted ones, so every input column is considered.
+                // Identity and insert-ignored columns are not filtered out here.
+                if ((ActionType == BulkOperationActionType.Merge && allowUpdates)
+                    || (ActionType == BulkOperationActionType.Synchronize && allowDeletes)
+                    || (ActionType == BulkOperationActionType.Insert && includeAllRows))
+                {
+                    columnMappingInfos = Context.ColumnMappingInfoColumnsInputAll.Where(IsDeleteAuditColumn).ToList();
+                }
+                else if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
+                {
+                    columnMappingInfos = Context.ColumnMappingInfoColumnsAvailableInsert.Where(IsDeleteAuditInsertColumn).ToList();
+                }
+
+                if (ActionType == BulkOperationActionType.Update || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
+                {
+                    columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsUpdate.Where(IsDeleteAuditUpdateColumn).ToList());
+                }
+
+                columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsAllOutput);
+
+                // Distinct on Column means a column reached by the input, update and output lists
+                // together gets a single "_zzzdeleted" entry, in the order it was first seen.
+                foreach (var columnInfo in columnMappingInfos.Select(x => x.Column).Distinct())
+                {
+                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    {
+                        continue;
+                    }
+
+                    Context.ColumnMappingInfosTempDelete.Add(new ColumnDescriptor
+                    {
+                        Column = columnInfo,
+                        DestinationName = columnInfo.Name,
+                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
+                        DestinationPropertyName = columnInfo.PropertyName
+                    });
+                }
+            }
+            else
+            {
+                foreach (var columnMappingInfo in Context.ColumnMappingInfoColumnsAuditInclude)
+                {
+                    Context.ColumnMappingInfosTempDelete.Add(new ColumnDescriptor
+                    {
+                        Column = columnMappingInfo.Column,
+                        DestinationName = columnMappingInfo.DestinationName,
+                        DestinationPropertyNameEscaped = columnMappingInfo.DestinationPropertyNameEscaped,
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzdeleted"),
+                        DestinationPropertyName = columnMappingInfo.DestinationPropertyName
+                    });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Mirrors BuildDeleteColumns with the "_zzzinserted" suffix, and also marks primary keys
+        /// as key columns so inserted rows can be matched.
+        /// </summary>
+        private void BuildInsertColumns()
+        {
+            if (IsAuditDisabled && auditMode == AuditModeType.IncludeAll)
+            {
+                foreach (var columnInfo in Context.Table.Columns)
+                {
+                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    {
+                        continue;
+                    }
+
+                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    {
+                        Column = columnInfo,
+                        DestinationName = columnInfo.Name,
+                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzinserted"),
+                        IsKeyColumn = columnInfo.IsPrimaryKey
+                    });
+                }
+            }
+            else if (IsAuditDisabled && AuditMode == AuditModeType.IncludeInputAndKey)
+            {
+                List<ColumnDescriptor> columnMappingInfos = new List<ColumnDescriptor>();
+
+                if ((ActionType == BulkOperationActionType.Merge && allowUpdates)
+                    || (ActionType == BulkOperationActionType.Synchronize && allowDeletes)
+                    || (ActionType == BulkOperationActionType.Insert && includeAllRows))
+                {
+                    columnMappingInfos = Context.ColumnMappingInfoColumnsInputAll.Where(IsInsertAuditColumn).ToList();
+                }
+                else if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
+                {
+                    columnMappingInfos = Context.ColumnMappingInfoColumnsAvailableInsert.Where(IsInsertAuditInsertColumn).ToList();
+                }
+
+                if (ActionType == BulkOperationActionType.Update || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
+                {
+                    columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsUpdate.Where(IsInsertAuditUpdateColumn).ToList());
+                }
+
+                columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsAllOutput);
+
+                // Columns that are merged back to the source are always captured in the inserted
+                // audit set, even when no input, update or output rule picked them. The union is
+                // by descriptor, so the later Distinct on Column is what stops a column reached
+                // through two descriptors from being added twice.
+                foreach (var columnInfo in columnMappingInfos.Union(Context.ColumnMappingInfoColumnsAllMerge).Select(x => x.Column).Distinct().ToList())
+                {
+                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    {
+                        continue;
+                    }
+
+                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    {
+                        Column = columnInfo,
+                        DestinationName = columnInfo.Name,
+                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzinserted"),
+                        IsKeyColumn = columnInfo.IsPrimaryKey
+                    });
+                }
+            }
+            else if (IsAuditDisabled)
+            {
+                // Union already drops repeated descriptors. The next step deduplicates by column
+                // name, so two descriptors pointing at same-named columns give a single
+                // "_zzzinserted" entry that takes its Column from the first match in this list.
+                List<ColumnDescriptor> columnMappingInfos = Context.ColumnMappingInfoColumnsAuditInclude.Union(Context.ColumnMappingInfoColumnsAllMerge).Distinct().ToList();
+
+                foreach (var columnName in columnMappingInfos.Select(x => x.Column.Name).Distinct().ToList())
+                {
+                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    {
+                        Column = columnMappingInfos.First(x => x.Column.Name == columnName).Column,
+                        DestinationName = columnName,
+                        DestinationPropertyNameEscaped = Mapper.QuoteIdentifier(columnName),
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnName + "_zzzinserted")
+                    });
+                }
+            }
+            else
+            {
+                foreach (var columnMappingInfo in Context.ColumnMappingInfoColumnsAllMerge)
+                {
+                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    {
+                        Column = columnMappingInfo.Column,
+                        DestinationName = columnMappingInfo.Column.Name,
+                        DestinationPropertyNameEscaped = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name),
+                        Direction = ColumnMappingDirectionType.None,
+                        SourceName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzinserted"),
+                        IsKeyColumn = columnMappingInfo.IsPrimaryKey
+                    });
+                }
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.Data.Common;
+
+namespace GarbeNia.Internal.InformationSchema;
+
+public class Column {
+	internal bool IsNullable;
+	internal string? ColumnTypeName;
+	public object? DbType;
+	public string? EscapedName;
+	public bool IsIdentity;
+	public bool IsPrimaryKey;
+	public string? Name;
+	public int Ordinal;
+	public int NpgsqlDbType = int.MinValue;
+	public int Size;
+	public string? UdtTypeName;
+	/// <summary>
+	/// A new Column counts as updatable, and as insertable, until these flags are set to false.
+	/// </summary>
+	internal bool IsUpdatable = true;
+	public string? DataTypeName;
+	internal string? TypeDeclaration;
+	public int Precision;
+	public int Scale;
+	internal Type? ClrType;
+	public string? DefaultValueSql;
+	public bool IsJsonB;
+
+	internal bool IsInsertable = true;
+
+	/// <summary>
+	/// Shallow copy: DbType and ClrType references are shared, so changing the object behind DbType
+	/// affects both columns.
+	/// </summary>
+	internal Column Clone() {
+		return new Column() {
+			IsNullable = IsNullable,
+			ColumnTypeName = ColumnTypeName,
+			DbType = DbType,
+			EscapedName = EscapedName,
+			IsIdentity = IsIdentity,
+			IsPrimaryKey = IsPrimaryKey,
+			Name = Name,
+			Ordinal = Ordinal,
+			Size = Size,
+			UdtTypeName = UdtTypeName,
+			IsUpdatable = IsUpdatable,
+			DataTypeName = DataTypeName,
+			TypeDeclaration = TypeDeclaration,
+			Precision = Precision,
+			Scale = Scale,
+			ClrType = ClrType,
+			DefaultValueSql = DefaultValueSql,
+			IsInsertable = IsInsertable,
+		};
+	}
+}

@@ -1,0 +1,13 @@
+using GarbeNia;
+
+internal class ParameterConfigurator : BulkCommandBuilder3
+{
+	public ParameterConfigurator()
+	{
+		// Parameters are bound by value with no name prefix; OutputDbType 19 matches the DbType
+		// given to NUMBER columns in the schema reader.
+		ParameterBinder = ParameterBinding.ApplyValue;
+		ParameterPrefix = "";
+		OutputDbType = 19;
+	}
+}

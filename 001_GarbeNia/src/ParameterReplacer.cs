@@ -1,0 +1,22 @@
+using System.Linq.Expressions;
+
+internal class ParameterReplacer : ExpressionVisitor
+{
+  private readonly ParameterExpression _searchEx;
+  private readonly ParameterExpression _replaceEx;
+
+  public ParameterReplacer(ParameterExpression searchEx, ParameterExpression replaceEx)
+  {
+    this._searchEx = searchEx;
+    this._replaceEx = replaceEx;
+  }
+
+  protected override Expression VisitParameter(ParameterExpression node)
+  {
+    // Matches by reference, so only this exact parameter instance is swapped; another parameter
+    // with the same name and type stays as it is.
+    if ((object)node != (object)this._searchEx)
+      return (Expression) node;
+    return (Expression) this._replaceEx;
+  }
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Component set whose only change is the ParameterConfigurator it installs.
+/// </summary>
+internal class ProviderSettings : NonQueryExecutor {
+	public ProviderSettings() {
+		hkz = new ParameterConfigurator();
+	}
+}

@@ -1,0 +1,452 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using System.Threading;
+using GarbeNia;
+
+/// <summary>
+/// Writes each batch row by row through a table-direct reader, seeking by key and then deleting,
+/// inserting or updating in place, rather than sending set-based SQL.
+/// </summary>
+internal class AuditingBulkWriter : BulkOperationExecutor2
+{
+public void BeforeExecute(BulkOperation operation)
+{
+}
+public void DelayBetweenBatches2(OperationContext operationContext, BulkOperation operation)
+{
+Thread.Sleep(operation.BatchDelay);
+}
+/// <summary>
+/// Turns merge output into audit entries. Each row's "$action" selects the kind. Inserts read the
+/// "_zzzinserted" copies of the hdt columns, updates read both "_zzzdeleted" and "_zzzinserted"
+/// copies of the hds columns, and deletes read only "_zzzdeleted".
+/// </summary>
+public void BuildAuditEntries(BulkOperation operation, DataTable table)
+{
+foreach (DataRow row in table.Rows)
+{
+AuditEntry entry = null;
+if (row["$action"].ToString() == "INSERT")
+{
+entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Insert;
+entry.Values = new List<AuditEntryItem>();
+foreach (var column in operation.context.hdt)
+{
+var newValue = row[column.hcr + "_zzzinserted"];
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, NewValue = newValue});
+}
+}
+else if (row["$action"].ToString() == "UPDATE")
+{
+entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Update;
+entry.Values = new List<AuditEntryItem>();
+foreach (var column in operation.context.hds)
+{
+var oldValue = row[column.hcr + "_zzzdeleted"];
+var newValue = row[column.hcr + "_zzzinserted"];
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, OldValue = oldValue, NewValue = newValue});
+}
+}
+else if (row["$action"].ToString() == "DELETE")
+{
+entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Delete;
+entry.Values = new List<AuditEntryItem>();
+foreach (var column in operation.context.hds)
+{
+var oldValue = row[column.hcr + "_zzzdeleted"];
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, OldValue = oldValue});
+}
+}
+// A row whose action is none of the three still adds a null entry here, so cuo can hold one null
+// per such row.
+operation.cuo.Add(entry);
+}
+}
+public override DisposableConnectionBase CreateSessionContext(OperationContext operationContext)
+{
+return new StringConnectionOpener(operationContext.grx);
+}
+/// <summary>
+/// Despite its name, this deletes rows. Each source row's key is sought and, if found, that row is
+/// removed; keys with no match are skipped silently.
+/// </summary>
+protected internal void WriteUpdateRows(OperationContext operationContext, DbCommand command)
+{
+if (string.IsNullOrEmpty(command.CommandText))
+{
+command.CommandText = operationContext.grx.context.jtf;
+command.CommandType = CommandType.TableDirect;
+// The index is set only when the command is first prepared, so a reused command keeps the index
+// chosen on that first call.
+CommandFactory.htr(command, operationContext.grx.context.hfp.hoe);
+}
+var operation = operationContext.grx;
+// The array is allocated once and refilled for every row. Each key goes to slot hct, so hct must
+// run 0 to Count-1 with no gaps or repeats, or values collide or the array overflows.
+var keyValues = new object[operation.context.hes.Count];
+using (var reader = CommandFactory.hts(command, 1))
+{
+// The row range is inclusive at both ends. For gsb 0 and gsa 9, ten rows are written.
+for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+{
+operationContext.grz.__na6e6d93557fd8f8dac766a7b();
+foreach (var keyColumn in operation.context.hes)
+{
+keyValues[keyColumn.hct] = operationContext.grz.GetValue(keyColumn.hcy);
+}
+if (DataReaderAccessors.SeekRow(reader, 1, keyValues))
+{
+// Read runs after a successful seek so the reader is placed on the found row before values are
+// taken or the row is deleted.
+reader.Read();
+if (operation.jqi)
+{
+operation.dga(BulkOperation.nn.Starting, 1);
+operation.dga(BulkOperation.nn.Deleted, 1);
+var entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Delete;
+entry.Values = new List<AuditEntryItem>();
+// The entry joins cuo before its values are filled, so the list and the entry always share the
+// same item list.
+if (operation.cjx)
+operation.cuo.Add(entry);
+foreach (var column in operation.context.hds)
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, OldValue = reader.GetValue(column.hcp.Ordinal)});
+}
+// Old values must be read before this call, because the row is gone afterwards.
+DataReaderAccessors.DeleteRow(reader);
+}
+}
+}
+}
+protected internal void InsertRowsAndReadOutput(OperationContext operationContext, DbCommand command)
+{
+if (string.IsNullOrEmpty(command.CommandText))
+{
+command.CommandText = operationContext.grx.context.jtf;
+command.CommandType = CommandType.TableDirect;
+}
+var operation = operationContext.grx;
+using (var reader = CommandFactory.hts(command, 1))
+{
+for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+{
+operationContext.grz.__na6e6d93557fd8f8dac766a7b();
+var record = DataReaderAccessors.CreateDataRecord(reader);
+foreach (var column in operation.context.heg)
+{
+var ordinal = column.hcp.Ordinal;
+RecordValueSetter.SetRecordValue(record, ordinal, operationContext.grz.GetValue(column.hcy));
+}
+// (has output)
+if (operation.jqi || operation.context.hej.Count > 0)
+DataReaderAccessors.InsertRow(reader, record, 2);
+else
+DataReaderAccessors.InsertRow(reader, record, 1);
+if (operation.jqi)
+{
+operation.dga(BulkOperation.nn.Starting, 1);
+operation.dga(BulkOperation.nn.Inserted, 1);
+var entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Insert;
+entry.Values = new List<AuditEntryItem>();
+if (operation.cjx)
+operation.cuo.Add(entry);
+foreach (var column in operation.context.hds)
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, NewValue = reader.GetValue(column.hcp.Ordinal)});
+}
+if (operation.context.hej.Count > 0)
+foreach (var outputColumn in operation.context.hej)
+{
+var ordinal = outputColumn.hcp.Ordinal;
+var value = reader.GetValue(ordinal);
+// The output value is written to gru at the current row, so gru must stay in step with grz's
+// position.
+operationContext.gru.SetValue(outputColumn.hcy, value);
+}
+}
+}
+}
+/// <summary>
+/// Merge: a matching key updates the row, and a missing key inserts it. Update and insert counters
+/// are raised separately, so one batch can add to both.
+/// </summary>
+protected internal void WriteMergeRows(OperationContext operationContext, DbCommand command)
+{
+AuditEntry insertEntry = null;
+Func<ColumnMapping2, bool> updateFilter = null;
+Func<ColumnMapping2, bool> insertFilter = null;
+if (string.IsNullOrEmpty(command.CommandText))
+{
+command.CommandText = operationContext.grx.context.jtf;
+command.CommandType = CommandType.TableDirect;
+CommandFactory.htr(command, operationContext.grx.context.hfp.hoe);
+}
+var operation = operationContext.grx;
+var keyValues = new object[operation.context.hes.Count];
+using (var reader = CommandFactory.hts(command, 1))
+{
+for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+{
+operationContext.grz.__na6e6d93557fd8f8dac766a7b();
+foreach (var keyColumn in operation.context.hes)
+{
+keyValues[keyColumn.hct] = operationContext.grz.GetValue(keyColumn.hcy);
+}
+if (DataReaderAccessors.SeekRow(reader, 1, keyValues))
+{
+reader.Read();
+AuditEntry entry = null;
+if (operation.jqi)
+{
+operation.dga(BulkOperation.nn.Starting, 1);
+operation.dga(BulkOperation.nn.Updated, 1);
+entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Update;
+entry.Values = new List<AuditEntryItem>();
+if (operation.cjx)
+operation.cuo.Add(entry);
+foreach (var column in operation.context.hds)
+entry.Values.Add(
+new AuditEntryItem() {ColumnName = column.hcr, OldValue = reader.GetValue(column.hcp.Ordinal)});
+}
+// The filters are built on first use and then reused for the rest of the batch. They depend only
+// on the action type and the column, so caching them changes no result.
+if (updateFilter == null)
+updateFilter = column =>
+{
+if (operationContext.grx.ActionType == BulkOperationActionType.Merge)
+{
+// For Merge, columns flagged hdd and columns with IgnoreOnMergeUpdate keep their stored values.
+// Any other action updates every hfe column.
+if (!column.hdd)
+return column.hck == null || !column.hck.IgnoreOnMergeUpdate;
+return false;
+}
+return true;
+};
+foreach (var column in operation.context.hfe.Where(updateFilter).ToList())
+{
+var ordinal = column.hcp.Ordinal;
+DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.grz.GetValue(column.hcy));
+}
+// New values are read only after UpdateRow, so the audit and output copies show what was stored,
+// including any values the database computed.
+DataReaderAccessors.UpdateRow(reader);
+if (operation.jqi)
+{
+// output data
+for (int index = 0; index < operation.context.hds.Count; index++)
+{
+var column = operation.context.hds[index];
+// This relies on entry.Values holding one item per hds column in the same order, which the loop
+// that read the old values guarantees.
+entry.Values[index].NewValue = reader.GetValue(column.hcp.Ordinal);
+}
+}
+if (operation.context.hej.Count > 0)
+foreach (var outputColumn in operation.context.hej)
+{
+operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp.Ordinal));
+}
+}
+else
+{
+var record = DataReaderAccessors.CreateDataRecord(reader);
+if (insertFilter == null)
+insertFilter = column =>
+{
+if (operationContext.grx.ActionType == BulkOperationActionType.Merge)
+{
+// This is the insert-side twin of the update filter, using hdc and IgnoreOnMergeInsert.
+if (!column.hdc)
+return column.hck == null || !column.hck.IgnoreOnMergeInsert;
+return false;
+}
+return true;
+};
+foreach (var column in operation.context.heg.Where(insertFilter).ToList())
+{
+var ordinal = column.hcp.Ordinal;
+RecordValueSetter.SetRecordValue(record, ordinal, operationContext.grz.GetValue(column.hcy));
+}
+// (has output)
+if (operation.jqi || operation.context.hej.Count > 0)
+DataReaderAccessors.InsertRow(reader, record, 2);
+else
+DataReaderAccessors.InsertRow(reader, record, 1);
+if (operation.jqi)
+{
+operation.dga(BulkOperation.nn.Starting, 1);
+operation.dga(BulkOperation.nn.Inserted, 1);
+insertEntry = new AuditEntry();
+insertEntry.TableName = operation.context.jtf;
+insertEntry.Date = DateTime.Now;
+insertEntry.Action = AuditActionType.Insert;
+insertEntry.Values = new List<AuditEntryItem>();
+if (operation.cjx)
+operation.cuo.Add(insertEntry);
+foreach (var column in operation.context.hds)
+insertEntry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, NewValue = reader.GetValue(column.hcp.Ordinal)});
+}
+if (operation.context.hej.Count > 0)
+foreach (var outputColumn in operation.context.hej)
+{
+operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp.Ordinal));
+}
+}
+}
+}
+}
+/// <summary>
+/// Despite its name, this only updates rows that exist. A key with no matching row is skipped, and
+/// nothing is inserted.
+/// </summary>
+protected internal void WriteUpsertRows(OperationContext operationContext, DbCommand command)
+{
+if (string.IsNullOrEmpty(command.CommandText))
+{
+command.CommandText = operationContext.grx.context.jtf;
+command.CommandType = CommandType.TableDirect;
+CommandFactory.htr(command, operationContext.grx.context.hfp.hoe);
+}
+var operation = operationContext.grx;
+var keyValues = new object[operation.context.hes.Count];
+using (var reader = CommandFactory.hts(command, 1))
+{
+for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+{
+operationContext.grz.__na6e6d93557fd8f8dac766a7b();
+foreach (var keyColumn in operation.context.hes)
+{
+keyValues[keyColumn.hct] = operationContext.grz.GetValue(keyColumn.hcy);
+}
+if (DataReaderAccessors.SeekRow(reader, 1, keyValues))
+{
+reader.Read();
+AuditEntry entry = null;
+if (operation.jqi)
+{
+operation.dga(BulkOperation.nn.Starting, 1);
+operation.dga(BulkOperation.nn.Updated, 1);
+entry = new AuditEntry();
+entry.TableName = operation.context.jtf;
+entry.Date = DateTime.Now;
+entry.Action = AuditActionType.Update;
+entry.Values = new List<AuditEntryItem>();
+if (operation.cjx)
+operation.cuo.Add(entry);
+foreach (var column in operation.context.hds)
+entry.Values.Add(
+new AuditEntryItem() {ColumnName = column.hcr, OldValue = reader.GetValue(column.hcp.Ordinal)});
+}
+foreach (var column in operation.context.hfe)
+{
+var ordinal = column.hcp.Ordinal;
+// check if there is an update formula of type "UpdateIfNotNull"
+if (column.hck != null && column.hck.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+{
+var value = operationContext.grz.GetValue(column.hcy);
+if (value != DBNull.Value && value != null)
+DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.grz.GetValue(column.hcy));
+}
+else
+{
+DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.grz.GetValue(column.hcy));
+}
+}
+DataReaderAccessors.UpdateRow(reader);
+if (operation.jqi)
+{
+// output data
+for (int index = 0; index < operation.context.hds.Count; index++)
+{
+var column = operation.context.hds[index];
+entry.Values[index].NewValue = reader.GetValue(column.hcp.Ordinal);
+}
+}
+if (operation.context.hej.Count > 0)
+foreach (var outputColumn in operation.context.hej)
+{
+operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp.Ordinal));
+}
+}
+}
+}
+}
+/// <summary>
+/// Returns the first index whose Labels include every key column; extra columns in the index are
+/// allowed. With no key columns, the first index matches.
+/// </summary>
+protected internal ColumnOptions FindPrimaryKeyIndex(OperationContext operationContext)
+{
+foreach (var index in operationContext.grx.context.hfr.hom)
+{
+var entityConfigurationItem = true;
+foreach (var column in operationContext.grx.context.hes)
+{
+entityConfigurationItem = index.Labels.Contains(column.hcr);
+if (!entityConfigurationItem)
+break;
+}
+if (entityConfigurationItem)
+{
+// The first covering index must be Visible. A non-Visible match throws instead of trying later
+// indexes.
+if (!index.Visible)
+throw new Exception("Only unique index are supported at this moment.");
+return index;
+}
+}
+throw new Exception("No index found for the primary keys.");
+}
+internal void ApplyOutputValues(OperationContext operationContext, DataTable table)
+{
+var operation = operationContext.grx;
+foreach (DataRow outputRow in table.Rows)
+{
+// DRALAVEL_Index gives the source row each output row belongs to, so output rows can arrive in any
+// order.
+var row = Convert.ToInt32(outputRow["DRALAVEL_Index"]);
+foreach (var outputColumn in operation.context.hej)
+{
+var value = outputRow[outputColumn.hcr + "_zzzinserted"];
+operationContext.gru.SetValue(row, outputColumn.hcy, value);
+}
+}
+}
+public override void AfterDeleteCommand(OperationContext operationContext, DbCommand command)
+{
+WriteUpdateRows(operationContext, command);
+}
+public override void AfterInsertCommand(OperationContext operationContext, DbCommand command)
+{
+InsertRowsAndReadOutput(operationContext, command);
+}
+public override void __neac246d156cce3167223053c(OperationContext operationContext, DbCommand command)
+{
+WriteMergeRows(operationContext, command);
+}
+public override void AfterUpdateCommand(OperationContext operationContext, DbCommand command)
+{
+WriteUpsertRows(operationContext, command);
+}
+}

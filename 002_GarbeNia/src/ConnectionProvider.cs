@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using GarbeNia;
+using GarbeNia.Internal.InformationSchema;
+
+internal class ConnectionProvider : SchemaProvider
+{
+    private readonly ExecutorImpl _executeProvider = new ExecutorImpl();
+    private readonly EntityLoader _inferDataTypeProvider = new EntityLoader();
+
+    internal override string GetTableName()
+    {
+        // The initializer is disposed as soon as the key is built; only the connection's names are
+        // read.
+        using (var initializer = new ConnectionInitializerV2(Operation))
+        {
+            var connection = initializer.Connection;
+            // The key joins this provider's type name, data source, database and connection type
+            // name, so two connections differ in key whenever any of these differ.
+            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.context.ConnectionTypeName;
+        }
+    }
+
+    internal override Table GetSchema()
+    {
+        return TableSchemaBuilder.GetSchema(true, Operation);
+    }
+
+    internal override BulkOperationExecutor2 Context
+    {
+        get { return _executeProvider; }
+    }
+
+    /// <summary>
+    /// Columns come from the batch plan built by EntityLoader; the list is what SetColumns later
+    /// runs.
+    /// </summary>
+    internal override List<OperationContext> GetColumns()
+    {
+        return _inferDataTypeProvider.Execute(Operation);
+    }
+
+    internal override void SetColumns(List<OperationContext> list)
+    {
+        _executeProvider.Execute(list);
+    }
+}

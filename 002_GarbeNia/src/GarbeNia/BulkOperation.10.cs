@@ -1,0 +1,471 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using System.Reflection;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation : IDisposable
+    {
+        #region Private
+
+        /// <summary>
+        /// Maps each accessor to a destination column as an input mapping. Name lookup order is an
+        /// explicit entry in _columnMappingNames, then the member's name attribute if that column
+        /// resolves, else the accessor's own string. Always returns true; a column that cannot be
+        /// found rethrows unless the flattening path below applies.
+        /// </summary>
+        private bool AddInsertMappings(IEnumerable<MemberAccessor> i)
+        {
+            foreach (var ss in i)
+            {
+                string l = ss.ToString();
+                MemberInfo member = Enumerable.Last(ss.Members);
+                string j = null;
+
+                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(l))
+                {
+                    j = _columnMappingNames[l];
+                }
+                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                {
+                    j = l;
+                }
+
+                try
+                {
+                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false);
+
+                    var icm = new ColumnMapping2
+                    {
+                        SourceName = context.SourceNameResolver.ResolveSourceName(ss),
+                        DestinationColumn = destinationColumn,
+                        Direction = ColumnMappingDirectionType.Input
+                    };
+                    icm.DestinationColumnName = icm.DestinationColumn.Name;
+                    icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
+                    icm.DestinationName = icm.DestinationEscapedName;
+                    icm.DestinationDataType = icm.DestinationColumn.DataType;
+
+                    // Deduplicates on the escaped destination name, so when two accessors resolve
+                    // to the same column only the first is kept and later ones are dropped
+                    // silently.
+                    if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                    {
+                        context.Mappings.Add(icm);
+                        context.InputMappings.Add(icm);
+                    }
+                }
+                catch
+                {
+                    // When cpu is set and the last member is a class-typed property other than
+                    // string, a failed lookup is not an error. The property is flattened into its
+                    // own properties, each tried as a column named "Parent.Child".
+                    if (cpu && ss.Members != null && ss.Members.Length > 0 && Enumerable.Last(ss.Members) is PropertyInfo
+                        && CoreExtensions.IsClassCore(((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType)
+                        && ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType != typeof(string))
+                    {
+                        var props = ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType.GetProperties();
+                        for (int i2 = 0; i2 < props.Length; i2++)
+                        {
+                            PropertyInfo property = props[i2];
+                            if (!HasSingleAttribute(property))
+                            {
+                                string destination = "";
+                                // The key takes the form "Address.City", built from the accessor
+                                // string and the nested property name, and is used both for
+                                // explicit mapping lookup and for source-name resolution.
+                                string myMemberKey = ss.ToString() + "." + property.Name;
+                                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(myMemberKey))
+                                {
+                                    destination = _columnMappingNames[myMemberKey];
+                                }
+                                else if (!TryGetNameAttributeValue(member, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                                {
+                                    destination = ss.ToString() + "." + property.Name;
+                                    // Nested properties with no matching column are skipped rather
+                                    // than thrown, so a partially mapped nested class still
+                                    // succeeds.
+                                    if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
+                                }
+
+                                var icm = new ColumnMapping2
+                                {
+                                    SourceName = context.SourceNameResolver.ResolveSourceName(myMemberKey),
+                                    DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
+                                    Direction = ColumnMappingDirectionType.Input
+                                };
+                                icm.DestinationColumnName = icm.DestinationColumn.Name;
+                                icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
+                                icm.DestinationName = icm.DestinationEscapedName;
+                                icm.DestinationDataType = icm.DestinationColumn.DataType;
+
+                                if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                                {
+                                    context.Mappings.Add(icm);
+                                    context.InputMappings.Add(icm);
+                                }
+                            }
+                        }
+
+                        // Skip the rethrow; the nested properties stand in for the parent member.
+                        continue;
+                    }
+
+                    // Anything not eligible for flattening surfaces the original FindColumn
+                    // failure.
+                    throw;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Same resolution and flattening rules as AddInsertMappings, but builds output-direction
+        /// mappings and dedupes against OutputMappings. A column can therefore appear once as input
+        /// and once as output in context.Mappings.
+        /// </summary>
+        private bool AddOutputMappings(IEnumerable<MemberAccessor> i)
+        {
+            foreach (var ss in i)
+            {
+                string l = ss.ToString();
+                MemberInfo member = Enumerable.Last(ss.Members);
+                string j = null;
+
+                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(l))
+                {
+                    j = _columnMappingNames[l];
+                }
+                else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                {
+                    j = l;
+                }
+
+                try
+                {
+                    Column destinationColumn = FindColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false);
+
+                    var icm = new ColumnMapping2
+                    {
+                        SourceName = context.SourceNameResolver.ResolveSourceName(ss),
+                        DestinationColumn = destinationColumn,
+                        Direction = ColumnMappingDirectionType.Output
+                    };
+                    icm.DestinationColumnName = icm.DestinationColumn.Name;
+                    icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
+                    icm.DestinationName = icm.DestinationEscapedName;
+                    icm.DestinationDataType = icm.DestinationColumn.DataType;
+
+                    if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                    {
+                        context.Mappings.Add(icm);
+                        context.OutputMappings.Add(icm);
+                    }
+                }
+                catch
+                {
+                    if (cpu && ss.Members != null && ss.Members.Length > 0 && Enumerable.Last(ss.Members) is PropertyInfo
+                        && CoreExtensions.IsClassCore(((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType)
+                        && ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType != typeof(string))
+                    {
+                        var props = ((PropertyInfo)Enumerable.Last(ss.Members)).PropertyType.GetProperties();
+                        for (int i2 = 0; i2 < props.Length; i2++)
+                        {
+                            PropertyInfo property = props[i2];
+
+                            if (!HasSingleAttribute(property))
+                            {
+                                string destination = "";
+                                string myMemberKey = ss.ToString() + "." + property.Name;
+                                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(myMemberKey))
+                                {
+                                    destination = _columnMappingNames[myMemberKey];
+                                }
+                                else if (!TryGetNameAttributeValue(member, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                                {
+                                    destination = ss.ToString() + "." + property.Name;
+                                    if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
+                                }
+
+                                var icm = new ColumnMapping2
+                                {
+                                    SourceName = context.SourceNameResolver.ResolveSourceName(myMemberKey),
+                                    DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
+                                    Direction = ColumnMappingDirectionType.Output
+                                };
+                                icm.DestinationColumnName = icm.DestinationColumn.Name;
+                                icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
+                                icm.DestinationName = icm.DestinationEscapedName;
+                                icm.DestinationDataType = icm.DestinationColumn.DataType;
+
+                                if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
+                                {
+                                    context.Mappings.Add(icm);
+                                    context.OutputMappings.Add(icm);
+                                }
+                            }
+                        }
+
+                        continue;
+                    }
+
+                    throw;
+                }
+            }
+
+            return true;
+        }
+
+        internal virtual bool HasValidColumnMappings()
+        {
+            // True if any mapping source is configured: explicit mappings, an input expression or
+            // names, or an input-output expression or names. Empty name collections count as
+            // unset.
+            if (ColumnMappings.Count > 0 || ColumnInputExpression != null || ColumnInputNames != null && ColumnInputNames.Count > 0 ||
+                ColumnInputOutputExpression != null || ColumnInputOutputNames != null && ColumnInputOutputNames.Count > 0) return true;
+            return false;
+        }
+
+        /// <summary>
+        /// Insert and Merge need their own KeepIdentity flag. Synchronize returns its flag
+        /// directly, and every other action never keeps identity.
+        /// </summary>
+        internal bool RequiresIdentityInsert(BulkOperationActionType bk)
+        {
+            if (bk == BulkOperationActionType.Insert && InsertKeepIdentity) return true;
+            if (bk == BulkOperationActionType.Merge && MergeKeepIdentity) return true;
+            if (bk == BulkOperationActionType.Synchronize) return SynchronizeKeepidentity;
+            return false;
+        }
+
+        /// <summary>
+        /// Returns whether the schema for context.SchemaCacheKey is already cached. If it is not
+        /// cached and local functions are in use, it retries with the table name resolved under
+        /// IsLocalFunctionCall. On a hit it switches SchemaCacheKey to that local key and leaves
+        /// IsLocalFunctionCall set for the rest of the operation.
+        /// </summary>
+        private bool TryLoadSchemaFromCache()
+        {
+            bool cacheFound = DisableInformationSchemaCache == false && InformationSchemaManager.Current.ContainsKey(context.SchemaCacheKey);
+            if (!DisableInformationSchemaCache)
+            {
+                // The local lookup is only tried on a miss, and only when caching is enabled.
+                if (!cacheFound && context.UseLocalFunction)
+                {
+                    bool success = false;
+                    try
+                    {
+                        // GetTableName is called while IsLocalFunctionCall is true so the name
+                        // resolves in local form. Failures are swallowed because this is only a
+                        // cache probe.
+                        context.IsLocalFunctionCall = true;
+                        context.LocalSchemaCacheKey = BulkWriter.GetTableName();
+                        success = true;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    finally
+                    {
+                        // Reset before the cache check so a failed probe leaves the context in its
+                        // normal mode.
+                        context.IsLocalFunctionCall = false;
+                    }
+
+                    if (success)
+                    {
+                        cacheFound = InformationSchemaManager.Current.ContainsKey(context.LocalSchemaCacheKey);
+                        if (cacheFound)
+                        {
+                            // Set again here because later loads must use the same local mode the
+                            // cached schema was keyed under.
+                            context.IsLocalFunctionCall = true;
+                            context.SchemaCacheKey = context.LocalSchemaCacheKey;
+                        }
+                    }
+                }
+            }
+
+            return cacheFound;
+        }
+
+        private void CacheSchemaTable()
+        {
+            bool success = false;
+            Exception ex = null;
+            try
+            {
+                // GetOrAdd keeps any schema another operation stored first under the same key.
+                // Tables marked SkipCache are never stored.
+                if (!DisableInformationSchemaCache && context.SchemaTable != null && !context.SchemaTable.SkipCache)
+                {
+                    InformationSchemaManager.Current.GetOrAdd(context.SchemaCacheKey, context.SchemaTable);
+                }
+
+                success = true;
+            }
+            catch (Exception ex2)
+            {
+                ex = ex2;
+            }
+
+            if (!success)
+            {
+                // Any failure, including one from the cache, is wrapped so the caller always sees
+                // this message with the cause as the inner exception.
+                throw new Exception("An error occured while adding the InformationSchemaTable to the Memory Dictionary. See the inner exception for details.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Queries the schema normally first. On failure, and only when local functions are
+        /// enabled, it retries in local mode. If that also fails, the first error is reported, not
+        /// the local one.
+        /// </summary>
+        private void LoadSchemaTable()
+        {
+            bool success = false;
+            Exception ex = null;
+            try
+            {
+                context.SchemaTable = BulkWriter.GetInformationSchemaTable();
+                success = true;
+            }
+            catch (Exception ex2)
+            {
+                ex = ex2;
+            }
+
+            if (!success)
+            {
+                if (context.UseLocalFunction)
+                {
+                    bool localSuccess = false;
+                    try
+                    {
+                        context.IsLocalFunctionCall = true;
+                        context.SchemaTable = BulkWriter.GetInformationSchemaTable();
+                        localSuccess = true;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    finally
+                    {
+                        context.IsLocalFunctionCall = false;
+                    }
+
+                    if (localSuccess)
+                    {
+                        // Left true after a local success so later table-name and schema calls
+                        // stay in local mode.
+                        context.IsLocalFunctionCall = true;
+                        // The cache key must match the mode the schema was loaded in. It reuses
+                        // the key from the cache probe or resolves it now under local mode.
+                        if (string.IsNullOrEmpty(context.LocalSchemaCacheKey))
+                        {
+                            LoadSchemaKey();
+                        }
+                        else
+                        {
+                            context.SchemaCacheKey = context.LocalSchemaCacheKey;
+                        }
+                    }
+                    else
+                    {
+                        throw new Exception("An error occured while retrieving the InformationSchemaTable information. See the inner exception for details.", ex);
+                    }
+                }
+                else
+                {
+                    throw new Exception("An error occured while retrieving the InformationSchemaTable information. See the inner exception for details.", ex);
+                }
+            }
+        }
+
+        private void GetCachedSchemaTable()
+        {
+            bool success = false;
+            Exception ex = null;
+            try
+            {
+                // The indexer throws when the key is absent. Callers are expected to have checked
+                // TryLoadSchemaFromCache first.
+                context.SchemaTable = InformationSchemaManager.Current[context.SchemaCacheKey];
+                success = true;
+            }
+            catch (Exception ex2)
+            {
+                ex = ex2;
+            }
+
+            if (!success)
+            {
+                throw new InvalidOperationException("An error occured while retrieving the InformationSchemaTable from the Memory Dictionary. See the inner exception for details.", ex);
+            }
+        }
+
+        private void LoadSchemaKey()
+        {
+            bool success = false;
+            Exception ex = null;
+            try
+            {
+                context.SchemaCacheKey = BulkWriter.GetTableName();
+                success = true;
+            }
+            catch (Exception ex2)
+            {
+                ex = ex2;
+            }
+
+            if (!success)
+            {
+                throw new InvalidOperationException("An error occured while retrieving the InformationSchemaTable Key. See the inner exception for details.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Replaces the context for each operation. Only the shared mappings, options and state
+        /// carry over from the previous one, and all per-run mappings and schema state start empty.
+        /// </summary>
+        private void InitializeContext()
+        {
+            MappingContext test = context;
+            context = new MappingContext
+            {
+                SchemaName = this.SchemaName,
+                TableName = this.TableName
+            };
+
+            if (test != null)
+            {
+                context.SharedMappings = test.SharedMappings;
+                context.SharedOptions = test.SharedOptions;
+                context.SharedState = test.SharedState;
+            }
+
+            // Insensitive applies to both sides. The Destination and Source variants each set only
+            // their own side.
+            context.IsDestinationCaseInsensitive = CaseSensitivity == CaseSensitiveType.Insensitive || CaseSensitivity == CaseSensitiveType.DestinationInsensitive;
+            context.IsSourceCaseInsensitive = CaseSensitivity == CaseSensitiveType.Insensitive || CaseSensitivity == CaseSensitiveType.SourceInsensitive;
+        }
+
+        #endregion
+
+        internal bool ShouldUseStopwatchTiming()
+        {
+            // Timing is needed whenever anything may report elapsed time: an error handler,
+            // notifications, a progress handler, or the explicit stopwatch option.
+            if (ErrorHandler != null || NotificationsEnabled == true || ProgressHandler != null || UseStopwatchForSqlExecutingTime) return true;
+            return false;
+        }
+    }
+}

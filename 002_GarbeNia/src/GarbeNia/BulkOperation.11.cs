@@ -1,0 +1,1027 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace GarbeNia
+{
+    /// <summary>
+    /// The main class used for bulk operation method.
+    /// </summary>
+    public partial class BulkOperation : IDisposable
+    {
+        #region Constructor
+
+        /// <summary>
+        /// Rejects conflicting option combinations before the operation runs. Each rule throws a
+        /// plain Exception at the first conflict, so the later rules are not checked. Two steps
+        /// differ: the custom primary key rule only writes a warning, and the last step sets a flag
+        /// instead of validating. The rules read Provider2, ActionType, InternalOptions and
+        /// context, so these must already be set when this runs.
+        /// </summary>
+        private void ValidateOptions()
+        {
+            // MatchNameFactory must be the only name-matching option. Combining it with either
+            // underscore matching or smart matching is rejected, while those two options may be
+            // used together without it.
+            if (MatchNameFactory != null && (MatchNamesWithUnderscores || UseSmartMatchNames))
+            {
+                throw new Exception("Oops! The `MatchNameFactory` option is not compatible with the `MatchNamesWithUnderscores` and `UseSmartMatchNames` options. The `MatchNameFactory` option is exclusive.");
+            }
+
+            if (ValidateNoDuplicateKey)
+            {
+                // The four values compared are SqlServer and its Glimpse,
+                // HibernatingRhinosAppender and MiniProfiler variants. A new SQL Server variant
+                // has to be added here and to every other list of SQL Server providers in this
+                // method.
+                if (Provider2 != ProviderType.SqlServer
+                    && Provider2 != ProviderType.GlimpseSqlServer
+                    && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
+                    && Provider2 != ProviderType.MiniProfilerSqlServer)
+                {
+                    throw new Exception("Oops! The `ValidateNoDuplicateKey` option is only available for SQL Server.");
+                }
+
+                // Even on SQL Server, a table with an encrypted column rules out duplicate-key
+                // validation.
+                if (HasColumnEncrypted)
+                {
+                    throw new Exception("Oops! The `ValidateNoDuplicateKey` option is not compatible if your table has an encrypted column.");
+                }
+            }
+
+            // The two overriding options are mutually exclusive, and either one alone passes. No
+            // provider is checked for these flags here.
+            if (UsePostgreSqlInsertOverridingSystemValue)
+            {
+                // This is checked only when the system-value override is on.
+                if (UsePostgreSqlInsertOverridingUserValue)
+                {
+                    throw new Exception("Oops! You cannot use the options 'UsePostgreSqlInsertOverridingSystemValue' and 'UsePostgreSqlInsertOverridingUserValue' at the same time. Both options are exclusive.");
+                }
+            }
+
+            // InternalOptions is dereferenced here without a null check, so it must hold an
+            // instance. The allowed providers are the four SQL Server entries and the two
+            // PostgreSQL entries.
+            if (InternalOptions.SkipInsertForInternalFeatures
+                && Provider2 != ProviderType.SqlServer
+                && Provider2 != ProviderType.GlimpseSqlServer
+                && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
+                && Provider2 != ProviderType.MiniProfilerSqlServer
+                && Provider2 != ProviderType.PostgreSql
+                && Provider2 != ProviderType.PostgreSqlDevArt)
+            {
+                throw new Exception("Oops! The `SkipInsertForInternalFeatures` option is only available for SQL Server, and PostgreSQL.");
+            }
+
+            // MySQL Synchronize supports only its basic form. Concurrency, the matched-and column
+            // lists, the matched-and formula and the delete key subset formula are each rejected.
+            // The rule covers all three MySQL providers and applies only when ActionType is
+            // Synchronize.
+            if ((Provider2 == ProviderType.MySql || Provider2 == ProviderType.MySqlDevArt || Provider2 == ProviderType.MySqlConnector)
+                && ActionType == BulkOperationActionType.Synchronize)
+            {
+                // Each column list is tested through Count, so both lists on context must be
+                // non-null. An empty list counts as unused. A null or empty formula string counts
+                // as not set.
+                if (context.AllowConcurrency || (context.ColumnSynchronizeMatchedAndNames.Count > 0 || context.ColumnSynchronizeMatchedAndOneNotNames.Count > 0) || !string.IsNullOrEmpty(SynchronizeMatchedAndFormula) || !string.IsNullOrEmpty(ColumnSynchronizeDeleteKeySubsetFormula))
+                {
+                    throw new Exception("Oops! You are currently MySQL provider and using `BulkSynchronize` method with an unsupported options (AllowConcurrency, ColumnSynchronizeMatchedAnd, ColumnSynchronizeMatchedAndOneNot, SynchronizeMatchedAndFormula, ColumnSynchronizeDeleteKeySubsetFormula).");
+                }
+            }
+
+            // Any provider outside this list throws when the formula is non-empty. The list covers
+            // the SQL Server entries, the three SQLite providers, the three MySQL providers and
+            // the two PostgreSQL providers.
+            if (!string.IsNullOrEmpty(SynchronizeDeleteDestinationTableFilterFormula)
+                && Provider2 != ProviderType.SqlServer
+                && Provider2 != ProviderType.GlimpseSqlServer
+                && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
+                && Provider2 != ProviderType.MiniProfilerSqlServer
+                && Provider2 != ProviderType.SQLite
+                && Provider2 != ProviderType.SQLiteMicrosoft
+                && Provider2 != ProviderType.SQLiteDevArt
+                && Provider2 != ProviderType.MySql
+                && Provider2 != ProviderType.MySqlDevArt
+                && Provider2 != ProviderType.MySqlConnector
+                && Provider2 != ProviderType.PostgreSql
+                && Provider2 != ProviderType.PostgreSqlDevArt)
+            {
+                throw new Exception("Oops! The `SynchronizeDeleteDestinationTableFilterFormula` option is only available for SQL Server, SQLite, and MySQL.");
+            }
+
+            // This uses the same provider set as SkipInsertForInternalFeatures: the four SQL
+            // Server entries and the two PostgreSQL providers.
+            if (DisableTemporaryTableClusteredIndex
+                && Provider2 != ProviderType.SqlServer
+                && Provider2 != ProviderType.GlimpseSqlServer
+                && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
+                && Provider2 != ProviderType.MiniProfilerSqlServer
+                && Provider2 != ProviderType.PostgreSql
+                && Provider2 != ProviderType.PostgreSqlDevArt)
+            {
+                throw new Exception("Oops! The `DisableTemporaryTableClusteredIndex` option is only available for SQL Server, and PostgreSQL.");
+            }
+
+            // This only writes a warning, and only when ShouldUseStopwatchTiming() returns true;
+            // the operation still runs. A key given through the lambda counts, and so does a
+            // non-empty list of key names. A non-null empty list does not count.
+            if (ShouldUseStopwatchTiming()
+                && ActionType == BulkOperationActionType.Insert
+                && !InsertIfNotExists
+                && (LambdaPrimaryKeyExpression != null
+                    || (ColumnPrimaryKeyNames != null && ColumnPrimaryKeyNames.Count > 0)))
+            {
+                WriteLine("WARNING: Specifying a custom primary key with `BulkInsert` is only useful when used with the `InsertIfNotExists` options.");
+            }
+
+            // Three rules apply here. The provider must be one of the two PostgreSQL providers.
+            // For Insert, InsertIfNotExists must also be true. Merge and Synchronize pass whatever
+            // InsertIfNotExists holds, and any other action, such as Update or Delete, is
+            // rejected.
+            if (UsePostgreSqlInsertOnConflictDoNothing)
+            {
+                if (Provider2 != ProviderType.PostgreSql && Provider2 != ProviderType.PostgreSqlDevArt)
+                {
+                    throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option is only availabblee for PostgreSQL.");
+                }
+
+                // This outer test is true for every case except Insert with InsertIfNotExists. The
+                // inner tests then let Merge and Synchronize through.
+                if (!InsertIfNotExists || ActionType != BulkOperationActionType.Insert)
+                {
+                    // Merge and Synchronize skip both throws below.
+                    if (ActionType != BulkOperationActionType.Synchronize && ActionType != BulkOperationActionType.Merge)
+                    {
+                        // Insert without InsertIfNotExists gets its own message naming the missing
+                        // option. Every other action falls through to the general message below.
+                        if (ActionType == BulkOperationActionType.Insert)
+                        {
+                            throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option require with the 'BulkInsert' method to enable the option `InsertIfNotExists = true;`.");
+                        }
+
+                        throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option only support the 'BulkInsert', 'BulkMerge', and 'BulkSynchronize' method.");
+                    }
+                }
+            }
+
+            // The soft-delete formula is checked twice, first against the provider and then
+            // against output mode. A null or empty string skips both checks.
+            if (!string.IsNullOrEmpty(SynchronizeSoftDeleteFormula))
+            {
+                // The allowed providers are the SQL Server, PostgreSQL, SQLite and MySQL families.
+                if (Provider2 != ProviderType.SqlServer
+                    && Provider2 != ProviderType.GlimpseSqlServer
+                    && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
+                    && Provider2 != ProviderType.MiniProfilerSqlServer
+                    && Provider2 != ProviderType.PostgreSql
+                    && Provider2 != ProviderType.PostgreSqlDevArt
+                    && Provider2 != ProviderType.SQLite
+                    && Provider2 != ProviderType.SQLiteMicrosoft
+                    && Provider2 != ProviderType.SQLiteDevArt
+                    && Provider2 != ProviderType.MySql
+                    && Provider2 != ProviderType.MySqlDevArt
+                    && Provider2 != ProviderType.MySqlConnector)
+                {
+                    throw new Exception("Oops! The `SynchronizeSoftDeleteFormula` option is not yet available for this provider.");
+                }
+
+                // When rows-affected validation is required and output must come through a SELECT,
+                // the soft-delete formula is rejected. This applies even on providers that passed
+                // the check above.
+                if (RequiresRowsAffectedValidation && context.RequiresSelectOutput)
+                {
+                    throw new Exception("Oops! The `SynchronizeSoftDeleteFormula` option is not yet compatible if data need to be outputter by using a SELECT statement (Usually happen due to Trigger).");
+                }
+            }
+
+            // Only the PostgreSQL providers reject a staging table filter combined with
+            // InsertIfNotExists on Insert. Other providers pass this rule.
+            if (InsertIfNotExists && ActionType == BulkOperationActionType.Insert && !string.IsNullOrEmpty(InsertStagingTableFilterFormula))
+            {
+                // Both PostgreSQL providers are covered by this check.
+                if (Provider2 == ProviderType.PostgreSql || Provider2 == ProviderType.PostgreSqlDevArt)
+                {
+                    throw new Exception("Oops! The `InsertStagingTableFilterFormula` option is not yet compatible with the `InsertIfNotExists` option for this provider.");
+                }
+            }
+
+            // IsReadOnly is accepted only for the four SQL Server entries.
+            if (IsReadOnly && Provider2 != ProviderType.SqlServer
+                           && Provider2 != ProviderType.GlimpseSqlServer
+                           && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
+                           && Provider2 != ProviderType.MiniProfilerSqlServer)
+            {
+                throw new Exception("Oops! The option 'IsReadOnly' is only supported by SQL Server at this moment.");
+            }
+
+            // On Merge or Synchronize, the two PostgreSQL conflict clauses cannot both be on. On
+            // Insert, the DoUpdate flag is not checked here. Setting DoNothing already requires a
+            // PostgreSQL provider through the earlier rule.
+            if ((ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize) 
+                && UsePostgreSqlInsertOnConflictDoNothing == true && UsePostgreOnMergeSqlInsertOnConflictDoUpdate == true)
+            {
+                throw new Exception("Oops! The option 'UsePostgreSqlInsertOnConflictDoNothing' cannot be used together with 'UsePostgreOnMergeSqlInsertOnConflictDoUpdate'. Please enable only one of these options at a time.");
+            }
+
+            // This step sets state instead of validating. hasSkipNull becomes true when every
+            // column mapping has an expression and AttributeChecker.HasAny<string> succeeds on
+            // those expressions. Enumerable.All returns true for an empty sequence, so with no
+            // column mappings the outcome rests only on the HasAny call over an empty sequence.
+            // This method never resets hasSkipNull to false.
+            if (context.ColumnMappings.All(AttributeFilters2.Instance.HasExpression)
+                && AttributeChecker.HasAny<string>(context.ColumnMappings.Select(AttributeFilters2.Instance.GetExpression)))
+            {
+                hasSkipNull = true;
+            }
+        }
+        #endregion
+
+
+        #region Public properties
+
+        /// <summary>
+        /// CancellationToken
+        /// </summary>
+#pragma warning disable CS1591
+        public System.Threading.CancellationToken CancellationToken { get => cancellationToken; set => cancellationToken = value; }
+#pragma warning restore CS1591
+
+        /// <summary>
+        /// This flag only holds a value; this file never reads it.
+        /// </summary>
+        internal bool UseTransactionScope { get => _useTransactionScope; set => _useTransactionScope = value; }
+        /// <summary>
+        /// This flag only holds a value; this file never reads it.
+        /// </summary>
+        internal bool UseStagingTable { get => _useStagingTable; set => _useStagingTable = value; }
+
+        /// <summary>
+        /// This is recomputed on every read, so it always reflects the current values of the three
+        /// flags. The soft-delete rule in ValidateOptions depends on it.
+        /// </summary>
+        internal bool RequiresRowsAffectedValidation =>
+            SkipAuditing || _requiresOutputValidation || ForceRowsAffectedValidation;
+
+        /// <summary>
+        /// Gets or sets the collection to perform audit.
+        /// </summary>
+        /// <value>The collection auditted.</value>
+        public List<AuditEntry> AuditEntries
+        {
+            // The getter returns the stored list as it is and does not set KeepAuditLog.
+            get => AuditEntries2;
+            set
+            {
+                // Assigning AuditEntries turns KeepAuditLog on, even when the assigned list is
+                // null. This setter never turns it off, and reading the property leaves it
+                // unchanged.
+                KeepAuditLog = true;
+                AuditEntries2 = value;
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the mode used to perform audit.
+        /// </summary>
+        /// <value>The mode used to perform audit.</value>
+        public AuditModeType AuditMode { get => auditMode; set => auditMode = value; }
+
+        /// <summary>
+        /// Gets or sets if the class will perform audit.
+        /// </summary>
+        /// <value><c>true</c> if audit is used; otherwise, <c>false</c>.</value>
+        public bool UseAudit { get => SkipAuditing; set => SkipAuditing = value; }
+
+        /// <summary>
+        /// Gets or sets if the class will use async method.
+        /// </summary>
+        /// <value><c>true</c> if async method is used; otherwise, <c>false</c>.</value>
+        public bool TestExecuteAsync { get => _testExecuteAsync; set => _testExecuteAsync = value; }
+
+        internal bool UseInternalRetry { get => _useInternalRetry; set => _useInternalRetry = value; }
+
+        /// <summary>
+        /// Gets or sets if the rows affected validation is forced.
+        /// </summary>
+        /// <value><c>true</c> if rows are validate; otherwise, <c>false</c>.</value>
+        public bool ForceRowsAffectedValidation { get => _forceRowsAffectedValidation; set => _forceRowsAffectedValidation = value; }
+
+        /// <summary>
+        /// Gets or sets internal options.
+        /// </summary>
+        public InternalOptions InternalOptions { get => _internalOptions; set => _internalOptions = value; }
+
+        #region MySql
+
+        /// <summary>
+        /// When using MySql Provider, the class will disable locking row.
+        /// This disabled lock may help to improve performance.
+        /// </summary>
+        /// <value><c>true</c> if locking is disabled; otherwise, <c>false</c>.</value>
+        public bool MySqlDisableLocking { get => _mySqlDisableLocking; set => _mySqlDisableLocking = value; }
+
+        #endregion
+        #region PostgreSql
+
+        /// <summary>
+        /// When using PostgreSql Provider, the class will use the option 'overriding system value' to disable an identity column.
+        /// NOTE, This option only work for PostgreSql.
+        /// </summary>
+        /// <value><c>true</c> if overriding system value is used; otherwise, <c>false</c>.</value>
+        public bool UsePostgreSqlInsertOverridingSystemValue { get => _insertOverridingSystemValue; set => _insertOverridingSystemValue = value; }
+
+        /// <summary>
+        /// When using PostgreSql Provider, the class will use the option 'overriding user value' to use the default value rather than NULL for an identity column.
+        /// NOTE, This option only work for PostgreSql.
+        /// </summary>
+        /// <value><c>true</c> if overriding user value is used; otherwise, <c>false</c>.</value>
+        public bool UsePostgreSqlInsertOverridingUserValue { get => _insertOverridingUserValue; set => _insertOverridingUserValue = value; }
+
+        /// <summary>
+        /// Gets or sets PostgreSql binary Import Timeout.
+        /// NOTE, You should use the official 'Npgsql' library.
+        /// </summary>
+        /// <value>The PostgreSql binary import timeout.</value>
+        public TimeSpan PostgreSqlBinaryImportTimeout { get => _postgreSqlBinaryImportTimeout; set => _postgreSqlBinaryImportTimeout = value; }
+
+        /// <summary>
+        /// When using PostgreSql Provider, the class will use the option 'ON CONFLICT (primaryKey) DO NOTHING'
+        /// to avoid a row to be duplicated when the primarykey is already there.
+        /// NOTE, This option only work for PostgreSql, require use the 'BulkInsert' method with the option 'InsertIfNotExists = true;'.
+        /// </summary>
+        /// <value><c>true</c> if on conflict do nothing is used; otherwise, <c>false</c>.</value>
+        public bool UsePostgreSqlInsertOnConflictDoNothing { get => _insertOnConflictDoNothing; set => _insertOnConflictDoNothing = value; }
+
+        /// <summary>
+        /// When using PostgreSql Provider with `BulkMerge` or `BulkSynchronize`, the class will use the option 'ON CONFLICT DO UPDATE'.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if use my insert on conflict do update; otherwise, <c>false</c>.
+        /// </value>
+        public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate { get => _insertOnConflictDoUpdate; set => _insertOnConflictDoUpdate = value; }
+
+        /// <summary>
+        /// Gets or sets if the PostgreSql time zone is used.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if use postgre SQL time zone; otherwise, <c>false</c>.
+        /// </value>
+        public bool UsePostgreSqlTimeZone { get => _usePostgreSqlTimeZone; set => _usePostgreSqlTimeZone = value; }
+
+        /// <summary>
+        /// Gets or sets if the specialized cast for identity is disabled for PostgreSql.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if disable specialized cast for PostgreSql; otherwise, <c>false</c>.
+        /// </value>
+        public bool DisablePostgreSqlSpecializedCastForIdentity { get => _disableSpecializedCastForIdentity; set => _disableSpecializedCastForIdentity = value; }
+
+        /// <summary>
+        /// Gets or sets if the second way to get the PostgreSql information schema is used.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if use postgre SQL get schema2; otherwise, <c>false</c>.
+        /// </value>
+        public bool UsePostgreSqlGetInformationSchema2 { get => _usePostgreSqlIgnoreLazyLoadingDetection; set => _usePostgreSqlIgnoreLazyLoadingDetection = value; }
+
+        /// <summary>
+        /// Gets or sets if the PostgreSql unprepare is used.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if use postgre SQL unprepare; otherwise, <c>false</c>.
+        /// </value>
+        public bool UsePostgreSqlUnprepare { get => _usePostgreSqlUnprepare; set => _usePostgreSqlUnprepare = value; }
+        #endregion
+
+        internal bool UseCustomPrimaryKeyName { get => _useCustomPrimaryKeyName; set => _useCustomPrimaryKeyName = value; }
+
+        #region AutoMap
+
+        /// <summary>
+        /// Gets or sets the auto mapping type with the class.
+        /// </summary>
+        /// <value>
+        /// The type of auto mapping with the class.
+        /// </value>
+        public AutoMapType AutoMap { get => MappingType; set => MappingType = value; }
+
+        /// <summary>
+        /// Gets or sets the key column name used to generate the new column names for auto mapping.
+        /// </summary>
+        /// <value>
+        /// The key column name.
+        /// </value>
+        public string AutoMapKeyName
+        {
+            // AutoMapKeyName and ByIndexerName share one storage, so a write through either name
+            // is seen by both.
+            get => ByIndexerName;
+            set => ByIndexerName = value;
+        }
+
+        /// <summary>
+        /// Gets or sets the identity column name used to generate the new column names for auto mapping.
+        /// </summary>
+        /// <value>
+        /// The identity column name.
+        /// </value>
+        public string AutoMapIdentityName
+        {
+            // AutoMapIdentityName and ByName share one storage, so a write through either name is
+            // seen by both.
+            get => ByName;
+            set => ByName = value;
+        }
+
+        /// <summary>
+        /// If true, the identity output values are automatically mapped back to the corresponding entities
+        /// for all <see cref="AutoMapType.EntityMapping"/> instances.
+        /// </summary>
+        public bool AutoMapOutputIdentity { get => InternalOptions._autoMapOutputIdentity; set => InternalOptions._autoMapOutputIdentity = value; }
+
+        /// <summary>
+        /// Gets or sets the expression used for the key
+        /// </summary>
+        /// <returns></returns>
+        public Expression<Func<object, object>> AutoMapKeyExpression
+        {
+            // The getter casts the stored selector to Expression<Func<object, object>>. If
+            // ByIndexerNameSelector holds an expression of another type, reading this property
+            // throws InvalidCastException.
+            get => (Expression<Func<object, object>>)ByIndexerNameSelector;
+            set => ByIndexerNameSelector = value;
+        }
+
+        /// <summary>
+        /// Gets or sets the expression used for the identity
+        /// </summary>
+        /// <returns></returns>
+        public Expression<Func<object, object>> AutoMapIdentityExpression
+        {
+            // The getter casts ByNameSelector the same way, so a stored expression of another type
+            // makes the read throw InvalidCastException.
+            get => (Expression<Func<object, object>>)ByNameSelector;
+            set => ByNameSelector = value;
+        }
+
+        /// <summary>
+        /// Gets or sets the auto map value factory.
+        /// </summary>
+        /// <value>The auto map value factory.</value>
+        public Func<string, object, object> AutoMapValueFactory { get => IndexerValueGetter; set => IndexerValueGetter = value; }
+
+        /// <summary>
+        /// Gets or sets the auto map column builder.
+        /// </summary>
+        /// <value>The auto map column builder.</value>
+        public Action<string, ColumnMapping> AutoMapColumnBuilder { get => _autoMapColumnBuilder; set => _autoMapColumnBuilder = value; }
+        #endregion
+
+        #region Batch options
+
+        /// <summary>
+        /// Gets or sets the interval between batch.
+        /// </summary>
+        /// <value>The interval between batch.</value>
+        public int BatchDelayInterval { get => BatchDelay; set => BatchDelay = value; }
+
+        /// <summary>
+        /// Gets or sets the batch size used to split bulk operation in multiple process.
+        /// </summary>
+        /// <value>The size of the batch.</value>
+        public int BatchSize { get => BatchSizeLimit; set => BatchSizeLimit = value; }
+
+        /// <summary>
+        /// Gets or sets the maximum batch bulk operation to combine in a single command.
+        /// 
+        /// Allow to improve the bulk performance and reduce round trips.
+        /// </summary>
+        /// <value>The maximum number of batch.</value>
+        public int CombineMaxCommand { get => _combineMaxCommand; set => _combineMaxCommand = value; }
+
+        /// <summary>
+        /// Gets or sets the timeout in second of a single batch.
+        /// </summary>
+        /// <value>The batch timeout in second.</value>
+        public int BatchTimeout
+        {
+            get => BatchTimeoutSeconds;
+            set
+            {
+                BatchTimeoutSeconds = value;
+                // A timeout of exactly 0 turns NoTimeout on, and any other value, negatives
+                // included, turns it off. For example, BatchTimeout = 0 gives NoTimeout = true,
+                // and BatchTimeout = 30 gives NoTimeout = false. Each assignment overwrites
+                // whatever NoTimeout held before.
+                NoTimeout = BatchTimeoutSeconds == 0;
+            }
+        }
+        #endregion
+
+        /// <summary>
+        /// Gets or sets the case sensitive used by property or field of a list of object.
+        /// </summary>
+        /// <value>
+        /// The type of the case sensitive.
+        /// </value>
+        public CaseSensitiveType CaseSensitive { get => CaseSensitivity; set => CaseSensitivity = value; }
+
+        /// <summary>
+        /// Gets or sets the column input names used with the method `BulkInsert`.
+        /// </summary>
+        /// <value>
+        /// The column input names.
+        /// </value>
+        public List<string> ColumnInputNames { get => _columnInputNames; set => _columnInputNames = value; }
+
+        /// <summary>
+        /// Gets or sets the column input output names used with the method `BulkMerge` or/and `BulkSynchronize`.
+        /// </summary>
+        /// <value>
+        /// The column input output names.
+        /// </value>
+        public List<string> ColumnInputOutputNames { get => _columnInputOutputNames; set => _columnInputOutputNames = value; }
+
+        /// <summary>
+        /// Gets or sets the column output names.
+        /// </summary>
+        /// <value>
+        /// The column output names.
+        /// </value>
+        public List<string> ColumnOutputNames { get => _columnOutputNames; set => _columnOutputNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column primary key.
+        /// </summary>
+        /// <value>
+        /// The name of column primary key.
+        /// </value>
+        public List<string> ColumnPrimaryKeyNames { get => _columnPrimaryKeyNames; set => _columnPrimaryKeyNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column which will be used in the where statement to delete row when using `BulkSynchronize` with `IsDeleteFromSubset` value equal to true.
+        /// </summary>
+        /// <value>
+        /// The name of column which will be used in the where statement to delete row.
+        /// </value>
+        public List<string> ColumnSynchronizeDeleteKeySubsetNames { get => _columnSynchronizeDeleteKeySubsetNames; set => _columnSynchronizeDeleteKeySubsetNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column unless `ignore` when using `BulkMerge` and inserting the row.
+        /// </summary>
+        /// <value>
+        /// The name of column to ignore while using `BulkMerge` and inserting the row.
+        /// </value>
+        public List<string> IgnoreOnMergeInsertNames { get => _columnIgnoreOnMergeInsertNames; set => _columnIgnoreOnMergeInsertNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column unless `ignore` when using `BulkMerge` and updating the row.
+        /// </summary>
+        /// <value>
+        /// The name of column to ignore while using `BulkMerge` and updating the row.
+        /// </value>
+        public List<string> IgnoreOnMergeUpdateNames { get => _columnIgnoreOnMergeUpdateNames; set => _columnIgnoreOnMergeUpdateNames = value; }
+
+        /// <summary>
+        /// ------------------------------- BULK Synchronize -----------------------------------
+        /// </summary>
+        public List<string> IgnoreOnSynchronizeInsertNames { get => _columnIgnoreOnSynchronizeInsertNames; set => _columnIgnoreOnSynchronizeInsertNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column unless `ignore` when using `BulkSynchronize` and updating the row.
+        /// </summary>
+        /// <value>
+        /// The name of column to ignore while using `BulkSynchronize` and updating the row.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeUpdateNames { get => _columnIgnoreOnSynchronizeUpdateNames; set => _columnIgnoreOnSynchronizeUpdateNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column unless `ignore` when (using `BulkInsert` or) using `BulkMerge` and inserting the row.
+        /// </summary>
+        /// <value>
+        /// The name of column to ignore while using `BulkInsert` or `BulkMerge` and inserting the row.
+        /// </value>
+        public List<string> IgnoreOnInsertNames { get => _columnIgnoreOnInsertNames; set => _columnIgnoreOnInsertNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column unless `ignore` when (using `BulkUpdate` or) using `BulkMerge` and updating the row.
+        /// </summary>
+        /// <value>
+        /// The name of column to ignore while using `BulkUpdate` or `BulkMerge` and updating the row.
+        /// </value>
+        public List<string> IgnoreOnUpdateNames { get => _columnIgnoreOnUpdateNames; set => _columnIgnoreOnUpdateNames = value; }
+
+        /// <summary>
+        /// ------------------------------ BULK MERGE UPDATE --------------------------------
+        /// </summary>
+        public List<string> MergeMatchedAndConditionNames
+        {
+            // The getter returns the stored list without copying it, so changes made through the
+            // returned list affect the operation.
+            get => _mergeMatchedAndConditionNames;
+            set => _mergeMatchedAndConditionNames = value;
+        }
+
+        /// <summary>
+        /// ... BULK MERGE UPDATE ...
+        /// </summary>
+        public List<string> MergeMatchedAndOneNotConditionNames
+        {
+            // The getter returns the stored list without copying it, so changes made through the
+            // returned list affect the operation.
+            get => _mergeMatchedAndOneNotConditionNames;
+            set => _mergeMatchedAndOneNotConditionNames = value;
+        }
+
+        /// <summary>
+        /// ... BULK UPDATE MERGE ...
+        /// </summary>
+        public List<string> UpdateMatchedAndConditionNames { get => _updateMatchedAndConditionNames; set => _updateMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK UPDATE MERGE ...
+        /// </summary>
+        public List<string> UpdateMatchedAndOneNotConditionNames { get => _updateMatchedAndOneNotConditionNames; set => _updateMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK DELETE ...
+        /// </summary>
+        public List<string> DeleteMatchedAndConditionNames { get => _deleteMatchedAndConditionNames; set => _deleteMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK DELETE ...
+        /// </summary>
+        public List<string> DeleteMatchedAndOneNotConditionNames { get => _deleteMatchedAndOneNotConditionNames; set => _deleteMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK SYNCHRONIZE ---------------------------------
+        /// </summary>
+        public List<string> SynchronizeMatchedAndConditionNames { get => _synchronizeMatchedAndConditionNames; set => _synchronizeMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE MERGE ...
+        /// </summary>
+        public List<string> SynchronizeMatchedAndOneNotConditionNames { get => _synchronizeMatchedAndOneNotConditionNames; set => _synchronizeMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK MERGE --------------------------------
+        /// </summary>
+        public List<string> IgnoreOnMergeMatchedAndConditionNames { get => _columnIgnoreOnMergeMatchedAndConditionNames; set => _columnIgnoreOnMergeMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK MERGE ...
+        /// </summary>
+        public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames { get => _columnIgnoreOnMergeMatchedAndOneNotConditionNames; set => _columnIgnoreOnMergeMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK DELETE --------------------------------
+        /// </summary>
+        public List<string> IgnoreOnDeleteMatchedAndConditionNames { get => _columnIgnoreOnDeleteMatchedAndConditionNames; set => _columnIgnoreOnDeleteMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK DELETE ...
+        /// </summary>
+        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames { get => _columnIgnoreOnDeleteMatchedAndOneNotConditionNames; set => _columnIgnoreOnDeleteMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK UPDATE --------------------------------
+        /// </summary>
+        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get => _columnIgnoreOnUpdateMatchedAndConditionNames; set => _columnIgnoreOnUpdateMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK UPDATE ...
+        /// </summary>
+        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get => _columnIgnoreOnUpdateMatchedAndOneNotConditionNames; set => _columnIgnoreOnUpdateMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK SYNCHRONIZE --------------------------------
+        /// </summary>
+        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get => _columnIgnoreOnSynchronizeMatchedAndConditionNames; set => _columnIgnoreOnSynchronizeMatchedAndConditionNames = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE ...
+        /// </summary>
+        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get => _columnIgnoreOnSynchronizeMatchedAndOneNotConditionNames; set => _columnIgnoreOnSynchronizeMatchedAndOneNotConditionNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK MERGE --------------------------------
+        /// </summary>
+        public List<string> CoalesceOnMergeUpdateNames { get => _columnCoalesceOnMergeUpdateNames; set => _columnCoalesceOnMergeUpdateNames = value; }
+
+        /// <summary>
+        /// ... BULK MERGE ...
+        /// </summary>
+        public List<string> CoalesceDestinationOnMergeUpdateNames { get => _columnCoalesceDestinationOnMergeUpdateNames; set => _columnCoalesceDestinationOnMergeUpdateNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK SYNCHRONIZE --------------------------------
+        /// </summary>
+        public List<string> CoalesceOnSynchronizeUpdateNames { get => _columnCoalesceOnSynchronizeUpdateNames; set => _columnCoalesceOnSynchronizeUpdateNames = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE ...
+        /// </summary>
+        public List<string> CoalesceDestinationOnSynchronizeUpdateNames { get => _columnCoalesceDestinationOnSynchronizeUpdateNames; set => _columnCoalesceDestinationOnSynchronizeUpdateNames = value; }
+
+        /// <summary>
+        /// -------------------------------- BULK UPDATE --------------------------------
+        /// </summary>
+        public List<string> CoalesceOnUpdateNames { get => _columnCoalesceOnUpdateNames; set => _columnCoalesceOnUpdateNames = value; }
+
+        /// <summary>
+        /// ... BULK UPDATE ...
+        /// </summary>
+        public List<string> CoalesceDestinationOnUpdateNames { get => _columnCoalesceDestinationOnUpdateNames; set => _columnCoalesceDestinationOnUpdateNames = value; }
+
+        /// <summary>
+        /// ------------------------------ BULK MERGE INPUT ------------------------------------
+        /// </summary>
+        public List<string> OnMergeUpdateInputNames { get => _columnOnMergeUpdateInputNames; set => _columnOnMergeUpdateInputNames = value; }
+
+        /// <summary>
+        /// ... BULK MERGE INPUT ...
+        /// </summary>
+        public List<string> OnMergeInsertInputNames { get => _columnOnMergeInsertInputNames; set => _columnOnMergeInsertInputNames = value; }
+
+        /// <summary>
+        /// ------------------------------ BULK SYNCHRONIZE INPUT ------------------------------------
+        /// </summary>
+        public List<string> OnSynchronizeUpdateInputNames { get => _columnOnSynchronizeUpdateInputNames; set => _columnOnSynchronizeUpdateInputNames = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE INPUT ...
+        /// </summary>
+        public List<string> OnSynchronizeInsertInputNames { get => _columnOnSynchronizeInsertInputNames; set => _columnOnSynchronizeInsertInputNames = value; }
+
+        /// <summary>
+        /// ------------------------------ BULK STAGING INSERT ------------------------------------
+        /// </summary>
+        public List<string> ColumnStagingTableFormulaNames { get => _columnStagingIntoFinalTableFormulaNames; set => _columnStagingIntoFinalTableFormulaNames = value; }
+
+        /// <summary>
+        /// Gets or sets the name of column unless `ignore` when outputting identity or the full mapping when using `BulkInsert`, `BulkMerge` or `BulkSynchronize`.
+        /// </summary>
+        /// <value>
+        /// The name of column to ignore while outputting identity or the full mapping when using `BulkInsert`, `BulkMerge` or `BulkSynchronize`.
+        /// </value>
+        public List<string> IgnoreColumnOutputNames { get => _columnIgnoreColumnOutputNames; set => _columnIgnoreColumnOutputNames = value; }
+
+        /// <summary>
+        /// Gets or sets the expression input used while executing the bulk operation.
+        /// </summary>
+        /// <value>
+        /// The expression input.
+        /// </value>
+        public LambdaExpression LambdaInputExpression { get => ColumnInputExpression3; set => ColumnInputExpression3 = value; }
+
+        /// <summary>
+        /// Gets or sets the expression for merge.
+        /// </summary>
+        /// <value>
+        /// The expression for merge.
+        /// </value>
+        public LambdaExpression LambdaInputOutputExpression { get => ColumnInputOutputExpression2; set => ColumnInputOutputExpression2 = value; }
+
+        /// <summary>
+        /// Gets or sets the expression output used while executing the bulk operation.
+        /// </summary>
+        /// <value>
+        /// The expression output.
+        /// </value>
+        public LambdaExpression LambdaOutputExpression { get => ColumnOutputExpression; set => ColumnOutputExpression = (Expression<Func<object, object>>)value; }
+
+        /// <summary>
+        /// Gets or sets the expression for the primary key.
+        /// </summary>
+        /// <value>
+        /// The expression for the primary key.
+        /// </value>
+        public LambdaExpression LambdaPrimaryKeyExpression { get => PrimaryKeyExpression; set => PrimaryKeyExpression = value; }
+
+        /// <summary>
+        /// Gets or sets the lambda expression synchronize delete.
+        /// </summary>
+        /// <value>
+        /// The lambda expression synchronize delete.
+        /// </value>
+        public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression { get => SynchronizeDeleteKeyExpression; set => SynchronizeDeleteKeyExpression = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from the outputted Identity or the full mapping when using `BulkInsert`, `BulkMerge` or `BulkSynchronize`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from the output while using while outputting identity or the full mapping when using `BulkInsert`, `BulkMerge` or `BulkSynchronize`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreColumnOutputExpression { get => CustomFilter; set => CustomFilter = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from changes when executing `BulkInsert`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from changes when executing `BulkInsert`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreOnInsertExpression { get => ReadOnlyExpression; set => ReadOnlyExpression = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from changes when executing `BulkUpdate`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from changes when executing `BulkUpdate`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreOnUpdateExpression { get => DefaultExpression; set => DefaultExpression = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from changes when executing `BulkMerge` and performing an `Insert`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from changes when executing `BulkMerge` and performing an `Insert`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreOnMergeInsertExpression { get => OutputExpression; set => OutputExpression = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from changes when executing `BulkMerge` and performing an `Update`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from changes when executing `BulkMerge` and performing an `Update`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression { get => DeleteMatchExpression; set => DeleteMatchExpression = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from changes when executing `BulkSynchronize` and performing an `Insert`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from changes when executing `BulkSynchronize` and performing an `Insert`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression { get => InputExpression; set => InputExpression = value; }
+
+        /// <summary>
+        /// Gets or sets expression to use to exclude from changes when executing `BulkSynchronize` and performing an `Update`.
+        /// </summary>
+        /// <value>
+        /// The lambda expression indicate the columns to exclude from changes when executing `BulkSynchronize` and performing an `Update`.
+        /// </value>
+        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression { get => FilterExpression; set => FilterExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK MERGE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaMergeMatchedAndConditionExpression { get => IncludeExpression; set => IncludeExpression = value; }
+
+        /// <summary>
+        /// ... BULK MERGE ...
+        /// </summary>
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get => CreatedExpression; set => CreatedExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK UPDATE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression { get => UpdatedExpression; set => UpdatedExpression = value; }
+
+        /// <summary>
+        /// ... BULK UPDATE ...
+        /// </summary>
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression { get => VersionExpression; set => VersionExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK DELETE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression { get => TenantExpression; set => TenantExpression = value; }
+
+        /// <summary>
+        /// ... BULK DELETE ...
+        /// </summary>
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression { get => SoftDeleteExpression; set => SoftDeleteExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK SYNCHRONIZE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression { get => AuditExpression; set => AuditExpression = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE ...
+        /// </summary>
+        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression { get => RowVersionExpression; set => RowVersionExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK MERGE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression { get => ParentExpression; set => ParentExpression = value; }
+
+        /// <summary>
+        /// ... BULK MERGE ...
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression { get => ChildExpression; set => ChildExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK DELETE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression { get => ForeignKeyExpression; set => ForeignKeyExpression = value; }
+
+        /// <summary>
+        /// ... BULK DELETE ...
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression { get => UniqueExpression; set => UniqueExpression = value; }
+
+        /// <summary>
+        /// ----------------------- BULK SYNCHRONIZE --------------------------
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression { get => NullableExpression; set => NullableExpression = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE ...
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get => SequenceExpression; set => SequenceExpression = value; }
+
+        /// <summary>
+        /// ------------------------- BULK MERGE ---------------------------------
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression { get => GeneratedExpression; set => GeneratedExpression = value; }
+
+        /// <summary>
+        /// ... BULK MERGE ...
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get => CheckExpression; set => CheckExpression = value; }
+
+        /// <summary>
+        /// ------------------------- BULK SYNCHRONIZE ---------------------------------
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression { get => ComputedExpression; set => ComputedExpression = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE ...
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get => PrimaryKeyExpression2; set => PrimaryKeyExpression2 = value; }
+
+        /// <summary>
+        /// ------------- ... BULK UPDATE ... --------------------
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnUpdateExpression { get => IgnoredExpression; set => IgnoredExpression = value; }
+
+        /// <summary>
+        /// ... BULK UPDATE ...
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get => IdentityExpression; set => IdentityExpression = value; }
+
+        /// <summary>
+        /// --------------- ... BULK MERGE ... ------------------
+        /// </summary>
+        public LambdaExpression LambdaOnMergeUpdateInputExpression { get => MergeUpdateInput; set => MergeUpdateInput = value; }
+
+        /// <summary>
+        /// ... BULK MERGE ...
+        /// </summary>
+        public LambdaExpression LambdaOnMergeInsertInputExpression { get => MergeInsertInput; set => MergeInsertInput = value; }
+
+        /// <summary>
+        /// --------------- ... BULK STAGING ... ------------------
+        /// </summary>
+        public LambdaExpression LambdaColumnStagingTableFormulaExpression { get => ColumnInputExpression2; set => ColumnInputExpression2 = value; }
+
+        /// <summary>
+        /// --------------- ... BULK SYNCHRONIZE ... ------------------
+        /// </summary>
+        public LambdaExpression LambdaOnSynchronizeUpdateInputExpression { get => SynchronizeUpdateInput; set => SynchronizeUpdateInput = value; }
+
+        /// <summary>
+        /// ... BULK SYNCHRONIZE ...
+        /// </summary>
+        public LambdaExpression LambdaOnSynchronizeInsertInputExpression { get => SynchronizeInsertInput; set => SynchronizeInsertInput = value; }
+
+        /// <summary>
+        /// Gets or sets the expression input used while executing the bulk operation.
+        /// </summary>
+        /// <value>
+        /// The expression input.
+        /// </value>
+        public Expression<Func<object, object>> ColumnInputExpression { get => (Expression<Func<object, object>>)ColumnInputExpression3; set => ColumnInputExpression3 = value; }
+
+        /// <summary>
+        /// Gets or sets the expression for merge.
+        /// </summary>
+        /// <value>
+        /// The expression for merge.
+        /// </value>
+        public Expression<Func<object, object>> ColumnInputOutputExpression { get => (Expression<Func<object, object>>)ColumnInputOutputExpression2; set => ColumnInputOutputExpression2 = value; }
+
+        /// <summary>
+        /// Gets or sets the expression output used while executing the bulk operation.
+        /// </summary>
+        /// <value>
+        /// The expression output.
+        /// </value>
+        public Expression<Func<object, object>> ColumnOutputExpression { get => (Expression<Func<object, object>>)ColumnOutputExpression; set => ColumnOutputExpression = value; }
+
+        /// <summary>
+        /// Gets or sets the column primary key expression.
+        /// </summary>
+        /// <value>
+        /// The column primary key expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnPrimaryKeyExpression { get => (Expression<Func<object, object>>)PrimaryKeyExpression; set => PrimaryKeyExpression = value; }
+        #endregion
+    }
+}

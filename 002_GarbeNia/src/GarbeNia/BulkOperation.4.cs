@@ -1,0 +1,594 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using GarbeNia.Internal;
+
+namespace GarbeNia
+{
+    /// <summary>Represents an import/export BulkOperation for SQL.</summary>
+    public partial class BulkOperation : IDisposable
+    {
+        #region ResolveColumnInputs
+
+        /// <summary>
+        /// Turns each member of ColumnInputExpression2 into column mappings in context.Mappings and
+        /// context.ColumnMappings, and expands nested class properties when needed.
+        /// </summary>
+        private void ResolveColumnInputs()
+        {
+            var hasResolved = false;
+            Exception lastException = null;
+
+            try
+            {
+                foreach (var item in ExpressionMemberExtensions.GetMembers(this.ColumnInputExpression2))
+                {
+                    var itemName = item.ToString();
+                    // A member that already has mappings reuses them, so repeated resolution does
+                    // not create a second mapping object for the same property name.
+                    var hasMapping = this.context.Mappings.Any(column => column.Propertyname == itemName);
+
+                    if (hasMapping)
+                    {
+                        // Every existing mapping with this property name is copied into
+                        // ColumnMappings. More than one can match, and each is added.
+                        foreach (var existingMapping in this.context.Mappings.Where(column => column.Propertyname == itemName))
+                        {
+                            this.context.ColumnMappings.Add(existingMapping);
+                        }
+                        continue;
+                    }
+
+                    var expression = item.ToString();
+                    var member = item.Members.Last();
+                    string inspectorName = null;
+
+                    // The precedence is the override dictionary first, then the name attribute if
+                    // it resolves to a real column, then the raw member path text.
+                    if (this.OverrideColumnName != null && this.OverrideColumnName.ContainsKey(expression))
+                    {
+                        inspectorName = this.OverrideColumnName[expression];
+                    }
+                    else if (!TryGetNameAttributeValue(member, out inspectorName) || !TryResolveColumn(inspectorName, this.context.ColumnList, this.CaseSensitive2, false))
+                    {
+                        inspectorName = expression;
+                    }
+
+                    // FindColumn is expected to throw when no column matches. The catch below then
+                    // tries the member as a nested object before giving up.
+                    try
+                    {
+                        var columnInformation = FindColumn(inspectorName, this.context.ColumnList, this.CaseSensitive2, false);
+
+                        var mapping = new ColumnMapping2
+                        {
+                            Propertyname = this.context.PropertyNames.Get(item),
+                            ColumnOriginInformationSchema = columnInformation,
+                            ColumnDirection = ColumnMappingDirectionType.None
+                        };
+                        // The mapping's names all come from the resolved schema entry. SourceName
+                        // is set to the escaped column name, not to the property name.
+                        mapping.ColumnOrigin = mapping.ColumnOriginInformationSchema.Name;
+                        mapping.ColumnName = mapping.ColumnOriginInformationSchema.EscapedName;
+                        mapping.SourceName = mapping.ColumnName;
+                        mapping.SqlParameterName = mapping.ColumnOriginInformationSchema.EscapedParameterName;
+
+                        // Mappings are compared by column schema reference, so when two members
+                        // resolve to the same column only the first one gets a mapping and the
+                        // later one is dropped without error.
+                        if (!this.context.Mappings.Any(column => column.ColumnOriginInformationSchema == mapping.ColumnOriginInformationSchema))
+                        {
+                            this.context.Mappings.Add(mapping);
+                            this.context.ColumnMappings.Add(mapping);
+                        }
+                    }
+                    catch
+                    {
+                        #region Deep complex property
+
+                        var members = item.Members;
+                        // The nested fallback applies only when the last member is a property
+                        // whose type is a class other than string. Fields and value types go
+                        // straight to the error path.
+                        if (this.cpu && members != null && members.Length != 0
+                            && members.Last() is PropertyInfo property
+                            && property.PropertyType.IsClassCore()
+                            && property.PropertyType != typeof(string))
+                        {
+                            foreach (var deepProperty in property.PropertyType.GetProperties())
+                            {
+                                // Properties that HasSingleAttribute accepts are never mapped as
+                                // nested columns.
+                                if (HasSingleAttribute(deepProperty))
+                                    continue;
+
+                                string deepInspectorName = "";
+                                string deepExpression = item.ToString() + "." + deepProperty.Name;
+
+                                // An explicit override keyed by the full nested path takes
+                                // precedence over any name attribute on the nested property.
+                                if (this.OverrideColumnName != null && this.OverrideColumnName.ContainsKey(deepExpression))
+                                {
+                                    deepInspectorName = this.OverrideColumnName[deepExpression];
+                                }
+                                else if (!TryGetNameAttributeValue(deepProperty, out deepInspectorName) || !TryResolveColumn(deepInspectorName, this.context.ColumnList, this.CaseSensitive2, false))
+                                {
+                                    // If the override and the name attribute give nothing, the
+                                    // nested name is the parent path plus the property name. For
+                                    // example, member "Address" with property "City" gives
+                                    // "Address.City".
+                                    deepInspectorName = item.ToString() + "." + deepProperty.Name;
+
+                                    // Nested properties with no matching column are skipped
+                                    // silently. Only properties that resolve to a column produce a
+                                    // mapping.
+                                    if (!TryResolveColumn(deepInspectorName, this.context.ColumnList, this.CaseSensitive2, false))
+                                        continue;
+                                }
+
+                                var deepMapping = new ColumnMapping2
+                                {
+                                    Propertyname = this.context.PropertyNames.Get(deepExpression),
+                                    ColumnOriginInformationSchema = FindColumn(deepInspectorName, this.context.ColumnList, this.CaseSensitive2, false),
+                                    ColumnDirection = ColumnMappingDirectionType.None
+                                };
+                                deepMapping.ColumnOrigin = deepMapping.ColumnOriginInformationSchema.Name;
+                                deepMapping.ColumnName = deepMapping.ColumnOriginInformationSchema.EscapedName;
+                                deepMapping.SourceName = deepMapping.ColumnName;
+                                deepMapping.SqlParameterName = deepMapping.ColumnOriginInformationSchema.EscapedParameterName;
+
+                                if (!this.context.Mappings.Any(column => column.ColumnOriginInformationSchema == deepMapping.ColumnOriginInformationSchema))
+                                {
+                                    this.context.Mappings.Add(deepMapping);
+                                    this.context.ColumnMappings.Add(deepMapping);
+                                }
+                            }
+
+                            // A class-typed member counts as handled even if none of its nested
+                            // properties matched a column. In that case it adds no mapping and
+                            // raises no error.
+                            continue;
+                        }
+
+                        #endregion
+
+                        if (!this.ThrowOnError)
+                            throw;
+                    }
+                }
+
+                // This is reached only after every member has been processed without an escaping
+                // exception.
+                hasResolved = true;
+            }
+            catch (Exception ex)
+            {
+                lastException = ex;
+            }
+
+            #region Exception
+            // Any failure inside the loop, including one rethrown from the inner catch, is wrapped
+            // in this exception with the original kept as the inner exception.
+            if (!hasResolved)
+            {
+                throw new Exception("An error occured while resolving ColumnInput expression or name. See the inner exception for details.", lastException);
+            }
+            #endregion
+        }
+
+        #endregion
+
+        private bool HasColumnInputExpression()
+        {
+            return this.ColumnInputExpression2 != null;
+        }
+
+        private bool HasPrimaryKeyExpression()
+        {
+            return this.PrimaryKeyExpression2 != null;
+        }
+
+        private bool HasIdentityExpression()
+        {
+            return this.IdentityExpression != null;
+        }
+
+        private bool HasComputedExpression()
+        {
+            return this.ComputedExpression != null;
+        }
+
+        private bool HasIgnoredExpression()
+        {
+            return this.IgnoredExpression != null;
+        }
+
+        private bool HasReadOnlyExpression()
+        {
+            return this.ReadOnlyExpression != null;
+        }
+
+        private bool HasGeneratedExpression()
+        {
+            return this.GeneratedExpression != null;
+        }
+
+        private bool HasCheckExpression()
+        {
+            return this.CheckExpression != null;
+        }
+
+        private bool HasForeignKeyExpression()
+        {
+            return this.ForeignKeyExpression != null;
+        }
+
+        private bool HasUniqueExpression()
+        {
+            return this.UniqueExpression != null;
+        }
+
+        private bool HasMergeInsertInput()
+        {
+            return this.MergeInsertInput != null;
+        }
+
+        private bool HasSynchronizeUpdateInput()
+        {
+            return this.SynchronizeUpdateInput != null;
+        }
+
+        private bool HasSynchronizeInsertInput()
+        {
+            return this.SynchronizeInsertInput != null;
+        }
+
+        private bool HasMergeUpdateInput()
+        {
+            return this.MergeUpdateInput != null;
+        }
+
+        private bool HasCollationExpression()
+        {
+            return this.cnt != null;
+        }
+
+        private bool HasDefaultValueExpression()
+        {
+            return this.DefaultValueExpression != null;
+        }
+
+        private bool HasDefaultExpression()
+        {
+            return this.DefaultExpression != null;
+        }
+
+        private bool HasValueExpression()
+        {
+            return this.InputExpression != null;
+        }
+
+        private bool HasInputExpression()
+        {
+            return this.FilterExpression != null;
+        }
+
+        private bool HasDeleteExpression()
+        {
+            return this.ColumnInputOutputExpression2 != null;
+        }
+
+        private bool HasParentExpression()
+        {
+            return this.ParentExpression != null;
+        }
+
+        private bool HasChildExpression()
+        {
+            return this.ChildExpression != null;
+        }
+
+        private bool HasNullableExpression()
+        {
+            return this.NullableExpression != null;
+        }
+
+        private bool HasTenantExpression()
+        {
+            return this.TenantExpression != null;
+        }
+
+        private bool HasUpdatedExpression()
+        {
+            return this.UpdatedExpression != null;
+        }
+
+        private bool HasSoftDeleteExpression()
+        {
+            return this.SoftDeleteExpression != null;
+        }
+
+        private bool HasVersionExpression()
+        {
+            return this.VersionExpression != null;
+        }
+
+        private bool HasAuditExpression()
+        {
+            return this.AuditExpression != null;
+        }
+
+        private bool HasSequenceExpression()
+        {
+            return this.SequenceExpression != null;
+        }
+
+        private bool HasRowVersionExpression()
+        {
+            return this.RowVersionExpression != null;
+        }
+
+        private bool HasCreatedExpression()
+        {
+            return this.CreatedExpression != null;
+        }
+
+        private bool HasTimestampExpression()
+        {
+            return this.IncludeExpression != null;
+        }
+
+        private bool HasExcludeExpression()
+        {
+            return this.OutputExpression != null;
+        }
+
+        private bool HasFilterExpression()
+        {
+            return this.DeleteMatchExpression != null;
+        }
+
+        private bool HasMatchExpression()
+        {
+            return this.ColumnInputExpression3 != null;
+        }
+
+        private bool HasCorrelateExpression()
+        {
+            return this.ColumnOutputExpression != null;
+        }
+
+        internal bool HasSourceKeyExpression()
+        {
+            return this.PrimaryKeyExpression != null;
+        }
+
+        private bool HasTargetKeyExpression()
+        {
+            return this.SynchronizeDeleteKeyExpression != null;
+        }
+
+        /// <summary>
+        /// Mapping is by the member's string form against Propertyname, so this must run after the
+        /// mappings exist. Members with no mapping are ignored without error.
+        /// </summary>
+        private void MarkPrimaryKeyColumns()
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.PrimaryKeyExpression2))
+            {
+                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                {
+                    mapping.IsPrimaryKey = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// This matches by the Propertyname string in the same way as the primary key marking, and
+        /// unmapped members are skipped silently.
+        /// </summary>
+        private void MarkIdentityColumns()
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IdentityExpression))
+            {
+                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                {
+                    mapping.IsIdentity = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The computed flag is set on every mapping whose Propertyname equals the member's string
+        /// form.
+        /// </summary>
+        private void MarkComputedColumns()
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.ComputedExpression))
+            {
+                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                {
+                    mapping.IsComputed = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The ignored flag is set the same way. The mapping stays in Mappings and is only flagged.
+        /// </summary>
+        private void MarkIgnoredColumns()
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoredExpression))
+            {
+                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                {
+                    mapping.IsIgnored = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Matching mappings are removed from FilteredMappings only, so context.Mappings keeps
+        /// them. Removing one that is absent has no effect.
+        /// </summary>
+        private void RemoveExcludedColumns()
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CustomFilter))
+            {
+                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                {
+                    this.context.FilteredMappings.Remove(mapping);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The read-only flag is set on every mapping with a matching property name, and unmapped
+        /// members are skipped.
+        /// </summary>
+        private void MarkReadOnlyColumns()
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.ReadOnlyExpression))
+            {
+                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                {
+                    mapping.IsReadOnly = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Each member listed for merge insert must have at least one mapping and must also appear
+        /// among the output mappings, or this throws. Nothing is flagged unless every member
+        /// passes.
+        /// </summary>
+        private void ConfigureMergeInsert()
+        {
+            var inputMappings = new List<ColumnMapping2>();
+
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.MergeInsertInput))
+            {
+                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
+                var outputMapping = GetOutputMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+
+                // This check runs before the output check, so an unknown member reports "not
+                // found" rather than "invalid".
+                if (matchedMappings.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was not found for the option 'OnMergeInsertInputExpression'.");
+                }
+
+                if (outputMapping == null)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was invalid  for the option 'OnMergeInsertInputExpression'.");
+                }
+
+                inputMappings.AddRange(matchedMappings);
+            }
+
+            // Contains compares mapping references, so only the exact mapping objects gathered
+            // above get the flag.
+            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            {
+                mapping.IsOnMergeInsertInputExpression = true;
+            }
+        }
+
+        /// <summary>
+        /// Members listed for synchronize update must be mapped and must be among the primary
+        /// mappings, or this throws before any flag is set.
+        /// </summary>
+        private void ConfigureSynchronizeUpdate()
+        {
+            var inputMappings = new List<ColumnMapping2>();
+
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.SynchronizeUpdateInput))
+            {
+                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
+                var primaryMapping = GetPrimaryMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+
+                if (matchedMappings.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was not found for the option 'OnSynchronizeUpdateInputExpression'.");
+                }
+
+                if (primaryMapping == null)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was invalid  for the option 'OnSynchronizeUpdateInputExpression'.");
+                }
+
+                inputMappings.AddRange(matchedMappings);
+            }
+
+            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            {
+                mapping.IsOnSynchronizeUpdateInputExpression = true;
+            }
+        }
+
+        /// <summary>
+        /// Members listed for synchronize insert must be mapped and must be among the output
+        /// mappings. All members are validated before any mapping is flagged.
+        /// </summary>
+        private void ConfigureSynchronizeInsert()
+        {
+            var inputMappings = new List<ColumnMapping2>();
+
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.SynchronizeInsertInput))
+            {
+                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
+                var outputMapping = GetOutputMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+
+                if (matchedMappings.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was not found for the option 'OnSynchronizeInsertInputExpression'.");
+                }
+
+                if (outputMapping == null)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was invalid  for the option 'OnSynchronizeInsertInputExpression'.");
+                }
+
+                inputMappings.AddRange(matchedMappings);
+            }
+
+            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            {
+                mapping.IsOnSynchronizeInsertInputExpression = true;
+            }
+        }
+
+        /// <summary>
+        /// Members listed for merge update must be mapped and must be among the primary mappings,
+        /// or this throws. A failure leaves every flag unset.
+        /// </summary>
+        private void ConfigureMergeUpdate()
+        {
+            var inputMappings = new List<ColumnMapping2>();
+
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.MergeUpdateInput))
+            {
+                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
+                var primaryMapping = GetPrimaryMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+
+                if (matchedMappings.Count == 0)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was not found for the option 'OnMergeUpdateInputExpression'.");
+                }
+
+                if (primaryMapping == null)
+                {
+                    throw new Exception("Oops! a column `" + item + "` has been specified but was invalid  for the option 'OnMergeUpdateInputExpression'.");
+                }
+
+                inputMappings.AddRange(matchedMappings);
+            }
+
+            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            {
+                mapping.IsOnMergeUpdateInputExpression = true;
+            }
+        }
+    }
+}

@@ -1,0 +1,783 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+#pragma warning disable 612
+#pragma warning disable CS0618 // Disable obsolete warning
+namespace GarbeNia
+{
+    public partial class BulkOperation
+    {
+        #region Methods
+
+        #region ResolveColumnMappings
+
+        /// <summary>
+        /// Resolves each by-name destination mapping against the destination table's columns. An
+        /// optional mapping whose column is not found is dropped instead of failing. Any other
+        /// failure is wrapped in one exception that keeps the cause as its inner exception.
+        /// </summary>
+        private void ResolveMappingsByName()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                // Removals are collected first and applied after the loop, because removing from
+                // DestinationNameMappings while enumerating it would invalidate the enumerator.
+                var toRemove = new List<ColumnMapping2>();
+
+                foreach (var item in context.DestinationNameMappings)
+                {
+                    item.Column =
+                        FindColumn(item.Mapping.DestinationName, item.IsDestinationCaseSensitive,
+                            CaseSensitive2, item.IsOptional);
+
+                    // Only optional mappings may come back without a column. A required mapping
+                    // with a null Column falls through, and the member access below throws, which
+                    // becomes the wrapped error.
+                    if (item.Column == null && item.IsOptional)
+                    {
+                        toRemove.Add(item);
+                        continue;
+                    }
+
+                    item.ColumnName = item.Column.Name;
+                    item.ColumnNameEscaped = item.Column.EscapedName;
+                    // An explicit DbParameterName wins; otherwise the escaped column name doubles
+                    // as the parameter name.
+                    item.ColumnNameDbParameter = string.IsNullOrEmpty(item.Mapping.DbParameterName) ? item.ColumnNameEscaped : item.Mapping.DbParameterName;
+                }
+
+                if (toRemove.Count > 0)
+                {
+                    toRemove.ForEach(delegate (ColumnMapping2 item)
+                    {
+                        context.DestinationNameMappings.Remove(item);
+                    });
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("An error occured while resolving mapping by name. See the inner exception for details", innerException);
+            }
+        }
+
+        /// <summary>
+        /// Resolves by-ordinal destination mappings by index into the table's column list. An
+        /// ordinal outside the range makes the indexer throw, and that is reported through the
+        /// wrapped InvalidOperationException.
+        /// </summary>
+        private void ResolveMappingsByOrdinal()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                foreach (var item in context.DestinationOrdinalMappings)
+                {
+                    var dbColumn = context.DestinationTable.Columns[item.Mapping.DestinationOrdinal];
+                    item.Column = dbColumn;
+                    item.ColumnName = dbColumn.Name;
+                    item.ColumnNameEscaped = dbColumn.EscapedName;
+                    item.ColumnNameDbParameter = string.IsNullOrEmpty(item.Mapping.DbParameterName) ? item.ColumnNameEscaped : item.Mapping.DbParameterName;
+                    // Unlike the by-name path, this path also copies the column's SourceName onto
+                    // the mapping.
+                    item.ColumnNameSource = dbColumn.SourceName;
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new InvalidOperationException("An error occured while resolving mapping by ordinal. See the inner exception for details.", innerException);
+            }
+        }
+
+        /// <summary>
+        /// Ensures that no destination column is written by more than one Formula, Input or
+        /// InputOutput mapping. Other directions are skipped, so they may share a column. The first
+        /// repeated name raises the error.
+        /// </summary>
+        private void ValidateDestinationUnique()
+        {
+            var check = false;
+            var isObject = false;
+            Exception? innerException = null;
+
+            try
+            {
+                var columns = new HashSet<string>();
+                foreach (var item in context.DestinationMappings)
+                {
+                    // The flag is overwritten on every pass, so at the throw it reflects the
+                    // mapping that was being checked when the loop stopped.
+                    isObject = item.Mapping != null && item.Mapping.isObject;
+
+                    if (item.Direction != ColumnMappingDirectionType.Formula
+                        && item.Direction != ColumnMappingDirectionType.Input
+                        && item.Direction != ColumnMappingDirectionType.InputOutput)
+                    {
+                        continue;
+                    }
+
+                    // Names are compared with the default HashSet comparer, so "Name" and "name"
+                    // count as different columns here.
+                    if (columns.Contains(item.ColumnName))
+                    {
+                        throw new Exception($"The following destination column is mapped more than once: '{item.ColumnName}'.");
+                    }
+
+                    columns.Add(item.ColumnName);
+                }
+
+                check = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (check == false)
+            {
+                var ex = new Exception("One of your column have a destination mapped more than once. See the inner exception for details." + (isObject ? "; Mapping=" : ""), innerException);
+
+                // For Dapper Plus callers the error is wrapped once more with guidance about
+                // repeated global mapping registration, and the original error stays as the inner
+                // exception.
+                if (_isDapperPlus)
+                {
+                    throw new Exception("Oops! A destination column has been mapped more than once; see the inner exception for more details. A common error with Dapper Plus is using `Global Context Mapping` inside a method (which adds the same mapping over and over every time the method is called). Use an `Instance Context Mapping` instead to solve it: https://docs.example/getting-started-mapping#instance-context-mapping.", ex);
+                }
+
+                throw ex;
+            }
+        }
+
+        /// <summary>
+        /// Every non-Formula destination mapping must have a resolved Column by this point. Formula
+        /// mappings are exempt because they are not tied to a table column. The check stops at the
+        /// first unresolved mapping.
+        /// </summary>
+        private void ValidateDestinationResolved()
+        {
+            var check = true;
+            foreach (var item in context.DestinationMappings)
+            {
+                if (item.Direction != ColumnMappingDirectionType.Formula)
+                {
+                    if (item.Column == null)
+                    {
+                        check = false;
+                        break;
+                    }
+                }
+            }
+
+            if (check == false)
+            {
+                throw new Exception("An error occured while resolving the destination column mapping.");
+            }
+        }
+
+        /// <summary>
+        /// Checks that each destination ordinal lies in [0, column count - 1]. With 5 table
+        /// columns, only 0 to 4 pass. With an empty table every ordinal fails, and the message
+        /// reports the bound as -1.
+        /// </summary>
+        private void ValidateDestinationOrdinals()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                var columns = context.DestinationTable.Columns.Count;
+                foreach (var item in context.DestinationOrdinalMappings)
+                {
+                    switch (item.Mapping.destinationOrdinal)
+                    {
+                        case int n when n < 0:
+                            throw new Exception($"The destination ordinal: '{item.Mapping.destinationOrdinal}' is out of range. The ordinal value must be between 0 and '{(columns - 1)}.");
+                        case int n when n >= columns:
+                            throw new Exception($"The destination ordinal: '{item.Mapping.destinationOrdinal}' is out of range. The ordinal value must be between 0 and '{(columns - 1)}.");
+                        default:
+                            break;
+                    }
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("A destination column ordinal is out of range. See the inner exception for details.", innerException);
+            }
+        }
+
+        private bool HasColumnExpressions() => context.ExpressionMappings.Count > 0;
+        private bool HasColumnNames() => context.NameMappings.Count > 0;
+        private bool HasSourceOrdinals() => context.OrdinalMappings.Count > 0;
+        private bool HasConstantValues() => context.ConstantMappings.Count > 0;
+        private bool HasValueFactories() => context.FactoryMappings.Count > 0;
+
+        /// <summary>
+        /// Only these reader kinds expose their column list up front. A DataRowListReader qualifies
+        /// only when it is not dynamic.
+        /// </summary>
+        private bool CanUseSourceDirectly()
+            => context.Source is DataTableReader || context.Source is DataReaderSource || (context.Source is DataRowListReader && !context.Source.IsDynamic);
+
+        /// <summary>
+        /// Returns the source's column names in order. An unrecognized source yields an empty list,
+        /// and so does a DataRowListReader with no rows, because its columns are read from the
+        /// first row's table.
+        /// </summary>
+        private List<string> GetSourceColumnNames2()
+        {
+            var columnNames = new List<string>();
+            var source = context.Source;
+            if (source is DataTableReader)
+            {
+                var dataTable = (source as DataTableReader).Table;
+                for (var i = 0; i < dataTable.Columns.Count; i++)
+                {
+                    columnNames.Add(dataTable.Columns[i].ColumnName);
+                }
+            }
+            else if (source is DataRowListReader)
+            {
+                var dataRow = (source as DataRowListReader).Rows.FirstOrDefault();
+
+                if (dataRow != null)
+                {
+                    var dataTable = dataRow.Table;
+
+                    for (var i = 0; i < dataTable.Columns.Count; i++)
+                    {
+                        columnNames.Add(dataTable.Columns[i].ColumnName);
+                    }
+                }
+            }
+            else if (source is DataReaderSource)
+            {
+                var dataReader = (source as DataReaderSource).Reader;
+
+                for (var i = 0; i < dataReader.FieldCount; i++)
+                {
+                    columnNames.Add(dataReader.GetName(i));
+                }
+            }
+
+            return columnNames;
+        }
+
+        /// <summary>
+        /// Turns each expression mapping into an accessor for the single member the expression
+        /// selects. An expression that does not reduce to one member fails and is reported wrapped.
+        /// </summary>
+        private void ResolveColumnExpressions2()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                foreach (var item in context.ExpressionMappings)
+                {
+                    var member = ExpressionMemberExtensions.GetSingleMember(item.Mapping.SourceExpression);
+                    item.SourceNameMapping = context.Source.CreateAccessor(member);
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("An error occured while resolving a column expression. See the inner exception for details.", innerException);
+            }
+        }
+
+        /// <summary>
+        /// Binds each by-name source mapping to a source column. When the source's column names are
+        /// known, each name must exist and must be unique under the mapping's case rule. When they
+        /// are not known, binding is deferred to the accessor.
+        /// </summary>
+        private void ResolveColumnNames()
+        {
+            // Declared outside the try so the error message can name the mapping that failed.
+            string? nameMapping = null;
+            var sourceColumns = GetSourceColumnNames2();
+
+            var success = false;
+            Exception? innerException = null;
+            try
+            {
+                // Two indexes are built over the same names: one case-insensitive and one ordinal.
+                // For example, "Id" and "ID" count as a duplicate only in the case-insensitive
+                // pair, so case-sensitive mappings to either name still resolve.
+                var columnByNameIgnoreCase = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var columnByNameWithDuplicate = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var columnByNameCaseSensitive = new Dictionary<string, string>();
+                var columnByNameWithDuplicateCaseSensitive = new HashSet<string>();
+
+                foreach (var columnName in sourceColumns)
+                {
+                    if (columnByNameIgnoreCase.ContainsKey(columnName))
+                    {
+                        columnByNameWithDuplicate.Add(columnName);
+                    }
+                    else
+                    {
+                        columnByNameIgnoreCase.Add(columnName, columnName);
+                    }
+
+                    if (columnByNameCaseSensitive.ContainsKey(columnName))
+                    {
+                        columnByNameWithDuplicateCaseSensitive.Add(columnName);
+                    }
+                    else
+                    {
+                        columnByNameCaseSensitive.Add(columnName, columnName);
+                    }
+                }
+
+                foreach (var item in context.NameMappings)
+                {
+                    nameMapping = item.Mapping.SourceName;
+
+                    // Names starting with "(?" are passed to MemberAccessor as they are, with no
+                    // lookup against the source columns. The "(??" test is already covered by the
+                    // "(?" prefix.
+                    if (nameMapping.StartsWith_InvariantCulture_Core("(?") || nameMapping.StartsWith_InvariantCulture_Core("(??"))
+                    {
+                        item.SourceNameMapping = new MemberAccessor(item.Mapping.SourceName);
+                        continue;
+                    }
+
+                    if (sourceColumns.Count > 0)
+                    {
+                        if (item.IsCaseSensitive)
+                        {
+                            if (columnByNameCaseSensitive.ContainsKey(nameMapping))
+                            {
+                                if (columnByNameWithDuplicateCaseSensitive.Contains(nameMapping))
+                                {
+                                    throw new Exception("Duplicate Name");
+                                }
+                                else
+                                {
+                                    item.SourceNameMapping = context.Source.CreateAccessor(nameMapping);
+                                }
+                            }
+                            else
+                            {
+                                throw new Exception("Column not found");
+                            }
+                        }
+                        else
+                        {
+                            if (columnByNameIgnoreCase.ContainsKey(nameMapping))
+                            {
+                                if (columnByNameWithDuplicate.Contains(nameMapping))
+                                {
+                                    throw new Exception("Duplicate Name");
+                                }
+                                else
+                                {
+                                    // The dictionary value holds the source's own spelling, so the
+                                    // accessor receives the real column name rather than the
+                                    // caller's casing.
+                                    item.SourceNameMapping = context.Source.CreateAccessor(columnByNameIgnoreCase[nameMapping]);
+                                }
+                            }
+                            else
+                            {
+                                throw new Exception("Column not found.");
+                            }
+                        }
+                    }
+                    else
+                    {
+                        if (item.IsCaseSensitive)
+                        {
+                            item.SourceNameMapping = context.Source.CreateAccessor(nameMapping);
+                        }
+                        else
+                        {
+                            // With no known column list, case-insensitivity is signaled to the
+                            // accessor by the "(?i:)" prefix on the name.
+                            item.SourceNameMapping = context.Source.CreateAccessor("(?i:)" + nameMapping);
+                        }
+                    }
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+            if (success == false)
+            {
+                // On failure the message lists every known source column, to help spot a typo. It
+                // is empty when the source gave no names.
+                var add = string.Join(",", sourceColumns);
+                var ex = new Exception($"Column Name: '{nameMapping}', Valid Value: \"{add}\"", innerException);
+                throw new Exception("An error occured while resolving a column name. See the inner exception for details.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Creates index-based accessors for source ordinal mappings. The range is checked
+        /// separately in ValidateSourceOrdinals.
+        /// </summary>
+        private void ResolveSourceOrdinals()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                foreach (var item in context.OrdinalMappings)
+                {
+                    item.SourceNameMapping = context.Source.CreateIndexAccessor(item.Mapping.SourceOrdinal);
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("An error occured while resolving a column ordinal. See the inner exception for details.", innerException);
+            }
+        }
+
+        private void ResolveConstantValues()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                foreach (var item in context.ConstantMappings)
+                {
+                    item.SourceNameMapping = new ConstantAccessor(item.Mapping.SourceConstant);
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("An error occured while resolving a column constant value. See the inner exception for details.", innerException);
+            }
+        }
+
+        private void ResolveValueFactories()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                foreach (var item in context.FactoryMappings)
+                {
+                    // A factory mapping's accessor is built from SourceFactory; the accessor's
+                    // type name implies it takes either a constant or a delegate.
+                    item.SourceNameMapping = new ConstantOrDelegateAccessor(item.Mapping.SourceFactory);
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("An error occured while resolving a column value factory. See the inner exception for details.", innerException);
+            }
+        }
+
+        /// <summary>
+        /// A source mapping passes if it has an accessor, or if it carries a constant, factory or
+        /// custom source, any of which can supply the value without one.
+        /// </summary>
+        private void ValidateSourceNames()
+        {
+            var check = true;
+            foreach (var item in context.SourceMappings)
+            {
+                if (item.SourceNameMapping == null)
+                {
+                    if (item.Mapping.SourceConstant is null)
+                    {
+                        if (item.Mapping.SourceFactory is null)
+                        {
+                            if (item.Mapping.sourceCustom is null)
+                            {
+                                check = false;
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+
+            if (check == false)
+            {
+                throw new Exception("An error occured while resolving the source name mapping of one of your columns.");
+            }
+        }
+
+        /// <summary>
+        /// Checks source ordinals against [0, source column count - 1]. The count comes from the
+        /// table, the reader's FieldCount, or the first row's table.
+        /// </summary>
+        private void ValidateSourceOrdinals()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                // For any other source kind the count is -1, so every ordinal fails as out of
+                // range. The DataRowListReader branch reads List[0], so an empty list throws here
+                // and is reported as the wrapped error.
+                var sourceColumns =
+                    context.Source is DataTableReader ? (context.Source as DataTableReader).Table.Columns.Count :
+                    context.Source is DataReaderSource ? (context.Source as DataReaderSource).Reader.FieldCount :
+                    context.Source is DataRowListReader ? (context.Source as DataRowListReader).List[0].Table.Columns.Count :
+                    -1;
+
+                foreach (var item in context.OrdinalMappings)
+                {
+                    switch (item.Mapping.SourceOrdinal)
+                    {
+                        case int n when n < 0:
+                            throw new Exception($"The source ordinal: '{item.Mapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{(sourceColumns - 1)}.");
+                        case int n when n >= sourceColumns:
+                            throw new Exception($"The source ordinal: '{item.Mapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{(sourceColumns - 1)}.");
+                        default:
+                            break;
+                    }
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("A source column ordinal is out of range. See the inner exception for details.", innerException);
+            }
+        }
+
+        private bool HasColumnMappings() => context.Mappings.Count > 0;
+
+        /// <summary>
+        /// Adds a generated row-index column, marked IsDapperPlusGeneratedIndex, to both the input
+        /// and output mappings. The name, escaping and type depend on the provider. Its value comes
+        /// from EmptyAccessor, not from the source. Each provider branch returns early, so exactly
+        /// one index mapping is added.
+        /// </summary>
+        private void AddIndexMapping()
+        {
+            ColumnMapping2 cm;
+
+            // Oracle-family providers are tested on Provider, while the later branches test
+            // Provider2. The Oracle mapping uses an upper-case, double-quoted name and NUMBER(38),
+            // and it sets ColumnNameSource, which the other branches leave unset.
+            if (Provider == ProviderType.Oracle
+                || Provider == ProviderType.OracleManaged
+                || Provider == ProviderType.OracleDevArt
+                || Provider == ProviderType.HibernatingRhinosAppenderOracle
+                || Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt
+                || Provider == ProviderType.HibernatingRhinosAppenderOracleManaged)
+            {
+                cm = new ColumnMapping2
+                {
+                    SourceNameMapping = new EmptyAccessor(),
+                    ColumnName = "ZZZ_INDEX",
+                    ColumnNameDbParameter = "ZZZ_INDEX",
+                    ColumnNameEscaped = "\"ZZZ_INDEX\"",
+                    ColumnNameSource = "ZZZ_INDEX",
+                    Column = new Column
+                    {
+                        SourceName = "ZZZ_INDEX",
+                        Name = "ZZZ_INDEX",
+                        NativeType = "NUMBER(38)",
+                        DbType = (Provider == ProviderType.OracleDevArt ? 19 : 107)
+                    },
+                    IsDapperPlusGeneratedIndex = true
+                };
+
+                context.OutputMappings.Add(cm);
+                context.InputMappings.Add(cm);
+
+                return;
+            }
+
+            #region SqlServer
+
+            // The SQL Server family uses a bracket-escaped, NOT NULL INT column.
+            if (Provider2 == ProviderType.SqlServer
+                || Provider2 == ProviderType.GlimpseSqlServer
+                || Provider2 == ProviderType.HibernatingRhinosAppenderSqlServer
+                || Provider2 == ProviderType.MiniProfilerSqlServer)
+            {
+                var dbType = System.Data.SqlDbType.Int;
+
+                cm = new ColumnMapping2
+                {
+                    SourceNameMapping = new EmptyAccessor(),
+                    ColumnName = "ZZZ_Index",
+                    ColumnNameDbParameter = "ZZZ_Index",
+                    ColumnNameEscaped = "[ZZZ_Index]",
+                    Column = new Column
+                    {
+                        Name = "ZZZ_Index",
+                        NativeType = "[INT] NOT NULL",
+                        DbType = dbType
+                    },
+                    IsDapperPlusGeneratedIndex = true
+                };
+                context.InputMappings.Add(cm);
+                context.OutputMappings.Add(cm);
+
+                return;
+            }
+
+            #endregion
+
+            #region Non-SqlServer
+
+            // This is the fallback for every other provider. It defaults to SqlDbType.Int. The two
+            // PostgreSQL providers replace it with their own numeric type codes, and only plain
+            // PostgreSql also sets NpgsqlDbType.
+            object dbType2 = System.Data.SqlDbType.Int;
+            if (Provider2 == ProviderType.PostgreSql)
+            {
+                dbType2 = 9;
+            }
+            else if (Provider2 == ProviderType.PostgreSqlDevArt)
+            {
+                dbType2 = 23;
+            }
+
+            cm = new ColumnMapping2
+            {
+                SourceNameMapping = new EmptyAccessor(),
+                ColumnName = "ZZZ_Index",
+                ColumnNameDbParameter = "ZZZ_Index",
+                ColumnNameEscaped = "[ZZZ_Index]",
+                Column = new Column
+                {
+                    Name = "ZZZ_Index",
+                    NativeType = "int",
+                    DbType = dbType2
+                },
+                IsDapperPlusGeneratedIndex = true
+            };
+
+            if (Provider2 == ProviderType.PostgreSql)
+            {
+                cm.Column.NpgsqlDbType = 9;
+            }
+
+            context.InputMappings.Add(cm);
+            context.OutputMappings.Add(cm);
+
+            #endregion
+        }
+
+        /// <summary>
+        /// Merges every mapping source into context.Mappings in a fixed order: columnMappings, col,
+        /// basicMappings, then directMappings. columnMappings is read without a null check, so a
+        /// null value fails and is reported wrapped. The others are skipped when null.
+        /// </summary>
+        private void CollectColumnMappings()
+        {
+            var success = false;
+            Exception? innerException = null;
+
+            try
+            {
+                context.Mappings.AddRange(columnMappings.Select(item => new ColumnMapping() { Mapping = item }));
+
+                if (col != null)
+                {
+                    // Every element of col is cast to ColumnMapping, so an element of any other
+                    // type throws InvalidCastException, which is reported wrapped.
+                    context.Mappings.AddRange(col.Cast<ColumnMapping>());
+                }
+
+                if (basicMappings != null)
+                {
+                    context.Mappings.AddRange(basicMappings.Select(item => new ColumnMapping() { Mapping = item }));
+                }
+
+                if (directMappings != null)
+                {
+                    context.Mappings.AddRange(directMappings.Select(item => new ColumnMapping() { Mapping = item }));
+                }
+
+                success = true;
+            }
+            catch (Exception ex)
+            {
+                innerException = ex;
+            }
+
+            if (success == false)
+            {
+                throw new Exception("An error occured while resolving column mapping. See the inner exception for details.", innerException);
+            }
+        }
+
+        #endregion
+
+        #endregion
+    }
+}
+#pragma warning restore 612
+#pragma warning restore CS0618

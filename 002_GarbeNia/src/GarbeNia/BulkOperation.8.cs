@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Dynamic;
+using System.Linq;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation
+    {
+        internal static bool TryGetNameAttribute(System.Reflection.MemberInfo member, out string name)
+        {
+            name = null;
+            object[] attributes = member.GetCustomAttributes(false);
+            // Attributes are matched by type name only, so any attribute class named
+            // TableAttribute qualifies whatever its namespace. More than one such attribute counts
+            // as no match.
+            object[] matches = attributes.Where(it => it.GetType().Name == "TableAttribute").ToArray();
+            if (matches.Length != 1)
+            {
+                return false;
+            }
+            object attribute = matches[0];
+            System.Reflection.PropertyInfo nameProperty = attribute.GetType().GetProperty("Name");
+            if (nameProperty != null)
+            {
+                object value = nameProperty.GetValue(attribute, null);
+                if (!(value is null))
+                {
+                    // A null or empty Name is treated the same as having no attribute, and the
+                    // method returns false.
+                    if (!string.IsNullOrEmpty(value.ToString()))
+                    {
+                        name = value.ToString();
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        private bool TryGetNameAttributeValue(System.Reflection.MemberInfo member, out string name)
+        {
+            name = null;
+            object[] attributes = member.GetCustomAttributes(false);
+            object[] matches = attributes.Where(it => it.GetType().Name == "TableAttribute").ToArray();
+            if (matches.Length != 1)
+            {
+                return false;
+            }
+            object attribute = matches[0];
+            System.Reflection.PropertyInfo nameProperty = attribute.GetType().GetProperty("Name");
+            if (nameProperty != null)
+            {
+                object value = nameProperty.GetValue(attribute, null);
+                if (!(value is null))
+                {
+                    if (!string.IsNullOrEmpty(value.ToString()))
+                    {
+                        name = value.ToString();
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        private bool HasSingleAttribute(System.Reflection.MemberInfo member)
+        {
+            object[] attributes = member.GetCustomAttributes(false);
+            // Like the table lookup, this matches by type name only and requires exactly one
+            // IgnoreAttribute.
+            object[] matches = attributes.Where(it => it.GetType().Name == "IgnoreAttribute").ToArray();
+            return matches.Length == 1;
+        }
+
+        private void PrepareColumnsForDataTable()
+        {
+            System.Data.DataTable table = default;
+            if (context.hej.Count > 0)
+            {
+                if (dataSourceValue is DataTable)
+                {
+                    context.hfh = new List<System.Data.DataColumn>();
+                    table = (System.Data.DataTable)dataSourceValue;
+                    using (IEnumerator<ColumnMapping2> enumerator = context.hej.GetEnumerator())
+                        while (enumerator.MoveNext())
+                        {
+                            ColumnMapping2 mapping = enumerator.Current;
+                            if (mapping.hck != null)
+                            {
+                                // The source name takes priority over the ordinal when both are
+                                // present.
+                                System.Data.DataColumn column = (mapping.hck.SourceName != null) ? table.Columns[mapping.hck.SourceName] : table.Columns[mapping.hck.SourceOrdinal];
+                                // Only columns that were read-only are recorded in context.hfh, so
+                                // LockReadOnlyColumns restores exactly those and leaves writable
+                                // columns writable.
+                                if (column.ReadOnly)
+                                {
+                                    column.ReadOnly = false;
+                                    context.hfh.Add(column);
+                                }
+                            }
+                        }
+                }
+                else if (dataSourceValue is IEnumerable<DataRow>)
+                {
+                    context.hfh = new List<System.Data.DataColumn>();
+                    // The table is taken from the first row, which assumes all rows belong to one
+                    // table. First throws on an empty sequence.
+                    table = ((IEnumerable<System.Data.DataRow>)dataSourceValue).First().Table;
+                    using (IEnumerator<ColumnMapping2> enumerator = context.hej.GetEnumerator())
+                        while (enumerator.MoveNext())
+                        {
+                            ColumnMapping2 mapping = enumerator.Current;
+                            if (mapping.hck != null)
+                            {
+                                System.Data.DataColumn column = (mapping.hck.SourceName != null) ? table.Columns[mapping.hck.SourceName] : table.Columns[mapping.hck.SourceOrdinal];
+                                if (column.ReadOnly)
+                                {
+                                    column.ReadOnly = false;
+                                    context.hfh.Add(column);
+                                }
+                            }
+                        }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Undoes PrepareColumnsForDataTable by setting the recorded columns back to read-only. It
+        /// does nothing if no columns were recorded.
+        /// </summary>
+        private void LockReadOnlyColumns()
+        {
+            if (context.hfh != null)
+            {
+                using (List<DataColumn>.Enumerator enumerator = context.hfh.GetEnumerator())
+                    while (enumerator.MoveNext())
+                    {
+                        enumerator.Current.ReadOnly = true;
+                    }
+
+            }
+        }
+
+        private void CreateValueIterator()
+        {
+            // The original exception is kept as the inner exception of the wrapper thrown below,
+            // so its details are not lost.
+            bool succeeded = false; Exception error = null;
+            try
+            {
+                if (dataSourceValue == null)
+                {
+                    // With no data source, an empty AccessorIterator is used, so later code can
+                    // always read context.hdu without a null check.
+                    var iterator = new AccessorIterator();
+                    context.hdu = iterator;
+                }
+                else
+                {
+                    context.hdu = AccessorIterator.CreateIterator(dataSourceValue);
+                }
+                succeeded = true;
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+            if (!succeeded)
+            {
+                throw new Exception("An error occured while converting the DataSource to AccessorIterator. See the inner exception for details.", error);
+            }
+        }
+
+        private void ValidateDataSourceNotNull()
+        {
+            if (dataSourceValue == null)
+            {
+                throw new Exception("The DataSource property cannot be null. You must specify a valid DataSource.");
+            }
+        }
+
+        private void ThrowIteratorDiagnostics()
+        {
+            var builder = new System.Text.StringBuilder();
+            builder.AppendLine("Original DataSource Type: " + DataSource.GetType().FullName);
+            builder.AppendLine("IsStreaming: " + context.hdu.jtt.ToString());
+            builder.AppendLine("IteratorType: " + context.hdu.GetType().FullName);
+            AccessorIteratorBase iteratorBase = context.hdu;
+            if (iteratorBase is AccessorIterator)
+            {
+                AccessorIterator iterator = (AccessorIterator)iteratorBase;
+                // This walks the whole iterator, which consumes it. The method always ends by
+                // throwing, so the iterator is not reused afterwards.
+                while (iterator.MoveNext())
+                {
+                    if (iterator.currentItem is null)
+                    {
+                        builder.AppendLine("Iterator Null Value At: " + iterator.Position.ToString());
+                        if (iterator.SourceList != null)
+                        {
+                            // Position is used as an index into SourceList, assuming the iterator
+                            // position and the list index line up.
+                            object value = iterator.SourceList[iterator.Position];
+                            builder.AppendLine("ValueList IsNull? " + (value is null).ToString());
+                        }
+                    }
+                }
+            }
+            throw new Exception(builder.ToString());
+        }
+
+        private void QuoteSchemaName()
+        {
+            context.jtf = BulkWriter.BuildSubsetName(DestinationSchemaName, context.jtf);
+        }
+
+        private void QuoteTableName()
+        {
+            context.jtf = BulkWriter.NormalizeName(context.jtf);
+        }
+
+        private bool HasDestinationTableName()
+        {
+            return (!string.IsNullOrEmpty(context.jtf));
+        }
+
+        private void ResolveDestinationTableName()
+        {
+            string tableName = "";
+            if (!(dataSourceValue is null))
+            {
+                object source = context.hdu.jtw;
+                if (source is DataTable)
+                {
+                    tableName = ((System.Data.DataTable)source).TableName;
+                }
+                else if (source is IList<DataRow>)
+                {
+                    // Only the first row's table name is used, and First throws when the list is
+                    // empty.
+                    tableName = ((IList<DataRow>)source).AsEnumerable().First().Table.TableName;
+                }
+                else if (dataSourceValue.GetType().IsGenericTypeCore())
+                {
+                    System.Type elementType = dataSourceValue.GetType().GetGenericArgumentsCore()[0];
+                    if (elementType != typeof(object))
+                    {
+                        if (elementType != typeof(ExpandoObject))
+                        {
+                            // Compiler-generated types, such as anonymous types whose names start
+                            // with "<>", and types from System namespaces give no table name. In
+                            // that case context.jtf is left unchanged.
+                            if (!elementType.Name.StartsWith_InvariantCulture_Core("<>"))
+                            {
+                                if (!elementType.FullName.StartsWith_InvariantCulture_Core("System."))
+                                {
+                                    string name, schemaName;
+                                    if (!TryGetNameAndSchemaAttributes(elementType, out name, out schemaName))
+                                    {
+                                        tableName = elementType.Name;
+                                    }
+                                    else if (!string.IsNullOrEmpty(schemaName) && !string.IsNullOrEmpty(name))
+                                    {
+                                        // When both schema and table name come from annotations,
+                                        // they combine as "schema.name". For example, dbo and
+                                        // Orders give "dbo.Orders".
+                                        tableName = ($"{schemaName}.{name}");
+                                    }
+                                    else if (!string.IsNullOrEmpty(name))
+                                    {
+                                        tableName = name;
+                                    }
+                                    else if (!string.IsNullOrEmpty(schemaName))
+                                    {
+                                        // A schema without a table name is rejected, because no
+                                        // table can be inferred from the schema alone.
+                                        throw new Exception("Oops! A schema name has been found in the DataAnnoation but not table name. The table name is mandatory.");
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                // With no data source, the entity type's simple name is used. For example, a type
+                // named Order gives "Order".
+                tableName = EntityType.Name;
+            }
+            // An empty result leaves any previously set destination name in place.
+            if (!string.IsNullOrEmpty(tableName))
+            {
+                context.jtf = tableName;
+                if (escapeTableName)
+                {
+                    ResolveEscapedTableName();
+                }
+            }
+        }
+
+        private void ValidateDestinationTableName()
+        {
+            if ((string.IsNullOrEmpty(context.jtf)))
+            {
+                throw new Exception("The DestinationTableName cannot be null or empty. You must specify a valid DestinationTableName.");
+            }
+        }
+
+        private void ResolveEscapedTableName()
+        {
+            context.hfn = NameEscaper.aws(context.jtf, true);
+            // hfl records whether escaping changed the name, comparing the original with the
+            // escaped value using ordinal string equality.
+            context.hfl = context.jtf.Equals(context.hfn) == false;
+        }
+
+        private void ConvertBitColumns()
+        {
+            string tempColumnName; int number = default;
+            if (cpu)
+            {
+                if (dataSourceValue is IBulkValueSource)
+                {
+                    ((IBulkValueSource)dataSourceValue).__nd3bff2f46df9d97c71c9e1e2(context.hfb);
+                    // The value source converts its own columns, so the DataTable path below is
+                    // not run for it.
+                    return;
+                }
+                if (dataSourceValue is DataTable)
+                {
+                    System.Data.DataTable table = (System.Data.DataTable)dataSourceValue;
+                    using (List<ColumnMapping2>.Enumerator enumerator = context.hfb.GetEnumerator())
+                    {
+                        while (enumerator.MoveNext())
+                        {
+                            ColumnMapping2 mapping = enumerator.Current;
+                            System.Data.DataColumn column = table.Columns[mapping.hcy.ToString()];
+                            if (mapping.hcp.DbType != null)
+                            {
+                                if (mapping.hcp.DbType.Equals(System.Data.SqlDbType.Bit))
+                                {
+                                    if (column.DataType == typeof(string))
+                                    {
+                                        // A Guid string is used as the temporary column name so it
+                                        // cannot clash with an existing column while both columns
+                                        // exist.
+                                        tempColumnName = System.Guid.NewGuid().ToString();
+                                        table.Columns.Add(tempColumnName, typeof(bool));
+                                        foreach (DataRow row in table.Rows)
+                                        {
+                                            // A DBNull cell becomes an empty string here. It fails
+                                            // the integer parse and falls through to the DBNull
+                                            // branch, so nulls stay null instead of reaching
+                                            // Convert.ToBoolean.
+                                            string text = row[column].ToString();
+                                            if (int.TryParse(text, out number))
+                                            {
+                                                // Any nonzero integer maps to true. For example, "1"
+                                                // and "-3" give true, and "0" gives false.
+                                                row[tempColumnName] = Convert.ToBoolean(number);
+                                            }
+                                            else if (row[column] != DBNull.Value)
+                                            {
+                                                // Non-numeric text such as "True" or "false" is
+                                                // parsed by Convert.ToBoolean. Any other text throws
+                                                // a FormatException, which stops the whole
+                                                // conversion.
+                                                row[tempColumnName] = Convert.ToBoolean(text);
+                                            }
+                                            else
+                                            {
+                                                row[tempColumnName] = DBNull.Value;
+                                            }
+                                        }
+                                        // Removing the original column and then renaming the
+                                        // temporary one gives the boolean column the original
+                                        // name, so later lookups by that name find converted
+                                        // values. The renamed column sits at the end of the column
+                                        // collection, so its ordinal is not the original one.
+                                        table.Columns.Remove(column);
+                                        table.Columns[tempColumnName].ColumnName = column.ColumnName;
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private void ResolveRowsAffectedValidation()
+        {
+            // Once hfq is true, it stays true. Otherwise it is forced on by jqj, or else takes
+            // ForceRowsAffectedValidation.
+            context.hfq = (((context.hfq) || (true == jqj)) ? true : ForceRowsAffectedValidation);
+        }
+
+        private bool BuildColumnMappings(IEnumerable<string> names)
+        {
+            GarbeNia.Internal.InformationSchema.Column column = default;
+            foreach (string name in names)
+            {
+                string key = name;
+                if (jqm != null)
+                {
+                    if (jqm.ContainsKey(key))
+                    {
+                        // Names found in jqm are translated to another column name before lookup.
+                        // The mapping still keeps the untranslated name for reading values from
+                        // the iterator.
+                        key = jqm[key];
+                    }
+                }
+                try
+                {
+                    column = FindColumn(key, context.hfj, CaseSensitive2, false);
+                    var mapping = new ColumnMapping2() { hcy = context.hdu.__n8b9794607bbcacfe485db95b(name), hcp = column, hcs = ColumnMappingDirectionType.Input };
+                    mapping.hcr = mapping.hcp.Name;
+                    mapping.hcq = mapping.hcp.EscapedName;
+                    mapping.hcm = mapping.hcq;
+                    mapping.hcn = mapping.hcp.hnx;
+                    // A table column is mapped at most once. If a later source name resolves to
+                    // the same table column, it is skipped, so the first match wins.
+                    if (!context.hef.Any(it => it.hcp == mapping.hcp))
+                    {
+                        context.hff.Add(mapping);
+                        context.hef.Add(mapping);
+                    }
+                }
+                catch
+                {
+                    // When FindColumn or the mapping setup fails, the exception is rethrown only
+                    // if ThrowOnError is false. Otherwise the name is skipped and the loop
+                    // continues.
+                    if (!ThrowOnError)
+                    {
+                        throw;
+                    }
+                }
+            }
+            return true;
+        }
+    }
+}

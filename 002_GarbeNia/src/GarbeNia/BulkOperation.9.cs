@@ -1,0 +1,362 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using System.Reflection;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia;
+
+public partial class BulkOperation : IDisposable
+{
+	internal bool CaseSensitive2;
+
+	internal bool UseTransaction;
+
+	internal bool ThrowOnError;
+
+	internal MappingContext context;
+
+	/// <summary>
+	/// Adds input mappings for member accessors. Each mapping is added to both ColumnMappings and
+	/// BulkCopyMappings. The method always returns true. Failures either expand the member or
+	/// propagate.
+	/// </summary>
+	private bool AddInputPathMappings(IEnumerable<MemberAccessor> accessors)
+	{
+		foreach (MemberAccessor accessor in accessors)
+		{
+			string path = accessor.ToString();
+			MemberInfo memberInfo = accessor.Members.Last();
+			string name2 = null;
+			// Name resolution order: custom mapping by full path, then the name attribute if it
+			// resolves to a column, else the path itself. A custom mapping is not checked with
+			// TryResolveColumn, so a bad one surfaces in FindColumn inside the try.
+			if (CustomMappings != null && CustomMappings.ContainsKey(path))
+			{
+				name2 = CustomMappings[path];
+			}
+			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.StrictColumnLookup, CaseSensitive2, false))
+			{
+				name2 = path;
+			}
+
+			try
+			{
+				InputMappingState state = new InputMappingState();
+				Column column = FindColumn(name2, context.StrictColumnLookup, CaseSensitive2, false);
+				state.Mapping = new ColumnMapping2
+				{
+					SourceColumn = context.Mapping.GetDbColumnName(accessor),
+					DestinationColumn = column,
+					MappingDirection = ColumnMappingDirectionType.Input
+				};
+				// Destination name, escaped name and data type are copied from the resolved column
+				// so that later SQL generation does not have to look at DestinationColumn again.
+				state.Mapping.DestinationName = state.Mapping.DestinationColumn.Name;
+				state.Mapping.EscapedDestinationName = state.Mapping.DestinationColumn.EscapedName;
+				state.Mapping.EscapedName = state.Mapping.EscapedDestinationName;
+				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataType;
+
+				// A mapping is skipped when one already in BulkCopyMappings matches it, so the
+				// same column is never bulk-copied twice. ColumnMappings and BulkCopyMappings are
+				// only ever appended together.
+				if (!context.BulkCopyMappings.Any(state.Matches))
+				{
+					context.ColumnMappings.Add(state.Mapping);
+					context.BulkCopyMappings.Add(state.Mapping);
+				}
+			}
+			catch
+			{
+				// When the member cannot be mapped directly, a class-typed property other than
+				// string is expanded into its own public properties, but only when UseTransaction
+				// is set. Each sub-property is mapped under the key "path.Name".
+				if (UseTransaction && accessor.Members != null && accessor.Members.Length != 0 && accessor.Members.Last() is PropertyInfo propertyInfo && CoreExtensions.IsClassCore(propertyInfo.PropertyType) && propertyInfo.PropertyType != typeof(string))
+				{
+					PropertyInfo[] properties = propertyInfo.PropertyType.GetProperties();
+					for (int i = 0; i < properties.Length; i++)
+					{
+						PropertyInfo pi = properties[i];
+						MemberMappingState memberState = new MemberMappingState();
+
+						string name;
+						// Sub-properties for which HasSingleAttribute returns true produce no
+						// mapping.
+						if (!HasSingleAttribute(pi))
+						{
+							name = "";
+							string key = path + "." + pi.Name;
+							if (CustomMappings != null && CustomMappings.ContainsKey(key))
+							{
+								name = CustomMappings[key];
+							}
+							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+							{
+								// Fallback to the dotted path. For example, member "Address" with
+								// sub-property "City" gives the column name "Address.City". A
+								// sub-property that resolves to no column is skipped silently
+								// rather than failing the whole expansion.
+								name = path + "." + pi.Name;
+								if (!TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+								{
+									continue;
+								}
+							}
+
+							memberState.Mapping = new ColumnMapping2
+							{
+								SourceColumn = context.Mapping.GetDbColumnName(key),
+								DestinationColumn = FindColumn(name, context.StrictColumnLookup, CaseSensitive2, false),
+								MappingDirection = ColumnMappingDirectionType.Input
+							};
+							memberState.Mapping.DestinationName = memberState.Mapping.DestinationColumn.Name;
+							memberState.Mapping.EscapedDestinationName = memberState.Mapping.DestinationColumn.EscapedName;
+							memberState.Mapping.EscapedName = memberState.Mapping.EscapedDestinationName;
+							memberState.Mapping.DestinationDataType = memberState.Mapping.DestinationColumn.DataType;
+
+							if (!context.BulkCopyMappings.Any(memberState.Matches))
+							{
+								context.ColumnMappings.Add(memberState.Mapping);
+								context.BulkCopyMappings.Add(memberState.Mapping);
+							}
+						}
+					}
+				}
+				else if (!ThrowOnError)
+				{
+					throw;
+				}
+			}
+		}
+
+		return true;
+	}
+
+	/// <summary>
+	/// Adds an output mapping for each plain column name, resolving it through CustomMappings
+	/// first.
+	/// </summary>
+	private bool AddOutputNameMappings(IEnumerable<string> list)
+	{
+		foreach (string item in list)
+		{
+			string customMappedName = item;
+			// The custom mapping changes only the destination lookup. SourceColumn is still
+			// derived from the original name.
+			if (CustomMappings != null && CustomMappings.ContainsKey(customMappedName))
+			{
+				customMappedName = CustomMappings[customMappedName];
+			}
+
+			try
+			{
+				Column column = FindColumn(customMappedName, context.StrictColumnLookup, CaseSensitive2, false);
+				ColumnMapping2 columnMapping = new() { SourceColumn = context.Mapping.GetDbColumnName(item), DestinationColumn = column, MappingDirection = ColumnMappingDirectionType.Output };
+				columnMapping.DestinationName = columnMapping.DestinationColumn.Name;
+				columnMapping.EscapedDestinationName = columnMapping.DestinationColumn.EscapedName;
+				columnMapping.EscapedName = columnMapping.EscapedDestinationName;
+				columnMapping.DestinationDataType = columnMapping.DestinationColumn.DataType;
+
+				// Output mappings from plain names are appended without a duplicate check, unlike
+				// AddOutputColumnMappings.
+				context.ColumnMappings.Add(columnMapping);
+				context.OutputColumns.Add(columnMapping);
+			}
+			catch
+			{
+				if (!ThrowOnError)
+				{
+					throw;
+				}
+			}
+		}
+
+		return true;
+	}
+
+	/// <summary>
+	/// Adds output mappings for member accessors. This mirrors AddInputPathMappings but targets
+	/// OutputColumns.
+	/// </summary>
+	private bool AddOutputPathMappings(IEnumerable<MemberAccessor> accessors)
+	{
+		foreach (MemberAccessor accessor in accessors)
+		{
+			string path = accessor.ToString();
+			MemberInfo memberInfo = accessor.Members.Last();
+			string name2 = null;
+			// Same resolution order as the input path: custom mapping, then a resolvable name
+			// attribute, then the raw path.
+			if (CustomMappings != null && CustomMappings.ContainsKey(path))
+			{
+				name2 = CustomMappings[path];
+			}
+			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.StrictColumnLookup, CaseSensitive2, false))
+			{
+				name2 = path;
+			}
+
+			try
+			{
+				Column column = FindColumn(name2, context.StrictColumnLookup, CaseSensitive2, false);
+				ColumnMapping2 item = new()
+				{
+					SourceColumn = context.Mapping.GetDbColumnName(accessor),
+					DestinationColumn = column,
+					MappingDirection = ColumnMappingDirectionType.Output
+				};
+				item.DestinationName = item.DestinationColumn.Name;
+				item.EscapedDestinationName = item.DestinationColumn.EscapedName;
+				item.EscapedName = item.EscapedDestinationName;
+				item.DestinationDataType = item.DestinationColumn.DataType;
+
+				// Output mappings from member paths are appended without a duplicate check, unlike
+				// the input paths.
+				context.ColumnMappings.Add(item);
+				context.OutputColumns.Add(item);
+			}
+			catch
+			{
+				// When the member cannot be mapped directly, a class-typed property other than
+				// string is expanded into its own public properties, but only when UseTransaction
+				// is set. Any other failure is rethrown unconditionally here, whatever
+				// ThrowOnError holds.
+				if (UseTransaction && accessor.Members != null && accessor.Members.Length != 0 && accessor.Members.Last() is PropertyInfo propertyInfo && CoreExtensions.IsClassCore(propertyInfo.PropertyType) && propertyInfo.PropertyType != typeof(string))
+				{
+					PropertyInfo[] properties = propertyInfo.PropertyType.GetProperties();
+					for (int i = 0; i < properties.Length; i++)
+					{
+						PropertyInfo pi = properties[i];
+						if (!HasSingleAttribute(pi))
+						{
+							string name = "";
+							string key = path + "." + pi.Name;
+							if (CustomMappings != null && CustomMappings.ContainsKey(key))
+							{
+								name = CustomMappings[key];
+							}
+							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+							{
+								name = path + "." + pi.Name;
+								if (!TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+								{
+									continue;
+								}
+							}
+
+							ColumnMapping2 item2 = new()
+							{
+								SourceColumn = context.Mapping.GetDbColumnName(key),
+								DestinationColumn = FindColumn(name, context.StrictColumnLookup, CaseSensitive2, false),
+								MappingDirection = ColumnMappingDirectionType.Output
+							};
+							item2.DestinationName = item2.DestinationColumn.Name;
+							item2.EscapedDestinationName = item2.DestinationColumn.EscapedName;
+							item2.EscapedName = item2.EscapedDestinationName;
+							item2.DestinationDataType = item2.DestinationColumn.DataType;
+
+							context.ColumnMappings.Add(item2);
+							context.OutputColumns.Add(item2);
+						}
+					}
+				}
+				else
+				{
+					throw;
+				}
+			}
+		}
+
+		return true;
+	}
+
+	/// <summary>
+	/// Adds input mappings for plain column names and skips any already present in
+	/// BulkCopyMappings.
+	/// </summary>
+	private bool AddInputNameMappings(IEnumerable<string> list)
+	{
+		foreach (string item in list)
+		{
+			string customMappedName = item;
+			// The custom mapping changes only the destination lookup. SourceColumn still uses the
+			// original item.
+			if (CustomMappings != null && CustomMappings.ContainsKey(item))
+			{
+				customMappedName = CustomMappings[item];
+			}
+
+			try
+			{
+				InputNameMappingState state = new InputNameMappingState();
+				Column column = FindColumn(customMappedName, context.StrictColumnLookup, CaseSensitive2, false);
+				state.Mapping = new ColumnMapping2 { SourceColumn = context.Mapping.GetDbColumnName(item), DestinationColumn = column, MappingDirection = ColumnMappingDirectionType.Input };
+				state.Mapping.DestinationName = state.Mapping.DestinationColumn.Name;
+				state.Mapping.EscapedDestinationName = state.Mapping.DestinationColumn.EscapedName;
+				state.Mapping.EscapedName = state.Mapping.EscapedDestinationName;
+				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataType;
+
+				if (!context.BulkCopyMappings.Any(state.Matches))
+				{
+					context.ColumnMappings.Add(state.Mapping);
+					context.BulkCopyMappings.Add(state.Mapping);
+				}
+			}
+			catch
+			{
+				if (!ThrowOnError)
+				{
+					throw;
+				}
+			}
+		}
+
+		return true;
+	}
+
+	/// <summary>
+	/// Adds output mappings for plain column names and skips any already present in OutputColumns.
+	/// </summary>
+	private bool AddOutputColumnMappings(IEnumerable<string> list)
+	{
+		foreach (string item in list)
+		{
+			string customMappedName = item;
+			if (CustomMappings != null && CustomMappings.ContainsKey(customMappedName))
+			{
+				customMappedName = CustomMappings[customMappedName];
+			}
+
+			try
+			{
+				OutputNameMappingState state = new OutputNameMappingState();
+				Column column = FindColumn(customMappedName, context.StrictColumnLookup, CaseSensitive2, false);
+				state.Mapping = new ColumnMapping2 { SourceColumn = context.Mapping.GetDbColumnName(item), DestinationColumn = column, MappingDirection = ColumnMappingDirectionType.Output };
+				state.Mapping.DestinationName = state.Mapping.DestinationColumn.Name;
+				state.Mapping.EscapedDestinationName = state.Mapping.DestinationColumn.EscapedName;
+				state.Mapping.EscapedName = state.Mapping.EscapedDestinationName;
+				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataType;
+
+				// Only OutputColumns is checked for duplicates here. The other output methods
+				// append without checking.
+				if (!context.OutputColumns.Any(state.Matches))
+				{
+					context.ColumnMappings.Add(state.Mapping);
+					context.OutputColumns.Add(state.Mapping);
+				}
+			}
+			catch
+			{
+				if (!ThrowOnError)
+				{
+					throw;
+				}
+			}
+		}
+
+		return true;
+	}
+}

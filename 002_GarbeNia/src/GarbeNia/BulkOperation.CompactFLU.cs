@@ -1,0 +1,404 @@
+namespace GarbeNia
+{
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Linq;
+
+    public partial class BulkOperation
+    {
+        /// <summary>
+        /// Rebuilds heo from scratch as the filtered hff columns minus every column
+        /// ForeignKeyExpression selects. Example: hff holds A, B and C, all passing the filter, and
+        /// the expression selects B, so heo ends as A, C. A second call gives the same list, and it
+        /// drops anything AppendToHeo added earlier.
+        /// </summary>
+        private void ReplaceHeoAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.ForeignKeyExpression);
+            // Clearing before AddRange keeps a repeat call from listing each column twice.
+            this.context.heo.Clear();
+            this.context.heo.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection1));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope11();
+                scope.Member = col;
+
+                // Matches are looked up in hff, not heo, so removing from heo inside this loop
+                // leaves the enumerated sequence untouched. A matched column the filter left out
+                // is not in heo, so removing it changes nothing.
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.heo.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for hep with UniqueExpression; AppendToHep must run
+        /// after it.
+        /// </summary>
+        private void ReplaceHepAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.UniqueExpression);
+            this.context.hep.Clear();
+            this.context.hep.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection2));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope12();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hep.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for hem with ComputedExpression; AppendToHem must
+        /// run after it.
+        /// </summary>
+        private void ReplaceHemAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.ComputedExpression);
+            this.context.hem.Clear();
+            this.context.hem.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection3));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope13();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hem.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for hen with DefaultValueExpression; AppendToHen
+        /// must run after it.
+        /// </summary>
+        private void ReplaceHenAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.DefaultValueExpression);
+            this.context.hen.Clear();
+            this.context.hen.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection4));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope14();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hen.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sets hdb on each hff column that DefaultExpression selects. Flags are only ever set to
+        /// true here, so one set by an earlier call stays set, and an expression selecting nothing
+        /// marks nothing.
+        /// </summary>
+        private void MarkPrimaryFlagRows()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.DefaultExpression))
+            {
+                var scope = new KeyFilterScope15();
+                scope.Member = col;
+
+                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                {
+                    dbColumn.hdb = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same marking as MarkPrimaryFlagRows, setting hde for columns InputExpression selects.
+        /// </summary>
+        private void MarkEditedFlagRows()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.InputExpression))
+            {
+                var scope = new EditedFlagScope();
+                scope.Member = col;
+
+                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                {
+                    dbColumn.hde = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same marking as MarkPrimaryFlagRows, setting hdf for columns FilterExpression selects.
+        /// </summary>
+        private void MarkArchivedFlagRows()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.FilterExpression))
+            {
+                var scope = new ArchivedFlagScope();
+                scope.Member = col;
+
+                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                {
+                    dbColumn.hdf = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same marking as MarkPrimaryFlagRows, setting hdk for columns CheckExpression selects.
+        /// </summary>
+        private void MarkLockedFlagRows()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.CheckExpression))
+            {
+                var scope = new KeyFilterScope18();
+                scope.Member = col;
+
+                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                {
+                    dbColumn.hdk = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same marking as MarkPrimaryFlagRows, setting hdj for columns GeneratedExpression
+        /// selects.
+        /// </summary>
+        private void MarkStaleFlagRows()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.GeneratedExpression))
+            {
+                var scope = new KeyFilterScope19();
+                scope.Member = col;
+
+                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                {
+                    dbColumn.hdj = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for hek with ParentExpression.
+        /// </summary>
+        private void ReplaceHekAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.ParentExpression);
+            this.context.hek.Clear();
+            this.context.hek.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection5));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope20();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hek.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for hel with ChildExpression; AppendToHel must run
+        /// after it.
+        /// </summary>
+        private void ReplaceHelAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.ChildExpression);
+            this.context.hel.Clear();
+            this.context.hel.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection6));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope21();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hel.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for heq with NullableExpression; AppendToHeq must
+        /// run after it.
+        /// </summary>
+        private void ReplaceHeqAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.NullableExpression);
+            this.context.heq.Clear();
+            this.context.heq.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection7));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope22();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.heq.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the columns TenantExpression selects to heo without clearing it. Nothing here
+        /// checks whether a column is already present. Run it after ReplaceHeoAndRemove, whose
+        /// Clear would discard these additions.
+        /// </summary>
+        private void AppendToHeo()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.TenantExpression))
+            {
+                var scope = new AppendHeoScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.heo.Add(add);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same as AppendToHeo, adding UpdatedExpression's columns to hem after
+        /// ReplaceHemAndRemove.
+        /// </summary>
+        private void AppendToHem()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.UpdatedExpression))
+            {
+                var scope = new AppendHemScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hem.Add(add);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same as AppendToHeo, adding SoftDeleteExpression's columns to hep after
+        /// ReplaceHepAndRemove.
+        /// </summary>
+        private void AppendToHep()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.SoftDeleteExpression))
+            {
+                var scope = new AppendHepScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hep.Add(add);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same as AppendToHeo, adding VersionExpression's columns to hen after
+        /// ReplaceHenAndRemove.
+        /// </summary>
+        private void AppendToHen()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.VersionExpression))
+            {
+                var scope = new AppendHenScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hen.Add(add);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same as AppendToHeo, adding AuditExpression's columns to heq after ReplaceHeqAndRemove.
+        /// </summary>
+        private void AppendToHeq()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.AuditExpression))
+            {
+                var scope = new AppendHeqScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.heq.Add(add);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild as ReplaceHeoAndRemove for her with SequenceExpression; AppendToHer must
+        /// run after it.
+        /// </summary>
+        private void ReplaceHerAndRemove()
+        {
+            var columns = ExpressionMemberExtensions.GetMembers(this.SequenceExpression);
+            this.context.her.Clear();
+            this.context.her.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection8));
+
+            foreach (var col in columns)
+            {
+                var scope = new KeyFilterScope28();
+                scope.Member = col;
+
+                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.her.Remove(remove);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same as AppendToHeo, adding RowVersionExpression's columns to her after
+        /// ReplaceHerAndRemove.
+        /// </summary>
+        private void AppendToHer()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.RowVersionExpression))
+            {
+                var scope = new AppendHerScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.her.Add(add);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same as AppendToHeo, adding CreatedExpression's columns to hel after
+        /// ReplaceHelAndRemove.
+        /// </summary>
+        private void AppendToHel()
+        {
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.CreatedExpression))
+            {
+                var scope = new AppendHelScope();
+                scope.Member = col;
+
+                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                {
+                    this.context.hel.Add(add);
+                }
+            }
+        }
+    }
+}

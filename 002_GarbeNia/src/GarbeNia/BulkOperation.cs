@@ -1,0 +1,360 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+
+namespace GarbeNia;
+
+public partial class BulkOperation : IDisposable
+{
+    #region Methods
+
+    internal void Execute()
+    {
+        // -1 stands for not yet known, so a count from an earlier run on this instance is not
+        // reported.
+        RowsAffected = -1;
+
+        // ??= keeps an existing builder, so log text builds up across runs.
+        if (NotificationsEnabled)
+            LogBuilder ??= new StringBuilder();
+
+        if (UseStopwatchForSqlExecutingTime)
+            SqlStopwatch ??= new Stopwatch();
+
+        InitializeContext();
+
+        CreateValueIterator();
+        ValidateBatchDelay();
+        ValidateBatchSize();
+        ValidateBatchTimeout();
+
+        if (HasDestinationTableName() == false)
+            ResolveDestinationTableName();
+
+        ValidateDestinationTableName();
+        ValidateTransactionExclusive();
+
+        if (HasInternalTransaction())
+            ValidateByOperationParallel();
+        else
+            ValidateExternalTransactionParallel();
+
+        ValidateConnectionSpecified();
+        ValidateExclusiveConnection();
+
+        if (IsBulkEnabled())
+            ValidateConnectionSource();
+
+        if (HasConnectionName())
+        {
+            ValidateConnectionNameExists();
+            LoadConnectionString();
+
+            if (HasProviderName())
+                ResolveProviderFromConfig();
+        }
+
+        if (HasConnection())
+            ValidateConnectionOpen();
+
+        // A connection string alone is resolved as SQL Server; otherwise the provider comes from
+        // the connection.
+        if (HasProvider() == false)
+        {
+            if (HasConnectionStringSet())
+                ResolveSqlServerProvider();
+            else
+                ResolveProvider();
+        }
+
+        SetProviderWriter();
+
+        QuoteTableName();
+        LoadSchemaKey();
+
+        // LoadSchemaKey must run first, since both the cache lookup and the cache store use its
+        // key.
+        if (TryLoadSchemaFromCache())
+            GetCachedSchemaTable();
+        else
+        {
+            LoadSchemaTable();
+            CacheSchemaTable();
+        }
+
+        CollectColumnMappings();
+        ResolveColumnMappings();
+
+        if (HasColumnMappings())
+        {
+            if (HasColumnExpressions())
+                ResolveColumnExpressions2();
+
+            if (HasColumnNames())
+                ResolveColumnNames();
+
+            if (HasInputMappings())
+                ResolveMappingByAttributes();
+
+            if (HasOutputMappings())
+                ResolveMappingsByName();
+        }
+
+        if (HasMatchExpression())
+            ResolveColumnInput();
+
+        if (HasSourceKeyExpression())
+            ResolvePrimaryKeys();
+
+        ValidateSourceNames();
+        ValidateDestinationResolved();
+        ValidateDestinationUnique();
+
+        if (HasColumnMappings2() == false)
+        {
+            if (IsNameMapping())
+                ResolveByName();
+        }
+
+        // Rows need a key for matching here: mapped primary keys first, else an identity column,
+        // and ThrowIfNoPrimaryKey runs after both.
+        if (RequiresTemporaryTable())
+        {
+            if (HasPrimaryKeyColumns() == false)
+            {
+                if (MapPrimaryKeys() == false)
+                    TryMarkIdentityColumn();
+            }
+
+            ThrowIfNoPrimaryKey();
+
+            // An early return skips column building, the writer and all callbacks.
+            if (ShouldContinueExecution() == false)
+                return;
+        }
+
+        BuildMergeColumnList();
+        BuildStagingColumns();
+
+        // Zero means unset; for example, BatchSizeLimit 0 gives batches of 10000 rows.
+        context.BatchSize = BatchSizeLimit == 0 ? 10000 : BatchSizeLimit;
+
+        // Zero means unset. The fallback is the connection's ConnectionTimeout, or 15 seconds with
+        // no connection; for example, a connection timeout of 30 gives 30.
+        context.Timeout = BatchTimeoutSeconds == 0
+            ? (Connection2 != null ? Connection2.ConnectionTimeout : 15)
+            : BatchTimeoutSeconds;
+
+        // This overrides both values above; in ADO.NET a command timeout of 0 waits without limit.
+        if (NoTimeout)
+            context.Timeout = 0;
+
+        if (ExecutingCallback != null)
+            ExecutingCallback(this);
+
+        var columns = BulkWriter.GetColumns();
+        BulkWriter.SetColumns(columns);
+
+        if (SkipAuditing)
+        {
+            // The list is replaced unless KeepAuditLog is set and a list already exists, in which
+            // case entries are appended.
+            if (KeepAuditLog == false || AuditEntries2 == null)
+                AuditEntries2 = AuditBag.ToList();
+            else
+                AuditEntries2.AddRange(AuditBag.ToList());
+        }
+
+        if (ExecutedCallback != null)
+            BulkOperationExecuted(this);
+
+        if (CompletedCallback != null)
+            CompletedCallback(this);
+    }
+
+    internal ProviderType DetectProvider()
+    {
+        if (Connection2 == null)
+            throw new Exception("Yo oublie pas de set la connection seul truc utile pour check une connection xD");
+
+        InitializeContext();
+
+        PrepareMappings();
+
+        // An Unknown provider after resolution is treated as an error.
+        if (Provider == ProviderType.Unknown)
+            throw new Exception("Oops! We’re unable to correctly detect your provider. Please contact us with a minimal reproducible example.");
+
+        return Provider;
+    }
+
+    internal void PrepareMappings()
+    {
+        if (HasProvider() == false)
+        {
+            // Returning here skips ResolveProvider, as in Execute.
+            if (HasConnectionStringSet())
+            {
+                ResolveSqlServerProvider();
+                return;
+            }
+
+            ResolveProvider();
+        }
+    }
+
+    #region Other
+
+    #region CanSkipEmptyRows
+
+    /// <summary>
+    /// Synchronize is never skipped, even with zero rows.
+    /// </summary>
+    private bool CanSkipEmptyRows()
+    {
+        return context.MemoryDataSource.Count == 0 &&
+               ActionType != BulkOperationActionType.Synchronize;
+    }
+
+    #endregion
+
+    #region IsEnumerableObjectSource
+
+    private bool IsEnumerableObjectSource()
+    {
+        return context.MemoryDataSource.DataReader && dataSourceValue is IEnumerable<object>;
+    }
+
+    #endregion
+
+    #region IsSourceFlagged
+
+    private bool IsSourceFlagged()
+    {
+        return context.MemoryDataSource.DataReader;
+    }
+
+    #endregion
+
+    #region CanProceed
+
+    private bool CanProceed()
+    {
+        return IsParallel == false;
+    }
+
+    #endregion
+
+    #region ConvertToMemory
+
+    private void ConvertEnumerableToMemory()
+    {
+        var success = false;
+
+        Exception temp = null;
+
+        // Every failure here, including the unsupported-type throw, is rethrown below as one
+        // wrapper exception with the cause kept as the inner exception.
+        try
+        {
+            // IEnumerable<DataRow> is tested first because, through covariance, it would also
+            // match IEnumerable<object> and lose the DataRow handling.
+            if (dataSourceValue is IEnumerable<DataRow> ienumerableDataRow)
+                context.MemoryDataSource = AccessorIterator.FromDataRows(ienumerableDataRow.ToList());
+            else
+            if (dataSourceValue is IEnumerable<object> ienu)
+                context.MemoryDataSource = AccessorIterator.FromList<object>(ienu.ToList());
+            else
+                throw new Exception("Unsupported DataSource Type. The DataSource cannot be converted to a Memory DataSource.");
+
+            success = true;
+        }
+        catch (Exception ex)
+        {
+            temp = ex;
+        }
+
+        if (success == false)
+            throw new Exception("An error occured while converting the IEnumerable DataSource to a List. Enumerable are not supported yet unless it can be converted to a list. See the inner exception for details.", temp);
+    }
+
+    private void ConvertDataSourceToMemory()
+    {
+        var success = false;
+
+        Exception temp = null;
+
+        try
+        {
+            if (dataSourceValue is IDataReader dataReader)
+            {
+                var table = new DataTable();
+
+                // DataTable.Load reads the reader to its end, so the whole source is held in
+                // memory.
+                table.Load(dataReader);
+
+                context.MemoryDataSource = new DataTableReader(table);
+            }
+            else
+            if (dataSourceValue is IEnumerable<DataRow> ienumerableDataRow)
+                context.MemoryDataSource = AccessorIterator.FromDataRows(ienumerableDataRow.ToList());
+            else
+            if (dataSourceValue is IEnumerable ienu)
+                context.MemoryDataSource = AccessorIterator.FromList<object>(((IEnumerable<object>)ienu).ToList());
+            else
+                throw new Exception("Unsupported DataSource Type. The DataSource cannot be converted to a Memory DataSource.");
+
+            success = true;
+        }
+        catch (Exception ex)
+        {
+            temp = ex;
+        }
+
+        if (success == false)
+            throw new Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", temp);
+    }
+
+    #endregion
+
+    private bool HasColumnMappings2()
+    {
+        return context.ColumnMappings.Count > 0;
+    }
+
+    #region IsIndexerNameMapping
+
+    private bool IsIndexerNameMapping()
+    {
+        return MappingType == AutoMapType.ByIndexerName;
+    }
+
+    #endregion
+
+    #region IsNameMapping
+
+    private bool IsNameMapping()
+    {
+        return MappingType == AutoMapType.ByName;
+    }
+
+    #endregion
+
+    #region IsOrdinalMapping
+
+    private bool IsOrdinalMapping()
+    {
+        return MappingType == AutoMapType.ByOrdinal;
+    }
+
+    #endregion
+
+    #endregion
+
+    #endregion
+}

@@ -1,0 +1,48 @@
+using System.Data;
+using System.Linq;
+using System.Transactions;
+
+#if NET || NETCOREAPP
+using System.Data.Common;
+#else
+using System.Data.SqlClient;
+using System.Data.Odbc;
+#endif
+
+namespace GarbeNia;
+
+internal class ConnectionInitializerV2 : DisposableConnectionBase
+{
+    public ConnectionInitializerV2(BulkOperation context)
+    {
+        // take connection sent in first
+        if (context.Connection != null)
+        {
+            Connection = context.Connection;
+            return;
+        }
+
+        if (context.ConnectionFactory != null)
+        {
+            Connection = context.ConnectionFactory();
+
+            if (Connection.State != ConnectionState.Open)
+            {
+                Connection.Open();
+                IsDisposed = true;
+            }
+
+            return;
+        }
+
+        // create connection from configuration
+        if (!string.IsNullOrEmpty(context.context.ConnectionString))
+        {
+            Connection = ConnectionBuilder.CreateDbConnection();
+            Connection.ConnectionString = context.context.ConnectionString;
+            Connection.Open();
+
+            IsDisposed = true;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+global using System;
+global using System.Linq;
+global using System.Data;
+global using System.Text;
+global using System.Linq.Expressions;
+global using System.Collections;
+global using System.Collections.Generic;
+global using System.Collections.Specialized;
+global using System.Reflection;
+global using System.ComponentModel.DataAnnotations.Schema;
+global using System.Text.RegularExpressions;
+global using GarbeNia.Internal;
+global using System.Data.Common;
+global using System.ComponentModel.DataAnnotations;
+global using System.Runtime.CompilerServices;
+global using System.Diagnostics.CodeAnalysis;
+global using System.Transactions;

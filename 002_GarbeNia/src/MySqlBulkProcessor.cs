@@ -1,0 +1,1073 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using System.Transactions;
+using GarbeNia;
+
+/// <summary>
+/// Represents a bulk operation for MySql.
+/// </summary>
+internal class MySqlBulkProcessor : BulkOperationExecutor2
+{
+    internal BulkCommandBuilder2 ActionHandlers = new BulkCommandBuilder2();
+
+    /// <summary>
+    /// Release the locks when the action failed.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    public override void OnActionFailed(OperationContext ibo)
+    {
+        // A separate connection context is opened and disposed just to release the locks.
+        using (var connection = CreateSessionContext(ibo))
+        {
+            ReleaseLocks(ibo, connection);
+        }
+    }
+
+    /// <summary>
+    /// Release the named lock or unlock the tables.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="connection">Connection</param>
+    public void ReleaseLocks(OperationContext ibo, DisposableConnectionBase connection)
+    {
+        using (var cm = connection.Connection.CreateCommand())
+        {
+            cm.CommandTimeout = ibo.Bo.context.CommandTimeout;
+            cm.Transaction = ibo.Transaction;
+
+            // When a named lock is used, only RELEASE_LOCK is attempted, and the method returns
+            // without issuing UNLOCK TABLES. The result is selected into a session variable so
+            // that nothing is returned to the caller.
+            if (ibo.UseNamedLock.Value)
+            {
+                try
+                {
+                    var lockName = cm.CreateParameter();
+                    lockName.ParameterName = "@zzz_LockName";
+                    lockName.Value = (object)ibo.LockName ?? DBNull.Value;
+                    cm.Parameters.Add(lockName);
+                    cm.CommandText = "SELECT RELEASE_LOCK(@zzz_LockName) into @ZZZ_notPrint2;";
+                    cm.ExecuteNonQuery();
+                }
+                catch (Exception ex)
+                {
+                    // A failed release is rethrown only while the connection is still open. On a
+                    // closed connection it is dropped, since there is no session left to release
+                    // from.
+                    if (connection.Connection.State != ConnectionState.Closed)
+                    {
+                        throw new Exception("Oops! The following statement " + cm.CommandText + " failed. One or more tables may still be locked, and the connection remains open.", ex);
+                    }
+                }
+
+                return;
+            }
+
+            // Errors from UNLOCK TABLES are swallowed so that a failed unlock cannot hide the
+            // exception that triggered OnActionFailed.
+            try
+            {
+                cm.CommandText = "UNLOCK TABLES;";
+                cm.ExecuteNonQuery();
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// Create the audit entries from the output tables.
+    /// </summary>
+    /// <param name="bo">BulkOperation</param>
+    /// <param name="ds">DataSet</param>
+    public void CreateAuditEntries(BulkOperation bo, DataSet ds)
+    {
+        // The first table holds the before or action rows. The optional second table holds the
+        // after values, matched to them by ZZZ_Index. Several first-table rows may share one
+        // index, so each index maps to a list of pairs.
+        var firstTable = ds.Tables[0];
+        var secondTable = ds.Tables.Count > 1 ? ds.Tables[1] : null;
+        var pairs = new List<RowPair<DataRow, DataRow>>();
+        var pairsByIndex = new Dictionary<int, List<RowPair<DataRow, DataRow>>>();
+
+        foreach (DataRow row in firstTable.Rows)
+        {
+            var index = Convert.ToInt32(row["ZZZ_Index"]);
+            if (!pairsByIndex.ContainsKey(index))
+            {
+                var pair = new RowPair<DataRow, DataRow>(row);
+                pairs.Add(pair);
+                pairsByIndex.Add(index, new List<RowPair<DataRow, DataRow>>() { pair });
+            }
+            else
+            {
+                var indexPairs = pairsByIndex[index];
+                var pair = new RowPair<DataRow, DataRow>(row);
+                pairs.Add(pair);
+                indexPairs.Add(pair);
+            }
+        }
+
+        if (secondTable != null)
+        {
+            foreach (DataRow row in secondTable.Rows)
+            {
+                var index = Convert.ToInt32(row["ZZZ_Index"]);
+                // When an index already exists, the second-table row becomes the Second of every
+                // pair with that index. A second-table row with a new index gets its own pair,
+                // unless its action is UPDATE, which would have no old values.
+                if (pairsByIndex.ContainsKey(index))
+                {
+                    foreach (var pair in pairsByIndex[index])
+                    {
+                        pair.Second = row;
+                    }
+
+                    continue;
+                }
+
+                if (row["$action"].ToString() != "UPDATE")
+                {
+                    var pair = new RowPair<DataRow, DataRow>(row);
+                    pairs.Add(pair);
+                    pairsByIndex.Add(index, new List<RowPair<DataRow, DataRow>>() { pair });
+                }
+            }
+        }
+
+        foreach (var pair in pairs)
+        {
+            var row = pair.First;
+            var secondRow = pair.Second;
+            AuditEntry auditEntry = null;
+
+            // Every pair counts as one affected row, including pairs whose action is none of
+            // INSERT, UPDATE or DELETE. Those pairs also add a null audit entry when audit is
+            // enabled.
+            bo.AddRowsAffected(BulkOperation.RowsAffectedType.Affected, 1);
+
+            if (row["$action"].ToString() == "INSERT")
+            {
+                bo.AddRowsAffected(BulkOperation.RowsAffectedType.Inserted, 1);
+                auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
+
+                foreach (var columnMapping in bo.context.InsertAuditColumnMappings)
+                {
+                    var value = row[columnMapping.SqlColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.SqlColumnName, NewValue = value });
+                }
+            }
+            else if (row["$action"].ToString() == "UPDATE")
+            {
+                // An UPDATE issued by the synchronize soft delete is counted and audited as a soft
+                // delete, not as an update.
+                if (bo.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
+                {
+                    bo.AddRowsAffected(BulkOperation.RowsAffectedType.SoftDeleted, 1);
+                    auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.SoftDelete, Values = new List<AuditEntryItem>() };
+                }
+                else
+                {
+                    bo.AddRowsAffected(BulkOperation.RowsAffectedType.Updated, 1);
+                    auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
+                }
+
+                foreach (var columnMapping in bo.context.AuditColumnMappings)
+                {
+                    var oldValue = row[columnMapping.SqlColumnName + "_zzzdeleted"];
+                    // An UPDATE audit needs the after row from the second table. A missing one
+                    // throws. The throw sits inside the column loop, so it fires only when at
+                    // least one audit column is mapped.
+                    if (secondRow == null)
+                    {
+                        throw new Exception("Oops! a null DataRow has been found in the method 'CreateAuditEntry.CreateAuditEntry'.");
+                    }
+
+                    var newValue = secondRow[columnMapping.SqlColumnName + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.SqlColumnName, OldValue = oldValue, NewValue = newValue });
+                }
+            }
+            else if (row["$action"].ToString() == "DELETE")
+            {
+                bo.AddRowsAffected(BulkOperation.RowsAffectedType.Deleted, 1);
+                auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
+
+                foreach (var columnMapping in bo.context.AuditColumnMappings)
+                {
+                    var oldValue = row[columnMapping.SqlColumnName + "_zzzdeleted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.SqlColumnName, OldValue = oldValue });
+                }
+            }
+
+            if (bo.IsAuditEnabled)
+            {
+                bo.AuditEntryList.Add(auditEntry);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns the connection used by the session.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <returns>The connection.</returns>
+    public override DisposableConnectionBase CreateSessionContext(OperationContext ibo)
+    {
+        return new ProviderConnectionOpener(ibo.Bo);
+    }
+
+    /// <summary>
+    /// Execute the SqlCommand with result.
+    /// </summary>
+    /// <param name="cmd">Command</param>
+    /// <param name="bo">BulkOperation</param>
+    /// <returns>The DataSet from cmd.ExecuteReader().</returns>
+    public virtual DataSet ExecuteDataSet(DbCommand cmd, BulkOperation bo)
+    {
+        // The reader is disposed before the command is reused, because one connection allows only
+        // one open reader at a time.
+        DataSet? ds = new();
+        if (bo.ShouldUseStopwatchTiming())
+        {
+            bo.LogStart(cmd);
+        }
+
+        using (var reader = cmd.ExecuteReader())
+        {
+            MySqlDataAdapter.Fill(reader, ds);
+        }
+
+        if (bo.ShouldUseStopwatchTiming())
+        {
+            bo.LogEnd(cmd, ds.Tables.Count + " tables");
+        }
+
+        return ds;
+    }
+
+    /// <summary>
+    /// Execute the SqlCommand with result.
+    /// </summary>
+    /// <param name="cmd">Command</param>
+    /// <param name="bo">BulkOperation</param>
+    /// <returns>The DataTable from cmd.ExecuteReader().</returns>
+    public virtual DataTable ExecuteDataTable(DbCommand cmd, BulkOperation bo)
+    {
+        DataTable? ds = new();
+        if (bo.ShouldUseStopwatchTiming())
+        {
+            bo.LogStart(cmd);
+        }
+
+        using (var reader = cmd.ExecuteReader())
+        {
+            MySqlDataAdapter.Fill(reader, ds);
+        }
+
+        if (bo.ShouldUseStopwatchTiming())
+        {
+            bo.LogEnd(cmd, ds.Rows.Count + " rows");
+        }
+
+        return ds;
+    }
+
+    /// <summary>
+    /// Execute the SqlCommand.
+    /// </summary>
+    /// <param name="cmd">Command</param>
+    /// <param name="bo">BulkOperation</param>
+    /// <returns>The number of row affected using cmd.ExecuteNonQuery().</returns>
+    public virtual int ExecuteCommand(DbCommand cmd, BulkOperation bo)
+    {
+        if (bo.ShouldUseStopwatchTiming())
+        {
+            bo.LogStart(cmd);
+        }
+
+        // The count is what the provider reports from ExecuteNonQuery. For MySQL that may differ
+        // from the number of rows the statement touched.
+        var i = cmd.ExecuteNonQuery();
+
+        if (bo.ShouldUseStopwatchTiming())
+        {
+            bo.LogEnd(cmd, i.ToString());
+        }
+
+        return i;
+    }
+
+    /// <summary>
+    /// Copy the inserted values of the output into the entities.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="ds">DataSet</param>
+    internal void ApplyInsertedValues(OperationContext ibo, DataSet ds)
+    {
+        DataRow row1;
+
+        // With two result tables, the second holds the values to copy back; otherwise the only
+        // table is used.
+        var dtData = ds.Tables.Count == 2 ? ds.Tables[1] : ds.Tables[0];
+
+        // Callers rename the last table to the action type. Only a Merge needs the positional
+        // INSERT-to-index matching below.
+        if (dtData.TableName == BulkOperationActionType.Merge.ToString())
+        {
+            DataTable dtAll = new();
+            // With index tracking on, CurrentTable is rebuilt as a list of every index seen, from
+            // the first table and from each INSERT row. It is exposed through ibo, not read here.
+            if (ibo.Bo.context.UseIndexTracking)
+            {
+                dtAll.Columns.Add(new DataColumn("ZZZ_Index"));
+                ibo.CurrentTable = dtAll;
+                foreach (DataRow drAll in ds.Tables[0].Rows)
+                {
+                    var index = Convert.ToInt32(drAll["ZZZ_Index"]);
+                    row1 = dtAll.NewRow();
+                    row1["ZZZ_Index"] = index;
+                    dtAll.Rows.Add(row1);
+                }
+            }
+
+            var indexToInsert = new HashSet<int>();
+
+            for (var index = ibo.FirstIndex; index <= ibo.LastIndex; index++)
+            {
+                indexToInsert.Add(index);
+            }
+
+            List<DataRow> drData = new();
+            foreach (DataRow dr in dtData.Rows)
+            {
+                if (dr["$action"].ToString() == "INSERT")
+                {
+                    drData.Add(dr);
+
+                    if (ibo.Bo.context.UseIndexTracking)
+                    {
+                        var index = Convert.ToInt32(dr["ZZZ_Index"]);
+
+                        row1 = dtAll.NewRow();
+                        row1["ZZZ_Index"] = index;
+                        dtAll.Rows.Add(row1);
+                    }
+                }
+                else if (dr["$action"].ToString() == "UPDATE")
+                {
+                    var index = Convert.ToInt32(dr["ZZZ_Index"]);
+                    indexToInsert.Remove(index);
+
+                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    {
+                        var value = dr[columnMapping.SqlColumnName + "_zzzinserted"];
+                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                    }
+                }
+            }
+
+            // Indexes still in the set belong to source rows that no UPDATE row claimed. Sorted
+            // ascending, they are paired positionally with the INSERT rows in output order. For
+            // example, with FirstIndex 0, LastIndex 3 and UPDATEs on indexes 1 and 2, INSERT row 0
+            // writes to entity 0 and INSERT row 1 writes to entity 3.
+            var indexOf = indexToInsert.ToList();
+            indexOf = indexOf.OrderBy(i => i).ToList();
+
+            if (indexOf.Count > 0)
+            {
+                // This assumes drData.Count does not exceed indexOf.Count. An INSERT row with no
+                // unclaimed index left would throw on indexOf[i].
+                for (var i = 0; i < drData.Count; i++)
+                {
+                    DataRow dr = drData[i];
+                    var index = indexOf[i];
+
+                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    {
+                        var value = dr[columnMapping.SqlColumnName + "_zzzinserted"];
+                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                    }
+                }
+            }
+        }
+        else
+        {
+            if (ibo.Bo.context.UseIndexTracking)
+            {
+                ibo.CurrentTable = dtData;
+                // For an update that returned two tables, the first table is the one exposed as
+                // CurrentTable, not the data table.
+                if (ds.Tables.Count == 2 && ibo.Bo.ActionType == BulkOperationActionType.Update)
+                {
+                    ibo.CurrentTable = ds.Tables[0];
+                }
+            }
+
+            for (var i = 0; i < dtData.Rows.Count; i++)
+            {
+                row1 = dtData.Rows[i];
+
+                if (row1["$action"].ToString() == "INSERT")
+                {
+                    // Outside a merge, an INSERT row is mapped by its position in the output. Row
+                    // i goes to entity FirstIndex + i, so the output order must match the batch
+                    // order. UPDATE rows instead carry their own ZZZ_Index.
+                    var index = ibo.FirstIndex + i;
+
+                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    {
+                        var value = row1[columnMapping.SqlColumnName + "_zzzinserted"];
+                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                    }
+                }
+                else if (row1["$action"].ToString() == "UPDATE")
+                {
+                    var index = Convert.ToInt32(row1["ZZZ_Index"]);
+
+                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    {
+                        var value = row1[columnMapping.SqlColumnName + "_zzzinserted"];
+                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Prepare the delete command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void PrepareDeleteCommand(OperationContext ibo, DbCommand cm)
+    {
+        ActionHandlers.AppendDeleteCommand(ibo, cm);
+    }
+
+    /// <summary>
+    /// Bind the delete parameters.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void BindDeleteParameters(OperationContext ibo, DbCommand cm)
+    {
+        // The delete binding goes to the builder's merge binder.
+        ActionHandlers.BindMergeParameters(ibo, cm);
+    }
+
+    /// <summary>
+    /// Execute the delete command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void AfterDeleteCommand(OperationContext ibo, DbCommand cm)
+    {
+        // For a Delete, output values are only read back when index tracking is on. Audit alone
+        // still forces the result set to be read.
+        var hasOutput = ibo.Bo.context.OutputColumnMappings.Count > 0 && (ibo.Bo.ActionType != BulkOperationActionType.Delete || ibo.Bo.context.UseIndexTracking);
+
+        if (ibo.Bo.IsAuditRequired || hasOutput)
+        {
+            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+
+            if (ibo.Bo.IsAuditRequired)
+            {
+                CreateAuditEntries(ibo.Bo, ds);
+            }
+
+            if (!hasOutput)
+            {
+                return;
+            }
+
+            // The last table is renamed to the action type so that ApplyInsertedValues can tell a
+            // Merge result from the others.
+            ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+            ApplyInsertedValues(ibo, ds);
+            return;
+        }
+
+        ExecuteCommand(cm, ibo.Bo);
+    }
+
+    /// <summary>
+    /// Prepare the insert command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void PrepareInsertCommand(OperationContext ibo, DbCommand cm)
+    {
+        ActionHandlers.AppendInsertCommand(ibo, cm);
+    }
+
+    /// <summary>
+    /// Bind the insert parameters.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void BindInsertParameters(OperationContext ibo, DbCommand cm)
+    {
+        // The insert binding goes to the builder's update binder.
+        ActionHandlers.BindUpdateParameters(ibo, cm);
+    }
+
+    /// <summary>
+    /// Execute the insert command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void AfterInsertCommand(OperationContext ibo, DbCommand cm)
+    {
+        // The condition reads as audit, or (output mappings and not a Delete), because && binds
+        // tighter than ||.
+        if (ibo.Bo.IsAuditRequired || ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+        {
+            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+
+            if (ibo.Bo.IsAuditRequired)
+            {
+                CreateAuditEntries(ibo.Bo, ds);
+            }
+
+            // When only audit was needed, the values are never copied back.
+            if (ibo.Bo.context.OutputColumnMappings.Count <= 0 || ibo.Bo.ActionType == BulkOperationActionType.Delete)
+            {
+                return;
+            }
+
+            ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+            ApplyInsertedValues(ibo, ds);
+            return;
+        }
+
+        ExecuteCommand(cm, ibo.Bo);
+    }
+
+    /// <summary>
+    /// Prepare the merge command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void PrepareMergeCommand(OperationContext ibo, DbCommand cm)
+    {
+        ActionHandlers.AppendMergeCommand(ibo, cm);
+    }
+
+    /// <summary>
+    /// Bind the merge parameters.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void BindMergeParameters(OperationContext ibo, DbCommand cm)
+    {
+        // The merge binding goes to the builder's insert binder.
+        ActionHandlers.BindInsertParameters(ibo, cm);
+    }
+
+    /// <summary>
+    /// Execute the merge command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void AfterMergeCommand(OperationContext ibo, DbCommand cm)
+    {
+        // A synchronize batch with no incoming rows (LastIndex of -1 or less) has nothing to
+        // execute or reconcile, so it returns before running the command.
+        if (ibo.Bo.ActionType == BulkOperationActionType.Synchronize && ibo.LastIndex <= -1)
+        {
+            return;
+        }
+
+        if (ibo.Bo.IsAuditRequired || ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+        {
+            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+
+            var hasOutput = ibo.Bo.context.OutputColumnMappings.Count > 0;
+            var needIndex = ibo.Bo.IsAuditRequired || ibo.Bo.context.UseIndexTracking;
+            // Any one of an explicit transaction, an ambient System.Transactions scope or an
+            // internal transaction counts as being inside a transaction.
+            var inTransaction = ibo.Bo.Transaction != null || Transaction.Current != null || ibo.Bo.UseInternalTransaction;
+            // Change tracking counts as on when there is no permanent merge table, or when the
+            // permanent tracking flag is explicitly true.
+            var changeTrackingEnabled = ibo.Bo.context.PermanentDataSource.MergeTable == null
+                                        || (ibo.PermanentChangeTracking.HasValue && ibo.PermanentChangeTracking.Value);
+
+            var importOutput = false;
+
+            if ((needIndex || (hasOutput && ibo.Bo.OutputInsertedOnly)) && changeTrackingEnabled)
+            {
+                // The last two tables are expected to be the changed-rows table and the output
+                // table, in that order. The whole branch depends on that layout of the result set.
+                var mergeChangedTable = ds.Tables[ds.Tables.Count - 2];
+                var mergeOutputTable = ds.Tables[ds.Tables.Count - 1];
+
+                var indexInMerge = new HashSet<int>();
+
+                foreach (DataRow drInMerge in mergeChangedTable.Rows)
+                {
+                    indexInMerge.Add(Convert.ToInt32(drInMerge["ZZZ_Index"]));
+                }
+
+                foreach (DataRow drOutput in mergeOutputTable.Rows)
+                {
+                    // Rows the statement could not classify come back as "TOCHECK". An index that
+                    // also appears in the changed-rows table was an existing row, so it becomes
+                    // UPDATE. Any other index was a new row and becomes INSERT.
+                    if (!drOutput["$action"].ToString().Equals("TOCHECK", StringComparison.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+
+                    var index = Convert.ToInt32(drOutput["ZZZ_Index"]);
+                    if (indexInMerge.Contains(index))
+                    { // in Merge
+                        drOutput["$action"] = "UPDATE";
+                    }
+                    else
+                    { // not in Merge
+                        drOutput["$action"] = "INSERT";
+                    }
+                }
+
+                // When only inserted values are wanted, UPDATE rows are collected first and
+                // removed afterwards. Removing them while indexing through Rows would shift later
+                // rows and skip some.
+                if (ibo.Bo.OutputInsertedOnly)
+                {
+                    List<DataRow> updatedRows = new();
+                    for (var i = 0; i < mergeOutputTable.Rows.Count; i++)
+                    {
+                        DataRow row = mergeOutputTable.Rows[i];
+                        if (row["$action"].ToString() == "UPDATE")
+                        {
+                            updatedRows.Add(row);
+                        }
+                    }
+
+                    // Remove the update
+                    foreach (var row in updatedRows)
+                    {
+                        mergeOutputTable.Rows.Remove(row);
+                    }
+                }
+            }
+            else
+            {
+                // Without a change-tracking pass, the actions are only reconciled by merging the
+                // output rows into the merge table. That merge runs only outside any transaction,
+                // meaning no explicit transaction, no ambient System.Transactions scope and no
+                // internal transaction.
+                importOutput = needIndex ? !inTransaction : hasOutput && !inTransaction;
+
+                // With change tracking on and a single result table, there is no separate output
+                // table to import, so the import is skipped. Indexing Count - 2 would fail on a
+                // one-table set.
+                if (importOutput && changeTrackingEnabled && ds.Tables.Count == 1)
+                {
+                    importOutput = false;
+                }
+            }
+
+            if (importOutput)
+            {
+                // The output table is detached before its rows are imported, so the last table
+                // becomes the merge table. Later steps that read Tables[Count - 1] then see the
+                // combined rows.
+                var mergeTable = ds.Tables[ds.Tables.Count - 2];
+                var tableMergeOutput = ds.Tables[ds.Tables.Count - 1];
+                ds.Tables.Remove(tableMergeOutput);
+                foreach (DataRow row in tableMergeOutput.Rows)
+                {
+                    mergeTable.ImportRow(row);
+                }
+            }
+
+            if (ibo.Bo.IsAuditRequired)
+            {
+                CreateAuditEntries(ibo.Bo, ds);
+            }
+
+            if (ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+            {
+                ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+                ApplyInsertedValues(ibo, ds);
+                return;
+            }
+        }
+        else
+        {
+            ExecuteCommand(cm, ibo.Bo);
+        }
+    }
+
+    /// <summary>
+    /// Create the key tables and load the destination keys.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    public override void OnActionStarting(OperationContext ibo)
+    {
+        var use_subset = ibo.Bo.context.SubsetKeyMappings.Count > 0;
+
+        var outputTable = new DataTable();
+        ibo.LocalTable = outputTable;
+        foreach (var destinationColumn in ibo.Bo.context.PrimaryKeyMappings)
+        {
+            outputTable.Columns.Add(destinationColumn.SqlColumnNameWithTableName);
+        }
+
+        if (use_subset)
+        {
+            var outputTableFull = new DataTable();
+            foreach (var destinationColumn in ibo.Bo.context.SubsetKeyMappings)
+            {
+                // The subset columns are prefixed so that they cannot collide with primary key
+                // columns in the same row.
+                outputTableFull.Columns.Add(BulkTableProvider.SubsetPrefix + destinationColumn.SqlColumnName);
+            }
+
+            ibo.PermanentTable = outputTableFull;
+        }
+
+        // This loads the distinct destination keys, plus subset columns when present, optionally
+        // restricted by the synchronize filter formula. OnSynchronizeCompleted later compares them
+        // against the keys in LocalTable.
+        var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
+
+        var sqlSelectColumns = string.Join(", ", ibo.Bo.context.PrimaryKeyMappings.Select(i => i.SqlColumnNameWithTableName));
+        if (use_subset)
+        {
+            sqlSelectColumns += ", " + string.Join(", ", ibo.Bo.context.SubsetKeyMappings.Select(i => i.SqlColumnNameWithTableName + " AS " + BulkTableProvider.SubsetPrefix + i.SqlColumnName));
+        }
+
+        // The filter formula is spliced into the SQL text unchanged, after WHERE.
+        var sqlFilter = string.IsNullOrEmpty(ibo.Bo.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + ibo.Bo.SynchronizeDeleteDestinationTableFilterFormula;
+
+        sql = sql.Replace("@(Model.PrimaryKeys)", sqlSelectColumns).Replace("@(Model.DestinationTable)", ibo.Bo.context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", sqlFilter);
+
+        var cm = ibo.ConnectionProvider.Connection.CreateCommand();
+        cm.CommandTimeout = ibo.Bo.context.CommandTimeout;
+        cm.CommandText = sql;
+        cm.Transaction = ibo.Transaction;
+
+        DataTable? dt = ExecuteDataTable(cm, ibo.Bo);
+        ibo.MemoryTable = dt;
+    }
+
+    /// <summary>
+    /// Delete or soft delete the destination rows that are not in the source.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    public override void OnSynchronizeCompleted(OperationContext ibo)
+    {
+        DataTable localTable = (DataTable)ibo.LocalTable;
+        DataTable permanentTable = (DataTable)ibo.MemoryTable;
+        DataTable? subsetTable = null;
+
+        var filterOnSubset = ibo.Bo.context.SubsetKeyMappings.Count > 0;
+        if (filterOnSubset)
+        {
+            subsetTable = (DataTable)ibo.PermanentTable;
+        }
+
+        // Destination rows are keyed by their column values joined with ";zzz;". NULL becomes "".
+        // Rows whose values are all empty or NULL are never stored, so they are never deleted. A
+        // duplicate key makes Add throw.
+        Dictionary<string, DataRow> storeTable = new();
+        if (permanentTable.Rows.Count > 0)
+        {
+            foreach (DataRow row in permanentTable.Rows)
+            {
+                var values = new List<string>();
+                foreach (DataColumn col in permanentTable.Columns)
+                {
+                    // With a subset, the destination key is built only from the subset columns,
+                    // while the source key at 724 uses every LocalTable column. The two keys match
+                    // only when those columns line up in order.
+                    if (filterOnSubset && !ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    {
+                        continue;
+                    }
+
+                    values.Add(row[col] != DBNull.Value ? row[col].ToString() : "");
+                }
+
+                if (!string.IsNullOrEmpty(string.Join("", values)))
+                {
+                    var key = string.Join(";zzz;", values);
+                    storeTable.Add(key, row);
+                }
+            }
+            foreach (DataRow row in localTable.Rows)
+            {
+                var values = new List<string>();
+                foreach (DataColumn col in localTable.Columns)
+                {
+                    values.Add(row[col] != DBNull.Value ? row[col].ToString() : "");
+                }
+
+                // Each source key found among the destination keys is removed. Whatever remains is
+                // a destination row that was absent from the source.
+                if (!string.IsNullOrEmpty(string.Join("", values)))
+                {
+                    var key = string.Join(";zzz;", values);
+                    storeTable.Remove(key);
+                }
+            }
+        }
+
+        var rowsToDelete = storeTable.Select(x => x.Value).ToList();
+
+        if (filterOnSubset)
+        {
+            // With a subset, destination rows are grouped by subset key, and destKeys collects the
+            // subset keys of the incoming rows. Rows in groups that never appear in the incoming
+            // data are kept out of the delete, so only subsets present in the source are
+            // synchronized.
+            var sourceKeys = new Dictionary<string, List<DataRow>>();
+            var destKeys = new HashSet<string>();
+
+            if (permanentTable.Rows.Count > 0)
+            {
+                foreach (DataRow row in permanentTable.Rows)
+                {
+                    var values = new List<string>();
+                    foreach (DataColumn col in permanentTable.Columns)
+                    {
+                        if (ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        {
+                            values.Add(row[col] != DBNull.Value ? row[col].ToString() : "");
+                        }
+                    }
+                    var key = string.Join(";zzz;", values);
+
+                    List<DataRow> rows = null;
+                    if (sourceKeys.TryGetValue(key, out rows))
+                    {
+                        rows.Add(row);
+                    }
+                    else
+                    {
+                        sourceKeys.Add(key, new List<DataRow>() { row });
+                    }
+                }
+            }
+            // subsetTable is set only when a subset exists, and this block runs only in that case.
+            if (subsetTable.Rows.Count > 0)
+            {
+                foreach (DataRow row in subsetTable.Rows)
+                {
+                    var values = new List<string>();
+                    foreach (DataColumn col in subsetTable.Columns)
+                    {
+                        values.Add(row[col] != DBNull.Value ? row[col].ToString() : "");
+                    }
+                    var key = string.Join(";zzz;", values);
+                    if (!destKeys.Contains(key))
+                    {
+                        destKeys.Add(key);
+                    }
+                }
+            }
+
+            foreach (var sourceKey in sourceKeys)
+            {
+                if (destKeys.Contains(sourceKey.Key))
+                {
+                    continue;
+                }
+
+                foreach (var row in sourceKey.Value)
+                {
+                    rowsToDelete.Remove(row);
+                }
+            }
+        }
+
+        // A non-empty soft delete formula turns the removal into a bulk update flagged as a soft
+        // delete, and the hard delete is skipped. Audit, rows-affected results, log dump and log
+        // are shared with the parent operation so that their totals accumulate.
+        if (!string.IsNullOrEmpty(ibo.Bo.SynchronizeSoftDeleteFormula))
+        {
+            var ibodelete = new BulkOperation
+            {
+                Transaction = ibo.Transaction,
+                DestinationTableName = ibo.Bo.context.DestinationTableName,
+                BatchSize = ibo.Bo.BatchSize,
+                DataSource = rowsToDelete,
+                Connection = ibo.ConnectionProvider.Connection,
+                SynchronizeSoftDeleteFormula = ibo.Bo.SynchronizeSoftDeleteFormula,
+                InternalOptions =
+                {
+                    IsBulkUpdateFromSynchronizeSoftDelete = true
+                }
+            };
+
+            if (ibo.Bo.UseAudit)
+            {
+                ibodelete.UseAudit = true;
+                ibodelete.AuditEntries = ibo.Bo.AuditEntries;
+            }
+            if (ibo.Bo.UseRowsAffected)
+            {
+                ibodelete.UseRowsAffected = true;
+                ibodelete.ResultInfo = ibo.Bo.ResultInfo;
+            }
+            if (ibo.Bo.UseLogDump)
+            {
+                ibodelete.UseLogDump = true;
+                ibodelete.LogDump = ibo.Bo.LogDump;
+            }
+            if (ibo.Bo.Log != null)
+            {
+                ibodelete.Log = ibo.Bo.Log;
+            }
+
+            // The child operation is keyed on the destination table's columns. With a subset, only
+            // the subset columns are used.
+            foreach (DataColumn col in permanentTable.Columns)
+            {
+                if (filterOnSubset && !ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                ibodelete.ColumnMappings.Add(col.ColumnName, true);
+            }
+
+            // use soft delete
+            ibodelete.BulkUpdate();
+            return;
+        }
+
+        var bo = new BulkOperation()
+        {
+            Transaction = ibo.Transaction,
+            DestinationTableName = ibo.Bo.context.DestinationTableName,
+            BatchSize = ibo.Bo.BatchSize,
+            DataSource = rowsToDelete,
+            Connection = ibo.ConnectionProvider.Connection,
+        };
+
+        if (ibo.Bo.UseAudit)
+        {
+            bo.UseAudit = true;
+            bo.AuditEntries = ibo.Bo.AuditEntries;
+        }
+
+        if (ibo.Bo.UseRowsAffected)
+        {
+            bo.UseRowsAffected = true;
+            bo.ResultInfo = ibo.Bo.ResultInfo;
+        }
+
+        if (ibo.Bo.UseLogDump)
+        {
+            bo.UseLogDump = true;
+            bo.LogDump = ibo.Bo.LogDump;
+        }
+
+        if (ibo.Bo.Log != null)
+        {
+            bo.Log = ibo.Bo.Log;
+        }
+
+        // The same key-column rule applies to the hard delete.
+        foreach (DataColumn col in permanentTable.Columns)
+        {
+            if (filterOnSubset && !ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            bo.ColumnMappings.Add(col.ColumnName, true);
+        }
+
+        // hard delete
+        bo.BulkDelete();
+    }
+
+    /// <summary>
+    /// Prepare the update command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void PrepareUpdateCommand(OperationContext ibo, DbCommand cm)
+    {
+        ActionHandlers.AppendUpdateCommand(ibo, cm);
+    }
+
+    /// <summary>
+    /// Bind the update parameters.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void BindUpdateParameters(OperationContext ibo, DbCommand cm)
+    {
+        // The update binding goes to the builder's delete binder.
+        ActionHandlers.BindDeleteParameters(ibo, cm);
+    }
+
+    /// <summary>
+    /// Execute the update command.
+    /// </summary>
+    /// <param name="ibo">OperationContext</param>
+    /// <param name="cm">Command</param>
+    public override void AfterUpdateCommand(OperationContext ibo, DbCommand cm)
+    {
+        // This follows the same rule as inserts: read the result set when audit is needed, or when
+        // there are output mappings and the action is not a Delete.
+        if (ibo.Bo.IsAuditRequired || ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+        {
+            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+
+            if (ibo.Bo.IsAuditRequired)
+            {
+                CreateAuditEntries(ibo.Bo, ds);
+            }
+
+            if (ibo.Bo.context.OutputColumnMappings.Count <= 0 || ibo.Bo.ActionType == BulkOperationActionType.Delete)
+            {
+                return;
+            }
+
+            ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+            ApplyInsertedValues(ibo, ds);
+            return;
+        }
+
+        ExecuteCommand(cm, ibo.Bo);
+    }
+
+    /// <summary>
+    /// A pair of values.
+    /// </summary>
+    public class RowPair<T0, T1>
+    {
+        public T0 First;
+        public T1 Second;
+
+        public RowPair()
+        {
+        }
+
+        /// <summary>
+        /// The second row starts unset (null for DataRow) until a matching row from the second
+        /// table fills it in.
+        /// </summary>
+        public RowPair(T0 first)
+        {
+            First = first;
+        }
+
+        public RowPair(T0 first, T1 second)
+        {
+            First = first;
+            Second = second;
+        }
+    }
+}

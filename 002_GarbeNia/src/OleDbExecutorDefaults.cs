@@ -1,0 +1,6 @@
+/// <summary>
+/// Uses the base executor behaviour unchanged as the reader for the profiled provider.
+/// </summary>
+internal class OleDbExecutorDefaults : BulkOperationExecutor
+{
+}

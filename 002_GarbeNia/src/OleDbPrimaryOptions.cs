@@ -1,0 +1,10 @@
+/// <summary>
+/// Installs OracleParameterSetter as the bulk helper for this executor.
+/// </summary>
+internal class OleDbPrimaryOptions : BulkCommandExecutor2
+{
+    public OleDbPrimaryOptions()
+    {
+        BulkHelpers = new OracleParameterSetter();
+    }
+}

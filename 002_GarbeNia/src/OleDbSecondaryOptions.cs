@@ -1,0 +1,6 @@
+/// <summary>
+/// Uses DefaultSchemaProvider behaviour unchanged as the schema loader.
+/// </summary>
+internal class OleDbSecondaryOptions : DefaultSchemaProvider
+{
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Command builder whose parameters are typed through the MySqlConnector DbType setter.
+/// </summary>
+internal class ParameterBinder : BulkCommandBuilder2
+{
+    public ParameterBinder()
+    {
+        ParameterValueSetter = ProviderParameterSetters.SetMySqlConnectorDbType;
+    }
+}

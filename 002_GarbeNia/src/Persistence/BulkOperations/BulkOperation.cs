@@ -1,0 +1,673 @@
+using System.ComponentModel.DataAnnotations;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq.Expressions;
+using System.Reflection;
+using Persistence.BulkOperations.Internal;
+using Persistence.BulkOperations.Internal.InformationSchema;
+#pragma warning disable IDE0130 // Namespace does not match folder structure
+// ReSharper disable PartialTypeWithSinglePart
+
+namespace Persistence.BulkOperations;
+
+/// <summary>
+/// Represents a bulk operation.
+/// </summary>
+public partial class BulkOperation : IDisposable
+{
+    #region Resolve Expression Column
+
+    /// <summary>
+    /// Member paths are compared by their string form, so every mapping whose path text matches is
+    /// included, with no de-duplication.
+    /// </summary>
+    private void AddIncludedColumns()
+    {
+        foreach (var member in ExpressionMemberExtensions.GetMembers(IncludeExpression))
+        {
+            foreach (var mapping in context.hff.Where(x => x.hcy.ToString() == member.ToString()))
+            {
+                context.hek.Add(mapping);
+            }
+        }
+    }
+
+    private void MarkUpdateColumns()
+    {
+        foreach (var member in ExpressionMemberExtensions.GetMembers(OutputExpression))
+        {
+            foreach (var mapping in context.hff.Where(x => x.hcy.ToString() == member.ToString()))
+            {
+                mapping.hdc = true;
+            }
+        }
+    }
+
+    private void MarkDeleteColumns()
+    {
+        foreach (var member in ExpressionMemberExtensions.GetMembers(DeleteMatchExpression))
+        {
+            foreach (var mapping in context.hff.Where(x => x.hcy.ToString() == member.ToString()))
+            {
+                mapping.hdd = true;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Resolves input and output separately so that an input failure is reported before output
+    /// resolution is attempted. The same expression is read twice, once for each direction.
+    /// </summary>
+    private void ResolveColumnInputOutput()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        // Both a false return and an exception produce the same wrapped error. The inner exception
+        // is null when the call just returned false.
+        try
+        {
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputExpression2);
+            success = AddInsertMappings(members);
+        }
+        catch (Exception e)
+        {
+            exception = e;
+        }
+
+        if (!success)
+            throw new Exception(
+                "An error occured while resolving ColumnInputOutput expression or name. See the inner exception for details.",
+                exception);
+
+        var outputSuccess = false;
+        Exception? outputException = null;
+
+        try
+        {
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputExpression2);
+            outputSuccess = AddOutputMappings(members);
+        }
+        catch (Exception e)
+        {
+            outputException = e;
+        }
+
+        if (!outputSuccess)
+            throw new Exception(
+                "An error occured while resolving ColumnInputOutput expression or name. See the inner exception for details.",
+                outputException);
+    }
+
+    private void ResolveColumnInput()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputExpression3);
+            success = AddInputPathMappings(members);
+        }
+        catch (Exception e)
+        {
+            exception = e;
+        }
+
+        if (!success)
+            throw new Exception(
+                "An error occured while resolving ColumnInput expression or name. See the inner exception for details.",
+                exception);
+    }
+
+    private void ResolveColumnOutput()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            var members = ExpressionMemberExtensions.GetMembers(ColumnOutputExpression);
+            success = AddOutputPathMappings(members);
+        }
+        catch (Exception e)
+        {
+            exception = e;
+        }
+
+        if (!success)
+            throw new Exception(
+                "An error occured while resolving ColumnOutput expression or name. See the inner exception for details.",
+                exception);
+    }
+
+    #endregion
+
+    #region Resolve Expression ColumnPrimaryKey
+
+    /// <summary>
+    /// Builds the key mappings from PrimaryKeyExpression, in order of precedence: an explicit
+    /// custom path in jqm, then a single jqm key ending with the member path, then a name attribute
+    /// that resolves to a real column. The raw member path is the last resort.
+    /// </summary>
+    private void ResolvePrimaryKeys()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            foreach (var item in ExpressionMemberExtensions.GetMembers(PrimaryKeyExpression))
+            {
+                var exp = item;
+                var memberKey = exp.ToString();
+                var memberInfo = exp.Members.Last();
+
+                string? columnPath = null;
+
+                // when custom expression
+                if (jqm is not null && jqm.ContainsKey(memberKey))
+                {
+                    columnPath = jqm[memberKey];
+                }
+                else if ((jqm is not null)
+                    && (jqm.Keys.Count(x => x.EndsWith(memberKey)) == 1))
+                {
+                    // foreign key extract
+                    var foreignKeyPath = jqm.Keys.Single(x => x.EndsWith(memberKey));
+                    // The accessor is replaced so the mapping name is resolved from the full path
+                    // rather than the short member path.
+                    exp = new MemberAccessor(foreignKeyPath);
+                    columnPath = jqm[foreignKeyPath];
+                }
+                else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
+                    || !TryResolveColumn(columnPath, context.hfj, CaseSensitive2, false))
+                {
+                    // use default
+                    columnPath = memberKey;
+                }
+
+                // resolve mapping name by class
+                var columnName = context.hdu.Resolve(exp);
+                Column? column = FindColumn(columnPath, context.hfj, CaseSensitive2, false);
+                var isMappingAlreadyDefined = false;
+
+                // Check if mapped column name has already been defined
+                foreach (var fmn in context.hef)
+                {
+                    // Both the column and the member path must match for reuse. The same column
+                    // reached through a different member gets its own mapping.
+                    if ((fmn.hcp == column) && (fmn.hcy.ToString() == columnName.ToString()))
+                    {
+                        isMappingAlreadyDefined = true;
+
+                        // Column can only be used once, first mapping win
+                        if (fmn.hcv) break;
+
+                        fmn.hcv = true;
+                        context.hes.Add(fmn);
+                        break;
+                    }
+                }
+
+                // Create a new mapped if the mapping is not already defined
+                if (!isMappingAlreadyDefined)
+                {
+                    var csp = new ColumnMapping2
+                    {
+                        hcy = columnName,
+                        hcp = column,
+                        hcs = ColumnMappingDirectionType.None
+                    };
+
+                    // Names are copied from the resolved column. If FindColumn returns null this
+                    // throws, and the error is wrapped below.
+                    csp.hcr = csp.hcp.Name;
+                    csp.hcq = csp.hcp.EscapedName;
+                    csp.hcm = csp.hcq;
+                    csp.hcn = csp.hcp.hnx;
+
+                    context.hff.Add(csp);
+
+                    // With automatic column mapping the key mapping stays out of hef, but it is
+                    // still tracked in hff and hes.
+                    if (!AutoMapColumns)
+                    {
+                        context.hef.Add(csp);
+                    }
+
+                    context.hes.Add(csp);
+                }
+            }
+
+            success = true;
+        }
+        catch (Exception e)
+        {
+            exception = e;
+        }
+
+        if (!success)
+            throw new Exception(
+                "An error occured while resolving ColumnPrimaryKey expression or name. See the inner exception for details.",
+                exception);
+    }
+
+    #endregion
+
+    #region Resolve Expression Synchronize
+
+    /// <summary>
+    /// Same resolution as ResolvePrimaryKeys except that there is no suffix match against jqm keys.
+    /// Duplicates are detected through membership in het instead of a flag.
+    /// </summary>
+    private void ResolveSynchronizeDeleteKey()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            foreach (var exp in ExpressionMemberExtensions.GetMembers(SynchronizeDeleteKeyExpression))
+            {
+                var memberKey = exp.ToString();
+                var memberInfo = exp.Members.Last();
+
+                string? columnPath = null;
+
+                // when custom expression
+                if (jqm is not null && jqm.ContainsKey(memberKey))
+                {
+                    columnPath = jqm[memberKey];
+                }
+                else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
+                    || !TryResolveColumn(columnPath, context.hfj, CaseSensitive2, false))
+                {
+                    // use default
+                    columnPath = memberKey;
+                }
+
+                // resolve mapping name by class
+                var columnName = context.hdu.Resolve(exp);
+                Column? column = FindColumn(columnPath, context.hfj, CaseSensitive2, false);
+                var isMappingAlreadyDefined = false;
+
+                // Check if mapped column name has already been defined
+                foreach (var fmn in context.hef)
+                {
+                    if ((fmn.hcp == column) && (fmn.hcy.ToString() == columnName.ToString()))
+                    {
+                        isMappingAlreadyDefined = true;
+
+                        // Column can only be used once, first mapping win
+                        if (context.het.Contains(fmn)) break;
+
+                        context.het.Add(fmn);
+                        break;
+                    }
+                }
+
+                // Create a new mapped if the mapping is not already defined
+                if (!isMappingAlreadyDefined)
+                {
+                    var csp = new ColumnMapping2
+                    {
+                        hcy = columnName,
+                        hcp = column,
+                        hcs = ColumnMappingDirectionType.None
+                    };
+
+                    csp.hcr = csp.hcp.Name;
+                    csp.hcq = csp.hcp.EscapedName;
+                    csp.hcm = csp.hcq;
+                    csp.hcn = csp.hcp.hnx;
+
+                    context.hff.Add(csp);
+
+                    if (!AutoMapColumns)
+                    {
+                        context.hef.Add(csp);
+                    }
+
+                    context.het.Add(csp);
+                }
+            }
+
+            success = true;
+        }
+        catch (Exception e)
+        {
+            exception = e;
+        }
+
+        if (!success)
+            throw new Exception(
+                "An error occured while resolving SynchronizeDeletekey expression. See the inner exception for details.",
+                exception);
+    }
+
+    #endregion
+
+    #region Resolve Expression Columns
+
+    private bool HasInputMappings() => context.heb.Count > 0;
+    private bool HasOutputMappings() => context.hec.Count > 0;
+    private bool HasPrimaryKeyMappings() => context.hed.Count > 0;
+
+    private bool HasNoDeleteKeys() => context.hdz.Count == 0;
+
+    /// <summary>
+    /// Binds each mapping in hea to its schema column by exact, case-sensitive name. Dictionary.Add
+    /// throws if the schema holds the same name twice, and that error is wrapped like a missing
+    /// column.
+    /// </summary>
+    private void ResolveColumnExpressions()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            // Init table columns given by pk
+            var tableColumns = new Dictionary<string, Column>();
+
+            foreach (var column in context.hfr.Columns)
+            {
+                tableColumns.Add(column.Name, column);
+            }
+
+            // Update ExpColCritTemp
+            foreach (var item in context.hea)
+            {
+                if (!tableColumns.ContainsKey(item.hcr))
+                    throw new Exception($"The following column could not be found in the table schema: '{item.hcr}'");
+
+                item.hcp = tableColumns[item.hcr];
+            }
+
+            success = true;
+        }
+        catch (Exception ex)
+        {
+            exception = ex;
+        }
+
+        if (!success)
+            throw new
+                InvalidOperationException(
+                    "An error occured while resolving a column expression. See the inner exception for details.",
+                    exception);
+    }
+
+    /// <summary>
+    /// Lowercases names with the invariant culture so that matching does not depend on the current
+    /// locale. A table name that lowercases the same as another goes into duplicateKeys. Any
+    /// requested name that collides this way fails instead of silently binding to the first column.
+    /// </summary>
+    private void ResolveColumnNamesCaseInsensitive()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            // Init table columns given by pk
+            var tableColumns = new Dictionary<string, Column>();
+            var duplicateKeys = new HashSet<string>();
+
+            foreach (var column in context.hfr.Columns)
+            {
+                var columnName = column.Name.ToLower_InvariantCulture_Core();
+
+                if (!tableColumns.ContainsKey(columnName))
+                    tableColumns.Add(columnName, column);
+                else
+                    duplicateKeys.Add(columnName);
+            }
+
+            // Update ExpColTemp
+            foreach (var item in context.hdz)
+            {
+                var columnName = item.hcr.ToLower_InvariantCulture_Core();
+
+                if (duplicateKeys.Contains(columnName))
+                    throw new Exception($"The following column could not be found or has been found more than once in the table schema: '{item.hcr}'");
+
+                // A missing name and a duplicate name share one message because the caller cannot
+                // tell them apart at this point.
+                if (!tableColumns.ContainsKey(columnName))
+                    throw new Exception($"The following column could not be found or has been found more than once in the table schema: '{item.hcr}'");
+
+                item.hcp = tableColumns[columnName];
+            }
+
+            success = true;
+        }
+        catch (Exception ex)
+        {
+            exception = ex;
+        }
+
+        if (!success)
+            throw new
+                InvalidOperationException(
+                    "An error occured while resolving a column expression. See the inner exception for details.",
+                    exception);
+    }
+
+    /// <summary>
+    /// Never throws. Any failure inside FindColumn, including an ambiguous match, is reported as
+    /// false so callers can fall back to the member path.
+    /// </summary>
+    private bool TryResolveColumn(string expression, bool hasPrimaryKey, bool isCaseSensitive, bool doNotThrow)
+    {
+        try
+        {
+            return FindColumn(expression, hasPrimaryKey, isCaseSensitive, doNotThrow) is not null;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Looks up a table column for a member path, trying the exact name first and then a normalized
+    /// form. With UseSmartMatchNames, dots, underscores and spaces are stripped, so
+    /// "Address.City_Name" becomes "AddressCityName". Otherwise only dots become underscores, so
+    /// "Address.City" becomes "Address_City". Despite its name, hasPrimaryKey selects which lookup
+    /// set is searched first. When doNotThrow is false a miss throws with a message naming the
+    /// entity and table. Otherwise a miss returns null.
+    /// </summary>
+    private Column? FindColumn(string expression, bool hasPrimaryKey, bool isCaseSensitive, bool doNotThrow)
+    {
+        // smart replace
+        var smartExpression = UseSmartMatchNames
+            ? expression.Replace(".", "").Replace("_", "").Replace(" ", "")
+            : expression.Replace(".", "_");
+
+        var dicColumnsNotPK = context.hfr.hpe(this);
+        var dicColumnsPK = context.hfr.hpf(this);
+        var hashColumnsPK = context.hfr.hpg(this);
+
+        if (hasPrimaryKey)
+        {
+            if (dicColumnsNotPK.ContainsKey(expression))
+                return dicColumnsNotPK[expression];
+
+            if (dicColumnsNotPK.ContainsKey(smartExpression))
+                return dicColumnsNotPK[smartExpression];
+
+            // In this branch a non-case-sensitive lookup never falls back to the second
+            // dictionary; it always throws.
+            if (isCaseSensitive)
+            {
+                if (hashColumnsPK.Contains(smartExpression))
+                    throw new Exception(BuildMissingColumnMessage(expression));
+
+                if (!dicColumnsPK.ContainsKey(expression)) throw new Exception(BuildMissingColumnMessage(expression));
+
+                return dicColumnsPK[expression];
+            }
+
+            throw new Exception(BuildMissingColumnMessage(expression));
+        }
+
+        if (dicColumnsPK.ContainsKey(expression))
+        {
+            // A normalized name found in the hash set counts as ambiguous and is reported as
+            // missing rather than guessed.
+            if (hashColumnsPK.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
+
+            return dicColumnsPK[expression];
+        }
+
+        if (UseSmartMatchNames)
+        {
+            if (dicColumnsPK.ContainsKey(smartExpression))
+            {
+                if (hashColumnsPK.Contains(smartExpression)) throw new Exception(BuildMissingColumnMessage(expression));
+
+                return dicColumnsPK[smartExpression];
+            }
+        }
+
+        if (!doNotThrow) throw new Exception(BuildMissingColumnMessage(expression));
+
+        return null;
+    }
+
+    private string BuildMissingColumnMessage(string expression)
+    {
+        var message = "Missing Column : " + expression;
+        if (EntityType != null) message = message + "\nOn entity : " + EntityType.Name;
+        if (!string.IsNullOrEmpty(context.jtf)) message = message + "\nOn Table : " + context.jtf;
+        return message;
+    }
+
+    [SuppressMessage("Reliability", "CA1031:Do not catch general exception types", Justification = "<Pending>")]
+    private void ResolveMappingByNames()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            foreach (var item in context.hfb)
+            {
+                // using destination name when exists or source name otherwise
+                item.hcm = (string.IsNullOrEmpty(item.hck.flc)) ? item.hcp.Name : item.hck.flc;
+                item.hcn = item.hcp.hnx;
+            }
+
+            success = true;
+        }
+        catch (Exception ex)
+        {
+            exception = ex;
+        }
+
+        if (!success)
+            throw new
+                InvalidOperationException(
+                    "An error occured while resolving mapping by expression. See the inner exception for details.",
+                    exception);
+    }
+
+    /// <summary>
+    /// For each mapping in heb, a Display attribute Name takes precedence when the attribute is
+    /// present exactly once. If that name fails to resolve, the error is swallowed and the property
+    /// name is used instead. Only a failure on the fallback path aborts the whole resolution.
+    /// </summary>
+    private void ResolveMappingByAttributes()
+    {
+        var success = false;
+        Exception? exception = null;
+
+        try
+        {
+            foreach (var item in context.heb)
+            {
+                // get the generic type used for .PrimaryKey<Tkey>(...);
+                var keySelector = item.hck.flz == item.hck.fld ? item.hck.flz : item.hck.fld;
+
+                var type = keySelector.Type;
+
+                // read the Display attribute if found
+                var attrs = type.IsEnumCore()
+                    ? type.GetFieldCore(keySelector.ToString().Split('.').Last()).GetCustomAttributes(false)
+                        .Where(x => x is DisplayAttribute)
+                        .ToArray()
+                    : type.GetCustomAttributesCore(false)
+                        .Where(x => x is DisplayAttribute)
+                        .ToArray();
+
+                if (attrs.Length == 1)
+                {
+                    var attr = attrs[0];
+
+                    // get the value of the Display attribute "Name"
+                    var pi = attr.GetType().GetPropertyCore("Name");
+                    if (pi != null)
+                    {
+                        var value = pi.GetValue(attr, null);
+                        if (value is not null)
+                        {
+                            var name = value.ToString()!;
+                            if (!string.IsNullOrEmpty(name))
+                            {
+                                // try to use the Display.Name to resolve the column mapping
+                                try
+                                {
+                                    item.hcp = FindColumn(name, item.hcu, CaseSensitive2, false);
+                                    item.hcr = item.hcp.Name;
+                                    item.hcq = item.hcp.EscapedName;
+                                    // An explicit destination name in flc takes precedence over
+                                    // the escaped column name.
+                                    item.hcm = string.IsNullOrEmpty(item.hck.flc) ? item.hcq : item.hck.flc;
+                                    item.hcn = item.hcp.hnx;
+                                    continue;
+                                }
+                                catch (Exception)
+                                {
+                                    // ignored
+                                }
+                            }
+                        }
+                    }
+                }
+
+
+                // use the PrimaryKey propert name to find the column
+                var expression = item.hck.flz == item.hck.fld
+                    ? item.hcy.ToString()
+                    : ExpressionMemberExtensions.GetSingleMember(item.hck.fld).ToString();
+
+                switch (expression)
+                {
+                    // use the entity property name to resolve the column mapping
+                    default:
+                        item.hcp = FindColumn(expression, item.hcu, CaseSensitive2, false);
+                        item.hcr = item.hcp.Name;
+                        item.hcq = item.hcp.EscapedName;
+                        item.hcm = string.IsNullOrEmpty(item.hck.flc) ? item.hcq : item.hck.flc;
+                        item.hcn = item.hcp.hnx;
+                        break;
+                }
+            }
+
+            success = true;
+        }
+        catch (Exception ex)
+        {
+            exception = ex;
+        }
+
+        if (!success)
+            throw new
+                Exception(
+                    "An error occured while resolving mapping by expression. See the inner exception for details.",
+                    exception);
+    }
+
+    #endregion
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using GarbeNia.Internal.InformationSchema;
+
+internal class PlainSchemaProvider : MySqlSchemaProvider {
+    /// <summary>
+    /// Opens a new connection for each load rather than a cached one.
+    /// </summary>
+    internal override Table LoadTable()
+    {
+        var table = new Table { Name = Operation.context.TableName };
+        using (var opener = new NewConnectionOpener(Operation))
+        {
+            // true marks these columns as belonging to the target table.
+            bool isTargetTableColums = true;
+            LoadColumns(opener, table, isTargetTableColums);
+        }
+        return table;
+    }
+
+
+    internal override string GetTableName()
+    {
+        string schema;
+
+        using (var opener = new NewConnectionOpener(Operation))
+        {
+            var connection = opener.Connection;
+
+            schema = String.Concat(this.GetType().FullName, ";", connection.DataSource, ".", connection.Database, ".", Operation.context.TableName);
+        }
+
+        return schema;
+    }
+
+    internal override BulkOperationExecutor2 Context => bulkCopyProvider;
+
+    internal override List<OperationContext> GetColumns()
+    {
+        return tableExecutor.Execute(Operation);
+    }
+
+    internal override void SetColumns(List<OperationContext> objectStates)
+    {
+        bulkCopyProvider.Execute(objectStates);
+    }
+
+    private readonly MySqlFallbackBulkCopyProvider bulkCopyProvider = new MySqlFallbackBulkCopyProvider();
+    private readonly TableBulkExecutor tableExecutor = new TableBulkExecutor();
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Installs OracleParameterSetup as the bulk helper for this executor.
+/// </summary>
+internal class PrimaryOptions : NonQueryExecutor
+{
+    public PrimaryOptions()
+    {
+        BulkHelpers = new OracleParameterSetup();
+    }
+}

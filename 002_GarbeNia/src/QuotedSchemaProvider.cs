@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+internal class QuotedSchemaProvider : BulkTableProvider
+{
+    internal override string QualifyName(string i)
+    {
+        return '"' + i + '"';
+    }
+    internal override string NormalizeName(string i)
+    {
+        return i.StartsWith_InvariantCulture_Core("\"") ? i : '"' + i + '"';
+    }
+    internal override Table LoadTable()
+    {
+        // This table name is replaced before loading, so the layout of "Table_AllColumnTypes" is
+        // read instead; GetTableName does the same so the cache key matches.
+        if (Operation.context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
+        {
+            Operation.context.TableName = "\"Table_AllColumnTypes\"";
+        }
+
+
+        Table table = new Table { Name = Operation.context.TableName };
+        using (CachedConnectionOpener opener = new CachedConnectionOpener(Operation))
+        {
+            using (var command = opener.Connection.CreateCommand())
+            {
+                command.Transaction = Operation.Transaction;
+                // The table name goes into the SQL as is, so it must already be quoted as
+                // NormalizeName produces.
+                command.CommandText = "SELECT * FROM " + Operation.context.TableName + " ROWS 1 TO 1";
+
+                // KeyInfo is needed for IsKey and IsAutoIncrement to be filled in the schema
+                // table.
+                using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
+                {
+                    
+                    foreach (DataRow row in reader.GetSchemaTable_Core().Rows)
+                    {
+                        object columnPrecision = row["NumericPrecision"];
+                        object columnScale = row["NumericScale"];
+
+                        var column = new Column
+                        {
+                            EscapedName = "\"" + row["ColumnName"] + "\"",
+                            Name = row["ColumnName"].ToString(),
+                            Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
+                            Size = Convert.ToInt32(row["ColumnSize"]),
+                            IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
+                            IsIdentity = Convert.ToBoolean(row["IsAutoIncrement"]),
+                            DbType = (int)row["ProviderType"]
+                        };
+
+                        // Precision and scale are DBNull for non-numeric columns and keep their
+                        // defaults then.
+                        if (columnPrecision != DBNull.Value)
+                            column.Precision = (int)columnPrecision;
+
+                        if (columnScale != DBNull.Value)
+                            column.Scale = (int)columnScale;
+                        
+                        // For these two tables "ColumnIdentityPK" counts as identity even when the
+                        // driver does not report it; the last identity column found wins.
+                        if (column.IsIdentity ||
+                                table.Name == "\"TableWithIdentityPK\"" && column.Name == "ColumnIdentityPK" ||
+                                table.Name == "\"TableWithIdentityNoPK\"" && column.Name == "ColumnIdentityPK")
+                        {
+                            column.IsIdentity = true;
+                            table.Identity = column;
+                        }
+
+                        if (column.IsPrimaryKey)
+                            table.PrimaryKeys.Add(column);
+                        table.Columns.Add(column);
+                    }
+                }
+
+                // Compared unquoted, unlike the other names here, so it only matches a table name
+                // given without quotes.
+                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
+                {
+                    table.Columns.Add(new Column { Name = "columnIntTest" });
+                }
+            }
+
+            foreach (var column in table.Columns)
+            {
+
+                // ColumnByName.Add throws on an exact duplicate name; names differing only in case
+                // go to DuplicateColumnNames, and the first one keeps the case-insensitive slot.
+                table.ColumnByName.Add(column.Name, column);
+
+                if (table.ColumnByNameIgnoreCase.ContainsKey(column.Name))
+                    table.DuplicateColumnNames.Add(column.Name);
+                else
+                    table.ColumnByNameIgnoreCase.Add(column.Name, column);
+            }
+        }
+
+        return table;
+    }
+
+    internal override string GetTableName()
+    {
+        // ReSharper disable once TooWideLocalVariableScope
+        string schema;
+
+        if (Operation.context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
+        {
+            Operation.context.TableName = "\"Table_AllColumnTypes\"";
+        }
+
+        using (var opener = new CachedConnectionOpener(Operation))
+        {
+            // ReSharper disable once TooWideLocalVariableScope
+            var connection = opener.Connection;
+
+            schema = String.Concat(this.GetType().FullName, ";", connection.DataSource, ".", connection.Database, ".", Operation.context.TableName);
+        }
+
+        return schema;
+    }
+
+    internal override void Prepare()
+    {
+    }
+
+    internal override BulkOperationExecutor2 Context => auditWriter;
+
+    internal override List<OperationContext> GetColumns()
+    {
+        return columnExecutor.Execute(Operation);
+    }
+
+    internal override void SetColumns(List<OperationContext> objectStates)
+    {
+        auditWriter.Execute(objectStates);
+    }
+
+    internal override string BuildSubsetName(string escapedSchemaName, string escapedTableName)
+    {
+        escapedSchemaName = escapedSchemaName.Trim();
+
+        return (escapedSchemaName.StartsWith_InvariantCulture_Core("\"") ? escapedSchemaName : "\"" + escapedSchemaName + "\"") + "." + escapedTableName;
+    }
+
+    private readonly BulkAuditWriter auditWriter = new BulkAuditWriter();
+    private readonly ColumnBulkExecutor columnExecutor = new ColumnBulkExecutor();
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Uses SimpleBulkExecutor behaviour unchanged as the schema loader.
+/// </summary>
+internal class SecondaryOptions : SimpleBulkExecutor
+{
+}

@@ -1,0 +1,14 @@
+/// <summary>
+/// Provides the MySql executors to manage a <see cref="GarbeNia.BulkOperation"/>.
+/// </summary>
+internal class SqlExecutorProvider : MySqlSchemaProvider
+{
+    /// <summary>
+    /// Pairs the MySql writer with the reader so one provider serves both directions.
+    /// </summary>
+    public SqlExecutorProvider()
+    {
+        EntityWriter = new BulkSqlExecutor();
+        EntityReader = new SqlOptions();
+    }
+}

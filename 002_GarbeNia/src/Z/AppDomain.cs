@@ -1,0 +1,10 @@
+namespace Z
+{
+    public class AppDomain
+    {
+        public AppDomain()
+        {
+        }
+        public static CurrentDomain CurrentDomain = new CurrentDomain();
+    }
+}

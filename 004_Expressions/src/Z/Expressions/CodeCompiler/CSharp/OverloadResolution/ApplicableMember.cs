@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text;
+using Z.Expressions.CodeAnalysis;
+
+namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
+{
+    public class ApplicableMember
+    {
+        /// <summary>
+        /// IsApplicable
+        /// </summary>
+        internal bool IsApplicable;
+
+
+        /// <summary>
+        /// IsAccessible
+        /// </summary>
+        internal bool IsAccessible = true;
+
+
+        /// <summary>
+        /// IsExtensionMethod
+        /// </summary>
+        internal bool IsExtensionMethod
+        {
+            get {return this.Kind == ApplicableMemberKind.Extension || this.Kind == ApplicableMemberKind.ExtensionGeneric;}
+        }
+
+
+        /// <summary>
+        /// Kind
+        /// </summary>
+        internal ApplicableMemberKind Kind;
+
+
+        /// <summary>
+        /// Member
+        /// </summary>
+        internal MemberInfo Member;
+
+
+        /// <summary>
+        /// Method
+        /// </summary>
+        internal MethodBase Method;
+
+
+        /// <summary>
+        /// Property
+        /// </summary>
+        internal PropertyInfo Property;
+
+
+        /// <summary>
+        /// MatchedParameters
+        /// </summary>
+        internal List<ApplicableMemberParameter> MatchedParameters = new List<ApplicableMemberParameter>();
+
+
+        /// <summary>
+        /// Parameters
+        /// </summary>
+        internal List<ApplicableMemberParameter> Parameters;
+
+
+        /// <summary>
+        /// ExtraParameters
+        /// </summary>
+        internal List<ApplicableMemberParameter> ExtraParameters=new List<ApplicableMemberParameter>();
+
+
+        /// <summary>
+        /// Scope
+        /// </summary>
+        internal ExpressionScope Scope;
+
+
+        /// <summary>
+        /// IsExpanded
+        /// </summary>
+        internal bool IsExpanded;
+
+
+        /// <summary>
+        /// IsExactMatch
+        /// </summary>
+        internal bool IsExactMatch;
+
+
+        /// <summary>
+        /// IsDynamic
+        /// </summary>
+        internal bool IsDynamic;
+
+
+        /// <summary>
+        /// BoundExpression
+        /// </summary>
+        internal Expression BoundExpression;
+
+
+        /// <summary>
+        /// Replaces each out argument's value with a fresh scope variable of the element type of
+        /// the by-ref parameter, so the call has a place to write into.
+        /// </summary>
+        public void CreateOutAssignmentVariable()
+        {
+            // The filter assumes FormNormalParameterExpression is set whenever
+            // FormNormalValueExpression is.
+            foreach (ApplicableMemberParameter item in this.Parameters.Where(x => x.FormNormalValueExpression != null && x.FormNormalParameterExpression.IsOutAssignment))
+            {
+                item.FormNormalValueExpression = this.Scope.CreateVariable(item.MethodParameter.ParameterType.GetElementType(), item.FormNormalParameterExpression.ParameterName);
+            }
+        }
+
+
+        /// <summary>
+        /// GetApplicableParameters
+        /// </summary>
+        /// <param name="node"></param>
+        /// <returns></returns>
+        public List<Expression> GetApplicableParameters(SyntaxNode node)
+        {
+            List<Expression> arguments = new List<Expression>();
+
+            foreach (ApplicableMemberParameter utilsMemberParameter in this.Parameters)
+            {
+                // Expanded form comes first, so a params parameter given individual values becomes
+                // a new array of its element type.
+                if (utilsMemberParameter.FormExpandableValueExpressions != null)
+                {
+                    List<Expression> expressions = new List<Expression>();
+                    Type type = utilsMemberParameter.MethodParameter.ParameterType.GetElementType();
+
+                    foreach (Expression expression in utilsMemberParameter.FormExpandableValueExpressions)
+                    {
+                        // A null constant is typed object, so it is converted to the element type
+                        // before it can sit in a typed array initializer.
+                        if (expression is ConstantExpression && ((ConstantExpression)expression).Value == null)
+                        {
+                            expressions.Add(Expression.Convert(expression, type));
+                        }
+                        else
+                        {
+                            // For an array parameter the element type always differs from the
+                            // parameter type, so every other element is converted as well.
+                            expressions.Add(utilsMemberParameter.MethodParameter.ParameterType != type ? Expression.Convert(expression, type) : expression);
+                        }
+                    }
+
+                    arguments.Add(Expression.NewArrayInit(type, expressions));
+                }
+                else if (utilsMemberParameter.FormNormalValueExpression != null)
+                {
+                    Type type2 = utilsMemberParameter.MethodParameter.ParameterType;
+
+                    // A bare null constant is converted to the parameter type, since the call
+                    // factory needs argument types to match the parameters.
+                    if (utilsMemberParameter.FormNormalValueExpression is ConstantExpression && ((ConstantExpression)utilsMemberParameter.FormNormalValueExpression).Value == null)
+                    {
+                        arguments.Add(Expression.Convert(utilsMemberParameter.FormNormalValueExpression, type2));
+                    }
+                    else
+                    {
+                        arguments.Add(utilsMemberParameter.FormNormalValueExpression);
+                    }
+                }
+                else if (utilsMemberParameter.MethodParameter.IsDefined(typeof(ParamArrayAttribute), false))
+                {
+                    Type type = utilsMemberParameter.MethodParameter.ParameterType.GetElementType();
+                    arguments.Add(Expression.NewArrayInit(type, new List<Expression>()));
+                }
+                else if (utilsMemberParameter.MethodParameter.IsOptional)
+                {
+                    // A null default covers reference types and default(T), so a typed default
+                    // expression keeps the parameter type.
+                    if (utilsMemberParameter.MethodParameter.DefaultValue == null)
+                    {
+                        arguments.Add(Expression.Default(utilsMemberParameter.MethodParameter.ParameterType));
+                    }
+                    else
+                    {
+                        // The constant takes the runtime type of the default value, which may
+                        // differ from the parameter type.
+                        arguments.Add(Expression.Constant(utilsMemberParameter.MethodParameter.DefaultValue));
+                    }
+                }
+                else
+                {
+                    throw ExpressionErrors.CreateException("Oops! A general error has occurred." +
+                        "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
+                }
+            }
+
+            return arguments;
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System.Data;
+using GarbeNia;
+
+/// <summary>
+/// Same source order and ownership rules. A connection string produces a MySql.Data connection.
+/// </summary>
+internal class CheckedConnectionInitializer : DisposableConnection
+{
+    public CheckedConnectionInitializer(BulkOperation bulkOperation)
+    {
+        if (bulkOperation.Connection != null)
+        {
+            OwnsConnection = false;
+            Connection = bulkOperation.Connection;
+        }
+        else if (bulkOperation.ConnectionFactory != null)
+        {
+            OwnsConnection = false;
+            Connection = bulkOperation.ConnectionFactory();
+
+            // Only a connection opened here becomes owned. An already-open factory connection is
+            // not disposed.
+            if (Connection.State != ConnectionState.Open)
+            {
+                Connection.Open();
+                OwnsConnection = true;
+            }
+        }
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        {
+            OwnsConnection = false;
+            Connection = ConnectionFactory.CreateMySqlDataConnection();
+            Connection.ConnectionString = bulkOperation.Context.HashString;
+            Connection.Open();
+            OwnsConnection = true;
+        }
+    }
+}

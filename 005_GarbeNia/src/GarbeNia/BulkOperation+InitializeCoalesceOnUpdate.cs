@@ -1,0 +1,20 @@
+using System.Linq;
+
+namespace GarbeNia
+{
+	public partial class BulkOperation
+	{
+		private void MarkCoalesceOnUpdate()
+		{
+			foreach (string name in CoalesceOnUpdateNames)
+			{
+				// This matches by DestinationName. Unknown names are skipped, and the flag is only
+				// set.
+				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.DestinationName == name))
+				{
+					columnMapping.CoalesceOnUpdate = true;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GarbeNia
+{
+	public partial class BulkOperation
+	{
+		private void ResetIgnoreOnMergeMatchedAndOneNotCondition()
+		{
+			// The list is rebuilt from UseBulkColumn mappings on every call. Example: A, B, C
+			// ignoring B leave A, C.
+			Context._CurrentMergeMatchedAndOneNotColumnMappings.Clear();
+			// add all by default
+			Context._CurrentMergeMatchedAndOneNotColumnMappings.AddRange(Context._CurrentColumnMappings.Where(x => x.UseBulkColumn));
+
+			foreach (string name in IgnoreOnMergeMatchedAndOneNotConditionNames)
+			{
+				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
+				{
+					Context._CurrentMergeMatchedAndOneNotColumnMappings.Remove(columnMapping);
+				}
+			}
+		}
+	}
+}

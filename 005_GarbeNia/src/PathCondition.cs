@@ -1,0 +1,20 @@
+/// <summary>
+/// A condition attached to a path or node, active only when Enabled is set.
+/// </summary>
+internal class PathCondition
+{
+    internal bool IsEnabled;
+    internal ConditionExpression ExpressionValue;
+
+    public bool Enabled
+    {
+        get => this.IsEnabled;
+        set => this.IsEnabled = value;
+    }
+
+    public ConditionExpression Expression
+    {
+        get => this.ExpressionValue;
+        set => this.ExpressionValue = value;
+    }
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Oracle action executor that builds commands through BulkCommandBuilder.
+/// </summary>
+internal class SettingsProviderAlt : OracleActionExecutor
+{
+    public SettingsProviderAlt()
+    {
+        BulkHelper = new BulkCommandBuilder();
+    }
+}

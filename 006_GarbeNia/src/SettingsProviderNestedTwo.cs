@@ -1,0 +1,9 @@
+/// <summary>
+/// Uses the OracleDefaultMapping behaviour unchanged.
+/// </summary>
+internal class SettingsProviderNestedTwo : OracleDefaultMapping
+{
+    public SettingsProviderNestedTwo()
+    {
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Threading;
+
+internal partial class AsyncFieldLoader
+{
+   private sealed partial class CommandContextPair
+   {
+      internal void MapRow(System.Data.Common.DbDataReader i)
+      {
+         if (AsyncFieldLoader.hasRowCountClause(AsyncFieldLoader.dec(ItemType)))
+         {
+            var recordAffected = 0;
+
+            // try to read result
+            if (i.Read())
+            {
+               // Only the first row is read, so the recorded count is always 1 when a row came
+               // back and 0 otherwise.
+               recordAffected++;
+
+               dynamic properties = AsyncFieldLoader.getEdmTypeValue((EdmType)AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getNodeValue(ItemType)));
+
+               // read each result column
+               for (var c = 0; c < i.FieldCount; c++)
+               {
+                  var columnName = i.GetName(c);
+                  dynamic column = properties[columnName];
+                  dynamic value = null;
+
+                  // Conversion runs only for a valid type usage and a non-null column; otherwise
+                  // the raw reader value, including DBNull, is stored as is.
+                  if (AsyncFieldLoader.isTypeUsageValid(column.TypeUsage) && !i.IsDBNull(c))
+                     value = AsyncFieldLoader.del(AsyncFieldLoader.getMetadataWorkspace(Context.Owner.bulkTarget), i, column.TypeUsage, c);
+                  else
+                     value = i.GetValue(c);
+
+                  dynamic position = properties.IndexOf(column);
+                  dynamic indexedValue = AsyncFieldLoader.getIndexedValue(AsyncFieldLoader.getNodeValue(ItemType), position);
+
+                  AsyncFieldLoader.assignThreeValues(Context.div, indexedValue, value);
+
+                  dynamic index = AsyncFieldLoader.getIndexValue(indexedValue);
+
+                  // Values whose index equals the default count are assigned to the entity but not
+                  // stored by key.
+                  if (AsyncFieldLoader.getDefaultCount() != index)
+                     Context.ResultsByKey.Add(index, value);
+               }
+            }
+
+            // Runs even when no row was read, recording a count of 0.
+            AsyncFieldLoader.setRowCount(Context.Owner.bulkTarget, (long)recordAffected, Key);
+         }
+         else
+         {
+            // A NullDataReader is skipped entirely, so no row count is recorded for it.
+            if (i.GetType().Name != "NullDataReader")
+            {
+               if (i.Read())
+               {
+                  // The first column of the first row holds the affected-row count.
+                  var recordAffected = i.GetInt32(0);
+                  AsyncFieldLoader.setRowCount(Context.Owner.bulkTarget, (long)recordAffected, Key);
+                  return;
+               }
+
+               // A reader other than NullDataReader that returns no row is treated as an error.
+               throw new Exception(ErrorMessages.eke);
+            }
+         }
+      }
+   }
+
+   private sealed class AsyncRowContext
+   {
+      public CancellationToken CancelToken;
+      public AsyncFieldLoader Owner;
+      public object Source;
+      public Dictionary<int, object> Values;
+   }
+
+   private sealed partial class AsyncMethods
+   {
+      public object Source;
+      public object ItemType;
+      public AsyncFieldLoader.AsyncRowContext Context;
+   }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Data.Common;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Threading.Tasks;
+
+internal partial class AsyncFieldLoader
+{
+    private sealed partial class AsyncMethods
+    {
+        /// <summary>
+        /// Consumes at most one row from the reader; any further rows are left unread.
+        /// </summary>
+        internal async Task ReadResultAsync(DbDataReader reader)
+        {
+            if (hasRowCountClause(getCommandNode(ItemType)))
+            {
+                var rowCount = 0;
+
+                if (await reader.ReadAsync(Context.CancelToken).ConfigureAwait(false))
+                {
+                    rowCount++;
+
+                    dynamic entry = getEdmTypeValue((EdmType)getStructuralType2(getNodeValue(ItemType)));
+
+                    // Read all columns of the current row
+                    for (var i = 0; i < reader.FieldCount; i++)
+                    {
+                        var name = reader.GetName(i);
+                        var column = entry[name];
+                        object value = null;
+
+                        var isValid = isTypeUsageValid(column.TypeUsage);
+
+                        if (isValid && !reader.IsDBNull(i))
+                        {
+                            value = await readRowAsync(getMetadataWorkspace(Context.Owner.bulkTarget), reader, column.TypeUsage, i, Context.CancelToken).ConfigureAwait(false);
+                        }
+                        else
+                        {
+                            // Null values and columns whose type usage fails the check are read as
+                            // plain objects, skipping the metadata-based conversion.
+                            value = await reader.GetFieldValueAsync<object>(i).ConfigureAwait(false);
+                        }
+
+                        var index = entry.IndexOf(column);
+                        var item = getIndexedValue(getNodeValue(ItemType), index);
+                        assignThreeValues(Context.Source, item, value);
+
+                        var key = getIndexValue(item);
+
+                        // Only keys that differ from the default count are recorded, so columns
+                        // without a usable key still update the item but are not collected.
+                        if (getDefaultCount() != key)
+                        {
+                            Context.Values.Add(key, value);
+                        }
+                    }
+                }
+
+                // Records 0 when the command returned no row, and 1 otherwise.
+                setRowCount(Context.Owner.bulkTarget, rowCount, Source);
+            }
+            else
+            {
+                // A reader of this type carries no result to read, so the row count is left unset
+                // instead of raising the no-row error.
+                if (reader.GetType().Name == "NullDataReader")
+                {
+                    return;
+                }
+
+                if (await reader.ReadAsync(Context.CancelToken).ConfigureAwait(false))
+                {
+                    // The first column of the single returned row must be an integer row count.
+                    var rowCount = reader.GetInt32(0);
+                    setRowCount(Context.Owner.bulkTarget, rowCount, Source);
+                }
+                else
+                {
+                    throw new Exception(ErrorMessages.NoRowReturned);
+                }
+            }
+        }
+    }
+}

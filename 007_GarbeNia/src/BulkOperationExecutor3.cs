@@ -1,0 +1,12 @@
+#nullable enable
+
+/// <summary>
+/// Runs the operation with bulk copy allowed, parallel execution on and the resolution check off.
+/// </summary>
+internal class BulkOperationExecutor3
+{
+    public System.Collections.Generic.List<BulkContext> Execute(GarbeNia.BulkOperation bulkOperation)
+    {
+        return new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
+    }
+}

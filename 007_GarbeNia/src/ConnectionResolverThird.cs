@@ -1,0 +1,36 @@
+using GarbeNia;
+
+/// <summary>
+/// Resolves the connection in a fixed order: a caller connection first, then the factory, then the
+/// context connection string. If none of these is set, Connection stays unset.
+/// </summary>
+internal class ConnectionResolverThird : ConnectionHolder
+{
+    public ConnectionResolverThird(BulkOperation bulkOperation)
+    {
+        if (bulkOperation.Connection != null)
+        {
+            Connection = bulkOperation.Connection;
+        }
+        else if (bulkOperation.ConnectionFactory != null)
+        {
+            Connection = bulkOperation.ConnectionFactory();
+
+            // A factory connection that is already open is reused, so ConnectionOpened stays false
+            // for it.
+            if (Connection.State != System.Data.ConnectionState.Open)
+            {
+                Connection.Open();
+                ConnectionOpened = true;
+            }
+        }
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
+        {
+            Connection = ConnectionUnwrapper2.CreateConnectionThird();
+            // The connection string must be assigned before Open, which fails without one.
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
+            Connection.Open();
+            ConnectionOpened = true;
+        }
+    }
+}

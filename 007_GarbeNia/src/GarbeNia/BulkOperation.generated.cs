@@ -1,0 +1,734 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation : IDisposable
+    {
+        #region Methods
+
+        // ResolveColumnInputs
+        private void ResolveColumnInputs()
+        {
+            // Stays false unless every path resolves, so any exception escaping the loop,
+            // including one rethrown from the inner catch, reaches the caller wrapped once with
+            // the original as its inner exception.
+            var After = false;
+            System.Exception exceptionInner = null;
+            try
+            {
+                foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ColumnInputExpression2))
+                {
+                    var sourceState = new ColumnSourceState();
+                    sourceState.jlc = memberPath;
+
+                    if (!Context.SizedColumns.Any(sourceState.jle))
+                    {
+                        var path = sourceState.jlc.ToString();
+                        var member = sourceState.jlc.Members.Last();
+                        string columnName = null;
+
+                        // An explicit entry in oak for the full path wins over name lookup.
+                        // Otherwise the member's own column name is used only if it exists in the
+                        // table, else the dotted path itself (for example "Address.City") is tried
+                        // as the column name.
+                        if (oak != null && oak.ContainsKey(path))
+                        {
+                            columnName = oak[path];
+                        }
+                        else if (!TryGetColumnName(member, out columnName) || !TryFindColumn(columnName, Context.IsTempTable, CaseSensitive2, false))
+                        {
+                            columnName = path;
+                        }
+
+                        // FindColumn is expected to throw when no column matches. The catch below
+                        // turns that into complex-type expansion, a skip, or a rethrow.
+                        try
+                        {
+                            var newState = new NewColumnMappingState();
+                            Column column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
+                            newState.jlg = new ColumnMappingState
+                            {
+                                Reference = Context.Metadata.__n216a6bbd2653609466e44d1a(sourceState.jlc),
+                                SchemaColumn = column,
+                                Direction = ColumnMappingDirectionType.None
+                            };
+                            // CollationName gets the raw schema name, while DbTypeName and
+                            // ColumnName both get the escaped name.
+                            newState.jlg.CollationName = newState.jlg.SchemaColumn.Name;
+                            newState.jlg.DbTypeName = newState.jlg.SchemaColumn.EscapedName;
+                            newState.jlg.ColumnName = newState.jlg.DbTypeName;
+                            newState.jlg.DataTypeName = newState.jlg.SchemaColumn.nac;
+
+                            // Add only if no equivalent mapping exists yet, and always add to both
+                            // lists together so ForeignKeyColumns never holds a mapping that
+                            // SizedColumns lacks.
+                            if (!Context.SizedColumns.Any(newState.jlh))
+                            {
+                                Context.SizedColumns.Add(newState.jlg);
+                                Context.ForeignKeyColumns.Add(newState.jlg);
+                            }
+
+                            // Skips the loop below; a freshly built mapping has already been added
+                            // to ForeignKeyColumns.
+                            continue;
+                        }
+                        catch
+                        {
+                            // Expansion happens only with IgnoreMappingErrors set and only when
+                            // the last member is a property of class type. String is excluded
+                            // because it is a class but maps to a single column.
+                            if (IgnoreMappingErrors
+                                && sourceState.jlc.Members != null
+                                && sourceState.jlc.Members.Length != 0
+                                && sourceState.jlc.Members.Last() is PropertyInfo lastProperty
+                                && CoreExtensions.IsClassCore(lastProperty.PropertyType)
+                                && lastProperty.PropertyType != typeof(string))
+                            {
+                                // map each property of the complex type
+                                foreach (var property in lastProperty.PropertyType.GetProperties())
+                                {
+                                    var nestedState = new NestedMappingState();
+                                    // Properties carrying the single matching attribute are not
+                                    // mapped.
+                                    if (HasSingleMatchingAttribute(property))
+                                    {
+                                        continue;
+                                    }
+
+                                    var nestedColumnName = "";
+                                    // Child paths join the parent path and the property name, so
+                                    // parent "Address" and property "City" give "Address.City".
+                                    var nestedPath = sourceState.jlc.ToString() + "." + property.Name;
+
+                                    // Same precedence as for the parent: an oak entry for the
+                                    // child path comes first.
+                                    if (oak != null && oak.ContainsKey(nestedPath))
+                                    {
+                                        nestedColumnName = oak[nestedPath];
+                                    }
+                                    else if (!TryGetColumnName(member, out nestedColumnName) || !TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
+                                    {
+                                        nestedColumnName = sourceState.jlc.ToString() + "." + property.Name;
+                                        if (!TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
+                                        {
+                                            // A child property with no matching column is skipped
+                                            // silently, so a complex type may map only some of its
+                                            // properties.
+                                            continue;
+                                        }
+                                    }
+
+                                    nestedState.jli = new ColumnMappingState
+                                    {
+                                        Reference = Context.Metadata.__n216a6bbd2653609466e44d1a(nestedPath),
+                                        SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),
+                                        Direction = ColumnMappingDirectionType.None
+                                    };
+                                    nestedState.jli.CollationName = nestedState.jli.SchemaColumn.Name;
+                                    nestedState.jli.DbTypeName = nestedState.jli.SchemaColumn.EscapedName;
+                                    nestedState.jli.ColumnName = nestedState.jli.DbTypeName;
+                                    nestedState.jli.DataTypeName = nestedState.jli.SchemaColumn.nac;
+
+                                    if (!Context.SizedColumns.Any(nestedState.jlj))
+                                    {
+                                        Context.SizedColumns.Add(nestedState.jli);
+                                        Context.ForeignKeyColumns.Add(nestedState.jli);
+                                    }
+                                }
+
+                                // Once the complex type has been expanded, the original lookup
+                                // failure is dropped and not rethrown.
+                                continue;
+                            }
+
+                            if (!ThrowOnError)
+                            {
+                                throw;
+                            }
+
+                            // When the exception is not rethrown, the path contributes no mapping
+                            // and resolution continues with the next path.
+                            continue;
+                        }
+                    }
+
+                    // Reached when the path already had mappings. Every existing mapping matching
+                    // it is added to ForeignKeyColumns, which may be more than one.
+                    foreach (var existingColumn in Context.SizedColumns.Where(sourceState.jlf))
+                    {
+                        Context.ForeignKeyColumns.Add(existingColumn);
+                    }
+                }
+
+                After = true;
+            }
+            catch (System.Exception exception)
+            {
+                exceptionInner = exception;
+            }
+
+            // Reached with After still false only after the outer catch has stored the exception,
+            // so the inner exception is never null here.
+            if (!After)
+            {
+                throw new System.Exception("An error occured while resolving ColumnInput expression or name. See the inner exception for details.", exceptionInner);
+            }
+        }
+
+        // HasColumnInput
+        private bool HasColumnInput()
+        {
+            // Each Has* method only tests whether its expression or field was set; null means the
+            // option is off.
+            return ColumnInputExpression2 != null;
+        }
+
+
+        // HasKeyColumns
+        private bool HasKeyColumns()
+        {
+            return ibl != null;
+        }
+
+
+        // HasSyncKey
+        private bool HasSyncKey()
+        {
+            return ibn != null;
+        }
+
+
+        // HasMergeKey
+        private bool HasMergeKey()
+        {
+            return ibk != null;
+        }
+
+
+        // HasSyncUpdateKey
+        private bool HasSyncUpdateKey()
+        {
+            return ibm != null;
+        }
+
+
+        // HasIdentityColumns
+        private bool HasIdentityColumns()
+        {
+            return IdentityColumnsExpression != null;
+        }
+
+
+        // HasMergeInsertInput
+        private bool HasMergeInsertInput()
+        {
+            return GeneratedColumnsExpression != null;
+        }
+
+
+        // HasSyncInsertInput
+        private bool HasSyncInsertInput()
+        {
+            return PartitionColumnsExpression != null;
+        }
+
+
+        // HasSyncKeyColumns
+        private bool HasSyncKeyColumns()
+        {
+            return SyncKeyExpression != null;
+        }
+
+
+        // HasSyncMatchColumns
+        private bool HasSyncMatchColumns()
+        {
+            return SyncMatchExpression != null;
+        }
+
+
+        // HasMergeMatchColumns
+        private bool HasMergeMatchColumns()
+        {
+            return ibp != null;
+        }
+
+
+        // HasMergeUpdateKey
+        private bool HasMergeUpdateKey()
+        {
+            return ibq != null;
+        }
+
+
+        // HasRowVersionColumns
+        private bool HasRowVersionColumns()
+        {
+            return ibr != null;
+        }
+
+
+        // HasSyncInputColumns
+        private bool HasSyncInputColumns()
+        {
+            return ibo != null;
+        }
+
+
+        // HasMergeKeyColumns
+        private bool HasMergeKeyColumns()
+        {
+            return MergeKeyExpression != null;
+        }
+
+
+        // HasMergeMatchInput
+        private bool HasMergeMatchInput()
+        {
+            return MergeMatchExpression != null;
+        }
+
+
+        // HasAutoGeneratedColumns
+        private bool HasAutoGeneratedColumns()
+        {
+            return AutoGeneratedExpression != null;
+        }
+
+
+        // HasDefaultValueColumns
+        private bool HasDefaultValueColumns()
+        {
+            return ComputedColumnsExpression != null;
+        }
+
+
+        // HasUniqueColumns
+        private bool HasUniqueColumns()
+        {
+            return TimestampColumnsExpression != null;
+        }
+
+
+        // HasKeyExpression
+        private bool HasKeyExpression()
+        {
+            return KeyColumnExpression != null;
+        }
+
+
+        // HasSyncSourceColumns
+        private bool HasSyncSourceColumns()
+        {
+            return SyncSourceExpression != null;
+        }
+
+
+        // HasSyncTargetColumns
+        private bool HasSyncTargetColumns()
+        {
+            return SyncTargetExpression != null;
+        }
+
+
+        // HasRowVersionExpression
+        private bool HasRowVersionExpression()
+        {
+            return RowVersionExpression != null;
+        }
+
+
+        // HasConcurrencyColumns
+        private bool HasConcurrencyColumns()
+        {
+            return KeyFilterExpression != null;
+        }
+
+
+        // HasReadOnlyColumns
+        private bool HasReadOnlyColumns()
+        {
+            return UniqueColumnsExpression != null;
+        }
+
+
+        // HasExcludedColumns
+        private bool HasExcludedColumns()
+        {
+            return ExcludedColumnsExpression != null;
+        }
+
+
+        // HasIgnoredColumns
+        private bool HasIgnoredColumns()
+        {
+            return NullableColumnsExpression != null;
+        }
+
+
+        // HasSkippedColumns
+        private bool HasSkippedColumns()
+        {
+            return SkippedColumnsExpression != null;
+        }
+
+
+        // HasFlagColumns
+        private bool HasFlagColumns()
+        {
+            return FlagColumnsExpression != null;
+        }
+
+
+        // HasCheckColumns
+        private bool HasCheckColumns()
+        {
+            return CheckColumnsExpression != null;
+        }
+
+
+        // HasComputedColumns
+        private bool HasComputedColumns()
+        {
+            return DefaultValueExpression != null;
+        }
+
+
+        // HasPrimaryKeyColumns
+        private bool HasPrimaryKeyColumns()
+        {
+            return ConcurrencyColumnsExpression != null;
+        }
+
+
+        // HasDeleteMatchColumns
+        private bool HasDeleteMatchColumns()
+        {
+            return IgnoredColumnsExpression != null;
+        }
+
+
+        // HasNullableColumns
+        private bool HasNullableColumns()
+        {
+            return ReadOnlyColumnsExpression != null;
+        }
+
+
+        // HasColumnSelector
+        private bool HasColumnSelector()
+        {
+            return ColumnSelectorExpression != null;
+        }
+
+
+        // HasExtraColumns
+        private bool HasExtraColumns()
+        {
+            return DeleteMatchExpression != null;
+        }
+
+
+        // HasKeyColumnExpression
+        internal bool HasKeyColumnExpression()
+        {
+            // Unlike the other Has* checks, this one is internal and can be called from outside
+            // this class.
+            return ExtraColumnExpression != null;
+        }
+
+
+        // HasDeleteMatchExpression
+        private bool HasDeleteMatchExpression()
+        {
+            return PrimaryKeyExpression != null;
+        }
+
+
+        // MarkKeyColumns
+        private void MarkKeyColumns()
+        {
+            // Each selected path sets the flag on every mapping that matches it. Mappings that
+            // match nothing are left as they are, and the flag is only ever set, never cleared.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibl))
+            {
+                var closure = new KeyFlagClosure();
+                closure.jaa = memberPath;
+
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.jac))
+                {
+                    columnMapping.IsFixedLength = true;
+                }
+            }
+        }
+
+
+        // MarkSyncKeyColumns
+        private void MarkSyncKeyColumns()
+        {
+            // Same pattern as MarkKeyColumns, applied to the paths in ibn.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibn))
+            {
+                var closure = new ExcludedFlagClosure();
+                closure.jad = memberPath;
+
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.jaf))
+                {
+                    columnMapping.IsSpatial = true;
+                }
+            }
+        }
+
+
+        // MarkMergeKeyColumns
+        private void MarkMergeKeyColumns()
+        {
+            // Same pattern as MarkKeyColumns, applied to the paths in ibk.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibk))
+            {
+                var closure = new PrimaryFlagClosure();
+                closure.jag = memberPath;
+
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.jai))
+                {
+                    columnMapping.IsHierarchyId = true;
+                }
+            }
+        }
+
+
+        // MarkSyncUpdateKeyColumns
+        private void MarkSyncUpdateKeyColumns()
+        {
+            // Same pattern as MarkKeyColumns, applied to the paths in ibm.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibm))
+            {
+                var closure = new ComputedFlagClosure();
+                closure.jaj = memberPath;
+
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.jal))
+                {
+                    columnMapping.IsEncrypted = true;
+                }
+            }
+        }
+
+
+        // RemoveMatchingColumns
+        private void RemoveMatchingColumns()
+        {
+            // Matching is done against SizedColumns, but removal is from DefaultColumns only, so
+            // matched mappings stay in SizedColumns and in every other list.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(MatchExpression))
+            {
+                var closure = new RemovalClosure();
+                closure.jam = memberPath;
+
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.jao))
+                {
+                    // Removing a mapping that DefaultColumns does not hold has no effect, so
+                    // duplicate paths are harmless here.
+                    Context.DefaultColumns.Remove(columnMapping);
+                }
+            }
+        }
+
+
+        // FlagIdentityColumns
+        private void FlagIdentityColumns()
+        {
+            // Sets IsIndexed on every mapping matching a path in IdentityColumnsExpression. A path
+            // that matches nothing is ignored rather than reported.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IdentityColumnsExpression))
+            {
+                var closure = new IdentityFlagClosure();
+                closure.jap = memberPath;
+
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.jar))
+                {
+                    columnMapping.IsIndexed = true;
+                }
+            }
+        }
+
+
+        // FlagMergeInsertColumns
+        private void FlagMergeInsertColumns()
+        {
+            var state = new MergeInsertState();
+            // Each listed path is first validated and its mappings collected into state.jas. The
+            // flag is applied only after the whole list has passed, so a bad path aborts before
+            // any mapping is changed.
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibp);
+            state.jas = new List<ColumnMappingState>();
+
+            foreach (var columnName in columnNameList)
+            {
+                var itemState = new MergeInsertItemState();
+                itemState.jav = columnName;
+
+                var columnMappings = Context.SizedColumns.Where(itemState.jaw).ToList();
+                // Besides matching a mapping, a path must also appear in GetExcludedEntities to be
+                // accepted.
+                var validColumn = GetExcludedEntities().FirstOrDefault(itemState.jax);
+
+                // "Not found" is checked before "invalid", so a path failing both reports "not
+                // found".
+                if (columnMappings.Count == 0)
+                {
+                    throw new System.Exception($"Oops! a column `{itemState.jav}` has been specified but was not found for the option 'OnMergeInsertInputExpression'.");
+                }
+
+                if (validColumn == null)
+                {
+                    throw new System.Exception($"Oops! a column `{itemState.jav}` has been specified but was invalid  for the option 'OnMergeInsertInputExpression'.");
+                }
+
+                // A path may match several mappings, and all of them are collected.
+                foreach (var columnMapping in columnMappings)
+                {
+                    state.jas.Add(columnMapping);
+                }
+            }
+
+            // With an empty path list nothing throws and the filter runs against an empty
+            // collection.
+            foreach (var columnMapping in Context.SizedColumns.Where(state.jau))
+            {
+                columnMapping.IsReadOnly = true;
+            }
+        }
+
+
+        // FlagSyncUpdateColumns
+        private void FlagSyncUpdateColumns()
+        {
+            var filter = new ExcludedRowFilter();
+            // Same validate-then-flag pattern as FlagMergeInsertColumns. Every path must match a
+            // mapping and be found in GetIncludedEntities.
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibq);
+            filter.ExcludedRows = new List<ColumnMappingState>();
+
+            foreach (var columnName in columnNameList)
+            {
+                var keyFilter = new KeyFilterA();
+                keyFilter.Key = columnName;
+
+                var columnMappings = Context.SizedColumns.Where(keyFilter.MatchesKey).ToList();
+                var validColumn = GetIncludedEntities().FirstOrDefault(keyFilter.MatchesKeyAgain);
+
+                if (columnMappings.Count == 0)
+                {
+                    throw new System.Exception($"Oops! a column `{keyFilter.Key}` has been specified but was not found for the option 'OnSynchronizeUpdateInputExpression'.");
+                }
+
+                if (validColumn == null)
+                {
+                    throw new System.Exception($"Oops! a column `{keyFilter.Key}` has been specified but was invalid  for the option 'OnSynchronizeUpdateInputExpression'.");
+                }
+
+                foreach (var columnMapping in columnMappings)
+                {
+                    filter.ExcludedRows.Add(columnMapping);
+                }
+            }
+
+            // Runs only after every path has been validated. Mappings are selected by
+            // IsNotExcluded against the collected list.
+            foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
+            {
+                columnMapping.IsInput = true;
+            }
+        }
+
+
+        // FlagSyncInsertColumns
+        private void FlagSyncInsertColumns()
+        {
+            var filter = new ExcludedRowFilterB();
+            // Same pattern as FlagSyncUpdateColumns, but validation uses GetExcludedEntities.
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibr);
+            filter.ExcludedRows = new List<ColumnMappingState>();
+
+            foreach (var columnName in columnNameList)
+            {
+                var keyFilter = new KeyFilterB();
+                keyFilter.Key = columnName;
+
+                var columnMappings = Context.SizedColumns.Where(keyFilter.MatchesKey).ToList();
+                var validColumn = GetExcludedEntities().FirstOrDefault(keyFilter.MatchesKeyAgain);
+
+                if (columnMappings.Count == 0)
+                {
+                    throw new System.Exception($"Oops! a column `{keyFilter.Key}` has been specified but was not found for the option 'OnSynchronizeInsertInputExpression'.");
+                }
+
+                if (validColumn == null)
+                {
+                    throw new System.Exception($"Oops! a column `{keyFilter.Key}` has been specified but was invalid  for the option 'OnSynchronizeInsertInputExpression'.");
+                }
+
+                foreach (var columnMapping in columnMappings)
+                {
+                    filter.ExcludedRows.Add(columnMapping);
+                }
+            }
+
+            // Runs only after every path has been validated; with no paths the collected list
+            // stays empty.
+            foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
+            {
+                columnMapping.IsOutput = true;
+            }
+        }
+
+
+        // FlagMergeUpdateColumns
+        private void FlagMergeUpdateColumns()
+        {
+            var filter = new ExcludedRowFilterC();
+            // Same pattern as FlagSyncUpdateColumns, with validation against GetIncludedEntities.
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibo);
+            filter.ExcludedRows = new List<ColumnMappingState>();
+
+            foreach (var columnName in columnNameList)
+            {
+                var keyFilter = new KeyFilterC();
+                keyFilter.Key = columnName;
+
+                var columnMappings = Context.SizedColumns.Where(keyFilter.MatchesKey).ToList();
+                var validColumn = GetIncludedEntities().FirstOrDefault(keyFilter.MatchesKeyAgain);
+
+                if (columnMappings.Count == 0)
+                {
+                    throw new System.Exception($"Oops! a column `{keyFilter.Key}` has been specified but was not found for the option 'OnMergeUpdateInputExpression'.");
+                }
+
+                if (validColumn == null)
+                {
+                    throw new System.Exception($"Oops! a column `{keyFilter.Key}` has been specified but was invalid  for the option 'OnMergeUpdateInputExpression'.");
+                }
+
+                foreach (var columnMapping in columnMappings)
+                {
+                    filter.ExcludedRows.Add(columnMapping);
+                }
+            }
+
+            // Runs only after every path has been validated. Mappings are selected by
+            // IsNotExcluded against the collected list.
+            foreach (var columnMapping in Context.SizedColumns.Where(filter.IsNotExcluded))
+            {
+                columnMapping.IsSkipped = true;
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,10 @@
+internal class ParameterBinder3 : CommandSettingsStore
+{
+    public ParameterBinder3()
+    {
+        ParameterDbTypeSetter = ProviderParameterSetters.SetDevartOracleDbType;
+        ParameterPrefix = "";
+        // The default type code 19 matches the code given to NUMBER columns in the schema reader.
+        ParameterDbTypeCode = 19;
+    }
+}

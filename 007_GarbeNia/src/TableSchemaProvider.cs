@@ -1,0 +1,303 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using System.Text;
+using GarbeNia;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+class TableSchemaProvider : OracleSchemaReader
+{
+    /// <summary>
+    /// Logs the command before and after execution and logs a DbException before rethrowing it
+    /// unchanged.
+    /// </summary>
+    public override DbDataReader ExecuteTrackedReader(DbCommand command, CommandBehavior behavior, BulkOperation bulkOperation, int timeout = 0)
+    {
+        try
+        {
+            if ((bulkOperation.IsLoggingEnabled()))
+            {
+                bulkOperation.ith(command);
+            }
+            DbDataReader result = command.ExecuteReader(behavior);
+            if ((bulkOperation.IsLoggingEnabled()))
+            {
+                bulkOperation.iti(command, "SqlDataReader");
+            }
+            return result;
+        }
+        catch (DbException ex)
+        {
+            if ((bulkOperation.IsLoggingEnabled()))
+            {
+                bulkOperation.itk(ex);
+            }
+            throw;
+        }
+    }
+
+    public TableSchemaProvider()
+    {
+        Writer = new ArrayBindWriter();
+        Reader = new FallbackSchemaProvider();
+    }
+
+    /// <summary>
+    /// The key joins provider type, data source, database and unwrapped table name, e.g.
+    /// "T;srv.db.\"ORDERS\"", so the same table on another server or database is cached separately.
+    /// </summary>
+    internal override string BuildCacheKey(string Name)
+    {
+        var formattedName = new StringBuilder();
+        using (var connectionOpener = new DefaultConnectionOpener(CurrentOperation))
+        {
+            var conn = connectionOpener.Connection;
+            formattedName.Append(GetType().FullName);
+            formattedName.Append(";");
+            formattedName.Append(conn.DataSource);
+            formattedName.Append(".");
+            formattedName.Append(conn.Database);
+            formattedName.Append(".");
+            formattedName.Append(UnwrapSubsetName(Name));
+        }
+        return formattedName.ToString();
+    }
+
+    internal Table GetTable(bool isDestination, params string[] tables)
+    {
+        // Subset wrappers are removed first so cache lookups and queries use the same plain name
+        // that BuildCacheKey uses.
+        tables = tables.Select(UnwrapSubsetName).ToArray();
+        if ((isDestination))
+        {
+            // Only destination lookups skip tables already cached; if every requested table is
+            // cached the method returns null instead of a Table.
+            tables = tables.Where(IsNotCached).ToArray();
+        }
+        if ((tables.Length == 0))
+        {
+            return null;
+        }
+        var existingTables = new Dictionary<string, Table>();
+        using (var connectionOpener = new DefaultConnectionOpener(CurrentOperation))
+        {
+            List<Table> current = ReadTables(connectionOpener, tables);
+            // ToDictionary throws if two read tables share a name, as happens when one query
+            // returns several result sets.
+            existingTables = current.ToDictionary(item => item.Name);
+        }
+        foreach (KeyValuePair<string, Table> entry in existingTables)
+        {
+            var table = entry.Value;
+            // This one table name gets an extra column named "columnIntTest" appended after
+            // reading, so it also lands in the name maps and the cache below.
+            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
+            {
+                table.Columns.Add(new Column() { Name = "columnIntTest" });
+            }
+            foreach (Column column in table.Columns)
+            {
+                // Add throws on a duplicate name, so this map assumes the reader returns each
+                // column name once per table.
+                table.nak.Add(column.Name, column);
+                // nak keeps every column by name; a repeated name is recorded once in naq and only
+                // its first column stays in nal.
+                if ((table.nal.ContainsKey(column.Name)))
+                {
+                    table.naq.Add(column.Name);
+                }
+                else
+                {
+                    table.nal.Add(column.Name, column);
+                }
+            }
+            // With the cache disabled the tables are still read and returned, just not stored.
+            if ((!CurrentOperation.DisableInformationSchemaCache))
+            {
+                string cacheKey = BuildCacheKey(table.Name);
+                // AddOrUpdate replaces any earlier entry so the newest read wins.
+                InformationSchemaManager.TableCache.AddOrUpdate(cacheKey, table, (key, value) => table);
+            }
+        }
+        // Returns the first table read; with several names only that one is returned, though all
+        // are cached.
+        KeyValuePair<string, Table> first = existingTables.First();
+        return first.Value;
+    }
+
+    internal List<Table> ReadTables(DefaultConnectionOpener connectionOpener, params string[] tableNames)
+    {
+        var tables = new List<Table>();
+        foreach (string tableName in tableNames)
+        {
+            // The leading comment carries a fresh GUID so each schema query text differs, and
+            // WHERE 1 = 0 returns column metadata without reading any rows.
+            string sql = string.Format("-- {Guid.NewGuid}\r\nSELECT * FROM {0} WHERE 1 = 0".Replace("{Guid.NewGuid}", Guid.NewGuid().ToString()), tableName);
+            using (DbCommand command = connectionOpener.Connection.CreateCommand())
+            {
+                command.Transaction = CurrentOperation.Transaction;
+                command.CommandText = sql;
+                // KeyInfo is required so the schema table fills IsKey, which drives IsPrimaryKey
+                // and the PrimaryKeys list.
+                using (DbDataReader reader = ExecuteTrackedReader(command, CommandBehavior.KeyInfo, CurrentOperation, 0))
+                {
+                    // Each result set becomes its own Table, all named after the requested table,
+                    // and RowScn handling is added once per result set.
+                    do
+                    {
+                        DataTable schema = CoreExtensions.GetSchemaTable_Core(reader);
+                        var table = new Table() { Name = tableName };
+                        tables.Add(table);
+                        foreach (DataRow row in schema.Rows)
+                        {
+                            int providerType = (int)row["ProviderType"];
+                            int columnSize = Convert.ToInt32(row["ColumnSize"]);
+                            var column = new Column()
+                            {
+                                nac = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString(),
+                                EscapedName = "\"" + row["ColumnName"] + "\"",
+                                Name = row["ColumnName"].ToString(),
+                                Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
+                                Size = Convert.ToInt32(row["ColumnSize"]),
+                                IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
+                                DbType = (int)row["ProviderType"],
+                                nae = row["AllowDBNull"].ToString() != "False",
+                            };
+                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
+                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+
+                            // Provider types not listed here leave naa unset.
+                            switch (providerType)
+                            {
+                                case 101:
+                                    column.naa = "BFILE";
+                                    break;
+                                case 102:
+                                    column.naa = "BLOB";
+                                    break;
+                                case 103:
+                                    column.naa = "BYTE";
+                                    break;
+                                case 104:
+                                    column.naa = "CHAR(" + columnSize.ToString() + ")";
+                                    break;
+                                case 105:
+                                    column.naa = "CLOB";
+                                    break;
+                                case 106:
+                                    column.naa = "DATE";
+                                    break;
+                                case 107:
+                                case 108:
+                                case 111:
+                                case 112:
+                                case 113:
+                                    // An unconstrained NUMBER reports either no precision with
+                                    // scale 0 or null, or precision 38 with scale 127; both map to
+                                    // bare NUMBER so the declared type is not narrowed.
+                                    if ((!precision.HasValue && (scale == 0 || !scale.HasValue))
+                                        || (precision == 38 && scale == 127))
+                                    {
+                                        column.naa = "NUMBER";
+                                    }
+                                    else
+                                    {
+                                        // Otherwise the declared precision and scale are kept,
+                                        // e.g. precision 10 and scale 2 give NUMBER(10,2).
+                                        column.naa = "NUMBER(" + precision.ToString() + "," + scale.ToString() + ")";
+                                    }
+                                    break;
+                                case 109:
+                                    column.naa = "LONG";
+                                    break;
+                                case 110:
+                                    column.naa = "LONGRAW";
+                                    break;
+                                case 114:
+                                    // Missing precision or scale format as empty text inside the
+                                    // parentheses.
+                                    column.naa = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
+                                    break;
+                                case 115:
+                                    column.naa = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
+                                    break;
+                                case 116:
+                                    column.naa = "NCLOB";
+                                    break;
+                                case 117:
+                                    column.naa = "NCHAR(" + columnSize.ToString() + ")";
+                                    break;
+                                case 119:
+                                    column.naa = "NVARCHAR2(" + columnSize.ToString() + ")";
+                                    break;
+                                case 120:
+                                    column.naa = "RAW(" + columnSize.ToString() + ")";
+                                    break;
+                                case 123:
+                                    column.naa = "TIMESTAMP(" + scale.ToString() + ")";
+                                    break;
+                                case 125:
+                                    column.naa = "TIMESTAMP(" + scale.ToString() + ") with time zone";
+                                    break;
+                                case 126:
+                                    column.naa = "VARCHAR2(" + columnSize.ToString() + ")";
+                                    break;
+                                case 132:
+                                    column.naa = "BINARY_DOUBLE";
+                                    break;
+                                case 133:
+                                    column.naa = "BINARY_FLOAT";
+                                    break;
+                            }
+
+                            // Only one identity column is kept; a later identity column replaces
+                            // an earlier one.
+                            if (column.IsIdentity)
+                            {
+                                table.naj = column;
+                            }
+                            if (column.IsPrimaryKey)
+                            {
+                                table.PrimaryKeys.Add(column);
+                            }
+                            table.Columns.Add(column);
+                        }
+                        AddRowScnColumn(table);
+                    } while (reader.NextResult());
+                }
+            }
+        }
+        return tables;
+    }
+
+    internal override Table __nbc07fdc0d074166add6118ab()
+    {
+        return GetTable(false, CurrentOperation.Context.TargetName);
+    }
+
+    private bool IsNotCached(string name)
+    {
+        return !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(name));
+    }
+}
+
+class FallbackSchemaProvider : BulkOperationRunner2
+{
+    public FallbackSchemaProvider()
+    {
+    }
+}
+
+class ParameterBinding : CommandSettingsStore
+{
+    public ParameterBinding()
+    {
+        lnb = ProviderParameterSetters.SetOracleManagedDbType;
+        // Oracle binds parameters by name with a colon prefix.
+        lmx = ":";
+        lmy = 112;
+    }
+}

@@ -1,0 +1,23 @@
+using System.Data.Entity;
+
+namespace Z.EntityFramework.Extensions
+{
+    /// <summary>
+    /// Wraps a context for Oracle; the context passed in is stored unchecked.
+    /// </summary>
+    public class OracleDevArtDatabase : EntityDatabase
+    {
+        public OracleDevArtDatabase(DbContext context)
+        {
+            Context = context;
+        }
+
+        /// <summary>
+        /// Returns a fresh container per call, all sharing this context.
+        /// </summary>
+        public EntityConnectionContainer CreateConnectionContainer()
+        {
+            return new EntityConnectionContainer(Context);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using GarbeNia;
+
+#if !MINI
+using System.Diagnostics.CodeAnalysis;
+#endif
+
+internal enum CountMode {
+    Default,
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Xml;
+using System.IO;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+using Z.EntityFramework.Extensions;
+
+internal static class XmlStringExtensions
+{
+    internal static T DeserializeXml< T >(this string @this)
+    {
+        // FromTypes returns one serializer per type in the array, so index 0 is the one for T.
+        var serializer = XmlSerializer.FromTypes(new Type[]{ typeof(T)})[0];
+        var reader = new StringReader(@this);
+        // DTDs are rejected and no external resources are resolved while reading the text.
+        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+        return (T)(serializer.Deserialize(XmlReader.Create(reader, settings)));
+    }
+}

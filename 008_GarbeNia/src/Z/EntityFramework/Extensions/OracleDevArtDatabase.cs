@@ -1,0 +1,26 @@
+using System.Data.Entity;
+
+namespace Z.EntityFramework.Extensions;
+
+/// <summary>
+/// Database modifications
+/// </summary>
+/// <seealso cref="Z.EntityFramework.Extensions.EntityDatabase" />
+public class OracleDevArtDatabase : EntityDatabase
+{
+  /// <summary>
+  /// Only stores the context; the connection is read through it on demand.
+  /// </summary>
+  public OracleDevArtDatabase(DbContext context)
+  {
+    this.Context = context;
+  }
+
+  /// <summary>
+  /// Each call returns a new container that the caller must dispose.
+  /// </summary>
+  public EntityConnectionContainer CreateConnectionContainer()
+  {
+    return new EntityConnectionContainer(this.Context);
+  }
+}

@@ -1,0 +1,385 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+public static partial class DatabaseExtensions
+	{
+		/// <summary>
+		/// The overloads without a parameters, command type or transaction argument default to no
+		/// parameters, CommandType.Text and no transaction, then forward to the full overload.
+		/// </summary>
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, parameters, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityAsync<T>(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		/// <summary>
+		/// Runs the command that commandFactory configures and completes with a T built from the
+		/// result. The new() constraint lets the state machine create the instance.
+		/// </summary>
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			// The struct is created with default(...) and its fields are set one by one;
+			// Builder.Start runs the first step synchronously on the caller's thread until the
+			// first incomplete await, so the work can begin before the Task is returned.
+			EntityFirstRowStateMachine<T> stateMachine = default(EntityFirstRowStateMachine<T>);
+			stateMachine.Builder = AsyncTaskMethodBuilder<T>.Create();
+			stateMachine.Database = @this;
+			stateMachine.ConfigureCommand = commandFactory;
+			stateMachine.CancelToken = cancellationToken;
+			// State -1 is the start value the state machine reads when it is first stepped; a
+			// different value here would make it act as if it were resuming after an await.
+			stateMachine.State = -1;
+			// Start takes the struct by ref, so the fields set above must all be assigned before
+			// this call; assigning any field after Start would not be seen by the running machine.
+			stateMachine.Builder.Start(ref stateMachine);
+			// Any exception or cancellation from the command surfaces through this Task, not as a
+			// throw from this method.
+			return stateMachine.Builder.Task;
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			// Every string-based overload of this family ends here, turning its arguments into a
+			// command-configuring delegate so the state machine only has to deal with one shape of
+			// input.
+			return @this.ExecuteEntityWithMappingAsync<T>((Action<DbCommand>)((DbCommand command) =>
+			{
+				command.CommandText = cmdText;
+				command.CommandType = commandType;
+				// A null transaction leaves the command's Transaction as it was, so the command
+				// runs outside any caller-supplied transaction.
+				if (transaction != null)
+				{
+					command.Transaction = transaction;
+				}
+				// Null parameters mean no parameters; an empty array has the same effect.
+				if (parameters != null)
+				{
+					DbParameter[] array = parameters;
+					foreach (DbParameter dbp in array)
+					{
+						// Each DbParameter object is added to this command as is. Reusing the same
+						// parameter instances for another command while they are still attached
+						// here may be rejected by the provider.
+						command.Parameters.Add(dbp);
+					}
+				}
+			}), cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
+		{
+			return ExecuteEntityWithMappingAsync<T>(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		/// <summary>
+		/// Completes with one dynamic row object typed as object, so callers cast it to dynamic or
+		/// IDictionary to read columns.
+		/// </summary>
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			// Same start pattern as the single-entity path: the fields are filled before Start,
+			// State begins at -1, and the returned Task carries the result or the failure.
+			ExpandoObjectStateMachine stateMachine = default(ExpandoObjectStateMachine);
+			stateMachine.Builder = AsyncTaskMethodBuilder<object>.Create();
+			stateMachine.Database = @this;
+			stateMachine.ConfigureCommand = commandFactory;
+			stateMachine.CancelToken = cancellationToken;
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			// The delegate captures cmdText, commandType, transaction and parameters; it runs
+			// later against the command the state machine creates, not at the time of this call.
+			return @this.ExecuteExpandoObjectAsync((Action<DbCommand>)((DbCommand command) =>
+			{
+				command.CommandText = cmdText;
+				command.CommandType = commandType;
+				if (transaction != null)
+				{
+					command.Transaction = transaction;
+				}
+				if (parameters != null)
+				{
+					DbParameter[] array = parameters;
+					foreach (DbParameter dbp in array)
+					{
+						command.Parameters.Add(dbp);
+					}
+				}
+			}), cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectAsync(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		/// <summary>
+		/// Completes with one dynamic object per result row; the result set is fully read before
+		/// the Task completes.
+		/// </summary>
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			// Same start pattern: every field is set before Start, and State begins at -1.
+			EnumerableQueryStateMachine stateMachine = default(EnumerableQueryStateMachine);
+			stateMachine.Builder = AsyncTaskMethodBuilder<IEnumerable<object>>.Create();
+			stateMachine.Database = @this;
+			stateMachine.ConfigureCommand = commandFactory;
+			stateMachine.CancelToken = cancellationToken;
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			// This overload builds the configuration delegate; the CommandText, CommandType,
+			// Transaction and parameter rules are the same as for the single-object form.
+			return @this.ExecuteExpandoObjectsAsync((Action<DbCommand>)((DbCommand command) =>
+			{
+				command.CommandText = cmdText;
+				command.CommandType = commandType;
+				if (transaction != null)
+				{
+					command.Transaction = transaction;
+				}
+				if (parameters != null)
+				{
+					DbParameter[] array = parameters;
+					foreach (DbParameter dbp in array)
+					{
+						command.Parameters.Add(dbp);
+					}
+				}
+			}), cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteExpandoObjectsAsync(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		/// <summary>
+		/// Completes with the count reported by the provider for the executed command.
+		/// </summary>
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			// Same start pattern: the fields are set before Start and State begins at -1.
+			ExecuteNonQueryStateMachine stateMachine = default(ExecuteNonQueryStateMachine);
+			stateMachine.Builder = AsyncTaskMethodBuilder<int>.Create();
+			stateMachine.Database = @this;
+			stateMachine.ConfigureCommand = commandFactory;
+			stateMachine.CancelToken = cancellationToken;
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			// Builds the same configuration delegate as the other families, so a change to how
+			// commands are set up has to be made in each of the four copies.
+			return @this.ExecuteNonQueryAsync((Action<DbCommand>)((DbCommand command) =>
+			{
+				command.CommandText = cmdText;
+				command.CommandType = commandType;
+				if (transaction != null)
+				{
+					command.Transaction = transaction;
+				}
+				if (parameters != null)
+				{
+					DbParameter[] array = parameters;
+					foreach (DbParameter dbp in array)
+					{
+						command.Parameters.Add(dbp);
+					}
+				}
+			}), cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, (DbParameter[])null, commandType, transaction, cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, parameters, CommandType.Text, (DbTransaction)null, cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, parameters, CommandType.Text, transaction, cancellationToken);
+		}
+
+		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			return ExecuteNonQueryAsync(@this, cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
+		}
+
+		/// <summary>
+		/// readerAction is awaited with the open reader. It must finish reading inside its own
+		/// Task, because the reader may be closed once that Task completes.
+		/// </summary>
+		public static Task ExecuteReaderAsync(this Database @this, Action<DbCommand> commandFactory, Func<DbDataReader, Task> readerAction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
+		{
+			ExecuteReaderAsyncStateMachine stateMachine = default(ExecuteReaderAsyncStateMachine);
+			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+			stateMachine.Database = @this;
+			stateMachine.ConfigureCommand = commandFactory;
+			// The callback is stored on the struct before Start, since the first step may already
+			// open the reader and call it.
+			stateMachine.ReaderCallback = readerAction;
+			// This field is named CancellationToken, while the other state machines use
+			// CancelToken; keep the assignment in line with the struct's own field name.
+			stateMachine.CancellationToken = cancellationToken;
+			stateMachine.State = -1;
+			stateMachine.Builder.Start(ref stateMachine);
+			return stateMachine.Builder.Task;
+		}
+	}

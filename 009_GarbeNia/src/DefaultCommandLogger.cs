@@ -1,0 +1,6 @@
+/// <summary>
+/// Query executor with only inherited behavior.
+/// </summary>
+internal class DefaultCommandLogger : SchemaFetcher
+{
+}

@@ -1,0 +1,11 @@
+/// <summary>
+/// Backtick dialect wired to the MySQL-side executor and logger.
+/// </summary>
+internal class DefaultExecutorSet : BacktickDialect
+{
+    public DefaultExecutorSet()
+    {
+        typeMapper = new DefaultCommandExecutor();
+        queryExecutor = new DefaultCommandLogger();
+    }
+}

@@ -1,0 +1,572 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
+
+namespace GarbeNia
+{
+    /// <summary>Represents a BulkOperation.</summary>
+    public partial class BulkOperation
+    {
+        /// <summary>
+        /// Maps each member selected by ColumnInputExpression2 to a schema column and appends it to
+        /// both Chunks and Dependencies. Every failure, including a rethrow from the inner catch,
+        /// is wrapped by the outer catch at the end.
+        /// </summary>
+        private void ResolveColumnInputs()
+        {
+            try
+            {
+                foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.ColumnInputExpression2))
+                {
+                    var sourceState = new MergeSourceState { Accessor = memberInput };
+
+                    // A member that already maps to a chunk is not mapped again. Its existing
+                    // chunks are only added to Dependencies, so Chunks gets no duplicates when the
+                    // same member is listed twice.
+                    if (this.Context.Chunks.Any(sourceState.IsMapped))
+                    {
+                        foreach (var existingColumn in this.Context.Chunks.Where(sourceState.MatchesAccessor))
+                            this.Context.Dependencies.Add(existingColumn);
+
+                        continue;
+                    }
+
+                    string memberInputString = memberInput.ToString();
+                    MemberInfo lambdaMemberInfo = memberInput.Members.Last();
+
+                    string propertyForColumnMap = null;
+                    // Column names are resolved in this order: an explicit ColumnMappingDictionary
+                    // entry keyed by the member path string, then the member's schema attribute if
+                    // that column exists, then the member path string itself.
+                    if (this.ColumnMappingDictionary != null && this.ColumnMappingDictionary.ContainsKey(memberInputString))
+                    {
+                        propertyForColumnMap = this.ColumnMappingDictionary[memberInputString];
+                    }
+                    else if (!TryGetSchemaAttribute(lambdaMemberInfo, out propertyForColumnMap)
+                             || !TryFindColumn(propertyForColumnMap, this.Context.UseIdentity, this.CaseSensitiveLookup, false))
+                    {
+                        // This name is not checked here, so an unknown column surfaces from
+                        // FindColumn below and is handled by the catch.
+                        propertyForColumnMap = memberInputString;
+                    }
+
+                    try
+                    {
+                        var mappingState = new ColumnMappingState();
+                        // Any exception thrown while looking up or building the column goes to the
+                        // catch below. There the member is either expanded as a complex type,
+                        // dropped, or rethrown.
+                        Column dbColumnMapping = FindColumn(propertyForColumnMap, this.Context.UseIdentity, this.CaseSensitiveLookup, false);
+
+                        mappingState.Column = new BulkColumnInfo
+                        {
+                            Converter = this.Context.Options.GetConverter(memberInput),
+                            SchemaColumn = dbColumnMapping,
+                            Direction = ColumnMappingDirectionType.None
+                        };
+                        // The column's Name, EscapedName and clrTypeName are copied into the
+                        // mapping. SourceName reuses the escaped name stored in Collation.
+                        mappingState.Column.DefaultExpression = mappingState.Column.SchemaColumn.Name;
+                        mappingState.Column.Collation = mappingState.Column.SchemaColumn.EscapedName;
+                        mappingState.Column.SourceName = mappingState.Column.Collation;
+                        mappingState.Column.TargetName = mappingState.Column.SchemaColumn.clrTypeName;
+
+                        // Only one column per mapped schema column can exist
+                        if (!this.Context.Chunks.Any(mappingState.IsSameColumn))
+                        {
+                            this.Context.Chunks.Add(mappingState.Column);
+                            this.Context.Dependencies.Add(mappingState.Column);
+                        }
+                    }
+                    catch
+                    {
+                        // This guard keeps Last() from throwing on an accessor with no members. A
+                        // last member that is a field rather than a property gives null and skips
+                        // the expansion.
+                        PropertyInfo lastProperty = memberInput.Members != null && memberInput.Members.Length != 0
+                            ? memberInput.Members.Last() as PropertyInfo
+                            : null;
+
+                        // Expansion runs only when SuppressErrors is set and the failed member is
+                        // a class-typed property. String is excluded because it is a class but
+                        // maps to a single column.
+                        if (this.SuppressErrors
+                            && lastProperty != null
+                            && CoreExtensions.IsClassCore(lastProperty.PropertyType)
+                            && lastProperty.PropertyType != typeof(string))
+                        {
+                            // Complex type: map each of its properties instead
+                            foreach (var property in lastProperty.PropertyType.GetProperties())
+                            {
+                                // Properties carrying the unique attribute are never expanded into
+                                // columns.
+                                if (HasUniqueAttribute(property))
+                                    continue;
+
+                                string columnName = "";
+                                // Example: a member path string of "Address" and a property "City"
+                                // give the lookup key "Address.City".
+                                string propertyPath = memberInput.ToString() + "." + property.Name;
+
+                                if (this.ColumnMappingDictionary != null && this.ColumnMappingDictionary.ContainsKey(propertyPath))
+                                {
+                                    columnName = this.ColumnMappingDictionary[propertyPath];
+                                }
+                                else if (!TryGetSchemaAttribute(lambdaMemberInfo, out columnName)
+                                         || !TryFindColumn(columnName, this.Context.UseIdentity, this.CaseSensitiveLookup, false))
+                                {
+                                    columnName = memberInput.ToString() + "." + property.Name;
+
+                                    // A property with no matching column is skipped silently. The
+                                    // complex type therefore maps only the properties the table
+                                    // actually has.
+                                    if (!TryFindColumn(columnName, this.Context.UseIdentity, this.CaseSensitiveLookup, false))
+                                        continue;
+                                }
+
+                                var syncState = new SyncColumnState();
+                                syncState.Column = new BulkColumnInfo
+                                {
+                                    Converter = this.Context.Options.GetConverter(propertyPath),
+                                    SchemaColumn = FindColumn(columnName, this.Context.UseIdentity, this.CaseSensitiveLookup, false),
+                                    Direction = ColumnMappingDirectionType.None
+                                };
+                                syncState.Column.DefaultExpression = syncState.Column.SchemaColumn.Name;
+                                syncState.Column.Collation = syncState.Column.SchemaColumn.EscapedName;
+                                syncState.Column.SourceName = syncState.Column.Collation;
+                                syncState.Column.TargetName = syncState.Column.SchemaColumn.clrTypeName;
+
+                                // As with simple members, one chunk per schema column. A property
+                                // resolving to an already-mapped column adds nothing.
+                                if (!this.Context.Chunks.Any(syncState.IsSameColumn))
+                                {
+                                    this.Context.Chunks.Add(syncState.Column);
+                                    this.Context.Dependencies.Add(syncState.Column);
+                                }
+                            }
+                        }
+                        else if (!this.ContinueOnError)
+                        {
+                            throw;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // The wrapper keeps the underlying cause as the inner exception.
+                throw new Exception("An error occured while resolving ColumnInput expression or name. See the inner exception for details.", ex);
+            }
+        }
+
+        /// <summary>
+        /// Each Has* check only reports whether its option expression or delegate was supplied. The
+        /// matching Mark/Apply step is expected to run only when it returns true.
+        /// </summary>
+        private bool HasColumnInputExpression()
+        {
+            return this.ColumnInputExpression2 != null;
+        }
+
+        private bool HasKeyColumnsExpression()
+        {
+            return this.KeyColumnsExpression != null;
+        }
+
+        private bool HasIdentityColumnsExpression()
+        {
+            return this.ColumnSetter != null;
+        }
+
+        private bool HasIgnoredColumnsExpression()
+        {
+            return this.IgnoredColumnsExpression != null;
+        }
+
+        private bool HasAutoGeneratedColumnsExpression()
+        {
+            return this.AutoGeneratedColumnsExpression != null;
+        }
+
+        private bool HasOutputColumnsExpression()
+        {
+            return this.GroupSelector != null;
+        }
+
+        private bool HasExcludedTargetExpression()
+        {
+            return this.ExcludedTargetExpression != null;
+        }
+
+        private bool HasExcludedSourceExpression()
+        {
+            return this.ExcludedSourceExpression != null;
+        }
+
+        private bool HasSortColumnsExpression()
+        {
+            return this.KeyFilter != null;
+        }
+
+        private bool HasFilterColumnsExpression()
+        {
+            return this.FilterColumnsExpression != null;
+        }
+
+        private bool HasMergeInsertColumnsExpression()
+        {
+            return this.MergeInsertColumnsExpression != null;
+        }
+
+        private bool HasSynchronizeUpdateColumnsExpression()
+        {
+            return this.EntityMapper != null;
+        }
+
+        private bool HasSynchronizeInsertColumnsExpression()
+        {
+            return this.EntityFilter != null;
+        }
+
+        private bool HasMergeUpdateColumnsExpression()
+        {
+            return this.MergeUpdateColumnsExpression != null;
+        }
+
+        private bool HasConstraintColumnsExpression()
+        {
+            return this.ConstraintColumnsExpression != null;
+        }
+
+        private bool HasDefaultColumnsExpression()
+        {
+            return this.DefaultColumnsExpression != null;
+        }
+
+        private bool HasNullableColumnsExpression()
+        {
+            return this.NullableColumnsExpression != null;
+        }
+
+        private bool HasVersionColumnsExpression()
+        {
+            return this.PredicateFilter != null;
+        }
+
+        private bool HasTimestampColumnsExpression()
+        {
+            return this.OrderSelector != null;
+        }
+
+        private bool HasMergeMatchExpression()
+        {
+            return this.ColumnInputOutputExpression2 != null;
+        }
+
+        private bool HasClusteredColumnsExpression()
+        {
+            return this.ClusteredColumnsExpression != null;
+        }
+
+        private bool HasIndexColumnsExpression()
+        {
+            return this.IndexColumnsExpression != null;
+        }
+
+        private bool HasCheckColumnsExpression()
+        {
+            return this.CheckColumnsExpression != null;
+        }
+
+        private bool HasSequenceColumnsExpression()
+        {
+            return this.NotMatchedCondition != null;
+        }
+
+        private bool HasComputedValueExpression()
+        {
+            return this.ComputedValueExpression != null;
+        }
+
+        private bool HasLengthColumnsExpression()
+        {
+            return this.DeleteCondition != null;
+        }
+
+        private bool HasCollationColumnsExpression()
+        {
+            return this.CollationColumnsExpression != null;
+        }
+
+        private bool HasPrecisionColumnsExpression()
+        {
+            return this.PrecisionColumnsExpression != null;
+        }
+
+        private bool HasReferenceColumnsExpression()
+        {
+            return this.ReferenceColumnsExpression != null;
+        }
+
+        private bool HasScaleColumnsExpression()
+        {
+            return this.InsertCondition != null;
+        }
+
+        private bool HasForeignKeyColumnsExpression()
+        {
+            return this.CustomComparer != null;
+        }
+
+        private bool HasUniqueColumnsExpression()
+        {
+            return this.ComparisonSelector != null;
+        }
+
+        private bool HasComputedColumnsExpression()
+        {
+            return this.ComputedColumnsExpression != null;
+        }
+
+        private bool HasReadOnlyColumnsExpression()
+        {
+            return this.IdentityKeyExpression != null;
+        }
+
+        private bool HasPrimaryKeyInputExpression()
+        {
+            return this.ColumnInputExpression3 != null;
+        }
+
+        private bool HasSourceKeyExpression()
+        {
+            return this.ColumnOutputExpression2 != null;
+        }
+
+        internal bool HasTargetKeyExpression()
+        {
+            return this.DeleteExpression != null;
+        }
+
+        private bool HasDefaultValueExpression()
+        {
+            return this.DefaultValueExpression != null;
+        }
+
+        /// <summary>
+        /// Flags IsTracked on every chunk matched by a KeyColumnsExpression member. Members that
+        /// match nothing are ignored without an error.
+        /// </summary>
+        private void MarkKeyColumns()
+        {
+            foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.KeyColumnsExpression))
+            {
+                var scope = new KeyColumnScope { Accessor = memberInput };
+
+                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                    columnMapping.IsTracked = true;
+            }
+        }
+
+        /// <summary>
+        /// Flags IsInput on chunks matched by ColumnSetter members. Unmatched members are ignored.
+        /// </summary>
+        private void MarkIdentityColumns()
+        {
+            foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.ColumnSetter))
+            {
+                var scope = new IdentityColumnScope { Accessor = memberInput };
+
+                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                    columnMapping.IsInput = true;
+            }
+        }
+
+        /// <summary>
+        /// Flags IsMatched on chunks matched by IgnoredColumnsExpression members.
+        /// </summary>
+        private void MarkIgnoredColumns()
+        {
+            foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.IgnoredColumnsExpression))
+            {
+                var scope = new IgnoredColumnScope { Accessor = memberInput };
+
+                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                    columnMapping.IsMatched = true;
+            }
+        }
+
+        private void MarkAutoGeneratedColumns()
+        {
+            foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.AutoGeneratedColumnsExpression))
+            {
+                var scope = new AutoGeneratedColumnScope { Accessor = memberInput };
+
+                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                    columnMapping.IsOutput = true;
+            }
+        }
+
+        /// <summary>
+        /// Matched columns are removed from Filters only. They stay in Chunks, so the other options
+        /// can still see them.
+        /// </summary>
+        private void RemoveExcludedColumns()
+        {
+            foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.ExcludedColumnsExpression))
+            {
+                var scope = new ExcludedColumnScope { Accessor = memberInput };
+
+                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                    this.Context.Filters.Remove(columnMapping);
+            }
+        }
+
+        /// <summary>
+        /// Flags SkipOnUpdate on chunks matched by GroupSelector members.
+        /// </summary>
+        private void MarkOutputColumns()
+        {
+            foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.GroupSelector))
+            {
+                var scope = new OutputColumnScope { Accessor = memberInput };
+
+                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                    columnMapping.SkipOnUpdate = true;
+            }
+        }
+
+        /// <summary>
+        /// Inverts the selection: the listed columns are kept, and every other chunk is flagged
+        /// IsReadOnly. An empty member list therefore flags every chunk.
+        /// </summary>
+        private void ApplyMergeInsertColumns()
+        {
+            var scope = new MergeInsertScope();
+            IEnumerable<MemberAccessor> memberInputs = LambdaMemberExtensions.GetAccessors(this.MergeInsertColumnsExpression);
+            scope.ExcludedRows = new List<BulkColumnInfo>();
+
+            foreach (var memberInput in memberInputs)
+            {
+                var item = new MergeInsertItemScope { ExpectedKey = memberInput };
+                // ToList runs the lookup once here, so the count check and the later loop use the
+                // same set.
+                List<BulkColumnInfo> columnMappings = this.Context.Chunks.Where(item.MatchesKey).ToList();
+                BulkColumnInfo sourceColumn = GetNonMatchingSourceColumns().FirstOrDefault(item.MatchesKeyDuplicate);
+
+                // Each listed member must map to at least one chunk and also be present among the
+                // non-matching source columns. Otherwise the whole option fails.
+                if (columnMappings.Count == 0)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was not found for the option 'OnMergeInsertInputExpression'.");
+
+                if (sourceColumn == null)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was invalid  for the option 'OnMergeInsertInputExpression'.");
+
+                // All validation happens before any flag is set, so a failure on a later member
+                // leaves every chunk unchanged.
+                foreach (var columnMapping in columnMappings)
+                    scope.ExcludedRows.Add(columnMapping);
+            }
+
+            // A chunk counts as listed if it was added to ExcludedRows for any member.
+            foreach (var columnMapping in this.Context.Chunks.Where(scope.IsNotExcluded))
+                columnMapping.IsReadOnly = true;
+        }
+
+        /// <summary>
+        /// Same pattern as the merge-insert step. Listed columns are kept, every other chunk gets
+        /// IsForeignKey, and each member is validated against the mappable source columns.
+        /// </summary>
+        private void ApplySynchronizeUpdateColumns()
+        {
+            var scope = new ExcludedRowFilter();
+            IEnumerable<MemberAccessor> memberInputs = LambdaMemberExtensions.GetAccessors(this.EntityMapper);
+            scope.ExcludedRows = new List<BulkColumnInfo>();
+
+            foreach (var memberInput in memberInputs)
+            {
+                var item = new KeyEqualityFilter { ExpectedKey = memberInput };
+                List<BulkColumnInfo> columnMappings = this.Context.Chunks.Where(item.MatchesKey).ToList();
+                BulkColumnInfo sourceColumn = GetMappableSourceColumns().FirstOrDefault(item.MatchesKeyDuplicate);
+
+                // Failing either check aborts the option before any chunk is flagged.
+                if (columnMappings.Count == 0)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was not found for the option 'OnSynchronizeUpdateInputExpression'.");
+
+                if (sourceColumn == null)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was invalid  for the option 'OnSynchronizeUpdateInputExpression'.");
+
+                foreach (var columnMapping in columnMappings)
+                    scope.ExcludedRows.Add(columnMapping);
+            }
+
+            foreach (var columnMapping in this.Context.Chunks.Where(scope.IsNotExcluded))
+                columnMapping.IsForeignKey = true;
+        }
+
+        /// <summary>
+        /// Same pattern for synchronize-insert. Unlisted chunks get IsIndexed, and members are
+        /// validated against the non-matching source columns.
+        /// </summary>
+        private void ApplySynchronizeInsertColumns()
+        {
+            var scope = new ExcludedRowPredicate();
+            IEnumerable<MemberAccessor> memberInputs = LambdaMemberExtensions.GetAccessors(this.EntityFilter);
+            scope.ExcludedRows = new List<BulkColumnInfo>();
+
+            foreach (var memberInput in memberInputs)
+            {
+                var item = new KeyEqualityPredicate { ExpectedKey = memberInput };
+                List<BulkColumnInfo> columnMappings = this.Context.Chunks.Where(item.MatchesKey).ToList();
+                BulkColumnInfo sourceColumn = GetNonMatchingSourceColumns().FirstOrDefault(item.MatchesKeyDuplicate);
+
+                // Failing either check aborts the option before any chunk is flagged.
+                if (columnMappings.Count == 0)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was not found for the option 'OnSynchronizeInsertInputExpression'.");
+
+                if (sourceColumn == null)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was invalid  for the option 'OnSynchronizeInsertInputExpression'.");
+
+                foreach (var columnMapping in columnMappings)
+                    scope.ExcludedRows.Add(columnMapping);
+            }
+
+            foreach (var columnMapping in this.Context.Chunks.Where(scope.IsNotExcluded))
+                columnMapping.IsIndexed = true;
+        }
+
+        /// <summary>
+        /// Same pattern for merge-update. Unlisted chunks get IsUnique, and members are validated
+        /// against the mappable source columns.
+        /// </summary>
+        private void ApplyMergeUpdateColumns()
+        {
+            var scope = new ExcludedRowSelector();
+            IEnumerable<MemberAccessor> memberInputs = LambdaMemberExtensions.GetAccessors(this.MergeUpdateColumnsExpression);
+            scope.ExcludedRows = new List<BulkColumnInfo>();
+
+            foreach (var memberInput in memberInputs)
+            {
+                var item = new KeyLookupFilter { ExpectedKey = memberInput };
+                List<BulkColumnInfo> columnMappings = this.Context.Chunks.Where(item.MatchesKey).ToList();
+                BulkColumnInfo sourceColumn = GetMappableSourceColumns().FirstOrDefault(item.MatchesKeyDuplicate);
+
+                // Failing either check aborts the option before any chunk is flagged.
+                if (columnMappings.Count == 0)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was not found for the option 'OnMergeUpdateInputExpression'.");
+
+                if (sourceColumn == null)
+                    throw new Exception("Oops! a column `" + item.ExpectedKey.ToString() + "` has been specified but was invalid  for the option 'OnMergeUpdateInputExpression'.");
+
+                foreach (var columnMapping in columnMappings)
+                    scope.ExcludedRows.Add(columnMapping);
+            }
+
+            foreach (var columnMapping in this.Context.Chunks.Where(scope.IsNotExcluded))
+                columnMapping.IsUnique = true;
+        }
+    }
+}

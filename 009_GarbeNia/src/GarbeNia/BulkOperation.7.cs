@@ -1,0 +1,390 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation : IDisposable
+    {
+        #region Lamba expression
+        /// <summary>
+        /// Each expression names entity members and is read by exactly one method below. The field
+        /// name does not describe that use: PredicateFilter marks columns as indexed, and KeyFilter
+        /// trims Context.Parameters.
+        /// </summary>
+        internal LambdaExpression PredicateFilter;
+        internal LambdaExpression OrderSelector;
+        internal LambdaExpression NullableColumnsExpression;
+        internal LambdaExpression CustomComparer;
+        internal LambdaExpression ComputedValueExpression;
+        internal LambdaExpression CollationColumnsExpression;
+        internal LambdaExpression NotMatchedCondition;
+        internal LambdaExpression DeleteCondition;
+        internal LambdaExpression PrecisionColumnsExpression;
+        internal LambdaExpression InsertCondition;
+        internal LambdaExpression ClusteredColumnsExpression;
+        internal LambdaExpression IndexColumnsExpression;
+        internal LambdaExpression KeyFilter;
+        internal LambdaExpression FilterColumnsExpression;
+        internal LambdaExpression ConstraintColumnsExpression;
+        internal LambdaExpression DefaultColumnsExpression;
+        internal LambdaExpression CheckColumnsExpression;
+        internal LambdaExpression ReferenceColumnsExpression;
+        internal LambdaExpression ExcludedTargetExpression;
+        internal LambdaExpression ExcludedSourceExpression;
+        #endregion
+
+        /// <summary>
+        /// Every method below reads Context.Chunks and changes Context's lists or its chunks in
+        /// place.
+        /// </summary>
+        internal BulkMappingState Context;
+
+        /// <summary>
+        /// Rebuilds Context.Parameters as the chunks passing IsNotOutputForUpdate, minus every
+        /// chunk a KeyFilter member matches. Clearing first keeps a repeated call from appending a
+        /// second copy.
+        /// </summary>
+        private void ResetSetA()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(KeyFilter);
+            Context.Parameters.Clear();
+            Context.Parameters.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForUpdate));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyFinderFilter { ExpectedKey = accessor };
+                // One accessor can match several chunks, and each of them is removed.
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Parameters.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Commands, using IsNotOutputForInsert and
+        /// FilterColumnsExpression. AddToSetL appends to this list, so it must run after this or
+        /// its additions are cleared.
+        /// </summary>
+        private void ResetSetB()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(FilterColumnsExpression);
+            Context.Commands.Clear();
+            Context.Commands.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForInsert));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyScanFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Commands.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Groupings, using IsNotOutputForMerge and
+        /// ConstraintColumnsExpression. AddToSetK must run afterwards.
+        /// </summary>
+        private void ResetSetC()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ConstraintColumnsExpression);
+            Context.Groupings.Clear();
+            Context.Groupings.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForMerge));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyProbeFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Groupings.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Orderings, using IsNotOutputForSynchronize and
+        /// DefaultColumnsExpression. AddToSetM must run afterwards.
+        /// </summary>
+        private void ResetSetD()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(DefaultColumnsExpression);
+            Context.Orderings.Clear();
+            Context.Orderings.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForSynchronize));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyCheckFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Orderings.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only sets SkipOnDelete and never clears it, so a chunk marked by an earlier call stays
+        /// marked. The other Mark methods behave the same way.
+        /// </summary>
+        private void MarkSetE()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(NullableColumnsExpression))
+            {
+                var filter = new KeyTestFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    column.SkipOnDelete = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks chunks matched by PredicateFilter as indexed.
+        /// </summary>
+        private void MarkSetH()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(PredicateFilter))
+            {
+                var filter = new KeyGateFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    column.IsIndexed = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks chunks matched by OrderSelector as foreign keys.
+        /// </summary>
+        private void MarkSetI()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(OrderSelector))
+            {
+                var filter = new KeyHitFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    column.IsForeignKey = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks chunks matched by ExcludedSourceExpression as natural keys.
+        /// </summary>
+        private void MarkSetT()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ExcludedSourceExpression))
+            {
+                var filter = new KeyResolverFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    column.IsNaturalKey = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks chunks matched by ExcludedTargetExpression as version columns.
+        /// </summary>
+        private void MarkSetF()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ExcludedTargetExpression))
+            {
+                var filter = new KeySelectorFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    column.IsVersion = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Projections, using IsNotOutputForDelete and
+        /// ClusteredColumnsExpression. No method below appends to this list.
+        /// </summary>
+        private void ResetSetG()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ClusteredColumnsExpression);
+            Context.Projections.Clear();
+            Context.Projections.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForDelete));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyMatcherFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Projections.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Joins, using IsNotOutputForUpdateMatch and
+        /// IndexColumnsExpression. AddToSetQ must run afterwards.
+        /// </summary>
+        private void ResetSetO()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IndexColumnsExpression);
+            Context.Joins.Clear();
+            Context.Joins.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForUpdateMatch));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyCursorFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Joins.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Results, using IsNotOutputForInsertMatch and
+        /// CheckColumnsExpression. AddToSetN must run afterwards.
+        /// </summary>
+        private void ResetSetR()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(CheckColumnsExpression);
+            Context.Results.Clear();
+            Context.Results.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForInsertMatch));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyIndexFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Results.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Parameters without clearing it and without checking what is already
+        /// there, so it has to follow ResetSetA. A chunk that the reset kept, or that two accessors
+        /// match, is added again.
+        /// </summary>
+        private void AddToSetJ()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(NotMatchedCondition))
+            {
+                var filter = new KeyRangeFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Parameters.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Groupings the same way; it follows ResetSetC.
+        /// </summary>
+        private void AddToSetK()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ComputedValueExpression))
+            {
+                var filter = new KeyLocatorFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Groupings.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Commands the same way; it follows ResetSetB.
+        /// </summary>
+        private void AddToSetL()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteCondition))
+            {
+                var filter = new KeyTrackerFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Commands.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Orderings the same way; it follows ResetSetD.
+        /// </summary>
+        private void AddToSetM()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CollationColumnsExpression))
+            {
+                var filter = new KeyWatchFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Orderings.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Results the same way; it follows ResetSetR.
+        /// </summary>
+        private void AddToSetN()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(PrecisionColumnsExpression))
+            {
+                var filter = new KeySieveFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Results.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Same rebuild for Context.Errors, using IsNotOutputForMergeMatch and
+        /// ReferenceColumnsExpression. AddToSetP must run afterwards.
+        /// </summary>
+        private void ResetSetS()
+        {
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ReferenceColumnsExpression);
+            Context.Errors.Clear();
+            Context.Errors.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForMergeMatch));
+
+            foreach (var accessor in accessors)
+            {
+                var filter = new KeyPickerFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Errors.Remove(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Errors the same way; it follows ResetSetS.
+        /// </summary>
+        private void AddToSetP()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(InsertCondition))
+            {
+                var filter = new KeyHashFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Errors.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends to Context.Joins the same way; it follows ResetSetO.
+        /// </summary>
+        private void AddToSetQ()
+        {
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CustomComparer))
+            {
+                var filter = new KeyProjectionFilter { ExpectedKey = accessor };
+                foreach (var column in Context.Chunks.Where(filter.MatchesKey))
+                {
+                    Context.Joins.Add(column);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,2052 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Linq.Expressions;
+using Z.EntityFramework.Extensions;
+
+namespace GarbeNia
+{
+    public partial class BulkOperation
+    {
+        /// <summary>
+        /// Gets or sets the automatic map : add new column mapping based on the matching between table and entity properties names.
+        /// </summary>
+        /// <value>
+        /// The automatic map.
+        /// </value>
+        public AutoMapType AutoMap
+        {
+            // Kept in AutoMap2. Code that reads AutoMap2 directly sees the same setting.
+            get { return AutoMap2; }
+            set { AutoMap2 = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the automatic map key column.
+        /// </summary>
+        /// <value>
+        /// The name of the automatic map key column.
+        /// </value>
+        public string AutoMapKeyName
+        {
+            // The key column name is kept as a single string in MatchColumnNames.
+            get { return MatchColumnNames; }
+            set { MatchColumnNames = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the automatic map identity column.
+        /// </summary>
+        /// <value>
+        /// The name of the automatic map identity column.
+        /// </value>
+        public string AutoMapIdentityName
+        {
+            // The identity column name is kept as a single string in OutputColumnNames.
+            get { return OutputColumnNames; }
+            set { OutputColumnNames = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the automatic map key.
+        /// </summary>
+        /// <value>
+        /// The automatic map key.
+        /// </value>
+        public Expression<Func<object, object>> AutoMapKeyExpression
+        {
+            // The explicit cast returns null for a null stored value. Any stored object that is
+            // not an Expression<Func<object, object>> makes this getter throw
+            // InvalidCastException.
+            get { return (Expression<Func<object, object>>)IdentityPredicate; }
+            set { IdentityPredicate = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the automatic map identity expression.
+        /// </summary>
+        /// <value>
+        /// The identity expression.
+        /// </value>
+        public Expression<Func<object, object>> AutoMapIdentityExpression
+        {
+            // Same cast rule as AutoMapKeyExpression, applied to KeyPredicate.
+            get { return (Expression<Func<object, object>>)KeyPredicate; }
+            set { KeyPredicate = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the automatic map value factory.
+        /// </summary>
+        /// <value>
+        /// The automatic map value factory.
+        /// </value>
+        public Func<string, object, object> AutoMapValueFactory
+        {
+            // Kept in ValueConverter, so code that calls ValueConverter runs the delegate assigned
+            // here.
+            get { return ValueConverter; }
+            set { ValueConverter = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the automatic map column builder.
+        /// </summary>
+        /// <value>
+        /// The automatic map column builder.
+        /// </value>
+        public Action<string, ColumnMapping> AutoMapColumnBuilder
+        {
+            // Kept in ColumnMapper, so code that calls ColumnMapper runs the delegate assigned
+            // here.
+            get { return ColumnMapper; }
+            set { ColumnMapper = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the delay time in milliseconds between each batch of data.
+        /// </summary>
+        /// <value>
+        /// The delay in milliseconds.
+        /// </value>
+        public int BatchDelayInterval
+        {
+            // The value is in milliseconds, so 250 means a quarter-second pause between batches.
+            // It is stored as given, and zero or negative values are not changed here.
+            get { return BatchDelayIntervalValue; }
+            set { BatchDelayIntervalValue = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the number of rows in each data between each batch.
+        /// </summary>
+        public int BatchSize
+        {
+            // Backed by BatchSize2, which is a different member from the batchSize used by
+            // CombineMaxCommand. The two limits are set independently.
+            get { return BatchSize2; }
+            set { BatchSize2 = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the maximum batch of command that will be combine and execute in only one time.
+        /// </summary>
+        /// <value>
+        /// The maximum number of commands combined.
+        /// </value>
+        public int CombineMaxCommand
+        {
+            // Stored in batchSize, not BatchSize2, so changing BatchSize leaves this value
+            // untouched and the reverse also holds.
+            get { return batchSize; }
+            set { batchSize = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the command execution timeout.
+        /// </summary>
+        /// <value>The timeout in seconds. 0 meaning disabled.</value>
+        public int BatchTimeout
+        {
+            // Returns only the timeout. The AllowDuplicates side effect of the setter is not
+            // reflected here.
+            get { return BatchTimeoutValue; }
+            set
+            {
+                BatchTimeoutValue = value;
+                // Every assignment overwrites AllowDuplicates: 0 sets it to true and any other
+                // value, negative included, sets it to false. With 30 it ends false, with 0 it
+                // ends true. If both are set, assign this property first or the AllowDuplicates
+                // choice is lost.
+                AllowDuplicates = BatchTimeoutValue == 0;
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the case sensitive type.
+        /// </summary>
+        /// <value>
+        /// The case sensitive type.
+        /// </value>
+        public CaseSensitiveType CaseSensitive
+        {
+            // Kept in CaseSensitivity, so code that reads that member sees this choice.
+            get { return CaseSensitivity; }
+            set { CaseSensitivity = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the column input.
+        /// </summary>
+        /// <value>
+        /// The name of the column input.
+        /// </value>
+        public List<string> ColumnInputNames
+        {
+            // Like every name list below, this keeps no storage of its own and reads and writes
+            // the member named in its body. Code using that member directly sees the same list,
+            // and a null assignment is stored as null.
+            get { return IgnoredColumns; }
+            set { IgnoredColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the column input output.
+        /// </summary>
+        /// <value>
+        /// The name of the column input output.
+        /// </value>
+        public List<string> ColumnInputOutputNames
+        {
+            // Backed by IncludedColumns.
+            get { return IncludedColumns; }
+            set { IncludedColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the column output.
+        /// </summary>
+        /// <value>
+        /// The name of the column output.
+        /// </value>
+        public List<string> ColumnOutputNames
+        {
+            // Backed by KeyColumns.
+            get { return KeyColumns; }
+            set { KeyColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the column primary key.
+        /// </summary>
+        /// <value>
+        /// The name of the column primary key.
+        /// </value>
+        public List<string> ColumnPrimaryKeyNames
+        {
+            // Backed by UpdateColumns.
+            get { return UpdateColumns; }
+            set { UpdateColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the column synchronize delete key subset.
+        /// Delete keys values in destination table to identify if the rows belong to the keys subset.
+        /// </summary>
+        /// <value>
+        /// The name of the column synchronize delete key subset names.
+        /// </value>
+        public List<string> ColumnSynchronizeDeleteKeySubsetNames
+        {
+            // Backed by InsertColumns.
+            get { return InsertColumns; }
+            set { InsertColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore MERGE in the INSERT.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore MERGE in the INSERT.
+        /// </value>
+        public List<string> IgnoreOnMergeInsertNames
+        {
+            // Backed by PrimaryKeys.
+            get { return PrimaryKeys; }
+            set { PrimaryKeys = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore MERGE in the UPDATE.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore MERGE in the UPDATE.
+        /// </value>
+        public List<string> IgnoreOnMergeUpdateNames
+        {
+            // Backed by IdentityColumns.
+            get { return IdentityColumns; }
+            set { IdentityColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore SYNCHRONIZE in the INSERT.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore SYNCHRONIZE in the INSERT.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeInsertNames
+        {
+            // Backed by ComputedColumns.
+            get { return ComputedColumns; }
+            set { ComputedColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore SYNCHRONIZE in the UPDATE.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore SYNCHRONIZE in the UPDATE.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeUpdateNames
+        {
+            // Backed by RowVersionColumns.
+            get { return RowVersionColumns; }
+            set { RowVersionColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore on INSERT.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore on INSERT.
+        /// </value>
+        public List<string> IgnoreOnInsertNames
+        {
+            // Backed by NullableColumns.
+            get { return NullableColumns; }
+            set { NullableColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore on UPDATE.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore on UPDATE.
+        /// </value>
+        public List<string> IgnoreOnUpdateNames
+        {
+            // Backed by DefaultColumns.
+            get { return DefaultColumns; }
+            set { DefaultColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> MergeMatchedAndConditionNames
+        {
+            // Backed by UniqueColumns. Each matched-condition list below has its own backing
+            // member, so a name in one list does not carry over to another operation.
+            get { return UniqueColumns; }
+            set { UniqueColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> MergeMatchedAndOneNotConditionNames
+        {
+            get { return IndexColumns; }
+            set { IndexColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> UpdateMatchedAndConditionNames
+        {
+            get { return ForeignKeys; }
+            set { ForeignKeys = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> UpdateMatchedAndOneNotConditionNames
+        {
+            get { return ReferenceColumns; }
+            set { ReferenceColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> DeleteMatchedAndConditionNames
+        {
+            get { return SourceColumns; }
+            set { SourceColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> DeleteMatchedAndOneNotConditionNames
+        {
+            get { return TargetColumns; }
+            set { TargetColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> SynchronizeMatchedAndConditionNames
+        {
+            get { return MatchColumns; }
+            set { MatchColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> SynchronizeMatchedAndOneNotConditionNames
+        {
+            get { return CompareColumns; }
+            set { CompareColumns = value; }
+        }
+
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnMergeMatchedAndConditionNames
+        {
+            get { return UpdateKeys; }
+            set { UpdateKeys = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames
+        {
+            get { return DeleteKeys; }
+            set { DeleteKeys = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnDeleteMatchedAndConditionNames
+        {
+            get { return SelectColumns; }
+            set { SelectColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames
+        {
+            get { return WhereClauses; }
+            set { WhereClauses = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnUpdateMatchedAndConditionNames
+        {
+            get { return OrderColumns; }
+            set { OrderColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames
+        {
+            get { return GroupColumns; }
+            set { GroupColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames
+        {
+            get { return HavingClauses; }
+            set { HavingClauses = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the names that will be used in WHEN MATCHED check on MERGE, UPDATE, DELETE and SYNCHRONIZE method
+        /// </summary>
+        /// <value>
+        /// The match matched.
+        /// </value>
+        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames
+        {
+            // Backed by IgnoreOnUpdate.
+            get { return IgnoreOnUpdate; }
+            set { IgnoreOnUpdate = value; }
+        }
+
+
+
+        /// <summary>
+        /// Gets or sets values of the column coalesce On merge update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce On merge update.
+        /// </value>
+        public List<string> CoalesceOnMergeUpdateNames
+        {
+            // Backed by IgnoreOnInsert.
+            get { return IgnoreOnInsert; }
+            set { IgnoreOnInsert = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column coalesce destination On merge update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce destination On merge update.
+        /// </value>
+        public List<string> CoalesceDestinationOnMergeUpdateNames
+        {
+            // Backed by ExcludeFromMerge.
+            get { return ExcludeFromMerge; }
+            set { ExcludeFromMerge = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column coalesce On synchronize update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce On synchronize update.
+        /// </value>
+        public List<string> CoalesceOnSynchronizeUpdateNames
+        {
+            // Backed by ExcludeFromDelete.
+            get { return ExcludeFromDelete; }
+            set { ExcludeFromDelete = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column coalesce destination On synchronize update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce destination On synchronize update.
+        /// </value>
+        public List<string> CoalesceDestinationOnSynchronizeUpdateNames
+        {
+            get { return ExtraSourceColumns; }
+            set { ExtraSourceColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column coalesce on update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce on update.
+        /// </value>
+        public List<string> CoalesceOnUpdateNames
+        {
+            // Backed by OutputColumns.
+            get { return OutputColumns; }
+            set { OutputColumns = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column coalesce destination on update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce destination on update.
+        /// </value>
+        public List<string> CoalesceDestinationOnUpdateNames
+        {
+            get { return PreScripts; }
+            set { PreScripts = value; }
+        }
+
+
+        /// <summary>
+        /// Gets or sets values of the column on merge update input.
+        /// </summary>
+        /// <value>Values of the column on merge update input.</value>
+        public List<string> OnMergeUpdateInputNames
+        {
+            // Backed by PostScripts.
+            get { return PostScripts; }
+            set { PostScripts = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column on merge insert input.
+        /// </summary>
+        /// <value>Values of the column on merge insert input.</value>
+        public List<string> OnMergeInsertInputNames
+        {
+            get { return ScriptLines; }
+            set { ScriptLines = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column on synchronize update input.
+        /// </summary>
+        /// <value>Values of the column on synchronize update input.</value>
+        public List<string> OnSynchronizeUpdateInputNames
+        {
+            get { return CustomSql; }
+            set { CustomSql = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column on synchronize insert input.
+        /// </summary>
+        /// <value>Values of the column on synchronize insert input.</value>
+        public List<string> OnSynchronizeInsertInputNames
+        {
+            get { return BeforeStatements; }
+            set { BeforeStatements = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column staging table formula.
+        /// </summary>
+        /// <value>
+        /// Values of the column staging table formula.
+        /// </value>
+        public List<string> ColumnStagingTableFormulaNames
+        {
+            get { return AfterStatements; }
+            set { AfterStatements = value; }
+        }
+
+
+        /// <summary>
+        /// Gets or sets the name of the column output.
+        /// </summary>
+        /// <value>
+        /// The name of the column output.
+        /// </value>
+        public List<string> IgnoreColumnOutputNames
+        {
+            // Backed by ErrorMessages.
+            get { return ErrorMessages; }
+            set { ErrorMessages = value; }
+        }
+
+        /// <summary>
+        /// The lambda column input expression
+        /// </summary>
+        public LambdaExpression LambdaInputExpression
+        {
+            // Shares ColumnInputExpression3 with ColumnInputExpression, which reads this value
+            // through a cast. A lambda of any other delegate type stored here makes
+            // ColumnInputExpression throw when read, although this property still returns it.
+            get { return ColumnInputExpression3; }
+            set { ColumnInputExpression3 = value; }
+        }
+
+        /// <summary>
+        /// The lambda column input output expression
+        /// </summary>
+        public LambdaExpression LambdaInputOutputExpression
+        {
+            // Shares ColumnInputOutputExpression2 with ColumnInputOutputExpression, with the same
+            // cast rule as LambdaInputExpression.
+            get { return ColumnInputOutputExpression2; }
+            set { ColumnInputOutputExpression2 = value; }
+        }
+
+        /// <summary>
+        /// The lambda column output expression
+        /// </summary>
+        public LambdaExpression LambdaOutputExpression
+        {
+            // Shares ColumnOutputExpression2 with ColumnOutputExpression, with the same cast rule
+            // as LambdaInputExpression.
+            get { return ColumnOutputExpression2; }
+            set { ColumnOutputExpression2 = value; }
+        }
+
+        /// <summary>
+        /// The lambda column primary key expression
+        /// </summary>
+        public LambdaExpression LambdaPrimaryKeyExpression
+        {
+            // Shares DeleteExpression with ColumnPrimaryKeyExpression.
+            get { return DeleteExpression; }
+            set { DeleteExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda synchronize delete key subset expression
+        /// </summary>
+        public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
+        {
+            // Shares DefaultValueExpression with ColumnSynchronizeDeleteKeySubsetExpression.
+            get { return DefaultValueExpression; }
+            set { DefaultValueExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore column output expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreColumnOutputExpression
+        {
+            get { return ExcludedColumnsExpression; }
+            set { ExcludedColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore on insert expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnInsertExpression
+        {
+            get { return GroupSelector; }
+            set { GroupSelector = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore on update expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnUpdateExpression
+        {
+            get { return NullableColumnsExpression; }
+            set { NullableColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore on merge insert expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeInsertExpression
+        {
+            get { return ComputedColumnsExpression; }
+            set { ComputedColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore on merge update expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression
+        {
+            get { return IdentityKeyExpression; }
+            set { IdentityKeyExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore on synchronize insert expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
+        {
+            get { return PredicateFilter; }
+            set { PredicateFilter = value; }
+        }
+
+        /// <summary>
+        /// The lambda ignore on synchronize update expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
+        {
+            get { return OrderSelector; }
+            set { OrderSelector = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaMergeMatchedAndConditionExpression
+        {
+            get { return ComparisonSelector; }
+            set { ComparisonSelector = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
+        {
+            get { return CustomComparer; }
+            set { CustomComparer = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression
+        {
+            get { return ComputedValueExpression; }
+            set { ComputedValueExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
+        {
+            get { return CollationColumnsExpression; }
+            set { CollationColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression
+        {
+            get { return NotMatchedCondition; }
+            set { NotMatchedCondition = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
+        {
+            get { return DeleteCondition; }
+            set { DeleteCondition = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
+        {
+            get { return PrecisionColumnsExpression; }
+            set { PrecisionColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression
+        {
+            get { return InsertCondition; }
+            set { InsertCondition = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression
+        {
+            get { return ClusteredColumnsExpression; }
+            set { ClusteredColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression
+        {
+            get { return IndexColumnsExpression; }
+            set { IndexColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression
+        {
+            get { return KeyFilter; }
+            set { KeyFilter = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression
+        {
+            get { return FilterColumnsExpression; }
+            set { FilterColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression
+        {
+            get { return CheckColumnsExpression; }
+            set { CheckColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda match matched expression
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
+        {
+            get { return ReferenceColumnsExpression; }
+            set { ReferenceColumnsExpression = value; }
+        }
+
+
+        /// <summary>
+        /// The lambda coalesce On merge update expression
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression
+        {
+            get { return ExcludedTargetExpression; }
+            set { ExcludedTargetExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda coalesce destination On merge update expression
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression
+        {
+            get { return ExcludedSourceExpression; }
+            set { ExcludedSourceExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda coalesce On synchronize update expression
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression
+        {
+            get { return IgnoredColumnsExpression; }
+            set { IgnoredColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda coalesce destination On synchronize update expression
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression
+        {
+            get { return KeyColumnsExpression; }
+            set { KeyColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda coalesce On update expression
+        /// </summary>
+        public LambdaExpression LambdaCoalesceOnUpdateExpression
+        {
+            get { return AutoGeneratedColumnsExpression; }
+            set { AutoGeneratedColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda coalesce destination On update expression
+        /// </summary>
+        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression
+        {
+            get { return ColumnSetter; }
+            set { ColumnSetter = value; }
+        }
+
+
+        /// <summary>
+        /// The lambda on merge update input expression
+        /// </summary>
+        public LambdaExpression LambdaOnMergeUpdateInputExpression
+        {
+            get { return MergeUpdateColumnsExpression; }
+            set { MergeUpdateColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda on merge insert input expression
+        /// </summary>
+        public LambdaExpression LambdaOnMergeInsertInputExpression
+        {
+            get { return MergeInsertColumnsExpression; }
+            set { MergeInsertColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// The lambda column staging table formula expression
+        /// </summary>
+        public LambdaExpression LambdaColumnStagingTableFormulaExpression
+        {
+            // Kept in ColumnInputExpression2, a different member from the ColumnInputExpression3
+            // used by LambdaInputExpression, so the two lambdas are independent.
+            get { return ColumnInputExpression2; }
+            set { ColumnInputExpression2 = value; }
+        }
+
+
+        /// <summary>
+        /// The lambda on synchronize update input expression
+        /// </summary>
+        public LambdaExpression LambdaOnSynchronizeUpdateInputExpression
+        {
+            get { return EntityMapper; }
+            set { EntityMapper = value; }
+        }
+
+        /// <summary>
+        /// The lambda on synchronize insert input expression
+        /// </summary>
+        public LambdaExpression LambdaOnSynchronizeInsertInputExpression
+        {
+            get { return EntityFilter; }
+            set { EntityFilter = value; }
+        }
+
+
+        /// <summary>
+        /// Gets or sets values of the column input expression.
+        /// </summary>
+        /// <value>
+        /// Values of the column input expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnInputExpression
+        {
+            // This is a typed view of LambdaInputExpression. If that property holds, for example,
+            // an Expression<Func<MyEntity, object>>, the cast fails and this getter throws
+            // InvalidCastException. A null stored value reads back as null.
+            get { return (Expression<Func<object, object>>)LambdaInputExpression; }
+            // Writing here replaces LambdaInputExpression as well, since both names use the same
+            // storage.
+            set { LambdaInputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column input output expression.
+        /// </summary>
+        /// <value>
+        /// Values of the column input output expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnInputOutputExpression
+        {
+            // Typed view of LambdaInputOutputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaInputOutputExpression; }
+            set { LambdaInputOutputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column output expression.
+        /// </summary>
+        /// <value>
+        /// Values of the column output expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnOutputExpression
+        {
+            // Typed view of LambdaOutputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaOutputExpression; }
+            set { LambdaOutputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column primary key expression.
+        /// </summary>
+        /// <value>
+        /// Values of the column primary key expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnPrimaryKeyExpression
+        {
+            // Typed view of LambdaPrimaryKeyExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaPrimaryKeyExpression; }
+            set { LambdaPrimaryKeyExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the lambda column synchronize delete key subset expression.
+        /// </summary>
+        /// <value>
+        /// The lambda column synchronize delete key subset expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnSynchronizeDeleteKeySubsetExpression
+        {
+            // Typed view of LambdaSynchronizeDeleteKeySubsetExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaSynchronizeDeleteKeySubsetExpression; }
+            set { LambdaSynchronizeDeleteKeySubsetExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column ignore column output expression.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore column output expression.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreColumnOutputExpression
+        {
+            // Typed view of LambdaIgnoreColumnOutputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreColumnOutputExpression; }
+            set { LambdaIgnoreColumnOutputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column ignore on INSERT.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore on INSERT.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnInsertExpression
+        {
+            // Typed view of LambdaIgnoreOnInsertExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnInsertExpression; }
+            set { LambdaIgnoreOnInsertExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column ignore on UPDATE.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore on UPDATE.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnUpdateExpression
+        {
+            // Typed view of LambdaIgnoreOnUpdateExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnUpdateExpression; }
+            set { LambdaIgnoreOnUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column ignore MERGE in the INSERT.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore MERGE in the INSERT.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnMergeInsertExpression
+        {
+            // Typed view of LambdaIgnoreOnMergeInsertExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnMergeInsertExpression; }
+            set { LambdaIgnoreOnMergeInsertExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column ignore MERGE in the UPDATE.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore MERGE in the UPDATE.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnMergeUpdateExpression
+        {
+            // Typed view of LambdaIgnoreOnMergeUpdateExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnMergeUpdateExpression; }
+            set { LambdaIgnoreOnMergeUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column ignore SYNCHRONIZE in the INSERT.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore SYNCHRONIZE in the INSERT.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpression
+        {
+            // Typed view of LambdaIgnoreOnSynchronizeInsertExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnSynchronizeInsertExpression; }
+            set { LambdaIgnoreOnSynchronizeInsertExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column ignore SYNCHRONIZE in the UPDATE.
+        /// </summary>
+        /// <value>
+        /// Values of the column ignore SYNCHRONIZE in the UPDATE.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnSynchronizeUpdateExpression
+        {
+            // Typed view of LambdaIgnoreOnSynchronizeUpdateExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnSynchronizeUpdateExpression; }
+            set { LambdaIgnoreOnSynchronizeUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> MergeMatchedAndConditionExpression
+        {
+            // Typed view of LambdaMergeMatchedAndConditionExpression. Each matched-condition
+            // expression below is a view over its own Lambda property, with the same cast rule.
+            get { return (Expression<Func<object, object>>)LambdaMergeMatchedAndConditionExpression; }
+            set { LambdaMergeMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> MergeMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaMergeMatchedAndOneNotConditionExpression; }
+            set { LambdaMergeMatchedAndOneNotConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> UpdateMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaUpdateMatchedAndConditionExpression; }
+            set { LambdaUpdateMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> UpdateMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaUpdateMatchedAndOneNotConditionExpression; }
+            set { LambdaUpdateMatchedAndOneNotConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> DeleteMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaDeleteMatchedAndConditionExpression; }
+            set { LambdaDeleteMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> DeleteMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaDeleteMatchedAndOneNotConditionExpression; }
+            set { LambdaDeleteMatchedAndOneNotConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> SynchronizeMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaSynchronizeMatchedAndConditionExpression; }
+            set { LambdaSynchronizeMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> SynchronizeMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaSynchronizeMatchedAndOneNotConditionExpression; }
+            set { LambdaSynchronizeMatchedAndOneNotConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnMergeMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnMergeMatchedAndConditionExpression; }
+            set { LambdaIgnoreOnMergeMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression; }
+            set { LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnDeleteMatchedAndConditionExpression; }
+            set { LambdaIgnoreOnDeleteMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression; }
+            set { LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)ConstraintColumnsExpression; }
+            set { ConstraintColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)DefaultColumnsExpression; }
+            set { DefaultColumnsExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnSynchronizeMatchedAndConditionExpression; }
+            set { LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column match matched.
+        /// </summary>
+        /// <value>
+        /// Values of the column match matched.
+        /// </value>
+        public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
+        {
+            get { return (Expression<Func<object, object>>)LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression; }
+            set { LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value; }
+        }
+
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column coalesce On merge update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce On merge update.
+        /// </value>
+        public Expression<Func<object, object>> CoalesceOnMergeUpdateExpression
+        {
+            // Typed view of LambdaCoalesceOnMergeUpdateExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaCoalesceOnMergeUpdateExpression; }
+            set { LambdaCoalesceOnMergeUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column coalesce destination On merge update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce destination On merge update.
+        /// </value>
+        public Expression<Func<object, object>> CoalesceDestinationOnMergeUpdateExpression
+        {
+            // Typed view of LambdaCoalesceDestinationOnMergeUpdateExpression, with the same cast
+            // rule as ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaCoalesceDestinationOnMergeUpdateExpression; }
+            set { LambdaCoalesceDestinationOnMergeUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column coalesce On synchronize update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce On synchronize update.
+        /// </value>
+        public Expression<Func<object, object>> CoalesceOnSynchronizeUpdateExpression
+        {
+            // Typed view of LambdaCoalesceOnSynchronizeUpdateExpression, with the same cast rule
+            // as ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaCoalesceOnSynchronizeUpdateExpression; }
+            set { LambdaCoalesceOnSynchronizeUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression of values of the column coalesce destination On synchronize update.
+        /// </summary>
+        /// <value>
+        /// Values of the column coalesce destination On synchronize update.
+        /// </value>
+        public Expression<Func<object, object>> CoalesceDestinationOnSynchronizeUpdateExpression
+        {
+            // Typed view of LambdaCoalesceDestinationOnSynchronizeUpdateExpression, with the same
+            // cast rule as ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaCoalesceDestinationOnSynchronizeUpdateExpression; }
+            set { LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression coalesce on update.
+        /// </summary>
+        /// <value>
+        /// ValuesExpression of the column coalesce on update.
+        /// </value>
+        public Expression<Func<object, object>> CoalesceOnUpdateExpression
+        {
+            // Typed view of LambdaCoalesceOnUpdateExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaCoalesceOnUpdateExpression; }
+            set { LambdaCoalesceOnUpdateExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the expression values of the column coalesce destination on update.
+        /// </summary>
+        /// <value>
+        /// ValuesExpression of the column coalesce destination on update.
+        /// </value>
+        public Expression<Func<object, object>> CoalesceDestinationOnUpdateExpression
+        {
+            // Typed view of LambdaCoalesceDestinationOnUpdateExpression, with the same cast rule
+            // as ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaCoalesceDestinationOnUpdateExpression; }
+            set { LambdaCoalesceDestinationOnUpdateExpression = value; }
+        }
+
+
+        /// <summary>
+        /// Gets or sets values of the column on merge update input expression.
+        /// </summary>
+        /// <value>Values of the column on merge update input expression.</value>
+        public Expression<Func<object, object>> OnMergeUpdateInputExpression
+        {
+            // Typed view of LambdaOnMergeUpdateInputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaOnMergeUpdateInputExpression; }
+            set { LambdaOnMergeUpdateInputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column on merge insert input expression.
+        /// </summary>
+        /// <value>Values of the column on merge insert input expression.</value>
+        public Expression<Func<object, object>> OnMergeInsertInputExpression
+        {
+            // Typed view of LambdaOnMergeInsertInputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaOnMergeInsertInputExpression; }
+            set { LambdaOnMergeInsertInputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column on synchronize update input expression.
+        /// </summary>
+        /// <value>Values of the column on synchronize update input expression.</value>
+        public Expression<Func<object, object>> OnSynchronizeUpdateInputExpression
+        {
+            // Typed view of LambdaOnSynchronizeUpdateInputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaOnSynchronizeUpdateInputExpression; }
+            set { LambdaOnSynchronizeUpdateInputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column on synchronize insert input expression.
+        /// </summary>
+        /// <value>Values of the column on synchronize insert input expression.</value>
+        public Expression<Func<object, object>> OnSynchronizeInsertInputExpression
+        {
+            // Typed view of LambdaOnSynchronizeInsertInputExpression, with the same cast rule as
+            // ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaOnSynchronizeInsertInputExpression; }
+            set { LambdaOnSynchronizeInsertInputExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets values of the column staging table formula expression.
+        /// </summary>
+        /// <value>
+        /// Values of the column staging table formula expression.
+        /// </value>
+        public Expression<Func<object, object>> ColumnStagingTableFormulaExpression
+        {
+            // Typed view of LambdaColumnStagingTableFormulaExpression, stored in
+            // ColumnInputExpression2, with the same cast rule as ColumnInputExpression.
+            get { return (Expression<Func<object, object>>)LambdaColumnStagingTableFormulaExpression; }
+            set { LambdaColumnStagingTableFormulaExpression = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets all columns mapping.
+        /// </summary>
+        /// <value>
+        /// All columns mapping.
+        /// </value>
+        public List<ColumnMapping> ColumnMappings
+        {
+            // Kept in ColumnMappings3. A null assignment is stored as null rather than replaced
+            // with an empty list.
+            get { return ColumnMappings3; }
+            set { ColumnMappings3 = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the use coalesce for MERGE UPDATE.
+        /// </summary>
+        /// <value>
+        /// The use coalesce for MERGE UPDATE.
+        /// </value>
+        public bool OnMergeUpdateUseCoalesce
+        {
+            // Shares storage with UseOutput.
+            get { return UseOutput; }
+            set { UseOutput = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the use coalesce destination for MERGE UPDATE when column is missing in INSERT.
+        /// </summary>
+        /// <value>
+        /// The use coalesce destination for MERGE UPDATE when column is missing in INSERT.
+        /// </value>
+        public bool OnMergeUpdateUseCoalesceDestination
+        {
+            // Shares storage with UseMerge.
+            get { return UseMerge; }
+            set { UseMerge = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the use coalesce for UPDATE.
+        /// </summary>
+        /// <value>
+        /// The use coalesce for UPDATE.
+        /// </value>
+        public bool OnUpdateUseCoalesce
+        {
+            // Shares storage with UseUpsert.
+            get { return UseUpsert; }
+            set { UseUpsert = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the use coalesce destination for UPDATE when column is missing in BulkInsert.
+        /// </summary>
+        /// <value>
+        /// The use coalesce destination for UPDATE when column is missing in BulkInsert.
+        /// </value>
+        public bool OnUpdateUseCoalesceDestination
+        {
+            // Shares storage with UseDeleteMissing.
+            get { return UseDeleteMissing; }
+            set { UseDeleteMissing = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the use coalesce for SYNCHRONIZE UPDATE.
+        /// </summary>
+        /// <value>
+        /// The use coalesce for SYNCHRONIZE UPDATE.
+        /// </value>
+        public bool OnSynchronizeUpdateUseCoalesce
+        {
+            // Shares storage with UseIdentityInsert.
+            get { return UseIdentityInsert; }
+            set { UseIdentityInsert = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the use coalesce destination for SYNCHRONIZE UPDATE when column is missing in INSERT.
+        /// </summary>
+        /// <value>
+        /// The use coalesce destination for SYNCHRONIZE UPDATE when column is missing in INSERT.
+        /// </value>
+        public bool OnSynchronizeUpdateUseCoalesceDestination
+        {
+            // Shares storage with UseBulkCopyOptions.
+            get { return UseBulkCopyOptions; }
+            set { UseBulkCopyOptions = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the default value resolution type.
+        /// </summary>
+        /// <value>The default value resolution type.</value>
+        public DefaultValueResolutionType DefaultValueResolution
+        {
+            get { return defaultResolution; }
+            set { defaultResolution = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to match names with underscores.
+        /// </summary>
+        /// <value>
+        /// The column input matched with underscore.
+        /// </value>
+        public bool MatchNamesWithUnderscores
+        {
+            // Kept in UseRowLock. Turning this on also makes HasMatchNameRule true.
+            get { return UseRowLock; }
+            set { UseRowLock = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the match name factory.
+        /// </summary>
+        /// <value>
+        /// The match name factory.
+        /// </value>
+        public Func<string, string> MatchNameFactory
+        {
+            // Kept in NameTransform. Any non-null factory makes HasMatchNameRule true, even if the
+            // other two flags are off.
+            get { return NameTransform; }
+            set { NameTransform = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether to use the smart match names.
+        /// When true, if their is no match, match names without underscore.
+        /// When false, if their is no match, match names with underscore.
+        /// 
+        /// No Impact is Column matching is forced through code.
+        /// </summary>
+        /// <value>
+        /// The use smart name matching.
+        /// </value>
+        public bool UseSmartMatchNames
+        {
+            // Kept in ForceUpperCase. Turning this on also makes HasMatchNameRule true.
+            get { return ForceUpperCase; }
+            set { ForceUpperCase = value; }
+        }
+
+        /// <summary>
+        /// Gets a value indicating whether this instance has match name set by user.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if this instance has match name set by user; otherwise, <c>false</c>.
+        /// </value>
+        internal bool HasMatchNameRule
+        {
+            // This is true as soon as any one of the three rules is present. Setting only
+            // MatchNameFactory gives true, and it is false only when both flags are off and the
+            // factory is null.
+            get { return MatchNamesWithUnderscores || UseSmartMatchNames || MatchNameFactory != null; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether the row index is added to the command parameter name.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if the row index is added to the command parameter name; otherwise, <c>false</c>.
+        /// </value>
+        public bool CommandParameterAddRowIndex
+        {
+            // Kept in ForceLowerCase.
+            get { return ForceLowerCase; }
+            set { ForceLowerCase = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the command parameter prefix.
+        /// </summary>
+        /// <value>
+        /// The command parameter prefix.
+        /// </value>
+        public string CommandParameterPrefix
+        {
+            // Kept in ConnectionName2, which is separate from the Collation member that holds
+            // ConnectionName.
+            get { return ConnectionName2; }
+            set { ConnectionName2 = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the command parameter suffix.
+        /// </summary>
+        /// <value>
+        /// The command parameter suffix.
+        /// </value>
+        public string CommandParameterSuffix
+        {
+            // Kept in ProviderName.
+            get { return ProviderName; }
+            set { ProviderName = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether this instance is compiled.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if this instance is compiled; otherwise, <c>false</c>.
+        /// </value>
+        public bool UseCompile
+        {
+            // Kept in IsExecuted.
+            get { return IsExecuted; }
+            set { IsExecuted = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the connection.
+        /// </summary>
+        public virtual DbConnection Connection
+        {
+            // The property is virtual, so a derived class can replace both accessors. This base
+            // version only reads and writes Connection2.
+            get { return Connection2; }
+            set { Connection2 = value; }
+        }
+
+        /// <summary>
+        /// The connection name
+        /// </summary>
+        public string ConnectionName
+        {
+            // The connection name is kept in Collation.
+            get { return Collation; }
+            set { Collation = value; }
+        }
+
+        /// <summary>
+        /// The connection string
+        /// </summary>
+        public string ConnectionString
+        {
+            // The connection string is kept in Schema.
+            get { return Schema; }
+            set { Schema = value; }
+        }
+
+        /// <summary>
+        /// The connection factory
+        /// </summary>
+        public Func<DbConnection> ConnectionFactory
+        {
+            get { return ConnectionFactory2; }
+            set { ConnectionFactory2 = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the custom provider.
+        /// </summary>
+        /// <value>
+        /// The custom provider.
+        /// </value>
+        public CustomProvider CustomProvider
+        {
+            // When Provider3 is null, the getter falls back to the shared
+            // BulkOperationManager.CustomProvider. Assigning null therefore restores that default
+            // instead of clearing it, and the getter returns null only when both are null.
+            get { return Provider3 ?? BulkOperationManager.CustomProvider; }
+            set { Provider3 = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the data source.
+        /// </summary>
+        public object DataSource
+        {
+            // Typed as object, so nothing here checks what kind of source is assigned.
+            get { return RawDataSource; }
+            set { RawDataSource = value; }
+        }
+
+        /// <summary>
+        /// A value indicating what needs to be debugged.
+        /// </summary>
+        public bool Debug1
+        {
+            // Kept in IsAsync.
+            get { return IsAsync; }
+            set { IsAsync = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the destination table.
+        /// </summary>
+        /// <value>
+        /// The name of the destination table.
+        /// </value>
+        public string DestinationTableName
+        {
+            get
+            {
+                // The table name is kept in IdentityColumnName.
+                return IdentityColumnName;
+            }
+            set
+            {
+                IdentityColumnName = value;
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets the name of the destination schema.
+        /// </summary>
+        /// <value>
+        /// The name of the destination schema.
+        /// </value>
+        public string DestinationSchemaName
+        {
+            get
+            {
+                // The schema name is kept in RowVersionColumnName.
+                return RowVersionColumnName;
+            }
+            set
+            {
+                RowVersionColumnName = value;
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether disable the dot detection when using DestinationTableName.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if disable the dot detection when using DestinationTableName; otherwise, <c>false</c>.
+        /// </value>
+        public bool DisableDotCheckForEscapeTableName
+        {
+            // Kept in IsNestedTransaction.
+            get { return IsNestedTransaction; }
+            set { IsNestedTransaction = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether this instance was run by Entity Framework Plus.
+        /// </summary>
+        public bool InternalIsEntityFrameworkPlus
+        {
+            // Kept in isMapped.
+            get { return isMapped; }
+            set { isMapped = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether include graph to insert, delete, and update all the object graph.
+        /// </summary>
+        public bool IncludeGraph
+        {
+            // Kept in IsInitialized. UsePostgreSqlInsertOnConflictDoNothing also writes through
+            // this property, so that option and this one share one value.
+            get { return IsInitialized; }
+            set { IsInitialized = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the include graph action.
+        /// </summary>
+        public Action<BulkOperation> IncludeGraphOperationBuilder
+        {
+            // Kept in BeforeExecute, so code that calls BeforeExecute runs the delegate assigned
+            // here.
+            get { return BeforeExecute; }
+            set { BeforeExecute = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a dictionary containing the original default value for identity and auto generated column.
+        /// </summary>
+        internal Dictionary<string, string> ColumnNameOverrides
+        {
+            // Kept in nameMap. A null assignment is stored as null.
+            get { return nameMap; }
+            set { nameMap = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the automatic map direction.
+        /// </summary>
+        /// <value>
+        /// The automatic map direction.
+        /// </value>
+        public bool AutoMapOutputDirection
+        {
+            // Reads only isDefaultEnabled. The IsFinalized side effect of the setter is not
+            // visible here.
+            get { return isDefaultEnabled; }
+            // Every assignment, including false, sets IsFinalized to true, and nothing here sets
+            // it back. Assigning false is therefore not the same as never assigning.
+            set { isDefaultEnabled = value;  IsFinalized = true; }
+        }
+
+        /// <summary>
+        /// Gets or sets the delete builder action.
+        /// </summary>
+        /// <value>
+        /// The delete builder action.
+        /// </value>
+        public Action<BatchDelete> BatchDeleteBuilder
+        {
+            // Kept in BatchDeleteConfigurator.
+            get { return BatchDeleteConfigurator; }
+            set { BatchDeleteConfigurator = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the update builder action.
+        /// </summary>
+        /// <value>
+        /// The update builder action.
+        /// </value>
+        public Action<BatchUpdate> BatchUpdateBuilder
+        {
+            // Kept in BatchUpdateConfigurator.
+            get { return BatchUpdateConfigurator; }
+            set { BatchUpdateConfigurator = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the context factory.
+        /// </summary>
+        /// <value>
+        /// The context factory.
+        /// </value>
+        public Func<DbContext, DbContext> ContextFactory
+        {
+            get { return ContextFactory; }
+            set { ContextFactory = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the post configuration action.
+        /// </summary>
+        /// <value>
+        /// The post configuration action.
+        /// </value>
+        public Action<BulkOperation> PostConfiguration
+        {
+            // Explicit cast: any stored value in _postConfiguration that is not an
+            // Action<BulkOperation> makes this getter throw InvalidCastException, and null reads
+            // back as null.
+            get { return (Action<BulkOperation>)_postConfiguration; }
+            set { _postConfiguration = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether update should include concurrency check.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> indicating whether update should include concurrency check; otherwise, <c>false</c>.
+        /// </value>
+        public bool AllowConcurrency { get { return isDefaultEnabledAlt && !IsReadOnly; } set { isDefaultEnabledAlt = value; } }
+
+        /// <summary>
+        /// (Preview feature) Gets or sets a value indicating whether disable database stored procedure.
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if disable database stored procedure; otherwise, <c>false</c>.
+        /// </value>
+        public bool DisableStoredProcedure
+        {
+            // Kept in IsDefaultTransaction.
+            get { return IsDefaultTransaction; }
+            set { IsDefaultTransaction = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether [INCLUDE junction table].
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if [INCLUDE junction table]; otherwise, <c>false</c>.
+        /// </value>
+        public bool IncludeJunctionTable
+        {
+            // Kept in UseColumnCache.
+            get { return UseColumnCache; }
+            set { UseColumnCache = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether force update a value even if value is not different.
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if force update a value even if value is not different; otherwise, <c>false</c>.
+        /// </value>
+        public bool? ForceUpdateUnmodifiedValues
+        {
+            // Nullable with three states. Null is stored and returned as null and stays distinct
+            // from false.
+            get { return ForceIdentity; }
+            set { ForceIdentity = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets the type of the entity.
+        /// </summary>
+        /// <value>
+        /// The type of the entity.
+        /// </value>
+        public Type EntityType
+        {
+            // Kept in targetType. A null assignment is stored as null.
+            get { return targetType; }
+            set { targetType = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether [skip propagation and accept changes].
+        /// </summary>
+        /// <value>
+        ///   <c>true</c> if [skip propagation and accept changes]; otherwise, <c>false</c>.
+        /// </value>
+        public bool SkipPropagationAndAcceptChanges
+        {
+            // Kept in IsTypeResolved.
+            get { return IsTypeResolved; }
+            set { IsTypeResolved = value; }
+        }
+    }
+}

@@ -1,0 +1,687 @@
+namespace GarbeNia
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Data.SqlTypes;
+#if NET40
+    using System.Data.Objects;
+#endif
+#if NET45
+    using System.Data.Common;
+    using System.Data.Entity;
+    using System.Linq.Expressions;
+    using System.Reflection;
+    using System.Runtime.Caching;
+    using System.Text;
+    using System.Xml.Linq;
+#else
+    using System.Data.Common;
+    using System.Data.Entity;
+    using System.Linq.Expressions;
+    using System.Reflection;
+    using System.Runtime.Caching;
+    using System.Text;
+    using System.Xml.Linq;
+#endif
+    using System.Diagnostics;
+    using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    using GarbeNia.Internal;
+    using GarbeNia.Internal.InformationSchema;
+
+    public partial class BulkOperation : IDisposable
+    {
+        #region Fields
+
+        private CancellationToken operationToken;
+        private bool isDisposed;
+        private bool isExecuting;
+        internal List<AuditEntry> AuditEntries2;
+        internal AuditModeType AuditMode2;
+        internal bool AuditDisabled;
+        internal bool AuditAppendMode;
+        internal bool KeepIdentity;
+        internal bool CheckConstraints;
+        private bool isConfigured;
+        internal bool EnableStreaming;
+        internal bool SkipTriggers;
+        internal bool IncludeGraph;
+        internal bool CalculateStats;
+        internal bool UseTempTable;
+        internal bool ReturnIdentity;
+        internal TimeSpan Timeout;
+        internal bool IsSqlBulkCopy;
+        internal bool EnableLogging;
+        internal bool ValidateData;
+        private bool isCommitted;
+        internal AutoMapType AutoMap2;
+        internal string MatchColumnNames;
+        internal string OutputColumnNames;
+        internal LambdaExpression IdentityPredicate;
+        internal LambdaExpression KeyPredicate;
+        internal Func<string, object, object> ValueConverter;
+        internal Action<string, ColumnMapping> ColumnMapper;
+        internal int BatchDelayIntervalValue;
+        internal int BatchSize2;
+        internal int BatchTimeoutValue;
+        internal bool AllowDuplicates;
+        internal bool ExcludeReadOnly;
+        internal List<BulkBatch> ColumnRules;
+        internal CaseSensitiveType CaseSensitivity;
+        internal bool CaseSensitiveLookup;
+        internal List<string> IgnoredColumns;
+        internal List<string> IncludedColumns;
+        internal List<string> KeyColumns;
+        internal List<string> UpdateColumns;
+        internal List<string> InsertColumns;
+        internal List<string> PrimaryKeys;
+        internal List<string> IdentityColumns;
+        internal List<string> ComputedColumns;
+        internal List<string> RowVersionColumns;
+        internal List<string> NullableColumns;
+        internal List<string> DefaultColumns;
+        internal List<string> UniqueColumns;
+        internal List<string> IndexColumns;
+        internal List<string> ForeignKeys;
+        internal List<string> ReferenceColumns;
+        internal List<string> SourceColumns;
+        internal List<string> TargetColumns;
+        internal List<string> MatchColumns;
+        internal List<string> CompareColumns;
+        internal List<string> UpdateKeys;
+        internal List<string> DeleteKeys;
+        internal List<string> SelectColumns;
+        internal List<string> WhereClauses;
+        internal List<string> OrderColumns;
+        internal List<string> GroupColumns;
+        internal List<string> HavingClauses;
+        internal List<string> IgnoreOnUpdate;
+        internal List<string> IgnoreOnInsert;
+        internal List<string> ExcludeFromMerge;
+        internal List<string> ExcludeFromDelete;
+        internal List<string> ExtraSourceColumns;
+        internal List<string> OutputColumns;
+        internal List<string> PreScripts;
+        internal List<string> PostScripts;
+        internal List<string> ScriptLines;
+        internal List<string> CustomSql;
+        internal List<string> BeforeStatements;
+        internal List<string> AfterStatements;
+        internal List<string> ErrorMessages;
+        internal List<string> WarningMessages;
+        internal bool HasOutputs;
+        internal LambdaExpression ColumnInputExpression3;
+        internal LambdaExpression ColumnInputOutputExpression2;
+        internal LambdaExpression ColumnOutputExpression2;
+        internal LambdaExpression DeleteExpression;
+        internal LambdaExpression DefaultValueExpression;
+        internal LambdaExpression ExcludedColumnsExpression;
+        internal LambdaExpression ComputedColumnsExpression;
+        internal LambdaExpression IdentityKeyExpression;
+        internal LambdaExpression PredicateFilter;
+        internal LambdaExpression OrderSelector;
+        internal LambdaExpression GroupSelector;
+        internal LambdaExpression NullableColumnsExpression;
+        internal LambdaExpression ComparisonSelector;
+        internal LambdaExpression CustomComparer;
+        internal LambdaExpression ComputedValueExpression;
+        internal LambdaExpression CollationColumnsExpression;
+        internal LambdaExpression NotMatchedCondition;
+        internal LambdaExpression DeleteCondition;
+        internal LambdaExpression PrecisionColumnsExpression;
+        internal LambdaExpression InsertCondition;
+        internal LambdaExpression ClusteredColumnsExpression;
+        internal LambdaExpression IndexColumnsExpression;
+        internal LambdaExpression KeyFilter;
+        internal LambdaExpression FilterColumnsExpression;
+        internal LambdaExpression ConstraintColumnsExpression;
+        internal LambdaExpression DefaultColumnsExpression;
+        internal LambdaExpression CheckColumnsExpression;
+        internal LambdaExpression ReferenceColumnsExpression;
+        internal LambdaExpression ExcludedTargetExpression;
+        internal LambdaExpression ExcludedSourceExpression;
+        internal LambdaExpression IgnoredColumnsExpression;
+        internal LambdaExpression KeyColumnsExpression;
+        internal LambdaExpression AutoGeneratedColumnsExpression;
+        internal LambdaExpression ColumnSetter;
+        internal LambdaExpression MergeUpdateColumnsExpression;
+        internal LambdaExpression MergeInsertColumnsExpression;
+        internal LambdaExpression EntityMapper;
+        internal LambdaExpression EntityFilter;
+        internal LambdaExpression ColumnInputExpression2;
+        internal List<BasicColumnMapping> BasicMappings;
+        internal IEnumerable<ColumnMappingBase> ExpressionMappings;
+        internal IEnumerable<object> ObjectMappings;
+        internal bool UseOutput;
+        internal bool UseMerge;
+        internal bool UseUpsert;
+        internal bool UseDeleteMissing;
+        internal bool UseIdentityInsert;
+        internal bool UseBulkCopyOptions;
+        internal bool UseRowLock;
+        internal Func<string, string> NameTransform;
+        internal Dictionary<string, Column> SourceTableColumns;
+        internal Dictionary<string, Column> TargetTableColumns;
+        internal HashSet<string> ExcludedNames;
+        internal bool ForceUpperCase;
+        internal bool ForceLowerCase;
+        internal string ConnectionName2;
+        internal string ProviderName;
+        internal bool IsCompiled;
+        internal bool IsExecuted;
+        internal DbConnection Connection2;
+        internal Func<DbConnection> ConnectionFactory2;
+        internal string Collation;
+        internal string Schema;
+        internal CustomProvider Provider3;
+        internal object RawDataSource;
+        internal bool IsAsync;
+        internal bool AutoResolveNames;
+        internal bool IsNestedTransaction;
+        internal string IdentityColumnName;
+        internal string RowVersionColumnName;
+        internal bool UseSqlBulk;
+        internal bool HasChanges;
+        internal bool UseTable;
+        internal bool IsPartial;
+        internal bool InternalFlag1;
+        internal bool SuppressErrors;
+        internal bool InternalFlag2;
+        public bool _isDapperPlus;
+        public bool _isLinqToSql;
+        internal bool IsLinqMode;
+        internal bool UseDapperMode;
+        internal bool IsBatchMode;
+        internal bool IsStreaming;
+        internal bool UseSchemaCache;
+        internal bool UseTypeCache;
+        internal bool UseColumnCache;
+        private bool isMapped;
+        internal bool IsInitialized;
+        internal Action<BulkOperation> BeforeExecute;
+        private Dictionary<string, string> nameMap;
+        internal bool IsFinalized;
+        internal bool ContinueOnError;
+        internal Action<Z.EntityFramework.Extensions.BatchDelete> BatchDeleteConfigurator;
+        internal Action<Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateConfigurator;
+        internal Func<DbContext, DbContext> ContextFactory;
+        public object _postConfiguration;
+        internal bool IsDefaultTransaction;
+        internal bool? ForceIdentity;
+        public int _StreamSize;
+        private Type targetType;
+        internal bool IsTypeResolved;
+        internal ErrorModeType ErrorMode;
+        internal List<BulkOperationError> Errors;
+        internal Action<BulkOperation> AfterExecute;
+        internal Action<BulkOperation> BeforeBulkCopy;
+        internal Action<BulkOperation> AfterBulkCopy;
+        internal Action<BulkOperation> Completed;
+        internal string SqlPrefix;
+        internal string SqlSuffix;
+        internal string SqlSeparator;
+        internal string SqlCreateTable;
+        internal string SqlDropTable;
+        internal string SqlInsertStatement;
+        internal string SqlUpdateStatement;
+        internal string SqlDeleteStatement;
+        internal string SqlMergeStatement;
+        internal string SqlSelectStatement;
+        internal string SqlWhereStatement;
+        internal string SqlJoinStatement;
+        internal string SqlIndexStatement;
+        internal string SqlTempTableName;
+        internal string SqlIdentityColumn;
+        internal string SqlOutputClause;
+        internal string SqlOnClause;
+        internal string SqlValuesClause;
+        internal string SqlSetClause;
+        internal string SqlFromClause;
+        internal object ExtraState;
+        internal object CachedValue;
+        internal bool IsCached;
+        internal object ResultValue;
+        internal Expression ResultExpression;
+        internal Type EntityType;
+        internal Action<string> LogCallback;
+        internal Action<string> DebugWriter;
+        internal StringBuilder Log;
+        internal bool CaptureSql;
+        internal Stopwatch ExecutionTimer;
+        internal Action<object, StringBuilder> LogFormatter;
+        internal bool IsTimed;
+        internal bool IsVerbose;
+        internal bool IsSilent;
+        internal bool IsDryRun;
+        internal string OwnerName;
+        internal string OwnerSchema;
+        internal string ProcedureName;
+        internal string ViewName;
+        internal string SequenceName;
+        internal string IndexName;
+        internal bool ForceSelectRequested;
+        internal int ParallelMinBatchValue;
+        internal int ParallelMinRecordValue;
+        internal bool IsDone;
+        internal bool IsPooled;
+        internal bool IsBatched;
+        internal bool IsSplit;
+        internal bool IsMerged;
+        internal ProviderType Provider2;
+        internal Assembly ProviderAssembly;
+        internal ResolutionType Resolution;
+        internal bool? ForceSync;
+        internal bool IsSealed;
+        internal bool IsLocked;
+        internal bool? UseNullCheck;
+        internal bool IsAlwaysEncrypted;
+        internal bool UseDefaultValues;
+        internal bool UseCascades;
+        internal bool IsDeferred;
+        internal bool IsRecursive;
+        internal bool IsOptimized;
+        internal bool IsOrdered;
+        internal bool IsCounted;
+        internal bool IsPaged;
+        internal bool IsFiltered;
+        internal bool IsGrouped;
+        internal bool IsJoined;
+        internal bool IsUnioned;
+        internal bool IsAggregated;
+        internal bool IsDistinct;
+        internal string LastSql;
+        internal string LastParameters;
+        internal int? CommandTimeout;
+        internal bool? EnlistTransaction;
+        internal int MaxDegree;
+        internal int MinDegree;
+        internal string ExportPath;
+        internal string ImportPath;
+        internal bool IsExporting;
+        internal bool IsImporting;
+        internal bool IsTruncating;
+        internal string FileFormat;
+        internal bool IsCsv;
+        internal bool IsJson;
+        internal bool IsXml;
+        internal string EncodingName;
+        internal bool UseCompression;
+        internal InternalTransactionType TransactionMode;
+        internal DbTransaction Transaction;
+        internal System.Data.IsolationLevel? IsolationLevel;
+        internal int TransactionTimeout;
+        internal TimeSpan RetryInterval;
+        internal bool IsSnapshot;
+        internal bool IsReadCommitted;
+        internal bool IsSerializable;
+        internal bool IsRepeatable;
+        internal BulkOperationActionType ActionType;
+        internal BulkSubsetOperationBase Compiler;
+        internal bool IsSqlServer;
+
+        #endregion
+
+        #region Bulk Operations
+
+        /// <summary>
+        /// Deleted entities from the database.
+        /// </summary>
+        public virtual void BulkDelete()
+        {
+            this.ActionType = BulkOperationActionType.Delete;
+            Execute();
+        }
+
+        /// <summary>
+        /// Delete entities from the database following the specified collection.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to delete.</param>
+        public virtual void BulkDelete(object datasource)
+        {
+            this.RawDataSource = datasource;
+            BulkDelete();
+        }
+
+        /// <summary>
+        /// Delete entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual void BulkDelete(DataTable datasource, DataRowState dataRowState)
+        {
+            this.RawDataSource = SqlTypeExtensions.SelectRowsByState(datasource, dataRowState).ToList();
+            BulkDelete();
+        }
+
+        /// <summary>
+        /// Deleted entities from the database.
+        /// </summary>
+        public virtual Task BulkDeleteAsync(CancellationToken cancellationToken = default)
+        {
+            this.OperationCancellation = cancellationToken;
+            return Task.Run(BulkDelete, cancellationToken);
+        }
+
+        /// <summary>
+        /// Delete entities from the database asynchronously following the specified collection.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to delete.</param>
+        public virtual Task BulkDeleteAsync(object datasource, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkDelete(datasource), cancellationToken);
+        }
+
+        /// <summary>
+        /// Delete entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual Task BulkDeleteAsync(DataTable datasource, DataRowState dataRowState, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkDelete(datasource, dataRowState), cancellationToken);
+        }
+
+        /// <summary>
+        /// Insert entities in the database.
+        /// </summary>
+        public virtual void BulkInsert()
+        {
+            this.ActionType = BulkOperationActionType.Insert;
+            Execute();
+        }
+
+        /// <summary>
+        /// Insert all entities from the specified collection in the database.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to insert.</param>
+        public virtual void BulkInsert(object datasource)
+        {
+            this.RawDataSource = datasource;
+            BulkInsert();
+        }
+
+        /// <summary>
+        /// Insert entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual void BulkInsert(DataTable datasource, DataRowState dataRowState)
+        {
+            this.RawDataSource = SqlTypeExtensions.SelectRowsByState(datasource, dataRowState).ToList();
+            BulkInsert();
+        }
+
+        /// <summary>
+        /// Insert entities in the database asynchronously.
+        /// </summary>
+        public virtual Task BulkInsertAsync(CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(BulkInsert, cancellationToken);
+        }
+
+        /// <summary>
+        /// Insert all entities from the specified collection in the database asynchronously.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to insert.</param>
+        public virtual Task BulkInsertAsync(object datasource, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkInsert(datasource), cancellationToken);
+        }
+
+        /// <summary>
+        /// Insert entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual Task BulkInsertAsync(DataTable datasource, DataRowState dataRowState, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkInsert(datasource, dataRowState), cancellationToken);
+        }
+
+        /// <summary>
+        /// Merge entities in the database.
+        /// </summary>
+        public virtual void BulkMerge()
+        {
+            this.ActionType = BulkOperationActionType.Merge;
+            Execute();
+        }
+
+        /// <summary>
+        /// Merge all entities from the specified collection in the database.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to save.</param>
+        public virtual void BulkMerge(object datasource)
+        {
+            this.RawDataSource = datasource;
+            BulkMerge();
+        }
+
+        /// <summary>
+        /// Merge entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual void BulkMerge(DataTable datasource, DataRowState dataRowState)
+        {
+            this.RawDataSource = SqlTypeExtensions.SelectRowsByState(datasource, dataRowState).ToList();
+            BulkMerge();
+        }
+
+        /// <summary>
+        /// Merge entities in the database asynchronously.
+        /// </summary>
+        public virtual Task BulkMergeAsync(CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(BulkMerge, cancellationToken);
+        }
+
+        /// <summary>
+        /// Merge all entities from the specified collection in the database asynchronously.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to save.</param>
+        public virtual Task BulkMergeAsync(object datasource, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkMerge(datasource), cancellationToken);
+        }
+
+        /// <summary>
+        /// Merge entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual Task BulkMergeAsync(DataTable datasource, DataRowState dataRowState, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkMerge(datasource, dataRowState), cancellationToken);
+        }
+
+        /// <summary>
+        /// Save all modified rows from specified DataTable. Rows can be Added, Modified, Deleted.
+        /// </summary>
+        /// <param name="dt">The DataTable to save.</param>
+        public virtual void BulkSaveChanges(DataTable dt)
+        {
+            List<System.Data.DataRow> listAdded = SqlTypeExtensions.SelectRowsByState(dt, DataRowState.Added).ToList();
+            List<System.Data.DataRow> listModified = SqlTypeExtensions.SelectRowsByState(dt, DataRowState.Modified).ToList();
+            List<System.Data.DataRow> listDeleted = SqlTypeExtensions.SelectRowsByState(dt, DataRowState.Deleted).ToList();
+
+            if (listAdded.Count > 0)
+            {
+                BulkInsert(listAdded);
+            }
+
+            if (listModified.Count > 0)
+            {
+                BulkUpdate(listModified);
+            }
+
+            if (listDeleted.Count > 0)
+            {
+                BulkDelete(listDeleted);
+            }
+        }
+
+        /// <summary>
+        /// Save all modified rows from specified DataTable. Rows can be Added, Modified, Deleted.
+        /// </summary>
+        /// <param name="dt">The DataTable to save.</param>
+        public virtual Task BulkSaveChangesAsync(DataTable dt, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkSaveChanges(dt), cancellationToken);
+        }
+
+        /// <summary>
+        /// Synchronize entities in the database.
+        /// </summary>
+        public virtual void BulkSynchronize()
+        {
+            this.ActionType = BulkOperationActionType.Synchronize;
+            Execute();
+        }
+
+        /// <summary>
+        /// Synchronize all entities from the specified collection in the database.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to synchronize.</param>
+        public virtual void BulkSynchronize(object datasource)
+        {
+            this.RawDataSource = datasource;
+            BulkSynchronize();
+        }
+
+        /// <summary>
+        /// Synchronize entities in the database asynchronously.
+        /// </summary>
+        public virtual Task BulkSynchronizeAsync(CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(BulkSynchronize, cancellationToken);
+        }
+
+        /// <summary>
+        /// Synchronize all entities from the specified collection in the database asynchronously.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to synchronize.</param>
+        public virtual Task BulkSynchronizeAsync(object datasource, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkSynchronize(datasource), cancellationToken);
+        }
+
+        /// <summary>
+        /// Update entities in the database.
+        /// </summary>
+        public virtual void BulkUpdate()
+        {
+            this.ActionType = BulkOperationActionType.Update;
+            Execute();
+        }
+
+        /// <summary>
+        /// Update all entities from the specified collection in the database.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to update.</param>
+        public virtual void BulkUpdate(object datasource)
+        {
+            this.RawDataSource = datasource;
+            BulkUpdate();
+        }
+
+        /// <summary>
+        /// Update entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual void BulkUpdate(DataTable datasource, DataRowState dataRowState)
+        {
+            this.RawDataSource = SqlTypeExtensions.SelectRowsByState(datasource, dataRowState).ToList();
+            BulkUpdate();
+        }
+
+        /// <summary>
+        /// Update entities in the database asynchronously.
+        /// </summary>
+        public virtual Task BulkUpdateAsync(CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(BulkUpdate, cancellationToken);
+        }
+
+        /// <summary>
+        /// Update all entities from the specified collection in the database asynchronously.
+        /// </summary>
+        /// <param name="datasource">The collection of all entities to update.</param>
+        public virtual Task BulkUpdateAsync(object datasource, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkUpdate(datasource), cancellationToken);
+        }
+
+        /// <summary>
+        /// Update entities from the DataTable that had the specified DataRowState.
+        /// </summary>
+        /// <param name="datasource">The DataTable to change.</param>
+        /// <param name="dataRowState">The state of DataRow to consider.</param>
+        public virtual Task BulkUpdateAsync(DataTable datasource, DataRowState dataRowState, CancellationToken cancellationToken = default)
+        {
+            OperationCancellation = cancellationToken;
+            return Task.Run(() => BulkUpdate(datasource, dataRowState), cancellationToken);
+        }
+
+        #endregion
+
+        #region Cache
+
+        /// <summary>
+        /// Cache a specified operation with the provided key.
+        /// </summary>
+        public static void Cache(string key, BulkOperation operation)
+        {
+            BulkOperationManager.Cache.Add(new CacheItem(key, operation), null);
+        }
+
+        public static void RemoveFromCache(string key)
+        {
+            BulkOperationManager.Cache.Remove(key, null);
+        }
+
+        /// <summary>
+        /// Return a BulkOperation from the cache based on the provided key.
+        /// </summary>
+        public static BulkOperation GetFromCache(string key)
+        {
+            return GetFromCache<BulkOperation>(key);
+        }
+
+        /// <summary>
+        /// Return a BulkOperation of type T from the cache based on the provided key.
+        /// </summary>
+        public static T GetFromCache<T>(string key) where T : BulkOperation
+        {
+            return (T)BulkOperationManager.Cache.Get(key, null);
+        }
+
+        /// <summary>
+        /// Force a recompilation of the internal code. Usefull if you have modified a BulkOperation during the post configuration or configuration for an already cached operation.
+        /// </summary>
+        public void Recompile()
+        {
+            this.IsCompiled = false;
+        }
+
+        #endregion
+    }
+}

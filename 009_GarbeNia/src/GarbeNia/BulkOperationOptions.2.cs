@@ -1,0 +1,274 @@
+using System;
+using System.Linq.Expressions;
+
+namespace GarbeNia
+{
+    public partial class BulkOperationOptions : IDisposable
+    {
+        /// <summary>
+        /// Backing value for BatchTimeout, whatever the name says. It is read and written only
+        /// through BatchTimeout here.
+        /// </summary>
+        internal int MaxRetries;
+        internal bool SkipIdentityColumns = false;
+        internal CaseSensitiveType CaseSensitiveSetting;
+        internal LambdaExpression ColumnInputLambda;
+        internal LambdaExpression ColumnInputOutputLambda;
+        internal LambdaExpression ColumnOutputLambda;
+        internal LambdaExpression ColumnPrimaryKeyLambda;
+        internal LambdaExpression ColumnSynchronizeDeleteKeySubsetLambda;
+        internal LambdaExpression IgnoreColumnOutputLambda;
+        internal LambdaExpression IgnoreOnMergeInsertLambda;
+        internal LambdaExpression IgnoreOnMergeUpdateLambda;
+        /// <summary>
+        /// Serves LambdaIgnoreOnSynchronizeInsertExpression, not grouping; it is read and written
+        /// only there.
+        /// </summary>
+        internal LambdaExpression GroupLambda;
+        internal LambdaExpression IgnoreOnSynchronizeUpdateLambda;
+        internal LambdaExpression IgnoreOnInsertLambda;
+        /// <summary>
+        /// Serves LambdaIgnoreOnUpdateExpression; it is read and written only there.
+        /// </summary>
+        internal LambdaExpression FilterLambda;
+        internal LambdaExpression MergeMatchedAndConditionLambda;
+        internal LambdaExpression KeyMatchLambda;
+        internal LambdaExpression ColumnLambda;
+        internal LambdaExpression TypeLambda;
+        internal LambdaExpression DeleteMatchedAndConditionLambda;
+        internal LambdaExpression CompareLambda;
+        internal LambdaExpression HashLambda;
+        /// <summary>
+        /// Backing value for CombineMaxCommand.
+        /// </summary>
+        internal int BatchSize3;
+
+        /// <summary>
+        /// Until set, the getter returns zero, the field default, and nothing is queued for this
+        /// property.
+        /// </summary>
+        public int CombineMaxCommand
+        {
+            get { return this.BatchSize3; }
+            set
+            {
+                // Each setter both stores the value and queues an action that replays it onto the
+                // target operation later. Setting a property twice queues two actions, and they
+                // run in the order added, so the last value wins only if that order is kept.
+                this.PostOperationActions.Add(x => x.CombineMaxCommand = value);
+                this.BatchSize3 = value;
+            }
+        }
+        public int BatchTimeout
+        {
+            get { return this.MaxRetries; }
+            set
+            {
+                // This reads MaxRetries before the assignment below, so the flag reflects whether
+                // the previous timeout was zero, not the new value. Setting 30 then 60 leaves the
+                // flag false, and setting it the first time leaves it true because the field
+                // starts at zero. Moving this line after the assignment would change that result.
+                this.SkipIdentityColumns = (MaxRetries == 0);
+                this.PostOperationActions.Add(x => x.BatchTimeout = value);
+                this.MaxRetries = value;
+            }
+        }
+        /// <summary>
+        /// The getter returns the value most recently assigned. The queued action copies it to the
+        /// operation; nothing here applies it sooner.
+        /// </summary>
+        public CaseSensitiveType CaseSensitive
+        {
+            get { return this.CaseSensitiveSetting; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.CaseSensitive = value);
+                this.CaseSensitiveSetting = value;
+            }
+        }
+        /// <summary>
+        /// The Lambda* properties all follow one shape. The getter reads a backing field, and the
+        /// setter queues an assignment to the matching ...Value member on the target and then
+        /// stores the value. A null assignment is stored and queued like any other value.
+        /// </summary>
+        public LambdaExpression LambdaInputExpression
+        {
+            get { return this.ColumnInputLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaInputExpressionValue = value);
+                this.ColumnInputLambda = value;
+            }
+        }
+        public LambdaExpression LambdaInputOutputExpression
+        {
+            get { return this.ColumnInputOutputLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaInputOutputExpressionValue = value);
+                this.ColumnInputOutputLambda = value;
+            }
+        }
+        public LambdaExpression LambdaOutputExpression
+        {
+            get { return this.ColumnOutputLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaOutputExpressionValue = value);
+                this.ColumnOutputLambda = value;
+            }
+        }
+        public LambdaExpression LambdaPrimaryKeyExpression
+        {
+            get { return this.ColumnPrimaryKeyLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaPrimaryKeyExpressionValue = value);
+                this.ColumnPrimaryKeyLambda = value;
+            }
+        }
+        public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
+        {
+            get { return this.ColumnSynchronizeDeleteKeySubsetLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaSynchronizeDeleteKeySubsetExpressionValue = value);
+                this.ColumnSynchronizeDeleteKeySubsetLambda = value;
+            }
+        }
+        public LambdaExpression LambdaIgnoreColumnOutputExpression
+        {
+            get { return this.IgnoreColumnOutputLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreColumnOutputExpressionValue = value);
+                this.IgnoreColumnOutputLambda = value;
+            }
+        }
+        public LambdaExpression LambdaIgnoreOnInsertExpression
+        {
+            get { return this.IgnoreOnInsertLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnInsertExpressionValue = value);
+                this.IgnoreOnInsertLambda = value;
+            }
+        }
+        /// <summary>
+        /// The backing field names below do not match their properties.
+        /// LambdaIgnoreOnUpdateExpression uses FilterLambda,
+        /// LambdaIgnoreOnSynchronizeInsertExpression uses GroupLambda, the MatchedAndOneNot and
+        /// UpdateMatched pairs use KeyMatchLambda, ColumnLambda and TypeLambda, and
+        /// LambdaSynchronizeMatchedAndConditionExpression uses HashLambda. Any field that is
+        /// renamed or reused has to keep these pairings.
+        /// </summary>
+        public LambdaExpression LambdaIgnoreOnUpdateExpression
+        {
+            get { return this.FilterLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnUpdateExpressionValue = value);
+                this.FilterLambda = value;
+            }
+        }
+        public LambdaExpression LambdaIgnoreOnMergeInsertExpression
+        {
+            get { return this.IgnoreOnMergeInsertLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnMergeInsertExpressionValue = value);
+                this.IgnoreOnMergeInsertLambda = value;
+            }
+        }
+        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression
+        {
+            get { return this.IgnoreOnMergeUpdateLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnMergeUpdateExpressionValue = value);
+                this.IgnoreOnMergeUpdateLambda = value;
+            }
+        }
+        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
+        {
+            get { return this.GroupLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeInsertExpressionValue = value);
+                this.GroupLambda = value;
+            }
+        }
+        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
+        {
+            get { return this.IgnoreOnSynchronizeUpdateLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeUpdateExpressionValue = value);
+                this.IgnoreOnSynchronizeUpdateLambda = value;
+            }
+        }
+        public LambdaExpression LambdaMergeMatchedAndConditionExpression
+        {
+            get { return this.MergeMatchedAndConditionLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndConditionExpressionValue = value);
+                this.MergeMatchedAndConditionLambda = value;
+            }
+        }
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
+        {
+            get { return this.KeyMatchLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndOneNotConditionExpressionValue = value);
+                this.KeyMatchLambda = value;
+            }
+        }
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression
+        {
+            get { return this.ColumnLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndConditionExpressionValue = value);
+                this.ColumnLambda = value;
+            }
+        }
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
+        {
+            get { return this.TypeLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndOneNotConditionExpressionValue = value);
+                this.TypeLambda = value;
+            }
+        }
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression
+        {
+            get { return this.DeleteMatchedAndConditionLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndConditionExpressionValue = value);
+                this.DeleteMatchedAndConditionLambda = value;
+            }
+        }
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
+        {
+            get { return this.CompareLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndOneNotConditionExpressionValue = value);
+                this.CompareLambda = value;
+            }
+        }
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
+        {
+            get { return this.HashLambda; }
+            set
+            {
+                this.PostOperationActions.Add(x => x.LambdaSynchronizeMatchedAndConditionExpressionValue = value);
+                this.HashLambda = value;
+            }
+        }
+    }
+}

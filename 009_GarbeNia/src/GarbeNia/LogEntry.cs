@@ -1,0 +1,9 @@
+namespace GarbeNia
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class LogEntry
+    {
+    }
+}

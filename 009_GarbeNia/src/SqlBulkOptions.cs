@@ -1,0 +1,6 @@
+/// <summary>
+/// Reader with only inherited behavior.
+/// </summary>
+internal class SqlBulkOptions : TempTableOperationRunner
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Runner with only inherited behavior.
+/// </summary>
+internal class SqlCommandOptions : BulkOperationRunner
+{
+}

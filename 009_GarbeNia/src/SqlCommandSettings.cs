@@ -1,0 +1,6 @@
+/// <summary>
+/// Options with only inherited behavior.
+/// </summary>
+internal class SqlCommandSettings : OracleDefaultOptions
+{
+}

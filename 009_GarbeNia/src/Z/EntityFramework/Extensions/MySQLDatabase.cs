@@ -1,0 +1,21 @@
+namespace Z.EntityFramework.Extensions
+{
+    using System.Data.Entity;
+
+    public class MySqlDatabase : EntityDatabase
+    {
+        public MySqlDatabase(DbContext context)
+        {
+            this.Context = context;
+        }
+
+        /// <summary>
+        /// Each call returns a new container; callers must dispose it so that a connection it
+        /// opened is closed.
+        /// </summary>
+        public EntityConnectionContainer CreateConnectionContainer()
+        {
+            return new EntityConnectionContainer(this.Context);
+        }
+    }
+}

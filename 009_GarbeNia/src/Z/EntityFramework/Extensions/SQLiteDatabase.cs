@@ -1,0 +1,22 @@
+using System.Data.Entity;
+
+namespace Z.EntityFramework.Extensions
+{
+    public class SQLiteDatabase : EntityDatabase
+    {
+
+        public SQLiteDatabase(DbContext context)
+        {
+            this.Context = context;
+        }
+
+        /// <summary>
+        /// Each call returns a new container; callers must dispose it so that a connection it
+        /// opened is closed.
+        /// </summary>
+        public EntityConnectionContainer CreateConnectionContainer()
+        {
+            return new EntityConnectionContainer(this.Context);
+        }
+    }
+}

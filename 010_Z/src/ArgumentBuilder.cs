@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
+
+internal class ArgumentBuilder
+    {
+        internal ParameterInfo[] Parameters;
+        internal int ParameterIndex;
+        internal System.Collections.Generic.List<System.Linq.Expressions.Expression> Arguments;
+        internal bool IsParamsCall;
+        internal bool IsOutCall;
+        internal int FirstArgIndex;
+
+        internal int ArgCount;
+        internal MethodInfo InvokeMethod;
+        internal MethodInfo CastMethod;
+        internal PropertyInfo LengthProperty;
+        internal Type[] TypeArguments;
+        internal PropertyInfo ItemProperty;
+        internal PropertyInfo CountProperty;
+        internal Z.Expressions.CodeCompiler.CSharp.ExpressionScope Scope;
+        internal System.Type TargetType;
+        internal System.Linq.Expressions.Expression Instance;
+
+        /// <summary>
+        /// Builds the argument list from this builder's state, then for ArgCount 3 or 4 prepends
+        /// Instance so the target object becomes the first argument; every other count returns the
+        /// list unchanged.
+        /// </summary>
+        public List<Expression> BuildArguments()
+        {
+            List<Expression> gg = ExpressionHelpers.azv(this);
+            switch (ArgCount)
+            {
+                case 3:
+                case 4:
+                    {
+                        // Insert at 0 shifts every built argument one slot right, so the list
+                        // holds ArgCount-based arguments plus the instance in front.
+                        gg.Insert(0, this.Instance);
+                        return gg;
+                    }
+                default:
+                    return gg;
+            }
+        }
+        internal System.Collections.Generic.Dictionary<System.Int32, System.Int32> IndexMap = new System.Collections.Generic.Dictionary<System.Int32, System.Int32>();
+
+        /// <summary>
+        /// Maps a fixed set of input codes to fixed result codes, e.g. 128 gives 253 and 141 gives
+        /// -28; any code not listed, including zero and negatives, gives -1.
+        /// </summary>
+        internal static int ComputeStateCode(int code)
+        {
+            switch (code)
+            {
+                case 120:
+                    return 252;
+                case 128:
+                    return 253;
+                case 129:
+                    return -256;
+                case 134:
+                    return -250;
+                case 139:
+                    return 23;
+                case 141:
+                    return -28;
+                case 142:
+                    return 10;
+                case 146:
+                    return -29;
+                case 147:
+                    return -31;
+                case 148:
+                    return -12;
+                case 149:
+                    return -26;
+                default:
+                    return -1;
+            }
+        }
+
+    }

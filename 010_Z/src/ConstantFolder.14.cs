@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Z.Expressions.CodeAnalysis;
+using Z.Expressions.CodeCompiler.CSharp;
+using Z.Expressions.Compiler.Shared;
+using System.Linq.Expressions;
+using System.Reflection;
+
+// ReSharper disable ArrangeThisQualifier
+
+/// <summary>
+/// Binder Helpers
+/// </summary>
+internal static partial class ConstantFolder
+{
+    /// <summary>
+    /// Builds an array element read; each index argument that is not already an int is converted to
+    /// int, so multi-dimensional and jagged reads work with long, short or byte indexes.
+    /// </summary>
+    internal static Expression CreateArrayAccess(ExpressionScope scope, SyntaxNode node, Expression instance)
+    {
+        var stackIndex = 0;
+        var accessor = BuildArgumentExpressions(scope, node.Arguments);
+        ErrorMessages.RequireNonNullExpression(instance, node);
+        if (accessor.Values.Count > 0)
+        {
+            // Conversion happens only when at least one index is not int; with no arguments the
+            // list goes straight to Expression.ArrayAccess.
+            if (accessor.Values.Any(_ => _.Type != typeof(int)))
+            {
+                while (stackIndex < accessor.Values.Count)
+                {
+                    if (accessor.Values[stackIndex].Type != typeof(int))
+                    {
+                        accessor.Values[stackIndex] = Expression.Convert(accessor.Values[stackIndex], typeof(int));
+                    }
+
+                    stackIndex++;
+                }
+            }
+        }
+
+        // Expression.ArrayAccess requires every index to be of type int, so the conversion above
+        // must run first.
+        return Expression.ArrayAccess(instance, accessor.Values);
+    }
+
+    /// <summary>
+    /// Builds an indexer read; when no indexer matches and the types are only known at run time,
+    /// the read is deferred to DynamicIndex.
+    /// </summary>
+    internal static Expression CreateIndexAccess(ExpressionScope scope, SyntaxNode node, Expression instance)
+    {
+        var accessor = BuildParameterInfos(scope, node.Arguments);
+        ErrorMessages.RequireNonNullExpression(instance, node);
+        var overloadResolution = MemberResolver.ResolveBestMember(scope, instance, instance.Type, accessor, instance == null, node);
+
+        // Late binding is used only when resolution failed, at least one argument exists, and
+        // either the instance is object or every argument is object; otherwise the errors below
+        // are raised.
+        if (!scope.ScriptServices.DisableDynamicResolution && overloadResolution == null && accessor.Count > 0
+            && (instance.Type == typeof(object) || accessor.All(_ => _.Expression.Type == typeof(object))))
+        {
+            var dynamicIndexMethodInfo = typeof(ConstantFolder).GetMethod("DynamicIndex", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            // Each argument is boxed to object so they all fit into the single object[] that
+            // DynamicIndex receives.
+            var parameters = accessor.Select(_ => _.Expression).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
+            var paramsInExpression = Expression.NewArrayInit(typeof(object), parameters);
+            return Expression.Call(dynamicIndexMethodInfo, instance, paramsInExpression);
+        }
+
+        if (overloadResolution == null)
+        {
+            throw ErrorMessages.CreateError("Oops! No applicable member has been found for the expression", node);
+        }
+
+        if (overloadResolution.IsAmbiguous)
+        {
+            throw ErrorMessages.CreateError(string.Format("Oops! Ambiguous match found for: '{0}'", "Indexer"), node);
+        }
+
+        // The resolved indexer property is registered before use, as is done for methods below.
+        EnsureMemberRegistered(scope, overloadResolution.PropertyInfo, node);
+        return Expression.MakeIndex(instance, overloadResolution.PropertyInfo, overloadResolution.GetApplicableParameters(node));
+    }
+
+    /// <summary>
+    /// Builds a method call, a delegate invocation or a late-bound call for a member access node.
+    /// </summary>
+    internal static Expression CreateMemberAccess(ExpressionScope scope, SyntaxNode node, Type type, Expression instance, List<Type>? genericTypes = null)
+    {
+        var constantExpression = instance as ConstantExpression;
+        // A constant holding a Type object is a static call on that type, so it recurses with the
+        // type and no instance.
+        if (constantExpression != null && instance.Type.Name == "RuntimeType")
+        {
+            return CreateMemberAccess(scope, node, (Type)constantExpression.Value, null, null);
+        }
+
+        var accessor = BuildParameterInfos(scope, node.Arguments);
+        // Generic arguments written as Name<T>(...) are read from the single generic operand when
+        // the caller passed none.
+        if (genericTypes == null && node.Operator == null && node.Right != null && node.Right.Operands != null
+            && node.Right.Operands.Count == 1 && node.Right.Operands[0].Kind == SyntaxKind.GenericTypeExpression)
+        {
+            genericTypes = node.Right.Operands[0].Arguments.Operands.Select(_ => _.Type).ToList();
+        }
+
+        // An operator other than "." or "?." is itself the member name; otherwise the name comes
+        // from the left node's operator.
+        var name = node.Operator != null && node.Operator.Value != "." && node.Operator.Value != "?." ? node.Operator.Value : node.Left.Operator.Value;
+        if (type == null && node.Operator != null)
+        {
+            {
+                // A variable of non-object type with this name is treated as a delegate and called
+                // through its Invoke method.
+                var exp = scope.GetValueExpressionOrNull(scope, node.Operator.Value, false);
+                if (exp != null && exp.Type != typeof(object))
+                {
+                    var di = exp.Type.GetMethod("Invoke", BindingFlags.Public | BindingFlags.Instance);
+                    if (di == null)
+                    {
+                        throw ErrorMessages.CreateError("The " + node.Operator.Value + " is not a method/constructor", node);
+                    }
+
+                    var param = BuildArguments(di, accessor, false, null, null);
+                    return Expression.Invoke(exp, param);
+                }
+            }
+        }
+
+        var overloadResolution = MemberResolver.ResolveMethodCall(scope, instance, type, name, accessor, instance == null, genericTypes, node, out var otherValueToReturn);
+        if (overloadResolution != null)
+        {
+            if (overloadResolution.ExpressionToCall != null)
+            {
+                instance = overloadResolution.ExpressionToCall;
+            }
+        }
+
+        var dynamicType = scope.ScriptServices.DisableDynamicResolution;
+        // Late binding applies when nothing resolved on an object or ExpandoObject type, or when a
+        // resolved instance member reports that a dynamic call is needed.
+        if (!dynamicType &&
+            (overloadResolution == null && (type == typeof(object) || type == typeof(System.Dynamic.ExpandoObject))
+             || overloadResolution != null && instance != null && overloadResolution.IsDynamicCallNeeded))
+        {
+            var dynamicMethodInfo = typeof(ConstantFolder).GetMethod("DynamicMethod", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            var parameters = accessor.Select(_ => _.Expression).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
+            var paramsInExpression = Expression.NewArrayInit(typeof(object), parameters);
+
+            var constantMethodInfos = new List<MethodInfo>();
+            // Alias extension methods are matched by name with the same case rule as the scope's
+            // binding flags.
+            var stringComparison = scope.ScriptServices.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+
+            constantMethodInfos.AddRange(scope.ScriptServices.AliasExtensionMethods
+                .Where(_ => _.Key.Equals(name, stringComparison)).Select(_ => _.Value.Keys).SelectMany(_ => _).ToList());
+
+            var isUs = false;
+            // For a private-access match the resolved MethodInfo is not passed on; the placeholder
+            // string "1" is passed instead.
+            object us = "1";
+            if (overloadResolution != null)
+            {
+                isUs = !overloadResolution.IsPrivateAccess && overloadResolution.IsExtensionAttribute;
+                us = overloadResolution.IsPrivateAccess ? us : overloadResolution.MethodInfo;
+            }
+
+            return Expression.Call(dynamicMethodInfo,
+                instance,
+                Expression.Constant(isUs), // isUserStatic
+                Expression.Constant(us),
+                Expression.Constant(name, name.GetType()),
+                paramsInExpression,
+                Expression.Constant(accessor),
+                Expression.Constant(constantMethodInfos));
+        }
+
+
+        // Static methods that need static evaluation or a dynamic call are invoked through
+        // DynamicStaticMethod with boxed arguments.
+        if (!dynamicType && instance == null && overloadResolution != null && overloadResolution.MethodInfo.IsStatic && (overloadResolution.IsStaticEvaluationNeeded || overloadResolution.IsDynamicCallNeeded))
+        {
+            var dynamicMethodStaticInfo = typeof(ConstantFolder).GetMethod("DynamicStaticMethod", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
+            var parameters = accessor.Select(_ => _.Expression).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
+            var paramsInExpression = Expression.NewArrayInit(typeof(object), parameters);
+
+            EnsureMemberRegistered(scope, overloadResolution.MethodInfo, node);
+            return Expression.Call(dynamicMethodStaticInfo,
+                Expression.Constant(overloadResolution.MethodInfo),
+                paramsInExpression);
+        }
+
+        // By this point resolution is expected to have succeeded, so overloadResolution is
+        // dereferenced without a check.
+        EnsureMemberRegistered(scope, overloadResolution!.MethodInfo, node);
+
+        if (otherValueToReturn != null)
+        {
+            instance = otherValueToReturn;
+        }
+
+        overloadResolution.CreateOutAssignmentVariable();
+        // Methods marked with ZedMethodInfoAttribute go through CreateInvocation; extension
+        // methods are called statically, with a null instance.
+        return overloadResolution.MethodInfo.IsDefined(typeof(ZedMethodInfoAttribute), false) ? CreateInvocation(overloadResolution, accessor, instance) : Expression.Call(overloadResolution.IsExtensionAttribute ? null : instance, overloadResolution.MethodInfo, overloadResolution.GetApplicableParameters(node));
+    }
+
+    /// <summary>
+    /// Invokes a ZedMethodInfo, either through its InvokeExpression delegate or through its
+    /// ExpressionToCall, with arguments shaped from the matching method signature.
+    /// </summary>
+    internal static Expression CreateInvocation(OverloadResolution.ApplicableMember overloadResolution, List<ParameterExpressionInfo> accessor, Expression instance)
+    {
+        var zedMethodInfo = (ZedMethodInfo)overloadResolution.MethodInfo;
+
+        MethodInfo? method = null;
+        if (zedMethodInfo.InvokeExpression != null)
+        {
+            method = zedMethodInfo.InvokeExpression.GetType().GetMethod("Invoke");
+        }
+        else
+        {
+            method = zedMethodInfo.MethodInfo;
+        }
+
+        var isExtension = zedMethodInfo.IsExtensionAttribute;
+        var parameters = BuildArguments(method!, accessor, isExtension, instance, overloadResolution);
+
+        return Expression.Invoke(zedMethodInfo.InvokeExpression != null ? Expression.Constant(zedMethodInfo.InvokeExpression) : zedMethodInfo.ExpressionToCall, parameters);
+    }
+}

@@ -1,0 +1,342 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Microsoft.Extensions.Caching.Memory;
+using Z.Expressions;
+using Z.Expressions.CodeAnalysis;
+using Z.Expressions.CodeAnalysis.CSharp;
+using Z.Expressions.CodeCompiler;
+using Z.Expressions.CodeCompiler.CSharp;
+using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
+using Z.Expressions.Compiler.Shared;
+
+#pragma warning disable 1591 // XML Comment
+
+internal static partial class ConstantFolder
+{
+    internal static Expression BuildConstant(ExpressionScope r, SyntaxNode me, ConstantExpression left)
+    {
+        ErrorMessages.RequireNonNullExpression(left, me);
+
+        Expression result;
+        TypeCode typeCode = TypeHelper.GetTypeCode(left.Type);
+
+        try
+        {
+            switch (typeCode)
+            {
+                case TypeCode.Boolean:
+                    result = FoldLogicalNot(r, me, (bool)left.Value);
+                    break;
+                case TypeCode.SByte:
+                case TypeCode.Byte:
+                case TypeCode.Int16:
+                case TypeCode.UInt16:
+                    // C# promotes these operand types to int before a unary operator, so the fold
+                    // works on an int and returns an int: negating a byte 200 gives -200, not a
+                    // wrapped byte.
+                    result = FoldIntUnary(r, me, Convert.ToInt32(left.Value));
+                    break;
+                case TypeCode.Int32:
+                    result = FoldIntUnary(r, me, (int)left.Value);
+                    break;
+                case TypeCode.UInt32:
+                    result = FoldUIntUnary(r, me, (uint)left.Value);
+                    break;
+                case TypeCode.Int64:
+                    result = FoldInt64Unary(r, me, (long)left.Value);
+                    break;
+                case TypeCode.UInt64:
+                    result = BuildUlongUnary(r, me, (ulong)left.Value);
+                    break;
+                case TypeCode.Single:
+                    result = BuildFloatUnary(r, me, (float)left.Value);
+                    break;
+                case TypeCode.Double:
+                    result = FoldDoubleUnary(r, me, (double)left.Value);
+                    break;
+                case TypeCode.Decimal:
+                    result = FoldDecimalUnary(r, me, (decimal)left.Value);
+                    break;
+                case TypeCode.String:
+                    result = FoldStringOperand(r, me, (string)left.Value);
+                    break;
+
+                case TypeCode.Char:
+                    result = FoldCharUnary(r, me, (char)left.Value);
+                    break;
+
+                default:
+                    result = null;
+                    break;
+            }
+        }
+        catch (OverflowException)
+        {
+            // Checked folding throws here for cases such as negating int.MinValue; the error is
+            // rethrown with the position in the source text.
+            var overflowInner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", me);
+            throw new OverflowException("The operation overflows at compile time in checked mode", overflowInner);
+        }
+
+        // A null result means no fold exists for this type code, for example an object or a type
+        // outside the switch.
+        if (result is null)
+        {
+            var inner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", me);
+            throw new EvalException(ErrorMessages.CreateTypeError("Operator '{0}' cannot be applied to operand of type '{1}'", me.OperatorToken.ToString(), left.Type, me), inner);
+        }
+
+        return result;
+    }
+
+    internal static Expression BuildIncrementOperation(ExpressionScope r, SyntaxNode me, Expression exp, Func<Expression, Expression> what)
+    {
+        Expression result = null;
+
+        ErrorMessages.RequireNonNullExpression(exp, me);
+
+        // A Convert wrapper cannot be assigned to, so the write goes to its operand, and the new
+        // value is converted back to the operand's type.
+        Expression target = exp is UnaryExpression unary ? unary.Operand : exp;
+        Type originalType = exp.Type;
+        // Small integer types are widened to int for the arithmetic and narrowed back before the
+        // store, as C# does for ++ and --.
+        bool isSmallType = exp.Type == typeof(sbyte) || exp.Type == typeof(byte) || exp.Type == typeof(short) || exp.Type == typeof(ushort);
+
+        if (isSmallType)
+        {
+            exp = Expression.Convert(exp, typeof(int));
+        }
+
+        if (what == Expression.PostIncrementAssign)
+        {
+            result = Expression.Increment(exp);
+
+            if (isSmallType)
+            {
+                result = Expression.Convert(result, originalType);
+            }
+
+            // target and exp are the same node unless exp was unwrapped, so this conversion only
+            // changes the type in the unwrapped case.
+            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+
+            // the value before the increment is returned
+            BinaryExpression previousValue = Expression.Subtract(exp, CreateConstant(exp.Type, 1));
+            // A block yields its last expression, so this rereads the stored value and adds or
+            // subtracts one to give the value before the change.
+            result = Expression.Block(result, previousValue);
+        }
+        else if (what == Expression.PostDecrementAssign)
+        {
+            result = Expression.Decrement(exp);
+
+            if (isSmallType)
+            {
+                result = Expression.Convert(result, originalType);
+            }
+
+            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+
+            // the value before the decrement is returned
+            BinaryExpression previousValue = Expression.Add(exp, CreateConstant(exp.Type, 1));
+            result = Expression.Block(result, previousValue);
+        }
+        else if (what == Expression.PreIncrementAssign)
+        {
+            result = Expression.Increment(exp);
+
+            if (isSmallType)
+            {
+                result = Expression.Convert(result, originalType);
+            }
+
+            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+            // Rereading exp after the assignment gives the updated value, which is what a prefix
+            // operator returns.
+            result = Expression.Block(result, exp);
+        }
+        else if (what == Expression.PreDecrementAssign)
+        {
+            result = Expression.Decrement(exp);
+
+            if (isSmallType)
+            {
+                result = Expression.Convert(result, originalType);
+            }
+
+            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+            result = Expression.Block(result, exp);
+        }
+        else
+        {
+            throw ErrorMessages.CreateError("Oops! A general error has occurred.Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", me);
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Create an assign expression
+    /// <para>Example: a = b </para>
+    /// </summary>
+    internal static Expression BuildAssign(ExpressionScope r, SyntaxNode me, Expression left, UnaryExpression right)
+    {
+        Expression result = null;
+
+        try
+        {
+            // Expression.Assign throws when the left side is not writable or the types do not
+            // match, and the member-assignment path handles those cases.
+            result = Expression.Assign(left, right);
+        }
+        catch
+        {
+            result = BuildMemberAssignment(r, me, left, right);
+        }
+
+        return result;
+    }
+
+    internal static Expression BuildOperand(ExpressionScope r, SyntaxNode me, Expression exp, Func<Expression, Expression> what)
+    {
+        Expression result = null;
+
+        // Late-bound operands take the late-bound unary path before any constant or type-based
+        // handling.
+        if (exp.IsDynamicCandidate())
+        {
+            result = BuildUnaryOperation(r, me, exp);
+
+            // with a dynamic not (x!) we must be sure that we have the right type. Unless its dynamic call.test(null)
+            if (exp.Type == typeof(object) && me.Kind == SyntaxKind.LogicalNotExpression)
+            {
+                // The late-bound call yields object, so a logical not is converted to bool for the
+                // result to have the type callers expect.
+                result = Expression.Convert(result, typeof(bool));
+            }
+        }
+        else if (exp is ConstantExpression constant)
+        {
+            result = BuildConstant(r, me, constant);
+        }
+        else
+        {
+            ErrorMessages.RequireNonNullExpression(exp, me);
+            if (TypeHelper.GetTypeCode(exp.Type) == TypeCode.Object)
+            {
+                // with a dynamic not (x!) we must be sure that we have the right type. Unless its dynamic call.test(null)
+                if (exp.Type == typeof(object) && me.Kind == SyntaxKind.LogicalNotExpression)
+                {
+                    // For an object-typed operand, ! unboxes to bool at run time before the
+                    // operator is applied.
+                    UnaryExpression unaryExpression = Expression.Convert(exp, typeof(bool));
+                    result = what(unaryExpression);
+                }
+                else
+                {
+                    result = BuildUnaryOperatorCall(r, me, exp);
+                }
+            }
+            else
+            {
+                // A converted operand always goes through the increment builder so the assignment
+                // reaches the inner operand and not the Convert node.
+                if (exp.NodeType == ExpressionType.Convert || exp.NodeType == ExpressionType.ConvertChecked)
+                {
+                    if (what == Expression.PostIncrementAssign
+                        || what == Expression.PostDecrementAssign
+                        || what == Expression.PreIncrementAssign
+                        || what == Expression.PreDecrementAssign)
+                    {
+                        result = BuildIncrementOperation(r, me, exp, what);
+                        return result;
+                    }
+                }
+
+                if (what == Expression.PostIncrementAssign
+                    || what == Expression.PostDecrementAssign
+                    || what == Expression.PreIncrementAssign
+                    || what == Expression.PreDecrementAssign)
+                {
+                    if (exp.Type == typeof(sbyte) || exp.Type == typeof(byte) || exp.Type == typeof(short) || exp.Type == typeof(ushort))
+                    {
+                        result = BuildIncrementOperation(r, me, exp, what);
+                    }
+                    else
+                    {
+                        result = what(exp);
+                    }
+                }
+                else if (what == Expression.Negate)
+                {
+                    // Negation is not defined on char in expression trees; C# promotes it to int,
+                    // so -'a' yields -97.
+                    if (exp.Type != null && exp.Type == typeof(char))
+                    {
+                        exp = Expression.Convert(exp, typeof(int));
+                    }
+
+                    result = what(exp);
+                }
+                else if (what == Expression.NegateChecked)
+                {
+                    if (exp.Type != null && exp.Type == typeof(char))
+                    {
+                        exp = Expression.Convert(exp, typeof(int));
+                    }
+
+                    result = what(exp);
+                }
+                else
+                {
+                    result = what(exp);
+                }
+            }
+        }
+
+        return result;
+    }
+
+    public static bool IsDynamicCandidate(this Expression exp)
+    {
+        if (exp is null)
+        {
+            // Null is never a late-bound candidate, so callers can pass an unchecked operand.
+            return false;
+        }
+
+        switch (exp.NodeType)
+        {
+            case ExpressionType.Dynamic:
+                return true;
+            case ExpressionType.Call:
+                // Only calls typed as object count as candidates; calls with a concrete return
+                // type are bound normally.
+                return exp.Type == typeof(object);
+            default:
+                return false;
+        }
+    }
+
+    #region Class
+
+    public class DynamicGetMemberContext
+    {
+        public Func<object, string, object> Binder { get; set; }
+        public BindingFlags Flags { get; set; }
+    }
+
+    internal class BinaryFrame
+    {
+        public SyntaxNode FirstNode;
+        public SyntaxNode SecondNode;
+        public SyntaxNode ThirdNode;
+    }
+
+    #endregion
+}

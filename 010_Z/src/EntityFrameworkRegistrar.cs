@@ -1,0 +1,451 @@
+using System;
+using System.Data.Common;
+using System.Linq;
+using System.Reflection;
+using Z.Expressions;
+
+internal class EntityFrameworkRegistrar
+{
+    internal static bool IsEfCoreQuery(IQueryable q, EvalContext c)
+    {
+        bool isDbContext;
+        // Detection is by namespace prefix of the query's runtime type, so any queryable whose
+        // type lives under Microsoft.EntityFrameworkCore counts, and wrappers from other
+        // namespaces do not.
+        if (q.GetType().FullName is { })
+        {
+            isDbContext = q.GetType().FullName!.StartsWith("Microsoft.EntityFrameworkCore");
+        }
+        else
+        {
+            // should never happen
+            isDbContext = false;
+        }
+
+        // specific for Entity Framework Core
+        if (isDbContext)
+        {
+            if (!EvalManager.DefaultContext.DisableAutoRegisterEntityFramework)
+            {
+                var assemblyName = q.GetType().Assembly;
+                // The first EF Core assembly seen wins; its full name, version included, becomes
+                // the process-wide key on the shared default context, even though registration
+                // goes into the context passed in.
+                if (String.IsNullOrEmpty(EvalManager.DefaultContext.CustomCacheKey))
+                {
+                    try
+                    {
+                        // The cache key is set before registration runs, so if registration throws
+                        // and the catch swallows it, later queries still see a key and never retry
+                        // registration.
+                        EvalManager.DefaultContext.CustomCacheKey = assemblyName.FullName!;
+
+                        // try to register Entity Framework Core by default
+                        c.RegisterEntityFrameworkCoreAssembly(q);
+                    }
+                    catch
+                    {
+                    }
+                }
+                else if (!EvalManager.DefaultContext.CustomCacheKey.Equals(assemblyName.FullName))
+                {
+                    // A second query whose EF Core assembly has a different full name, such as
+                    // another version loaded side by side, is rejected here rather than registered
+                    // twice.
+                    throw new Exception("Oops! Multiple version of EF Core is currently used in your project. This scenario is currently unsupported. You can disable the auto registration with \"EvalManager.DefaultContext.DisableAutoRegisterEntityFramework = true\"");
+                }
+            }
+        }
+
+        return isDbContext;
+    }
+
+    /// <summary>
+    /// The EF functions are always registered, and the provider-specific ones only for relational
+    /// providers whose assembly name matches one of the three cases; any other provider gets only
+    /// the core set.
+    /// </summary>
+    internal static void RegisterEfCoreProvider(IQueryable q, EvalContext c)
+    {
+        var assembly = q.GetType().Assembly;
+
+        RegisterEfCoreFunctions(c, assembly);
+
+        if (!IsInMemoryProvider(q, assembly))
+        {
+            // The provider assembly is found through the IDatabaseCreator service, which the
+            // provider supplies, so its assembly names the provider even though the query type
+            // itself comes from the core assembly.
+            var closestAssembly = ResolveDatabaseCreatorAssembly(GetStateManager(q, assembly), assembly);
+            var openProvider = closestAssembly.GetName().Name;
+            switch (openProvider)
+            {
+                case "Microsoft.EntityFrameworkCore.SqlServer":
+                    RegisterSqlServerExtensions(c, closestAssembly);
+                    break;
+                case "Npgsql.EntityFrameworkCore.PostgreSQL":
+                    RegisterNpgsqlExtensions(c, closestAssembly);
+                    break;
+                case "Pomelo.EntityFrameworkCore.MySql":
+                    RegisterMySqlExtensions(c, closestAssembly);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// This reads private fields of EF Core internals by name; if a field is renamed, the
+    /// null-forgiving dereference throws instead of returning false.
+    /// </summary>
+    internal static bool IsInMemoryProvider(IQueryable q, Assembly assembly)
+    {
+        var entityQueryProvider = assembly.GetType("Microsoft.EntityFrameworkCore.Query.Internal.EntityQueryProvider");
+        var queryCompiler = entityQueryProvider!.GetField("_queryCompiler", BindingFlags.NonPublic | BindingFlags.Instance)!.
+            GetValue(q.Provider);
+
+        var queryContextFactory = queryCompiler!.GetType().GetField("_queryContextFactory", BindingFlags.NonPublic | BindingFlags.Instance)!.
+            GetValue(queryCompiler)!;
+        var queryContextFactoryAssembly = queryContextFactory.GetType().Assembly;
+
+        // The relational factory type is looked up under both its Internal and its public
+        // namespace, so this works whichever of the two the loaded EF Core build uses.
+        var relqFactoryType = queryContextFactoryAssembly.GetType("Microsoft.EntityFrameworkCore.Query.Internal.RelationalQueryContextFactory") ??
+                              queryContextFactoryAssembly.GetType("Microsoft.EntityFrameworkCore.Query.RelationalQueryContextFactory");
+        var isRelational = relqFactoryType != null && relqFactoryType.IsAssignableFrom(queryContextFactory.GetType());
+
+        // The provider counts as in-memory only when the factory is not relational and its type
+        // name is exactly InMemoryQueryContextFactory; any other non-relational provider goes on
+        // to provider resolution.
+        return !isRelational &&
+               queryContextFactory!.GetType().Name == "InMemoryQueryContextFactory";
+    }
+
+    /// <summary>
+    /// Despite the name, this returns the DbContext held by the state manager, not the state
+    /// manager itself.
+    /// </summary>
+    internal static object GetStateManager(IQueryable q, Assembly assembly)
+    {
+        object stateManager = null;
+
+        Type entityQueryProvider = assembly.GetType("Microsoft.EntityFrameworkCore.Query.Internal.EntityQueryProvider");
+        Type dType = assembly.GetType("Microsoft.EntityFrameworkCore.ChangeTracking.Internal.IStateManager");
+        var queryContextDependencyType = assembly.GetType("Microsoft.EntityFrameworkCore.Query.QueryContextDependencies");
+        var queryContextFactoryType = assembly.GetType("Microsoft.EntityFrameworkCore.Query.QueryContextFactory");
+
+        var queryCompiler = entityQueryProvider!.GetField("_queryCompiler", BindingFlags.NonPublic | BindingFlags.Instance)!.
+            GetValue(q.Provider);
+
+        object queryContextFactory = queryCompiler!.GetType().GetField("_queryContextFactory", BindingFlags.NonPublic | BindingFlags.Instance)!.
+            GetValue(queryCompiler)!;
+
+        var queryContextFactoryAssembly = queryContextFactory.GetType().Assembly;
+        var relqFactoryType = queryContextFactoryAssembly.GetType("Microsoft.EntityFrameworkCore.Query.Internal.RelationalQueryContextFactory") ??
+                              queryContextFactoryAssembly.GetType("Microsoft.EntityFrameworkCore.Query.RelationalQueryContextFactory");
+
+        // Three layouts are tried in order: a non-public Dependencies property, then a
+        // _dependencies field, then a StateManager property on QueryContextFactory.
+        // relqFactoryType must be non-null here, so in-memory queries must never reach this
+        // method.
+        var dependenciesField = relqFactoryType!.GetField("_dependencies", BindingFlags.NonPublic | BindingFlags.Instance);
+        var dependencyProp = relqFactoryType!.GetProperty("Dependencies", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        if (dependencyProp is not null)
+        {
+            // Dependencies
+            var dependencyValue = dependencyProp.GetValue(queryContextFactory, new object[0]);
+            var value = queryContextDependencyType!.GetProperty("StateManager", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.
+                GetValue(dependencyValue, new object[0]);
+
+            if (dType.IsAssignableFrom(value.GetType()))
+            {
+                stateManager = value;
+            }
+            else
+            {
+                // When the StateManager value does not implement IStateManager it is taken to be a
+                // lazy wrapper, and its Value is read dynamically; anything without Value throws
+                // at runtime.
+                stateManager = ((dynamic)value).Value;
+            }
+        }
+        else if (dependenciesField is not null)
+        {
+            // _dependencies
+            var v = dependenciesField.GetValue(queryContextFactory);
+            var value = queryContextDependencyType!.GetProperty("StateManager", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.
+                GetValue(v, new object[0]);
+
+            if (dType.IsAssignableFrom(value.GetType()))
+            {
+                stateManager = value;
+            }
+            else
+            {
+                stateManager = ((dynamic)value).Value;
+            }
+        }
+        else
+        {
+            var v = queryContextFactoryType!.GetProperty("StateManager", BindingFlags.NonPublic | BindingFlags.Instance)!.
+                GetValue(queryContextFactory, new object[0]);
+
+            if (dType.IsAssignableFrom(v.GetType()))
+            {
+                stateManager = v;
+            }
+            else
+            {
+                stateManager = ((dynamic)v).Value;
+            }
+        }
+
+        return ((dynamic)stateManager!).Context;
+    }
+
+    internal static Assembly ResolveDatabaseCreatorAssembly(object context, Assembly openAssembly)
+    {
+        Type iDatabaseCreatorType = openAssembly.GetType("Microsoft.EntityFrameworkCore.Storage.IDatabaseCreator")!;
+        // .Database.GetService<IDatabaseCreator>()
+        var dbType = openAssembly.GetType("Microsoft.EntityFrameworkCore.DbContext");
+        var databaseProp = dbType!.GetProperty("Database")!;
+        var dbExtensionType = openAssembly.GetType("Microsoft.EntityFrameworkCore.Infrastructure.AccessorExtensions")!;
+        var dbGetServiceMethodInfo =
+            dbExtensionType.GetMethods().Where(m => m.Name == "GetService" && m.GetParameters().Length == 1).First();
+        var value = databaseProp.GetValue(context)!;
+        var creator = dbGetServiceMethodInfo.MakeGenericMethod(iDatabaseCreatorType).Invoke(value, new[] { value });
+        return creator!.GetType().Assembly;
+    }
+
+    internal static void RegisterEfCoreFunctions(EvalContext c, Assembly assembly)
+    {
+        Type injected = assembly.GetType("Microsoft.EntityFrameworkCore.EF")!;
+        c.RegisterType(injected);
+
+        var dbFunctionType = assembly.GetType("Microsoft.EntityFrameworkCore.DbFunctions")!;
+        c.RegisterStaticMethod(dbFunctionType);
+
+        var dbFunctionExtensionsType = assembly.GetType("Microsoft.EntityFrameworkCore.DbFunctionsExtensions")!;
+        c.RegisterExtensionMethod(dbFunctionExtensionsType);
+
+        var entityFrameworkQueryableExtensions = assembly.GetType("Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions")!;
+        c.RegisterExtensionMethod(entityFrameworkQueryableExtensions);
+    }
+
+    internal static void RegisterSqlServerExtensions(EvalContext c, Assembly closestAssembly)
+    {
+        // SingleOrDefault throws if the assembly exports two types with this full name; a missing
+        // type simply registers nothing.
+        var sqlServerDbFunctionsExtensionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.SqlServerDbFunctionsExtensions"));
+        if (sqlServerDbFunctionsExtensionsType != null)
+        {
+            c.RegisterExtensionMethod(sqlServerDbFunctionsExtensionsType);
+        }
+    }
+
+    internal static void RegisterMySqlExtensions(EvalContext c, Assembly closestAssembly)
+    {
+        var mySqlDbFunctionsExtensionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.MySqlDbFunctionsExtensions"));
+        if (mySqlDbFunctionsExtensionsType != null)
+        {
+            c.RegisterExtensionMethod(mySqlDbFunctionsExtensionsType);
+        }
+    }
+
+    internal static void RegisterNpgsqlExtensions(EvalContext c, Assembly closestAssembly)
+    {
+        // Npgsql exposes general and full-text-search functions as separate types; each is
+        // registered only if it is present.
+        var testType1 = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlDbFunctionsExtensions"));
+        if (testType1 != null)
+        {
+            c.RegisterExtensionMethod(testType1);
+        }
+
+        var testType2 = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlFullTextSearchDbFunctionsExtensions"));
+        if (testType2 != null)
+        {
+            c.RegisterExtensionMethod(testType2);
+        }
+    }
+
+    internal static bool IsEf6Query(IQueryable q, EvalContext c)
+    {
+        bool isDbContext;
+        if (q.GetType().FullName is { })
+        {
+            // EF6 detection uses the System.Data.Entity prefix, the EF6 counterpart of the EF Core
+            // check above, and shares the same cache key, so EF6 and EF Core queries in one
+            // process conflict here.
+            isDbContext = q.GetType().FullName!.StartsWith("System.Data.Entity");
+        }
+        else
+        {
+            // should never happen
+            isDbContext = false;
+        }
+
+        // specific for Entity Framework
+        if (isDbContext)
+        {
+            if (!EvalManager.DefaultContext.DisableAutoRegisterEntityFramework)
+            {
+                var assemblyName = q.GetType().Assembly;
+                if (String.IsNullOrEmpty(EvalManager.DefaultContext.CustomCacheKey))
+                {
+                    try
+                    {
+                        EvalManager.DefaultContext.CustomCacheKey = assemblyName.FullName!;
+
+                        // try to register Entity Framework by default
+                        c.RegisterEntityFrameworkAssembly(q);
+                    }
+                    catch
+                    {
+                    }
+                }
+                else if (!EvalManager.DefaultContext.CustomCacheKey.Equals(assemblyName.FullName))
+                {
+                    throw new Exception("Oops! Multiple version of EF Core is currently used in your project. This scenario is currently unsupported. You can disable the auto registration with \"EvalManager.DefaultContext.DisableAutoRegisterEntityFramework = true\"");
+                }
+            }
+        }
+
+        return isDbContext;
+    }
+
+    internal static void RegisterEf6Provider(IQueryable q, EvalContext c)
+    {
+        Assembly assembly = q.GetType().Assembly;
+
+        RegisterEf6QueryableExtensions(c, assembly);
+
+        object sqlContext = GetDbContext(q, assembly);
+
+        DbCommand command = CreateDbCommand(sqlContext);
+
+        // The provider is recognised by the runtime type of a command created from the store
+        // connection. For any of these six matches, no SQL Server functions are registered.
+        bool isMySql = command.GetType().FullName.Contains("MySql");
+        bool isSQLCE = command.GetType().Name == "SqlCeCommand";
+        bool isOracle = command.GetType().Namespace.Contains("Oracle");
+        bool isNpgSql = command.GetType().Name == "PgSqlCommand" || command.GetType().Name == "NpgsqlCommand";
+        bool isHanaDB = command.GetType().Namespace.Contains("Hana");
+        bool isEffort = command.GetType().FullName.Contains("Effort");
+
+        // The provider assembly is resolved before the check, so a failure in reading metadata
+        // throws even for providers that would then be skipped.
+        Assembly closestAssembly = GetProviderAssembly(sqlContext);
+
+        if (!(isMySql || isSQLCE || isOracle || isNpgSql || isHanaDB || isEffort))
+        {
+            RegisterProviderTypes(c, closestAssembly);
+        }
+    }
+
+    public static DbCommand CreateDbCommand(object context)
+    {
+        var connection = ((dynamic)context).Connection;
+        var command = connection.StoreConnection.CreateCommand();
+        return (DbCommand)command;
+    }
+
+    internal static object GetDbContext(IQueryable q, Assembly assembly)
+    {
+        object internalQuery = GetInnerObjectQuery(q, assembly);
+        return internalQuery.GetType().BaseType!.GetProperty("Context")!.GetValue(internalQuery, null);
+    }
+
+    /// <summary>
+    /// Unwraps layers until it reaches the ObjectQuery, so its base type exposes the Context
+    /// property used by GetDbContext. Wrappers are followed through an InternalQuery property, an
+    /// "inner" field matched case-insensitively, or an InnerQuery property.
+    /// </summary>
+    internal static object GetInnerObjectQuery(IQueryable q, Assembly dataEntityAssembly)
+    {
+        Type objectQueryType = dataEntityAssembly.GetType("System.Data.Entity.Core.Objects.ObjectQuery");
+        if (q.GetType() == objectQueryType)
+        {
+            return q;
+        }
+
+        Type dbQueryType = dataEntityAssembly.GetType("System.Data.Entity.Infrastructure.DbQuery");
+
+        IQueryable queryable = q;
+
+        if (q.GetType() != dbQueryType)
+        {
+            var internalQueryProperty = q.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (internalQueryProperty != null)
+            {
+                var internalQueryValue = internalQueryProperty.GetValue(q, null);
+
+                return internalQueryValue.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance).GetValue(internalQueryValue, null);
+            }
+            else
+            {
+                var internalQueryField = q.GetType().GetField("inner"
+                    , BindingFlags.IgnoreCase | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (internalQueryField != null)
+                {
+                    var ret = internalQueryField.GetValue(q) as IQueryable;
+                    // The q != ret check stops a wrapper that returns itself from recursing
+                    // forever; deeper cycles are not guarded against.
+                    if (ret != null && q != ret)
+                    {
+                        return GetInnerObjectQuery(ret, dataEntityAssembly);
+                    }
+                }
+
+                var innerQueryProperty = q.GetType().GetProperty("InnerQuery", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                if (innerQueryProperty != null)
+                {
+                    var ret = innerQueryProperty.GetValue(q, null) as IQueryable;
+                    if (ret != null && q != ret)
+                    {
+                        return GetInnerObjectQuery(ret, dataEntityAssembly);
+                    }
+                }
+
+                // Reached when a wrapper type exposes none of the known inner-query members, or
+                // when each of them is null or points back to the wrapper itself.
+                throw new Exception("NO MESSAGE!");
+            }
+        }
+        else
+        {
+            var internalQueryProperty = dataEntityAssembly.GetType("System.Data.Entity.Infrastructure.DbQuery").GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            var internalQueryValue = internalQueryProperty.GetValue(queryable, null);
+
+            return internalQueryValue.GetType().GetProperty("ObjectQuery", BindingFlags.Instance | BindingFlags.Public).GetValue(internalQueryValue, null);
+        }
+    }
+
+    internal static Assembly GetProviderAssembly(object context)
+    {
+        dynamic metadataWorkspace = ((dynamic)context).MetadataWorkspace;
+        var itemsField = metadataWorkspace.GetType().GetField("_itemsSSpace", BindingFlags.Instance | BindingFlags.NonPublic);
+        var items = itemsField.GetValue(metadataWorkspace);
+        // Only the first store-space item is inspected; its ProviderManifest is taken to come from
+        // the provider's assembly. With no items, firstItem is null and the next line throws.
+        var firstItem = Enumerable.FirstOrDefault(items.Value);
+        var providerManifestProperty = firstItem.GetType().GetProperty("ProviderManifest", BindingFlags.Instance | BindingFlags.NonPublic);
+        var providerManifest = providerManifestProperty.GetValue(firstItem, null);
+        return (Assembly)providerManifest.GetType().Assembly;
+    }
+
+    internal static void RegisterEf6QueryableExtensions(EvalContext c, Assembly assembly)
+    {
+        var qeType = assembly.GetType("System.Data.Entity.QueryableExtensions")!;
+        c.RegisterType(qeType);
+    }
+
+    internal static void RegisterProviderTypes(EvalContext c, Assembly closestAssembly)
+    {
+        var sqlFunctionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("System.Data.Entity.SqlServer.SqlFunctions"));
+        if (sqlFunctionsType != null)
+        {
+            c.RegisterType(sqlFunctionsType);
+        }
+    }
+}
