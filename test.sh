@@ -45,7 +45,7 @@ mkdir -p "$data/my"
 [ "$(id -u)" = 0 ] && chown mysql "$data/my"
 as_user mysql mariadb-install-db --no-defaults --datadir="$data/my" --auth-root-authentication-method=normal >/dev/null 2>&1
 as_user mysql /usr/sbin/mariadbd --no-defaults --datadir="$data/my" --port="$my_port" --bind-address=127.0.0.1 \
-  --socket="$data/my/mysqld.sock" --pid-file="$data/my/mysqld.pid" --skip-log-bin >"$data/my.log" 2>&1 &
+  --socket="$data/my/mysqld.sock" --pid-file="$data/my/mysqld.pid" --skip-log-bin --skip-name-resolve >"$data/my.log" 2>&1 &
 my_pid=$!
 
 for i in $(seq 60); do
