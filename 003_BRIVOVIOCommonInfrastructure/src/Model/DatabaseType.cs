@@ -1,0 +1,12 @@
+namespace BRIVOVIO.Common.Model
+{
+    /// <summary>
+    /// The SQL dialects GetWhereSql writes.
+    /// </summary>
+    public enum DatabaseType
+    {
+        Oracle,
+        MySql,
+        SqlServer,
+    }
+}
