@@ -93,18 +93,6 @@ public static partial class DbContextExtensions
     return DbContextExtensions.BulkSynchronizeAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) null, cancellationToken);
   }
 
-  public static async Task BulkSynchronizeAsync<T>(
-    this DbContext @this,
-    IEnumerable<T> entities,
-    Action<EntityBulkOperation<T>> bulkOperationFactory,
-    CancellationToken cancellationToken)
-    where T : class
-  {
-    // The token is honored only before the work starts; the synchronous BulkSynchronize does not
-    // receive it.
-    await Task.Run(() => DbContextExtensions.BulkSynchronize<T>(@this, entities, bulkOperationFactory), cancellationToken);
-  }
-
   public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class
   {
     return DbContextExtensions.BulkSynchronizeAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) options.GetOperationDelegate(), CancellationToken.None);
@@ -197,18 +185,6 @@ public static partial class DbContextExtensions
   public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, CancellationToken cancellationToken) where T : class
   {
     return DbContextExtensions.BulkUpdateAsync<T>(@this, entities, (Action<EntityBulkOperation<T>>) null, cancellationToken);
-  }
-
-  public static async Task BulkUpdateAsync<T>(
-    this DbContext @this,
-    IEnumerable<T> entities,
-    Action<EntityBulkOperation<T>> bulkOperationFactory,
-    CancellationToken cancellationToken)
-    where T : class
-  {
-    // The token is honored only before the work starts; the synchronous BulkUpdate does not
-    // receive it.
-    await Task.Run(() => DbContextExtensions.BulkUpdate<T>(@this, entities, bulkOperationFactory), cancellationToken);
   }
 
   public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions options) where T : class

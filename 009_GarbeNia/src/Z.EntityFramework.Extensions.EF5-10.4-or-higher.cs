@@ -101,47 +101,8 @@ public static partial class DbContextExtensions
         action = BulkOperationExtensions.WithCancellation2(action, cancellationToken);
         await Task.Run(() => context.BulkUpdate(entities, action), cancellationToken).ConfigureAwait(false);
     }
-
     #endregion
-
     #region DeleteFromQuery
-
-    /// <summary>Deletes all entities in the entity set of type &lt;T&gt; that match the query.</summary>
-    /// <typeparam name="T0">Generic type parameter.</typeparam>
-    /// <param name="query">The query.</param>
-    /// <returns>An asynchronous result that yields the number of records impacted by the delete operation.</returns>
-    public static async Task<int> DeleteFromQueryAsync<T0>(this IQueryable<T0> query)
-        where T0 : class
-    {
-        // There is no token here, so once queued the delete always runs to completion. It returns
-        // the deleted row count.
-        return await Task.Run(() => query.DeleteFromQuery()).ConfigureAwait(false);
-    }
-
-    /// <summary>Deletes all entities in the entity set of type &lt;T&gt; that match the query.</summary>
-    /// <typeparam name="T0">Generic type parameter.</typeparam>
-    /// <param name="query">           The query.</param>
-    /// <param name="cancellationToken">Object used to observe requests for cancellation.</param>
-    /// <returns>An asynchronous result that yields the number of records impacted by the delete operation.</returns>
-    public static async Task<int> DeleteFromQueryAsync<T0>(this IQueryable<T0> query, CancellationToken cancellationToken)
-        where T0 : class
-    {
-        // The token goes both to the delete itself and to Task.Run. A cancel before the task
-        // starts skips the delete, and a later one is left to DeleteFromQuery.
-        return await Task.Run(() => query.DeleteFromQuery(cancellationToken), cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>Deletes all entities in the entity set of type &lt;T&gt; that match the query.</summary>
-    /// <typeparam name="T0">Generic type parameter.</typeparam>
-    /// <param name="query">The query.</param>
-    /// <param name="action">The action.</param>
-    /// <returns>An asynchronous result that yields the number of records impacted by the delete operation.</returns>
-    public static async Task<int> DeleteFromQueryAsync<T0>(this IQueryable<T0> query, Action<BulkOperation> action)
-        where T0 : class
-    {
-        // This overload has no token, so the delete cannot be cancelled from here.
-        return await Task.Run(() => query.DeleteFromQuery(action)).ConfigureAwait(false);
-    }
 
     #endregion
 

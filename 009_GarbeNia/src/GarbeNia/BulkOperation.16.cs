@@ -208,7 +208,7 @@ namespace GarbeNia
                 throw new Exception("The InternalTransaction value 'ByOperation' cannot be used with parallel.");
         }
 
-        internal void ValidateAllSourceMapped()
+        internal void EnsureAllSourceMapped()
         {
             // Runs only when IsSerializable is set. Every unmapped member is collected before
             // throwing, so the message lists them all, comma-separated.
@@ -245,7 +245,7 @@ namespace GarbeNia
             }
         }
 
-        private void ValidateAllDestinationMapped()
+        private void EnsureAllDestinationMapped()
         {
             // Runs only when IsRepeatable is set. Every target column not found in Context.Chunks
             // is listed before throwing.

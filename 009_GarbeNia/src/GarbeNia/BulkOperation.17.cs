@@ -95,7 +95,7 @@ namespace GarbeNia
         public Action<string> Log { get { return DebugWriter; } set { DebugWriter = value; } }
 
         /// <summary>Gets or sets a StringBuilder to log information to as the BulkOperation is executing.</summary>
-        public StringBuilder LogDump { get { return Log; } set { Log = value; } }
+        public StringBuilder LogDump { get { return _LogDump; } set { _LogDump = value; } }
 
         /// <summary>Gets or sets a value indicating whether use log dump should be used.</summary>
         public bool UseLogDump { get { return CaptureSql; } set { CaptureSql = value; } }
@@ -158,11 +158,11 @@ namespace GarbeNia
         public int StreamSize { get { return _StreamSize; } set { _StreamSize = value; } }
 
         /// <summary>Gets or sets the error mode. Controls how BulkException should be thrown.</summary>
-        public ErrorModeType ErrorMode { get { return ErrorMode; } set { ErrorMode = value; } }
+        public ErrorModeType ErrorMode { get { return _ErrorMode; } set { _ErrorMode = value; } }
 
         /// <summary>Gets or sets all errors found that should be thrown after the operation is done.</summary>
         /// <value>To have errors populate in this property, you must set the property ErrorMode.</value>
-        public List<BulkOperationError> Errors { get { return Errors; } set { Errors = value; } }
+        public List<BulkOperationError> Errors { get { return _Errors; } set { _Errors = value; } }
 
         /// <summary>Gets or sets an Action executed while the operation, Delete, Insert, Merge, Synchronize or Update, is executing.</summary>
         public Action<BulkOperation> BulkOperationExecuting { get { return BeforeBulkCopy; } set { BeforeBulkCopy = value; } }
@@ -308,10 +308,10 @@ namespace GarbeNia
         public ProviderType Provider { get { return Provider2; } set { Provider2 = value; } }
 
         /// <summary>Gets or sets custom assembly used to find database provider.</summary>
-        public Assembly ProviderAssembly { get { return ProviderAssembly; } set { ProviderAssembly = value; } }
+        public Assembly ProviderAssembly { get { return _ProviderAssembly; } set { _ProviderAssembly = value; } }
 
         /// <summary>Gets or sets the resolution type.</summary>
-        public ResolutionType Resolution { get { return Resolution; } set { Resolution = value; } }
+        public ResolutionType Resolution { get { return _Resolution; } set { _Resolution = value; } }
 
         /// <summary>Gets or sets a value indicating if the BulkOperation should force Trigger resolution.</summary>
         /// <remarks>When not set, the property BulkOperationManager.ForceTriggerResolution is used.<br /></remarks>
@@ -506,7 +506,7 @@ namespace GarbeNia
         public bool UseInternalTransaction { get { return UseInternalTransactionValue; } set { UseInternalTransactionValue = value; } }
 
         /// <summary>Gets or sets the DbTransaction to use.</summary>
-        public DbTransaction Transaction { get { return Transaction; } set { Transaction = value; } }
+        public DbTransaction Transaction { get { return _Transaction; } set { _Transaction = value; } }
 
         /// <summary>Gets or sets which transaction mode to use.</summary>
         public InternalTransactionType InternalTransaction { get { return TransactionMode; } set { TransactionMode = value; } }
@@ -518,7 +518,7 @@ namespace GarbeNia
         public int RetryCount { get { return TransactionTimeout; } set { TransactionTimeout = value; } }
 
         /// <summary>Gets or sets the interval between each retry after a failure.</summary>
-        public TimeSpan RetryInterval { get { return RetryInterval; } set { RetryInterval = value; } }
+        public TimeSpan RetryInterval { get { return _RetryInterval; } set { _RetryInterval = value; } }
 
         /// <summary>
         /// A ConcurrentBag allows audit entries to be added from several threads without external

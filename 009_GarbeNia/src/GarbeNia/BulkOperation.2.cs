@@ -647,8 +647,8 @@ namespace GarbeNia
                     AddFirstUnmappedKey();
                 }
 
-                ValidateAllSourceMapped();
-                ValidateAllDestinationMapped();
+                EnsureAllSourceMapped();
+                EnsureAllDestinationMapped();
                 // The column lists are built in dependency order: merge, update, input,
                 // non-identity, inserted, deleted, index, then matching. Truncation and null
                 // defaults are applied after matching is resolved.

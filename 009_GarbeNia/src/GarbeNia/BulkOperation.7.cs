@@ -36,12 +36,6 @@ namespace GarbeNia
         #endregion
 
         /// <summary>
-        /// Every method below reads Context.Chunks and changes Context's lists or its chunks in
-        /// place.
-        /// </summary>
-        internal BulkMappingState Context;
-
-        /// <summary>
         /// Rebuilds Context.Parameters as the chunks passing IsNotOutputForUpdate, minus every
         /// chunk a KeyFilter member matches. Clearing first keeps a repeated call from appending a
         /// second copy.

@@ -1956,8 +1956,8 @@ namespace GarbeNia
         /// </value>
         public Func<DbContext, DbContext> ContextFactory
         {
-            get { return ContextFactory; }
-            set { ContextFactory = value; }
+            get { return _ContextFactory; }
+            set { _ContextFactory = value; }
         }
 
         /// <summary>

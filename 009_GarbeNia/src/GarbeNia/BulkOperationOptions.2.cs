@@ -12,7 +12,6 @@ namespace GarbeNia
         internal int MaxRetries;
         internal bool SkipIdentityColumns = false;
         internal CaseSensitiveType CaseSensitiveSetting;
-        internal LambdaExpression ColumnInputLambda;
         internal LambdaExpression ColumnInputOutputLambda;
         internal LambdaExpression ColumnOutputLambda;
         internal LambdaExpression ColumnPrimaryKeyLambda;
@@ -38,10 +37,6 @@ namespace GarbeNia
         internal LambdaExpression DeleteMatchedAndConditionLambda;
         internal LambdaExpression CompareLambda;
         internal LambdaExpression HashLambda;
-        /// <summary>
-        /// Backing value for CombineMaxCommand.
-        /// </summary>
-        internal int BatchSize3;
 
         /// <summary>
         /// Until set, the getter returns zero, the field default, and nothing is queued for this

@@ -269,11 +269,6 @@ namespace GarbeNia
 				this.PostOperationActions.Add(o => o.ColumnStagingTableFormulaExpression = value);
 			}
 		}
-
-        /// <summary>
-        /// Backing field for ColumnMappings. It starts as null until a list is assigned.
-        /// </summary>
-        internal List<ColumnMapping> ColumnMappings4;
         /// <summary>
         /// The list of column mappings use to mapping a column.
         /// </summary>

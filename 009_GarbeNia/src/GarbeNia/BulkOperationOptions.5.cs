@@ -9,11 +9,6 @@ namespace GarbeNia
     /// </summary>
     public partial class BulkOperationOptions : IDisposable
     {
-        /// <summary>
-        /// Backing store for DefaultValueResolution. The getter returns only this local copy, not
-        /// the value on the operation.
-        /// </summary>
-        internal DefaultValueResolutionType DefaultValueResolution2;
 
         /// <summary>
         /// Backing store for OnSynchronizeUpdateUseCoalesceDestination.

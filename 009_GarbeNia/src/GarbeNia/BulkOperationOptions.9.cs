@@ -39,8 +39,6 @@ namespace GarbeNia
         internal bool AllowPrimaryKeyUpdate;
         internal bool InsertNotExists;
         internal bool DisablePrimaryKeyCheck;
-        internal ProviderType ProviderKind;
-        internal int ParallelBatchTaskCount;
 
         public string OracleUpdateTableHintSql
         {

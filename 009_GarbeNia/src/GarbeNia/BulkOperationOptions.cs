@@ -85,52 +85,14 @@ namespace GarbeNia
         /// Gets a value indicate the number of items to take into account before commit the database and continue the execution.
         /// </summary>
         internal int BatchSizeValue;
-
-        internal int MaxRetries;
-        internal bool SkipIdentityColumns;
         internal bool KeepIdentity;
         internal List<BulkBatch> ColumnFilters;
-        internal CaseSensitiveType CaseSensitiveSetting;
         internal bool TableLockEnabled;
-        internal LambdaExpression ColumnInputLambda;
-        internal LambdaExpression ColumnInputOutputLambda;
-        internal LambdaExpression ColumnOutputLambda;
-        internal LambdaExpression ColumnPrimaryKeyLambda;
-        internal LambdaExpression ColumnSynchronizeDeleteKeySubsetLambda;
-        internal LambdaExpression IgnoreColumnOutputLambda;
-        internal LambdaExpression IgnoreOnMergeInsertLambda;
-        internal LambdaExpression IgnoreOnMergeUpdateLambda;
-        internal LambdaExpression GroupLambda;
-        internal LambdaExpression IgnoreOnSynchronizeUpdateLambda;
-        internal LambdaExpression IgnoreOnInsertLambda;
-        internal LambdaExpression FilterLambda;
-        internal LambdaExpression MergeMatchedAndConditionLambda;
-        internal LambdaExpression KeyMatchLambda;
-        internal LambdaExpression ColumnLambda;
-        internal LambdaExpression TypeLambda;
-        internal LambdaExpression DeleteMatchedAndConditionLambda;
-        internal LambdaExpression CompareLambda;
-        internal LambdaExpression HashLambda;
         internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnMergeMatchedAndConditionLambda;
         internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
         internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
-        internal LambdaExpression IgnoreOnUpdateMatchedAndConditionExpressionValue;
-        internal LambdaExpression ExtractLambda;
-        internal LambdaExpression BuildLambda;
-        internal LambdaExpression CopyLambda;
-        internal LambdaExpression CoalesceOnMergeUpdateExpressionValue;
-        internal LambdaExpression CoalesceDestinationOnMergeUpdateExpressionValue;
-        internal LambdaExpression CoalesceOnSynchronizeUpdateExpressionValue;
-        internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpressionValue;
-        internal LambdaExpression CoalesceOnUpdateExpressionValue;
-        internal LambdaExpression CoalesceDestinationOnUpdateExpressionValue;
-        internal LambdaExpression DecodeLambda;
-        internal LambdaExpression OnMergeInsertInputExpressionValue;
-        internal LambdaExpression GuardLambda;
-        internal LambdaExpression CacheLambda;
-        internal LambdaExpression ColumnStagingTableFormulaExpressionValue;
 
         /// <summary>
         /// Represents the list of ColumnMapping used a the starting point.
@@ -139,32 +101,6 @@ namespace GarbeNia
 
         internal IEnumerable<ColumnMappingBase> SourceRecords;
         internal IEnumerable<object> ObjectSequence;
-        internal bool IsDryRun;
-        internal bool IncludeNulls;
-        internal bool OnUpdateUseCoalesceValue;
-        internal bool OnUpdateUseCoalesceDestinationValue;
-        internal bool ForceUpdate;
-        internal bool EnableBulkCopy;
-        internal bool KeepNulls;
-        internal Func<string, string> ColumnNameResolver;
-        internal bool IgnoreCase;
-        internal List<string> IncludedColumns;
-        internal List<string> ExcludedColumns;
-        internal List<string> PrimaryKeys;
-        internal List<string> IdentityColumns;
-        internal List<string> ComputedColumns;
-        internal List<string> TimestampColumns;
-        internal List<string> OutputColumns;
-        internal List<string> MatchColumns;
-        internal List<string> UpdateColumns;
-        internal List<string> InsertColumns;
-        internal List<string> DeleteColumns;
-        internal List<string> KeyColumns;
-        internal List<string> ReadOnlyColumns;
-        internal List<string> ReferenceColumns;
-        internal List<string> SchemaNames;
-        internal List<string> TableNames;
-        internal List<string> IgnoredTables;
         internal List<string> SynchronizeMatchedAndConditionList;
         internal List<string> ProcedureNames;
         internal List<string> FunctionNames;
@@ -303,29 +239,7 @@ namespace GarbeNia
         internal bool HasWarnings;
         internal bool UseOracleGlobalSequenceIndexTableFlag;
         internal string OracleInsertTableHintText;
-        internal string OracleUpdateHintSql;
-        internal string OracleDeleteHintSql;
         internal string OracleSelectInsertIfNotExistsTableHintText;
-        internal string OracleMergeInsertHintSql;
-        internal string OracleMergeUpdateHintSql;
-        private bool forceSelectFlag;
-        internal int ParallelMinBatchSize;
-        internal int ParallelMinRecordCount;
-        internal bool UseHints;
-        internal bool AllowNulls;
-        internal bool InsertOnConflictNothing;
-        internal bool IsCached;
-        internal bool IsCompiled;
-        internal bool IsFrozen;
-        internal TimeSpan PostgreSqlBinaryTimeout;
-        internal bool IsAsync;
-        internal bool IsCancellable;
-        internal bool IsAwaited;
-        private bool isPooled;
-        internal bool AllowDuplicates2;
-        internal bool AllowPrimaryKeyUpdate;
-        internal bool InsertNotExists;
-        internal bool DisablePrimaryKeyCheck;
 
         /// <summary>
         /// Represents the provider type used by BulkOperation.

@@ -12,26 +12,6 @@ namespace GarbeNia
         /// so a field holds the last value assigned through its property.
         /// </summary>
         internal LambdaExpression ColumnInputLambda;
-        internal LambdaExpression ColumnInputOutputLambda;
-        internal LambdaExpression ColumnOutputLambda;
-        internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
-        internal LambdaExpression IgnoreOnMergeMatchedAndConditionLambda;
-        internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
-        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
-        internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
-        internal LambdaExpression BuildLambda;
-        internal LambdaExpression CopyLambda;
-        internal LambdaExpression CoalesceOnMergeUpdateExpressionValue;
-        internal LambdaExpression CoalesceDestinationOnMergeUpdateExpressionValue;
-        internal LambdaExpression CoalesceOnSynchronizeUpdateExpressionValue;
-        internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpressionValue;
-        internal LambdaExpression CoalesceOnUpdateExpressionValue;
-        internal LambdaExpression CoalesceDestinationOnUpdateExpressionValue;
-        internal LambdaExpression DecodeLambda;
-        internal LambdaExpression OnMergeInsertInputExpressionValue;
-        internal LambdaExpression GuardLambda;
-        internal LambdaExpression CacheLambda;
-        internal LambdaExpression ColumnStagingTableFormulaExpressionValue;
 
         /// <summary>
         /// Stores the condition for the getter and queues it to be applied to the BulkOperation
