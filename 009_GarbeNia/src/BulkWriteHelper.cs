@@ -77,7 +77,7 @@ internal class BulkWriteHelper
             {
                 // An untyped list goes ahead only when exactly one type mapping in the set has
                 // T0's name. Zero or several matches throw.
-                var totalSet = entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -90,7 +90,7 @@ internal class BulkWriteHelper
             }
             else
             { // Subclasses
-                entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.ForEach(schemaEntityType =>
+                entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
                     // Items are grouped by exact concrete type name. Items whose type name matches
                     // no mapping in the set are never sent. Empty groups return early in the
@@ -350,7 +350,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -363,7 +363,7 @@ internal class BulkWriteHelper
             }
             else
             { // Subclasses
-                entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.ForEach(schemaEntityType =>
+                entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
                     BulkInsertRecords(operation, context, entities, true, extraColumns, null, null);
@@ -700,7 +700,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -713,7 +713,7 @@ internal class BulkWriteHelper
             }
             else
             { // Subclasses
-                entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.ForEach(schemaEntityType =>
+                entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
                     BulkMergeRecords(operation, context, entities, true, null, null);
@@ -961,7 +961,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -974,7 +974,7 @@ internal class BulkWriteHelper
             }
             else
             { // Subclasses
-                entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.ForEach(schemaEntityType =>
+                entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
                     BulkSynchronizeRecords(operation, context, entities, true, null, null);
@@ -1251,7 +1251,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -1264,7 +1264,7 @@ internal class BulkWriteHelper
             }
             else
             { // Subclasses
-                entityModel.EntitySet.EntitySetMapping.mEntityTypeMappings.ForEach(schemaEntityType =>
+                entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
                     BulkUpdateRecords(operation, context, entities, true, null, null);
@@ -1469,9 +1469,9 @@ internal class BulkWriteHelper
                 // CLR base types that are not model entity types, such as a plain base class or
                 // object, are stepped over and not added. Only names found in the conceptual model
                 // appear in the hierarchy.
-                if (DbContextExtensions.GetModel(context).ConceptualModel.EntityTypesByName.ContainsKey(currentType.Name))
+                if (DbContextExtensions.GetModel(context).ConceptualModel.Index_EntityTypes_Name.ContainsKey(currentType.Name))
                 {
-                    typeChain.Add(new Tuple<Type, SchemaEntityType>(currentType, model.ConceptualModel.EntityTypesByName[currentType.Name]));
+                    typeChain.Add(new Tuple<Type, SchemaEntityType>(currentType, model.ConceptualModel.Index_EntityTypes_Name[currentType.Name]));
                 }
                 currentType = currentType.BaseType;
             } while (currentType != null);

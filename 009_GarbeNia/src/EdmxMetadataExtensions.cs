@@ -19,13 +19,13 @@ internal static class EdmxMetadataExtensions
     internal static SchemaEntityType GetConceptualEntityType(this DbContext nRontextInstance, string pEntityTypeName)
     {
         SchemaEntityType entitySchema;
-        if (!nRontextInstance.GetModel().ConceptualModel.EntityTypes.TryGetValue(pEntityTypeName, out entitySchema))
+        if (!nRontextInstance.GetModel().ConceptualModel.Index_EntityTypes_Name.TryGetValue(pEntityTypeName, out entitySchema))
         {
             // The refresh must come before the second lookup. Without it the retry would read the
             // same cached model and fail again.
             nRontextInstance.RefreshModel();
 
-            if (!nRontextInstance.GetModel().ConceptualModel.EntityTypes.TryGetValue(pEntityTypeName, out entitySchema))
+            if (!nRontextInstance.GetModel().ConceptualModel.Index_EntityTypes_Name.TryGetValue(pEntityTypeName, out entitySchema))
             {
                 throw new Exception(String.Format(ErrorMessages.EntityTypeNotFoundMessage, pEntityTypeName));
             }

@@ -85,12 +85,12 @@ internal partial class EdmxModelLoader
             throw new Exception(string.Format("Some EntitySet has not beed mapped: {0}", fc.RemovableEntitySets.Count));
         }
 
-        model.Context.OrderedEntitySets = fc.AllowedEntitySets.Where(DelegateCache.Instance.HasEntitySetMapping).Select(DelegateCache.Instance.GetConceptualSet).Distinct().ToList();
-        model.Context.CyclicEntitySets = possibleFound.Where(DelegateCache.Instance.HasEntitySetMappingForCheck).Select(DelegateCache.Instance.GetConceptualSetForCheck).Distinct().ToList();
-        model.Context.InsertEntitySets = fc.AllowedEntitySets.Where(DelegateCache.Instance.HasEntitySetMappingForScan).Select(DelegateCache.Instance.GetConceptualSetForScan).Distinct().ToList();
-        model.Context.ReverseDeleteEntitySet = fc.AllowedEntitySets.Where(DelegateCache.Instance.HasEntitySetMappingForLookup).Select(DelegateCache.Instance.GetConceptualSetForLookup).Distinct().ToList();
+        model.SaveOrder.OrderedEntitySets = fc.AllowedEntitySets.Where(DelegateCache.Instance.HasEntitySetMapping).Select(DelegateCache.Instance.GetConceptualSet).Distinct().ToList();
+        model.SaveOrder.CyclicEntitySets = possibleFound.Where(DelegateCache.Instance.HasEntitySetMappingForCheck).Select(DelegateCache.Instance.GetConceptualSetForCheck).Distinct().ToList();
+        model.SaveOrder.InsertEntitySets = fc.AllowedEntitySets.Where(DelegateCache.Instance.HasEntitySetMappingForScan).Select(DelegateCache.Instance.GetConceptualSetForScan).Distinct().ToList();
+        model.SaveOrder.ReverseDeleteEntitySet = fc.AllowedEntitySets.Where(DelegateCache.Instance.HasEntitySetMappingForLookup).Select(DelegateCache.Instance.GetConceptualSetForLookup).Distinct().ToList();
 
         // The delete order is the taken order reversed.
-        model.Context.ReverseDeleteEntitySet.Reverse();
+        model.SaveOrder.ReverseDeleteEntitySet.Reverse();
     }
 }

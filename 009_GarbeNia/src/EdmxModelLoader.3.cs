@@ -14,13 +14,13 @@ internal partial class EdmxModelLoader
         foreach (var relationship in manyToMany)
         {
             relationship.AssociationSet.IsEntityTypeRefIndex0 = true;
-            model.ConceptualModelFirst.AssociationSetsIndex0.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in manyToMany)
         {
             relationship.AssociationSet.IsEntityTypeRefIndex1 = true;
-            model.ConceptualModelFirst.AssociationSetsIndex1.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsIndex1.Add(relationship.AssociationSet);
         }
 
         // Both optional kinds below fill the same two foreign-key collections, so a set matched by
@@ -29,26 +29,26 @@ internal partial class EdmxModelLoader
         foreach (var relationship in zeroOrOneToManyOptional)
         {
             relationship.AssociationSet.IsForeignKeyRefIndex0 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in zeroOrOneToManyOptional)
         {
             relationship.AssociationSet.IsForeignKeyRefIndex1 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
 
         var oneToManyOptional = conceptualSchema.Associations.Where(DelegateCache.Instance.IsOneToManyOptional).ToList();
         foreach (var relationship in oneToManyOptional)
         {
             relationship.AssociationSet.IsForeignKeyRefIndex0 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in oneToManyOptional)
         {
             relationship.AssociationSet.IsForeignKeyRefIndex1 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
 
         // One-to-one associations register no association set; only those with a referential
@@ -65,7 +65,7 @@ internal partial class EdmxModelLoader
                     dependentEnd = relationship.Ends[0];
                 else
                     dependentEnd = relationship.Ends[1];
-                model.ConceptualModelFirst.EntityTypesFkIndex.Add(dependentEnd.EntityType.EntitySet);
+                model.SaveOrder.EntityTypesFkIndex.Add(dependentEnd.EntityType.EntitySet);
             }
         }
 
@@ -73,7 +73,7 @@ internal partial class EdmxModelLoader
         foreach (var relationship in oneToMany)
         {
             relationship.AssociationSet.IsForeignKeyRefIndex0 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in oneToMany)
@@ -82,7 +82,7 @@ internal partial class EdmxModelLoader
             // are still added to AssociationSetsFkIndex1, so the flag and the collection differ
             // here unlike the optional cases above.
             relationship.AssociationSet.IsForeignKeyRefIndex2 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
 
         // Zero-or-one to zero-or-one associations go only into the second foreign-key index, never
@@ -90,7 +90,7 @@ internal partial class EdmxModelLoader
         foreach (var relationship in conceptualSchema.Associations.Where(DelegateCache.Instance.IsZeroOrOneToZeroOrOne).ToList())
         {
             relationship.AssociationSet.IsForeignKeyRefIndex1 = true;
-            model.ConceptualModelFirst.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
+            model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
     }
 

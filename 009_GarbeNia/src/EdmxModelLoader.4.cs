@@ -119,26 +119,26 @@ internal partial class EdmxModelLoader
         {
             // ToDictionary throws on the first duplicate alias, so any duplicate in any index
             // sends all seven indexes to the catch block to be rebuilt with ToUniqueDictionary.
-            schema.Index_Associations_Name = schema.Associations.ToDictionary(p => p.Alias);
-            schema.Index_ComplexTypes_Name = schema.ComplexTypes.ToDictionary(p => p.Alias);
-            schema.Index_EnumTypes_Name = schema.EnumTypes.ToDictionary(p => p.Alias);
-            schema.Index_EntityTypes_Name = schema.EntityTypes.ToDictionary(p => p.Alias);
-            schema.EntityContainer.Index_AssociationSets_Name = schema.EntityContainer.AssociationSets.ToDictionary(p => p.Alias);
-            schema.EntityContainer.Index_AssociationSets_AssociationName = schema.EntityContainer.AssociationSets.ToDictionary(p => p.AssociationAlias);
-            schema.EntityContainer.Index_EntitySets_Name = schema.EntityContainer.EntitySets.ToDictionary(p => p.Alias);
+            schema.Index_Associations_Name = schema.Associations.ToDictionary(p => p.Name);
+            schema.Index_ComplexTypes_Name = schema.ComplexTypes.ToDictionary(p => p.Name);
+            schema.Index_EnumTypes_Name = schema.EnumTypes.ToDictionary(p => p.Name);
+            schema.Index_EntityTypes_Name = schema.EntityTypes.ToDictionary(p => p.Name);
+            schema.EntityContainer.AssociationSetLookup = schema.EntityContainer.AssociationSets.ToDictionary(p => p.Name);
+            schema.EntityContainer.AssociationSetRoleLookup = schema.EntityContainer.AssociationSets.ToDictionary(p => p.AssociationName);
+            schema.EntityContainer.EntitySetLookup = schema.EntityContainer.EntitySets.ToDictionary(p => p.Name);
             // FixModel runs after the indexes are built, in both paths.
             schema.ComplexTypes.ForEach(FixModel);
             schema.EntityTypes.ForEach(FixModel);
         }
         catch
         {
-            schema.Index_Associations_Name = DictionaryExtensions.ToUniqueDictionary(schema.Associations, p => p.Alias, "Index_Associations_Name");
-            schema.Index_ComplexTypes_Name = DictionaryExtensions.ToUniqueDictionary(schema.ComplexTypes, p => p.Alias, "Index_ComplexTypes_Name");
-            schema.Index_EnumTypes_Name = DictionaryExtensions.ToUniqueDictionary(schema.EnumTypes, p => p.Alias, "Index_EnumTypes_Name");
-            schema.Index_EntityTypes_Name = DictionaryExtensions.ToUniqueDictionary(schema.EntityTypes, p => p.Alias, "Index_EntityTypes_Name");
-            schema.EntityContainer.Index_AssociationSets_Name = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.AssociationSets, p => p.Alias, "Index_AssociationSets_Name");
-            schema.EntityContainer.Index_AssociationSets_AssociationName = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.AssociationSets, p => p.AssociationAlias, "Index_AssociationSets_AssociationName");
-            schema.EntityContainer.Index_EntitySets_Name = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.EntitySets, p => p.Alias, "Index_EntitySets_Name");
+            schema.Index_Associations_Name = DictionaryExtensions.ToUniqueDictionary(schema.Associations, p => p.Name, "Index_Associations_Name");
+            schema.Index_ComplexTypes_Name = DictionaryExtensions.ToUniqueDictionary(schema.ComplexTypes, p => p.Name, "Index_ComplexTypes_Name");
+            schema.Index_EnumTypes_Name = DictionaryExtensions.ToUniqueDictionary(schema.EnumTypes, p => p.Name, "Index_EnumTypes_Name");
+            schema.Index_EntityTypes_Name = DictionaryExtensions.ToUniqueDictionary(schema.EntityTypes, p => p.Name, "Index_EntityTypes_Name");
+            schema.EntityContainer.AssociationSetLookup = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.AssociationSets, p => p.Name, "Index_AssociationSets_Name");
+            schema.EntityContainer.AssociationSetRoleLookup = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.AssociationSets, p => p.AssociationName, "Index_AssociationSets_AssociationName");
+            schema.EntityContainer.EntitySetLookup = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.EntitySets, p => p.Name, "Index_EntitySets_Name");
             schema.ComplexTypes.ForEach(FixModel);
             schema.EntityTypes.ForEach(FixModel);
         }

@@ -407,8 +407,8 @@ internal partial class EdmxModelLoader
         internal void ResolvePropertyTarget(Property property)
         {
             string typeName = CollectionHelpers.ccr(property.TypeName, ".");
-            SchemaEntityType complexType = CollectionHelpers.ccp<string, SchemaEntityType>(Model.mos, typeName);
-            SchemaEnumType enumType = CollectionHelpers.ccp<string, SchemaEnumType>(Model.mou, typeName);
+            SchemaEntityType complexType = CollectionHelpers.ccp<string, SchemaEntityType>(Model.Index_ComplexTypes_Name, typeName);
+            SchemaEnumType enumType = CollectionHelpers.ccp<string, SchemaEnumType>(Model.Index_EnumTypes_Name, typeName);
 
             if (complexType != null)
             {
@@ -553,7 +553,7 @@ internal partial class EdmxModelLoader
                 // The indexer throws KeyNotFoundException when the stripped base name is absent
                 // from mot, so every base type must be loaded before its derived types are
                 // finalized.
-                SchemaEntityType baseType = Model.mot[baseTypeName];
+                SchemaEntityType baseType = Model.Index_EntityTypes_Name[baseTypeName];
                 binder.EntityType.BaseType = baseType;
             }
         }
@@ -565,8 +565,8 @@ internal partial class EdmxModelLoader
         internal void ResolvePropertyTypeFromModel(Property property)
         {
             string typeName = CollectionHelpers.ccr(property.TypeName, ".");
-            SchemaEntityType complexType = CollectionHelpers.ccp<string, SchemaEntityType>(Model.mos, typeName);
-            SchemaEnumType enumType = CollectionHelpers.ccp<string, SchemaEnumType>(Model.mou, typeName);
+            SchemaEntityType complexType = CollectionHelpers.ccp<string, SchemaEntityType>(Model.Index_ComplexTypes_Name, typeName);
+            SchemaEnumType enumType = CollectionHelpers.ccp<string, SchemaEnumType>(Model.Index_EnumTypes_Name, typeName);
 
             if (complexType != null)
             {

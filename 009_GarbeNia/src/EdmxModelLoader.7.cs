@@ -17,7 +17,7 @@ internal partial class EdmxModelLoader
             // Only the last dot-separated segment is kept, so associations are looked up by short
             // name.
             var relationshipName = CollectionHelpers.ParseValue(matcher.Navigation.Relationship, ".");
-            var association = Model.Associations[relationshipName];
+            var association = Model.Index_Associations_Name[relationshipName];
 
             // Single throws if no end, or more than one end, carries the role, so role names must
             // be unique within an association.
@@ -50,7 +50,7 @@ internal partial class EdmxModelLoader
         {
             // The property name must exist among the declared properties, or the indexer lookup
             // fails.
-            i.Property = EntityType.DeclaredProperties[i.Name];
+            i.Property = EntityType.Index_Properties_Name[i.Name];
         }
     }
 
@@ -109,7 +109,7 @@ internal partial class EdmxModelLoader
         internal void BindAssociationEnd(RelationshipEnd i)
         {
             var entityTypeName = CollectionHelpers.ParseValue(i.Type, ".");
-            var entityType = StorageSchema.EntityTypes[entityTypeName];
+            var entityType = StorageSchema.Index_EntityTypes_Name[entityTypeName];
             i.EntityType = entityType;
         }
     }
@@ -126,7 +126,7 @@ internal partial class EdmxModelLoader
             binder.Owner = this;
             binder.EntitySetMapping = i;
 
-            var conceptualSet = ConceptualSchema.EntityContainer.EntitySets[binder.EntitySetMapping.Name];
+            var conceptualSet = ConceptualSchema.EntityContainer.EntitySetLookup[binder.EntitySetMapping.Name];
             binder.EntitySetMapping.ConceptualSet = conceptualSet;
             conceptualSet.EntitySetMapping = binder.EntitySetMapping;
 
@@ -187,7 +187,7 @@ internal partial class EdmxModelLoader
                 var item = isTypeOf
                                     ? CollectionHelpers.ParseValue(i.TypeName, ".").Replace(")", "")
                                     : CollectionHelpers.ParseValue(i.TypeName, ".");
-                var conceptualEntityType = Owner.ConceptualSchema.EntityTypes[item];
+                var conceptualEntityType = Owner.ConceptualSchema.Index_EntityTypes_Name[item];
 
                 i.EntityType = conceptualEntityType;
                 conceptualEntityType.EntityTypeMapping = i;
@@ -199,7 +199,7 @@ internal partial class EdmxModelLoader
                     conceptualEntityType.GenericEntitySetMapping = i;
                 }
 
-                var storageEntitySet = Owner.StoreSchema.EntityContainer.EntitySets[i.MappingFragment.StoreEntitySetName];
+                var storageEntitySet = Owner.StoreSchema.EntityContainer.EntitySetLookup[i.MappingFragment.StoreEntitySetName];
                 storageEntitySet.EntitySetMapping = EntitySetMapping;
                 i.MappingFragment.StoreEntitySet = storageEntitySet;
 
@@ -222,7 +222,7 @@ internal partial class EdmxModelLoader
 
             // A mapping without a fragment is taken to carry only function mappings. The type must
             // already exist in the conceptual schema, or the indexer lookup fails.
-            Owner.ConceptualSchema.EntityTypes[name].FunctionMapping = i.ModificationFunctionMapping;
+            Owner.ConceptualSchema.Index_EntityTypes_Name[name].FunctionMapping = i.ModificationFunctionMapping;
         }
     }
 
@@ -234,7 +234,7 @@ internal partial class EdmxModelLoader
         {
             //1. Get a reference to the cdm type
             var entityTypeName = CollectionHelpers.ParseValue(i.EntityTypeName, ".");
-            var entityType = Schema.EntityTypes[entityTypeName];
+            var entityType = Schema.Index_EntityTypes_Name[entityTypeName];
 
             //2. Inject the resoached entity type object into the entity container entity set.
             i.EntityType = entityType;
@@ -282,7 +282,7 @@ internal partial class EdmxModelLoader
             matcher.AssociationSetEnd.AssociationEnd = relationshipEnd;
             relationshipEnd.AssociationSetEnd = matcher.AssociationSetEnd;
 
-            var entitySet = Owner.ContainerSchema.EntityContainer.EntitySets[matcher.AssociationSetEnd.EntitySetName];
+            var entitySet = Owner.ContainerSchema.EntityContainer.EntitySetLookup[matcher.AssociationSetEnd.EntitySetName];
             matcher.AssociationSetEnd.EntitySet = entitySet;
             // An entity set gathers every association set end that points at it, and one set may
             // take part in many associations.
@@ -312,11 +312,11 @@ internal partial class EdmxModelLoader
             var relationship = CollectionHelpers.ParseValue(i.TypeName, ".");
             // The short name is tried first, then the full type name, because a mapping may refer
             // to the set either way. If neither matches, the mapping stays unbound.
-            binder.AssociationSet = CollectionHelpers.GetValueOrDefault<string, EntityContainerAssociationSet>(ConceptualSchema.EntityContainer.AssociationSetsByName, relationship);
+            binder.AssociationSet = CollectionHelpers.GetValueOrDefault<string, EntityContainerAssociationSet>(ConceptualSchema.EntityContainer.AssociationSetLookup, relationship);
 
             if (binder.AssociationSet == null)
             {
-                binder.AssociationSet = CollectionHelpers.GetValueOrDefault<string, EntityContainerAssociationSet>(ConceptualSchema.EntityContainer.AssociationSetsByFullName, i.TypeName);
+                binder.AssociationSet = CollectionHelpers.GetValueOrDefault<string, EntityContainerAssociationSet>(ConceptualSchema.EntityContainer.AssociationSetRoleLookup, i.TypeName);
             }
 
             if (binder.AssociationSet != null)
@@ -328,7 +328,7 @@ internal partial class EdmxModelLoader
 
                 // Unlike the association set lookup, this lookup has no fallback, so the store set
                 // must exist.
-                var storeEntitySet = StoreSchema.EntityContainer.EntitySets[i.StoreEntitySetName];
+                var storeEntitySet = StoreSchema.EntityContainer.EntitySetLookup[i.StoreEntitySetName];
                 i.StoreEntitySet = storeEntitySet;
             }
         }

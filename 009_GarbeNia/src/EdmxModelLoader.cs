@@ -66,7 +66,7 @@ internal partial class EdmxModelLoader {
 
     internal static void CollectSetRelationships(Z.EntityFramework.Extensions.Core.Mapping.SchemaMapping mapping, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema conceptualSchema, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema storeSchema)
     {
-        foreach (var entitySet in conceptualSchema.mov.EntitySets)
+        foreach (var entitySet in conceptualSchema.EntityContainer.EntitySets)
         {
             var relationships = new List<Relationship>();
 
@@ -102,7 +102,7 @@ internal partial class EdmxModelLoader {
             // Distinct drops the repeat. When nothing qualifies, the set's existing value is left
             // untouched.
             if (relationships.Count > 0)
-                entitySet.moq = relationships.Distinct().ToList();
+                entitySet.Relationships = relationships.Distinct().ToList();
         }
     }
 
@@ -110,7 +110,7 @@ internal partial class EdmxModelLoader {
     {
         // If no type name is given, the property name doubles as the type name.
         string typeName = string.IsNullOrEmpty(complexProperty.TypeName) ? complexProperty.Name : CollectionHelpers.ccr(complexProperty.TypeName, ".");
-        complexProperty.ComplexEntityType = schema.mos[typeName];
+        complexProperty.ComplexEntityType = schema.Index_ComplexTypes_Name[typeName];
 
         // Nested complex properties resolve recursively, so a whole tree is typed in one call.
         complexProperty.ComplexProperties.ForEach(e => ResolveComplexProperty(schema, e));
@@ -118,13 +118,11 @@ internal partial class EdmxModelLoader {
 
     internal static void BuildComplexPropertyPath(Z.EntityFramework.Extensions.Core.Mapping.MappingFragment fragment, Z.EntityFramework.Extensions.Core.Mapping.ComplexPropertyMapping complexProperty, string prefix)
     {
-        foreach (var scalarProperty in complexProperty.ScalarProperties)
-        {
-            // The prefix builds a dotted path. For example, "" plus "Address" gives "Address.",
-            // and a nested "Geo" under it gets "Address.Geo.".
-            complexProperty.ComplexEntityType.moo.Add(new ScalarPropertyMapping(prefix + complexProperty.Name + ".", scalarProperty.PropertyName, scalarProperty.ColumnName));
-        }
-        complexProperty.ComplexProperties.ForEach(c => BuildComplexPropertyPath(fragment, c, prefix + complexProperty.Name + "."));
+        // The prefix builds a dotted path. For example, "" plus "Address" gives "Address.", and a
+        // nested "Geo" under it gets "Address.Geo.".
+        var builder = new ComplexPathBuilder { complexMapping = complexProperty, mappingFragment = fragment, accessorPrefix = prefix + complexProperty.Name + "." };
+        complexProperty.ScalarProperties.ForEach(builder.AddScalarAccessor);
+        complexProperty.ComplexProperties.ForEach(builder.ApplyComplexProperty);
     }
 
     internal static void BindFunctionMappings(Z.EntityFramework.Extensions.Core.Mapping.SchemaMapping mapping, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema conceptualSchema, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema storeSchema)
@@ -162,7 +160,7 @@ internal partial class EdmxModelLoader {
 
     internal static Type GetPropertyType(SchemaEntityType entityType, string propertyName)
     {
-        Property p = CollectionHelpers.ccp(entityType.mox, propertyName);
+        Property p = CollectionHelpers.ccp(entityType.Index_Properties_Name, propertyName);
         if (p != null)
         {
             // Enum properties report their enum type rather than the underlying stored type.
@@ -179,7 +177,7 @@ internal partial class EdmxModelLoader {
 
     internal static Property FindProperty(SchemaEntityType entityType, string propertyName)
     {
-        Property p = CollectionHelpers.ccp(entityType.mox, propertyName);
+        Property p = CollectionHelpers.ccp(entityType.Index_Properties_Name, propertyName);
         if (p != null)
         {
             return p;
@@ -195,7 +193,7 @@ internal partial class EdmxModelLoader {
     internal static void BuildDbModel(Z.EntityFramework.Extensions.Core.Infrastructure.DbModel model, Z.EntityFramework.Extensions.Core.Mapping.SchemaMapping mapping, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema conceptualSchema, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema storeSchema)
     {
         // A fresh context is created before population, so each build starts from an empty state.
-        model.mpe = new ModelContext();
+        model.SaveOrder = new ModelContext();
 
         dwi(model, mapping, conceptualSchema, storeSchema);
 

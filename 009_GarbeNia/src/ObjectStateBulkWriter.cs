@@ -22,7 +22,7 @@ internal class ObjectStateBulkWriter
     /// </summary>
     internal static void BulkSaveAssociationSets(DbContext context, Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName, List<ObjectStateEntry> objectStateEntries, Action<BulkOperation> action, bool acceptChangesAfterwards)
     {
-        List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.AssociationSetsToSave;
+        List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsToSave;
 
         foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
         {
@@ -110,7 +110,7 @@ internal class ObjectStateBulkWriter
 
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.EntitySetsToInsert;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToInsert;
             // Entries are grouped by entity set name. Sets the model does not list in its insert
             // order are never written.
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
@@ -297,7 +297,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.AssociationSetsToUpdateKeys;
+            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsToUpdateKeys;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
@@ -356,7 +356,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.EntitySetsToUpdate;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToUpdate;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)
@@ -380,7 +380,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.AssociationSetsToDelete;
+            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsToDelete;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
@@ -448,7 +448,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.EntitySetsToDelete;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToDelete;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)
@@ -484,7 +484,7 @@ internal class ObjectStateBulkWriter
             // The model is kept in a local because it is used both for the ordered sets and for
             // the entity-set lookups further down.
             Z.EntityFramework.Extensions.Core.Infrastructure.DbModel model = DbContextExtensions.GetModel(context);
-            List<EntityContainerAssociationSet> entitiesContainer = model.OrderedContainer.AssociationSetsToRelate;
+            List<EntityContainerAssociationSet> entitiesContainer = model.SaveOrder.AssociationSetsToRelate;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
@@ -646,7 +646,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.EntitySetsToRemove;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToRemove;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)
@@ -676,7 +676,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).OrderedContainer.EntitySetsToUpdateAndAccept;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToUpdateAndAccept;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)

@@ -244,7 +244,7 @@ internal partial class EdmxModelLoader
         /// </summary>
         internal void AddScalarAccessor(Z.EntityFramework.Extensions.Core.Mapping.ScalarPropertyMapping i)
         {
-            Z.EntityFramework.Extensions.Core.SchemaObjectModel.Property property = this.complexMapping.ComplexEntityType.mox[i.Name];
+            Z.EntityFramework.Extensions.Core.SchemaObjectModel.Property property = this.complexMapping.ComplexEntityType.Index_Properties_Name[i.Name];
             System.Type propertyType = property.IsEnum ? property.EnumType.Type : property.Type;
             this.mappingFragment.ScalarAccessors.Add(new Z.EntityFramework.Extensions.Core.Mapping.ScalarAccessorMapping {
                 IsStorageMapped = true,

@@ -1,0 +1,6 @@
+namespace GarbeNia.Internal.InformationSchema
+{
+    public class Table
+    {
+    }
+}
