@@ -28,7 +28,7 @@ internal partial class AccessorIterator : DataSource2, IDisposable
 		// IEnumerable cases that could also match them.
 		if (source is DataTable)
 		{
-			return new DataTableReader((DataTable) source);
+			return new GarbeNia.DataTableReader((DataTable) source);
 		}
 
 		if (source is IList<DataRow>)
@@ -81,7 +81,7 @@ internal partial class AccessorIterator : DataSource2, IDisposable
 
 	public static DataSource2 FromDataTable(DataTable source)
 	{
-		return new DataTableReader(source);
+		return new GarbeNia.DataTableReader(source);
 	}
 
 	public virtual Accessor CreateAccessor(string name)

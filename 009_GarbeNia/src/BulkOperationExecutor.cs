@@ -21,16 +21,16 @@ internal class BulkOperationExecutor
 {
 	internal static bool IsEnabled = true;
 
-	public virtual void OnRowError(aqk action)
+	public virtual void OnRowError(BulkBatch action)
 	{
 	}
 
-	public virtual DbCommand BuildCommand(aqk action, DbCommand command)
+	public virtual DbCommand BuildCommand(BulkBatch action, DbCommand command)
 	{
 		return null;
 	}
 
-	public virtual DbCommand BuildCommand(aqk action)
+	public virtual DbCommand BuildCommand(BulkBatch action)
 	{
 		return null;
 	}
@@ -39,11 +39,11 @@ internal class BulkOperationExecutor
 	{
 	}
 
-	public virtual void ProcessKindFive(aqk action)
+	public virtual void ProcessKindFive(BulkBatch action)
 	{
 	}
 
-	public void ExecuteOperations(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void ExecuteOperations(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
 		DbCommand dbCommand;
 		var commandSets = new List<DbCommand>();
@@ -59,7 +59,7 @@ internal class BulkOperationExecutor
 		// chunked and direct actions.
 		ExecuteCommandSet(connection, transaction, actions[0], commandSets);
 
-		var singleActions = new List<aqk>();
+		var singleActions = new List<BulkBatch>();
 
 		foreach (var action in actions.Where(x => x.Configuration == BatchOptions.Single))
 		{
@@ -69,7 +69,7 @@ internal class BulkOperationExecutor
 			singleActions.Add(action);
 		}
 
-		singleActions.ForEach(x => x.Operation.Compiler.Metadata.Execute(new List<aqk> { x }));
+		singleActions.ForEach(x => x.Operation.Compiler.Metadata.Execute(new List<BulkBatch> { x }));
 
 		foreach (var action in actions.Where(x => x.Configuration == BatchOptions.Parallel))
 		{
@@ -89,7 +89,7 @@ internal class BulkOperationExecutor
 			}
 		}
 
-		var directActions = new List<aqk>();
+		var directActions = new List<BulkBatch>();
 
 		foreach (var action in actions.Where(x => x.Configuration == BatchOptions.None))
 		{
@@ -102,7 +102,7 @@ internal class BulkOperationExecutor
 		directActions.ForEach(ProcessAction);
 	}
 
-	public void ExecuteBatchCommands(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void ExecuteBatchCommands(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
 		DbCommand dbCommand;
 		var commandSets = new List<DbCommand>();
@@ -117,7 +117,7 @@ internal class BulkOperationExecutor
 		ExecuteCommandSet(connection, transaction, actions[0], commandSets);
 	}
 
-	public List<Tuple<DbCommand, Action<DataTable>, int>> BuildBatchEntries(DbConnection connection, List<aqk> actions)
+	public List<Tuple<DbCommand, Action<DataTable>, int>> BuildBatchEntries(DbConnection connection, List<BulkBatch> actions)
 	{
 		var commandSets = new List<Tuple<DbCommand, Action<DataTable>, int>>();
 
@@ -231,7 +231,7 @@ internal class BulkOperationExecutor
 		return commandSets;
 	}
 
-	public void ExecuteBatchEntries(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void ExecuteBatchEntries(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
 		List<Tuple<DbCommand, Action<DataTable>, int>> commandSets = BuildBatchEntries(connection, actions);
 
@@ -342,7 +342,7 @@ internal class BulkOperationExecutor
 		}
 	}
 
-	public void AddBatchToCommandSet(DbConnection connection, DbTransaction transaction, aqk action, Tuple<DbCommand, Action<DataTable>, int> tuple)
+	public void AddBatchToCommandSet(DbConnection connection, DbTransaction transaction, BulkBatch action, Tuple<DbCommand, Action<DataTable>, int> tuple)
 	{
 		var commandSet = new SqlCommandSet
 		{
@@ -363,7 +363,7 @@ internal class BulkOperationExecutor
 		commandSet.Execute(false);
 	}
 
-	public void ExecuteTupleCommandSet(DbConnection connection, DbTransaction transaction, aqk action, List<Tuple<DbCommand, Action<DataTable>, int>> commandSets, bool forceOutputFromUnmodifiedRow)
+	public void ExecuteTupleCommandSet(DbConnection connection, DbTransaction transaction, BulkBatch action, List<Tuple<DbCommand, Action<DataTable>, int>> commandSets, bool forceOutputFromUnmodifiedRow)
 	{
 		var commandSet = new SqlCommandSet
 		{
@@ -388,7 +388,7 @@ internal class BulkOperationExecutor
 		commandSet.Execute(forceOutputFromUnmodifiedRow);
 	}
 
-	public void ExecuteCommandSet(DbConnection connection, DbTransaction transaction, aqk action, List<DbCommand> commandSets)
+	public void ExecuteCommandSet(DbConnection connection, DbTransaction transaction, BulkBatch action, List<DbCommand> commandSets)
 	{
 		var commandSet = new SqlCommandSet
 		{
@@ -526,148 +526,148 @@ internal class BulkOperationExecutor
 		return parameters;
 	}
 
-	public virtual void ProcessKindZero(aqk action)
+	public virtual void ProcessKindZero(BulkBatch action)
 	{
 	}
 
-	public virtual void BeforeDeleteCommand(aqk action, DbCommand command)
+	public virtual void BeforeDeleteCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void AfterDeleteCommand(aqk action, DbCommand command)
+	public virtual void AfterDeleteCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void FinishDeleteCommand(aqk action, DbCommand command)
+	public virtual void FinishDeleteCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void PrepareDeleteTable(aqk action, DataTable table)
+	public virtual void PrepareDeleteTable(BulkBatch action, DataTable table)
 	{
 	}
 
-	public virtual void ProcessDeleteFromQuery(aqk action)
+	public virtual void ProcessDeleteFromQuery(BulkBatch action)
 	{
 	}
 
-	public virtual void FinalizeOperation(aqk action)
+	public virtual void FinalizeOperation(BulkBatch action)
 	{
 	}
 
-	public virtual void BeforeInsertCommand(aqk action, DbCommand command)
+	public virtual void BeforeInsertCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void AfterInsertCommand(aqk action, DbCommand command)
+	public virtual void AfterInsertCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void FinishInsertCommand(aqk action, DbCommand command)
+	public virtual void FinishInsertCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void OnInsertTableLoaded(aqk action, DataTable table)
+	public virtual void OnInsertTableLoaded(BulkBatch action, DataTable table)
 	{
 	}
 
-	public virtual void BeforeMergeCommand(aqk action, DbCommand command)
+	public virtual void BeforeMergeCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void AfterMergeCommand(aqk action, DbCommand command)
+	public virtual void AfterMergeCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void FinishMergeCommand(aqk action, DbCommand command)
+	public virtual void FinishMergeCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void OnMergeTableLoaded(aqk action, DataTable table)
+	public virtual void OnMergeTableLoaded(BulkBatch action, DataTable table)
 	{
 	}
 
-	public virtual void CompleteBatch(aqk action)
+	public virtual void CompleteBatch(BulkBatch action)
 	{
 	}
 
-	public virtual void FinalizeBatch(aqk action)
+	public virtual void FinalizeBatch(BulkBatch action)
 	{
 	}
 
-	public virtual void PrepareBatch(aqk action)
+	public virtual void PrepareBatch(BulkBatch action)
 	{
 	}
 
-	public virtual void PrepareBatchParameters(aqk action)
+	public virtual void PrepareBatchParameters(BulkBatch action)
 	{
 	}
 
-	public virtual void PrepareSynchronizeOperation(aqk action)
+	public virtual void PrepareSynchronizeOperation(BulkBatch action)
 	{
 	}
 
-	public virtual void ProcessSynchronizeOperation(aqk action)
+	public virtual void ProcessSynchronizeOperation(BulkBatch action)
 	{
 	}
 
-	public virtual DbCommand BuildUpdateCommand(aqk action, DbCommand command)
-	{
-		return null;
-	}
-
-	public virtual DbCommand BuildUpdateCommand(aqk action)
+	public virtual DbCommand BuildUpdateCommand(BulkBatch action, DbCommand command)
 	{
 		return null;
 	}
 
-	public virtual void ProcessKindFour(aqk action)
-	{
-	}
-
-	public virtual DbCommand BuildDeleteCommand(aqk action, DbCommand command)
+	public virtual DbCommand BuildUpdateCommand(BulkBatch action)
 	{
 		return null;
 	}
 
-	public virtual DbCommand BuildDeleteCommand(aqk action)
+	public virtual void ProcessKindFour(BulkBatch action)
+	{
+	}
+
+	public virtual DbCommand BuildDeleteCommand(BulkBatch action, DbCommand command)
 	{
 		return null;
 	}
 
-	public virtual void ProcessKindSix(aqk action)
+	public virtual DbCommand BuildDeleteCommand(BulkBatch action)
+	{
+		return null;
+	}
+
+	public virtual void ProcessKindSix(BulkBatch action)
 	{
 	}
 
-	public virtual void ProcessKindSeven(aqk action)
+	public virtual void ProcessKindSeven(BulkBatch action)
 	{
 	}
 
-	public virtual void BeforeUpdateCommand(aqk action, DbCommand command)
+	public virtual void BeforeUpdateCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void AfterUpdateCommand(aqk action, DbCommand command)
+	public virtual void AfterUpdateCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void FinishUpdateCommand(aqk action, DbCommand command)
+	public virtual void FinishUpdateCommand(BulkBatch action, DbCommand command)
 	{
 	}
 
-	public virtual void OnUpdateTableLoaded(aqk action, DataTable table)
+	public virtual void OnUpdateTableLoaded(BulkBatch action, DataTable table)
 	{
 	}
 
-	public virtual void ProcessUpdateFromQuery(aqk action)
+	public virtual void ProcessUpdateFromQuery(BulkBatch action)
 	{
 	}
 
-	public void SleepBeforeRetry(aqk action, BulkOperation operation)
+	public void SleepBeforeRetry(BulkBatch action, BulkOperation operation)
 	{
 		Thread.Sleep(operation.BatchDelayIntervalValue);
 	}
 
-	public bool TryRunInParallel(List<aqk> actions)
+	public bool TryRunInParallel(List<BulkBatch> actions)
 	{
 		if (actions[0].Configuration == BatchOptions.Parallel)
 		{
@@ -677,7 +677,7 @@ internal class BulkOperationExecutor
 		return false;
 	}
 
-	public bool TryExecuteInBatches(List<aqk> actions)
+	public bool TryExecuteInBatches(List<BulkBatch> actions)
 	{
 		var action = actions[0];
 
@@ -814,7 +814,7 @@ internal class BulkOperationExecutor
 		}
 	}
 
-	public void Execute(List<aqk> actions)
+	public void Execute(List<BulkBatch> actions)
 	{
 		var firstAction = actions[0];
 		bool? canHandleSingle = null;
@@ -835,7 +835,7 @@ internal class BulkOperationExecutor
 
 			try
 			{
-				foreach (aqk action in actions)
+				foreach (BulkBatch action in actions)
 				{
 					action.Operation.OperationCancellation.ThrowIfCancellationRequested();
 
@@ -937,7 +937,7 @@ internal class BulkOperationExecutor
 									{
 										if (!canHandleSingle.HasValue)
 										{
-											canHandleSingle = !BulkOperationManager.IsCommunity && LicenseValidator.lde(action.Operation.Provider2, action.Operation.SuppressErrors, action.Operation._isDapperPlus, action.Operation._isLinqToSql, false);
+											canHandleSingle = !BulkOperationManager.IsCommunity && LicenseValidator.IsValid(action.Operation.Provider2, action.Operation.SuppressErrors, action.Operation._isDapperPlus, action.Operation._isLinqToSql, false);
 										}
 
 										if (!canHandleSingle.Value)
@@ -1391,12 +1391,12 @@ internal class BulkOperationExecutor
 		}
 	}
 
-	public virtual OwnedConnection CreateContext(aqk bulkOperation)
+	public virtual OwnedConnection CreateContext(BulkBatch bulkOperation)
 	{
 		return null;
 	}
 
-	public void ExecuteBulkCommands(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void ExecuteBulkCommands(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
 		List<Tuple<DbCommand, Action<DataTable>>> commandSets = BuildUpdateTuples(connection, actions);
 
@@ -1450,12 +1450,12 @@ internal class BulkOperationExecutor
 		updateCommandSet.Execute(false);
 	}
 
-	public void ExecuteOperationsDirect(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void ExecuteOperationsDirect(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
 		RouteOperations(connection, transaction, actions);
 	}
 
-	public void ExecuteCommandList(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void ExecuteCommandList(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
 		List<DbCommand> commandSets = BuildCommandList(actions, connection);
 
@@ -1483,7 +1483,7 @@ internal class BulkOperationExecutor
 		commandSet.Execute(false);
 	}
 
-	public List<Tuple<DbCommand, Action<DataTable>>> BuildTupleCommands(DbConnection connection, List<aqk> actions)
+	public List<Tuple<DbCommand, Action<DataTable>>> BuildTupleCommands(DbConnection connection, List<BulkBatch> actions)
 	{
 		DbCommand dbCommand = null;
 
@@ -1504,7 +1504,7 @@ internal class BulkOperationExecutor
 		return commandSets;
 	}
 
-	public List<Tuple<DbCommand, Action<DataTable>>> BuildUpdateTuples(DbConnection connection, List<aqk> actions)
+	public List<Tuple<DbCommand, Action<DataTable>>> BuildUpdateTuples(DbConnection connection, List<BulkBatch> actions)
 	{
 		var commandSets = new List<Tuple<DbCommand, Action<DataTable>>>();
 
@@ -1615,9 +1615,9 @@ internal class BulkOperationExecutor
 		return commandSets;
 	}
 
-	public void RouteOperations(DbConnection connection, DbTransaction transaction, List<aqk> actions)
+	public void RouteOperations(DbConnection connection, DbTransaction transaction, List<BulkBatch> actions)
 	{
-		var insertOrUpdateAndDeleteActionList = new List<aqk>();
+		var insertOrUpdateAndDeleteActionList = new List<BulkBatch>();
 
 		foreach (var action in actions)
 		{
@@ -1666,7 +1666,7 @@ internal class BulkOperationExecutor
 		{
 			insertOrUpdateAndDeleteActionList.ForEach(x =>
 			{
-				x.Operation.Compiler.Metadata.Execute(new List<aqk> { x });
+				x.Operation.Compiler.Metadata.Execute(new List<BulkBatch> { x });
 
 				// Single-configured actions are not notified here; only None and FullBatch ones
 				// are.
@@ -1678,7 +1678,7 @@ internal class BulkOperationExecutor
 		}
 	}
 
-	public List<DbCommand> BuildCommandList(List<aqk> actions, DbConnection connection)
+	public List<DbCommand> BuildCommandList(List<BulkBatch> actions, DbConnection connection)
 	{
 		DbCommand dbCommand = null;
 
@@ -1699,13 +1699,13 @@ internal class BulkOperationExecutor
 		return commandSets;
 	}
 
-	private void ProcessAction(aqk action)
+	private void ProcessAction(BulkBatch action)
 	{
-		action.Operation.Compiler.Metadata.Execute(new List<aqk> { action });
+		action.Operation.Compiler.Metadata.Execute(new List<BulkBatch> { action });
 		this.NotifyOperationCallbacks(action.Operation);
 	}
 
-	private void ProcessAllParallelActions(aqk action)
+	private void ProcessAllParallelActions(BulkBatch action)
 	{
 		Execute(action.ChildBatches);
 	}

@@ -48,7 +48,7 @@ internal static class BulkOperationSettings
     /// <param name="key">The license key or serial number.</param>
     public static void RegisterLicense(string entry_point_name, string key)
     {
-        LicenseManager.AddLicense(entry_point_name, key);
+        Z.EntityFramework.Extensions.LicenseManager.AddLicense(entry_point_name, key);
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ internal static class BulkOperationSettings
     /// <returns>Returns the validity of the license.</returns>
     public static bool HasValidLicense(ProviderType provider = ProviderType.SqlServer)
     {
-        return LicenseManager.ValidateLicense(provider);
+        return Z.EntityFramework.Extensions.LicenseManager.ValidateLicense(provider);
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ internal static class BulkOperationSettings
     /// <returns>Returns the validity of the license.</returns>
     public static bool TryValidateLicense(out string errorMessage, ProviderType provider = ProviderType.SqlServer)
     {
-        return LicenseManager.ValidateLicense(out errorMessage, provider);
+        return Z.EntityFramework.Extensions.LicenseManager.ValidateLicense(out errorMessage, provider);
     }
 
     /// <summary>

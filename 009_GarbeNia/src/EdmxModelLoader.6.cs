@@ -15,7 +15,7 @@ internal partial class EdmxModelLoader
             // Any property that reaches this resolver gets Type set from the result of ccs,
             // replacing any value it already held; qualified names are resolved separately against
             // the model's complex and enum lookups.
-            property.Type = CollectionHelpers.ccs(property.TypeName, null);
+            property.Type = CollectionHelpers.ResolveType(property.TypeName, null);
         }
 
         internal bool HasQualifiedTypeName(Property property)
@@ -31,7 +31,7 @@ internal partial class EdmxModelLoader
             // this method with a non-null Type as long as ccs returns one.
             if (!string.IsNullOrEmpty(enumType.UnderlyingTypeName))
             {
-                enumType.Type = CollectionHelpers.ccs(enumType.UnderlyingTypeName, null);
+                enumType.Type = CollectionHelpers.ResolveType(enumType.UnderlyingTypeName, null);
             }
             else
             {
@@ -406,9 +406,9 @@ internal partial class EdmxModelLoader
         /// </summary>
         internal void ResolvePropertyTarget(Property property)
         {
-            string typeName = CollectionHelpers.ccr(property.TypeName, ".");
-            SchemaEntityType complexType = CollectionHelpers.ccp<string, SchemaEntityType>(Model.Index_ComplexTypes_Name, typeName);
-            SchemaEnumType enumType = CollectionHelpers.ccp<string, SchemaEnumType>(Model.Index_EnumTypes_Name, typeName);
+            string typeName = CollectionHelpers.ParseValue(property.TypeName, ".");
+            SchemaEntityType complexType = CollectionHelpers.GetValueOrDefault<string, SchemaEntityType>(Model.Index_ComplexTypes_Name, typeName);
+            SchemaEnumType enumType = CollectionHelpers.GetValueOrDefault<string, SchemaEnumType>(Model.Index_EnumTypes_Name, typeName);
 
             if (complexType != null)
             {
@@ -549,7 +549,7 @@ internal partial class EdmxModelLoader
             // Entity types with no base type name keep BaseType unset.
             if (!string.IsNullOrEmpty(binder.EntityType.BaseTypeName))
             {
-                string baseTypeName = CollectionHelpers.ccr(binder.EntityType.BaseTypeName, ".");
+                string baseTypeName = CollectionHelpers.ParseValue(binder.EntityType.BaseTypeName, ".");
                 // The indexer throws KeyNotFoundException when the stripped base name is absent
                 // from mot, so every base type must be loaded before its derived types are
                 // finalized.
@@ -564,9 +564,9 @@ internal partial class EdmxModelLoader
         /// </summary>
         internal void ResolvePropertyTypeFromModel(Property property)
         {
-            string typeName = CollectionHelpers.ccr(property.TypeName, ".");
-            SchemaEntityType complexType = CollectionHelpers.ccp<string, SchemaEntityType>(Model.Index_ComplexTypes_Name, typeName);
-            SchemaEnumType enumType = CollectionHelpers.ccp<string, SchemaEnumType>(Model.Index_EnumTypes_Name, typeName);
+            string typeName = CollectionHelpers.ParseValue(property.TypeName, ".");
+            SchemaEntityType complexType = CollectionHelpers.GetValueOrDefault<string, SchemaEntityType>(Model.Index_ComplexTypes_Name, typeName);
+            SchemaEnumType enumType = CollectionHelpers.GetValueOrDefault<string, SchemaEnumType>(Model.Index_EnumTypes_Name, typeName);
 
             if (complexType != null)
             {

@@ -256,7 +256,7 @@ internal partial class EdmxModelLoader
             var associationName = CollectionHelpers.ParseValue(i.AssociationName, ".");
             // An association set whose association is not found is skipped silently instead of
             // failing the load.
-            binder.Relationship = CollectionHelpers.GetValueOrDefault<string, Relationship>(ContainerSchema.Associations, associationName);
+            binder.Relationship = CollectionHelpers.GetValueOrDefault<string, Relationship>(ContainerSchema.Index_Associations_Name, associationName);
 
             if (binder.Relationship != null)
             {

@@ -109,7 +109,7 @@ internal partial class EdmxModelLoader {
     internal static void ResolveComplexProperty(Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema schema, Z.EntityFramework.Extensions.Core.Mapping.ComplexPropertyMapping complexProperty)
     {
         // If no type name is given, the property name doubles as the type name.
-        string typeName = string.IsNullOrEmpty(complexProperty.TypeName) ? complexProperty.Name : CollectionHelpers.ccr(complexProperty.TypeName, ".");
+        string typeName = string.IsNullOrEmpty(complexProperty.TypeName) ? complexProperty.Name : CollectionHelpers.ParseValue(complexProperty.TypeName, ".");
         complexProperty.ComplexEntityType = schema.Index_ComplexTypes_Name[typeName];
 
         // Nested complex properties resolve recursively, so a whole tree is typed in one call.
@@ -160,7 +160,7 @@ internal partial class EdmxModelLoader {
 
     internal static Type GetPropertyType(SchemaEntityType entityType, string propertyName)
     {
-        Property p = CollectionHelpers.ccp(entityType.Index_Properties_Name, propertyName);
+        Property p = CollectionHelpers.GetValueOrDefault(entityType.Index_Properties_Name, propertyName);
         if (p != null)
         {
             // Enum properties report their enum type rather than the underlying stored type.
@@ -177,7 +177,7 @@ internal partial class EdmxModelLoader {
 
     internal static Property FindProperty(SchemaEntityType entityType, string propertyName)
     {
-        Property p = CollectionHelpers.ccp(entityType.Index_Properties_Name, propertyName);
+        Property p = CollectionHelpers.GetValueOrDefault(entityType.Index_Properties_Name, propertyName);
         if (p != null)
         {
             return p;

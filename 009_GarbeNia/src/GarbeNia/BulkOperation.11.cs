@@ -32,11 +32,11 @@ namespace GarbeNia
 				foreach (var name in ColumnSynchronizeDeleteKeySubsetNames)
 				{
 					var columnName=name;
-					if (ColumnNameMap != null)
+					if (ColumnNameOverrides != null)
 					{
-						if (ColumnNameMap.ContainsKey(columnName))
+						if (ColumnNameOverrides.ContainsKey(columnName))
 						{
-							columnName=ColumnNameMap[columnName];
+							columnName=ColumnNameOverrides[columnName];
 						}
 					}
 					// The accessor is looked up by the configured name, not the mapped column

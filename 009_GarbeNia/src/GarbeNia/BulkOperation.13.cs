@@ -22,8 +22,8 @@ namespace GarbeNia {
                 property = item.Members.Last();
                 string columnName = null;
 
-                if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(key))
-                    columnName = OverrideMappingNames[key];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(key))
+                    columnName = ColumnNameOverrides[key];
                 else if (!TryGetSchemaAttribute(property, out columnName) || !TryFindColumn(columnName, Context.UseIdentity, CaseSensitiveLookup, false))
                     columnName = key;
 
@@ -58,8 +58,8 @@ namespace GarbeNia {
                                         string asName = "";
                                         var navPropKey = item.ToString() + "." + navProperty.Name;
 
-                                        if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(navPropKey)) {
-                                            asName = OverrideMappingNames[navPropKey];
+                                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(navPropKey)) {
+                                            asName = ColumnNameOverrides[navPropKey];
                                         } else if (!TryGetSchemaAttribute(property, out asName) || !TryFindColumn(asName, Context.UseIdentity, CaseSensitiveLookup, false)) {
                                             asName = item.ToString() + "." + navProperty.Name;
                                             if (!TryFindColumn(asName, Context.UseIdentity, CaseSensitiveLookup, false))
@@ -102,8 +102,8 @@ namespace GarbeNia {
             foreach (var item in additionalColumns) {
                 var key = item;
 
-                if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(key))
-                    key = OverrideMappingNames[key];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(key))
+                    key = ColumnNameOverrides[key];
 
                 try {
                     var tableColumn = FindColumn(key, Context.UseIdentity, CaseSensitiveLookup, false);
@@ -136,8 +136,8 @@ namespace GarbeNia {
                 MemberInfo property = item.Members.Last();
                 string dataColumn = null;
 
-                if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(key))
-                    dataColumn = OverrideMappingNames[key];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(key))
+                    dataColumn = ColumnNameOverrides[key];
                 else if (!TryGetSchemaAttribute(property, out dataColumn) || !TryFindColumn(dataColumn, Context.UseIdentity, CaseSensitiveLookup, false))
                     dataColumn = key;
 
@@ -170,8 +170,8 @@ namespace GarbeNia {
                                         var navPropKey = item.ToString() + "." + navProperty.Name;
 
 
-                                        if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(navPropKey)) {
-                                            tableName = OverrideMappingNames[navPropKey];
+                                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(navPropKey)) {
+                                            tableName = ColumnNameOverrides[navPropKey];
                                         } else if (!TryGetSchemaAttribute(property, out tableName) || !TryFindColumn(tableName, Context.UseIdentity, CaseSensitiveLookup, false)) {
                                             tableName = item.ToString() + "." + navProperty.Name;
                                             if (!TryFindColumn(tableName, Context.UseIdentity, CaseSensitiveLookup, false))
@@ -207,8 +207,8 @@ namespace GarbeNia {
 
             foreach (var item in keepIdentityKeepNulls) {
                 var key = item;
-                if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(item))
-                    key = OverrideMappingNames[item];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(item))
+                    key = ColumnNameOverrides[item];
 
                 try {
                     var dataColumn = FindColumn(key, Context.UseIdentity, CaseSensitiveLookup, false);
@@ -244,8 +244,8 @@ namespace GarbeNia {
             foreach (var item in ignoreIdentityIgnoreNulls) {
                 var key = item;
 
-                if (OverrideMappingNames != null && OverrideMappingNames.ContainsKey(key))
-                    key = OverrideMappingNames[key];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(key))
+                    key = ColumnNameOverrides[key];
 
                 try {
                     var dataColumn = FindColumn(key, Context.UseIdentity, CaseSensitiveLookup, false);

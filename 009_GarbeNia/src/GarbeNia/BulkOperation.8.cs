@@ -148,18 +148,18 @@ namespace GarbeNia
                     // then a single mapping key that starts with that path, then the schema
                     // attribute (kept only if such a column exists), and finally the member path
                     // itself.
-                    if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(lookup.Prefix))
+                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(lookup.Prefix))
                     {
-                        text = ColumnNameMappings[lookup.Prefix];
+                        text = ColumnNameOverrides[lookup.Prefix];
                     }
-                    else if (ColumnNameMappings != null && ColumnNameMappings.Keys.Count(lookup.StartsWithPrefix) == 1)
+                    else if (ColumnNameOverrides != null && ColumnNameOverrides.Keys.Count(lookup.StartsWithPrefix) == 1)
                     {
-                        string matchedKey = ColumnNameMappings.Keys.Single(lookup.StartsWithPrefixDuplicate);
+                        string matchedKey = ColumnNameOverrides.Keys.Single(lookup.StartsWithPrefixDuplicate);
                         // The accessor is rebuilt from the matched mapping key, so the value is
                         // read from the full mapped path and not from the shorter expression the
                         // caller wrote.
                         current = new MemberAccessor(matchedKey);
-                        text = ColumnNameMappings[matchedKey];
+                        text = ColumnNameOverrides[matchedKey];
                     }
                     else if (!TryGetSchemaAttribute(memberInfo, out text) || !TryFindColumn(text, Context.UseIdentity, CaseSensitiveLookup, false))
                     {
@@ -239,9 +239,9 @@ namespace GarbeNia
                     string key = current.ToString();
                     MemberInfo memberInfo = current.Members.Last();
                     string text;
-                    if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(key))
+                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(key))
                     {
-                        text = ColumnNameMappings[key];
+                        text = ColumnNameOverrides[key];
                     }
                     else if (!TryGetSchemaAttribute(memberInfo, out text) || !TryFindColumn(text, Context.UseIdentity, CaseSensitiveLookup, false))
                     {

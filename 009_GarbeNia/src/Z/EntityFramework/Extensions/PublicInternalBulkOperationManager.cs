@@ -10,7 +10,7 @@ namespace Z.EntityFramework.Extensions
         /// <summary>
         /// Only BulkInsertCast accepts entitiesToUpdate. Merge and update have no such parameter.
         /// </summary>
-        public static void BulkInsertCast<T>(BulkOperations.BulkOperation<object> @this, DbContext context,
+        public static void BulkInsertCast<T>(GarbeNia.BulkOperation<object> @this, DbContext context,
             List<object> list, bool isManager, List<object> entitiesToUpdate = null, Type type = null, string typeName = null) where T : class
         {
             // The check runs before the typed operation is built, so an unsupported untyped list
@@ -20,7 +20,7 @@ namespace Z.EntityFramework.Extensions
                 throw new Exception(ErrorMessages.UntypedListIncludeGraphOnlyMessage);
             }
 
-            var bulk = new BulkOperations.BulkOperation<T>();
+            var bulk = new GarbeNia.BulkOperation<T>();
             @this.CopyConfigurationTo(bulk);
             // The schema-cache, streaming and batch flags and the graph builder are assigned after
             // CopyConfigurationTo, so the typed operation always ends with the untyped one's
@@ -33,7 +33,7 @@ namespace Z.EntityFramework.Extensions
                 entitiesToUpdate, type, typeName);
         }
 
-        public static void BulkMergeCast<T>(BulkOperations.BulkOperation<object> @this, DbContext context,
+        public static void BulkMergeCast<T>(GarbeNia.BulkOperation<object> @this, DbContext context,
             List<object> list, bool isManager, Type type = null, string typeName = null) where T : class
         {
             if (@this.UntypedListNotSupported)
@@ -43,7 +43,7 @@ namespace Z.EntityFramework.Extensions
 
             // This setup matches BulkInsertCast and BulkUpdateCast. A flag added to one should be
             // added to all three, or the operations will diverge.
-            var bulk = new BulkOperations.BulkOperation<T>();
+            var bulk = new GarbeNia.BulkOperation<T>();
             @this.CopyConfigurationTo(bulk);
             bulk.UseSchemaCache = @this.UseSchemaCache;
             bulk.IsStreaming = @this.IsStreaming;
@@ -52,7 +52,7 @@ namespace Z.EntityFramework.Extensions
             BulkWriteHelper.BulkMergeRecords<T>(bulk, context, ObjectExtensions.ToOptimizedList<object>(list, list.Capacity), isManager, type, typeName);
         }
 
-        public static void BulkUpdateCast<T>(BulkOperations.BulkOperation<object> @this, DbContext context,
+        public static void BulkUpdateCast<T>(GarbeNia.BulkOperation<object> @this, DbContext context,
             List<object> list, bool isManager, Type type = null, string typeName = null) where T : class
         {
             if (@this.UntypedListNotSupported)
@@ -60,7 +60,7 @@ namespace Z.EntityFramework.Extensions
                 throw new Exception(ErrorMessages.UntypedListIncludeGraphOnlyMessage);
             }
 
-            var bulk = new BulkOperations.BulkOperation<T>();
+            var bulk = new GarbeNia.BulkOperation<T>();
             @this.CopyConfigurationTo(bulk);
             bulk.UseSchemaCache = @this.UseSchemaCache;
             bulk.IsStreaming = @this.IsStreaming;
@@ -73,7 +73,7 @@ namespace Z.EntityFramework.Extensions
         /// Wraps a general callback so it can be passed where a typed EntityBulkOperation&lt;T&gt;
         /// callback is expected.
         /// </summary>
-        public static Action<EntityBulkOperation<T>> CreateAction<T>(Action<BulkOperations.BulkOperation> action) where T : class
+        public static Action<EntityBulkOperation<T>> CreateAction<T>(Action<GarbeNia.BulkOperation> action) where T : class
         {
             // A null action is not rejected here. It only fails when the returned callback is
             // invoked.
