@@ -105,12 +105,12 @@ internal static class TokenizerExtensions
             // whitespace.
             if (lines[0].TrimEnd().Length != q)
             {
-                throw ErrorFactory.euf("A text cannot follow the openining quote for an raw string literal. The error happened at position {1} near \"{2}\".", i, text, s, null);
+                throw ErrorFactory.CreateParserException("A text cannot follow the openining quote for an raw string literal. The error happened at position {1} near \"{2}\".", i, text, s, null);
             }
 
             if (lines[lines.Length - 1].TrimStart().Length != q)
             {
-                throw ErrorFactory.euf("Raw string literal delimiter must be on its own line. The error happened at position {1} near \"{2}\".", i, text, e - 5, null);
+                throw ErrorFactory.CreateParserException("Raw string literal delimiter must be on its own line. The error happened at position {1} near \"{2}\".", i, text, e - 5, null);
             }
 
             string lastLine = lines[lines.Length - 1];
@@ -129,7 +129,7 @@ internal static class TokenizerExtensions
 
                 if (!line.StartsWith(indent))
                 {
-                    throw ErrorFactory.euf("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", i, text, position, null);
+                    throw ErrorFactory.CreateParserException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", i, text, position, null);
                 }
 
                 // The last content line gets no line break, so the value never ends with a
@@ -278,7 +278,7 @@ internal static class TokenizerExtensions
 
             if (!lineEnd && i[e] != ' ')
             {
-                throw ErrorFactory.eue("Unexpected text after '#region' or '#endregion' at position {1} near \"{2}\".", i, s);
+                throw ErrorFactory.CreateParserException("Unexpected text after '#region' or '#endregion' at position {1} near \"{2}\".", i, s);
             }
 
             while (e < i.Length)
@@ -641,7 +641,7 @@ internal static class TokenizerExtensions
         // Reaching the end without a closing quote throws; it does not return null.
         if (a == null)
         {
-            throw ErrorFactory.eue("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
+            throw ErrorFactory.CreateParserException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
         }
 
         return a;
@@ -681,7 +681,7 @@ internal static class TokenizerExtensions
 
         if (a == null)
         {
-            throw ErrorFactory.eue("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
+            throw ErrorFactory.CreateParserException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
         }
 
         return a;
@@ -785,7 +785,7 @@ internal static class TokenizerExtensions
             // one and two quotes.
             if (isRaw && m == 1)
             {
-                throw ErrorFactory.euf("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
+                throw ErrorFactory.CreateParserException("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
             }
 
             for (; p < i.Length; p++)
@@ -829,7 +829,7 @@ internal static class TokenizerExtensions
                     {
                         if (p + 5 >= i.Length)
                         {
-                            throw ErrorFactory.euf("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
+                            throw ErrorFactory.CreateParserException("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
                         }
 
                         string code = i.ToString(p, 6);
@@ -899,7 +899,7 @@ internal static class TokenizerExtensions
 
             if (a == null)
             {
-                throw ErrorFactory.eue("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
+                throw ErrorFactory.CreateParserException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
             }
         }
 
@@ -933,7 +933,7 @@ internal static class TokenizerExtensions
 
         if (isRaw && m == 1)
         {
-            throw ErrorFactory.euf("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
+            throw ErrorFactory.CreateParserException("Not enough quotes for raw string literal. The error happened at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
         }
 
         for (; p < i.Length; p++)
@@ -965,7 +965,7 @@ internal static class TokenizerExtensions
                 {
                     if (p + 5 >= i.Length)
                     {
-                        throw ErrorFactory.euf("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
+                        throw ErrorFactory.CreateParserException("Unrecognized escape sequence \"{0}\" at position {1} near \"{2}\".", i, i.ToString(p, i.Length - p), p, null);
                     }
 
                     string code = i.ToString(p, 6);
@@ -994,7 +994,7 @@ internal static class TokenizerExtensions
 
         if (a == null)
         {
-            throw ErrorFactory.eue("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
+            throw ErrorFactory.CreateParserException("Unexpected end of string with unclosed string at position {1} near \"{2}\".", i, s);
         }
 
         return a;
@@ -1366,7 +1366,7 @@ internal static class TokenizerExtensions
         {
             // Characters outside the ASCII punctuation ranges that are not letters make this
             // throw.
-            throw ErrorFactory.euf("Unsupported character '{0}' at position {1} near \"{2}\".", i, c.ToString(), p, null);
+            throw ErrorFactory.CreateParserException("Unsupported character '{0}' at position {1} near \"{2}\".", i, c.ToString(), p, null);
         }
 
         return a;
