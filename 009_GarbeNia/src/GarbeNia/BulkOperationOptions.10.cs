@@ -18,8 +18,8 @@ namespace GarbeNia {
 				// A new state object per assignment captures this value. A queued action therefore
 				// keeps the value from its own assignment, not whatever the property holds later.
 				ProviderAssemblyState state = new ProviderAssemblyState();
-				state.ProviderAssembly2 = value;
-				ProviderAssembly2 = state.ProviderAssembly2;
+				state.ProviderAssemblyValue = value;
+				ProviderAssembly2 = state.ProviderAssemblyValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyProviderAssembly));
 			}
 		}
@@ -30,8 +30,8 @@ namespace GarbeNia {
 			}
 			set {
 				ResolutionState state = new ResolutionState();
-				state.Resolution2 = value;
-				ResolutionStrategy = state.Resolution2;
+				state.ResolutionValue = value;
+				ResolutionStrategy = state.ResolutionValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyResolution));
 			}
 		}
@@ -48,10 +48,10 @@ namespace GarbeNia {
 			}
 			set {
 				ForceTriggerResolutionState state = new ForceTriggerResolutionState();
-				state.ForceTriggerResolution2 = value;
+				state.ForceTriggerResolutionValue = value;
 				// The value is wrapped as non-null, so once assigned, the global default no longer
 				// applies to this instance.
-				ForceSchemaRefresh = new bool?(state.ForceTriggerResolution2);
+				ForceSchemaRefresh = new bool?(state.ForceTriggerResolutionValue);
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyForceTriggerResolution));
 			}
 		}
@@ -62,8 +62,8 @@ namespace GarbeNia {
 			}
 			set {
 				DisableInformationSchemaCacheState state = new DisableInformationSchemaCacheState();
-				state.DisableInformationSchemaCache2 = value;
-				IsMapped = state.DisableInformationSchemaCache2;
+				state.DisableInformationSchemaCacheValue = value;
+				IsMapped = state.DisableInformationSchemaCacheValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableInformationSchemaCache));
 			}
 		}
@@ -74,10 +74,10 @@ namespace GarbeNia {
 			}
 			set {
 				ResultInfoState state = new ResultInfoState();
-				state.ResultInfo2 = value;
+				state.ResultInfoValue = value;
 				// Result is the object that RowsAffected reads and writes. Assigning null here
 				// makes both the RowsAffected getter and setter throw NullReferenceException.
-				Result = state.ResultInfo2;
+				Result = state.ResultInfoValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyResultInfo));
 			}
 		}
@@ -89,10 +89,10 @@ namespace GarbeNia {
 			}
 			set {
 				RowsAffectedState state = new RowsAffectedState();
-				state.RowsAffected2 = value;
+				state.RowsAffectedValue = value;
 				// This writes into the shared Result object, so the change is also visible through
 				// ResultInfo.RowsAffected.
-				Result.RowsAffected = state.RowsAffected2;
+				Result.RowsAffected = state.RowsAffectedValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyRowsAffected));
 			}
 		}
@@ -103,8 +103,8 @@ namespace GarbeNia {
 			}
 			set {
 				UseRowsAffectedState state = new UseRowsAffectedState();
-				state.UseRowsAffected2 = value;
-				RowsAffectedEnforced = state.UseRowsAffected2;
+				state.UseRowsAffectedValue = value;
+				RowsAffectedEnforced = state.UseRowsAffectedValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyUseRowsAffected));
 			}
 		}
@@ -115,8 +115,8 @@ namespace GarbeNia {
 			}
 			set {
 				ValidateNoDuplicateKeyState state = new ValidateNoDuplicateKeyState();
-				state.ValidateNoDuplicateKey2 = value;
-				UseNoLock = state.ValidateNoDuplicateKey2;
+				state.ValidateNoDuplicateKeyValue = value;
+				UseNoLock = state.ValidateNoDuplicateKeyValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyValidateNoDuplicateKey));
 			}
 		}
@@ -127,8 +127,8 @@ namespace GarbeNia {
 			}
 			set {
 				DisableTemporaryTableClusteredIndexState state = new DisableTemporaryTableClusteredIndexState();
-				state.DisableTemporaryTableClusteredIndex2 = value;
-				UseSnapshot = state.DisableTemporaryTableClusteredIndex2;
+				state.DisableTemporaryTableClusteredIndexValue = value;
+				UseSnapshot = state.DisableTemporaryTableClusteredIndexValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableTemporaryTableClusteredIndex));
 			}
 		}
@@ -138,10 +138,8 @@ namespace GarbeNia {
 				return SourceSchema;
 			}
 			set {
-				TemporaryTableAppendSqlCapture state = new TemporaryTableAppendSqlCapture();
-				state.TemporaryTableAppendSql2 = value;
-				SourceSchema = state.TemporaryTableAppendSql2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyTemporaryTableAppendSql));
+				SourceSchema = value;
+				PostOperationActions.Add(x => x.TemporaryTableAppendSql = value);
 			}
 		}
 
@@ -150,10 +148,8 @@ namespace GarbeNia {
 				return UseXlock;
 			}
 			set {
-				DisableSqlBulkCopyDirectCapture state = new DisableSqlBulkCopyDirectCapture();
-				state.DisableSqlBulkCopyDirect2 = value;
-				UseXlock = state.DisableSqlBulkCopyDirect2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableSqlBulkCopyDirect));
+				UseXlock = value;
+				PostOperationActions.Add(x => x.DisableSqlBulkCopyDirect = value);
 			}
 		}
 
@@ -162,10 +158,8 @@ namespace GarbeNia {
 				return UseTablock;
 			}
 			set {
-				ForceOutputFromUnmodifiedRowCapture state = new ForceOutputFromUnmodifiedRowCapture();
-				state.ForceOutputFromUnmodifiedRow2 = value;
-				UseTablock = state.ForceOutputFromUnmodifiedRow2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyForceOutputFromUnmodifiedRow));
+				UseTablock = value;
+				PostOperationActions.Add(x => x.ForceOutputFromUnmodifiedRow = value);
 			}
 		}
 
@@ -178,10 +172,8 @@ namespace GarbeNia {
 				return UseDefaultSchema;
 			}
 			set {
-				AutoTruncateCapture state = new AutoTruncateCapture();
-				state.AutoTruncate2 = value;
-				UseDefaultSchema = state.AutoTruncate2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyAutoTruncate));
+				UseDefaultSchema = value;
+				PostOperationActions.Add(x => x.AutoTruncate = value);
 			}
 		}
 
@@ -190,10 +182,8 @@ namespace GarbeNia {
 				return RebuildIndexes;
 			}
 			set {
-				IsReadOnlyCapture state = new IsReadOnlyCapture();
-				state.IsReadOnly2 = value;
-				RebuildIndexes = state.IsReadOnly2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyIsReadOnly));
+				RebuildIndexes = value;
+				PostOperationActions.Add(x => x.IsReadOnly = value);
 			}
 		}
 
@@ -202,10 +192,8 @@ namespace GarbeNia {
 				return UsePageLock;
 			}
 			set {
-				IsCheckConstraintOnInsertDisabledCapture state = new IsCheckConstraintOnInsertDisabledCapture();
-				state.IsCheckConstraintOnInsertDisabled2 = value;
-				UsePageLock = state.IsCheckConstraintOnInsertDisabled2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyIsCheckConstraintOnInsertDisabled));
+				UsePageLock = value;
+				PostOperationActions.Add(x => x.IsCheckConstraintOnInsertDisabled = value);
 			}
 		}
 
@@ -218,12 +206,13 @@ namespace GarbeNia {
 				return MaxDegreeOfParallelism;
 			}
 			set {
-				SqlBulkCopyOptionsCapture state = new SqlBulkCopyOptionsCapture();
-				state.SqlBulkCopyOptions2 = value;
-				MaxDegreeOfParallelism = state.SqlBulkCopyOptions2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplySqlBulkCopyOptions));
+				MaxDegreeOfParallelism = value;
+				PostOperationActions.Add(x => x.SqlBulkCopyOptions = value);
 			}
 		}
+
+		/// <summary>Backing value for MergeKeepIdentity.</summary>
+		internal bool fix;
 
 		public bool MergeKeepIdentity {
 			get {
@@ -232,10 +221,8 @@ namespace GarbeNia {
 				return fix;
 			}
 			set {
-				MergeKeepIdentityCapture state = new MergeKeepIdentityCapture();
-				state.MergeKeepIdentity2 = value;
-				fix = state.MergeKeepIdentity2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyMergeKeepIdentity));
+				fix = value;
+				PostOperationActions.Add(x => x.MergeKeepIdentity = value);
 			}
 		}
 
@@ -244,10 +231,8 @@ namespace GarbeNia {
 				return DisableIndexes;
 			}
 			set {
-				SynchronizeKeepIdentityCapture state = new SynchronizeKeepIdentityCapture();
-				state.SynchronizeKeepIdentity = value;
-				DisableIndexes = state.SynchronizeKeepIdentity;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplySynchronizeKeepIdentity));
+				DisableIndexes = value;
+				PostOperationActions.Add(x => x.SynchronizeKeepidentity = value);
 			}
 		}
 
@@ -256,10 +241,8 @@ namespace GarbeNia {
 				return TruncateFirst;
 			}
 			set {
-				InsertKeepIdentityCapture state = new InsertKeepIdentityCapture();
-				state.InsertKeepIdentity2 = value;
-				TruncateFirst = state.InsertKeepIdentity2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyInsertKeepIdentity));
+				TruncateFirst = value;
+				PostOperationActions.Add(x => x.InsertKeepIdentity = value);
 			}
 		}
 
@@ -268,10 +251,8 @@ namespace GarbeNia {
 				return SkipValidation;
 			}
 			set {
-				HasColumnEncryptedCapture state = new HasColumnEncryptedCapture();
-				state.HasColumnEncrypted2 = value;
-				SkipValidation = state.HasColumnEncrypted2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyHasColumnEncrypted));
+				SkipValidation = value;
+				PostOperationActions.Add(x => x.HasColumnEncrypted = value);
 			}
 		}
 
@@ -280,10 +261,8 @@ namespace GarbeNia {
 				return EnforceNotNull;
 			}
 			set {
-				UseTempDbForColumnEncryptedCapture state = new UseTempDbForColumnEncryptedCapture();
-				state.UseTempDbForColumnEncrypted2 = value;
-				EnforceNotNull = state.UseTempDbForColumnEncrypted2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyUseTempDbForColumnEncrypted));
+				EnforceNotNull = value;
+				PostOperationActions.Add(x => x.UseTempDbForColumnEncrypted = value);
 			}
 		}
 
@@ -292,10 +271,8 @@ namespace GarbeNia {
 				return UpdateStatistics;
 			}
 			set {
-				SynchronizeOnlyDeleteCapture state = new SynchronizeOnlyDeleteCapture();
-				state.SynchronizeOnlyDelete2 = value;
-				UpdateStatistics = state.SynchronizeOnlyDelete2;
-				PostOperationActions.Add(new Action<BulkOperation>(state.ApplySynchronizeOnlyDelete));
+				UpdateStatistics = value;
+				PostOperationActions.Add(x => x.SynchronizeOnlyDelete = value);
 			}
 		}
 	}

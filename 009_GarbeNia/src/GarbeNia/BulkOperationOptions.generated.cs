@@ -22,18 +22,11 @@ namespace GarbeNia
             get { return SynchronizeMatchedAndOneNotConditionLambda; }
             set 
             {
-                // A new capture object is created on every assignment, so each queued action
-                // applies the value that was current when it was queued rather than the latest
-                // one.
-                var capture = new LambdaSynchronizeMatchedAndOneNotConditionExpressionCapture();
-                capture.LambdaSynchronizeMatchedAndOneNotConditionExpression2 = value;
-                // The field is read back from the capture so the getter and the queued action hold
-                // the same reference.
-                SynchronizeMatchedAndOneNotConditionLambda = capture.LambdaSynchronizeMatchedAndOneNotConditionExpression2;
+                SynchronizeMatchedAndOneNotConditionLambda = value;
                 // Every assignment appends another action, even for the same or a null value;
                 // setting the property twice queues two applications in assignment order, and the
                 // later one runs last.
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaSynchronizeMatchedAndOneNotConditionExpression));
+                PostOperationActions.Add(x => x.LambdaSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -47,9 +40,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new IgnoreOnMergeMatchedAndConditionState();
-                capture.LambdaIgnoreOnMergeMatchedAndConditionExpression2 = value;
-                IgnoreOnMergeMatchedAndConditionLambda = capture.LambdaIgnoreOnMergeMatchedAndConditionExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaIgnoreOnMergeMatchedAndConditionExpression));
+                IgnoreOnMergeMatchedAndConditionLambda = value;
+                PostOperationActions.Add(x => x.LambdaIgnoreOnMergeMatchedAndConditionExpression = value);
             }
         }
 
@@ -59,9 +51,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new IgnoreOnMergeMatchedAndOneNotConditionState();
-                capture.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression2 = value;
-                IgnoreOnMergeMatchedAndOneNotConditionLambda = capture.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaIgnoreOnMergeMatchedAndOneNotConditionExpression));
+                IgnoreOnMergeMatchedAndOneNotConditionLambda = value;
+                PostOperationActions.Add(x => x.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -71,9 +62,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new IgnoreOnDeleteMatchedAndConditionState();
-                capture.LambdaIgnoreOnDeleteMatchedAndConditionExpression2 = value;
-                IgnoreOnDeleteMatchedAndConditionLambda = capture.LambdaIgnoreOnDeleteMatchedAndConditionExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaIgnoreOnDeleteMatchedAndConditionExpression));
+                IgnoreOnDeleteMatchedAndConditionLambda = value;
+                PostOperationActions.Add(x => x.LambdaIgnoreOnDeleteMatchedAndConditionExpression = value);
             }
         }
 
@@ -83,9 +73,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new IgnoreOnDeleteMatchedAndOneNotConditionState();
-                capture.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression2 = value;
-                IgnoreOnDeleteMatchedAndOneNotConditionLambda = capture.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression));
+                IgnoreOnDeleteMatchedAndOneNotConditionLambda = value;
+                PostOperationActions.Add(x => x.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -97,9 +86,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new IgnoreOnSynchronizeMatchedAndConditionState();
-                capture.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression2 = value;
-                BuildLambda = capture.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaIgnoreOnSynchronizeMatchedAndConditionExpression));
+                BuildLambda = value;
+                PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value);
             }
         }
 
@@ -111,9 +99,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new IgnoreOnSynchronizeMatchedAndOneNotConditionState();
-                capture.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression2 = value;
-                CopyLambda = capture.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression));
+                CopyLambda = value;
+                PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -127,9 +114,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new CoalesceOnMergeUpdateState();
-                capture.LambdaCoalesceOnMergeUpdateExpression2 = value;
-                CoalesceOnMergeUpdateExpressionValue = capture.LambdaCoalesceOnMergeUpdateExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaCoalesceOnMergeUpdateExpression));
+                CoalesceOnMergeUpdateExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaCoalesceOnMergeUpdateExpression = value);
             }
         }
 
@@ -143,9 +129,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new CoalesceDestinationOnMergeUpdateState();
-                capture.LambdaCoalesceDestinationOnMergeUpdateExpression2 = value;
-                CoalesceDestinationOnMergeUpdateExpressionValue = capture.LambdaCoalesceDestinationOnMergeUpdateExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaCoalesceDestinationOnMergeUpdateExpression));
+                CoalesceDestinationOnMergeUpdateExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaCoalesceDestinationOnMergeUpdateExpression = value);
             }
         }
 
@@ -155,9 +140,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new CoalesceOnSynchronizeUpdateState();
-                capture.LambdaCoalesceOnSynchronizeUpdateExpression2 = value;
-                CoalesceOnSynchronizeUpdateExpressionValue = capture.LambdaCoalesceOnSynchronizeUpdateExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaCoalesceOnSynchronizeUpdateExpression));
+                CoalesceOnSynchronizeUpdateExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaCoalesceOnSynchronizeUpdateExpression = value);
             }
         }
 
@@ -167,9 +151,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new CoalesceDestinationOnSynchronizeUpdateState();
-                capture.LambdaCoalesceDestinationOnSynchronizeUpdateExpression2 = value;
-                CoalesceDestinationOnSynchronizeUpdateExpressionValue = capture.LambdaCoalesceDestinationOnSynchronizeUpdateExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaCoalesceDestinationOnSynchronizeUpdateExpression));
+                CoalesceDestinationOnSynchronizeUpdateExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value);
             }
         }
 
@@ -183,9 +166,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new CoalesceOnUpdateState();
-                capture.LambdaCoalesceOnUpdateExpression2 = value;
-                CoalesceOnUpdateExpressionValue = capture.LambdaCoalesceOnUpdateExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaCoalesceOnUpdateExpression));
+                CoalesceOnUpdateExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaCoalesceOnUpdateExpression = value);
             }
         }
 
@@ -195,9 +177,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new CoalesceDestinationOnUpdateState();
-                capture.LambdaCoalesceDestinationOnUpdateExpression2 = value;
-                CoalesceDestinationOnUpdateExpressionValue = capture.LambdaCoalesceDestinationOnUpdateExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaCoalesceDestinationOnUpdateExpression));
+                CoalesceDestinationOnUpdateExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaCoalesceDestinationOnUpdateExpression = value);
             }
         }
 
@@ -208,10 +189,8 @@ namespace GarbeNia
             get { return DecodeLambda; }
             set 
             {
-                var capture = new LambdaOnMergeUpdateInputExpressionCapture();
-                capture.LambdaOnMergeUpdateInputExpression2 = value;
-                DecodeLambda = capture.LambdaOnMergeUpdateInputExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaOnMergeUpdateInputExpression));
+                DecodeLambda = value;
+                PostOperationActions.Add(x => x.LambdaOnMergeUpdateInputExpression = value);
             }
         }
 
@@ -220,10 +199,8 @@ namespace GarbeNia
             get { return OnMergeInsertInputExpressionValue; }
             set 
             {
-                var capture = new LambdaOnMergeInsertInputExpressionCapture();
-                capture.LambdaOnMergeInsertInputExpression2 = value;
-                OnMergeInsertInputExpressionValue = capture.LambdaOnMergeInsertInputExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaOnMergeInsertInputExpression));
+                OnMergeInsertInputExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaOnMergeInsertInputExpression = value);
             }
         }
 
@@ -237,9 +214,8 @@ namespace GarbeNia
             set 
             {
                 var capture = new ColumnStagingTableFormulaState();
-                capture.LambdaColumnStagingTableFormulaExpression2 = value;
-                ColumnStagingTableFormulaExpressionValue = capture.LambdaColumnStagingTableFormulaExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaColumnStagingTableFormulaExpression));
+                ColumnStagingTableFormulaExpressionValue = value;
+                PostOperationActions.Add(x => x.LambdaColumnStagingTableFormulaExpression = value);
             }
         }
 
@@ -249,10 +225,8 @@ namespace GarbeNia
             get { return GuardLambda; }
             set 
             {
-                var capture = new LambdaOnSynchronizeUpdateInputExpressionCapture();
-                capture.LambdaOnSynchronizeUpdateInputExpression2 = value;
-                GuardLambda = capture.LambdaOnSynchronizeUpdateInputExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaOnSynchronizeUpdateInputExpression));
+                GuardLambda = value;
+                PostOperationActions.Add(x => x.LambdaOnSynchronizeUpdateInputExpression = value);
             }
         }
 
@@ -262,10 +236,8 @@ namespace GarbeNia
             get { return CacheLambda; }
             set 
             {
-                var capture = new LambdaOnSynchronizeInsertInputExpressionCapture();
-                capture.LambdaOnSynchronizeInsertInputExpression2 = value;
-                CacheLambda = capture.LambdaOnSynchronizeInsertInputExpression2;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyLambdaOnSynchronizeInsertInputExpression));
+                CacheLambda = value;
+                PostOperationActions.Add(x => x.LambdaOnSynchronizeInsertInputExpression = value);
             }
         }
 
@@ -281,10 +253,9 @@ namespace GarbeNia
             get { return (Expression<Func<object, object>>)ColumnInputLambda; }
             // Same store-then-queue order as the lambda properties: the field is set before the
             // apply action is added.
-            set { var capture = new ColumnInputExpressionCapture();
                 capture.ColumnInputExpression4 = value;
                 ColumnInputLambda = capture.ColumnInputExpression4;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyColumnInputExpression)); }
+                PostOperationActions.Add(x => x.ColumnInputExpression = value); }
         }
 
         /// <summary>
@@ -294,10 +265,9 @@ namespace GarbeNia
         public Expression<Func<object, object>> ColumnInputOutputExpression
         {
             get { return (Expression<Func<object, object>>)ColumnInputOutputLambda; }
-            set { var capture = new ColumnInputOutputExpressionCapture();
                 capture.ColumnInputOutputExpression3 = value;
                 ColumnInputOutputLambda = capture.ColumnInputOutputExpression3;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyColumnInputOutputExpression)); }
+                PostOperationActions.Add(x => x.ColumnInputOutputExpression = value); }
         }
 
         /// <summary>
@@ -307,10 +277,9 @@ namespace GarbeNia
         public Expression<Func<object, object>> ColumnOutputExpression
         {
             get { return (Expression<Func<object, object>>)ColumnOutputLambda; }
-            set { var capture = new ColumnOutputExpressionCapture();
                 capture.ColumnOutputExpression3 = value;
                 ColumnOutputLambda = capture.ColumnOutputExpression3;
-                PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyColumnOutputExpression)); }
+                PostOperationActions.Add(x => x.ColumnOutputExpression = value); }
         }
         #endregion
     }
