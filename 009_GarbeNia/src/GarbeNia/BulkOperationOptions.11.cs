@@ -21,7 +21,7 @@ namespace GarbeNia
                 // Setting this twice queues two calls, and the lambda captures the value given to
                 // that particular set. Any later value wins only if the actions run in the order
                 // they were added.
-                PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.IgnoreUpdate(value); });
+                PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.SynchronizeIgnoreUpdate = value; });
             }
         }
 
@@ -33,7 +33,7 @@ namespace GarbeNia
             set
             {
                 UseRowLock = value;
-                PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.IgnoreInsert(value); });
+                PostOperationActions.Add(delegate(BulkOperation bulk) { bulk.SynchronizeIgnoreInsert = value; });
             }
         }
 

@@ -13,6 +13,8 @@ namespace GarbeNia
     {
         private sealed partial class IgnoreOnDeleteMatchedAndConditionExpressionAssigner
         {
+            public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndConditionExpression3;
+
             /// <summary>
             /// Copies the held delete-condition expression onto the operation when the job is set
             /// up. The assigned value is a reference to the expression tree, so no new tree is

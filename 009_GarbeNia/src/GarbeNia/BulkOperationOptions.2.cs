@@ -91,7 +91,7 @@ namespace GarbeNia
             get { return this.ColumnInputLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaInputExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaInputExpression = value);
                 this.ColumnInputLambda = value;
             }
         }
@@ -100,7 +100,7 @@ namespace GarbeNia
             get { return this.ColumnInputOutputLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaInputOutputExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaInputOutputExpression = value);
                 this.ColumnInputOutputLambda = value;
             }
         }
@@ -109,7 +109,7 @@ namespace GarbeNia
             get { return this.ColumnOutputLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaOutputExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaOutputExpression = value);
                 this.ColumnOutputLambda = value;
             }
         }
@@ -118,7 +118,7 @@ namespace GarbeNia
             get { return this.ColumnPrimaryKeyLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaPrimaryKeyExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaPrimaryKeyExpression = value);
                 this.ColumnPrimaryKeyLambda = value;
             }
         }
@@ -127,7 +127,7 @@ namespace GarbeNia
             get { return this.ColumnSynchronizeDeleteKeySubsetLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaSynchronizeDeleteKeySubsetExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaSynchronizeDeleteKeySubsetExpression = value);
                 this.ColumnSynchronizeDeleteKeySubsetLambda = value;
             }
         }
@@ -136,7 +136,7 @@ namespace GarbeNia
             get { return this.IgnoreColumnOutputLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreColumnOutputExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreColumnOutputExpression = value);
                 this.IgnoreColumnOutputLambda = value;
             }
         }
@@ -145,7 +145,7 @@ namespace GarbeNia
             get { return this.IgnoreOnInsertLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreOnInsertExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnInsertExpression = value);
                 this.IgnoreOnInsertLambda = value;
             }
         }
@@ -162,7 +162,7 @@ namespace GarbeNia
             get { return this.FilterLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreOnUpdateExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnUpdateExpression = value);
                 this.FilterLambda = value;
             }
         }
@@ -171,7 +171,7 @@ namespace GarbeNia
             get { return this.IgnoreOnMergeInsertLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreOnMergeInsertExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnMergeInsertExpression = value);
                 this.IgnoreOnMergeInsertLambda = value;
             }
         }
@@ -180,7 +180,7 @@ namespace GarbeNia
             get { return this.IgnoreOnMergeUpdateLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreOnMergeUpdateExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnMergeUpdateExpression = value);
                 this.IgnoreOnMergeUpdateLambda = value;
             }
         }
@@ -189,7 +189,7 @@ namespace GarbeNia
             get { return this.GroupLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeInsertExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeInsertExpression = value);
                 this.GroupLambda = value;
             }
         }
@@ -198,7 +198,7 @@ namespace GarbeNia
             get { return this.IgnoreOnSynchronizeUpdateLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeUpdateExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeUpdateExpression = value);
                 this.IgnoreOnSynchronizeUpdateLambda = value;
             }
         }
@@ -207,7 +207,7 @@ namespace GarbeNia
             get { return this.MergeMatchedAndConditionLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndConditionExpression = value);
                 this.MergeMatchedAndConditionLambda = value;
             }
         }
@@ -216,7 +216,7 @@ namespace GarbeNia
             get { return this.KeyMatchLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndOneNotConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndOneNotConditionExpression = value);
                 this.KeyMatchLambda = value;
             }
         }
@@ -225,7 +225,7 @@ namespace GarbeNia
             get { return this.ColumnLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndConditionExpression = value);
                 this.ColumnLambda = value;
             }
         }
@@ -234,7 +234,7 @@ namespace GarbeNia
             get { return this.TypeLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndOneNotConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndOneNotConditionExpression = value);
                 this.TypeLambda = value;
             }
         }
@@ -243,7 +243,7 @@ namespace GarbeNia
             get { return this.DeleteMatchedAndConditionLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndConditionExpression = value);
                 this.DeleteMatchedAndConditionLambda = value;
             }
         }
@@ -252,7 +252,7 @@ namespace GarbeNia
             get { return this.CompareLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndOneNotConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndOneNotConditionExpression = value);
                 this.CompareLambda = value;
             }
         }
@@ -261,7 +261,7 @@ namespace GarbeNia
             get { return this.HashLambda; }
             set
             {
-                this.PostOperationActions.Add(x => x.LambdaSynchronizeMatchedAndConditionExpressionValue = value);
+                this.PostOperationActions.Add(x => x.LambdaSynchronizeMatchedAndConditionExpression = value);
                 this.HashLambda = value;
             }
         }

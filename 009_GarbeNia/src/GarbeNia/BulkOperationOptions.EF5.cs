@@ -28,7 +28,7 @@ namespace GarbeNia
                         // The lambda captures the list reference, not its contents. Items added to
                         // or removed from the same list after assignment but before the actions
                         // run will show up on the operation.
-                        bulkOperation.SynchronizeMatchedAndAllConditionColumns = value;
+                        bulkOperation.SynchronizeMatchedAndConditionNames = value;
                     });
             }
         }
@@ -48,7 +48,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.SynchronizeMatchedAndOneNotConditionColumns = value;
+                        bulkOperation.SynchronizeMatchedAndOneNotConditionNames = value;
                     });
             }
         }
@@ -70,7 +70,7 @@ namespace GarbeNia
                         // Nothing is checked here. Empty lists, duplicate names and unknown column
                         // names all reach the operation unchanged, and any validation happens
                         // wherever the operation uses them.
-                        bulkOperation.IgnoreOnMergeMatchedAndConditionColumns = value;
+                        bulkOperation.IgnoreOnMergeMatchedAndConditionNames = value;
                     });
             }
         }
@@ -87,7 +87,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnMergeMatchedAndOneNotConditionColumns = value;
+                        bulkOperation.IgnoreOnMergeMatchedAndOneNotConditionNames = value;
                     });
             }
         }
@@ -104,7 +104,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnDeleteMatchedAndConditionColumns = value;
+                        bulkOperation.IgnoreOnDeleteMatchedAndConditionNames = value;
                     });
             }
         }
@@ -124,7 +124,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnDeleteMatchedAndOneNotConditionColumns = value;
+                        bulkOperation.IgnoreOnDeleteMatchedAndOneNotConditionNames = value;
                     });
             }
         }
@@ -141,7 +141,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnUpdateMatchedAndConditionColumns = value;
+                        bulkOperation.IgnoreOnUpdateMatchedAndConditionNames = value;
                     });
             }
         }
@@ -158,7 +158,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnUpdateMatchedAndOneNotConditionColumns = value;
+                        bulkOperation.IgnoreOnUpdateMatchedAndOneNotConditionNames = value;
                     });
             }
         }
@@ -177,7 +177,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnSynchronizeMatchedAndConditionColumns = value;
+                        bulkOperation.IgnoreOnSynchronizeMatchedAndConditionNames = value;
                     });
             }
         }
@@ -196,7 +196,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreOnSynchronizeMatchedAndOneNotConditionColumns = value;
+                        bulkOperation.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = value;
                     });
             }
         }
@@ -214,7 +214,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.CoalesceOnMergeUpdateColumns = value;
+                        bulkOperation.CoalesceOnMergeUpdateNames = value;
                     });
             }
         }
@@ -228,7 +228,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.CoalesceDestinationOnMergeUpdateColumns = value;
+                        bulkOperation.CoalesceDestinationOnMergeUpdateNames = value;
                     });
             }
         }
@@ -242,7 +242,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.CoalesceOnSynchronizeUpdateColumns = value;
+                        bulkOperation.CoalesceOnSynchronizeUpdateNames = value;
                     });
             }
         }
@@ -256,7 +256,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.CoalesceDestinationOnSynchronizeUpdateColumns = value;
+                        bulkOperation.CoalesceDestinationOnSynchronizeUpdateNames = value;
                     });
             }
         }
@@ -270,7 +270,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.CoalesceOnUpdateColumns = value;
+                        bulkOperation.CoalesceOnUpdateNames = value;
                     });
             }
         }
@@ -284,7 +284,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.CoalesceDestinationOnUpdateColumns = value;
+                        bulkOperation.CoalesceDestinationOnUpdateNames = value;
                     });
             }
         }
@@ -302,7 +302,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.OnMergeUpdateInputColumns = value;
+                        bulkOperation.OnMergeUpdateInputNames = value;
                     });
             }
         }
@@ -320,7 +320,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.OnMergeInsertInputColumns = value;
+                        bulkOperation.OnMergeInsertInputNames = value;
                     });
             }
         }
@@ -338,7 +338,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.OnSynchronizeUpdateInputColumns = value;
+                        bulkOperation.OnSynchronizeUpdateInputNames = value;
                     });
             }
         }
@@ -352,7 +352,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.OnSynchronizeInsertInputColumns = value;
+                        bulkOperation.OnSynchronizeInsertInputNames = value;
                     });
             }
         }
@@ -370,7 +370,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.ColumnStagingTableFormulaColumns = value;
+                        bulkOperation.ColumnStagingTableFormulaNames = value;
                     });
             }
         }
@@ -388,7 +388,7 @@ namespace GarbeNia
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
-                        bulkOperation.IgnoreColumnOutputColumns = value;
+                        bulkOperation.IgnoreColumnOutputNames = value;
                     });
             }
         }

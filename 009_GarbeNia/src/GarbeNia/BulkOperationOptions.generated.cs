@@ -39,7 +39,6 @@ namespace GarbeNia
             get { return IgnoreOnMergeMatchedAndConditionLambda; }
             set 
             {
-                var capture = new IgnoreOnMergeMatchedAndConditionState();
                 IgnoreOnMergeMatchedAndConditionLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnMergeMatchedAndConditionExpression = value);
             }
@@ -50,7 +49,6 @@ namespace GarbeNia
             get { return IgnoreOnMergeMatchedAndOneNotConditionLambda; }
             set 
             {
-                var capture = new IgnoreOnMergeMatchedAndOneNotConditionState();
                 IgnoreOnMergeMatchedAndOneNotConditionLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = value);
             }
@@ -61,7 +59,6 @@ namespace GarbeNia
             get { return IgnoreOnDeleteMatchedAndConditionLambda; }
             set 
             {
-                var capture = new IgnoreOnDeleteMatchedAndConditionState();
                 IgnoreOnDeleteMatchedAndConditionLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnDeleteMatchedAndConditionExpression = value);
             }
@@ -72,7 +69,6 @@ namespace GarbeNia
             get { return IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
             set 
             {
-                var capture = new IgnoreOnDeleteMatchedAndOneNotConditionState();
                 IgnoreOnDeleteMatchedAndOneNotConditionLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
             }
@@ -85,7 +81,6 @@ namespace GarbeNia
             get { return BuildLambda; }
             set 
             {
-                var capture = new IgnoreOnSynchronizeMatchedAndConditionState();
                 BuildLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value);
             }
@@ -98,7 +93,6 @@ namespace GarbeNia
             get { return CopyLambda; }
             set 
             {
-                var capture = new IgnoreOnSynchronizeMatchedAndOneNotConditionState();
                 CopyLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
             }
@@ -113,7 +107,6 @@ namespace GarbeNia
             get { return CoalesceOnMergeUpdateExpressionValue; }
             set 
             {
-                var capture = new CoalesceOnMergeUpdateState();
                 CoalesceOnMergeUpdateExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaCoalesceOnMergeUpdateExpression = value);
             }
@@ -128,7 +121,6 @@ namespace GarbeNia
             get { return CoalesceDestinationOnMergeUpdateExpressionValue; }
             set 
             {
-                var capture = new CoalesceDestinationOnMergeUpdateState();
                 CoalesceDestinationOnMergeUpdateExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaCoalesceDestinationOnMergeUpdateExpression = value);
             }
@@ -139,7 +131,6 @@ namespace GarbeNia
             get { return CoalesceOnSynchronizeUpdateExpressionValue; }
             set 
             {
-                var capture = new CoalesceOnSynchronizeUpdateState();
                 CoalesceOnSynchronizeUpdateExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaCoalesceOnSynchronizeUpdateExpression = value);
             }
@@ -150,7 +141,6 @@ namespace GarbeNia
             get { return CoalesceDestinationOnSynchronizeUpdateExpressionValue; }
             set 
             {
-                var capture = new CoalesceDestinationOnSynchronizeUpdateState();
                 CoalesceDestinationOnSynchronizeUpdateExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value);
             }
@@ -165,7 +155,6 @@ namespace GarbeNia
             get { return CoalesceOnUpdateExpressionValue; }
             set 
             {
-                var capture = new CoalesceOnUpdateState();
                 CoalesceOnUpdateExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaCoalesceOnUpdateExpression = value);
             }
@@ -176,7 +165,6 @@ namespace GarbeNia
             get { return CoalesceDestinationOnUpdateExpressionValue; }
             set 
             {
-                var capture = new CoalesceDestinationOnUpdateState();
                 CoalesceDestinationOnUpdateExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaCoalesceDestinationOnUpdateExpression = value);
             }
@@ -213,7 +201,6 @@ namespace GarbeNia
             get { return ColumnStagingTableFormulaExpressionValue; }
             set 
             {
-                var capture = new ColumnStagingTableFormulaState();
                 ColumnStagingTableFormulaExpressionValue = value;
                 PostOperationActions.Add(x => x.LambdaColumnStagingTableFormulaExpression = value);
             }
@@ -253,8 +240,7 @@ namespace GarbeNia
             get { return (Expression<Func<object, object>>)ColumnInputLambda; }
             // Same store-then-queue order as the lambda properties: the field is set before the
             // apply action is added.
-                capture.ColumnInputExpression4 = value;
-                ColumnInputLambda = capture.ColumnInputExpression4;
+            set { ColumnInputLambda = value;
                 PostOperationActions.Add(x => x.ColumnInputExpression = value); }
         }
 
@@ -265,8 +251,7 @@ namespace GarbeNia
         public Expression<Func<object, object>> ColumnInputOutputExpression
         {
             get { return (Expression<Func<object, object>>)ColumnInputOutputLambda; }
-                capture.ColumnInputOutputExpression3 = value;
-                ColumnInputOutputLambda = capture.ColumnInputOutputExpression3;
+            set { ColumnInputOutputLambda = value;
                 PostOperationActions.Add(x => x.ColumnInputOutputExpression = value); }
         }
 
@@ -277,8 +262,7 @@ namespace GarbeNia
         public Expression<Func<object, object>> ColumnOutputExpression
         {
             get { return (Expression<Func<object, object>>)ColumnOutputLambda; }
-                capture.ColumnOutputExpression3 = value;
-                ColumnOutputLambda = capture.ColumnOutputExpression3;
+            set { ColumnOutputLambda = value;
                 PostOperationActions.Add(x => x.ColumnOutputExpression = value); }
         }
         #endregion
