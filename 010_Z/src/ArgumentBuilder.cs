@@ -30,7 +30,7 @@ internal class ArgumentBuilder
         /// </summary>
         public List<Expression> BuildArguments()
         {
-            List<Expression> gg = ExpressionHelpers.azv(this);
+            List<Expression> gg = ExpressionHelpers.BuildArguments(this);
             switch (ArgCount)
             {
                 case 3:

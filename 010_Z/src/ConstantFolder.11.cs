@@ -10,7 +10,7 @@ internal static partial class ConstantFolder
 {
     /// <summary>
     /// Resolves a member by name: ExpandoObject entries first, then public instance properties and
-    /// fields, then a cached C# runtime binder call site, then option.bui if binding throws.
+    /// fields, then a cached C# runtime binder call site, then option.MissingValueFactory if binding throws.
     /// </summary>
     internal static object DynamicGetMember(object obj, string name, DynamicGetMemberContext option)
     {
@@ -26,11 +26,11 @@ internal static partial class ConstantFolder
             {
                 found = true;
             }
-            else if (option.buj.HasFlag(BindingFlags.IgnoreCase))
+            else if (option.BindingFlags.HasFlag(BindingFlags.IgnoreCase))
             {
                 // A case-insensitive match is used only when exactly one key matches; zero or
                 // several matches fall through to reflection.
-                var list = dictionary.Keys.Where(key => key.IsSameCase(name1)).ToList();
+                var list = dictionary.Keys.Where(key => string.Equals(key, name1, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (list.Count == 1)
                 {
                     result = dictionary[list[0]];
@@ -43,7 +43,7 @@ internal static partial class ConstantFolder
         {
             var type = obj.GetType();
 
-            var bindingFlags = option.buj;
+            var bindingFlags = option.BindingFlags;
             // Reflection needs Instance or Static to find anything, so Instance is always added.
             if (bindingFlags.HasFlag(BindingFlags.Instance) == false)
                 bindingFlags |= BindingFlags.Instance;
@@ -92,10 +92,10 @@ internal static partial class ConstantFolder
             }
             catch
             {
-                // Binder failures go to option.bui when set; otherwise the original exception is
+                // Binder failures go to option.MissingValueFactory when set; otherwise the original exception is
                 // rethrown unchanged.
-                if (option.bui != null)
-                    result = option.bui(obj, name);
+                if (option.MissingValueFactory != null)
+                    result = option.MissingValueFactory(obj, name);
                 else
                     throw;
             }

@@ -51,7 +51,7 @@ internal static partial class ConstantFolder
     /// </summary>
     public static void EnsureMemberRegistered(ExpressionScope scope, MemberInfo member, SyntaxNode node)
     {
-        if (!scope.Context.SafeMode)
+        if (!scope.TopScope.SafeMode)
         {
             return;
         }
@@ -62,9 +62,9 @@ internal static partial class ConstantFolder
             return;
         }
 
-        var isRegistered = scope.Context.AliasTypes.ContainsKey(member.DeclaringType.FullName)
-            || (scope.Context.AliasMembers.ContainsKey(member.Name) && scope.Context.AliasMembers[member.Name].ContainsKey(member))
-            || (scope.Context.AliasStaticMembers.ContainsKey(member.Name) && scope.Context.AliasStaticMembers[member.Name].ContainsKey(member));
+        var isRegistered = scope.TopScope.AliasTypes.ContainsKey(member.DeclaringType.FullName)
+            || (scope.TopScope.AliasMembers.ContainsKey(member.Name) && scope.TopScope.AliasMembers[member.Name].ContainsKey(member))
+            || (scope.TopScope.AliasStaticMembers.ContainsKey(member.Name) && scope.TopScope.AliasStaticMembers[member.Name].ContainsKey(member));
 
         if (isRegistered)
         {
@@ -140,7 +140,7 @@ internal static partial class ConstantFolder
 
         // A type counts when it is registered directly or its full name is an alias; an open
         // generic parameter will usually match neither and fails.
-        if (scope.Context.RegisteredTypes.Contains(type) || scope.Context.AliasTypes.ContainsKey(type.FullName))
+        if (scope.TopScope.ResolvedTypes.Contains(type) || scope.TopScope.AliasTypes.ContainsKey(type.FullName))
         {
             isSafe = true;
         }
@@ -156,8 +156,8 @@ internal static partial class ConstantFolder
         var method = typeof(ConstantFolder).GetMethod("DynamicGetMember", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         var context = new DynamicGetMemberContext
         {
-            BindingFlags = scope.Context.BindingFlags,
-            MissingValueFactory = scope.Context.DynamicGetMemberMissingValueFactory,
+            BindingFlags = scope.TopScope.BindingFlags,
+            MissingValueFactory = scope.TopScope.DynamicGetMemberMissingValueFactory,
         };
         return Expression.Call(method, new List<Expression>
         {
@@ -194,6 +194,16 @@ internal static partial class ConstantFolder
             CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
             CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
         }), typeof(object), instance, value);
+    }
+
+    /// <summary>
+    /// A member read that BuildMemberAssignment can turn into a write: a DynamicGetMember call or
+    /// a dynamic GetMember expression.
+    /// </summary>
+    internal static bool IsMemberAssignmentTarget(Expression expression)
+    {
+        return expression is MethodCallExpression methodCall && methodCall.Method.Name == "DynamicGetMember"
+            || expression is DynamicExpression dynamicExpression && dynamicExpression.Binder is GetMemberBinder;
     }
 
     internal static Expression BuildUnaryOperation(ExpressionScope scope, SyntaxNode node, Expression expression)
@@ -281,7 +291,7 @@ internal static partial class ConstantFolder
             // The dynamic unary only computes a new value and does not write it back to the
             // operand; the block still returns the copy taken before it.
             blockScope.Expressions.Add(TypeHelper.MakeDynamicUnary(binder, typeof(object), operand));
-            blockScope.Expressions.Add(Expression.Return(blockScope.GetReturnLabel(null), variable));
+            blockScope.Expressions.Add(Expression.Return(blockScope.GetReturnLabelForType(null), variable));
             result = blockScope.CreateBody(true, expression.Type);
         }
         else

@@ -34,7 +34,7 @@ internal static partial class ConstantFolder
         var rightMethods = (List<MethodInfo>)null;
         var isShortCircuit = false;
 
-        switch (node.bkz)
+        switch (node.Kind)
         {
             case SyntaxKind.AddExpression: leftMethods = FindStaticMethods(scope, leftType, "op_Addition"); rightMethods = FindStaticMethods(scope, rightType, "op_Addition"); break;
             case SyntaxKind.SubtractExpression: leftMethods = FindStaticMethods(scope, leftType, "op_Subtraction"); rightMethods = FindStaticMethods(scope, rightType, "op_Subtraction"); break;
@@ -75,7 +75,7 @@ internal static partial class ConstantFolder
         // Union removes duplicates, so an operator declared once and found from both operand types
         // is a single candidate rather than an ambiguity.
         var candidates = leftMethods.Union(rightMethods);
-        var builder = ExpressionHelpers.azt(ExpressionHelpers.azp(leftType, null, candidates.ToArray(), argumentTypes, arguments, scope), argumentTypes, node);
+        var builder = ExpressionHelpers.SelectBestCandidate(ExpressionHelpers.CreateCandidates(leftType, null, candidates.ToArray(), argumentTypes, arguments, scope), argumentTypes, node);
 
         if (builder != null)
         {
@@ -98,12 +98,12 @@ internal static partial class ConstantFolder
 
             if (builder.ArgCount == 1)
             {
-                arguments = ExpressionHelpers.azv(builder);
+                arguments = ExpressionHelpers.BuildArguments(builder);
                 call = Expression.Call(builder.InvokeMethod, arguments);
             }
             else if (builder.ArgCount == 2)
             {
-                arguments = ExpressionHelpers.azv(builder);
+                arguments = ExpressionHelpers.BuildArguments(builder);
                 call = Expression.Call(builder.InvokeMethod, arguments);
             }
 
@@ -123,7 +123,7 @@ internal static partial class ConstantFolder
 
         var operandType = operand.Type;
         var methods = (List<MethodInfo>)null;
-        var kind = node.bkz;
+        var kind = node.Kind;
 
         switch (kind)
         {
@@ -140,18 +140,18 @@ internal static partial class ConstantFolder
 
         var arguments = new List<Expression>() { operand };
         var argumentTypes = new List<Type>() { operand.Type }.ToArray();
-        var builder = ExpressionHelpers.azt(ExpressionHelpers.azp(operandType, null, methods.ToArray(), argumentTypes, arguments, scope), argumentTypes, node);
+        var builder = ExpressionHelpers.SelectBestCandidate(ExpressionHelpers.CreateCandidates(operandType, null, methods.ToArray(), argumentTypes, arguments, scope), argumentTypes, node);
 
         // Dynamic dispatch is the fallback only when no user-defined operator matched, the operand
         // is statically object, and the scope allows dynamic resolution; every other unresolved
         // case returns null.
-        if (!scope.avh.DisableDynamicResolution && builder == null && operandType == typeof(object))
+        if (!scope.TopScope.DisableDynamicResolution && builder == null && operandType == typeof(object))
         {
             var expressionType = (Nullable<ExpressionType>)null;
 
             // The kind is read again from the node so the mapping below uses the same syntax kind
             // as the static lookup above.
-            kind = node.bkz;
+            kind = node.Kind;
 
             switch (kind)
             {
@@ -193,12 +193,12 @@ internal static partial class ConstantFolder
         // before the call; an ArgCount other than 1 or 2 yields a null call.
         if (builder.ArgCount == 1)
         {
-            arguments = ExpressionHelpers.azv(builder);
+            arguments = ExpressionHelpers.BuildArguments(builder);
             call = Expression.Call(builder.InvokeMethod, arguments);
         }
         else if (builder.ArgCount == 2)
         {
-            arguments = ExpressionHelpers.azv(builder);
+            arguments = ExpressionHelpers.BuildArguments(builder);
             call = Expression.Call(builder.InvokeMethod, arguments);
         }
 
@@ -211,18 +211,18 @@ internal static partial class ConstantFolder
     /// </summary>
     internal static Expression CreateDelegateLambda(ExpressionScope scope, Type delegateType, SyntaxNode node, Mode mode, bool resolveLazyMember = false)
     {
-        if (scope.avh.DisableMethodActionFuncCreation && (mode == Mode.Method || mode == Mode.Function || mode == Mode.LinqLambda))
+        if (scope.TopScope.DisableMethodActionFuncCreation && (mode == Mode.Method || mode == Mode.Function || mode == Mode.LinqLambda))
             throw new Exception(@"Oops! The option `DisableMethodActionFuncCreation = true` is enabled. Creating `Func`, `Action`, or `Method` delegates is not allowed in this mode.");
 
         // These three scope values are changed while the body is built and are put back in the
         // finally block, so a failure cannot leave the outer scope in lambda mode.
-        var previousAvk = scope.avk;
-        var previousAvj = scope.avj;
-        var previousAvi = scope.avi;
+        var previousAvk = scope.HasPendingTypedLabel;
+        var previousAvj = scope.HasPendingLabel;
+        var previousAvi = scope.LabelType;
 
         try
         {
-            var lambdaScope = scope.axp();
+            var lambdaScope = scope.CreateNestedScope();
             var typeArguments = delegateType.GetGenericArguments();
             // Func types carry their return type as the last generic argument, so one argument is
             // excluded from the parameter count; Action types have none.
@@ -250,9 +250,9 @@ internal static partial class ConstantFolder
 
             switch (mode)
             {
-                case Mode.Function: parameterNode = node.bla; break;
-                case Mode.Action: parameterNode = node.bla; break;
-                case Mode.Method: parameterNode = node.bld; break;
+                case Mode.Function: parameterNode = node.Left; break;
+                case Mode.Action: parameterNode = node.Left; break;
+                case Mode.Method: parameterNode = node.Right; break;
                 case Mode.LinqLambda: parameterNode = node; break;
             }
 
@@ -263,39 +263,39 @@ internal static partial class ConstantFolder
                 var parameterType = typeArguments[i];
                 var parameterName = "";
 
-                if (parameterNode.bkw != null)
+                if (parameterNode.Arguments != null)
                 {
                     // A single comma container holds all parameter names; otherwise each child is
                     // one parameter, and a child that is an assignment takes its name from the
                     // assignment's left side.
-                    if (parameterNode.bkw.bks.Count == 1 && parameterNode.bkw.bks[0].bkz == SyntaxKind.CommaContainer)
+                    if (parameterNode.Arguments.Nodes.Count == 1 && parameterNode.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer)
                     {
-                        parameterName = parameterNode.bkw.bks[0].bks[i].blf.Value;
+                        parameterName = parameterNode.Arguments.Nodes[0].Nodes[i].Token.Value;
                     }
-                    else if (parameterNode.bkw.bks != null)
+                    else if (parameterNode.Arguments.Nodes != null)
                     {
-                        var item = parameterNode.bkw.bks[i];
+                        var item = parameterNode.Arguments.Nodes[i];
 
-                        if (item.blf == null
-                            && item.bkz == SyntaxKind.BinaryContainer
-                            && item.bkv != null
-                            && item.bkv.bkz == SyntaxKind.SimpleAssignmentExpression)
+                        if (item.Token == null
+                            && item.Kind == SyntaxKind.BinaryContainer
+                            && item.LastOperator != null
+                            && item.LastOperator.Kind == SyntaxKind.SimpleAssignmentExpression)
                         {
-                            parameterName = item.bkv.bla.blf.Value;
+                            parameterName = item.LastOperator.Left.Token.Value;
                         }
                         else
                         {
-                            parameterName = item.blf.Value;
+                            parameterName = item.Token.Value;
                         }
                     }
                     else
                     {
-                        parameterName = parameterNode.bkw.blf.Value;
+                        parameterName = parameterNode.Arguments.Token.Value;
                     }
                 }
                 else
                 {
-                    parameterName = parameterNode.blf.Value;
+                    parameterName = parameterNode.Token.Value;
                 }
 
                 parameters.Add(lambdaScope.CreateParameter(parameterType, parameterName));
@@ -304,20 +304,20 @@ internal static partial class ConstantFolder
             // With no type arguments the return type is null, which leaves the body unconverted.
             var returnType = (typeArguments.Length != 0) ? typeArguments.Last() : null;
 
-            lambdaScope.avi = returnType;
-            lambdaScope.avk = true;
-            lambdaScope.avj = false;
+            lambdaScope.LabelType = returnType;
+            lambdaScope.HasPendingTypedLabel = true;
+            lambdaScope.HasPendingLabel = false;
 
             // For a LINQ lambda the first parameter can become the implicit target, so bare member
             // names in the body resolve against it.
             if (resolveLazyMember && mode == Mode.LinqLambda && parameters.Count > 0)
             {
-                lambdaScope.auy = true;
-                lambdaScope.auz = parameters[0];
+                lambdaScope.IsLazyScope = true;
+                lambdaScope.ScopeVariable = parameters[0];
                 ExpressionScope.ResolzeLazyMember(lambdaScope, parameters[0].Name, parameters[0].Type, null, null);
             }
 
-            BuildExpression(lambdaScope, mode == Mode.LinqLambda ? node : node.bld, null, true);
+            BuildExpression(lambdaScope, mode == Mode.LinqLambda ? node : node.Right, null, true);
 
             var body = lambdaScope.CreateBody(false, null);
 
@@ -336,9 +336,75 @@ internal static partial class ConstantFolder
         }
         finally
         {
-            scope.avk = previousAvk;
-            scope.avj = previousAvj;
-            scope.avi = previousAvi;
+            scope.HasPendingTypedLabel = previousAvk;
+            scope.HasPendingLabel = previousAvj;
+            scope.LabelType = previousAvi;
+        }
+    }
+
+    /// <summary>
+    /// Builds the lambda of a Func argument whose parameter types generic inference has found; its
+    /// delegate type, made from those types and the body's type, tells inference the result type.
+    /// A body that is an array, a string or a List becomes IEnumerable&lt;T&gt; when the parameter
+    /// expects one (as SelectMany does).
+    /// </summary>
+    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter parameter, SyntaxNode node, List<Type> parameterTypes)
+    {
+        var previousHasPendingTypedLabel = scope.HasPendingTypedLabel;
+        var previousHasPendingLabel = scope.HasPendingLabel;
+        var previousLabelType = scope.LabelType;
+
+        try
+        {
+            var lambdaScope = scope.CreateNestedScope();
+            var parameters = new List<ParameterExpression>();
+
+            for (var i = 0; i < parameterTypes.Count; i++)
+            {
+                string parameterName;
+
+                if (node.Left != null && node.Left.Arguments != null)
+                {
+                    parameterName = node.Left.Arguments.Nodes.Count == 1 && node.Left.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer
+                        ? node.Left.Arguments.Nodes[0].Nodes[i].Token.Value
+                        : node.Left.Arguments.Nodes[i].Token.Value;
+                }
+                else if (i == 0)
+                {
+                    parameterName = node.Left.Token.Value;
+                }
+                else
+                {
+                    throw ErrorMessages.CreateError("Oops! The parameter count is invalid", node);
+                }
+
+                parameters.Add(lambdaScope.CreateParameter(parameterTypes[i], parameterName));
+            }
+
+            lambdaScope.HasPendingTypedLabel = false;
+            lambdaScope.HasPendingLabel = true;
+
+            BuildExpression(lambdaScope, node.Right, null, true);
+
+            var body = lambdaScope.CreateBody(false, null);
+            var parameterType = parameter.MethodParameter.ParameterType;
+            var delegateType = TypeHelper.IsGenericType(parameterType) && parameterType.GetGenericTypeDefinition() == typeof(Expression<>) ? parameterType.GetGenericArguments()[0] : parameterType;
+
+            if ((body.Type.IsArray || body.Type == typeof(string) || (TypeHelper.IsGenericType(body.Type) && body.Type.GetGenericTypeDefinition() == typeof(List<>)))
+                && TypeHelper.IsGenericType(delegateType) && delegateType.GetGenericTypeDefinition() == typeof(Func<,>)
+                && TypeHelper.IsGenericType(delegateType.GetGenericArguments()[1]) && delegateType.GetGenericArguments()[1].GetGenericTypeDefinition() == typeof(IEnumerable<>))
+            {
+                var elementType = body.Type.IsArray ? body.Type.GetElementType() : body.Type == typeof(string) ? typeof(char) : body.Type.GetGenericArguments()[0];
+                body = Expression.Convert(body, typeof(IEnumerable<>).MakeGenericType(elementType));
+            }
+
+            return Expression.Lambda(body, parameters);
+        }
+        finally
+        {
+            scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
+            scope.HasPendingLabel = previousHasPendingLabel;
+            scope.LabelType = previousLabelType;
         }
     }
 
@@ -352,14 +418,14 @@ internal static partial class ConstantFolder
         try
         {
             var typeArguments = parameter.ParameterType.GetGenericArguments();
-            var lambdaScope = scope.axp();
+            var lambdaScope = scope.CreateNestedScope();
             var parameters = new List<ParameterExpression>();
             var parameterCount = parameter.ParameterType.Name.StartsWith("Func") ? 1 : 0;
 
             // When the lambda lists its parameters, their count replaces the default, and it must
             // equal the delegate's type arguments minus the return type.
-            if (node.bla != null && node.bla.bks != null)
-                parameterCount = node.bla.bks.Count;
+            if (node.Left != null && node.Left.Nodes != null)
+                parameterCount = node.Left.Nodes.Count;
 
             if (typeArguments.Length != parameterCount + 1)
                 return null;
@@ -371,18 +437,18 @@ internal static partial class ConstantFolder
 
                 // A lambda with delegate parameters but no parameter syntax cannot be bound, so it
                 // is rejected.
-                if (node.bla == null)
+                if (node.Left == null)
                     return null;
 
-                if (node.bla.bks != null)
-                    parameterName = node.bla.bks[i].blf.Value;
+                if (node.Left.Nodes != null)
+                    parameterName = node.Left.Nodes[i].Token.Value;
                 else
-                    parameterName = node.bla.blf.Value;
+                    parameterName = node.Left.Token.Value;
 
                 parameters.Add(lambdaScope.CreateParameter(parameterType, parameterName));
             }
 
-            BuildExpression(lambdaScope, node.bld, null, true);
+            BuildExpression(lambdaScope, node.Right, null, true);
 
             var lambda = Expression.Lambda(lambdaScope.CreateBody(false, null), parameters);
 

@@ -59,13 +59,13 @@ internal static partial class ConstantFolder
         // Late binding is used only when resolution failed, at least one argument exists, and
         // either the instance is object or every argument is object; otherwise the errors below
         // are raised.
-        if (!scope.ScriptServices.DisableDynamicResolution && overloadResolution == null && accessor.Count > 0
-            && (instance.Type == typeof(object) || accessor.All(_ => _.Expression.Type == typeof(object))))
+        if (!scope.TopScope.DisableDynamicResolution && overloadResolution == null && accessor.Count > 0
+            && (instance.Type == typeof(object) || accessor.All(_ => _.Value.Type == typeof(object))))
         {
             var dynamicIndexMethodInfo = typeof(ConstantFolder).GetMethod("DynamicIndex", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
             // Each argument is boxed to object so they all fit into the single object[] that
             // DynamicIndex receives.
-            var parameters = accessor.Select(_ => _.Expression).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
+            var parameters = accessor.Select(_ => _.Value).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
             var paramsInExpression = Expression.NewArrayInit(typeof(object), parameters);
             return Expression.Call(dynamicIndexMethodInfo, instance, paramsInExpression);
         }
@@ -81,8 +81,8 @@ internal static partial class ConstantFolder
         }
 
         // The resolved indexer property is registered before use, as is done for methods below.
-        EnsureMemberRegistered(scope, overloadResolution.PropertyInfo, node);
-        return Expression.MakeIndex(instance, overloadResolution.PropertyInfo, overloadResolution.GetApplicableParameters(node));
+        EnsureMemberRegistered(scope, overloadResolution.Property, node);
+        return Expression.MakeIndex(instance, overloadResolution.Property, overloadResolution.GetApplicableParameters(node));
     }
 
     /// <summary>
@@ -101,27 +101,27 @@ internal static partial class ConstantFolder
         var accessor = BuildParameterInfos(scope, node.Arguments);
         // Generic arguments written as Name<T>(...) are read from the single generic operand when
         // the caller passed none.
-        if (genericTypes == null && node.Operator == null && node.Right != null && node.Right.Operands != null
-            && node.Right.Operands.Count == 1 && node.Right.Operands[0].Kind == SyntaxKind.GenericTypeExpression)
+        if (genericTypes == null && node.Token == null && node.Right != null && node.Right.Nodes != null
+            && node.Right.Nodes.Count == 1 && node.Right.Nodes[0].Kind == SyntaxKind.GenericTypeExpression)
         {
-            genericTypes = node.Right.Operands[0].Arguments.Operands.Select(_ => _.Type).ToList();
+            genericTypes = node.Right.Nodes[0].Arguments.Nodes.Select(_ => ResolveTypeWithLeft(scope, _, true)).ToList();
         }
 
         // An operator other than "." or "?." is itself the member name; otherwise the name comes
         // from the left node's operator.
-        var name = node.Operator != null && node.Operator.Value != "." && node.Operator.Value != "?." ? node.Operator.Value : node.Left.Operator.Value;
-        if (type == null && node.Operator != null)
+        var name = node.Token != null && node.Token.Value != "." && node.Token.Value != "?." ? node.Token.Value : node.Body.Token.Value;
+        if (type == null && node.Token != null)
         {
             {
                 // A variable of non-object type with this name is treated as a delegate and called
                 // through its Invoke method.
-                var exp = scope.GetValueExpressionOrNull(scope, node.Operator.Value, false);
+                var exp = scope.GetValueExpressionOrNull(scope, node.Token.Value, false);
                 if (exp != null && exp.Type != typeof(object))
                 {
                     var di = exp.Type.GetMethod("Invoke", BindingFlags.Public | BindingFlags.Instance);
                     if (di == null)
                     {
-                        throw ErrorMessages.CreateError("The " + node.Operator.Value + " is not a method/constructor", node);
+                        throw ErrorMessages.CreateError("The " + node.Token.Value + " is not a method/constructor", node);
                     }
 
                     var param = BuildArguments(di, accessor, false, null, null);
@@ -133,29 +133,29 @@ internal static partial class ConstantFolder
         var overloadResolution = MemberResolver.ResolveMethodCall(scope, instance, type, name, accessor, instance == null, genericTypes, node, out var otherValueToReturn);
         if (overloadResolution != null)
         {
-            if (overloadResolution.ExpressionToCall != null)
+            if (overloadResolution.BoundExpression != null)
             {
-                instance = overloadResolution.ExpressionToCall;
+                instance = overloadResolution.BoundExpression;
             }
         }
 
-        var dynamicType = scope.ScriptServices.DisableDynamicResolution;
+        var dynamicType = scope.TopScope.DisableDynamicResolution;
         // Late binding applies when nothing resolved on an object or ExpandoObject type, or when a
         // resolved instance member reports that a dynamic call is needed.
         if (!dynamicType &&
             (overloadResolution == null && (type == typeof(object) || type == typeof(System.Dynamic.ExpandoObject))
-             || overloadResolution != null && instance != null && overloadResolution.IsDynamicCallNeeded))
+             || overloadResolution != null && instance != null && overloadResolution.IsDynamic))
         {
             var dynamicMethodInfo = typeof(ConstantFolder).GetMethod("DynamicMethod", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            var parameters = accessor.Select(_ => _.Expression).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
+            var parameters = accessor.Select(_ => _.Value).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
             var paramsInExpression = Expression.NewArrayInit(typeof(object), parameters);
 
             var constantMethodInfos = new List<MethodInfo>();
             // Alias extension methods are matched by name with the same case rule as the scope's
             // binding flags.
-            var stringComparison = scope.ScriptServices.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            var stringComparison = scope.TopScope.BindingFlags.HasFlag(BindingFlags.IgnoreCase) ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
-            constantMethodInfos.AddRange(scope.ScriptServices.AliasExtensionMethods
+            constantMethodInfos.AddRange(scope.TopScope.AliasExtensionMethods
                 .Where(_ => _.Key.Equals(name, stringComparison)).Select(_ => _.Value.Keys).SelectMany(_ => _).ToList());
 
             var isUs = false;
@@ -164,8 +164,8 @@ internal static partial class ConstantFolder
             object us = "1";
             if (overloadResolution != null)
             {
-                isUs = !overloadResolution.IsPrivateAccess && overloadResolution.IsExtensionAttribute;
-                us = overloadResolution.IsPrivateAccess ? us : overloadResolution.MethodInfo;
+                isUs = !overloadResolution.HasDynamicArguments && overloadResolution.IsExtensionMethod;
+                us = overloadResolution.HasDynamicArguments ? us : overloadResolution.Method;
             }
 
             return Expression.Call(dynamicMethodInfo,
@@ -181,21 +181,21 @@ internal static partial class ConstantFolder
 
         // Static methods that need static evaluation or a dynamic call are invoked through
         // DynamicStaticMethod with boxed arguments.
-        if (!dynamicType && instance == null && overloadResolution != null && overloadResolution.MethodInfo.IsStatic && (overloadResolution.IsStaticEvaluationNeeded || overloadResolution.IsDynamicCallNeeded))
+        if (!dynamicType && instance == null && overloadResolution != null && overloadResolution.Method.IsStatic && (overloadResolution.IsLateBound || overloadResolution.IsDynamic))
         {
             var dynamicMethodStaticInfo = typeof(ConstantFolder).GetMethod("DynamicStaticMethod", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-            var parameters = accessor.Select(_ => _.Expression).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
+            var parameters = accessor.Select(_ => _.Value).Select(_ => (Expression)Expression.Convert(_, typeof(object))).ToList();
             var paramsInExpression = Expression.NewArrayInit(typeof(object), parameters);
 
-            EnsureMemberRegistered(scope, overloadResolution.MethodInfo, node);
+            EnsureMemberRegistered(scope, overloadResolution.Method, node);
             return Expression.Call(dynamicMethodStaticInfo,
-                Expression.Constant(overloadResolution.MethodInfo),
+                Expression.Constant(overloadResolution.Method),
                 paramsInExpression);
         }
 
         // By this point resolution is expected to have succeeded, so overloadResolution is
         // dereferenced without a check.
-        EnsureMemberRegistered(scope, overloadResolution!.MethodInfo, node);
+        EnsureMemberRegistered(scope, overloadResolution!.Method, node);
 
         if (otherValueToReturn != null)
         {
@@ -205,16 +205,16 @@ internal static partial class ConstantFolder
         overloadResolution.CreateOutAssignmentVariable();
         // Methods marked with ZedMethodInfoAttribute go through CreateInvocation; extension
         // methods are called statically, with a null instance.
-        return overloadResolution.MethodInfo.IsDefined(typeof(ZedMethodInfoAttribute), false) ? CreateInvocation(overloadResolution, accessor, instance) : Expression.Call(overloadResolution.IsExtensionAttribute ? null : instance, overloadResolution.MethodInfo, overloadResolution.GetApplicableParameters(node));
+        return overloadResolution.Method.IsDefined(typeof(ZedMethodInfoAttribute), false) ? CreateInvocation(overloadResolution, accessor, instance) : Expression.Call(overloadResolution.IsExtensionMethod ? null : instance, (MethodInfo)overloadResolution.Method, overloadResolution.GetApplicableParameters(node));
     }
 
     /// <summary>
     /// Invokes a ZedMethodInfo, either through its InvokeExpression delegate or through its
     /// ExpressionToCall, with arguments shaped from the matching method signature.
     /// </summary>
-    internal static Expression CreateInvocation(OverloadResolution.ApplicableMember overloadResolution, List<ParameterExpressionInfo> accessor, Expression instance)
+    internal static Expression CreateInvocation(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember overloadResolution, List<ParameterExpressionInfo> accessor, Expression instance)
     {
-        var zedMethodInfo = (ZedMethodInfo)overloadResolution.MethodInfo;
+        var zedMethodInfo = (ZedMethodInfo)overloadResolution.Method;
 
         MethodInfo? method = null;
         if (zedMethodInfo.InvokeExpression != null)

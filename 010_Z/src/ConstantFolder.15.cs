@@ -15,18 +15,18 @@ internal static partial class ConstantFolder
     /// type. For an extension method, parameter 0 takes the target and argument k fills parameter
     /// k+1. Returns an empty list when there is nothing to pass.
     /// </summary>
-    internal static List<Expression>? BuildArguments(MethodInfo methodInfo, List<ParameterExpressionInfo> arguments, bool isExtensionMethod = false, Expression? target = null, OverloadResolution.ApplicableMember? applicableMember = null)
+    internal static List<Expression>? BuildArguments(MethodInfo methodInfo, List<ParameterExpressionInfo> arguments, bool isExtensionMethod = false, Expression? target = null, Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember? applicableMember = null)
     {
         List<Expression> methodCallArguments = new();
 
         // Early exit only when no arguments were given and every parameter, if any, is a params
         // array; otherwise optional defaults or the extension target still have to be supplied.
-        if (!arguments.Any() && !isExtensionMethod && (applicableMember == null || !applicableMember.Parameters.Any(p => p.Kind != OverloadResolution.ParameterKind.ParameterArray)))
+        if (!arguments.Any() && !isExtensionMethod && (applicableMember == null || !applicableMember.Parameters.Any(p => !p.MethodParameter.IsDefined(typeof(ParamArrayAttribute), false))))
         {
             return methodCallArguments;
         }
 
-        var expressions = arguments.Select(a => a.Expression).ToList();
+        var expressions = arguments.Select(a => a.Value).ToList();
 
         List<ParameterInfo> parameters = methodInfo.GetParameters().ToList();
         var i = 0;
@@ -113,7 +113,7 @@ internal static partial class ConstantFolder
 
         if (instance != null && instance.Type == typeof(FakeAnonymousType))
         {
-            Type getTypeValue = scope.Context.FakeAnonymousTypePropertyName[identifierName];
+            Type getTypeValue = scope.TopScope.LocalTypes[identifierName];
             MethodInfo getValueMethodInfo = typeof(FakeAnonymousType).GetMethod("GetValue")!;
 
             // Anonymous-type members are read through the generic GetValue, typed by the property
@@ -123,11 +123,11 @@ internal static partial class ConstantFolder
             return newExpression;
         }
 
-        StringComparison comparison = (scope.Context.BindingFlags & BindingFlags.IgnoreCase) == BindingFlags.IgnoreCase
+        StringComparison comparison = (scope.TopScope.BindingFlags & BindingFlags.IgnoreCase) == BindingFlags.IgnoreCase
             ? StringComparison.OrdinalIgnoreCase
             : StringComparison.Ordinal;
 
-        PropertyInfo[] propertyInfos = type.GetProperties(bindingFlags | scope.Context.BindingFlags);
+        PropertyInfo[] propertyInfos = type.GetProperties(bindingFlags | scope.TopScope.BindingFlags);
         PropertyInfo? propertyInfo = propertyInfos.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
         // A prefix match is accepted when no exact name matches, so "Len" can resolve to "Length".
@@ -141,7 +141,7 @@ internal static partial class ConstantFolder
         }
         else
         {
-            FieldInfo[] fieldInfos = type.GetFields(bindingFlags | scope.Context.BindingFlags);
+            FieldInfo[] fieldInfos = type.GetFields(bindingFlags | scope.TopScope.BindingFlags);
             FieldInfo? fieldInfo = fieldInfos.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
             fieldInfo ??= fieldInfos.FirstOrDefault(item => item.GetTokenValue().StartsWith(identifierName, comparison));
@@ -155,13 +155,13 @@ internal static partial class ConstantFolder
                 // also inlined as constants.
                 newExpression = !fieldInfo.IsLiteral
                     ? type != typeof(decimal) ? Expression.Field(instance, fieldInfo) : Expression.Constant(fieldInfo.GetValue(instance))
-                    : TypeHelper.IsEnum(type)
+                    : TypeHelper.IsEnumType(type)
                         ? Expression.Constant(Enum.ToObject(fieldInfo.FieldType, fieldInfo.GetValue(instance)!))
                         : Expression.Constant(fieldInfo.GetValue(instance));
             }
             else
             {
-                EventInfo[] eventInfos = type.GetEvents(bindingFlags | scope.Context.BindingFlags);
+                EventInfo[] eventInfos = type.GetEvents(bindingFlags | scope.TopScope.BindingFlags);
                 EventInfo? eventInfo = eventInfos.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
                 eventInfo ??= eventInfos.FirstOrDefault(item => item.GetTokenValue().StartsWith(identifierName, comparison));
@@ -174,7 +174,7 @@ internal static partial class ConstantFolder
                 }
                 else
                 {
-                    Type[] nestedTypes = type.GetNestedTypes(bindingFlags | scope.Context.BindingFlags);
+                    Type[] nestedTypes = type.GetNestedTypes(bindingFlags | scope.TopScope.BindingFlags);
                     Type? nestedType = nestedTypes.FirstOrDefault(item => item.GetTokenValue().Equals(identifierName, comparison));
 
                     nestedType ??= nestedTypes.FirstOrDefault(item => item.GetTokenValue().StartsWith(identifierName, comparison));
@@ -199,7 +199,7 @@ internal static partial class ConstantFolder
                                     // The preferred-type key is the container name, the find
                                     // prefix and the member name; a hit casts the dynamic result
                                     // to that type.
-                                    if (scope.Context.DynamicPreferedType.TryGetValue((string)constantExpression.Value! + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
+                                    if (scope.TopScope.DynamicPreferedType.TryGetValue((string)constantExpression.Value! + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
                                     {
                                         newExpression = Expression.Convert(newExpression, dynamicPreferedType);
                                     }
@@ -212,7 +212,7 @@ internal static partial class ConstantFolder
                                 // type exposing it can supply the container name.
                                 PropertyInfo? propertyIndex = dynamicExpression.Binder.GetType().GetProperty("Name", BindingFlags.Public | BindingFlags.Instance);
 
-                                if (propertyIndex != null && scope.Context.DynamicPreferedType.TryGetValue((string)propertyIndex.GetValue(dynamicExpression.Binder, null)! + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
+                                if (propertyIndex != null && scope.TopScope.DynamicPreferedType.TryGetValue((string)propertyIndex.GetValue(dynamicExpression.Binder, null)! + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
                                 {
                                     newExpression = Expression.Convert(newExpression, dynamicPreferedType);
                                 }
@@ -220,7 +220,7 @@ internal static partial class ConstantFolder
 
                             if (newExpression != null && instance is ParameterExpression parameterExpression)
                             {
-                                if (scope.Context.DynamicPreferedType.TryGetValue(parameterExpression.Name + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
+                                if (scope.TopScope.DynamicPreferedType.TryGetValue(parameterExpression.Name + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
                                 {
                                     newExpression = Expression.Convert(newExpression, dynamicPreferedType);
                                 }
@@ -228,7 +228,7 @@ internal static partial class ConstantFolder
 
                             if (newExpression != null && instance is MemberExpression memberExpression)
                             {
-                                if (scope.Context.DynamicPreferedType.TryGetValue(memberExpression.Member.Name + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
+                                if (scope.TopScope.DynamicPreferedType.TryGetValue(memberExpression.Member.Name + ExpressionScope.PreferedTypePrefixForFind + node.Token.Value, out Type? dynamicPreferedType))
                                 {
                                     newExpression = Expression.Convert(newExpression, dynamicPreferedType);
                                 }
@@ -241,7 +241,7 @@ internal static partial class ConstantFolder
 
         if (newExpression == null && !checkInterface && type.IsInterface)
         {
-            HashSet<Type> interfaces = TypeHelper.GetInterfaces(type);
+            HashSet<Type> interfaces = TypeHelper.GetAllInterfaces(type);
 
             // The interface itself was already searched, so it is removed to avoid recursing into
             // the same type forever.
@@ -277,13 +277,13 @@ internal static partial class ConstantFolder
             // If the base type exposes the name but this type's search did not find it, the member
             // exists but is not visible at this level. A call node under a missing-value factory
             // is a dynamic fallback, not a real member, so it does not count.
-            if (result != null && (scope.Context.DynamicGetMemberMissingValueFactory == null || result.NodeType != ExpressionType.Call))
+            if (result != null && (scope.TopScope.DynamicGetMemberMissingValueFactory == null || result.NodeType != ExpressionType.Call))
             {
                 throw ErrorMessages.CreateErrorWithContext("{0} is inaccessible due to its protection level. At position {1} near \"{2}\"", node);
             }
         }
 
-        if (newExpression == null && instance != null && instance.Type != null && instance.Type != typeof(object) && (instance.Type.IsClass || instance.Type.IsInterface) && instance.Type != typeof(FakeAnonymousType) && !scope.Context.DisableDynamicResolution)
+        if (newExpression == null && instance != null && instance.Type != null && instance.Type != typeof(object) && (instance.Type.IsClass || instance.Type.IsInterface) && instance.Type != typeof(FakeAnonymousType) && !scope.TopScope.DisableDynamicResolution)
         {
             // Retries with the instance cast to object so the dynamic branch above can resolve the
             // member at run time.
@@ -296,7 +296,7 @@ internal static partial class ConstantFolder
     internal static void AddLoopGuard(ExpressionScope parentScope, ExpressionScope loopScope)
     {
         // With no limit set, loops run without a counter.
-        if (!parentScope.Context.MaxLoopIteration.HasValue)
+        if (!parentScope.TopScope.MaxLoopIteration.HasValue)
         {
             return;
         }
@@ -309,10 +309,10 @@ internal static partial class ConstantFolder
         loopScope.Expressions.Add(Expression.PostIncrementAssign(parameterIndex));
 
         ConstructorInfo argumentExceptionConstructorInfo = typeof(Exception).GetConstructors().Single(x => x.GetParameters().Length == 1 && x.GetParameters().Single().ParameterType == typeof(string));
-        NewExpression argumentExceptionNewExceptionExpression = Expression.New(argumentExceptionConstructorInfo, Expression.Constant($"Oops! The maximum loop iteration allowed (Max = {parentScope.Context.MaxLoopIteration.Value}) in the context has been reached. To increase the maximum number of iteration allowed, increase the `MaxLoopIteration` value."));
+        NewExpression argumentExceptionNewExceptionExpression = Expression.New(argumentExceptionConstructorInfo, Expression.Constant($"Oops! The maximum loop iteration allowed (Max = {parentScope.TopScope.MaxLoopIteration.Value}) in the context has been reached. To increase the maximum number of iteration allowed, increase the `MaxLoopIteration` value."));
 
         // The counter is incremented before the check, so with Max = 3 the fourth iteration sees 4
         // > 3 and throws; exactly Max iterations are allowed.
-        loopScope.Expressions.Add(Expression.IfThen(Expression.GreaterThan(parameterIndex, Expression.Constant(parentScope.Context.MaxLoopIteration.Value)), Expression.Throw(argumentExceptionNewExceptionExpression)));
+        loopScope.Expressions.Add(Expression.IfThen(Expression.GreaterThan(parameterIndex, Expression.Constant(parentScope.TopScope.MaxLoopIteration.Value)), Expression.Throw(argumentExceptionNewExceptionExpression)));
     }
 }

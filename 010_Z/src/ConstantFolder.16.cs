@@ -87,7 +87,7 @@ internal static partial class ConstantFolder
         if (result is null)
         {
             var inner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", me);
-            throw new EvalException(ErrorMessages.CreateTypeError("Operator '{0}' cannot be applied to operand of type '{1}'", me.OperatorToken.ToString(), left.Type, me), inner);
+            throw new EvalException(ErrorMessages.CreateTypeError("Operator '{0}' cannot be applied to operand of type '{1}'", me.Token.ToString(), left.Type, me), inner);
         }
 
         return result;
@@ -327,15 +327,15 @@ internal static partial class ConstantFolder
 
     public class DynamicGetMemberContext
     {
-        public Func<object, string, object> Binder { get; set; }
-        public BindingFlags Flags { get; set; }
+        public Func<object, string, object> MissingValueFactory { get; set; }
+        public BindingFlags BindingFlags { get; set; }
     }
 
     internal class BinaryFrame
     {
-        public SyntaxNode FirstNode;
-        public SyntaxNode SecondNode;
-        public SyntaxNode ThirdNode;
+        public SyntaxNode Node;
+        public SyntaxNode LeftNode;
+        public SyntaxNode RightNode;
     }
 
     #endregion

@@ -3,6 +3,10 @@ internal static partial class ConstantFolder
   [global::System.Serializable]
   private sealed partial class DelegateCache2
   {
+    internal static readonly DelegateCache2 Instance = new DelegateCache2();
+
+    internal static global::System.Func<global::Z.Expressions.CodeAnalysis.SyntaxNode, bool> CachedPredicate;
+
     internal bool IsSingleArgumentCast(global::System.Reflection.MethodInfo method)
     {
       // flag is 0 when the name is exactly "Cast", compared ordinally and case-sensitively. The &&
@@ -46,25 +50,25 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// Returns true only for a BodyExpression node whose bkt and bkt.bks are both non-null and
-    /// where at least one entry in bks is a CommaContainer. A null at any step, or an empty bks,
+    /// Returns true only for a BodyExpression node whose Body and Body.Nodes are both non-null and
+    /// where at least one entry in Nodes is a CommaContainer. A null at any step, or an empty Nodes,
     /// gives false, so callers need no null checks of their own.
     /// </summary>
     internal bool HasBlockBodyStatements(global::Z.Expressions.CodeAnalysis.SyntaxNode node)
     {
-      int isBody; if (node.bkz == global::Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression) isBody = 0; else isBody = 1;
+      int isBody; if (node.Kind == global::Z.Expressions.CodeAnalysis.SyntaxKind.BodyExpression) isBody = 0; else isBody = 1;
       
       if (isBody == 0)
       {
-        int hasBody; if (node.bkt != null) hasBody = 0; else hasBody = 1;
+        int hasBody; if (node.Body != null) hasBody = 0; else hasBody = 1;
         
         if (hasBody == 0)
         {
-          int hasStatements; if (node.bkt.bks != null) hasStatements = 0; else hasStatements = 1;
+          int hasStatements; if (node.Body.Nodes != null) hasStatements = 0; else hasStatements = 1;
           
           if (hasStatements == 0)
           {
-            System.Collections.Generic.List<global::Z.Expressions.CodeAnalysis.SyntaxNode> statements = node.bkt.bks;
+            System.Collections.Generic.List<global::Z.Expressions.CodeAnalysis.SyntaxNode> statements = node.Body.Nodes;
             
             // The predicate is built on first use and stored in CachedPredicate. Every stored
             // delegate wraps IsCommaContainer, so if two threads race here, either write gives the
@@ -90,12 +94,12 @@ internal static partial class ConstantFolder
 
     internal bool IsCommaContainer(global::Z.Expressions.CodeAnalysis.SyntaxNode node)
     {
-      return node.bkz == global::Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer;
+      return node.Kind == global::Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer;
     }
 
     internal bool IsCommaContainerNode(global::Z.Expressions.CodeAnalysis.SyntaxNode node)
     {
-      return node.bkz == global::Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer;
+      return node.Kind == global::Z.Expressions.CodeAnalysis.SyntaxKind.CommaContainer;
     }
 
     internal bool IsAddMethod(global::System.Reflection.MethodInfo method)
@@ -363,42 +367,42 @@ internal static partial class ConstantFolder
     /// </summary>
     internal bool PropertyNameEquals(global::System.Reflection.PropertyInfo property)
     {
-      return property.Name.Equals(Node.blf.Value);
+      return property.Name.Equals(Node.Token.Value);
     }
 
     internal bool PropertyNameMatches(global::System.Reflection.PropertyInfo property)
     {
-      return property.Name.Equals(Node.blf.Value, Comparison);
+      return property.Name.Equals(Node.Token.Value, Comparison);
     }
 
     internal bool FieldNameEquals(global::System.Reflection.FieldInfo field)
     {
-      return field.Name.Equals(Node.blf.Value);
+      return field.Name.Equals(Node.Token.Value);
     }
 
     internal bool FieldNameMatches(global::System.Reflection.FieldInfo field)
     {
-      return field.Name.Equals(Node.blf.Value, Comparison);
+      return field.Name.Equals(Node.Token.Value, Comparison);
     }
 
     internal bool EventNameEquals(global::System.Reflection.EventInfo eventInfo)
     {
-      return eventInfo.Name.Equals(Node.blf.Value);
+      return eventInfo.Name.Equals(Node.Token.Value);
     }
 
     internal bool EventNameMatches(global::System.Reflection.EventInfo eventInfo)
     {
-      return eventInfo.Name.Equals(Node.blf.Value, Comparison);
+      return eventInfo.Name.Equals(Node.Token.Value, Comparison);
     }
 
     internal bool TypeNameEquals(global::System.Type type)
     {
-      return type.Name.Equals(Node.blf.Value);
+      return type.Name.Equals(Node.Token.Value);
     }
 
     internal bool TypeNameMatches(global::System.Type type)
     {
-      return type.Name.Equals(Node.blf.Value, Comparison);
+      return type.Name.Equals(Node.Token.Value, Comparison);
     }
   }
 
@@ -459,12 +463,12 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// This builds from node.bkt, not from node itself, with the same null and false arguments that
+    /// This builds from node.Body, not from node itself, with the same null and false arguments that
     /// ExpressionContext uses.
     /// </summary>
     internal global::System.Linq.Expressions.Expression BuildBody(global::Z.Expressions.CodeAnalysis.SyntaxNode node)
     {
-      return global::ConstantFolder.BuildExpression(Scope, node.bkt, null, false);
+      return global::ConstantFolder.BuildExpression(Scope, node.Body, null, false);
     }
   }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq.Expressions;
 
-internal static class ConstantFolder
+internal static partial class ConstantFolder
 {
     /// <summary>
     /// Applies the operator picked by factory to two values by binding the C# operator at run time

@@ -36,22 +36,22 @@ internal static partial class ConstantFolder
                // A literal with a type on its left, other than 'var', declares a new variable.
                // Without one, it uses the CurrentType from a declaration list, resolves as a type
                // while GenericProbe is set, or otherwise is looked up as an existing value.
-               if (node2.Left is not null && (node2.Left.Kind == SyntaxKind.UnaryContainer || node2.Left.Value.Value != "var"))
+               if (node2.Left is not null && (node2.Left.Kind == SyntaxKind.UnaryContainer || node2.Left.Token.Value != "var"))
                {
                   var newType = ResolveTypeWithLeft(scope, node2.Left, true);
-                  result = scopeValueExpression.CreateVariable(newType!, node2.Value.Value);
+                  result = scopeValueExpression.CreateVariable(newType!, node2.Token.Value);
                }
-               else if (scopeValueExpression.CurrentType is not null)
+               else if (scopeValueExpression.ReturnType is not null)
                {
-                  result = scopeValueExpression.CreateVariable(scopeValueExpression.CurrentType, node2.Value.Value);
+                  result = scopeValueExpression.CreateVariable(scopeValueExpression.ReturnType, node2.Token.Value);
                }
-               else if (scopeValueExpression.GenericProbe)
+               else if (scopeValueExpression.IsDeclarationScope)
                {
                   result = Expression.Constant(ResolveTypeWithLeft(scopeValueExpression, node2, true));
                }
                else
                {
-                  result = scopeValueExpression.GetValueExpressionOrNull(scopeValueExpression, node2.Value.Value, false);
+                  result = scopeValueExpression.GetValueExpressionOrNull(scopeValueExpression, node2.Token.Value, false);
                }
                
                break;
@@ -59,12 +59,12 @@ internal static partial class ConstantFolder
          case SyntaxKind.Char:
             {
                // The lexer supplies the char's content, and only its first character is used.
-               result = Expression.Constant(node2.Value.Value[0]);
+               result = Expression.Constant(node2.Token.Value[0]);
                break;
             }
          case SyntaxKind.String:
             {
-               result = Expression.Constant(node2.Value.Value);
+               result = Expression.Constant(node2.Token.Value);
                break;
             }
 
@@ -74,27 +74,27 @@ internal static partial class ConstantFolder
                // When DefaultNumberType is set and the literal has no suffix, the configured type
                // is tried first. If parsing fails for that type, the standard suffix rules below
                // apply.
-               if (node2.Value.NumericKind == SyntaxKind.None && scopeValueExpression.Options.DefaultNumberType != DefaultNumberType.Default)
+               if (node2.Token.SuffixKind == SyntaxKind.None && scopeValueExpression.TopScope.DefaultNumberType != DefaultNumberType.Default)
                {
                   // With AllowHexSpecifier, Int32 parsing reads the bits as two's complement, so
                   // 0xFFFFFFFF parses as -1. The non-negative check rejects that case, and the
                   // value falls through to the unsigned parse, giving 4294967295.
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Int && Int32.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int i) && i >= 0)
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Int && Int32.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int i) && i >= 0)
                   {
                      result = Expression.Constant(i);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.UInt && UInt32.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out UInt32 ui))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.UInt && UInt32.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out UInt32 ui))
                   {
                      result = Expression.Constant(ui);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Long && Int64.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out Int64 l) && l >= 0)
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Long && Int64.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out Int64 l) && l >= 0)
                   {
                      result = Expression.Constant(l);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.ULong && UInt64.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out ulong uint64))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.ULong && UInt64.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out ulong uint64))
                   {
                      result = Expression.Constant(uint64);
                      break;
@@ -112,16 +112,16 @@ internal static partial class ConstantFolder
                // long, ulong. For example, 0x80000000 skips int, whose parse would be negative,
                // and becomes uint 2147483648. A U suffix allows only uint or ulong, and an L
                // suffix allows long or ulong.
-               if (node2.Value.NumericKind == SyntaxKind.None && Int32.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int i3) && i3 >= 0)
+               if (node2.Token.SuffixKind == SyntaxKind.None && Int32.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int i3) && i3 >= 0)
                {
                   result = Expression.Constant(i3);
-               } else if ((node2.Value.NumericKind == SyntaxKind.None || node2.Value.NumericKind == SyntaxKind.NumberU) && UInt32.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out UInt32 ui2))
+               } else if ((node2.Token.SuffixKind == SyntaxKind.None || node2.Token.SuffixKind == SyntaxKind.NumberU) && UInt32.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out UInt32 ui2))
                {
                   result = Expression.Constant(ui2);
-               } else if ((node2.Value.NumericKind == SyntaxKind.None || node2.Value.NumericKind == SyntaxKind.NumberL) && Int64.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out Int64 l2) && l2 >= 0)
+               } else if ((node2.Token.SuffixKind == SyntaxKind.None || node2.Token.SuffixKind == SyntaxKind.NumberL) && Int64.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out Int64 l2) && l2 >= 0)
                {
                   result = Expression.Constant(l2);
-               } else if ((node2.Value.NumericKind == SyntaxKind.None || node2.Value.NumericKind == SyntaxKind.NumberU || node2.Value.NumericKind == SyntaxKind.NumberL || node2.Value.NumericKind == SyntaxKind.NumberUL) && UInt64.TryParse(node2.Value.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out UInt64 ui3))
+               } else if ((node2.Token.SuffixKind == SyntaxKind.None || node2.Token.SuffixKind == SyntaxKind.NumberU || node2.Token.SuffixKind == SyntaxKind.NumberL || node2.Token.SuffixKind == SyntaxKind.NumberUL) && UInt64.TryParse(node2.Token.Value, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out UInt64 ui3))
                {
                   result = Expression.Constant(ui3);
                } else
@@ -134,43 +134,43 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.Number:
             {
-               var noKind = node2.Value.NumericKind == SyntaxKind.None;
+               var noKind = node2.Token.SuffixKind == SyntaxKind.None;
                // NumberStyles.None accepts digits only, with no sign, no point and no separators.
                // The minus sign is a separate unary node.
-               var handled = noKind && scopeValueExpression.Options.DefaultNumberType != DefaultNumberType.Default;
+               var handled = noKind && scopeValueExpression.TopScope.DefaultNumberType != DefaultNumberType.Default;
                if (handled)
                {
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Int && Int32.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out int i))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Int && Int32.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out int i))
                   {
                      result = Expression.Constant(i);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.UInt && UInt32.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt32 ui))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.UInt && UInt32.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt32 ui))
                   {
                      result = Expression.Constant(ui);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Long && Int64.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out Int64 l))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Long && Int64.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out Int64 l))
                   {
                      result = Expression.Constant(l);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.ULong && UInt64.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt64 uint64))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.ULong && UInt64.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt64 uint64))
                   {
                      result = Expression.Constant(uint64);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Float && float.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out float flt))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Float && float.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out float flt))
                   {
                      result = Expression.Constant(flt);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Double && double.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out double db))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Double && double.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out double db))
                   {
                      result = Expression.Constant(db);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Decimal && decimal.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out decimal dec))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Decimal && decimal.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out decimal dec))
                   {
                      result = Expression.Constant(dec);
                      break;
@@ -187,25 +187,25 @@ internal static partial class ConstantFolder
                // Unsuffixed integers follow the same widening order as hex literals: 3000000000
                // fails int and becomes uint, and 5000000000 becomes long. The F, D and M suffixes
                // are read as float, double and decimal.
-               if (noKind && Int32.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out int i2))
+               if (noKind && Int32.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out int i2))
                {
                   result = Expression.Constant(i2);
-               } else if ((noKind || node2.Value.NumericKind == SyntaxKind.NumberU) && UInt32.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt32 ui2))
+               } else if ((noKind || node2.Token.SuffixKind == SyntaxKind.NumberU) && UInt32.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt32 ui2))
                {
                   result = Expression.Constant(ui2);
-               } else if ((noKind || node2.Value.NumericKind == SyntaxKind.NumberL) && Int64.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out Int64 l2))
+               } else if ((noKind || node2.Token.SuffixKind == SyntaxKind.NumberL) && Int64.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out Int64 l2))
                {
                   result = Expression.Constant(l2);
-               } else if ((noKind || node2.Value.NumericKind == SyntaxKind.NumberU || node2.Value.NumericKind == SyntaxKind.NumberL || node2.Value.NumericKind == SyntaxKind.NumberUL) && UInt64.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt64 ull))
+               } else if ((noKind || node2.Token.SuffixKind == SyntaxKind.NumberU || node2.Token.SuffixKind == SyntaxKind.NumberL || node2.Token.SuffixKind == SyntaxKind.NumberUL) && UInt64.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out UInt64 ull))
                {
                   result = Expression.Constant(ull);
-               } else if (node2.Value.NumericKind == SyntaxKind.NumberF && Single.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out float flt2))
+               } else if (node2.Token.SuffixKind == SyntaxKind.NumberF && Single.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out float flt2))
                {
                   result = Expression.Constant(flt2);
-               } else if (node2.Value.NumericKind == SyntaxKind.NumberD && Double.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out double db2))
+               } else if (node2.Token.SuffixKind == SyntaxKind.NumberD && Double.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out double db2))
                {
                   result = Expression.Constant(db2);
-               } else if (node2.Value.NumericKind == SyntaxKind.NumberM && Decimal.TryParse(node2.Value.Value, NumberStyles.None, CultureInfo.InvariantCulture, out decimal dec2))
+               } else if (node2.Token.SuffixKind == SyntaxKind.NumberM && Decimal.TryParse(node2.Token.Value, NumberStyles.None, CultureInfo.InvariantCulture, out decimal dec2))
                {
                   result = Expression.Constant(dec2);
                } else
@@ -218,22 +218,22 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.Real:
             {
-               var noType = node2.Value.NumericKind == SyntaxKind.None;
-               var handled = noType && scopeValueExpression.Options.DefaultNumberType != DefaultNumberType.Default;
+               var noType = node2.Token.SuffixKind == SyntaxKind.None;
+               var handled = noType && scopeValueExpression.TopScope.DefaultNumberType != DefaultNumberType.Default;
                
                if (handled)
                {
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Float && Single.TryParse(node2.Value.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out float flt))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Float && Single.TryParse(node2.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out float flt))
                   {
                      result = Expression.Constant(flt);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Double && Double.TryParse(node2.Value.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out double db))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Double && Double.TryParse(node2.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out double db))
                   {
                      result = Expression.Constant(db);
                      break;
                   }
-                  if (scopeValueExpression.Options.DefaultNumberType == DefaultNumberType.Decimal && Decimal.TryParse(node2.Value.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out decimal dec))
+                  if (scopeValueExpression.TopScope.DefaultNumberType == DefaultNumberType.Decimal && Decimal.TryParse(node2.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out decimal dec))
                   {
                      result = Expression.Constant(dec);
                      break;
@@ -249,13 +249,13 @@ internal static partial class ConstantFolder
 
                // An unsuffixed real literal is a double. Only the F and M suffixes select float or
                // decimal. Parsing uses the invariant culture, so '.' is always the decimal point.
-               if (node2.Value.NumericKind == SyntaxKind.NumberF && Single.TryParse(node2.Value.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out float flt2))
+               if (node2.Token.SuffixKind == SyntaxKind.NumberF && Single.TryParse(node2.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out float flt2))
                {
                   result = Expression.Constant(flt2);
-               } else if ((noType || node2.Value.NumericKind == SyntaxKind.NumberD) && Double.TryParse(node2.Value.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out double db2))
+               } else if ((noType || node2.Token.SuffixKind == SyntaxKind.NumberD) && Double.TryParse(node2.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out double db2))
                {
                   result = Expression.Constant(db2);
-               } else if (node2.Value.NumericKind == SyntaxKind.NumberM && Decimal.TryParse(node2.Value.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out decimal dec2))
+               } else if (node2.Token.SuffixKind == SyntaxKind.NumberM && Decimal.TryParse(node2.Token.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out decimal dec2))
                {
                   result = Expression.Constant(dec2);
                } else
@@ -402,25 +402,25 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.BreakKeyword:
             {
-               result = Expression.Break(scope.GetLabel(null));
+               result = Expression.Break(scope.GetBreakLabel(null));
                break;
             }
 
          case SyntaxKind.CheckedKeyword:
             {
-               if (node2.Condition is not null)
+               if (node2.Arguments is not null)
                {
                   // The overflow mode is saved and restored around the single-expression form, so
                   // that checked(...) affects only its operand. The block form compiles under a
                   // new scope that carries the mode.
-                  var overflow = scope.Overflow;
-                  scope.Overflow = Level.Checked;
-                  result = BuildExpression(scope, node2.Condition);
-                  scope.Overflow = overflow;
+                  var overflow = scope.Kind;
+                  scope.Kind = Level.Checked;
+                  result = BuildExpression(scope, node2.Arguments);
+                  scope.Kind = overflow;
                }
                else
                {
-                  result = CompileExpression(scope.CreateScope(Level.Checked), node2.Body!, null, true);
+                  result = CompileExpression(scope.CreateScopeWithKind(Level.Checked), node2.Body!, null, true);
                }
 
                break;
@@ -430,9 +430,9 @@ internal static partial class ConstantFolder
             {
                // The const flag is set only while the declaration is built and is then cleared, so
                // later declarations are not affected.
-               scope.IsConstDeclaration = true;
+               scope.IsCaptureScope = true;
                result = BuildExpression(scope, node2.Right!, valueExpression, addToScope);
-               scope.IsConstDeclaration = false;
+               scope.IsCaptureScope = false;
                break;
             }
 
@@ -444,17 +444,17 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.DefaultKeyword:
             {
-               result = Expression.Default(ResolveTypeWithLeft(scope, node2.Condition!, false));
+               result = Expression.Default(ResolveTypeWithLeft(scope, node2.Arguments!, false));
                break;
             }
 
          case SyntaxKind.DoKeyword:
             {
-               var loopScope = scope.CreateBlockScope(true, true);
+               var loopScope = scope.CreateChildScope(true, true);
                AddLoopGuard(scope, loopScope);
 
                BuildExpression(loopScope, node2.Body!, null, true);
-               if (loopScope.HasContinueLabel())
+               if (loopScope.IsContinueLabelCreated())
                {
                   loopScope.Expressions.Add(Expression.Label(loopScope.GetContinueLabel(null)));
                }
@@ -462,9 +462,9 @@ internal static partial class ConstantFolder
                // The do body runs before the condition is tested. The continue label is placed
                // after the body so that continue still reaches the test. The condition is built in
                // the outer scope, so variables declared in the body are not visible to it.
-               var exprIfThenElse = Expression.IfThenElse(BuildExpression(scope, node2.Condition!), Expression.Empty(), Expression.Break(loopScope.GetLabel(null)));
+               var exprIfThenElse = Expression.IfThenElse(BuildExpression(scope, node2.Arguments!), Expression.Empty(), Expression.Break(loopScope.GetBreakLabel(null)));
                loopScope.Expressions.Add(exprIfThenElse);
-               result = Expression.Loop(loopScope.CreateBody(false, null), loopScope.GetLabel(null));
+               result = Expression.Loop(loopScope.CreateBody(false, null), loopScope.GetBreakLabel(null));
                break;
             }
 
@@ -477,17 +477,17 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.ForKeyword:
             {
-               var forScope = scope.CreateBlockScope(false, false);
+               var forScope = scope.CreateChildScope(false, false);
                // The initializer lives in forScope, which encloses the loop, so its variable is
                // visible to the condition, the iterator and the body, but not outside the for.
-               var initializer = BuildExpression(forScope, node2.Condition!.List![0]);
-               var loopScope = forScope.CreateBlockScope(true, true);
+               var initializer = BuildExpression(forScope, node2.Arguments!.Nodes![0]);
+               var loopScope = forScope.CreateChildScope(true, true);
                AddLoopGuard(scope, loopScope);
 
-               var condition = BuildExpression(loopScope, node2.Condition.List[1]);
-               var iterator = node2.Condition.List.Count == 3 ? BuildExpression(loopScope, node2.Condition.List[2]) : Expression.Empty();
+               var condition = BuildExpression(loopScope, node2.Arguments.Nodes[1]);
+               var iterator = node2.Arguments.Nodes.Count == 3 ? BuildExpression(loopScope, node2.Arguments.Nodes[2]) : Expression.Empty();
                BuildExpression(loopScope, node2.Body!, null, true);
-               if (loopScope.HasContinueLabel())
+               if (loopScope.IsContinueLabelCreated())
                {
                   loopScope.Expressions.Add(Expression.Label(loopScope.GetContinueLabel(null)));
                }
@@ -496,9 +496,9 @@ internal static partial class ConstantFolder
                // loop variable before the next condition test.
                loopScope.Expressions.Add(iterator);
                var loopBody = loopScope.CreateBody(false, null);
-               var breakExpr = Expression.Break(loopScope.GetLabel(null));
+               var breakExpr = Expression.Break(loopScope.GetBreakLabel(null));
                // A missing condition makes the loop run until an explicit break.
-               var loop = Expression.Loop(condition is not null ? Expression.IfThenElse(condition, loopBody, breakExpr) : loopBody, loopScope.GetLabel(null));
+               var loop = Expression.Loop(condition is not null ? Expression.IfThenElse(condition, loopBody, breakExpr) : loopBody, loopScope.GetBreakLabel(null));
                result = initializer is not null ? Expression.Block(initializer, loop) : (Expression)loop;
                forScope.Expressions.Add(result);
                result = forScope.CreateBody(false, null);
@@ -507,9 +507,9 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.ForEachKeyword:
             {
-               var loopScope = scope.CreateBlockScope(false, false);
+               var loopScope = scope.CreateChildScope(false, false);
                Expression? collectionExpression = null;
-               var header = node2.Condition!.List![0].Middle!;
+               var header = node2.Arguments!.Nodes![0].Root!;
                if (header.Right is { Kind: SyntaxKind.RangeArrayExpression } syntaxNode)
                {
                   var expression = BuildExpression(loopScope, syntaxNode);
@@ -568,23 +568,23 @@ internal static partial class ConstantFolder
                var propertyExpression = Expression.Property(variableEnumerator, propertyCurrent!);
                // With 'var', the loop variable takes the type of Current. Otherwise the declared
                // type is used, and Current is converted to it each time the loop runs.
-               var type2 = header.Left!.Left!.Value.Value == "var" ? propertyExpression.Type : ResolveTypeWithLeft(loopScope, header.Left.Left, false);
-               var variable = loopScope.CreateVariable(type2!, header.Left.Value.Value);
-               var innerScope = loopScope.CreateBlockScope(true, true);
+               var type2 = header.Left!.Left!.Token.Value == "var" ? propertyExpression.Type : ResolveTypeWithLeft(loopScope, header.Left.Left, false);
+               var variable = loopScope.CreateVariable(type2!, header.Left.Token.Value);
+               var innerScope = loopScope.CreateChildScope(true, true);
                AddLoopGuard(scope, innerScope);
 
                var expr3 = variable.Type == propertyExpression.Type ? Expression.Assign(variable, propertyExpression) : Expression.Assign(variable, Expression.Convert(propertyExpression, variable.Type));
                innerScope.Expressions.Add(expr3);
                BuildExpression(innerScope, node2.Body!, null, true);
                var bodyExpr = innerScope.CreateBody(false, null);
-               var elseExpr = Expression.Break(innerScope.GetLabel(null));
+               var elseExpr = Expression.Break(innerScope.GetBreakLabel(null));
                // Each pass calls MoveNext and runs the body only while it returns true; otherwise
                // the loop breaks. The continue label, when one is used, is passed to Loop so that
                // it points at the next MoveNext.
                var exprIfThenElse2 = Expression.IfThenElse(methodCallExpressionMoveNext, bodyExpr, elseExpr);
-               result = innerScope.HasContinueLabel()
-                           ? Expression.Loop(exprIfThenElse2, innerScope.GetLabel(null), innerScope.GetContinueLabel(null))
-                           : Expression.Loop(exprIfThenElse2, innerScope.GetLabel(null));
+               result = innerScope.IsContinueLabelCreated()
+                           ? Expression.Loop(exprIfThenElse2, innerScope.GetBreakLabel(null), innerScope.GetContinueLabel(null))
+                           : Expression.Loop(exprIfThenElse2, innerScope.GetBreakLabel(null));
                loopScope.Expressions.Add(result);
                result = loopScope.CreateBody(false, null);
                break;
@@ -592,24 +592,24 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.GotoKeyword:
             {
-               result = Expression.Goto(scope.GetGotoLabel(node2.Right!.Value.Value));
+               result = Expression.Goto(scope.GetNamedLabel(node2.Right!.Token.Value));
                break;
             }
 
          case SyntaxKind.IfKeyword:
             {
-               var expr7 = BuildExpression(scope, node2.Condition!);
+               var expr7 = BuildExpression(scope, node2.Arguments!);
                if (expr7 is not null && expr7.Type == typeof(object))
                {
                   expr7 = Expression.Convert(expr7, typeof(bool));
                }
 
-               var scope5 = scope.CreateBlockScope(false, false);
+               var scope5 = scope.CreateChildScope(false, false);
 
                BuildExpression(scope5, node2.Body!, null, true);
                if (node2.Right is not null)
                {
-                  var scope6 = scope.CreateBlockScope(false, false);
+                  var scope6 = scope.CreateChildScope(false, false);
                   BuildExpression(scope6, node2.Right, null, true);
                   result = Expression.IfThenElse(expr7!, scope5.CreateBody(false, null), scope6.CreateBody(false, null));
                }
@@ -651,27 +651,27 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.NameofKeyword:
             {
-               if (node2.Condition!.List!.Count == 0 || node2.Condition.List.Count > 1)
+               if (node2.Arguments!.Nodes!.Count == 0 || node2.Arguments.Nodes.Count > 1)
                {
                   throw ErrorMessages.CreateError("Oops! The 'nameof' keyword requires exactly one argument.", node2);
                }
 
-               var node3 = node2.Condition.List[0];
+               var node3 = node2.Arguments.Nodes[0];
                // A dotted operand yields its last segment, so nameof(a.b.c) gives "c". The body
                // name is kept only when every segment is a generic type expression.
                if (node3.Kind == SyntaxKind.Literal)
                {
-                  result = Expression.Constant(node3.Value.Value);
+                  result = Expression.Constant(node3.Token.Value);
                } else if (node3.Kind == SyntaxKind.UnaryContainer)
                {
-                  var str = node3.Body!.Value.Value;
-                  using (var enumerator4 = node3.Right!.List!.GetEnumerator())
+                  var str = node3.Body!.Token.Value;
+                  using (var enumerator4 = node3.Right!.Nodes!.GetEnumerator())
                   {
                      while (enumerator4.MoveNext())
                      {
                         if (enumerator4.Current.Kind != SyntaxKind.GenericTypeExpression)
                         {
-                           str = node3.Right.List.Last().Body!.Value.Value;
+                           str = node3.Right.Nodes.Last().Body!.Token.Value;
                         }
                      }
                   }
@@ -700,7 +700,7 @@ internal static partial class ConstantFolder
 
                   // The returned value is coerced to the type of the scope's return label, so that
                   // every return in one body agrees on a single type.
-                  var target = scope.GetReturnLabel(unaryExpression.Type ?? typeof(object));
+                  var target = scope.GetReturnLabelForType(unaryExpression.Type ?? typeof(object));
                   var localType = target.Type;
                   
                   unaryExpression = CoerceExpression(unaryExpression, localType);
@@ -708,7 +708,7 @@ internal static partial class ConstantFolder
                }
                else
                {
-                  result = Expression.Return(scope.GetReturnLabel());
+                  result = Expression.Return(scope.GetOrCreateReturnLabel());
                }
 
                break;
@@ -716,7 +716,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.SizeOfKeyword:
             {
-               var type5 = ResolveTypeWithLeft(scope, node2.Condition!, false);
+               var type5 = ResolveTypeWithLeft(scope, node2.Arguments!, false);
                // Only primitive types and decimal are accepted. The results are the fixed CLR
                // sizes, so bool is 1, char is 2 and decimal is 16.
                switch (TypeHelper.GetTypeCode(type5))
@@ -812,20 +812,20 @@ internal static partial class ConstantFolder
                // The switch gets its own break label, placed right after the Switch expression, so
                // that break inside a case exits the switch. Case values are built in the same
                // scope as the switch value.
-               var innerScope = scope.CreateBlockScope(true, false);
+               var innerScope = scope.CreateChildScope(true, false);
                
-               var switchValue = BuildExpression(innerScope, node2.Condition!);
+               var switchValue = BuildExpression(innerScope, node2.Arguments!);
                Expression? defaultBody = null;
 
                var list = new List<SwitchCase>();
-               using (var enumerator6 = node2.List!.GetEnumerator())
+               using (var enumerator6 = node2.Nodes!.GetEnumerator())
                {
                   while (enumerator6.MoveNext())
                   {
                      var node4 = enumerator6.Current;
                      var expr13 = BuildExpression(innerScope, node4.Body!);
 
-                     var valueExpr = node4.List!.Select(x => BuildExpression(innerScope, x));
+                     var valueExpr = node4.Nodes!.Select(x => BuildExpression(innerScope, x));
                      var @case = Expression.SwitchCase(expr13, valueExpr);
                      list.Add(@case);
                   }
@@ -838,7 +838,7 @@ internal static partial class ConstantFolder
 
                var switchCases = list.ToArray();
                var switchExpression = Expression.Switch(switchValue, defaultBody, switchCases);
-               var expr14 = Expression.Label(innerScope.GetLabel(null));
+               var expr14 = Expression.Label(innerScope.GetBreakLabel(null));
                innerScope.Expressions.Add(switchExpression);
                innerScope.Expressions.Add(expr14);
 
@@ -862,14 +862,14 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.TryKeyword:
             {
-               var scope7 = scope.CreateBlockScope(false, false);
+               var scope7 = scope.CreateChildScope(false, false);
                BuildExpression(scope7, node2.Body!, null, true);
                var body = scope7.CreateBody(false, null);
-               var hasCatch = node2.List is not null && node2.List.Count != 0;
+               var hasCatch = node2.Nodes is not null && node2.Nodes.Count != 0;
                var list3 = new List<CatchBlock>();
                if (hasCatch)
                {
-                  using var enumerator7 = node2.List!.GetEnumerator();
+                  using var enumerator7 = node2.Nodes!.GetEnumerator();
                   while (enumerator7.MoveNext())
                   {
                      var catchHandlerSyntaxNode = enumerator7.Current;
@@ -878,9 +878,9 @@ internal static partial class ConstantFolder
                      // The caught type comes from the declaration's left side, or from the lone
                      // declaration when no name is given. A catch with no declaration catches
                      // Exception.
-                     if (catchHandlerSyntaxNode.Condition is not null)
+                     if (catchHandlerSyntaxNode.Arguments is not null)
                      {
-                        var declarations = catchHandlerSyntaxNode.Condition.List!;
+                        var declarations = catchHandlerSyntaxNode.Arguments.Nodes!;
                         if (declarations.Count > 0 && declarations[0].Left is not null)
                         {
                            type6 = ResolveTypeWithLeft(scope, declarations[0].Left!, false);
@@ -895,16 +895,16 @@ internal static partial class ConstantFolder
                         }
                         else
                         {
-                           type6 = ResolveTypeWithLeft(scope, catchHandlerSyntaxNode.Condition, false);
+                           type6 = ResolveTypeWithLeft(scope, catchHandlerSyntaxNode.Arguments, false);
                         }
                      }
                      // Each catch gets its own scope, so the exception variable is visible only
                      // inside the handler. The handler body is typed to the try body's type
                      // because TryCatch requires matching types.
-                     var catchScope = scope.CreateBlockScope(false, false);
+                     var catchScope = scope.CreateChildScope(false, false);
                      if (type6 is not null)
                      {
-                        var paramName = catchHandlerSyntaxNode.Condition!.List![0].Value?.Value;
+                        var paramName = catchHandlerSyntaxNode.Arguments!.Nodes![0].Token?.Value;
                         if (!string.IsNullOrEmpty(paramName))
                         {
                            parameterExpression = catchScope.CreateInnerParameter(type6, paramName);
@@ -933,7 +933,7 @@ internal static partial class ConstantFolder
                Expression? fault = null;
                if (hasElseFinally)
                {
-                  var elseScope = scope.CreateBlockScope(false, false);
+                  var elseScope = scope.CreateChildScope(false, false);
                   BuildExpression(elseScope, node2.Right!.Body!, null, true);
                   // A goto at the top level of the finally body is rejected, because expression
                   // trees cannot jump out of a finally block.
@@ -962,7 +962,7 @@ internal static partial class ConstantFolder
             }
          case SyntaxKind.TypeOfKeyword:
             {
-               var type7 = ResolveTypeWithLeft(scope, node2.Condition!, true);
+               var type7 = ResolveTypeWithLeft(scope, node2.Arguments!, true);
                result = Expression.Constant(type7, typeof(Type));
                break;
             }
@@ -971,10 +971,10 @@ internal static partial class ConstantFolder
             {
                try
                {
-                  var expr16 = BuildExpression(scope, node2.Condition!);
+                  var expr16 = BuildExpression(scope, node2.Arguments!);
                   // Any error while building the operand makes 'defined' false. A value also
                   // counts as undefined when it builds to a null constant.
-                  result = Expression.Constant(expr16 is not null && !IsNull(expr16));
+                  result = Expression.Constant(expr16 is not null && !(expr16 is ConstantExpression { Value: null }));
                } catch
                {
                   result = Expression.Constant(false);
@@ -984,16 +984,16 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.UncheckedKeyword:
             {
-               if (node2.Condition is not null)
+               if (node2.Arguments is not null)
                {
-                  var overflow = scope.Overflow;
-                  scope.Overflow = Level.Unchecked;
-                  result = BuildExpression(scope, node2.Condition);
-                  scope.Overflow = overflow;
+                  var overflow = scope.Kind;
+                  scope.Kind = Level.Unchecked;
+                  result = BuildExpression(scope, node2.Arguments);
+                  scope.Kind = overflow;
                }
                else
                {
-                  result = CompileExpression(scope.CreateScope(Level.Unchecked), node2.Body!, null, true);
+                  result = CompileExpression(scope.CreateScopeWithKind(Level.Unchecked), node2.Body!, null, true);
                }
 
                break;
@@ -1001,10 +1001,10 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.UsingKeyword:
             {
-               var scope8 = scope.CreateBlockScope(false, false);
-               var expr17 = BuildExpression(scope8, node2.Condition!);
+               var scope8 = scope.CreateChildScope(false, false);
+               var expr17 = BuildExpression(scope8, node2.Arguments!);
                var expression4 = BuildExpression(scope8, node2.Body!);
-               ErrorMessages.RequireNonNullExpression(expr17, node2.Condition!);
+               ErrorMessages.RequireNonNullExpression(expr17, node2.Arguments!);
 
                // For 'using (var x = ...)', the assignment runs before the try block, and Dispose
                // is called on the assigned variable in the finally. Otherwise Dispose is called on
@@ -1027,20 +1027,20 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.WhileKeyword:
             {
-               var loopScope = scope.CreateBlockScope(true, true);
+               var loopScope = scope.CreateChildScope(true, true);
                AddLoopGuard(scope, loopScope);
-               var labelExpr = Expression.Break(loopScope.GetLabel(null));
+               var labelExpr = Expression.Break(loopScope.GetBreakLabel(null));
                // The condition is built in the enclosing scope and is tested before each pass; a
                // false result breaks out of the loop.
-               var expr19 = BuildExpression(scope, node2.Condition!);
+               var expr19 = BuildExpression(scope, node2.Arguments!);
 
                BuildExpression(loopScope, node2.Body!, null, true);
                var elsePartExpr = loopScope.CreateBody(false, null);
                var exprIfThenElse = Expression.IfThenElse(expr19, elsePartExpr, labelExpr);
 
-               result = loopScope.HasContinueLabel()
-                           ? Expression.Loop(exprIfThenElse, loopScope.GetLabel(null), loopScope.GetContinueLabel(null))
-                           : Expression.Loop(exprIfThenElse, loopScope.GetLabel(null));
+               result = loopScope.IsContinueLabelCreated()
+                           ? Expression.Loop(exprIfThenElse, loopScope.GetBreakLabel(null), loopScope.GetContinueLabel(null))
+                           : Expression.Loop(exprIfThenElse, loopScope.GetBreakLabel(null));
                break;
             }
 
@@ -1066,7 +1066,7 @@ internal static partial class ConstantFolder
                   throw ErrorMessages.CreateError("Oops! something is not yet supported." + "Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node2.Left!);
                } else
                {
-                  result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.AddAssignChecked : Expression.AddAssign);
+                  result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.AddAssignChecked : Expression.AddAssign);
                }
 
                break;
@@ -1086,7 +1086,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.ExclusiveOrAssignmentExpression:
             {
-               if (scope.Options.UseCaretForExponent)
+               if (scope.TopScope.UseCaretForExponent)
                {
                   // With UseCaretForExponent, ^= means power-assign. The node kind is rewritten
                   // permanently and the node is rebuilt through the exponent branch.
@@ -1114,7 +1114,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.MultiplyAssignmentExpression:
             {
-               result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.MultiplyAssignChecked : Expression.MultiplyAssign);
+               result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.MultiplyAssignChecked : Expression.MultiplyAssign);
                break;
             }
 
@@ -1137,7 +1137,7 @@ internal static partial class ConstantFolder
             }
          case SyntaxKind.SubtractAssignmentExpression:
             {
-               result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.SubtractAssignChecked : Expression.SubtractAssign);
+               result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.SubtractAssignChecked : Expression.SubtractAssign);
 
                break;
             }
@@ -1229,7 +1229,7 @@ internal static partial class ConstantFolder
             }
          case SyntaxKind.ExclusiveOrExpression:
             {
-               if (scope.Options.UseCaretForExponent)
+               if (scope.TopScope.UseCaretForExponent)
                {
                   // With UseCaretForExponent, ^ means power and not exclusive or. The node kind is
                   // rewritten and stays rewritten.
@@ -1306,14 +1306,14 @@ internal static partial class ConstantFolder
                // With AllowAddSubtractOperatorToCollection, + on any ICollection<T> adds the right
                // operand to the collection instead of performing arithmetic. Subtraction uses the
                // same test to remove an item.
-               if (scope.Options.AllowAddSubtractOperatorToCollection && left2.Type.GetInterfaces().Where(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>)).Count() > 0)
+               if (scope.TopScope.AllowAddSubtractOperatorToCollection && left2.Type.GetInterfaces().Where(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>)).Count() > 0)
                {
                   result = BuildCollectionAddRemove(left2, right, node2, false);
                } else if (left2.Type == typeof(string) || right.Type == typeof(string))
                {
                   var fromExpr = left2 as ConstantExpression;
                   var toExpr = right as ConstantExpression;
-                  if (fromExpr is not null && toExpr is not null && scope.Options.DisableConstantFolding == false)
+                  if (fromExpr is not null && toExpr is not null && scope.TopScope.DisableConstantFolding == false)
                   {
                      // Two string constants are joined at build time unless DisableConstantFolding
                      // is set. When one side is a null constant, the other side is returned
@@ -1374,7 +1374,7 @@ internal static partial class ConstantFolder
                   result = Expression.Call(ConvertMethod, left2, right);
                } else
                {
-                  result = BuildBinaryExpression(scope, node2, left2, right, scope.IsChecked ? Expression.AddChecked : Expression.Add);
+                  result = BuildBinaryExpression(scope, node2, left2, right, scope.IsPrimaryKind ? Expression.AddChecked : Expression.Add);
                }
 
                break;
@@ -1386,12 +1386,12 @@ internal static partial class ConstantFolder
                var expr30 = BuildExpression(scope, node2.Right!);
                ErrorMessages.RequireNonNullExpression(expr29, node2.Left!);
                ErrorMessages.RequireNonNullExpression(expr30, node2.Right!);
-               if (scope.Options.AllowAddSubtractOperatorToCollection && expr29.Type.GetInterfaces().Where((Type x) => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>)).Count() > 0)
+               if (scope.TopScope.AllowAddSubtractOperatorToCollection && expr29.Type.GetInterfaces().Where((Type x) => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(ICollection<>)).Count() > 0)
                {
                   result = BuildCollectionAddRemove(expr29, expr30, node2, true);
                } else
                {
-                  result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.SubtractChecked : Expression.Subtract);
+                  result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.SubtractChecked : Expression.Subtract);
                }
 
                break;
@@ -1399,7 +1399,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.MultiplyExpression:
             {
-               result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.MultiplyChecked : Expression.Multiply);
+               result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.MultiplyChecked : Expression.Multiply);
                break;
             }
 
@@ -1417,13 +1417,13 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.BitwiseNotExpression:
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.Not);
+               result = BuildOperand(scope, node2, valueExpression, Expression.Not);
                break;
             }
 
          case SyntaxKind.CastExpression:
             {
-               var type9 = ResolveTypeWithLeft(scope, node2.Condition!, true);
+               var type9 = ResolveTypeWithLeft(scope, node2.Arguments!, true);
                if (type9 is null)
                {
                   throw ErrorMessages.CreateError("Oops! The type was not found.", node2);
@@ -1432,7 +1432,7 @@ internal static partial class ConstantFolder
                // An object-typed value cast to a primitive or other non-object TypeCode is sent
                // through DynamicCast<T> at runtime, unless dynamic resolution is disabled. A
                // Convert expression would only unbox and would fail on a different boxed type.
-               if (!scope.Options.DisableDynamicResolution && valueExpression!.Type == typeof(object) && TypeHelper.GetTypeCode(type9) != TypeCode.Object)
+               if (!scope.TopScope.DisableDynamicResolution && valueExpression!.Type == typeof(object) && TypeHelper.GetTypeCode(type9) != TypeCode.Object)
                {
                   var expr31 = typeof(ConstantFolder).GetMethod("DynamicCast", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)!.MakeGenericMethod(type9);
                   result = Expression.Call(expr31, valueExpression);
@@ -1458,47 +1458,47 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.LogicalNotExpression:
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.Not);
+               result = BuildOperand(scope, node2, valueExpression, Expression.Not);
                break;
             }
 
          case SyntaxKind.PreDecrementExpression:
 
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.PreDecrementAssign);
+               result = BuildOperand(scope, node2, valueExpression, Expression.PreDecrementAssign);
                break;
             }
 
          case SyntaxKind.PreIncrementExpression:
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.PreIncrementAssign);
+               result = BuildOperand(scope, node2, valueExpression, Expression.PreIncrementAssign);
                break;
             }
 
          case SyntaxKind.UnaryMinusExpression:
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, scope.IsChecked ? Expression.NegateChecked : Expression.Negate);
+               result = BuildOperand(scope, node2, valueExpression, scope.IsPrimaryKind ? Expression.NegateChecked : Expression.Negate);
 
                break;
             }
 
          case SyntaxKind.UnaryPlusExpression:
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.UnaryPlus);
+               result = BuildOperand(scope, node2, valueExpression, Expression.UnaryPlus);
                break;
             }
 
          case SyntaxKind.PostDecrementExpression:
 
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.PostDecrementAssign);
+               result = BuildOperand(scope, node2, valueExpression, Expression.PostDecrementAssign);
                break;
             }
 
          case SyntaxKind.PostIncrementExpression:
 
             {
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.PostIncrementAssign);
+               result = BuildOperand(scope, node2, valueExpression, Expression.PostIncrementAssign);
                break;
             }
          case SyntaxKind.SimpleMemberAccessExpression:
@@ -1513,7 +1513,7 @@ internal static partial class ConstantFolder
                   result = ResolveMemberExpression(scope, node2.Body!, valueExpression!.Type, valueExpression, false);
                   // For a ?. access on a Nullable<T> receiver, a member that is not found on
                   // Nullable<T> is resolved on T through a conversion.
-                  if (result == null && node2.Value.Kind == SyntaxKind.ConditionalMemberAccessExpression && valueExpression!.Type.IsGenericType && valueExpression.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
+                  if (result == null && node2.Token.Kind == SyntaxKind.ConditionalMemberAccessExpression && valueExpression!.Type.IsGenericType && valueExpression.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
                   {
                      var type10 = valueExpression.Type.GetGenericArguments()[0];
                      result = ResolveMemberExpression(scope, node2.Body!, type10, Expression.Convert(valueExpression, type10), false);
@@ -1538,7 +1538,7 @@ internal static partial class ConstantFolder
             {
                // Explicit generic arguments are resolved before the call, so that they can select
                // the method overload.
-               var parameterTypeList = node2.List!.Select(x => ResolveTypeWithLeft(scope, x, true)).ToList();
+               var parameterTypeList = node2.Nodes!.Select(x => ResolveTypeWithLeft(scope, x, true)).ToList();
                if (valueExpression is ConstantExpression expression7 && expression7.Value is Type && expression7.Type != typeof(Type))
                {
                   result = CreateMemberAccess(scope, node2, (Type)expression7.Value, null, parameterTypeList);
@@ -1595,8 +1595,8 @@ internal static partial class ConstantFolder
          case SyntaxKind.DelegateKeyword:
          case SyntaxKind.AnonymousBodyContainer:
             {
-               var scope14 = scope.CreateLambdaScope();
-               using (var enumerator8 = node2.Body!.List!.GetEnumerator())
+               var scope14 = scope.CreateNestedScope();
+               using (var enumerator8 = node2.Body!.Nodes!.GetEnumerator())
                {
                   while (enumerator8.MoveNext())
                   {
@@ -1635,15 +1635,15 @@ internal static partial class ConstantFolder
          case SyntaxKind.ParameterExpression:
          case SyntaxKind.AnonymousBodyOrParameterExpression:
             {
-               if (node2.Body is not null && node2.Body.List!.Count == 1)
+               if (node2.Body is not null && node2.Body.Nodes!.Count == 1)
                {
                   // A parameter list with one entry is looked up under its name in braces, for
                   // example "{x}", instead of the bare node value.
-                  result = scope.GetValueExpressionOrNull(scope, $"{{{node2.Body.List[0].Value.Value}}}", false);
+                  result = scope.GetValueExpressionOrNull(scope, $"{{{node2.Body.Nodes[0].Token.Value}}}", false);
                }
                else
                {
-                  result = scope.GetValueExpressionOrNull(scope, node2.Value.Value, false);
+                  result = scope.GetValueExpressionOrNull(scope, node2.Token.Value, false);
                }
 
                break;
@@ -1652,7 +1652,7 @@ internal static partial class ConstantFolder
             {
                // The text is parsed with the invariant culture, so the date format does not depend
                // on the machine locale.
-               result = Expression.Constant(DateTime.Parse(node2.Value.Value, CultureInfo.InvariantCulture));
+               result = Expression.Constant(DateTime.Parse(node2.Token.Value, CultureInfo.InvariantCulture));
                break;
             }
 
@@ -1660,26 +1660,26 @@ internal static partial class ConstantFolder
             {
                // The text is prefixed with "00:" so that it is read as minutes and seconds:
                // "12:30" parses as 00:12:30, which is 12 minutes and 30 seconds.
-               result = Expression.Constant(TimeSpan.Parse("00:" + node2.Value.Value, CultureInfo.InvariantCulture));
+               result = Expression.Constant(TimeSpan.Parse("00:" + node2.Token.Value, CultureInfo.InvariantCulture));
                break;
             }
 
          case SyntaxKind.BreakAllKeyword:
             {
-               var labelTarget = scope.GetLabel(null);
+               var labelTarget = scope.GetBreakLabel(null);
                var expressionScope = scope;
                // This walks up through enclosing scopes that still have an Instruction, keeping
                // the last label found. The break therefore leaves the outermost consecutive loop
                // or switch, and the walk stops at the root.
-               while (expressionScope.Parent is not null && expressionScope != expressionScope.Root)
+               while (expressionScope.ParentScope is not null && expressionScope != expressionScope.RootScope)
                {
-                  expressionScope = expressionScope.Parent;
-                  if (expressionScope.Instruction == null)
+                  expressionScope = expressionScope.ParentScope;
+                  if (expressionScope.BreakLabel == null)
                   {
                      break;
                   }
 
-                  labelTarget = expressionScope.GetLabel(null);
+                  labelTarget = expressionScope.GetBreakLabel(null);
                }
 
                result = Expression.Break(labelTarget);
@@ -1688,22 +1688,22 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.BreakOuterKeyword:
             {
-               var exprLabelTarget = scope.GetLabel(null);
+               var exprLabelTarget = scope.GetBreakLabel(null);
 
                var expressionScope = scope;
                // This walks up to the first ancestor whose label differs from the current one, so
                // that the break leaves exactly one enclosing loop beyond the current one.
-               while (expressionScope.Parent is not null && expressionScope != expressionScope.Root)
+               while (expressionScope.ParentScope is not null && expressionScope != expressionScope.RootScope)
                {
-                  expressionScope = expressionScope.Parent;
-                  if (expressionScope.Instruction is null)
+                  expressionScope = expressionScope.ParentScope;
+                  if (expressionScope.BreakLabel is null)
                   {
                      break;
                   }
 
-                  if (expressionScope.GetLabel(null) != exprLabelTarget)
+                  if (expressionScope.GetBreakLabel(null) != exprLabelTarget)
                   {
-                     exprLabelTarget = expressionScope.GetLabel(null);
+                     exprLabelTarget = expressionScope.GetBreakLabel(null);
                      break;
                   }
                }
@@ -1715,7 +1715,7 @@ internal static partial class ConstantFolder
          case SyntaxKind.CheckedNullExpression:
             {
 
-               var test = Expression.NotEqual(BuildExpression(scope, node2.Condition!), Expression.Constant(null));
+               var test = Expression.NotEqual(BuildExpression(scope, node2.Arguments!), Expression.Constant(null));
                var ifTrue = BuildExpression(scope, node2.Body!);
                if (node2.Right is not null)
                {
@@ -1743,7 +1743,7 @@ internal static partial class ConstantFolder
                }
 
                var isVoid = kind == typeof(void);
-               var methodName = node2.Right!.Value.Value;
+               var methodName = node2.Right!.Token.Value;
 
                // GetTypesFromParameters //////////////////////
                var typeArray = new List<Type>();
@@ -1751,9 +1751,9 @@ internal static partial class ConstantFolder
                // Parameters may come wrapped in a single CommaContainer. 'this' may appear only on
                // the first parameter and marks an extension method. A default value is a
                // BinaryContainer holding an assignment whose left side is a literal.
-               if (node2.Condition!.List!.Count > 0)
+               if (node2.Arguments!.Nodes!.Count > 0)
                {
-                  var source = node2.Condition.List[0].Kind == SyntaxKind.CommaContainer ? node2.Condition.List[0].List! : node2.Condition.List;
+                  var source = node2.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer ? node2.Arguments.Nodes[0].Nodes! : node2.Arguments.Nodes;
                   var optionalCounter = -1;
                   for (var i = 0; i < source.Count; i++)
                   {
@@ -1773,7 +1773,7 @@ internal static partial class ConstantFolder
 
                      if (parameterNode.Kind == SyntaxKind.BinaryContainer)
                      {
-                        if (parameterNode.Content is not null && parameterNode.Content.Left is not null && parameterNode.Content.Kind == SyntaxKind.SimpleAssignmentExpression && parameterNode.Content.Left.Kind == SyntaxKind.Literal)
+                        if (parameterNode.Root is not null && parameterNode.Root.Left is not null && parameterNode.Root.Kind == SyntaxKind.SimpleAssignmentExpression && parameterNode.Root.Left.Kind == SyntaxKind.Literal)
                         {
                            if (hasThis)
                            {
@@ -1793,13 +1793,13 @@ internal static partial class ConstantFolder
 
                            optionalCounter = i;
 
-                           var parameterType = ResolveTypeWithLeft(scope, parameterNode.Content.Left.Left!, true);
+                           var parameterType = ResolveTypeWithLeft(scope, parameterNode.Root.Left.Left!, true);
                            typeArray.Add(parameterType!);
                            typeParameterList.Add(parameterNode);
                         }
                         else
                         {
-                           throw ErrorMessages.CreateError($"Oops! Unsupported parameter in the method. CurrentNode.Kind = {parameterNode.Content!.Kind}.", parameterNode!);
+                           throw ErrorMessages.CreateError($"Oops! Unsupported parameter in the method. CurrentNode.Kind = {parameterNode.Root!.Kind}.", parameterNode!);
                         }
                      }
                      else
@@ -1820,7 +1820,7 @@ internal static partial class ConstantFolder
 
                // The condition list is replaced with the normalized parameter nodes, with any
                // 'this' wrapper removed, so that the lambda builder sees one node per parameter.
-               node2.Condition.List = typeParameterList;
+               node2.Arguments.Nodes = typeParameterList;
 
                Expression? delegateVariable = null;
                if (isVoid && typeArray.Count == 0)
@@ -1841,7 +1841,7 @@ internal static partial class ConstantFolder
                   var str1 = isVoid ? "Action`" : "Func`";
                   var counter = typeArray.Count;
                   var str2 = str1 + counter;
-                  scope.TryGetExtendedType(str2, out Type delegateType);
+                  scope.TryResolveType(str2, out Type delegateType);
                   delegateType = delegateType.MakeGenericType(typeArray.ToArray());
                   delegateVariable = scope.CreateVariable(delegateType);
                }
@@ -1852,7 +1852,7 @@ internal static partial class ConstantFolder
                   // finally block restores AddMethodKeyword even when compilation throws, so the
                   // tree stays reusable.
                   node2.Kind = SyntaxKind.DelegateKeyword;
-                  result = (LambdaExpression)CreateDelegateLambda(scope, delegateVariable.Type, node2, Mode.AddMethod, hasThis);
+                  result = (LambdaExpression)CreateDelegateLambda(scope, delegateVariable.Type, node2, Mode.LinqLambda, hasThis);
                   var node7 = typeParameterList;
                   
                   var parameters = new List<ZedParameterInfo>();
@@ -1862,20 +1862,20 @@ internal static partial class ConstantFolder
                      var type = typeArray[index];
                      // A parameter with a default value has no direct Value. Its name sits on the
                      // left of the assignment, and its default value is built from the right.
-                     var hasDefaultValue = node7[index].Value == null && node7[index].Kind == SyntaxKind.BinaryContainer;
+                     var hasDefaultValue = node7[index].Token == null && node7[index].Kind == SyntaxKind.BinaryContainer;
                      var methodParameterName = hasDefaultValue
-                                              ? node7[index].Content!.Left!.Value.Value
-                                              : node7[index].Value.Value;
+                                              ? node7[index].Root!.Left!.Token.Value
+                                              : node7[index].Token.Value;
                      var methodParameterInfo = new ZedParameterInfo(type, methodParameterName);
                      if (hasDefaultValue)
                      {
-                        methodParameterInfo.SetDefaultValue(BuildExpression(scope, node7[index].Content!.Right!));
+                        methodParameterInfo.SetDefaultValue(BuildExpression(scope, node7[index].Root!.Right!));
                      }
 
                      parameters.Add(methodParameterInfo);
                   }
 
-                  MethodRegistrar.AddNewMethod(scope, result, hasThis, methodName, kind, parameters);
+                  MethodRegistrar.RegisterMethodAlias(scope, result, hasThis, methodName, kind, parameters);
                }
                finally
                {
@@ -1914,7 +1914,7 @@ internal static partial class ConstantFolder
          case SyntaxKind.DisposeTypeOrBitwiseNotExpression:
             {
                node2.Kind = SyntaxKind.BitwiseNotExpression;
-               result = EmitExpressionOperation(scope, node2, valueExpression, Expression.Not);
+               result = BuildOperand(scope, node2, valueExpression, Expression.Not);
                break;
             }
          // Binary chains are evaluated with an explicit work list rather than plain recursion.
@@ -1927,13 +1927,13 @@ internal static partial class ConstantFolder
                var list5 = new List<BinaryFrame>();
                var dictionary = new Dictionary<SyntaxNode, SyntaxNode>();
                var hashSet = new HashSet<SyntaxNode>();
-               BuildChainLinks(list5, node2.Middle!);
+               BuildChainLinks(list5, node2.Root!);
                while (list5.Count > 0)
                {
                   var index = list5.Count - 1;
                   var entity = list5[index];
 
-                  var syntaxNode1 = entity.LeftEntityType ?? entity.RightEntityType;
+                  var syntaxNode1 = entity.LeftNode ?? entity.RightNode;
                   var leftNode = syntaxNode1;
 
                   // The left operand is compiled the first time this frame is seen and cached. If
@@ -1953,7 +1953,7 @@ internal static partial class ConstantFolder
                      if (TryCreateChainLink(list5, leftNode, out var parentEntity))
                      {
                         hashSet.Add(leftNode);
-                        BuildChainLinks(list5, parentEntity.RightEntityType);
+                        BuildChainLinks(list5, parentEntity.RightNode);
                         continue;
                      }
                   }
@@ -1977,9 +1977,9 @@ internal static partial class ConstantFolder
                // node is compiled directly.
                if (dictionary.Count > 0)
                {
-                  var node9 = node2.Middle!.Clone();
-                  node9.Left = dictionary[node2.Middle.Left!];
-                  if (dictionary.TryGetValue(node2.Middle.Right!, out var syntaxNode4))
+                  var node9 = node2.Root!.Clone();
+                  node9.Left = dictionary[node2.Root.Left!];
+                  if (dictionary.TryGetValue(node2.Root.Right!, out var syntaxNode4))
                   {
                      node9.Right = syntaxNode4;
                   }
@@ -1988,7 +1988,7 @@ internal static partial class ConstantFolder
                }
                else
                {
-                  result = BuildExpression(scope, node2.Middle!);
+                  result = BuildExpression(scope, node2.Root!);
                }
 
                break;
@@ -1997,9 +1997,9 @@ internal static partial class ConstantFolder
          case SyntaxKind.CommaContainer:
             {
                var expressionList = new List<Expression>();
-               for (var i = 0; i < node2.List!.Count; i++)
+               for (var i = 0; i < node2.Nodes!.Count; i++)
                {
-                  var syntaxNode5 = node2.List[i];
+                  var syntaxNode5 = node2.Nodes[i];
 
                   if (syntaxNode5 is null)
                   {
@@ -2013,13 +2013,13 @@ internal static partial class ConstantFolder
                   // In 'int a = 1, b = 2', the first declarator's type is stored in CurrentType,
                   // so that b, which has no type of its own, is declared as int. The value is
                   // reset after the list.
-                  if (i == 0 && ((syntaxNode5.Kind == SyntaxKind.Literal && syntaxNode5.Left is not null) || (syntaxNode5.Kind == SyntaxKind.BinaryContainer && syntaxNode5.Middle!.Kind == SyntaxKind.SimpleAssignmentExpression && syntaxNode5.Middle.Left!.Left is not null)))
+                  if (i == 0 && ((syntaxNode5.Kind == SyntaxKind.Literal && syntaxNode5.Left is not null) || (syntaxNode5.Kind == SyntaxKind.BinaryContainer && syntaxNode5.Root!.Kind == SyntaxKind.SimpleAssignmentExpression && syntaxNode5.Root.Left!.Left is not null)))
                   {
-                     scope.CurrentType = expressionList[0].Type;
+                     scope.ReturnType = expressionList[0].Type;
                   }
                }
 
-               scope.CurrentType = null;
+               scope.ReturnType = null;
                result = Expression.Block(expressionList);
                break;
             }
@@ -2059,8 +2059,8 @@ internal static partial class ConstantFolder
             }
          case SyntaxKind.BodyExpression:
             {
-               var scope13 = scope.CreateBlockScope(false, false);
-               using (var enumerator13 = node2.Body!.List!.GetEnumerator())
+               var scope13 = scope.CreateChildScope(false, false);
+               using (var enumerator13 = node2.Body!.Nodes!.GetEnumerator())
                {
                   while (enumerator13.MoveNext())
                   {
@@ -2076,7 +2076,7 @@ internal static partial class ConstantFolder
          case SyntaxKind.ExpressionContainer:
             {
                var list6 = new List<Expression>();
-               using (var enumerator14 = node2.List!.GetEnumerator())
+               using (var enumerator14 = node2.Nodes!.GetEnumerator())
                {
                   while (enumerator14.MoveNext())
                   {
@@ -2114,7 +2114,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.Root:
             {
-               using (var enumerator15 = node2.List!.GetEnumerator())
+               using (var enumerator15 = node2.Nodes!.GetEnumerator())
                {
                   while (enumerator15.MoveNext())
                   {
@@ -2136,7 +2136,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.GroupContainer:
             {
-               using var enumerator16 = node2.List!.GetEnumerator();
+               using var enumerator16 = node2.Nodes!.GetEnumerator();
                while (enumerator16.MoveNext())
                {
                   var node13 = enumerator16.Current;
@@ -2161,13 +2161,13 @@ internal static partial class ConstantFolder
                   result = Expression.Constant(ResolveTypeOrThrow(scope, node2, out num));
                   ++num;
                }
-               else if (scope.Options.UseTypeBeforeDynamic && result.Type == typeof(ExpandoObject) || result.NodeType == ExpressionType.Dynamic)
+               else if (scope.TopScope.UseTypeBeforeDynamic && result.Type == typeof(ExpandoObject) || result.NodeType == ExpressionType.Dynamic)
                {
                   try
                   {
                      var num1 = 0;
                      var enumType = ResolveTypeOrThrow(scope, node2, out num1);
-                     if (BindingFlagsHelper.IsResolvable(enumType, scope.Options.BindingFlags))
+                     if (BindingFlagsHelper.IsResolvable(enumType, scope.TopScope.BindingFlags))
                      {
                         num = num1;
                         result = Expression.Constant(enumType);
@@ -2181,9 +2181,9 @@ internal static partial class ConstantFolder
 
                if (node2.Right is not null)
                {
-                  for (var index = num; index < node2.Right.List!.Count; ++index)
+                  for (var index = num; index < node2.Right.Nodes!.Count; ++index)
                   {
-                     var node5 = node2.Right.List[index];
+                     var node5 = node2.Right.Nodes[index];
                      SyntaxKind? nullable = null;
                      Expression? left7 = null;
                      switch (node5.Kind)
@@ -2255,13 +2255,13 @@ internal static partial class ConstantFolder
 
                if (node2.Left is not null)
                {
-                  using var enumerator2 = node2.Left.List!.GetEnumerator();
+                  using var enumerator2 = node2.Left.Nodes!.GetEnumerator();
                   while (enumerator2.MoveNext())
                   {
                      var current = enumerator2.Current;
                      // Trailing postfix operations are applied in order until an "out" marker,
                      // which ends the list.
-                     if (current.Value.Value == "out")
+                     if (current.Token.Value == "out")
                      {
                         break;
                      }
@@ -2341,9 +2341,9 @@ internal static partial class ConstantFolder
                // and the flag is then cleared.
                if (result is null && flag)
                {
-                  scope.GenericProbe = true;
+                  scope.IsDeclarationScope = true;
                   result = BuildExpression(scope, node2, valueExpression, addToScope);
-                  scope.GenericProbe = false;
+                  scope.IsDeclarationScope = false;
                }
 
                break;
@@ -2353,7 +2353,7 @@ internal static partial class ConstantFolder
             {
                // A label statement defines a goto target in the scope. The same label object is
                // reused by any goto that names it.
-               result = Expression.Label(scope.GetGotoLabel(node2.Left!.Value.Value, node2.Left));
+               result = Expression.Label(scope.DeclareLabel(node2.Left!.Token.Value, node2.Left));
                break;
             }
 

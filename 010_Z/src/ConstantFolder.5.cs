@@ -41,36 +41,36 @@ internal static partial class ConstantFolder
         Type typeResult = ConstantFolder.ResolveTypeNode(expressionScope, syntaxNode, null, out int index, isGenericType);
 
         // A type used here must not be the right side of another expression.
-        if (syntaxNode.Parent != null)
+        if (syntaxNode.Left != null)
         {
-            throw ErrorMessages.CreateError("Oops! The expression cannot have a left expression." + "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode.Parent);
+            throw ErrorMessages.CreateError("Oops! The expression cannot have a left expression." + "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode.Left);
         }
 
         // When resolving generic arguments, every trailing segment must have been consumed.
         if (isGenericType)
         {
-            if (syntaxNode.GroupArgumentList != null)
+            if (syntaxNode.Right != null)
             {
-                if (syntaxNode.GroupArgumentList.Values != null)
+                if (syntaxNode.Right.Nodes != null)
                 {
-                    if (index + 1 < syntaxNode.GroupArgumentList.Values.Count)
+                    if (index + 1 < syntaxNode.Right.Nodes.Count)
                     {
-                        throw ErrorMessages.CreateError("Oops! All expression at the right must be resolved." + "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode.GroupArgumentList);
+                        throw ErrorMessages.CreateError("Oops! All expression at the right must be resolved." + "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode.Right);
                     }
                 }
             }
         }
 
-        if (syntaxNode.GroupArgumentList != null)
+        if (syntaxNode.Right != null)
         {
-            if (syntaxNode.GroupArgumentList.Values != null)
+            if (syntaxNode.Right.Nodes != null)
             {
                 // When resolution stopped partway, the last consumed segment is exposed as
                 // RemainingSyntaxNode, unless it was a generic segment, which the type already
                 // includes.
-                if (index <= syntaxNode.GroupArgumentList.Values.Count && index >= 1 && syntaxNode.GroupArgumentList.Values[index - 1].Kind != Z.Expressions.CodeAnalysis.SyntaxKind.GenericTypeExpression && syntaxNode.GroupArgumentList.Values[index - 1].Kind != Z.Expressions.CodeAnalysis.SyntaxKind.MethodGenericAccessExpression)
+                if (index <= syntaxNode.Right.Nodes.Count && index >= 1 && syntaxNode.Right.Nodes[index - 1].Kind != Z.Expressions.CodeAnalysis.SyntaxKind.GenericTypeExpression && syntaxNode.Right.Nodes[index - 1].Kind != Z.Expressions.CodeAnalysis.SyntaxKind.MethodGenericAccessExpression)
                 {
-                    syntaxNode.RemainingSyntaxNode = syntaxNode.GroupArgumentList.Values[index - 1];                 
+                    syntaxNode.RemainingSyntaxNode = syntaxNode.Right.Nodes[index - 1];                 
                 }
             }
         }
@@ -146,11 +146,11 @@ internal static partial class ConstantFolder
                 if (stringBuilder != null)
                 {
                     stringBuilder.Append(syntaxNode.Token.Value);
-                    expressionScope.TryGetTypeFromFullName(syntaxNode.Token.Value, out typeResult);
+                    expressionScope.TryResolveType(syntaxNode.Token.Value, out typeResult);
                 }
                 else
                 {
-                    expressionScope.TryGetTypeFromFullName(syntaxNode.Token.Value, out typeResult);
+                    expressionScope.TryResolveType(syntaxNode.Token.Value, out typeResult);
                 }
 
                 // "dynamic" has no runtime type of its own and is treated as object when no type
@@ -165,30 +165,30 @@ internal static partial class ConstantFolder
                     break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.GroupContainer:
                 // Parentheses around a type name must hold exactly one node.
-                if (syntaxNode.Values.Count != 1)
+                if (syntaxNode.Nodes.Count != 1)
                 {
                     throw ErrorMessages.CreateError("Oops! A general error has occurred." + "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", syntaxNode);
                 }
 
-                typeResult = ConstantFolder.ResolveTypeNode(expressionScope, syntaxNode.Values[0], stringBuilder, out index, isGenericType);
+                typeResult = ConstantFolder.ResolveTypeNode(expressionScope, syntaxNode.Nodes[0], stringBuilder, out index, isGenericType);
                 break;
             case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryContainer:
                 // Each unary container starts a fresh name, so text from an enclosing lookup never
                 // leaks into it.
                 stringBuilder = new StringBuilder();
-                typeResult = ConstantFolder.ResolveTypeNode(expressionScope, syntaxNode.Left, stringBuilder, out index, isGenericType);
+                typeResult = ConstantFolder.ResolveTypeNode(expressionScope, syntaxNode.Body, stringBuilder, out index, isGenericType);
 
                 // A non-generic type followed directly by a generic argument list cannot be the
                 // answer, so the result is discarded and the name is rebuilt from the segments
                 // below.
-                if (typeResult != null && !typeResult.IsGenericType && syntaxNode.GroupArgumentList != null && syntaxNode.GroupArgumentList.Values != null && index + 1 < syntaxNode.GroupArgumentList.Values.Count && syntaxNode.GroupArgumentList.Values[index + 1].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.GenericTypeExpression)
+                if (typeResult != null && !typeResult.IsGenericType && syntaxNode.Right != null && syntaxNode.Right.Nodes != null && index + 1 < syntaxNode.Right.Nodes.Count && syntaxNode.Right.Nodes[index + 1].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.GenericTypeExpression)
                 {
                     typeResult = null;
                 }
 
                 if (typeResult == null || isGenericType)
                 {
-                    if (syntaxNode.GroupArgumentList != null && syntaxNode.GroupArgumentList.Values != null)
+                    if (syntaxNode.Right != null && syntaxNode.Right.Nodes != null)
                     {
                         bool stringBuilderresult = false;
                         StringBuilder stringBuilderOld = null;
@@ -205,23 +205,23 @@ internal static partial class ConstantFolder
 
                         // Walks the trailing segments in order; index ends at the last segment
                         // consumed, so callers can tell how much of the list was used up.
-                        for (index = 0; index < syntaxNode.GroupArgumentList.Values.Count; index++)
+                        for (index = 0; index < syntaxNode.Right.Nodes.Count; index++)
                         {
-                            Z.Expressions.CodeAnalysis.SyntaxNode indexSyntaxNode = syntaxNode.GroupArgumentList.Values[index];
+                            Z.Expressions.CodeAnalysis.SyntaxNode indexSyntaxNode = syntaxNode.Right.Nodes[index];
                             switch (indexSyntaxNode.Kind)
                             {
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.SimpleMemberAccessExpression:
                                     stringBuilder.Append(typeResult != null ? "+" : ".");
                                     {
-                                        stringBuilder.Append(indexSyntaxNode.Left.Token.Value);
-                                        expressionScope.TryGetTypeFromFullName(stringBuilder.ToString(), out typeResult);
+                                        stringBuilder.Append(indexSyntaxNode.Body.Token.Value);
+                                        expressionScope.TryResolveType(stringBuilder.ToString(), out typeResult);
                                     }
                                     break;
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.MethodAccessExpression:
                                     stringBuilder.Append(typeResult != null ? "+" : ".");
                                     {
-                                        stringBuilder.Append(indexSyntaxNode.Left.Token.Value);
-                                        expressionScope.TryGetTypeFromFullName(stringBuilder.ToString(), out typeResult);
+                                        stringBuilder.Append(indexSyntaxNode.Body.Token.Value);
+                                        expressionScope.TryResolveType(stringBuilder.ToString(), out typeResult);
                                     }
                                     break;
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.NullableTypeExpression:
@@ -232,11 +232,11 @@ internal static partial class ConstantFolder
                                     {
                                         stringBuilder.Append(typeResult != null ? "+" : ".");
                                         {
-                                            stringBuilder.Append(indexSyntaxNode.Left.Token.Value);
+                                            stringBuilder.Append(indexSyntaxNode.Body.Token.Value);
                                             genericArguments = new List<Type>();
                                             validGenericType = true;
 
-                                            foreach (Z.Expressions.CodeAnalysis.SyntaxNode argument in indexSyntaxNode.Values)
+                                            foreach (Z.Expressions.CodeAnalysis.SyntaxNode argument in indexSyntaxNode.Nodes)
                                             {
                                                 // An empty argument slot marks an open generic such
                                                 // as "List<>"; a null keeps the count right for the
@@ -261,7 +261,7 @@ internal static partial class ConstantFolder
                                             // If any argument slot was empty, the open generic
                                             // type found by name is returned as is instead of
                                             // being closed.
-                                            if (expressionScope.TryGetTypeFromFullName(stringBuilder.ToString(), out typeResult) && validGenericType)
+                                            if (expressionScope.TryResolveType(stringBuilder.ToString(), out typeResult) && validGenericType)
                                             {
                                                 typeResult = typeResult.MakeGenericType(genericArguments.ToArray());
                                             }
@@ -272,7 +272,7 @@ internal static partial class ConstantFolder
                                     genericArguments = new List<Type>();
                                     validGenericType = true;
 
-                                    foreach (Z.Expressions.CodeAnalysis.SyntaxNode argument in indexSyntaxNode.ArgumentList.Values)
+                                    foreach (Z.Expressions.CodeAnalysis.SyntaxNode argument in indexSyntaxNode.Arguments.Nodes)
                                     {
                                         if (argument == null)
                                         {
@@ -295,7 +295,7 @@ internal static partial class ConstantFolder
                                     }
 
                                     stringBuilder.Append("`" + genericArguments.Count);
-                                    if (expressionScope.TryGetTypeFromFullName(stringBuilder.ToString(), out typeResult))
+                                    if (expressionScope.TryResolveType(stringBuilder.ToString(), out typeResult))
                                     {
                                         if (validGenericType)
                                         {
@@ -307,7 +307,7 @@ internal static partial class ConstantFolder
                                     if (typeResult == null && stringBuilderresult)
                                     {
                                         stringBuilderOld.Append("`" + genericArguments.Count);
-                                        if (expressionScope.TryGetTypeFromFullName(stringBuilderOld.ToString(), out typeResult))
+                                        if (expressionScope.TryResolveType(stringBuilderOld.ToString(), out typeResult))
                                         {
                                             if (validGenericType)
                                             {
@@ -321,13 +321,13 @@ internal static partial class ConstantFolder
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.IndexAccessExpression:
                                     // One or no argument gives a vector type such as int[]; two or
                                     // more give a multi-dimensional array, e.g. [,] has rank 2.
-                                    if (indexSyntaxNode.ArgumentList.Values.Count < 2)
+                                    if (indexSyntaxNode.Arguments.Nodes.Count < 2)
                                     {
                                         typeResult = typeResult.MakeArrayType();
                                     }
                                     else
                                     {
-                                        int rank = indexSyntaxNode.ArgumentList.Values.Count;
+                                        int rank = indexSyntaxNode.Arguments.Nodes.Count;
                                         typeResult = typeResult.MakeArrayType(rank);
                                     }
                                     break;
@@ -349,11 +349,11 @@ internal static partial class ConstantFolder
 
                 // A trailing "?" right after the consumed segments wraps the result in
                 // Nullable<T>, and index moves past it.
-                if (syntaxNode.GroupArgumentList != null)
+                if (syntaxNode.Right != null)
                 {
-                    if (syntaxNode.GroupArgumentList.Values != null)
+                    if (syntaxNode.Right.Nodes != null)
                     {
-                        if (index + 1 < syntaxNode.GroupArgumentList.Values.Count && syntaxNode.GroupArgumentList.Values[index + 1].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.NullableTypeExpression)
+                        if (index + 1 < syntaxNode.Right.Nodes.Count && syntaxNode.Right.Nodes[index + 1].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.NullableTypeExpression)
                         {
                             typeResult = typeof(Nullable<>).MakeGenericType(typeResult);
                             index = index + 1;
@@ -363,11 +363,11 @@ internal static partial class ConstantFolder
 
                 // Checked after the nullable step, so "int?[]" becomes an array of Nullable<int>.
                 // Only one trailing index segment is taken here.
-                if (syntaxNode.GroupArgumentList != null)
+                if (syntaxNode.Right != null)
                 {
-                    if (syntaxNode.GroupArgumentList.Values != null)
+                    if (syntaxNode.Right.Nodes != null)
                     {
-                        if (index + 1 < syntaxNode.GroupArgumentList.Values.Count && syntaxNode.GroupArgumentList.Values[index + 1].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.IndexAccessExpression)
+                        if (index + 1 < syntaxNode.Right.Nodes.Count && syntaxNode.Right.Nodes[index + 1].Kind == Z.Expressions.CodeAnalysis.SyntaxKind.IndexAccessExpression)
                         {
                             typeResult = typeResult.MakeArrayType();
                             index = index + 1;

@@ -29,13 +29,13 @@ internal static partial class ConstantFolder
             if (syntax.Left.Left != null)
             {
                 var type = ResolveTypeWithLeft(scope, syntax.Left.Left, true);
-                result = scope.CreateVariable(type!, syntax.Left.Identifier.Value);
+                result = scope.CreateVariable(type!, syntax.Left.Token.Value);
             }
             else
-                result = syntax.Left.Identifier != null ? scope.GetValueExpressionOrNull(scope, syntax.Left.Identifier.Value, false) : BuildExpression(scope, syntax.Left, null, false);
+                result = syntax.Left.Token != null ? scope.GetValueExpressionOrNull(scope, syntax.Left.Token.Value, false) : BuildExpression(scope, syntax.Left, null, false);
 
             var results = new List<Expression>();
-            foreach (var item2 in syntax.Right.Body!.Elements[0].Elements)
+            foreach (var item2 in syntax.Right.Body!.Nodes[0].Nodes)
                 results.Add(BuildExpression(scope, item2, null, false));
 
             // The target must be an array type, because the element type comes from
@@ -50,14 +50,14 @@ internal static partial class ConstantFolder
             if (syntax.Left.Left != null)
             {
                 var type = ResolveTypeWithLeft(scope, syntax.Left.Left, true);
-                result = scope.CreateVariable(type!, syntax.Left.Identifier.Value);
+                result = scope.CreateVariable(type!, syntax.Left.Token.Value);
             }
             else
-                result = syntax.Left.Identifier != null ? scope.GetValueExpressionOrNull(scope, syntax.Left.Identifier.Value, false) : BuildExpression(scope, syntax.Left, null, false);
+                result = syntax.Left.Token != null ? scope.GetValueExpressionOrNull(scope, syntax.Left.Token.Value, false) : BuildExpression(scope, syntax.Left, null, false);
 
             // The delegate lambda is shaped from the target's declared delegate type, so the
             // target is resolved before it.
-            item = CreateDelegateLambda(scope, result!.Type, syntax, Mode.Delegate, false);
+            item = CreateDelegateLambda(scope, result!.Type, syntax, Mode.Method, false);
 
             item = Expression.Assign(result, item);
         }
@@ -71,24 +71,24 @@ internal static partial class ConstantFolder
             {
                 // With `var`, the variable takes the type of the right side as built, for example
                 // `int` for `var x = 1`.
-                var type2 = syntax.Left.Left.Identifier?.Value == "var" ? expressionLeft.Type : ResolveTypeWithLeft(scope, syntax.Left.Left, true);
+                var type2 = syntax.Left.Left.Token?.Value == "var" ? expressionLeft.Type : ResolveTypeWithLeft(scope, syntax.Left.Left, true);
                 if (type2 == null)
                 {
                     var error = ErrorMessages.CreateError("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", syntax);
                     // In a LINQ expression, a message that mentions '=' but not '==' gets an extra
                     // hint about a likely mistyped comparison.
-                    if (scope.Options.IsLinq && error.Message.Contains("=") && !error.Message.Contains("=="))
-                        throw EvalException.CreateWithHint("This error often occurs when you try to use the equal operators with '=' instead of '==' in a LINQ expression. ", error);
+                    if (scope.TopScope.IsLinq && error.Message.Contains("=") && !error.Message.Contains("=="))
+                        throw EvalException.Create("This error often occurs when you try to use the equal operators with '=' instead of '==' in a LINQ expression. ", error);
 
                     throw error;
                 }
 
-                result = scope.CreateVariable(type2, syntax.Left.Identifier!.Value);
+                result = scope.CreateVariable(type2, syntax.Left.Token!.Value);
             }
-            else if (scope.ForceResultType != null)
-                result = scope.CreateVariable(scope.ForceResultType!, syntax.Left.Identifier!.Value);
+            else if (scope.ReturnType != null)
+                result = scope.CreateVariable(scope.ReturnType!, syntax.Left.Token!.Value);
             else
-                result = syntax.Left.Identifier != null ? scope.GetValueExpressionOrNull(scope, syntax.Left.Identifier.Value, false) : BuildExpression(scope, syntax.Left, null, false);
+                result = syntax.Left.Token != null ? scope.GetValueExpressionOrNull(scope, syntax.Left.Token.Value, false) : BuildExpression(scope, syntax.Left, null, false);
             
             // Checked before unwrapping, because the loop below dereferences the target.
             ErrorMessages.RequireNonNullExpression(result!, syntax);
@@ -102,14 +102,14 @@ internal static partial class ConstantFolder
                 if (result.Type.IsArray)
                 {
                     var enumerable = new List<Expression>();
-                    foreach (var item3 in syntax.Right.Elements[0].Elements)
+                    foreach (var item3 in syntax.Right.Nodes[0].Nodes)
                         enumerable.Add(BuildExpression(scope, item3, null, false));
 
                     expressionLeft = Expression.NewArrayInit(result.Type.GetElementType()!, enumerable);
                 }
             }
             else if (expressionLeft == null && syntax.Right.Kind == SyntaxKind.SimpleLambdaExpression)
-                expressionLeft = CreateDelegateLambda(scope, result.Type, syntax.Right, Mode.Lambda, false);
+                expressionLeft = CreateDelegateLambda(scope, result.Type, syntax.Right, Mode.Action, false);
 
             ErrorMessages.RequireNonNullExpression(expressionLeft!, syntax);
 
@@ -138,7 +138,7 @@ internal static partial class ConstantFolder
             // A read through DynamicIndex cannot be assigned, so it is rewritten as a
             // DynamicIndexSet call with the same two arguments. The value is boxed to object when
             // it is not already object.
-            if (!scope.Options.DisableDynamicResolution && result.NodeType == ExpressionType.Call && ((MethodCallExpression)result).Method.Name == "DynamicIndex")
+            if (!scope.TopScope.DisableDynamicResolution && result.NodeType == ExpressionType.Call && ((MethodCallExpression)result).Method.Name == "DynamicIndex")
                 item = Expression.Call(typeof(ConstantFolder).GetMethod("DynamicIndexSet", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)!, ((MethodCallExpression)result).Arguments.ToList()[0], ((MethodCallExpression)result).Arguments.ToList()[1], expressionLeft.Type == typeof(object) ? expressionLeft : Expression.Convert(expressionLeft, typeof(object)));
             else if (IsMemberAssignmentTarget(result))
                 item = BuildMemberAssignment(scope, syntax, result, expressionLeft);
@@ -323,22 +323,22 @@ internal static partial class ConstantFolder
         {
             case SyntaxKind.AddExpression:
                 // With checked arithmetic on, overflow throws while folding instead of wrapping.
-                expression = Expression.Constant(scope.UseCheckedArithmetic ? checked(aE + bE) : aE + bE);
+                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(aE + bE) : aE + bE);
                 break;
 
             case SyntaxKind.SubtractExpression:
-                expression = Expression.Constant(scope.UseCheckedArithmetic ? checked(aE - bE) : aE - bE);
+                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(aE - bE) : aE - bE);
                 break;
 
             case SyntaxKind.MultiplyExpression:
-                expression = Expression.Constant(scope.UseCheckedArithmetic ? checked(aE * bE) : aE * bE);
+                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(aE * bE) : aE * bE);
                 break;
 
             case SyntaxKind.DivideExpression:
                 // Unchecked int.MinValue / -1 folds to int.MinValue, as wrapped arithmetic would
                 // give. Computing it directly throws OverflowException in .NET. Division by zero
                 // still throws while folding.
-                if (!scope.UseCheckedArithmetic && aE == int.MinValue && bE == -1)
+                if (!scope.IsNotSecondaryKind && aE == int.MinValue && bE == -1)
                     expression = Expression.Constant(int.MinValue);
                 else
                     expression = Expression.Constant(aE / bE);

@@ -10,20 +10,20 @@ internal static partial class ConstantFolder
   internal static Expression BuildUlongBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, ulong x, ulong y)
   {
     Expression expression;
-    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.bkz;
+    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.Kind;
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
       // When scope.buk is set, overflow throws OverflowException during folding instead of
       // wrapping; for example, ulong.MaxValue + 1 throws rather than giving 0.
-      expression = Expression.Constant(scope.buk ? checked(x + y) : x + y);
+      expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x + y) : x + y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
       // Under the unchecked path, 0 - 1 wraps to ulong.MaxValue.
-      expression = Expression.Constant(scope.buk ? checked(x - y) : x - y);
+      expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x - y) : x - y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant(scope.buk ? checked(x * y) : x * y);
+      expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x * y) : x * y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
       // Integer division by a zero y throws DivideByZeroException while folding; it is not
@@ -77,7 +77,7 @@ internal static partial class ConstantFolder
   internal static Expression BuildUlongShift(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, ulong x, int y)
   {
     Expression expression;
-    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.bkz;
+    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.Kind;
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.LeftShiftExpression:
@@ -102,7 +102,7 @@ internal static partial class ConstantFolder
   internal static Expression BuildUlongUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, ulong x)
   {
     Expression expression;
-    switch (node.bkz)
+    switch (node.Kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression:
       ConstantExpression constant = null;
@@ -111,9 +111,9 @@ internal static partial class ConstantFolder
       // number literal with no suffix or with the L suffix; any other form of the value leaves
       // constant null, so the minus is not folded here.
       if (x == 9223372036854775808UL
-          && node.bku.bkt.bkz == Z.Expressions.CodeAnalysis.SyntaxKind.Number
-          && (node.bku.bkt.blf.btj == Z.Expressions.CodeAnalysis.SyntaxKind.None
-              || node.bku.bkt.blf.btj == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL))
+          && node.Container.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number
+          && (node.Container.Body.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None
+              || node.Container.Body.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.NumberL))
       {
         constant = Expression.Constant(long.MinValue);
       }
@@ -139,19 +139,19 @@ internal static partial class ConstantFolder
   internal static Expression BuildNullableFloatBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, float? x, float? y)
   {
     Expression expression;
-    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.bkz;
+    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.Kind;
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
       // The cast to object matters: with a non-null result, the constant's type is float rather
       // than float?. With a null result, the constant has type object.
-      expression = Expression.Constant((object) (scope.buk ? x + y : x + y));
+      expression = Expression.Constant((object) (scope.IsNotSecondaryKind ? x + y : x + y));
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
-      expression = Expression.Constant((object) (scope.buk ? x - y : x - y));
+      expression = Expression.Constant((object) (scope.IsNotSecondaryKind ? x - y : x - y));
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant((object) (scope.buk ? x * y : x * y));
+      expression = Expression.Constant((object) (scope.IsNotSecondaryKind ? x * y : x * y));
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
       expression = Expression.Constant((object) (x / y));
@@ -198,19 +198,19 @@ internal static partial class ConstantFolder
   internal static Expression BuildFloatBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, float x, float y)
   {
     Expression expression;
-    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.bkz;
+    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.Kind;
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
       // Float arithmetic never throws on overflow; it gives infinity, so both branches are the
       // same.
-      expression = Expression.Constant(scope.buk ? x + y : x + y);
+      expression = Expression.Constant(scope.IsNotSecondaryKind ? x + y : x + y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
-      expression = Expression.Constant(scope.buk ? x - y : x - y);
+      expression = Expression.Constant(scope.IsNotSecondaryKind ? x - y : x - y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant(scope.buk ? x * y : x * y);
+      expression = Expression.Constant(scope.IsNotSecondaryKind ? x * y : x * y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
       // Division by zero gives infinity or NaN rather than an exception, e.g. 1f / 0f is positive
@@ -260,7 +260,7 @@ internal static partial class ConstantFolder
   internal static Expression BuildFloatUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, float x)
   {
     Expression expression;
-    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.bkz;
+    Z.Expressions.CodeAnalysis.SyntaxKind kind = node.Kind;
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryPlusExpression:

@@ -27,7 +27,7 @@ internal static partial class ConstantFolder
         Expression result = null;
         ErrorMessages.RequireNonNullExpression(left, node);
         ErrorMessages.RequireNonNullExpression(right, node);
-        var enumType = TypeHelper.IsEnum(left.Type) ? left.Type : TypeHelper.IsEnum(right.Type) ? right.Type : null;
+        var enumType = TypeHelper.IsEnumType(left.Type) ? left.Type : TypeHelper.IsEnumType(right.Type) ? right.Type : null;
         // Item1 is the common type code both operands are converted to, and Item2 is true when
         // either operand is nullable. Each case below picks the nullable or the plain fold from
         // Item2.
@@ -187,13 +187,13 @@ internal static partial class ConstantFolder
             if (result == null)
             {
                 var operatorError = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
-                throw new EvalException(ErrorMessages.CreateTwoTypeError("Operator '{0}' cannot be applied to operands of type '{1}' and '{2}'", node.Operator.ToString(), left.Type, right.Type, node), operatorError);
+                throw new EvalException(ErrorMessages.CreateTwoTypeError("Operator '{0}' cannot be applied to operands of type '{1}' and '{2}'", node.Token.ToString(), left.Type, right.Type, node), operatorError);
             }
 
             // Enum-typed folds are wrapped back into the enum type only when the result kept the
             // operand type code. Enum minus enum is the exception and stays the underlying number,
             // so A - B yields an integer, while A + 1 yields an enum value.
-            if (enumType != null && TypeHelper.GetTypeCode(result.Type) == typeCodes.Item1 && (node.Kind != SyntaxKind.SubtractExpression || !TypeHelper.IsEnum(left.Type) || !TypeHelper.IsEnum(right.Type)))
+            if (enumType != null && TypeHelper.GetTypeCode(result.Type) == typeCodes.Item1 && (node.Kind != SyntaxKind.SubtractExpression || !TypeHelper.IsEnumType(left.Type) || !TypeHelper.IsEnumType(right.Type)))
                 result = Expression.Constant(Enum.ToObject(enumType, ((ConstantExpression)result).Value));
         }
 
@@ -212,7 +212,7 @@ internal static partial class ConstantFolder
         // Convert.ToInt32 throws OverflowException for a count outside the int range. That happens
         // outside the try below, so it escapes without the position context.
         int count = right.Type == typeof(int) ? (int)right.Value : Convert.ToInt32(right.Value);
-        if (TypeHelper.IsEnum(left.Type) || TypeHelper.IsEnum(right.Type))
+        if (TypeHelper.IsEnumType(left.Type) || TypeHelper.IsEnumType(right.Type))
             result = null;
         else
             try
@@ -276,7 +276,7 @@ internal static partial class ConstantFolder
         if (result == null)
         {
             var operatorError = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
-            throw new EvalException(ErrorMessages.CreateTwoTypeError("Operator '{0}' cannot be applied to operands of type '{1}' and '{2}'", node.Operator.ToString(), left.Type, right.Type, node), operatorError);
+            throw new EvalException(ErrorMessages.CreateTwoTypeError("Operator '{0}' cannot be applied to operands of type '{1}' and '{2}'", node.Token.ToString(), left.Type, right.Type, node), operatorError);
         }
 
         return result;

@@ -26,9 +26,9 @@ internal class DynamicBetterMemberFinder
         {
             var member = new ApplicableMember
             {
-                MethodBase = method,
-                MethodInfo = method,
-                _dyna_UnderlyingType = null,
+                Member = method,
+                Method = method,
+                Property = null,
             };
 
             candidates.Add(member);
@@ -38,9 +38,9 @@ internal class DynamicBetterMemberFinder
         {
             var member = new ApplicableMember
             {
-                MethodBase = method,
-                MethodInfo = method,
-                _dyna_UnderlyingType = null,
+                Member = method,
+                Method = method,
+                Property = null,
             };
 
             instanceCandidates.Add(member);
@@ -55,7 +55,7 @@ internal class DynamicBetterMemberFinder
             // ExtensionAttribute, so the instance is prepended as its first argument.
             var prepared = PrepareApplicableMember(false, candidate, arguments, instance);
 
-            if (prepared != null && prepared._dyna_IsApplicable)
+            if (prepared != null && prepared.IsApplicable)
             {
                 applicableMembers.Add(prepared);
             }
@@ -67,7 +67,7 @@ internal class DynamicBetterMemberFinder
             // so no receiver argument is inserted.
             var prepared = PrepareApplicableMember(true, candidate, arguments, instance);
 
-            if (prepared != null && prepared._dyna_IsApplicable)
+            if (prepared != null && prepared.IsApplicable)
             {
                 applicableMembers.Add(prepared);
             }
@@ -96,7 +96,7 @@ internal class DynamicBetterMemberFinder
         }
 
         // An ambiguous pick is accepted only when its ambiguity is marked expandable.
-        if (betterMember._dyna_IsAmbiguous && !betterMember._dyna_IsAmbiguousExpandable)
+        if (betterMember.IsAmbiguous && !betterMember.IsDynamic)
         {
             throw new Exception("Oops! A general error occurred in the DynamicBetterMember. The better member is ambiguous.");
         }
@@ -113,21 +113,21 @@ internal class DynamicBetterMemberFinder
         bool isExtension =
             ignoreExtension == false
             &&
-                member.MethodBase.IsDefined(typeof(ExtensionAttribute), false);
+                member.Member.IsDefined(typeof(ExtensionAttribute), false);
 
         bool isGeneric =
-            member.MethodInfo != null
+            member.Method != null
             &&
-        member.MethodInfo.IsGenericMethod
+        member.Method.IsGenericMethod
             &&
-            member.MethodInfo.IsGenericMethodDefinition;
+            member.Method.IsGenericMethodDefinition;
 
         // Both flags set give Extension combined with GenericMethod; neither gives kind 0.
-        member._dyna_MethodKind =
+        member.Kind =
             isExtension && isGeneric
             ?
-            ApplicableMemberKind.Extension | ApplicableMemberKind.GenericMethod :
-        isExtension ? ApplicableMemberKind.Extension :
+            ApplicableMemberKind.ExtensionMethod | ApplicableMemberKind.GenericMethod :
+        isExtension ? ApplicableMemberKind.ExtensionMethod :
         isGeneric ? ApplicableMemberKind.GenericMethod :
         0;
 
@@ -158,7 +158,7 @@ internal class DynamicBetterMemberFinder
             }
         }
 
-        if (!MemberResolver.ValidateApplicableMember(member, true))
+        if (!MemberResolver.CheckApplicable(member, true))
         {
             return null;
         }

@@ -67,7 +67,7 @@ internal class ErrorMessages
 
     /// <summary>
     /// Searches from the node for one that carries a token, trying Left first, then Right, then the
-    /// first argument, and finally the node's Previous. If no token is found, the plain message is
+    /// first child, and finally the node's LastOperator. If no token is found, the plain message is
     /// returned without position context.
     /// </summary>
     internal static EvalException CreateError(string msg, SyntaxNode node)
@@ -91,18 +91,18 @@ internal class ErrorMessages
                     continue;
                 }
 
-                if (syntaxNode.Arguments != null && syntaxNode.Arguments.Count > 0)
+                if (syntaxNode.Nodes != null && syntaxNode.Nodes.Count > 0)
                 {
-                    syntaxNode = syntaxNode.Arguments[0];
+                    syntaxNode = syntaxNode.Nodes[0];
                     continue;
                 }
 
-                // This checks the original node's Previous rather than the current one, so the
+                // This checks the original node's LastOperator rather than the current one, so the
                 // jump happens only once. After that, the loop ends on the next pass, when nothing
                 // else applies.
-                if (node.Previous != null && node.Previous != node)
+                if (node.LastOperator != null && node.LastOperator != node)
                 {
-                    syntaxNode = node.Previous;
+                    syntaxNode = node.LastOperator;
                     continue;
                 }
 
@@ -128,15 +128,15 @@ internal class ErrorMessages
 
         // The length is capped at 25 characters. For example, text of length 30 with a start of 20
         // gives 10. It becomes negative when the start lies past the end of the text.
-        var nearLength = Math.Min(25, token.ParserText.Length - token.StartPosition);
+        var nearLength = Math.Min(25, token.ParserText.Length - token.startPosition);
         String nearText = "";
-        if (nearLength >= 0 && token.ParserText.Length >= token.StartPosition + nearLength)
+        if (nearLength >= 0 && token.ParserText.Length >= token.startPosition + nearLength)
         {
-            nearText = token.ParserText.ToString(token.StartPosition, nearLength);
+            nearText = token.ParserText.ToString(token.startPosition, nearLength);
         }
-        else if (token.ParserText.Length >= token.StartPosition + 5)
+        else if (token.ParserText.Length >= token.startPosition + 5)
         {
-            nearText = token.ParserText.ToString(token.StartPosition, 5);
+            nearText = token.ParserText.ToString(token.startPosition, 5);
         }
         else
         {
@@ -145,8 +145,8 @@ internal class ErrorMessages
 
         // Double quotes are escaped in both the formatted message and the stored fields, so they
         // line up with the quoted placeholders in the templates.
-        return new EvalException(String.Format(msg, token.ToString().Replace("\"", "\\\""), token.StartPosition, nearText.Replace("\"", "\\\"")))
-        { NearText = nearText.Replace("\"", "\\\""), StartPosition = token.StartPosition, Token = token.ToString().Replace("\"", "\\\"") };
+        return new EvalException(String.Format(msg, token.ToString().Replace("\"", "\\\""), token.startPosition, nearText.Replace("\"", "\\\"")))
+        { NearText = nearText.Replace("\"", "\\\""), StartPosition = token.startPosition, Token = token.ToString().Replace("\"", "\\\"") };
     }
 
     #endregion

@@ -19,7 +19,7 @@ internal static partial class ConstantFolder
 
         if (leftConstantExpression != null
             && rightConstantExpression != null
-            && !scope.Settings.DisableConstantFolding)
+            && !scope.TopScope.DisableConstantFolding)
         {
             return EvaluateShift(scope, node, leftConstantExpression, rightConstantExpression);
         }
@@ -32,7 +32,7 @@ internal static partial class ConstantFolder
 
         if (leftConstantExpression != null
             && rightConstantExpression != null
-            && scope.Settings.DisableConstantFolding)
+            && scope.TopScope.DisableConstantFolding)
         {
             // If the operation rejects the left operand's type, the left side is converted to int
             // and the operation is retried once; a second failure propagates.

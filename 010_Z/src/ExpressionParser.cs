@@ -9,14 +9,14 @@ internal static class ExpressionParser
 {
     /// <summary>
     /// Descends through nested single-child GroupContainers, so "((x))" gives the innermost group's
-    /// content. The result can be null when the group has no bkw.
+    /// content. The result can be null when the group has no Arguments.
     /// </summary>
     internal static SyntaxNode UnwrapGroup(SyntaxNode group)
     {
-        var node = group.bkw;
+        var node = group.Arguments;
 
-        while (node != null && node.bks != null && node.bks.Count == 1 && node.bks[0].bkz == SyntaxKind.GroupContainer)
-            node = node.bks[0];
+        while (node != null && node.Nodes != null && node.Nodes.Count == 1 && node.Nodes[0].Kind == SyntaxKind.GroupContainer)
+            node = node.Nodes[0];
 
         return node;
     }
@@ -35,7 +35,7 @@ internal static class ExpressionParser
 
         while (result)
         {
-            var token = parser.boy(index);
+            var token = parser.PeekToken(index);
             if (token == null)
             {
                 result = false;
@@ -52,7 +52,7 @@ internal static class ExpressionParser
                 if (depth == 0)
                 {
                     index++;
-                    token = parser.boy(index);
+                    token = parser.PeekToken(index);
                     return token != null && token.Kind == SyntaxKind.OpenParenToken;
                 }
             }
@@ -79,7 +79,7 @@ internal static class ExpressionParser
 
         while (result)
         {
-            var token = parser.boy(index);
+            var token = parser.PeekToken(index);
             if (token == null)
             {
                 result = false;
@@ -113,7 +113,7 @@ internal static class ExpressionParser
     /// </summary>
     internal static bool? ResolveConditionalToken(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode left)
     {
-        var token = parser.box();
+        var token = parser.PeekNextToken();
 
         if (token == null
             || token.Kind == SyntaxKind.CloseParenToken
@@ -125,13 +125,13 @@ internal static class ExpressionParser
 
         var opensGroup = token.Kind == SyntaxKind.OpenBraceToken || token.Kind == SyntaxKind.OpenParenToken;
 
-        token = parser.boy(1);
+        token = parser.PeekToken(1);
         if (token == null || token.Kind == SyntaxKind.CloseParenToken || token.Kind == SyntaxKind.EqualsToken || token.Kind == SyntaxKind.CommaToken || token.Kind == SyntaxKind.SemicolonToken)
             return true;
 
         // Without a colon further on, there is no ternary to complete, so the '?' is taken as a
         // type suffix.
-        if (parser.boz(SyntaxKind.ColonToken) == false)
+        if (parser.HasTokenAhead(SyntaxKind.ColonToken) == false)
             return true;
 
         // A '(' or '{' right after '?' could start either a ternary branch or something after a
@@ -144,18 +144,18 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ParseExpressionNode(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode left, bool allowStatement)
     {
-        // Null bvb means the tokens have run out. Returning null ends the enclosing operand.
-        if (parser.bvb == null)
+        // Null CurrentToken means the tokens have run out. Returning null ends the enclosing operand.
+        if (parser.CurrentToken == null)
             return null;
 
         // Custom events.
         if (rules != null && rules.Handlers != null)
         {
-            var callback = new ParserCallback<SyntaxParser, SyntaxNode> { zs = parser };
+            var callback = new ParserCallback<SyntaxParser, SyntaxNode> { State = parser };
             rules.Handlers.Invoke(callback);
 
-            if (callback.zt)
-                return callback.zu;
+            if (callback.Found)
+                return callback.Result;
         }
 
         SyntaxNode node;
@@ -163,28 +163,28 @@ internal static class ExpressionParser
         TokenInfo next;
         string alias;
 
-        switch (parser.bvb.Kind)
+        switch (parser.CurrentToken.Kind)
         {
             case SyntaxKind.Literal:
                 // Names found in AliasKeywords act as calls. After an expression they become a
                 // method call on it. Standalone they become a variable or static call. Arguments
                 // may be given in parentheses, omitted at end of input, or written bare and comma
                 // separated.
-                if (parser.buz.AliasKeywords.Count > 0 && parser.buz.AliasKeywords.TryGetValue(parser.bvb.Value, out alias))
+                if (parser.Context.AliasKeywords.Count > 0 && parser.Context.AliasKeywords.TryGetValue(parser.CurrentToken.Value, out alias))
                 {
-                    next = parser.box();
+                    next = parser.PeekNextToken();
 
                     if (left != null)
                     {
                         // method
                         node = ParsePostfixOperator(parser, rules, left);
-                        member = node.bld.bks.Last();
-                        member.blf.Value = alias;
-                        member.bkz = SyntaxKind.MethodAccessExpression;
+                        member = node.Right.Nodes.Last();
+                        member.Token.Value = alias;
+                        member.Kind = SyntaxKind.MethodAccessExpression;
 
                         if (next == null)
                         {
-                            member.bkw = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode>());
+                            member.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode>());
                             break;
                         }
 
@@ -195,11 +195,11 @@ internal static class ExpressionParser
                         }
 
                         var memberArguments = new List<SyntaxNode>();
-                        member.bkw = new SyntaxNode(SyntaxKind.GroupContainer, memberArguments);
+                        member.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, memberArguments);
                         memberArguments.Add(ConsumeNode(parser));
-                        while (parser.bor(SyntaxKind.CommaToken))
+                        while (parser.IsCurrentToken(SyntaxKind.CommaToken))
                         {
-                            parser.bon();
+                            parser.MoveNext();
                             memberArguments.Add(ConsumeNode(parser));
                         }
 
@@ -208,12 +208,12 @@ internal static class ExpressionParser
 
                     // variable or static member
                     node = ParseTokenWithParent(parser, left);
-                    node.bkz = SyntaxKind.MethodVariableOrStaticMemberAccessExpression;
-                    node.blf.Value = alias;
+                    node.Kind = SyntaxKind.MethodVariableOrStaticMemberAccessExpression;
+                    node.Token.Value = alias;
 
                     if (next == null)
                     {
-                        node.bkw = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode>());
+                        node.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode>());
                         break;
                     }
 
@@ -224,11 +224,11 @@ internal static class ExpressionParser
                     }
 
                     var arguments = new List<SyntaxNode>();
-                    node.bkw = new SyntaxNode(SyntaxKind.GroupContainer, arguments);
+                    node.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, arguments);
                     arguments.Add(ConsumeNode(parser));
-                    while (parser.bor(SyntaxKind.CommaToken))
+                    while (parser.IsCurrentToken(SyntaxKind.CommaToken))
                     {
-                        parser.bon();
+                        parser.MoveNext();
                         arguments.Add(ConsumeNode(parser));
                     }
 
@@ -282,19 +282,19 @@ internal static class ExpressionParser
             // "break all" and "break outer" turn the keyword into its special kind. The following
             // word is skipped and the token is dispatched again.
             case SyntaxKind.BreakKeyword:
-                next = parser.box();
+                next = parser.PeekNextToken();
                 if (next != null && next.Kind == SyntaxKind.Literal && next.Value == "all")
                 {
-                    parser.bou();
-                    parser.bvb.Kind = SyntaxKind.BreakAllKeyword;
+                    parser.MoveNext();
+                    parser.CurrentToken.Kind = SyntaxKind.BreakAllKeyword;
                     node = ParseExpressionNode(parser, rules, left, allowStatement);
                     break;
                 }
 
                 if (next != null && next.Kind == SyntaxKind.Literal && next.Value == "outer")
                 {
-                    parser.bou();
-                    parser.bvb.Kind = SyntaxKind.BreakOuterKeyword;
+                    parser.MoveNext();
+                    parser.CurrentToken.Kind = SyntaxKind.BreakOuterKeyword;
                     node = ParseExpressionNode(parser, rules, left, allowStatement);
                     break;
                 }
@@ -307,7 +307,7 @@ internal static class ExpressionParser
                 break;
 
             case SyntaxKind.CheckedKeyword:
-                if (parser.boq(SyntaxKind.OpenParenToken))
+                if (parser.IsNextToken(SyntaxKind.OpenParenToken))
                 {
                     // checked function "checked()"
                     node = ParseKeywordWithParens(parser, rules);
@@ -322,7 +322,7 @@ internal static class ExpressionParser
 
             case SyntaxKind.ConstKeyword:
                 node = ConsumeNode(parser);
-                node.bld = ParseOperand(parser, rules, false, null);
+                node.Right = ParseOperand(parser, rules, false, null);
                 ExpectSemicolon(parser, node);
                 break;
 
@@ -340,7 +340,7 @@ internal static class ExpressionParser
 
             case SyntaxKind.DoKeyword:
                 node = ParseKeywordStatement(parser, rules);
-                parser.bop(SyntaxKind.WhileKeyword, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing while keyword in \"do\" statement. Found instead keyword \"{0}\" at position {1} near \"{2}\".", parser.bvb));
+                parser.RequireToken(SyntaxKind.WhileKeyword, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing while keyword in \"do\" statement. Found instead keyword \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken));
                 ParseArgumentList(parser, rules, node);
                 ExpectSemicolon(parser, node);
                 break;
@@ -365,26 +365,26 @@ internal static class ExpressionParser
 
             case SyntaxKind.GotoKeyword:
                 node = ConsumeNode(parser);
-                node.bld = ParseExpressionNode(parser, rules, null, false);
+                node.Right = ParseExpressionNode(parser, rules, null, false);
                 ExpectSemicolon(parser, node);
                 break;
 
-            // An 'else' right after an if body is stored in bld. "else if" skips the 'if', so the
+            // An 'else' right after an if body is stored in Right. "else if" skips the 'if', so the
             // nested if is parsed as the else branch.
             case SyntaxKind.IfKeyword:
                 node = ParseKeywordWithBlock(parser, rules);
 
-                if (parser.bor(SyntaxKind.ElseKeyword))
+                if (parser.IsCurrentToken(SyntaxKind.ElseKeyword))
                 {
                     // if else or just else
-                    if (parser.boq(SyntaxKind.IfKeyword))
-                        parser.bou();
+                    if (parser.IsNextToken(SyntaxKind.IfKeyword))
+                        parser.MoveNext();
 
-                    node.bld = ParseExpressionNode(parser, rules, null, false);
+                    node.Right = ParseExpressionNode(parser, rules, null, false);
                 }
 
                 // An if needs no semicolon. It ends a statement only where statements are allowed.
-                node.bky = allowStatement;
+                node.IsTerminated = allowStatement;
                 break;
 
             case SyntaxKind.InKeyword:
@@ -393,11 +393,11 @@ internal static class ExpressionParser
 
             // "is not" is merged into one IsNotKeyword token before building the binary node.
             case SyntaxKind.IsKeyword:
-                next = parser.box();
+                next = parser.PeekNextToken();
                 if (next != null && next.Kind == SyntaxKind.NotKeyword)
                 {
-                    parser.bon();
-                    parser.bvb.Kind = SyntaxKind.IsNotKeyword;
+                    parser.MoveNext();
+                    parser.CurrentToken.Kind = SyntaxKind.IsNotKeyword;
                 }
 
                 node = ParseBinaryExpression(parser, rules, left, 9);
@@ -415,46 +415,46 @@ internal static class ExpressionParser
                 // one of those or by '<'. Otherwise the type parser would consume the constructor
                 // arguments or initializer.
                 var typeRules = SyntaxFixupRules.ForPredicate(new Func<SyntaxParser, bool>(p =>
-                    p.bor(SyntaxKind.OpenParenToken)
-                    || p.bor(SyntaxKind.OpenBracketToken)
-                    || p.bor(SyntaxKind.OpenBraceToken)
-                    || (p.bor(SyntaxKind.DotToken)
-                        && parser.boy(1) != null
-                        && (parser.boy(1).Kind == SyntaxKind.OpenParenToken
-                            || parser.boy(1).Kind == SyntaxKind.OpenBraceToken
-                            || parser.boy(1).Kind == SyntaxKind.OpenBracketToken
-                            || parser.boy(1).Kind == SyntaxKind.LessThanToken))));
+                    p.IsCurrentToken(SyntaxKind.OpenParenToken)
+                    || p.IsCurrentToken(SyntaxKind.OpenBracketToken)
+                    || p.IsCurrentToken(SyntaxKind.OpenBraceToken)
+                    || (p.IsCurrentToken(SyntaxKind.DotToken)
+                        && parser.PeekToken(1) != null
+                        && (parser.PeekToken(1).Kind == SyntaxKind.OpenParenToken
+                            || parser.PeekToken(1).Kind == SyntaxKind.OpenBraceToken
+                            || parser.PeekToken(1).Kind == SyntaxKind.OpenBracketToken
+                            || parser.PeekToken(1).Kind == SyntaxKind.LessThanToken))));
 
-                node.bld = ParseOperand(parser, typeRules, false, null);
+                node.Right = ParseOperand(parser, typeRules, false, null);
 
                 // "new X.(...)"-style member access right after the type is parsed as a member
                 // access on the type node.
-                if (parser.bor(SyntaxKind.DotToken)
-                    && parser.boy(1) != null
-                    && (parser.boy(1).Kind == SyntaxKind.OpenParenToken || parser.boy(1).Kind == SyntaxKind.OpenBracketToken || parser.boy(1).Kind == SyntaxKind.OpenBraceToken))
+                if (parser.IsCurrentToken(SyntaxKind.DotToken)
+                    && parser.PeekToken(1) != null
+                    && (parser.PeekToken(1).Kind == SyntaxKind.OpenParenToken || parser.PeekToken(1).Kind == SyntaxKind.OpenBracketToken || parser.PeekToken(1).Kind == SyntaxKind.OpenBraceToken))
                 {
-                    parser.bvb.Kind = SyntaxKind.SimpleMemberAccessExpression;
-                    node.bld = ParseExpressionNode(parser, rules, node.bld, false);
+                    parser.CurrentToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
+                    node.Right = ParseExpressionNode(parser, rules, node.Right, false);
                 }
-                else if (parser.bor(SyntaxKind.DotToken) && parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.LessThanToken)
+                else if (parser.IsCurrentToken(SyntaxKind.DotToken) && parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.LessThanToken)
                 {
-                    parser.bvb.Kind = SyntaxKind.SimpleMemberAccessExpression;
-                    node.bld = ParseExpressionNode(parser, rules, node.bld, false);
+                    parser.CurrentToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
+                    node.Right = ParseExpressionNode(parser, rules, node.Right, false);
 
                     // For ".<" the member just added is converted into a generic method access.
                     // Its generic argument list becomes its children.
-                    member = node.bld.bld.bks.Last();
-                    member.bkz = SyntaxKind.MethodGenericAccessExpression;
+                    member = node.Right.Right.Nodes.Last();
+                    member.Kind = SyntaxKind.MethodGenericAccessExpression;
                     ParseGenericArguments(parser, rules, member);
-                    member.bks = member.bkw.bks;
+                    member.Nodes = member.Arguments.Nodes;
                 }
 
-                if (parser.bor(SyntaxKind.OpenParenToken))
+                if (parser.IsCurrentToken(SyntaxKind.OpenParenToken))
                     ParseArgumentList(parser, rules, node);
-                else if (parser.bor(SyntaxKind.OpenBracketToken))
+                else if (parser.IsCurrentToken(SyntaxKind.OpenBracketToken))
                     ParseBracketArguments(parser, rules, node);
 
-                if (parser.bor(SyntaxKind.OpenBraceToken))
+                if (parser.IsCurrentToken(SyntaxKind.OpenBraceToken))
                 {
                     var initializerRules = new SyntaxFixupRules();
                     initializerRules.IsTerminal = true;
@@ -465,25 +465,25 @@ internal static class ExpressionParser
                 // Initializer cleanup after "new T { ... }". A leading "{...}" item followed by a
                 // comma list whose first slot is null is folded into that list. A trailing null
                 // from a final comma, as in "{ 1, 2, }", is dropped.
-                if (node.bkt != null && node.bkt.bkz == SyntaxKind.BodyContainer && node.bkt.bks != null)
+                if (node.Body != null && node.Body.Kind == SyntaxKind.BodyContainer && node.Body.Nodes != null)
                 {
-                    var items = node.bkt.bks;
+                    var items = node.Body.Nodes;
 
-                    if (items.Count == 2 && items[0].bkz == SyntaxKind.BodyExpression && items[1].bkz == SyntaxKind.CommaContainer)
+                    if (items.Count == 2 && items[0].Kind == SyntaxKind.BodyExpression && items[1].Kind == SyntaxKind.CommaContainer)
                     {
-                        if (items[1].bks != null && items[1].bks.Count > 0 && items[1].bks[0] == null)
+                        if (items[1].Nodes != null && items[1].Nodes.Count > 0 && items[1].Nodes[0] == null)
                         {
                             var first = items[0];
                             items.Remove(first);
-                            items[0].bks.RemoveAt(0);
-                            items[0].bks.Insert(0, first);
+                            items[0].Nodes.RemoveAt(0);
+                            items[0].Nodes.Insert(0, first);
                         }
                     }
 
-                    if (items.Count == 1 && items[0].bkz == SyntaxKind.CommaContainer)
+                    if (items.Count == 1 && items[0].Kind == SyntaxKind.CommaContainer)
                     {
-                        if (items[0].bks != null && items[0].bks.Count > 0 && items[0].bks.Last() == null)
-                            items[0].bks.RemoveAt(items[0].bks.Count - 1);
+                        if (items[0].Nodes != null && items[0].Nodes.Count > 0 && items[0].Nodes.Last() == null)
+                            items[0].Nodes.RemoveAt(items[0].Nodes.Count - 1);
                     }
                 }
 
@@ -492,28 +492,28 @@ internal static class ExpressionParser
 
             case SyntaxKind.OutKeyword:
                 node = ConsumeNode(parser);
-                node.bld = ParseOperand(parser, rules, false, null);
+                node.Right = ParseOperand(parser, rules, false, null);
                 break;
 
             // Member declarations: modifiers are skipped one by one until a non-modifier. That
-            // last node is kept as bla, and the token after it is used as the name in bld.
+            // last node is kept as Left, and the token after it is used as the name in Right.
             case SyntaxKind.PublicKeyword:
             case SyntaxKind.AddMethodKeyword:
             {
-                parser.bon();
+                parser.MoveNext();
                 var modifier = ParseAccessSuffix(parser, rules);
 
-                while (modifier.bkz == SyntaxKind.PublicKeyword || modifier.bkz == SyntaxKind.StaticKeyword || modifier.bkz == SyntaxKind.VirtualKeyword || modifier.bkz == SyntaxKind.OverrideKeyword || modifier.bkz == SyntaxKind.AsyncKeyword || modifier.bkz == SyntaxKind.PrivateKeyword || modifier.bkz == SyntaxKind.InternalKeyword || modifier.bkz == SyntaxKind.ProtectedKeyword)
+                while (modifier.Kind == SyntaxKind.PublicKeyword || modifier.Kind == SyntaxKind.StaticKeyword || modifier.Kind == SyntaxKind.VirtualKeyword || modifier.Kind == SyntaxKind.OverrideKeyword || modifier.Kind == SyntaxKind.AsyncKeyword || modifier.Kind == SyntaxKind.PrivateKeyword || modifier.Kind == SyntaxKind.InternalKeyword || modifier.Kind == SyntaxKind.ProtectedKeyword)
                 {
                     modifier = ParseAccessSuffix(parser, rules);
                 }
 
-                var nameToken = parser.bvb;
+                var nameToken = parser.CurrentToken;
                 node = ParseKeywordWithBlock(parser, rules);
 
-                node.bla = modifier;
-                node.bld = new SyntaxNode(nameToken);
-                node.bkz = SyntaxKind.AddMethodKeyword;
+                node.Left = modifier;
+                node.Right = new SyntaxNode(nameToken);
+                node.Kind = SyntaxKind.AddMethodKeyword;
 
                 MarkStatementEnd(parser, node);
                 break;
@@ -521,7 +521,7 @@ internal static class ExpressionParser
 
             case SyntaxKind.RefKeyword:
                 node = ConsumeNode(parser);
-                node.bld = ParseOperand(parser, rules, false, null);
+                node.Right = ParseOperand(parser, rules, false, null);
                 break;
 
             case SyntaxKind.ReturnKeyword:
@@ -538,9 +538,9 @@ internal static class ExpressionParser
                 break;
 
             case SyntaxKind.ThisKeyword:
-                parser.bon();
+                parser.MoveNext();
                 node = new SyntaxNode(SyntaxKind.ThisKeyword);
-                node.bkt = ParseOperand(parser, rules, false, null);
+                node.Body = ParseOperand(parser, rules, false, null);
                 break;
 
             case SyntaxKind.ThrowKeyword:
@@ -548,19 +548,19 @@ internal static class ExpressionParser
                 ExpectSemicolon(parser, node);
                 break;
 
-            // Any number of catch clauses are collected into bks, and an optional finally goes
-            // into bld.
+            // Any number of catch clauses are collected into Nodes, and an optional finally goes
+            // into Right.
             case SyntaxKind.TryKeyword:
                 node = ParseKeywordStatement(parser, rules);
-                node.bks = new List<SyntaxNode>();
+                node.Nodes = new List<SyntaxNode>();
 
-                while (parser.bor(SyntaxKind.CatchKeyword))
+                while (parser.IsCurrentToken(SyntaxKind.CatchKeyword))
                 {
-                    node.bks.Add(ParseExpressionNode(parser, rules, null, false));
+                    node.Nodes.Add(ParseExpressionNode(parser, rules, null, false));
                 }
 
-                if (parser.bor(SyntaxKind.FinallyKeyword))
-                    node.bld = ParseExpressionNode(parser, rules, null, false);
+                if (parser.IsCurrentToken(SyntaxKind.FinallyKeyword))
+                    node.Right = ParseExpressionNode(parser, rules, null, false);
 
                 ExpectSemicolon(parser, node);
                 break;
@@ -574,7 +574,7 @@ internal static class ExpressionParser
                 break;
 
             case SyntaxKind.UncheckedKeyword:
-                if (parser.boq(SyntaxKind.OpenParenToken))
+                if (parser.IsNextToken(SyntaxKind.OpenParenToken))
                 {
                     node = ParseKeywordWithParens(parser, rules);
                 }
@@ -656,50 +656,50 @@ internal static class ExpressionParser
                 {
                     node = new SyntaxNode(SyntaxKind.CommaContainer, new List<SyntaxNode> { left });
                     if (left != null)
-                        left.bkx = true;
+                        left.IsHandled = true;
 
                     var afterNumber = false;
 
-                    while (parser.bor(SyntaxKind.CommaToken))
+                    while (parser.IsCurrentToken(SyntaxKind.CommaToken))
                     {
                         // Records whether a number token is directly followed by comma and then
-                        // another number. blk and bll keep the first such token so
+                        // another number. HasAdjacentNumbers and AdjacentNumberToken keep the first such token so
                         // ParseExpressionList can report it.
-                        if (node.blk == false && parser.bva > 0)
+                        if (node.HasAdjacentNumbers == false && parser.Position > 0)
                         {
-                            var previous = parser.boy(-2);
+                            var previous = parser.PeekToken(-2);
                             afterNumber = previous != null && previous.Kind == SyntaxKind.Number;
                         }
 
-                        parser.bou();
+                        parser.MoveNext();
 
-                        if (node.blk == false && afterNumber && parser.bvb != null && parser.bvb.Kind == SyntaxKind.Number)
+                        if (node.HasAdjacentNumbers == false && afterNumber && parser.CurrentToken != null && parser.CurrentToken.Kind == SyntaxKind.Number)
                         {
-                            node.blk = true;
-                            node.bll = parser.bvb;
+                            node.HasAdjacentNumbers = true;
+                            node.AdjacentNumberToken = parser.CurrentToken;
                         }
 
                         var item = ParseOperand(parser, rules, false, null);
-                        node.bks.Add(item);
+                        node.Nodes.Add(item);
                     }
                 }
                 break;
 
             case SyntaxKind.DotToken:
             {
-                var dotToken = parser.bvb;
+                var dotToken = parser.CurrentToken;
 
-                if (parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.OpenParenToken)
+                if (parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.OpenParenToken)
                     dotToken.Kind = SyntaxKind.MethodAccessExpression;
-                else if (parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.LessThanToken && LooksLikeTypeArguments(parser, 2))
+                else if (parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.LessThanToken && LooksLikeTypeArguments(parser, 2))
                     dotToken.Kind = SyntaxKind.MethodGenericAccessExpression;
                 else
                     dotToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
 
                 // In lenient mode, used inside generic argument lists, ".<" is never a generic
                 // call. It stays a plain member access.
-                if (rules != null && rules.IsLenient && parser.bvb.Kind == SyntaxKind.MethodGenericAccessExpression)
-                    parser.bvb.Kind = SyntaxKind.SimpleMemberAccessExpression;
+                if (rules != null && rules.IsLenient && parser.CurrentToken.Kind == SyntaxKind.MethodGenericAccessExpression)
+                    parser.CurrentToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
 
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
@@ -708,38 +708,38 @@ internal static class ExpressionParser
             case SyntaxKind.EqualsToken:
                 // With UseEqualsAssignmentAsEqualsOperator, a single '=' compares instead of
                 // assigning.
-                if (parser.buz.UseEqualsAssignmentAsEqualsOperator)
+                if (parser.Context.UseEqualsAssignmentAsEqualsOperator)
                 {
-                    parser.bvb.Kind = SyntaxKind.EqualsExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.EqualsExpression;
                     node = ParseExpressionNode(parser, rules, left, allowStatement);
                 }
                 else
                 {
-                    parser.bvb.Kind = SyntaxKind.SimpleAssignmentExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.SimpleAssignmentExpression;
                     node = ParseExpressionNode(parser, rules, left, allowStatement);
                 }
                 break;
 
             case SyntaxKind.ExclamationToken:
-                parser.bvb.Kind = SyntaxKind.LogicalNotExpression;
+                parser.CurrentToken.Kind = SyntaxKind.LogicalNotExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
             // Two adjacent '>' tokens are merged into one right shift. The tokenizer keeps them
             // apart so that nested generics such as "A<B<C>>" can close.
             case SyntaxKind.GreaterThanToken:
-                next = parser.box();
+                next = parser.PeekNextToken();
                 if (next != null && next.Kind == SyntaxKind.GreaterThanToken)
                 {
-                    parser.bou();
+                    parser.MoveNext();
 
-                    parser.bvb.Value = ">>";
-                    parser.bvb.Kind = SyntaxKind.RightShiftExpression;
+                    parser.CurrentToken.Value = ">>";
+                    parser.CurrentToken.Kind = SyntaxKind.RightShiftExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 else
                 {
-                    parser.bvb.Kind = SyntaxKind.GreaterThanExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.GreaterThanExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 break;
@@ -749,10 +749,10 @@ internal static class ExpressionParser
                 // Decides between a generic type argument list and a less-than comparison by
                 // scanning ahead for a closing '>' with only type-like tokens in between. The
                 // guess can be wrong, so the parse below is attempted and rolled back on failure.
-                parser.bvb.Kind = HasTypeArgumentsAhead(parser, 0) ? SyntaxKind.GenericTypeExpression : SyntaxKind.LessThanExpression;
+                parser.CurrentToken.Kind = HasTypeArgumentsAhead(parser, 0) ? SyntaxKind.GenericTypeExpression : SyntaxKind.LessThanExpression;
 
-                var kind = parser.bvb.Kind;
-                var index = parser.bva;
+                var kind = parser.CurrentToken.Kind;
+                var index = parser.Position;
                 // The attempted generic parse may attach nodes to left. This copy restores left
                 // before the retry, so the less-than parse starts from the same tree.
                 var leftCopy = left != null ? left.CloneWithArguments() : null;
@@ -771,8 +771,8 @@ internal static class ExpressionParser
                         if (left != null)
                             left = leftCopy;
 
-                        parser.bov(index);
-                        parser.bvb.Kind = SyntaxKind.LessThanExpression;
+                        parser.ResetPosition(index);
+                        parser.CurrentToken.Kind = SyntaxKind.LessThanExpression;
 
                         node = ParseExpressionNode(parser, rules, left, false);
                     }
@@ -784,12 +784,12 @@ internal static class ExpressionParser
             }
 
             case SyntaxKind.MinusMinusToken:
-                parser.bvb.Kind = left == null ? SyntaxKind.PreDecrementExpression : SyntaxKind.PostDecrementExpression;
+                parser.CurrentToken.Kind = left == null ? SyntaxKind.PreDecrementExpression : SyntaxKind.PostDecrementExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
             case SyntaxKind.MinusToken:
-                parser.bvb.Kind = left == null ? SyntaxKind.UnaryMinusExpression : SyntaxKind.SubtractExpression;
+                parser.CurrentToken.Kind = left == null ? SyntaxKind.UnaryMinusExpression : SyntaxKind.SubtractExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
@@ -800,17 +800,17 @@ internal static class ExpressionParser
                 // the braces are an anonymous body.
                 if (rules != null && rules.IsTerminal)
                 {
-                    parser.bvb.Kind = parser.boq(SyntaxKind.Number) && parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.CloseBraceToken
+                    parser.CurrentToken.Kind = parser.IsNextToken(SyntaxKind.Number) && parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.CloseBraceToken
                         ? SyntaxKind.AnonymousBodyOrParameterExpression
                         : SyntaxKind.BodyExpression;
                 }
                 else if (allowStatement)
                 {
-                    parser.bvb.Kind = parser.boq(SyntaxKind.Number) ? SyntaxKind.AnonymousBodyOrParameterExpression : SyntaxKind.BodyExpression;
+                    parser.CurrentToken.Kind = parser.IsNextToken(SyntaxKind.Number) ? SyntaxKind.AnonymousBodyOrParameterExpression : SyntaxKind.BodyExpression;
                 }
                 else
                 {
-                    parser.bvb.Kind = parser.boq(SyntaxKind.Number) && parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.CloseBraceToken
+                    parser.CurrentToken.Kind = parser.IsNextToken(SyntaxKind.Number) && parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.CloseBraceToken
                         ? SyntaxKind.ParameterExpression
                         : SyntaxKind.AnonymousBodyContainer;
                 }
@@ -819,7 +819,7 @@ internal static class ExpressionParser
                 break;
 
             case SyntaxKind.OpenBracketToken:
-                parser.bvb.Kind = SyntaxKind.IndexAccessExpression;
+                parser.CurrentToken.Kind = SyntaxKind.IndexAccessExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
@@ -829,24 +829,24 @@ internal static class ExpressionParser
             case SyntaxKind.OpenParenToken:
                 if (left == null)
                 {
-                    var start = parser.bva;
-                    left = new SyntaxNode(parser.bvb);
+                    var start = parser.Position;
+                    left = new SyntaxNode(parser.CurrentToken);
 
                     ParseArgumentList(parser, rules, left);
 
-                    if (parser.bvb == null)
+                    if (parser.CurrentToken == null)
                     {
-                        node = left.bkw;
-                        node.bkz = SyntaxKind.GroupContainer;
+                        node = left.Arguments;
+                        node.Kind = SyntaxKind.GroupContainer;
                     }
-                    else if (parser.bvb.Kind == SyntaxKind.SimpleLambdaExpression)
+                    else if (parser.CurrentToken.Kind == SyntaxKind.SimpleLambdaExpression)
                     {
                         node = ParseExpressionNode(parser, rules, left, false);
                     }
-                    else if (parser.bvb.Kind == SyntaxKind.Literal || parser.bvb.Kind == SyntaxKind.OpenParenToken || parser.bvb.Kind == SyntaxKind.Hexadecimal || parser.bvb.Kind == SyntaxKind.Number || parser.bvb.Kind == SyntaxKind.Real || parser.bvb.Kind == SyntaxKind.Char || parser.bvb.Kind == SyntaxKind.String || parser.bvb.Kind == SyntaxKind.NullKeyword)
+                    else if (parser.CurrentToken.Kind == SyntaxKind.Literal || parser.CurrentToken.Kind == SyntaxKind.OpenParenToken || parser.CurrentToken.Kind == SyntaxKind.Hexadecimal || parser.CurrentToken.Kind == SyntaxKind.Number || parser.CurrentToken.Kind == SyntaxKind.Real || parser.CurrentToken.Kind == SyntaxKind.Char || parser.CurrentToken.Kind == SyntaxKind.String || parser.CurrentToken.Kind == SyntaxKind.NullKeyword)
                     {
                         node = left;
-                        node.bkz = SyntaxKind.CastExpression;
+                        node.Kind = SyntaxKind.CastExpression;
                         node = ParseCast(parser, rules, null, node);
                     }
                     else
@@ -854,25 +854,25 @@ internal static class ExpressionParser
                         // After ")" a '+' or '-' is ambiguous: "(int)-1" is a cast, while "(a)-1"
                         // is a subtraction. This block tries to tell whether the parenthesised
                         // content is a value.
-                        if (parser.bvb.Kind == SyntaxKind.MinusToken || parser.bvb.Kind == SyntaxKind.PlusToken)
+                        if (parser.CurrentToken.Kind == SyntaxKind.MinusToken || parser.CurrentToken.Kind == SyntaxKind.PlusToken)
                         {
-                            var operand = parser.boy(0);
+                            var operand = parser.PeekToken(0);
                             if (operand != null && (operand.Kind == SyntaxKind.Literal || operand.Kind == SyntaxKind.OpenParenToken || operand.Kind == SyntaxKind.Hexadecimal || operand.Kind == SyntaxKind.Number || operand.Kind == SyntaxKind.Real || operand.Kind == SyntaxKind.Char))
                             {
                                 var inner = UnwrapGroup(left);
-                                var end = parser.bva;
+                                var end = parser.Position;
                                 var isValueExpression = false;
 
-                                if (inner.bks.Count == 1 && inner.bks[0].bkz == SyntaxKind.MethodVariableOrStaticMemberAccessExpression)
+                                if (inner.Nodes.Count == 1 && inner.Nodes[0].Kind == SyntaxKind.MethodVariableOrStaticMemberAccessExpression)
                                 {
                                     isValueExpression = true;
                                 }
-                                else if (inner.bks.Count == 1 && (inner.bks[0].bkz == SyntaxKind.UnaryContainer || inner.bks[0].bkz == SyntaxKind.Literal))
+                                else if (inner.Nodes.Count == 1 && (inner.Nodes[0].Kind == SyntaxKind.UnaryContainer || inner.Nodes[0].Kind == SyntaxKind.Literal))
                                 {
-                                    parser.bov(start);
-                                    while (parser.bor(SyntaxKind.OpenParenToken))
+                                    parser.ResetPosition(start);
+                                    while (parser.IsCurrentToken(SyntaxKind.OpenParenToken))
                                     {
-                                        parser.bon();
+                                        parser.MoveNext();
                                     }
 
                                     try
@@ -880,22 +880,22 @@ internal static class ExpressionParser
                                         var typeNode = ParseAccessSuffix(parser, rules);
                                         Type aliasType = null;
 
-                                        if (typeNode.blf != null
-                                            && parser.buz.AliasTypes != null
-                                            && parser.buz.AliasTypes.TryGetValue(typeNode.blf.ToString(), out aliasType))
+                                        if (typeNode.Token != null
+                                            && parser.Context.AliasTypes != null
+                                            && parser.Context.AliasTypes.TryGetValue(typeNode.Token.ToString(), out aliasType))
                                         {
-                                            while (parser.bor(SyntaxKind.SimpleMemberAccessExpression))
+                                            while (parser.IsCurrentToken(SyntaxKind.SimpleMemberAccessExpression))
                                             {
-                                                parser.bon();
+                                                parser.MoveNext();
                                                 typeNode = ParseAccessSuffix(parser, rules);
-                                                if (typeNode.blf == null)
+                                                if (typeNode.Token == null)
                                                     break;
 
                                                 // First() throws when the member does not exist, and
                                                 // so does the default branch. The empty catch below
                                                 // then leaves isValueExpression false, which favours
                                                 // the cast reading.
-                                                var memberInfo = aliasType.GetMember(typeNode.blf.ToString()).First();
+                                                var memberInfo = aliasType.GetMember(typeNode.Token.ToString()).First();
                                                 switch (memberInfo.MemberType)
                                                 {
                                                     case MemberTypes.Event:
@@ -928,7 +928,7 @@ internal static class ExpressionParser
                                             // A name not found in AliasTypes counts as a value
                                             // unless its first part is "system" in any case, which
                                             // is taken as a type path.
-                                            isValueExpression = typeNode.blf == null || !typeNode.blf.ToString().Equals("system", StringComparison.OrdinalIgnoreCase);
+                                            isValueExpression = typeNode.Token == null || !typeNode.Token.ToString().Equals("system", StringComparison.OrdinalIgnoreCase);
                                         }
                                     }
                                     catch
@@ -937,32 +937,32 @@ internal static class ExpressionParser
 
                                     // The position always goes back to just after ')' because the
                                     // type probe above only looked ahead.
-                                    parser.bov(end);
+                                    parser.ResetPosition(end);
                                 }
 
                                 // A cast is chosen for empty parentheses, for one item that is not
                                 // a literal, operand or binary, or for one unary item whose only
                                 // suffixes are member accesses with no prefix operator.
                                 if (isValueExpression == false
-                                    && (inner.bks.Count == 0
-                                        || (inner.bks.Count == 1
-                                            && (inner.bks.Any(n => n.bkz == SyntaxKind.UnaryContainer || n.bkz == SyntaxKind.Hexadecimal || n.bkz == SyntaxKind.Number || n.bkz == SyntaxKind.Char || n.bkz == SyntaxKind.BinaryContainer || n.bkz == SyntaxKind.Real || n.bkz == SyntaxKind.String) == false
-                                                || (inner.bks[0].bkz == SyntaxKind.UnaryContainer && inner.bks[0].bla == null && inner.bks[0].bld != null)))))
+                                    && (inner.Nodes.Count == 0
+                                        || (inner.Nodes.Count == 1
+                                            && (inner.Nodes.Any(n => n.Kind == SyntaxKind.UnaryContainer || n.Kind == SyntaxKind.Hexadecimal || n.Kind == SyntaxKind.Number || n.Kind == SyntaxKind.Char || n.Kind == SyntaxKind.BinaryContainer || n.Kind == SyntaxKind.Real || n.Kind == SyntaxKind.String) == false
+                                                || (inner.Nodes[0].Kind == SyntaxKind.UnaryContainer && inner.Nodes[0].Left == null && inner.Nodes[0].Right != null)))))
                                 {
                                     node = left;
-                                    node.bkz = SyntaxKind.CastExpression;
+                                    node.Kind = SyntaxKind.CastExpression;
                                     node = ParseCast(parser, rules, null, node);
                                     break;
                                 }
 
-                                node = left.bkw;
-                                node.bkz = SyntaxKind.GroupContainer;
+                                node = left.Arguments;
+                                node.Kind = SyntaxKind.GroupContainer;
                                 break;
                             }
                         }
 
-                        node = left.bkw;
-                        node.bkz = SyntaxKind.GroupContainer;
+                        node = left.Arguments;
+                        node.Kind = SyntaxKind.GroupContainer;
                     }
                 }
                 else
@@ -971,22 +971,22 @@ internal static class ExpressionParser
                     // MethodVariableOrStaticMemberAccessExpression. Whether it calls a variable
                     // delegate or a static member is decided later. Any other left side gets a
                     // normal method access.
-                    var isVariableCall = left.bkz == SyntaxKind.Literal
-                        || (left.bkz == SyntaxKind.UnaryContainer && left.bkt.bkz == SyntaxKind.Literal && left.bld == null)
-                        || (left.bkz == SyntaxKind.UnaryContainer && left.bld != null && left.bld.bks != null && left.bld.bks.Count == 1 && left.bld.bks[0].bkz == SyntaxKind.GenericTypeExpression);
+                    var isVariableCall = left.Kind == SyntaxKind.Literal
+                        || (left.Kind == SyntaxKind.UnaryContainer && left.Body.Kind == SyntaxKind.Literal && left.Right == null)
+                        || (left.Kind == SyntaxKind.UnaryContainer && left.Right != null && left.Right.Nodes != null && left.Right.Nodes.Count == 1 && left.Right.Nodes[0].Kind == SyntaxKind.GenericTypeExpression);
 
-                    parser.bvb.Kind = isVariableCall ? SyntaxKind.MethodVariableOrStaticMemberAccessExpression : SyntaxKind.MethodAccessExpression;
+                    parser.CurrentToken.Kind = isVariableCall ? SyntaxKind.MethodVariableOrStaticMemberAccessExpression : SyntaxKind.MethodAccessExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 break;
 
             case SyntaxKind.PlusToken:
-                parser.bvb.Kind = left == null ? SyntaxKind.UnaryPlusExpression : SyntaxKind.AddExpression;
+                parser.CurrentToken.Kind = left == null ? SyntaxKind.UnaryPlusExpression : SyntaxKind.AddExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
             case SyntaxKind.PlusPlusToken:
-                parser.bvb.Kind = left == null ? SyntaxKind.PreIncrementExpression : SyntaxKind.PostIncrementExpression;
+                parser.CurrentToken.Kind = left == null ? SyntaxKind.PreIncrementExpression : SyntaxKind.PostIncrementExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
@@ -994,28 +994,28 @@ internal static class ExpressionParser
             // nullable check.
             case SyntaxKind.QuestionToken:
                 // check for null-conditional operators
-                next = parser.box();
+                next = parser.PeekNextToken();
                 if (next != null && next.Kind == SyntaxKind.DotToken)
                 {
-                    parser.bon();
+                    parser.MoveNext();
 
-                    parser.bvb.Kind = SyntaxKind.ConditionalMemberAccessExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.ConditionalMemberAccessExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 else if (next != null && next.Kind == SyntaxKind.OpenBracketToken)
                 {
-                    parser.bon();
+                    parser.MoveNext();
 
-                    parser.bvb.Kind = SyntaxKind.ConditionalIndexAccessExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.ConditionalIndexAccessExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 else
                 {
                     var isNullable = ResolveConditionalToken(parser, rules, left);
                     if (isNullable.HasValue)
-                        parser.bvb.Kind = isNullable.Value ? SyntaxKind.NullableTypeExpression : SyntaxKind.ConditionalExpression;
+                        parser.CurrentToken.Kind = isNullable.Value ? SyntaxKind.NullableTypeExpression : SyntaxKind.ConditionalExpression;
                     else
-                        parser.bvb.Kind = SyntaxKind.ConditionalExpressionOrNullableTypeExpression;
+                        parser.CurrentToken.Kind = SyntaxKind.ConditionalExpressionOrNullableTypeExpression;
 
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
@@ -1026,13 +1026,13 @@ internal static class ExpressionParser
                 break;
 
             case SyntaxKind.TildeToken:
-                parser.bvb.Kind = allowStatement ? SyntaxKind.DisposeTypeOrBitwiseNotExpression : SyntaxKind.BitwiseNotExpression;
+                parser.CurrentToken.Kind = allowStatement ? SyntaxKind.DisposeTypeOrBitwiseNotExpression : SyntaxKind.BitwiseNotExpression;
                 node = ParseExpressionNode(parser, rules, left, false);
                 break;
 
             case SyntaxKind.BodyExpression:
-                node = new SyntaxNode(parser.bvb);
-                parser.bvb.Kind = SyntaxKind.OpenBraceToken;
+                node = new SyntaxNode(parser.CurrentToken);
+                parser.CurrentToken.Kind = SyntaxKind.OpenBraceToken;
 
                 ParseBlockBody(parser, rules, node);
                 ExpectSemicolon(parser, node);
@@ -1063,37 +1063,37 @@ internal static class ExpressionParser
             case SyntaxKind.ConditionalExpression:
             {
                 // tag for ternary parsing
-                var conditional = new SyntaxNode(parser.bvb) { blc = 2 };
+                var conditional = new SyntaxNode(parser.CurrentToken) { Precedence = 2 };
 
-                parser.bon();
+                parser.MoveNext();
                 var whenTrue = ParseOperand(parser, SyntaxFixupRules.ForKinds(new[] { SyntaxKind.ColonToken }), false, null);
-                parser.bos(SyntaxKind.ColonToken, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing colon operator ':' for ternary expression at position {1} near \"{2}\".", parser.bvb));
+                parser.ExpectToken(SyntaxKind.ColonToken, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing colon operator ':' for ternary expression at position {1} near \"{2}\".", parser.CurrentToken));
                 var branches = ParseInfixExpression(parser, rules, whenTrue, 2);
                 node = CombineBinary(conditional, left, branches);
                 // The condition is marked as consumed so ParseOperand does not report it as
                 // unhandled.
-                left.bkx = true;
+                left.IsHandled = true;
                 break;
             }
 
-            // The undecided '?' case parses the true branch on a copy from bob, so the real parser
+            // The undecided '?' case parses the true branch on a copy from Clone, so the real parser
             // position is not moved. A ':' after that branch confirms a ternary; otherwise '?' is
             // a nullable type suffix.
             case SyntaxKind.ConditionalExpressionOrNullableTypeExpression:
             {
-                var lookahead = parser.bob();
-                lookahead.bvb.Kind = SyntaxKind.ConditionalExpression;
-                lookahead.bon();
+                var lookahead = parser.Clone();
+                lookahead.CurrentToken.Kind = SyntaxKind.ConditionalExpression;
+                lookahead.MoveNext();
                 ParseOperand(lookahead, SyntaxFixupRules.ForKinds(new[] { SyntaxKind.ColonToken }), false, null);
 
-                if (lookahead.bor(SyntaxKind.ColonToken) == false)
+                if (lookahead.IsCurrentToken(SyntaxKind.ColonToken) == false)
                 {
-                    parser.bvb.Kind = SyntaxKind.NullableTypeExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.NullableTypeExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 else
                 {
-                    parser.bvb.Kind = SyntaxKind.ConditionalExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.ConditionalExpression;
                     node = ParseExpressionNode(parser, rules, left, false);
                 }
                 break;
@@ -1114,7 +1114,7 @@ internal static class ExpressionParser
             case SyntaxKind.ExclusiveOrExpression:
                 // With UseCaretForExponent, '^' is parsed as right-grouping exponentiation at
                 // precedence 13 instead of xor at 6.
-                if (parser.buz.UseCaretForExponent)
+                if (parser.Context.UseCaretForExponent)
                     node = ParseInfixExpression(parser, rules, left, 13);
                 else
                     node = ParseBinaryExpression(parser, rules, left, 6);
@@ -1173,64 +1173,64 @@ internal static class ExpressionParser
 
             case SyntaxKind.SimpleMemberAccessExpression:
                 node = ParsePostfixOperator(parser, rules, left);
-                node.bld.bks.Last().bkt = ConsumeNode(parser);
+                node.Right.Nodes.Last().Body = ConsumeNode(parser);
                 break;
 
             // Null-conditional access has the same three forms as normal access: call, generic
             // call (when type arguments follow '<') and plain member.
             case SyntaxKind.ConditionalMemberAccessExpression:
-                if (parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.OpenParenToken)
+                if (parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.OpenParenToken)
                 {
-                    parser.bvb.Kind = SyntaxKind.ConditionalMethodAccessExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.ConditionalMethodAccessExpression;
                     node = ParsePostfixOperator(parser, rules, left);
-                    member = node.bld.bks.Last();
-                    member.bkt = ConsumeNode(parser);
+                    member = node.Right.Nodes.Last();
+                    member.Body = ConsumeNode(parser);
                     ParseCallArguments(parser, rules, member);
                 }
-                else if (parser.boy(1) != null && parser.boy(1).Kind == SyntaxKind.LessThanToken && HasTypeArgumentsAhead(parser, 2))
+                else if (parser.PeekToken(1) != null && parser.PeekToken(1).Kind == SyntaxKind.LessThanToken && HasTypeArgumentsAhead(parser, 2))
                 {
-                    parser.bvb.Kind = SyntaxKind.ConditionalMethodGenericAccessExpression;
+                    parser.CurrentToken.Kind = SyntaxKind.ConditionalMethodGenericAccessExpression;
                     node = ParsePostfixOperator(parser, rules, left);
-                    member = node.bld.bks.Last();
-                    member.bkt = ConsumeNode(parser);
+                    member = node.Right.Nodes.Last();
+                    member.Body = ConsumeNode(parser);
 
                     ParseGenericArguments(parser, rules, member);
-                    member.bks = member.bkw.bks;
+                    member.Nodes = member.Arguments.Nodes;
                     ParseCallArguments(parser, rules, member);
                 }
                 else
                 {
                     node = ParsePostfixOperator(parser, rules, left);
-                    node.bld.bks.Last().bkt = ConsumeNode(parser);
+                    node.Right.Nodes.Last().Body = ConsumeNode(parser);
                 }
                 break;
 
             case SyntaxKind.ConditionalIndexAccessExpression:
             case SyntaxKind.IndexAccessExpression:
                 node = ParsePostfixOperator(parser, rules, left);
-                ParseBracketArguments(parser, rules, node.bld.bks.Last());
+                ParseBracketArguments(parser, rules, node.Right.Nodes.Last());
                 break;
 
             case SyntaxKind.GenericTypeExpression:
                 node = ParsePostfixOperator(parser, rules, left);
-                ParseGenericArguments(parser, rules, node.bld.bks.Last());
+                ParseGenericArguments(parser, rules, node.Right.Nodes.Last());
                 break;
 
             case SyntaxKind.MethodAccessExpression:
                 node = ParsePostfixOperator(parser, rules, left);
-                member = node.bld.bks.Last();
-                member.bkt = ConsumeNode(parser);
+                member = node.Right.Nodes.Last();
+                member.Body = ConsumeNode(parser);
 
                 ParseCallArguments(parser, rules, member);
                 break;
 
             case SyntaxKind.MethodGenericAccessExpression:
                 node = ParsePostfixOperator(parser, rules, left);
-                member = node.bld.bks.Last();
-                member.bkt = ConsumeNode(parser);
+                member = node.Right.Nodes.Last();
+                member.Body = ConsumeNode(parser);
 
                 ParseGenericArguments(parser, rules, member);
-                member.bks = member.bkw.bks;
+                member.Nodes = member.Arguments.Nodes;
 
                 ParseCallArguments(parser, rules, member);
                 break;
@@ -1243,16 +1243,16 @@ internal static class ExpressionParser
                 // variable
                 node = left;
                 var target = node;
-                if (node.bkz == SyntaxKind.UnaryContainer && left.bkt.bkz == SyntaxKind.Literal)
+                if (node.Kind == SyntaxKind.UnaryContainer && left.Body.Kind == SyntaxKind.Literal)
                 {
-                    if (left.bld == null)
-                        target = node.bkt;
+                    if (left.Right == null)
+                        target = node.Body;
                 }
 
                 // The node takes the call kind, and the current token is renamed so the argument
                 // parser sees an opening parenthesis.
-                target.bkz = parser.bvb.Kind;
-                parser.bvb.Kind = SyntaxKind.OpenParenToken;
+                target.Kind = parser.CurrentToken.Kind;
+                parser.CurrentToken.Kind = SyntaxKind.OpenParenToken;
 
                 ParseArgumentList(parser, rules, target);
                 break;
@@ -1267,8 +1267,8 @@ internal static class ExpressionParser
             case SyntaxKind.AnonymousBodyContainer:
                 node = ConsumeNode(parser);
 
-                parser.bot();
-                parser.bvb.Kind = SyntaxKind.OpenBraceToken;
+                parser.StepBack();
+                parser.CurrentToken.Kind = SyntaxKind.OpenBraceToken;
 
                 ParseBlockBody(parser, rules, node);
                 break;
@@ -1276,8 +1276,8 @@ internal static class ExpressionParser
             case SyntaxKind.AnonymousBodyOrParameterExpression:
                 node = ConsumeNode(parser);
 
-                parser.bot();
-                parser.bvb.Kind = SyntaxKind.OpenBraceToken;
+                parser.StepBack();
+                parser.CurrentToken.Kind = SyntaxKind.OpenBraceToken;
 
                 ParseBlockBody(parser, rules, node);
                 break;
@@ -1320,24 +1320,24 @@ internal static class ExpressionParser
             // from the first token's start to the last token's end.
             case SyntaxKind.ParameterExpression:
             {
-                var text = parser.bvb.ParserText;
-                var from = parser.bvb.bti;
-                var name = parser.bvb.Value;
+                var text = parser.CurrentToken.ParserText;
+                var from = parser.CurrentToken.startPosition;
+                var name = parser.CurrentToken.Value;
 
-                parser.bou();
-                name += parser.bvb.Value;
+                parser.MoveNext();
+                name += parser.CurrentToken.Value;
 
-                parser.bou();
-                name += parser.bvb.Value;
-                var to = parser.bvb.btg;
+                parser.MoveNext();
+                name += parser.CurrentToken.Value;
+                var to = parser.CurrentToken.position;
 
-                parser.bou();
+                parser.MoveNext();
                 node = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, name, text, from, to));
                 break;
             }
 
             default:
-                throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported token \"{0}\" at position {1} near \"{2}\".", parser.bvb);
+                throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported token \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken);
         }
 
         return node;
@@ -1351,75 +1351,75 @@ internal static class ExpressionParser
     /// </summary>
     internal static SyntaxNode ParseBinaryExpression(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode left, int precedence)
     {
-        var operatorNode = new SyntaxNode(parser.bvb) { blc = precedence };
-        parser.bon();
+        var operatorNode = new SyntaxNode(parser.CurrentToken) { Precedence = precedence };
+        parser.MoveNext();
 
         return new SyntaxNode(SyntaxKind.PendingExpression)
         {
-            bli = new Func<SyntaxNode, SyntaxNode>(right => AppendBinaryOperator(operatorNode, left, right))
+            Resolve = new Func<SyntaxNode, SyntaxNode>(right => AppendBinaryOperator(operatorNode, left, right))
         };
     }
 
     /// <summary>
-    /// Places a lower-precedence operator into an existing BinaryContainer. bkv holds the most
-    /// recently added operator and blb links each operator to its parent. The loop climbs while the
+    /// Places a lower-precedence operator into an existing BinaryContainer. LastOperator holds the most
+    /// recently added operator and OperatorParent links each operator to its parent. The loop climbs while the
     /// new operator binds looser than the current one. For "a * b + c", '+' (11) climbs past '*'
-    /// (12) and becomes the new root in ble.
+    /// (12) and becomes the new root in Root.
     /// </summary>
     internal static SyntaxNode AppendBinaryOperator(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
     {
         if (left == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
         if (right == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
 
-        operatorNode.bla = left;
-        left.bkx = true;
+        operatorNode.Left = left;
+        left.IsHandled = true;
 
         SyntaxNode container;
         // If right is a single operand, it is wrapped in a new container with this operator as
-        // both root and most recent. The operand's blb is pointed back at the operator so later
+        // both root and most recent. The operand's OperatorParent is pointed back at the operator so later
         // climbs can reach it.
-        if (right.bkz != SyntaxKind.BinaryContainer)
+        if (right.Kind != SyntaxKind.BinaryContainer)
         {
             container = new SyntaxNode(SyntaxKind.BinaryContainer)
             {
-                ble = operatorNode,
-                bkv = operatorNode
+                Root = operatorNode,
+                LastOperator = operatorNode
             };
 
-            operatorNode.bku = container;
-            operatorNode.bld = right;
-            right.blb = operatorNode;
+            operatorNode.Container = container;
+            operatorNode.Right = right;
+            right.OperatorParent = operatorNode;
             return container;
         }
 
         container = right;
 
-        operatorNode.bku = container;
-        var current = container.bkv;
-        container.bkv = operatorNode;
+        operatorNode.Container = container;
+        var current = container.LastOperator;
+        container.LastOperator = operatorNode;
 
-        while (current != null && operatorNode.blc < current.blc)
-            current = current.blb;
+        while (current != null && operatorNode.Precedence < current.Precedence)
+            current = current.OperatorParent;
 
         // When the climb runs past the root, the new operator takes over the whole existing tree
         // as its right side.
         if (current == null)
         {
-            operatorNode.bld = container.ble;
-            container.ble = operatorNode;
-            operatorNode.bld.blb = operatorNode;
+            operatorNode.Right = container.Root;
+            container.Root = operatorNode;
+            operatorNode.Right.OperatorParent = operatorNode;
         }
         else
         {
             // Otherwise the new operator is spliced in as the left child of the first operator
             // that does not bind looser. That child's former subtree becomes the new operator's
             // right side.
-            operatorNode.blb = current;
-            operatorNode.bld = current.bla;
-            current.bla = operatorNode;
-            operatorNode.bld.blb = operatorNode;
+            operatorNode.OperatorParent = current;
+            operatorNode.Right = current.Left;
+            current.Left = operatorNode;
+            operatorNode.Right.OperatorParent = operatorNode;
         }
 
         return container;
@@ -1427,9 +1427,9 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ParseInfixExpression(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode left, int precedence)
     {
-        var operatorNode = new SyntaxNode(parser.bvb);
-        operatorNode.blc = precedence;
-        parser.bon();
+        var operatorNode = new SyntaxNode(parser.CurrentToken);
+        operatorNode.Precedence = precedence;
+        parser.MoveNext();
 
         var right = ParseOperand(parser, rules, false, null);
         return CombineBinary(operatorNode, left, right);
@@ -1444,62 +1444,62 @@ internal static class ExpressionParser
     internal static SyntaxNode CombineBinary(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
     {
         if (left == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
         if (right == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
 
-        operatorNode.bla = left;
-        left.bkx = true;
+        operatorNode.Left = left;
+        left.IsHandled = true;
 
         SyntaxNode container;
-        if (right.bkz != SyntaxKind.BinaryContainer)
+        if (right.Kind != SyntaxKind.BinaryContainer)
         {
             container = new SyntaxNode(SyntaxKind.BinaryContainer)
             {
-                ble = operatorNode,
-                bkv = operatorNode
+                Root = operatorNode,
+                LastOperator = operatorNode
             };
 
-            operatorNode.bku = container;
-            operatorNode.bld = right;
+            operatorNode.Container = container;
+            operatorNode.Right = right;
             return container;
         }
 
         container = right;
 
-        operatorNode.bku = container;
-        var current = container.bkv;
-        container.bkv = operatorNode;
+        operatorNode.Container = container;
+        var current = container.LastOperator;
+        container.LastOperator = operatorNode;
 
         // A tighter operator, for example '^' at 13 arriving over '+' at 11, only wraps the left
         // operand of the most recent operator. No climbing is needed.
-        if (operatorNode.blc > current.blc)
+        if (operatorNode.Precedence > current.Precedence)
         {
-            operatorNode.blb = current;
-            operatorNode.bld = current.bla;
-            current.bla = operatorNode;
-            operatorNode.bld.blb = operatorNode;
+            operatorNode.OperatorParent = current;
+            operatorNode.Right = current.Left;
+            current.Left = operatorNode;
+            operatorNode.Right.OperatorParent = operatorNode;
             return container;
         }
 
-        while (current.blb != null && operatorNode.blc <= current.blc)
-            current = current.blb;
+        while (current.OperatorParent != null && operatorNode.Precedence <= current.Precedence)
+            current = current.OperatorParent;
 
         // The extra step moves past the last operator that matched <=. The new node then hangs
         // above it. Reaching null means it becomes the new root.
-        current = current.blb;
+        current = current.OperatorParent;
 
         if (current == null)
         {
-            operatorNode.bld = container.ble;
-            container.ble = operatorNode;
+            operatorNode.Right = container.Root;
+            container.Root = operatorNode;
         }
         else
         {
-            operatorNode.blb = current;
-            operatorNode.bld = current.bla;
-            current.bla = operatorNode;
-            operatorNode.bld.blb = operatorNode;
+            operatorNode.OperatorParent = current;
+            operatorNode.Right = current.Left;
+            current.Left = operatorNode;
+            operatorNode.Right.OperatorParent = operatorNode;
         }
 
         return container;
@@ -1508,18 +1508,18 @@ internal static class ExpressionParser
     /// <summary>
     /// Switch sections are groups of consecutive case or default labels sharing one body. A body
     /// stops at the next 'case' or at 'default:'. 'default' alone, as in "default(T)", does not end
-    /// it. Only one default is allowed. Its body goes in bld, and other sections go in bks with the
-    /// labels as children and the body in bkt.
+    /// it. Only one default is allowed. Its body goes in Right, and other sections go in Nodes with the
+    /// labels as children and the body in Body.
     /// </summary>
     internal static SyntaxNode ParseSwitchStatement(SyntaxParser parser, SyntaxFixupRules rules)
     {
         var labelRules = SyntaxFixupRules.ForKinds(new[] { SyntaxKind.ColonToken });
         var sectionRules = SyntaxFixupRules.ForPredicate(new Func<SyntaxParser, bool>(p =>
-            p.bor(SyntaxKind.CaseKeyword) || (p.bor(SyntaxKind.DefaultKeyword) && p.boq(SyntaxKind.ColonToken))));
+            p.IsCurrentToken(SyntaxKind.CaseKeyword) || (p.IsCurrentToken(SyntaxKind.DefaultKeyword) && p.IsNextToken(SyntaxKind.ColonToken))));
 
         var node = ParseKeywordWithParens(parser, rules);
-        node.bks = new List<SyntaxNode>();
-        parser.boo(SyntaxKind.OpenBraceToken, false);
+        node.Nodes = new List<SyntaxNode>();
+        parser.ConsumeToken(SyntaxKind.OpenBraceToken, false);
 
         var hasDefault = false;
         while (true)
@@ -1529,25 +1529,25 @@ internal static class ExpressionParser
 
             while (true)
             {
-                if (parser.bor(SyntaxKind.CaseKeyword))
+                if (parser.IsCurrentToken(SyntaxKind.CaseKeyword))
                 {
                     var label = ParseKeywordValue(parser, labelRules);
-                    parser.bop(SyntaxKind.ColonToken, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing colon operator ':' for switch case expression at position {1} near \"{2}\".", parser.bvb));
+                    parser.RequireToken(SyntaxKind.ColonToken, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing colon operator ':' for switch case expression at position {1} near \"{2}\".", parser.CurrentToken));
                     labels.Add(label);
                 }
                 else
                 {
-                    if (parser.bor(SyntaxKind.DefaultKeyword) == false)
+                    if (parser.IsCurrentToken(SyntaxKind.DefaultKeyword) == false)
                         break;
 
                     if (hasDefault)
-                        throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected many \"{0}\" expression in switch statement at position {1} near \"{2}\".", parser.bvb);
+                        throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected many \"{0}\" expression in switch statement at position {1} near \"{2}\".", parser.CurrentToken);
 
                     isDefault = true;
                     hasDefault = true;
 
                     var label = ConsumeNode(parser);
-                    parser.boo(SyntaxKind.ColonToken, false);
+                    parser.ConsumeToken(SyntaxKind.ColonToken, false);
                     labels.Add(label);
                 }
             }
@@ -1559,20 +1559,20 @@ internal static class ExpressionParser
             var body = new SyntaxNode(SyntaxKind.ExpressionContainer, ParseExpressionList(parser, sectionRules));
 
             if (isDefault)
-                node.bld = body;
+                node.Right = body;
             else
-                node.bks.Add(new SyntaxNode(SyntaxKind.ExpressionContainer, labels) { bkt = body });
+                node.Nodes.Add(new SyntaxNode(SyntaxKind.ExpressionContainer, labels) { Body = body });
         }
 
-        parser.boo(SyntaxKind.CloseBraceToken, false);
+        parser.ConsumeToken(SyntaxKind.CloseBraceToken, false);
         ExpectSemicolon(parser, node);
         return node;
     }
 
     internal static SyntaxNode ParseKeywordStatement(SyntaxParser parser, SyntaxFixupRules rules)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
         ParseBlockBody(parser, rules, node);
         return node;
     }
@@ -1585,41 +1585,41 @@ internal static class ExpressionParser
     internal static void ParseBlockBody(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode node)
     {
         // supports braces as body
-        if (parser.bor(SyntaxKind.OpenBraceToken))
+        if (parser.IsCurrentToken(SyntaxKind.OpenBraceToken))
         {
-            parser.boo(SyntaxKind.OpenBraceToken, false);
+            parser.ConsumeToken(SyntaxKind.OpenBraceToken, false);
 
-            var blockRules = rules != null && rules.IsTerminal && node.bkz == SyntaxKind.NewKeyword ? rules : null;
-            node.bkt = new SyntaxNode(SyntaxKind.BodyContainer, ParseExpressionList(parser, blockRules));
+            var blockRules = rules != null && rules.IsTerminal && node.Kind == SyntaxKind.NewKeyword ? rules : null;
+            node.Body = new SyntaxNode(SyntaxKind.BodyContainer, ParseExpressionList(parser, blockRules));
 
-            parser.boo(SyntaxKind.CloseBraceToken, true);
+            parser.ConsumeToken(SyntaxKind.CloseBraceToken, true);
             return;
         }
 
-        node.bkt = new SyntaxNode(SyntaxKind.BodyContainer, new List<SyntaxNode> { ParseOperand(parser, rules, true, null) });
+        node.Body = new SyntaxNode(SyntaxKind.BodyContainer, new List<SyntaxNode> { ParseOperand(parser, rules, true, null) });
     }
 
     internal static SyntaxNode ParseKeywordValue(SyntaxParser parser, SyntaxFixupRules rules)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
-        node.bkt = ParseOperand(parser, rules, false, null);
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
+        node.Body = ParseOperand(parser, rules, false, null);
         return node;
     }
 
     internal static SyntaxNode ParseTypeOf(SyntaxParser parser, SyntaxFixupRules rules)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
 
-        if (parser.bor(SyntaxKind.OpenParenToken))
+        if (parser.IsCurrentToken(SyntaxKind.OpenParenToken))
         {
-            parser.boo(SyntaxKind.OpenParenToken, false);
+            parser.ConsumeToken(SyntaxKind.OpenParenToken, false);
 
             var typeRules = SyntaxFixupRules.ForKinds(new[] { SyntaxKind.CloseParenToken });
-            node.bkw = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode> { ParseOperand(parser, typeRules, false, null) });
+            node.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode> { ParseOperand(parser, typeRules, false, null) });
 
-            parser.boo(SyntaxKind.CloseParenToken, false);
+            parser.ConsumeToken(SyntaxKind.CloseParenToken, false);
             return node;
         }
 
@@ -1629,23 +1629,23 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ParseKeywordWithParens(SyntaxParser parser, SyntaxFixupRules rules)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
         ParseArgumentList(parser, rules, node);
         return node;
     }
 
     internal static void ParseArgumentList(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode node)
     {
-        if (parser.bor(SyntaxKind.OpenParenToken) == false)
+        if (parser.IsCurrentToken(SyntaxKind.OpenParenToken) == false)
         {
-            node.bkw = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode>());
+            node.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, new List<SyntaxNode>());
             return;
         }
 
-        parser.boo(SyntaxKind.OpenParenToken, false);
-        node.bkw = new SyntaxNode(SyntaxKind.GroupContainer, ParseExpressionList(parser, null));
-        parser.boo(SyntaxKind.CloseParenToken, true);
+        parser.ConsumeToken(SyntaxKind.OpenParenToken, false);
+        node.Arguments = new SyntaxNode(SyntaxKind.GroupContainer, ParseExpressionList(parser, null));
+        parser.ConsumeToken(SyntaxKind.CloseParenToken, true);
     }
 
     /// <summary>
@@ -1654,57 +1654,57 @@ internal static class ExpressionParser
     /// </summary>
     internal static void ParseGenericArguments(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode node)
     {
-        parser.boo(SyntaxKind.LessThanToken, false);
+        parser.ConsumeToken(SyntaxKind.LessThanToken, false);
 
         var argumentRules = SyntaxFixupRules.ForKinds(new[] { SyntaxKind.GreaterThanToken });
         argumentRules.IsLenient = true;
 
         var list = ParseExpressionList(parser, argumentRules);
         if (list.Count > 1)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 
-        node.bkw = list.Count == 0
+        node.Arguments = list.Count == 0
             ? new SyntaxNode(SyntaxKind.GroupParameterContainer, new List<SyntaxNode>())
-            : list[0].bks != null
-                ? new SyntaxNode(SyntaxKind.GroupParameterContainer, list[0].bks)
+            : list[0].Nodes != null
+                ? new SyntaxNode(SyntaxKind.GroupParameterContainer, list[0].Nodes)
                 : new SyntaxNode(SyntaxKind.GroupParameterContainer, new List<SyntaxNode> { list[0] });
 
-        parser.boo(SyntaxKind.GreaterThanToken, true);
+        parser.ConsumeToken(SyntaxKind.GreaterThanToken, true);
     }
 
     internal static void ParseBracketArguments(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode node)
     {
-        parser.boo(SyntaxKind.OpenBracketToken, false);
+        parser.ConsumeToken(SyntaxKind.OpenBracketToken, false);
 
         var list = ParseExpressionList(parser, null);
         if (list.Count > 1)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 
-        node.bkw = list.Count == 0
+        node.Arguments = list.Count == 0
             ? new SyntaxNode(SyntaxKind.GroupArrayContainer, new List<SyntaxNode>())
-            : list[0].bks != null
-                ? new SyntaxNode(SyntaxKind.GroupArrayContainer, list[0].bks)
+            : list[0].Nodes != null
+                ? new SyntaxNode(SyntaxKind.GroupArrayContainer, list[0].Nodes)
                 : new SyntaxNode(SyntaxKind.GroupArrayContainer, new List<SyntaxNode> { list[0] });
 
-        parser.boo(SyntaxKind.CloseBracketToken, true);
+        parser.ConsumeToken(SyntaxKind.CloseBracketToken, true);
     }
 
     internal static void ParseCallArguments(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode node)
     {
-        parser.boo(SyntaxKind.OpenParenToken, false);
+        parser.ConsumeToken(SyntaxKind.OpenParenToken, false);
 
         // Strict rules let "name: value" parse as a named argument instead of a label.
         var list = ParseExpressionList(parser, new SyntaxFixupRules { IsStrict = true });
         if (list.Count > 1)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 
-        node.bkw = list.Count == 0
+        node.Arguments = list.Count == 0
             ? new SyntaxNode(SyntaxKind.GroupParameterContainer, new List<SyntaxNode>())
-            : list[0].bks != null
-                ? new SyntaxNode(SyntaxKind.GroupParameterContainer, list[0].bks)
+            : list[0].Nodes != null
+                ? new SyntaxNode(SyntaxKind.GroupParameterContainer, list[0].Nodes)
                 : new SyntaxNode(SyntaxKind.GroupParameterContainer, new List<SyntaxNode> { list[0] });
 
-        parser.boo(SyntaxKind.CloseParenToken, true);
+        parser.ConsumeToken(SyntaxKind.CloseParenToken, true);
     }
 
     internal static SyntaxNode ParseKeywordWithBlock(SyntaxParser parser, SyntaxFixupRules rules)
@@ -1718,52 +1718,52 @@ internal static class ExpressionParser
     {
         var node = ConsumeNode(parser);
 
-        if (parser.bvb.Kind == SyntaxKind.QuestionToken)
+        if (parser.CurrentToken.Kind == SyntaxKind.QuestionToken)
         {
-            parser.bon();
-            node.blj = true;
+            parser.MoveNext();
+            node.IsNullable = true;
         }
 
-        while (parser.bor(SyntaxKind.DotToken))
+        while (parser.IsCurrentToken(SyntaxKind.DotToken))
         {
-            parser.bvb.Kind = SyntaxKind.SimpleMemberAccessExpression;
+            parser.CurrentToken.Kind = SyntaxKind.SimpleMemberAccessExpression;
             node = ParseExpressionNode(parser, rules, node, false);
 
-            if (parser.bvb.Kind == SyntaxKind.QuestionToken)
+            if (parser.CurrentToken.Kind == SyntaxKind.QuestionToken)
             {
-                parser.bon();
-                node.blj = true;
+                parser.MoveNext();
+                node.IsNullable = true;
             }
         }
 
-        if (parser.bor(SyntaxKind.LessThanToken))
+        if (parser.IsCurrentToken(SyntaxKind.LessThanToken))
         {
-            parser.bvb.Kind = SyntaxKind.GenericTypeExpression;
+            parser.CurrentToken.Kind = SyntaxKind.GenericTypeExpression;
             node = ParseExpressionNode(parser, rules, node, false);
         }
 
-        // A '?' after the type name or any dotted part marks it nullable through blj.
+        // A '?' after the type name or any dotted part marks it nullable through IsNullable.
         return node;
     }
 
     internal static SyntaxNode ParseJumpStatement(SyntaxParser parser)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bou();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
         return ExpectSemicolon(parser, node);
     }
 
     internal static SyntaxNode ExpectSemicolon(SyntaxParser parser, SyntaxNode node)
     {
-        parser.boo(SyntaxKind.SemicolonToken, false);
-        node.bky = true;
+        parser.ConsumeToken(SyntaxKind.SemicolonToken, false);
+        node.IsTerminated = true;
         return node;
     }
 
     internal static SyntaxNode MarkStatementEnd(SyntaxParser parser, SyntaxNode node)
     {
-        node.bkx = true;
-        node.bky = true;
+        node.IsHandled = true;
+        node.IsTerminated = true;
         return node;
     }
 
@@ -1774,12 +1774,12 @@ internal static class ExpressionParser
     internal static SyntaxNode ParseEmptyStatement(SyntaxParser parser, SyntaxNode parent)
     {
         if (parent != null)
-            parent.bkx = true;
+            parent.IsHandled = true;
         else
-            parent = new SyntaxNode(parser.bvb);
+            parent = new SyntaxNode(parser.CurrentToken);
 
-        parser.bon();
-        parent.bky = true;
+        parser.MoveNext();
+        parent.IsTerminated = true;
         return parent;
     }
 
@@ -1809,9 +1809,9 @@ internal static class ExpressionParser
 
         // A statement-level comma list that began with a number followed by another number, as in
         // "1,2;", is rejected at the first recorded comma token.
-        if (list.Any(n => n.bkz == SyntaxKind.CommaContainer && n.bky && n.blk))
+        if (list.Any(n => n.Kind == SyntaxKind.CommaContainer && n.IsTerminated && n.HasAdjacentNumbers))
         {
-            var token = list.First(n => n.bkz == SyntaxKind.CommaContainer && n.bky && n.blk).bll;
+            var token = list.First(n => n.Kind == SyntaxKind.CommaContainer && n.IsTerminated && n.HasAdjacentNumbers).AdjacentNumberToken;
             throw ParserErrorMessages.ErrorAtToken("Unexpected general error occured with token \"{0}\" at position {1} near \"{2}\". See inner exception: {3}", ",", token);
         }
 
@@ -1841,7 +1841,7 @@ internal static class ExpressionParser
             // After a binary operator, allow is cleared so its right operand cannot be treated as
             // a statement. awaitingOperand keeps the loop going even if the operator looked like
             // the end.
-            if (node != null && node.bkz == SyntaxKind.PendingExpression)
+            if (node != null && node.Kind == SyntaxKind.PendingExpression)
             {
                 allow = false;
                 pending.Add(node);
@@ -1862,27 +1862,27 @@ internal static class ExpressionParser
 
                     pending.Reverse();
                     foreach (var binary in pending)
-                        node = binary.bli.Invoke(node);
+                        node = binary.Resolve.Invoke(node);
 
                     pending.Clear();
                     allow = true;
                 }
             }
-            else if (previous != null && !ReferenceEquals(previous, node) && previous.bkx == false)
+            else if (previous != null && !ReferenceEquals(previous, node) && previous.IsHandled == false)
             {
-                throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.blf);
+                throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token);
             }
 
-            // Ends on a finished statement (bky), on null, or when bvc reports no more input. The
+            // Ends on a finished statement (IsTerminated), on null, or when HasMoreTokens reports no more input. The
             // one exception is a pending operator that still needs its operand.
-            if (awaitingOperand == false && (node == null || node.bky || parser.bvc == false))
+            if (awaitingOperand == false && (node == null || node.IsTerminated || parser.HasMoreTokens == false))
                 break;
         }
 
         // At end of input, a statement-level expression counts as terminated even without a
         // semicolon.
-        if (parser.bvc == false && allowStatement && node != null && node.bky == false)
-            node.bky = true;
+        if (parser.HasMoreTokens == false && allowStatement && node != null && node.IsTerminated == false)
+            node.IsTerminated = true;
 
         // Pending operators left over at loop exit are applied last to last, so the most recent
         // operator takes the final operand.
@@ -1890,7 +1890,7 @@ internal static class ExpressionParser
         {
             pending.Reverse();
             foreach (var binary in pending)
-                node = binary.bli.Invoke(node);
+                node = binary.Resolve.Invoke(node);
         }
 
         return node;
@@ -1898,20 +1898,20 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ConsumeNode(SyntaxParser parser)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
         return node;
     }
 
     internal static SyntaxNode ParseTokenWithParent(SyntaxParser parser, SyntaxNode parent)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
 
         if (parent != null)
         {
-            node.bla = parent;
-            parent.bkx = true;
+            node.Left = parent;
+            parent.IsHandled = true;
         }
 
         return node;
@@ -1919,48 +1919,48 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ParsePostfixOperator(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode parent)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
         return AttachUnaryOperand(parent, node);
     }
 
     /// <summary>
-    /// Postfix operators pile onto a single UnaryContainer. The operand is in bkt and the suffixes
-    /// in bld are applied in order. "a.b[0]++" stays one container with three suffixes.
+    /// Postfix operators pile onto a single UnaryContainer. The operand is in Body and the suffixes
+    /// in Right are applied in order. "a.b[0]++" stays one container with three suffixes.
     /// </summary>
     internal static SyntaxNode AttachUnaryOperand(SyntaxNode parent, SyntaxNode node)
     {
         if (parent == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.Token);
 
         SyntaxNode container;
-        if (parent.bkz == SyntaxKind.UnaryContainer)
+        if (parent.Kind == SyntaxKind.UnaryContainer)
         {
             container = parent;
-            if (container.bld == null)
-                container.bld = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode>());
+            if (container.Right == null)
+                container.Right = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode>());
 
-            container.bld.bks.Add(node);
+            container.Right.Nodes.Add(node);
         }
         else
         {
             container = new SyntaxNode(SyntaxKind.UnaryContainer)
             {
-                bkt = parent,
-                bld = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode> { node })
+                Body = parent,
+                Right = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode> { node })
             };
         }
 
-        node.bku = container;
-        parent.bkx = true;
+        node.Container = container;
+        parent.IsHandled = true;
 
         return container;
     }
 
     internal static SyntaxNode ParsePrefixOperator(SyntaxParser parser, SyntaxFixupRules rules, SyntaxNode left)
     {
-        var node = new SyntaxNode(parser.bvb);
-        parser.bon();
+        var node = new SyntaxNode(parser.CurrentToken);
+        parser.MoveNext();
 
         var right = ParseExpressionNode(parser, rules, null, false);
         return BuildPreUnary(left, node, right);
@@ -1973,35 +1973,35 @@ internal static class ExpressionParser
     }
 
     /// <summary>
-    /// Prefix operators pile onto the operand's container in bla. A prefix cannot follow an
+    /// Prefix operators pile onto the operand's container in Left. A prefix cannot follow an
     /// expression, so any left operand is rejected.
     /// </summary>
     internal static SyntaxNode BuildPreUnary(SyntaxNode left, SyntaxNode node, SyntaxNode operand)
     {
         if (left != null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected left expression for pre unary keyword or operator \"{0}\" at position {1} near \"{2}\".", left.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected left expression for pre unary keyword or operator \"{0}\" at position {1} near \"{2}\".", left.Token);
 
         if (operand == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.blf);
+            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.Token);
 
         SyntaxNode container;
-        if (operand.bkz == SyntaxKind.UnaryContainer)
+        if (operand.Kind == SyntaxKind.UnaryContainer)
         {
             container = operand;
-            if (container.bla == null)
-                container.bla = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode>());
+            if (container.Left == null)
+                container.Left = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode>());
 
-            container.bla.bks.Add(node);
+            container.Left.Nodes.Add(node);
         }
         else
         {
             container = new SyntaxNode(SyntaxKind.UnaryContainer)
             {
-                bkt = operand,
-                bla = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode> { node })
+                Body = operand,
+                Left = new SyntaxNode(SyntaxKind.ExpressionContainer, new List<SyntaxNode> { node })
             };
-            node.bku = container;
-            node.bkx = true;
+            node.Container = container;
+            node.IsHandled = true;
         }
 
         return container;
@@ -2009,11 +2009,11 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ThrowUnsupportedKeyword(SyntaxParser parser)
     {
-        throw ParserErrorMessages.ErrorWithText("Unsupported keyword \"{0}\" at position {1} near \"{2}\".", parser.bvb, parser.bvb.Value);
+        throw ParserErrorMessages.ErrorWithText("Unsupported keyword \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken, parser.CurrentToken.Value);
     }
 
     internal static SyntaxNode ThrowUnsupportedOperator(SyntaxParser parser)
     {
-        throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported operator \"{0}\" at position {1} near \"{2}\".", parser.bvb);
+        throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported operator \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken);
     }
 }

@@ -18,12 +18,12 @@ internal partial class MemberResolver
     // Registered instance methods and alias extension methods are searched only when the normal
     // lookup found nothing, or when the context forces them in. In both cases the call must also
     // be checked against its arguments.
-    if ((arrOutput.Count == 0 || scope.Context.ForceIncludeInstanceMethodFromParameter) && isCheckParameters)
+    if ((arrOutput.Count == 0 || scope.TopScope.ForceIncludeInstanceMethodFromParameter) && isCheckParameters)
     {
       // Find methods in
-      StringComparison ignoreCase = (scope.Context.BindingFlags & BindingFlags.IgnoreCase) == BindingFlags.IgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+      StringComparison ignoreCase = (scope.TopScope.BindingFlags & BindingFlags.IgnoreCase) == BindingFlags.IgnoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
-      List<MethodInfo> arrMethods = scope.Context.InstanceMethods
+      List<MethodInfo> arrMethods = scope.TopScope.InstanceMethods
                                          .Where(i => i.Value.Equals(methodName, ignoreCase))
                                          .Select(i => i.Key)
                                          .ToList();
@@ -36,13 +36,13 @@ internal partial class MemberResolver
       if (arrOutput.Count == 0 && arrMethods.Count == 0 && instanceType == null)
       {
         // Look alias extension methods 
-        var aliasExtensionMethods = scope.Context.AliasExtensionMethods
+        var aliasExtensionMethods = scope.TopScope.AliasExtensionMethods
                                          .Where(i => i.Key is "*" or "{*")
                                          .Select(i => i.Value.Keys)
                                          .SelectMany(i => i)
                                          .ToList();
 
-        aliasExtensionMethods.AddRange(scope.Context.AliasExtensionMethodsScope
+        aliasExtensionMethods.AddRange(scope.TopScope.AliasExtensionMethodsScope
                                  .Where(i => i.Key is "*" or "{*")
                                  .Select(i => i.Value.Keys)
                                  .SelectMany(i => i)
@@ -51,9 +51,9 @@ internal partial class MemberResolver
         if (aliasExtensionMethods.Count > 0)
         {
           ExpressionScope scopeValue = scope;
-          while (!scopeValue.IsRuleCompile)
+          while (!scopeValue.IsLazyScope)
           {
-            if (null == scopeValue || ReferenceEquals(scope.ParentScope, scope.Context))
+            if (null == scopeValue || ReferenceEquals(scope.ParentScope, scope.TopScope))
               break;
             scopeValue = scope.ParentScope;
           }
@@ -65,17 +65,17 @@ internal partial class MemberResolver
             // In a rule compile, the rule's argument expression serves as the implicit first
             // argument. A method whose first parameter accepts that type is taken without also
             // checking the "{" parameter arguments.
-            if (scopeValue.IsRuleCompile)
+            if (scopeValue.IsLazyScope)
             {
               if (parameters.Length > 0)
               {
-                if (parameters[0].ParameterType.IsAssignableFrom(scopeValue.ParameterArgsExpression.Type))
+                if (parameters[0].ParameterType.IsAssignableFrom(scopeValue.ScopeVariable.Type))
                 {
-                  extensionParameter = scopeValue.ParameterArgsExpression;
+                  extensionParameter = scopeValue.ScopeVariable;
                   arrMethods.Add(method);
 
-                  if (!parameterNames.Contains(scopeValue.ParameterArgsExpression.Name))
-                    parameterNames.Add(scopeValue.ParameterArgsExpression.Name);
+                  if (!parameterNames.Contains(scopeValue.ScopeVariable.Name))
+                    parameterNames.Add(scopeValue.ScopeVariable.Name);
 
                   // All matched alias methods must bind to one and the same implicit argument. A
                   // second distinct argument name makes the target undecidable.
@@ -87,7 +87,7 @@ internal partial class MemberResolver
               }
             }
 
-            foreach (KeyValuePair<string, Lazy<Expression>> parameterArg in scope.Context.ParameterArgSource)
+            foreach (KeyValuePair<string, Lazy<Expression>> parameterArg in scope.TopScope.LazyVariables)
             {
               // Only parameter arguments whose key starts with "{" can serve as the implicit
               // receiver of an alias extension method.
@@ -136,9 +136,9 @@ internal partial class MemberResolver
       {
         ApplicableMember member = new ApplicableMember
         {
+          Member = arrMethod,
           Method = arrMethod,
-          MethodReturn = arrMethod,
-          Instance = null,
+          Property = null,
           Scope = scope
         };
         arrMethodApplicable.Add(member);
@@ -152,24 +152,24 @@ internal partial class MemberResolver
         string valueName = parameterNames.Count == 1
          ? parameterNames.First()
          : isGenericMethod
-           ? scope.Context.InstanceMethods[arrMethods[0].GetGenericMethodDefinition()]
-           : scope.Context.InstanceMethods[arrMethods[0]];
+           ? scope.TopScope.InstanceMethods[arrMethods[0].GetGenericMethodDefinition()]
+           : scope.TopScope.InstanceMethods[arrMethods[0]];
 
-        Expression target = scope.Context.GetValueExpressionOrNull(scope, valueName, false);
+        Expression target = scope.TopScope.GetValueExpressionOrNull(scope, valueName, false);
         // If the name resolves to no value, the rule's argument expression becomes the target
         // instead.
         if (target is null && extensionParameter != null)
           target = extensionParameter;
 
-        arrMethodApplicable.ForEach(i => i.Source = target);
+        arrMethodApplicable.ForEach(i => i.BoundExpression = target);
       }
 
       arrOutput.AddRange(arrMethodApplicable);
     }
 
     ApplicableMember member1 = SelectApplicableMember(scope, source, instanceType, methodName, checkParameters, node, arrOutput);
-    if (member1 != null && member1.BaseExpression is not null)
-      result = member1.BaseExpression;
+    if (member1 != null && member1.BoundExpression is not null)
+      result = member1.BoundExpression;
     return member1;
   }
 
@@ -180,7 +180,7 @@ internal partial class MemberResolver
     foreach (ApplicableMember outMember in outMembers)
     {
       // A candidate's own bound target takes precedence over the call's source expression.
-      ApplicableMember applicable = TryBuildApplicableMember(scope, outMember.Source ?? source, outMember, checkParameters);
+      ApplicableMember applicable = TryBuildApplicableMember(scope, outMember.BoundExpression ?? source, outMember, checkParameters);
       if (applicable != null && applicable.IsApplicable)
         applicableMembers.Add(applicable);
     }
@@ -200,17 +200,17 @@ internal partial class MemberResolver
 
     if (member.IsAmbiguous && !member.IsDynamic && !isSilent)
     {
-      Type declaringType = member.MethodReturn != null ? member.MethodReturn.DeclaringType : null;
+      Type declaringType = member.Method != null ? member.Method.DeclaringType : null;
       // A tie caused by dynamic arguments is deferred to run time. This happens only if every
       // applicable candidate comes from the same declaring type.
       if (checkParameters.Any(p => p.IsDynamic)
-          && applicableMembers.All(i => i.MethodReturn != null && i.MethodReturn.DeclaringType == declaringType))
+          && applicableMembers.All(i => i.Method != null && i.Method.DeclaringType == declaringType))
       {
         member.IsLateBound = true;
         return member;
       }
 
-      if (!scope.Context.DisableDynamicResolution && member.Parameters.Any(p => p.IsDynamic))
+      if (!scope.TopScope.DisableDynamicResolution && member.Parameters.Any(p => p.IsDynamic))
       {
         member.IsDynamic = true;
         member.HasDynamicArguments = true;

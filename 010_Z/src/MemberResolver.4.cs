@@ -12,21 +12,21 @@ internal partial class MemberResolver
             return 0;
         }
 
-        if (TypeHelper.zn(fromType))
+        if (TypeHelper.IsGenericType(fromType))
         {
             // An expression wrapper is treated as identical to the type it wraps, so an
             // Expression`1 whose argument is the target type ranks 0.
             if (fromType.Name.StartsWith("Expression`"))
             {
-                if (TypeHelper.zi(fromType)[0] == toType)
+                if (TypeHelper.GetGenericArguments(fromType)[0] == toType)
                 {
                     return 0;
                 }
             }
         }
 
-        System.TypeCode fromCode = TypeHelper.zk(fromType);
-        System.TypeCode toCode = TypeHelper.zk(toType);
+        System.TypeCode fromCode = TypeHelper.GetTypeCode(fromType);
+        System.TypeCode toCode = TypeHelper.GetTypeCode(toType);
         if (fromCode == System.TypeCode.Object)
         {
             return 100;
@@ -37,7 +37,7 @@ internal partial class MemberResolver
             return 100;
         }
 
-        if (TypeHelper.zm(fromType) != TypeHelper.zm(toType))
+        if (TypeHelper.IsEnumType(fromType) != TypeHelper.IsEnumType(toType))
         {
             return 100;
         }
@@ -51,10 +51,10 @@ internal partial class MemberResolver
     {
         // An extension method is considered only when there is an instance to pass as its first
         // argument.
-        bool isExtension = instance != null && member.bdl.IsDefined(typeof(System.Runtime.CompilerServices.ExtensionAttribute), false);
-        bool isGenericDefinition = member.bdm != null && member.bdm.IsGenericMethod && member.bdm.IsGenericMethodDefinition;
+        bool isExtension = instance != null && member.Member.IsDefined(typeof(System.Runtime.CompilerServices.ExtensionAttribute), false);
+        bool isGenericDefinition = member.Method != null && member.Method.IsGenericMethod && member.Method.IsGenericMethodDefinition;
 
-        member.bdk = isExtension && isGenericDefinition
+        member.Kind = isExtension && isGenericDefinition
             ? Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberKind.GenericExtensionMethod
             : isExtension
                 ? Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberKind.ExtensionMethod
@@ -85,7 +85,7 @@ internal partial class MemberResolver
             }
         }
 
-        if (!bew(member, false))
+        if (!CheckApplicable(member, false))
         {
             return null;
         }
@@ -95,88 +95,88 @@ internal partial class MemberResolver
 
     public static bool TryInferGenericArguments(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember member, bool strict)
     {
-        System.Type[] genericTypes = member.bdm.GetGenericArguments();
-        System.Func<System.Type, Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument> toGenericArgument = DelegateCache.bga;
+        System.Type[] genericTypes = member.Method.GetGenericArguments();
+        System.Func<System.Type, Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument> toGenericArgument = DelegateCache.CreateGenericArgument;
         if (toGenericArgument == null)
         {
-            toGenericArgument = new System.Func<System.Type, Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument>(DelegateCache.bex.bhm);
-            DelegateCache.bga = toGenericArgument;
+            toGenericArgument = new System.Func<System.Type, Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument>(DelegateCache.Instance.NewGenericArgument);
+            DelegateCache.CreateGenericArgument = toGenericArgument;
         }
 
         System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument> genericArguments = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(genericTypes, toGenericArgument));
-        System.Reflection.ParameterInfo[] methodParameters = member.bdm.GetParameters();
-        System.Func<System.Reflection.ParameterInfo, System.Type> toParameterType = DelegateCache.bgb;
+        System.Reflection.ParameterInfo[] methodParameters = member.Method.GetParameters();
+        System.Func<System.Reflection.ParameterInfo, System.Type> toParameterType = DelegateCache.ParameterTypeSelector;
         if (toParameterType == null)
         {
-            toParameterType = new System.Func<System.Reflection.ParameterInfo, System.Type>(DelegateCache.bex.bhn);
-            DelegateCache.bgb = toParameterType;
+            toParameterType = new System.Func<System.Reflection.ParameterInfo, System.Type>(DelegateCache.Instance.SelectParameterType);
+            DelegateCache.ParameterTypeSelector = toParameterType;
         }
 
         System.Type[] parameterTypes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(methodParameters, toParameterType));
-        System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter> memberParameters = member.bdp;
-        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, System.Type> toArgumentType = DelegateCache.bgc;
+        System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter> memberParameters = member.Parameters;
+        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, System.Type> toArgumentType = DelegateCache.ParameterTypeOf;
         if (toArgumentType == null)
         {
-            toArgumentType = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, System.Type>(DelegateCache.bex.bho);
-            DelegateCache.bgc = toArgumentType;
+            toArgumentType = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, System.Type>(DelegateCache.Instance.ArgumentTypeOf);
+            DelegateCache.ParameterTypeOf = toArgumentType;
         }
 
         System.Type[] argumentTypes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(memberParameters, toArgumentType));
         MatchParameterTypes(member, parameterTypes, argumentTypes, genericArguments);
-        if (!member.bdj)
+        if (!member.IsApplicable)
         {
             return false;
         }
 
-        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isUnresolved = DelegateCache.bgd;
+        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isUnresolved = DelegateCache.IsGenericArgumentResolved;
         if (isUnresolved == null)
         {
-            isUnresolved = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(DelegateCache.bex.bhp);
-            DelegateCache.bgd = isUnresolved;
+            isUnresolved = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(DelegateCache.Instance.IsUnresolved);
+            DelegateCache.IsGenericArgumentResolved = isUnresolved;
         }
 
         // Lambda arguments cannot be typed until their parameter types are known, so they are used
         // only when the plain arguments leave some generic argument unresolved.
         if (System.Linq.Enumerable.Any(genericArguments, isUnresolved))
         {
-            System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter> lambdaCandidates = member.bdp;
-            System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool> isLambda = DelegateCache.bge;
+            System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter> lambdaCandidates = member.Parameters;
+            System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool> isLambda = DelegateCache.IsParameterResolved;
             if (isLambda == null)
             {
-                isLambda = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(DelegateCache.bex.bhq);
-                DelegateCache.bge = isLambda;
+                isLambda = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(DelegateCache.Instance.IsLambdaParameter);
+                DelegateCache.IsParameterResolved = isLambda;
             }
 
             if (System.Linq.Enumerable.Any(lambdaCandidates, isLambda))
             {
-                InferLambdaGenericArguments(member, parameterTypes, member.bdp, genericArguments, strict);
-                if (!member.bdj)
+                InferLambdaGenericArguments(member, parameterTypes, member.Parameters, genericArguments, strict);
+                if (!member.IsApplicable)
                 {
                     return false;
                 }
             }
         }
 
-        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isMissing = DelegateCache.bgf;
+        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isMissing = DelegateCache.IsGenericArgumentBound;
         if (isMissing == null)
         {
-            isMissing = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(DelegateCache.bex.bhr);
-            DelegateCache.bgf = isMissing;
+            isMissing = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(DelegateCache.Instance.IsUnresolved);
+            DelegateCache.IsGenericArgumentBound = isMissing;
         }
 
         // Any generic argument still unbound after both passes means the method cannot be closed,
         // so the candidate is rejected.
         if (System.Linq.Enumerable.Any(genericArguments, isMissing))
         {
-            member.bdj = false;
-            return member.bdj;
+            member.IsApplicable = false;
+            return member.IsApplicable;
         }
 
-        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, System.Type> toResolvedType = DelegateCache.bgg;
+        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, System.Type> toResolvedType = DelegateCache.GenericArgumentType;
         if (toResolvedType == null)
         {
-            toResolvedType = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, System.Type>(DelegateCache.bex.bhs);
-            DelegateCache.bgg = toResolvedType;
+            toResolvedType = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, System.Type>(DelegateCache.Instance.ResolvedType);
+            DelegateCache.GenericArgumentType = toResolvedType;
         }
 
         System.Type[] resolvedTypes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(genericArguments, toResolvedType));
@@ -184,21 +184,21 @@ internal partial class MemberResolver
         // non-applicable candidate rather than an error.
         try
         {
-            member.bdm = ((System.Reflection.MethodInfo)member.bdm).MakeGenericMethod(resolvedTypes);
-            System.Reflection.ParameterInfo[] parameters = member.bdm.GetParameters();
+            member.Method = ((System.Reflection.MethodInfo)member.Method).MakeGenericMethod(resolvedTypes);
+            System.Reflection.ParameterInfo[] parameters = member.Method.GetParameters();
             // The parameters of the closed method replace the open ones so later argument
             // conversion sees concrete types.
             for (int index = 0; index < parameters.Length; index++)
             {
-                member.bdp[index].MethodParameter = parameters[index];
+                member.Parameters[index].MethodParameter = parameters[index];
             }
         }
         catch
         {
-            member.bdj = false;
+            member.IsApplicable = false;
         }
 
-        return member.bdj;
+        return member.IsApplicable;
     }
 
     internal static void MatchParameterTypes(Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember member, System.Type[] parameterTypes, System.Type[] argumentTypes, System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument> genericArguments)
@@ -206,7 +206,7 @@ internal partial class MemberResolver
         // A count mismatch rejects the candidate before any generic argument is bound.
         if (parameterTypes.Length != argumentTypes.Length)
         {
-            member.bdj = false;
+            member.IsApplicable = false;
             return;
         }
 
@@ -214,7 +214,7 @@ internal partial class MemberResolver
         {
             MemberResolver.ParameterClosure parameterClosure = new MemberResolver.ParameterClosure();
             // A failure set by a recursive call or an earlier parameter ends the loop at once.
-            if (!member.bdj)
+            if (!member.IsApplicable)
             {
                 return;
             }
@@ -224,7 +224,7 @@ internal partial class MemberResolver
                 return;
             }
 
-            parameterClosure.bhw = parameterTypes[index];
+            parameterClosure.ParameterType = parameterTypes[index];
             System.Type argumentType = argumentTypes[index];
             // An argument with no known type gives no information, so it does not reject the
             // candidate and binds nothing.
@@ -235,47 +235,47 @@ internal partial class MemberResolver
 
             // A ref or out parameter accepts only a by-ref argument; both are then unwrapped to
             // their element types before further matching.
-            if (parameterClosure.bhw.IsByRef)
+            if (parameterClosure.ParameterType.IsByRef)
             {
                 if (!argumentType.IsByRef)
                 {
-                    member.bdj = false;
+                    member.IsApplicable = false;
                     return;
                 }
 
-                parameterClosure.bhw = parameterClosure.bhw.GetElementType();
+                parameterClosure.ParameterType = parameterClosure.ParameterType.GetElementType();
                 argumentType = argumentType.GetElementType();
             }
 
             // Each array rank of the parameter must be matched by an array rank of the argument,
             // so int[][] fits T[][] but int[] does not.
-            if (parameterClosure.bhw.IsArray)
+            if (parameterClosure.ParameterType.IsArray)
             {
-                while (parameterClosure.bhw.IsArray)
+                while (parameterClosure.ParameterType.IsArray)
                 {
                     if (!argumentType.IsArray)
                     {
-                        member.bdj = false;
+                        member.IsApplicable = false;
                         return;
                     }
 
-                    parameterClosure.bhw = parameterClosure.bhw.GetElementType();
+                    parameterClosure.ParameterType = parameterClosure.ParameterType.GetElementType();
                     argumentType = argumentType.GetElementType();
                 }
             }
 
             // A single-argument generic parameter given an array argument is matched element to
             // element, so an array of int can fill a sequence of T and bind T to int.
-            if (TypeHelper.zn(parameterClosure.bhw) && TypeHelper.zi(parameterClosure.bhw).Length == 1)
+            if (TypeHelper.IsGenericType(parameterClosure.ParameterType) && TypeHelper.GetGenericArguments(parameterClosure.ParameterType).Length == 1)
             {
                 if (argumentType.IsArray)
                 {
-                    parameterClosure.bhw = TypeHelper.zi(parameterClosure.bhw)[0];
+                    parameterClosure.ParameterType = TypeHelper.GetGenericArguments(parameterClosure.ParameterType)[0];
                     argumentType = argumentType.GetElementType();
                 }
             }
 
-            if (TypeHelper.zn(parameterClosure.bhw))
+            if (TypeHelper.IsGenericType(parameterClosure.ParameterType))
             {
                 // A syntax node argument stands for code not yet bound to a type, so it neither
                 // confirms nor rejects this parameter.
@@ -287,20 +287,20 @@ internal partial class MemberResolver
                 // The argument is matched through the first interface it implements that fits the
                 // parameter's generic type; its generic arguments are then matched recursively
                 // against the parameter's.
-                System.Type matchingInterface = System.Linq.Enumerable.FirstOrDefault(argumentType.GetInterfaces(), new System.Func<System.Type, bool>(parameterClosure.bhx));
+                System.Type matchingInterface = System.Linq.Enumerable.FirstOrDefault(argumentType.GetInterfaces(), new System.Func<System.Type, bool>(parameterClosure.MatchesInterface));
                 if (matchingInterface == null)
                 {
                     // A char argument has no generic interface of its own to match against, so the
                     // interfaces of string are searched instead.
                     if (argumentType == typeof(char))
                     {
-                        matchingInterface = System.Linq.Enumerable.FirstOrDefault(typeof(string).GetInterfaces(), new System.Func<System.Type, bool>(parameterClosure.bhy));
+                        matchingInterface = System.Linq.Enumerable.FirstOrDefault(typeof(string).GetInterfaces(), new System.Func<System.Type, bool>(parameterClosure.MatchesInterface));
                     }
                 }
 
                 if (matchingInterface != null)
                 {
-                    System.Type[] parameterGenericTypes = TypeHelper.zi(parameterClosure.bhw);
+                    System.Type[] parameterGenericTypes = TypeHelper.GetGenericArguments(parameterClosure.ParameterType);
                     System.Type[] interfaceGenericTypes = matchingInterface.GetGenericArguments();
                     MatchParameterTypes(member, parameterGenericTypes, interfaceGenericTypes, genericArguments);
                     continue;
@@ -308,18 +308,18 @@ internal partial class MemberResolver
 
                 // The parameter is generic but no matching interface was found, so the argument
                 // must itself be generic for its type arguments to be compared.
-                if (!TypeHelper.zn(argumentType))
+                if (!TypeHelper.IsGenericType(argumentType))
                 {
-                    member.bdj = false;
+                    member.IsApplicable = false;
                     return;
                 }
 
                 MemberResolver.ArgumentClosure argumentClosure = new MemberResolver.ArgumentClosure();
-                argumentClosure.bhz = TypeHelper.zi(parameterClosure.bhw);
-                System.Type[] argumentGenericTypes = TypeHelper.zi(argumentType);
-                if (argumentClosure.bhz.Length == 1)
+                argumentClosure.ParameterTypeArguments = TypeHelper.GetGenericArguments(parameterClosure.ParameterType);
+                System.Type[] argumentGenericTypes = TypeHelper.GetGenericArguments(argumentType);
+                if (argumentClosure.ParameterTypeArguments.Length == 1)
                 {
-                    Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument singleArgument = System.Linq.Enumerable.FirstOrDefault(genericArguments, new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(argumentClosure.bia));
+                    Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument singleArgument = System.Linq.Enumerable.FirstOrDefault(genericArguments, new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(argumentClosure.MatchesFirstArgument));
                     if (singleArgument != null)
                     {
                         // These iterator and grouping types carry the element type as their second
@@ -333,13 +333,13 @@ internal partial class MemberResolver
                     }
                 }
 
-                MatchParameterTypes(member, argumentClosure.bhz, argumentGenericTypes, genericArguments);
+                MatchParameterTypes(member, argumentClosure.ParameterTypeArguments, argumentGenericTypes, genericArguments);
             }
             else
             {
                 MemberResolver.GenericParameterClosure genericClosure = new MemberResolver.GenericParameterClosure();
-                genericClosure.bib = parameterClosure.bhw.Name;
-                Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument genericArgument = genericArguments.Find(new System.Predicate<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument>(genericClosure.bic));
+                genericClosure.Name = parameterClosure.ParameterType.Name;
+                Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument genericArgument = genericArguments.Find(new System.Predicate<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument>(genericClosure.MatchesName));
                 // A non-generic parameter type that names no generic argument of the method places
                 // no constraint on inference.
                 if (genericArgument == null)
@@ -351,11 +351,11 @@ internal partial class MemberResolver
                 {
                     genericArgument.Type = argumentType;
                 }
-                else if (genericArgument.Type != parameterClosure.bhw)
+                else if (genericArgument.Type != parameterClosure.ParameterType)
                 {
                     // A generic parameter already bound to exactly this argument type needs no
                     // merge, so the existing inference stands.
-                    if (parameterClosure.bhw.IsGenericParameter && genericArgument.Type == argumentType)
+                    if (parameterClosure.ParameterType.IsGenericParameter && genericArgument.Type == argumentType)
                     {
                         continue;
                     }
@@ -367,20 +367,20 @@ internal partial class MemberResolver
                     System.Type commonType = ConstantFolder.GetCommonNumericType(genericArgument.Type, argumentType);
                     if (commonType == null)
                     {
-                        member.bdj = false;
+                        member.IsApplicable = false;
                     }
                     else if (commonType == typeof(object))
                     {
                         // The argument type is assignable from the one already inferred, so it is
                         // the wider type and replaces it; if neither direction is assignable the
                         // inferences conflict.
-                        if (TypeHelper.zl(argumentType, genericArgument.Type))
+                        if (TypeHelper.IsAssignableFrom(argumentType, genericArgument.Type))
                         {
                             genericArgument.Type = argumentType;
                         }
-                        else if (!TypeHelper.zl(genericArgument.Type, argumentType))
+                        else if (!TypeHelper.IsAssignableFrom(genericArgument.Type, argumentType))
                         {
-                            member.bdj = false;
+                            member.IsApplicable = false;
                             return;
                         }
                     }

@@ -11,7 +11,7 @@ using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 /// Matches call arguments to the parameters of one candidate method or indexer and infers generic
 /// arguments from lambda arguments. Failures clear applicableMember.IsValid rather than throw.
 /// </summary>
-internal class MemberResolver
+internal partial class MemberResolver
 {
     #region Methods
 
@@ -49,7 +49,7 @@ internal class MemberResolver
 
                     if (greturn == null)
                     {
-                        applicableMember.IsValid = false;
+                        applicableMember.IsApplicable = false;
                         return;
                     }
                     // The return type is already known, so this parameter adds nothing new to
@@ -65,7 +65,7 @@ internal class MemberResolver
                         ApplicableMemberGenericArgument genericArgumentFromSplitType = applicableMemberGenericArguments.Find(x => x.Name == parameterType.Name);
                         if (genericArgumentFromSplitType == null)
                         {
-                            applicableMember.IsValid = false;
+                            applicableMember.IsApplicable = false;
                             // Breaking here, instead of returning, still lets the loop below run
                             // with a partial parameterTypes list. IsValid is already false, so the
                             // member is rejected whatever the binding does.
@@ -87,7 +87,7 @@ internal class MemberResolver
                     // candidate invalid instead of being bound.
                     if (tryCast)
                     {
-                        applicableMember.IsValid = false;
+                        applicableMember.IsApplicable = false;
                         return;
                     }
 
@@ -96,7 +96,7 @@ internal class MemberResolver
                         // The bound lambda replaces the syntax-node constant, so later passes see
                         // a typed expression. Its delegate type's last generic argument is the
                         // inferred TResult.
-                        var result = ConstantFolder.CSharpToLambdaCSharpBinder(applicableMember.Function, applicableMemberParameter, (SyntaxNode)constantExpressionToLambdaBinderFormMethod.Value, parameterTypes);
+                        var result = ConstantFolder.CSharpToLambdaCSharpBinder(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)constantExpressionToLambdaBinderFormMethod.Value, parameterTypes);
                         greturn.Type = TypeHelper.GetGenericArguments(result.Type).Last();
                         applicableMemberParameter.FormExpandableValueExpressions[0] = result;
                     }
@@ -105,7 +105,7 @@ internal class MemberResolver
                         // Any binding failure, such as a lambda body that does not compile with
                         // these parameter types, makes the candidate invalid rather than ending
                         // the whole call.
-                        applicableMember.IsValid = false;
+                        applicableMember.IsApplicable = false;
                         return;
                     }
                 }
@@ -130,7 +130,7 @@ internal class MemberResolver
 
                     if (funcReturnType == null)
                     {
-                        applicableMember.IsValid = false;
+                        applicableMember.IsApplicable = false;
                         return;
                     }
                     if (funcReturnType.Type == null)
@@ -158,7 +158,7 @@ internal class MemberResolver
 
                                 if (parameterResolvedType == null)
                                 {
-                                    applicableMember.IsValid = false;
+                                    applicableMember.IsApplicable = false;
                                     break;
                                 }
 
@@ -181,13 +181,13 @@ internal class MemberResolver
 
                         if (tryCast)
                         {
-                            applicableMember.IsValid = false;
+                            applicableMember.IsApplicable = false;
                             return;
                         }
 
                         try
                         {
-                            var result = ConstantFolder.CSharpToLambdaCSharpBinder(applicableMember.Function, applicableMemberParameter, (SyntaxNode)constantExpressionToLambdaBinderNormalForm.Value, parameterTypes);
+                            var result = ConstantFolder.CSharpToLambdaCSharpBinder(applicableMember.Scope, applicableMemberParameter, (SyntaxNode)constantExpressionToLambdaBinderNormalForm.Value, parameterTypes);
                             // For the element-type case, the lambda's return type is unwrapped one
                             // more level. A lambda returning IEnumerable<string> resolves T to
                             // string.
@@ -198,7 +198,7 @@ internal class MemberResolver
                         }
                         catch (Exception)
                         {
-                            applicableMember.IsValid = false;
+                            applicableMember.IsApplicable = false;
                             return;
                         }
                     }
@@ -215,12 +215,12 @@ internal class MemberResolver
     public static bool MatchArguments(ApplicableMember applicableMember, List<ParameterExpressionInfo> applicableMethodParameters)
     {
         var destinationMethodParameters = new List<ApplicableMemberParameter>();
-        applicableMember.DestinationParameters = destinationMethodParameters;
+        applicableMember.Parameters = destinationMethodParameters;
 
         int applicableMethodParametersIndex = 0, methodParameterIndex = 0;
         ParameterInfo[] applicableMethodParameters2 = (applicableMember.Method != null
             ? applicableMember.Method.GetParameters()
-            : applicableMember.MethodProperty.GetIndexParameters());
+            : applicableMember.Property.GetIndexParameters());
 
         while (methodParameterIndex < applicableMethodParameters2.Length)
         {
@@ -255,7 +255,7 @@ internal class MemberResolver
             var applicableMemberParameter = new ApplicableMemberParameter { MethodParameter = applicableMethodParameter, FormNormalParameterExpression = applicableMethodParameters[applicableMethodParametersIndex], FormNormalValueExpression = applicableMethodParameters[applicableMethodParametersIndex].Value };
             CreateDefaultParameterExpression(applicableMemberParameter);
             destinationMethodParameters.Add(applicableMemberParameter);
-            applicableMember.Parameters.Add(applicableMemberParameter);
+            applicableMember.NormalParameters.Add(applicableMemberParameter);
             methodParameterIndex++;
             applicableMethodParametersIndex++;
         }
@@ -263,9 +263,9 @@ internal class MemberResolver
         // Extra positional arguments beyond the parameter count leave this index short of the
         // argument count and invalidate the candidate.
         if (applicableMethodParametersIndex != applicableMethodParameters.Count)
-            applicableMember.IsValid = false;
+            applicableMember.IsApplicable = false;
 
-        return applicableMember.IsValid;
+        return applicableMember.IsApplicable;
     }
 
     public static void AddRemainingParameters(ApplicableMember applicableMember, List<ApplicableMemberParameter> destinationMethodParameters, ParameterInfo[] applicableMethodParameters2, int methodParameterIndex)
@@ -275,7 +275,7 @@ internal class MemberResolver
             var applicableMethodParameter = applicableMethodParameters2[methodParameterIndex];
             if (!applicableMethodParameter.IsOptional && !applicableMethodParameter.IsDefined(typeof(ParamArrayAttribute), false))
             {
-                applicableMember.IsValid = false;
+                applicableMember.IsApplicable = false;
                 return;
             }
 
@@ -309,7 +309,7 @@ internal class MemberResolver
             {
                 var arrayParameter = new ApplicableMemberParameter { MethodParameter = applicableMethodParameter, FormNormalParameterExpression = applicableMethodParameters[applicableMethodParametersIndex], FormNormalValueExpression = applicableMethodParameters[applicableMethodParametersIndex].Value };
                 destinationMethodParameters.Add(arrayParameter);
-                applicableMember.Parameters.Add(arrayParameter);
+                applicableMember.NormalParameters.Add(arrayParameter);
                 return applicableMethodParametersIndex + 1;
             }
         }
@@ -317,9 +317,9 @@ internal class MemberResolver
         var applicableMethodParameters3 = applicableMethodParameters.GetRange(applicableMethodParametersIndex, applicableMethodParameters.Count - applicableMethodParametersIndex).ToArray();
 
         // Named arguments cannot be part of an expanded params list.
-        applicableMember.IsValid = applicableMethodParameters3.All(x => x.Name == null);
+        applicableMember.IsApplicable = applicableMethodParameters3.All(x => x.Name == null);
 
-        if (applicableMember.IsValid)
+        if (applicableMember.IsApplicable)
         {
             var expandedParameter = new ApplicableMemberParameter
             {
@@ -328,7 +328,7 @@ internal class MemberResolver
                 FormExpandableValueExpressions = applicableMethodParameters3.Select(x => x.Value).ToArray()
             };
             destinationMethodParameters.Add(expandedParameter);
-            applicableMember.Parameters.Add(expandedParameter);
+            applicableMember.NormalParameters.Add(expandedParameter);
         }
 
         // All remaining arguments are consumed here, so the caller's count check passes and
@@ -342,9 +342,9 @@ internal class MemberResolver
 
         // Named arguments must come last. A positional argument after a named one makes the
         // candidate invalid.
-        applicableMember.IsValid = applicableMethodParameters3.All(x => x.Name != null);
+        applicableMember.IsApplicable = applicableMethodParameters3.All(x => x.Name != null);
 
-        if (applicableMember.IsValid)
+        if (applicableMember.IsApplicable)
         {
             for (; applicableMethodParametersIndex < applicableMethodParameters2.Length; applicableMethodParametersIndex++)
             {
@@ -357,7 +357,7 @@ internal class MemberResolver
                     // call lacks a required argument.
                     if (!parameter.IsOptional && !parameter.IsDefined(typeof(ParamArrayAttribute), false))
                     {
-                        applicableMember.IsValid = false;
+                        applicableMember.IsApplicable = false;
                         break;
                     }
 
@@ -376,8 +376,8 @@ internal class MemberResolver
         }
 
         // Names left over match no parameter, such as misspelled names or duplicates.
-        if (applicableMember.IsValid && applicableMethodParameters3.Count > 0)
-            applicableMember.IsValid = false;
+        if (applicableMember.IsApplicable && applicableMethodParameters3.Count > 0)
+            applicableMember.IsApplicable = false;
 
         return applicableMethodParameters.Count;
     }

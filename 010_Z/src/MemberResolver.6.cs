@@ -31,7 +31,7 @@ internal partial class MemberResolver
             applicableMethodParameter.Power = ComputeConversionRank(applicableMethodParameter.MethodParameter.ParameterType, applicableMethodParameter.ValueType);
         }
 
-        foreach (var applicableMethodParameter in member.OptionalParameters)
+        foreach (var applicableMethodParameter in member.NamedParameters)
         {
             // Optional parameters always carry a normal value; a null one throws here.
             applicableMethodParameter.ValueType = applicableMethodParameter.FormNormalValueExpression.Type;
@@ -39,7 +39,7 @@ internal partial class MemberResolver
         }
 
         // Expandable parameters are checked value by value against the array's element type.
-        foreach (var applicableMethodParameter in member.ExpandableParameters)
+        foreach (var applicableMethodParameter in member.Parameters)
         {
             if (applicableMethodParameter.FormExpandableValueExpressions != null)
             {
@@ -63,7 +63,7 @@ internal partial class MemberResolver
                         if (allowConvertedByReference
                             && valueExpression.Type == typeof(SyntaxNode))
                         {
-                            member.IsCanApply = false;
+                            member.IsApplicable = false;
                             break;
                         }
 
@@ -74,10 +74,9 @@ internal partial class MemberResolver
                             // node; any other expression kind makes the Value access below throw.
                             var syntaxConstantExpression = valueExpression as ConstantExpression;
 
-                            // Expanded lambdas compile in Mode.Default against the element type,
-                            // while normal-form lambdas use Mode.Lambda. This call has no try, so
-                            // a compile failure propagates out of CheckApplicable.
-                            var valueExpressionInner = ConstantFolder.CreateDelegateLambda(member.ExpressionsCompiler, valueExpressionInnerParameterExpression, (SyntaxNode)syntaxConstantExpression.Value, Mode.Default, false);
+                            // Expanded lambdas compile against the element type. This call has no
+                            // try, so a compile failure propagates out of CheckApplicable.
+                            var valueExpressionInner = ConstantFolder.CreateDelegateLambda(member.Scope, valueExpressionInnerParameterExpression, (SyntaxNode)syntaxConstantExpression.Value, Mode.Action, false);
 
                             applicableMethodParameter.FormExpandableValueExpressions[i] = valueExpressionInner;
                         }
@@ -91,9 +90,9 @@ internal partial class MemberResolver
                             }
                             else
                             {
-                                member.IsCanApply = ExpressionHelpers.GetConversionRank(valueExpression.Type, expandableElementType) > -1;
+                                member.IsApplicable = ExpressionHelpers.GetConversionRank(valueExpression.Type, expandableElementType) > -1;
 
-                                if (!member.IsCanApply)
+                                if (!member.IsApplicable)
                                 {
                                     break;
                                 }
@@ -104,7 +103,7 @@ internal partial class MemberResolver
                     i++;
                 }
 
-                if (member.IsCanApply)
+                if (member.IsApplicable)
                 {
                     // All element values fit, so move to the next parameter. A parameter with
                     // expanded values never reaches the normal-form checks below, even if it also
@@ -127,7 +126,7 @@ internal partial class MemberResolver
                 {
                     if (!applicableMethodParameter.FormNormalParameterExpression!.IsByRef)
                     {
-                        member.IsCanApply = false;
+                        member.IsApplicable = false;
                         break;
                     }
                 }
@@ -136,7 +135,7 @@ internal partial class MemberResolver
                 {
                     if (constantValueExpression != null)
                     {
-                        member.IsCanApply = false;
+                        member.IsApplicable = false;
                         break;
                     }
                 }
@@ -155,7 +154,7 @@ internal partial class MemberResolver
 
                         if (allowConvertedByReference)
                         {
-                            member.IsCanApply = false;
+                            member.IsApplicable = false;
                             break;
                         }
 
@@ -169,12 +168,12 @@ internal partial class MemberResolver
                             {
                                 // For Expression<TDelegate> the lambda is compiled against
                                 // TDelegate, not against the Expression type itself.
-                                var expressionFormated = ConstantFolder.CreateDelegateLambda(member.ExpressionsCompiler, TypeHelper.GetGenericArguments(methodParameterType)[0], (SyntaxNode)valueExpression!.Value!, Mode.Lambda, false);
+                                var expressionFormated = ConstantFolder.CreateDelegateLambda(member.Scope, TypeHelper.GetGenericArguments(methodParameterType)[0], (SyntaxNode)valueExpression!.Value!, Mode.Action, false);
                                 applicableMethodParameter.FormNormalValueExpression = expressionFormated;
                             }
                             catch (Exception ex)
                             {
-                                member.IsCanApply = false;
+                                member.IsApplicable = false;
                                 break;
                             }
                         }
@@ -182,12 +181,12 @@ internal partial class MemberResolver
                         {
                             try
                             {
-                                var expressionFormated = ConstantFolder.CreateDelegateLambda(member.ExpressionsCompiler, methodParameterType, (SyntaxNode)valueExpression!.Value!, Mode.Lambda, false);
+                                var expressionFormated = ConstantFolder.CreateDelegateLambda(member.Scope, methodParameterType, (SyntaxNode)valueExpression!.Value!, Mode.Action, false);
                                 applicableMethodParameter.FormNormalValueExpression = expressionFormated;
                             }
                             catch (Exception ex)
                             {
-                                member.IsCanApply = false;
+                                member.IsApplicable = false;
                                 break;
                             }
                         }
@@ -268,7 +267,7 @@ internal partial class MemberResolver
                         if (wide == null
                             && !hasMethodParameterType)
                         {
-                            member.IsCanApply = false;
+                            member.IsApplicable = false;
                             break;
                         }
 
@@ -279,7 +278,7 @@ internal partial class MemberResolver
                         {
                             var constantValueExpressionInner = applicableMethodParameter.FormNormalValueExpression as ConstantExpression;
 
-                            if (TypeHelper.IsEqualOrInherits(applicableMethodParameter.MethodParameter.ParameterType, applicableMethodParameter.FormNormalValueExpression.Type))
+                            if (TypeHelper.IsAssignableFrom(applicableMethodParameter.MethodParameter.ParameterType, applicableMethodParameter.FormNormalValueExpression.Type))
                             {
                                 applicableMethodParameter.FormNormalValueExpression = Expression.Convert(applicableMethodParameter.FormNormalValueExpression, applicableMethodParameter.MethodParameter.ParameterType);
                                 continue;
@@ -326,15 +325,13 @@ internal partial class MemberResolver
                                 applicableMethodParameter.FormNormalValueExpression = Expression.Convert(applicableMethodParameter.FormNormalValueExpression, applicableMethodParameter.MethodParameter.ParameterType);
                                 // Any parameter type is accepted here through a run-time cast,
                                 // which nothing checks at this point and which can fail when the
-                                // call runs. The member is flagged with AllowConvertedByReference.
-                                // When this method runs with that argument true, every argument
-                                // still held as a SyntaxNode rejects the member instead of being
-                                // compiled.
-                                member.AllowConvertedByReference = true;
+                                // call runs. The member is flagged IsDynamic, so the call is
+                                // made at run time.
+                                member.IsDynamic = true;
                                 continue;
                             }
 
-                            member.IsCanApply = false;
+                            member.IsApplicable = false;
                             break;
                         }
 
@@ -350,7 +347,7 @@ internal partial class MemberResolver
                                 continue;
                             }
 
-                            member.IsCanApply = false;
+                            member.IsApplicable = false;
                             break;
                         }
 
@@ -393,7 +390,7 @@ internal partial class MemberResolver
                             continue;
                         }
 
-                        member.IsCanApply = false;
+                        member.IsApplicable = false;
                         break;
                     }
                 }
@@ -415,7 +412,7 @@ internal partial class MemberResolver
 
         // Unlike the normal-parameter pass, this assumes every optional parameter has a normal
         // value.
-        foreach (var applicableMethodParameter in member.OptionalParameters)
+        foreach (var applicableMethodParameter in member.NamedParameters)
         {
             if (applicableMethodParameter.ValueType == typeof(SyntaxNode))
             {
@@ -424,7 +421,7 @@ internal partial class MemberResolver
             }
         }
 
-        return member.IsCanApply;
+        return member.IsApplicable;
     }
 
     [Serializable]
@@ -515,6 +512,98 @@ internal partial class MemberResolver
         internal IEnumerable<MethodInfo> CastToMethodsAlt(ICollection<MemberInfo> members)
         {
             return ((IEnumerable)members).Cast<MethodInfo>();
+        }
+
+        internal ICollection<MethodInfo> SelectMethodKeys(KeyValuePair<string, ConcurrentDictionary<MethodInfo, byte>> pair)
+        {
+            return pair.Value.Keys;
+        }
+
+        internal IEnumerable<MethodInfo> AsMethods(ICollection<MethodInfo> methods)
+        {
+            return methods;
+        }
+
+        /// <summary>
+        /// An override stands for the method it overrides, so the two are not ranked against each
+        /// other as separate overloads.
+        /// </summary>
+        internal MethodInfo BaseDefinition(MethodInfo method)
+        {
+            return method.IsVirtual ? method.GetBaseDefinition() : method;
+        }
+
+        internal IEnumerable<ApplicableMemberParameter> SelectParameters(ApplicableMember member)
+        {
+            return member.Parameters;
+        }
+
+        internal ParameterGroup<ApplicableMember, List<ApplicableMemberParameter>> GroupParameters(ApplicableMember member)
+        {
+            return new ParameterGroup<ApplicableMember, List<ApplicableMemberParameter>>(member, member.Parameters);
+        }
+
+        internal int CountParameters(ParameterGroup<ApplicableMember, List<ApplicableMemberParameter>> group)
+        {
+            return group.Parameters.Count;
+        }
+
+        internal ApplicableMember SelectGroupMember(ParameterGroup<ApplicableMember, List<ApplicableMemberParameter>> group)
+        {
+            return group.Member;
+        }
+
+        /// <summary>
+        /// A member chosen again from a narrower list starts without the ambiguity an earlier
+        /// comparison left on it.
+        /// </summary>
+        internal void ClearAmbiguous(ApplicableMember member)
+        {
+            member.IsAmbiguous = false;
+        }
+
+        internal ApplicableMemberGenericArgument NewGenericArgument(Type type)
+        {
+            return new ApplicableMemberGenericArgument(type.Name);
+        }
+
+        internal Type SelectParameterType(ParameterInfo parameter)
+        {
+            return parameter.ParameterType;
+        }
+
+        /// <summary>
+        /// The type an argument gives to generic inference: an expanded params group counts as an
+        /// array of its first value's type; a missing argument or a null constant gives null,
+        /// which inference skips.
+        /// </summary>
+        internal Type ArgumentTypeOf(ApplicableMemberParameter parameter)
+        {
+            if (parameter.FormExpandableValueExpressions != null)
+                return parameter.FormExpandableValueExpressions[0].Type.MakeArrayType();
+
+            if (parameter.FormNormalValueExpression == null)
+                return null;
+
+            if (parameter.FormNormalValueExpression is ConstantExpression constantExpression && constantExpression.Value == null)
+                return null;
+
+            return parameter.FormNormalValueExpression.Type;
+        }
+
+        internal bool IsUnresolved(ApplicableMemberGenericArgument argument)
+        {
+            return argument.Type == null;
+        }
+
+        internal bool IsLambdaParameter(ApplicableMemberParameter parameter)
+        {
+            return parameter.MethodParameter.ParameterType.Name.StartsWith("Func`") || parameter.MethodParameter.ParameterType.Name.StartsWith("Expression`");
+        }
+
+        internal Type ResolvedType(ApplicableMemberGenericArgument argument)
+        {
+            return argument.Type;
         }
     }
 }

@@ -11,19 +11,19 @@ internal partial class MemberResolver
 	{
 		List<System.Reflection.PropertyInfo> properties = new List<System.Reflection.PropertyInfo>();
 
-		// Interface properties are gathered from every type TypeHelper.zh yields, since
+		// Interface properties are gathered from every type TypeHelper.GetAllInterfaces yields, since
 		// GetProperties on an interface does not return members of its base interfaces.
 		if (type.IsInterface)
-			foreach (var interfaceType in TypeHelper.zh(type))
-				properties.AddRange(interfaceType.GetProperties().Where(DelegateCache.bex.bgk).ToList());
-		else properties = type.GetProperties().Where(DelegateCache.bex.bgl).ToList();
+			foreach (var interfaceType in TypeHelper.GetAllInterfaces(type))
+				properties.AddRange(interfaceType.GetProperties().Where(DelegateCache.Instance.HasIndexParameters).ToList());
+		else properties = type.GetProperties().Where(DelegateCache.Instance.HasIndexParametersAlt).ToList();
 
 		var members = new List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember>();
 
 		foreach (var property in properties)
 		{
-			// Properties carry no method, so bdm stays null and bdn holds the property.
-			var member = new Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember { bdl = property, bdm = null, bdn = property, bdr = scope };
+			// Properties carry no method, so Method stays null and Property holds the property.
+			var member = new Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember { Member = property, Method = null, Property = property, Scope = scope };
 
 			members.Add(member);
 		}
@@ -36,47 +36,47 @@ internal partial class MemberResolver
 	{
 		var state = new LookupState();
 
-		state.bis = typeArguments;
+		state.TypeArguments = typeArguments;
 		var methods = new List<System.Reflection.MethodInfo>();
-		state.biq = name;
+		state.Name = name;
 		// Name matching follows the scope's IgnoreCase flag, so lookups are case-insensitive only
 		// when that flag is set.
-		state.bir = (scope.avh.BindingFlags & System.Reflection.BindingFlags.IgnoreCase) == System.Reflection.BindingFlags.IgnoreCase ? System.StringComparison.OrdinalIgnoreCase : System.StringComparison.Ordinal;
+		state.Comparison = (scope.TopScope.BindingFlags & System.Reflection.BindingFlags.IgnoreCase) == System.Reflection.BindingFlags.IgnoreCase ? System.StringComparison.OrdinalIgnoreCase : System.StringComparison.Ordinal;
 
 		// A null type means an unqualified call; only alias static members are searched.
 		if (type is null)
 		{
-			methods.AddRange(scope.avh.AliasStaticMembers.Where(state.biu).Select(DelegateCache.bex.bgm).SelectMany(DelegateCache.bex.bgn).ToList());
-			methods.AddRange(scope.avh.AliasStaticMembersScope.Where(state.biv).Select(DelegateCache.bex.bgo).SelectMany(DelegateCache.bex.bgp).ToList());
+			methods.AddRange(scope.TopScope.AliasStaticMembers.Where(state.MatchesMemberKey).Select(DelegateCache.Instance.SelectMemberKeys).SelectMany(DelegateCache.Instance.CastToMethods).ToList());
+			methods.AddRange(scope.TopScope.AliasStaticMembersScope.Where(state.MatchesMemberKey).Select(DelegateCache.Instance.SelectMemberKeysAlt).SelectMany(DelegateCache.Instance.CastToMethodsAlt).ToList());
 
 			// Alias names are tried only when no static member matched the name directly.
 			if (methods.Count is 0)
 			{
 				var alias = new AliasLookup();
-				alias.bjf = state;
+				alias.State = state;
 
-				if (scope.avh.AliasNames.TryGetValue(alias.bjf.biq, out alias.bje))
-					methods = scope.avh.AliasStaticMembers.Where(alias.bjg).Select(DelegateCache.bex.bgq).SelectMany(DelegateCache.bex.bgr).ToList();
+				if (scope.TopScope.AliasNames.TryGetValue(alias.State.Name, out alias.AliasName))
+					methods = scope.TopScope.AliasStaticMembers.Where(alias.MatchesAlias).Select(DelegateCache.Instance.SelectMemberKeys).SelectMany(DelegateCache.Instance.CastToMethods).ToList();
 			}
 		}
 		else
 		{
-			// Interface instance methods are collected from each type zh yields, mirroring the
+			// Interface instance methods are collected from each type GetAllInterfaces yields, mirroring the
 			// property lookup.
-			if (type.IsInterface && isStatic is false) foreach (var interfaceType in TypeHelper.zh(type)) methods.AddRange(interfaceType.GetMethods(System.Reflection.BindingFlags.Instance | scope.avh.BindingFlags).Where(state.biw).ToList());
-			else methods = isStatic ? type.GetMethods(System.Reflection.BindingFlags.Static | scope.avh.BindingFlags).Where(state.bix).ToList() : type.GetMethods(System.Reflection.BindingFlags.Instance | scope.avh.BindingFlags).Where(state.biy).ToList();
+			if (type.IsInterface && isStatic is false) foreach (var interfaceType in TypeHelper.GetAllInterfaces(type)) methods.AddRange(interfaceType.GetMethods(System.Reflection.BindingFlags.Instance | scope.TopScope.BindingFlags).Where(state.MatchesMethod).ToList());
+			else methods = isStatic ? type.GetMethods(System.Reflection.BindingFlags.Static | scope.TopScope.BindingFlags).Where(state.MatchesMethod).ToList() : type.GetMethods(System.Reflection.BindingFlags.Instance | scope.TopScope.BindingFlags).Where(state.MatchesMethod).ToList();
 
-			methods.AddRange(scope.avh.AliasExtensionMethods.Where(state.biz).Select(DelegateCache.bex.bgs).SelectMany(DelegateCache.bex.bgt).ToList());
-			methods.AddRange(scope.avh.AliasExtensionMethodsScope.Where(state.bja).Select(DelegateCache.bex.bgu).SelectMany(DelegateCache.bex.bgv).ToList());
+			methods.AddRange(scope.TopScope.AliasExtensionMethods.Where(state.MatchesMethodKey).Select(DelegateCache.Instance.SelectMethodKeys).SelectMany(DelegateCache.Instance.AsMethods).ToList());
+			methods.AddRange(scope.TopScope.AliasExtensionMethodsScope.Where(state.MatchesMethodKey).Select(DelegateCache.Instance.SelectMethodKeys).SelectMany(DelegateCache.Instance.AsMethods).ToList());
 		}
 
-		methods = methods.Select(DelegateCache.bex.bgw).ToList();
+		methods = methods.Select(DelegateCache.Instance.BaseDefinition).ToList();
 
-		// With explicit type arguments, methods are filtered and then projected through bjc.
-		if (state.bis is not null) methods = methods.Where(state.bjb).Select(state.bjc).ToList();
+		// With explicit type arguments, methods are filtered and then projected through MakeGeneric.
+		if (state.TypeArguments is not null) methods = methods.Where(state.HasTypeArgumentCount).Select(state.MakeGeneric).ToList();
 
 		// Object's instance methods are a fallback used only when nothing else matched.
-		if (methods.Count == 0 && type is not null && typeof(object).IsAssignableFrom(type)) methods.AddRange(typeof(object).GetMethods(System.Reflection.BindingFlags.Instance | scope.avh.BindingFlags).Where(state.bjd).ToList());
+		if (methods.Count == 0 && type is not null && typeof(object).IsAssignableFrom(type)) methods.AddRange(typeof(object).GetMethods(System.Reflection.BindingFlags.Instance | scope.TopScope.BindingFlags).Where(state.MatchesMethod).ToList());
 
 		var members = new List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember>();
 
@@ -85,17 +85,17 @@ internal partial class MemberResolver
 
 		foreach (var method in methods)
 		{
-			var member = new Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember { bdl = method, bdm = method, bdn = null, bdr = scope };
+			var member = new Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember { Member = method, Method = method, Property = null, Scope = scope };
 
 			members.Add(member);
 		}
 
 		// Global method variables are added only for static lookups and carry their extra value in
-		// bdv.
-		if (isStatic && scope.avh.AliasGlobalMethodVariables.TryGetValue(state.biq, out var globalMethods))
+		// BoundExpression.
+		if (isStatic && scope.TopScope.AliasGlobalMethodVariables.TryGetValue(state.Name, out var globalMethods))
 			foreach (var globalMethod in globalMethods.Item1)
 			{
-				var globalMember = new Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember { bdl = globalMethod, bdm = globalMethod, bdn = null, bdr = scope, bdv = globalMethods.Item2 };
+				var globalMember = new Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember { Member = globalMethod, Method = globalMethod, Property = null, Scope = scope, BoundExpression = globalMethods.Item2 };
 
 				members.Add(globalMember);
 			}
@@ -114,7 +114,7 @@ internal partial class MemberResolver
 		{
 			var applicableMember = TryBuildApplicableMember(scope, instance, candidate, arguments);
 
-			if (applicableMember is not null && applicableMember.bdj) applicable.Add(applicableMember);
+			if (applicableMember is not null && applicableMember.IsApplicable) applicable.Add(applicableMember);
 		}
 
 		// A single applicable property is returned without ranking; an empty list still goes to

@@ -44,19 +44,19 @@ internal static class ParserErrors
     {
         // The token text is passed through unescaped, unlike the other token helpers, so any
         // quotes in it appear as they are.
-        return BuildEvalException(format, token.ParserText, tokenText, token.bti);
+        return BuildEvalException(format, token.ParserText, tokenText, token.startPosition);
     }
 
     internal static EvalException FormatTokenInfoError(string format, TokenInfo token)
     {
         // The token's own text is used and its quotes are escaped, so it can sit inside the quoted
         // {0} of a template.
-        return BuildEvalException(format, token.ParserText, token.ToString().Replace("\"", "\\\""), token.bti);
+        return BuildEvalException(format, token.ParserText, token.ToString().Replace("\"", "\\\""), token.startPosition);
     }
 
     internal static EvalException FormatTokenTextError(string format, TokenInfo token, string tokenText)
     {
-        return BuildEvalException(format, token.ParserText, tokenText.Replace("\"", "\\\""), token.bti);
+        return BuildEvalException(format, token.ParserText, tokenText.Replace("\"", "\\\""), token.startPosition);
     }
 
     /// <summary>
@@ -65,7 +65,7 @@ internal static class ParserErrors
     /// </summary>
     internal static EvalException FormatInnerExceptionError(string format, Exception innerException, TokenInfo token)
     {
-        return BuildEvalException(format, token.ParserText, token.ToString().Replace("\"", "\\\""), token.bti, innerException);
+        return BuildEvalException(format, token.ParserText, token.ToString().Replace("\"", "\\\""), token.startPosition, innerException);
     }
 
     /// <summary>

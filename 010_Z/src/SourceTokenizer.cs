@@ -63,7 +63,7 @@ internal class SourceTokenizer { // Lexer
       tokens.AddRange(infos);
       // ReadTokenParts may swap in the full token (whole string or comment), so the scan resumes
       // after its end, btg; reading tokenInfo before that call would rescan the string's contents.
-      position = tokenInfo.btg + 1;
+      position = tokenInfo.position + 1;
     }
 
     return tokens;
@@ -88,11 +88,11 @@ internal class SourceTokenizer { // Lexer
         goto endOfWhile;
 
       case SyntaxKind.SingleLineCommentTrivia:
-        token = TokenizerExtensions.ReadSingleLineComment(source, token.bti);
+        token = TokenizerExtensions.ReadSingleLineComment(source, token.startPosition);
         goto case SyntaxKind.Trivia;
 
       case SyntaxKind.MultiLineCommentTrivia:
-        token = TokenizerExtensions.ReadMultiLineComment(source, token.bti);
+        token = TokenizerExtensions.ReadMultiLineComment(source, token.startPosition);
         goto case SyntaxKind.Trivia;
 
       #endregion
@@ -100,12 +100,12 @@ internal class SourceTokenizer { // Lexer
       // A '#' starts a date literal when one can be read there; otherwise the rest is treated as a
       // preprocessor line and dropped.
       case SyntaxKind.HashToken: {
-        var dateTimeLiteral = TokenizerExtensions.ReadDateTimeLiteral(source, token.bti);
+        var dateTimeLiteral = TokenizerExtensions.ReadDateTimeLiteral(source, token.startPosition);
         if (dateTimeLiteral != null) {
           token = dateTimeLiteral;
           break;
         }
-        token = TokenizerExtensions.ReadPreprocessorDirective(source, token.bti);
+        token = TokenizerExtensions.ReadPreprocessorDirective(source, token.startPosition);
         // Only the preprocessor branch is dropped; the date literal left the switch via break
         // above.
         goto case SyntaxKind.Trivia;
@@ -113,19 +113,19 @@ internal class SourceTokenizer { // Lexer
 
       case SyntaxKind.RegularStringSingleQuote:
         // The false arguments keep the plain, non-verbatim reading of escapes.
-        token = TokenizerExtensions.ReadRawCharacter(source, token.bti, false);
+        token = TokenizerExtensions.ReadRawCharacter(source, token.startPosition, false);
         break;
 
       case SyntaxKind.RegularStringDoubleQuote:
-        token = TokenizerExtensions.ReadRawString(source, token.bti, false, false);
+        token = TokenizerExtensions.ReadRawString(source, token.startPosition, false, false);
         break;
 
       case SyntaxKind.VerbatimStringSingleQuote:
-        token = TokenizerExtensions.ReadVerbatimCharacter(source, token.bti, 0);
+        token = TokenizerExtensions.ReadVerbatimCharacter(source, token.startPosition, 0);
         break;
 
       case SyntaxKind.VerbatimStringDoubleQuote:
-        token = TokenizerExtensions.ReadVerbatimString(source, token.bti, 0);
+        token = TokenizerExtensions.ReadVerbatimString(source, token.startPosition, 0);
         break;
 
       case SyntaxKind.InvalidVerbatimInterpolated:
@@ -133,10 +133,10 @@ internal class SourceTokenizer { // Lexer
         // included in the message.
         throw ParserErrors.FormatBufferError(
           "Sequence of '@' characters is not allowed. A verbatim string or identifier can only have one '@' character and a raw string cannot have any. The error happened at position {1} near \"{2}\".",
-          source, token.bti);
+          source, token.startPosition);
 
       case SyntaxKind.InterpolatedStringSingleQuote: {
-        var tokenInfos = TokenizerExtensions.TokenizeInterpolatedCharacter(source, token.bti);
+        var tokenInfos = TokenizerExtensions.TokenizeInterpolatedCharacter(source, token.startPosition);
         tokens.AddRange(tokenInfos);
         // Parts were already added, so jumping to Trivia skips adding again; the first part is
         // kept only to give the caller the end position through btg.
@@ -145,21 +145,21 @@ internal class SourceTokenizer { // Lexer
       }
 
       case SyntaxKind.MultiInterpolatedStringSingleQuote: {
-        var tokenInfos = TokenizerExtensions.TokenizeRawInterpolatedCharacter(source, token.bti);
+        var tokenInfos = TokenizerExtensions.TokenizeRawInterpolatedCharacter(source, token.startPosition);
         tokens.AddRange(tokenInfos);
         token = tokenInfos[0];
         goto case SyntaxKind.Trivia;
       }
 
       case SyntaxKind.MultiInterpolatedStringDoubleQuote: {
-        var tokenInfos = TokenizerExtensions.TokenizeRawInterpolatedString(source, token.bti);
+        var tokenInfos = TokenizerExtensions.TokenizeRawInterpolatedString(source, token.startPosition);
         tokens.AddRange(tokenInfos);
         token = tokenInfos[0];
         goto case SyntaxKind.Trivia;
       }
 
       case SyntaxKind.InterpolatedStringDoubleQuote: {
-        var tokenInfos = TokenizerExtensions.TokenizeInterpolatedString(source, token.bti);
+        var tokenInfos = TokenizerExtensions.TokenizeInterpolatedString(source, token.startPosition);
         tokens.AddRange(tokenInfos);
         token = tokenInfos[0];
         goto case SyntaxKind.Trivia;
@@ -167,7 +167,7 @@ internal class SourceTokenizer { // Lexer
 
       case SyntaxKind.HashHashToken:
         // "##" always reads a time literal here; unlike '#' there is no fallback.
-        token = TokenizerExtensions.ReadTimeLiteral(source, token.bti);
+        token = TokenizerExtensions.ReadTimeLiteral(source, token.startPosition);
         break;
 
       default:

@@ -24,7 +24,7 @@ internal class SyntaxFixupRules
         {
             result.Handlers += t =>
             {
-                if (t.State.IsKind(kinds[0]))
+                if (t.State.IsCurrentToken(kinds[0]))
                 {
                     t.Result = ExpressionParser.NoNode(t.State);
                     t.Found = true;
@@ -35,7 +35,7 @@ internal class SyntaxFixupRules
         {
             result.Handlers += t =>
             {
-                if (t.State.IsKind(kinds[0]) || t.State.IsKind(kinds[1]))
+                if (t.State.IsCurrentToken(kinds[0]) || t.State.IsCurrentToken(kinds[1]))
                 {
                     t.Result = ExpressionParser.NoNode(t.State);
                     t.Found = true;
@@ -46,7 +46,7 @@ internal class SyntaxFixupRules
         {
             result.Handlers += t =>
             {
-                if (t.State.IsKind(kinds[0]) || t.State.IsKind(kinds[1]) || t.State.IsKind(kinds[2]))
+                if (t.State.IsCurrentToken(kinds[0]) || t.State.IsCurrentToken(kinds[1]) || t.State.IsCurrentToken(kinds[2]))
                 {
                     t.Result = ExpressionParser.NoNode(t.State);
                     t.Found = true;
@@ -58,7 +58,7 @@ internal class SyntaxFixupRules
             result.Handlers += t =>
             {
                 // An empty kinds array lands here and never matches, so Found stays untouched.
-                if (kinds.Any(kind => t.State.IsKind(kind)))
+                if (kinds.Any(kind => t.State.IsCurrentToken(kind)))
                 {
                     t.Result = ExpressionParser.NoNode(t.State);
                     t.Found = true;

@@ -31,17 +31,17 @@ internal static partial class ConstantFolder
         // The type is resolved before node is replaced by node.Right.Reference below, so it always
         // comes from the written type name and never from the referenced node.
         var newType = node.Right != null ? ResolveTypeWithLeft(scope, node.Right, true) : null;
-        var initializer = node.Initializer;
-        var parameters = node.Parameters;
+        var initializer = node.Body;
+        var parameters = node.Arguments;
 
         // From here on, node points at the referenced node; error positions and
         // GetApplicableParameters use that node, not the original one.
-        if (node.Right != null && node.Right.Reference != null)
-            node = node.Right.Reference;
+        if (node.Right != null && node.Right.RemainingSyntaxNode != null)
+            node = node.Right.RemainingSyntaxNode;
 
         // Only GroupContainer and GroupParameterContainer mean a constructor argument list;
         // GroupArrayContainer is handled further down as an array creation.
-        if (parameters != null && (parameters.TypeSyntax == SyntaxKind.GroupContainer || parameters.TypeSyntax == SyntaxKind.GroupParameterContainer))
+        if (parameters != null && (parameters.Kind == SyntaxKind.GroupContainer || parameters.Kind == SyntaxKind.GroupParameterContainer))
         {
             var localParameters = BuildParameterInfos(scope, parameters);
 
@@ -66,10 +66,10 @@ internal static partial class ConstantFolder
                 var constructor = constructors[index];
                 var applicable = new ApplicableMember
                 {
-                    ApplicablePE = constructor,
-                    ApplicableMI = constructor,
-                    Owner = null,
-                    Crtic = scope
+                    Member = constructor,
+                    Method = constructor,
+                    Property = null,
+                    Scope = scope
                 };
                 applicableList.Add(applicable);
             }
@@ -88,7 +88,7 @@ internal static partial class ConstantFolder
             // failing. That null is what the anonymous-type and dynamic branches below test for.
             overloadResolution = MemberResolver.SelectApplicableMember(scope, null, newType, null, localParameters, node, applicableList, true);
 
-            contructorInfo = (ConstructorInfo)overloadResolution.ApplicableMI;
+            contructorInfo = (ConstructorInfo)overloadResolution.Method;
 
             EnsureMemberRegistered(scope, contructorInfo, node);
 
@@ -106,12 +106,12 @@ internal static partial class ConstantFolder
                     var parameterList = contructorInfo.GetParameters();
                     // Several entries arrive wrapped in one CommaContainer, while a single entry
                     // sits directly under the initializer. Both shapes are flattened to one list.
-                    var ieNodeList = initNode.Childs[0].TypeSyntax == SyntaxKind.CommaContainer ? initNode.Childs[0].Childs : initNode.Childs;
+                    var ieNodeList = initNode.Nodes[0].Kind == SyntaxKind.CommaContainer ? initNode.Nodes[0].Nodes : initNode.Nodes;
                     var dict = new Dictionary<string, Expression>();
                     foreach (var ieNode in ieNodeList)
                     {
-                        var keyNode = ieNode.BinaryNode.Left;
-                        var valueNode = ieNode.BinaryNode.Right;
+                        var keyNode = ieNode.Root.Left;
+                        var valueNode = ieNode.Root.Right;
                         var value = BuildExpression(scope, valueNode, null, false);
                         // Dictionary.Add throws on a member name given twice, so duplicate names
                         // are rejected here.
@@ -132,38 +132,38 @@ internal static partial class ConstantFolder
             }
             else if (initializer != null)
             {
-                if (initializer.Childs.Count > 0)
+                if (initializer.Nodes.Count > 0)
                 {
                     // The constructor call has no arguments here. Any constructor arguments
                     // written before the initializer are not passed to this New expression.
                     var newExpr = Expression.New(contructorInfo);
                     // Object initializer: either a single EqualsExpression, or a comma list whose
                     // first entry is an assignment. Only the first entry decides the shape.
-                    if (initializer.Childs[0].TypeSyntax == SyntaxKind.EqualsExpression ||
-                        (initializer.Childs[0].TypeSyntax == SyntaxKind.CommaContainer && initializer.Childs[0].Childs[0].TypeSyntax == SyntaxKind.BinaryContainer))
+                    if (initializer.Nodes[0].Kind == SyntaxKind.EqualsExpression ||
+                        (initializer.Nodes[0].Kind == SyntaxKind.CommaContainer && initializer.Nodes[0].Nodes[0].Kind == SyntaxKind.BinaryContainer))
                     {
-                        var nodeList = initializer.Childs[0].TypeSyntax == SyntaxKind.CommaContainer ? initializer.Childs[0].Childs : initializer.Childs;
+                        var nodeList = initializer.Nodes[0].Kind == SyntaxKind.CommaContainer ? initializer.Nodes[0].Nodes : initializer.Nodes;
                         var memberBindings = new List<MemberAssignment>();
                         foreach (var node3 in nodeList)
                         {
-                            if (node3?.BinaryNode?.Left == null || node3.BinaryNode.Right == null)
+                            if (node3?.Root?.Left == null || node3.Root.Right == null)
                                 throw ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
-                            var left = node3.BinaryNode.Left;
-                            var expression4 = node3.BinaryNode.Right;
+                            var left = node3.Root.Left;
+                            var expression4 = node3.Root.Right;
                             // A property is looked up first and a field only if no property
                             // matches. Both use the default public instance lookup, so a name that
                             // matches neither leaves memberInfo null and makes Expression.Bind
                             // throw.
-                            MemberInfo memberInfo = newExpr.Type.GetProperty(left.NameToken.Value);
+                            MemberInfo memberInfo = newExpr.Type.GetProperty(left.Token.Value);
                             if (memberInfo == null)
-                                memberInfo = newExpr.Type.GetField(left.NameToken.Value);
+                                memberInfo = newExpr.Type.GetField(left.Token.Value);
                             var right = BuildExpression(scope, expression4, null, false);
                             ErrorMessages.RequireNonNullExpression(right, expression4);
                             // Each value is converted to the member's type so that, for example,
                             // an int literal can go into a long or nullable property.
                             // Expression.Bind requires an exact type match.
-                            if (BindingFlagsHelper.ym(memberInfo) != right.Type)
-                                right = Expression.Convert(right, BindingFlagsHelper.ym(memberInfo));
+                            if (BindingFlagsHelper.GetMemberType(memberInfo) != right.Type)
+                                right = Expression.Convert(right, BindingFlagsHelper.GetMemberType(memberInfo));
                             var memberAssignment = Expression.Bind(memberInfo, right);
                             memberBindings.Add(memberAssignment);
                         }
@@ -173,26 +173,26 @@ internal static partial class ConstantFolder
 
                     // A single "X = value" initializer without a comma comes as a BinaryContainer.
                     // It takes the same binding path as the list above, with one entry.
-                    if (initializer.Childs[0].TypeSyntax == SyntaxKind.BinaryContainer)
-                        if (initializer.Childs[0].BinaryNode.TypeSyntax == SyntaxKind.SimpleAssignmentExpression)
+                    if (initializer.Nodes[0].Kind == SyntaxKind.BinaryContainer)
+                        if (initializer.Nodes[0].Root.Kind == SyntaxKind.SimpleAssignmentExpression)
                         {
                             var nodeList = new List<SyntaxNode>();
-                            nodeList.Add(initializer.Childs[0]);
+                            nodeList.Add(initializer.Nodes[0]);
 
                             var memberBindings = new List<MemberAssignment>();
                             foreach (var node4 in nodeList)
                             {
-                                if (node4?.BinaryNode?.Left == null || node4.BinaryNode.Right == null)
+                                if (node4?.Root?.Left == null || node4.Root.Right == null)
                                     throw ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
-                                var left = node4.BinaryNode.Left;
-                                var expression5 = node4.BinaryNode.Right;
-                                MemberInfo memberInfo = newExpr.Type.GetProperty(left.NameToken.Value);
+                                var left = node4.Root.Left;
+                                var expression5 = node4.Root.Right;
+                                MemberInfo memberInfo = newExpr.Type.GetProperty(left.Token.Value);
                                 if (memberInfo == null)
-                                    memberInfo = newExpr.Type.GetField(left.NameToken.Value);
+                                    memberInfo = newExpr.Type.GetField(left.Token.Value);
                                 var right = BuildExpression(scope, expression5, null, false);
                                 ErrorMessages.RequireNonNullExpression(right, expression5);
-                                if (BindingFlagsHelper.ym(memberInfo) != right.Type)
-                                    right = Expression.Convert(right, BindingFlagsHelper.ym(memberInfo));
+                                if (BindingFlagsHelper.GetMemberType(memberInfo) != right.Type)
+                                    right = Expression.Convert(right, BindingFlagsHelper.GetMemberType(memberInfo));
                                 var memberAssignment = Expression.Bind(memberInfo, right);
                                 memberBindings.Add(memberAssignment);
                             }
@@ -205,12 +205,12 @@ internal static partial class ConstantFolder
                     // nested body entry, is a two-item comma pair whose first item is an
                     // identifier. The type also has to implement ICollection<KeyValuePair<K,V>>.
                     // All of these must hold, or the generic list-init path below is used instead.
-                    if (initializer.Childs.Count == 1 && ((initializer.Childs[0].Childs != null && initializer.Childs[0].Childs.All(delegate(SyntaxNode m)
+                    if (initializer.Nodes.Count == 1 && ((initializer.Nodes[0].Nodes != null && initializer.Nodes[0].Nodes.All(delegate(SyntaxNode m)
                         {
-                            return m.TypeSyntax == SyntaxKind.CommaContainer && m.Childs?.Count == 2 && m.Childs[0].TypeSyntax == SyntaxKind.IdentifierName;
-                        })) || (initializer.Childs[0].TypeSyntax == SyntaxKind.BodyExpression && initializer.Childs[0].Initializer != null && initializer.Childs[0].Initializer.Childs != null && initializer.Childs[0].Initializer.Childs.Any(delegate(SyntaxNode m)
+                            return m.Kind == SyntaxKind.CommaContainer && m.Nodes?.Count == 2 && m.Nodes[0].Kind == SyntaxKind.IdentifierName;
+                        })) || (initializer.Nodes[0].Kind == SyntaxKind.BodyExpression && initializer.Nodes[0].Body != null && initializer.Nodes[0].Body.Nodes != null && initializer.Nodes[0].Body.Nodes.Any(delegate(SyntaxNode m)
                         {
-                            return m.TypeSyntax == SyntaxKind.CommaContainer && m.Childs?.Count == 2 && m.Childs[0].TypeSyntax == SyntaxKind.IdentifierName;
+                            return m.Kind == SyntaxKind.CommaContainer && m.Nodes?.Count == 2 && m.Nodes[0].Kind == SyntaxKind.IdentifierName;
                         }))) && newType.IsGenericType &&
                         newType.GetGenericArguments().Length == 2 && typeof(ICollection<>).MakeGenericType(typeof(KeyValuePair<,>).MakeGenericType(newType.GetGenericArguments()[0], newType.GetGenericArguments()[1]))
                             .IsAssignableFrom(newType))
@@ -222,13 +222,13 @@ internal static partial class ConstantFolder
                             throw new Exception(string.Format("Oops! The type '{0}' doesn't contains the method Add which is required for a ListInit expression.", newType.FullName));
 
                         var expressions = new List<Expression>();
-                        if (initializer.Childs[0].Childs == null)
+                        if (initializer.Nodes[0].Nodes == null)
                         {
-                            expressions.Add(BuildExpression(scope, initializer.Childs[0], null, false));
+                            expressions.Add(BuildExpression(scope, initializer.Nodes[0], null, false));
                         }
                         else
                         {
-                            expressions = initializer.Childs[0].Childs.Select(ni => BuildExpression(scope, ni, null, false)).ToList();
+                            expressions = initializer.Nodes[0].Nodes.Select(ni => BuildExpression(scope, ni, null, false)).ToList();
                         }
 
                         var initializers = new List<ElementInit>();
@@ -254,7 +254,7 @@ internal static partial class ConstantFolder
                     }
 
                     {
-                        var items = initializer.Childs.Select(ni => BuildExpression(scope, ni, null, false)).ToList();
+                        var items = initializer.Nodes.Select(ni => BuildExpression(scope, ni, null, false)).ToList();
 
                         // A single BlockExpression is a braced collection body. Nested blocks made
                         // only of method calls are flattened into it, so their statements become
@@ -342,16 +342,16 @@ internal static partial class ConstantFolder
                     }
                 }
             }
-            else if (scope.Options.DisableDynamicResolution == false)
+            else if (scope.TopScope.DisableDynamicResolution == false)
             {
                 // Dynamic resolution is used only when no constructor matched and at least one
-                // argument has an expression but no compile-time Result. Its type is then only
-                // known at run time, so DynamicConstructor picks the constructor then.
+                // argument's type is only known at run time, so DynamicConstructor picks the
+                // constructor then.
                 if (contructorInfo == null)
-                    if (localParameters.Any(p => p.Expression != null && p.Result == null))
+                    if (localParameters.Any(p => p.IsDynamic))
                     {
                         var methodInfo5 = typeof(ConstantFolder).GetMethod("DynamicConstructor", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).MakeGenericMethod(newType);
-                        var args6 = localParameters.Select(p => p.Expression).ToList();
+                        var args6 = localParameters.Select(p => p.Value).ToList();
                         // Arguments are boxed to object to fit the single object[] parameter.
                         // Value-type arguments are boxed and restored by DynamicConstructor.
                         args6 = args6.Select(x => (Expression)Expression.Convert(x, typeof(object))).ToList();
@@ -371,36 +371,36 @@ internal static partial class ConstantFolder
             return newExpression;
         }
 
-        if (parameters != null && parameters.TypeSyntax == SyntaxKind.GroupArrayContainer)
+        if (parameters != null && parameters.Kind == SyntaxKind.GroupArrayContainer)
         {
-            if (initializer != null && initializer.Childs != null)
+            if (initializer != null && initializer.Nodes != null)
             {
                 // A single item has no Childs list, so it is wrapped in a one-element list. A
                 // comma list exposes its items directly.
-                var itemNodes = initializer.Childs[0].Childs;
+                var itemNodes = initializer.Nodes[0].Nodes;
                 if (itemNodes == null)
                 {
                     itemNodes = new List<SyntaxNode>();
-                    itemNodes.Add(initializer.Childs[0]);
+                    itemNodes.Add(initializer.Nodes[0]);
                 }
 
                 var items = new List<Expression>();
                 foreach (var itemNode in itemNodes)
                 {
-                    if (itemNode.TypeSyntax == SyntaxKind.BinaryContainer)
+                    if (itemNode.Kind == SyntaxKind.BinaryContainer)
                     {
                         // A lambda element is built against newType as the delegate type. This
                         // needs an explicit element type, for example "new Func<int,int>[] { x =>
                         // x }".
-                        if (itemNode.BinaryNode.TypeSyntax == SyntaxKind.SimpleLambdaExpression)
+                        if (itemNode.Root.Kind == SyntaxKind.SimpleLambdaExpression)
                         {
-                            var lambda = CreateDelegateLambda(scope, newType, itemNode.BinaryNode, default(Mode), false);
+                            var lambda = CreateDelegateLambda(scope, newType, itemNode.Root, default(Mode), false);
                             items.Add(lambda);
                         }
-                        else if (itemNode.BinaryNode.Left.TypeSyntax == SyntaxKind.Number && itemNode.BinaryNode.Right.TypeSyntax == SyntaxKind.Number && itemNode.BinaryNode.TypeSyntax == SyntaxKind.RangeArrayExpression)
+                        else if (itemNode.Root.Left.Kind == SyntaxKind.Number && itemNode.Root.Right.Kind == SyntaxKind.Number && itemNode.Root.Kind == SyntaxKind.RangeArrayExpression)
                         {
-                            var start = (int)((ConstantExpression)BuildExpression(scope, itemNode.BinaryNode.Left, null, false)).Value;
-                            var end = (int)((ConstantExpression)BuildExpression(scope, itemNode.BinaryNode.Right, null, false)).Value;
+                            var start = (int)((ConstantExpression)BuildExpression(scope, itemNode.Root.Left, null, false)).Value;
+                            var end = (int)((ConstantExpression)BuildExpression(scope, itemNode.Root.Right, null, false)).Value;
                             for (var i = start; i <= end; i++)
                                 items.Add(Expression.Constant(i));
                         }
@@ -449,41 +449,41 @@ internal static partial class ConstantFolder
             // With no initializer, the bracket contents are dimension sizes. For example, "new
             // int[2, 3]" gives two bound expressions for a rank-2 array.
             var bounds = new List<Expression>();
-            parameters.Childs.ForEach(delegate(SyntaxNode n)
+            parameters.Nodes.ForEach(delegate(SyntaxNode n)
             {
                 bounds.Add(BuildExpression(scope, n, null, false));
             });
             newExpression = Expression.NewArrayBounds(newType, bounds);
         }
-        else if (newType == null && initializer.TypeSyntax == SyntaxKind.BodyContainer)
+        else if (newType == null && initializer.Kind == SyntaxKind.BodyContainer)
         {
             var members = new List<Tuple<string, Expression>>();
             var isEmpty = false;
-            if (initializer.Childs.Count == 0)
+            if (initializer.Nodes.Count == 0)
             {
                 isEmpty = true;
             }
             else
             {
-                var memberNodes = initializer.Childs[0].Childs ?? new List<SyntaxNode> { initializer.Childs[0] };
+                var memberNodes = initializer.Nodes[0].Nodes ?? new List<SyntaxNode> { initializer.Nodes[0] };
                 foreach (var memberNode in memberNodes)
                 {
-                    if (memberNode.BinaryNode != null)
+                    if (memberNode.Root != null)
                     {
                         // A qualified left side such as "a.b" builds to an expression whose
                         // ToString supplies the name. A plain identifier uses its token text.
-                        var name = memberNode.BinaryNode.Left.Left != null ? BuildExpression(scope, memberNode.BinaryNode.Left, null, false).ToString() : memberNode.BinaryNode.Left.NameToken.Value;
-                        members.Add(new Tuple<string, Expression>(name, BuildExpression(scope, memberNode.BinaryNode.Right, null, false)));
+                        var name = memberNode.Root.Left.Left != null ? BuildExpression(scope, memberNode.Root.Left, null, false).ToString() : memberNode.Root.Left.Token.Value;
+                        members.Add(new Tuple<string, Expression>(name, BuildExpression(scope, memberNode.Root.Right, null, false)));
                     }
                     else if (memberNode.Right != null)
                     {
                         // A projection without an explicit name, such as "new { x.Name }", takes
                         // the name from its last segment, as C# does.
-                        members.Add(new Tuple<string, Expression>(memberNode.Right.Childs.Last().Initializer.NameToken.Value, BuildExpression(scope, memberNode, null, false)));
+                        members.Add(new Tuple<string, Expression>(memberNode.Right.Nodes.Last().Body.Token.Value, BuildExpression(scope, memberNode, null, false)));
                     }
                     else
                     {
-                        members.Add(new Tuple<string, Expression>(memberNode.NameToken.Value, BuildExpression(scope, memberNode, null, false)));
+                        members.Add(new Tuple<string, Expression>(memberNode.Token.Value, BuildExpression(scope, memberNode, null, false)));
                     }
                 }
             }
@@ -499,17 +499,17 @@ internal static partial class ConstantFolder
 
             if (initializer != null)
             {
-                var body = initializer.Initializer ?? initializer;
+                var body = initializer.Body ?? initializer;
                 newExpression = Expression.New(expandoConstructor);
-                if (body.Childs.Count > 0 && body.Childs[0].TypeSyntax == SyntaxKind.CommaContainer)
-                    body = body.Childs[0];
+                if (body.Nodes.Count > 0 && body.Nodes[0].Kind == SyntaxKind.CommaContainer)
+                    body = body.Nodes[0];
 
                 // Member values are built only so that errors surface. The expando returned is
                 // empty and holds none of these members.
-                foreach (var memberNode in body.Childs)
+                foreach (var memberNode in body.Nodes)
                 {
-                    _ = memberNode.BinaryNode.Left.NameToken.Value;
-                    BuildExpression(scope, memberNode.BinaryNode.Right, null, false);
+                    _ = memberNode.Root.Left.Token.Value;
+                    BuildExpression(scope, memberNode.Root.Right, null, false);
                 }
 
                 return newExpression;
@@ -534,12 +534,12 @@ internal static partial class ConstantFolder
 
                 defaultConstructor = constructors2[0];
                 var parameterList = defaultConstructor.GetParameters();
-                var ieNodeList = initNode.Childs[0].TypeSyntax == SyntaxKind.CommaContainer ? initNode.Childs[0].Childs : initNode.Childs;
+                var ieNodeList = initNode.Nodes[0].Kind == SyntaxKind.CommaContainer ? initNode.Nodes[0].Nodes : initNode.Nodes;
                 var dict = new Dictionary<string, Expression>();
                 foreach (var ieNode in ieNodeList)
                 {
-                    var keyNode = ieNode.BinaryNode.Left;
-                    var valueNode = ieNode.BinaryNode.Right;
+                    var keyNode = ieNode.Root.Left;
+                    var valueNode = ieNode.Root.Right;
                     var value = BuildExpression(scope, valueNode, null, false);
                     dict.Add(keyNode.ToString(), value);
                 }
@@ -554,23 +554,23 @@ internal static partial class ConstantFolder
                 return newExpression;
             }
 
-            if (initializer != null && initializer.Childs.Count > 0)
+            if (initializer != null && initializer.Nodes.Count > 0)
             {
                 // Unlike the constructor branch above, values are not converted to the member type
                 // here. A type mismatch makes Expression.Bind throw.
-                if (initializer.Childs[0].TypeSyntax == SyntaxKind.EqualsExpression ||
-                    (initializer.Childs[0].TypeSyntax == SyntaxKind.CommaContainer && initializer.Childs[0].Childs[0].TypeSyntax == SyntaxKind.BinaryContainer))
+                if (initializer.Nodes[0].Kind == SyntaxKind.EqualsExpression ||
+                    (initializer.Nodes[0].Kind == SyntaxKind.CommaContainer && initializer.Nodes[0].Nodes[0].Kind == SyntaxKind.BinaryContainer))
                 {
                     var newExpr = Expression.New(defaultConstructor);
-                    var nodeList = initializer.Childs[0].TypeSyntax == SyntaxKind.CommaContainer ? initializer.Childs[0].Childs : initializer.Childs;
+                    var nodeList = initializer.Nodes[0].Kind == SyntaxKind.CommaContainer ? initializer.Nodes[0].Nodes : initializer.Nodes;
                     var memberBindings = new List<MemberAssignment>();
                     foreach (var node3 in nodeList)
                     {
-                        var left = node3.BinaryNode.Left;
-                        var expression4 = node3.BinaryNode.Right;
-                        MemberInfo memberInfo = newExpr.Type.GetProperty(left.NameToken.Value);
+                        var left = node3.Root.Left;
+                        var expression4 = node3.Root.Right;
+                        MemberInfo memberInfo = newExpr.Type.GetProperty(left.Token.Value);
                         if (memberInfo == null)
-                            memberInfo = newExpr.Type.GetField(left.NameToken.Value);
+                            memberInfo = newExpr.Type.GetField(left.Token.Value);
                         var right = BuildExpression(scope, expression4, null, false);
                         var memberAssignment = Expression.Bind(memberInfo, right);
                         memberBindings.Add(memberAssignment);
@@ -583,8 +583,8 @@ internal static partial class ConstantFolder
 
             if (initializer != null)
             {
-                var body = initializer.Initializer ?? initializer;
-                var items = body.Childs.Select(ni => BuildExpression(scope, ni, null, false)).ToList();
+                var body = initializer.Body ?? initializer;
+                var items = body.Nodes.Select(ni => BuildExpression(scope, ni, null, false)).ToList();
                 var newExpr = Expression.New(defaultConstructor);
                 // A braced body that builds to one BlockExpression supplies the elements through
                 // its statements. Any other body uses its children directly as elements.

@@ -384,7 +384,7 @@ internal static class TokenizerExtensions
 
         i = Math.Min(source.Length - 1, i);
 
-        if (found) return new TokenInfo(isDecimal || isExponent ? SyntaxKind.DecimalLiteral : SyntaxKind.NumericLiteral, sb.ToString(), source, start, i) { SuffixKind = sb2 != null ? SourceTokenizer.KeywordKinds["{#" + sb2.ToString() + "}"] : SyntaxKind.None };
+        if (found) return new TokenInfo(isDecimal || isExponent ? SyntaxKind.Real : SyntaxKind.Number, sb.ToString(), source, start, i) { SuffixKind = sb2 != null ? SourceTokenizer.KeywordKinds["{#" + sb2.ToString() + "}"] : SyntaxKind.None };
 
         return null;
     }
@@ -709,7 +709,7 @@ internal static class TokenizerExtensions
                 else if (c == '\'')
                 {
                     var ss2 = sb.ToString();
-                    endDelimiter = new TokenInfo(ss2.Length == 1 ? SyntaxKind.CharacterLiteral : SyntaxKind.StringLiteral, ss2, source, start, i);
+                    endDelimiter = new TokenInfo(ss2.Length == 1 ? SyntaxKind.Char : SyntaxKind.String, ss2, source, start, i);
                     break;
                 }
                 else sb.Append(c);
@@ -740,8 +740,8 @@ internal static class TokenizerExtensions
         var tokens = new List<TokenInfo>();
         var sb = new StringBuilder(tokenInfo.Value);
         var i = 0;
-        var start = tokenInfo.Start;
-        var end = tokenInfo.End;
+        var start = tokenInfo.startPosition;
+        var end = tokenInfo.position;
         var isFormat = false;
 
         while (i < sb.Length)
@@ -814,7 +814,7 @@ internal static class TokenizerExtensions
                             if (sl == null || sl.Kind != SyntaxKind.CloseBraceToken)
                                 throw new Exception("The interpolation must end with the same number of closing braces as the number of '$' characters that the raw string literal started with.");
 
-                            i = sl.End + 1;
+                            i = sl.position + 1;
                         }
 
                         fixedString.Append("{");
@@ -849,7 +849,7 @@ internal static class TokenizerExtensions
                                 new TokenInfo(SyntaxKind.Literal, "Format", sb, start, end),
                                 new TokenInfo(SyntaxKind.OpenParenToken, "(", sb, start, end)
                             };
-                            sl3.Add(new TokenInfo(SyntaxKind.StringLiteral, "{0:" + string.Join("", sl2.Select(sl4 => sl4.Value)) + "}", sb, start, end));
+                            sl3.Add(new TokenInfo(SyntaxKind.String, "{0:" + string.Join("", sl2.Select(sl4 => sl4.Value)) + "}", sb, start, end));
                             sl3.Add(new TokenInfo(SyntaxKind.CommaToken, ",", sb, start, end));
                             sl3.AddRange(sl1.ToList());
                             sl3.Add(new TokenInfo(SyntaxKind.CloseParenToken, ")", sb, start, end));
@@ -878,7 +878,7 @@ internal static class TokenizerExtensions
                         sl1.AddRange(sl6);
                     }
 
-                    i = sl.End + 1;
+                    i = sl.position + 1;
                 }
             }
             else if (until > 1 && c == '{')

@@ -28,5 +28,11 @@ internal static class TypeExtensions
         return instance!;
     }
 
+    /// <summary>The name an expression uses for a member: its declared name.</summary>
+    public static string GetTokenValue(this System.Reflection.MemberInfo member)
+    {
+        return member.Name;
+    }
+
     private static readonly ConcurrentDictionary<Type, object?> DefaultInstances = new();
 }

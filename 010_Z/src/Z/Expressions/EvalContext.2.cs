@@ -5,8 +5,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Caching.Memory;
-using Z.Expressions.CachedCompilers;
-using Z.Expressions.CachedCompilers.Caches;
 using Z.Expressions.CodeAnalysis.CSharp;
 using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 using Exception = System.Exception;

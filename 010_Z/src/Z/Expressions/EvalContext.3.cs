@@ -220,7 +220,7 @@ public partial class EvalContext : IDisposable
     {
         // This scans the types of every assembly currently loaded. It matches the namespace
         // exactly, so nested namespaces are not included.
-        var types = AssemblyTypeCollector.GetTypes(AppDomain.CurrentDomain.GetAssemblies())
+        var types = AssemblyTypeCollector.CollectTypes(AppDomain.CurrentDomain.GetAssemblies())
             .Where(t => t.Namespace == name).ToList();
 
         // If no loaded type is in the namespace, the call does nothing.

@@ -79,7 +79,7 @@ namespace Z.Expressions
             AutoAddMissingTypes = false;
             BindingFlags = BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
             MissingTypes = null;
-            DefaultNumberType = DefaultNumberType.None;
+            DefaultNumberType = DefaultNumberType.Default;
         }
 
         internal void CopyFrom(EvalContext context)

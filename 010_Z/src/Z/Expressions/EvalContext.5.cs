@@ -127,7 +127,7 @@ namespace Z.Expressions
         public bool UseEqualsAssignmentAsEqualsOperator { get => qr; set => qr = value; }
 
         /// <summary>Gets or sets.</summary>
-        public Func<Microsoft.Extensions.Caching.Memory.MemoryCacheEntryOptions> MemoryCacheEntryOptionsFactory { get => qs; set => qs = value; }
+        public Func<Microsoft.Extensions.Caching.Memory.MemoryCacheEntryOptions> MemoryCacheEntryOptionsFactory { get => cacheOptionsFactory; set => cacheOptionsFactory = value; }
 
         /// <summary>Gets or sets.</summary>
         public Func<object, string, object> DynamicGetMemberMissingValueFactory { get => qt; set => qt = value; }

@@ -130,7 +130,7 @@ public partial class EvalContext : IDisposable
         var result = true;
         // This scans every assembly loaded in the AppDomain and matches the namespace exactly, so
         // child namespaces are not included. If no type matches, the result is true.
-        foreach (var type in AssemblyTypeCollector.GetTypes(AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList())
+        foreach (var type in AssemblyTypeCollector.CollectTypes(AppDomain.CurrentDomain.GetAssemblies()).Where(x => x.Namespace == name).ToList())
         {
             result = IsRegisteredType(type);
             if (!result)

@@ -3,25 +3,23 @@ using System.Linq;
 using System.Reflection;
 using Z.Expressions.CodeCompiler.CSharp.OverloadResolution;
 
-namespace Z.Expressions;
-
 internal partial class MemberResolver
 {
     /// <summary>
     /// Returns the preferred of two applicable members. When rules disagree, or nothing decides, it
-    /// returns one of them with bdi set to true; callers must check bdi before trusting the pick.
+    /// returns one of them with IsAmbiguous set to true; callers must check IsAmbiguous before trusting the pick.
     /// </summary>
     internal static ApplicableMember PickBetterMember(ApplicableMember first, ApplicableMember second)
     {
         ApplicableMember? best = null;
         bool oppositePowers = false;
         // Only the positions both members share are compared pairwise; extra entries in the longer
-        // bdq list are ignored here and only counted later as a tie-break.
-        int count = Math.Min(first.bdq.Count, second.bdq.Count);
+        // NormalParameters list are ignored here and only counted later as a tie-break.
+        int count = Math.Min(first.NormalParameters.Count, second.NormalParameters.Count);
         for (int index = 0; index < count; ++index)
         {
-            ApplicableMemberParameter firstParameter = first.bdq[index];
-            ApplicableMemberParameter secondParameter = second.bdq[index];
+            ApplicableMemberParameter firstParameter = first.NormalParameters[index];
+            ApplicableMemberParameter secondParameter = second.NormalParameters[index];
             // A lower Power wins at a position, and 0 beats every other value. Nullable parameters
             // are left to the nullable rule below.
             if (firstParameter.Power != secondParameter.Power && !firstParameter.IsNullableParameter && !secondParameter.IsNullableParameter)
@@ -36,7 +34,7 @@ internal partial class MemberResolver
                     // neither is better and the current pick is flagged as ambiguous.
                     if (!ReferenceEquals(best, candidate))
                     {
-                        best.bdi = true;
+                        best.IsAmbiguous = true;
                         return best;
                     }
                 }
@@ -57,7 +55,7 @@ internal partial class MemberResolver
                     {
                         if (!ReferenceEquals(best, nullableChoice))
                         {
-                            best.bdi = true;
+                            best.IsAmbiguous = true;
                             return best;
                         }
                     }
@@ -79,12 +77,12 @@ internal partial class MemberResolver
                     && firstParameter.MethodParameter.ParameterType.IsAssignableFrom(secondParameter.MethodParameter.ParameterType)
                     && (firstParameter.FormExpandableValueExpressions == null || secondParameter.FormNormalValueExpression == null)
                     && secondParameter.MethodParameter.ParameterType.IsAssignableFrom(firstParameter.MethodParameter.ParameterType)
-                    && first.bdm != null && first.bdm.DeclaringType != null && second.bdm != null && second.bdm.DeclaringType != null)
+                    && first.Method != null && first.Method.DeclaringType != null && second.Method != null && second.Method.DeclaringType != null)
                 {
                     // In that case the first member is not counted as wider when it comes from a
                     // non-"System." assembly and the second from a "System" one. This keeps the
                     // first member from losing outright on this position.
-                    skipWidening = !first.bdm.DeclaringType.Assembly.FullName!.StartsWith("System.") && second.bdm.DeclaringType.Assembly.FullName!.StartsWith("System");
+                    skipWidening = !first.Method.DeclaringType.Assembly.FullName!.StartsWith("System.") && second.Method.DeclaringType.Assembly.FullName!.StartsWith("System");
                 }
                 bool firstIsWider = !skipWidening && (secondParameter.FormExpandableValueExpressions == null || firstParameter.FormNormalValueExpression == null) && firstParameter.MethodParameter.ParameterType.IsAssignableFrom(secondParameter.MethodParameter.ParameterType);
                 bool secondIsWider = (firstParameter.FormExpandableValueExpressions == null || secondParameter.FormNormalValueExpression == null) && secondParameter.MethodParameter.ParameterType.IsAssignableFrom(firstParameter.MethodParameter.ParameterType);
@@ -97,7 +95,7 @@ internal partial class MemberResolver
                 {
                     if (best is not null && !ReferenceEquals(best, second))
                     {
-                        best.bdi = true;
+                        best.IsAmbiguous = true;
                         return best;
                     }
                     best = second;
@@ -107,18 +105,18 @@ internal partial class MemberResolver
                 {
                     if (best is not null && !ReferenceEquals(best, first))
                     {
-                        best.bdi = true;
+                        best.IsAmbiguous = true;
                         return best;
                     }
                     best = first;
                 }
             }
         }
-        // Every bdo entry of first is assumed to have a match in second by MethodParameter. With
+        // Every NamedParameters entry of first is assumed to have a match in second by MethodParameter. With
         // no match, Find returns null and reading match.Power throws.
-        foreach (var parameter in first.bdo)
+        foreach (var parameter in first.NamedParameters)
         {
-            ApplicableMemberParameter match = second.bdo.Find(p => p.MethodParameter == parameter.MethodParameter)!;
+            ApplicableMemberParameter match = second.NamedParameters.Find(p => p.MethodParameter == parameter.MethodParameter)!;
             if (parameter.Power == match.Power)
                 continue;
             ApplicableMember choice = parameter.Power < match.Power ? first : second;
@@ -126,7 +124,7 @@ internal partial class MemberResolver
             {
                 if (!ReferenceEquals(best, choice))
                 {
-                    best.bdi = true;
+                    best.IsAmbiguous = true;
                     return best;
                 }
             }
@@ -139,27 +137,27 @@ internal partial class MemberResolver
         // over expanded params form, then argument count, then return and declaring types.
         if (best is null)
         {
-            if (first.bdk != second.bdk)
+            if (first.Kind != second.Kind)
             {
                 // The lower ApplicableMemberKind value wins.
-                best = first.bdk < second.bdk ? first : second;
+                best = first.Kind < second.Kind ? first : second;
             }
             else
             {
                 // A member called in normal form beats one whose last argument is in expanded
                 // params form.
-                if (first.bdp.Count > 0 && first.bdp.Last().FormExpandableValueExpressions != null && second.bdp.Count > 0 && second.bdp.Last().FormNormalValueExpression != null)
+                if (first.Parameters.Count > 0 && first.Parameters.Last().FormExpandableValueExpressions != null && second.Parameters.Count > 0 && second.Parameters.Last().FormNormalValueExpression != null)
                 {
                     best = second;
                 }
-                else if (second.bdp.Count > 0 && second.bdp.Last().FormExpandableValueExpressions != null && first.bdp.Count > 0 && first.bdp.Last().FormNormalValueExpression != null)
+                else if (second.Parameters.Count > 0 && second.Parameters.Last().FormExpandableValueExpressions != null && first.Parameters.Count > 0 && first.Parameters.Last().FormNormalValueExpression != null)
                 {
                     best = first;
                 }
                 else
                 {
-                    int firstCount = first.bdq.Count;
-                    int secondCount = second.bdq.Count;
+                    int firstCount = first.NormalParameters.Count;
+                    int secondCount = second.NormalParameters.Count;
                     if (firstCount != secondCount)
                     {
                         // The member matching more arguments positionally wins, for example 3 over
@@ -168,9 +166,9 @@ internal partial class MemberResolver
                     }
                     else
                     {
-                        if (first.bdm != null && first.bdm.DeclaringType != second.bdm.DeclaringType)
+                        if (first.Method != null && first.Method.DeclaringType != second.Method.DeclaringType)
                         {
-                            if (first.bdm is MethodInfo firstMethod && second.bdm is MethodInfo secondMethod)
+                            if (first.Method is MethodInfo firstMethod && second.Method is MethodInfo secondMethod)
                             {
                                 if (firstMethod.ReturnType != secondMethod.ReturnType)
                                 {
@@ -189,10 +187,10 @@ internal partial class MemberResolver
                         }
                         // With identical parameter types in different declaring types, first is
                         // kept.
-                        if (best == null && first.bdm != null && first.bdm.DeclaringType != second.bdm.DeclaringType)
+                        if (best == null && first.Method != null && first.Method.DeclaringType != second.Method.DeclaringType)
                         {
-                            var firstParameters = first.bdm.GetParameters();
-                            var secondParameters = second.bdm.GetParameters();
+                            var firstParameters = first.Method.GetParameters();
+                            var secondParameters = second.Method.GetParameters();
                             if (firstParameters.Length == secondParameters.Length)
                             {
                                 bool sameParameters = true;
@@ -218,43 +216,59 @@ internal partial class MemberResolver
         {
             // A member whose every parameter received an argument beats one that still has
             // parameters left over, such as defaults.
-            if (first.bdm != null && first.bdm.GetParameters().Length == first.bdq.Count + first.bdo.Count && second.bdm.GetParameters().Length > (second.bdq.Count + second.bdo.Count))
+            if (first.Method != null && first.Method.GetParameters().Length == first.NormalParameters.Count + first.NamedParameters.Count && second.Method.GetParameters().Length > (second.NormalParameters.Count + second.NamedParameters.Count))
             {
                 best = first;
             }
-            else if (first.bdm != null && first.bdm.GetParameters().Length > (first.bdq.Count + first.bdo.Count) && second.bdm.GetParameters().Length == (second.bdq.Count + second.bdo.Count))
+            else if (first.Method != null && first.Method.GetParameters().Length > (first.NormalParameters.Count + first.NamedParameters.Count) && second.Method.GetParameters().Length == (second.NormalParameters.Count + second.NamedParameters.Count))
             {
                 best = second;
             }
-            else if (first.bdn != null
-                && first.bdn.DeclaringType!.IsAssignableFrom(second.bdn!.DeclaringType)
-                && first.bdn.GetIndexParameters().Length == second.bdn.GetIndexParameters().Length
-                && Enumerable.Range(0, first.bdn.GetIndexParameters().Length).ToList().All(i => first.bdn.GetIndexParameters()[i].ParameterType == second.bdn.GetIndexParameters()[i].ParameterType)
-                && first.bdn.PropertyType != second.bdn.PropertyType)
+            else if (first.Property != null
+                && first.Property.DeclaringType!.IsAssignableFrom(second.Property!.DeclaringType)
+                && first.Property.GetIndexParameters().Length == second.Property.GetIndexParameters().Length
+                && Enumerable.Range(0, first.Property.GetIndexParameters().Length).ToList().All(i => first.Property.GetIndexParameters()[i].ParameterType == second.Property.GetIndexParameters()[i].ParameterType)
+                && first.Property.PropertyType != second.Property.PropertyType)
             {
                 best = second;
             }
-            else if (first.bdn != null
-                && second.bdn!.DeclaringType!.IsAssignableFrom(first.bdn.DeclaringType)
-                && first.bdn.GetIndexParameters().Length == second.bdn.GetIndexParameters().Length
-                && Enumerable.Range(0, first.bdn.GetIndexParameters().Length).ToList().All(i => first.bdn.GetIndexParameters()[i].ParameterType == second.bdn.GetIndexParameters()[i].ParameterType)
-                && first.bdn.PropertyType != second.bdn.PropertyType)
+            else if (first.Property != null
+                && second.Property!.DeclaringType!.IsAssignableFrom(first.Property.DeclaringType)
+                && first.Property.GetIndexParameters().Length == second.Property.GetIndexParameters().Length
+                && Enumerable.Range(0, first.Property.GetIndexParameters().Length).ToList().All(i => first.Property.GetIndexParameters()[i].ParameterType == second.Property.GetIndexParameters()[i].ParameterType)
+                && first.Property.PropertyType != second.Property.PropertyType)
             {
                 best = first;
             }
-            else if ((first.bdk == ApplicableMemberKind.ExtensionGeneric || first.bdk == ApplicableMemberKind.Generic)
-                && (second.bdk == ApplicableMemberKind.ExtensionGeneric || second.bdk == ApplicableMemberKind.Generic))
+            else if ((first.Kind == ApplicableMemberKind.GenericExtensionMethod || first.Kind == ApplicableMemberKind.GenericMethod)
+                && (second.Kind == ApplicableMemberKind.GenericExtensionMethod || second.Kind == ApplicableMemberKind.GenericMethod))
             {
-                best = first.bdm.GetGenericArguments().Length > second.bdm.GetGenericArguments().Length ? second : first;
+                best = first.Method.GetGenericArguments().Length > second.Method.GetGenericArguments().Length ? second : first;
             }
             else
             {
                 // No rule decided, so first is returned only as a placeholder and flagged as
                 // ambiguous.
                 best = first;
-                best.bdi = true;
+                best.IsAmbiguous = true;
             }
         }
         return best;
+    }
+
+    /// <summary>
+    /// Compares one argument position where an argument reaches a Nullable parameter by
+    /// conversion. Between two such parameters the lower Power wins; against a plain parameter,
+    /// an exact match (Power 0) wins. Anything else leaves the position undecided (null).
+    /// </summary>
+    internal static ApplicableMember ChooseBetterNullableCandidate(ApplicableMember first, ApplicableMemberParameter firstParameter, ApplicableMember second, ApplicableMemberParameter secondParameter)
+    {
+        if (firstParameter.IsNullableParameter && secondParameter.IsNullableParameter)
+            return firstParameter.Power == secondParameter.Power ? null : firstParameter.Power < secondParameter.Power ? first : second;
+
+        if (firstParameter.IsNullableParameter)
+            return secondParameter.Power == 0 ? second : null;
+
+        return firstParameter.Power == 0 ? first : null;
     }
 }

@@ -121,7 +121,7 @@ namespace Z.Expressions
                                 {
                                     // The token with the greatest start at or before the match is
                                     // taken as the one containing it.
-                                    tokenInfo = tokenInfoList!.Where(c => c.bti <= num).OrderBy(c => c.bti).LastOrDefault();
+                                    tokenInfo = tokenInfoList!.Where(c => c.startPosition <= num).OrderBy(c => c.startPosition).LastOrDefault();
                                 }
                                 else
                                 {

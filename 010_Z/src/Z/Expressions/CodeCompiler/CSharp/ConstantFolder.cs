@@ -6,13 +6,12 @@ using System.Linq.Expressions;
 using System.Reflection;
 using Z.Expressions.CodeCompiler.CSharp;
 using Z.Expressions.CodeAnalysis;
+using Z.Expressions.CodeCompiler.CSharp.Helper;
 
 // ReSharper disable UseExpressionAsStatement
 // ReSharper disable once ConditionIsAlwaysTrueOrFalse
 // ReSharper disable ConditionIsAlwaysTrueOrFalse
 
-namespace Z.Expressions.CodeCompiler.CSharp
-{
     static partial class ConstantFolder
     {
         internal static bool CanParseConstant(ConstantExpression constant, Type type)
@@ -73,7 +72,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
                 // run time for an array or a query.
                 if (toType.IsGenericType && expression.Type.IsGenericType && toType.GetGenericTypeDefinition() == typeof(List<>) && toType.GetGenericArguments()[0] == expression.Type.GetGenericArguments()[0] && typeof(IEnumerable<>).MakeGenericType(expression.Type.GetGenericArguments()[0]).IsAssignableFrom(toType) && !typeof(List<>).MakeGenericType(expression.Type.GetGenericArguments()[0]).IsAssignableFrom(expression.Type))
                 {
-                    MethodInfo toListMethodInfo = Helper.InternalPublicMethod.ToListMethod.MakeGenericMethod(new[] { toType.GetGenericArguments()[0] });
+                    MethodInfo toListMethodInfo = InternalPublicMethod.ToListMethod.MakeGenericMethod(new[] { toType.GetGenericArguments()[0] });
                     expressionConverted = Expression.Call(null, toListMethodInfo, new[] { expression });
                 }
                 else
@@ -111,10 +110,10 @@ namespace Z.Expressions.CodeCompiler.CSharp
                 else if (syntaxNode.Kind == SyntaxKind.BinaryContainer)
                 {
                     // A colon marks a named argument; the name comes from the left side.
-                    if (syntaxNode.Child.Kind == SyntaxKind.ColonToken)
+                    if (syntaxNode.Root.Kind == SyntaxKind.ColonToken)
                     {
-                        argInfo.Name = syntaxNode.Child.Left.Token.Value;
-                        var right = syntaxNode.Child.Right;
+                        argInfo.Name = syntaxNode.Root.Left.Token.Value;
+                        var right = syntaxNode.Root.Right;
                         if (right.Kind is SyntaxKind.RefKeyword or SyntaxKind.OutKeyword)
                         {
                             argInfo.Value = BuildExpression(scope, right.Right, null, false);
@@ -136,7 +135,7 @@ namespace Z.Expressions.CodeCompiler.CSharp
                             argInfo.Value = BuildExpression(scope, right, null, false);
                     }
                     else
-                        argInfo.Value = syntaxNode.Child.Kind == SyntaxKind.SimpleLambdaExpression ? Expression.Constant(syntaxNode.Child) : BuildExpression(scope, syntaxNode.Child, null, false);
+                        argInfo.Value = syntaxNode.Root.Kind == SyntaxKind.SimpleLambdaExpression ? Expression.Constant(syntaxNode.Root) : BuildExpression(scope, syntaxNode.Root, null, false);
                 }
                 else
                     argInfo.Value = BuildExpression(scope, syntaxNode, null, false);
@@ -172,8 +171,8 @@ namespace Z.Expressions.CodeCompiler.CSharp
                         type = parameterExpression.Type.MakeByRefType();
                         break;
                     case SyntaxKind.BinaryContainer:
-                        parameterExpression = syntaxNode.Child.Kind == SyntaxKind.SimpleLambdaExpression ? Expression.Constant(syntaxNode.Child) : BuildExpression(scope, syntaxNode.Child, null, false);
-                        ErrorMessages.RequireNonNullExpression(parameterExpression, syntaxNode.Child);
+                        parameterExpression = syntaxNode.Root.Kind == SyntaxKind.SimpleLambdaExpression ? Expression.Constant(syntaxNode.Root) : BuildExpression(scope, syntaxNode.Root, null, false);
+                        ErrorMessages.RequireNonNullExpression(parameterExpression, syntaxNode.Root);
                         type = parameterExpression.Type;
                         break;
                     default:
@@ -375,4 +374,3 @@ namespace Z.Expressions.CodeCompiler.CSharp
             return type.GetMethods(BindingFlags.Static | BindingFlags.Public).Where(func).ToList();
         }
     }
-}

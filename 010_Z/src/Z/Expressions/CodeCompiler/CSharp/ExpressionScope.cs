@@ -77,9 +77,9 @@ public class ExpressionScope
 
 	private Lazy<LabelTarget> cntLabel = default;
 
-	internal bool IsNotSecondaryKind => !(Kind == Level.Secondary);
+	internal bool IsNotSecondaryKind => !(Kind == Level.Unchecked);
 
-	internal bool IsPrimaryKind => Kind == Level.Primary;
+	internal bool IsPrimaryKind => Kind == Level.Checked;
 
 	public ConcurrentDictionary<string, Tuple<System.Type, string, bool, List<Z.Expressions.Compiler.Shared.ZedParameterInfo>>>? TemporaryMethodTest { get; set; }
 
@@ -650,7 +650,7 @@ public class ExpressionScope
 								]);
 								this.TopScope.DynamicMemberNames.Add(name);
 
-								result = TypeHelper.GetMemberExpression(member, typeof(object), val);
+								result = TypeHelper.MakeDynamicUnary(member, typeof(object), val);
 
 								// The key is the input key, then PreferedTypePrefixForFind, then
 								// the member name. For example, "{0}" with name "Age" gives
@@ -697,7 +697,7 @@ public class ExpressionScope
 									]);
 									this.TopScope.DynamicMemberNames.Add(name);
 
-									result = TypeHelper.GetMemberExpression(member, typeof(object), parameterValue);
+									result = TypeHelper.MakeDynamicUnary(member, typeof(object), parameterValue);
 
 									break;
 								}

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Z.Internal.CodeAnalysis.CSharp
+namespace Z.Expressions.CodeAnalysis.CSharp
 {
     public class TokenInfo
     {
@@ -30,15 +30,20 @@ namespace Z.Internal.CodeAnalysis.CSharp
         public StringBuilder ParserText;
 
         /// <summary>
-        /// The lowercase fields are separate from the public Kind and ParserText fields of the same
-        /// names.
+        /// The index of the token's last character in ParserText (inclusive).
         /// </summary>
         internal int position;
 
-        internal string parserText;
+        /// <summary>
+        /// The "0x" of a hexadecimal literal.
+        /// </summary>
+        internal string Prefix;
 
         internal int startPosition;
 
-        internal SyntaxKind kind;
+        /// <summary>
+        /// The kind of a number's suffix (NumberU, NumberL, NumberF...), or None.
+        /// </summary>
+        internal SyntaxKind SuffixKind;
     }
 }

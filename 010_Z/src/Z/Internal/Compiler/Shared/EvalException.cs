@@ -1,6 +1,6 @@
 using System;
 
-namespace Z.Internal.Compiler.Shared
+namespace Z.Expressions.Compiler.Shared
 {
     public class EvalException : Exception
     {

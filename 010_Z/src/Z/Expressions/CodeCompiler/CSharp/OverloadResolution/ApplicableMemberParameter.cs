@@ -18,5 +18,13 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
         public int Power;
         public Type ValueType;
         public bool IsNullableParameter;
+
+        /// <summary>
+        /// An argument typed object or ExpandoObject fills a parameter of another type, so the
+        /// right overload is known only at run time.
+        /// </summary>
+        public bool IsDynamic => ValueType != null && MethodParameter != null
+            && (ValueType == typeof(object) || ValueType == typeof(System.Dynamic.ExpandoObject))
+            && MethodParameter.ParameterType != typeof(object) && MethodParameter.ParameterType != typeof(System.Dynamic.ExpandoObject);
     }
 }

@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 
-internal static class TypeExtensions
+internal static class TypeHelper
 {
     /// <summary>
     /// Lookup for known types before falling back to enum handling; any type not listed, including
@@ -32,12 +32,12 @@ internal static class TypeExtensions
         { typeof(ulong), TypeCode.UInt64 }
     };
 
-    public static Expression CreateDynamic(CallSiteBinder binder, Type returnType, Expression argument)
+    public static Expression MakeDynamicUnary(CallSiteBinder binder, Type returnType, Expression argument)
     {
         return DynamicExpression.Dynamic(binder, returnType, argument);
     }
 
-    public static Expression CreateDynamicWithArgument(CallSiteBinder binder, Type returnType, Expression argument0, Expression argument1)
+    public static Expression MakeDynamicBinary(CallSiteBinder binder, Type returnType, Expression argument0, Expression argument1)
     {
         return DynamicExpression.Dynamic(binder, returnType, argument0, argument1);
     }
@@ -46,13 +46,13 @@ internal static class TypeExtensions
     /// Returns the type itself plus every interface reachable from it; the set always holds
     /// thisType even when it has no interfaces.
     /// </summary>
-    public static HashSet<Type> GetTransitiveInterfaces(this Type thisType)
+    public static HashSet<Type> GetAllInterfaces(this Type thisType)
     {
         HashSet<Type> allInterfaces = new HashSet<Type>();
 
         allInterfaces.Add(thisType);
 
-        List<Type> interfaces = thisType.GetDirectInterfaces().ToList();
+        List<Type> interfaces = thisType.GetWideningTypes().ToList();
 
         do
         {
@@ -60,7 +60,7 @@ internal static class TypeExtensions
             foreach (var currentInterface in interfaces)
             {
                 allInterfaces.Add(currentInterface);
-                newInterfaces.AddRange(currentInterface.GetDirectInterfaces().ToList());
+                newInterfaces.AddRange(currentInterface.GetWideningTypes().ToList());
             }
             // Only interfaces not yet collected go into the next round, so the loop stops once a
             // round adds nothing new.
@@ -80,12 +80,12 @@ internal static class TypeExtensions
         return thisTypeBuilder.CreateTypeInfo().AsType();
     }
 
-    public static Type[] GetGenericTypeArguments(this Type thisType)
+    public static Type[] GetGenericArguments(this Type thisType)
     {
         return thisType.GetTypeInfo().GenericTypeArguments;
     }
 
-    public static Type[] GetDirectInterfaces(this Type thisType)
+    public static Type[] GetWideningTypes(this Type thisType)
     {
         return thisType.GetInterfaces();
     }
@@ -94,7 +94,7 @@ internal static class TypeExtensions
     /// Checks whether a value of convertToType can become thisType, either by assignment or by a
     /// public static op_Implicit on convertToType returning thisType.
     /// </summary>
-    public static bool HasImplicitConversionTo(this Type thisType, Type convertToType)
+    public static bool IsAssignableFrom(this Type thisType, Type convertToType)
     {
         if (thisType.IsAssignableFrom(convertToType))
             return true;
@@ -110,9 +110,14 @@ internal static class TypeExtensions
         return thisType.GetTypeInfo().IsEnum;
     }
 
-    public static bool HasGenericArguments(this Type thisType)
+    public static bool IsGenericType(this Type thisType)
     {
         return thisType.GetTypeInfo().IsGenericType;
+    }
+
+    public static bool IsValueType(this Type thisType)
+    {
+        return thisType.GetTypeInfo().IsValueType;
     }
 
     public static bool IsPrimitiveType(this Type thisType)
@@ -144,7 +149,7 @@ internal static class TypeExtensions
         return TypeCode.Object;
     }
 
-    public static bool IsAttributeDefined(this ParameterInfo thisParameterInfo, Type attributeType, bool inherit)
+    public static bool IsDefined(this ParameterInfo thisParameterInfo, Type attributeType, bool inherit)
     {
         return thisParameterInfo.IsDefined(attributeType, inherit);
     }

@@ -11,15 +11,15 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
     public class ApplicableMember
     {
         /// <summary>
-        /// IsApplicable
+        /// Set by the ranking when this member and another one are equally good.
         /// </summary>
-        internal bool IsApplicable;
+        internal bool IsAmbiguous;
 
 
         /// <summary>
-        /// IsAccessible
+        /// Whether the arguments fit the member; cleared by the first check that fails.
         /// </summary>
-        internal bool IsAccessible = true;
+        internal bool IsApplicable = true;
 
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
         /// </summary>
         internal bool IsExtensionMethod
         {
-            get {return this.Kind == ApplicableMemberKind.Extension || this.Kind == ApplicableMemberKind.ExtensionGeneric;}
+            get {return this.Kind == ApplicableMemberKind.ExtensionMethod || this.Kind == ApplicableMemberKind.GenericExtensionMethod;}
         }
 
 
@@ -38,39 +38,39 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
 
 
         /// <summary>
-        /// Member
+        /// The method, constructor or indexer property.
         /// </summary>
         internal MemberInfo Member;
 
 
         /// <summary>
-        /// Method
+        /// The method or constructor; null for an indexer.
         /// </summary>
         internal MethodBase Method;
 
 
         /// <summary>
-        /// Property
+        /// The indexer property; null for a method.
         /// </summary>
         internal PropertyInfo Property;
 
 
         /// <summary>
-        /// MatchedParameters
+        /// The parameters filled by named arguments.
         /// </summary>
-        internal List<ApplicableMemberParameter> MatchedParameters = new List<ApplicableMemberParameter>();
+        internal List<ApplicableMemberParameter> NamedParameters = new List<ApplicableMemberParameter>();
 
 
         /// <summary>
-        /// Parameters
+        /// Every parameter of the member in order, with the argument that fills it, if any.
         /// </summary>
         internal List<ApplicableMemberParameter> Parameters;
 
 
         /// <summary>
-        /// ExtraParameters
+        /// The parameters filled by positional arguments (a params array counts as one).
         /// </summary>
-        internal List<ApplicableMemberParameter> ExtraParameters=new List<ApplicableMemberParameter>();
+        internal List<ApplicableMemberParameter> NormalParameters=new List<ApplicableMemberParameter>();
 
 
         /// <summary>
@@ -80,25 +80,25 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
 
 
         /// <summary>
-        /// IsExpanded
+        /// The best member of an ambiguous call with dynamic arguments; bound at run time.
         /// </summary>
-        internal bool IsExpanded;
+        internal bool IsLateBound;
 
 
         /// <summary>
-        /// IsExactMatch
-        /// </summary>
-        internal bool IsExactMatch;
-
-
-        /// <summary>
-        /// IsDynamic
+        /// The call is made at run time because an argument's type is only known then.
         /// </summary>
         internal bool IsDynamic;
 
 
         /// <summary>
-        /// BoundExpression
+        /// Some argument typed object or ExpandoObject fills a parameter of another type.
+        /// </summary>
+        internal bool HasDynamicArguments;
+
+
+        /// <summary>
+        /// The instance a registered global method or instance method is called on.
         /// </summary>
         internal Expression BoundExpression;
 
@@ -191,7 +191,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
                 }
                 else
                 {
-                    throw ExpressionErrors.CreateException("Oops! A general error has occurred." +
+                    throw ErrorMessages.CreateError("Oops! A general error has occurred." +
                         "Contact our support team for more information or if you believe it's an error on our part: support@vendor.example", node);
                 }
             }
