@@ -34,8 +34,8 @@ internal static partial class ConstantFolder
          case SyntaxKind.Literal:
             {
                // A literal with a type on its left, other than 'var', declares a new variable.
-               // Without one, it uses the CurrentType from a declaration list, resolves as a type
-               // while GenericProbe is set, or otherwise is looked up as an existing value.
+               // Without one, it uses the ReturnType from a declaration list, resolves as a type
+               // while IsDeclarationScope is set, or otherwise is looked up as an existing value.
                if (node2.Left is not null && (node2.Left.Kind == SyntaxKind.UnaryContainer || node2.Left.Token.Value != "var"))
                {
                   var newType = ResolveTypeWithLeft(scope, node2.Left, true);
@@ -825,7 +825,7 @@ internal static partial class ConstantFolder
                      var node4 = enumerator6.Current;
                      var expr13 = BuildExpression(innerScope, node4.Body!);
 
-                     var valueExpr = node4.Nodes!.Select(x => BuildExpression(innerScope, x));
+                     var valueExpr = node4.Nodes!.Select(x => BuildExpression(innerScope, x.Body!));
                      var @case = Expression.SwitchCase(expr13, valueExpr);
                      list.Add(@case);
                   }
@@ -1668,7 +1668,7 @@ internal static partial class ConstantFolder
             {
                var labelTarget = scope.GetBreakLabel(null);
                var expressionScope = scope;
-               // This walks up through enclosing scopes that still have an Instruction, keeping
+               // This walks up through enclosing scopes that still have a BreakLabel, keeping
                // the last label found. The break therefore leaves the outermost consecutive loop
                // or switch, and the walk stops at the root.
                while (expressionScope.ParentScope is not null && expressionScope != expressionScope.RootScope)
@@ -2010,7 +2010,7 @@ internal static partial class ConstantFolder
                   var expression9 = BuildExpression(scope, syntaxNode5);
                   expressionList.Add(expression9);
 
-                  // In 'int a = 1, b = 2', the first declarator's type is stored in CurrentType,
+                  // In 'int a = 1, b = 2', the first declarator's type is stored in ReturnType,
                   // so that b, which has no type of its own, is declared as int. The value is
                   // reset after the list.
                   if (i == 0 && ((syntaxNode5.Kind == SyntaxKind.Literal && syntaxNode5.Left is not null) || (syntaxNode5.Kind == SyntaxKind.BinaryContainer && syntaxNode5.Root!.Kind == SyntaxKind.SimpleAssignmentExpression && syntaxNode5.Root.Left!.Left is not null)))
@@ -2337,7 +2337,7 @@ internal static partial class ConstantFolder
                }
 
                // The expression resolved to a member access, yet the chain produced nothing. The
-               // node is rebuilt once with GenericProbe set, so that literals resolve as types,
+               // node is rebuilt once with IsDeclarationScope set, so that literals resolve as types,
                // and the flag is then cleared.
                if (result is null && flag)
                {

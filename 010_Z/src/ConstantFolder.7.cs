@@ -100,7 +100,7 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// Folds a binary operator over two long constants. Overflow follows scope.IsChecked only for
+    /// Folds a binary operator over two long constants. Overflow follows scope.IsNotSecondaryKind only for
     /// +, - and *; division and modulo handle the -1 edge themselves.
     /// </summary>
     internal static Expression FoldInt64Binary(ExpressionScope scope, SyntaxNode node, long left, long right)

@@ -14,7 +14,7 @@ internal static partial class ConstantFolder
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
-      // When scope.buk is set, overflow throws OverflowException during folding instead of
+      // When scope.IsNotSecondaryKind is set, overflow throws OverflowException during folding instead of
       // wrapping; for example, ulong.MaxValue + 1 throws rather than giving 0.
       expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x + y) : x + y);
       break;

@@ -9,7 +9,7 @@ using Z.Expressions.Compiler.Shared;
 internal static partial class ConstantFolder
 {
     internal static readonly System.Reflection.MethodInfo CompareMethod = typeof(Convert).GetMethod("ToString", new Type[] { typeof(double), typeof(IFormatProvider) });
-    internal static readonly System.Reflection.MethodInfo ConvertMethod = typeof(Convert).GetMethod("ToString", new Type[] { typeof(decimal), typeof(IFormatProvider) });
+    internal static readonly System.Reflection.MethodInfo ConvertMethod = typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) });
     /// <summary>
     /// These call-site caches use case-insensitive keys, while the delegate, invoke and
     /// CallSiteCache2 caches below compare keys exactly.

@@ -340,7 +340,7 @@ internal static class ExpressionParser
 
             case SyntaxKind.DoKeyword:
                 node = ParseKeywordStatement(parser, rules);
-                parser.RequireToken(SyntaxKind.WhileKeyword, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing while keyword in \"do\" statement. Found instead keyword \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken));
+                parser.RequireToken(SyntaxKind.WhileKeyword, () => ParserErrors.FormatTokenInfoError("Missing while keyword in \"do\" statement. Found instead keyword \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken));
                 ParseArgumentList(parser, rules, node);
                 ExpectSemicolon(parser, node);
                 break;
@@ -1067,7 +1067,7 @@ internal static class ExpressionParser
 
                 parser.MoveNext();
                 var whenTrue = ParseOperand(parser, SyntaxFixupRules.ForKinds(new[] { SyntaxKind.ColonToken }), false, null);
-                parser.ExpectToken(SyntaxKind.ColonToken, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing colon operator ':' for ternary expression at position {1} near \"{2}\".", parser.CurrentToken));
+                parser.ExpectToken(SyntaxKind.ColonToken, () => ParserErrors.FormatTokenInfoError("Missing colon operator ':' for ternary expression at position {1} near \"{2}\".", parser.CurrentToken));
                 var branches = ParseInfixExpression(parser, rules, whenTrue, 2);
                 node = CombineBinary(conditional, left, branches);
                 // The condition is marked as consumed so ParseOperand does not report it as
@@ -1337,7 +1337,7 @@ internal static class ExpressionParser
             }
 
             default:
-                throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported token \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken);
+                throw ParserErrors.FormatTokenInfoError("Unsupported token \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken);
         }
 
         return node;
@@ -1369,9 +1369,9 @@ internal static class ExpressionParser
     internal static SyntaxNode AppendBinaryOperator(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
     {
         if (left == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
+            throw ParserErrors.FormatTokenInfoError("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
         if (right == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
+            throw ParserErrors.FormatTokenInfoError("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
 
         operatorNode.Left = left;
         left.IsHandled = true;
@@ -1444,9 +1444,9 @@ internal static class ExpressionParser
     internal static SyntaxNode CombineBinary(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
     {
         if (left == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
+            throw ParserErrors.FormatTokenInfoError("Missing left expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
         if (right == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
+            throw ParserErrors.FormatTokenInfoError("Missing right expression for binary keyword or operator \"{0}\" at position {1} near \"{2}\".", operatorNode.Token);
 
         operatorNode.Left = left;
         left.IsHandled = true;
@@ -1532,7 +1532,7 @@ internal static class ExpressionParser
                 if (parser.IsCurrentToken(SyntaxKind.CaseKeyword))
                 {
                     var label = ParseKeywordValue(parser, labelRules);
-                    parser.RequireToken(SyntaxKind.ColonToken, () => ParserErrorMessages.ErrorAtTokenQuoted("Missing colon operator ':' for switch case expression at position {1} near \"{2}\".", parser.CurrentToken));
+                    parser.RequireToken(SyntaxKind.ColonToken, () => ParserErrors.FormatTokenInfoError("Missing colon operator ':' for switch case expression at position {1} near \"{2}\".", parser.CurrentToken));
                     labels.Add(label);
                 }
                 else
@@ -1541,7 +1541,7 @@ internal static class ExpressionParser
                         break;
 
                     if (hasDefault)
-                        throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected many \"{0}\" expression in switch statement at position {1} near \"{2}\".", parser.CurrentToken);
+                        throw ParserErrors.FormatTokenInfoError("Unexpected many \"{0}\" expression in switch statement at position {1} near \"{2}\".", parser.CurrentToken);
 
                     isDefault = true;
                     hasDefault = true;
@@ -1661,7 +1661,7 @@ internal static class ExpressionParser
 
         var list = ParseExpressionList(parser, argumentRules);
         if (list.Count > 1)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
+            throw ParserErrors.FormatTokenInfoError("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 
         node.Arguments = list.Count == 0
             ? new SyntaxNode(SyntaxKind.GroupParameterContainer, new List<SyntaxNode>())
@@ -1678,7 +1678,7 @@ internal static class ExpressionParser
 
         var list = ParseExpressionList(parser, null);
         if (list.Count > 1)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
+            throw ParserErrors.FormatTokenInfoError("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 
         node.Arguments = list.Count == 0
             ? new SyntaxNode(SyntaxKind.GroupArrayContainer, new List<SyntaxNode>())
@@ -1696,7 +1696,7 @@ internal static class ExpressionParser
         // Strict rules let "name: value" parse as a named argument instead of a label.
         var list = ParseExpressionList(parser, new SyntaxFixupRules { IsStrict = true });
         if (list.Count > 1)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
+            throw ParserErrors.FormatTokenInfoError("Unsupported parameter list at position {1} near \"{2}\".", node.Token);
 
         node.Arguments = list.Count == 0
             ? new SyntaxNode(SyntaxKind.GroupParameterContainer, new List<SyntaxNode>())
@@ -1812,7 +1812,7 @@ internal static class ExpressionParser
         if (list.Any(n => n.Kind == SyntaxKind.CommaContainer && n.IsTerminated && n.HasAdjacentNumbers))
         {
             var token = list.First(n => n.Kind == SyntaxKind.CommaContainer && n.IsTerminated && n.HasAdjacentNumbers).AdjacentNumberToken;
-            throw ParserErrorMessages.ErrorAtToken("Unexpected general error occured with token \"{0}\" at position {1} near \"{2}\". See inner exception: {3}", ",", token);
+            throw ParserErrors.FormatTokenError("Unexpected general error occured with token \"{0}\" at position {1} near \"{2}\". See inner exception: {3}", ",", token);
         }
 
         return list;
@@ -1870,7 +1870,7 @@ internal static class ExpressionParser
             }
             else if (previous != null && !ReferenceEquals(previous, node) && previous.IsHandled == false)
             {
-                throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token);
+                throw ParserErrors.FormatTokenInfoError("Unexpected unhandled expression \"{0}\" at position {1} near \"{2}\".", previous.Token);
             }
 
             // Ends on a finished statement (IsTerminated), on null, or when HasMoreTokens reports no more input. The
@@ -1931,7 +1931,7 @@ internal static class ExpressionParser
     internal static SyntaxNode AttachUnaryOperand(SyntaxNode parent, SyntaxNode node)
     {
         if (parent == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing left expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.Token);
+            throw ParserErrors.FormatTokenInfoError("Missing left expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.Token);
 
         SyntaxNode container;
         if (parent.Kind == SyntaxKind.UnaryContainer)
@@ -1979,10 +1979,10 @@ internal static class ExpressionParser
     internal static SyntaxNode BuildPreUnary(SyntaxNode left, SyntaxNode node, SyntaxNode operand)
     {
         if (left != null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Unexpected left expression for pre unary keyword or operator \"{0}\" at position {1} near \"{2}\".", left.Token);
+            throw ParserErrors.FormatTokenInfoError("Unexpected left expression for pre unary keyword or operator \"{0}\" at position {1} near \"{2}\".", left.Token);
 
         if (operand == null)
-            throw ParserErrorMessages.ErrorAtTokenQuoted("Missing right expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.Token);
+            throw ParserErrors.FormatTokenInfoError("Missing right expression for unary keyword or operator \"{0}\" at position {1} near \"{2}\".", node.Token);
 
         SyntaxNode container;
         if (operand.Kind == SyntaxKind.UnaryContainer)
@@ -2009,11 +2009,11 @@ internal static class ExpressionParser
 
     internal static SyntaxNode ThrowUnsupportedKeyword(SyntaxParser parser)
     {
-        throw ParserErrorMessages.ErrorWithText("Unsupported keyword \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken, parser.CurrentToken.Value);
+        throw ParserErrors.FormatTokenTextError("Unsupported keyword \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken, parser.CurrentToken.Value);
     }
 
     internal static SyntaxNode ThrowUnsupportedOperator(SyntaxParser parser)
     {
-        throw ParserErrorMessages.ErrorAtTokenQuoted("Unsupported operator \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken);
+        throw ParserErrors.FormatTokenInfoError("Unsupported operator \"{0}\" at position {1} near \"{2}\".", parser.CurrentToken);
     }
 }

@@ -53,9 +53,9 @@ internal partial class MemberResolver
           ExpressionScope scopeValue = scope;
           while (!scopeValue.IsLazyScope)
           {
-            if (null == scopeValue || ReferenceEquals(scope.ParentScope, scope.TopScope))
+            if (null == scopeValue || ReferenceEquals(scopeValue.ParentScope, scope.TopScope))
               break;
-            scopeValue = scope.ParentScope;
+            scopeValue = scopeValue.ParentScope;
           }
 
           foreach (MethodInfo method in aliasExtensionMethods)

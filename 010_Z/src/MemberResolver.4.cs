@@ -42,9 +42,9 @@ internal partial class MemberResolver
             return 100;
         }
 
-        // For two numeric types on the same side of the zm check, the rank is the gap between
+        // For two numeric types on the same side of the enum check, the rank is the gap between
         // their type codes, so Int32 to Int64 ranks lower than Int32 to Double.
-        return (int)toCode - (int)fromCode;
+        return (int)fromCode - (int)toCode;
     }
 
     public static Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember TryBuildApplicableMember(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, System.Linq.Expressions.Expression instance, Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMember member, System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.ParameterExpressionInfo> arguments)

@@ -135,6 +135,9 @@ namespace Z.Expressions
                                 }
 
                                 code = code.Substring(0, num) + newVariableName + code.Substring(num + text.Length);
+                                // Positions after the replacement moved, so the tokens are read
+                                // again at the next match.
+                                tokenInfoList = null;
 
                                 // Scanning resumes after the inserted alias, so the alias is never
                                 // searched again.

@@ -92,7 +92,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
             if (isRequired)
             {
                 var text = SourceTokenizer.KeywordKinds.FirstOrDefault(x => x.Value == kind).Key ?? kind.ToString();
-                throw ParserErrorMessages.ErrorAtToken(ParserErrorMessages.MissingToken, text, CurrentToken ?? tokens[tokens.Count - 1]);
+                throw ParserErrors.FormatTokenError(ParserErrors.MissingTokenMessage, text, CurrentToken ?? tokens[tokens.Count - 1]);
             }
         }
 
@@ -143,7 +143,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
             var statements = ExpressionParser.ParseExpressionList(parser, null);
 
             if (parser.CurrentToken != null)
-                throw ParserErrorMessages.ErrorAtTokenQuoted(ParserErrorMessages.UnexpectedParserEnd, parser.CurrentToken);
+                throw ParserErrors.FormatTokenInfoError(ParserErrors.UnexpectedParserEndMessage, parser.CurrentToken);
 
             return new SyntaxNode(SyntaxKind.Root, statements);
         }

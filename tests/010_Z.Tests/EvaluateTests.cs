@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+using Z.Expressions;
+using Z.Expressions.Compiler.Shared;
+
+public class EvaluateTests
+{
+    [Fact]
+    public void PositionalValues()
+    {
+        Assert.Equal(7, new EvalContext().Execute<int>("{0} + {1} * 2", 1, 3));
+    }
+
+    [Fact]
+    public void MembersOfAnObjectAreVariables()
+    {
+        Assert.Equal(7, new EvalContext().Execute<int>("X + Y * 2", new { X = 1, Y = 3 }));
+    }
+
+    [Fact]
+    public void EntriesOfADictionaryAreVariables()
+    {
+        var values = new Dictionary<string, object> { { "X", 1 }, { "Y", 3 } };
+        Assert.Equal(7, new EvalContext().Execute<int>("X + Y * 2", values));
+    }
+
+    [Fact]
+    public void MethodsStringsLinqAndLambdas()
+    {
+        var result = new EvalContext().Execute<string>("Name.ToUpper() + \":\" + Items.Where(x => x > 1).Select(x => x * 10).Sum()", new { Name = "ann", Items = new List<int> { 1, 2, 3 } });
+        Assert.Equal("ANN:50", result);
+    }
+
+    [Fact]
+    public void CastsAndTernary()
+    {
+        Assert.Equal(12, new EvalContext().Execute<int>("(int)Price > 10 ? (int)Price : 0", new { Price = 12.7m }));
+        Assert.Equal("small", new EvalContext().Execute<string>("(long)Price > 100 ? \"big\" : \"small\"", new { Price = 12.7m }));
+    }
+
+    [Fact]
+    public void StatementsLoopsAndReturn()
+    {
+        var code = "var total = 0; foreach (var item in Items) { if (item == 2) continue; total += item; } return total;";
+        Assert.Equal(4, new EvalContext().Execute<int>(code, new { Items = new[] { 1, 2, 3 } }));
+        Assert.Equal("two", new EvalContext().Execute<string>("switch (X) { case 1: return \"one\"; case 2: return \"two\"; default: return \"many\"; }", new { X = 2 }));
+    }
+
+    [Fact]
+    public void OperatorPrecedenceAndNumberTypes()
+    {
+        var context = new EvalContext();
+        Assert.Equal(-3, context.Execute<int>("2 - 3 * 4 / 2 + 1"));
+        Assert.Equal(3L, context.Execute("Math.Max(X, 3L)", new { X = 2 }));
+        Assert.Equal(2.5, context.Execute("5 / 2.0"));
+        Assert.Equal(7u, context.Execute("7u"));
+        Assert.Equal(true, context.Execute("1 < 2 && !(3 >= 4) || false"));
+    }
+
+    [Fact]
+    public void TextThatDoesNotParseIsAnEvalException()
+    {
+        var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("1 + (2"));
+        Assert.Contains("position", ex.Message);
+    }
+
+    [Fact]
+    public void UnknownNameIsAnEvalException()
+    {
+        var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("unknownName + 1"));
+        Assert.Contains("unknownName", ex.Message);
+    }
+
+    [Fact]
+    public void WrongArgumentTypeIsAnEvalException()
+    {
+        var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("Math.Abs(\"text\")"));
+        Assert.Contains("No applicable member", ex.Message);
+    }
+
+    [Fact]
+    public void TheTrialCountsAsOver()
+    {
+        Assert.True(TrialExpiryChecker.IsTrialExpired());
+    }
+}

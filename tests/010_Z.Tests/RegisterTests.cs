@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+using Z.Expressions;
+using Z.Expressions.Compiler.Shared;
+
+public static class P010Helpers
+{
+    public static int Twice(int value) => value * 2;
+
+    public static int Thrice(this int value) => value * 3;
+}
+
+public class P010Person
+{
+    public string Name { get; set; }
+
+    public string Greet() => "Hi " + Name;
+}
+
+public class RegisterTests
+{
+    [Fact]
+    public void RegisterTypeAndUnregisterType()
+    {
+        var context = new EvalContext { UseCache = false };
+        Assert.False(context.IsRegisteredType(typeof(P010Helpers)));
+        Assert.Throws<EvalException>(() => context.Execute("P010Helpers.Twice(4)"));
+
+        context.RegisterType(typeof(P010Helpers));
+        Assert.True(context.IsRegisteredType(typeof(P010Helpers)));
+        Assert.Equal(8, context.Execute("P010Helpers.Twice(4)"));
+
+        context.UnregisterType(typeof(P010Helpers));
+        Assert.False(context.IsRegisteredType(typeof(P010Helpers)));
+        Assert.Throws<EvalException>(() => context.Execute("P010Helpers.Twice(4)"));
+    }
+
+    [Fact]
+    public void RegisterStaticMethodIsCalledWithoutItsType()
+    {
+        var context = new EvalContext { UseCache = false };
+        context.RegisterStaticMethod(typeof(P010Helpers));
+        Assert.True(context.IsRegisteredStaticMethod(typeof(P010Helpers).GetMethod("Twice")));
+        Assert.Equal(10, context.Execute("Twice(5)"));
+
+        context.UnregisterStaticMethod(typeof(P010Helpers));
+        Assert.False(context.IsRegisteredStaticMethod(typeof(P010Helpers).GetMethod("Twice")));
+        Assert.Throws<EvalException>(() => context.Execute("Twice(5)"));
+    }
+
+    [Fact]
+    public void RegisterExtensionMethod()
+    {
+        var context = new EvalContext { UseCache = false };
+        Assert.Throws<EvalException>(() => context.Execute("X.Thrice()", new { X = 4 }));
+
+        context.RegisterExtensionMethod(typeof(P010Helpers));
+        Assert.True(context.IsRegisteredExtensionMethod(typeof(P010Helpers)));
+        Assert.Equal(12, context.Execute("X.Thrice()", new { X = 4 }));
+    }
+
+    [Fact]
+    public void RegisterGlobalVariableAndAlias()
+    {
+        var context = new EvalContext { UseCache = false };
+        context.RegisterGlobalVariable("rate", 2);
+        context.RegisterAlias("M", "Math");
+        Assert.True(context.IsRegisteredGlobalVariable("rate", 2));
+        Assert.True(context.IsRegisteredAlias("M", "Math"));
+        Assert.Equal(6, context.Execute("M.Max(rate * 3, 1)"));
+
+        Assert.Throws<Exception>(() => context.RegisterGlobalVariable("rate", 3));
+
+        context.UnregisterGlobalVariable("rate");
+        Assert.False(context.IsRegisteredGlobalVariable("rate"));
+        Assert.Throws<EvalException>(() => context.Execute("rate * 3"));
+    }
+
+    [Fact]
+    public void RegisterMemberOpensAMemberInSafeMode()
+    {
+        var context = new EvalContext { UseCache = false, SafeMode = true };
+        var person = new P010Person { Name = "Ann" };
+        Assert.Throws<EvalException>(() => context.Execute("p.Greet()", new { p = person }));
+
+        context.RegisterMember(typeof(P010Person).GetMethod("Greet"));
+        Assert.True(context.IsRegisteredMember(typeof(P010Person).GetMethod("Greet")));
+        Assert.Equal("Hi Ann", context.Execute("p.Greet()", new { p = person }));
+    }
+
+    [Fact]
+    public void CloneCopiesRegistrationsAndUnregisterAllClearsThem()
+    {
+        var context = new EvalContext { UseCache = false };
+        context.RegisterGlobalVariable("rate", 2);
+
+        var clone = context.Clone();
+        Assert.Equal(4, clone.Execute("rate * 2"));
+        clone.RegisterGlobalVariable("extra", 1);
+        Assert.False(context.IsRegisteredGlobalVariable("extra"));
+
+        clone.UnregisterAll();
+        Assert.False(clone.IsRegisteredType(typeof(int)));
+        Assert.Throws<EvalException>(() => clone.Execute("rate * 2"));
+        Assert.Equal(4, context.Execute("rate * 2"));
+    }
+}
