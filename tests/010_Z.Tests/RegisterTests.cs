@@ -58,6 +58,10 @@ public class RegisterTests
         context.RegisterExtensionMethod(typeof(P010Helpers));
         Assert.True(context.IsRegisteredExtensionMethod(typeof(P010Helpers)));
         Assert.Equal(12, context.Execute("X.Thrice()", new { X = 4 }));
+
+        context.UnregisterExtensionMethod(typeof(P010Helpers));
+        Assert.False(context.IsRegisteredExtensionMethod(typeof(P010Helpers)));
+        Assert.Throws<EvalException>(() => context.Execute("X.Thrice()", new { X = 4 }));
     }
 
     [Fact]
@@ -73,8 +77,11 @@ public class RegisterTests
         Assert.Throws<Exception>(() => context.RegisterGlobalVariable("rate", 3));
 
         context.UnregisterGlobalVariable("rate");
+        context.UnregisterAlias("M");
         Assert.False(context.IsRegisteredGlobalVariable("rate"));
+        Assert.False(context.IsRegisteredAlias("M"));
         Assert.Throws<EvalException>(() => context.Execute("rate * 3"));
+        Assert.Throws<EvalException>(() => context.Execute("M.Max(1, 2)"));
     }
 
     [Fact]
@@ -87,6 +94,10 @@ public class RegisterTests
         context.RegisterMember(typeof(P010Person).GetMethod("Greet"));
         Assert.True(context.IsRegisteredMember(typeof(P010Person).GetMethod("Greet")));
         Assert.Equal("Hi Ann", context.Execute("p.Greet()", new { p = person }));
+
+        context.UnregisterMember(typeof(P010Person).GetMethod("Greet"));
+        Assert.False(context.IsRegisteredMember(typeof(P010Person).GetMethod("Greet")));
+        Assert.Throws<EvalException>(() => context.Execute("p.Greet()", new { p = person }));
     }
 
     [Fact]
