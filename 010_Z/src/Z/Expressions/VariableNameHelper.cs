@@ -121,7 +121,7 @@ namespace Z.Expressions
                                 {
                                     // The token with the greatest start at or before the match is
                                     // taken as the one containing it.
-                                    tokenInfo = tokenInfoList!.Where(c => c.bti <= num).OrderBy(c => c.bti).LastOrDefault();
+                                    tokenInfo = tokenInfoList!.Where(c => c.startPosition <= num).OrderBy(c => c.startPosition).LastOrDefault();
                                 }
                                 else
                                 {
@@ -135,6 +135,9 @@ namespace Z.Expressions
                                 }
 
                                 code = code.Substring(0, num) + newVariableName + code.Substring(num + text.Length);
+                                // Positions after the replacement moved, so the tokens are read
+                                // again at the next match.
+                                tokenInfoList = null;
 
                                 // Scanning resumes after the inserted alias, so the alias is never
                                 // searched again.
