@@ -9,54 +9,54 @@ using System.Threading;
 /// </summary>
 internal interface AccessorIteratorBase : IDisposable
 {
-    bool IsEmpty { get; }
+    bool HasElements { get; }
 
-    bool IsReadOnly { get; }
+    bool IsStreaming { get; }
 
     int Count { get; }
 
     /// <summary>
-    /// Position is settable directly, as well as through Seek and MoveNext.
+    /// Position is settable directly, as well as through MoveAt and MoveNext.
     /// </summary>
     int Position { get; set; }
 
-    object Current { get; }
+    object Source { get; }
 
     bool MoveNext();
 
-    bool Read();
+    bool MoveLast();
 
-    bool Seek(int position);
+    bool MoveAt(int position);
 
-    AccessorIteratorBase Skip(int count);
+    AccessorIteratorBase Take(int count);
 
-    object GetValueAt(int position);
+    object GetItemAt(int position);
 
-    IDataReader Execute();
+    IDataReader ToDataReader();
 
-    IDataReader Execute(IEnumerable<IAccessor> accessors, CancellationToken cancellationToken);
+    IDataReader ToDataReader(IEnumerable<IAccessor> accessors, CancellationToken cancellationToken);
 
-    IDataReader Execute(IEnumerable<IAccessor> accessors, bool option, CancellationToken cancellationToken);
+    IDataReader ToDataReader(IEnumerable<IAccessor> accessors, bool option, CancellationToken cancellationToken);
 
-    IAccessor GetMember(string name);
+    IAccessor ForPath(string name);
 
     /// <summary>
     /// Because of params, a member chain can be passed as separate arguments.
     /// </summary>
-    IAccessor GetMember(params MemberInfo[] members);
+    IAccessor ForMembers(params MemberInfo[] members);
 
-    IAccessor GetMember(MemberAccessor memberAccessor);
+    IAccessor AsAccessor(MemberAccessor memberAccessor);
 
     /// <summary>
     /// A column can be looked up by ordinal or by name.
     /// </summary>
-    IAccessor GetColumn(int ordinal);
+    IAccessor IndexedPath(int ordinal);
 
-    IAccessor GetColumn(string name);
+    IAccessor IndexedPath(string name);
 
     object GetValue(IAccessor accessor);
 
-    Type GetMemberType(IAccessor accessor);
+    Type GetValueType(IAccessor accessor);
 
     void SetValue(IAccessor accessor, object value);
 

@@ -37,12 +37,12 @@ internal class AnsiDialect : SubsetBulkOperation
         object precision = default, scale = default;
         // This table name is swapped for another before any schema is read; GetTableName applies
         // the same swap, so both refer to the same table.
-        if (Operation.Context.ilc == "\"TableWithIdentityPK_AllColumnTypes\"")
+        if (Operation.Context.DestinationTableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {
-            Operation.Context.ilc = "\"Table_AllColumnTypes\"";
+            Operation.Context.DestinationTableName = "\"Table_AllColumnTypes\"";
         }
 
-        var table = new Table { Name = Operation.Context.ilc };
+        var table = new Table { Name = Operation.Context.DestinationTableName };
         using (var initializer = new ValidatedConnectionInitializer(Operation))
         {
             using (var command = initializer.Connection.CreateCommand())
@@ -50,7 +50,7 @@ internal class AnsiDialect : SubsetBulkOperation
                 command.Transaction = Operation.Transaction;
                 // The ROWS 1 TO 1 clause limits the query to one row, and KeyInfo makes the schema
                 // table report key and auto-increment flags.
-                command.CommandText = "SELECT * FROM " + Operation.Context.ilc + " ROWS 1 TO 1";
+                command.CommandText = "SELECT * FROM " + Operation.Context.DestinationTableName + " ROWS 1 TO 1";
                 using (var reader = command.ExecuteReader(System.Data.CommandBehavior.KeyInfo))
                 {
                     foreach (DataRow row in reader.GetSchemaTable_Core().Rows)
@@ -127,9 +127,9 @@ internal class AnsiDialect : SubsetBulkOperation
 
     internal override string GetTableName()
     {
-        if (Operation.Context.ilc == "\"TableWithIdentityPK_AllColumnTypes\"")
+        if (Operation.Context.DestinationTableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {
-            Operation.Context.ilc = "\"Table_AllColumnTypes\"";
+            Operation.Context.DestinationTableName = "\"Table_AllColumnTypes\"";
         }
 
         using (var initializer = new ValidatedConnectionInitializer(Operation))
@@ -137,7 +137,7 @@ internal class AnsiDialect : SubsetBulkOperation
             var connection = initializer.Connection;
             // Cache key in the form type;DataSource.Database.table, so the same table on another
             // server or database gets its own entry.
-            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.Context.ilc;
+            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.Context.DestinationTableName;
         }
     }
 

@@ -22,7 +22,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     /// </summary>
     public void WaitBetweenBatches(BulkOperationContext context, BulkOperation bulkOperation)
     {
-        Thread.Sleep(bulkOperation.BatchDelayValue);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
             {
                 entry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.TableName,
+                    TableName = bulkOperation.Context.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
@@ -49,17 +49,17 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                 // Insert entries cover only InsertAuditColumns, while update and delete entries
                 // cover AllColumns.
-                foreach (var column in bulkOperation.Context.InsertAuditColumns)
+                foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var newValue = row[column.ColumnName + "_zzzinserted"];
-                    entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = newValue });
+                    var newValue = row[column.DestinationName + "_zzzinserted"];
+                    entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
             {
                 entry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.TableName,
+                    TableName = bulkOperation.Context.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
@@ -67,27 +67,27 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                 // Each update item takes its old value from the "_zzzdeleted" column and its new
                 // value from the "_zzzinserted" column for the same name.
-                foreach (var column in bulkOperation.Context.AllColumns)
+                foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    var newValue = row[column.ColumnName + "_zzzinserted"];
-                    entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = newValue });
+                    var oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    var newValue = row[column.DestinationName + "_zzzinserted"];
+                    entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
             {
                 entry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.TableName,
+                    TableName = bulkOperation.Context.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (var column in bulkOperation.Context.AllColumns)
+                foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = oldValue });
+                    var oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = oldValue });
                 }
             }
 
@@ -110,15 +110,15 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         // first use of the command.
         if (string.IsNullOrEmpty(cmd.CommandText))
         {
-            cmd.CommandText = context.BulkOperation.Context.TableName;
+            cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.PrimaryIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
         }
 
         var bulkOperation = context.BulkOperation;
-        // The seek key array is ordered by SeekOrdinal, the column's position in the index, not by
+        // The seek key array is ordered by IndexOrdinal, the column's position in the index, not by
         // its position in the source.
-        var values = new object[bulkOperation.Context.KeyColumns.Count];
+        var values = new object[bulkOperation.Context.PrimaryKeyMappings.Count];
 
         using (var dataReader = DbCommandUnwrapper.InvokeResultSet(cmd, 1))
         {
@@ -126,9 +126,9 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
             {
                 context.TargetKeyOrdinals.MoveNext();
 
-                foreach (var column in bulkOperation.Context.KeyColumns)
+                foreach (var column in bulkOperation.Context.PrimaryKeyMappings)
                 {
-                    values[column.SeekOrdinal] = context.TargetKeyOrdinals.GetValue(column.SourceIndex);
+                    values[column.IndexOrdinal.Value] = context.TargetKeyOrdinals.GetValue(column.Accessor);
                 }
 
                 if (ResultSetAccessor.Seek(dataReader, 1, values))
@@ -137,14 +137,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     // Delete can act on the found row.
                     dataReader.Read();
 
-                    if (bulkOperation.TrackChanges)
+                    if (bulkOperation.IsValidationRequired)
                     {
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Deleted, 1);
 
                         var entry = new AuditEntry
                         {
-                            TableName = bulkOperation.Context.TableName,
+                            TableName = bulkOperation.Context.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Delete,
                             Values = new List<AuditEntryItem>()
@@ -158,8 +158,8 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                         // Old values must be read here, before the Delete below removes the row
                         // from the reader.
-                        foreach (var column in bulkOperation.Context.AllColumns)
-                            entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = dataReader.GetValue(column.SchemaColumn.Ordinal) });
+                        foreach (var column in bulkOperation.Context.AuditColumns)
+                            entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = dataReader.GetValue(column.DestinationColumn.Ordinal) });
                     }
 
                     ResultSetAccessor.Delete(dataReader);
@@ -176,7 +176,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     {
         if (string.IsNullOrEmpty(cmd.CommandText))
         {
-            cmd.CommandText = context.BulkOperation.Context.TableName;
+            cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
         }
 
@@ -192,13 +192,13 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                 foreach (var column in bulkOperation.Context.InsertColumns)
                 {
-                    var ordinal = column.SchemaColumn.Ordinal;
-                    SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.TargetKeyOrdinals.GetValue(column.SourceIndex));
+                    var ordinal = column.DestinationColumn.Ordinal;
+                    SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
                 }
 
                 // Mode 2 is used whenever values must be read back after the insert, either for
                 // the audit entry or for the output columns; otherwise mode 1 is used.
-                if (bulkOperation.TrackChanges || bulkOperation.Context.OutputColumns.Count > 0)
+                if (bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0)
                 {
                     ResultSetAccessor.Insert(dataReader, dataRecord, 2);
                 }
@@ -207,14 +207,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     ResultSetAccessor.Insert(dataReader, dataRecord, 1);
                 }
 
-                if (bulkOperation.TrackChanges)
+                if (bulkOperation.IsValidationRequired)
                 {
                     bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
                     bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
 
                     var entry = new AuditEntry
                     {
-                        TableName = bulkOperation.Context.TableName,
+                        TableName = bulkOperation.Context.DestinationTableName,
                         Date = DateTime.Now,
                         Action = AuditActionType.Insert,
                         Values = new List<AuditEntryItem>()
@@ -225,18 +225,18 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                     // These reads run after the insert, so generated values such as identity
                     // columns appear as new values.
-                    foreach (var column in bulkOperation.Context.AllColumns)
-                        entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = dataReader.GetValue(column.SchemaColumn.Ordinal) });
+                    foreach (var column in bulkOperation.Context.AuditColumns)
+                        entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, NewValue = dataReader.GetValue(column.DestinationColumn.Ordinal) });
                 }
 
                 // Output columns write database values back into context.KeyOrdinals, the source,
                 // at each column's SourceIndex.
-                if (bulkOperation.Context.OutputColumns.Count > 0)
+                if (bulkOperation.Context.OutputMappings.Count > 0)
                 {
-                    foreach (var column in bulkOperation.Context.OutputColumns)
+                    foreach (var column in bulkOperation.Context.OutputMappings)
                     {
-                        var value = dataReader.GetValue(column.SchemaColumn.Ordinal);
-                        context.KeyOrdinals.SetValue(column.SourceIndex, value);
+                        var value = dataReader.GetValue(column.DestinationColumn.Ordinal);
+                        context.KeyOrdinals.SetValue(column.Accessor, value);
                     }
                 }
             }
@@ -253,13 +253,13 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
         if (string.IsNullOrEmpty(cmd.CommandText))
         {
-            cmd.CommandText = context.BulkOperation.Context.TableName;
+            cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.PrimaryIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
         }
 
         var bulkOperation = context.BulkOperation;
-        var values = new object[bulkOperation.Context.KeyColumns.Count];
+        var values = new object[bulkOperation.Context.PrimaryKeyMappings.Count];
 
         using (var dataReader = DbCommandUnwrapper.InvokeResultSet(cmd, 1))
         {
@@ -267,9 +267,9 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
             {
                 context.TargetKeyOrdinals.MoveNext();
 
-                foreach (var column in bulkOperation.Context.KeyColumns)
+                foreach (var column in bulkOperation.Context.PrimaryKeyMappings)
                 {
-                    values[column.SeekOrdinal] = context.TargetKeyOrdinals.GetValue(column.SourceIndex);
+                    values[column.IndexOrdinal.Value] = context.TargetKeyOrdinals.GetValue(column.Accessor);
                 }
 
                 if (ResultSetAccessor.Seek(dataReader, 1, values))
@@ -279,14 +279,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                     AuditEntry entry = null;
 
-                    if (bulkOperation.TrackChanges)
+                    if (bulkOperation.IsValidationRequired)
                     {
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
 
                         entry = new AuditEntry
                         {
-                            TableName = bulkOperation.Context.TableName,
+                            TableName = bulkOperation.Context.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Update,
                             Values = new List<AuditEntryItem>()
@@ -295,41 +295,41 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                         if (bulkOperation.UseAudit)
                             bulkOperation.AuditBag.Add(entry);
 
-                        foreach (var column in bulkOperation.Context.AllColumns)
-                            entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = dataReader.GetValue(column.SchemaColumn.Ordinal) });
+                        foreach (var column in bulkOperation.Context.AuditColumns)
+                            entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = dataReader.GetValue(column.DestinationColumn.Ordinal) });
                     }
 
                     // For a Merge action, merge keys and columns mapped with IgnoreOnMergeUpdate
                     // are left unchanged; any other action writes every update column.
                     var updateColumns = bulkOperation.Context.UpdateColumns
                         .Where(column => context.BulkOperation.Action != BulkOperationActionType.Merge
-                                         || (!column.IsMergeKey && (column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeUpdate)))
+                                         || (!column.IsPrimaryKey && (column.Mapping == null || !column.Mapping.IgnoreOnMergeUpdate)))
                         .ToList();
 
                     foreach (var column in updateColumns)
                     {
-                        var ordinal = column.SchemaColumn.Ordinal;
-                        ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.SourceIndex));
+                        var ordinal = column.DestinationColumn.Ordinal;
+                        ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
                     }
 
                     ResultSetAccessor.Update(dataReader);
 
-                    if (bulkOperation.TrackChanges)
+                    if (bulkOperation.IsValidationRequired)
                     {
                         // The update entry's Values were added in AllColumns order, so index j
                         // pairs each new value with the old value captured before Update.
-                        for (int j = 0; j < bulkOperation.Context.AllColumns.Count; j++)
+                        for (int j = 0; j < bulkOperation.Context.AuditColumns.Count; j++)
                         {
-                            var column = bulkOperation.Context.AllColumns[j];
-                            entry.Values[j].NewValue = dataReader.GetValue(column.SchemaColumn.Ordinal);
+                            var column = bulkOperation.Context.AuditColumns[j];
+                            entry.Values[j].NewValue = dataReader.GetValue(column.DestinationColumn.Ordinal);
                         }
                     }
 
-                    if (bulkOperation.Context.OutputColumns.Count > 0)
+                    if (bulkOperation.Context.OutputMappings.Count > 0)
                     {
-                        foreach (var column in bulkOperation.Context.OutputColumns)
+                        foreach (var column in bulkOperation.Context.OutputMappings)
                         {
-                            context.KeyOrdinals.SetValue(column.SourceIndex, dataReader.GetValue(column.SchemaColumn.Ordinal));
+                            context.KeyOrdinals.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
                         }
                     }
                 }
@@ -342,16 +342,16 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     // IgnoreOnMergeInsert are left for the database to fill.
                     var insertColumns = bulkOperation.Context.InsertColumns
                         .Where(column => context.BulkOperation.Action != BulkOperationActionType.Merge
-                                         || (!column.IsDbGenerated && (column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeInsert)))
+                                         || (!column.IsValueGenerated && (column.Mapping == null || !column.Mapping.IgnoreOnMergeInsert)))
                         .ToList();
 
                     foreach (var column in insertColumns)
                     {
-                        var ordinal = column.SchemaColumn.Ordinal;
-                        SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.TargetKeyOrdinals.GetValue(column.SourceIndex));
+                        var ordinal = column.DestinationColumn.Ordinal;
+                        SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
                     }
 
-                    if (bulkOperation.TrackChanges || bulkOperation.Context.OutputColumns.Count > 0)
+                    if (bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0)
                     {
                         ResultSetAccessor.Insert(dataReader, dataRecord, 2);
                     }
@@ -360,14 +360,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                         ResultSetAccessor.Insert(dataReader, dataRecord, 1);
                     }
 
-                    if (bulkOperation.TrackChanges)
+                    if (bulkOperation.IsValidationRequired)
                     {
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
 
                         insertEntry = new AuditEntry
                         {
-                            TableName = bulkOperation.Context.TableName,
+                            TableName = bulkOperation.Context.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Insert,
                             Values = new List<AuditEntryItem>()
@@ -376,15 +376,15 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                         if (bulkOperation.UseAudit)
                             bulkOperation.AuditBag.Add(insertEntry);
 
-                        foreach (var column in bulkOperation.Context.AllColumns)
-                            insertEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = dataReader.GetValue(column.SchemaColumn.Ordinal) });
+                        foreach (var column in bulkOperation.Context.AuditColumns)
+                            insertEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, NewValue = dataReader.GetValue(column.DestinationColumn.Ordinal) });
                     }
 
-                    if (bulkOperation.Context.OutputColumns.Count > 0)
+                    if (bulkOperation.Context.OutputMappings.Count > 0)
                     {
-                        foreach (var column in bulkOperation.Context.OutputColumns)
+                        foreach (var column in bulkOperation.Context.OutputMappings)
                         {
-                            context.KeyOrdinals.SetValue(column.SourceIndex, dataReader.GetValue(column.SchemaColumn.Ordinal));
+                            context.KeyOrdinals.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
                         }
                     }
                 }
@@ -400,13 +400,13 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     {
         if (string.IsNullOrEmpty(cmd.CommandText))
         {
-            cmd.CommandText = context.BulkOperation.Context.TableName;
+            cmd.CommandText = context.BulkOperation.Context.DestinationTableName;
             cmd.CommandType = CommandType.TableDirect;
-            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.PrimaryIndex.SchemaName);
+            DbCommandUnwrapper.SetIndexName(cmd, context.BulkOperation.Context.UniqueIndex.SchemaName);
         }
 
         var bulkOperation = context.BulkOperation;
-        var values = new object[bulkOperation.Context.KeyColumns.Count];
+        var values = new object[bulkOperation.Context.PrimaryKeyMappings.Count];
 
         using (var dataReader = DbCommandUnwrapper.InvokeResultSet(cmd, 1))
         {
@@ -414,9 +414,9 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
             {
                 context.TargetKeyOrdinals.MoveNext();
 
-                foreach (var column in bulkOperation.Context.KeyColumns)
+                foreach (var column in bulkOperation.Context.PrimaryKeyMappings)
                 {
-                    values[column.SeekOrdinal] = context.TargetKeyOrdinals.GetValue(column.SourceIndex);
+                    values[column.IndexOrdinal.Value] = context.TargetKeyOrdinals.GetValue(column.Accessor);
                 }
 
                 if (ResultSetAccessor.Seek(dataReader, 1, values))
@@ -425,14 +425,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
 
                     AuditEntry entry = null;
 
-                    if (bulkOperation.TrackChanges)
+                    if (bulkOperation.IsValidationRequired)
                     {
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
 
                         entry = new AuditEntry
                         {
-                            TableName = bulkOperation.Context.TableName,
+                            TableName = bulkOperation.Context.DestinationTableName,
                             Date = DateTime.Now,
                             Action = AuditActionType.Update,
                             Values = new List<AuditEntryItem>()
@@ -441,26 +441,26 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                         if (bulkOperation.UseAudit)
                             bulkOperation.AuditBag.Add(entry);
 
-                        foreach (var column in bulkOperation.Context.AllColumns)
-                            entry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = dataReader.GetValue(column.SchemaColumn.Ordinal) });
+                        foreach (var column in bulkOperation.Context.AuditColumns)
+                            entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = dataReader.GetValue(column.DestinationColumn.Ordinal) });
                     }
 
                     foreach (var column in bulkOperation.Context.UpdateColumns)
                     {
-                        var ordinal = column.SchemaColumn.Ordinal;
+                        var ordinal = column.DestinationColumn.Ordinal;
 
                         // With UpdateIfNotNull, a null or DBNull source value keeps the stored
                         // value instead of overwriting it with null.
-                        if (column.ColumnMapping != null && column.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                        if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                         {
-                            var value = context.TargetKeyOrdinals.GetValue(column.SourceIndex);
+                            var value = context.TargetKeyOrdinals.GetValue(column.Accessor);
 
                             if (value != DBNull.Value && value != null)
-                                ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.SourceIndex));
+                                ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
                         }
                         else
                         {
-                            ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.SourceIndex));
+                            ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
                         }
                     }
 
@@ -468,20 +468,20 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     // values are read after it.
                     ResultSetAccessor.Update(dataReader);
 
-                    if (bulkOperation.TrackChanges)
+                    if (bulkOperation.IsValidationRequired)
                     {
-                        for (int j = 0; j < bulkOperation.Context.AllColumns.Count; j++)
+                        for (int j = 0; j < bulkOperation.Context.AuditColumns.Count; j++)
                         {
-                            var column = bulkOperation.Context.AllColumns[j];
-                            entry.Values[j].NewValue = dataReader.GetValue(column.SchemaColumn.Ordinal);
+                            var column = bulkOperation.Context.AuditColumns[j];
+                            entry.Values[j].NewValue = dataReader.GetValue(column.DestinationColumn.Ordinal);
                         }
                     }
 
-                    if (bulkOperation.Context.OutputColumns.Count > 0)
+                    if (bulkOperation.Context.OutputMappings.Count > 0)
                     {
-                        foreach (var column in bulkOperation.Context.OutputColumns)
+                        foreach (var column in bulkOperation.Context.OutputMappings)
                         {
-                            context.KeyOrdinals.SetValue(column.SourceIndex, dataReader.GetValue(column.SchemaColumn.Ordinal));
+                            context.KeyOrdinals.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
                         }
                     }
                 }
@@ -495,16 +495,16 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
     /// </summary>
     protected internal SchemaFilter FindPrimaryKeyIndex(BulkOperationContext context)
     {
-        foreach (var index in context.BulkOperation.Context.TableSchema.Indexes)
+        foreach (var index in context.BulkOperation.Context.Table.ForeignKeys)
         {
             bool containsAll = true;
 
-            foreach (var column in context.BulkOperation.Context.KeyColumns)
+            foreach (var column in context.BulkOperation.Context.PrimaryKeyMappings)
             {
                 // Keeping the last result and breaking early means containsAll is true only when
                 // every key column is in the index; with no key columns it stays true, so the
                 // first index is returned.
-                containsAll = index.ColumnNames.Contains(column.ColumnName);
+                containsAll = index.ColumnNames.Contains(column.DestinationName);
 
                 if (!containsAll)
                     break;
@@ -538,10 +538,10 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
             // Convert.ToInt32 throws if "ZZZ_Index" is DBNull, so every row must carry a position.
             int index = Convert.ToInt32(row["ZZZ_Index"]);
 
-            foreach (var column in bulkOperation.Context.OutputColumns)
+            foreach (var column in bulkOperation.Context.OutputMappings)
             {
-                var value = row[column.ColumnName + "_zzzinserted"];
-                context.KeyOrdinals.SetValue(index, column.SourceIndex, value);
+                var value = row[column.DestinationName + "_zzzinserted"];
+                context.KeyOrdinals.SetValue(index, column.Accessor, value);
             }
         }
     }

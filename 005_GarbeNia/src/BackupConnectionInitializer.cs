@@ -27,11 +27,11 @@ internal class BackupConnectionInitializer : DisposableConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             OwnsConnection = false;
             Connection = ConnectionFactory.CreateOracleDataAccessConnection();
-            Connection.ConnectionString = bulkOperation.Context.HashString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             OwnsConnection = true;
         }

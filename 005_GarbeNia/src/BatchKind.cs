@@ -3,14 +3,13 @@
 /// </summary>
 internal enum BatchKind
 {
-    Idle,
-    Starting,
-    Running,
-    Paused,
-    Stopping,
-    Stopped,
-    Failed,
-    Retrying,
-    Cancelled,
-    Completed,
+    DirectStatement,
+    CreateTemporaryTable,
+    BulkCopyToTemporaryTable,
+    ValidateDuplicateKey,
+    Action,
+    DropTemporaryTable,
+    BulkCopy,
+    Parallel,
+    Group,
 }

@@ -30,8 +30,8 @@ internal class BulkCopyExecutor : OracleBulkProvider3
         BulkCopyBinder.WriteDevartLoader(
             connection,
             bulkOperation.Context.DestinationTableName,
-            bulkOperation.Context.ColumnMappings.ToArray(),
-            context.KeyOrdinals.CreateReader(bulkOperation.Context.ColumnMappings.Select(x => x.Accessor), context.BulkOperation.InternalDataSource));
+            bulkOperation.Context.StagingColumns.ToArray(),
+            context.KeyOrdinals.ToDataReader(bulkOperation.Context.StagingColumns.Select(x => x.Accessor), context.BulkOperation.CancellationToken));
     }
 
     public override DataTable ExecuteQuery(DbCommand command, BulkOperation bulkOperation, int retryCount = 0)
@@ -109,15 +109,15 @@ internal class BulkCopyExecutor : OracleBulkProvider3
         BulkOperation bulkOperation = context.BulkOperation;
         // A pure Delete loads only the delete mappings; other actions load the operation mappings.
         List<ColumnMapping2> columnMappings = bulkOperation.Action == BulkOperationActionType.Delete
-            ? bulkOperation.Context.DeleteColumnMappings
-            : bulkOperation.Context.OperationColumnMappings;
+            ? bulkOperation.Context.DeleteKeyMappings
+            : bulkOperation.Context.StagingColumns;
 
         if (connection == null)
         {
             connection = context.ProviderOptions.Connection;
         }
 
-        IDataReader reader = context.KeyOrdinals.CreateReader(columnMappings.Select(x => x.Accessor), context.BulkOperation.InternalDataSource);
+        IDataReader reader = context.KeyOrdinals.ToDataReader(columnMappings.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
         // Loads rows into context.TableName rather than the destination table, and always returns
         // true.
         BulkCopyBinder.WriteDevartLoader(connection, context.TableName, columnMappings.ToArray(), reader);

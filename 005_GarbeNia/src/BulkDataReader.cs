@@ -41,7 +41,7 @@ internal class BulkDataReader :
             {
                 this.ColumnMap[i] = serializable.ResolveTableOrdinal(this.Schema);
                 // Only length-limited columns get a binding, so GetValue can truncate them.
-                if ((column.HasMaxLength))
+                if ((column.IsStringDataType))
                 {
                     this.HasCustomValues = true;
                     this.Bindings[i] = column;
@@ -93,16 +93,16 @@ internal class BulkDataReader :
             return this.ConstantValues[index];
         }
 
-        if (this.HasCustomValues && this.Bindings[i] != null && this.Bindings[i].HasMaxLength)
+        if (this.HasCustomValues && this.Bindings[i] != null && this.Bindings[i].IsStringDataType)
         {
             IAccessor serializable = this.Bindings[i];
             object result = ((System.Data.DataRow)this.Source.CurrentItem)[this.ColumnMap[i]];
-            // Truncates the text form to MaxLength; null, DBNull and a MaxLength of zero or less
+            // Truncates the text form to TruncateLength; null, DBNull and a TruncateLength of zero or less
             // pass the raw value through.
-            if (result != null && result != System.DBNull.Value && serializable.MaxLength > 0)
+            if (result != null && result != System.DBNull.Value && serializable.TruncateLength > 0)
             {
                 string text = result.ToString();
-                return text.Substring(0, System.Math.Min(text.Length, serializable.MaxLength));
+                return text.Substring(0, System.Math.Min(text.Length, serializable.TruncateLength));
             }
 
             return result;

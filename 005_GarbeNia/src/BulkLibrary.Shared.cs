@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using System.Text;
-using BulkLibrary.Internal.CodeAnalysis.CSharp;
-using BulkLibrary.Internal.Compiler.Shared;
+using Z.Internal.CodeAnalysis.CSharp;
+using Z.Internal.Compiler.Shared;
 
 internal static class ErrorFactory
 {

@@ -114,7 +114,7 @@ internal class OracleBulkCommandBuilder
     public void AddReturningParameters(BulkOperationContext context, DbCommand command, bool addIsUpdated = false)
     {
         // Outputs
-        var outputColumns = context.BulkOperation.Context.OutputColumns;
+        var outputColumns = context.BulkOperation.Context.OutputMappings;
         for (var i = 0; i < outputColumns.Count; i++)
         {
             var column = outputColumns[i];
@@ -142,7 +142,7 @@ internal class OracleBulkCommandBuilder
     public void BuildDeleteCommand(BulkOperationContext context, DbCommand command)
     {
         var operation = context.BulkOperation;
-        var mappings = operation.Context.ColumnMappings;
+        var mappings = operation.Context.Mappings;
         // Parameter names are reassigned from each column's position in ColumnMappings, so the
         // same column gets the same P_ name in every command built from these mappings, and the
         // cached SQL stays valid while the mapping order does not change.
@@ -161,17 +161,17 @@ internal class OracleBulkCommandBuilder
             var delete = DeleteSql;
             delete = delete.
                 Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(context)).
-                Replace("@(Model.OracleDeleteTableHint)", operation.OracleDeleteTableHint);
+                Replace("@(Model.OracleDeleteTableHint)", operation.OracleDeleteTableHintSql);
             CachedDeleteSql = delete;
         }
 
-        BindParameters(context, command, operation.Context.PrimaryKeyColumns);
+        BindParameters(context, command, operation.Context.PrimaryKeyMappings);
         command.CommandText = CachedDeleteSql.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName);
     }
 
     public void BuildInsertCommand(BulkOperationContext context, DbCommand command)
     {
-        var mappings = context.BulkOperation.Context.ColumnMappings;
+        var mappings = context.BulkOperation.Context.Mappings;
         for (var i = 0; i < mappings.Count; i++)
         {
             if (mappings[i].ParameterName != "ZZZ_INDEX")
@@ -183,7 +183,7 @@ internal class OracleBulkCommandBuilder
         if (string.IsNullOrEmpty(CachedInsertSql))
         {
             var operation = context.BulkOperation;
-            var hasIdentityReturning = operation.IsAuditActive || operation.Context.OutputColumns.Count > 0;
+            var hasIdentityReturning = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
 
             string insert;
             if (operation.Context.InsertColumns.Count > 0)
@@ -196,14 +196,14 @@ internal class OracleBulkCommandBuilder
                 // With no insert columns, a single column is set to its default value, preferring
                 // the identity column so the database generates it; Columns[0] is used when there
                 // is no identity column.
-                var firstColumn = context.BulkOperation.Context.DestinationTable.IdentityColumn ?? context.BulkOperation.Context.DestinationTable.Columns[0];
+                var firstColumn = context.BulkOperation.Context.Table.IdentityColumn ?? context.BulkOperation.Context.Table.Columns[0];
                 insert = insert.Replace("@(Model.FirstColumn)", firstColumn.EscapedName);
             }
 
             insert = insert.
                 Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(context)).
                 Replace("@(Model.ParameterNames)", BuildParameterNames(context)).
-                Replace("@(Model.OracleInsertTableHint)", context.BulkOperation.OracleInsertTableHint);
+                Replace("@(Model.OracleInsertTableHint)", context.BulkOperation.OracleInsertTableHintSql);
 
             if (hasIdentityReturning)
             {
@@ -218,7 +218,7 @@ internal class OracleBulkCommandBuilder
         // With InsertIfNotExists the whole ColumnMappings list is bound, matching the column list
         // that BuildInsertColumnNames and BuildParameterNames choose in that case.
         BindParameters(context, command, context.BulkOperation.InsertIfNotExists
-                                             ? context.BulkOperation.Context.ColumnMappings
+                                             ? context.BulkOperation.Context.Mappings
                                              : context.BulkOperation.Context.InsertColumns);
         AddReturningParameters(context, command, false);
         command.CommandText = CachedInsertSql.Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.DestinationTableName);
@@ -226,7 +226,7 @@ internal class OracleBulkCommandBuilder
 
     public void BuildUpdateCommand(BulkOperationContext context, DbCommand command)
     {
-        var mappings = context.BulkOperation.Context.ColumnMappings;
+        var mappings = context.BulkOperation.Context.Mappings;
         for (var i = 0; i < mappings.Count; i++)
         {
             if (mappings[i].ParameterName != "ZZZ_INDEX")
@@ -240,7 +240,7 @@ internal class OracleBulkCommandBuilder
         // ReSharper disable once InvertIf
         if (string.IsNullOrEmpty(CachedUpdateSql))
         {
-            var hasIdentityReturning = context.BulkOperation.IsAuditActive || context.BulkOperation.Context.OutputColumns.Count > 0;
+            var hasIdentityReturning = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
             // Only the UPDATE statement runs; the INSERT half of these templates sits behind a SQL
             // line comment, although its tokens are still replaced.
@@ -253,8 +253,8 @@ internal class OracleBulkCommandBuilder
                 Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(context)).
                 Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(context)).
                 Replace("@(Model.ParameterNames)", BuildParameterNames(context)).
-                Replace("@(Model.OracleInsertTableHint)", context.BulkOperation.OracleMergeInsertTableHint).
-                Replace("@(Model.OracleUpdateTableHint)", context.BulkOperation.OracleMergeUpdateTableHint);
+                Replace("@(Model.OracleInsertTableHint)", context.BulkOperation.OracleMergeInsertTableHintSql).
+                Replace("@(Model.OracleUpdateTableHint)", context.BulkOperation.OracleMergeUpdateTableHintSql);
 
             if (hasIdentityReturning)
             {
@@ -276,7 +276,7 @@ internal class OracleBulkCommandBuilder
         BindParameters(context, command, context.BulkOperation.Context.UpdateColumns);
         // Update columns are bound before primary key columns; with binding by name the order in
         // which parameters are added does not have to follow the SQL text.
-        BindParameters(context, command, context.BulkOperation.Context.PrimaryKeyColumns);
+        BindParameters(context, command, context.BulkOperation.Context.PrimaryKeyMappings);
         // The IS_UPDATED output parameter is always added last, after the per-column outputs.
         AddReturningParameters(context, command, true);
         command.CommandText = CachedUpdateSql.Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.DestinationTableName);
@@ -286,7 +286,7 @@ internal class OracleBulkCommandBuilder
 
     public void BuildUpdateOnlyCommand(BulkOperationContext context, DbCommand command)
     {
-        var mappings = context.BulkOperation.Context.ColumnMappings;
+        var mappings = context.BulkOperation.Context.Mappings;
         for (var i = 0; i < mappings.Count; i++)
         {
             if (mappings[i].ParameterName != "ZZZ_INDEX")
@@ -301,7 +301,7 @@ internal class OracleBulkCommandBuilder
         if (string.IsNullOrEmpty(CachedUpdateOnlySql))
         {
             var operation = context.BulkOperation;
-            var hasIdentityReturning = operation.IsAuditActive || operation.Context.OutputColumns.Count > 0;
+            var hasIdentityReturning = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
 
             string update = hasIdentityReturning ?
                 UpdateReturningSql :
@@ -310,7 +310,7 @@ internal class OracleBulkCommandBuilder
             update = update.
                 Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(context)).
                 Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(context)).
-                Replace("@(Model.OracleUpdateTableHint)", context.BulkOperation.OracleUpdateTableHint);
+                Replace("@(Model.OracleUpdateTableHint)", context.BulkOperation.OracleUpdateTableHintSql);
 
             if (hasIdentityReturning)
             {
@@ -323,7 +323,7 @@ internal class OracleBulkCommandBuilder
         }
 
         BindParameters(context, command, context.BulkOperation.Context.UpdateColumns);
-        BindParameters(context, command, context.BulkOperation.Context.PrimaryKeyColumns);
+        BindParameters(context, command, context.BulkOperation.Context.PrimaryKeyMappings);
         AddReturningParameters(context, command, false);
         command.CommandText = CachedUpdateOnlySql.Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.DestinationTableName);
 
@@ -355,11 +355,11 @@ internal class OracleBulkCommandBuilder
             // Each pass advances the reader exactly one row, so the reader must be positioned just
             // before RowCount when this method is entered; every column value for a row is taken
             // after the same Read call.
-            context.TargetKeyOrdinals.Read();
+            context.TargetKeyOrdinals.MoveNext();
 
             foreach (var mc in columns)
             {
-                var value = context.TargetKeyOrdinals.GetValue(mc.SourceOrdinal);
+                var value = context.TargetKeyOrdinals.GetValue(mc.Accessor);
                 if (value == DBNull.Value)
                 {
                     dictionaryColumnsValues[mc].Add(null);
@@ -388,7 +388,7 @@ internal class OracleBulkCommandBuilder
     public void SetArrayOutputValues(BulkOperationContext context, DbCommand command, bool setIsUpdated = false)
     {
         var operationContext = context.BulkOperation.Context;
-        for (var k = 0; k < operationContext.OutputColumns.Count; k++)
+        for (var k = 0; k < operationContext.OutputMappings.Count; k++)
         {
             var paramName = ParameterPrefix2 + OutputParameterPrefix + k;
             var param = command.Parameters[paramName];
@@ -400,7 +400,7 @@ internal class OracleBulkCommandBuilder
                 // column give Size 3 and sizes {50, 50, 50}.
                 param.Size = operationContext.ArrayBindCount;
                 var index = k;
-                var arraySize = Enumerable.Range(0, operationContext.ArrayBindCount).Select(i => operationContext.OutputColumns[index].DestinationColumn.Size).ToArray();
+                var arraySize = Enumerable.Range(0, operationContext.ArrayBindCount).Select(i => operationContext.OutputMappings[index].DestinationColumn.Size).ToArray();
                 prop.SetValue(param, arraySize, null);
             }
 
@@ -438,12 +438,12 @@ internal class OracleBulkCommandBuilder
 
     public void SetDeleteParameters(BulkOperationContext context, DbCommand command)
     {
-        SetArrayParameterValues(context, command, context.BulkOperation.Context.PrimaryKeyColumns);
+        SetArrayParameterValues(context, command, context.BulkOperation.Context.PrimaryKeyMappings);
     }
 
     public void SetInsertParameters(BulkOperationContext context, DbCommand command)
     {
-        SetArrayParameterValues(context, command, context.BulkOperation.InsertIfNotExists ? context.BulkOperation.Context.ColumnMappings : context.BulkOperation.Context.InsertColumns);
+        SetArrayParameterValues(context, command, context.BulkOperation.InsertIfNotExists ? context.BulkOperation.Context.Mappings : context.BulkOperation.Context.InsertColumns);
         SetArrayOutputValues(context, command, false);
     }
 
@@ -451,14 +451,14 @@ internal class OracleBulkCommandBuilder
     {
         // Union keeps one entry per column when a column is both an update column and a key
         // column, so a parameter value is set only once.
-        var columns = context.BulkOperation.Context.UpdateColumns.Union(context.BulkOperation.Context.PrimaryKeyColumns).ToList();
+        var columns = context.BulkOperation.Context.UpdateColumns.Union(context.BulkOperation.Context.PrimaryKeyMappings).ToList();
         SetArrayParameterValues(context, command, columns);
         SetArrayOutputValues(context, command, true);
     }
 
     public void SetSynchronizeParameters(BulkOperationContext context, DbCommand command)
     {
-        var columns = context.BulkOperation.Context.UpdateColumns.Union(context.BulkOperation.Context.PrimaryKeyColumns).ToList();
+        var columns = context.BulkOperation.Context.UpdateColumns.Union(context.BulkOperation.Context.PrimaryKeyMappings).ToList();
         SetArrayParameterValues(context, command, columns);
         SetArrayOutputValues(context, command, false);
     }
@@ -469,15 +469,15 @@ internal class OracleBulkCommandBuilder
 
     public string BuildReturningClause(BulkOperationContext context, bool includeIsUpdated = false)
     {
-        var outputColumns = context.BulkOperation.Context.OutputColumns;
+        var outputColumns = context.BulkOperation.Context.OutputMappings;
         // Audit without output columns has nothing to return unless the IS_UPDATED flag is asked
         // for, so this case throws.
-        if (outputColumns.Count == 0 && context.BulkOperation.IsAuditActive && !includeIsUpdated)
+        if (outputColumns.Count == 0 && context.BulkOperation.UseAudit && !includeIsUpdated)
         {
             throw new Exception("Oops! The UseAudit feature is not supported for Oracle yet.");
         }
 
-        var names = outputColumns.Select(c => c.DestinationName).ToList();
+        var names = outputColumns.Select(c => c.DestinationEscapedName).ToList();
         // Output names use the output column's position, matching the names AddReturningParameters
         // creates; e.g. two outputs give ":ZZZOUTPUT_0, :ZZZOUTPUT_1".
         var parameters = outputColumns.Select((c, index) => ":" + OutputParameterPrefix + index).ToList();
@@ -496,7 +496,7 @@ internal class OracleBulkCommandBuilder
     public string BuildArrayBindInitialize(BulkOperationContext context)
     {
         // Only outputs of DbType 107 get an initialising assignment; the others give empty lines.
-        var lines = context.BulkOperation.Context.OutputColumns
+        var lines = context.BulkOperation.Context.OutputMappings
             .Select((c, index) => Convert.ToInt32(c.DestinationColumn.DbType) == 107 ? ":" + OutputParameterPrefix + index + " := 0;" : "")
             .ToList();
         return string.Join(Environment.NewLine, lines);
@@ -514,10 +514,10 @@ internal class OracleBulkCommandBuilder
         }
         else
         {
-            source = operation.Context.ColumnMappings.Where(c => c.UnescapedDestinationName != "ZZZ_INDEX");
+            source = operation.Context.Mappings.Where(c => c.DestinationName != "ZZZ_INDEX");
         }
 
-        return string.Join(", ", source.Where(c => IsInsertColumn(operation, c)).Select(c => c.DestinationName));
+        return string.Join(", ", source.Where(c => IsInsertColumn(operation, c)).Select(c => c.DestinationEscapedName));
     }
 
     public string BuildParameterNames(BulkOperationContext context)
@@ -530,7 +530,7 @@ internal class OracleBulkCommandBuilder
         }
         else
         {
-            source = operation.Context.ColumnMappings.Where(c => c.UnescapedDestinationName != "ZZZ_INDEX");
+            source = operation.Context.Mappings.Where(c => c.DestinationName != "ZZZ_INDEX");
         }
 
         var columns = source.Where(c => IsInsertColumn(operation, c)).ToList();
@@ -543,10 +543,10 @@ internal class OracleBulkCommandBuilder
                 // References to StagingTable columns in the formula, quoted or not, become this
                 // row's bind parameters, so the formula reads the value being inserted.
                 mc.Mapping.FormulaInsertResolved = mc.Mapping.FormulaInsertResolved
-                    .Replace("StagingTable." + other.UnescapedDestinationName, ":" + other.ParameterName)
+                    .Replace("StagingTable." + other.DestinationName, ":" + other.ParameterName)
+                    .Replace("\"StagingTable.\"" + other.DestinationEscapedName, ":" + other.ParameterName)
                     .Replace("\"StagingTable.\"" + other.DestinationName, ":" + other.ParameterName)
-                    .Replace("\"StagingTable.\"" + other.UnescapedDestinationName, ":" + other.ParameterName)
-                    .Replace("StagingTable." + other.DestinationName, ":" + other.ParameterName);
+                    .Replace("StagingTable." + other.DestinationEscapedName, ":" + other.ParameterName);
             }
             // Any double quotes left after replacement become single quotes, making them SQL
             // string literals.
@@ -566,7 +566,7 @@ internal class OracleBulkCommandBuilder
     public string BuildPrimaryKeyJoinCore(BulkOperationContext context, string stagingAlias)
     {
         var operation = context.BulkOperation;
-        var primaryKeys = operation.Context.PrimaryKeyColumns;
+        var primaryKeys = operation.Context.PrimaryKeyMappings;
         var tableName = operation.Context.DestinationTableName;
         string join;
 
@@ -578,56 +578,56 @@ internal class OracleBulkCommandBuilder
             {
                 join = string.Join(" AND ", primaryKeys.Select(c =>
                     c.DestinationColumn != null && c.DestinationColumn.IsSearchable
-                        ? "(" + tableName + "." + c.DestinationName + " = " + stagingAlias + "." + c.DestinationName + " OR (" + tableName + "." + c.DestinationName + "  IS NULL AND " + stagingAlias + "." + c.DestinationName + " IS NULL))"
-                        : tableName + "." + c.DestinationName + " = " + stagingAlias + "." + c.DestinationName));
+                        ? "(" + tableName + "." + c.DestinationEscapedName + " = " + stagingAlias + "." + c.DestinationEscapedName + " OR (" + tableName + "." + c.DestinationEscapedName + "  IS NULL AND " + stagingAlias + "." + c.DestinationEscapedName + " IS NULL))"
+                        : tableName + "." + c.DestinationEscapedName + " = " + stagingAlias + "." + c.DestinationEscapedName));
             }
             else
             {
-                join = string.Join(" AND ", primaryKeys.Select(c => tableName + "." + c.DestinationName + " = " + stagingAlias + "." + c.DestinationName));
+                join = string.Join(" AND ", primaryKeys.Select(c => tableName + "." + c.DestinationEscapedName + " = " + stagingAlias + "." + c.DestinationEscapedName));
             }
         }
         else if (!operation.DisablePrimaryKeyNullCheck && primaryKeys.Count > 1)
         {
             join = string.Join(" AND ", primaryKeys.Select(c =>
                 c.DestinationColumn != null && c.DestinationColumn.IsSearchable
-                    ? "(" + c.DestinationName + " = :" + c.ParameterName + " OR (" + c.DestinationName + " IS NULL AND :" + c.ParameterName + " IS NULL))"
-                    : c.DestinationName + " = :" + c.ParameterName));
+                    ? "(" + c.DestinationEscapedName + " = :" + c.ParameterName + " OR (" + c.DestinationEscapedName + " IS NULL AND :" + c.ParameterName + " IS NULL))"
+                    : c.DestinationEscapedName + " = :" + c.ParameterName));
         }
         else
         {
-            join = string.Join(" AND ", primaryKeys.Select(c => c.DestinationName + " = :" + c.ParameterName));
+            join = string.Join(" AND ", primaryKeys.Select(c => c.DestinationEscapedName + " = :" + c.ParameterName));
         }
 
         if (operation.Action == BulkOperationActionType.Update)
         {
-            if (operation.Context.UpdateMatchedAndConditionColumns.Count > 0)
+            if (operation.Context.UpdateMatchedAndConditionMappings.Count > 0)
             {
                 // Each condition column must be equal, with NULL counting as equal to NULL, for
                 // the row to be updated.
-                join = join + " AND " + string.Join(" AND ", operation.Context.UpdateMatchedAndConditionColumns.Select(c =>
-                    string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", c.DestinationName, c.ParameterName)));
+                join = join + " AND " + string.Join(" AND ", operation.Context.UpdateMatchedAndConditionMappings.Select(c =>
+                    string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", c.DestinationEscapedName, c.ParameterName)));
             }
 
-            if (operation.Context.UpdateMatchedAndOneNotConditionColumns.Count > 0)
+            if (operation.Context.UpdateMatchedAndOneNotConditionMappings.Count > 0)
             {
                 // At least one condition column has to differ, with NULL against a value counting
                 // as a difference, for the row to be updated.
-                join = join + " AND (" + string.Join(" OR ", operation.Context.UpdateMatchedAndOneNotConditionColumns.Select(c =>
-                    string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", c.DestinationName, c.ParameterName))) + ")";
+                join = join + " AND (" + string.Join(" OR ", operation.Context.UpdateMatchedAndOneNotConditionMappings.Select(c =>
+                    string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", c.DestinationEscapedName, c.ParameterName))) + ")";
             }
         }
         else if (operation.Action == BulkOperationActionType.Delete)
         {
-            if (operation.Context.DeleteMatchedAndConditionColumns.Count > 0)
+            if (operation.Context.DeleteMatchedAndConditionMappings.Count > 0)
             {
-                join = join + " AND " + string.Join(" AND ", operation.Context.DeleteMatchedAndConditionColumns.Select(c =>
-                    string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", c.DestinationName, c.ParameterName)));
+                join = join + " AND " + string.Join(" AND ", operation.Context.DeleteMatchedAndConditionMappings.Select(c =>
+                    string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", c.DestinationEscapedName, c.ParameterName)));
             }
 
-            if (operation.Context.DeleteMatchedAndOneNotConditionColumns.Count > 0)
+            if (operation.Context.DeleteMatchedAndOneNotConditionMappings.Count > 0)
             {
-                join = join + " AND (" + string.Join(" OR ", operation.Context.DeleteMatchedAndOneNotConditionColumns.Select(c =>
-                    string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", c.DestinationName, c.ParameterName))) + ")";
+                join = join + " AND (" + string.Join(" OR ", operation.Context.DeleteMatchedAndOneNotConditionMappings.Select(c =>
+                    string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", c.DestinationEscapedName, c.ParameterName))) + ")";
             }
 
             if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
@@ -663,14 +663,14 @@ internal class OracleBulkCommandBuilder
                     // In update formulas, StagingTable refers to the incoming value and
                     // DestinationTable refers to the current column value in the table.
                     mc.Mapping.FormulaUpdateResolved = mc.Mapping.FormulaUpdateResolved
-                        .Replace("StagingTable." + other.UnescapedDestinationName, ":" + other.ParameterName)
-                        .Replace("\"StagingTable.\"" + other.DestinationName, ":" + other.ParameterName)
-                        .Replace("\"StagingTable.\"" + other.UnescapedDestinationName, ":" + other.ParameterName)
                         .Replace("StagingTable." + other.DestinationName, ":" + other.ParameterName)
-                        .Replace("DestinationTable." + other.UnescapedDestinationName, other.DestinationName)
-                        .Replace("\"DestinationTable.\"" + other.DestinationName, other.DestinationName)
-                        .Replace("\"DestinationTable.\"" + other.UnescapedDestinationName, other.DestinationName)
-                        .Replace("DestinationTable." + other.DestinationName, other.DestinationName);
+                        .Replace("\"StagingTable.\"" + other.DestinationEscapedName, ":" + other.ParameterName)
+                        .Replace("\"StagingTable.\"" + other.DestinationName, ":" + other.ParameterName)
+                        .Replace("StagingTable." + other.DestinationEscapedName, ":" + other.ParameterName)
+                        .Replace("DestinationTable." + other.DestinationName, other.DestinationEscapedName)
+                        .Replace("\"DestinationTable.\"" + other.DestinationEscapedName, other.DestinationEscapedName)
+                        .Replace("\"DestinationTable.\"" + other.DestinationName, other.DestinationEscapedName)
+                        .Replace("DestinationTable." + other.DestinationEscapedName, other.DestinationEscapedName);
                 }
             }
 
@@ -732,11 +732,11 @@ internal class OracleBulkCommandBuilder
 
     private static string BuildUpdateValue(BulkOperation operation, ColumnMapping2 column)
     {
-        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdateValue))
+        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
         {
             // The formula check uses FormulaUpdateValue, but the resolved text written into the
             // SQL is FormulaUpdateResolved.
-            return column.DestinationName + " = " + column.Mapping.FormulaUpdateResolved;
+            return column.DestinationEscapedName + " = " + column.Mapping.FormulaUpdateResolved;
         }
 
         var action = operation.Action;
@@ -745,28 +745,28 @@ internal class OracleBulkCommandBuilder
             (action == BulkOperationActionType.Update && operation.OnUpdateUseCoalesce) ||
             (action == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesce) ||
             (action == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesce) ||
-            (action == BulkOperationActionType.Update && column.OnUpdateUseCoalesce) ||
-            (action == BulkOperationActionType.Merge && column.OnMergeUpdateUseCoalesce) ||
-            (action == BulkOperationActionType.Synchronize && column.OnSynchronizeUpdateUseCoalesce))
+            (action == BulkOperationActionType.Update && column.CoalesceOnUpdate) ||
+            (action == BulkOperationActionType.Merge && column.CoalesceOnMergeUpdate) ||
+            (action == BulkOperationActionType.Synchronize && column.CoalesceOnSynchronizeUpdate))
         {
             // UpdateIfNotNull and coalesce options keep the current value when the incoming value
             // is null.
-            return column.DestinationName + " = COALESCE(:" + column.ParameterName + ", " + column.DestinationName + ")";
+            return column.DestinationEscapedName + " = COALESCE(:" + column.ParameterName + ", " + column.DestinationEscapedName + ")";
         }
 
         if ((action == BulkOperationActionType.Update && operation.OnUpdateUseCoalesceDestination) ||
             (action == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesceDestination) ||
             (action == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesceDestination) ||
-            (action == BulkOperationActionType.Update && column.OnUpdateUseCoalesceDestination) ||
-            (action == BulkOperationActionType.Merge && column.OnMergeUpdateUseCoalesceDestination) ||
-            (action == BulkOperationActionType.Synchronize && column.OnSynchronizeUpdateUseCoalesceDestination))
+            (action == BulkOperationActionType.Update && column.CoalesceDestinationOnUpdate) ||
+            (action == BulkOperationActionType.Merge && column.CoalesceDestinationOnMergeUpdate) ||
+            (action == BulkOperationActionType.Synchronize && column.CoalesceDestinationOnSynchronizeUpdate))
         {
             // Coalesce-destination options write the incoming value only when the current value is
             // null.
-            return column.DestinationName + " = COALESCE(" + column.DestinationName + ", :" + column.ParameterName + ")";
+            return column.DestinationEscapedName + " = COALESCE(" + column.DestinationEscapedName + ", :" + column.ParameterName + ")";
         }
 
-        return column.DestinationName + " = :" + column.ParameterName;
+        return column.DestinationEscapedName + " = :" + column.ParameterName;
     }
 
     #endregion

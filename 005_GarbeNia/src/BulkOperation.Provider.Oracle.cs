@@ -83,9 +83,9 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
         {
             int index = Convert.ToInt32(dataRow["ZZZ_INDEX"]);
 
-            foreach (ColumnMapping2 columnInfo in bulkOperation.Context.OutputColumns)
+            foreach (ColumnMapping2 columnInfo in bulkOperation.Context.OutputMappings)
             {
-                object value = dataRow[columnInfo.OutputDirectionName + "_zzzinserted"];
+                object value = dataRow[columnInfo.DestinationName + "_zzzinserted"];
                 context.KeyOrdinals.SetValue(index, columnInfo.Accessor, value);
             }
         }
@@ -98,9 +98,9 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
         // are indexed from 0, so the value for row i is at i - RowCount.
         for (int index = context.RowCount; index <= context.BatchOffset; index++)
         {
-            for (int columnIndex = 0; columnIndex < context.BulkOperation.Context.OutputColumns.Count; columnIndex++)
+            for (int columnIndex = 0; columnIndex < context.BulkOperation.Context.OutputMappings.Count; columnIndex++)
             {
-                ColumnMapping2 columnMapping = context.BulkOperation.Context.OutputColumns[columnIndex];
+                ColumnMapping2 columnMapping = context.BulkOperation.Context.OutputMappings[columnIndex];
                 string tempParameterName = OracleHelper.ParameterPrefix2 + "ZZZOUTPUT_" + columnIndex.ToString();
 
                 dynamic values = dbCommand.Parameters[tempParameterName].Value;
@@ -118,10 +118,10 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
                     var isNullProperty = input.GetType().GetPropertyCore("IsNull");
                     if (valueProperty == null)
                     {
-                        if (columnMapping.DataColumn != null)
+                        if (columnMapping.DestinationColumn != null)
                         {
                             // Decimal
-                            if (Equals(columnMapping.DataColumn.DbType, 19) && input != null && input.GetType() == typeof(decimal))
+                            if (Equals(columnMapping.DestinationColumn.DbType, 19) && input != null && input.GetType() == typeof(decimal))
                             {
                                 if (columnMapping.Accessor != null)
                                 {
@@ -196,7 +196,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
     public override void AfterDelete(BulkOperationContext context, DbCommand dbCommand)
     {
         int rowsAffected = ExecuteBulkCommand(dbCommand, context.BulkOperation);
-        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, rowsAffected);
+        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, rowsAffected);
         context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Deleted, rowsAffected);
     }
 
@@ -215,7 +215,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
     /// <summary />
     public void ReadBackIfRowsInserted(BulkOperationContext context, DbCommand dbCommand)
     {
-        if (context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             ReadOutputParameters(context, dbCommand);
         }
@@ -232,10 +232,10 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
             return;
         }
 
-        bool hasOutput = context.BulkOperation.IsBulkRead || context.BulkOperation.Context.OutputColumns.Count > 0;
+        bool hasOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
         int rowsAffected = ExecuteBulkCommand(dbCommand, context.BulkOperation);
-        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, rowsAffected);
+        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, rowsAffected);
         context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, rowsAffected);
 
         if (hasOutput)
@@ -255,13 +255,13 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
 
         // ZZZ_INDEX is left out of the temp table columns. A column with no known Oracle type name
         // cannot be declared, so the operation fails before anything is created.
-        var columnsWhere = context.BulkOperation.Context.AllColumns.Where(x => x.OutputDirectionName != "ZZZ_INDEX").ToList();
-        if (columnsWhere.Any(x => x.DataColumn == null || x.DataColumn.OracleTypeName == null))
+        var columnsWhere = context.BulkOperation.Context.StagingColumns.Where(x => x.SourceName != "ZZZ_INDEX").ToList();
+        if (columnsWhere.Any(x => x.DestinationColumn == null || x.DestinationColumn.ClientName == null))
         {
             throw new Exception("Oops! One or more columns type is still not supported for the `InsertIfNotExists` options. " + ExceptionMessage.PleaseReportTheIssue39());
         }
 
-        string insertTmpColumns = string.Join("," + Environment.NewLine, columnsWhere.Select(x => "\"" + x.DataColumn.Name + "\" " + x.DataColumn.OracleTypeName));
+        string insertTmpColumns = string.Join("," + Environment.NewLine, columnsWhere.Select(x => "\"" + x.DestinationColumn.Name + "\" " + x.DestinationColumn.ClientName));
 
         // PRESERVE DEFINITION keeps the table across commits; it is removed only by the explicit
         // DROP at the end.
@@ -272,7 +272,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
         // The prepared insert is pointed at the temp table by replacing the base table name in its
         // text. The original text is restored afterwards so the command can be reused for the next
         // batch.
-        dbCommand.CommandText = dbCommand.CommandText.Replace(context.BulkOperation.Context.BaseTableNameWithSchema, newTableName);
+        dbCommand.CommandText = dbCommand.CommandText.Replace(context.BulkOperation.Context.DestinationTableName, newTableName);
 
         if (!string.IsNullOrEmpty(context.BulkOperation.OracleInsertTableHintSql))
         {
@@ -291,18 +291,18 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
         execInsertTable.Transaction = dbCommand.Transaction;
 
         var columns = context.BulkOperation.Context.InsertColumns.Where(x => !x.IsIdentity && (x.Mapping == null || !x.Mapping.IgnoreOnInsert));
-        string spInsert = string.Join(",", columns.Select(x => x.ColumnName));
+        string spInsert = string.Join(",", columns.Select(x => x.DestinationEscapedName));
 
         // The join condition relates the temp table to the base table on the primary key, so NOT
         // EXISTS skips rows whose key already exists.
         string condition = OracleHelper.BuildPrimaryKeyJoinCore(context, newTableName);
 
-        execInsertTable.CommandText = "\r\n                INSERT " + context.BulkOperation.OracleInsertTableHintSql + " INTO " + context.BulkOperation.Context.BaseTableNameWithSchema + " (" + spInsert + ")\r\n                SELECT " + spInsert + " FROM " + newTableName + "\r\n                WHERE NOT EXISTS (SELECT " + context.BulkOperation.OracleSelectInsertIfNotExistsTableHintSql + " 1 FROM " + context.BulkOperation.Context.BaseTableNameWithSchema + " WHERE " + condition + ")";
+        execInsertTable.CommandText = "\r\n                INSERT " + context.BulkOperation.OracleInsertTableHintSql + " INTO " + context.BulkOperation.Context.DestinationTableName + " (" + spInsert + ")\r\n                SELECT " + spInsert + " FROM " + newTableName + "\r\n                WHERE NOT EXISTS (SELECT " + context.BulkOperation.OracleSelectInsertIfNotExistsTableHintSql + " 1 FROM " + context.BulkOperation.Context.DestinationTableName + " WHERE " + condition + ")";
 
         // Only this final insert counts toward the affected and inserted totals. The temp table
         // operations return counts too, but they are ignored.
         int rowsAffected = ExecuteBulkCommand(execInsertTable, context.BulkOperation);
-        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, rowsAffected);
+        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, rowsAffected);
         context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, rowsAffected);
 
         DbCommand commandDropTableAfter = dbCommand.Connection.CreateCommand();
@@ -326,7 +326,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
     /// <summary />
     public void ReadBackIfRowsUpdated(BulkOperationContext context, DbCommand dbCommand)
     {
-        if (context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             ReadOutputParameters(context, dbCommand);
         }
@@ -335,10 +335,10 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
     /// <summary />
     public override void AfterMerge(BulkOperationContext context, DbCommand dbCommand)
     {
-        bool hasOutput = context.BulkOperation.IsBulkRead || context.BulkOperation.Context.OutputColumns.Count > 0;
+        bool hasOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
         int rowsAffected = ExecuteBulkCommand(dbCommand, context.BulkOperation);
-        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, rowsAffected);
+        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, rowsAffected);
         context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, rowsAffected);
 
         List<Array> listArrayData = new List<Array>();
@@ -444,7 +444,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
                 {
                     // A parameter that a column's default formula refers to stays bound even when
                     // the first line does not name it.
-                    if (context.BulkOperation.Context.ColumnMappings.Any(x => !string.IsNullOrEmpty(x.FormulaInsert) && x.DefaultFormula.Contains(param.ParameterName)))
+                    if (context.BulkOperation.Context.ColumnMappings.Any(x => !string.IsNullOrEmpty(x.FormulaInsert) && x.FormulaInsertResolved.Contains(param.ParameterName)))
                     {
                         continue;
                     }
@@ -462,7 +462,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
             }
 
             rowsAffected = ExecuteBulkCommand(dbCommand, context.BulkOperation);
-            context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, rowsAffected);
+            context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, rowsAffected);
             // Rows written by the rerun are counted as inserted, while the first pass counted as
             // updated.
             context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, rowsAffected);
@@ -533,7 +533,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
     /// <summary />
     public void ReadBackIfRowsMerged(BulkOperationContext context, DbCommand dbCommand)
     {
-        if (context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             ReadOutputParameters(context, dbCommand);
         }
@@ -542,9 +542,9 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
     /// <summary />
     public override void AfterUpdate(BulkOperationContext context, DbCommand dbCommand)
     {
-        bool hasOutput = context.BulkOperation.IsBulkRead || context.BulkOperation.Context.OutputColumns.Count > 0;
+        bool hasOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
         int rowsAffected = ExecuteBulkCommand(dbCommand, context.BulkOperation);
-        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, rowsAffected);
+        context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, rowsAffected);
         context.BulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, rowsAffected);
 
         if (hasOutput)

@@ -39,7 +39,12 @@ internal class BulkOperationContext
     /// The temporary table name is "ZZZ_" followed by BulkOperation.Context.ilc. It requires
     /// BulkOperation and its Context to be set.
     /// </summary>
-    public string TempTableName { get { return "ZZZ_" + this.BulkOperation.Context.ilc; } }
+    /// <summary>The action, and the temporary-table options, of the operation this context runs.</summary>
+    public BulkOperationActionType OperationType { get { return this.BulkOperation.Action; } }
+    public bool IsPersisted { get { return this.BulkOperation.TemporaryTablePersist; } }
+    public bool IsCreated { get { return this.BulkOperation.TemporaryTableCreate; } }
+
+    public string TempTableName { get { return "ZZZ_" + this.BulkOperation.Context.DestinationTableName; } }
     /// <summary>
     /// When the Oracle global option is off, the name is "ZZY" plus TableName from its fourth
     /// character onward. TableName must therefore be at least 3 characters long, or Substring

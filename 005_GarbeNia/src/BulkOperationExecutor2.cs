@@ -36,11 +36,11 @@ class BulkOperationExecutor2: PostgreSqlBulkWriter
   
         if (i_DbConnection == null) { i_DbConnection = context.ProviderOptions.Connection; }
 
-        string strTableName = bo.Context.TableName;
+        string strTableName = bo.Context.DestinationTableName;
         
-        var arrColumns = bo.Context.Columns.ToArray();
+        var arrColumns = bo.Context.StagingColumns.ToArray();
         BulkCopyBinder.WritePgSqlLoader(i_DbConnection, strTableName, arrColumns, context.KeyOrdinals
-          .CreateDataReader(bo.Context.Columns.Select(x => x.Accessor), context.BulkOperation.DataSource), true);
+          .ToDataReader(bo.Context.StagingColumns.Select(x => x.Accessor), context.BulkOperation.CancellationToken), true);
   
   #endregion
  }
@@ -57,12 +57,12 @@ class BulkOperationExecutor2: PostgreSqlBulkWriter
   
   #region implementation
   
-       var colsToCopy = (bo.Action == GarbeNia.BulkOperationActionType.Delete) ? bo.Context.DeleteColumns : bo.Context.UpsertColumns;
+       var colsToCopy = (bo.Action == GarbeNia.BulkOperationActionType.Delete) ? bo.Context.DeleteKeyMappings : bo.Context.StagingColumns;
        if (i_ConnectionOptional == null) { i_ConnectionOptional = context.ProviderOptions.Connection; }
 
        // The reader yields values through each column's Accessor in the order of colsToCopy, which
        // must match the column array passed to the loader.
-       var reader = context.KeyOrdinals.CreateDataReader(colsToCopy.Select(x => x.Accessor), context.BulkOperation.DataSource);
+       var reader = context.KeyOrdinals.ToDataReader(colsToCopy.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
        // The table name is lower-cased here, while BulkInsert passes bo.Context.TableName
        // unchanged; the last argument is false here and true there.
        BulkCopyBinder.WritePgSqlLoader(i_ConnectionOptional

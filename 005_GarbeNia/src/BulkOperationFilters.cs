@@ -20,7 +20,7 @@ internal class BulkOperationFilters
 
         // For example, with Merge and three mappings where only one has IgnoreOnMergeUpdate false,
         // the result is true. With all three ignored, it is false.
-        return bulk.Context.ColumnMappings.Any(x => bulk.Action == BulkOperationActionType.Merge && !x.IgnoreOnMergeUpdate ||
+        return bulk.Context.UpdateColumns.Any(x => bulk.Action == BulkOperationActionType.Merge && !x.IgnoreOnMergeUpdate ||
             bulk.Action == BulkOperationActionType.Synchronize && !x.IgnoreOnSynchronizeUpdate);
     }
 }

@@ -63,7 +63,7 @@ internal class BulkOperationPlanner
     {
         List<BulkOperationContext> result = new List<BulkOperationContext>();
 
-        List<List<AccessorIteratorBase>> partitionList = new List<List<AccessorIteratorBase>>() { new List<AccessorIteratorBase>() { operation.Context.AllItems } };
+        List<List<AccessorIteratorBase>> partitionList = new List<List<AccessorIteratorBase>>() { new List<AccessorIteratorBase>() { operation.Context.Iterator } };
         partitionList = ApplyParallelSplit(partitionList);
 
         foreach (List<AccessorIteratorBase> listLine in partitionList)
@@ -87,14 +87,14 @@ internal class BulkOperationPlanner
 
                 // An overflowing product is swallowed, and the parallel context keeps the plain
                 // BatchSize.
-                try { batchSize = checked(operation.Context.BatchSize * operation.BatchByTableCount); }
+                try { batchSize = checked(operation.Context.BatchSize * operation.TemporaryTableBatchByTable); }
                 catch (Exception) { }
 
                 BulkOperationContext parallelContext = new BulkOperationContext()
                 {
                     ColumnMappings = BatchKind.Parallel,
                     ChildContexts = contexts,
-                    KeyOrdinals = operation.Context.AllItems,
+                    KeyOrdinals = operation.Context.Iterator,
                     BatchSize = batchSize
                 };
 
@@ -142,9 +142,9 @@ internal class BulkOperationPlanner
         {
             // A Count of -1 means the item count is unknown, so the batch is never treated as
             // small. Requesting duplicate-key validation also rules out the small-batch path.
-            bool isSmallBatch = operation.Resolution == ResolutionType.Auto &&
-                operation.Context.AllItems.Count != -1 &&
-                operation.Context.AllItems.Count < operation.MinRecordCount &&
+            bool isSmallBatch = operation.Resolution == ResolutionType.Smart &&
+                operation.Context.Iterator.Count != -1 &&
+                operation.Context.Iterator.Count < operation.TemporaryTableMinRecord &&
                 !operation.ValidateNoDuplicateKey;
 
             useWorkingTable = isSmallBatch || operation.Resolution == ResolutionType.WorkingTable;
@@ -219,7 +219,7 @@ internal class BulkOperationPlanner
     {
         // The row source is either the mappings with input or the plain bulk-copy mappings. With
         // no mappings, the direct path is never taken.
-        bool hasItemsToInsert = (operation.WithBulkCopyMappingInput ? operation.Context.BulkCopyMappingsWithInput : operation.Context.BulkCopyMappings).Count > 0;
+        bool hasItemsToInsert = (operation.WithBulkCopyMappingInput ? operation.Context.StagingColumns : operation.Context.StagingColumns).Count > 0;
         bool fourBoolean = BulkCopyDisabled && !operation.DisableSqlBulkCopyDirect && hasItemsToInsert;
         bool notSkip = fourBoolean && !operation.InternalOptions.SkipInsertForInternalFeatures;
         // For the SQL Server provider variants with check constraints disabled, none of the other
@@ -232,19 +232,19 @@ internal class BulkOperationPlanner
             operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
             operation.Provider == ProviderType.MiniProfilerSqlServer
             );
-        bool hasBulkCopyOptions = !operation.AllowNestedMapping && operation.SqlBulkCopyOptionsValue.HasValue;
+        bool hasBulkCopyOptions = !operation.AllowNestedMapping && operation.SqlBulkCopyOptions.HasValue;
 
         bool isKeySafe = false;
         // Key safety applies only to Auto resolution. Output mappings, auditing, formulas,
         // identity columns, retries and duplicate-key handling each need a staging table, so any
         // one of them turns key safety off.
-        if (operation.Resolution == ResolutionType.Auto)
+        if (operation.Resolution == ResolutionType.Smart)
         {
-            bool isSmallBatch = operation.Context.AllItems.Count != -1 && operation.Context.AllItems.Count < operation.MinRecordCount;
+            bool isSmallBatch = operation.Context.Iterator.Count != -1 && operation.Context.Iterator.Count < operation.TemporaryTableMinRecord;
             if (!isSmallBatch || SkipTableCreation)
             {
                 if (operation.Context.OutputMappings.Count == 0 &&
-                    !operation.IsAuditEnabled &&
+                    !operation.UseAudit &&
                     !operation.HasColumnFormulas &&
                     !operation.AllowDuplicateKeys &&
                     !operation.UsePostgreSqlInsertOverridingSystemValue &&
@@ -257,7 +257,7 @@ internal class BulkOperationPlanner
                     !operation.ValidateNoDuplicateKey)
                 {
                     // A read-write computed identity column also rules out direct copy.
-                    isKeySafe = !operation.Context.ColumnIdentity.IsReadWriteComputed;
+                    isKeySafe = !operation.Context.Table.HasInsertTrigger;
                 }
             }
         }
@@ -280,9 +280,9 @@ internal class BulkOperationPlanner
         bool useWorkingTable = true;
         if (SkipResolutionCheck)
         {
-            bool isSmallBatch = operation.Resolution == ResolutionType.Auto &&
-                operation.Context.AllItems.Count != -1 &&
-                operation.Context.AllItems.Count < operation.MinRecordCount &&
+            bool isSmallBatch = operation.Resolution == ResolutionType.Smart &&
+                operation.Context.Iterator.Count != -1 &&
+                operation.Context.Iterator.Count < operation.TemporaryTableMinRecord &&
                 !operation.ValidateNoDuplicateKey;
 
             useWorkingTable = isSmallBatch || operation.Resolution == ResolutionType.WorkingTable;
@@ -398,9 +398,9 @@ internal class BulkOperationPlanner
         bool useWorkingTable = true;
         if (SkipResolutionCheck)
         {
-            bool isSmallBatch = operation.Resolution == ResolutionType.Auto &&
-                operation.Context.AllItems.Count != -1 &&
-                operation.Context.AllItems.Count < operation.MinRecordCount &&
+            bool isSmallBatch = operation.Resolution == ResolutionType.Smart &&
+                operation.Context.Iterator.Count != -1 &&
+                operation.Context.Iterator.Count < operation.TemporaryTableMinRecord &&
                 !operation.ValidateNoDuplicateKey;
 
             useWorkingTable = isSmallBatch || operation.Resolution == ResolutionType.WorkingTable;
@@ -466,12 +466,12 @@ internal class BulkOperationPlanner
 
     public bool CanRunInParallel()
     {
-        if (ParallelDisabled && operation.IsCancelled)
+        if (ParallelDisabled && operation.UseParallel)
         {
-            if (operation.ParallelMinRecord == 0 || operation.Context.AllItems.Count > operation.ParallelMinRecord)
+            if (operation.ParallelMinRecord == 0 || operation.Context.Iterator.Count > operation.ParallelMinRecord)
             {
                 if (operation.ParallelBatchByTask == 0 ||
-                    (operation.Context.AllItems.Count + operation.Context.BatchSize - 1) / operation.Context.BatchSize > operation.parallelMinBatchValue)
+                    (operation.Context.Iterator.Count + operation.Context.BatchSize - 1) / operation.Context.BatchSize > operation.ParallelMinBatch)
                 {
                     // Synchronize is never split, because each part would see only its own rows
                     // while synchronizing against the whole table.
@@ -499,7 +499,7 @@ internal class BulkOperationPlanner
         int generatedBatchSize = operation.Context.BatchSize;
         // If the product overflows int, the plain BatchSize is kept. Example: BatchSize 1000 with
         // parallelBatchByTaskValue 4 gives chunks of 4000 rows.
-        try { generatedBatchSize = checked(operation.Context.BatchSize * operation.parallelBatchByTaskValue); }
+        try { generatedBatchSize = checked(operation.Context.BatchSize * operation.ParallelBatchByTask); }
         catch (Exception) { }
 
         // Each chunk becomes its own one-element partition. Execute therefore sees several
@@ -512,8 +512,8 @@ internal class BulkOperationPlanner
                 {
                     // The loop ends only when Index reaches Count - 1, so every CloneSkipTake call
                     // must move Index forward. Otherwise this loop never ends.
-                    while (listLine1.Index < listLine1.Count - 1)
-                        result.Add(new List<AccessorIteratorBase>() { listLine1.CloneSkipTake(generatedBatchSize) });
+                    while (listLine1.Position < listLine1.Count - 1)
+                        result.Add(new List<AccessorIteratorBase>() { listLine1.Take(generatedBatchSize) });
                 }
                 else
                 {
@@ -567,7 +567,7 @@ internal class BulkOperationPlanner
     public bool UsesMultipleTasks()
     {
         // Task splitting needs at least two tasks, and it is never used for Synchronize.
-        return operation.BatchByTableCount > 1 &&
+        return operation.TemporaryTableBatchByTable > 1 &&
             operation.Action != BulkOperationActionType.Synchronize;
     }
 
@@ -658,7 +658,7 @@ internal class BulkOperationPlanner
         {
             // Partitions are cut at BatchSize times the task count. If that multiplication
             // overflows, the 1,000,000-row fallback is used instead.
-            generatedBatchSize = checked(operation.Context.BatchSize * operation.BatchByTableCount);
+            generatedBatchSize = checked(operation.Context.BatchSize * operation.TemporaryTableBatchByTable);
         }
         catch (Exception)
         {
@@ -675,8 +675,8 @@ internal class BulkOperationPlanner
             {
                 if (listLine1.Count > generatedBatchSize)
                 {
-                    while (listLine1.Index < listLine1.Count - 1)
-                        listLines1.Add(listLine1.CloneSkipTake(generatedBatchSize));
+                    while (listLine1.Position < listLine1.Count - 1)
+                        listLines1.Add(listLine1.Take(generatedBatchSize));
                 }
                 else
                 {
@@ -709,9 +709,9 @@ internal class BulkOperationPlanner
         bool useWorkingTable = true;
         if (SkipResolutionCheck)
         {
-            bool isSmallBatch = operation.Resolution == ResolutionType.Auto &&
-                operation.Context.AllItems.Count != -1 &&
-                operation.Context.AllItems.Count < operation.MinRecordCount &&
+            bool isSmallBatch = operation.Resolution == ResolutionType.Smart &&
+                operation.Context.Iterator.Count != -1 &&
+                operation.Context.Iterator.Count < operation.TemporaryTableMinRecord &&
                 !operation.ValidateNoDuplicateKey;
 
             useWorkingTable = isSmallBatch || operation.Resolution == ResolutionType.WorkingTable;

@@ -40,7 +40,7 @@ internal class BulkOperationProcessor
     public void ExecuteCommands(DbConnection connection, DbTransaction transaction, List<BulkOperationContext> items)
     {
         var commands = new List<DbCommand>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.PassThrough))
+        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.CreateTemporaryTable))
         {
             var command = connection.CreateCommand();
             item.BulkOperation.ProviderOperationInstance.Dialect.PrepareInsertCommand(item, command);
@@ -50,7 +50,7 @@ internal class BulkOperationProcessor
         ExecuteCommandList(connection, transaction, items[0], commands);
 
         var rowItems = new List<BulkOperationContext>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Row))
+        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.BulkCopyToTemporaryTable))
         {
             item.ActiveTransaction = transaction;
             item.BulkOperation.Connection = connection;
@@ -65,7 +65,7 @@ internal class BulkOperationProcessor
                 return;
         }
 
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Batched))
+        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Group))
         {
             if (item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteBatched(items))
                 return;
@@ -85,7 +85,7 @@ internal class BulkOperationProcessor
     public void ExecuteGroupedCommands(DbConnection connection, DbTransaction transaction, List<BulkOperationContext> items)
     {
         var commands = new List<DbCommand>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Select))
+        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.DropTemporaryTable))
         {
             var command = connection.CreateCommand();
             command = PrepareUpdateCommand(item, command);
@@ -99,7 +99,7 @@ internal class BulkOperationProcessor
     {
         var commands = new List<BatchCommand>();
 
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Command || x.ColumnMappings == BatchKind.TempTable))
+        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.DirectStatement || x.ColumnMappings == BatchKind.Action))
         {
             var offset = 0;
             var hasMore = true;
@@ -134,8 +134,8 @@ internal class BulkOperationProcessor
     public void ExecuteBatches(DbConnection connection, DbTransaction transaction, List<BulkOperationContext> items)
     {
         var commands = BuildBatchCommands(connection, items);
-        var countLimit = items[0].BulkOperation.BatchCommandLimit;
-        var rowLimit = items[0].BulkOperation.Context.MaxRowsPerBatch;
+        var countLimit = items[0].BulkOperation.CombineMaxCommand;
+        var rowLimit = items[0].BulkOperation.Context.BatchSize;
 
         // A command joins a group only while the group stays under BatchCommandLimit commands and
         // its total row count after the addition is still at most MaxRowsPerBatch.
@@ -271,8 +271,8 @@ internal class BulkOperationProcessor
 
         // OnExecuting is raised here after execution and just before OnCompleted, and both run
         // only when assigned.
-        if (bulkOperation.OnExecuting != null)
-            bulkOperation.OnExecuting(bulkOperation);
+        if (bulkOperation.BulkOperationExecuted != null)
+            bulkOperation.BulkOperationExecuted(bulkOperation);
 
         if (bulkOperation.OnCompleted != null)
             bulkOperation.OnCompleted(bulkOperation);
@@ -416,7 +416,7 @@ internal class BulkOperationProcessor
 
     public void DelayBetweenBatches(BulkOperationContext item, BulkOperation bulkOperation)
     {
-        Thread.Sleep(bulkOperation.BatchDelayValue);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     public bool TryExecuteParallel(List<BulkOperationContext> items)
@@ -433,7 +433,7 @@ internal class BulkOperationProcessor
     public bool TryExecuteBatched(List<BulkOperationContext> items)
     {
         var first = items[0];
-        if (first.ColumnMappings != BatchKind.Batched)
+        if (first.ColumnMappings != BatchKind.Group)
             return false;
 
         // A Count of -1 marks a source of unknown length that is read forward. It is drained in
@@ -571,12 +571,12 @@ internal class BulkOperationProcessor
 
         using (var scope = CreateConnectionScope(first))
         {
-            var transaction = first.BulkOperation.ExternalTransaction;
+            var transaction = first.BulkOperation.Transaction;
             var ownsTransaction = false;
             // By-operation and by-thread modes open one transaction that covers every action in
             // the list, committed at the end. Otherwise the external transaction, which may be
             // null, is used as is.
-            if (first.BulkOperation.InternalTransactionMode == InternalTransactionType.ByOperation || first.BulkOperation.InternalTransactionMode == InternalTransactionType.ByThread)
+            if (first.BulkOperation.InternalTransaction == InternalTransactionType.ByOperation || first.BulkOperation.InternalTransaction == InternalTransactionType.ByThread)
             {
                 transaction = TransactionSource.BeginTransaction(scope.Connection, first.BulkOperation.TransactionIsolationLevel);
                 ownsTransaction = true;
@@ -592,7 +592,7 @@ internal class BulkOperationProcessor
                     item.ActiveTransaction = transaction;
                     var actionType = item.BulkOperation.Action;
 
-                    if ((item.ColumnMappings == BatchKind.Command || item.ColumnMappings == BatchKind.TempTable)
+                    if ((item.ColumnMappings == BatchKind.DirectStatement || item.ColumnMappings == BatchKind.Action)
                         && actionType != BulkOperationActionType.DeleteFromQuery
                         && actionType != BulkOperationActionType.UpdateFromQuery)
                     {
@@ -624,7 +624,7 @@ internal class BulkOperationProcessor
                             command.Transaction = item.ActiveTransaction;
                             OnBeforeExecute(item);
 
-                            if (item.ColumnMappings == BatchKind.TempTable)
+                            if (item.ColumnMappings == BatchKind.Action)
                                 totalCount = item.KeyOrdinals.Count > 0 ? item.KeyOrdinals.Count : item.KeyOrdinals.Position + 1;
 
                             while (hasMore)
@@ -637,7 +637,7 @@ internal class BulkOperationProcessor
                                     // In by-batch mode every loop pass begins its own transaction,
                                     // which is committed after a successful batch or rolled back
                                     // after a failed one.
-                                    if (item.BulkOperation.InternalTransactionMode == InternalTransactionType.ByBatch)
+                                    if (item.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         transaction = TransactionSource.BeginTransaction(scope.Connection, item.BulkOperation.TransactionIsolationLevel);
                                         command.Transaction = transaction;
@@ -647,7 +647,7 @@ internal class BulkOperationProcessor
                                     // A streamed reader (Count -1) is paged BatchSize rows at a
                                     // time. An empty page ends the loop, and readerOffset records
                                     // the absolute index where the page starts.
-                                    if (item.ColumnMappings == BatchKind.Command && item.KeyOrdinals.Count == -1)
+                                    if (item.ColumnMappings == BatchKind.DirectStatement && item.KeyOrdinals.Count == -1)
                                     {
                                         readerOffset = offset;
                                         page = ((DataReaderWrapper)item.KeyOrdinals).ToDataRowList(item.BatchSize);
@@ -655,7 +655,7 @@ internal class BulkOperationProcessor
                                             break;
                                     }
 
-                                    if (offset != 0 && item.BulkOperation.BatchDelayValue > 0)
+                                    if (offset != 0 && item.BulkOperation.BatchDelayInterval > 0)
                                         DelayBetweenBatches(item, item.BulkOperation);
 
                                     item.TargetKeyOrdinals = page ?? item.KeyOrdinals;
@@ -664,7 +664,7 @@ internal class BulkOperationProcessor
                                     // page holds, readerOffset + page count. For example,
                                     // readerOffset 2000 with a page of 300 and BatchSize 1000
                                     // gives lastRow 2299.
-                                    var lastRow = item.ColumnMappings == BatchKind.Command
+                                    var lastRow = item.ColumnMappings == BatchKind.DirectStatement
                                         ? Math.Min(offset + item.BatchSize, readerOffset + item.TargetKeyOrdinals.Count) - 1
                                         : Math.Min(offset + item.BatchSize, totalCount) - 1;
                                     item.RowCount = firstRow;
@@ -676,7 +676,7 @@ internal class BulkOperationProcessor
                                     if (item.BulkOperation.IsSingleAction && lastRow != 0)
                                     {
                                         if (!isLicensed.HasValue)
-                                            isLicensed = !BulkOperationManager.IsCommunity && LicenseChecker.IsLicensed(item.BulkOperation.ProviderKind, item.BulkOperation.AllowNestedMapping, item.BulkOperation._isDapperPlus, item.BulkOperation._isLinqToSql, false);
+                                            isLicensed = !BulkOperationManager.IsCommunity && LicenseChecker.IsLicensed(item.BulkOperation.Provider, item.BulkOperation.AllowNestedMapping, item.BulkOperation._isDapperPlus, item.BulkOperation._isLinqToSql, false);
 
                                         if (!isLicensed.Value)
                                             throw new Exception("Oops! Single[Action] is limited to one row. If you wish to use it with more than one row with the `IncludeGraph` option, an Entity Framework Extensions license is required: (https://bulk-library.example/)");
@@ -749,7 +749,7 @@ internal class BulkOperationProcessor
                                     OnBatchCompleted(item);
                                     offset += item.BatchSize;
 
-                                    if (item.BulkOperation.InternalTransactionMode == InternalTransactionType.ByBatch)
+                                    if (item.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         command.Transaction.Commit();
                                         ownsTransaction = false;
@@ -758,7 +758,7 @@ internal class BulkOperationProcessor
                                     // For command items with a reader page, hasMore stays true
                                     // after each page, and the loop ends only when a page comes
                                     // back empty.
-                                    hasMore = item.ColumnMappings == BatchKind.Command
+                                    hasMore = item.ColumnMappings == BatchKind.DirectStatement
                                         ? offset < item.KeyOrdinals.Count || page != null
                                         : offset < totalCount;
 
@@ -808,13 +808,13 @@ internal class BulkOperationProcessor
                                     // as if it had succeeded.
                                     offset += item.BatchSize;
 
-                                    if (item.BulkOperation.InternalTransactionMode == InternalTransactionType.ByBatch)
+                                    if (item.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         command.Transaction.Rollback();
                                         ownsTransaction = false;
                                     }
 
-                                    hasMore = item.ColumnMappings == BatchKind.Command
+                                    hasMore = item.ColumnMappings == BatchKind.DirectStatement
                                         ? offset < item.KeyOrdinals.Count || page != null
                                         : offset < totalCount;
 
@@ -832,11 +832,11 @@ internal class BulkOperationProcessor
                         if (actionType == BulkOperationActionType.Synchronize)
                             OnSynchronized(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.Command && actionType == BulkOperationActionType.DeleteFromQuery)
+                    else if (item.ColumnMappings == BatchKind.DirectStatement && actionType == BulkOperationActionType.DeleteFromQuery)
                     {
                         OnDeleteFromQuery(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.Command && actionType == BulkOperationActionType.UpdateFromQuery)
+                    else if (item.ColumnMappings == BatchKind.DirectStatement && actionType == BulkOperationActionType.UpdateFromQuery)
                     {
                         OnUpdateFromQuery(item);
                     }
@@ -844,19 +844,19 @@ internal class BulkOperationProcessor
                     {
                         OnItemDefault(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.PassThrough)
+                    else if (item.ColumnMappings == BatchKind.CreateTemporaryTable)
                     {
                         OnPassThrough(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.Row)
+                    else if (item.ColumnMappings == BatchKind.BulkCopyToTemporaryTable)
                     {
                         OnRowItem(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.Select)
+                    else if (item.ColumnMappings == BatchKind.DropTemporaryTable)
                     {
                         OnSelectItem(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.Skipped)
+                    else if (item.ColumnMappings == BatchKind.ValidateDuplicateKey)
                     {
                         OnItemSkipped(item);
                     }
@@ -1065,7 +1065,7 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings != BatchKind.PassThrough)
+            if (item.ColumnMappings != BatchKind.CreateTemporaryTable)
                 continue;
 
             var command = connection.CreateCommand();
@@ -1082,7 +1082,7 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings != BatchKind.Command)
+            if (item.ColumnMappings != BatchKind.DirectStatement)
                 continue;
 
             var offset = 0;
@@ -1116,10 +1116,10 @@ internal class BulkOperationProcessor
             if (item.ColumnMappings == BatchKind.Parallel && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteParallel(items))
                 return;
 
-            if (item.ColumnMappings == BatchKind.Batched && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteBatched(items))
+            if (item.ColumnMappings == BatchKind.Group && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteBatched(items))
                 return;
 
-            if (item.ColumnMappings == BatchKind.Row)
+            if (item.ColumnMappings == BatchKind.BulkCopyToTemporaryTable)
             {
                 item.ActiveTransaction = transaction;
                 item.BulkOperation.Connection = connection;
@@ -1135,7 +1135,7 @@ internal class BulkOperationProcessor
                 pending.Add(item);
             }
 
-            if (item.ColumnMappings == BatchKind.TempTable)
+            if (item.ColumnMappings == BatchKind.Action)
             {
                 item.ActiveTransaction = transaction;
                 item.BulkOperation.Connection = connection;
@@ -1151,7 +1151,7 @@ internal class BulkOperationProcessor
                 x.BulkOperation.ProviderOperationInstance.Dialect.Execute(new List<BulkOperationContext> { x });
                 // Only bulk-copy and staging-table items trigger the completion notification here,
                 // once their dialect finishes executing.
-                if (x.ColumnMappings == BatchKind.BulkCopy || x.ColumnMappings == BatchKind.TempTable)
+                if (x.ColumnMappings == BatchKind.BulkCopy || x.ColumnMappings == BatchKind.Action)
                     NotifyOperationComplete(x.BulkOperation);
             });
         }
@@ -1163,7 +1163,7 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings != BatchKind.Select)
+            if (item.ColumnMappings != BatchKind.DropTemporaryTable)
                 continue;
 
             var command = connection.CreateCommand();
@@ -1196,7 +1196,7 @@ internal class BulkOperationProcessor
 
     private static void VerifyStagingTable(BulkOperationContext item)
     {
-        if (item.BulkOperation.Context.CheckConcurrency)
+        if (item.BulkOperation.Context.HasConcurrencyColumn)
         {
             var expectedRows = item.BatchOffset - item.RowCount + 1;
             // A null staging table skips the check. Otherwise fewer returned rows than the batch
@@ -1209,7 +1209,7 @@ internal class BulkOperationProcessor
 
     private static void VerifyResultRows(BulkOperationContext item, DataTable table)
     {
-        if (item.BulkOperation.Context.CheckConcurrency)
+        if (item.BulkOperation.Context.HasConcurrencyColumn)
         {
             var expectedRows = item.BatchOffset - item.RowCount + 1;
             if (table.Rows.Count < expectedRows)
@@ -1233,7 +1233,7 @@ internal class BulkOperationProcessor
             item.BulkOperation.ProviderOperationInstance.Dialect.OnInsert(item, command);
             // && binds tighter than ||, so output is requested when ReturnOutput is set or when
             // output columns exist. The Delete test always holds in this branch.
-            if (item.BulkOperation.ReturnOutput || item.BulkOperation.Context.OutputColumns.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
+            if (item.BulkOperation.UseAudit || item.BulkOperation.Context.OutputMappings.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
             {
                 callback = table =>
                 {
@@ -1246,7 +1246,7 @@ internal class BulkOperationProcessor
         {
             item.BulkOperation.ProviderOperationInstance.Dialect.BeforeMerge(item, command);
             item.BulkOperation.ProviderOperationInstance.Dialect.OnMerge(item, command);
-            if (item.BulkOperation.ReturnOutput || item.BulkOperation.Context.OutputColumns.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
+            if (item.BulkOperation.UseAudit || item.BulkOperation.Context.OutputMappings.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
             {
                 callback = table =>
                 {
@@ -1259,7 +1259,7 @@ internal class BulkOperationProcessor
         {
             item.BulkOperation.ProviderOperationInstance.Dialect.BeforeUpdate(item, command);
             item.BulkOperation.ProviderOperationInstance.Dialect.OnUpdate(item, command);
-            if (item.BulkOperation.ReturnOutput || item.BulkOperation.Context.OutputColumns.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
+            if (item.BulkOperation.UseAudit || item.BulkOperation.Context.OutputMappings.Count > 0 && item.BulkOperation.Action != BulkOperationActionType.Delete)
             {
                 callback = table =>
                 {
@@ -1275,7 +1275,7 @@ internal class BulkOperationProcessor
             item.BulkOperation.ProviderOperationInstance.Dialect.OnDelete(item, command);
             // Deletes need a result table when concurrency is checked, because the row count comes
             // from that table.
-            if (item.BulkOperation.ReturnOutput || item.BulkOperation.Context.CheckConcurrency)
+            if (item.BulkOperation.UseAudit || item.BulkOperation.Context.HasConcurrencyColumn)
             {
                 callback = table =>
                 {

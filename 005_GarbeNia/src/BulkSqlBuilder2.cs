@@ -57,30 +57,30 @@ internal class BulkSqlBuilder2
         List<ColumnMapping2> columns;
 
         if ((i.BulkOperation.Action == BulkOperationActionType.Merge && i.BulkOperation.MergeKeepIdentity) ||
-            i.BulkOperation.Action == BulkOperationActionType.Synchronize && i.BulkOperation.SynchronizeKeepIdentity ||
+            i.BulkOperation.Action == BulkOperationActionType.Synchronize && i.BulkOperation.SynchronizeKeepidentity ||
             i.BulkOperation.Action == BulkOperationActionType.Insert && i.BulkOperation.InsertKeepIdentity)
-            columns = i.BulkOperation.Context.ColumnsInsertWithIdentity;
+            columns = i.BulkOperation.Context.InsertColumnsWithIdentity;
         else
-            columns = i.BulkOperation.Context.ColumnsInsert;
+            columns = i.BulkOperation.Context.InsertColumns;
 
         return columns.Where(s =>
         {
             if (i.BulkOperation.Action == BulkOperationActionType.Insert)
             {
-                if (s.IsIgnoredOnInsert || (s.Formula != null && s.Formula.IgnoreOnInsert))
+                if (s.IgnoreOnInsert || (s.Mapping != null && s.Mapping.IgnoreOnInsert))
                     return false;
             }
             if (i.BulkOperation.Action == BulkOperationActionType.Merge)
             {
-                if (s.IsIgnoredOnMergeInsert || (s.Formula != null && s.Formula.IgnoreOnMergeInsert))
+                if (s.IgnoreOnMergeInsert || (s.Mapping != null && s.Mapping.IgnoreOnMergeInsert))
                     return false;
             }
             if (i.BulkOperation.Action == BulkOperationActionType.Synchronize)
             {
-                if (s.IsIgnoredOnSynchronizeInsert)
+                if (s.IgnoreOnSynchronizeInsert)
                     return false;
 
-                return s.Formula == null || !s.Formula.IgnoreOnSynchronizeInsert;
+                return s.Mapping == null || !s.Mapping.IgnoreOnSynchronizeInsert;
             }
 
             return true;
@@ -92,24 +92,24 @@ internal class BulkSqlBuilder2
     /// </summary>
     public List<ColumnMapping2> GetUpdateColumns(BulkOperationContext i)
     {
-        return i.BulkOperation.Context.ColumnsUpdate.Where(s =>
+        return i.BulkOperation.Context.UpdateColumns.Where(s =>
         {
             if (i.BulkOperation.Action == BulkOperationActionType.Update)
             {
-                if (s.IsIgnoredOnUpdate || (s.Formula != null && s.Formula.IgnoreOnUpdate))
+                if (s.IgnoreOnUpdate || (s.Mapping != null && s.Mapping.IgnoreOnUpdate))
                     return false;
             }
             if (i.BulkOperation.Action == BulkOperationActionType.Merge)
             {
-                if (s.IsIgnoredOnMergeUpdate || (s.Formula != null && s.Formula.IgnoreOnMergeUpdate))
+                if (s.IgnoreOnMergeUpdate || (s.Mapping != null && s.Mapping.IgnoreOnMergeUpdate))
                     return false;
             }
             if (i.BulkOperation.Action == BulkOperationActionType.Synchronize)
             {
-                if (s.IsIgnoredOnSynchronizeUpdate)
+                if (s.IgnoreOnSynchronizeUpdate)
                     return false;
 
-                return s.Formula == null || !s.Formula.IgnoreOnSynchronizeUpdate;
+                return s.Mapping == null || !s.Mapping.IgnoreOnSynchronizeUpdate;
             }
 
             return true;
@@ -128,8 +128,8 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(DeleteSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseOutput;
-            var hasOutput = operation.Context.ColumnsOutput.Count > 0;
+            var output = operation.UseAudit;
+            var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // With UseOutput the SELECT of the old values is placed before the DELETE, so it reads
             // the row while it still exists.
@@ -151,7 +151,7 @@ internal class BulkSqlBuilder2
         // ten statements.
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            var primaryKeys = i.BulkOperation.Context.ColumnsPrimaryKey;
+            var primaryKeys = i.BulkOperation.Context.PrimaryKeyMappings;
 
             var names = new List<string>();
 
@@ -165,28 +165,28 @@ internal class BulkSqlBuilder2
                 // "@pk_2_1"; with it on the token is the absolute row number n, giving "@pk_42_1".
                 // The Assign methods rebuild the same name to find the parameter, so both sides
                 // must format it identically.
-                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 var parameter = dbCommand.CreateParameter();
                 parameter.ParameterName = name;
-                parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                if (column.OriginalColumnMapping.Size != 0)
-                    parameter.Size = column.OriginalColumnMapping.Size;
+                parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                if (column.DestinationColumn.Size != 0)
+                    parameter.Size = column.DestinationColumn.Size;
 
                 dbCommand.Parameters.Add(parameter);
 
                 // The NULL-safe comparison is used only for composite keys. A single-column key
                 // always uses plain "=", so a NULL key value matches no row there.
-                if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.ColumnsPrimaryKey.Count > 1)
+                if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.PrimaryKeyMappings.Count > 1)
                 {
-                    if (column.OriginalColumnMapping.IsNullable)
-                        names.Add($"({column.DestinationColumn} = {name} OR ({column.DestinationColumn} IS NULL AND {name} IS NULL))");
+                    if (column.DestinationColumn.IsNullable)
+                        names.Add($"({column.DestinationEscapedName} = {name} OR ({column.DestinationEscapedName} IS NULL AND {name} IS NULL))");
                     else
-                        names.Add($"{column.DestinationColumn} = {name}");
+                        names.Add($"{column.DestinationEscapedName} = {name}");
                 }
                 else
                 {
-                    names.Add($"{column.DestinationColumn} = {name}");
+                    names.Add($"{column.DestinationEscapedName} = {name}");
                 }
             }
 
@@ -222,8 +222,8 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(InsertSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseOutput;
-            var hasOutput = operation.Context.ColumnsOutput.Count > 0;
+            var output = operation.UseAudit;
+            var hasOutput = operation.Context.OutputMappings.Count > 0;
             var hasColumns = columns != null && columns.Count > 0;
 
             // InsertIfNotExists turns each row into INSERT ... SELECT ... WHERE NOT EXISTS on the
@@ -232,7 +232,7 @@ internal class BulkSqlBuilder2
             var baseCommand = operation.InsertIfNotExists ? MergeInsertNotExistsTemplate : (hasColumns ? InsertValuesTemplate : InsertDefaultValuesTemplate);
             // A single identity output column is read with last_insert_rowid() directly. Any other
             // output set is read back through ROWID = last_insert_rowid().
-            var isIdentity = operation.Context.ColumnsOutputPost.Count == 1 && operation.Context.ColumnsOutputPost[0].OriginalColumnMapping.IsIdentity;
+            var isIdentity = operation.Context.OutputInsertedMappings.Count == 1 && operation.Context.OutputInsertedMappings[0].DestinationColumn.IsIdentity;
             // With InsertIfNotExists, the output SELECT matches on the key join or on the last
             // inserted ROWID, so it also returns a row that was already there and was not
             // inserted.
@@ -261,13 +261,13 @@ internal class BulkSqlBuilder2
             {
                 var column = columns[j];
 
-                var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 var parameter = dbCommand.CreateParameter();
                 parameter.ParameterName = name;
-                parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                if (column.OriginalColumnMapping.Size != 0)
-                    parameter.Size = column.OriginalColumnMapping.Size;
+                parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                if (column.DestinationColumn.Size != 0)
+                    parameter.Size = column.DestinationColumn.Size;
 
                 dbCommand.Parameters.Add(parameter);
 
@@ -277,32 +277,32 @@ internal class BulkSqlBuilder2
             if (i.BulkOperation.InsertIfNotExists)
             {
                 var primaryKeysList = new List<string>();
-                var primaryKeys = i.BulkOperation.Context.ColumnsPrimaryKey;
+                var primaryKeys = i.BulkOperation.Context.PrimaryKeyMappings;
 
                 for (int j = 0; j < primaryKeys.Count; j++)
                 {
                     var column = primaryKeys[j];
 
-                    var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                    var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                     var parameter = dbCommand.CreateParameter();
                     parameter.ParameterName = name;
-                    parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                    if (column.OriginalColumnMapping.Size != 0)
-                        parameter.Size = column.OriginalColumnMapping.Size;
+                    parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                    if (column.DestinationColumn.Size != 0)
+                        parameter.Size = column.DestinationColumn.Size;
 
                     dbCommand.Parameters.Add(parameter);
 
-                    if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.ColumnsPrimaryKey.Count > 1)
+                    if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.PrimaryKeyMappings.Count > 1)
                     {
-                        if (column.OriginalColumnMapping.IsNullable)
-                            primaryKeysList.Add($"({column.DestinationColumn} = {name} OR ({column.DestinationColumn} IS NULL AND {name} IS NULL))");
+                        if (column.DestinationColumn.IsNullable)
+                            primaryKeysList.Add($"({column.DestinationEscapedName} = {name} OR ({column.DestinationEscapedName} IS NULL AND {name} IS NULL))");
                         else
-                            primaryKeysList.Add($"{column.DestinationColumn} = {name}");
+                            primaryKeysList.Add($"{column.DestinationEscapedName} = {name}");
                     }
                     else
                     {
-                        primaryKeysList.Add($"{column.DestinationColumn} = {name}");
+                        primaryKeysList.Add($"{column.DestinationEscapedName} = {name}");
                     }
                 }
 
@@ -337,8 +337,8 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(MergeSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseOutput;
-            var hasOutput = operation.Context.ColumnsOutput.Count > 0;
+            var output = operation.UseAudit;
+            var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // A merge with no columns to insert and none to update would produce no statement, so
             // it is rejected when the template is first built.
@@ -379,13 +379,13 @@ internal class BulkSqlBuilder2
 
                 // Insert values are named "@i_" and update values "@u_", so a column used both
                 // ways gets two separate parameters in the same statement.
-                var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 var parameter = dbCommand.CreateParameter();
                 parameter.ParameterName = name;
-                parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                if (column.OriginalColumnMapping.Size != 0)
-                    parameter.Size = column.OriginalColumnMapping.Size;
+                parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                if (column.DestinationColumn.Size != 0)
+                    parameter.Size = column.DestinationColumn.Size;
 
                 dbCommand.Parameters.Add(parameter);
 
@@ -400,53 +400,53 @@ internal class BulkSqlBuilder2
             {
                 var column = updates[j];
 
-                var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 var parameter = dbCommand.CreateParameter();
                 parameter.ParameterName = name;
-                parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                if (column.OriginalColumnMapping.Size != 0)
-                    parameter.Size = column.OriginalColumnMapping.Size;
+                parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                if (column.DestinationColumn.Size != 0)
+                    parameter.Size = column.DestinationColumn.Size;
 
                 dbCommand.Parameters.Add(parameter);
 
                 // A staging-update formula is resolved against this row's parameter name instead
                 // of a staging table column.
-                if (updates[j].Formula != null && !string.IsNullOrEmpty(updates[j].Formula.FormulaStagingUpdate))
-                    updateSetList.Add($"{column.DestinationColumn} = {FormulaResolver.ResolveFormula(updates[j].Formula.FormulaStagingUpdate, column.DestinationColumn, name)}");
+                if (updates[j].Mapping != null && !string.IsNullOrEmpty(updates[j].Mapping.FormulaUpdate))
+                    updateSetList.Add($"{column.DestinationEscapedName} = {FormulaResolver.ResolveFormula(updates[j].Mapping.FormulaUpdate, column.DestinationEscapedName, name)}");
                 else
-                    updateSetList.Add($"{column.DestinationColumn} = {name}");
+                    updateSetList.Add($"{column.DestinationEscapedName} = {name}");
             }
 
             var upNames = string.Join(", ", updateSetList);
 
-            var primaryKeys = i.BulkOperation.Context.ColumnsPrimaryKey;
+            var primaryKeys = i.BulkOperation.Context.PrimaryKeyMappings;
             var primaryKeysList = new List<string>();
 
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var column = primaryKeys[j];
 
-                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 var parameter = dbCommand.CreateParameter();
                 parameter.ParameterName = name;
-                parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                if (column.OriginalColumnMapping.Size != 0)
-                    parameter.Size = column.OriginalColumnMapping.Size;
+                parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                if (column.DestinationColumn.Size != 0)
+                    parameter.Size = column.DestinationColumn.Size;
 
                 dbCommand.Parameters.Add(parameter);
 
-                if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.ColumnsPrimaryKey.Count > 1)
+                if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.PrimaryKeyMappings.Count > 1)
                 {
-                    if (primaryKeys[j].OriginalColumnMapping.IsNullable)
-                        primaryKeysList.Add($"({primaryKeys[j].DestinationColumn} = {name} OR ({primaryKeys[j].DestinationColumn} IS NULL AND {name} IS NULL))");
+                    if (primaryKeys[j].DestinationColumn.IsNullable)
+                        primaryKeysList.Add($"({primaryKeys[j].DestinationEscapedName} = {name} OR ({primaryKeys[j].DestinationEscapedName} IS NULL AND {name} IS NULL))");
                     else
-                        primaryKeysList.Add($"{primaryKeys[j].DestinationColumn} = {name}");
+                        primaryKeysList.Add($"{primaryKeys[j].DestinationEscapedName} = {name}");
                 }
                 else
                 {
-                    primaryKeysList.Add($"{primaryKeys[j].DestinationColumn} = {name}");
+                    primaryKeysList.Add($"{primaryKeys[j].DestinationEscapedName} = {name}");
                 }
             }
 
@@ -477,8 +477,8 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(UpdateSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseOutput;
-            var hasOutput = operation.Context.ColumnsOutput.Count > 0;
+            var output = operation.UseAudit;
+            var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // Update output uses the insert output template to read the new values after the
             // UPDATE. With UseOutput, the delete output template comes first to capture the old
@@ -519,55 +519,55 @@ internal class BulkSqlBuilder2
                 {
                     var column = updates[j];
 
-                    var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                    var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                     var parameter = dbCommand.CreateParameter();
                     parameter.ParameterName = name;
-                    parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                    if (column.OriginalColumnMapping.Size != 0)
-                        parameter.Size = column.OriginalColumnMapping.Size;
+                    parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                    if (column.DestinationColumn.Size != 0)
+                        parameter.Size = column.DestinationColumn.Size;
 
                     dbCommand.Parameters.Add(parameter);
 
                     // UpdateIfNotNull keeps the stored value when this row's parameter is NULL.
-                    if (column.Formula != null && column.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
-                        updateSetList.Add($"{column.DestinationColumn} = CASE WHEN {name} IS NULL THEN {column.DestinationColumn} ELSE {name} END");
-                    else if (updates[j].Formula != null && !string.IsNullOrEmpty(updates[j].Formula.FormulaStagingUpdate))
-                        updateSetList.Add($"{column.DestinationColumn} = {FormulaResolver.ResolveFormula(updates[j].Formula.FormulaStagingUpdate, column.DestinationColumn, name)}");
+                    if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                        updateSetList.Add($"{column.DestinationEscapedName} = CASE WHEN {name} IS NULL THEN {column.DestinationEscapedName} ELSE {name} END");
+                    else if (updates[j].Mapping != null && !string.IsNullOrEmpty(updates[j].Mapping.FormulaUpdate))
+                        updateSetList.Add($"{column.DestinationEscapedName} = {FormulaResolver.ResolveFormula(updates[j].Mapping.FormulaUpdate, column.DestinationEscapedName, name)}");
                     else
-                        updateSetList.Add($"{column.DestinationColumn} = {name}");
+                        updateSetList.Add($"{column.DestinationEscapedName} = {name}");
                 }
 
                 upNames = string.Join(", ", updateSetList);
             }
 
-            var primaryKeys = i.BulkOperation.Context.ColumnsPrimaryKey;
+            var primaryKeys = i.BulkOperation.Context.PrimaryKeyMappings;
             var primaryKeysList = new List<string>();
 
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var column = primaryKeys[j];
 
-                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 var parameter = dbCommand.CreateParameter();
                 parameter.ParameterName = name;
-                parameter.DbType = (DbType)column.OriginalColumnMapping.DbType;
-                if (column.OriginalColumnMapping.Size != 0)
-                    parameter.Size = column.OriginalColumnMapping.Size;
+                parameter.DbType = (DbType)column.DestinationColumn.DbType;
+                if (column.DestinationColumn.Size != 0)
+                    parameter.Size = column.DestinationColumn.Size;
 
                 dbCommand.Parameters.Add(parameter);
 
-                if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.ColumnsPrimaryKey.Count > 1)
+                if (!i.BulkOperation.DisablePrimaryKeyNullCheck && i.BulkOperation.Context.PrimaryKeyMappings.Count > 1)
                 {
-                    if (primaryKeys[j].OriginalColumnMapping.IsNullable)
-                        primaryKeysList.Add($"({primaryKeys[j].DestinationColumn} = {name} OR ({primaryKeys[j].DestinationColumn} IS NULL AND {name} IS NULL))");
+                    if (primaryKeys[j].DestinationColumn.IsNullable)
+                        primaryKeysList.Add($"({primaryKeys[j].DestinationEscapedName} = {name} OR ({primaryKeys[j].DestinationEscapedName} IS NULL AND {name} IS NULL))");
                     else
-                        primaryKeysList.Add($"{primaryKeys[j].DestinationColumn} = {name}");
+                        primaryKeysList.Add($"{primaryKeys[j].DestinationEscapedName} = {name}");
                 }
                 else
                 {
-                    primaryKeysList.Add($"{primaryKeys[j].DestinationColumn} = {name}");
+                    primaryKeysList.Add($"{primaryKeys[j].DestinationEscapedName} = {name}");
                 }
             }
 
@@ -592,7 +592,7 @@ internal class BulkSqlBuilder2
     /// </summary>
     public void AssignKeyParameterValues(BulkOperationContext i, DbCommand dbCommand)
     {
-        var primaryKeys = i.BulkOperation.Context.ColumnsPrimaryKey;
+        var primaryKeys = i.BulkOperation.Context.PrimaryKeyMappings;
 
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
@@ -600,17 +600,17 @@ internal class BulkSqlBuilder2
             // row RowCount and hold at least BatchOffset - RowCount + 1 rows. The Assign methods
             // must run after the matching Prepare method, because they look up parameters by name
             // and never create them.
-            i.TargetKeyOrdinals.ReadNextRow();
+            i.TargetKeyOrdinals.MoveNext();
 
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var column = primaryKeys[j];
 
-                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
                 // A null source value is sent as DBNull.Value, because a parameter whose Value is
                 // null is treated by ADO.NET as having no value at all.
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             // The index is named by the position within the batch but carries the absolute row
@@ -627,19 +627,19 @@ internal class BulkSqlBuilder2
     {
         var operation = i.BulkOperation;
         var inserts = GetInsertColumns(i);
-        var primaryKeys = operation.Context.ColumnsPrimaryKey;
+        var primaryKeys = operation.Context.PrimaryKeyMappings;
 
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            i.TargetKeyOrdinals.ReadNextRow();
+            i.TargetKeyOrdinals.MoveNext();
 
             for (int j = 0; j < inserts.Count; j++)
             {
                 var column = inserts[j];
 
-                var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             dbCommand.Parameters["@ZZZ_Index_" + (n - i.RowCount)].Value = n;
@@ -652,9 +652,9 @@ internal class BulkSqlBuilder2
                 {
                     var column = primaryKeys[j];
 
-                    var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                    var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
                 }
             }
         }
@@ -669,11 +669,11 @@ internal class BulkSqlBuilder2
 
         var inserts = GetInsertColumns(i);
         var updates = GetUpdateColumns(i);
-        var primaryKeys = operation.Context.ColumnsPrimaryKey;
+        var primaryKeys = operation.Context.PrimaryKeyMappings;
 
         // CustomState is expected to hold the subset table whenever ColumnsSubset is non-empty.
         DataTable subsetTable = null;
-        var hasSubset = i.BulkOperation.Context.ColumnsSubset.Count > 0;
+        var hasSubset = i.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 
         if (hasSubset)
             subsetTable = (DataTable)i.CustomState;
@@ -691,40 +691,40 @@ internal class BulkSqlBuilder2
                 // reading the values fails partway.
                 resultTable.Rows.Add(row);
 
-                i.TargetKeyOrdinals.ReadNextRow();
+                i.TargetKeyOrdinals.MoveNext();
 
                 for (int j = 0; j < inserts.Count; j++)
                 {
                     var column = inserts[j];
 
-                    var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                    var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
                 }
 
                 for (int j = 0; j < updates.Count; j++)
                 {
                     var column = updates[j];
 
-                    var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                    var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
                 }
 
                 for (int j = 0; j < primaryKeys.Count; j++)
                 {
                     var column = primaryKeys[j];
 
-                    var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                    var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    var value = i.TargetKeyOrdinals.GetValue(column.SourceColumn);
+                    var value = i.TargetKeyOrdinals.GetValue(column.Accessor);
                     dbCommand.Parameters[name].Value = value ?? DBNull.Value;
 
                     // The condition always holds, since the column comes from the primary-key list
                     // itself. The raw value is stored here, without the DBNull substitution used
                     // for the parameter.
-                    if (operation.Context.ColumnsPrimaryKey.Contains(column))
-                        row[column.DestinationColumn] = value;
+                    if (operation.Context.PrimaryKeyMappings.Contains(column))
+                        row[column.DestinationName] = value;
                 }
 
                 if (hasSubset)
@@ -732,12 +732,12 @@ internal class BulkSqlBuilder2
                     var subsetRow = subsetTable.NewRow();
                     subsetTable.Rows.Add(subsetRow);
 
-                    foreach (var column in i.BulkOperation.Context.ColumnsSubset)
+                    foreach (var column in i.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings)
                     {
-                        var value = i.TargetKeyOrdinals.GetValue(column.SourceColumn);
+                        var value = i.TargetKeyOrdinals.GetValue(column.Accessor);
                         // Subset columns are stored under SubsetPrefix plus the column name, so
                         // the subset table must already have columns with those names.
-                        subsetRow[SubsetBulkOperation.SubsetPrefix + column.ColumnName] = value;
+                        subsetRow[SubsetBulkOperation.SubsetPrefix + column.DestinationName] = value;
                     }
                 }
 
@@ -751,33 +751,33 @@ internal class BulkSqlBuilder2
         // result or subset tracking.
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            i.TargetKeyOrdinals.ReadNextRow();
+            i.TargetKeyOrdinals.MoveNext();
 
             for (int j = 0; j < inserts.Count; j++)
             {
                 var column = inserts[j];
 
-                var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             for (int j = 0; j < updates.Count; j++)
             {
                 var column = updates[j];
 
-                var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var column = primaryKeys[j];
 
-                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             dbCommand.Parameters["@ZZZ_Index_" + (n - i.RowCount)].Value = n;
@@ -791,28 +791,28 @@ internal class BulkSqlBuilder2
     {
         var operation = i.BulkOperation;
         var updates = GetUpdateColumns(i);
-        var primaryKeys = operation.Context.ColumnsPrimaryKey;
+        var primaryKeys = operation.Context.PrimaryKeyMappings;
 
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            i.TargetKeyOrdinals.ReadNextRow();
+            i.TargetKeyOrdinals.MoveNext();
 
             for (int j = 0; j < updates.Count; j++)
             {
                 var column = updates[j];
 
-                var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             for (int j = 0; j < primaryKeys.Count; j++)
             {
                 var column = primaryKeys[j];
 
-                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.UseSingleParameters ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
+                var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.SourceColumn) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             dbCommand.Parameters["@ZZZ_Index_" + (n - i.RowCount)].Value = n;
@@ -829,7 +829,7 @@ internal class BulkSqlBuilder2
         if (!string.IsNullOrEmpty(InsertColumnList))
             return InsertColumnList;
 
-        InsertColumnList = string.Join(", ", GetInsertColumns(i).Select(s => s.DestinationColumn));
+        InsertColumnList = string.Join(", ", GetInsertColumns(i).Select(s => s.DestinationEscapedName));
 
         return InsertColumnList;
     }
@@ -845,22 +845,22 @@ internal class BulkSqlBuilder2
         List<ColumnMapping2> columns;
 
         if ((i.BulkOperation.Action == BulkOperationActionType.Merge && i.BulkOperation.MergeKeepIdentity) ||
-            i.BulkOperation.Action == BulkOperationActionType.Synchronize && i.BulkOperation.SynchronizeKeepIdentity ||
+            i.BulkOperation.Action == BulkOperationActionType.Synchronize && i.BulkOperation.SynchronizeKeepidentity ||
             i.BulkOperation.Action == BulkOperationActionType.Insert && i.BulkOperation.InsertKeepIdentity)
-            columns = i.BulkOperation.Context.ColumnsInsertWithIdentity;
+            columns = i.BulkOperation.Context.InsertColumnsWithIdentity;
         else
-            columns = i.BulkOperation.Context.ColumnsInsert;
+            columns = i.BulkOperation.Context.InsertColumns;
 
         // This uses the unfiltered column list, unlike GetInsertColumns, so its count can differ
         // from BuildInsertColumnNames when columns are ignored.
         InsertStagingNames = string.Join(", ", columns.Select(s =>
         {
-            if (s.Formula != null)
+            if (s.Mapping != null)
             {
-                if (!string.IsNullOrEmpty(s.Formula.FormulaStagingInsert))
-                    return s.Formula.FormulaStagingInsert;
+                if (!string.IsNullOrEmpty(s.Mapping.FormulaInsert))
+                    return s.Mapping.FormulaInsert;
             }
-            return s.StagingColumn;
+            return s.StagingName;
         }));
 
         return InsertStagingNames;
@@ -874,7 +874,7 @@ internal class BulkSqlBuilder2
         if (!string.IsNullOrEmpty(PreOutputList))
             return PreOutputList;
 
-        PreOutputList = string.Join(", ", i.BulkOperation.Context.ColumnsOutputPre.Select(s => $"{s.DestinationColumn} AS {s.StagingColumn}"));
+        PreOutputList = string.Join(", ", i.BulkOperation.Context.OutputDeletedMappings.Select(s => $"{s.DestinationEscapedName} AS {s.StagingName}"));
 
         // An empty output list becomes "1", so "SELECT …, 1 FROM" stays valid SQL.
         if (string.IsNullOrEmpty(PreOutputList))
@@ -888,16 +888,16 @@ internal class BulkSqlBuilder2
     /// </summary>
     public string BuildPostOutput(BulkOperationContext i)
     {
-        var isIdentity = i.BulkOperation.Context.ColumnsOutputPost.Count == 1 && i.BulkOperation.Context.ColumnsOutputPost[0].OriginalColumnMapping.IsIdentity;
+        var isIdentity = i.BulkOperation.Context.OutputInsertedMappings.Count == 1 && i.BulkOperation.Context.OutputInsertedMappings[0].DestinationColumn.IsIdentity;
 
         // For a plain insert with only an identity output, the staging name is returned alone, to
         // follow "last_insert_rowid() AS" in the identity template.
         if (i.BulkOperation.Action == BulkOperationActionType.Insert && isIdentity && !i.BulkOperation.InsertIfNotExists)
-            return i.BulkOperation.Context.ColumnsOutputPost[0].StagingColumn;
+            return i.BulkOperation.Context.OutputInsertedMappings[0].StagingName;
 
         // Unlike the pre-output list, this is rebuilt on every call, so the cached value is only a
         // last result.
-        PostOutputList = string.Join(", ", i.BulkOperation.Context.ColumnsOutputPost.Select(s => $"{s.DestinationColumn} AS {s.StagingColumn}"));
+        PostOutputList = string.Join(", ", i.BulkOperation.Context.OutputInsertedMappings.Select(s => $"{s.DestinationEscapedName} AS {s.StagingName}"));
 
         if (string.IsNullOrEmpty(PostOutputList))
             PostOutputList = "1";
@@ -913,16 +913,16 @@ internal class BulkSqlBuilder2
         var operation = i.BulkOperation;
         // The NULL-safe comparison applies only to composite keys and can be turned off with
         // DisablePrimaryKeyNullCheck. Update ignores this flag and always uses BuildKeyComparison.
-        var useNullCheck = !operation.DisablePrimaryKeyNullCheck && operation.Context.ColumnsPrimaryKey.Count > 1;
+        var useNullCheck = !operation.DisablePrimaryKeyNullCheck && operation.Context.PrimaryKeyMappings.Count > 1;
 
         if (operation.Action == BulkOperationActionType.Insert)
         {
             if (string.IsNullOrEmpty(InsertPrimaryKeyJoin))
             {
                 if (useNullCheck)
-                    InsertPrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s => BuildKeyComparison(i, s)));
+                    InsertPrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s => BuildKeyComparison(i, s)));
                 else
-                    InsertPrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s => $"DestinationTable.{s.DestinationColumn} = StagingTable.{s.StagingColumn}"));
+                    InsertPrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s => $"DestinationTable.{s.DestinationEscapedName} = StagingTable.{s.StagingName}"));
 
                 if (!string.IsNullOrEmpty(operation.InsertPrimaryKeyAndFormula))
                     InsertPrimaryKeyJoin = InsertPrimaryKeyJoin + " AND ( " + operation.InsertPrimaryKeyAndFormula + " )";
@@ -935,7 +935,7 @@ internal class BulkSqlBuilder2
         {
             if (string.IsNullOrEmpty(UpdatePrimaryKeyJoin))
             {
-                UpdatePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s => BuildKeyComparison(i, s)));
+                UpdatePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s => BuildKeyComparison(i, s)));
 
                 if (!string.IsNullOrEmpty(operation.UpdatePrimaryKeyAndFormula))
                     UpdatePrimaryKeyJoin = UpdatePrimaryKeyJoin + " AND ( " + operation.UpdatePrimaryKeyAndFormula + " )";
@@ -949,13 +949,13 @@ internal class BulkSqlBuilder2
             if (string.IsNullOrEmpty(DeletePrimaryKeyJoin))
             {
                 if (useNullCheck)
-                    DeletePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s => BuildKeyComparison(i, s)));
+                    DeletePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s => BuildKeyComparison(i, s)));
                 else
-                    DeletePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s =>
+                    DeletePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s =>
                     {
-                        if (s.Formula != null && !string.IsNullOrEmpty(s.Formula.FormulaDeleteKey))
-                            return $"DestinationTable.{s.DestinationColumn} = {s.Formula.FormulaDeleteKey}";
-                        return $"DestinationTable.{s.DestinationColumn} = StagingTable.{s.StagingColumn}";
+                        if (s.Mapping != null && !string.IsNullOrEmpty(s.Mapping.FormulaPrimaryKeyDelete))
+                            return $"DestinationTable.{s.DestinationEscapedName} = {s.Mapping.FormulaPrimaryKeyDelete}";
+                        return $"DestinationTable.{s.DestinationEscapedName} = StagingTable.{s.StagingName}";
                     }));
 
                 if (!string.IsNullOrEmpty(operation.DeletePrimaryKeyAndFormula))
@@ -970,13 +970,13 @@ internal class BulkSqlBuilder2
             if (string.IsNullOrEmpty(MergePrimaryKeyJoin))
             {
                 if (useNullCheck)
-                    MergePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s => BuildKeyComparison(i, s)));
+                    MergePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s => BuildKeyComparison(i, s)));
                 else
-                    MergePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s =>
+                    MergePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s =>
                     {
-                        if (s.Formula != null && !string.IsNullOrEmpty(s.Formula.FormulaMergeKey))
-                            return $"DestinationTable.{s.DestinationColumn} = {s.Formula.FormulaMergeKey}";
-                        return $"DestinationTable.{s.DestinationColumn} = StagingTable.{s.StagingColumn}";
+                        if (s.Mapping != null && !string.IsNullOrEmpty(s.Mapping.FormulaPrimaryKeyMerge))
+                            return $"DestinationTable.{s.DestinationEscapedName} = {s.Mapping.FormulaPrimaryKeyMerge}";
+                        return $"DestinationTable.{s.DestinationEscapedName} = StagingTable.{s.StagingName}";
                     }));
 
                 if (!string.IsNullOrEmpty(operation.MergePrimaryKeyAndFormula))
@@ -992,13 +992,13 @@ internal class BulkSqlBuilder2
             if (string.IsNullOrEmpty(SynchronizePrimaryKeyJoin))
             {
                 if (useNullCheck)
-                    SynchronizePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s => BuildKeyComparison(i, s)));
+                    SynchronizePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s => BuildKeyComparison(i, s)));
                 else
-                    SynchronizePrimaryKeyJoin = string.Join(" AND ", operation.Context.ColumnsPrimaryKey.Select(s =>
+                    SynchronizePrimaryKeyJoin = string.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(s =>
                     {
-                        if (s.Formula != null && !string.IsNullOrEmpty(s.Formula.FormulaSynchronizeKey))
-                            return $"DestinationTable.{s.DestinationColumn} = {s.Formula.FormulaSynchronizeKey}";
-                        return $"DestinationTable.{s.DestinationColumn} = StagingTable.{s.StagingColumn}";
+                        if (s.Mapping != null && !string.IsNullOrEmpty(s.Mapping.FormulaPrimaryKeySynchronize))
+                            return $"DestinationTable.{s.DestinationEscapedName} = {s.Mapping.FormulaPrimaryKeySynchronize}";
+                        return $"DestinationTable.{s.DestinationEscapedName} = StagingTable.{s.StagingName}";
                     }));
             }
 
@@ -1017,16 +1017,16 @@ internal class BulkSqlBuilder2
         var sql = string.Empty;
 
         var formula = string.Empty;
-        if (column.Formula != null)
+        if (column.Mapping != null)
         {
             if (i.BulkOperation.Action == BulkOperationActionType.Delete)
-                formula = column.Formula.FormulaPrimaryKeyDelete;
+                formula = column.Mapping.FormulaPrimaryKeyDelete;
             else if (i.BulkOperation.Action == BulkOperationActionType.Merge)
-                formula = column.Formula.FormulaPrimaryKeyMerge;
+                formula = column.Mapping.FormulaPrimaryKeyMerge;
             else if (i.BulkOperation.Action == BulkOperationActionType.Update)
-                formula = column.Formula.FormulaPrimaryKeyUpdate;
+                formula = column.Mapping.FormulaPrimaryKeyUpdate;
             else if (i.BulkOperation.Action == BulkOperationActionType.Synchronize)
-                formula = column.Formula.FormulaPrimaryKeySynchronize;
+                formula = column.Mapping.FormulaPrimaryKeySynchronize;
         }
 
         // A per-action key formula replaces the staging column side and never gets the NULL-safe
@@ -1035,14 +1035,14 @@ internal class BulkSqlBuilder2
         {
             // A nullable key column treats two NULLs as equal, because plain "=" is never true for
             // NULL.
-            if (column.OriginalColumnMapping != null && column.OriginalColumnMapping.IsNullable)
-                sql = $"(DestinationTable.{column.DestinationColumn} = StagingTable.{column.StagingColumn} OR (DestinationTable.{column.DestinationColumn} IS NULL AND StagingTable.{column.StagingColumn} IS NULL))";
+            if (column.DestinationColumn != null && column.DestinationColumn.IsNullable)
+                sql = $"(DestinationTable.{column.DestinationEscapedName} = StagingTable.{column.StagingName} OR (DestinationTable.{column.DestinationEscapedName} IS NULL AND StagingTable.{column.StagingName} IS NULL))";
             else
-                sql = $"DestinationTable.{column.DestinationColumn} = StagingTable.{column.StagingColumn}";
+                sql = $"DestinationTable.{column.DestinationEscapedName} = StagingTable.{column.StagingName}";
         }
         else
         {
-            sql = $"DestinationTable.{column.DestinationColumn} = {formula}";
+            sql = $"DestinationTable.{column.DestinationEscapedName} = {formula}";
         }
 
         return sql;
@@ -1058,13 +1058,13 @@ internal class BulkSqlBuilder2
 
         UpdateSetList = string.Join(", ", GetUpdateColumns(i).Select(s =>
         {
-            if (s.Formula != null && !string.IsNullOrEmpty(s.Formula.FormulaStagingUpdate))
-                return $"{s.DestinationColumn} = {s.Formula.FormulaStagingUpdate}";
+            if (s.Mapping != null && !string.IsNullOrEmpty(s.Mapping.FormulaUpdate))
+                return $"{s.DestinationEscapedName} = {s.Mapping.FormulaUpdate}";
             // The staging-update formula is checked first, so a column that has both keeps the
             // formula over UpdateIfNotNull.
-            if (s.Formula != null && s.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
-                return $"{s.DestinationColumn} = ISNULL(StagingTable.{s.StagingColumn}, DestinationTable.{s.DestinationColumn})";
-            return $"{s.DestinationColumn} = StagingTable.{s.StagingColumn}";
+            if (s.Mapping != null && s.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                return $"{s.DestinationEscapedName} = ISNULL(StagingTable.{s.StagingName}, DestinationTable.{s.DestinationEscapedName})";
+            return $"{s.DestinationEscapedName} = StagingTable.{s.StagingName}";
         }));
 
         return UpdateSetList;

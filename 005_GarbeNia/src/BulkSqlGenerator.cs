@@ -21,49 +21,49 @@ internal class BulkSqlGenerator {
     /// The select-only variant reads the current destination rows that match the staging keys
     /// instead of modifying them.
     /// </summary>
-    internal const string MergeOutputSelectTemplate = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.DRALAVEL_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
+    internal const string MergeOutputSelectTemplate = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
     internal const string StagingFilterSelectTemplate = "SELECT * FROM  (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.FormulaWhereFilter)";
     internal const string UpdateNotExistsTemplate = "UPDATE DestinationTable @(IsLock) \r\nSET @(Model.Formula)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
     internal const string UpdateNotExistsSubsetTemplate = "UPDATE DestinationTable @(IsLock) \r\nSET @(Model.Formula)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
-    internal const string MergeSoftDeleteTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED BY SOURCE @(Model.DestinationTableFilterFormula) THEN\r\n    UPDATE\r\n    SET     @(Model.Formula)\r\nOUTPUT\r\n    'SOFTDELETE' AS [$action], \r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
-    internal const string MergeSoftDeleteSubsetTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED BY SOURCE \r\nAND EXISTS (SELECT 1 FROM (@(Model.StagingTable)) AS StagingTable WHERE @(Model.PrimaryKeyStagingJoinSubset)) @(Model.DestinationTableFilterFormula)\r\nTHEN\r\n    UPDATE\r\n    SET     @(Model.Formula)\r\nOUTPUT\r\n    'SOFTDELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeSoftDeleteTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED BY SOURCE @(Model.DestinationTableFilterFormula) THEN\r\n    UPDATE\r\n    SET     @(Model.Formula)\r\nOUTPUT\r\n    'SOFTDELETE' AS [$action], \r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeSoftDeleteSubsetTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED BY SOURCE \r\nAND EXISTS (SELECT 1 FROM (@(Model.StagingTable)) AS StagingTable WHERE @(Model.PrimaryKeyStagingJoinSubset)) @(Model.DestinationTableFilterFormula)\r\nTHEN\r\n    UPDATE\r\n    SET     @(Model.Formula)\r\nOUTPUT\r\n    'SOFTDELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     internal const string DeleteBatchNotExistsTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock) \r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
-    internal const string DeleteBatchOutputTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock)\r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
+    internal const string DeleteBatchOutputTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock)\r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
     internal const string DeleteBatchSubsetTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock) \r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
-    internal const string DeleteBatchOutputSubsetTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock) \r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
-    internal const string SelectDeletedTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock)\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
-    internal const string SelectDeletedSubsetTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
+    internal const string DeleteBatchOutputSubsetTemplate = "DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock) \r\nOUTPUT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
+    internal const string SelectDeletedTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock)\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
+    internal const string SelectDeletedSubsetTemplate = "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
     internal const string DeleteJoinTemplate = "DELETE DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nINNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJoin) @(Model.RowNumberCondition) @(Model.ConcurrencyCondition)\r\n@(Model.QueryHint)\r\n;";
     internal const string MergeDeleteMatchedTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    DELETE\r\n@(Model.QueryHint)\r\n;";
-    internal const string MergeDeleteMatchedOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    DELETE\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeDeleteMatchedOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    DELETE\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     internal const string InsertSelectTemplate = "INSERT INTO @(Model.DestinationTableName) @(IsTablock)\r\n( @(Model.InsertColumnNames) )\r\nSELECT @(Model.InsertStagingNames)  \r\nFROM (@(Model.StagingTable)) AS StagingTable   \r\n;";
     internal const string InsertSelectNotMatchedTemplate = "INSERT INTO @(Model.DestinationTableName) @(IsTablock)\r\n( @(Model.InsertColumnNames) )\r\nSELECT @(Model.InsertStagingNames)  \r\nFROM (@(Model.StagingTable)) AS StagingTable  \r\nWHERE 1 = 1@(Model.NotMatchedAnd)  \r\n;";
     internal const string InsertSelectNotExistsTemplate = "INSERT INTO @(Model.DestinationTableName) @(IsTablock)\r\n( @(Model.InsertColumnNames) )\r\nSELECT @(Model.InsertStagingNames)  \r\nFROM (@(Model.StagingTable)) AS StagingTable \r\nWHERE NOT EXISTS\r\n( SELECT 1\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nWHERE @(Model.PrimaryKeyStagingJoin) )@(Model.NotMatchedAnd)\r\n;";
     internal const string MergeInsertNotMatchedTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\n@(Model.QueryHint)\r\n;";
-    internal const string MergeInsertOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeInsertOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     /// <summary>
     /// Matched rows run a no-op UPDATE that sets a local variable. This makes MERGE emit OUTPUT
     /// rows for existing rows too, not just inserted ones.
     /// </summary>
-    internal const string MergeForceOutputTemplate = "DECLARE @isForceOutputFromUnmodifiedRow INT;\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = NULL\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeForceOutputTemplate = "DECLARE @isForceOutputFromUnmodifiedRow INT;\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = NULL\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     /// <summary>
     /// The ON 1 = 2 condition never matches, so every staging row inserts one all-default row.
     /// </summary>
     internal const string MergeInsertDefaultValuesTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\n;";
     internal const string MergeInsertDefaultNotExistsTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED AND NOT EXISTS\r\n( SELECT 1\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nWHERE @(Model.PrimaryKeyStagingJoin) )@(Model.NotMatchedAnd) THEN\r\n    INSERT DEFAULT VALUES\r\n;";
-    internal const string MergeInsertDefaultOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
-    internal const string MergeInsertDefaultNotExistsOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED AND NOT EXISTS\r\n( SELECT 1\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nWHERE @(Model.PrimaryKeyStagingJoin) )@(Model.NotMatchedAnd) THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeInsertDefaultOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+    internal const string MergeInsertDefaultNotExistsOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED AND NOT EXISTS\r\n( SELECT 1\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nWHERE @(Model.PrimaryKeyStagingJoin) )@(Model.NotMatchedAnd) THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
     internal const string UpdateJoinTemplate = "UPDATE DestinationTable\r\nSET     @(Model.UpdateSetStagingNames)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nINNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJoin) @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) \r\n@(Model.QueryHint)\r\n;";
     internal const string MergeUpdateMatchedTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n@(Model.QueryHint)\r\n;";
-    internal const string MergeUpdateOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeUpdateOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     internal const string MergeWhenTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\n@(Model.QueryHint)\r\n;";
     internal const string WhenMatchedUpdateFragment = "WHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE\r\nSET     @(Model.UpdateSetStagingNames)";
     internal const string WhenNotMatchedInsertFragment = "WHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\nINSERT ( @(Model.InsertColumnNames) )\r\nVALUES ( @(Model.InsertStagingNames) )";
     internal const string WhenNotMatchedDefaultFragment = "WHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\nINSERT DEFAULT VALUES";
-    internal const string MergeWhenOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeWhenOutputTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     internal const string MergeWhenNotMatchedTemplate = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\n@(Model.QueryHint)\r\n;";
-    internal const string MergeNotMatchedOutputTemplate = " \r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
-    internal const string MergeForceOutputWhenTemplate = "DECLARE @isForceOutputFromUnmodifiedRow INT; \r\n\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = 1\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeNotMatchedOutputTemplate = " \r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+    internal const string MergeForceOutputWhenTemplate = "DECLARE @isForceOutputFromUnmodifiedRow INT; \r\n\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = 1\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
     /// <summary>
     /// The table variable declared here is copied into the named table through SELECT INTO, giving
     /// a table with the same shape.
@@ -73,11 +73,11 @@ internal class BulkSqlGenerator {
     /// TOP 0 with SELECT INTO creates an empty table. Its columns take their types from the
     /// destination, including encryption metadata, through the never-matching LEFT JOIN.
     /// </summary>
-    internal const string TempTableSelectTopZeroTemplate = "SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS DRALAVEL_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;";
+    internal const string TempTableSelectTopZeroTemplate = "SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS ZZZ_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;";
     internal const string CreateTempTableTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );";
     internal const string DeclareTempTableVariableTemplate = "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );";
-    internal const string CreateTempTableWithPrimaryKeyTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( DRALAVEL_Index ASC) );";
-    internal const string CreateTempTableClusteredIndexTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) )\r\n\r\nCREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName) (DRALAVEL_Index ASC);";
+    internal const string CreateTempTableWithPrimaryKeyTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );";
+    internal const string CreateTempTableClusteredIndexTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) )\r\n\r\nCREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName) (ZZZ_Index ASC);";
     /// <summary>
     /// If countGroupBy is lower than count, the staged rows contain duplicate keys.
     /// </summary>
@@ -85,8 +85,8 @@ internal class BulkSqlGenerator {
     internal const string DropTempTableTemplate = "DROP TABLE @(Model.TemporaryTableName);";
     internal const string DeleteTempTableTemplate = "DELETE FROM @(Model.TemporaryTableName);";
     internal const string DeleteTempTableVariableTemplate = "DELETE FROM @@(Model.TemporaryTableName);";
-    internal const string SelectTempRangeTemplate = "SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)\r\nWHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd) ORDER BY DRALAVEL_Index";
-    internal const string StagingRowNumberTemplate = "SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM \r\n(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index\r\n";
+    internal const string SelectTempRangeTemplate = "SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)\r\nWHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER BY ZZZ_Index";
+    internal const string StagingRowNumberTemplate = "SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM \r\n(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index\r\n";
     internal const string OutputJoinTemplate = "SELECT   A.* ,@(Model.OutputInserted) FROM @(Model.OutputTableName) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\n;";
     internal const string OutputJoinVariableTemplate = "SELECT  A.* ,@(Model.OutputInserted) FROM @@(Model.OutputTableName) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\n;";
     internal const string DeletedOutputJoinTemplate = "SELECT 'DELETE' AS [$action], A.* , @(Model.OutputDeleted) FROM (\r\n@(Model.StagingTable)\r\n) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\nWHERE 1 = 1 @(Model.ConcurrencyCondition)\r\n;";
@@ -125,7 +125,7 @@ internal class BulkSqlGenerator {
         // table names and the lock hints, are filled in on every call below.
         if (string.IsNullOrEmpty(CachedDeleteSql)) {
             var operation = context.BulkOperation;
-            var hasOutput = operation.UseOutput || operation.Context.HasDeletedOutput;
+            var hasOutput = operation.UseAudit || operation.Context.HasOutputDeleted;
             if (operation.UseSelectOnly)
             {
                 // Select-only delete is only meaningful when output is requested; without output
@@ -140,9 +140,9 @@ internal class BulkSqlGenerator {
             {
                 string sql = hasOutput
                     ? MergeDeleteMatchedOutputTemplate
-                    : operation.Context.TableInfo.UseMergeStatement ? MergeDeleteMatchedTemplate : DeleteJoinTemplate;
-                sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.RowNumberCondition)", operation.UseRowNumberFilter ? "AND DRALAVEL_Row_Number = 1 " : "");
-                sql = sql.Replace("@(Model.QueryHint)", operation.QueryHintSql ?? "");
+                    : operation.Context.Table.IsMemoryOptimized ? MergeDeleteMatchedTemplate : DeleteJoinTemplate;
+                sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
+                sql = sql.Replace("@(Model.QueryHint)", operation.QueryHint ?? "");
                 if (hasOutput)
                 {
                     sql = sql.Replace("@(Model.OutputDeleted)", BuildDeletedOutputColumnsOrDefault(context));
@@ -164,7 +164,7 @@ internal class BulkSqlGenerator {
     public void GenerateInsertCommand(BulkOperationContext context, System.Data.Common.DbCommand command) {
         if (string.IsNullOrEmpty(CachedInsertSql)) {
             var operation = context.BulkOperation;
-            var hasOutput = operation.UseOutput || operation.Context.OutputMappings.Count > 0;
+            var hasOutput = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
 
             if (operation.UseSelectOnly)
             {
@@ -174,24 +174,24 @@ internal class BulkSqlGenerator {
             {
                 // Forcing output from existing rows only makes sense when inserts skip existing
                 // keys.
-                bool forceOutputFromExisting = operation.ForceOutputFromExistingRow && operation.InsertIfNotExistsEnabled;
+                bool forceOutputFromExisting = operation.ForceOutputFromUnmodifiedRow && operation.InsertIfNotExists;
                 string insertStagingNames = BuildInsertStagingNames(context);
                 string notMatchedAnd = BuildNotMatchedAndClause(context);
                 string sql;
                 if (hasOutput) {
                     // With no insert columns, only INSERT DEFAULT VALUES can be generated.
                     if (string.IsNullOrEmpty(insertStagingNames))
-                        sql = operation.InsertIfNotExistsEnabled ? MergeInsertDefaultNotExistsOutputTemplate : MergeInsertDefaultOutputTemplate;
+                        sql = operation.InsertIfNotExists ? MergeInsertDefaultNotExistsOutputTemplate : MergeInsertDefaultOutputTemplate;
                     else
                         sql = forceOutputFromExisting ? MergeForceOutputTemplate : MergeInsertOutputTemplate;
                 }
                 else if (string.IsNullOrEmpty(insertStagingNames)) {
-                    sql = operation.InsertIfNotExistsEnabled ? MergeInsertDefaultNotExistsTemplate : MergeInsertDefaultValuesTemplate;
+                    sql = operation.InsertIfNotExists ? MergeInsertDefaultNotExistsTemplate : MergeInsertDefaultValuesTemplate;
                 }
-                else if (operation.Context.TableInfo.UseMergeStatement || !string.IsNullOrEmpty(operation.InsertNotMatchedAndFormula)) {
+                else if (operation.Context.Table.IsMemoryOptimized || !string.IsNullOrEmpty(operation.InsertNotMatchedAndFormula)) {
                     sql = MergeInsertNotMatchedTemplate;
                 }
-                else if (operation.InsertIfNotExistsEnabled) {
+                else if (operation.InsertIfNotExists) {
                     sql = InsertSelectNotExistsTemplate;
                 }
                 else if (!string.IsNullOrEmpty(notMatchedAnd)) {
@@ -208,15 +208,15 @@ internal class BulkSqlGenerator {
                     primaryKeyCondition = operation.InsertPrimaryKeyAndFormula;
                 }
 
-                sql = sql.Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(context)).Replace("@(Model.PrimaryKeyStagingJoin)", operation.InsertIfNotExistsEnabled ? BuildPrimaryKeyJoin(context) : primaryKeyCondition).Replace("@(Model.InsertStagingNames)", insertStagingNames).Replace("@(Model.NotMatchedAnd)", notMatchedAnd);
-                sql = sql.Replace("@(Model.QueryHint)", operation.QueryHintSql ?? "");
+                sql = sql.Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(context)).Replace("@(Model.PrimaryKeyStagingJoin)", operation.InsertIfNotExists ? BuildPrimaryKeyJoin(context) : primaryKeyCondition).Replace("@(Model.InsertStagingNames)", insertStagingNames).Replace("@(Model.NotMatchedAnd)", notMatchedAnd);
+                sql = sql.Replace("@(Model.QueryHint)", operation.QueryHint ?? "");
                 if (hasOutput)
                 {
                     sql = sql.Replace("@(Model.OutputInserted)", BuildInsertedOutputColumns(context));
                     sql = ResolveOutputTable(context, sql, false, true, false);
                 }
 
-                if (operation.InsertKeepIdentityEnabled && operation.Context.TableInfo.IdentityColumn != null) {
+                if (operation.InsertKeepIdentity && operation.Context.Table.IdentityColumn != null) {
                     // Identity insert wraps the statement on both sides, so the OFF always
                     // follows, even when the statement is read from the cache.
                     sql = SetIdentityInsertOn + Environment.NewLine + sql + Environment.NewLine + SetIdentityInsertOff;
@@ -238,7 +238,7 @@ internal class BulkSqlGenerator {
     public void GenerateMergeCommand(BulkOperationContext context, System.Data.Common.DbCommand command) {
         if (string.IsNullOrEmpty(CachedMergeSql)) {
             var operation = context.BulkOperation;
-            var hasOutput = operation.UseOutput || operation.Context.OutputMappings.Count > 0;
+            var hasOutput = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
             var primaryKeyJoin = BuildPrimaryKeyJoin(context);
             if (operation.Action == BulkOperationActionType.Synchronize) {
                 if (!string.IsNullOrEmpty(operation.SynchronizePrimaryKeyAndFormulaMerge))
@@ -269,7 +269,7 @@ internal class BulkSqlGenerator {
                     updateSkipped = true;
                 }
                 if (operation.ForceOutputFromUnmodifiedRow && updateSkipped) {
-                    sql = sql.Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.RowNumberCondition)", operation.UseRowNumberFilter ? "AND DRALAVEL_Row_Number = 1 " : "");
+                    sql = sql.Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
                 }
 
                 if (updateSkipped == false) {
@@ -281,7 +281,7 @@ internal class BulkSqlGenerator {
                     }
                     else
                     {
-                        sql = sql.Replace("@Model.WhenMatched", WhenMatchedUpdateFragment).Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.UpdateSetStagingNames)", updateSetNames).Replace("@(Model.RowNumberCondition)", operation.UseRowNumberFilter ? "AND DRALAVEL_Row_Number = 1 " : "");
+                        sql = sql.Replace("@Model.WhenMatched", WhenMatchedUpdateFragment).Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.UpdateSetStagingNames)", updateSetNames).Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
                     }
                 }
 
@@ -302,7 +302,7 @@ internal class BulkSqlGenerator {
                 {
                     throw new Exception("A BulkMerge requires either columns to UPDATE or column to INSERT.");
                 }
-                sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyJoin).Replace("@(Model.QueryHint)", operation.QueryHintSql ?? "");
+                sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyJoin).Replace("@(Model.QueryHint)", operation.QueryHint ?? "");
                 if (hasOutput)
                 {
                     sql = sql.Replace("@(Model.OutputDeleted)", BuildDeletedOutputColumnsOrDefault(context)).Replace("@(Model.OutputInserted)", BuildInsertedOutputColumns(context));
@@ -312,8 +312,8 @@ internal class BulkSqlGenerator {
                     }
                     sql = ResolveOutputTable(context, sql, true, true, false);
                 }
-                if ((operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentityEnabled) || (operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentityEnabled)) {
-                    if (operation.Context.TableInfo.IdentityColumn != null)
+                if ((operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentity) || (operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentity)) {
+                    if (operation.Context.Table.IdentityColumn != null)
                     {
                         sql = SetIdentityInsertOn + Environment.NewLine + sql + Environment.NewLine + SetIdentityInsertOff;
                         context.UseMemorySource = true;
@@ -338,7 +338,7 @@ internal class BulkSqlGenerator {
         // Output goes through a staging output table only when the operation asks for it and the
         // caller has not opted out. The soft-delete path passes skipTemporaryTable = true, so it
         // always falls through to the inline OUTPUT below.
-        if (operation.Context.OutputViaTemporaryTable && skipTemporaryTable == false) {
+        if (operation.Context.IsOutputKeyResolved && skipTemporaryTable == false) {
             string tableDefinition = BuildTempTableDefinition(context, includeDeleted, includeInserted).Replace("@(Model.TemporaryTableName)", "@(Model.OutputTableName)").Replace("@(Model.TemporaryTableNamePK)", "@(Model.OutputTableNamePK)");
 
             string deletedSelect = "";
@@ -352,7 +352,7 @@ internal class BulkSqlGenerator {
                 // Merge and synchronize read the pre-image only if at least one update column
                 // survives the per-action ignore flags. An insert-only merge has nothing to take
                 // "before" values from.
-                if (operation.Context.UpdateMappings.Any(c => (action == BulkOperationActionType.Merge && !c.IgnoreMergeUpdate) || (action == BulkOperationActionType.Synchronize && !c.IgnoreSynchronizeUpdate)))
+                if (operation.Context.UpdateColumns.Any(c => (action == BulkOperationActionType.Merge && !c.IgnoreOnMergeUpdate) || (action == BulkOperationActionType.Synchronize && !c.IgnoreOnSynchronizeUpdate)))
                     deletedSelect = BuildDeleteMatchedSql(context) + Environment.NewLine;
             }
 
@@ -370,7 +370,7 @@ internal class BulkSqlGenerator {
             sql = tableDefinition + Environment.NewLine + deletedSelect + sql + Environment.NewLine + insertedSelect + cleanup;
             // A table variable is addressed with an extra '@' prefix, which matches the DECLARE
             // form used in the definition template.
-            sql = operation.Context.TableInfo.UseTableVariable ? sql.Replace("@(Model.OutputTable)", "INTO @@(Model.OutputTableName)") : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
+            sql = operation.TemporaryTableIsMemory ? sql.Replace("@(Model.OutputTable)", "INTO @@(Model.OutputTableName)") : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
             return sql;
         }
 
@@ -385,7 +385,7 @@ internal class BulkSqlGenerator {
 
     public string ApplyStagingSource(BulkOperationContext context, System.Data.Common.DbCommand command, string sql)
     {
-        sql = context.ColumnMappings == BatchKind.Parameter ? BuildStagingUnionSource(context, command, sql) : BuildStagingIndexSource(context, command, sql);
+        sql = context.ColumnMappings == BatchKind.DirectStatement ? BuildStagingUnionSource(context, command, sql) : BuildStagingIndexSource(context, command, sql);
         return sql;
     }
 
@@ -393,8 +393,8 @@ internal class BulkSqlGenerator {
     {
         var operation = context.BulkOperation;
         var mappings = operation.Action == BulkOperationActionType.Delete
-                ? (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.DeleteMappings)
-                : operation.Context.StagingMappings;
+                ? (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings)
+                : operation.Context.StagingColumns;
         var rows = new List<string>();
         // Rows run from RowCount to BatchOffset inclusive. For example, RowCount 10 and
         // BatchOffset 14 produce five SELECTs joined by UNION ALL.
@@ -407,7 +407,7 @@ internal class BulkSqlGenerator {
                 // The parameter name must be built the same way as in BindStagingParameters,
                 // because binding looks parameters up by this exact name. With relative indexing,
                 // row 12 of a batch starting at 10 and column 3 give "@<prefix>2_3<suffix>".
-                var parameterName = "@" + operation.ParameterPrefix + (operation.UseAbsoluteParameterIndex ? row.ToString() + "_" : (row - context.RowCount).ToString() + "_") + index + operation.CommandParameterSuffix;
+                var parameterName = "@" + operation.CommandParameterPrefix + (operation.CommandParameterAddRowIndex ? row.ToString() + "_" : (row - context.RowCount).ToString() + "_") + index + operation.CommandParameterSuffix;
                 var parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
                 columns.Add(parameterName + " AS " + mapping.StagingName);
@@ -447,9 +447,9 @@ internal class BulkSqlGenerator {
         }
         string stagingTable = string.Join(Environment.NewLine + "UNION ALL ", rows);
         // The row-number wrapper needs at least one primary key to partition by. Without one it is
-        // skipped, and any DRALAVEL_Row_Number condition in the template would refer to a missing
+        // skipped, and any ZZZ_Row_Number condition in the template would refer to a missing
         // column.
-        if (operation.UseRowNumberFilter && operation.Context.PrimaryKeyMappings.Count > 0)
+        if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyMappings.Count > 0)
         {
             stagingTable = StagingRowNumberTemplate.Replace("@(Model.StagingTableTemplate)", stagingTable).Replace("@(Model.PrimaryKeysName)", string.Join(",", operation.Context.PrimaryKeyMappings.Select(c => c.StagingName)));
         }
@@ -457,8 +457,8 @@ internal class BulkSqlGenerator {
         // An ORDER BY inside a derived table is only allowed together with TOP, which is why TOP
         // 100 PERCENT appears here. The wrapper is added only when the staging source carries the
         // index column.
-        if (stagingTable.Contains("DRALAVEL_Index"))
-            stagingTable = "SELECT TOP 100 PERCENT * FROM (" + stagingTable + ") AS StagingTable ORDER BY DRALAVEL_Index";
+        if (stagingTable.Contains("ZZZ_Index"))
+            stagingTable = "SELECT TOP 100 PERCENT * FROM (" + stagingTable + ") AS StagingTable ORDER BY ZZZ_Index";
         sql = sql.Replace("@(Model.StagingTable)", stagingTable);
         return sql;
     }
@@ -469,10 +469,10 @@ internal class BulkSqlGenerator {
         // These names must match the ones built in BindIndexRangeParameters and
         // BindDefaultIndexParameters. With absolute indexing, the batch's RowCount is embedded in
         // the name, so several batches can share one command.
-        var indexStartName = "@" + operation.ParameterPrefix + (operation.UseAbsoluteParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
-        var indexEndName = "@" + operation.ParameterPrefix + (operation.UseAbsoluteParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
+        var indexStartName = "@" + operation.CommandParameterPrefix + (operation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
+        var indexEndName = "@" + operation.CommandParameterPrefix + (operation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
         string stagingTable = SelectTempRangeTemplate;
-        if (operation.UseRowNumberFilter && operation.Context.PrimaryKeyMappings.Count > 0)
+        if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyMappings.Count > 0)
         {
             stagingTable = StagingRowNumberTemplate.Replace("@(Model.StagingTableTemplate)", stagingTable).Replace("@(Model.PrimaryKeysName)", string.Join(",", operation.Context.PrimaryKeyMappings.Select(c => c.StagingName)));
         }
@@ -494,7 +494,7 @@ internal class BulkSqlGenerator {
         var operation = context.BulkOperation;
         // The subset variants only consider destination rows whose subset key also appears in the
         // staging data.
-        var hasSubset = operation.Context.SubsetMappings.Count > 0 || !string.IsNullOrEmpty(operation.SynchronizeSubsetFormula);
+        var hasSubset = operation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0 || !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula);
         string sql = hasSubset ? SelectDeletedSubsetTemplate : SelectDeletedTemplate;
         sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.BatchSize)", operation.Context.BatchSize.ToString()).Replace("@(IsLock)", string.IsNullOrEmpty(operation.TableHintSql) == false ? operation.TableHintSql : operation.UseTableLock ? HoldLockHint : "")
 
@@ -516,8 +516,8 @@ internal class BulkSqlGenerator {
         var operation = context.BulkOperation;
         var isSoftDelete = !string.IsNullOrEmpty(operation.SynchronizeSoftDeleteFormula);
         // Inline OUTPUT is used only when output is not redirected to the output table.
-        bool hasOutput = operation.UseOutput && !operation.Context.OutputViaTemporaryTable;
-        bool hasSubset = operation.Context.SubsetMappings.Count > 0 || !string.IsNullOrEmpty(operation.SynchronizeSubsetFormula);
+        bool hasOutput = operation.UseAudit && !operation.Context.IsOutputKeyResolved;
+        bool hasSubset = operation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0 || !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula);
         string sql = null;
         if (isSoftDelete) {
             sql = hasSubset
@@ -546,7 +546,7 @@ internal class BulkSqlGenerator {
                         ? ""
                         : " AND ( " + operation.SynchronizeDeleteDestinationTableFilterFormula + " )")
 
-            .Replace("@(Model.QueryHint)", operation.QueryHintSql ?? "");
+            .Replace("@(Model.QueryHint)", operation.QueryHint ?? "");
 
         if (hasSubset) {
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoinSubset)", BuildSourceFilterCondition(context));
@@ -573,10 +573,10 @@ internal class BulkSqlGenerator {
         }
         else {
             string sql;
-            if (operation.Context.TableInfo.IsSqlAzure) {
+            if (operation.Context.Table.IsSqlAzure) {
                 sql = CreateTempTableWithPrimaryKeyTemplate;
             }
-            else if (operation.Context.TableInfo.UseTableVariable) {
+            else if (operation.TemporaryTableIsMemory) {
                 sql = DeclareTempTableTemplate;
             }
             else if (operation.DisableTemporaryTableClusteredIndex == false
@@ -602,7 +602,7 @@ internal class BulkSqlGenerator {
 
     public void GenerateTempTableDropCommand(BulkOperationContext context, System.Data.Common.DbCommand command) {
         // A temporary table that is kept and named by the user is emptied instead of dropped.
-        var sql = (string.IsNullOrEmpty(context.BulkOperation.TemporaryTableName) == false && context.BulkOperation.KeepTemporaryTable ? DeleteTempTableTemplate : DropTempTableTemplate);
+        var sql = (string.IsNullOrEmpty(context.BulkOperation.TemporaryTableName) == false && context.BulkOperation.TemporaryTablePersist ? DeleteTempTableTemplate : DropTempTableTemplate);
         string commandText = sql.Replace("@(Model.TemporaryTableName)", context.TableName);
         command.CommandText += commandText;
     }
@@ -610,7 +610,7 @@ internal class BulkSqlGenerator {
     public void GenerateUpdateCommandText(BulkOperationContext context, System.Data.Common.DbCommand command) {
         if (string.IsNullOrEmpty(CachedUpdateSql)) {
             var operation = context.BulkOperation;
-            var hasOutput = operation.UseOutput || operation.Context.OutputMappings.Count > 0;
+            var hasOutput = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
             if (operation.UseSelectOnly)
             {
                 CachedUpdateSql = MergeOutputSelectTemplate.Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", hasOutput ? BuildInsertedOutputColumns(context) : "1").Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("INSERTED.", "DestinationTable.");
@@ -619,9 +619,9 @@ internal class BulkSqlGenerator {
             {
                 string sql = hasOutput
                     ? MergeUpdateOutputTemplate
-                    : operation.Context.TableInfo.UseMergeStatement ? MergeUpdateMatchedTemplate : UpdateJoinTemplate;
-                sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(context)).Replace("@(Model.RowNumberCondition)", operation.UseRowNumberFilter ? "AND DRALAVEL_Row_Number = 1 " : "");
-                sql = sql.Replace("@(Model.QueryHint)", operation.QueryHintSql ?? "");
+                    : operation.Context.Table.IsMemoryOptimized ? MergeUpdateMatchedTemplate : UpdateJoinTemplate;
+                sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context)).Replace("@(Model.ConcurrencyCondition)", BuildOnCondition(context)).Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetNames(context)).Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
+                sql = sql.Replace("@(Model.QueryHint)", operation.QueryHint ?? "");
                 if (hasOutput)
                 {
                     sql = sql.Replace("@(Model.OutputDeleted)", BuildDeletedOutputColumnsOrDefault(context)).Replace("@(Model.OutputInserted)", BuildInsertedOutputColumns(context));
@@ -640,8 +640,8 @@ internal class BulkSqlGenerator {
     public ExecutionResult CreateXmlMappingSource(BulkOperationContext context) {
         GarbeNia.BulkOperation operation = context.BulkOperation;
         string xml = XmlMappingTemplate.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName).Replace("@(Model.EntityType)", operation.ElementType.FullName);
-        List<ColumnMapping2> mappings = operation.Context.StagingMappings;
-        xml = xml.Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, mappings.Select(c => "<Column Name=\"" + c.DestinationColumnName + "\" Member=\"" + c.Accessor.ToString() + "\" />")));
+        List<ColumnMapping2> mappings = operation.Context.StagingColumns;
+        xml = xml.Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, mappings.Select(c => "<Column Name=\"" + c.DestinationName + "\" Member=\"" + c.Accessor.ToString() + "\" />")));
         return new ExecutionResult(operation.Connection2, System.Data.Linq.Mapping.XmlMappingSource.FromXml(xml));
     }
 
@@ -658,7 +658,7 @@ internal class BulkSqlGenerator {
     }
 
     public void ExecuteBulkOperation(BulkOperationContext context, System.Data.Common.DbCommand command) {
-        if (context.ColumnMappings == BatchKind.Parameter) {
+        if (context.ColumnMappings == BatchKind.DirectStatement) {
             BindStagingParameters(context, command);
         }
         else {
@@ -669,15 +669,15 @@ internal class BulkSqlGenerator {
     public void BindStagingParameters(BulkOperationContext context, System.Data.Common.DbCommand command) {
         GarbeNia.BulkOperation operation = context.BulkOperation;
         List<ColumnMapping2> mappings = operation.Action == BulkOperationActionType.Delete
-                ? (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.DeleteMappings)
-                : operation.Context.StagingMappings;
+                ? (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings)
+                : operation.Context.StagingColumns;
         SqlServerMetadataProvider.TryMarkGeographyColumns(operation, mappings);
 
         for (int row = context.RowCount; row <= context.BatchOffset; row++) {
-            context.TargetKeyOrdinals.AdvanceRow();
+            context.TargetKeyOrdinals.MoveNext();
             for (int index = 0; index < mappings.Count; index++) {
                 var mapping = mappings[index];
-                var parameterName = "@" + operation.ParameterPrefix + (operation.UseAbsoluteParameterIndex ? row.ToString() + "_" : (row - context.RowCount).ToString() + "_") + index + operation.CommandParameterSuffix;
+                var parameterName = "@" + operation.CommandParameterPrefix + (operation.CommandParameterAddRowIndex ? row.ToString() + "_" : (row - context.RowCount).ToString() + "_") + index + operation.CommandParameterSuffix;
                 object value = context.TargetKeyOrdinals.GetValue(mapping.Accessor);
                 if (value != null)
                 {
@@ -730,16 +730,16 @@ internal class BulkSqlGenerator {
     }
 
     public void BindIndexRangeParameters(BulkOperationContext context, System.Data.Common.DbCommand command) {
-        var indexStartName = "@" + context.BulkOperation.ParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-        var indexEndName = "@" + context.BulkOperation.ParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+        var indexStartName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        var indexEndName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
         // The range is inclusive on both ends, matching the >= and <= in SelectTempRangeTemplate.
         command.Parameters[indexStartName].Value = context.RowCount;
         command.Parameters[indexEndName].Value = context.BatchOffset;
     }
 
     public void BindDefaultIndexParameters(BulkOperationContext context, System.Data.Common.DbCommand command) {
-        var indexStartName = "@" + context.BulkOperation.ParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-        var indexEndName = "@" + context.BulkOperation.ParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+        var indexStartName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        var indexEndName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
         // A range of 0 to Int32.MaxValue selects every staged row.
         command.Parameters[indexStartName].Value = 0;
@@ -761,42 +761,42 @@ internal class BulkSqlGenerator {
             if (string.IsNullOrEmpty(CachedOnCondition) == false)
                 CachedOnCondition = " AND ( " + CachedOnCondition + " ) ";
             if (operation.Action == BulkOperationActionType.Update) {
-                if (operation.Context.UpdateMatchedEqualMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.UpdateMatchedEqualMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.UpdateMatchedAndConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.UpdateMatchedAndConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
                 // Changed mappings are joined with OR: a row qualifies if any listed column
                 // differs, counting a NULL on exactly one side as a difference.
-                if (operation.Context.UpdateMatchedChangedMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.UpdateMatchedChangedMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.UpdateMatchedAndOneNotConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.UpdateMatchedAndOneNotConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
 
-                if (string.IsNullOrEmpty(operation.UpdateMatchedAndFormulaSql) == false)
-                    CachedOnCondition += " AND ( " + operation.UpdateMatchedAndFormulaSql + " ) ";
+                if (string.IsNullOrEmpty(operation.UpdateMatchedAndFormula) == false)
+                    CachedOnCondition += " AND ( " + operation.UpdateMatchedAndFormula + " ) ";
             }
             else if (operation.Action == BulkOperationActionType.Merge) {
-                if (operation.Context.MergeMatchedEqualMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.MergeMatchedEqualMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
-                if (operation.Context.MergeMatchedChangedMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.MergeMatchedChangedMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.MergeMatchedAndConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.MergeMatchedAndConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.MergeMatchedAndOneNotConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.MergeMatchedAndOneNotConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
 
-                if (string.IsNullOrEmpty(operation.MergeMatchedAndFormulaSql) == false)
-                    CachedOnCondition += " AND ( " + operation.MergeMatchedAndFormulaSql + " ) ";
+                if (string.IsNullOrEmpty(operation.MergeMatchedAndFormula) == false)
+                    CachedOnCondition += " AND ( " + operation.MergeMatchedAndFormula + " ) ";
             }
             else if (operation.Action == BulkOperationActionType.Synchronize) {
-                if (operation.Context.SynchronizeMatchedEqualMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.SynchronizeMatchedEqualMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
-                if (operation.Context.SynchronizeMatchedChangedMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.SynchronizeMatchedChangedMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.SynchronizeMatchedAndConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.SynchronizeMatchedAndConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.SynchronizeMatchedAndOneNotConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.SynchronizeMatchedAndOneNotConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
 
-                if (string.IsNullOrEmpty(operation.SynchronizeMatchedAndFormulaSql) == false)
-                    CachedOnCondition += " AND ( " + operation.SynchronizeMatchedAndFormulaSql + " ) ";
+                if (string.IsNullOrEmpty(operation.SynchronizeMatchedAndFormula) == false)
+                    CachedOnCondition += " AND ( " + operation.SynchronizeMatchedAndFormula + " ) ";
             }
             else if (operation.Action == BulkOperationActionType.Delete) {
-                if (operation.Context.DeleteMatchedEqualMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.DeleteMatchedEqualMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
-                if (operation.Context.DeleteMatchedChangedMappings.Count > 0)
-                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.DeleteMatchedChangedMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.DeleteMatchedAndConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" AND ", operation.Context.DeleteMatchedAndConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
+                if (operation.Context.DeleteMatchedAndOneNotConditionMappings.Count > 0)
+                    CachedOnCondition += " AND (" + String.Join(" OR ", operation.Context.DeleteMatchedAndOneNotConditionMappings.Select(c => String.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", c.DestinationName, c.StagingName))) + ")";
 
-                if (string.IsNullOrEmpty(operation.DeleteMatchedAndFormulaSql) == false)
-                    CachedOnCondition += " AND ( " + operation.DeleteMatchedAndFormulaSql + " ) ";
+                if (string.IsNullOrEmpty(operation.DeleteMatchedAndFormula) == false)
+                    CachedOnCondition += " AND ( " + operation.DeleteMatchedAndFormula + " ) ";
             }
         }
         return CachedOnCondition;
@@ -805,15 +805,15 @@ internal class BulkSqlGenerator {
     public string BuildInsertColumnNames(BulkOperationContext context) {
         if (string.IsNullOrEmpty(CachedInsertColumnNames)) {
             var operation = context.BulkOperation;
-            bool keepIdentity = operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentityEnabled
-                                || operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentityEnabled
-                                || operation.Action == default(BulkOperationActionType) && operation.InsertKeepIdentityEnabled;
-            List<ColumnMapping2> mappings = keepIdentity ? operation.Context.InsertMappingsWithIdentity : operation.Context.InsertMappings;
+            bool keepIdentity = operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentity
+                                || operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentity
+                                || operation.Action == default(BulkOperationActionType) && operation.InsertKeepIdentity;
+            List<ColumnMapping2> mappings = keepIdentity ? operation.Context.InsertColumnsWithIdentity : operation.Context.InsertColumns;
             // Insert ignore flags apply only when the action is the default, meaning plain insert.
             // Merge and synchronize use their own flags instead.
-            CachedInsertColumnNames = String.Join(", ", mappings.Where(c => (operation.Action != default(BulkOperationActionType) || !c.IgnoreInsert && (c.Mapping == null || !c.Mapping.IgnoreOnInsert))
-                && (operation.Action != BulkOperationActionType.Merge || !c.IgnoreMergeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnMergeInsert))
-                && (operation.Action != BulkOperationActionType.Synchronize || !c.IgnoreSynchronizeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeInsert))).Select(c => c.DestinationName));
+            CachedInsertColumnNames = String.Join(", ", mappings.Where(c => (operation.Action != default(BulkOperationActionType) || !c.IgnoreOnInsert && (c.Mapping == null || !c.Mapping.IgnoreOnInsert))
+                && (operation.Action != BulkOperationActionType.Merge || !c.IgnoreOnMergeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnMergeInsert))
+                && (operation.Action != BulkOperationActionType.Synchronize || !c.IgnoreOnSynchronizeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeInsert))).Select(c => c.DestinationName));
         }
         return CachedInsertColumnNames;
     }
@@ -822,19 +822,19 @@ internal class BulkSqlGenerator {
         if (string.IsNullOrEmpty(CachedInsertStagingNames)) {
             var operation = context.BulkOperation;
             List<ColumnMapping2> mappings;
-            if (operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentityEnabled || operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentityEnabled || operation.Action == default(BulkOperationActionType) && operation.InsertKeepIdentityEnabled) {
-                mappings = operation.Context.InsertMappingsWithIdentity;
+            if (operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentity || operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentity || operation.Action == default(BulkOperationActionType) && operation.InsertKeepIdentity) {
+                mappings = operation.Context.InsertColumnsWithIdentity;
             }
             else {
-                mappings = operation.Context.InsertMappings;
+                mappings = operation.Context.InsertColumns;
             }
 
-            CachedInsertStagingNames = String.Join(", ", mappings.Where(c => (operation.Action != default(BulkOperationActionType) || !c.IgnoreInsert && (c.Mapping == null || !c.Mapping.IgnoreOnInsert))
-                && (operation.Action != BulkOperationActionType.Merge || !c.IgnoreMergeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnMergeInsert))
-                && (operation.Action != BulkOperationActionType.Synchronize || !c.IgnoreSynchronizeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeInsert))).Select(c =>
+            CachedInsertStagingNames = String.Join(", ", mappings.Where(c => (operation.Action != default(BulkOperationActionType) || !c.IgnoreOnInsert && (c.Mapping == null || !c.Mapping.IgnoreOnInsert))
+                && (operation.Action != BulkOperationActionType.Merge || !c.IgnoreOnMergeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnMergeInsert))
+                && (operation.Action != BulkOperationActionType.Synchronize || !c.IgnoreOnSynchronizeInsert && (c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeInsert))).Select(c =>
             {
-                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.InsertValueFormula))
-                    return c.Mapping.InsertValueFormula;
+                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaInsert))
+                    return c.Mapping.FormulaInsert;
 
                 bool useNullResolution;
                 if (operation.DefaultValueResolution == GarbeNia.DefaultValueResolutionType.Null
@@ -846,9 +846,9 @@ internal class BulkSqlGenerator {
                     return c.StagingName;
 
                 bool hasMappingDefault = c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.DefaultValueSql);
-                // A column whose default is the marker DRALAVEL_NO_DEFAULT has no SQL default to
+                // A column whose default is the marker ZZZ_NO_DEFAULT has no SQL default to
                 // fall back on, so the staging value is used directly.
-                if (!hasMappingDefault && c.DestinationColumn.DefaultValueSql == "DRALAVEL_NO_DEFAULT")
+                if (!hasMappingDefault && c.DestinationColumn.DefaultValueSql == "ZZZ_NO_DEFAULT")
                     return c.StagingName;
 
                 var resolution = c.Mapping == null || c.Mapping.DefaultValueResolution == default(GarbeNia.DefaultValueResolutionType)
@@ -878,7 +878,7 @@ internal class BulkSqlGenerator {
     public string BuildDeletedOutputColumnsOrDefault(BulkOperationContext context) {
         // When output goes through the output table, the deleted values come from the pre-image
         // SELECT, so the OUTPUT clause only needs a placeholder column.
-        if (context.BulkOperation.Context.OutputViaTemporaryTable)
+        if (context.BulkOperation.Context.IsOutputKeyResolved)
             CachedOutputInsertedNames = "1";
         else
             CachedOutputInsertedNames = String.Join(", ", context.BulkOperation.Context.OutputDeletedMappings.Select(c => "DELETED." + c.DestinationName + " AS " + c.StagingName));
@@ -895,12 +895,12 @@ internal class BulkSqlGenerator {
             // The NULL-safe comparison is used only for composite keys. A single key column is
             // compared with plain '='.
             if (operation.Context.PrimaryKeyMappings.Count > 1)
-                primaryKeyJoin = String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.MergeKeyFormula)
-                    ? "B." + c.DestinationName + " = " + c.Mapping.MergeKeyFormula
+                primaryKeyJoin = String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMerge)
+                    ? "B." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMerge
                     : "(B." + c.DestinationName + " = A." + c.StagingName + " OR (B." + c.DestinationName + " IS NULL AND A." + c.StagingName + " IS NULL))"));
             else
-                primaryKeyJoin = String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.MergeKeyFormula)
-                    ? "B." + c.DestinationName + " = " + c.Mapping.MergeKeyFormula
+                primaryKeyJoin = String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMerge)
+                    ? "B." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMerge
                     : "B." + c.DestinationName + " = A." + c.StagingName));
 
             if (string.IsNullOrEmpty(outputColumns))
@@ -921,15 +921,15 @@ internal class BulkSqlGenerator {
 
             // The post-image join matches on every destination column, because the output table
             // captured every INSERTED column. With more than one column, NULLs compare as equal.
-            if (operation.Context.DestinationColumns.Count == 1)
-                join = String.Join(" AND ", operation.Context.DestinationColumns.Select(c => "A." + c.EscapedName + " = " + "B." + c.EscapedName));
+            if (operation.Context.PrimaryKeyMappings.Count == 1)
+                join = String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => "A." + c.DestinationEscapedName + " = " + "B." + c.DestinationEscapedName));
             else
-                join = String.Join(" AND ", operation.Context.DestinationColumns.Select(c => "(A." + c.EscapedName + " = " + "B." + c.EscapedName + " OR (A." + c.EscapedName + " IS NULL AND B." + c.EscapedName + " IS NULL))"));
+                join = String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => "(A." + c.DestinationEscapedName + " = " + "B." + c.DestinationEscapedName + " OR (A." + c.DestinationEscapedName + " IS NULL AND B." + c.DestinationEscapedName + " IS NULL))"));
 
             if (string.IsNullOrEmpty(outputColumns))
                 outputColumns = "1";
             String template;
-            if (operation.Context.TableInfo.UseTableVariable)
+            if (operation.TemporaryTableIsMemory)
                 template = OutputJoinVariableTemplate;
             else
                 template = OutputJoinTemplate;
@@ -942,8 +942,8 @@ internal class BulkSqlGenerator {
         // The cache field names look swapped, but each field is used consistently with its own
         // builder, so the values do not mix.
         if (string.IsNullOrEmpty(CachedOutputDeletedNames)) {
-            if (context.BulkOperation.Context.OutputViaTemporaryTable)
-                CachedOutputDeletedNames = String.Join(", ", context.BulkOperation.Context.DestinationColumns.Select(c => "INSERTED." + c.EscapedName));
+            if (context.BulkOperation.Context.IsOutputKeyResolved)
+                CachedOutputDeletedNames = String.Join(", ", context.BulkOperation.Context.PrimaryKeyMappings.Select(c => "INSERTED." + c.DestinationEscapedName));
             else
                 CachedOutputDeletedNames = String.Join(", ", context.BulkOperation.Context.OutputInsertedMappings.Select(c => "INSERTED." + c.DestinationName + " AS " + c.StagingName));
             if (string.IsNullOrEmpty(CachedOutputDeletedNames))
@@ -956,9 +956,9 @@ internal class BulkSqlGenerator {
         if (string.IsNullOrEmpty(CachedTempTableDefinition)) {
             var operation = context.BulkOperation;
             string sql;
-            if (operation.Context.TableInfo.IsSqlAzure)
+            if (operation.Context.Table.IsSqlAzure)
                 sql = CreateTempTableWithPrimaryKeyTemplate;
-            else if (operation.Context.TableInfo.UseTableVariable)
+            else if (operation.TemporaryTableIsMemory)
                 sql = DeclareTempTableVariableTemplate;
             else
                 sql = CreateTempTableTemplate;
@@ -967,10 +967,10 @@ internal class BulkSqlGenerator {
             // Every output table starts with the action and index columns. The OUTPUT clauses
             // always emit these two first, in this order.
             columns.Add("[$action] VARCHAR(100) NULL");
-            columns.Add("DRALAVEL_Index INT NULL");
+            columns.Add("ZZZ_Index INT NULL");
             if (includeDeleted) {
                 if (operation.Context.OutputDeletedMappings != null) {
-                    if (operation.Context.OutputViaTemporaryTable)
+                    if (operation.Context.IsOutputKeyResolved)
                         columns.Add("DRALAVEL_Deleted INT NULL");
                     else if (operation.Context.OutputDeletedMappings.Count > 0)
                         columns.AddRange(from c in operation.Context.OutputDeletedMappings select c.StagingName + " " + c.DestinationColumn.ClientName);
@@ -980,8 +980,8 @@ internal class BulkSqlGenerator {
             }
             if (includeInserted) {
                 if (operation.Context.OutputInsertedMappings != null) {
-                    if (operation.Context.OutputViaTemporaryTable)
-                        columns.AddRange(from c in operation.Context.DestinationColumns select c.EscapedName + " " + c.ClientName);
+                    if (operation.Context.IsOutputKeyResolved)
+                        columns.AddRange(from c in operation.Context.PrimaryKeyMappings select c.DestinationEscapedName + " " + c.DestinationColumn.ClientName);
                     else if (operation.Context.OutputInsertedMappings.Count > 0)
                         columns.AddRange(from c in operation.Context.OutputInsertedMappings select c.StagingName + " " + c.DestinationColumn.ClientName);
                     else
@@ -996,7 +996,7 @@ internal class BulkSqlGenerator {
 
     public string BuildTempTableCleanupSql(BulkOperationContext context) {
         if (string.IsNullOrEmpty(CachedTempTableCleanup)) {
-            CachedTempTableCleanup = (context.BulkOperation.Context.TableInfo.UseTableVariable ? DeleteTempTableVariableTemplate : DropTempTableTemplate);
+            CachedTempTableCleanup = (context.BulkOperation.TemporaryTableIsMemory ? DeleteTempTableVariableTemplate : DropTempTableTemplate);
         }
         return CachedTempTableCleanup;
     }
@@ -1026,8 +1026,8 @@ internal class BulkSqlGenerator {
                 if (useNullCheck)
                     CachedUpdatePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => BuildColumnJoinCondition(context, c)));
                 else
-                    CachedUpdatePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateKeyFormula)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.UpdateKeyFormula
+                    CachedUpdatePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyUpdate)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyUpdate
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
                 if (!string.IsNullOrEmpty(operation.UpdatePrimaryKeyAndFormula))
                     CachedUpdatePrimaryKeyJoin += " AND ( " + operation.UpdatePrimaryKeyAndFormula + " )";
@@ -1039,8 +1039,8 @@ internal class BulkSqlGenerator {
                 if (useNullCheck)
                     CachedDeletePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => BuildColumnJoinCondition(context, c)));
                 else
-                    CachedDeletePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.DeleteKeyFormula)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.DeleteKeyFormula
+                    CachedDeletePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyDelete)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyDelete
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
                 if (!string.IsNullOrEmpty(operation.DeletePrimaryKeyAndFormula))
                     CachedDeletePrimaryKeyJoin += " AND ( " + operation.DeletePrimaryKeyAndFormula + " )";
@@ -1052,8 +1052,8 @@ internal class BulkSqlGenerator {
                 if (useNullCheck)
                     CachedMergePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => BuildColumnJoinCondition(context, c)));
                 else
-                    CachedMergePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.MergeKeyFormula)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.MergeKeyFormula
+                    CachedMergePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMerge)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeyMerge
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
                 if (!string.IsNullOrEmpty(operation.MergePrimaryKeyAndFormula))
                     CachedMergePrimaryKeyJoin += " AND ( " + operation.MergePrimaryKeyAndFormula + " )";
@@ -1065,8 +1065,8 @@ internal class BulkSqlGenerator {
                 if (useNullCheck)
                     CachedSynchronizePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => BuildColumnJoinCondition(context, c)));
                 else
-                    CachedSynchronizePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.SynchronizeKeyFormula)
-                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.SynchronizeKeyFormula
+                    CachedSynchronizePrimaryKeyJoin = String.Join(" AND ", primaryKeys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronize)
+                        ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeySynchronize
                         : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
             }
             return CachedSynchronizePrimaryKeyJoin;
@@ -1114,13 +1114,13 @@ internal class BulkSqlGenerator {
         if (operation.Action != BulkOperationActionType.Synchronize)
             throw new Exception("Unsupported Action!!!");
         if (string.IsNullOrEmpty(CachedSourceFilter)) {
-            if (!string.IsNullOrEmpty(operation.SynchronizeSubsetFormula))
-                CachedSourceFilter = operation.SynchronizeSubsetFormula;
-            else if (operation.Context.SubsetMappings.Count > 1)
-                CachedSourceFilter = String.Join(" AND ", operation.Context.SubsetMappings.Select(c => BuildColumnJoinCondition(context, c)));
+            if (!string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula))
+                CachedSourceFilter = operation.ColumnSynchronizeDeleteKeySubsetFormula;
+            else if (operation.Context.SynchronizeDeleteKeySubsetMappings.Count > 1)
+                CachedSourceFilter = String.Join(" AND ", operation.Context.SynchronizeDeleteKeySubsetMappings.Select(c => BuildColumnJoinCondition(context, c)));
             else
-                CachedSourceFilter = String.Join(" AND ", operation.Context.SubsetMappings.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.SynchronizeKeyFormula)
-                    ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.SynchronizeKeyFormula
+                CachedSourceFilter = String.Join(" AND ", operation.Context.SynchronizeDeleteKeySubsetMappings.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronize)
+                    ? "DestinationTable." + c.DestinationName + " = " + c.Mapping.FormulaPrimaryKeySynchronize
                     : "DestinationTable." + c.DestinationName + " = StagingTable." + c.StagingName));
         }
         return CachedSourceFilter;
@@ -1130,16 +1130,16 @@ internal class BulkSqlGenerator {
         var operation = context.BulkOperation;
         if (operation.Action == BulkOperationActionType.Delete) {
             if (string.IsNullOrEmpty(CachedDeleteOutputNames)) {
-                CachedDeleteOutputNames = String.Join(", ", (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.DeleteMappings).Select(c =>
-                    c.IsConstantColumn ? "0 AS " + c.StagingName
+                CachedDeleteOutputNames = String.Join(", ", (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings).Select(c =>
+                    c.IsTechnicalIdentity ? "0 AS " + c.StagingName
                     : c.DestinationColumn != null && c.DestinationColumn.IsIdentity ? "CONVERT(INT, 1) AS " + c.StagingName
                     : c.DestinationName + " AS " + c.StagingName));
             }
             return CachedDeleteOutputNames;
         }
         if (string.IsNullOrEmpty(CachedOutputNames)) {
-            CachedOutputNames = String.Join(", ", operation.Context.StagingMappings.Select(c =>
-                c.IsConstantColumn ? "1 AS " + c.DestinationName
+            CachedOutputNames = String.Join(", ", operation.Context.StagingColumns.Select(c =>
+                c.IsTechnicalIdentity ? "1 AS " + c.DestinationName
                 : c.DestinationColumn != null && c.DestinationColumn.IsIdentity ? "CONVERT(INT, 1) AS " + c.DestinationName
                 : c.DestinationName + " AS " + c.StagingName));
         }
@@ -1150,12 +1150,12 @@ internal class BulkSqlGenerator {
         var operation = context.BulkOperation;
         if (operation.Action == BulkOperationActionType.Delete) {
             if (string.IsNullOrEmpty(CachedDeleteOutputNames)) {
-                CachedDeleteOutputNames = String.Join(", ", (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.DeleteMappings).Select(c => c.StagingName + " " + c.DestinationColumn.ClientName));
+                CachedDeleteOutputNames = String.Join(", ", (operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings).Select(c => c.StagingName + " " + c.DestinationColumn.ClientName));
             }
             return CachedDeleteOutputNames;
         }
         if (string.IsNullOrEmpty(CachedOutputNames)) {
-            CachedOutputNames = String.Join(", ", operation.Context.StagingMappings.Select(c => c.StagingName + " " + c.DestinationColumn.ClientName));
+            CachedOutputNames = String.Join(", ", operation.Context.StagingColumns.Select(c => c.StagingName + " " + c.DestinationColumn.ClientName));
         }
         return CachedOutputNames;
     }
@@ -1166,15 +1166,15 @@ internal class BulkSqlGenerator {
             // A null check is used instead of an empty-string check, because "" is a valid cached
             // result meaning no extra condition.
             if (CachedUpdateNotMatchedAnd == null) {
-                if (operation.UseRowNumberFilter && operation.Context.PrimaryKeyMappings.Count > 0) {
-                    List<ColumnMapping2> insertMappings = operation.InsertKeepIdentityEnabled ? operation.Context.InsertMappingsWithIdentity : operation.Context.InsertMappings;
+                if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyMappings.Count > 0) {
+                    List<ColumnMapping2> insertMappings = operation.InsertKeepIdentity ? operation.Context.InsertColumnsWithIdentity : operation.Context.InsertColumns;
 
                     // The row-number filter is added only when every key column is itself
                     // inserted. Duplicates are reduced to the last row, while rows with all-NULL
                     // keys are always kept.
                     if (operation.Context.PrimaryKeyMappings.All(c => insertMappings.Exists(x => ReferenceEquals(c.DestinationColumn, x.DestinationColumn)))) {
                         StringBuilder builder = new StringBuilder();
-                        builder.AppendLine(" AND (DRALAVEL_Row_Number = 1 OR (");
+                        builder.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
                         builder.AppendLine(String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => "StagingTable." + c.StagingName + " IS NULL")));
                         builder.AppendLine("))");
 
@@ -1194,12 +1194,12 @@ internal class BulkSqlGenerator {
         }
         if (operation.Action == BulkOperationActionType.Merge) {
             if (CachedMergeNotMatchedAnd == null) {
-                if (operation.UseRowNumberFilter && operation.Context.PrimaryKeyMappings.Count > 0) {
-                    List<ColumnMapping2> insertMappings = operation.MergeKeepIdentityEnabled ? operation.Context.InsertMappingsWithIdentity : operation.Context.InsertMappings;
+                if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyMappings.Count > 0) {
+                    List<ColumnMapping2> insertMappings = operation.MergeKeepIdentity ? operation.Context.InsertColumnsWithIdentity : operation.Context.InsertColumns;
 
                     if (operation.Context.PrimaryKeyMappings.All(c => insertMappings.Exists(x => ReferenceEquals(c.DestinationColumn, x.DestinationColumn)))) {
                         StringBuilder builder = new StringBuilder();
-                        builder.AppendLine(" AND (DRALAVEL_Row_Number = 1 OR (");
+                        builder.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
                         builder.AppendLine(String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => "StagingTable." + c.StagingName + " IS NULL")));
                         builder.AppendLine("))");
 
@@ -1217,12 +1217,12 @@ internal class BulkSqlGenerator {
         }
         if (operation.Action == BulkOperationActionType.Synchronize) {
             if (CachedSynchronizeNotMatchedAnd == null) {
-                if (operation.UseRowNumberFilter && operation.Context.PrimaryKeyMappings.Count > 0) {
-                    List<ColumnMapping2> insertMappings = operation.SynchronizeKeepIdentityEnabled ? operation.Context.InsertMappingsWithIdentity : operation.Context.InsertMappings;
+                if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyMappings.Count > 0) {
+                    List<ColumnMapping2> insertMappings = operation.SynchronizeKeepidentity ? operation.Context.InsertColumnsWithIdentity : operation.Context.InsertColumns;
 
                     if (operation.Context.PrimaryKeyMappings.All(c => insertMappings.Exists(x => ReferenceEquals(c.DestinationColumn, x.DestinationColumn)))) {
                         StringBuilder builder = new StringBuilder();
-                        builder.AppendLine(" AND (DRALAVEL_Row_Number = 1 OR (");
+                        builder.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
                         builder.AppendLine(String.Join(" AND ", operation.Context.PrimaryKeyMappings.Select(c => "StagingTable." + c.StagingName + " IS NULL")));
                         builder.AppendLine("))");
 
@@ -1245,12 +1245,12 @@ internal class BulkSqlGenerator {
         if (string.IsNullOrEmpty(CachedUpdateSetNames)) {
             var operation = context.BulkOperation;
             var action = operation.Action;
-            CachedUpdateSetNames = String.Join(", ", operation.Context.UpdateMappings.Where(c => (action != BulkOperationActionType.Update || !c.IgnoreUpdate && (c.Mapping == null || !c.Mapping.IgnoreOnUpdate))
-                && (action != BulkOperationActionType.Merge || !c.IgnoreMergeUpdate && (c.Mapping == null || !c.Mapping.IgnoreOnMergeUpdate))
-                && (action != BulkOperationActionType.Synchronize || !c.IgnoreSynchronizeUpdate && (c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeUpdate))).Select(c =>
+            CachedUpdateSetNames = String.Join(", ", operation.Context.UpdateColumns.Where(c => (action != BulkOperationActionType.Update || !c.IgnoreOnUpdate && (c.Mapping == null || !c.Mapping.IgnoreOnUpdate))
+                && (action != BulkOperationActionType.Merge || !c.IgnoreOnMergeUpdate && (c.Mapping == null || !c.Mapping.IgnoreOnMergeUpdate))
+                && (action != BulkOperationActionType.Synchronize || !c.IgnoreOnSynchronizeUpdate && (c.Mapping == null || !c.Mapping.IgnoreOnSynchronizeUpdate))).Select(c =>
             {
-                if (c.Mapping != null && string.IsNullOrEmpty(c.Mapping.UpdateValueFormula) == false) {
-                    return c.DestinationName + " = " + c.Mapping.UpdateValueFormula;
+                if (c.Mapping != null && string.IsNullOrEmpty(c.Mapping.FormulaUpdate) == false) {
+                    return c.DestinationName + " = " + c.Mapping.FormulaUpdate;
                 }
 
                 // UpdateIfNotNull keeps the existing destination value when the staged value is
@@ -1260,18 +1260,18 @@ internal class BulkSqlGenerator {
                 if (action == BulkOperationActionType.Update && operation.OnUpdateUseCoalesce
                     || action == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesce
                     || action == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesce
-                    || action == BulkOperationActionType.Update && c.UpdateUseCoalesce
-                    || action == BulkOperationActionType.Merge && c.MergeUpdateUseCoalesce
-                    || action == BulkOperationActionType.Synchronize && c.SynchronizeUpdateUseCoalesce)
+                    || action == BulkOperationActionType.Update && c.CoalesceOnUpdate
+                    || action == BulkOperationActionType.Merge && c.CoalesceOnMergeUpdate
+                    || action == BulkOperationActionType.Synchronize && c.CoalesceOnSynchronizeUpdate)
                     return c.DestinationName + " = ISNULL(StagingTable." + c.StagingName + ", DestinationTable." + c.DestinationName + ")";
                 // The destination-coalesce form fills only destination columns that are NULL,
                 // leaving existing values untouched.
                 if (action == BulkOperationActionType.Update && operation.OnUpdateUseCoalesceDestination
                     || action == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesceDestination
                     || action == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesceDestination
-                    || action == BulkOperationActionType.Update && c.UpdateUseCoalesceDestination
-                    || action == BulkOperationActionType.Merge && c.MergeUpdateUseCoalesceDestination
-                    || action == BulkOperationActionType.Synchronize && c.SynchronizeUpdateUseCoalesceDestination)
+                    || action == BulkOperationActionType.Update && c.CoalesceDestinationOnUpdate
+                    || action == BulkOperationActionType.Merge && c.CoalesceDestinationOnMergeUpdate
+                    || action == BulkOperationActionType.Synchronize && c.CoalesceDestinationOnSynchronizeUpdate)
                     return c.DestinationName + " = ISNULL(DestinationTable." + c.DestinationName + ", StagingTable." + c.StagingName + ")";
                 return c.DestinationName + " = StagingTable." + c.StagingName;
             }));

@@ -36,7 +36,7 @@ internal static class ConnectionFactory
     {
         // Two SqlClient variants are cached separately, so switching between them across
         // operations reuses the right constructor.
-        if (bulkOperation.Context.IsSqlServerNewAssembly(bulkOperation))
+        if (bulkOperation.Context.UsesMicrosoftSqlClient(bulkOperation))
         {
             if (_MicrosoftDataSqlClientSqlConnection == null)
             {

@@ -58,7 +58,7 @@ internal class DataAdapterFactory
     /// </summary>
     public static DbDataAdapter CreateSqlAdapterForCommand(BulkOperation bulkOperation, System.Data.Common.DbCommand dbCommand)
     {
-        if (bulkOperation.Context.IsMicrosoftDataSqlClient(bulkOperation))
+        if (bulkOperation.Context.UsesMicrosoftSqlClient(bulkOperation))
         {
             if ((DataAdapterFactory._funcSql == null))
             {
@@ -104,7 +104,7 @@ internal class DataAdapterFactory
     /// </summary>
     public static DbDataAdapter CreateSqlAdapter(BulkOperation bulkOperation)
     {
-        if (bulkOperation.Context.IsMicrosoftDataSqlClient(bulkOperation))
+        if (bulkOperation.Context.UsesMicrosoftSqlClient(bulkOperation))
         {
             // This cache is kept apart from _funcSql because it holds a different delegate
             // signature.

@@ -35,15 +35,15 @@ internal class DataColumnAccessor : MemberAccessor
         // Any sender that is not a DataRow is cast to IDataReader, so other types throw here.
         var result = dataRow != null ? GetValue(dataRow) : GetValue((IDataReader)sender);
 
-        if (IsEnabled && result != null && result != DBNull.Value)
+        if (IsStringDataType && result != null && result != DBNull.Value)
         {
             resultString = result.ToString();
 
-            // When enabled with a positive Priority, non-null values become strings cut to at most
-            // Priority characters, e.g. "abcdef" with Priority 3 gives "abc"; null and DBNull pass
+            // When enabled with a positive TruncateLength, non-null values become strings cut to at most
+            // TruncateLength characters, e.g. "abcdef" with TruncateLength 3 gives "abc"; null and DBNull pass
             // through unchanged.
-            if (Priority > 0)
-                result = resultString.Substring(0, Math.Min(resultString.Length, Priority));
+            if (TruncateLength > 0)
+                result = resultString.Substring(0, Math.Min(resultString.Length, TruncateLength));
         }
 
         return result;

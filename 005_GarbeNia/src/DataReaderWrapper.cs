@@ -70,7 +70,7 @@ internal class DataReaderWrapper : AccessorIterator
 
     public override object GetValue(IAccessor accessor)
     {
-        if (accessor.IsObjectColumn)
+        if (accessor.IsPosition)
         {
             // An empty accessor on an object column yields the row position instead of a column
             // value.
@@ -102,7 +102,8 @@ internal class DataReaderWrapper : AccessorIterator
 
     public override IAccessor ForPath(string name)
     {
-        return IndexedPath(name);
+        // Column names are looked up ignoring case already, so the ignore-case prefix is dropped.
+        return IndexedPath(PropertyPath.WithoutIgnoreCasePrefix(name));
     }
 
     public override IAccessor IndexedPath(int i)

@@ -43,7 +43,7 @@ internal class DataRowCursor : RowCursor<DataRow>
 
     public override object GetValue(IAccessor accessor)
     {
-        if (accessor.IsObjectColumn)
+        if (accessor.IsPosition)
         {
             // On an object column, an empty accessor returns the row position in place of a value.
             if (accessor is EmptyAccessor)
@@ -59,7 +59,8 @@ internal class DataRowCursor : RowCursor<DataRow>
 
     public override IAccessor ForPath(string name)
     {
-        return IndexedPath(name);
+        // Column names are looked up ignoring case already, so the ignore-case prefix is dropped.
+        return IndexedPath(PropertyPath.WithoutIgnoreCasePrefix(name));
     }
 
     public override IAccessor IndexedPath(int i)

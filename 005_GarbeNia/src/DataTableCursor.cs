@@ -35,7 +35,8 @@ internal class DataTableCursor : RowCursor<DataRow>
 
     public override IAccessor ForPath(string name)
     {
-        return IndexedPath(name);
+        // Column names are looked up ignoring case already, so the ignore-case prefix is dropped.
+        return IndexedPath(PropertyPath.WithoutIgnoreCasePrefix(name));
     }
 
     public override IAccessor IndexedPath(int i)
@@ -83,7 +84,7 @@ internal class DataTableCursor : RowCursor<DataRow>
 
     public override object GetValue(IAccessor accessor)
     {
-        if (accessor.IsObjectColumn)
+        if (accessor.IsPosition)
         {
             if (accessor is EmptyAccessor)
                 return this.PositionValue;

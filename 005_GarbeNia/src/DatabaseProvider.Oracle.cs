@@ -442,7 +442,7 @@ begin
 
    if (n = 0) then 
       execute immediate 
-      'CREATE GLOBAL TEMPORARY TABLE QUARORIX_SEQUENCE_INDEX_V1 (DRALAVEL_INDEX NUMBER, SEQUENCE_NUMBER NUMBER) ON COMMIT PRESERVE ROWS';
+      'CREATE GLOBAL TEMPORARY TABLE QUARORIX_SEQUENCE_INDEX_V1 (ZZZ_INDEX NUMBER, SEQUENCE_NUMBER NUMBER) ON COMMIT PRESERVE ROWS';
    end if;
 end;
 ";
@@ -461,7 +461,7 @@ end;
 
     internal override Table GetInformationTable()
     {
-        var informationSchema = this.LoadTables(false, this.Operation.Context.RowTable);
+        var informationSchema = this.LoadTables(false, this.Operation.Context.DestinationTableName);
 
         return informationSchema;
     }
@@ -469,11 +469,11 @@ end;
     internal override void Prepare()
     {
         int maxParameterCount = 2090;
-        int columnCount = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeyColumns.Count : Operation.Context.Columns.Count;
+        int columnCount = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeyMappings.Count : Operation.Context.StagingColumns.Count;
         int batchSize = maxParameterCount / columnCount;
         // Math.Min only lowers MinRecordCount and never raises a smaller value the caller set. A
         // columnCount of zero would throw DivideByZeroException on the line above.
-        Operation.MinRecordCount = Math.Min(Operation.MinRecordCount, batchSize);
+        Operation.TemporaryTableMinRecord = Math.Min(Operation.TemporaryTableMinRecord, batchSize);
     }
 
     internal string ExtractTableName(string tableName)
@@ -511,7 +511,7 @@ end;
 
     internal override string GetTableName()
     {
-        return BuildCacheKey(Operation.Context.RowTable);
+        return BuildCacheKey(Operation.Context.DestinationTableName);
     }
 
     /// <summary>

@@ -1,3 +1,5 @@
+using GarbeNia;
+
 /// <summary>
 /// Adds nothing of its own; it gives the container a concrete ExecutionPlanner.
 /// </summary>

@@ -26,11 +26,11 @@ internal class DefaultConnectionInitializer : DisposableConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             OwnsConnection = false;
             Connection = ConnectionFactory.CreateNpgsqlConnection();
-            Connection.ConnectionString = bulkOperation.Context.HashString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             OwnsConnection = true;
         }

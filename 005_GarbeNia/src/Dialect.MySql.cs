@@ -17,26 +17,26 @@ internal class BulkSqlBuilder
 	internal const string ReleaseNameLockSql = "SELECT RELEASE_LOCK('@(Model.DRALAVELNameLock)') into @DRALAVEL_notPrint2;";
 	internal const string ColumnMappingXmlTemplate = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>\r\n<Database Name=\"DRALAVEL_Projects\" xmlns=\"http://schemas.microsoft.com/linqtosql/mapping/2007\">\r\n\t<Table Name=\"@(Model.DestinationTableName)\" Member=\"@(Model.EntityType)\">\r\n\t\t<Type Name=\"@(Model.EntityType)\">\r\n\t\t\t@(Model.ColumnMappings)\r\n\t\t</Type>\r\n\t</Table>\r\n</Database>";
 	internal const string DeleteMatchedTemplate = "DELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@(Model.WhereMatched)\r\n;";
-	internal const string DeleteOutputTemplate = "SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@(Model.WhereMatched);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@(Model.WhereMatched)\r\n;";
-	internal const string InsertWhereNotExistsTemplate = "INSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable@(Model.WhereNotExists)\r\nORDER BY DRALAVEL_Index;\r\n";
-	internal const string InsertOutputTemplate = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable@(Model.WhereNotExists)\r\nORDER BY DRALAVEL_Index;\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'INSERT' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n";
-	internal const string InsertIdentityTemplate = "@(Model.BeginLock)\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable@(Model.WhereNotExists)\r\nORDER BY DRALAVEL_Index;\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\n@(Model.ReleaseLock);\r\n";
+	internal const string DeleteOutputTemplate = "SELECT StagingTable.ZZZ_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@(Model.WhereMatched);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@(Model.WhereMatched)\r\n;";
+	internal const string InsertWhereNotExistsTemplate = "INSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable@(Model.WhereNotExists)\r\nORDER BY ZZZ_Index;\r\n";
+	internal const string InsertOutputTemplate = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable@(Model.WhereNotExists)\r\nORDER BY ZZZ_Index;\r\n\r\nSELECT StagingTable.ZZZ_Index, 'INSERT' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n";
+	internal const string InsertIdentityTemplate = "@(Model.BeginLock)\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable@(Model.WhereNotExists)\r\nORDER BY ZZZ_Index;\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\n@(Model.ReleaseLock);\r\n";
 	internal const string InsertValuesTemplate = "INSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList)\r\n;";
-	internal const string InsertValuesIdentityTemplate = "@(Model.BeginLock)\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\n@(Model.ReleaseLock);\r\n";
+	internal const string InsertValuesIdentityTemplate = "@(Model.BeginLock)\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\n@(Model.ReleaseLock);\r\n";
 	internal const string UpdateTemplate = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nSET     @(Model.UpdateSetStagingNames)\r\n;";
-	internal const string UpdateOutputTemplate = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\n;";
-	internal const string UpdateDualOutputTemplate = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column);\r\n";
+	internal const string UpdateOutputTemplate = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\n;";
+	internal const string UpdateDualOutputTemplate = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column);\r\n";
 	internal const string InsertIfNotExistsTemplate = "INSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE \r\n    @(Model.PrimaryKeyStagingJoin)\r\n);";
-	internal const string InsertIfNotExistsOrderedTemplate = "INSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE \r\n    @(Model.PrimaryKeyStagingJoin)\r\n)\r\nORDER BY DRALAVEL_Index;";
+	internal const string InsertIfNotExistsOrderedTemplate = "INSERT  INTO @(Model.DestinationTableName)\r\n(@(Model.InsertColumnNames))\r\nSELECT  @(Model.InsertStagingNames)\r\nFROM    (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE \r\n    @(Model.PrimaryKeyStagingJoin)\r\n)\r\nORDER BY ZZZ_Index;";
 	internal const string UpdateSetTemplate = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn) \r\nSET     @(Model.UpdateSetStagingNames);";
 	internal const string UpdateInsertTemplate = "@(Model.Update)\r\n\r\n@(Model.Insert)";
-	internal const string SynchronizeTemplate = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.Update)\r\n\r\n@(Model.Insert)\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'TOCHECK' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column) \r\nORDER BY DRALAVEL_Index;\r\n";
-	internal const string UpdateInsertOutputTemplate = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.Update)\r\n\r\n@(Model.Insert)\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column)\r\nORDER BY DRALAVEL_Index;\r\n";
-	internal const string MergeWithIdentityTemplate = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.Update)\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column);\r\n\r\n@(Model.BeginLock)\r\n\r\n@(Model.InsertOrderBy)\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY DRALAVEL_Index;\r\n\r\n@(Model.ReleaseLock);\r\n";
-	internal const string UpdateInsertOrderByTemplate = "\r\n@(Model.Update)\r\n\r\n@(Model.Insert)\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nORDER BY DRALAVEL_Index;\r\n";
-	internal const string UpdateInsertLockTemplate = "\r\n@(Model.Update)\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.BeginLock)\r\n\r\n@(Model.InsertOrderBy)\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY DRALAVEL_Index;\r\n\r\n@(Model.ReleaseLock)\r\n";
+	internal const string SynchronizeTemplate = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.Update)\r\n\r\n@(Model.Insert)\r\n\r\nSELECT StagingTable.ZZZ_Index, 'TOCHECK' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column) \r\nORDER BY ZZZ_Index;\r\n";
+	internal const string UpdateInsertOutputTemplate = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.Update)\r\n\r\n@(Model.Insert)\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column)\r\nORDER BY ZZZ_Index;\r\n";
+	internal const string MergeWithIdentityTemplate = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.Update)\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column);\r\n\r\n@(Model.BeginLock)\r\n\r\n@(Model.InsertOrderBy)\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY ZZZ_Index;\r\n\r\n@(Model.ReleaseLock);\r\n";
+	internal const string UpdateInsertOrderByTemplate = "\r\n@(Model.Update)\r\n\r\n@(Model.Insert)\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\nORDER BY ZZZ_Index;\r\n";
+	internal const string UpdateInsertLockTemplate = "\r\n@(Model.Update)\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);\r\n\r\n@(Model.BeginLock)\r\n\r\n@(Model.InsertOrderBy)\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY ZZZ_Index;\r\n\r\n@(Model.ReleaseLock)\r\n";
 	internal const string MergeInsertTemplate = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\n;";
-	internal const string MergeInsertOutputTemplate = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
+	internal const string MergeInsertOutputTemplate = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
 
 	public string InsertColumnNames;
 	public string InsertStagingNames;
@@ -86,7 +86,7 @@ internal class BulkSqlBuilder
 			const string separator = " AND ";
 			// Each matched column is compared in a way that treats two NULLs as equal. Without
 			// this, a plain "=" would never match rows whose values are NULL.
-			var source = context.BulkOperation.Context.MatchedColumns.Select(column => "(DestinationTable." + column.DestinationColumnName + " = StagingTable." + column.StagingColumnName + " OR (DestinationTable." + column.DestinationColumnName + " IS NULL AND StagingTable." + column.StagingColumnName + " IS NULL))");
+			var source = context.BulkOperation.Context.MatchedAndConditionMappings.Select(column => "(DestinationTable." + column.DestinationEscapedName + " = StagingTable." + column.StagingName + " OR (DestinationTable." + column.DestinationEscapedName + " IS NULL AND StagingTable." + column.StagingName + " IS NULL))");
 			ResolveMatchedAndCondition = string.Join(separator, source);
 			if (!string.IsNullOrEmpty(ResolveMatchedAndCondition))
 			{
@@ -97,64 +97,64 @@ internal class BulkSqlBuilder
 
 			if (context.BulkOperation.Action == BulkOperationActionType.Update)
 			{
-				if (context.BulkOperation.Context.UpdateIfChangedColumns.Count > 0)
+				if (context.BulkOperation.Context.UpdateMatchedAndOneNotConditionMappings.Count > 0)
 				{
 					// A column counts as changed when exactly one side is NULL or when both values
 					// differ. The changed columns are joined with OR, so any single changed column
 					// is enough for the row to qualify.
-					var source1 = context.BulkOperation.Context.UpdateIfChangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source1 = context.BulkOperation.Context.UpdateMatchedAndOneNotConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND (" + string.Join(" OR ", source1) + ")";
 				}
 
-				if (context.BulkOperation.Context.UpdateIfUnchangedColumns.Count > 0)
+				if (context.BulkOperation.Context.UpdateMatchedAndConditionMappings.Count > 0)
 				{
 					// The unchanged columns are joined with AND, so every listed column must be
 					// equal, with NULL counted as equal to NULL, for the row to qualify.
-					var source2 = context.BulkOperation.Context.UpdateIfUnchangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source2 = context.BulkOperation.Context.UpdateMatchedAndConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND (" + string.Join(" AND ", source2) + ")";
 				}
 
-				if (!string.IsNullOrEmpty(context.BulkOperation.UpdateFormula))
+				if (!string.IsNullOrEmpty(context.BulkOperation.UpdateMatchedAndFormula))
 				{
-					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND ( " + context.BulkOperation.UpdateFormula + " ) ";
+					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND ( " + context.BulkOperation.UpdateMatchedAndFormula + " ) ";
 				}
 			}
 			else if (context.BulkOperation.Action == BulkOperationActionType.Merge)
 			{
-				if (context.BulkOperation.Context.MergeIfChangedColumns.Count > 0)
+				if (context.BulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Count > 0)
 				{
-					var source1 = context.BulkOperation.Context.MergeIfChangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source1 = context.BulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND (" + string.Join(" OR ", source1) + ")";
 				}
 
-				if (context.BulkOperation.Context.MergeIfUnchangedColumns.Count > 0)
+				if (context.BulkOperation.Context.MergeMatchedAndConditionMappings.Count > 0)
 				{
-					var source2 = context.BulkOperation.Context.MergeIfUnchangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source2 = context.BulkOperation.Context.MergeMatchedAndConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND (" + string.Join(" AND ", source2) + ")";
 				}
 
-				if (!string.IsNullOrEmpty(context.BulkOperation.MergeMatchedFormula))
+				if (!string.IsNullOrEmpty(context.BulkOperation.MergeMatchedAndFormula))
 				{
-					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND ( " + context.BulkOperation.MergeMatchedFormula + " ) ";
+					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND ( " + context.BulkOperation.MergeMatchedAndFormula + " ) ";
 				}
 			}
 			else if (context.BulkOperation.Action == BulkOperationActionType.Delete)
 			{
-				if (context.BulkOperation.Context.DeleteIfChangedColumns.Count > 0)
+				if (context.BulkOperation.Context.DeleteMatchedAndOneNotConditionMappings.Count > 0)
 				{
-					var source1 = context.BulkOperation.Context.DeleteIfChangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source1 = context.BulkOperation.Context.DeleteMatchedAndOneNotConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND (" + string.Join(" OR ", source1) + ")";
 				}
 
-				if (context.BulkOperation.Context.DeleteIfUnchangedColumns.Count > 0)
+				if (context.BulkOperation.Context.DeleteMatchedAndConditionMappings.Count > 0)
 				{
-					var source2 = context.BulkOperation.Context.DeleteIfUnchangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source2 = context.BulkOperation.Context.DeleteMatchedAndConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND (" + string.Join(" AND ", source2) + ")";
 				}
 
-				if (!string.IsNullOrEmpty(context.BulkOperation.DeleteFormula))
+				if (!string.IsNullOrEmpty(context.BulkOperation.DeleteMatchedAndFormula))
 				{
-					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND ( " + context.BulkOperation.DeleteFormula + " ) ";
+					ResolveMatchedAndCondition = ResolveMatchedAndCondition + " AND ( " + context.BulkOperation.DeleteMatchedAndFormula + " ) ";
 				}
 			}
 		}
@@ -169,59 +169,59 @@ internal class BulkSqlBuilder
 		{
 			if (context.BulkOperation.Action == BulkOperationActionType.Update)
 			{
-				if (context.BulkOperation.Context.UpdateIfChangedColumns.Count > 0)
+				if (context.BulkOperation.Context.UpdateMatchedAndOneNotConditionMappings.Count > 0)
 				{
-					var source1 = context.BulkOperation.Context.UpdateIfChangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source1 = context.BulkOperation.Context.UpdateMatchedAndOneNotConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND (" + string.Join(" OR ", source1) + ")";
 				}
 
-				if (context.BulkOperation.Context.UpdateIfUnchangedColumns.Count > 0)
+				if (context.BulkOperation.Context.UpdateMatchedAndConditionMappings.Count > 0)
 				{
-					var source2 = context.BulkOperation.Context.UpdateIfUnchangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source2 = context.BulkOperation.Context.UpdateMatchedAndConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND (" + string.Join(" AND ", source2) + ")";
 				}
 
-				if (!string.IsNullOrEmpty(context.BulkOperation.UpdateFormula))
+				if (!string.IsNullOrEmpty(context.BulkOperation.UpdateMatchedAndFormula))
 				{
-					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND ( " + context.BulkOperation.UpdateFormula + " ) ";
+					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND ( " + context.BulkOperation.UpdateMatchedAndFormula + " ) ";
 				}
 			}
 			else if (context.BulkOperation.Action == BulkOperationActionType.Merge)
 			{
-				if (context.BulkOperation.Context.MergeIfChangedColumns.Count > 0)
+				if (context.BulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Count > 0)
 				{
-					var source1 = context.BulkOperation.Context.MergeIfChangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source1 = context.BulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND (" + string.Join(" OR ", source1) + ")";
 				}
 
-				if (context.BulkOperation.Context.MergeIfUnchangedColumns.Count > 0)
+				if (context.BulkOperation.Context.MergeMatchedAndConditionMappings.Count > 0)
 				{
-					var source2 = context.BulkOperation.Context.MergeIfUnchangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source2 = context.BulkOperation.Context.MergeMatchedAndConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND (" + string.Join(" AND ", source2) + ")";
 				}
 
-				if (!string.IsNullOrEmpty(context.BulkOperation.MergeMatchedFormula))
+				if (!string.IsNullOrEmpty(context.BulkOperation.MergeMatchedAndFormula))
 				{
-					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND ( " + context.BulkOperation.MergeMatchedFormula + " ) ";
+					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND ( " + context.BulkOperation.MergeMatchedAndFormula + " ) ";
 				}
 			}
 			else if (context.BulkOperation.Action == BulkOperationActionType.Delete)
 			{
-				if (context.BulkOperation.Context.DeleteIfChangedColumns.Count > 0)
+				if (context.BulkOperation.Context.DeleteMatchedAndOneNotConditionMappings.Count > 0)
 				{
-					var source1 = context.BulkOperation.Context.DeleteIfChangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source1 = context.BulkOperation.Context.DeleteMatchedAndOneNotConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND (" + string.Join(" OR ", source1) + ")";
 				}
 
-				if (context.BulkOperation.Context.DeleteIfUnchangedColumns.Count > 0)
+				if (context.BulkOperation.Context.DeleteMatchedAndConditionMappings.Count > 0)
 				{
-					var source2 = context.BulkOperation.Context.DeleteIfUnchangedColumns.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationColumnName, column.StagingColumnName));
+					var source2 = context.BulkOperation.Context.DeleteMatchedAndConditionMappings.Select(column => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName));
 					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND (" + string.Join(" AND ", source2) + ")";
 				}
 
-				if (!string.IsNullOrEmpty(context.BulkOperation.DeleteFormula))
+				if (!string.IsNullOrEmpty(context.BulkOperation.DeleteMatchedAndFormula))
 				{
-					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND ( " + context.BulkOperation.DeleteFormula + " ) ";
+					ResolveMatchedAnd2Condition = ResolveMatchedAnd2Condition + " AND ( " + context.BulkOperation.DeleteMatchedAndFormula + " ) ";
 				}
 			}
 		}
@@ -244,13 +244,13 @@ internal class BulkSqlBuilder
 	public static bool RequiresIdentityCheck(BulkOperation operation, string primaryKeyJoin)
 	{
 		if (operation.Action == BulkOperationActionType.Merge && operation.MergeKeepIdentity
-			|| operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity
+			|| operation.Action == BulkOperationActionType.Synchronize && operation.SynchronizeKeepidentity
 			|| operation.Action == BulkOperationActionType.Insert && operation.InsertKeepIdentity)
 		{
-			var identityColumn = operation.Context.TableInfo.IdentityColumn;
+			var identityColumn = operation.Context.Table.IdentityColumn;
 			// A composite key cannot be used to read inserted rows back, so only a single key
 			// column qualifies.
-			if (identityColumn != null && identityColumn.IsPrimaryKey && !string.IsNullOrEmpty(primaryKeyJoin) && operation.Context.DestinationTableKeys.Count == 1)
+			if (identityColumn != null && identityColumn.IsPrimaryKey && !string.IsNullOrEmpty(primaryKeyJoin) && operation.Context.PrimaryKeyMappings.Count == 1)
 			{
 				return true;
 			}
@@ -259,12 +259,12 @@ internal class BulkSqlBuilder
 		}
 
 		var result = false;
-		if (operation.Context.TableInfo.IdentityColumn != null && operation.Context.TableInfo.IdentityColumn.IsPrimaryKey && !string.IsNullOrEmpty(primaryKeyJoin))
+		if (operation.Context.Table.IdentityColumn != null && operation.Context.Table.IdentityColumn.IsPrimaryKey && !string.IsNullOrEmpty(primaryKeyJoin))
 		{
 			// The identity name is matched by substring and without regard to case. A join that
 			// mentions a column whose name contains the identity name therefore also counts as
 			// containing it.
-			if (operation.PrimaryKeyExpression != null && primaryKeyJoin.IndexOf(operation.Context.TableInfo.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1)
+			if (operation.LambdaPrimaryKeyExpression != null && primaryKeyJoin.IndexOf(operation.Context.Table.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1)
 			{
 				result = true;
 			}
@@ -289,7 +289,7 @@ internal class BulkSqlBuilder
 
 		// The staging table must be expanded after the table name and join are substituted, but
 		// before OutputDeleted, so each placeholder is replaced in the right order.
-		outputDeletedDRALAVELBulkOp = outputDeletedDRALAVELBulkOp.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context)).Replace("@(Model.RowNumberCondition)", operation.BatchKeepOnlyLatestOperationPerItem ? "AND DRALAVEL_Row_Number = 1 " : "").Replace("@(Model.WhereMatched)", whereMatched);
+		outputDeletedDRALAVELBulkOp = outputDeletedDRALAVELBulkOp.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName).Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(context)).Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "").Replace("@(Model.WhereMatched)", whereMatched);
 		outputDeletedDRALAVELBulkOp = ApplyStagingParameters(context, dbCommand, outputDeletedDRALAVELBulkOp);
 
 		if (isOutputNeeded)
@@ -303,7 +303,7 @@ internal class BulkSqlBuilder
 	public void AppendInsertCommand(BulkOperationContext context, DbCommand dbCommand)
 	{
 		var operation = context.BulkOperation;
-		var usesIdentity = operation.UseAudit || operation.Context.OutputColumns.Count > 0;
+		var usesIdentity = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
 		var primaryKeyJoin = GetPrimaryKeyJoin(context);
 		InitializeNullableFlag(context, primaryKeyJoin);
 		string sql = null;
@@ -339,7 +339,7 @@ internal class BulkSqlBuilder
 			// LAST_INSERT_ID() range. This happens when there is no identity column, or when
 			// identity values are being inserted explicitly. Such a join needs a key, which is why
 			// an empty join throws.
-			if (usesIdentity && (operation.Context.TableInfo.IdentityColumn == null || context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value))
+			if (usesIdentity && (operation.Context.Table.IdentityColumn == null || context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value))
 			{
 				if (string.IsNullOrEmpty(primaryKeyJoin))
 				{
@@ -404,9 +404,9 @@ internal class BulkSqlBuilder
 		{
 			// Output comes from the identity range when an identity column exists and identity
 			// values are generated by the server. Otherwise it comes from the key join.
-			if (operation.Context.TableInfo.IdentityColumn != null && (!context.IsIdentityInsert.HasValue || !context.IsIdentityInsert.Value))
+			if (operation.Context.Table.IdentityColumn != null && (!context.IsIdentityInsert.HasValue || !context.IsIdentityInsert.Value))
 			{
-				sql = sql.Replace("@(Model.OutputInserted)", GetOutputInsertedNames(context)).Replace("@(Model.IdentityColumnName)", operation.Context.TableInfo.IdentityColumn.EscapedName);
+				sql = sql.Replace("@(Model.OutputInserted)", GetOutputInsertedNames(context)).Replace("@(Model.IdentityColumnName)", operation.Context.Table.IdentityColumn.EscapedName);
 			}
 			else if (!string.IsNullOrEmpty(primaryKeyJoin))
 			{
@@ -434,7 +434,7 @@ internal class BulkSqlBuilder
 		var insertStagingNames = GetInsertStagingNames(context);
 		var isInsertEmpty = insertStagingNames.Length == 0;
 		var operation = context.BulkOperation;
-		var hasOutputColumns = operation.Context.OutputColumns.Count > 0;
+		var hasOutputColumns = operation.Context.OutputMappings.Count > 0;
 		var isOutputNeeded = operation.UseAudit || context.BulkOperation.Context.HasOutputDeleted;
 		var useNameLock = operation.Transaction == null && Transaction.Current == null ? context.BulkOperation.MySqlUseGetLock : true;
 
@@ -461,7 +461,7 @@ internal class BulkSqlBuilder
 
 		// Without a server-generated identity, inserted rows can be found again through the key
 		// join, so no lock or LAST_INSERT_ID() range is needed.
-		if (operation.Context.TableInfo.IdentityColumn == null || context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)
+		if (operation.Context.Table.IdentityColumn == null || context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)
 		{
 			if (isInsertEmpty)
 			{
@@ -553,7 +553,7 @@ internal class BulkSqlBuilder
 			.Replace("@(Model.UpdateSetStagingNames)", updateSetStagingNames)
 			.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context))
 			.Replace("@(Model.InsertStagingNames)", insertStagingNames)
-			.Replace("@(Model.RowNumberCondition)", operation.BatchKeepOnlyLatestOperationPerItem ? "AND DRALAVEL_Row_Number = 1 " : "")
+			.Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "")
 			.Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", GetResolveMatchedCondition(context, true))
 			.Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", GetResolveMatchedCondition(context, false));
 
@@ -567,7 +567,7 @@ internal class BulkSqlBuilder
 			// column is not null, as tested at line 414.
 			outputDRALAVELBulkOp = outputDRALAVELBulkOp.Replace("@(Model.OutputDeleted)", GetOutputDeletedNames(context))
 				.Replace("@(Model.OutputInserted)", GetOutputInsertedNames(context))
-				.Replace("@(Model.IdentityColumnName)", operation.Context.TableInfo.IdentityColumn.EscapedName);
+				.Replace("@(Model.IdentityColumnName)", operation.Context.Table.IdentityColumn.EscapedName);
 		}
 		else if (replaceInsertedOutput)
 		{
@@ -592,8 +592,8 @@ internal class BulkSqlBuilder
 	{
 		var operation = context.BulkOperation;
 		var columns = context.BulkOperation.Action == BulkOperationActionType.Delete
-			? operation.Context.CustomParameterMappings.Count > 0 ? operation.Context.CustomParameterMappings : operation.Context.KeyColumns
-			: operation.Context.EntityMappings;
+			? operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings
+			: operation.Context.StagingColumns;
 		var selects = new List<string>();
 
 		// Each row of the batch becomes one SELECT, and the SELECTs are joined with UNION ALL to
@@ -610,26 +610,26 @@ internal class BulkSqlBuilder
 				// UseGlobalParameterIndex the row number is relative to the batch, so row 12 of a
 				// batch starting at 10 gives "@X2_3" for column 3. SetParameterValues must build
 				// exactly the same name to find this parameter again.
-				var commandParameterName = "@" + context.BulkOperation.ActionTableAlias + (!context.BulkOperation.UseGlobalParameterIndex ? (index - context.RowCount).ToString() : index.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
+				var commandParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (!context.BulkOperation.CommandParameterAddRowIndex ? (index - context.RowCount).ToString() : index.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
 
 				// A DbType of 0 with a nonzero precision is wrapped in a CAST to
 				// DECIMAL(precision, scale) so that the staging column keeps its scale. A zero
 				// precision leaves the parameter uncast.
-				if (Equals(column.TypeInfo.DbType, 0) && column.TypeInfo.Precision != 0)
+				if (Equals(column.DestinationColumn.DbType, 0) && column.DestinationColumn.Precision != 0)
 				{
-					values.Add(string.Format("CAST({0} AS DECIMAL({1}, {2}))", commandParameterName, column.TypeInfo.Precision, column.TypeInfo.Scale) + " AS " + column.StagingColumnName);
+					values.Add(string.Format("CAST({0} AS DECIMAL({1}, {2}))", commandParameterName, column.DestinationColumn.Precision, column.DestinationColumn.Scale) + " AS " + column.StagingName);
 				}
 				else
 				{
-					values.Add(commandParameterName + " AS " + column.StagingColumnName);
+					values.Add(commandParameterName + " AS " + column.StagingName);
 				}
 
 				// Only the parameter's name, type and size are set here. Its value is assigned
 				// later by SetParameterValues, which looks the parameter up by name.
 				var parameter = dbCommand.CreateParameter();
 				parameter.ParameterName = commandParameterName;
-				DbTypeSetter(parameter, column.TypeInfo.DbType);
-				parameter.Size = column.TypeInfo.Size;
+				DbTypeSetter(parameter, column.DestinationColumn.DbType);
+				parameter.Size = column.DestinationColumn.Size;
 				dbCommand.Parameters.Add(parameter);
 			}
 
@@ -651,7 +651,7 @@ internal class BulkSqlBuilder
 	public void AppendUpdateCommand(BulkOperationContext context, DbCommand dbCommand)
 	{
 		var operation = context.BulkOperation;
-		var hasOutputColumns = operation.Context.OutputColumns.Count > 0;
+		var hasOutputColumns = operation.Context.OutputMappings.Count > 0;
 		var isOutputNeeded = operation.UseAudit || context.BulkOperation.Context.HasOutputDeleted;
 
 		// The dual template selects the old values before the UPDATE and the new values after it.
@@ -664,7 +664,7 @@ internal class BulkSqlBuilder
 			.Replace("@(Model.UpdateSetStagingNames)", GetUpdateSetNames(context))
 			.Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", GetResolveMatchedCondition(context, true))
 			.Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", GetResolveMatchedCondition(context, false))
-			.Replace("@(Model.RowNumberCondition)", operation.BatchKeepOnlyLatestOperationPerItem ? "AND DRALAVEL_Row_Number = 1 " : "");
+			.Replace("@(Model.RowNumberCondition)", operation.AllowDuplicateKeys ? "AND ZZZ_Row_Number = 1 " : "");
 		sql = ApplyStagingParameters(context, dbCommand, sql);
 
 		if (isOutputNeeded | hasOutputColumns)
@@ -681,7 +681,7 @@ internal class BulkSqlBuilder
 		var xml = ColumnMappingXmlTemplate;
 
 		var sql4 = xml.Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName).Replace("@(Model.EntityType)", bulkOperation.ElementType.FullName);
-		xml = sql4.Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Context.EntityMappings.Select(column => "<Column Name=\"" + column.ColumnName + "\" Member=\"" + column.EntityProperty.ToString() + "\" />")));
+		xml = sql4.Replace("@(Model.ColumnMappings)", string.Join(Environment.NewLine, bulkOperation.Context.StagingColumns.Where(column => !column.IsTechnicalIdentity).Select(column => "<Column Name=\"" + column.DestinationName + "\" Member=\"" + column.Accessor.ToString() + "\" />")));
 
 		// The mapping XML lists one Column element per entity mapping and is loaded as a LINQ to
 		// SQL mapping source.
@@ -712,10 +712,10 @@ internal class BulkSqlBuilder
 	{
 		var operation = context.BulkOperation;
 		var columns = context.BulkOperation.Action == BulkOperationActionType.Delete
-			? operation.Context.CustomParameterMappings.Count > 0 ? operation.Context.CustomParameterMappings : operation.Context.KeyColumns
-			: operation.Context.EntityMappings;
+			? operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings
+			: operation.Context.StagingColumns;
 
-		var hasSoftDelete = context.BulkOperation.Context.SoftDeleteColumns.Count > 0;
+		var hasSoftDelete = context.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 		DataTable softDeleteTable = null;
 		if (hasSoftDelete)
 		{
@@ -738,16 +738,16 @@ internal class BulkSqlBuilder
 				for (var j = 0; j < columns.Count; j++)
 				{
 					var column = columns[j];
-					var commandParameterName = "@" + context.BulkOperation.ActionTableAlias + (!context.BulkOperation.UseGlobalParameterIndex ? (i - context.RowCount).ToString() : i.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
-					var propertyValue = context.TargetKeyOrdinals.GetValue(column.EntityProperty);
+					var commandParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (!context.BulkOperation.CommandParameterAddRowIndex ? (i - context.RowCount).ToString() : i.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
+					var propertyValue = context.TargetKeyOrdinals.GetValue(column.Accessor);
 					// A null property value is sent as DBNull.Value, because a parameter with a
 					// null Value is not treated as SQL NULL.
 					dbCommand.Parameters[commandParameterName].Value = propertyValue ?? DBNull.Value;
 					// Only columns that belong to DestinationTableKeys are written into the result
 					// row. Other columns are sent to the server but are not recorded here.
-					if (operation.Context.DestinationTableKeys.Contains(column))
+					if (operation.Context.PrimaryKeyMappings.Contains(column))
 					{
-						dataRow[column.DestinationColumnName] = propertyValue;
+						dataRow[column.DestinationEscapedName] = propertyValue;
 					}
 				}
 
@@ -756,12 +756,12 @@ internal class BulkSqlBuilder
 					var softDeleteRow = softDeleteTable.NewRow();
 					softDeleteTable.Rows.Add(softDeleteRow);
 
-					foreach (var item in context.BulkOperation.Context.SoftDeleteColumns)
+					foreach (var item in context.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings)
 					{
-						var propertyValue = context.TargetKeyOrdinals.GetValue(item.EntityProperty);
+						var propertyValue = context.TargetKeyOrdinals.GetValue(item.Accessor);
 						// Soft-delete values go into a column of the CustomState table whose name
 						// is SubsetPrefix followed by the column name.
-						softDeleteRow[SubsetBulkOperation.SubsetPrefix + item.ColumnName] = propertyValue;
+						softDeleteRow[SubsetBulkOperation.SubsetPrefix + item.DestinationName] = propertyValue;
 					}
 				}
 			}
@@ -777,8 +777,8 @@ internal class BulkSqlBuilder
 			for (var j = 0; j < columns.Count; j++)
 			{
 				var column = columns[j];
-				var commandParameterName = "@" + context.BulkOperation.ActionTableAlias + (!context.BulkOperation.UseGlobalParameterIndex ? (i - context.RowCount).ToString() : i.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
-				var propertyValue = context.TargetKeyOrdinals.GetValue(column.EntityProperty);
+				var commandParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (!context.BulkOperation.CommandParameterAddRowIndex ? (i - context.RowCount).ToString() : i.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
+				var propertyValue = context.TargetKeyOrdinals.GetValue(column.Accessor);
 				dbCommand.Parameters[commandParameterName].Value = propertyValue ?? DBNull.Value;
 			}
 		}
@@ -786,8 +786,8 @@ internal class BulkSqlBuilder
 
 	public void SetIndexParameters(BulkOperationContext context, DbCommand dbCommand)
 	{
-		var indexStart = "@" + context.BulkOperation.ActionTableAlias + (context.BulkOperation.UseGlobalParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-		var indexEnd = "@" + context.BulkOperation.ActionTableAlias + (context.BulkOperation.UseGlobalParameterIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+		var indexStart = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+		var indexEnd = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
 		// The range 0 to int.MaxValue places no restriction on the index. The parameter names must
 		// match the ones created with the same UseGlobalParameterIndex rule.
@@ -805,7 +805,7 @@ internal class BulkSqlBuilder
 		if (context.BulkOperation.InsertIfNotExists)
 		{
 			var primaryKeyInsert = "";
-			var keys = context.BulkOperation.Context.DestinationTableKeys;
+			var keys = context.BulkOperation.Context.PrimaryKeyMappings;
 
 			// With more than one key, the key columns are compared through
 			// BuildColumnJoinCondition, which treats two NULLs as equal on nullable columns. With
@@ -816,7 +816,7 @@ internal class BulkSqlBuilder
 			}
 			else
 			{
-				primaryKeyInsert = string.Join(" AND ", keys.Select(column => "DestinationTable." + column.DestinationColumnName + " = StagingTable." + column.StagingColumnName));
+				primaryKeyInsert = string.Join(" AND ", keys.Select(column => "DestinationTable." + column.DestinationEscapedName + " = StagingTable." + column.StagingName));
 			}
 
 			if (!string.IsNullOrEmpty(context.BulkOperation.InsertPrimaryKeyAndFormula))
@@ -843,7 +843,7 @@ internal class BulkSqlBuilder
 			// With KeepIdentity, the identity column is included in the insert so that its value
 			// is taken from the source data.
 			if (context.BulkOperation.Action == BulkOperationActionType.Merge && context.BulkOperation.MergeKeepIdentity
-				|| context.BulkOperation.Action == BulkOperationActionType.Synchronize && context.BulkOperation.SynchronizeKeepIdentity
+				|| context.BulkOperation.Action == BulkOperationActionType.Synchronize && context.BulkOperation.SynchronizeKeepidentity
 				|| context.BulkOperation.Action == BulkOperationActionType.Insert && context.BulkOperation.InsertKeepIdentity)
 			{
 				columns = context.BulkOperation.Context.InsertColumnsWithIdentity;
@@ -857,7 +857,7 @@ internal class BulkSqlBuilder
 				{
 					if (context.BulkOperation.Action == BulkOperationActionType.Insert)
 					{
-						if (column.IsIgnoreOnInsert || column.CustomCommand != null && column.CustomCommand.IgnoreOnInsert)
+						if (column.IgnoreOnInsert || column.Mapping != null && column.Mapping.IgnoreOnInsert)
 						{
 							return false;
 						}
@@ -865,7 +865,7 @@ internal class BulkSqlBuilder
 
 					if (context.BulkOperation.Action == BulkOperationActionType.Merge)
 					{
-						if (column.IsIgnoreOnMergeInsert || column.CustomCommand != null && column.CustomCommand.IgnoreOnMergeInsert)
+						if (column.IgnoreOnMergeInsert || column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)
 						{
 							return false;
 						}
@@ -873,9 +873,9 @@ internal class BulkSqlBuilder
 
 					if (context.BulkOperation.Action == BulkOperationActionType.Synchronize)
 					{
-						if (!column.IsIgnoreOnSynchronizeInsert)
+						if (!column.IgnoreOnSynchronizeInsert)
 						{
-							return column.CustomCommand == null || !column.CustomCommand.IgnoreOnSynchronizeInsert;
+							return column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert;
 						}
 
 						return false;
@@ -883,7 +883,7 @@ internal class BulkSqlBuilder
 
 					return true;
 				})
-				.Select(column => column.DestinationColumnName));
+				.Select(column => column.DestinationEscapedName));
 		}
 
 		return InsertColumnNames;
@@ -897,7 +897,7 @@ internal class BulkSqlBuilder
 		{
 			List<ColumnMapping2> columns;
 			if (context.BulkOperation.Action == BulkOperationActionType.Merge && context.BulkOperation.MergeKeepIdentity
-				|| context.BulkOperation.Action == BulkOperationActionType.Synchronize && context.BulkOperation.SynchronizeKeepIdentity
+				|| context.BulkOperation.Action == BulkOperationActionType.Synchronize && context.BulkOperation.SynchronizeKeepidentity
 				|| context.BulkOperation.Action == BulkOperationActionType.Insert && context.BulkOperation.InsertKeepIdentity)
 			{
 				columns = context.BulkOperation.Context.InsertColumnsWithIdentity;
@@ -911,7 +911,7 @@ internal class BulkSqlBuilder
 				{
 					if (context.BulkOperation.Action == BulkOperationActionType.Insert)
 					{
-						if (column.IsIgnoreOnInsert || column.CustomCommand != null && column.CustomCommand.IgnoreOnInsert)
+						if (column.IgnoreOnInsert || column.Mapping != null && column.Mapping.IgnoreOnInsert)
 						{
 							return false;
 						}
@@ -919,7 +919,7 @@ internal class BulkSqlBuilder
 
 					if (context.BulkOperation.Action == BulkOperationActionType.Merge)
 					{
-						if (column.IsIgnoreOnMergeInsert || column.CustomCommand != null && column.CustomCommand.IgnoreOnMergeInsert)
+						if (column.IgnoreOnMergeInsert || column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)
 						{
 							return false;
 						}
@@ -927,9 +927,9 @@ internal class BulkSqlBuilder
 
 					if (context.BulkOperation.Action == BulkOperationActionType.Synchronize)
 					{
-						if (!column.IsIgnoreOnSynchronizeInsert)
+						if (!column.IgnoreOnSynchronizeInsert)
 						{
-							return column.CustomCommand == null || !column.CustomCommand.IgnoreOnSynchronizeInsert;
+							return column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert;
 						}
 
 						return false;
@@ -941,15 +941,15 @@ internal class BulkSqlBuilder
 				{
 					// A formula result replaces the staging value for that column while keeping
 					// its position in the list.
-					if (column.CustomCommand != null)
+					if (column.Mapping != null)
 					{
-						if (!string.IsNullOrEmpty(column.CustomCommand.FormulaResult))
+						if (!string.IsNullOrEmpty(column.Mapping.FormulaInsert))
 						{
-							return column.CustomCommand.FormulaResult;
+							return column.Mapping.FormulaInsert;
 						}
 					}
 
-					return column.StagingColumnName;
+					return column.StagingName;
 				}));
 		}
 
@@ -960,7 +960,7 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(OutputDeletedNames))
 		{
-			OutputDeletedNames = string.Join(", ", context.BulkOperation.Context.OutputDeletedColumns.Select(column => "DestinationTable." + column.DestinationColumnName + " AS " + column.StagingColumnName));
+			OutputDeletedNames = string.Join(", ", context.BulkOperation.Context.OutputDeletedMappings.Select(column => "DestinationTable." + column.DestinationEscapedName + " AS " + column.StagingName));
 			if (string.IsNullOrEmpty(OutputDeletedNames))
 			{
 				// With no output columns, the constant 1 keeps the SELECT list valid after the
@@ -976,7 +976,7 @@ internal class BulkSqlBuilder
 	{
 		if (string.IsNullOrEmpty(OutputInsertedNames))
 		{
-			OutputInsertedNames = string.Join(", ", context.BulkOperation.Context.OutputInsertedColumns.Select(column => "DestinationTable." + column.DestinationColumnName + " AS " + column.StagingColumnName));
+			OutputInsertedNames = string.Join(", ", context.BulkOperation.Context.OutputInsertedMappings.Select(column => "DestinationTable." + column.DestinationEscapedName + " AS " + column.StagingName));
 			if (string.IsNullOrEmpty(OutputInsertedNames))
 			{
 				OutputInsertedNames = "1";
@@ -1041,7 +1041,7 @@ internal class BulkSqlBuilder
 	public static string BuildPrimaryKeyJoin(BulkOperation provider)
 	{
 		string primaryKey;
-		var keys = provider.Context.DestinationTableKeys;
+		var keys = provider.Context.PrimaryKeyMappings;
 
 		if (provider.Action == BulkOperationActionType.Update)
 		{
@@ -1053,12 +1053,12 @@ internal class BulkSqlBuilder
 			{
 				primaryKey = string.Join(" AND ", keys.Select(item =>
 				{
-					if (item.CustomCommand != null && !string.IsNullOrEmpty(item.CustomCommand.PrimaryKeyUpdateFormula))
+					if (item.Mapping != null && !string.IsNullOrEmpty(item.Mapping.FormulaPrimaryKeyUpdate))
 					{
-						return "DestinationTable." + item.DestinationColumnName + " = " + item.CustomCommand.PrimaryKeyUpdateFormula;
+						return "DestinationTable." + item.DestinationEscapedName + " = " + item.Mapping.FormulaPrimaryKeyUpdate;
 					}
 
-					return "DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName;
+					return "DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName;
 				}));
 			}
 
@@ -1078,7 +1078,7 @@ internal class BulkSqlBuilder
 			}
 			else
 			{
-				primaryKey = string.Join(" AND ", keys.Select(item => "DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName));
+				primaryKey = string.Join(" AND ", keys.Select(item => "DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName));
 			}
 
 			if (!string.IsNullOrEmpty(provider.InsertPrimaryKeyAndFormula))
@@ -1099,12 +1099,12 @@ internal class BulkSqlBuilder
 			{
 				primaryKey = string.Join(" AND ", keys.Select(item =>
 				{
-					if (item.CustomCommand != null && !string.IsNullOrEmpty(item.CustomCommand.PrimaryKeyDeleteFormula))
+					if (item.Mapping != null && !string.IsNullOrEmpty(item.Mapping.FormulaPrimaryKeyDelete))
 					{
-						return "DestinationTable." + item.DestinationColumnName + " = " + item.CustomCommand.PrimaryKeyDeleteFormula;
+						return "DestinationTable." + item.DestinationEscapedName + " = " + item.Mapping.FormulaPrimaryKeyDelete;
 					}
 
-					return "DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName;
+					return "DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName;
 				}));
 			}
 
@@ -1126,12 +1126,12 @@ internal class BulkSqlBuilder
 			{
 				primaryKey = string.Join(" AND ", keys.Select(item =>
 				{
-					if (item.CustomCommand != null && !string.IsNullOrEmpty(item.CustomCommand.PrimaryKeyMergeFormula))
+					if (item.Mapping != null && !string.IsNullOrEmpty(item.Mapping.FormulaPrimaryKeyMerge))
 					{
-						return "DestinationTable." + item.DestinationColumnName + " = " + item.CustomCommand.PrimaryKeyMergeFormula;
+						return "DestinationTable." + item.DestinationEscapedName + " = " + item.Mapping.FormulaPrimaryKeyMerge;
 					}
 
-					return "DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName;
+					return "DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName;
 				}));
 			}
 
@@ -1153,12 +1153,12 @@ internal class BulkSqlBuilder
 			{
 				primaryKey = string.Join(" AND ", keys.Select(item =>
 				{
-					if (item.CustomCommand != null && !string.IsNullOrEmpty(item.CustomCommand.PrimaryKeySynchronizeFormula))
+					if (item.Mapping != null && !string.IsNullOrEmpty(item.Mapping.FormulaPrimaryKeySynchronize))
 					{
-						return "DestinationTable." + item.DestinationColumnName + " = " + item.CustomCommand.PrimaryKeySynchronizeFormula;
+						return "DestinationTable." + item.DestinationEscapedName + " = " + item.Mapping.FormulaPrimaryKeySynchronize;
 					}
 
-					return "DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName;
+					return "DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName;
 				}));
 			}
 
@@ -1174,18 +1174,18 @@ internal class BulkSqlBuilder
 		string join;
 		var condition = "";
 
-		if (item.CustomCommand != null)
+		if (item.Mapping != null)
 		{
 			switch (provider.Action)
 			{
 				case BulkOperationActionType.Delete:
-					condition = item.CustomCommand.FormulaPrimaryKeyDelete;
+					condition = item.Mapping.FormulaPrimaryKeyDelete;
 					break;
 				case BulkOperationActionType.Merge:
-					condition = item.CustomCommand.FormulaPrimaryKeyMerge;
+					condition = item.Mapping.FormulaPrimaryKeyMerge;
 					break;
 				case BulkOperationActionType.Update:
-					condition = item.CustomCommand.FormulaPrimaryKeyUpdate;
+					condition = item.Mapping.FormulaPrimaryKeyUpdate;
 					break;
 				case BulkOperationActionType.DeleteFromQuery:
 				case BulkOperationActionType.UpdateFromQuery:
@@ -1193,7 +1193,7 @@ internal class BulkSqlBuilder
 					//nothing to add
 					break;
 				case BulkOperationActionType.Synchronize:
-					condition = item.CustomCommand.FormulaPrimaryKeySynchronize;
+					condition = item.Mapping.FormulaPrimaryKeySynchronize;
 					break;
 			}
 		}
@@ -1202,18 +1202,18 @@ internal class BulkSqlBuilder
 		{
 			// NULL is treated as equal only for nullable columns. Non-nullable columns keep a
 			// plain equality.
-			if (item.TypeInfo != null && item.TypeInfo.IsNullable)
+			if (item.DestinationColumn != null && item.DestinationColumn.IsNullable)
 			{
-				join = "(DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName + " OR (DestinationTable." + item.DestinationColumnName + " IS NULL AND StagingTable." + item.StagingColumnName + " IS NULL))";
+				join = "(DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName + " OR (DestinationTable." + item.DestinationEscapedName + " IS NULL AND StagingTable." + item.StagingName + " IS NULL))";
 			}
 			else
 			{
-				join = "DestinationTable." + item.DestinationColumnName + " = StagingTable." + item.StagingColumnName;
+				join = "DestinationTable." + item.DestinationEscapedName + " = StagingTable." + item.StagingName;
 			}
 		}
 		else
 		{
-			join = "DestinationTable." + item.DestinationColumnName + " = " + condition;
+			join = "DestinationTable." + item.DestinationEscapedName + " = " + condition;
 		}
 
 		return join;
@@ -1235,7 +1235,7 @@ internal class BulkSqlBuilder
 					{
 						if (context.BulkOperation.Action == BulkOperationActionType.Update)
 						{
-							if (column.IsIgnoreOnUpdate || column.CustomCommand != null && column.CustomCommand.IgnoreOnUpdate)
+							if (column.IgnoreOnUpdate || column.Mapping != null && column.Mapping.IgnoreOnUpdate)
 							{
 								return false;
 							}
@@ -1243,7 +1243,7 @@ internal class BulkSqlBuilder
 
 						if (context.BulkOperation.Action == BulkOperationActionType.Merge)
 						{
-							if (column.IsIgnoreOnMergeUpdate || column.CustomCommand != null && column.CustomCommand.IgnoreOnMergeUpdate)
+							if (column.IgnoreOnMergeUpdate || column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate)
 							{
 								return false;
 							}
@@ -1251,9 +1251,9 @@ internal class BulkSqlBuilder
 
 						if (context.BulkOperation.Action == BulkOperationActionType.Synchronize)
 						{
-							if (!column.IsIgnoreOnSynchronizeUpdate)
+							if (!column.IgnoreOnSynchronizeUpdate)
 							{
-								return column.CustomCommand == null || !column.CustomCommand.IgnoreOnSynchronizeUpdate;
+								return column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate;
 							}
 
 							return false;
@@ -1273,34 +1273,34 @@ internal class BulkSqlBuilder
 		var operation = context.BulkOperation;
 
 		// A value formula takes precedence over every coalesce option.
-		if (column.CustomCommand != null && !string.IsNullOrEmpty(column.CustomCommand.UpdateValueFormula))
+		if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
 		{
-			return "DestinationTable." + column.DestinationColumnName + " = " + column.CustomCommand.UpdateValueFormula;
+			return "DestinationTable." + column.DestinationEscapedName + " = " + column.Mapping.FormulaUpdate;
 		}
 
 		// With coalesce, a NULL staging value keeps the current destination value.
-		if (column.CustomCommand != null && column.CustomCommand.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
+		if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
 			|| operation.Action == BulkOperationActionType.Update && operation.OnUpdateUseCoalesce
 			|| operation.Action == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesce
 			|| operation.Action == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesce
-			|| operation.Action == BulkOperationActionType.Update && column.UseCoalesceOnUpdate
-			|| operation.Action == BulkOperationActionType.Merge && column.UseCoalesceOnMergeUpdate
-			|| operation.Action == BulkOperationActionType.Synchronize && column.UseCoalesceOnSynchronizeUpdate)
+			|| operation.Action == BulkOperationActionType.Update && column.CoalesceOnUpdate
+			|| operation.Action == BulkOperationActionType.Merge && column.CoalesceOnMergeUpdate
+			|| operation.Action == BulkOperationActionType.Synchronize && column.CoalesceOnSynchronizeUpdate)
 		{
-			return "DestinationTable." + column.DestinationColumnName + " = IFNULL(StagingTable." + column.StagingColumnName + ", DestinationTable." + column.DestinationColumnName + ")";
+			return "DestinationTable." + column.DestinationEscapedName + " = IFNULL(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationEscapedName + ")";
 		}
 
 		// With coalesce-destination, only a NULL destination value is overwritten.
 		if (operation.Action == BulkOperationActionType.Update && operation.OnUpdateUseCoalesceDestination
 			|| operation.Action == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesceDestination
 			|| operation.Action == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesceDestination
-			|| operation.Action == BulkOperationActionType.Update && column.UseCoalesceDestinationOnUpdate
-			|| operation.Action == BulkOperationActionType.Merge && column.UseCoalesceDestinationOnMergeUpdate
-			|| operation.Action == BulkOperationActionType.Synchronize && column.UseCoalesceDestinationOnSynchronizeUpdate)
+			|| operation.Action == BulkOperationActionType.Update && column.CoalesceDestinationOnUpdate
+			|| operation.Action == BulkOperationActionType.Merge && column.CoalesceDestinationOnMergeUpdate
+			|| operation.Action == BulkOperationActionType.Synchronize && column.CoalesceDestinationOnSynchronizeUpdate)
 		{
-			return "DestinationTable." + column.DestinationColumnName + " = IFNULL(DestinationTable." + column.DestinationColumnName + ", StagingTable." + column.StagingColumnName + ")";
+			return "DestinationTable." + column.DestinationEscapedName + " = IFNULL(DestinationTable." + column.DestinationEscapedName + ", StagingTable." + column.StagingName + ")";
 		}
 
-		return "DestinationTable." + column.DestinationColumnName + " = StagingTable." + column.StagingColumnName;
+		return "DestinationTable." + column.DestinationEscapedName + " = StagingTable." + column.StagingName;
 	}
 }

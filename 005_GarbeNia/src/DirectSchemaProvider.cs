@@ -11,7 +11,7 @@ internal class DirectSchemaProvider : MySqlDialect
 {
     internal override Table GetInformationTable()
     {
-        var table = new Table { Name = Operation.Context.ilc };
+        var table = new Table { Name = Operation.Context.DestinationTableName };
         using (var initializer = new ConnectionStringInitializer(Operation))
         {
             bool useSchemaTable = true;
@@ -28,7 +28,7 @@ internal class DirectSchemaProvider : MySqlDialect
             var connection = initializer.Connection;
             // Cache key built from the type, server, database and table name, as in the other
             // dialects.
-            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.Context.ilc;
+            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.Context.DestinationTableName;
         }
     }
 

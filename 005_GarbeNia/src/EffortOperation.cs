@@ -1,3 +1,4 @@
+using GarbeNia;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -12,14 +13,14 @@ internal class EffortOperation : SubsetBulkOperation
     {
         InformationSchema.Column identityColumn = null;
         InformationSchema.Column primaryKeyColumn = null;
-        var tableName = Operation.Mapping.TableName;
+        var tableName = Operation.Context.DestinationTableName;
         var schemaName = "";
         var objectName = tableName;
         // Splits at the first dot only: "dbo.a.b" gives schema "dbo" and object "a.b"; without a
         // dot the schema stays empty.
-        if (Operation.Mapping.TableName.Contains("."))
+        if (Operation.Context.DestinationTableName.Contains("."))
         {
-            schemaName = Operation.Mapping.TableName.Split('.')[0];
+            schemaName = Operation.Context.DestinationTableName.Split('.')[0];
             objectName = tableName.Substring(schemaName.Length + 1);
         }
         var resultTable = new InformationSchema.Table { Name = tableName };
@@ -136,7 +137,7 @@ internal class EffortOperation : SubsetBulkOperation
             DbConnection connection = connectionInitializer.Connection;
             // The key joins the type name, connection string and mapped table name, so the same
             // table on different connections gives different keys.
-            return GetType().FullName + ";" + connection.ConnectionString + "." + Operation.Mapping.TableName;
+            return GetType().FullName + ";" + connection.ConnectionString + "." + Operation.Context.DestinationTableName;
         }
     }
 
@@ -148,5 +149,5 @@ internal class EffortOperation : SubsetBulkOperation
 
     private readonly EntityBulkProvider bulkProvider = new EntityBulkProvider();
 
-    private readonly StateCodes subsetLoader = new StateCodes();
+    private readonly DefaultExecutor subsetLoader = new DefaultExecutor();
 }

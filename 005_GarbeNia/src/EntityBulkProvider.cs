@@ -72,12 +72,12 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		var parameter = Expression.Parameter(typeof(object));
 		whereEqual = Expression.Convert(parameter, typeof(IQueryable<>).MakeGenericType(genericType));
 		
-		foreach (var column in BulkOperation.Context.PrimaryKeys)
+		foreach (var column in BulkOperation.Context.PrimaryKeyMappings)
 		{
-			object primaryKeyValue = action.TargetKeyOrdinals.GetValue(column.EntityPropertyInformation);
+			object primaryKeyValue = action.TargetKeyOrdinals.GetValue(column.Accessor);
 			
 			var parameterEntity = Expression.Parameter(genericType, "x");
-			var property = Expression.PropertyOrField(parameterEntity, column.Name);
+			var property = Expression.PropertyOrField(parameterEntity, column.DestinationName);
 			// The constant is typed to the property so Expression.Equal gets matching operand
 			// types, for example when the key property is nullable.
 			var constant = Expression.Constant(primaryKeyValue, property.Type);
@@ -101,7 +101,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 	public void DelayBetweenBatches2(BulkOperationContext context, BulkOperation bulkOperation)
 	{
 		// Blocks the calling thread for BatchDelayValue between batches.
-		System.Threading.Thread.Sleep(bulkOperation.BatchDelayValue);
+		System.Threading.Thread.Sleep(bulkOperation.BatchDelayInterval);
 	}
 	
 	/// <summary>
@@ -117,35 +117,35 @@ internal class EntityBulkProvider : BulkOperationProcessor
 			
 			if (rowOutput["$action"].ToString() == "INSERT")
 			{
-				auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert };
+				auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert };
 				auditEntry.Values = new List<AuditEntryItem>();
 				// An insert audit has only new values, taken over the columns that are not
 				// store-computed defaults.
-				foreach(ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotStoreComputedDefault)
+				foreach(ColumnMapping2 column in bulkOperation.Context.InsertColumns)
 				{
-					object inserted = rowOutput[column.Name + "_zzzinserted"];
-					auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, NewValue = inserted });
+					object inserted = rowOutput[column.DestinationName + "_zzzinserted"];
+					auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = inserted });
 				}
 			}
 			else if (rowOutput["$action"].ToString() == "UPDATE")
 			{
-				auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Update };
+				auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update };
 				auditEntry.Values = new List<AuditEntryItem>();
-				foreach(ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+				foreach(ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 				{
-					object deleted = rowOutput[column.Name + "_zzzdeleted"];
-					object inserted = rowOutput[column.Name + "_zzzinserted"];
-					auditEntry.Values.Add(new AuditEntryItem{ ColumnName = column.Name, OldValue = deleted, NewValue = inserted});
+					object deleted = rowOutput[column.DestinationName + "_zzzdeleted"];
+					object inserted = rowOutput[column.DestinationName + "_zzzinserted"];
+					auditEntry.Values.Add(new AuditEntryItem{ ColumnName = column.DestinationName, OldValue = deleted, NewValue = inserted});
 				}
 			}
 			else if (rowOutput["$action"].ToString() == "DELETE")
 			{
-				auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Delete };
+				auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete };
 				auditEntry.Values = new List<AuditEntryItem>();
-				foreach(ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+				foreach(ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 				{
-					object deleted = rowOutput[column.Name + "_zzzdeleted"];
-					auditEntry.Values.Add(new AuditEntryItem{ ColumnName = column.Name, OldValue = deleted});
+					object deleted = rowOutput[column.DestinationName + "_zzzdeleted"];
+					auditEntry.Values.Add(new AuditEntryItem{ ColumnName = column.DestinationName, OldValue = deleted});
 				}
 			}
 			
@@ -202,22 +202,22 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					// values are filled in, so it is filled through the same reference.
 					if (bulkOperation.UseRowsAffected)
 					{
-						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, 1);
+						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Deleted, 1);
 						
-						AuditEntry auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Delete };
+						AuditEntry auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete };
 						auditEntry.Values = new List<AuditEntryItem>();
 						if (bulkOperation.UseAudit)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}
 						
-						foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+						foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 						{
-							dynamic primitiveProperty = element.GetType().GetProperty(column.Name);
+							dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName);
 							object value = primitiveProperty.GetValue(element, null);
 							
-							auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, OldValue = value});
+							auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = value});
 						}
 					}
 					
@@ -266,11 +266,11 @@ internal class EntityBulkProvider : BulkOperationProcessor
 				Column column = tableInformation.Columns[counterColumn];
 				// SingleOrDefault throws if two mappings share a column name. A table column with
 				// no mapping stays null unless it is an identity column.
-				ColumnMapping2 infoEntityColumn = bulkOperation.Context.ColumnsOnTableOrEntity.SingleOrDefault(x => x.Name == column.Name);
+				ColumnMapping2 infoEntityColumn = bulkOperation.Context.Mappings.SingleOrDefault(x => x.DestinationName == column.Name);
 				
 				if (infoEntityColumn != null)
 				{
-					object value = ContextForEntity.TargetKeyOrdinals.GetValue(infoEntityColumn.EntityPropertyInformation);
+					object value = ContextForEntity.TargetKeyOrdinals.GetValue(infoEntityColumn.Accessor);
 					value = ConvertValue(ContextForEntity, value, column.ClrType);
 					if (value != null)
 					{
@@ -336,33 +336,33 @@ internal class EntityBulkProvider : BulkOperationProcessor
 			
 			if (bulkOperation.UseRowsAffected)
 			{
-				bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, 1);
+				bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 				bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
 				
-				AuditEntry auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert };
+				AuditEntry auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert };
 				auditEntry.Values = new List<AuditEntryItem>();
 				if (bulkOperation.UseAudit)
 				{
 					bulkOperation.AuditBag.Add(auditEntry);
 				}
 				
-				foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+				foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 				{
-					object value = result.GetType().GetProperty(column.Name).GetValue(result, null);
+					object value = result.GetType().GetProperty(column.DestinationName).GetValue(result, null);
 
-					auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, NewValue = value });
+					auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = value });
 				}
 			}
 
 			// Generated or computed values are read back from the inserted entity, converted to
 			// the destination CLR type and written onto the source entity.
-			if (bulkOperation.Context.ColumnsForTableOutputValue.Count > 0)
+			if (bulkOperation.Context.OutputMappings.Count > 0)
 			{
-				foreach(ColumnMapping2 column in bulkOperation.Context.ColumnsForTableOutputValue)
+				foreach(ColumnMapping2 column in bulkOperation.Context.OutputMappings)
 				{
-					PropertyInfo valueProperty = result.GetType().GetProperty(column.Name);
+					PropertyInfo valueProperty = result.GetType().GetProperty(column.DestinationName);
 					object value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(result, null), column.DestinationColumn.ClrType);
-					ContextForEntity.KeyOrdinals.SetValue(column.EntityPropertyInformation, value);
+					ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
 				}
 			}
 		}
@@ -414,30 +414,30 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					
 					if (bulkOperation.UseRowsAffected)
 					{
-						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, 1);
+						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
 						
-						auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Update };
+						auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update };
 						auditEntry.Values = new List<AuditEntryItem>();
 						if (bulkOperation.UseAudit)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}
 
-						foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+						foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 						{
-							dynamic primitiveProperty = element.GetType().GetProperty(column.Name);
+							dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName);
 							object value = primitiveProperty.GetValue(element, null);
 
-							auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, OldValue = value});
+							auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = value});
 						}
 					}
 
 					// Every stored non-key column is overwritten from the source. Key columns keep
 					// the values the row was found by.
-					foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStored)
+					foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 					{
-						object value = ContextForEntity.TargetKeyOrdinals.GetValue(column.EntityPropertyInformation);
+						object value = ContextForEntity.TargetKeyOrdinals.GetValue(column.Accessor);
 						value = ConvertValue(ContextForEntity, value, column.DestinationColumn.ClrType);
 						if (value != null)
 						{
@@ -449,7 +449,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 						}
 						// Non-public properties are included here, but audit reads use public-only
 						// lookup, so a non-public column makes those reads fail.
-						dynamic primitiveProperty = element.GetType().GetProperty(column.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+						dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 						
 						primitiveProperty.SetValue(element, value, null);
 					}
@@ -460,23 +460,23 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					// list having been filled in the same column order above.
 					if (bulkOperation.UseRowsAffected)
 					{
-						for (int indexColumn = 0; indexColumn < bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp.Count; indexColumn++)
+						for (int indexColumn = 0; indexColumn < bulkOperation.Context.UpdateColumns.Count; indexColumn++)
 						{
-							ColumnMapping2 column = bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp[indexColumn];
-							dynamic primitiveProperty = element.GetType().GetProperty(column.Name);
+							ColumnMapping2 column = bulkOperation.Context.UpdateColumns[indexColumn];
+							dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName);
 							object value = primitiveProperty.GetValue(element, null);
 
 							auditEntry.Values[indexColumn].NewValue = value;
 						}
 					}
 
-					if (bulkOperation.Context.ColumnsForTableOutputValue.Count > 0)
+					if (bulkOperation.Context.OutputMappings.Count > 0)
 					{
-						foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableOutputValue)
+						foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
 						{
-							dynamic valueProperty = element.GetType().GetProperty(column.Name);
+							dynamic valueProperty = element.GetType().GetProperty(column.DestinationName);
 							dynamic value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(element, null), column.DestinationColumn.ClrType);
-							ContextForEntity.KeyOrdinals.SetValue(column.EntityPropertyInformation, value);
+							ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
 						}
 					}
 				}
@@ -490,11 +490,11 @@ internal class EntityBulkProvider : BulkOperationProcessor
 				for (int counterColumn = 0; counterColumn < tableInformation.Columns.Count; counterColumn++)
 				{
 					Column column = tableInformation.Columns[counterColumn];
-					ColumnMapping2 infoEntityColumn = bulkOperation.Context.ColumnsOnTableOrEntity.SingleOrDefault(x => x.Name == column.Name);
+					ColumnMapping2 infoEntityColumn = bulkOperation.Context.Mappings.SingleOrDefault(x => x.DestinationName == column.Name);
 					
 					if (infoEntityColumn != null)
 					{
-						object value = ContextForEntity.TargetKeyOrdinals.GetValue(infoEntityColumn.EntityPropertyInformation);
+						object value = ContextForEntity.TargetKeyOrdinals.GetValue(infoEntityColumn.Accessor);
 						value = ConvertValue(ContextForEntity, value, column.ClrType);
 						if (value != null)
 						{
@@ -554,31 +554,31 @@ internal class EntityBulkProvider : BulkOperationProcessor
 
 				if (bulkOperation.UseRowsAffected)
 				{
-					bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, 1);
+					bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 					bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
 					
-					AuditEntry auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert };
+					AuditEntry auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert };
 					auditEntry.Values = new List<AuditEntryItem>();
 					if (bulkOperation.UseAudit)
 					{
 						bulkOperation.AuditBag.Add(auditEntry);
 					}
 					
-					foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+					foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 					{
-						object value = result.GetType().GetProperty(column.Name).GetValue(result, null);
+						object value = result.GetType().GetProperty(column.DestinationName).GetValue(result, null);
 
-						auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, NewValue = value });
+						auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = value });
 					}
 				}
 
-				if (bulkOperation.Context.ColumnsForTableOutputValue.Count > 0)
+				if (bulkOperation.Context.OutputMappings.Count > 0)
 				{
-					foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableOutputValue)
+					foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
 					{
-						PropertyInfo valueProperty = result.GetType().GetProperty(column.Name);
+						PropertyInfo valueProperty = result.GetType().GetProperty(column.DestinationName);
 						object value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(result, null), column.DestinationColumn.ClrType);
-						ContextForEntity.KeyOrdinals.SetValue(column.EntityPropertyInformation, value);
+						ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
 					}
 				}
 			}
@@ -624,28 +624,28 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					
 					if (bulkOperation.UseRowsAffected)
 					{
-						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Affected, 1);
+						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 						bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
 						
-						auditEntry = new AuditEntry { TableName = bulkOperation.Context.TableName, Date = DateTime.Now, Action = AuditActionType.Update };
+						auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update };
 						auditEntry.Values = new List<AuditEntryItem>();
 						if (bulkOperation.UseAudit)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}
 
-						foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp)
+						foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 						{
-							dynamic primitiveProperty = element.GetType().GetProperty(column.Name);
+							dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName);
 							object value = primitiveProperty.GetValue(element, null);
 
-							auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, OldValue = value});
+							auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = value});
 						}
 					}
 
-					foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStored)
+					foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 					{
-						object value = ContextForEntity.TargetKeyOrdinals.GetValue(column.EntityPropertyInformation);
+						object value = ContextForEntity.TargetKeyOrdinals.GetValue(column.Accessor);
 						value = ConvertValue(ContextForEntity, value, column.DestinationColumn.ClrType);
 						if (value != null)
 						{
@@ -655,7 +655,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 								value = Convert.ChangeType(value, underlyingType);
 							}
 						}
-						dynamic primitiveProperty = element.GetType().GetProperty(column.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+						dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 						
 						primitiveProperty.SetValue(element, value, null);
 					}
@@ -664,23 +664,23 @@ internal class EntityBulkProvider : BulkOperationProcessor
 
 					if (bulkOperation.UseRowsAffected)
 					{
-						for (int indexColumn = 0; indexColumn < bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp.Count; indexColumn++)
+						for (int indexColumn = 0; indexColumn < bulkOperation.Context.UpdateColumns.Count; indexColumn++)
 						{
-							ColumnMapping2 column = bulkOperation.Context.ColumnsForTableNotPrimaryKeyAndStoredAndNotTimestamp[indexColumn];
-							dynamic primitiveProperty = element.GetType().GetProperty(column.Name);
+							ColumnMapping2 column = bulkOperation.Context.UpdateColumns[indexColumn];
+							dynamic primitiveProperty = element.GetType().GetProperty(column.DestinationName);
 							object value = primitiveProperty.GetValue(element, null);
 
 							auditEntry.Values[indexColumn].NewValue = value;
 						}
 					}
 
-					if (bulkOperation.Context.ColumnsForTableOutputValue.Count > 0)
+					if (bulkOperation.Context.OutputMappings.Count > 0)
 					{
-						foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableOutputValue)
+						foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
 						{
-							dynamic valueProperty = element.GetType().GetProperty(column.Name);
+							dynamic valueProperty = element.GetType().GetProperty(column.DestinationName);
 							dynamic value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(element, null), column.DestinationColumn.ClrType);
-							ContextForEntity.KeyOrdinals.SetValue(column.EntityPropertyInformation, value);
+							ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
 						}
 					}
 				}
@@ -699,9 +699,9 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		{
 			bool containsAllKeys = true;
 			
-			foreach (ColumnMapping2 column in ContextForEntity.BulkOperation.Context.PrimaryKeys)
+			foreach (ColumnMapping2 column in ContextForEntity.BulkOperation.Context.PrimaryKeyMappings)
 			{
-				containsAllKeys = index.ColumnNames.Contains(column.Name);
+				containsAllKeys = index.ColumnNames.Contains(column.DestinationName);
 				if (!containsAllKeys)
 				{
 					break;
@@ -733,10 +733,10 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		{
 			int index = Convert.ToInt32(rowOutput["ZZZ_Index"]);
 			
-			foreach (ColumnMapping2 column in bulkOperation.Context.ColumnsForTableOutputValue)
+			foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
 			{
-				object inserted = rowOutput[column.Name + "_zzzinserted"];
-				ContextForEntity.KeyOrdinals.SetValue(index, column.EntityPropertyInformation, inserted);
+				object inserted = rowOutput[column.DestinationName + "_zzzinserted"];
+				ContextForEntity.KeyOrdinals.SetValue(index, column.Accessor, inserted);
 			}
 		}
 	}

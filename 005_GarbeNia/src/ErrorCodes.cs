@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BulkLibrary.Internal.CodeAnalysis;
-using BulkLibrary.Internal.CodeAnalysis.CSharp;
+using Z.Internal.CodeAnalysis;
+using Z.Internal.CodeAnalysis.CSharp;
 
 internal class ErrorCodes
 {

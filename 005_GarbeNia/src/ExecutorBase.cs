@@ -15,7 +15,7 @@ internal class ExecutorBase : BulkOperationProcessor
         BulkOperation bulkOperation = context.BulkOperation;
         // DeleteKeySubsetColumns limits synchronize-delete to destination rows whose subset values
         // also occur in the source (see OnSynchronized).
-        bool hasKeySubset = bulkOperation.Context.DeleteKeySubsetColumns.Count > 0;
+        bool hasKeySubset = bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 
         DataTable sourceKeys = new DataTable();
         // context.Result starts as an empty table of source keys with one column per primary key.
@@ -23,16 +23,16 @@ internal class ExecutorBase : BulkOperationProcessor
         // line up with the destination columns selected below.
         context.Result = sourceKeys;
 
-        foreach (ColumnMapping2 column in bulkOperation.Context.PrimaryKeyColumns)
+        foreach (ColumnMapping2 column in bulkOperation.Context.PrimaryKeyMappings)
         {
-            sourceKeys.Columns.Add(column.FormattedName);
+            sourceKeys.Columns.Add(column.DestinationName);
         }
 
         if (hasKeySubset)
         {
             DataTable subsetKeys = new DataTable();
 
-            foreach (ColumnMapping2 column in bulkOperation.Context.DeleteKeySubsetColumns)
+            foreach (ColumnMapping2 column in bulkOperation.Context.SynchronizeDeleteKeySubsetMappings)
             {
                 // These names must match the aliases in the SELECT below, because OnSynchronized
                 // finds the subset columns by this prefixed name.
@@ -47,11 +47,11 @@ internal class ExecutorBase : BulkOperationProcessor
         // SQL exactly as given.
         string sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) DestinationTable @(Model.DestinationTableFilterFormula)";
 
-        string selectColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyColumns.Select(x => x.FormattedName));
+        string selectColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationName));
         // Subset columns are aliased with the prefix so they can be told apart from primary-key
         // columns even when a subset column is also a key.
         selectColumns = selectColumns + (hasKeySubset
-            ? ", " + string.Join(", ", bulkOperation.Context.DeleteKeySubsetColumns.Select(x => x.FormattedName + " AS " + SubsetBulkOperation.SubsetPrefix + x.DestinationName))
+            ? ", " + string.Join(", ", bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => x.DestinationName + " AS " + SubsetBulkOperation.SubsetPrefix + x.DestinationName))
             : "");
 
         string filter = string.IsNullOrEmpty(bulkOperation.SynchronizeDeleteDestinationTableFilterFormula)
@@ -63,7 +63,7 @@ internal class ExecutorBase : BulkOperationProcessor
                  .Replace("@(Model.DestinationTableFilterFormula)", filter);
 
         DbCommand dbCommand = context.ProviderOptions.Connection.CreateCommand();
-        dbCommand.CommandTimeout = bulkOperation.Context.CommandTimeout;
+        dbCommand.CommandTimeout = bulkOperation.Context.BatchTimeout;
         dbCommand.Transaction = context.ActiveTransaction;
         dbCommand.CommandText = sql;
 
@@ -79,7 +79,7 @@ internal class ExecutorBase : BulkOperationProcessor
         DataTable sourceKeys = (DataTable)context.Result;
         DataTable destinationKeys = (DataTable)context.ScratchState;
         DataTable subsetKeys = null;
-        bool hasKeySubset = bulkOperation.Context.DeleteKeySubsetColumns.Count > 0;
+        bool hasKeySubset = bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 
         if (hasKeySubset)
         {
@@ -99,7 +99,7 @@ internal class ExecutorBase : BulkOperationProcessor
                     // Subset columns are left out of the key, so a destination row is matched
                     // against source rows by its primary-key columns alone; the subset values are
                     // used only later, for scoping.
-                    if (hasKeySubset && bulkOperation.Context.DeleteKeySubsetColumns.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasKeySubset && bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -166,7 +166,7 @@ internal class ExecutorBase : BulkOperationProcessor
 
                     foreach (DataColumn column in destinationKeys.Columns)
                     {
-                        if (bulkOperation.Context.DeleteKeySubsetColumns.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                         {
                             // The subset values are joined in column order. This order has to
                             // match the column order of subsetKeys, or no group key will ever
@@ -249,7 +249,7 @@ internal class ExecutorBase : BulkOperationProcessor
             // not exist in the destination table.
             foreach (DataColumn column in destinationKeys.Columns)
             {
-                if (hasKeySubset && bulkOperation.Context.DeleteKeySubsetColumns.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                if (hasKeySubset && bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -272,7 +272,7 @@ internal class ExecutorBase : BulkOperationProcessor
 
         foreach (DataColumn column in destinationKeys.Columns)
         {
-            if (hasKeySubset && bulkOperation.Context.DeleteKeySubsetColumns.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+            if (hasKeySubset && bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => SubsetBulkOperation.SubsetPrefix + x.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -290,7 +290,7 @@ internal class ExecutorBase : BulkOperationProcessor
     public void WaitBetweenBatches(BulkOperationContext context, BulkOperation bulkOperation)
     {
         // BatchDelayValue is passed straight to Thread.Sleep and is read as milliseconds.
-        Thread.Sleep(bulkOperation.BatchDelayValue);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -307,7 +307,7 @@ internal class ExecutorBase : BulkOperationProcessor
                 // For INSERT and DELETE, one row is counted per result table, even when the table
                 // is empty and no audit entry is made.
                 bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
-                bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Insert, 1);
+                bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
 
                 DataRow dr = ds.Tables[i].Rows.Count > 0 ? ds.Tables[i].Rows[0] : null;
 
@@ -327,7 +327,7 @@ internal class ExecutorBase : BulkOperationProcessor
 
                     // The entry is always built, but it is stored only when CaptureAuditEntries is
                     // set.
-                    if (bulkOperation.CaptureAuditEntries)
+                    if (bulkOperation.UseAudit)
                     {
                         bulkOperation.AuditBag.Add(te);
                     }
@@ -343,7 +343,7 @@ internal class ExecutorBase : BulkOperationProcessor
             for (int i = 0; i < ds.Tables.Count / 2; i++)
             {
                 bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
-                bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Update, 1);
+                bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
 
                 DataRow drOld = ds.Tables[i * 2].Rows.Count > 0 ? ds.Tables[i * 2].Rows[0] : null;
                 DataRow drNew = ds.Tables[i * 2 + 1].Rows.Count > 0 ? ds.Tables[i * 2 + 1].Rows[0] : null;
@@ -364,7 +364,7 @@ internal class ExecutorBase : BulkOperationProcessor
                         te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
                     }
 
-                    if (bulkOperation.CaptureAuditEntries)
+                    if (bulkOperation.UseAudit)
                     {
                         bulkOperation.AuditBag.Add(te);
                     }
@@ -400,11 +400,11 @@ internal class ExecutorBase : BulkOperationProcessor
 
                     if (action == AuditActionType.Update)
                     {
-                        bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Update, 1);
+                        bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
                     }
                     else
                     {
-                        bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Insert, 1);
+                        bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
                     }
 
                     AuditEntry te = new AuditEntry();
@@ -433,7 +433,7 @@ internal class ExecutorBase : BulkOperationProcessor
                         }
                     }
 
-                    if (bulkOperation.CaptureAuditEntries)
+                    if (bulkOperation.UseAudit)
                     {
                         bulkOperation.AuditBag.Add(te);
                     }
@@ -448,7 +448,7 @@ internal class ExecutorBase : BulkOperationProcessor
             for (int i = 0; i < ds.Tables.Count; i++)
             {
                 bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
-                bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Delete, 1);
+                bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Deleted, 1);
 
                 DataRow dr = ds.Tables[i].Rows.Count > 0 ? ds.Tables[i].Rows[0] : null;
 
@@ -467,7 +467,7 @@ internal class ExecutorBase : BulkOperationProcessor
                         te.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = deletedValue });
                     }
 
-                    if (bulkOperation.CaptureAuditEntries)
+                    if (bulkOperation.UseAudit)
                     {
                         bulkOperation.AuditBag.Add(te);
                     }
@@ -544,7 +544,7 @@ internal class ExecutorBase : BulkOperationProcessor
 
     /// <summary>
     /// Copies the values the database generated back into the source rows. Each result row carries
-    /// DRALAVEL_Index, which is the position of its source row. Only INSERT, UPDATE and MERGE fill
+    /// ZZZ_Index, which is the position of its source row. Only INSERT, UPDATE and MERGE fill
     /// the list, so DELETE writes nothing back.
     /// </summary>
     internal void ApplyOutputValues(BulkOperationContext bulkOperationContext, DataSet ds, string sql, bool hasAuditTables)
@@ -601,12 +601,12 @@ internal class ExecutorBase : BulkOperationProcessor
 
         foreach (DataRow dr in dataRowResultList)
         {
-            int rowIndex = Convert.ToInt32(dr["DRALAVEL_Index"]);
+            int rowIndex = Convert.ToInt32(dr["ZZZ_Index"]);
 
-            foreach (ColumnMapping2 column in bulkOperation.Context.OutputColumns)
+            foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
             {
                 object value = dr[column.DestinationName + "_zzzinserted"];
-                bulkOperationContext.KeyOrdinals.SetValue(rowIndex, column.SourceOrdinal, value);
+                bulkOperationContext.KeyOrdinals.SetValue(rowIndex, column.Accessor, value);
             }
         }
     }
@@ -626,20 +626,20 @@ internal class ExecutorBase : BulkOperationProcessor
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
         // Output values are never read back for a pure Delete action. When there is neither output
         // nor audit, the command is run as a non-query and no result sets are read.
-        bool hasOutput = bulkOperation.Context.OutputColumns.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
+        bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.IsAuditRequired || hasOutput)
+        if (bulkOperation.UseAudit || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.IsAuditRequired)
+            if (bulkOperation.UseAudit)
             {
                 RecordAuditEntries(bulkOperation, ds, "DELETE");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "DELETE", bulkOperation.IsAuditRequired);
+                ApplyOutputValues(bulkOperationContext, ds, "DELETE", bulkOperation.UseAudit);
             }
         }
         else
@@ -661,20 +661,20 @@ internal class ExecutorBase : BulkOperationProcessor
     public override void AfterInsert(BulkOperationContext bulkOperationContext, DbCommand dbCommand)
     {
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
-        bool hasOutput = bulkOperation.Context.OutputColumns.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
+        bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.IsAuditRequired || hasOutput)
+        if (bulkOperation.UseAudit || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.IsAuditRequired)
+            if (bulkOperation.UseAudit)
             {
                 RecordAuditEntries(bulkOperation, ds, "INSERT");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "INSERT", bulkOperation.IsAuditRequired);
+                ApplyOutputValues(bulkOperationContext, ds, "INSERT", bulkOperation.UseAudit);
             }
         }
         else
@@ -696,20 +696,20 @@ internal class ExecutorBase : BulkOperationProcessor
     public override void AfterMerge(BulkOperationContext bulkOperationContext, DbCommand dbCommand)
     {
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
-        bool hasOutput = bulkOperation.Context.OutputColumns.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
+        bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.IsAuditRequired || hasOutput)
+        if (bulkOperation.UseAudit || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.IsAuditRequired)
+            if (bulkOperation.UseAudit)
             {
                 RecordAuditEntries(bulkOperation, ds, "MERGE");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "MERGE", bulkOperation.IsAuditRequired);
+                ApplyOutputValues(bulkOperationContext, ds, "MERGE", bulkOperation.UseAudit);
             }
         }
         else
@@ -731,20 +731,20 @@ internal class ExecutorBase : BulkOperationProcessor
     public override void AfterUpdate(BulkOperationContext bulkOperationContext, DbCommand dbCommand)
     {
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
-        bool hasOutput = bulkOperation.Context.OutputColumns.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
+        bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.IsAuditRequired || hasOutput)
+        if (bulkOperation.UseAudit || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.IsAuditRequired)
+            if (bulkOperation.UseAudit)
             {
                 RecordAuditEntries(bulkOperation, ds, "UPDATE");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "UPDATE", bulkOperation.IsAuditRequired);
+                ApplyOutputValues(bulkOperationContext, ds, "UPDATE", bulkOperation.UseAudit);
             }
         }
         else

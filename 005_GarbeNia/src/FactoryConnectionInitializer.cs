@@ -30,11 +30,11 @@ internal class FactoryConnectionInitializer : DisposableConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             OwnsConnection = false;
             DbConnection sqlConnection = ConnectionFactory.CreateSqlConnection(bulkOperation);
-            sqlConnection.ConnectionString = bulkOperation.Context.HashString;
+            sqlConnection.ConnectionString = bulkOperation.Context.ConnectionString;
             // The wrapped connection is the one that gets opened and later disposed.
             Connection = ConnectionFactory.WrapWithGlimpse(sqlConnection);
             Connection.Open();

@@ -201,12 +201,12 @@ internal class BulkSqlBuilder3
   {
     // With nothing to return, RETURNING gets the constant 1 so the statement stays valid, and no
     // output parameters are added.
-    if (context.BulkOperation.Context.ColumnsReturning.Count == 0)
+    if (context.BulkOperation.Context.OutputMappings.Count == 0)
     {
       return commandText.Replace("@(Model.Returning)", "1");
     }
 
-    var columns = context.BulkOperation.Context.ColumnsReturning;
+    var columns = context.BulkOperation.Context.OutputMappings;
     var returning = new List<string>();
     for (int i = 0; i < columns.Count; i++)
     {
@@ -229,18 +229,18 @@ internal class BulkSqlBuilder3
   public string BuildSetClauseFromParameters(BulkOperationContext context)
   {
     BulkOperation bulk = context.BulkOperation;
-    var columns = bulk.Context.ColumnsPrimaryKey;
+    var columns = bulk.Context.PrimaryKeyMappings;
     var assignments = new List<string>();
     for (int i = 0; i < columns.Count; i++)
     {
       ColumnMapping2 column = columns[i];
       // The parameter is chosen by the key column's position in ColumnsUpdate, not in the key
       // list.
-      int parameterIndex = bulk.Context.ColumnsUpdate.IndexOf(column);
+      int parameterIndex = bulk.Context.UpdateColumns.IndexOf(column);
       if (column.SourceName != "ZZZ_Index")
       {
         // This name always uses row part "0_", whatever UseStagingNameInParameters is.
-        string parameterName = "@" + bulk.StagingTableName + "0_" + parameterIndex + bulk.CommandParameterSuffix;
+        string parameterName = "@" + bulk.CommandParameterPrefix + "0_" + parameterIndex + bulk.CommandParameterSuffix;
         assignments.Add("DestinationTable." + column.DestinationName + " = " + parameterName);
       }
     }
@@ -249,7 +249,7 @@ internal class BulkSqlBuilder3
 
   public string BuildMergeMatching(BulkOperationContext context)
   {
-    var columns = context.BulkOperation.Context.ColumnsPrimaryKey;
+    var columns = context.BulkOperation.Context.PrimaryKeyMappings;
     return string.Join(", ", columns.Select(x => x.DestinationName));
   }
 
@@ -257,7 +257,7 @@ internal class BulkSqlBuilder3
   {
     // ZZZ_Index is filtered out first, so the value positions here count only the remaining
     // columns. These positions can differ from the indexes the staging parameters were named with.
-    var columns = context.BulkOperation.Context.ColumnsUpdate.Where(x => x.SourceName != "ZZZ_Index").ToList();
+    var columns = context.BulkOperation.Context.UpdateColumns.Where(x => x.SourceName != "ZZZ_Index").ToList();
     var values = new List<string>();
     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
     {
@@ -275,7 +275,7 @@ internal class BulkSqlBuilder3
     BulkOperation bulk = context.BulkOperation;
     // The concurrency columns must be equal in destination and staging for the WHEN MATCHED update
     // to fire. A row that fails this check is left unchanged.
-    string condition = string.Join(" AND ", bulk.Context.ColumnsConcurrency.Select(x => "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
+    string condition = string.Join(" AND ", bulk.Context.ConcurrencyMappings.Select(x => "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
     if (!string.IsNullOrEmpty(condition))
     {
       // The leading " AND " follows "WHEN MATCHED" in the template. When there are no concurrency
@@ -285,17 +285,17 @@ internal class BulkSqlBuilder3
 
     if (bulk.Action == BulkOperationActionType.Merge)
     {
-      if (bulk.Context.ColumnsMatchedAndCondition.Count > 0)
+      if (bulk.Context.MatchedAndConditionMappings.Count > 0)
       {
         // Each matched-and column counts as equal when both sides are NULL or both values are the
         // same.
-        condition = condition + " AND " + string.Join(" AND ", bulk.Context.ColumnsMatchedAndCondition.Select(x => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", x.DestinationName, x.StagingName)));
+        condition = condition + " AND " + string.Join(" AND ", bulk.Context.MatchedAndConditionMappings.Select(x => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", x.DestinationName, x.StagingName)));
       }
-      if (bulk.Context.ColumnsMatchedAndOneNotCondition.Count > 0)
+      if (bulk.Context.MatchedAndOneNotConditionMappings.Count > 0)
       {
         // The update fires only if at least one of these columns differs, with NULL against a
         // value counted as a difference.
-        condition = condition + " AND (" + string.Join(" OR ", bulk.Context.ColumnsMatchedAndOneNotCondition.Select(x => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", x.DestinationName, x.StagingName))) + ")";
+        condition = condition + " AND (" + string.Join(" OR ", bulk.Context.MatchedAndOneNotConditionMappings.Select(x => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", x.DestinationName, x.StagingName))) + ")";
       }
     }
     return condition;
@@ -306,7 +306,7 @@ internal class BulkSqlBuilder3
     BulkOperation bulk = context.BulkOperation;
     if (bulk.Action == BulkOperationActionType.Delete)
     {
-      var columns = bulk.Context.ColumnsPrimaryKey;
+      var columns = bulk.Context.PrimaryKeyMappings;
       var rowConditions = new List<string>();
       // In a delete, every row in the batch adds one parenthesised AND group of key equalities.
       // The groups are ORed together, so the size of the WHERE clause grows with both batch size
@@ -329,7 +329,7 @@ internal class BulkSqlBuilder3
       return string.Join(" OR ", rowConditions);
     }
 
-    var keyColumns = bulk.Context.ColumnsPrimaryKey;
+    var keyColumns = bulk.Context.PrimaryKeyMappings;
     var keyConditions = new List<string>();
     for (int columnIndex = 0; columnIndex < keyColumns.Count; columnIndex++)
     {
@@ -360,7 +360,7 @@ internal class BulkSqlBuilder3
 
   public string BuildMergeColumnNames(BulkOperationContext context)
   {
-    var columns = context.BulkOperation.Context.ColumnsUpdate.Where(x => x.SourceName != "ZZZ_Index");
+    var columns = context.BulkOperation.Context.UpdateColumns.Where(x => x.SourceName != "ZZZ_Index");
     return string.Join(", ", columns.Select(x => x.DestinationName));
   }
 
@@ -379,7 +379,7 @@ internal class BulkSqlBuilder3
     BulkOperation bulk = context.BulkOperation;
     // Audit or output columns switch to the single-row RETURNING form. The plain form inserts the
     // whole staged batch with one INSERT … SELECT.
-    bool isAudit = bulk.UseAudit || bulk.Context.ColumnsOutput.Count > 0;
+    bool isAudit = bulk.UseAudit || bulk.Context.OutputMappings.Count > 0;
 
     if (!isAudit)
     {
@@ -406,13 +406,13 @@ internal class BulkSqlBuilder3
   public void PrepareMerge(BulkOperationContext context, DbCommand command)
   {
     BulkOperation bulk = context.BulkOperation;
-    bool isAudit = bulk.UseAudit || bulk.Context.ColumnsOutput.Count > 0;
+    bool isAudit = bulk.UseAudit || bulk.Context.OutputMappings.Count > 0;
 
     if (!isAudit)
     {
       // When no column is set on a match, the template has only the NOT MATCHED insert branch and
       // no empty SET clause.
-      string commandText = bulk.Context.ColumnsUpdateSet.Count > 0 ? MergeInsertUpdateSql : MergeInsertOnlySql;
+      string commandText = bulk.Context.UpdateColumns.Count > 0 ? MergeInsertUpdateSql : MergeInsertOnlySql;
       commandText = commandText
         .Replace("@(Model.DestinationTableName)", bulk.Context.DestinationTableName)
         .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(context))
@@ -453,15 +453,15 @@ internal class BulkSqlBuilder3
     }
     if (bulk.Action == BulkOperationActionType.Delete)
     {
-      return BuildStagingSelects(context, command, bulk.Context.ColumnsPrimaryKey, commandText);
+      return BuildStagingSelects(context, command, bulk.Context.PrimaryKeyMappings, commandText);
     }
     if (bulk.Action == BulkOperationActionType.Update)
     {
-      return BuildStagingSelects(context, command, bulk.Context.ColumnsUpdate, commandText);
+      return BuildStagingSelects(context, command, bulk.Context.UpdateColumns, commandText);
     }
     if (bulk.Action == BulkOperationActionType.Merge)
     {
-      var columns = bulk.Context.ColumnsUpdate;
+      var columns = bulk.Context.UpdateColumns;
       return BuildStagingSelects(context, command, columns, commandText);
     }
     return commandText;
@@ -592,7 +592,7 @@ internal class BulkSqlBuilder3
   public void PrepareUpdate(BulkOperationContext context, DbCommand command)
   {
     BulkOperation bulk = context.BulkOperation;
-    bool isAudit = bulk.UseAudit || bulk.Context.ColumnsOutput.Count > 0;
+    bool isAudit = bulk.UseAudit || bulk.Context.OutputMappings.Count > 0;
 
     if (!isAudit)
     {
@@ -651,12 +651,12 @@ internal class BulkSqlBuilder3
       {
         // Each row reads its values through TargetKeyOrdinals. FillValues is called once per row,
         // before the row's columns are read by source ordinal.
-        context.TargetKeyOrdinals.FillValues();
+        context.TargetKeyOrdinals.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
           string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-          object value = context.TargetKeyOrdinals.GetValue(column.SourceOrdinal);
+          object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
           // A null value is sent as DBNull.Value, because the parameter needs a database null.
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
@@ -668,13 +668,13 @@ internal class BulkSqlBuilder3
     {
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        context.TargetKeyOrdinals.FillValues();
-        var columns = bulk.Context.ColumnsPrimaryKey;
+        context.TargetKeyOrdinals.MoveNext();
+        var columns = bulk.Context.PrimaryKeyMappings;
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
           string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-          object value = context.TargetKeyOrdinals.GetValue(column.SourceOrdinal);
+          object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
       }
@@ -683,10 +683,10 @@ internal class BulkSqlBuilder3
 
     if (bulk.Action == BulkOperationActionType.Update)
     {
-      var columns = bulk.Context.ColumnsUpdate;
+      var columns = bulk.Context.UpdateColumns;
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        context.TargetKeyOrdinals.FillValues();
+        context.TargetKeyOrdinals.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
@@ -695,7 +695,7 @@ internal class BulkSqlBuilder3
           if (column.SourceName != "ZZZ_Index")
           {
             string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-            object value = context.TargetKeyOrdinals.GetValue(column.SourceOrdinal);
+            object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
             command.Parameters[parameterName].Value = value ?? DBNull.Value;
           }
         }
@@ -705,7 +705,7 @@ internal class BulkSqlBuilder3
 
     if (bulk.Action == BulkOperationActionType.Merge)
     {
-      var columns = bulk.Action == BulkOperationActionType.Delete ? bulk.Context.ColumnsDelete : bulk.Context.ColumnsUpdate;
+      var columns = bulk.Action == BulkOperationActionType.Delete ? bulk.Context.DeleteKeyMappings : bulk.Context.UpdateColumns;
       // The merge binder uses positions in the filtered list, which differ from the staging
       // parameter indexes when ZZZ_Index is not the last column.
       columns = columns.Where(x => x.SourceName != "ZZZ_Index").ToList();
@@ -717,14 +717,14 @@ internal class BulkSqlBuilder3
         {
           DataRow row = table.NewRow();
           table.Rows.Add(row);
-          context.TargetKeyOrdinals.FillValues();
+          context.TargetKeyOrdinals.MoveNext();
           for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
           {
             ColumnMapping2 column = columns[columnIndex];
             string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-            object value = context.TargetKeyOrdinals.GetValue(column.SourceOrdinal);
+            object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
             command.Parameters[parameterName].Value = value ?? DBNull.Value;
-            if (bulk.Context.ColumnsPrimaryKey.Contains(column))
+            if (bulk.Context.PrimaryKeyMappings.Contains(column))
             {
               row[column.DestinationName] = value;
             }
@@ -735,12 +735,12 @@ internal class BulkSqlBuilder3
 
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        context.TargetKeyOrdinals.FillValues();
+        context.TargetKeyOrdinals.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
           string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-          object value = context.TargetKeyOrdinals.GetValue(column.SourceOrdinal);
+          object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
       }
@@ -752,8 +752,8 @@ internal class BulkSqlBuilder3
     BulkOperation bulk = context.BulkOperation;
     // Both names follow the same pattern: the staging name, then the RowCount part when
     // UseStagingNameInParameters is set, then the suffix.
-    string startName = "@" + bulk.StagingTableName + (bulk.UseStagingNameInParameters ? context.RowCount.ToString() + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
-    string endName = "@" + bulk.StagingTableName + (bulk.UseStagingNameInParameters ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
+    string startName = "@" + bulk.CommandParameterPrefix + (bulk.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
+    string endName = "@" + bulk.CommandParameterPrefix + (bulk.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
     // The range 0 to int.MaxValue covers every index.
     command.Parameters[startName].Value = 0;
     command.Parameters[endName].Value = int.MaxValue;
@@ -777,9 +777,9 @@ internal class BulkSqlBuilder3
     {
       // An insert formula replaces the staging column in the VALUES list. A null or empty formula
       // falls back to the staging name.
-      if (x.Formula != null && !string.IsNullOrEmpty(x.Formula.InsertFormula))
+      if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert))
       {
-        return x.Formula.InsertFormula;
+        return x.Mapping.FormulaInsert;
       }
       return x.StagingName;
     }));
@@ -787,7 +787,7 @@ internal class BulkSqlBuilder3
 
   public string BuildOutputColumns(BulkOperationContext context)
   {
-    string output = string.Join(", ", context.BulkOperation.Context.ColumnsOutputSelect.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+    string output = string.Join(", ", context.BulkOperation.Context.OutputInsertedMappings.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
     // With no output columns the select list would be empty, so the constant 1 keeps it valid.
     if (string.IsNullOrEmpty(output))
     {
@@ -799,7 +799,7 @@ internal class BulkSqlBuilder3
   public string BuildReturningList(BulkOperationContext context)
   {
     BulkOperation bulk = context.BulkOperation;
-    if (bulk.Context.ColumnsReturning.Count == 0)
+    if (bulk.Context.OutputMappings.Count == 0)
     {
       return "1";
     }
@@ -808,17 +808,17 @@ internal class BulkSqlBuilder3
     // columns with a staging-name alias.
     if (bulk.Action == BulkOperationActionType.Insert)
     {
-      return string.Join(", ", bulk.Context.ColumnsReturning.Select(x => x.DestinationName));
+      return string.Join(", ", bulk.Context.OutputMappings.Select(x => x.DestinationName));
     }
 
-    return string.Join(", ", bulk.Context.ColumnsReturning.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+    return string.Join(", ", bulk.Context.OutputMappings.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
   }
 
   public string BuildPrimaryKeyJoin(BulkOperationContext context)
   {
     BulkOperation bulk = context.BulkOperation;
-    bool isAudit = bulk.UseAudit || bulk.Context.ColumnsOutput.Count > 0;
-    var keyColumns = bulk.Context.ColumnsPrimaryKey;
+    bool isAudit = bulk.UseAudit || bulk.Context.OutputMappings.Count > 0;
+    var keyColumns = bulk.Context.PrimaryKeyMappings;
 
     if (bulk.Action == BulkOperationActionType.Update)
     {
@@ -828,9 +828,9 @@ internal class BulkSqlBuilder3
         // single key uses plain equality, so a NULL key never matches.
         if (keyColumns.Count > 1)
         {
-          return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Formula != null ? x.Formula.UpdateKeyFormula : null)));
+          return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyUpdate : null)));
         }
-        return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Formula != null ? x.Formula.UpdateKeyFormula : null)));
+        return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyUpdate : null)));
       }
 
       // The audit or output path updates through RETURNING, one row at a time, so the key is
@@ -842,7 +842,7 @@ internal class BulkSqlBuilder3
         ColumnMapping2 column = keyColumns[i];
         // Parameters were created in ColumnsUpdate order, so the key column's position in that
         // list picks its parameter. A key that is not in ColumnsUpdate gives -1.
-        int parameterIndex = bulk.Context.ColumnsUpdate.IndexOf(column);
+        int parameterIndex = bulk.Context.UpdateColumns.IndexOf(column);
         if (column.SourceName != "ZZZ_Index")
         {
           string parameterName = GetParameterName(context, "@", rowIndex, parameterIndex);
@@ -856,27 +856,27 @@ internal class BulkSqlBuilder3
     {
       if (keyColumns.Count > 1)
       {
-        return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Formula != null ? x.Formula.DeleteKeyFormula : null)));
+        return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyDelete : null)));
       }
-      return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Formula != null ? x.Formula.DeleteKeyFormula : null)));
+      return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyDelete : null)));
     }
 
     if (bulk.Action == BulkOperationActionType.Merge)
     {
       if (keyColumns.Count > 1)
       {
-        return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Formula != null ? x.Formula.MergeKeyFormula : null)));
+        return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyMerge : null)));
       }
-      return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Formula != null ? x.Formula.MergeKeyFormula : null)));
+      return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyMerge : null)));
     }
 
     if (bulk.Action == BulkOperationActionType.Synchronize)
     {
       if (keyColumns.Count > 1)
       {
-        return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Formula != null ? x.Formula.SynchronizeKeyFormula : null)));
+        return string.Join(" AND ", keyColumns.Select(x => BuildNullSafeKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeySynchronize : null)));
       }
-      return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Formula != null ? x.Formula.SynchronizeKeyFormula : null)));
+      return string.Join(" AND ", keyColumns.Select(x => BuildKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeySynchronize : null)));
     }
 
     // Insert and any action not handled above reach this throw, so only Update, Delete, Merge and
@@ -890,13 +890,13 @@ internal class BulkSqlBuilder3
 
     if (bulk.Action == BulkOperationActionType.Update)
     {
-      bool isAudit = bulk.UseAudit || bulk.Context.ColumnsOutput.Count > 0;
+      bool isAudit = bulk.UseAudit || bulk.Context.OutputMappings.Count > 0;
       if (!isAudit)
       {
-        return string.Join(", ", bulk.Context.ColumnsUpdateSet.Select(x => BuildSetAssignment(x)));
+        return string.Join(", ", bulk.Context.UpdateColumns.Select(x => BuildSetAssignment(x)));
       }
 
-      var columns = bulk.Context.ColumnsUpdateSet.Where(x => x.SourceName != "ZZZ_Index").ToList();
+      var columns = bulk.Context.UpdateColumns.Where(x => x.SourceName != "ZZZ_Index").ToList();
       var assignments = new List<string>();
       for (int i = 0; i < columns.Count; i++)
       {
@@ -904,7 +904,7 @@ internal class BulkSqlBuilder3
         ColumnMapping2 column = columns[i];
         if (column.SourceName != "ZZZ_Index")
         {
-          int parameterIndex = bulk.Context.ColumnsUpdate.IndexOf(column);
+          int parameterIndex = bulk.Context.UpdateColumns.IndexOf(column);
           string parameterName = GetParameterName(context, "@", rowIndex, parameterIndex);
           assignments.Add("DestinationTable." + column.DestinationName + " = " + parameterName);
         }
@@ -912,17 +912,17 @@ internal class BulkSqlBuilder3
       return string.Join(", ", assignments);
     }
 
-    return string.Join(", ", bulk.Context.ColumnsUpdateSet.Select(x => BuildSetAssignment(x)));
+    return string.Join(", ", bulk.Context.UpdateColumns.Select(x => BuildSetAssignment(x)));
   }
 
   private static List<ColumnMapping2> GetInsertColumns(BulkOperation bulk)
   {
-    var columns = bulk.Context.ColumnsInsert;
+    var columns = bulk.Context.InsertColumns;
     // When InsertKeepIdentity is set, ColumnsAll is used so that identity values from the source
     // are inserted as well.
     if (bulk.InsertKeepIdentity)
     {
-      columns = bulk.Context.ColumnsAll;
+      columns = bulk.Context.StagingColumns;
     }
     return columns;
   }
@@ -934,7 +934,7 @@ internal class BulkSqlBuilder3
     // give "@ZZZ2_3" by default, or "@ZZZ12_3" when UseStagingNameInParameters is set. The staging
     // selects, the binders and the key and set builders must all name parameters through this
     // method so the names match.
-    return prefix + bulk.StagingTableName + (bulk.UseStagingNameInParameters ? rowIndex.ToString() + "_" : (rowIndex - context.RowCount).ToString() + "_") + columnIndex + bulk.CommandParameterSuffix;
+    return prefix + bulk.CommandParameterPrefix + (bulk.CommandParameterAddRowIndex ? rowIndex.ToString() + "_" : (rowIndex - context.RowCount).ToString() + "_") + columnIndex + bulk.CommandParameterSuffix;
   }
 
   private static string BuildNullSafeKeyJoin(ColumnMapping2 column, string formula)
@@ -962,13 +962,13 @@ internal class BulkSqlBuilder3
   {
     // UpdateIfNotNull keeps the current value when the staging value is NULL. It comes before
     // UpdateFormula, so that formula is ignored for this formula type.
-    if (column.Formula != null && column.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+    if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
     {
       return "DestinationTable." + column.DestinationName + " = IFNULL(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";
     }
-    if (column.Formula != null && !string.IsNullOrEmpty(column.Formula.UpdateFormula))
+    if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
     {
-      return "DestinationTable." + column.DestinationName + " = " + column.Formula.UpdateFormula;
+      return "DestinationTable." + column.DestinationName + " = " + column.Mapping.FormulaUpdate;
     }
     return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
   }

@@ -6,18 +6,24 @@ using System.Collections.Generic;
 /// </summary>
 internal interface IAccessor
 {
-    bool IsNullable { get; set; }
+    /// <summary>
+    /// String values read through this accessor are cut to TruncateLength characters.
+    /// </summary>
+    bool IsStringDataType { get; set; }
 
-    int Ordinal { get; set; }
+    int TruncateLength { get; set; }
 
-    bool IsWritable { get; }
+    /// <summary>
+    /// A position accessor reads the row's position instead of a member.
+    /// </summary>
+    bool IsPosition { get; }
 
     bool IsGeography { get; set; }
 
     /// <summary>
     /// This takes an instance, so the resolved type can differ per object.
     /// </summary>
-    Type ResolveType(object obj);
+    Type GetMemberType(object obj);
 
     object GetValue();
 
@@ -34,19 +40,8 @@ internal interface IAccessor
 
     object GetValue(object obj, params object[] parameterValues);
 
-    void SetValue(object value);
-
-    void SetValue(object value, IEnumerable<object> parameterValues);
-
-    void SetValue(object value, params object[] parameterValues);
-
     /// <summary>
-    /// SetValue(a, b) binds here, with a as the target and b as the value, not to the params
-    /// overload.
+    /// SetValue(a, b) sets b as the value on the target a.
     /// </summary>
     void SetValue(object obj, object value);
-
-    void SetValue(object obj, object value, IEnumerable<object> parameterValues);
-
-    void SetValue(object obj, object value, params object[] parameterValues);
 }

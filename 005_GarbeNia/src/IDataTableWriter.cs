@@ -4,13 +4,13 @@ using System.Data.SqlTypes;
 internal interface IDataTableWriter
 {
     /// <summary>
-    /// SetValue takes a row position, while GetValue does not. GetRow also reads by position.
+    /// SetValue takes a row position, while GetValue does not. GetItemAt also reads by position.
     /// </summary>
     void SetValue(int position, IAccessor accessor, object value);
 
     object GetValue(IAccessor accessor);
 
-    void SetRows(List<ColumnMapping2> columnMappings);
+    void ApplyMappings(List<ColumnMapping2> columnMappings);
 
-    object GetRow(int position);
+    object GetItemAt(int position);
 }

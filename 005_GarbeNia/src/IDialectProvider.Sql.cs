@@ -447,13 +447,13 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // An existence check is added either as WHERE NOT EXISTS or as ON CONFLICT DO NOTHING.
         // Both forms are appended after the FROM clause of the insert templates.
-        if (context.BulkOperation.InsertIfNotExistsInternal && !context.BulkOperation.UsePostgreSqlInsertOnConflictDoNothing)
+        if (context.BulkOperation.InsertIfNotExists && !context.BulkOperation.UsePostgreSqlInsertOnConflictDoNothing)
         {
             string join = GetPrimaryKeyStagingJoin(context);
             return Environment.NewLine + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE " + join + ")";
         }
 
-        if (context.BulkOperation.InsertIfNotExistsInternal && context.BulkOperation.UsePostgreSqlInsertOnConflictDoNothing)
+        if (context.BulkOperation.InsertIfNotExists && context.BulkOperation.UsePostgreSqlInsertOnConflictDoNothing)
         {
             string join = GetPrimaryKeyStagingJoin(context);
             return Environment.NewLine + "ON CONFLICT (" + join + ") DO NOTHING";
@@ -470,7 +470,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
             // Matched-and-condition columns use null-safe equality. The whole group is wrapped in
             // parentheses only when it is not empty.
-            CachedMatchedAndCondition = string.Join(" AND ", bulkOperation.Context.MatchedAndConditionColumns.Select(x => GetNullSafeEqualCondition(x)));
+            CachedMatchedAndCondition = string.Join(" AND ", bulkOperation.Context.MatchedAndConditionMappings.Select(x => GetNullSafeEqualCondition(x)));
 
             if (!string.IsNullOrEmpty(CachedMatchedAndCondition))
             {
@@ -481,19 +481,19 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // either starts with " AND " or is empty, so it can follow the key join directly.
             if (bulkOperation.Action == BulkOperationActionType.Merge)
             {
-                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.MergeMatchedAndOneNotConditionColumns, bulkOperation.Context.MergeMatchedAndConditionColumns, bulkOperation.MergeMatchedAndFormulaInternal);
+                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.MergeMatchedAndOneNotConditionMappings, bulkOperation.Context.MergeMatchedAndConditionMappings, bulkOperation.MergeMatchedAndFormula);
             }
             else if (bulkOperation.Action == BulkOperationActionType.Update)
             {
-                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.UpdateMatchedAndOneNotConditionColumns, bulkOperation.Context.UpdateMatchedAndConditionColumns, bulkOperation.UpdateMatchedAndFormulaInternal);
+                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.UpdateMatchedAndOneNotConditionMappings, bulkOperation.Context.UpdateMatchedAndConditionMappings, bulkOperation.UpdateMatchedAndFormula);
             }
             else if (bulkOperation.Action == BulkOperationActionType.Delete)
             {
-                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.DeleteMatchedAndOneNotConditionColumns, bulkOperation.Context.DeleteMatchedAndConditionColumns, bulkOperation.DeleteMatchedAndFormulaInternal);
+                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.DeleteMatchedAndOneNotConditionMappings, bulkOperation.Context.DeleteMatchedAndConditionMappings, bulkOperation.DeleteMatchedAndFormula);
             }
             else if (bulkOperation.Action == BulkOperationActionType.Synchronize)
             {
-                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.SynchronizeMatchedAndOneNotConditionColumns, bulkOperation.Context.SynchronizeMatchedAndConditionColumns, bulkOperation.SynchronizeMatchedAndFormulaInternal);
+                CachedMatchedAndCondition = AppendMatchedAndConditions(CachedMatchedAndCondition, bulkOperation.Context.SynchronizeMatchedAndOneNotConditionMappings, bulkOperation.Context.SynchronizeMatchedAndConditionMappings, bulkOperation.SynchronizeMatchedAndFormula);
             }
         }
 
@@ -514,17 +514,17 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedPrimaryKeyStagingJoinSubset))
         {
             // A custom subset formula replaces the column-based join completely.
-            if (!string.IsNullOrEmpty(bulkOperation.SynchronizePrimaryKeySubsetFormulaInternal))
+            if (!string.IsNullOrEmpty(bulkOperation.ColumnSynchronizeDeleteKeySubsetFormula))
             {
-                CachedPrimaryKeyStagingJoinSubset = bulkOperation.SynchronizePrimaryKeySubsetFormulaInternal;
+                CachedPrimaryKeyStagingJoinSubset = bulkOperation.ColumnSynchronizeDeleteKeySubsetFormula;
             }
-            else if (bulkOperation.Context.SynchronizePrimaryKeySubsetColumns.Count > 1)
+            else if (bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 1)
             {
-                CachedPrimaryKeyStagingJoinSubset = string.Join(" AND ", bulkOperation.Context.SynchronizePrimaryKeySubsetColumns.Select(x => GetPrimaryKeyCondition(context, x)));
+                CachedPrimaryKeyStagingJoinSubset = string.Join(" AND ", bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => GetPrimaryKeyCondition(context, x)));
             }
             else
             {
-                CachedPrimaryKeyStagingJoinSubset = string.Join(" AND ", bulkOperation.Context.SynchronizePrimaryKeySubsetColumns.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaSynchronizeKeyInternal : null)));
+                CachedPrimaryKeyStagingJoinSubset = string.Join(" AND ", bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeySynchronize : null)));
             }
         }
 
@@ -538,7 +538,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             BulkOperation bulkOperation = context.BulkOperation;
             // Delete has its own output-column test, HasDeleteOutput, while insert, merge and
             // update check the number of OutputColumns.
-            bool hasOutput = bulkOperation.IsOutputActionRequired || bulkOperation.Context.HasDeleteOutput;
+            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.HasOutputDeleted;
 
             string sql = hasOutput ? UpdateSqlCustomCodeMergeWhenMatchedAndColumnOutput : UpdateSqlCustomCodeMergeWhenMatchedAndColumn;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", GetMatchedAndCondition(context));
@@ -561,7 +561,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedInsertSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool hasOutput = bulkOperation.IsOutputActionRequired || bulkOperation.Context.OutputColumns.Count > 0;
+            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0;
 
             string insertStagingNames = GetInsertStagingNames(context);
             bool isEmptyInsert = insertStagingNames.Length == 0;
@@ -573,7 +573,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` option cannot be used when there is no column to insert or column values to output.");
             }
 
-            if (bulkOperation.UsePostgreSqlInsertOnConflictDoNothing && !bulkOperation.Context.PrimaryKeyColumns.All(x => GetInsertColumns(context).Contains(x)))
+            if (bulkOperation.UsePostgreSqlInsertOnConflictDoNothing && !bulkOperation.Context.PrimaryKeyMappings.All(x => GetInsertColumns(context).Contains(x)))
             {
                 throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option requires all key columns to be included in the insert. If your table has an identity column, make sure to enable `InsertKeepIdentity = true`.");
             }
@@ -590,7 +590,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
                 // The DEFAULT-values form has no staging source, so it cannot test whether the row
                 // already exists.
-                if (bulkOperation.InsertIfNotExistsInternal)
+                if (bulkOperation.InsertIfNotExists)
                 {
                     throw new Exception("Oops! The option `InsertIfNotExists` cannot be used if there is no columns to insert and our library need to output values.");
                 }
@@ -599,7 +599,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // The staging SELECT is put before the insert so every input row gets a "NOACTION"
             // row. IsStagingOutputSelected tells the reader that this extra result set comes
             // first.
-            if (bulkOperation.InsertIfNotExistsInternal && hasOutput)
+            if (bulkOperation.InsertIfNotExists && hasOutput)
             {
                 bulkOperation.IsStagingOutputSelected = true;
                 sql = MergeSqlNotMergeMatchedUpdateOutput + " " + sql;
@@ -673,7 +673,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedMergeSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool hasOutput = bulkOperation.IsOutputActionRequired || bulkOperation.Context.OutputColumns.Count > 0;
+            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0;
 
             string sql = null;
             // The result of HasExcludedMappings decides whether an UPDATE part is built.
@@ -696,7 +696,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` option cannot be used when there is no column to insert or column values to output.");
             }
 
-            if (bulkOperation.UsePostgreSqlInsertOnConflictDoNothing && !bulkOperation.Context.PrimaryKeyColumns.All(x => GetInsertColumns(context).Contains(x)))
+            if (bulkOperation.UsePostgreSqlInsertOnConflictDoNothing && !bulkOperation.Context.PrimaryKeyMappings.All(x => GetInsertColumns(context).Contains(x)))
             {
                 throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option requires all key columns to be included in the insert. If your table has an identity column, make sure to enable `MergeKeepIdentity = true` or `SynchronizeKeepIdentity = true`.");
             }
@@ -711,7 +711,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 throw new Exception("Oops! The `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used when there are column values to output.");
             }
 
-            if (bulkOperation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate && !bulkOperation.Context.PrimaryKeyColumns.All(x => GetInsertColumns(context).Contains(x)))
+            if (bulkOperation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate && !bulkOperation.Context.PrimaryKeyMappings.All(x => GetInsertColumns(context).Contains(x)))
             {
                 throw new Exception("Oops! The `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option requires all key columns to be included in the insert. If your table has an identity column, make sure to enable `MergeKeepIdentity = true` or `SynchronizeKeepIdentity = true`.");
             }
@@ -763,10 +763,10 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // changes them. It is needed when actions must be reported, or when output is combined
             // with match conditions.
             if (!outputWithoutUpdate
-                && (bulkOperation.IsOutputActionRequired
-                    || (hasOutput && (!string.IsNullOrEmpty(bulkOperation.MergeMatchedAndFormulaInternal)
-                                      || bulkOperation.Context.MergeMatchedAndOneNotConditionColumns.Count > 0
-                                      || bulkOperation.Context.MergeMatchedAndConditionColumns.Count > 0))))
+                && (bulkOperation.UseAudit
+                    || (hasOutput && (!string.IsNullOrEmpty(bulkOperation.MergeMatchedAndFormula)
+                                      || bulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Count > 0
+                                      || bulkOperation.Context.MergeMatchedAndConditionMappings.Count > 0))))
             {
                 sql = MergeSqlMergeMatchedUpdate + Environment.NewLine + sql;
             }
@@ -804,7 +804,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // Small batches put the rows inline as parameters combined with UNION ALL. Others read a
         // ZZZ_Index range from the temporary table.
-        sql = context.ColumnMappings == BatchKind.Parameters ? ApplyStagingTableFromParameters(context, command, sql) : ApplyStagingTableFromTemporaryTable(context, command, sql);
+        sql = context.ColumnMappings == BatchKind.DirectStatement ? ApplyStagingTableFromParameters(context, command, sql) : ApplyStagingTableFromTemporaryTable(context, command, sql);
         return sql;
     }
 
@@ -828,16 +828,16 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 string castPrefix = "";
                 string castSuffix = "";
 
-                if (column.Column != null && column.Column.DataTypeName != null)
+                if (column.DestinationColumn != null && column.DestinationColumn.DataTypeName != null)
                 {
                     // JSON columns are cast explicitly because a text parameter is not turned into
                     // json on its own inside a UNION ALL select.
-                    if (column.Column.DataTypeName.Equals("json", StringComparison.OrdinalIgnoreCase))
+                    if (column.DestinationColumn.DataTypeName.Equals("json", StringComparison.OrdinalIgnoreCase))
                     {
                         castPrefix = "CAST(";
                         castSuffix = " AS json)";
                     }
-                    else if (column.Column.DataTypeName.Equals("jsonb", StringComparison.OrdinalIgnoreCase))
+                    else if (column.DestinationColumn.DataTypeName.Equals("jsonb", StringComparison.OrdinalIgnoreCase))
                     {
                         castPrefix = "CAST(";
                         castSuffix = " AS jsonb)";
@@ -854,23 +854,23 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 // is compared by its string form "26", which matches NpgsqlDbTypeTimestampTz.
                 if (!isConnectionKindOne
                     && !bulkOperation.UsePostgreSqlTimeZone
-                    && column.Column.DbType != null
-                    && column.Column.DbType.ToString() == "26")
+                    && column.DestinationColumn.DbType != null
+                    && column.DestinationColumn.DbType.ToString() == "26")
                 {
                     NpgsqlDbTypeSetter(parameter, NpgsqlDbTypeTimestamp);
                 }
-                else if (column.Column.DbType != null)
+                else if (column.DestinationColumn.DbType != null)
                 {
-                    NpgsqlDbTypeSetter(parameter, column.Column.DbType);
+                    NpgsqlDbTypeSetter(parameter, column.DestinationColumn.DbType);
                 }
                 else
                 {
-                    ProviderParameterBinders.SetNpgsqlDataTypeName(parameter, column.Column.UdtTypeName);
+                    ProviderParameterBinders.SetNpgsqlDataTypeName(parameter, column.DestinationColumn.UdtTypeName);
                 }
 
                 // One parameter is made per row and column. A batch of 50 rows with 10 columns
                 // adds 500 parameters.
-                parameter.Size = column.Column.Size;
+                parameter.Size = column.DestinationColumn.Size;
                 command.Parameters.Add(parameter);
             }
 
@@ -915,9 +915,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // A soft delete turns the synchronize delete into an UPDATE with the given SET formula.
         // The UPDATE has no RETURNING clause, so it cannot be combined with output.
         bool isSoftDelete = !string.IsNullOrEmpty(bulkOperation.SynchronizeSoftDeleteFormula);
-        bool hasOutput = bulkOperation.IsOutputActionRequired;
+        bool hasOutput = bulkOperation.UseAudit;
         // With a subset, only rows in partitions that appear in the staging data are removed.
-        bool hasSubset = bulkOperation.Context.SynchronizePrimaryKeySubsetColumns.Count > 0 || !string.IsNullOrEmpty(bulkOperation.SynchronizePrimaryKeySubsetFormulaInternal);
+        bool hasSubset = bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0 || !string.IsNullOrEmpty(bulkOperation.ColumnSynchronizeDeleteKeySubsetFormula);
 
         if (isSoftDelete && hasOutput)
         {
@@ -953,7 +953,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
         // The table names are filled in directly because this SQL is appended to CommandText
         // instead of going through ReplaceTableNames.
-        sql = sql.Replace("@(Model.DestinationTableName)", bulkOperation.Context.FormattedDestinationTableName)
+        sql = sql.Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
             .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyJoin)
             .Replace("@(Model.DestinationTableFilterFormula)", string.IsNullOrEmpty(bulkOperation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : " AND ( " + bulkOperation.SynchronizeDeleteDestinationTableFilterFormula + " )");
 
@@ -978,12 +978,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // The server kind picks between a permanent table with a clustered key and a TEMP table
         // copied from the destination with LIMIT 0.
-        string sql = context.BulkOperation.Context.ServerInfo.IsSqlAzure ? SqlCreateTemporaryTable : SqlCreateTemporaryTableTemp;
+        string sql = context.BulkOperation.Context.Table.IsSqlAzure ? SqlCreateTemporaryTable : SqlCreateTemporaryTableTemp;
 
         sql = sql.Replace("@(Model.TemporaryTableName)", context.TableName)
             .Replace("@(Model.TemporaryTableNamePK)", context.TableName.Replace(".", ""))
             .Replace("@(Model.TemporaryTableColumnCreate)", GetTemporaryTableColumns(context))
-            .Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.FormattedDestinationTableName);
+            .Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.DestinationTableName);
 
         command.CommandText += sql;
     }
@@ -999,11 +999,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedUpdateSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool hasOutput = bulkOperation.IsOutputActionRequired || bulkOperation.Context.OutputColumns.Count > 0;
+            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0;
 
             string sql = hasOutput ? MergeSqlMergeWhenMatchedThenUpdateOutput : MergeSqlMergeWhenMatchedThenUpdate;
 
-            if (bulkOperation.IsOutputActionRequired)
+            if (bulkOperation.UseAudit)
             {
                 sql = MergeSqlMergeMatchedUpdate + Environment.NewLine + sql;
             }
@@ -1040,7 +1040,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
     public void SetParameterValues(BulkOperationContext context, DbCommand command)
     {
-        if (context.ColumnMappings == BatchKind.Parameters)
+        if (context.ColumnMappings == BatchKind.DirectStatement)
         {
             SetRowParameterValues(context, command);
             return;
@@ -1062,17 +1062,17 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // The reader advances one record per staging row. The rows must be read in the same
             // order, and over the same RowCount..BatchOffset range, as the parameters created in
             // ApplyStagingTableFromParameters, or values land in the wrong parameters.
-            context.TargetKeyOrdinals.Read();
+            context.TargetKeyOrdinals.MoveNext();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 ColumnMapping2 column = columns[columnIndex];
                 string parameterName = GetParameterName(context, rowIndex, columnIndex);
-                object value = context.TargetKeyOrdinals.GetValue(column.Ordinal);
+                object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
 
                 if (value != null && isConnectionKindTwo && value.GetType().IsEnum)
                 {
-                    if (column.Column == null || column.Column.DbType != null)
+                    if (column.DestinationColumn == null || column.DestinationColumn.DbType != null)
                     {
                         Type underlyingType = Enum.GetUnderlyingType(value.GetType());
                         value = Convert.ChangeType(value, underlyingType);
@@ -1082,7 +1082,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 // A DbType whose string form is "9" gets an enum value converted to int. This runs
                 // after the kind-two conversion, so it only matters when that conversion did not
                 // apply.
-                if (value != null && column.Column.DbType != null && column.Column.DbType.ToString() == "9" && value.GetType().IsEnum)
+                if (value != null && column.DestinationColumn.DbType != null && column.DestinationColumn.DbType.ToString() == "9" && value.GetType().IsEnum)
                 {
                     value = (int)value;
                 }
@@ -1131,13 +1131,13 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                             throw new Exception("Oops! The current type `" + valueType.FullName + "` is not yet supported." + ExceptionMessage.PleaseReportTheIssue2());
                         }
                     }
-                    else if (column.Column.DbType != null)
+                    else if (column.DestinationColumn.DbType != null)
                     {
-                        int columnDbType = (int)column.Column.DbType;
+                        int columnDbType = (int)column.DestinationColumn.DbType;
 
                         if (columnDbType != (int)((dynamic)parameter).NpgsqlDbType)
                         {
-                            NpgsqlDbTypeSetter(parameter, (int)column.Column.DbType);
+                            NpgsqlDbTypeSetter(parameter, (int)column.DestinationColumn.DbType);
                         }
                     }
                 }
@@ -1200,7 +1200,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
             CachedInsertStagingNames = string.Join(", ", columns
                 .Where(x => IsInsertColumn(context, x))
-                .Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsertInternal) ? x.Mapping.FormulaInsertInternal : x.StagingName));
+                .Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert) ? x.Mapping.FormulaInsert : x.StagingName));
         }
 
         return CachedInsertStagingNames;
@@ -1210,7 +1210,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputDeleted))
         {
-            CachedOutputDeleted = string.Join(", ", context.BulkOperation.Context.OutputDeletedColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+            CachedOutputDeleted = string.Join(", ", context.BulkOperation.Context.OutputDeletedMappings.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
 
             // With no output columns, a constant 1 is returned so that RETURNING and SELECT lists
             // stay valid.
@@ -1227,7 +1227,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputInserted))
         {
-            CachedOutputInserted = string.Join(", ", context.BulkOperation.Context.OutputInsertedColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+            CachedOutputInserted = string.Join(", ", context.BulkOperation.Context.OutputInsertedMappings.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(CachedOutputInserted))
             {
@@ -1242,7 +1242,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedCreateOutputTable))
         {
-            string sql = context.BulkOperation.Context.ServerInfo.IsSqlAzure ? SqlCreateTemporaryTable : SqlCreateTemporaryTableTemp;
+            string sql = context.BulkOperation.Context.Table.IsSqlAzure ? SqlCreateTemporaryTable : SqlCreateTemporaryTableTemp;
 
             List<string> columns = new List<string>();
             // Action and index columns always come first so that each output row can be matched to
@@ -1250,11 +1250,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             columns.Add("[$action] VARCHAR(100) NULL");
             columns.Add("ZZZ_Index INT NULL");
 
-            if (includeDeleted && context.BulkOperation.Context.OutputDeletedColumns != null)
+            if (includeDeleted && context.BulkOperation.Context.OutputDeletedMappings != null)
             {
-                if (context.BulkOperation.Context.OutputDeletedColumns.Count > 0)
+                if (context.BulkOperation.Context.OutputDeletedMappings.Count > 0)
                 {
-                    columns.AddRange(context.BulkOperation.Context.OutputDeletedColumns.Select(x => x.StagingName + " " + x.Column.ClientName));
+                    columns.AddRange(context.BulkOperation.Context.OutputDeletedMappings.Select(x => x.StagingName + " " + x.DestinationColumn.ClientName));
                 }
                 else
                 {
@@ -1262,11 +1262,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
             }
 
-            if (includeInserted && context.BulkOperation.Context.OutputInsertedColumns != null)
+            if (includeInserted && context.BulkOperation.Context.OutputInsertedMappings != null)
             {
-                if (context.BulkOperation.Context.OutputInsertedColumns.Count > 0)
+                if (context.BulkOperation.Context.OutputInsertedMappings.Count > 0)
                 {
-                    columns.AddRange(context.BulkOperation.Context.OutputInsertedColumns.Select(x => x.StagingName + " " + x.Column.ClientName));
+                    columns.AddRange(context.BulkOperation.Context.OutputInsertedMappings.Select(x => x.StagingName + " " + x.DestinationColumn.ClientName));
                 }
                 else
                 {
@@ -1304,7 +1304,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     public string GetPrimaryKeyStagingJoin(BulkOperationContext context)
     {
         BulkOperation bulkOperation = context.BulkOperation;
-        List<ColumnMapping2> primaryKeys = bulkOperation.Context.PrimaryKeyColumns;
+        List<ColumnMapping2> primaryKeys = bulkOperation.Context.PrimaryKeyMappings;
         // A null-safe key comparison is only used for composite keys, unless
         // DisablePrimaryKeyNullCheck turns it off. A single-column key always uses plain equality
         // or the key formula.
@@ -1360,7 +1360,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
                 else
                 {
-                    CachedUpdatePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaUpdateKeyInternal : null)));
+                    CachedUpdatePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyUpdate : null)));
                 }
 
                 if (!string.IsNullOrEmpty(bulkOperation.UpdatePrimaryKeyAndFormula))
@@ -1382,7 +1382,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
                 else
                 {
-                    CachedDeletePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaDeleteKeyInternal : null)));
+                    CachedDeletePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyDelete : null)));
                 }
 
                 if (!string.IsNullOrEmpty(bulkOperation.DeletePrimaryKeyAndFormula))
@@ -1404,7 +1404,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
                 else
                 {
-                    CachedMergePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaMergeKeyInternal : null)));
+                    CachedMergePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyMerge : null)));
                 }
 
                 if (!string.IsNullOrEmpty(bulkOperation.MergePrimaryKeyAndFormula))
@@ -1426,7 +1426,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
                 else
                 {
-                    CachedSynchronizePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaSynchronizeKeyInternal : null)));
+                    CachedSynchronizePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => GetKeyJoin(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeySynchronize : null)));
                 }
             }
 
@@ -1453,12 +1453,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with the `MergePrimaryKeyAndFormula` option.");
                 }
 
-                if (bulkOperation.Context.PrimaryKeyColumns.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
+                if (bulkOperation.Context.PrimaryKeyMappings.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with primary key columns that doesn't exists in the database.");
                 }
 
-                CachedMergeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyColumns.Select(x => x.DestinationName));
+                CachedMergeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationName));
             }
 
             return CachedMergeConflictColumns;
@@ -1473,12 +1473,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with the `SynchronizePrimaryKeyAndFormulaMerge` option.");
                 }
 
-                if (bulkOperation.Context.PrimaryKeyColumns.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
+                if (bulkOperation.Context.PrimaryKeyMappings.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with primary key columns that doesn't exists in the database.");
                 }
 
-                CachedSynchronizeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyColumns.Select(x => x.DestinationName));
+                CachedSynchronizeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationName));
             }
 
             return CachedSynchronizeConflictColumns;
@@ -1516,7 +1516,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         }
 
         // A searchable column gets the null-safe comparison, so two NULL keys count as matching.
-        if (column.Column != null && column.Column.IsSearchable)
+        if (column.DestinationColumn != null && column.DestinationColumn.IsSearchable)
         {
             return GetNullSafeEqualCondition(column);
         }
@@ -1534,7 +1534,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             {
                 // Delete stages only its key columns, or the custom columns when some are set.
                 // This must match GetParameterColumns.
-                List<ColumnMapping2> columns = bulkOperation.Context.DeleteStagingCustomColumns.Count > 0 ? bulkOperation.Context.DeleteStagingCustomColumns : bulkOperation.Context.DeleteStagingColumns;
+                List<ColumnMapping2> columns = bulkOperation.Context.DeleteKeyMappings.Count > 0 ? bulkOperation.Context.DeleteKeyMappings : bulkOperation.Context.PrimaryKeyMappings;
                 CachedDeleteTemporaryTableColumns = string.Join(", ", columns.Select(x => GetTemporaryTableColumn(context, x)));
             }
 
@@ -1607,9 +1607,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
     private static List<ColumnMapping2> GetInsertColumnSource(BulkOperation bulkOperation)
     {
-        bool keepIdentity = (bulkOperation.Action == BulkOperationActionType.Merge && bulkOperation.MergeKeepIdentityInternal)
-                            || (bulkOperation.Action == BulkOperationActionType.Synchronize && bulkOperation.SynchronizeKeepIdentityInternal)
-                            || (bulkOperation.Action == BulkOperationActionType.Insert && bulkOperation.InsertKeepIdentityInternal);
+        bool keepIdentity = (bulkOperation.Action == BulkOperationActionType.Merge && bulkOperation.MergeKeepIdentity)
+                            || (bulkOperation.Action == BulkOperationActionType.Synchronize && bulkOperation.SynchronizeKeepidentity)
+                            || (bulkOperation.Action == BulkOperationActionType.Insert && bulkOperation.InsertKeepIdentity);
 
         // Keeping identity adds the identity column to the insert list.
         return keepIdentity ? bulkOperation.Context.InsertColumnsWithIdentity : bulkOperation.Context.InsertColumns;
@@ -1619,19 +1619,19 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         BulkOperationActionType action = context.BulkOperation.Action;
 
-        if (action == BulkOperationActionType.Insert && (column.IsIgnoredOnInsert || (column.Mapping != null && column.Mapping.IgnoreOnInsert)))
+        if (action == BulkOperationActionType.Insert && (column.IgnoreOnInsert || (column.Mapping != null && column.Mapping.IgnoreOnInsert)))
         {
             return false;
         }
 
-        if (action == BulkOperationActionType.Merge && (column.IsIgnoredOnMergeInsert || (column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)))
+        if (action == BulkOperationActionType.Merge && (column.IgnoreOnMergeInsert || (column.Mapping != null && column.Mapping.IgnoreOnMergeInsert)))
         {
             return false;
         }
 
         if (action == BulkOperationActionType.Synchronize)
         {
-            return !column.IsIgnoredOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
+            return !column.IgnoreOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
         }
 
         return true;
@@ -1641,19 +1641,19 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         BulkOperationActionType action = context.BulkOperation.Action;
 
-        if (action == BulkOperationActionType.Update && (column.IsIgnoredOnUpdate || (column.Mapping != null && column.Mapping.IgnoreOnUpdate)))
+        if (action == BulkOperationActionType.Update && (column.IgnoreOnUpdate || (column.Mapping != null && column.Mapping.IgnoreOnUpdate)))
         {
             return false;
         }
 
-        if (action == BulkOperationActionType.Merge && (column.IsIgnoredOnMergeUpdate || (column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate)))
+        if (action == BulkOperationActionType.Merge && (column.IgnoreOnMergeUpdate || (column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate)))
         {
             return false;
         }
 
         if (action == BulkOperationActionType.Synchronize)
         {
-            return !column.IsIgnoredOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
+            return !column.IgnoreOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
         }
 
         return true;
@@ -1665,9 +1665,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         BulkOperationActionType action = bulkOperation.Action;
 
         // A custom update formula wins over every COALESCE and EXCLUDED rule below.
-        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdateInternal))
+        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
         {
-            return column.DestinationName + " = " + column.Mapping.FormulaUpdateInternal;
+            return column.DestinationName + " = " + column.Mapping.FormulaUpdate;
         }
 
         // COALESCE keeps the destination value when the staging value is NULL.
@@ -1675,9 +1675,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                            || (action == BulkOperationActionType.Update && bulkOperation.OnUpdateUseCoalesce)
                            || (action == BulkOperationActionType.Merge && bulkOperation.OnMergeUpdateUseCoalesce)
                            || (action == BulkOperationActionType.Synchronize && bulkOperation.OnSynchronizeUpdateUseCoalesce)
-                           || (action == BulkOperationActionType.Update && column.UseCoalesceOnUpdate)
-                           || (action == BulkOperationActionType.Merge && column.UseCoalesceOnMergeUpdate)
-                           || (action == BulkOperationActionType.Synchronize && column.UseCoalesceOnSynchronizeUpdate);
+                           || (action == BulkOperationActionType.Update && column.CoalesceOnUpdate)
+                           || (action == BulkOperationActionType.Merge && column.CoalesceOnMergeUpdate)
+                           || (action == BulkOperationActionType.Synchronize && column.CoalesceOnSynchronizeUpdate);
 
         if (useCoalesce)
         {
@@ -1689,9 +1689,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         bool useCoalesceDestination = (action == BulkOperationActionType.Update && bulkOperation.OnUpdateUseCoalesceDestination)
                                       || (action == BulkOperationActionType.Merge && bulkOperation.OnMergeUpdateUseCoalesceDestination)
                                       || (action == BulkOperationActionType.Synchronize && bulkOperation.OnSynchronizeUpdateUseCoalesceDestination)
-                                      || (action == BulkOperationActionType.Update && column.UseCoalesceDestinationOnUpdate)
-                                      || (action == BulkOperationActionType.Merge && column.UseCoalesceDestinationOnMergeUpdate)
-                                      || (action == BulkOperationActionType.Synchronize && column.UseCoalesceDestinationOnSynchronizeUpdate);
+                                      || (action == BulkOperationActionType.Update && column.CoalesceDestinationOnUpdate)
+                                      || (action == BulkOperationActionType.Merge && column.CoalesceDestinationOnMergeUpdate)
+                                      || (action == BulkOperationActionType.Synchronize && column.CoalesceDestinationOnSynchronizeUpdate);
 
         if (useCoalesceDestination)
         {
@@ -1730,9 +1730,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
         // Identity columns are created as a typed zero so the staging column gets a matching
         // width. For example, a bigint identity becomes CAST(0 as BIGINT).
-        if (column.Column.IsIdentity && !context.BulkOperation.DisablePostgreSqlSpecializedCastForIdentity)
+        if (column.DestinationColumn.IsIdentity && !context.BulkOperation.DisablePostgreSqlSpecializedCastForIdentity)
         {
-            return GetZeroCastColumn(column.Column, column.StagingName);
+            return GetZeroCastColumn(column.DestinationColumn, column.StagingName);
         }
 
         // Other columns are copied from the destination by quoted source name, which keeps the
@@ -1812,7 +1812,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         {
             // These columns must match GetTemporaryTableColumns for delete, so the inline and
             // temporary-table forms agree.
-            return bulkOperation.Context.DeleteStagingCustomColumns.Count > 0 ? bulkOperation.Context.DeleteStagingCustomColumns : bulkOperation.Context.DeleteStagingColumns;
+            return bulkOperation.Context.DeleteKeyMappings.Count > 0 ? bulkOperation.Context.DeleteKeyMappings : bulkOperation.Context.PrimaryKeyMappings;
         }
 
         return bulkOperation.Context.StagingColumns;
@@ -1824,15 +1824,15 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // By default parameter numbers restart at zero for each batch, so a prepared command can
         // be reused. UseBatchIndexInParameterName keeps the absolute row index instead, for
         // example "@p" + "150_3" for row 150, column 3.
-        string rowPart = bulkOperation.UseBatchIndexInParameterName ? rowIndex.ToString() + "_" : (rowIndex - context.RowCount).ToString() + "_";
+        string rowPart = bulkOperation.CommandParameterAddRowIndex ? rowIndex.ToString() + "_" : (rowIndex - context.RowCount).ToString() + "_";
 
-        return string.Concat(new object[] { "@", bulkOperation.ParameterPrefix, rowPart, columnIndex, bulkOperation.CommandParameterSuffix });
+        return string.Concat(new object[] { "@", bulkOperation.CommandParameterPrefix, rowPart, columnIndex, bulkOperation.CommandParameterSuffix });
     }
 
     private static string GetIndexParameterName(BulkOperationContext context, string name)
     {
         BulkOperation bulkOperation = context.BulkOperation;
-        return "@" + bulkOperation.ParameterPrefix + (bulkOperation.UseBatchIndexInParameterName ? context.RowCount.ToString() + "_" : "") + name + bulkOperation.CommandParameterSuffix;
+        return "@" + bulkOperation.CommandParameterPrefix + (bulkOperation.CommandParameterAddRowIndex ? context.RowCount.ToString() + "_" : "") + name + bulkOperation.CommandParameterSuffix;
     }
 
     private static string ApplyRemoveDuplicateOnPrimaryKeys(BulkOperationContext context, string stagingTable)
@@ -1843,19 +1843,19 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // unless an existence check or filter formula uses the keys.
         if (bulkOperation.Action == BulkOperationActionType.Insert
             && !bulkOperation.InsertIfNotExists
-            && string.IsNullOrEmpty(bulkOperation.InsertPrimaryKeyAndFormulaInternal)
-            && string.IsNullOrEmpty(bulkOperation.InsertStagingTableFilterFormulaInternal))
+            && string.IsNullOrEmpty(bulkOperation.InsertPrimaryKeyAndFormula)
+            && string.IsNullOrEmpty(bulkOperation.InsertStagingTableFilterFormula))
         {
             return stagingTable;
         }
 
-        if (bulkOperation.RemoveDuplicateOnPrimaryKeysInternal && bulkOperation.Context.PrimaryKeyColumns.Count > 0)
+        if (bulkOperation.AllowDuplicateKeys && bulkOperation.Context.PrimaryKeyMappings.Count > 0)
         {
             // For each key, the row with the highest ZZZ_Index wins, so the last duplicate in the
             // source overrides the earlier ones.
             stagingTable = SqlBatchSelectStatementRemoveDuplicateOnPrimaryKeys
                 .Replace("@(Model.StagingTableTemplate)", stagingTable)
-                .Replace("@(Model.PrimaryKeysName)", string.Join(",", bulkOperation.Context.PrimaryKeyColumns.Select(x => x.StagingName)));
+                .Replace("@(Model.PrimaryKeysName)", string.Join(",", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.StagingName)));
         }
 
         return stagingTable;
@@ -1863,7 +1863,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
     private static string ReplaceTableNames(BulkOperationContext context, string sql)
     {
-        return sql.Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.FormattedDestinationTableName)
+        return sql.Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.DestinationTableName)
             .Replace("@(Model.OutputTableName)", context.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", context.TableName.Replace(".", "") + "z");
     }

@@ -287,7 +287,7 @@ internal class Lexer
                 break;
             // Kinds mapped to this value are rejected outright and are never scanned as strings.
             case SyntaxKind.InvalidVerbatimInterpolated:
-                throw ErrorFactory.Create("Sequence of '@' characters is not allowed. A verbatim string or identifier can only have one '@' character and a raw string cannot have any. The error happened at position {1} near \"{2}\".", statement, last.StartIndex);
+                throw ErrorFactory.CreateErrorAtPosition("Sequence of '@' characters is not allowed. A verbatim string or identifier can only have one '@' character and a raw string cannot have any. The error happened at position {1} near \"{2}\".", statement, last.StartIndex);
             case SyntaxKind.InterpolatedStringSingleQuote:
                 parts = TokenScanner.ReadInterpolatedChar(statement, last.StartIndex);
                 o.AddRange(parts);

@@ -10,7 +10,7 @@ internal class LocalInfileChecker
         var result = default(bool);
         // The check runs once per table information; after that the stored IsEnabled value is
         // reused without querying the server again.
-        if (bulkOperation.Context.TableInformation.IsEnabled != null == false)
+        if (bulkOperation.Context.Table.IsEnabled != null == false)
         {
             if (bulkOperation.Connection != null)
             {
@@ -47,13 +47,13 @@ internal class LocalInfileChecker
                     catch { }
                 }
             }
-            bulkOperation.Context.TableInformation.IsEnabled = result;
+            bulkOperation.Context.Table.IsEnabled = result;
         }
         // The stored flag is passed on as BulkCopyDisabled.
         var bulkOperationHelper = new BulkOperationPlanner()
         {
             operation = bulkOperation,
-            BulkCopyDisabled = bulkOperation.Context.TableInformation.IsEnabled.Value,
+            BulkCopyDisabled = bulkOperation.Context.Table.IsEnabled.Value,
             ParallelDisabled = true,
             SkipResolutionCheck = false,
         };

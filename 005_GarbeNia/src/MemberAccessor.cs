@@ -67,13 +67,13 @@ internal class MemberAccessor : IAccessor
     #endregion
 
     #region Properties
-    public bool IsEnabled
+    public bool IsStringDataType
     {
         get { return isEnabled; }
         set { isEnabled = value; }
     }
 
-    public int Priority
+    public int TruncateLength
     {
         get { return priority; }
         set { priority = value; }
@@ -85,7 +85,7 @@ internal class MemberAccessor : IAccessor
         set { isGeography = value; }
     }
 
-    public bool IsFixed2
+    public bool IsPosition
     {
         get { return IsFixed; }
     }

@@ -35,21 +35,21 @@ internal class MySqlBulkCopyWriter : MySqlBulkOperationProvider2
         // The bulk copy object is reached through dynamic binding, so its members are only
         // resolved at run time against whatever type the binder returns.
         var block1 = ((dynamic)BulkCopyBinder.CreateMySqlBulkCopy(bulkOperation, connection, transaction));
-        block1.BulkCopyTimeout = bulkOperation.Context.BulkCopyTimeout;
+        block1.BulkCopyTimeout = bulkOperation.Context.BatchTimeout;
         block1.DestinationTableName = bulkOperation.Context.DestinationTableName;
-        // Inserts map destination member columns and other operations map source member columns;
-        // the mapping index i is the ordinal in the reader built below, so both lists must keep
-        // the same order.
-        var columnMappingList = context.BulkOperation.IsBulkInsert ? bulkOperation.Context.DestinationTableMemberColumns : bulkOperation.Context.SourceTableMemberColumns;
+        // A plain insert copies the insert columns straight into the table and other operations
+        // copy the staging columns; the mapping index i is the ordinal in the reader built below,
+        // so both must use the same list in the same order.
+        var columnMappingList = !context.BulkOperation.IsBulkInsert ? bulkOperation.Context.StagingColumns : bulkOperation.InsertKeepIdentity ? bulkOperation.Context.InsertColumnsWithIdentity : bulkOperation.Context.InsertColumns;
         for (i = 0; i < columnMappingList.Count; i++)
         {
             var cp = columnMappingList[i];
-            BulkCopyBinder.NewMySqlConnectionAddColumnMapping(bulkOperation, connection, block1, i, cp.DbColumnInfo.Name, null);
+            BulkCopyBinder.NewMySqlConnectionAddColumnMapping(bulkOperation, connection, block1, i, cp.DestinationColumn.Name, null);
         }
         // NotifyAfter is only set when a batch delay is configured; otherwise the bulk copy keeps
         // its default notification setting.
-        if (bulkOperation.BatchDelayValue > 0)
-            block1.NotifyAfter = bulkOperation.Context.NotifyAfter;
+        if (bulkOperation.BatchDelayInterval > 0)
+            block1.NotifyAfter = bulkOperation.Context.BatchSize;
 
         if (bulkOperation.IsStopwatchRequired())
             bulkOperation.Log_AddLogExecutingBulkCopy(block1);
@@ -58,8 +58,8 @@ internal class MySqlBulkCopyWriter : MySqlBulkOperationProvider2
 
         // Reader columns come from the same mapping list, so column i of the reader lines up with
         // mapping i.
-        var list = columnMappingList.Select(x => x.ColumnValue);
-        reader = context.KeyOrdinals.CreateDataReader(list, context.BulkOperation.BulkBatchSize);
+        var list = columnMappingList.Select(x => x.Accessor);
+        reader = context.KeyOrdinals.ToDataReader(list, context.BulkOperation.CancellationToken);
 
         try
         {

@@ -31,7 +31,7 @@ internal class MySqlBulkOperationProvider : MySqlDialect
     internal static bool IsUnknownType(ColumnMapping2 i)
     {
         // The value 255 is compared directly against the raw DbType value of the column.
-        return i.DbColumnInfo != null && (int)i.DbColumnInfo.DbType == 255;
+        return i.DestinationColumn != null && (int)i.DestinationColumn.DbType == 255;
     }
 
     internal override BulkOperationProcessor Dialect { get { return BulkProvider; } }

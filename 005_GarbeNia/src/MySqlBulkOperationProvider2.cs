@@ -51,7 +51,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	{
 		using (DbCommand command = connection.Connection.CreateCommand())
 		{
-			command.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+			command.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 			command.Transaction = context.ActiveTransaction;
 
 			if (context.IsOutputEnabled.Value)
@@ -152,14 +152,14 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 
 			// Counts are added for every row, even when CanAudit is false and the entry is not
 			// stored.
-			operation.AddRowsAffected(BulkOperation.OperationKind.AuditEntry, 1);
+			operation.AddRowsAffected(BulkOperation.OperationKind.Total, 1);
 
 			if (row["$action"].ToString() == "INSERT")
 			{
-				operation.AddRowsAffected(BulkOperation.OperationKind.AuditEntryDetailInsert, 1);
+				operation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
 				auditEntry = new AuditEntry()
 				{
-					TableName = operation.Context.TableName,
+					TableName = operation.Context.DestinationTableName,
 					Date = DateTime.Now,
 					Action = AuditActionType.Insert,
 					Values = new List<AuditEntryItem>()
@@ -167,10 +167,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 
 				foreach (ColumnMapping2 column in operation.Context.InsertColumns)
 				{
-					object value = row[column.Name + "_zzzinserted"];
+					object value = row[column.DestinationName + "_zzzinserted"];
 					auditEntry.Values.Add(new AuditEntryItem()
 					{
-						ColumnName = column.Name,
+						ColumnName = column.DestinationName,
 						NewValue = value
 					});
 				}
@@ -181,10 +181,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				// instead of Update.
 				if (operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
 				{
-					operation.AddRowsAffected(BulkOperation.OperationKind.AuditEntryDetailSoftDelete, 1);
+					operation.AddRowsAffected(BulkOperation.OperationKind.SoftDeleted, 1);
 					auditEntry = new AuditEntry()
 					{
-						TableName = operation.Context.TableName,
+						TableName = operation.Context.DestinationTableName,
 						Date = DateTime.Now,
 						Action = AuditActionType.SoftDelete,
 						Values = new List<AuditEntryItem>()
@@ -192,27 +192,27 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				}
 				else
 				{
-					operation.AddRowsAffected(BulkOperation.OperationKind.AuditEntryDetailUpdate, 1);
+					operation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
 					auditEntry = new AuditEntry()
 					{
-						TableName = operation.Context.TableName,
+						TableName = operation.Context.DestinationTableName,
 						Date = DateTime.Now,
 						Action = AuditActionType.Update,
 						Values = new List<AuditEntryItem>()
 					};
 				}
 
-				foreach (ColumnMapping2 column in operation.Context.Columns)
+				foreach (ColumnMapping2 column in operation.Context.AuditColumns)
 				{
-					object valueOld = row[column.Name + "_zzzdeleted"];
+					object valueOld = row[column.DestinationName + "_zzzdeleted"];
 					// An UPDATE entry always needs a paired result row, because new values come
 					// from it and old values come from the staging row.
 					if (rowDestination == null)
 						throw new Exception("Oops! a null DataRow has been found in the method 'CreateAuditEntry.CreateAuditEntry'.");
-					object valueNew = rowDestination[column.Name + "_zzzinserted"];
+					object valueNew = rowDestination[column.DestinationName + "_zzzinserted"];
 					auditEntry.Values.Add(new AuditEntryItem()
 					{
-						ColumnName = column.Name,
+						ColumnName = column.DestinationName,
 						OldValue = valueOld,
 						NewValue = valueNew
 					});
@@ -220,27 +220,27 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			}
 			else if (row["$action"].ToString() == "DELETE")
 			{
-				operation.AddRowsAffected(BulkOperation.OperationKind.AuditEntryDetailDelete, 1);
+				operation.AddRowsAffected(BulkOperation.OperationKind.Deleted, 1);
 				auditEntry = new AuditEntry()
 				{
-					TableName = operation.Context.TableName,
+					TableName = operation.Context.DestinationTableName,
 					Date = DateTime.Now,
 					Action = AuditActionType.Delete,
 					Values = new List<AuditEntryItem>()
 				};
 
-				foreach (ColumnMapping2 column in operation.Context.Columns)
+				foreach (ColumnMapping2 column in operation.Context.AuditColumns)
 				{
-					object valueOld = row[column.Name + "_zzzdeleted"];
+					object valueOld = row[column.DestinationName + "_zzzdeleted"];
 					auditEntry.Values.Add(new AuditEntryItem()
 					{
-						ColumnName = column.Name,
+						ColumnName = column.DestinationName,
 						OldValue = valueOld
 					});
 				}
 			}
 
-			if (operation.CanAudit)
+			if (operation.UseAudit)
 				operation.AuditBag.Add(auditEntry);
 		}
 	}
@@ -315,7 +315,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		{
 			//We create a brand new DataTable
 			var dt = new DataTable();
-			if (context.BulkOperation.Context.IsResultSourceUsed)
+			if (context.BulkOperation.Context.HasConcurrencyColumn)
 			{
 				// Only ZZZ_Index is kept. The staging table is rebuilt from the first table's
 				// indexes plus each INSERT row's index.
@@ -345,7 +345,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				{
 					rowIndexList.Add(row);
 
-					if (context.BulkOperation.Context.IsResultSourceUsed)
+					if (context.BulkOperation.Context.HasConcurrencyColumn)
 					{
 						int rowIndex = Convert.ToInt32(row["ZZZ_Index"]);
 						var newRow = dt.NewRow();
@@ -360,10 +360,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					rowIndexHashSet.Remove(rowIndex);
 
 					// ✅ Update the object itself
-					foreach (ColumnMapping2 column in operation.Context.OutputColumns)
+					foreach (ColumnMapping2 column in operation.Context.OutputMappings)
 					{
-						object value = row[column.Name + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(rowIndex, column.IndexProperty, value);
+						object value = row[column.DestinationName + "_zzzinserted"];
+						context.KeyOrdinals.SetValue(rowIndex, column.Accessor, value);
 					}
 				}
 			}
@@ -382,10 +382,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					int index = missing[rowIndex];
 
 					// ✅ Update the object itself
-					foreach (ColumnMapping2 column in context.BulkOperation.Context.OutputColumns)
+					foreach (ColumnMapping2 column in context.BulkOperation.Context.OutputMappings)
 					{
-						object value = row[column.Name + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(index, column.IndexProperty, value);
+						object value = row[column.DestinationName + "_zzzinserted"];
+						context.KeyOrdinals.SetValue(index, column.Accessor, value);
 					}
 				}
 
@@ -394,7 +394,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		}
 		else
 		{
-			if (context.BulkOperation.Context.IsResultSourceUsed)
+			if (context.BulkOperation.Context.HasConcurrencyColumn)
 			{
 				context.StagingTable = resultTable;
 				// For an Update returning two tables, the first table becomes the staging table
@@ -418,10 +418,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					int index = context.RowCount + rowIndex;
 
 					// ✅ Update the object itself
-					foreach (ColumnMapping2 column in operation.Context.OutputColumns)
+					foreach (ColumnMapping2 column in operation.Context.OutputMappings)
 					{
-						object value = row[column.Name + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(index, column.IndexProperty, value);
+						object value = row[column.DestinationName + "_zzzinserted"];
+						context.KeyOrdinals.SetValue(index, column.Accessor, value);
 					}
 				}
 				else if (row["$action"].ToString() == "UPDATE")
@@ -432,10 +432,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					int index = Convert.ToInt32(row["ZZZ_Index"]);
 
 					// ✅ Update the object itself
-					foreach (ColumnMapping2 column in operation.Context.OutputColumns)
+					foreach (ColumnMapping2 column in operation.Context.OutputMappings)
 					{
-						object value = row[column.Name + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(index, column.IndexProperty, value);
+						object value = row[column.DestinationName + "_zzzinserted"];
+						context.KeyOrdinals.SetValue(index, column.Accessor, value);
 					}
 				}
 			}
@@ -456,13 +456,13 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	{
 		BulkOperation operation = context.BulkOperation;
 		// For a Delete, output is read back only when the result source is used.
-		bool hasOutput = operation.Context.OutputColumns.Count > 0 && (operation.Action != BulkOperationActionType.Delete || operation.Context.IsResultSourceUsed);
+		bool hasOutput = operation.Context.OutputMappings.Count > 0 && (operation.Action != BulkOperationActionType.Delete || operation.Context.HasConcurrencyColumn);
 
-		if (operation.IsAuditEnabled | hasOutput)
+		if (operation.UseAudit | hasOutput)
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 
-			if (operation.IsAuditEnabled)
+			if (operation.UseAudit)
 				CreateAuditEntries(operation, dataSet);
 
 			if (hasOutput)
@@ -501,7 +501,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		ExecutionResult columnMapping = StatementBuilder.CreateColumnMapping(context);
 		IQueryable query = operation.GetQueryable(columnMapping);
 
-		var list = operation.Context.PrimaryKeys.Select(t => t.IndexProperty.ToString()).ToList();
+		var list = operation.Context.PrimaryKeyMappings.Select(t => t.Accessor.ToString()).ToList();
 		string primaryKeys = String.Join(",", list);
 		query = DynamicQueryable.Select(query, "new (" + primaryKeys + ")", new object[0]);
 
@@ -512,7 +512,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		using (var command = columnMapping.GetCommand(query))
 		{
 			command.CommandText = sqlCommandText
-				.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
+				.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName)
 				.Replace("@(Model.StagingTable)", command.CommandText)
 				.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyStagingJoin);
 
@@ -520,7 +520,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			command.CommandText = command.CommandText.Replace("[`", "`").Replace("[", "`").Replace("`]", "`").Replace("]", "`");
 
 			command.Transaction = context.ActiveTransaction;
-			command.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+			command.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
 			int rowsAffected = 0;
 			bool retry = true;
@@ -558,14 +558,14 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	{
 		BulkOperation operation = context.BulkOperation;
 
-		if (operation.IsAuditEnabled || (operation.Context.OutputColumns.Count > 0 && operation.Action != BulkOperationActionType.Delete))
+		if (operation.UseAudit || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 
-			if (operation.IsAuditEnabled)
+			if (operation.UseAudit)
 				CreateAuditEntries(operation, dataSet);
 
-			if (operation.Context.OutputColumns.Count > 0 && operation.Action != BulkOperationActionType.Delete)
+			if (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete)
 			{
 				dataSet.Tables[dataSet.Tables.Count - 1].TableName = operation.Action.ToString();
 				MergeResults(context, dataSet);
@@ -596,11 +596,11 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		if (operation.Action == BulkOperationActionType.Synchronize && context.BatchOffset <= -1)
 			return;
 
-		if (operation.IsAuditEnabled || (operation.Context.OutputColumns.Count > 0 && operation.Action != BulkOperationActionType.Delete))
+		if (operation.UseAudit || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
 		{
 			DataSet dataSet = FillDataSet(command, operation);
-			bool hasOutput = operation.Context.OutputColumns.Count > 0;
-			bool needResult = operation.IsAuditEnabled || operation.Context.IsResultSourceUsed;
+			bool hasOutput = operation.Context.OutputMappings.Count > 0;
+			bool needResult = operation.UseAudit || operation.Context.HasConcurrencyColumn;
 			bool hasTransaction = operation.Transaction != null
 				|| System.Transactions.Transaction.Current != null
 				|| operation.UseInternalTransaction;
@@ -609,7 +609,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			// TOCHECK rows are resolved by whether their ZZZ_Index appears in the second-to-last
 			// table, so this branch needs at least two result tables.
 			if ((needResult || (hasOutput && operation.IgnoreOnMergeUpdate))
-				&& (operation.Context.IdentityOptions.Column == null || (context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)))
+				&& (operation.Context.Table.IdentityColumn == null || (context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)))
 			{
 				mergeTables = false;
 				DataTable existingTable = dataSet.Tables[dataSet.Tables.Count - 2];
@@ -658,7 +658,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				mergeTables = needResult ? !hasTransaction : (hasOutput && !hasTransaction);
 
 				if (mergeTables
-					&& (operation.Context.IdentityOptions.Column == null || (context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)))
+					&& (operation.Context.Table.IdentityColumn == null || (context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)))
 				{
 					// A single table leaves nothing to fold into.
 					if (dataSet.Tables.Count == 1)
@@ -678,10 +678,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				}
 			}
 
-			if (operation.IsAuditEnabled)
+			if (operation.UseAudit)
 				CreateAuditEntries(operation, dataSet);
 
-			if (operation.Context.OutputColumns.Count > 0 && operation.Action != BulkOperationActionType.Delete)
+			if (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete)
 			{
 				dataSet.Tables[dataSet.Tables.Count - 1].TableName = operation.Action.ToString();
 				MergeResults(context, dataSet);
@@ -701,24 +701,24 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	public override void OnItemStarting(BulkOperationContext context)
 	{
 		BulkOperation operation = context.BulkOperation;
-		bool hasAdditionalColumns = operation.Context.AdditionalColumns.Count > 0;
+		bool hasAdditionalColumns = operation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 
 		DataTable primaryKeyTable = new DataTable();
 		context.Result = primaryKeyTable;
 
-		foreach (ColumnMapping2 column in operation.Context.PrimaryKeys)
+		foreach (ColumnMapping2 column in operation.Context.PrimaryKeyMappings)
 		{
-			primaryKeyTable.Columns.Add(column.SqlName);
+			primaryKeyTable.Columns.Add(column.DestinationEscapedName);
 		}
 
 		if (hasAdditionalColumns)
 		{
 			DataTable additionalTable = new DataTable();
-			foreach (ColumnMapping2 column in operation.Context.AdditionalColumns)
+			foreach (ColumnMapping2 column in operation.Context.SynchronizeDeleteKeySubsetMappings)
 			{
 				// Additional columns are aliased with SubsetPrefix so they can be told apart from
 				// key columns in the destination table.
-				additionalTable.Columns.Add(SubsetBulkOperation.SubsetPrefix + column.Name);
+				additionalTable.Columns.Add(SubsetBulkOperation.SubsetPrefix + column.DestinationName);
 			}
 
 			context.CustomState = additionalTable;
@@ -726,9 +726,9 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 
 		string sqlCommandText = @"SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
 
-		string primaryKeys = String.Join(", ", operation.Context.PrimaryKeys.Select(t => t.SqlName));
+		string primaryKeys = String.Join(", ", operation.Context.PrimaryKeyMappings.Select(t => t.DestinationEscapedName));
 		primaryKeys = primaryKeys + (hasAdditionalColumns
-			? ", " + String.Join(", ", operation.Context.AdditionalColumns.Select(t => t.SqlName + " AS " + SubsetBulkOperation.SubsetPrefix + t.Name))
+			? ", " + String.Join(", ", operation.Context.SynchronizeDeleteKeySubsetMappings.Select(t => t.DestinationEscapedName + " AS " + SubsetBulkOperation.SubsetPrefix + t.DestinationName))
 			: "");
 
 		// An empty filter formula adds no WHERE clause, so every destination row is read.
@@ -738,11 +738,11 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 
 		sqlCommandText = sqlCommandText
 			.Replace("@(Model.PrimaryKeys)", primaryKeys)
-			.Replace("@(Model.DestinationTable)", operation.Context.TableName)
+			.Replace("@(Model.DestinationTable)", operation.Context.DestinationTableName)
 			.Replace("@(Model.DestinationTableFilterFormula)", filterFormula);
 
 		DbCommand command = context.ProviderOptions.Connection.CreateCommand();
-		command.CommandTimeout = operation.Context.CommandTimeout;
+		command.CommandTimeout = operation.Context.BatchTimeout;
 		command.Transaction = context.ActiveTransaction;
 		command.CommandText = sqlCommandText;
 
@@ -760,7 +760,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		DataTable sourceTable = (DataTable)context.Result;
 		DataTable destinationTable = (DataTable)context.ScratchState;
 		DataTable additionalTable = null;
-		bool hasAdditionalColumns = operation.Context.AdditionalColumns.Count > 0;
+		bool hasAdditionalColumns = operation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0;
 
 		if (hasAdditionalColumns)
 			additionalTable = (DataTable)context.CustomState;
@@ -776,7 +776,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				foreach (DataColumn column in destinationTable.Columns)
 				{
 					if (hasAdditionalColumns
-						&& operation.Context.AdditionalColumns.Select(t => SubsetBulkOperation.SubsetPrefix + t.Name).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+						&& operation.Context.SynchronizeDeleteKeySubsetMappings.Select(t => SubsetBulkOperation.SubsetPrefix + t.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
 						continue;
 
 					// DBNull and an empty string produce the same key part, so they match each
@@ -827,7 +827,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 
 					foreach (DataColumn column in destinationTable.Columns)
 					{
-						if (operation.Context.AdditionalColumns.Select(t => SubsetBulkOperation.SubsetPrefix + t.Name).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+						if (operation.Context.SynchronizeDeleteKeySubsetMappings.Select(t => SubsetBulkOperation.SubsetPrefix + t.DestinationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
 							keyValues.Add(row[column] != DBNull.Value ? row[column].ToString() : "");
 					}
 
@@ -891,7 +891,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			bulkUpdate.Connection = context.ProviderOptions.Connection;
 			bulkUpdate.Transaction = context.ActiveTransaction;
 			bulkUpdate.BatchSize = operation.BatchSize;
-			bulkUpdate.DestinationTableName = operation.Context.TableName;
+			bulkUpdate.DestinationTableName = operation.Context.DestinationTableName;
 
 			if (operation.UseAudit)
 			{
@@ -921,7 +921,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			foreach (DataColumn dataColumn in destinationTable.Columns)
 			{
 				if (hasAdditionalColumns
-					&& operation.Context.AdditionalColumns.Select(t => SubsetBulkOperation.SubsetPrefix + t.Name).Contains(dataColumn.ColumnName, StringComparer.OrdinalIgnoreCase))
+					&& operation.Context.SynchronizeDeleteKeySubsetMappings.Select(t => SubsetBulkOperation.SubsetPrefix + t.DestinationName).Contains(dataColumn.ColumnName, StringComparer.OrdinalIgnoreCase))
 					continue;
 
 				bulkUpdate.ColumnMappings.Add(dataColumn.ColumnName, true);
@@ -938,7 +938,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		bulkDelete.Connection = context.ProviderOptions.Connection;
 		bulkDelete.Transaction = context.ActiveTransaction;
 		bulkDelete.BatchSize = operation.BatchSize;
-		bulkDelete.DestinationTableName = operation.Context.TableName;
+		bulkDelete.DestinationTableName = operation.Context.DestinationTableName;
 
 		if (operation.UseAudit)
 		{
@@ -967,7 +967,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		foreach (DataColumn dataColumn in destinationTable.Columns)
 		{
 			if (hasAdditionalColumns
-				&& operation.Context.AdditionalColumns.Select(t => SubsetBulkOperation.SubsetPrefix + t.Name).Contains(dataColumn.ColumnName, StringComparer.OrdinalIgnoreCase))
+				&& operation.Context.SynchronizeDeleteKeySubsetMappings.Select(t => SubsetBulkOperation.SubsetPrefix + t.DestinationName).Contains(dataColumn.ColumnName, StringComparer.OrdinalIgnoreCase))
 				continue;
 
 			bulkDelete.ColumnMappings.Add(dataColumn.ColumnName, true);
@@ -990,14 +990,14 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	{
 		BulkOperation operation = context.BulkOperation;
 
-		if (operation.IsAuditEnabled || (operation.Context.OutputColumns.Count > 0 && operation.Action != BulkOperationActionType.Delete))
+		if (operation.UseAudit || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 
-			if (operation.IsAuditEnabled)
+			if (operation.UseAudit)
 				CreateAuditEntries(operation, dataSet);
 
-			if (operation.Context.OutputColumns.Count > 0 && operation.Action != BulkOperationActionType.Delete)
+			if (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete)
 			{
 				dataSet.Tables[dataSet.Tables.Count - 1].TableName = operation.Action.ToString();
 				MergeResults(context, dataSet);

@@ -110,7 +110,7 @@ internal class MySqlDialect : SubsetBulkOperation
 
     internal override Table GetInformationTable()
     {
-        var table = new Table { Name = Operation.Context.ilc };
+        var table = new Table { Name = Operation.Context.DestinationTableName };
         using (var initializer = new CheckedConnectionInitializer(Operation))
         {
             bool useSchemaTable = true;
@@ -133,7 +133,7 @@ internal class MySqlDialect : SubsetBulkOperation
                 command.Transaction = Operation.Transaction;
                 // LIMIT 0 returns no rows but still yields the result schema, and KeyInfo adds the
                 // IsKey and IsAutoIncrement flags.
-                command.CommandText = "SELECT * FROM " + Operation.Context.ilc + " LIMIT 0";
+                command.CommandText = "SELECT * FROM " + Operation.Context.DestinationTableName + " LIMIT 0";
                 using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
                 {
                     foreach (DataRow row in reader.GetSchemaTable_Core().Rows)
@@ -195,7 +195,7 @@ AND table_name = @TableName
                 command.Transaction = Operation.Transaction;
                 // A name like `db`.`tbl` splits into schema and table with the backticks removed.
                 // Without a dot, the connection's current database is used as the schema.
-                var parts = Operation.Context.ilc.Split('.');
+                var parts = Operation.Context.DestinationTableName.Split('.');
                 command.CommandText = query;
                 if (parts.Length == 2)
                 {
@@ -204,7 +204,7 @@ AND table_name = @TableName
                 }
                 else
                 {
-                    AddParameter(command, "@TableName", Operation.Context.ilc.Replace("`", ""));
+                    AddParameter(command, "@TableName", Operation.Context.DestinationTableName.Replace("`", ""));
                     AddParameter(command, "@TableSchema", connection.Connection.Database.Replace("`", ""));
                 }
 
@@ -289,7 +289,7 @@ AND table_name = @TableName
         {
             var connection = initializer.Connection;
             // Cache key in the form type;server.database.table.
-            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.Context.ilc;
+            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.Context.DestinationTableName;
         }
     }
 

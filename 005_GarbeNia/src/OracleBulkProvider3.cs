@@ -156,7 +156,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public void ApplyDelay(BulkOperationContext context, BulkOperation bulkOperation)
     {
-        Thread.Sleep(bulkOperation.BatchDelayValue);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -190,7 +190,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
                 bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
                 auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in bulkOperation.Context.OutputColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
                 {
                     object oldValue = row[column.DestinationName + "_zzzdeleted"];
                     object newValue = row[column.DestinationName + "_zzzinserted"];
@@ -202,7 +202,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
                 bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Deleted, 1);
                 auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in bulkOperation.Context.OutputColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
                 {
                     object oldValue = row[column.DestinationName + "_zzzdeleted"];
                     auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue });
@@ -298,7 +298,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
                 bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
                 auditEntry = new AuditEntry { TableName = bulkOperation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in bulkOperation.Context.OutputColumns)
+                foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
                 {
                     object oldValue = leftRow[column.DestinationName + "_zzzdeleted"];
                     object newValue = rightRow[column.DestinationName + "_zzzinserted"];
@@ -349,7 +349,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         BulkCopyBinder.WriteOracleBulkCopy(
             destinationConnection,
             bulkOp.Context.DestinationTableName,
-            bulkOp.Context.BulkCopyColumns.ToArray(),
+            bulkOp.Context.StagingColumns.ToArray(),
             context.KeyOrdinals,
             context);
     }
@@ -435,7 +435,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         BulkOperation bulkOp = context.BulkOperation;
 
-        List<ColumnMapping2> columnInfos = bulkOp.Action == BulkOperationActionType.Delete ? bulkOp.Context.DeleteColumns : bulkOp.Context.WriteColumns;
+        List<ColumnMapping2> columnInfos = bulkOp.Action == BulkOperationActionType.Delete ? bulkOp.Context.DeleteKeyMappings : bulkOp.Context.StagingColumns;
 
         // If no connection has been provided then use the current one
         if (destinationConnection == null)
@@ -460,10 +460,10 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         {
             int index = Convert.ToInt32(row["ZZZ_INDEX"]);
 
-            foreach (ColumnMapping2 column in bulkOperation.Context.OutputIdentityColumns)
+            foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
             {
                 object value = row[column.DestinationName + "_zzzinserted"];
-                context.KeyOrdinals.SetValue(index, column.SourceName, value);
+                context.KeyOrdinals.SetValue(index, column.Accessor, value);
             }
         }
     }
@@ -489,17 +489,17 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public override void AfterDeleteData(BulkOperationContext context, DataTable table)
     {
-        if (context.BulkOperation.Context.KeepStagingTable)
+        if (context.BulkOperation.Context.HasConcurrencyColumn)
         {
             context.StagingTable = table;
         }
 
-        if (context.BulkOperation.RequiresAuditOutput)
+        if (context.BulkOperation.UseAudit)
         {
             BuildAuditEntries(context.BulkOperation, table);
         }
 
-        if (context.BulkOperation.Context.OutputIdentityColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetIndexedValues(context, table);
         }
@@ -511,7 +511,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public override void AfterDelete(BulkOperationContext context, DbCommand cmd)
     {
-        if (context.BulkOperation.RequiresAuditOutput || context.BulkOperation.Context.KeepStagingTable)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.Context.HasConcurrencyColumn)
         {
             DataTable deletedTable = SelectPreservingText(context, cmd);
             ExecuteCommand(cmd, context.BulkOperation, 0);
@@ -541,9 +541,9 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
         ExecutionResult dynamicQuery = CommandBuilder.BuildMappingContext(context);
 
-        IQueryable query = bulkOperation.CreateQuery(dynamicQuery);
+        IQueryable query = bulkOperation.GetQueryable(dynamicQuery);
 
-        List<string> primaryKeyColumnNames = bulkOperation.Context.PrimaryKeyColumns.Select(c => c.SourceName.ToString()).ToList();
+        List<string> primaryKeyColumnNames = bulkOperation.Context.PrimaryKeyMappings.Select(c => c.SourceName.ToString()).ToList();
 
         string selectColumns = string.Join(",", primaryKeyColumnNames);
         // Only the primary key columns are projected, because the MERGE join below uses nothing
@@ -568,7 +568,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         using (cmd)
         {
             cmd.Transaction = context.ActiveTransaction;
-            cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+            cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
             bool hasDeletedRows = true;
             bool isFirstBatch = true;
@@ -577,7 +577,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
             {
                 // There is no delay before the first batch. Later batches wait BatchDelayValue
                 // milliseconds when it is positive.
-                if (!isFirstBatch && context.BulkOperation.BatchDelayValue > 0)
+                if (!isFirstBatch && context.BulkOperation.BatchDelayInterval > 0)
                 {
                     ApplyDelay(context, context.BulkOperation);
                 }
@@ -599,7 +599,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         {
             using (DbCommand cmd = connectionScope.Connection.CreateCommand())
             {
-                cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+                cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
                 cmd.Transaction = context.ActiveTransaction;
 
                 foreach (string tableName in context.CachedColumnNames.Value)
@@ -629,12 +629,12 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     public override void AfterInsertData(BulkOperationContext context, DataTable table)
     {
-        if (context.BulkOperation.RequiresAuditOutput)
+        if (context.BulkOperation.UseAudit)
         {
             BuildAuditEntries(context.BulkOperation, table);
         }
 
-        if (context.BulkOperation.Context.OutputIdentityColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetIndexedValues(context, table);
         }
@@ -647,9 +647,9 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public override void AfterInsert(BulkOperationContext context, DbCommand cmd)
     {
-        bool requiresOutput = context.BulkOperation.RequiresAuditOutput || context.BulkOperation.Context.OutputIdentityColumns.Count > 0;
+        bool requiresOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
-        if (!string.IsNullOrEmpty(context.BulkOperation.Context.OracleSettings.SequenceName) && requiresOutput)
+        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SchemaName) && requiresOutput)
         {
             if (!context.BulkOperation.UseOracleGlobalSequenceIndexTable)
             {
@@ -701,12 +701,12 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public void SyncTables(BulkOperationContext context, DataTable deletedTable, DataTable insertedTable)
     {
-        if (context.BulkOperation.Context.KeepStagingTable)
+        if (context.BulkOperation.Context.HasConcurrencyColumn)
         {
             context.StagingTable = insertedTable;
         }
 
-        if (context.BulkOperation.RequiresAuditOutput)
+        if (context.BulkOperation.UseAudit)
         {
             DataSet dataSet = new DataSet();
             dataSet.Tables.Add(deletedTable);
@@ -714,7 +714,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
             BuildRowPairs(context.BulkOperation, dataSet);
         }
 
-        if (context.BulkOperation.Context.OutputIdentityColumns.Count > 0)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0)
         {
             SetIndexedValues(context, insertedTable);
         }
@@ -726,9 +726,9 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public override void AfterMerge(BulkOperationContext context, DbCommand cmd)
     {
-        bool requiresOutput = context.BulkOperation.RequiresAuditOutput || context.BulkOperation.Context.OutputIdentityColumns.Count > 0;
+        bool requiresOutput = context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0;
 
-        if (!string.IsNullOrEmpty(context.BulkOperation.Context.OracleSettings.SequenceName) && requiresOutput)
+        if (!string.IsNullOrEmpty(context.BulkOperation.Context.Table.SchemaName) && requiresOutput)
         {
             if (!context.BulkOperation.UseOracleGlobalSequenceIndexTable)
             {
@@ -737,7 +737,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
             DataTable deletedTable = new DataTable();
 
-            if (context.BulkOperation.RequiresAuditOutput)
+            if (context.BulkOperation.UseAudit)
             {
                 deletedTable = SelectMergeTable(context, cmd);
             }
@@ -798,7 +798,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     public override DbCommand PrepareInsertCommand(BulkOperationContext context, DbCommand cmd)
     {
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         CommandBuilder.PrepareCreateTempTable(context, cmd);
         return cmd;
     }
@@ -807,7 +807,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         return PrepareInsertCommand(context, cmd);
     }
 
@@ -827,7 +827,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     public override DbCommand PrepareUpdateCommand(BulkOperationContext context, DbCommand cmd)
     {
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         CommandBuilder.AppendDropTempTable(context, cmd);
         return cmd;
     }
@@ -836,7 +836,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     {
         DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         return PrepareUpdateCommand(context, cmd);
     }
 
@@ -872,12 +872,12 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     public void SyncTablesWithSet(BulkOperationContext context, DataTable deletedTable, DataTable insertedTable)
     {
-        if (context.BulkOperation.Context.KeepStagingTable)
+        if (context.BulkOperation.Context.HasConcurrencyColumn)
         {
             context.StagingTable = insertedTable;
         }
 
-        if (context.BulkOperation.RequiresAuditOutput)
+        if (context.BulkOperation.UseAudit)
         {
             DataSet dataSet = new DataSet();
             dataSet.Tables.Add(deletedTable);
@@ -885,7 +885,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
             BuildRowPairs(context.BulkOperation, dataSet);
         }
 
-        if (context.BulkOperation.Context.OutputIdentityColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetIndexedValues(context, insertedTable);
         }
@@ -897,11 +897,11 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
     /// </summary>
     public override void AfterUpdate(BulkOperationContext context, DbCommand cmd)
     {
-        if (context.BulkOperation.RequiresAuditOutput || context.BulkOperation.Context.OutputIdentityColumns.Count > 0)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0)
         {
             DataTable deletedTable = new DataTable();
 
-            if (context.BulkOperation.RequiresAuditOutput)
+            if (context.BulkOperation.UseAudit)
             {
                 deletedTable = SelectMergeTable(context, cmd);
             }
@@ -928,16 +928,16 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
         ExecutionResult dynamicQuery = CommandBuilder.BuildMappingContext(context);
 
-        IQueryable query = bulkOperation.CreateQuery(dynamicQuery);
+        IQueryable query = bulkOperation.GetQueryable(dynamicQuery);
 
         DbCommand parameterCommand = context.ProviderOptions.Connection.CreateCommand();
-        parameterCommand.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        parameterCommand.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         parameterCommand.Transaction = context.BulkOperation.Transaction;
 
         Dictionary<string, object> updateValues = GetUpdateColumns(bulkOperation);
-        List<ColumnMapping2> destinationColumns = bulkOperation.Context.WriteColumns;
+        List<ColumnMapping2> destinationColumns = bulkOperation.Context.StagingColumns;
 
-        List<string> primaryKeyColumnNames = bulkOperation.Context.PrimaryKeyColumns.Select(c => c.SourceName.ToString()).ToList();
+        List<string> primaryKeyColumnNames = bulkOperation.Context.PrimaryKeyMappings.Select(c => c.SourceName.ToString()).ToList();
 
         string selectColumns = string.Join(",", primaryKeyColumnNames);
         query = DynamicQueryableExtensions.Select(query, "new (" + selectColumns + ")", new object[0]);
@@ -978,7 +978,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
                 Type[] types = new Type[] { bulkOperation.ElementType, valueExpression.Type };
                 LambdaExpression selector = Expression.Lambda(valueExpression, new ParameterExpression[] { elementParameter });
-                DbCommand selectCommand = bulkOperation.CreateSelectCommand(dynamicQuery, types, selector);
+                DbCommand selectCommand = bulkOperation.GetSelectCommand(dynamicQuery, types, selector);
                 string selectText = selectCommand.CommandText;
 
                 string valueSql;
@@ -1043,7 +1043,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         using (cmd)
         {
             cmd.Transaction = context.ActiveTransaction;
-            cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+            cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
             ExecuteCommand(cmd, context.BulkOperation, 0);
         }
     }

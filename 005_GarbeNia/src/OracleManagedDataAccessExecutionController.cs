@@ -19,7 +19,7 @@ internal class CommandRunner : SqlServerBulkProvider
 
         // With no active transaction the bulk copy gets a null transaction; otherwise it must use
         // the inner transaction that matches the unwrapped connection.
-        DbTransaction tran = context.ActiveTransaction != null ? TransactionFactory.UnwrapInnerTransaction(context.ActiveTransaction) : null;
+        DbTransaction tran = context.ActiveTransaction != null ? TransactionUnwrapper.UnwrapInnerTransaction(context.ActiveTransaction) : null;
 
         BulkCopyToServer(context, conn, tran);
     }
@@ -116,7 +116,7 @@ internal class CommandRunner : SqlServerBulkProvider
     {
         var conn = ConnectionFactory.UnwrapInnerConnection(context.ProviderOptions.Connection);
 
-        DbTransaction tran = context.ActiveTransaction != null ? TransactionFactory.UnwrapInnerTransaction(context.ActiveTransaction) : null;
+        DbTransaction tran = context.ActiveTransaction != null ? TransactionUnwrapper.UnwrapInnerTransaction(context.ActiveTransaction) : null;
 
         // Starts with a retry count of zero, so each call to this method begins a new series of
         // attempts.

@@ -6,6 +6,6 @@ class ParameterBinder: ParameterBinderBase2
 	public ParameterBinder()
 	{
 		// Every parameter value set by this binder gets the Devart PostgreSQL type handling.
-		this.SetProviderDbType = new Action<DbParameter, Object>(ProviderParameterBinders.SetDevartPgSqlType);
+		this.NpgsqlDbTypeSetter = new Action<DbParameter, Object>(ProviderParameterBinders.SetDevartPgSqlType);
 	}
 }

@@ -4,7 +4,7 @@
 internal class PathCondition
 {
     internal bool IsEnabled;
-    internal ConditionExpression ExpressionValue;
+    internal System.Linq.Expressions.LambdaExpression ExpressionValue;
 
     public bool Enabled
     {
@@ -12,7 +12,7 @@ internal class PathCondition
         set => this.IsEnabled = value;
     }
 
-    public ConditionExpression Expression
+    public System.Linq.Expressions.LambdaExpression Expression
     {
         get => this.ExpressionValue;
         set => this.ExpressionValue = value;

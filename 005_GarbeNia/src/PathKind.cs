@@ -1,10 +1,8 @@
 /// <summary>
-/// Values run 0 to 3, and Ascending is the default value.
+/// The kind of a segment of a member path. ExpressionBuilder resolves Member segments, by name, to
+/// a property, a field or a dictionary entry.
 /// </summary>
 internal enum PathKind
 {
-    Ascending,
-    Descending,
-    Random,
-    Unordered,
+    Member,
 }

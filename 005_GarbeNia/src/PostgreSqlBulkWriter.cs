@@ -71,7 +71,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         foreach (var item in listColumnAttribute)
         {
             columnFound = false;
-            outputColumnName = item.ColumnName + suffix;
+            outputColumnName = item.DestinationName + suffix;
             // PostgreSQL truncates identifiers longer than 63 characters. A 55-character column
             // plus "_zzzinserted" (12 characters) is 67 characters and comes back as its first 63
             // characters.
@@ -143,7 +143,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         var delayResult = false;
         if (!delayResult)
         {
-            System.Threading.Thread.Sleep(bulkOperation.BatchDelayValue);
+            System.Threading.Thread.Sleep(bulkOperation.BatchDelayInterval);
         }
     }
 
@@ -171,16 +171,16 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                     bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
                     auditEntry = new AuditEntry()
                     {
-                        TableName = bulkOperation.Context.FullTableName,
+                        TableName = bulkOperation.Context.DestinationTableName,
                         Date = DateTime.Now,
                         Action = AuditActionType.Insert,
                         Values = new List<AuditEntryItem>()
                     };
                     // Inserts use AuditInsertColumns, while updates and deletes use AuditColumns.
-                    foreach (var column in bulkOperation.Context.AuditInsertColumns)
+                    foreach (var column in bulkOperation.Context.AuditColumns)
                     {
-                        var val = dataRow[column.ColumnName + "_zzzinserted"];
-                        auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, NewValue = val });
+                        var val = dataRow[column.DestinationName + "_zzzinserted"];
+                        auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, NewValue = val });
                     }
                 }
                 else if (dataRow["$action"].ToString() == "UPDATE")
@@ -188,16 +188,16 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                     bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Updated, 1);
                     auditEntry = new AuditEntry()
                     {
-                        TableName = bulkOperation.Context.FullTableName,
+                        TableName = bulkOperation.Context.DestinationTableName,
                         Date = DateTime.Now,
                         Action = AuditActionType.Update,
                         Values = new List<AuditEntryItem>()
                     };
                     foreach (var column in bulkOperation.Context.AuditColumns)
                     {
-                        var newValue = dataRow[column.ColumnName + "_zzzinserted"];
-                        var oldValue = dataRow[column.ColumnName + "_zzzdeleted"];
-                        auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = newValue });
+                        var newValue = dataRow[column.DestinationName + "_zzzinserted"];
+                        var oldValue = dataRow[column.DestinationName + "_zzzdeleted"];
+                        auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
                     }
                 }
                 else if (dataRow["$action"].ToString() == "DELETE")
@@ -205,15 +205,15 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                     bulkOperation.AddRowsAffected(BulkOperation.OperationKind.Deleted, 1);
                     auditEntry = new AuditEntry()
                     {
-                        TableName = bulkOperation.Context.FullTableName,
+                        TableName = bulkOperation.Context.DestinationTableName,
                         Date = DateTime.Now,
                         Action = AuditActionType.Delete,
                         Values = new List<AuditEntryItem>()
                     };
                     foreach (var column in bulkOperation.Context.AuditColumns)
                     {
-                        var val = dataRow[column.ColumnName + "_zzzdeleted"];
-                        auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.ColumnName, OldValue = val });
+                        var val = dataRow[column.DestinationName + "_zzzdeleted"];
+                        auditEntry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, OldValue = val });
                     }
                 }
             }
@@ -234,11 +234,11 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     public void ExecuteBinaryImport(BulkOperationContext context, DbConnection dbConnection, DbTransaction transaction)
     {
         var bulkOperation = context.BulkOperation;
-        var columns = bulkOperation.IsInsertKeepIdentity ? bulkOperation.Context.InsertColumnsWithIdentity : bulkOperation.Context.InsertColumns;
+        var columns = bulkOperation.InsertKeepIdentity ? bulkOperation.Context.InsertColumnsWithIdentity : bulkOperation.Context.InsertColumns;
 
         foreach (var item in columns)
         {
-            var dataType = item.Column.DbType;
+            var dataType = item.DestinationColumn.DbType;
             // A column whose DbType text is "Int" stops the import before the COPY starts.
             if (dataType != null)
             {
@@ -250,17 +250,17 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
             // int.MinValue marks a missing type code. This is allowed only when a user-defined
             // type name is present, so the string path above can be taken.
-            if (item.Column.NpgsqlDbType == int.MinValue)
+            if (item.DestinationColumn.NpgsqlDbType == int.MinValue)
             {
-                if (string.IsNullOrEmpty(item.Column.UdtTypeName))
+                if (string.IsNullOrEmpty(item.DestinationColumn.UdtTypeName))
                 {
                     throw new Exception("Oops! One of the PostgreSQL columns has no specified NpgsqlDbType. " + ExceptionMessage.PleaseReportTheIssue40());
                 }
             }
         }
 
-        var tableName = bulkOperation.Context.FullTableName;
-        var destinationColumns = string.Join(",", columns.Select(x => x.Column.EscapedName));
+        var tableName = bulkOperation.Context.DestinationTableName;
+        var destinationColumns = string.Join(",", columns.Select(x => x.DestinationColumn.EscapedName));
 
         var dbCopyCommandText = $"COPY {tableName} ({destinationColumns}) FROM STDIN BINARY";
 
@@ -294,7 +294,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         {
         // Reader fields are read in the same order as columns, because columns[i] is looked up by
         // the reader ordinal.
-        var dataReader = context.KeyOrdinals.GetReaderWithFilter(columns.Select(x => x.Accessor), bulkOperation.FilterFormula);
+        var dataReader = context.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), bulkOperation.CancellationToken);
         // This caches, per reader field, the last CLR type seen and the type code that was
         // resolved for it. Later values of the same type skip resolution. A change of type
         // resolves again.
@@ -317,7 +317,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
                     if (valueType != null && (fieldType[i] == null || (fieldType[i].Item1 != valueType)))
                     {
-                        var dbType = columns[i].Column;
+                        var dbType = columns[i].DestinationColumn;
 
                         var NpgsqlDbType = (int)dbType.NpgsqlDbType;
 
@@ -528,11 +528,11 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         var bulkOperation = context.BulkOperation;
         // Delete stages only key columns, and DeleteKeyColumns take priority when there are any.
         // All other actions stage StagingColumns.
-        var columns = bulkOperation.Action == BulkOperationActionType.Delete ? bulkOperation.Context.DeleteKeyColumns.Count > 0 ? bulkOperation.Context.DeleteKeyColumns : bulkOperation.Context.KeyColumns : bulkOperation.Context.StagingColumns;
+        var columns = bulkOperation.Action == BulkOperationActionType.Delete ? bulkOperation.Context.DeleteKeyMappings.Count > 0 ? bulkOperation.Context.DeleteKeyMappings : bulkOperation.Context.PrimaryKeyMappings : bulkOperation.Context.StagingColumns;
 
         foreach (var item in columns)
             {
-            var dataType = item.Column.DbType;
+            var dataType = item.DestinationColumn.DbType;
             if (dataType != null)
             {
                 if (dataType.ToString() == "Int")
@@ -541,9 +541,9 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                 }
             }
 
-            if (item.Column.NpgsqlDbType == int.MinValue)
+            if (item.DestinationColumn.NpgsqlDbType == int.MinValue)
             {
-                if (string.IsNullOrEmpty(item.Column.UdtTypeName))
+                if (string.IsNullOrEmpty(item.DestinationColumn.UdtTypeName))
                 {
                     throw new Exception("Oops! One of the PostgreSQL columns has no specified NpgsqlDbType. " + ExceptionMessage.PleaseReportTheIssue40());
                 }
@@ -581,7 +581,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
         using (npgsqlBinaryImporter)
         {
-        var dataReader = context.KeyOrdinals.GetReaderWithFilter(columns.Select(x => x.Accessor), bulkOperation.FilterFormula);
+        var dataReader = context.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), bulkOperation.CancellationToken);
         var fieldType = new Tuple<Type, int>[dataReader.FieldCount];
         for (int i = 0; i < dataReader.FieldCount; i++)
         {
@@ -601,7 +601,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
                     if (valueType != null && (fieldType[i] == null || (fieldType[i].Item1 != valueType)))
                     {
-                        var dbType = columns[i].Column;
+                        var dbType = columns[i].DestinationColumn;
                         var NpgsqlDbType = (int)dbType.NpgsqlDbType;
 
                         if ((dbType.DbType == null))
@@ -708,7 +708,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     internal void WriteOutputValues(BulkOperationContext context, DataTable table)
     {
         var bulkOperation = context.BulkOperation;
-        var insertedColumns = BuildOutputColumns(context, table, "_zzzinserted", bulkOperation.Context.OutputColumns);
+        var insertedColumns = BuildOutputColumns(context, table, "_zzzinserted", bulkOperation.Context.OutputMappings);
 
         foreach (DataRow dataRow in table.Rows)
         {
@@ -738,28 +738,28 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void BeforeDelete(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildDeleteCommand(context, cmd);
+        Helper.PrepareDeleteCommand(context, cmd);
     }
 
     public override void OnDelete(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildDeleteOutputCommand(context, cmd);
+        Helper.SetDeleteParameterValues(context, cmd);
     }
 
     public override void AfterDeleteData(BulkOperationContext context, DataTable schemaTable)
     {
-        if (context.BulkOperation.Context.ReturnStagingTable)
+        if (context.BulkOperation.Context.HasConcurrencyColumn)
         {
             context.StagingTable = schemaTable;
         }
 
-        if (context.BulkOperation.IsAuditEnabled)
+        if (context.BulkOperation.UseAudit)
         {
             WriteAuditEntries(context.BulkOperation, schemaTable);
         }
 
         // Output values are never written back for a Delete action.
-        if (context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             WriteOutputValues(context, schemaTable);
         }
@@ -769,7 +769,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     {
         // The returned rows are read only when audit or the staging table needs them; otherwise a
         // non-query avoids filling a table.
-        if (context.BulkOperation.IsAuditEnabled || context.BulkOperation.Context.ReturnStagingTable)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.Context.HasConcurrencyColumn)
         {
             var dataTable = ExecuteDataTable(cmd, context.BulkOperation, 0);
             AfterDeleteData(context, dataTable);
@@ -781,22 +781,22 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void BeforeInsert(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildInsertCommand(context, cmd);
+        Helper.PrepareInsertCommand(context, cmd);
     }
 
     public override void OnInsert(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildInsertOutputCommand(context, cmd);
+        Helper.SetInsertParameterValues(context, cmd);
     }
 
     public override void AfterInsertData(BulkOperationContext context, DataTable schemaTable)
     {
-        if (context.BulkOperation.IsAuditEnabled)
+        if (context.BulkOperation.UseAudit)
         {
             WriteAuditEntries(context.BulkOperation, schemaTable);
         }
 
-        if (context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             // Returned rows are assumed to be in source order. Their positions are offset by
             // RowCount, the rows handled before this batch, so batch row 2 after 1000 earlier rows
@@ -812,13 +812,13 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void AfterInsert(BulkOperationContext context, DbCommand cmd)
     {
-        var hasOutput = context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete;
+        var hasOutput = context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete;
 
         // Insert-as-merge returns results shaped like a merge, so they take the merge path
         // whenever audit or output is needed.
         if (context.BulkOperation.IsInsertAsMerge)
         {
-            if (context.BulkOperation.IsAuditEnabled || hasOutput)
+            if (context.BulkOperation.UseAudit || hasOutput)
             {
                 AfterMerge(context, cmd);
                 return;
@@ -826,7 +826,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         }
 
         DataTable dataTable;
-        if (context.BulkOperation.IsAuditEnabled || hasOutput)
+        if (context.BulkOperation.UseAudit || hasOutput)
         {
             dataTable = ExecuteDataTable(cmd, context.BulkOperation, 0);
             AfterInsertData(context, dataTable);
@@ -837,12 +837,12 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void BeforeMerge(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildMergeCommand(context, cmd);
+        Helper.PrepareMergeCommand(context, cmd);
     }
 
     public override void OnMerge(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildMergeOutputCommand(context, cmd);
+        Helper.SetMergeParameterValues(context, cmd);
     }
 
     public override void AfterMerge(BulkOperationContext context, DbCommand cmd)
@@ -857,7 +857,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
         // With no audit and no output columns nothing comes back, so the command runs as a plain
         // non-query.
-        if (!(bulkOperation.IsAuditEnabled || bulkOperation.Context.OutputColumns.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete))
+        if (!(bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete))
         {
             ExecuteNonQuery(cmd, bulkOperation, 0);
             return;
@@ -884,8 +884,8 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             // A matched condition or condition/value columns on Merge or Synchronize can leave
             // some source rows without a returned row, so positions are assigned from the external
             // index set and not from table.
-            var hasMatchedCondition = (bulkOperation.Action == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(bulkOperation.MergeMatchedCondition) || bulkOperation.Context.MergeConditionColumns.Count > 0 || bulkOperation.Context.MergeValueColumns.Count > 0))
-                || (bulkOperation.Action == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(bulkOperation.SynchronizeMatchedCondition) || bulkOperation.Context.SynchronizeConditionColumns.Count > 0 || bulkOperation.Context.SynchronizeValueColumns.Count > 0));
+            var hasMatchedCondition = (bulkOperation.Action == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(bulkOperation.MergeMatchedAndFormula) || bulkOperation.Context.MergeMatchedAndConditionMappings.Count > 0 || bulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Count > 0))
+                || (bulkOperation.Action == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(bulkOperation.SynchronizeMatchedAndFormula) || bulkOperation.Context.SynchronizeMatchedAndConditionMappings.Count > 0 || bulkOperation.Context.SynchronizeMatchedAndOneNotConditionMappings.Count > 0));
             var useIndexSet = hasMatchedCondition | insertCounterFilter;
 
             externalTable = dataSet.Tables[0];
@@ -985,7 +985,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                     }
                     catch (IndexOutOfRangeException ex)
                     {
-                        if (bulkOperation.Context.ReturnStagingTable)
+                        if (bulkOperation.Context.HasConcurrencyColumn)
                         {
                             throw new Exception("Oops! A concurrency error happened and a wrong number of rows has been returned.", ex);
                         }
@@ -1021,24 +1021,24 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             // into table for audit.
             if (dataSet.Tables.Count > 2)
             {
-                if (bulkOperation.IsAuditEnabled && externalTable.Rows.Count > 0 && table.Rows.Count > 0)
+                if (bulkOperation.UseAudit && externalTable.Rows.Count > 0 && table.Rows.Count > 0)
                 {
                     CopyMissingValues(context, externalTable, table);
                 }
             }
         }
 
-        if (bulkOperation.Context.ReturnStagingTable)
+        if (bulkOperation.Context.HasConcurrencyColumn)
         {
             context.StagingTable = table;
         }
 
-        if (bulkOperation.IsAuditEnabled)
+        if (bulkOperation.UseAudit)
         {
             WriteAuditEntries(bulkOperation, table);
         }
 
-        if (bulkOperation.Context.OutputColumns.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete)
+        if (bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete)
         {
             WriteOutputValues(context, table);
         }
@@ -1051,17 +1051,17 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
         try
         {
-            cmd.Transaction = context.BulkOperation.ExternalTransaction;
-            cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+            cmd.Transaction = context.BulkOperation.Transaction;
+            cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
-            Helper.BuildStartingCommand(context, cmd);
-            Helper.BuildStartingOutputCommand(context, cmd);
+            Helper.AddSynchronizeDeleteCommand(context, cmd);
+            Helper.SetFullIndexRangeParameterValues(context, cmd);
 
             // Only audit needs the rows returned by the starting command.
-            if (context.BulkOperation.IsAuditEnabled)
+            if (context.BulkOperation.UseAudit)
             {
                 DataTable dataTable = ExecuteDataTable(cmd, context.BulkOperation, 0);
-                if (context.BulkOperation.IsAuditEnabled)
+                if (context.BulkOperation.UseAudit)
                 {
                     WriteAuditEntries(context.BulkOperation, dataTable);
                 }
@@ -1083,9 +1083,9 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     public override DbCommand PrepareInsertCommand(BulkOperationContext context, DbCommand cmd)
     {
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
-        Helper.BuildStagingInsertCommand(context, cmd);
+        Helper.AddCreateTemporaryTable(context, cmd);
 
         return cmd;
     }
@@ -1099,7 +1099,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
 
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
         return PrepareInsertCommand(context, cmd);
     }
@@ -1109,11 +1109,11 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         // The command is used only to build text and is never executed or disposed here.
         DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
 
-        Helper.BuildIndexPrefixCommand(context, cmd);
+        Helper.AddCreateUniqueIndexTemporaryTable(context, cmd);
 
         cmd.CommandText += Environment.NewLine;
 
-        Helper.BuildIndexCommand(context, cmd);
+        Helper.AddClusterTemporaryTable(context, cmd);
 
         return cmd.CommandText;
     }
@@ -1128,7 +1128,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             // and run only the staging insert.
             snapshotIsolation = cmd.Transaction != null && cmd.Transaction.IsolationLevel == System.Data.IsolationLevel.Snapshot;
 
-            if ((!context.BulkOperation.Context.ServerInfo.IsSqlAzure))
+            if ((!context.BulkOperation.Context.Table.IsSqlAzure))
             {
                 if ((!context.BulkOperation.DisableTemporaryTableClusteredIndex))
                 {
@@ -1147,9 +1147,9 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     public override DbCommand PrepareUpdateCommand(BulkOperationContext context, DbCommand cmd)
     {
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
-        Helper.BuildStagingUpdateCommand(context, cmd);
+        Helper.AddDropTemporaryTable(context, cmd);
 
         return cmd;
     }
@@ -1159,7 +1159,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
 
         cmd.Transaction = context.ActiveTransaction;
-        cmd.CommandTimeout = context.BulkOperation.Context.CommandTimeout;
+        cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
 
         return PrepareUpdateCommand(context, cmd);
     }
@@ -1182,27 +1182,27 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void BeforeUpdate(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildUpdateCommand(context, cmd);
+        Helper.PrepareUpdateCommand(context, cmd);
     }
 
     public override void OnUpdate(BulkOperationContext context, DbCommand cmd)
     {
-        Helper.BuildUpdateOutputCommand(context, cmd);
+        Helper.SetUpdateParameterValues(context, cmd);
     }
 
     public override void AfterUpdateData(BulkOperationContext context, DataTable schemaTable)
     {
-        if (context.BulkOperation.Context.ReturnStagingTable)
+        if (context.BulkOperation.Context.HasConcurrencyColumn)
         {
             context.StagingTable = schemaTable;
         }
 
-        if (context.BulkOperation.IsAuditEnabled)
+        if (context.BulkOperation.UseAudit)
         {
             WriteAuditEntries(context.BulkOperation, schemaTable);
         }
 
-        if (context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             // The update result carries the index in lower case, and WriteOutputValues reads
             // "ZZZ_Index", so it is copied into a new column of that name.
@@ -1222,14 +1222,14 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void AfterUpdate(BulkOperationContext context, DbCommand cmd)
     {
-        if (context.BulkOperation.IsAuditEnabled || context.BulkOperation.Context.OutputColumns.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             var dataSet = ExecuteDataSet(cmd, context.BulkOperation, 0);
             var dataTable = dataSet.Tables[0];
 
             // With audit, a two-table result puts the main rows second and the pre-update values
             // first, and those values are merged in before processing.
-            if (context.BulkOperation.IsAuditEnabled && dataSet.Tables.Count == 2)
+            if (context.BulkOperation.UseAudit && dataSet.Tables.Count == 2)
             {
                 dataTable = dataSet.Tables[1];
                 CopyMissingValues(context, dataSet.Tables[0], dataTable);

@@ -895,13 +895,13 @@ WHERE {1} TABLE_NAME = '{0}'
     }
 
     internal override Table GetInformationTable() {
-        return GetInformationSchemaTable(false, Operation.Context.CustomDestinationTableName);
+        return GetInformationSchemaTable(false, Operation.Context.DestinationTableName);
     }
 
     internal override void Prepare() {
         int maxPostgresSqlParam = 2090;
 
-        int totalCol = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeys.Count : Operation.Context.Columns.Count;
+        int totalCol = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeyMappings.Count : Operation.Context.StagingColumns.Count;
 
         // Integer division caps rows per batch so rows × columns stays within 2090 parameters.
         // With 10 columns, 2090 / 10 = 209 rows; with 3000 columns the result is 0. A Delete
@@ -910,7 +910,7 @@ WHERE {1} TABLE_NAME = '{0}'
         int maxBatchSize = maxPostgresSqlParam / totalCol;
         // This only lowers MinRecordCount, never raises it. A configured value smaller than the
         // computed cap is kept.
-        Operation.MinRecordCount = Math.Min(Operation.MinRecordCount, maxBatchSize);
+        Operation.TemporaryTableMinRecord = Math.Min(Operation.TemporaryTableMinRecord, maxBatchSize);
     }
 
     internal override BulkOperationProcessor Dialect => Inserter;
@@ -924,7 +924,7 @@ WHERE {1} TABLE_NAME = '{0}'
     }
 
     internal override string GetTableName() {
-        return BuildCacheKey(Operation.Context.CustomDestinationTableName);
+        return BuildCacheKey(Operation.Context.DestinationTableName);
     }
 
     internal string BuildCacheKey(string tableName) {
@@ -951,5 +951,5 @@ WHERE {1} TABLE_NAME = '{0}'
     }
 
     internal PostgreSqlBulkWriter Inserter = new PostgreSqlBulkWriter();
-    internal ShareProviderGetBulkInsertCommands Reader = new ShareProviderGetBulkInsertCommands();
+    internal DefaultExecutor Reader = new DefaultExecutor();
 }

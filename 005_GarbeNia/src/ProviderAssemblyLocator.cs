@@ -39,12 +39,12 @@ class ProviderAssemblyLocator
         /// </summary>
         public static void RegisterProviderAssembly(BulkOperation bulk, Assembly assamblyBase)
         {
-            bulk.Context.isDiblingAssemblyLoad = true;
+            bulk.Context.IsProviderAssemblyRegistered = true;
             if (assamblyBase.GetName().Name == "Microsoft.Data.SqlClient")
             {
                 // Microsoft.Data.SqlClient goes to its own slot so that it never replaces the
                 // System.Data.SqlClient assembly, and the other way round.
-                bulk.Context.isDiblingAssemblyLoad_4 = true;
+                bulk.Context.IsMicrosoftSqlClient = true;
                 if (diblingAssembly4 == null)
                 {
                     diblingAssembly4 = assamblyBase;
@@ -62,7 +62,7 @@ class ProviderAssemblyLocator
         /// </summary>
         public static Assembly GetSqlClientAssembly(BulkOperation bulk)
         {
-            if (bulk.Context.isMicrosoftSql(bulk))
+            if (bulk.Context.UsesMicrosoftSqlClient(bulk))
             {
                 if (diblingAssembly4 == null)
                 {

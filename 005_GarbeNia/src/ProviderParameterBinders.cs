@@ -28,7 +28,7 @@ internal class ProviderParameterBinders
     {
         // The branch is chosen on every call, but each branch caches separately. An operation
         // never reuses a setter compiled for the other client's parameter type.
-        if (operation.Context.IsMicrosoftSqlClient(operation))
+        if (operation.Context.UsesMicrosoftSqlClient(operation))
         {
             if (sqlserverPpsSetter == null)
             {
@@ -86,7 +86,7 @@ internal class ProviderParameterBinders
     /// </summary>
     public static void SetSqlUdtTypeName(BulkOperation operation, DbParameter instance, string value)
     {
-        if (operation.Context.IsMicrosoftSqlClient(operation))
+        if (operation.Context.UsesMicrosoftSqlClient(operation))
         {
             if (sqlserverUtyvantSetter == null)
             {
@@ -143,7 +143,7 @@ internal class ProviderParameterBinders
     /// </summary>
     public static void SetSqlDbType(BulkOperation operation, DbParameter instance, object value)
     {
-        if (operation.Context.IsMicrosoftSqlClient(operation))
+        if (operation.Context.UsesMicrosoftSqlClient(operation))
         {
             if (sqlserverStypeSetter == null)
             {

@@ -26,11 +26,11 @@ internal class ResilientConnectionInitializer : DisposableConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             OwnsConnection = false;
             Connection = ConnectionFactory.CreateDevartOracleConnection();
-            Connection.ConnectionString = bulkOperation.Context.HashString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             OwnsConnection = true;
         }

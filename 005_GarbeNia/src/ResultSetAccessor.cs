@@ -34,7 +34,7 @@ internal class ResultSetAccessor
             // The method is looked up on the runtime type of the first instance passed in, not on
             // SqlCeResultSet. The cached delegate then casts to SqlCeResultSet, so later readers
             // of another subclass still work only if that method applies to them.
-            System.Reflection.MethodInfo method = instance.GetType().GetMethodCore("Seek", typeIndex, typeof(object[]));
+            System.Reflection.MethodInfo method = instance.GetType().GetMethodCore("Seek", new[] { typeIndex, typeof(object[]) });
             ParameterExpression parameterExpressionInstance = Expression.Parameter(typeof(DbDataReader));
             UnaryExpression unaryExpressionInstance = Expression.Convert(parameterExpressionInstance, type);
             ParameterExpression parameterExpressionIndex = Expression.Parameter(typeof(int));
@@ -101,7 +101,7 @@ internal class ResultSetAccessor
             System.Type type = assembly.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             System.Type typeRecord = assembly.GetType("System.Data.SqlServerCe.SqlCeUpdatableRecord");
             System.Type typeOptions = assembly.GetType("System.Data.SqlServerCe.DbInsertOptions");
-            System.Reflection.MethodInfo method = type.GetMethodCore("Insert", typeRecord, typeOptions);
+            System.Reflection.MethodInfo method = type.GetMethodCore("Insert", new[] { typeRecord, typeOptions });
             ParameterExpression parameterExpressionInstance = Expression.Parameter(typeof(DbDataReader));
             UnaryExpression unaryExpressionInstance = Expression.Convert(parameterExpressionInstance, type);
             ParameterExpression parameterExpressionRecord = Expression.Parameter(typeof(IDataRecord));
@@ -126,7 +126,7 @@ internal class ResultSetAccessor
         if ((ResultSetAccessor._funcSqlCeResultSet_SetValue == null))
         {
             System.Type type = ProviderAssemblyLocator.GetSqlServerCeAssembly().GetType("System.Data.SqlServerCe.SqlCeResultSet");
-            System.Reflection.MethodInfo method = instance.GetType().GetMethodCore("SetValue", typeof(int), typeof(object));
+            System.Reflection.MethodInfo method = instance.GetType().GetMethodCore("SetValue", new[] { typeof(int), typeof(object) });
             ParameterExpression parameterExpressionInstance = Expression.Parameter(typeof(DbDataReader));
             UnaryExpression unaryExpressionInstance = Expression.Convert(parameterExpressionInstance, type);
             ParameterExpression parameterExpressionIndex = Expression.Parameter(typeof(int));

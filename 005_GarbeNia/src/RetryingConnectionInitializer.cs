@@ -93,11 +93,11 @@ internal class RetryingConnectionInitializer : DisposableConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             OwnsConnection = false;
             Connection = ConnectionFactory.CreateSqlConnection(bulkOperation);
-            Connection.ConnectionString = bulkOperation.Context.HashString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
 
             // Same retry rules as the factory branch. The counter starts at 0 here because the
             // branches are exclusive.

@@ -510,7 +510,7 @@ WHERE {1} TABLE_NAME = '{0}'
 
     internal override Table GetInformationTable()
     {
-        return LoadTable(false, new[] { Operation.Destination.TableName });
+        return LoadTable(false, new[] { Operation.Context.DestinationTableName });
     }
 
     internal override BulkOperationProcessor Dialect

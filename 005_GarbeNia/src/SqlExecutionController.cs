@@ -20,7 +20,7 @@ internal class SqlCommandRunner : SqlServerBulkProvider
 
         // The transaction must be unwrapped the same way as the connection so that both belong to
         // the same inner connection.
-        DbTransaction tran = context.ActiveTransaction != null ? TransactionFactory.UnwrapTransactionChain(context.ActiveTransaction) : null;
+        DbTransaction tran = context.ActiveTransaction != null ? TransactionUnwrapper.UnwrapTransactionChain(context.ActiveTransaction) : null;
 
         BulkCopyToServer(context, conn, tran);
     }
@@ -128,7 +128,7 @@ internal class SqlCommandRunner : SqlServerBulkProvider
     {
         var conn = ConnectionFactory.UnwrapConnectionChain(context.ProviderOptions.Connection);
 
-        DbTransaction tran = context.ActiveTransaction != null ? TransactionFactory.UnwrapTransactionChain(context.ActiveTransaction) : null;
+        DbTransaction tran = context.ActiveTransaction != null ? TransactionUnwrapper.UnwrapTransactionChain(context.ActiveTransaction) : null;
 
         // Every bulk copy started here begins with a retry count of zero.
         TryBulkCopy(context, conn, tran, 0);

@@ -113,7 +113,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
     /// </summary>
     public void WaitBetweenRetries(BulkOperationContext ctx, BulkOperation operation)
     {
-        Thread.Sleep(operation.BatchDelayValue);
+        Thread.Sleep(operation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -137,11 +137,11 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                 operation.AddRowsAffected(BulkOperation.OperationKind.Inserted, 1);
                 entry = new AuditEntry { TableName = operation.Context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
-                foreach (ColumnMapping2 column in operation.Context.AuditInsertColumns)
+                foreach (ColumnMapping2 column in operation.Context.AuditColumns)
                 {
                     // Insert audits read only the inserted side, as there is no old value.
-                    object newValue = row[column.ColumnName + "_zzzinserted"];
-                    entry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, NewValue = newValue });
+                    object newValue = row[column.DestinationName + "_zzzinserted"];
+                    entry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, NewValue = newValue });
                 }
             }
             else if (action == "UPDATE")
@@ -151,9 +151,9 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
                 foreach (ColumnMapping2 column in operation.Context.AuditColumns)
                 {
-                    object oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    object newValue = row[column.ColumnName + "_zzzinserted"];
-                    entry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = newValue });
+                    object oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    object newValue = row[column.DestinationName + "_zzzinserted"];
+                    entry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else if (action == "DELETE")
@@ -163,8 +163,8 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
                 foreach (ColumnMapping2 column in operation.Context.AuditColumns)
                 {
-                    object oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    entry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, OldValue = oldValue });
+                    object oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    entry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue });
                 }
             }
             else if (action == "SOFTDELETE")
@@ -174,14 +174,14 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
                 foreach (ColumnMapping2 column in operation.Context.AuditColumns)
                 {
-                    object oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    object newValue = row[column.ColumnName + "_zzzinserted"];
-                    entry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = newValue });
+                    object oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    object newValue = row[column.DestinationName + "_zzzinserted"];
+                    entry.Values.Add(new AuditEntryItem { ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue });
                 }
             }
 
             // The entry is null for an unknown action and is still added when the audit bag is on.
-            if (operation.IsAuditBagEnabled)
+            if (operation.UseAudit)
             {
                 operation.AuditBag.Add(entry);
             }
@@ -218,15 +218,15 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
         // An explicit option value wins; otherwise triggers always fire, constraints are checked
         // unless disabled, and identity values are kept when asked.
-        int options = operation.SqlBulkCopyOptionsValue.HasValue
-            ? operation.SqlBulkCopyOptionsValue.Value
+        int options = operation.SqlBulkCopyOptions.HasValue
+            ? operation.SqlBulkCopyOptions.Value
             : operation.IsCheckConstraintOnInsertDisabled
-                ? (operation.IsKeepIdentity ? (int)(SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.KeepIdentity) : (int)SqlBulkCopyOptions.FireTriggers)
-                : (operation.IsKeepIdentity ? (int)(SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.CheckConstraints | SqlBulkCopyOptions.KeepIdentity) : (int)(SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.CheckConstraints));
+                ? (operation.InsertKeepIdentity ? (int)(SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.KeepIdentity) : (int)SqlBulkCopyOptions.FireTriggers)
+                : (operation.InsertKeepIdentity ? (int)(SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.CheckConstraints | SqlBulkCopyOptions.KeepIdentity) : (int)(SqlBulkCopyOptions.FireTriggers | SqlBulkCopyOptions.CheckConstraints));
 
         // Keeping identity values requires the in-memory source when the table has an identity
         // column.
-        if (operation.IsKeepIdentity && operation.Context.Mapping.IdentityColumn != null)
+        if (operation.InsertKeepIdentity && operation.Context.Table.IdentityColumn != null)
         {
             ctx.UseMemorySource = true;
         }
@@ -240,7 +240,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
             // The mapping uses source ordinals, so the column list order must match the reader
             // built from the same list below.
-            List<ColumnMapping2> columns = ctx.BulkOperation.IsKeepIdentity ? operation.Context.ColumnsWithIdentity : operation.Context.ColumnsWithoutIdentity;
+            List<ColumnMapping2> columns = ctx.BulkOperation.InsertKeepIdentity ? operation.Context.InsertColumnsWithIdentity : operation.Context.InsertColumns;
             for (int i = 0; i < columns.Count; i++)
             {
                 ColumnMapping2 column = columns[i];
@@ -248,7 +248,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             }
 
             // A batch delay needs a notification after each batch.
-            if (operation.BatchDelayValue > 0)
+            if (operation.BatchDelayInterval > 0)
             {
                 bulkCopy.NotifyAfter = operation.Context.BatchSize;
             }
@@ -263,11 +263,11 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             IDataReader reader = null;
             if (hasGeography)
             {
-                reader = ctx.KeyOrdinals.CreateReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationTokenValue);
+                reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationToken);
             }
             else
             {
-                reader = ctx.KeyOrdinals.CreateReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationTokenValue);
+                reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationToken);
             }
 
             bulkCopy.WriteToServer(reader);
@@ -333,7 +333,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         // Multi-result update, merge and synchronize return two result sets; they are folded into
         // the first table so callers see one table.
         if (ds.Tables.Count == 2
-            && operation.Context.IsMultiResult
+            && operation.Context.IsOutputKeyResolved
             && (operation.Action == BulkOperationActionType.Update || operation.Action == BulkOperationActionType.Merge || operation.Action == BulkOperationActionType.Synchronize))
         {
             DataTable first = ds.Tables[0];
@@ -384,8 +384,8 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         }
         else if (ds.Tables.Count == 2
             && operation.Action == BulkOperationActionType.Merge
-            && operation.Context.MergeActionColumns.Count == 0
-            && (operation.IsAuditEnabled || operation.Context.OutputColumns.Count > 0))
+            && operation.Context.OutputKeyColumns.Count == 0
+            && (operation.UseAudit || operation.Context.OutputMappings.Count > 0))
         {
             foreach (DataColumn column in ds.Tables[1].Columns)
             {
@@ -482,7 +482,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         if (operation.Action == BulkOperationActionType.Delete)
         {
             // A delete only needs key columns; the dedicated delete columns win when any are set.
-            columns = operation.Context.DeleteStagingColumns.Count > 0 ? operation.Context.DeleteStagingColumns : operation.Context.PrimaryKeyStagingColumns;
+            columns = operation.Context.DeleteKeyMappings.Count > 0 ? operation.Context.DeleteKeyMappings : operation.Context.PrimaryKeyMappings;
         }
         else
         {
@@ -510,12 +510,12 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             }
 
             // A table lock is taken only for a staging table that is not a memory table.
-            int options = operation.TemporaryTableUseTableLockValue && !operation.TemporaryTableIsMemory ? (int)SqlBulkCopyOptions.TableLock : 0;
+            int options = operation.TemporaryTableUseTableLock && !operation.TemporaryTableIsMemory ? (int)SqlBulkCopyOptions.TableLock : 0;
 
             dynamic bulkCopy = BulkCopyBinder.CreateSqlBulkCopy(operation, connection, options, transaction);
             using ((IDisposable)bulkCopy)
             {
-                bulkCopy.BatchSize = operation.Context.TemporaryTableBatchSize;
+                bulkCopy.BatchSize = operation.TemporaryTableInsertBatchSize;
                 bulkCopy.BulkCopyTimeout = operation.Context.BatchTimeout;
                 bulkCopy.DestinationTableName = ctx.TableName;
 
@@ -534,11 +534,11 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                 IDataReader reader = null;
                 if (hasGeography)
                 {
-                    reader = ctx.KeyOrdinals.CreateReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationTokenValue);
+                    reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationToken);
                 }
                 else
                 {
-                    reader = ctx.KeyOrdinals.CreateReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationTokenValue);
+                    reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationToken);
                 }
 
                 bulkCopy.WriteToServer(reader);
@@ -578,9 +578,9 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         foreach (DataRow row in dt.Rows)
         {
             int index = Convert.ToInt32(row["ZZZ_Index"]);
-            foreach (ColumnMapping2 column in operation.Context.OutputColumns)
+            foreach (ColumnMapping2 column in operation.Context.OutputMappings)
             {
-                object value = row[column.ColumnName + "_zzzinserted"];
+                object value = row[column.DestinationName + "_zzzinserted"];
                 ctx.KeyOrdinals.SetValue(index, column.Accessor, value);
             }
         }
@@ -603,17 +603,17 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterDeleteData(BulkOperationContext ctx, DataTable dt)
     {
-        if (ctx.BulkOperation.Context.ReturnStagingTable)
+        if (ctx.BulkOperation.Context.HasConcurrencyColumn)
         {
             ctx.StagingTable = dt;
         }
 
-        if (ctx.BulkOperation.IsAuditEnabled)
+        if (ctx.BulkOperation.UseAudit)
         {
             WriteAuditEntries(ctx.BulkOperation, dt);
         }
 
-        if (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetInsertedValues(ctx, dt);
         }
@@ -621,7 +621,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterDelete(BulkOperationContext ctx, DbCommand cmd)
     {
-        if (ctx.BulkOperation.IsAuditEnabled || ctx.BulkOperation.Context.ReturnStagingTable)
+        if (ctx.BulkOperation.UseAudit || ctx.BulkOperation.Context.HasConcurrencyColumn)
         {
             DataTable dt = LoadDataTable(cmd, ctx.BulkOperation, 0);
             AfterDeleteData(ctx, dt);
@@ -650,7 +650,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
         ExecutionResult result = sqlGenerator.CreateXmlMappingSource(ctx);
         IQueryable query = operation.GetQueryable(result);
-        List<string> keys = operation.Context.PrimaryKeys.Select(x => x.Accessor.ToString()).ToList();
+        List<string> keys = operation.Context.PrimaryKeyMappings.Select(x => x.Accessor.ToString()).ToList();
 
         string keyList = string.Join(",", keys);
         query = DynamicQueryable.Select(query, "new (" + keyList + ")", new object[0]);
@@ -676,12 +676,12 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             while (hasMoreRows)
             {
                 // No delay before the first batch, only between batches.
-                if (!isFirstBatch && ctx.BulkOperation.BatchDelayValue > 0)
+                if (!isFirstBatch && ctx.BulkOperation.BatchDelayInterval > 0)
                 {
                     WaitBetweenRetries(ctx, ctx.BulkOperation);
                 }
 
-                CancellationToken cancellationToken = ctx.BulkOperation.CancellationTokenValue;
+                CancellationToken cancellationToken = ctx.BulkOperation.CancellationToken;
                 cancellationToken.ThrowIfCancellationRequested();
 
                 isFirstBatch = false;
@@ -741,12 +741,12 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterInsertData(BulkOperationContext ctx, DataTable dt)
     {
-        if (ctx.BulkOperation.IsAuditEnabled)
+        if (ctx.BulkOperation.UseAudit)
         {
             WriteAuditEntries(ctx.BulkOperation, dt);
         }
 
-        if (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetInsertedValues(ctx, dt);
         }
@@ -754,8 +754,8 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterInsert(BulkOperationContext ctx, DbCommand cmd)
     {
-        if (ctx.BulkOperation.IsAuditEnabled
-            || (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete))
+        if (ctx.BulkOperation.UseAudit
+            || (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete))
         {
             DataTable dt = LoadDataTable(cmd, ctx.BulkOperation, 0);
             AfterInsertData(ctx, dt);
@@ -778,17 +778,17 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterMergeData(BulkOperationContext ctx, DataTable dt)
     {
-        if (ctx.BulkOperation.Context.ReturnStagingTable)
+        if (ctx.BulkOperation.Context.HasConcurrencyColumn)
         {
             ctx.StagingTable = dt;
         }
 
-        if (ctx.BulkOperation.IsAuditEnabled)
+        if (ctx.BulkOperation.UseAudit)
         {
             WriteAuditEntries(ctx.BulkOperation, dt);
         }
 
-        if (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetInsertedValues(ctx, dt);
         }
@@ -796,8 +796,8 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterMerge(BulkOperationContext ctx, DbCommand cmd)
     {
-        if (ctx.BulkOperation.IsAuditEnabled
-            || (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete))
+        if (ctx.BulkOperation.UseAudit
+            || (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete))
         {
             DataTable dt = LoadDataTable(cmd, ctx.BulkOperation, 0);
             AfterMergeData(ctx, dt);
@@ -816,18 +816,18 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
     {
         // With audit and multi-result, rows missing from the source are first deleted and audited
         // in a separate command.
-        if (ctx.BulkOperation.IsAuditEnabled && ctx.BulkOperation.Context.IsMultiResult)
+        if (ctx.BulkOperation.UseAudit && ctx.BulkOperation.Context.IsOutputKeyResolved)
         {
             using (DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand())
             {
-                cmd.Transaction = ctx.BulkOperation.ExternalTransaction;
+                cmd.Transaction = ctx.BulkOperation.Transaction;
                 cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
                 sqlGenerator.GenerateDeleteFromSourceCommand(ctx, cmd);
                 sqlGenerator.BindDefaultIndexParameters(ctx, cmd);
 
                 DataTable dt = LoadDataTable(cmd, ctx.BulkOperation, 0);
 
-                if (ctx.BulkOperation.IsAuditEnabled)
+                if (ctx.BulkOperation.UseAudit)
                 {
                     WriteAuditEntries(ctx.BulkOperation, dt);
                 }
@@ -836,7 +836,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
         using (DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand())
         {
-            cmd.Transaction = ctx.BulkOperation.ExternalTransaction;
+            cmd.Transaction = ctx.BulkOperation.Transaction;
             cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
             sqlGenerator.GenerateSynchronizeSoftDeleteCommand(ctx, cmd);
             sqlGenerator.BindDefaultIndexParameters(ctx, cmd);
@@ -848,11 +848,11 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
             do
             {
-                if (ctx.BulkOperation.IsAuditEnabled && !ctx.BulkOperation.Context.IsMultiResult)
+                if (ctx.BulkOperation.UseAudit && !ctx.BulkOperation.Context.IsOutputKeyResolved)
                 {
                     DataTable dt = LoadDataTable(cmd, ctx.BulkOperation, 0);
 
-                    if (ctx.BulkOperation.IsAuditEnabled)
+                    if (ctx.BulkOperation.UseAudit)
                     {
                         WriteAuditEntries(ctx.BulkOperation, dt);
                     }
@@ -948,17 +948,17 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterUpdateData(BulkOperationContext ctx, DataTable dt)
     {
-        if (ctx.BulkOperation.Context.ReturnStagingTable)
+        if (ctx.BulkOperation.Context.HasConcurrencyColumn)
         {
             ctx.StagingTable = dt;
         }
 
-        if (ctx.BulkOperation.IsAuditEnabled)
+        if (ctx.BulkOperation.UseAudit)
         {
             WriteAuditEntries(ctx.BulkOperation, dt);
         }
 
-        if (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             SetInsertedValues(ctx, dt);
         }
@@ -966,8 +966,8 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override void AfterUpdate(BulkOperationContext ctx, DbCommand cmd)
     {
-        if (ctx.BulkOperation.IsAuditEnabled
-            || (ctx.BulkOperation.Context.OutputColumns.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete))
+        if (ctx.BulkOperation.UseAudit
+            || (ctx.BulkOperation.Context.OutputMappings.Count > 0 && ctx.BulkOperation.Action != BulkOperationActionType.Delete))
         {
             DataTable dt = LoadDataTable(cmd, ctx.BulkOperation, 0);
             AfterUpdateData(ctx, dt);
@@ -1003,7 +1003,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         Dictionary<string, object> updateColumns = GetUpdateColumns(operation);
         List<ColumnMapping2> stagingColumns = operation.Context.StagingColumns;
 
-        List<string> keys = operation.Context.PrimaryKeys.Select(x => x.Accessor.ToString()).ToList();
+        List<string> keys = operation.Context.PrimaryKeyMappings.Select(x => x.Accessor.ToString()).ToList();
         string keyList = string.Join(",", keys);
         query = DynamicQueryable.Select(query, "new (" + keyList + ")", new object[0]);
         string joinCondition = string.Join(" AND ", keys.Select(x => "StagingTable." + x + " = " + "DestinationTable." + x));
@@ -1078,7 +1078,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                 // The generated select refers to the row as "[t0]"; in the MERGE the same row is
                 // the target aliased DestinationTable.
                 selectText = selectText.Replace("[t0]", "DestinationTable");
-                setValues.Add(column.ColumnName, selectText);
+                setValues.Add(column.DestinationName, selectText);
             }
             else
             {
@@ -1091,7 +1091,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                 // A null value is sent as DBNull so the column is set to NULL.
                 parameter.Value = entry.Value ?? DBNull.Value;
                 parameters.Add(parameter);
-                setValues.Add(column.ColumnName, parameter.ParameterName);
+                setValues.Add(column.DestinationName, parameter.ParameterName);
             }
         }
 

@@ -18,8 +18,8 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
         // The result is computed once per operation and stored in hasSpatial, so later calls
         // return the stored flag even if the mappings change.
         if (type.hasSpatial == null) {
-            if (columnMappings.Any(x => x.Column != null && (SqlDbType)x.Column.DbType == SqlDbType.Udt)) {
-                foreach (var pair in columnMappings.Where(x => x.Column != null && (SqlDbType)x.Column.DbType == SqlDbType.Udt).Select(x => new DestinationSourcePair<Column, IAccessor>(x.Column, x.Accessor))) {
+            if (columnMappings.Any(x => x.DestinationColumn != null && (SqlDbType)x.DestinationColumn.DbType == SqlDbType.Udt)) {
+                foreach (var pair in columnMappings.Where(x => x.DestinationColumn != null && (SqlDbType)x.DestinationColumn.DbType == SqlDbType.Udt).Select(x => new DestinationSourcePair<Column, IAccessor>(x.DestinationColumn, x.Accessor))) {
                     // Only non-updatable UDT columns, which ReadColumnInfo sets for geometry, have
                     // their accessor flagged. The method still returns true for any UDT column.
                     if (!pair.Destination.IsUpdatable) {
@@ -188,8 +188,8 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
 
                         command.Transaction = Operation.Transaction;
 
-                        if (Operation.BatchTimeoutValue > 0) {
-                            command.CommandTimeout = Operation.BatchTimeoutValue;
+                        if (Operation.BatchTimeout > 0) {
+                            command.CommandTimeout = Operation.BatchTimeout;
                         }
 
                         command.CommandText = BuildTableInfoQuery(command, schemas);
@@ -210,11 +210,11 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
                                 // NULL rather than 0 when there is no trigger, so DBNull is read
                                 // as false.
                                 var value = reader.GetValue(1);
-                                table.IsIdentity = value != DBNull.Value && Convert.ToBoolean(value);
+                                table.HasInsertTrigger = value != DBNull.Value && Convert.ToBoolean(value);
                                 value = reader.GetValue(2);
-                                table.IsComputed = value != DBNull.Value && Convert.ToBoolean(value);
+                                table.HasUpdateTrigger = value != DBNull.Value && Convert.ToBoolean(value);
                                 value = reader.GetValue(3);
-                                table.IsNullable = value != DBNull.Value && Convert.ToBoolean(value);
+                                table.HasDeleteTrigger = value != DBNull.Value && Convert.ToBoolean(value);
                                 tables.Add(table.Name, table);
                             }
 
@@ -280,9 +280,9 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
         // and delete triggers, whatever the catalog reported.
         if (BulkOperationManager.ForceTriggerResolution) {
             foreach (var table in tables.Values) {
-                table.IsNullable = true;
-                table.IsIdentity = true;
-                table.IsComputed = true;
+                table.HasDeleteTrigger = true;
+                table.HasInsertTrigger = true;
+                table.HasUpdateTrigger = true;
             }
         }
 
@@ -680,8 +680,8 @@ ORDER BY DestinationName ,
 
             command.Transaction = Operation.Transaction;
 
-            if (Operation.BatchTimeoutValue > 0) {
-                command.CommandTimeout = Operation.BatchTimeoutValue;
+            if (Operation.BatchTimeout > 0) {
+                command.CommandTimeout = Operation.BatchTimeout;
             }
 
             command.CommandText = BuildTempTableQuery(command, unresolvedSchemas);
@@ -695,7 +695,7 @@ ORDER BY DestinationName ,
                         // The copied temp table is treated as fully nullable and as having every
                         // trigger or identity flag set, since SELECT INTO does not carry keys,
                         // defaults or triggers across.
-                        tables.Add(name, new Table { Name = name, ServerVersion = version, IsView = true, IsIdentity = true, IsComputed = true, IsNullable = true, IsSystemTable = true, IsMemoryOptimized = true }); // temp table has always nullable type whatever the schema
+                        tables.Add(name, new Table { Name = name, ServerVersion = version, IsView = true, HasInsertTrigger = true, HasUpdateTrigger = true, HasDeleteTrigger = true, IsSystemTable = true, IsMemoryOptimized = true }); // temp table has always nullable type whatever the schema
                     }
 
                     var table = tables[name];
@@ -720,8 +720,8 @@ ORDER BY DestinationName ,
 
             command.Transaction = Operation.Transaction;
 
-            if (Operation.BatchTimeoutValue > 0) {
-                command.CommandTimeout = Operation.BatchTimeoutValue;
+            if (Operation.BatchTimeout > 0) {
+                command.CommandTimeout = Operation.BatchTimeout;
             }
 
             command.CommandText = createCommand;
@@ -841,11 +841,11 @@ ORDER BY DestinationName ,
         // The divisor comes to zero when no columns are selected. Example: 2090 / 10 columns gives
         // at most 209 rows per batch.
         int maxParameters = 2090;
-        int columnCount = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.KeyColumnsToInclude.Count > 0 ? Operation.Context.KeyColumnsToInclude.Count : Operation.Context.KeyColumns.Count : Operation.Context.ColumnsToInclude.Count;
+        int columnCount = Operation.Action == BulkOperationActionType.Delete ? Operation.Context.DeleteKeyMappings.Count > 0 ? Operation.Context.DeleteKeyMappings.Count : Operation.Context.PrimaryKeyMappings.Count : Operation.Context.PrimaryKeyMappings.Count;
         int minBoundaryValue = maxParameters / columnCount;
 
         // Update with new minimum
-        Operation.MinRecordCount = Math.Min(Operation.MinRecordCount, minBoundaryValue);
+        Operation.TemporaryTableMinRecord = Math.Min(Operation.TemporaryTableMinRecord, minBoundaryValue);
     }
 
 

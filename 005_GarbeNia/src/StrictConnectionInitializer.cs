@@ -26,11 +26,11 @@ internal class StrictConnectionInitializer : DisposableConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.HashString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             OwnsConnection = false;
             Connection = ConnectionFactory.CreateOracleManagedConnection();
-            Connection.ConnectionString = bulkOperation.Context.HashString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             OwnsConnection = true;
         }

@@ -95,12 +95,12 @@ internal static class TokenScanner {
       // In the multi-line form, the opening line may hold only the quotes, apart from trailing
       // white space.
       if (lines[0].TrimEnd().Length != quoteCount) {
-        throw ErrorFactory.CreateWithSnippet("A text cannot follow the openining quote for an raw string literal. The error happened at position {1} near \"{2}\".",
+        throw ErrorFactory.CreateEvalException("A text cannot follow the openining quote for an raw string literal. The error happened at position {1} near \"{2}\".",
                                              value, value.ToString(startIndex, endIndex - startIndex + 1), startIndex, null);
       }
 
       if (lines[lines.Length - 1].TrimStart().Length != quoteCount) {
-        throw ErrorFactory.CreateWithSnippet("Raw string literal delimiter must be on its own line. The error happened at position {1} near \"{2}\".",
+        throw ErrorFactory.CreateEvalException("Raw string literal delimiter must be on its own line. The error happened at position {1} near \"{2}\".",
                                              value, value.ToString(startIndex, endIndex - startIndex + 1), endIndex - 5, null);
       }
 
@@ -115,7 +115,7 @@ internal static class TokenScanner {
         string line = lines[lineIndex];
         offset += line.Length;
         if (!line.StartsWith(indentation)) {
-          throw ErrorFactory.CreateWithSnippet("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".",
+          throw ErrorFactory.CreateEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".",
                                                value, value.ToString(startIndex, endIndex - startIndex + 1), offset, null);
         }
 
@@ -235,7 +235,7 @@ internal static class TokenScanner {
     // example, "#regionX" is rejected.
     if (position < value.Length &&
         !(value[position] == '\r' && position + 1 < value.Length && value[position + 1] == '\n' || value[position] == '\n' || value[position] == ' ')) {
-      throw ErrorFactory.Create("Unexpected text after '#region' or '#endregion' at position {1} near \"{2}\".", value, startIndex);
+      throw ErrorFactory.CreateErrorAtPosition("Unexpected text after '#region' or '#endregion' at position {1} near \"{2}\".", value, startIndex);
     }
 
     while (position < value.Length) {
@@ -521,7 +521,7 @@ internal static class TokenScanner {
       }
 
       if (r == null) {
-        throw ErrorFactory.Create("Unexpected end of string with unclosed string at position {1} near \"{2}\".", value, startIndex);
+        throw ErrorFactory.CreateErrorAtPosition("Unexpected end of string with unclosed string at position {1} near \"{2}\".", value, startIndex);
       }
     }
 
@@ -553,7 +553,7 @@ internal static class TokenScanner {
       }
 
       if (r == null) {
-        throw ErrorFactory.Create("Unexpected end of string with unclosed string at position {1} near \"{2}\".", value, startIndex);
+        throw ErrorFactory.CreateErrorAtPosition("Unexpected end of string with unclosed string at position {1} near \"{2}\".", value, startIndex);
       }
     }
 
@@ -646,7 +646,7 @@ internal static class TokenScanner {
       // Raw mode needs three or more quotes, because one quote is a regular literal and two quotes
       // are an empty one.
       if (isRaw && quoteCount == 1) {
-        throw ErrorFactory.CreateWithSnippet(@"Not enough quotes for raw string literal. The error happened at position {1} near ""{2}"".",
+        throw ErrorFactory.CreateEvalException(@"Not enough quotes for raw string literal. The error happened at position {1} near ""{2}"".",
                                              value, value.ToString(position, value.Length - position), position, null);
       }
 
@@ -680,7 +680,7 @@ internal static class TokenScanner {
 
           if (c == '\\' && position + 1 < value.Length && value[position + 1] == 'u') {
             if (position + 5 >= value.Length) {
-              throw ErrorFactory.CreateWithSnippet(@"Unrecognized escape sequence ""{0}"" at position {1} near ""{2}"".",
+              throw ErrorFactory.CreateEvalException(@"Unrecognized escape sequence ""{0}"" at position {1} near ""{2}"".",
                                                    value, value.ToString(position, value.Length - position), position, null);
             }
             string escape = value.ToString(position, 6);
@@ -739,7 +739,7 @@ internal static class TokenScanner {
       }
 
       if (r == null) {
-        throw ErrorFactory.Create(@"Unexpected end of string with unclosed string at position {1} near ""{2}"".", value, startIndex);
+        throw ErrorFactory.CreateErrorAtPosition(@"Unexpected end of string with unclosed string at position {1} near ""{2}"".", value, startIndex);
       }
     }
     return r;
@@ -765,7 +765,7 @@ internal static class TokenScanner {
         position--;
       }
       if (isRaw && quoteCount == 1) {
-        throw ErrorFactory.CreateWithSnippet(@"Not enough quotes for raw string literal. The error happened at position {1} near ""{2}"".",
+        throw ErrorFactory.CreateEvalException(@"Not enough quotes for raw string literal. The error happened at position {1} near ""{2}"".",
                                              value, value.ToString(position, value.Length - position), position, null);
       }
 
@@ -790,7 +790,7 @@ internal static class TokenScanner {
 
           if (c == '\\' && position + 1 < value.Length && value[position + 1] == 'u') {
             if (position + 5 >= value.Length) {
-              throw ErrorFactory.CreateWithSnippet(@"Unrecognized escape sequence ""{0}"" at position {1} near ""{2}"".",
+              throw ErrorFactory.CreateEvalException(@"Unrecognized escape sequence ""{0}"" at position {1} near ""{2}"".",
                                                    value, value.ToString(position, value.Length - position), position, null);
             }
             string escape = value.ToString(position, 6);
@@ -817,7 +817,7 @@ internal static class TokenScanner {
       }
 
       if (r == null) {
-        throw ErrorFactory.Create(@"Unexpected end of string with unclosed string at position {1} near ""{2}"".", value, startIndex);
+        throw ErrorFactory.CreateErrorAtPosition(@"Unexpected end of string with unclosed string at position {1} near ""{2}"".", value, startIndex);
       }
     }
 
@@ -1120,7 +1120,7 @@ internal static class TokenScanner {
       r = textStringBuilder.ReadPunctuation(startIndex);
     }
     else {
-      throw ErrorFactory.CreateWithSnippet(@"Unsupported character '{0}' at position {1} near ""{2}"".",
+      throw ErrorFactory.CreateEvalException(@"Unsupported character '{0}' at position {1} near ""{2}"".",
                                            textStringBuilder, c.ToString(), startIndex, null);
     }
 

@@ -58,4 +58,34 @@ internal class TransactionUnwrapper
         }
         return t == null ? null : _mvcTransactionGetter(t);
     }
+    /// <summary>
+    /// Walks the "InnerTransaction" chain to the innermost transaction; one without the property
+    /// comes back unchanged.
+    /// </summary>
+    public static DbTransaction UnwrapInnerTransaction(DbTransaction transaction)
+    {
+        var property = transaction.GetType().GetProperty("InnerTransaction");
+        while (property != null)
+        {
+            transaction = (DbTransaction)property.GetValue(transaction, null);
+            property = transaction.GetType().GetProperty("InnerTransaction");
+        }
+        return transaction;
+    }
+
+    /// <summary>
+    /// Like ConnectionFactory.UnwrapConnectionChain: follows "InnerTransaction", or "Inner" when the
+    /// outermost transaction has no "InnerTransaction".
+    /// </summary>
+    public static DbTransaction UnwrapTransactionChain(DbTransaction transaction)
+    {
+        var name = transaction.GetType().GetProperty("InnerTransaction") != null ? "InnerTransaction" : "Inner";
+        var property = transaction.GetType().GetProperty(name);
+        while (property != null)
+        {
+            transaction = (DbTransaction)property.GetValue(transaction, null);
+            property = transaction.GetType().GetProperty(name);
+        }
+        return transaction;
+    }
 }

@@ -34,7 +34,7 @@ namespace GarbeNia
         {
             // This shares the list by reference rather than copying it. Mappings added to
             // ColumnMappings after construction are still seen when Execute runs.
-            Operation.ColumnMappings = _columnMappings;
+            Operation.AdvancedColumnMappings = _columnMappings;
         }
 
         /// <summary>

@@ -10,9 +10,9 @@ namespace GarbeNia
 			// ResetIgnoreOnDeleteMatchedAndCondition clears this list.
 			foreach (string name in DeleteMatchedAndConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.DestinationName == name))
 				{
-					Context._CurrentDeleteMatchedAndColumnMappings.Add(columnMapping);
+					Context.DeleteMatchedAndConditionMappings.Add(columnMapping);
 				}
 			}
 		}

@@ -10,9 +10,9 @@ namespace GarbeNia
 			// ResetIgnoreOnDeleteMatchedAndOneNotCondition clears this same list.
 			foreach (string name in DeleteMatchedAndOneNotConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.DestinationName == name))
 				{
-					Context._CurrentDeleteMatchedAndOneNotColumnMappings.Add(columnMapping);
+					Context.DeleteMatchedAndOneNotConditionMappings.Add(columnMapping);
 				}
 			}
 		}

@@ -11,9 +11,9 @@ namespace GarbeNia
 			{
 				// This matches on DestinationName. Names absent from the mappings or the output
 				// list remove nothing.
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.DestinationName == name))
 				{
-					Context._CurrentOutputColumnMappings.Remove(columnMapping);
+					Context.OutputMappings.Remove(columnMapping);
 				}
 			}
 		}

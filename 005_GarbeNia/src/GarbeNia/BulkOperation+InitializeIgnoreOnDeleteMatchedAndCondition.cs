@@ -9,15 +9,15 @@ namespace GarbeNia
 		{
 			// Clearing first makes each call rebuild the list instead of appending. Example: bulk
 			// columns A, B, C ignoring B leave A, C.
-			Context._CurrentDeleteMatchedAndColumnMappings.Clear();
+			Context.DeleteMatchedAndConditionMappings.Clear();
 			// add all by default
-			Context._CurrentDeleteMatchedAndColumnMappings.AddRange(Context._CurrentColumnMappings.Where(x => x.UseBulkColumn));
+			Context.DeleteMatchedAndConditionMappings.AddRange(Context.Mappings.Where(x => x.UseBulkColumn));
 
 			foreach (string name in IgnoreOnDeleteMatchedAndConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
 				{
-					Context._CurrentDeleteMatchedAndColumnMappings.Remove(columnMapping);
+					Context.DeleteMatchedAndConditionMappings.Remove(columnMapping);
 				}
 			}
 		}

@@ -9,15 +9,15 @@ namespace GarbeNia
 		{
 			// Clearing makes repeated calls rebuild rather than grow the list. Example: bulk
 			// columns A, B, C ignoring A leave B, C.
-			Context._CurrentDeleteMatchedAndOneNotColumnMappings.Clear();
+			Context.DeleteMatchedAndOneNotConditionMappings.Clear();
 			// add all by default
-			Context._CurrentDeleteMatchedAndOneNotColumnMappings.AddRange(Context._CurrentColumnMappings.Where(x => x.UseBulkColumn));
+			Context.DeleteMatchedAndOneNotConditionMappings.AddRange(Context.Mappings.Where(x => x.UseBulkColumn));
 
 			foreach (string name in IgnoreOnDeleteMatchedAndOneNotConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
 				{
-					Context._CurrentDeleteMatchedAndOneNotColumnMappings.Remove(columnMapping);
+					Context.DeleteMatchedAndOneNotConditionMappings.Remove(columnMapping);
 				}
 			}
 		}

@@ -9,15 +9,15 @@ namespace GarbeNia
 		{
 			// The list is rebuilt on each call from UseBulkColumn mappings. Example: A, B, C
 			// ignoring C leave A, B.
-			Context._CurrentMergeMatchedAndColumnMappings.Clear();
+			Context.MergeMatchedAndConditionMappings.Clear();
 			// add all by default
-			Context._CurrentMergeMatchedAndColumnMappings.AddRange(Context._CurrentColumnMappings.Where(x => x.UseBulkColumn));
+			Context.MergeMatchedAndConditionMappings.AddRange(Context.Mappings.Where(x => x.UseBulkColumn));
 
 			foreach (string name in IgnoreOnMergeMatchedAndConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
 				{
-					Context._CurrentMergeMatchedAndColumnMappings.Remove(columnMapping);
+					Context.MergeMatchedAndConditionMappings.Remove(columnMapping);
 				}
 			}
 		}

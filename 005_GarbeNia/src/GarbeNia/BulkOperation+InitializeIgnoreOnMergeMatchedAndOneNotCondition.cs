@@ -9,15 +9,15 @@ namespace GarbeNia
 		{
 			// The list is rebuilt from UseBulkColumn mappings on every call. Example: A, B, C
 			// ignoring B leave A, C.
-			Context._CurrentMergeMatchedAndOneNotColumnMappings.Clear();
+			Context.MergeMatchedAndOneNotConditionMappings.Clear();
 			// add all by default
-			Context._CurrentMergeMatchedAndOneNotColumnMappings.AddRange(Context._CurrentColumnMappings.Where(x => x.UseBulkColumn));
+			Context.MergeMatchedAndOneNotConditionMappings.AddRange(Context.Mappings.Where(x => x.UseBulkColumn));
 
 			foreach (string name in IgnoreOnMergeMatchedAndOneNotConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
 				{
-					Context._CurrentMergeMatchedAndOneNotColumnMappings.Remove(columnMapping);
+					Context.MergeMatchedAndOneNotConditionMappings.Remove(columnMapping);
 				}
 			}
 		}

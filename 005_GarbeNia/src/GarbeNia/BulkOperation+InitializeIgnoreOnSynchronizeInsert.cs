@@ -10,7 +10,7 @@ namespace GarbeNia
 			{
 				// This matches by DestinationName. Unknown names are skipped without error, and
 				// the flag is only set.
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.DestinationName == name))
 				{
 					columnMapping.IgnoreOnSynchronizeInsert = true;
 				}

@@ -9,15 +9,15 @@ namespace GarbeNia
 		{
 			// Clearing first rebuilds the list on every call. Example: bulk columns A, B, C
 			// ignoring B leave A, C.
-			Context._CurrentSynchronizeMatchedAndColumnMappings.Clear();
+			Context.SynchronizeMatchedAndConditionMappings.Clear();
 			// add all by default
-			Context._CurrentSynchronizeMatchedAndColumnMappings.AddRange(Context._CurrentColumnMappings.Where(x => x.UseBulkColumn));
+			Context.SynchronizeMatchedAndConditionMappings.AddRange(Context.Mappings.Where(x => x.UseBulkColumn));
 
 			foreach (string name in IgnoreOnSynchronizeMatchedAndConditionNames)
 			{
-				foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
+				foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => x.UseBulkColumn && x.DestinationName == name))
 				{
-					Context._CurrentSynchronizeMatchedAndColumnMappings.Remove(columnMapping);
+					Context.SynchronizeMatchedAndConditionMappings.Remove(columnMapping);
 				}
 			}
 		}

@@ -17,7 +17,7 @@ namespace GarbeNia
 
             foreach (var name in OnMergeInsertInputNames)
             {
-                var columns = Context._CurrentColumnMappings.Where(x => x.SourceName == name).ToList();
+                var columns = Context.Mappings.Where(x => x.SourceName == name).ToList();
                 // A name must match a mapping's SourceName and also a DestinationName in
                 // GetOutputColumns().
                 var column = GetOutputColumns().FirstOrDefault(x => x.DestinationName == name);
@@ -39,7 +39,7 @@ namespace GarbeNia
             }
 
             // Flags are set only after all names pass, so a throw leaves every flag unchanged.
-            foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => !inputColumnMappings.Contains(x)))
+            foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => !inputColumnMappings.Contains(x)))
             {
                 columnMapping.IgnoreOnMergeInsert = true;
             }

@@ -17,7 +17,7 @@ namespace GarbeNia
 
             foreach (var name in OnSynchronizeInsertInputNames)
             {
-                var columns = Context._CurrentColumnMappings.Where(x => x.SourceName == name).ToList();
+                var columns = Context.Mappings.Where(x => x.SourceName == name).ToList();
                 // A name must match a SourceName and also a DestinationName in GetOutputColumns().
                 var column = GetOutputColumns().FirstOrDefault(x => x.DestinationName == name);
 
@@ -38,7 +38,7 @@ namespace GarbeNia
             }
 
             // Flags are set only after all names pass, so a throw changes nothing.
-            foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => !inputColumnMappings.Contains(x)))
+            foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => !inputColumnMappings.Contains(x)))
             {
                 columnMapping.IgnoreOnSynchronizeInsert = true;
             }

@@ -17,7 +17,7 @@ namespace GarbeNia
 
             foreach (var name in OnSynchronizeUpdateInputNames)
             {
-                var columns = Context._CurrentColumnMappings.Where(x => x.SourceName == name).ToList();
+                var columns = Context.Mappings.Where(x => x.SourceName == name).ToList();
                 // A name must match a SourceName and also a DestinationName among
                 // GetNonIdentityColumns().
                 var column = GetNonIdentityColumns().FirstOrDefault(x => x.DestinationName == name);
@@ -39,7 +39,7 @@ namespace GarbeNia
             }
 
             // This runs after every name is checked, so an exception leaves no flag changed.
-            foreach (ColumnMapping2 columnMapping in Context._CurrentColumnMappings.Where(x => !inputColumnMappings.Contains(x)))
+            foreach (ColumnMapping2 columnMapping in Context.Mappings.Where(x => !inputColumnMappings.Contains(x)))
             {
                 columnMapping.IgnoreOnSynchronizeUpdate = true;
             }

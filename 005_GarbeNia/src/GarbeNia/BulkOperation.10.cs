@@ -29,12 +29,12 @@ namespace GarbeNia
 
                 // An explicit MemberColumnNames entry wins even when the column attribute names
                 // something else.
-                if (MemberColumnNames != null && MemberColumnNames.ContainsKey(memberName))
+                if (ColumnMap != null && ColumnMap.ContainsKey(memberName))
                 {
-                    columnName = MemberColumnNames[memberName];
+                    columnName = ColumnMap[memberName];
                 }
                 else if (TryGetColumnAttributeName(member, out columnName) == false ||
-                         TryResolveColumn(columnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false) == false)
+                         TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                 {
                     // The attribute name is dropped if it cannot be resolved, so the member path
                     // (for example "Address") is tried as the column name instead.
@@ -43,7 +43,7 @@ namespace GarbeNia
 
                 try
                 {
-                    column = FindColumn(columnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
                     // FindColumn throws when no column matches; that exception is what sends a
                     // complex-typed member into the nested branch below.
                     var entry = new
@@ -51,12 +51,12 @@ namespace GarbeNia
                                      column6 =
                                          new ColumnMapping2
                                          {
-                                             Accessor = Context.AccessorFactory.GetAccessor(accessor),
+                                             Accessor = Context.Iterator.AsAccessor(accessor),
                                              DestinationColumn = column,
                                              Direction = ColumnMappingDirectionType.Input,
-                                             ColumnName = column.Name,
-                                             EscapedName = column.EscapedName,
-                                             FormattedName = column.EscapedName,
+                                             DestinationName = column.Name,
+                                             DestinationEscapedName = column.EscapedName,
+                                             StagingName = column.EscapedName,
                                              Collation = column.Collation
                                          }
                                  };
@@ -96,18 +96,18 @@ namespace GarbeNia
 
                                 // An explicit MemberColumnNames entry for the dotted path takes
                                 // precedence here too.
-                                if (MemberColumnNames != null && MemberColumnNames.ContainsKey(nestedMemberName))
+                                if (ColumnMap != null && ColumnMap.ContainsKey(nestedMemberName))
                                 {
-                                    nestedColumnName = MemberColumnNames[nestedMemberName];
+                                    nestedColumnName = ColumnMap[nestedMemberName];
                                 }
                                 else if (TryGetColumnAttributeName(member, out nestedColumnName) == false ||
-                                         TryResolveColumn(nestedColumnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false) == false)
+                                         TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                                 {
                                     // Falls back to the dotted path; a nested property with no
                                     // matching column is skipped silently rather than failing the
                                     // whole member.
                                     nestedColumnName = accessor.ToString() + "." + property.Name;
-                                    if (TryResolveColumn(nestedColumnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false) == false)
+                                    if (TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                                     {
                                         continue;
                                     }
@@ -119,16 +119,16 @@ namespace GarbeNia
                                             nestedColumn =
                                                 new ColumnMapping2
                                                 {
-                                                    Accessor = Context.AccessorFactory.GetAccessor(nestedMemberName),
-                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false),
+                                                    Accessor = Context.Iterator.ForPath(nestedMemberName),
+                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
                                                     Direction = ColumnMappingDirectionType.Input
                                                 }
                                         };
                                 // The names are copied after construction because they come from
                                 // the column found in the initializer above.
-                                nestedEntry.nestedColumn.ColumnName = nestedEntry.nestedColumn.DestinationColumn.Name;
-                                nestedEntry.nestedColumn.EscapedName = nestedEntry.nestedColumn.DestinationColumn.EscapedName;
-                                nestedEntry.nestedColumn.FormattedName = nestedEntry.nestedColumn.EscapedName;
+                                nestedEntry.nestedColumn.DestinationName = nestedEntry.nestedColumn.DestinationColumn.Name;
+                                nestedEntry.nestedColumn.DestinationEscapedName = nestedEntry.nestedColumn.DestinationColumn.EscapedName;
+                                nestedEntry.nestedColumn.StagingName = nestedEntry.nestedColumn.DestinationEscapedName;
                                 nestedEntry.nestedColumn.Collation = nestedEntry.nestedColumn.DestinationColumn.Collation;
                                 // The same one-mapping-per-destination-column rule as for
                                 // top-level members applies to nested ones.
@@ -168,30 +168,30 @@ namespace GarbeNia
                 member = accessor.Members.Last();
                 string columnName = null;
 
-                if (MemberColumnNames != null && MemberColumnNames.ContainsKey(memberName))
+                if (ColumnMap != null && ColumnMap.ContainsKey(memberName))
                 {
-                    columnName = MemberColumnNames[memberName];
+                    columnName = ColumnMap[memberName];
                 }
                 else if (TryGetColumnAttributeName(member, out columnName) == false ||
-                         TryResolveColumn(columnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false) == false)
+                         TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                 {
                     columnName = memberName;
                 }
 
                 try
                 {
-                    column = FindColumn(columnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
                     var entry = new
                                  {
                                      column7 =
                                          new ColumnMapping2
                                          {
-                                             Accessor = Context.AccessorFactory.GetAccessor(accessor),
+                                             Accessor = Context.Iterator.AsAccessor(accessor),
                                              DestinationColumn = column,
                                              Direction = ColumnMappingDirectionType.Output,
-                                             ColumnName = column.Name,
-                                             EscapedName = column.EscapedName,
-                                             FormattedName = column.EscapedName,
+                                             DestinationName = column.Name,
+                                             DestinationEscapedName = column.EscapedName,
+                                             StagingName = column.EscapedName,
                                              Collation = column.Collation
                                          }
                                  };
@@ -217,15 +217,15 @@ namespace GarbeNia
                                 string nestedColumnName = "";
                                 string nestedMemberName = accessor.ToString() + "." + property.Name;
 
-                                if (MemberColumnNames != null && MemberColumnNames.ContainsKey(nestedMemberName))
+                                if (ColumnMap != null && ColumnMap.ContainsKey(nestedMemberName))
                                 {
-                                    nestedColumnName = MemberColumnNames[nestedMemberName];
+                                    nestedColumnName = ColumnMap[nestedMemberName];
                                 }
                                 else if (TryGetColumnAttributeName(member, out nestedColumnName) == false ||
-                                         TryResolveColumn(nestedColumnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false) == false)
+                                         TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                                 {
                                     nestedColumnName = accessor.ToString() + "." + property.Name;
-                                    if (TryResolveColumn(nestedColumnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false) == false)
+                                    if (TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                                     {
                                         continue;
                                     }
@@ -237,14 +237,14 @@ namespace GarbeNia
                                             column8 =
                                                 new ColumnMapping2
                                                 {
-                                                    Accessor = Context.AccessorFactory.GetAccessor(nestedMemberName),
-                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsSourceCaseInsensitive, CaseSensitive2, false),
+                                                    Accessor = Context.Iterator.ForPath(nestedMemberName),
+                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
                                                     Direction = ColumnMappingDirectionType.Output
                                                 }
                                         };
-                                nestedEntry.column8.ColumnName = nestedEntry.column8.DestinationColumn.Name;
-                                nestedEntry.column8.EscapedName = nestedEntry.column8.DestinationColumn.EscapedName;
-                                nestedEntry.column8.FormattedName = nestedEntry.column8.EscapedName;
+                                nestedEntry.column8.DestinationName = nestedEntry.column8.DestinationColumn.Name;
+                                nestedEntry.column8.DestinationEscapedName = nestedEntry.column8.DestinationColumn.EscapedName;
+                                nestedEntry.column8.StagingName = nestedEntry.column8.DestinationEscapedName;
                                 nestedEntry.column8.Collation = nestedEntry.column8.DestinationColumn.Collation;
                                 if (Context.OutputMappings.Any(mapping => mapping.DestinationColumn.IsSameNameAs(nestedEntry.column8.DestinationColumn)) == false)
                                 {
@@ -317,7 +317,7 @@ namespace GarbeNia
                     // finally, so a failed lookup leaves it false.
                     Context.IsUsingTableName = true;
 
-                    Context.TableName = ProviderOperationInstance.GetTableName();
+                    Context.TableNameKey = ProviderOperationInstance.GetTableName();
                 }
                 catch (System.Exception)
                 {
@@ -331,13 +331,13 @@ namespace GarbeNia
 
                 if (failed == false)
                 {
-                    isCached = InformationSchemaManager.TableCache.ContainsKey(Context.TableName);
+                    isCached = InformationSchemaManager.TableCache.ContainsKey(Context.TableNameKey);
                     if (isCached)
                     {
                         // From here on the table name is both the cache key and the mode the
                         // provider uses.
                         Context.IsUsingTableName = true;
-                        Context.SchemaCacheKey = Context.TableName;
+                        Context.SchemaCacheKey = Context.TableNameKey;
                     }
                 }
             }
@@ -356,9 +356,9 @@ namespace GarbeNia
             try
             {
                 if (DisableInformationSchemaCache == false &&
-                    Context.InformationTable != null && Context.InformationTable.IsTemporary == false)
+                    Context.Table != null && Context.Table.IsSystemTable == false)
                 {
-                    InformationSchemaManager.TableCache.GetOrAdd(Context.SchemaCacheKey, Context.InformationTable);
+                    InformationSchemaManager.TableCache.GetOrAdd(Context.SchemaCacheKey, Context.Table);
                 }
                 succeeded = true;
             }
@@ -387,7 +387,7 @@ namespace GarbeNia
             System.Exception error = null;
             try
             {
-                Context.InformationTable = ProviderOperationInstance.GetInformationTable();
+                Context.Table = ProviderOperationInstance.GetInformationTable();
                 succeeded = true;
             }
             catch (System.Exception ex)
@@ -406,7 +406,7 @@ namespace GarbeNia
                         // happens, and it is set again only on success.
                         Context.IsUsingTableName = true;
 
-                        Context.InformationTable = ProviderOperationInstance.GetInformationTable();
+                        Context.Table = ProviderOperationInstance.GetInformationTable();
                     }
                     catch (System.Exception)
                     {
@@ -420,11 +420,11 @@ namespace GarbeNia
                     if (failed == false)
                     {
                         Context.IsUsingTableName = true;
-                        // An existing TableName becomes the cache key; otherwise the key is
+                        // An existing TableNameKey becomes the cache key; otherwise the key is
                         // fetched from the provider, which can throw.
-                        if (string.IsNullOrEmpty(Context.TableName) == false)
+                        if (string.IsNullOrEmpty(Context.TableNameKey) == false)
                         {
-                            Context.SchemaCacheKey = Context.TableName;
+                            Context.SchemaCacheKey = Context.TableNameKey;
                             return;
                         }
                         LoadSchemaTableKey();
@@ -452,7 +452,7 @@ namespace GarbeNia
             System.Exception error = null;
             try
             {
-                Context.InformationTable = InformationSchemaManager.TableCache[Context.SchemaCacheKey];
+                Context.Table = InformationSchemaManager.TableCache[Context.SchemaCacheKey];
                 succeeded = true;
             }
             catch (System.Exception ex)
@@ -500,8 +500,10 @@ namespace GarbeNia
             var previous = Context;
             Context = new MappingContext
             {
-                ConnectionString = ConnectionStringValue,
-                DatabaseName = DatabaseName
+                ConnectionString = ConnectionString,
+                DestinationTableName = DestinationTableName,
+                Action = Action,
+                UseAudit = UseAudit
             };
             if (previous != null)
             {
@@ -509,10 +511,10 @@ namespace GarbeNia
                 Context.DatabaseSchemaNaming = previous.DatabaseSchemaNaming;
                 Context.ActionNaming = previous.ActionNaming;
             }
-            // The Both setting makes source and destination case-insensitive; each single setting
-            // affects only its own side.
-            Context.IsDestinationCaseInsensitive = CaseSensitivity == CaseSensitiveType.Both || CaseSensitivity == CaseSensitiveType.DestinationInsensitive;
-            Context.IsSourceCaseInsensitive = CaseSensitivity == CaseSensitiveType.Both || CaseSensitivity == CaseSensitiveType.SourceInsensitive;
+            // Sensitive makes both sides case-sensitive; DestinationInsensitive keeps only the
+            // source sensitive and SourceInsensitive only the destination.
+            Context.IsSourceCaseSensitive = CaseSensitive == CaseSensitiveType.Sensitive || CaseSensitive == CaseSensitiveType.DestinationInsensitive;
+            Context.IsDestinationCaseSensitive = CaseSensitive == CaseSensitiveType.Sensitive || CaseSensitive == CaseSensitiveType.SourceInsensitive;
         }
 
         /// <summary>
@@ -521,7 +523,7 @@ namespace GarbeNia
         /// </summary>
         internal bool IsStopwatchRequired()
         {
-            return ColumnNameCallback != null || LogSqlEnabled || ColumnMappingCallback != null || UseStopwatchForSqlExecutingTime;
+            return ColumnNameCallback != null || UseLogDump || Log != null || UseStopwatchForSqlExecutingTime;
         }
     }
 #pragma warning restore 1591

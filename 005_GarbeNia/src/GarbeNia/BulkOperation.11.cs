@@ -16,30 +16,30 @@ namespace GarbeNia
         {
             // The buffer is created lazily and only while SQL logging is on; the Append further
             // down relies on this having run first.
-            if (this.LogSqlEnabled)
+            if (this.UseLogDump)
             {
-                if (this.LogBuffer == null)
-                    this.LogBuffer = new StringBuilder();
+                if (this.LogDump == null)
+                    this.LogDump = new StringBuilder();
             }
 
             if (this.UseStopwatchForSqlExecutingTime)
             {
-                if (this.SqlStopwatch == null)
-                    this.SqlStopwatch = new Stopwatch();
+                if (this.StopwatchForSqlExecutingTime == null)
+                    this.StopwatchForSqlExecutingTime = new Stopwatch();
                 // The stopwatch is never reset, so each Start adds to the time already measured
                 // and it totals SQL time across executions. Throwing when it is already running
                 // makes every Start pair with exactly one Stop.
-                if (this.SqlStopwatch.IsRunning)
+                if (this.StopwatchForSqlExecutingTime.IsRunning)
                     throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
-                this.SqlStopwatch.Start();
+                this.StopwatchForSqlExecutingTime.Start();
             }
 
             var sb = new StringBuilder();
             // The formatter writes into the same builder first, so its output comes before the
             // standard lines of this entry.
-            if (this.ObjectFormatter != null)
+            if (this.AddLogExecuting != null)
             {
-                this.ObjectFormatter(bulkCopy, sb);
+                this.AddLogExecuting(bulkCopy, sb);
             }
 
             // bulkCopy is dynamic, so DestinationTableName and BulkCopyTimeout are bound at run
@@ -50,16 +50,16 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             // Both callbacks receive the same finished text as the buffer. Each one is invoked
             // even when LogSqlEnabled is false.
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         internal void Log_AddLogExecutedBulkCopy(object bulkCopy)
@@ -68,7 +68,7 @@ namespace GarbeNia
             {
                 // This pairs with the Start in Log_AddLogExecutingBulkCopy; stopping here adds
                 // this bulk copy's duration to the running total.
-                this.SqlStopwatch.Stop();
+                this.StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
@@ -80,37 +80,37 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         internal void LogExecutingCommand(System.Data.Common.DbCommand command)
         {
-            if (this.LogSqlEnabled)
+            if (this.UseLogDump)
             {
-                if (this.LogBuffer == null)
-                    this.LogBuffer = new StringBuilder();
+                if (this.LogDump == null)
+                    this.LogDump = new StringBuilder();
             }
 
             if (this.UseStopwatchForSqlExecutingTime)
             {
-                if (this.SqlStopwatch == null)
-                    this.SqlStopwatch = new Stopwatch();
-                if (this.SqlStopwatch.IsRunning)
+                if (this.StopwatchForSqlExecutingTime == null)
+                    this.StopwatchForSqlExecutingTime = new Stopwatch();
+                if (this.StopwatchForSqlExecutingTime.IsRunning)
                     throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
-                this.SqlStopwatch.Start();
+                this.StopwatchForSqlExecutingTime.Start();
             }
 
             var sb = new StringBuilder();
-            if (this.ObjectFormatter != null)
+            if (this.AddLogExecuting != null)
             {
-                this.ObjectFormatter(command, sb);
+                this.AddLogExecuting(command, sb);
             }
 
             sb.AppendLine("-- Executing Command:");
@@ -129,21 +129,21 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         internal void LogExecutedCommand(DbCommand command, string result)
         {
             if (this.UseStopwatchForSqlExecutingTime)
             {
-                this.SqlStopwatch.Stop();
+                this.StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
@@ -156,14 +156,14 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         internal void LogRetryingAfterError(DbException d, TimeSpan timeSpentOnError)
@@ -172,8 +172,8 @@ namespace GarbeNia
             {
                 // The null check covers a failure raised before any Start has created the
                 // stopwatch.
-                if (this.SqlStopwatch != null)
-                    this.SqlStopwatch.Stop();
+                if (this.StopwatchForSqlExecutingTime != null)
+                    this.StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
@@ -187,22 +187,22 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         internal void LogFailedCommand(DbException d)
         {
             if (this.UseStopwatchForSqlExecutingTime)
             {
-                if (this.SqlStopwatch != null)
-                    this.SqlStopwatch.Stop();
+                if (this.StopwatchForSqlExecutingTime != null)
+                    this.StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
@@ -213,14 +213,14 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         internal void LogException(Exception d)
@@ -231,8 +231,8 @@ namespace GarbeNia
             {
                 // The stopwatch is stopped so that time spent handling the error is not added to
                 // SQL time.
-                if (this.SqlStopwatch != null)
-                    this.SqlStopwatch.Stop();
+                if (this.StopwatchForSqlExecutingTime != null)
+                    this.StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
@@ -246,14 +246,14 @@ namespace GarbeNia
 
             result = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(result);
+            if (this.UseLogDump)
+                this.LogDump.Append(result);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(result);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(result);
+            if (this.Log != null)
+                this.Log(result);
         }
 
         internal void LogOpeningConnection(DbConnection connection)
@@ -264,21 +264,21 @@ namespace GarbeNia
             // time.
             if (this.UseStopwatchForSqlExecutingTime)
             {
-                if (this.SqlStopwatch != null)
-                    this.SqlStopwatch.Stop();
+                if (this.StopwatchForSqlExecutingTime != null)
+                    this.StopwatchForSqlExecutingTime.Stop();
             }
 
-            if (this.LogSqlEnabled)
+            if (this.UseLogDump)
             {
-                if (this.LogBuffer == null)
-                    this.LogBuffer = new StringBuilder();
+                if (this.LogDump == null)
+                    this.LogDump = new StringBuilder();
             }
 
             var sb = new StringBuilder();
 
-            if (this.ObjectFormatter != null)
+            if (this.AddLogExecuting != null)
             {
-                this.ObjectFormatter(connection, sb);
+                this.AddLogExecuting(connection, sb);
             }
 
             sb.AppendLine("Opening connection: " + RemoveCredentials(connection.ConnectionString));
@@ -286,14 +286,14 @@ namespace GarbeNia
 
             result = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(result);
+            if (this.UseLogDump)
+                this.LogDump.Append(result);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(result);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(result);
+            if (this.Log != null)
+                this.Log(result);
         }
 
         /// <summary>
@@ -323,8 +323,8 @@ namespace GarbeNia
         {
             if (this.UseStopwatchForSqlExecutingTime)
             {
-                if (this.SqlStopwatch != null)
-                    this.SqlStopwatch.Stop();
+                if (this.StopwatchForSqlExecutingTime != null)
+                    this.StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
@@ -334,14 +334,14 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         /// <summary>
@@ -350,10 +350,10 @@ namespace GarbeNia
         /// </summary>
         internal void LogMessageBlock(string target)
         {
-            if (this.LogSqlEnabled)
+            if (this.UseLogDump)
             {
-                if (this.LogBuffer == null)
-                    this.LogBuffer = new StringBuilder();
+                if (this.LogDump == null)
+                    this.LogDump = new StringBuilder();
             }
 
             var sb = new StringBuilder();
@@ -365,14 +365,14 @@ namespace GarbeNia
 
             var log = sb.ToString();
 
-            if (this.LogSqlEnabled)
-                this.LogBuffer.Append(log);
+            if (this.UseLogDump)
+                this.LogDump.Append(log);
 
             if (this.ColumnNameCallback != null)
                 this.ColumnNameCallback(log);
 
-            if (this.ColumnMappingCallback != null)
-                this.ColumnMappingCallback(log);
+            if (this.Log != null)
+                this.Log(log);
         }
 
         #endregion Log

@@ -21,10 +21,11 @@ namespace GarbeNia
         internal enum OperationKind
         {
             None,
-            Insert,
-            Update,
-            Delete,
-            Merge
+            Inserted,
+            Updated,
+            Deleted,
+            Total,
+            SoftDeleted
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace GarbeNia
         {
             var i = default(int);
             var returnValues = new List<string>();
-            var s = Context.Source;
+            var s = Context.Iterator;
             if (s is DataTableCursor)
             {
                 var dataTable = ((DataTableCursor) s).Table;
@@ -82,10 +82,10 @@ namespace GarbeNia
         private List<string> GetKeyColumnNames()
         {
             var columnsToMap = new List<string>();
-            if (!string.IsNullOrEmpty(KeyColumnNamesText))
-                columnsToMap = KeyColumnNamesText.Split(new[] {";"}, StringSplitOptions.RemoveEmptyEntries).ToList();
-            else if (KeyColumnsSelector != null)
-                columnsToMap = MemberPathExtensions.ToMemberPaths(KeyColumnsSelector).Select(x => x.Name).ToList();
+            if (!string.IsNullOrEmpty(AutoMapIdentityName))
+                columnsToMap = AutoMapIdentityName.Split(new[] {";"}, StringSplitOptions.RemoveEmptyEntries).ToList();
+            else if (LambdaAutoMapIdentityExpression != null)
+                columnsToMap = MemberPathExtensions.ToMemberPaths(LambdaAutoMapIdentityExpression).Select(x => x.ToString()).ToList();
             return columnsToMap;
         }
 
@@ -105,19 +105,19 @@ namespace GarbeNia
                 var sourceColumnList = GetSourceColumnNames();
                 if (sourceColumnList.Count > 0)
                 {
-                    var destinationRecords = Context.Table.GetColumnDictionary(this);
+                    var destinationRecords = Context.Table.GetColumns(this);
                     foreach (var sourceColumn in sourceColumnList)
                     {
                         if (!destinationRecords.ContainsKey(sourceColumn)) continue;
-                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
                         var information = new ColumnMapping2
                         {
-                            Accessor = Context.Source.IndexedPath(sourceColumn),
+                            Accessor = Context.Iterator.IndexedPath(sourceColumn),
                             DestinationColumn = columnInformation,
                             DestinationName = columnInformation.Name,
                             DestinationEscapedName = columnInformation.EscapedName,
-                            DestinationOutputEscapedName = columnInformation.EscapedName,
-                            DestinationCollation = columnInformation.Collation
+                            StagingName = columnInformation.EscapedName,
+                            Collation = columnInformation.Collation
                         };
                         Context.Mappings.Add(information);
                         Context.InputMappings.Add(information);
@@ -143,10 +143,10 @@ namespace GarbeNia
         private List<string> GetMatchColumnNames()
         {
             var columnsToMap = new List<string>();
-            if (!string.IsNullOrEmpty(MatchColumnNamesText))
-                columnsToMap = MatchColumnNamesText.Split(new[] {";"}, StringSplitOptions.RemoveEmptyEntries).ToList();
-            else if (MatchColumnsSelector != null)
-                columnsToMap = MemberPathExtensions.ToMemberPaths(MatchColumnsSelector).Select(x => x.Name).ToList();
+            if (!string.IsNullOrEmpty(AutoMapKeyName))
+                columnsToMap = AutoMapKeyName.Split(new[] {";"}, StringSplitOptions.RemoveEmptyEntries).ToList();
+            else if (LambdaAutoMapKeyExpression != null)
+                columnsToMap = MemberPathExtensions.ToMemberPaths(LambdaAutoMapKeyExpression).Select(x => x.ToString()).ToList();
             return columnsToMap;
         }
 
@@ -159,6 +159,17 @@ namespace GarbeNia
             var columnMapping = new ColumnMapping(columnToMap);
             information.Mapping = columnMapping;
             AutoMapColumnBuilder(columnToMap, columnMapping);
+            FileColumnMapping(information);
+        }
+
+        /// <summary>
+        /// Files a mapping into the context lists its ColumnMapping selects: concurrency, source
+        /// and destination kind, audit mode, direction, coalesce, key, identity and case
+        /// sensitivity.
+        /// </summary>
+        private void FileColumnMapping(ColumnMapping2 information)
+        {
+            var columnMapping = information.Mapping;
 
             // An input concurrency column is compared against the destination. Unless it is locked
             // or computed, it is also read back.
@@ -233,10 +244,10 @@ namespace GarbeNia
                 information.IsIdentity = true;
             var isSourceCaseSensitive = Context.IsSourceCaseSensitive;
             var isDestinationCaseSensitive = Context.IsDestinationCaseSensitive;
-            // None keeps the context defaults. Sensitive makes both sides sensitive.
+            // Inherit keeps the context defaults. Sensitive makes both sides sensitive.
             // DestinationInsensitive makes only the source sensitive, and SourceInsensitive makes
             // only the destination sensitive.
-            if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.None)
+            if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit)
             {
                 isSourceCaseSensitive = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive || columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
 
@@ -272,29 +283,29 @@ namespace GarbeNia
                 var sourceColumnList = GetRowFieldNames();
                 if (sourceColumnList.Count > 0)
                 {
-                    var destinationRecords = Context.Table.GetColumnDictionary(this);
+                    var destinationRecords = Context.Table.GetColumns(this);
                     var matchColumns = GetMatchColumnNames();
                     var keyColumns = GetKeyColumnNames();
                     foreach (var sourceColumn in sourceColumnList)
                     {
                         if (!destinationRecords.ContainsKey(sourceColumn)) continue;
-                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
                         var information = new ColumnMapping2
                         {
-                            Accessor = Context.Source.ForPath(sourceColumn),
+                            Accessor = Context.Iterator.ForPath(sourceColumn),
                             DestinationColumn = columnInformation,
                             DestinationName = columnInformation.Name,
                             DestinationEscapedName = columnInformation.EscapedName,
-                            DestinationOutputEscapedName = columnInformation.EscapedName,
-                            DestinationCollation = columnInformation.Collation,
+                            StagingName = columnInformation.EscapedName,
+                            Collation = columnInformation.Collation,
                             IsAutoMapped = true
                         };
 
-                        if (ColumnValueConverter != null)
+                        if (AutoMapValueFactory != null)
                         {
                             // Wraps the accessor so every read goes through ColumnValueConverter.
                             // The mapping is then treated as a computed value.
-                            information.Accessor = new FuncValueAccessor(sourceColumn, ColumnValueConverter, information.Accessor);
+                            information.Accessor = new FuncValueAccessor(sourceColumn, AutoMapValueFactory, information.Accessor);
                             Context.ComputedValueMappings.Add(information);
                         }
 
@@ -304,7 +315,7 @@ namespace GarbeNia
                             // or when the destination column name matches the match text. This
                             // lets match names be given in either source or destination spelling.
                             if (matchColumns.Contains(sourceColumn)
-                                || !string.IsNullOrEmpty(MatchColumnNamesText) && (matchColumns.Contains(columnInformation.Name) || MatchColumnNamesText == columnInformation.Name))
+                                || !string.IsNullOrEmpty(AutoMapKeyName) && (matchColumns.Contains(columnInformation.Name) || AutoMapKeyName == columnInformation.Name))
                                 information.IsPrimaryKey = true;
                         }
 
@@ -312,7 +323,7 @@ namespace GarbeNia
                         {
                             // Key columns mark the mapping as identity, not as primary key.
                             if (keyColumns.Contains(sourceColumn)
-                                || !string.IsNullOrEmpty(KeyColumnNamesText) && (keyColumns.Contains(columnInformation.Name) || KeyColumnNamesText == columnInformation.Name))
+                                || !string.IsNullOrEmpty(AutoMapIdentityName) && (keyColumns.Contains(columnInformation.Name) || AutoMapIdentityName == columnInformation.Name))
                                 information.IsIdentity = true;
                         }
 
@@ -333,10 +344,10 @@ namespace GarbeNia
                         // it.
                         if (columnInformation.DbType != null)
                             if (columnInformation.DbType.ToString() == "Timestamp")
-                                if (ProviderKind == ProviderType.GlimpseSqlServer ||
-                                    ProviderKind == ProviderType.MiniProfilerSqlServer ||
-                                    ProviderKind == ProviderType.HibernatingRhinosAppenderSqlServer ||
-                                    ProviderKind == ProviderType.SqlServer)
+                                if (Provider == ProviderType.GlimpseSqlServer ||
+                                    Provider == ProviderType.MiniProfilerSqlServer ||
+                                    Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
+                                    Provider == ProviderType.SqlServer)
                                     continue;
 
                         // Output and Formula mappings are never sent as input values.
@@ -366,7 +377,7 @@ namespace GarbeNia
             var internalSuccess = false;
             try
             {
-                var sourceColumnList = Context.Source;
+                var sourceColumnList = Context.Iterator;
                 // A source of unknown kind yields -1, which skips mapping and throws. A row set
                 // with no rows makes First throw, and that exception is wrapped below.
                 var sourceColumnListCount = sourceColumnList is DataTableCursor
@@ -395,8 +406,8 @@ namespace GarbeNia
                             DestinationColumn = destinationColumn,
                             DestinationName = destinationColumn.Name,
                             DestinationEscapedName = destinationColumn.EscapedName,
-                            DestinationOutputEscapedName = destinationColumn.EscapedName,
-                            DestinationCollation = destinationColumn.Collation,
+                            StagingName = destinationColumn.EscapedName,
+                            Collation = destinationColumn.Collation,
                             IsAutoMapped = true
                         };
                         Context.InputMappings.Add(information);
@@ -420,27 +431,27 @@ namespace GarbeNia
         private void ValidateBatchDelayInterval()
         {
             // Zero is allowed, only negative values are rejected.
-            if (BatchDelayValue < 0)
+            if (BatchDelayInterval < 0)
                 throw new Exception("Invalid BatchDelayInterval value. The value must be greater than or equal to Zero.");
         }
 
         private void ValidateBatchSize()
         {
             // Valid range is 0 to 1,000,000 inclusive.
-            if (BatchSize2 < 0 || BatchSize2 > 1000000)
+            if (BatchSize < 0 || BatchSize > 1000000)
                 throw new Exception("Invalid BatchSize value. The value must be greater than or equal to Zero and less or equal to one million.");
         }
 
         private void ValidateBatchTimeout()
         {
             // Zero is allowed, only negative values are rejected.
-            if (BatchTimeoutValue < 0)
+            if (BatchTimeout < 0)
                 throw new Exception("Invalid BatchTimeout value. The value must be greater than or equal to Zero.");
         }
 
-        private bool HasKeyExpression()
+        private bool HasIgnoreOnUpdateExpression()
         {
-            return SourceKeyExpression != null;
+            return LambdaIgnoreOnUpdateExpression != null;
         }
 
         #endregion

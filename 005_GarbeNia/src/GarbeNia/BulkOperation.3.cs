@@ -7,7 +7,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Security.Cryptography;
-using GarbeNia.Extensions;
 using GarbeNia.Internal;
 
 namespace GarbeNia
@@ -27,7 +26,7 @@ namespace GarbeNia
                 // Every failure in this loop, including one rethrown from the inner catch, is
                 // wrapped by the outer catch into a single exception that keeps the cause as inner
                 // exception.
-                foreach (var member in MemberPathExtensions.ToMemberPaths(ColumnInputLambda))
+                foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaInputExpression))
                 {
                     var keyed = new KeyedFilter();
                     keyed.key = member;
@@ -43,11 +42,11 @@ namespace GarbeNia
                         // Column name order: a caller override for the exact path, then the
                         // member's column attribute name if it resolves to a real column, else the
                         // path itself.
-                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(path))
+                        if (ColumnMap != null && ColumnMap.ContainsKey(path))
                         {
-                            columnName = ColumnNameOverrides[path];
+                            columnName = ColumnMap[path];
                         }
-                        else if (!TryGetColumnAttributeName(memberInfo, out columnName) || !TryResolveColumn(columnName, Context.Columns, CaseSensitive2, false))
+                        else if (!TryGetColumnAttributeName(memberInfo, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                         {
                             columnName = path;
                         }
@@ -58,17 +57,17 @@ namespace GarbeNia
                         try
                         {
                             var matcher = new ColumnSetMatcher();
-                            var column = FindColumn(columnName, Context.Columns, CaseSensitive2, false);
+                            var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
 
                             matcher.column10 = new ColumnMapping2
                             {
-                                Source = Context.AccessorFactory.Create(keyed.key),
+                                Accessor = Context.Iterator.AsAccessor(keyed.key),
                                 DestinationColumn = column,
                                 Direction = ColumnMappingDirectionType.None
                             };
                             matcher.column10.DestinationName = matcher.column10.DestinationColumn.Name;
                             matcher.column10.DestinationEscapedName = matcher.column10.DestinationColumn.EscapedName;
-                            matcher.column10.DestinationSqlName = matcher.column10.DestinationEscapedName;
+                            matcher.column10.StagingName = matcher.column10.DestinationEscapedName;
                             matcher.column10.Collation = matcher.column10.DestinationColumn.Collation;
 
                             // When an equal mapping already exists, the new one is dropped and
@@ -115,17 +114,17 @@ namespace GarbeNia
                                     // is used for the override lookup and the accessor.
                                     var nestedPath = keyed.key.ToString() + "." + property.Name;
 
-                                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(nestedPath))
+                                    if (ColumnMap != null && ColumnMap.ContainsKey(nestedPath))
                                     {
-                                        nestedColumnName = ColumnNameOverrides[nestedPath];
+                                        nestedColumnName = ColumnMap[nestedPath];
                                     }
-                                    else if (!TryGetColumnAttributeName(memberInfo, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.Columns, CaseSensitive2, false))
+                                    else if (!TryGetColumnAttributeName(memberInfo, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                     {
                                         nestedColumnName = keyed.key.ToString() + "." + property.Name;
 
                                         // A child with no matching column is skipped silently,
                                         // even when ContinueOnError is false.
-                                        if (!TryResolveColumn(nestedColumnName, Context.Columns, CaseSensitive2, false))
+                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             continue;
                                         }
@@ -133,13 +132,13 @@ namespace GarbeNia
 
                                     altMatcher.column11 = new ColumnMapping2
                                     {
-                                        Source = Context.AccessorFactory.Create(nestedPath),
-                                        DestinationColumn = FindColumn(nestedColumnName, Context.Columns, CaseSensitive2, false),
+                                        Accessor = Context.Iterator.ForPath(nestedPath),
+                                        DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
                                         Direction = ColumnMappingDirectionType.None
                                     };
                                     altMatcher.column11.DestinationName = altMatcher.column11.DestinationColumn.Name;
                                     altMatcher.column11.DestinationEscapedName = altMatcher.column11.DestinationColumn.EscapedName;
-                                    altMatcher.column11.DestinationSqlName = altMatcher.column11.DestinationEscapedName;
+                                    altMatcher.column11.StagingName = altMatcher.column11.DestinationEscapedName;
                                     altMatcher.column11.Collation = altMatcher.column11.DestinationColumn.Collation;
 
                                     if (!Context.Mappings.Any(altMatcher.Matches))
@@ -181,192 +180,188 @@ namespace GarbeNia
 
         private bool HasInputExpression()
         {
-            return ColumnInputLambda != null;
+            return LambdaInputExpression != null;
         }
 
-        private bool HasMergeInsertExpression()
+        private bool HasIgnoreOnMergeInsertExpression()
         {
-            return MergeInsertLambda != null;
+            return LambdaIgnoreOnMergeInsertExpression != null;
         }
 
-        private bool HasSynchronizeUpdateExpression()
+        private bool HasIgnoreOnMergeUpdateExpression()
         {
-            return SynchronizeUpdateLambda != null;
+            return LambdaIgnoreOnMergeUpdateExpression != null;
         }
 
-        private bool HasMergeUpdateExpression()
+        private bool HasIgnoreOnSynchronizeUpdateExpression()
         {
-            return MergeUpdateLambda != null;
+            return LambdaIgnoreOnSynchronizeUpdateExpression != null;
         }
 
-        private bool HasSynchronizeInsertExpression()
+        private bool HasIgnoreOnSynchronizeInsertExpression()
         {
-            return SynchronizeInsertLambda != null;
+            return LambdaIgnoreOnSynchronizeInsertExpression != null;
         }
 
-        private bool HasDeleteExpression()
+        private bool HasIgnoreOnInsertExpression()
         {
-            return DeleteLambda != null;
+            return LambdaIgnoreOnInsertExpression != null;
         }
 
-        private bool HasMatchExpression()
+        private bool HasCoalesceDestinationOnMergeUpdateExpression()
         {
-            return FlagFilterFive != null;
+            return LambdaCoalesceDestinationOnMergeUpdateExpression != null;
         }
 
-        private bool HasOnMatchExpression()
+        private bool HasCoalesceDestinationOnUpdateExpression()
         {
-            return FlagFilterFour != null;
+            return LambdaCoalesceDestinationOnUpdateExpression != null;
         }
 
-        private bool HasTargetExpression()
+        private bool HasIgnoreColumnOutputExpression()
         {
-            return TargetLambda != null;
+            return LambdaIgnoreColumnOutputExpression != null;
         }
 
-        private bool HasSourceExpression()
+        private bool HasIgnoreOnMergeMatchedAndConditionExpression()
         {
-            return RebuildFilterOne != null;
+            return LambdaIgnoreOnMergeMatchedAndConditionExpression != null;
         }
 
-        private bool HasIdentityExpression()
+        private bool HasOnMergeInsertInputExpression()
         {
-            return OnMergeInsertInputLambda != null;
+            return LambdaOnMergeInsertInputExpression != null;
         }
 
-        private bool HasKeyExpression2()
+        private bool HasOnSynchronizeUpdateInputExpression()
         {
-            return OnSynchronizeUpdateInputLambda != null;
+            return LambdaOnSynchronizeUpdateInputExpression != null;
         }
 
-        private bool HasPartitionExpression()
+        private bool HasOnSynchronizeInsertInputExpression()
         {
-            return OnSynchronizeInsertInputLambda != null;
+            return LambdaOnSynchronizeInsertInputExpression != null;
         }
 
-        private bool HasOrderExpression()
+        private bool HasOnMergeUpdateInputExpression()
         {
-            return OnMergeUpdateInputLambda != null;
+            return LambdaOnMergeUpdateInputExpression != null;
         }
 
-        private bool HasFilterExpression()
+        private bool HasIgnoreOnMergeMatchedAndOneNotConditionExpression()
         {
-            return RebuildFilterTwo != null;
+            return LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasGroupExpression()
+        private bool HasIgnoreOnDeleteMatchedAndConditionExpression()
         {
-            return RebuildFilterThree != null;
+            return LambdaIgnoreOnDeleteMatchedAndConditionExpression != null;
         }
 
-        private bool HasUpdateExpression()
+        private bool HasCoalesceOnUpdateExpression()
         {
-            return FlagFilterOne != null;
+            return LambdaCoalesceOnUpdateExpression != null;
         }
 
-        private bool HasInsertExpression()
+        private bool HasCoalesceOnMergeUpdateExpression()
         {
-            return FlagFilterTwo != null;
+            return LambdaCoalesceOnMergeUpdateExpression != null;
         }
 
-        private bool HasValueExpression()
+        private bool HasCoalesceOnSynchronizeUpdateExpression()
         {
-            return FlagFilterThree != null;
+            return LambdaCoalesceOnSynchronizeUpdateExpression != null;
         }
 
-        private bool HasNameExpression()
+        private bool HasInputOutputExpression()
         {
-            return ColumnInputOutputExpression2 != null;
+            return LambdaInputOutputExpression != null;
         }
 
-        private bool HasTypeExpression()
+        private bool HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()
         {
-            return RebuildFilterFour != null;
+            return LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasLabelExpression()
+        private bool HasIgnoreOnSynchronizeMatchedAndConditionExpression()
         {
-            return RebuildFilterFive != null;
+            return LambdaIgnoreOnSynchronizeMatchedAndConditionExpression != null;
         }
 
-        private bool HasCountExpression()
+        private bool HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()
         {
-            return RebuildFilterSix != null;
+            return LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasLimitExpression()
+        private bool HasUpdateMatchedAndOneNotConditionExpression()
         {
-            return AppendFilterOne != null;
+            return LambdaUpdateMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasOffsetExpression()
+        private bool HasMergeMatchedAndOneNotConditionExpression()
         {
-            return AppendFilterTwo != null;
+            return LambdaMergeMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasRowExpression()
+        private bool HasMergeMatchedAndConditionExpression()
         {
-            return AppendFilterThree != null;
+            return LambdaMergeMatchedAndConditionExpression != null;
         }
 
-        private bool HasColumnExpression()
+        private bool HasDeleteMatchedAndConditionExpression()
         {
-            return AppendFilterFour != null;
+            return LambdaDeleteMatchedAndConditionExpression != null;
         }
 
-        private bool HasSchemaExpression()
+        private bool HasSynchronizeMatchedAndOneNotConditionExpression()
         {
-            return AppendFilterFive != null;
+            return LambdaSynchronizeMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasTableExpression()
+        private bool HasIgnoreOnUpdateMatchedAndConditionExpression()
         {
-            return RebuildFilterSeven != null;
+            return LambdaIgnoreOnUpdateMatchedAndConditionExpression != null;
         }
 
-        private bool HasViewExpression()
+        private bool HasUpdateMatchedAndConditionExpression()
         {
-            return AppendFilterSix != null;
+            return LambdaUpdateMatchedAndConditionExpression != null;
         }
 
-        private bool HasProcedureExpression()
+        private bool HasSynchronizeMatchedAndConditionExpression()
         {
-            return AppendFilterSeven != null;
+            return LambdaSynchronizeMatchedAndConditionExpression != null;
         }
 
-        private bool HasTriggerExpression()
+        private bool HasDeleteMatchedAndOneNotConditionExpression()
         {
-            return AppendFilterEight != null;
+            return LambdaDeleteMatchedAndOneNotConditionExpression != null;
         }
 
-        private bool HasIndexExpression()
+        private bool HasCoalesceDestinationOnSynchronizeUpdateExpression()
         {
-            return FlagFilterSix != null;
+            return LambdaCoalesceDestinationOnSynchronizeUpdateExpression != null;
         }
 
-        private bool HasConstraintExpression()
+        private bool HasColumnStagingTableFormulaExpression()
         {
-            return IdentityExpression != null;
+            return LambdaColumnStagingTableFormulaExpression != null;
         }
 
-        private bool HasSequenceExpression()
-        {
-            return ColumnInputExpression2 != null;
-        }
 
-        private bool HasRoutineExpression()
+        private bool HasColumnOutputExpression()
         {
             return ColumnOutputExpression != null;
         }
 
         internal bool HasCustomExpression()
         {
-            return PrimaryKeyExpression != null;
+            return LambdaPrimaryKeyExpression != null;
         }
 
-        private bool HasExtraExpression()
+        private bool HasSynchronizeDeleteKeySubsetExpression()
         {
-            return SynchronizeDeleteKeyExpression != null;
+            return LambdaSynchronizeDeleteKeySubsetExpression != null;
         }
 
         /// <summary>
@@ -375,88 +370,87 @@ namespace GarbeNia
         /// </summary>
         private void MarkMergeInsertFlags()
         {
-            foreach (var member in MemberPathExtensions.ToMemberPaths(MergeInsertLambda))
+            foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnMergeInsertExpression))
             {
                 var filter = new MergeInsertFilter();
                 filter.member = member;
 
                 foreach (var mapping in Context.Mappings.Where(filter.Matches))
                 {
-                    mapping.MergeInsertFlag = true;
+                    mapping.IgnoreOnMergeInsert = true;
                 }
             }
         }
 
         private void MarkMergeUpdateFlags()
         {
-            foreach (var member in MemberPathExtensions.ToMemberPaths(SynchronizeUpdateLambda))
+            foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnMergeUpdateExpression))
             {
                 var filter = new MergeUpdateFilter();
                 filter.member = member;
 
                 foreach (var mapping in Context.Mappings.Where(filter.Matches))
                 {
-                    mapping.MergeUpdateFlag = true;
+                    mapping.IgnoreOnMergeUpdate = true;
                 }
             }
         }
 
         private void MarkSynchronizeUpdateFlags()
         {
-            foreach (var member in MemberPathExtensions.ToMemberPaths(MergeUpdateLambda))
+            foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnSynchronizeUpdateExpression))
             {
                 var filter = new SyncInsertFilter();
                 filter.member = member;
 
                 foreach (var mapping in Context.Mappings.Where(filter.Matches))
                 {
-                    mapping.SynchronizeUpdateFlag = true;
+                    mapping.IgnoreOnSynchronizeUpdate = true;
                 }
             }
         }
 
         private void MarkSynchronizeInsertFlags()
         {
-            foreach (var member in MemberPathExtensions.ToMemberPaths(SynchronizeInsertLambda))
+            foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnSynchronizeInsertExpression))
             {
                 var filter = new SyncUpdateFilter();
                 filter.member = member;
 
                 foreach (var mapping in Context.Mappings.Where(filter.Matches))
                 {
-                    mapping.SynchronizeInsertFlag = true;
+                    mapping.IgnoreOnSynchronizeInsert = true;
                 }
             }
         }
 
         /// <summary>
-        /// Removes matches from Context.KeyMappings only; Context.Mappings and the other lists stay
-        /// unchanged.
+        /// Flags the matching mappings IgnoreOnUpdate; the mapping lists stay unchanged.
         /// </summary>
-        private void RemoveMatchingColumns()
+        private void MarkIgnoreOnUpdateFlags()
         {
-            foreach (var member in MemberPathExtensions.ToMemberPaths(SourceKeyExpression))
+            foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnUpdateExpression))
             {
                 var filter = new RemoveFilter();
                 filter.member = member;
 
                 foreach (var mapping in Context.Mappings.Where(filter.Matches))
                 {
-                    Context.KeyMappings.Remove(mapping);
+                    mapping.IgnoreOnUpdate = true;
                 }
             }
         }
 
-        private void MarkDeleteFlags()
+        private void MarkIgnoreOnInsertFlags()
         {
-            foreach (var member in MemberPathExtensions.ToMemberPaths(DeleteLambda))
+            foreach (var member in MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnInsertExpression))
             {
                 var filter = new FlagFilter();
                 filter.member = member;
 
                 foreach (var mapping in Context.Mappings.Where(filter.Matches))
                 {
-                    mapping.DeleteFlag = true;
+                    mapping.IgnoreOnInsert = true;
                 }
             }
         }
@@ -468,7 +462,7 @@ namespace GarbeNia
         private void AddOnMergeInsertInputColumns()
         {
             var builder = new OnMergeInsertBuilder();
-            var members = MemberPathExtensions.ToMemberPaths(OnMergeInsertInputLambda);
+            var members = MemberPathExtensions.ToMemberPaths(LambdaOnMergeInsertInputExpression);
             builder.columns = new List<ColumnMapping2>();
 
             foreach (var member in members)
@@ -499,10 +493,10 @@ namespace GarbeNia
             }
 
             // Flags are set only after every member has passed validation, so a throw above leaves
-            // no OnMergeInsertInput flag set by this call.
-            foreach (var mapping in Context.Mappings.Where(builder.Contains))
+            // no IgnoreOnMergeInsert flag set by this call. The mappings not named are the ignored ones.
+            foreach (var mapping in Context.Mappings.Where(x => !builder.Contains(x)))
             {
-                mapping.OnMergeInsertInput = true;
+                mapping.IgnoreOnMergeInsert = true;
             }
         }
 
@@ -513,7 +507,7 @@ namespace GarbeNia
         private void AddOnSynchronizeUpdateInputColumns()
         {
             var builder = new OnSynchronizeUpdateBuilder();
-            var members = MemberPathExtensions.ToMemberPaths(OnSynchronizeUpdateInputLambda);
+            var members = MemberPathExtensions.ToMemberPaths(LambdaOnSynchronizeUpdateInputExpression);
             builder.columns = new List<ColumnMapping2>();
 
             foreach (var member in members)
@@ -542,9 +536,9 @@ namespace GarbeNia
 
             // Runs only after all members are validated; a failure above sets no
             // OnSynchronizeUpdateInput flag.
-            foreach (var mapping in Context.Mappings.Where(builder.Contains))
+            foreach (var mapping in Context.Mappings.Where(x => !builder.Contains(x)))
             {
-                mapping.OnSynchronizeUpdateInput = true;
+                mapping.IgnoreOnSynchronizeUpdate = true;
             }
         }
 
@@ -555,7 +549,7 @@ namespace GarbeNia
         private void AddOnSynchronizeInsertInputColumns()
         {
             var builder = new OnSynchronizeInsertBuilder();
-            var members = MemberPathExtensions.ToMemberPaths(OnSynchronizeInsertInputLambda);
+            var members = MemberPathExtensions.ToMemberPaths(LambdaOnSynchronizeInsertInputExpression);
             builder.columns = new List<ColumnMapping2>();
 
             foreach (var member in members)
@@ -584,9 +578,9 @@ namespace GarbeNia
 
             // Runs only after all members are validated; a failure above sets no
             // OnSynchronizeInsertInput flag.
-            foreach (var mapping in Context.Mappings.Where(builder.Contains))
+            foreach (var mapping in Context.Mappings.Where(x => !builder.Contains(x)))
             {
-                mapping.OnSynchronizeInsertInput = true;
+                mapping.IgnoreOnSynchronizeInsert = true;
             }
         }
 
@@ -597,7 +591,7 @@ namespace GarbeNia
         private void AddOnMergeUpdateInputColumns()
         {
             var builder = new OnMergeUpdateBuilder();
-            var members = MemberPathExtensions.ToMemberPaths(OnMergeUpdateInputLambda);
+            var members = MemberPathExtensions.ToMemberPaths(LambdaOnMergeUpdateInputExpression);
             builder.columns = new List<ColumnMapping2>();
 
             foreach (var member in members)
@@ -626,9 +620,9 @@ namespace GarbeNia
 
             // Runs only after all members are validated; a failure above sets no
             // OnMergeUpdateInput flag.
-            foreach (var mapping in Context.Mappings.Where(builder.Contains))
+            foreach (var mapping in Context.Mappings.Where(x => !builder.Contains(x)))
             {
-                mapping.OnMergeUpdateInput = true;
+                mapping.IgnoreOnMergeUpdate = true;
             }
         }
 
@@ -636,14 +630,14 @@ namespace GarbeNia
         /// Rebuilds Context.OutputMappings from scratch: every mapping that passes IsIncluded,
         /// minus those matching a member of TargetLambda.
         /// </summary>
-        private void ResetInputColumns()
+        private void RemoveIgnoredOutputColumns()
         {
-            var members = MemberPathExtensions.ToMemberPaths(TargetLambda);
+            var members = MemberPathExtensions.ToMemberPaths(LambdaIgnoreColumnOutputExpression);
 
             // Clearing first makes repeated calls give the same result instead of piling up
             // entries. For example, 5 included mappings with 2 matched by TargetLambda leave 3.
             Context.OutputMappings.Clear();
-            Context.OutputMappings.AddRange(Context.Mappings.Where(DelegateCache.AttributePredicates.IsIncluded));
+            Context.OutputMappings.AddRange(Context.Mappings.Where(x => x.IsIdentity || x.Direction == ColumnMappingDirectionType.Output || x.Direction == ColumnMappingDirectionType.InputOutput || x.Direction == ColumnMappingDirectionType.FormulaOutput));
 
             foreach (var member in members)
             {

@@ -11,16 +11,16 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         /// <summary>
-        /// Every mapping whose destination name equals a member of the identity expression is
-        /// flagged. One identity member can therefore flag several mappings.
+        /// Every mapping whose destination name equals a member of the staging table formula
+        /// expression is flagged. One member can therefore flag several mappings.
         /// </summary>
         private void FlagMatchingColumns()
         {
-            foreach (var mapPropery in MemberPathExtensions.ToMemberPaths(IdentityExpression))
+            foreach (var mapPropery in MemberPathExtensions.ToMemberPaths(LambdaColumnStagingTableFormulaExpression))
             {
-                foreach (var synchoMap in Context.AllColumnMappings.Where(x => x.DestinationName == mapPropery.Name))
+                foreach (var synchoMap in Context.Mappings.Where(x => x.DestinationName == mapPropery.ToString()))
                 {
-                    synchoMap.IsExcludeCheck = true;
+                    synchoMap.UseStagingTableFormula = true;
                 }
             }
         }
@@ -37,7 +37,7 @@ namespace GarbeNia
             IEnumerable<MemberAccessor> _columnExpression;
             try
             {
-                _columnExpression = MemberPathExtensions.ToMemberPaths(ColumnInputOutputExpression2);
+                _columnExpression = MemberPathExtensions.ToMemberPaths(LambdaInputOutputExpression);
                 ok = AddInputMappings2(_columnExpression);
             }
             catch (Exception ex1)
@@ -51,7 +51,7 @@ namespace GarbeNia
             Exception oops2 = null;
             try
             {
-                IEnumerable<MemberAccessor> _columnExpression2 = MemberPathExtensions.ToMemberPaths(ColumnInputOutputExpression2);
+                IEnumerable<MemberAccessor> _columnExpression2 = MemberPathExtensions.ToMemberPaths(LambdaInputOutputExpression);
                 ok2 = AddOutputMappings2(_columnExpression2);
             }
             catch (Exception ex1)
@@ -68,7 +68,7 @@ namespace GarbeNia
             Exception oops = null;
             try
             {
-                var _columnExpression = MemberPathExtensions.ToMemberPaths(ColumnInputExpression2);
+                var _columnExpression = MemberPathExtensions.ToMemberPaths(LambdaInputExpression);
                 ok = AddInputPropertyMappings(_columnExpression);
             }
             catch (Exception ex1)
@@ -105,34 +105,34 @@ namespace GarbeNia
             Exception oops = null;
             try
             {
-                foreach (var item in MemberPathExtensions.ToMemberPaths(PrimaryKeyExpression))
+                foreach (var item in MemberPathExtensions.ToMemberPaths(LambdaPrimaryKeyExpression))
                 {
                     var entry = item;
                     var mapColumName = entry.ToString();
                     propertyInfo = entry.Members.Last();
                     string name = null;
-                    if (_dicMatchColumns != null && _dicMatchColumns.ContainsKey(mapColumName))
-                        name = _dicMatchColumns[mapColumName];
-                    else if (_dicMatchColumns != null && _dicMatchColumns.Keys.Count(x => IsMatchingColumnKey(x, mapColumName)) == 1)
+                    if (ColumnMap != null && ColumnMap.ContainsKey(mapColumName))
+                        name = ColumnMap[mapColumName];
+                    else if (ColumnMap != null && ColumnMap.Keys.Count(x => IsMatchingColumnKey(x, mapColumName)) == 1)
                     {
-                        var matchingKey = _dicMatchColumns.Keys.Single(x => IsMatchingColumnKey(x, mapColumName));
+                        var matchingKey = ColumnMap.Keys.Single(x => IsMatchingColumnKey(x, mapColumName));
                         entry = new MemberAccessor(matchingKey);
-                        name = _dicMatchColumns[matchingKey];
+                        name = ColumnMap[matchingKey];
                     }
-                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.UseSmartMatchNames, CaseSensitive2, false) == false)
+                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                         name = mapColumName;
 
-                    var valueEntry = Context.AccessorFactory.GetAccessor(entry);
-                    c = FindColumn(name, Context.UseSmartMatchNames, CaseSensitive2, false);
+                    var valueEntry = Context.Iterator.AsAccessor(entry);
+                    c = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
 
                     columnFound = false;
                     // loop on existing mapping
-                    foreach (var colMatch in Context.MappingColumnList)
+                    foreach (var colMatch in Context.InputMappings)
                     {
                         // Existing mappings are matched on both column identity and accessor path,
                         // so the same column reached through a different member becomes a separate
                         // mapping.
-                        if (colMatch.Column == c && colMatch.Value.ToString() == valueEntry.ToString())
+                        if (colMatch.DestinationColumn == c && colMatch.Accessor.ToString() == valueEntry.ToString())
                         {
                             columnFound = true;
                             // This guard keeps a column that appears twice in the key expression
@@ -140,7 +140,7 @@ namespace GarbeNia
                             if (!colMatch.IsPrimaryKey)
                             {
                                 colMatch.IsPrimaryKey = true;
-                                Context.PrimaryKeyColumnList.Add(colMatch);
+                                Context.PrimaryKeyMappings.Add(colMatch);
                                 break;
                             }
                             break;
@@ -152,21 +152,21 @@ namespace GarbeNia
                     {
                         // Direction None marks a mapping created only to serve as a key, not as
                         // mapped input or output.
-                        var column = new ColumnMapping2 { Value = valueEntry, Column = c, Direction = ColumnMappingDirectionType.None };
-                        column.DestinationName = column.Column.Name;
-                        column.DestinationEscapedName = column.Column.EscapedName;
-                        column.TargetName = column.DestinationEscapedName;
-                        column.Collation = column.Column.Collation;
+                        var column = new ColumnMapping2 { Accessor = valueEntry, DestinationColumn = c, Direction = ColumnMappingDirectionType.None };
+                        column.DestinationName = column.DestinationColumn.Name;
+                        column.DestinationEscapedName = column.DestinationColumn.EscapedName;
+                        column.StagingName = column.DestinationEscapedName;
+                        column.Collation = column.DestinationColumn.Collation;
 
-                        Context.AllColumnMappings.Add(column);
+                        Context.Mappings.Add(column);
 
                         // When missing columns must throw, a key-only mapping is kept out of
                         // MappingColumnList. It is still recorded in AllColumnMappings and used as
                         // a key.
                         if (!ThrowIfMissingColumn)
-                            Context.MappingColumnList.Add(column);
+                            Context.InputMappings.Add(column);
 
-                        Context.PrimaryKeyColumnList.Add(column);
+                        Context.PrimaryKeyMappings.Add(column);
                     }
                 }
 
@@ -185,33 +185,33 @@ namespace GarbeNia
             Exception oops = null;
             try
             {
-                foreach (var entry in MemberPathExtensions.ToMemberPaths(SynchronizeDeleteKeyExpression))
+                foreach (var entry in MemberPathExtensions.ToMemberPaths(LambdaSynchronizeDeleteKeySubsetExpression))
                 {
                     var mapColumName = entry.ToString();
                     var propertyInfo = entry.Members.Last();
                     string name = null;
                     // Unlike primary keys, there is no loose key match here. Only an exact
                     // configured name, then the attribute, then the member path are tried.
-                    if (_dicMatchColumns != null && _dicMatchColumns.ContainsKey(mapColumName))
-                        name = _dicMatchColumns[mapColumName];
-                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.UseSmartMatchNames, CaseSensitive2, false) == false)
+                    if (ColumnMap != null && ColumnMap.ContainsKey(mapColumName))
+                        name = ColumnMap[mapColumName];
+                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                         name = mapColumName;
 
-                    var valueEntry = Context.AccessorFactory.GetAccessor(entry);
-                    var c = FindColumn(name, Context.UseSmartMatchNames, CaseSensitive2, false);
+                    var valueEntry = Context.Iterator.AsAccessor(entry);
+                    var c = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
 
                     var columnFound = false;
                     // loop on existing mapping
-                    foreach (var colMatch in Context.MappingColumnList)
+                    foreach (var colMatch in Context.InputMappings)
                     {
-                        if (colMatch.Column == c && colMatch.Value.ToString() == valueEntry.ToString())
+                        if (colMatch.DestinationColumn == c && colMatch.Accessor.ToString() == valueEntry.ToString())
                         {
                             columnFound = true;
                             // The Contains check keeps the delete-key list free of duplicates when
                             // a member is listed more than once.
-                            if (!Context.SynchronizeDestroyColumnList.Contains(colMatch))
+                            if (!Context.SynchronizeDeleteKeySubsetMappings.Contains(colMatch))
                             {
-                                Context.SynchronizeDestroyColumnList.Add(colMatch);
+                                Context.SynchronizeDeleteKeySubsetMappings.Add(colMatch);
                                 break;
                             }
                             break;
@@ -221,18 +221,18 @@ namespace GarbeNia
                     // Add a new mapping
                     if (!columnFound)
                     {
-                        var column = new ColumnMapping2 { Value = valueEntry, Column = c, Direction = ColumnMappingDirectionType.None };
-                        column.DestinationName = column.Column.Name;
-                        column.DestinationEscapedName = column.Column.EscapedName;
-                        column.TargetName = column.DestinationEscapedName;
-                        column.Collation = column.Column.Collation;
+                        var column = new ColumnMapping2 { Accessor = valueEntry, DestinationColumn = c, Direction = ColumnMappingDirectionType.None };
+                        column.DestinationName = column.DestinationColumn.Name;
+                        column.DestinationEscapedName = column.DestinationColumn.EscapedName;
+                        column.StagingName = column.DestinationEscapedName;
+                        column.Collation = column.DestinationColumn.Collation;
 
-                        Context.AllColumnMappings.Add(column);
+                        Context.Mappings.Add(column);
 
                         if (!ThrowIfMissingColumn)
-                            Context.MappingColumnList.Add(column);
+                            Context.InputMappings.Add(column);
 
-                        Context.SynchronizeDestroyColumnList.Add(column);
+                        Context.SynchronizeDeleteKeySubsetMappings.Add(column);
                     }
                 }
 
@@ -251,15 +251,15 @@ namespace GarbeNia
         {
             // True when at least one mapping was declared by expression; the name and ordinal
             // checks below work the same way.
-            return (Context.MatchingColumnExpressionList.Count > 0);
+            return (Context.DestinationExpressionMappings.Count > 0);
         }
         private bool HasNameMappings()
         {
-            return (Context.MatchingColumnNameList.Count > 0);
+            return (Context.DestinationNameMappings.Count > 0);
         }
         private bool HasOrdinalMappings()
         {
-            return (Context.MatchingColumnOrdinalList.Count > 0);
+            return (Context.DestinationOrdinalMappings.Count > 0);
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace GarbeNia
         /// </summary>
         private bool IsColumnListEmpty()
         {
-            return (Context.ColumnList.Count == 0);
+            return (Context.Mappings.Count == 0);
         }
 
         private void ResolveMappingsByColumn()
@@ -281,12 +281,12 @@ namespace GarbeNia
 
                 // Add throws on a repeated column name, so a schema with duplicate names fails
                 // here before any compare column is resolved.
-                foreach (var column in Context.DescriptiveTable.Columns)
+                foreach (var column in Context.Table.Columns)
                 {
                     columnByExpression.Add(column.Name, column);
                 }
 
-                foreach (var item in Context.SynchronizeCompareColumns)
+                foreach (var item in Context.Mappings)
                 {
                     if (columnByExpression.ContainsKey(item.DestinationName) == false)
                     {
@@ -294,7 +294,7 @@ namespace GarbeNia
                     }
                     else
                     {
-                        item.Column = columnByExpression[item.DestinationName];
+                        item.DestinationColumn = columnByExpression[item.DestinationName];
                     }
                 }
 
@@ -319,7 +319,7 @@ namespace GarbeNia
                 var columnByExpression = new Dictionary<string, Column>();
                 var duplicatedColumn = new HashSet<string>();
 
-                foreach (var column in Context.DescriptiveTable.Columns)
+                foreach (var column in Context.Table.Columns)
                 {
                     // Names that collide after invariant lowercasing, such as "Id" and "ID", are
                     // recorded as duplicates. Any mapping to one of them throws instead of binding
@@ -335,7 +335,7 @@ namespace GarbeNia
                     }
                 }
 
-                foreach (var item in Context.ColumnList)
+                foreach (var item in Context.Mappings)
                 {
                     var itemName = item.DestinationName.ToLower_InvariantCulture_Core();
                     if (duplicatedColumn.Contains(itemName))
@@ -348,7 +348,7 @@ namespace GarbeNia
                     }
                     else
                     {
-                        item.Column = columnByExpression[itemName];
+                        item.DestinationColumn = columnByExpression[itemName];
                     }
                 }
 
@@ -361,6 +361,15 @@ namespace GarbeNia
 
             if (!ok)
                 throw new InvalidOperationException("An error occured while resolving a column expression. See the inner exception for details.", oops);
+        }
+
+        /// <summary>
+        /// True when a ColumnMap key names the member path ignoring case, e.g. "customerid" for
+        /// "CustomerID": the fallback when no key matches the path exactly.
+        /// </summary>
+        private static bool IsMatchingColumnKey(string key, string path)
+        {
+            return string.Equals(key, path, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -392,9 +401,9 @@ namespace GarbeNia
             Dictionary<string, Column> smartMatchColumns;
             HashSet<string> duplicationList;
 
-            prefixMatchColumns = Context.DescriptiveTable.ListPrefixMatchColumn(this);
-            smartMatchColumns = Context.DescriptiveTable.ListPrefixSmartMatchColumn(this);
-            duplicationList = Context.DescriptiveTable.ListPrefixSmartMatchDuplication(this);
+            prefixMatchColumns = Context.Table.GetColumns(this);
+            smartMatchColumns = Context.Table.GetColumnsIgnoreCase(this);
+            duplicationList = Context.Table.GetNames(this);
 
 
             // The argument only picks the lookup order. Exact and normalized prefix matches come
@@ -456,8 +465,8 @@ namespace GarbeNia
             string message = "Missing Column : " + name;
             if (ElementType != null)
                 message += "\nOn entity : " + ElementType.Name;
-            if (!string.IsNullOrEmpty(Context.TableName))
-                message += "\nOn Table : " + Context.TableName;
+            if (!string.IsNullOrEmpty(Context.DestinationTableName))
+                message += "\nOn Table : " + Context.DestinationTableName;
 
             return message;
         }
@@ -470,12 +479,12 @@ namespace GarbeNia
             Exception oops = null;
             try
             {
-                foreach (var item in Context.ExplicitMatchingList)
+                foreach (var item in Context.Mappings)
                 {
                     // With no alias, the raw column name is used here, while the other resolvers
                     // use the escaped name.
-                    item.TargetName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.Column.Name : item.Mapping.DestinationAlias;
-                    item.Collation = item.Column.Collation;
+                    item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationColumn.Name : item.Mapping.DestinationAlias;
+                    item.Collation = item.DestinationColumn.Collation;
                 }
                 ok = true;
             }
@@ -492,7 +501,7 @@ namespace GarbeNia
             Exception oops = null;
             try
             {
-                foreach (var item in Context.MatchingColumnExpressionList)
+                foreach (var item in Context.DestinationExpressionMappings)
                 {
                     // Reference equality means no separate destination was given, so the source
                     // expression doubles as the destination.
@@ -519,11 +528,11 @@ namespace GarbeNia
                                 {
                                     try
                                     {
-                                        item.Column = FindColumn(name, item.UseSmartMatchNames, CaseSensitive2, false);
-                                        item.DestinationName = item.Column.Name;
-                                        item.DestinationEscapedName = item.Column.EscapedName;
-                                        item.TargetName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
-                                        item.Collation = item.Column.Collation;
+                                        item.DestinationColumn = FindColumn(name, item.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                                        item.DestinationName = item.DestinationColumn.Name;
+                                        item.DestinationEscapedName = item.DestinationColumn.EscapedName;
+                                        item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
+                                        item.Collation = item.DestinationColumn.Collation;
                                         continue;
                                     }
                                     catch (Exception)
@@ -534,12 +543,12 @@ namespace GarbeNia
                         }
                     }
 
-                    var itemExpressionPropertyName = (object)item.Mapping.SourceExpression == (object)item.Mapping.DestinationExpression ? item.Value.ToString() : MemberPathExtensions.ToMemberPath(item.Mapping.DestinationExpression).ToString();
-                    item.Column = FindColumn(itemExpressionPropertyName, item.UseSmartMatchNames, CaseSensitive2, false);
-                    item.DestinationName = item.Column.Name;
-                    item.DestinationEscapedName = item.Column.EscapedName;
-                    item.TargetName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
-                    item.Collation = item.Column.Collation;
+                    var itemExpressionPropertyName = (object)item.Mapping.SourceExpression == (object)item.Mapping.DestinationExpression ? item.Accessor.ToString() : MemberPathExtensions.ToMemberPath(item.Mapping.DestinationExpression).ToString();
+                    item.DestinationColumn = FindColumn(itemExpressionPropertyName, item.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    item.DestinationName = item.DestinationColumn.Name;
+                    item.DestinationEscapedName = item.DestinationColumn.EscapedName;
+                    item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
+                    item.Collation = item.DestinationColumn.Collation;
                 }
                 ok = true;
             }
@@ -558,18 +567,18 @@ namespace GarbeNia
             {
                 var toRemove = new List<ColumnMapping2>();
 
-                foreach (var item in Context.MatchingColumnNameList)
+                foreach (var item in Context.DestinationNameMappings)
                 {
 
-                    item.Column = FindColumn(item.Mapping.DestinationName, item.UseSmartMatchNames, CaseSensitive2, item.RecurseFindForeignKey);
+                    item.DestinationColumn = FindColumn(item.Mapping.DestinationName, item.IsDestinationCaseSensitive, CaseSensitiveMatching, item.IsOptional);
                     // A null column can only come back when RecurseFindForeignKey allowed a null
                     // result. Such entries are collected and dropped after the loop, because
                     // removing them during the foreach would invalidate the enumerator.
-                    if (item.Column != null || item.RecurseFindForeignKey == false)
+                    if (item.DestinationColumn != null || item.IsOptional == false)
                     {
-                        item.DestinationName = item.Column.Name;
-                        item.DestinationEscapedName = item.Column.EscapedName;
-                        item.TargetName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
+                        item.DestinationName = item.DestinationColumn.Name;
+                        item.DestinationEscapedName = item.DestinationColumn.EscapedName;
+                        item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
                     }
                     else
                     {
@@ -579,7 +588,7 @@ namespace GarbeNia
 
                 if (toRemove.Count > 0)
                 {
-                    toRemove.ForEach(x => Context.MatchingColumnNameList.Remove(x));
+                    toRemove.ForEach(x => Context.DestinationNameMappings.Remove(x));
                 }
                 ok = true;
             }
@@ -596,15 +605,15 @@ namespace GarbeNia
             Exception oops = null;
             try
             {
-                foreach (var item in Context.MatchingColumnOrdinalList)
+                foreach (var item in Context.DestinationOrdinalMappings)
                 {
                     // An out-of-range ordinal throws from the indexer and is reported as a
                     // mapping-by-ordinal error.
-                    item.Column = Context.DescriptiveTable.Columns[item.Mapping.DestinationOrdinal];
-                    item.DestinationName = item.Column.Name;
-                    item.DestinationEscapedName = item.Column.EscapedName;
-                    item.TargetName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
-                    item.Collation = item.Column.Collation;
+                    item.DestinationColumn = Context.Table.Columns[item.Mapping.DestinationOrdinal];
+                    item.DestinationName = item.DestinationColumn.Name;
+                    item.DestinationEscapedName = item.DestinationColumn.EscapedName;
+                    item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
+                    item.Collation = item.DestinationColumn.Collation;
                 }
                 ok = true;
             }

@@ -30,18 +30,18 @@ namespace GarbeNia
                 // duplicates here.
                 var HASH_NAMES = new HashSet<string>();
 
-                foreach (var col in Context.OutputColumnMappings)
+                foreach (var col in Context.Mappings)
                 {
                     // Set for every column before the duplicate check, so when the loop throws it
                     // reflects the column that was duplicated. That column's flag decides whether
                     // "; Mapping=" is added to the message.
-                    hasMapping = col.SourceMapping != null && col.SourceMapping.IsTemporary;
+                    hasMapping = col.Mapping != null && col.Mapping.IsTemporary;
 
                     // Only columns that write to the destination (Formula, Input, InputOutput)
                     // must be unique. Other direction types may share a destination name.
-                    if (col.DirectionType != ColumnMappingDirectionType.Formula &&
-                        col.DirectionType != ColumnMappingDirectionType.Input &&
-                        col.DirectionType != ColumnMappingDirectionType.InputOutput)
+                    if (col.Direction != ColumnMappingDirectionType.Formula &&
+                        col.Direction != ColumnMappingDirectionType.Input &&
+                        col.Direction != ColumnMappingDirectionType.InputOutput)
                         continue;
 
                     if (HASH_NAMES.Contains(col.DestinationName))
@@ -81,11 +81,11 @@ namespace GarbeNia
         {
             bool IS_OK = true;
 
-            foreach (var col in Context.OutputColumnMappings)
+            foreach (var col in Context.Mappings)
             {
                 // Formula mappings are exempt from needing a resolved DestinationColumn. Every
                 // other mapping must have one.
-                if (col.DirectionType != ColumnMappingDirectionType.Formula)
+                if (col.Direction != ColumnMappingDirectionType.Formula)
                     if (col.DestinationColumn == null)
                     {
                         IS_OK = false;
@@ -110,12 +110,12 @@ namespace GarbeNia
             {
                 // Valid ordinals are 0 to Columns.Count - 1. With 5 output columns, an ordinal of
                 // 5 or -1 is rejected.
-                int destinationEstimatedMaximumColumn = Context.OutputDataTable.Columns.Count;
-                foreach (var col in Context.DestinationMappedColumns)
+                int destinationEstimatedMaximumColumn = Context.Table.Columns.Count;
+                foreach (var col in Context.DestinationOrdinalMappings)
                 {
-                    if (col.SourceMapping.destinationOrdinal < 0 || col.SourceMapping.destinationOrdinal >= destinationEstimatedMaximumColumn)
+                    if (col.Mapping.destinationOrdinal < 0 || col.Mapping.destinationOrdinal >= destinationEstimatedMaximumColumn)
                     {
-                        throw new Exception(string.Format("The destination ordinal: '{0}' is out of range. The ordinal value must be between 0 and '{1}.", col.SourceMapping.destinationOrdinal, destinationEstimatedMaximumColumn - 1));
+                        throw new Exception(string.Format("The destination ordinal: '{0}' is out of range. The ordinal value must be between 0 and '{1}.", col.Mapping.destinationOrdinal, destinationEstimatedMaximumColumn - 1));
                     }
                 }
 
@@ -138,7 +138,7 @@ namespace GarbeNia
 
         private bool HasExpressionMappings2()
         {
-            return Context.SourceExpressionColumnMappings.Count > 0;
+            return Context.SourceExpressionMappings.Count > 0;
         }
 
         #endregion
@@ -147,7 +147,7 @@ namespace GarbeNia
 
         private bool HasNameMappings2()
         {
-            return Context.SourceNameColumnMappings.Count > 0;
+            return Context.SourceNameMappings.Count > 0;
         }
 
         #endregion
@@ -156,7 +156,7 @@ namespace GarbeNia
 
         private bool HasOrdinalMappings2()
         {
-            return Context.SourceOrdinalColumnMappings.Count > 0;
+            return Context.SourceOrdinalMappings.Count > 0;
         }
 
         #endregion
@@ -165,7 +165,7 @@ namespace GarbeNia
 
         private bool HasConstantMappings()
         {
-            return Context.SourceConstantValueColumnMappings.Count > 0;
+            return Context.SourceValueMappings.Count > 0;
         }
 
         #endregion
@@ -174,7 +174,7 @@ namespace GarbeNia
 
         private bool HasValueFactoryMappings()
         {
-            return Context.SourceValueFactoryColumnMappings.Count > 0;
+            return Context.ComputedValueMappings.Count > 0;
         }
 
         #endregion
@@ -185,9 +185,9 @@ namespace GarbeNia
         {
             // A row cursor qualifies only when it has rows, because its column names are read from
             // the first row's table.
-            if (Context.Source is DataTableCursor ||
-                    Context.Source is DataReaderWrapper ||
-                    (Context.Source is DataRowCursor && !Context.Source.IsEmpty)
+            if (Context.Iterator is DataTableCursor ||
+                    Context.Iterator is DataReaderWrapper ||
+                    (Context.Iterator is DataRowCursor && Context.Iterator.HasElements)
                 )
                 return true;
 
@@ -208,25 +208,25 @@ namespace GarbeNia
 
             List<string> sourceNames = new List<string>();
 
-            if (Context.Source is DataTableCursor)
+            if (Context.Iterator is DataTableCursor)
             {
-                var dataTable = ((DataTableCursor)Context.Source).Table;
+                var dataTable = ((DataTableCursor)Context.Iterator).Table;
 
                 for (sourceColumnIndex = 0; sourceColumnIndex < dataTable.Columns.Count; sourceColumnIndex++)
                     sourceNames.Add(dataTable.Columns[sourceColumnIndex].ColumnName);
             }
-            else if (Context.Source is DataReaderWrapper)
+            else if (Context.Iterator is DataReaderWrapper)
             {
-                var dataReader = ((DataReaderWrapper)Context.Source).DataReader;
+                var dataReader = ((DataReaderWrapper)Context.Iterator).DataReader;
 
                 for (sourceColumnIndex = 0; sourceColumnIndex < dataReader.FieldCount; sourceColumnIndex++)
                     sourceNames.Add(dataReader.GetName(sourceColumnIndex));
             }
-            else if (Context.Source is DataRowCursor)
+            else if (Context.Iterator is DataRowCursor)
             {
                 // Uses FirstOrDefault so that an empty row enumerable yields no names instead of
                 // throwing.
-                var first = ((DataRowCursor)Context.Source).RowEnumerable.FirstOrDefault();
+                var first = ((DataRowCursor)Context.Iterator).RowEnumerable.FirstOrDefault();
 
                 if (first != null)
                 {
@@ -251,12 +251,12 @@ namespace GarbeNia
 
             try
             {
-                foreach (var col in Context.SourceExpressionColumnMappings)
+                foreach (var col in Context.SourceExpressionMappings)
                 {
                     // The source expression is turned into a member path before being looked up on
                     // the source.
-                    var expressionExpression = MemberPathExtensions.ToMemberPath(col.SourceMapping.sourceExpression);
-                    col.SourceBindingExpression = Context.Source.GetMember(expressionExpression);
+                    var expressionExpression = MemberPathExtensions.ToMemberPath(col.Mapping.sourceExpression);
+                    col.Accessor = Context.Iterator.AsAccessor(expressionExpression);
                 }
 
                 IS_OK = true;
@@ -309,33 +309,33 @@ namespace GarbeNia
                         hashIgnoreCaseExplicitName.Add(sourceName, sourceName);
                 }
 
-                foreach (var col in Context.SourceNameColumnMappings)
+                foreach (var col in Context.SourceNameMappings)
                 {
-                    expression = col.SourceMapping.sourceName;
+                    expression = col.Mapping.sourceName;
 
                     // Names starting with "(?" bypass the source-name lookup and go straight to a
                     // MemberAccessor, so they are never checked against sourceNames and never
                     // raise "Column not found".
-                    if (CoreExtensions.StartsWith_InvariantCulture_Core(col.SourceMapping.sourceName, REGEX_KEYWORD) == true ||
-                        CoreExtensions.StartsWith_InvariantCulture_Core(col.SourceMapping.sourceName, "(??") == true)
+                    if (CoreExtensions.StartsWith_InvariantCulture_Core(col.Mapping.sourceName, REGEX_KEYWORD) == true ||
+                        CoreExtensions.StartsWith_InvariantCulture_Core(col.Mapping.sourceName, "(??") == true)
                     {
-                        col.SourceBindingExpression = new MemberAccessor(col.SourceMapping.sourceName);
+                        col.Accessor = new MemberAccessor(col.Mapping.sourceName);
                         continue;
                     }
 
                     // An empty name list comes from sources other than a table, reader or row
                     // cursor, or from a row cursor with no rows. Binding is then left to
-                    // Source.GetMember. Case-insensitive matching is asked for by prefixing
+                    // Iterator.ForPath. Case-insensitive matching is asked for by prefixing
                     // "(?i:)", so "Name" becomes "(?i:)Name".
                     if (sourceNames.Count == 0)
                     {
-                        if (col.IsCaseSensitive)
+                        if (col.IsSourceCaseSensitive)
                         {
-                            col.SourceBindingExpression = Context.Source.GetMember(expression);
+                            col.Accessor = Context.Iterator.ForPath(expression);
                         }
                         else
                         {
-                            col.SourceBindingExpression = Context.Source.GetMember("(?i:)" + expression);
+                            col.Accessor = Context.Iterator.ForPath(PropertyPath.IgnoreCasePrefix + expression);
                         }
                         continue;
                     }
@@ -344,14 +344,14 @@ namespace GarbeNia
                     // case-sensitive mapping matches only the exact spelling. With source columns
                     // "Id" and "ID", a case-sensitive "Id" binds, but a case-insensitive "id"
                     // fails as "Duplicate Name".
-                    if (col.IsCaseSensitive)
+                    if (col.IsSourceCaseSensitive)
                     {
                         if (hashIgnoreCaseExplicitName.ContainsKey(expression))
                         {
                             if (hashDuplicateExplicitName.Contains(expression))
                                 throw new Exception("Duplicate Name");
 
-                            col.SourceBindingExpression = Context.Source.GetMember(expression);
+                            col.Accessor = Context.Iterator.ForPath(expression);
                         }
                         else
                             throw new Exception("Column not found");
@@ -366,7 +366,7 @@ namespace GarbeNia
                             // Binds the spelling stored for the first source column with this
                             // name, not the mapping's spelling. With source "CustomerID", a
                             // mapping "customerid" binds to "CustomerID".
-                            col.SourceBindingExpression = Context.Source.GetMember(hashIgnoreCaseName[expression]);
+                            col.Accessor = Context.Iterator.ForPath(hashIgnoreCaseName[expression]);
                         }
                         else
                             throw new Exception("Column not found.");
@@ -399,9 +399,9 @@ namespace GarbeNia
 
             try
             {
-                foreach (var col in Context.SourceOrdinalColumnMappings)
+                foreach (var col in Context.SourceOrdinalMappings)
                 {
-                    col.SourceBindingExpression = Context.Source.GetColumn(col.SourceMapping.SourceOrdinal);
+                    col.Accessor = Context.Iterator.IndexedPath(col.Mapping.SourceOrdinal);
                 }
 
                 IS_OK = true;
@@ -428,11 +428,11 @@ namespace GarbeNia
 
             try
             {
-                foreach (var col in Context.SourceConstantValueColumnMappings)
+                foreach (var col in Context.SourceValueMappings)
                 {
                     // Each constant mapping reads its fixed value through a ConstantAccessor
                     // instead of from a source column.
-                    col.SourceBindingExpression = new ConstantAccessor(col.SourceMapping.sourceValue);
+                    col.Accessor = new ConstantAccessor(col.Mapping.sourceValue);
                 }
 
                 IS_OK = true;
@@ -459,11 +459,11 @@ namespace GarbeNia
 
             try
             {
-                foreach (var col in Context.SourceValueFactoryColumnMappings)
+                foreach (var col in Context.ComputedValueMappings)
                 {
                     // Each factory mapping gets its value from the factory through a
                     // FuncValueAccessor instead of from a source column.
-                    col.SourceBindingExpression = new FuncValueAccessor(col.SourceMapping.sourceValueFactory);
+                    col.Accessor = new FuncValueAccessor(col.Mapping.sourceValueFactory);
                 }
 
                 IS_OK = true;
@@ -487,12 +487,12 @@ namespace GarbeNia
         {
             bool IS_OK = true;
 
-            foreach (var col in Context.OutputMappedColumns)
+            foreach (var col in Context.Mappings)
             {
                 // A mapping is accepted if it has any value origin: a binding, a constant, a
                 // factory or an insert formula. Constant and factory mappings pass even before
                 // their accessors are resolved.
-                if (!(col.SourceBindingExpression != null || col.SourceMapping.sourceValue != null || col.SourceMapping.sourceValueFactory != null || col.SourceMapping.formulaInsert != null))
+                if (!(col.Accessor != null || col.Mapping.sourceValue != null || col.Mapping.sourceValueFactory != null || col.Mapping.formulaInsert != null))
                 {
                     IS_OK = false;
                     break;
@@ -519,19 +519,19 @@ namespace GarbeNia
                 // The column count comes from the table, the reader's FieldCount, or the table of
                 // the first row. Any other source gives -1, and then every ordinal fails, since
                 // the range becomes 0 to -2.
-                int sourceEstimatedMaximumColumn = Context.Source is DataTableCursor
-                    ? ((DataTableCursor)Context.Source).Table.Columns.Count
-                    : Context.Source is DataReaderWrapper
-                        ? ((DataReaderWrapper)Context.Source).DataReader.FieldCount
-                        : Context.Source is DataRowCursor
-                            ? ((DataRowCursor)Context.Source).Rows[0].Table.Columns.Count
+                int sourceEstimatedMaximumColumn = Context.Iterator is DataTableCursor
+                    ? ((DataTableCursor)Context.Iterator).Table.Columns.Count
+                    : Context.Iterator is DataReaderWrapper
+                        ? ((DataReaderWrapper)Context.Iterator).DataReader.FieldCount
+                        : Context.Iterator is DataRowCursor
+                            ? ((DataRowCursor)Context.Iterator).RowEnumerable.First().Table.Columns.Count
                             : -1;
 
-                foreach (var col in Context.SourceOrdinalColumnMappings)
+                foreach (var col in Context.SourceOrdinalMappings)
                 {
-                    if (col.SourceMapping.SourceOrdinal < 0 || col.SourceMapping.SourceOrdinal >= sourceEstimatedMaximumColumn)
+                    if (col.Mapping.SourceOrdinal < 0 || col.Mapping.SourceOrdinal >= sourceEstimatedMaximumColumn)
                     {
-                        throw new Exception(string.Format("The source ordinal: '{0}' is out of range. The ordinal value must be between 0 and '{1}.", col.SourceMapping.SourceOrdinal, sourceEstimatedMaximumColumn - 1));
+                        throw new Exception(string.Format("The source ordinal: '{0}' is out of range. The ordinal value must be between 0 and '{1}.", col.Mapping.SourceOrdinal, sourceEstimatedMaximumColumn - 1));
                     }
                 }
 
@@ -555,7 +555,7 @@ namespace GarbeNia
         private bool HasMappedColumns()
         {
             // Counts every collected mapping, including temporary ones.
-            return Context.AllColumnMappings.Count > 0;
+            return Context.ColumnMappings.Count > 0;
         }
 
         #endregion
@@ -576,18 +576,18 @@ namespace GarbeNia
                 // for OracleDevArt.
                 var col = new ColumnMapping2()
                 {
-                    SourceBindingExpression = new EmptyAccessor(),
+                    Accessor = new EmptyAccessor(),
 
-                    BulkOperationOrdinalName = "DRALAVEL_INDEX",
+                    SourceName = "ZZZ_INDEX",
 
-                    DestinationExpression = "\"DRALAVEL_INDEX\"",
-                    DestinationName = "DRALAVEL_INDEX",
-                    DestinationFormattedName = "DRALAVEL_INDEX",
+                    DestinationEscapedName = "\"ZZZ_INDEX\"",
+                    DestinationName = "ZZZ_INDEX",
+                    ParameterName = "ZZZ_INDEX",
 
                     DestinationColumn = new Column()
                     {
-                        Collation = "DRALAVEL_INDEX",
-                        Name = "DRALAVEL_INDEX",
+                        Collation = "ZZZ_INDEX",
+                        Name = "ZZZ_INDEX",
                         ClientName = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
                     },
@@ -598,23 +598,23 @@ namespace GarbeNia
                 Context.TemporaryColumnMappings.Add(col);
                 Context.OrdinalColumnMappings.Add(col);
             }
-            else if (ProviderKind == ProviderType.SqlServer || ProviderKind == ProviderType.GlimpseSqlServer || ProviderKind == ProviderType.HibernatingRhinosAppenderSqlServer || ProviderKind == ProviderType.MiniProfilerSqlServer)
+            else if (Provider == ProviderType.SqlServer || Provider == ProviderType.GlimpseSqlServer || Provider == ProviderType.HibernatingRhinosAppenderSqlServer || Provider == ProviderType.MiniProfilerSqlServer)
             {
                 // SQL Server uses a bracketed name and a non-null INT column.
                 object sqlDbType = SqlDbType.Int; // 8
 
                 var col = new ColumnMapping2()
                 {
-                    SourceBindingExpression = new EmptyAccessor(),
+                    Accessor = new EmptyAccessor(),
 
-                    BulkOperationOrdinalName = "DRALAVEL_Index",
+                    SourceName = "ZZZ_Index",
 
-                    DestinationExpression = "[DRALAVEL_Index]",
-                    DestinationName = "DRALAVEL_Index",
+                    DestinationEscapedName = "[ZZZ_Index]",
+                    DestinationName = "ZZZ_Index",
 
                     DestinationColumn = new Column()
                     {
-                        Name = "DRALAVEL_Index",
+                        Name = "ZZZ_Index",
                         ClientName = "[INT] NOT NULL",
                         DbType = sqlDbType,
                     },
@@ -630,27 +630,27 @@ namespace GarbeNia
                 // SqlDbType.Int is the default. PostgreSql and PostgreSqlDevArt replace it with
                 // their own provider values.
                 object sqlDbTypeNpgsql = SqlDbType.Int;
-                if (ProviderKind == ProviderType.PostgreSql)
+                if (Provider == ProviderType.PostgreSql)
                 {
                     sqlDbTypeNpgsql = 9;
                 }
-                else if (ProviderKind == ProviderType.PostgreSqlDevArt)
+                else if (Provider == ProviderType.PostgreSqlDevArt)
                 {
                     sqlDbTypeNpgsql = 23;
                 }
 
                 var col = new ColumnMapping2()
                 {
-                    SourceBindingExpression = new EmptyAccessor(),
+                    Accessor = new EmptyAccessor(),
 
-                    BulkOperationOrdinalName = "DRALAVEL_Index",
+                    SourceName = "ZZZ_Index",
 
-                    DestinationExpression = "[DRALAVEL_Index]",
-                    DestinationName = "DRALAVEL_Index",
+                    DestinationEscapedName = "[ZZZ_Index]",
+                    DestinationName = "ZZZ_Index",
 
                     DestinationColumn = new Column()
                     {
-                        Name = "DRALAVEL_Index",
+                        Name = "ZZZ_Index",
                         ClientName = "int",
                         DbType = sqlDbTypeNpgsql
                     },
@@ -659,7 +659,7 @@ namespace GarbeNia
                 };
 
                 // NpgsqlDbType is set only for PostgreSql, not for PostgreSqlDevArt.
-                if (ProviderKind == ProviderType.PostgreSql)
+                if (Provider == ProviderType.PostgreSql)
                 {
                     col.DestinationColumn.NpgsqlDbType = 9;
                 }
@@ -683,18 +683,18 @@ namespace GarbeNia
                 // Explicit mappings are added as clones. Untyped mappings are cast, and basic and
                 // source mappings are converted. They are appended in that order: explicit,
                 // untyped, basic, source.
-                Context.AllColumnMappings.AddRange(ExplicitMappings.Select(x => x.Clone()));
+                Context.ColumnMappings.AddRange(ColumnMappings.Select(x => x.Clone()));
 
                 // The untyped, basic and source lists are optional. When one is null it is
                 // skipped.
-                if (UntypedMappings != null)
-                    Context.AllColumnMappings.AddRange(UntypedMappings.Cast<ColumnMapping>());
+                if (ObjectColumnMappings != null)
+                    Context.ColumnMappings.AddRange(ObjectColumnMappings.Cast<ColumnMapping>());
 
-                if (BasicMappings != null)
-                    Context.AllColumnMappings.AddRange(BasicMappings.Select(x => x.ToColumnMapping()));
+                if (BasicColumnMappings != null)
+                    Context.ColumnMappings.AddRange(BasicColumnMappings.Select(x => x.Mapping));
 
-                if (SourceMappings != null)
-                    Context.AllColumnMappings.AddRange(SourceMappings.Select(x => x.ToColumnMapping()));
+                if (AdvancedColumnMappings != null)
+                    Context.ColumnMappings.AddRange(AdvancedColumnMappings.Select(x => (ColumnMapping)x.InternalAdvanced));
 
                 IS_OK = true;
             }
@@ -715,14 +715,14 @@ namespace GarbeNia
 
         private void ValidateDefaultValueResolution()
         {
-            if ((DefaultValueResolution == DefaultValueResolutionType.Null && Context.OutputMappedColumns.Any(x => x.DestinationColumn.IsNullable == false))
-                || Context.OutputMappedColumns.Any(x => x.DestinationColumn.ResolveColumnDefaultValue == ResolveColumnDefaultValueType.Database))
+            if ((DefaultValueResolution == DefaultValueResolutionType.Null && Context.Mappings.Any(x => x.DestinationColumn.IsNullable == false))
+                || Context.Mappings.Any(x => x.DestinationColumn.IsDefaultValueUnreadable))
             {
                 throw new Exception("Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
             }
 
-            if ((DefaultValueResolution == DefaultValueResolutionType.Null && Context.OutputMappedColumns.Any(x => x.DestinationColumn.HasDefaultValue == false))
-                || Context.OutputMappedColumns.Any(x => x.DestinationColumn.HasDefaultValue))
+            if ((DefaultValueResolution == DefaultValueResolutionType.Null && Context.Mappings.Any(x => x.DestinationColumn.IsDefaultValueUnknown == false))
+                || Context.Mappings.Any(x => x.DestinationColumn.IsDefaultValueUnknown))
             {
                 throw new Exception("Oops! You have enabled default value resolution, but it's currently impossible for the library to determine if the table have default value or not. It might be caused by security access.");
             }
@@ -734,14 +734,14 @@ namespace GarbeNia
 
         private void SplitColumns()
         {
-            foreach (var col in Context.OutputMappedColumns)
+            foreach (var col in Context.Mappings.Where(x => x.UseBulkColumn))
             {
                 // Identity columns and value-generated columns are left out of the insert columns.
-                // They are still kept in OutputColumns.
-                if (!col.DestinationColumn.IsIdentity && !col.IsValueGenerated)
-                    Context.OutputInsertColumns.Add(col);
+                // They are still kept in InsertColumnsWithIdentity.
+                if (!col.IsValueGenerated)
+                    Context.InsertColumns.Add(col);
 
-                Context.OutputColumns.Add(col);
+                Context.InsertColumnsWithIdentity.Add(col);
             }
         }
 

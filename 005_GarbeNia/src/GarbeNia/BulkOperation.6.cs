@@ -257,7 +257,7 @@ namespace GarbeNia
                     // The profiled connection is unwrapped so that the inner client decides the
                     // provider. The MiniProfiler assembly is recorded before the inner type is
                     // known, so it is stored even when resolution later fails.
-                    var baseConnection = ConnectionFactory.UnwrapWrappedConnection(Connection2);
+                    var baseConnection = global::ConnectionFactory.UnwrapWrappedConnection(Connection2);
                     if (baseConnection.GetType().IsOfTypeName("SqlConnection"))
                     {
                         ProviderAssemblyLocator.RegisterProviderAssembly(this, baseConnection.GetType().GetAssemblyCore());
@@ -518,7 +518,7 @@ namespace GarbeNia
                     // and goes straight to the final exception.
                     ProviderAssemblyLocator.MiniProfilerSharedAssembly = con.GetType().GetAssemblyCore();
 
-                    var baseConnection = ConnectionFactory.UnwrapWrappedConnection(con);
+                    var baseConnection = global::ConnectionFactory.UnwrapWrappedConnection(con);
                     if (baseConnection.GetType().IsOfTypeName("SqlConnection"))
                     {
                         ProviderAssemblyLocator.RegisterProviderAssembly(this, baseConnection.GetType().GetAssemblyCore());

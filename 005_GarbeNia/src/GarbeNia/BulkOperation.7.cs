@@ -21,7 +21,7 @@ namespace GarbeNia
 			bool valid = false;
 			// An explicit connection string on this operation wins over the one held by the
 			// context.
-			var connectionString = !string.IsNullOrEmpty(ConnectionStringValue) ? ConnectionStringValue : Context.ConnectionString;
+			var connectionString = !string.IsNullOrEmpty(ConnectionString) ? ConnectionString : Context.ConnectionString;
 			// Recorded before probing, so the attempt counts as tried even when both probes fail
 			// and the method throws.
 			Context.TriedSqlServerProvider = true;
@@ -86,7 +86,7 @@ namespace GarbeNia
 			// Throws if the name is not configured or has no provider name, so
 			// ValidateConnectionName is expected to run first. The value is trimmed and lowercased
 			// so the matching below ignores case and padding.
-			var currentProvider = ConfigurationManager.ConnectionStrings[ConnectionNameValue].ProviderName.Trim().ToLower_InvariantCulture_Core();
+			var currentProvider = ConfigurationManager.ConnectionStrings[ConnectionName].ProviderName.Trim().ToLower_InvariantCulture_Core();
 
 			switch (currentProvider)
 			{
@@ -164,7 +164,7 @@ namespace GarbeNia
 		{
 			// Passes when any one of the connection string, connection name or factory is set. A
 			// ready-made connection alone does not count here.
-			if (!(!string.IsNullOrEmpty(ConnectionStringValue) || !string.IsNullOrEmpty(ConnectionNameValue) || (ConnectionFactory2 != null)))
+			if (!(!string.IsNullOrEmpty(ConnectionString) || !string.IsNullOrEmpty(ConnectionName) || (ConnectionFactory2 != null)))
 			{
 				throw new Exception("The Connection must be created dynamically. You must set a valid _connectionString, ConnectionName or ConnectionFactory");
 			}
@@ -180,7 +180,7 @@ namespace GarbeNia
 			var sameConnection = true;
 			var hasConnection = Connection2 != null;
 
-			if (!string.IsNullOrEmpty(ConnectionStringValue))
+			if (!string.IsNullOrEmpty(ConnectionString))
 			{
 				sameConnection = !hasConnection;
 				hasConnection = true;
@@ -188,7 +188,7 @@ namespace GarbeNia
 
 			if (sameConnection)
 			{
-				if (!string.IsNullOrEmpty(ConnectionNameValue))
+				if (!string.IsNullOrEmpty(ConnectionName))
 				{
 					sameConnection = !hasConnection;
 					hasConnection = true;
@@ -212,7 +212,7 @@ namespace GarbeNia
 
 		private void ValidateConnectionName()
 		{
-			if (ConfigurationManager.ConnectionStrings[ConnectionNameValue] == null)
+			if (ConfigurationManager.ConnectionStrings[ConnectionName] == null)
 			{
 				throw new Exception("The ConnectionName doesn't exists. You must specify a valid ConnectionName.");
 			}
@@ -220,7 +220,7 @@ namespace GarbeNia
 
 		private void ValidateConnectionPresent()
 		{
-			if ((Connection2 == null) && string.IsNullOrEmpty(ConnectionStringValue) && string.IsNullOrEmpty(ConnectionNameValue) && (ConnectionFactory2 == null))
+			if ((Connection2 == null) && string.IsNullOrEmpty(ConnectionString) && string.IsNullOrEmpty(ConnectionName) && (ConnectionFactory2 == null))
 			{
 				throw new Exception("The Connection cannot be null. You must specify a valid Connection, _connectionString, ConnectionName or ConnectionFactory.");
 			}

@@ -117,10 +117,10 @@ namespace GarbeNia
 
                         foreach (var matching in Context.Mappings)
                         {
-                            if (matching.Source != null)
+                            if (matching.Accessor != null)
                             {
-                                var column = matching.Source.SourceName != null ? dataTable.Columns[matching.Source.SourceName] 
-                                                                                 : dataTable.Columns[matching.Source.SourceOrdinal];
+                                var column = ((DataColumnAccessor)matching.Accessor).ColumnName != null ? dataTable.Columns[((DataColumnAccessor)matching.Accessor).ColumnName] 
+                                                                                 : dataTable.Columns[((DataColumnAccessor)matching.Accessor).ColumnOrdinal];
                                 if (column.ReadOnly)
                                 {
                                     column.ReadOnly = false;
@@ -144,10 +144,10 @@ namespace GarbeNia
 
                             foreach (var matching in Context.Mappings)
                             {
-                                if (matching.Source != null)
+                                if (matching.Accessor != null)
                                 {
-                                    var column = matching.Source.SourceName != null ? dataTable.Columns[matching.Source.SourceName] 
-                                                                                     : dataTable.Columns[matching.Source.SourceOrdinal];
+                                    var column = ((DataColumnAccessor)matching.Accessor).ColumnName != null ? dataTable.Columns[((DataColumnAccessor)matching.Accessor).ColumnName] 
+                                                                                     : dataTable.Columns[((DataColumnAccessor)matching.Accessor).ColumnOrdinal];
                                     if (column.ReadOnly)
                                     {
                                         column.ReadOnly = false;
@@ -262,7 +262,7 @@ namespace GarbeNia
 
             if (Source != null)
             {
-                var originalSource = Context.Iterator.OriginalSource;
+                var originalSource = Context.Iterator.Source;
 
                 if (originalSource is DataTable)
                 {
@@ -342,7 +342,7 @@ namespace GarbeNia
 
         private void EscapeDestinationTableName()
         {
-                Context.EscapedDestinationTableName = NameEscaper.Escape(Context.DestinationTableName, true);
+                Context.EscapedDestinationTableName = ProviderOperationInstance.GetSubsetName(Context.DestinationTableName);
                 // Flags whether escaping changed the name, so later steps know the escaped form
                 // differs from the raw one.
                 Context.IsDestinationTableNameRequiresEscape = !Context.DestinationTableName.Equals(Context.EscapedDestinationTableName);
@@ -354,7 +354,7 @@ namespace GarbeNia
             {
                 if (Source is IDataTableWriter)
                 {
-                    ((IDataTableWriter) Source).ApplyMappings(Context.ColumnMappings);
+                    ((IDataTableWriter) Source).ApplyMappings(Context.Mappings);
                     return;
                 }
 
@@ -362,9 +362,9 @@ namespace GarbeNia
                 {
                     var dataTable = (DataTable) Source;
 
-                    foreach (var mapping in Context.ColumnMappings)
+                    foreach (var mapping in Context.Mappings)
                     {
-                        var column = dataTable.Columns[mapping.SourceAccessor.ToString()];
+                        var column = dataTable.Columns[mapping.Accessor.ToString()];
 
                         // Only string columns mapped to a Bit destination are rewritten; every
                         // other column keeps its type.
@@ -416,7 +416,7 @@ namespace GarbeNia
         {
             // Once set, the flag stays true; any of the three sources can turn it on but none
             // turns it off.
-            Context.ForceRowsAffectedValidation = Context.ForceRowsAffectedValidation || IsRowsAffectedRequired || ForceRowsAffectedValidation;
+            Context.ForceRowsAffectedValidation = Context.ForceRowsAffectedValidation || UseRowsAffected || ForceRowsAffectedValidation;
         }
 
         private bool BuildColumnMappings(IEnumerable<string> columnsNames)
@@ -428,11 +428,11 @@ namespace GarbeNia
 
                 // A custom mapping renames the destination only; the source accessor below still
                 // uses the original column name.
-                if (customMappings != null)
+                if (ColumnMap != null)
                 {
-                    if (customMappings.ContainsKey(destinationColumnName))
+                    if (ColumnMap.ContainsKey(destinationColumnName))
                     {
-                        destinationColumnName = customMappings[destinationColumnName];
+                        destinationColumnName = ColumnMap[destinationColumnName];
                     }
                 }
                 
@@ -443,29 +443,29 @@ namespace GarbeNia
 
                     // Throws when no destination column matches; the catch below decides whether
                     // that stops the mapping.
-                    var column = FindColumn(destinationColumnName, Context.StrictMatching, CaseSensitive2, false);
+                    var column = FindColumn(destinationColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
 
                     // Map the column.
                     matcher.column2 = new ColumnMapping2
                     {
-                        SourceAccessor = Context.Iterator.ForPath(columnName),
+                        Accessor = Context.Iterator.ForPath(columnName),
                         DestinationColumn = column,
                         Direction = ColumnMappingDirectionType.Input
                     };
 
                     var matching = matcher.column2;
                     matching.DestinationName = matching.DestinationColumn.Name;
-                    matching.EscapedDestinationName = matching.DestinationColumn.EscapedName;
-                    matching.DestinationExpression = matching.EscapedDestinationName;
+                    matching.DestinationEscapedName = matching.DestinationColumn.EscapedName;
+                    matching.StagingName = matching.DestinationEscapedName;
                     matching.Collation = matching.DestinationColumn.Collation;
 
                     // A mapping is added only when no existing one matches it, so a column reached
                     // twice is not mapped twice.
-                    if (!Context.AllMappings.Any(new Func<ColumnMapping2, bool>(matcher.Matches)))
+                    if (!Context.Mappings.Any(new Func<ColumnMapping2, bool>(matcher.Matches)))
                     {
-                        Context.ColumnNamesMappings.Add(matching);
+                        Context.InputMappings.Add(matching);
 
-                        Context.AllMappings.Add(matching);
+                        Context.Mappings.Add(matching);
                     }
                 }
                 catch

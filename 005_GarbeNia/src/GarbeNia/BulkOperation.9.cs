@@ -41,18 +41,18 @@ namespace GarbeNia
                 // A ColumnNameMap entry always wins, even over an attribute. Its value is passed
                 // to FindColumn without first checking that the column exists, so a bad entry ends
                 // up in the catch block.
-                if (ColumnNameMap != null)
+                if (ColumnMap != null)
                 {
-                    if (ColumnNameMap.ContainsKey(memberPath))
+                    if (ColumnMap.ContainsKey(memberPath))
                     {
-                        columnName = ColumnNameMap[memberPath];
+                        columnName = ColumnMap[memberPath];
                     }
-                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                     {
                         columnName = memberPath;
                     }
                 }
-                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                 {
                     columnName = memberPath;
                 }
@@ -65,8 +65,8 @@ namespace GarbeNia
                     {
                         column2 = new ColumnMapping2
                         {
-                            Accessor = Context.AccessorFactory.Create(accessor),
-                            Column = FindColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false),
+                            Accessor = Context.Iterator.AsAccessor(accessor),
+                            DestinationColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
                             Direction =
                                     ColumnMappingDirectionType.
                                         Input
@@ -74,10 +74,10 @@ namespace GarbeNia
                     };
                     // The escaped name is copied into both DestinationEscapedName and ColumnName,
                     // so both carry the bracketed form rather than the raw column name.
-                    matcher.column2.DestinationEscapedName = matcher.column2.Column.EscapedName;
-                    matcher.column2.DestinationName = matcher.column2.Column.Name;
-                    matcher.column2.ColumnName = matcher.column2.DestinationEscapedName;
-                    matcher.column2.Collation = matcher.column2.Column.Collation;
+                    matcher.column2.DestinationEscapedName = matcher.column2.DestinationColumn.EscapedName;
+                    matcher.column2.DestinationName = matcher.column2.DestinationColumn.Name;
+                    matcher.column2.StagingName = matcher.column2.DestinationEscapedName;
+                    matcher.column2.Collation = matcher.column2.DestinationColumn.Collation;
 
                     // This prevents a second input mapping for the same target when several
                     // accessors or names resolve to it. The first one added wins.
@@ -125,25 +125,25 @@ namespace GarbeNia
                                     var nestedColumnName = string.Empty;
                                     var nestedPath = accessor + "." + property.Name;
 
-                                    if (ColumnNameMap != null)
+                                    if (ColumnMap != null)
                                     {
-                                        if (ColumnNameMap.ContainsKey(nestedPath))
+                                        if (ColumnMap.ContainsKey(nestedPath))
                                         {
-                                            nestedColumnName = ColumnNameMap[nestedPath];
+                                            nestedColumnName = ColumnMap[nestedPath];
                                         }
-                                        else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                        else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             nestedColumnName = accessor + "." + property.Name;
-                                            if (!TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                            if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                             {
                                                 continue;
                                             }
                                         }
                                     }
-                                    else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                    else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                     {
                                         nestedColumnName = accessor + "." + property.Name;
-                                        if (!TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             continue;
                                         }
@@ -153,17 +153,17 @@ namespace GarbeNia
                                     {
                                         column3 = new ColumnMapping2
                                         {
-                                            Accessor = Context.AccessorFactory.
-                                                     Create(nestedPath),
-                                            Column = FindColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false),
+                                            Accessor = Context.Iterator.
+                                                     ForPath(nestedPath),
+                                            DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
                                             Direction =
                                                                                 ColumnMappingDirectionType.Input
                                         }
                                     };
-                                    nestedMatcher.column3.DestinationEscapedName = nestedMatcher.column3.Column.EscapedName;
-                                    nestedMatcher.column3.DestinationName = nestedMatcher.column3.Column.Name;
-                                    nestedMatcher.column3.ColumnName = nestedMatcher.column3.DestinationEscapedName;
-                                    nestedMatcher.column3.Collation = nestedMatcher.column3.Column.Collation;
+                                    nestedMatcher.column3.DestinationEscapedName = nestedMatcher.column3.DestinationColumn.EscapedName;
+                                    nestedMatcher.column3.DestinationName = nestedMatcher.column3.DestinationColumn.Name;
+                                    nestedMatcher.column3.StagingName = nestedMatcher.column3.DestinationEscapedName;
+                                    nestedMatcher.column3.Collation = nestedMatcher.column3.DestinationColumn.Collation;
 
                                     if (Context.InputMappings.Any(nestedMatcher.Matches))
                                     {
@@ -209,29 +209,29 @@ namespace GarbeNia
             {
                 var columnName = name;
 
-                if (ColumnNameMap != null)
+                if (ColumnMap != null)
                 {
-                    if (ColumnNameMap.ContainsKey(columnName))
+                    if (ColumnMap.ContainsKey(columnName))
                     {
-                        columnName = ColumnNameMap[columnName];
+                        columnName = ColumnMap[columnName];
                     }
                 }
 
                 try
                 {
-                    var column = FindColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false);
+                    var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
                     mapping = new ColumnMapping2
                     {
-                        Accessor = Context.AccessorFactory.Create(name),
-                        Column = column,
+                        Accessor = Context.Iterator.ForPath(name),
+                        DestinationColumn = column,
                         Direction =
                                     ColumnMappingDirectionType.
                                         Output
                     };
-                    mapping.DestinationEscapedName = mapping.Column.EscapedName;
-                    mapping.DestinationName = mapping.Column.Name;
-                    mapping.ColumnName = mapping.DestinationEscapedName;
-                    mapping.Collation = mapping.Column.Collation;
+                    mapping.DestinationEscapedName = mapping.DestinationColumn.EscapedName;
+                    mapping.DestinationName = mapping.DestinationColumn.Name;
+                    mapping.StagingName = mapping.DestinationEscapedName;
+                    mapping.Collation = mapping.DestinationColumn.Collation;
                     Context.OutputMappings.Add(mapping);
                     Context.Mappings.Add(mapping);
                 }
@@ -264,37 +264,37 @@ namespace GarbeNia
 
                 MemberInfo member = accessor.Members.Last();
 
-                if (ColumnNameMap != null)
+                if (ColumnMap != null)
                 {
-                    if (ColumnNameMap.ContainsKey(memberPath))
+                    if (ColumnMap.ContainsKey(memberPath))
                     {
-                        columnName = ColumnNameMap[memberPath];
+                        columnName = ColumnMap[memberPath];
                     }
-                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                     {
                         columnName = memberPath;
                     }
                 }
-                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                 {
                     columnName = memberPath;
                 }
 
                 try
                 {
-                    var column = FindColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false);
+                    var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
                     var mapping = new ColumnMapping2
                     {
-                        Accessor = Context.AccessorFactory.Create(accessor),
-                        Column = column,
+                        Accessor = Context.Iterator.AsAccessor(accessor),
+                        DestinationColumn = column,
                         Direction =
                                     ColumnMappingDirectionType.
                                         Output
                     };
-                    mapping.DestinationEscapedName = mapping.Column.EscapedName;
-                    mapping.DestinationName = mapping.Column.Name;
-                    mapping.ColumnName = mapping.DestinationEscapedName;
-                    mapping.Collation = mapping.Column.Collation;
+                    mapping.DestinationEscapedName = mapping.DestinationColumn.EscapedName;
+                    mapping.DestinationName = mapping.DestinationColumn.Name;
+                    mapping.StagingName = mapping.DestinationEscapedName;
+                    mapping.Collation = mapping.DestinationColumn.Collation;
 
                     // Here OutputMappings is added before Mappings, the reverse of the input
                     // paths. Both lists end up holding the same instance.
@@ -321,25 +321,25 @@ namespace GarbeNia
 
                                     var nestedColumnName = string.Empty;
                                     var nestedPath = accessor + "." + property.Name;
-                                    if (ColumnNameMap != null)
+                                    if (ColumnMap != null)
                                     {
-                                        if (ColumnNameMap.ContainsKey(nestedPath))
+                                        if (ColumnMap.ContainsKey(nestedPath))
                                         {
-                                            nestedColumnName = ColumnNameMap[nestedPath];
+                                            nestedColumnName = ColumnMap[nestedPath];
                                         }
-                                        else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                        else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             nestedColumnName = accessor + "." + property.Name;
-                                            if (!TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                            if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                             {
                                                 continue;
                                             }
                                         }
                                     }
-                                    else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                    else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                     {
                                         nestedColumnName = accessor + "." + property.Name;
-                                        if (!TryResolveColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false))
+                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             continue;
                                         }
@@ -347,15 +347,15 @@ namespace GarbeNia
 
                                     var nestedMapping = new ColumnMapping2
                                     {
-                                        Accessor = Context.AccessorFactory.Create(nestedPath),
-                                        Column = FindColumn(nestedColumnName, Context.ColumnLookupFlag, CaseSensitive2, false),
+                                        Accessor = Context.Iterator.ForPath(nestedPath),
+                                        DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
                                         Direction =
                                                                                 ColumnMappingDirectionType.Output
                                     };
-                                    nestedMapping.DestinationEscapedName = nestedMapping.Column.EscapedName;
-                                    nestedMapping.DestinationName = nestedMapping.Column.Name;
-                                    nestedMapping.ColumnName = nestedMapping.DestinationEscapedName;
-                                    nestedMapping.Collation = nestedMapping.Column.Collation;
+                                    nestedMapping.DestinationEscapedName = nestedMapping.DestinationColumn.EscapedName;
+                                    nestedMapping.DestinationName = nestedMapping.DestinationColumn.Name;
+                                    nestedMapping.StagingName = nestedMapping.DestinationEscapedName;
+                                    nestedMapping.Collation = nestedMapping.DestinationColumn.Collation;
 
                                     Context.OutputMappings.Add(nestedMapping);
                                     Context.Mappings.Add(nestedMapping);
@@ -387,11 +387,11 @@ namespace GarbeNia
             {
                 var columnName = name;
 
-                if (ColumnNameMap != null)
+                if (ColumnMap != null)
                 {
-                    if (ColumnNameMap.ContainsKey(name))
+                    if (ColumnMap.ContainsKey(name))
                     {
-                        columnName = ColumnNameMap[name];
+                        columnName = ColumnMap[name];
                     }
                 }
 
@@ -400,23 +400,23 @@ namespace GarbeNia
                     // When ContinueOnError is set, a failed lookup leaves column holding the
                     // previous iteration's value. It is not used after the catch, because control
                     // continues straight to the next name.
-                    column = FindColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
 
                     var matcher = new ColumnSchemaMatcher
                     {
                         column4 = new ColumnMapping2
                         {
-                            Accessor = Context.AccessorFactory.Create(name),
-                            Column = column,
+                            Accessor = Context.Iterator.ForPath(name),
+                            DestinationColumn = column,
                             Direction =
                                                         ColumnMappingDirectionType.
                                                             Input
                         }
                     };
-                    matcher.column4.DestinationEscapedName = matcher.column4.Column.EscapedName;
-                    matcher.column4.DestinationName = matcher.column4.Column.Name;
-                    matcher.column4.ColumnName = matcher.column4.DestinationEscapedName;
-                    matcher.column4.Collation = matcher.column4.Column.Collation;
+                    matcher.column4.DestinationEscapedName = matcher.column4.DestinationColumn.EscapedName;
+                    matcher.column4.DestinationName = matcher.column4.DestinationColumn.Name;
+                    matcher.column4.StagingName = matcher.column4.DestinationEscapedName;
+                    matcher.column4.Collation = matcher.column4.DestinationColumn.Collation;
 
                     if (Context.InputMappings.Any(matcher.Matches))
                     {
@@ -451,33 +451,33 @@ namespace GarbeNia
             {
                 var columnName = name;
 
-                if (ColumnNameMap != null)
+                if (ColumnMap != null)
                 {
-                    if (ColumnNameMap.ContainsKey(columnName))
+                    if (ColumnMap.ContainsKey(columnName))
                     {
-                        columnName = ColumnNameMap[columnName];
+                        columnName = ColumnMap[columnName];
                     }
                 }
 
                 try
                 {
-                    column = FindColumn(columnName, Context.ColumnLookupFlag, CaseSensitive2, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
 
                     var matcher = new ColumnOrderMatcher
                     {
                         column5 = new ColumnMapping2
                         {
-                            Accessor = Context.AccessorFactory.Create(name),
-                            Column = column,
+                            Accessor = Context.Iterator.ForPath(name),
+                            DestinationColumn = column,
                             Direction =
                                                         ColumnMappingDirectionType.
                                                             Output
                         }
                     };
-                    matcher.column5.DestinationEscapedName = matcher.column5.Column.EscapedName;
-                    matcher.column5.DestinationName = matcher.column5.Column.Name;
-                    matcher.column5.ColumnName = matcher.column5.DestinationEscapedName;
-                    matcher.column5.Collation = matcher.column5.Column.Collation;
+                    matcher.column5.DestinationEscapedName = matcher.column5.DestinationColumn.EscapedName;
+                    matcher.column5.DestinationName = matcher.column5.DestinationColumn.Name;
+                    matcher.column5.StagingName = matcher.column5.DestinationEscapedName;
+                    matcher.column5.Collation = matcher.column5.DestinationColumn.Collation;
 
                     // The check runs against OutputMappings only. A matching input mapping for the
                     // same column does not stop an output mapping from being added.

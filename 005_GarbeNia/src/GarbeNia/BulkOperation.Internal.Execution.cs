@@ -109,7 +109,7 @@ namespace GarbeNia
         {
             bool isSqlBulkCopyOptions = false;
 
-            if (this.SqlBulkCopyOptionsValue.HasValue)
+            if (this.SqlBulkCopyOptions.HasValue)
             {
                 isSqlBulkCopyOptions = true;
             }
@@ -122,7 +122,7 @@ namespace GarbeNia
             // SqlBulkCopyOptions are allowed only when AllowNestedMapping is set, or when there
             // are no output column mappings and no bulk-copy output. Either of those features
             // makes the call throw.
-            if (!(this.AllowNestedMapping || ((this.Context.OutputColumnMappings.Count == 0) && !this.HasSqlBulkCopyOutput)))
+            if (!(this.AllowNestedMapping || ((this.Context.OutputMappings.Count == 0) && !this.HasSqlBulkCopyOutput)))
             {
                 throw new Exception("SqlBulkCopyOptions feature is not compatibe with auditing or outputting value features.");
             }
@@ -139,12 +139,12 @@ namespace GarbeNia
                 string key = uniqueIndex.ColumnNames[i];
                 // Find returns null if no mapping has this destination name, so an index column
                 // with no mapping throws NullReferenceException before the check below.
-                this.Context.ColumnMappings.Find(x => x.DestinationName == key).IndexOrdinal = i;
+                this.Context.Mappings.Find(x => x.DestinationName == key).IndexOrdinal = i;
             }
 
             // Every mapping must end up with an ordinal. A mapped column outside the unique index
             // leaves IndexOrdinal empty and fails here.
-            if (!this.Context.ColumnMappings.All(x => x.IndexOrdinal.HasValue))
+            if (!this.Context.Mappings.All(x => x.IndexOrdinal.HasValue))
             {
                 throw new Exception("An error occured while setting index ordinal to column mapping. See the inner exception for details.");
             }
@@ -159,7 +159,7 @@ namespace GarbeNia
         {
             bool hasValue = false;
 
-            foreach (var uniqueIndex in this.Context.DestinationTable.UniqueIndexes)
+            foreach (var uniqueIndex in this.Context.Table.ForeignKeys)
             {
                 if (uniqueIndex.IsUnique)
                 {
@@ -167,7 +167,7 @@ namespace GarbeNia
                     // qualifies.
                     bool hasValue2 = true;
 
-                    foreach (var keyOrdinal in this.Context.ColumnMappings)
+                    foreach (var keyOrdinal in this.Context.Mappings)
                     {
                         // A single mapped column missing from this index disqualifies it, and the
                         // rest of the mappings are not checked.
@@ -197,7 +197,7 @@ namespace GarbeNia
         {
             // Throws when IsCancelled is true or the action is Synchronize. Here IsCancelled is
             // read as the parallel flag named in the message.
-            if (!((!this.IsCancelled) && !(this.Action == BulkOperationActionType.Synchronize)))
+            if (!((!this.UseParallel) && !(this.Action == BulkOperationActionType.Synchronize)))
             {
                 throw new Exception("Parallel and BulkSynchronize is not supported for SQL Compact provider. UseParallel must be set to false.");
             }
@@ -221,7 +221,7 @@ namespace GarbeNia
         /// </summary>
         private void ValidateBatchByTable()
         {
-            if (!(this.BatchByTableCount >= 0))
+            if (!(this.TemporaryTableBatchByTable >= 0))
             {
                 throw new Exception("Invalid TemporaryTableBatchByTable value. The value must be greater than or equal to Zero.");
             }
@@ -229,7 +229,7 @@ namespace GarbeNia
 
         private void ValidateInsertBatchSize()
         {
-            if (!(this.InsertBatchSizeValue >= 0))
+            if (!(this.TemporaryTableInsertBatchSize >= 0))
             {
                 throw new Exception("Invalid TemporaryTableInsertBatchSize value. The value must be greater than or equal to Zero.");
             }
@@ -237,7 +237,7 @@ namespace GarbeNia
 
         private void ValidateMinRecord()
         {
-            if (!(this.MinRecordCount >= 0))
+            if (!(this.TemporaryTableMinRecord >= 0))
             {
                 throw new Exception("Invalid TemporaryTableMinRecord value. The value must be greater than or equal to Zero.");
             }
@@ -245,14 +245,14 @@ namespace GarbeNia
 
         private bool UsesInternalTransaction()
         {
-            return this.InternalTransactionMode != InternalTransactionType.None;
+            return this.InternalTransaction != InternalTransactionType.None;
         }
 
         private void ValidateTransactionExclusive()
         {
             // An external transaction and any internal transaction mode other than None cannot be
             // used together.
-            if (!(this.ExternalTransaction == null || this.InternalTransactionMode == InternalTransactionType.None))
+            if (!(this.Transaction == null || this.InternalTransaction == InternalTransactionType.None))
             {
                 throw new Exception("The Transaction must be exclusive. You cannot use an external transaction and set an InternalTransaction value.");
             }
@@ -262,7 +262,7 @@ namespace GarbeNia
         {
             // When IsCancelled is set (the parallel case in the message), ExternalTransaction must
             // be null.
-            if (!(!this.IsCancelled || this.ExternalTransaction == null))
+            if (!(!this.UseParallel || this.Transaction == null))
             {
                 throw new Exception("An external transaction cannot be used with parallel. Use an internal transaction instead.");
             }
@@ -272,7 +272,7 @@ namespace GarbeNia
         {
             // When IsCancelled is set, the ByOperation internal transaction mode is rejected.
             // Other internal modes are still allowed.
-            if (!(!this.IsCancelled || !(this.InternalTransactionMode == InternalTransactionType.ByOperation)))
+            if (!(!this.UseParallel || !(this.InternalTransaction == InternalTransactionType.ByOperation)))
             {
                 throw new Exception("The InternalTransaction value 'ByOperation' cannot be used with parallel.");
             }
@@ -312,7 +312,7 @@ namespace GarbeNia
                 bool hasValue = true;
                 List<string> errorDestinationColumnList = new List<string>();
                 List<string> sourceNames = this.GetRowFieldNames();
-                var destinationColumns = this.Context.DestinationTable.GetColumnsByName(this);
+                var destinationColumns = this.Context.Table.GetColumns(this);
 
                 // With no source field names, hasValue stays true and nothing is thrown.
                 if (sourceNames.Count > 0)
@@ -323,12 +323,12 @@ namespace GarbeNia
                         // unmapped, even if a custom mapping exists for it.
                         if (destinationColumns.ContainsKey(columnSource))
                         {
-                            var column = this.FindColumn(columnSource, this.Context.MatchByName, this.CaseSensitive2, false);
+                            var column = this.FindColumn(columnSource, this.Context.IsDestinationCaseSensitive, this.CaseSensitiveMatching, false);
 
                             // A name that matches a destination column must still appear as a
                             // SourceName in CustomColumnMappings, using the name FindColumn
                             // resolves under MatchByName and CaseSensitive2.
-                            if (!this.Context.CustomColumnMappings.Any(x => x.SourceName == column))
+                            if (!this.Context.Mappings.Any(x => x.DestinationColumn == column))
                             {
                                 hasValue = false;
                                 errorDestinationColumnList.Add(columnSource);
@@ -358,9 +358,9 @@ namespace GarbeNia
                 // Every destination column must have a custom mapping with the same
                 // DestinationName. This comparison uses the default case-sensitive string
                 // equality.
-                foreach (var columnDest in this.Context.DestinationTable.Columns)
+                foreach (var columnDest in this.Context.Table.Columns)
                 {
-                    if (!this.Context.CustomColumnMappings.Any(x => x.DestinationName == columnDest.Name))
+                    if (!this.Context.Mappings.Any(x => x.DestinationName == columnDest.Name))
                     {
                         hasValue = false;
                         errorDestinationColumnList.Add(columnDest.Name);

@@ -9,48 +9,48 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         /// <summary>
-        /// Rebuilds gzx as every han column with gyu true and gyv false, minus the columns matched
-        /// by RebuildFilterOne. With eligible A, B, C and a filter picking B, gzx ends as A, C. An
+        /// Rebuilds MergeMatchedAndConditionMappings as every Mappings column with UseBulkColumn true and IsTechnicalIdentity false, minus the columns matched
+        /// by LambdaIgnoreOnMergeMatchedAndConditionExpression. With eligible A, B, C and a filter picking B, MergeMatchedAndConditionMappings ends as A, C. An
         /// empty filter leaves all eligible columns.
         /// </summary>
-        private void RebuildSetOne()
+        private void ResetIgnoreOnMergeMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterOne);
-            var lstColumnMappings = this.Context.gzx;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnMergeMatchedAndConditionExpression);
+            var lstColumnMappings = this.Context.MergeMatchedAndConditionMappings;
 
-            // The list is cleared in place rather than replaced, so other holders of this gzx
+            // The list is cleared in place rather than replaced, so other holders of this MergeMatchedAndConditionMappings
             // reference see the rebuilt contents.
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                // A member path is matched to columns by gyk, so one path can remove several
+                // A member path is matched to columns by SourceName, so one path can remove several
                 // columns. A matched column that was never eligible makes Remove a no-op.
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     // List.Remove drops only the first equal entry. This leaves no copies only
-                    // while han holds each column once.
+                    // while Mappings holds each column once.
                     lstColumnMappings.Remove(column);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as RebuildSetOne, for gzu. It clears anything AppendSetTwo added earlier,
+        /// Same rebuild as ResetIgnoreOnMergeMatchedAndConditionFromExpression, for MergeMatchedAndOneNotConditionMappings. It clears anything CollectMergeMatchedAndOneNotConditionFromExpression added earlier,
         /// so to keep both results this must run before that append.
         /// </summary>
-        private void RebuildSetTwo()
+        private void ResetIgnoreOnMergeMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterTwo);
-            var lstColumnMappings = this.Context.gzu;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression);
+            var lstColumnMappings = this.Context.MergeMatchedAndOneNotConditionMappings;
 
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Remove(column);
                 }
@@ -58,19 +58,19 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild for gzv. Running AppendSetFour before it loses that append.
+        /// Same rebuild for DeleteMatchedAndConditionMappings. Running CollectDeleteMatchedAndConditionFromExpression before it loses that append.
         /// </summary>
-        private void RebuildSetThree()
+        private void ResetIgnoreOnDeleteMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterThree);
-            var lstColumnMappings = this.Context.gzv;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnDeleteMatchedAndConditionExpression);
+            var lstColumnMappings = this.Context.DeleteMatchedAndConditionMappings;
 
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Remove(column);
                 }
@@ -78,89 +78,89 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Only ever sets gyj to true; columns not matched keep whatever value they already had.
+        /// Only ever sets CoalesceOnUpdate to true; columns not matched keep whatever value they already had.
         /// Running it again changes nothing further.
         /// </summary>
-        private void FlagSetOne()
+        private void MarkCoalesceOnUpdateFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(FlagFilterOne);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaCoalesceOnUpdateExpression);
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
-                    column.gyj = true;
+                    column.CoalesceOnUpdate = true;
                 }
             }
         }
 
-        private void FlagSetTwo()
+        private void MarkCoalesceOnMergeUpdateFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(FlagFilterTwo);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaCoalesceOnMergeUpdateExpression);
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
-                    column.gym = true;
+                    column.CoalesceOnMergeUpdate = true;
                 }
             }
         }
 
-        private void FlagSetThree()
+        private void MarkCoalesceOnSynchronizeUpdateFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(FlagFilterThree);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaCoalesceOnSynchronizeUpdateExpression);
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
-                    column.gyn = true;
+                    column.CoalesceOnSynchronizeUpdate = true;
                 }
             }
         }
 
-        private void FlagSetFour()
+        private void MarkCoalesceDestinationOnUpdateFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(FlagFilterFour);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaCoalesceDestinationOnUpdateExpression);
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
-                    column.gys = true;
+                    column.CoalesceDestinationOnUpdate = true;
                 }
             }
 
         }
 
-        private void FlagSetFive()
+        private void MarkCoalesceDestinationOnMergeUpdateFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(FlagFilterFive);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaCoalesceDestinationOnMergeUpdateExpression);
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
-                    column.gyr = true;
+                    column.CoalesceDestinationOnMergeUpdate = true;
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild for gzs. Running AppendSetEight before it loses that append.
+        /// Same rebuild for DeleteMatchedAndOneNotConditionMappings. Running CollectDeleteMatchedAndOneNotConditionFromExpression before it loses that append.
         /// </summary>
-        private void RebuildSetFour()
+        private void ResetIgnoreOnDeleteMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterFour);
-            var lstColumnMappings = this.Context.gzs;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression);
+            var lstColumnMappings = this.Context.DeleteMatchedAndOneNotConditionMappings;
 
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Remove(column);
                 }
@@ -168,19 +168,19 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild for gzt. Running AppendSetSeven before it loses that append.
+        /// Same rebuild for SynchronizeMatchedAndConditionMappings. Running CollectSynchronizeMatchedAndConditionFromExpression before it loses that append.
         /// </summary>
-        private void RebuildSetFive()
+        private void ResetIgnoreOnSynchronizeMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterFive);
-            var lstColumnMappings = this.Context.gzt;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnSynchronizeMatchedAndConditionExpression);
+            var lstColumnMappings = this.Context.SynchronizeMatchedAndConditionMappings;
 
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Remove(column);
                 }
@@ -188,19 +188,19 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild for gzy. Running AppendSetFive before it loses that append.
+        /// Same rebuild for SynchronizeMatchedAndOneNotConditionMappings. Running CollectSynchronizeMatchedAndOneNotConditionFromExpression before it loses that append.
         /// </summary>
-        private void RebuildSetSix()
+        private void ResetIgnoreOnSynchronizeMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterSix);
-            var lstColumnMappings = this.Context.gzy;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression);
+            var lstColumnMappings = this.Context.SynchronizeMatchedAndOneNotConditionMappings;
 
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Remove(column);
                 }
@@ -208,13 +208,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends the columns matched by AppendFilterOne to gzw, with no eligibility check on gyu
-        /// or gyv. Nothing is deduplicated, so a second call or a repeated path adds the same
+        /// Appends the columns matched by LambdaUpdateMatchedAndOneNotConditionExpression to UpdateMatchedAndOneNotConditionMappings, with no eligibility check on UseBulkColumn
+        /// or IsTechnicalIdentity. Nothing is deduplicated, so a second call or a repeated path adds the same
         /// column again.
         /// </summary>
-        private void AppendSetOne()
+        private void CollectUpdateMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterOne);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaUpdateMatchedAndOneNotConditionExpression);
 
             // Matches are gathered first and then added with a single AddRange, keeping them in
             // filter order after the existing entries.
@@ -222,164 +222,164 @@ namespace GarbeNia
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstDbColumn.Add(column);
                 }
             }
 
-            this.Context.gzw.AddRange(lstDbColumn);
+            this.Context.UpdateMatchedAndOneNotConditionMappings.AddRange(lstDbColumn);
         }
 
         /// <summary>
-        /// Appends to gzu, which RebuildSetTwo clears and refills. Calling this after that rebuild
+        /// Appends to MergeMatchedAndOneNotConditionMappings, which ResetIgnoreOnMergeMatchedAndOneNotConditionFromExpression clears and refills. Calling this after that rebuild
         /// keeps both sets of columns.
         /// </summary>
-        private void AppendSetTwo()
+        private void CollectMergeMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterTwo);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaMergeMatchedAndOneNotConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzu.AddRange(lstColumnMappings);
+            this.Context.MergeMatchedAndOneNotConditionMappings.AddRange(lstColumnMappings);
         }
 
         /// <summary>
-        /// Appends to gzx after whatever RebuildSetOne left there. Running RebuildSetOne afterward
+        /// Appends to MergeMatchedAndConditionMappings after whatever ResetIgnoreOnMergeMatchedAndConditionFromExpression left there. Running ResetIgnoreOnMergeMatchedAndConditionFromExpression afterward
         /// discards these columns.
         /// </summary>
-        private void AppendSetThree()
+        private void CollectMergeMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterThree);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaMergeMatchedAndConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzx.AddRange(lstColumnMappings);
+            this.Context.MergeMatchedAndConditionMappings.AddRange(lstColumnMappings);
         }
 
-        private void AppendSetFour()
+        private void CollectDeleteMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterFour);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaDeleteMatchedAndConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzv.AddRange(lstColumnMappings);
+            this.Context.DeleteMatchedAndConditionMappings.AddRange(lstColumnMappings);
         }
 
-        private void AppendSetFive()
+        private void CollectSynchronizeMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterFive);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaSynchronizeMatchedAndOneNotConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzy.AddRange(lstColumnMappings);
+            this.Context.SynchronizeMatchedAndOneNotConditionMappings.AddRange(lstColumnMappings);
         }
 
         /// <summary>
-        /// Same rebuild for gzz. Running AppendSetSix before it loses that append.
+        /// Same rebuild for UpdateMatchedAndConditionMappings. Running CollectUpdateMatchedAndConditionFromExpression before it loses that append.
         /// </summary>
-        private void RebuildSetSeven()
+        private void ResetIgnoreOnUpdateMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(RebuildFilterSeven);
-            var lstColumnMappings = this.Context.gzz;
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaIgnoreOnUpdateMatchedAndConditionExpression);
+            var lstColumnMappings = this.Context.UpdateMatchedAndConditionMappings;
 
             lstColumnMappings.Clear();
-            lstColumnMappings.AddRange(this.Context.han.Where(x => x.gyu == true && x.gyv == false));
+            lstColumnMappings.AddRange(this.Context.Mappings.Where(x => x.UseBulkColumn == true && x.IsTechnicalIdentity == false));
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Remove(column);
                 }
             }
         }
 
-        private void AppendSetSix()
+        private void CollectUpdateMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterSix);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaUpdateMatchedAndConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzz.AddRange(lstColumnMappings);
+            this.Context.UpdateMatchedAndConditionMappings.AddRange(lstColumnMappings);
         }
 
-        private void AppendSetSeven()
+        private void CollectSynchronizeMatchedAndConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterSeven);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaSynchronizeMatchedAndConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzt.AddRange(lstColumnMappings);
+            this.Context.SynchronizeMatchedAndConditionMappings.AddRange(lstColumnMappings);
         }
 
-        private void AppendSetEight()
+        private void CollectDeleteMatchedAndOneNotConditionFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(AppendFilterEight);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaDeleteMatchedAndOneNotConditionExpression);
 
             var lstColumnMappings = new List<ColumnMapping2>();
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
                     lstColumnMappings.Add(column);
                 }
             }
 
-            this.Context.gzs.AddRange(lstColumnMappings);
+            this.Context.DeleteMatchedAndOneNotConditionMappings.AddRange(lstColumnMappings);
         }
 
-        private void FlagSetSix()
+        private void MarkCoalesceDestinationOnSynchronizeUpdateFromExpression()
         {
-            var lstProperties = MemberPathExtensions.ToMemberPaths(FlagFilterSix);
+            var lstProperties = MemberPathExtensions.ToMemberPaths(LambdaCoalesceDestinationOnSynchronizeUpdateExpression);
 
             foreach (var item in lstProperties)
             {
-                foreach (var column in this.Context.han.Where(x => x.gyk == item.gyk))
+                foreach (var column in this.Context.Mappings.Where(x => x.SourceName == item.ToString()))
                 {
-                    column.gyk = true;
+                    column.CoalesceDestinationOnSynchronizeUpdate = true;
                 }
             }
         }

@@ -36,7 +36,7 @@ namespace GarbeNia
         /// The base version always throws; a derived options type must override it before any code
         /// path that builds a query through these options.
         /// </summary>
-        internal virtual IQueryable BuildQuery(MappingDataContext tracking)
+        internal virtual IQueryable BuildQuery(ExecutionResult tracking)
         {
             // A plain Exception is thrown, so callers cannot tell this case apart by exception
             // type.
@@ -47,7 +47,7 @@ namespace GarbeNia
         /// Like BuildQuery, this always throws unless a derived type overrides it, and it ignores
         /// its arguments.
         /// </summary>
-        internal virtual DbCommand CreateDbCommand(MappingDataContext tracking, Type[] entityType, LambdaExpression selectPredicate)
+        internal virtual DbCommand CreateDbCommand(ExecutionResult tracking, Type[] entityType, LambdaExpression selectPredicate)
         {
             throw new Exception("Not implemented");
         }

@@ -185,10 +185,10 @@ namespace GarbeNia
         /// </summary>
         public int TemporaryTableMinRecord
         {
-            get { return bar; }
-            // This value is kept in bar. The threshold it feeds is compared against the record
+            get { return TemporaryTableMinRecordValue; }
+            // This value is kept in TemporaryTableMinRecordValue. The threshold it feeds is compared against the record
             // count only by the operation that receives the callback.
-            set { bar = value; ActionCallbacks.Add(b => b.TemporaryTableMinRecord = value); }
+            set { TemporaryTableMinRecordValue = value; ActionCallbacks.Add(b => b.TemporaryTableMinRecord = value); }
         }
         #endregion
 

@@ -19,100 +19,24 @@ namespace GarbeNia
         /// </summary>
         internal LambdaExpression OnUpdateExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression DefaultValueExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression NullValueExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression ConvertExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression FormatExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression DeleteMatchedOneNotIgnoreExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression ReduceExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression AggregateExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MergeUpdateCoalesceExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MergeUpdateCoalesceDestinationExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression CountExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MinimumExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MaximumExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression AverageExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MergeUpdateInputExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MergeInsertInputExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression LookupExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression ExistsExpression;
 
-        /// <summary>
-        /// A Lambda expression as a object.
-        /// </summary>
-        internal LambdaExpression MatchExpression;
 
         /// <summary>
         /// Define the synchronize matched "and" condition. <br />
@@ -478,7 +402,7 @@ namespace GarbeNia
                 OnInsertExpression = value;
                 // The operation's property here is LambdaColumnInputExpression, which differs in
                 // name from this options property.
-                Action<BulkOperation> changes = (bulkOperation) => { bulkOperation.LambdaColumnInputExpression = value; };
+                Action<BulkOperation> changes = (bulkOperation) => { bulkOperation.LambdaInputExpression = value; };
                 ActionCallbacks.Add(changes);
             }
         }
@@ -498,7 +422,7 @@ namespace GarbeNia
                 OnUpdateExpression = value;
                 // The operation's property here is LambdaColumnInputOutputExpression.
                 Action<BulkOperation> changes =
-                    (bulkOperation) => { bulkOperation.LambdaColumnInputOutputExpression = value; };
+                    (bulkOperation) => { bulkOperation.LambdaInputOutputExpression = value; };
                 ActionCallbacks.Add(changes);
             }
         }

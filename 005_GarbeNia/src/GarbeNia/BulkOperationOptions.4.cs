@@ -29,7 +29,7 @@ namespace GarbeNia
 				// Each assignment adds a callback and never replaces one. Setting the property
 				// twice queues both expressions, and both are applied in assignment order. The
 				// getter returns only the last. Assigning null also queues a call, passing null.
-				this.ActionCallbacks.Add(bulk => bulk.ColumnOutput(value));
+				this.ActionCallbacks.Add(bulk => bulk.ColumnOutputExpression = value);
 			}
 		}
         
@@ -46,7 +46,7 @@ namespace GarbeNia
 				// As with every setter here, the lambda closes over value, not the field. Changing
 				// the field through internal code afterwards does not change what is applied to
 				// the operation.
-				this.ActionCallbacks.Add(bulk => bulk.ColumnPrimaryKey(value));
+				this.ActionCallbacks.Add(bulk => bulk.ColumnPrimaryKeyExpression = value);
 			}
 		}
         
@@ -62,7 +62,7 @@ namespace GarbeNia
 				this.ColumnSynchronizeDeleteKeySubsetLambda = value;
 				// Queued separately from ColumnPrimaryKey. The relative order of the two calls
 				// depends on which property the caller sets first.
-				this.ActionCallbacks.Add(bulk => bulk.ColumnSynchronizeDeleteKeySubset(value));
+				this.ActionCallbacks.Add(bulk => bulk.ColumnSynchronizeDeleteKeySubsetExpression = value);
 			}
 		}
         
@@ -76,7 +76,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreColumnOutputLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreColumnOutput(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreColumnOutputExpression = value);
 			}
 		}
         
@@ -96,7 +96,7 @@ namespace GarbeNia
 				this.ColumnSelectorExpression = value;
 				// Passes the same value that was stored in ColumnSelectorExpression, so the getter
 				// and the queued call agree until the field is reassigned internally.
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnInsert(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnInsertExpression = value);
 			}
 		}
         
@@ -110,7 +110,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreOnUpdateLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnUpdate(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnUpdateExpression = value);
 			}
 		}
         
@@ -124,7 +124,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreOnMergeInsertLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeInsert(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeInsertExpression = value);
 			}
 		}
         
@@ -138,7 +138,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreOnMergeUpdateLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeUpdate(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeUpdateExpression = value);
 			}
 		}
         
@@ -152,7 +152,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreOnSynchronizeInsertLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnSynchronizeInsert(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnSynchronizeInsertExpression = value);
 			}
 		}
         
@@ -166,7 +166,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreOnSynchronizeUpdateLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnSynchronizeUpdate(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnSynchronizeUpdateExpression = value);
 			}
 		}
         
@@ -186,7 +186,7 @@ namespace GarbeNia
 				this.FilterExpression = value;
 				// The callback receives value typed as Expression<Func<object, object>>, not the
 				// stored LambdaExpression field.
-				this.ActionCallbacks.Add(bulk => bulk.MergeMatchedAndCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.MergeMatchedAndConditionExpression = value);
 			}
 		}
         
@@ -200,7 +200,7 @@ namespace GarbeNia
 			set
 			{
 				this.MergeMatchedAndOneNotConditionLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.MergeMatchedAndOneNotCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.MergeMatchedAndOneNotConditionExpression = value);
 			}
 		}
         
@@ -218,7 +218,7 @@ namespace GarbeNia
 			set
 			{
 				this.GroupExpression = value;
-				this.ActionCallbacks.Add(bulk => bulk.UpdateMatchedAndCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.UpdateMatchedAndConditionExpression = value);
 			}
 		}
         
@@ -236,7 +236,7 @@ namespace GarbeNia
 			set
 			{
 				this.OrderExpression = value;
-				this.ActionCallbacks.Add(bulk => bulk.UpdateMatchedAndOneNotCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.UpdateMatchedAndOneNotConditionExpression = value);
 			}
 		}
         
@@ -250,7 +250,7 @@ namespace GarbeNia
 			set
 			{
 				this.DeleteMatchedAndConditionLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.DeleteMatchedAndCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.DeleteMatchedAndConditionExpression = value);
 			}
 		}
         
@@ -264,7 +264,7 @@ namespace GarbeNia
 			set
 			{
 				this.DeleteMatchedAndOneNotConditionLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.DeleteMatchedAndOneNotCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.DeleteMatchedAndOneNotConditionExpression = value);
 			}
 		}
         
@@ -284,7 +284,7 @@ namespace GarbeNia
 				this.DefaultValueExpression = value;
 				// Synchronize conditions are queued like the others, so the callbacks take effect
 				// when the queue is applied, not at assignment.
-				this.ActionCallbacks.Add(bulk => bulk.SynchronizeMatchedAndCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.SynchronizeMatchedAndConditionExpression = value);
 			}
 		}
         
@@ -302,7 +302,7 @@ namespace GarbeNia
 			set
 			{
 				this.NullValueExpression = value;
-				this.ActionCallbacks.Add(bulk => bulk.SynchronizeMatchedAndOneNotCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.SynchronizeMatchedAndOneNotConditionExpression = value);
 			}
 		}
         
@@ -320,7 +320,7 @@ namespace GarbeNia
 			set
 			{
 				this.ConvertExpression = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeMatchedAndCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeMatchedAndConditionExpression = value);
 			}
 		}
         
@@ -334,7 +334,7 @@ namespace GarbeNia
 			set
 			{
 				this.IgnoreOnMergeMatchedAndOneNotConditionLambda = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeMatchedAndOneNotCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeMatchedAndOneNotConditionExpression = value);
 			}
 		}
         
@@ -352,7 +352,7 @@ namespace GarbeNia
 			set
 			{
 				this.FormatExpression = value;
-				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnDeleteMatchedAndCondition(value));
+				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnDeleteMatchedAndConditionExpression = value);
 			}
 		}
         #endregion

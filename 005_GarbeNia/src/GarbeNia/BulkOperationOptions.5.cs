@@ -329,10 +329,6 @@ namespace GarbeNia
 			}
 		}
 
-		/// <summary>
-		/// Backs ColumnMappings. Stays null until the setter is called.
-		/// </summary>
-		internal List<ColumnMapping> ColumnMappings2;
 
 		/// <summary>
 		/// Gets or sets the column mappings.

@@ -325,5 +325,247 @@ namespace GarbeNia
                 ActionCallbacks.Add(new System.Action<BulkOperation>(binder.ApplyColumnStagingTableFormulaNames));
             }
         }
+
+        /// <summary>Holds a value given to DeleteMatchedAndOneNotConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class DeleteMatchedAndOneNotConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> DeleteMatchedAndOneNotConditionNames2;
+
+            internal void AssignDeleteMatchedAndOneNotConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.DeleteMatchedAndOneNotConditionNames = DeleteMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to SynchronizeMatchedAndConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class SynchronizeMatchedAndConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> SynchronizeMatchedAndConditionNames2;
+
+            internal void AssignSynchronizeMatchedAndConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.SynchronizeMatchedAndConditionNames = SynchronizeMatchedAndConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to SynchronizeMatchedAndOneNotConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class SynchronizeMatchedAndOneNotConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> SynchronizeMatchedAndOneNotConditionNames2;
+
+            internal void AssignSynchronizeMatchedAndOneNotConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.SynchronizeMatchedAndOneNotConditionNames = SynchronizeMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnMergeMatchedAndConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnMergeMatchedAndConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndConditionNames2;
+
+            internal void AssignIgnoreOnMergeMatchedAndConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnMergeMatchedAndConditionNames = IgnoreOnMergeMatchedAndConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnMergeMatchedAndOneNotConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnMergeMatchedAndOneNotConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndOneNotConditionNames2;
+
+            internal void ApplyIgnoreOnMergeMatchedAndOneNotConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnMergeMatchedAndOneNotConditionNames = IgnoreOnMergeMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnDeleteMatchedAndConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnDeleteMatchedAndConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnDeleteMatchedAndConditionNames2;
+
+            internal void ApplyIgnoreOnDeleteMatchedAndConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnDeleteMatchedAndConditionNames = IgnoreOnDeleteMatchedAndConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnDeleteMatchedAndOneNotConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames2;
+
+            internal void ApplyIgnoreOnDeleteMatchedAndOneNotConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnDeleteMatchedAndOneNotConditionNames = IgnoreOnDeleteMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnUpdateMatchedAndConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnUpdateMatchedAndConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnUpdateMatchedAndConditionNames2;
+
+            internal void ApplyIgnoreOnUpdateMatchedAndConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnUpdateMatchedAndConditionNames = IgnoreOnUpdateMatchedAndConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnUpdateMatchedAndOneNotConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames2;
+
+            internal void ApplyIgnoreOnUpdateMatchedAndOneNotConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnUpdateMatchedAndOneNotConditionNames = IgnoreOnUpdateMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnSynchronizeMatchedAndConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnSynchronizeMatchedAndConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnSynchronizeMatchedAndConditionNames2;
+
+            internal void ApplyIgnoreOnSynchronizeMatchedAndConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnSynchronizeMatchedAndConditionNames = IgnoreOnSynchronizeMatchedAndConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to IgnoreOnSynchronizeMatchedAndOneNotConditionNames until the queued callback copies it onto the operation.</summary>
+        internal class IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder
+        {
+            internal System.Collections.Generic.List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames2;
+
+            internal void ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = IgnoreOnSynchronizeMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to CoalesceOnMergeUpdateNames until the queued callback copies it onto the operation.</summary>
+        internal class CoalesceOnMergeUpdateNamesBinder
+        {
+            internal System.Collections.Generic.List<string> CoalesceOnMergeUpdateNames2;
+
+            internal void ApplyCoalesceOnMergeUpdateNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.CoalesceOnMergeUpdateNames = CoalesceOnMergeUpdateNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to CoalesceDestinationOnMergeUpdateNames until the queued callback copies it onto the operation.</summary>
+        internal class CoalesceDestinationOnMergeUpdateNamesBinder
+        {
+            internal System.Collections.Generic.List<string> CoalesceDestinationOnMergeUpdateNames2;
+
+            internal void ApplyCoalesceDestinationOnMergeUpdateNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.CoalesceDestinationOnMergeUpdateNames = CoalesceDestinationOnMergeUpdateNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to CoalesceOnSynchronizeUpdateNames until the queued callback copies it onto the operation.</summary>
+        internal class CoalesceOnSynchronizeUpdateNamesBinder
+        {
+            internal System.Collections.Generic.List<string> CoalesceOnSynchronizeUpdateNames2;
+
+            internal void ApplyCoalesceOnSynchronizeUpdateNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.CoalesceOnSynchronizeUpdateNames = CoalesceOnSynchronizeUpdateNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to CoalesceDestinationOnSynchronizeUpdateNames until the queued callback copies it onto the operation.</summary>
+        internal class CoalesceDestinationOnSynchronizeUpdateNamesBinder
+        {
+            internal System.Collections.Generic.List<string> CoalesceDestinationOnSynchronizeUpdateNames2;
+
+            internal void ApplyCoalesceDestinationOnSynchronizeUpdateNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.CoalesceDestinationOnSynchronizeUpdateNames = CoalesceDestinationOnSynchronizeUpdateNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to CoalesceOnUpdateNames until the queued callback copies it onto the operation.</summary>
+        internal class CoalesceOnUpdateNamesBinder
+        {
+            internal System.Collections.Generic.List<string> CoalesceOnUpdateNames2;
+
+            internal void ApplyCoalesceOnUpdateNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.CoalesceOnUpdateNames = CoalesceOnUpdateNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to CoalesceDestinationOnUpdateNames until the queued callback copies it onto the operation.</summary>
+        internal class CoalesceDestinationOnUpdateNamesBinder
+        {
+            internal System.Collections.Generic.List<string> CoalesceDestinationOnUpdateNames2;
+
+            internal void ApplyCoalesceDestinationOnUpdateNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.CoalesceDestinationOnUpdateNames = CoalesceDestinationOnUpdateNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to OnMergeUpdateInputNames until the queued callback copies it onto the operation.</summary>
+        internal class OnMergeUpdateInputNamesBinder
+        {
+            internal System.Collections.Generic.List<string> OnMergeUpdateInputNames2;
+
+            internal void ApplyOnMergeUpdateInputNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.OnMergeUpdateInputNames = OnMergeUpdateInputNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to OnMergeInsertInputNames until the queued callback copies it onto the operation.</summary>
+        internal class OnMergeInsertInputNamesBinder
+        {
+            internal System.Collections.Generic.List<string> OnMergeInsertInputNames2;
+
+            internal void ApplyOnMergeInsertInputNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.OnMergeInsertInputNames = OnMergeInsertInputNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to OnSynchronizeUpdateInputNames until the queued callback copies it onto the operation.</summary>
+        internal class OnSynchronizeUpdateInputNamesBinder
+        {
+            internal System.Collections.Generic.List<string> OnSynchronizeUpdateInputNames2;
+
+            internal void ApplyOnSynchronizeUpdateInputNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.OnSynchronizeUpdateInputNames = OnSynchronizeUpdateInputNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to OnSynchronizeInsertInputNames until the queued callback copies it onto the operation.</summary>
+        internal class OnSynchronizeInsertInputNamesBinder
+        {
+            internal System.Collections.Generic.List<string> OnSynchronizeInsertInputNames2;
+
+            internal void ApplyOnSynchronizeInsertInputNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.OnSynchronizeInsertInputNames = OnSynchronizeInsertInputNames2;
+            }
+        }
+
+        /// <summary>Holds a value given to ColumnStagingTableFormulaNames until the queued callback copies it onto the operation.</summary>
+        internal class ColumnStagingTableFormulaNamesBinder
+        {
+            internal System.Collections.Generic.List<string> ColumnStagingTableFormulaNames2;
+
+            internal void ApplyColumnStagingTableFormulaNames(BulkOperation bulkOperation)
+            {
+                bulkOperation.ColumnStagingTableFormulaNames = ColumnStagingTableFormulaNames2;
+            }
+        }
     }
 }

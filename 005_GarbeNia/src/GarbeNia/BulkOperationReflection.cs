@@ -18,7 +18,7 @@ namespace GarbeNia
         /// </summary>
         public static string Get_InternalColumnMapping_DestinationColumn_TemporaryName(object internalColumnMapping)
         {
-            return ((ColumnMapping2)internalColumnMapping).DestinationColumn.TemporaryName;
+            return ((ColumnMapping2)internalColumnMapping).StagingName;
         }
         public static Object Get_InternalColumnMapping_DestinationColumn_DbType(object internalColumnMapping)
         {

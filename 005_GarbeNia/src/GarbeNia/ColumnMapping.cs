@@ -210,40 +210,40 @@ namespace GarbeNia
         internal ColumnMappingDirectionType direction = ColumnMappingDirectionType.Input;
 
         /// <summary>
-        /// Internal-only, with a private backing field. It is not reachable from callers of the
-        /// public API.
+        /// FormulaInsert with its StagingTable references replaced by bind parameters, built by
+        /// the Oracle array-binding command builder.
         /// </summary>
-        internal string DefaultFormula
+        internal string FormulaInsertResolved
         {
             get
             {
-                return defaultFormula;
+                return formulaInsertResolved;
             }
             set
             {
-                defaultFormula = value;
+                formulaInsertResolved = value;
             }
         }
 
-        private string defaultFormula;
+        private string formulaInsertResolved;
 
         /// <summary>
-        /// Internal-only, with a private backing field. It is not reachable from callers of the
-        /// public API.
+        /// FormulaUpdate with its StagingTable and DestinationTable references resolved, built by
+        /// the Oracle array-binding command builder.
         /// </summary>
-        internal string UpdateSqlOverride
+        internal string FormulaUpdateResolved
         {
             get
             {
-                return updateSqlOverride;
+                return formulaUpdateResolved;
             }
             set
             {
-                updateSqlOverride = value;
+                formulaUpdateResolved = value;
             }
         }
 
-        private string updateSqlOverride;
+        private string formulaUpdateResolved;
 
         /// <summary>SQL expression used to insert this column. The expression can use {0} to reference the destination column name.</summary>
         public string FormulaInsert
@@ -824,5 +824,11 @@ namespace GarbeNia
         }
 
         private bool isTemporary;
+
+        /// <summary>A copy used for one run, so that run's changes never reach the caller's mapping.</summary>
+        internal ColumnMapping Clone()
+        {
+            return (ColumnMapping)MemberwiseClone();
+        }
     }
 }

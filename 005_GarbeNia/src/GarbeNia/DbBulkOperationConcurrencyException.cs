@@ -49,7 +49,7 @@ namespace GarbeNia
                 }
 
                 // Convert indexes to entities
-                var data = indexGapList.Select<int, object>(source.hgc);
+                var data = indexGapList.Select<int, object>(source.GetItemAt);
                 Entries = data;
             }
         }

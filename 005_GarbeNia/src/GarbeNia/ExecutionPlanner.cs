@@ -30,10 +30,10 @@ namespace GarbeNia
                           SkipResolutionCheck = true,
 
                           TemporaryTableNaming =
-                              (bulkOperation.Context.DatabaseInfo.IsSqlAzure || bulkOperation.UseTempTables ||
+                              (bulkOperation.Context.Table.IsSqlAzure || bulkOperation.UseTempTables ||
                                (bulkOperation.HasColumnEncrypted && !bulkOperation.UseTempDbForColumnEncrypted)
-                                  ? TemporaryTableNameGenerationType.Default
-                                  : TemporaryTableNameGenerationType.ForceNoTemporary)
+                                  ? TemporaryTableNameGenerationType.HashGuid
+                                  : TemporaryTableNameGenerationType.Guid)
                       };
 
             return planner.Execute();

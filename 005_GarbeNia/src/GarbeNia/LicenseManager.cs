@@ -164,12 +164,12 @@ namespace GarbeNia
         /// </summary>
         private static void LoadLicense(string licenseNamePrefix, List<TokenInfo> tokens, List<Tuple<string, string>> licensesFromAppsettingsJson)
         {
-            var licenseTokens = TextHelper.GetJsonSection(tokens, licenseNamePrefix);
+            var licenseTokens = ErrorCodes.GetBlockTokens(tokens, licenseNamePrefix);
 
             if (licenseTokens != null)
             {
-                var licNameFromJson = TextHelper.GetJsonValue(licenseTokens, "LicenseName");
-                var licKeyFromJson = TextHelper.GetJsonValue(licenseTokens, "LicenseKey");
+                var licNameFromJson = ErrorCodes.GetValueAfter(licenseTokens, "LicenseName");
+                var licKeyFromJson = ErrorCodes.GetValueAfter(licenseTokens, "LicenseKey");
 
                 if (licNameFromJson != null)
                 {

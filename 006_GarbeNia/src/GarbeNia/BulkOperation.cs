@@ -1239,46 +1239,11 @@ namespace GarbeNia
         #endregion
 
         #region Constructor
-        /// <summary>
-        /// Create an instance of Bulk Operation class.
-        /// </summary>
-        public BulkOperation()
-        {
-            if (BulkOperationManager.BulkOperationBuilder != null)
-                BulkOperationManager.BulkOperationBuilder(this);
-        }
 
-        /// <summary>
-        /// Create an instance of Bulk Operation class using a connection.
-        /// </summary>
-        public BulkOperation(DbConnection connection)
-        {
-            if (BulkOperationManager.BulkOperationBuilder != null)
-                BulkOperationManager.BulkOperationBuilder(this);
-
-            _connection = connection;
-        }
         #endregion
 
         #region Implementation Bulk Operation
-        /// <summary>
-        /// Delete the content of the datasource from the database using the bulk operation feature.
-        /// </summary>
-        public virtual void BulkDelete()
-        {
-            _actionType = BulkOperationActionType.Delete;
-            Execute();
-        }
 
-        /// <summary>
-        /// Delete the content of the datasource from the database using the bulk operation feature. DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        public virtual void BulkDelete(object datasource)
-        {
-            _dataSource = datasource;
-            BulkDelete();
-        }
 
         /// <summary>
         /// Delete the content of the datasource from the database using the bulk operation feature.
@@ -1293,29 +1258,7 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation ASYNCHRONOUS
-        /// <summary>
-        /// Delete the content of the datasource from the database asynchronously using the bulk operation feature.
-        /// </summary>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk delete operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkDeleteAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkDelete(), cancellationToken);
-        }
 
-        /// <summary>
-        /// Delete the content of the datasource from the database asynchronously using the bulk operation feature. 
-        /// DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk delete operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkDeleteAsync(object datasource, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkDelete(datasource), cancellationToken);
-        }
 
         /// <summary>
         /// Delete the content of the datasource from the database using the bulk operation feature.
@@ -1332,25 +1275,7 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation
-        /// <summary>
-        /// Insert the content of the datasource using the bulk operation feature.
-        /// </summary>
-        public virtual void BulkInsert()
-        {
-            _actionType = BulkOperationActionType.Insert;
-            Execute();
-        }
 
-        /// <summary>
-        /// Insert the content of the datasource using the bulk operation feature. 
-        /// DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        public virtual void BulkInsert(object datasource)
-        {
-            _dataSource = datasource;
-            BulkInsert();
-        }
 
         /// <summary>
         /// Insert the content of the datasource using the bulk operation feature.
@@ -1365,28 +1290,7 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation ASYNCHRONOUS
-        /// <summary>
-        /// Insert the content of the datasource asynchronously using the bulk operation feature.
-        /// </summary>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk insert operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkInsertAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkInsert(), cancellationToken);
-        }
 
-        /// <summary>
-        /// Insert the content of the datasource using the bulk operation feature.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk insert operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkInsertAsync(object datasource, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkInsert(datasource), cancellationToken);
-        }
 
         /// <summary>
         /// Insert the content of the datasource using the bulk operation feature.
@@ -1403,24 +1307,7 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation
-        /// <summary>
-        /// Merge the content of the datasource with the database using the bulk operation feature.
-        /// </summary>
-        public virtual void BulkMerge()
-        {
-            _actionType = BulkOperationActionType.Merge;
-            Execute();
-        }
 
-        /// <summary>
-        /// Merge the content of the datasource from the database using the bulk operation feature. DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        public virtual void BulkMerge(object datasource)
-        {
-            _dataSource = datasource;
-            BulkMerge();
-        }
 
         /// <summary>
         /// Merge the content of the datasource with the database using the bulk operation feature.
@@ -1435,29 +1322,7 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation ASYNCHRONOUS
-        /// <summary>
-        /// Merge the content of the datasource with the database asynchronously using the bulk operation feature.
-        /// </summary>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk merge operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkMergeAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkMerge(), cancellationToken);
-        }
 
-        /// <summary>
-        /// Merge the content of the datasource with the database asynchronously using the bulk operation feature. 
-        /// DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk merge operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkMergeAsync(object datasource, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkMerge(datasource), cancellationToken);
-        }
 
         /// <summary>
         /// Merge the content of the datasource with the database using the bulk operation feature.
@@ -1510,72 +1375,15 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation
-        /// <summary>
-        /// Synchronizes the content of the datasource with the database using the bulk operation feature.
-        /// </summary>
-        public virtual void BulkSynchronize()
-        {
-            _actionType = BulkOperationActionType.Synchronize;
-            Execute();
-        }
 
-        /// <summary>
-        /// Synchronize the content of the datasource from the database using the bulk operation feature. DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        public virtual void BulkSynchronize(object datasource)
-        {
-            _dataSource = datasource;
-            BulkSynchronize();
-        }
         #endregion
 
         #region Implementation Bulk Operation ASYNCHRONOUS
-        /// <summary>
-        /// Synchronizes the content of the datasource with the database asynchronously using the bulk operation feature.
-        /// </summary>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the build syncrhonize operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkSynchronizeAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkSynchronize(), cancellationToken);
-        }
 
-        /// <summary>
-        /// Synchronizes the content of the datasource with the database asynchronously using the bulk operation feature. 
-        /// DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the build syncrhonize operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkSynchronizeAsync(object datasource, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkSynchronize(datasource), cancellationToken);
-        }
         #endregion
 
         #region Implementation Bulk Operation
-        /// <summary>
-        /// Update the content of the datasource on the database using the bulk operation feature.
-        /// </summary>
-        public virtual void BulkUpdate()
-        {
-            _actionType = BulkOperationActionType.Update;
-            Execute();
-        }
 
-        /// <summary>
-        /// Update the content of the datasource on the database using the bulk operation feature. 
-        /// DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        public virtual void BulkUpdate(object datasource)
-        {
-            _dataSource = datasource;
-            BulkUpdate();
-        }
 
         /// <summary>
         /// Update the content of the datasource from the database using the bulk operation feature.
@@ -1590,29 +1398,7 @@ namespace GarbeNia
         #endregion
 
         #region Implementation Bulk Operation ASYNCHRONOUS
-        /// <summary>
-        /// Update the content of the datasource on the database asynchronously using the bulk operation feature.
-        /// </summary>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk update operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkUpdateAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkUpdate(), cancellationToken);
-        }
 
-        /// <summary>
-        /// Update the content of the datasource on the database asynchronously using the bulk operation feature.
-        /// DataSource must a list of objetc or a DataTable.
-        /// </summary>
-        /// <param name="datasource">The DataSource to perform the operation.</param>
-        /// <param name="cancellationToken">The cancellation token to cancel the connection open async operation and the bulk update operation.</param>
-        /// <returns>The awaitable task.</returns>
-        public virtual Task BulkUpdateAsync(object datasource, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancelToken = cancellationToken;
-            return Task.Run(() => BulkUpdate(datasource), cancellationToken);
-        }
 
         /// <summary>
         /// Update the content of the datasource from the database using the bulk operation feature.
@@ -1639,13 +1425,6 @@ namespace GarbeNia
         #endregion
 
         #region Dispose
-        /// <summary>
-        /// Releases the data source.
-        /// </summary>
-        public void Dispose()
-        {
-            _dataSource = null;
-        }
         #endregion
 
         #region Execute Option

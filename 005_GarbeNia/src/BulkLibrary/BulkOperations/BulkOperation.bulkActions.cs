@@ -6,10 +6,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Transactions;
-using BulkLibrary.BulkOperations.Internal;
-using BulkLibrary.BulkOperations.Internal.InformationSchema;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
 
-namespace BulkLibrary.BulkOperations
+namespace GarbeNia
 {
     public partial class BulkOperation
     {
@@ -23,44 +23,44 @@ namespace BulkLibrary.BulkOperations
             string text;
             // LogBuffer is created lazily here. EndSqlExecution appends to it without a null
             // check, so it depends on this call having run first.
-            if (LogSqlEnabled)
+            if (UseLogDump)
             {
-                if (LogBuffer == null) { LogBuffer = new StringBuilder(); }
+                if (LogDump == null) { LogDump = new StringBuilder(); }
             }
 
             // The stopwatch is only started here and stopped in EndSqlExecution, so each Begin
             // must be paired with an End before the next Begin, or the IsRunning check throws.
             if (UseStopwatchForSqlExecutingTime)
             {
-                if (SqlStopwatch == null)
+                if (StopwatchForSqlExecutingTime == null)
                 {
-                    SqlStopwatch = new Stopwatch();
+                    StopwatchForSqlExecutingTime = new Stopwatch();
                 }
-                if (SqlStopwatch.IsRunning)
+                if (StopwatchForSqlExecutingTime.IsRunning)
                 {
                     throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
                 }
                 else
                 {
-                    SqlStopwatch.Start();
+                    StopwatchForSqlExecutingTime.Start();
                 }
             }
 
             var dbQuery = new StringBuilder();
 
             // The formatter writes ahead of the copy line, so its text opens the block.
-            if (ObjectFormatter != null)
+            if (AddLogExecuting != null)
             {
-                ObjectFormatter(o, dbQuery);
+                AddLogExecuting(o, dbQuery);
             }
 
-            dbQuery.AppendLine("Copy : " + Context.ilc);
+            dbQuery.AppendLine("Copy : " + Context.DestinationTableName);
             dbQuery.AppendLine("Executing at " + DateTime.Now.ToString());
             text = dbQuery.ToString();
 
-            if (LogSqlEnabled)
+            if (UseLogDump)
             {
-                LogBuffer.Append(text);
+                LogDump.Append(text);
             }
 
             if (ColumnNameCallback != null)
@@ -68,9 +68,9 @@ namespace BulkLibrary.BulkOperations
                 ColumnNameCallback(text);
             }
 
-            if (ColumnMappingCallback != null)
+            if (Log != null)
             {
-                ColumnMappingCallback(text);
+                Log(text);
             }
 
         }
@@ -83,7 +83,7 @@ namespace BulkLibrary.BulkOperations
         {
             if (UseStopwatchForSqlExecutingTime)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
 
             var dbQuery = new StringBuilder();
@@ -94,9 +94,9 @@ namespace BulkLibrary.BulkOperations
             dbQuery.AppendLine();
 
             var text = dbQuery.ToString();
-            if (LogSqlEnabled)
+            if (UseLogDump)
             {
-                LogBuffer.Append(text);
+                LogDump.Append(text);
             }
 
             if (ColumnNameCallback != null)
@@ -104,9 +104,9 @@ namespace BulkLibrary.BulkOperations
                 ColumnNameCallback(text);
             }
 
-            if (ColumnMappingCallback != null)
+            if (Log != null)
             {
-                ColumnMappingCallback(text);
+                Log(text);
             }
         }
 
@@ -119,35 +119,35 @@ namespace BulkLibrary.BulkOperations
         internal void AddRowsAffected(OperationKind resultType, int rowsAffected = 1)
         {
             var resultInfo = default(ResultInfo);
-            if (!ResultInfo.ResultByTableName.TryGetValue(Context.ilc, out resultInfo))
+            if (!ResultInfo.ResultByTableName.TryGetValue(Context.DestinationTableName, out resultInfo))
             {
                 resultInfo = new ResultInfo { Type = ElementType };
-                ResultInfo.ResultByTableName.Add(Context.ilc, resultInfo);
+                ResultInfo.ResultByTableName.Add(Context.DestinationTableName, resultInfo);
             }
 
             switch (resultType)
             {
-                case OperationKind.Merge:
+                case OperationKind.Total:
                     resultInfo.RowsAffected += rowsAffected;
                     ResultInfo.RowsAffected += rowsAffected;
                     break;
 
-                case OperationKind.Insert:
+                case OperationKind.Inserted:
                     resultInfo.RowsAffectedInserted += rowsAffected;
                     ResultInfo.RowsAffectedInserted += rowsAffected;
                     break;
 
-                case OperationKind.Update:
+                case OperationKind.Updated:
                     resultInfo.RowsAffectedUpdated += rowsAffected;
                     ResultInfo.RowsAffectedUpdated += rowsAffected;
                     break;
 
-                case OperationKind.Delete:
+                case OperationKind.Deleted:
                     resultInfo.RowsAffectedDeleted += rowsAffected;
                     ResultInfo.RowsAffectedDeleted += rowsAffected;
                     break;
 
-                case OperationKind.SoftDelete:
+                case OperationKind.SoftDeleted:
                     resultInfo.RowsAffectedSoftDeleted += rowsAffected;
                     ResultInfo.RowsAffectedSoftDeleted += rowsAffected;
                     break;
@@ -161,19 +161,19 @@ namespace BulkLibrary.BulkOperations
         /// </summary>
         internal bool NeedsTriggerHandling()
         {
-            if ((Context.haz.hkq || ForceTriggerResolution)
+            if ((Context.Table.HasInsertTrigger || ForceTriggerResolution)
                 && (Action == BulkOperationActionType.Insert || Action == BulkOperationActionType.Merge || Action == BulkOperationActionType.Synchronize))
             {
                 return true;
             }
 
-            if ((Context.haz.hkp || ForceTriggerResolution)
+            if ((Context.Table.HasUpdateTrigger || ForceTriggerResolution)
                 && (Action == BulkOperationActionType.Update || Action == BulkOperationActionType.Merge || Action == BulkOperationActionType.Synchronize))
             {
                 return true;
             }
 
-            if ((Context.haz.hkr || ForceTriggerResolution)
+            if ((Context.Table.HasDeleteTrigger || ForceTriggerResolution)
                 && Action == BulkOperationActionType.Delete)
             {
                 return true;
@@ -186,7 +186,7 @@ namespace BulkLibrary.BulkOperations
         {
             // Context.haz is checked for null first, because NeedsTriggerHandling reads its flags
             // without a check.
-            var hasTrigger = Context.haz != null && NeedsTriggerHandling();
+            var hasTrigger = Context.Table != null && NeedsTriggerHandling();
             if (BulkOperationManager.ForceSelectOutput || outputRequested || hasTrigger)
             {
                 // Key resolution runs only for these SQL Server provider types. For every other
@@ -201,40 +201,40 @@ namespace BulkLibrary.BulkOperations
 
                 // Mapped primary-key columns win: gyy takes all of the table's primary keys, not
                 // only the mapped ones.
-                if (Context.gzb.Count > 0
-                    && Context.gzb.Any(e => e.gxx.IsPrimaryKey)
-                    && Context.haz.Columns.Any(e => e.IsPrimaryKey))
+                if (Context.Mappings.Count > 0
+                    && Context.Mappings.Any(e => e.DestinationColumn.IsPrimaryKey)
+                    && Context.Table.Columns.Any(e => e.IsPrimaryKey))
                 {
-                    Context.gyx = true;
-                    Context.gyy = Context.haz.Columns.Where(e => e.IsPrimaryKey).ToList();
+                    Context.IsOutputKeyResolved = true;
+                    Context.OutputKeyColumns = Context.Table.Columns.Where(e => e.IsPrimaryKey).ToList();
                     return;
                 }
 
                 // Otherwise the columns mapped with gyf are used as the key.
-                if (Context.gzb.Count > 0 && Context.gzb.Any(e => e.gyf))
+                if (Context.Mappings.Count > 0 && Context.Mappings.Any(e => e.IsIdentity))
                 {
-                    Context.gyx = true;
-                    Context.gyy = Context.gzb.Where(e => e.gyf).Select(e => e.gxx).ToList();
+                    Context.IsOutputKeyResolved = true;
+                    Context.OutputKeyColumns = Context.Mappings.Where(e => e.IsIdentity).Select(e => e.DestinationColumn).ToList();
                     return;
                 }
 
                 // From here on gyx is always set, even if the fallbacks below leave gyy empty.
-                Context.gyx = true;
-                if (Context.haa != null && Context.haa.Count > 0)
+                Context.IsOutputKeyResolved = true;
+                if (Context.PrimaryKeyMappings != null && Context.PrimaryKeyMappings.Count > 0)
                 {
-                    Context.gyy = Context.haa.Select(e => e.gxx).ToList();
+                    Context.OutputKeyColumns = Context.PrimaryKeyMappings.Select(e => e.DestinationColumn).ToList();
                     return;
                 }
 
-                Context.gyy = Context.haz.Columns.Where(e => e.IsPrimaryKey).ToList();
+                Context.OutputKeyColumns = Context.Table.Columns.Where(e => e.IsPrimaryKey).ToList();
 
-                if (Context.gyy.Count == 0)
+                if (Context.OutputKeyColumns.Count == 0)
                 {
                     // When the table has no primary key, all mapped columns become the key, but
                     // only if hku is set and no mapping has gyd set.
-                    if (Context.haz.hku && Context.gzb.All(e => e.gyd == false))
+                    if (Context.Table.IsView && Context.Mappings.All(e => e.IsPrimaryKey == false))
                     {
-                        Context.gyy = Context.gzb.Select(e => e.gxx).ToList();
+                        Context.OutputKeyColumns = Context.Mappings.Select(e => e.DestinationColumn).ToList();
                     }
                 }
             }
@@ -244,13 +244,13 @@ namespace BulkLibrary.BulkOperations
 
         private bool GetOutputFlag()
         {
-            return IsCancelled;
+            return UseParallel;
         }
 
         void ValidateParallelBatchByTask()
         {
             // The value must be at least 1. Zero and negative values throw.
-            if (parallelBatchByTaskValue < 1)
+            if (ParallelBatchByTask < 1)
             {
                 throw new Exception("Invalid ParallelBatchByTask value. The value must be greater than Zero.");
             }
@@ -260,14 +260,14 @@ namespace BulkLibrary.BulkOperations
         /// </summary>
         void ValidateParallelMinBatch()
         {
-            if (parallelMinBatchValue < 0)
+            if (ParallelMinBatch < 0)
             {
                 throw new Exception("Invalid ParallelMinBatch value. The value must be greater than or equal to Zero.");
             }
         }
         void ValidateParallelMinRecord()
         {
-            if (parallelMinRecordValue < 0)
+            if (ParallelMinRecord < 0)
             {
                 throw new Exception("Invalid ParallelMinRecord value. The value must be greater than or equal to Zero.");
             }
@@ -278,7 +278,7 @@ namespace BulkLibrary.BulkOperations
         /// </summary>
         private bool CanBulkUpdate()
         {
-            if (Action == BulkOperationActionType.Update && Context.gzn.All(e => e.gyf == false))
+            if (Action == BulkOperationActionType.Update && Context.InputMappings.All(e => e.IsIdentity == false))
             {
                 if (!isSoftDeleteSync)
                 {
@@ -309,11 +309,11 @@ namespace BulkLibrary.BulkOperations
                 // For a MySql-family Insert with update columns, true requires both that there is
                 // no identity column or an identity check is needed, and that the primary-key join
                 // SQL came back null or empty.
-                if (ProviderKind == ProviderType.MySql || ProviderKind == ProviderType.MySqlDevArt || ProviderKind == ProviderType.MySqlConnector)
+                if (Provider == ProviderType.MySql || Provider == ProviderType.MySqlDevArt || Provider == ProviderType.MySqlConnector)
                 {
                     if (Action == BulkOperationActionType.Insert)
                     {
-                        var hasUpdateColumns = iif || Context.gzr.Count > 0;
+                        var hasUpdateColumns = iif || Context.UpdateColumns.Count > 0;
                         // The join SQL is built even when hasUpdateColumns is false and its result
                         // is then not used.
                         var sqlCommand = BulkSqlBuilder.BuildPrimaryKeyJoin(this);
@@ -321,7 +321,7 @@ namespace BulkLibrary.BulkOperations
 
                         if (hasUpdateColumns)
                         {
-                            if (Context.haz.hkd == null || requiresIdentityCheck)
+                            if (Context.Table.IdentityColumn == null || requiresIdentityCheck)
                             {
                                 if (string.IsNullOrEmpty(sqlCommand))
                                     setColumnMappingFunction = true;
@@ -335,7 +335,7 @@ namespace BulkLibrary.BulkOperations
 
         private bool HasOutputColumns()
         {
-            return Context.haa.Count > 0;
+            return Context.PrimaryKeyMappings.Count > 0;
         }
 
         /// <summary>
@@ -350,12 +350,12 @@ namespace BulkLibrary.BulkOperations
             var isPresent = true;
             // The first match by gxx wins, so duplicate mappings of the same column are added only
             // once.
-            foreach (var icolumn in Context.haz.PrimaryKeys)
+            foreach (var icolumn in Context.Table.PrimaryKeys)
             {
                 var isVisited = false;
-                foreach (var columnMap in Context.han)
+                foreach (var columnMap in Context.Mappings)
                 {
-                    if (columnMap.gxx == icolumn)
+                    if (columnMap.DestinationColumn == icolumn)
                     {
                         setPrimaryKey.Add(columnMap);
                         isVisited = true;
@@ -370,8 +370,8 @@ namespace BulkLibrary.BulkOperations
             }
             if (isPresent && setPrimaryKey.Count > 0)
             {
-                setPrimaryKey.ForEach(colMapEntity => colMapEntity.gyh = true);
-                Context.haa.AddRange(setPrimaryKey);
+                setPrimaryKey.ForEach(colMapEntity => colMapEntity.IsPrimaryKey = true);
+                Context.PrimaryKeyMappings.AddRange(setPrimaryKey);
                 loadInsert = true;
             }
             return loadInsert;
@@ -384,20 +384,20 @@ namespace BulkLibrary.BulkOperations
         private bool MarkMatchedColumns()
         {
             var loadIdentityNeeded = false;
-            var identityCol = Context.haz.hkd;
-            if (identityCol != null || Context.han.Exists(colMapEntity => colMapEntity.gyf))
+            var identityCol = Context.Table.IdentityColumn;
+            if (identityCol != null || Context.Mappings.Exists(colMapEntity => colMapEntity.IsIdentity))
             {
-                foreach (var columnMap in Context.han)
+                foreach (var columnMap in Context.Mappings)
                 {
-                    if (columnMap.gxx != identityCol)
+                    if (columnMap.DestinationColumn != identityCol)
                     {
-                        if (!columnMap.gyf)
+                        if (!columnMap.IsIdentity)
                         {
                             continue;
                         }
                     }
-                    columnMap.gyd = true;
-                    Context.haa.Add(columnMap);
+                    columnMap.IsPrimaryKey = true;
+                    Context.PrimaryKeyMappings.Add(columnMap);
                     loadIdentityNeeded = true;
                     break;
                 }
@@ -409,7 +409,7 @@ namespace BulkLibrary.BulkOperations
         {
             // haa must hold at least one key column after the steps above, or the operation cannot
             // match rows.
-            if (Context.haa.Count <= 0)
+            if (Context.PrimaryKeyMappings.Count <= 0)
             {
                 throw new Exception("An error occured, no primary key could be found or resolved.");
             }

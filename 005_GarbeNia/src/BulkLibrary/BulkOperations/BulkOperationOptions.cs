@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 
-namespace BulkLibrary.BulkOperations
+namespace GarbeNia
 {
     /// <summary>
     /// A bulk operation options class
@@ -121,13 +121,13 @@ namespace BulkLibrary.BulkOperations
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.AutoMapKeyExpressionObject;
+                return (Expression<Func<TEntity, object>>)this.autoMapKeyExpression;
             }
             set
             {
                 // Key and identity mapping expressions are stored in their own base fields.
                 // Changing one does not affect the other.
-                this.AutoMapKeyExpressionObject = value;
+                this.autoMapKeyExpression = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).AutoMapKeyExpression = value);
             }
         }

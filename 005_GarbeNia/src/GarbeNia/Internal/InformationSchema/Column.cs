@@ -66,6 +66,24 @@ namespace GarbeNia.Internal.InformationSchema
         /// <value><c>true</c> if this instance is JSONB; otherwise, <c>false</c>.</value>
         public bool IsJsonB;
 
+        /// <summary>True when both columns have the same name, compared ignoring case.</summary>
+        internal bool IsSameNameAs(Column other)
+        {
+            return other != null && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The SQL Server schema read marks a default it could not read (no VIEW DEFINITION right).</summary>
+        internal bool IsDefaultValueUnreadable
+        {
+            get { return DefaultValueSql == "ZZZ_ERROR_DEFAULT_ZZZ"; }
+        }
+
+        /// <summary>The schema came from a result set, which says nothing about defaults.</summary>
+        internal bool IsDefaultValueUnknown
+        {
+            get { return DefaultValueSql == "ZZZ_ERROR_DEFAULT_UNKNOWN_ZZZ"; }
+        }
+
         /// <summary>Clones.</summary>
         /// <returns>A <see cref="Column"/>.</returns>
         internal Column Clone()

@@ -24,7 +24,7 @@ namespace GarbeNia.Internal.InformationSchema
 
         internal object SyncRoot = new object();
 
-        internal List<ForeignKey> ForeignKeys;
+        internal List<SchemaFilter> ForeignKeys;
 
         /// <summary>
         /// List of all the primary keys columns of the table.
@@ -36,12 +36,13 @@ namespace GarbeNia.Internal.InformationSchema
         /// </summary>
         public string Name;
 
-        internal ForeignKey PrimaryKeyInfo;
+        internal SchemaFilter PrimaryKeyInfo;
         internal string ServerVersion;
         internal bool? SqlAzureCache;
-        internal bool IsComputed;
-        internal bool IsIdentity;
-        internal bool IsNullable;
+        /// <summary>The table has an insert, an update, a delete trigger (SQL Server reads these).</summary>
+        internal bool HasInsertTrigger;
+        internal bool HasUpdateTrigger;
+        internal bool HasDeleteTrigger;
         internal bool IsReadOnly;
         internal bool IsView;
         internal bool IsSystemTable;
@@ -100,7 +101,7 @@ namespace GarbeNia.Internal.InformationSchema
 
         internal Dictionary<string, Internal.InformationSchema.Column> GetColumns(BulkOperation bulk)
         {
-            if (!bulk.UseMatchNames)
+            if (!bulk.UsesNameMatching)
             {
                 return this.ColumnsByName;
             }
@@ -110,7 +111,7 @@ namespace GarbeNia.Internal.InformationSchema
 
         internal Dictionary<string, Internal.InformationSchema.Column> GetColumnsIgnoreCase(BulkOperation bulk)
         {
-            if (!bulk.UseMatchNames)
+            if (!bulk.UsesNameMatching)
             {
                 return this.ColumnsByNameIgnoreCase;
             }
@@ -120,7 +121,7 @@ namespace GarbeNia.Internal.InformationSchema
 
         internal HashSet<string> GetNames(BulkOperation bulk)
         {
-            if (!bulk.UseMatchNames)
+            if (!bulk.UsesNameMatching)
             {
                 return this.Keywords;
             }
@@ -313,11 +314,11 @@ namespace GarbeNia.Internal.InformationSchema
 
             if (this.ForeignKeys != null)
             {
-                table.ForeignKeys = new List<ForeignKey>();
+                table.ForeignKeys = new List<SchemaFilter>();
 
                 foreach (var foreignKey in this.ForeignKeys)
                 {
-                    var foreignKeyClone = new ForeignKey() { ColumnNames = new List<string>(foreignKey.ColumnNames), IsTemporary = foreignKey.IsTemporary, IsUnique = foreignKey.IsUnique, SchemaName = foreignKey.SchemaName };
+                    var foreignKeyClone = new SchemaFilter() { ColumnNames = new List<string>(foreignKey.ColumnNames), IsTemporary = foreignKey.IsTemporary, IsUnique = foreignKey.IsUnique, SchemaName = foreignKey.SchemaName };
                     table.ForeignKeys.Add(foreignKeyClone);
 
                     // PrimaryKeyInfo is compared by reference. When it is one of the ForeignKeys,
@@ -333,7 +334,7 @@ namespace GarbeNia.Internal.InformationSchema
             // A PrimaryKeyInfo that is not in ForeignKeys still gets its own independent copy.
             if (!primaryKeyInfoCloned && this.PrimaryKeyInfo != null)
             {
-                table.PrimaryKeyInfo = new ForeignKey() { ColumnNames = new List<string>(this.PrimaryKeyInfo.ColumnNames), IsTemporary = this.PrimaryKeyInfo.IsTemporary, IsUnique = this.PrimaryKeyInfo.IsUnique, SchemaName = this.PrimaryKeyInfo.SchemaName };
+                table.PrimaryKeyInfo = new SchemaFilter() { ColumnNames = new List<string>(this.PrimaryKeyInfo.ColumnNames), IsTemporary = this.PrimaryKeyInfo.IsTemporary, IsUnique = this.PrimaryKeyInfo.IsUnique, SchemaName = this.PrimaryKeyInfo.SchemaName };
             }
 
             foreach (var keyword in this.Keywords)
@@ -346,9 +347,9 @@ namespace GarbeNia.Internal.InformationSchema
 
             table.ServerVersion = ServerVersion;
             table.SqlAzureCache = SqlAzureCache;
-            table.IsComputed = IsComputed;
-            table.IsIdentity = IsIdentity;
-            table.IsNullable = IsNullable;
+            table.HasUpdateTrigger = HasUpdateTrigger;
+            table.HasInsertTrigger = HasInsertTrigger;
+            table.HasDeleteTrigger = HasDeleteTrigger;
             table.IsReadOnly = IsReadOnly;
             table.IsView = IsView;
             table.IsSystemTable = IsSystemTable;

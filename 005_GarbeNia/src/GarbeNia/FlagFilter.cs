@@ -1,0 +1,16 @@
+namespace GarbeNia
+{
+    /// <summary>
+    /// Selects the mappings that read one member of IgnoreOnInsertExpression.
+    /// </summary>
+    internal class FlagFilter
+    {
+        internal MemberAccessor member;
+
+        /// <summary>True when the mapping reads the member.</summary>
+        internal bool Matches(ColumnMapping2 mapping)
+        {
+            return mapping.SourceName == member.ToString();
+        }
+    }
+}
