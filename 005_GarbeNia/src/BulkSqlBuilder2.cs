@@ -128,7 +128,7 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(DeleteSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseAudit;
+            var output = operation.IsValidationRequired;
             var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // With UseOutput the SELECT of the old values is placed before the DELETE, so it reads
@@ -222,7 +222,7 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(InsertSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseAudit;
+            var output = operation.IsValidationRequired;
             var hasOutput = operation.Context.OutputMappings.Count > 0;
             var hasColumns = columns != null && columns.Count > 0;
 
@@ -337,7 +337,7 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(MergeSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseAudit;
+            var output = operation.IsValidationRequired;
             var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // A merge with no columns to insert and none to update would produce no statement, so
@@ -477,7 +477,7 @@ internal class BulkSqlBuilder2
         if (string.IsNullOrEmpty(UpdateSqlCache))
         {
             var operation = i.BulkOperation;
-            var output = operation.UseAudit;
+            var output = operation.IsValidationRequired;
             var hasOutput = operation.Context.OutputMappings.Count > 0;
 
             // Update output uses the insert output template to read the new values after the

@@ -276,7 +276,7 @@ internal class BulkSqlBuilder
 	public void AppendDeleteCommand(BulkOperationContext context, DbCommand dbCommand)
 	{
 		var operation = context.BulkOperation;
-		var isOutputNeeded = operation.UseAudit || operation.Context.HasOutputDeleted;
+		var isOutputNeeded = operation.IsValidationRequired || operation.Context.HasOutputDeleted;
 
 		// With output, the matching rows are selected before the DELETE runs, so the values
 		// captured are the ones that existed before deletion.
@@ -303,7 +303,7 @@ internal class BulkSqlBuilder
 	public void AppendInsertCommand(BulkOperationContext context, DbCommand dbCommand)
 	{
 		var operation = context.BulkOperation;
-		var usesIdentity = operation.UseAudit || operation.Context.OutputMappings.Count > 0;
+		var usesIdentity = operation.IsValidationRequired || operation.Context.OutputMappings.Count > 0;
 		var primaryKeyJoin = GetPrimaryKeyJoin(context);
 		InitializeNullableFlag(context, primaryKeyJoin);
 		string sql = null;
@@ -435,7 +435,7 @@ internal class BulkSqlBuilder
 		var isInsertEmpty = insertStagingNames.Length == 0;
 		var operation = context.BulkOperation;
 		var hasOutputColumns = operation.Context.OutputMappings.Count > 0;
-		var isOutputNeeded = operation.UseAudit || context.BulkOperation.Context.HasOutputDeleted;
+		var isOutputNeeded = operation.IsValidationRequired || context.BulkOperation.Context.HasOutputDeleted;
 		var useNameLock = operation.Transaction == null && Transaction.Current == null ? context.BulkOperation.MySqlUseGetLock : true;
 
 		var updateSetStagingNames = "";
@@ -652,7 +652,7 @@ internal class BulkSqlBuilder
 	{
 		var operation = context.BulkOperation;
 		var hasOutputColumns = operation.Context.OutputMappings.Count > 0;
-		var isOutputNeeded = operation.UseAudit || context.BulkOperation.Context.HasOutputDeleted;
+		var isOutputNeeded = operation.IsValidationRequired || context.BulkOperation.Context.HasOutputDeleted;
 
 		// The dual template selects the old values before the UPDATE and the new values after it.
 		// The new-values select uses the second condition, which leaves out the matched-column

@@ -257,7 +257,7 @@ internal class ExecutorBase : BulkOperationProcessor
                 ColumnMappingExtensions.Add(bulkUpdate.ColumnMappings, column.ColumnName, true);
             }
 
-            bulkUpdate.BulkUpdate();
+            bulkUpdate.ExecuteWithin(bulkOperation, BulkOperationActionType.Update);
             return;
         }
 
@@ -280,7 +280,7 @@ internal class ExecutorBase : BulkOperationProcessor
             ColumnMappingExtensions.Add(bulkDelete.ColumnMappings, column.ColumnName, true);
         }
 
-        bulkDelete.BulkDelete();
+        bulkDelete.ExecuteWithin(bulkOperation, BulkOperationActionType.Delete);
     }
 
     public void OnBeforeBulk(BulkOperation bulkOperation)
@@ -628,18 +628,18 @@ internal class ExecutorBase : BulkOperationProcessor
         // nor audit, the command is run as a non-query and no result sets are read.
         bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.UseAudit || hasOutput)
+        if (bulkOperation.IsValidationRequired || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.UseAudit)
+            if (bulkOperation.IsValidationRequired)
             {
                 RecordAuditEntries(bulkOperation, ds, "DELETE");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "DELETE", bulkOperation.UseAudit);
+                ApplyOutputValues(bulkOperationContext, ds, "DELETE", bulkOperation.IsValidationRequired);
             }
         }
         else
@@ -663,18 +663,18 @@ internal class ExecutorBase : BulkOperationProcessor
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
         bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.UseAudit || hasOutput)
+        if (bulkOperation.IsValidationRequired || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.UseAudit)
+            if (bulkOperation.IsValidationRequired)
             {
                 RecordAuditEntries(bulkOperation, ds, "INSERT");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "INSERT", bulkOperation.UseAudit);
+                ApplyOutputValues(bulkOperationContext, ds, "INSERT", bulkOperation.IsValidationRequired);
             }
         }
         else
@@ -698,18 +698,18 @@ internal class ExecutorBase : BulkOperationProcessor
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
         bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.UseAudit || hasOutput)
+        if (bulkOperation.IsValidationRequired || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.UseAudit)
+            if (bulkOperation.IsValidationRequired)
             {
                 RecordAuditEntries(bulkOperation, ds, "MERGE");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "MERGE", bulkOperation.UseAudit);
+                ApplyOutputValues(bulkOperationContext, ds, "MERGE", bulkOperation.IsValidationRequired);
             }
         }
         else
@@ -733,18 +733,18 @@ internal class ExecutorBase : BulkOperationProcessor
         BulkOperation bulkOperation = bulkOperationContext.BulkOperation;
         bool hasOutput = bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete;
 
-        if (bulkOperation.UseAudit || hasOutput)
+        if (bulkOperation.IsValidationRequired || hasOutput)
         {
             DataSet ds = FillDataSet(dbCommand, bulkOperation);
 
-            if (bulkOperation.UseAudit)
+            if (bulkOperation.IsValidationRequired)
             {
                 RecordAuditEntries(bulkOperation, ds, "UPDATE");
             }
 
             if (hasOutput)
             {
-                ApplyOutputValues(bulkOperationContext, ds, "UPDATE", bulkOperation.UseAudit);
+                ApplyOutputValues(bulkOperationContext, ds, "UPDATE", bulkOperation.IsValidationRequired);
             }
         }
         else

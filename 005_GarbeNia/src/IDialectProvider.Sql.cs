@@ -538,7 +538,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             BulkOperation bulkOperation = context.BulkOperation;
             // Delete has its own output-column test, HasDeleteOutput, while insert, merge and
             // update check the number of OutputColumns.
-            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.HasOutputDeleted;
+            bool hasOutput = bulkOperation.IsValidationRequired || bulkOperation.Context.HasOutputDeleted;
 
             string sql = hasOutput ? UpdateSqlCustomCodeMergeWhenMatchedAndColumnOutput : UpdateSqlCustomCodeMergeWhenMatchedAndColumn;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context)).Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", GetMatchedAndCondition(context));
@@ -561,7 +561,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedInsertSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0;
+            bool hasOutput = bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0;
 
             string insertStagingNames = GetInsertStagingNames(context);
             bool isEmptyInsert = insertStagingNames.Length == 0;
@@ -673,7 +673,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedMergeSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0;
+            bool hasOutput = bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0;
 
             string sql = null;
             // The result of HasExcludedMappings decides whether an UPDATE part is built.
@@ -763,7 +763,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // changes them. It is needed when actions must be reported, or when output is combined
             // with match conditions.
             if (!outputWithoutUpdate
-                && (bulkOperation.UseAudit
+                && (bulkOperation.IsValidationRequired
                     || (hasOutput && (!string.IsNullOrEmpty(bulkOperation.MergeMatchedAndFormula)
                                       || bulkOperation.Context.MergeMatchedAndOneNotConditionMappings.Count > 0
                                       || bulkOperation.Context.MergeMatchedAndConditionMappings.Count > 0))))
@@ -915,7 +915,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // A soft delete turns the synchronize delete into an UPDATE with the given SET formula.
         // The UPDATE has no RETURNING clause, so it cannot be combined with output.
         bool isSoftDelete = !string.IsNullOrEmpty(bulkOperation.SynchronizeSoftDeleteFormula);
-        bool hasOutput = bulkOperation.UseAudit;
+        bool hasOutput = bulkOperation.IsValidationRequired;
         // With a subset, only rows in partitions that appear in the staging data are removed.
         bool hasSubset = bulkOperation.Context.SynchronizeDeleteKeySubsetMappings.Count > 0 || !string.IsNullOrEmpty(bulkOperation.ColumnSynchronizeDeleteKeySubsetFormula);
 
@@ -999,11 +999,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedUpdateSql))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool hasOutput = bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0;
+            bool hasOutput = bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0;
 
             string sql = hasOutput ? MergeSqlMergeWhenMatchedThenUpdateOutput : MergeSqlMergeWhenMatchedThenUpdate;
 
-            if (bulkOperation.UseAudit)
+            if (bulkOperation.IsValidationRequired)
             {
                 sql = MergeSqlMergeMatchedUpdate + Environment.NewLine + sql;
             }

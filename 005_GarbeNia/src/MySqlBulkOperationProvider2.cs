@@ -458,11 +458,11 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		// For a Delete, output is read back only when the result source is used.
 		bool hasOutput = operation.Context.OutputMappings.Count > 0 && (operation.Action != BulkOperationActionType.Delete || operation.Context.HasConcurrencyColumn);
 
-		if (operation.UseAudit | hasOutput)
+		if (operation.IsValidationRequired | hasOutput)
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 
-			if (operation.UseAudit)
+			if (operation.IsValidationRequired)
 				CreateAuditEntries(operation, dataSet);
 
 			if (hasOutput)
@@ -558,11 +558,11 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	{
 		BulkOperation operation = context.BulkOperation;
 
-		if (operation.UseAudit || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
+		if (operation.IsValidationRequired || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 
-			if (operation.UseAudit)
+			if (operation.IsValidationRequired)
 				CreateAuditEntries(operation, dataSet);
 
 			if (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete)
@@ -596,11 +596,11 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		if (operation.Action == BulkOperationActionType.Synchronize && context.BatchOffset <= -1)
 			return;
 
-		if (operation.UseAudit || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
+		if (operation.IsValidationRequired || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 			bool hasOutput = operation.Context.OutputMappings.Count > 0;
-			bool needResult = operation.UseAudit || operation.Context.HasConcurrencyColumn;
+			bool needResult = operation.IsValidationRequired || operation.Context.HasConcurrencyColumn;
 			bool hasTransaction = operation.Transaction != null
 				|| System.Transactions.Transaction.Current != null
 				|| operation.UseInternalTransaction;
@@ -678,7 +678,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				}
 			}
 
-			if (operation.UseAudit)
+			if (operation.IsValidationRequired)
 				CreateAuditEntries(operation, dataSet);
 
 			if (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete)
@@ -927,7 +927,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				bulkUpdate.ColumnMappings.Add(dataColumn.ColumnName, true);
 			}
 
-			bulkUpdate.BulkUpdate();
+			bulkUpdate.ExecuteWithin(operation, BulkOperationActionType.Update);
 			return;
 		}
 
@@ -973,7 +973,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			bulkDelete.ColumnMappings.Add(dataColumn.ColumnName, true);
 		}
 
-		bulkDelete.BulkDelete();
+		bulkDelete.ExecuteWithin(operation, BulkOperationActionType.Delete);
 	}
 
 	public override void BeforeUpdate(BulkOperationContext context, DbCommand command)
@@ -990,11 +990,11 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 	{
 		BulkOperation operation = context.BulkOperation;
 
-		if (operation.UseAudit || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
+		if (operation.IsValidationRequired || (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete))
 		{
 			DataSet dataSet = FillDataSet(command, operation);
 
-			if (operation.UseAudit)
+			if (operation.IsValidationRequired)
 				CreateAuditEntries(operation, dataSet);
 
 			if (operation.Context.OutputMappings.Count > 0 && operation.Action != BulkOperationActionType.Delete)

@@ -753,7 +753,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             context.StagingTable = schemaTable;
         }
 
-        if (context.BulkOperation.UseAudit)
+        if (context.BulkOperation.IsValidationRequired)
         {
             WriteAuditEntries(context.BulkOperation, schemaTable);
         }
@@ -769,7 +769,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     {
         // The returned rows are read only when audit or the staging table needs them; otherwise a
         // non-query avoids filling a table.
-        if (context.BulkOperation.UseAudit || context.BulkOperation.Context.HasConcurrencyColumn)
+        if (context.BulkOperation.IsValidationRequired || context.BulkOperation.Context.HasConcurrencyColumn)
         {
             var dataTable = ExecuteDataTable(cmd, context.BulkOperation, 0);
             AfterDeleteData(context, dataTable);
@@ -791,7 +791,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void AfterInsertData(BulkOperationContext context, DataTable schemaTable)
     {
-        if (context.BulkOperation.UseAudit)
+        if (context.BulkOperation.IsValidationRequired)
         {
             WriteAuditEntries(context.BulkOperation, schemaTable);
         }
@@ -818,7 +818,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         // whenever audit or output is needed.
         if (context.BulkOperation.IsInsertAsMerge)
         {
-            if (context.BulkOperation.UseAudit || hasOutput)
+            if (context.BulkOperation.IsValidationRequired || hasOutput)
             {
                 AfterMerge(context, cmd);
                 return;
@@ -826,7 +826,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         }
 
         DataTable dataTable;
-        if (context.BulkOperation.UseAudit || hasOutput)
+        if (context.BulkOperation.IsValidationRequired || hasOutput)
         {
             dataTable = ExecuteDataTable(cmd, context.BulkOperation, 0);
             AfterInsertData(context, dataTable);
@@ -857,7 +857,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
         // With no audit and no output columns nothing comes back, so the command runs as a plain
         // non-query.
-        if (!(bulkOperation.UseAudit || bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete))
+        if (!(bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0 && bulkOperation.Action != BulkOperationActionType.Delete))
         {
             ExecuteNonQuery(cmd, bulkOperation, 0);
             return;
@@ -1021,7 +1021,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             // into table for audit.
             if (dataSet.Tables.Count > 2)
             {
-                if (bulkOperation.UseAudit && externalTable.Rows.Count > 0 && table.Rows.Count > 0)
+                if (bulkOperation.IsValidationRequired && externalTable.Rows.Count > 0 && table.Rows.Count > 0)
                 {
                     CopyMissingValues(context, externalTable, table);
                 }
@@ -1033,7 +1033,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             context.StagingTable = table;
         }
 
-        if (bulkOperation.UseAudit)
+        if (bulkOperation.IsValidationRequired)
         {
             WriteAuditEntries(bulkOperation, table);
         }
@@ -1058,10 +1058,10 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             Helper.SetFullIndexRangeParameterValues(context, cmd);
 
             // Only audit needs the rows returned by the starting command.
-            if (context.BulkOperation.UseAudit)
+            if (context.BulkOperation.IsValidationRequired)
             {
                 DataTable dataTable = ExecuteDataTable(cmd, context.BulkOperation, 0);
-                if (context.BulkOperation.UseAudit)
+                if (context.BulkOperation.IsValidationRequired)
                 {
                     WriteAuditEntries(context.BulkOperation, dataTable);
                 }
@@ -1197,7 +1197,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             context.StagingTable = schemaTable;
         }
 
-        if (context.BulkOperation.UseAudit)
+        if (context.BulkOperation.IsValidationRequired)
         {
             WriteAuditEntries(context.BulkOperation, schemaTable);
         }
@@ -1222,14 +1222,14 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override void AfterUpdate(BulkOperationContext context, DbCommand cmd)
     {
-        if (context.BulkOperation.UseAudit || context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
+        if (context.BulkOperation.IsValidationRequired || context.BulkOperation.Context.OutputMappings.Count > 0 && context.BulkOperation.Action != BulkOperationActionType.Delete)
         {
             var dataSet = ExecuteDataSet(cmd, context.BulkOperation, 0);
             var dataTable = dataSet.Tables[0];
 
             // With audit, a two-table result puts the main rows second and the pre-update values
             // first, and those values are merged in before processing.
-            if (context.BulkOperation.UseAudit && dataSet.Tables.Count == 2)
+            if (context.BulkOperation.IsValidationRequired && dataSet.Tables.Count == 2)
             {
                 dataTable = dataSet.Tables[1];
                 CopyMissingValues(context, dataSet.Tables[0], dataTable);

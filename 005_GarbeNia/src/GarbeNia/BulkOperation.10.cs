@@ -503,7 +503,7 @@ namespace GarbeNia
                 ConnectionString = ConnectionString,
                 DestinationTableName = DestinationTableName,
                 Action = Action,
-                UseAudit = UseAudit
+                UseAudit = IsValidationRequired
             };
             if (previous != null)
             {

@@ -147,7 +147,10 @@ namespace GarbeNia
             get { return PrimaryKeyMappings.Concat(InputMappings).Concat(OutputMappings).Concat(TemporaryColumnMappings).Distinct().ToList(); }
         }
 
-        /// <summary>The action and the audit setting of the run, copied from the operation.</summary>
+        /// <summary>
+        /// The action of the run, and whether the rows it touches are read back (audit or
+        /// rows-affected counting: the operation's IsValidationRequired).
+        /// </summary>
         internal BulkOperationActionType Action;
         internal bool UseAudit;
 

@@ -41,14 +41,28 @@ namespace GarbeNia
         }
 
         /// <summary>
+        /// Runs an action the engine starts itself inside a running operation (the delete and
+        /// soft-delete steps of a synchronize). The parent operation has passed the licence check
+        /// before it got there.
+        /// </summary>
+        internal void ExecuteWithin(BulkOperation parent, BulkOperationActionType action)
+        {
+            this.Action = action;
+            if (this.PrepareOperation(true))
+            {
+                this.RunOperation();
+            }
+        }
+
+        /// <summary>
         /// Everything before the run: settings, connection and provider, schema, column mappings,
         /// keys and batch settings. False when there is nothing to do (an empty source, or an update
         /// with nothing to set).
         /// </summary>
         internal bool PrepareOperation(bool fromDataSource)
         {
-            // -1 marks the count as unknown until a write reports the rows it affected.
-            this.RowsAffected = -1;
+            // Each run counts its own rows: the counts start from an empty ResultInfo.
+            this.ResultInfo = new ResultInfo();
             // The log buffer and stopwatch are created only once and reused by later operations on
             // this instance.
             if (this.UseLogDump)
@@ -239,21 +253,8 @@ namespace GarbeNia
                 this.ValidateColumnOutput();
             }
 
-            if (this.LambdaPrimaryKeyExpression != null)
-            {
-                this.ResolvePrimaryKeys();
-            }
-
-            if (this.HasSynchronizeDeleteKeySubsetExpression())
-            {
-                this.ResolveSynchronizeDeleteKeys();
-            }
-
-            this.ValidateSourceNames();
-            this.ValidateDestinationResolved();
-            this.ValidateUniqueDestinations();
-
-            // Auto-mapping fills in only when no mapping or expression produced a column.
+            // Auto-mapping fills in only when no mapping or input expression produced a column; it
+            // runs before the keys are resolved, so a key expression marks the mapped column.
             if (!this.HasMappings())
             {
                 if (this.IsByNameMapping())
@@ -269,6 +270,20 @@ namespace GarbeNia
                     this.MapColumnsByIndexerName();
                 }
             }
+
+            if (this.LambdaPrimaryKeyExpression != null)
+            {
+                this.ResolvePrimaryKeys();
+            }
+
+            if (this.HasSynchronizeDeleteKeySubsetExpression())
+            {
+                this.ResolveSynchronizeDeleteKeys();
+            }
+
+            this.ValidateSourceNames();
+            this.ValidateDestinationResolved();
+            this.ValidateUniqueDestinations();
 
             if (this.AutoMapOutputDirection)
             {
