@@ -1186,7 +1186,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedInsertColumnNames))
         {
-            CachedInsertColumnNames = string.Join(", ", GetInsertColumns(context).Select(x => x.DestinationName));
+            CachedInsertColumnNames = string.Join(", ", GetInsertColumns(context).Select(x => x.DestinationEscapedName));
         }
 
         return CachedInsertColumnNames;
@@ -1210,7 +1210,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputDeleted))
         {
-            CachedOutputDeleted = string.Join(", ", context.BulkOperation.Context.OutputDeletedMappings.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+            CachedOutputDeleted = string.Join(", ", context.BulkOperation.Context.OutputDeletedMappings.Select(x => "DestinationTable." + x.DestinationEscapedName + " AS " + x.StagingName));
 
             // With no output columns, a constant 1 is returned so that RETURNING and SELECT lists
             // stay valid.
@@ -1227,7 +1227,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputInserted))
         {
-            CachedOutputInserted = string.Join(", ", context.BulkOperation.Context.OutputInsertedMappings.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+            CachedOutputInserted = string.Join(", ", context.BulkOperation.Context.OutputInsertedMappings.Select(x => "DestinationTable." + x.DestinationEscapedName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(CachedOutputInserted))
             {
@@ -1323,14 +1323,14 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
                     // ON CONFLICT names destination columns, so each key's staging name must equal
                     // its destination name, ignoring case.
-                    if (primaryKeys.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
+                    if (primaryKeys.Any(x => !x.DestinationEscapedName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
                     {
                         throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` option cannot be used with primary key columns that doesn't exists in the database.");
                     }
 
                     // In ON CONFLICT mode this field holds a comma-separated column list, not a
                     // join condition. GetWhereNotExists places it inside ON CONFLICT ( ... ).
-                    CachedInsertPrimaryKeyJoin = string.Join(", ", primaryKeys.Select(x => x.DestinationName));
+                    CachedInsertPrimaryKeyJoin = string.Join(", ", primaryKeys.Select(x => x.DestinationEscapedName));
                 }
                 else if (useNullCheck)
                 {
@@ -1338,7 +1338,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
                 else
                 {
-                    CachedInsertPrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
+                    CachedInsertPrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x => "DestinationTable." + x.DestinationEscapedName + " = StagingTable." + x.StagingName));
                 }
 
                 if (!string.IsNullOrEmpty(bulkOperation.InsertPrimaryKeyAndFormula))
@@ -1453,12 +1453,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with the `MergePrimaryKeyAndFormula` option.");
                 }
 
-                if (bulkOperation.Context.PrimaryKeyMappings.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
+                if (bulkOperation.Context.PrimaryKeyMappings.Any(x => !x.DestinationEscapedName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with primary key columns that doesn't exists in the database.");
                 }
 
-                CachedMergeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationName));
+                CachedMergeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationEscapedName));
             }
 
             return CachedMergeConflictColumns;
@@ -1473,12 +1473,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with the `SynchronizePrimaryKeyAndFormulaMerge` option.");
                 }
 
-                if (bulkOperation.Context.PrimaryKeyMappings.Any(x => !x.DestinationName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
+                if (bulkOperation.Context.PrimaryKeyMappings.Any(x => !x.DestinationEscapedName.Equals(x.StagingName, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with primary key columns that doesn't exists in the database.");
                 }
 
-                CachedSynchronizeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationName));
+                CachedSynchronizeConflictColumns = string.Join(", ", bulkOperation.Context.PrimaryKeyMappings.Select(x => x.DestinationEscapedName));
             }
 
             return CachedSynchronizeConflictColumns;
@@ -1512,7 +1512,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
         if (!string.IsNullOrEmpty(formula))
         {
-            return "DestinationTable." + column.DestinationName + " = " + formula;
+            return "DestinationTable." + column.DestinationEscapedName + " = " + formula;
         }
 
         // A searchable column gets the null-safe comparison, so two NULL keys count as matching.
@@ -1521,7 +1521,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             return GetNullSafeEqualCondition(column);
         }
 
-        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+        return "DestinationTable." + column.DestinationEscapedName + " = StagingTable." + column.StagingName;
     }
 
     public string GetTemporaryTableColumns(BulkOperationContext context)
@@ -1667,7 +1667,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // A custom update formula wins over every COALESCE and EXCLUDED rule below.
         if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
         {
-            return column.DestinationName + " = " + column.Mapping.FormulaUpdate;
+            return column.DestinationEscapedName + " = " + column.Mapping.FormulaUpdate;
         }
 
         // COALESCE keeps the destination value when the staging value is NULL.
@@ -1682,7 +1682,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (useCoalesce)
         {
             ThrowIfCoalesceWithConflictDoUpdate(bulkOperation);
-            return column.DestinationName + " = COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";
+            return column.DestinationEscapedName + " = COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationEscapedName + ")";
         }
 
         // This order is the reverse: the staging value is used only when the destination is NULL.
@@ -1696,17 +1696,17 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (useCoalesceDestination)
         {
             ThrowIfCoalesceWithConflictDoUpdate(bulkOperation);
-            return column.DestinationName + " = COALESCE(DestinationTable." + column.DestinationName + ", StagingTable." + column.StagingName + ")";
+            return column.DestinationEscapedName + " = COALESCE(DestinationTable." + column.DestinationEscapedName + ", StagingTable." + column.StagingName + ")";
         }
 
         // Inside ON CONFLICT DO UPDATE there is no StagingTable alias; the proposed row is
         // referenced as EXCLUDED, by its staging name.
         if ((action == BulkOperationActionType.Merge || action == BulkOperationActionType.Synchronize) && bulkOperation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate)
         {
-            return column.DestinationName + " = EXCLUDED." + column.StagingName;
+            return column.DestinationEscapedName + " = EXCLUDED." + column.StagingName;
         }
 
-        return column.DestinationName + " = StagingTable." + column.StagingName;
+        return column.DestinationEscapedName + " = StagingTable." + column.StagingName;
     }
 
     private static void ThrowIfCoalesceWithConflictDoUpdate(BulkOperation bulkOperation)
@@ -1735,37 +1735,37 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             return GetZeroCastColumn(column.DestinationColumn, column.StagingName);
         }
 
-        // Other columns are copied from the destination by quoted source name, which keeps the
+        // Other columns are copied from the destination by their escaped name, which keeps the
         // destination's exact type.
-        return "\"" + column.SourceName + "\" AS " + column.StagingName;
+        return column.DestinationEscapedName + " AS " + column.StagingName;
     }
 
     private static string GetKeyJoin(ColumnMapping2 column, string formula)
     {
         if (!string.IsNullOrEmpty(formula))
         {
-            return "DestinationTable." + column.DestinationName + " = " + formula;
+            return "DestinationTable." + column.DestinationEscapedName + " = " + formula;
         }
 
-        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+        return "DestinationTable." + column.DestinationEscapedName + " = StagingTable." + column.StagingName;
     }
 
     private static string GetNullSafeEqualCondition(ColumnMapping2 column)
     {
         // Matches when both sides are equal or both are NULL, since plain = never matches NULL.
-        return "(DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName + " OR (DestinationTable." + column.DestinationName + " IS NULL AND StagingTable." + column.StagingName + " IS NULL))";
+        return "(DestinationTable." + column.DestinationEscapedName + " = StagingTable." + column.StagingName + " OR (DestinationTable." + column.DestinationEscapedName + " IS NULL AND StagingTable." + column.StagingName + " IS NULL))";
     }
 
     private static string GetNotEqualCondition(ColumnMapping2 column)
     {
         // True when exactly one side is NULL or the values differ. A NULL on both sides counts as
         // equal.
-        return string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationName, column.StagingName);
+        return string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", column.DestinationEscapedName, column.StagingName);
     }
 
     private static string GetEqualCondition(ColumnMapping2 column)
     {
-        return string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationName, column.StagingName);
+        return string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", column.DestinationEscapedName, column.StagingName);
     }
 
     private static string AppendMatchedAndConditions(string condition, List<ColumnMapping2> oneNotColumns, List<ColumnMapping2> columns, string formula)

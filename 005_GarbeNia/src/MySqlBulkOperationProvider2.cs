@@ -601,9 +601,6 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			DataSet dataSet = FillDataSet(command, operation);
 			bool hasOutput = operation.Context.OutputMappings.Count > 0;
 			bool needResult = operation.IsValidationRequired || operation.Context.HasConcurrencyColumn;
-			bool hasTransaction = operation.Transaction != null
-				|| System.Transactions.Transaction.Current != null
-				|| operation.UseInternalTransaction;
 			bool mergeTables = false;
 
 			// TOCHECK rows are resolved by whether their ZZZ_Index appears in the second-to-last
@@ -653,17 +650,10 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			}
 			else
 			{
-				// Without any transaction, the last table is folded into the one before it, so
-				// audit and write-back see a single combined table.
-				mergeTables = needResult ? !hasTransaction : (hasOutput && !hasTransaction);
-
-				if (mergeTables
-					&& (operation.Context.Table.IdentityColumn == null || (context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)))
-				{
-					// A single table leaves nothing to fold into.
-					if (dataSet.Tables.Count == 1)
-						mergeTables = false;
-				}
+				// The rows the insert step returns (the last table) are folded into the rows the
+				// update step returned (the table before it), so audit and write-back see the
+				// whole batch in one table. A single table leaves nothing to fold into.
+				mergeTables = (needResult || hasOutput) && dataSet.Tables.Count > 1;
 			}
 
 			if (mergeTables)

@@ -579,6 +579,7 @@ namespace GarbeNia
                     Accessor = new EmptyAccessor(),
 
                     SourceName = "ZZZ_INDEX",
+                    StagingName = "ZZZ_INDEX",
 
                     DestinationEscapedName = "\"ZZZ_INDEX\"",
                     DestinationName = "ZZZ_INDEX",
@@ -608,6 +609,7 @@ namespace GarbeNia
                     Accessor = new EmptyAccessor(),
 
                     SourceName = "ZZZ_Index",
+                    StagingName = "ZZZ_Index",
 
                     DestinationEscapedName = "[ZZZ_Index]",
                     DestinationName = "ZZZ_Index",
@@ -644,6 +646,7 @@ namespace GarbeNia
                     Accessor = new EmptyAccessor(),
 
                     SourceName = "ZZZ_Index",
+                    StagingName = "ZZZ_Index",
 
                     DestinationEscapedName = "[ZZZ_Index]",
                     DestinationName = "ZZZ_Index",

@@ -166,10 +166,10 @@ namespace GarbeNia
             get { return (UseAudit ? AuditColumns.Union(OutputMappings) : OutputMappings).Select(x => x.WithOutputSuffix("_zzzdeleted")).ToList(); }
         }
 
-        /// <summary>True when output columns must be read back from the action.</summary>
+        /// <summary>True when a delete reads the output columns of the rows it deletes (their values before the action).</summary>
         internal bool HasOutputDeleted
         {
-            get { return OutputMappings.Count > 0; }
+            get { return Action == BulkOperationActionType.Delete && OutputMappings.Count > 0; }
         }
 
         /// <summary>The columns that must all be equal for a matched row to be acted on, for the run's action.</summary>
