@@ -7,15 +7,15 @@ using System.Collections.Generic;
 /// </summary>
 internal interface Accessor
 {
-    bool IsNullable { get; set; }
+    bool IsOptional { get; set; }
 
     int Precision { get; set; }
 
-    bool IsReadOnly { get; }
+    bool IsComputed { get; }
 
     bool IsGeography { get; set; }
 
-    Type GetMemberType(object obj);
+    Type GetPropertyType(object obj);
 
     object GetValue();
 
@@ -29,15 +29,5 @@ internal interface Accessor
 
     object GetValue(object obj, params object[] parameterValues);
 
-    void SetValue(object value);
-
-    void SetValue(object value, IEnumerable<object> parameterValues);
-
-    void SetValue(object value, params object[] parameterValues);
-
     void SetValue(object obj, object value);
-
-    void SetValue(object obj, object value, IEnumerable<object> parameterValues);
-
-    void SetValue(object obj, object value, params object[] parameterValues);
 }

@@ -22,6 +22,8 @@ internal partial class AccessorIterator : DataSource2, IDisposable
 	internal int TotalCount = -1;
 	internal int CurrentPosition = -1;
 
+	object DataSource2.Current => Current;
+
 	public static DataSource2 Wrap(object source)
 	{
 		// Order matters: DataTable and DataRow sources are checked before the general IList and

@@ -12,23 +12,23 @@ internal partial class AccessorIterator
 	public virtual object GetValue(Accessor accessor)
 	{
 		// The row position stands in for the value of a RootAccessor.
-		if (accessor.NeedValue && accessor is RootAccessor)
+		if (accessor.IsComputed && accessor is RootAccessor)
 		{
 			return CurrentPosition;
 		}
 		else if (Current != null)
 		{
-			if (accessor.NeedDbValue)
+			if (accessor.IsOptional)
 			{
 				var value = accessor.GetValue(Current);
 				if (value != null && value != DBNull.Value)
 				{
-					if (accessor.Length > 0)
+					if (accessor.Precision > 0)
 					{
 						// Strings are cut to at most Length characters; a Length of zero or less
 						// leaves values untouched.
 						var str = value.ToString();
-						return str.Substring(0, Math.Min(str.Length, accessor.Length));
+						return str.Substring(0, Math.Min(str.Length, accessor.Precision));
 					}
 				}
 				return value;
@@ -49,7 +49,7 @@ internal partial class AccessorIterator
 	/// </summary>
 	public virtual Type GetValueType(Accessor accessor)
 	{
-		if (accessor.NeedValue && accessor is RootAccessor)
+		if (accessor.IsComputed && accessor is RootAccessor)
 		{
 			return typeof(int);
 		}

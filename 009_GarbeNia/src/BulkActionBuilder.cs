@@ -118,7 +118,7 @@ internal class BulkActionBuilder
                 // spans all parallel degrees.
                 var wrapAction = new BulkBatch
                 {
-                    Configuration = BatchOptions.BatchProcess,
+                    Configuration = BatchOptions.Chunked,
                     ChildBatches = subContextActions,
                     Mappings = Operation.Context.Options,
                     BatchSize = actualBatchSize
@@ -137,7 +137,7 @@ internal class BulkActionBuilder
             {
                 var block = new BulkBatch
                 {
-                    Configuration = BatchOptions.BlockProcess,
+                    Configuration = BatchOptions.Parallel,
                     ChildBatches = subContextActions
                 };
                 contextActions.Add(block);
@@ -158,7 +158,7 @@ internal class BulkActionBuilder
         // count below BulkInsertMinThreshold with no duplicate-key validation.
         if (Operation.Resolution == ResolutionType.None &&
             Operation.Context.Options.Count != -1 &&
-            Operation.Context.Options.Count < Operation.BulkInsertMinThreshold &&
+            Operation.Context.Options.Count < Operation.TemporaryTableMinRecord &&
             Operation.ValidateNoDuplicateKey == false)
         {
             return true;
@@ -173,25 +173,25 @@ internal class BulkActionBuilder
         // It is skipped only when a caller-supplied name is given and TemporaryTableCreate is off.
         if (Operation.TemporaryTableCreate || string.IsNullOrWhiteSpace(Operation.TemporaryTableName))
         {
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.DropWorkingTable, Operation = Operation, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Update, Operation = Operation, TableName = targetTableName });
         }
 
         // Create, optional duplicate check, fill and remove must stay in this order. The check and
         // the fill both need the table to exist.
-        contextActions.Add(new BulkBatch { Configuration = BatchOptions.CreateWorkingTable, Operation = Operation, TableName = targetTableName, Mappings = dataSource });
+        contextActions.Add(new BulkBatch { Configuration = BatchOptions.Single, Operation = Operation, TableName = targetTableName, Mappings = dataSource });
 
         if (Operation.ValidateNoDuplicateKey)
         {
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.ValidateDuplicateKey, Operation = Operation, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Custom, Operation = Operation, TableName = targetTableName });
         }
 
-        contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkWorkingTable, Operation = Operation, TableName = targetTableName, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
+        contextActions.Add(new BulkBatch { Configuration = BatchOptions.FullBatch, Operation = Operation, TableName = targetTableName, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
 
         // When TemporaryTablePersist is set, no remove step is added and the working table
         // outlives the operation.
         if (Operation.TemporaryTablePersist == false)
         {
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.RemoveWorkingTable, Operation = Operation, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Delete, Operation = Operation, TableName = targetTableName });
         }
     }
 
@@ -203,7 +203,7 @@ internal class BulkActionBuilder
 
         foreach (var dataSource in dataSources)
         {
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
         }
 
         return contextActions;
@@ -240,7 +240,7 @@ internal class BulkActionBuilder
         foreach (var dataSource in dataSources)
         {
             string targetTableName = GenerateTemporaryTableName(Operation);
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
         }
 
         return contextActions;
@@ -283,7 +283,7 @@ internal class BulkActionBuilder
         if (Operation.Resolution == ResolutionType.None)
         {
             // A Count of -1 never counts as too little data.
-            bool notEnoughData = Operation.Context.Options.Count != -1 && Operation.Context.Options.Count < Operation.BulkInsertMinThreshold;
+            bool notEnoughData = Operation.Context.Options.Count != -1 && Operation.Context.Options.Count < Operation.TemporaryTableMinRecord;
 
             // With DisableIdentityInsert set, the options check runs even for small sets.
             if (notEnoughData == false || DisableIdentityInsert)
@@ -354,7 +354,7 @@ internal class BulkActionBuilder
 
         foreach (var dataSource in dataSources)
         {
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkInsertDirect, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.None, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
         }
 
         return contextActions;
@@ -367,7 +367,7 @@ internal class BulkActionBuilder
         foreach (var dataSource in dataSources)
         {
             string targetTableName = GenerateTemporaryTableName(Operation);
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
         }
 
         return contextActions;
@@ -404,10 +404,10 @@ internal class BulkActionBuilder
                 }
 
                 // The drop uses the name chosen above, which may be the shared copy name.
-                contextActions.Add(new BulkBatch { Configuration = BatchOptions.DropWorkingTable, Operation = Operation, TableName = targetTableName });
+                contextActions.Add(new BulkBatch { Configuration = BatchOptions.Update, Operation = Operation, TableName = targetTableName });
             }
 
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.CreateWorkingTable, Operation = Operation, TableName = targetTableName, Mappings = dataSource });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Single, Operation = Operation, TableName = targetTableName, Mappings = dataSource });
 
             // Under internal features only the empty working table is created. The duplicate
             // check, the fill and the remove are left out.
@@ -415,14 +415,14 @@ internal class BulkActionBuilder
             {
                 if (Operation.ValidateNoDuplicateKey)
                 {
-                    contextActions.Add(new BulkBatch { Configuration = BatchOptions.ValidateDuplicateKey, Operation = Operation, TableName = targetTableName });
+                    contextActions.Add(new BulkBatch { Configuration = BatchOptions.Custom, Operation = Operation, TableName = targetTableName });
                 }
 
-                contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkWorkingTable, Operation = Operation, TableName = targetTableName, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
+                contextActions.Add(new BulkBatch { Configuration = BatchOptions.FullBatch, Operation = Operation, TableName = targetTableName, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
 
                 if (Operation.TemporaryTablePersist == false)
                 {
-                    contextActions.Add(new BulkBatch { Configuration = BatchOptions.RemoveWorkingTable, Operation = Operation, TableName = targetTableName });
+                    contextActions.Add(new BulkBatch { Configuration = BatchOptions.Delete, Operation = Operation, TableName = targetTableName });
                 }
             }
         }
@@ -461,7 +461,7 @@ internal class BulkActionBuilder
         foreach (var dataSource in dataSources)
         {
             string targetTableName = GenerateTemporaryTableName(Operation);
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
         }
 
         return contextActions;
@@ -539,9 +539,9 @@ internal class BulkActionBuilder
                     // Each subset call moves CurrentIndex forward, so the loop takes consecutive
                     // chunks until the source is used up. Each chunk becomes its own single-item
                     // group.
-                    while (dataSource.CurrentIndex < dataSource.Count - 1)
+                    while (dataSource.Position < dataSource.Count - 1)
                     {
-                        optimizeDataSourcesList.Add(new List<DataSource2> { dataSource.GetTableMappingChainSubset(batchSize) });
+                        optimizeDataSourcesList.Add(new List<DataSource2> { dataSource.TakeBatch(batchSize) });
                     }
                 }
                 else
@@ -596,9 +596,9 @@ internal class BulkActionBuilder
             {
                 if (dataSource.Count > batchSize)
                 {
-                    while (dataSource.CurrentIndex < dataSource.Count - 1)
+                    while (dataSource.Position < dataSource.Count - 1)
                     {
-                        item.Add(dataSource.GetTableMappingChainSubset(batchSize));
+                        item.Add(dataSource.TakeBatch(batchSize));
                     }
                 }
                 else
@@ -632,7 +632,7 @@ internal class BulkActionBuilder
                 Operation.Provider == ProviderType.SQLiteMicrosoft ||
                 Operation.Provider == ProviderType.SQLiteDevArt)
             {
-                contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
+                contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
                 continue;
             }
 
@@ -711,7 +711,7 @@ internal class BulkActionBuilder
 
         foreach (var dataSource in dataSources)
         {
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource });
         }
 
         return contextActions;
@@ -748,7 +748,7 @@ internal class BulkActionBuilder
         foreach (var dataSource in dataSources)
         {
             string targetTableName = GenerateTemporaryTableName(Operation);
-            contextActions.Add(new BulkBatch { Configuration = BatchOptions.BulkExecute, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
+            contextActions.Add(new BulkBatch { Configuration = BatchOptions.Batch, Operation = Operation, BatchSize = Operation.Context.BatchSize, Mappings = dataSource, TableName = targetTableName });
         }
 
         return contextActions;

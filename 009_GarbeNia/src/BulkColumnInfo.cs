@@ -44,5 +44,6 @@ internal class BulkColumnInfo
     internal bool IsInput;
     internal bool IsMatched;
     internal bool IsTracked;
+    internal bool IsAutoMapped;
     public int Ordinal;
 }

@@ -512,7 +512,7 @@ internal class BulkCommandBuilder
 
     public string BuildStagingQuery(BulkBatch batch, DbCommand command, string sql)
     {
-        sql = batch.Configuration == BatchOptions.UseParameters ? BuildStagingValuesQuery(batch, command, sql) : BuildIndexRangeQuery(batch, command, sql);
+        sql = batch.Configuration == BatchOptions.Batch ? BuildStagingValuesQuery(batch, command, sql) : BuildIndexRangeQuery(batch, command, sql);
         return sql;
     }
 
@@ -899,7 +899,7 @@ internal class BulkCommandBuilder
 
     public void ApplyParameters(BulkBatch batch, DbCommand command)
     {
-        if (batch.Configuration == BatchOptions.UseParameters)
+        if (batch.Configuration == BatchOptions.Batch)
         {
             SetValueParameters(batch, command);
             return;
@@ -1229,9 +1229,9 @@ internal class BulkCommandBuilder
             Func<BulkColumnInfo, string> resolveInsertDefault = column =>
             {
                 var mapping = column.Mapping;
-                if (mapping != null && !string.IsNullOrEmpty(mapping.InsertFormula))
+                if (mapping != null && !string.IsNullOrEmpty(mapping.FormulaInsert))
                 {
-                    return mapping.InsertFormula;
+                    return mapping.FormulaInsert;
                 }
 
                 // The Null resolution applies when the operation sets it and the mapping has no
@@ -1322,15 +1322,15 @@ internal class BulkCommandBuilder
             if (context.Warnings.Count > 1)
             {
                 primaryKeyJoin = string.Join(" AND ", context.Warnings.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyMergeFormula)
-                        ? "B." + x.Collation + " = " + x.Mapping.PrimaryKeyMergeFormula
+                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyMerge)
+                        ? "B." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyMerge
                         : "(B." + x.Collation + " = A." + x.SourceName + " OR (B." + x.Collation + " IS NULL AND A." + x.SourceName + " IS NULL))"));
             }
             else
             {
                 primaryKeyJoin = string.Join(" AND ", context.Warnings.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyMergeFormula)
-                        ? "B." + x.Collation + " = " + x.Mapping.PrimaryKeyMergeFormula
+                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyMerge)
+                        ? "B." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyMerge
                         : "B." + x.Collation + " = A." + x.SourceName));
             }
 
@@ -1521,8 +1521,8 @@ internal class BulkCommandBuilder
                 else
                 {
                     cachedUpdatePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x =>
-                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyUpdateFormula)
-                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.PrimaryKeyUpdateFormula
+                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyUpdate)
+                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyUpdate
                             : "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName));
                 }
 
@@ -1546,8 +1546,8 @@ internal class BulkCommandBuilder
                 else
                 {
                     cachedDeletePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x =>
-                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyDeleteFormula)
-                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.PrimaryKeyDeleteFormula
+                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyDelete)
+                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyDelete
                             : "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName));
                 }
 
@@ -1571,8 +1571,8 @@ internal class BulkCommandBuilder
                 else
                 {
                     cachedMergePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x =>
-                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyMergeFormula)
-                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.PrimaryKeyMergeFormula
+                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyMerge)
+                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyMerge
                             : "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName));
                 }
 
@@ -1596,8 +1596,8 @@ internal class BulkCommandBuilder
                 else
                 {
                     cachedSynchronizePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(x =>
-                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeySynchronizeFormula)
-                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.PrimaryKeySynchronizeFormula
+                        x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeySynchronize)
+                            ? "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeySynchronize
                             : "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName));
                 }
             }
@@ -1669,8 +1669,8 @@ internal class BulkCommandBuilder
             else
             {
                 cachedPrimaryKeySubsetJoin = string.Join(" AND ", operation.Context.Notices.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeySynchronizeFormula)
-                        ? "DestinationTable." + x.Collation + " = " + x.Mapping.PrimaryKeySynchronizeFormula
+                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeySynchronize)
+                        ? "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeySynchronize
                         : "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName));
             }
         }
@@ -1896,9 +1896,9 @@ internal class BulkCommandBuilder
 
             Func<BulkColumnInfo, string> resolveUpdateValue = column =>
             {
-                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.UpdateFormula))
+                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
                 {
-                    return column.Collation + " = " + column.Mapping.UpdateFormula;
+                    return column.Collation + " = " + column.Mapping.FormulaUpdate;
                 }
 
                 var useStagingCoalesce =

@@ -262,7 +262,7 @@ internal class BulkCopyCompiler
             BulkColumnInfo indexMap = matchedColumns[i];
             if (indexMap.SchemaColumn != null)
             {
-                if (indexMap.SchemaColumn.DatabaseType == "LONG")
+                if (indexMap.SchemaColumn.tableSchema == "LONG")
                 {
                     varchar2MatchColumn = i;
                 }
@@ -383,7 +383,7 @@ internal class BulkCopyCompiler
                         Guid guidValue = (Guid)value;
                         value = guidValue.ToByteArray();
                     }
-                    SetValue(bulkCopy, columnMapping.SchemaColumn.ColumnName, value);
+                    SetValue(bulkCopy, columnMapping.SchemaColumn.Name, value);
                 }
                 // NextRow is called once per reader row, after all of that row's columns have been
                 // set.

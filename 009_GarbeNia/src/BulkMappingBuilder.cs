@@ -31,7 +31,7 @@ internal class BulkMappingBuilder
         if (!(bulkOperation.ColumnMappings.Count == 0 && bulkOperation.ColumnInputExpression == null && bulkOperation.ColumnInputOutputExpression == null && (bulkOperation.ColumnInputNames == null || bulkOperation.ColumnInputNames.Count == 0) && (bulkOperation.ColumnInputOutputNames == null || bulkOperation.ColumnInputOutputNames.Count == 0)))
         {
             var columns = SqlColumnMappings.GetColumnMappings(context, tableName);
-            bulkOperation.ColumnMappingNames = columns.ToList().ToDictionary(i => i.SourceColumn, i => i.DestinationColumn);
+            bulkOperation.ColumnNameOverrides = columns.ToList().ToDictionary(i => i.SourceColumn, i => i.DestinationColumn);
 
             // Primary-key names are recorded only when no key was given and some input columns
             // were chosen. For a merge, this also requires InsertIfNotExists.
@@ -63,7 +63,7 @@ internal class BulkMappingBuilder
                 List<SqlBulkCopyColumnMapping> columns = SqlColumnMappings.GetColumnMappings(context, tableName).ToList();
                 columns.ForEach(i => bulkOperation.ColumnMappings.Add(i.SourceColumn, i.DestinationColumn));
 
-                bulkOperation.ColumnMappingNames = columns.ToDictionary(i => i.SourceColumn, i => i.DestinationColumn);
+                bulkOperation.ColumnNameOverrides = columns.ToDictionary(i => i.SourceColumn, i => i.DestinationColumn);
 
                 // Concurrency columns must return their database value. An input mapping becomes
                 // InputOutput. A column with no mapping is added with direction None, so it is

@@ -1,22 +1,22 @@
 internal enum BatchOptions
 {
-    Option0,
+    None,
 
-    Option1,
+    Batch,
 
-    Option2,
+    FullBatch,
 
-    Option3,
+    Parallel,
 
-    Option4,
+    Update,
 
-    Option5,
+    Custom,
 
-    Option6,
+    Delete,
 
-    Option7,
+    Single,
 
-    Option8,
+    Chunked,
 
     Option9
 }

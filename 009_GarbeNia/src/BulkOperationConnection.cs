@@ -25,7 +25,7 @@ internal class BulkOperationConnection : OwnedConnection
         }
         else if (!string.IsNullOrEmpty(bulk.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.mei();
+            Connection = ConnectionUnwrapper.CreateSQLiteConnection();
             Connection.ConnectionString = bulk.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;

@@ -13,8 +13,8 @@ class BulkCommandExecutor : SqlServerBulkProvider
     {
         // The adapter's connection and transaction are unwrapped to the underlying ADO.NET objects
         // before the bulk copy runs; a null transaction stays null.
-        var connection = ConnectionUnwrapper.GetDbConnection(batch.Adapter.Connection);
-        var transaction = batch.Transaction == null ? null : TransactionWrapper.GetDbTransaction(batch.Transaction);
+        var connection = ConnectionUnwrapper.UnwrapProfiled(batch.Adapter.Connection);
+        var transaction = batch.Transaction == null ? null : TransactionWrapper.UnwrapWrappedTransaction(batch.Transaction);
         ExecuteBulkCopy(batch, connection, transaction);
     }
 
@@ -97,8 +97,8 @@ class BulkCommandExecutor : SqlServerBulkProvider
 
     public override void BulkCopyAll(BulkBatch batch)
     {
-        var connection = ConnectionUnwrapper.GetDbConnection(batch.Adapter.Connection);
-        var transaction = batch.Transaction == null ? null : TransactionWrapper.GetDbTransaction(batch.Transaction);
+        var connection = ConnectionUnwrapper.UnwrapProfiled(batch.Adapter.Connection);
+        var transaction = batch.Transaction == null ? null : TransactionWrapper.UnwrapWrappedTransaction(batch.Transaction);
         BulkCopyCore(batch, connection, transaction, 0);
     }
 }

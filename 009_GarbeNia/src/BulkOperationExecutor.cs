@@ -51,7 +51,7 @@ internal class BulkOperationExecutor
 		foreach (var action in actions.Where(x => x.Configuration == BatchOptions.Update))
 		{
 			dbCommand = connection.CreateCommand();
-			action.Operation.Compiler.Metadata.BuildUpdateCommand(action, dbCommand);
+			action.Operation.Compiler.Context.BuildUpdateCommand(action, dbCommand);
 			commandSets.Add(dbCommand);
 		}
 
@@ -69,13 +69,13 @@ internal class BulkOperationExecutor
 			singleActions.Add(action);
 		}
 
-		singleActions.ForEach(x => x.Operation.Compiler.Metadata.Execute(new List<BulkBatch> { x }));
+		singleActions.ForEach(x => x.Operation.Compiler.Context.Execute(new List<BulkBatch> { x }));
 
 		foreach (var action in actions.Where(x => x.Configuration == BatchOptions.Parallel))
 		{
 			// Parallel or chunked handling covers the whole action list. When it takes the list,
 			// the remaining direct actions are not run here.
-			if (action.Operation.Compiler.Metadata.TryRunInParallel(actions))
+			if (action.Operation.Compiler.Context.TryRunInParallel(actions))
 			{
 				return;
 			}
@@ -83,7 +83,7 @@ internal class BulkOperationExecutor
 
 		foreach (var action in actions.Where(x => x.Configuration == BatchOptions.Chunked))
 		{
-			if (action.Operation.Compiler.Metadata.TryExecuteInBatches(actions))
+			if (action.Operation.Compiler.Context.TryExecuteInBatches(actions))
 			{
 				return;
 			}
@@ -141,42 +141,42 @@ internal class BulkOperationExecutor
 
 				if (action.Operation.ActionType == BulkOperationActionType.Insert)
 				{
-					action.Operation.Compiler.Metadata.BeforeInsertCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterInsertCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeInsertCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterInsertCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.Filters.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.OnInsertTableLoaded(action, table);
+							action.Operation.Compiler.Context.OnInsertTableLoaded(action, table);
 							NotifyOperationCallbacks(action.Operation);
 						};
 					}
 				}
 				else if (action.Operation.ActionType == BulkOperationActionType.Merge)
 				{
-					action.Operation.Compiler.Metadata.BeforeMergeCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterMergeCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeMergeCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterMergeCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.Filters.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.OnMergeTableLoaded(action, table);
+							action.Operation.Compiler.Context.OnMergeTableLoaded(action, table);
 							NotifyOperationCallbacks(action.Operation);
 						};
 					}
 				}
 				else if (action.Operation.ActionType == BulkOperationActionType.Update)
 				{
-					action.Operation.Compiler.Metadata.BeforeUpdateCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterUpdateCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeUpdateCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterUpdateCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.Filters.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.OnUpdateTableLoaded(action, table);
+							action.Operation.Compiler.Context.OnUpdateTableLoaded(action, table);
 
 							if (action.Operation.Context.IsTableResolved)
 							{
@@ -197,14 +197,14 @@ internal class BulkOperationExecutor
 				}
 				else if (action.Operation.ActionType == BulkOperationActionType.Delete)
 				{
-					action.Operation.Compiler.Metadata.BeforeDeleteCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterDeleteCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeDeleteCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterDeleteCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.IsTableResolved)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.PrepareDeleteTable(action, table);
+							action.Operation.Compiler.Context.PrepareDeleteTable(action, table);
 
 							if (action.Operation.Context.IsTableResolved)
 							{
@@ -235,7 +235,7 @@ internal class BulkOperationExecutor
 	{
 		List<Tuple<DbCommand, Action<DataTable>, int>> commandSets = BuildBatchEntries(connection, actions);
 
-		var maxBatchCount = actions[0].Operation.gky;
+		var maxBatchCount = actions[0].Operation.TemporaryTableBatchByTable;
 		var maxBatchSize = actions[0].Operation.Context.BatchSize;
 
 		// A group can take an entry only while it holds fewer than gky commands and its total rows
@@ -690,7 +690,7 @@ internal class BulkOperationExecutor
 		// with fewer rows than BatchSize, based on mtc.
 		if (action.Mappings.Count == -1)
 		{
-			asi list;
+			DataSource2 list;
 
 			do
 			{
@@ -701,13 +701,13 @@ internal class BulkOperationExecutor
 					action.ChildBatches.ForEach(x => x.Mappings = list);
 					Execute(action.ChildBatches);
 				}
-			} while (list.mtc >= action.BatchSize - 1);
+			} while (list.Position >= action.BatchSize - 1);
 		}
 		else if (action.Mappings.Count > action.BatchSize)
 		{
 			// mtc moves forward with each TakeBatch, so the loop ends once the last index has been
 			// consumed.
-			while (action.Mappings.mtc < action.Mappings.Count - 1)
+			while (action.Mappings.Position < action.Mappings.Count - 1)
 			{
 				var list = action.Mappings.TakeBatch(action.BatchSize);
 				action.ChildBatches.ForEach(x => x.Mappings = list);
@@ -829,7 +829,7 @@ internal class BulkOperationExecutor
 			var isCurrentTransactionTemporary = false;
 			if (firstAction.Operation.TransactionMode == InternalTransactionType.ByOperation || firstAction.Operation.TransactionMode == InternalTransactionType.ByThread)
 			{
-				currentTransaction = TransactionFactory.kwk(connection.Connection, firstAction.Operation.IsolationLevel);
+				currentTransaction = TransactionFactory.BeginTransaction(connection.Connection, firstAction.Operation.IsolationLevel);
 				isCurrentTransactionTemporary = true;
 			}
 
@@ -879,7 +879,7 @@ internal class BulkOperationExecutor
 							{
 								// When Count is not positive, the row count comes from mtc, which
 								// is treated as the last index, hence the +1.
-								rowCount = action.Mappings.Count > 0 ? action.Mappings.Count : action.Mappings.mtc + 1;
+								rowCount = action.Mappings.Count > 0 ? action.Mappings.Count : action.Mappings.Position + 1;
 							}
 
 							while (continueLoop)
@@ -894,7 +894,7 @@ internal class BulkOperationExecutor
 									// already succeeded.
 									if (action.Operation.TransactionMode == InternalTransactionType.ByBatch)
 									{
-										currentTransaction = TransactionFactory.kwk(connection.Connection, action.Operation.IsolationLevel);
+										currentTransaction = TransactionFactory.BeginTransaction(connection.Connection, action.Operation.IsolationLevel);
 										dbCommand.Transaction = currentTransaction;
 										isCurrentTransactionTemporary = true;
 									}
@@ -1497,7 +1497,7 @@ internal class BulkOperationExecutor
 			}
 
 			dbCommand = connection.CreateCommand();
-			action.Operation.Compiler.Metadata.BuildUpdateCommand(action, dbCommand);
+			action.Operation.Compiler.Context.BuildUpdateCommand(action, dbCommand);
 			commandSets.Add(new Tuple<DbCommand, Action<DataTable>>(dbCommand, null));
 		}
 
@@ -1530,42 +1530,42 @@ internal class BulkOperationExecutor
 
 				if (action.Operation.ActionType == BulkOperationActionType.Insert)
 				{
-					action.Operation.Compiler.Metadata.BeforeInsertCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterInsertCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeInsertCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterInsertCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.Filters.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.OnInsertTableLoaded(action, table);
+							action.Operation.Compiler.Context.OnInsertTableLoaded(action, table);
 							NotifyOperationCallbacks(action.Operation);
 						};
 					}
 				}
 				else if (action.Operation.ActionType == BulkOperationActionType.Merge)
 				{
-					action.Operation.Compiler.Metadata.BeforeMergeCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterMergeCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeMergeCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterMergeCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.Filters.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.OnMergeTableLoaded(action, table);
+							action.Operation.Compiler.Context.OnMergeTableLoaded(action, table);
 							NotifyOperationCallbacks(action.Operation);
 						};
 					}
 				}
 				else if (action.Operation.ActionType == BulkOperationActionType.Update)
 				{
-					action.Operation.Compiler.Metadata.BeforeUpdateCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterUpdateCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeUpdateCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterUpdateCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.Filters.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.OnUpdateTableLoaded(action, table);
+							action.Operation.Compiler.Context.OnUpdateTableLoaded(action, table);
 
 							if (action.Operation.Context.IsTableResolved)
 							{
@@ -1583,14 +1583,14 @@ internal class BulkOperationExecutor
 				}
 				else if (action.Operation.ActionType == BulkOperationActionType.Delete)
 				{
-					action.Operation.Compiler.Metadata.BeforeDeleteCommand(action, dbCommand);
-					action.Operation.Compiler.Metadata.AfterDeleteCommand(action, dbCommand);
+					action.Operation.Compiler.Context.BeforeDeleteCommand(action, dbCommand);
+					action.Operation.Compiler.Context.AfterDeleteCommand(action, dbCommand);
 
 					if (action.Operation.RequiresRowsAffected || action.Operation.Context.IsTableResolved)
 					{
 						callback = table =>
 						{
-							action.Operation.Compiler.Metadata.PrepareDeleteTable(action, table);
+							action.Operation.Compiler.Context.PrepareDeleteTable(action, table);
 
 							if (action.Operation.Context.IsTableResolved)
 							{
@@ -1623,7 +1623,7 @@ internal class BulkOperationExecutor
 		{
 			if (action.Configuration == BatchOptions.Parallel)
 			{
-				if (action.Operation.Compiler.Metadata.TryRunInParallel(actions))
+				if (action.Operation.Compiler.Context.TryRunInParallel(actions))
 				{
 					return;
 				}
@@ -1631,7 +1631,7 @@ internal class BulkOperationExecutor
 
 			if (action.Configuration == BatchOptions.Chunked)
 			{
-				if (action.Operation.Compiler.Metadata.TryExecuteInBatches(actions))
+				if (action.Operation.Compiler.Context.TryExecuteInBatches(actions))
 				{
 					return;
 				}
@@ -1666,7 +1666,7 @@ internal class BulkOperationExecutor
 		{
 			insertOrUpdateAndDeleteActionList.ForEach(x =>
 			{
-				x.Operation.Compiler.Metadata.Execute(new List<BulkBatch> { x });
+				x.Operation.Compiler.Context.Execute(new List<BulkBatch> { x });
 
 				// Single-configured actions are not notified here; only None and FullBatch ones
 				// are.
@@ -1701,7 +1701,7 @@ internal class BulkOperationExecutor
 
 	private void ProcessAction(BulkBatch action)
 	{
-		action.Operation.Compiler.Metadata.Execute(new List<BulkBatch> { action });
+		action.Operation.Compiler.Context.Execute(new List<BulkBatch> { action });
 		this.NotifyOperationCallbacks(action.Operation);
 	}
 

@@ -92,7 +92,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
         {
             for (int index = batch.EndIndex; index <= batch.StartIndex; index++)
             {
-                batch.ColumnMappings.Advance();
+                batch.ColumnMappings.MoveNext();
 
                 foreach (BulkColumnInfo column in bulkOperation.Context.Warnings)
                 {
@@ -108,7 +108,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
 
                     if (bulkOperation.RequiresRowsAffected)
                     {
-                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, 1);
+                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Deleted, 1);
 
                         AuditEntry audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
@@ -147,7 +147,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
         {
             for (int index = batch.EndIndex; index <= batch.StartIndex; index++)
             {
-                batch.ColumnMappings.Advance();
+                batch.ColumnMappings.MoveNext();
 
                 IDataRecord record = SqlCeResultSetInvoker.InvokeCreateRecord(reader);
                 foreach (BulkColumnInfo column in bulkOperation.Context.ChildTables)
@@ -169,7 +169,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
 
                 if (bulkOperation.RequiresRowsAffected)
                 {
-                    bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, 1);
+                    bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
                     bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 
                     AuditEntry audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
@@ -216,7 +216,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
         {
             for (int index = batch.EndIndex; index <= batch.StartIndex; index++)
             {
-                batch.ColumnMappings.Advance();
+                batch.ColumnMappings.MoveNext();
 
                 foreach (BulkColumnInfo column in bulkOperation.Context.Warnings)
                 {
@@ -232,7 +232,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
 
                     if (bulkOperation.RequiresRowsAffected)
                     {
-                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, 1);
+                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
                         audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
@@ -315,7 +315,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
 
                     if (bulkOperation.RequiresRowsAffected)
                     {
-                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, 1);
+                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 
                         AuditEntry insertAudit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
@@ -362,7 +362,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
         {
             for (int index = batch.EndIndex; index <= batch.StartIndex; index++)
             {
-                batch.ColumnMappings.Advance();
+                batch.ColumnMappings.MoveNext();
 
                 foreach (BulkColumnInfo column in bulkOperation.Context.Warnings)
                 {
@@ -377,7 +377,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
 
                     if (bulkOperation.RequiresRowsAffected)
                     {
-                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, 1);
+                        bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
                         audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };

@@ -202,9 +202,9 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
             bool useGeography = SqlServerBulkProvider2.ApplyGeographyFlag(operation, columns);
             IDataReader reader = null;
             if (useGeography)
-                reader = batch.Mappings.CreateDataReader(columns.Select(x => x.Converter), useGeography, batch.Operation.OperationCancellation);
+                reader = batch.Mappings.ToDataReader(columns.Select(x => x.Converter), useGeography, batch.Operation.OperationCancellation);
             else
-                reader = batch.Mappings.CreateDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
+                reader = batch.Mappings.ToDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
 
             bulkCopy.WriteToServer(reader);
 
@@ -432,9 +432,9 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 bool useGeography = SqlServerBulkProvider2.ApplyGeographyFlag(operation, columns);
                 IDataReader reader = null;
                 if (useGeography)
-                    reader = batch.Mappings.CreateDataReader(columns.Select(x => x.Converter), useGeography, batch.Operation.OperationCancellation);
+                    reader = batch.Mappings.ToDataReader(columns.Select(x => x.Converter), useGeography, batch.Operation.OperationCancellation);
                 else
-                    reader = batch.Mappings.CreateDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
+                    reader = batch.Mappings.ToDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
 
                 bulkCopy.WriteToServer(reader);
 
@@ -472,7 +472,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
         }
     }
 
-    public override void ProcessBulkInsert(BulkBatch batch)
+    public override void ProcessKindZero(BulkBatch batch)
     {
         BulkInsertRows(batch);
     }
@@ -546,7 +546,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 connection = ConnectionUnwrapper.UnwrapGlimpse(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionWrapper.UnwrapGlimpse(transaction);
+                    transaction = TransactionWrapper.UnwrapGlimpseTransaction(transaction);
                     batch.Transaction = transaction;
                 }
             }
@@ -555,7 +555,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 connection = ConnectionUnwrapper.UnwrapHibernatingRhinos(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionWrapper.UnwrapHibernatingRhinos(transaction);
+                    transaction = TransactionWrapper.UnwrapProfiledTransaction(transaction);
                     batch.Transaction = transaction;
                 }
             }
@@ -564,7 +564,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 connection = ConnectionUnwrapper.UnwrapProfiled(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionWrapper.UnwrapProfiled(transaction);
+                    transaction = TransactionWrapper.UnwrapWrappedTransaction(transaction);
                     batch.Transaction = transaction;
                 }
             }
@@ -772,7 +772,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
         }
     }
 
-    public override void ProcessSynchronize(BulkBatch batch)
+    public override void ProcessSynchronizeOperation(BulkBatch batch)
     {
         // For loaded contexts, the rows removed by the synchronize delete are read once before the
         // soft delete loop, so that they can be audited.
@@ -947,7 +947,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 connection = ConnectionUnwrapper.UnwrapGlimpse(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionWrapper.UnwrapGlimpse(transaction);
+                    transaction = TransactionWrapper.UnwrapGlimpseTransaction(transaction);
                     batch.Transaction = transaction;
                 }
             }
@@ -956,7 +956,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 connection = ConnectionUnwrapper.UnwrapHibernatingRhinos(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionWrapper.UnwrapHibernatingRhinos(transaction);
+                    transaction = TransactionWrapper.UnwrapProfiledTransaction(transaction);
                     batch.Transaction = transaction;
                 }
             }
@@ -965,7 +965,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 connection = ConnectionUnwrapper.UnwrapProfiled(connection);
                 if (transaction != null)
                 {
-                    transaction = TransactionWrapper.UnwrapProfiled(transaction);
+                    transaction = TransactionWrapper.UnwrapWrappedTransaction(transaction);
                     batch.Transaction = transaction;
                 }
             }

@@ -456,7 +456,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		}
 	}
 
-	public override void ProcessBulkInsert(BulkBatch batch)
+	public override void ProcessKindZero(BulkBatch batch)
 	{
 		BulkInsertRows(batch);
 	}
@@ -515,12 +515,12 @@ internal class BulkOperationProvider : BulkOperationExecutor
 			// When the connection is a known wrapper whose inner connection is a SqlConnection,
 			// the inner connection and transaction are used. The command type check below would
 			// otherwise reject the wrapper's command.
-			if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && CoreExtensions.IsOfTypeName(ConnectionUnwrapper.GetInnerConnection(connection).GetType(), "SqlConnection"))
+			if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && CoreExtensions.IsOfTypeName(ConnectionUnwrapper.UnwrapHibernatingRhinos(connection).GetType(), "SqlConnection"))
 			{
-				connection = ConnectionUnwrapper.GetInnerConnection(connection);
+				connection = ConnectionUnwrapper.UnwrapHibernatingRhinos(connection);
 				if (transaction != null)
 				{
-					transaction = TransactionWrapper.GetInnerTransaction(transaction);
+					transaction = TransactionWrapper.UnwrapProfiledTransaction(transaction);
 					// The unwrapped transaction is stored on the batch because the execution block
 					// later reassigns batch.Transaction to the command.
 					batch.Transaction = transaction;
@@ -775,7 +775,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 	{
 	}
 
-	public override void ProcessSynchronize(BulkBatch batch)
+	public override void ProcessSynchronizeOperation(BulkBatch batch)
 	{
 		throw new System.Exception("BulkSynchronize is not yet supported for Oracle.");
 	}
@@ -900,12 +900,12 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		{
 			System.Data.Common.DbConnection connection = batch.Adapter.Connection;
 			DbTransaction transaction = batch.Operation.Transaction;
-			if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && CoreExtensions.IsOfTypeName(ConnectionUnwrapper.GetInnerConnection(connection).GetType(), "SqlConnection"))
+			if (connection.GetType().FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && CoreExtensions.IsOfTypeName(ConnectionUnwrapper.UnwrapHibernatingRhinos(connection).GetType(), "SqlConnection"))
 			{
-				connection = ConnectionUnwrapper.GetInnerConnection(connection);
+				connection = ConnectionUnwrapper.UnwrapHibernatingRhinos(connection);
 				if (transaction != null)
 				{
-					transaction = TransactionWrapper.GetInnerTransaction(transaction);
+					transaction = TransactionWrapper.UnwrapProfiledTransaction(transaction);
 					batch.Transaction = transaction;
 				}
 			}

@@ -215,7 +215,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
         // GetValue calls that follow read the current row.
         for (int i = batch.EndIndex; i <= batch.StartIndex; i++)
         {
-            batch.ColumnMappings.SetDataRow();
+            batch.ColumnMappings.MoveNext();
             // All stored entities whose Warnings columns equal the current row's values are
             // fetched, and every one of them is deleted. If the row matches nothing, it is skipped
             // without error and counts nothing.
@@ -280,7 +280,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
 
         for (int i = batch.EndIndex; i <= batch.StartIndex; i++)
         {
-            batch.ColumnMappings.SetDataRow();
+            batch.ColumnMappings.MoveNext();
 
             // One slot per target column, in table column order, because the entity initializer
             // takes its constructor values by position.
@@ -404,7 +404,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
 
         for (int i = batch.EndIndex; i <= batch.StartIndex; i++)
         {
-            batch.ColumnMappings.SetDataRow();
+            batch.ColumnMappings.MoveNext();
             dynamic entities = GetAllByPrimaryKeys(batch, table, entityType, transaction);
             if (entities.Count > 0)
             {
@@ -597,7 +597,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
 
         for (int i = batch.EndIndex; i <= batch.StartIndex; i++)
         {
-            batch.ColumnMappings.SetDataRow();
+            batch.ColumnMappings.MoveNext();
             dynamic entities = GetAllByPrimaryKeys(batch, table, entityType, transaction);
             if (entities.Count > 0)
             {

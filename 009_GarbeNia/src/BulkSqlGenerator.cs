@@ -373,7 +373,7 @@ internal class BulkSqlGenerator
         // Parameters mode inlines every row as bound values. Any other mode reads rows from the
         // temporary table between two index parameters, so it binds only two values no matter how
         // large the batch is.
-        sql = batch.Configuration == BatchOptions.Parameters
+        sql = batch.Configuration == BatchOptions.Batch
             ? BuildValuesCommandText(batch, command, sql, addParameters)
             : BuildRangeCommandText(batch, command, sql, addParameters);
         return sql;
@@ -643,7 +643,7 @@ internal class BulkSqlGenerator
     {
         // Parameters mode binds one value per row and column. Any other mode binds only the two
         // range bounds.
-        if (batch.Configuration == BatchOptions.Parameters)
+        if (batch.Configuration == BatchOptions.Batch)
         {
             SetRowParameterValues(batch, command);
             return;
@@ -673,7 +673,7 @@ internal class BulkSqlGenerator
                 {
                     // Each Read advances the source by one row, once per rowIndex. Row order here
                     // must match the order in which the staging SELECTs were built.
-                    batch.ColumnMappings.Read();
+                    batch.ColumnMappings.MoveNext();
 
                     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                     {
@@ -699,7 +699,7 @@ internal class BulkSqlGenerator
 
         for (int rowIndex = batch.EndIndex; rowIndex <= batch.StartIndex; rowIndex++)
         {
-            batch.ColumnMappings.Read();
+            batch.ColumnMappings.MoveNext();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
@@ -922,7 +922,7 @@ internal class BulkSqlGenerator
         {
             if (String.IsNullOrEmpty(CachedUpdatePrimaryKeyJoin))
             {
-                CachedUpdatePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaUpdateKey : null, nullSafe)));
+                CachedUpdatePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyUpdate : null, nullSafe)));
             }
 
             return CachedUpdatePrimaryKeyJoin;
@@ -932,7 +932,7 @@ internal class BulkSqlGenerator
         {
             if (String.IsNullOrEmpty(CachedDeletePrimaryKeyJoin))
             {
-                CachedDeletePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaDelete : null, nullSafe)));
+                CachedDeletePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyDelete : null, nullSafe)));
             }
 
             return CachedDeletePrimaryKeyJoin;
@@ -942,7 +942,7 @@ internal class BulkSqlGenerator
         {
             if (String.IsNullOrEmpty(CachedMergePrimaryKeyJoin))
             {
-                CachedMergePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaMerge : null, nullSafe)));
+                CachedMergePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeyMerge : null, nullSafe)));
             }
 
             return CachedMergePrimaryKeyJoin;
@@ -952,7 +952,7 @@ internal class BulkSqlGenerator
         {
             if (String.IsNullOrEmpty(CachedSynchronizePrimaryKeyJoin))
             {
-                CachedSynchronizePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaSynchronize : null, nullSafe)));
+                CachedSynchronizePrimaryKeyJoin = String.Join(" AND ", keys.Select(x => GetKeyCondition(x, x.Mapping != null ? x.Mapping.FormulaPrimaryKeySynchronize : null, nullSafe)));
             }
 
             return CachedSynchronizePrimaryKeyJoin;

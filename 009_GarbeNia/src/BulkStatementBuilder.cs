@@ -200,7 +200,7 @@ internal class BulkStatementBuilder
                 // When there are several key columns and a column can hold NULL, plain "=" never
                 // matches NULL to NULL. The OR form lets a row whose key part is NULL still match.
                 // A single key column, or DisablePrimaryKeyNullCheck, keeps the plain equality.
-                if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.IsNullable)
+                if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.isNullable)
                 {
                     items.Add("(" + column.Collation + " = " + parameterName + " OR (" + column.Collation + " IS NULL AND " + parameterName + " IS NULL))");
                 }
@@ -345,7 +345,7 @@ internal class BulkStatementBuilder
 
                     command.Parameters.Add(parameter);
 
-                    if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.IsNullable)
+                    if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.isNullable)
                     {
                         items.Add("(" + column.Collation + " = " + parameterName + " OR (" + column.Collation + " IS NULL AND " + parameterName + " IS NULL))");
                     }
@@ -498,9 +498,9 @@ internal class BulkStatementBuilder
                 // An update formula gets the column and this row's parameter name in place of its
                 // staging placeholders, so the SET expression can combine the old value and the
                 // new one.
-                if (updateColumns[k].Mapping != null && !string.IsNullOrEmpty(updateColumns[k].Mapping.UpdateFormula))
+                if (updateColumns[k].Mapping != null && !string.IsNullOrEmpty(updateColumns[k].Mapping.FormulaUpdate))
                 {
-                    string formula = FormulaRewriter.ReplaceStagingPlaceholders(updateColumns[k].Mapping.UpdateFormula, column.Collation, parameterName);
+                    string formula = FormulaRewriter.ReplaceStagingPlaceholders(updateColumns[k].Mapping.FormulaUpdate, column.Collation, parameterName);
                     updateItems.Add(column.Collation + " = " + formula);
                 }
                 else
@@ -530,7 +530,7 @@ internal class BulkStatementBuilder
 
                 command.Parameters.Add(parameter);
 
-                if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.IsNullable)
+                if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.isNullable)
                 {
                     items.Add("(" + column.Collation + " = " + parameterName + " OR (" + column.Collation + " IS NULL AND " + parameterName + " IS NULL))");
                 }
@@ -646,9 +646,9 @@ internal class BulkStatementBuilder
                     {
                         updateItems.Add(column.Collation + " = CASE WHEN " + parameterName + " IS NULL THEN " + column.Collation + " ELSE " + parameterName + " END");
                     }
-                    else if (list[k].Mapping != null && !string.IsNullOrEmpty(list[k].Mapping.UpdateFormula))
+                    else if (list[k].Mapping != null && !string.IsNullOrEmpty(list[k].Mapping.FormulaUpdate))
                     {
-                        string formula = FormulaRewriter.ReplaceStagingPlaceholders(list[k].Mapping.UpdateFormula, column.Collation, parameterName);
+                        string formula = FormulaRewriter.ReplaceStagingPlaceholders(list[k].Mapping.FormulaUpdate, column.Collation, parameterName);
                         updateItems.Add(column.Collation + " = " + formula);
                     }
                     else
@@ -679,7 +679,7 @@ internal class BulkStatementBuilder
 
                 command.Parameters.Add(parameter);
 
-                if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.IsNullable)
+                if (!batch.Operation.DisablePrimaryKeyNullCheck && batch.Operation.Context.Warnings.Count > 1 && column.SchemaColumn.isNullable)
                 {
                     items.Add("(" + column.Collation + " = " + parameterName + " OR (" + column.Collation + " IS NULL AND " + parameterName + " IS NULL))");
                 }
@@ -1022,9 +1022,9 @@ internal class BulkStatementBuilder
 
             StagingColumnListCache = string.Join(", ", list.Select(x =>
             {
-                if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.InsertFormula))
+                if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert))
                 {
-                    return x.Mapping.InsertFormula;
+                    return x.Mapping.FormulaInsert;
                 }
 
                 return x.SourceName;
@@ -1146,9 +1146,9 @@ internal class BulkStatementBuilder
                     {
                         // A mapped delete join formula replaces the staging side of the comparison
                         // for that key column.
-                        if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.DeleteJoinFormula))
+                        if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyDelete))
                         {
-                            return "DestinationTable." + x.Collation + " = " + x.Mapping.DeleteJoinFormula;
+                            return "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyDelete;
                         }
 
                         return "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName;
@@ -1176,9 +1176,9 @@ internal class BulkStatementBuilder
                 {
                     MergeJoinCache = string.Join(" AND ", batch.Operation.Context.Warnings.Select(x =>
                     {
-                        if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.MergeJoinFormula))
+                        if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeyMerge))
                         {
-                            return "DestinationTable." + x.Collation + " = " + x.Mapping.MergeJoinFormula;
+                            return "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeyMerge;
                         }
 
                         return "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName;
@@ -1207,9 +1207,9 @@ internal class BulkStatementBuilder
                 {
                     SynchronizeJoinCache = string.Join(" AND ", batch.Operation.Context.Warnings.Select(x =>
                     {
-                        if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.SynchronizeJoinFormula))
+                        if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaPrimaryKeySynchronize))
                         {
-                            return "DestinationTable." + x.Collation + " = " + x.Mapping.SynchronizeJoinFormula;
+                            return "DestinationTable." + x.Collation + " = " + x.Mapping.FormulaPrimaryKeySynchronize;
                         }
 
                         return "DestinationTable." + x.Collation + " = StagingTable." + x.SourceName;
@@ -1259,7 +1259,7 @@ internal class BulkStatementBuilder
         {
             // The null check on SchemaColumn means a column without schema information falls back
             // to plain equality.
-            if (column.SchemaColumn != null && column.SchemaColumn.IsNullable)
+            if (column.SchemaColumn != null && column.SchemaColumn.isNullable)
             {
                 output = "(DestinationTable." + column.Collation + " = StagingTable." + column.SourceName + " OR (DestinationTable." + column.Collation + " IS NULL AND StagingTable." + column.SourceName + " IS NULL))";
             }
@@ -1286,9 +1286,9 @@ internal class BulkStatementBuilder
         {
             UpdateSetCache = string.Join(", ", GetUpdateColumns(batch).Select(x =>
             {
-                if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.UpdateFormula))
+                if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaUpdate))
                 {
-                    return x.Collation + " = " + x.Mapping.UpdateFormula;
+                    return x.Collation + " = " + x.Mapping.FormulaUpdate;
                 }
 
                 if (x.Mapping != null && x.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)

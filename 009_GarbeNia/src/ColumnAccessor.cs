@@ -130,9 +130,9 @@ internal class ColumnAccessor : MemberAccessor
                 return this.ordinal.ToString();
 
             if (this.Path != null)
-                this.CachedName = (PropertyType == null) ?
+                this.CachedName = (ParameterTypes == null) ?
                     this.Path :
-                    this.Path + string.Join(".", this.PropertyType.AsEnumerable());
+                    this.Path + string.Join(".", this.ParameterTypes.AsEnumerable());
             else if (this.Expression != null)
                 this.CachedName = this.Expression.ToString();
             else if (this.Members != null)

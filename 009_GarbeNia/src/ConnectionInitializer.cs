@@ -23,12 +23,12 @@ internal class ConnectionInitializer : OwnedConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(context.Context.ConnectionString))
+        else if (!string.IsNullOrEmpty(context.Context.SchemaName))
         {
             // With no connection or factory, a new connection is built from the context string,
             // opened and owned.
-            Connection = ConnectionUnwrapper.GetNewConnectionFromProvider();
-            Connection.ConnectionString = context.Context.ConnectionString;
+            Connection = ConnectionUnwrapper.CreateMySqlConnectorConnection();
+            Connection.ConnectionString = context.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
         }

@@ -23,12 +23,12 @@ internal class ConnectionOpener : OwnedConnection
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(context.Context.ConnectionString))
+        else if (!string.IsNullOrEmpty(context.Context.SchemaName))
         {
             // The connection-string path builds its connection through the SqlCe provider instead
             // of the default one.
-            Connection = ConnectionUnwrapper.GetNewConnectionFromProviderSqlCe();
-            Connection.ConnectionString = context.Context.ConnectionString;
+            Connection = ConnectionUnwrapper.CreateDevartSQLiteConnection();
+            Connection.ConnectionString = context.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
         }

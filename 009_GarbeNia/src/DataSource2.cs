@@ -10,45 +10,43 @@ using System.Threading;
 /// </summary>
 internal interface DataSource2 : IDisposable
 {
-    bool IsOpen { get; }
-
-    bool IsClosed { get; }
-
     int Count { get; }
 
     int Position { get; set; }
 
     object Current { get; }
 
-    bool MoveFirst();
+    object Source { get; }
+
+    bool IsStreaming { get; }
+
+    bool HasElement { get; }
 
     bool MoveNext();
 
-    bool HasColumn(int index);
+    DataSource2 TakeBatch(int length);
 
-    DataSource2 GetColumnAt(int index);
+    object GetItemAt(int position);
 
-    object GetValueAt(int index);
+    IDataReader ToDataReader();
 
-    IDataReader GetDataReader();
+    IDataReader ToDataReader(IEnumerable<Accessor> accessors, CancellationToken cancellationToken);
 
-    IDataReader GetDataReader(IEnumerable<Accessor> accessors, CancellationToken cancellationToken);
+    IDataReader ToDataReader(IEnumerable<Accessor> accessors, bool returnValue, CancellationToken cancellationToken);
 
-    IDataReader GetDataReader(IEnumerable<Accessor> accessors, bool flag, CancellationToken cancellationToken);
+    Accessor CreateAccessor(string name);
 
-    Accessor GetAccessor(string name);
+    Accessor CreateAccessor(params MemberInfo[] members);
 
-    Accessor GetAccessor(params MemberInfo[] members);
+    Accessor CreateAccessor(MemberAccessor accessor);
 
-    Accessor GetAccessor(MemberAccessor memberAccessor);
+    Accessor CreateIndexAccessor(int index);
 
-    Accessor GetMemberAt(int index);
-
-    Accessor GetMemberAt(string name);
+    Accessor CreateKeyAccessor(string key);
 
     object GetValue(Accessor accessor);
 
-    Type GetMemberType(Accessor accessor);
+    Type GetValueType(Accessor accessor);
 
     void SetValue(Accessor accessor, object value);
 

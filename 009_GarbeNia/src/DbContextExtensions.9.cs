@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Data.Common;
 using Z.EntityFramework.Extensions;
-using Z.EntityFramework.Extensions.Internal;
 using System.Linq.Expressions;
 using GarbeNia;
 using System.Data.Entity;

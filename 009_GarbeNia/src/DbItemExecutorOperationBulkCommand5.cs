@@ -17,7 +17,7 @@ internal class CommandExecutor : BulkSynchronizer
         return new ConnectionOpener(batch.Operation);
     }
 
-    public override DataSet ExecuteDataSet(DbCommand command, GarbeNia.BulkOperation bulkOperation)
+    public override DataSet FillDataSet(DbCommand command, GarbeNia.BulkOperation bulkOperation)
     {
         var dataSet = new DataSet();
         // Logging before and after the run brackets only the execution, so the timing covers just

@@ -12,9 +12,9 @@ internal class DefaultBulkExecutor : SqlServerBulkProvider
     {
         // The bulk copy runs on the unwrapped connection, so the transaction passed with it must
         // come from the same unwrapping pair.
-        DbConnection connection = ConnectionUnwrapper.mew(batch.Adapter.Connection);
+        DbConnection connection = ConnectionUnwrapper.UnwrapGlimpse(batch.Adapter.Connection);
         // A null batch transaction stays null, so the copy then runs outside any transaction.
-        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.mlv(batch.Transaction) : null;
+        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.UnwrapGlimpseTransaction(batch.Transaction) : null;
         ExecuteBulkCopy(batch, connection, transaction);
     }
 
@@ -102,8 +102,8 @@ internal class DefaultBulkExecutor : SqlServerBulkProvider
 
     public override void BulkCopyAll(BulkBatch batch)
     {
-        DbConnection connection = ConnectionUnwrapper.mew(batch.Adapter.Connection);
-        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.mlv(batch.Transaction) : null;
+        DbConnection connection = ConnectionUnwrapper.UnwrapGlimpse(batch.Adapter.Connection);
+        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.UnwrapGlimpseTransaction(batch.Transaction) : null;
         // The trailing 0 is the starting retry count for the copy.
         BulkCopyCore(batch, connection, transaction, 0);
     }

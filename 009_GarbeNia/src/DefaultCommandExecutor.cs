@@ -8,7 +8,7 @@ using GarbeNia;
 /// </summary>
 internal class DefaultCommandExecutor : MySqlBulkProvider
 {
-    public override DataSet FillDataSet(DbCommand dbCommand, BulkOperation bulkOperation)
+    public override DataSet CreateDataSet(DbCommand dbCommand, BulkOperation bulkOperation)
     {
         var dataSet = new DataSet();
 

@@ -7,6 +7,6 @@ internal static class DefaultConnectionHelper
 {
     public static DbConnection WrapConnection(DbConnection dbConnection)
     {
-        return ConnectionUnwrapper.mew(dbConnection);
+        return ConnectionUnwrapper.UnwrapGlimpse(dbConnection);
     }
 }

@@ -251,19 +251,19 @@ internal class EntityDataReader : IDataReader, IDisposable, IDataRecord, IBulkWr
     /// </summary>
     public object GetValue(Accessor accessor)
     {
-        if (accessor.NeedTrimMax)
+        if (accessor.IsOptional)
         {
             object value = CurrentRow[accessor.ToString()];
 
             if (value != null && value != DBNull.Value)
             {
-                if (accessor.MaxValue > 0)
+                if (accessor.Precision > 0)
                 {
                     string buffer = value.ToString();
 
                     // Math.Min keeps shorter strings whole, so "abc" with MaxValue 5 stays "abc",
                     // while "abcdefg" becomes "abcde".
-                    return buffer.Substring(0, Math.Min(buffer.Length, accessor.MaxValue));
+                    return buffer.Substring(0, Math.Min(buffer.Length, accessor.Precision));
                 }
             }
 

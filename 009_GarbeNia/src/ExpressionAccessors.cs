@@ -331,7 +331,7 @@ internal static class ExpressionAccessors
 		// over.
 		foreach (var item in path.columns)
 		{
-			if (item.Kind == AccessorKind.Member)
+			if (item.Kind == AccessorKind.Property)
 			{
 				// For dictionary-like objects, a member segment reads the entry with that key
 				// through the indexer, so a missing key throws KeyNotFoundException when the

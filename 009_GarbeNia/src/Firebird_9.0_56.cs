@@ -747,9 +747,9 @@ internal class BulkSqlBuilder
 		// An override source name takes the place of the staging alias in the INSERT VALUES list.
 		return string.Join(", ", columns.Select(i =>
 		{
-			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.OverrideSourceName))
+			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.DestinationAlias))
 			{
-				return i.Mapping.OverrideSourceName;
+				return i.Mapping.DestinationAlias;
 			}
 			return i.SourceName;
 		}));
@@ -805,9 +805,9 @@ internal class BulkSqlBuilder
 				{
 					return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 					{
-						if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.UpdateKeyFormula))
+						if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyUpdate))
 						{
-							return "DestinationTable." + i.Collation + " = " + i.Mapping.UpdateKeyFormula;
+							return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeyUpdate;
 						}
 						return "(DestinationTable." + i.Collation + " = StagingTable." + i.SourceName + " OR (DestinationTable." + i.Collation + " IS NULL AND StagingTable." + i.SourceName + " IS NULL))";
 					}));
@@ -815,9 +815,9 @@ internal class BulkSqlBuilder
 
 				return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 				{
-					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.UpdateKeyFormula))
+					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyUpdate))
 					{
-						return "DestinationTable." + i.Collation + " = " + i.Mapping.UpdateKeyFormula;
+						return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeyUpdate;
 					}
 					return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
 				}));
@@ -852,9 +852,9 @@ internal class BulkSqlBuilder
 			{
 				return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 				{
-					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.DeleteKeyFormula))
+					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete))
 					{
-						return "DestinationTable." + i.Collation + " = " + i.Mapping.DeleteKeyFormula;
+						return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeyDelete;
 					}
 					return "(DestinationTable." + i.Collation + " = StagingTable." + i.SourceName + " OR (DestinationTable." + i.Collation + " IS NULL AND StagingTable." + i.SourceName + " IS NULL))";
 				}));
@@ -862,9 +862,9 @@ internal class BulkSqlBuilder
 
 			return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 			{
-				if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.DeleteKeyFormula))
+				if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete))
 				{
-					return "DestinationTable." + i.Collation + " = " + i.Mapping.DeleteKeyFormula;
+					return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeyDelete;
 				}
 				return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
 			}));
@@ -876,9 +876,9 @@ internal class BulkSqlBuilder
 			{
 				return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 				{
-					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.MergeKeyFormula))
+					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge))
 					{
-						return "DestinationTable." + i.Collation + " = " + i.Mapping.MergeKeyFormula;
+						return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeyMerge;
 					}
 					return "(DestinationTable." + i.Collation + " = StagingTable." + i.SourceName + " OR (DestinationTable." + i.Collation + " IS NULL AND StagingTable." + i.SourceName + " IS NULL))";
 				}));
@@ -886,9 +886,9 @@ internal class BulkSqlBuilder
 
 			return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 			{
-				if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.MergeKeyFormula))
+				if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge))
 				{
-					return "DestinationTable." + i.Collation + " = " + i.Mapping.MergeKeyFormula;
+					return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeyMerge;
 				}
 				return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
 			}));
@@ -900,9 +900,9 @@ internal class BulkSqlBuilder
 			{
 				return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 				{
-					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.SynchronizeKeyFormula))
+					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize))
 					{
-						return "DestinationTable." + i.Collation + " = " + i.Mapping.SynchronizeKeyFormula;
+						return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeySynchronize;
 					}
 					return "(DestinationTable." + i.Collation + " = StagingTable." + i.SourceName + " OR (DestinationTable." + i.Collation + " IS NULL AND StagingTable." + i.SourceName + " IS NULL))";
 				}));
@@ -910,9 +910,9 @@ internal class BulkSqlBuilder
 
 			return string.Join(" AND ", batch.Operation.Context.Warnings.Select(i =>
 			{
-				if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.SynchronizeKeyFormula))
+				if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize))
 				{
-					return "DestinationTable." + i.Collation + " = " + i.Mapping.SynchronizeKeyFormula;
+					return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaPrimaryKeySynchronize;
 				}
 				return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
 			}));
@@ -938,9 +938,9 @@ internal class BulkSqlBuilder
 					{
 						return "DestinationTable." + i.Collation + " = IFNULL(StagingTable." + i.SourceName + ", DestinationTable." + i.Collation + ")";
 					}
-					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.UpdateFormula))
+					if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate))
 					{
-						return "DestinationTable." + i.Collation + " = " + i.Mapping.UpdateFormula;
+						return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaUpdate;
 					}
 					return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
 				}));
@@ -975,9 +975,9 @@ internal class BulkSqlBuilder
 			{
 				return "DestinationTable." + i.Collation + " = IFNULL(StagingTable." + i.SourceName + ", DestinationTable." + i.Collation + ")";
 			}
-			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.UpdateFormula))
+			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate))
 			{
-				return "DestinationTable." + i.Collation + " = " + i.Mapping.UpdateFormula;
+				return "DestinationTable." + i.Collation + " = " + i.Mapping.FormulaUpdate;
 			}
 			return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
 		}));

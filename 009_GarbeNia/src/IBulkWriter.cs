@@ -9,7 +9,7 @@ internal interface IBulkWriter
 
     object GetValue(Accessor accessor);
 
-    void SetColumns(List<BulkColumnInfo> columns);
+    void CollectNonStringColumns(List<BulkColumnInfo> columns);
 
-    object GetValueAt(int index);
+    object ReadValueDelegate(int index);
 }

@@ -113,16 +113,16 @@ internal class InformationSchemaReader : SchemaTableLoader
 
             foreach (var col in item.Columns)
             {
-                item.AllColumns.Add(col.Name, col);
+                item.ColumnsDictionary.Add(col.Name, col);
                 // ColumnsByName keeps the first column with a given name. Later columns with the
                 // same name go into ColumnsInsensitive instead.
-                if (item.ColumnsByName.ContainsKey(col.Name))
+                if (item.ColumnsDictionaryInsensitive.ContainsKey(col.Name))
                 {
-                    item.ColumnsInsensitive.Add(col.Name);
+                    item.DuplicateColumnNames.Add(col.Name);
                 }
                 else
                 {
-                    item.ColumnsByName.Add(col.Name, col);
+                    item.ColumnsDictionaryInsensitive.Add(col.Name, col);
                 }
             }
 
@@ -232,7 +232,7 @@ internal class InformationSchemaReader : SchemaTableLoader
                             // kept.
                             if (colInfo.IsIdentity)
                             {
-                                tableInformation.PrimaryKeyIdentity = colInfo;
+                                tableInformation.IdentityColumn = colInfo;
                             }
 
                             if (colInfo.IsPrimaryKey)
@@ -247,7 +247,7 @@ internal class InformationSchemaReader : SchemaTableLoader
 
                 // The sequence is looked up only for a table with an identity column. The result
                 // is wrapped in quotes, so owner A and sequence S give "A"."S".
-                if (tables.Last().PrimaryKeyIdentity != null)
+                if (tables.Last().IdentityColumn != null)
                 {
                     var identitySequenceNameQuerySmall = GetUnqualifiedName(tableName);
 
@@ -263,10 +263,10 @@ where o.object_name = '{0}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
-", identitySequenceNameQuerySmall, tables.Last().PrimaryKeyIdentity.Name);
+", identitySequenceNameQuerySmall, tables.Last().IdentityColumn.Name);
                     var identitySequenceName = command.ExecuteScalar().ToString() + "\"";
 
-                    tables.Last().IdentitySequenceName = identitySequenceName;
+                    tables.Last().SequenceName = identitySequenceName;
                 }
 
                 // Creating the helper table is best effort. Any failure turns the flag off for
@@ -302,7 +302,7 @@ end;
         return tables;
     }
 
-    internal override Table GetTableSchema()
+    internal override Table GetTable()
     {
         // Loads the mapped table and ignores any cached copy.
         return GetTables(false, Operation.Context.MappedName);

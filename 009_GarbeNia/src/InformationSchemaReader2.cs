@@ -62,15 +62,15 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
             for (int index = 0; index < result.Value.Columns.Count; index++)
             {
                 var column = result.Value.Columns[index];
-                result.Value.ColumnByEscapedNameCache.Add(column.Name, column);
+                result.Value.ColumnsDictionary.Add(column.Name, column);
 
-                if (result.Value.ColumnByNameCache.ContainsKey(column.Name))
+                if (result.Value.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
                 {
-                    result.Value.DuplicateColumnCache.Add(column.Name);
+                    result.Value.DuplicateColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    result.Value.ColumnByNameCache.Add(column.Name, column);
+                    result.Value.ColumnsDictionaryInsensitive.Add(column.Name, column);
                 }
             }
 
@@ -293,7 +293,7 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
 
                                     if (column.IsIdentity)
                                     {
-                                        table.Identity = column;
+                                        table.IdentityColumn = column;
                                     }
 
                                     if (column.IsPrimaryKey)
@@ -336,7 +336,7 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
                                         if (existingColumn != null && isSequence == 1)
                                         {
                                             existingColumn.IsIdentity = true;
-                                            table.Identity = existingColumn;
+                                            table.IdentityColumn = existingColumn;
                                         }
                                     }
                                 }
@@ -599,9 +599,9 @@ WHERE {1} TABLE_NAME = '{0}'
     /// The RetrieveTable
     /// </summary>
     /// <returns>The <see cref="Table"/></returns>
-    internal override Table RetrieveTable()
+    internal override Table GetTable()
     {
-        return GetTableCached(false, Operation.MappingState.MappedName);
+        return GetTableCached(false, Operation.Context.MappedName);
     }
 
     /// <summary>
@@ -630,7 +630,7 @@ WHERE {1} TABLE_NAME = '{0}'
         aggregator.Execute(results);
     }
 
-    private readonly ItemCache aggregator = new ItemCache();
+    private readonly PostgresBulkProvider aggregator = new PostgresBulkProvider();
 
     private readonly GuidTableBulkExecutor retrieveSchemaMessageClient = new GuidTableBulkExecutor();
 

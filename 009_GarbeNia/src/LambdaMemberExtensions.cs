@@ -25,10 +25,10 @@ internal static class LambdaMemberExtensions
         // ArgumentOutOfRangeException.
         if (((NewExpression) ExpressionExtensions2.UnwrapConvert(@this.Body)).Arguments.Count > 1)
           throw new Exception("More than one member found in the expression. Use GetAccessors instead.");
-        accessors = MemberResolver.ResolveMembers(((NewExpression) ExpressionExtensions2.UnwrapConvert(@this.Body)).Arguments[0], body1);
+        accessors = ExpressionExtensions2.GetMemberPath(((NewExpression) ExpressionExtensions2.UnwrapConvert(@this.Body)).Arguments[0], body1).Members;
       }
       else
-        accessors = MemberResolver.ResolveMembers(@this.Body, body1);
+        accessors = ExpressionExtensions2.GetMemberPath(@this.Body, body1).Members;
       return new MemberAccessor(accessors);
     }
 
@@ -44,12 +44,12 @@ internal static class LambdaMemberExtensions
         NewExpression newExpression = (NewExpression) ExpressionExtensions2.UnwrapConvert(@this.Body);
         // The Select is lazy, so members are resolved on each enumeration, and resolution errors
         // surface then rather than here.
-        memberAccessors = newExpression.Arguments.Select(argument => new MemberAccessor(MemberResolver.ResolveMembers(argument, paramater)));
+        memberAccessors = newExpression.Arguments.Select(argument => new MemberAccessor(ExpressionExtensions2.GetMemberPath(argument, paramater).Members));
       }
       else
         memberAccessors = new List<MemberAccessor>()
         {
-          new MemberAccessor(MemberResolver.ResolveMembers(@this.Body, paramater))
+          new MemberAccessor(ExpressionExtensions2.GetMemberPath(@this.Body, paramater).Members)
         };
       return memberAccessors;
     }

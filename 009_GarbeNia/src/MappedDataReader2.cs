@@ -100,7 +100,7 @@ internal class MappedDataReader2 : IDataReader
 			}
 			// Accessors stays null at positions whose accessor needs no post-processing, so
 			// GetValue can skip them.
-			if (accessor.NeedDbValue)
+			if (accessor.IsOptional)
 			{
 				HasMemberAccessors = true;
 				Accessors[i] = accessor;
@@ -141,16 +141,16 @@ internal class MappedDataReader2 : IDataReader
 		{
 			if (Accessors[i] != null)
 			{
-				if (Accessors[i].NeedDbValue)
+				if (Accessors[i].IsOptional)
 				{
 					var accessor = Accessors[i];
 					var value = InnerReader.GetValue(OrdinalMap[i]);
 					// Values are truncated to Length characters as strings; for example "abcdef"
 					// with Length 4 becomes "abcd". DBNull and null pass through.
-					if (value != null && value != DBNull.Value && accessor.Length > 0)
+					if (value != null && value != DBNull.Value && accessor.Precision > 0)
 					{
 						var str = value.ToString();
-						return str.Substring(0, Math.Min(str.Length, accessor.Length));
+						return str.Substring(0, Math.Min(str.Length, accessor.Precision));
 					}
 
 					return value;

@@ -24,7 +24,7 @@ internal class MySqlBulkCopyOperation : MySqlBulkProvider
         return new ConnectionInitializer(bulkOperationInfos.Operation);
     }
 
-    public override void Insert(BulkBatch bulkOperationInfos)
+    public override void ProcessKindZero(BulkBatch bulkOperationInfos)
     {
         BulkCopy(bulkOperationInfos);
     }
@@ -83,7 +83,7 @@ internal class MySqlBulkCopyOperation : MySqlBulkProvider
         // The reader is built from the same mappings list as the column mappings, keeping source
         // ordinals aligned with destination columns; it also observes the operation's
         // cancellation.
-        dataReader = bulkOperationInfos.Mappings.UnderlyingDataReader(tableMappings.Select(x => x.Converter), bulkOperationInfos.Operation.OperationCancellation);
+        dataReader = bulkOperationInfos.Mappings.ToDataReader(tableMappings.Select(x => x.Converter), bulkOperationInfos.Operation.OperationCancellation);
 
         try
         {
@@ -115,7 +115,7 @@ internal class MySqlBulkCopyOperation : MySqlBulkProvider
     /// Fills a DataSet through a MySqlConnector adapter, logging before and after when SQL timing
     /// is on; the logged result is the table count.
     /// </summary>
-    public override DataSet ExecuteDataSet(DbCommand dbCommand, BulkOperation bulkOperation)
+    public override DataSet CreateDataSet(DbCommand dbCommand, BulkOperation bulkOperation)
     {
         var ds = new DataSet();
 
@@ -252,7 +252,7 @@ internal class MySqlBulkCopyStrategy : BacktickDialect
     #endregion
 
     #region Methods
-    internal override GarbeNia.Internal.InformationSchema.Table GetInformationSchemaTable()
+    internal override GarbeNia.Internal.InformationSchema.Table GetTable()
     {
         var informationSchemaTable = new GarbeNia.Internal.InformationSchema.Table { Name = Operation.Context.MappedName };
 

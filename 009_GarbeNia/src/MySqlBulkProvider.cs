@@ -98,7 +98,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 			bulk.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
 
 			if (row["$action"].ToString() == "INSERT") {
-				bulk.AddRowsAffected(BulkOperation.RowOperationKind.Insert, 1);
+				bulk.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 				entry = new AuditEntry
 				{
 					TableName = bulk.Context.MappedName,
@@ -122,7 +122,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 				// deletes rather than as updates.
 				if (bulk.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
 				{
-					bulk.AddRowsAffected(BulkOperation.RowOperationKind.SoftDelete, 1);
+					bulk.AddRowsAffected(BulkOperation.RowOperationKind.SoftDeleted, 1);
 
 					entry = new AuditEntry
 					{
@@ -134,7 +134,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 				}
 				else
 				{
-					bulk.AddRowsAffected(BulkOperation.RowOperationKind.Update, 1);
+					bulk.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
 					entry = new AuditEntry
 					{
@@ -164,7 +164,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 				}
 			}
 			else if (row["$action"].ToString() == "DELETE") {
-				bulk.AddRowsAffected(BulkOperation.RowOperationKind.Delete, 1);
+				bulk.AddRowsAffected(BulkOperation.RowOperationKind.Deleted, 1);
 				entry = new AuditEntry
 				{
 					TableName = bulk.Context.MappedName,
@@ -414,7 +414,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 	/// <summary>
 	/// Delete all rows in destination returned by the query.
 	/// </summary>
-	public override void DeleteFromQuery(BulkBatch batch) {
+	public override void ProcessDeleteFromQuery(BulkBatch batch) {
 		var bulk = batch.Operation;
 		var sqlQuery = "DELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
 

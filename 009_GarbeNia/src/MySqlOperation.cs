@@ -49,7 +49,7 @@ internal class MySqlOperation : MySqlBulkProvider
     /// Fills a DataSet through a Devart adapter, disposing it even when Fill throws, and logs the
     /// table count when timing is on.
     /// </summary>
-    public override DataSet ExecuteDataSet(DbCommand dbCommand, BulkOperation bulkOperation)
+    public override DataSet CreateDataSet(DbCommand dbCommand, BulkOperation bulkOperation)
     {
         var dataSet = new DataSet();
 

@@ -142,7 +142,7 @@ internal class BacktickDialect : BulkSubsetOperationBase
             {
                 cmd.Transaction = Operation.Transaction;
                 // LIMIT 0 returns no rows and only the result metadata used for the column list.
-                cmd.CommandText = "SELECT * FROM " + Operation.Context.TableName + " LIMIT 0";
+                cmd.CommandText = "SELECT * FROM " + Operation.Context.MappedName + " LIMIT 0";
 
                 using (var sqlDataReader = cmd.ExecuteReader(CommandBehavior.KeyInfo))
                 {
@@ -199,7 +199,7 @@ WHERE table_schema = '{1}'
 AND table_name = '{0}'
 ";
 
-                var tableParts = Operation.Context.TableName.Split('.');
+                var tableParts = Operation.Context.MappedName.Split('.');
                 // With exactly two parts the first is the schema; any other count uses the whole
                 // name as the table and the connection's database as the schema.
                 if (tableParts.Length == 2)
@@ -210,7 +210,7 @@ AND table_name = '{0}'
                 else
                 {
                     // default use connection db/catalog
-                    cmd.CommandText = string.Format(cmd.CommandText, ToSqlLiteral(Operation.Context.TableName.Replace("`", "")),
+                    cmd.CommandText = string.Format(cmd.CommandText, ToSqlLiteral(Operation.Context.MappedName.Replace("`", "")),
                     ToSqlLiteral(connection.Connection.Database.Replace("`", "")));
                 }
 
@@ -276,10 +276,10 @@ AND table_name = '{0}'
         foreach (var column in destinationTable.Columns)
         {
             destinationTable.ColumnsDictionary.Add(column.Name, column);
-            if (destinationTable.ColumnsNotFoundWithDestinationInsensitive.ContainsKey(column.Name))
-                destinationTable.ColumnsNameRenamedByUser.Add(column.Name);
+            if (destinationTable.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
+                destinationTable.DuplicateColumnNames.Add(column.Name);
             else
-                destinationTable.ColumnsNotFoundWithDestinationInsensitive.Add(column.Name, column);
+                destinationTable.ColumnsDictionaryInsensitive.Add(column.Name, column);
         }
     }
 
@@ -290,13 +290,13 @@ AND table_name = '{0}'
             var sqlConnection = c.Connection;
 
             return GetType().FullName + ";" + sqlConnection.DataSource + "." + sqlConnection.Database + "." +
-                   Operation.Context.TableName;
+                   Operation.Context.MappedName;
         }
     }
 
-    internal override Table LoadSchema()
+    internal override Table GetTable()
     {
-        var destinationTable = new Table {Name = Operation.Context.TableName};
+        var destinationTable = new Table {Name = Operation.Context.MappedName};
 
         using (var c = new ConfigConnectionSetup(Operation))
         {

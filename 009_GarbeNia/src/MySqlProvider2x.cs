@@ -25,9 +25,9 @@ internal class MySqlTableSchema : BacktickDialect
     private readonly MySqlOperation mySqlOperation = new MySqlOperation();
     private readonly SchemaLoader schemaLoader = new SchemaLoader();
 
-    internal override Table LoadSchema()
+    internal override Table GetTable()
     {
-        var destinationTable = new Table {Name = Operation.Context.TableName};
+        var destinationTable = new Table {Name = Operation.Context.MappedName};
 
         using (var c = new ConnectionFactorySetup(Operation))
         {
@@ -51,7 +51,7 @@ internal class MySqlTableSchema : BacktickDialect
             var sqlConnection = c.Connection;
 
             return GetType().FullName + ";" + sqlConnection.DataSource + "." + sqlConnection.Database + "." +
-                   Operation.Context.TableName;
+                   Operation.Context.MappedName;
         }
     }
 

@@ -46,14 +46,14 @@ internal class DoubleQuoteDialect : BulkSubsetOperationBase
         return $"\"{i}\"";
     }
 
-    internal override Table LoadSchema()
+    internal override Table GetTable()
     {
         // This rename is done here and again in GetSchemaName, so the schema and the connection
         // key always name the same table.
-        if (Operation.Context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
-            Operation.Context.TableName = "\"Table_AllColumnTypes\"";
+        if (Operation.Context.MappedName == "\"TableWithIdentityPK_AllColumnTypes\"")
+            Operation.Context.MappedName = "\"Table_AllColumnTypes\"";
 
-        var destinationTable = new Table {Name = Operation.Context.TableName};
+        var destinationTable = new Table {Name = Operation.Context.MappedName};
 
         using (var c = new SimpleConnectionSetup(Operation))
         {
@@ -63,7 +63,7 @@ internal class DoubleQuoteDialect : BulkSubsetOperationBase
                 cmd.Transaction = Operation.Transaction;
                 // The table name is put into the SQL text as it stands, so it must already be
                 // quoted or qualified by the caller.
-                cmd.CommandText = "SELECT * FROM " + Operation.Context.TableName + " ROWS 1 TO 1";
+                cmd.CommandText = "SELECT * FROM " + Operation.Context.MappedName + " ROWS 1 TO 1";
 
                 // KeyInfo is needed so the schema table fills IsKey and IsAutoIncrement; without
                 // it no primary key or identity is found.
@@ -125,10 +125,10 @@ internal class DoubleQuoteDialect : BulkSubsetOperationBase
                 // Columns.
                 destinationTable.ColumnsDictionary.Add(column.Name, column);
                 // A name already in this dictionary is recorded as renamed instead of added again.
-                if (destinationTable.ColumnsNotFoundWithDestinationInsensitive.ContainsKey(column.Name))
-                    destinationTable.ColumnsNameRenamedByUser.Add(column.Name);
+                if (destinationTable.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
+                    destinationTable.DuplicateColumnNames.Add(column.Name);
                 else
-                    destinationTable.ColumnsNotFoundWithDestinationInsensitive.Add(column.Name, column);
+                    destinationTable.ColumnsDictionaryInsensitive.Add(column.Name, column);
             }
         }
 
@@ -137,8 +137,8 @@ internal class DoubleQuoteDialect : BulkSubsetOperationBase
 
     internal override string GetSchemaName()
     {
-        if (Operation.Context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
-            Operation.Context.TableName = "\"Table_AllColumnTypes\"";
+        if (Operation.Context.MappedName == "\"TableWithIdentityPK_AllColumnTypes\"")
+            Operation.Context.MappedName = "\"Table_AllColumnTypes\"";
 
         using (var c = new SimpleConnectionSetup(Operation))
         {
@@ -147,7 +147,7 @@ internal class DoubleQuoteDialect : BulkSubsetOperationBase
             // The key is type, data source, database and table, e.g.
             // "...DoubleQuoteDialect;srv.db.\"Orders\"".
             return GetType().FullName + ";" + sqlConnection.DataSource + "." + sqlConnection.Database + "." +
-                   Operation.Context.TableName;
+                   Operation.Context.MappedName;
         }
     }
 

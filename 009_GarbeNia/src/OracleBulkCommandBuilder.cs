@@ -58,7 +58,7 @@ internal class OracleBulkCommandBuilder
         {
             // These provider wrappers are unwrapped so that BindByName and the parameters are set
             // on the inner provider command that actually executes.
-            command = CommandFactory.GetInnerCommand(command);
+            command = CommandFactory.UnwrapCommand(command);
         }
 
         if (batch.Operation.CustomProvider != null && batch.Operation.CustomProvider.SetBindByName != null)
@@ -295,7 +295,7 @@ internal class OracleBulkCommandBuilder
         // arrays have the same length.
         for (int index = batch.EndIndex; index <= batch.StartIndex; index++)
         {
-            batch.ColumnMappings.Read();
+            batch.ColumnMappings.MoveNext();
             foreach (BulkColumnInfo column in columns)
             {
                 object value = batch.ColumnMappings.GetValue(column.Converter);
@@ -521,22 +521,22 @@ internal class OracleBulkCommandBuilder
         // becoming :P_2.
         foreach (BulkColumnInfo column in columns.Where(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert)))
         {
-            column.Mapping.ResolvedFormulaInsert = column.Mapping.FormulaInsert;
+            column.Mapping.FormulaInsert = column.Mapping.FormulaInsert;
             foreach (BulkColumnInfo other in columns)
             {
-                column.Mapping.ResolvedFormulaInsert = column.Mapping.ResolvedFormulaInsert.Replace("StagingTable." + other.DefaultExpression, ":" + other.SourceName);
-                column.Mapping.ResolvedFormulaInsert = column.Mapping.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + other.Collation, ":" + other.SourceName);
-                column.Mapping.ResolvedFormulaInsert = column.Mapping.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + other.DefaultExpression, ":" + other.SourceName);
-                column.Mapping.ResolvedFormulaInsert = column.Mapping.ResolvedFormulaInsert.Replace("StagingTable." + other.Collation, ":" + other.SourceName);
+                column.Mapping.FormulaInsert = column.Mapping.FormulaInsert.Replace("StagingTable." + other.DefaultExpression, ":" + other.SourceName);
+                column.Mapping.FormulaInsert = column.Mapping.FormulaInsert.Replace("\"StagingTable.\"" + other.Collation, ":" + other.SourceName);
+                column.Mapping.FormulaInsert = column.Mapping.FormulaInsert.Replace("\"StagingTable.\"" + other.DefaultExpression, ":" + other.SourceName);
+                column.Mapping.FormulaInsert = column.Mapping.FormulaInsert.Replace("StagingTable." + other.Collation, ":" + other.SourceName);
             }
             // Any remaining double quotes become single quotes, so the formula's text literals are
             // valid in Oracle.
-            column.Mapping.ResolvedFormulaInsert = column.Mapping.ResolvedFormulaInsert.Replace("\"", "'");
+            column.Mapping.FormulaInsert = column.Mapping.FormulaInsert.Replace("\"", "'");
         }
 
         // A column with a formula contributes the formula instead of its parameter. That column's
         // own parameter may then appear nowhere in the SQL.
-        return string.Join(", ", columns.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert) ? x.Mapping.ResolvedFormulaInsert : ":" + x.SourceName));
+        return string.Join(", ", columns.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert) ? x.Mapping.FormulaInsert : ":" + x.SourceName));
     }
 
     public string BuildPrimaryKeyStagingJoin(BulkBatch batch)
@@ -668,17 +668,17 @@ internal class OracleBulkCommandBuilder
             // references to the bare column name.
             foreach (BulkColumnInfo column in columns.Where(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaUpdate)))
             {
-                column.Mapping.ResolvedFormulaUpdate = column.Mapping.FormulaUpdate;
+                column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate;
                 foreach (BulkColumnInfo other in columns)
                 {
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("StagingTable." + other.DefaultExpression, ":" + other.SourceName);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + other.Collation, ":" + other.SourceName);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + other.DefaultExpression, ":" + other.SourceName);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("StagingTable." + other.Collation, ":" + other.SourceName);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("DestinationTable." + other.DefaultExpression, other.Collation);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + other.Collation, other.Collation);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + other.DefaultExpression, other.Collation);
-                    column.Mapping.ResolvedFormulaUpdate = column.Mapping.ResolvedFormulaUpdate.Replace("DestinationTable." + other.Collation, other.Collation);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("StagingTable." + other.DefaultExpression, ":" + other.SourceName);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("\"StagingTable.\"" + other.Collation, ":" + other.SourceName);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("\"StagingTable.\"" + other.DefaultExpression, ":" + other.SourceName);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("StagingTable." + other.Collation, ":" + other.SourceName);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("DestinationTable." + other.DefaultExpression, other.Collation);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("\"DestinationTable.\"" + other.Collation, other.Collation);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("\"DestinationTable.\"" + other.DefaultExpression, other.Collation);
+                    column.Mapping.FormulaUpdate = column.Mapping.FormulaUpdate.Replace("DestinationTable." + other.Collation, other.Collation);
                 }
             }
 
@@ -686,9 +686,9 @@ internal class OracleBulkCommandBuilder
             {
                 // The raw formula decides whether a formula is used, but the text that is emitted
                 // is the resolved one.
-                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdateRaw))
+                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
                 {
-                    return column.Collation + " = " + column.Mapping.ResolvedFormulaUpdate;
+                    return column.Collation + " = " + column.Mapping.FormulaUpdate;
                 }
 
                 BulkOperation operation = batch.Operation;

@@ -269,7 +269,7 @@ internal class OracleBulkProvider : BulkOperationExecutor
         var rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 
         // A delete counts toward both the affected total and the deleted total.
-        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, rowAffected);
+        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, rowAffected);
         c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Deleted, rowAffected);
     }
 
@@ -331,7 +331,7 @@ internal class OracleBulkProvider : BulkOperationExecutor
 
         var rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 
-        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, rowAffected);
+        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, rowAffected);
         c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, rowAffected);
 
         if (detectIdentityOutputValue == true)
@@ -361,14 +361,14 @@ internal class OracleBulkProvider : BulkOperationExecutor
 
         // Every column needs a known SQL type to build the temporary table, so unsupported types
         // fail before any statement runs.
-        if (properties.Any(oo => oo.SchemaColumn == null || oo.SchemaColumn.SqlTypeDefinition == null))
+        if (properties.Any(oo => oo.SchemaColumn == null || oo.SchemaColumn.tableSchema == null))
         {
             throw new Exception("Oops! One or more columns type is still not supported for the `InsertIfNotExists` options. " + ExceptionMessage.PleaseReportTheIssue39());
         }
 
         string columns = "," + Environment.NewLine;
 
-        columns = string.Join(columns, properties.Select(oo => "\"" + oo.SchemaColumn.Name + "\" " + oo.SchemaColumn.SqlTypeDefinition));
+        columns = string.Join(columns, properties.Select(oo => "\"" + oo.SchemaColumn.Name + "\" " + oo.SchemaColumn.tableSchema));
 
         // ON COMMIT PRESERVE DEFINITION keeps the table for the session across commits, which is
         // why it is dropped explicitly at the end.
@@ -416,7 +416,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         var rowAffected = ExecuteBulkCommand(dmlCmd, c.Operation);
 
-        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, rowAffected);
+        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, rowAffected);
         c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, rowAffected);
 
         // Drop the temporary table
@@ -479,7 +479,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         int rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 
-        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, rowAffected);
+        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, rowAffected);
         c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, rowAffected);
 
         // The full bound arrays are captured before any rewriting, because the second pass
@@ -623,7 +623,7 @@ ON COMMIT PRESERVE DEFINITION";
 
             // Execute
             rowAffected = ExecuteBulkCommand(cmd, c.Operation);
-            c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, rowAffected);
+            c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, rowAffected);
             c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, rowAffected);
 
             // Removed parameters go back at their recorded positions in ascending order, so each
@@ -677,7 +677,7 @@ ON COMMIT PRESERVE DEFINITION";
 
     #region CustomBulkSynchronize
 
-    public override void ExecuteSynchronize(BulkBatch c)
+    public override void ProcessSynchronizeOperation(BulkBatch c)
     {
         throw new Exception("BulkSynchronize is not yet supported for Oracle.");
     }
@@ -733,7 +733,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         var rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 
-        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, rowAffected);
+        c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, rowAffected);
         c.Operation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, rowAffected);
 
         if (detectIdentityOutputValue == true)

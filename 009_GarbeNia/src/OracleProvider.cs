@@ -28,7 +28,7 @@ internal class AppenderCommandExecutor : OracleBulkProvider
                     case ProviderType.HibernatingRhinosAppenderOracleDevArt:
                         // For these providers the outer command wraps the driver's command, so the
                         // property is set on the inner one.
-                        dbCommand = CommandFactory.GetInnerCommand(command);
+                        dbCommand = CommandFactory.UnwrapCommand(command);
                         // Setting ArrayBindCount by reflection avoids a compile-time reference to
                         // the driver type.
                         CoreExtensions.GetPropertyCore(dbCommand.GetType(), "ArrayBindCount")

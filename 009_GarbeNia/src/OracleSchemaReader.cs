@@ -87,11 +87,11 @@ internal class OracleSchemaReader : BulkSubsetOperationBase
             {
                 // CaseInsensitiveMappings.Add throws if a column name repeats. Only the conflicts
                 // map records duplicates in DuplicateColumnNames instead of throwing.
-                informationSchema.CaseInsensitiveMappings.Add(itemColumn.Name, itemColumn);
-                if(informationSchema.CaseInsensitiveMappingsConflicts.ContainsKey(itemColumn.Name))
+                informationSchema.ColumnsDictionary.Add(itemColumn.Name, itemColumn);
+                if(informationSchema.ColumnsDictionaryInsensitive.ContainsKey(itemColumn.Name))
                     informationSchema.DuplicateColumnNames.Add(itemColumn.Name);
                 else
-                    informationSchema.CaseInsensitiveMappingsConflicts.Add(itemColumn.Name, itemColumn);
+                    informationSchema.ColumnsDictionaryInsensitive.Add(itemColumn.Name, itemColumn);
             }
 
             if(!this.Operation.DisableInformationSchemaCache)
@@ -260,7 +260,7 @@ internal class OracleSchemaReader : BulkSubsetOperationBase
         return tables;
     }
 
-    internal override Table GetTableInformationSchemaForCurrentTable()
+    internal override Table GetTable()
     {
         return LoadTable(false, Operation.Context.MappedName);
     }

@@ -124,7 +124,7 @@ internal class OracleTableSchemaReader : OracleSchemaReader
 
                 if (informationTable.Value.ColumnsDictionaryInsensitive.ContainsKey(informationColumn.Name))
                 {
-                    informationTable.Value.ColumnsListInsensitive.Add(informationColumn.Name);
+                    informationTable.Value.DuplicateColumnNames.Add(informationColumn.Name);
                 }
                 else
                 {
@@ -314,7 +314,7 @@ internal class OracleTableSchemaReader : OracleSchemaReader
 
                             if (column.IsIdentity)
                             {
-                                informationTable.PrimaryKeyIdentity = column;
+                                informationTable.IdentityColumn = column;
                             }
 
                             if (column.IsPrimaryKey)
@@ -346,7 +346,7 @@ internal class OracleTableSchemaReader : OracleSchemaReader
     /// <summary>
     /// Internal use only.
     /// </summary>
-    internal override Table InternalGetTable()
+    internal override Table GetTable()
     {
         // The cache is skipped here, so the table schema is always read again from the database.
         var tables = LoadTable2(false, Operation.Context.MappedName);

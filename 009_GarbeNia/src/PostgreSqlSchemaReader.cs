@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using GarbeNia;
 using GarbeNia.Internal;
+using InformationSchema = GarbeNia.Internal.InformationSchema;
 using GarbeNia.Internal.InformationSchema;
 using Column = GarbeNia.Internal.InformationSchema.Column;
 
@@ -47,7 +48,7 @@ internal class PostgreSqlSchemaReader : BulkSubsetOperationBase
     private const int NpgsqlLTree = 60;
 
     internal PostgresBulkProvider Sink = new PostgresBulkProvider();
-    internal ResultSource Source = new ResultSource();
+    internal BulkOperationRunner Source = new BulkOperationRunner();
 
     public PostgreSqlSchemaReader()
     {
@@ -197,14 +198,14 @@ internal class PostgreSqlSchemaReader : BulkSubsetOperationBase
         {
             // ColumnsCaseSensitive.Add throws on a duplicate name. For the case-insensitive map, a
             // repeat is recorded as ambiguous and the first column is kept.
-            item.Value.ColumnsCaseSensitive.Add(column.Name, column);
-            if (item.Value.ColumnsCaseInsensitive.ContainsKey(column.Name))
+            item.Value.ColumnsDictionary.Add(column.Name, column);
+            if (item.Value.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
             {
-                item.Value.ColumnsCaseInsensitiveAmbiguous.Add(column.Name);
+                item.Value.DuplicateColumnNames.Add(column.Name);
             }
             else
             {
-                item.Value.ColumnsCaseInsensitive.Add(column.Name, column);
+                item.Value.ColumnsDictionaryInsensitive.Add(column.Name, column);
             }
         }
           if (!Operation.DisableInformationSchemaCache)
@@ -851,7 +852,7 @@ WHERE {1} TABLE_NAME = '{0}'
         return result;
     }
 
-    internal override InformationSchema.Table GetInfosFromTable()
+    internal override InformationSchema.Table GetTable()
     {
         return GetTableSchema(false, Operation.Context.MappedName);
     }

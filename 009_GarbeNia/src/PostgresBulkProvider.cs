@@ -147,7 +147,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
                 continue;
             }
 
-            operation.AddRowsAffected(BulkOperation.RowOperationKind.Affected, 1);
+            operation.AddRowsAffected(BulkOperation.RowOperationKind.Total, 1);
             if (row["$action"].ToString() == "INSERT")
             {
                 operation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
@@ -249,7 +249,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
 
         using (importer)
         {
-            IDataReader reader = batch.Mappings.CreateDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
+            IDataReader reader = batch.Mappings.ToDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
             while (reader.Read())
             {
                 startRow.Invoke(importer, new object[0]);
@@ -512,7 +512,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
 
         using (importer)
         {
-            IDataReader reader = batch.Mappings.CreateDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
+            IDataReader reader = batch.Mappings.ToDataReader(columns.Select(x => x.Converter), batch.Operation.OperationCancellation);
             while (reader.Read())
             {
                 startRow.Invoke(importer, new object[0]);
@@ -665,7 +665,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
         }
     }
 
-    public override void ProcessBulkInsert(BulkBatch batch)
+    public override void ProcessKindZero(BulkBatch batch)
     {
         ExecuteBulkCopy(batch);
     }
@@ -748,7 +748,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
 
     public override void FinishInsertCommand(BulkBatch batch, DbCommand command)
     {
-        if (batch.Operation.UseMergeOutputForInsert)
+        if (batch.Operation.HasNoActionOutput)
         {
             // When merge output is used for insert, the merge path handles output and counts
             // whenever either is needed.
@@ -992,7 +992,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor
         }
     }
 
-    public override void ExecuteSoftDelete(BulkBatch batch)
+    public override void ProcessSynchronizeOperation(BulkBatch batch)
     {
         using (DbCommand command = batch.Adapter.Connection.CreateCommand())
         {

@@ -94,11 +94,11 @@ internal class SchemaProvider : OracleSchemaReader {
             // The first column with a given name goes to DistinctColumnsByName; later ones are
             // recorded as duplicates. ColumnsByName.Add throws on a repeated name.
             foreach (var column in table.Columns) {
-                table.ColumnsByName.Add(column.Name, column);
-                if (table.DistinctColumnsByName.ContainsKey(column.Name)) {
+                table.ColumnsDictionary.Add(column.Name, column);
+                if (table.ColumnsDictionaryInsensitive.ContainsKey(column.Name)) {
                     table.DuplicateColumnNames.Add(column.Name);
                 } else {
-                    table.DistinctColumnsByName.Add(column.Name, column);
+                    table.ColumnsDictionaryInsensitive.Add(column.Name, column);
                 }
             }
             if (!Operation.DisableInformationSchemaCache) {
@@ -195,7 +195,7 @@ internal class SchemaProvider : OracleSchemaReader {
         return tableList;
     }
 
-    internal override GarbeNia.Internal.InformationSchema.Table GetTableSchemaInternal() {
+    internal override GarbeNia.Internal.InformationSchema.Table GetTable() {
         return GetTableByName(false, Operation.Context.MappedName);
     }
 

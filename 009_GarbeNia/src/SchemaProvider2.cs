@@ -10,20 +10,20 @@ using System.Reflection;
 
 internal class SchemaProvider2 : BulkSubsetOperationBase
 {
-    internal override Table GetDatabaseSchema()
+    internal override Table GetTable()
     {
         Column identityColumn = null, column;
 
-        string schemaName = Operation.Destination.MappedName;
+        string schemaName = Operation.Context.MappedName;
         var tempSchemaName = "";
         var tableName = schemaName;
 
         // A dotted mapped name splits at the first dot only. "dbo.Orders" gives schema "dbo" and
         // table "Orders", and "a.b.c" gives schema "a" and table "b.c". Without a dot, the schema
         // stays empty and the whole name is the table.
-        if (Operation.Destination.MappedName.Contains("."))
+        if (Operation.Context.MappedName.Contains("."))
         {
-            tempSchemaName = Operation.Destination.MappedName.Split('.')[0];
+            tempSchemaName = Operation.Context.MappedName.Split('.')[0];
             tableName = schemaName.Substring(tempSchemaName.Length + 1);
         }
 
@@ -51,7 +51,7 @@ internal class SchemaProvider2 : BulkSubsetOperationBase
                 }
             }
 
-            databaseSchema.TableName = entityType;
+            databaseSchema.EffortTableInfo = entityType;
 
             foreach (PropertyInfo property in entityType.Properties)
             {
@@ -74,22 +74,22 @@ internal class SchemaProvider2 : BulkSubsetOperationBase
                 PropertyInfo identityField = (PropertyInfo)entityType.IdentityField;
                 identityColumn = databaseSchema.Columns.Single(i => i.Name == identityField.Name);
                 identityColumn.IsIdentity = true;
-                databaseSchema.InsertedIdentityColumn = identityColumn;
+                databaseSchema.IdentityColumn = identityColumn;
             }
         }
 
         foreach (Column item in databaseSchema.Columns)
         {
-            databaseSchema.ColumnsToInclude.Add(item.Name, item);
+            databaseSchema.ColumnsDictionary.Add(item.Name, item);
             // A name seen a second time is recorded in InvalidColumnName. ColumnsToNames keeps the
             // first column with that name.
-            if (databaseSchema.ColumnsToNames.ContainsKey(item.Name))
+            if (databaseSchema.ColumnsDictionaryInsensitive.ContainsKey(item.Name))
             {
-                databaseSchema.InvalidColumnName.Add(item.Name);
+                databaseSchema.DuplicateColumnNames.Add(item.Name);
             }
             else
             {
-                databaseSchema.ColumnsToNames.Add(item.Name, item);
+                databaseSchema.ColumnsDictionaryInsensitive.Add(item.Name, item);
             }
         }
 
@@ -157,7 +157,7 @@ internal class SchemaProvider2 : BulkSubsetOperationBase
                 + ";"
                 + conn.ConnectionString
                 + "."
-                + Operation.Destination.MappedName;
+                + Operation.Context.MappedName;
         }
     }
 
@@ -169,5 +169,5 @@ internal class SchemaProvider2 : BulkSubsetOperationBase
     }
 
     private readonly BulkOperationWriter writer = new BulkOperationWriter();
-    private readonly ColumnReader columnReader = new ColumnReader();
+    private readonly BasicOperationRunner columnReader = new BasicOperationRunner();
 }

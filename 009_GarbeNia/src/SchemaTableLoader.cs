@@ -10,6 +10,7 @@ using System.Data.Common;
 
 using GarbeNia;
 using GarbeNia.Internal;
+using InformationSchema = GarbeNia.Internal.InformationSchema;
 using GarbeNia.Internal.InformationSchema;
 
 #endregion
@@ -168,13 +169,13 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
 
             foreach (Column column in table.Columns)
             {
-                table.ColumnsDictionarySensitive.Add(column.Name, column);
+                table.ColumnsDictionary.Add(column.Name, column);
 
                 // The first column with a given name in any casing is kept in the case-insensitive
                 // dictionary; later names differing only by case are recorded as conflicts. The
                 // sensitive dictionary throws on an exact duplicate name.
                 if (table.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
-                    table.ConflictInsensitiveColumnName.Add(column.Name);
+                    table.DuplicateColumnNames.Add(column.Name);
                 else
                     table.ColumnsDictionaryInsensitive.Add(column.Name, column);
             }
@@ -349,7 +350,7 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
 
 
                             if (column.IsIdentity)
-                                tbl.DefaultIdentityColumn = column;
+                                tbl.IdentityColumn = column;
 
                             if (column.IsPrimaryKey)
                                 tbl.PrimaryKeys.Add(column);
@@ -364,7 +365,7 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
                 // built for this entity name, since each name adds exactly one table per result
                 // set.
                 Table lastTable = lstTables.Last();
-                if (lastTable.DefaultIdentityColumn != null)
+                if (lastTable.IdentityColumn != null)
                 {
                     string tableNameWoBrackets = GetUnqualifiedName(entityName);
                     com.CommandText = string.Format(@"
@@ -379,7 +380,7 @@ where o.object_name = '{0}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
-", tableNameWoBrackets.Replace("'", "''"), lastTable.DefaultIdentityColumn.Name.Replace("'", "''"));
+", tableNameWoBrackets.Replace("'", "''"), lastTable.IdentityColumn.Name.Replace("'", "''"));
 
                     // The query's select list opens the object name with a quote but never closes
                     // it, so the closing quote is appended here. ExecuteScalar returns null when
@@ -419,7 +420,7 @@ end;
     }
     #endregion
 
-    internal override InformationSchema.Table GetTableInformation()
+    internal override InformationSchema.Table GetTable()
     {
         return LoadTable(false, Operation.Context.MappedName);
     }

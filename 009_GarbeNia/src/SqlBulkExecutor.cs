@@ -11,8 +11,8 @@ internal class SqlBulkExecutor : SqlServerBulkProvider
     {
         // The connection and transaction must be unwrapped as a matching pair, or the copy would
         // run on a connection the transaction does not belong to.
-        DbConnection connection = ConnectionUnwrapper.mex(batch.Adapter.Connection);
-        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.mlx(batch.Transaction) : null;
+        DbConnection connection = ConnectionUnwrapper.UnwrapHibernatingRhinos(batch.Adapter.Connection);
+        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.UnwrapProfiledTransaction(batch.Transaction) : null;
         ExecuteBulkCopy(batch, connection, transaction);
     }
 
@@ -109,8 +109,8 @@ internal class SqlBulkExecutor : SqlServerBulkProvider
 
     public override void BulkCopyAll(BulkBatch batch)
     {
-        DbConnection connection = ConnectionUnwrapper.mex(batch.Adapter.Connection);
-        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.mlx(batch.Transaction) : null;
+        DbConnection connection = ConnectionUnwrapper.UnwrapHibernatingRhinos(batch.Adapter.Connection);
+        DbTransaction transaction = batch.Transaction != null ? TransactionWrapper.UnwrapProfiledTransaction(batch.Transaction) : null;
         // The copy begins at retry count 0.
         BulkCopyCore(batch, connection, transaction, 0);
     }

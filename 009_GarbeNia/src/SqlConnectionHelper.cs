@@ -7,6 +7,6 @@ internal static class SqlConnectionHelper
 {
     public static DbConnection WrapConnection(DbConnection dbConnection)
     {
-        return ConnectionUnwrapper.mex(dbConnection);
+        return ConnectionUnwrapper.UnwrapHibernatingRhinos(dbConnection);
     }
 }

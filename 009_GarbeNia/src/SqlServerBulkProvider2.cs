@@ -213,7 +213,7 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
                                 var table = new Table()
                                     {
                                         Name = dbDataReader.GetString(0),
-                                        Schema = serverVersion,
+                                        ServerVersion = serverVersion,
                                     };
 
                                 var hasInsertTrigger = dbDataReader.GetValue(1);
@@ -328,14 +328,14 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
                 // ColumnsByName is case-sensitive, so adding the same exact name twice would
                 // throw. A name that differs only by case goes to the duplicate list, and the
                 // first spelling keeps the non-sensitive slot.
-                tempTable.table.ColumnsByName.Add(column.Name, column);
-                if (tempTable.table.ColumnByNameNonSensitive.ContainsKey(column.Name))
+                tempTable.table.ColumnsDictionary.Add(column.Name, column);
+                if (tempTable.table.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
                 {
-                    tempTable.table.ColumnsDuplicateCaseInsensityByName.Add(column.Name);
+                    tempTable.table.DuplicateColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    tempTable.table.ColumnByNameNonSensitive.Add(column.Name, column);
+                    tempTable.table.ColumnsDictionaryInsensitive.Add(column.Name, column);
                 }
             }
 
@@ -541,7 +541,7 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
         // only one identity column per table.
         if (column.IsIdentity)
         {
-            table.PrimaryKeyIdentity = column;
+            table.IdentityColumn = column;
         }
 
         if (column.IsPrimaryKey)
@@ -768,12 +768,12 @@ ORDER BY DestinationName ,
                                        new Table
                                        {
                                            Name = tableName,
-                                           Schema = serverVersion,
+                                           ServerVersion = serverVersion,
                                            IsSynonym = true,
                                            HasInsertTrigger = true,
                                            HasUpdateTrigger = true,
                                            HasDeleteTrigger = true,
-                                           IsResolvedFromTempDb = true,
+                                           IsTempTable = true,
                                            IsTransactionUnsafe = true
                                        });
                         }
@@ -819,7 +819,7 @@ ORDER BY DestinationName ,
                     var table = new Table()
                                     {
                                         Name = tableNames[tables.Count],
-                                        Schema = serverVersion2,
+                                        ServerVersion = serverVersion2,
                                         IsTransactionUnsafe = true,
                                     };
                     tables.Add(table);
@@ -934,7 +934,7 @@ ORDER BY DestinationName ,
 
                         if (column.IsIdentity)
                         {
-                            table.PrimaryKeyIdentity = column;
+                            table.IdentityColumn = column;
                         }
 
                         if (column.IsPrimaryKey)
@@ -950,7 +950,7 @@ ORDER BY DestinationName ,
         return tables;
     }
 
-    internal override Table GetDestinationSchemaTables()
+    internal override Table GetTable()
     {
         return LoadTables(false, new[] { Operation.Context.MappedName });
     }

@@ -482,7 +482,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
         }
     }
 
-    public override void DeleteFromQuery(BulkBatch batch)
+    public override void ProcessDeleteFromQuery(BulkBatch batch)
     {
         DbCommand command = default;
 

@@ -20,7 +20,7 @@ internal class SqlServerMetadata : BulkSubsetOperationBase
     /// Reads column, key and index metadata for the mapped table, using the operation's transaction
     /// on a dedicated connection.
     /// </summary>
-    internal override Table __nbc07fdc0d074166add6118ab()
+    internal override Table GetTable()
     {
         var table = new Table { Name = Operation.Context.MappedName };
         using (var sqlConnectionContext = new ServerConnectionSetup(Operation))
@@ -124,11 +124,11 @@ internal class SqlServerMetadata : BulkSubsetOperationBase
             foreach (var column in table.Columns)
             {
                 // As SQL Compact is not case sensitive, we want to keep only one column, the first one
-                table.ColumnByName.Add(column.Name, column);
-                if (table.ColumnByNameInsensitive.ContainsKey(column.Name))
+                table.ColumnsDictionary.Add(column.Name, column);
+                if (table.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
                     table.DuplicateColumnNames.Add(column.Name);
                 else
-                    table.ColumnByNameInsensitive.Add(column.Name, column);
+                    table.ColumnsDictionaryInsensitive.Add(column.Name, column);
             }
         }
 

@@ -437,7 +437,7 @@ partial class SqlStatementBuilder
     /// </summary>
     public void ApplyParameters(BulkBatch batch, DbCommand command)
     {
-        if (batch.Configuration == BatchOptions.InlineRows)
+        if (batch.Configuration == BatchOptions.Batch)
         {
             BindRowParameters(batch, command);
             return;
@@ -654,7 +654,7 @@ partial class SqlStatementBuilder
 
     public string ApplyStagingSource(BulkBatch batch, DbCommand command, string commandText)
     {
-        commandText = batch.Configuration == BatchOptions.InlineRows ? BuildInlineStagingSource(batch, command, commandText) : BuildIndexRangeSource(batch, command, commandText);
+        commandText = batch.Configuration == BatchOptions.Batch ? BuildInlineStagingSource(batch, command, commandText) : BuildIndexRangeSource(batch, command, commandText);
         return commandText;
     }
 

@@ -88,9 +88,9 @@ partial class SqlStatementBuilder
             {
                 CachedWhereFilter = string.Join(" AND ", operation.Context.Notices.Select(i =>
                 {
-                    if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeySynchronize))
+                    if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize))
                     {
-                        return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeySynchronize);
+                        return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeySynchronize);
                     }
 
                     return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -159,9 +159,9 @@ partial class SqlStatementBuilder
                 {
                     CachedUpdatePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeyUpdate))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyUpdate))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeyUpdate);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeyUpdate);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -187,9 +187,9 @@ partial class SqlStatementBuilder
                 {
                     CachedDeletePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeyDelete))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeyDelete);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeyDelete);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -214,9 +214,9 @@ partial class SqlStatementBuilder
                 {
                     CachedMergePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeyMerge))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeyMerge);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeyMerge);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -243,9 +243,9 @@ partial class SqlStatementBuilder
                 {
                     CachedSynchronizePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeySynchronize))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeySynchronize);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeySynchronize);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -415,7 +415,7 @@ partial class SqlStatementBuilder
 
                     return true;
                 })
-                .Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.ResolvedFormulaInsert) ? c.Mapping.ResolvedFormulaInsert : c.SourceName));
+                .Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaInsert) ? c.Mapping.FormulaInsert : c.SourceName));
         }
 
         return CachedInsertStagingNames;
@@ -449,9 +449,9 @@ partial class SqlStatementBuilder
                 })
                 .Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.ResolvedFormulaUpdate))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdate))
                     {
-                        return c.Collation + " = " + c.Mapping.ResolvedFormulaUpdate;
+                        return c.Collation + " = " + c.Mapping.FormulaUpdate;
                     }
 
                     var isMergeOrSynchronize = operation.ActionType == BulkOperationActionType.Merge || operation.ActionType == BulkOperationActionType.Synchronize;

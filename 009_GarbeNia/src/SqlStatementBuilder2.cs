@@ -1325,9 +1325,9 @@ OUTPUT
             {
                 // An InsertFormula replaces the staging column value, but the column keeps its
                 // place in the insert list.
-                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.InsertFormula))
+                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaInsert))
                 {
-                    return c.Mapping.InsertFormula;
+                    return c.Mapping.FormulaInsert;
                 }
 
                 return c.SourceName;
@@ -1438,9 +1438,9 @@ OUTPUT
             {
                 str = string.Join(" AND ", bulk.Context.Warnings.Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateKeyFormula))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyUpdate))
                     {
-                        return "DestinationTable." + c.Collation + " = " + c.Mapping.UpdateKeyFormula;
+                        return "DestinationTable." + c.Collation + " = " + c.Mapping.FormulaPrimaryKeyUpdate;
                     }
 
                     return "DestinationTable." + c.Collation + " = StagingTable." + c.SourceName;
@@ -1482,9 +1482,9 @@ OUTPUT
             {
                 str = string.Join(" AND ", bulk.Context.Warnings.Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.DeleteKeyFormula))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyDelete))
                     {
-                        return "DestinationTable." + c.Collation + " = " + c.Mapping.DeleteKeyFormula;
+                        return "DestinationTable." + c.Collation + " = " + c.Mapping.FormulaPrimaryKeyDelete;
                     }
 
                     return "DestinationTable." + c.Collation + " = StagingTable." + c.SourceName;
@@ -1508,9 +1508,9 @@ OUTPUT
             {
                 str = string.Join(" AND ", bulk.Context.Warnings.Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.MergeKeyFormula))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMerge))
                     {
-                        return "DestinationTable." + c.Collation + " = " + c.Mapping.MergeKeyFormula;
+                        return "DestinationTable." + c.Collation + " = " + c.Mapping.FormulaPrimaryKeyMerge;
                     }
 
                     return "DestinationTable." + c.Collation + " = StagingTable." + c.SourceName;
@@ -1534,9 +1534,9 @@ OUTPUT
             {
                 str = string.Join(" AND ", bulk.Context.Warnings.Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.SynchronizeKeyFormula))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronize))
                     {
-                        return "DestinationTable." + c.Collation + " = " + c.Mapping.SynchronizeKeyFormula;
+                        return "DestinationTable." + c.Collation + " = " + c.Mapping.FormulaPrimaryKeySynchronize;
                     }
 
                     return "DestinationTable." + c.Collation + " = StagingTable." + c.SourceName;
@@ -1584,7 +1584,7 @@ OUTPUT
         else
         {
             // Nullable key columns also match when both sides are NULL.
-            if (matchedColumn.SchemaColumn != null && matchedColumn.SchemaColumn.IsNullable)
+            if (matchedColumn.SchemaColumn != null && matchedColumn.SchemaColumn.isNullable)
             {
                 str = "(DestinationTable." + matchedColumn.Collation + " = StagingTable." + matchedColumn.SourceName + " OR (DestinationTable." + matchedColumn.Collation + " IS NULL AND StagingTable." + matchedColumn.SourceName + " IS NULL))";
             }
@@ -1641,9 +1641,9 @@ OUTPUT
                     return true;
                 }).Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateFormula))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdate))
                     {
-                        return "DestinationTable." + c.Collation + " = " + c.Mapping.UpdateFormula;
+                        return "DestinationTable." + c.Collation + " = " + c.Mapping.FormulaUpdate;
                     }
 
                     // Staging coalesce keeps the current value when the staged value is NULL. For

@@ -67,7 +67,7 @@ internal class PlainConnectionSetup : OwnedConnection
             // the one returned by CreateDbConnection from it.
             DbConnection con2 = ConnectionUnwrapper.CreateConnection(bulkOperation);
             con2.ConnectionString = bulkOperation.Context.SchemaName;
-            Connection = ConnectionUnwrapper.CreateDbConnection(con2);
+            Connection = ConnectionUnwrapper.WrapGlimpse(con2);
             Connection.Open();
             OwnsConnection = true;
         }
@@ -98,7 +98,7 @@ internal class ConnectionFactorySetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateFactoryConnection();
+            Connection = ConnectionUnwrapper.CreateDevartMySqlConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -130,7 +130,7 @@ internal class ConfigConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateConfigConnection();
+            Connection = ConnectionUnwrapper.CreateMySqlConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -162,7 +162,7 @@ internal class EntityConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateEntityConnection();
+            Connection = ConnectionUnwrapper.CreateOracleConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -194,7 +194,7 @@ internal class ConnectionStringSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateStringConnection();
+            Connection = ConnectionUnwrapper.CreateDevartOracleConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -226,7 +226,7 @@ internal class FactoryOpenSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateFactoryOpenConnection();
+            Connection = ConnectionUnwrapper.CreateOracleManagedConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -258,7 +258,7 @@ internal class ManagedConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateManagedConnection();
+            Connection = ConnectionUnwrapper.CreateMicrosoftSqliteConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -290,7 +290,7 @@ internal class LazyConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateLazyConnection();
+            Connection = ConnectionUnwrapper.CreateNpgsqlConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -352,7 +352,7 @@ internal class ServerConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateServerConnection();
+            Connection = ConnectionUnwrapper.CreateSqlCeConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -522,7 +522,7 @@ internal class SimpleConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateSimpleConnection();
+            Connection = ConnectionUnwrapper.CreateFirebirdConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;
@@ -554,7 +554,7 @@ internal class DirectConnectionSetup : OwnedConnection
 
         if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper.CreateDirectConnection();
+            Connection = ConnectionUnwrapper.CreateDevartPostgreSqlConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             OwnsConnection = true;

@@ -17,7 +17,7 @@ namespace GarbeNia
         {
             foreach (string name in this.CoalesceDestinationOnSynchronizeUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsTracked = true;
                 }
@@ -52,7 +52,7 @@ namespace GarbeNia
         {
             foreach (string name in this.CoalesceDestinationOnMergeUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsNaturalKey = true;
                 }
@@ -63,7 +63,7 @@ namespace GarbeNia
         {
             foreach (string name in this.CoalesceDestinationOnUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsInput = true;
                 }
@@ -74,7 +74,7 @@ namespace GarbeNia
         {
             foreach (string name in this.CoalesceOnSynchronizeUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsMatched = true;
                 }
@@ -85,7 +85,7 @@ namespace GarbeNia
         {
             foreach (string name in this.CoalesceOnMergeUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsVersion = true;
                 }
@@ -96,7 +96,7 @@ namespace GarbeNia
         {
             foreach (string name in this.CoalesceOnUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsOutput = true;
                 }
@@ -111,7 +111,7 @@ namespace GarbeNia
         {
             foreach (string name in this.DeleteMatchedAndConditionNames)
             {
-                IEnumerable<BulkColumnInfo> columns = this.Context.Chunks.Where(c => c.km == name);
+                IEnumerable<BulkColumnInfo> columns = this.Context.Chunks.Where(c => c.DefaultExpression == name);
 
                 foreach (var column in columns)
                 {
@@ -124,7 +124,7 @@ namespace GarbeNia
         {
             foreach (string name in this.DeleteMatchedAndOneNotConditionNames)
             {
-                IEnumerable<BulkColumnInfo> columns = this.Context.Chunks.Where(c => c.km == name);
+                IEnumerable<BulkColumnInfo> columns = this.Context.Chunks.Where(c => c.DefaultExpression == name);
 
                 foreach (var column in columns)
                 {
@@ -137,7 +137,7 @@ namespace GarbeNia
         {
             foreach (string name in this.IgnoreColumnOutputNames)
             {
-                IEnumerable<BulkColumnInfo> columns = this.Context.Chunks.Where(c => c.km == name);
+                IEnumerable<BulkColumnInfo> columns = this.Context.Chunks.Where(c => c.DefaultExpression == name);
 
                 foreach (var column in columns)
                 {
@@ -152,7 +152,7 @@ namespace GarbeNia
         {
             foreach (string name in this.IgnoreOnInsertNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     // The flag set here is SkipOnUpdate, even though the option is named for
                     // insert.
@@ -165,7 +165,7 @@ namespace GarbeNia
         {
             foreach (string name in this.IgnoreOnMergeInsertNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     column.IsReadOnly = true;
                 }
@@ -182,11 +182,11 @@ namespace GarbeNia
             var names = this.IgnoreOnDeleteMatchedAndConditionNames;
             // Clearing first keeps a repeated call from accumulating entries.
             this.Context.Parameters.Clear();
-            this.Context.Parameters.AddRange(this.Context.Chunks.Where(c => c.kq));
+            this.Context.Parameters.AddRange(this.Context.Chunks.Where(c => !c.IsComputed));
 
             foreach (string name in names) // remove specified when in input
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     // List.Remove drops only the first occurrence, which is enough because the
                     // list was just rebuilt with one entry per column.
@@ -199,11 +199,11 @@ namespace GarbeNia
         {
             var names = this.IgnoreOnMergeMatchedAndConditionNames;
             this.Context.Projections.Clear();
-            this.Context.Projections.AddRange(this.Context.Chunks.Where(c => c.kq));
+            this.Context.Projections.AddRange(this.Context.Chunks.Where(c => !c.IsComputed));
 
             foreach (string name in names)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     this.Context.Projections.Remove(column);
                 }
@@ -214,11 +214,11 @@ namespace GarbeNia
         {
             var names = this.IgnoreOnDeleteMatchedAndOneNotConditionNames;
             this.Context.Commands.Clear();
-            this.Context.Commands.AddRange(this.Context.Chunks.Where(c => c.kq));
+            this.Context.Commands.AddRange(this.Context.Chunks.Where(c => !c.IsComputed));
 
             foreach (string name in names)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     this.Context.Commands.Remove(column);
                 }
@@ -229,11 +229,11 @@ namespace GarbeNia
         {
             var names = this.IgnoreOnMergeMatchedAndOneNotConditionNames;
             this.Context.Joins.Clear();
-            this.Context.Joins.AddRange(this.Context.Chunks.Where(c => c.kq));
+            this.Context.Joins.AddRange(this.Context.Chunks.Where(c => !c.IsComputed));
 
             foreach (string name in names)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     this.Context.Joins.Remove(column);
                 }
@@ -249,10 +249,10 @@ namespace GarbeNia
             var srcs = new List<BulkColumnInfo>();
             foreach (var nameKeep in this.OnMergeInsertInputNames)
             {
-                var src = this.Context.Chunks.Where(c => c.km == nameKeep).ToList();
+                var src = this.Context.Chunks.Where(c => c.DefaultExpression == nameKeep).ToList();
                 // The name must also be among the non-matching source columns; a column that
                 // exists but is outside that set is rejected as invalid.
-                var dest = this.GetNonMatchingSourceColumns().FirstOrDefault(c => c.km == nameKeep);
+                var dest = this.GetNonMatchingSourceColumns().FirstOrDefault(c => c.DefaultExpression == nameKeep);
                 if (src.Count == 0)
                 {
                     // The name must match at least one column, checked before validity, so an
@@ -286,10 +286,10 @@ namespace GarbeNia
             var srcs = new List<BulkColumnInfo>();
             foreach (var nameKeep in this.OnSynchronizeUpdateInputNames)
             {
-                var src = this.Context.Chunks.Where(c => c.km == nameKeep).ToList();
+                var src = this.Context.Chunks.Where(c => c.DefaultExpression == nameKeep).ToList();
                 // Update inputs are validated against the mappable source columns, while the
                 // insert variants use the non-matching source columns.
-                var dest = this.GetMappableSourceColumns().FirstOrDefault(c => c.km == nameKeep);
+                var dest = this.GetMappableSourceColumns().FirstOrDefault(c => c.DefaultExpression == nameKeep);
                 if (src.Count == 0)
                 {
                     throw new Exception("Oops! a column `" + nameKeep + "` has been specified but was not found for the option 'OnSynchronizeUpdateInputNames'.");
@@ -318,8 +318,8 @@ namespace GarbeNia
             var srcs = new List<BulkColumnInfo>();
             foreach (var nameKeep in this.OnSynchronizeInsertInputNames)
             {
-                var src = this.Context.Chunks.Where(c => c.km == nameKeep).ToList();
-                var dest = this.GetNonMatchingSourceColumns().FirstOrDefault(c => c.km == nameKeep);
+                var src = this.Context.Chunks.Where(c => c.DefaultExpression == nameKeep).ToList();
+                var dest = this.GetNonMatchingSourceColumns().FirstOrDefault(c => c.DefaultExpression == nameKeep);
                 if (src.Count == 0)
                 {
                     throw new Exception("Oops! a column `" + nameKeep + "` has been specified but was not found for the option 'OnSynchronizeInsertInputNames'.");
@@ -347,8 +347,8 @@ namespace GarbeNia
             var srcs = new List<BulkColumnInfo>();
             foreach (var nameKeep in this.OnMergeUpdateInputNames)
             {
-                var src = this.Context.Chunks.Where(c => c.km == nameKeep).ToList();
-                var dest = this.GetMappableSourceColumns().FirstOrDefault(c => c.km == nameKeep);
+                var src = this.Context.Chunks.Where(c => c.DefaultExpression == nameKeep).ToList();
+                var dest = this.GetMappableSourceColumns().FirstOrDefault(c => c.DefaultExpression == nameKeep);
                 if (src.Count == 0)
                 {
                     throw new Exception("Oops! a column `" + nameKeep + "` has been specified but was not found for the option 'OnMergeUpdateInputNames'.");
@@ -376,7 +376,7 @@ namespace GarbeNia
         {
             foreach (string name in this.IgnoreOnMergeUpdateNames)
             {
-                foreach (var column in this.Context.Chunks.Where(c => c.km == name))
+                foreach (var column in this.Context.Chunks.Where(c => c.DefaultExpression == name))
                 {
                     // Shares IsUnique with ApplyOnMergeUpdateInputs.
                     column.IsUnique = true;

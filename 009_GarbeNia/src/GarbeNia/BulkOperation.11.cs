@@ -7,6 +7,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using GarbeNia.Internal;
+using InformationSchema = GarbeNia.Internal.InformationSchema;
 
 using GarbeNia;
 
@@ -41,7 +42,7 @@ namespace GarbeNia
 					}
 					// The accessor is looked up by the configured name, not the mapped column
 					// name, so one property can feed a column whose name differs.
-					var accessor=Context.Options.GetAccessor(name);
+					var accessor=Context.Options.CreateAccessor(name);
 					column=FindColumn(columnName, Context.UseIdentity, CaseSensitiveLookup, false);
 					isFound=false;
 					// A mapping is reused only when it points at the same schema column instance
@@ -337,7 +338,7 @@ namespace GarbeNia
 					else if (typeName == @"StackExchange.Profiling.Data.ProfiledDbConnection")
 					{
 						ProviderAssemblies.MiniProfilerAssembly = Connection2.GetType().GetAssemblyCore();
-						var innerConnection=ConnectionUnwrapper.Unwrap(Connection2);
+						var innerConnection=ConnectionUnwrapper.UnwrapProfiled(Connection2);
 						if (innerConnection.GetType().IsOfTypeName(@"SqlConnection"))
 						{
 							ProviderAssemblies.RegisterBulkAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -546,7 +547,7 @@ namespace GarbeNia
 					else if (typeName == @"StackExchange.Profiling.Data.ProfiledDbConnection")
 					{
 						ProviderAssemblies.MiniProfilerAssembly = connection.GetType().GetAssemblyCore();
-						var innerConnection=ConnectionUnwrapper.Unwrap(connection);
+						var innerConnection=ConnectionUnwrapper.UnwrapProfiled(connection);
 						if (innerConnection.GetType().IsOfTypeName(@"SqlConnection"))
 						{
 							ProviderAssemblies.RegisterBulkAssembly(this, innerConnection.GetType().GetAssemblyCore());

@@ -31,7 +31,7 @@ namespace GarbeNia {
                     tableColumn = FindColumn(columnName, Context.UseIdentity, CaseSensitiveLookup, false);
 
                     var columnMapping = new BulkColumnInfo() {
-                        Converter = Context.Options.__n8b9794607bbcacfe485db95b(item),
+                        Converter = Context.Options.CreateAccessor(item),
                         SchemaColumn = tableColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };
@@ -67,7 +67,7 @@ namespace GarbeNia {
                                         }
 
                                         var columnMapping = new BulkColumnInfo() {
-                                            Converter = Context.Options.__n8b9794607bbcacfe485db95b(navPropKey),
+                                            Converter = Context.Options.CreateAccessor(navPropKey),
                                             SchemaColumn = FindColumn(asName, Context.UseIdentity, CaseSensitiveLookup, false),
                                             Direction = ColumnMappingDirectionType.Input
                                         };
@@ -109,7 +109,7 @@ namespace GarbeNia {
                     var tableColumn = FindColumn(key, Context.UseIdentity, CaseSensitiveLookup, false);
 
                     var columnMapping = new BulkColumnInfo() {
-                        Converter = Context.Options.__n8b9794607bbcacfe485db95b(item),
+                        Converter = Context.Options.CreateAccessor(item),
                         SchemaColumn = tableColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };
@@ -146,7 +146,7 @@ namespace GarbeNia {
 
 
                     var columnMapping = new BulkColumnInfo() {
-                        Converter = Context.Options.__n8b9794607bbcacfe485db95b(item),
+                        Converter = Context.Options.CreateAccessor(item),
                         SchemaColumn = tableColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };
@@ -179,7 +179,7 @@ namespace GarbeNia {
                                         }
 
                                         var columnMapping = new BulkColumnInfo() {
-                                            Converter = Context.Options.__n8b9794607bbcacfe485db95b(navPropKey),
+                                            Converter = Context.Options.CreateAccessor(navPropKey),
                                             SchemaColumn = FindColumn(tableName, Context.UseIdentity, CaseSensitiveLookup, false),
                                             Direction = ColumnMappingDirectionType.Output
                                         };
@@ -214,7 +214,7 @@ namespace GarbeNia {
                     var dataColumn = FindColumn(key, Context.UseIdentity, CaseSensitiveLookup, false);
 
                     var columnMapping = new BulkColumnInfo() {
-                        Converter = Context.Options.__n8b9794607bbcacfe485db95b(item),
+                        Converter = Context.Options.CreateAccessor(item),
                         SchemaColumn = dataColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };
@@ -251,7 +251,7 @@ namespace GarbeNia {
                     var dataColumn = FindColumn(key, Context.UseIdentity, CaseSensitiveLookup, false);
 
                     var columnMapping = new BulkColumnInfo() {
-                        Converter = Context.Options.__n8b9794607bbcacfe485db95b(item),
+                        Converter = Context.Options.CreateAccessor(item),
                         SchemaColumn = dataColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };

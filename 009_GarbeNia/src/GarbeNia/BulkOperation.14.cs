@@ -22,9 +22,9 @@ namespace GarbeNia
             // across operations while CaptureSql stays on.
             if (CaptureSql)
             {
-                if (Log == null)
+                if (_LogDump == null)
                 {
-                    Log = new StringBuilder();
+                    _LogDump = new StringBuilder();
                 }
             }
 
@@ -69,7 +69,7 @@ namespace GarbeNia
             // receiving the entry.
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -110,7 +110,7 @@ namespace GarbeNia
                 // Log is created only by the Executing methods, LogOpeningConnection and
                 // LogMessage. If CaptureSql became true after the last of those ran, Log is still
                 // null here and Append throws.
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -133,9 +133,9 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                if (Log == null)
+                if (_LogDump == null)
                 {
-                    Log = new StringBuilder();
+                    _LogDump = new StringBuilder();
                 }
             }
 
@@ -179,7 +179,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -216,7 +216,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -259,7 +259,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -296,7 +296,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -338,7 +338,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -371,9 +371,9 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                if (Log == null)
+                if (_LogDump == null)
                 {
-                    Log = new StringBuilder();
+                    _LogDump = new StringBuilder();
                 }
             }
 
@@ -399,7 +399,7 @@ namespace GarbeNia
             
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -437,7 +437,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)
@@ -460,9 +460,9 @@ namespace GarbeNia
             // Executing and Executed pair without affecting the measured time.
             if (CaptureSql)
             {
-                if (Log == null)
+                if (_LogDump == null)
                 {
-                    Log = new StringBuilder();
+                    _LogDump = new StringBuilder();
                 }
             }
 
@@ -478,7 +478,7 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                Log.Append(log);
+                _LogDump.Append(log);
             }
 
             if (DebugWriter != null)

@@ -18,8 +18,8 @@ namespace GarbeNia {
             // Log is created on first use so the append below never hits null; LogExecutionEnd
             // relies on this start having run first when CaptureSql is set.
             if (CaptureSql) {
-                if (Log == null) {
-                    Log = new StringBuilder();
+                if (_LogDump == null) {
+                    _LogDump = new StringBuilder();
                 }
             }
             if (UseStopwatchForSqlExecutingTime) {
@@ -52,7 +52,7 @@ namespace GarbeNia {
             // The same text goes to every enabled sink: the captured log, the debug writer and the
             // callback.
             if (CaptureSql) {
-                Log.Append(strLog);
+                _LogDump.Append(strLog);
             }
             if (DebugWriter != null) {
                 DebugWriter(strLog);
@@ -75,7 +75,7 @@ namespace GarbeNia {
             strLogEnd.AppendLine();
             var getstrLogEnd = strLogEnd.ToString();
             if (CaptureSql) {
-                Log.Append(getstrLogEnd);
+                _LogDump.Append(getstrLogEnd);
             }
             if (DebugWriter != null) {
                 DebugWriter(getstrLogEnd);
@@ -100,7 +100,7 @@ namespace GarbeNia {
             }
 
             switch (i) {
-                case RowOperationKind.Written:
+                case RowOperationKind.Total:
                     tableInfo.RowsAffected += rowsAffected;
                     ResultInfo.RowsAffected += rowsAffected;
                     break;
@@ -129,14 +129,14 @@ namespace GarbeNia {
         /// present.
         /// </summary>
         internal bool RequiresTriggerResolution() {
-            if (Context.TargetTable.IsInsertTrigger || ForceTriggerResolution) {
+            if (Context.TargetTable.HasInsertTrigger || ForceTriggerResolution) {
                 if (ActionType == BulkOperationActionType.Insert
                     || ActionType == BulkOperationActionType.Merge
                     || ActionType == BulkOperationActionType.Synchronize) {
                     return true;
                 }
             }
-            if (Context.TargetTable.IsUpdateTrigger || ForceTriggerResolution) {
+            if (Context.TargetTable.HasUpdateTrigger || ForceTriggerResolution) {
                 if (ActionType == BulkOperationActionType.Update
                     || ActionType == BulkOperationActionType.Merge
                     || ActionType == BulkOperationActionType.Synchronize) {
@@ -145,7 +145,7 @@ namespace GarbeNia {
             }
             // This is the last check, so with a delete trigger or forcing, only Delete returns
             // true.
-            if (Context.TargetTable.IsDeleteTrigger || ForceTriggerResolution) {
+            if (Context.TargetTable.HasDeleteTrigger || ForceTriggerResolution) {
                 return ActionType == BulkOperationActionType.Delete;
             }
             return false;
@@ -172,17 +172,17 @@ namespace GarbeNia {
                     case ProviderType.GlimpseSqlServer:
                     case ProviderType.HibernatingRhinosAppenderSqlServer:
                         if (Context.Identities.Count > 0
-                            && Context.Identities.Any(DelegateCache.Predicates.IsGeneratedIdentity)
-                            && Context.TargetTable.Columns.Any(DelegateCache.Predicates.IsGeneratedColumn)) {
+                            && Context.Identities.Any(x => x.SchemaColumn == null)
+                            && Context.TargetTable.Columns.Any(x => x.isComputed)) {
                             Context.IsLoaded = true;
-                            Context.Columns = Context.TargetTable.Columns.Where(DelegateCache.Predicates.IsGeneratedOutputColumn).ToList();
+                            Context.Columns = Context.TargetTable.Columns.Where(x => x.isComputed).ToList();
                             return;
                         }
                         if (Context.Identities.Count > 0
-                            && Context.Identities.Any(DelegateCache.Predicates.IsOutputIdentity)) {
+                            && Context.Identities.Any(x => x.SchemaColumn != null)) {
                             Context.IsLoaded = true;
-                            Context.Columns = Context.Identities.Where(DelegateCache.Predicates.IsSelectedIdentity)
-                                                                .Select(DelegateCache.Predicates.GetIdentitySchemaColumn)
+                            Context.Columns = Context.Identities.Where(x => x.SchemaColumn != null)
+                                                                .Select(x => x.SchemaColumn)
                                                                 .ToList();
                             return;
                         }
@@ -191,17 +191,17 @@ namespace GarbeNia {
                         // leaves Columns empty.
                         Context.IsLoaded = true;
                         if (Context.Warnings != null && Context.Warnings.Count > 0) {
-                            Context.Columns = Context.Warnings.Select(DelegateCache.Predicates.GetWarningSchemaColumn).ToList();
+                            Context.Columns = Context.Warnings.Select(x => x.SchemaColumn).ToList();
                             return;
                         }
-                        Context.Columns = Context.TargetTable.Columns.Where(DelegateCache.Predicates.IsDefaultOutputColumn).ToList();
+                        Context.Columns = Context.TargetTable.Columns.Where(x => x.isComputed).ToList();
                         if (Context.Columns.Count == 0) {
                             // Fallback applies only when no default output column exists, the
                             // table allows it, and every identity qualifies. All is true on an
                             // empty identity list, which then yields an empty column list.
                             if (Context.TargetTable.AllowIdentityFallback) {
-                                if (Context.Identities.All(DelegateCache.Predicates.IsFallbackIdentity)) {
-                                    Context.Columns = Context.Identities.Select(DelegateCache.Predicates.GetFallbackSchemaColumn).ToList();
+                                if (Context.Identities.All(x => x.SchemaColumn != null)) {
+                                    Context.Columns = Context.Identities.Select(x => x.SchemaColumn).ToList();
                                 }
                             }
                         }
@@ -242,7 +242,7 @@ namespace GarbeNia {
         /// </summary>
         private bool CanUseBulkUpdate() {
             if (this.ActionType == BulkOperationActionType.Update) {
-                if (Context.ParentTables.All(DelegateCache.Predicates.IsPrimaryKeyPredicate)) {
+                if (Context.ParentTables.All(x => x.IsComputed)) {
                     if (this.IsBatched == false) {
                         return InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete;
                     }
@@ -316,7 +316,7 @@ namespace GarbeNia {
             if (columnPrimaryKeyExists && propertyPrimaryKeys.Count > 0) {
                 // Matched chunks are flagged as keys before being added, and they are added only
                 // when the whole key was found.
-                propertyPrimaryKeys.ForEach(DelegateCache.Predicates.MarkAsPrimaryKey);
+                propertyPrimaryKeys.ForEach(x => x.IsComputed = true);
                 Context.Warnings.AddRange(propertyPrimaryKeys);
                 matched = true;
             }
@@ -329,7 +329,7 @@ namespace GarbeNia {
             Column identity = Context.TargetTable.IdentityColumn;
             // Only the first chunk that is the identity column or is ignored is flagged as
             // computed and added; the loop stops there.
-            if (identity != null || Context.Chunks.Exists(DelegateCache.Predicates.IsExplicitIdentity)) {
+            if (identity != null || Context.Chunks.Exists(x => x.IsIgnored)) {
                 foreach (var propertyMapping in Context.Chunks) {
                     if (propertyMapping.SchemaColumn == identity || propertyMapping.IsIgnored) {
                         propertyMapping.IsComputed = true;

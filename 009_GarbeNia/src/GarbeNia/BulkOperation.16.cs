@@ -6,7 +6,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using GarbeNia.Internal.InformationSchema;
-using Z.Core;
 
 // ReSharper disable RedundantNameQualifier
 namespace GarbeNia
@@ -216,7 +215,7 @@ namespace GarbeNia
             {
                 bool allMapped = true;
                 List<string> props = new List<string>();
-                List<string> sourceNames = GetSourceMemberNames();
+                List<string> sourceNames = GetMemberNames();
                 Dictionary<string, Column> columnsByName = Context.TargetTable.GetColumnsByName(this);
 
                 foreach (string propertyAndFieldName in sourceNames)

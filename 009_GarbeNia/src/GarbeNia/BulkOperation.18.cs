@@ -9,6 +9,8 @@ namespace GarbeNia
 	{
 		private sealed partial class ExcludedRowFilter
 		{
+			public List<BulkColumnInfo> ExcludedRows;
+
 			/// <summary>
 			/// Returns true when the column is absent from ExcludedRows. List.Contains uses Equals,
 			/// which means reference identity unless BulkColumnInfo overrides it. The scan is
@@ -513,7 +515,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1004,7 +1006,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1031,7 +1033,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1044,7 +1046,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1057,7 +1059,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1070,7 +1072,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1083,7 +1085,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1096,7 +1098,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1109,7 +1111,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 
@@ -1122,7 +1124,7 @@ namespace GarbeNia
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
-					&& column.Mapping.mqf;
+					&& column.Mapping.IsMarked;
 			}
 		}
 

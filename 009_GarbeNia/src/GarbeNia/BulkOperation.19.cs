@@ -12,13 +12,13 @@ namespace GarbeNia
         internal enum RowOperationKind
         {
             /// <summary>
-            /// Zero makes First the default value of this enum.
+            /// Zero makes Total the default value of this enum.
             /// </summary>
-            First = 0,
-            Second = 1,
-            Third = 2,
-            Fourth = 3,
-            Fifth = 4
+            Total = 0,
+            Inserted = 1,
+            Updated = 2,
+            Deleted = 3,
+            SoftDeleted = 4
         }
     }
 

@@ -21,9 +21,9 @@ namespace GarbeNia
             {
                 // An existing Log is reused, so captured SQL from earlier runs accumulates in the
                 // same builder rather than being replaced.
-                if (Log == null)
+                if (_LogDump == null)
                 {
-                    Log = new StringBuilder();
+                    _LogDump = new StringBuilder();
                 }
             }
 
@@ -150,7 +150,7 @@ namespace GarbeNia
 
                 // The context is flagged as initialized before the provider operation is resolved.
                 // The schema and mapping steps below depend on that.
-                Context.IsInitialized = true;
+                Context.ResolveProviderFromSchema = true;
 
                 ResolveProviderOperation();
                 NormalizeDestinationTableName();
@@ -239,43 +239,43 @@ namespace GarbeNia
                 {
                     ResolveColumnInput();
                 }
-                if (HasPrimaryKeyInputNames())
+                if (HasColumnInputNames())
                 {
-                    ApplyPrimaryKeyInputNames();
+                    ResolveColumnInputNames();
                 }
 
                 if (HasMergeMatchExpression())
                 {
                     ResolveColumnInputOutput();
                 }
-                if (HasMergeMatchNames())
+                if (HasColumnInputOutputNames())
                 {
-                    ApplyMergeMatchNames();
+                    ResolveColumnInputOutputNames();
                 }
 
                 if (HasSourceKeyExpression())
                 {
                     ResolveColumnOutput();
                 }
-                if (HasSourceKeyNames())
+                if (HasColumnOutputNames())
                 {
-                    ApplySourceKeyNames();
+                    ResolveColumnOutputNames();
                 }
 
                 if (HasTargetKeyExpression())
                 {
                     ResolvePrimaryKeys();
                 }
-                if (HasTargetKeyNames())
+                if (HasColumnPrimaryKeyNames())
                 {
-                    ApplyTargetKeyNames();
+                    ResolveColumnPrimaryKeyNames();
                 }
 
                 if (HasDefaultValueExpression())
                 {
                     ResolveSynchronizeDeleteKeys();
                 }
-                if (HasDefaultValueNames())
+                if (HasColumnSynchronizeDeleteKeySubsetNames())
                 {
                     ResolveDeleteKeyColumns();
                 }
@@ -309,144 +309,144 @@ namespace GarbeNia
                 {
                     AddInsertColumns();
                 }
-                if (HasUniqueColumnNames())
+                if (HasMergeMatchedAndConditionNames())
                 {
-                    ApplyUniqueColumnNames();
+                    CollectMergeMatchedMappings();
                 }
 
                 if (HasForeignKeyColumnsExpression())
                 {
-                    ApplyForeignKeyColumns();
+                    AddToSetQ();
                 }
-                if (HasForeignKeyColumnNames())
+                if (HasMergeMatchedAndOneNotConditionNames())
                 {
-                    ApplyForeignKeyColumnNames();
+                    CollectMergeMatchedOneNotMappings();
                 }
 
                 if (HasComputedValueExpression())
                 {
-                    ApplyComputedValueColumns();
+                    AddToSetK();
                 }
-                if (HasComputedValueNames())
+                if (HasUpdateMatchedAndConditionNames())
                 {
-                    ApplyComputedValueNames();
+                    CollectUpdateMatchedMappings();
                 }
 
                 if (HasCollationColumnsExpression())
                 {
-                    ApplyCollationColumns();
+                    AddToSetM();
                 }
-                if (HasCollationColumnNames())
+                if (HasUpdateMatchedAndOneNotConditionNames())
                 {
-                    ApplyCollationColumnNames();
+                    CollectUpdateMatchedOneNotMappings();
                 }
 
                 if (HasSequenceColumnsExpression())
                 {
-                    ApplySequenceColumns();
+                    AddToSetJ();
                 }
-                if (HasSequenceColumnNames())
+                if (HasDeleteMatchedAndConditionNames())
                 {
-                    ApplySequenceColumnNames();
+                    CollectDeleteMatchedAndCondition();
                 }
 
                 if (HasLengthColumnsExpression())
                 {
-                    ApplyLengthColumns();
+                    AddToSetL();
                 }
-                if (HasLengthColumnNames())
+                if (HasDeleteMatchedAndOneNotConditionNames())
                 {
-                    ApplyLengthColumnNames();
+                    CollectDeleteMatchedAndOneNotCondition();
                 }
 
                 if (HasPrecisionColumnsExpression())
                 {
-                    ApplyPrecisionColumns();
+                    AddToSetN();
                 }
-                if (HasPrecisionColumnNames())
+                if (HasSynchronizeMatchedAndConditionNames())
                 {
-                    ApplyPrecisionColumnNames();
+                    CollectSynchronizeMatchedMappings();
                 }
 
                 if (HasScaleColumnsExpression())
                 {
-                    ApplyScaleColumns();
+                    AddToSetP();
                 }
-                if (HasScaleColumnNames())
+                if (HasSynchronizeMatchedAndOneNotConditionNames())
                 {
-                    ApplyScaleColumnNames();
+                    CollectSynchronizeMatchedOneNotMappings();
                 }
 
                 if (HasOutputColumnsExpression())
                 {
                     MarkOutputColumns();
                 }
-                if (HasOutputColumnNames())
+                if (HasIgnoreOnInsertNames())
                 {
-                    ApplyOutputColumnNames();
+                    MarkIgnoreOnInsert();
                 }
 
                 if (HasNullableColumnsExpression())
                 {
-                    ApplyNullableColumns();
+                    MarkSetE();
                 }
-                if (HasNullableColumnNames())
+                if (HasIgnoreOnUpdateNames())
                 {
-                    ApplyNullableColumnNames();
+                    MarkUpdateIgnored();
                 }
 
                 if (HasComputedColumnsExpression())
                 {
                     MarkUpdateColumns();
                 }
-                if (HasComputedColumnNames())
+                if (HasIgnoreOnMergeInsertNames())
                 {
-                    ApplyComputedColumnNames();
+                    MarkIgnoreOnMergeInsert();
                 }
 
                 if (HasReadOnlyColumnsExpression())
                 {
                     MarkIdentityColumns2();
                 }
-                if (HasReadOnlyColumnNames())
+                if (HasIgnoreOnMergeUpdateNames())
                 {
-                    ApplyReadOnlyColumnNames();
+                    MarkIgnoreOnMergeUpdate();
                 }
 
                 if (HasVersionColumnsExpression())
                 {
-                    ApplyVersionColumns();
+                    MarkSetH();
                 }
-                if (HasVersionColumnNames())
+                if (HasIgnoreOnSynchronizeInsertNames())
                 {
-                    ApplyVersionColumnNames();
+                    MarkSynchronizeInsertIgnored();
                 }
 
                 if (HasTimestampColumnsExpression())
                 {
-                    ApplyTimestampColumns();
+                    MarkSetI();
                 }
-                if (HasTimestampColumnNames())
+                if (HasIgnoreOnSynchronizeUpdateNames())
                 {
-                    ApplyTimestampColumnNames();
+                    MarkSynchronizeUpdateIgnored();
                 }
 
                 if (HasExcludedTargetExpression())
                 {
-                    ApplyExcludedTargetColumns();
+                    MarkSetF();
                 }
-                if (HasExcludedTargetNames())
+                if (HasCoalesceOnMergeUpdateNames())
                 {
-                    ApplyExcludedTargetNames();
+                    MarkCoalesceOnMergeUpdate();
                 }
 
                 if (HasExcludedSourceExpression())
                 {
-                    ApplyExcludedSourceColumns();
+                    MarkSetT();
                 }
-                if (HasExcludedSourceNames())
+                if (HasCoalesceDestinationOnMergeUpdateNames())
                 {
-                    ApplyExcludedSourceNames();
+                    MarkCoalesceDestinationOnMergeUpdate();
                 }
 
                 if (HasIgnoredColumnsExpression())
@@ -455,7 +455,7 @@ namespace GarbeNia
                 }
                 if (HasCoalesceOnSynchronizeUpdateNames())
                 {
-                    ApplyCoalesceOnSynchronizeUpdateNames();
+                    MarkCoalesceOnSynchronizeUpdate();
                 }
 
                 if (HasKeyColumnsExpression())
@@ -464,97 +464,97 @@ namespace GarbeNia
                 }
                 if (HasCoalesceDestinationNames())
                 {
-                    ApplyCoalesceDestinationNames();
+                    MarkCoalesceDestinationOnSynchronizeUpdate();
                 }
 
                 if (HasAutoGeneratedColumnsExpression())
                 {
                     MarkAutoGeneratedColumns();
                 }
-                if (HasAutoGeneratedColumnNames())
+                if (HasCoalesceOnUpdateNames())
                 {
-                    ApplyAutoGeneratedColumnNames();
+                    MarkCoalesceOnUpdate();
                 }
 
                 if (HasIdentityColumnsExpression())
                 {
                     MarkIdentityColumns();
                 }
-                if (HasIdentityColumnNames())
+                if (HasCoalesceDestinationOnUpdateNames())
                 {
-                    ApplyIdentityColumnNames();
+                    MarkCoalesceDestinationOnUpdate();
                 }
 
                 if (HasSortColumnsExpression())
                 {
-                    ApplySortColumns();
+                    ResetSetA();
                 }
                 if (HasIgnoreOnDeleteMatchedAndConditionNames())
                 {
-                    ApplyIgnoreOnDeleteMatchedAndConditionNames();
+                    ResetIgnoreOnDeleteMatchedAndCondition();
                 }
 
                 if (HasFilterColumnsExpression())
                 {
-                    ApplyFilterColumns();
+                    ResetSetB();
                 }
                 if (HasIgnoreOnDeleteMatchedAndOneNotConditionNames())
                 {
-                    ApplyIgnoreOnDeleteMatchedAndOneNotConditionNames();
+                    ResetIgnoreOnDeleteMatchedAndOneNotCondition();
                 }
 
                 if (HasClusteredColumnsExpression())
                 {
-                    ApplyClusteredColumns();
+                    ResetSetG();
                 }
-                if (HasClusteredColumnNames())
+                if (HasIgnoreOnMergeMatchedAndConditionNames())
                 {
-                    ApplyClusteredColumnNames();
+                    ResetIgnoreOnMergeMatchedAndCondition();
                 }
 
                 if (HasIndexColumnsExpression())
                 {
-                    ApplyIndexColumns();
+                    ResetSetO();
                 }
-                if (HasIndexColumnNames())
+                if (HasIgnoreOnMergeMatchedAndOneNotConditionNames())
                 {
-                    ApplyIndexColumnNames();
+                    ResetIgnoreOnMergeMatchedAndOneNotCondition();
                 }
 
                 if (HasConstraintColumnsExpression())
                 {
-                    ApplyConstraintColumns();
+                    ResetSetC();
                 }
-                if (HasConstraintColumnNames())
+                if (HasIgnoreOnUpdateMatchedAndConditionNames())
                 {
-                    ApplyConstraintColumnNames();
+                    RebuildUpdateMatchedIgnoreList();
                 }
 
                 if (HasDefaultColumnsExpression())
                 {
-                    ApplyDefaultColumns();
+                    ResetSetD();
                 }
-                if (HasDefaultColumnNames())
+                if (HasIgnoreOnUpdateMatchedAndOneNotConditionNames())
                 {
-                    ApplyDefaultColumnNames();
+                    RebuildUpdateMatchedOneNotIgnoreList();
                 }
 
                 if (HasCheckColumnsExpression())
                 {
-                    ApplyCheckColumns();
+                    ResetSetR();
                 }
-                if (HasCheckColumnNames())
+                if (HasIgnoreOnSynchronizeMatchedAndConditionNames())
                 {
-                    ApplyCheckColumnNames();
+                    RebuildSynchronizeMatchedIgnoreList();
                 }
 
                 if (HasReferenceColumnsExpression())
                 {
-                    ApplyReferenceColumns();
+                    ResetSetS();
                 }
-                if (HasReferenceColumnNames())
+                if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionNames())
                 {
-                    ApplyReferenceColumnNames();
+                    RebuildSynchronizeMatchedOneNotIgnoreList();
                 }
 
                 if (HasColumnInputExpression())
@@ -574,43 +574,43 @@ namespace GarbeNia
                 }
                 if (HasIgnoreColumnOutputNames())
                 {
-                    ApplyIgnoreColumnOutputNames();
+                    RemoveIgnoreColumnOutput();
                 }
 
                 if (HasMergeUpdateColumnsExpression())
                 {
                     ApplyMergeUpdateColumns();
                 }
-                if (HasMergeUpdateColumnNames())
+                if (HasOnMergeUpdateInputNames())
                 {
-                    ApplyMergeUpdateColumnNames();
+                    ApplyOnMergeUpdateInputs();
                 }
 
                 if (HasMergeInsertColumnsExpression())
                 {
                     ApplyMergeInsertColumns();
                 }
-                if (HasMergeInsertColumnNames())
+                if (HasOnMergeInsertInputNames())
                 {
-                    ApplyMergeInsertColumnNames();
+                    ApplyOnMergeInsertInputs();
                 }
 
                 if (HasSynchronizeInsertColumnsExpression())
                 {
                     ApplySynchronizeInsertColumns();
                 }
-                if (HasSynchronizeInsertColumnNames())
+                if (HasOnSynchronizeInsertInputNames())
                 {
-                    ApplySynchronizeInsertColumnNames();
+                    ApplyOnSynchronizeInsertInputs();
                 }
 
                 if (HasSynchronizeUpdateColumnsExpression())
                 {
                     ApplySynchronizeUpdateColumns();
                 }
-                if (HasSynchronizeUpdateColumnNames())
+                if (HasOnSynchronizeUpdateInputNames())
                 {
-                    ApplySynchronizeUpdateColumnNames();
+                    ApplyOnSynchronizeUpdateInputs();
                 }
 
                 // Key lookup
@@ -640,7 +640,7 @@ namespace GarbeNia
                     }
                 }
 
-                if (InternalOptions.IncludeFirstUnmappedKey)
+                if (InternalOptions.AutoMapOutputIdentity)
                 {
                     // The first unmapped key is added before the all-mapped checks, so those
                     // checks count it.

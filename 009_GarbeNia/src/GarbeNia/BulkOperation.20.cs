@@ -793,7 +793,6 @@ namespace GarbeNia
             bulkOperation.AuditMode2 = this.AuditMode2;
             bulkOperation.AutoMap2 = this.AutoMap2;
             bulkOperation.IsFinalized = this.IsFinalized;
-            bulkOperation.IsPrepared = this.IsPrepared;
             bulkOperation.UseNullCheck = this.UseNullCheck;
             bulkOperation.BatchDelayIntervalValue = this.BatchDelayIntervalValue;
             bulkOperation.BatchSize2 = this.BatchSize2;
@@ -852,7 +851,6 @@ namespace GarbeNia
             bulkOperation.IsJson = this.IsJson;
             bulkOperation.ExportPath = this.ExportPath;
             bulkOperation.IsCsv = this.IsCsv;
-            bulkOperation.ExportFormat = this.ExportFormat;
             bulkOperation.IsExporting = this.IsExporting;
             bulkOperation.Transaction = this.Transaction;
             bulkOperation.IsSnapshot = this.IsSnapshot;
@@ -868,7 +866,6 @@ namespace GarbeNia
             }
 
             bulkOperation.IsExecuted = this.IsExecuted;
-            bulkOperation.IsProviderResolved = this.IsProviderResolved;
             bulkOperation.CaptureSql = this.CaptureSql;
             bulkOperation.IsDryRun = this.IsDryRun;
             bulkOperation.IsDone = this.IsDone;
@@ -893,7 +890,6 @@ namespace GarbeNia
             bulkOperation._isLinqToSql = this._isLinqToSql;
             bulkOperation.IsolationLevel = this.IsolationLevel;
             bulkOperation.ContextFactory = this.ContextFactory;
-            bulkOperation.ContextOptions = this.ContextOptions;
             bulkOperation.KeepIdentity = this.KeepIdentity;
             bulkOperation.IsSqlServer = this.IsSqlServer;
             bulkOperation.IsOrdered = this.IsOrdered;
@@ -912,7 +908,6 @@ namespace GarbeNia
             bulkOperation.IsSqlBulkCopy = this.IsSqlBulkCopy;
             bulkOperation.ValidateData = this.ValidateData;
             bulkOperation.IsSealed = this.IsSealed;
-            bulkOperation.BatchIntervalValue = this.BatchIntervalValue;
             bulkOperation.ImportPath = this.ImportPath;
             bulkOperation.LastParameters = this.LastParameters;
             bulkOperation.IncludeGraph = this.IncludeGraph;

@@ -26,9 +26,9 @@ namespace GarbeNia
 
             if (CaptureSql)
             {
-                if (Log == null)
+                if (_LogDump == null)
                 {
-                    Log = new StringBuilder();
+                    _LogDump = new StringBuilder();
                 }
             }
 
@@ -252,12 +252,12 @@ namespace GarbeNia
 
         private bool IsEnumerableSource()
         {
-            return Context.Options.IsMemory && RawDataSource is IEnumerable<object>;
+            return Context.Options.IsStreaming && RawDataSource is IEnumerable<object>;
         }
 
         private bool IsMemorySource()
         {
-            return Context.Options.IsMemory;
+            return Context.Options.IsStreaming;
         }
 
         private bool IsIncomplete()

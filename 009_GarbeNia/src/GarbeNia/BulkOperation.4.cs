@@ -20,7 +20,7 @@ namespace GarbeNia
         private List<string> GetMemberNames()
         {
             List<string> columnNames = new List<string>();
-            DataSource2 source = Context.DataSource;
+            DataSource2 source = Context.Options;
 
             // Without a raw data source, the columns come from EntityType's public properties and
             // fields.
@@ -203,7 +203,7 @@ namespace GarbeNia
                 }
             }
 
-            // Reached when RawDataSource is set but Context.DataSource is null, or when no branch
+            // Reached when RawDataSource is set but Context.Options is null, or when no branch
             // returned early.
             return columnNames;
         }

@@ -78,7 +78,7 @@ namespace GarbeNia
             }
             else if (KeyPredicate != null)
             {
-                result = LambdaMemberExtensions.GetAccessors(KeyPredicate).Select(x => x.Value).ToList();
+                result = LambdaMemberExtensions.GetAccessors(KeyPredicate).Select(x => x.ToString()).ToList();
             }
 
             return result;
@@ -94,7 +94,7 @@ namespace GarbeNia
             try
             {
                 var columnNames = GetSourceColumnNames();
-                var lookup = Context.TargetTable.lrb(this);
+                var lookup = Context.TargetTable.GetColumnsByName(this);
 
                 if (columnNames.Count > 0)
                 {
@@ -137,7 +137,7 @@ namespace GarbeNia
             }
             else if (IdentityPredicate != null)
             {
-                result = LambdaMemberExtensions.GetAccessors(IdentityPredicate).Select(x => x.Value).ToList();
+                result = LambdaMemberExtensions.GetAccessors(IdentityPredicate).Select(x => x.ToString()).ToList();
             }
 
             return result;
@@ -188,7 +188,7 @@ namespace GarbeNia
             {
                 Context.Exclusions.Add(columnInfo);
             }
-            else if (columnMapping.job != null)
+            else if (columnMapping.sourceValueFactory != null)
             {
                 if (!Context.Inclusions.Contains(columnInfo))
                 {
@@ -301,13 +301,13 @@ namespace GarbeNia
 
             try
             {
-                var columnNames = gvn();
+                var columnNames = GetMemberNames();
                 var keysPropertyNamesToMatch = GetMatchColumnNames();
                 var outputColumnNames = GetOutputColumnNames();
 
                 if (columnNames.Count > 0)
                 {
-                    var lookup = Context.TargetTable.lrb(this);
+                    var lookup = Context.TargetTable.GetColumnsByName(this);
 
                     foreach (var columnName in columnNames)
                     {
@@ -316,7 +316,7 @@ namespace GarbeNia
 
                         Column column = FindColumn(columnName, Context.UseIdentity, CaseSensitiveLookup, false);
 
-                        BulkColumnInfo columnInfo = new BulkColumnInfo { Converter = Context.Options.__n8b9794607bbcacfe485db95b(columnName), SchemaColumn = column, DefaultExpression = column.Name, Collation = column.EscapedName, SourceName = column.EscapedName, TargetName = column.clrTypeName, len = true };
+                        BulkColumnInfo columnInfo = new BulkColumnInfo { Converter = Context.Options.CreateAccessor(columnName), SchemaColumn = column, DefaultExpression = column.Name, Collation = column.EscapedName, SourceName = column.EscapedName, TargetName = column.clrTypeName, IsAutoMapped = true };
 
                         if (ValueConverter != null)
                         {
@@ -413,9 +413,9 @@ namespace GarbeNia
 
                         Column column = Context.TargetTable.Columns[i];
 
-                        if (ActionType != BulkOperationActionType.BulkInsert || !column.IsIdentity)
+                        if (ActionType != BulkOperationActionType.Insert || !column.IsIdentity)
                         {
-                            BulkColumnInfo columnInfo = new BulkColumnInfo { Converter = sources.CreateIndexAccessor(j), SchemaColumn = column, DefaultExpression = column.Name, Collation = column.EscapedName, SourceName = column.EscapedName, TargetName = column.clrTypeName, len = true };
+                            BulkColumnInfo columnInfo = new BulkColumnInfo { Converter = sources.CreateIndexAccessor(j), SchemaColumn = column, DefaultExpression = column.Name, Collation = column.EscapedName, SourceName = column.EscapedName, TargetName = column.clrTypeName, IsAutoMapped = true };
 
                             Context.ParentTables.Add(columnInfo);
                             Context.Chunks.Add(columnInfo);

@@ -21,14 +21,12 @@ namespace GarbeNia
             {
                 foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.ColumnInputExpression2))
                 {
-                    var sourceState = new MergeSourceState { Accessor = memberInput };
-
                     // A member that already maps to a chunk is not mapped again. Its existing
                     // chunks are only added to Dependencies, so Chunks gets no duplicates when the
                     // same member is listed twice.
-                    if (this.Context.Chunks.Any(sourceState.IsMapped))
+                    if (this.Context.Chunks.Any(x => x.Converter.ToString() == memberInput.ToString()))
                     {
-                        foreach (var existingColumn in this.Context.Chunks.Where(sourceState.MatchesAccessor))
+                        foreach (var existingColumn in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                             this.Context.Dependencies.Add(existingColumn);
 
                         continue;
@@ -38,12 +36,12 @@ namespace GarbeNia
                     MemberInfo lambdaMemberInfo = memberInput.Members.Last();
 
                     string propertyForColumnMap = null;
-                    // Column names are resolved in this order: an explicit ColumnMappingDictionary
+                    // Column names are resolved in this order: an explicit ColumnNameOverrides
                     // entry keyed by the member path string, then the member's schema attribute if
                     // that column exists, then the member path string itself.
-                    if (this.ColumnMappingDictionary != null && this.ColumnMappingDictionary.ContainsKey(memberInputString))
+                    if (this.ColumnNameOverrides != null && this.ColumnNameOverrides.ContainsKey(memberInputString))
                     {
-                        propertyForColumnMap = this.ColumnMappingDictionary[memberInputString];
+                        propertyForColumnMap = this.ColumnNameOverrides[memberInputString];
                     }
                     else if (!TryGetSchemaAttribute(lambdaMemberInfo, out propertyForColumnMap)
                              || !TryFindColumn(propertyForColumnMap, this.Context.UseIdentity, this.CaseSensitiveLookup, false))
@@ -55,30 +53,30 @@ namespace GarbeNia
 
                     try
                     {
-                        var mappingState = new ColumnMappingState();
+                        var mappingState = new ColumnPairFilter();
                         // Any exception thrown while looking up or building the column goes to the
                         // catch below. There the member is either expanded as a complex type,
                         // dropped, or rethrown.
                         Column dbColumnMapping = FindColumn(propertyForColumnMap, this.Context.UseIdentity, this.CaseSensitiveLookup, false);
 
-                        mappingState.Column = new BulkColumnInfo
+                        mappingState.Reference = new BulkColumnInfo
                         {
-                            Converter = this.Context.Options.GetConverter(memberInput),
+                            Converter = this.Context.Options.CreateAccessor(memberInput),
                             SchemaColumn = dbColumnMapping,
                             Direction = ColumnMappingDirectionType.None
                         };
                         // The column's Name, EscapedName and clrTypeName are copied into the
                         // mapping. SourceName reuses the escaped name stored in Collation.
-                        mappingState.Column.DefaultExpression = mappingState.Column.SchemaColumn.Name;
-                        mappingState.Column.Collation = mappingState.Column.SchemaColumn.EscapedName;
-                        mappingState.Column.SourceName = mappingState.Column.Collation;
-                        mappingState.Column.TargetName = mappingState.Column.SchemaColumn.clrTypeName;
+                        mappingState.Reference.DefaultExpression = mappingState.Reference.SchemaColumn.Name;
+                        mappingState.Reference.Collation = mappingState.Reference.SchemaColumn.EscapedName;
+                        mappingState.Reference.SourceName = mappingState.Reference.Collation;
+                        mappingState.Reference.TargetName = mappingState.Reference.SchemaColumn.clrTypeName;
 
                         // Only one column per mapped schema column can exist
-                        if (!this.Context.Chunks.Any(mappingState.IsSameColumn))
+                        if (!this.Context.Chunks.Any(mappingState.Matches))
                         {
-                            this.Context.Chunks.Add(mappingState.Column);
-                            this.Context.Dependencies.Add(mappingState.Column);
+                            this.Context.Chunks.Add(mappingState.Reference);
+                            this.Context.Dependencies.Add(mappingState.Reference);
                         }
                     }
                     catch
@@ -111,9 +109,9 @@ namespace GarbeNia
                                 // give the lookup key "Address.City".
                                 string propertyPath = memberInput.ToString() + "." + property.Name;
 
-                                if (this.ColumnMappingDictionary != null && this.ColumnMappingDictionary.ContainsKey(propertyPath))
+                                if (this.ColumnNameOverrides != null && this.ColumnNameOverrides.ContainsKey(propertyPath))
                                 {
-                                    columnName = this.ColumnMappingDictionary[propertyPath];
+                                    columnName = this.ColumnNameOverrides[propertyPath];
                                 }
                                 else if (!TryGetSchemaAttribute(lambdaMemberInfo, out columnName)
                                          || !TryFindColumn(columnName, this.Context.UseIdentity, this.CaseSensitiveLookup, false))
@@ -127,24 +125,24 @@ namespace GarbeNia
                                         continue;
                                 }
 
-                                var syncState = new SyncColumnState();
-                                syncState.Column = new BulkColumnInfo
+                                var syncState = new NestedForwardMappingEntry();
+                                syncState.Reference = new BulkColumnInfo
                                 {
-                                    Converter = this.Context.Options.GetConverter(propertyPath),
+                                    Converter = this.Context.Options.CreateAccessor(propertyPath),
                                     SchemaColumn = FindColumn(columnName, this.Context.UseIdentity, this.CaseSensitiveLookup, false),
                                     Direction = ColumnMappingDirectionType.None
                                 };
-                                syncState.Column.DefaultExpression = syncState.Column.SchemaColumn.Name;
-                                syncState.Column.Collation = syncState.Column.SchemaColumn.EscapedName;
-                                syncState.Column.SourceName = syncState.Column.Collation;
-                                syncState.Column.TargetName = syncState.Column.SchemaColumn.clrTypeName;
+                                syncState.Reference.DefaultExpression = syncState.Reference.SchemaColumn.Name;
+                                syncState.Reference.Collation = syncState.Reference.SchemaColumn.EscapedName;
+                                syncState.Reference.SourceName = syncState.Reference.Collation;
+                                syncState.Reference.TargetName = syncState.Reference.SchemaColumn.clrTypeName;
 
                                 // As with simple members, one chunk per schema column. A property
                                 // resolving to an already-mapped column adds nothing.
-                                if (!this.Context.Chunks.Any(syncState.IsSameColumn))
+                                if (!this.Context.Chunks.Any(syncState.MatchesRow))
                                 {
-                                    this.Context.Chunks.Add(syncState.Column);
-                                    this.Context.Dependencies.Add(syncState.Column);
+                                    this.Context.Chunks.Add(syncState.Reference);
+                                    this.Context.Dependencies.Add(syncState.Reference);
                                 }
                             }
                         }
@@ -364,9 +362,8 @@ namespace GarbeNia
         {
             foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.KeyColumnsExpression))
             {
-                var scope = new KeyColumnScope { Accessor = memberInput };
 
-                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                foreach (var columnMapping in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                     columnMapping.IsTracked = true;
             }
         }
@@ -378,9 +375,8 @@ namespace GarbeNia
         {
             foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.ColumnSetter))
             {
-                var scope = new IdentityColumnScope { Accessor = memberInput };
 
-                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                foreach (var columnMapping in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                     columnMapping.IsInput = true;
             }
         }
@@ -392,9 +388,8 @@ namespace GarbeNia
         {
             foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.IgnoredColumnsExpression))
             {
-                var scope = new IgnoredColumnScope { Accessor = memberInput };
 
-                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                foreach (var columnMapping in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                     columnMapping.IsMatched = true;
             }
         }
@@ -403,9 +398,8 @@ namespace GarbeNia
         {
             foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.AutoGeneratedColumnsExpression))
             {
-                var scope = new AutoGeneratedColumnScope { Accessor = memberInput };
 
-                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                foreach (var columnMapping in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                     columnMapping.IsOutput = true;
             }
         }
@@ -418,9 +412,8 @@ namespace GarbeNia
         {
             foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.ExcludedColumnsExpression))
             {
-                var scope = new ExcludedColumnScope { Accessor = memberInput };
 
-                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                foreach (var columnMapping in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                     this.Context.Filters.Remove(columnMapping);
             }
         }
@@ -432,9 +425,8 @@ namespace GarbeNia
         {
             foreach (var memberInput in LambdaMemberExtensions.GetAccessors(this.GroupSelector))
             {
-                var scope = new OutputColumnScope { Accessor = memberInput };
 
-                foreach (var columnMapping in this.Context.Chunks.Where(scope.Matches))
+                foreach (var columnMapping in this.Context.Chunks.Where(x => x.Converter.ToString() == memberInput.ToString()))
                     columnMapping.SkipOnUpdate = true;
             }
         }
@@ -445,13 +437,13 @@ namespace GarbeNia
         /// </summary>
         private void ApplyMergeInsertColumns()
         {
-            var scope = new MergeInsertScope();
+            var scope = new ExcludedRowFilterList();
             IEnumerable<MemberAccessor> memberInputs = LambdaMemberExtensions.GetAccessors(this.MergeInsertColumnsExpression);
             scope.ExcludedRows = new List<BulkColumnInfo>();
 
             foreach (var memberInput in memberInputs)
             {
-                var item = new MergeInsertItemScope { ExpectedKey = memberInput };
+                var item = new KeyEqualityPredicate { ExpectedKey = memberInput };
                 // ToList runs the lookup once here, so the count check and the later loop use the
                 // same set.
                 List<BulkColumnInfo> columnMappings = this.Context.Chunks.Where(item.MatchesKey).ToList();

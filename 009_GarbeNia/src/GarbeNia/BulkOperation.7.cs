@@ -44,7 +44,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(KeyFilter);
             Context.Parameters.Clear();
-            Context.Parameters.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForUpdate));
+            Context.Parameters.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -66,7 +66,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(FilterColumnsExpression);
             Context.Commands.Clear();
-            Context.Commands.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForInsert));
+            Context.Commands.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -86,7 +86,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ConstraintColumnsExpression);
             Context.Groupings.Clear();
-            Context.Groupings.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForMerge));
+            Context.Groupings.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -106,7 +106,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(DefaultColumnsExpression);
             Context.Orderings.Clear();
-            Context.Orderings.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForSynchronize));
+            Context.Orderings.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -202,7 +202,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ClusteredColumnsExpression);
             Context.Projections.Clear();
-            Context.Projections.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForDelete));
+            Context.Projections.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -222,7 +222,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IndexColumnsExpression);
             Context.Joins.Clear();
-            Context.Joins.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForUpdateMatch));
+            Context.Joins.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -242,7 +242,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(CheckColumnsExpression);
             Context.Results.Clear();
-            Context.Results.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForInsertMatch));
+            Context.Results.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {
@@ -339,7 +339,7 @@ namespace GarbeNia
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ReferenceColumnsExpression);
             Context.Errors.Clear();
-            Context.Errors.AddRange(Context.Chunks.Where(DelegateCache.Instance.IsNotOutputForMergeMatch));
+            Context.Errors.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var accessor in accessors)
             {

@@ -165,7 +165,7 @@ namespace GarbeNia
                     {
                         text = lookup.Prefix;
                     }
-                    Accessor accessor = Context.Options.GetAccessor(current);
+                    Accessor accessor = Context.Options.CreateAccessor(current);
                     bool flag2 = false;
                     Column column = FindColumn(text, Context.UseIdentity, CaseSensitiveLookup, false);
                     foreach (BulkColumnInfo item2 in Context.ParentTables)
@@ -247,7 +247,7 @@ namespace GarbeNia
                     {
                         text = key;
                     }
-                    Accessor accessor = Context.Options.GetAccessor(current);
+                    Accessor accessor = Context.Options.CreateAccessor(current);
                     bool flag2 = false;
                     Column column = FindColumn(text, Context.UseIdentity, CaseSensitiveLookup, false);
                     foreach (BulkColumnInfo item2 in Context.ParentTables)
@@ -509,7 +509,7 @@ namespace GarbeNia
                     BulkColumnInfo current = item;
                     // A non-empty source alias overrides the schema column name as the source. An
                     // empty string counts as no alias.
-                    current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.SourceAlias)) ? item.Mapping.SourceAlias : item.SchemaColumn.Name);
+                    current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.DestinationAlias)) ? item.Mapping.DestinationAlias : item.SchemaColumn.Name);
                     current.TargetName = item.SchemaColumn.clrTypeName;
                 }
                 flag = true;
@@ -541,10 +541,10 @@ namespace GarbeNia
                     // For an enum type, the attribute is read from the field named by the last
                     // segment of the expression text. For any other type, it is read from the type
                     // itself.
-                    object[] array = !type.IsEnumCore() ? type.GetCustomAttributesCore(false).Where(DelegateCache.Predicates.MatchesTypeAttribute).ToArray<object>() : type.GetFieldCore(lambdaExpression.ToString().Split(new char[]
+                    object[] array = !type.IsEnumCore() ? type.GetCustomAttributesCore(false).Where(x => x.GetType().Name == "MappingAttribute").ToArray<object>() : type.GetFieldCore(lambdaExpression.ToString().Split(new char[]
                     {
                 '.'
-                }).Last<string>()).GetCustomAttributes(false).Where(DelegateCache.Predicates.MatchesFieldAttribute).ToArray<object>();
+                }).Last<string>()).GetCustomAttributes(false).Where(x => x.GetType().Name == "MappingAttribute").ToArray<object>();
                     // Only a single matching attribute is honored. With zero or several
                     // attributes, the member path is used instead.
                     if (array.Length == 1)
@@ -566,7 +566,7 @@ namespace GarbeNia
                                         current.SchemaColumn = FindColumn(text, current.IsPrimaryKey, CaseSensitiveLookup, false);
                                         current.DefaultExpression = current.SchemaColumn.Name;
                                         current.Collation = current.SchemaColumn.EscapedName;
-                                        current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.SourceAlias)) ? item.Mapping.SourceAlias : current.Collation);
+                                        current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.DestinationAlias)) ? item.Mapping.DestinationAlias : current.Collation);
                                         current.TargetName = current.SchemaColumn.clrTypeName;
                                         // Any failure while applying the attribute name, such as
                                         // the column not being found, is swallowed, and control
@@ -588,7 +588,7 @@ namespace GarbeNia
                     current.SchemaColumn = FindColumn(text2, current.IsPrimaryKey, CaseSensitiveLookup, false);
                     current.DefaultExpression = current.SchemaColumn.Name;
                     current.Collation = current.SchemaColumn.EscapedName;
-                    current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.SourceAlias)) ? item.Mapping.SourceAlias : current.Collation);
+                    current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.DestinationAlias)) ? item.Mapping.DestinationAlias : current.Collation);
                     current.TargetName = current.SchemaColumn.clrTypeName;
                 }
                 flag = true;
@@ -626,14 +626,14 @@ namespace GarbeNia
                     {
                         current.DefaultExpression = current.SchemaColumn.Name;
                         current.Collation = current.SchemaColumn.EscapedName;
-                        current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.SourceAlias)) ? item.Mapping.SourceAlias : current.Collation);
+                        current.SourceName = ((!string.IsNullOrEmpty(item.Mapping.DestinationAlias)) ? item.Mapping.DestinationAlias : current.Collation);
                     }
                 }
                 // Unresolved columns are processed only after the loop finishes, so
                 // AddUnresolvedColumn cannot change the collection while it is being enumerated.
                 if (list.Count > 0)
                 {
-                    list.ForEach(AddUnresolvedColumn);
+                    list.ForEach(RemoveEntry);
                 }
                 flag = true;
             }

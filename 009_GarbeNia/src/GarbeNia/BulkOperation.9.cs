@@ -189,7 +189,7 @@ namespace GarbeNia
             {
                 if (!(Context.Options is DataReaderWrapper))
                 {
-                    return (Context.Options is DataRowListReader) && !Context.Options.IsEmpty;
+                    return (Context.Options is DataRowListReader) && Context.Options.HasElement;
                 }
             }
 
@@ -678,13 +678,13 @@ namespace GarbeNia
 
             try
             {
-                Context.ColumnMappings.AddRange(ColumnMappings3.Select(DelegateCache.Predicates.SelectColumnMapping));
+                Context.ColumnMappings.AddRange(ColumnMappings3.Select(x => x));
                 if (ObjectMappings != null)
                     Context.ColumnMappings.AddRange(ObjectMappings.Cast<ColumnMapping>());
                 if (BasicMappings != null)
-                    Context.ColumnMappings.AddRange(BasicMappings.Select(DelegateCache.Predicates.SelectBasicColumnMapping));
+                    Context.ColumnMappings.AddRange(BasicMappings.Select(x => x.Mapping));
                 if (ExpressionMappings != null)
-                    Context.ColumnMappings.AddRange(ExpressionMappings.Select(DelegateCache.Predicates.SelectExpressionColumnMapping));
+                    Context.ColumnMappings.AddRange(ExpressionMappings.Select(x => (ColumnMapping)x.InternalAdvanced));
 
                 isSuccessed = true;
             }

@@ -27,7 +27,7 @@ namespace GarbeNia
             // not stack entries. Anything CollectSynchronizeMatchedMappings put into Results
             // before this call is lost, so the Collect step has to run afterwards.
             Context.Results.Clear();
-            Context.Results.AddRange(Context.Chunks.Where(x => x.IsComparable));
+            Context.Results.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var conditionName in IgnoreOnSynchronizeMatchedAndConditionNames)
             {
@@ -43,7 +43,7 @@ namespace GarbeNia
             // Same rebuild rule as Results: earlier additions to Errors from
             // CollectSynchronizeMatchedOneNotMappings are dropped here.
             Context.Errors.Clear();
-            Context.Errors.AddRange(Context.Chunks.Where(x => x.IsComparable));
+            Context.Errors.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var conditionName in IgnoreOnSynchronizeMatchedAndOneNotConditionNames)
             {
@@ -81,7 +81,7 @@ namespace GarbeNia
             // Groupings is rebuilt from scratch, discarding whatever CollectUpdateMatchedMappings
             // added before this call.
             Context.Groupings.Clear();
-            Context.Groupings.AddRange(Context.Chunks.Where(x => x.IsComparable));
+            Context.Groupings.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var conditionName in IgnoreOnUpdateMatchedAndConditionNames)
             {
@@ -97,7 +97,7 @@ namespace GarbeNia
             // Orderings is rebuilt from scratch, discarding whatever
             // CollectUpdateMatchedOneNotMappings added before this call.
             Context.Orderings.Clear();
-            Context.Orderings.AddRange(Context.Chunks.Where(x => x.IsComparable));
+            Context.Orderings.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
             foreach (var conditionName in IgnoreOnUpdateMatchedAndOneNotConditionNames)
             {
@@ -427,7 +427,7 @@ namespace GarbeNia
                     // The accessor is looked up with the name as given, while the schema column
                     // uses the overridden name. For example, with an override "Code" to
                     // "ItemCode", the accessor is for "Code" and the column is "ItemCode".
-                    var accessor = Context.Options.GetAccessor(columnName);
+                    var accessor = Context.Options.CreateAccessor(columnName);
                     var typeColumn = FindColumn(sourceColumnName, Context.UseIdentity, CaseSensitiveLookup, false);
                     var isMapped = false;
 

@@ -97,7 +97,7 @@ namespace GarbeNia
                     {
                         this.Context.Exclusions.Add(info);
                     }
-                    else if (m.sourceFormula != null)
+                    else if (m.sourceValueFactory != null)
                     {
                         this.Context.Inclusions.Add(info);
                     }
@@ -177,7 +177,7 @@ namespace GarbeNia
                     bool isCaseSensitive = this.Context.ForceReload;
                     bool isCaseSensitiveQuoteDest = this.Context.UseIdentity;
 
-                    if (m.CaseSensitive != ColumnMappingCaseSensitiveType.None)
+                    if (m.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit)
                     {
                         // Sensitive sets both flags; DestinationInsensitive sets only this one and
                         // SourceInsensitive sets only the second, so each mode lands in exactly
@@ -421,8 +421,8 @@ namespace GarbeNia
                                         // and only when the size is not zero.
                                         if ((int)o == 6 || (int)o == 19)
                                         {
-                                            m.Converter.HasLength = true;
-                                            m.Converter.Length = m.SchemaColumn.Size;
+                                            m.Converter.IsOptional = true;
+                                            m.Converter.Precision = m.SchemaColumn.Size;
                                         }
                                     }
                                 }
@@ -445,13 +445,13 @@ namespace GarbeNia
                                 {
                                     case SqlDbType.NChar:
                                     case SqlDbType.NVarChar:
-                                        m.Converter.HasLength = true;
-                                        m.Converter.Length = m.SchemaColumn.Size;
+                                        m.Converter.IsOptional = true;
+                                        m.Converter.Precision = m.SchemaColumn.Size;
                                         break;
                                     case SqlDbType.VarChar:
                                     case SqlDbType.Char:
-                                        m.Converter.HasLength = true;
-                                        m.Converter.Length = m.SchemaColumn.Size;
+                                        m.Converter.IsOptional = true;
+                                        m.Converter.Precision = m.SchemaColumn.Size;
                                         break;
                                     default:
                                         break;
@@ -526,22 +526,22 @@ namespace GarbeNia
                 {
                     var key = name;
                     // A name that matches no existing mapping is looked up as a table column,
-                    // after being mapped through ColumnPropertyMappings when there is an entry for
+                    // after being mapped through ColumnNameOverrides when there is an entry for
                     // it.
                     if (!this.Context.Chunks.Any(c => c.DefaultExpression == key))
                     {
                         var name2 = key;
-                        if (this.ColumnPropertyMappings != null)
+                        if (this.ColumnNameOverrides != null)
                         {
-                            if (this.ColumnPropertyMappings.ContainsKey(name2))
+                            if (this.ColumnNameOverrides.ContainsKey(name2))
                             {
-                                name2 = this.ColumnPropertyMappings[name2];
+                                name2 = this.ColumnNameOverrides[name2];
                             }
                         }
                         try
                         {
                             var column = this.FindColumn(name2, this.Context.UseIdentity, this.CaseSensitiveLookup, false);
-                            var m = new BulkColumnInfo { Converter = this.Context.Options.Resolve(key), SchemaColumn = column, Direction = ColumnMappingDirectionType.Input };
+                            var m = new BulkColumnInfo { Converter = this.Context.Options.CreateAccessor(key), SchemaColumn = column, Direction = ColumnMappingDirectionType.Input };
                             m.DefaultExpression = m.SchemaColumn.Name;
                             m.Collation = m.SchemaColumn.EscapedName;
                             m.SourceName = m.Collation;

@@ -113,6 +113,7 @@ namespace GarbeNia
         internal List<string> ErrorMessages;
         internal List<string> WarningMessages;
         internal bool HasOutputs;
+        internal bool HasNoActionOutput;
         internal LambdaExpression ColumnInputExpression3;
         internal LambdaExpression ColumnInputOutputExpression2;
         internal LambdaExpression ColumnOutputExpression2;

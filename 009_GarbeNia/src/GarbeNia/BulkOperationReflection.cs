@@ -11,7 +11,7 @@ public static class BulkOperationReflection
     {
         // Any argument that is not a BulkColumnInfo throws InvalidCastException, and a null
         // argument throws NullReferenceException.
-        return ((BulkColumnInfo) internalColumnMapping).SchemaColumn.TemporaryName;
+        return ((BulkColumnInfo) internalColumnMapping).SchemaColumn.Name;
     }
 
     public static object Get_InternalColumnMapping_DestinationColumn_DbType(object internalColumnMapping)

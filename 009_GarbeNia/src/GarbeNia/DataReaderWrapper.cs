@@ -141,7 +141,7 @@ namespace GarbeNia
         public override object GetValue(Accessor accessor) {
             // A virtual RootAccessor yields the row position instead of a column value. Any other
             // virtual accessor reads from the reader below.
-            if (accessor.IsVirtual)
+            if (accessor.IsComputed)
             {
                 if (accessor is RootAccessor)
                 {
@@ -189,7 +189,7 @@ namespace GarbeNia
         public override object GetItemAt(int i) {
             IBulkWriter writer = this.Reader as IBulkWriter;
             if (writer != null) {
-                return writer.GetItemAt(i);
+                return writer.ReadValueDelegate(i);
             }
 
             return base.GetItemAt(i);
@@ -208,7 +208,7 @@ namespace GarbeNia
         /// <returns>
         /// Bulk Operation Accessor.
         /// </returns>
-        public override Accessor GetAccessor(string name) {
+        public override Accessor CreateAccessor(string name) {
             return this.CreateKeyAccessor(name);
         }
 
@@ -243,7 +243,7 @@ namespace GarbeNia
         /// <returns>
         /// Bulk Operation Accessor.
         /// </returns>
-        public override Accessor GetAccessor(MemberAccessor hashColumn) {
+        public override Accessor CreateAccessor(MemberAccessor hashColumn) {
             return this.CreateKeyAccessor(hashColumn.ToString());
         }
 

@@ -56,7 +56,7 @@ namespace GarbeNia
         public override object GetValue(Accessor accessor) {
             // A virtual RootAccessor returns the position. Everything else, virtual or not, is
             // read from the current DataRow.
-            if (accessor.IsVirtual)
+            if (accessor.IsComputed)
             {
                 if (accessor is RootAccessor)
                 {
@@ -79,7 +79,7 @@ namespace GarbeNia
         /// <returns>
         /// Bulk Operation Accessor.
         /// </returns>
-        public override Accessor GetAccessor(string name) {
+        public override Accessor CreateAccessor(string name) {
             return this.CreateKeyAccessor(name);
         }
 
@@ -106,7 +106,7 @@ namespace GarbeNia
         /// <returns>
         /// Bulk Operation Accessor.
         /// </returns>
-        public override Accessor GetAccessor(MemberAccessor hashColumn) {
+        public override Accessor CreateAccessor(MemberAccessor hashColumn) {
             return this.CreateKeyAccessor(hashColumn.ToString());
         }
 

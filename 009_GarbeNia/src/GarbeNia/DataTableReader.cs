@@ -48,7 +48,7 @@ namespace GarbeNia
         /// <returns>
         /// Bulk Operation Accessor.
         /// </returns>
-        public override Accessor GetAccessor(string name) {
+        public override Accessor CreateAccessor(string name) {
             return this.CreateKeyAccessor(name);
         }
 
@@ -87,7 +87,7 @@ namespace GarbeNia
         /// <returns>
         /// Bulk Operation Accessor.
         /// </returns>
-        public override Accessor GetAccessor(MemberAccessor hashColumn) {
+        public override Accessor CreateAccessor(MemberAccessor hashColumn) {
             return this.CreateKeyAccessor(hashColumn.ToString());
         }
 
@@ -142,7 +142,7 @@ namespace GarbeNia
         /// Bulk Operation Value.
         /// </returns>
         public override object GetValue(Accessor accessor) {
-            if (accessor.IsVirtual)
+            if (accessor.IsComputed)
             {
                 if (accessor is RootAccessor)
                 {

@@ -42,7 +42,7 @@ namespace GarbeNia
                     if (!hashedAffectedBy.Contains(zzz_index)) notAffectedByIndexList.Add(zzz_index);
                 }
 
-                List<object> notAffectedByRowList = notAffectedByIndexList.Select(i => notAffectedBy.GetItem(i)).ToList();
+                List<object> notAffectedByRowList = notAffectedByIndexList.Select(i => notAffectedBy.GetItemAt(i)).ToList();
 
                 // The code assumes at least one row was not affected. If every index in the range
                 // is present, the list is empty and indexing item [0] throws.

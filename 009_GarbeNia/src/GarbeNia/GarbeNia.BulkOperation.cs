@@ -277,7 +277,7 @@ namespace GarbeNia
 
             if (this.RawDataSource != null)
             {
-                object iterator = this.Context.Options.CurrentValue;
+                object iterator = this.Context.Options.Current;
 
                 if (iterator is DataTable)
                 {
@@ -361,7 +361,7 @@ namespace GarbeNia
 
         void ResolveTableMapping()
         {
-            this.Context.DestinationName = NameResolver.SchemaQuote(this.Context.MappedName, true);
+            this.Context.DestinationName = SqlServerMetadata.QuoteQualifiedName(this.Context.MappedName);
             // If quoting changed the name, ReplaceInNames is set so that later name handling uses
             // the quoted form.
             bool isBracketNamed = !this.Context.MappedName.Equals(this.Context.DestinationName);
@@ -378,7 +378,7 @@ namespace GarbeNia
                 // conversion below is skipped.
                 if (RawDataSource is IBulkWriter)
                 {
-                    ((IBulkWriter)RawDataSource).SearchIdentity(this.Context.Overrides);
+                    ((IBulkWriter)RawDataSource).CollectNonStringColumns(this.Context.Overrides);
                     return;
                 }
                 else if (RawDataSource is System.Data.DataTable)
@@ -462,11 +462,11 @@ namespace GarbeNia
 
                 // An explicit mapping renames the destination column. Unmapped fields use the
                 // property name unchanged.
-                if (this.mappingColumns != null)
+                if (this.ColumnNameOverrides != null)
                 {
-                    if (this.mappingColumns.ContainsKey(destinationColumnName))
+                    if (this.ColumnNameOverrides.ContainsKey(destinationColumnName))
                     {
-                        destinationColumnName = this.mappingColumns[destinationColumnName];
+                        destinationColumnName = this.ColumnNameOverrides[destinationColumnName];
                     }
                 }
 
@@ -479,7 +479,7 @@ namespace GarbeNia
 
                     filter.Reference = new BulkColumnInfo()
                     {
-                        Converter = this.Context.Options.GetCurrentTypeAccessor(propertyName),
+                        Converter = this.Context.Options.CreateAccessor(propertyName),
                         SchemaColumn = dbColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };

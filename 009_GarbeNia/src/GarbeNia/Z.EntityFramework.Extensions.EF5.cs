@@ -33,14 +33,14 @@ namespace GarbeNia
                 MemberInfo memberInfo = accessor.Members.Last();
                 string destinationName;
 
-                if (mapping != null && mapping.ContainsKey(sourceName)) destinationName = mapping[sourceName];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceName)) destinationName = ColumnNameOverrides[sourceName];
                 else if (!TryGetSchemaAttribute(memberInfo, out destinationName) || !TryFindColumn(destinationName, Context.UseIdentity, CaseSensitiveLookup, false)) destinationName = sourceName;
 
                 try
                 {
                     Column column = FindColumn(destinationName, Context.UseIdentity, CaseSensitiveLookup, false);
 
-                    var columnMapping = new BulkColumnInfo() { Converter = Context.Options.GetConverter(accessor),
+                    var columnMapping = new BulkColumnInfo() { Converter = Context.Options.CreateAccessor(accessor),
                                                                SchemaColumn = column,
                                                                Direction = ColumnMappingDirectionType.Input };
 
@@ -75,7 +75,7 @@ namespace GarbeNia
                         string destinationName2 = "";
                         string sourceName2 = sourceName + "." + propertyInfo.Name;
 
-                        if (mapping != null && mapping.ContainsKey(sourceName2)) destinationName2 = mapping[sourceName2];
+                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceName2)) destinationName2 = ColumnNameOverrides[sourceName2];
                         else if (!TryGetSchemaAttribute(memberInfo, out destinationName2) || !TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false))
                         {
                             destinationName2 = sourceName + "." + propertyInfo.Name;
@@ -84,7 +84,7 @@ namespace GarbeNia
                             if (!TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false)) continue;
                         }
 
-                        var columnMapping2 = new BulkColumnInfo() { Converter = Context.Options.GetConverter(sourceName2),
+                        var columnMapping2 = new BulkColumnInfo() { Converter = Context.Options.CreateAccessor(sourceName2),
                                                                     SchemaColumn = FindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false),
                                                                     Direction = ColumnMappingDirectionType.Input };
 
@@ -116,14 +116,14 @@ namespace GarbeNia
                 MemberInfo memberInfo = accessor.Members.Last();
                 string destinationName;
 
-                if (mapping != null && mapping.ContainsKey(sourceName)) destinationName = mapping[sourceName];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceName)) destinationName = ColumnNameOverrides[sourceName];
                 else if (!TryGetSchemaAttribute(memberInfo, out destinationName) || !TryFindColumn(destinationName, Context.UseIdentity, CaseSensitiveLookup, false)) destinationName = sourceName;
 
                 try
                 {
                     Column column = FindColumn(destinationName, Context.UseIdentity, CaseSensitiveLookup, false);
 
-                    var columnMapping = new BulkColumnInfo() { Converter = Context.Options.GetConverter(accessor),
+                    var columnMapping = new BulkColumnInfo() { Converter = Context.Options.CreateAccessor(accessor),
                                                                SchemaColumn = column,
                                                                Direction = ColumnMappingDirectionType.Output };
 
@@ -153,14 +153,14 @@ namespace GarbeNia
                         string destinationName2 = "";
                         string sourceName2 = sourceName + "." + propertyInfo.Name;
 
-                        if (mapping != null && mapping.ContainsKey(sourceName2)) destinationName2 = mapping[sourceName2];
+                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceName2)) destinationName2 = ColumnNameOverrides[sourceName2];
                         else if (!TryGetSchemaAttribute(memberInfo, out destinationName2) || !TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false))
                         {
                             destinationName2 = sourceName + "." + propertyInfo.Name;
                             if (!TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false)) continue;
                         }
 
-                        var columnMapping2 = new BulkColumnInfo() { Converter = Context.Options.GetConverter(sourceName2),
+                        var columnMapping2 = new BulkColumnInfo() { Converter = Context.Options.CreateAccessor(sourceName2),
                                                                     SchemaColumn = FindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false),
                                                                     Direction = ColumnMappingDirectionType.Output };
 
@@ -248,7 +248,7 @@ namespace GarbeNia
 			{
 				// Temporary tables are never cached, since their schema belongs to one connection;
 				// a disabled cache or a null table also skips the add but still counts as success.
-				if (!DisableInformationSchemaCache && Context.TargetTable != null && !Context.TargetTable.IsTemporaryTable)
+				if (!DisableInformationSchemaCache && Context.TargetTable != null && !Context.TargetTable.IsTempTable)
 				{
 					// GetOrAdd keeps the first table stored for a key; a later call with the same
 					// key does not replace it.
@@ -270,7 +270,7 @@ namespace GarbeNia
 			Exception exception = null;
 			try
 			{
-				Context.TargetTable = Compiler.FetchInformationSchemaTable();
+				Context.TargetTable = Compiler.GetTable();
 				success = true;
 			}
 			catch (Exception exc)
@@ -289,7 +289,7 @@ namespace GarbeNia
 				try
 				{
 					Context.UseDestinationName = true;
-					Context.TargetTable = Compiler.FetchInformationSchemaTable();
+					Context.TargetTable = Compiler.GetTable();
 					retrySuccess = true;
 				}
 				catch (Exception)
@@ -367,7 +367,7 @@ namespace GarbeNia
 			{
 				Context.IsComplete = previousContext.IsComplete;
 				Context.IsReadOnly = previousContext.IsReadOnly;
-				Context.IsPrepared = previousContext.IsPrepared;
+				Context.ResolveProviderFromSchema = previousContext.ResolveProviderFromSchema;
 			}
 
 			// Insensitive sets both flags; DestinationInsensitive sets only ForceReload and

@@ -97,5 +97,14 @@ namespace GarbeNia.Internal.InformationSchema
         /// Identity if this column is nullable.
         /// </summary>
         internal bool isNullable = true;
+
+        /// <summary>
+        /// False when the server hid the default value definition from the current user (the
+        /// schema query then answers DRALAVEL_ERROR_DEFAULT_DRALAVEL).
+        /// </summary>
+        internal bool RightToViewDefinition => DefaultValueSql != "DRALAVEL_ERROR_DEFAULT_DRALAVEL";
+
+        /// <summary>True when the schema query told whether the column has a default value.</summary>
+        internal bool HasResultForDefaultValueOption => DefaultValueSql != null;
     }
 }

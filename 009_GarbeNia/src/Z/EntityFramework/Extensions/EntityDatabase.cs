@@ -6,7 +6,6 @@ using System.Data.Entity.Infrastructure;
 using System.Data.SqlClient;
 using System.Linq.Expressions;
 using GarbeNia;
-using Z.EntityFramework.Extensions.Core.Common.Sql;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 using Z.EntityFramework.Extensions;
 

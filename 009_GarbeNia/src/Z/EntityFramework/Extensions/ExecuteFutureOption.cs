@@ -1,4 +1,3 @@
-using Z.EntityFramework.Extensions.FutureQuery;
 
 namespace Z.EntityFramework.Extensions 
 {

@@ -4,7 +4,7 @@ using System;
 using System.Data.Entity;
 using System.Reflection;
 
-internal static class TypeFieldExtensions
+internal static class ReflectionExtensions
 {
     /// <summary>
     /// Search a field recursively (include parent class)
@@ -25,6 +25,19 @@ internal static class TypeFieldExtensions
                 field = GetField(type.BaseType, name, bindingAttr, true);
 
         return field;
+    }
+
+    /// <summary>
+    /// Search a property recursively (include parent class)
+    /// </summary>
+    internal static PropertyInfo GetProperty(this Type type, string name, BindingFlags bindingAttr, bool recursif)
+    {
+        var property = type.GetProperty(name, bindingAttr);
+
+        if (property == null && recursif && type != typeof(object) && type.BaseType != null)
+            property = GetProperty(type.BaseType, name, bindingAttr, true);
+
+        return property;
     }
 }
 #endif
