@@ -69,7 +69,7 @@ internal class BulkMappingBuilder
                 // InputOutput. A column with no mapping is added with direction None, so it is
                 // flagged without being written.
                 if (bulkOperation.AllowConcurrency)
-                    foreach (ScalarAccessorMapping i in entitySchemaType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(i => i.IsConcurrency))
+                    foreach (ScalarAccessorMapping i in entitySchemaType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(i => i.IsPartOfConcurrency))
                     {
                         // ReSharper disable once AccessToModifiedClosure
                         // ReSharper disable once LoopCanBeConvertedToQuery

@@ -77,7 +77,7 @@ internal class BulkWriteHelper
             {
                 // An untyped list goes ahead only when exactly one type mapping in the set has
                 // T0's name. Zero or several matches throw.
-                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.EntityType.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -95,7 +95,7 @@ internal class BulkWriteHelper
                     // Items are grouped by exact concrete type name. Items whose type name matches
                     // no mapping in the set are never sent. Empty groups return early in the
                     // callee.
-                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
+                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.EntityType.Name), items.Capacity);
                     BulkInsertRows(operation, context, entities, true, null, null);
                 });
             }
@@ -189,12 +189,12 @@ internal class BulkWriteHelper
 
             var mappings = SqlColumnMappings.GetColumnMappings(context, targetName).ToList();
             mappings.ForEach(x => ColumnMappingExtensions.Add(operation.ColumnMappings, x.SourceColumn, x.DestinationColumn));
-            operation.SourceToDestinationColumns = mappings.ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
+            operation.ColumnNameOverrides = mappings.ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
 
             // ColumnMapping
             if (operation.AllowConcurrency)
             {
-                var concurrencyProperties = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsConcurrencyColumn);
+                var concurrencyProperties = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsPartOfConcurrency);
                 foreach (var concurrencyProperty in concurrencyProperties)
                 {
                     // A concurrency column that is already mapped is flagged and widened from
@@ -222,7 +222,7 @@ internal class BulkWriteHelper
             // the root table of that hierarchy owns the identity column.
             if (!entityModel.IsTPT || entityModel.BaseType == null)
             {
-                var identityColumns = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsIdentityColumn);
+                var identityColumns = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsIdentity);
                 foreach (var identityColumn in identityColumns)
                 {
                     var identityColumnMapped = operation.ColumnMappings.Find(item => item.SourceName == identityColumn.AccessorPath);
@@ -257,7 +257,7 @@ internal class BulkWriteHelper
         else
         {
             var mappings = SqlColumnMappings.GetColumnMappings(context, targetName);
-            operation.SourceToDestinationColumns = mappings.ToList().ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
+            operation.ColumnNameOverrides = mappings.ToList().ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
         }
 
         if (string.IsNullOrEmpty(operation.DestinationTableName))
@@ -350,7 +350,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.EntityType.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -365,7 +365,7 @@ internal class BulkWriteHelper
             { // Subclasses
                 entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
-                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
+                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.EntityType.Name), items.Capacity);
                     BulkInsertRecords(operation, context, entities, true, extraColumns, null, null);
                 });
             }
@@ -700,7 +700,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.EntityType.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -715,7 +715,7 @@ internal class BulkWriteHelper
             { // Subclasses
                 entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
-                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
+                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.EntityType.Name), items.Capacity);
                     BulkMergeRecords(operation, context, entities, true, null, null);
                 });
             }
@@ -961,7 +961,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.EntityType.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -976,7 +976,7 @@ internal class BulkWriteHelper
             { // Subclasses
                 entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
-                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
+                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.EntityType.Name), items.Capacity);
                     BulkSynchronizeRecords(operation, context, entities, true, null, null);
                 });
             }
@@ -1044,11 +1044,11 @@ internal class BulkWriteHelper
 
             var mappings = SqlColumnMappings.GetColumnMappings(context, targetName).ToList();
             mappings.ForEach(x => ColumnMappingExtensions.Add(operation.ColumnMappings, x.SourceColumn, x.DestinationColumn));
-            operation.SourceToDestinationColumns = mappings.ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
+            operation.ColumnNameOverrides = mappings.ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
 
             if (operation.AllowConcurrency)
             {
-                var concurrencyProperties = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsConcurrencyColumn);
+                var concurrencyProperties = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsPartOfConcurrency);
                 foreach (var concurrencyProperty in concurrencyProperties)
                 {
                     // Concurrency columns are always added here with direction None, even if
@@ -1060,7 +1060,7 @@ internal class BulkWriteHelper
 
             if (!entityModel.IsTPT || entityModel.BaseType == null)
             {
-                var identityColumns = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsIdentityColumn);
+                var identityColumns = entityModel.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsIdentity);
                 foreach (var identityColumn in identityColumns)
                 {
                     var identityColumnMapped = operation.ColumnMappings.Find(item => item.SourceName == identityColumn.AccessorPath);
@@ -1099,7 +1099,7 @@ internal class BulkWriteHelper
         else
         {
             var mappings = SqlColumnMappings.GetColumnMappings(context, targetName);
-            operation.SourceToDestinationColumns = mappings.ToList().ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
+            operation.ColumnNameOverrides = mappings.ToList().ToDictionary(x => x.SourceColumn, x => x.DestinationColumn);
         }
 
         var inputDirection = ColumnMappingDirectionType.InputOutput;
@@ -1251,7 +1251,7 @@ internal class BulkWriteHelper
 
             if (operation.IsBulkOperation)
             {
-                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.Name);
+                var totalSet = entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.Count(y => typeof(T0).Name == y.EntityType.Name);
                 if (totalSet == 1)
                 {
                     var entities = ObjectExtensions.ToOptimizedList<object>(items, items.Capacity);
@@ -1266,7 +1266,7 @@ internal class BulkWriteHelper
             { // Subclasses
                 entityModel.EntitySet.EntitySetMapping.EntityTypeMappings.ForEach(schemaEntityType =>
                 {
-                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.Name), items.Capacity);
+                    var entities = ObjectExtensions.ToOptimizedList<object>(items.Where(x => ObjectContext.GetObjectType(x.GetType()).Name == schemaEntityType.EntityType.Name), items.Capacity);
                     BulkUpdateRecords(operation, context, entities, true, null, null);
                 });
             }

@@ -9,7 +9,7 @@ using GarbeNia;
 /// connection string, and unwraps the profiler connections that wrap a provider's own connection.
 /// Each constructor call is compiled once into a cached delegate.
 /// </summary>
-internal class ConnectionUnwrapper
+internal static class ConnectionUnwrapper
 {
     private static Func<DbConnection> microsoftSqlConnection;
     private static Func<DbConnection> systemSqlConnection;
@@ -131,6 +131,23 @@ internal class ConnectionUnwrapper
     public static DbConnection UnwrapHibernatingRhinos(DbConnection connection)
     {
         return GetWrapped(connection, "Inner");
+    }
+
+    /// <summary>
+    /// The provider connection inside a Glimpse, MiniProfiler or HibernatingRhinos profiler
+    /// connection; any other connection is returned as is.
+    /// </summary>
+    public static DbConnection UnwrapConnection(this DbConnection connection)
+    {
+        var type = connection.GetType();
+        if (type.Name == "GlimpseDbConnection")
+            return UnwrapGlimpse(connection);
+        if (type.Name == "ProfiledDbConnection")
+            return UnwrapProfiled(connection);
+        if (type.FullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture))
+            return UnwrapHibernatingRhinos(connection);
+
+        return connection;
     }
 
     private static DbConnection GetWrapped(DbConnection connection, string propertyName)

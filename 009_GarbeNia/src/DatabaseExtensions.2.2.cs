@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DatabaseExtensions
 {
     /// <summary>

@@ -7,6 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DatabaseExtensions
 {
     public static Task ExecuteReaderAsync(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, Func<DbDataReader, Task> readerAction, CancellationToken cancellationToken = default(CancellationToken))

@@ -8,6 +8,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Z.EntityFramework.Extensions;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DatabaseExtensions
 {
     /// <summary>

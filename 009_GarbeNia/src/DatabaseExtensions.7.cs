@@ -4,6 +4,8 @@ using System.Data.Entity;
 using System.Xml;
 using Z.EntityFramework.Extensions;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DatabaseExtensions
 {
     /// <summary>

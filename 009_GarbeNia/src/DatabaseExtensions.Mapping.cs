@@ -4,6 +4,8 @@ using System.Data.Common;
 using System.Data.Entity.Infrastructure;
 using Z.EntityFramework.Extensions;
 
+namespace Z.EntityFramework.Extensions;
+
 // ReSharper disable once CheckNamespace
 public static partial class DatabaseExtensions
 {

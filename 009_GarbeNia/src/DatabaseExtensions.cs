@@ -6,6 +6,8 @@ using System.Data.Entity;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DatabaseExtensions
 	{
 		/// <summary>

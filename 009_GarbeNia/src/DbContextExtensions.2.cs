@@ -15,6 +15,8 @@ using Z.EntityFramework.Extensions;
 using GarbeNia;
 using Z.EntityFramework.Extensions.Core;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>
 /// Entity Framework extensions methods
 /// </summary>

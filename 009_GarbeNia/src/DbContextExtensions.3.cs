@@ -11,6 +11,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using GarbeNia;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>
 /// A class representing DbContextExtensions
 /// </summary>

@@ -14,6 +14,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using GarbeNia;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DbContextExtensions
 {
     #region async

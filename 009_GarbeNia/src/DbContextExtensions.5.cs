@@ -10,6 +10,8 @@ using System.Reflection;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>A DbContext extensions.</summary>
 public static partial class DbContextExtensions
 {
@@ -67,7 +69,7 @@ public static partial class DbContextExtensions
         // The setter writes into the reader's own row buffer. The getter indexes the caller's
         // result list by position, so that list must hold at least as many items as the rows read
         // back; a null result list fails only when the getter is called.
-        dr.ValueSetter = (x, y, z) => dr.rows[x][y] = z;
+        dr.ValueSetter = (x, y, z) => dr.Rows.rows[x][y] = z;
         dr.ValueGetter = x => result[x];
 
         return dr;
@@ -119,7 +121,7 @@ public static partial class DbContextExtensions
         ExcludeSpatialColumns(dr, dataContext);
 
         dr.RowFactory = reader => new ReaderRow(reader);
-        dr.ValueSetter = (x, y, z) => dr.rows[x][y] = z;
+        dr.ValueSetter = (x, y, z) => dr.Rows.rows[x][y] = z;
         dr.ValueGetter = x => result[x];
 
         return dr;
@@ -161,7 +163,7 @@ public static partial class DbContextExtensions
 
         // The assembly check runs only when spatial columns were collected. An empty list is still
         // assigned to the reader.
-        if (spatialColumns.Count > 0 && !EntityFrameworkManager.IsSqlTypeAssemblyResolved)
+        if (spatialColumns.Count > 0 && !EntityFrameworkManager.SqlTypeAssemblyReady)
             throw new Exception("SqlTypeAssembly could not be resolved. Please report us error to help us to fix this issue (support@vendor.example).");
 
         dr.columnList = spatialColumns;
@@ -414,7 +416,7 @@ public static partial class DbContextExtensions
         {
             // This check is made only when at least one spatial column exists, so tables without
             // one never depend on the SQL type assembly.
-            if (!EntityFrameworkManager.IsSqlTypeAssemblyResolved)
+            if (!EntityFrameworkManager.SqlTypeAssemblyReady)
                 throw new Exception("SqlTypeAssembly could not be resolved. Please report us error to help us to fix this issue (support@vendor.example).");
 
             foreach (DataColumn column in spatialColumns)

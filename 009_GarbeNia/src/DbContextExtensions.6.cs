@@ -17,6 +17,8 @@ using Z.EntityFramework.Extensions;
 using Environment = System.Environment;
 using System.Reflection;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>
 /// This static class includes extensions methods for Entity Framework ObjectContext and DbContext
 /// (DbContext part)
@@ -235,7 +237,7 @@ public static partial class DbContextExtensions
         // Schema and delegate caches are global too, so they are rebuilt on the next operation
         // against the new mapping.
         InformationSchemaManager.ClearInformationSchemaTable();
-        global::DelegateCache.ClearCaches();
+        GarbeNia.DelegateCache.ClearCaches();
     }
 #endregion
 

@@ -16,10 +16,17 @@ using GarbeNia;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DbContextExtensions
 {
   private sealed partial class BulkConnectionContext
   {
+    public Action<GarbeNia.BulkOperation> ConfigureOperation;
+    public System.Data.Entity.DbContext Context;
+    public bool ConnectionOpenedHere;
+    public System.Data.Common.DbTransaction OwnedTransaction;
+
     /// <summary>
     /// Attaches a connection and transaction to a bulk operation, reusing the context's own where
     /// possible so the bulk work joins the same unit of work as the context.

@@ -8,6 +8,8 @@ using System.Threading;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DbContextExtensions
 {
     #region BulkSaveChanges
@@ -126,26 +128,4 @@ public static partial class DbContextExtensions
 
     #endregion
 
-    #region BulkInsert
-
-    /// <summary>
-    /// Bulk inserts entities into database with cancellationToken support.
-    /// </summary>
-    /// <typeparam name="T">The entity type.</typeparam>
-    /// <param name="context">The context.</param>
-    /// <param name="entities">The entities.</param>
-    /// <param name="actionOption">The action option.</param>
-    /// <param name="cancellationToken">The cancellation token.</param>
-    public static async Task BulkInsertAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> actionOption, CancellationToken cancellationToken) where T : class
-    {
-        // The entities are enumerated only when Execute runs on the background thread, not when
-        // this call is made. The sequence must stay unchanged until the task completes.
-        var closure = new BulkInsertClosure2<T> { Context = context, Entities = entities, ConfigureOperation = actionOption };
-        // This uses the generic wrapper, so the entity type T flows through to the configured
-        // operation.
-        closure.ConfigureOperation = BulkOperationExtensions.WithCancellation2<T>(closure.ConfigureOperation, cancellationToken);
-        await Task.Run(() => closure.Execute(), cancellationToken).ConfigureAwait(false);
-    }
-
-    #endregion
 }

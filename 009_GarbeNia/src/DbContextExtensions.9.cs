@@ -8,6 +8,8 @@ using System.Linq.Expressions;
 using GarbeNia;
 using System.Data.Entity;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DbContextExtensions
 {
     #region BulkDelete - Async
@@ -28,7 +30,7 @@ public static partial class DbContextExtensions
         // Here the token is given only to Task.Run, so it can stop the task from starting but is
         // not passed into BulkDelete; once the delete has begun it runs to completion and the
         // returned count is still delivered.
-        return await Task.Run(() => query.BulkDelete(bulkOperationAction), cancellationToken).ConfigureAwait(false);
+        return await Task.Run(() => query.DeleteFromQuery(bulkOperationAction), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -54,7 +56,7 @@ public static partial class DbContextExtensions
         // token is already cancelled, while the token folded into optionsAction by
         // WithCancellation2 is what lets a running bulk operation see a later cancellation.
         await
-             Task.Run(() => context.BulkSave(entity, optionsAction)
+             Task.Run(() => context.SingleMerge(entity, optionsAction)
                 , cancellationToken
             ).ConfigureAwait(false);
     }
@@ -78,7 +80,7 @@ public static partial class DbContextExtensions
         // The synchronous insert runs on a thread-pool thread, and ConfigureAwait(false) means the
         // code after the await does not resume on the caller's synchronization context.
         await
-            Task.Run(() => context.BulkInsert(entity, optionsAction)
+            Task.Run(() => context.SingleInsert(entity, optionsAction)
                 , cancellationToken
             ).ConfigureAwait(false);
     }
@@ -102,7 +104,7 @@ public static partial class DbContextExtensions
         // Same pattern as the save and insert: the token both gates Task.Run and travels inside
         // optionsAction into the merge.
         await
-            Task.Run(() => context.BulkMerge(entity, optionsAction)
+            Task.Run(() => context.SingleMerge(entity, optionsAction)
                 , cancellationToken
             ).ConfigureAwait(false);
     }
@@ -126,7 +128,7 @@ public static partial class DbContextExtensions
         // Same wrapping as the other single-entity variants; the caller's options run inside the
         // factory and cancellation wrappers.
         await
-            Task.Run(() => context.BulkUpdate(entity, optionsAction)
+            Task.Run(() => context.SingleUpdate(entity, optionsAction)
                 , cancellationToken
             ).ConfigureAwait(false);
     }
@@ -150,7 +152,7 @@ public static partial class DbContextExtensions
         // Unlike the query-based BulkDeleteAsync, this variant passes the token into the operation
         // through optionsAction, and it returns no row count.
         await
-            Task.Run(() => context.BulkDelete(entity, optionsAction)
+            Task.Run(() => context.SingleDelete(entity, optionsAction)
                 , cancellationToken
             ).ConfigureAwait(false);
     }
@@ -169,7 +171,7 @@ public static partial class DbContextExtensions
     {
         // No token is taken here, so this overload cannot be cancelled once called; the other
         // BulkUpdateAsync overload accepts one.
-        return await Task.Run(() => query.BulkUpdate(updateExpression)).ConfigureAwait(false);
+        return await Task.Run(() => query.UpdateFromQuery(updateExpression)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -187,7 +189,7 @@ public static partial class DbContextExtensions
     {
         // As with the query delete, the token only guards the start of Task.Run and is not passed
         // into BulkUpdate, so an update already running is not interrupted.
-        return await Task.Run(() => query.BulkUpdate(updateExpression)
+        return await Task.Run(() => query.UpdateFromQuery(updateExpression)
             , cancellationToken
         ).ConfigureAwait(false);
     }

@@ -12,6 +12,8 @@ using Z.EntityFramework.Extensions;
 using System.Threading;
 using System.Threading.Tasks;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DbContextExtensions
 {
   public static async Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory, CancellationToken cancellationToken) where T : class
@@ -38,7 +40,7 @@ public static partial class DbContextExtensions
     // The pre hook receives the context and the original enumerable before any batching, and the
     // post hook receives the same enumerable only after the operation is disposed.
     if (EntityFrameworkManager.PreBulkSynchronize != null)
-      EntityFrameworkManager.PreBulkSynchronize((object) @this, (object) entities);
+      EntityFrameworkManager.PreBulkSynchronize(@this, (object) entities);
     // The ObjectContext obtained here is not used further in this method.
     ObjectContext objectContext = ((IObjectContextAdapter) @this).ObjectContext;
     using (EntityBulkOperation<T> bulkOperation = DbContextExtensions.CreateBulkOperationWithFactory<T>(@this, bulkOperationFactory))
@@ -65,7 +67,7 @@ public static partial class DbContextExtensions
     }
     if (EntityFrameworkManager.PostBulkSynchronize == null)
       return;
-    EntityFrameworkManager.PostBulkSynchronize((object) @this, (object) entities);
+    EntityFrameworkManager.PostBulkSynchronize(@this, (object) entities);
   }
 
   public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities) where T : class
@@ -106,7 +108,7 @@ public static partial class DbContextExtensions
   public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities, Action<EntityBulkOperation<T>> bulkOperationFactory) where T : class
   {
     if (EntityFrameworkManager.PreBulkUpdate != null)
-      EntityFrameworkManager.PreBulkUpdate((object) @this, (object) entities);
+      EntityFrameworkManager.PreBulkUpdate(@this, (object) entities);
     // The ObjectContext obtained here is not used further in this method.
     ObjectContext objectContext = ((IObjectContextAdapter) @this).ObjectContext;
     using (EntityBulkOperation<T> bulkOperation = DbContextExtensions.CreateBulkOperationWithFactory<T>(@this, bulkOperationFactory))
@@ -125,7 +127,7 @@ public static partial class DbContextExtensions
       if (bulkOperation.IncludeGraph)
       {
         bool shouldDispose;
-        DbContext context = EntityFrameworkManager.GetContext<T>(@this, bulkOperation, (IEnumerable<T>) entities, bulkOperation.UnsafeMode, out shouldDispose);
+        DbContext context = EntityFrameworkManager.InsertEntitiesWithFallback(@this, bulkOperation, (IEnumerable<T>) entities, bulkOperation.UnsafeMode, out shouldDispose);
         Action<BulkOperation> includeGraphOperation = bulkOperation.IncludeGraphOperationBuilder;
         context.BulkSaveChanges(false, (Action<BulkOperation>) (x1 =>
         {
@@ -135,7 +137,7 @@ public static partial class DbContextExtensions
         // GetContext reports through shouldDispose whether the context it returned must be
         // released here; the caller's own context is handed to CallDispose along with it.
         if (shouldDispose)
-          EntityFrameworkManager.CallDispose(context, @this);
+          EntityFrameworkManager.ReattachEntities(context, @this);
         // This return also skips the post-update hook.
         return;
       }
@@ -155,7 +157,7 @@ public static partial class DbContextExtensions
     }
     if (EntityFrameworkManager.PostBulkUpdate == null)
       return;
-    EntityFrameworkManager.PostBulkUpdate((object) @this, (object) entities);
+    EntityFrameworkManager.PostBulkUpdate(@this, (object) entities);
   }
 
   public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities) where T : class

@@ -14,6 +14,8 @@ using Z.EntityFramework.Extensions.Core.Infrastructure;
 using System.Runtime.Caching;
 using GarbeNia;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DbContextExtensions
 {
 	/// <summary>

@@ -13,13 +13,13 @@ internal partial class EdmxModelLoader
         var manyToMany = conceptualSchema.Associations.Where(DelegateCache.Instance.IsManyToMany).ToList();
         foreach (var relationship in manyToMany)
         {
-            relationship.AssociationSet.IsEntityTypeRefIndex0 = true;
+            relationship.AssociationSet.IsFirstStateSet = true;
             model.SaveOrder.AssociationSetsIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in manyToMany)
         {
-            relationship.AssociationSet.IsEntityTypeRefIndex1 = true;
+            relationship.AssociationSet.IsSecondStateSet = true;
             model.SaveOrder.AssociationSetsIndex1.Add(relationship.AssociationSet);
         }
 
@@ -28,26 +28,26 @@ internal partial class EdmxModelLoader
         var zeroOrOneToManyOptional = conceptualSchema.Associations.Where(DelegateCache.Instance.IsZeroOrOneToManyOptional).ToList();
         foreach (var relationship in zeroOrOneToManyOptional)
         {
-            relationship.AssociationSet.IsForeignKeyRefIndex0 = true;
+            relationship.AssociationSet.IsThirdStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in zeroOrOneToManyOptional)
         {
-            relationship.AssociationSet.IsForeignKeyRefIndex1 = true;
+            relationship.AssociationSet.IsFourthStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
 
         var oneToManyOptional = conceptualSchema.Associations.Where(DelegateCache.Instance.IsOneToManyOptional).ToList();
         foreach (var relationship in oneToManyOptional)
         {
-            relationship.AssociationSet.IsForeignKeyRefIndex0 = true;
+            relationship.AssociationSet.IsThirdStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
         }
 
         foreach (var relationship in oneToManyOptional)
         {
-            relationship.AssociationSet.IsForeignKeyRefIndex1 = true;
+            relationship.AssociationSet.IsFourthStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
 
@@ -72,7 +72,7 @@ internal partial class EdmxModelLoader
         var oneToMany = conceptualSchema.Associations.Where(DelegateCache.Instance.IsOneToMany).ToList();
         foreach (var relationship in oneToMany)
         {
-            relationship.AssociationSet.IsForeignKeyRefIndex0 = true;
+            relationship.AssociationSet.IsThirdStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex0.Add(relationship.AssociationSet);
         }
 
@@ -81,7 +81,7 @@ internal partial class EdmxModelLoader
             // One-to-many sets get IsForeignKeyRefIndex2 rather than IsForeignKeyRefIndex1, yet
             // are still added to AssociationSetsFkIndex1, so the flag and the collection differ
             // here unlike the optional cases above.
-            relationship.AssociationSet.IsForeignKeyRefIndex2 = true;
+            relationship.AssociationSet.IsFifthStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
 
@@ -89,7 +89,7 @@ internal partial class EdmxModelLoader
         // the first.
         foreach (var relationship in conceptualSchema.Associations.Where(DelegateCache.Instance.IsZeroOrOneToZeroOrOne).ToList())
         {
-            relationship.AssociationSet.IsForeignKeyRefIndex1 = true;
+            relationship.AssociationSet.IsFourthStateSet = true;
             model.SaveOrder.AssociationSetsFkIndex1.Add(relationship.AssociationSet);
         }
     }

@@ -55,7 +55,7 @@ internal partial class EdmxModelLoader {
                 {
                     foreach (var sa in bt.EntityTypeMapping.MappingFragment.ScalarAccessors)
                     {
-                        if (!entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Exists(s => s.Name == sa.Name))
+                        if (!entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Exists(s => s.AccessorPath == sa.AccessorPath))
                             entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Add(sa);
                     }
                 }

@@ -13,7 +13,7 @@ internal class EntityBulkTableBuilder
             // Columns filled from a relationship rather than an entity property get the
             // ZZZ_Association_ prefix and the store column name, so they cannot clash with
             // property paths.
-            if (accessor.mpc)
+            if (accessor.IsNavigation)
                 dataTable.Columns.Add(("ZZZ_Association_" + accessor.ColumnName), accessor.Type);
             else
                 dataTable.Columns.Add(accessor.AccessorPath, accessor.Type);
@@ -63,11 +63,11 @@ internal class EntityBulkTableBuilder
             foreach (ScalarAccessorMapping accessor in entity.EntityTypeMapping.MappingFragment.ScalarAccessors)
                 try
                 {
-                    if (accessor.mpc)
+                    if (accessor.IsNavigation)
                     {
                         relatedEnd = DbContextExtensions.GetObjectContext(context).ObjectStateManager
                             .GetObjectStateEntry(@object).RelationshipManager
-                            .GetRelatedEnd(accessor.era, accessor.erc);
+                            .GetRelatedEnd(accessor.RelationshipName, accessor.TargetRoleName);
                         entityKey = (EntityKey)relatedEnd.GetType()
                             .GetProperty("EntityKey").GetValue(relatedEnd, null);
                         // Only the first key member is read, so these association columns carry a
@@ -105,7 +105,7 @@ internal class EntityBulkTableBuilder
                         {
                             // If ery rejects the entity, a non-key property stops the row unless
                             // isError is set, while a foreign key just stays null.
-                            if (accessor.ery(@object))
+                            if (accessor.HasMember(@object))
                                 accessor_value = accessor.GetValue(@object);
                             else if (!accessor.IsExternalKey && !isError)
                                 throw new Exception(ExceptionMessage.GeneralException);

@@ -22,7 +22,7 @@ internal class ObjectStateBulkWriter
     /// </summary>
     internal static void BulkSaveAssociationSets(DbContext context, Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName, List<ObjectStateEntry> objectStateEntries, Action<BulkOperation> action, bool acceptChangesAfterwards)
     {
-        List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsToSave;
+        List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsIndex0;
 
         foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
         {
@@ -30,7 +30,7 @@ internal class ObjectStateBulkWriter
             {
                 List<ObjectStateEntry> objectStateEntryList = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(objectStateEntriesByEntitySetName[entityContainer.Name], 0);
 
-                if (entityContainer.CanSave)
+                if (entityContainer.IsFirstStateSet)
                 {
                     DataTable dataTable = new DataTable();
                     EntityBulkTableBuilder.AddAssociationColumns(dataTable, entityContainer);
@@ -110,7 +110,7 @@ internal class ObjectStateBulkWriter
 
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToInsert;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.InsertEntitySets;
             // Entries are grouped by entity set name. Sets the model does not list in its insert
             // order are never written.
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
@@ -121,7 +121,7 @@ internal class ObjectStateBulkWriter
                 {
                     List<ObjectStateEntry> objectStateEntryList = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(objectStateEntriesByEntitySetName[entityContainer.Name], 0);
 
-                    if (entityContainer.SelfRelationships != null && entityContainer.SelfRelationships.Count > 0)
+                    if (entityContainer.Relationships != null && entityContainer.Relationships.Count > 0)
                     {
                         List<ObjectStateEntry> remainingEntries = objectStateEntryList;
                         bool hasProgress = true;
@@ -139,7 +139,7 @@ internal class ObjectStateBulkWriter
                             {
                                 bool hasAddedParent = false;
 
-                                foreach (Relationship relationship in entityContainer.SelfRelationships)
+                                foreach (Relationship relationship in entityContainer.Relationships)
                                 {
                                     RelationshipEnd firstEnd = relationship.Ends[0];
                                     RelationshipEnd secondEnd = relationship.Ends[1];
@@ -297,7 +297,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsToUpdateKeys;
+            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsFkIndex0;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
@@ -306,7 +306,7 @@ internal class ObjectStateBulkWriter
                 {
                     List<ObjectStateEntry> objectStateEntryList = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(objectStateEntriesByEntitySetName[entityContainer.Name], 0);
 
-                    if (entityContainer.HasKeyEnds)
+                    if (entityContainer.IsThirdStateSet)
                     {
                         foreach (ObjectStateEntry objectStateEntry in objectStateEntryList)
                         {
@@ -356,7 +356,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToUpdate;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.CyclicEntitySets;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)
@@ -380,7 +380,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsToDelete;
+            List<EntityContainerAssociationSet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.AssociationSetsIndex1;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
@@ -389,7 +389,7 @@ internal class ObjectStateBulkWriter
                 {
                     List<ObjectStateEntry> objectStateEntryList = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(objectStateEntriesByEntitySetName[entityContainer.Name], 0);
 
-                    if (entityContainer.IsManyToMany)
+                    if (entityContainer.IsSecondStateSet)
                     {
                         DataTable dataTable = new DataTable();
                         EntityBulkTableBuilder.AddAssociationColumns(dataTable, entityContainer);
@@ -448,7 +448,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToDelete;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.ReverseDeleteEntitySet;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)
@@ -484,7 +484,7 @@ internal class ObjectStateBulkWriter
             // The model is kept in a local because it is used both for the ordered sets and for
             // the entity-set lookups further down.
             Z.EntityFramework.Extensions.Core.Infrastructure.DbModel model = DbContextExtensions.GetModel(context);
-            List<EntityContainerAssociationSet> entitiesContainer = model.SaveOrder.AssociationSetsToRelate;
+            List<EntityContainerAssociationSet> entitiesContainer = model.SaveOrder.AssociationSetsFkIndex1;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerAssociationSet entityContainer in entitiesContainer)
@@ -493,7 +493,7 @@ internal class ObjectStateBulkWriter
                 {
                     List<ObjectStateEntry> objectStateEntryList = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(objectStateEntriesByEntitySetName[entityContainer.Name], 0);
 
-                    if (entityContainer.IsManyToMany)
+                    if (entityContainer.IsSecondStateSet)
                     {
                         DataTable dataTable = new DataTable();
                         EntityBulkTableBuilder.AddAssociationColumns(dataTable, entityContainer);
@@ -539,7 +539,7 @@ internal class ObjectStateBulkWriter
                             objectStateEntryList.ForEach(i => i.AcceptChanges());
                         }
                     }
-                    else if (entityContainer.IsUpdatable)
+                    else if (entityContainer.IsFourthStateSet)
                     {
                         DataTable dataTable = new DataTable();
                         EntityBulkTableBuilder.AddAssociationColumns(dataTable, entityContainer);
@@ -587,7 +587,7 @@ internal class ObjectStateBulkWriter
                         }
                     }
 
-                    if (entityContainer.MarksRelatedModified)
+                    if (entityContainer.IsFifthStateSet)
                     {
                         foreach (ObjectStateEntry objectStateEntry in objectStateEntryList)
                         {
@@ -646,7 +646,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToRemove;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntityTypesFkIndex;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)
@@ -676,7 +676,7 @@ internal class ObjectStateBulkWriter
     {
         if (objectStateEntries.Count > 0)
         {
-            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.EntitySetsToUpdateAndAccept;
+            List<EntityContainerEntitySet> entitiesContainer = DbContextExtensions.GetModel(context).SaveOrder.OrderedEntitySets;
             Dictionary<string, IGrouping<string, ObjectStateEntry>> objectStateEntriesByEntitySetName = objectStateEntries.GroupBy(i => i.EntitySet.Name).ToDictionary(i => i.Key);
 
             foreach (EntityContainerEntitySet entityContainer in entitiesContainer)

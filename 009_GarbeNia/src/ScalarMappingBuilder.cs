@@ -27,7 +27,7 @@ internal class ScalarMappingBuilder
 
 		foreach (var accessor in entityType.EntityTypeMapping.MappingFragment.ScalarAccessors)
 		{
-			if (accessor.mpc && propertyNames == null)
+			if (accessor.IsNavigation && propertyNames == null)
 			{
 				if (skipAssociations)
 				{
@@ -46,7 +46,7 @@ internal class ScalarMappingBuilder
 				continue;
 			}
 
-			if (!(accessor.mpc && skipAssociations))
+			if (!(accessor.IsNavigation && skipAssociations))
 			{
 				reader.Columns.Add(new ReaderColumn(accessor.AccessorPath, accessor.Type));
 			}
@@ -110,10 +110,10 @@ internal class ScalarMappingBuilder
 			{
 				// Association accessors are read from the tracked relationship, not the object, so
 				// the entity must already be tracked by the context or GetObjectStateEntry throws.
-				if (accessor.mpc && propertyNames == null && !skipAssociations)
+				if (accessor.IsNavigation && propertyNames == null && !skipAssociations)
 				{
 					// We can attach the entity and get the value
-					var relatedEnd = DbContextExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(entity).RelationshipManager.GetRelatedEnd(accessor.era, accessor.erc);
+					var relatedEnd = DbContextExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(entity).RelationshipManager.GetRelatedEnd(accessor.RelationshipName, accessor.TargetRoleName);
 					var entityKey = (EntityKey)relatedEnd.GetType().GetProperty("EntityKey").GetValue(relatedEnd, null);
 
 					// Prefers the key member whose name matches the accessor path; otherwise falls
@@ -136,7 +136,7 @@ internal class ScalarMappingBuilder
 							// The default-key null goes to the plain column when one exists under
 							// the accessor path, otherwise to the prefixed association column
 							// added by CollectScalarAccessors.
-							if (row.reader.Columns.moc.Any(column => column.ColumnName == accessor.AccessorPath))
+							if (row.reader.Columns.Columns.Any(column => column.ColumnName == accessor.AccessorPath))
 							{
 								row[accessor.AccessorPath] = DBNull.Value;
 							}
@@ -182,7 +182,7 @@ internal class ScalarMappingBuilder
 
 						try
 						{
-							hasValue = accessor.ery(entity);
+							hasValue = accessor.HasMember(entity);
 						}
 						catch (Exception)
 						{
@@ -279,7 +279,7 @@ internal class ScalarMappingBuilder
     /// <param name="row">The row.</param>
     public static void EnsureRequiredColumns(EntityDataReader reader, ReaderRow row)
 	{
-		if (!EntityFrameworkManager.mnx)
+		if (!EntityFrameworkManager.SqlTypeAssemblyReady)
 		{
 			throw new Exception("SqlTypeAssembly could not be resolved. Please report us error to help us to fix this issue (sales@vendor.example).");
 		}

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>A database context extensions.</summary>
 public static partial class DbContextExtensions
 {

@@ -173,7 +173,7 @@ namespace GarbeNia
         internal bool InternalFlag2;
         public bool _isDapperPlus;
         public bool _isLinqToSql;
-        internal bool IsLinqMode;
+        internal bool IsBulkOperation;
         internal bool UseDapperMode;
         internal bool IsBatchMode;
         internal bool IsStreaming;

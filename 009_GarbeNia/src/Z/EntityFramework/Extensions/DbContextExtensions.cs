@@ -446,7 +446,7 @@ namespace Z.EntityFramework.Extensions
                     bool isNewContext;
                     // djw also reports through isNewContext whether it returned a context other
                     // than @this. That flag decides whether djx runs below.
-                    var newContext = EntityFrameworkManager.djw(@this, i, entities, i.UnsafeMode, out isNewContext);
+                    var newContext = EntityFrameworkManager.InsertEntitiesWithFallback(@this, i, entities, i.UnsafeMode, out isNewContext);
 
                     // The builder is copied to a local so the lambda captures that delegate and
                     // not the operation object i.
@@ -457,7 +457,7 @@ namespace Z.EntityFramework.Extensions
                     // djx runs only when djw produced a separate context. When @this itself was
                     // used, nothing is handed back.
                     if (isNewContext)
-                        EntityFrameworkManager.djx(newContext, @this);
+                        EntityFrameworkManager.ReattachEntities(newContext, @this);
 
                     return;
                 }
@@ -567,14 +567,14 @@ namespace Z.EntityFramework.Extensions
                 if (i.IncludeGraph)
                 {
                     bool isNewContext;
-                    var newContext = EntityFrameworkManager.djw(@this, i, entities, i.UnsafeMode, out isNewContext);
+                    var newContext = EntityFrameworkManager.InsertEntitiesWithFallback(@this, i, entities, i.UnsafeMode, out isNewContext);
 
                     var includeGraphOperationBuilder = i.IncludeGraphOperationBuilder;
                     await newContext.BulkSaveChangesAsync(x =>
                         includeGraphOperationBuilder(x), cancellationToken).ConfigureAwait(false);
 
                     if (isNewContext)
-                        EntityFrameworkManager.djx(newContext, @this);
+                        EntityFrameworkManager.ReattachEntities(newContext, @this);
 
                     return;
                 }
@@ -684,13 +684,13 @@ namespace Z.EntityFramework.Extensions
                 if (i.IncludeGraph)
                 {
                     bool isNewContext;
-                    var newContext = EntityFrameworkManager.djw(@this, i, entities, i.UnsafeMode, out isNewContext);
+                    var newContext = EntityFrameworkManager.InsertEntitiesWithFallback(@this, i, entities, i.UnsafeMode, out isNewContext);
 
                     var includeGraphOperationBuilder = i.IncludeGraphOperationBuilder;
                     BulkSaveChanges(newContext, false, x => includeGraphOperationBuilder(x));
 
                     if (isNewContext)
-                        EntityFrameworkManager.djx(newContext, @this);
+                        EntityFrameworkManager.ReattachEntities(newContext, @this);
 
                     return;
                 }

@@ -15,7 +15,7 @@ namespace Z.EntityFramework.Extensions
         {
             // The check runs before the typed operation is built, so an unsupported untyped list
             // fails before any write is attempted.
-            if (@this.UntypedListNotSupported)
+            if (@this.IsBulkOperation)
             {
                 throw new Exception(ErrorMessages.UntypedListIncludeGraphOnlyMessage);
             }
@@ -36,7 +36,7 @@ namespace Z.EntityFramework.Extensions
         public static void BulkMergeCast<T>(GarbeNia.BulkOperation<object> @this, DbContext context,
             List<object> list, bool isManager, Type type = null, string typeName = null) where T : class
         {
-            if (@this.UntypedListNotSupported)
+            if (@this.IsBulkOperation)
             {
                 throw new Exception(ErrorMessages.UntypedListIncludeGraphOnlyMessage);
             }
@@ -55,7 +55,7 @@ namespace Z.EntityFramework.Extensions
         public static void BulkUpdateCast<T>(GarbeNia.BulkOperation<object> @this, DbContext context,
             List<object> list, bool isManager, Type type = null, string typeName = null) where T : class
         {
-            if (@this.UntypedListNotSupported)
+            if (@this.IsBulkOperation)
             {
                 throw new Exception(ErrorMessages.UntypedListIncludeGraphOnlyMessage);
             }

@@ -28,9 +28,9 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
             // falling through to the checks below.
             if (EntityFrameworkManager.CustomProvider != null)
             {
-                if (EntityFrameworkManager.CustomProvider.ProviderType != GarbeNia.ProviderType.Oracle &&
-                    EntityFrameworkManager.CustomProvider.ProviderType != GarbeNia.ProviderType.OracleManaged &&
-                    EntityFrameworkManager.CustomProvider.ProviderType != GarbeNia.ProviderType.OracleDevArt)
+                if (EntityFrameworkManager.CustomProvider.Provider != GarbeNia.ProviderType.Oracle &&
+                    EntityFrameworkManager.CustomProvider.Provider != GarbeNia.ProviderType.OracleManaged &&
+                    EntityFrameworkManager.CustomProvider.Provider != GarbeNia.ProviderType.OracleDevArt)
                 {
                     throw new Exception(ErrorMessages.DestinationTableNotFoundMessage);
                 }
