@@ -287,7 +287,7 @@ internal class BulkCopyCompiler
         // The reader is created after any reordering, with one converter per matched column in the
         // final order. Reader column i therefore feeds destination mapping i in the compiled
         // delegate.
-        IDataReader bulkReader = dataSource.CreateDataReader(matchedColumns.Select(c => c.Converter), batch.Operation.OperationCancellation);
+        IDataReader bulkReader = dataSource.ToDataReader(matchedColumns.Select(c => c.Converter), batch.Operation.OperationCancellation);
 
         OracleBulkCopy(connection, destinationTableName, matchedColumns, bulkReader);
     }

@@ -28,7 +28,7 @@ internal class BulkWriter : BulkOperationProvider {
 
         // The reader yields only the ChildTables columns, in that order, matching the column array
         // given to the loader.
-        BulkCopyCompiler.WriteDevartOracleLoader(sqlConnection, tableSchema, idTypeArray, providerFactory.CreateDataReader(bulkOperation.Context.ChildTables.Select(s => s.Converter), bulkInfo.Operation.OperationCancellation));
+        BulkCopyCompiler.WriteDevartOracleLoader(sqlConnection, tableSchema, idTypeArray, providerFactory.ToDataReader(bulkOperation.Context.ChildTables.Select(s => s.Converter), bulkInfo.Operation.OperationCancellation));
     }
 
     public override System.Data.DataTable FillTableWithRetry(System.Data.Common.DbCommand command, BulkOperation bulkOperation, int commandTimeout = 0) {
@@ -86,7 +86,7 @@ internal class BulkWriter : BulkOperationProvider {
 
         DataSource2 providerFactory = bulkInfo.Mappings;
 
-        System.Data.IDataReader dataReader = providerFactory.CreateDataReader(targetColumnList.Select(s => s.Converter), bulkInfo.Operation.OperationCancellation);
+        System.Data.IDataReader dataReader = providerFactory.ToDataReader(targetColumnList.Select(s => s.Converter), bulkInfo.Operation.OperationCancellation);
 
         BulkColumnInfo[] idTypeArray = targetColumnList.ToArray();
         // The target is bulkInfo.TableName, not the mapped name used for inserts.

@@ -73,7 +73,7 @@ public static partial class DatabaseExtensions
                     await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
                     // Mapping uses the conceptual entity found above, so column names follow the
                     // model rather than T's property names.
-                    return dr.ReadFirst<T>(entityType);
+                    return DataReaderExtensions.MapToObjectWithSchema<T>(dr, entityType);
                 }
             }
         }

@@ -125,7 +125,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -331,7 +331,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -526,7 +526,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -716,7 +716,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -907,7 +907,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         }, readerAction);
     }
 

@@ -55,23 +55,7 @@ public static partial class DatabaseExtensions
 		/// </summary>
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
 		{
-			// The struct is created with default(...) and its fields are set one by one;
-			// Builder.Start runs the first step synchronously on the caller's thread until the
-			// first incomplete await, so the work can begin before the Task is returned.
-			EntityFirstRowStateMachine<T> stateMachine = default(EntityFirstRowStateMachine<T>);
-			stateMachine.Builder = AsyncTaskMethodBuilder<T>.Create();
-			stateMachine.Database = @this;
-			stateMachine.ConfigureCommand = commandFactory;
-			stateMachine.CancelToken = cancellationToken;
-			// State -1 is the start value the state machine reads when it is first stepped; a
-			// different value here would make it act as if it were resuming after an await.
-			stateMachine.State = -1;
-			// Start takes the struct by ref, so the fields set above must all be assigned before
-			// this call; assigning any field after Start would not be seen by the running machine.
-			stateMachine.Builder.Start(ref stateMachine);
-			// Any exception or cancellation from the command surfaces through this Task, not as a
-			// throw from this method.
-			return stateMachine.Builder.Task;
+			return @this.ExecuteFirstByTypeAsync<T>(commandFactory, cancellationToken);
 		}
 
 		public static Task<T> ExecuteEntityWithMappingAsync<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken)) where T : new()
@@ -145,16 +129,7 @@ public static partial class DatabaseExtensions
 		/// </summary>
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			// Same start pattern as the single-entity path: the fields are filled before Start,
-			// State begins at -1, and the returned Task carries the result or the failure.
-			ExpandoObjectStateMachine stateMachine = default(ExpandoObjectStateMachine);
-			stateMachine.Builder = AsyncTaskMethodBuilder<object>.Create();
-			stateMachine.Database = @this;
-			stateMachine.ConfigureCommand = commandFactory;
-			stateMachine.CancelToken = cancellationToken;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return @this.ExecuteStoreQueryFirstAsync(commandFactory, cancellationToken);
 		}
 
 		public static Task<object> ExecuteExpandoObjectAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
@@ -221,15 +196,7 @@ public static partial class DatabaseExtensions
 		/// </summary>
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			// Same start pattern: every field is set before Start, and State begins at -1.
-			EnumerableQueryStateMachine stateMachine = default(EnumerableQueryStateMachine);
-			stateMachine.Builder = AsyncTaskMethodBuilder<IEnumerable<object>>.Create();
-			stateMachine.Database = @this;
-			stateMachine.ConfigureCommand = commandFactory;
-			stateMachine.CancelToken = cancellationToken;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return @this.ExecuteStoreQueryAsync(commandFactory, cancellationToken);
 		}
 
 		public static Task<IEnumerable<object>> ExecuteExpandoObjectsAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
@@ -295,15 +262,7 @@ public static partial class DatabaseExtensions
 		/// </summary>
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, Action<DbCommand> commandFactory, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			// Same start pattern: the fields are set before Start and State begins at -1.
-			ExecuteNonQueryStateMachine stateMachine = default(ExecuteNonQueryStateMachine);
-			stateMachine.Builder = AsyncTaskMethodBuilder<int>.Create();
-			stateMachine.Database = @this;
-			stateMachine.ConfigureCommand = commandFactory;
-			stateMachine.CancelToken = cancellationToken;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return @this.ExecuteSqlCommandAsync(commandFactory, cancellationToken);
 		}
 
 		public static Task<int> ExecuteNonQueryAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
@@ -370,18 +329,6 @@ public static partial class DatabaseExtensions
 		/// </summary>
 		public static Task ExecuteReaderAsync(this Database @this, Action<DbCommand> commandFactory, Func<DbDataReader, Task> readerAction, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
-			ExecuteReaderAsyncStateMachine stateMachine = default(ExecuteReaderAsyncStateMachine);
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Database = @this;
-			stateMachine.ConfigureCommand = commandFactory;
-			// The callback is stored on the struct before Start, since the first step may already
-			// open the reader and call it.
-			stateMachine.ReaderCallback = readerAction;
-			// This field is named CancellationToken, while the other state machines use
-			// CancelToken; keep the assignment in line with the struct's own field name.
-			stateMachine.CancellationToken = cancellationToken;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return @this.FromSqlQueryExecuteAsync(readerAction, commandFactory, cancellationToken);
 		}
 	}

@@ -354,6 +354,11 @@ public static partial class DbContextExtensions
         return UpdateFromQueryInternalAsync(query, updateExpression, bulkOperationFactory, cancellationToken);
     }
 
+    internal static Task<int> UpdateFromQueryInternalAsync<TEntity>(IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+    {
+        return Task.Run(() => query.ExecuteBatchUpdate(updateExpression, bulkOperationFactory, true), cancellationToken);
+    }
+
     /// <summary>
     /// Execute an update of all entities in the query.
     /// <para>This extension uses a single SQL query using a WHERE condition.</para>

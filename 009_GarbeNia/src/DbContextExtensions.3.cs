@@ -49,12 +49,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static async Task<int> UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, IDictionary<string, object> dictionary, Action<BulkOperation> bulkOperationFactory) where TEntity : class
 	{
-		// BulkOperation Action
-		var action = bulkOperationFactory.WrapBulkOperationFactory<TEntity>();
-
-		// The wrapped delegate is passed on instead of the caller's original, so auditing is
-		// cleared before any custom settings apply.
-		var count = await query.UpdateFromQueryAsync(dictionary, action, CancellationToken.None).ConfigureAwait(false);
+		var count = await query.UpdateFromQueryAsync(dictionary, bulkOperationFactory, CancellationToken.None).ConfigureAwait(false);
 
 		return count;
 	}
@@ -63,10 +58,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static async Task<int> UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, IDictionary<string, object> dictionary, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
 	{
-		// BulkOperation Action
-		var action = bulkOperationFactory.WrapBulkOperationFactory<TEntity>();
-
-		var count = await query.UpdateFromQueryAsync(dictionary, action, cancellationToken).ConfigureAwait(false);
+		var count = await Task.Run(() => query.UpdateFromQuery(dictionary, bulkOperationFactory), cancellationToken).ConfigureAwait(false);
 
 		return count;
 	}
@@ -101,10 +93,7 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static async Task<int> UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, object>> updateExpression, Action<BulkOperation> bulkOperationFactory) where TEntity : class
 	{
-		// BulkOperation Action
-		var action = bulkOperationFactory.WrapBulkOperationFactory<TEntity>();
-
-		var count = await query.UpdateFromQueryAsync(updateExpression, action, CancellationToken.None).ConfigureAwait(false);
+		var count = await query.UpdateFromQueryAsync(updateExpression, bulkOperationFactory, CancellationToken.None).ConfigureAwait(false);
 
 		return count;
 	}
@@ -113,11 +102,8 @@ public static partial class DbContextExtensions
 	/// </summary>
 	public static async Task<int> UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, object>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
 	{
-		// BulkOperation Action
-		var action = bulkOperationFactory.WrapBulkOperationFactory<TEntity>();
-
-		// Returns the count produced by the inner call unchanged.
-		var count = await query.UpdateFromQueryAsync(updateExpression, action, cancellationToken).ConfigureAwait(false);
+		// Returns the count produced by the update unchanged.
+		var count = await Task.Run(() => query.BuildAndExecuteUpdate(updateExpression, bulkOperationFactory, true), cancellationToken).ConfigureAwait(false);
 
 		return count;
 	}
@@ -133,11 +119,9 @@ public static partial class DbContextExtensions
 		// work at wrap time, so wrapping is cheap and has no side effects.
 		return delegate(EntityBulkOperation<T> operation)
 		{
-			// Both audit factories are set to return null before the custom delegate runs. A
-			// caller who assigns its own audit factories therefore overrides these defaults,
-			// because the last assignment wins.
-			operation.AuditEntryFactory = _ => null;
-			operation.AuditEntriesFactory = _ => null;
+			// Auditing is turned off before the custom delegate runs. A caller who turns it on
+			// therefore overrides this default, because the last assignment wins.
+			operation.UseAudit = false;
 
 			// BulkOperation Custom
 			if (@this != null)

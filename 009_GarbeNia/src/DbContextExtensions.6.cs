@@ -188,6 +188,32 @@ public static partial class DbContextExtensions
         return new EntityBulkOperation<T>(context, bulkOperationFactory, entities);
     }
     /// <summary>
+    /// The operation behind DeleteFromQuery and UpdateFromQuery: on the query's own context and
+    /// connection, with the entity's table and column mappings, after the caller's settings.
+    /// </summary>
+    internal static EntityBulkOperation<T> CreateQueryBulkOperation<T>(this IQueryable<T> query, BulkOperation configuration) where T : class
+    {
+        DbContext context = query is System.Data.Entity.Infrastructure.DbQuery<T> ? query.GetDbContext() : query.AsObjectQueryOf().Context.GetOrCreateDbContext();
+        var operation = new EntityBulkOperation<T>(context);
+        if (configuration != null)
+        {
+            // The caller's settings that the query path reads: the timeout, the log and the
+            // event raised after each statement.
+            operation.BatchTimeout = configuration.BatchTimeout;
+            operation.Log = configuration.Log;
+            operation.DeleteFromQueryExecuted = configuration.DeleteFromQueryExecuted;
+        }
+        Type entityType = ObjectContext.GetObjectType(typeof(T));
+        var entityModel = context.GetModel().ConceptualModel.EntityTypes.Find(item => item.Name == entityType.Name);
+        if (entityModel == null)
+            throw new Exception("Entity not found in model.");
+        operation.EntityType = entityType;
+        operation.DestinationTableName = entityModel.EntityTypeMapping.MappingFragment.StoreEntitySet.GetDestinationTableName(context, null, null);
+        if (operation.ColumnMappings.Count == 0)
+            SqlColumnMappings.GetColumnMappings(context, entityType.Name).ToList().ForEach(x => ColumnMappingExtensions.Add(operation.ColumnMappings, x.SourceColumn, x.DestinationColumn));
+        return operation;
+    }
+    /// <summary>
     /// Builds the name that identifies a context type in the model cache key used by RefreshModel.
     /// </summary>
     internal static string GetContextTypeName(this DbContext context)

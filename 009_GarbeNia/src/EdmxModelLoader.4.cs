@@ -126,9 +126,9 @@ internal partial class EdmxModelLoader
             schema.EntityContainer.AssociationSetLookup = schema.EntityContainer.AssociationSets.ToDictionary(p => p.Name);
             schema.EntityContainer.AssociationSetRoleLookup = schema.EntityContainer.AssociationSets.ToDictionary(p => p.AssociationName);
             schema.EntityContainer.EntitySetLookup = schema.EntityContainer.EntitySets.ToDictionary(p => p.Name);
-            // FixModel runs after the indexes are built, in both paths.
-            schema.ComplexTypes.ForEach(FixModel);
-            schema.EntityTypes.ForEach(FixModel);
+            // The member indexes are built after the schema indexes, in both paths.
+            schema.ComplexTypes.ForEach(DelegateCache.Instance.IndexMembersByName);
+            schema.EntityTypes.ForEach(DelegateCache.Instance.IndexMembersByKey);
         }
         catch
         {
@@ -139,8 +139,8 @@ internal partial class EdmxModelLoader
             schema.EntityContainer.AssociationSetLookup = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.AssociationSets, p => p.Name, "Index_AssociationSets_Name");
             schema.EntityContainer.AssociationSetRoleLookup = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.AssociationSets, p => p.AssociationName, "Index_AssociationSets_AssociationName");
             schema.EntityContainer.EntitySetLookup = DictionaryExtensions.ToUniqueDictionary(schema.EntityContainer.EntitySets, p => p.Name, "Index_EntitySets_Name");
-            schema.ComplexTypes.ForEach(FixModel);
-            schema.EntityTypes.ForEach(FixModel);
+            schema.ComplexTypes.ForEach(DelegateCache.Instance.IndexComplexTypeMembers);
+            schema.EntityTypes.ForEach(DelegateCache.Instance.IndexEntityTypeMembers);
         }
     }
 

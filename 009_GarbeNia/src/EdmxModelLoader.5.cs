@@ -159,14 +159,14 @@ internal partial class EdmxModelLoader
             // MappedEntityTypes is skipped. An empty list adds nothing.
             if (entityTypeMappingsInheritance.Count == 1)
             {
-                if (!i.MappedEntityTypes.Contains(entityTypeMappingsInheritance[0].EntityType))
-                    i.MappedEntityTypes.Add(entityTypeMappingsInheritance[0].EntityType);
+                if (!i.SchemaEntityTypes.Contains(entityTypeMappingsInheritance[0].EntityType))
+                    i.SchemaEntityTypes.Add(entityTypeMappingsInheritance[0].EntityType);
             }
             else
             {
                 foreach (var entityTypeMapping in entityTypeMappingsInheritance)
-                    if (!i.MappedEntityTypes.Contains(entityTypeMapping.EntityType))
-                        i.MappedEntityTypes.Add(entityTypeMapping.EntityType);
+                    if (!i.SchemaEntityTypes.Contains(entityTypeMapping.EntityType))
+                        i.SchemaEntityTypes.Add(entityTypeMapping.EntityType);
             }
         }
 
@@ -200,10 +200,10 @@ internal partial class EdmxModelLoader
         internal void ApplyAssociationEndKeys(AssociationSetMapping i)
         {
             var state = new AssociationMappingState();
-            state.AssociationSetMapping = i;
+            state.AssociationSet = i;
             // End 0 is treated as the principal side and its scalar properties are bound first.
             // This must run before the accessor attempt below, which reads the same end.
-            state.AssociationSetMapping.EndProperties[0].ScalarProperties.ForEach(state.BindPrincipalProperty);
+            state.AssociationSet.EndProperties[0].ScalarProperties.ForEach(state.BindPrincipalProperty);
 
             // Binding accessors from the first end may throw. A failure is swallowed and recorded
             // here, so loading continues, and the accessors are then bound from the second end
@@ -211,7 +211,7 @@ internal partial class EdmxModelLoader
             var accessorsBound = true;
             try
             {
-                state.AssociationSetMapping.EndProperties[0].ScalarProperties.ForEach(state.BindPrincipalAccessor);
+                state.AssociationSet.EndProperties[0].ScalarProperties.ForEach(state.AddFirstEndScalarAccessor);
             }
             catch
             {
@@ -221,9 +221,9 @@ internal partial class EdmxModelLoader
             // Dependent properties are always bound from the second end, whether or not the
             // principal accessors succeeded. Both ends are indexed directly, so a mapping with
             // fewer than two end properties throws here.
-            state.AssociationSetMapping.EndProperties[1].ScalarProperties.ForEach(state.BindDependentProperty);
+            state.AssociationSet.EndProperties[1].ScalarProperties.ForEach(state.BindDependentProperty);
             if (!accessorsBound)
-                state.AssociationSetMapping.EndProperties[1].ScalarProperties.ForEach(state.BindDependentAccessor);
+                state.AssociationSet.EndProperties[1].ScalarProperties.ForEach(state.AddSecondEndScalarAccessor);
         }
 
         internal bool IsPrimaryKeyProperty(Property i)
@@ -250,14 +250,14 @@ internal partial class EdmxModelLoader
         internal void ApplyScalarAccessors(SchemaEntityType i)
         {
             var state = new ScalarAccessorState();
-            state.SchemaEntityType = i;
+            state.entityType = i;
             // GenericEntitySetMapping and its MappingFragment are dereferenced without checks.
             // Callers pass only types whose generic mapping has a fragment, or this throws. ToList
             // materializes the matches before any of them is assigned.
-            state.SchemaEntityType.GenericEntitySetMapping.MappingFragment.ScalarAccessors
-                .Where(state.IsMatchingAccessor)
+            state.entityType.GenericEntitySetMapping.MappingFragment.ScalarAccessors
+                .Where(state.IsAccessorMissing)
                 .ToList()
-                .ForEach(state.AssignAccessorMapping);
+                .ForEach(state.AddAccessor);
         }
 
         internal bool IsTphType(SchemaEntityType i)

@@ -56,6 +56,152 @@ internal partial class EdmxModelLoader
             accessors.Add(accessor);
         }
 
+        /// <summary>
+        /// Adds, to the entity type at the second end, the accessor of a key column of the first
+        /// end: through the navigation to the first end when there is one, else as a key of the
+        /// independent association itself.
+        /// </summary>
+        internal void BindPrincipalProperty(ScalarPropertyMapping i)
+        {
+            var context = new FirstEndContext();
+            context.scalarMapping = i;
+            context.relationship = AssociationSet.ConceptualAssociationSet.Association;
+            context.relationshipEnd = context.relationship.Ends.Single(FirstEndRoleFilter ?? (FirstEndRoleFilter = MatchesFirstEndRole));
+            var otherEnd = context.relationship.Ends.Single(SecondEndRoleFilter ?? (SecondEndRoleFilter = MatchesSecondEndRole));
+            string targetMultiplicity = context.relationshipEnd.Multiplicity;
+            string otherMultiplicity = otherEnd.Multiplicity;
+
+            // Many to many: no key column sits on either entity type.
+            if (targetMultiplicity == "*" && otherMultiplicity == "*")
+                return;
+
+            var navigationProperty = otherEnd.EntityType.NavigationProperties.SingleOrDefault(context.MatchesNavigationTarget);
+            var rootType = otherEnd.EntityType;
+            while (rootType.BaseType != null)
+                rootType = rootType.BaseType;
+            // A derived type without its own mapping keeps its columns in the root type's fragment.
+            var mappedType = otherEnd.EntityType.EntityTypeMapping == null ? rootType : otherEnd.EntityType;
+            var accessors = mappedType.EntityTypeMapping.MappingFragment.ScalarAccessors;
+            bool principalIsSingle = (targetMultiplicity == "0..1" || targetMultiplicity == "1") && otherMultiplicity == "*";
+
+            if (navigationProperty == null)
+            {
+                if (!(principalIsSingle || (targetMultiplicity == "*" && (otherMultiplicity == "0..1" || otherMultiplicity == "1"))))
+                    return;
+
+                if (principalIsSingle)
+                {
+                    rootType = context.relationshipEnd.EntityType;
+                    while (rootType.BaseType != null)
+                        rootType = rootType.BaseType;
+                }
+
+                accessors.Add(new ScalarAccessorMapping { UseIsNullColumn = true, IsStorageMapped = true, Type = rootType.Properties.First(context.MatchesScalarPropertyName).Type, AccessorPath = i.Name, IsNavigation = true, RelationshipName = AssociationSet.Name, TargetRoleName = AssociationSet.EndProperties[0].Name, ColumnName = i.ColumnName, IsExternalKey = true });
+                return;
+            }
+
+            if (principalIsSingle || (targetMultiplicity == "*" && otherMultiplicity == "0..1") || (targetMultiplicity == "1" && otherMultiplicity == "0..1") || (targetMultiplicity == "*" && otherMultiplicity == "1"))
+            {
+                if (principalIsSingle)
+                {
+                    rootType = context.relationshipEnd.EntityType;
+                    while (rootType.BaseType != null)
+                        rootType = rootType.BaseType;
+                }
+
+                accessors.Add(new ScalarAccessorMapping { UseIsNullColumn = true, IsStorageMapped = true, Type = rootType.Properties.First(context.MatchesScalarPropertyNameAlt).Type, AccessorPath = navigationProperty.Name + "." + i.Name, ColumnName = i.ColumnName, IsExternalKey = true });
+                return;
+            }
+
+            // Other pairings, such as one to one: the key is looked up on the second end's root
+            // type first, then on the first end's.
+            var keyProperty = rootType.Properties.FirstOrDefault(context.MatchesScalarPropertyNameSecond);
+            if (keyProperty == null)
+            {
+                rootType = context.relationshipEnd.EntityType;
+                while (rootType.BaseType != null)
+                    rootType = rootType.BaseType;
+                keyProperty = rootType.Properties.First(context.MatchesScalarPropertyNameThird);
+            }
+
+            accessors.Add(new ScalarAccessorMapping { UseIsNullColumn = true, IsStorageMapped = true, Type = keyProperty.Type, AccessorPath = navigationProperty.Name + "." + i.Name, ColumnName = i.ColumnName });
+        }
+
+        /// <summary>
+        /// Adds, to the entity type at the first end, the accessor of a key column of the second
+        /// end. An accessor already on the same column is replaced.
+        /// </summary>
+        internal void BindDependentProperty(ScalarPropertyMapping i)
+        {
+            var context = new ForeignKeyContext();
+            context.scalarMapping = i;
+            context.relationship = AssociationSet.ConceptualAssociationSet.Association;
+            var firstEnd = context.relationship.Ends.Single(FirstEndLookupFilter ?? (FirstEndLookupFilter = IsFirstEndRole));
+            context.relationshipEnd = context.relationship.Ends.Single(SecondEndLookupFilter ?? (SecondEndLookupFilter = IsSecondEndRole));
+            string targetMultiplicity = context.relationshipEnd.Multiplicity;
+            string firstMultiplicity = firstEnd.Multiplicity;
+
+            if (targetMultiplicity == "*" && firstMultiplicity == "*")
+                return;
+
+            var navigationProperty = firstEnd.EntityType.NavigationProperties.SingleOrDefault(context.MatchesNavigation);
+            var rootType = firstEnd.EntityType;
+            while (rootType.BaseType != null)
+                rootType = rootType.BaseType;
+            var mappedType = firstEnd.EntityType.EntityTypeMapping == null ? rootType : firstEnd.EntityType;
+            var accessors = mappedType.EntityTypeMapping.MappingFragment.ScalarAccessors;
+            bool targetIsSingle = (targetMultiplicity == "0..1" || targetMultiplicity == "1") && firstMultiplicity == "*";
+
+            if (navigationProperty == null)
+            {
+                if (!(targetIsSingle || (targetMultiplicity == "*" && (firstMultiplicity == "0..1" || firstMultiplicity == "1"))))
+                    return;
+
+                if (targetIsSingle)
+                {
+                    rootType = context.relationshipEnd.EntityType;
+                    while (rootType.BaseType != null)
+                        rootType = rootType.BaseType;
+                }
+
+                if (accessors.Any(context.MatchesColumnName))
+                    accessors.Remove(accessors.First(context.MatchesColumnNameAlt));
+
+                accessors.Add(new ScalarAccessorMapping { UseIsNullColumn = true, IsStorageMapped = true, Type = rootType.Properties.First(context.MatchesPropertyName).Type, AccessorPath = i.Name, IsNavigation = true, RelationshipName = AssociationSet.Name, TargetRoleName = AssociationSet.EndProperties[0].Name, ColumnName = i.ColumnName, IsExternalKey = true });
+                return;
+            }
+
+            if (targetIsSingle || (targetMultiplicity == "*" && firstMultiplicity == "0..1") || (targetMultiplicity == "1" && firstMultiplicity == "0..1") || (targetMultiplicity == "*" && firstMultiplicity == "1"))
+            {
+                if (targetIsSingle)
+                {
+                    rootType = context.relationshipEnd.EntityType;
+                    while (rootType.BaseType != null)
+                        rootType = rootType.BaseType;
+                }
+
+                if (accessors.Any(context.MatchesColumnNameSecond))
+                    accessors.Remove(accessors.First(context.MatchesColumnNameThird));
+
+                accessors.Add(new ScalarAccessorMapping { UseIsNullColumn = true, IsStorageMapped = true, Type = rootType.Properties.First(context.MatchesPropertyNameAlt).Type, AccessorPath = navigationProperty.Name + "." + i.Name, ColumnName = i.ColumnName, IsExternalKey = true });
+                return;
+            }
+
+            var keyProperty = rootType.Properties.FirstOrDefault(context.MatchesPropertyNameSecond);
+            if (keyProperty == null)
+            {
+                rootType = context.relationshipEnd.EntityType;
+                while (rootType.BaseType != null)
+                    rootType = rootType.BaseType;
+                keyProperty = rootType.Properties.First(context.MatchesPropertyNameThird);
+            }
+
+            if (accessors.Any(context.MatchesColumnNameFourth))
+                accessors.Remove(accessors.First(context.MatchesColumnNameFifth));
+
+            accessors.Add(new ScalarAccessorMapping { UseIsNullColumn = true, IsStorageMapped = true, Type = keyProperty.Type, AccessorPath = navigationProperty.Name + "." + i.Name, ColumnName = i.ColumnName });
+        }
+
         internal bool MatchesFirstEndRole(RelationshipEnd i)
         {
             // The string == here is an ordinal, case-sensitive comparison, so role names must

@@ -193,9 +193,9 @@ internal partial class EdmxModelLoader {
     internal static void BuildDbModel(Z.EntityFramework.Extensions.Core.Infrastructure.DbModel model, Z.EntityFramework.Extensions.Core.Mapping.SchemaMapping mapping, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema conceptualSchema, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Schema storeSchema)
     {
         // A fresh context is created before population, so each build starts from an empty state.
-        model.SaveOrder = new ModelContext();
+        model.SaveOrder = new Z.EntityFramework.Extensions.Core.Infrastructure.ModelContext();
 
-        dwi(model, mapping, conceptualSchema, storeSchema);
+        MapEntitySets(model, mapping, conceptualSchema, storeSchema);
 
         // Association sets are registered last, after the rest of the model has been populated.
         RegisterAssociationSets(model, mapping, conceptualSchema, storeSchema);

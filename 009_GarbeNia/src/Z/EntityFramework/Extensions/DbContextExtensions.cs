@@ -255,12 +255,12 @@ namespace Z.EntityFramework.Extensions
                         for (int y = 0; y < list.Count; y += i.DataTableBatchSize)
                         {
                             var subList = list.Skip(y).Take(i.DataTableBatchSize);
-                            await BulkDeleteAsync(@this, i, subList, cancellationToken).ConfigureAwait(false);
+                            await Task.Run(() => BulkWriteHelper.BulkDeleteReversed(i, @this, subList), cancellationToken).ConfigureAwait(false);
                         }
                     }
                     else
                     {
-                        await BulkDeleteAsync(@this, i, entities, cancellationToken).ConfigureAwait(false);
+                        await Task.Run(() => BulkWriteHelper.BulkDeleteReversed(i, @this, entities), cancellationToken).ConfigureAwait(false);
                     }
                 }
             }
@@ -586,14 +586,14 @@ namespace Z.EntityFramework.Extensions
                     {
                         IEnumerable<T> subList = list.Skip(y).Take(i.DataTableBatchSize);
 
-                        // Batches are awaited in order, each through the operation-level
-                        // BulkInsertAsync overload that shares the already created operation i.
-                        await BulkInsertAsync(@this, i, subList, cancellationToken).ConfigureAwait(false);
+                        // Batches are awaited in order, each sharing the already created
+                        // operation i.
+                        await Task.Run(() => BulkWriteHelper.InvokeBulkInsert(i, @this, subList, null), cancellationToken).ConfigureAwait(false);
                     }
                 }
                 else
                 {
-                    await BulkInsertAsync(@this, i, entities, cancellationToken).ConfigureAwait(false);
+                    await Task.Run(() => BulkWriteHelper.InvokeBulkInsert(i, @this, entities, null), cancellationToken).ConfigureAwait(false);
                 }
             }
 

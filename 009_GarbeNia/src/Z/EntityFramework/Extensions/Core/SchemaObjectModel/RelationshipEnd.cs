@@ -22,5 +22,8 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 
         [XmlIgnore]
         public Relationship ParentRelationship { get; set; }
+
+        [XmlIgnore]
+        public EntityContainerAssociationSetEnd AssociationSetEnd { get; set; }
     }
 }

@@ -45,6 +45,9 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
         public ModificationFunctionMapping FunctionMapping { get; set; }
 
         [XmlIgnore]
+        public EntityTypeMapping GenericEntitySetMapping { get; set; }
+
+        [XmlIgnore]
         public bool IsTPC { get; set; }
 
         [XmlIgnore]

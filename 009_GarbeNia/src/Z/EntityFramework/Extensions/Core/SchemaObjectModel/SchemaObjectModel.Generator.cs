@@ -25,7 +25,7 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
         /// </summary>
         public Property Property(Expression<Func<T, object>> propertyExpression)
         {
-            var name = LambdaMemberExtensions.ToMember(propertyExpression).Name;
+            var name = LambdaMemberExtensions.GetPropertyOrField(propertyExpression).Name;
 
             return Info.Properties.Find(i => i.Name == name);
         }
