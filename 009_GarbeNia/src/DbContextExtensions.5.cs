@@ -65,12 +65,12 @@ public static partial class DbContextExtensions
 
         ExcludeSpatialColumns(dr, dataContext);
 
-        dr.RowFactory = reader => new ReaderRow(reader);
-        // The setter writes into the reader's own row buffer. The getter indexes the caller's
-        // result list by position, so that list must hold at least as many items as the rows read
-        // back; a null result list fails only when the getter is called.
-        dr.ValueSetter = (x, y, z) => dr.Rows.rows[x][y] = z;
-        dr.ValueGetter = x => result[x];
+        // Each row is read from the entity at the reader's position; values read back (such as
+        // identities) are written onto that entity, which the getter hands out by position.
+        var state = new ReaderBuildContext<T0> { EntityType = plistType, Context = dataContext, Entities = plistConverted, EntityModel = entity, KeyValues = result, IncludeNulls = keyOnly, PropertyNames = entityColumnsName, IncludeAll = includeAllColumns, PropertyMap = dr };
+        dr.RowFactory = state.CreateBatch;
+        dr.ValueSetter = state.SetPropertyValue;
+        dr.ValueGetter = state.GetEntity;
 
         return dr;
     }
@@ -120,9 +120,10 @@ public static partial class DbContextExtensions
 
         ExcludeSpatialColumns(dr, dataContext);
 
-        dr.RowFactory = reader => new ReaderRow(reader);
-        dr.ValueSetter = (x, y, z) => dr.Rows.rows[x][y] = z;
-        dr.ValueGetter = x => result[x];
+        var state = new NamedReaderBuildContext<T0> { EntityName = plistTypeName, Context = dataContext, Entities = plistConverted, EntityModel = entity, KeyValues = result, IncludeNulls = keyOnly, PropertyNames = entityColumnsName, IncludeAll = includeAllColumns, PropertyMap = dr };
+        dr.RowFactory = state.CreateBatch;
+        dr.ValueSetter = state.SetPropertyValue;
+        dr.ValueGetter = state.GetEntity;
 
         return dr;
     }

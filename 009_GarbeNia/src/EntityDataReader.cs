@@ -242,7 +242,9 @@ internal class EntityDataReader : IDataReader, IDisposable, IDataRecord, IBulkWr
 
     public void SetValue(int position, Accessor accessor, object value)
     {
-        ValueSetter(position, accessor.ToString(), value);
+        // The accessor's name is resolved to the reader column the way GetValue reads it, so a
+        // "(?i:)" name reaches the setter as the column's own name.
+        ValueSetter(position, DictionaryExtensions2.GetValueIgnoringCase(columnsByName, accessor.ToString()).ColumnName, value);
     }
 
     /// <summary>

@@ -91,13 +91,13 @@ internal class ScalarMappingBuilder
     public static ReaderRow BuildEntityRow<T>(DbContext context, List<T> entities, EntityDataReader reader, SchemaEntityType entityType, int index, List<object> entitiesWithDefaultKeys = null, bool ignoreErrors = false, List<string> propertyNames = null, bool skipAssociations = false)
 	{
 		// The entity column is optional; it is filled only when the reader declared it.
-		var hasEntityColumn = reader.columnsByName.ContainsKey("dralavel_entity");
+		var hasEntityColumn = reader.columnsByName.ContainsKey("zzz_entity");
 		var entity = entities[index];
 
 		var row = reader.CreateRow();
 		if (hasEntityColumn)
 		{
-			row["dralavel_entity"] = entity;
+			row["zzz_entity"] = entity;
 		}
 
 		// Tracks entities already reported so several default-valued keys on one entity add it

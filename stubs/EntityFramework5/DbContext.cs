@@ -17,6 +17,11 @@ namespace System.Data.Entity
         private readonly InternalContext _internalContext;
         private readonly Dictionary<Type, object> _sets = new Dictionary<Type, object>();
 
+        static DbContext()
+        {
+            SchemaResources.Register();
+        }
+
         /// <summary>A context on an entity connection string, or on "name=X" read from the configuration file.</summary>
         public DbContext(string nameOrConnectionString)
             : this(new ObjectContext(InternalContext.ResolveConnectionString(nameOrConnectionString)), true)

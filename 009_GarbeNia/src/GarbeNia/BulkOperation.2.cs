@@ -9,6 +9,47 @@ namespace GarbeNia
     {
         internal void Execute()
         {
+            // The licence check runs between the preparation and the run, and only after a full
+            // preparation pass; a preparation that ends the operation early stops it here.
+            bool isCompiled = IsProviderSpecified();
+            if (!Prepare())
+            {
+                return;
+            }
+
+            if (!isCompiled)
+            {
+                // License
+                if (!IsSqlServer)
+                {
+                    // License validation is skipped for SQL Server and when IsOrdered is set.
+                    // Otherwise, a failed check throws before any callback or execution step runs.
+                    if (!IsOrdered)
+                    {
+                        if (!LicenseValidator.IsValid(Provider2, SuppressErrors, _isDapperPlus, _isLinqToSql, false))
+                        {
+                            throw new Exception(LicenseValidator.GetErrorMessage(Provider2, SuppressErrors, _isDapperPlus, _isLinqToSql));
+                        }
+                    }
+                }
+
+                // IsCompiled is set only at the end of a full preparation pass, and only when
+                // IsExecuted is already true.
+                if (IsExecuted)
+                {
+                    IsCompiled = true;
+                }
+            }
+
+            Run();
+        }
+
+        /// <summary>
+        /// Prepares the operation for a run (a compiled operation skips the preparation). Returns
+        /// false when the preparation ends the operation early.
+        /// </summary>
+        internal bool Prepare()
+        {
             // Query-based update and delete start with RowsAffected at -1, which is distinct from
             // any real count. Other actions keep their current value.
             if (ActionType == BulkOperationActionType.UpdateFromQuery || ActionType == BulkOperationActionType.DeleteFromQuery)
@@ -68,7 +109,7 @@ namespace GarbeNia
                     // An empty source can end the operation here, before any validation,
                     // connection work or callback. In that case BeforeBulkCopy and Completed are
                     // not raised.
-                    return;
+                    return false;
                 }
 
                 // Validate
@@ -635,7 +676,7 @@ namespace GarbeNia
                         // execution below do not run.
                         if (!CanUseBulkUpdate())
                         {
-                            return;
+                            return false;
                         }
                     }
                 }
@@ -784,28 +825,14 @@ namespace GarbeNia
                     Context.BatchSize = int.MaxValue;
                 }
 
-                // License
-                if (!IsSqlServer)
-                {
-                    // License validation is skipped for SQL Server and when IsOrdered is set.
-                    // Otherwise, a failed check throws before any callback or execution step runs.
-                    if (!IsOrdered)
-                    {
-                        if (!LicenseValidator.IsValid(Provider2, SuppressErrors, _isDapperPlus, _isLinqToSql, false))
-                        {
-                            throw new Exception(LicenseValidator.GetErrorMessage(Provider2, SuppressErrors, _isDapperPlus, _isLinqToSql));
-                        }
-                    }
-                }
-
-                // IsCompiled is set only at the end of a full preparation pass, and only when
-                // IsExecuted is already true.
-                if (IsExecuted)
-                {
-                    IsCompiled = true;
-                }
             }
 
+            return true;
+        }
+
+        /// <summary>Runs the prepared operation: the callbacks, the checks and the execution.</summary>
+        internal void Run()
+        {
             BeforeBulkCopy?.Invoke(this);
 
             if (Debug1)
