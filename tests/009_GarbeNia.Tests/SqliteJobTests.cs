@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Z.EntityFramework.Extensions;
 using Xunit;
 
 /// <summary>Each job on a DbContext and an ObjectContext of the shipped model, over SQLite, begun behind the licence check.</summary>
@@ -15,6 +16,78 @@ public class SqliteJobTests
             BulkWriteHelper.InvokeBulkInsert(new Behind<Customer>(ctx), ctx, customers);
             Assert.Equal(2L, db.Scalar("SELECT COUNT(*) FROM p009_customer"));
             Assert.Equal(new[] { 1L, 2L }, customers.Select(x => x.Id));
+        }
+    }
+
+    [Fact]
+    public void BulkInsert_on_an_ObjectContext_inserts_through_the_context_it_wraps()
+    {
+        using (var db = new SqliteDatabase())
+        using (var context = db.CreateObjectContext())
+        {
+            var customers = new List<Customer> { new Customer { Name = "a", Score = 1 } };
+            var ctx = context.GetOrCreateDbContext();
+            BulkWriteHelper.InvokeBulkInsert(new Behind<Customer>(ctx), ctx, customers);
+            Assert.Equal(1L, customers[0].Id);
+            Assert.Equal("a", context.CreateObjectSet<Customer>().Single().Name);
+        }
+    }
+
+    [Fact]
+    public void BulkUpdate_on_a_DbContext_updates_rows_by_their_composite_key()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_invoice VALUES (1, 1, 7, 10)", "INSERT INTO p009_invoice VALUES (1, 2, 7, 20)");
+            var invoices = new List<Invoice> { new Invoice { Number = 1, Line = 2, CustomerId = 7, Amount = 25 } };
+            BulkWriteHelper.InvokeBulkUpdate(new Behind<Invoice>(ctx), ctx, invoices);
+            Assert.Equal(35L, db.Scalar("SELECT SUM(Amount) FROM p009_invoice"));
+        }
+    }
+
+    [Fact]
+    public void BulkDelete_on_a_DbContext_deletes_the_given_rows()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_invoice VALUES (1, 1, 7, 10)", "INSERT INTO p009_invoice VALUES (1, 2, 7, 20)");
+            BulkWriteHelper.BulkDeleteReversed(new Behind<Invoice>(ctx), ctx, new List<Invoice> { new Invoice { Number = 1, Line = 1 } });
+            Assert.Equal(20L, db.Scalar("SELECT SUM(Amount) FROM p009_invoice"));
+        }
+    }
+
+    [Fact]
+    public void BulkMerge_on_a_DbContext_updates_the_existing_rows_and_inserts_the_new_ones()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_customer (Name, Score) VALUES ('a', 1)");
+            var customers = new List<Customer> { new Customer { Id = 1, Name = "a2", Score = 5 }, new Customer { Name = "b", Score = 2 } };
+            BulkWriteHelper.InvokeBulkMerge(new Behind<Customer>(ctx), ctx, customers);
+            Assert.Equal("a2", db.Scalar("SELECT Name FROM p009_customer WHERE Id = 1"));
+            Assert.Equal(2L, customers[1].Id);
+        }
+    }
+
+    /// <summary>
+    /// On SQLite the rows missing from the source are removed first, by a nested public BulkDelete
+    /// that runs the licence check itself: behind the outer check the synchronize finds the rows to
+    /// remove, then the nested delete refuses before anything is written.
+    /// </summary>
+    [Fact]
+    public void BulkSynchronize_on_a_DbContext_removes_the_other_rows_through_a_bulk_delete_that_checks_the_licence()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_invoice VALUES (1, 1, 7, 10)", "INSERT INTO p009_invoice VALUES (1, 2, 7, 20)");
+            var invoices = new List<Invoice> { new Invoice { Number = 1, Line = 2, CustomerId = 7, Amount = 21 }, new Invoice { Number = 2, Line = 1, CustomerId = 7, Amount = 30 } };
+            var error = Assert.Throws<System.Exception>(() => BulkWriteHelper.InvokeBulkSynchronize(new Behind<Invoice>(ctx), ctx, invoices));
+            Assert.StartsWith("The trial period is expired.", error.Message);
+            Assert.Equal(30L, db.Scalar("SELECT SUM(Amount) FROM p009_invoice"));
         }
     }
 }
