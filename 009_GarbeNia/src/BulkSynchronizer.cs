@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading;
 using GarbeNia;
 
@@ -254,6 +255,169 @@ internal class BulkSynchronizer : BulkOperationExecutor
 
 		//Perform Delete
 		bulkOperationDelete.BulkDelete();
+	}
+
+	#endregion
+
+	#region Query Operations
+
+	/// <summary>
+	/// Deletes the rows of the destination that the cached query selects (DeleteFromQuery): the
+	/// query's key projection, one batch at a time, matched to the table on its columns. The
+	/// statement is repeated until a run deletes nothing.
+	/// </summary>
+	public override void ProcessDeleteFromQuery(BulkBatch batch)
+	{
+		BulkOperation operation = batch.Operation;
+		string template = "DELETE FROM @(Model.DestinationTableName)\r\nWHERE EXISTS\r\n(\r\nSELECT 1 FROM\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoin)\r\n)\r\n;";
+
+		using (DbCommand command = CreateQueryCommand(batch))
+		{
+			IQueryable query = (IQueryable)operation.CachedValue;
+			string join = ReadStagingJoin(command, query, operation);
+			command.CommandText = template.Replace("@(Model.DestinationTableName)", operation.Context.MappedName)
+				.Replace("@(Model.StagingTable)", DynamicQueryHelper.Take(query, batch.BatchSize).ToString())
+				.Replace("@(Model.PrimaryKeyStagingJoin)", join);
+
+			int total = 0;
+			int affected;
+			bool isFirst = true;
+			do
+			{
+				// The delay applies only between runs, never before the first one.
+				if (!isFirst && operation.BatchDelayIntervalValue > 0)
+				{
+					SleepBeforeRetry(batch, operation);
+				}
+
+				operation.OperationCancellation.ThrowIfCancellationRequested();
+				affected = ExecuteCommand(command, operation);
+				total += affected;
+				isFirst = false;
+
+				if (operation.DeleteFromQueryExecuted != null)
+				{
+					operation.DeleteFromQueryExecuted(operation);
+				}
+			} while (affected > 0);
+
+			operation.RowsAffected = total;
+		}
+	}
+
+	/// <summary>
+	/// Updates the rows of the destination that the cached query selects (UpdateFromQuery) with the
+	/// values of the update expression: a constant becomes a parameter, an expression on the entity
+	/// becomes the SQL the provider writes for it over the destination table.
+	/// </summary>
+	public override void ProcessUpdateFromQuery(BulkBatch batch)
+	{
+		BulkOperation operation = batch.Operation;
+		string template = "UPDATE @(Model.DestinationTableName)\r\nSET @(Model.UpdateSetStagingNames)\r\nWHERE EXISTS\r\n(\r\nSELECT 1 FROM\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.PrimaryKeyStagingJoin)\r\n)\r\n;";
+
+		using (DbCommand command = CreateQueryCommand(batch))
+		{
+			IQueryable query = (IQueryable)operation.CachedValue;
+			List<string> setValues = new List<string>();
+			int valueIndex = 0;
+
+			foreach (KeyValuePair<string, object> pair in BuildUpdateDictionary(operation))
+			{
+				valueIndex++;
+				// With no data source the column names are mapped case-insensitively, marked "(?i:)".
+				BulkColumnInfo column = operation.Context.Overrides.Find(x => x.Converter.ToString() == pair.Key || string.Equals(x.Converter.ToString(), "(?i:)" + pair.Key, StringComparison.OrdinalIgnoreCase));
+				if (column == null)
+				{
+					throw new Exception("The destination column could not be found:" + pair.Key);
+				}
+
+				string valueSql;
+				if (pair.Value is Expression)
+				{
+					Expression expression = (Expression)pair.Value;
+					ParameterExpression parameter = null;
+					ExpressionExtensions.Replace<ParameterExpression>(expression, x =>
+					{
+						if (x.Type == operation.EntityType)
+						{
+							parameter = x;
+						}
+						return x;
+					});
+
+					// The provider writes the value as the single column of a projection of the
+					// source query: "SELECT <value> AS [C1] FROM ... AS [Extent1] ...".
+					IQueryable selectQuery = (IQueryable)Expression.Lambda(Expression.Call(typeof(Queryable), "Select", new Type[] { operation.EntityType, expression.Type }, Expression.Constant(operation.ExtraState), Expression.Lambda(expression, parameter))).Compile().DynamicInvoke();
+					string sql = selectQuery.ToString();
+					int start = sql.IndexOf("SELECT", StringComparison.OrdinalIgnoreCase) + "SELECT".Length;
+					int end = sql.LastIndexOf(" AS ", sql.IndexOf("FROM", start, StringComparison.OrdinalIgnoreCase), StringComparison.OrdinalIgnoreCase);
+					valueSql = sql.Substring(start, end - start).Trim().Replace("[Extent1]", operation.Context.MappedName);
+
+					// The parameters get a suffix per value, so two values never bind one name.
+					foreach (Tuple<string, Type, object> selectParameter in ReadQueryParameters(selectQuery))
+					{
+						string parameterName = selectParameter.Item1 + "_" + valueIndex;
+						valueSql = valueSql.Replace(selectParameter.Item1, parameterName);
+						AddParameter(command, parameterName, selectParameter.Item2, selectParameter.Item3);
+					}
+				}
+				else
+				{
+					valueSql = "@zzzupdate_" + valueIndex;
+					AddParameter(command, valueSql, pair.Value == null ? typeof(object) : pair.Value.GetType(), pair.Value);
+				}
+
+				setValues.Add(QuoteName(column.DefaultExpression) + " = " + valueSql);
+			}
+
+			string join = ReadStagingJoin(command, query, operation);
+			command.CommandText = template.Replace("@(Model.DestinationTableName)", operation.Context.MappedName)
+				.Replace("@(Model.UpdateSetStagingNames)", string.Join(", ", setValues))
+				.Replace("@(Model.StagingTable)", query.ToString())
+				.Replace("@(Model.PrimaryKeyStagingJoin)", join);
+
+			operation.OperationCancellation.ThrowIfCancellationRequested();
+			operation.RowsAffected = ExecuteCommand(command, operation);
+		}
+	}
+
+	/// <summary>A command on the batch's connection and transaction, with the source query's parameters.</summary>
+	internal DbCommand CreateQueryCommand(BulkBatch batch)
+	{
+		DbCommand command = batch.Adapter.Connection.CreateCommand();
+		command.Transaction = batch.Transaction ?? batch.Operation.Transaction;
+		command.CommandTimeout = batch.Operation.Context.Timeout;
+		foreach (Tuple<string, Type, object> queryParameter in ReadQueryParameters(batch.Operation))
+		{
+			AddParameter(command, queryParameter.Item1, queryParameter.Item2, queryParameter.Item3);
+		}
+		return command;
+	}
+
+	internal static void AddParameter(DbCommand command, string name, Type type, object value)
+	{
+		DbParameter parameter = command.CreateParameter();
+		parameter.ParameterName = name;
+		parameter.DbType = CollectionHelpers.ToDbType(type);
+		parameter.Value = value ?? DBNull.Value;
+		command.Parameters.Add(parameter);
+	}
+
+	/// <summary>
+	/// The key columns are the columns of the query's key projection, read from one row of it
+	/// (without the constant C1 column the provider adds); each is matched to the destination's
+	/// column of the same name.
+	/// </summary>
+	internal string ReadStagingJoin(DbCommand command, IQueryable query, BulkOperation operation)
+	{
+		command.CommandText = DynamicQueryHelper.Take(query, 1).ToString();
+		DataTable table = FillDataTable(command, operation);
+		return string.Join(" AND ", table.Columns.Cast<DataColumn>().Where(x => x.ColumnName != "C1").Select(x => "StagingTable." + QuoteName(x.ColumnName) + " = " + operation.Context.MappedName + "." + QuoteName(x.ColumnName)));
+	}
+
+	internal static string QuoteName(string name)
+	{
+		return "\"" + name + "\"";
 	}
 
 	#endregion

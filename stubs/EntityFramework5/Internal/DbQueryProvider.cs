@@ -18,6 +18,12 @@ namespace System.Data.Entity.Internal
             _objectQueryProvider = objectQueryProvider;
         }
 
+        /// <summary>The context the query runs on; 009_GarbeNia reads it by reflection to find the DbContext.</summary>
+        public InternalContext InternalContext
+        {
+            get { return _internalContext; }
+        }
+
         public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
         {
             var objectQuery = (ObjectQuery<TElement>)_objectQueryProvider.CreateQuery<TElement>(expression);
