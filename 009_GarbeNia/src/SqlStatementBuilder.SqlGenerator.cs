@@ -10,7 +10,7 @@ using GarbeNia.Internal;
 partial class SqlStatementBuilder
 {
     /// <summary>
-    /// Appends a CLUSTER statement on DRALAVEL_Index. It must use the same IndexName as the unique
+    /// Appends a CLUSTER statement on ZZZ_Index. It must use the same IndexName as the unique
     /// index, yet with a temporary-table schema set each call draws its own Guid.
     /// </summary>
     public void AppendClusterIndexCommand(BulkBatch batch, DbCommand command)

@@ -517,9 +517,9 @@ partial class SqlStatementBuilder
     {
         Func<BulkColumnInfo, string> selectColumn = c =>
         {
-            if (c.SourceName == "DRALAVEL_Index")
+            if (c.SourceName == "ZZZ_Index")
             {
-                return "0 AS DRALAVEL_Index";
+                return "0 AS ZZZ_Index";
             }
 
             // Identity columns get a typed zero, so the temp column does not inherit the
@@ -552,7 +552,7 @@ partial class SqlStatementBuilder
     }
 
     /// <summary>
-    /// The SQL Azure template names DRALAVEL_Index in its key, so that column is always added;
+    /// The SQL Azure template names ZZZ_Index in its key, so that column is always added;
     /// output key columns fall back to an int placeholder when there are no key columns.
     /// </summary>
     public string BuildTemporaryTableColumns(BulkBatch batch, bool includeDeleted, bool includeInserted)
@@ -563,7 +563,7 @@ partial class SqlStatementBuilder
             var sbGet = new List<string>();
 
             sbGet.Add("[$action] VARCHAR(100) NULL");
-            sbGet.Add("DRALAVEL_Index INT NULL");
+            sbGet.Add("ZZZ_Index INT NULL");
 
             if (includeDeleted)
             {

@@ -107,7 +107,7 @@ WHERE @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
 ;";
 
     /// <summary>
-    /// The returning form also yields DRALAVEL_Index so each deleted row can be tied back to its
+    /// The returning form also yields ZZZ_Index so each deleted row can be tied back to its
     /// staging position.
     /// </summary>
     internal const string DeleteUsingReturningTemplate = @"DELETE 
@@ -116,7 +116,7 @@ USING (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
-RETURNING 'DELETE' AS ""$action"", StagingTable.DRALAVEL_Index, @(Model.OutputDeleted)
+RETURNING 'DELETE' AS ""$action"", StagingTable.ZZZ_Index, @(Model.OutputDeleted)
 ;";
 
     #endregion
@@ -136,7 +136,7 @@ FROM    (
 ;";
 
     /// <summary>
-    /// ORDER BY DRALAVEL_Index keeps inserts in staging order, so returned identities line up with
+    /// ORDER BY ZZZ_Index keeps inserts in staging order, so returned identities line up with
     /// the source rows.
     /// </summary>
     internal const string InsertReturningTemplate = @"INSERT INTO @(Model.DestinationTableName) AS DestinationTable
@@ -145,7 +145,7 @@ SELECT  @(Model.InsertStagingNames)
 FROM    (
 @(Model.StagingTable)
 ) AS StagingTable@(Model.WhereNotExists)
-ORDER BY StagingTable.DRALAVEL_Index
+ORDER BY StagingTable.ZZZ_Index
 RETURNING 'INSERT' AS ""$action"", @(Model.OutputInserted)
 ;";
 
@@ -171,7 +171,7 @@ RETURNING 'INSERT' AS ""$action"", @(Model.OutputInserted)
     /// place before the change.
     /// </summary>
     internal const string SelectUpdatedRowsTemplate = @"
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS ""$action"", @(Model.OutputDeleted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS ""$action"", @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -193,7 +193,7 @@ FROM (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
-RETURNING 'UPDATE' AS ""$action"", StagingTable.DRALAVEL_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
+RETURNING 'UPDATE' AS ""$action"", StagingTable.ZZZ_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
 ;";
 
     #endregion
@@ -270,7 +270,7 @@ WHERE @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
 ;";
 
     internal const string SelectUpdatedOutputTemplate = @"
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS ""$action"", @(Model.OutputDeleted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS ""$action"", @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -280,7 +280,7 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);
 
     /// <summary>
     /// Returning merge: each statement yields its own rows tagged "UPDATE" or "INSERT", and the
-    /// inserts come back in DRALAVEL_Index order.
+    /// inserts come back in ZZZ_Index order.
     /// </summary>
     internal const string UpdateThenInsertReturningTemplate = @"
 UPDATE @(Model.DestinationTableName) AS DestinationTable
@@ -289,7 +289,7 @@ FROM (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
-RETURNING 'UPDATE' as ""$action"", StagingTable.DRALAVEL_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
+RETURNING 'UPDATE' as ""$action"", StagingTable.ZZZ_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
 ;
 
 INSERT INTO @(Model.DestinationTableName) AS DestinationTable
@@ -299,7 +299,7 @@ FROM    (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.PrimaryKeyStagingJoin))
-ORDER BY StagingTable.DRALAVEL_Index
+ORDER BY StagingTable.ZZZ_Index
 RETURNING 'INSERT' as ""$action"", @(Model.OutputInserted)
 ;";
 
@@ -310,7 +310,7 @@ FROM (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
-RETURNING 'UPDATE' as ""$action"", StagingTable.DRALAVEL_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
+RETURNING 'UPDATE' as ""$action"", StagingTable.ZZZ_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
 ;";
 
     /// <summary>
@@ -323,7 +323,7 @@ SELECT  @(Model.InsertStagingNames)
 FROM    (
 @(Model.StagingTable)
 ) AS StagingTable
-ORDER BY StagingTable.DRALAVEL_Index
+ORDER BY StagingTable.ZZZ_Index
 ON CONFLICT (@(Model.PrimaryKeyStagingJoinUsePostgreSqlInsertOnConflictDoNothing)) DO NOTHING
 ;";
 
@@ -334,7 +334,7 @@ FROM    (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.PrimaryKeyStagingJoin))
-ORDER BY StagingTable.DRALAVEL_Index
+ORDER BY StagingTable.ZZZ_Index
 ;";
 
     internal const string InsertNotExistsOrderedReturningTemplate = @"INSERT INTO @(Model.DestinationTableName) AS DestinationTable
@@ -344,12 +344,12 @@ FROM    (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.PrimaryKeyStagingJoin))
-ORDER BY StagingTable.DRALAVEL_Index
+ORDER BY StagingTable.ZZZ_Index
 RETURNING 'INSERT' as ""$action"", @(Model.OutputInserted)
 ;";
 
     internal const string SelectUpdatedOutputInsertedTemplate = @"
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS ""$action"",  @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS ""$action"",  @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -362,7 +362,7 @@ ON @(Model.PrimaryKeyStagingJoin);
     /// current inserted-output columns.
     /// </summary>
     internal const string SelectNoActionTemplate = @"
-SELECT StagingTable.DRALAVEL_Index, 'NOACTION' AS ""$action"",  @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'NOACTION' AS ""$action"",  @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -375,12 +375,12 @@ ON @(Model.PrimaryKeyStagingJoin);
     /// when the filter and output are both in use.
     /// </summary>
     internal const string SelectNoActionFilteredTemplate = @"
-SELECT StagingTable.DRALAVEL_Index, 'NOACTION' AS ""$action""
+SELECT StagingTable.ZZZ_Index, 'NOACTION' AS ""$action""
 FROM (
 @(Model.StagingTable)
 ) AS StagingTable
 WHERE @(Model.FormulaWhereFilter)
-ORDER BY StagingTable.DRALAVEL_Index;
+ORDER BY StagingTable.ZZZ_Index;
 ";
 
     #endregion
@@ -394,10 +394,10 @@ ORDER BY StagingTable.DRALAVEL_Index;
 
     /// <summary>
     /// Used instead of the temp-table form when the target is flagged IsSqlAzure; the key is on
-    /// DRALAVEL_Index.
+    /// ZZZ_Index.
     /// </summary>
-    internal const string CreateTempTableWithPrimaryKeyTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT PK_@(Model.TemporaryTableNamePK) PRIMARY KEY CLUSTERED ( DRALAVEL_Index ASC) );";
-    internal const string CreateUniqueIndexTemplate = "CREATE UNIQUE INDEX INDEX_@(Model.IndexName) ON @(Model.TemporaryTableName) (DRALAVEL_Index);";
+    internal const string CreateTempTableWithPrimaryKeyTemplate = "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT PK_@(Model.TemporaryTableNamePK) PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );";
+    internal const string CreateUniqueIndexTemplate = "CREATE UNIQUE INDEX INDEX_@(Model.IndexName) ON @(Model.TemporaryTableName) (ZZZ_Index);";
     internal const string ClusterIndexTemplate = "CLUSTER @(Model.TemporaryTableName) USING INDEX_@(Model.IndexName);";
 
     internal const string SelectOutputTableTemplate = "SELECT * FROM @(Model.OutputTableName)";
@@ -413,13 +413,13 @@ ORDER BY StagingTable.DRALAVEL_Index;
     /// range of the staging table.
     /// </summary>
     internal const string SelectIndexRangeTemplate = @"SELECT * FROM @(Model.TemporaryTableName)
-WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd)";
+WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
 
     /// <summary>
-    /// Keeps one row per key: ROW_NUMBER in descending DRALAVEL_Index order gives 1 to the last
+    /// Keeps one row per key: ROW_NUMBER in descending ZZZ_Index order gives 1 to the last
     /// staged row, so for duplicate keys the later value wins.
     /// </summary>
-    internal const string RowNumberDedupeTemplate = @"SELECT * FROM (SELECT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
+    internal const string RowNumberDedupeTemplate = @"SELECT * FROM (SELECT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS DRALAVEL_Row_Number FROM 
 (@(Model.StagingTableTemplate))  AS StagingTable ) as DRALAVEL_SELECT
 WHERE DRALAVEL_SELECT.DRALAVEL_Row_Number = 1 
 ";

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Data.Entity;
 using GarbeNia;
 
@@ -8,27 +9,54 @@ using GarbeNia;
 /// </summary>
 internal class Behind<T> : BulkOperation<T> where T : class
 {
-    public Behind(DbContext context)
+    public Behind(DbContext context) : base(context.Database.Connection)
     {
-        Connection = context.Database.Connection;
     }
 
-    public override void BulkInsert() { Start(BulkOperationActionType.Insert); }
+    public override void BulkInsert() { Behind.Start(this, BulkOperationActionType.Insert); }
 
-    public override void BulkUpdate() { Start(BulkOperationActionType.Update); }
+    public override void BulkUpdate() { Behind.Start(this, BulkOperationActionType.Update); }
 
-    public override void BulkDelete() { Start(BulkOperationActionType.Delete); }
+    public override void BulkDelete() { Behind.Start(this, BulkOperationActionType.Delete); }
 
-    public override void BulkMerge() { Start(BulkOperationActionType.Merge); }
+    public override void BulkMerge() { Behind.Start(this, BulkOperationActionType.Merge); }
 
-    public override void BulkSynchronize() { Start(BulkOperationActionType.Synchronize); }
+    public override void BulkSynchronize() { Behind.Start(this, BulkOperationActionType.Synchronize); }
+}
 
-    private void Start(BulkOperationActionType action)
+internal static class Behind
+{
+    internal static void Start(BulkOperation operation, BulkOperationActionType action)
     {
-        ActionType = action;
-        if (Prepare())
+        operation.ActionType = action;
+        if (operation.Prepare())
         {
-            Run();
+            operation.Run();
+        }
+    }
+
+    /// <summary>An engine job on a plain connection, begun behind the licence check.</summary>
+    internal static void Run(BulkOperation operation, BulkOperationActionType action, object source)
+    {
+        operation.DataSource = source;
+        Start(operation, action);
+    }
+
+    internal static object Scalar(DbConnection connection, string sql)
+    {
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = sql;
+            return command.ExecuteScalar();
+        }
+    }
+
+    internal static void Execute(DbConnection connection, string sql)
+    {
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = sql;
+            command.ExecuteNonQuery();
         }
     }
 }

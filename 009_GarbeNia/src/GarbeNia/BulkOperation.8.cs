@@ -536,7 +536,7 @@ namespace GarbeNia
                     BulkColumnInfo current = item;
                     // When source and destination are the same expression, the source is used.
                     // Otherwise the destination expression decides which attribute applies.
-                    LambdaExpression lambdaExpression = (current.Mapping.SourceExpression == current.Mapping.DestinationExpression) ? current.Mapping.SourceExpression : current.Mapping.DestinationExpression;
+                    LambdaExpression lambdaExpression = (current.Mapping.sourceExpression == current.Mapping.destinationExpression) ? current.Mapping.sourceExpression : current.Mapping.destinationExpression;
                     Type type = lambdaExpression.Type;
                     // For an enum type, the attribute is read from the field named by the last
                     // segment of the expression text. For any other type, it is read from the type
@@ -584,7 +584,7 @@ namespace GarbeNia
                     }
                     // The path-based fallback throws on a miss, and the outer catch wraps that
                     // error.
-                    string text2 = (current.Mapping.SourceExpression == current.Mapping.DestinationExpression) ? current.Converter.ToString() : LambdaMemberExtensions.GetAccessor(current.Mapping.DestinationExpression).ToString();
+                    string text2 = (current.Mapping.sourceExpression == current.Mapping.destinationExpression) ? current.Converter.ToString() : LambdaMemberExtensions.GetAccessor(current.Mapping.destinationExpression).ToString();
                     current.SchemaColumn = FindColumn(text2, current.IsPrimaryKey, CaseSensitiveLookup, false);
                     current.DefaultExpression = current.SchemaColumn.Name;
                     current.Collation = current.SchemaColumn.EscapedName;

@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GarbeNia;
+using MySqlConnector;
+using Npgsql;
+using Xunit;
+
+/// <summary>
+/// No System.Data.Entity provider is served for PostgreSQL or MariaDB, so there the engine under the
+/// EF layer runs the five jobs on a plain Npgsql / MySqlConnector connection, against the servers the
+/// test script starts.
+/// </summary>
+public class ServerTests
+{
+    public class Row
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int Score { get; set; }
+    }
+
+    [Fact]
+    public void The_five_jobs_in_turn_on_PostgreSQL()
+    {
+        using (var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("BACKEND_PGSQL")))
+        {
+            connection.Open();
+            Behind.Execute(connection, "DROP TABLE IF EXISTS p009_row; CREATE TABLE p009_row (\"Id\" SERIAL PRIMARY KEY, \"Name\" TEXT NOT NULL, \"Score\" INTEGER NOT NULL)");
+            var kept = RunJobs(() => Operation(new BulkOperation<Row>(connection)), sql => Behind.Scalar(connection, sql.Replace("`", "\"")));
+
+            Behind.Run(Operation(new BulkOperation<Row>(connection)), BulkOperationActionType.Synchronize, kept);
+            Assert.Equal("1," + kept[1].Id, Behind.Scalar(connection, "SELECT string_agg(\"Id\"::text, ',' ORDER BY \"Id\") FROM p009_row"));
+            Behind.Execute(connection, "DROP TABLE p009_row");
+        }
+    }
+
+    [Fact]
+    public void The_jobs_in_turn_on_MariaDB()
+    {
+        using (var connection = new MySqlConnection(Environment.GetEnvironmentVariable("BACKEND_MARIADB")))
+        {
+            connection.Open();
+            Behind.Execute(connection, "DROP TABLE IF EXISTS p009_row; CREATE TABLE p009_row (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(20) NOT NULL, Score INT NOT NULL)");
+            var kept = RunJobs(() => Operation(new BulkOperation<Row>(connection)), sql => Behind.Scalar(connection, sql));
+
+            // As on SQLite, the MySQL synchronize removes the other rows through a nested public
+            // BulkDelete, which runs the licence check itself.
+            var error = Assert.Throws<Exception>(() => Behind.Run(Operation(new BulkOperation<Row>(connection)), BulkOperationActionType.Synchronize, kept));
+            Assert.StartsWith("The trial period is expired.", error.Message);
+            Behind.Execute(connection, "DROP TABLE p009_row");
+        }
+    }
+
+    /// <summary>The columns mapped the way the DbContext layer maps an entity: the key as input and output.</summary>
+    private static BulkOperation<Row> Operation(BulkOperation<Row> operation)
+    {
+        operation.DestinationTableName = "p009_row";
+        operation.ColumnMappings.Add(new ColumnMapping<Row>(x => x.Id, true, ColumnMappingDirectionType.InputOutput));
+        operation.ColumnMappings.Add(new ColumnMapping<Row>(x => x.Name));
+        operation.ColumnMappings.Add(new ColumnMapping<Row>(x => x.Score));
+        return operation;
+    }
+
+    /// <summary>Insert (identities back), update, delete and merge in turn; returns the rows to synchronize.</summary>
+    private static List<Row> RunJobs(Func<BulkOperation<Row>> operation, Func<string, object> scalar)
+    {
+        var rows = Enumerable.Range(1, 4).Select(i => new Row { Name = "n" + i, Score = i }).ToList();
+        Behind.Run(operation(), BulkOperationActionType.Insert, rows);
+        Assert.Equal(new[] { 1, 2, 3, 4 }, rows.Select(x => x.Id));
+
+        rows[0].Score = 10;
+        Behind.Run(operation(), BulkOperationActionType.Update, new List<Row> { rows[0] });
+        Assert.Equal(10, Convert.ToInt32(scalar("SELECT `Score` FROM p009_row WHERE `Id` = 1")));
+
+        Behind.Run(operation(), BulkOperationActionType.Delete, new List<Row> { rows[3] });
+        Assert.Equal(3, Convert.ToInt32(scalar("SELECT COUNT(*) FROM p009_row")));
+
+        rows[1].Score = 20;
+        var added = new Row { Name = "new", Score = 5 };
+        Behind.Run(operation(), BulkOperationActionType.Merge, new List<Row> { rows[1], added });
+        Assert.Equal(20, Convert.ToInt32(scalar("SELECT `Score` FROM p009_row WHERE `Id` = 2")));
+        // InnoDB hands out auto-increment values in blocks to a multi-row insert, so the new id is
+        // read from the table rather than assumed.
+        Assert.Equal(Convert.ToInt32(scalar("SELECT `Id` FROM p009_row WHERE `Name` = 'new'")), added.Id);
+        return new List<Row> { rows[0], added };
+    }
+}
