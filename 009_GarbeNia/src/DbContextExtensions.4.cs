@@ -357,6 +357,13 @@ public static partial class DbContextExtensions
 			}
 		}
 
+		// With Entity Framework propagation, the relationship values are propagated to the foreign
+		// keys and the changes are checked the way SaveChanges does it, before anything is written.
+		if (useEntityFrameworkPropagation)
+		{
+			PullAndValidateEntries(@this);
+		}
+
 		// Start bulk operation.
 		connectionContext.ConnectionOpenedHere = false;
 		// Both ownership flags start cleared. ApplyConnection is the only place shown that can set
@@ -499,21 +506,14 @@ public static partial class DbContextExtensions
     /// <param name="this">The context.</param>
     internal static void PullAndValidateEntries(DbContext @this)
     {
-        // This method works through non-public members of the Entity Framework runtime by name.
-        // Any rename of _adapter, UpdateTranslator, _constraintValidator, KeyManager or
+        // This method works through non-public members of System.Data.Entity (.NET 4, and Mono's)
+        // by name. Any rename of UpdateTranslator, m_constraintValidator, KeyManager or
         // _internalContext makes these lookups fail.
         var objectContext = ((IObjectContextAdapter)@this).ObjectContext;
 
-        // The adapter is given the context's entity connection next, and the translator is then
-        // built from that adapter.
-        var entityFrameworkAdapter = GetRealType(objectContext).GetField("_adapter", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(objectContext);
-
-        // _connection 
-        GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(entityFrameworkAdapter, @this.Database.GetEntityConnection(), null);
-
-        // The translator is created from the adapter with the connection just assigned. Its
-        // constructor takes the adapter as its only argument.
-        var updateTranslator = Activator.CreateInstance(GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.Mapping.Update.Internal.UpdateTranslator"), entityFrameworkAdapter);
+        // The translator is created on the context's state manager, metadata, entity connection
+        // and command timeout.
+        var updateTranslator = Activator.CreateInstance(GetRealType(objectContext).Assembly.GetType("System.Data.Mapping.Update.Internal.UpdateTranslator"), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { objectContext.ObjectStateManager, objectContext.MetadataWorkspace, @this.Database.GetEntityConnection(), objectContext.CommandTimeout }, null);
 
         var method = updateTranslator.GetType().GetMethod("PullModifiedEntriesFromStateManager", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
         // MethodInfo.Invoke wraps anything thrown inside it in a TargetInvocationException. The
@@ -539,8 +539,8 @@ public static partial class DbContextExtensions
         // the full set of related entries.
         updateTranslator.GetType().GetMethod("PullUnchangedEntriesFromStateManager", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(updateTranslator, null);
 
-        // _constraintValidator 
-        var constraintValidator = updateTranslator.GetType().GetField("_constraintValidator", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(updateTranslator);
+        // m_constraintValidator 
+        var constraintValidator = updateTranslator.GetType().GetField("m_constraintValidator", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).GetValue(updateTranslator);
         // Constraint validation uses the same unwrap-and-wrap handling as the pull above.
         var validateConstraints = constraintValidator.GetType().GetMethod("ValidateConstraints", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
         try
@@ -558,7 +558,7 @@ public static partial class DbContextExtensions
         }
 
         // _keyManager
-        var keyManager = updateTranslator.GetType().GetProperty("KeyManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(updateTranslator, null);
+        var keyManager = updateTranslator.GetType().GetField("KeyManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(updateTranslator);
         // The acyclic check uses the overload with no parameters, selected by passing an empty
         // type array. A cycle in referential-integrity keys surfaces as a wrapped update
         // exception.

@@ -109,6 +109,8 @@ internal partial class EdmxModelLoader
         ProcessSchema(model.StoreModel, true);
 
         FixUpMappings(model.MappingModel, model.ConceptualModel, model.StoreModel);
+        // The save order is worked out once the mappings are bound.
+        BuildDbModel(model, model.MappingModel, model.ConceptualModel, model.StoreModel);
 
         return model;
     }

@@ -20,7 +20,7 @@ public class LicenceTests
         using (var ctx = db.CreateContext())
         {
             var customers = new List<Customer> { new Customer { Name = "a", Score = 1 } };
-            foreach (var job in new Action[] { () => ctx.BulkInsert(customers), () => ctx.BulkUpdate(customers), () => ctx.BulkDelete(customers), () => ctx.BulkMerge(customers), () => ctx.BulkSynchronize(customers), () => ctx.SingleInsert(customers[0]) })
+            foreach (var job in new Action[] { () => ctx.BulkInsert(customers), () => ctx.BulkUpdate(customers), () => ctx.BulkDelete(customers), () => ctx.BulkMerge(customers), () => ctx.BulkSynchronize(customers), () => ctx.SingleInsert(customers[0]), () => ctx.SingleUpdate(customers[0]), () => ctx.SingleDelete(customers[0]), () => ctx.SingleMerge(customers[0]) })
             {
                 Assert.Equal(Refusal, Assert.Throws<Exception>(job).Message);
             }
