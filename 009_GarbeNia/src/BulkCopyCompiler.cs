@@ -262,7 +262,7 @@ internal class BulkCopyCompiler
             BulkColumnInfo indexMap = matchedColumns[i];
             if (indexMap.SchemaColumn != null)
             {
-                if (indexMap.SchemaColumn.DatabaseType == "LONG")
+                if (indexMap.SchemaColumn.tableSchema == "LONG")
                 {
                     varchar2MatchColumn = i;
                 }
@@ -287,7 +287,7 @@ internal class BulkCopyCompiler
         // The reader is created after any reordering, with one converter per matched column in the
         // final order. Reader column i therefore feeds destination mapping i in the compiled
         // delegate.
-        IDataReader bulkReader = dataSource.CreateDataReader(matchedColumns.Select(c => c.Converter), batch.Operation.OperationCancellation);
+        IDataReader bulkReader = dataSource.ToDataReader(matchedColumns.Select(c => c.Converter), batch.Operation.OperationCancellation);
 
         OracleBulkCopy(connection, destinationTableName, matchedColumns, bulkReader);
     }
@@ -383,7 +383,7 @@ internal class BulkCopyCompiler
                         Guid guidValue = (Guid)value;
                         value = guidValue.ToByteArray();
                     }
-                    SetValue(bulkCopy, columnMapping.SchemaColumn.ColumnName, value);
+                    SetValue(bulkCopy, columnMapping.SchemaColumn.Name, value);
                 }
                 // NextRow is called once per reader row, after all of that row's columns have been
                 // set.

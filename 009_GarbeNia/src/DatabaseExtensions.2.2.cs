@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
+namespace Z.EntityFramework.Extensions;
+
 public static partial class DatabaseExtensions
 {
     /// <summary>
@@ -71,7 +73,7 @@ public static partial class DatabaseExtensions
                     await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
                     // Mapping uses the conceptual entity found above, so column names follow the
                     // model rather than T's property names.
-                    return dr.ReadFirst<T>(entityType);
+                    return DataReaderExtensions.MapToObjectWithSchema<T>(dr, entityType);
                 }
             }
         }

@@ -4,6 +4,8 @@ using System.Data.Common;
 using System.Data.Entity.Infrastructure;
 using Z.EntityFramework.Extensions;
 
+namespace Z.EntityFramework.Extensions;
+
 // ReSharper disable once CheckNamespace
 public static partial class DatabaseExtensions
 {
@@ -123,7 +125,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -329,7 +331,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -524,7 +526,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -714,7 +716,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         });
     }
 
@@ -905,7 +907,7 @@ public static partial class DatabaseExtensions
             command.Transaction = transaction;
 
             // set parameters
-            if (parameters != null) command.SetParameters(parameters);
+            if (parameters != null) command.Parameters.AddRange(parameters);
         }, readerAction);
     }
 

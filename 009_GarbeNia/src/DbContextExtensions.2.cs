@@ -15,6 +15,8 @@ using Z.EntityFramework.Extensions;
 using GarbeNia;
 using Z.EntityFramework.Extensions.Core;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>
 /// Entity Framework extensions methods
 /// </summary>
@@ -350,6 +352,11 @@ public static partial class DbContextExtensions
     public static Task<int> UpdateFromQueryAsync<TEntity>(this IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
     {
         return UpdateFromQueryInternalAsync(query, updateExpression, bulkOperationFactory, cancellationToken);
+    }
+
+    internal static Task<int> UpdateFromQueryInternalAsync<TEntity>(IQueryable<TEntity> query, Expression<Func<TEntity, TEntity>> updateExpression, Action<BulkOperation> bulkOperationFactory, CancellationToken cancellationToken) where TEntity : class
+    {
+        return Task.Run(() => query.ExecuteBatchUpdate(updateExpression, bulkOperationFactory, true), cancellationToken);
     }
 
     /// <summary>

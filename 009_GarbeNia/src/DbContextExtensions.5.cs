@@ -10,6 +10,8 @@ using System.Reflection;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
+namespace Z.EntityFramework.Extensions;
+
 /// <summary>A DbContext extensions.</summary>
 public static partial class DbContextExtensions
 {
@@ -63,12 +65,12 @@ public static partial class DbContextExtensions
 
         ExcludeSpatialColumns(dr, dataContext);
 
-        dr.RowFactory = reader => new ReaderRow(reader);
-        // The setter writes into the reader's own row buffer. The getter indexes the caller's
-        // result list by position, so that list must hold at least as many items as the rows read
-        // back; a null result list fails only when the getter is called.
-        dr.ValueSetter = (x, y, z) => dr.rows[x][y] = z;
-        dr.ValueGetter = x => result[x];
+        // Each row is read from the entity at the reader's position; values read back (such as
+        // identities) are written onto that entity, which the getter hands out by position.
+        var state = new ReaderBuildContext<T0> { EntityType = plistType, Context = dataContext, Entities = plistConverted, EntityModel = entity, KeyValues = result, IncludeNulls = keyOnly, PropertyNames = entityColumnsName, IncludeAll = includeAllColumns, PropertyMap = dr };
+        dr.RowFactory = state.CreateBatch;
+        dr.ValueSetter = state.SetPropertyValue;
+        dr.ValueGetter = state.GetEntity;
 
         return dr;
     }
@@ -118,9 +120,10 @@ public static partial class DbContextExtensions
 
         ExcludeSpatialColumns(dr, dataContext);
 
-        dr.RowFactory = reader => new ReaderRow(reader);
-        dr.ValueSetter = (x, y, z) => dr.rows[x][y] = z;
-        dr.ValueGetter = x => result[x];
+        var state = new NamedReaderBuildContext<T0> { EntityName = plistTypeName, Context = dataContext, Entities = plistConverted, EntityModel = entity, KeyValues = result, IncludeNulls = keyOnly, PropertyNames = entityColumnsName, IncludeAll = includeAllColumns, PropertyMap = dr };
+        dr.RowFactory = state.CreateBatch;
+        dr.ValueSetter = state.SetPropertyValue;
+        dr.ValueGetter = state.GetEntity;
 
         return dr;
     }
@@ -161,7 +164,7 @@ public static partial class DbContextExtensions
 
         // The assembly check runs only when spatial columns were collected. An empty list is still
         // assigned to the reader.
-        if (spatialColumns.Count > 0 && !EntityFrameworkManager.IsSqlTypeAssemblyResolved)
+        if (spatialColumns.Count > 0 && !EntityFrameworkManager.SqlTypeAssemblyReady)
             throw new Exception("SqlTypeAssembly could not be resolved. Please report us error to help us to fix this issue (support@vendor.example).");
 
         dr.columnList = spatialColumns;
@@ -414,7 +417,7 @@ public static partial class DbContextExtensions
         {
             // This check is made only when at least one spatial column exists, so tables without
             // one never depend on the SQL type assembly.
-            if (!EntityFrameworkManager.IsSqlTypeAssemblyResolved)
+            if (!EntityFrameworkManager.SqlTypeAssemblyReady)
                 throw new Exception("SqlTypeAssembly could not be resolved. Please report us error to help us to fix this issue (support@vendor.example).");
 
             foreach (DataColumn column in spatialColumns)

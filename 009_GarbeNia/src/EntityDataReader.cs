@@ -242,7 +242,9 @@ internal class EntityDataReader : IDataReader, IDisposable, IDataRecord, IBulkWr
 
     public void SetValue(int position, Accessor accessor, object value)
     {
-        ValueSetter(position, accessor.ToString(), value);
+        // The accessor's name is resolved to the reader column the way GetValue reads it, so a
+        // "(?i:)" name reaches the setter as the column's own name.
+        ValueSetter(position, DictionaryExtensions2.GetValueIgnoringCase(columnsByName, accessor.ToString()).ColumnName, value);
     }
 
     /// <summary>
@@ -251,19 +253,19 @@ internal class EntityDataReader : IDataReader, IDisposable, IDataRecord, IBulkWr
     /// </summary>
     public object GetValue(Accessor accessor)
     {
-        if (accessor.NeedTrimMax)
+        if (accessor.IsOptional)
         {
             object value = CurrentRow[accessor.ToString()];
 
             if (value != null && value != DBNull.Value)
             {
-                if (accessor.MaxValue > 0)
+                if (accessor.Precision > 0)
                 {
                     string buffer = value.ToString();
 
                     // Math.Min keeps shorter strings whole, so "abc" with MaxValue 5 stays "abc",
                     // while "abcdefg" becomes "abcde".
-                    return buffer.Substring(0, Math.Min(buffer.Length, accessor.MaxValue));
+                    return buffer.Substring(0, Math.Min(buffer.Length, accessor.Precision));
                 }
             }
 

@@ -10,7 +10,7 @@ using GarbeNia.Internal;
 partial class SqlStatementBuilder
 {
     /// <summary>
-    /// Appends a CLUSTER statement on DRALAVEL_Index. It must use the same IndexName as the unique
+    /// Appends a CLUSTER statement on ZZZ_Index. It must use the same IndexName as the unique
     /// index, yet with a temporary-table schema set each call draws its own Guid.
     /// </summary>
     public void AppendClusterIndexCommand(BulkBatch batch, DbCommand command)
@@ -437,7 +437,7 @@ partial class SqlStatementBuilder
     /// </summary>
     public void ApplyParameters(BulkBatch batch, DbCommand command)
     {
-        if (batch.Configuration == BatchOptions.InlineRows)
+        if (batch.Configuration == BatchOptions.Batch)
         {
             BindRowParameters(batch, command);
             return;
@@ -654,7 +654,7 @@ partial class SqlStatementBuilder
 
     public string ApplyStagingSource(BulkBatch batch, DbCommand command, string commandText)
     {
-        commandText = batch.Configuration == BatchOptions.InlineRows ? BuildInlineStagingSource(batch, command, commandText) : BuildIndexRangeSource(batch, command, commandText);
+        commandText = batch.Configuration == BatchOptions.Batch ? BuildInlineStagingSource(batch, command, commandText) : BuildIndexRangeSource(batch, command, commandText);
         return commandText;
     }
 

@@ -88,9 +88,9 @@ partial class SqlStatementBuilder
             {
                 CachedWhereFilter = string.Join(" AND ", operation.Context.Notices.Select(i =>
                 {
-                    if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeySynchronize))
+                    if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize))
                     {
-                        return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeySynchronize);
+                        return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeySynchronize);
                     }
 
                     return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -159,9 +159,9 @@ partial class SqlStatementBuilder
                 {
                     CachedUpdatePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeyUpdate))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyUpdate))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeyUpdate);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeyUpdate);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -187,9 +187,9 @@ partial class SqlStatementBuilder
                 {
                     CachedDeletePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeyDelete))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeyDelete);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeyDelete);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -214,9 +214,9 @@ partial class SqlStatementBuilder
                 {
                     CachedMergePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeyMerge))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeyMerge);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeyMerge);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -243,9 +243,9 @@ partial class SqlStatementBuilder
                 {
                     CachedSynchronizePrimaryKeyJoin = string.Join(" AND ", operation.Context.Warnings.Select(i =>
                     {
-                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.ResolvedFormulaPrimaryKeySynchronize))
+                        if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize))
                         {
-                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.ResolvedFormulaPrimaryKeySynchronize);
+                            return string.Concat("DestinationTable.", i.Collation, " = " + i.Mapping.FormulaPrimaryKeySynchronize);
                         }
 
                         return "DestinationTable." + i.Collation + " = StagingTable." + i.SourceName;
@@ -415,7 +415,7 @@ partial class SqlStatementBuilder
 
                     return true;
                 })
-                .Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.ResolvedFormulaInsert) ? c.Mapping.ResolvedFormulaInsert : c.SourceName));
+                .Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaInsert) ? c.Mapping.FormulaInsert : c.SourceName));
         }
 
         return CachedInsertStagingNames;
@@ -449,9 +449,9 @@ partial class SqlStatementBuilder
                 })
                 .Select(c =>
                 {
-                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.ResolvedFormulaUpdate))
+                    if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdate))
                     {
-                        return c.Collation + " = " + c.Mapping.ResolvedFormulaUpdate;
+                        return c.Collation + " = " + c.Mapping.FormulaUpdate;
                     }
 
                     var isMergeOrSynchronize = operation.ActionType == BulkOperationActionType.Merge || operation.ActionType == BulkOperationActionType.Synchronize;
@@ -517,9 +517,9 @@ partial class SqlStatementBuilder
     {
         Func<BulkColumnInfo, string> selectColumn = c =>
         {
-            if (c.SourceName == "DRALAVEL_Index")
+            if (c.SourceName == "ZZZ_Index")
             {
-                return "0 AS DRALAVEL_Index";
+                return "0 AS ZZZ_Index";
             }
 
             // Identity columns get a typed zero, so the temp column does not inherit the
@@ -552,7 +552,7 @@ partial class SqlStatementBuilder
     }
 
     /// <summary>
-    /// The SQL Azure template names DRALAVEL_Index in its key, so that column is always added;
+    /// The SQL Azure template names ZZZ_Index in its key, so that column is always added;
     /// output key columns fall back to an int placeholder when there are no key columns.
     /// </summary>
     public string BuildTemporaryTableColumns(BulkBatch batch, bool includeDeleted, bool includeInserted)
@@ -563,7 +563,7 @@ partial class SqlStatementBuilder
             var sbGet = new List<string>();
 
             sbGet.Add("[$action] VARCHAR(100) NULL");
-            sbGet.Add("DRALAVEL_Index INT NULL");
+            sbGet.Add("ZZZ_Index INT NULL");
 
             if (includeDeleted)
             {

@@ -113,6 +113,7 @@ namespace GarbeNia
         internal List<string> ErrorMessages;
         internal List<string> WarningMessages;
         internal bool HasOutputs;
+        internal bool HasNoActionOutput;
         internal LambdaExpression ColumnInputExpression3;
         internal LambdaExpression ColumnInputOutputExpression2;
         internal LambdaExpression ColumnOutputExpression2;
@@ -172,7 +173,7 @@ namespace GarbeNia
         internal bool InternalFlag2;
         public bool _isDapperPlus;
         public bool _isLinqToSql;
-        internal bool IsLinqMode;
+        internal bool IsBulkOperation;
         internal bool UseDapperMode;
         internal bool IsBatchMode;
         internal bool IsStreaming;
