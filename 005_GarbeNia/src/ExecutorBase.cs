@@ -257,7 +257,7 @@ internal class ExecutorBase : BulkOperationProcessor
                 ColumnMappingExtensions.Add(bulkUpdate.ColumnMappings, column.ColumnName, true);
             }
 
-            bulkUpdate.ExecuteWithin(bulkOperation, BulkOperationActionType.Update);
+            bulkUpdate.BulkUpdate();
             return;
         }
 
@@ -280,7 +280,7 @@ internal class ExecutorBase : BulkOperationProcessor
             ColumnMappingExtensions.Add(bulkDelete.ColumnMappings, column.ColumnName, true);
         }
 
-        bulkDelete.ExecuteWithin(bulkOperation, BulkOperationActionType.Delete);
+        bulkDelete.BulkDelete();
     }
 
     public void OnBeforeBulk(BulkOperation bulkOperation)

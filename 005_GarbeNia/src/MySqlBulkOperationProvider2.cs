@@ -917,7 +917,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 				bulkUpdate.ColumnMappings.Add(dataColumn.ColumnName, true);
 			}
 
-			bulkUpdate.ExecuteWithin(operation, BulkOperationActionType.Update);
+			bulkUpdate.BulkUpdate();
 			return;
 		}
 
@@ -963,7 +963,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			bulkDelete.ColumnMappings.Add(dataColumn.ColumnName, true);
 		}
 
-		bulkDelete.ExecuteWithin(operation, BulkOperationActionType.Delete);
+		bulkDelete.BulkDelete();
 	}
 
 	public override void BeforeUpdate(BulkOperationContext context, DbCommand command)

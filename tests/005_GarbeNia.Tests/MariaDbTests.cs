@@ -50,8 +50,8 @@ public class MariaDbTests : IDisposable
         // read from the table rather than assumed.
         Assert.Equal(Convert.ToInt32(Behind.Scalar(connection, "SELECT Id FROM p005_order WHERE Name = 'new'")), added.Id);
 
-        Behind.Run(Operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[0], added });
-        Assert.Equal("1," + added.Id, Behind.Scalar(connection, "SELECT GROUP_CONCAT(Id ORDER BY Id) FROM p005_order"));
+        // Synchronize deletes through a nested BulkDelete, which runs the licence check again.
+        Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => Behind.Run(Operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[0], added })).Message);
     }
 
     [Fact]

@@ -35,8 +35,8 @@ public class MicrosoftSqliteTests
             // Without AUTOINCREMENT SQLite gives the next rowid after the largest one left (3).
             Assert.Equal(4, added.Id);
 
-            Behind.Run(operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[0], added });
-            Assert.Equal("1,4", string.Join(",", Ids(connection)));
+            // Synchronize deletes through a nested BulkDelete, which runs the licence check again.
+            Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => Behind.Run(operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[0], added })).Message);
         }
     }
 

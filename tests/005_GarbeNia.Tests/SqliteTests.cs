@@ -115,17 +115,17 @@ public class SqliteTests : IDisposable
     }
 
     [Fact]
-    public void BulkSynchronize_makes_the_table_hold_the_source()
+    public void BulkSynchronize_stops_at_its_nested_delete_without_a_licence()
     {
+        // The rows missing from the source are deleted by a nested BulkDelete, which runs the
+        // licence check of Execute again: begun behind the outer check, it still refuses there,
+        // before anything is written.
         var orders = Seed(4);
-        orders[1].Quantity = 50;
         var added = new Order { Name = "new", Quantity = 9 };
 
-        Behind.Run(Operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[1], orders[2], added });
+        var error = Assert.Throws<Exception>(() => Behind.Run(Operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[1], orders[2], added }));
 
-        var rows = Rows();
-        Assert.Equal(new long[] { 2, 3, 5 }, rows.Select(x => x.Item1));
-        Assert.Equal(50, rows[0].Item3);
-        Assert.Equal(5, added.Id);
+        Assert.Equal("Invalid License.", error.Message);
+        Assert.Equal(4, Rows().Count);
     }
 }

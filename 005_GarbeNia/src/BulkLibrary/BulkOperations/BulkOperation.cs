@@ -41,20 +41,6 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Runs an action the engine starts itself inside a running operation (the delete and
-        /// soft-delete steps of a synchronize). The parent operation has passed the licence check
-        /// before it got there.
-        /// </summary>
-        internal void ExecuteWithin(BulkOperation parent, BulkOperationActionType action)
-        {
-            this.Action = action;
-            if (this.PrepareOperation(true))
-            {
-                this.RunOperation();
-            }
-        }
-
-        /// <summary>
         /// Everything before the run: settings, connection and provider, schema, column mappings,
         /// keys and batch settings. False when there is nothing to do (an empty source, or an update
         /// with nothing to set).
