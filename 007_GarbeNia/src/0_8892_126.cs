@@ -28,7 +28,7 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
         DbCommand oracleCommandTemp=null;
 
         if(bulkOperation.IsLoggingEnabled())
-            bulkOperation.LogTracking(oracleCommand);
+            bulkOperation.LogCommandExecuting(oracleCommand);
 
         int executeResult = 0;
         // With a column count the command runs as an array-bound execution of that many rows; with
@@ -69,14 +69,14 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
         
         // The row count is logged only after execution succeeds; an exception skips this log.
         if (bulkOperation.IsLoggingEnabled())
-            bulkOperation.LogTracking(oracleCommand, executeResult.ToString());
+            bulkOperation.LogCommandExecuted(oracleCommand, executeResult.ToString());
         
         return executeResult;
     }
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new ManagedConnectionOpener(context.BulkOperation);
+        return new ManagedConnectionOpener(context.Operation);
     }
 }
 
@@ -93,19 +93,19 @@ internal class InformationSchemaProvider : OracleSchemaReader
         try
         {
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogTracking(command);
+                bulkOperation.LogCommandExecuting(command);
             
             DbDataReader dataReader = command.ExecuteReader(commandBehavior);
             
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogTracking(command, "SqlDataReader");
+                bulkOperation.LogCommandExecuted(command, "SqlDataReader");
             
             return dataReader;
         }
         catch (DbException ex)
         {
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogTracking(ex);
+                bulkOperation.LogCommandExecuting(ex);
             // The exception is rethrown unchanged after logging so callers see the original error.
             throw;
         }
@@ -250,7 +250,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
                         {
                             var column = new GarbeNia.Internal.InformationSchema.Column
                             {
-                                HashName = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]),
+                                Alias = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]),
                                 EscapedName = "\"" + row["ColumnName"] + "\"",
                                 Name = row["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
@@ -322,7 +322,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
         return listResult;
     }
 
-    internal override InformationSchema.Table GetTableSchema()
+    internal override InformationSchema.Table GetSubsetTable()
     {
         return GetTable(false, CurrentOperation.Context.TargetName);
     }

@@ -12,7 +12,7 @@ internal class AlternateSchemaDialect : MySqlDialect
     /// <summary>
     /// Fills the columns from schema information only, through a reused connection.
     /// </summary>
-    internal override Table GetTable()
+    internal override Table GetSubsetTable()
     {
         var result = new Table { Name = CurrentOperation.Context.TargetName };
 

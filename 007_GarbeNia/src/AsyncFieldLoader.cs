@@ -171,9 +171,9 @@ internal partial class AsyncFieldLoader
 
         try
         {
-            if (!BulkFeatureFlags.mmu(ProviderType.SqlServer, true, false, false, true))
+            if (!BulkFeatureFlags.IsProviderEnabled(ProviderType.SqlServer, true, false, false, true))
             {
-                throw new Exception(BulkFeatureFlags.mmw(ProviderType.SqlServer, true, false, false));
+                throw new Exception(BulkFeatureFlags.GetProviderErrorMessage(ProviderType.SqlServer, true, false, false));
             }
 
             // Validation runs before any state is touched or any connection is opened, so invalid
@@ -268,7 +268,7 @@ internal partial class AsyncFieldLoader
 
             if (ProviderSupport.IsSupported(ProviderType.SqlServer))
             {
-                throw new Exception(BulkFeatureFlags.mmy("ERROR_0013: You currently use an illegal license, LicenseName:{0}; LicenseKey:{1}. If you would like to help us and make this project better, please purchase a legal license: https://vendor.example/pricing. Otherwise, you can use for free the library by downloading the latest version at the beginning of every month."));
+                throw new Exception(BulkFeatureFlags.FormatLicenseError("ERROR_0013: You currently use an illegal license, LicenseName:{0}; LicenseKey:{1}. If you would like to help us and make this project better, please purchase a legal license: https://vendor.example/pricing. Otherwise, you can use for free the library by downloading the latest version at the beginning of every month."));
             }
 
             try

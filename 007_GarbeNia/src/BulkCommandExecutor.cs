@@ -230,7 +230,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
         if (operation.IsLoggingEnabled())
         {
-            operation.SetupCommand(command);
+            operation.LogCommandExecuting(command);
         }
 
         var dataAdapter = DataAdapterFactory.CreateFirebirdAdapter();
@@ -265,7 +265,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
         if (operation.IsLoggingEnabled())
         {
-            operation.OnCompleted(command, dataSet.Tables.Count + " tables");
+            operation.LogCommandExecuted(command, dataSet.Tables.Count + " tables");
         }
 
         return dataSet;
@@ -276,7 +276,7 @@ internal class BulkCommandExecutor : BulkExecutor
         var dataTable = new DataTable();
         if (operation.IsLoggingEnabled())
         {
-            operation.SetupCommand(command);
+            operation.LogCommandExecuting(command);
         }
 
         var dataAdapter = DataAdapterFactory.CreateFirebirdAdapter();
@@ -288,7 +288,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
         if (operation.IsLoggingEnabled())
         {
-            operation.OnCompleted(command, $"{dataTable.Rows.Count} rows");
+            operation.LogCommandExecuted(command, $"{dataTable.Rows.Count} rows");
         }
 
         return dataTable;
@@ -298,14 +298,14 @@ internal class BulkCommandExecutor : BulkExecutor
     {
         if (operation.IsLoggingEnabled())
         {
-            operation.SetupCommand(command);
+            operation.LogCommandExecuting(command);
         }
 
         var count = command.ExecuteNonQuery();
 
         if (operation.IsLoggingEnabled())
         {
-            operation.OnCompleted(command, count.ToString());
+            operation.LogCommandExecuted(command, count.ToString());
         }
 
         return count;
@@ -327,7 +327,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
             var value = selectCommand.Parameters[key].Value;
 
-            context.Meta.SetValue(context.CurrentEntityIndex, mapping.Reference, value);
+            context.CurrentData.SetValue(context.CurrentIndex, mapping.Reference, value);
         }
     }
 
@@ -338,7 +338,7 @@ internal class BulkCommandExecutor : BulkExecutor
     /// <param name="dataSet">DataSet with returned data.</param>
     internal void ApplyReturnedValues(BulkContext context, DataSet dataSet)
     {
-        var startIndex = context.CurrentEntityIndex;
+        var startIndex = context.CurrentIndex;
         // With two tables the second one holds the per-row results and the first is ignored; with
         // one table that table is used.
         var sourceDataTable = dataSet.Tables.Count == 2 ? dataSet.Tables[1] : dataSet.Tables[0];
@@ -352,7 +352,7 @@ internal class BulkCommandExecutor : BulkExecutor
             // LastEntityIndex inclusive; indexes reported by UPDATE rows are removed, leaving the
             // entities that must have been inserted.
             var indexList = new HashSet<int>();
-            for (int i = context.CurrentEntityIndex; i <= context.LastEntityIndex; i++)
+            for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
             {
                 indexList.Add(i);
             }
@@ -374,7 +374,7 @@ internal class BulkCommandExecutor : BulkExecutor
                     {
                         var value = sourceDataRow[mapping.CollationName + "_zzzinserted"];
 
-                        context.Meta.SetValue(index, mapping.Reference, value);
+                        context.CurrentData.SetValue(index, mapping.Reference, value);
                     }
                 }
             }
@@ -394,7 +394,7 @@ internal class BulkCommandExecutor : BulkExecutor
                 {
                     var value = sourceDataRow[mapping.CollationName + "_zzzinserted"];
 
-                    context.Meta.SetValue(index, mapping.Reference, value);
+                    context.CurrentData.SetValue(index, mapping.Reference, value);
                 }
             }
         }
@@ -415,7 +415,7 @@ internal class BulkCommandExecutor : BulkExecutor
                     {
                         var value = dataRow[mapping.CollationName + "_zzzinserted"];
 
-                        context.Meta.SetValue(index, mapping.Reference, value);
+                        context.CurrentData.SetValue(index, mapping.Reference, value);
                     }
                 }
                 else if (dataRow["$action"].ToString() == "UPDATE")
@@ -425,7 +425,7 @@ internal class BulkCommandExecutor : BulkExecutor
                     {
                         var value = dataRow[mapping.CollationName + "_zzzinserted"];
 
-                        context.Meta.SetValue(index, mapping.Reference, value);
+                        context.CurrentData.SetValue(index, mapping.Reference, value);
                     }
                 }
             }
@@ -529,7 +529,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
         // A Synchronize with no entities in the batch (LastEntityIndex of -1 or less) runs
         // nothing.
-        if (operation.ActionType == BulkOperationActionType.Synchronize && context.LastEntityIndex <= -1)
+        if (operation.ActionType == BulkOperationActionType.Synchronize && context.MaxIndex <= -1)
         {
             return;
         }
@@ -569,7 +569,7 @@ internal class BulkCommandExecutor : BulkExecutor
     public override void OnActionStarting(BulkContext context)
     {
         // The source key table only gets its columns here; rows are expected to be added while the
-        // action runs, and OnActionCompleted keeps every destination key missing from it.
+        // action runs, and OnSynchronizeCompleted keeps every destination key missing from it.
         var sourceKeyTable = new DataTable();
         context.SourceKeyTable = sourceKeyTable;
 
@@ -578,7 +578,7 @@ internal class BulkCommandExecutor : BulkExecutor
             sourceKeyTable.Columns.Add(column.DbTypeName);
         }
 
-        // DISTINCT keeps duplicate destination keys out, since OnActionCompleted adds each key to
+        // DISTINCT keeps duplicate destination keys out, since OnSynchronizeCompleted adds each key to
         // a dictionary and a repeated key would throw.
         var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable)";
         var primaryKeys = string.Join(", ", context.Operation.Context.ConvertedColumns.Select(x => x.DbTypeName));
@@ -594,7 +594,7 @@ internal class BulkCommandExecutor : BulkExecutor
         context.DestinationKeyTable = destinationKeyTable;
     }
 
-    public override void OnActionCompleted(BulkContext context)
+    public override void OnSynchronizeCompleted(BulkContext context)
     {
         var sourceKeyTable = (DataTable)context.SourceKeyTable;
         var destinationKeyTable = (DataTable)context.DestinationKeyTable;

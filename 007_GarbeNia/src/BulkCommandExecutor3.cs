@@ -99,7 +99,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 	public override ConnectionHolder CreateConnectionHandle(BulkContext context)
 	{
-		return new TimedConnectionOpener(context.BulkOperation);
+		return new TimedConnectionOpener(context.Operation);
 	}
 
 	protected internal void ExecuteInputForBulkDelete(BulkContext context, DbCommand command)
@@ -108,12 +108,12 @@ internal class BulkCommandExecutor3 : BulkExecutor
 		{
 			// A blank command is set up once to open the table directly by name, so later batches
 			// reuse the same settings.
-			command.CommandText = context.BulkOperation.Context.TargetName;
+			command.CommandText = context.Operation.Context.TargetName;
 			command.CommandType = System.Data.CommandType.TableDirect;
-			CommandCloner.AddCommandTimeout(command, context.BulkOperation.Context.ProviderInfo.Prefix);
+			CommandCloner.AddCommandTimeout(command, context.Operation.Context.ProviderInfo.Prefix);
 		}
 
-		var bulkOperation = context.BulkOperation;
+		var bulkOperation = context.Operation;
 
 		// One buffer is reused for every row. Each key column writes its own OrdinalPosition slot,
 		// so those positions must run from 0 to Count - 1.
@@ -122,13 +122,13 @@ internal class BulkCommandExecutor3 : BulkExecutor
 		using (var reader = CommandCloner.ExecuteReader(command, 1))
 		{
 			// EndIndex is inclusive. A batch from 5 to 9 handles 5 entities.
-			for (var pos = context.StartIndex; pos <= context.EndIndex; pos++)
+			for (var pos = context.CurrentIndex; pos <= context.MaxIndex; pos++)
 			{
-				context.ObjectItemAccessor.FixInterceptor();
+				context.CurrentData.MoveNext();
 
 				foreach (var column in bulkOperation.Context.ConvertedColumns)
 				{
-					keyValues[column.OrdinalPosition] = context.ObjectItemAccessor.GetValue(column.Reference);
+					keyValues[column.OrdinalPosition] = context.CurrentData.GetValue(column.Reference);
 				}
 
 				if (SqlCeResultSetAccessors.Seek(reader, 1, keyValues))
@@ -137,7 +137,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 					if (bulkOperation.RequiresRowsAffectedValidation)
 					{
-						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Deleted, 1);
 
 						var auditEntry = new AuditEntry()
@@ -176,24 +176,24 @@ internal class BulkCommandExecutor3 : BulkExecutor
 	{
 		if (string.IsNullOrEmpty(command.CommandText))
 		{
-			command.CommandText = context.BulkOperation.Context.TargetName;
+			command.CommandText = context.Operation.Context.TargetName;
 			command.CommandType = System.Data.CommandType.TableDirect;
 		}
 
-		var bulkOperation = context.BulkOperation;
+		var bulkOperation = context.Operation;
 
 		using (var reader = CommandCloner.ExecuteReader(command, 1))
 		{
-			for (var pos = context.StartIndex; pos <= context.EndIndex; pos++)
+			for (var pos = context.CurrentIndex; pos <= context.MaxIndex; pos++)
 			{
-				context.ObjectItemAccessor.FixInterceptor();
+				context.CurrentData.MoveNext();
 
 				var output = SqlCeResultSetAccessors.CreateRecord(reader);
 
 				foreach (var column in bulkOperation.Context.SkippedColumns)
 				{
 					var ordinal = column.SchemaColumn.Ordinal;
-					SqlCeRecordAccessors.SetRecordValue(output, ordinal, context.ObjectItemAccessor.GetValue(column.Reference));
+					SqlCeRecordAccessors.SetRecordValue(output, ordinal, context.CurrentData.GetValue(column.Reference));
 				}
 
 				// The second insert form is chosen exactly when the row is read back afterwards,
@@ -205,7 +205,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 				if (bulkOperation.RequiresRowsAffectedValidation)
 				{
-					bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+					bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 					bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, 1);
 
 					var auditEntry = new AuditEntry()
@@ -238,7 +238,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					foreach (var column in bulkOperation.Context.DefaultColumns)
 					{
 						var value = reader.GetValue(column.SchemaColumn.Ordinal);
-						context.ItemValueAccessor.SetValue(column.Reference, value);
+						context.CurrentData.SetValue(column.Reference, value);
 					}
 				}
 			}
@@ -251,24 +251,24 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 		if (string.IsNullOrEmpty(command.CommandText))
 		{
-			command.CommandText = context.BulkOperation.Context.TargetName;
+			command.CommandText = context.Operation.Context.TargetName;
 			command.CommandType = System.Data.CommandType.TableDirect;
-			CommandCloner.AddCommandTimeout(command, context.BulkOperation.Context.ProviderInfo.Prefix);
+			CommandCloner.AddCommandTimeout(command, context.Operation.Context.ProviderInfo.Prefix);
 		}
 
-		var bulkOperation = context.BulkOperation;
+		var bulkOperation = context.Operation;
 
 		var keyValues = new object[bulkOperation.Context.ConvertedColumns.Count];
 
 		using (var reader = CommandCloner.ExecuteReader(command, 1))
 		{
-			for (var pos = context.StartIndex; pos <= context.EndIndex; pos++)
+			for (var pos = context.CurrentIndex; pos <= context.MaxIndex; pos++)
 			{
-				context.ObjectItemAccessor.FixInterceptor();
+				context.CurrentData.MoveNext();
 
 				foreach (var column in bulkOperation.Context.ConvertedColumns)
 				{
-					keyValues[column.OrdinalPosition] = context.ObjectItemAccessor.GetValue(column.Reference);
+					keyValues[column.OrdinalPosition] = context.CurrentData.GetValue(column.Reference);
 				}
 
 				// The whole merge turns on this seek: a row found by its key values is updated in
@@ -282,7 +282,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 					if (bulkOperation.RequiresRowsAffectedValidation)
 					{
-						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Updated, 1);
 
 						auditEntry = new AuditEntry()
@@ -311,14 +311,14 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					// Outside a merge every typed column is written. In a merge, skipped columns
 					// and those mapped to be ignored on merge update keep their stored values.
 					var updateColumns = bulkOperation.Context.TypedColumns
-						.Where(x => context.BulkOperation.ActionType != BulkOperationActionType.Merge
+						.Where(x => context.Operation.ActionType != BulkOperationActionType.Merge
 							|| (!x.IsSkipped && (x.Mapping == null || !x.Mapping.IgnoreOnMergeUpdate)))
 						.ToList();
 
 					foreach (var column in updateColumns)
 					{
 						var ordinal = column.SchemaColumn.Ordinal;
-						SqlCeResultSetAccessors.SetValue(reader, ordinal, context.ObjectItemAccessor.GetValue(column.Reference));
+						SqlCeResultSetAccessors.SetValue(reader, ordinal, context.CurrentData.GetValue(column.Reference));
 					}
 
 					SqlCeResultSetAccessors.Update(reader);
@@ -342,7 +342,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					{
 						foreach (var column in bulkOperation.Context.DefaultColumns)
 						{
-							context.ItemValueAccessor.SetValue(column.Reference, reader.GetValue(column.SchemaColumn.Ordinal));
+							context.CurrentData.SetValue(column.Reference, reader.GetValue(column.SchemaColumn.Ordinal));
 						}
 					}
 				}
@@ -354,14 +354,14 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					// columns and those mapped to be ignored on merge insert are left for the
 					// database to fill.
 					var insertColumns = bulkOperation.Context.SkippedColumns
-						.Where(x => context.BulkOperation.ActionType != BulkOperationActionType.Merge
+						.Where(x => context.Operation.ActionType != BulkOperationActionType.Merge
 							|| (!x.IsReadOnly && (x.Mapping == null || !x.Mapping.IgnoreOnMergeInsert)))
 						.ToList();
 
 					foreach (var column in insertColumns)
 					{
 						var ordinal = column.SchemaColumn.Ordinal;
-						SqlCeRecordAccessors.SetRecordValue(output, ordinal, context.ObjectItemAccessor.GetValue(column.Reference));
+						SqlCeRecordAccessors.SetRecordValue(output, ordinal, context.CurrentData.GetValue(column.Reference));
 					}
 
 					// The second insert form is chosen exactly when values are read back from the
@@ -374,7 +374,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 					if (bulkOperation.RequiresRowsAffectedValidation)
 					{
-						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, 1);
 
 						auditEntry = new AuditEntry()
@@ -404,7 +404,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					{
 						foreach (var column in bulkOperation.Context.DefaultColumns)
 						{
-							context.ItemValueAccessor.SetValue(column.Reference, reader.GetValue(column.SchemaColumn.Ordinal));
+							context.CurrentData.SetValue(column.Reference, reader.GetValue(column.SchemaColumn.Ordinal));
 						}
 					}
 				}
@@ -416,23 +416,23 @@ internal class BulkCommandExecutor3 : BulkExecutor
 	{
 		if (string.IsNullOrEmpty(command.CommandText))
 		{
-			command.CommandText = context.BulkOperation.Context.TargetName;
+			command.CommandText = context.Operation.Context.TargetName;
 			command.CommandType = System.Data.CommandType.TableDirect;
-			CommandCloner.AddCommandTimeout(command, context.BulkOperation.Context.ProviderInfo.Prefix);
+			CommandCloner.AddCommandTimeout(command, context.Operation.Context.ProviderInfo.Prefix);
 		}
-		var bulkOperation = context.BulkOperation;
+		var bulkOperation = context.Operation;
 
 		var keyValues = new object[bulkOperation.Context.ConvertedColumns.Count];
 
 		using (var reader = CommandCloner.ExecuteReader(command, 1))
 		{
-			for (var pos = context.StartIndex; pos <= context.EndIndex; pos++)
+			for (var pos = context.CurrentIndex; pos <= context.MaxIndex; pos++)
 			{
-				context.ObjectItemAccessor.FixInterceptor();
+				context.CurrentData.MoveNext();
 
 				foreach (var column in bulkOperation.Context.ConvertedColumns)
 				{
-					keyValues[column.OrdinalPosition] = context.ObjectItemAccessor.GetValue(column.Reference);
+					keyValues[column.OrdinalPosition] = context.CurrentData.GetValue(column.Reference);
 				}
 
 				if (SqlCeResultSetAccessors.Seek(reader, 1, keyValues))
@@ -443,7 +443,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 					if (bulkOperation.RequiresRowsAffectedValidation)
 					{
-						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 						bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Updated, 1);
 
 						auditEntry = new AuditEntry()
@@ -477,17 +477,17 @@ internal class BulkCommandExecutor3 : BulkExecutor
 						// stored column unchanged, so a missing value never overwrites data.
 						if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
 						{
-							var value = context.ObjectItemAccessor.GetValue(column.Reference);
+							var value = context.CurrentData.GetValue(column.Reference);
 
 							if (value != DBNull.Value)
 							{
 								if (value != null)
-									SqlCeResultSetAccessors.SetValue(reader, ordinal, context.ObjectItemAccessor.GetValue(column.Reference));
+									SqlCeResultSetAccessors.SetValue(reader, ordinal, context.CurrentData.GetValue(column.Reference));
 							}
 						}
 						else
 						{
-							SqlCeResultSetAccessors.SetValue(reader, ordinal, context.ObjectItemAccessor.GetValue(column.Reference));
+							SqlCeResultSetAccessors.SetValue(reader, ordinal, context.CurrentData.GetValue(column.Reference));
 						}
 					}
 
@@ -509,7 +509,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 					{
 						foreach (var column in bulkOperation.Context.DefaultColumns)
 						{
-							context.ItemValueAccessor.SetValue(column.Reference, reader.GetValue(column.SchemaColumn.Ordinal));
+							context.CurrentData.SetValue(column.Reference, reader.GetValue(column.SchemaColumn.Ordinal));
 						}
 					}
 				}
@@ -521,11 +521,11 @@ internal class BulkCommandExecutor3 : BulkExecutor
 	{
 		// The first index that holds every key column is used. With no key columns the check stays
 		// true, so the first index is taken.
-		foreach (var index in context.BulkOperation.Context.SchemaTable.Indexes)
+		foreach (var index in context.Operation.Context.SchemaTable.Indexes)
 		{
 			var containsAllKeys = true;
 
-			foreach (var column in context.BulkOperation.Context.ConvertedColumns)
+			foreach (var column in context.Operation.Context.ConvertedColumns)
 			{
 				containsAllKeys = index.Names.Contains(column.CollationName);
 
@@ -551,7 +551,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 
 	internal void SetIdentityValues(BulkContext context, DataTable dtOutput)
 	{
-		var bulkOperation = context.BulkOperation;
+		var bulkOperation = context.Operation;
 
 		foreach (DataRow row in dtOutput.Rows)
 		{
@@ -561,7 +561,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 			foreach (var column in bulkOperation.Context.DefaultColumns)
 			{
 				var value = row[column.CollationName + "_zzzinserted"];
-				context.ItemValueAccessor.SetValue(index, column.Reference, value);
+				context.CurrentData.SetValue(index, column.Reference, value);
 			}
 		}
 	}

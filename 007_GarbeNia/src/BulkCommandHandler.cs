@@ -31,7 +31,7 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     public static object ConvertValueReverse(BulkContext action, object value, Type type)
     {
-        DbConnection dbConnection = action.BulkOperation.Connection;
+        DbConnection dbConnection = action.Operation.Connection;
         dynamic container = dbConnection.GetType().GetField("container", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dbConnection);
         dynamic converter = container.GetType().GetField("converter", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(container);
         MethodInfo convertClrObjectReverse = converter.GetType().GetMethod("ConvertClrObjectReverse");
@@ -55,7 +55,7 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     public static object ConvertClrValue(BulkContext context, object value, Type type)
     {
-        DbConnection connection = context.BulkOperation.Connection;
+        DbConnection connection = context.Operation.Connection;
         dynamic container = connection.GetType().GetField("container", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
         dynamic converter = container.GetType().GetField("converter", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(container);
         return converter.GetType().GetMethod("ConvertClrObject").Invoke(converter, new[] { value, type });
@@ -81,9 +81,9 @@ internal class BulkCommandHandler : BulkExecutor
         // the chained Where calls.
         Expression whereExpression = Expression.Convert(parameter, typeof(IQueryable<>).MakeGenericType(genericType));
 
-        foreach (var columnInfos in action.BulkOperation.Context.ConvertedColumns)
+        foreach (var columnInfos in action.Operation.Context.ConvertedColumns)
         {
-            object value = action.Reader.GetValue(columnInfos.Reference);
+            object value = action.CurrentData.GetValue(columnInfos.Reference);
             var param = Expression.Parameter(genericType, "x");
             var propertyOrField = Expression.PropertyOrField(param, columnInfos.CollationName);
             // The constant is typed to the property type so Expression.Equal does not fail on a
@@ -203,7 +203,7 @@ internal class BulkCommandHandler : BulkExecutor
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext i)
     {
-        return new TimedConnectionOpener(i.BulkOperation);
+        return new TimedConnectionOpener(i.Operation);
     }
 
     #endregion CreateConnection
@@ -217,9 +217,9 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     protected internal void ExecuteDelete(BulkContext i, DbCommand s)
     {
-        BulkOperation bulkOperation = i.BulkOperation;
+        BulkOperation bulkOperation = i.Operation;
         dynamic connection = bulkOperation.Connection;
-        dynamic fullName = i.BulkOperation.Context.SchemaTable.FullName;
+        dynamic fullName = i.Operation.Context.SchemaTable.FullName;
         dynamic effortTable = connection.GetTable(fullName);
         Type effortClass = effortTable.GetType().GetGenericArguments()[0];
         MethodInfo[] effortMethods = effortTable.GetType().GetMethods();
@@ -241,9 +241,9 @@ internal class BulkCommandHandler : BulkExecutor
             }
         }
 
-        for (int n = i.StartIndex; n <= i.EndIndex; n++)
+        for (int n = i.CurrentIndex; n <= i.MaxIndex; n++)
         {
-            i.Reader.Read();
+            i.CurrentData.MoveNext();
             dynamic effortResult = GetAllByPrimaryKeys(i, effortTable, effortClass, transaction);
 
             // A key can match zero rows, which are skipped, or several rows, each of which is
@@ -254,7 +254,7 @@ internal class BulkCommandHandler : BulkExecutor
                 {
                     if (bulkOperation.RequiresRowsAffectedValidation)
                     {
-                        bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+                        bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
                         bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Deleted, 1);
 
                         GarbeNia.AuditEntry entry = new GarbeNia.AuditEntry();
@@ -295,9 +295,9 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     protected internal void ExecuteInsert(BulkContext i, DbCommand s)
     {
-        BulkOperation bulkOperation = i.BulkOperation;
+        BulkOperation bulkOperation = i.Operation;
         dynamic connection = bulkOperation.Connection;
-        dynamic fullName = i.BulkOperation.Context.SchemaTable.FullName;
+        dynamic fullName = i.Operation.Context.SchemaTable.FullName;
         dynamic effortTable = connection.GetTable(fullName);
 
         System.Reflection.MethodInfo[] efm = effortTable.GetType().GetMethods();
@@ -307,7 +307,7 @@ internal class BulkCommandHandler : BulkExecutor
         // so effortValues must keep that order and length.
         Func<Object[], Object> effortInitializer = (Func<Object[], Object>)fullName.EntityInitializer;
 
-        var schemaTable = i.BulkOperation.Context.SchemaTable;
+        var schemaTable = i.Operation.Context.SchemaTable;
         System.Object transaction = null;
         if (s.Transaction != null)
         {
@@ -318,9 +318,9 @@ internal class BulkCommandHandler : BulkExecutor
             }
         }
 
-        for (int ix = i.StartIndex; ix <= i.EndIndex; ix++)
+        for (int ix = i.CurrentIndex; ix <= i.MaxIndex; ix++)
         {
-            i.Reader.Read();
+            i.CurrentData.MoveNext();
 
             // generate effort entity
 
@@ -335,7 +335,7 @@ internal class BulkCommandHandler : BulkExecutor
                    .SingleOrDefault(x => x.CollationName == column.Name);
                 if (mapping != null)
                 {
-                    Object oval = i.Reader.GetValue(mapping.Reference);
+                    Object oval = i.CurrentData.GetValue(mapping.Reference);
                     oval = ConvertClrValue(i, oval, column.ClrType);
                     if (oval != null)
                     {
@@ -406,7 +406,7 @@ internal class BulkCommandHandler : BulkExecutor
             // store assigned, such as identity values.
             if (bulkOperation.RequiresRowsAffectedValidation)
             {
-                bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+                bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
                 bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, 1);
 
                 GarbeNia.AuditEntry entry = new GarbeNia.AuditEntry();
@@ -437,7 +437,7 @@ internal class BulkCommandHandler : BulkExecutor
                 {
                     System.Reflection.PropertyInfo column = effortEntity.GetType().GetProperty(j.CollationName);
                     object obj = ConvertValueReverse(i, column.GetValue(effortEntity, null), j.SchemaColumn.ClrType);
-                    i.Writer.SetValue(j.Reference, obj);
+                    i.CurrentData.SetValue(j.Reference, obj);
                 }
             }
         }
@@ -455,10 +455,10 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     protected internal LoadOptions FindPrimaryKeyIndex(BulkContext i)
     {
-        foreach (var index in i.BulkOperation.Context.SchemaTable.Indexes)
+        foreach (var index in i.Operation.Context.SchemaTable.Indexes)
         {
             var found = true;
-            foreach (var column in i.BulkOperation.Context.ConvertedColumns)
+            foreach (var column in i.Operation.Context.ConvertedColumns)
             {
                 found = index.Names.Contains(column.CollationName);
 
@@ -494,13 +494,13 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     protected internal void ExecuteUpdate(BulkContext i, DbCommand s)
     {
-        BulkOperation bulkOperation = i.BulkOperation;
+        BulkOperation bulkOperation = i.Operation;
         dynamic connection = bulkOperation.Connection;
-        dynamic fullName = i.BulkOperation.Context.SchemaTable.FullName;
+        dynamic fullName = i.Operation.Context.SchemaTable.FullName;
         dynamic effortTable = connection.GetTable(fullName);
         Type effortClass = effortTable.GetType().GetGenericArguments()[0];
         Func<Object[], Object> effortInitializer = (Func<Object[], Object>)fullName.EntityInitializer;
-        GarbeNia.Internal.InformationSchema.Table informationSchemaTable = i.BulkOperation.Context.SchemaTable;
+        GarbeNia.Internal.InformationSchema.Table informationSchemaTable = i.Operation.Context.SchemaTable;
         System.Reflection.MethodInfo[] effortMethods = effortTable.GetType().GetMethods();
         // Single throws unless exactly one Update overload takes the entity type, and likewise
         // exactly one two-argument Insert overload must exist.
@@ -519,9 +519,9 @@ internal class BulkCommandHandler : BulkExecutor
             }
         }
 
-        for (int n = i.StartIndex; n <= i.EndIndex; n++)
+        for (int n = i.CurrentIndex; n <= i.MaxIndex; n++)
         {
-            i.Reader.Read();
+            i.CurrentData.MoveNext();
             dynamic effortResult = GetAllByPrimaryKeys(i, effortTable, effortClass, noTransaction);
 
             if (effortResult.Count > 0)
@@ -531,7 +531,7 @@ internal class BulkCommandHandler : BulkExecutor
                     GarbeNia.AuditEntry entry = null;
                     if (bulkOperation.RequiresRowsAffectedValidation)
                     {
-                        bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+                        bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
                         bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Updated, 1);
 
                         entry = new GarbeNia.AuditEntry();
@@ -560,7 +560,7 @@ internal class BulkCommandHandler : BulkExecutor
                     // values.
                     foreach (var column in bulkOperation.Context.TypedColumns)
                     {
-                        var value = i.Reader.GetValue(column.Reference);
+                        var value = i.CurrentData.GetValue(column.Reference);
 
                         value = ConvertClrValue(i, value, column.SchemaColumn.ClrType);
 
@@ -602,7 +602,7 @@ internal class BulkCommandHandler : BulkExecutor
                         {
                             dynamic effortColumn = entity.GetType().GetProperty(column.CollationName);
                             dynamic obj = ConvertValueReverse(i, effortColumn.GetValue(entity, null), column.SchemaColumn.ClrType);
-                            i.Writer.SetValue(column.Reference, obj);
+                            i.CurrentData.SetValue(column.Reference, obj);
                         }
                     }
                 }
@@ -618,7 +618,7 @@ internal class BulkCommandHandler : BulkExecutor
                        .SingleOrDefault(ax => ax.CollationName == column.Name);
                     if (mapping != null)
                     {
-                        Object oval = i.Reader.GetValue(mapping.Reference);
+                        Object oval = i.CurrentData.GetValue(mapping.Reference);
                         oval = ConvertClrValue(i, oval, column.ClrType);
                         if (oval != null)
                         {
@@ -679,7 +679,7 @@ internal class BulkCommandHandler : BulkExecutor
 
                 if (bulkOperation.RequiresRowsAffectedValidation)
                 {
-                    bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+                    bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
                     bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, 1);
 
                     GarbeNia.AuditEntry entry = new GarbeNia.AuditEntry();
@@ -708,7 +708,7 @@ internal class BulkCommandHandler : BulkExecutor
                     {
                         System.Reflection.PropertyInfo property = effortEntity.GetType().GetProperty(generated.CollationName);
                         object value = ConvertValueReverse(i, property.GetValue(effortEntity, null), generated.SchemaColumn.ClrType);
-                        i.Writer.SetValue(generated.Reference, value);
+                        i.CurrentData.SetValue(generated.Reference, value);
                     }
                 }
             }
@@ -725,9 +725,9 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     protected internal void ExecuteMerge(BulkContext i, DbCommand s)
     {
-        BulkOperation bulkOperation = i.BulkOperation;
+        BulkOperation bulkOperation = i.Operation;
         dynamic connection = bulkOperation.Connection;
-        dynamic fullName = i.BulkOperation.Context.SchemaTable.FullName;
+        dynamic fullName = i.Operation.Context.SchemaTable.FullName;
         dynamic effortTable = connection.GetTable(fullName);
         Type effortClass = effortTable.GetType().GetGenericArguments()[0];
         System.Reflection.MethodInfo[] effortMethods = effortTable.GetType().GetMethods();
@@ -745,9 +745,9 @@ internal class BulkCommandHandler : BulkExecutor
             }
         }
 
-        for (int ix = i.StartIndex; ix <= i.EndIndex; ix++)
+        for (int ix = i.CurrentIndex; ix <= i.MaxIndex; ix++)
         {
-            i.Reader.Read();
+            i.CurrentData.MoveNext();
 
             dynamic effortResult = GetAllByPrimaryKeys(i, effortTable, effortClass, noTransaction);
 
@@ -758,7 +758,7 @@ internal class BulkCommandHandler : BulkExecutor
                     GarbeNia.AuditEntry entry = null;
                     if (bulkOperation.RequiresRowsAffectedValidation)
                     {
-                        bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+                        bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
                         bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Updated, 1);
 
                         entry = new GarbeNia.AuditEntry();
@@ -783,7 +783,7 @@ internal class BulkCommandHandler : BulkExecutor
 
                     foreach (var column in bulkOperation.Context.TypedColumns)
                     {
-                        var value = i.Reader.GetValue(column.Reference);
+                        var value = i.CurrentData.GetValue(column.Reference);
 
                         value = ConvertClrValue(i, value, column.SchemaColumn.ClrType);
 
@@ -823,7 +823,7 @@ internal class BulkCommandHandler : BulkExecutor
                             dynamic effortColumn = entity.GetType().GetProperty(column.CollationName);
                             var oldValue = effortColumn.GetValue(entity, null);
                             dynamic obj = ConvertValueReverse(i, oldValue, column.SchemaColumn.ClrType);
-                            i.Writer.SetValue(column.Reference, obj);
+                            i.CurrentData.SetValue(column.Reference, obj);
                         }
                     }
                 }
@@ -842,7 +842,7 @@ internal class BulkCommandHandler : BulkExecutor
     /// </summary>
     internal void ApplyInsertedValues(BulkContext i, DataTable dt)
     {
-        GarbeNia.BulkOperation bulkOperation = i.BulkOperation;
+        GarbeNia.BulkOperation bulkOperation = i.Operation;
         foreach (System.Data.DataRow row in dt.Rows)
         {
             Int32 index = Convert.ToInt32(row["DRALAVEL_Index"]);
@@ -850,7 +850,7 @@ internal class BulkCommandHandler : BulkExecutor
             {
                 System.Object value = row[item.CollationName + "_zzzinserted"];
 
-                i.Writer.SetValue(index, item.Reference, value);
+                i.CurrentData.SetValue(index, item.Reference, value);
             }
         }
     }

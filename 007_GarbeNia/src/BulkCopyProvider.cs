@@ -19,12 +19,12 @@ internal class BulkCopyProvider : BulkExecutor
 		{
 			using (DbCommand command = holder.Connection.CreateCommand())
 			{
-				command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+				command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 				command.Transaction = context.Transaction;
 
-				if (context.BulkOperation.IsLoggingEnabled())
+				if (context.Operation.IsLoggingEnabled())
 				{
-					context.BulkOperation.LogExecuting(command);
+					context.Operation.LogCommandExecuting(command);
 				}
 
 				try
@@ -32,19 +32,19 @@ internal class BulkCopyProvider : BulkExecutor
 					// A failure in this cleanup statement is only logged as a warning and then
 					// swallowed, so the caller goes on with its own failure handling instead of
 					// getting this exception.
-					command.CommandText = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;".Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.TargetName);
+					command.CommandText = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;".Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName);
 					int result = command.ExecuteNonQuery();
 
-					if (context.BulkOperation.IsLoggingEnabled())
+					if (context.Operation.IsLoggingEnabled())
 					{
-						context.BulkOperation.LogExecuted(command, result.ToString());
+						context.Operation.LogCommandExecuted(command, result.ToString());
 					}
 				}
 				catch (Exception ex)
 				{
-					if (context.BulkOperation.IsLoggingEnabled())
+					if (context.Operation.IsLoggingEnabled())
 					{
-						context.BulkOperation.LogWarning(ex);
+						context.Operation.LogError(ex);
 					}
 				}
 			}
@@ -54,7 +54,7 @@ internal class BulkCopyProvider : BulkExecutor
 	public override DbCommand GetCommand(BulkContext context, DbCommand command)
 	{
 		command.Transaction = context.Transaction;
-		command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 		sqlBuilder.BuildCustomCommand(context, command);
 
 		return command;
@@ -62,9 +62,9 @@ internal class BulkCopyProvider : BulkExecutor
 
 	public override DbCommand GetCommand(BulkContext context)
 	{
-		DbCommand command = context.ConnectionScope.Connection.CreateCommand();
+		DbCommand command = context.ConnectionHandle.Connection.CreateCommand();
 		command.Transaction = context.Transaction;
-		command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 
 		return GetCommand(context, command);
 	}
@@ -90,7 +90,7 @@ internal class BulkCopyProvider : BulkExecutor
 		{
 			// The result is checked for duplicate keys right after it is filled. Retries start at
 			// iteration 0.
-			DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+			DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 			OnDataTableFilled(dataTable);
 		}
 	}
@@ -115,7 +115,7 @@ internal class BulkCopyProvider : BulkExecutor
 			// An action other than the four handled below leaves entry null, but the row is still
 			// counted in Total.
 			AuditEntry entry = null;
-			operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+			operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 
 			if (row["$action"].ToString() == "INSERT")
 			{
@@ -174,7 +174,7 @@ internal class BulkCopyProvider : BulkExecutor
 	public override ConnectionHolder CreateConnectionHandle(BulkContext context)
 	{
 		// Every command made from this holder opens its connection through the retrying opener.
-		return new RetryingConnectionOpener(context.BulkOperation);
+		return new RetryingConnectionOpener(context.Operation);
 	}
 
 	#region BulkCopy
@@ -182,7 +182,7 @@ internal class BulkCopyProvider : BulkExecutor
 	public virtual void BulkCopy(BulkContext context)
 	{
 		// Rows go straight into the destination table, not into a temporary table.
-		BulkCopyCore(context, context.ConnectionScope.Connection, context.Transaction);
+		BulkCopyCore(context, context.ConnectionHandle.Connection, context.Transaction);
 	}
 
 	/// <summary>
@@ -190,29 +190,29 @@ internal class BulkCopyProvider : BulkExecutor
 	/// </summary>
 	public void BulkCopyCore(BulkContext context, DbConnection connection, DbTransaction transaction)
 	{
-		BulkOperation operation = context.BulkOperation;
+		BulkOperation operation = context.Operation;
 
 		// A null connection falls back to the connection of the current scope.
 		if (connection == null)
 		{
-			connection = context.ConnectionScope.Connection;
+			connection = context.ConnectionHandle.Connection;
 		}
 
 		// An explicit options value always wins. Otherwise the value comes from the
 		// check-constraint flag and the keep-identity flag together.
-		int options = operation.BulkCopyOptionsValue.HasValue
-			? operation.BulkCopyOptionsValue.Value
+		int options = operation.SqlBulkCopyOptions.HasValue
+			? operation.SqlBulkCopyOptions.Value
 			: operation.IsCheckConstraintOnInsertDisabled
-				? (operation.IsKeepIdentityEnabled ? 17 : 16)
-				: (operation.IsKeepIdentityEnabled ? 19 : 18);
+				? (operation.InsertKeepIdentity ? 17 : 16)
+				: (operation.InsertKeepIdentity ? 19 : 18);
 
-		if (operation.IsKeepIdentityEnabled)
+		if (operation.InsertKeepIdentity)
 		{
 			// The flag is set only when the table really has an identity column; keep-identity
 			// alone does not set it.
 			if (operation.Context.SchemaTable.IdentityColumn != null)
 			{
-				context.IsIdentityInsertOn = true;
+				context.IsIdentityInsertEnabled = true;
 			}
 		}
 
@@ -227,7 +227,7 @@ internal class BulkCopyProvider : BulkExecutor
 			// Keep-identity copies the expression columns, and the skipped columns are copied
 			// otherwise. Mapping is by ordinal, so the reader below must yield columns in this
 			// same order.
-			List<ColumnMappingState> columns = context.BulkOperation.IsKeepIdentityEnabled ? operation.Context.ExpressionColumns : operation.Context.SkippedColumns;
+			List<ColumnMappingState> columns = context.Operation.InsertKeepIdentity ? operation.Context.ExpressionColumns : operation.Context.SkippedColumns;
 
 			for (int i = 0; i < columns.Count; i++)
 			{
@@ -254,11 +254,11 @@ internal class BulkCopyProvider : BulkExecutor
 
 			if (hasGeography)
 			{
-				dataReader = context.DataWriter.CreateDataReader(columns.Select(x => x.Reference), hasGeography, context.BulkOperation.CancellationToken);
+				dataReader = context.DataSource.ToDataReader(columns.Select(x => x.Reference), hasGeography, context.Operation.CancellationToken);
 			}
 			else
 			{
-				dataReader = context.DataWriter.CreateDataReader(columns.Select(x => x.Reference), context.BulkOperation.CancellationToken);
+				dataReader = context.DataSource.ToDataReader(columns.Select(x => x.Reference), context.Operation.CancellationToken);
 			}
 
 			bulkCopy.WriteToServer(dataReader);
@@ -289,7 +289,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 			if (operation.IsLoggingEnabled())
 			{
-				operation.LogExecuting(command);
+				operation.LogCommandExecuting(command);
 			}
 
 			using (DbDataAdapter dataAdapter = DataAdapterFactory.CreateMicrosoftSqlAdapterFromCommand(operation, command))
@@ -312,7 +312,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 			if (operation.IsLoggingEnabled())
 			{
-				operation.LogException(ex);
+				operation.LogError(ex);
 			}
 
 			throw;
@@ -425,7 +425,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 		if (operation.IsLoggingEnabled())
 		{
-			operation.LogExecuted(command, dataTable.Rows.Count.ToString() + " rows");
+			operation.LogCommandExecuted(command, dataTable.Rows.Count.ToString() + " rows");
 		}
 
 		return dataTable;
@@ -444,14 +444,14 @@ internal class BulkCopyProvider : BulkExecutor
 		{
 			if (operation.IsLoggingEnabled())
 			{
-				operation.LogExecuting(command);
+				operation.LogCommandExecuting(command);
 			}
 
 			int affectedRows = command.ExecuteNonQuery();
 
 			if (operation.IsLoggingEnabled())
 			{
-				operation.LogExecuted(command, affectedRows.ToString());
+				operation.LogCommandExecuted(command, affectedRows.ToString());
 			}
 
 			result = affectedRows;
@@ -465,7 +465,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 			if (operation.IsLoggingEnabled())
 			{
-				operation.LogException(ex);
+				operation.LogError(ex);
 			}
 
 			throw;
@@ -480,7 +480,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 	public virtual void BulkInsert(BulkContext context)
 	{
-		BulkInsertCore(context, context.ConnectionScope.Connection, context.Transaction, 0);
+		BulkInsertCore(context, context.ConnectionHandle.Connection, context.Transaction, 0);
 	}
 
 	/// <summary>
@@ -488,7 +488,7 @@ internal class BulkCopyProvider : BulkExecutor
 	/// </summary>
 	public bool BulkInsertCore(BulkContext context, DbConnection connection, DbTransaction transaction, int executeUntilLoopIteration = 0)
 	{
-		BulkOperation operation = context.BulkOperation;
+		BulkOperation operation = context.Operation;
 
 		// Deletes copy the aliased columns when any exist, or the reordered columns otherwise. All
 		// other actions copy the added columns.
@@ -498,7 +498,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 		if (connection == null)
 		{
-			connection = context.ConnectionScope.Connection;
+			connection = context.ConnectionHandle.Connection;
 		}
 
 		try
@@ -540,11 +540,11 @@ internal class BulkCopyProvider : BulkExecutor
 
 				if (hasGeography)
 				{
-					dataReader = context.DataWriter.CreateDataReader(columns.Select(x => x.Reference), hasGeography, context.BulkOperation.CancellationToken);
+					dataReader = context.DataSource.ToDataReader(columns.Select(x => x.Reference), hasGeography, context.Operation.CancellationToken);
 				}
 				else
 				{
-					dataReader = context.DataWriter.CreateDataReader(columns.Select(x => x.Reference), context.BulkOperation.CancellationToken);
+					dataReader = context.DataSource.ToDataReader(columns.Select(x => x.Reference), context.Operation.CancellationToken);
 				}
 
 				bulkCopy.WriteToServer(dataReader);
@@ -567,7 +567,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 			if (operation.IsLoggingEnabled())
 			{
-				operation.LogException(ex);
+				operation.LogError(ex);
 			}
 
 			throw;
@@ -581,7 +581,7 @@ internal class BulkCopyProvider : BulkExecutor
 	/// </summary>
 	internal void SetOutputValues(BulkContext context, DataTable dataTable)
 	{
-		BulkOperation operation = context.BulkOperation;
+		BulkOperation operation = context.Operation;
 
 		foreach (DataRow row in dataTable.Rows)
 		{
@@ -594,7 +594,7 @@ internal class BulkCopyProvider : BulkExecutor
 				// The output must contain a "<name>_zzzinserted" column for every default column,
 				// or the column lookup throws.
 				object insertedValue = row[column.CollationName + "_zzzinserted"];
-				context.DataWriter.SetValue(index, column.Reference, insertedValue);
+				context.DataSource.SetValue(index, column.Reference, insertedValue);
 			}
 		}
 	}
@@ -621,19 +621,19 @@ internal class BulkCopyProvider : BulkExecutor
 	public override void OnDeleteTableReady(BulkContext context, DataTable dataTable)
 	{
 		// The raw output table is kept on the context only for transactional operations.
-		if (context.BulkOperation.Context.IsTransactional)
+		if (context.Operation.Context.IsTransactional)
 		{
 			context.OutputTable = dataTable;
 		}
 
-		if (context.BulkOperation.RequiresRowsAffectedValidation)
+		if (context.Operation.RequiresRowsAffectedValidation)
 		{
-			BuildAuditEntries(context.BulkOperation, dataTable);
+			BuildAuditEntries(context.Operation, dataTable);
 		}
 
 		// Generated values are never written back for a delete, since a delete produces no new
 		// values.
-		if (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			SetOutputValues(context, dataTable);
 		}
@@ -643,31 +643,31 @@ internal class BulkCopyProvider : BulkExecutor
 	{
 		// A result set is read only when audit or transactional output is needed. Otherwise a
 		// plain non-query is enough.
-		if (context.BulkOperation.RequiresRowsAffectedValidation || context.BulkOperation.Context.IsTransactional)
+		if (context.Operation.RequiresRowsAffectedValidation || context.Operation.Context.IsTransactional)
 		{
-			DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+			DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 			OnDeleteTableReady(context, dataTable);
 		}
 		else
 		{
-			ExecuteNonQueryWithRetry(command, context.BulkOperation, 0);
+			ExecuteNonQueryWithRetry(command, context.Operation, 0);
 		}
 	}
 
 	#endregion
 
-	public override void DropTemporaryTables(BulkContext context)
+	public override void OnActionAborted(BulkContext context)
 	{
 		using (ConnectionHolder holder = CreateConnectionHandle(context))
 		{
 			using (DbCommand command = holder.Connection.CreateCommand())
 			{
-				command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+				command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 				command.Transaction = context.Transaction;
 
 				// Names are copied with ToList before the loop. Each drop has its own try block,
 				// so a table that is already gone does not stop the remaining drops.
-				foreach (KeyValuePair<string, string> item in context.BulkOperation.Context.NameCache.ToList())
+				foreach (KeyValuePair<string, string> item in context.Operation.Context.NameCache.ToList())
 				{
 					try
 					{
@@ -696,12 +696,12 @@ internal class BulkCopyProvider : BulkExecutor
 
 	public override void OnInsertTableReady(BulkContext context, DataTable dataTable)
 	{
-		if (context.BulkOperation.RequiresRowsAffectedValidation)
+		if (context.Operation.RequiresRowsAffectedValidation)
 		{
-			BuildAuditEntries(context.BulkOperation, dataTable);
+			BuildAuditEntries(context.Operation, dataTable);
 		}
 
-		if (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			SetOutputValues(context, dataTable);
 		}
@@ -711,14 +711,14 @@ internal class BulkCopyProvider : BulkExecutor
 	{
 		// Output rows are fetched only when audit or generated values are needed, so a non-query
 		// avoids building a DataTable.
-		if (context.BulkOperation.RequiresRowsAffectedValidation || (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete))
+		if (context.Operation.RequiresRowsAffectedValidation || (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
 		{
-			DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+			DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 			OnInsertTableReady(context, dataTable);
 		}
 		else
 		{
-			ExecuteNonQueryWithRetry(command, context.BulkOperation, 0);
+			ExecuteNonQueryWithRetry(command, context.Operation, 0);
 		}
 	}
 
@@ -738,17 +738,17 @@ internal class BulkCopyProvider : BulkExecutor
 
 	public override void OnMergeTableReady(BulkContext context, DataTable dataTable)
 	{
-		if (context.BulkOperation.Context.IsTransactional)
+		if (context.Operation.Context.IsTransactional)
 		{
 			context.OutputTable = dataTable;
 		}
 
-		if (context.BulkOperation.RequiresRowsAffectedValidation)
+		if (context.Operation.RequiresRowsAffectedValidation)
 		{
-			BuildAuditEntries(context.BulkOperation, dataTable);
+			BuildAuditEntries(context.Operation, dataTable);
 		}
 
-		if (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			SetOutputValues(context, dataTable);
 		}
@@ -758,14 +758,14 @@ internal class BulkCopyProvider : BulkExecutor
 	{
 		// This uses the same rule as inserts: fetch output only for audit or for default columns
 		// outside a delete.
-		if (context.BulkOperation.RequiresRowsAffectedValidation || (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete))
+		if (context.Operation.RequiresRowsAffectedValidation || (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
 		{
-			DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+			DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 			OnMergeTableReady(context, dataTable);
 		}
 		else
 		{
-			ExecuteNonQueryWithRetry(command, context.BulkOperation, 0);
+			ExecuteNonQueryWithRetry(command, context.Operation, 0);
 		}
 	}
 
@@ -777,46 +777,46 @@ internal class BulkCopyProvider : BulkExecutor
 	{
 		// When audit is required and the context is configured, the delete command runs first so
 		// that its output rows are also audited.
-		if (context.BulkOperation.RequiresRowsAffectedValidation)
+		if (context.Operation.RequiresRowsAffectedValidation)
 		{
-			if (context.BulkOperation.Context.IsConfigured)
+			if (context.Operation.Context.IsConfigured)
 			{
-				using (DbCommand command = context.ConnectionScope.Connection.CreateCommand())
+				using (DbCommand command = context.ConnectionHandle.Connection.CreateCommand())
 				{
-					command.Transaction = context.BulkOperation.DbTransaction;
-					command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+					command.Transaction = context.Operation.Transaction;
+					command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 					sqlBuilder.AppendDeleteCommand(context, command);
 					sqlBuilder.BindBatchRangeParameters(context, command);
 
-					DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+					DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 
-					if (context.BulkOperation.RequiresRowsAffectedValidation)
+					if (context.Operation.RequiresRowsAffectedValidation)
 					{
-						BuildAuditEntries(context.BulkOperation, dataTable);
+						BuildAuditEntries(context.Operation, dataTable);
 					}
 				}
 			}
 		}
 
-		using (DbCommand command = context.ConnectionScope.Connection.CreateCommand())
+		using (DbCommand command = context.ConnectionHandle.Connection.CreateCommand())
 		{
-			command.Transaction = context.BulkOperation.DbTransaction;
-			command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+			command.Transaction = context.Operation.Transaction;
+			command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 			sqlBuilder.AppendSynchronizeCommand(context, command);
 			sqlBuilder.BindBatchRangeParameters(context, command);
 
-			bool isSoftDelete = !string.IsNullOrEmpty(context.BulkOperation.SynchronizeSoftDeleteFormula);
+			bool isSoftDelete = !string.IsNullOrEmpty(context.Operation.SynchronizeSoftDeleteFormula);
 			bool hasMoreRows;
 
 			do
 			{
-				if (context.BulkOperation.RequiresRowsAffectedValidation && !context.BulkOperation.Context.IsConfigured)
+				if (context.Operation.RequiresRowsAffectedValidation && !context.Operation.Context.IsConfigured)
 				{
-					DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+					DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 
-					if (context.BulkOperation.RequiresRowsAffectedValidation)
+					if (context.Operation.RequiresRowsAffectedValidation)
 					{
-						BuildAuditEntries(context.BulkOperation, dataTable);
+						BuildAuditEntries(context.Operation, dataTable);
 					}
 
 					// Unless the operation soft deletes, the command runs again while the output
@@ -827,7 +827,7 @@ internal class BulkCopyProvider : BulkExecutor
 				{
 					// Without audit output, the loop goes on while any row is affected. A soft
 					// delete still runs only once.
-					hasMoreRows = ExecuteNonQueryWithRetry(command, context.BulkOperation, 0) > 0 && !isSoftDelete;
+					hasMoreRows = ExecuteNonQueryWithRetry(command, context.Operation, 0) > 0 && !isSoftDelete;
 				}
 			}
 			while (hasMoreRows);
@@ -838,62 +838,62 @@ internal class BulkCopyProvider : BulkExecutor
 
 	#region Temporary table
 
-	public override DbCommand GetCreateTemporaryTableCommand(BulkContext context, DbCommand command)
+	public override DbCommand BuildMergeCommand(BulkContext context, DbCommand command)
 	{
 		command.Transaction = context.Transaction;
-		command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 		sqlBuilder.AppendCreateTemporaryTable(context, command);
 
 		return command;
 	}
 
-	public override DbCommand GetCreateTemporaryTableCommand(BulkContext context)
+	public override DbCommand BuildMergeCommand(BulkContext context)
 	{
-		DbCommand command = context.ConnectionScope.Connection.CreateCommand();
+		DbCommand command = context.ConnectionHandle.Connection.CreateCommand();
 		command.Transaction = context.Transaction;
-		command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 
-		return GetCreateTemporaryTableCommand(context, command);
+		return BuildMergeCommand(context, command);
 	}
 
 	public override void OnMergeAction(BulkContext context)
 	{
-		using (DbCommand command = GetCreateTemporaryTableCommand(context))
+		using (DbCommand command = BuildMergeCommand(context))
 		{
-			ExecuteNonQueryWithRetry(command, context.BulkOperation, 0);
-			// The temporary table name is recorded so that DropTemporaryTables can remove it
+			ExecuteNonQueryWithRetry(command, context.Operation, 0);
+			// The temporary table name is recorded so that OnActionAborted can remove it
 			// later.
-			context.BulkOperation.Context.NameCache.TryAdd(context.TemporaryTableName, context.TemporaryTableName);
+			context.Operation.Context.NameCache.TryAdd(context.TemporaryTableName, context.TemporaryTableName);
 		}
 	}
 
-	public override DbCommand GetClearTemporaryTableCommand(BulkContext context, DbCommand command)
+	public override DbCommand BuildUpdateCommand(BulkContext context, DbCommand command)
 	{
 		command.Transaction = context.Transaction;
-		command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 		sqlBuilder.AppendClearTemporaryTable(context, command);
 
 		return command;
 	}
 
-	public override DbCommand GetClearTemporaryTableCommand(BulkContext context)
+	public override DbCommand BuildUpdateCommand(BulkContext context)
 	{
-		DbCommand command = context.ConnectionScope.Connection.CreateCommand();
+		DbCommand command = context.ConnectionHandle.Connection.CreateCommand();
 		command.Transaction = context.Transaction;
-		command.CommandTimeout = context.BulkOperation.Context.TimeoutSeconds;
+		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
 
-		return GetClearTemporaryTableCommand(context, command);
+		return BuildUpdateCommand(context, command);
 	}
 
 	public override void OnUpdateAction(BulkContext context)
 	{
-		using (DbCommand command = GetClearTemporaryTableCommand(context))
+		using (DbCommand command = BuildUpdateCommand(context))
 		{
-			ExecuteNonQueryWithRetry(command, context.BulkOperation, 0);
+			ExecuteNonQueryWithRetry(command, context.Operation, 0);
 			string removedName;
 			// The name is removed from the cache after the clear command runs, so
-			// DropTemporaryTables no longer tries to drop it.
-			context.BulkOperation.Context.NameCache.TryRemove(context.TemporaryTableName, out removedName);
+			// OnActionAborted no longer tries to drop it.
+			context.Operation.Context.NameCache.TryRemove(context.TemporaryTableName, out removedName);
 		}
 	}
 
@@ -918,17 +918,17 @@ internal class BulkCopyProvider : BulkExecutor
 
 	public override void OnUpdateTableReady(BulkContext context, DataTable dataTable)
 	{
-		if (context.BulkOperation.Context.IsTransactional)
+		if (context.Operation.Context.IsTransactional)
 		{
 			context.OutputTable = dataTable;
 		}
 
-		if (context.BulkOperation.RequiresRowsAffectedValidation)
+		if (context.Operation.RequiresRowsAffectedValidation)
 		{
-			BuildAuditEntries(context.BulkOperation, dataTable);
+			BuildAuditEntries(context.Operation, dataTable);
 		}
 
-		if (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
+		if (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete)
 		{
 			SetOutputValues(context, dataTable);
 		}
@@ -938,14 +938,14 @@ internal class BulkCopyProvider : BulkExecutor
 	{
 		// This uses the same rule as inserts and merges for deciding between a fetch and a plain
 		// non-query.
-		if (context.BulkOperation.RequiresRowsAffectedValidation || (context.BulkOperation.Context.DefaultColumns.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete))
+		if (context.Operation.RequiresRowsAffectedValidation || (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != BulkOperationActionType.Delete))
 		{
-			DataTable dataTable = FetchDataTable(command, context.BulkOperation, 0);
+			DataTable dataTable = FetchDataTable(command, context.Operation, 0);
 			OnUpdateTableReady(context, dataTable);
 		}
 		else
 		{
-			ExecuteNonQueryWithRetry(command, context.BulkOperation, 0);
+			ExecuteNonQueryWithRetry(command, context.Operation, 0);
 		}
 	}
 

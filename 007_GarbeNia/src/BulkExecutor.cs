@@ -40,10 +40,10 @@ internal class BulkExecutor
     public void SaveActions(DbConnection connection, DbTransaction transaction, List<BulkContext> actions)
     {
         var commands = new List<DbCommand>();
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Merge))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.CreateTemporaryTable))
         {
             var command = connection.CreateCommand();
-            action.Operation.Executor.Handler.BuildMergeCommand(action, command);
+            action.Operation.Executor.TargetContext.BuildMergeCommand(action, command);
             commands.Add(command);
         }
 
@@ -52,7 +52,7 @@ internal class BulkExecutor
         ExecuteCommands(connection, transaction, actions[0], commands);
 
         var synchronizeActions = new List<BulkContext>();
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Synchronize))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.InsertTemporaryTable))
         {
             action.Transaction = transaction;
             action.Operation.Connection = connection;
@@ -62,26 +62,26 @@ internal class BulkExecutor
             synchronizeActions.Add(action);
         }
 
-        synchronizeActions.ForEach(p => p.Operation.Executor.Handler.Execute(new List<BulkContext> { p }));
+        synchronizeActions.ForEach(p => p.Operation.Executor.TargetContext.Execute(new List<BulkContext> { p }));
 
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Parallel))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.Group))
         {
-            if (action.Operation.Executor.Handler.TryExecuteParallel(actions))
+            if (action.Operation.Executor.TargetContext.TryExecuteParallel(actions))
             {
                 return;
             }
         }
 
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Batched))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.Batch))
         {
-            if (action.Operation.Executor.Handler.TryExecuteBatched(actions))
+            if (action.Operation.Executor.TargetContext.TryExecuteBatched(actions))
             {
                 return;
             }
         }
 
         var insertActions = new List<BulkContext>();
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Insert))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.BulkCopy))
         {
             action.Transaction = transaction;
             action.Operation.Connection = connection;
@@ -91,7 +91,7 @@ internal class BulkExecutor
 
         insertActions.ForEach(p =>
         {
-            p.Operation.Executor.Handler.Execute(new List<BulkContext> { p });
+            p.Operation.Executor.TargetContext.Execute(new List<BulkContext> { p });
             FinalizeOperation(p.Operation);
         });
     }
@@ -99,7 +99,7 @@ internal class BulkExecutor
     public void ExecuteBatchCommands(DbConnection connection, DbTransaction transaction, List<BulkContext> actions)
     {
         var commands = new List<DbCommand>();
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Update))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.DropTemporaryTable))
         {
             var command = connection.CreateCommand();
             command = BuildUpdateCommand(action, command);
@@ -118,7 +118,7 @@ internal class BulkExecutor
     {
         var commands = new List<Tuple<DbCommand, Action<DataTable>, int>>();
 
-        foreach (var action in actions.Where(p => p.Kind == ActionKind.Bulk || p.Kind == ActionKind.Sequence))
+        foreach (var action in actions.Where(p => p.Kind == ActionKind.Execute || p.Kind == ActionKind.ExecuteFromTemporaryTable))
         {
             var index = 0;
             var startIndex = 0;
@@ -143,8 +143,8 @@ internal class BulkExecutor
 
                 if (operation.ActionType == BulkOperationActionType.Insert)
                 {
-                    operation.Executor.Handler.PrepareInsertCommand(action, command);
-                    operation.Executor.Handler.BindInsertParameters(action, command);
+                    operation.Executor.TargetContext.PrepareInsertCommand(action, command);
+                    operation.Executor.TargetContext.BindInsertParameters(action, command);
 
                     // && binds tighter than ||, so the callback is attached when rows-affected
                     // validation is required, or when default columns exist. The action-type test
@@ -153,35 +153,35 @@ internal class BulkExecutor
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnInsertTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnInsertTableReady(action, table);
                             FinalizeOperation(action.Operation);
                         };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Merge)
                 {
-                    operation.Executor.Handler.PrepareMergeCommand(action, command);
-                    operation.Executor.Handler.BindMergeParameters(action, command);
+                    operation.Executor.TargetContext.PrepareMergeCommand(action, command);
+                    operation.Executor.TargetContext.BindMergeParameters(action, command);
 
                     if (operation.RequiresRowsAffectedValidation || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnMergeTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnMergeTableReady(action, table);
                             FinalizeOperation(action.Operation);
                         };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Update)
                 {
-                    operation.Executor.Handler.PrepareUpdateCommand(action, command);
-                    operation.Executor.Handler.BindUpdateParameters(action, command);
+                    operation.Executor.TargetContext.PrepareUpdateCommand(action, command);
+                    operation.Executor.TargetContext.BindUpdateParameters(action, command);
 
                     if (operation.RequiresRowsAffectedValidation || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnUpdateTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnUpdateTableReady(action, table);
 
                             if (action.Operation.Context.IsTransactional)
                             {
@@ -192,7 +192,7 @@ internal class BulkExecutor
                                     throw new DbBulkOperationConcurrencyException(table, action.CurrentData, action.CurrentIndex, action.MaxIndex);
                                 }
 
-                                action.ResultTable = null;
+                                action.OutputTable = null;
                             }
 
                             FinalizeOperation(action.Operation);
@@ -201,8 +201,8 @@ internal class BulkExecutor
                 }
                 else if (operation.ActionType == BulkOperationActionType.Delete)
                 {
-                    operation.Executor.Handler.PrepareDeleteCommand(action, command);
-                    operation.Executor.Handler.BindDeleteParameters(action, command);
+                    operation.Executor.TargetContext.PrepareDeleteCommand(action, command);
+                    operation.Executor.TargetContext.BindDeleteParameters(action, command);
 
                     // Delete attaches its callback when the operation is transactional rather than
                     // when default columns exist, because the callback is where the row count is
@@ -211,7 +211,7 @@ internal class BulkExecutor
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnDeleteTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnDeleteTableReady(action, table);
 
                             if (action.Operation.Context.IsTransactional)
                             {
@@ -222,7 +222,7 @@ internal class BulkExecutor
                                     throw new DbBulkOperationConcurrencyException(table, action.CurrentData, action.CurrentIndex, action.MaxIndex);
                                 }
 
-                                action.ResultTable = null;
+                                action.OutputTable = null;
                             }
 
                             FinalizeOperation(action.Operation);
@@ -248,7 +248,7 @@ internal class BulkExecutor
     public void ExecuteAll(DbConnection connection, DbTransaction transaction, List<BulkContext> actions)
     {
         var commands = BuildBatches(connection, actions);
-        var maxCommands = actions[0].Operation.MaxCommandsPerBatch;
+        var maxCommands = actions[0].Operation.CombineMaxCommand;
         var batchSize = actions[0].Operation.Context.BatchSize;
 
         // A null item, or a batch that already holds maxCommands commands, never fits.
@@ -452,9 +452,9 @@ internal class BulkExecutor
             operation.AuditEntries2.AddRange(operation.AuditBag.ToList());
         }
 
-        if (operation.ExecutedHandler != null)
+        if (operation.BulkOperationExecuted != null)
         {
-            operation.ExecutedHandler(operation);
+            operation.BulkOperationExecuted(operation);
         }
 
         if (operation.PostExecuteHandler != null)
@@ -605,7 +605,7 @@ internal class BulkExecutor
     /// </summary>
     public bool TryExecuteParallel(List<BulkContext> actions)
     {
-        if (actions[0].Kind == ActionKind.Parallel)
+        if (actions[0].Kind == ActionKind.Group)
         {
             Parallel.ForEach(actions, action => Execute(action.Actions));
             return true;
@@ -622,7 +622,7 @@ internal class BulkExecutor
     {
         var action = actions[0];
 
-        if (action.Kind != ActionKind.Batched)
+        if (action.Kind != ActionKind.Batch)
         {
             return false;
         }
@@ -640,13 +640,13 @@ internal class BulkExecutor
                     action.Actions.ForEach(p => p.DataSource = batch);
                     Execute(action.Actions);
                 }
-            } while (batch.Position >= action.BatchSize - 1);
+            } while (batch.Position2 >= action.BatchSize - 1);
         }
         else if (action.DataSource.Count > action.BatchSize)
         {
             // For a known count, the loop runs while Position has not reached the last item, each
             // Take advancing it.
-            while (action.DataSource.Position < action.DataSource.Count - 1)
+            while (action.DataSource.Position2 < action.DataSource.Count - 1)
             {
                 var batch = action.DataSource.Take(action.BatchSize);
                 action.Actions.ForEach(p => p.DataSource = batch);
@@ -761,14 +761,14 @@ internal class BulkExecutor
         using (var connectionHandle = CreateConnectionHandle(action))
         {
             // Setup internal transaction by operation or by thread
-            var transaction = action.Operation.CurrentTransaction;
+            var transaction = action.Operation.Transaction;
             var hasInternalTransaction = false;
 
             // ByOperation and ByThread open one transaction around all the actions. It is
             // committed only after every action in the list has completed.
-            if (action.Operation.TransactionMode == InternalTransactionType.ByOperation || action.Operation.TransactionMode == InternalTransactionType.ByThread)
+            if (action.Operation.InternalTransaction == InternalTransactionType.ByOperation || action.Operation.InternalTransaction == InternalTransactionType.ByThread)
             {
-                transaction = TransactionFactory.BeginTransaction(connectionHandle.Connection, action.Operation.IsolationLevel);
+                transaction = TransactionFactory.BeginTransaction(connectionHandle.Connection, action.Operation.TransactionIsolationLevel);
                 hasInternalTransaction = true;
             }
 
@@ -786,7 +786,7 @@ internal class BulkExecutor
 
                     // Bulk and Sequence actions are run here batch by batch; query-based and other
                     // kinds go to their On... hooks below.
-                    if ((current.Kind == ActionKind.Bulk || current.Kind == ActionKind.Sequence) &&
+                    if ((current.Kind == ActionKind.Execute || current.Kind == ActionKind.ExecuteFromTemporaryTable) &&
                         actionType != BulkOperationActionType.DeleteFromQuery &&
                         actionType != BulkOperationActionType.UpdateFromQuery)
                     {
@@ -824,11 +824,11 @@ internal class BulkExecutor
 
                             OnBatchStarting(current);
 
-                            if (current.Kind == ActionKind.Sequence)
+                            if (current.Kind == ActionKind.ExecuteFromTemporaryTable)
                             {
                                 // A Sequence source whose Count is not positive takes its length
                                 // from Position + 1. Example: Position 9 gives totalCount 10.
-                                totalCount = current.DataSource.Count > 0 ? current.DataSource.Count : current.DataSource.Position + 1;
+                                totalCount = current.DataSource.Count > 0 ? current.DataSource.Count : current.DataSource.Position2 + 1;
                             }
 
                             while (hasMore)
@@ -843,9 +843,9 @@ internal class BulkExecutor
                                     // catch, and hasInternalTransaction is cleared each time so
                                     // the outer commit or rollback never touches an already
                                     // finished transaction.
-                                    if (current.Operation.TransactionMode == InternalTransactionType.ByBatch)
+                                    if (current.Operation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
-                                        transaction = TransactionFactory.BeginTransaction(connectionHandle.Connection, current.Operation.IsolationLevel);
+                                        transaction = TransactionFactory.BeginTransaction(connectionHandle.Connection, current.Operation.TransactionIsolationLevel);
                                         command.Transaction = transaction;
                                         hasInternalTransaction = true;
                                     }
@@ -853,7 +853,7 @@ internal class BulkExecutor
                                     // A Count of -1 marks a streaming reader. Each pass pulls up
                                     // to BatchSize rows into readerBatch, startIndex is anchored
                                     // at the current index, and an empty chunk ends the loop.
-                                    if (current.Kind == ActionKind.Bulk && current.DataSource.Count == -1)
+                                    if (current.Kind == ActionKind.Execute && current.DataSource.Count == -1)
                                     {
                                         startIndex = index;
                                         readerBatch = ((DataReaderCursor)current.DataSource).ReadTable(current.BatchSize);
@@ -879,7 +879,7 @@ internal class BulkExecutor
                                     // chunk or source. For a Sequence action it is capped by
                                     // totalCount. Example: index 200, BatchSize 100 and 250 rows
                                     // give lastIndex min(300, 250) - 1 = 249.
-                                    var lastIndex = current.Kind == ActionKind.Bulk
+                                    var lastIndex = current.Kind == ActionKind.Execute
                                         ? Math.Min(index + current.BatchSize, startIndex + current.CurrentData.Count) - 1
                                         : Math.Min(index + current.BatchSize, totalCount) - 1;
 
@@ -894,7 +894,7 @@ internal class BulkExecutor
                                     {
                                         if (!canUseSingleAction.HasValue)
                                         {
-                                            canUseSingleAction = !BulkOperationManager.IsCommunity && BulkFeatureFlags.IsFeatureAvailable(current.Operation.ConnectionProvider, current.Operation.IgnoreMappingErrors, current.Operation._isDapperPlus, current.Operation._isLinqToSql, false);
+                                            canUseSingleAction = !BulkOperationManager.IsCommunity && BulkFeatureFlags.IsProviderEnabled(current.Operation.Provider, current.Operation.IgnoreMappingErrors, current.Operation._isDapperPlus, current.Operation._isLinqToSql, false);
                                         }
 
                                         if (!canUseSingleAction.Value)
@@ -903,7 +903,7 @@ internal class BulkExecutor
                                         }
                                     }
 
-                                    if (current.Operation.RequiresReadOnly && !current.Operation.IsReadOnly)
+                                    if (current.Operation.IsReadOnlyMode && !current.Operation.IsReadOnly)
                                     {
                                         throw new Exception("Oops! The 'IsReadOnly' option is currently incompatible with another option." + ExceptionMessage.ContactUsForMoreInformation() + ".");
                                     }
@@ -976,12 +976,12 @@ internal class BulkExecutor
                                         {
                                             var expectedMinRowsAffected = current.MaxIndex - current.CurrentIndex + 1;
 
-                                            if (current.ResultTable != null && current.ResultTable.Rows.Count < expectedMinRowsAffected)
+                                            if (current.OutputTable != null && current.OutputTable.Rows.Count < expectedMinRowsAffected)
                                             {
-                                                throw new DbBulkOperationConcurrencyException(current.ResultTable, current.CurrentData, current.CurrentIndex, current.MaxIndex);
+                                                throw new DbBulkOperationConcurrencyException(current.OutputTable, current.CurrentData, current.CurrentIndex, current.MaxIndex);
                                             }
 
-                                            current.ResultTable = null;
+                                            current.OutputTable = null;
                                         }
                                     }
                                     else if (actionType == BulkOperationActionType.Delete)
@@ -994,12 +994,12 @@ internal class BulkExecutor
                                         {
                                             var expectedMinRowsAffected = current.MaxIndex - current.CurrentIndex + 1;
 
-                                            if (current.ResultTable != null && current.ResultTable.Rows.Count < expectedMinRowsAffected)
+                                            if (current.OutputTable != null && current.OutputTable.Rows.Count < expectedMinRowsAffected)
                                             {
-                                                throw new DbBulkOperationConcurrencyException(current.ResultTable, current.CurrentData, current.CurrentIndex, current.MaxIndex);
+                                                throw new DbBulkOperationConcurrencyException(current.OutputTable, current.CurrentData, current.CurrentIndex, current.MaxIndex);
                                             }
 
-                                            current.ResultTable = null;
+                                            current.OutputTable = null;
                                         }
                                     }
                                     else if (actionType == BulkOperationActionType.Merge || current.Operation.ActionType == BulkOperationActionType.Synchronize)
@@ -1012,12 +1012,12 @@ internal class BulkExecutor
                                         {
                                             var expectedMinRowsAffected = current.MaxIndex - current.CurrentIndex + 1;
 
-                                            if (current.ResultTable != null && current.ResultTable.Rows.Count < expectedMinRowsAffected)
+                                            if (current.OutputTable != null && current.OutputTable.Rows.Count < expectedMinRowsAffected)
                                             {
-                                                throw new DbBulkOperationConcurrencyException(current.ResultTable, current.CurrentData, current.CurrentIndex, current.MaxIndex);
+                                                throw new DbBulkOperationConcurrencyException(current.OutputTable, current.CurrentData, current.CurrentIndex, current.MaxIndex);
                                             }
 
-                                            current.ResultTable = null;
+                                            current.OutputTable = null;
                                         }
                                     }
                                     else
@@ -1029,13 +1029,13 @@ internal class BulkExecutor
 
                                     index += current.BatchSize;
 
-                                    if (current.Operation.TransactionMode == InternalTransactionType.ByBatch)
+                                    if (current.Operation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         command.Transaction.Commit();
                                         hasInternalTransaction = false;
                                     }
 
-                                    if (current.Kind == ActionKind.Bulk)
+                                    if (current.Kind == ActionKind.Execute)
                                     {
                                         // With a reader source, readerBatch stays non-null after
                                         // the first chunk, so hasMore stays true. The loop stops
@@ -1107,13 +1107,13 @@ internal class BulkExecutor
                                     // attempted forever.
                                     index += current.BatchSize;
 
-                                    if (current.Operation.TransactionMode == InternalTransactionType.ByBatch)
+                                    if (current.Operation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         command.Transaction.Rollback();
                                         hasInternalTransaction = false;
                                     }
 
-                                    if (current.Kind == ActionKind.Bulk)
+                                    if (current.Kind == ActionKind.Execute)
                                     {
                                         hasMore = index < current.DataSource.Count || readerBatch != null;
                                     }
@@ -1138,31 +1138,31 @@ internal class BulkExecutor
                             OnSynchronizeCompleted(current);
                         }
                     }
-                    else if (current.Kind == ActionKind.Bulk && actionType == BulkOperationActionType.DeleteFromQuery)
+                    else if (current.Kind == ActionKind.Execute && actionType == BulkOperationActionType.DeleteFromQuery)
                     {
                         OnDeleteFromQueryAction(current);
                     }
-                    else if (current.Kind == ActionKind.Bulk && actionType == BulkOperationActionType.UpdateFromQuery)
+                    else if (current.Kind == ActionKind.Execute && actionType == BulkOperationActionType.UpdateFromQuery)
                     {
                         OnUpdateFromQueryAction(current);
                     }
-                    else if (current.Kind == ActionKind.Insert)
+                    else if (current.Kind == ActionKind.BulkCopy)
                     {
                         OnInsertAction(current);
                     }
-                    else if (current.Kind == ActionKind.Merge)
+                    else if (current.Kind == ActionKind.CreateTemporaryTable)
                     {
                         OnMergeAction(current);
                     }
-                    else if (current.Kind == ActionKind.Synchronize)
+                    else if (current.Kind == ActionKind.InsertTemporaryTable)
                     {
                         OnSynchronizeAction(current);
                     }
-                    else if (current.Kind == ActionKind.Update)
+                    else if (current.Kind == ActionKind.DropTemporaryTable)
                     {
                         OnUpdateAction(current);
                     }
-                    else if (current.Kind == ActionKind.Custom)
+                    else if (current.Kind == ActionKind.ValidateDuplicateKey)
                     {
                         OnCustomAction(current);
                     }
@@ -1298,7 +1298,7 @@ internal class BulkExecutor
                 {
                     // Results is accessed through .Value, so each action is expected to have a
                     // non-null Results holder here.
-                    if (item.Results.Value.Count <= 0 && !item.RequiresCleanup)
+                    if (item.TemporaryTables.Value.Count <= 0 && !item.RequiresCleanup)
                     {
                         continue;
                     }
@@ -1333,7 +1333,7 @@ internal class BulkExecutor
 
                     // Error 3948 is translated only for Insert actions. Every other MySQL error is
                     // rethrown unchanged.
-                    if (action.Kind != ActionKind.Insert || CoreExtensions.GetMySqlErrorNumber(dbException) != 3948)
+                    if (action.Kind != ActionKind.BulkCopy || CoreExtensions.GetMySqlErrorNumber(dbException) != 3948)
                     {
                         throw;
                     }
@@ -1464,13 +1464,13 @@ internal class BulkExecutor
 
         foreach (var action in actions)
         {
-            if (action.Kind != ActionKind.Merge)
+            if (action.Kind != ActionKind.CreateTemporaryTable)
             {
                 continue;
             }
 
             var command = connection.CreateCommand();
-            action.Operation.Executor.Handler.BuildMergeCommand(action, command);
+            action.Operation.Executor.TargetContext.BuildMergeCommand(action, command);
             commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, null));
         }
 
@@ -1486,7 +1486,7 @@ internal class BulkExecutor
 
         foreach (var action in actions)
         {
-            if (action.Kind != ActionKind.Bulk)
+            if (action.Kind != ActionKind.Execute)
             {
                 continue;
             }
@@ -1511,42 +1511,42 @@ internal class BulkExecutor
 
                 if (operation.ActionType == BulkOperationActionType.Insert)
                 {
-                    operation.Executor.Handler.PrepareInsertCommand(action, command);
-                    operation.Executor.Handler.BindInsertParameters(action, command);
+                    operation.Executor.TargetContext.PrepareInsertCommand(action, command);
+                    operation.Executor.TargetContext.BindInsertParameters(action, command);
 
                     if (operation.RequiresRowsAffectedValidation || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnInsertTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnInsertTableReady(action, table);
                             FinalizeOperation(action.Operation);
                         };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Merge)
                 {
-                    operation.Executor.Handler.PrepareMergeCommand(action, command);
-                    operation.Executor.Handler.BindMergeParameters(action, command);
+                    operation.Executor.TargetContext.PrepareMergeCommand(action, command);
+                    operation.Executor.TargetContext.BindMergeParameters(action, command);
 
                     if (operation.RequiresRowsAffectedValidation || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnMergeTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnMergeTableReady(action, table);
                             FinalizeOperation(action.Operation);
                         };
                     }
                 }
                 else if (operation.ActionType == BulkOperationActionType.Update)
                 {
-                    operation.Executor.Handler.PrepareUpdateCommand(action, command);
-                    operation.Executor.Handler.BindUpdateParameters(action, command);
+                    operation.Executor.TargetContext.PrepareUpdateCommand(action, command);
+                    operation.Executor.TargetContext.BindUpdateParameters(action, command);
 
                     if (operation.RequiresRowsAffectedValidation || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnUpdateTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnUpdateTableReady(action, table);
 
                             if (action.Operation.Context.IsTransactional)
                             {
@@ -1557,7 +1557,7 @@ internal class BulkExecutor
                                     throw new DbBulkOperationConcurrencyException(table, action.CurrentData, action.CurrentIndex, action.MaxIndex);
                                 }
 
-                                action.ResultTable = null;
+                                action.OutputTable = null;
                             }
 
                             FinalizeOperation(action.Operation);
@@ -1566,14 +1566,14 @@ internal class BulkExecutor
                 }
                 else if (operation.ActionType == BulkOperationActionType.Delete)
                 {
-                    operation.Executor.Handler.PrepareDeleteCommand(action, command);
-                    operation.Executor.Handler.BindDeleteParameters(action, command);
+                    operation.Executor.TargetContext.PrepareDeleteCommand(action, command);
+                    operation.Executor.TargetContext.BindDeleteParameters(action, command);
 
                     if (operation.RequiresRowsAffectedValidation || operation.Context.IsTransactional)
                     {
                         callback = table =>
                         {
-                            action.Operation.Executor.Handler.OnDeleteTableReady(action, table);
+                            action.Operation.Executor.TargetContext.OnDeleteTableReady(action, table);
 
                             if (action.Operation.Context.IsTransactional)
                             {
@@ -1584,7 +1584,7 @@ internal class BulkExecutor
                                     throw new DbBulkOperationConcurrencyException(table, action.CurrentData, action.CurrentIndex, action.MaxIndex);
                                 }
 
-                                action.ResultTable = null;
+                                action.OutputTable = null;
                             }
 
                             FinalizeOperation(action.Operation);
@@ -1613,23 +1613,23 @@ internal class BulkExecutor
 
         foreach (var action in actions)
         {
-            if (action.Kind == ActionKind.Parallel)
+            if (action.Kind == ActionKind.Group)
             {
-                if (action.Operation.Executor.Handler.TryExecuteParallel(actions))
+                if (action.Operation.Executor.TargetContext.TryExecuteParallel(actions))
                 {
                     return;
                 }
             }
 
-            if (action.Kind == ActionKind.Batched)
+            if (action.Kind == ActionKind.Batch)
             {
-                if (action.Operation.Executor.Handler.TryExecuteBatched(actions))
+                if (action.Operation.Executor.TargetContext.TryExecuteBatched(actions))
                 {
                     return;
                 }
             }
 
-            if (action.Kind == ActionKind.Synchronize)
+            if (action.Kind == ActionKind.InsertTemporaryTable)
             {
                 action.Transaction = transaction;
                 action.Operation.Connection = connection;
@@ -1637,7 +1637,7 @@ internal class BulkExecutor
                 pendingActions.Add(action);
             }
 
-            if (action.Kind == ActionKind.Insert)
+            if (action.Kind == ActionKind.BulkCopy)
             {
                 action.Transaction = transaction;
                 action.Operation.Connection = connection;
@@ -1645,7 +1645,7 @@ internal class BulkExecutor
                 pendingActions.Add(action);
             }
 
-            if (action.Kind == ActionKind.Sequence)
+            if (action.Kind == ActionKind.ExecuteFromTemporaryTable)
             {
                 action.Transaction = transaction;
                 action.Operation.Connection = connection;
@@ -1658,9 +1658,9 @@ internal class BulkExecutor
         {
             pendingActions.ForEach(p =>
             {
-                p.Operation.Executor.Handler.Execute(new List<BulkContext> { p });
+                p.Operation.Executor.TargetContext.Execute(new List<BulkContext> { p });
 
-                if (p.Kind == ActionKind.Insert || p.Kind == ActionKind.Sequence)
+                if (p.Kind == ActionKind.BulkCopy || p.Kind == ActionKind.ExecuteFromTemporaryTable)
                 {
                     FinalizeOperation(p.Operation);
                 }
@@ -1674,7 +1674,7 @@ internal class BulkExecutor
 
         foreach (var action in actions)
         {
-            if (action.Kind != ActionKind.Update)
+            if (action.Kind != ActionKind.DropTemporaryTable)
             {
                 continue;
             }

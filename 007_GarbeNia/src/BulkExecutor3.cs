@@ -1326,7 +1326,7 @@ internal class BulkExecutor3
                         // automatic and SynchronizeKeepidentity is off.
                         if (@this.AutoMapOutputDirection)
                         {
-                            if (!@this.SynchronizeKeepidentity)
+                            if (!@this.SynchronizeKeepIdentity)
                             {
                                 columnMapping.Direction = ColumnMappingDirectionType.Output;
                             }
@@ -1382,7 +1382,7 @@ internal class BulkExecutor3
                         {
                             // Identity keys are read back instead of sent, unless
                             // SynchronizeKeepidentity is set.
-                            columnMapping.Direction = !@this.SynchronizeKeepidentity && propertyRef.Property.StoreGeneratedPattern == "Identity" ? notIdentity : identity;
+                            columnMapping.Direction = !@this.SynchronizeKeepIdentity && propertyRef.Property.StoreGeneratedPattern == "Identity" ? notIdentity : identity;
                         }
                     }
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -76,7 +77,7 @@ internal class BulkExecution
     public List<BulkContext> Execute()
     {
         var groupByItemCollection =
-            new List<List<BulkDataWriter>> { new List<BulkDataWriter> { Operation.Context.Source } };
+            new List<List<BulkDataWriter>> { new List<BulkDataWriter> { Operation.Context.Metadata } };
         var result = new List<BulkContext>();
 
         // Parallel splitting happens before the actions are built. Each resulting group then gets
@@ -144,7 +145,7 @@ internal class BulkExecution
                 {
                     Kind = ActionKind.Batch,
                     Actions = bulkOperationQueryCollection,
-                    DataWriter = Operation.Context.Source,
+                    DataSource = Operation.Context.Metadata,
                     BatchSize = batchSize
                 };
 
@@ -184,7 +185,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter
+                DataSource = dataWriter
             });
         }
 
@@ -203,8 +204,8 @@ internal class BulkExecution
         // with TemporaryTableMinRecord 20, a 5-row delete qualifies and a 20-row delete does not.
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -239,7 +240,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -267,14 +268,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             // With TemporaryTablePersist set, no drop is planned, so the table outlives this
             // operation.
@@ -296,7 +297,7 @@ internal class BulkExecution
         // When UseCheckConstraintFilter is set, only the check-constraint columns count. With no
         // columns, direct bulk copy is never chosen.
         var hasColumns = (Operation.UseCheckConstraintFilter
-            ? Operation.Context.CheckConstraintColumns
+            ? Operation.Context.Columns
             : Operation.Context.Columns).Count > 0;
 
         // Direct copy needs BulkCopyDisabled to be set. It is ruled out by
@@ -312,12 +313,12 @@ internal class BulkExecution
                                                  Operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
                                                  Operation.Provider == ProviderType.MiniProfilerSqlServer);
 
-        var hasBulkCopyOption = !Operation.IgnoreMappingErrors && Operation.BulkCopyOptionsOverride.HasValue;
+        var hasBulkCopyOption = !Operation.IgnoreMappingErrors && Operation.SqlBulkCopyOptions.HasValue;
 
         // A known row count below TemporaryTableMinRecord blocks direct insert unless
         // SuppressDirectInsert is set. A count of -1 is treated as unknown, not small.
-        var fewRecords = Operation.Context.Source.Count != -1 &&
-                         Operation.Context.Source.Count < Operation.TemporaryTableMinRecord &&
+        var fewRecords = Operation.Context.Metadata.Count != -1 &&
+                         Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord &&
                          !SuppressDirectInsert;
 
         // Direct insert is only possible when nothing needs rows read back or checked per row.
@@ -331,13 +332,13 @@ internal class BulkExecution
                               && !Operation.AllowDuplicateKeys
                               && !Operation.UsePostgreSqlInsertOverridingSystemValue
                               && !Operation.UsePostgreSqlInsertOverridingUserValue
-                              && !Operation.Context.HasConcurrency
+                              && !Operation.Context.IsTransactional
                               && Operation.RetryCount == 0
                               && string.IsNullOrEmpty(Operation.InsertPrimaryKeyAndFormula)
                               && string.IsNullOrEmpty(Operation.InsertStagingTableFilterFormula)
                               && string.IsNullOrEmpty(Operation.InsertNotMatchedAndFormula)
                               && !Operation.ValidateNoDuplicateKey
-                              && !Operation.Context.Mapping.HasComputed;
+                              && !Operation.Context.ReadOnlyColumns.Any(x => x.IsComputed);
 
         var result = canCopyDirect;
 
@@ -355,8 +356,8 @@ internal class BulkExecution
     {
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -399,7 +400,7 @@ internal class BulkExecution
                 Kind = ActionKind.BulkCopy,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter
+                DataSource = dataWriter
             });
         }
 
@@ -419,7 +420,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -461,7 +462,7 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             // For internal features, the plan stops after filling the table. No validation, apply
             // or drop step is added, so the table remains for a later step to use.
@@ -472,7 +473,7 @@ internal class BulkExecution
                     result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
                 }
 
-                result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+                result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
                 if (!Operation.TemporaryTablePersist)
                 {
@@ -492,8 +493,8 @@ internal class BulkExecution
     {
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -524,7 +525,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -545,14 +546,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             if (!Operation.TemporaryTablePersist)
             {
@@ -573,13 +574,13 @@ internal class BulkExecution
         // ParallelMinRecord, where 0 means no minimum. Synchronize never runs in parallel.
         if (ParallelEnabled && Operation.DisableSourceCopy)
         {
-            if (Operation.ParallelMinRecord == 0 || Operation.Context.Source.Count > Operation.ParallelMinRecord)
+            if (Operation.ParallelMinRecord == 0 || Operation.Context.Metadata.Count > Operation.ParallelMinRecord)
             {
                 // Ceiling division gives the number of batches. For example, 10500 rows at
                 // BatchSize 1000 give 11 batches, which must exceed ParallelMinBatchSize.
                 // BatchSize must be nonzero when ParallelBatchByTask is nonzero.
                 if (Operation.ParallelBatchByTask == 0 ||
-                    (Operation.Context.Source.Count + Operation.Context.BatchSize - 1) / Operation.Context.BatchSize > Operation.ParallelMinBatchSize)
+                    (Operation.Context.Metadata.Count + Operation.Context.BatchSize - 1) / Operation.Context.BatchSize > Operation.ParallelMinBatch)
                 {
                     return Operation.ActionType != BulkOperationActionType.Synchronize;
                 }
@@ -624,9 +625,9 @@ internal class BulkExecution
                 {
                     // This loop only ends if ReadBatch moves Position forward. It stops once
                     // Position reaches Count - 1.
-                    while (dataWriter.Position < dataWriter.Count - 1)
+                    while (dataWriter.Position2 < dataWriter.Count - 1)
                     {
-                        result.Add(new List<BulkDataWriter> { dataWriter.ReadBatch(batchSize) });
+                        result.Add(new List<BulkDataWriter> { dataWriter.Take(batchSize) });
                     }
                 }
                 else
@@ -665,7 +666,7 @@ internal class BulkExecution
                     Kind = ActionKind.Execute,
                     Operation = Operation,
                     BatchSize = Operation.Context.BatchSize,
-                    DataWriter = dataWriter,
+                    DataSource = dataWriter,
                     TemporaryTableName = temporaryTableName
                 });
                 continue;
@@ -676,14 +677,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             if (!Operation.TemporaryTablePersist)
             {
@@ -739,9 +740,9 @@ internal class BulkExecution
             {
                 if (dataWriter.Count > batchSize)
                 {
-                    while (dataWriter.Position < dataWriter.Count - 1)
+                    while (dataWriter.Position2 < dataWriter.Count - 1)
                     {
-                        batch.Add(dataWriter.ReadBatch(batchSize));
+                        batch.Add(dataWriter.Take(batchSize));
                     }
                 }
                 else
@@ -840,7 +841,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter
+                DataSource = dataWriter
             });
         }
 
@@ -855,8 +856,8 @@ internal class BulkExecution
     {
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -889,7 +890,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -914,14 +915,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             if (!Operation.TemporaryTablePersist)
             {

@@ -63,7 +63,7 @@ internal class BulkSchemaProvider : SubsetOperationBase
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommandError(exception);
+                operation.LogError(exception);
             }
 
             throw;
@@ -103,7 +103,7 @@ internal class BulkSchemaProvider : SubsetOperationBase
 
         if (operation.IsLoggingEnabled())
         {
-            operation.LogRetryExceeded(retryException);
+            operation.LogError(retryException);
         }
 
         throw retryException;
@@ -179,7 +179,7 @@ internal class BulkSchemaProvider : SubsetOperationBase
 
                 if (sqlTable.ColumnsByNameInsensitive.ContainsKey(column.Name))
                 {
-                    sqlTable.DuplicateInsensitiveColumnNames.Add(column.Name);
+                    sqlTable.DuplicateNames.Add(column.Name);
                 }
                 else
                 {
@@ -233,7 +233,7 @@ internal class BulkSchemaProvider : SubsetOperationBase
                         {
                             tableColumn = new Column
                             {
-                                ColumnId = "COL_" + Convert.ToInt32(schemaRow["ColumnOrdinal"]),
+                                Alias = "COL_" + Convert.ToInt32(schemaRow["ColumnOrdinal"]),
                                 EscapedName = "\"" + schemaRow["ColumnName"] + "\"",
                                 Name = schemaRow["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(schemaRow["ColumnOrdinal"]),
@@ -253,22 +253,22 @@ internal class BulkSchemaProvider : SubsetOperationBase
                             switch (dbTypeEnumValue)
                             {
                                 case OracleBFile:
-                                    tableColumn.SqlType = "BFILE";
+                                    tableColumn.TypeDefinition = "BFILE";
                                     break;
                                 case OracleBlob:
-                                    tableColumn.SqlType = "BLOB";
+                                    tableColumn.TypeDefinition = "BLOB";
                                     break;
                                 case OracleByte:
-                                    tableColumn.SqlType = "BYTE";
+                                    tableColumn.TypeDefinition = "BYTE";
                                     break;
                                 case OracleChar:
-                                    tableColumn.SqlType = "CHAR(" + size + ")";
+                                    tableColumn.TypeDefinition = "CHAR(" + size + ")";
                                     break;
                                 case OracleClob:
-                                    tableColumn.SqlType = "CLOB";
+                                    tableColumn.TypeDefinition = "CLOB";
                                     break;
                                 case OracleDate:
-                                    tableColumn.SqlType = "DATE";
+                                    tableColumn.TypeDefinition = "DATE";
                                     break;
                                 case OracleDecimal:
                                     // A NUMBER declared with no precision is rendered as bare
@@ -276,56 +276,56 @@ internal class BulkSchemaProvider : SubsetOperationBase
                                     // or 38 and 127; otherwise e.g. 10 and 2 give NUMBER(10,2).
                                     if (numericPrecision == null && numericScale == 0)
                                     {
-                                        tableColumn.SqlType = "NUMBER";
+                                        tableColumn.TypeDefinition = "NUMBER";
                                     }
                                     else if (numericPrecision == null && numericScale == null)
                                     {
-                                        tableColumn.SqlType = "NUMBER";
+                                        tableColumn.TypeDefinition = "NUMBER";
                                     }
                                     else if (numericPrecision == 38 && numericScale == 127)
                                     {
-                                        tableColumn.SqlType = "NUMBER";
+                                        tableColumn.TypeDefinition = "NUMBER";
                                     }
                                     else
                                     {
-                                        tableColumn.SqlType = "NUMBER(" + numericPrecision + "," + numericScale + ")";
+                                        tableColumn.TypeDefinition = "NUMBER(" + numericPrecision + "," + numericScale + ")";
                                     }
                                     break;
                                 case OracleLong:
-                                    tableColumn.SqlType = "LONG";
+                                    tableColumn.TypeDefinition = "LONG";
                                     break;
                                 case OracleLongRaw:
-                                    tableColumn.SqlType = "LONGRAW";
+                                    tableColumn.TypeDefinition = "LONGRAW";
                                     break;
                                 case OracleIntervalDayToSecond:
-                                    tableColumn.SqlType = string.Format("INTERVAL DAY({0}) TO SECOND({1})", numericPrecision, numericScale);
+                                    tableColumn.TypeDefinition = string.Format("INTERVAL DAY({0}) TO SECOND({1})", numericPrecision, numericScale);
                                     break;
                                 case OracleIntervalYearToMonth:
-                                    tableColumn.SqlType = string.Format("INTERVAL YEAR({0}) TO MONTH", numericPrecision);
+                                    tableColumn.TypeDefinition = string.Format("INTERVAL YEAR({0}) TO MONTH", numericPrecision);
                                     break;
                                 case OracleNClob:
-                                    tableColumn.SqlType = "NCLOB";
+                                    tableColumn.TypeDefinition = "NCLOB";
                                     break;
                                 case OracleNChar:
-                                    tableColumn.SqlType = "NCHAR(" + size + ")";
+                                    tableColumn.TypeDefinition = "NCHAR(" + size + ")";
                                     break;
                                 case OracleNVarchar2:
-                                    tableColumn.SqlType = "NVARCHAR2(" + size + ")";
+                                    tableColumn.TypeDefinition = "NVARCHAR2(" + size + ")";
                                     break;
                                 case OracleRaw:
-                                    tableColumn.SqlType = "RAW(" + size + ")";
+                                    tableColumn.TypeDefinition = "RAW(" + size + ")";
                                     break;
                                 case OracleTimeStamp:
-                                    tableColumn.SqlType = "TIMESTAMP(" + numericScale + ")";
+                                    tableColumn.TypeDefinition = "TIMESTAMP(" + numericScale + ")";
                                     break;
                                 case OracleVarchar2:
-                                    tableColumn.SqlType = "VARCHAR2(" + size + ")";
+                                    tableColumn.TypeDefinition = "VARCHAR2(" + size + ")";
                                     break;
                             }
 
                             if (tableColumn.IsIdentity)
                             {
-                                sqlTable.Identity = tableColumn;
+                                sqlTable.IdentityColumn = tableColumn;
                             }
 
                             if (tableColumn.IsPrimaryKey)
@@ -340,7 +340,7 @@ internal class BulkSchemaProvider : SubsetOperationBase
 
                 // The same command is reused after its reader is disposed; the sequence lookup
                 // runs only when a column reported IsIdentity, and the last such column wins.
-                if (sqlTable.Identity != null)
+                if (sqlTable.IdentityColumn != null)
                 {
                     string unqualifiedName = GetUnqualifiedName(tableName);
 
@@ -358,7 +358,7 @@ where o.object_name = '{0}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
-", unqualifiedName.Replace("'", "''"), sqlTable.Identity.Name.Replace("'", "''"));
+", unqualifiedName.Replace("'", "''"), sqlTable.IdentityColumn.Name.Replace("'", "''"));
 
                     // The query text ends the name with the opening quote before object_name and
                     // no closing one, so the closing quote is appended here. ExecuteScalar returns
@@ -389,7 +389,7 @@ where o.object_name = '{0}'
         return sqlTables;
     }
 
-    internal override Table GetSchemaInformation()
+    internal override Table GetSubsetTable()
     {
         return LoadTables(false, CurrentOperation.Context.TargetName);
     }
@@ -405,7 +405,7 @@ where o.object_name = '{0}'
         // DivideByZeroException here.
         int maxBatchSizeFromOracleParams = oracleParamMaxCount / columnCount;
         // Min only ever lowers the configured batch size, never raises it.
-        CurrentOperation.InternalBatchSize = Math.Min(CurrentOperation.InternalBatchSize, maxBatchSizeFromOracleParams);
+        CurrentOperation.Context.BatchSize = Math.Min(CurrentOperation.Context.BatchSize, maxBatchSizeFromOracleParams);
     }
 
     /// <summary>

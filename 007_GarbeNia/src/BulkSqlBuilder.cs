@@ -149,7 +149,7 @@ internal class BulkSqlBuilder
     /// <returns>The insert columns.</returns>
     public List<ColumnMappingState> GetInsertColumns(BulkContext context)
     {
-        var localBulkOperation = context.BulkOperation;
+        var localBulkOperation = context.Operation;
         List<ColumnMappingState> columns;
 
         if ((localBulkOperation.ActionType == BulkOperationActionType.Merge && localBulkOperation.MergeKeepIdentity)
@@ -171,7 +171,7 @@ internal class BulkSqlBuilder
     /// <returns>The update columns.</returns>
     public List<ColumnMappingState> GetUpdateColumns(BulkContext context)
     {
-        return context.BulkOperation.Context.TypedColumns.Where(column => IsUpdateColumn(context, column)).ToList();
+        return context.Operation.Context.TypedColumns.Where(column => IsUpdateColumn(context, column)).ToList();
     }
 
     /// <summary>Builds the SQL delete parameter command.</summary>
@@ -185,13 +185,13 @@ internal class BulkSqlBuilder
         // DELETE
         if (string.IsNullOrEmpty(cachedDeleteSql))
         {
-            var localBulkOperation = context.BulkOperation;
+            var localBulkOperation = context.Operation;
             var requiresValidation = localBulkOperation.RequiresRowsAffectedValidation;
             var hasDefaultColumn = localBulkOperation.Context.DefaultColumns.Count > 0;
             // The output SELECT goes in front of the DELETE because a deleted row can no longer be
             // read.
             var sqlDeleteWithOutputTemplate = requiresValidation ? DeleteOutputTemplate + DeleteTemplate : DeleteTemplate;
-            sqlDeleteWithOutputTemplate = sqlDeleteWithOutputTemplate.Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.TargetName);
+            sqlDeleteWithOutputTemplate = sqlDeleteWithOutputTemplate.Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName);
             if (requiresValidation)
             {
                 sqlDeleteWithOutputTemplate = sqlDeleteWithOutputTemplate.Replace("@(Model.PreOutput)", GetPreOutputColumns(context));
@@ -207,15 +207,15 @@ internal class BulkSqlBuilder
         var sqlDelete = new StringBuilder();
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
             // PRIMARY KEYS
-            var primaryKeyColumns = context.BulkOperation.Context.ConvertedColumns;
+            var primaryKeyColumns = context.Operation.Context.ConvertedColumns;
             var primaryKeyNameList = new List<string>();
             int j = 0;
             foreach (var primaryKey in primaryKeyColumns)
             {
-                parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
+                parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
                 parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
                 parameter.DbType = (DbType)primaryKey.SchemaColumn.DbType;
@@ -231,7 +231,7 @@ internal class BulkSqlBuilder
                 // With a composite key and the null check enabled, a nullable key column also
                 // matches when both sides are NULL, since "=" never matches NULL in SQL. A
                 // single-column key always uses plain equality.
-                if (context.BulkOperation.DisablePrimaryKeyNullCheck == false && context.BulkOperation.Context.ConvertedColumns.Count > 1)
+                if (context.Operation.DisablePrimaryKeyNullCheck == false && context.Operation.Context.ConvertedColumns.Count > 1)
                 {
                     if (primaryKey.SchemaColumn.IsNullable)
                     {
@@ -252,15 +252,15 @@ internal class BulkSqlBuilder
             var primaryKeyFormula = string.Join(" AND ", primaryKeyNameList);
             // An extra user condition is ANDed, in parentheses, onto every row's key match. It is
             // inserted as raw SQL text.
-            if (string.IsNullOrEmpty(context.BulkOperation.DeletePrimaryKeyAndFormula) == false)
+            if (string.IsNullOrEmpty(context.Operation.DeletePrimaryKeyAndFormula) == false)
             {
-                primaryKeyFormula += " AND ( " + context.BulkOperation.DeletePrimaryKeyAndFormula + " )";
+                primaryKeyFormula += " AND ( " + context.Operation.DeletePrimaryKeyAndFormula + " )";
             }
 
             parameter = command.CreateParameter();
             // The index parameter name is always relative to MinBoundaryRow, even when
             // UseAbsoluteIndex is set. Its value, set later, is the absolute row number i.
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString();
+            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlDelete.AppendLine(cachedDeleteSql.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyFormula).Replace("@(Model.DRALAVEL_Index)", parameter.ParameterName));
             command.Parameters.Add(parameter);
@@ -279,7 +279,7 @@ internal class BulkSqlBuilder
 
         if (string.IsNullOrEmpty(cachedInsertSql))
         {
-            var localBulkOperation = context.BulkOperation;
+            var localBulkOperation = context.Operation;
             var requiresValidation = localBulkOperation.RequiresRowsAffectedValidation;
             var hasDefaultColumn = localBulkOperation.Context.DefaultColumns.Count > 0;
             var hasInsertColumn = insertColumns != null && insertColumns.Count > 0;
@@ -303,7 +303,7 @@ internal class BulkSqlBuilder
                         ? InsertRowIdOutputTemplate
                         : InsertRowIdLookupOutputTemplate))
                 : sqlInsertTemplate;
-            sqlInsertWithOutputTemplate = sqlInsertWithOutputTemplate.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(context)).Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.TargetName);
+            sqlInsertWithOutputTemplate = sqlInsertWithOutputTemplate.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(context)).Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName);
             if (requiresValidation)
             {
                 sqlInsertWithOutputTemplate = sqlInsertWithOutputTemplate.Replace("@(Model.PostOutput)", GetPostOutputColumns(context));
@@ -319,7 +319,7 @@ internal class BulkSqlBuilder
         var sqlInsert = new StringBuilder();
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
             // VALUES
             var insertValueNameList = new List<string>();
@@ -329,7 +329,7 @@ internal class BulkSqlBuilder
             int j = 0;
             foreach (var data in insertColumns)
             {
-                parameterName = $"@{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
+                parameterName = $"@{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
 
                 parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -345,15 +345,15 @@ internal class BulkSqlBuilder
                 j++;
             }
 
-            if (context.BulkOperation.InsertIfNotExists)
+            if (context.Operation.InsertIfNotExists)
             {
                 // PRIMARY KEY
                 var primaryKeyNameList = new List<string>();
-                var mappingPrimaryKeyList = context.BulkOperation.Context.ConvertedColumns;
+                var mappingPrimaryKeyList = context.Operation.Context.ConvertedColumns;
                 int j2 = 0;
                 foreach (var primaryKey in mappingPrimaryKeyList)
                 {
-                    parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j2}{context.BulkOperation.CommandParameterSuffix}";
+                    parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j2}{context.Operation.CommandParameterSuffix}";
 
                     parameter = command.CreateParameter();
                     parameter.ParameterName = parameterName;
@@ -366,7 +366,7 @@ internal class BulkSqlBuilder
 
                     command.Parameters.Add(parameter);
 
-                    if (!context.BulkOperation.DisablePrimaryKeyNullCheck && context.BulkOperation.Context.ConvertedColumns.Count > 1)
+                    if (!context.Operation.DisablePrimaryKeyNullCheck && context.Operation.Context.ConvertedColumns.Count > 1)
                     {
                         if (primaryKey.SchemaColumn.IsNullable)
                         {
@@ -385,15 +385,15 @@ internal class BulkSqlBuilder
                 }
 
                 primaryKeyFormula = string.Join(" AND ", primaryKeyNameList);
-                if (string.IsNullOrEmpty(context.BulkOperation.InsertPrimaryKeyAndFormula) == false)
+                if (string.IsNullOrEmpty(context.Operation.InsertPrimaryKeyAndFormula) == false)
                 {
-                    primaryKeyFormula += " AND ( " + context.BulkOperation.InsertPrimaryKeyAndFormula + " )";
+                    primaryKeyFormula += " AND ( " + context.Operation.InsertPrimaryKeyAndFormula + " )";
                 }
             }
 
             parameter = command.CreateParameter();
             var insertValueFormula = string.Join(", ", insertValueNameList);
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString();
+            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlInsert.AppendLine(cachedInsertSql
                 .Replace("@(Model.InsertStagingNames)", insertValueFormula)
@@ -417,7 +417,7 @@ internal class BulkSqlBuilder
 
         if (string.IsNullOrEmpty(cachedMergeSql))
         {
-            var localBulkOperation = context.BulkOperation;
+            var localBulkOperation = context.Operation;
             var requiresValidation = localBulkOperation.RequiresRowsAffectedValidation;
             var hasDefaultColumn = localBulkOperation.Context.DefaultColumns.Count > 0;
 
@@ -455,7 +455,7 @@ internal class BulkSqlBuilder
                 sqlMergeWithOutputTemplate = sqlMergeWithOutputTemplate.Replace("@(Model.PostOutput)", GetPostOutputColumns(context));
             }
 
-            sqlMergeWithOutputTemplate = sqlMergeWithOutputTemplate.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(context)).Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.TargetName);
+            sqlMergeWithOutputTemplate = sqlMergeWithOutputTemplate.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(context)).Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName);
 
             cachedMergeSql = sqlMergeWithOutputTemplate;
         }
@@ -463,14 +463,14 @@ internal class BulkSqlBuilder
         var sqlMerge = new StringBuilder();
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
             // INSERT
             var insertValueNameList = new List<string>();
             int j = 0;
             foreach (var data in insertColumns)
             {
-                parameterName = $"@i_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
+                parameterName = $"@i_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
                 parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
                 parameter.DbType = (DbType)data.SchemaColumn.DbType;
@@ -492,7 +492,7 @@ internal class BulkSqlBuilder
             int k = 0;
             foreach (var data in updateColumns)
             {
-                parameterName = $"@u_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{k}{context.BulkOperation.CommandParameterSuffix}";
+                parameterName = $"@u_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{k}{context.Operation.CommandParameterSuffix}";
 
                 parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -524,12 +524,12 @@ internal class BulkSqlBuilder
             var updateValueFormula = string.Join(", ", updateNameList);
 
             // PRIMARY KEYS
-            var primaryKeyColumns = context.BulkOperation.Context.ConvertedColumns;
+            var primaryKeyColumns = context.Operation.Context.ConvertedColumns;
             var primaryKeyNameList = new List<string>();
             int j2 = 0;
             foreach (var primaryKey in primaryKeyColumns)
             {
-                parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j2}{context.BulkOperation.CommandParameterSuffix}";
+                parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j2}{context.Operation.CommandParameterSuffix}";
                 parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
                 parameter.DbType = (DbType)primaryKey.SchemaColumn.DbType;
@@ -541,7 +541,7 @@ internal class BulkSqlBuilder
 
                 command.Parameters.Add(parameter);
 
-                if (context.BulkOperation.DisablePrimaryKeyNullCheck == false && context.BulkOperation.Context.ConvertedColumns.Count > 1)
+                if (context.Operation.DisablePrimaryKeyNullCheck == false && context.Operation.Context.ConvertedColumns.Count > 1)
                 {
                     if (primaryKey.SchemaColumn.IsNullable)
                     {
@@ -560,13 +560,13 @@ internal class BulkSqlBuilder
             }
 
             var primaryKeyFormula = string.Join(" AND ", primaryKeyNameList);
-            if (string.IsNullOrEmpty(context.BulkOperation.MergePrimaryKeyAndFormula) == false)
+            if (string.IsNullOrEmpty(context.Operation.MergePrimaryKeyAndFormula) == false)
             {
-                primaryKeyFormula += " AND ( " + context.BulkOperation.MergePrimaryKeyAndFormula + " )";
+                primaryKeyFormula += " AND ( " + context.Operation.MergePrimaryKeyAndFormula + " )";
             }
 
             parameter = command.CreateParameter();
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString();
+            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlMerge.AppendLine(cachedMergeSql
                 .Replace("@(Model.InsertStagingNames)", insertValueFormula)
@@ -585,7 +585,7 @@ internal class BulkSqlBuilder
     {
         DbParameter parameter;
         string parameterName;
-        var localBulkOperation = context.BulkOperation;
+        var localBulkOperation = context.Operation;
 
         if (string.IsNullOrEmpty(cachedUpdateSql))
         {
@@ -612,7 +612,7 @@ internal class BulkSqlBuilder
         var sqlUpdate = new StringBuilder();
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
             string updateValueFormula = null;
             if (localBulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
@@ -629,7 +629,7 @@ internal class BulkSqlBuilder
                 int k = 0;
                 foreach (var data in updateColumnsLocal)
                 {
-                    parameterName = $"@{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{k}{context.BulkOperation.CommandParameterSuffix}";
+                    parameterName = $"@{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{k}{context.Operation.CommandParameterSuffix}";
                     parameter = command.CreateParameter();
                     parameter.ParameterName = parameterName;
                     parameter.DbType = (DbType)data.SchemaColumn.DbType;
@@ -670,7 +670,7 @@ internal class BulkSqlBuilder
             int j2 = 0;
             foreach (var primaryKey in primaryKeyColumns)
             {
-                parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j2}{context.BulkOperation.CommandParameterSuffix}";
+                parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j2}{context.Operation.CommandParameterSuffix}";
 
                 parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -684,7 +684,7 @@ internal class BulkSqlBuilder
 
                 command.Parameters.Add(parameter);
 
-                if (context.BulkOperation.DisablePrimaryKeyNullCheck == false && context.BulkOperation.Context.ConvertedColumns.Count > 1)
+                if (context.Operation.DisablePrimaryKeyNullCheck == false && context.Operation.Context.ConvertedColumns.Count > 1)
                 {
                     if (primaryKey.SchemaColumn.IsNullable)
                     {
@@ -704,13 +704,13 @@ internal class BulkSqlBuilder
             }
 
             var primaryKeyFormula = string.Join(" AND ", primaryKeyNameList);
-            if (string.IsNullOrEmpty(context.BulkOperation.UpdatePrimaryKeyAndFormula) == false)
+            if (string.IsNullOrEmpty(context.Operation.UpdatePrimaryKeyAndFormula) == false)
             {
-                primaryKeyFormula += " AND ( " + context.BulkOperation.UpdatePrimaryKeyAndFormula + " )";
+                primaryKeyFormula += " AND ( " + context.Operation.UpdatePrimaryKeyAndFormula + " )";
             }
 
             parameter = command.CreateParameter();
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString();
+            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlUpdate.AppendLine(cachedUpdateSql
                 .Replace("@(Model.UpdateSetStagingNames)", updateValueFormula)
@@ -726,18 +726,18 @@ internal class BulkSqlBuilder
     /// <param name="command">The command.</param>
     public void SetDeleteValues(BulkContext context, DbCommand command)
     {
-        var primaryKeyList = context.BulkOperation.Context.ConvertedColumns;
+        var primaryKeyList = context.Operation.Context.ConvertedColumns;
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
-            context.Reader.Read();
+            context.CurrentData.MoveNext();
 
             int j = 0;
             foreach (var primaryKey in primaryKeyList)
             {
-                var parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
-                var value = context.Reader.GetValue(primaryKey.Reference);
+                var parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
+                var value = context.CurrentData.GetValue(primaryKey.Reference);
 
                 var parameter = command.Parameters[parameterName];
                 // A null value is replaced by DBNull.Value because ADO.NET treats a null Value as
@@ -748,7 +748,7 @@ internal class BulkSqlBuilder
 
             // Stores the absolute row number, so returned output rows map back to source rows
             // across batches.
-            command.Parameters["@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString()].Value = i;
+            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
         }
     }
 
@@ -757,37 +757,37 @@ internal class BulkSqlBuilder
     /// <param name="command">The command.</param>
     public void SetInsertValues(BulkContext context, DbCommand command)
     {
-        var bulkOperation = context.BulkOperation;
+        var bulkOperation = context.Operation;
         var insertColumns = GetInsertColumns(context);
         var primaryKeyList = bulkOperation.Context.ConvertedColumns;
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
-            context.Reader.Read();
+            context.CurrentData.MoveNext();
 
             // VALUES
             int j = 0;
             foreach (var columnInsert in insertColumns)
             {
-                var parameterName = $"@{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
-                var value = context.Reader.GetValue(columnInsert.Reference);
+                var parameterName = $"@{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
+                var value = context.CurrentData.GetValue(columnInsert.Reference);
 
                 var parameter = command.Parameters[parameterName];
                 parameter.Value = value ?? DBNull.Value;
                 j++;
             }
 
-            command.Parameters["@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString()].Value = i;
+            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
 
-            if (context.BulkOperation.InsertIfNotExists)
+            if (context.Operation.InsertIfNotExists)
             {
                 // PRIMARY KEYS
                 int l = 0;
                 foreach (var primaryKey in primaryKeyList)
                 {
-                    var parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{l}{context.BulkOperation.CommandParameterSuffix}";
-                    var value = context.Reader.GetValue(primaryKey.Reference);
+                    var parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{l}{context.Operation.CommandParameterSuffix}";
+                    var value = context.CurrentData.GetValue(primaryKey.Reference);
 
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
@@ -802,11 +802,11 @@ internal class BulkSqlBuilder
     /// <param name="command">The command.</param>
     public void SetSynchronizeValues(BulkContext context, DbCommand command)
     {
-        var bulkOperation = context.BulkOperation;
+        var bulkOperation = context.Operation;
         var insertColumns = GetInsertColumns(context);
         var updateColumns = GetUpdateColumns(context);
         var primaryKeyList = bulkOperation.Context.ConvertedColumns;
-        var hasSqlDataTable = context.BulkOperation.Context.MatchedColumns.Count > 0;
+        var hasSqlDataTable = context.Operation.Context.MatchedColumns.Count > 0;
 
         DataTable sqlBulkDataTable = null;
         if (hasSqlDataTable)
@@ -821,22 +821,22 @@ internal class BulkSqlBuilder
         if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
             // Copy Data into Parameters
-            DataTable listObjectDataTable = (DataTable)context.ListObjectDataTable;
-            for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+            DataTable listObjectDataTable = (DataTable)context.SourceKeyTable;
+            for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
             {
                 // The row is added before it is filled, and it is added even when no key is
                 // written.
                 var listObjectDataRow = listObjectDataTable.NewRow();
                 listObjectDataTable.Rows.Add(listObjectDataRow);
-                context.Reader.Read();
+                context.CurrentData.MoveNext();
 
                 // INSERT
                 int j = 0;
                 foreach (var columnInsert in insertColumns)
                 {
-                    parameterName = $"@i_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{bulkOperation.CommandParameterSuffix}";
+                    parameterName = $"@i_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{bulkOperation.CommandParameterSuffix}";
 
-                    value = context.Reader.GetValue(columnInsert.Reference);
+                    value = context.CurrentData.GetValue(columnInsert.Reference);
                     var synchronizeParameter = command.Parameters[parameterName];
                     synchronizeParameter.Value = value ?? DBNull.Value;
 
@@ -847,9 +847,9 @@ internal class BulkSqlBuilder
                 int k = 0;
                 foreach (var columnUpdate in updateColumns)
                 {
-                    parameterName = $"@u_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{k}{bulkOperation.CommandParameterSuffix}";
+                    parameterName = $"@u_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{k}{bulkOperation.CommandParameterSuffix}";
 
-                    value = context.Reader.GetValue(columnUpdate.Reference);
+                    value = context.CurrentData.GetValue(columnUpdate.Reference);
                     var synchronizeParameter = command.Parameters[parameterName];
                     synchronizeParameter.Value = value ?? DBNull.Value;
 
@@ -860,8 +860,8 @@ internal class BulkSqlBuilder
                 int l = 0;
                 foreach (var primaryKey in primaryKeyList)
                 {
-                    parameterName = $"@pk_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{l}{bulkOperation.CommandParameterSuffix}";
-                    value = context.Reader.GetValue(primaryKey.Reference);
+                    parameterName = $"@pk_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{l}{bulkOperation.CommandParameterSuffix}";
+                    value = context.CurrentData.GetValue(primaryKey.Reference);
 
                     var synchronizeParameter = command.Parameters[parameterName];
                     synchronizeParameter.Value = value ?? DBNull.Value;
@@ -880,14 +880,14 @@ internal class BulkSqlBuilder
                     var dataRow = sqlBulkDataTable.NewRow();
                     sqlBulkDataTable.Rows.Add(dataRow);
 
-                    foreach (var propertyMapping in context.BulkOperation.Context.MatchedColumns)
+                    foreach (var propertyMapping in context.Operation.Context.MatchedColumns)
                     {
-                        value = context.Reader.GetValue(propertyMapping.Reference);
+                        value = context.CurrentData.GetValue(propertyMapping.Reference);
                         dataRow[SubsetOperationBase.SubsetPrefix + propertyMapping.CollationName] = value;
                     }
                 }
 
-                command.Parameters["@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString()].Value = i;
+                command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
             }
 
             // The Synchronize path ends here. The loop below serves the other actions and records
@@ -896,16 +896,16 @@ internal class BulkSqlBuilder
         }
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
-            context.Reader.Read();
+            context.CurrentData.MoveNext();
 
             //INSERT
             int j = 0;
             foreach (var columnInsert in insertColumns)
             {
-                parameterName = $"@i_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
-                value = context.Reader.GetValue(columnInsert.Reference);
+                parameterName = $"@i_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
+                value = context.CurrentData.GetValue(columnInsert.Reference);
 
                 var synchronizeParameter = command.Parameters[parameterName];
                 synchronizeParameter.Value = value ?? DBNull.Value;
@@ -917,8 +917,8 @@ internal class BulkSqlBuilder
             int k = 0;
             foreach (var columnUpdate in updateColumns)
             {
-                parameterName = $"@u_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{k}{context.BulkOperation.CommandParameterSuffix}";
-                value = context.Reader.GetValue(columnUpdate.Reference);
+                parameterName = $"@u_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{k}{context.Operation.CommandParameterSuffix}";
+                value = context.CurrentData.GetValue(columnUpdate.Reference);
 
                 var synchronizeParameter = command.Parameters[parameterName];
                 synchronizeParameter.Value = value ?? DBNull.Value;
@@ -930,8 +930,8 @@ internal class BulkSqlBuilder
             int l = 0;
             foreach (var primaryKey in primaryKeyList)
             {
-                parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{l}{context.BulkOperation.CommandParameterSuffix}";
-                value = context.Reader.GetValue(primaryKey.Reference);
+                parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{l}{context.Operation.CommandParameterSuffix}";
+                value = context.CurrentData.GetValue(primaryKey.Reference);
 
                 var synchronizeParameter = command.Parameters[parameterName];
                 synchronizeParameter.Value = value ?? DBNull.Value;
@@ -939,7 +939,7 @@ internal class BulkSqlBuilder
                 l++;
             }
 
-            command.Parameters["@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString()].Value = i;
+            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
         }
     }
 
@@ -948,21 +948,21 @@ internal class BulkSqlBuilder
     /// <param name="command">The command.</param>
     public void SetUpdateValues(BulkContext context, DbCommand command)
     {
-        var localBulkOperation = context.BulkOperation;
+        var localBulkOperation = context.Operation;
         var updateColumns = GetUpdateColumns(context);
         var primaryKeyList = localBulkOperation.Context.ConvertedColumns;
 
         // Copy Data into Parameters
-        for (int i = context.MinBoundaryRow; i <= context.MaxBoundaryRow; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
-            context.Reader.Read();
+            context.CurrentData.MoveNext();
 
             // UPDATE
             int j = 0;
             foreach (var mappedColumnDataInfo in updateColumns)
             {
-                var parameterName = $"@{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{j}{context.BulkOperation.CommandParameterSuffix}";
-                var value = context.Reader.GetValue(mappedColumnDataInfo.Reference);
+                var parameterName = $"@{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{j}{context.Operation.CommandParameterSuffix}";
+                var value = context.CurrentData.GetValue(mappedColumnDataInfo.Reference);
 
                 var parameter = command.Parameters[parameterName];
                 parameter.Value = value ?? DBNull.Value;
@@ -973,15 +973,15 @@ internal class BulkSqlBuilder
             int l = 0;
             foreach (var primaryKey in primaryKeyList)
             {
-                var parameterName = $"@pk_{context.BulkOperation.ParameterPrefix}{(context.BulkOperation.UseAbsoluteIndex ? i + "_" : (i - context.MinBoundaryRow) + "_")}{l}{context.BulkOperation.CommandParameterSuffix}";
-                var value = context.Reader.GetValue(primaryKey.Reference);
+                var parameterName = $"@pk_{context.Operation.ParameterPrefix}{(context.Operation.UseAbsoluteParameterIndex ? i + "_" : (i - context.CurrentIndex) + "_")}{l}{context.Operation.CommandParameterSuffix}";
+                var value = context.CurrentData.GetValue(primaryKey.Reference);
 
                 var parameter = command.Parameters[parameterName];
                 parameter.Value = value ?? DBNull.Value;
                 l++;
             }
 
-            command.Parameters["@DRALAVEL_Index_" + (i - context.MinBoundaryRow).ToString()].Value = i;
+            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
         }
     }
 
@@ -992,7 +992,7 @@ internal class BulkSqlBuilder
     {
         if (string.IsNullOrEmpty(cachedInsertColumnList))
         {
-            var localBulkOperation = context.BulkOperation;
+            var localBulkOperation = context.Operation;
 
             if ((localBulkOperation.ActionType == BulkOperationActionType.Merge && localBulkOperation.MergeKeepIdentity)
                 || (localBulkOperation.ActionType == BulkOperationActionType.Synchronize && localBulkOperation.SynchronizeKeepIdentity)
@@ -1016,7 +1016,7 @@ internal class BulkSqlBuilder
     {
         if (string.IsNullOrEmpty(cachedSourceColumnList))
         {
-            var localBulkOperation = context.BulkOperation;
+            var localBulkOperation = context.Operation;
             List<ColumnMappingState> columns;
 
             if ((localBulkOperation.ActionType == BulkOperationActionType.Merge && localBulkOperation.MergeKeepIdentity)
@@ -1048,7 +1048,7 @@ internal class BulkSqlBuilder
         {
             // The DbTypeName AS ColumnName pairs give the result set the caller's column names.
             // "1" keeps the SELECT list valid when there are no output columns.
-            cachedPreOutputColumns = string.Join(", ", context.BulkOperation.Context.OutputColumns.Select(column => column.DbTypeName + " AS " + column.ColumnName));
+            cachedPreOutputColumns = string.Join(", ", context.Operation.Context.OutputColumns.Select(column => column.DbTypeName + " AS " + column.ColumnName));
 
             if (string.IsNullOrEmpty(cachedPreOutputColumns))
             {
@@ -1064,12 +1064,12 @@ internal class BulkSqlBuilder
     /// <returns>The comma separated output columns.</returns>
     public string GetPostOutputColumns(BulkContext context)
     {
-        var inputColumns = context.BulkOperation.Context.InputColumns;
+        var inputColumns = context.Operation.Context.InputColumns;
         var hasIdentity = inputColumns.Count == 1 && inputColumns[0].SchemaColumn.IsIdentity;
 
-        if (context.BulkOperation.ActionType == BulkOperationActionType.Insert & hasIdentity)
+        if (context.Operation.ActionType == BulkOperationActionType.Insert & hasIdentity)
         {
-            if (context.BulkOperation.InsertIfNotExists == false)
+            if (context.Operation.InsertIfNotExists == false)
             {
                 return inputColumns[0].ColumnName;
             }
@@ -1090,7 +1090,7 @@ internal class BulkSqlBuilder
     /// <returns>The primary key join.</returns>
     public string GetPrimaryKeyJoin(BulkContext context)
     {
-        var localBulkOperation = context.BulkOperation;
+        var localBulkOperation = context.Operation;
         var primaryKeyColumns = localBulkOperation.Context.ConvertedColumns;
 
         if (localBulkOperation.ActionType == BulkOperationActionType.Insert)
@@ -1223,7 +1223,7 @@ internal class BulkSqlBuilder
 
         if (column.Mapping != null)
         {
-            switch (context.BulkOperation.ActionType)
+            switch (context.Operation.ActionType)
             {
                 case BulkOperationActionType.Delete:
                     formula = column.Mapping.FormulaPrimaryKeyDelete;
@@ -1291,7 +1291,7 @@ internal class BulkSqlBuilder
     /// </summary>
     private static bool IsInsertColumn(BulkContext context, ColumnMappingState column)
     {
-        var actionType = context.BulkOperation.ActionType;
+        var actionType = context.Operation.ActionType;
 
         if (actionType == BulkOperationActionType.Insert)
         {
@@ -1337,7 +1337,7 @@ internal class BulkSqlBuilder
     /// </summary>
     private static bool IsUpdateColumn(BulkContext context, ColumnMappingState column)
     {
-        var actionType = context.BulkOperation.ActionType;
+        var actionType = context.Operation.ActionType;
 
         if (actionType == BulkOperationActionType.Update)
         {

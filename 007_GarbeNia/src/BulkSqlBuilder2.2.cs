@@ -41,7 +41,7 @@ internal partial class BulkSqlBuilder2
         // Both bounds are inclusive, so a batch holds EndIndex - StartIndex + 1 rows, and each row
         // becomes one SELECT of parameters. Each row adds one parameter per column, so the
         // command's parameter count grows as rows times columns.
-        for (var i = options.StartIndex; i <= options.EndIndex; i++)
+        for (var i = options.CurrentIndex; i <= options.MaxIndex; i++)
         {
             var subSqlBuilder = new List<string>();
             for (var index = 0; index < columns.Count; index++)
@@ -50,12 +50,12 @@ internal partial class BulkSqlBuilder2
 
                 suffixWithoutCounter = "@" + operation.ParameterPrefix;
 
-                if (!operation.UseUniqueParameterNames)
+                if (!operation.UseAbsoluteParameterIndex)
                 {
                     // Without unique names, numbering restarts at 0 for each batch, so names
                     // repeat between batches and are only distinct within one command. With unique
                     // names the absolute row index is used instead.
-                    var rowNumber = i - options.StartIndex;
+                    var rowNumber = i - options.CurrentIndex;
                     suffix = suffixWithoutCounter + rowNumber + "_";
                 }
                 else
@@ -140,7 +140,7 @@ internal partial class BulkSqlBuilder2
         // the converted key columns and numbered from the highest ZZZ_Index down, so the last
         // staged row of each key gets 1. For two rows with the same key at indexes 4 and 9, index
         // 9 gets 1 and index 4 gets 2.
-        if (operation.UseStagingRowNumber && operation.Context.ConvertedColumns.Count > 0)
+        if (operation.UseRowNumber && operation.Context.ConvertedColumns.Count > 0)
         {
             stagingTable = ("SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM \r\n"
                       + "(@(Model.StagingTableTemplate)) "
@@ -178,7 +178,7 @@ internal partial class BulkSqlBuilder2
         // The unique prefix is the batch start index, so each batch gets distinct IndexStart and
         // IndexEnd names. Without it every batch uses the same two names. The parameters are
         // created with no value here.
-        var prefix = operation.UseUniqueParameterNames ? options.StartIndex.ToString() + "_" : "";
+        var prefix = operation.UseAbsoluteParameterIndex ? options.CurrentIndex.ToString() + "_" : "";
 
         string parameterNameIndexStart = "@" + operation.ParameterPrefix + prefix + "IndexStart" + operation.CommandParameterSuffix;
         var parameterIndexStart = command.CreateParameter();
@@ -196,7 +196,7 @@ internal partial class BulkSqlBuilder2
         var stagingTable = "SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)\r\n"
                           + "WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER BY ZZZ_Index";
 
-        if (operation.UseStagingRowNumber && operation.Context.ConvertedColumns.Count > 0)
+        if (operation.UseRowNumber && operation.Context.ConvertedColumns.Count > 0)
         {
             stagingTable = ("SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM \r\n"
                           + "(@(Model.StagingTableTemplate)) "
@@ -228,7 +228,7 @@ internal partial class BulkSqlBuilder2
         // A subset delete only touches destination rows whose subset condition matches at least
         // one staged row. Either matched columns or a subset filter formula turns it on.
         var isDeleteSubset = operation.Context.MatchedColumns.Count > 0 ||
-                             !string.IsNullOrEmpty(operation.SynchronizeDeleteSubsetFilterFormula);
+                             !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula);
 
         var sql = isDeleteSubset ?
 @"SELECT
@@ -297,7 +297,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
         // replacements further down.
         var isSimple = operation.RequiresRowsAffectedValidation && !operation.Context.IsConfigured;
         var isDeleteSubset = operation.Context.MatchedColumns.Count > 0 ||
-                             !string.IsNullOrEmpty(operation.SynchronizeDeleteSubsetFilterFormula);
+                             !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula);
 
         String sql = null;
 
@@ -597,7 +597,7 @@ CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName)
 
         // A temporary table name set on the operation means the table is reused, so its rows are
         // cleared instead of dropping it, unless ForceDropTemporaryTable is set.
-        if (!string.IsNullOrEmpty(options.Operation.TemporaryTableName) && !options.Operation.ForceDropTemporaryTable)
+        if (!string.IsNullOrEmpty(options.Operation.TemporaryTableName) && !options.Operation.TemporaryTableCreateAndDrop)
         {
             sql = @"DELETE FROM @(Model.TemporaryTableName);";
         }

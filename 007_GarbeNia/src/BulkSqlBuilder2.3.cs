@@ -72,7 +72,7 @@ internal partial class BulkSqlBuilder2
     /// </summary>
     public void BindParameters(BulkContext bulkContext, DbCommand dbCommand)
     {
-        if (bulkContext.Kind == ActionKind.ParameterValues)
+        if (bulkContext.Kind == ActionKind.Execute)
         {
             BindEntityParameters(bulkContext, dbCommand);
         } else
@@ -91,20 +91,20 @@ internal partial class BulkSqlBuilder2
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
         List<ColumnMappingState> source = bulkOperation.ActionType == GarbeNia.BulkOperationActionType.Delete ? (bulkOperation.Context.AliasedColumns.Count > 0 ? bulkOperation.Context.AliasedColumns : bulkOperation.Context.ReorderedColumns) : bulkOperation.Context.AddedColumns;
         SqlBulkProvider.MarkGeographyColumns(bulkOperation, source);
-        for (int iBulkIndex = bulkContext.StartIndex; iBulkIndex <= bulkContext.EndIndex; iBulkIndex++)
+        for (int iBulkIndex = bulkContext.CurrentIndex; iBulkIndex <= bulkContext.MaxIndex; iBulkIndex++)
         {
             // The reader advances once per row before columns are read, so it must be positioned
             // just before StartIndex.
-            bulkContext.Reader.Advance();
+            bulkContext.CurrentData.MoveNext();
             for (int num = 0; num < source.Count; num++)
             {
                 ColumnMappingState mappingMemberReader = source[num];
                 // Example: StartIndex 100, row 102, column 3. With the batch index in the name,
                 // the suffix is "102_3". Without it the suffix is "2_3", so a command prepared
                 // once can be reused for any batch of the same size.
-                string rowSuffix = bulkOperation.UseBatchIndexInParameterNames ? iBulkIndex + "_" : (iBulkIndex - bulkContext.StartIndex) + "_";
+                string rowSuffix = bulkOperation.UseBatchIndexInParameterNames ? iBulkIndex + "_" : (iBulkIndex - bulkContext.CurrentIndex) + "_";
                 string parameterName = "@" + bulkOperation.ParameterPrefix + rowSuffix + num + bulkOperation.CommandParameterSuffix;
-                object obj = bulkContext.Reader.GetValue(mappingMemberReader.Reference);
+                object obj = bulkContext.CurrentData.GetValue(mappingMemberReader.Reference);
                 if (obj != null)
                 {
                     // NetTopologySuite geometries are sent as SQL Server bytes through a VarBinary
@@ -182,15 +182,15 @@ internal partial class BulkSqlBuilder2
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
         // The start/end parameter names carry StartIndex only when batch indexes are used in
         // names, matching the names bound per row.
-        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.StartIndex + "_" : "";
-        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexStart" + bulkOperation.CommandParameterSuffix].Value = bulkContext.StartIndex;
-        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexEnd" + bulkOperation.CommandParameterSuffix].Value = bulkContext.EndIndex;
+        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.CurrentIndex + "_" : "";
+        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexStart" + bulkOperation.CommandParameterSuffix].Value = bulkContext.CurrentIndex;
+        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexEnd" + bulkOperation.CommandParameterSuffix].Value = bulkContext.MaxIndex;
     }
 
     public void BindBatchRangeParameters(BulkContext bulkContext, DbCommand dbCommand)
     {
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
-        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.StartIndex + "_" : "";
+        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.CurrentIndex + "_" : "";
         string startParamName = "@" + bulkOperation.ParameterPrefix + suffix + "IndexStart" + bulkOperation.CommandParameterSuffix;
         string paramName = "@" + bulkOperation.ParameterPrefix + suffix + "IndexEnd" + bulkOperation.CommandParameterSuffix;
         // This binds the widest range, 0 to int.MaxValue, so the statement covers every staged row

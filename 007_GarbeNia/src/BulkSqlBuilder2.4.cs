@@ -14,8 +14,8 @@ internal partial class BulkSqlBuilder2
 		// context has changed. An empty result is never cached, so it is rebuilt on every call.
 		if (string.IsNullOrEmpty(DeleteSql))
 		{
-			var operation = context.BulkOperation;
-			var internalContext = operation.InternalContext;
+			var operation = context.Operation;
+			var internalContext = operation.Context;
 
 			string outputDeleted = string.Join(", ", internalContext.DeleteMappedProperties.Select(ColumnSqlFormatters.Instance.SourceAliasedColumn));
 
@@ -61,8 +61,8 @@ internal partial class BulkSqlBuilder2
 		#region Cached Sql
 		if (string.IsNullOrEmpty(InsertSql2))
 		{
-			var operation = context.BulkOperation;
-			var internalContext = operation.InternalContext;
+			var operation = context.Operation;
+			var internalContext = operation.Context;
 
 			string outputInserted = string.Join(", ", internalContext.InsertMappedProperties.Select(ColumnSqlFormatters.Instance.SourceAliasSelection));
 
@@ -104,7 +104,7 @@ internal partial class BulkSqlBuilder2
 		#region Cached Sql
 		if (string.IsNullOrEmpty(ColumnList))
 		{
-			var internalContext = context.BulkOperation.InternalContext;
+			var internalContext = context.Operation.Context;
 
 			// When only key columns are used, the list is limited to the primary key columns
 			// instead of every mapped insert column.
@@ -141,7 +141,7 @@ internal partial class BulkSqlBuilder2
 		// calls with other flags still get that first script.
 		if (string.IsNullOrEmpty(TempTableCreateSql))
 		{
-			var internalContext = context.BulkOperation.InternalContext;
+			var internalContext = context.Operation.Context;
 
 			string sql;
 			if (internalContext.SqlInformation.IsSqlAzure)
@@ -229,7 +229,7 @@ internal partial class BulkSqlBuilder2
 		if (string.IsNullOrEmpty(TempTableDropSql))
 		{
 			// A table variable cannot be dropped, so its rows are deleted instead.
-			if (context.BulkOperation.InternalContext.SqlInformation.SupportsArrayData)
+			if (context.Operation.Context.SqlInformation.SupportsArrayData)
 			{
 				TempTableDropSql = "DELETE FROM @@(Model.TemporaryTableName);";
 			}
@@ -249,8 +249,8 @@ internal partial class BulkSqlBuilder2
 		expressionContext.Builder = this;
 		expressionContext.Context = context;
 
-		var operation = context.BulkOperation;
-		var primaryKeys = operation.InternalContext.PrimaryKeys;
+		var operation = context.Operation;
+		var primaryKeys = operation.Context.PrimaryKeys;
 
 		#region Cached Sql
 
@@ -381,7 +381,7 @@ internal partial class BulkSqlBuilder2
 
 		if (column.Mapping != null)
 		{
-			switch (context.BulkOperation.ActionType)
+			switch (context.Operation.ActionType)
 			{
 				case BulkOperationActionType.Delete:
 					formula = column.Mapping.FormulaPrimaryKeyDelete;
@@ -427,7 +427,7 @@ internal partial class BulkSqlBuilder2
 		columnContext.Builder = this;
 		columnContext.Context = context;
 
-		var operation = context.BulkOperation;
+		var operation = context.Operation;
 
 		// The extra join condition is produced only for Synchronize.
 		if (operation.ActionType != BulkOperationActionType.Synchronize)
@@ -444,13 +444,13 @@ internal partial class BulkSqlBuilder2
 			{
 				AdditionalJoinCondition = operation.WhereRawSql;
 			}
-			else if (operation.InternalContext.PrimaryKeysFilter.Count > 1)
+			else if (operation.Context.PrimaryKeysFilter.Count > 1)
 			{
-				AdditionalJoinCondition = string.Join(" AND ", operation.InternalContext.PrimaryKeysFilter.Select(columnContext.RenderExpression));
+				AdditionalJoinCondition = string.Join(" AND ", operation.Context.PrimaryKeysFilter.Select(columnContext.RenderExpression));
 			}
 			else
 			{
-				AdditionalJoinCondition = string.Join(" AND ", operation.InternalContext.PrimaryKeysFilter.Select(ColumnSqlFormatters.Instance.DestinationFixedValueAssignment));
+				AdditionalJoinCondition = string.Join(" AND ", operation.Context.PrimaryKeysFilter.Select(ColumnSqlFormatters.Instance.DestinationFixedValueAssignment));
 			}
 		}
 		#endregion
@@ -460,11 +460,11 @@ internal partial class BulkSqlBuilder2
 
 	public string GetOutputColumns(BulkContext context)
 	{
-		var internalContext = context.BulkOperation.InternalContext;
+		var internalContext = context.Operation.Context;
 
 		#region Cached Sql
 
-		if (context.BulkOperation.ActionType == BulkOperationActionType.Delete)
+		if (context.Operation.ActionType == BulkOperationActionType.Delete)
 		{
 			if (string.IsNullOrEmpty(DeleteColumnDefinitions))
 			{

@@ -12,18 +12,18 @@ internal partial class BulkSqlBuilder2
 {
     public string BuildColumnDefinitions(BulkContext i)
     {
-        switch (i.mer.ActionType)
+        switch (i.Operation.ActionType)
         {
             case GarbeNia.BulkOperationActionType.Delete:
                 // Delete caches its own list, taken from aliased columns when any exist, else from
                 // reordered columns. An empty result is rebuilt on every call.
                 if (string.IsNullOrEmpty(DeleteColumnDefinitions))
-                    DeleteColumnDefinitions = string.Join(", ", ((i.mer.Context.AliasedColumns.Count > 0) ? i.mer.Context.AliasedColumns : i.mer.Context.ReorderedColumns).Select(i => $"{i.ColumnName} {i.SchemaColumn.naa}"));
+                    DeleteColumnDefinitions = string.Join(", ", ((i.Operation.Context.AliasedColumns.Count > 0) ? i.Operation.Context.AliasedColumns : i.Operation.Context.ReorderedColumns).Select(i => $"{i.ColumnName} {i.SchemaColumn.TypeDefinition}"));
 
                 return DeleteColumnDefinitions;
             default:
                 if (string.IsNullOrEmpty(ColumnDefinitions))
-                    ColumnDefinitions = string.Join(", ", i.mer.Context.AddedColumns.Select(i => $"{i.ColumnName} {i.SchemaColumn.naa}"));
+                    ColumnDefinitions = string.Join(", ", i.Operation.Context.AddedColumns.Select(i => $"{i.ColumnName} {i.SchemaColumn.TypeDefinition}"));
 
                 return ColumnDefinitions;
         }
@@ -31,91 +31,91 @@ internal partial class BulkSqlBuilder2
 
     public string BuildMatchCondition(BulkContext i)
     {
-        if (i.mer.ActionType == BulkOperationActionType.Insert)
+        if (i.Operation.ActionType == BulkOperationActionType.Insert)
         {
             if (InsertMatchCondition != null)
                 return InsertMatchCondition;
 
-            if (i.mer.iga && i.mer.Context.ConvertedColumns.Count > 0)
+            if (i.Operation.UseRowNumberCondition && i.Operation.Context.ConvertedColumns.Count > 0)
             {
                 // Inside the Insert branch the ActionType test is always false, so the choice
                 // rests on igo alone: ExpressionColumns when igo is set, SkippedColumns otherwise.
-                var statement1 = (i.mer.ActionType != BulkOperationActionType.Insert || !i.mer.igo) ? i.mer.Context.SkippedColumns : i.mer.Context.ExpressionColumns;
+                var statement1 = (i.Operation.ActionType != BulkOperationActionType.Insert || !i.Operation.InsertKeepIdentity) ? i.Operation.Context.SkippedColumns : i.Operation.Context.ExpressionColumns;
                 // The filter is added only when every converted column has a DbTypeName match in
                 // the chosen list. ConvertedColumns is non-empty here, so All cannot pass on an
                 // empty list.
-                if (i.mer.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
+                if (i.Operation.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
                 {
                     StringBuilder sbAnd = new StringBuilder();
                     // For converted columns A and B this yields " AND (ZZZ_Row_Number = 1 OR (",
                     // "StagingTable.A IS NULL AND StagingTable.B IS NULL" and "))" on separate
                     // lines.
                     sbAnd.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                    sbAnd.AppendLine(string.Join(" AND ", i.mer.Context.ConvertedColumns.Select(i => $"StagingTable.{i.ColumnName} IS NULL")));
+                    sbAnd.AppendLine(string.Join(" AND ", i.Operation.Context.ConvertedColumns.Select(i => $"StagingTable.{i.ColumnName} IS NULL")));
                     sbAnd.AppendLine("))");
 
                     InsertMatchCondition = sbAnd.ToString();
                 }
             }
 
-            if (!string.IsNullOrEmpty(i.mer.InsertNotMatchedAndFormula))
-                InsertMatchCondition += " AND ( " + i.mer.InsertNotMatchedAndFormula + " ) ";
+            if (!string.IsNullOrEmpty(i.Operation.InsertNotMatchedAndFormula))
+                InsertMatchCondition += " AND ( " + i.Operation.InsertNotMatchedAndFormula + " ) ";
             else
                 InsertMatchCondition = InsertMatchCondition ?? "";
 
             return InsertMatchCondition;
         }
 
-        if (i.mer.ActionType == BulkOperationActionType.Merge)
+        if (i.Operation.ActionType == BulkOperationActionType.Merge)
         {
             if (MergeMatchCondition != null)
                 return MergeMatchCondition;
 
-            if (i.mer.iga && i.mer.Context.ConvertedColumns.Count > 0)
+            if (i.Operation.UseRowNumberCondition && i.Operation.Context.ConvertedColumns.Count > 0)
             {
                 // Same rule as Insert, but gated by igp.
-                var statement1 = (i.mer.ActionType != BulkOperationActionType.Merge || !i.mer.igp) ? i.mer.Context.SkippedColumns : i.mer.Context.ExpressionColumns;
-                if (i.mer.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
+                var statement1 = (i.Operation.ActionType != BulkOperationActionType.Merge || !i.Operation.MergeKeepIdentity) ? i.Operation.Context.SkippedColumns : i.Operation.Context.ExpressionColumns;
+                if (i.Operation.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
                 {
                     StringBuilder sbAnd = new StringBuilder();
                     sbAnd.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                    sbAnd.AppendLine(string.Join(" AND ", i.mer.Context.ConvertedColumns.Select(i => $"StagingTable.{i.ColumnName} IS NULL")));
+                    sbAnd.AppendLine(string.Join(" AND ", i.Operation.Context.ConvertedColumns.Select(i => $"StagingTable.{i.ColumnName} IS NULL")));
                     sbAnd.AppendLine("))");
 
                     MergeMatchCondition = sbAnd.ToString();
                 }
             }
 
-            if (!string.IsNullOrEmpty(i.mer.MergeNotMatchedAndFormula))
-                MergeMatchCondition += " AND ( " + i.mer.MergeNotMatchedAndFormula + " ) ";
+            if (!string.IsNullOrEmpty(i.Operation.MergeNotMatchedAndFormula))
+                MergeMatchCondition += " AND ( " + i.Operation.MergeNotMatchedAndFormula + " ) ";
             else
                 MergeMatchCondition = MergeMatchCondition ?? "";
 
             return MergeMatchCondition;
         }
 
-        if (i.mer.ActionType == BulkOperationActionType.Synchronize)
+        if (i.Operation.ActionType == BulkOperationActionType.Synchronize)
         {
             if (SynchronizeMatchCondition != null)
                 return SynchronizeMatchCondition;
 
-            if (i.mer.iga && i.mer.Context.ConvertedColumns.Count > 0)
+            if (i.Operation.UseRowNumberCondition && i.Operation.Context.ConvertedColumns.Count > 0)
             {
                 // Same rule as Insert, but gated by igq.
-                var statement1 = (i.mer.ActionType != BulkOperationActionType.Synchronize || !i.mer.igq) ? i.mer.Context.SkippedColumns : i.mer.Context.ExpressionColumns;
-                if (i.mer.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
+                var statement1 = (i.Operation.ActionType != BulkOperationActionType.Synchronize || !i.Operation.SynchronizeKeepIdentity) ? i.Operation.Context.SkippedColumns : i.Operation.Context.ExpressionColumns;
+                if (i.Operation.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
                 {
                     StringBuilder sbAnd = new StringBuilder();
                     sbAnd.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                    sbAnd.AppendLine(string.Join(" AND ", i.mer.Context.ConvertedColumns.Select(i => $"StagingTable.{i.ColumnName} IS NULL")));
+                    sbAnd.AppendLine(string.Join(" AND ", i.Operation.Context.ConvertedColumns.Select(i => $"StagingTable.{i.ColumnName} IS NULL")));
                     sbAnd.AppendLine("))");
 
                     SynchronizeMatchCondition = sbAnd.ToString();
                 }
             }
 
-            if (!string.IsNullOrEmpty(i.mer.SynchronizeNotMatchedAndFormula))
-                SynchronizeMatchCondition += " AND ( " + i.mer.SynchronizeNotMatchedAndFormula + " ) ";
+            if (!string.IsNullOrEmpty(i.Operation.SynchronizeNotMatchedAndFormula))
+                SynchronizeMatchCondition += " AND ( " + i.Operation.SynchronizeNotMatchedAndFormula + " ) ";
             else
                 SynchronizeMatchCondition = SynchronizeMatchCondition ?? "";
 
@@ -129,7 +129,7 @@ internal partial class BulkSqlBuilder2
     public string BuildOutputColumns(BulkContext i)
     {
         if (string.IsNullOrEmpty(OutputColumnList2))
-            OutputColumnList2 = string.Join(", ", i.mer.Context.TypedColumns.Where(i => !i.mpt).Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
+            OutputColumnList2 = string.Join(", ", i.Operation.Context.TypedColumns.Where(i => !i.mpt).Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
 
         return OutputColumnList2;
     }

@@ -12,7 +12,7 @@ partial class BulkSqlBuilder2
 		{
 			// Each action type excludes columns by its own trait and its own ignore flag; a column
 			// excluded for one action type can still be inserted by another.
-			if (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Insert && (i.IsIndexed || i.Mapping != null && i.Mapping.IgnoreOnInsert) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsReadOnly || i.Mapping != null && i.Mapping.IgnoreOnMergeInsert) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsOutput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert))
+			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Insert && (i.IsIndexed || i.Mapping != null && i.Mapping.IgnoreOnInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsReadOnly || i.Mapping != null && i.Mapping.IgnoreOnMergeInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsOutput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert))
 			{
 				return false;
 			}
@@ -29,13 +29,13 @@ partial class BulkSqlBuilder2
 
 			// A column-level Null setting always applies; the operation-level Null setting only
 			// applies when the column has no mapping or leaves its resolution at Default.
-			if ((Context.BulkOperation.DefaultValueResolution == DefaultValueResolutionType.Null && (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default)) || (i.Mapping != null && i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Null))
+			if ((Context.Operation.DefaultValueResolution == DefaultValueResolutionType.Null && (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default)) || (i.Mapping != null && i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Null))
 			{
 				// A default from the mapping is preferred over the schema default; the sentinel
 				// value means the schema column has no default, so the raw column is used.
 				if ((i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.DefaultValueSql)) || i.SchemaColumn.DefaultValueSql != "ZZZ_NO_DEFAULT")
 				{
-					var resolvedDefaultValueResolution = (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default) ? Context.BulkOperation.DefaultValueResolution : i.Mapping.DefaultValueResolution;
+					var resolvedDefaultValueResolution = (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default) ? Context.Operation.DefaultValueResolution : i.Mapping.DefaultValueResolution;
 
 					if (resolvedDefaultValueResolution == DefaultValueResolutionType.Null)
 					{
@@ -138,7 +138,7 @@ partial class BulkSqlBuilder2
 		{
 			// This mirrors the insert rule: the exclusion applies only when the action type paired
 			// with the trait or ignore flag is the one running.
-			if (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && (i.IsForeignKey || i.Mapping != null && i.Mapping.IgnoreOnUpdate) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsSkipped || i.Mapping != null && i.Mapping.IgnoreOnMergeUpdate) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsInput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeUpdate))
+			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && (i.IsForeignKey || i.Mapping != null && i.Mapping.IgnoreOnUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsSkipped || i.Mapping != null && i.Mapping.IgnoreOnMergeUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsInput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeUpdate))
 			{
 				return false;
 			}
@@ -153,13 +153,13 @@ partial class BulkSqlBuilder2
 			{
 				return i.DbTypeName + " = " + i.Mapping.UpdateFormula;
 			}
-			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.BulkOperation.OnUpdateUseCoalesce) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.BulkOperation.OnMergeUpdateUseCoalesce) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.BulkOperation.OnSynchronizeUpdateUseCoalesce) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsEncrypted) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.IsRowVersion) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsHierarchyId)))
+			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsEncrypted) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.IsRowVersion) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsHierarchyId)))
 			{
 				// When the staging value is NULL the destination keeps its current value, so a
 				// null in the source never overwrites existing data.
 				return i.DbTypeName + " = ISNULL(StagingTable." + i.ColumnName + ", DestinationTable." + i.DbTypeName + ")";
 			}
-			else if ((Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.BulkOperation.OnUpdateUseCoalesceDestination) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.BulkOperation.OnMergeUpdateUseCoalesceDestination) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.BulkOperation.OnSynchronizeUpdateUseCoalesceDestination) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsSpatial) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.HasCustomSource) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsFixedLength))
+			else if ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsSpatial) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.HasCustomSource) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsFixedLength))
 			{
 				// This reverses the coalesce order: the existing destination value wins, and the
 				// staging value is only written where the destination is NULL.

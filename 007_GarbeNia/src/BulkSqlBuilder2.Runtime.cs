@@ -165,12 +165,12 @@ internal partial class BulkSqlBuilder2
             // with 10 staging rows of which two repeat a key already present, that gives 8 and 10,
             // and any difference means duplicate keys.
             string @as = CountDistinctKeysSql;
-            string by = @as.Replace("@(Model.TemporaryTableName)", i.mfb);
+            string by = @as.Replace("@(Model.TemporaryTableName)", i.TemporaryTableName);
             string @do = "@(Model.PrimaryKeysName)";
             string dr = ",";
             // An empty mrk list leaves GROUP BY with nothing after it, so at least one key column
             // is required for the count query to be valid.
-            System.Collections.Generic.List<ColumnMappingState> ds = i.mer.Context.mrk;
+            System.Collections.Generic.List<ColumnMappingState> ds = i.Operation.Context.ConvertedColumns;
             System.Func<ColumnMappingState, string> @if = ColumnSqlFormatters.ColumnFormatterCache01;
             // The delegate is created once and kept in a static cache. Two threads may both create
             // it, but both wrap the same method and format the same way.
@@ -191,11 +191,11 @@ internal partial class BulkSqlBuilder2
         if (string.IsNullOrEmpty(PendingCommandSql))
         {
             {
-                BulkOperation @as = i.mer;
+                BulkOperation @as = i.Operation;
                 // by means the affected rows must be returned, either for row-count validation or
                 // because msi is set.
-                bool by = @as.RequiresRowsAffectedValidation || @as.Context.msi;
-                if (@as.igr)
+                bool by = @as.RequiresRowsAffectedValidation || @as.Context.IsTransactional;
+                if (@as.UseSelectOnly)
                 {
                     // The igr path only reads rows back and never deletes. Without a reason to
                     // return rows it would produce nothing useful, so it fails instead.
@@ -228,7 +228,7 @@ OUTPUT
     @(Model.OutputDeleted)
 @(Model.OutputTable)
 @(Model.QueryHint)
-;" : ((@as.Context.msj.nbd == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
+;" : ((@as.Context.SchemaTable.UseMergeStatement == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
 (
 @(Model.StagingTable)
@@ -247,9 +247,9 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                     // the text joins the ON clause; in the MERGE templates it follows WHEN
                     // MATCHED. The trailing space keeps it apart from the concurrency condition
                     // that follows.
-                    string obj = dr.Replace(@"@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(i)).Replace(@"@(Model.ConcurrencyCondition)", BuildJoinCondition(i)).Replace(@"@(Model.RowNumberCondition)", @as.iga ? "AND ZZZ_Row_Number = 1 " : "");
+                    string obj = dr.Replace(@"@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(i)).Replace(@"@(Model.ConcurrencyCondition)", BuildJoinCondition(i)).Replace(@"@(Model.RowNumberCondition)", @as.UseRowNumberCondition ? "AND ZZZ_Row_Number = 1 " : "");
                     string oef = "@(Model.QueryHint)";
-                    string oeh = @as.ihc;
+                    string oeh = @as.QueryHint;
                     // A null hint becomes empty so the placeholder text never reaches the server.
                     if (oeh == null)
                     {
@@ -270,9 +270,9 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
             // pass the formula drive the statement. This covers the igr read-back as well.
             // string.Replace does not rescan its result, so each wrapper keeps one inner
             // @(Model.StagingTable) placeholder instead of nesting endlessly.
-            if (!string.IsNullOrEmpty(i.mer.DeleteStagingTableFilterFormula))
+            if (!string.IsNullOrEmpty(i.Operation.DeleteStagingTableFilterFormula))
             {
-                string ds = "SELECT * FROM  (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", i.mer.DeleteStagingTableFilterFormula);
+                string ds = "SELECT * FROM  (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", i.Operation.DeleteStagingTableFilterFormula);
                 PendingCommandSql = PendingCommandSql.Replace("@(Model.StagingTable)", ds);
             }
         }
@@ -281,6 +281,6 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
         // slots. Otherwise the HOLDLOCK slot (MERGE and SELECT targets) and the TABLOCK slot
         // (DELETE, UPDATE and INSERT targets) get their hint only when UseTableLock is set. The PK
         // name drops dots, so an mfb of "a.b" gives the output table "a.bz" and the PK name "abz".
-        s.CommandText = FormatCommandText(i, s, PendingCommandSql).Replace("@(Model.DestinationTableName)", i.mer.Context.odc).Replace("@(Model.OutputTableName)", i.mfb + "z").Replace("@(Model.OutputTableNamePK)", i.mfb.Replace(".", "") + "z").Replace("@(IsLock)", string.IsNullOrEmpty(i.mer.TableHintSql) ? (i.mer.UseTableLock ? "WITH (HOLDLOCK)" : "") : i.mer.TableHintSql).Replace("@(IsTablock)", string.IsNullOrEmpty(i.mer.TableHintSql) ? (i.mer.UseTableLock ? "WITH (TABLOCK)" : "") : i.mer.TableHintSql);
+        s.CommandText = FormatCommandText(i, s, PendingCommandSql).Replace("@(Model.DestinationTableName)", i.Operation.Context.TargetName).Replace("@(Model.OutputTableName)", i.TemporaryTableName + "z").Replace("@(Model.OutputTableNamePK)", i.TemporaryTableName.Replace(".", "") + "z").Replace("@(IsLock)", string.IsNullOrEmpty(i.Operation.TableHintSql) ? (i.Operation.UseTableLock ? "WITH (HOLDLOCK)" : "") : i.Operation.TableHintSql).Replace("@(IsTablock)", string.IsNullOrEmpty(i.Operation.TableHintSql) ? (i.Operation.UseTableLock ? "WITH (TABLOCK)" : "") : i.Operation.TableHintSql);
     }
 }

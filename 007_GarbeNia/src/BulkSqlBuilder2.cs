@@ -19,11 +19,11 @@ internal partial class BulkSqlBuilder2
             // Output is needed either to check the affected row count or to map values back to
             // entities. Either one switches every template below to the form with an OUTPUT
             // clause.
-            bool hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputMappings.Count > 0;
+            bool hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputColumns.Count > 0;
             // This path writes no rows. It selects destination rows that join to the staging table
             // and labels each as 'INSERT'. The column list is written for an OUTPUT clause, so
             // "INSERTED." is rewritten to read from DestinationTable.
-            if (operation.UseMergeStatement == false)
+            if (operation.Context.SchemaTable.UseMergeStatement == false)
             {
                 // USE INNER JOIN
                 InsertSql = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.DRALAVEL_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;"
@@ -37,7 +37,7 @@ internal partial class BulkSqlBuilder2
                 // This only applies when existing rows must be reported and inserts are limited to
                 // missing keys. Those rows still have to show up in OUTPUT even though nothing is
                 // inserted for them.
-                var forceOutputFromExistingRows = operation.OutputExistingRows && operation.InsertIfNotExists;
+                var forceOutputFromExistingRows = operation.ForceOutputFromUnmodifiedRow && operation.InsertIfNotExists;
 
                 string insertStagingNames = BuildColumnNameList(bulkContext);
                 string notMatchedAnd = BuildMatchCondition(bulkContext);
@@ -82,7 +82,7 @@ internal partial class BulkSqlBuilder2
                             sql = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\n;";
                         }
                     }
-                    else if (operation.Context.TableModel.ForceMergeStatement || string.IsNullOrEmpty(bulkContext.Operation.InsertNotMatchedAndFormula) == false)
+                    else if (operation.Context.SchemaTable.UseMergeStatement || string.IsNullOrEmpty(bulkContext.Operation.InsertNotMatchedAndFormula) == false)
                     {
                         // MERGE is kept here even without output, because the table model forces
                         // it or a custom NOT MATCHED formula must go into the WHEN NOT MATCHED
@@ -134,7 +134,7 @@ internal partial class BulkSqlBuilder2
                 // explicitly.
                 if (bulkContext.Operation.InsertKeepIdentity)
                 {
-                    if (bulkContext.Operation.Context.TableModel.IdentityColumn != null)
+                    if (bulkContext.Operation.Context.SchemaTable.IdentityColumn != null)
                     {
                         string identityInsertOn = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         string identityInsertOff = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -162,7 +162,7 @@ internal partial class BulkSqlBuilder2
 
         // ReSharper disable once LocalizableElement
         command.CommandText = FormatCommandText(bulkContext, dbCommand, InsertSql)
-            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.TargetName)
             .Replace("@(Model.OutputTableName)", bulkContext.TemporaryTableName + "z")
             .Replace("@(Model.OutputTableNamePK)", bulkContext.TemporaryTableName.Replace(".", "") + "z")
 
@@ -181,7 +181,7 @@ internal partial class BulkSqlBuilder2
         if (string.IsNullOrEmpty(MergeSql))
         {
             var operation = bulkContext.Operation;
-            var hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputMappings.Count > 0;
+            var hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputColumns.Count > 0;
             var primaryKeyJoin = GetPrimaryKeyJoin(bulkContext);
 
             if (operation.ActionType == BulkOperationActionType.Synchronize)
@@ -197,7 +197,7 @@ internal partial class BulkSqlBuilder2
 
             // With MERGE off, this only selects matching destination rows as 'INSERT' actions and
             // changes no data.
-            if (operation.UseMergeStatement == false)
+            if (operation.Context.SchemaTable.UseMergeStatement == false)
             {
                 // USE INNER JOIN
                 MergeSql =
@@ -242,7 +242,7 @@ internal partial class BulkSqlBuilder2
                 {
                     sql = sql
                         .Replace("@(Model.ConcurrencyCondition)", BuildJoinCondition(bulkContext))
-                        .Replace("@(Model.RowNumberCondition)", operation.FilterDuplicateRows ? "AND DRALAVEL_Row_Number = 1 " : "");
+                        .Replace("@(Model.RowNumberCondition)", operation.UseRowNumberCondition ? "AND DRALAVEL_Row_Number = 1 " : "");
                 }
 
                 if (skipWhenMatched == false)
@@ -261,7 +261,7 @@ internal partial class BulkSqlBuilder2
                             .Replace("@Model.WhenMatched", "WHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE\r\nSET     @(Model.UpdateSetStagingNames)")
                             .Replace("@(Model.ConcurrencyCondition)", BuildJoinCondition(bulkContext))
                             .Replace("@(Model.UpdateSetStagingNames)", updateSetNames)
-                            .Replace("@(Model.RowNumberCondition)", operation.FilterDuplicateRows ? "AND DRALAVEL_Row_Number = 1 " : "");
+                            .Replace("@(Model.RowNumberCondition)", operation.UseRowNumberCondition ? "AND DRALAVEL_Row_Number = 1 " : "");
                     }
                 }
 
@@ -321,7 +321,7 @@ internal partial class BulkSqlBuilder2
                 if ((bulkContext.Operation.ActionType == BulkOperationActionType.Merge && bulkContext.Operation.MergeKeepIdentity)
                     || (bulkContext.Operation.ActionType == BulkOperationActionType.Synchronize && bulkContext.Operation.SynchronizeKeepIdentity))
                 {
-                    if (bulkContext.Operation.Context.TableModel.IdentityColumn != null)
+                    if (bulkContext.Operation.Context.SchemaTable.IdentityColumn != null)
                     {
                         string identityInsertOn = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         string identityInsertOff = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -347,7 +347,7 @@ internal partial class BulkSqlBuilder2
 
         // ReSharper disable once LocalizableElement
         command.CommandText = FormatCommandText(bulkContext, dbCommand, MergeSql)
-            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.TargetName)
             .Replace("@(Model.OutputTableName)", bulkContext.TemporaryTableName + "z")
             .Replace("@(Model.OutputTableNamePK)", bulkContext.TemporaryTableName.Replace(".", "") + "z")
 
@@ -403,7 +403,7 @@ internal partial class BulkSqlBuilder2
                 + insertStatement + dropStatement;
 
             // ReSharper disable once LocalizableElement
-            sql = bulkContext.Operation.Context.TableModel.UseTableVariable
+            sql = bulkContext.Operation.Context.SchemaTable.UseTableVariable
                 ? sql.Replace("@(Model.OutputTable)", "INTO @@(Model.OutputTableName)") // Table Variable
                 : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
         }
@@ -428,7 +428,7 @@ internal partial class BulkSqlBuilder2
     {
         // Staging kind builds the staging table source. Other kinds build a range-based source
         // over the same SQL.
-        sql = bulkContext.Kind == ActionKind.Staging
+        sql = bulkContext.Kind == ActionKind.Execute
             ? BuildStagingSql(bulkContext, command, sql)
             : BuildStagingRangeSql(bulkContext, command, sql);
         return sql;

@@ -64,7 +64,7 @@ internal class BulkSqlBuilder3
     {
         string query = "SELECT * FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.AuditPK)";
 
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         query = query
             .Replace("@(Model.DestinationTableName)", bulk.Context.TargetName)
             .Replace("@(Model.AuditPK)", BuildUpdateAssignments(context));
@@ -73,14 +73,14 @@ internal class BulkSqlBuilder3
 
     public string ApplyReturningParameters(BulkContext context, DbCommand command, string query)
     {
-        if (context.CurrentBulkOperation.Context.InputColumns.Count == 0)
+        if (context.Operation.Context.InputColumns.Count == 0)
         {
             return query.Replace("@(Model.Returning)", "1");
         }
 
         var result = new List<string>();
 
-        var outputMapping = context.CurrentBulkOperation.Context.InputColumns;
+        var outputMapping = context.Operation.Context.InputColumns;
 
         foreach (var mapping in outputMapping)
         {
@@ -109,7 +109,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildUpdateAssignments(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         var mappings = bulk.Context.ConvertedColumns;
         var listMapping = new List<string>();
 
@@ -135,7 +135,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildMergeMatching(BulkContext context)
     {
-        return string.Join(", ", context.CurrentBulkOperation.Context.ConvertedColumns.Select(i => i.DbTypeName));
+        return string.Join(", ", context.Operation.Context.ConvertedColumns.Select(i => i.DbTypeName));
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildMergeValues(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         var list = bulk.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
         var result = new List<string>();
 
@@ -153,7 +153,7 @@ internal class BulkSqlBuilder3
             var rowIndex = 0;
             // With relative indexing the row part is 0 minus RowStart, so it is "0_" only when
             // RowStart is 0.
-            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
             result.Add(parameterName);
         }
 
@@ -166,7 +166,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildConcurrencyCondition(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         var condition = string.Join(" AND ", bulk.Context.ScaledColumns.Select(i => "DestinationTable." + i.DbTypeName + " = StagingTable." + i.ColumnName));
         if (!string.IsNullOrEmpty(condition))
@@ -198,14 +198,14 @@ internal class BulkSqlBuilder3
 
     public string BuildDeleteWhere(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Delete)
         {
             var mappings = bulk.Context.ConvertedColumns;
             var listRow = new List<string>();
 
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
                 var listMapping = new List<string>();
 
@@ -217,7 +217,7 @@ internal class BulkSqlBuilder3
                     var mapping = mappings[index];
                     if (mapping.CollationName != "DRALAVEL_Index")
                     {
-                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                         listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
                     }
                 }
@@ -237,7 +237,7 @@ internal class BulkSqlBuilder3
             var mapping = primaryKeys[index];
             if (mapping.CollationName != "DRALAVEL_Index")
             {
-                var parameterName = "@PK_" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+                var parameterName = "@PK_" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                 result.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
             }
         }
@@ -251,7 +251,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildInsertValues(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         var result = new List<string>();
 
         var list = bulk.Context.SkippedColumns;
@@ -263,7 +263,7 @@ internal class BulkSqlBuilder3
         var rowIndex = 0;
         for (int index = 0; index < list.Count; index++)
         {
-            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
             result.Add(parameterName);
         }
 
@@ -272,7 +272,7 @@ internal class BulkSqlBuilder3
 
     public string BuildMergeColumnNames(BulkContext context)
     {
-        var list = context.CurrentBulkOperation.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index");
+        var list = context.Operation.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index");
         return string.Join(", ", list.Select(i => i.DbTypeName));
     }
 
@@ -283,7 +283,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void PrepareDeleteCommand(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string query = DeleteSql
             .Replace("@(Model.DestinationTableName)", bulk.Context.TargetName)
@@ -298,7 +298,7 @@ internal class BulkSqlBuilder3
     {
         string query;
 
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         // With no audit and no default columns, one set-based statement reads every row from the
         // staging union. Otherwise each row is sent as its own INSERT ... RETURNING, so that
@@ -332,7 +332,7 @@ internal class BulkSqlBuilder3
 
     public void PrepareMergeCommand(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string query;
         // Without audit or default columns, a MERGE over the staging union is used. It includes a
@@ -382,7 +382,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string ResolveStagingTable(BulkContext context, DbCommand command, string query)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Insert)
         {
@@ -419,12 +419,12 @@ internal class BulkSqlBuilder3
 
     public string BuildStagingUnion(BulkContext context, DbCommand command, List<ColumnMappingState> listOutputInsert, string query)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         var innerQueryList = new List<string>();
 
-        var rowIndex = context.RowStart;
-        for (; rowIndex <= context.RowEnd; rowIndex++)
+        var rowIndex = context.CurrentIndex;
+        for (; rowIndex <= context.MaxIndex; rowIndex++)
         {
             var innerSelectList = new List<string>();
 
@@ -438,7 +438,7 @@ internal class BulkSqlBuilder3
                     continue;
                 }
 
-                var postOutputParameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + indexParameter + bulk.CommandParameterSuffix;
+                var postOutputParameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + indexParameter + bulk.CommandParameterSuffix;
 
                 var selectColumn = postOutputParameterName;
 
@@ -558,7 +558,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void PrepareUpdateCommand(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string query;
         if (!(bulk.UseAudit || bulk.Context.DefaultColumns.Count > 0))
@@ -613,7 +613,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void BindAllValues(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Insert)
         {
@@ -623,19 +623,19 @@ internal class BulkSqlBuilder3
                 mappings = bulk.Context.ExpressionColumns;
             }
 
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
                 // Runs once per row before any GetValue call, so the values read for that row come
                 // from freshly loaded mapping properties.
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 // Every column in the insert list is bound here with no DRALAVEL_Index check,
                 // while BuildStagingUnion skips that column when declaring parameters.
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                    var value = context.InputRow.GetValue(mapping.Reference);
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
                 }
@@ -646,16 +646,16 @@ internal class BulkSqlBuilder3
 
         if (bulk.ActionType == BulkOperationActionType.Delete)
         {
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 var mappings = bulk.Context.ConvertedColumns;
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                    var value = context.InputRow.GetValue(mapping.Reference);
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
                 }
@@ -667,9 +667,9 @@ internal class BulkSqlBuilder3
         if (bulk.ActionType == BulkOperationActionType.Update)
         {
             var mappings = bulk.Context.AddedColumns;
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 for (int index = 0; index < mappings.Count; index++)
                 {
@@ -678,8 +678,8 @@ internal class BulkSqlBuilder3
                     // the column's AddedColumns position used when declaring.
                     if (mapping.CollationName != "DRALAVEL_Index")
                     {
-                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                        var value = context.InputRow.GetValue(mapping.Reference);
+                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                        var value = context.CurrentData.GetValue(mapping.Reference);
                         var parameter = command.Parameters[parameterName];
                         parameter.Value = value ?? DBNull.Value;
                     }
@@ -695,15 +695,15 @@ internal class BulkSqlBuilder3
             // gaps. This matches BuildMergeValues, which numbers the same filtered list.
             var mappings = bulk.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
 
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                    var value = context.InputRow.GetValue(mapping.Reference);
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
                 }
@@ -717,13 +717,13 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void PrepareIndexRange(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string parameterName;
-        parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.RowStart + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
+        parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.CurrentIndex + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
 
         string parameterNameEnd;
-        parameterNameEnd = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.RowStart + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
+        parameterNameEnd = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.CurrentIndex + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
 
         command.Parameters[parameterName].Value = 0;
         command.Parameters[parameterNameEnd].Value = int.MaxValue;
@@ -736,10 +736,10 @@ internal class BulkSqlBuilder3
 
     public string BuildInsertColumnNames(BulkContext context)
     {
-        var list = context.CurrentBulkOperation.Context.SkippedColumns;
-        if (context.CurrentBulkOperation.InsertKeepIdentity)
+        var list = context.Operation.Context.SkippedColumns;
+        if (context.Operation.InsertKeepIdentity)
         {
-            list = context.CurrentBulkOperation.Context.ExpressionColumns;
+            list = context.Operation.Context.ExpressionColumns;
         }
 
         return string.Join(", ", list.Select(i => i.DbTypeName));
@@ -751,10 +751,10 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildInsertStagingNames(BulkContext context)
     {
-        var list = context.CurrentBulkOperation.Context.SkippedColumns;
-        if (context.CurrentBulkOperation.InsertKeepIdentity)
+        var list = context.Operation.Context.SkippedColumns;
+        if (context.Operation.InsertKeepIdentity)
         {
-            list = context.CurrentBulkOperation.Context.ExpressionColumns;
+            list = context.Operation.Context.ExpressionColumns;
         }
 
         return string.Join(", ", list.Select(i => i.Mapping == null || string.IsNullOrEmpty(i.Mapping.FormulaInsert) ? i.ColumnName : i.Mapping.FormulaInsert));
@@ -765,7 +765,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildSelectColumns(BulkContext context)
     {
-        var result = string.Join(", ", context.CurrentBulkOperation.Context.OutputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
+        var result = string.Join(", ", context.Operation.Context.OutputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
         if (string.IsNullOrEmpty(result))
         {
             result = "1";
@@ -780,18 +780,18 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildReturningColumns(BulkContext context)
     {
-        if (context.CurrentBulkOperation.Context.InputColumns.Count == 0)
+        if (context.Operation.Context.InputColumns.Count == 0)
         {
             return "1";
         }
 
-        if (context.CurrentBulkOperation.ActionType == BulkOperationActionType.Insert)
+        if (context.Operation.ActionType == BulkOperationActionType.Insert)
         {
-            var result = string.Join(", ", context.CurrentBulkOperation.Context.InputColumns.Select(i => i.DbTypeName));
+            var result = string.Join(", ", context.Operation.Context.InputColumns.Select(i => i.DbTypeName));
             return result;
         }
 
-        var result2 = string.Join(", ", context.CurrentBulkOperation.Context.InputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
+        var result2 = string.Join(", ", context.Operation.Context.InputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
         return result2;
     }
 
@@ -805,7 +805,7 @@ internal class BulkSqlBuilder3
     {
         var listMapping = new List<string>();
 
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         var useAuditOrOutput = bulk.UseAudit
                                || bulk.Context.DefaultColumns.Count > 0;
@@ -826,7 +826,7 @@ internal class BulkSqlBuilder3
 
                     if (mapping.CollationName != "DRALAVEL_Index")
                     {
-                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + columnIndex + bulk.CommandParameterSuffix;
+                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + columnIndex + bulk.CommandParameterSuffix;
                         listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
                     }
                 }
@@ -969,7 +969,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildUpdateSetClause(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Update)
         {
@@ -1000,7 +1000,7 @@ internal class BulkSqlBuilder3
             {
                 var rowIndex = 0;
                 var index = bulk.Context.AddedColumns.IndexOf(mapping);
-                var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+                var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                 var value = parameterName;
                 listMapping.Add($"DestinationTable.{mapping.DbTypeName} = {value}");
             }

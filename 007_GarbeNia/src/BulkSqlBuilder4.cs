@@ -381,7 +381,7 @@ internal class BulkSqlBuilder4
     /// </summary>
     public string BuildStatementSql(BulkContext context, DbCommand cmd, string MergeCommandText, bool addParameters = true)
     {
-        MergeCommandText = context.Kind == ActionKind.ObjectFirst
+        MergeCommandText = context.Kind == ActionKind.Execute
             ? BuildUnionValuesSql(context, cmd, MergeCommandText, addParameters)
             : BuildIndexRangeSql(context, cmd, MergeCommandText, addParameters);
         return MergeCommandText;
@@ -398,7 +398,7 @@ internal class BulkSqlBuilder4
         List<ColumnMappingState> columns = context.Operation.ActionType == BulkOperationActionType.Delete ? bulk.Context.ReorderedColumns : bulk.Context.AddedColumns;
         var rows = new List<string>();
 
-        for (int rowIndex = context.StartIndex; rowIndex <= context.EndIndex; rowIndex++)
+        for (int rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
         {
             var values = new List<string>();
 
@@ -410,7 +410,7 @@ internal class BulkSqlBuilder4
                 // source row index. For example, StartIndex 10, row 12 and column 3 give "z_2_3"
                 // in relative mode and "z_12_3" in absolute mode, plus the operation's prefix and
                 // suffix.
-                string rowText = (context.Operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - context.StartIndex).ToString() + "_";
+                string rowText = (context.Operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - context.CurrentIndex).ToString() + "_";
                 string parameterName = string.Concat("z_", context.Operation.CommandParameterPrefix, rowText, columnIndex, context.Operation.CommandParameterSuffix);
 
                 // ZZZ_INDEX is double-quoted so Oracle keeps its case. The templates refer to
@@ -460,8 +460,8 @@ internal class BulkSqlBuilder4
         // In absolute mode the range parameter names contain StartIndex, so several batches placed
         // in one command text get distinct names. For example, StartIndex 500 gives
         // "500_IndexStart".
-        string indexStartName = context.Operation.CommandParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = context.Operation.CommandParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexStartName = context.Operation.CommandParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? context.CurrentIndex.ToString() + "_" : "") + "IndexStart" + context.Operation.CommandParameterSuffix;
+        string indexEndName = context.Operation.CommandParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? context.CurrentIndex.ToString() + "_" : "") + "IndexEnd" + context.Operation.CommandParameterSuffix;
         string stagingTable = SelectTemporaryRangeSql;
 
         if (context.Operation.UseRowNumber && context.Operation.ActionType != BulkOperationActionType.Insert)
@@ -474,8 +474,8 @@ internal class BulkSqlBuilder4
         // schema column's quoted name, and aliased to ColumnName. This must match the column
         // naming in GetTemporaryColumnList.
         string columnAlias = context.Operation.ActionType != BulkOperationActionType.Delete
-            ? string.Join(", ", context.Operation.Context.AddedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.QuotedName : c.DataTypeName) + " " + c.ColumnName))
-            : string.Join(", ", context.Operation.Context.ReorderedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.QuotedName : c.DataTypeName) + " " + c.ColumnName));
+            ? string.Join(", ", context.Operation.Context.AddedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.EscapedName : c.DataTypeName) + " " + c.ColumnName))
+            : string.Join(", ", context.Operation.Context.ReorderedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.EscapedName : c.DataTypeName) + " " + c.ColumnName));
 
         MergeCommandText = MergeCommandText.Replace("@(Model.StagingTable)", stagingTable)
             .Replace("@(Model.TemporaryTableName)", context.TemporaryTableName)
@@ -626,7 +626,7 @@ internal class BulkSqlBuilder4
     /// </summary>
     public void BindParameters(BulkContext context, DbCommand cmd)
     {
-        if (context.Kind == ActionKind.ObjectFirst)
+        if (context.Kind == ActionKind.Execute)
         {
             BindRowParameters(context, cmd);
             return;
@@ -649,21 +649,21 @@ internal class BulkSqlBuilder4
 
             if (parameterValues.Count == 0)
             {
-                for (int rowIndex = context.StartIndex; rowIndex <= context.EndIndex; rowIndex++)
+                for (int rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
                 {
                     // Advances the reader once per row. The reader must be positioned just before
                     // row StartIndex, or values shift to the wrong parameters.
-                    context.RowReader.MoveNext();
+                    context.CurrentData.MoveNext();
 
                     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                     {
                         ColumnMappingState column = columns[columnIndex];
 
-                        string rowText = (context.Operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - context.StartIndex).ToString() + "_";
+                        string rowText = (context.Operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - context.CurrentIndex).ToString() + "_";
                         // The key includes ParameterPrefix, matching how BuildUnionValuesSql named
                         // the DbParameter; without it the indexer lookup fails.
                         string parameterName = string.Concat(ParameterPrefix, "z_", context.Operation.CommandParameterPrefix, rowText, columnIndex, context.Operation.CommandParameterSuffix);
-                        object value = context.RowReader.GetValue(column.Reference);
+                        object value = context.CurrentData.GetValue(column.Reference);
 
                         // Null values are bound as DBNull.Value, because ADO.NET does not send a
                         // null parameter value as SQL NULL.
@@ -682,17 +682,17 @@ internal class BulkSqlBuilder4
             return;
         }
 
-        for (int rowIndex = context.StartIndex; rowIndex <= context.EndIndex; rowIndex++)
+        for (int rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
         {
-            context.RowReader.MoveNext();
+            context.CurrentData.MoveNext();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 ColumnMappingState column = columns[columnIndex];
 
-                string rowText = (context.Operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - context.StartIndex).ToString() + "_";
+                string rowText = (context.Operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - context.CurrentIndex).ToString() + "_";
                 string parameterName = string.Concat(ParameterPrefix, "z_", context.Operation.CommandParameterPrefix, rowText, columnIndex, context.Operation.CommandParameterSuffix);
-                object value = context.RowReader.GetValue(column.Reference);
+                object value = context.CurrentData.GetValue(column.Reference);
 
                 cmd.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -703,12 +703,12 @@ internal class BulkSqlBuilder4
     {
         // The range runs from StartIndex to EndIndex, both inclusive; for example, 0 and 999
         // select 1000 staged rows.
-        string rowText = context.Operation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "";
+        string rowText = context.Operation.UseAbsoluteParameterIndex ? context.CurrentIndex.ToString() + "_" : "";
         string indexStartName = string.Concat(ParameterPrefix, context.Operation.CommandParameterPrefix, rowText, "IndexStart", context.Operation.CommandParameterSuffix);
         string indexEndName = string.Concat(ParameterPrefix, context.Operation.CommandParameterPrefix, rowText, "IndexEnd", context.Operation.CommandParameterSuffix);
 
-        cmd.Parameters[indexStartName].Value = context.StartIndex;
-        cmd.Parameters[indexEndName].Value = context.EndIndex;
+        cmd.Parameters[indexStartName].Value = context.CurrentIndex;
+        cmd.Parameters[indexEndName].Value = context.MaxIndex;
     }
 
     /// <summary>
@@ -717,7 +717,7 @@ internal class BulkSqlBuilder4
     /// </summary>
     public void BindRangeParametersNamed(BulkContext context, DbCommand cmd)
     {
-        string rowText = context.Operation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "";
+        string rowText = context.Operation.UseAbsoluteParameterIndex ? context.CurrentIndex.ToString() + "_" : "";
         string indexStartName = string.Concat("@", context.Operation.CommandParameterPrefix, rowText, "IndexStart", context.Operation.CommandParameterSuffix);
         string indexEndName = string.Concat("@", context.Operation.CommandParameterPrefix, rowText, "IndexEnd", context.Operation.CommandParameterSuffix);
 
@@ -973,13 +973,13 @@ internal class BulkSqlBuilder4
         if (context.Operation.ActionType == BulkOperationActionType.Delete)
         {
             if (string.IsNullOrEmpty(CachedDeleteTemporaryColumns))
-                CachedDeleteTemporaryColumns = string.Join(", ", context.Operation.Context.ReorderedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.QuotedName : c.DataTypeName) + " " + c.SchemaColumn.TypeDefinition));
+                CachedDeleteTemporaryColumns = string.Join(", ", context.Operation.Context.ReorderedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.EscapedName : c.DataTypeName) + " " + c.SchemaColumn.TypeDefinition));
 
             return CachedDeleteTemporaryColumns;
         }
 
         if (string.IsNullOrEmpty(CachedTemporaryColumns))
-            CachedTemporaryColumns = string.Join(", ", context.Operation.Context.AddedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.QuotedName : c.DataTypeName) + " " + c.SchemaColumn.TypeDefinition));
+            CachedTemporaryColumns = string.Join(", ", context.Operation.Context.AddedColumns.Select(c => (string.IsNullOrEmpty(c.DataTypeName) ? c.SchemaColumn.EscapedName : c.DataTypeName) + " " + c.SchemaColumn.TypeDefinition));
 
         return CachedTemporaryColumns;
     }

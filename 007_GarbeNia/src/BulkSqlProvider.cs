@@ -6,7 +6,7 @@ using GarbeNia;
 
 class BulkSqlProvider : BulkExecutor
 {
-    public override void __nff8c0dca41cfb35f2bafe21d(BulkContext bulkContext)
+    public override void OnActionAborted(BulkContext bulkContext)
     {
         using (ConnectionHolder connectionHandle = CreateConnectionHandle(bulkContext))
         {
@@ -14,8 +14,8 @@ class BulkSqlProvider : BulkExecutor
             {
                 // The timeout and transaction come from the running operation, so the statement
                 // joins its transaction.
-                command.CommandTimeout = bulkContext.mer.Context.TimeoutSeconds;
-                command.Transaction = bulkContext.mfc;
+                command.CommandTimeout = bulkContext.Operation.Context.TimeoutSeconds;
+                command.Transaction = bulkContext.Transaction;
                 try
                 {
                     command.CommandText = @"UNLOCK TABLES;";
@@ -92,10 +92,10 @@ class BulkSqlProvider : BulkExecutor
             GarbeNia.AuditEntry audit = null;
             // Every pair adds one to the insert count, whatever its action. The audit-specific
             // counters below are added on top of it.
-            bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.insert, 1);
+            bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Affected, 1);
             if (sourceRow["$action"].ToString() == "INSERT")
             {
-                bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.audit_insert, 1);
+                bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Inserted, 1);
                 audit = new GarbeNia.AuditEntry { TableName = bulkOperation.Context.TargetName, Date = DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new List<GarbeNia.AuditEntryItem>()};
                 foreach (var column in bulkOperation.Context.InputColumns)
                 {
@@ -107,12 +107,12 @@ class BulkSqlProvider : BulkExecutor
             {
                 if (bulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
                 {
-                    bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.audit_softdelete, 1);
+                    bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.SoftDeleted, 1);
                     audit = new GarbeNia.AuditEntry {TableName = bulkOperation.Context.TargetName, Date = DateTime.Now, Action = GarbeNia.AuditActionType.SoftDelete, Values = new List<GarbeNia.AuditEntryItem>()};
                 }
                 else
                 {
-                    bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.audit_update, 1);
+                    bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Updated, 1);
                     audit = new GarbeNia.AuditEntry {TableName = bulkOperation.Context.TargetName, Date = DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new List<GarbeNia.AuditEntryItem>()};
                 }
                 foreach (var column in bulkOperation.Context.OutputColumns)
@@ -128,7 +128,7 @@ class BulkSqlProvider : BulkExecutor
             }
             else if (sourceRow["$action"].ToString() == "DELETE")
             {
-                bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.audit_delete, 1);
+                bulkOperation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Deleted, 1);
                 audit = new GarbeNia.AuditEntry {TableName = bulkOperation.Context.TargetName, Date = DateTime.Now, Action = GarbeNia.AuditActionType.Delete, Values = new List<GarbeNia.AuditEntryItem>()};
                 foreach (var column in bulkOperation.Context.OutputColumns)
                 {
@@ -145,7 +145,7 @@ class BulkSqlProvider : BulkExecutor
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext bulkContext)
     {
-        return new PooledConnectionOpener(bulkContext.mer);
+        return new PooledConnectionOpener(bulkContext.Operation);
     }
 
     public virtual DataSet RunDataSetQuery(System.Data.Common.DbCommand command, GarbeNia.BulkOperation bulkOperation)
@@ -153,34 +153,34 @@ class BulkSqlProvider : BulkExecutor
         var result = new System.Data.DataSet();
         // The command is logged before it runs and again with its outcome. Nothing is logged if
         // execution throws.
-        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.ith(command); }
+        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.LogCommandExecuting(command); }
         using (var reader = command.ExecuteReader())
         {
             // Every result set from the reader becomes one table in the DataSet, in the order
             // returned.
             GarbeNia.MySqlDataAdapter.Fill(reader, result);
         }
-        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.iti(command, result.Tables.Count + " tables"); }
+        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.LogCommandExecuted(command, result.Tables.Count + " tables"); }
         return result;
     }
 
     public virtual DataTable RunDataTableQuery(System.Data.Common.DbCommand command, GarbeNia.BulkOperation bulkOperation)
     {
         var result = new System.Data.DataTable();
-        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.ith(command); }
+        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.LogCommandExecuting(command); }
         using (var reader = command.ExecuteReader())
         {
             GarbeNia.MySqlDataAdapter.Fill(reader, result);
         }
-        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.iti(command, result.Rows.Count + " rows"); }
+        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.LogCommandExecuted(command, result.Rows.Count + " rows"); }
         return result;
     }
 
     public virtual int RunNonQuery(System.Data.Common.DbCommand command, GarbeNia.BulkOperation bulkOperation)
     {
-        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.ith(command); }
+        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.LogCommandExecuting(command); }
         var rowsAffected = command.ExecuteNonQuery();
-        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.iti(command, rowsAffected.ToString()); }
+        if (bulkOperation.IsLoggingEnabled()) { bulkOperation.LogCommandExecuted(command, rowsAffected.ToString()); }
         return rowsAffected;
     }
 
@@ -196,10 +196,10 @@ class BulkSqlProvider : BulkExecutor
             var indexTable  = new System.Data.DataTable();
             // For transactional runs, the ZZZ_Index values of the first table, followed by those
             // of the INSERT rows, are kept in mey.
-            if (bulkContext.mer.Context.IsTransactional)
+            if (bulkContext.Operation.Context.IsTransactional)
             {
                 indexTable.Columns.Add(new System.Data.DataColumn("ZZZ_Index"));
-                bulkContext.mey = indexTable;
+                bulkContext.OutputTable = indexTable;
                 foreach (DataRow row in dataSet.Tables[0].Rows)
                 {
                     var index = Convert.ToInt32(row["ZZZ_Index"]);
@@ -214,7 +214,7 @@ class BulkSqlProvider : BulkExecutor
             // UPDATE rows remove their own ZZZ_Index below, so what remains are the positions the
             // INSERT rows must fill. For example, mev = 10 and meu = 14 give {10, 11, 12, 13, 14};
             // if UPDATE rows carry 11 and 13, then {10, 12, 14} remain.
-            for (int position = bulkContext.mev; position <= bulkContext.meu; position++)
+            for (int position = bulkContext.CurrentIndex; position <= bulkContext.MaxIndex; position++)
             {
                 remainingIndexes.Add(position);
             }
@@ -226,7 +226,7 @@ class BulkSqlProvider : BulkExecutor
                 if (resultRow["$action"].ToString() == "INSERT")
                 {
                     insertedRows.Add(resultRow);
-                    if (!bulkContext.mer.Context.IsTransactional)
+                    if (!bulkContext.Operation.Context.IsTransactional)
                         continue;
                     var index = Convert.ToInt32(resultRow["ZZZ_Index"]);
 
@@ -238,13 +238,13 @@ class BulkSqlProvider : BulkExecutor
 
                 if (resultRow["$action"].ToString() == "UPDATE")
                 {
-                    var bulkOperation = bulkContext.mer;
+                    var bulkOperation = bulkContext.Operation;
                     var index = Convert.ToInt32(resultRow["ZZZ_Index"]);
                     remainingIndexes.Remove(index);
                     foreach (var column in bulkOperation.Context.DefaultColumns)
                     {
                         var value = resultRow[column.CollationName + "_zzzinserted"];
-                        bulkContext.meo.SetValue(index, column.Reference, value);
+                        bulkContext.CurrentData.SetValue(index, column.Reference, value);
                     }
                 }
             }
@@ -261,24 +261,24 @@ class BulkSqlProvider : BulkExecutor
                 {
                     var resultRow = insertedRows[i];
                     var index = orderedIndexes[i];
-                    foreach (var column in bulkContext.mer.Context.DefaultColumns)
+                    foreach (var column in bulkContext.Operation.Context.DefaultColumns)
                     {
                         var value = resultRow[column.CollationName + "_zzzinserted"];
-                        bulkContext.meo.SetValue(index, column.Reference, value);
+                        bulkContext.CurrentData.SetValue(index, column.Reference, value);
                     }
                 }
             }
         }
         else
         {
-            if (bulkContext.mer.Context.IsTransactional)
+            if (bulkContext.Operation.Context.IsTransactional)
             {
-                bulkContext.mey = resultTable;
+                bulkContext.OutputTable = resultTable;
                 // For an Update that returned two tables, mey is given the first table instead of
                 // the result table.
-                if (dataSet.Tables.Count == 2 && bulkContext.mer.ActionType == GarbeNia.BulkOperationActionType.Update)
+                if (dataSet.Tables.Count == 2 && bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Update)
                 {
-                    bulkContext.mey = dataSet.Tables[0];
+                    bulkContext.OutputTable = dataSet.Tables[0];
                 }
             }
             for (int rowIndex = 0; rowIndex < resultTable.Rows.Count; rowIndex++)
@@ -286,35 +286,35 @@ class BulkSqlProvider : BulkExecutor
                 var resultRow = resultTable.Rows[rowIndex];
                 if (resultRow["$action"].ToString() == "INSERT")
                 {
-                    var bulkOperation = bulkContext.mer;
+                    var bulkOperation = bulkContext.Operation;
                     // Outside the Merge branch, an INSERT row's entity is found from its position
                     // in the result table, offset by mev. For example, mev = 100 and rowIndex = 3
                     // give entity 103. Reordering or filtering resultTable before this loop would
                     // write values into the wrong entities.
-                    int index = bulkContext.mev + rowIndex;
+                    int index = bulkContext.CurrentIndex + rowIndex;
                     foreach (var column in bulkOperation.Context.DefaultColumns)
                     {
                         var value = resultRow[column.CollationName + "_zzzinserted"];
-                        bulkContext.meo.SetValue(index, column.Reference, value);
+                        bulkContext.CurrentData.SetValue(index, column.Reference, value);
                     }
                 }
                 else if (resultRow["$action"].ToString() == "UPDATE")
                 {
-                    var bulkOperation = bulkContext.mer;
+                    var bulkOperation = bulkContext.Operation;
                     // UPDATE rows name their entity directly through ZZZ_Index, so their position
                     // in the table does not matter.
                     int index = Convert.ToInt32(resultRow["ZZZ_Index"]);
                     foreach (var column in bulkOperation.Context.DefaultColumns)
                     {
                         var value = resultRow[column.CollationName + "_zzzinserted"];
-                        bulkContext.meo.SetValue(index, column.Reference, value);
+                        bulkContext.CurrentData.SetValue(index, column.Reference, value);
                     }
                 }
             }
         }
     }
 
-    public override void __nc52c5cb159fd21bc7eede5ba(BulkContext bulkContext, System.Data.Common.DbCommand command)
+    public override void PrepareDeleteCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
         Helper.kdk(bulkContext, command);
     }
@@ -328,26 +328,26 @@ class BulkSqlProvider : BulkExecutor
     {
         // Returned values are only wanted when there are default columns. For a Delete, they are
         // wanted only in a transactional run.
-        var hasOutputValues = bulkContext.mer.Context.DefaultColumns.Count > 0 && (bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete || bulkContext.mer.Context.IsTransactional);
+        var hasOutputValues = bulkContext.Operation.Context.DefaultColumns.Count > 0 && (bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete || bulkContext.Operation.Context.IsTransactional);
 
-        if (bulkContext.mer.RequiresRowsAffectedValidation || hasOutputValues)
+        if (bulkContext.Operation.RequiresRowsAffectedValidation || hasOutputValues)
         {
-            DataSet dataSet = RunDataSetQuery(command, bulkContext.mer);
-            if (bulkContext.mer.RequiresRowsAffectedValidation)
+            DataSet dataSet = RunDataSetQuery(command, bulkContext.Operation);
+            if (bulkContext.Operation.RequiresRowsAffectedValidation)
             {
-                CreateAuditEntries(bulkContext.mer, dataSet);
+                CreateAuditEntries(bulkContext.Operation, dataSet);
             }
 
             // The reader is still consumed when only auditing was needed. The method returns here
             // before any table is renamed or values are copied.
             if (!hasOutputValues) return;
 
-            dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.mer.ActionType.ToString();
+            dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.Operation.ActionType.ToString();
             ApplyValuesToEntities(bulkContext, dataSet);
         }
         else
         {
-            this.RunNonQuery(command, bulkContext.mer);
+            this.RunNonQuery(command, bulkContext.Operation);
         }
     }
 
@@ -365,22 +365,22 @@ class BulkSqlProvider : BulkExecutor
     {
         // Same rule as the delete path, except that a Delete never asks for returned values here,
         // even in a transactional run.
-        if (bulkContext.mer.RequiresRowsAffectedValidation || bulkContext.mer.Context.DefaultColumns.Count > 0 && bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete)
+        if (bulkContext.Operation.RequiresRowsAffectedValidation || bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete)
         {
-            var dataSet = RunDataSetQuery(command, bulkContext.mer);
-            if (bulkContext.mer.RequiresRowsAffectedValidation)
+            var dataSet = RunDataSetQuery(command, bulkContext.Operation);
+            if (bulkContext.Operation.RequiresRowsAffectedValidation)
             {
-                CreateAuditEntries(bulkContext.mer, dataSet);
+                CreateAuditEntries(bulkContext.Operation, dataSet);
             }
-            if (bulkContext.mer.Context.DefaultColumns.Count > 0 && bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete)
+            if (bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete)
             {
-                dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.mer.ActionType.ToString();
+                dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.Operation.ActionType.ToString();
                 ApplyValuesToEntities(bulkContext, dataSet);
             }
         }
         else
         {
-            RunNonQuery(command, bulkContext.mer);
+            RunNonQuery(command, bulkContext.Operation);
         }
     }
 
@@ -389,7 +389,7 @@ class BulkSqlProvider : BulkExecutor
         Helper.kdm(bulkContext, command);
     }
 
-    public override void __neac246d156cce3167223053c(BulkContext bulkContext, System.Data.Common.DbCommand command)
+    public override void BindMergeParameters(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
         Helper.kdt(bulkContext, command);
     }
@@ -397,22 +397,22 @@ class BulkSqlProvider : BulkExecutor
     public override void FinishMergeCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
         // A Synchronize with meu at -1 or below has no rows in this batch, so nothing is run.
-        if (bulkContext.mer.ActionType == GarbeNia.BulkOperationActionType.Synchronize && bulkContext.meu <= -1) return;
+        if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && bulkContext.MaxIndex <= -1) return;
 
-        if (bulkContext.mer.RequiresRowsAffectedValidation || (bulkContext.mer.Context.DefaultColumns.Count > 0 && bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete))
+        if (bulkContext.Operation.RequiresRowsAffectedValidation || (bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete))
         {
-            var dataSet = RunDataSetQuery(command, bulkContext.mer);
-            var hasDefaultColumns = bulkContext.mer.Context.DefaultColumns.Count > 0;
-            var needsAllRows = bulkContext.mer.RequiresRowsAffectedValidation || bulkContext.mer.Context.IsTransactional;
+            var dataSet = RunDataSetQuery(command, bulkContext.Operation);
+            var hasDefaultColumns = bulkContext.Operation.Context.DefaultColumns.Count > 0;
+            var needsAllRows = bulkContext.Operation.RequiresRowsAffectedValidation || bulkContext.Operation.Context.IsTransactional;
             // This is true when there is an explicit transaction, an ambient System.Transactions
             // transaction, or batching. It is false only when all three are absent.
-            var isInTransaction = !(bulkContext.mer.Transaction == null && System.Transactions.Transaction.Current == null && !bulkContext.mer.IsBatchEnabled);
+            var isInTransaction = !(bulkContext.Operation.Transaction == null && System.Transactions.Transaction.Current == null && !bulkContext.Operation.IsBatchEnabled);
             var mergeTables = false;
 
             // Rows marked TOCHECK are resolved here. A ZZZ_Index that also appears in the
             // second-to-last table becomes UPDATE, and any other becomes INSERT. This must happen
             // before auditing and value copying, which only know INSERT, UPDATE and DELETE.
-            if ((needsAllRows || (hasDefaultColumns && bulkContext.mer.hxq)) && (bulkContext.mer.Context.SchemaTable.naj == null || (bulkContext.mfg.HasValue && bulkContext.mfg.Value))) {
+            if ((needsAllRows || (hasDefaultColumns && bulkContext.Operation.hxq)) && (bulkContext.Operation.Context.SchemaTable.IdentityColumn == null || (bulkContext.IsIdentityInsertEnabled.HasValue && bulkContext.IsIdentityInsertEnabled.Value))) {
                 mergeTables = false;
                 var sourceTable = dataSet.Tables[dataSet.Tables.Count - 2];
                 var actionTable = dataSet.Tables[dataSet.Tables.Count - 1];
@@ -440,7 +440,7 @@ class BulkSqlProvider : BulkExecutor
                 // When hxq is set, UPDATE rows are dropped from the action table once resolved, so
                 // only INSERT rows flow on. Rows are first collected and then removed, because
                 // removing rows while indexing through them would skip entries.
-                if (bulkContext.mer.hxq)
+                if (bulkContext.Operation.hxq)
                 {
                     var rowsToRemove = new List<DataRow>();
                     for (var i = 0; i < actionTable.Rows.Count; i++)
@@ -464,7 +464,7 @@ class BulkSqlProvider : BulkExecutor
                 // transaction of any kind. A single returned table can never be combined.
                 mergeTables = (needsAllRows || hasDefaultColumns) && !isInTransaction;
 
-                if (mergeTables && (bulkContext.mer.Context.SchemaTable.naj == null || (bulkContext.mfg.HasValue && bulkContext.mfg.Value)))
+                if (mergeTables && (bulkContext.Operation.Context.SchemaTable.IdentityColumn == null || (bulkContext.IsIdentityInsertEnabled.HasValue && bulkContext.IsIdentityInsertEnabled.Value)))
                 {
                     if (dataSet.Tables.Count == 1) { mergeTables = false; }
                 }
@@ -485,22 +485,22 @@ class BulkSqlProvider : BulkExecutor
                 }
             }
 
-            if (bulkContext.mer.RequiresRowsAffectedValidation)
+            if (bulkContext.Operation.RequiresRowsAffectedValidation)
             {
-                CreateAuditEntries(bulkContext.mer, dataSet);
+                CreateAuditEntries(bulkContext.Operation, dataSet);
             }
 
-            if (bulkContext.mer.Context.DefaultColumns.Count > 0 && bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete)
+            if (bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete)
             {
                 // The table is renamed so that ApplyValuesToEntities recognizes a merge result and
                 // takes its position-pairing path.
-                dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.mer.ActionType.ToString();
+                dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.Operation.ActionType.ToString();
                 ApplyValuesToEntities(bulkContext, dataSet);
             }
         }
         else
         {
-            this.RunNonQuery(command, bulkContext.mer);
+            this.RunNonQuery(command, bulkContext.Operation);
         }
     }
 
@@ -510,13 +510,13 @@ class BulkSqlProvider : BulkExecutor
         System.Data.Common.DbCommand command = null;
         DataTable keysTable = null;
 
-        var hasMatchedColumns = bulkContext.mer.Context.MatchedColumns.Count > 0;
+        var hasMatchedColumns = bulkContext.Operation.Context.MatchedColumns.Count > 0;
 
         // Source key columns are named by DbTypeName, the same names selected from the
         // destination, so both tables line up column for column.
         keysTable = new System.Data.DataTable();
-        bulkContext.mfd = keysTable;
-        foreach (var column in bulkContext.mer.Context.ConvertedColumns)
+        bulkContext.SourceKeyTable = keysTable;
+        foreach (var column in bulkContext.Operation.Context.ConvertedColumns)
         {
             keysTable.Columns.Add(column.DbTypeName);
         }
@@ -524,13 +524,13 @@ class BulkSqlProvider : BulkExecutor
         if (hasMatchedColumns)
         {
             matchedTable = new DataTable();
-            foreach (var column in bulkContext.mer.Context.MatchedColumns)
+            foreach (var column in bulkContext.Operation.Context.MatchedColumns)
             {
                 // Matched columns carry the SubsetPrefix in both the source table and the query
                 // alias. This lets them be told apart from key columns by name.
                 matchedTable.Columns.Add(SubsetOperationBase.SubsetPrefix + column.CollationName);
             }
-            bulkContext.mff = matchedTable;
+            bulkContext.SqlBulkDataTable = matchedTable;
         }
 
 
@@ -538,30 +538,30 @@ class BulkSqlProvider : BulkExecutor
         // filter formula go into the SQL unescaped. DISTINCT keeps each destination key
         // combination to one row.
         var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
-        var keyColumns = string.Join(", ", bulkContext.mer.Context.ConvertedColumns.Select(c => c.DbTypeName));
-        var selectColumns = keyColumns + (!hasMatchedColumns ? "" : ", " + string.Join(", ", bulkContext.mer.Context.MatchedColumns.Select(c => c.DbTypeName + " AS " + SubsetOperationBase.SubsetPrefix + c.CollationName)));
-        var filterFormula = string.IsNullOrEmpty(bulkContext.mer.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + bulkContext.mer.SynchronizeDeleteDestinationTableFilterFormula;
-        sql = sql.Replace("@(Model.PrimaryKeys)", selectColumns).Replace("@(Model.DestinationTable)", bulkContext.mer.Context.TargetName).Replace("@(Model.DestinationTableFilterFormula)", filterFormula);
-        command = bulkContext.mes.Connection.CreateCommand();
-        command.CommandTimeout = bulkContext.mer.Context.TimeoutSeconds;
+        var keyColumns = string.Join(", ", bulkContext.Operation.Context.ConvertedColumns.Select(c => c.DbTypeName));
+        var selectColumns = keyColumns + (!hasMatchedColumns ? "" : ", " + string.Join(", ", bulkContext.Operation.Context.MatchedColumns.Select(c => c.DbTypeName + " AS " + SubsetOperationBase.SubsetPrefix + c.CollationName)));
+        var filterFormula = string.IsNullOrEmpty(bulkContext.Operation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + bulkContext.Operation.SynchronizeDeleteDestinationTableFilterFormula;
+        sql = sql.Replace("@(Model.PrimaryKeys)", selectColumns).Replace("@(Model.DestinationTable)", bulkContext.Operation.Context.TargetName).Replace("@(Model.DestinationTableFilterFormula)", filterFormula);
+        command = bulkContext.ConnectionHandle.Connection.CreateCommand();
+        command.CommandTimeout = bulkContext.Operation.Context.TimeoutSeconds;
         command.CommandText = sql;
-        command.Transaction = bulkContext.mfc;
-        var destinationKeys = RunDataTableQuery(command, bulkContext.mer);
+        command.Transaction = bulkContext.Transaction;
+        var destinationKeys = RunDataTableQuery(command, bulkContext.Operation);
 
-        bulkContext.mfe = destinationKeys;
+        bulkContext.DestinationKeyTable = destinationKeys;
     }
 
-    public override void __n41ada064598cacdc267014e0(BulkContext bulkContext)
+    public override void OnSynchronizeCompleted(BulkContext bulkContext)
     {
-        var sourceKeysTable = (DataTable)bulkContext.mfd;
-        var destinationKeysTable = (DataTable)bulkContext.mfe;
+        var sourceKeysTable = (DataTable)bulkContext.SourceKeyTable;
+        var destinationKeysTable = (DataTable)bulkContext.DestinationKeyTable;
         DataTable matchedValuesTable = null;
-        var hasMatchedColumns = bulkContext.mer.Context.MatchedColumns.Count > 0;
+        var hasMatchedColumns = bulkContext.Operation.Context.MatchedColumns.Count > 0;
 
         if (hasMatchedColumns)
         {
             // Grab the property columns too
-            matchedValuesTable = (DataTable)bulkContext.mff;
+            matchedValuesTable = (DataTable)bulkContext.SqlBulkDataTable;
         }
 
         Dictionary<string, DataRow> rowsToDelete = new Dictionary<string, DataRow>();
@@ -575,7 +575,7 @@ class BulkSqlProvider : BulkExecutor
 
                 foreach (DataColumn column in destinationKeysTable.Columns)
                 {
-                    if (hasMatchedColumns == false || bulkContext.mer.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasMatchedColumns == false || bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         // A NULL becomes an empty string, so a NULL and an empty text value
                         // produce the same key.
@@ -631,7 +631,7 @@ class BulkSqlProvider : BulkExecutor
 
                     foreach (DataColumn column in destinationKeysTable.Columns)
                     {
-                        if (bulkContext.mer.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                         {
                             values.Add(_row[column] != DBNull.Value ? _row[column].ToString() : "");
                         }
@@ -682,45 +682,45 @@ class BulkSqlProvider : BulkExecutor
             // With a soft-delete formula, the leftover rows are updated through that formula
             // instead of being deleted. The IsBulkUpdateFromSynchronizeSoftDelete flag makes their
             // audit entries record SoftDelete rather than Update.
-            if (!string.IsNullOrEmpty(bulkContext.mer.SynchronizeSoftDeleteFormula))
+            if (!string.IsNullOrEmpty(bulkContext.Operation.SynchronizeSoftDeleteFormula))
             {
                 var bulkOperation = new GarbeNia.BulkOperation();
-                bulkOperation.BatchSize = bulkContext.mer.BatchSize;
+                bulkOperation.BatchSize = bulkContext.Operation.BatchSize;
                 bulkOperation.DataSource = remainingRows;
                 bulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete = true;
-                if (bulkContext.mer.UseAudit == true)
+                if (bulkContext.Operation.UseAudit == true)
                 {
                     bulkOperation.UseAudit = true;
-                    bulkOperation.AuditEntries = bulkContext.mer.AuditEntries;
+                    bulkOperation.AuditEntries = bulkContext.Operation.AuditEntries;
                 }
-                bulkOperation.SynchronizeSoftDeleteFormula = bulkContext.mer.SynchronizeSoftDeleteFormula;
-                bulkOperation.DestinationTableName = bulkContext.mer.Context.TargetName;
+                bulkOperation.SynchronizeSoftDeleteFormula = bulkContext.Operation.SynchronizeSoftDeleteFormula;
+                bulkOperation.DestinationTableName = bulkContext.Operation.Context.TargetName;
                 // The nested operation runs on the same connection and transaction as the outer
                 // one, so its changes commit or roll back together with it.
-                bulkOperation.Transaction = bulkContext.mfc;
-                bulkOperation.Connection = bulkContext.mes.Connection;
-                if (bulkContext.mer.UseRowsAffected == true)
+                bulkOperation.Transaction = bulkContext.Transaction;
+                bulkOperation.Connection = bulkContext.ConnectionHandle.Connection;
+                if (bulkContext.Operation.UseRowsAffected == true)
                 {
                     bulkOperation.UseRowsAffected = true;
-                    bulkOperation.ResultInfo = bulkContext.mer.ResultInfo;
+                    bulkOperation.ResultInfo = bulkContext.Operation.ResultInfo;
                 }
 
-                if (bulkContext.mer.UseLogDump == true)
+                if (bulkContext.Operation.UseLogDump == true)
                 {
                     bulkOperation.UseLogDump = true;
-                    bulkOperation.LogDump = bulkContext.mer.LogDump;
+                    bulkOperation.LogDump = bulkContext.Operation.LogDump;
                 }
 
-                if (bulkContext.mer.Log != null)
+                if (bulkContext.Operation.Log != null)
                 {
-                    bulkOperation.Log = bulkContext.mer.Log;
+                    bulkOperation.Log = bulkContext.Operation.Log;
                 }
 
                 // Only key columns, or only matched columns when any exist, are mapped as keys.
                 // These decide which destination rows the nested operation targets.
                 foreach (DataColumn column in destinationKeysTable.Columns)
                 {
-                    if (hasMatchedColumns == false || bulkContext.mer.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasMatchedColumns == false || bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         bulkOperation.ColumnMappings.Add(column.ColumnName, true);
                     }
@@ -730,36 +730,36 @@ class BulkSqlProvider : BulkExecutor
             else
             {
                 var bulkOperation = new GarbeNia.BulkOperation();
-                bulkOperation.BatchSize = bulkContext.mer.BatchSize;
-                if (bulkContext.mer.UseAudit == true)
+                bulkOperation.BatchSize = bulkContext.Operation.BatchSize;
+                if (bulkContext.Operation.UseAudit == true)
                 {
                     bulkOperation.UseAudit = true;
-                    bulkOperation.AuditEntries = bulkContext.mer.AuditEntries;
+                    bulkOperation.AuditEntries = bulkContext.Operation.AuditEntries;
                 }
                 bulkOperation.DataSource = remainingRows;
-                bulkOperation.Transaction = bulkContext.mfc;
-                bulkOperation.DestinationTableName = bulkContext.mer.Context.TargetName;
-                bulkOperation.Connection = bulkContext.mes.Connection;
-                if (bulkContext.mer.UseRowsAffected == true)
+                bulkOperation.Transaction = bulkContext.Transaction;
+                bulkOperation.DestinationTableName = bulkContext.Operation.Context.TargetName;
+                bulkOperation.Connection = bulkContext.ConnectionHandle.Connection;
+                if (bulkContext.Operation.UseRowsAffected == true)
                 {
                     bulkOperation.UseRowsAffected = true;
-                    bulkOperation.ResultInfo = bulkContext.mer.ResultInfo;
+                    bulkOperation.ResultInfo = bulkContext.Operation.ResultInfo;
                 }
 
-                if (bulkContext.mer.UseLogDump == true)
+                if (bulkContext.Operation.UseLogDump == true)
                 {
                     bulkOperation.UseLogDump = true;
-                    bulkOperation.LogDump = bulkContext.mer.LogDump;
+                    bulkOperation.LogDump = bulkContext.Operation.LogDump;
                 }
 
-                if (bulkContext.mer.Log != null)
+                if (bulkContext.Operation.Log != null)
                 {
-                    bulkOperation.Log = bulkContext.mer.Log;
+                    bulkOperation.Log = bulkContext.Operation.Log;
                 }
 
                 foreach (DataColumn column in destinationKeysTable.Columns)
                 {
-                    if (hasMatchedColumns == false || bulkContext.mer.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasMatchedColumns == false || bulkContext.Operation.Context.MatchedColumns.Select(c => SubsetOperationBase.SubsetPrefix + c.CollationName).Contains(column.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         bulkOperation.ColumnMappings.Add(column.ColumnName, true);
                     }
@@ -781,22 +781,22 @@ class BulkSqlProvider : BulkExecutor
 
     public override void FinishUpdateCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        if (bulkContext.mer.RequiresRowsAffectedValidation || bulkContext.mer.Context.DefaultColumns.Count > 0 && bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete)
+        if (bulkContext.Operation.RequiresRowsAffectedValidation || bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete)
         {
-            var dataSet = RunDataSetQuery(command, bulkContext.mer);
-            if (bulkContext.mer.RequiresRowsAffectedValidation)
+            var dataSet = RunDataSetQuery(command, bulkContext.Operation);
+            if (bulkContext.Operation.RequiresRowsAffectedValidation)
             {
-                CreateAuditEntries(bulkContext.mer, dataSet);
+                CreateAuditEntries(bulkContext.Operation, dataSet);
             }
-            if (bulkContext.mer.Context.DefaultColumns.Count > 0 && bulkContext.mer.ActionType != GarbeNia.BulkOperationActionType.Delete)
+            if (bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete)
             {
-                dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.mer.ActionType.ToString();
+                dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulkContext.Operation.ActionType.ToString();
                 ApplyValuesToEntities(bulkContext, dataSet);
             }
         }
         else
         {
-            this.RunNonQuery(command, bulkContext.mer);
+            this.RunNonQuery(command, bulkContext.Operation);
         }
     }
 

@@ -18,9 +18,9 @@ internal class BulkSyncHandler : BulkExecutor
     {
         {
             System.Data.DataTable sourceDataTable = new System.Data.DataTable();
-            context.mfd = sourceDataTable;
+            context.SourceKeyTable = sourceDataTable;
 
-            foreach (var columnMap in context.mer.Context.mrk)
+            foreach (var columnMap in context.Operation.Context.ConvertedColumns)
             {
                 sourceDataTable.Columns.Add(columnMap.DbTypeName);
             }
@@ -28,14 +28,14 @@ internal class BulkSyncHandler : BulkExecutor
             // When mrl has entries, a second table is prepared, and the snapshot also selects
             // those columns under SubsetPrefix aliases. That lets them be told apart from key
             // columns by name later on.
-            bool isUpdateInsert = context.mer.Context.mrl.Count > 0;
+            bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
 
             if (isUpdateInsert)
             {
                 System.Data.DataTable updateInsertDataTable = new System.Data.DataTable();
-                context.mff = updateInsertDataTable;
+                context.SqlBulkDataTable = updateInsertDataTable;
 
-                foreach (var columnMap in context.mer.Context.mrl)
+                foreach (var columnMap in context.Operation.Context.MatchedColumns)
                 {
                     updateInsertDataTable.Columns.Add(SubsetOperationBase.SubsetPrefix + columnMap.CollationName);
                 }
@@ -45,31 +45,31 @@ internal class BulkSyncHandler : BulkExecutor
             // inserted as raw SQL after "WHERE", so it must be a complete boolean expression over
             // the DestinationTable alias.
             string countCommandText = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) DestinationTable @(Model.DestinationTableFilterFormula)";
-            string primaryKeysRaw = string.Join(", ", context.mer.Context.mrk.Select(x => x.DbTypeName));
+            string primaryKeysRaw = string.Join(", ", context.Operation.Context.ConvertedColumns.Select(x => x.DbTypeName));
             // Example: keys A, B and one mrl column C with collation name c give "A, B, C AS " +
             // SubsetPrefix + "c".
             string primaryKeys = primaryKeysRaw +
-                (isUpdateInsert ? ", " + string.Join(", ", context.mer.Context.mrl.Select(x => x.DbTypeName + " AS " + SubsetOperationBase.SubsetPrefix + x.CollationName)) : "");
+                (isUpdateInsert ? ", " + string.Join(", ", context.Operation.Context.MatchedColumns.Select(x => x.DbTypeName + " AS " + SubsetOperationBase.SubsetPrefix + x.CollationName)) : "");
 
             // An empty or null formula adds no WHERE clause, so every destination row takes part
             // in the comparison.
-            string destinationTableFilterFormula = string.IsNullOrEmpty(context.mer.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " +
-                context.mer.SynchronizeDeleteDestinationTableFilterFormula;
+            string destinationTableFilterFormula = string.IsNullOrEmpty(context.Operation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " +
+                context.Operation.SynchronizeDeleteDestinationTableFilterFormula;
 
             countCommandText = countCommandText
                 .Replace("@(Model.PrimaryKeys)", primaryKeys)
-                .Replace("@(Model.DestinationTable)", context.mer.Context.odc)
+                .Replace("@(Model.DestinationTable)", context.Operation.Context.TargetName)
                 .Replace("@(Model.DestinationTableFilterFormula)", destinationTableFilterFormula);
 
             // The command shares the bulk transaction in mfc, so the snapshot sees uncommitted
             // changes made earlier in the same transaction.
-            var cmd = context.mes.Connection.CreateCommand();
-            cmd.CommandTimeout = context.mer.Context.mqo;
-            cmd.Transaction = context.mfc;
+            var cmd = context.ConnectionHandle.Connection.CreateCommand();
+            cmd.CommandTimeout = context.Operation.Context.TimeoutSeconds;
+            cmd.Transaction = context.Transaction;
             cmd.CommandText = countCommandText;
 
-            System.Data.DataTable destinationDataTable = FillDataTable(cmd, context.mer, 0);
-            context.mfe = destinationDataTable;
+            System.Data.DataTable destinationDataTable = FillDataTable(cmd, context.Operation, 0);
+            context.DestinationKeyTable = destinationDataTable;
         }
     }
 
@@ -78,17 +78,17 @@ internal class BulkSyncHandler : BulkExecutor
     /// also occur in the source, keeps back rows protected by the mrl check, and then deletes or
     /// soft-deletes what is left.
     /// </summary>
-    public override void __n41ada064598cacdc267014e0(BulkContext context)
+    public override void OnSynchronizeCompleted(BulkContext context)
     {
-        System.Data.DataTable sourceDataTable = (System.Data.DataTable)context.mfd;
-        System.Data.DataTable destinationDataTable = (System.Data.DataTable)context.mfe;
+        System.Data.DataTable sourceDataTable = (System.Data.DataTable)context.SourceKeyTable;
+        System.Data.DataTable destinationDataTable = (System.Data.DataTable)context.DestinationKeyTable;
         System.Data.DataTable updateInsertDestinationDataTable = null;
 
         {
-            bool isUpdateInsert = context.mer.Context.mrl.Count > 0;
+            bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
             if (isUpdateInsert)
             {
-                updateInsertDestinationDataTable = (System.Data.DataTable)context.mff;
+                updateInsertDestinationDataTable = (System.Data.DataTable)context.SqlBulkDataTable;
             }
         }
 
@@ -107,12 +107,12 @@ internal class BulkSyncHandler : BulkExecutor
 
                     foreach (System.Data.DataColumn dc in destinationDataTable.Columns)
                     {
-                        bool isUpdateInsert = context.mer.Context.mrl.Count > 0;
+                        bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
                         if (isUpdateInsert)
                         {
                             // SubsetPrefix columns are not part of the key and are left out, so
                             // the key string matches the source table, which has only mrk columns.
-                            if (context.mer.Context.mrl.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
+                            if (context.Operation.Context.MatchedColumns.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
                             {
                                 continue;
                             }
@@ -158,7 +158,7 @@ internal class BulkSyncHandler : BulkExecutor
         List<System.Data.DataRow> rowsToDelete = destinationKeyValues.Select(x => x.Value).ToList();
 
         {
-            bool isUpdateInsert = context.mer.Context.mrl.Count > 0;
+            bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
             // With mrl columns present, deletion is limited further. Destination rows are grouped
             // by their subset values, and any group whose subset key is not in the mff table is
             // taken out of rowsToDelete.
@@ -178,7 +178,7 @@ internal class BulkSyncHandler : BulkExecutor
                             {
                                 // Only the SubsetPrefix columns make up this key. This is the
                                 // opposite of the key-building loop above.
-                                if (context.mer.Context.mrl.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
+                                if (context.Operation.Context.MatchedColumns.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
                                 {
                                     values.Add(dr[dc] != System.DBNull.Value ? dr[dc].ToString() : "");
                                 }
@@ -242,23 +242,23 @@ internal class BulkSyncHandler : BulkExecutor
             // A non-empty soft-delete formula turns the delete into a bulk update flagged as
             // coming from synchronize. Rows are kept and changed by the formula instead of being
             // removed.
-            if (!string.IsNullOrEmpty(context.mer.SynchronizeSoftDeleteFormula))
+            if (!string.IsNullOrEmpty(context.Operation.SynchronizeSoftDeleteFormula))
             {
                 GarbeNia.BulkOperation bulk = new GarbeNia.BulkOperation();
-                bulk.Connection = context.mes.Connection;
-                bulk.BatchSize = context.mer.BatchSize;
-                bulk.Transaction = context.mfc;
-                bulk.DestinationTableName = context.mer.Context.odc;
-                bulk.SynchronizeSoftDeleteFormula = context.mer.SynchronizeSoftDeleteFormula;
+                bulk.Connection = context.ConnectionHandle.Connection;
+                bulk.BatchSize = context.Operation.BatchSize;
+                bulk.Transaction = context.Transaction;
+                bulk.DestinationTableName = context.Operation.Context.TargetName;
+                bulk.SynchronizeSoftDeleteFormula = context.Operation.SynchronizeSoftDeleteFormula;
                 bulk.DataSource = rowsToDelete;
                 bulk.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete = true;
 
                 foreach (System.Data.DataColumn dc in destinationDataTable.Columns)
                 {
-                    bool isUpdateInsert = context.mer.Context.mrl.Count > 0;
+                    bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
                     if (isUpdateInsert)
                     {
-                        if (context.mer.Context.mrl.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
+                        if (context.Operation.Context.MatchedColumns.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
                         {
                             continue;
                         }
@@ -277,18 +277,18 @@ internal class BulkSyncHandler : BulkExecutor
             else
             {
                 GarbeNia.BulkOperation bulk = new GarbeNia.BulkOperation();
-                bulk.Connection = context.mes.Connection;
-                bulk.BatchSize = context.mer.BatchSize;
-                bulk.Transaction = context.mfc;
-                bulk.DestinationTableName = context.mer.Context.odc;
+                bulk.Connection = context.ConnectionHandle.Connection;
+                bulk.BatchSize = context.Operation.BatchSize;
+                bulk.Transaction = context.Transaction;
+                bulk.DestinationTableName = context.Operation.Context.TargetName;
                 bulk.DataSource = rowsToDelete;
 
                 foreach (System.Data.DataColumn dc in destinationDataTable.Columns)
                 {
-                    bool isUpdateInsert = context.mer.Context.mrl.Count > 0;
+                    bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
                     if (isUpdateInsert)
                     {
-                        if (context.mer.Context.mrl.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
+                        if (context.Operation.Context.MatchedColumns.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
                         {
                             continue;
                         }
@@ -332,8 +332,8 @@ internal class BulkSyncHandler : BulkExecutor
             {
                 // Counters go up once per result table, even when that table is empty and no audit
                 // entry is made.
-                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandNonQuery, 1);
-                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandInsert, 1);
+                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Affected, 1);
+                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Inserted, 1);
 
                 System.Data.DataRow insertedRow = dataSet.Tables[index].Rows.Count > 0 ? dataSet.Tables[index].Rows[0] : null;
 
@@ -341,13 +341,13 @@ internal class BulkSyncHandler : BulkExecutor
                 {
                     var audit = new GarbeNia.AuditEntry
                     {
-                        TableName = operation.Context.odc,
+                        TableName = operation.Context.TargetName,
                         Date = System.DateTime.Now,
                         Action = GarbeNia.AuditActionType.Insert,
                         Values = new List<GarbeNia.AuditEntryItem>()
                     };
 
-                    foreach (var columnMap in operation.Context.mqk)
+                    foreach (var columnMap in operation.Context.InputColumns)
                     {
                         object value = insertedRow[columnMap.CollationName + "_zzzinserted"];
                         audit.Values.Add(new GarbeNia.AuditEntryItem { ColumnName = columnMap.CollationName, NewValue = value });
@@ -371,8 +371,8 @@ internal class BulkSyncHandler : BulkExecutor
             // and 4/5. A lone trailing table is ignored.
             while (index < dataSet.Tables.Count / 2)
             {
-                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandNonQuery, 1);
-                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandUpdate, 1);
+                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Affected, 1);
+                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Updated, 1);
 
                 System.Data.DataRow deletedRow = dataSet.Tables[index * 2].Rows.Count > 0 ? dataSet.Tables[index * 2].Rows[0] : null;
                 System.Data.DataRow insertedRow = dataSet.Tables[index * 2 + 1].Rows.Count > 0 ? dataSet.Tables[index * 2 + 1].Rows[0] : null;
@@ -382,13 +382,13 @@ internal class BulkSyncHandler : BulkExecutor
                 {
                     var audit = new GarbeNia.AuditEntry
                     {
-                        TableName = operation.Context.odc,
+                        TableName = operation.Context.TargetName,
                         Date = System.DateTime.Now,
                         Action = GarbeNia.AuditActionType.Update,
                         Values = new List<GarbeNia.AuditEntryItem>()
                     };
 
-                    foreach (var columnMap in operation.Context.mqk)
+                    foreach (var columnMap in operation.Context.InputColumns)
                     {
                         object oldValue = deletedRow[columnMap.CollationName + "_zzzdeleted"];
                         object newValue = insertedRow[columnMap.CollationName + "_zzzinserted"];
@@ -420,20 +420,20 @@ internal class BulkSyncHandler : BulkExecutor
                 {
                     GarbeNia.AuditActionType getType = deletedRow == null ? GarbeNia.AuditActionType.Insert : GarbeNia.AuditActionType.Update;
 
-                    operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandNonQuery, 1);
+                    operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Affected, 1);
 
                     if (getType == GarbeNia.AuditActionType.Update)
                     {
-                        operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandUpdate, 1);
+                        operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Updated, 1);
                     }
                     else
                     {
-                        operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandInsert, 1);
+                        operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Inserted, 1);
                     }
 
                     var audit = new GarbeNia.AuditEntry
                     {
-                        TableName = operation.Context.odc,
+                        TableName = operation.Context.TargetName,
                         Date = System.DateTime.Now,
                         Action = getType,
                         Values = new List<GarbeNia.AuditEntryItem>()
@@ -441,7 +441,7 @@ internal class BulkSyncHandler : BulkExecutor
 
                     if (getType == GarbeNia.AuditActionType.Insert)
                     {
-                        foreach (var columnMap in operation.Context.mqk)
+                        foreach (var columnMap in operation.Context.InputColumns)
                         {
                             object newValue = insertedRow[columnMap.CollationName + "_zzzinserted"];
                             audit.Values.Add(new GarbeNia.AuditEntryItem { ColumnName = columnMap.CollationName, NewValue = newValue });
@@ -449,7 +449,7 @@ internal class BulkSyncHandler : BulkExecutor
                     }
                     else
                     {
-                        foreach (var columnMap in operation.Context.mqk)
+                        foreach (var columnMap in operation.Context.InputColumns)
                         {
                             object oldValue = deletedRow[columnMap.CollationName + "_zzzdeleted"];
                             object newValue = insertedRow[columnMap.CollationName + "_zzzinserted"];
@@ -472,21 +472,21 @@ internal class BulkSyncHandler : BulkExecutor
             int index = 0;
             while (index < dataSet.Tables.Count)
             {
-                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandNonQuery, 1);
-                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.CommandDelete, 1);
+                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Affected, 1);
+                operation.AddAffectedRows(GarbeNia.BulkOperation.AffectedRowKind.Deleted, 1);
 
                 System.Data.DataRow deletedRow = dataSet.Tables[index].Rows.Count > 0 ? dataSet.Tables[index].Rows[0] : null;
                 if (deletedRow != null)
                 {
                     var audit = new GarbeNia.AuditEntry
                     {
-                        TableName = operation.Context.odc,
+                        TableName = operation.Context.TargetName,
                         Date = System.DateTime.Now,
                         Action = GarbeNia.AuditActionType.Delete,
                         Values = new List<GarbeNia.AuditEntryItem>()
                     };
 
-                    foreach (var columnMap in operation.Context.mqk)
+                    foreach (var columnMap in operation.Context.InputColumns)
                     {
                         object oldValue = deletedRow[columnMap.CollationName + "_zzzdeleted"];
                         audit.Values.Add(new GarbeNia.AuditEntryItem { ColumnName = columnMap.CollationName, OldValue = oldValue });
@@ -507,7 +507,7 @@ internal class BulkSyncHandler : BulkExecutor
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new ConnectionResolverThird(context.mer);
+        return new ConnectionResolverThird(context.Operation);
     }
 
     /// <summary>
@@ -521,7 +521,7 @@ internal class BulkSyncHandler : BulkExecutor
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.ith(command);
+                operation.LogCommandExecuting(command);
             }
         }
 
@@ -533,7 +533,7 @@ internal class BulkSyncHandler : BulkExecutor
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.iti(command, dataSet.Tables.Count.ToString() + " tables");
+                operation.LogCommandExecuted(command, dataSet.Tables.Count.ToString() + " tables");
             }
         }
 
@@ -554,7 +554,7 @@ internal class BulkSyncHandler : BulkExecutor
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.ith(command);
+                operation.LogCommandExecuting(command);
             }
         }
 
@@ -566,7 +566,7 @@ internal class BulkSyncHandler : BulkExecutor
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.iti(command, dataTableResult.Rows.Count.ToString() + " rows");
+                operation.LogCommandExecuted(command, dataTableResult.Rows.Count.ToString() + " rows");
             }
         }
 
@@ -585,7 +585,7 @@ internal class BulkSyncHandler : BulkExecutor
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.ith(command);
+                operation.LogCommandExecuting(command);
             }
         }
 
@@ -594,7 +594,7 @@ internal class BulkSyncHandler : BulkExecutor
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.iti(command, rows.ToString());
+                operation.LogCommandExecuted(command, rows.ToString());
             }
         }
 
@@ -666,23 +666,23 @@ internal class BulkSyncHandler : BulkExecutor
             }
         }
 
-        GarbeNia.BulkOperation bulk = context.mer;
+        GarbeNia.BulkOperation bulk = context.Operation;
         foreach (System.Data.DataRow dr in autoSyncRows)
         {
             // "ZZZ_Index" must come back in the output and must convert to Int32. It addresses the
             // entity inside meo.
             int index = System.Convert.ToInt32(dr["ZZZ_Index"]);
-            foreach (var columnMap in bulk.Context.mrb)
+            foreach (var columnMap in bulk.Context.DefaultColumns)
             {
                 // Each mrb column is read as CollationName + "_zzzinserted". The output must
                 // project the columns under that suffix.
                 object value = dr[columnMap.CollationName + "_zzzinserted"];
-                context.meo.SetValue(index, columnMap.Reference, value);
+                context.CurrentData.SetValue(index, columnMap.Reference, value);
             }
         }
     }
 
-    public override void __nc52c5cb159fd21bc7eede5ba(
+    public override void PrepareDeleteCommand(
         BulkContext context
         , System.Data.Common.DbCommand command
         )
@@ -708,27 +708,27 @@ internal class BulkSyncHandler : BulkExecutor
         )
     {
         System.Data.DataSet dataSet = default(System.Data.DataSet);
-        if (context.mer.RequiresRowsAffectedValidation ||
-            (context.mer.Context.mrb.Count > 0 && context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete))
+        if (context.Operation.RequiresRowsAffectedValidation ||
+            (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete))
         {
-            dataSet = FillDataSet(command, context.mer);
+            dataSet = FillDataSet(command, context.Operation);
 
-            if (context.mer.RequiresRowsAffectedValidation)
+            if (context.Operation.RequiresRowsAffectedValidation)
             {
-                WriteAuditEntries(context.mer, dataSet, "DELETE");
+                WriteAuditEntries(context.Operation, dataSet, "DELETE");
             }
 
-            if (context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete &&
-                context.mer.Context.mrb.Count > 0)
+            if (context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete &&
+                context.Operation.Context.DefaultColumns.Count > 0)
             {
                 // RequiresRowsAffectedValidation is passed as hasDeletedAndInsertedOutput. The
                 // same flag controls whether the output comes as deleted/inserted pairs.
-                CopyGeneratedValues(context, dataSet, "DELETE", context.mer.RequiresRowsAffectedValidation);
+                CopyGeneratedValues(context, dataSet, "DELETE", context.Operation.RequiresRowsAffectedValidation);
             }
         }
         else
         {
-            ExecuteCommandCount(command, context.mer, 0);
+            ExecuteCommandCount(command, context.Operation, 0);
         }
     }
 
@@ -757,25 +757,25 @@ internal class BulkSyncHandler : BulkExecutor
         )
     {
         System.Data.DataSet dataSet = default(System.Data.DataSet);
-        if (context.mer.RequiresRowsAffectedValidation ||
-            (context.mer.Context.mrb.Count > 0 && context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete))
+        if (context.Operation.RequiresRowsAffectedValidation ||
+            (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete))
         {
-            dataSet = FillDataSet(command, context.mer);
+            dataSet = FillDataSet(command, context.Operation);
 
-            if (context.mer.RequiresRowsAffectedValidation)
+            if (context.Operation.RequiresRowsAffectedValidation)
             {
-                WriteAuditEntries(context.mer, dataSet, "INSERT");
+                WriteAuditEntries(context.Operation, dataSet, "INSERT");
             }
 
-            if (context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete &&
-                context.mer.Context.mrb.Count > 0)
+            if (context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete &&
+                context.Operation.Context.DefaultColumns.Count > 0)
             {
-                CopyGeneratedValues(context, dataSet, "INSERT", context.mer.RequiresRowsAffectedValidation);
+                CopyGeneratedValues(context, dataSet, "INSERT", context.Operation.RequiresRowsAffectedValidation);
             }
         }
         else
         {
-            ExecuteCommandCount(command, context.mer, 0);
+            ExecuteCommandCount(command, context.Operation, 0);
         }
     }
 
@@ -787,7 +787,7 @@ internal class BulkSyncHandler : BulkExecutor
         Hooks.BuildMergeCommand(context, command);
     }
 
-    public override void __neac246d156cce3167223053c(
+    public override void BindMergeParameters(
         BulkContext context
         , System.Data.Common.DbCommand command
         )
@@ -805,25 +805,25 @@ internal class BulkSyncHandler : BulkExecutor
         )
     {
         System.Data.DataSet dataSet = default(System.Data.DataSet);
-        if (context.mer.RequiresRowsAffectedValidation ||
-            (context.mer.Context.mrb.Count > 0 && context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete))
+        if (context.Operation.RequiresRowsAffectedValidation ||
+            (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete))
         {
-            dataSet = FillDataSet(command, context.mer);
+            dataSet = FillDataSet(command, context.Operation);
 
-            if (context.mer.RequiresRowsAffectedValidation)
+            if (context.Operation.RequiresRowsAffectedValidation)
             {
-                WriteAuditEntries(context.mer, dataSet, "MERGE");
+                WriteAuditEntries(context.Operation, dataSet, "MERGE");
             }
 
-            if (context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete &&
-                context.mer.Context.mrb.Count > 0)
+            if (context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete &&
+                context.Operation.Context.DefaultColumns.Count > 0)
             {
-                CopyGeneratedValues(context, dataSet, "MERGE", context.mer.RequiresRowsAffectedValidation);
+                CopyGeneratedValues(context, dataSet, "MERGE", context.Operation.RequiresRowsAffectedValidation);
             }
         }
         else
         {
-            ExecuteCommandCount(command, context.mer, 0);
+            ExecuteCommandCount(command, context.Operation, 0);
         }
     }
 
@@ -853,25 +853,25 @@ internal class BulkSyncHandler : BulkExecutor
         )
     {
         System.Data.DataSet dataSet = default(System.Data.DataSet);
-        if (context.mer.RequiresRowsAffectedValidation ||
-            (context.mer.Context.mrb.Count > 0 && context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete))
+        if (context.Operation.RequiresRowsAffectedValidation ||
+            (context.Operation.Context.DefaultColumns.Count > 0 && context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete))
         {
-            dataSet = FillDataSet(command, context.mer);
+            dataSet = FillDataSet(command, context.Operation);
 
-            if (context.mer.RequiresRowsAffectedValidation)
+            if (context.Operation.RequiresRowsAffectedValidation)
             {
-                WriteAuditEntries(context.mer, dataSet, "UPDATE");
+                WriteAuditEntries(context.Operation, dataSet, "UPDATE");
             }
 
-            if (context.mer.ActionType != GarbeNia.BulkOperationActionType.Delete &&
-                context.mer.Context.mrb.Count > 0)
+            if (context.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete &&
+                context.Operation.Context.DefaultColumns.Count > 0)
             {
-                CopyGeneratedValues(context, dataSet, "UPDATE", context.mer.RequiresRowsAffectedValidation);
+                CopyGeneratedValues(context, dataSet, "UPDATE", context.Operation.RequiresRowsAffectedValidation);
             }
         }
         else
         {
-            ExecuteCommandCount(command, context.mer, 0);
+            ExecuteCommandCount(command, context.Operation, 0);
         }
     }
 

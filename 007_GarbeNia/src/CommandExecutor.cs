@@ -13,7 +13,7 @@ internal class CommandExecutor : BulkSyncHandler
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new FactoryConnectionOpener(context.BulkOperation);
+        return new FactoryConnectionOpener(context.Operation);
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ internal class CommandExecutor : BulkSyncHandler
 
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogCommand(cmd);
+            bulkOperation.LogCommandExecuting(cmd);
         }
 
         // The reader is disposed even when loading fails, which frees the connection for the next
@@ -46,7 +46,7 @@ internal class CommandExecutor : BulkSyncHandler
 
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogCommandResult(cmd, ds.Tables.Count.ToString() + " tables");
+            bulkOperation.LogCommandExecuted(cmd, ds.Tables.Count.ToString() + " tables");
         }
 
         return ds;
@@ -61,7 +61,7 @@ internal class CommandExecutor : BulkSyncHandler
 
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogCommand(cmd);
+            bulkOperation.LogCommandExecuting(cmd);
         }
 
         var dr = cmd.ExecuteReader();
@@ -80,7 +80,7 @@ internal class CommandExecutor : BulkSyncHandler
         if (bulkOperation.IsLoggingEnabled())
         {
             // The result is logged as a row count, for example "3 rows".
-            bulkOperation.LogCommandResult(cmd, dt.Rows.Count.ToString() + " rows");
+            bulkOperation.LogCommandExecuted(cmd, dt.Rows.Count.ToString() + " rows");
         }
 
         return dt;
@@ -94,14 +94,14 @@ internal class CommandExecutor : BulkSyncHandler
     {
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogCommand(cmd);
+            bulkOperation.LogCommandExecuting(cmd);
         }
 
         var rowAffected = cmd.ExecuteNonQuery();
 
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogCommandResult(cmd, rowAffected.ToString());
+            bulkOperation.LogCommandExecuted(cmd, rowAffected.ToString());
         }
 
         return rowAffected;

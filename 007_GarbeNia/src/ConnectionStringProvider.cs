@@ -13,7 +13,7 @@ internal class ConnectionStringProvider : TableSchemaReader
     /// Reads the schema through SQLiteMicrosoftOperation, passing true along with the current
     /// operation.
     /// </summary>
-    internal override Table GetSchemaTableCore()
+    internal override Table GetSubsetTable()
     {
         return SQLiteMicrosoftOperation.GetDatabaseTable(true, this.CurrentOperation);
     }
@@ -38,7 +38,7 @@ internal class ConnectionStringProvider : TableSchemaReader
             hashClass.Append("."); //delim
             hashClass.Append(connection.Database); //Database
             hashClass.Append("."); //delim
-            hashClass.Append(this.CurrentOperation.Context.ProviderName);
+            hashClass.Append(this.CurrentOperation.Context.TargetName);
 
             hash = hashClass.ToString();
         }

@@ -154,7 +154,7 @@ public static partial class DbContextExtensions
         // Every propagation step receives this delegate. It may open the connection or start a
         // transaction and records that in ConnectionOpenedByUs and OwnedTransaction, so both are
         // reset first.
-        Action<BulkOperation> prepare = bulkContext.Prepare;
+        Action<BulkOperation> prepare = bulkContext.OnBuild;
 
         try
 		{

@@ -11,15 +11,15 @@ internal class EntitySchemaLoader : SubsetOperationBase
 
 	private readonly BulkExecutorAlt executor = new BulkExecutorAlt();
 
-	internal override Table GetTableInformation()
+	internal override Table GetSubsetTable()
 	{
-		string @object = CurrentOperation.State.TargetName;
+		string @object = CurrentOperation.Context.TargetName;
 		string text = "";
 		string text2 = @object;
 		// Only the first dot splits: "a.b.c" gives schema "a" and table "b.c".
-		if (CurrentOperation.State.TargetName.Contains("."))
+		if (CurrentOperation.Context.TargetName.Contains("."))
 		{
-			text = CurrentOperation.State.TargetName.Split('.')[0];
+			text = CurrentOperation.Context.TargetName.Split('.')[0];
 			text2 = @object.Substring(text.Length + 1);
 		}
 		Table table = new Table
@@ -74,13 +74,13 @@ internal class EntitySchemaLoader : SubsetOperationBase
 			table.ColumnsByName.Add(column3.Name, column3);
 			// Names differing only by case both stay in ColumnsByName, but only the first is kept
 			// in the case-insensitive map; later ones are recorded as duplicates.
-			if (table.ColumnsByNameIgnoreCase.ContainsKey(column3.Name))
+			if (table.ColumnsByNameInsensitive.ContainsKey(column3.Name))
 			{
-				table.DuplicateColumnNames.Add(column3.Name);
+				table.DuplicateNames.Add(column3.Name);
 			}
 			else
 			{
-				table.ColumnsByNameIgnoreCase.Add(column3.Name, column3);
+				table.ColumnsByNameInsensitive.Add(column3.Name, column3);
 			}
 		}
 		return table;
@@ -136,7 +136,7 @@ internal class EntitySchemaLoader : SubsetOperationBase
 			string connectionString = opener.Connection.ConnectionString;
 			// Type name, connection string and target name together make the key distinct per
 			// database and table.
-			return string.Concat(new string[] { GetType().FullName, ";", connectionString, ".", CurrentOperation.State.TargetName });
+			return string.Concat(new string[] { GetType().FullName, ";", connectionString, ".", CurrentOperation.Context.TargetName });
 		}
 	}
 

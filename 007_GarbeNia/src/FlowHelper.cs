@@ -31,9 +31,9 @@ internal class FlowHelper : OracleBulkSynchronizer
 
         ProviderBulkCopyHelper.WriteDevartOracleLoader(
             connection,
-            operation.Context.TableName,
-            operation.Context.ColumnMappings.ToArray(),
-            args.DataWriter.CreateReader(operation.Context.ColumnMappings.Select(x => x.Reference), args.Operation.CancellationToken));
+            operation.Context.TargetName,
+            operation.Context.SizedColumns.ToArray(),
+            args.DataSource.ToDataReader(operation.Context.SizedColumns.Select(x => x.Reference), args.Operation.CancellationToken));
     }
 
 	/// <summary>Executes a database command and returns the resulting data table.</summary>
@@ -47,7 +47,7 @@ internal class FlowHelper : OracleBulkSynchronizer
         {
             var data = new DataTable();
 
-            if (operation.IsLoggingEnabled()) operation.LogCommand(cmd);
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(cmd);
 
             using (DbDataAdapter da = DataAdapterFactory.CreateDevartOracleAdapter())
             {
@@ -57,7 +57,7 @@ internal class FlowHelper : OracleBulkSynchronizer
 
             // Logging is checked again after the fill, so the row count is only built when it will
             // be written.
-            if (operation.IsLoggingEnabled()) operation.LogInfoMessage(cmd, data.Rows.Count + " rows");
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(cmd, data.Rows.Count + " rows");
 
             return data;
         }
@@ -72,7 +72,7 @@ internal class FlowHelper : OracleBulkSynchronizer
                 return SqlBulkProvider.InvokeWithRetry<DataTable>(operation, currentRetryCount, ex, r => ReadTable(cmd, operation, r));
             }
 
-            if (operation.IsLoggingEnabled()) operation.LogErrorMessage(ex);
+            if (operation.IsLoggingEnabled()) operation.LogError(ex);
 
             // A bare throw keeps the original stack trace for the caller.
             throw;
@@ -86,13 +86,13 @@ internal class FlowHelper : OracleBulkSynchronizer
     /// <returns>Number of rows affected.</returns>
     public override int ExecuteCommand(DbCommand cmd, BulkOperation operation, int currentRetryCount = 0)
     {
-        if (operation.IsLoggingEnabled()) operation.LogCommand(cmd);
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(cmd);
 
         // Unlike ReadTable, this method never retries and lets any database error reach the
         // caller.
         var result = cmd.ExecuteNonQuery();
 
-        if (operation.IsLoggingEnabled()) operation.LogInfoMessage(cmd, result.ToString());
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(cmd, result.ToString());
 
         return result;
     }
@@ -118,16 +118,16 @@ internal class FlowHelper : OracleBulkSynchronizer
         var operation = args.Operation;
         // A plain delete loads only the columns needed to find the rows, while other action types
         // load the merge columns.
-        var columnMappings = operation.ActionType == BulkOperationActionType.Delete ? operation.Context.ColumnMappingsToDelete : operation.Context.ColumnMappingsToMerge;
+        var columnMappings = operation.ActionType == BulkOperationActionType.Delete ? operation.Context.ReorderedColumns : operation.Context.AddedColumns;
 
         if (connection == null) connection = args.Context.Connection;
 
-        var dataReader = args.DataWriter.CreateReader(columnMappings.Select(x => x.Reference), args.Operation.CancellationToken);
+        var dataReader = args.DataSource.ToDataReader(columnMappings.Select(x => x.Reference), args.Operation.CancellationToken);
 
         // Rows go to the temporary table named by TableNameTmp, not to the target table. The
         // method always returns true once the loader returns, because any failure surfaces as an
         // exception.
-        ProviderBulkCopyHelper.WriteDevartOracleLoader(connection, args.TableNameTmp, columnMappings.ToArray(), dataReader);
+        ProviderBulkCopyHelper.WriteDevartOracleLoader(connection, args.TemporaryTableName, columnMappings.ToArray(), dataReader);
 
         return true;
     }

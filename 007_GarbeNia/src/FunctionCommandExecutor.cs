@@ -101,14 +101,14 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
                 if (@this.IsLoggingEnabled())
                 {
                     // The command is recorded before it runs, and the affected row count after.
-                    @this.SetLastQueryValue(cmd);
+                    @this.LogCommandExecuting(cmd);
                 }
 
                 cmd.ExecuteNonQuery();
 
                 if (@this.IsLoggingEnabled())
                 {
-                    @this.SetRowsAffected(Conn);
+                    @this.LogConnectionOpened(Conn);
                 }
             }
 
@@ -193,7 +193,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
                 if (@this.IsLoggingEnabled())
                 {
-                    @this.SetLastQueryValue(cmd);
+                    @this.LogCommandExecuting(cmd);
                 }
 
                 // The procedure's result sets are read instead of running a non-query, so that
@@ -212,7 +212,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
                 if (@this.IsLoggingEnabled())
                 {
                     // Replaces the logged value with the number of result sets returned.
-                    @this.SetLastQueryValue(cmd, $"{dataSet.Tables.Count} tables");
+                    @this.LogCommandExecuted(cmd, $"{dataSet.Tables.Count} tables");
                 }
 
                 // Only the first row of the first result set is used. With no result rows the
@@ -342,14 +342,14 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
                 if (@this.IsLoggingEnabled())
                 {
-                    @this.SetLastQueryValue(cmd);
+                    @this.LogCommandExecuting(cmd);
                 }
 
                 cmd.ExecuteNonQuery();
 
                 if (@this.IsLoggingEnabled())
                 {
-                    @this.SetRowsAffected(Conn);
+                    @this.LogConnectionOpened(Conn);
                 }
             }
 

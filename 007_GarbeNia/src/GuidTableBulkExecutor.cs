@@ -23,7 +23,7 @@ internal class GuidTableBulkExecutor
 			ParallelEnabled = true,
 			ResolutionCheckEnabled = false,
 			SuppressDirectInsert = true,
-			TempTableNameGeneration = TemporaryTableNameGenerationType.Guid
+			TempTableNameGeneration = TemporaryTableNameGenerationType.Default
 		};
 
 		// A new execution object is built per call, so every run gets its own GUID-based temporary

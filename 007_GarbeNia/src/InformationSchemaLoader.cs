@@ -46,14 +46,14 @@ using GarbeNia.Internal;
                 // the same name is recorded in naq.
                 foreach (GarbeNia.Internal.InformationSchema.Column column in value.Columns)
                 {
-                    value.nak.Add(column.Name, column);
-                    if (value.nal.ContainsKey(column.Name))
+                    value.ColumnsByName.Add(column.Name, column);
+                    if (value.ColumnsByNameInsensitive.ContainsKey(column.Name))
                     {
-                        value.naq.Add(column.Name);
+                        value.DuplicateNames.Add(column.Name);
                     }
                     else
                     {
-                        value.nal.Add(column.Name, column);
+                        value.ColumnsByNameInsensitive.Add(column.Name, column);
                     }
                 }
                 if (!this.CurrentOperation.DisableInformationSchemaCache)
@@ -230,7 +230,7 @@ using GarbeNia.Internal;
                                     }
                                     if (column.IsIdentity)
                                     {
-                                        table.naj = column;
+                                        table.IdentityColumn = column;
                                     }
                                     if (column.IsPrimaryKey)
                                     {
@@ -263,7 +263,7 @@ using GarbeNia.Internal;
                                             if (identityColumn != null && isIdentity == 1)
                                             {
                                                 identityColumn.IsIdentity = true;
-                                                table.naj = identityColumn;
+                                                table.IdentityColumn = identityColumn;
                                             }
                                         }
                                     }
@@ -471,11 +471,11 @@ using GarbeNia.Internal;
         /// Loads the target table's layout and skips the read when a cached copy already exists, in
         /// which case it returns null.
         /// </summary>
-        internal override GarbeNia.Internal.InformationSchema.Table __nbc07fdc0d074166add6118ab()
+        internal override GarbeNia.Internal.InformationSchema.Table GetSubsetTable()
         {
             return this.GetTableSchema(false, new string[]
             {
-                this.CurrentOperation.iig.TargetName
+                this.CurrentOperation.Context.TargetName
             });
         }
 

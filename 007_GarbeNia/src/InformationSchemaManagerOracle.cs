@@ -23,10 +23,10 @@ class TableSchemaLoader : BulkSchemaProvider
         try
         {
             if (bulkOperation.IsLoggingEnabled())
-                bulkOperation.OpenConnection(command);
+                bulkOperation.LogCommandExecuting(command);
             var wait = command.ExecuteReader(behavior);
             if (bulkOperation.IsLoggingEnabled())
-                bulkOperation.CloseConnection(command, "SqlDataReader");
+                bulkOperation.LogCommandExecuted(command, "SqlDataReader");
             dr = wait;
         }
         catch (DbException exception)
@@ -37,7 +37,7 @@ class TableSchemaLoader : BulkSchemaProvider
                 return RetryOrThrow(bulkOperation, retryAttempt, exception, i => ExecuteReaderWithRetry(command, behavior, bulkOperation, i));
 
             if (bulkOperation.IsLoggingEnabled())
-                bulkOperation.RollbackConnection(exception);
+                bulkOperation.LogError(exception);
             // Bare throw keeps the provider's original stack trace.
             throw;
         }
@@ -112,12 +112,12 @@ class TableSchemaLoader : BulkSchemaProvider
             {
                 // ColumnNamesDictionary.Add throws on a duplicate name; ColumnNamesList instead
                 // records repeats as ambiguous.
-                table.ColumnNamesDictionary.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
 
-                if (table.ColumnNamesList.ContainsKey(column.Name))
-                    table.AmbiguousColumnsList.Add(column.Name);
+                if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
+                    table.DuplicateNames.Add(column.Name);
                 else
-                    table.ColumnNamesList.Add(column.Name, column);
+                    table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
 
             if (!CurrentOperation.DisableInformationSchemaCache)
@@ -196,39 +196,39 @@ class TableSchemaLoader : BulkSchemaProvider
                             switch (colType)
                             {
                                 case processVer when precision == 0 && (scale == 0 || scale == -127):
-                                    column.DbTypeName = string.Format("{0}({1})", typeName, colSize);
+                                    column.TypeDefinition = string.Format("{0}({1})", typeName, colSize);
                                     break;
                                 case processVer when precision != 0 && scale == -127:
-                                    column.DbTypeName = string.Format("{0}({1})", typeName, precision);
+                                    column.TypeDefinition = string.Format("{0}({1})", typeName, precision);
                                     break;
 
                                 case 16:
                                 case 18:
                                 case 22:
                                 case 28:
-                                    column.DbTypeName = string.Format("{0}({1})", typeName, colSize);
+                                    column.TypeDefinition = string.Format("{0}({1})", typeName, colSize);
                                     break;
 
                                 case 27:
-                                    column.DbTypeName = string.Format("TIMESTAMP ({0}) WITH TIME ZONE", scale);
+                                    column.TypeDefinition = string.Format("TIMESTAMP ({0}) WITH TIME ZONE", scale);
                                     break;
                                 case 12:
-                                    column.DbTypeName = string.Format("INTERVAL DAY ({0}) TO SECOND ({1})", precision, scale);
+                                    column.TypeDefinition = string.Format("INTERVAL DAY ({0}) TO SECOND ({1})", precision, scale);
                                     break;
 
                                 default:
                                     // Zero parts are dropped: precision 10 and scale 2 give
                                     // "NUMBER(10, 2)", precision 10 and scale 0 give "NUMBER(10)".
                                     if (precision == 0 && scale == 0)
-                                        column.DbTypeName = typeName;
+                                        column.TypeDefinition = typeName;
                                     else
                                         if (precision != 0 && scale == 0)
-                                        column.DbTypeName = string.Format("{0}({1})", typeName, precision);
+                                        column.TypeDefinition = string.Format("{0}({1})", typeName, precision);
                                     else
                                     if (precision == 0 && scale != 0)
-                                        column.DbTypeName = string.Format("{0}({1})", typeName, scale);
+                                        column.TypeDefinition = string.Format("{0}({1})", typeName, scale);
                                     else
-                                        column.DbTypeName = string.Format("{0}({1}, {2})", typeName, precision, scale);
+                                        column.TypeDefinition = string.Format("{0}({1}, {2})", typeName, precision, scale);
                                     break;
                             }
 
@@ -301,7 +301,7 @@ end;
         return tables;
     }
 
-    internal override Table GetTableFromDB()
+    internal override Table GetSubsetTable()
     {
         return GetTable(false, new[] { CurrentOperation.Context.TargetName });
     }

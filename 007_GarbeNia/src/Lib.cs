@@ -8,8 +8,8 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
     {
         // The context connection is unwrapped before use, and a transaction is unwrapped only when
         // the context holds one; otherwise the copy runs without a transaction.
-        var connection = ConnectionUnwrapper2.npv(context.mes.Connection);
-        var transaction = context.mfc != null ? TransactionHelper.nwr(context.mfc) : null;
+        var connection = ConnectionUnwrapper2.npv(context.ConnectionHandle.Connection);
+        var transaction = context.Transaction != null ? TransactionHelper.nwr(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
     public override DataTable FetchDataTable(DbCommand command, BulkOperation operation, int retryAttempt = 0)
@@ -17,7 +17,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
         try
         {
             var dataSet = new DataSet();
-            if (operation.IsLoggingEnabled()) operation.ith(command);
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
             var adapter = DataAdapterFactory.CreateGlimpseAdapter(DataAdapterFactory.CreateMicrosoftSqlAdapter(operation));
             try
             {
@@ -44,7 +44,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
                 return SqlBulkProvider.InvokeWithRetry<DataTable>(operation, retryAttempt, ex, (nextAttempt) => FetchDataTable(command, operation, nextAttempt));
             // Reached for non-transient errors or when retries are off; the error is logged and
             // rethrown unchanged with its original stack.
-            if (operation.IsLoggingEnabled()) operation.itk(ex);
+            if (operation.IsLoggingEnabled()) operation.LogError(ex);
             throw;
         }
     }
@@ -52,10 +52,10 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
     {
         try
         {
-            if (operation.IsLoggingEnabled()) operation.ith(command);
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
             var result = command.ExecuteNonQuery();
             // The logged result is the affected row count as returned by ExecuteNonQuery.
-            if (operation.IsLoggingEnabled()) operation.iti(command, result.ToString());
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(command, result.ToString());
             return result;
         }
         catch (DbException ex)
@@ -64,14 +64,14 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
             // the attempt number carried forward by the callback.
             if (DbExceptionExtensions.IsTransientDbError(ex) && operation.RetryCount > 0)
                 return SqlBulkProvider.InvokeWithRetry<int>(operation, retryAttempt, ex, (nextAttempt) => ExecuteNonQueryWithRetry(command, operation, nextAttempt));
-            if (operation.IsLoggingEnabled()) operation.itk(ex);
+            if (operation.IsLoggingEnabled()) operation.LogError(ex);
             throw;
         }
     }
     public override void BulkInsert(BulkContext context)
     {
-        var connection = ConnectionUnwrapper2.npv(context.mes.Connection);
-        var transaction = context.mfc != null ? TransactionHelper.nwr(context.mfc) : null;
+        var connection = ConnectionUnwrapper2.npv(context.ConnectionHandle.Connection);
+        var transaction = context.Transaction != null ? TransactionHelper.nwr(context.Transaction) : null;
         // The last argument starts the insert at zero.
         BulkInsertCore(context, connection, transaction, 0);
     }
@@ -124,27 +124,27 @@ internal class MySqlCommandExecutor : BulkSqlProvider
     public override DataSet RunDataSetQuery(DbCommand command, BulkOperation operation)
     {
         var dataSet = new DataSet();
-        if (operation.IsLoggingEnabled()) operation.ith(command);
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
         // The reader is closed before the result is logged, so the table count reflects a finished
         // load.
         using (var reader = command.ExecuteReader()) GarbeNia.MySqlDataAdapter.Fill(reader, dataSet);
-        if (operation.IsLoggingEnabled()) operation.iti(command, dataSet.Tables.Count + " tables");
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(command, dataSet.Tables.Count + " tables");
         return dataSet;
     }
     public override DataTable RunDataTableQuery(DbCommand command, BulkOperation operation)
     {
         var table = new DataTable();
-        if (operation.IsLoggingEnabled()) operation.ith(command);
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
         // Logs the row count after the reader has been fully consumed and closed.
         using (var reader = command.ExecuteReader()) GarbeNia.MySqlDataAdapter.Fill(reader, table);
-        if (operation.IsLoggingEnabled()) operation.iti(command, table.Rows.Count + " rows");
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(command, table.Rows.Count + " rows");
         return table;
     }
     public override int RunNonQuery(DbCommand command, BulkOperation operation)
     {
-        if (operation.IsLoggingEnabled()) operation.ith(command);
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
         var result = command.ExecuteNonQuery();
-        if (operation.IsLoggingEnabled()) operation.iti(command, result.ToString());
+        if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(command, result.ToString());
         return result;
     }
 }
@@ -203,8 +203,8 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
 {
     public override void BulkCopy(BulkContext context)
     {
-        var connection = ConnectionUnwrapper2.npw(context.mes.Connection);
-        var transaction = context.mfc != null ? TransactionHelper.nwt(context.mfc) : null;
+        var connection = ConnectionUnwrapper2.npw(context.ConnectionHandle.Connection);
+        var transaction = context.Transaction != null ? TransactionHelper.nwt(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
     public override DataTable FetchDataTable(DbCommand command, BulkOperation operation, int retryAttempt = 0)
@@ -212,7 +212,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
         try
         {
             var dataSet = new DataSet();
-            if (operation.IsLoggingEnabled()) operation.ith(command);
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
             // A plain SqlCommand gets the SQL Server adapter directly; any other command type gets
             // that adapter wrapped first, so the same Fill call works for wrapped commands.
             if (command.GetType().IsOfTypeName("SqlCommand"))
@@ -250,7 +250,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
             // next attempt number; all other errors are logged and rethrown.
             if (DbExceptionExtensions.IsTransientDbError(ex) && operation.RetryCount > 0)
                 return SqlBulkProvider.InvokeWithRetry<DataTable>(operation, retryAttempt, ex, (nextAttempt) => FetchDataTable(command, operation, nextAttempt));
-            if (operation.IsLoggingEnabled()) operation.itk(ex);
+            if (operation.IsLoggingEnabled()) operation.LogError(ex);
             throw;
         }
     }
@@ -258,23 +258,23 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
     {
         try
         {
-            if (operation.IsLoggingEnabled()) operation.ith(command);
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuting(command);
             var result = command.ExecuteNonQuery();
-            if (operation.IsLoggingEnabled()) operation.iti(command, result.ToString());
+            if (operation.IsLoggingEnabled()) operation.LogCommandExecuted(command, result.ToString());
             return result;
         }
         catch (DbException ex)
         {
             if (DbExceptionExtensions.IsTransientDbError(ex) && operation.RetryCount > 0)
                 return SqlBulkProvider.InvokeWithRetry<int>(operation, retryAttempt, ex, (nextAttempt) => ExecuteNonQueryWithRetry(command, operation, nextAttempt));
-            if (operation.IsLoggingEnabled()) operation.itk(ex);
+            if (operation.IsLoggingEnabled()) operation.LogError(ex);
             throw;
         }
     }
     public override void BulkInsert(BulkContext context)
     {
-        var connection = ConnectionUnwrapper2.npw(context.mes.Connection);
-        var transaction = context.mfc != null ? TransactionHelper.nwt(context.mfc) : null;
+        var connection = ConnectionUnwrapper2.npw(context.ConnectionHandle.Connection);
+        var transaction = context.Transaction != null ? TransactionHelper.nwt(context.Transaction) : null;
         BulkInsertCore(context, connection, transaction, 0);
     }
 }

@@ -53,9 +53,9 @@ internal class MySqlDialect : SubsetOperationBase
         throw new Exception(string.Format(ExceptionMessage.Type_NotSupported, typeName, "MySQL"));
     }
 
-    internal override Table GetTable()
+    internal override Table GetSubsetTable()
     {
-        var table = new Table() { Name = CurrentOperation.Context.TableName };
+        var table = new Table() { Name = CurrentOperation.Context.TargetName };
         // The connection stays open only for the column read and is released when the opener is
         // disposed.
         using (var connectionOpener = new PooledConnectionOpener(CurrentOperation))
@@ -80,7 +80,7 @@ internal class MySqlDialect : SubsetOperationBase
             using (var command = connectionHolder.Connection.CreateCommand())
             {
                 command.Transaction = CurrentOperation.Transaction;
-                command.CommandText = "SELECT * FROM " + CurrentOperation.Context.TableName + " LIMIT 0";
+                command.CommandText = "SELECT * FROM " + CurrentOperation.Context.TargetName + " LIMIT 0";
                 // LIMIT 0 returns no rows, only the result schema. KeyInfo is needed so that IsKey
                 // and IsAutoIncrement are filled in the schema table.
                 using (var reader = command.ExecuteReader(System.Data.CommandBehavior.KeyInfo))
@@ -96,7 +96,7 @@ internal class MySqlDialect : SubsetOperationBase
                             IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
                             IsIdentity = Convert.ToBoolean(row["IsAutoIncrement"]),
                             DbType = (int)row["ProviderType"],
-                            AllowDBNull = Convert.ToBoolean(row["AllowDBNull"])
+                            IsNullable = Convert.ToBoolean(row["AllowDBNull"])
                         };
                         // If more than one column reports auto-increment, the last one read stays
                         // as IdentityColumn.
@@ -152,7 +152,7 @@ AND table_name = @TableName
                 // matches INFORMATION_SCHEMA text. For example, "`shop`.`orders`" becomes schema
                 // "shop" and table "orders". Any other form is used as the table name, with the
                 // connection's current database as the schema.
-                var splitted = CurrentOperation.Context.TableName.Split('.');
+                var splitted = CurrentOperation.Context.TargetName.Split('.');
                 if (splitted.Length == 2)
                 {
                     tableNameParameter.Value = splitted[1].Replace("`", "");
@@ -160,7 +160,7 @@ AND table_name = @TableName
                 }
                 else
                 {
-                    tableNameParameter.Value = CurrentOperation.Context.TableName.Replace("`", "");
+                    tableNameParameter.Value = CurrentOperation.Context.TargetName.Replace("`", "");
                     schemaNameParameter.Value = connectionHolder.Connection.Database.Replace("`", "");
                 }
 
@@ -201,7 +201,7 @@ AND table_name = @TableName
                             DbType = GetTypeCode(dataType),
                             Precision = precision,
                             Scale = scale,
-                            AllowDBNull = allowDBNull
+                            IsNullable = allowDBNull
                         };
 
 
@@ -227,16 +227,16 @@ AND table_name = @TableName
 
         foreach (var column in table.Columns)
         {
-            table.ColumnsDictionary.Add(column.Name, column);
+            table.ColumnsByName.Add(column.Name, column);
             // OrdinalDictionary keeps the first column seen for each name. Later columns with the
             // same name are only recorded in DuplicateNames.
-            if (table.OrdinalDictionary.ContainsKey(column.Name))
+            if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
                 table.DuplicateNames.Add(column.Name);
             }
             else
             {
-                table.OrdinalDictionary.Add(column.Name, column);
+                table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
         }
     }
@@ -250,7 +250,7 @@ AND table_name = @TableName
             // The name combines the dialect type, server, database and table. The same table name
             // on another server or database therefore gives a different name, e.g.
             // "...MySqlDialect;host.shop.orders".
-            var subsetName = GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + CurrentOperation.Context.TableName;
+            var subsetName = GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + CurrentOperation.Context.TargetName;
             return subsetName;
         }
     }

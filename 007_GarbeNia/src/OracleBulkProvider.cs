@@ -66,14 +66,14 @@ internal class OracleBulkProvider : BulkExecutor
 
         if (context.IsLoggingEnabled())
         {
-            context.BeforeExecuteNonQuery(command);
+            context.LogCommandExecuting(command);
         }
 
         int numberOfRowAffected = command.ExecuteNonQuery();
 
         if (context.IsLoggingEnabled())
         {
-            context.AfterExecuteNonQuery(command, numberOfRowAffected.ToString());
+            context.LogCommandExecuted(command, numberOfRowAffected.ToString());
         }
 
         return numberOfRowAffected;
@@ -96,7 +96,7 @@ internal class OracleBulkProvider : BulkExecutor
             {
                 object outputValue = row[columnMapping.CollationName + "_zzzinserted"];
 
-                context.InputEntities.SetValue(insertIndex, columnMapping.Reference, outputValue);
+                context.CurrentData.SetValue(insertIndex, columnMapping.Reference, outputValue);
             }
         }
     }
@@ -107,7 +107,7 @@ internal class OracleBulkProvider : BulkExecutor
 
     internal void ReadOutputParameters(BulkContext context, DbCommand command)
     {
-        for (int i = context.StartIndex; i <= context.EndIndex; i++)
+        for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
         {
             for (int j = 0; j < context.Operation.Context.DefaultColumns.Count; j++)
             {
@@ -118,11 +118,11 @@ internal class OracleBulkProvider : BulkExecutor
 
                 // Output parameters hold one array per column, indexed relative to the batch
                 // start. For example, with StartIndex 100, entity 103 reads element 3.
-                object result = ((dynamic)value)[i - context.StartIndex];
+                object result = ((dynamic)value)[i - context.CurrentIndex];
 
                 if (result == null)
                 {
-                    context.InputEntities.SetValue(i, columnMapping.Reference, DBNull.Value);
+                    context.CurrentData.SetValue(i, columnMapping.Reference, DBNull.Value);
                     continue;
                 }
 
@@ -166,19 +166,19 @@ internal class OracleBulkProvider : BulkExecutor
                         }
                     }
 
-                    context.InputEntities.SetValue(i, columnMapping.Reference, result);
+                    context.CurrentData.SetValue(i, columnMapping.Reference, result);
                     continue;
                 }
 
                 if (Convert.ToBoolean(propertyIsNull.GetValue(result, null)))
                 {
-                    context.InputEntities.SetValue(i, columnMapping.Reference, DBNull.Value);
+                    context.CurrentData.SetValue(i, columnMapping.Reference, DBNull.Value);
                     continue;
                 }
 
                 var propertyValueGet = propertyValue.GetValue(result, null);
 
-                context.InputEntities.SetValue(i, columnMapping.Reference, propertyValueGet);
+                context.CurrentData.SetValue(i, columnMapping.Reference, propertyValueGet);
             }
         }
     }
@@ -201,7 +201,7 @@ internal class OracleBulkProvider : BulkExecutor
     {
         int number = ExecuteBulkCommand(command, context.Operation, 0);
 
-        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, number);
+        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, number);
         context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Deleted, number);
     }
 
@@ -241,7 +241,7 @@ internal class OracleBulkProvider : BulkExecutor
 
         int number = ExecuteBulkCommand(command, context.Operation, 0);
 
-        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, number);
+        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, number);
         context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, number);
 
         if (mustUpdate)
@@ -320,7 +320,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         var rowAffected = ExecuteBulkCommand(insertCommand, context.Operation, 0);
 
-        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, rowAffected);
+        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, rowAffected);
         context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, rowAffected);
 
         var queryDrop = command.Connection.CreateCommand();
@@ -362,7 +362,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         rowAffected = ExecuteBulkCommand(command, context.Operation, 0);
 
-        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, rowAffected);
+        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, rowAffected);
         context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Updated, rowAffected);
 
         // The full value arrays are kept in parameter order, because the rerun replaces each
@@ -492,7 +492,7 @@ ON COMMIT PRESERVE DEFINITION";
 
             rowAffected = ExecuteBulkCommand(command, context.Operation, 0);
 
-            context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, rowAffected);
+            context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, rowAffected);
             context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Inserted, rowAffected);
 
             // Parameters are put back at their original positions so that allDbValues[j] lines up
@@ -577,7 +577,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         var rowAffected = ExecuteBulkCommand(command, context.Operation, 0);
 
-        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, rowAffected);
+        context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, rowAffected);
         context.Operation.AddAffectedRows(BulkOperation.AffectedRowKind.Updated, rowAffected);
 
         if (mustUpdate)

@@ -8,7 +8,7 @@ using GarbeNia;
 /// <summary>
 /// Oracle bulk executor. Rows are staged in temporary tables, and generated values plus audit data
 /// are read back from output queries. Every table added to TemporaryTables is dropped by
-/// DropTemporaryTables.
+/// OnActionAborted.
 /// </summary>
 internal class OracleBulkSynchronizer : BulkExecutor
 {
@@ -41,7 +41,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
 
     /// <summary>
     /// Works on a cloned command so the caller's command text stays intact. The identity table is
-    /// registered in TemporaryTables so DropTemporaryTables removes it even if later steps throw.
+    /// registered in TemporaryTables so OnActionAborted removes it even if later steps throw.
     /// </summary>
     public void PrepareSequenceIndex(BulkContext context, DbCommand command)
     {
@@ -152,7 +152,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         foreach (DataRow row in dataTable.Rows)
         {
             AuditEntry auditEntry = null;
-            bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+            bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 
             if (row["DRALAVEL_action"].ToString() == "INSERT")
             {
@@ -259,7 +259,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
             var primaryRow = pair.Primary;
             var secondaryRow = pair.Secondary;
             AuditEntry auditEntry = null;
-            bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+            bulkOperation.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 
             if (primaryRow["DRALAVEL_action"].ToString() == "INSERT")
             {
@@ -345,7 +345,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
             var dataTable = new DataTable();
             if (bulkOperation.IsLoggingEnabled())
             {
-                bulkOperation.LogCommand(command);
+                bulkOperation.LogCommandExecuting(command);
             }
 
             using (var adapter = DataAdapterFactory.CreateOracleAdapter())
@@ -356,7 +356,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
 
             if (bulkOperation.IsLoggingEnabled())
             {
-                bulkOperation.LogResult(command, dataTable.Rows.Count.ToString() + " rows");
+                bulkOperation.LogCommandExecuted(command, dataTable.Rows.Count.ToString() + " rows");
             }
 
             return dataTable;
@@ -370,7 +370,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
 
             if (bulkOperation.IsLoggingEnabled())
             {
-                bulkOperation.LogException(ex);
+                bulkOperation.LogError(ex);
             }
 
             throw;
@@ -384,13 +384,13 @@ internal class OracleBulkSynchronizer : BulkExecutor
     {
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogCommand(command);
+            bulkOperation.LogCommandExecuting(command);
         }
         int result = command.ExecuteNonQuery();
 
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogResult(command, result.ToString());
+            bulkOperation.LogCommandExecuted(command, result.ToString());
         }
 
         return result;
@@ -490,7 +490,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         ExecuteCommand(command, data.Operation, 0);
     }
 
-    public override void DropTemporaryTables(BulkContext data)
+    public override void OnActionAborted(BulkContext data)
     {
         using (var connectionHandle = CreateConnectionHandle(data))
         {
@@ -690,7 +690,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         throw new Exception("BulkSynchronize is not yet supported for Oracle.");
     }
 
-    public override DbCommand CreateTemporaryTableCommand(BulkContext data, DbCommand command)
+    public override DbCommand BuildMergeCommand(BulkContext data, DbCommand command)
     {
         command.Transaction = data.Transaction;
         command.CommandTimeout = data.Operation.Context.TimeoutSeconds;
@@ -698,12 +698,12 @@ internal class OracleBulkSynchronizer : BulkExecutor
         return command;
     }
 
-    public override DbCommand CreateTemporaryTableCommand(BulkContext data)
+    public override DbCommand BuildMergeCommand(BulkContext data)
     {
         var command = data.ConnectionHandle.Connection.CreateCommand();
         command.Transaction = data.Transaction;
         command.CommandTimeout = data.Operation.Context.TimeoutSeconds;
-        return CreateTemporaryTableCommand(data, command);
+        return BuildMergeCommand(data, command);
     }
 
     /// <summary>
@@ -712,14 +712,14 @@ internal class OracleBulkSynchronizer : BulkExecutor
     /// </summary>
     public override void OnMergeAction(BulkContext data)
     {
-        using (var command = CreateTemporaryTableCommand(data))
+        using (var command = BuildMergeCommand(data))
         {
             ExecuteCommand(command, data.Operation, 0);
             data.TemporaryTables.Value.Add(data.TemporaryTableName);
         }
     }
 
-    public override DbCommand CreateDropTableCommand(BulkContext data, DbCommand command)
+    public override DbCommand BuildUpdateCommand(BulkContext data, DbCommand command)
     {
         command.Transaction = data.Transaction;
         command.CommandTimeout = data.Operation.Context.TimeoutSeconds;
@@ -727,21 +727,21 @@ internal class OracleBulkSynchronizer : BulkExecutor
         return command;
     }
 
-    public override DbCommand CreateDropTableCommand(BulkContext data)
+    public override DbCommand BuildUpdateCommand(BulkContext data)
     {
         var command = data.ConnectionHandle.Connection.CreateCommand();
         command.Transaction = data.Transaction;
         command.CommandTimeout = data.Operation.Context.TimeoutSeconds;
-        return CreateDropTableCommand(data, command);
+        return BuildUpdateCommand(data, command);
     }
 
     /// <summary>
     /// The temporary table is truncated before it is dropped, and is removed from the list so
-    /// DropTemporaryTables does not try to drop it again.
+    /// OnActionAborted does not try to drop it again.
     /// </summary>
     public override void OnUpdateAction(BulkContext data)
     {
-        using (var command = CreateDropTableCommand(data))
+        using (var command = BuildUpdateCommand(data))
         {
             RunTempTableCleanup(data, command);
             ExecuteCommand(command, data.Operation, 0);

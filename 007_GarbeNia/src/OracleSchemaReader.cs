@@ -20,14 +20,14 @@ internal class OracleSchemaReader : SubsetOperationBase
     {
         if (bulk.IsLoggingEnabled())
         {
-            bulk.AddCacheIndexEsInternalCommand(command);
+            bulk.LogCommandExecuting(command);
         }
 
         var dr = command.ExecuteReader(behavior);
 
         if (bulk.IsLoggingEnabled())
         {
-            bulk.AddCacheIndexEsInternalSqlDataReader(command, "SqlDataReader");
+            bulk.LogCommandExecuted(command, "SqlDataReader");
         }
 
         return dr;
@@ -98,17 +98,17 @@ internal class OracleSchemaReader : SubsetOperationBase
 
                 foreach (var column in table.Columns)
                 {
-                    table.ColumnsMappingSource.Add(column.Name, column);
+                    table.ColumnsByName.Add(column.Name, column);
                     // A name seen before in this table is recorded as a duplicate and the first
                     // column keeps the ColumnsMapping entry. ColumnsMappingSource.Add throws on a
                     // repeated name.
-                    if (table.ColumnsMapping.ContainsKey(column.Name))
+                    if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
                     {
-                        table.ColumnsMappingSourceDuplicate.Add(column.Name);
+                        table.DuplicateNames.Add(column.Name);
                     }
                     else
                     {
-                        table.ColumnsMapping.Add(column.Name, column);
+                        table.ColumnsByNameInsensitive.Add(column.Name, column);
                     }
                 }
 
@@ -172,7 +172,7 @@ internal class OracleSchemaReader : SubsetOperationBase
 
                             var column = new Column
                             {
-                                TempName = $"COL_{Convert.ToInt32(row["ColumnOrdinal"])}",
+                                Alias = $"COL_{Convert.ToInt32(row["ColumnOrdinal"])}",
                                 EscapedName = "\"" + row["ColumnName"] + "\"",
                                 Name = row["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
@@ -203,27 +203,27 @@ internal class OracleSchemaReader : SubsetOperationBase
                             // supported type means adding a branch here.
                             if (oracleDbType == 101)
                             {
-                                column.DataTypeSqlServer = "BFILE";
+                                column.TypeDefinition = "BFILE";
                             }
                             else if (oracleDbType == 102)
                             {
-                                column.DataTypeSqlServer = "BLOB";
+                                column.TypeDefinition = "BLOB";
                             }
                             else if (oracleDbType == 103)
                             {
-                                column.DataTypeSqlServer = "BYTE";
+                                column.TypeDefinition = "BYTE";
                             }
                             else if (oracleDbType == 104)
                             {
-                                column.DataTypeSqlServer = "CHAR(" + dataType + ")";
+                                column.TypeDefinition = "CHAR(" + dataType + ")";
                             }
                             else if (oracleDbType == 105)
                             {
-                                column.DataTypeSqlServer = "CLOB";
+                                column.TypeDefinition = "CLOB";
                             }
                             else if (oracleDbType == 106)
                             {
-                                column.DataTypeSqlServer = "DATE";
+                                column.TypeDefinition = "DATE";
                             }
                             else if (oracleDbType == 107 || oracleDbType == 111 || oracleDbType == 112 || oracleDbType == 113)
                             {
@@ -233,78 +233,78 @@ internal class OracleSchemaReader : SubsetOperationBase
                                 // and scale 2 give NUMBER(10,2).
                                 if (numericPrecision == null && numericScale == 0)
                                 {
-                                    column.DataTypeSqlServer = "NUMBER";
+                                    column.TypeDefinition = "NUMBER";
                                 }
                                 else if (numericPrecision == null && numericScale == null)
                                 {
-                                    column.DataTypeSqlServer = "NUMBER";
+                                    column.TypeDefinition = "NUMBER";
                                 }
                                 else if (numericPrecision == 38 && numericScale == 127)
                                 {
-                                    column.DataTypeSqlServer = "NUMBER";
+                                    column.TypeDefinition = "NUMBER";
                                 }
                                 else
                                 {
-                                    column.DataTypeSqlServer = $"NUMBER({numericPrecision},{numericScale})";
+                                    column.TypeDefinition = $"NUMBER({numericPrecision},{numericScale})";
                                 }
                             }
                             else if (oracleDbType == 109)
                             {
-                                column.DataTypeSqlServer = "LONG";
+                                column.TypeDefinition = "LONG";
                             }
                             else if (oracleDbType == 110)
                             {
-                                column.DataTypeSqlServer = "LONGRAW";
+                                column.TypeDefinition = "LONGRAW";
                             }
                             else if (oracleDbType == 114)
                             {
                                 // For interval and timestamp codes the precision and scale columns
                                 // hold the field precisions; a null value leaves empty
                                 // parentheses.
-                                column.DataTypeSqlServer = $"INTERVAL DAY({numericPrecision}) TO SECOND({numericScale})";
+                                column.TypeDefinition = $"INTERVAL DAY({numericPrecision}) TO SECOND({numericScale})";
                             }
                             else if (oracleDbType == 115)
                             {
-                                column.DataTypeSqlServer = $"INTERVAL YEAR({numericPrecision}) TO MONTH";
+                                column.TypeDefinition = $"INTERVAL YEAR({numericPrecision}) TO MONTH";
                             }
                             else if (oracleDbType == 116)
                             {
-                                column.DataTypeSqlServer = "NCLOB";
+                                column.TypeDefinition = "NCLOB";
                             }
                             else if (oracleDbType == 117)
                             {
-                                column.DataTypeSqlServer = "NCHAR(" + dataType + ")";
+                                column.TypeDefinition = "NCHAR(" + dataType + ")";
                             }
                             else if (oracleDbType == 119)
                             {
-                                column.DataTypeSqlServer = "NVARCHAR2(" + dataType + ")";
+                                column.TypeDefinition = "NVARCHAR2(" + dataType + ")";
                             }
                             else if (oracleDbType == 120)
                             {
-                                column.DataTypeSqlServer = "RAW(" + dataType + ")";
+                                column.TypeDefinition = "RAW(" + dataType + ")";
                             }
                             else if (oracleDbType == 123)
                             {
-                                column.DataTypeSqlServer = "TIMESTAMP(" + numericScale + ")";
+                                column.TypeDefinition = "TIMESTAMP(" + numericScale + ")";
                             }
                             else if (oracleDbType == 126)
                             {
-                                column.DataTypeSqlServer = "VARCHAR2(" + dataType + ")";
+                                column.TypeDefinition = "VARCHAR2(" + dataType + ")";
                             }
                             else if (oracleDbType == 132)
                             {
-                                column.DataTypeSqlServer = "BINARY_DOUBLE";
+                                column.TypeDefinition = "BINARY_DOUBLE";
                             }
                             else if (oracleDbType == 133)
                             {
-                                column.DataTypeSqlServer = "BINARY_FLOAT";
+                                column.TypeDefinition = "BINARY_FLOAT";
                             }
 
                             // When several columns report IsIdentity, the last one read becomes
                             // table.Identity.
                             if (column.IsIdentity)
                             {
-                                table.Identity = column;
+                                table.IdentityColumn = column;
                             }
                             if (column.IsPrimaryKey)
                             {
@@ -323,7 +323,7 @@ internal class OracleSchemaReader : SubsetOperationBase
         return returnTables;
     }
 
-    internal override Table SelectTableColumns()
+    internal override Table GetSubsetTable()
     {
         return LoadTable(false, CurrentOperation.Context.TargetName);
     }
@@ -412,7 +412,7 @@ internal class OracleSchemaReader : SubsetOperationBase
         {
             table.Columns.Add(new Column
             {
-                TempName = "COL_" + columnName,
+                Alias = "COL_" + columnName,
                 EscapedName = '"' + columnName + '"',
                 Name = columnName,
                 Ordinal = 0x7ffffffe,

@@ -184,7 +184,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
             if (row["$action"].ToString() == "NOACTION") continue;
 
-            bulk.AddAffectedRows(BulkOperation.AffectedRowKind.Total, 1);
+            bulk.AddAffectedRows(BulkOperation.AffectedRowKind.Affected, 1);
 
             if (row["$action"].ToString() == "INSERT")
             {
@@ -265,7 +265,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
     public virtual void ExecuteBulkCopy(BulkContext context)
     {
-        this.ExecuteBinaryImport(context, context.ConnectionSource.Connection, context.Transaction);
+        this.ExecuteBinaryImport(context, context.ConnectionHandle.Connection, context.Transaction);
     }
 
     public void ExecuteBinaryImport(BulkContext context,
@@ -310,7 +310,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         using (writer)
         {
-            IDataReader reader = context.DataWriter.CreateReader(propertyMappings.Select(x => x.Reference), bulk.CancellationToken);
+            IDataReader reader = context.DataSource.ToDataReader(propertyMappings.Select(x => x.Reference), bulk.CancellationToken);
             while (reader.Read())
             {
                 ProviderBulkCopyHelper.StartNpgsqlRow(writer);
@@ -455,7 +455,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         if (bulk.IsLoggingEnabled())
         {
-            bulk.LogCommand(dbCommand);
+            bulk.LogCommandExecuting(dbCommand);
         }
 
         // Unpreparing happens before execution, so an option-driven unprepare affects the command
@@ -479,7 +479,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         if (bulk.IsLoggingEnabled())
         {
-            bulk.LogCommandResult(dbCommand, dataSet.Tables.Count + " tables");
+            bulk.LogCommandExecuted(dbCommand, dataSet.Tables.Count + " tables");
         }
 
         return dataSet;
@@ -493,7 +493,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         if (bulk.IsLoggingEnabled())
         {
-            bulk.LogCommand(dbCommand);
+            bulk.LogCommandExecuting(dbCommand);
         }
 
         if (bulk.UsePostgreSqlUnprepare)
@@ -515,7 +515,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         if (bulk.IsLoggingEnabled())
         {
-            bulk.LogCommandResult(dbCommand, dataTable.Rows.Count + " rows");
+            bulk.LogCommandExecuted(dbCommand, dataTable.Rows.Count + " rows");
         }
 
         return dataTable;
@@ -527,7 +527,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
     {
         if (bulk.IsLoggingEnabled())
         {
-            bulk.LogCommand(dbCommand);
+            bulk.LogCommandExecuting(dbCommand);
         }
 
         if (bulk.UsePostgreSqlUnprepare)
@@ -547,7 +547,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         if (bulk.IsLoggingEnabled())
         {
-            bulk.LogCommandResult(dbCommand, row.ToString());
+            bulk.LogCommandExecuted(dbCommand, row.ToString());
         }
 
         return row;
@@ -564,7 +564,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
     public virtual void InsertIntoTemporaryTable(BulkContext context)
     {
-        this.ExecuteTemporaryTableInsert(context, context.ConnectionSource.Connection, context.Transaction, 0);
+        this.ExecuteTemporaryTableInsert(context, context.ConnectionHandle.Connection, context.Transaction, 0);
     }
 
     public bool ExecuteTemporaryTableInsert(BulkContext context,
@@ -609,7 +609,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         using (writer)
         {
-            IDataReader reader = context.DataWriter.CreateReader(propertyMappings.Select(x => x.Reference), bulk.CancellationToken);
+            IDataReader reader = context.DataSource.ToDataReader(propertyMappings.Select(x => x.Reference), bulk.CancellationToken);
             while (reader.Read())
             {
                 ProviderBulkCopyHelper.StartNpgsqlRow(writer);
@@ -764,7 +764,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
                 foreach (var item in getInsertedIndex)
                 {
                     var value = row[item.Item1];
-                    context.DataWriter.SetValue(index, item.Item2, value);
+                    context.DataSource.SetValue(index, item.Item2, value);
                 }
             }
         }
@@ -847,7 +847,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                dt.Rows[i]["ZZZ_Index"] = context.StartIndex + i;
+                dt.Rows[i]["ZZZ_Index"] = context.CurrentIndex + i;
             }
 
             ApplyInsertedValues(context, dt);
@@ -914,13 +914,13 @@ internal class PostgreSqlBulkWriter : BulkExecutor
             {
                 bool hasCustomFilter;
                 if (bulk.ActionType == BulkOperationActionType.Merge &&
-                    (!string.IsNullOrEmpty(bulk.MergeCustomFilter) || bulk.Context.RowVersionColumns.Count > 0 || bulk.Context.TimestampColumns.Count > 0))
+                    (!string.IsNullOrEmpty(bulk.MergeMatchedAndFormula) || bulk.Context.RowVersionColumns.Count > 0 || bulk.Context.TimestampColumns.Count > 0))
                 {
                     hasCustomFilter = true;
                 }
                 else if (bulk.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    hasCustomFilter = !string.IsNullOrEmpty(bulk.SynchronizeCustomFilter) || bulk.Context.CustomSourceColumns.Count > 0 || bulk.Context.VariableLengthColumns.Count > 0;
+                    hasCustomFilter = !string.IsNullOrEmpty(bulk.SynchronizeMatchedAndFormula) || bulk.Context.CustomSourceColumns.Count > 0 || bulk.Context.VariableLengthColumns.Count > 0;
                 }
                 else
                 {
@@ -937,7 +937,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
                 int outputIndex = 0;
                 int missingIndex = 0;
-                int startIndex = context.StartIndex;
+                int startIndex = context.CurrentIndex;
 
                 try
                 {
@@ -966,7 +966,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
                                 // indexes that are in the indexed set, not the ones absent from
                                 // it. Finding more such indexes than missing rows is treated as an
                                 // error rather than silently overflowing.
-                                for (int index = startIndex; index <= context.EndIndex; index++)
+                                for (int index = startIndex; index <= context.MaxIndex; index++)
                                 {
                                     if (indexes.Contains(index))
                                     {
@@ -1105,7 +1105,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
     {
         BulkOperation bulk = context.Operation;
 
-        using (DbCommand command = context.ConnectionSource.Connection.CreateCommand())
+        using (DbCommand command = context.ConnectionHandle.Connection.CreateCommand())
         {
             command.Transaction = bulk.InternalTransaction;
             command.CommandTimeout = bulk.Context.TimeoutSeconds;
@@ -1126,7 +1126,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
         }
     }
 
-    public override DbCommand CreateMergeCommand(BulkContext context, DbCommand command)
+    public override DbCommand BuildMergeCommand(BulkContext context, DbCommand command)
     {
         command.Transaction = context.Transaction;
         command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
@@ -1134,12 +1134,12 @@ internal class PostgreSqlBulkWriter : BulkExecutor
         return command;
     }
 
-    public override DbCommand CreateMergeCommand(BulkContext context)
+    public override DbCommand BuildMergeCommand(BulkContext context)
     {
-        DbCommand command = context.ConnectionSource.Connection.CreateCommand();
+        DbCommand command = context.ConnectionHandle.Connection.CreateCommand();
         command.Transaction = context.Transaction;
         command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
-        return CreateMergeCommand(context, command);
+        return BuildMergeCommand(context, command);
     }
 
     /// <summary>
@@ -1148,7 +1148,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
     /// </summary>
     public string BuildCommandText(BulkContext context)
     {
-        DbCommand command = context.ConnectionSource.Connection.CreateCommand();
+        DbCommand command = context.ConnectionHandle.Connection.CreateCommand();
         Hooks.BuildClusteredIndexCommand(context, command);
         command.CommandText += Environment.NewLine;
         Hooks.BuildAnalyzeCommand(context, command);
@@ -1160,7 +1160,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
         BulkOperation bulk = context.Operation;
         bool isSnapshot = false;
 
-        using (DbCommand command = CreateMergeCommand(context))
+        using (DbCommand command = BuildMergeCommand(context))
         {
             // Under snapshot isolation, or on Azure, or when disabled, the clustered-index and
             // analyze commands on the temporary table are not appended.
@@ -1176,7 +1176,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
         }
     }
 
-    public override DbCommand CreateUpdateCommand(BulkContext context, DbCommand command)
+    public override DbCommand BuildUpdateCommand(BulkContext context, DbCommand command)
     {
         command.Transaction = context.Transaction;
         command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
@@ -1184,17 +1184,17 @@ internal class PostgreSqlBulkWriter : BulkExecutor
         return command;
     }
 
-    public override DbCommand CreateUpdateCommand(BulkContext context)
+    public override DbCommand BuildUpdateCommand(BulkContext context)
     {
-        DbCommand command = context.ConnectionSource.Connection.CreateCommand();
+        DbCommand command = context.ConnectionHandle.Connection.CreateCommand();
         command.Transaction = context.Transaction;
         command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
-        return CreateUpdateCommand(context, command);
+        return BuildUpdateCommand(context, command);
     }
 
     public override void OnUpdateAction(BulkContext context)
     {
-        using (DbCommand command = CreateUpdateCommand(context))
+        using (DbCommand command = BuildUpdateCommand(context))
         {
             ExecuteNonQueryCommand(command, context.Operation, 0);
         }

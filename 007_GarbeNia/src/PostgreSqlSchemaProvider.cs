@@ -59,7 +59,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
         {
             if (bulkOperation.IsLoggingEnabled())
             {
-                bulkOperation.SetProviderFactory(command);
+                bulkOperation.LogCommandExecuting(command);
             }
 
             if (bulkOperation.UsePostgreSqlUnprepare)
@@ -71,7 +71,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
 
             if (bulkOperation.IsLoggingEnabled())
             {
-                bulkOperation.ProviderTypeInfo(command, "SqlDataReader");
+                bulkOperation.LogCommandExecuted(command, "SqlDataReader");
             }
 
             dr = result;
@@ -91,7 +91,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
             {
                 if (bulkOperation.IsLoggingEnabled())
                 {
-                    bulkOperation.ProviderTypeException(sqlException);
+                    bulkOperation.LogError(sqlException);
                 }
                 throw;
             }
@@ -109,7 +109,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
             {
                 if (dmlClass.IsLoggingEnabled())
                 {
-                    dmlClass.ProviderTypeWarning(sqlException, dmlClass.RetryInterval);
+                    dmlClass.LogRetry(sqlException, dmlClass.RetryInterval);
                 }
                 // This blocks the calling thread for the whole interval. A zero interval retries
                 // at once and only logs the warning.
@@ -119,7 +119,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
             {
                 if (dmlClass.IsLoggingEnabled())
                 {
-                    dmlClass.ProviderTypeWarning(sqlException, dmlClass.RetryInterval);
+                    dmlClass.LogRetry(sqlException, dmlClass.RetryInterval);
                 }
             }
 
@@ -132,7 +132,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
             var retryException = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", dmlClass.RetryCount), sqlException);
             if (dmlClass.IsLoggingEnabled())
             {
-                dmlClass.ProviderTypeException(retryException);
+                dmlClass.LogError(retryException);
             }
             throw retryException;
         }
@@ -227,17 +227,17 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
 
             foreach (var column in table.Columns)
             {
-                table.ColumnsDictionary.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
                 // A name that repeats case-insensitively keeps the first column in the insensitive
                 // dictionary, and the repeat is recorded as duplicated. The case-sensitive Add
                 // throws if the exact name repeats.
-                if (table.ColumnsDictionaryInsensitive.ContainsKey(column.Name))
+                if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
                 {
-                    table.ColumnsDictionarySensitiveColumnsDuplicated.Add(column.Name);
+                    table.DuplicateNames.Add(column.Name);
                 }
                 else
                 {
-                    table.ColumnsDictionaryInsensitive.Add(column.Name, column);
+                    table.ColumnsByNameInsensitive.Add(column.Name, column);
                 }
             }
 
@@ -314,7 +314,7 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
                                     Precision = Convert.ToInt32(datarow["NumericPrecision"]),
                                     Scale = Convert.ToInt32(datarow["NumericScale"]),
                                     DataTypeName = schemaTable.Columns.Contains("DataTypeName") ? datarow["DataTypeName"].ToString() : "",
-                                    AllowDBNull = Convert.ToBoolean(datarow["AllowDBNull"])
+                                    IsNullable = Convert.ToBoolean(datarow["AllowDBNull"])
                                 };
 
                                 // The values are overwritten for every column, so the re-check
@@ -862,7 +862,7 @@ WHERE {0} TABLE_NAME = @tableName
                         column.Scale = sqlReader.IsDBNull(sqlReader.GetOrdinal("NumericScale"))
                             ? 0
                             : sqlReader.GetInt32(sqlReader.GetOrdinal("NumericScale"));
-                        column.AllowDBNull = string.Equals(sqlReader.GetString(sqlReader.GetOrdinal("AllowDBNull")),
+                        column.IsNullable = string.Equals(sqlReader.GetString(sqlReader.GetOrdinal("AllowDBNull")),
                             "YES",
                             StringComparison.OrdinalIgnoreCase);
                         // information_schema gives no length for types other than character types,
@@ -1036,7 +1036,7 @@ WHERE {0} TABLE_NAME = @tableName
     /// The cache is bypassed here, so the target table is always read fresh and GetTables returns
     /// it.
     /// </summary>
-    internal override Table LoadTargetTable()
+    internal override Table GetSubsetTable()
     {
         return GetTables(false, new string[] {CurrentOperation.Context.TargetName});
     }
@@ -1053,7 +1053,7 @@ WHERE {0} TABLE_NAME = @tableName
         // parameter budget. For example, 2090 / 10 columns gives 209 rows, and MaxBatchSize
         // becomes the smaller of its current value and 209.
         var maxRows = maxParameters / columnCount;
-        CurrentOperation.MaxBatchSize = Math.Min(CurrentOperation.MaxBatchSize, maxRows);
+        CurrentOperation.Context.BatchSize = Math.Min(CurrentOperation.Context.BatchSize, maxRows);
     }
 
     internal override List<BulkContext> GetSubsetColumns()

@@ -301,7 +301,7 @@ internal class ProviderBulkCopyHelper
         for (int i = 0; i < columns.Length; i++)
         {
             var column = columns[i];
-            if (column.SchemaColumn != null && column.SchemaColumn.DataType == "LONG")
+            if (column.SchemaColumn != null && column.SchemaColumn.DataTypeName == "LONG")
             {
                 indexLong = i;
             }
@@ -323,7 +323,7 @@ internal class ProviderBulkCopyHelper
         }
 
         var columnsDataReader = columns.Select(i => i.Reference);
-        IDataReader dataReader = dataWriter.CreateDataReader(columnsDataReader, bulkContext.BulkOperation.CancellationToken);
+        IDataReader dataReader = dataWriter.ToDataReader(columnsDataReader, bulkContext.Operation.CancellationToken);
         oracleBulkCopyWriter(connection, tableName, columns, dataReader);
     }
 

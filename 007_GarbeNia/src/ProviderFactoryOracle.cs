@@ -37,12 +37,12 @@ class ArrayBindWriter : OracleBulkProvider
         }
 
         if (bulkOperation.IsLoggingEnabled())
-            bulkOperation.OpenConnection(command);
+            bulkOperation.LogCommandExecuting(command);
 
         var result = command.ExecuteNonQuery();
 
         if (bulkOperation.IsLoggingEnabled())
-            bulkOperation.CloseConnection(command, result.ToString());
+            bulkOperation.LogCommandExecuted(command, result.ToString());
 
         return result;
     }
@@ -59,7 +59,7 @@ class ArrayBindWriter : OracleBulkProvider
     /// </summary>
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new DefaultConnectionOpener(context.Connection);
+        return new DefaultConnectionOpener(context.ConnectionHandle);
     }
 }
 #endregion

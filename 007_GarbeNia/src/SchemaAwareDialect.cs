@@ -21,7 +21,7 @@ internal class SchemaAwareDialect : SubsetOperationBase
     /// Reads the column layout by running a one-row query with key info and turning each schema row
     /// into a Column.
     /// </summary>
-    internal override Table GetTable()
+    internal override Table GetSubsetTable()
     {
         // Rewrites this target name before the query, so the layout and the cache key both use the
         // replacement table.
@@ -81,10 +81,10 @@ internal class SchemaAwareDialect : SubsetOperationBase
         // to ColumnsLowerDuplicateHash instead.
         foreach (var column in result.Columns)
         {
-            result.ColumnsHash.Add(column.Name, column);
+            result.ColumnsByName.Add(column.Name, column);
 
-            if (result.ColumnsLowerHash.ContainsKey(column.Name)) result.ColumnsLowerDuplicateHash.Add(column.Name); 
-            else result.ColumnsLowerHash.Add(column.Name, column);
+            if (result.ColumnsByNameInsensitive.ContainsKey(column.Name)) result.DuplicateNames.Add(column.Name); 
+            else result.ColumnsByNameInsensitive.Add(column.Name, column);
         }
         return result;
     }

@@ -54,7 +54,7 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
     /// Method to get Table information.
     /// </summary>
     /// <returns>Returns a <see cref="Table"/>.</returns>
-    internal override Table GetInformation_NEW()
+    internal override Table GetSubsetTable()
     {
         var table = new Table() { Name = CurrentOperation.Context.TargetName };
 
@@ -89,7 +89,7 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
                         {
                             // Only one identity column is kept; if several were reported, the last
                             // one read wins.
-                            table.Identity = column;
+                            table.IdentityColumn = column;
                         }
 
                         if (column.IsPrimaryKey)
@@ -169,15 +169,15 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
             // and are listed as duplicated.
             foreach (var column in table.Columns)
             {
-                table.ColumnsDic.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
 
-                if (table.ColumnsDicInsensitive.ContainsKey(column.Name))
+                if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
                 {
-                    table.ColumnsDicInsensitiveDuplicated.Add(column.Name);
+                    table.DuplicateNames.Add(column.Name);
                 }
                 else
                 {
-                    table.ColumnsDicInsensitive.Add(column.Name, column);
+                    table.ColumnsByNameInsensitive.Add(column.Name, column);
                 }
             }
         }

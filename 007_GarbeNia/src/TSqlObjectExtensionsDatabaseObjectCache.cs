@@ -75,6 +75,9 @@ internal class BulkOperationState
     internal bool IsNameQuoted;
     internal bool IsCompleted;
 
+    /// <summary>The cache key of the destination table, built by the provider.</summary>
+    internal string SubsetName;
+
     /// <summary>
     /// All lists start empty rather than null, so callers can add or enumerate without a null
     /// check.
@@ -144,6 +147,18 @@ internal class BulkOperationState
 
             RawName = value;
         }
+    }
+
+    /// <summary>True when the destination table has a sql_variant column.</summary>
+    internal bool HasSqlVariant
+    {
+        get { return SchemaTable != null && SchemaTable.Columns.Any(x => string.Equals(x.DataTypeName, "sql_variant", StringComparison.OrdinalIgnoreCase)); }
+    }
+
+    /// <summary>True when the connection is a Microsoft.Data.SqlClient one rather than System.Data.SqlClient.</summary>
+    internal bool UseMicrosoftDataSqlClient(BulkOperation operation)
+    {
+        return operation.Connection != null && operation.Connection.GetType().FullName.StartsWith("Microsoft.Data.SqlClient", StringComparison.Ordinal);
     }
 
     /// <summary>

@@ -20,12 +20,12 @@ class TableSchemaProvider : OracleSchemaReader
         {
             if ((bulkOperation.IsLoggingEnabled()))
             {
-                bulkOperation.ith(command);
+                bulkOperation.LogCommandExecuting(command);
             }
             DbDataReader result = command.ExecuteReader(behavior);
             if ((bulkOperation.IsLoggingEnabled()))
             {
-                bulkOperation.iti(command, "SqlDataReader");
+                bulkOperation.LogCommandExecuted(command, "SqlDataReader");
             }
             return result;
         }
@@ -33,7 +33,7 @@ class TableSchemaProvider : OracleSchemaReader
         {
             if ((bulkOperation.IsLoggingEnabled()))
             {
-                bulkOperation.itk(ex);
+                bulkOperation.LogError(ex);
             }
             throw;
         }
@@ -102,16 +102,16 @@ class TableSchemaProvider : OracleSchemaReader
             {
                 // Add throws on a duplicate name, so this map assumes the reader returns each
                 // column name once per table.
-                table.nak.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
                 // nak keeps every column by name; a repeated name is recorded once in naq and only
                 // its first column stays in nal.
-                if ((table.nal.ContainsKey(column.Name)))
+                if ((table.ColumnsByNameInsensitive.ContainsKey(column.Name)))
                 {
-                    table.naq.Add(column.Name);
+                    table.DuplicateNames.Add(column.Name);
                 }
                 else
                 {
-                    table.nal.Add(column.Name, column);
+                    table.ColumnsByNameInsensitive.Add(column.Name, column);
                 }
             }
             // With the cache disabled the tables are still read and returned, just not stored.
@@ -157,14 +157,14 @@ class TableSchemaProvider : OracleSchemaReader
                             int columnSize = Convert.ToInt32(row["ColumnSize"]);
                             var column = new Column()
                             {
-                                nac = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString(),
+                                Alias = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString(),
                                 EscapedName = "\"" + row["ColumnName"] + "\"",
                                 Name = row["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
                                 Size = Convert.ToInt32(row["ColumnSize"]),
                                 IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
                                 DbType = (int)row["ProviderType"],
-                                nae = row["AllowDBNull"].ToString() != "False",
+                                IsNullable = row["AllowDBNull"].ToString() != "False",
                             };
                             int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
                             int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
@@ -173,22 +173,22 @@ class TableSchemaProvider : OracleSchemaReader
                             switch (providerType)
                             {
                                 case 101:
-                                    column.naa = "BFILE";
+                                    column.TypeDefinition = "BFILE";
                                     break;
                                 case 102:
-                                    column.naa = "BLOB";
+                                    column.TypeDefinition = "BLOB";
                                     break;
                                 case 103:
-                                    column.naa = "BYTE";
+                                    column.TypeDefinition = "BYTE";
                                     break;
                                 case 104:
-                                    column.naa = "CHAR(" + columnSize.ToString() + ")";
+                                    column.TypeDefinition = "CHAR(" + columnSize.ToString() + ")";
                                     break;
                                 case 105:
-                                    column.naa = "CLOB";
+                                    column.TypeDefinition = "CLOB";
                                     break;
                                 case 106:
-                                    column.naa = "DATE";
+                                    column.TypeDefinition = "DATE";
                                     break;
                                 case 107:
                                 case 108:
@@ -201,55 +201,55 @@ class TableSchemaProvider : OracleSchemaReader
                                     if ((!precision.HasValue && (scale == 0 || !scale.HasValue))
                                         || (precision == 38 && scale == 127))
                                     {
-                                        column.naa = "NUMBER";
+                                        column.TypeDefinition = "NUMBER";
                                     }
                                     else
                                     {
                                         // Otherwise the declared precision and scale are kept,
                                         // e.g. precision 10 and scale 2 give NUMBER(10,2).
-                                        column.naa = "NUMBER(" + precision.ToString() + "," + scale.ToString() + ")";
+                                        column.TypeDefinition = "NUMBER(" + precision.ToString() + "," + scale.ToString() + ")";
                                     }
                                     break;
                                 case 109:
-                                    column.naa = "LONG";
+                                    column.TypeDefinition = "LONG";
                                     break;
                                 case 110:
-                                    column.naa = "LONGRAW";
+                                    column.TypeDefinition = "LONGRAW";
                                     break;
                                 case 114:
                                     // Missing precision or scale format as empty text inside the
                                     // parentheses.
-                                    column.naa = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
+                                    column.TypeDefinition = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
                                     break;
                                 case 115:
-                                    column.naa = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
+                                    column.TypeDefinition = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
                                     break;
                                 case 116:
-                                    column.naa = "NCLOB";
+                                    column.TypeDefinition = "NCLOB";
                                     break;
                                 case 117:
-                                    column.naa = "NCHAR(" + columnSize.ToString() + ")";
+                                    column.TypeDefinition = "NCHAR(" + columnSize.ToString() + ")";
                                     break;
                                 case 119:
-                                    column.naa = "NVARCHAR2(" + columnSize.ToString() + ")";
+                                    column.TypeDefinition = "NVARCHAR2(" + columnSize.ToString() + ")";
                                     break;
                                 case 120:
-                                    column.naa = "RAW(" + columnSize.ToString() + ")";
+                                    column.TypeDefinition = "RAW(" + columnSize.ToString() + ")";
                                     break;
                                 case 123:
-                                    column.naa = "TIMESTAMP(" + scale.ToString() + ")";
+                                    column.TypeDefinition = "TIMESTAMP(" + scale.ToString() + ")";
                                     break;
                                 case 125:
-                                    column.naa = "TIMESTAMP(" + scale.ToString() + ") with time zone";
+                                    column.TypeDefinition = "TIMESTAMP(" + scale.ToString() + ") with time zone";
                                     break;
                                 case 126:
-                                    column.naa = "VARCHAR2(" + columnSize.ToString() + ")";
+                                    column.TypeDefinition = "VARCHAR2(" + columnSize.ToString() + ")";
                                     break;
                                 case 132:
-                                    column.naa = "BINARY_DOUBLE";
+                                    column.TypeDefinition = "BINARY_DOUBLE";
                                     break;
                                 case 133:
-                                    column.naa = "BINARY_FLOAT";
+                                    column.TypeDefinition = "BINARY_FLOAT";
                                     break;
                             }
 
@@ -257,7 +257,7 @@ class TableSchemaProvider : OracleSchemaReader
                             // an earlier one.
                             if (column.IsIdentity)
                             {
-                                table.naj = column;
+                                table.IdentityColumn = column;
                             }
                             if (column.IsPrimaryKey)
                             {
@@ -273,7 +273,7 @@ class TableSchemaProvider : OracleSchemaReader
         return tables;
     }
 
-    internal override Table __nbc07fdc0d074166add6118ab()
+    internal override Table GetSubsetTable()
     {
         return GetTable(false, CurrentOperation.Context.TargetName);
     }

@@ -11,12 +11,12 @@ internal class TableSchemaReader : SubsetOperationBase {
     public System.Data.Common.DbDataReader ExecuteSchemaReader(System.Data.Common.DbCommand dbCommand, System.Data.CommandBehavior commandBehavior, GarbeNia.BulkOperation bulkOperation, int ordinal = 0) {
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogBeforeExecuteReader(dbCommand);
+            bulkOperation.LogCommandExecuting(dbCommand);
         }
         System.Data.Common.DbDataReader dr = dbCommand.ExecuteReader(commandBehavior);
         if (bulkOperation.IsLoggingEnabled())
         {
-            bulkOperation.LogAfterExecuteReader(dbCommand, "SqlDataReader");
+            bulkOperation.LogCommandExecuted(dbCommand, "SqlDataReader");
         }
         return dr;
     }
@@ -147,17 +147,17 @@ internal class TableSchemaReader : SubsetOperationBase {
 
             foreach (var tableColumn in table.Columns)
             {
-                table.ColumnByName.Add(tableColumn.Name, tableColumn);
+                table.ColumnsByName.Add(tableColumn.Name, tableColumn);
 
                 // A second column with the same name goes to MultiColumns instead of overwriting
                 // the first entry.
-                if (table.ColumnByNameWithoutSensitive.ContainsKey(tableColumn.Name))
+                if (table.ColumnsByNameInsensitive.ContainsKey(tableColumn.Name))
                 {
-                    table.MultiColumns.Add(tableColumn.Name);
+                    table.DuplicateNames.Add(tableColumn.Name);
                 }
                 else
                 {
-                    table.ColumnByNameWithoutSensitive.Add(tableColumn.Name, tableColumn);
+                    table.ColumnsByNameInsensitive.Add(tableColumn.Name, tableColumn);
                 }
             }
 
@@ -192,7 +192,7 @@ internal class TableSchemaReader : SubsetOperationBase {
 
         return string.Join(Environment.NewLine, lstQuery);
     }
-    internal override GarbeNia.Internal.InformationSchema.Table GetTableInformation()
+    internal override GarbeNia.Internal.InformationSchema.Table GetSubsetTable()
     {
         string tableName = this.CurrentOperation.Context.TargetName;
         return this.GetTableSchema(false, tableName);
@@ -210,7 +210,7 @@ internal class TableSchemaReader : SubsetOperationBase {
         var maxBatchSize = maxParams / countColumns;
 
         // The batch size only ever shrinks here, never grows past what was set.
-        CurrentOperation.ihh = Math.Min(this.CurrentOperation.ihh, maxBatchSize);
+        CurrentOperation.Context.BatchSize = Math.Min(this.CurrentOperation.Context.BatchSize, maxBatchSize);
     }
     internal override BulkExecutor TargetContext
     {

@@ -29,7 +29,7 @@ internal class TempTableBulkExecutor
                         && (!bulkOperation.HasColumnEncrypted || bulkOperation.UseTempDbForColumnEncrypted);
 
         bulkExecution.TempTableNameGeneration = useTempDb
-            ? TemporaryTableNameGenerationType.TempDb
+            ? TemporaryTableNameGenerationType.HashGuid
             : TemporaryTableNameGenerationType.Default;
 
         return bulkExecution.Execute();

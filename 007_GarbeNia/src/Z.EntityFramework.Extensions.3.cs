@@ -314,9 +314,9 @@ internal class RetryingConnectionOpener : ConnectionHolder
                 {
                     try
                     {
-                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.itm(CurrentConnection);
+                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogConnectionOpening(CurrentConnection);
                         Connection.Open();
-                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.itn(CurrentConnection);
+                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogConnectionOpened(CurrentConnection);
                         break; //success
                     }
                     catch (System.Data.Common.DbException ex)
@@ -331,7 +331,7 @@ internal class RetryingConnectionOpener : ConnectionHolder
                             // throws. That makes three Open calls in all.
                             if ((attempted) < bulkOperation.RetryCount - 1)
                             {
-                                if (bulkOperation.IsLoggingEnabled()) bulkOperation.itj(ex, bulkOperation.RetryInterval);
+                                if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
                                 // A zero interval skips the sleep, so retries then follow each
                                 // other at once on the calling thread.
                                 if (bulkOperation.RetryInterval != System.TimeSpan.Zero) System.Threading.Thread.Sleep(bulkOperation.RetryInterval);
@@ -341,10 +341,10 @@ internal class RetryingConnectionOpener : ConnectionHolder
                             // The original transient exception is kept as the inner exception, so
                             // callers can still inspect the provider error after retries run out.
                             System.Exception exception = new System.Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulkOperation.RetryCount), ex);
-                            if (bulkOperation.IsLoggingEnabled()) bulkOperation.itl(exception);
+                            if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogError(exception);
                             throw exception;
                         }
-                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.itk(ex);
+                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogError(ex);
                         throw;
                     }
                 }
@@ -364,9 +364,9 @@ internal class RetryingConnectionOpener : ConnectionHolder
             {
                 try
                 {
-                    if (bulkOperation.IsLoggingEnabled()) bulkOperation.itm(CurrentConnection);
+                    if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogConnectionOpening(CurrentConnection);
                     Connection.Open();
-                    if (bulkOperation.IsLoggingEnabled()) bulkOperation.itn(CurrentConnection);
+                    if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogConnectionOpened(CurrentConnection);
                     break; //success
                 }
                 catch (System.Data.Common.DbException ex)
@@ -379,16 +379,16 @@ internal class RetryingConnectionOpener : ConnectionHolder
                         // there are two Open calls.
                         if ((attempted) < bulkOperation.RetryCount - 1)
                         {
-                            if (bulkOperation.IsLoggingEnabled()) bulkOperation.itj(ex, bulkOperation.RetryInterval);
+                            if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
                             if (bulkOperation.RetryInterval != System.TimeSpan.Zero) System.Threading.Thread.Sleep(bulkOperation.RetryInterval);
                             attempted++;
                             continue; // try again
                         }
                         System.Exception exception = new System.Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulkOperation.RetryCount), ex);
-                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.itl(exception);
+                        if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogError(exception);
                         throw exception;
                     }
-                    if (bulkOperation.IsLoggingEnabled()) bulkOperation.itk(ex);
+                    if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogError(ex);
                     throw;
                 }
             }

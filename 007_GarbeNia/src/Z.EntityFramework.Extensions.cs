@@ -422,12 +422,12 @@ internal partial class AsyncFieldLoader
                         }
                         catch
                         {
-                            ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.ihw);
+                            ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.TransactionIsolationLevel);
                         }
                     }
                     else
                     {
-                        ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.ihw);
+                        ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.TransactionIsolationLevel);
                     }
 
                     // These branches return, so the ambient enlistment at the end never runs when

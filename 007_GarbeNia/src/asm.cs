@@ -18,12 +18,12 @@ internal class BulkCopyWriter : BulkSqlProvider
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext i)
     {
-        return new DirectConnectionOpener(i.mer);
+        return new DirectConnectionOpener(i.Operation);
     }
 
     public virtual void ExecuteBulkCopy(BulkContext i)
     {
-        this.RunBulkCopy(i, i.mes.Connection, i.mfc);
+        this.RunBulkCopy(i, i.ConnectionHandle.Connection, i.Transaction);
     }
 
     // Methods
@@ -31,20 +31,20 @@ internal class BulkCopyWriter : BulkSqlProvider
     {
         int columnIndex = default;
         ColumnMappingState column = default;
-        GarbeNia.BulkOperation bulkOperation = i.mer;
+        GarbeNia.BulkOperation bulkOperation = i.Operation;
         // A null connection falls back to the context's own connection, so callers may pass null.
         if (s is null)
         {
-            s = i.mes.Connection;
+            s = i.ConnectionHandle.Connection;
         }
 
         dynamic mySqlBulkCopy = ProviderBulkCopyHelper.CreateMySqlBulkCopy(bulkOperation, s, @as);
-        mySqlBulkCopy.BulkCopyTimeout = bulkOperation.Context.mqo;
-        mySqlBulkCopy.DestinationTableName = bulkOperation.Context.odc;
+        mySqlBulkCopy.BulkCopyTimeout = bulkOperation.Context.TimeoutSeconds;
+        mySqlBulkCopy.DestinationTableName = bulkOperation.Context.TargetName;
         // The igo flag chooses which of the two column lists drives both the column mapping and
         // the reader. The two must come from the same list so that mapping index n matches reader
         // column n.
-        var mapping = i.mer.igo ? bulkOperation.Context.mqz : bulkOperation.Context.mqy;
+        var mapping = i.Operation.InsertKeepIdentity ? bulkOperation.Context.ExpressionColumns : bulkOperation.Context.SkippedColumns;
 
         // Each destination column is mapped by its position in the list. For example, entry 0 maps
         // to reader column 0, named after its schema column.
@@ -58,7 +58,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         // provider default is left in place.
         if (bulkOperation.DelayIntervalValue > 0)
         {
-            mySqlBulkCopy.NotifyAfter = bulkOperation.Context.mqn;
+            mySqlBulkCopy.NotifyAfter = bulkOperation.Context.BatchSize;
         }
 
         if (bulkOperation.IsLoggingEnabled())
@@ -69,7 +69,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         System.Data.IDataReader dataReaderCustom = null;
         // The reader yields the mapped references in the same order as the mapping list, and
         // honours the operation's cancellation token.
-        dataReaderCustom = i.meo.__nc1f2b4b3c8d9f1c2cb5cc969(mapping.Select(p => p.Reference), i.mer.CancellationToken);
+        dataReaderCustom = i.CurrentData.ToDataReader(mapping.Select(p => p.Reference), i.Operation.CancellationToken);
         try
         {
             mySqlBulkCopy.WriteToServer(dataReaderCustom);
@@ -107,7 +107,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         System.Data.DataSet dataSet = new System.Data.DataSet();
         if (s.IsLoggingEnabled())
         {
-            s.ith(i);
+            s.LogCommandExecuting(i);
         }
 
         using (System.Data.Common.DbDataReader dataReader = i.ExecuteReader())
@@ -120,7 +120,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         if (s.IsLoggingEnabled())
         {
             // The log records the number of tables filled, not the number of rows.
-            s.iti(i, dataSet.Tables.Count.ToString() + " tables");
+            s.LogCommandExecuted(i, dataSet.Tables.Count.ToString() + " tables");
         }
 
         return dataSet;
@@ -130,7 +130,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         System.Data.DataTable dataTable = new System.Data.DataTable();
         if (s.IsLoggingEnabled())
         {
-            s.ith(i);
+            s.LogCommandExecuting(i);
         }
 
         using (System.Data.Common.DbDataReader dataReader = i.ExecuteReader())
@@ -141,7 +141,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         if (s.IsLoggingEnabled())
         {
             // The log records the number of rows read into the table.
-            s.iti(i, dataTable.Rows.Count.ToString() + " rows");
+            s.LogCommandExecuted(i, dataTable.Rows.Count.ToString() + " rows");
         }
 
         return dataTable;
@@ -150,14 +150,14 @@ internal class BulkCopyWriter : BulkSqlProvider
     {
         if (s.IsLoggingEnabled())
         {
-            s.ith(i);
+            s.LogCommandExecuting(i);
         }
 
         int num = i.ExecuteNonQuery();
         if (s.IsLoggingEnabled())
         {
             // The log records the affected-row count returned by ExecuteNonQuery.
-            s.iti(i, num.ToString());
+            s.LogCommandExecuted(i, num.ToString());
         }
 
         return num;
@@ -170,14 +170,14 @@ internal class BulkCopyWriter : BulkSqlProvider
     /// This issues UNLOCK TABLES on a separately opened handle, using the operation's timeout and
     /// transaction. Any error is swallowed, so this step never throws.
     /// </summary>
-    public override void __nff8c0dca41cfb35f2bafe21d(BulkContext i)
+    public override void OnActionAborted(BulkContext i)
     {
         using (ConnectionHolder dataReaderCustom = this.CreateConnectionHandle(i))
         {
             using (System.Data.Common.DbCommand dbCommand = dataReaderCustom.Connection.CreateCommand())
             {
-                dbCommand.CommandTimeout = i.mer.Context.mqo;
-                dbCommand.Transaction = i.mfc;
+                dbCommand.CommandTimeout = i.Operation.Context.TimeoutSeconds;
+                dbCommand.Transaction = i.Transaction;
                 try
                 {
                     dbCommand.CommandText = "UNLOCK TABLES;";
@@ -198,7 +198,7 @@ internal class LocalInfileChecker
         // The result is cached on the context, so the reflection call and the server query run
         // only the first time. Every later call reuses the stored value, even if the server
         // setting changes afterwards.
-        if (!bulkOperation.Context.msj.nbf.HasValue)
+        if (!bulkOperation.Context.SchemaTable.IsLocalInfileEnabled.HasValue)
         {
             // Check if LOAD DATA LOCAL INFILE is enabled in the MySQL server
             if (bulkOperation.Connection != null)
@@ -254,11 +254,11 @@ internal class LocalInfileChecker
 
             // The flag is stored even when Connection is null, so in that case it stays false for
             // this context.
-            bulkOperation.Context.msj.nbf = isEnabled;
+            bulkOperation.Context.SchemaTable.IsLocalInfileEnabled = isEnabled;
         }
 
-        // The cached flag is passed on as BulkCopyDisabled.
-        return (new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = bulkOperation.Context.msj.nbf.Value, ParallelEnabled = true, ResolutionCheckEnabled = false }).Execute();
+        // Bulk copy is disabled when the cached check found LOCAL INFILE off.
+        return (new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = !bulkOperation.Context.SchemaTable.IsLocalInfileEnabled.Value, ParallelEnabled = true, ResolutionCheckEnabled = false }).Execute();
     }
 }
 internal class SchemaInfoProvider : MySqlDialect
@@ -267,11 +267,11 @@ internal class SchemaInfoProvider : MySqlDialect
     private readonly BulkCopyWriter bulkCopyWriter = new BulkCopyWriter();
 
     // Methods
-    internal override GarbeNia.Internal.InformationSchema.Table __nbc07fdc0d074166add6118ab()
+    internal override GarbeNia.Internal.InformationSchema.Table GetSubsetTable()
     {
         GarbeNia.Internal.InformationSchema.Table result = new GarbeNia.Internal.InformationSchema.Table()
         {
-            Name = this.CurrentOperation.Context.odc
+            Name = this.CurrentOperation.Context.TargetName
         };
         // A direct connection is opened only for reading the schema, and it is disposed once the
         // columns are populated.
@@ -294,7 +294,7 @@ internal class SchemaInfoProvider : MySqlDialect
             string str = GetType().FullName + ";";
             str = str + dadaCon.DataSource + ".";
             str = str + dadaCon.Database + ".";
-            str += this.CurrentOperation.Context.odc;
+            str += this.CurrentOperation.Context.TargetName;
             result = str;
         }
 
@@ -339,7 +339,7 @@ internal class ParameterBinder : ParameterBinderBase
 internal class DirectBulkWriter : BulkSqlProvider
 {
     // Methods
-    public override void __nff8c0dca41cfb35f2bafe21d(BulkContext i)
+    public override void OnActionAborted(BulkContext i)
     {
         // This is the same best-effort UNLOCK TABLES step, but it runs on the reused connection
         // handle. Errors are ignored here as well.
@@ -347,8 +347,8 @@ internal class DirectBulkWriter : BulkSqlProvider
         {
             using (System.Data.Common.DbCommand dbCommand = dataReaderCustom.Connection.CreateCommand())
             {
-                dbCommand.CommandTimeout = i.mer.Context.mqo;
-                dbCommand.Transaction = i.mfc;
+                dbCommand.CommandTimeout = i.Operation.Context.TimeoutSeconds;
+                dbCommand.Transaction = i.Transaction;
                 try
                 {
                     dbCommand.CommandText = "UNLOCK TABLES;";
@@ -369,7 +369,7 @@ internal class DirectBulkWriter : BulkSqlProvider
     {
         // Unlike BulkCopyWriter, this writer reuses a connection handle instead of opening a
         // direct one.
-        return new ReusedConnectionOpener(i.mer);
+        return new ReusedConnectionOpener(i.Operation);
     }
 
     public override System.Data.DataSet RunDataSetQuery(System.Data.Common.DbCommand i, GarbeNia.BulkOperation s)
@@ -377,7 +377,7 @@ internal class DirectBulkWriter : BulkSqlProvider
         System.Data.DataSet dataSet = new System.Data.DataSet();
         if (s.IsLoggingEnabled())
         {
-            s.ith(i);
+            s.LogCommandExecuting(i);
         }
 
         using (System.Data.Common.DbDataReader dataReader = i.ExecuteReader())
@@ -387,7 +387,7 @@ internal class DirectBulkWriter : BulkSqlProvider
 
         if (s.IsLoggingEnabled())
         {
-            s.iti(i, dataSet.Tables.Count.ToString() + " tables");
+            s.LogCommandExecuted(i, dataSet.Tables.Count.ToString() + " tables");
         }
 
         return dataSet;
@@ -397,7 +397,7 @@ internal class DirectBulkWriter : BulkSqlProvider
         System.Data.DataTable dataTable = new System.Data.DataTable();
         if (s.IsLoggingEnabled())
         {
-            s.ith(i);
+            s.LogCommandExecuting(i);
         }
 
         using (System.Data.Common.DbDataReader dataReader = i.ExecuteReader())
@@ -407,7 +407,7 @@ internal class DirectBulkWriter : BulkSqlProvider
 
         if (s.IsLoggingEnabled())
         {
-            s.iti(i, dataTable.Rows.Count.ToString() + " rows");
+            s.LogCommandExecuted(i, dataTable.Rows.Count.ToString() + " rows");
         }
 
         return dataTable;
@@ -416,13 +416,13 @@ internal class DirectBulkWriter : BulkSqlProvider
     {
         if (s.IsLoggingEnabled())
         {
-            s.ith(i);
+            s.LogCommandExecuting(i);
         }
 
         int num = i.ExecuteNonQuery();
         if (s.IsLoggingEnabled())
         {
-            s.iti(i, num.ToString());
+            s.LogCommandExecuted(i, num.ToString());
         }
 
         return num;

@@ -25,7 +25,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommand(command);
+                operation.LogCommandExecuting(command);
             }
 
             // The profiler is read through reflection from a non-public "_profiler" field, so the
@@ -60,7 +60,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogException(ex);
+                operation.LogError(ex);
             }
 
             // A bare throw keeps the original stack trace.
@@ -77,7 +77,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommand(command);
+                operation.LogCommandExecuting(command);
             }
 
             // The affected row count is logged as text only after a successful execution.
@@ -85,7 +85,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommandResult(command, affectedRows.ToString());
+                operation.LogCommandExecuted(command, affectedRows.ToString());
             }
 
             result = affectedRows;
@@ -99,7 +99,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogException(ex);
+                operation.LogError(ex);
             }
 
             throw;

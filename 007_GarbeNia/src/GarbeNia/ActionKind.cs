@@ -4,16 +4,15 @@
 /// </summary>
 internal enum ActionKind
 {
-    Value0 = 0,
-    Value1 = 1,
-    Value2 = 2,
-    Value3 = 3,
-    Value4 = 4,
-    Value5 = 5,
-    Value6 = 6,
-    Value7 = 7,
-    Value8 = 8,
-    Value9 = 9
+    Execute = 0,
+    ExecuteFromTemporaryTable = 1,
+    BulkCopy = 2,
+    CreateTemporaryTable = 3,
+    InsertTemporaryTable = 4,
+    ValidateDuplicateKey = 5,
+    DropTemporaryTable = 6,
+    Batch = 7,
+    Group = 8
 }
 
 namespace GarbeNia

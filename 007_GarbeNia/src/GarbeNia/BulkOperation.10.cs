@@ -34,20 +34,20 @@ namespace GarbeNia
                     var fieldOriginal = name;
 
                     // Is property alias
-                    if (this.PropertyAliases != null)
+                    if (this.ColumnNameOverrides != null)
                     {
                         // Only an exact key match in PropertyAliases replaces the name. A name
                         // with no alias is used unchanged.
-                        if (this.PropertyAliases.ContainsKey(fieldOriginal))
+                        if (this.ColumnNameOverrides.ContainsKey(fieldOriginal))
                         {
                             //Set field with alias
-                            fieldOriginal = this.PropertyAliases[fieldOriginal];
+                            fieldOriginal = this.ColumnNameOverrides[fieldOriginal];
                         }
                     }
 
                     // The property lookup ignores case, while the column lookup below follows
                     // CaseSensitive2, so a name can match one and not the other.
-                    var property = this.Context.Metadata.GetPropertyIgnoreCase(name);
+                    var property = this.Context.Metadata.CreateAccessor(name);
 
                     // The column is looked up against the temporary table when the context says
                     // so, which lets the reference comparison below match the same column
@@ -100,7 +100,7 @@ namespace GarbeNia
                         columnMappingItem.CollationName = columnMappingItem.SchemaColumn.Name;
                         columnMappingItem.DbTypeName = columnMappingItem.SchemaColumn.EscapedName;
                         columnMappingItem.ColumnName = columnMappingItem.DbTypeName;
-                        columnMappingItem.DataTypeName = columnMappingItem.SchemaColumn.DataType;
+                        columnMappingItem.DataTypeName = columnMappingItem.SchemaColumn.Alias;
 
                         // The new mapping goes into all three lists, so later stages that read any
                         // of them will see the key column.
@@ -131,7 +131,7 @@ namespace GarbeNia
 
         private bool CanUseTransaction()
         {
-            return this.IsTransactionOwned;
+            return this.UseInternalTransaction;
         }
 
         private bool IsUnsupportedFeature()

@@ -216,7 +216,7 @@ namespace GarbeNia
             StringBuilder sb = new StringBuilder();
 
             sb.AppendLine("Original DataSource Type: " + DataSource.GetType().FullName);
-            sb.AppendLine("IsStreaming: " + Context.Metadata.IsStreaming);
+            sb.AppendLine("IsStreaming: " + Context.Metadata.IsStreaming2);
             sb.AppendLine("IteratorType: " + Context.Metadata.GetType().FullName);
 
             BulkDataWriter writer = Context.Metadata;
@@ -267,7 +267,7 @@ namespace GarbeNia
 
             if (SourceData != null)
             {
-                object enumerable = Context.Metadata.SourceObject;
+                object enumerable = Context.Metadata.Source2;
                 if (enumerable is DataTable)
                 {
                     tableName = ((DataTable)enumerable).TableName;
@@ -434,14 +434,14 @@ namespace GarbeNia
             {
                 string b = i;
 
-                if (ColumnNameMappings != null)
+                if (ColumnNameOverrides != null)
                 {
                     // The caller's rename is used only to look up the schema column. The accessor
                     // is still created from the original member name i, because that is the name
                     // the source data exposes.
-                    if (ColumnNameMappings.ContainsKey(b))
+                    if (ColumnNameOverrides.ContainsKey(b))
                     {
-                        b = ColumnNameMappings[b];
+                        b = ColumnNameOverrides[b];
                     }
                 }
                 try
@@ -454,7 +454,7 @@ namespace GarbeNia
                     mapping.CollationName = mapping.SchemaColumn.Name;
                     mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                     mapping.ColumnName = mapping.DbTypeName;
-                    mapping.DataTypeName = mapping.SchemaColumn.FormattedDataType;
+                    mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                     // A schema column that is already mapped is skipped, compared by escaped name
                     // without regard to case. This way two source members that resolve to the same

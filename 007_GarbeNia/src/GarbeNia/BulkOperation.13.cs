@@ -21,9 +21,9 @@ namespace GarbeNia
                 string propNameInDestino = null;
                 // An explicit entry in _bulkColumnMappings wins over any column name taken from
                 // the member. The key is the member path text, as in "Address.City".
-                if (_bulkColumnMappings != null && _bulkColumnMappings.ContainsKey(propNameInDestinoUserCase))
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(propNameInDestinoUserCase))
                 {
-                    propNameInDestino = _bulkColumnMappings[propNameInDestinoUserCase];
+                    propNameInDestino = ColumnNameOverrides[propNameInDestinoUserCase];
                 }
                 else if (!TryGetColumnName(lastMember, out propNameInDestino) || !TryFindColumn(propNameInDestino, Context.IsTempTable, CaseSensitive2, false))
                 {
@@ -39,7 +39,7 @@ namespace GarbeNia
                     Column propInfoInDestino = FindColumn(propNameInDestino, Context.IsTempTable, CaseSensitive2, false);
                     ColumnMappingState propMapping = new ColumnMappingState()
                     {
-                        Reference = Context.Metadata.GetReference(propOrigen),
+                        Reference = Context.Metadata.CreateAccessor(propOrigen),
                         SchemaColumn = propInfoInDestino,
                         Direction = ColumnMappingDirectionType.Input
                     };
@@ -48,7 +48,7 @@ namespace GarbeNia
                     propMapping.CollationName = propMapping.SchemaColumn.Name;
                     propMapping.DbTypeName = propMapping.SchemaColumn.EscapedName;
                     propMapping.ColumnName = propMapping.DbTypeName;
-                    propMapping.DataTypeName = propMapping.SchemaColumn.nac;
+                    propMapping.DataTypeName = propMapping.SchemaColumn.Alias;
                     // Input mappings are unique by escaped column name. A second member that
                     // resolves to the same column is ignored, so the first member listed wins.
                     if (!Context.ReadOnlyColumns.Any(x => x.DbTypeName == propMapping.DbTypeName))
@@ -81,9 +81,9 @@ namespace GarbeNia
                                                 // metadata reference. For example, member "Address"
                                                 // with property "City" gives "Address.City".
                                                 string str = propOrigen + "." + prop1.Name;
-                                                if (_bulkColumnMappings != null && _bulkColumnMappings.ContainsKey(str))
+                                                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(str))
                                                 {
-                                                    destinomappedPropName3 = _bulkColumnMappings[str];
+                                                    destinomappedPropName3 = ColumnNameOverrides[str];
                                                 }
                                                 else if (!TryGetColumnName(lastMember, out destinomappedPropName3) || !TryFindColumn(destinomappedPropName3, Context.IsTempTable, CaseSensitive2, false))
                                                 {
@@ -100,14 +100,14 @@ namespace GarbeNia
 
                                                 ColumnMappingState propMapping2 = new ColumnMappingState()
                                                 {
-                                                    Reference = Context.Metadata.GetReference(str),
+                                                    Reference = Context.Metadata.CreateAccessor(str),
                                                     SchemaColumn = FindColumn(destinomappedPropName3, Context.IsTempTable, CaseSensitive2, false),
                                                     Direction = ColumnMappingDirectionType.Input
                                                 };
                                                 propMapping2.CollationName = propMapping2.SchemaColumn.Name;
                                                 propMapping2.DbTypeName = propMapping2.SchemaColumn.EscapedName;
                                                 propMapping2.ColumnName = propMapping2.DbTypeName;
-                                                propMapping2.DataTypeName = propMapping2.SchemaColumn.nac;
+                                                propMapping2.DataTypeName = propMapping2.SchemaColumn.Alias;
                                                 // The same duplicate check covers nested properties.
                                                 // A nested property that resolves to a column
                                                 // already mapped by a direct member is not added
@@ -140,23 +140,23 @@ namespace GarbeNia
             foreach (string origenPropertyName in listOfColumnsOrigen_UserInputCased)
             {
                 string sourceColumnUserCase = origenPropertyName;
-                if (_bulkColumnMappings != null)
-                    if (_bulkColumnMappings.ContainsKey(sourceColumnUserCase))
-                        sourceColumnUserCase = _bulkColumnMappings[sourceColumnUserCase];
+                if (ColumnNameOverrides != null)
+                    if (ColumnNameOverrides.ContainsKey(sourceColumnUserCase))
+                        sourceColumnUserCase = ColumnNameOverrides[sourceColumnUserCase];
 
                 try
                 {
                     Column sourceColumnInfo = FindColumn(sourceColumnUserCase, Context.IsTempTable, CaseSensitive2, false);
                     ColumnMappingState columnMap = new ColumnMappingState()
                     {
-                        Reference = Context.Metadata.GetReference(origenPropertyName),
+                        Reference = Context.Metadata.CreateAccessor(origenPropertyName),
                         SchemaColumn = sourceColumnInfo,
                         Direction = ColumnMappingDirectionType.Output
                     };
                     columnMap.CollationName = columnMap.SchemaColumn.Name;
                     columnMap.DbTypeName = columnMap.SchemaColumn.EscapedName;
                     columnMap.ColumnName = columnMap.DbTypeName;
-                    columnMap.DataTypeName = columnMap.SchemaColumn.nac;
+                    columnMap.DataTypeName = columnMap.SchemaColumn.Alias;
                     // No duplicate check is done here, unlike AddOutputColumnsFromNames. The same
                     // column listed twice yields two output mappings.
                     Context.SizedColumns.Add(columnMap);
@@ -182,9 +182,9 @@ namespace GarbeNia
                 string sourceColumnUserCase = sourceColumn.ToString();
                 MemberInfo lastMember = sourceColumn.Members.Last();
                 string sourcemappedPropName = null;
-                if (_bulkColumnMappings != null && _bulkColumnMappings.ContainsKey(sourceColumnUserCase))
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceColumnUserCase))
                 {
-                    sourcemappedPropName = _bulkColumnMappings[sourceColumnUserCase];
+                    sourcemappedPropName = ColumnNameOverrides[sourceColumnUserCase];
                 }
                 else if (!TryGetColumnName(lastMember, out sourcemappedPropName) || !TryFindColumn(sourcemappedPropName, Context.IsTempTable, CaseSensitive2, false))
                 {
@@ -196,14 +196,14 @@ namespace GarbeNia
                     Column sourceColumnInfo = FindColumn(sourcemappedPropName, Context.IsTempTable, CaseSensitive2, false);
                     ColumnMappingState columnMap = new ColumnMappingState()
                     {
-                        Reference = Context.Metadata.GetReference(sourceColumn),
+                        Reference = Context.Metadata.CreateAccessor(sourceColumn),
                         SchemaColumn = sourceColumnInfo,
                         Direction = ColumnMappingDirectionType.Output
                     };
                     columnMap.CollationName = columnMap.SchemaColumn.Name;
                     columnMap.DbTypeName = columnMap.SchemaColumn.EscapedName;
                     columnMap.ColumnName = columnMap.DbTypeName;
-                    columnMap.DataTypeName = columnMap.SchemaColumn.nac;
+                    columnMap.DataTypeName = columnMap.SchemaColumn.Alias;
                     // Output mappings from members are added without a duplicate check.
                     Context.SizedColumns.Add(columnMap);
                     Context.DefaultColumns.Add(columnMap);
@@ -226,9 +226,9 @@ namespace GarbeNia
                                                 if (HasSingleMatchingAttribute(prop1)) continue;
                                                 string sourceMappedPropName = "";
                                                 string str = sourceColumn + "." + prop1.Name;
-                                                if (_bulkColumnMappings != null && _bulkColumnMappings.ContainsKey(str))
+                                                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(str))
                                                 {
-                                                    sourceMappedPropName = _bulkColumnMappings[str];
+                                                    sourceMappedPropName = ColumnNameOverrides[str];
                                                 }
                                                 else if (!TryGetColumnName(lastMember, out sourceMappedPropName) || !TryFindColumn(sourceMappedPropName, Context.IsTempTable, CaseSensitive2, false))
                                                 {
@@ -241,14 +241,14 @@ namespace GarbeNia
 
                                                 ColumnMappingState columnMap = new ColumnMappingState()
                                                 {
-                                                    Reference = Context.Metadata.GetReference(str),
+                                                    Reference = Context.Metadata.CreateAccessor(str),
                                                     SchemaColumn = FindColumn(sourceMappedPropName, Context.IsTempTable, CaseSensitive2, false),
                                                     Direction = ColumnMappingDirectionType.Output
                                                 };
                                                 columnMap.CollationName = columnMap.SchemaColumn.Name;
                                                 columnMap.DbTypeName = columnMap.SchemaColumn.EscapedName;
                                                 columnMap.ColumnName = columnMap.DbTypeName;
-                                                columnMap.DataTypeName = columnMap.SchemaColumn.nac;
+                                                columnMap.DataTypeName = columnMap.SchemaColumn.Alias;
                                                 // Nested output mappings are added without a
                                                 // duplicate check as well.
                                                 Context.SizedColumns.Add(columnMap);
@@ -278,10 +278,10 @@ namespace GarbeNia
                 // explicit mapping entry can redirect them; otherwise the name is used as the
                 // column name.
                 string columnSource = columnDestinoUserCased;
-                if (_bulkColumnMappings != null)
-                    if (_bulkColumnMappings.ContainsKey(columnDestinoUserCased))
+                if (ColumnNameOverrides != null)
+                    if (ColumnNameOverrides.ContainsKey(columnDestinoUserCased))
                     {
-                        columnSource = _bulkColumnMappings[columnDestinoUserCased];
+                        columnSource = ColumnNameOverrides[columnDestinoUserCased];
                     }
                 try
                 {
@@ -289,14 +289,14 @@ namespace GarbeNia
 
                     ColumnMappingState columnMap = new ColumnMappingState()
                     {
-                        Reference = Context.Metadata.GetReference(columnDestinoUserCased),
+                        Reference = Context.Metadata.CreateAccessor(columnDestinoUserCased),
                         SchemaColumn = columnInfo,
                         Direction = ColumnMappingDirectionType.Input
                     };
                     columnMap.CollationName = columnMap.SchemaColumn.Name;
                     columnMap.DbTypeName = columnMap.SchemaColumn.EscapedName;
                     columnMap.ColumnName = columnMap.DbTypeName;
-                    columnMap.DataTypeName = columnMap.SchemaColumn.nac;
+                    columnMap.DataTypeName = columnMap.SchemaColumn.Alias;
                     // Shares the input uniqueness rule with AddInputMappings, keyed on the escaped
                     // column name.
                     if (!Context.ReadOnlyColumns.Any(x => x.DbTypeName == columnMap.DbTypeName))
@@ -323,22 +323,22 @@ namespace GarbeNia
             foreach (string propertyName in listOfColumnsOrigen_UserInputCased)
             {
                 string sourceColumnUserCase = propertyName;
-                if (_bulkColumnMappings != null)
-                    if (_bulkColumnMappings.ContainsKey(sourceColumnUserCase))
-                        sourceColumnUserCase = _bulkColumnMappings[sourceColumnUserCase];
+                if (ColumnNameOverrides != null)
+                    if (ColumnNameOverrides.ContainsKey(sourceColumnUserCase))
+                        sourceColumnUserCase = ColumnNameOverrides[sourceColumnUserCase];
                 try
                 {
                     Column columnInfo = FindColumn(sourceColumnUserCase, Context.IsTempTable, CaseSensitive2, false);
                     ColumnMappingState propMapping = new ColumnMappingState()
                     {
-                        Reference = Context.Metadata.GetReference(propertyName),
+                        Reference = Context.Metadata.CreateAccessor(propertyName),
                         SchemaColumn = columnInfo,
                         Direction = ColumnMappingDirectionType.Output
                     };
                     propMapping.CollationName = propMapping.SchemaColumn.Name;
                     propMapping.DbTypeName = propMapping.SchemaColumn.EscapedName;
                     propMapping.ColumnName = propMapping.DbTypeName;
-                    propMapping.DataTypeName = propMapping.SchemaColumn.nac;
+                    propMapping.DataTypeName = propMapping.SchemaColumn.Alias;
                     // This output path checks DefaultColumns for an existing mapping to the same
                     // escaped column name before adding, so repeats are ignored.
                     if (!Context.DefaultColumns.Any(x => x.DbTypeName == propMapping.DbTypeName))

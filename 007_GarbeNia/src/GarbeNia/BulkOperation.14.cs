@@ -32,11 +32,11 @@ namespace GarbeNia
                 var member = path.Members.Last();
                 var columnName = (string)null;
 
-                if (columnNameMap != null)
+                if (ColumnNameOverrides != null)
                 {
-                    if (columnNameMap.ContainsKey(pathName))
+                    if (ColumnNameOverrides.ContainsKey(pathName))
                     {
-                        columnName = columnNameMap[pathName];
+                        columnName = ColumnNameOverrides[pathName];
                     }
                     else
                     {
@@ -65,7 +65,7 @@ namespace GarbeNia
                     var column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
                     var entry = new MappingEntry
                     {
-                        Reference = Context.Metadata.GetColumnReference(path),
+                        Reference = Context.Metadata.CreateAccessor(path),
                         SchemaColumn = column,
                         Direction = ColumnMappingDirectionType.Input
                     };
@@ -75,7 +75,7 @@ namespace GarbeNia
                     entry.CollationName = entry.SchemaColumn.Name;
                     entry.DbTypeName = entry.SchemaColumn.EscapedName;
                     entry.ColumnName = entry.DbTypeName;
-                    entry.DataTypeName = entry.SchemaColumn.DataType;
+                    entry.DataTypeName = entry.SchemaColumn.Alias;
 
                     // The first path that maps to a given column wins. Later paths to the same
                     // column are dropped silently, so SizedColumns never gets a second entry for
@@ -116,9 +116,9 @@ namespace GarbeNia
                                         var nestedColumnName = "";
                                         var nestedPathName = path.ToString() + "." + property.Name;
 
-                                        if (columnNameMap != null && columnNameMap.ContainsKey(nestedPathName))
+                                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(nestedPathName))
                                         {
-                                            nestedColumnName = columnNameMap[nestedPathName];
+                                            nestedColumnName = ColumnNameOverrides[nestedPathName];
                                         }
                                         else
                                         {
@@ -142,7 +142,7 @@ namespace GarbeNia
 
                                         var nestedEntry = new MappingEntry
                                         {
-                                            Reference = Context.Metadata.GetColumnReference(nestedPathName),
+                                            Reference = Context.Metadata.CreateAccessor(nestedPathName),
                                             SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),
                                             Direction = ColumnMappingDirectionType.Input
                                         };
@@ -150,7 +150,7 @@ namespace GarbeNia
                                         nestedEntry.CollationName = nestedEntry.SchemaColumn.Name;
                                         nestedEntry.DbTypeName = nestedEntry.SchemaColumn.EscapedName;
                                         nestedEntry.ColumnName = nestedEntry.DbTypeName;
-                                        nestedEntry.DataTypeName = nestedEntry.SchemaColumn.DataType;
+                                        nestedEntry.DataTypeName = nestedEntry.SchemaColumn.Alias;
 
                                         if (Context.ReadOnlyColumns.Any(m => m.ColumnName == nestedEntry.ColumnName))
                                         {
@@ -194,11 +194,11 @@ namespace GarbeNia
                 var member = path.Members.Last();
                 var columnName = (string)null;
 
-                if (columnNameMap != null)
+                if (ColumnNameOverrides != null)
                 {
-                    if (columnNameMap.ContainsKey(pathName))
+                    if (ColumnNameOverrides.ContainsKey(pathName))
                     {
-                        columnName = columnNameMap[pathName];
+                        columnName = ColumnNameOverrides[pathName];
                     }
                     else
                     {
@@ -221,7 +221,7 @@ namespace GarbeNia
                     var column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
                     var entry = new MappingEntry
                     {
-                        Reference = Context.Metadata.GetColumnReference(path),
+                        Reference = Context.Metadata.CreateAccessor(path),
                         SchemaColumn = column,
                         Direction = ColumnMappingDirectionType.Output
                     };
@@ -229,7 +229,7 @@ namespace GarbeNia
                     entry.CollationName = entry.SchemaColumn.Name;
                     entry.DbTypeName = entry.SchemaColumn.EscapedName;
                     entry.ColumnName = entry.DbTypeName;
-                    entry.DataTypeName = entry.SchemaColumn.DataType;
+                    entry.DataTypeName = entry.SchemaColumn.Alias;
 
                     // The first output path for a column wins, and later paths to the same column
                     // are dropped.
@@ -265,9 +265,9 @@ namespace GarbeNia
                                         var nestedColumnName = "";
                                         var nestedPathName = path.ToString() + "." + property.Name;
 
-                                        if (columnNameMap != null && columnNameMap.ContainsKey(nestedPathName))
+                                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(nestedPathName))
                                         {
-                                            nestedColumnName = columnNameMap[nestedPathName];
+                                            nestedColumnName = ColumnNameOverrides[nestedPathName];
                                         }
                                         else
                                         {
@@ -287,7 +287,7 @@ namespace GarbeNia
 
                                         var nestedEntry = new MappingEntry
                                         {
-                                            Reference = Context.Metadata.GetColumnReference(nestedPathName),
+                                            Reference = Context.Metadata.CreateAccessor(nestedPathName),
                                             SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),
                                             Direction = ColumnMappingDirectionType.Output
                                         };
@@ -295,7 +295,7 @@ namespace GarbeNia
                                         nestedEntry.CollationName = nestedEntry.SchemaColumn.Name;
                                         nestedEntry.DbTypeName = nestedEntry.SchemaColumn.EscapedName;
                                         nestedEntry.ColumnName = nestedEntry.DbTypeName;
-                                        nestedEntry.DataTypeName = nestedEntry.SchemaColumn.DataType;
+                                        nestedEntry.DataTypeName = nestedEntry.SchemaColumn.Alias;
 
                                         if (Context.DefaultColumns.Any(m => m.ColumnName == nestedEntry.ColumnName))
                                         {
@@ -360,7 +360,7 @@ namespace GarbeNia
 
             if (actionType == BulkOperationActionType.Synchronize)
             {
-                return SynchronizeKeepidentity == true;
+                return SynchronizeKeepIdentity == true;
             }
 
             return false;
@@ -455,7 +455,7 @@ namespace GarbeNia
 
             try
             {
-                Context.SchemaTable = Executor.GetInformationSchemaTable();
+                Context.SchemaTable = Executor.GetSubsetTable();
                 succeeded = true;
             }
             catch (Exception ex)
@@ -472,7 +472,7 @@ namespace GarbeNia
                     try
                     {
                         Context.IsEscaped = true;
-                        Context.SchemaTable = Executor.GetInformationSchemaTable();
+                        Context.SchemaTable = Executor.GetSubsetTable();
                         retried = true;
                     }
                     catch (Exception)
@@ -582,7 +582,7 @@ namespace GarbeNia
         internal bool IsLoggingEnabled()
         {
             // Any one sink, logger or timing option is enough to count as logging being on.
-            return DebugLogSink != null || EnableSqlLog == true || InfoLogger != null || UseStopwatchForSqlExecutingTime == true;
+            return Log != null || UseLogDump == true || Log != null || UseStopwatchForSqlExecutingTime == true;
         }
     }
 }

@@ -26,57 +26,52 @@ namespace GarbeNia
 
             #region Build message
 
-            if (EnableSqlLog)
+            if (UseLogDump)
             {
-                if (LogBuffer == null)
+                if (LogDump == null)
                 {
-                    LogBuffer = new StringBuilder();
+                    LogDump = new StringBuilder();
                 }
             }
 
             if (UseStopwatchForSqlExecutingTime)
             {
-                if (ExecutionStopwatch == null)
+                if (StopwatchForSqlExecutingTime == null)
                 {
-                    ExecutionStopwatch = new Stopwatch();
+                    StopwatchForSqlExecutingTime = new Stopwatch();
                 }
 
                 // Nested StartLogging calls are rejected, because a second Start would merge two
                 // timings into one elapsed value.
-                if (ExecutionStopwatch.IsRunning)
+                if (StopwatchForSqlExecutingTime.IsRunning)
                 {
                     throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
                 }
 
-                ExecutionStopwatch.Start();
+                StopwatchForSqlExecutingTime.Start();
             }
 
             var sbSql = new StringBuilder();
 
-            if (ObjectLogWriter != null)
+            if (AddLogExecuting != null)
             {
                 // ObjectLogWriter writes ahead of the "Copy" line, so its text always leads the
                 // message.
-                ObjectLogWriter(i, sbSql);
+                AddLogExecuting(i, sbSql);
             }
 
             sbSql.AppendLine("Copy : " + Context.TargetName);
             message = sbSql.ToString();
 
             message = message + "Executing at " + DateTime.Now.ToString() + Environment.NewLine;
-            if (EnableSqlLog)
+            if (UseLogDump)
             {
-                LogBuffer.Append(message);
+                LogDump.Append(message);
             }
 
-            if (DebugLogSink != null)
+            if (Log != null)
             {
-                DebugLogSink(message);
-            }
-
-            if (InfoLogger != null)
-            {
-                InfoLogger(message);
+                Log(message);
             }
             #endregion
         }
@@ -90,7 +85,7 @@ namespace GarbeNia
             // If the flag changed in between, ExecutionStopwatch may be null here.
             if (UseStopwatchForSqlExecutingTime)
             {
-                ExecutionStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
 
             StringBuilder sb;
@@ -106,19 +101,14 @@ namespace GarbeNia
 
 
 
-            if (EnableSqlLog)
+            if (UseLogDump)
             {
-                LogBuffer.Append(completed);
+                LogDump.Append(completed);
             }
 
-            if (DebugLogSink != null)
+            if (Log != null)
             {
-                DebugLogSink(completed);
-            }
-
-            if (InfoLogger != null)
-            {
-                InfoLogger(completed);
+                Log(completed);
             }
         }
 
@@ -222,7 +212,7 @@ namespace GarbeNia
             // first to avoid dereferencing a missing schema.
             var hasForceTrigger = Context.SchemaTable != null && RequiresTriggerResolution();
 
-            if (BulkOperationManager.ForceSelectOutput || ForceOutputFlag || hasForceTrigger)
+            if (BulkOperationManager.ForceSelectOutput || ForceSelectOutput || hasForceTrigger)
             {
                 // Only the SQL Server providers and their wrappers get output columns. For any
                 // other provider, Context is left unconfigured even when output is forced.
@@ -316,7 +306,7 @@ namespace GarbeNia
         private void ValidateParallelMinBatch()
         {
             // Zero is accepted here, unlike ParallelBatchCount.
-            if (ParallelMinBatchSize < 0)
+            if (ParallelMinBatch < 0)
             {
                 throw new Exception("Invalid ParallelMinBatch value. The value must be greater than or equal to Zero.");
             }
@@ -327,7 +317,7 @@ namespace GarbeNia
         /// </summary>
         private void ValidateParallelMinRecord()
         {
-            if (ParallelMinRecordCount < 0)
+            if (ParallelMinRecord < 0)
             {
                 throw new Exception("Invalid ParallelMinRecord value. The value must be greater than or equal to Zero.");
             }
@@ -342,7 +332,7 @@ namespace GarbeNia
                 // returns true. An empty ReadOnlyColumns list satisfies All.
                 if (Context.ReadOnlyColumns.All(x => x.IsComputed && x.IsPrimaryKey == false && x.SchemaColumn.IsNullable == false))
                 {
-                    if (!SoftDeleteFlag)
+                    if (!AllowUpdatePrimaryKeys)
                     {
                         return InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete;
                     }
@@ -383,8 +373,8 @@ namespace GarbeNia
                 // For MySQL providers, a plain Insert also needs it when rows-affected validation
                 // or default columns are involved. The table must also lack an identity column, or
                 // the provider must be MySqlConnector, and no backup command type can be set.
-                if (ProviderType.MySql == ConnectionProvider ||
-                    ProviderType.MySqlDevArt == ConnectionProvider || ProviderType.MySqlConnector == ConnectionProvider)
+                if (ProviderType.MySql == Provider ||
+                    ProviderType.MySqlDevArt == Provider || ProviderType.MySqlConnector == Provider)
                 {
                     if (ActionType == BulkOperationActionType.Insert)
                     {

@@ -14,11 +14,11 @@ public partial class BulkOperation : IDisposable
 {
     internal enum AffectedRowKind
     {
-        First = 0,
-        Second = 1,
-        Third = 2,
-        Fourth = 3,
-        Fifth = 4,
+        Affected = 0,
+        Inserted = 1,
+        Updated = 2,
+        Deleted = 3,
+        SoftDeleted = 4,
     }
 
     private sealed class ColumnContext

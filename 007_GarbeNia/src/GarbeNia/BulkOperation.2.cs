@@ -18,7 +18,7 @@ namespace GarbeNia
         private List<string> GetColumnNames()
         {
             List<string> dataBinds = new List<string>();
-            BulkDataWriter dataSource = Context.DataSource;
+            BulkDataWriter dataSource = Context.Metadata;
 
             // With no data, the entity type defines the columns through its public instance
             // properties and fields.

@@ -107,7 +107,7 @@ namespace GarbeNia
                                     CollationName = column.Name,
                                     DbTypeName = column.EscapedName,
                                     ColumnName = column.EscapedName,
-                                    DataTypeName = column.DataTypeName
+                                    DataTypeName = column.Alias
                                 };
 
                             Context.SizedColumns.Add(mappingState);
@@ -264,7 +264,7 @@ namespace GarbeNia
             Exception ex = null;
             try
             {
-                var sourceNames = GetSourceMemberNames();
+                var sourceNames = GetColumnNames();
 
                 // KEY
                 var keyNames = ResolveKeyColumnNames();
@@ -294,7 +294,7 @@ namespace GarbeNia
                                 CollationName = column.Name,
                                 DbTypeName = column.EscapedName,
                                 ColumnName = column.EscapedName,
-                                DataTypeName = column.DataTypeName,
+                                DataTypeName = column.Alias,
                                 IsMapped = true
                             };
 
@@ -334,10 +334,10 @@ namespace GarbeNia
                         // to the four SQL Server provider types listed.
                         if (column.DbType != null)
                             if (column.DbType.ToString() == "Timestamp")
-                                if ((ConnectionProvider == ProviderType.GlimpseSqlServer) ||
-                                    (ConnectionProvider == ProviderType.MiniProfilerSqlServer) ||
-                                    (ConnectionProvider == ProviderType.HibernatingRhinosAppenderSqlServer) ||
-                                    (ConnectionProvider == ProviderType.SqlServer))
+                                if ((Provider == ProviderType.GlimpseSqlServer) ||
+                                    (Provider == ProviderType.MiniProfilerSqlServer) ||
+                                    (Provider == ProviderType.HibernatingRhinosAppenderSqlServer) ||
+                                    (Provider == ProviderType.SqlServer))
                                     continue;
 
                         // A Timestamp column on the SQL Server providers stops at the continue
@@ -408,7 +408,7 @@ namespace GarbeNia
                                     CollationName = column.Name,
                                     DbTypeName = column.EscapedName,
                                     ColumnName = column.EscapedName,
-                                    DataTypeName = column.DataTypeName,
+                                    DataTypeName = column.Alias,
                                     IsMapped = true
                                 };
 

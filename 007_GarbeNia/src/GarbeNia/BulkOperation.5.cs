@@ -204,7 +204,7 @@ namespace GarbeNia
                         }
                     }
 
-                    var destinationNameSource = Context.Metadata.ResolveDestinationMetaData(path);
+                    var destinationNameSource = Context.Metadata.CreateAccessor(path);
 
                     Column column = FindColumn(propertyValue, Context.IsTempTable, CaseSensitive2, false);
                     bool exist = false;
@@ -247,7 +247,7 @@ namespace GarbeNia
                         mapping.CollationName = mapping.SchemaColumn.Name;
                         mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                         mapping.ColumnName = mapping.DbTypeName;
-                        mapping.DataTypeName = mapping.SchemaColumn.DataType;
+                        mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                         Context.SizedColumns.Add(mapping);
                         Context.ReadOnlyColumns.Add(mapping);
@@ -301,7 +301,7 @@ namespace GarbeNia
                         }
                     }
 
-                    var destinationNameSource = Context.Metadata.ResolveDestinationMetaData(path);
+                    var destinationNameSource = Context.Metadata.CreateAccessor(path);
 
                     Column column = FindColumn(propertyValue, Context.IsTempTable, CaseSensitive2, false);
                     bool exist = false;
@@ -337,7 +337,7 @@ namespace GarbeNia
                         mapping.CollationName = mapping.SchemaColumn.Name;
                         mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                         mapping.ColumnName = mapping.DbTypeName;
-                        mapping.DataTypeName = mapping.SchemaColumn.DataType;
+                        mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                         Context.SizedColumns.Add(mapping);
                         Context.ReadOnlyColumns.Add(mapping);
@@ -505,7 +505,7 @@ namespace GarbeNia
             string propertyNameSmartMatch = (UseSmartMatchNames) ? propertyName.Replace(".", "").Replace("_", "").Replace(" ", "") : propertyName.Replace(".", "_");
 
             Dictionary<string, Column> primaryKeys = Context.SchemaTable.GetColumnPrimaryKeySmart(this);
-            Dictionary<string, Column> autoincrements = Context.SchemaTable.GetColumnIdentitySmart(this);
+            Dictionary<string, Column> autoincrements = Context.SchemaTable.GetAvailableColumns(this);
             HashSet<string> computedColumns = Context.SchemaTable.GetColumnComputedSmart(this);
 
             // When hasSmartNamesMatchNames is true, only the primaryKeys dictionary and, if
@@ -583,7 +583,7 @@ namespace GarbeNia
                 {
                     // using custom name mapping since it has been specified
                     column.ColumnName = (string.IsNullOrEmpty(column.Mapping.CustomPropertyName)) ? column.SchemaColumn.Name : column.Mapping.CustomPropertyName;
-                    column.DataTypeName = column.SchemaColumn.DataType;
+                    column.DataTypeName = column.SchemaColumn.Alias;
                 }
 
                 isAdded = true;
@@ -659,7 +659,7 @@ namespace GarbeNia
                                         // A custom property name overrides the escaped column name
                                         // that is used as ColumnName.
                                         column.ColumnName = (string.IsNullOrEmpty(column.Mapping.CustomPropertyName)) ? column.DbTypeName : column.Mapping.CustomPropertyName;
-                                        column.DataTypeName = column.SchemaColumn.DataType;
+                                        column.DataTypeName = column.SchemaColumn.Alias;
                                         continue;
                                     }
                                     catch (Exception)
@@ -678,7 +678,7 @@ namespace GarbeNia
                     column.CollationName = column.SchemaColumn.Name;
                     column.DbTypeName = column.SchemaColumn.EscapedName;
                     column.ColumnName = (string.IsNullOrEmpty(column.Mapping.CustomPropertyName)) ? column.DbTypeName : column.Mapping.CustomPropertyName;
-                    column.DataTypeName = column.SchemaColumn.DataType;
+                    column.DataTypeName = column.SchemaColumn.Alias;
                 }
 
                 isAdded = true;

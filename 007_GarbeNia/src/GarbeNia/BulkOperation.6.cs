@@ -31,7 +31,7 @@ namespace GarbeNia
                     item.CollationName = item.SchemaColumn.Name;
                     item.DbTypeName = item.SchemaColumn.EscapedName;
                     item.ColumnName = !string.IsNullOrEmpty(item.Mapping.DestinationName) ? item.Mapping.DestinationName : item.DbTypeName;
-                    item.DataTypeName = item.SchemaColumn.ColumnName;
+                    item.DataTypeName = item.SchemaColumn.Alias;
                 }
 
                 isSuccess = true;
@@ -220,7 +220,7 @@ namespace GarbeNia
                 return true;
             }
 
-            return metadata is DataRowCursor && !Context.Metadata.IsEmpty;
+            return metadata is DataRowCursor && Context.Metadata.HasElement;
         }
 
         #endregion
@@ -607,7 +607,7 @@ namespace GarbeNia
                     {
                         ColumnName = "DRALAVEL_INDEX",
                         Name = "DRALAVEL_INDEX",
-                        columnDdl = "NUMBER(38)",
+                        TypeDefinition = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
                     },
                     IsUnique = true
@@ -617,10 +617,10 @@ namespace GarbeNia
                 return;
             }
 
-            if (ConnectionProvider == ProviderType.SqlServer ||
-                ConnectionProvider == ProviderType.GlimpseSqlServer ||
-                ConnectionProvider == ProviderType.HibernatingRhinosAppenderSqlServer ||
-                ConnectionProvider == ProviderType.MiniProfilerSqlServer)
+            if (Provider == ProviderType.SqlServer ||
+                Provider == ProviderType.GlimpseSqlServer ||
+                Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
+                Provider == ProviderType.MiniProfilerSqlServer)
             {
                 // The SQL Server variants share a bracketed, NOT NULL INT definition.
                 object targetDbTypeSqlServer = SqlDbType.Int;
@@ -634,7 +634,7 @@ namespace GarbeNia
                     SchemaColumn = new Column()
                     {
                         Name = "DRALAVEL_Index",
-                        columnDdl = "[INT] NOT NULL",
+                        TypeDefinition = "[INT] NOT NULL",
                         DbType = targetDbTypeSqlServer
                     },
                     IsUnique = true
@@ -648,11 +648,11 @@ namespace GarbeNia
             // and is replaced by a provider-specific number for the two PostgreSQL providers. The
             // name is still bracketed here.
             object targetDbType = SqlDbType.Int;
-            if (ConnectionProvider == ProviderType.PostgreSql)
+            if (Provider == ProviderType.PostgreSql)
             {
                 targetDbType = 9;
             }
-            else if (ConnectionProvider == ProviderType.PostgreSqlDevArt)
+            else if (Provider == ProviderType.PostgreSqlDevArt)
             {
                 targetDbType = 23;
             }
@@ -666,7 +666,7 @@ namespace GarbeNia
                 SchemaColumn = new Column()
                 {
                     Name = "DRALAVEL_Index",
-                    columnDdl = "int",
+                    TypeDefinition = "int",
                     DbType = targetDbType
                 },
                 IsUnique = true

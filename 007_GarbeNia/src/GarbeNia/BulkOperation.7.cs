@@ -16,7 +16,7 @@ public partial class BulkOperation : IDisposable
 
         // Check if there are any permissions
         if ((DefaultValueResolution == DefaultValueResolutionType.Null && destinationDefaultValues.Any(x => !x.IsPrimaryKey && x.DefaultValue == null && x.IsDefaultSet))
-            || destinationDefaultValues.Any(x => x.IsDefaultSet && x.SchemaColumn != null && x.SchemaColumn.DefaultValue == null && x.DefaultValue == null))
+            || destinationDefaultValues.Any(x => x.IsDefaultSet && x.SchemaColumn != null && x.SchemaColumn.DefaultValueSql == null && x.DefaultValue == null))
         {
             throw new Exception(
                 "Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
@@ -247,7 +247,7 @@ public partial class BulkOperation : IDisposable
                     DbTypeName = destinationColumn.EscapedName,
                     Direction = ColumnMappingDirectionType.None,
                     ColumnName = Executor.FormatSubsetValue(destinationColumn.Name + "_zzzdeleted"),
-                    DataTypeName = destinationColumn.DefaultValue
+                    DataTypeName = destinationColumn.Alias
                 });
             }
         else
@@ -413,7 +413,7 @@ public partial class BulkOperation : IDisposable
                 // below turn on truncation, using the schema size. A sized column with a null
                 // DbType throws unless UnsafeMode is true, and the continue skips the SqlDbType
                 // handling below.
-                if (ConnectionProvider == ProviderType.PostgreSql)
+                if (Provider == ProviderType.PostgreSql)
                 {
                     object dataType = columnMapping.SchemaColumn.DbType;
                     if (columnMapping.SchemaColumn.Size != 0 && dataType is int)
@@ -475,7 +475,7 @@ public partial class BulkOperation : IDisposable
         {
             // Primary-key mappings are left out unless SoftDeleteFlag is set. Identity and
             // computed columns are never included.
-            if (columnMapping.IsPrimaryKey && SoftDeleteFlag == false)
+            if (columnMapping.IsPrimaryKey && AllowUpdatePrimaryKeys == false)
                 continue;
 
             if (columnMapping.SchemaColumn.IsIdentity == false && columnMapping.IsComputed == false)
@@ -523,22 +523,22 @@ public partial class BulkOperation : IDisposable
                 var name = columnStagingTableFormulaName;
                 // The lookup uses the renamed destination name, but the formula mapping below is
                 // still created from the original staging name.
-                if (StagingColumnNameMappings != null && StagingColumnNameMappings.ContainsKey(name))
-                    name = StagingColumnNameMappings[name];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(name))
+                    name = ColumnNameOverrides[name];
                 try
                 {
                     destinationColumn = FindColumn(name, Context.IsTempTable, CaseSensitive2, false);
 
                     ColumnMappingState mapping = new ColumnMappingState
                                             {
-                                                Reference = Context.Metadata.CreateFormulaMapping(columnStagingTableFormulaName),
+                                                Reference = Context.Metadata.CreateAccessor(columnStagingTableFormulaName),
                                                 SchemaColumn = destinationColumn,
                                                 Direction = ColumnMappingDirectionType.Input
                                             };
                     mapping.CollationName = mapping.SchemaColumn.Name;
                     mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                     mapping.ColumnName = mapping.DbTypeName;
-                    mapping.DataTypeName = mapping.SchemaColumn.DefaultValue;
+                    mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                     // This guard keeps SizedColumns unique by CollationName. ForeignKeyColumns is
                     // only extended together with it, so a resolved name that is already present

@@ -29,7 +29,7 @@ namespace GarbeNia
                 // Names match regardless of case, so "CustomerID" matches a column named
                 // "customerid". Every column with that name is flagged, not just the first. A null
                 // name or column name throws here.
-                foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnSynchronizeUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnSynchronizeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsFixedLength = true;
                 }
@@ -88,7 +88,7 @@ namespace GarbeNia
         {
             foreach (var coalesceDestinationOnMergeUpdateName in CoalesceDestinationOnMergeUpdateNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnMergeUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.HasCustomSource = true;
                 }
@@ -99,7 +99,7 @@ namespace GarbeNia
         {
             foreach (var coalesceDestinationOnUpdateName in CoalesceDestinationOnUpdateNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => coalesceDestinationOnUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsSpatial = true;
                 }
@@ -110,7 +110,7 @@ namespace GarbeNia
         {
             foreach (var coalesceOnSynchronizeUpdateName in CoalesceOnSynchronizeUpdateNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => coalesceOnSynchronizeUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => coalesceOnSynchronizeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsHierarchyId = true;
                 }
@@ -121,7 +121,7 @@ namespace GarbeNia
         {
             foreach (var coalesceOnMergeUpdateName in CoalesceOnMergeUpdateNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => coalesceOnMergeUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => coalesceOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsRowVersion = true;
                 }
@@ -132,7 +132,7 @@ namespace GarbeNia
         {
             foreach (var coalesceOnUpdateName in CoalesceOnUpdateNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => coalesceOnUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => coalesceOnUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsEncrypted = true;
                 }
@@ -147,7 +147,7 @@ namespace GarbeNia
         {
             foreach (var deleteMatchedAndConditionName in DeleteMatchedAndConditionNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndConditionName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     Context.HierarchyColumns.Add(column);
                 }
@@ -162,7 +162,7 @@ namespace GarbeNia
         {
             foreach (var deleteMatchedAndOneNotConditionName in DeleteMatchedAndOneNotConditionNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => deleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     Context.FixedLengthColumns.Add(column);
                 }
@@ -177,7 +177,7 @@ namespace GarbeNia
         {
             foreach (var ignoreColumnOutputName in IgnoreColumnOutputNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreColumnOutputName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreColumnOutputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     // List.Remove drops only the first occurrence, so a column added twice stays
                     // once.
@@ -190,7 +190,7 @@ namespace GarbeNia
         {
             foreach (var ignoreOnInsertName in IgnoreOnInsertNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnInsertName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnInsertName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsIndexed = true;
                 }
@@ -201,7 +201,7 @@ namespace GarbeNia
         {
             foreach (var ignoreOnMergeInsertName in IgnoreOnMergeInsertNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeInsertName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeInsertName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsReadOnly = true;
                 }
@@ -224,7 +224,7 @@ namespace GarbeNia
             // A name that matches a non-key column finds nothing to remove and changes nothing.
             foreach (var ignoreOnDeleteMatchedAndConditionName in list)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndConditionName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     Context.HierarchyColumns.Remove(column);
                 }
@@ -241,7 +241,7 @@ namespace GarbeNia
             Context.TimestampColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnMergeMatchedAndConditionName in list)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndConditionName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     Context.TimestampColumns.Remove(column);
                 }
@@ -258,7 +258,7 @@ namespace GarbeNia
             Context.FixedLengthColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnDeleteMatchedAndOneNotConditionName in list)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnDeleteMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     Context.FixedLengthColumns.Remove(column);
                 }
@@ -275,7 +275,7 @@ namespace GarbeNia
             Context.RowVersionColumns.AddRange(Context.SizedColumns.Where(x => x.IsPrimaryKey));
             foreach (var ignoreOnMergeMatchedAndOneNotConditionName in list)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndOneNotConditionName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeMatchedAndOneNotConditionName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     Context.RowVersionColumns.Remove(column);
                 }
@@ -293,7 +293,7 @@ namespace GarbeNia
             var columnTemps = new List<ColumnMappingState>();
             foreach (var onMergeInsertInputName in this.OnMergeInsertInputNames)
             {
-                var factorColumns = Context.SizedColumns.Where(x => onMergeInsertInputName.ToLowerInvariant() == x.Name.ToLowerInvariant()).ToList();
+                var factorColumns = Context.SizedColumns.Where(x => onMergeInsertInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
                 // This lookup is what separates a name that exists but is invalid from one that is
                 // absent from SizedColumns.
                 var factorColumn = GetExcludedEntities().FirstOrDefault(x => onMergeInsertInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
@@ -335,7 +335,7 @@ namespace GarbeNia
             var columnTemps = new List<ColumnMappingState>();
             foreach (var onSynchronizeUpdateInputName in this.OnSynchronizeUpdateInputNames)
             {
-                var factorColumns = Context.SizedColumns.Where(x => onSynchronizeUpdateInputName.ToLowerInvariant() == x.Name.ToLowerInvariant()).ToList();
+                var factorColumns = Context.SizedColumns.Where(x => onSynchronizeUpdateInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
                 var factorColumn = GetIncludedEntities().FirstOrDefault(x => onSynchronizeUpdateInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
 
                 if (factorColumns.Count == 0)
@@ -367,7 +367,7 @@ namespace GarbeNia
             var columnTemps = new List<ColumnMappingState>();
             foreach (var onSynchronizeInsertInputName in this.OnSynchronizeInsertInputNames)
             {
-                var factorColumns = Context.SizedColumns.Where(x => onSynchronizeInsertInputName.ToLowerInvariant() == x.Name.ToLowerInvariant()).ToList();
+                var factorColumns = Context.SizedColumns.Where(x => onSynchronizeInsertInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
                 var factorColumn = GetExcludedEntities().FirstOrDefault(x => onSynchronizeInsertInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
 
                 if (factorColumns.Count == 0)
@@ -399,7 +399,7 @@ namespace GarbeNia
             var columnTemps = new List<ColumnMappingState>();
             foreach (var onMergeUpdateInputName in this.OnMergeUpdateInputNames)
             {
-                var factorColumns = Context.SizedColumns.Where(x => onMergeUpdateInputName.ToLowerInvariant() == x.Name.ToLowerInvariant()).ToList();
+                var factorColumns = Context.SizedColumns.Where(x => onMergeUpdateInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
                 var factorColumn = GetIncludedEntities().FirstOrDefault(x => onMergeUpdateInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
 
                 if (factorColumns.Count == 0)
@@ -430,7 +430,7 @@ namespace GarbeNia
         {
             foreach (var ignoreOnMergeUpdateName in IgnoreOnMergeUpdateNames)
             {
-                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeUpdateName.ToLowerInvariant() == x.Name.ToLowerInvariant()))
+                foreach (var column in Context.SizedColumns.Where(x => ignoreOnMergeUpdateName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()))
                 {
                     column.IsSkipped = true;
                 }

@@ -17,7 +17,7 @@ namespace GarbeNia
 		private void ApplyIgnoreOnSynchronizeInsert()
 		{
 			foreach (string name in this.IgnoreOnSynchronizeInsertNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					tableColumn.IsOutput = true;
 		}
 
@@ -37,7 +37,7 @@ namespace GarbeNia
 			// List.Remove drops only the first occurrence. A named column that was never in the
 			// starting set is skipped without error.
 			foreach (string name in onSynchronizeMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.VariableLengthColumns.Remove(tableColumn);
 		}
 
@@ -49,21 +49,21 @@ namespace GarbeNia
 			this.Context.CustomSourceColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
 
 			foreach (string name in onSynchronizeMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.CustomSourceColumns.Remove(tableColumn);
 		}
 
 		private void ApplyIgnoreOnSynchronizeUpdate()
 		{
 			foreach (string name in this.IgnoreOnSynchronizeUpdateNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					tableColumn.IsInput = true;
 		}
 
 		private void ApplyIgnoreOnUpdate()
 		{
 			foreach (string name in this.IgnoreOnUpdateNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					tableColumn.IsForeignKey = true;
 		}
 
@@ -75,7 +75,7 @@ namespace GarbeNia
 			this.Context.EncryptedColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
 
 			foreach (string name in onUpdateMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.EncryptedColumns.Remove(tableColumn);
 		}
 
@@ -87,7 +87,7 @@ namespace GarbeNia
 			this.Context.SpatialColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
 
 			foreach (string name in updateMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.SpatialColumns.Remove(tableColumn);
 		}
 
@@ -97,14 +97,14 @@ namespace GarbeNia
 		private void ResolveMergeMatchedAndCondition()
 		{
 			foreach (string name in this.MergeMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.TimestampColumns.Add(tableColumn);
 		}
 
 		private void ResolveMergeMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.MergeMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.RowVersionColumns.Add(tableColumn);
 		}
 
@@ -193,7 +193,7 @@ namespace GarbeNia
 		private void ResolveSynchronizeMatchedAndCondition()
 		{
 			foreach (string name in this.SynchronizeMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.VariableLengthColumns.Add(tableColumn);
 		}
 
@@ -204,7 +204,7 @@ namespace GarbeNia
 		private void ResolveSynchronizeMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.SynchronizeMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.CustomSourceColumns.Add(tableColumn);
 		}
 
@@ -215,7 +215,7 @@ namespace GarbeNia
 		private void ResolveUpdateMatchedAndCondition()
 		{
 			foreach (string name in this.UpdateMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.EncryptedColumns.Add(tableColumn);
 		}
 
@@ -226,7 +226,7 @@ namespace GarbeNia
 		private void ResolveUpdateMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.UpdateMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.nac == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
 					this.Context.SpatialColumns.Add(tableColumn);
 		}
 
@@ -391,7 +391,7 @@ namespace GarbeNia
 
 					bool found = false;
 
-					ColumnValue primaryKeyColumn = this.Context.Metadata.GetColumnValue(name);
+					ColumnValue primaryKeyColumn = this.Context.Metadata.CreateAccessor(name);
 
 					GarbeNia.Internal.InformationSchema.Column col = FindColumn(propertyName, this.Context.IsTempTable, this.CaseSensitive2, false);
 
@@ -431,7 +431,7 @@ namespace GarbeNia
 								ColumnName = col.EscapedName
 							};
 
-						keyTableColumn.DataTypeName = col.nac;
+						keyTableColumn.DataTypeName = col.Alias;
 
 						this.Context.SizedColumns.Add(keyTableColumn);
 

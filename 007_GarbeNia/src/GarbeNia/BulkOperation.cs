@@ -17,16 +17,16 @@ namespace GarbeNia
 		{
 			// -1 marks that no row count has been produced yet for this run.
 			RowsAffected = -1;
-			if (EnableSqlLog)
+			if (UseLogDump)
 			{
-				if (LogBuffer == null)
-					LogBuffer = new StringBuilder();
+				if (LogDump == null)
+					LogDump = new StringBuilder();
 			}
 
 			if (UseStopwatchForSqlExecutingTime)
 			{
-				if (ExecutionStopwatch == null)
-					ExecutionStopwatch = new Stopwatch();
+				if (StopwatchForSqlExecutingTime == null)
+					StopwatchForSqlExecutingTime = new Stopwatch();
 			}
 
 			InitializeOperationState();
@@ -150,8 +150,11 @@ namespace GarbeNia
 			if (ResetTimeout)
 				Context.TimeoutSeconds = 0;
 
-			if (PreExecuteHandler != null)
-				PreExecuteHandler(this);
+			// The provider lowers the batch size to what its parameter limit allows.
+			Executor.Run();
+
+			if (BulkOperationExecuting != null)
+				BulkOperationExecuting(this);
 
 			var subsetColumns = Executor.GetSubsetColumns();
 			Executor.SetSubsetColumns(subsetColumns);
@@ -171,7 +174,7 @@ namespace GarbeNia
 			}
 
 			// Customization
-			if (ExecutedHandler != null)
+			if (BulkOperationExecuted != null)
 				BulkOperationExecuted(this);
 
 			if (PostExecuteHandler != null)
@@ -217,12 +220,12 @@ namespace GarbeNia
 		{
 			// Only object sequences already held in memory qualify; DataRow sources are also
 			// IEnumerable<object>, so they match too.
-			return Context.Metadata.IsMemory && SourceData is IEnumerable<object>;
+			return !Context.Metadata.IsStreaming2 && SourceData is IEnumerable<object>;
 		}
 
 		private bool IsMemorySource()
 		{
-			return Context.Metadata.IsMemory;
+			return !Context.Metadata.IsStreaming2;
 		}
 
 		private bool CanCopySource()

@@ -38,9 +38,9 @@ namespace GarbeNia
                         // Otherwise the member's own column name is used only if it exists in the
                         // table, else the dotted path itself (for example "Address.City") is tried
                         // as the column name.
-                        if (oak != null && oak.ContainsKey(path))
+                        if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(path))
                         {
-                            columnName = oak[path];
+                            columnName = ColumnNameOverrides[path];
                         }
                         else if (!TryGetColumnName(member, out columnName) || !TryFindColumn(columnName, Context.IsTempTable, CaseSensitive2, false))
                         {
@@ -55,7 +55,7 @@ namespace GarbeNia
                             Column column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
                             newState.jlg = new ColumnMappingState
                             {
-                                Reference = Context.Metadata.__n216a6bbd2653609466e44d1a(sourceState.jlc),
+                                Reference = Context.Metadata.CreateAccessor(sourceState.jlc),
                                 SchemaColumn = column,
                                 Direction = ColumnMappingDirectionType.None
                             };
@@ -64,7 +64,7 @@ namespace GarbeNia
                             newState.jlg.CollationName = newState.jlg.SchemaColumn.Name;
                             newState.jlg.DbTypeName = newState.jlg.SchemaColumn.EscapedName;
                             newState.jlg.ColumnName = newState.jlg.DbTypeName;
-                            newState.jlg.DataTypeName = newState.jlg.SchemaColumn.nac;
+                            newState.jlg.DataTypeName = newState.jlg.SchemaColumn.Alias;
 
                             // Add only if no equivalent mapping exists yet, and always add to both
                             // lists together so ForeignKeyColumns never holds a mapping that
@@ -109,9 +109,9 @@ namespace GarbeNia
 
                                     // Same precedence as for the parent: an oak entry for the
                                     // child path comes first.
-                                    if (oak != null && oak.ContainsKey(nestedPath))
+                                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(nestedPath))
                                     {
-                                        nestedColumnName = oak[nestedPath];
+                                        nestedColumnName = ColumnNameOverrides[nestedPath];
                                     }
                                     else if (!TryGetColumnName(member, out nestedColumnName) || !TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
                                     {
@@ -127,14 +127,14 @@ namespace GarbeNia
 
                                     nestedState.jli = new ColumnMappingState
                                     {
-                                        Reference = Context.Metadata.__n216a6bbd2653609466e44d1a(nestedPath),
+                                        Reference = Context.Metadata.CreateAccessor(nestedPath),
                                         SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),
                                         Direction = ColumnMappingDirectionType.None
                                     };
                                     nestedState.jli.CollationName = nestedState.jli.SchemaColumn.Name;
                                     nestedState.jli.DbTypeName = nestedState.jli.SchemaColumn.EscapedName;
                                     nestedState.jli.ColumnName = nestedState.jli.DbTypeName;
-                                    nestedState.jli.DataTypeName = nestedState.jli.SchemaColumn.nac;
+                                    nestedState.jli.DataTypeName = nestedState.jli.SchemaColumn.Alias;
 
                                     if (!Context.SizedColumns.Any(nestedState.jlj))
                                     {

@@ -161,7 +161,7 @@ namespace GarbeNia
         private sealed class SynchronizeKeepIdentityCapture
         {
             public bool SynchronizeKeepIdentity;
-            internal void ApplySynchronizeKeepIdentity(BulkOperation bulkOperation) { bulkOperation.SynchronizeKeepidentity = SynchronizeKeepIdentity; }
+            internal void ApplySynchronizeKeepIdentity(BulkOperation bulkOperation) { bulkOperation.SynchronizeKeepIdentity = SynchronizeKeepIdentity; }
         }
 
         private sealed class InsertKeepIdentityCapture

@@ -158,7 +158,7 @@ namespace GarbeNia
 
         private bool HasExplicitValue()
         {
-            return this.ExplicitValue.HasValue;
+            return this.SqlBulkCopyOptions.HasValue;
         }
 
         private void ValidateBulkCopyOptions()
@@ -205,7 +205,7 @@ namespace GarbeNia
             // Only CaseSensitive indexes are considered. An index qualifies when it contains every
             // converted column name. The loop does not stop at the first match, so when several
             // indexes qualify, the last one in LookupIndex becomes ProviderInfo.
-            foreach (LoadOptions columnSchemaIndex in this.Context.SchemaTable.LookupIndex)
+            foreach (LoadOptions columnSchemaIndex in this.Context.SchemaTable.Indexes)
             {
                 if (columnSchemaIndex.CaseSensitive)
                 {
@@ -300,7 +300,7 @@ namespace GarbeNia
         {
             // An external transaction and any InternalTransaction other than None cannot be
             // combined. Setting both throws.
-            if (this.ExternalTransaction != null && this.InternalTransaction != InternalTransactionType.None)
+            if (this.Transaction != null && this.InternalTransaction != InternalTransactionType.None)
             {
                 throw new Exception("The Transaction must be exclusive. You cannot use an external transaction and set an InternalTransaction value.");
             }
@@ -309,7 +309,7 @@ namespace GarbeNia
         private void ValidateExternalTransactionParallel()
         {
             // In parallel mode (DisableSourceCopy), only an internal transaction is permitted.
-            if (this.DisableSourceCopy && this.ExternalTransaction != null)
+            if (this.DisableSourceCopy && this.Transaction != null)
             {
                 throw new Exception("An external transaction cannot be used with parallel. Use an internal transaction instead.");
             }
@@ -334,8 +334,8 @@ namespace GarbeNia
 
                 // A member counts as mapped only when two things hold: its name is in this lookup,
                 // and the column it resolves to is in SizedColumns.
-                var columnMatchingByNames = this.Context.SchemaTable.BuildLookupColumnMatchingTable(this);
-                var listMatchingNames = this.BuildMemberList();
+                var columnMatchingByNames = this.Context.SchemaTable.GetAvailableColumns(this);
+                var listMatchingNames = this.GetColumnNames();
 
                 // Every member is checked before throwing, so the message lists all unmapped
                 // members, joined with commas.
@@ -352,7 +352,7 @@ namespace GarbeNia
                         // same name can resolve differently for a temp table.
                         var column = this.FindColumn(columnName, this.Context.IsTempTable, this.CaseSensitive2, false);
 
-                        if (this.Context.SizedColumns.All(x => x.Column != column))
+                        if (this.Context.SizedColumns.All(x => x.SchemaColumn != column))
                         {
                             allSourceMapped = false;
                             members.Add(columnName);
@@ -378,7 +378,7 @@ namespace GarbeNia
                 // are collected before the single throw.
                 foreach (var column in this.Context.SchemaTable.Columns)
                 {
-                    if (this.Context.SizedColumns.All(x => x.Column != column))
+                    if (this.Context.SizedColumns.All(x => x.SchemaColumn != column))
                     {
                         allDestinationMapped = false;
                         columns.Add(column.Name);
@@ -405,10 +405,10 @@ namespace GarbeNia
                 // The SQL Server family here includes the Glimpse, HibernatingRhinos and
                 // MiniProfiler wrappers. The same list is used by the later SQL Server-only
                 // checks.
-                if (this.ConnectionProvider != ProviderType.SqlServer &&
-                    this.ConnectionProvider != ProviderType.GlimpseSqlServer &&
-                    this.ConnectionProvider != ProviderType.HibernatingRhinosAppenderSqlServer &&
-                    this.ConnectionProvider != ProviderType.MiniProfilerSqlServer
+                if (this.Provider != ProviderType.SqlServer &&
+                    this.Provider != ProviderType.GlimpseSqlServer &&
+                    this.Provider != ProviderType.HibernatingRhinosAppenderSqlServer &&
+                    this.Provider != ProviderType.MiniProfilerSqlServer
                     )
                 {
                     throw new Exception("Oops! The `ValidateNoDuplicateKey` option is only available for SQL Server.");
@@ -428,18 +428,18 @@ namespace GarbeNia
             }
 
             // Besides the SQL Server family, both PostgreSQL providers are accepted here.
-            if (this.InternalOptions.SkipInsertForInternalFeatures == true && this.ConnectionProvider != ProviderType.SqlServer &&
-                this.ConnectionProvider != ProviderType.GlimpseSqlServer &&
-                this.ConnectionProvider != ProviderType.HibernatingRhinosAppenderSqlServer &&
-                this.ConnectionProvider != ProviderType.MiniProfilerSqlServer &&
-                this.ConnectionProvider != ProviderType.PostgreSql &&
-                this.ConnectionProvider != ProviderType.PostgreSqlDevArt
+            if (this.InternalOptions.SkipInsertForInternalFeatures == true && this.Provider != ProviderType.SqlServer &&
+                this.Provider != ProviderType.GlimpseSqlServer &&
+                this.Provider != ProviderType.HibernatingRhinosAppenderSqlServer &&
+                this.Provider != ProviderType.MiniProfilerSqlServer &&
+                this.Provider != ProviderType.PostgreSql &&
+                this.Provider != ProviderType.PostgreSqlDevArt
                 )
             {
                 throw new Exception("Oops! The `SkipInsertForInternalFeatures` option is only available for SQL Server, and PostgreSQL.");
             }
 
-            if (this.ConnectionProvider == ProviderType.MySql || this.ConnectionProvider == ProviderType.MySqlDevArt || this.ConnectionProvider == ProviderType.MySqlConnector)
+            if (this.Provider == ProviderType.MySql || this.Provider == ProviderType.MySqlDevArt || this.Provider == ProviderType.MySqlConnector)
             {
                 if (this.ActionType == BulkOperationActionType.Synchronize)
                 {
@@ -447,7 +447,7 @@ namespace GarbeNia
                     // transactional context, variable-length or custom source columns, or either
                     // formula being non-empty.
                     if (this.Context.IsTransactional == true || this.Context.VariableLengthColumns.Count > 0 || this.Context.CustomSourceColumns.Count > 0 ||
-                       !string.IsNullOrEmpty(this.SynchronizeMatchedAndColumnMappingFormula) || !string.IsNullOrEmpty(this.ColumnSynchronizeDeleteKeySubsetFormula))
+                       !string.IsNullOrEmpty(this.SynchronizeMatchedAndFormula) || !string.IsNullOrEmpty(this.ColumnSynchronizeDeleteKeySubsetFormula))
                     {
                         throw new Exception("Oops! You are currently MySQL provider and using `BulkSynchronize` method with an unsupported options (AllowConcurrency, ColumnSynchronizeMatchedAnd, ColumnSynchronizeMatchedAndOneNot, SynchronizeMatchedAndFormula, ColumnSynchronizeDeleteKeySubsetFormula).");
                     }
@@ -456,17 +456,17 @@ namespace GarbeNia
 
             // SynchronizeDeleteDestinationTableFilterFormula
             if (string.IsNullOrEmpty(this.SynchronizeDeleteDestinationTableFilterFormula) == false &&
-                this.ConnectionProvider != ProviderType.SqlServer &&
-                this.ConnectionProvider != ProviderType.GlimpseSqlServer &&
-                this.ConnectionProvider != ProviderType.HibernatingRhinosAppenderSqlServer &&
-                this.ConnectionProvider != ProviderType.MiniProfilerSqlServer &&
-                this.ConnectionProvider != ProviderType.SQLite &&
-                this.ConnectionProvider != ProviderType.SQLiteMicrosoft &&
-                this.ConnectionProvider != ProviderType.SQLiteDevArt &&
-                this.ConnectionProvider != ProviderType.MySql &&
-                this.ConnectionProvider != ProviderType.MySqlDevArt &&
-                this.ConnectionProvider != ProviderType.MySqlConnector &&
-                this.ConnectionProvider != ProviderType.PostgreSql && this.ConnectionProvider != ProviderType.PostgreSqlDevArt)
+                this.Provider != ProviderType.SqlServer &&
+                this.Provider != ProviderType.GlimpseSqlServer &&
+                this.Provider != ProviderType.HibernatingRhinosAppenderSqlServer &&
+                this.Provider != ProviderType.MiniProfilerSqlServer &&
+                this.Provider != ProviderType.SQLite &&
+                this.Provider != ProviderType.SQLiteMicrosoft &&
+                this.Provider != ProviderType.SQLiteDevArt &&
+                this.Provider != ProviderType.MySql &&
+                this.Provider != ProviderType.MySqlDevArt &&
+                this.Provider != ProviderType.MySqlConnector &&
+                this.Provider != ProviderType.PostgreSql && this.Provider != ProviderType.PostgreSqlDevArt)
             {
                 throw new Exception("Oops! The `SynchronizeDeleteDestinationTableFilterFormula` option is only available for SQL Server, SQLite, and MySQL.");
             }
@@ -474,10 +474,10 @@ namespace GarbeNia
 
             // Besides the SQL Server family, both PostgreSQL providers accept this option.
             if (this.DisableTemporaryTableClusteredIndex == true &&
-                this.ConnectionProvider != ProviderType.SqlServer &&
-                this.ConnectionProvider != ProviderType.GlimpseSqlServer &&
-                this.ConnectionProvider != ProviderType.HibernatingRhinosAppenderSqlServer &&
-                this.ConnectionProvider != ProviderType.MiniProfilerSqlServer && this.ConnectionProvider != ProviderType.PostgreSql && this.ConnectionProvider != ProviderType.PostgreSqlDevArt)
+                this.Provider != ProviderType.SqlServer &&
+                this.Provider != ProviderType.GlimpseSqlServer &&
+                this.Provider != ProviderType.HibernatingRhinosAppenderSqlServer &&
+                this.Provider != ProviderType.MiniProfilerSqlServer && this.Provider != ProviderType.PostgreSql && this.Provider != ProviderType.PostgreSqlDevArt)
             {
                 throw new Exception("Oops! The `DisableTemporaryTableClusteredIndex` option is only available for SQL Server, and PostgreSQL.");
             }
@@ -501,7 +501,7 @@ namespace GarbeNia
 
             if (UsePostgreSqlInsertOnConflictDoNothing == true)
             {
-                if (this.ConnectionProvider != ProviderType.PostgreSql && this.ConnectionProvider != ProviderType.PostgreSqlDevArt)
+                if (this.Provider != ProviderType.PostgreSql && this.Provider != ProviderType.PostgreSqlDevArt)
                 {
                     throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option is only availabblee for PostgreSQL.");
                 }
@@ -534,13 +534,13 @@ namespace GarbeNia
 
             if (string.IsNullOrEmpty(this.SynchronizeSoftDeleteFormula) == false)
             {
-                if (this.ConnectionProvider != ProviderType.SqlServer &&
-                    this.ConnectionProvider != ProviderType.GlimpseSqlServer &&
-                    this.ConnectionProvider != ProviderType.HibernatingRhinosAppenderSqlServer &&
-                    this.ConnectionProvider != ProviderType.MiniProfilerSqlServer &&
-                    this.ConnectionProvider != ProviderType.PostgreSql && this.ConnectionProvider != ProviderType.PostgreSqlDevArt &&
-                    this.ConnectionProvider != ProviderType.SQLite && this.ConnectionProvider != ProviderType.SQLiteMicrosoft && this.ConnectionProvider != ProviderType.SQLiteDevArt &&
-                    this.ConnectionProvider != ProviderType.MySql && this.ConnectionProvider != ProviderType.MySqlDevArt && this.ConnectionProvider != ProviderType.MySqlConnector)
+                if (this.Provider != ProviderType.SqlServer &&
+                    this.Provider != ProviderType.GlimpseSqlServer &&
+                    this.Provider != ProviderType.HibernatingRhinosAppenderSqlServer &&
+                    this.Provider != ProviderType.MiniProfilerSqlServer &&
+                    this.Provider != ProviderType.PostgreSql && this.Provider != ProviderType.PostgreSqlDevArt &&
+                    this.Provider != ProviderType.SQLite && this.Provider != ProviderType.SQLiteMicrosoft && this.Provider != ProviderType.SQLiteDevArt &&
+                    this.Provider != ProviderType.MySql && this.Provider != ProviderType.MySqlDevArt && this.Provider != ProviderType.MySqlConnector)
                 {
                     throw new Exception("Oops! The `SynchronizeSoftDeleteFormula` option is not yet available for this provider.");
                 }
@@ -562,7 +562,7 @@ namespace GarbeNia
             // rejected only on PostgreSQL.
             if (this.IsCustomInsert == true && this.ActionType == BulkOperationActionType.Insert && string.IsNullOrEmpty(this.InsertStagingTableFilterFormula) == false)
             {
-                if (this.ConnectionProvider == ProviderType.PostgreSql || this.ConnectionProvider == ProviderType.PostgreSqlDevArt)
+                if (this.Provider == ProviderType.PostgreSql || this.Provider == ProviderType.PostgreSqlDevArt)
                 {
                     throw new Exception("Oops! The `InsertStagingTableFilterFormula` option is not yet compatible with the `InsertIfNotExists` option for this provider.");
                 }
@@ -570,10 +570,10 @@ namespace GarbeNia
 
             if (this.IsReadOnly == true)
             {
-                if (this.ConnectionProvider != ProviderType.SqlServer &&
-                    this.ConnectionProvider != ProviderType.GlimpseSqlServer &&
-                    this.ConnectionProvider != ProviderType.HibernatingRhinosAppenderSqlServer &&
-                    this.ConnectionProvider != ProviderType.MiniProfilerSqlServer)
+                if (this.Provider != ProviderType.SqlServer &&
+                    this.Provider != ProviderType.GlimpseSqlServer &&
+                    this.Provider != ProviderType.HibernatingRhinosAppenderSqlServer &&
+                    this.Provider != ProviderType.MiniProfilerSqlServer)
                 {
                     throw new Exception("Oops! The option 'IsReadOnly' is only supported by SQL Server at this moment.");
                 }
@@ -612,7 +612,7 @@ namespace GarbeNia
                 // set. UseAudit reads and writes SkipAudit, so turning on UseAudit alone makes
                 // this true. ValidateBulkCopyOptions and the SynchronizeSoftDeleteFormula check
                 // depend on this value.
-                return SkipAudit || UseRowsAffectedOutput || ForceRowsAffectedValidation;
+                return SkipAudit || UseRowsAffected || ForceRowsAffectedValidation;
             }
         }
 

@@ -54,12 +54,12 @@ namespace GarbeNia
             try
             {
                 if (bulk.IsLoggingEnabled())
-                    bulk.InvokeBulkRetryEventStarted(command);
+                    bulk.LogCommandExecuting(command);
 
                 var reader = command.ExecuteReader(commandBehaviour);
 
                 if (bulk.IsLoggingEnabled())
-                    bulk.InvokeBulkRetryEventEnded(command, "SqlDataReader");
+                    bulk.LogCommandExecuted(command, "SqlDataReader");
 
                 return reader;
             }
@@ -78,7 +78,7 @@ namespace GarbeNia
                 }
 
                 if(bulk.IsLoggingEnabled())
-                    bulk.InvokeBulkRetryEventException(ex);
+                    bulk.LogError(ex);
 
                 throw;
             }
@@ -95,14 +95,14 @@ namespace GarbeNia
                 if (bulk.RetryInterval != default(TimeSpan))
                 {
                     if (bulk.IsLoggingEnabled())
-                        bulk.InvokeBulkRetryEventAttempt(ex, bulk.RetryInterval);
+                        bulk.LogRetry(ex, bulk.RetryInterval);
 
                     Thread.Sleep(bulk.RetryInterval);
                 }
                 else
                 {
                     if (bulk.IsLoggingEnabled())
-                        bulk.InvokeBulkRetryEventAttempt(ex, bulk.RetryInterval);
+                        bulk.LogRetry(ex, bulk.RetryInterval);
                 }
 
                 attempt++;
@@ -114,7 +114,7 @@ namespace GarbeNia
                 $"The number of retry (RetryCount property) allowed for transient error is exceeded: {bulk.RetryCount}. See the inner exception for details.", ex);
             
             if (bulk.IsLoggingEnabled())
-                bulk.InvokeBulkRetryEventEndedWithError(exRetry);
+                bulk.LogError(exRetry);
 
             throw exRetry;
         }
@@ -318,18 +318,18 @@ namespace GarbeNia
                             
                 foreach (var column in table.Columns)
                 {
-                    table.ColumnsDictionary.Add(column.Name, column);
+                    table.ColumnsByName.Add(column.Name, column);
                     // Names are added to the insensitive dictionary only once. A name that is
                     // already present is recorded as ambiguous instead of replacing the first
                     // column. Whether a clash counts depends on the comparer that dictionary was
                     // created with.
-                    if (table.ColumnsInsensitiveDictionary.ContainsKey(column.Name))
+                    if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
                     {
-                        table.ColumnsInsensitiveAmbiguous.Add(column.Name);
+                        table.DuplicateNames.Add(column.Name);
                     }
                     else
                     {
-                        table.ColumnsInsensitiveDictionary.Add(column.Name, column);
+                        table.ColumnsByNameInsensitive.Add(column.Name, column);
                     }
                 }
 
@@ -438,11 +438,11 @@ namespace GarbeNia
                     // max_length is -1 for the (max) types.
                     if (size == -1)
                     {
-                        column.DbCreateTypeName = typeName + " (max) " + " COLLATE " + collation + " NULL";
+                        column.TypeDefinition = typeName + " (max) " + " COLLATE " + collation + " NULL";
                     }
                     else
                     {
-                        column.DbCreateTypeName = typeName + "(" + size.ToString() + ") COLLATE " + collation + " NULL";
+                        column.TypeDefinition = typeName + "(" + size.ToString() + ") COLLATE " + collation + " NULL";
                     }
                 }
                 else
@@ -450,11 +450,11 @@ namespace GarbeNia
                     column.HasEmptyCollation = true;
                     if (size == -1)
                     {
-                        column.DbCreateTypeName = typeName + "(max) NULL";
+                        column.TypeDefinition = typeName + "(max) NULL";
                     }
                     else
                     {
-                        column.DbCreateTypeName = typeName + "(" + size.ToString() + ") NULL";
+                        column.TypeDefinition = typeName + "(" + size.ToString() + ") NULL";
                     }
                 }
             }
@@ -464,14 +464,14 @@ namespace GarbeNia
                 {
                     if (size == -1)
                     {
-                        column.DbCreateTypeName = typeName + " (max) " + " COLLATE " + collation + " NULL";
+                        column.TypeDefinition = typeName + " (max) " + " COLLATE " + collation + " NULL";
                     }
                     else
                     {
                         // max_length counts bytes, and n-types use 2 bytes per character. For
                         // example, nvarchar(50) reports 100 bytes and is recreated as
                         // nvarchar(50). Column.Size is halved only when a collation is present.
-                        column.DbCreateTypeName = typeName + "(" + (size / 2).ToString() + ") COLLATE " + collation + " NULL";
+                        column.TypeDefinition = typeName + "(" + (size / 2).ToString() + ") COLLATE " + collation + " NULL";
                         column.Size = size / 2;
                     }
                 }
@@ -480,55 +480,55 @@ namespace GarbeNia
                     column.HasEmptyCollation = true;
                     if (size == -1)
                     {
-                        column.DbCreateTypeName = typeName + "(max) NULL";
+                        column.TypeDefinition = typeName + "(max) NULL";
                     }
                     else
                     {
-                        column.DbCreateTypeName = typeName + "(" + (size / 2).ToString() + ") NULL";
+                        column.TypeDefinition = typeName + "(" + (size / 2).ToString() + ") NULL";
                     }
                 }
             }
             else if (typeName == "datetime")
             {
-                column.DbCreateTypeName = "datetime NULL";
+                column.TypeDefinition = "datetime NULL";
             }
             else if (typeName == "datetime2" || typeName == ("datetimeoffset"))
             {
-                column.DbCreateTypeName = typeName + "(" + scale.ToString() + ") NULL";
+                column.TypeDefinition = typeName + "(" + scale.ToString() + ") NULL";
             }
             else if (typeName == "decimal" || typeName == "numeric")
             {
-                column.DbCreateTypeName = typeName + "(" + precision.ToString() + ", " + scale.ToString() + ") NULL";
+                column.TypeDefinition = typeName + "(" + precision.ToString() + ", " + scale.ToString() + ") NULL";
             }
             else
             {
                 if (typeName.Contains("geometry"))
                 {
-                    column.DbCreateTypeName = "geometry NULL";
+                    column.TypeDefinition = "geometry NULL";
                 }
                 else if (typeName.Contains("geography"))
                 {
-                    column.DbCreateTypeName = "geography NULL";
+                    column.TypeDefinition = "geography NULL";
                 }
                 else if (typeName.Contains("hierarchyid"))
                 {
-                    column.DbCreateTypeName = "hierarchyid NULL";
+                    column.TypeDefinition = "hierarchyid NULL";
                 }
                 else if (typeName == "timestamp")
                 {
                     // A rowstamp value cannot be inserted, so it is copied into a temp column
                     // declared as varbinary(8).
-                    column.DbCreateTypeName = "varbinary(8) NULL";
+                    column.TypeDefinition = "varbinary(8) NULL";
                 }
                 else
                 {
                     if (isUserDefined)
                     {
-                        column.DbCreateTypeName = "[" + schemaName + "].[" + rawTypeName + "] NULL";
+                        column.TypeDefinition = "[" + schemaName + "].[" + rawTypeName + "] NULL";
                     }
                     else
                     {
-                        column.DbCreateTypeName = "[" + schemaName + "].[" + typeName + "] NULL";
+                        column.TypeDefinition = "[" + schemaName + "].[" + typeName + "] NULL";
                     }
                 }
             }
@@ -843,11 +843,11 @@ ORDER BY DestinationName ,
                                 // instead of -1.
                                 if (size == int.MaxValue)
                                 {
-                                    column.DbCreateTypeName = typeName + "(max) NULL";
+                                    column.TypeDefinition = typeName + "(max) NULL";
                                 }
                                 else
                                 {
-                                    column.DbCreateTypeName = typeName + "(" + size.ToString() + ") NULL";
+                                    column.TypeDefinition = typeName + "(" + size.ToString() + ") NULL";
                                 }
                             }
                             else if (typeName == "nvarchar" || typeName == "nchar")
@@ -855,59 +855,59 @@ ORDER BY DestinationName ,
                                 column.HasEmptyCollation = true;
                                 if (size == int.MaxValue)
                                 {
-                                    column.DbCreateTypeName = typeName + "(max) NULL";
+                                    column.TypeDefinition = typeName + "(max) NULL";
                                 }
                                 else
                                 {
                                     // Unlike the catalog path, this uses ColumnSize directly, with
                                     // no halving for n-types.
-                                    column.DbCreateTypeName = typeName + "(" + size.ToString() + ") NULL";
+                                    column.TypeDefinition = typeName + "(" + size.ToString() + ") NULL";
                                 }
                             }
                             else if (typeName == "datetime")
                             {
-                                column.DbCreateTypeName = "datetime NULL";
+                                column.TypeDefinition = "datetime NULL";
                             }
                             else if (typeName == "datetime2" || typeName == ("datetimeoffset"))
                             {
-                                column.DbCreateTypeName = typeName + "(" + scale.ToString() + ") NULL";
+                                column.TypeDefinition = typeName + "(" + scale.ToString() + ") NULL";
                             }
                             else if (typeName == "decimal" || typeName == "numeric")
                             {
-                                column.DbCreateTypeName = typeName + "(" + precision.ToString() + ", " + scale.ToString() + ") NULL";
+                                column.TypeDefinition = typeName + "(" + precision.ToString() + ", " + scale.ToString() + ") NULL";
                             }
                             else
                             {
                                 if (typeName.Contains("sys.geometry"))
                                 {
                                     column.IsGeographyColumn = false;
-                                    column.DbCreateTypeName = "geometry NULL";
+                                    column.TypeDefinition = "geometry NULL";
                                     column.UdtTypeName = "sqlgeometry";
                                 }
                                 else if (typeName.Contains("sys.geography"))
                                 {
-                                    column.DbCreateTypeName = "geography NULL";
+                                    column.TypeDefinition = "geography NULL";
                                     column.UdtTypeName = "sqlgeography";
                                 }
                                 else if (typeName.Contains("sys.hierarchyid"))
                                 {
-                                    column.DbCreateTypeName = "hierarchyid NULL";
+                                    column.TypeDefinition = "hierarchyid NULL";
                                     column.UdtTypeName = "hierarchyid";
                                 }
                                 else if (typeName == "timestamp")
                                 {
-                                    column.DbCreateTypeName = "varbinary(8) NULL";
+                                    column.TypeDefinition = "varbinary(8) NULL";
                                 }
                                 else if ((SqlDbType)column.DbType == SqlDbType.Udt)
                                 {
                                     // UDT names arrive qualified with dots. Only the last segment
                                     // is kept.
-                                    column.DbCreateTypeName = info["DataTypeName"].ToString().Split('.').Last() + " NULL";
+                                    column.TypeDefinition = info["DataTypeName"].ToString().Split('.').Last() + " NULL";
                                     column.UdtTypeName = info["DataTypeName"].ToString().Split('.').Last();
                                 }
                                 else
                                 {
-                                    column.DbCreateTypeName = info["DataTypeName"] + " NULL";
+                                    column.TypeDefinition = info["DataTypeName"] + " NULL";
                                 }
                             }
 
@@ -935,7 +935,7 @@ ORDER BY DestinationName ,
             return tables;
         }
 
-        internal override Table __nbc07fdc0d074166add6118ab()
+        internal override Table GetSubsetTable()
         {
             return LoadTables(false, new string[] { CurrentOperation.Context.TargetName });
         }
@@ -955,7 +955,7 @@ ORDER BY DestinationName ,
 
             // This only lowers the batch size, never raises it. A configured size already under
             // the cap stays as it is.
-            CurrentOperation.BulkOperationBatchSize = Math.Min(CurrentOperation.BulkOperationBatchSize, max);
+            CurrentOperation.Context.BatchSize = Math.Min(CurrentOperation.Context.BatchSize, max);
         }
         internal override BulkExecutor TargetContext { get { return BulkWriter; } }
         internal override List<BulkContext> GetSubsetColumns() { return BulkReader.Execute(CurrentOperation); }
