@@ -9,7 +9,7 @@ using System;
 /// </summary>
 internal class AccessorIterator : BulkDataWriter, IDisposable
 {
-    internal object CurrentItem;
+    public object CurrentItem { get; set; }
 
     internal IEnumerator Enumerator;
     internal bool HasElements;
@@ -178,7 +178,7 @@ internal class AccessorIterator : BulkDataWriter, IDisposable
     /// <returns></returns>
     public virtual object GetValue(ColumnValue accessor)
     {
-        if (accessor.IsRoot)
+        if (accessor.CanCache)
         {
             if (accessor is RootAccessor)
             {
@@ -188,17 +188,17 @@ internal class AccessorIterator : BulkDataWriter, IDisposable
         }
         if (this.CurrentItem != null)
         {
-            if (accessor.HasMax)
+            if (accessor.IsKey)
             {
                 var value = accessor.GetValue(this.CurrentItem);
                 if (value != null && value != DBNull.Value)
                 {
-                    if (accessor.MaxLength > 0)
+                    if (accessor.Size > 0)
                     {
                         var text = value.ToString();
                         // For example, "abcdef" with a MaxLength of 4 becomes "abcd", and shorter
                         // text is returned whole.
-                        return text.Substring(0, Math.Min(text.Length, accessor.MaxLength));
+                        return text.Substring(0, Math.Min(text.Length, accessor.Size));
                     }
                     return value;
                 }
@@ -223,7 +223,7 @@ internal class AccessorIterator : BulkDataWriter, IDisposable
     /// <returns></returns>
     public virtual Type GetValueType(ColumnValue accessor)
     {
-        if (accessor.IsRoot)
+        if (accessor.CanCache)
         {
             if (accessor is RootAccessor)
             {

@@ -9,6 +9,7 @@ using GarbeNia.Internal;
 internal interface BulkDataWriter : System.IDisposable
 {
     int Count { get; }
+    object CurrentItem { get; }
     int Position2 { get; set; }
     bool IsStreaming2 { get; }
     bool HasElement { get; }

@@ -1150,8 +1150,8 @@ internal class BulkSqlBuilder
                 else
                 {
                     cachedDeletePrimaryKeyJoin = string.Join(" AND ", primaryKeyColumns.Select(column =>
-                        column.Mapping != null && string.IsNullOrEmpty(column.Mapping.DeletePrimaryKeyFormula) == false
-                            ? "DestinationTable." + column.DbTypeName + " = " + column.Mapping.DeletePrimaryKeyFormula
+                        column.Mapping != null && string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyDelete) == false
+                            ? "DestinationTable." + column.DbTypeName + " = " + column.Mapping.FormulaPrimaryKeyDelete
                             : "DestinationTable." + column.DbTypeName + " = StagingTable." + column.ColumnName));
                 }
 
@@ -1175,8 +1175,8 @@ internal class BulkSqlBuilder
                 else
                 {
                     cachedMergePrimaryKeyJoin = string.Join(" AND ", primaryKeyColumns.Select(column =>
-                        column.Mapping != null && string.IsNullOrEmpty(column.Mapping.MergePrimaryKeyFormula) == false
-                            ? "DestinationTable." + column.DbTypeName + " = " + column.Mapping.MergePrimaryKeyFormula
+                        column.Mapping != null && string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyMerge) == false
+                            ? "DestinationTable." + column.DbTypeName + " = " + column.Mapping.FormulaPrimaryKeyMerge
                             : "DestinationTable." + column.DbTypeName + " = StagingTable." + column.ColumnName));
                 }
 
@@ -1200,8 +1200,8 @@ internal class BulkSqlBuilder
                 else
                 {
                     cachedSynchronizePrimaryKeyJoin = string.Join(" AND ", primaryKeyColumns.Select(column =>
-                        column.Mapping != null && string.IsNullOrEmpty(column.Mapping.SynchronizePrimaryKeyFormula) == false
-                            ? "DestinationTable." + column.DbTypeName + " = " + column.Mapping.SynchronizePrimaryKeyFormula
+                        column.Mapping != null && string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeySynchronize) == false
+                            ? "DestinationTable." + column.DbTypeName + " = " + column.Mapping.FormulaPrimaryKeySynchronize
                             : "DestinationTable." + column.DbTypeName + " = StagingTable." + column.ColumnName));
                 }
             }

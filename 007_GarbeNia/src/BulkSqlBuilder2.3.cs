@@ -231,9 +231,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.SpatialColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchClause)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.UpdateMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.UpdateMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.UpdateMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.UpdateMatchedAndFormula + " ) ";
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {
@@ -247,9 +247,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.RowVersionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchCondition)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.MergeMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.MergeMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.MergeMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.MergeMatchedAndFormula + " ) ";
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize)
             {
@@ -263,9 +263,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.CustomSourceColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchPredicate)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.SynchronizeMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.SynchronizeMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.SynchronizeMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.SynchronizeMatchedAndFormula + " ) ";
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Delete)
             {
@@ -279,9 +279,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.FixedLengthColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchTest)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.DeleteMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.DeleteMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.DeleteMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.DeleteMatchedAndFormula + " ) ";
                 }
             }
         }

@@ -17,7 +17,7 @@ internal partial class BulkSqlBuilder2
 			var operation = context.Operation;
 			var internalContext = operation.Context;
 
-			string outputDeleted = string.Join(", ", internalContext.DeleteMappedProperties.Select(ColumnSqlFormatters.Instance.SourceAliasedColumn));
+			string outputDeleted = string.Join(", ", internalContext.OutputColumns.Select(ColumnSqlFormatters.Instance.SourceAliasedColumn));
 
 			string primaryKeyStagingJoin;
 			// A join on several key columns uses the null-safe match. A single key column uses
@@ -64,18 +64,18 @@ internal partial class BulkSqlBuilder2
 			var operation = context.Operation;
 			var internalContext = operation.Context;
 
-			string outputInserted = string.Join(", ", internalContext.InsertMappedProperties.Select(ColumnSqlFormatters.Instance.SourceAliasSelection));
+			string outputInserted = string.Join(", ", internalContext.InputColumns.Select(ColumnSqlFormatters.Instance.SourceAliasSelection));
 
 			string primaryKeyStagingJoin;
 			// Unlike the delete statement, only exactly one key column gets plain equality. Zero
 			// or several columns go through the null-safe formatter.
-			if (internalContext.PrimaryKeyColumns.Count == 1)
+			if (internalContext.ConvertedColumns.Count == 1)
 			{
-				primaryKeyStagingJoin = string.Join(" AND ", internalContext.PrimaryKeyColumns.Select(ColumnSqlFormatters.Instance.ColumnEqualityPair));
+				primaryKeyStagingJoin = string.Join(" AND ", internalContext.ConvertedColumns.Select(ColumnSqlFormatters.Instance.ColumnEqualityPair));
 			}
 			else
 			{
-				primaryKeyStagingJoin = string.Join(" AND ", internalContext.PrimaryKeyColumns.Select(ColumnSqlFormatters.Instance.ColumnNullSafeEquality));
+				primaryKeyStagingJoin = string.Join(" AND ", internalContext.ConvertedColumns.Select(ColumnSqlFormatters.Instance.ColumnNullSafeEquality));
 			}
 
 			if (string.IsNullOrEmpty(outputInserted))
@@ -85,7 +85,7 @@ internal partial class BulkSqlBuilder2
 
 			// With array data, the doubled @ leaves a leading @ after the placeholder is replaced,
 			// so the query reads from a table variable rather than a named table.
-			string sql = (internalContext.SqlInformation.SupportsArrayData) ?
+			string sql = (internalContext.SchemaTable.UseTableVariable) ?
 					"SELECT  A.* ,@(Model.OutputInserted) FROM @@(Model.OutputTableName) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\n;" :
 					"SELECT   A.* ,@(Model.OutputInserted) FROM @(Model.OutputTableName) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\n;";
 
@@ -108,13 +108,13 @@ internal partial class BulkSqlBuilder2
 
 			// When only key columns are used, the list is limited to the primary key columns
 			// instead of every mapped insert column.
-			if (internalContext.UsePrimaryKeyColumnsOnly)
+			if (!context.Operation.SkipAudit)
 			{
-				ColumnList = string.Join(", ", internalContext.PrimaryKeyColumns.Select(ColumnSqlFormatters.Instance.InsertedColumnName));
+				ColumnList = string.Join(", ", internalContext.ConvertedColumns.Select(ColumnSqlFormatters.Instance.InsertedColumnName));
 			}
 			else
 			{
-				ColumnList = string.Join(", ", internalContext.InsertMappedProperties.Select(ColumnSqlFormatters.Instance.InsertedAliasedColumn));
+				ColumnList = string.Join(", ", internalContext.InputColumns.Select(ColumnSqlFormatters.Instance.InsertedAliasedColumn));
 			}
 
 			// As with the statements above, "1" keeps the column list from being empty.
@@ -144,13 +144,13 @@ internal partial class BulkSqlBuilder2
 			var internalContext = context.Operation.Context;
 
 			string sql;
-			if (internalContext.SqlInformation.IsSqlAzure)
+			if (internalContext.SchemaTable.IsSqlAzure)
 			{
 				// On SQL Azure the staging table gets a clustered primary key on ZZZ_Index, which
 				// is the index column added below.
 				sql = @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );";
 			}
-			else if (internalContext.SqlInformation.SupportsArrayData)
+			else if (internalContext.SchemaTable.UseTableVariable)
 			{
 				// The doubled @ turns the name into a table variable, which GetTempTableDropSql
 				// clears rather than drops.
@@ -172,17 +172,17 @@ internal partial class BulkSqlBuilder2
 			{
 				// A null property list adds nothing at all, while an empty list adds the
 				// placeholder.
-				if (internalContext.DeleteMappedProperties != null)
+				if (internalContext.OutputColumns != null)
 				{
-					if (internalContext.UsePrimaryKeyColumnsOnly)
+					if (!context.Operation.SkipAudit)
 					{
 						// In key-only mode, deleted values get a single placeholder column instead
 						// of the mapped columns.
 						columnSql.Add("ZZZ_Deleted INT NULL");
 					}
-					else if (internalContext.DeleteMappedProperties.Count > 0)
+					else if (internalContext.OutputColumns.Count > 0)
 					{
-						columnSql.AddRange(internalContext.DeleteMappedProperties.Select(ColumnSqlFormatters.Instance.ColumnDefinition));
+						columnSql.AddRange(internalContext.OutputColumns.Select(ColumnSqlFormatters.Instance.ColumnDefinition));
 					}
 					else
 					{
@@ -195,15 +195,15 @@ internal partial class BulkSqlBuilder2
 
 			if (includeInserted)
 			{
-				if (internalContext.InsertMappedProperties != null)
+				if (internalContext.InputColumns != null)
 				{
-					if (internalContext.UsePrimaryKeyColumnsOnly)
+					if (!context.Operation.SkipAudit)
 					{
-						columnSql.AddRange(internalContext.PrimaryKeyColumns.Select(ColumnSqlFormatters.Instance.EscapedColumnDefinition));
+						columnSql.AddRange(internalContext.ConvertedColumns.Select(ColumnSqlFormatters.Instance.EscapedColumnDefinition));
 					}
-					else if (internalContext.InsertMappedProperties.Count > 0)
+					else if (internalContext.InputColumns.Count > 0)
 					{
-						columnSql.AddRange(internalContext.InsertMappedProperties.Select(ColumnSqlFormatters.Instance.TypedColumnDefinition));
+						columnSql.AddRange(internalContext.InputColumns.Select(ColumnSqlFormatters.Instance.TypedColumnDefinition));
 					}
 					else
 					{
@@ -229,7 +229,7 @@ internal partial class BulkSqlBuilder2
 		if (string.IsNullOrEmpty(TempTableDropSql))
 		{
 			// A table variable cannot be dropped, so its rows are deleted instead.
-			if (context.Operation.Context.SqlInformation.SupportsArrayData)
+			if (context.Operation.Context.SchemaTable.UseTableVariable)
 			{
 				TempTableDropSql = "DELETE FROM @@(Model.TemporaryTableName);";
 			}
@@ -440,17 +440,17 @@ internal partial class BulkSqlBuilder2
 		if (string.IsNullOrEmpty(AdditionalJoinCondition))
 		{
 			// Raw WHERE SQL takes precedence over any key filter columns.
-			if (!string.IsNullOrEmpty(operation.WhereRawSql))
+			if (!string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula))
 			{
-				AdditionalJoinCondition = operation.WhereRawSql;
+				AdditionalJoinCondition = operation.ColumnSynchronizeDeleteKeySubsetFormula;
 			}
-			else if (operation.Context.PrimaryKeysFilter.Count > 1)
+			else if (operation.Context.HierarchyColumns.Count > 1)
 			{
-				AdditionalJoinCondition = string.Join(" AND ", operation.Context.PrimaryKeysFilter.Select(columnContext.RenderExpression));
+				AdditionalJoinCondition = string.Join(" AND ", operation.Context.HierarchyColumns.Select(columnContext.RenderExpression));
 			}
 			else
 			{
-				AdditionalJoinCondition = string.Join(" AND ", operation.Context.PrimaryKeysFilter.Select(ColumnSqlFormatters.Instance.DestinationFixedValueAssignment));
+				AdditionalJoinCondition = string.Join(" AND ", operation.Context.HierarchyColumns.Select(ColumnSqlFormatters.Instance.DestinationFixedValueAssignment));
 			}
 		}
 		#endregion
@@ -470,7 +470,7 @@ internal partial class BulkSqlBuilder2
 			{
 				// Delete falls back to the default output columns when no delete output columns
 				// are configured.
-				var columns = internalContext.DeleteOutputColumns.Count > 0 ? internalContext.DeleteOutputColumns : internalContext.DefaultOutputColumns;
+				var columns = internalContext.AliasedColumns.Count > 0 ? internalContext.AliasedColumns : internalContext.ReorderedColumns;
 				DeleteColumnDefinitions = string.Join(", ", columns.Select(ColumnSqlFormatters.Instance.IdentityAwareSelection));
 			}
 

@@ -22,9 +22,9 @@ partial class BulkSqlBuilder2
 		internal string ResolveInsertValue(ColumnMappingState i)
 		{
 			// An InsertFormula replaces the column value outright and skips default resolution.
-			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.InsertFormula))
+			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaInsert))
 			{
-				return i.Mapping.InsertFormula;
+				return i.Mapping.FormulaInsert;
 			}
 
 			// A column-level Null setting always applies; the operation-level Null setting only
@@ -149,9 +149,9 @@ partial class BulkSqlBuilder2
 		{
 			// An UpdateFormula takes precedence over every coalesce rule, so the formula text is
 			// written after the assignment as given.
-			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.UpdateFormula))
+			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate))
 			{
-				return i.DbTypeName + " = " + i.Mapping.UpdateFormula;
+				return i.DbTypeName + " = " + i.Mapping.FormulaUpdate;
 			}
 			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsEncrypted) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.IsRowVersion) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsHierarchyId)))
 			{

@@ -840,9 +840,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaUpdateKey))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyUpdate))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaUpdateKey;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyUpdate;
                         }
                     }
 
@@ -854,9 +854,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaUpdateKey))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyUpdate))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaUpdateKey;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyUpdate;
                     }
                 }
 
@@ -872,9 +872,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaDelete))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyDelete))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaDelete;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyDelete;
                         }
                     }
 
@@ -886,9 +886,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaDelete))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyDelete))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaDelete;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyDelete;
                     }
                 }
 
@@ -904,9 +904,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaMerge))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyMerge))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaMerge;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyMerge;
                         }
                     }
 
@@ -918,9 +918,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaMerge))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyMerge))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaMerge;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyMerge;
                     }
                 }
 
@@ -936,9 +936,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaSynchronize))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeySynchronize))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaSynchronize;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeySynchronize;
                         }
                     }
 
@@ -950,9 +950,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaSynchronize))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeySynchronize))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaSynchronize;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeySynchronize;
                     }
                 }
 

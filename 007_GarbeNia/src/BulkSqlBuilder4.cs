@@ -775,7 +775,7 @@ internal class BulkSqlBuilder4
                 columns = bulk.Context.SkippedColumns;
 
             // A mapping's InsertFormula is put in place of the staged column, as raw SQL.
-            CachedInsertStagingNames = string.Join(", ", columns.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.InsertFormula) ? c.Mapping.InsertFormula : c.ColumnName));
+            CachedInsertStagingNames = string.Join(", ", columns.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaInsert) ? c.Mapping.FormulaInsert : c.ColumnName));
         }
 
         return CachedInsertStagingNames;
@@ -901,12 +901,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(CachedPrimaryKeyJoinUpdate))
             {
                 if (keys.Count > 1)
-                    CachedPrimaryKeyJoinUpdate = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.UpdateMatchFormula
+                    CachedPrimaryKeyJoinUpdate = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyUpdate)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeyUpdate
                         : "(DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName + " OR (DestinationTable." + c.DbTypeName + " IS NULL AND StagingTable." + c.ColumnName + " IS NULL))"));
                 else
-                    CachedPrimaryKeyJoinUpdate = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.UpdateMatchFormula
+                    CachedPrimaryKeyJoinUpdate = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyUpdate)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeyUpdate
                         : "DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName));
             }
             return CachedPrimaryKeyJoinUpdate;
@@ -916,12 +916,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(CachedPrimaryKeyJoinDelete))
             {
                 if (keys.Count > 1)
-                    CachedPrimaryKeyJoinDelete = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.DeleteMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.DeleteMatchFormula
+                    CachedPrimaryKeyJoinDelete = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyDelete)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeyDelete
                         : "(DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName + " OR (DestinationTable." + c.DbTypeName + " IS NULL AND StagingTable." + c.ColumnName + " IS NULL))"));
                 else
-                    CachedPrimaryKeyJoinDelete = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.DeleteMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.DeleteMatchFormula
+                    CachedPrimaryKeyJoinDelete = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyDelete)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeyDelete
                         : "DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName));
             }
             return CachedPrimaryKeyJoinDelete;
@@ -931,12 +931,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(CachedPrimaryKeyJoinMerge))
             {
                 if (keys.Count > 1)
-                    CachedPrimaryKeyJoinMerge = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.MergeMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.MergeMatchFormula
+                    CachedPrimaryKeyJoinMerge = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMerge)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeyMerge
                         : "(DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName + " OR (DestinationTable." + c.DbTypeName + " IS NULL AND StagingTable." + c.ColumnName + " IS NULL))"));
                 else
-                    CachedPrimaryKeyJoinMerge = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.MergeMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.MergeMatchFormula
+                    CachedPrimaryKeyJoinMerge = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeyMerge)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeyMerge
                         : "DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName));
             }
             return CachedPrimaryKeyJoinMerge;
@@ -946,12 +946,12 @@ internal class BulkSqlBuilder4
             if (string.IsNullOrEmpty(CachedPrimaryKeyJoinSynchronize))
             {
                 if (keys.Count > 1)
-                    CachedPrimaryKeyJoinSynchronize = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.SynchronizeMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.SynchronizeMatchFormula
+                    CachedPrimaryKeyJoinSynchronize = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronize)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeySynchronize
                         : "(DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName + " OR (DestinationTable." + c.DbTypeName + " IS NULL AND StagingTable." + c.ColumnName + " IS NULL))"));
                 else
-                    CachedPrimaryKeyJoinSynchronize = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.SynchronizeMatchFormula)
-                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.SynchronizeMatchFormula
+                    CachedPrimaryKeyJoinSynchronize = string.Join(" AND ", keys.Select(c => c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaPrimaryKeySynchronize)
+                        ? "DestinationTable." + c.DbTypeName + " = " + c.Mapping.FormulaPrimaryKeySynchronize
                         : "DestinationTable." + c.DbTypeName + " = StagingTable." + c.ColumnName));
             }
             return CachedPrimaryKeyJoinSynchronize;
@@ -1010,8 +1010,8 @@ internal class BulkSqlBuilder4
                 if (c.Mapping != null && c.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     return c.DbTypeName + " = COALESCE(StagingTable." + c.ColumnName + ", DestinationTable." + c.DbTypeName + ")";
 
-                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateFormula))
-                    return c.DbTypeName + " = " + c.Mapping.UpdateFormula;
+                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdate))
+                    return c.DbTypeName + " = " + c.Mapping.FormulaUpdate;
 
                 return c.DbTypeName + " = StagingTable." + c.ColumnName;
             }));
@@ -1026,8 +1026,8 @@ internal class BulkSqlBuilder4
             {
                 // A mapping's UpdateFormula wins over UpdateIfNotNull; the COALESCE keeps the
                 // destination value when the staged value is NULL.
-                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.UpdateFormula))
-                    return c.Mapping.UpdateFormula;
+                if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdate))
+                    return c.Mapping.FormulaUpdate;
 
                 if (c.Mapping != null && c.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     return "COALESCE(StagingTable." + c.ColumnName + ", DestinationTable." + c.DbTypeName + ")";

@@ -412,7 +412,7 @@ class BulkSqlProvider : BulkExecutor
             // Rows marked TOCHECK are resolved here. A ZZZ_Index that also appears in the
             // second-to-last table becomes UPDATE, and any other becomes INSERT. This must happen
             // before auditing and value copying, which only know INSERT, UPDATE and DELETE.
-            if ((needsAllRows || (hasDefaultColumns && bulkContext.Operation.hxq)) && (bulkContext.Operation.Context.SchemaTable.IdentityColumn == null || (bulkContext.IsIdentityInsertEnabled.HasValue && bulkContext.IsIdentityInsertEnabled.Value))) {
+            if ((needsAllRows || (hasDefaultColumns && bulkContext.Operation.IgnoreOnMergeUpdate)) && (bulkContext.Operation.Context.SchemaTable.IdentityColumn == null || (bulkContext.IsIdentityInsertEnabled.HasValue && bulkContext.IsIdentityInsertEnabled.Value))) {
                 mergeTables = false;
                 var sourceTable = dataSet.Tables[dataSet.Tables.Count - 2];
                 var actionTable = dataSet.Tables[dataSet.Tables.Count - 1];
@@ -440,7 +440,7 @@ class BulkSqlProvider : BulkExecutor
                 // When hxq is set, UPDATE rows are dropped from the action table once resolved, so
                 // only INSERT rows flow on. Rows are first collected and then removed, because
                 // removing rows while indexing through them would skip entries.
-                if (bulkContext.Operation.hxq)
+                if (bulkContext.Operation.IgnoreOnMergeUpdate)
                 {
                     var rowsToRemove = new List<DataRow>();
                     for (var i = 0; i < actionTable.Rows.Count; i++)

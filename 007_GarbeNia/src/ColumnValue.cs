@@ -13,19 +13,19 @@ internal interface ColumnValue
     /// to SetValue(object obj, object value), not to the params overloads. Pass an explicit
     /// object[] to reach those.
     /// </summary>
-    bool IsNullable { get; set; }
-    int Ordinal2 { get; set; }
+    bool IsKey { get; set; }
+    int Size { get; set; }
     /// <summary>
     /// Unlike the other flags it has no setter here, so only the implementation decides it.
     /// </summary>
-    bool IsReadOnly { get; }
+    bool CanCache { get; }
     bool IsGeography { get; set; }
 
     /// <summary>
     /// Takes the entity, so the reported type can depend on the instance and not only on the
     /// declared member.
     /// </summary>
-    Type GetMemberType(object entity);
+    Type PrepareGetter(object obj);
     /// <summary>
     /// Gets the field value.
     /// </summary>

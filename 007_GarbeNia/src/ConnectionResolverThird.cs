@@ -24,11 +24,11 @@ internal class ConnectionResolverThird : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
+        else if (!string.IsNullOrEmpty(bulkOperation.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnectionThird();
             // The connection string must be assigned before Open, which fails without one.
-            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
+            Connection.ConnectionString = bulkOperation.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }

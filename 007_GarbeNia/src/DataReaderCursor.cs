@@ -76,7 +76,7 @@ internal class DataReaderCursor : AccessorIterator
     public override object GetValue(ColumnValue accessor)
     {
         // A zero root accessor stands for the row position, not a column value.
-        if (accessor.IsZero)
+        if (accessor.CanCache)
         {
             if (accessor is RootAccessor)
             {

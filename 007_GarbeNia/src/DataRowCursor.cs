@@ -49,7 +49,7 @@ internal class DataRowCursor : SequenceCursor<DataRow>
     public override object GetValue(ColumnValue accessor)
     {
         // A zero root accessor returns the row position instead of a column value.
-        if (accessor.IsZero)
+        if (accessor.CanCache)
         {
             if (accessor is RootAccessor)
             {

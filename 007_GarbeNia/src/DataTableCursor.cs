@@ -93,7 +93,7 @@ internal class DataTableCursor : SequenceCursor<DataRow>
     public override object GetValue(ColumnValue accessor)
     {
         // A zero root accessor returns the row position instead of a column value.
-        if (accessor.IsZero)
+        if (accessor.CanCache)
         {
             if (accessor is RootAccessor)
             {

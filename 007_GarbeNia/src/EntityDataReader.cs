@@ -36,7 +36,7 @@ internal class EntityDataReader : IDataReader
                 // them apart from the negative codes used for the other column kinds.
                 this.ColumnIndexes[i] = columnAccessor.ResolveTableOrdinal(this.Schema);
 
-                if (column.TrimToMaxLength)
+                if (column.IsKey)
                 {
                     this.HasComputedColumns = true;
                     this.Mappings[i] = column;
@@ -97,19 +97,19 @@ internal class EntityDataReader : IDataReader
 
         // Mappings is filled only for table columns that are trimmed, so a null entry means the
         // column passes through as is.
-        if (this.HasComputedColumns && this.Mappings[i] != null && this.Mappings[i].TrimToMaxLength)
+        if (this.HasComputedColumns && this.Mappings[i] != null && this.Mappings[i].IsKey)
         {
             var mapping = this.Mappings[i];
             var value = ((DataRow)Source.CurrentItem)[ColumnIndexes[i]];
 
             // Null and DBNull are returned untouched, and a MaxLength of zero or less turns
             // trimming off; with MaxLength 5, "abcdefgh" comes back as "abcde".
-            if (value != null && value != DBNull.Value && mapping.MaxLength > 0)
+            if (value != null && value != DBNull.Value && mapping.Size > 0)
             {
                 var text = value.ToString();
                 // Non-string values are also cut as their ToString text, so they come back as
                 // strings.
-                return text.Substring(0, Math.Min(text.Length, mapping.MaxLength));
+                return text.Substring(0, Math.Min(text.Length, mapping.Size));
             }
 
             return value;

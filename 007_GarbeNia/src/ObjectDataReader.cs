@@ -70,7 +70,7 @@ internal class ObjectDataReader : IDataReader, IDataRecord, IDisposable
                 }
             }
 
-            if (accessor.HasMax)
+            if (accessor.IsKey)
             {
                 HasDeferredAccessors = true;
                 // Only accessors with a maximum are stored, so Accessors[i] stays null for the
@@ -97,17 +97,17 @@ internal class ObjectDataReader : IDataReader, IDataRecord, IDisposable
             int index = -ordinal - 1000000;
             return Constants[index];
         }
-        else if (HasDeferredAccessors && Accessors[i] != null && Accessors[i].HasMax)
+        else if (HasDeferredAccessors && Accessors[i] != null && Accessors[i].IsKey)
         {
             ColumnValue accessor = Accessors[i];
             var value = Reader.GetValue(Ordinals[i]);
             // Null and DBNull skip truncation. A MaxLength of 0 or less means no limit.
-            if (value != null && value != DBNull.Value && accessor.MaxLength > 0)
+            if (value != null && value != DBNull.Value && accessor.Size > 0)
             {
                 string str = value.ToString();
                 // Any non-null value is converted to text before cutting, so a limited column
                 // always returns a string.
-                return str.Substring(0, Math.Min(str.Length, accessor.MaxLength));
+                return str.Substring(0, Math.Min(str.Length, accessor.Size));
             }
             return value;
         }

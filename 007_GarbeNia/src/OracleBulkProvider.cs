@@ -269,12 +269,12 @@ internal class OracleBulkProvider : BulkExecutor
 
         // ZZZ_INDEX is excluded from the temporary table, and every other column needs a known
         // Oracle type name to be written into the DDL.
-        if (columns.Any(c => c.SchemaColumn == null || c.SchemaColumn.OracleTypeToString == null))
+        if (columns.Any(c => c.SchemaColumn == null || c.SchemaColumn.TypeDefinition == null))
         {
             throw new Exception("Oops! One or more columns type is still not supported for the `InsertIfNotExists` options. " + ExceptionMessage.PleaseReportTheIssue39());
         }
 
-        var columnsQuery = string.Join("," + System.Environment.NewLine, columns.Select(c => "\"" + c.SchemaColumn.Name + "\" " + c.SchemaColumn.OracleTypeToString));
+        var columnsQuery = string.Join("," + System.Environment.NewLine, columns.Select(c => "\"" + c.SchemaColumn.Name + "\" " + c.SchemaColumn.TypeDefinition));
 
         createTableCommand.CommandText = $@"
 create private temporary table {tableName} (
@@ -476,7 +476,7 @@ ON COMMIT PRESERVE DEFINITION";
                 // still uses them.
                 if (context.Operation.Context.ColumnMappingList != null)
                 {
-                    if (context.Operation.Context.ColumnMappingList.Any(x => !string.IsNullOrEmpty(x.FormulaInsert) && x.SqlParameterNameForInsert.Contains(parameter.ParameterName)))
+                    if (context.Operation.Context.ColumnMappingList.Any(x => !string.IsNullOrEmpty(x.FormulaInsert) && x.FormulaInsert.Contains(parameter.ParameterName)))
                     {
                         continue;
                     }

@@ -130,7 +130,7 @@ internal class ResultDataReader : IDataReader, IDataRecord, IDisposable, IBulkDa
     {
         // Only primary-key values are converted to text and may be cut; other values come back as
         // stored.
-        if (accessor.PkValue)
+        if (accessor.IsKey)
         {
             var r = CurrentRow[accessor.ToString()];
             if (r != null && r != DBNull.Value)
@@ -138,9 +138,9 @@ internal class ResultDataReader : IDataReader, IDataRecord, IDisposable, IBulkDa
                 var result2 = r.ToString();
                 // A Limit of 5 turns "ABCDEFG" into "ABCDE"; with no positive Limit the original
                 // object is returned, not its string form.
-                if (accessor.Limit > 0)
+                if (accessor.Size > 0)
                 {
-                    return result2.Substring(0, System.Math.Min(result2.Length, accessor.Limit));
+                    return result2.Substring(0, System.Math.Min(result2.Length, accessor.Size));
                 }
                 return r;
             }

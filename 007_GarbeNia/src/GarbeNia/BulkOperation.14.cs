@@ -63,7 +63,7 @@ namespace GarbeNia
                 try
                 {
                     var column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
-                    var entry = new MappingEntry
+                    var entry = new ColumnMappingState
                     {
                         Reference = Context.Metadata.CreateAccessor(path),
                         SchemaColumn = column,
@@ -140,7 +140,7 @@ namespace GarbeNia
                                             }
                                         }
 
-                                        var nestedEntry = new MappingEntry
+                                        var nestedEntry = new ColumnMappingState
                                         {
                                             Reference = Context.Metadata.CreateAccessor(nestedPathName),
                                             SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),
@@ -219,7 +219,7 @@ namespace GarbeNia
                 try
                 {
                     var column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
-                    var entry = new MappingEntry
+                    var entry = new ColumnMappingState
                     {
                         Reference = Context.Metadata.CreateAccessor(path),
                         SchemaColumn = column,
@@ -285,7 +285,7 @@ namespace GarbeNia
                                             }
                                         }
 
-                                        var nestedEntry = new MappingEntry
+                                        var nestedEntry = new ColumnMappingState
                                         {
                                             Reference = Context.Metadata.CreateAccessor(nestedPathName),
                                             SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),

@@ -225,7 +225,7 @@ namespace GarbeNia
                         // read back.
                         if (Context.InputColumns.Any(x => x.SchemaColumn.IsIdentity))
                         {
-                            if (Context.SchemaTable.Columns.Any(x => x.IsRequired != x.IsPrimaryKey))
+                            if (Context.SchemaTable.Columns.Any(x => !x.IsNullable != x.IsPrimaryKey))
                             {
                                 Context.IsConfigured = true;
                                 Context.Columns = Context.SchemaTable.Columns.Where(x => x.IsPrimaryKey).ToList();
@@ -267,8 +267,8 @@ namespace GarbeNia
                         {
                             // When the table has no primary key and extended properties are
                             // resolved, all input columns are used. This only happens if every one
-                            // differs between IsRequired and IsPrimaryKey.
-                            if (Context.InputColumns.All(x => x.SchemaColumn.IsRequired != x.SchemaColumn.IsPrimaryKey))
+                            // differs between being required (not nullable) and IsPrimaryKey.
+                            if (Context.InputColumns.All(x => !x.SchemaColumn.IsNullable != x.SchemaColumn.IsPrimaryKey))
                             {
                                 Context.Columns = Context.InputColumns.Select(x => x.SchemaColumn).ToList();
                             }

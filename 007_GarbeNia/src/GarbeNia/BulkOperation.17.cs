@@ -423,7 +423,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -834,7 +834,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -845,7 +845,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -856,7 +856,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -867,7 +867,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -878,7 +878,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -889,7 +889,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -900,7 +900,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -911,7 +911,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 
@@ -922,7 +922,7 @@ namespace GarbeNia {
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name
                     && i.Mapping != null
-                    && i.Mapping.oat;
+                    && i.Mapping.IsAutoMapped;
             }
         }
 

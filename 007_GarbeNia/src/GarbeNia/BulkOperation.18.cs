@@ -63,7 +63,7 @@ public partial class BulkOperation : IDisposable
             return i.Reference.ToString() == Reference.Reference.ToString()
                 && i.SchemaColumn.Name == Reference.SchemaColumn.Name
                 && i.Mapping != null
-                && i.Mapping.oat;
+                && i.Mapping.IsAutoMapped;
         }
     }
 
@@ -76,7 +76,7 @@ public partial class BulkOperation : IDisposable
             return i.Reference.ToString() == Reference.Reference.ToString()
                 && i.SchemaColumn.Name == Reference.SchemaColumn.Name
                 && i.Mapping != null
-                && i.Mapping.oat;
+                && i.Mapping.IsAutoMapped;
         }
     }
 

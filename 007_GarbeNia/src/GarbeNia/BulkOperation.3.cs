@@ -167,16 +167,16 @@ namespace GarbeNia
                 }
             }
 
-            // INSERT value
-            if (!string.IsNullOrEmpty(columnMapping.FormulaInsert))
+            // Source of the value
+            if (!string.IsNullOrEmpty(columnMapping.SourceName))
                 Context.StagedColumns.Add(mappingState);
-            else if (columnMapping.InsertParameterIndex != -1)
+            else if (columnMapping.SourceOrdinal != -1)
                 Context.ValidatedColumns.Add(mappingState);
-            else if (columnMapping.InsertValue != null)
+            else if (columnMapping.SourceExpression != null)
                 Context.TargetColumns.Add(mappingState);
-            else if (columnMapping.InsertValueExpression != null)
+            else if (columnMapping.ConstantValue != null)
                 Context.RenamedColumns.Add(mappingState);
-            else if (columnMapping.InsertValueFactory != null)
+            else if (columnMapping.SourceValueFactory != null)
             {
                 // The Contains check keeps the state from being added twice when ColumnValueGetter
                 // already registered it.
@@ -184,12 +184,12 @@ namespace GarbeNia
                     Context.DroppedColumns.Add(mappingState);
             }
 
-            // UPDATE value
-            if (!string.IsNullOrEmpty(columnMapping.FormulaUpdate))
+            // Destination column
+            if (!string.IsNullOrEmpty(columnMapping.DestinationName))
                 Context.UniqueColumns.Add(mappingState);
-            else if (columnMapping.UpdateParameterIndex != -1)
+            else if (columnMapping.DestinationOrdinal != -1)
                 Context.IndexedColumns.Add(mappingState);
-            else if (columnMapping.UpdateValue != null)
+            else if (columnMapping.DestinationExpression != null)
                 Context.NullableColumns.Add(mappingState);
 
             // AUDIT
@@ -234,7 +234,7 @@ namespace GarbeNia
             // Sensitive sets both flags. DestinationInsensitive sets only the source flag, and
             // SourceInsensitive sets only the destination flag. Any other non-default value clears
             // both. Default keeps the context settings.
-            if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Default)
+            if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit)
             {
                 sourceCaseSensitive = (columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive) ||
                                       (columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive);

@@ -65,7 +65,7 @@ namespace GarbeNia
 
                 foreach (ColumnMappingState item in Context.SizedColumns)
                 {
-                    hasMapping = item.Mapping != null && item.Mapping.IsMapped;
+                    hasMapping = item.Mapping != null && item.Mapping.IsAutoMapped;
 
                     if (item.Direction != ColumnMappingDirectionType.Formula &&
                         item.Direction != ColumnMappingDirectionType.Input &&
@@ -285,7 +285,7 @@ namespace GarbeNia
             {
                 foreach (ColumnMappingState item in Context.TargetColumns)
                 {
-                    MemberAccessor memberPath = LambdaExpressionExtensions.GetMemberPath(item.Mapping.SourceExpressionValue);
+                    MemberAccessor memberPath = LambdaExpressionExtensions.GetMemberPath(item.Mapping.SourceExpression);
                     item.Reference = Context.Metadata.CreateAccessor(memberPath);
                 }
 
@@ -494,7 +494,7 @@ namespace GarbeNia
             {
                 foreach (ColumnMappingState item in Context.DroppedColumns)
                 {
-                    item.Reference = new ComputedAccessor(item.Mapping.SourceExpressionValueFromFactory);
+                    item.Reference = new ComputedAccessor(item.Mapping.SourceValueFactory);
                 }
 
                 isSuccess = true;
@@ -523,8 +523,8 @@ namespace GarbeNia
             {
                 if (item.Reference == null &&
                     item.Mapping.ConstantValue == null &&
-                    item.Mapping.SourceExpressionValueFromFactory == null &&
-                    item.Mapping.Formula == null)
+                    item.Mapping.SourceValueFactory == null &&
+                    item.Mapping.FormulaInsert == null)
                 {
                     isValid = false;
                     break;
@@ -605,7 +605,7 @@ namespace GarbeNia
                     DataTypeName = "DRALAVEL_INDEX",
                     SchemaColumn = new Column()
                     {
-                        ColumnName = "DRALAVEL_INDEX",
+                        Alias = "DRALAVEL_INDEX",
                         Name = "DRALAVEL_INDEX",
                         TypeDefinition = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107

@@ -77,54 +77,54 @@ public partial class BulkOperation : IDisposable
                 // A property mapping with ResolvedDirection None can reach DefaultColumns here,
                 // and a later branch can add other mappings there too. DefaultColumns is a list,
                 // so the same mapping may appear more than once across these steps.
-                if (columnMapping.IsPropertyMapping)
+                if (columnMapping.IsIdentity)
                 {
                     Context.IsTransactional = true;
                     Context.ScaledColumns.Add(mapping);
 
-                    if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.None)
+                    if (columnMapping.Direction == ColumnMappingDirectionType.None)
                     {
                         Context.ForeignKeyColumns.Add(mapping);
 
-                        if (columnMapping.IsOutputIgnored == false)
+                        if (columnMapping.IgnoreOutput == false)
                         {
                             Context.DefaultColumns.Add(mapping);
                         }
                     }
                 }
 
-                // Destination mapping
-                if (string.IsNullOrEmpty(columnMapping.DestinationName) == false)
+                // Source mapping: where the value of the column is read
+                if (string.IsNullOrEmpty(columnMapping.SourceName) == false)
                 {
                     Context.StagedColumns.Add(mapping);
                 }
-                else if (columnMapping.DestinationColumnIndex != -1)
+                else if (columnMapping.SourceOrdinal != -1)
                 {
                     Context.ValidatedColumns.Add(mapping);
                 }
-                else if (columnMapping.destinationColumn != null)
+                else if (columnMapping.SourceExpression != null)
                 {
                     Context.TargetColumns.Add(mapping);
                 }
-                else if (columnMapping.DestinationFormula != null)
+                else if (columnMapping.ConstantValue != null)
                 {
                     Context.RenamedColumns.Add(mapping);
                 }
-                else if (columnMapping.SourceFormula != null)
+                else if (columnMapping.SourceValueFactory != null)
                 {
                     Context.DroppedColumns.Add(mapping);
                 }
 
-                // Source mapping
-                if (string.IsNullOrEmpty(columnMapping.SourceName) == false)
+                // Destination mapping: which column of the table receives it
+                if (string.IsNullOrEmpty(columnMapping.DestinationName) == false)
                 {
                     Context.UniqueColumns.Add(mapping);
                 }
-                else if (columnMapping.SourceColumnIndex != -1)
+                else if (columnMapping.DestinationOrdinal != -1)
                 {
                     Context.IndexedColumns.Add(mapping);
                 }
-                else if (columnMapping.SourceExpression != null)
+                else if (columnMapping.DestinationExpression != null)
                 {
                     Context.NullableColumns.Add(mapping);
                 }
@@ -140,26 +140,26 @@ public partial class BulkOperation : IDisposable
                 }
 
                 // Specific mapping
-                if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.Input)
+                if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                 {
                     Context.ReadOnlyColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.Output)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.Output)
                 {
                     Context.DefaultColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.InputOutput)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.InputOutput)
                 {
                     // InputOutput counts as both input and output, so the mapping is added to both
                     // lists.
                     Context.ReadOnlyColumns.Add(mapping);
                     Context.DefaultColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.Formula)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.Formula)
                 {
                     Context.ForeignKeyColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.FormulaOutput)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.FormulaOutput)
                 {
                     Context.ForeignKeyColumns.Add(mapping);
                     Context.DefaultColumns.Add(mapping);
@@ -167,16 +167,16 @@ public partial class BulkOperation : IDisposable
 
                 // These flags are set on the state object, not added to lists, so later steps read
                 // them from the mapping itself.
-                if (columnMapping.DesinationIsPrimaryKeyDefined)
+                if (columnMapping.IsRowVersion)
                     mapping.IsRowVersion = true;
 
-                if (columnMapping.SourceIsPrimaryKeyDefined)
+                if (columnMapping.HasCustomSource)
                     mapping.HasCustomSource = true;
 
-                if (columnMapping.IsColumnComputed)
+                if (columnMapping.IsPrimaryKey)
                     Context.ConvertedColumns.Add(mapping);
 
-                if (columnMapping.SourceIsVariableName)
+                if (columnMapping.IsComputed)
                     mapping.IsComputed = true;
 
                 // The context-wide defaults apply unless the mapping sets its own CaseSensitive
@@ -185,7 +185,7 @@ public partial class BulkOperation : IDisposable
                 bool isCaseSensitive = Context.IsIdentityInsert;
                 bool isDestinationCaseSensitive = Context.IsTempTable;
 
-                if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.None)
+                if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit)
                 {
                     isCaseSensitive = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive ||
                                       columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
@@ -421,8 +421,8 @@ public partial class BulkOperation : IDisposable
                         var numericDbType = (int)dataType;
                         if (numericDbType == 6 || numericDbType == 19)
                         {
-                            columnMapping.Reference.AutoTruncateNvarChar = true;
-                            columnMapping.Reference.AutotruncateSize = columnMapping.SchemaColumn.Size;
+                            columnMapping.Reference.IsKey = true;
+                            columnMapping.Reference.Size = columnMapping.SchemaColumn.Size;
                         }
                     }
 
@@ -441,14 +441,14 @@ public partial class BulkOperation : IDisposable
                 {
                     case SqlDbType.Char:
                     case SqlDbType.VarChar:
-                        columnMapping.Reference.AutoTruncateNvarChar = true;
-                        columnMapping.Reference.AutotruncateSize = columnMapping.SchemaColumn.Size;
+                        columnMapping.Reference.IsKey = true;
+                        columnMapping.Reference.Size = columnMapping.SchemaColumn.Size;
                         break;
 
                     case SqlDbType.NChar:
                     case SqlDbType.NVarChar:
-                        columnMapping.Reference.AutoTruncateNvarChar = true;
-                        columnMapping.Reference.AutotruncateSize = columnMapping.SchemaColumn.Size;
+                        columnMapping.Reference.IsKey = true;
+                        columnMapping.Reference.Size = columnMapping.SchemaColumn.Size;
                         break;
                 }
             }
@@ -463,7 +463,7 @@ public partial class BulkOperation : IDisposable
 
         if (isCompleted == false)
         {
-            isCompleted = ColumnMappings.Any(x => x.CaseSensitive != ColumnMappingCaseSensitiveType.None);
+            isCompleted = ColumnMappings.Any(x => x.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit);
         }
 
         Context.IsCompleted = isCompleted;

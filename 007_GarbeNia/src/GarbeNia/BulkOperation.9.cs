@@ -17,7 +17,7 @@ namespace GarbeNia
 		private void ApplyIgnoreOnSynchronizeInsert()
 		{
 			foreach (string name in this.IgnoreOnSynchronizeInsertNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					tableColumn.IsOutput = true;
 		}
 
@@ -32,12 +32,12 @@ namespace GarbeNia
 			// Clearing first makes repeated calls rebuild the list instead of adding the same
 			// columns again.
 			this.Context.VariableLengthColumns.Clear();
-			this.Context.VariableLengthColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
+			this.Context.VariableLengthColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			// List.Remove drops only the first occurrence. A named column that was never in the
 			// starting set is skipped without error.
 			foreach (string name in onSynchronizeMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.VariableLengthColumns.Remove(tableColumn);
 		}
 
@@ -46,24 +46,24 @@ namespace GarbeNia
 			List<string> onSynchronizeMatchedAndOneNotConditionNames = this.IgnoreOnSynchronizeMatchedAndOneNotConditionNames;
 
 			this.Context.CustomSourceColumns.Clear();
-			this.Context.CustomSourceColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
+			this.Context.CustomSourceColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			foreach (string name in onSynchronizeMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.CustomSourceColumns.Remove(tableColumn);
 		}
 
 		private void ApplyIgnoreOnSynchronizeUpdate()
 		{
 			foreach (string name in this.IgnoreOnSynchronizeUpdateNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					tableColumn.IsInput = true;
 		}
 
 		private void ApplyIgnoreOnUpdate()
 		{
 			foreach (string name in this.IgnoreOnUpdateNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					tableColumn.IsForeignKey = true;
 		}
 
@@ -72,10 +72,10 @@ namespace GarbeNia
 			List<string> onUpdateMatchedAndConditionNames = this.IgnoreOnUpdateMatchedAndConditionNames;
 
 			this.Context.EncryptedColumns.Clear();
-			this.Context.EncryptedColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
+			this.Context.EncryptedColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			foreach (string name in onUpdateMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.EncryptedColumns.Remove(tableColumn);
 		}
 
@@ -84,10 +84,10 @@ namespace GarbeNia
 			List<string> updateMatchedAndOneNotConditionNames = this.IgnoreOnUpdateMatchedAndOneNotConditionNames;
 
 			this.Context.SpatialColumns.Clear();
-			this.Context.SpatialColumns.AddRange(this.Context.SizedColumns.Where(q => q.SchemaColumn.lxn));
+			this.Context.SpatialColumns.AddRange(this.Context.SizedColumns.Where(q => !q.IsPrimaryKey));
 
 			foreach (string name in updateMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.SpatialColumns.Remove(tableColumn);
 		}
 
@@ -97,14 +97,14 @@ namespace GarbeNia
 		private void ResolveMergeMatchedAndCondition()
 		{
 			foreach (string name in this.MergeMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.TimestampColumns.Add(tableColumn);
 		}
 
 		private void ResolveMergeMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.MergeMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.RowVersionColumns.Add(tableColumn);
 		}
 
@@ -193,7 +193,7 @@ namespace GarbeNia
 		private void ResolveSynchronizeMatchedAndCondition()
 		{
 			foreach (string name in this.SynchronizeMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.VariableLengthColumns.Add(tableColumn);
 		}
 
@@ -204,7 +204,7 @@ namespace GarbeNia
 		private void ResolveSynchronizeMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.SynchronizeMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.CustomSourceColumns.Add(tableColumn);
 		}
 
@@ -215,7 +215,7 @@ namespace GarbeNia
 		private void ResolveUpdateMatchedAndCondition()
 		{
 			foreach (string name in this.UpdateMatchedAndConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.EncryptedColumns.Add(tableColumn);
 		}
 
@@ -226,7 +226,7 @@ namespace GarbeNia
 		private void ResolveUpdateMatchedAndOneNotCondition()
 		{
 			foreach (string name in this.UpdateMatchedAndOneNotConditionNames)
-				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Alias == name))
+				foreach (ColumnMappingState tableColumn in this.Context.SizedColumns.Where(q => q.SchemaColumn.Name == name))
 					this.Context.SpatialColumns.Add(tableColumn);
 		}
 

@@ -51,7 +51,7 @@ namespace GarbeNia
         internal List<ColumnMapping> ColumnMappings2 = new List<ColumnMapping>();
         internal List<ColumnMapping> ObjectMappings;
         internal List<ColumnMapping> ColumnSourceEntries;
-        internal List<BasicColumnMapping> BasicColumnMappings;
+        internal List<ColumnMapping> BasicColumnMappings;
         internal Func<string, object, object> ColumnValueGetter;
         internal object _postConfiguration;
 

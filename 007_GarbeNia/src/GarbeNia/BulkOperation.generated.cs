@@ -26,12 +26,12 @@ namespace GarbeNia
                 foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ColumnInputExpression2))
                 {
                     var sourceState = new ColumnSourceState();
-                    sourceState.jlc = memberPath;
+                    sourceState.Target = memberPath;
 
-                    if (!Context.SizedColumns.Any(sourceState.jle))
+                    if (!Context.SizedColumns.Any(sourceState.MatchesTargetName))
                     {
-                        var path = sourceState.jlc.ToString();
-                        var member = sourceState.jlc.Members.Last();
+                        var path = sourceState.Target.ToString();
+                        var member = sourceState.Target.Members.Last();
                         string columnName = null;
 
                         // An explicit entry in oak for the full path wins over name lookup.
@@ -53,26 +53,26 @@ namespace GarbeNia
                         {
                             var newState = new NewColumnMappingState();
                             Column column = FindColumn(columnName, Context.IsTempTable, CaseSensitive2, false);
-                            newState.jlg = new ColumnMappingState
+                            newState.Reference = new ColumnMappingState
                             {
-                                Reference = Context.Metadata.CreateAccessor(sourceState.jlc),
+                                Reference = Context.Metadata.CreateAccessor(sourceState.Target),
                                 SchemaColumn = column,
                                 Direction = ColumnMappingDirectionType.None
                             };
                             // CollationName gets the raw schema name, while DbTypeName and
                             // ColumnName both get the escaped name.
-                            newState.jlg.CollationName = newState.jlg.SchemaColumn.Name;
-                            newState.jlg.DbTypeName = newState.jlg.SchemaColumn.EscapedName;
-                            newState.jlg.ColumnName = newState.jlg.DbTypeName;
-                            newState.jlg.DataTypeName = newState.jlg.SchemaColumn.Alias;
+                            newState.Reference.CollationName = newState.Reference.SchemaColumn.Name;
+                            newState.Reference.DbTypeName = newState.Reference.SchemaColumn.EscapedName;
+                            newState.Reference.ColumnName = newState.Reference.DbTypeName;
+                            newState.Reference.DataTypeName = newState.Reference.SchemaColumn.Alias;
 
                             // Add only if no equivalent mapping exists yet, and always add to both
                             // lists together so ForeignKeyColumns never holds a mapping that
                             // SizedColumns lacks.
-                            if (!Context.SizedColumns.Any(newState.jlh))
+                            if (!Context.SizedColumns.Any(newState.Matches))
                             {
-                                Context.SizedColumns.Add(newState.jlg);
-                                Context.ForeignKeyColumns.Add(newState.jlg);
+                                Context.SizedColumns.Add(newState.Reference);
+                                Context.ForeignKeyColumns.Add(newState.Reference);
                             }
 
                             // Skips the loop below; a freshly built mapping has already been added
@@ -85,9 +85,9 @@ namespace GarbeNia
                             // the last member is a property of class type. String is excluded
                             // because it is a class but maps to a single column.
                             if (IgnoreMappingErrors
-                                && sourceState.jlc.Members != null
-                                && sourceState.jlc.Members.Length != 0
-                                && sourceState.jlc.Members.Last() is PropertyInfo lastProperty
+                                && sourceState.Target.Members != null
+                                && sourceState.Target.Members.Length != 0
+                                && sourceState.Target.Members.Last() is PropertyInfo lastProperty
                                 && CoreExtensions.IsClassCore(lastProperty.PropertyType)
                                 && lastProperty.PropertyType != typeof(string))
                             {
@@ -105,7 +105,7 @@ namespace GarbeNia
                                     var nestedColumnName = "";
                                     // Child paths join the parent path and the property name, so
                                     // parent "Address" and property "City" give "Address.City".
-                                    var nestedPath = sourceState.jlc.ToString() + "." + property.Name;
+                                    var nestedPath = sourceState.Target.ToString() + "." + property.Name;
 
                                     // Same precedence as for the parent: an oak entry for the
                                     // child path comes first.
@@ -115,7 +115,7 @@ namespace GarbeNia
                                     }
                                     else if (!TryGetColumnName(member, out nestedColumnName) || !TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
                                     {
-                                        nestedColumnName = sourceState.jlc.ToString() + "." + property.Name;
+                                        nestedColumnName = sourceState.Target.ToString() + "." + property.Name;
                                         if (!TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
                                         {
                                             // A child property with no matching column is skipped
@@ -125,21 +125,21 @@ namespace GarbeNia
                                         }
                                     }
 
-                                    nestedState.jli = new ColumnMappingState
+                                    nestedState.Reference = new ColumnMappingState
                                     {
                                         Reference = Context.Metadata.CreateAccessor(nestedPath),
                                         SchemaColumn = FindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false),
                                         Direction = ColumnMappingDirectionType.None
                                     };
-                                    nestedState.jli.CollationName = nestedState.jli.SchemaColumn.Name;
-                                    nestedState.jli.DbTypeName = nestedState.jli.SchemaColumn.EscapedName;
-                                    nestedState.jli.ColumnName = nestedState.jli.DbTypeName;
-                                    nestedState.jli.DataTypeName = nestedState.jli.SchemaColumn.Alias;
+                                    nestedState.Reference.CollationName = nestedState.Reference.SchemaColumn.Name;
+                                    nestedState.Reference.DbTypeName = nestedState.Reference.SchemaColumn.EscapedName;
+                                    nestedState.Reference.ColumnName = nestedState.Reference.DbTypeName;
+                                    nestedState.Reference.DataTypeName = nestedState.Reference.SchemaColumn.Alias;
 
-                                    if (!Context.SizedColumns.Any(nestedState.jlj))
+                                    if (!Context.SizedColumns.Any(nestedState.Matches))
                                     {
-                                        Context.SizedColumns.Add(nestedState.jli);
-                                        Context.ForeignKeyColumns.Add(nestedState.jli);
+                                        Context.SizedColumns.Add(nestedState.Reference);
+                                        Context.ForeignKeyColumns.Add(nestedState.Reference);
                                     }
                                 }
 
@@ -161,7 +161,7 @@ namespace GarbeNia
 
                     // Reached when the path already had mappings. Every existing mapping matching
                     // it is added to ForeignKeyColumns, which may be more than one.
-                    foreach (var existingColumn in Context.SizedColumns.Where(sourceState.jlf))
+                    foreach (var existingColumn in Context.SizedColumns.Where(sourceState.MatchesTargetNameAgain))
                     {
                         Context.ForeignKeyColumns.Add(existingColumn);
                     }

@@ -79,7 +79,7 @@ namespace GarbeNia
         internal LambdaExpression LoggingIdentityExpression;
         internal LambdaExpression ColumnStagingFormulaExpression;
 
-        internal List<BasicColumnMapping> BasicColumnMappings;
+        internal List<ColumnMapping> BasicColumnMappings;
         internal IEnumerable<ColumnSource> ColumnSources;
         internal IEnumerable<object> SourceObjects;
 

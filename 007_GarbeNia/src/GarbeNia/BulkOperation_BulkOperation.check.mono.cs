@@ -252,14 +252,14 @@ namespace GarbeNia
             }
         }
 
-        internal IEnumerable<MappingEntry> GetIncludedEntities()
+        internal IEnumerable<ColumnMappingState> GetIncludedEntities()
         {
             // Where is evaluated lazily. The filter runs each time the result is enumerated,
             // against the current ReadOnlyColumns.
             return this.Context.ReadOnlyColumns.Where(IsIncludedColumn);
         }
 
-        internal IEnumerable<MappingEntry> GetExcludedEntities()
+        internal IEnumerable<ColumnMappingState> GetExcludedEntities()
         {
             return this.Context.ReadOnlyColumns.Where(IsExcludedColumn);
         }
@@ -670,6 +670,6 @@ namespace GarbeNia
         /// <value>
         ///     The internal options.
         /// </value>
-        public InternalOptions InternalOptions { get; set; }
+        public InternalOptions InternalOptions { get; set; } = new InternalOptions();
     }
 }

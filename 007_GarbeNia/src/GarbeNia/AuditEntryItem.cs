@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    /// <summary>One column of an audited row: its value before and after the operation.</summary>
+    public class AuditEntryItem
+    {
+        public string ColumnName { get; set; }
+        public object OldValue { get; set; }
+        public object NewValue { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    /// <summary>Converts the values of one type to what the provider stores, and back.</summary>
+    public interface IBulkValueConverter
+    {
+        object ConvertToProvider(object value);
+
+        object ConvertFromProvider(object value);
+    }
+}
