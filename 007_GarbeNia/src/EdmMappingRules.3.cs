@@ -297,8 +297,8 @@ internal partial class EdmMappingRules
 			// Only the last dotted segment is kept, because complex and enum types are indexed by
 			// bare name. A TypeName of "Model.Address", for example, is looked up as "Address".
 			var typeName = TypeResolver.GetLastPart(prop.TypeName, ".");
-			var complexType = TypeResolver.GetValueOrDefault<string, SchemaEntityType>(this.SchemaRef.ComplexTypesByName, typeName);
-			var enumType = TypeResolver.GetValueOrDefault<string, SchemaEnumType>(this.SchemaRef.EnumTypesByName, typeName);
+			var complexType = TypeResolver.GetValueOrDefault<string, SchemaEntityType>(this.SchemaRef.ComplexTypesDictionary, typeName);
+			var enumType = TypeResolver.GetValueOrDefault<string, SchemaEnumType>(this.SchemaRef.EnumTypesDictionary, typeName);
 			// A complex type wins over an enum of the same bare name, since the complex lookup is
 			// checked first.
 			if (complexType != null)
@@ -371,15 +371,15 @@ internal partial class EdmMappingRules
 				// The base type is looked up by the last dotted segment of BaseTypeName, so a
 				// namespace-qualified name matches a bare key. The indexer throws
 				// KeyNotFoundException when no entity type has that name.
-				et.BaseType = this.ModelSchema.EntityTypesByName[TypeResolver.GetLastPart(et.BaseTypeName, ".")];
+				et.BaseType = this.ModelSchema.EntityTypesDictionary[TypeResolver.GetLastPart(et.BaseTypeName, ".")];
 			}
 		}
 
 		internal void ResolveFieldType(Property prop)
 		{
 			var typeName = TypeResolver.GetLastPart(prop.TypeName, ".");
-			var complexType = TypeResolver.GetValueOrDefault<string, SchemaEntityType>(this.ModelSchema.ComplexTypesByName, typeName);
-			var enumType = TypeResolver.GetValueOrDefault<string, SchemaEnumType>(this.ModelSchema.EnumTypesByName, typeName);
+			var complexType = TypeResolver.GetValueOrDefault<string, SchemaEntityType>(this.ModelSchema.ComplexTypesDictionary, typeName);
+			var enumType = TypeResolver.GetValueOrDefault<string, SchemaEnumType>(this.ModelSchema.EnumTypesDictionary, typeName);
 			if (complexType != null)
 			{
 				prop.IsComplex = true;

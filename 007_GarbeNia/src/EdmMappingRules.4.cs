@@ -15,7 +15,7 @@ internal partial class EdmMappingRules
             // The relationship name is resolved the same way as other type names before it is used
             // as a key in nyx.
             var relationshipName = TypeResolver.crd(matcher.navigation.Relationship, ".");
-            var relationship = ModelSchema.nyx[relationshipName];
+            var relationship = ModelSchema.AssociationsDictionary[relationshipName];
             // Single throws unless exactly one end carries the role, so a missing or duplicated
             // role name stops binding.
             var fromEnd = System.Linq.Enumerable.Single<Z.EntityFramework.Extensions.Core.SchemaObjectModel.RelationshipEnd>(relationship.Ends, matcher.MatchesFromRole);
@@ -45,7 +45,7 @@ internal partial class EdmMappingRules
         internal void BindPropertyRef(Z.EntityFramework.Extensions.Core.SchemaObjectModel.PropertyRefElement i)
         {
             // The referenced name must exist in nzd, otherwise the indexer throws.
-            i.Property = entityType.nzd[i.Name];
+            i.Property = entityType.PropertiesByName[i.Name];
         }
     }
 
@@ -104,7 +104,7 @@ internal partial class EdmMappingRules
         {
             var typeName = TypeResolver.crd(i.Type, ".");
             // The end type must exist in the conceptual schema, otherwise the indexer throws.
-            var entityType = conceptualSchema.nyz[typeName];
+            var entityType = conceptualSchema.EntityTypesDictionary[typeName];
             i.EntityType = entityType;
         }
     }
@@ -120,7 +120,7 @@ internal partial class EdmMappingRules
             var binder = new EdmMappingRules.EntityTypeMappingBinder();
             binder.owner = this;
             binder.entitySetMapping = i;
-            var conceptualSet = conceptualSchema.nzb.nyn[binder.entitySetMapping.Name];
+            var conceptualSet = conceptualSchema.EntityContainer.EntitySetsDictionary[binder.entitySetMapping.Name];
             binder.entitySetMapping.ConceptualSet = conceptualSet;
             conceptualSet.EntitySetMapping = binder.entitySetMapping;
             // Each type mapping must be bound before the inheritance check below, because the
@@ -180,7 +180,7 @@ internal partial class EdmMappingRules
                 // both forms look up the same conceptual entity type.
                 var isTypeOf = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture);
                 var typeName = isTypeOf ? TypeResolver.crd(i.TypeName, ".").Replace(")", "") : TypeResolver.crd(i.TypeName, ".");
-                var entityType = owner.conceptualSchema.nyz[typeName];
+                var entityType = owner.conceptualSchema.EntityTypesDictionary[typeName];
                 i.EntityType = entityType;
                 // A later mapping for the same entity type overwrites this back-reference, so the
                 // last fragment processed wins.
@@ -192,7 +192,7 @@ internal partial class EdmMappingRules
                     entityType.GenericEntitySetMapping = i;
                 }
 
-                var storeSet = owner.storeSchema.nzb.nyn[i.MappingFragment.StoreEntitySetName];
+                var storeSet = owner.storeSchema.EntityContainer.EntitySetsDictionary[i.MappingFragment.StoreEntitySetName];
                 storeSet.EntitySetMapping = entitySetMapping;
                 i.MappingFragment.StoreEntitySet = storeSet;
                 // The complex-property delegate is created on first use and stored on the owner,
@@ -202,7 +202,7 @@ internal partial class EdmMappingRules
             }
 
             var functionTypeName = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture) ? TypeResolver.crd(i.TypeName, ".").Replace(")", "") : TypeResolver.crd(i.TypeName, ".");
-            owner.conceptualSchema.nyz[functionTypeName].FunctionMapping = i.ModificationFunctionMapping;
+            owner.conceptualSchema.EntityTypesDictionary[functionTypeName].FunctionMapping = i.ModificationFunctionMapping;
         }
     }
 
@@ -215,7 +215,7 @@ internal partial class EdmMappingRules
             var typeName = TypeResolver.crd(i.EntityTypeName, ".");
             // The entity type lookup throws when the name is absent. The set and the type are
             // linked in both directions.
-            var entityType = conceptualSchema.nyz[typeName];
+            var entityType = conceptualSchema.EntityTypesDictionary[typeName];
             i.EntityType = entityType;
             entityType.EntitySet = i;
         }
@@ -232,7 +232,7 @@ internal partial class EdmMappingRules
             var associationName = TypeResolver.crd(i.AssociationName, ".");
             // An association that is not found leaves the set unbound instead of throwing, unlike
             // the dictionary lookups used elsewhere.
-            endBinder.relationship = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Relationship>(schema.nyx, associationName);
+            endBinder.relationship = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Relationship>(schema.AssociationsDictionary, associationName);
             if (endBinder.relationship != null)
             {
                 i.Association = endBinder.relationship;
@@ -256,7 +256,8 @@ internal partial class EdmMappingRules
             var relationshipEnd = relationship.Ends.Single(matcher.MatchesSetEndRole);
             matcher.setEnd.AssociationEnd = relationshipEnd;
             relationshipEnd.AssociationSetEnd = matcher.setEnd;
-            var entitySet = owner.schema.nzb.nyn[matcher.setEnd.EntitySetName];
+            relationshipEnd.AssociationSetEnd = matcher.setEnd;
+            var entitySet = owner.schema.EntityContainer.EntitySetsDictionary[matcher.setEnd.EntitySetName];
             matcher.setEnd.EntitySet = entitySet;
             // Each bound set end is appended to its entity set's list, so binding the same set
             // twice adds duplicates.
@@ -285,10 +286,10 @@ internal partial class EdmMappingRules
             var typeName = TypeResolver.crd(i.TypeName, ".");
             // The lookup is first made by the resolved short name, then in a second collection by
             // the full name as written.
-            mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.nzb.nyo, typeName);
+            mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsDictionary, typeName);
             if (mapper.associationSet == null)
             {
-                mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.nzb.nyp, i.TypeName);
+                mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsAssociationDictionary, i.TypeName);
             }
 
             // When neither lookup finds a set, the mapping is skipped, including its store set
@@ -300,7 +301,7 @@ internal partial class EdmMappingRules
                 i.EndProperties.ForEach(mapper.MapEndProperty);
                 // The store set lookup throws KeyNotFoundException when the name is absent, unlike
                 // the tolerant conceptual lookup above.
-                var storeSet = storeSchema.nzb.nyn[i.StoreEntitySetName];
+                var storeSet = storeSchema.EntityContainer.EntitySetsDictionary[i.StoreEntitySetName];
                 i.StoreEntitySet = storeSet;
             }
         }

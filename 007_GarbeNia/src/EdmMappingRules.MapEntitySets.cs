@@ -102,26 +102,26 @@ internal partial class EdmMappingRules
             throw new Exception(string.Format("Some EntitySet has not beed mapped: {0}", filter.PendingSets.Count));
         }
 
-        model.MappingSink.EntitySets = filter.IncludedSets
+        model.DatabaseMapping.EntitySets = filter.IncludedSets
             .Where(cache.HasEntitySetMapping)
             .Select(cache.GetConceptualSet)
             .Distinct()
             .ToList();
-        model.MappingSink.RelatedEntitySets = dependentSets
+        model.DatabaseMapping.RelatedEntitySets = dependentSets
             .Where(cache.HasEntitySetMappingB)
             .Select(cache.GetConceptualSetB)
             .Distinct()
             .ToList();
-        model.MappingSink.MappedEntitySets = filter.IncludedSets
+        model.DatabaseMapping.MappedEntitySets = filter.IncludedSets
             .Where(cache.HasEntitySetMappingC)
             .Select(cache.GetConceptualSetC)
             .Distinct()
             .ToList();
-        model.MappingSink.OrderedEntitySets = filter.IncludedSets
+        model.DatabaseMapping.OrderedEntitySets = filter.IncludedSets
             .Where(cache.HasEntitySetMappingD)
             .Select(cache.GetConceptualSetD)
             .Distinct()
             .ToList();
-        model.MappingSink.OrderedEntitySets.Reverse();
+        model.DatabaseMapping.OrderedEntitySets.Reverse();
     }
 }

@@ -226,7 +226,7 @@ internal partial class EdmMappingRules
         // into it.
         dbModel.DatabaseMapping = new DatabaseMapping();
 
-        InternalLoadMappingEntitySetMappings(dbModel, mapping, schema, storeSchema);
+        MapEntitySets(dbModel, mapping, schema, storeSchema);
         LinkAssociationSets(dbModel, mapping, schema, storeSchema);
     }
 }

@@ -287,7 +287,7 @@ internal class InsertFromQueryBuilder<T> where T : class
         }
 
         List<string> accessorPath = entityType.Properties.Where(x => x.IsComputed == false && x.StoreGeneratedPattern != "Identity").Select(x => x.Name).ToList();
-        List<ScalarAccessorMapping> scalarAccessors = entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.nzh == false && x.IsComputed == false).ToList();
+        List<ScalarAccessorMapping> scalarAccessors = entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(x => x.IsIdentity == false && x.IsComputed == false).ToList();
 
         // Column names keep the order of the mapping fragment, not the order of the entity
         // properties.

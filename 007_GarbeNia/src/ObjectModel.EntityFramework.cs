@@ -22,13 +22,13 @@ internal partial class EdmMappingRules
         foreach (var association in associationList)
         {
             association.AssociationSet.IsManyToMany = true;
-            dbModel.AssociationMapping.ManyToManyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.ManyToManyAssociations.Add(association.AssociationSet);
         }
 
         foreach (var association in associationList)
         {
             association.AssociationSet.HasLinkTable = true;
-            dbModel.AssociationMapping.LinkTableAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.LinkTableAssociations.Add(association.AssociationSet);
         }
 
         // The same association set can be added to OneToManyAssociations and
@@ -39,13 +39,13 @@ internal partial class EdmMappingRules
         foreach (var association in associationList)
         {
             association.AssociationSet.IsOneToMany = true;
-            dbModel.AssociationMapping.OneToManyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.OneToManyAssociations.Add(association.AssociationSet);
         }
 
         foreach (var association in associationList)
         {
             association.AssociationSet.HasOptionalForeignKey = true;
-            dbModel.AssociationMapping.ForeignKeyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.ForeignKeyAssociations.Add(association.AssociationSet);
         }
 
         associationList = cSchema.Associations.Where(DelegateCache.SharedInstance.IsOneToMany).ToList();
@@ -53,13 +53,13 @@ internal partial class EdmMappingRules
         foreach (var association in associationList)
         {
             association.AssociationSet.IsOneToMany = true;
-            dbModel.AssociationMapping.OneToManyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.OneToManyAssociations.Add(association.AssociationSet);
         }
 
         foreach (var association in associationList)
         {
             association.AssociationSet.HasOptionalForeignKey = true;
-            dbModel.AssociationMapping.ForeignKeyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.ForeignKeyAssociations.Add(association.AssociationSet);
         }
 
         // One-to-one associations register the dependent end's entity set, not the association
@@ -72,7 +72,7 @@ internal partial class EdmMappingRules
                 // Ends[1] is taken whenever Ends[0] is not the dependent role. This assumes the
                 // association has exactly two ends.
                 RelationshipEnd dependentEnd = (association.Ends[0].Role == association.ReferentialConstraint.Dependent.Role) ? association.Ends[0] : association.Ends[1];
-                dbModel.AssociationMapping.OneToOneStructuralAssociations.Add(dependentEnd.EntityType.EntitySet);
+                dbModel.DatabaseMapping.OneToOneStructuralAssociations.Add(dependentEnd.EntityType.EntitySet);
             }
         }
 
@@ -83,19 +83,19 @@ internal partial class EdmMappingRules
         foreach (var association in associationList)
         {
             association.AssociationSet.IsOneToMany = true;
-            dbModel.AssociationMapping.OneToManyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.OneToManyAssociations.Add(association.AssociationSet);
         }
 
         foreach (var association in associationList)
         {
             association.AssociationSet.HasRequiredForeignKey = true;
-            dbModel.AssociationMapping.ForeignKeyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.ForeignKeyAssociations.Add(association.AssociationSet);
         }
 
         foreach (var association in cSchema.Associations.Where(DelegateCache.SharedInstance.IsZeroOrOneToZeroOrOne).ToList())
         {
             association.AssociationSet.HasOptionalForeignKey = true;
-            dbModel.AssociationMapping.ForeignKeyAssociations.Add(association.AssociationSet);
+            dbModel.DatabaseMapping.ForeignKeyAssociations.Add(association.AssociationSet);
         }
     }
 

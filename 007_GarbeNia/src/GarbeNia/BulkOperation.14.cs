@@ -559,7 +559,7 @@ namespace GarbeNia
         private void InitializeOperationState()
         {
             var previous = Context;
-            Context = new OperationState
+            Context = new BulkOperationState
             {
                 SchemaName = SchemaName,
                 TargetName = TableName

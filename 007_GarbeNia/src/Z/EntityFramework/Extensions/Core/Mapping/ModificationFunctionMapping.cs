@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Xml.Serialization;
+using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
+
+namespace Z.EntityFramework.Extensions.Core.Mapping
+{
+    /// <summary>The stored procedures that insert, update and delete an entity type.</summary>
+    public class ModificationFunctionMapping
+    {
+        [XmlElement("InsertFunction")] public FunctionMapping InsertFunction { get; set; }
+        [XmlElement("UpdateFunction")] public FunctionMapping UpdateFunction { get; set; }
+        [XmlElement("DeleteFunction")] public FunctionMapping DeleteFunction { get; set; }
+    }
+}
