@@ -38,9 +38,9 @@ internal partial class AsyncFieldLoader
             resolver.KeySelector = resolver.ResolveProperty;
         }
 
-        foreach (var column in resolver.Source.Values.Select(resolver.KeySelector))
+        foreach (var column in resolver.Source.WhereClauses.Select(resolver.KeySelector))
         {
-            var type = TypeResolver.GetClrType(column.TypeName, column.PrimitiveType);
+            var type = TypeResolver.GetTypeFromName(column.TypeName, column.PrimitiveType);
 
             // Columns rejected by ignoredPropertyFilter are still added to the table, but later
             // become match-only columns instead of ordinary mapped ones.
@@ -99,7 +99,7 @@ internal partial class AsyncFieldLoader
             // row in the table. Since the exception propagates, the table is discarded anyway.
             table.Rows.Add(row);
 
-            foreach (var pair in current.Values)
+            foreach (var pair in current.WhereClauses)
             {
                 string columnName = pair.Key;
 
@@ -117,13 +117,13 @@ internal partial class AsyncFieldLoader
                         {
                             var geometry = (DbGeometry)pair.Value;
 
-                            var hackGeometry = EntityFrameworkManager.ReplaceDbGeometry(geometry);
+                            var hackGeometry = EntityFrameworkManager.ConvertToSqlGeometry(geometry);
 
                             row[columnName] = hackGeometry;
                         }
                         else if (columnNameType == EntityFrameworkManager.HierarchyIdType.Value)
                         {
-                            var hackHierarchyID = EntityFrameworkManager.ReplaceDbHierarchyId(pair.Value);
+                            var hackHierarchyID = EntityFrameworkManager.ConvertToSqlHierarchyId(pair.Value);
 
                             row[columnName] = hackHierarchyID;
                         }
@@ -131,7 +131,7 @@ internal partial class AsyncFieldLoader
                         {
                             var geography = (DbGeography)pair.Value;
 
-                            var hackGeography = EntityFrameworkManager.ReplaceDbGeography(geography);
+                            var hackGeography = EntityFrameworkManager.ConvertToSqlGeography(geography);
 
                             row[columnName] = hackGeography;
                         }
@@ -240,7 +240,7 @@ internal partial class AsyncFieldLoader
         {
             EdmProperty column = firstCommand.Properties[columnNamesIndex];
 
-            Type type = TypeResolver.GetClrType(column.TypeName, column.PrimitiveType);
+            Type type = TypeResolver.GetTypeFromName(column.TypeName, column.PrimitiveType);
 
             // Identity and computed columns are recorded by their ordinal in Properties. These
             // become Output columns, so the database values come back after the insert.
@@ -302,7 +302,7 @@ internal partial class AsyncFieldLoader
                         {
                             var geometry = (DbGeometry)((DbConstantExpression)clause.Value).Value;
 
-                            var hackGeometry = EntityFrameworkManager.ReplaceDbGeometry(geometry);
+                            var hackGeometry = EntityFrameworkManager.ConvertToSqlGeometry(geometry);
 
                             row[expression.Property.Name] = hackGeometry;
                         }
@@ -310,7 +310,7 @@ internal partial class AsyncFieldLoader
                         {
                             var expressionConstant = ((DbConstantExpression)clause.Value).Value;
 
-                            var hackHierarchyId = EntityFrameworkManager.ReplaceDbHierarchyId(expressionConstant);
+                            var hackHierarchyId = EntityFrameworkManager.ConvertToSqlHierarchyId(expressionConstant);
 
                             row[expression.Property.Name] = hackHierarchyId;
                         }
@@ -318,7 +318,7 @@ internal partial class AsyncFieldLoader
                         {
                             var geography = (DbGeography)((DbConstantExpression)clause.Value).Value;
 
-                            var hackGeography = EntityFrameworkManager.ReplaceDbGeography(geography);
+                            var hackGeography = EntityFrameworkManager.ConvertToSqlGeography(geography);
 
                             row[expression.Property.Name] = hackGeography;
                         }

@@ -46,11 +46,11 @@ internal partial class AsyncFieldLoader
         // commands that name other columns fail when the row is filled.
         foreach (EdmProperty item in ((DbUpdateCommandTree)state.Source.CommandTree).SetClauses.Select(state.ResolveClauseProperty))
         {
-            var type = TypeResolver.ResolveClrType(item.TypeName, item.PrimitiveType);
+            var type = TypeResolver.GetTypeFromName(item.TypeName, item.PrimitiveType);
             // Spatial types cannot be stored as typed DataTable columns. The column is typed
             // object, and the real type is kept in ColumnTypes so the value can be converted per
             // row.
-            if (type == typeof(DbGeography) || type == typeof(DbGeometry) || type == EntityFrameworkManager.geographyType.Value)
+            if (type == typeof(DbGeography) || type == typeof(DbGeometry) || type == EntityFrameworkManager.HierarchyIdType.Value)
             {
                 state.ColumnTypes.Add(item.Name, type);
                 type = typeof(object);
@@ -58,11 +58,11 @@ internal partial class AsyncFieldLoader
             state.Table.Columns.Add(item.Name, type);
         }
 
-        IEnumerable<EdmProperty> keyProperties = state.Source.PredicateValues.Select(state.ResolveKeyProperty);
+        IEnumerable<EdmProperty> keyProperties = state.Source.WhereClauses.Select(state.ResolveKeyProperty);
 
         foreach (EdmProperty item in keyProperties)
         {
-            var type = TypeResolver.ResolveClrType(item.TypeName, item.PrimitiveType);
+            var type = TypeResolver.GetTypeFromName(item.TypeName, item.PrimitiveType);
 
             // Only properties that pass the filter get an ordinal. Later, that ordinal is what
             // makes the column a concurrency column rather than a primary key.
@@ -72,7 +72,7 @@ internal partial class AsyncFieldLoader
             }
 
 
-            if (type == typeof(DbGeography) || type == typeof(DbGeometry) || type == EntityFrameworkManager.geographyType.Value)
+            if (type == typeof(DbGeography) || type == typeof(DbGeometry) || type == EntityFrameworkManager.HierarchyIdType.Value)
             {
                 state.ColumnTypes.Add(prefix + item.Name, type);
                 type = typeof(object);
@@ -114,7 +114,7 @@ internal partial class AsyncFieldLoader
                     {
                         if (state.Table.Columns.Contains(prefix + item10.Name) == false)
                         {
-                            var type = TypeResolver.ResolveClrType(item10.TypeName, item10.PrimitiveType);
+                            var type = TypeResolver.GetTypeFromName(item10.TypeName, item10.PrimitiveType);
                             state.KeyOrdinals.Add(item10.Name, state.Source.Properties.IndexOf(item10));
                             state.Table.Columns.Add(item10.Name, type);
                         }
@@ -129,7 +129,7 @@ internal partial class AsyncFieldLoader
 
         if (state.SkipConversion)
         {
-            if (EntityFrameworkManager.SqlTypeAssemblyAvailable == false)
+            if (EntityFrameworkManager.IsSqlTypeAssemblyLoaded == false)
                 throw new Exception("SqlTypeAssembly could not be resolved. Please report us this error to help us to fix this issue (support@vendor.example).");
         }
 
@@ -161,21 +161,21 @@ internal partial class AsyncFieldLoader
                             if (type == typeof(DbGeometry))
                             {
                                 var val = (DbGeometry)((DbConstantExpression)item2.Value).Value;
-                                var val2 = EntityFrameworkManager.geographyToGeometry(val);
+                                var val2 = EntityFrameworkManager.ConvertToSqlGeometry(val);
                                 row[item3.Property.Name] = val2;
                                 continue;
                             }
-                            else if (type == EntityFrameworkManager.geographyType.Value)
+                            else if (type == EntityFrameworkManager.HierarchyIdType.Value)
                             {
                                 var val = ((DbConstantExpression)item2.Value).Value;
-                                var val2 = EntityFrameworkManager.geographyFromText(val);
+                                var val2 = EntityFrameworkManager.ConvertToSqlHierarchyId(val);
                                 row[item3.Property.Name] = val2;
                                 continue;
                             }
                             else
                             {
                                 var geog = (DbGeography)((DbConstantExpression)item2.Value).Value;
-                                var geogDbValue = EntityFrameworkManager.geographyToObject(geog);
+                                var geogDbValue = EntityFrameworkManager.ConvertToSqlGeography(geog);
                                 row[item3.Property.Name] = geogDbValue;
                                 continue;
                             }
@@ -189,7 +189,7 @@ internal partial class AsyncFieldLoader
 
             // Predicate values are keyed by property name, and the prefix makes them match the
             // columns added above. A key that is not among those columns throws.
-            foreach (var item5 in item4.PredicateValues)
+            foreach (var item5 in item4.WhereClauses)
             {                    
                 var columnName = prefix + item5.Key;
                 if (item5.Value == DBNull.Value)
@@ -205,21 +205,21 @@ internal partial class AsyncFieldLoader
                             if (type == typeof(DbGeometry))
                             {
                                 var geom = (DbGeometry)item5.Value;
-                                var geomDbValue = EntityFrameworkManager.geographyToGeometry(geom);
+                                var geomDbValue = EntityFrameworkManager.ConvertToSqlGeometry(geom);
                                 row[columnName] = geomDbValue;
                                 continue;
                             }
-                            else if (type == EntityFrameworkManager.geographyType.Value)
+                            else if (type == EntityFrameworkManager.HierarchyIdType.Value)
                             {
                                 var geog = (item5.Value);
-                                var geogDbValue = EntityFrameworkManager.geographyFromText(geog);
+                                var geogDbValue = EntityFrameworkManager.ConvertToSqlHierarchyId(geog);
                                 row[columnName] = geogDbValue;
                                 continue;
                             }
                             else
                             {
                                 var geog = (DbGeography)item5.Value;
-                                var geogDbValue = EntityFrameworkManager.geographyToObject(geog);
+                                var geogDbValue = EntityFrameworkManager.ConvertToSqlGeography(geog);
                                 row[columnName] = geogDbValue;
                                 continue;
                             }
@@ -360,7 +360,7 @@ internal partial class AsyncFieldLoader
         foreach (var item in commands)
         {
             tree = item.CommandTree;
-            setClauses = item.SetClauseEntries;
+            setClauses = item.SetClauses;
 
             if (setClauses != null)
             {

@@ -148,7 +148,7 @@ internal partial class AsyncFieldLoader
       {
         if (type.Contains("stackexchange.profiling.data.profileddbconnection"))
         {
-          isSqlServerProfiled = ConnectionUnwrapper2.GetUnderlyingConnection(
+          isSqlServerProfiled = ConnectionUnwrapper2.UnwrapConnection(
                   dbContext.Database.Connection)
               ?.GetType().Name
               == "SqlConnection";
@@ -156,7 +156,7 @@ internal partial class AsyncFieldLoader
 
         if (type.Contains("glimpsedbconnection"))
         {
-          isGlimpse = ConnectionUnwrapper2.GetProfiledDbConnection(
+          isGlimpse = ConnectionUnwrapper2.UnwrapConnection(
                   dbContext.Database.Connection)
               is SqlConnection;
         }
@@ -168,7 +168,7 @@ internal partial class AsyncFieldLoader
             StringComparison.InvariantCulture))
         {
           isHibernatingRhinosProfiler =
-              ConnectionUnwrapper2.GetCurrentAppenderDbConnection(
+              ConnectionUnwrapper2.UnwrapConnection(
                   dbContext.Database.Connection)
                   is SqlConnection;
         }
@@ -190,7 +190,7 @@ internal partial class AsyncFieldLoader
             StringComparison.InvariantCulture))
         {
           isProfiledOracleDevArts = ConnectionUnwrapper2
-              .GetCurrentAppenderDbConnection(dbContext.Database.Connection)
+              .UnwrapConnection(dbContext.Database.Connection)
               .ToString()
               .ToLower(CultureInfo.InvariantCulture)
               .Contains("devart.data.oracle.oracleconnection");
@@ -201,7 +201,7 @@ internal partial class AsyncFieldLoader
             StringComparison.InvariantCulture))
         {
           isProfiledOracleOfficial = ConnectionUnwrapper2
-              .GetCurrentAppenderDbConnection(dbContext.Database.Connection)
+              .UnwrapConnection(dbContext.Database.Connection)
               .ToString()
               .ToLower(CultureInfo.InvariantCulture)
               .Contains("oracle.dataaccess");
@@ -212,7 +212,7 @@ internal partial class AsyncFieldLoader
             StringComparison.InvariantCulture))
         {
           isProfiledOracleManaged = ConnectionUnwrapper2
-              .GetCurrentAppenderDbConnection(dbContext.Database.Connection)
+              .UnwrapConnection(dbContext.Database.Connection)
               .ToString()
               .ToLower(CultureInfo.InvariantCulture)
               .Contains("oracle.manageddataaccess");
@@ -256,17 +256,17 @@ internal partial class AsyncFieldLoader
         }
         else if (isGlimpse)
         {
-          newConnection = ConnectionUnwrapper2.GetProfiledDbConnection(
+          newConnection = ConnectionUnwrapper2.UnwrapConnection(
               dbContext.Database.Connection);
         }
         else if (isSqlServerProfiled)
         {
-          newConnection = ConnectionUnwrapper2.GetUnderlyingConnection(
+          newConnection = ConnectionUnwrapper2.UnwrapConnection(
               dbContext.Database.Connection);
         }
         else if (isHibernatingRhinosProfiler)
         {
-          newConnection = ConnectionUnwrapper2.GetCurrentAppenderDbConnection(
+          newConnection = ConnectionUnwrapper2.UnwrapConnection(
               dbContext.Database.Connection);
         }
 
@@ -328,15 +328,15 @@ internal partial class AsyncFieldLoader
               ApplyParameterValues(g, identityKeys);
               var current = g[0];
               // Type codes: 0 update, 1 delete, 2 insert; type 3 lists are not run on this path.
-              if ((current.Type == 0))
+              if ((current.CommandType == 0))
               {
                 ExecuteBulkUpdate(g, list, identityKeys, isSql);
               }
-              else if (current.Type == 1)
+              else if (current.CommandType == 1)
               {
                 ExecuteBulkDelete(g, isSql);
               }
-              else if (current.Type == 2)
+              else if (current.CommandType == 2)
               {
                 InsertEntities(g, list, identityKeys);
               }
@@ -360,7 +360,7 @@ internal partial class AsyncFieldLoader
               // produced by groups that already ran.
               ApplyParameterValues(g, identityKeys);
 
-              if ((g[0].Type == 0))
+              if ((g[0].CommandType == 0))
               {
                 var listOperation = ExecuteBulkUpdate(
                     g,
@@ -371,11 +371,11 @@ internal partial class AsyncFieldLoader
                 list1.AddRange(listOperation.Item1);
                 list2.Add(listOperation.Item2);
               }
-              else if (g[0].Type == 1)
+              else if (g[0].CommandType == 1)
               {
                 list1.AddRange(ExecuteBulkDelete(g, index, isSql));
               }
-              else if (g[0].Type == 2)
+              else if (g[0].CommandType == 2)
               {
                 var listOperation = ExecuteBulkInsert(
                     g,
@@ -385,7 +385,7 @@ internal partial class AsyncFieldLoader
                 list1.AddRange(listOperation.Item1);
                 list2.Add(listOperation.Item2);
               }
-              else if (g[0].Type == 3)
+              else if (g[0].CommandType == 3)
               {
                 ExecuteCommands(g, list, identityKeys);
               }
@@ -461,15 +461,15 @@ internal partial class AsyncFieldLoader
               }
             }
 
-            if ((o.Type == 0))
+            if ((o.CommandType == 0))
             {
               ExecuteBulkUpdate(g, list, identityKeys, isSql);
             }
-            else if (o.Type == 1)
+            else if (o.CommandType == 1)
             {
               ExecuteBulkDelete(g, isSql);
             }
-            else if (o.Type == 2)
+            else if (o.CommandType == 2)
             {
               InsertEntities(g, list, identityKeys);
             }
@@ -793,7 +793,7 @@ internal partial class AsyncFieldLoader
     /// </summary>
     internal bool IsNotSkippedCommand(BulkCommand i)
     {
-      return i.Type != 3;
+      return i.CommandType != 3;
     }
 
     internal string GetTableName(BulkCommand i)
@@ -831,7 +831,7 @@ internal partial class AsyncFieldLoader
     /// </summary>
     internal string GetGroupKey(BulkCommand i)
     {
-      return i.ParentTableNameWithSchema;
+      return i.TableName;
     }
 
     internal List<BulkCommand> ToCommandList(IGrouping<string, BulkCommand> i)

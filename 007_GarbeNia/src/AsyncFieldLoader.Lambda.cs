@@ -34,7 +34,7 @@ internal partial class AsyncFieldLoader
         {
             var propertyMember = (EdmMember)item;
 
-            var type = TypeResolver.ConvertEdmTypeToType(item.TypeName, item.PrimitiveType);
+            var type = TypeResolver.GetTypeFromName(item.TypeName, item.PrimitiveType);
 
             // Spatial and hierarchy values go into the table as provider objects, so the column is
             // typed object. The original type is remembered so the value can be converted on the
@@ -48,18 +48,18 @@ internal partial class AsyncFieldLoader
             dt.Columns.Add(propertyMember.Name, type);
         }
 
-        var keys = firstUpdate.PredicateValues.Select(x => resolver.ResolveKeyProperty(x)).ToList();
+        var keys = firstUpdate.WhereClauses.Select(x => resolver.ResolveKeyProperty(x)).ToList();
 
         foreach (var key in keys)
         {
-            var type = TypeResolver.ConvertEdmTypeToType(key.TypeName, key.PrimitiveType);
+            var type = TypeResolver.GetTypeFromName(key.TypeName, key.PrimitiveType);
 
             if (!ignoredPropertyFilter(key))
             {
                 // Stores the key's position in PredicateColumns. The output pass uses it to find
                 // the matching parameter, and the mapping pass uses it to tell key columns from
                 // other predicate columns.
-                propertiesIndexes.Add(predicateStr + key.Name, firstUpdate.PredicateColumns.IndexOf(key));
+                propertiesIndexes.Add(predicateStr + key.Name, firstUpdate.Properties.IndexOf(key));
             }
 
             if (type == typeof(DbGeography) || type == typeof(DbGeometry) || type == EntityFrameworkManager.HierarchyIdType.Value)
@@ -88,7 +88,7 @@ internal partial class AsyncFieldLoader
         dt.Columns.Add("zzz_UpdateCommand", typeof(object));
 
         // Create the other remove columns
-        foreach (var item in firstUpdate.PredicateColumns)
+        foreach (var item in firstUpdate.Properties)
         {
             // Non-computed predicate columns that are neither keys nor set columns become
             // output-only columns. Their values are read back after the update, and the recorded
@@ -101,11 +101,11 @@ internal partial class AsyncFieldLoader
                     {
                         if (!dt.Columns.Contains(predicateStr + item.Name))
                         {
-                            var type = TypeResolver.ConvertEdmTypeToType(item.TypeName, item.PrimitiveType);
+                            var type = TypeResolver.GetTypeFromName(item.TypeName, item.PrimitiveType);
 
                             // Add throws on a repeated name, so each predicate column name is
                             // expected to appear once here.
-                            propertiesMembersOrdinals.Add(item.Name, firstUpdate.PredicateColumns.IndexOf(item));
+                            propertiesMembersOrdinals.Add(item.Name, firstUpdate.Properties.IndexOf(item));
 
                             dt.Columns.Add(item.Name, type);
                         }
@@ -119,7 +119,7 @@ internal partial class AsyncFieldLoader
         {
             // Converting spatial or hierarchy values needs the provider type assembly. Failing
             // here, before any row is built, avoids a half-filled table.
-            if (!EntityFrameworkManager.IsSqlTypeAssemblyResolved)
+            if (!EntityFrameworkManager.IsSqlTypeAssemblyLoaded)
             {
                 throw new Exception("SqlTypeAssembly could not be resolved. Please report us this error to help us to fix this issue (sales@vendor.example).");
             }
@@ -190,7 +190,7 @@ internal partial class AsyncFieldLoader
             }
 
             // PredicateColumns
-            foreach (var pairs in item.PredicateValues)
+            foreach (var pairs in item.WhereClauses)
             {
                 var key = predicateStr + pairs.Key;
 
@@ -346,7 +346,7 @@ internal partial class AsyncFieldLoader
         {
             // Only store-computed key columns get values read back. The others already hold what
             // the caller sent.
-            if (!firstUpdate.PredicateColumns[propertiesMembersIndex.Value].IsStoreGeneratedComputed)
+            if (!firstUpdate.Properties[propertiesMembersIndex.Value].IsStoreGeneratedComputed)
             {
                 continue;
             }
@@ -358,7 +358,7 @@ internal partial class AsyncFieldLoader
                 var dr = dt.Rows[i];
                 var item = cmdgroup[i];
 
-                var subvalue = getIdentity(item.Parameters, propertiesMembersIndex.Value);
+                var subvalue = getIdentity(item.Command, propertiesMembersIndex.Value);
                 // The column is looked up by its prefixed name, the same key stored in
                 // propertiesIndexes.
                 var value = dr[dr.Table.Columns[propertiesMembersIndex.Key]];
@@ -415,7 +415,7 @@ internal partial class AsyncFieldLoader
             {
                 var dr = dt.Rows[i];
                 var item = cmdgroup[i];
-                var subvalue = getIdentity(item.Parameters, propertiesMembersOrdinal.Value);
+                var subvalue = getIdentity(item.Command, propertiesMembersOrdinal.Value);
                 var value = dr[propertiesMembersOrdinal.Key];
 
                 if (propertiesMembersTypes.Count > 0)

@@ -26,7 +26,7 @@ internal class ConnectionResolverSecond : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.ConnectionString))
         {
-            Connection = ConnectionUnwrapper2.CreateConnectionSecond();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             // The connection string must be assigned before Open, which fails without one.
             Connection.ConnectionString = bulkOperation.ConnectionString;
             Connection.Open();

@@ -26,7 +26,7 @@ internal class ConnectionResolverThird : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.ConnectionString))
         {
-            Connection = ConnectionUnwrapper2.CreateConnectionThird();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             // The connection string must be assigned before Open, which fails without one.
             Connection.ConnectionString = bulkOperation.ConnectionString;
             Connection.Open();

@@ -73,12 +73,12 @@ public static partial class DbContextExtensions
 				// qualifies when its unwrapped inner connection matches.
 				if (context.Database.Connection is System.Data.SqlClient.SqlConnection || connectionFullName == "Microsoft.Data.SqlClient.SqlConnection" || toLower.Contains("npgsql") || toLower.Contains("sqliteconnection") || (toLower.Contains("mysql.data") || toLower.Contains("devart.data.mysql")) && EntityFrameworkManager.UseMySqlEntityFrameworkPropagation
 					|| toLower.Contains("devart.data.oracle.oracleconnection") || toLower.Contains("oracle.dataaccess") || toLower.Contains("oracle.manageddataaccess") || toLower.Contains("effort.provider.effortconnection")
-					|| toLower.Contains("glimpsedbconnection") && ConnectionUnwrapper2.UnwrapGlimpseConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
-					|| toLower.Contains("stackexchange.profiling.data.profileddbconnection") && ConnectionUnwrapper2.UnwrapProfiledConnection(context.Database.Connection)?.GetType().Name == "SqlConnection"
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection")
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess")
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess"))
+					|| toLower.Contains("glimpsedbconnection") && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
+					|| toLower.Contains("stackexchange.profiling.data.profileddbconnection") && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection)?.GetType().Name == "SqlConnection"
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection")
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess")
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess"))
 				{
 					new AsyncFieldLoader(context, bulkContext.OnBuild).Execute();
 

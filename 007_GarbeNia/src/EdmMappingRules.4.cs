@@ -14,7 +14,7 @@ internal partial class EdmMappingRules
             matcher.navigation = i;
             // The relationship name is resolved the same way as other type names before it is used
             // as a key in nyx.
-            var relationshipName = TypeResolver.crd(matcher.navigation.Relationship, ".");
+            var relationshipName = TypeResolver.GetLastPart(matcher.navigation.Relationship, ".");
             var relationship = ModelSchema.AssociationsDictionary[relationshipName];
             // Single throws unless exactly one end carries the role, so a missing or duplicated
             // role name stops binding.
@@ -102,7 +102,7 @@ internal partial class EdmMappingRules
 
         internal void ResolveEndType(Z.EntityFramework.Extensions.Core.SchemaObjectModel.RelationshipEnd i)
         {
-            var typeName = TypeResolver.crd(i.Type, ".");
+            var typeName = TypeResolver.GetLastPart(i.Type, ".");
             // The end type must exist in the conceptual schema, otherwise the indexer throws.
             var entityType = conceptualSchema.EntityTypesDictionary[typeName];
             i.EntityType = entityType;
@@ -179,7 +179,7 @@ internal partial class EdmMappingRules
                 // An "IsTypeOf(" name also has its closing parenthesis removed after resolving, so
                 // both forms look up the same conceptual entity type.
                 var isTypeOf = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture);
-                var typeName = isTypeOf ? TypeResolver.crd(i.TypeName, ".").Replace(")", "") : TypeResolver.crd(i.TypeName, ".");
+                var typeName = isTypeOf ? TypeResolver.GetLastPart(i.TypeName, ".").Replace(")", "") : TypeResolver.GetLastPart(i.TypeName, ".");
                 var entityType = owner.conceptualSchema.EntityTypesDictionary[typeName];
                 i.EntityType = entityType;
                 // A later mapping for the same entity type overwrites this back-reference, so the
@@ -201,7 +201,7 @@ internal partial class EdmMappingRules
                 return;
             }
 
-            var functionTypeName = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture) ? TypeResolver.crd(i.TypeName, ".").Replace(")", "") : TypeResolver.crd(i.TypeName, ".");
+            var functionTypeName = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture) ? TypeResolver.GetLastPart(i.TypeName, ".").Replace(")", "") : TypeResolver.GetLastPart(i.TypeName, ".");
             owner.conceptualSchema.EntityTypesDictionary[functionTypeName].FunctionMapping = i.ModificationFunctionMapping;
         }
     }
@@ -212,7 +212,7 @@ internal partial class EdmMappingRules
 
         internal void BindEntitySet(Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerEntitySet i)
         {
-            var typeName = TypeResolver.crd(i.EntityTypeName, ".");
+            var typeName = TypeResolver.GetLastPart(i.EntityTypeName, ".");
             // The entity type lookup throws when the name is absent. The set and the type are
             // linked in both directions.
             var entityType = conceptualSchema.EntityTypesDictionary[typeName];
@@ -229,10 +229,10 @@ internal partial class EdmMappingRules
         {
             var endBinder = new EdmMappingRules.AssociationSetEndBinder();
             endBinder.owner = this;
-            var associationName = TypeResolver.crd(i.AssociationName, ".");
+            var associationName = TypeResolver.GetLastPart(i.AssociationName, ".");
             // An association that is not found leaves the set unbound instead of throwing, unlike
             // the dictionary lookups used elsewhere.
-            endBinder.relationship = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Relationship>(schema.AssociationsDictionary, associationName);
+            endBinder.relationship = TypeResolver.GetValueOrDefault<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Relationship>(schema.AssociationsDictionary, associationName);
             if (endBinder.relationship != null)
             {
                 i.Association = endBinder.relationship;
@@ -283,13 +283,13 @@ internal partial class EdmMappingRules
         internal void MapAssociationSet(Z.EntityFramework.Extensions.Core.Mapping.AssociationSetMapping i)
         {
             var mapper = new EdmMappingRules.EndPropertyMapper();
-            var typeName = TypeResolver.crd(i.TypeName, ".");
+            var typeName = TypeResolver.GetLastPart(i.TypeName, ".");
             // The lookup is first made by the resolved short name, then in a second collection by
             // the full name as written.
-            mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsDictionary, typeName);
+            mapper.associationSet = TypeResolver.GetValueOrDefault<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsDictionary, typeName);
             if (mapper.associationSet == null)
             {
-                mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsAssociationDictionary, i.TypeName);
+                mapper.associationSet = TypeResolver.GetValueOrDefault<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsAssociationDictionary, i.TypeName);
             }
 
             // When neither lookup finds a set, the mapping is skipped, including its store set

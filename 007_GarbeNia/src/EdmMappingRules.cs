@@ -191,7 +191,7 @@ internal partial class EdmMappingRules
     /// </summary>
     internal static Type GetPropertyType(SchemaEntityType type, string name)
     {
-        Property property = TypeResolver.GetValueOrDefault<string, Property>(type.Properties, name);
+        Property property = TypeResolver.GetValueOrDefault<string, Property>(type.PropertiesByName, name);
 
         if (property != null)
         {
@@ -208,7 +208,7 @@ internal partial class EdmMappingRules
 
     internal static Property FindProperty(SchemaEntityType type, string name)
     {
-        Property property = TypeResolver.GetValueOrDefault<string, Property>(type.Properties, name);
+        Property property = TypeResolver.GetValueOrDefault<string, Property>(type.PropertiesByName, name);
 
         if (property != null)
         {

@@ -26,7 +26,7 @@ internal class FactoryConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(i.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.CreateProviderConnection();
+            Connection = ConnectionUnwrapper2.CreateConnection();
 
             Connection.ConnectionString = i.Context.SchemaName;
             Connection.Open();

@@ -8,7 +8,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
     {
         // The context connection is unwrapped before use, and a transaction is unwrapped only when
         // the context holds one; otherwise the copy runs without a transaction.
-        var connection = ConnectionUnwrapper2.npv(context.ConnectionHandle.Connection);
+        var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
         var transaction = context.Transaction != null ? TransactionHelper.nwr(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
@@ -70,7 +70,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
     }
     public override void BulkInsert(BulkContext context)
     {
-        var connection = ConnectionUnwrapper2.npv(context.ConnectionHandle.Connection);
+        var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
         var transaction = context.Transaction != null ? TransactionHelper.nwr(context.Transaction) : null;
         // The last argument starts the insert at zero.
         BulkInsertCore(context, connection, transaction, 0);
@@ -94,7 +94,7 @@ internal static class ConnectionUnwrapper
 {
     public static DbConnection UnwrapConnection(DbConnection connection)
     {
-        return ConnectionUnwrapper2.npv(connection);
+        return ConnectionUnwrapper2.UnwrapConnection(connection);
     }
 }
 internal class BatchSettings : BulkCommandExecutor2
@@ -203,7 +203,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
 {
     public override void BulkCopy(BulkContext context)
     {
-        var connection = ConnectionUnwrapper2.npw(context.ConnectionHandle.Connection);
+        var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
         var transaction = context.Transaction != null ? TransactionHelper.nwt(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
@@ -273,7 +273,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
     }
     public override void BulkInsert(BulkContext context)
     {
-        var connection = ConnectionUnwrapper2.npw(context.ConnectionHandle.Connection);
+        var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
         var transaction = context.Transaction != null ? TransactionHelper.nwt(context.Transaction) : null;
         BulkInsertCore(context, connection, transaction, 0);
     }
@@ -299,6 +299,6 @@ internal static class OracleConnectionUnwrapper
     /// </summary>
     public static DbConnection UnwrapConnection(DbConnection connection)
     {
-        return ConnectionUnwrapper2.npw(connection);
+        return ConnectionUnwrapper2.UnwrapConnection(connection);
     }
 }

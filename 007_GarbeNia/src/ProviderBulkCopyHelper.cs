@@ -209,7 +209,7 @@ internal class ProviderBulkCopyHelper
     {
         if (oracleBulkCopyWriter == null)
         {
-            var oracleAssembly = AssemblyResolver.GetOracleDataAccessAssembly();
+            var oracleAssembly = AssemblyResolver.GetOracleAssembly();
             var connectionType = oracleAssembly.GetType("Oracle.DataAccess.Client.OracleConnection");
             var bulkType = oracleAssembly.GetType("Oracle.DataAccess.Client.OracleBulkCopy");
 

@@ -256,7 +256,7 @@ internal class ProviderParameterSetters
     {
         if (mySqlDbTypeSetter == null)
         {
-            var assembly = AssemblyResolver.GetMySqlDataAssembly();
+            var assembly = AssemblyResolver.GetMySqlAssembly();
             var mySqlDbType = assembly.GetType("MySql.Data.MySqlClient.MySqlDbType");
             var type = assembly.GetType("MySql.Data.MySqlClient.MySqlParameter");
 
@@ -425,7 +425,7 @@ internal class ProviderParameterSetters
     {
         if (oracleDbTypeSetter == null)
         {
-            var assembly = AssemblyResolver.GetOracleDataAccessAssembly();
+            var assembly = AssemblyResolver.GetOracleAssembly();
             var type = assembly.GetType("Oracle.DataAccess.Client.OracleParameter");
             var oracleDbType = assembly.GetType("Oracle.DataAccess.Client.OracleDbType");
 

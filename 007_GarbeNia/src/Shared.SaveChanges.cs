@@ -199,9 +199,9 @@ internal partial class AsyncFieldLoader
 		// First capture a list of all properties
 		BulkCommand firstCommand = orderedCommandTreeList[0];
 		ColumnPropertyResolver propertyResolver = new() { Source = firstCommand };
-		foreach (EdmProperty property in firstCommand.ColumnValues.Select(propertyResolver.ResolveProperty))
+		foreach (EdmProperty property in firstCommand.WhereClauses.Select(propertyResolver.ResolveProperty))
 		{
-			Type propertyType = TypeResolver.GetPropertyType(property.TypeName, property.PrimitiveType);
+			Type propertyType = TypeResolver.GetTypeFromName(property.TypeName, property.PrimitiveType);
 			if (!ignoredPropertyFilter(property))
 			{
 				allZ_UpdateGeneratedColumns.Add(property.Name);
@@ -209,7 +209,7 @@ internal partial class AsyncFieldLoader
 
 			// Spatial columns are stored as object because their values are converted to provider
 			// types per row. The dictionary records the declared type for that conversion.
-			if ((propertyType == typeof(DbGeography)) || (propertyType == typeof(DbGeometry)) || (propertyType == Z.EntityFramework.Extensions.EntityFrameworkManager.SqlGeographyType.Value))
+			if ((propertyType == typeof(DbGeography)) || (propertyType == typeof(DbGeometry)) || (propertyType == Z.EntityFramework.Extensions.EntityFrameworkManager.HierarchyIdType.Value))
 			{
 				entitySqlTypeDictionary.Add(property.Name, propertyType);
 				propertyType = typeof(object);
@@ -217,7 +217,7 @@ internal partial class AsyncFieldLoader
 
 			dataTable.Columns.Add(property.Name, propertyType);
 		}
-		if (firstCommand.OriginalTree is DbDeleteCommandTree deleteTree)
+		if (firstCommand.CommandTree is DbDeleteCommandTree deleteTree)
 		{
 			foreach (string columnName in this.CollectPredicateColumns(deleteTree.Predicate, useCommandInfo))
 			{
@@ -239,7 +239,7 @@ internal partial class AsyncFieldLoader
 
 		if (hasSqlTypes)
 		{
-			if (!EntityFrameworkManager.IsSqlTypeAssemblyResolved)
+			if (!EntityFrameworkManager.IsSqlTypeAssemblyLoaded)
 			{
 				throw new Exception("SqlTypeAssembly could not be resolved. Please report us this error to help us to fix this issue (sales@vendor.example).");
 			}
@@ -249,7 +249,7 @@ internal partial class AsyncFieldLoader
 		{
 			DataRow row = dataTable.NewRow();
 			dataTable.Rows.Add(row);
-			foreach (KeyValuePair<string, object> columnList in command.ColumnValues)
+			foreach (KeyValuePair<string, object> columnList in command.WhereClauses)
 			{
 				string columnName = columnList.Key;
 
@@ -269,17 +269,17 @@ internal partial class AsyncFieldLoader
 						if (type == typeof(DbGeometry))
 						{
 							var databaseGeometry = (DbGeometry)columnList.Value;
-							resultValue = EntityFrameworkManager.GeographyValueWithSqlTransferSqlGeometryFunction(databaseGeometry);
+							resultValue = EntityFrameworkManager.ConvertToSqlGeometry(databaseGeometry);
 						}
-						else if (type == Z.EntityFramework.Extensions.EntityFrameworkManager.SqlGeographyType.Value)
+						else if (type == Z.EntityFramework.Extensions.EntityFrameworkManager.HierarchyIdType.Value)
 						{
 							object databaseGeometry2 = columnList.Value;
-							resultValue = EntityFrameworkManager.SqlGeographyValueTransferFunction(databaseGeometry2);
+							resultValue = EntityFrameworkManager.ConvertToSqlHierarchyId(databaseGeometry2);
 						}
 						else
 						{
 							var databaseGeography = (DbGeography)columnList.Value;
-							resultValue = EntityFrameworkManager.GeographyValueWithSqlTransferSqlGeographyFunction(databaseGeography);
+							resultValue = EntityFrameworkManager.ConvertToSqlGeography(databaseGeography);
 						}
 
 						row[columnName] = resultValue;

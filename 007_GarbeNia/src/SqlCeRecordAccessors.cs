@@ -16,7 +16,7 @@ internal class SqlCeRecordAccessors
     {
         if (_setValue == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Rs = ass.GetType("System.Data.SqlServerCe.SqlCeUpdatableRecord");
             // The method is looked up on the runtime type of the first record passed in, and the
             // cached delegate is then reused for every later record.

@@ -24,7 +24,7 @@ internal class SqlCeResultSetAccessors
         // result works the same, and the last one written is kept.
         if (_seek == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Dr = ass.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             Type Dcs = ass.GetType("System.Data.SqlServerCe.DbSeekOptions");
             // The method is looked up on the runtime type of the first reader passed in, and the
@@ -48,7 +48,7 @@ internal class SqlCeResultSetAccessors
     {
         if (_delete == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Dr = ass.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             MethodInfo GetMethodCore = i.GetType().GetMethodCore("Delete", [])!;
             ParameterExpression p1 = Expression.Parameter(typeof(DbDataReader));
@@ -61,7 +61,7 @@ internal class SqlCeResultSetAccessors
     {
         if (_update == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Dr = ass.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             MethodInfo GetMethodCore = i.GetType().GetMethodCore("Update", [])!;
             ParameterExpression p1 = Expression.Parameter(typeof(DbDataReader));
@@ -74,7 +74,7 @@ internal class SqlCeResultSetAccessors
     {
         if (_createRecord == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Dr = ass.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             MethodInfo GetMethodCore = i.GetType().GetMethodCore("CreateRecord", [])!;
             ParameterExpression p1 = Expression.Parameter(typeof(DbDataReader));
@@ -87,7 +87,7 @@ internal class SqlCeResultSetAccessors
     {
         if (_insert == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Dr = ass.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             Type Rs = ass.GetType("System.Data.SqlServerCe.SqlCeUpdatableRecord");
             Type Ds = ass.GetType("System.Data.SqlServerCe.DbInsertOptions");
@@ -111,7 +111,7 @@ internal class SqlCeResultSetAccessors
     {
         if (_setValue == null)
         {
-            Assembly ass = AssemblyResolver.LoadSqlCeAssembly();
+            Assembly ass = AssemblyResolver.GetSqlCeAssembly();
             Type Dr = ass.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             MethodInfo GetMethodCore = i.GetType().GetMethodCore("SetValue", [typeof(int), typeof(object)])!;
             ParameterExpression p1 = Expression.Parameter(typeof(DbDataReader));

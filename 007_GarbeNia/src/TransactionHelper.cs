@@ -23,7 +23,7 @@ internal class TransactionHelper {
         // The delegate is built before the null check, so the wrapper type must resolve even when
         // transaction is null.
         if (glimpseInnerTransaction is null) {
-            var transactionType = AssemblyResolver.nuw().GetType("Glimpse.Ado.AlternateType.GlimpseDbTransaction");
+            var transactionType = AssemblyResolver.GetGlimpseAssembly().GetType("Glimpse.Ado.AlternateType.GlimpseDbTransaction");
             var parameter = System.Linq.Expressions.Expression.Parameter(typeof(System.Data.Common.DbTransaction));
             // Convert is a cast, so passing a transaction that is not this wrapper type throws
             // InvalidCastException.
@@ -48,7 +48,7 @@ internal class TransactionHelper {
 
     public static DbTransaction UnwrapProfiledTransaction(System.Data.Common.DbTransaction transaction) {
         if (profiledInnerTransaction is null) {
-            var transactionType = AssemblyResolver.nuy().GetType("HibernatingRhinos.Profiler.Appender.ProfiledDataAccess.ProfiledTransaction");
+            var transactionType = AssemblyResolver.GetHibernatingRhinosAssembly().GetType("HibernatingRhinos.Profiler.Appender.ProfiledDataAccess.ProfiledTransaction");
             var parameter = System.Linq.Expressions.Expression.Parameter(typeof(System.Data.Common.DbTransaction));
             var converted = System.Linq.Expressions.Expression.Convert(parameter, transactionType);
             System.Reflection.PropertyInfo property = CoreExtensions.GetPropertyCore(transactionType, "Inner");

@@ -44,11 +44,11 @@ internal class StringConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            System.Data.Common.DbConnection innerConnection = ConnectionUnwrapper2.npf(bulkOperation);
+            System.Data.Common.DbConnection innerConnection = ConnectionUnwrapper2.CreateConnection(bulkOperation);
             // The connection string is set on the inner connection before it is wrapped, because
             // the wrapped object is what gets opened.
             innerConnection.ConnectionString = bulkOperation.Context.SchemaName;
-            Connection = ConnectionUnwrapper2.npt(innerConnection);
+            Connection = ConnectionUnwrapper2.UnwrapConnection(innerConnection);
             // Connections built from stored settings are always new, so they are always opened and
             // owned here.
             Connection.Open();
@@ -75,7 +75,7 @@ internal class ReusedConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npq();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -101,7 +101,7 @@ internal class PooledConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npp();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -127,7 +127,7 @@ internal class ProviderConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npm();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -153,7 +153,7 @@ internal class ManagedConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npo();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -179,7 +179,7 @@ internal class DefaultConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npn();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -205,7 +205,7 @@ internal class FutureConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npl();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -231,7 +231,7 @@ internal class ScalarConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.npk();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -284,7 +284,7 @@ internal class TimedConnectionOpener : ConnectionHolder
         }
         else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
         {
-            Connection = ConnectionUnwrapper2.nps();
+            Connection = ConnectionUnwrapper2.CreateConnection();
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             Connection.Open();
             ConnectionOpened = true;
@@ -357,7 +357,7 @@ internal class RetryingConnectionOpener : ConnectionHolder
         {
             // The connection string is set before the loop, so every retry reopens the same
             // configured connection rather than building a new one.
-            Connection = ConnectionUnwrapper2.npf(bulkOperation);
+            Connection = ConnectionUnwrapper2.CreateConnection(bulkOperation);
             Connection.ConnectionString = bulkOperation.Context.SchemaName;
             int attempted = 0;
             while (attempted <= bulkOperation.RetryCount)

@@ -42,7 +42,7 @@ internal partial class AsyncFieldLoader
 
         internal EdmProperty ResolveProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
     }
 
@@ -57,12 +57,12 @@ internal partial class AsyncFieldLoader
         /// </summary>
         internal EdmProperty ResolveClauseProperty(DbModificationClause clause)
         {
-            return Source.ebf[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
+            return Source.PropertiesByName[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
         }
 
         internal EdmProperty ResolveKeyProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
     }
 
@@ -87,7 +87,7 @@ internal partial class AsyncFieldLoader
 
         internal EdmProperty ResolveProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
     }
 
@@ -114,7 +114,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.ebl, column.Value);
+                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     // Conversion applies only to non-null values whose column has a recorded type.
@@ -129,9 +129,9 @@ internal partial class AsyncFieldLoader
                             {
                                 value = DbGeometry.FromText(value.ToString());
                             }
-                            else if (columnType == EntityFrameworkManager.ejf.Value)
+                            else if (columnType == EntityFrameworkManager.HierarchyIdType.Value)
                             {
-                                value = EntityFrameworkManager.ejg.Value.Invoke(value.ToString());
+                                value = EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
                             }
                             else
                             {
@@ -170,12 +170,12 @@ internal partial class AsyncFieldLoader
 
         internal EdmProperty ResolveClauseProperty(DbModificationClause clause)
         {
-            return Source.ebf[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
+            return Source.PropertiesByName[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
         }
 
         internal EdmProperty ResolveKeyProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
 
         internal void ReadRows()
@@ -184,7 +184,7 @@ internal partial class AsyncFieldLoader
             {
                 // ebe is indexed by the same ordinal as ColumnOrdinals. Only computed columns are
                 // copied in this pass, and key columns follow in the second loop.
-                if (!Source.ebe[column.Value].IsStoreGeneratedComputed)
+                if (!Source.Properties[column.Value].IsStoreGeneratedComputed)
                 {
                     continue;
                 }
@@ -193,7 +193,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.ebl, column.Value);
+                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     if (SkipConversion && value != DBNull.Value)
@@ -205,9 +205,9 @@ internal partial class AsyncFieldLoader
                             {
                                 value = DbGeometry.FromText(value.ToString());
                             }
-                            else if (columnType == EntityFrameworkManager.ejf.Value)
+                            else if (columnType == EntityFrameworkManager.HierarchyIdType.Value)
                             {
-                                value = EntityFrameworkManager.ejg.Value.Invoke(value.ToString());
+                                value = EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
                             }
                             else
                             {
@@ -235,7 +235,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.ebl, column.Value);
+                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     if (SkipConversion && value != DBNull.Value)
@@ -247,9 +247,9 @@ internal partial class AsyncFieldLoader
                             {
                                 value = DbGeometry.FromText(value.ToString());
                             }
-                            else if (columnType == EntityFrameworkManager.ejf.Value)
+                            else if (columnType == EntityFrameworkManager.HierarchyIdType.Value)
                             {
-                                value = EntityFrameworkManager.ejg.Value.Invoke(value.ToString());
+                                value = EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
                             }
                             else
                             {
@@ -356,22 +356,22 @@ internal partial class AsyncFieldLoader
             // is a SqlConnection. Glimpse is tested first, then the HibernatingRhinos appender,
             // then MiniProfiler, and the first match decides.
             bool isGlimpse = contextConnection.GetType().Name == "GlimpseDbConnection"
-                && ConnectionUnwrapper2.npv(contextConnection) is SqlConnection;
+                && ConnectionUnwrapper2.UnwrapConnection(contextConnection) is SqlConnection;
 
             bool isMiniProfiler = false;
             if (connectionTypeName.Contains("StackExchange.Profiling.Data.ProfiledDbConnection"))
             {
-                DbConnection wrappedConnection = ConnectionUnwrapper2.npu(contextConnection);
+                DbConnection wrappedConnection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
                 string wrappedTypeName = wrappedConnection == null ? null : wrappedConnection.GetType().Name;
                 isMiniProfiler = wrappedTypeName == "SqlConnection";
             }
 
             bool isHibernatingProfiler = connectionTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture)
-                && ConnectionUnwrapper2.npw(contextConnection) is SqlConnection;
+                && ConnectionUnwrapper2.UnwrapConnection(contextConnection) is SqlConnection;
 
             if (isGlimpse)
             {
-                operation.Connection = ConnectionUnwrapper2.npv(contextConnection);
+                operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
                 if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
                     operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
@@ -379,7 +379,7 @@ internal partial class AsyncFieldLoader
             }
             else if (isHibernatingProfiler)
             {
-                operation.Connection = ConnectionUnwrapper2.npw(contextConnection);
+                operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
                 if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
                     operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
@@ -387,7 +387,7 @@ internal partial class AsyncFieldLoader
             }
             else if (isMiniProfiler)
             {
-                operation.Connection = ConnectionUnwrapper2.npu(contextConnection);
+                operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
                 if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
                     operation.Transaction = TransactionHelper.GetWrappedTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));

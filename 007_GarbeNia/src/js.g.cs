@@ -19,10 +19,10 @@ internal partial class AsyncFieldLoader
 		var convertedColumns = new System.Collections.Generic.Dictionary<string, Type>();
 		var firstCommand = commands[0];
 		var table = new System.Data.DataTable();
-		for (var columnIndex = 0; (columnIndex < firstCommand.ebe.Count); columnIndex++)
+		for (var columnIndex = 0; (columnIndex < firstCommand.Properties.Count); columnIndex++)
 		{
-			var property = firstCommand.ebe.ElementAt(columnIndex);
-			var columnType = TypeResolver.cre(property.TypeName, property.PrimitiveType);
+			var property = firstCommand.Properties.ElementAt(columnIndex);
+			var columnType = TypeResolver.GetTypeFromName(property.TypeName, property.PrimitiveType);
 			if (property.IsStoreGeneratedIdentity || property.IsStoreGeneratedComputed)
 			{
 				outputColumns.Add(property.Name, columnIndex);
@@ -31,7 +31,7 @@ internal partial class AsyncFieldLoader
 			{
 				keyColumns.Add(property.Name, columnIndex);
 			}
-			if (columnType == typeof(System.Data.Entity.Spatial.DbGeography) || columnType == typeof(System.Data.Entity.Spatial.DbGeometry) || columnType == Z.EntityFramework.Extensions.EntityFrameworkManager.ejf.Value)
+			if (columnType == typeof(System.Data.Entity.Spatial.DbGeography) || columnType == typeof(System.Data.Entity.Spatial.DbGeometry) || columnType == Z.EntityFramework.Extensions.EntityFrameworkManager.HierarchyIdType.Value)
 			{
 				convertedColumns.Add(property.Name, columnType);
 				columnType = typeof(object);
@@ -41,13 +41,13 @@ internal partial class AsyncFieldLoader
 		var hasConvertedColumns = convertedColumns.Count > 0;
 		if (hasConvertedColumns)
 		{
-			if (!Z.EntityFramework.Extensions.EntityFrameworkManager.nxl) throw new Exception("SqlTypeAssembly could not be resolved. Please report us this error to help us to fix this issue (support@vendor.example).");
+			if (!Z.EntityFramework.Extensions.EntityFrameworkManager.IsSqlTypeAssemblyLoaded) throw new Exception("SqlTypeAssembly could not be resolved. Please report us this error to help us to fix this issue (support@vendor.example).");
 		}
 		foreach (var command in commands)
 		{
 			var row = table.NewRow();
 			table.Rows.Add(row);
-			foreach (System.Data.Entity.Core.Common.CommandTrees.DbSetClause setClause in ((System.Data.Entity.Core.Common.CommandTrees.DbInsertCommandTree)command.ebj).SetClauses)
+			foreach (System.Data.Entity.Core.Common.CommandTrees.DbSetClause setClause in ((System.Data.Entity.Core.Common.CommandTrees.DbInsertCommandTree)command.CommandTree).SetClauses)
 			{
 				var propertyExpression = (System.Data.Entity.Core.Common.CommandTrees.DbPropertyExpression)setClause.Property;
 				if (!(setClause.Value is System.Data.Entity.Core.Common.CommandTrees.DbNullExpression))
@@ -59,18 +59,18 @@ internal partial class AsyncFieldLoader
 							if (convertedType == typeof(System.Data.Entity.Spatial.DbGeometry))
 							{
 								var geometry = (System.Data.Entity.Spatial.DbGeometry)((System.Data.Entity.Core.Common.CommandTrees.DbConstantExpression)setClause.Value).Value;
-								row[propertyExpression.Property.Name] = Z.EntityFramework.Extensions.EntityFrameworkManager.ejd.Invoke(geometry);
+								row[propertyExpression.Property.Name] = Z.EntityFramework.Extensions.EntityFrameworkManager.ConvertToSqlGeometry(geometry);
 								continue;
 							}
-							if (convertedType == Z.EntityFramework.Extensions.EntityFrameworkManager.ejf.Value)
+							if (convertedType == Z.EntityFramework.Extensions.EntityFrameworkManager.HierarchyIdType.Value)
 							{
 								var hierarchyValue = ((System.Data.Entity.Core.Common.CommandTrees.DbConstantExpression)setClause.Value).Value;
-								var convertedValue = Z.EntityFramework.Extensions.EntityFrameworkManager.eje.Invoke(hierarchyValue);
+								var convertedValue = Z.EntityFramework.Extensions.EntityFrameworkManager.ConvertToSqlHierarchyId(hierarchyValue);
 								row[propertyExpression.Property.Name] = convertedValue;
 								continue;
 							}
 							var geography = (System.Data.Entity.Spatial.DbGeography)((System.Data.Entity.Core.Common.CommandTrees.DbConstantExpression)setClause.Value).Value;
-							row[propertyExpression.Property.Name] = Z.EntityFramework.Extensions.EntityFrameworkManager.ejc.Invoke(geography);
+							row[propertyExpression.Property.Name] = Z.EntityFramework.Extensions.EntityFrameworkManager.ConvertToSqlGeography(geography);
 							continue;
 						}
 					}
@@ -92,7 +92,7 @@ internal partial class AsyncFieldLoader
 			}
 			bulkOperation.CaseSensitive2 = true;
 			bulkOperation.SourceData = Z.EntityFramework.Extensions.EntityFrameworkManager.SetDataSourceAddedAction == null ? table : Z.EntityFramework.Extensions.EntityFrameworkManager.SetDataSourceAddedAction.Invoke(table);
-			bulkOperation.TableName = firstCommand.ebi;
+			bulkOperation.TableName = firstCommand.TableName;
 			var postConfiguration = bulkOperation.PostConfiguration;
 			if (postConfiguration != null)
 			{
@@ -111,7 +111,7 @@ internal partial class AsyncFieldLoader
 			{
 				var row = table.Rows[rowIndex];
 				var command = commands[rowIndex];
-				var entity = getIdentity(command.ebl, outputColumn.Value);
+				var entity = getIdentity(command.Command, outputColumn.Value);
 				var value = row[outputColumn.Key];
 				if (hasConvertedColumns && value != System.DBNull.Value)
 				{
@@ -121,9 +121,9 @@ internal partial class AsyncFieldLoader
 						{
 							value = System.Data.Entity.Spatial.DbGeometry.FromText(value.ToString());
 						}
-						else if (convertedType == Z.EntityFramework.Extensions.EntityFrameworkManager.ejf.Value)
+						else if (convertedType == Z.EntityFramework.Extensions.EntityFrameworkManager.HierarchyIdType.Value)
 						{
-							value = Z.EntityFramework.Extensions.EntityFrameworkManager.ejg.Value.Invoke((object)value.ToString());
+							value = Z.EntityFramework.Extensions.EntityFrameworkManager.ParseHierarchyId.Value.Invoke((object)value.ToString());
 						}
 						else
 						{
