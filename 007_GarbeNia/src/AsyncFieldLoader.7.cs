@@ -61,7 +61,7 @@ internal partial class AsyncFieldLoader
       var by = getObjectContext(objectContext);
       connectEntityConnection(
           by,
-          DatabaseExtensions.GetEntityConnection(dbContext.Database));
+          Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(dbContext.Database));
       flagSetter(by, false);
       bulkTarget = bulkTargetFactory(by);
     }

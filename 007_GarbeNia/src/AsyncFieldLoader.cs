@@ -196,7 +196,7 @@ internal partial class AsyncFieldLoader
             }
 
             var contextState = getObjectContext(objectContext);
-            connectEntityConnection(contextState, DatabaseExtensions.GetEntityConnection(dbContext.Database));
+            connectEntityConnection(contextState, Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(dbContext.Database));
             // The flag is cleared on the context state before the bulk target is built from it.
             flagSetter(contextState, false);
             bulkTarget = bulkTargetFactory(contextState);
@@ -258,12 +258,12 @@ internal partial class AsyncFieldLoader
                 }
                 else
                 {
-                    trans = DatabaseExtensions.cfz(dbContext.Database, BatchOptions?.fjx);
+                    trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.fjx);
                 }
             }
-            else if (DatabaseExtensions.GetDbTransaction(dbContext.Database) == null)
+            else if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(dbContext.Database) == null)
             {
-                trans = DatabaseExtensions.cfz(dbContext.Database, BatchOptions?.fjx);
+                trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.fjx);
             }
 
             if (ProviderSupport.IsSupported(ProviderType.SqlServer))

@@ -263,7 +263,7 @@ public static partial class DbContextExtensions
         adapter = GetRealType(objectContext).GetField("_adapter", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(objectContext);
         // The adapter gets the context's EntityConnection before the translator is built around
         // it, so the translator works against the same connection as the context.
-        GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(adapter, DatabaseExtensions.GetEntityConnection(context.Database), null);
+        GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(adapter, Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(context.Database), null);
         updateTranslator = Activator.CreateInstance(GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.Mapping.Update.Internal.UpdateTranslator"), new object[] { adapter });
 
         MethodInfo method = updateTranslator.GetType().GetMethod("PullModifiedEntriesFromStateManager", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);

@@ -372,31 +372,31 @@ internal partial class AsyncFieldLoader
             if (isGlimpse)
             {
                 operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
-                if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
+                if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
-                    operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                    operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                 }
             }
             else if (isHibernatingProfiler)
             {
                 operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
-                if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
+                if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
-                    operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                    operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                 }
             }
             else if (isMiniProfiler)
             {
                 operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
-                if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
+                if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
-                    operation.Transaction = TransactionHelper.GetWrappedTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                    operation.Transaction = TransactionHelper.GetWrappedTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                 }
             }
             else
             {
                 operation.Connection = contextConnection;
-                operation.Transaction = DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
+                operation.Transaction = Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
             }
 
             // ConnectionOpened records that this method opened the connection. An already open
@@ -422,12 +422,12 @@ internal partial class AsyncFieldLoader
                         }
                         catch
                         {
-                            ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.TransactionIsolationLevel);
+                            ScopeTransaction = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(Owner.dbContext.Database, operation.TransactionIsolationLevel);
                         }
                     }
                     else
                     {
-                        ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.TransactionIsolationLevel);
+                        ScopeTransaction = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(Owner.dbContext.Database, operation.TransactionIsolationLevel);
                     }
 
                     // These branches return, so the ambient enlistment at the end never runs when
@@ -435,23 +435,23 @@ internal partial class AsyncFieldLoader
                     // ScopeTransaction stays null and Transaction is whatever the context reports.
                     if (isGlimpse)
                     {
-                        operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                        operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                         return;
                     }
 
                     if (isHibernatingProfiler)
                     {
-                        operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                        operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                         return;
                     }
 
                     if (isMiniProfiler)
                     {
-                        operation.Transaction = TransactionHelper.GetWrappedTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                        operation.Transaction = TransactionHelper.GetWrappedTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                         return;
                     }
 
-                    operation.Transaction = DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
+                    operation.Transaction = Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
                     return;
                 }
             }
