@@ -198,11 +198,11 @@ internal partial class AsyncFieldLoader
             operation.CaseSensitive2 = true;
             operation.SourceData = table;
             operation.TableName = resolver.Source.TableName;
-            operation.AllowCustomTransaction = true;
+            operation.IsInternalOperation = true;
             // The temp table name is prefixed with the batch index so that concurrent or
             // successive batches do not collide.
-            operation.TempTableName = currentIndex + "_";
-            operation.IsTemp = true;
+            operation.TemporaryTablePrefix = currentIndex + "_";
+            operation.UseTemporaryTablePrefix = true;
 
             // Runs after all settings above, so a caller's hook can override any of them.
             operation.PostConfiguration?.Invoke(operation);
@@ -348,9 +348,9 @@ internal partial class AsyncFieldLoader
             operation.CaseSensitive2 = true;
             operation.SourceData = context.Table;
             operation.TableName = firstCommand.TableName;
-            operation.AllowCustomTransaction = true;
-            operation.TempTableName = currentIndex + "_";
-            operation.IsTemp = true;
+            operation.IsInternalOperation = true;
+            operation.TemporaryTablePrefix = currentIndex + "_";
+            operation.UseTemporaryTablePrefix = true;
 
             operation.PostConfiguration?.Invoke(operation);
 

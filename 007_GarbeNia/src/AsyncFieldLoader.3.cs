@@ -290,7 +290,7 @@ internal partial class AsyncFieldLoader
             // PostConfiguration runs last, so it can override any setting made above.
             bulk.PostConfiguration?.Invoke(bulk);
             bulk.BulkUpdate();
-            var result = bulk.BulkContexts;
+            var result = bulk.ResultContexts;
             // The callback closes over state, so it reads rows from the same table and results the
             // update filled.
             Action action = state.ReadRows;

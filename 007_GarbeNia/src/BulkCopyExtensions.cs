@@ -57,7 +57,7 @@ internal static class BulkCopyExtensions
         // copy must not write them.
         entitySchemaType.EntityTypeMapping.MappingFragment.ScalarAccessors.Where(e => e.IsStorageMapped && !e.IsComputed).ToList().ForEach(e =>
         {
-            if (e.IsAssociation)
+            if (e.IsExternalKey)
             {
                 // The source column for a foreign key is the store column name with a fixed
                 // prefix, so the data source must expose association values under that prefixed

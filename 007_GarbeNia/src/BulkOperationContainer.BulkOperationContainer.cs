@@ -808,6 +808,12 @@ internal class BulkExecution
             temporaryTableNameTemplate = temporaryTableNameTemplate.Substring(0, Math.Min(temporaryTableNameTemplate.Length, 30));
         }
 
+        if (bulkOperation.UseTemporaryTablePrefix)
+        {
+            // A leading # (a SQL Server temporary table) stays first.
+            temporaryTableNameTemplate = temporaryTableNameTemplate.StartsWith("#") ? "#" + bulkOperation.TemporaryTablePrefix + temporaryTableNameTemplate.Substring(1) : bulkOperation.TemporaryTablePrefix + temporaryTableNameTemplate;
+        }
+
         // The schema prefix is added before placeholder substitution, so a placeholder in either
         // part is still found.
         temporaryTableNameTemplate = string.IsNullOrEmpty(Operation.TemporaryTableSchemaName) ? temporaryTableNameTemplate : Operation.TemporaryTableSchemaName + "." + temporaryTableNameTemplate;

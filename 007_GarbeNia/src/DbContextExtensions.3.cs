@@ -130,4 +130,232 @@ public static partial class DbContextExtensions
             context.BulkUpdate(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
+
+    /// <summary>Bulk deletes all entities contained in the collection.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be deleted.</param>
+    public static void BulkDelete<T>(this DbContext context, IEnumerable<T> entities)
+        where T : class
+    {
+        context.BulkDelete(entities, (Action<EntityBulkOperation<T>>)null);
+    }
+
+    /// <summary>Bulk deletes all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be deleted.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkDelete<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            BulkExecutor3.BulkDelete(context, operation, entities.Cast<object>());
+        }
+    }
+
+    /// <summary>Bulk deletes untyped entities (of type T, or objects holding its members) with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be deleted.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkDelete<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            // The entity type comes from T, not from the items, which may be of any type.
+            operation.IsQueryable = true;
+            BulkExecutor3.BulkDelete(context, operation, entities);
+        }
+    }
+
+    /// <summary>Bulk inserts all entities contained in the collection.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be inserted.</param>
+    public static void BulkInsert<T>(this DbContext context, IEnumerable<T> entities)
+        where T : class
+    {
+        context.BulkInsert(entities, (Action<EntityBulkOperation<T>>)null);
+    }
+
+    /// <summary>Bulk inserts all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be inserted.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkInsert<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            BulkExecutor3.BulkInsert(context, operation, entities.Cast<object>());
+        }
+    }
+
+    /// <summary>Bulk inserts untyped entities (of type T, or objects holding its members) with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be inserted.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkInsert<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            // The entity type comes from T, not from the items, which may be of any type.
+            operation.IsQueryable = true;
+            BulkExecutor3.BulkInsert(context, operation, entities);
+        }
+    }
+
+    /// <summary>Bulk merges all entities contained in the collection.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be merged.</param>
+    public static void BulkMerge<T>(this DbContext context, IEnumerable<T> entities)
+        where T : class
+    {
+        context.BulkMerge(entities, (Action<EntityBulkOperation<T>>)null);
+    }
+
+    /// <summary>Bulk merges all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be merged.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkMerge<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            BulkExecutor3.BulkMerge(context, operation, entities.Cast<object>());
+        }
+    }
+
+    /// <summary>Bulk merges untyped entities (of type T, or objects holding its members) with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be merged.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkMerge<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            // The entity type comes from T, not from the items, which may be of any type.
+            operation.IsQueryable = true;
+            BulkExecutor3.BulkMerge(context, operation, entities);
+        }
+    }
+
+    /// <summary>Bulk synchronizes all entities contained in the collection.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be synchronized.</param>
+    public static void BulkSynchronize<T>(this DbContext context, IEnumerable<T> entities)
+        where T : class
+    {
+        context.BulkSynchronize(entities, (Action<EntityBulkOperation<T>>)null);
+    }
+
+    /// <summary>Bulk synchronizes all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be synchronized.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkSynchronize<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            BulkExecutor3.BulkSynchronize(context, operation, entities.Cast<object>());
+        }
+    }
+
+    /// <summary>Bulk synchronizes untyped entities (of type T, or objects holding its members) with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be synchronized.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkSynchronize<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            // The entity type comes from T, not from the items, which may be of any type.
+            operation.IsQueryable = true;
+            BulkExecutor3.BulkSynchronize(context, operation, entities);
+        }
+    }
+
+    /// <summary>Bulk updates all entities contained in the collection.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be updated.</param>
+    public static void BulkUpdate<T>(this DbContext context, IEnumerable<T> entities)
+        where T : class
+    {
+        context.BulkUpdate(entities, (Action<EntityBulkOperation<T>>)null);
+    }
+
+    /// <summary>Bulk updates all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be updated.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkUpdate<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            BulkExecutor3.BulkUpdate(context, operation, entities.Cast<object>());
+        }
+    }
+
+    /// <summary>Bulk updates untyped entities (of type T, or objects holding its members) with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity to be updated.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkUpdate<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options)
+        where T : class
+    {
+        using (var operation = new EntityBulkOperation<T>(context, options))
+        {
+            // The entity type comes from T, not from the items, which may be of any type.
+            operation.IsQueryable = true;
+            BulkExecutor3.BulkUpdate(context, operation, entities);
+        }
+    }
+
+    /// <summary>Bulk inserts all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    /// <param name="cancellationToken">A token to cancel the asynchronous operation.</param>
+    public static async Task BulkInsertAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
+        where T : class
+    {
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkInsert(entities, options), cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>Bulk merges all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    /// <param name="cancellationToken">A token to cancel the asynchronous operation.</param>
+    public static async Task BulkMergeAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
+        where T : class
+    {
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkMerge(entities, options), cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>Bulk inserts entities of a type known only at run time.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="type">The entity type of the items.</param>
+    /// <param name="entities">The entities to insert.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    public static void BulkInsert(this DbContext context, Type type, IEnumerable<object> entities, Action<EntityBulkOperation<object>> options)
+    {
+        using (var operation = new EntityBulkOperation<object>(context, options))
+        {
+            BulkExecutor3.BulkInsert(operation, context, entities.ToList(), true, null, type, null);
+        }
+    }
 }

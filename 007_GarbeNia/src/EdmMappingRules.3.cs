@@ -12,6 +12,282 @@ internal partial class EdmMappingRules
 
 	private sealed partial class DelegateCache
 	{
+		// One shared instance serves every delegate below; each delegate is made on first use
+		// and kept.
+		internal static readonly DelegateCache SharedInstance = new DelegateCache();
+
+		internal static Action<Property> ComputedFlagAction;
+		internal static Action<Property> ConcurrencyFlagAction;
+		internal static Action<PropertyRefElement> PrimaryKeyAction;
+		internal static Action<Property> PropertyTypeAction;
+		internal static Action<Property> ResolveTypeAction;
+		internal static Func<Property, bool> QualifiedTypeFilter;
+		internal static Func<Property, bool> QualifiedTypeFilter2;
+		internal static Func<Property, bool> UnqualifiedTypeFilter;
+		internal static Func<Property, bool> UnqualifiedTypeFilter2;
+		internal static Func<Property, string> DictionaryPropertyNameSelector;
+		internal static Func<NavigationProperty, string> DictionaryNavigationNameSelector;
+		internal static Func<Property, string> OrderedPropertyNameSelector;
+		internal static Func<NavigationProperty, string> OrderedNavigationNameSelector;
+		internal static Func<Property, string> ComplexTypePropertyNameSelector;
+		internal static Func<NavigationProperty, string> ComplexTypeNavigationNameSelector;
+		internal static Func<Property, string> EntityTypePropertyNameSelector;
+		internal static Func<NavigationProperty, string> EntityTypeNavigationNameSelector;
+
+		internal bool IsUnqualifiedTypeName(Property i)
+		{
+			return !i.TypeName.Contains(".");
+		}
+
+		internal bool IsQualifiedTypeName(Property i)
+		{
+			return i.TypeName.Contains(".");
+		}
+
+		internal void ResolveType(Property i)
+		{
+			i.Type = TypeResolver.GetTypeFromName(i.TypeName, null);
+		}
+
+		internal void SetIsComputed(Property i)
+		{
+			// Only a computed value is left out of the columns written; an identity is written
+			// back through IsIdentity instead.
+			i.IsComputed = i.StoreGeneratedPattern == "Computed";
+		}
+
+		internal bool IsPrimaryKeyProperty(Property i)
+		{
+			return i.IsPrimaryKey;
+		}
+
+		internal bool IsPrimaryKeyPropertyAlt(Property i)
+		{
+			return i.IsPrimaryKey;
+		}
+
+		internal bool HasMappingFragment(EntityTypeMapping i)
+		{
+			return i.MappingFragment != null;
+		}
+
+		internal string GetStoreEntitySetName(EntityTypeMapping i)
+		{
+			return i.MappingFragment.StoreEntitySetName;
+		}
+
+		internal bool IsTypeOfCondition(EntityTypeMapping i)
+		{
+			return i.TypeName.StartsWith("IsTypeOf(", StringComparison.InvariantCulture);
+		}
+
+		internal void MarkTph(EntityTypeMapping i)
+		{
+			i.EntityType.IsTPH = true;
+		}
+
+		internal void MarkTpc(EntityTypeMapping i)
+		{
+			i.EntityType.IsTPC = true;
+		}
+
+		internal void MarkTpt(EntityTypeMapping i)
+		{
+			i.EntityType.IsTPT = true;
+		}
+
+		/// <summary>Records the scalar, complex and condition columns of each fragment of the set.</summary>
+		internal void ApplyFragmentRules(EntitySetMapping i)
+		{
+			foreach (var entityTypeMapping in i.EntityTypeMappings.Where(HasMappingFragment))
+			{
+				var state = new FragmentState();
+				state.entityTypeMapping = entityTypeMapping;
+				state.mappingFragment = entityTypeMapping.MappingFragment;
+				state.mappingFragment.ScalarProperties.ForEach(state.AddScalarAccessor);
+				state.mappingFragment.ComplexProperties.ForEach(state.AddComplexAccessor);
+				state.mappingFragment.Conditions.ForEach(state.AddConditionAccessor);
+			}
+		}
+
+		/// <summary>
+		/// Records the key columns of both ends, then the foreign key column that the first end's
+		/// table holds for the second end.
+		/// </summary>
+		internal void ProcessAssociationSet(AssociationSetMapping i)
+		{
+			var state = new AssociationState();
+			state.AssociationSet = i;
+			i.EndProperties[0].ScalarProperties.ForEach(state.AddFirstEndScalar);
+			i.EndProperties[1].ScalarProperties.ForEach(state.AddSecondEndScalar);
+			i.EndProperties[1].ScalarProperties.ForEach(state.ConfigureScalarAccessor);
+		}
+
+		internal bool IsRootTphType(SchemaEntityType i)
+		{
+			return i.IsTPH && i.BaseType == null && i.EntityTypeMapping == null;
+		}
+
+		/// <summary>A root mapped only through IsTypeOf takes that mapping as its own.</summary>
+		internal void ProcessScalarAccessors(SchemaEntityType i)
+		{
+			i.EntityTypeMapping = i.GenericEntitySetMapping;
+		}
+
+		internal bool IsTph(SchemaEntityType i)
+		{
+			return i.IsTPH && i.BaseType != null && i.EntityTypeMapping != null;
+		}
+
+		private static bool HasEnds(Relationship i, string first, string second)
+		{
+			return i.Ends[0].Multiplicity == first && i.Ends[1].Multiplicity == second;
+		}
+
+		internal bool IsManyToMany(Relationship i)
+		{
+			return HasEnds(i, "*", "*");
+		}
+
+		internal bool IsZeroOrOneToManyB(Relationship i)
+		{
+			return HasEnds(i, "0..1", "*");
+		}
+
+		internal bool IsOneToMany(Relationship i)
+		{
+			return HasEnds(i, "*", "0..1");
+		}
+
+		internal bool IsOneToOneExact(Relationship i)
+		{
+			return HasEnds(i, "1", "0..1") || HasEnds(i, "0..1", "1") || HasEnds(i, "1", "1");
+		}
+
+		internal bool IsOneToManyRequired(Relationship i)
+		{
+			return HasEnds(i, "1", "*") || HasEnds(i, "*", "1");
+		}
+
+		internal bool IsZeroOrOneToZeroOrOne(Relationship i)
+		{
+			return HasEnds(i, "0..1", "0..1");
+		}
+
+		// The store sets are ordered so that a principal table comes before the tables that hold
+		// a foreign key to it.
+		internal EntityContainerEntitySet KeepEntitySet(EntityContainerEntitySet i)
+		{
+			return i;
+		}
+
+		internal EntityContainerEntitySet KeepEntitySetB(EntityContainerEntitySet i)
+		{
+			return i;
+		}
+
+		internal EntityContainerEntitySet KeepEntitySetC(EntityContainerEntitySet i)
+		{
+			return i;
+		}
+
+		internal EntityContainerEntitySet KeepEntitySetD(EntityContainerEntitySet i)
+		{
+			return i;
+		}
+
+		internal EntityContainerEntitySet KeepEntitySetE(EntityContainerEntitySet i)
+		{
+			return i;
+		}
+
+		internal EntityContainerEntitySet GetDependentEntitySet(Relationship i)
+		{
+			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
+		}
+
+		internal EntityContainerEntitySet GetDependentEntitySetB(Relationship i)
+		{
+			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
+		}
+
+		internal EntityContainerEntitySet GetDependentEntitySetC(Relationship i)
+		{
+			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
+		}
+
+		internal EntityContainerEntitySet GetDependentEntitySetD(Relationship i)
+		{
+			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
+		}
+
+		// A relationship of a table with itself never orders that table.
+		internal bool HasDifferentEndTypes(Relationship i)
+		{
+			return i.Ends[0].Type != i.Ends[1].Type;
+		}
+
+		internal bool HasDifferentEndTypesB(Relationship i)
+		{
+			return i.Ends[0].Type != i.Ends[1].Type;
+		}
+
+		internal bool HasDifferentEndTypesC(Relationship i)
+		{
+			return i.Ends[0].Type != i.Ends[1].Type;
+		}
+
+		// An optional foreign key is the one a cycle is broken at.
+		internal bool IsZeroOrOneToMany(Relationship i)
+		{
+			return HasEnds(i, "0..1", "*") || HasEnds(i, "*", "0..1");
+		}
+
+		internal int GetAssociationSetEndCount(EntityContainerEntitySet i)
+		{
+			return i.AssociationSetEnds.Count;
+		}
+
+		internal bool HasEntitySetMapping(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping != null;
+		}
+
+		internal bool HasEntitySetMappingB(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping != null;
+		}
+
+		internal bool HasEntitySetMappingC(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping != null;
+		}
+
+		internal bool HasEntitySetMappingD(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping != null;
+		}
+
+		internal EntityContainerEntitySet GetConceptualSet(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping.ConceptualSet;
+		}
+
+		internal EntityContainerEntitySet GetConceptualSetB(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping.ConceptualSet;
+		}
+
+		internal EntityContainerEntitySet GetConceptualSetC(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping.ConceptualSet;
+		}
+
+		internal EntityContainerEntitySet GetConceptualSetD(EntityContainerEntitySet i)
+		{
+			return i.EntitySetMapping.ConceptualSet;
+		}
+
 		internal void ApplyConcurrencyFlag(Property i)
 		{
 			// Only the exact, case-sensitive value "Fixed" turns the flag on. Null, "None" or any

@@ -68,7 +68,7 @@ internal partial class EdmMappingRules
                 {
                     foreach (var scalarAccessor in baseEntityType.EntityTypeMapping.MappingFragment.ScalarAccessors)
                     {
-                        if (!entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Exists(p => p.EntityPropertyName == scalarAccessor.EntityPropertyName))
+                        if (!entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Exists(p => p.AccessorPath == scalarAccessor.AccessorPath))
                             entityType.EntityTypeMapping.MappingFragment.ScalarAccessors.Add(scalarAccessor);
                     }
                 }
@@ -128,25 +128,28 @@ internal partial class EdmMappingRules
     {
         SchemaEntityType eT;
         ComplexTypeBinder2 binder = new ComplexTypeBinder2();
-        binder.schema = schema;
+        binder.Schema = schema;
 
         // A qualified type name keeps only its last segment, so "Ns.Sub.Address" looks up
         // "Address". With no type name, the property name is used as the type name.
         string complexType = (string.IsNullOrEmpty(complexEntityType.TypeName)) ? complexEntityType.Name : complexEntityType.TypeName.Split('.')[complexEntityType.TypeName.Split('.').Length - 1];
 
         // The indexer throws when no entity type has that name.
-        eT = binder.schema.EntityTypeByName[complexType];
+        eT = binder.Schema.EntityTypesDictionary[complexType];
         complexEntityType.ComplexEntityType = eT;
-        complexEntityType.ComplexProperties.ForEach(binder.BindProperty);
+        complexEntityType.ComplexProperties.ForEach(binder.VisitComplexProperty);
     }
 
     internal static void BuildComplexPropertyPath(MappingFragment mapping, ComplexPropertyMapping complexEntityType, string container)
     {
         // Builds a dotted path for nested complex properties, so "Home" inside "Address" gives the
         // prefix "Address.Home." for its scalar properties.
-        container = container + complexEntityType.Name + ".";
-        complexEntityType.ScalarProperties.ForEach(x => LoadScalarEntityTypeInMapping(mapping.ScalarAccessors, x, container));
-        complexEntityType.ComplexProperties.ForEach(x => BuildComplexPropertyPath(mapping, x, container));
+        var state = new ComplexPathState();
+        state.ComplexProperty = complexEntityType;
+        state.MappingFragment = mapping;
+        state.PathPrefix = container + complexEntityType.Name + ".";
+        complexEntityType.ScalarProperties.ForEach(state.AddScalarAccessor);
+        complexEntityType.ComplexProperties.ForEach(state.AddComplexAccessors);
     }
 
     internal static void BindFunctionMappings(SchemaMapping mapping, Schema schema, Schema storeSchema)

@@ -14,7 +14,7 @@ internal class FlowHelper : OracleBulkSynchronizer
     /// <param name="args">The bulk database arguments.</param>
     public override void SaveRows(BulkContext args)
     {
-        SaveRows(args, args.Context.Connection, args.Transaction);
+        SaveRows(args, args.Context.Database.Connection, args.Transaction);
     }
 
     /// <summary>Saves the rows using the specified database ADO.NET connection.</summary>
@@ -27,7 +27,7 @@ internal class FlowHelper : OracleBulkSynchronizer
 
         // A null connection falls back to the context's connection, so callers may pass null to
         // mean the default.
-        if (connection == null) connection = args.Context.Connection;
+        if (connection == null) connection = args.Context.Database.Connection;
 
         ProviderBulkCopyHelper.WriteDevartOracleLoader(
             connection,
@@ -105,7 +105,7 @@ internal class FlowHelper : OracleBulkSynchronizer
 	/// <param name="args">The bulk database arguments.</param>
 	public override void DeleteRows(BulkContext args)
     {
-        DeleteRowsWithConnection(args, args.Context.Connection, args.Transaction, 0);
+        DeleteRowsWithConnection(args, args.Context.Database.Connection, args.Transaction, 0);
     }
 
     /// <summary>Deletes the rows using the specified database connection.</summary>
@@ -120,7 +120,7 @@ internal class FlowHelper : OracleBulkSynchronizer
         // load the merge columns.
         var columnMappings = operation.ActionType == BulkOperationActionType.Delete ? operation.Context.ReorderedColumns : operation.Context.AddedColumns;
 
-        if (connection == null) connection = args.Context.Connection;
+        if (connection == null) connection = args.Context.Database.Connection;
 
         var dataReader = args.DataSource.ToDataReader(columnMappings.Select(x => x.Reference), args.Operation.CancellationToken);
 

@@ -6,7 +6,7 @@ using System.Reflection;
 
 /// <summary>
 /// Reads the member paths a lambda selects: x => x.Name gives Name, x => new { x.Name, x.Address.City }
-/// gives Name and Address.City.
+/// (or new object[] { ... }) gives Name and Address.City.
 /// </summary>
 internal static class LambdaExpressionExtensions
 {
@@ -27,6 +27,13 @@ internal static class LambdaExpressionExtensions
             foreach (var argument in newExpression.Arguments)
             {
                 paths.Add(new MemberAccessor(GetMembers(argument)));
+            }
+        }
+        else if (body is NewArrayExpression newArray)
+        {
+            foreach (var element in newArray.Expressions)
+            {
+                paths.Add(new MemberAccessor(GetMembers(element)));
             }
         }
         else if (body is MemberInitExpression memberInit)

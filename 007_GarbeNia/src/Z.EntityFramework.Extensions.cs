@@ -308,7 +308,7 @@ internal partial class AsyncFieldLoader
             // callback runs last, so its settings win.
             operation.Connection = null;
             operation.Transaction = null;
-            DbContextExtensions.bgf(operation, Owner.dbContext);
+            DbContextExtensions.ApplyBulkOperationOptions(operation, Owner.dbContext);
 
             if (EntityFrameworkManager.BulkOperationBuilder != null)
             {
@@ -404,7 +404,7 @@ internal partial class AsyncFieldLoader
             if (operation.Connection.State == ConnectionState.Closed)
             {
                 ConnectionOpened = true;
-                DbContextExtensions.bgd(operation.Connection, Owner.dbContext);
+                DbContextExtensions.OpenConnection(operation.Connection, Owner.dbContext);
             }
 
             if (operation.Transaction == null)

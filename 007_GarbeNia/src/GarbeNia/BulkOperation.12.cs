@@ -335,7 +335,7 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(tableName))
             {
                 Context.TargetName = tableName;
-                if (normalizeTableName)
+                if (!DisableDotCheckForEscapeTableName)
                 {
                     ComputeEscapedTableName();
                 }
@@ -352,7 +352,8 @@ namespace GarbeNia
 
         private void ComputeEscapedTableName()
         {
-            Context.ResolvedName = NameFormatter.Format(Context.TargetName, true);
+            // A dotted name holds a schema part, and only such a name is escaped part by part here.
+            Context.ResolvedName = Context.TargetName.Contains(".") ? "[" + Context.TargetName.Replace(".", "].[") + "]" : Context.TargetName;
             // The name counts as prefixed when formatting changed it in any way, for example by
             // adding escaping.
             Context.IsPrefixed = !Context.TargetName.Equals(Context.ResolvedName);

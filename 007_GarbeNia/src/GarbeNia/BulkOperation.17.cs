@@ -975,11 +975,5 @@ namespace GarbeNia {
             }
         }
 
-        /// <summary>
-        /// Holds a single schema column reference and has no behavior of its own.
-        /// </summary>
-        private sealed class ColumnContext {
-            public Internal.InformationSchema.Column Column;
-        }
     }
 }

@@ -638,8 +638,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SynchronizeCoalesceExpression; }
-            set { SynchronizeCoalesceExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaCoalesceOnSynchronizeUpdateExpression; }
+            set { LambdaCoalesceOnSynchronizeUpdateExpression = value; }
         }
 
         /// <summary>
@@ -650,8 +650,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SynchronizeCoalesceDestinationExpression; }
-            set { SynchronizeCoalesceDestinationExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaCoalesceDestinationOnSynchronizeUpdateExpression; }
+            set { LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value; }
         }
 
         /// <summary>
@@ -662,8 +662,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UpdateCoalesceExpression; }
-            set { UpdateCoalesceExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaCoalesceOnUpdateExpression; }
+            set { LambdaCoalesceOnUpdateExpression = value; }
         }
 
         /// <summary>
@@ -674,8 +674,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UpdateCoalesceDestinationExpression; }
-            set { UpdateCoalesceDestinationExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaCoalesceDestinationOnUpdateExpression; }
+            set { LambdaCoalesceDestinationOnUpdateExpression = value; }
         }
 
         /// <summary>
@@ -686,8 +686,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)MergeUpdateInputExpression; }
-            set { MergeUpdateInputExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaOnMergeUpdateInputExpression; }
+            set { LambdaOnMergeUpdateInputExpression = value; }
         }
 
         /// <summary>
@@ -698,8 +698,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> OnMergeInsertInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)MergeInsertInputExpression; }
-            set { MergeInsertInputExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaOnMergeInsertInputExpression; }
+            set { LambdaOnMergeInsertInputExpression = value; }
         }
 
         /// <summary>
@@ -710,8 +710,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SynchronizeUpdateInputExpression; }
-            set { SynchronizeUpdateInputExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaOnSynchronizeUpdateInputExpression; }
+            set { LambdaOnSynchronizeUpdateInputExpression = value; }
         }
 
         /// <summary>
@@ -722,8 +722,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SynchronizeInsertInputExpression; }
-            set { SynchronizeInsertInputExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)LambdaOnSynchronizeInsertInputExpression; }
+            set { LambdaOnSynchronizeInsertInputExpression = value; }
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Each member path is resolved to a schema column and flagged as a primary key. A name
-        /// from dictAttributes wins, then a single attribute key that starts with the path, then
+        /// from ColumnNameOverrides wins, then a single attribute key that starts with the path, then
         /// the column name read from the member, and finally the path text itself.
         /// </summary>
         private void ResolvePrimaryKeys()
@@ -183,15 +183,15 @@ namespace GarbeNia
                     MemberInfo propertyDeclaringType = path.Members.Last();
                     string propertyValue = null;
 
-                    if (dictAttributes != null && dictAttributes.ContainsKey(matcher.Prefix))
+                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(matcher.Prefix))
                     {
-                        propertyValue = dictAttributes[matcher.Prefix];
+                        propertyValue = ColumnNameOverrides[matcher.Prefix];
                     }
-                    else if (dictAttributes != null && dictAttributes.Keys.Count(matcher.StartsWithPrefix) == 1)
+                    else if (ColumnNameOverrides != null && ColumnNameOverrides.Keys.Count(matcher.StartsWithPrefix) == 1)
                     {
-                        var newFullPropertyName = dictAttributes.Keys.Single(matcher.StartsWithPrefixAgain);
+                        var newFullPropertyName = ColumnNameOverrides.Keys.Single(matcher.StartsWithPrefixAgain);
                         path = new MemberAccessor(newFullPropertyName);
-                        propertyValue = dictAttributes[newFullPropertyName];
+                        propertyValue = ColumnNameOverrides[newFullPropertyName];
                     }
                     else
                     {
@@ -289,9 +289,9 @@ namespace GarbeNia
                     MemberInfo propertyDeclaringType = path.Members.Last();
                     string propertyValue = null;
 
-                    if (dictAttributes != null && dictAttributes.ContainsKey(fullPath))
+                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(fullPath))
                     {
-                        propertyValue = dictAttributes[fullPath];
+                        propertyValue = ColumnNameOverrides[fullPath];
                     }
                     else
                     {
@@ -699,6 +699,15 @@ namespace GarbeNia
         /// missing; it is collected and handed to HandleMissingColumn after the loop, so that all
         /// found columns are resolved first.
         /// </summary>
+        private void HandleMissingColumn(ColumnMappingState column)
+        {
+            // An optional mapping whose column the table lacks takes no part in the operation.
+            foreach (var list in new[] { Context.SizedColumns, Context.ScaledColumns, Context.ForeignKeyColumns, Context.DefaultColumns, Context.StagedColumns, Context.ValidatedColumns, Context.TargetColumns, Context.RenamedColumns, Context.DroppedColumns, Context.UniqueColumns, Context.IndexedColumns, Context.NullableColumns, Context.FormulaColumns, Context.ConvertedColumns, Context.ReadOnlyColumns })
+            {
+                list.Remove(column);
+            }
+        }
+
         private void ResolveMappingsByName()
         {
             bool isAdded = false;

@@ -259,14 +259,14 @@ namespace GarbeNia
         internal LambdaExpression MergeKeyExpression;
         internal LambdaExpression MergeMatchExpression;
         internal LambdaExpression UpdateColumnSelector;
-        internal LambdaExpression MergeInsertInputExpression;
-        internal LambdaExpression MergeUpdateInputExpression;
-        internal LambdaExpression SynchronizeInsertInputExpression;
-        internal LambdaExpression SynchronizeUpdateInputExpression;
-        internal LambdaExpression UpdateCoalesceExpression;
-        internal LambdaExpression UpdateCoalesceDestinationExpression;
-        internal LambdaExpression SynchronizeCoalesceExpression;
-        internal LambdaExpression SynchronizeCoalesceDestinationExpression;
+        internal LambdaExpression ColumnSelectorExpression;
+
+        /// <summary>Set by BulkSaveChanges: the actions are built into ResultContexts and not run.</summary>
+        internal bool IsInternalOperation;
+        internal List<BulkContext> ResultContexts;
+        /// <summary>Put before the generated temporary table name, so each batch gets its own table.</summary>
+        internal string TemporaryTablePrefix;
+        internal bool UseTemporaryTablePrefix;
 
         #endregion
 

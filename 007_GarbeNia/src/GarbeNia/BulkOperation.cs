@@ -157,7 +157,11 @@ namespace GarbeNia
 				BulkOperationExecuting(this);
 
 			var subsetColumns = Executor.GetSubsetColumns();
-			Executor.SetSubsetColumns(subsetColumns);
+			ResultContexts = subsetColumns;
+			// An internal operation (BulkSaveChanges) only builds its actions; the caller runs
+			// the actions of all its operations together on one connection.
+			if (!IsInternalOperation)
+				Executor.SetSubsetColumns(subsetColumns);
 
 			if (SkipAudit)
 			{

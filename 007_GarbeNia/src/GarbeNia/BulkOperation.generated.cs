@@ -194,28 +194,28 @@ namespace GarbeNia
         // HasKeyColumns
         private bool HasKeyColumns()
         {
-            return ibl != null;
+            return LambdaCoalesceDestinationOnSynchronizeUpdateExpression != null;
         }
 
 
         // HasSyncKey
         private bool HasSyncKey()
         {
-            return ibn != null;
+            return LambdaCoalesceDestinationOnUpdateExpression != null;
         }
 
 
         // HasMergeKey
         private bool HasMergeKey()
         {
-            return ibk != null;
+            return LambdaCoalesceOnSynchronizeUpdateExpression != null;
         }
 
 
         // HasSyncUpdateKey
         private bool HasSyncUpdateKey()
         {
-            return ibm != null;
+            return LambdaCoalesceOnUpdateExpression != null;
         }
 
 
@@ -257,28 +257,28 @@ namespace GarbeNia
         // HasMergeMatchColumns
         private bool HasMergeMatchColumns()
         {
-            return ibp != null;
+            return LambdaOnMergeInsertInputExpression != null;
         }
 
 
         // HasMergeUpdateKey
         private bool HasMergeUpdateKey()
         {
-            return ibq != null;
+            return LambdaOnSynchronizeUpdateInputExpression != null;
         }
 
 
         // HasRowVersionColumns
         private bool HasRowVersionColumns()
         {
-            return ibr != null;
+            return LambdaOnSynchronizeInsertInputExpression != null;
         }
 
 
         // HasSyncInputColumns
         private bool HasSyncInputColumns()
         {
-            return ibo != null;
+            return LambdaOnMergeUpdateInputExpression != null;
         }
 
 
@@ -457,12 +457,12 @@ namespace GarbeNia
         {
             // Each selected path sets the flag on every mapping that matches it. Mappings that
             // match nothing are left as they are, and the flag is only ever set, never cleared.
-            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibl))
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceDestinationOnSynchronizeUpdateExpression))
             {
-                var closure = new KeyFlagClosure();
-                closure.jaa = memberPath;
+                var closure = new KeyPredicateA();
+                closure.Key = memberPath;
 
-                foreach (var columnMapping in Context.SizedColumns.Where(closure.jac))
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
                     columnMapping.IsFixedLength = true;
                 }
@@ -473,13 +473,13 @@ namespace GarbeNia
         // MarkSyncKeyColumns
         private void MarkSyncKeyColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in ibn.
-            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibn))
+            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceDestinationOnUpdateExpression.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceDestinationOnUpdateExpression))
             {
-                var closure = new ExcludedFlagClosure();
-                closure.jad = memberPath;
+                var closure = new KeyPredicateB();
+                closure.Key = memberPath;
 
-                foreach (var columnMapping in Context.SizedColumns.Where(closure.jaf))
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
                     columnMapping.IsSpatial = true;
                 }
@@ -490,13 +490,13 @@ namespace GarbeNia
         // MarkMergeKeyColumns
         private void MarkMergeKeyColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in ibk.
-            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibk))
+            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceOnSynchronizeUpdateExpression.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceOnSynchronizeUpdateExpression))
             {
-                var closure = new PrimaryFlagClosure();
-                closure.jag = memberPath;
+                var closure = new KeyPredicateC();
+                closure.Key = memberPath;
 
-                foreach (var columnMapping in Context.SizedColumns.Where(closure.jai))
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
                     columnMapping.IsHierarchyId = true;
                 }
@@ -507,13 +507,13 @@ namespace GarbeNia
         // MarkSyncUpdateKeyColumns
         private void MarkSyncUpdateKeyColumns()
         {
-            // Same pattern as MarkKeyColumns, applied to the paths in ibm.
-            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ibm))
+            // Same pattern as MarkKeyColumns, applied to the paths in LambdaCoalesceOnUpdateExpression.
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(LambdaCoalesceOnUpdateExpression))
             {
-                var closure = new ComputedFlagClosure();
-                closure.jaj = memberPath;
+                var closure = new KeyPredicateD();
+                closure.Key = memberPath;
 
-                foreach (var columnMapping in Context.SizedColumns.Where(closure.jal))
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
                     columnMapping.IsEncrypted = true;
                 }
@@ -528,10 +528,10 @@ namespace GarbeNia
             // matched mappings stay in SizedColumns and in every other list.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(MatchExpression))
             {
-                var closure = new RemovalClosure();
-                closure.jam = memberPath;
+                var closure = new KeyPredicateE();
+                closure.Key = memberPath;
 
-                foreach (var columnMapping in Context.SizedColumns.Where(closure.jao))
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
                     // Removing a mapping that DefaultColumns does not hold has no effect, so
                     // duplicate paths are harmless here.
@@ -548,10 +548,10 @@ namespace GarbeNia
             // that matches nothing is ignored rather than reported.
             foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IdentityColumnsExpression))
             {
-                var closure = new IdentityFlagClosure();
-                closure.jap = memberPath;
+                var closure = new KeyPredicateF();
+                closure.Key = memberPath;
 
-                foreach (var columnMapping in Context.SizedColumns.Where(closure.jar))
+                foreach (var columnMapping in Context.SizedColumns.Where(closure.MatchesKey))
                 {
                     columnMapping.IsIndexed = true;
                 }
@@ -562,45 +562,45 @@ namespace GarbeNia
         // FlagMergeInsertColumns
         private void FlagMergeInsertColumns()
         {
-            var state = new MergeInsertState();
-            // Each listed path is first validated and its mappings collected into state.jas. The
+            var state = new ExcludedRowFilterD();
+            // Each listed path is first validated and its mappings collected into state.ExcludedRows. The
             // flag is applied only after the whole list has passed, so a bad path aborts before
             // any mapping is changed.
-            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibp);
-            state.jas = new List<ColumnMappingState>();
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(LambdaOnMergeInsertInputExpression);
+            state.ExcludedRows = new List<ColumnMappingState>();
 
             foreach (var columnName in columnNameList)
             {
-                var itemState = new MergeInsertItemState();
-                itemState.jav = columnName;
+                var itemState = new KeyFilterA();
+                itemState.Key = columnName;
 
-                var columnMappings = Context.SizedColumns.Where(itemState.jaw).ToList();
+                var columnMappings = Context.SizedColumns.Where(itemState.MatchesKey).ToList();
                 // Besides matching a mapping, a path must also appear in GetExcludedEntities to be
                 // accepted.
-                var validColumn = GetExcludedEntities().FirstOrDefault(itemState.jax);
+                var validColumn = GetExcludedEntities().FirstOrDefault(itemState.MatchesKeyAgain);
 
                 // "Not found" is checked before "invalid", so a path failing both reports "not
                 // found".
                 if (columnMappings.Count == 0)
                 {
-                    throw new System.Exception($"Oops! a column `{itemState.jav}` has been specified but was not found for the option 'OnMergeInsertInputExpression'.");
+                    throw new System.Exception($"Oops! a column `{itemState.Key}` has been specified but was not found for the option 'OnMergeInsertInputExpression'.");
                 }
 
                 if (validColumn == null)
                 {
-                    throw new System.Exception($"Oops! a column `{itemState.jav}` has been specified but was invalid  for the option 'OnMergeInsertInputExpression'.");
+                    throw new System.Exception($"Oops! a column `{itemState.Key}` has been specified but was invalid  for the option 'OnMergeInsertInputExpression'.");
                 }
 
                 // A path may match several mappings, and all of them are collected.
                 foreach (var columnMapping in columnMappings)
                 {
-                    state.jas.Add(columnMapping);
+                    state.ExcludedRows.Add(columnMapping);
                 }
             }
 
             // With an empty path list nothing throws and the filter runs against an empty
             // collection.
-            foreach (var columnMapping in Context.SizedColumns.Where(state.jau))
+            foreach (var columnMapping in Context.SizedColumns.Where(state.IsNotExcluded))
             {
                 columnMapping.IsReadOnly = true;
             }
@@ -613,7 +613,7 @@ namespace GarbeNia
             var filter = new ExcludedRowFilter();
             // Same validate-then-flag pattern as FlagMergeInsertColumns. Every path must match a
             // mapping and be found in GetIncludedEntities.
-            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibq);
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(LambdaOnSynchronizeUpdateInputExpression);
             filter.ExcludedRows = new List<ColumnMappingState>();
 
             foreach (var columnName in columnNameList)
@@ -654,7 +654,7 @@ namespace GarbeNia
         {
             var filter = new ExcludedRowFilterB();
             // Same pattern as FlagSyncUpdateColumns, but validation uses GetExcludedEntities.
-            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibr);
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(LambdaOnSynchronizeInsertInputExpression);
             filter.ExcludedRows = new List<ColumnMappingState>();
 
             foreach (var columnName in columnNameList)
@@ -695,7 +695,7 @@ namespace GarbeNia
         {
             var filter = new ExcludedRowFilterC();
             // Same pattern as FlagSyncUpdateColumns, with validation against GetIncludedEntities.
-            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(ibo);
+            var columnNameList = LambdaExpressionExtensions.GetMemberPaths(LambdaOnMergeUpdateInputExpression);
             filter.ExcludedRows = new List<ColumnMappingState>();
 
             foreach (var columnName in columnNameList)

@@ -8,59 +8,6 @@ namespace GarbeNia
     /// </summary>
     public partial class BulkOperationOptions : IDisposable
     {
-        /// <summary>
-        /// The backing fields below do not follow the names of the properties they serve. For
-        /// example, IsAutoCommitEnabled holds ForceTriggerResolution and IsCaseFolded holds
-        /// DisableInformationSchemaCache. Look up the pairing in each accessor before reusing a
-        /// field.
-        /// </summary>
-        internal bool? IsAutoCommitEnabled;
-        internal bool IsCaseFolded;
-        internal bool IsForcedValidation;
-        internal bool? IsNullableFlagSet;
-        internal bool IsBulkInsertEnabled;
-        internal bool IsBulkUpdateEnabled;
-        internal bool IsBulkDeleteEnabled;
-        internal bool IsBulkMergeEnabled;
-        internal bool IsBulkSyncEnabled;
-        internal bool IsIdentityFetched;
-        internal bool IsKeyFetched;
-        internal bool IsRowVersionFetched;
-        internal bool IsTableChecked;
-        internal bool IsColumnChecked;
-        internal bool IsTypeChecked;
-        internal bool IsNameChecked;
-        internal bool IsMappingChecked;
-        internal string DefaultSchema;
-        internal int? BatchLimit;
-        internal ResultInfo Result;
-
-        /// <summary>
-        /// Specifies the CustomProvider defining a custom way to execute the bulk operation.
-        /// </summary>
-        /// <example>
-        /// <code>
-        /// <![CDATA[
-        /// var customDbContext = new EntityContext();
-        /// customDbContext.CustomProvider = new CustomSqlBulkCopyProvider();
-        /// 
-        /// // easy to use
-        /// customDbContext.BulkInsert(customers);
-        /// 
-        /// // or using e method
-        /// var options = new BulkOperationOptions();
-        /// options.CustomProvider = customDbContext.CustomProvider;
-        /// 
-        /// context.BulkInsert(customers, options);
-        /// // or using action
-        /// context.UseBulkOperationOptions(o =>
-        /// {
-        ///     o.CustomProvider = customDbContext.CustomProvider;
-        /// }).BulkInsert(customers);
-        /// ]]>
-        /// </code>
-        /// </example>
-        public CustomProvider CustomProvider { get; set; }
 
         /// <summary>
         /// Force to execute an optimized trigger procedure to return identity value.
@@ -90,8 +37,8 @@ namespace GarbeNia
                 // The value is copied into its own setter object, so the queued action keeps the
                 // value from this assignment even if the property is changed again later.
                 var setter = new ForceTriggerResolutionSetter();
-                setter.ForceTriggerResolution2 = value;
-                IsAutoCommitEnabled = setter.ForceTriggerResolution2;
+                setter.ForceTriggerResolution = value;
+                IsAutoCommitEnabled = setter.ForceTriggerResolution;
                 // Each assignment appends another action and never replaces an earlier one.
                 // Setting the property twice queues two actions, which run against the operation
                 // in the order they were added.
@@ -108,10 +55,10 @@ namespace GarbeNia
             set
             {
                 var setter = new DisableInformationSchemaCacheSetter();
-                setter.DisableInformationSchemaCache2 = value;
+                setter.DisableInformationSchemaCache = value;
                 // Per the property comment, true bypasses the cache for the information schema
                 // scripts, so each operation queries the schema again.
-                IsCaseFolded = setter.DisableInformationSchemaCache2;
+                IsCaseFolded = setter.DisableInformationSchemaCache;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyDisableInformationSchemaCache));
             }
         }
@@ -127,8 +74,8 @@ namespace GarbeNia
             set
             {
                 var setter = new ResultInfoSetter();
-                setter.ResultInfo2 = value;
-                Result = setter.ResultInfo2;
+                setter.ResultInfo = value;
+                Result = setter.ResultInfo;
                 // The stored reference is queued as well, so the running operation and this
                 // options object share the same ResultInfo instance.
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyResultInfo));
@@ -146,10 +93,10 @@ namespace GarbeNia
             set
             {
                 var setter = new RowsAffectedSetter();
-                setter.RowsAffected2 = value;
+                setter.RowsAffected = value;
                 // This writes into the shared ResultInfo object, so anyone holding the same
                 // instance through the ResultInfo property sees the new count.
-                Result.RowsAffected = setter.RowsAffected2;
+                Result.RowsAffected = setter.RowsAffected;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyRowsAffected));
             }
         }
@@ -164,10 +111,10 @@ namespace GarbeNia
             set
             {
                 var setter = new UseRowsAffectedSetter();
-                setter.UseRowsAffected2 = value;
+                setter.UseRowsAffected = value;
                 // Per the property comment, this reads the affected-row count from the stored
                 // procedure return parameter and is needed only under EF6.
-                IsForcedValidation = setter.UseRowsAffected2;
+                IsForcedValidation = setter.UseRowsAffected;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyUseRowsAffected));
             }
         }
@@ -181,9 +128,9 @@ namespace GarbeNia
             set
             {
                 var setter = new ValidateNoDuplicateKeySetter();
-                setter.ValidateNoDuplicateKey2 = value;
+                setter.ValidateNoDuplicateKey = value;
                 // Per the property comment, duplicate keys are validated only during BulkInsert.
-                IsNameChecked = setter.ValidateNoDuplicateKey2;
+                IsNameChecked = setter.ValidateNoDuplicateKey;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyValidateNoDuplicateKey));
             }
         }
@@ -197,9 +144,9 @@ namespace GarbeNia
             set
             {
                 var setter = new DisableTemporaryTableClusteredIndexSetter();
-                setter.DisableTemporaryTableClusteredIndex2 = value;
+                setter.DisableTemporaryTableClusteredIndex = value;
                 // Per the property comment, true skips the clustered index on the temporary table.
-                IsMappingChecked = setter.DisableTemporaryTableClusteredIndex2;
+                IsMappingChecked = setter.DisableTemporaryTableClusteredIndex;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyDisableTemporaryTableClusteredIndex));
             }
         }
@@ -214,10 +161,10 @@ namespace GarbeNia
             set
             {
                 var setter = new TemporaryTableAppendSqlSetter();
-                setter.TemporaryTableAppendSql2 = value;
+                setter.TemporaryTableAppendSql = value;
                 // The text is stored as given and queued for the temporary table creation. A null
                 // or empty string is passed on the same way.
-                DefaultSchema = setter.TemporaryTableAppendSql2;
+                DefaultSchema = setter.TemporaryTableAppendSql;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyTemporaryTableAppendSql));
             }
         }

@@ -20,7 +20,7 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateAllSourceMapped {
             get { return IsDistributedTransaction; }
-            set { IsDistributedTransaction = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.ValidateAllSourceMapped = value; }); }
+            set { IsDistributedTransaction = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.CheckAllSourceMapped = value; }); }
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateAllDestinationMapped {
             get { return IsTransactionCompleted; }
-            set { IsTransactionCompleted = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.ValidateAllDestinationMapped = value; }); }
+            set { IsTransactionCompleted = value; PostOperationActions.Add(delegate (BulkOperation bulkOperation) { bulkOperation.CheckAllDestinationMapped = value; }); }
         }
 
         /// <summary>
@@ -351,13 +351,13 @@ namespace GarbeNia
         private sealed class ValidateAllSourceMappedCapture
         {
             public bool ValidateAllSourceMappedValue;
-            internal void ApplyValidateAllSourceMapped(BulkOperation bulkOperation) { bulkOperation.ValidateAllSourceMapped = ValidateAllSourceMappedValue; }
+            internal void ApplyValidateAllSourceMapped(BulkOperation bulkOperation) { bulkOperation.CheckAllSourceMapped = ValidateAllSourceMappedValue; }
         }
 
         private sealed class ValidateAllDestinationMappedCapture
         {
             public bool ValidateAllDestinationMappedValue;
-            internal void ApplyValidateAllDestinationMapped(BulkOperation bulkOperation) { bulkOperation.ValidateAllDestinationMapped = ValidateAllDestinationMappedValue; }
+            internal void ApplyValidateAllDestinationMapped(BulkOperation bulkOperation) { bulkOperation.CheckAllDestinationMapped = ValidateAllDestinationMappedValue; }
         }
 
         /// <summary>
@@ -735,9 +735,10 @@ namespace GarbeNia
         private sealed partial class PendingExpressionCapture
         {
             /// <summary>
-            /// Holds a single expression. This part of the class defines no apply method for it.
+            /// Holds a single expression for SynchronizeMatchedAndConditionExpression.
             /// </summary>
             public Expression<Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.SynchronizeMatchedAndConditionExpression = PendingExpression; }
         }
     }
 }

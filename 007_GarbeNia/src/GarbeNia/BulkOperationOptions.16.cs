@@ -717,5 +717,211 @@ namespace GarbeNia
                 i.TemporaryTableAppendSql = TemporaryTableAppendSql;
             }
         }
+        // One captured value each, written onto the operation when the queued action runs.
+        private sealed class IgnoreOnSynchronizeInsertHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnSynchronizeInsertNames;
+            internal void ApplyIgnoreOnSynchronizeInsertNames(BulkOperation i) { i.IgnoreOnSynchronizeInsertNames = IgnoreOnSynchronizeInsertNames; }
+        }
+        private sealed class IgnoreOnSynchronizeUpdateHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnSynchronizeUpdateNames;
+            internal void ApplyIgnoreOnSynchronizeUpdateNames(BulkOperation i) { i.IgnoreOnSynchronizeUpdateNames = IgnoreOnSynchronizeUpdateNames; }
+        }
+        private sealed class IgnoreOnInsertHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnInsertNames;
+            internal void ApplyIgnoreOnInsertNames(BulkOperation i) { i.IgnoreOnInsertNames = IgnoreOnInsertNames; }
+        }
+        private sealed class IgnoreOnUpdateHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnUpdateNames;
+            internal void ApplyIgnoreOnUpdateNames(BulkOperation i) { i.IgnoreOnUpdateNames = IgnoreOnUpdateNames; }
+        }
+        private sealed class MergeMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> MergeMatchedAndConditionNames;
+            internal void ApplyMergeMatchedAndConditionNames(BulkOperation i) { i.MergeMatchedAndConditionNames = MergeMatchedAndConditionNames; }
+        }
+        private sealed class MergeMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> MergeMatchedAndOneNotConditionNames;
+            internal void ApplyMergeMatchedAndOneNotConditionNames(BulkOperation i) { i.MergeMatchedAndOneNotConditionNames = MergeMatchedAndOneNotConditionNames; }
+        }
+        private sealed class UpdateMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> UpdateMatchedAndConditionNames;
+            internal void ApplyUpdateMatchedAndConditionNames(BulkOperation i) { i.UpdateMatchedAndConditionNames = UpdateMatchedAndConditionNames; }
+        }
+        private sealed class UpdateMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> UpdateMatchedAndOneNotConditionNames;
+            internal void ApplyUpdateMatchedAndOneNotConditionNames(BulkOperation i) { i.UpdateMatchedAndOneNotConditionNames = UpdateMatchedAndOneNotConditionNames; }
+        }
+        private sealed class DeleteMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> DeleteMatchedAndConditionNames;
+            internal void ApplyDeleteMatchedAndConditionNames(BulkOperation i) { i.DeleteMatchedAndConditionNames = DeleteMatchedAndConditionNames; }
+        }
+        private sealed class DeleteMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> DeleteMatchedAndOneNotConditionNames;
+            internal void ApplyDeleteMatchedAndOneNotConditionNames(BulkOperation i) { i.DeleteMatchedAndOneNotConditionNames = DeleteMatchedAndOneNotConditionNames; }
+        }
+        private sealed class SynchronizeMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> SynchronizeMatchedAndConditionNames;
+            internal void ApplySynchronizeMatchedAndConditionNames(BulkOperation i) { i.SynchronizeMatchedAndConditionNames = SynchronizeMatchedAndConditionNames; }
+        }
+        private sealed class SynchronizeMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> SynchronizeMatchedAndOneNotConditionNames;
+            internal void ApplySynchronizeMatchedAndOneNotConditionNames(BulkOperation i) { i.SynchronizeMatchedAndOneNotConditionNames = SynchronizeMatchedAndOneNotConditionNames; }
+        }
+        private sealed class IgnoreOnMergeMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndConditionNames;
+            internal void ApplyIgnoreOnMergeMatchedAndConditionNames(BulkOperation i) { i.IgnoreOnMergeMatchedAndConditionNames = IgnoreOnMergeMatchedAndConditionNames; }
+        }
+        private sealed class IgnoreOnMergeMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndOneNotConditionNames;
+            internal void ApplyIgnoreOnMergeMatchedAndOneNotConditionNames(BulkOperation i) { i.IgnoreOnMergeMatchedAndOneNotConditionNames = IgnoreOnMergeMatchedAndOneNotConditionNames; }
+        }
+        private sealed class IgnoreOnDeleteMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnDeleteMatchedAndConditionNames;
+            internal void ApplyIgnoreOnDeleteMatchedAndConditionNames(BulkOperation i) { i.IgnoreOnDeleteMatchedAndConditionNames = IgnoreOnDeleteMatchedAndConditionNames; }
+        }
+        private sealed class IgnoreOnDeleteMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames;
+            internal void ApplyIgnoreOnDeleteMatchedAndOneNotConditionNames(BulkOperation i) { i.IgnoreOnDeleteMatchedAndOneNotConditionNames = IgnoreOnDeleteMatchedAndOneNotConditionNames; }
+        }
+        private sealed class IgnoreOnUpdateMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnUpdateMatchedAndConditionNames;
+            internal void ApplyIgnoreOnUpdateMatchedAndConditionNames(BulkOperation i) { i.IgnoreOnUpdateMatchedAndConditionNames = IgnoreOnUpdateMatchedAndConditionNames; }
+        }
+        private sealed class IgnoreOnUpdateMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames;
+            internal void ApplyIgnoreOnUpdateMatchedAndOneNotConditionNames(BulkOperation i) { i.IgnoreOnUpdateMatchedAndOneNotConditionNames = IgnoreOnUpdateMatchedAndOneNotConditionNames; }
+        }
+        private sealed class IgnoreOnSynchronizeMatchedAndConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnSynchronizeMatchedAndConditionNames;
+            internal void ApplyIgnoreOnSynchronizeMatchedAndConditionNames(BulkOperation i) { i.IgnoreOnSynchronizeMatchedAndConditionNames = IgnoreOnSynchronizeMatchedAndConditionNames; }
+        }
+        private sealed class IgnoreOnSynchronizeMatchedAndOneNotConditionHolder
+        {
+            public System.Collections.Generic.List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames;
+            internal void ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionNames(BulkOperation i) { i.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = IgnoreOnSynchronizeMatchedAndOneNotConditionNames; }
+        }
+        private sealed class BatchSizeHolder
+        {
+            public int BatchSize;
+            internal void ApplyBatchSize(BulkOperation i) { i.BatchSize = BatchSize; }
+        }
+        private sealed class CombineMaxCommandHolder
+        {
+            public int CombineMaxCommand;
+            internal void ApplyCombineMaxCommand(BulkOperation i) { i.CombineMaxCommand = CombineMaxCommand; }
+        }
+        private sealed class BatchTimeoutHolder
+        {
+            public int BatchTimeout;
+            internal void ApplyBatchTimeout(BulkOperation i) { i.BatchTimeout = BatchTimeout; }
+        }
+        private sealed class SynchronizeMatchedAndOneNotConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.SynchronizeMatchedAndOneNotConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnMergeMatchedAndConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnMergeMatchedAndConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnMergeMatchedAndOneNotConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnMergeMatchedAndOneNotConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnDeleteMatchedAndConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnDeleteMatchedAndConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnDeleteMatchedAndOneNotConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnDeleteMatchedAndOneNotConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnUpdateMatchedAndConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnUpdateMatchedAndConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnUpdateMatchedAndOneNotConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnUpdateMatchedAndOneNotConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnSynchronizeMatchedAndConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnSynchronizeMatchedAndConditionExpression = PendingExpression; }
+        }
+        private sealed class IgnoreOnSynchronizeMatchedAndOneNotConditionState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = PendingExpression; }
+        }
+        private sealed class CoalesceOnMergeUpdateState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.CoalesceOnMergeUpdateExpression = PendingExpression; }
+        }
+        private sealed class CoalesceDestinationOnMergeUpdateState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.CoalesceDestinationOnMergeUpdateExpression = PendingExpression; }
+        }
+        private sealed class CoalesceOnSynchronizeUpdateState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.CoalesceOnSynchronizeUpdateExpression = PendingExpression; }
+        }
+        private sealed class CoalesceDestinationOnSynchronizeUpdateState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.CoalesceDestinationOnSynchronizeUpdateExpression = PendingExpression; }
+        }
+        private sealed class CoalesceOnUpdateState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.CoalesceOnUpdateExpression = PendingExpression; }
+        }
+        private sealed class CoalesceDestinationOnUpdateState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.CoalesceDestinationOnUpdateExpression = PendingExpression; }
+        }
+        private sealed class OnMergeUpdateInputState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.OnMergeUpdateInputExpression = PendingExpression; }
+        }
+        private sealed class OnMergeInsertInputState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.OnMergeInsertInputExpression = PendingExpression; }
+        }
+        private sealed class OnSynchronizeUpdateInputState
+        {
+            public System.Linq.Expressions.Expression<System.Func<object, object>> PendingExpression;
+            internal void Apply(BulkOperation i) { i.OnSynchronizeUpdateInputExpression = PendingExpression; }
+        }
     }
 }

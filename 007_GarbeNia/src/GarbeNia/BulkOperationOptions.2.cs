@@ -22,10 +22,10 @@ namespace GarbeNia
                 // action will apply. Assigning 100 and then 500 queues two actions, one holding
                 // 100 and one holding 500, while the getter returns 500.
                 var holder = new BatchSizeHolder();
-                holder.BatchSize2 = value;
+                holder.BatchSize = value;
                 // The getter reads this field directly, so the new value is visible at once,
                 // before any queued action has run.
-                BatchSize3 = holder.BatchSize2;
+                BatchSize3 = holder.BatchSize;
                 // Each assignment adds to PostOperationActions and nothing here removes earlier
                 // entries. Setting the same property repeatedly grows the list, and the queued
                 // actions run in the order they were added.
@@ -43,11 +43,11 @@ namespace GarbeNia
             set
             {
                 var holder = new CombineMaxCommandHolder();
-                holder.CombineMaxCommand2 = value;
+                holder.CombineMaxCommand = value;
                 // The combine limit is stored in DefaultBatchSize, not in BatchSize3.
                 // CombineMaxCommand and BatchSize are therefore read from separate fields and
                 // never overwrite each other.
-                DefaultBatchSize = holder.CombineMaxCommand2;
+                DefaultBatchSize = holder.CombineMaxCommand;
                 PostOperationActions.Add(holder.ApplyCombineMaxCommand);
             }
         }
@@ -63,10 +63,10 @@ namespace GarbeNia
             set
             { 
                 var holder = new BatchTimeoutHolder();
-                holder.BatchTimeout2 = value;
+                holder.BatchTimeout = value;
                 // The timeout is stored in RetryCount2, which is the field the getter reads back.
                 // Anything else that writes RetryCount2 also changes what BatchTimeout reports.
-                RetryCount2 = holder.BatchTimeout2;
+                RetryCount2 = holder.BatchTimeout;
                 // Key validation is turned on only when the timeout is exactly zero, and turned
                 // off by any other value, including negative ones. This flag is recomputed on
                 // every assignment, so setting BatchTimeout after setting IsKeyValidationEnabled
@@ -85,10 +85,10 @@ namespace GarbeNia
             set
             {
                 var holder = new CaseSensitiveHolder();
-                holder.CaseSensitive2 = value;
+                holder.CaseSensitive = value;
                 // The setter accepts any CaseSensitiveType value without a range check, and it
                 // queues one action per assignment.
-                CaseSensitivity = holder.CaseSensitive2;
+                CaseSensitivity = holder.CaseSensitive;
                 PostOperationActions.Add(holder.ApplyCaseSensitive);
             }
         }

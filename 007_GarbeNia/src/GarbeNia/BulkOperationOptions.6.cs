@@ -67,10 +67,10 @@ namespace GarbeNia
         /// </summary>
         public bool OnMergeUpdateUseCoalesce
         {
-            get { return gps; }
+            get { return IsMatchOnKey; }
             set
             {
-                gps = value;
+                IsMatchOnKey = value;
                 PostOperationActions.Add(x => x.OnMergeUpdateUseCoalesce = value);
             }
         }
@@ -95,10 +95,10 @@ namespace GarbeNia
         /// </summary>
         public bool OnUpdateUseCoalesce
         {
-            get { return gpu; }
+            get { return IsInsertOnly; }
             set
             {
-                gpu = value;
+                IsInsertOnly = value;
                 PostOperationActions.Add(x => x.OnUpdateUseCoalesce = value);
             }
         }

@@ -20,14 +20,14 @@ namespace GarbeNia
             // A new holder per assignment fixes the value for its own queued action. A later
             // assignment therefore does not change what an earlier action receives.
             IgnoreOnSynchronizeInsertHolder holder = new IgnoreOnSynchronizeInsertHolder();
-            holder.hja = value;
+            holder.IgnoreOnSynchronizeInsertNames = value;
             // The backing property and the holder share the same list reference. Adding to or
             // removing from the list after assignment is seen both by the getter and by the queued
             // action.
-            this.InsertColumnNames = holder.hja;
+            this.InsertColumnNames = holder.IgnoreOnSynchronizeInsertNames;
             // Nothing is applied here; the action only runs when the bulk operation processes
             // PostOperationActions. A null value is stored and queued as given, with no check.
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjb));
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnSynchronizeInsertNames));
          }
       }
 
@@ -42,9 +42,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnSynchronizeUpdateHolder holder = new IgnoreOnSynchronizeUpdateHolder();
-            holder.hje = value;
-            this.DeleteColumnNames = holder.hje;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjf));
+            holder.IgnoreOnSynchronizeUpdateNames = value;
+            this.DeleteColumnNames = holder.IgnoreOnSynchronizeUpdateNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnSynchronizeUpdateNames));
          }
       }
 
@@ -58,9 +58,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnInsertHolder holder = new IgnoreOnInsertHolder();
-            holder.hjg = value;
-            this.MatchColumnNames = holder.hjg;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjh));
+            holder.IgnoreOnInsertNames = value;
+            this.MatchColumnNames = holder.IgnoreOnInsertNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnInsertNames));
          }
       }
 
@@ -70,9 +70,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnUpdateHolder holder = new IgnoreOnUpdateHolder();
-            holder.hji = value;
-            this.CompareColumnNames = holder.hji;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjj));
+            holder.IgnoreOnUpdateNames = value;
+            this.CompareColumnNames = holder.IgnoreOnUpdateNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnUpdateNames));
          }
       }
 
@@ -86,9 +86,9 @@ namespace GarbeNia
          set
          {
             MergeMatchedAndConditionHolder holder = new MergeMatchedAndConditionHolder();
-            holder.hjk = value;
-            this.OutputColumnNames = holder.hjk;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjl));
+            holder.MergeMatchedAndConditionNames = value;
+            this.OutputColumnNames = holder.MergeMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyMergeMatchedAndConditionNames));
          }
       }
 
@@ -98,9 +98,9 @@ namespace GarbeNia
          set
          {
             MergeMatchedAndOneNotConditionHolder holder = new MergeMatchedAndOneNotConditionHolder();
-            holder.hjm = value;
-            this.ResultColumnNames = holder.hjm;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjn));
+            holder.MergeMatchedAndOneNotConditionNames = value;
+            this.ResultColumnNames = holder.MergeMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyMergeMatchedAndOneNotConditionNames));
          }
       }
 
@@ -110,9 +110,9 @@ namespace GarbeNia
          set
          {
             UpdateMatchedAndConditionHolder holder = new UpdateMatchedAndConditionHolder();
-            holder.hjo = value;
-            this.PartitionColumnNames = holder.hjo;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjp));
+            holder.UpdateMatchedAndConditionNames = value;
+            this.PartitionColumnNames = holder.UpdateMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyUpdateMatchedAndConditionNames));
          }
       }
 
@@ -122,9 +122,9 @@ namespace GarbeNia
          set
          {
             UpdateMatchedAndOneNotConditionHolder holder = new UpdateMatchedAndOneNotConditionHolder();
-            holder.hjq = value;
-            this.OrderColumnNames = holder.hjq;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjr));
+            holder.UpdateMatchedAndOneNotConditionNames = value;
+            this.OrderColumnNames = holder.UpdateMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyUpdateMatchedAndOneNotConditionNames));
          }
       }
 
@@ -134,9 +134,9 @@ namespace GarbeNia
          set
          {
             DeleteMatchedAndConditionHolder holder = new DeleteMatchedAndConditionHolder();
-            holder.hjs = value;
-            this.FilterColumnNames = holder.hjs;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjt));
+            holder.DeleteMatchedAndConditionNames = value;
+            this.FilterColumnNames = holder.DeleteMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyDeleteMatchedAndConditionNames));
          }
       }
 
@@ -146,9 +146,9 @@ namespace GarbeNia
          set
          {
             DeleteMatchedAndOneNotConditionHolder holder = new DeleteMatchedAndOneNotConditionHolder();
-            holder.hju = value;
-            this.ProjectionColumnNames = holder.hju;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjv));
+            holder.DeleteMatchedAndOneNotConditionNames = value;
+            this.ProjectionColumnNames = holder.DeleteMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyDeleteMatchedAndOneNotConditionNames));
          }
       }
 
@@ -162,9 +162,9 @@ namespace GarbeNia
          set
          {
             SynchronizeMatchedAndConditionHolder holder = new SynchronizeMatchedAndConditionHolder();
-            holder.hjw = value;
-            this.GroupColumnNames = holder.hjw;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hjx));
+            holder.SynchronizeMatchedAndConditionNames = value;
+            this.GroupColumnNames = holder.SynchronizeMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplySynchronizeMatchedAndConditionNames));
          }
       }
 
@@ -174,9 +174,9 @@ namespace GarbeNia
          set
          {
             SynchronizeMatchedAndOneNotConditionHolder holder = new SynchronizeMatchedAndOneNotConditionHolder();
-            holder.hka = value;
-            this.ConditionColumnNames = holder.hka;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkb));
+            holder.SynchronizeMatchedAndOneNotConditionNames = value;
+            this.ConditionColumnNames = holder.SynchronizeMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplySynchronizeMatchedAndOneNotConditionNames));
          }
       }
 
@@ -191,9 +191,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnMergeMatchedAndConditionHolder holder = new IgnoreOnMergeMatchedAndConditionHolder();
-            holder.hkc = value;
-            this.SourceColumnNames = holder.hkc;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkd));
+            holder.IgnoreOnMergeMatchedAndConditionNames = value;
+            this.SourceColumnNames = holder.IgnoreOnMergeMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnMergeMatchedAndConditionNames));
          }
       }
 
@@ -203,9 +203,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnMergeMatchedAndOneNotConditionHolder holder = new IgnoreOnMergeMatchedAndOneNotConditionHolder();
-            holder.hke = value;
-            this.TargetColumnNames = holder.hke;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkf));
+            holder.IgnoreOnMergeMatchedAndOneNotConditionNames = value;
+            this.TargetColumnNames = holder.IgnoreOnMergeMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnMergeMatchedAndOneNotConditionNames));
          }
       }
 
@@ -215,9 +215,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnDeleteMatchedAndConditionHolder holder = new IgnoreOnDeleteMatchedAndConditionHolder();
-            holder.hkg = value;
-            this.MappedColumnNames = holder.hkg;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkh));
+            holder.IgnoreOnDeleteMatchedAndConditionNames = value;
+            this.MappedColumnNames = holder.IgnoreOnDeleteMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnDeleteMatchedAndConditionNames));
          }
       }
 
@@ -227,9 +227,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnDeleteMatchedAndOneNotConditionHolder holder = new IgnoreOnDeleteMatchedAndOneNotConditionHolder();
-            holder.hki = value;
-            this.UnmappedColumnNames = holder.hki;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkj));
+            holder.IgnoreOnDeleteMatchedAndOneNotConditionNames = value;
+            this.UnmappedColumnNames = holder.IgnoreOnDeleteMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnDeleteMatchedAndOneNotConditionNames));
          }
       }
 
@@ -239,9 +239,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnUpdateMatchedAndConditionHolder holder = new IgnoreOnUpdateMatchedAndConditionHolder();
-            holder.hkk = value;
-            this.ExcludedColumnNames = holder.hkk;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkl));
+            holder.IgnoreOnUpdateMatchedAndConditionNames = value;
+            this.ExcludedColumnNames = holder.IgnoreOnUpdateMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnUpdateMatchedAndConditionNames));
          }
       }
 
@@ -251,9 +251,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnUpdateMatchedAndOneNotConditionHolder holder = new IgnoreOnUpdateMatchedAndOneNotConditionHolder();
-            holder.hkm = value;
-            this.IncludedColumnNames = holder.hkm;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkn));
+            holder.IgnoreOnUpdateMatchedAndOneNotConditionNames = value;
+            this.IncludedColumnNames = holder.IgnoreOnUpdateMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnUpdateMatchedAndOneNotConditionNames));
          }
       }
 
@@ -267,9 +267,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnSynchronizeMatchedAndConditionHolder holder = new IgnoreOnSynchronizeMatchedAndConditionHolder();
-            holder.hko = value;
-            this.AliasColumnNames = holder.hko;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkp));
+            holder.IgnoreOnSynchronizeMatchedAndConditionNames = value;
+            this.AliasColumnNames = holder.IgnoreOnSynchronizeMatchedAndConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnSynchronizeMatchedAndConditionNames));
          }
       }
 
@@ -279,9 +279,9 @@ namespace GarbeNia
          set
          {
             IgnoreOnSynchronizeMatchedAndOneNotConditionHolder holder = new IgnoreOnSynchronizeMatchedAndOneNotConditionHolder();
-            holder.hkq = value;
-            this.PrefixColumnNames = holder.hkq;
-            this.PostOperationActions.Add(new Action<BulkOperation>(holder.hkr));
+            holder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = value;
+            this.PrefixColumnNames = holder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames;
+            this.PostOperationActions.Add(new Action<BulkOperation>(holder.ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionNames));
          }
       }
    }

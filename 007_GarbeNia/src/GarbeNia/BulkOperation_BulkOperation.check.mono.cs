@@ -264,6 +264,18 @@ namespace GarbeNia
             return this.Context.ReadOnlyColumns.Where(IsExcludedColumn);
         }
 
+        // An input that the update may write: not read back only, and not a key.
+        private bool IsIncludedColumn(ColumnMappingState column)
+        {
+            return column.Direction != ColumnMappingDirectionType.Output && !column.IsPrimaryKey;
+        }
+
+        // An input that the insert may write: not read back only, and not an identity.
+        private bool IsExcludedColumn(ColumnMappingState column)
+        {
+            return column.Direction != ColumnMappingDirectionType.Output && !column.IsIdentity;
+        }
+
         private void ValidateTemporaryTableBatchByTable()
         {
             // Zero is accepted. Only negative values are rejected.

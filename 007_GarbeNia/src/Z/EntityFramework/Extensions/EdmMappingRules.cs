@@ -1,14 +1,13 @@
 using System;
 using System.Data.Common;
 using System.Linq;
+using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core;
 using Z.EntityFramework.Extensions.Core.Mapping;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
 #pragma warning disable 1591 // ReSharper disable All
 
-namespace Z.EntityFramework.Extensions
-{
     internal partial class EdmMappingRules
     {
         #region Members
@@ -262,4 +261,3 @@ namespace Z.EntityFramework.Extensions
         }
         #endregion
     }
-}

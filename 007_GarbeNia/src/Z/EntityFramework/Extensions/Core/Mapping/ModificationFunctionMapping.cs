@@ -11,5 +11,10 @@ namespace Z.EntityFramework.Extensions.Core.Mapping
         [XmlElement("InsertFunction")] public FunctionMapping InsertFunction { get; set; }
         [XmlElement("UpdateFunction")] public FunctionMapping UpdateFunction { get; set; }
         [XmlElement("DeleteFunction")] public FunctionMapping DeleteFunction { get; set; }
+
+        /// <summary>The store functions the mappings name, bound after the store schema is read.</summary>
+        [XmlIgnore] public Function Insert { get; set; }
+        [XmlIgnore] public Function Update { get; set; }
+        [XmlIgnore] public Function Delete { get; set; }
     }
 }

@@ -14,5 +14,12 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
 
         [XmlIgnore] public Relationship Association { get; set; }
         [XmlIgnore] public AssociationSetMapping AssociationSetMapping { get; set; }
+
+        /// <summary>The kind of the association, set when the model links its associations.</summary>
+        [XmlIgnore] public bool IsManyToMany { get; set; }
+        [XmlIgnore] public bool HasLinkTable { get; set; }
+        [XmlIgnore] public bool IsOneToMany { get; set; }
+        [XmlIgnore] public bool HasOptionalForeignKey { get; set; }
+        [XmlIgnore] public bool HasRequiredForeignKey { get; set; }
     }
 }

@@ -19,6 +19,8 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
         [XmlIgnore] public SchemaEntityType BaseType { get; set; }
         [XmlIgnore] public EntityContainerEntitySet EntitySet { get; set; }
         [XmlIgnore] public EntityTypeMapping EntityTypeMapping { get; set; }
+        /// <summary>The IsTypeOf mapping of the type, which also covers its derived types.</summary>
+        [XmlIgnore] public EntityTypeMapping GenericEntitySetMapping { get; set; }
         [XmlIgnore] public ModificationFunctionMapping FunctionMapping { get; set; }
         [XmlIgnore] public Dictionary<string, Property> PropertiesByName { get; set; }
         [XmlIgnore] public Dictionary<string, NavigationProperty> NavigationPropertiesByName { get; set; }
