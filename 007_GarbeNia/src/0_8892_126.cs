@@ -42,19 +42,19 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
             {
                 // The wrapped provider command is taken out first, because ExecuteArray is looked
                 // up by reflection on the command's own runtime type.
-                oracleCommandTemp = CommandCloner.Unwrap(oracleCommand);
+                oracleCommandTemp = CommandCloner.GetInnerCommand(oracleCommand);
             
                 executeResult = (int)oracleCommandTemp.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(oracleCommandTemp, new object[] { bulkOperation.Context.ColumnCount });
             }
             else if(bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt)
             {
-                oracleCommandTemp = CommandCloner.Unwrap(oracleCommand);
+                oracleCommandTemp = CommandCloner.GetInnerCommand(oracleCommand);
 
                 executeResult = (int)oracleCommandTemp.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(oracleCommandTemp, new object[] { bulkOperation.Context.ColumnCount });
             }
             else if(bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged)
             {
-                oracleCommandTemp = CommandCloner.Unwrap(oracleCommand);
+                oracleCommandTemp = CommandCloner.GetInnerCommand(oracleCommand);
                 
                 executeResult = (int)oracleCommandTemp.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(oracleCommandTemp, new object[] { bulkOperation.Context.ColumnCount });
             }

@@ -546,7 +546,7 @@ internal partial class AsyncFieldLoader
         if (sqlException.Number == 8672)
         {
           throw new Exception(
-              ErrorMessages.GeneralError,
+              ErrorMessages.GeneralErrorMessage,
               new Exception(
                   "An error occured because the primary key specified is not unique, you can set the property 'AllowDuplicateKeys' to true to allow duplicate key. See the inner exception for details.",
                   e));
@@ -555,7 +555,7 @@ internal partial class AsyncFieldLoader
         if (sqlException.Number == 4186)
         {
           throw new Exception(
-              ErrorMessages.GeneralError,
+              ErrorMessages.GeneralErrorMessage,
               new Exception(
                   "An error occurred because the OUTPUT clause cannot reference a column with a function (https://msdn.microsoft.com/en-us/library/cc645595.aspx). You can fix this issue by enabling the following option: BulkOperationManager.ForceSelectOutput = true;".Replace(
                       "BulkOperationManager",
@@ -575,7 +575,7 @@ internal partial class AsyncFieldLoader
       }
       else
       {
-        ex2 = new Exception(ErrorMessages.GeneralError, e);
+        ex2 = new Exception(ErrorMessages.GeneralErrorMessage, e);
       }
 
       throw ex2;

@@ -67,7 +67,7 @@ internal partial class AsyncFieldLoader
                }
 
                // A reader other than NullDataReader that returns no row is treated as an error.
-               throw new Exception(ErrorMessages.eke);
+               throw new Exception(ErrorMessages.NoRowReturned);
             }
          }
       }

@@ -22,12 +22,12 @@ internal static class ModelResourceExtensions
     /// </summary>
     internal static SchemaEntityType GetConceptualEntityType(this DbContext @this, string csdlTypeName)
     {
-        if (!@this.GetModel().ConceptualModel.EntityTypeMethodCache.TryGetValue(csdlTypeName, out var edmx))
+        if (!@this.GetModel().ConceptualModel.EntityTypesDictionary.TryGetValue(csdlTypeName, out var edmx))
         {
             @this.RefreshModel();
-            if (!@this.GetModel().ConceptualModel.EntityTypeMethodCache.TryGetValue(csdlTypeName, out edmx))
+            if (!@this.GetModel().ConceptualModel.EntityTypesDictionary.TryGetValue(csdlTypeName, out edmx))
             {
-                throw new Exception(string.Format(ErrorMessages.ExceptionEntityTypeCSLNotFoundInCSDL, csdlTypeName));
+                throw new Exception(string.Format(ErrorMessages.EntityTypeNotFoundMessage, csdlTypeName));
             }
         }
 
@@ -388,7 +388,7 @@ internal static class ModelResourceExtensions
             }
             catch
             {
-                throw new Exception(ErrorMessages.ExceptionUnableToGetMetadataNorFromConfig);
+                throw new Exception(ErrorMessages.ModelNameNotFoundMessage);
             }
         }
     }

@@ -55,7 +55,7 @@ internal class BulkCopyProvider : BulkExecutor
 	{
 		command.Transaction = context.Transaction;
 		command.CommandTimeout = context.Operation.Context.TimeoutSeconds;
-		sqlBuilder.BuildCustomCommand(context, command);
+		sqlBuilder.AppendCountGroupByCommand(context, command);
 
 		return command;
 	}
@@ -610,7 +610,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 	public override void PrepareDeleteCommand(BulkContext context, DbCommand command)
 	{
-		sqlBuilder.BuildDeleteCommand(context, command);
+		sqlBuilder.BuildBulkMergeCommand(context, command);
 	}
 
 	public override void BindDeleteParameters(BulkContext context, DbCommand command)

@@ -1816,9 +1816,9 @@ internal class BulkExecutor3
                 // bases such as object end the chain without adding entries. The lookup is by Name
                 // alone, so mapped types with the same name in different namespaces resolve to the
                 // same schema entry.
-                if (DbContextExtensions.GetModel(@this).ConceptualModel.EntityTypesByName.ContainsKey(currentType.Name))
+                if (DbContextExtensions.GetModel(@this).ConceptualModel.EntityTypesDictionary.ContainsKey(currentType.Name))
                 {
-                    hierarchy.Add(new Tuple<Type, SchemaEntityType>(currentType, model.ConceptualModel.EntityTypesByName[currentType.Name]));
+                    hierarchy.Add(new Tuple<Type, SchemaEntityType>(currentType, model.ConceptualModel.EntityTypesDictionary[currentType.Name]));
                 }
 
                 currentType = currentType.BaseType;

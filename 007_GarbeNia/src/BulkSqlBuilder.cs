@@ -1,3 +1,4 @@
+using GarbeNia.Internal;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -1031,8 +1032,8 @@ internal class BulkSqlBuilder
             }
 
             cachedSourceColumnList = string.Join(", ", columns.Select(column =>
-                column.Mapping != null && string.IsNullOrEmpty(column.Mapping.SourceFormula) == false
-                    ? column.Mapping.SourceFormula
+                column.Mapping != null && string.IsNullOrEmpty(column.Mapping.FormulaInsert) == false
+                    ? column.Mapping.FormulaInsert
                     : column.ColumnName));
         }
 

@@ -90,7 +90,7 @@ internal partial class BulkSqlBuilder2
     {
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
         List<ColumnMappingState> source = bulkOperation.ActionType == GarbeNia.BulkOperationActionType.Delete ? (bulkOperation.Context.AliasedColumns.Count > 0 ? bulkOperation.Context.AliasedColumns : bulkOperation.Context.ReorderedColumns) : bulkOperation.Context.AddedColumns;
-        SqlBulkProvider.MarkGeographyColumns(bulkOperation, source);
+        GarbeNia.SqlBulkProvider.MarkGeographyColumns(bulkOperation, source);
         for (int iBulkIndex = bulkContext.CurrentIndex; iBulkIndex <= bulkContext.MaxIndex; iBulkIndex++)
         {
             // The reader advances once per row before columns are read, so it must be positioned

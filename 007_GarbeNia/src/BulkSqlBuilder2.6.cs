@@ -169,4 +169,37 @@ partial class BulkSqlBuilder2
 			return i.DbTypeName + " = StagingTable." + i.ColumnName;
 		}
 	}
+
+	/// <summary>Holds the operation an output statement is built for.</summary>
+	private sealed class OperationFilter
+	{
+		public GarbeNia.BulkOperation Operation;
+
+		/// <summary>A mapping the matched branch of a merge or synchronize writes.</summary>
+		internal bool IsMatchedColumnUpdatable(GarbeNia.ColumnMapping i)
+		{
+			if (i.Direction == GarbeNia.ColumnMappingDirectionType.Output || i.IsPrimaryKey)
+			{
+				return false;
+			}
+
+			return Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize ? !i.IgnoreOnSynchronizeUpdate : !i.IgnoreOnMergeUpdate;
+		}
+	}
+
+	/// <summary>Selects the columns the insert branch writes, by the same rule as ColumnListScope.</summary>
+	private sealed class InsertColumnFilter
+	{
+		public BulkContext Request;
+
+		internal bool IsInsertableColumn(ColumnMappingState i)
+		{
+			return new ColumnListScope { Context = Request }.ShouldInsertColumn(i);
+		}
+
+		internal bool IsInsertColumnCandidate(ColumnMappingState i)
+		{
+			return new ColumnListScope { Context = Request }.ShouldInsertColumn(i);
+		}
+	}
 }

@@ -366,7 +366,7 @@ internal partial class BulkSqlBuilder2
         filter.Operation = bulkContext.Operation;
         // skipTemporaryTable lets a caller keep OUTPUT as a plain result set even when
         // temporary-table output is configured.
-        if (filter.Operation.Context.OutputToTemporaryTable && skipTemporaryTable == false)
+        if (filter.Operation.RequiresTriggerResolution() && skipTemporaryTable == false)
         {
             var createTableSql = GetTempTableCreateSql(bulkContext, includeDeleted, includeInserted)
                 .Replace("@(Model.TemporaryTableName)", "@(Model.OutputTableName)")
@@ -382,7 +382,7 @@ internal partial class BulkSqlBuilder2
                 deleteStatement = GetDeleteStatement(bulkContext) + System.Environment.NewLine;
             }
             else if ((actionType == BulkOperationActionType.Merge || actionType == BulkOperationActionType.Synchronize)
-                && filter.Operation.Context.ColumnMappings.Any(filter.IsMatchedColumnUpdatable))
+                && filter.Operation.Context.ColumnMappingList.Any(filter.IsMatchedColumnUpdatable))
             {
                 deleteStatement = GetDeleteStatement(bulkContext) + System.Environment.NewLine;
             }

@@ -1,3 +1,4 @@
+using GarbeNia.Internal;
 using System;
 using System.Collections.Generic;
 using System.Data;

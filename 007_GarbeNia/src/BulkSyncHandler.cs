@@ -1,3 +1,4 @@
+using GarbeNia.Internal;
 using System.Collections.Generic;
 using System.Linq;
 using GarbeNia;

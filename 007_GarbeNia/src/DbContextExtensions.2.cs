@@ -244,7 +244,7 @@ public static partial class DbContextExtensions
 
 			// The failure is wrapped and rethrown, and PostBulkSaveChanges is not called on this
 			// path.
-			throw new Exception(ErrorMessages.BulkSaveChangesError, ex);
+			throw new Exception(ErrorMessages.UpdateEntriesErrorMessage, ex);
         }
 
         if (EntityFrameworkManager.PostBulkSaveChanges != null)

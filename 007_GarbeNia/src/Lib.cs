@@ -9,7 +9,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
         // The context connection is unwrapped before use, and a transaction is unwrapped only when
         // the context holds one; otherwise the copy runs without a transaction.
         var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
-        var transaction = context.Transaction != null ? TransactionHelper.nwr(context.Transaction) : null;
+        var transaction = context.Transaction != null ? TransactionHelper.UnwrapGlimpseTransaction(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
     public override DataTable FetchDataTable(DbCommand command, BulkOperation operation, int retryAttempt = 0)
@@ -71,7 +71,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
     public override void BulkInsert(BulkContext context)
     {
         var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
-        var transaction = context.Transaction != null ? TransactionHelper.nwr(context.Transaction) : null;
+        var transaction = context.Transaction != null ? TransactionHelper.UnwrapGlimpseTransaction(context.Transaction) : null;
         // The last argument starts the insert at zero.
         BulkInsertCore(context, connection, transaction, 0);
     }
@@ -101,7 +101,7 @@ internal class BatchSettings : BulkCommandExecutor2
 {
     public BatchSettings()
     {
-        lky = new ParameterBinder3();
+        Helper = new ParameterBinder3();
     }
 }
 internal class BatchOptions : PlainBulkOperationRunner
@@ -111,8 +111,8 @@ internal class BatchContext : InformationSchemaProvider
 {
     public BatchContext()
     {
-        llz = new BatchSettings();
-        lma = new BatchOptions();
+        Writer = new BatchSettings();
+        Reader = new BatchOptions();
     }
 }
 internal class MySqlCommandExecutor : BulkSqlProvider
@@ -181,7 +181,7 @@ internal class ReaderSettings : ArrayBindWriter
 {
     public ReaderSettings()
     {
-        lky = new ParameterBinding();
+        Helper = new ParameterBinding();
     }
 }
 internal class ReaderOptions : FallbackSchemaProvider
@@ -191,8 +191,8 @@ internal class ReaderContext : TableSchemaProvider
 {
     public ReaderContext()
     {
-        llz = new ReaderSettings();
-        lma = new ReaderOptions();
+        Writer = new ReaderSettings();
+        Reader = new ReaderOptions();
     }
 }
 /// <summary>
@@ -204,7 +204,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
     public override void BulkCopy(BulkContext context)
     {
         var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
-        var transaction = context.Transaction != null ? TransactionHelper.nwt(context.Transaction) : null;
+        var transaction = context.Transaction != null ? TransactionHelper.UnwrapProfiledTransaction(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
     public override DataTable FetchDataTable(DbCommand command, BulkOperation operation, int retryAttempt = 0)
@@ -274,7 +274,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
     public override void BulkInsert(BulkContext context)
     {
         var connection = ConnectionUnwrapper2.UnwrapConnection(context.ConnectionHandle.Connection);
-        var transaction = context.Transaction != null ? TransactionHelper.nwt(context.Transaction) : null;
+        var transaction = context.Transaction != null ? TransactionHelper.UnwrapProfiledTransaction(context.Transaction) : null;
         BulkInsertCore(context, connection, transaction, 0);
     }
 }

@@ -2,9 +2,9 @@ internal class ParameterBinder3 : CommandSettingsStore
 {
     public ParameterBinder3()
     {
-        ParameterDbTypeSetter = ProviderParameterSetters.SetDevartOracleDbType;
+        ParameterValueSetter = ProviderParameterSetters.SetDevartOracleDbType;
         ParameterPrefix = "";
         // The default type code 19 matches the code given to NUMBER columns in the schema reader.
-        ParameterDbTypeCode = 19;
+        DefaultDbTypeValue = 19;
     }
 }

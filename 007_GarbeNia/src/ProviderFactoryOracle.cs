@@ -27,7 +27,7 @@ class ArrayBindWriter : OracleBulkProvider
             {
                 // These providers wrap the command, so the count is set on the converted inner
                 // command.
-                cmd = CommandCloner.Convert(command);
+                cmd = CommandCloner.GetInnerCommand(command);
                 CoreExtensions.GetPropertyCore(cmd.GetType(), "ArrayBindCount").SetValue(cmd, bulkOperation.Context.ColumnCount, null);
             }
             else

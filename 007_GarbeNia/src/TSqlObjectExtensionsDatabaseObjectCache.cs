@@ -50,21 +50,6 @@ internal class ColumnMappingState
 /// </summary>
 internal class BulkOperationState
 {
-    /// <summary>
-    /// Runs the operation's post-configuration hook. The hook is stored untyped, set through
-    /// either PostConfiguration, and is called in the form it was given.
-    /// </summary>
-    internal static void ApplyPostConfiguration<T>(GarbeNia.BulkOperation<T> operation) where T : class
-    {
-        if (operation._postConfiguration is Action<GarbeNia.BulkOperation<T>> typed)
-        {
-            typed(operation);
-        }
-        else if (operation._postConfiguration is Action<GarbeNia.BulkOperation> untyped)
-        {
-            untyped(operation);
-        }
-    }
 
     internal bool IsConfigured;
     internal List<GarbeNia.Internal.InformationSchema.Column> Columns;

@@ -295,9 +295,9 @@ class ParameterBinding : CommandSettingsStore
 {
     public ParameterBinding()
     {
-        lnb = ProviderParameterSetters.SetOracleManagedDbType;
+        ParameterValueSetter = ProviderParameterSetters.SetOracleManagedDbType;
         // Oracle binds parameters by name with a colon prefix.
-        lmx = ":";
-        lmy = 112;
+        ParameterPrefix = ":";
+        DefaultDbTypeValue = 112;
     }
 }

@@ -367,7 +367,7 @@ namespace GarbeNia
             {
                 if (SourceData is IBulkDataTarget)
                 {
-                    ((IBulkDataTarget)SourceData).ApplyColumnMappings(Context.AddedColumns);
+                    ((IBulkDataTarget)SourceData).SetColumnOrder(Context.AddedColumns);
                 }
                 else if (SourceData is DataTable)
                 {

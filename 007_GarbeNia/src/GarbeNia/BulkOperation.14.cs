@@ -22,7 +22,7 @@ namespace GarbeNia
         /// property. In that case each child property that resolves is mapped on its own and the
         /// rest are skipped. Always returns true when it does not throw.
         /// </summary>
-        private bool MapInputColumns(IEnumerable<MemberPath> paths)
+        private bool MapInputColumns(IEnumerable<MemberAccessor> paths)
         {
             PropertyInfo[] properties = null;
 
@@ -184,7 +184,7 @@ namespace GarbeNia
         /// them against DefaultColumns instead of ReadOnlyColumns. Keep the two methods in step
         /// when either one changes.
         /// </summary>
-        private bool MapOutputColumns(IEnumerable<MemberPath> paths)
+        private bool MapOutputColumns(IEnumerable<MemberAccessor> paths)
         {
             PropertyInfo[] properties = null;
 

@@ -394,11 +394,11 @@ namespace GarbeNia
                             break;
 
                         var column = Context.SchemaTable.Columns[i];
-                        // With MatchTarget, identity columns are skipped without advancing
+                        // With Insert, identity columns are skipped without advancing
                         // sourceOrdinal. For example, with 3 source fields and destination columns
                         // Id (identity), A, B, C, D, the fields map to A, B and C, and Id is never
                         // mapped.
-                        if ((ActionType != BulkOperationActionType.MatchTarget) || !column.IsIdentity)
+                        if ((ActionType != BulkOperationActionType.Insert) || !column.IsIdentity)
                         {
                             var mappingState =
                                 new ColumnMappingState

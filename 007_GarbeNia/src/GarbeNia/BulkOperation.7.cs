@@ -234,7 +234,7 @@ public partial class BulkOperation : IDisposable
         // through FormulaColumns gets a deleted-value output column. Otherwise only the
         // audit-included mappings in PrimaryKeys are used. The "_zzzdeleted" suffix keeps these
         // names apart from the real column names.
-        if (SkipAudit && auditMode == AuditModeType.None)
+        if (SkipAudit && auditMode == AuditModeType.IncludeAll)
             foreach (var destinationColumn in Context.SchemaTable.Columns)
             {
                 if (Context.FormulaColumns.Exists(x => x.SchemaColumn == destinationColumn))
@@ -269,7 +269,7 @@ public partial class BulkOperation : IDisposable
 
     private void BuildInsertedColumnMappings()
     {
-        if (SkipAudit && auditMode == AuditModeType.None)
+        if (SkipAudit && auditMode == AuditModeType.IncludeAll)
             foreach (var destinationColumn in Context.SchemaTable.Columns)
             {
                 if (Context.FormulaColumns.Exists(x => x.SchemaColumn == destinationColumn))

@@ -296,7 +296,7 @@ namespace GarbeNia
                 var factorColumns = Context.SizedColumns.Where(x => onMergeInsertInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
                 // This lookup is what separates a name that exists but is invalid from one that is
                 // absent from SizedColumns.
-                var factorColumn = GetExcludedEntities().FirstOrDefault(x => onMergeInsertInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
+                var factorColumn = GetExcludedEntities().FirstOrDefault(x => onMergeInsertInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant());
 
                 // The existence check runs first, so an unknown name reports "not found" rather
                 // than "invalid".
@@ -336,7 +336,7 @@ namespace GarbeNia
             foreach (var onSynchronizeUpdateInputName in this.OnSynchronizeUpdateInputNames)
             {
                 var factorColumns = Context.SizedColumns.Where(x => onSynchronizeUpdateInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
-                var factorColumn = GetIncludedEntities().FirstOrDefault(x => onSynchronizeUpdateInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
+                var factorColumn = GetIncludedEntities().FirstOrDefault(x => onSynchronizeUpdateInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant());
 
                 if (factorColumns.Count == 0)
                 {
@@ -368,7 +368,7 @@ namespace GarbeNia
             foreach (var onSynchronizeInsertInputName in this.OnSynchronizeInsertInputNames)
             {
                 var factorColumns = Context.SizedColumns.Where(x => onSynchronizeInsertInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
-                var factorColumn = GetExcludedEntities().FirstOrDefault(x => onSynchronizeInsertInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
+                var factorColumn = GetExcludedEntities().FirstOrDefault(x => onSynchronizeInsertInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant());
 
                 if (factorColumns.Count == 0)
                 {
@@ -400,7 +400,7 @@ namespace GarbeNia
             foreach (var onMergeUpdateInputName in this.OnMergeUpdateInputNames)
             {
                 var factorColumns = Context.SizedColumns.Where(x => onMergeUpdateInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant()).ToList();
-                var factorColumn = GetIncludedEntities().FirstOrDefault(x => onMergeUpdateInputName.ToLowerInvariant() == x.Name.ToLowerInvariant());
+                var factorColumn = GetIncludedEntities().FirstOrDefault(x => onMergeUpdateInputName.ToLowerInvariant() == x.CollationName.ToLowerInvariant());
 
                 if (factorColumns.Count == 0)
                 {

@@ -49,7 +49,7 @@ namespace GarbeNia
         internal string TableName;
 
         internal List<ColumnMapping> ColumnMappings2 = new List<ColumnMapping>();
-        internal List<ColumnMapping> ObjectMappings;
+        internal System.Collections.IList ObjectMappings;
         internal List<ColumnMapping> ColumnSourceEntries;
         internal List<ColumnMapping> BasicColumnMappings;
         internal Func<string, object, object> ColumnValueGetter;
@@ -378,6 +378,16 @@ namespace GarbeNia
 
         #endregion
 
+        public BulkOperation()
+        {
+        }
+
+        /// <summary>An operation on the given connection.</summary>
+        public BulkOperation(DbConnection connection)
+        {
+            Connection2 = connection;
+        }
+
         #region Actions
 
         /// <summary>Deletes the rows of DataSource from the destination table.</summary>
@@ -470,6 +480,14 @@ namespace GarbeNia
         {
             DataSource = datasource.Rows.Cast<DataRow>().Where(x => x.RowState == dataRowState).ToList();
             BulkUpdate();
+        }
+
+        /// <summary>Writes the changes of a table: deleted rows are deleted, modified rows updated, added rows inserted.</summary>
+        public virtual void BulkSaveChanges(DataTable datasource)
+        {
+            BulkDelete(datasource, DataRowState.Deleted);
+            BulkUpdate(datasource, DataRowState.Modified);
+            BulkInsert(datasource, DataRowState.Added);
         }
 
         public virtual Task BulkDeleteAsync(CancellationToken cancellationToken = default(CancellationToken))

@@ -12,7 +12,7 @@ namespace GarbeNia
         {
             // The direct cast throws InvalidCastException unless the argument is a ColumnMappingState.
             var internalColumn = (ColumnMappingState)internalColumnMapping;
-            return internalColumn.SchemaColumn.TemporaryName;
+            return internalColumn.SchemaColumn.Alias;
         }
         
         public static object Get_InternalColumnMapping_DestinationColumn_DbType(object internalColumnMapping)

@@ -13,6 +13,8 @@ namespace GarbeNia
         /// <summary>{0} takes the licence name and {1} the licence key.</summary>
         public static readonly string Error13 = "ERROR_0013: You currently use an illegal license, LicenseName:{0}; LicenseKey:{1}. If you would like to help us and make this project better, please purchase a legal license: https://vendor.example/pricing. Otherwise, you can use for free the library by downloading the latest version at the beginning of every month.";
 
+        public const string DbBulkOperationConcurrencyException = "A concurrency exception has occured. Entities may have been modified or deleted since entities were loaded.";
+
         public static readonly string GeneralException = "Oops! A general error has occurred." + PleaseReportTheIssue();
 
         /// <summary>{0} takes the type and {1} the provider.</summary>

@@ -127,7 +127,7 @@ public static partial class DbContextExtensions
         // The synchronous bulk save runs on a task-pool thread. ConfigureAwait(false) keeps the
         // continuation off the caller's synchronization context, so blocking on the returned task
         // does not deadlock.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this)).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this)).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -137,7 +137,7 @@ public static partial class DbContextExtensions
     {
         // The token is checked only before the task starts. After BulkSaveChanges begins,
         // cancelling does not stop it, because the token is never passed into the save.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -147,7 +147,7 @@ public static partial class DbContextExtensions
     {
         // Propagation is passed through unchanged; with true, foreign key values on inserted and
         // updated entities are refreshed from the generated keys.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, useEntityFrameworkPropagation)).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, useEntityFrameworkPropagation)).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -157,7 +157,7 @@ public static partial class DbContextExtensions
     public static async Task BulkSaveChangesAsync(this DbContext @this, bool useEntityFrameworkPropagation, CancellationToken cancellationToken)
     {
         // As with the other overloads, cancellation only prevents a save that has not started yet.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, useEntityFrameworkPropagation), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, useEntityFrameworkPropagation), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -167,7 +167,7 @@ public static partial class DbContextExtensions
     {
         // The factory configures the bulk operation and runs on the worker thread, so it must not
         // depend on the caller's thread or context.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, bulkOperationFactory)).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, bulkOperationFactory)).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -178,7 +178,7 @@ public static partial class DbContextExtensions
     {
         // Cancellation only stops a save that has not started yet; the factory still runs on the
         // worker thread.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, bulkOperationFactory), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, bulkOperationFactory), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -188,7 +188,7 @@ public static partial class DbContextExtensions
     public static async Task BulkSaveChangesAsync(this DbContext @this, bool useEntityFrameworkPropagation, Action<BulkOperation> bulkOperationFactory)
     {
         // Propagation and the factory are both forwarded; the factory runs on the worker thread.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, useEntityFrameworkPropagation, bulkOperationFactory)).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, useEntityFrameworkPropagation, bulkOperationFactory)).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -200,7 +200,7 @@ public static partial class DbContextExtensions
     {
         // The token only stops a save that has not started; propagation and the factory are
         // forwarded unchanged.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, useEntityFrameworkPropagation, bulkOperationFactory), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, useEntityFrameworkPropagation, bulkOperationFactory), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -210,7 +210,7 @@ public static partial class DbContextExtensions
     {
         // The options are passed through untouched and read on the worker thread, so they should
         // not be changed until the task completes.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, options)).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, options)).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -221,7 +221,7 @@ public static partial class DbContextExtensions
     {
         // Cancelling after the save has started has no effect; the options are read on the worker
         // thread.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, options), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, options), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -231,7 +231,7 @@ public static partial class DbContextExtensions
     public static async Task BulkSaveChangesAsync(this DbContext @this, bool useEntityFrameworkPropagation, BulkOperationOptions options)
     {
         // Propagation and options are forwarded to the synchronous overload on the worker thread.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, useEntityFrameworkPropagation, options)).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, useEntityFrameworkPropagation, options)).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     /// <summary>Bulk Save Changes for a context.</summary>
@@ -243,7 +243,7 @@ public static partial class DbContextExtensions
     {
         // The token only prevents a save that has not started; propagation and options are
         // forwarded unchanged.
-        await Task.Factory.StartNew(() => BulkSaveChanges(@this, useEntityFrameworkPropagation, options), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        await Task.Factory.StartNew(() => global::DbContextExtensions.BulkSaveChanges(@this, useEntityFrameworkPropagation, options), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
     }
 
     #endregion BulkInsert

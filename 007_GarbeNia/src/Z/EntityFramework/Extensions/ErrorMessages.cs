@@ -84,6 +84,9 @@ namespace Z.EntityFramework.Extensions
 
         public static string GeneratedKeysParameterMessage;
 
+        /// <summary>A command that reports its affected row count returned no row.</summary>
+        public const string NoRowReturned = "Oops! The command returned no row holding the number of rows affected.";
+
         public static string GeneratedSpecialKeysParameterMessage;
     }
 }

@@ -25,9 +25,24 @@ namespace GarbeNia.Internal.Data.SqlClient
                     null);
 
             // The method is looked up on the new parameter's type but invoked on the source, so
-            // the source must be compatible with that type. When no such method exists,
-            // cloneHelper is null and Invoke throws.
-            cloneHelper.Invoke(@this, new object[] { parameter });
+            // the source must be compatible with that type. A provider without it gets the
+            // common parameter settings copied.
+            if (cloneHelper != null)
+            {
+                cloneHelper.Invoke(@this, new object[] { parameter });
+            }
+            else
+            {
+                parameter.ParameterName = @this.ParameterName;
+                parameter.DbType = @this.DbType;
+                parameter.Direction = @this.Direction;
+                parameter.IsNullable = @this.IsNullable;
+                parameter.Size = @this.Size;
+                parameter.Precision = @this.Precision;
+                parameter.Scale = @this.Scale;
+                parameter.SourceColumn = @this.SourceColumn;
+                parameter.Value = @this.Value;
+            }
 
             return parameter;
         }
