@@ -105,7 +105,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
         catch (DbException ex)
         {
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogCommandExecuting(ex);
+                bulkOperation.LogError(ex);
             // The exception is rethrown unchanged after logging so callers see the original error.
             throw;
         }
@@ -156,7 +156,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
         return '"' + name + '"';
     }
 
-    internal InformationSchema.Table GetTable(bool allowCache, params string[] names)
+    internal GarbeNia.Internal.InformationSchema.Table GetTable(bool allowCache, params string[] names)
     {
         // fix name
         names = names.Select(UnwrapSubsetName).ToArray();
@@ -169,7 +169,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
             return null;
 
         // fill information
-        var tableSchemaDictionary = new Dictionary<string, InformationSchema.Table>();
+        var tableSchemaDictionary = new Dictionary<string, GarbeNia.Internal.InformationSchema.Table>();
         using(var connection = new ManagedConnectionOpener(CurrentOperation))
         {
             var tableSchemas = LoadSchemaTables(connection, names);
@@ -183,20 +183,20 @@ internal class InformationSchemaProvider : OracleSchemaReader
             var tableSchema = tableSchemaAssociation.Value;
 
             if (tableSchema.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                tableSchema.Columns.Add(new InformationSchema.Column { Name = ("columnIntTest") });
+                tableSchema.Columns.Add(new GarbeNia.Internal.InformationSchema.Column { Name = ("columnIntTest") });
 
             foreach (var column in tableSchema.Columns)
             {
                 // Exact-case names must be unique here, since Add throws on a repeated key.
-                tableSchema.AllColumnsByName.Add(column.Name, column);
+                tableSchema.ColumnsByName.Add(column.Name, column);
 
                 // Names that differ only by case fall into the duplicate list, and the first
                 // column seen keeps the case-insensitive entry.
-                bool isDuplicate = tableSchema.AllColumnsByNameInsensitive.ContainsKey(column.Name);
+                bool isDuplicate = tableSchema.ColumnsByNameInsensitive.ContainsKey(column.Name);
                 if (isDuplicate)
-                    tableSchema.AllColumnsDuplicateName.Add(column.Name);
+                    tableSchema.DuplicateNames.Add(column.Name);
                 else
-                    tableSchema.AllColumnsByNameInsensitive.Add(column.Name, column);
+                    tableSchema.ColumnsByNameInsensitive.Add(column.Name, column);
             }
 
             // When the cache is disabled the schema is still built and returned, just not stored.
@@ -218,9 +218,9 @@ internal class InformationSchemaProvider : OracleSchemaReader
     /// <summary>
     /// This method must query the database to determine the column attribute and schema information of the table.
     /// </summary>
-    internal List<InformationSchema.Table> LoadSchemaTables(ManagedConnectionOpener connection, params string[] names)
+    internal List<GarbeNia.Internal.InformationSchema.Table> LoadSchemaTables(ManagedConnectionOpener connection, params string[] names)
     {
-        var listResult = new List<InformationSchema.Table>();
+        var listResult = new List<GarbeNia.Internal.InformationSchema.Table>();
         foreach(var name in names)
         {
             // fill from query
@@ -322,7 +322,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
         return listResult;
     }
 
-    internal override InformationSchema.Table GetSubsetTable()
+    internal override GarbeNia.Internal.InformationSchema.Table GetSubsetTable()
     {
         return GetTable(false, CurrentOperation.Context.TargetName);
     }

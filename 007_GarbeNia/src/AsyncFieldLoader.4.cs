@@ -24,7 +24,7 @@ internal partial class AsyncFieldLoader
         if(modified.Count > 0) {
             // The Select is lazy, so each bit array is fetched while the loop below walks it.
             // Setting every bit marks every field of every modified entry.
-            var bitArrays = modified.Select(t => t.CurrentValues.GetStoreGeneratedPattern());
+            var bitArrays = modified.Select(GetModifiedFields);
 
             // SET ALL FLAGS
             foreach(var bitArray in bitArrays)
@@ -345,5 +345,43 @@ internal partial class AsyncFieldLoader
                 var efDbCommands = commands;
                 var animals = efDbCommands.Select(x => x.Command);
                 return new Tuple<bool, List<List<List<BulkCommand>>>, System.Collections.IEnumerable>(flag1, first, animals);
+    }
+
+    /// <summary>The bits of an entry that mark its properties as modified (its _modifiedFields).</summary>
+    private static System.Collections.BitArray GetModifiedFields(System.Data.Entity.Core.Objects.ObjectStateEntry entry)
+    {
+        var field = entry.GetType().GetField("_modifiedFields", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        return (System.Collections.BitArray)field.GetValue(entry);
+    }
+
+    /// <summary>
+    /// The column tests of a modification predicate, "A = value AND B IS NULL": each tested
+    /// property with its value (DBNull for IS NULL), left to right.
+    /// </summary>
+    private static List<KeyValuePair<string, object>> GetProcessQueryClauses(System.Data.Entity.Core.Common.CommandTrees.DbExpression predicate)
+    {
+        var clauses = new List<KeyValuePair<string, object>>();
+        CollectClauses(predicate, clauses);
+        return clauses;
+    }
+
+    private static void CollectClauses(System.Data.Entity.Core.Common.CommandTrees.DbExpression expression, List<KeyValuePair<string, object>> clauses)
+    {
+        if (expression is System.Data.Entity.Core.Common.CommandTrees.DbAndExpression and)
+        {
+            CollectClauses(and.Left, clauses);
+            CollectClauses(and.Right, clauses);
+        }
+        else if (expression is System.Data.Entity.Core.Common.CommandTrees.DbComparisonExpression comparison
+                 && comparison.Left is System.Data.Entity.Core.Common.CommandTrees.DbPropertyExpression property
+                 && comparison.Right is System.Data.Entity.Core.Common.CommandTrees.DbConstantExpression constant)
+        {
+            clauses.Add(new KeyValuePair<string, object>(property.Property.Name, constant.Value ?? DBNull.Value));
+        }
+        else if (expression is System.Data.Entity.Core.Common.CommandTrees.DbIsNullExpression isNull
+                 && isNull.Argument is System.Data.Entity.Core.Common.CommandTrees.DbPropertyExpression nullProperty)
+        {
+            clauses.Add(new KeyValuePair<string, object>(nullProperty.Property.Name, DBNull.Value));
+        }
     }
 }

@@ -345,7 +345,7 @@ internal partial class AsyncFieldLoader
             var method = updateTranslatorType.GetMethod("AcceptChanges", instanceFlags);
             // Returns the count from the translator's AcceptChanges; it runs per translator, while
             // refreshContext below accepts every change in the whole context.
-            acceptChanges = Expression.Lambda<Func<object, int>>(
+            GetAffectedCount = Expression.Lambda<Func<object, int>>(
                 Expression.Call(Expression.Convert(translatorParameter, updateTranslatorType), method),
                 translatorParameter).Compile();
         }

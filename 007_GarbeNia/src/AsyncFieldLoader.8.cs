@@ -1,3 +1,4 @@
+using Z.EntityFramework.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data.Entity.Core.Metadata.Edm;
@@ -9,7 +10,7 @@ internal partial class AsyncFieldLoader
    {
       internal void MapRow(System.Data.Common.DbDataReader i)
       {
-         if (AsyncFieldLoader.hasRowCountClause(AsyncFieldLoader.dec(ItemType)))
+         if (AsyncFieldLoader.hasRowCountClause(AsyncFieldLoader.getCommandTree(ItemType)))
          {
             var recordAffected = 0;
 
@@ -32,14 +33,14 @@ internal partial class AsyncFieldLoader
                   // Conversion runs only for a valid type usage and a non-null column; otherwise
                   // the raw reader value, including DBNull, is stored as is.
                   if (AsyncFieldLoader.isTypeUsageValid(column.TypeUsage) && !i.IsDBNull(c))
-                     value = AsyncFieldLoader.del(AsyncFieldLoader.getMetadataWorkspace(Context.Owner.bulkTarget), i, column.TypeUsage, c);
+                     value = AsyncFieldLoader.readRow(AsyncFieldLoader.getMetadataWorkspace(Context.Owner.bulkTarget), i, column.TypeUsage, c);
                   else
                      value = i.GetValue(c);
 
                   dynamic position = properties.IndexOf(column);
                   dynamic indexedValue = AsyncFieldLoader.getIndexedValue(AsyncFieldLoader.getNodeValue(ItemType), position);
 
-                  AsyncFieldLoader.assignThreeValues(Context.div, indexedValue, value);
+                  AsyncFieldLoader.assignThreeValues(Context.Results, indexedValue, value);
 
                   dynamic index = AsyncFieldLoader.getIndexValue(indexedValue);
 

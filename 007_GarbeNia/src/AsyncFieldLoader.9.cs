@@ -1,3 +1,4 @@
+using Z.EntityFramework.Extensions;
 using System;
 using System.Data.Common;
 using System.Data.Entity.Core.Metadata.Edm;
@@ -12,7 +13,7 @@ internal partial class AsyncFieldLoader
         /// </summary>
         internal async Task ReadResultAsync(DbDataReader reader)
         {
-            if (hasRowCountClause(getCommandNode(ItemType)))
+            if (hasRowCountClause(getCommandTree(ItemType)))
             {
                 var rowCount = 0;
 

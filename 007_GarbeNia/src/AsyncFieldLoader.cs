@@ -241,7 +241,7 @@ internal partial class AsyncFieldLoader
             var commands = SortInBatches();
 
             batchState.ResultsByKey = new Dictionary<int, object>();
-            batchState.div = commandFactory();
+            batchState.Results = commandFactory();
 
             // When this method opens the connection it also owns its transaction: it enlists in an
             // ambient System.Transactions transaction if one exists, or otherwise starts its own,
@@ -258,12 +258,12 @@ internal partial class AsyncFieldLoader
                 }
                 else
                 {
-                    trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.fjx);
+                    trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.IsolationLevel);
                 }
             }
             else if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(dbContext.Database) == null)
             {
-                trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.fjx);
+                trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.IsolationLevel);
             }
 
             if (ProviderSupport.IsSupported(ProviderType.SqlServer))
@@ -283,7 +283,7 @@ internal partial class AsyncFieldLoader
                     if (cmds.Count == 1)
                     {
                         lastCommand = cmds[0];
-                        var rowsAffectedSingle = getRowCount(lastCommand, batchState.ResultsByKey, batchState.div);
+                        var rowsAffectedSingle = getRowCount(lastCommand, batchState.ResultsByKey, batchState.Results);
                         setRowCount(bulkTarget, rowsAffectedSingle, lastCommand);
                         continue;
                     }
@@ -339,7 +339,7 @@ internal partial class AsyncFieldLoader
                                     if (isNewPolyCommand)
                                     {
                                         cmdSet.SetInfo(command.Connection, command.Transaction);
-                                        cmdSet.eue = command;
+                                        cmdSet.OriginalCommand = command;
                                     }
 
                                     if (!hasRowCountClause(getCommandTree(pair.ItemType)))
@@ -364,7 +364,7 @@ internal partial class AsyncFieldLoader
                                         cmdSet = null;
                                     }
 
-                                    var rowsAffectedStored = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.div);
+                                    var rowsAffectedStored = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
                                     setRowCount(bulkTarget, rowsAffectedStored, pair.Key);
                                 }
 
@@ -378,7 +378,7 @@ internal partial class AsyncFieldLoader
                             cmdSet.Execute();
                             cmdSet = null;
                         }
-                        var rowsAffected = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.div);
+                        var rowsAffected = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
                         setRowCount(bulkTarget, rowsAffected, pair.Key);
                     }
                     // The last open set of a batch has to be executed here, because the loop only
@@ -390,7 +390,7 @@ internal partial class AsyncFieldLoader
                 }
                 // Remaining rows are flushed before the count is read, so the returned total
                 // covers every command that ran.
-                FlushRows(bulkTarget, batchState.div);
+                FlushRows(bulkTarget, batchState.Results);
                 var rowAffectedCount = GetAffectedCount(bulkTarget);
                 // Commit happens only for a transaction started here; when the caller owns the
                 // transaction or an ambient one is enlisted, committing is left to them.

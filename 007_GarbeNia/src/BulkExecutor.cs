@@ -37,7 +37,13 @@ internal class BulkExecutor
     /// Parallel or Batched dispatch, which returns early when taken. Insert actions run last, each
     /// followed by FinalizeOperation. Assumes actions is not empty.
     /// </summary>
-    public void SaveActions(DbConnection connection, DbTransaction transaction, List<BulkContext> actions)
+    public void SaveActionsSequential(DbConnection connection, DbTransaction transaction, List<BulkContext> actions)
+    {
+        SaveActions(connection, transaction, actions, true);
+    }
+
+    /// <summary>With sequential set, the temporary tables are created one command at a time.</summary>
+    public void SaveActions(DbConnection connection, DbTransaction transaction, List<BulkContext> actions, bool sequential = false)
     {
         var commands = new List<DbCommand>();
         foreach (var action in actions.Where(p => p.Kind == ActionKind.CreateTemporaryTable))
@@ -49,7 +55,14 @@ internal class BulkExecutor
 
         // ExecuteCommands is called even when there is no merge command; in that case an empty set
         // is executed.
-        ExecuteCommands(connection, transaction, actions[0], commands);
+        if (sequential)
+        {
+            commands.ForEach(command => ExecuteCommands(connection, transaction, actions[0], new List<DbCommand> { command }));
+        }
+        else
+        {
+            ExecuteCommands(connection, transaction, actions[0], commands);
+        }
 
         var synchronizeActions = new List<BulkContext>();
         foreach (var action in actions.Where(p => p.Kind == ActionKind.InsertTemporaryTable))

@@ -333,7 +333,7 @@ internal class DataReaderCursor : AccessorIterator
         var custom = Reader as IBulkDataTarget;
         if (custom != null)
         {
-            return custom.GetItemAt(i);
+            return custom.GetValueAt(i);
         }
         return base.GetItemAt(i);
     }

@@ -21,7 +21,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using System.Data.Entity;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.Entity.Infrastructure;
-using Z.EntityFramework.Extensions.Internal.Enumerable;
 #endif
 
 internal static class DataReaderExtensions

@@ -56,7 +56,7 @@ public static partial class DatabaseExtensions
 
                 // The interception context is built from the DbContext's object context, so Entity
                 // Framework interceptors see which context issued the command.
-                var interceptContext = new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext(InterceptionContextFactory.Create(@this.GetDbContext().GetObjectContext()));
+                var interceptContext = new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(@this.GetDbContext().GetObjectContext()));
 
                 // Dispatching through DbInterception rather than calling the command directly lets
                 // registered interceptors and logging observe or change the scalar call.
@@ -104,7 +104,7 @@ public static partial class DatabaseExtensions
                     await container.OpenAsync(cancellationToken).ConfigureAwait(false);
                 }
 
-                var interceptContext = new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext(InterceptionContextFactory.Create(@this.GetDbContext().GetObjectContext()));
+                var interceptContext = new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(@this.GetDbContext().GetObjectContext()));
 
                 // The command is sent through the Entity Framework interception pipeline, the same
                 // way as in the untyped overload.

@@ -1,3 +1,4 @@
+using Z.EntityFramework.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -50,11 +51,11 @@ internal static class DbExtensions
             // Builds the context from the ObjectContext so that registered EF interceptors see
             // this command.
             DbCommandInterceptionContext interceptionContext = new DbCommandInterceptionContext(InterceptionContextFactory
-                                                                      .GetInterceptionContext(@this));
+                                                                      .CreateInterceptionContext(@this));
 
             // Runs the query hook before dispatch so it can change the command before it executes.
             if (useInterceptor)
-                QueryHookCommandInterceptor.Interceptor(command, dbContext, false);
+                new QueryHookCommandInterceptor().HookExecuting(command, dbContext);
 
             return DbInterception.Dispatch.Command.NonQuery(command, interceptionContext);
         }
@@ -88,10 +89,10 @@ internal static class DbExtensions
             }
 
             DbCommandInterceptionContext interceptionContext = new DbCommandInterceptionContext(InterceptionContextFactory
-                                                                     .GetInterceptionContext(@this));
+                                                                     .CreateInterceptionContext(@this));
 
             if (useInterceptor)
-                QueryHookCommandInterceptor.Interceptor(command, dbContext, false);
+                new QueryHookCommandInterceptor().HookExecuting(command, dbContext);
 
             return
                 await DbInterception.Dispatch.Command.NonQueryAsync(command, interceptionContext, cancellationToken).ConfigureAwait(false);

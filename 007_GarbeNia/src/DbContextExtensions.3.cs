@@ -358,4 +358,19 @@ public static partial class DbContextExtensions
             BulkExecutor3.BulkInsert(operation, context, entities.ToList(), true, null, type, null);
         }
     }
+
+    /// <summary>Bulk deletes all entities contained in the collection with additional configuration parameters.</summary>
+    /// <param name="context">The context to extend.</param>
+    /// <param name="entities">An IEnumerable of entity.</param>
+    /// <param name="options">An action to configure the operation.</param>
+    /// <param name="cancellationToken">A token to cancel the asynchronous operation.</param>
+    public static async Task BulkDeleteAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
+        where T : class
+    {
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkDelete(entities, options), cancellationToken)
+            .ConfigureAwait(false);
+    }
 }

@@ -22,7 +22,7 @@ internal static class CommandExtensions
 
             // Dispatching through DbInterception rather than calling the command directly lets
             // registered EF interceptors see and alter the command.
-            var commandInterceptionContext = new DbCommandInterceptionContext(InterceptionContextFactory.Create(context.GetObjectContext()));
+            var commandInterceptionContext = new DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(context.GetObjectContext()));
 
             return await DbInterception.Dispatch.Command.NonQueryAsync(command, commandInterceptionContext, cancellationToken).ConfigureAwait(false);
         }
@@ -51,7 +51,7 @@ internal static class CommandExtensions
                 context.Database.Connection.Open();
             }
 
-            var commandInterceptionContext = new DbCommandInterceptionContext(InterceptionContextFactory.Create(context.GetObjectContext()));
+            var commandInterceptionContext = new DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(context.GetObjectContext()));
 
             return DbInterception.Dispatch.Command.NonQuery(command, commandInterceptionContext);
         }

@@ -65,14 +65,29 @@ public static partial class DbContextExtensions
         // invokes it. All five fields are always written, including the null ones, so a null name
         // or type clears that field rather than leaving it as it was.
         Action<BatchInsert<TEntity>> batchInsertBuilder = batchInsert => {
-            batchInsert.DestinationTableName = tableName;
-            batchInsert.DestinationTableType = tableType;
-            batchInsert.DestinationDatabaseName = databaseName;
-            batchInsert.DestinationSchemaName = schemaName;
+            batchInsert.TableName = tableName;
+            batchInsert.TableType = tableType;
+            batchInsert.DatabaseName = databaseName;
+            batchInsert.SchemaName = schemaName;
             batchInsert.SelectExpression = selectExpression;
         };
 
         return ExecuteInsertFromQuery(query, batchInsertBuilder, cancellationToken);
+    }
+
+    /// <summary>The synchronous insert from query, into the given destination (null: the entity's own table).</summary>
+    internal static int InsertFromQuery<TEntity>(IQueryable<TEntity> query, string databaseName, string schemaName,
+        string tableName, Type tableType, Expression<Func<TEntity, object>> selectExpression)
+        where TEntity : class
+    {
+        return new InsertFromQueryBuilder<TEntity>().Execute(query, batchInsert =>
+        {
+            batchInsert.TableName = tableName;
+            batchInsert.TableType = tableType;
+            batchInsert.DatabaseName = databaseName;
+            batchInsert.SchemaName = schemaName;
+            batchInsert.SelectExpression = selectExpression;
+        });
     }
 
     internal static Task<int> ExecuteInsertFromQuery<TEntity>(this IQueryable<TEntity> query, 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
-using Z.Expressions;
 
 /// <summary>Runs a bulk operation with the default execution settings.</summary>
 internal class DefaultBulkExecutor

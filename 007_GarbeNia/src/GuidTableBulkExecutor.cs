@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
-using Z.Expressions;
 
 /// <summary>Runs a bulk operation whose temporary table name is generated from a GUID.</summary>
 internal class GuidTableBulkExecutor

@@ -450,7 +450,7 @@ using GarbeNia.Internal;
                             }
                         }
                         // Runs once per table, after all of its columns have been added.
-                        this.EnsureXminColumn(table);
+                        PostgreSqlSchemaProvider.EnsureXminColumn(table);
                     }
                 }
                 index++;

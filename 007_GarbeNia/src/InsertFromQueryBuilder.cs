@@ -130,7 +130,7 @@ internal class InsertFromQueryBuilder<T> where T : class
 
         // The query is wrapped in Take only when the scanner flags its expression. A limit of
         // int.MaxValue keeps the row count effectively unbounded.
-        if (visitor.nxk)
+        if (visitor.HasOrderBy)
         {
             query = query.Take(int.MaxValue);
         }
@@ -158,7 +158,7 @@ internal class InsertFromQueryBuilder<T> where T : class
 
         try
         {
-            Context = InterceptionContextFactory.fsi<T>(query);
+            Context = Z.EntityFramework.Extensions.QueryTarget.GetDbContext(query);
         }
         catch (Exception)
         {
@@ -178,7 +178,7 @@ internal class InsertFromQueryBuilder<T> where T : class
         // whole query is projected and the columns come from the query's own mapping.
         SelectsEntityType = ReflectionExtensions2.IsAnonymousType(batchInsert.SelectExpression.Body.Type);
 
-        DbCommand command = InterceptionContextFactory.fry(EntityObjectContext);
+        DbCommand command = InterceptionContextFactory.CreateStoreCommand(EntityObjectContext);
         IsMySql = command.GetType().Name == "MySqlCommand";
         IsSqlCe = command.GetType().Name == "SqlCeCommand";
         IsSQLite = command.GetType().Namespace.Contains("SQLite");
@@ -187,7 +187,7 @@ internal class InsertFromQueryBuilder<T> where T : class
 
         if (IsDevartOracle)
         {
-            ShouldEscapeTableName = CommandPreparer.nsz();
+            ShouldEscapeTableName = !CommandPreparer.IsNameQuotingDisabled();
         }
 
         // Devart Oracle is excluded here so that its own escaping setting decides how table names
@@ -351,8 +351,8 @@ internal class InsertFromQueryBuilder<T> where T : class
         // Oracle and HANA get the template without the derived-table alias.
         string sqlReadyUseForBulk = IsOracleOrHana || IsDevartOracle ? InsertSqlTemplate : InsertSqlTemplate + StagingAliasSuffix;
 
-        ObjectQuery<object> objectQuery = InterceptionContextFactory.fsj<object>(SelectQuery);
-        Tuple<string, DbParameterCollection> commandText = InterceptionContextFactory.fsb(objectQuery, HasQueryHook);
+        ObjectQuery<object> objectQuery = InterceptionContextFactory.GetObjectQuery<object>(SelectQuery);
+        Tuple<string, DbParameterCollection> commandText = InterceptionContextFactory.GetCommandText(objectQuery, HasQueryHook);
         List<DbExtensions.ColumnInfo> columns = DbExtensions.GetColumnMappings(objectQuery);
 
         string targetColumnNames;
@@ -557,7 +557,7 @@ internal class InsertFromQueryBuilder<T> where T : class
 
         // A fresh command is taken from the context, and the query's parameters are copied onto
         // it, because the inner SELECT still refers to them.
-        Command = InterceptionContextFactory.fry(EntityObjectContext);
+        Command = InterceptionContextFactory.CreateStoreCommand(EntityObjectContext);
         Command.CommandText = sql;
         DbExtensions.AddParameters(Command, commandText.Item2);
     }

@@ -20,7 +20,7 @@ internal class ProjectionPathBuilder
         // set, is kept whole as a single dictionary key.
         if (type == typeof(ExpandoObject) && (BulkOperationManager.ForceExpandoAsDictionaryEntryName || (source.Contains(".") && source.Contains(" "))))
         {
-            this.Descriptors.Add(new FunctionDescriptor { SqlName = source, ArgumentKind = ArgumentKind.Expando });
+            this.Descriptors.Add(new FunctionDescriptor { SqlName = source, ArgumentKind = ArgumentKind.Dynamic });
             return;
         }
 
@@ -30,7 +30,7 @@ internal class ProjectionPathBuilder
         var names = source.Split('.');
         for (int i = 0; i < names.Length; i++)
         {
-            this.Descriptors.Add(new FunctionDescriptor { SqlName = names[i], ArgumentKind = ArgumentKind.Expando });
+            this.Descriptors.Add(new FunctionDescriptor { SqlName = names[i], ArgumentKind = ArgumentKind.Dynamic });
         }
     }
 

@@ -59,7 +59,7 @@ class ArrayBindWriter : OracleBulkProvider
     /// </summary>
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new DefaultConnectionOpener(context.ConnectionHandle);
+        return new DefaultConnectionOpener(context.Operation);
     }
 }
 #endregion

@@ -219,7 +219,7 @@ internal partial class AsyncFieldLoader
 		}
 		if (firstCommand.CommandTree is DbDeleteCommandTree deleteTree)
 		{
-			foreach (string columnName in this.CollectPredicateColumns(deleteTree.Predicate, useCommandInfo))
+			foreach (string columnName in AsyncFieldLoader.CollectPredicateColumns(deleteTree.Predicate, useCommandInfo))
 			{
 				// Predicate columns not already present are added as empty columns. They are
 				// nulled on every row and mapped as concurrency columns, so the delete matches on

@@ -147,7 +147,7 @@ internal class ResultDataReader : IDataReader, IDataRecord, IDisposable, IBulkDa
         }
         return CurrentRow[accessor.ToString()];
     }
-    public void CollectQualifyingColumns(List<ColumnMappingState> columns)
+    public void SetColumnOrder(List<ColumnMappingState> columns)
     {
         foreach (var twoNetDataColumn in columns)
         {
@@ -169,7 +169,7 @@ internal class ResultDataReader : IDataReader, IDataRecord, IDisposable, IBulkDa
     /// <summary>
     /// Without a ValueGetter delegate, this always throws.
     /// </summary>
-    public object ReadValue(int i) { if (ValueGetter != null) { return ValueGetter(i); } throw new NotImplementedException(); }
+    public object GetValueAt(int i) { if (ValueGetter != null) { return ValueGetter(i); } throw new NotImplementedException(); }
     public ResultRow CreateRow()
     {
         return new ResultRow(this);

@@ -23,7 +23,7 @@ internal partial class AsyncFieldLoader
     /// <param name="optionsAction">The action that configures the batch options.</param>
     /// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
     /// <returns>A task that represents the asynchronous save operation. The task result contains the number of objects written to the underlying database.</returns>
-    internal async Task<int> BatchSaveChangesAsyncInternal(DbContext context, Action optionsAction, CancellationToken cancellationToken)
+    internal async Task<int> BatchSaveChangesAsyncInternal(DbContext context, Action<Z.EntityFramework.Extensions.Shared.BatchSaveChanges.BatchSaveChangesOptions> optionsAction, CancellationToken cancellationToken)
     {
         DbContextTransaction transaction;
 
@@ -254,14 +254,14 @@ internal partial class AsyncFieldLoader
                                     // Each statement must return a row count so ReadRowsAsync can
                                     // record affected rows. The count is appended only when the
                                     // SQL does not already produce one.
-                                    if (!hasRowCountClause(getUpdateCommand(helpers.ItemType)))
+                                    if (!hasRowCountClause(getCommandTree(helpers.ItemType)))
                                     {
                                         // For example, "UPDATE ... WHERE ..." becomes that text
                                         // followed by a new line and "SELECT @@ROWCOUNT".
                                         dbCommand.CommandText = dbCommand.CommandText + System.Environment.NewLine + "SELECT @@ROWCOUNT";
                                     }
 
-                                    pendingCommands.Add(pendingCommands.GetBaseCommand(getBaseCommand(dbCommand)), helpers.ReadRowsAsync);
+                                    pendingCommands.Add(pendingCommands.GetBaseCommand(getBaseCommand(dbCommand)), helpers.ReadResultAsync);
                                 }
                                 else
                                 {
@@ -302,7 +302,7 @@ internal partial class AsyncFieldLoader
                 // Buffered row counts are flushed before the total is read. Otherwise
                 // getTotalChanges could undercount.
                 FlushRows(bulkTarget, stateHolder.Source);
-                int changes = getTotalChanges(bulkTarget);
+                int changes = GetAffectedCount(bulkTarget);
 
                 // Only a transaction created in this method is committed. Ambient and caller-owned
                 // transactions are left alone.

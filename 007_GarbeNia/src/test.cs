@@ -12,7 +12,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
     {
         DbConnection connection = ConnectionUnwrapper2.UnwrapConnection(context.Operation.Connection);
         // With no context transaction, null is passed and the copy runs without a transaction.
-        DbTransaction transaction = context.Transaction != null ? TransactionHelper.UnwrapTransaction(context.Transaction) : null;
+        DbTransaction transaction = context.Transaction != null ? TransactionHelper.GetWrappedTransaction(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
 
@@ -111,7 +111,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
     public override void BulkInsert(BulkContext context)
     {
         DbConnection connection = ConnectionUnwrapper2.UnwrapConnection(context.Operation.Connection);
-        DbTransaction transaction = context.Transaction != null ? TransactionHelper.UnwrapTransaction(context.Transaction) : null;
+        DbTransaction transaction = context.Transaction != null ? TransactionHelper.GetWrappedTransaction(context.Transaction) : null;
         // The insert begins with retry attempt 0.
         BulkInsertCore(context, connection, transaction, 0);
     }

@@ -7,7 +7,9 @@ internal enum ArgumentKind
     Unspecified = 0,
     Ascending = 1,
     Descending = 2,
-    Random = 3
+    Random = 3,
+    /// <summary>A member read from a dictionary-like object (ExpandoObject) by its name.</summary>
+    Dynamic = 4
 }
 
 namespace GarbeNia

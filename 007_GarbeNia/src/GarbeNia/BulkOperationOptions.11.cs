@@ -12,7 +12,6 @@ namespace GarbeNia
 
     using System.Data.SqlClient;
 
-    using Z.Expressions.Redist;
 
    using Z.EntityFramework.Extensions;
     using System.Diagnostics;

@@ -5,6 +5,6 @@ namespace GarbeNia
     {
         object ConvertToProvider(object value);
 
-        object ConvertFromProvider(object value);
+        object ConvertFromProvider(System.Type destinationType, object value);
     }
 }

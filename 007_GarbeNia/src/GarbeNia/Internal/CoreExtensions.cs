@@ -128,6 +128,13 @@ namespace GarbeNia.Internal
             return s.StartsWith(text, StringComparison.Ordinal);
         }
 
+        /// <summary>Replaces the first occurrence of oldValue only (ordinal).</summary>
+        public static string ReplaceFirst(this string s, string oldValue, string newValue)
+        {
+            var index = s.IndexOf(oldValue, StringComparison.Ordinal);
+            return index == -1 ? s : s.Substring(0, index) + newValue + s.Substring(index + oldValue.Length);
+        }
+
         public static string ToLower_InvariantCulture_Core(this string s)
         {
             return s.ToLower(System.Globalization.CultureInfo.InvariantCulture);

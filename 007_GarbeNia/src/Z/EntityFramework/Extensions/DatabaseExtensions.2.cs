@@ -55,7 +55,7 @@ namespace Z.EntityFramework.Extensions
                     // The interception context is built from the same DbContext, so registered
                     // interceptors can see which context issued the command.
                     DbCommandInterceptionContext commandInterceptionContext =
-                     new DbCommandInterceptionContext(InterceptionContextFactory.Create(database.GetDbContext().GetObjectContext()));
+                     new DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(database.GetDbContext().GetObjectContext()));
 
                     // Executing through DbInterception instead of calling the command directly
                     // lets registered command interceptors observe or alter the call and its
@@ -96,7 +96,7 @@ namespace Z.EntityFramework.Extensions
                         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
                     DbCommandInterceptionContext commandInterceptionContext =
-                     new DbCommandInterceptionContext(InterceptionContextFactory.Create(database.GetDbContext().GetObjectContext()));
+                     new DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(database.GetDbContext().GetObjectContext()));
 
                     // The reader is disposed before the command and the connection container.
                     using (DbDataReader dataReader = await DbInterception.Dispatch.Command.ReaderAsync(command, commandInterceptionContext, cancellationToken)
@@ -138,7 +138,7 @@ namespace Z.EntityFramework.Extensions
                         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
                     DbCommandInterceptionContext commandInterceptionContext =
-                     new DbCommandInterceptionContext(InterceptionContextFactory.Create(database.GetDbContext().GetObjectContext()));
+                     new DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(database.GetDbContext().GetObjectContext()));
 
                     using (DbDataReader dataReader = await DbInterception.Dispatch.Command.ReaderAsync(command, commandInterceptionContext, cancellationToken)
                                .ConfigureAwait(false))
@@ -183,7 +183,7 @@ namespace Z.EntityFramework.Extensions
                         await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
                     DbCommandInterceptionContext commandInterceptionContext =
-                     new DbCommandInterceptionContext(InterceptionContextFactory.Create(database.GetDbContext().GetObjectContext()));
+                     new DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(database.GetDbContext().GetObjectContext()));
 
                     // The raw value is the first column of the first row, returned through any
                     // registered scalar interceptors.

@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.Entity;
@@ -14,6 +15,13 @@ namespace Z.EntityFramework.Extensions
         {
             var internalContext = typeof(Database).GetField("_internalContext", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(@this);
             return (DbContext)internalContext.GetType().GetProperty("Owner", BindingFlags.Instance | BindingFlags.Public).GetValue(internalContext, null);
+        }
+
+        /// <summary>The current transaction of the database, as the provider's transaction type.</summary>
+        [Obsolete("Use GetDbTransaction.")]
+        public static T GetTransaction<T>(this Database @this) where T : DbTransaction
+        {
+            return (T)GetDbTransaction(@this);
         }
 
         /// <summary>The provider transaction the context's commands run in, or null.</summary>

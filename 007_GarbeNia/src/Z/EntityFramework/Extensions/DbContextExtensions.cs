@@ -315,7 +315,7 @@ public static partial class DbContextExtensions
         // Every overload forwards to one core overload taking database, schema, table name, table
         // type and selector in that order; null means "not given", so the entity's own table is
         // targeted here.
-        return InsertFromQuery(query, null, null, null, null, selectExpression);
+        return global::DbContextExtensions.InsertFromQuery(query, null, null, null, null, selectExpression);
     }
 
     /// <summary>
@@ -329,7 +329,7 @@ public static partial class DbContextExtensions
         Expression<Func<TEntity, object?>> selectExpression) where TEntity : class
     {
         // Only the table name is given; database, schema and table type are passed as null.
-        return InsertFromQuery(query, null, null, tableName, null, selectExpression);
+        return global::DbContextExtensions.InsertFromQuery(query, null, null, tableName, null, selectExpression);
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public static partial class DbContextExtensions
     {
         // The target table comes from the given type; the table name stays null so the two never
         // compete.
-        return InsertFromQuery(query, null, null, null, tableType, selectExpression);
+        return global::DbContextExtensions.InsertFromQuery(query, null, null, null, tableType, selectExpression);
     }
 
     /// <summary>
@@ -359,7 +359,7 @@ public static partial class DbContextExtensions
         Expression<Func<TEntity, object?>> selectExpression) where TEntity : class
     {
         // The schema and table name are given; the database and table type stay null.
-        return InsertFromQuery(query, null, schemaName, tableName, null, selectExpression);
+        return global::DbContextExtensions.InsertFromQuery(query, null, schemaName, tableName, null, selectExpression);
     }
 
     /// <summary>
@@ -375,7 +375,7 @@ public static partial class DbContextExtensions
     {
         // The schema and table type are given; the table name stays null so the type decides the
         // table.
-        return InsertFromQuery(query, null, schemaName, null, tableType, selectExpression);
+        return global::DbContextExtensions.InsertFromQuery(query, null, schemaName, null, tableType, selectExpression);
     }
 
     /// <summary>
@@ -392,7 +392,7 @@ public static partial class DbContextExtensions
     {
         // A fully qualified target without a table type. Argument order matters: because several
         // parameters are strings, swapping schema and table name still compiles.
-        return InsertFromQuery(query, databaseName, schemaName, tableName, null, selectExpression);
+        return global::DbContextExtensions.InsertFromQuery(query, databaseName, schemaName, tableName, null, selectExpression);
     }
 
     #endregion InsertFromQuery

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Data.Entity;
 using System.Threading;
 using System.Threading.Tasks;
@@ -47,6 +48,17 @@ namespace Z.EntityFramework.Extensions  {
             var batch = new DeleteByKeyExecutor<T>(set, keyValues);
             batch.Prepare();
             return batch.ExecuteAsync(cancellationToken);
+        }
+
+        /// <summary>Deletes the rows whose keys the entities of T carry under the key property names.</summary>
+        internal static int DeleteRangeByKey<TEntity, T>(DbSet<TEntity> set, IEnumerable<T> entities)
+            where TEntity : class where T : class  {
+            return DeleteRangeByKey(set, entities.Cast<object>());
+        }
+
+        internal static Task<int> DeleteRangeByKeyAsync<TEntity, T>(DbSet<TEntity> set, CancellationToken cancellationToken, IEnumerable<T> entities)
+            where TEntity : class where T : class  {
+            return DeleteRangeByKeyAsync(set, cancellationToken, entities.Cast<object>());
         }
     }
 }

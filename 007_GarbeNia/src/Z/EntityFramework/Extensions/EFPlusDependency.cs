@@ -22,7 +22,7 @@ namespace Z.EntityFramework.Extensions
         {
             // This overload is used when the factory lambda returns T, such as x => new T { ... },
             // since C# prefers the exact return type over object.
-            return DbContextExtensions.bfj<T>(query, updateFactory, null, true);
+            return global::DbContextExtensions.UpdateFromQuery(query, updateFactory);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace Z.EntityFramework.Extensions
         {
             // This overload takes factory lambdas whose result is not typed as T, such as an
             // anonymous object, and passes the same trailing arguments as the T overload.
-            return DbContextExtensions.bfk<T>(query, updateFactory, null, true);
+            return global::DbContextExtensions.UpdateFromQuery(query, updateFactory);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Z.EntityFramework.Extensions
         {
             // This calls the same method as the synchronous object overload, so both paths behave
             // alike, and the token likewise only affects whether the work starts.
-            return Task.Run(() => DbContextExtensions.bfk<T>(query, updateFactory, null, true), cancellationToken);
+            return Task.Run(() => global::DbContextExtensions.UpdateFromQuery(query, updateFactory), cancellationToken);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Z.EntityFramework.Extensions  {
                 var value = dbParam.Value.ToString();
                 // A hook tag is a string parameter value beginning with
                 // QueryHookManager.operations.
-                if (value.StartsWith(QueryHookManager.operations))  {
+                if (value.StartsWith(QueryHookManager.operations, System.StringComparison.Ordinal))  {
                     hookTagList.Add(value);
                 }
             }

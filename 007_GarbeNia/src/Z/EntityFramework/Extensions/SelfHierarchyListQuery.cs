@@ -53,7 +53,7 @@ namespace Z.EntityFramework.Extensions
             Configure?.Invoke(options);
             
 			// Create the command
-            var context = InterceptionContextFactory.fsi<T>(Source);
+            var context = InterceptionContextFactory.GetObjectContext<T>(Source);
 			var command = CreateCommand(context, options);
 
 			// Execute the command
@@ -86,7 +86,7 @@ namespace Z.EntityFramework.Extensions
             }
 
 			// Build the root command
-			var command = InterceptionContextFactory.fry(context.GetObjectContext());
+			var command = InterceptionContextFactory.CreateStoreCommand(context.GetObjectContext());
 			
             IQueryable selfHierarchyQuery;
             if (!IsAnonymousProjection)
@@ -94,7 +94,7 @@ namespace Z.EntityFramework.Extensions
                 // The recursive part starts from the whole entity set rather than the filtered
                 // source, so children are found even when the caller's filter excludes them.
                 // options.SelfHierarchyQuery can narrow it.
-                selfHierarchyQuery = InterceptionContextFactory.fsi<T>(Source).Set<T>();
+                selfHierarchyQuery = InterceptionContextFactory.GetObjectContext<T>(Source).Set<T>();
 				if (options.SelfHierarchyQuery != null)
 				{
 					selfHierarchyQuery = options.SelfHierarchyQuery((IQueryable<T>)selfHierarchyQuery);
@@ -111,7 +111,7 @@ namespace Z.EntityFramework.Extensions
                 selfHierarchyType = selfHierarchyType.GetGenericArguments()[0];
                 // The entity type is read from the single generic argument of the query type under
                 // the projection.
-                selfHierarchyQuery = InterceptionContextFactory.fsi<T>(Source).Set(selfHierarchyType);
+                selfHierarchyQuery = InterceptionContextFactory.GetObjectContext<T>(Source).Set(selfHierarchyType);
             }
 
             // [include fix]
@@ -133,18 +133,18 @@ namespace Z.EntityFramework.Extensions
             }
             // [/include fix]
 
-            ObjectQuery objectQuery = InterceptionContextFactory.fsj<T>(Source);
+            ObjectQuery objectQuery = InterceptionContextFactory.GetObjectQuery<T>(Source);
             if (IsAnonymousProjection)
             {
-                objectQuery = InterceptionContextFactory.fsf(Source.Provider.CreateQuery(expression));
+                objectQuery = InterceptionContextFactory.GetObjectQuery(Source.Provider.CreateQuery(expression));
             }
 
             if (objectQuery.MergeOption == MergeOption.NoTracking)
             {
                 objectQuery.MergeOption = MergeOption.AppendOnly;
             }
-            var tupleSelect = CommandBuilder.crj(objectQuery, false);
-            var tupleSelfSelect = CommandBuilder.crj(InterceptionContextFactory.fsf(selfHierarchyQuery), false);
+            var tupleSelect = InterceptionContextFactory.GetCommandText(objectQuery, false);
+            var tupleSelfSelect = InterceptionContextFactory.GetCommandText(InterceptionContextFactory.GetObjectQuery(selfHierarchyQuery), false);
 
             // Rename parameter of queries " @param0 => @Z_1_param0"
             var parameterCounter = 1;
@@ -163,7 +163,7 @@ namespace Z.EntityFramework.Extensions
                 sql = sql.Replace("@" + name, ("@" + newName));
 
                 var param = command.CreateParameter();
-                InterceptionContextFactory.fsa(param, selfParam, newName);
+                InterceptionContextFactory.CloneWithName(param, selfParam, newName);
                 command.Parameters.Add(param);
             }
 
@@ -180,7 +180,7 @@ namespace Z.EntityFramework.Extensions
                 selfSqlCustomized = selfSqlCustomized.Replace("@" + name, ("@" + newName));
 
                 var param = command.CreateParameter();
-                InterceptionContextFactory.fsa(param, selfParam, newName);
+                InterceptionContextFactory.CloneWithName(param, selfParam, newName);
                 command.Parameters.Add(param);
             }
 
@@ -227,7 +227,7 @@ namespace Z.EntityFramework.Extensions
                     shouldCloseConnection = true;
                 }
 
-                var dbContextInterceptionContext = InterceptionContextFactory.fsd(objectContext);
+                var dbContextInterceptionContext = InterceptionContextFactory.CreateInterceptionContext(objectContext);
                 var list = new List<Tuple<int, T>>();
 
                 using (var reader = DbInterception.Dispatch.Command.Reader(command, new DbCommandInterceptionContext(dbContextInterceptionContext)))
@@ -235,7 +235,7 @@ namespace Z.EntityFramework.Extensions
                     using (var itemReader = new HierarchyReader(reader))
                     {
                         var index = 0;
-                        using (var items = CommandBuilder.crk<T>(InterceptionContextFactory.fsj<T>(Source), itemReader))
+                        using (var items = InterceptionContextFactory.Translate<T>(InterceptionContextFactory.GetObjectQuery<T>(Source), itemReader))
                         {
                             while (items.MoveNext())
                             {

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using GarbeNia;
+using GarbeNia.Internal;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Internal;
 using Z.EntityFramework.Extensions.Core.Mapping;
@@ -827,7 +828,7 @@ namespace Z.EntityFramework.Plus
             }
 
             // Explicit names take priority over the member names found in the expression.
-            keyTableNames.AddRange(keyNames != null ? keyNames : FlowHelper2.GetMemberExpressionNames(keyExpression).ToList());
+            keyTableNames.AddRange(keyNames != null ? keyNames : LambdaExpressionExtensions.GetMemberPaths(keyExpression).Select(x => x.ToString()).ToList());
 
             keyColumnNames.AddRange(scalarAccessors.Where(p => keyTableNames.Contains(p.AccessorPath)).Select(p => p.ColumnName).ToList());
 

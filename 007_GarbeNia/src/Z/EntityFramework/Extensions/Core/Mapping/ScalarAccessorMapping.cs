@@ -36,5 +36,24 @@ namespace Z.EntityFramework.Extensions.Core.Mapping
         public string AssociationEndName { get; set; }
         public string FromProperty { get; set; }
         public string Marker { get; set; }
+
+        /// <summary>Sets the value at AccessorPath on the entity, converted to the member's type.</summary>
+        public void SetValue(object entity, object value)
+        {
+            const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var names = AccessorPath.Split('.');
+            var target = entity;
+
+            for (var i = 0; i < names.Length - 1 && target != null; i++)
+            {
+                target = target.GetType().GetProperty(names[i], flags)?.GetValue(target, null);
+            }
+
+            var property = target?.GetType().GetProperty(names[names.Length - 1], flags);
+            if (property != null)
+            {
+                property.SetValue(target, ObjectExtensions.ConvertToType(value, property.PropertyType), null);
+            }
+        }
     }
 }
