@@ -837,7 +837,7 @@ internal class BulkCommandHandler : BulkExecutor
 
     /// <summary>
     /// Copies generated values from a result table back into the caller's rows. Each row's
-    /// "DRALAVEL_Index" column gives the target row position, and the values come from the
+    /// "ZZZ_Index" column gives the target row position, and the values come from the
     /// "_zzzinserted" columns of DefaultColumns.
     /// </summary>
     internal void ApplyInsertedValues(BulkContext i, DataTable dt)
@@ -845,7 +845,7 @@ internal class BulkCommandHandler : BulkExecutor
         GarbeNia.BulkOperation bulkOperation = i.Operation;
         foreach (System.Data.DataRow row in dt.Rows)
         {
-            Int32 index = Convert.ToInt32(row["DRALAVEL_Index"]);
+            Int32 index = Convert.ToInt32(row["ZZZ_Index"]);
             foreach (var item in bulkOperation.Context.DefaultColumns)
             {
                 System.Object value = row[item.CollationName + "_zzzinserted"];

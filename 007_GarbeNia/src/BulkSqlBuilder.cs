@@ -25,11 +25,11 @@ internal class BulkSqlBuilder
     /// the row index. The index lets the caller match returned rows to source rows and count
     /// affected rows.
     /// </summary>
-    internal const string DeleteOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Deleted\' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string DeleteOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, \'Deleted\' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
     #endregion
 
     #region InsertOutputTemplate
-    internal const string InsertOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Inserted\' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, \'Inserted\' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
     #endregion
 
     #region InsertRowIdOutputTemplate
@@ -37,7 +37,7 @@ internal class BulkSqlBuilder
     /// Only valid right after a single-row INSERT on the same connection. last_insert_rowid() is
     /// read immediately, so no other statement may be placed between the INSERT and this SELECT.
     /// </summary>
-    internal const string InsertRowIdOutputTemplate = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, \'Inserted\' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
+    internal const string InsertRowIdOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, \'Inserted\' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
     #endregion
 
     #region InsertRowIdLookupOutputTemplate
@@ -47,7 +47,7 @@ internal class BulkSqlBuilder
     /// </summary>
     internal const string
         InsertRowIdLookupOutputTemplate =
-            "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
+            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
     #endregion
 
     #region MergeInsertOutputTemplate
@@ -58,13 +58,13 @@ internal class BulkSqlBuilder
     /// </summary>
     internal const string
         MergeInsertOutputTemplate =
-            "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
+            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
     #endregion
 
     #region InsertOutputByKeyTemplate
     internal const string
         InsertOutputByKeyTemplate =
-            "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
     #endregion
 
     #region InsertValuesTemplate
@@ -261,9 +261,9 @@ internal class BulkSqlBuilder
             parameter = command.CreateParameter();
             // The index parameter name is always relative to MinBoundaryRow, even when
             // UseAbsoluteIndex is set. Its value, set later, is the absolute row number i.
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
+            parameter.ParameterName = "@ZZZ_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
-            sqlDelete.AppendLine(cachedDeleteSql.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyFormula).Replace("@(Model.DRALAVEL_Index)", parameter.ParameterName));
+            sqlDelete.AppendLine(cachedDeleteSql.Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyFormula).Replace("@(Model.ZZZ_Index)", parameter.ParameterName));
             command.Parameters.Add(parameter);
         }
         command.CommandText = sqlDelete.ToString();
@@ -394,12 +394,12 @@ internal class BulkSqlBuilder
 
             parameter = command.CreateParameter();
             var insertValueFormula = string.Join(", ", insertValueNameList);
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
+            parameter.ParameterName = "@ZZZ_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlInsert.AppendLine(cachedInsertSql
                 .Replace("@(Model.InsertStagingNames)", insertValueFormula)
                 .Replace("@(Model.PrimaryKeyStagingJoinMerge)", primaryKeyFormula)
-                .Replace("@(Model.DRALAVEL_Index)", parameter.ParameterName));
+                .Replace("@(Model.ZZZ_Index)", parameter.ParameterName));
             command.Parameters.Add(parameter);
         }
         command.CommandText = sqlInsert.ToString();
@@ -567,13 +567,13 @@ internal class BulkSqlBuilder
             }
 
             parameter = command.CreateParameter();
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
+            parameter.ParameterName = "@ZZZ_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlMerge.AppendLine(cachedMergeSql
                 .Replace("@(Model.InsertStagingNames)", insertValueFormula)
                 .Replace("@(Model.UpdateSetStagingNames)", updateValueFormula)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyFormula)
-                .Replace("@(Model.DRALAVEL_Index)", parameter.ParameterName));
+                .Replace("@(Model.ZZZ_Index)", parameter.ParameterName));
             command.Parameters.Add(parameter);
         }
         command.CommandText = sqlMerge.ToString();
@@ -711,12 +711,12 @@ internal class BulkSqlBuilder
             }
 
             parameter = command.CreateParameter();
-            parameter.ParameterName = "@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString();
+            parameter.ParameterName = "@ZZZ_Index_" + (i - context.CurrentIndex).ToString();
             parameter.DbType = DbType.Int32;
             sqlUpdate.AppendLine(cachedUpdateSql
                 .Replace("@(Model.UpdateSetStagingNames)", updateValueFormula)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyFormula)
-                .Replace("@(Model.DRALAVEL_Index)", parameter.ParameterName));
+                .Replace("@(Model.ZZZ_Index)", parameter.ParameterName));
             command.Parameters.Add(parameter);
         }
         command.CommandText = sqlUpdate.ToString();
@@ -749,7 +749,7 @@ internal class BulkSqlBuilder
 
             // Stores the absolute row number, so returned output rows map back to source rows
             // across batches.
-            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
+            command.Parameters["@ZZZ_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
         }
     }
 
@@ -779,7 +779,7 @@ internal class BulkSqlBuilder
                 j++;
             }
 
-            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
+            command.Parameters["@ZZZ_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
 
             if (context.Operation.InsertIfNotExists)
             {
@@ -888,7 +888,7 @@ internal class BulkSqlBuilder
                     }
                 }
 
-                command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
+                command.Parameters["@ZZZ_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
             }
 
             // The Synchronize path ends here. The loop below serves the other actions and records
@@ -940,7 +940,7 @@ internal class BulkSqlBuilder
                 l++;
             }
 
-            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
+            command.Parameters["@ZZZ_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
         }
     }
 
@@ -982,7 +982,7 @@ internal class BulkSqlBuilder
                 l++;
             }
 
-            command.Parameters["@DRALAVEL_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
+            command.Parameters["@ZZZ_Index_" + (i - context.CurrentIndex).ToString()].Value = i;
         }
     }
 

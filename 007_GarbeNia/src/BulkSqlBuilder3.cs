@@ -11,25 +11,25 @@ internal class BulkSqlBuilder3
     /// Templates are filled only by string Replace, so replaced values go into the SQL verbatim.
     /// </summary>
     internal const string AuditSelectSql = "SELECT * FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.AuditPK)";
-    internal const string DeletedAuditSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
-    internal const string InsertedAuditSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
-    internal const string InsertedRowIdSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
-    internal const string InsertedRowSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
-    internal const string InsertedKeyOrRowSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string DeletedAuditSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedAuditSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedRowIdSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
+    internal const string InsertedRowSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
+    internal const string InsertedKeyOrRowSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
     internal const string DeleteSql = "DELETE  FROM @(Model.DestinationTableName)  AS DestinationTable\r\nWHERE @(Model.PrimaryKeyWhere)\r\n;";
-    internal const string DeleteOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
+    internal const string DeleteOutputSql = "SELECT StagingTable.ZZZ_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
     internal const string InsertSelectSql = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\n@(Model.StagingTable)\r\n";
     internal const string InsertReturningSql = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\nVALUES (@(Model.InsertValues)) RETURNING @(Model.Returning)\r\n";
     internal const string InsertEmptyValuesSql = "INSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList)\r\n;";
-    internal const string InsertIdentitySelectSql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
-    internal const string LockedInsertSql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
+    internal const string InsertIdentitySelectSql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
+    internal const string LockedInsertSql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
     internal const string MergeUpdateSql = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n";
     internal const string UpdateReturningSql = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nSET @(Model.UpdateSetStagingNames)\r\nWHERE @(Model.PrimaryKeyStagingJoin) RETURNING @(Model.Returning)\r\n";
-    internal const string UpdateOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
+    internal const string UpdateOutputSql = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
     internal const string MergeUpdateInsertSql = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
     internal const string UpdateOrInsertSql = "UPDATE or INSERT INTO @(Model.DestinationTableName) \r\n(@(Model.MergeColumnNames))\r\nVALUES (@(Model.MergeValues))\r\nMATCHING (@(Model.MergeMatching)) RETURNING @(Model.Returning)";
     internal const string MergeInsertSql = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
-    internal const string MergeOutputSql = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
+    internal const string MergeOutputSql = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
 
     /// <summary>
     /// Values are compared by casting mapping.SchemaColumn.DbType to int, so each number must equal
@@ -119,7 +119,7 @@ internal class BulkSqlBuilder3
             // ends up in the parameter name.
             var index = bulk.Context.AddedColumns.IndexOf(mapping);
 
-            if (mapping.CollationName != "DRALAVEL_Index")
+            if (mapping.CollationName != "ZZZ_Index")
             {
                 var parameterName = "@" + bulk.CommandParameterName + "0_" + index + bulk.CommandParameterSuffix;
                 listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
@@ -140,12 +140,12 @@ internal class BulkSqlBuilder3
 
     /// <summary>
     /// Produces parameter names for one row only, with row position 0. The index counts only the
-    /// columns left after DRALAVEL_Index is removed, so it runs from 0 to n-1 with no gaps.
+    /// columns left after ZZZ_Index is removed, so it runs from 0 to n-1 with no gaps.
     /// </summary>
     public string BuildMergeValues(BulkContext context)
     {
         BulkOperation bulk = context.Operation;
-        var list = bulk.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
+        var list = bulk.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
         var result = new List<string>();
 
         for (int index = 0; index < list.Count; index++)
@@ -209,13 +209,13 @@ internal class BulkSqlBuilder3
             {
                 var listMapping = new List<string>();
 
-                // The loop index keeps counting past the skipped DRALAVEL_Index column, so the
+                // The loop index keeps counting past the skipped ZZZ_Index column, so the
                 // indexes used here match BuildStagingUnion and BindAllValues, which number the
                 // same ConvertedColumns list.
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    if (mapping.CollationName != "DRALAVEL_Index")
+                    if (mapping.CollationName != "ZZZ_Index")
                     {
                         var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                         listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
@@ -235,7 +235,7 @@ internal class BulkSqlBuilder3
         {
             var rowIndex = 0;
             var mapping = primaryKeys[index];
-            if (mapping.CollationName != "DRALAVEL_Index")
+            if (mapping.CollationName != "ZZZ_Index")
             {
                 var parameterName = "@PK_" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                 result.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
@@ -272,7 +272,7 @@ internal class BulkSqlBuilder3
 
     public string BuildMergeColumnNames(BulkContext context)
     {
-        var list = context.Operation.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index");
+        var list = context.Operation.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index");
         return string.Join(", ", list.Select(i => i.DbTypeName));
     }
 
@@ -433,7 +433,7 @@ internal class BulkSqlBuilder3
                 var mapping = listOutputInsert[indexParameter];
                 // The skipped column still uses up its index, so the parameter numbers can have
                 // gaps. BindAllValues must skip the same column or skip that index too.
-                if (mapping.CollationName == "DRALAVEL_Index")
+                if (mapping.CollationName == "ZZZ_Index")
                 {
                     continue;
                 }
@@ -629,7 +629,7 @@ internal class BulkSqlBuilder3
                 // from freshly loaded mapping properties.
                 context.CurrentData.MoveNext();
 
-                // Every column in the insert list is bound here with no DRALAVEL_Index check,
+                // Every column in the insert list is bound here with no ZZZ_Index check,
                 // while BuildStagingUnion skips that column when declaring parameters.
                 for (int index = 0; index < mappings.Count; index++)
                 {
@@ -676,7 +676,7 @@ internal class BulkSqlBuilder3
                     var mapping = mappings[index];
                     // The index is still counted for the skipped column, which keeps it equal to
                     // the column's AddedColumns position used when declaring.
-                    if (mapping.CollationName != "DRALAVEL_Index")
+                    if (mapping.CollationName != "ZZZ_Index")
                     {
                         var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                         var value = context.CurrentData.GetValue(mapping.Reference);
@@ -693,7 +693,7 @@ internal class BulkSqlBuilder3
         {
             // The list is filtered before indexing, so indexes here run from 0 to n-1 with no
             // gaps. This matches BuildMergeValues, which numbers the same filtered list.
-            var mappings = bulk.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
+            var mappings = bulk.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
 
             for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
@@ -824,7 +824,7 @@ internal class BulkSqlBuilder3
                     var mapping = mappings[index];
                     var columnIndex = bulk.Context.AddedColumns.IndexOf(mapping);
 
-                    if (mapping.CollationName != "DRALAVEL_Index")
+                    if (mapping.CollationName != "ZZZ_Index")
                     {
                         var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + columnIndex + bulk.CommandParameterSuffix;
                         listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
@@ -994,7 +994,7 @@ internal class BulkSqlBuilder3
             // For the parameter-based UPDATE, each SET value is the parameter for row position 0,
             // numbered by the column's AddedColumns position so it matches the parameter the
             // staging union declares.
-            var list = bulk.Context.TypedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
+            var list = bulk.Context.TypedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
             var listMapping = new List<string>();
             foreach (var mapping in list)
             {

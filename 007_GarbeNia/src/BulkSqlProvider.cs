@@ -317,12 +317,12 @@ class BulkSqlProvider : BulkExecutor
 
     public override void PrepareDeleteCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdk(bulkContext, command);
+        Helper.PrepareDeleteCommand(bulkContext, command);
     }
 
     public override void BindDeleteParameters(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdr(bulkContext, command);
+        Helper.BindDeleteParameters(bulkContext, command);
     }
 
     public override void FinishDeleteCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
@@ -354,12 +354,12 @@ class BulkSqlProvider : BulkExecutor
 
     public override void PrepareInsertCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdl(bulkContext, command);
+        Helper.PrepareInsertCommand(bulkContext, command);
     }
 
     public override void BindInsertParameters(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kds(bulkContext, command);
+        Helper.BindInsertParameters(bulkContext, command);
     }
 
     public override void FinishInsertCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
@@ -387,12 +387,12 @@ class BulkSqlProvider : BulkExecutor
 
     public override void PrepareMergeCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdm(bulkContext, command);
+        Helper.PrepareMergeCommand(bulkContext, command);
     }
 
     public override void BindMergeParameters(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdt(bulkContext, command);
+        Helper.BindMergeParameters(bulkContext, command);
     }
 
     public override void FinishMergeCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
@@ -772,12 +772,12 @@ class BulkSqlProvider : BulkExecutor
 
     public override void PrepareUpdateCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdq(bulkContext, command);
+        Helper.PrepareUpdateCommand(bulkContext, command);
     }
 
     public override void BindUpdateParameters(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        Helper.kdx(bulkContext, command);
+        Helper.BindUpdateParameters(bulkContext, command);
     }
 
     public override void FinishUpdateCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Z.EntityFramework.Extensions.Internal;
 using Z.EntityFramework.Extensions.Core.Mapping;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 

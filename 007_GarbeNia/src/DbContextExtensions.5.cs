@@ -6,7 +6,6 @@ using System.Data.Entity;
 using System.Linq.Expressions;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
-using Z.EntityFramework.Extensions.Core.Extensions;
 
 
 public static partial class DbContextExtensions

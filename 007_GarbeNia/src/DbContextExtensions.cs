@@ -13,7 +13,6 @@ using GarbeNia;
 using Z.EntityFramework.Extensions;
 using Z.EntityFramework.Extensions.Core;
 using Z.EntityFramework.Extensions.Core.Mapping;
-using Z.EntityFramework.Extensions.Internal;
 
 public static partial class DbContextExtensions
 {

@@ -201,7 +201,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
 
     /// <summary>
     /// Pairs rows from the first table (before-values) with rows from the second (after-values) by
-    /// DRALAVEL_INDEX. Duplicate indexes in the first table each get their own pair, and all of
+    /// ZZZ_INDEX. Duplicate indexes in the first table each get their own pair, and all of
     /// them share the same second row. For example, two first-table rows with index 3 both end up
     /// with the second-table row for index 3.
     /// </summary>
@@ -216,7 +216,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         {
             // Convert.ToInt32 throws if the index column holds DBNull or a value outside the Int32
             // range.
-            var index = Convert.ToInt32(row["DRALAVEL_INDEX"]);
+            var index = Convert.ToInt32(row["ZZZ_INDEX"]);
             if (pairsByIndex.ContainsKey(index) == false)
             {
                 var pair = new RowPair<DataRow, DataRow>(row);
@@ -236,7 +236,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         {
             foreach (DataRow row in secondTable.Rows)
             {
-                var index = Convert.ToInt32(row["DRALAVEL_INDEX"]);
+                var index = Convert.ToInt32(row["ZZZ_INDEX"]);
                 if (pairsByIndex.ContainsKey(index))
                 {
                     foreach (var pair in pairsByIndex[index])
@@ -419,7 +419,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
     }
 
     /// <summary>
-    /// Writes database-generated values back into the source entities. DRALAVEL_INDEX is the row's
+    /// Writes database-generated values back into the source entities. ZZZ_INDEX is the row's
     /// position in DataSource, so the output must carry it for every row.
     /// </summary>
     internal void ApplyInsertedValues(BulkContext data, DataTable dataTable)
@@ -427,7 +427,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         var bulkOperation = data.Operation;
         foreach (DataRow row in dataTable.Rows)
         {
-            var index = Convert.ToInt32(row["DRALAVEL_INDEX"]);
+            var index = Convert.ToInt32(row["ZZZ_INDEX"]);
             foreach (var column in bulkOperation.Context.DefaultColumns)
             {
                 var value = row[column.CollationName + "_zzzinserted"];

@@ -1107,7 +1107,7 @@ internal class PostgreSqlBulkWriter : BulkExecutor
 
         using (DbCommand command = context.ConnectionHandle.Connection.CreateCommand())
         {
-            command.Transaction = bulk.InternalTransaction;
+            command.Transaction = context.Transaction;
             command.CommandTimeout = bulk.Context.TimeoutSeconds;
             Hooks.PrepareStartCommand(context, command);
             Hooks.BindStartParameters(context, command);

@@ -11,7 +11,7 @@ internal class ParameterBinder5 : CommandHooks {
             action = new System.Action<System.Data.Common.DbParameter, object>(ProviderParameterSetters.SetDevartPgSqlType);
             ParameterBinder5.DelegateCache.BindAction = action;
         }
-        self.jvr = action;
+        self.ValueSetter = action;
     }
     private static class DelegateCache {
         public static System.Action<System.Data.Common.DbParameter, object> BindAction;

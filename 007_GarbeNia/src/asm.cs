@@ -333,7 +333,7 @@ internal class ParameterBinder : ParameterBinderBase
     {
         // Every parameter built by this binder has its DbType set through the MySqlConnector
         // setter.
-        this.kcq = new Action<System.Data.Common.DbParameter, object>(ProviderParameterSetters.SetMySqlConnectorDbType);
+        this.ValueSetter = new Action<System.Data.Common.DbParameter, object>(ProviderParameterSetters.SetMySqlConnectorDbType);
     }
 }
 internal class DirectBulkWriter : BulkSqlProvider

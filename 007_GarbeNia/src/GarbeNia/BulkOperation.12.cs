@@ -13,7 +13,6 @@ namespace GarbeNia
     using System.Xml.Linq;
     using System.Xml.Serialization;
     using GarbeNia.Internal;
-    using GarbeNia.Internal.Helper;
     using GarbeNia.Internal.InformationSchema;
 
     public partial class BulkOperation : IDisposable

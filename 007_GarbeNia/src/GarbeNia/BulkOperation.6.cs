@@ -599,14 +599,14 @@ namespace GarbeNia
                 ColumnMappingState columnMapping = new ColumnMappingState()
                 {
                     Reference = new RootAccessor(),
-                    CollationName = "DRALAVEL_INDEX",
-                    ColumnName = "DRALAVEL_INDEX",
-                    DbTypeName = "\"DRALAVEL_INDEX\"",
-                    DataTypeName = "DRALAVEL_INDEX",
+                    CollationName = "ZZZ_INDEX",
+                    ColumnName = "ZZZ_INDEX",
+                    DbTypeName = "\"ZZZ_INDEX\"",
+                    DataTypeName = "ZZZ_INDEX",
                     SchemaColumn = new Column()
                     {
-                        Alias = "DRALAVEL_INDEX",
-                        Name = "DRALAVEL_INDEX",
+                        Alias = "ZZZ_INDEX",
+                        Name = "ZZZ_INDEX",
                         TypeDefinition = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
                     },
@@ -628,12 +628,12 @@ namespace GarbeNia
                 ColumnMappingState columnMapping = new ColumnMappingState()
                 {
                     Reference = new RootAccessor(),
-                    CollationName = "DRALAVEL_Index",
-                    ColumnName = "DRALAVEL_Index",
-                    DbTypeName = "[DRALAVEL_Index]",
+                    CollationName = "ZZZ_Index",
+                    ColumnName = "ZZZ_Index",
+                    DbTypeName = "[ZZZ_Index]",
                     SchemaColumn = new Column()
                     {
-                        Name = "DRALAVEL_Index",
+                        Name = "ZZZ_Index",
                         TypeDefinition = "[INT] NOT NULL",
                         DbType = targetDbTypeSqlServer
                     },
@@ -660,12 +660,12 @@ namespace GarbeNia
             ColumnMappingState defaultColumnMapping = new ColumnMappingState()
             {
                 Reference = new RootAccessor(),
-                CollationName = "DRALAVEL_Index",
-                ColumnName = "DRALAVEL_Index",
-                DbTypeName = "[DRALAVEL_Index]",
+                CollationName = "ZZZ_Index",
+                ColumnName = "ZZZ_Index",
+                DbTypeName = "[ZZZ_Index]",
                 SchemaColumn = new Column()
                 {
-                    Name = "DRALAVEL_Index",
+                    Name = "ZZZ_Index",
                     TypeDefinition = "int",
                     DbType = targetDbType
                 },

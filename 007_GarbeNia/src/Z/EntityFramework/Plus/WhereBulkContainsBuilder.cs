@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using GarbeNia;
 using GarbeNia.Internal;
 using Z.EntityFramework.Extensions;
-using Z.EntityFramework.Extensions.Internal;
 using Z.EntityFramework.Extensions.Core.Mapping;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 using System;
