@@ -294,11 +294,11 @@ internal class BulkExecution
 
     public bool CanUseBulkCopy()
     {
-        // When UseCheckConstraintFilter is set, only the check-constraint columns count. With no
-        // columns, direct bulk copy is never chosen.
-        var hasColumns = (Operation.UseCheckConstraintFilter
-            ? Operation.Context.Columns
-            : Operation.Context.Columns).Count > 0;
+        // The insert columns count: with InsertKeepIdentity the list that includes the identity,
+        // otherwise the plain insert list. With no columns, direct bulk copy is never chosen.
+        var hasColumns = (Operation.InsertKeepIdentity
+            ? Operation.Context.ExpressionColumns
+            : Operation.Context.SkippedColumns).Count > 0;
 
         // Direct copy needs BulkCopyDisabled to be set. It is ruled out by
         // DisableSqlBulkCopyDirect and by SkipInsertForInternalFeatures.

@@ -1932,8 +1932,9 @@ namespace GarbeNia
         /// <summary>
         /// When true, columns used in graph tables are configured to be only output.
         /// For example ParentId: set to true would mean that Id return by MSSQL SCOPE_IDENTITY() will be used to update the Parent Id foreign key.
+        /// Defaults to true: generated values (identity, computed) are read back into the entities.
         /// </summary>
-        private bool _autoMapOutputDirection;
+        private bool _autoMapOutputDirection = true;
         /// <summary>
         /// Records whether AutoMapOutputDirection was ever assigned, so an explicit false can be
         /// told apart from the default false of the bool field.

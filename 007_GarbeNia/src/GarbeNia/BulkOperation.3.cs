@@ -154,7 +154,8 @@ namespace GarbeNia
             // An identity mapping makes the operation transactional. For Input direction it is
             // also added to DefaultColumns unless output is ignored or the state is already in
             // DroppedColumns.
-            if (columnMapping.IsIdentity)
+            // A concurrency column makes the operation compare and read back its value.
+            if (columnMapping.IsConcurrencyColumn)
             {
                 Context.IsTransactional = true;
                 Context.ScaledColumns.Add(mappingState);
@@ -225,7 +226,9 @@ namespace GarbeNia
             if (columnMapping.IsPrimaryKey)
                 Context.ConvertedColumns.Add(mappingState);
 
-            if (columnMapping.IsComputed)
+            // Identity and computed columns are neither inserted nor updated; the database
+            // produces their value.
+            if (columnMapping.IsIdentity || columnMapping.IsComputed)
                 mappingState.IsComputed = true;
 
             // CASE SENSITIVE

@@ -77,7 +77,8 @@ public partial class BulkOperation : IDisposable
                 // A property mapping with ResolvedDirection None can reach DefaultColumns here,
                 // and a later branch can add other mappings there too. DefaultColumns is a list,
                 // so the same mapping may appear more than once across these steps.
-                if (columnMapping.IsIdentity)
+                // A concurrency column makes the operation compare and read back its value.
+                if (columnMapping.IsConcurrencyColumn)
                 {
                     Context.IsTransactional = true;
                     Context.ScaledColumns.Add(mapping);
@@ -176,7 +177,9 @@ public partial class BulkOperation : IDisposable
                 if (columnMapping.IsPrimaryKey)
                     Context.ConvertedColumns.Add(mapping);
 
-                if (columnMapping.IsComputed)
+                // Identity and computed columns are neither inserted nor updated; the database
+                // produces their value.
+                if (columnMapping.IsIdentity || columnMapping.IsComputed)
                     mapping.IsComputed = true;
 
                 // The context-wide defaults apply unless the mapping sets its own CaseSensitive

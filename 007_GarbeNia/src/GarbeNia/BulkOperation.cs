@@ -32,6 +32,18 @@ namespace GarbeNia
 			InitializeOperationState();
 
 			CreateSourceIterator();
+
+			// A lazy sequence becomes a list first, because the counts and the in-memory check
+			// below enumerate the source more than once.
+			if (IsObjectSource())
+				ConvertEnumerableToMemory();
+			if (IsMemorySource() && !CanCopySource())
+				ConvertDataSourceToMemory();
+
+			// An empty source returns here, before any connection work, except for Synchronize.
+			if (ShouldSkipEmptyBatch())
+				return;
+
 			ValidateBatchDelayInterval();
 			ValidateBatchSize();
 			ValidateBatchTimeout();
@@ -41,6 +53,18 @@ namespace GarbeNia
 			if (!HasDestinationTableName())
 				ResolveDestinationTableName();
 			ValidateDestinationTableName();
+
+			// The parallel options are checked only when parallel execution is asked for.
+			if (GetTriggerFlag())
+			{
+				ValidateParallelBatchByTask();
+				ValidateParallelMinBatch();
+				ValidateParallelMinRecord();
+			}
+
+			ValidateTemporaryTableBatchByTable();
+			ValidateTemporaryTableInsertBatchSize();
+			ValidateTemporaryTableMinRecord();
 
 			ValidateTransactionExclusive();
 			if (HasInternalTransaction())
@@ -76,6 +100,9 @@ namespace GarbeNia
 			InitializeProviderOperation();
 
 			ApplyNameFormatting();
+			if (!string.IsNullOrEmpty(DestinationSchemaName))
+				ApplySchemaName();
+
 			LoadSchemaKey();
 			// A cached schema skips the database round trip; a cache miss loads the schema and
 			// stores it under the key built just above.
@@ -90,36 +117,84 @@ namespace GarbeNia
 			MergeColumnMappings();
 			ResolveColumnMappings();
 
+			// Each mapping gets its source (expression, ordinal, name, constant or factory) and
+			// its destination column (expression, ordinal or name).
 			if (HasAnyColumnMappings())
 			{
 				if (HasExpressionMappings())
 					ResolveColumnExpressions();
 
+				if (HasSourceOrdinalMappings())
+				{
+					if (IsSourceNameValidationNeeded())
+						ValidateSourceOrdinals();
+					ResolveSourceOrdinals();
+				}
+
 				if (HasNameMappings())
 					ResolveColumnNames();
+
+				if (HasConstantMappings())
+					ResolveConstantValues();
+
+				if (HasValueFactoryMappings())
+					ResolveValueFactories();
 
 				if (HasInputColumns())
 					ResolveMappingsByAttributes();
 
+				if (HasKeyColumns2())
+				{
+					ValidateDestinationOrdinals();
+					ResolveMappingByOrdinal();
+				}
+
 				if (HasOutputColumns())
 					ResolveMappingsByName();
+
+				ConfigureRowsAffectedValidation();
 			}
 
+			// Column options given by expression, then by name: input, input-output, output,
+			// primary key and synchronize delete key subset.
 			if (HasColumnSelector())
 				ValidateInputExpression();
-
+			if (HasColumnInput2())
+				ValidateColumnInput();
+			if (HasKeyExpression())
+				ValidateInputOutputExpressions();
+			if (HasColumnInputOutput())
+				ValidateColumnInputOutput();
+			if (HasExtraColumns())
+				ValidateOutputExpression();
+			if (HasColumnOutput())
+				ValidateColumnOutput();
 			if (HasKeyColumnExpression())
 				ResolvePrimaryKeys();
+			if (HasColumnPrimaryKeys())
+				ResolvePrimaryKeyMappings();
+			if (HasDeleteMatchExpression())
+				ResolveSynchronizeDeleteKeys();
+			if (HasColumnSynchronizeDeleteKeySubset())
+				ResolveColumnMappings2();
 
 			ValidateSourceNameMappings();
 			ValidateDestinationColumns();
 			ValidateUniqueDestinations();
 
+			// Automatic mapping is used only when no mapping was given; the first matching mode
+			// wins.
 			if (!HasPendingRows())
 			{
 				if (UsesNameMap())
 					ResolveByName();
+				else if (UsesOrdinalMap())
+					ResolveByOrdinal();
+				else if (UsesIndexerMap())
+					ResolveByIndexerName();
 			}
+
+			ApplyColumnOptions();
 
 			if (NeedsScopeIdentity())
 			{
@@ -138,8 +213,22 @@ namespace GarbeNia
 					return;
 			}
 
+			ValidateAllSourceMapped();
+			ValidateAllDestinationMapped();
+
 			BuildOutputColumnSet();
 			BuildUpdateColumnSet();
+			CollectMappedColumns();
+			CollectWritableColumns();
+			BuildInsertedColumnMappings();
+			BuildDeletedColumnMappings();
+			AddIndexColumnMapping();
+			BuildDeleteComparisonColumns();
+			ApplyAutoTruncate();
+			DetermineDefaultValueUsage();
+			ValidateDefaultValueResolution();
+			ResolveOutputColumns();
+			MapDataTableColumns();
 
 			// A BatchSize2 of 0 means unset and falls back to 10000 rows per batch.
 			Context.BatchSize = BatchSize2 != 0 ? BatchSize2 : 10000;
@@ -150,18 +239,46 @@ namespace GarbeNia
 			if (ResetTimeout)
 				Context.TimeoutSeconds = 0;
 
+			if (Provider == ProviderType.SqlServer || Provider == ProviderType.GlimpseSqlServer || Provider == ProviderType.HibernatingRhinosAppenderSqlServer || Provider == ProviderType.MiniProfilerSqlServer)
+			{
+				if (HasExplicitValue())
+					ValidateBulkCopyOptions();
+			}
+			else if (Provider == ProviderType.SqlServerCompact)
+			{
+				ValidateParallelSynchronize();
+
+				// The unique index is chosen only for actions that match existing rows.
+				if (ActionType != default(BulkOperationActionType))
+				{
+					EnsureUniqueIndex();
+					SetIndexOrdinalMappings();
+				}
+			}
+
 			// The provider lowers the batch size to what its parameter limit allows.
 			Executor.Run();
 
 			if (BulkOperationExecuting != null)
 				BulkOperationExecuting(this);
 
+			// Option combinations are checked after the executing hook, so changes made there are
+			// checked too, and cancellation before any row is written.
+			ValidateOptions();
+			CancellationToken.ThrowIfCancellationRequested();
+
 			var subsetColumns = Executor.GetSubsetColumns();
 			ResultContexts = subsetColumns;
 			// An internal operation (BulkSaveChanges) only builds its actions; the caller runs
 			// the actions of all its operations together on one connection.
 			if (!IsInternalOperation)
+			{
+				// Read-only DataTable columns that receive output values are unlocked for the run
+				// and locked again after it.
+				UnlockSourceColumns();
 				Executor.SetSubsetColumns(subsetColumns);
+				LockDestinationColumns();
+			}
 
 			if (SkipAudit)
 			{
