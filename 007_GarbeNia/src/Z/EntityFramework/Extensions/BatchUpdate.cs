@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -86,7 +89,7 @@ namespace Z.EntityFramework.Extensions
                     throw new Exception("Oops! A value that reads the entity needs an entity with a single key.");
                 }
 
-                // Pair<key, value> by the query: its columns are Item1 and Item2.
+                // Pair<key, value> by the query.
                 var valueType = assignment.Item2.Type;
                 var pairType = typeof(Pair<,>).MakeGenericType(target.KeyProperties[0].PropertyType, valueType);
                 var selectorParameter = Expression.Parameter(typeof(T), "x");
@@ -107,11 +110,60 @@ namespace Z.EntityFramework.Extensions
                     command.Parameters.Add(copy);
                 }
 
-                sets.Add(target.Quote(column) + " = (SELECT " + alias + ".Item2 FROM (" + text + ") AS " + alias + " WHERE " + target.Quote(target.KeyColumns[0]) + " = " + alias + ".Item1)");
+                // Entity Framework names the projected columns itself (and may put a constant
+                // column first), so the names are read from the statement: the last two columns
+                // are the key and the value, in that order.
+                var names = ColumnNamesOf(objectQuery.Context, text, command);
+                var keyName = target.Quote(names[names.Count - 2]);
+                var valueName = target.Quote(names[names.Count - 1]);
+                sets.Add(target.Quote(column) + " = (SELECT " + alias + "." + valueName + " FROM (" + text + ") AS " + alias + " WHERE " + target.TableName + "." + target.Quote(target.KeyColumns[0]) + " = " + alias + "." + keyName + ")");
             }
 
             command.CommandText = "UPDATE " + target.TableName + " SET " + string.Join(", ", sets) + " WHERE EXISTS (SELECT 1 FROM (" + keySql.Item1 + ") AS zzz_keys WHERE " + target.KeyJoin(target.TableName, "zzz_keys") + ")";
             return QueryTarget.Run(objectQuery.Context, command, BatchTimeout, Executing);
+        }
+
+        /// <summary>The column names of a statement, read from an empty result of it.</summary>
+        private static List<string> ColumnNamesOf(ObjectContext objectContext, string sql, DbCommand parameters)
+        {
+            var entityConnection = (EntityConnection)objectContext.Connection;
+            var connection = entityConnection.StoreConnection;
+            var wasClosed = connection.State != ConnectionState.Open;
+            if (wasClosed)
+            {
+                connection.Open();
+            }
+
+            try
+            {
+                using (var probe = connection.CreateCommand())
+                {
+                    if (entityConnection.CurrentTransaction != null)
+                    {
+                        probe.Transaction = entityConnection.CurrentTransaction.StoreTransaction;
+                    }
+
+                    probe.CommandText = "SELECT * FROM (" + sql + ") AS zzz_probe WHERE 1 = 0";
+                    foreach (DbParameter parameter in parameters.Parameters)
+                    {
+                        var copy = probe.CreateParameter();
+                        InterceptionContextFactory.CloneWithName(copy, parameter, parameter.ParameterName);
+                        probe.Parameters.Add(copy);
+                    }
+
+                    using (var reader = probe.ExecuteReader())
+                    {
+                        return Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
+                    }
+                }
+            }
+            finally
+            {
+                if (wasClosed)
+                {
+                    connection.Close();
+                }
+            }
         }
 
         private sealed class ParameterReplacer : ExpressionVisitor

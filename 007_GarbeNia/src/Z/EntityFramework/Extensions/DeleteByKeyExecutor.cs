@@ -83,16 +83,34 @@ namespace Z.EntityFramework.Extensions
         /// <summary>Deletes the rows and returns how many were deleted.</summary>
         internal int Execute()
         {
-            if (entities.Count == 0)
-            {
-                return 0;
-            }
+            return entities.Count == 0 ? 0 : Execute(CreateOperation(context));
+        }
 
-            using (var operation = new EntityBulkOperation<T>(context, x => x.UseRowsAffected = true))
+        /// <summary>The delete operation: it counts the rows it deletes.</summary>
+        internal static EntityBulkOperation<T> CreateOperation(DbContext context)
+        {
+            return new EntityBulkOperation<T>(context, x => x.UseRowsAffected = true);
+        }
+
+        /// <summary>Deletes the prepared entities with the given operation (see CreateOperation) and disposes it.</summary>
+        internal int Execute(EntityBulkOperation<T> operation)
+        {
+            using (operation)
             {
+                if (entities.Count == 0)
+                {
+                    return 0;
+                }
+
                 BulkExecutor3.BulkDelete(context, operation, entities);
                 return operation.ResultInfo.RowsAffected;
             }
+        }
+
+        /// <summary>The context of the set, known once Prepare has run.</summary>
+        internal DbContext Context
+        {
+            get { return context; }
         }
 
         internal Task<int> ExecuteAsync(CancellationToken cancellationToken)
