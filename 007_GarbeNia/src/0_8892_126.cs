@@ -12,7 +12,7 @@ internal class BulkOperationRunner2
     {
         // Bulk copy stays enabled and parallel execution is allowed, while the resolution check is
         // turned off.
-        return new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
+        return new BulkExecution { Operation = bulkOperation, BulkCopyAllowed = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
     }
 }
 

@@ -7,7 +7,7 @@ internal class BulkExecutor2
 {
     public virtual List<BulkContext> Execute(GarbeNia.BulkOperation bulkOperation)
     {
-        var s = new BulkExecution() { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = false, ResolutionCheckEnabled = false };
+        var s = new BulkExecution() { Operation = bulkOperation, BulkCopyAllowed = false, ParallelEnabled = false, ResolutionCheckEnabled = false };
         return s.Execute();
     }
 }

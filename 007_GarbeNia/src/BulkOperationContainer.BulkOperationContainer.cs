@@ -17,7 +17,7 @@ internal class BulkExecution
 
     public static int SequenceCounter;
 
-    internal bool BulkCopyDisabled;
+    internal bool BulkCopyAllowed;
 
     internal bool ParallelEnabled;
 
@@ -300,9 +300,9 @@ internal class BulkExecution
             ? Operation.Context.ExpressionColumns
             : Operation.Context.SkippedColumns).Count > 0;
 
-        // Direct copy needs BulkCopyDisabled to be set. It is ruled out by
+        // Direct copy needs BulkCopyAllowed to be set. It is ruled out by
         // DisableSqlBulkCopyDirect and by SkipInsertForInternalFeatures.
-        var canCopyDirect = ((BulkCopyDisabled && !Operation.DisableSqlBulkCopyDirect) & hasColumns) &&
+        var canCopyDirect = ((BulkCopyAllowed && !Operation.DisableSqlBulkCopyDirect) & hasColumns) &&
                             !Operation.InternalOptions.SkipInsertForInternalFeatures;
 
         // On the listed SQL Server providers with check constraints disabled on insert, the
@@ -326,7 +326,7 @@ internal class BulkExecution
         // rules and computed columns.
         var canInsertDirect = Operation.Resolution == default
                               && !fewRecords
-                              && Operation.Context.OutputColumns.Count == 0
+                              && Operation.Context.DefaultColumns.Count == 0
                               && !Operation.RequiresRowsAffectedValidation
                               && !Operation.ForceSelectOutput
                               && !Operation.AllowDuplicateKeys

@@ -17,7 +17,7 @@ internal class BulkOperationExecutor4
         var bulkExecution = new BulkExecution
         {
             Operation = bulkOperation,
-            BulkCopyDisabled = false,
+            BulkCopyAllowed = false,
             ParallelEnabled = false,
             ResolutionCheckEnabled = false
         };

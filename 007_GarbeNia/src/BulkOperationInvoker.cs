@@ -7,6 +7,6 @@ internal class BulkOperationInvoker
 {
     public System.Collections.Generic.List<BulkContext> Execute(GarbeNia.BulkOperation bulkOperation)
     {
-        return new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
+        return new BulkExecution { Operation = bulkOperation, BulkCopyAllowed = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
     }
 }

@@ -8,6 +8,6 @@ internal class BulkOperationRunner
     /// </summary>
     public System.Collections.Generic.List<BulkContext> Execute(GarbeNia.BulkOperation bulkOperation)
     {
-        return new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
+        return new BulkExecution { Operation = bulkOperation, BulkCopyAllowed = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
     }
 }

@@ -23,12 +23,17 @@ internal class CommandHooks : StagingSqlBuilder
         return "SELECT * FROM (VALUES " + string.Join(", ", rows.Select(x => "(" + string.Join(", ", x) + ")")) + ") AS Rows (" + string.Join(", ", columns.Select(StagingName)) + ")";
     }
 
+    /// <summary>
+    /// RETURNING of an INSERT ... SELECT cannot read the staging rows, so the inserted rows come
+    /// back in staging order without their index; PostgreSqlBulkWriter numbers them from the
+    /// batch start.
+    /// </summary>
     public void PrepareInsertCommand(BulkContext context, DbCommand command)
     {
         var columns = InsertColumns(context);
         command.CommandText = "INSERT INTO " + context.Operation.Context.TargetName + " AS DestinationTable (" + InsertNames(columns) + ")\r\n"
             + "SELECT " + InsertValues(columns) + " FROM " + Staging(context, command) + " ORDER BY StagingTable.ZZZ_Index"
-            + (HasOutput(context) ? "\r\nRETURNING " + Output(context, "INSERT", true) : "") + ";";
+            + (HasOutput(context) ? "\r\nRETURNING " + Output(context, "INSERT", false) : "") + ";";
     }
 
     public void PrepareUpdateCommand(BulkContext context, DbCommand command)

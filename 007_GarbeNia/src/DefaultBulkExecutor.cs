@@ -16,7 +16,7 @@ internal class DefaultBulkExecutor
 		var operation = new BulkExecution
 			{
 				Operation = bulkOperation,
-				BulkCopyDisabled = false,
+				BulkCopyAllowed = false,
 				ParallelEnabled = true,
 				ResolutionCheckEnabled = true,
 			};

@@ -11,7 +11,7 @@ internal class EntityLoader
         var t = new BulkExecution
                     {
                         Operation = bulkOperation,
-                        BulkCopyDisabled = false,
+                        BulkCopyAllowed = false,
                         ParallelEnabled = false,
                         ResolutionCheckEnabled = false
                     };

@@ -18,7 +18,7 @@ internal class GuidTableBulkExecutor
 		var operation = new BulkExecution
 		{
 			Operation = bulkOperation,
-			BulkCopyDisabled = true,
+			BulkCopyAllowed = true,
 			ParallelEnabled = true,
 			ResolutionCheckEnabled = false,
 			SuppressDirectInsert = true,

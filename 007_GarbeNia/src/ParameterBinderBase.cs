@@ -88,8 +88,10 @@ internal class ParameterBinderBase : StagingSqlBuilder
 
     /// <summary>
     /// The matched rows are updated, then the others inserted in staging order. With values to
-    /// read back, one table lists the matched rows (UPDATE, by ZZZ_Index) and the inserted ones
-    /// (INSERT, in identity order).
+    /// read back, two result sets follow the shape BulkSqlProvider.FinishMergeCommand reads: the
+    /// rows matched before the insert (UPDATE, with ZZZ_Index), then the inserted rows (INSERT,
+    /// in identity order) or, without an identity, every staged row after the insert (TOCHECK,
+    /// with ZZZ_Index, told apart by the first set).
     /// </summary>
     public void PrepareMergeCommand(BulkContext context, DbCommand command)
     {
@@ -99,12 +101,8 @@ internal class ParameterBinderBase : StagingSqlBuilder
         var update = UpdateColumns(context);
         var output = HasOutput(context);
         var identity = Identity(context);
+        var joined = " FROM " + target + " AS DestinationTable INNER JOIN " + staging + " ON " + KeyJoin(context);
         var sql = "";
-
-        if (output && identity != null)
-        {
-            sql += "SET @zzz_last_id = 0, @zzz_count = 0;\r\n";
-        }
 
         if (update.Count > 0 && !context.Operation.IgnoreOnMergeUpdate)
         {
@@ -113,7 +111,7 @@ internal class ParameterBinderBase : StagingSqlBuilder
 
         if (output)
         {
-            sql += "CREATE TEMPORARY TABLE zzz_matched AS SELECT StagingTable.ZZZ_Index FROM " + target + " AS DestinationTable INNER JOIN " + staging + " ON " + KeyJoin(context) + ";\r\n";
+            sql += "SELECT " + Output(context, "UPDATE", true) + joined + " ORDER BY StagingTable.ZZZ_Index;\r\n";
         }
 
         sql += "INSERT INTO " + target + " (" + InsertNames(columns) + ")\r\nSELECT " + InsertValues(columns) + " FROM " + staging
@@ -121,20 +119,11 @@ internal class ParameterBinderBase : StagingSqlBuilder
 
         if (output)
         {
-            var matched = "SELECT " + Output(context, "UPDATE", true) + ", 0 AS zzz_order FROM " + target + " AS DestinationTable INNER JOIN " + staging + " ON " + KeyJoin(context)
-                + " WHERE StagingTable.ZZZ_Index IN (SELECT ZZZ_Index FROM zzz_matched)";
-            if (identity != null)
-            {
-                sql += "\r\nSET @zzz_last_id = LAST_INSERT_ID(), @zzz_count = ROW_COUNT();"
-                    + "\r\nSELECT * FROM (" + matched + " UNION ALL SELECT " + Output(context, "INSERT", false) + ", NULL AS ZZZ_Index, " + identity + " AS zzz_order FROM " + target + " AS DestinationTable WHERE "
-                    + identity + " >= @zzz_last_id AND " + identity + " < @zzz_last_id + @zzz_count) AS zzz_output ORDER BY zzz_order;";
-            }
-            else
-            {
-                sql += "\r\n" + matched.Replace(" WHERE StagingTable.ZZZ_Index IN (SELECT ZZZ_Index FROM zzz_matched)", "") + ";";
-            }
-
-            sql += "\r\nDROP TEMPORARY TABLE zzz_matched;";
+            // The statement right after the INSERT: LAST_INSERT_ID() is the first identity it
+            // generated and ROW_COUNT() the rows it inserted (0 rows give an empty range).
+            sql += identity != null
+                ? "\r\nSELECT " + Output(context, "INSERT", false) + " FROM " + target + " AS DestinationTable WHERE " + identity + " >= LAST_INSERT_ID() AND " + identity + " < LAST_INSERT_ID() + ROW_COUNT() ORDER BY " + identity + ";"
+                : "\r\nSELECT " + Output(context, "TOCHECK", true) + joined + " ORDER BY StagingTable.ZZZ_Index;";
         }
 
         command.CommandText = sql;

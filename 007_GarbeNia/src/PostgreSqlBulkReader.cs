@@ -6,6 +6,6 @@ internal class PostgreSqlBulkReader
 {
     public List<BulkContext> Execute(BulkOperation bulkOperation)
     {
-        return new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
+        return new BulkExecution { Operation = bulkOperation, BulkCopyAllowed = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
     }
 }

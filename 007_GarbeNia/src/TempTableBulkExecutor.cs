@@ -17,7 +17,7 @@ internal class TempTableBulkExecutor
         var bulkExecution = new BulkExecution
         {
             Operation = bulkOperation,
-            BulkCopyDisabled = true,
+            BulkCopyAllowed = true,
             ParallelEnabled = true,
             ResolutionCheckEnabled = true
         };

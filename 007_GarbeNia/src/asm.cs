@@ -69,7 +69,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         System.Data.IDataReader dataReaderCustom = null;
         // The reader yields the mapped references in the same order as the mapping list, and
         // honours the operation's cancellation token.
-        dataReaderCustom = i.CurrentData.ToDataReader(mapping.Select(p => p.Reference), i.Operation.CancellationToken);
+        dataReaderCustom = (i.CurrentData ?? i.DataSource).ToDataReader(mapping.Select(p => p.Reference), i.Operation.CancellationToken);
         try
         {
             mySqlBulkCopy.WriteToServer(dataReaderCustom);
@@ -257,8 +257,8 @@ internal class LocalInfileChecker
             bulkOperation.Context.SchemaTable.IsLocalInfileEnabled = isEnabled;
         }
 
-        // Bulk copy is disabled when the cached check found LOCAL INFILE off.
-        return (new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = !bulkOperation.Context.SchemaTable.IsLocalInfileEnabled.Value, ParallelEnabled = true, ResolutionCheckEnabled = false }).Execute();
+        // MySqlBulkCopy is allowed only when the cached check found LOCAL INFILE on.
+        return (new BulkExecution { Operation = bulkOperation, BulkCopyAllowed = bulkOperation.Context.SchemaTable.IsLocalInfileEnabled.Value, ParallelEnabled = true, ResolutionCheckEnabled = false }).Execute();
     }
 }
 internal class SchemaInfoProvider : MySqlDialect

@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Linq;
+using MySqlConnector;
+using Npgsql;
+using Xunit;
+
+namespace GarbeNia.Tests
+{
+    /// <summary>A row of the engine tests' table.</summary>
+    public class Member
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int Points { get; set; }
+    }
+
+    /// <summary>
+    /// The bulk engine on PostgreSQL and MariaDB through plain connections, behind the licence gate
+    /// (each action runs BulkOperation.ExecuteBulk). The table p007_member is made anew by each test.
+    /// </summary>
+    public abstract class EngineTests
+    {
+        protected abstract DbConnection Open();
+        protected abstract string CreateTableSql { get; }
+        protected abstract string Table { get; }
+
+        /// <summary>Whether the synchronize deletes the missing rows through a nested operation (MySQL, SQLite) rather than in its own statement (PostgreSQL).</summary>
+        protected virtual bool DeletesThroughNestedOperation => false;
+
+        private DbConnection Fresh()
+        {
+            var connection = Open();
+            Run(connection, "DROP TABLE IF EXISTS " + Table);
+            Run(connection, CreateTableSql);
+            return connection;
+        }
+
+        private static void Run(DbConnection connection, string sql)
+        {
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = sql;
+                command.ExecuteNonQuery();
+            }
+        }
+
+        private List<Member> Read(DbConnection connection)
+        {
+            var rows = new List<Member>();
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT id, name, points FROM " + Table + " ORDER BY id";
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows.Add(new Member { Id = Convert.ToInt32(reader.GetValue(0)), Name = reader.GetString(1), Points = Convert.ToInt32(reader.GetValue(2)) });
+                    }
+                }
+            }
+
+            return rows;
+        }
+
+        private void Execute(DbConnection connection, BulkOperationActionType action, IEnumerable<Member> rows, Action<BulkOperation> options = null)
+        {
+            using (var operation = new BulkOperation { Connection = connection, DestinationTableName = Table, DataSource = rows.ToList() })
+            {
+                // The key is sent for matching and its generated value read back.
+                operation.ColumnMappings.Add("Id", true, ColumnMappingDirectionType.InputOutput);
+                operation.ColumnMappings.Add("Name", false, ColumnMappingDirectionType.Input);
+                operation.ColumnMappings.Add("Points", false, ColumnMappingDirectionType.Input);
+                options?.Invoke(operation);
+                operation.ActionType = action;
+                operation.ExecuteBulk();
+            }
+        }
+
+        private List<Member> Seed(DbConnection connection)
+        {
+            var rows = new List<Member> { new Member { Name = "Ann", Points = 1 }, new Member { Name = "Bob", Points = 2 }, new Member { Name = "Cid", Points = 3 } };
+            Execute(connection, BulkOperationActionType.Insert, rows);
+            return rows;
+        }
+
+        [Fact]
+        public void Insert_returns_the_generated_keys()
+        {
+            using (var connection = Fresh())
+            {
+                var rows = Seed(connection);
+
+                Assert.All(rows, x => Assert.True(x.Id > 0));
+                Assert.Equal(rows.Select(x => x.Id), Read(connection).Select(x => x.Id));
+                Assert.Equal(new[] { "Ann", "Bob", "Cid" }, Read(connection).Select(x => x.Name));
+            }
+        }
+
+        [Fact]
+        public void Update_and_delete_match_rows_by_key()
+        {
+            using (var connection = Fresh())
+            {
+                var rows = Seed(connection);
+
+                Execute(connection, BulkOperationActionType.Update, new[] { new Member { Id = rows[0].Id, Name = "Anna", Points = 10 } });
+                Execute(connection, BulkOperationActionType.Delete, new[] { rows[2] });
+
+                var read = Read(connection);
+                Assert.Equal(new[] { "Anna:10", "Bob:2" }, read.Select(x => x.Name + ":" + x.Points));
+            }
+        }
+
+        [Fact]
+        public void Merge_updates_and_inserts()
+        {
+            using (var connection = Fresh())
+            {
+                var rows = Seed(connection);
+                var merged = new List<Member> { new Member { Id = rows[1].Id, Name = "Bobby", Points = 20 }, new Member { Name = "Dee", Points = 4 } };
+
+                Execute(connection, BulkOperationActionType.Merge, merged);
+
+                Assert.True(merged[1].Id > rows[2].Id);
+                Assert.Equal(new[] { "Ann", "Bobby", "Cid", "Dee" }, Read(connection).Select(x => x.Name));
+            }
+        }
+
+        [Fact]
+        public void Synchronize_merges_and_deletes_the_rest()
+        {
+            using (var connection = Fresh())
+            {
+                var rows = Seed(connection);
+                var wanted = new List<Member> { new Member { Id = rows[1].Id, Name = "Bob", Points = 22 }, new Member { Name = "Eve", Points = 5 } };
+
+                if (!DeletesThroughNestedOperation)
+                {
+                    Execute(connection, BulkOperationActionType.Synchronize, wanted);
+
+                    Assert.Equal(new[] { "Bob:22", "Eve:5" }, Read(connection).Select(x => x.Name + ":" + x.Points));
+                    return;
+                }
+
+                // The merge lands; the delete step is a nested public BulkDelete that checks the
+                // licence again and refuses.
+                var error = Assert.Throws<Exception>(() => Execute(connection, BulkOperationActionType.Synchronize, wanted));
+                Assert.Contains("trial period is expired", error.Message);
+                Assert.Equal(new[] { "Ann:1", "Bob:22", "Cid:3", "Eve:5" }, Read(connection).Select(x => x.Name + ":" + x.Points));
+            }
+        }
+    }
+
+    public class PostgreSqlEngineTests : EngineTests
+    {
+        protected override string Table => "p007_member";
+
+        protected override string CreateTableSql => "CREATE TABLE p007_member (id SERIAL PRIMARY KEY, name TEXT NOT NULL, points INT NOT NULL)";
+
+        protected override DbConnection Open()
+        {
+            var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("BACKEND_PGSQL"));
+            connection.Open();
+            return connection;
+        }
+    }
+
+    public class MariaDbEngineTests : EngineTests
+    {
+        protected override string Table => "p007_member";
+
+        protected override bool DeletesThroughNestedOperation => true;
+
+        protected override string CreateTableSql => "CREATE TABLE p007_member (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(50) NOT NULL, points INT NOT NULL)";
+
+        protected override DbConnection Open()
+        {
+            var connection = new MySqlConnection(Environment.GetEnvironmentVariable("BACKEND_MARIADB"));
+            connection.Open();
+            return connection;
+        }
+    }
+}
