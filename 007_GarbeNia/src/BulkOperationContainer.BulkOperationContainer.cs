@@ -149,7 +149,8 @@ internal class BulkExecution
                     BatchSize = batchSize
                 };
 
-                result = new List<BulkContext> { bulkOperationQuery };
+                // The Batch action stands in for the group's actions, which it runs itself.
+                bulkOperationQueryCollection = new List<BulkContext> { bulkOperationQuery };
             }
 
             if (groupByItemCollection.Count == 1)

@@ -431,7 +431,9 @@ internal class MemberAccessor : ColumnValue
         // afterwards does not change keys already built.
         if (TypeNames.ContainsKey(type) == false)
         {
-            var key = this.ToString();
+            // The raw text keeps the case-insensitive prefix, so "(?i:)name" and "name" get
+            // separate getters.
+            var key = RawText();
             string tableName;
 
             if (string.IsNullOrEmpty(type.AssemblyQualifiedName))
@@ -499,7 +501,19 @@ internal class MemberAccessor : ColumnValue
         return null;
     }
 
+    /// <summary>
+    /// The member path, without the case-insensitive prefix a source name may carry ("(?i:)Name"
+    /// reads as "Name"), so accessors compare by the names the options use.
+    /// </summary>
     public override string ToString()
+    {
+        var text = RawText();
+        return text.StartsWith(GarbeNia.Internal.Accessors.AccessorHelper.CaseInsensitivePrefix, StringComparison.Ordinal)
+            ? text.Substring(GarbeNia.Internal.Accessors.AccessorHelper.CaseInsensitivePrefix.Length)
+            : text;
+    }
+
+    private string RawText()
     {
         // The text is computed once and reused as the cache-key part, so later changes to Path,
         // Lambda or Members do not show here.

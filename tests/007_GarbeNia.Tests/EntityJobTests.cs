@@ -199,5 +199,24 @@ namespace GarbeNia.Tests
                 }
             }
         }
+        [Fact]
+        public void Column_options_choose_the_key_and_the_updated_columns()
+        {
+            using (var context = ShopContext.Create())
+            {
+                Seed(context, "Ann", "Bob");
+                var rows = new[] { new Customer { Name = "Bob", Points = 50 }, new Customer { Name = "Dee", Points = 4 } };
+
+                // Matched by name instead of by key; a matched row keeps its points, a new row gets them.
+                BulkExecutor3.BulkMerge(context, new BehindGateOperation<Customer>(context, x =>
+                {
+                    x.ColumnPrimaryKeyExpression = c => c.Name;
+                    x.IgnoreOnMergeUpdateExpression = c => c.Points;
+                }), rows);
+
+                Assert.Equal(new[] { "Ann:1", "Bob:2", "Dee:4" }, Read(context).Select(x => x.Name + ":" + x.Points));
+                Assert.True(rows[1].Id > 0);
+            }
+        }
     }
 }
