@@ -85,7 +85,26 @@ CREATE TABLE ""Stock"" (""Warehouse"" TEXT NOT NULL, ""ProductId"" INTEGER NOT N
             }
 
             connection.Close();
-            return new ShopContext(connection);
+            return new ShopContext(connection) { file = file };
+        }
+
+        private string file;
+
+        /// <summary>Closes the connection and removes the database file of Create.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing && file != null && File.Exists(file))
+            {
+                try
+                {
+                    File.Delete(file);
+                }
+                catch (IOException)
+                {
+                    // Still open elsewhere (a reading connection of the test); the temp folder keeps it.
+                }
+            }
         }
 
         /// <summary>A new connection to the same database file, for reading without the context's cache.</summary>
