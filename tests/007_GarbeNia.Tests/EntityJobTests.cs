@@ -143,6 +143,24 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public async Task BulkInsertAsync_BulkUpdateAsync_and_BulkDeleteAsync_run_their_jobs()
+        {
+            using (var context = ShopContext.Create())
+            {
+                var customers = new List<Customer> { new Customer { Name = "Ann", Points = 1 }, new Customer { Name = "Bob", Points = 2 } };
+
+                await DbContextExtensions.RunBulkInsertAsync(context, new BehindGateOperation<Customer>(context), customers, CancellationToken.None);
+                Assert.All(customers, x => Assert.True(x.Id > 0));
+
+                customers[0].Points = 10;
+                await DbContextExtensions.RunBulkUpdateAsync(context, new BehindGateOperation<Customer>(context), new[] { customers[0] }, CancellationToken.None);
+                await DbContextExtensions.RunBulkDeleteAsync(context, new BehindGateOperation<Customer>(context), new[] { customers[1] }, CancellationToken.None);
+
+                Assert.Equal(new[] { "Ann:10" }, Read(context).Select(x => x.Name + ":" + x.Points));
+            }
+        }
+
+        [Fact]
         public async Task A_cancelled_token_stops_the_async_job_before_it_writes()
         {
             using (var context = ShopContext.Create())
