@@ -12,7 +12,7 @@ internal class BulkOperationRunner2
     {
         // Bulk copy stays enabled and parallel execution is allowed, while the resolution check is
         // turned off.
-        return new BulkExecution { Operation = bulkOperation, BulkCopyDisabled = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
+        return new BulkExecution { Operation = bulkOperation, BulkCopyAllowed = false, ParallelEnabled = true, ResolutionCheckEnabled = false }.Execute();
     }
 }
 
@@ -28,7 +28,7 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
         DbCommand oracleCommandTemp=null;
 
         if(bulkOperation.IsLoggingEnabled())
-            bulkOperation.LogTracking(oracleCommand);
+            bulkOperation.LogCommandExecuting(oracleCommand);
 
         int executeResult = 0;
         // With a column count the command runs as an array-bound execution of that many rows; with
@@ -42,19 +42,19 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
             {
                 // The wrapped provider command is taken out first, because ExecuteArray is looked
                 // up by reflection on the command's own runtime type.
-                oracleCommandTemp = CommandCloner.Unwrap(oracleCommand);
+                oracleCommandTemp = CommandCloner.GetInnerCommand(oracleCommand);
             
                 executeResult = (int)oracleCommandTemp.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(oracleCommandTemp, new object[] { bulkOperation.Context.ColumnCount });
             }
             else if(bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt)
             {
-                oracleCommandTemp = CommandCloner.Unwrap(oracleCommand);
+                oracleCommandTemp = CommandCloner.GetInnerCommand(oracleCommand);
 
                 executeResult = (int)oracleCommandTemp.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(oracleCommandTemp, new object[] { bulkOperation.Context.ColumnCount });
             }
             else if(bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged)
             {
-                oracleCommandTemp = CommandCloner.Unwrap(oracleCommand);
+                oracleCommandTemp = CommandCloner.GetInnerCommand(oracleCommand);
                 
                 executeResult = (int)oracleCommandTemp.GetType().GetMethodCore("ExecuteArray", new Type[] { typeof(int) }).Invoke(oracleCommandTemp, new object[] { bulkOperation.Context.ColumnCount });
             }
@@ -69,14 +69,14 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
         
         // The row count is logged only after execution succeeds; an exception skips this log.
         if (bulkOperation.IsLoggingEnabled())
-            bulkOperation.LogTracking(oracleCommand, executeResult.ToString());
+            bulkOperation.LogCommandExecuted(oracleCommand, executeResult.ToString());
         
         return executeResult;
     }
 
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new ManagedConnectionOpener(context.BulkOperation);
+        return new ManagedConnectionOpener(context.Operation);
     }
 }
 
@@ -93,19 +93,19 @@ internal class InformationSchemaProvider : OracleSchemaReader
         try
         {
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogTracking(command);
+                bulkOperation.LogCommandExecuting(command);
             
             DbDataReader dataReader = command.ExecuteReader(commandBehavior);
             
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogTracking(command, "SqlDataReader");
+                bulkOperation.LogCommandExecuted(command, "SqlDataReader");
             
             return dataReader;
         }
         catch (DbException ex)
         {
             if(bulkOperation.IsLoggingEnabled())
-                bulkOperation.LogTracking(ex);
+                bulkOperation.LogError(ex);
             // The exception is rethrown unchanged after logging so callers see the original error.
             throw;
         }
@@ -156,7 +156,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
         return '"' + name + '"';
     }
 
-    internal InformationSchema.Table GetTable(bool allowCache, params string[] names)
+    internal GarbeNia.Internal.InformationSchema.Table GetTable(bool allowCache, params string[] names)
     {
         // fix name
         names = names.Select(UnwrapSubsetName).ToArray();
@@ -169,7 +169,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
             return null;
 
         // fill information
-        var tableSchemaDictionary = new Dictionary<string, InformationSchema.Table>();
+        var tableSchemaDictionary = new Dictionary<string, GarbeNia.Internal.InformationSchema.Table>();
         using(var connection = new ManagedConnectionOpener(CurrentOperation))
         {
             var tableSchemas = LoadSchemaTables(connection, names);
@@ -183,20 +183,20 @@ internal class InformationSchemaProvider : OracleSchemaReader
             var tableSchema = tableSchemaAssociation.Value;
 
             if (tableSchema.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                tableSchema.Columns.Add(new InformationSchema.Column { Name = ("columnIntTest") });
+                tableSchema.Columns.Add(new GarbeNia.Internal.InformationSchema.Column { Name = ("columnIntTest") });
 
             foreach (var column in tableSchema.Columns)
             {
                 // Exact-case names must be unique here, since Add throws on a repeated key.
-                tableSchema.AllColumnsByName.Add(column.Name, column);
+                tableSchema.ColumnsByName.Add(column.Name, column);
 
                 // Names that differ only by case fall into the duplicate list, and the first
                 // column seen keeps the case-insensitive entry.
-                bool isDuplicate = tableSchema.AllColumnsByNameInsensitive.ContainsKey(column.Name);
+                bool isDuplicate = tableSchema.ColumnsByNameInsensitive.ContainsKey(column.Name);
                 if (isDuplicate)
-                    tableSchema.AllColumnsDuplicateName.Add(column.Name);
+                    tableSchema.DuplicateNames.Add(column.Name);
                 else
-                    tableSchema.AllColumnsByNameInsensitive.Add(column.Name, column);
+                    tableSchema.ColumnsByNameInsensitive.Add(column.Name, column);
             }
 
             // When the cache is disabled the schema is still built and returned, just not stored.
@@ -218,9 +218,9 @@ internal class InformationSchemaProvider : OracleSchemaReader
     /// <summary>
     /// This method must query the database to determine the column attribute and schema information of the table.
     /// </summary>
-    internal List<InformationSchema.Table> LoadSchemaTables(ManagedConnectionOpener connection, params string[] names)
+    internal List<GarbeNia.Internal.InformationSchema.Table> LoadSchemaTables(ManagedConnectionOpener connection, params string[] names)
     {
-        var listResult = new List<InformationSchema.Table>();
+        var listResult = new List<GarbeNia.Internal.InformationSchema.Table>();
         foreach(var name in names)
         {
             // fill from query
@@ -250,7 +250,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
                         {
                             var column = new GarbeNia.Internal.InformationSchema.Column
                             {
-                                HashName = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]),
+                                Alias = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]),
                                 EscapedName = "\"" + row["ColumnName"] + "\"",
                                 Name = row["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
@@ -322,7 +322,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
         return listResult;
     }
 
-    internal override InformationSchema.Table GetTableSchema()
+    internal override GarbeNia.Internal.InformationSchema.Table GetSubsetTable()
     {
         return GetTable(false, CurrentOperation.Context.TargetName);
     }

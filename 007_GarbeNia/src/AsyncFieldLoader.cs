@@ -171,9 +171,9 @@ internal partial class AsyncFieldLoader
 
         try
         {
-            if (!BulkFeatureFlags.mmu(ProviderType.SqlServer, true, false, false, true))
+            if (!BulkFeatureFlags.IsProviderEnabled(ProviderType.SqlServer, true, false, false, true))
             {
-                throw new Exception(BulkFeatureFlags.mmw(ProviderType.SqlServer, true, false, false));
+                throw new Exception(BulkFeatureFlags.GetProviderErrorMessage(ProviderType.SqlServer, true, false, false));
             }
 
             // Validation runs before any state is touched or any connection is opened, so invalid
@@ -196,7 +196,7 @@ internal partial class AsyncFieldLoader
             }
 
             var contextState = getObjectContext(objectContext);
-            connectEntityConnection(contextState, DatabaseExtensions.GetEntityConnection(dbContext.Database));
+            connectEntityConnection(contextState, Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(dbContext.Database));
             // The flag is cleared on the context state before the bulk target is built from it.
             flagSetter(contextState, false);
             bulkTarget = bulkTargetFactory(contextState);
@@ -241,7 +241,7 @@ internal partial class AsyncFieldLoader
             var commands = SortInBatches();
 
             batchState.ResultsByKey = new Dictionary<int, object>();
-            batchState.div = commandFactory();
+            batchState.Results = commandFactory();
 
             // When this method opens the connection it also owns its transaction: it enlists in an
             // ambient System.Transactions transaction if one exists, or otherwise starts its own,
@@ -258,17 +258,17 @@ internal partial class AsyncFieldLoader
                 }
                 else
                 {
-                    trans = DatabaseExtensions.cfz(dbContext.Database, BatchOptions?.fjx);
+                    trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.IsolationLevel);
                 }
             }
-            else if (DatabaseExtensions.GetDbTransaction(dbContext.Database) == null)
+            else if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(dbContext.Database) == null)
             {
-                trans = DatabaseExtensions.cfz(dbContext.Database, BatchOptions?.fjx);
+                trans = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(dbContext.Database, BatchOptions?.IsolationLevel);
             }
 
             if (ProviderSupport.IsSupported(ProviderType.SqlServer))
             {
-                throw new Exception(BulkFeatureFlags.mmy("ERROR_0013: You currently use an illegal license, LicenseName:{0}; LicenseKey:{1}. If you would like to help us and make this project better, please purchase a legal license: https://vendor.example/pricing. Otherwise, you can use for free the library by downloading the latest version at the beginning of every month."));
+                throw new Exception(BulkFeatureFlags.FormatLicenseError("ERROR_0013: You currently use an illegal license, LicenseName:{0}; LicenseKey:{1}. If you would like to help us and make this project better, please purchase a legal license: https://vendor.example/pricing. Otherwise, you can use for free the library by downloading the latest version at the beginning of every month."));
             }
 
             try
@@ -283,7 +283,7 @@ internal partial class AsyncFieldLoader
                     if (cmds.Count == 1)
                     {
                         lastCommand = cmds[0];
-                        var rowsAffectedSingle = getRowCount(lastCommand, batchState.ResultsByKey, batchState.div);
+                        var rowsAffectedSingle = getRowCount(lastCommand, batchState.ResultsByKey, batchState.Results);
                         setRowCount(bulkTarget, rowsAffectedSingle, lastCommand);
                         continue;
                     }
@@ -339,7 +339,7 @@ internal partial class AsyncFieldLoader
                                     if (isNewPolyCommand)
                                     {
                                         cmdSet.SetInfo(command.Connection, command.Transaction);
-                                        cmdSet.eue = command;
+                                        cmdSet.OriginalCommand = command;
                                     }
 
                                     if (!hasRowCountClause(getCommandTree(pair.ItemType)))
@@ -364,7 +364,7 @@ internal partial class AsyncFieldLoader
                                         cmdSet = null;
                                     }
 
-                                    var rowsAffectedStored = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.div);
+                                    var rowsAffectedStored = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
                                     setRowCount(bulkTarget, rowsAffectedStored, pair.Key);
                                 }
 
@@ -378,7 +378,7 @@ internal partial class AsyncFieldLoader
                             cmdSet.Execute();
                             cmdSet = null;
                         }
-                        var rowsAffected = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.div);
+                        var rowsAffected = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
                         setRowCount(bulkTarget, rowsAffected, pair.Key);
                     }
                     // The last open set of a batch has to be executed here, because the loop only
@@ -390,7 +390,7 @@ internal partial class AsyncFieldLoader
                 }
                 // Remaining rows are flushed before the count is read, so the returned total
                 // covers every command that ran.
-                FlushRows(bulkTarget, batchState.div);
+                FlushRows(bulkTarget, batchState.Results);
                 var rowAffectedCount = GetAffectedCount(bulkTarget);
                 // Commit happens only for a transaction started here; when the caller owns the
                 // transaction or an ambient one is enlisted, committing is left to them.

@@ -1326,7 +1326,7 @@ internal class BulkExecutor3
                         // automatic and SynchronizeKeepidentity is off.
                         if (@this.AutoMapOutputDirection)
                         {
-                            if (!@this.SynchronizeKeepidentity)
+                            if (!@this.SynchronizeKeepIdentity)
                             {
                                 columnMapping.Direction = ColumnMappingDirectionType.Output;
                             }
@@ -1382,7 +1382,7 @@ internal class BulkExecutor3
                         {
                             // Identity keys are read back instead of sent, unless
                             // SynchronizeKeepidentity is set.
-                            columnMapping.Direction = !@this.SynchronizeKeepidentity && propertyRef.Property.StoreGeneratedPattern == "Identity" ? notIdentity : identity;
+                            columnMapping.Direction = !@this.SynchronizeKeepIdentity && propertyRef.Property.StoreGeneratedPattern == "Identity" ? notIdentity : identity;
                         }
                     }
                 }
@@ -1816,9 +1816,9 @@ internal class BulkExecutor3
                 // bases such as object end the chain without adding entries. The lookup is by Name
                 // alone, so mapped types with the same name in different namespaces resolve to the
                 // same schema entry.
-                if (DbContextExtensions.GetModel(@this).ConceptualModel.EntityTypesByName.ContainsKey(currentType.Name))
+                if (DbContextExtensions.GetModel(@this).ConceptualModel.EntityTypesDictionary.ContainsKey(currentType.Name))
                 {
-                    hierarchy.Add(new Tuple<Type, SchemaEntityType>(currentType, model.ConceptualModel.EntityTypesByName[currentType.Name]));
+                    hierarchy.Add(new Tuple<Type, SchemaEntityType>(currentType, model.ConceptualModel.EntityTypesDictionary[currentType.Name]));
                 }
 
                 currentType = currentType.BaseType;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -16,7 +17,7 @@ internal class BulkExecution
 
     public static int SequenceCounter;
 
-    internal bool BulkCopyDisabled;
+    internal bool BulkCopyAllowed;
 
     internal bool ParallelEnabled;
 
@@ -76,7 +77,7 @@ internal class BulkExecution
     public List<BulkContext> Execute()
     {
         var groupByItemCollection =
-            new List<List<BulkDataWriter>> { new List<BulkDataWriter> { Operation.Context.Source } };
+            new List<List<BulkDataWriter>> { new List<BulkDataWriter> { Operation.Context.Metadata } };
         var result = new List<BulkContext>();
 
         // Parallel splitting happens before the actions are built. Each resulting group then gets
@@ -144,11 +145,12 @@ internal class BulkExecution
                 {
                     Kind = ActionKind.Batch,
                     Actions = bulkOperationQueryCollection,
-                    DataWriter = Operation.Context.Source,
+                    DataSource = Operation.Context.Metadata,
                     BatchSize = batchSize
                 };
 
-                result = new List<BulkContext> { bulkOperationQuery };
+                // The Batch action stands in for the group's actions, which it runs itself.
+                bulkOperationQueryCollection = new List<BulkContext> { bulkOperationQuery };
             }
 
             if (groupByItemCollection.Count == 1)
@@ -184,7 +186,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter
+                DataSource = dataWriter
             });
         }
 
@@ -203,8 +205,8 @@ internal class BulkExecution
         // with TemporaryTableMinRecord 20, a 5-row delete qualifies and a 20-row delete does not.
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -239,7 +241,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -267,14 +269,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             // With TemporaryTablePersist set, no drop is planned, so the table outlives this
             // operation.
@@ -293,15 +295,15 @@ internal class BulkExecution
 
     public bool CanUseBulkCopy()
     {
-        // When UseCheckConstraintFilter is set, only the check-constraint columns count. With no
-        // columns, direct bulk copy is never chosen.
-        var hasColumns = (Operation.UseCheckConstraintFilter
-            ? Operation.Context.CheckConstraintColumns
-            : Operation.Context.Columns).Count > 0;
+        // The insert columns count: with InsertKeepIdentity the list that includes the identity,
+        // otherwise the plain insert list. With no columns, direct bulk copy is never chosen.
+        var hasColumns = (Operation.InsertKeepIdentity
+            ? Operation.Context.ExpressionColumns
+            : Operation.Context.SkippedColumns).Count > 0;
 
-        // Direct copy needs BulkCopyDisabled to be set. It is ruled out by
+        // Direct copy needs BulkCopyAllowed to be set. It is ruled out by
         // DisableSqlBulkCopyDirect and by SkipInsertForInternalFeatures.
-        var canCopyDirect = ((BulkCopyDisabled && !Operation.DisableSqlBulkCopyDirect) & hasColumns) &&
+        var canCopyDirect = ((BulkCopyAllowed && !Operation.DisableSqlBulkCopyDirect) & hasColumns) &&
                             !Operation.InternalOptions.SkipInsertForInternalFeatures;
 
         // On the listed SQL Server providers with check constraints disabled on insert, the
@@ -312,12 +314,12 @@ internal class BulkExecution
                                                  Operation.Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
                                                  Operation.Provider == ProviderType.MiniProfilerSqlServer);
 
-        var hasBulkCopyOption = !Operation.IgnoreMappingErrors && Operation.BulkCopyOptionsOverride.HasValue;
+        var hasBulkCopyOption = !Operation.IgnoreMappingErrors && Operation.SqlBulkCopyOptions.HasValue;
 
         // A known row count below TemporaryTableMinRecord blocks direct insert unless
         // SuppressDirectInsert is set. A count of -1 is treated as unknown, not small.
-        var fewRecords = Operation.Context.Source.Count != -1 &&
-                         Operation.Context.Source.Count < Operation.TemporaryTableMinRecord &&
+        var fewRecords = Operation.Context.Metadata.Count != -1 &&
+                         Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord &&
                          !SuppressDirectInsert;
 
         // Direct insert is only possible when nothing needs rows read back or checked per row.
@@ -325,19 +327,19 @@ internal class BulkExecution
         // rules and computed columns.
         var canInsertDirect = Operation.Resolution == default
                               && !fewRecords
-                              && Operation.Context.OutputColumns.Count == 0
+                              && Operation.Context.DefaultColumns.Count == 0
                               && !Operation.RequiresRowsAffectedValidation
                               && !Operation.ForceSelectOutput
                               && !Operation.AllowDuplicateKeys
                               && !Operation.UsePostgreSqlInsertOverridingSystemValue
                               && !Operation.UsePostgreSqlInsertOverridingUserValue
-                              && !Operation.Context.HasConcurrency
+                              && !Operation.Context.IsTransactional
                               && Operation.RetryCount == 0
                               && string.IsNullOrEmpty(Operation.InsertPrimaryKeyAndFormula)
                               && string.IsNullOrEmpty(Operation.InsertStagingTableFilterFormula)
                               && string.IsNullOrEmpty(Operation.InsertNotMatchedAndFormula)
                               && !Operation.ValidateNoDuplicateKey
-                              && !Operation.Context.Mapping.HasComputed;
+                              && !Operation.Context.ReadOnlyColumns.Any(x => x.IsComputed);
 
         var result = canCopyDirect;
 
@@ -355,8 +357,8 @@ internal class BulkExecution
     {
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -399,7 +401,7 @@ internal class BulkExecution
                 Kind = ActionKind.BulkCopy,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter
+                DataSource = dataWriter
             });
         }
 
@@ -419,7 +421,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -461,7 +463,7 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             // For internal features, the plan stops after filling the table. No validation, apply
             // or drop step is added, so the table remains for a later step to use.
@@ -472,7 +474,7 @@ internal class BulkExecution
                     result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
                 }
 
-                result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+                result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
                 if (!Operation.TemporaryTablePersist)
                 {
@@ -492,8 +494,8 @@ internal class BulkExecution
     {
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -524,7 +526,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -545,14 +547,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             if (!Operation.TemporaryTablePersist)
             {
@@ -573,13 +575,13 @@ internal class BulkExecution
         // ParallelMinRecord, where 0 means no minimum. Synchronize never runs in parallel.
         if (ParallelEnabled && Operation.DisableSourceCopy)
         {
-            if (Operation.ParallelMinRecord == 0 || Operation.Context.Source.Count > Operation.ParallelMinRecord)
+            if (Operation.ParallelMinRecord == 0 || Operation.Context.Metadata.Count > Operation.ParallelMinRecord)
             {
                 // Ceiling division gives the number of batches. For example, 10500 rows at
                 // BatchSize 1000 give 11 batches, which must exceed ParallelMinBatchSize.
                 // BatchSize must be nonzero when ParallelBatchByTask is nonzero.
                 if (Operation.ParallelBatchByTask == 0 ||
-                    (Operation.Context.Source.Count + Operation.Context.BatchSize - 1) / Operation.Context.BatchSize > Operation.ParallelMinBatchSize)
+                    (Operation.Context.Metadata.Count + Operation.Context.BatchSize - 1) / Operation.Context.BatchSize > Operation.ParallelMinBatch)
                 {
                     return Operation.ActionType != BulkOperationActionType.Synchronize;
                 }
@@ -624,9 +626,9 @@ internal class BulkExecution
                 {
                     // This loop only ends if ReadBatch moves Position forward. It stops once
                     // Position reaches Count - 1.
-                    while (dataWriter.Position < dataWriter.Count - 1)
+                    while (dataWriter.Position2 < dataWriter.Count - 1)
                     {
-                        result.Add(new List<BulkDataWriter> { dataWriter.ReadBatch(batchSize) });
+                        result.Add(new List<BulkDataWriter> { dataWriter.Take(batchSize) });
                     }
                 }
                 else
@@ -665,7 +667,7 @@ internal class BulkExecution
                     Kind = ActionKind.Execute,
                     Operation = Operation,
                     BatchSize = Operation.Context.BatchSize,
-                    DataWriter = dataWriter,
+                    DataSource = dataWriter,
                     TemporaryTableName = temporaryTableName
                 });
                 continue;
@@ -676,14 +678,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             if (!Operation.TemporaryTablePersist)
             {
@@ -739,9 +741,9 @@ internal class BulkExecution
             {
                 if (dataWriter.Count > batchSize)
                 {
-                    while (dataWriter.Position < dataWriter.Count - 1)
+                    while (dataWriter.Position2 < dataWriter.Count - 1)
                     {
-                        batch.Add(dataWriter.ReadBatch(batchSize));
+                        batch.Add(dataWriter.Take(batchSize));
                     }
                 }
                 else
@@ -807,6 +809,12 @@ internal class BulkExecution
             temporaryTableNameTemplate = temporaryTableNameTemplate.Substring(0, Math.Min(temporaryTableNameTemplate.Length, 30));
         }
 
+        if (bulkOperation.UseTemporaryTablePrefix)
+        {
+            // A leading # (a SQL Server temporary table) stays first.
+            temporaryTableNameTemplate = temporaryTableNameTemplate.StartsWith("#") ? "#" + bulkOperation.TemporaryTablePrefix + temporaryTableNameTemplate.Substring(1) : bulkOperation.TemporaryTablePrefix + temporaryTableNameTemplate;
+        }
+
         // The schema prefix is added before placeholder substitution, so a placeholder in either
         // part is still found.
         temporaryTableNameTemplate = string.IsNullOrEmpty(Operation.TemporaryTableSchemaName) ? temporaryTableNameTemplate : Operation.TemporaryTableSchemaName + "." + temporaryTableNameTemplate;
@@ -840,7 +848,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter
+                DataSource = dataWriter
             });
         }
 
@@ -855,8 +863,8 @@ internal class BulkExecution
     {
         var useWorkingTable = !ResolutionCheckEnabled
                               || (Operation.Resolution == default
-                                  && Operation.Context.Source.Count != -1
-                                  && Operation.Context.Source.Count < Operation.TemporaryTableMinRecord
+                                  && Operation.Context.Metadata.Count != -1
+                                  && Operation.Context.Metadata.Count < Operation.TemporaryTableMinRecord
                                   && !Operation.ValidateNoDuplicateKey)
                               || Operation.Resolution == ResolutionType.WorkingTable;
 
@@ -889,7 +897,7 @@ internal class BulkExecution
                 Kind = ActionKind.Execute,
                 Operation = Operation,
                 BatchSize = Operation.Context.BatchSize,
-                DataWriter = dataWriter,
+                DataSource = dataWriter,
                 TemporaryTableName = temporaryTableName
             });
         }
@@ -914,14 +922,14 @@ internal class BulkExecution
                 result.Add(new BulkContext { Kind = ActionKind.CreateTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.InsertTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, DataSource = dataWriter });
 
             if (Operation.ValidateNoDuplicateKey)
             {
                 result.Add(new BulkContext { Kind = ActionKind.ValidateDuplicateKey, Operation = Operation, TemporaryTableName = temporaryTableName });
             }
 
-            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataWriter = dataWriter });
+            result.Add(new BulkContext { Kind = ActionKind.ExecuteFromTemporaryTable, Operation = Operation, TemporaryTableName = temporaryTableName, BatchSize = Operation.Context.BatchSize, DataSource = dataWriter });
 
             if (!Operation.TemporaryTablePersist)
             {

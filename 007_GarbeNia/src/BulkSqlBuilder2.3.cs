@@ -21,18 +21,18 @@ internal partial class BulkSqlBuilder2
                 // prefixes from the column list are rewritten to "DestinationTable." because there
                 // is no OUTPUT pseudo-table in a plain SELECT. With no rows to return, the output
                 // list is the literal 1.
-                string insertCountQuery = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.DRALAVEL_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;".Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", flag ? GetColumnList(bulkContext) : "1").Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(bulkContext)).Replace("INSERTED.", "DestinationTable.");
+                string insertCountQuery = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;".Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", flag ? GetColumnList(bulkContext) : "1").Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(bulkContext)).Replace("INSERTED.", "DestinationTable.");
                 CommandSql = insertCountQuery;
             } else
             {
                 // Three shapes: a MERGE with OUTPUT when rows must come back, a MERGE without
                 // OUTPUT when the schema asks for MERGE, otherwise a plain UPDATE ... FROM join.
                 // Only the UPDATE form uses @(IsTablock); the MERGE forms use @(IsLock).
-                string mergeQuery = flag ? "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;" : bulkOperation.Context.SchemaTable.UseMergeStatement ? "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n@(Model.QueryHint)\r\n;" : "UPDATE DestinationTable\r\nSET     @(Model.UpdateSetStagingNames)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nINNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJoin) @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) \r\n@(Model.QueryHint)\r\n;";
+                string mergeQuery = flag ? "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;" : bulkOperation.Context.SchemaTable.UseMergeStatement ? "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n@(Model.QueryHint)\r\n;" : "UPDATE DestinationTable\r\nSET     @(Model.UpdateSetStagingNames)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nINNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJoin) @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) \r\n@(Model.QueryHint)\r\n;";
                 // The row-number condition keeps only the first staging row per key, so a key
                 // repeated in the batch updates the target once. An empty QueryHint removes the
                 // placeholder.
-                mergeQuery = mergeQuery.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(bulkContext)).Replace("@(Model.ConcurrencyCondition)", BuildJoinCondition(bulkContext)).Replace("@(Model.UpdateSetStagingNames)", BuildOutputColumns(bulkContext)).Replace("@(Model.RowNumberCondition)", bulkOperation.UseRowNumberCondition ? "AND DRALAVEL_Row_Number = 1 " : "").Replace("@(Model.QueryHint)", bulkOperation.QueryHint ?? "");
+                mergeQuery = mergeQuery.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(bulkContext)).Replace("@(Model.ConcurrencyCondition)", BuildJoinCondition(bulkContext)).Replace("@(Model.UpdateSetStagingNames)", BuildOutputColumns(bulkContext)).Replace("@(Model.RowNumberCondition)", bulkOperation.UseRowNumberCondition ? "AND ZZZ_Row_Number = 1 " : "").Replace("@(Model.QueryHint)", bulkOperation.QueryHint ?? "");
                 if (flag)
                 {
                     mergeQuery = mergeQuery.Replace("@(Model.OutputDeleted)", BuildOutputSelect(bulkContext)).Replace("@(Model.OutputInserted)", GetColumnList(bulkContext));
@@ -72,7 +72,7 @@ internal partial class BulkSqlBuilder2
     /// </summary>
     public void BindParameters(BulkContext bulkContext, DbCommand dbCommand)
     {
-        if (bulkContext.Kind == ActionKind.ParameterValues)
+        if (bulkContext.Kind == ActionKind.Execute)
         {
             BindEntityParameters(bulkContext, dbCommand);
         } else
@@ -90,21 +90,21 @@ internal partial class BulkSqlBuilder2
     {
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
         List<ColumnMappingState> source = bulkOperation.ActionType == GarbeNia.BulkOperationActionType.Delete ? (bulkOperation.Context.AliasedColumns.Count > 0 ? bulkOperation.Context.AliasedColumns : bulkOperation.Context.ReorderedColumns) : bulkOperation.Context.AddedColumns;
-        SqlBulkProvider.MarkGeographyColumns(bulkOperation, source);
-        for (int iBulkIndex = bulkContext.StartIndex; iBulkIndex <= bulkContext.EndIndex; iBulkIndex++)
+        GarbeNia.SqlBulkProvider.MarkGeographyColumns(bulkOperation, source);
+        for (int iBulkIndex = bulkContext.CurrentIndex; iBulkIndex <= bulkContext.MaxIndex; iBulkIndex++)
         {
             // The reader advances once per row before columns are read, so it must be positioned
             // just before StartIndex.
-            bulkContext.Reader.Advance();
+            bulkContext.CurrentData.MoveNext();
             for (int num = 0; num < source.Count; num++)
             {
                 ColumnMappingState mappingMemberReader = source[num];
                 // Example: StartIndex 100, row 102, column 3. With the batch index in the name,
                 // the suffix is "102_3". Without it the suffix is "2_3", so a command prepared
                 // once can be reused for any batch of the same size.
-                string rowSuffix = bulkOperation.UseBatchIndexInParameterNames ? iBulkIndex + "_" : (iBulkIndex - bulkContext.StartIndex) + "_";
+                string rowSuffix = bulkOperation.UseBatchIndexInParameterNames ? iBulkIndex + "_" : (iBulkIndex - bulkContext.CurrentIndex) + "_";
                 string parameterName = "@" + bulkOperation.ParameterPrefix + rowSuffix + num + bulkOperation.CommandParameterSuffix;
-                object obj = bulkContext.Reader.GetValue(mappingMemberReader.Reference);
+                object obj = bulkContext.CurrentData.GetValue(mappingMemberReader.Reference);
                 if (obj != null)
                 {
                     // NetTopologySuite geometries are sent as SQL Server bytes through a VarBinary
@@ -182,15 +182,15 @@ internal partial class BulkSqlBuilder2
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
         // The start/end parameter names carry StartIndex only when batch indexes are used in
         // names, matching the names bound per row.
-        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.StartIndex + "_" : "";
-        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexStart" + bulkOperation.CommandParameterSuffix].Value = bulkContext.StartIndex;
-        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexEnd" + bulkOperation.CommandParameterSuffix].Value = bulkContext.EndIndex;
+        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.CurrentIndex + "_" : "";
+        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexStart" + bulkOperation.CommandParameterSuffix].Value = bulkContext.CurrentIndex;
+        dbCommand.Parameters["@" + bulkOperation.ParameterPrefix + suffix + "IndexEnd" + bulkOperation.CommandParameterSuffix].Value = bulkContext.MaxIndex;
     }
 
     public void BindBatchRangeParameters(BulkContext bulkContext, DbCommand dbCommand)
     {
         GarbeNia.BulkOperation bulkOperation = bulkContext.Operation;
-        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.StartIndex + "_" : "";
+        string suffix = bulkOperation.UseBatchIndexInParameterNames ? bulkContext.CurrentIndex + "_" : "";
         string startParamName = "@" + bulkOperation.ParameterPrefix + suffix + "IndexStart" + bulkOperation.CommandParameterSuffix;
         string paramName = "@" + bulkOperation.ParameterPrefix + suffix + "IndexEnd" + bulkOperation.CommandParameterSuffix;
         // This binds the widest range, 0 to int.MaxValue, so the statement covers every staged row
@@ -231,9 +231,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.SpatialColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchClause)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.UpdateMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.UpdateMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.UpdateMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.UpdateMatchedAndFormula + " ) ";
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {
@@ -247,9 +247,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.RowVersionColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchCondition)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.MergeMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.MergeMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.MergeMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.MergeMatchedAndFormula + " ) ";
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize)
             {
@@ -263,9 +263,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.CustomSourceColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchPredicate)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.SynchronizeMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.SynchronizeMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.SynchronizeMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.SynchronizeMatchedAndFormula + " ) ";
                 }
             } else if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Delete)
             {
@@ -279,9 +279,9 @@ internal partial class BulkSqlBuilder2
                     JoinConditionSql = JoinConditionSql + " AND (" + string.Join(" OR ", bulkContext.Operation.Context.FixedLengthColumns.Select(ColumnSqlFormatters.Instance.NotEqualOrNullMismatchTest)) + ")";
                 }
 
-                if (!string.IsNullOrEmpty(bulkContext.Operation.DeleteMatchedConditionFormula))
+                if (!string.IsNullOrEmpty(bulkContext.Operation.DeleteMatchedAndFormula))
                 {
-                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.DeleteMatchedConditionFormula + " ) ";
+                    JoinConditionSql = JoinConditionSql + " AND ( " + bulkContext.Operation.DeleteMatchedAndFormula + " ) ";
                 }
             }
         }

@@ -12,7 +12,7 @@ partial class BulkSqlBuilder2
 		{
 			// Each action type excludes columns by its own trait and its own ignore flag; a column
 			// excluded for one action type can still be inserted by another.
-			if (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Insert && (i.IsIndexed || i.Mapping != null && i.Mapping.IgnoreOnInsert) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsReadOnly || i.Mapping != null && i.Mapping.IgnoreOnMergeInsert) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsOutput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert))
+			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Insert && (i.IsIndexed || i.Mapping != null && i.Mapping.IgnoreOnInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsReadOnly || i.Mapping != null && i.Mapping.IgnoreOnMergeInsert) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsOutput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert))
 			{
 				return false;
 			}
@@ -22,20 +22,20 @@ partial class BulkSqlBuilder2
 		internal string ResolveInsertValue(ColumnMappingState i)
 		{
 			// An InsertFormula replaces the column value outright and skips default resolution.
-			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.InsertFormula))
+			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaInsert))
 			{
-				return i.Mapping.InsertFormula;
+				return i.Mapping.FormulaInsert;
 			}
 
 			// A column-level Null setting always applies; the operation-level Null setting only
 			// applies when the column has no mapping or leaves its resolution at Default.
-			if ((Context.BulkOperation.DefaultValueResolution == DefaultValueResolutionType.Null && (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default)) || (i.Mapping != null && i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Null))
+			if ((Context.Operation.DefaultValueResolution == DefaultValueResolutionType.Null && (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default)) || (i.Mapping != null && i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Null))
 			{
 				// A default from the mapping is preferred over the schema default; the sentinel
 				// value means the schema column has no default, so the raw column is used.
 				if ((i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.DefaultValueSql)) || i.SchemaColumn.DefaultValueSql != "ZZZ_NO_DEFAULT")
 				{
-					var resolvedDefaultValueResolution = (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default) ? Context.BulkOperation.DefaultValueResolution : i.Mapping.DefaultValueResolution;
+					var resolvedDefaultValueResolution = (i.Mapping == null || i.Mapping.DefaultValueResolution == DefaultValueResolutionType.Default) ? Context.Operation.DefaultValueResolution : i.Mapping.DefaultValueResolution;
 
 					if (resolvedDefaultValueResolution == DefaultValueResolutionType.Null)
 					{
@@ -138,7 +138,7 @@ partial class BulkSqlBuilder2
 		{
 			// This mirrors the insert rule: the exclusion applies only when the action type paired
 			// with the trait or ignore flag is the one running.
-			if (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && (i.IsForeignKey || i.Mapping != null && i.Mapping.IgnoreOnUpdate) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsSkipped || i.Mapping != null && i.Mapping.IgnoreOnMergeUpdate) || Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsInput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeUpdate))
+			if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && (i.IsForeignKey || i.Mapping != null && i.Mapping.IgnoreOnUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && (i.IsSkipped || i.Mapping != null && i.Mapping.IgnoreOnMergeUpdate) || Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && (i.IsInput || i.Mapping != null && i.Mapping.IgnoreOnSynchronizeUpdate))
 			{
 				return false;
 			}
@@ -149,17 +149,17 @@ partial class BulkSqlBuilder2
 		{
 			// An UpdateFormula takes precedence over every coalesce rule, so the formula text is
 			// written after the assignment as given.
-			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.UpdateFormula))
+			if (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate))
 			{
-				return i.DbTypeName + " = " + i.Mapping.UpdateFormula;
+				return i.DbTypeName + " = " + i.Mapping.FormulaUpdate;
 			}
-			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.BulkOperation.OnUpdateUseCoalesce) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.BulkOperation.OnMergeUpdateUseCoalesce) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.BulkOperation.OnSynchronizeUpdateUseCoalesce) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsEncrypted) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.IsRowVersion) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsHierarchyId)))
+			else if ((i.Mapping != null && i.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull) || ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesce) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsEncrypted) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.IsRowVersion) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsHierarchyId)))
 			{
 				// When the staging value is NULL the destination keeps its current value, so a
 				// null in the source never overwrites existing data.
 				return i.DbTypeName + " = ISNULL(StagingTable." + i.ColumnName + ", DestinationTable." + i.DbTypeName + ")";
 			}
-			else if ((Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.BulkOperation.OnUpdateUseCoalesceDestination) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.BulkOperation.OnMergeUpdateUseCoalesceDestination) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.BulkOperation.OnSynchronizeUpdateUseCoalesceDestination) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsSpatial) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.HasCustomSource) || (Context.BulkOperation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsFixedLength))
+			else if ((Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && Context.Operation.OnUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && Context.Operation.OnMergeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && Context.Operation.OnSynchronizeUpdateUseCoalesceDestination) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Update && i.IsSpatial) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge && i.HasCustomSource) || (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && i.IsFixedLength))
 			{
 				// This reverses the coalesce order: the existing destination value wins, and the
 				// staging value is only written where the destination is NULL.
@@ -167,6 +167,39 @@ partial class BulkSqlBuilder2
 			}
 
 			return i.DbTypeName + " = StagingTable." + i.ColumnName;
+		}
+	}
+
+	/// <summary>Holds the operation an output statement is built for.</summary>
+	private sealed class OperationFilter
+	{
+		public GarbeNia.BulkOperation Operation;
+
+		/// <summary>A mapping the matched branch of a merge or synchronize writes.</summary>
+		internal bool IsMatchedColumnUpdatable(GarbeNia.ColumnMapping i)
+		{
+			if (i.Direction == GarbeNia.ColumnMappingDirectionType.Output || i.IsPrimaryKey)
+			{
+				return false;
+			}
+
+			return Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize ? !i.IgnoreOnSynchronizeUpdate : !i.IgnoreOnMergeUpdate;
+		}
+	}
+
+	/// <summary>Selects the columns the insert branch writes, by the same rule as ColumnListScope.</summary>
+	private sealed class InsertColumnFilter
+	{
+		public BulkContext Request;
+
+		internal bool IsInsertableColumn(ColumnMappingState i)
+		{
+			return new ColumnListScope { Context = Request }.ShouldInsertColumn(i);
+		}
+
+		internal bool IsInsertColumnCandidate(ColumnMappingState i)
+		{
+			return new ColumnListScope { Context = Request }.ShouldInsertColumn(i);
 		}
 	}
 }

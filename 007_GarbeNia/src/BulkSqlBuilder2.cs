@@ -19,14 +19,14 @@ internal partial class BulkSqlBuilder2
             // Output is needed either to check the affected row count or to map values back to
             // entities. Either one switches every template below to the form with an OUTPUT
             // clause.
-            bool hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputMappings.Count > 0;
+            bool hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputColumns.Count > 0;
             // This path writes no rows. It selects destination rows that join to the staging table
             // and labels each as 'INSERT'. The column list is written for an OUTPUT clause, so
             // "INSERTED." is rewritten to read from DestinationTable.
-            if (operation.UseMergeStatement == false)
+            if (operation.Context.SchemaTable.UseMergeStatement == false)
             {
                 // USE INNER JOIN
-                InsertSql = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.DRALAVEL_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;"
+                InsertSql = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;"
                 .Replace("@(Model.Action)", "'INSERT'")
                 .Replace("@(Model.Output)", hasOutput ? GetColumnList(bulkContext) : "1")
                 .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(bulkContext))
@@ -37,7 +37,7 @@ internal partial class BulkSqlBuilder2
                 // This only applies when existing rows must be reported and inserts are limited to
                 // missing keys. Those rows still have to show up in OUTPUT even though nothing is
                 // inserted for them.
-                var forceOutputFromExistingRows = operation.OutputExistingRows && operation.InsertIfNotExists;
+                var forceOutputFromExistingRows = operation.ForceOutputFromUnmodifiedRow && operation.InsertIfNotExists;
 
                 string insertStagingNames = BuildColumnNameList(bulkContext);
                 string notMatchedAnd = BuildMatchCondition(bulkContext);
@@ -52,11 +52,11 @@ internal partial class BulkSqlBuilder2
                     {
                         if (operation.InsertIfNotExists)
                         {
-                            sql = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED AND NOT EXISTS\r\n( SELECT 1\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nWHERE @(Model.PrimaryKeyStagingJoin) )@(Model.NotMatchedAnd) THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+                            sql = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED AND NOT EXISTS\r\n( SELECT 1\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)\r\nWHERE @(Model.PrimaryKeyStagingJoin) )@(Model.NotMatchedAnd) THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
                         }
                         else
                         {
-                            sql = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
+                            sql = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n;";
                         }
                     }
                     else
@@ -65,8 +65,8 @@ internal partial class BulkSqlBuilder2
                         // no column, but it makes MERGE emit an UPDATE output row for each
                         // existing row, which the forced output relies on.
                         sql = forceOutputFromExistingRows
-                            ? "DECLARE @isForceOutputFromUnmodifiedRow INT;\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = NULL\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
-                            : "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
+                            ? "DECLARE @isForceOutputFromUnmodifiedRow INT;\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = NULL\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
+                            : "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED@(Model.NotMatchedAnd) THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;";
                     }
                 }
                 else
@@ -82,7 +82,7 @@ internal partial class BulkSqlBuilder2
                             sql = "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON 1 = 2\r\nWHEN NOT MATCHED THEN\r\n    INSERT DEFAULT VALUES\r\n;";
                         }
                     }
-                    else if (operation.Context.TableModel.ForceMergeStatement || string.IsNullOrEmpty(bulkContext.Operation.InsertNotMatchedAndFormula) == false)
+                    else if (operation.Context.SchemaTable.UseMergeStatement || string.IsNullOrEmpty(bulkContext.Operation.InsertNotMatchedAndFormula) == false)
                     {
                         // MERGE is kept here even without output, because the table model forces
                         // it or a custom NOT MATCHED formula must go into the WHEN NOT MATCHED
@@ -134,7 +134,7 @@ internal partial class BulkSqlBuilder2
                 // explicitly.
                 if (bulkContext.Operation.InsertKeepIdentity)
                 {
-                    if (bulkContext.Operation.Context.TableModel.IdentityColumn != null)
+                    if (bulkContext.Operation.Context.SchemaTable.IdentityColumn != null)
                     {
                         string identityInsertOn = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         string identityInsertOff = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -162,7 +162,7 @@ internal partial class BulkSqlBuilder2
 
         // ReSharper disable once LocalizableElement
         command.CommandText = FormatCommandText(bulkContext, dbCommand, InsertSql)
-            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.TargetName)
             .Replace("@(Model.OutputTableName)", bulkContext.TemporaryTableName + "z")
             .Replace("@(Model.OutputTableNamePK)", bulkContext.TemporaryTableName.Replace(".", "") + "z")
 
@@ -181,7 +181,7 @@ internal partial class BulkSqlBuilder2
         if (string.IsNullOrEmpty(MergeSql))
         {
             var operation = bulkContext.Operation;
-            var hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputMappings.Count > 0;
+            var hasOutput = operation.RequiresRowsAffectedValidation || operation.Context.OutputColumns.Count > 0;
             var primaryKeyJoin = GetPrimaryKeyJoin(bulkContext);
 
             if (operation.ActionType == BulkOperationActionType.Synchronize)
@@ -197,11 +197,11 @@ internal partial class BulkSqlBuilder2
 
             // With MERGE off, this only selects matching destination rows as 'INSERT' actions and
             // changes no data.
-            if (operation.UseMergeStatement == false)
+            if (operation.Context.SchemaTable.UseMergeStatement == false)
             {
                 // USE INNER JOIN
                 MergeSql =
-                    "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.DRALAVEL_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;"
+                    "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;"
                     .Replace("@(Model.Action)", "'INSERT'")
                     .Replace("@(Model.Output)", hasOutput ? GetColumnList(bulkContext) : "1")
                     .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyJoin)
@@ -220,7 +220,7 @@ internal partial class BulkSqlBuilder2
                 if (TableHelper.HasMatchedStatement(bulkContext))
                 {
                     sql = hasOutput
-                        ? "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
+                        ? "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
                         : "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenMatched\r\n@Model.WhenNotMatched\r\n@(Model.QueryHint)\r\n;";
                 }
                 else
@@ -230,8 +230,8 @@ internal partial class BulkSqlBuilder2
                     replaceOutputInsertedSelect = hasOutput;
                     sql = hasOutput
                         ? operation.ForceOutputFromUnmodifiedRow
-                            ? "DECLARE @isForceOutputFromUnmodifiedRow INT; \r\n\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = 1\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
-                            : " \r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
+                            ? "DECLARE @isForceOutputFromUnmodifiedRow INT; \r\n\r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE SET @isForceOutputFromUnmodifiedRow = 1\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
+                            : " \r\nMERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n@(Model.OutputTable)\r\n@(Model.QueryHint)\r\n;"
                         : "MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n@Model.WhenNotMatched\r\n@(Model.QueryHint)\r\n;";
                     skipWhenMatched = true;
                 }
@@ -242,7 +242,7 @@ internal partial class BulkSqlBuilder2
                 {
                     sql = sql
                         .Replace("@(Model.ConcurrencyCondition)", BuildJoinCondition(bulkContext))
-                        .Replace("@(Model.RowNumberCondition)", operation.FilterDuplicateRows ? "AND DRALAVEL_Row_Number = 1 " : "");
+                        .Replace("@(Model.RowNumberCondition)", operation.UseRowNumberCondition ? "AND ZZZ_Row_Number = 1 " : "");
                 }
 
                 if (skipWhenMatched == false)
@@ -261,7 +261,7 @@ internal partial class BulkSqlBuilder2
                             .Replace("@Model.WhenMatched", "WHEN MATCHED @(Model.RowNumberCondition) @(Model.ConcurrencyCondition) THEN\r\nUPDATE\r\nSET     @(Model.UpdateSetStagingNames)")
                             .Replace("@(Model.ConcurrencyCondition)", BuildJoinCondition(bulkContext))
                             .Replace("@(Model.UpdateSetStagingNames)", updateSetNames)
-                            .Replace("@(Model.RowNumberCondition)", operation.FilterDuplicateRows ? "AND DRALAVEL_Row_Number = 1 " : "");
+                            .Replace("@(Model.RowNumberCondition)", operation.UseRowNumberCondition ? "AND ZZZ_Row_Number = 1 " : "");
                     }
                 }
 
@@ -321,7 +321,7 @@ internal partial class BulkSqlBuilder2
                 if ((bulkContext.Operation.ActionType == BulkOperationActionType.Merge && bulkContext.Operation.MergeKeepIdentity)
                     || (bulkContext.Operation.ActionType == BulkOperationActionType.Synchronize && bulkContext.Operation.SynchronizeKeepIdentity))
                 {
-                    if (bulkContext.Operation.Context.TableModel.IdentityColumn != null)
+                    if (bulkContext.Operation.Context.SchemaTable.IdentityColumn != null)
                     {
                         string identityInsertOn = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         string identityInsertOff = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -347,7 +347,7 @@ internal partial class BulkSqlBuilder2
 
         // ReSharper disable once LocalizableElement
         command.CommandText = FormatCommandText(bulkContext, dbCommand, MergeSql)
-            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", bulkContext.Operation.Context.TargetName)
             .Replace("@(Model.OutputTableName)", bulkContext.TemporaryTableName + "z")
             .Replace("@(Model.OutputTableNamePK)", bulkContext.TemporaryTableName.Replace(".", "") + "z")
 
@@ -366,7 +366,7 @@ internal partial class BulkSqlBuilder2
         filter.Operation = bulkContext.Operation;
         // skipTemporaryTable lets a caller keep OUTPUT as a plain result set even when
         // temporary-table output is configured.
-        if (filter.Operation.Context.OutputToTemporaryTable && skipTemporaryTable == false)
+        if (filter.Operation.RequiresTriggerResolution() && skipTemporaryTable == false)
         {
             var createTableSql = GetTempTableCreateSql(bulkContext, includeDeleted, includeInserted)
                 .Replace("@(Model.TemporaryTableName)", "@(Model.OutputTableName)")
@@ -382,7 +382,7 @@ internal partial class BulkSqlBuilder2
                 deleteStatement = GetDeleteStatement(bulkContext) + System.Environment.NewLine;
             }
             else if ((actionType == BulkOperationActionType.Merge || actionType == BulkOperationActionType.Synchronize)
-                && filter.Operation.Context.ColumnMappings.Any(filter.IsMatchedColumnUpdatable))
+                && filter.Operation.Context.ColumnMappingList.Any(filter.IsMatchedColumnUpdatable))
             {
                 deleteStatement = GetDeleteStatement(bulkContext) + System.Environment.NewLine;
             }
@@ -403,7 +403,7 @@ internal partial class BulkSqlBuilder2
                 + insertStatement + dropStatement;
 
             // ReSharper disable once LocalizableElement
-            sql = bulkContext.Operation.Context.TableModel.UseTableVariable
+            sql = bulkContext.Operation.Context.SchemaTable.UseTableVariable
                 ? sql.Replace("@(Model.OutputTable)", "INTO @@(Model.OutputTableName)") // Table Variable
                 : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
         }
@@ -428,7 +428,7 @@ internal partial class BulkSqlBuilder2
     {
         // Staging kind builds the staging table source. Other kinds build a range-based source
         // over the same SQL.
-        sql = bulkContext.Kind == ActionKind.Staging
+        sql = bulkContext.Kind == ActionKind.Execute
             ? BuildStagingSql(bulkContext, command, sql)
             : BuildStagingRangeSql(bulkContext, command, sql);
         return sql;

@@ -11,25 +11,25 @@ internal class BulkSqlBuilder3
     /// Templates are filled only by string Replace, so replaced values go into the SQL verbatim.
     /// </summary>
     internal const string AuditSelectSql = "SELECT * FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.AuditPK)";
-    internal const string DeletedAuditSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
-    internal const string InsertedAuditSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
-    internal const string InsertedRowIdSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
-    internal const string InsertedRowSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
-    internal const string InsertedKeyOrRowSql = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string DeletedAuditSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedAuditSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedRowIdSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
+    internal const string InsertedRowSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
+    internal const string InsertedKeyOrRowSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
     internal const string DeleteSql = "DELETE  FROM @(Model.DestinationTableName)  AS DestinationTable\r\nWHERE @(Model.PrimaryKeyWhere)\r\n;";
-    internal const string DeleteOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
+    internal const string DeleteOutputSql = "SELECT StagingTable.ZZZ_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
     internal const string InsertSelectSql = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\n@(Model.StagingTable)\r\n";
     internal const string InsertReturningSql = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\nVALUES (@(Model.InsertValues)) RETURNING @(Model.Returning)\r\n";
     internal const string InsertEmptyValuesSql = "INSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList)\r\n;";
-    internal const string InsertIdentitySelectSql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
-    internal const string LockedInsertSql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
+    internal const string InsertIdentitySelectSql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
+    internal const string LockedInsertSql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
     internal const string MergeUpdateSql = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n";
     internal const string UpdateReturningSql = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nSET @(Model.UpdateSetStagingNames)\r\nWHERE @(Model.PrimaryKeyStagingJoin) RETURNING @(Model.Returning)\r\n";
-    internal const string UpdateOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
+    internal const string UpdateOutputSql = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
     internal const string MergeUpdateInsertSql = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
     internal const string UpdateOrInsertSql = "UPDATE or INSERT INTO @(Model.DestinationTableName) \r\n(@(Model.MergeColumnNames))\r\nVALUES (@(Model.MergeValues))\r\nMATCHING (@(Model.MergeMatching)) RETURNING @(Model.Returning)";
     internal const string MergeInsertSql = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
-    internal const string MergeOutputSql = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
+    internal const string MergeOutputSql = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
 
     /// <summary>
     /// Values are compared by casting mapping.SchemaColumn.DbType to int, so each number must equal
@@ -64,7 +64,7 @@ internal class BulkSqlBuilder3
     {
         string query = "SELECT * FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.AuditPK)";
 
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         query = query
             .Replace("@(Model.DestinationTableName)", bulk.Context.TargetName)
             .Replace("@(Model.AuditPK)", BuildUpdateAssignments(context));
@@ -73,14 +73,14 @@ internal class BulkSqlBuilder3
 
     public string ApplyReturningParameters(BulkContext context, DbCommand command, string query)
     {
-        if (context.CurrentBulkOperation.Context.InputColumns.Count == 0)
+        if (context.Operation.Context.InputColumns.Count == 0)
         {
             return query.Replace("@(Model.Returning)", "1");
         }
 
         var result = new List<string>();
 
-        var outputMapping = context.CurrentBulkOperation.Context.InputColumns;
+        var outputMapping = context.Operation.Context.InputColumns;
 
         foreach (var mapping in outputMapping)
         {
@@ -109,7 +109,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildUpdateAssignments(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         var mappings = bulk.Context.ConvertedColumns;
         var listMapping = new List<string>();
 
@@ -119,7 +119,7 @@ internal class BulkSqlBuilder3
             // ends up in the parameter name.
             var index = bulk.Context.AddedColumns.IndexOf(mapping);
 
-            if (mapping.CollationName != "DRALAVEL_Index")
+            if (mapping.CollationName != "ZZZ_Index")
             {
                 var parameterName = "@" + bulk.CommandParameterName + "0_" + index + bulk.CommandParameterSuffix;
                 listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
@@ -135,17 +135,17 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildMergeMatching(BulkContext context)
     {
-        return string.Join(", ", context.CurrentBulkOperation.Context.ConvertedColumns.Select(i => i.DbTypeName));
+        return string.Join(", ", context.Operation.Context.ConvertedColumns.Select(i => i.DbTypeName));
     }
 
     /// <summary>
     /// Produces parameter names for one row only, with row position 0. The index counts only the
-    /// columns left after DRALAVEL_Index is removed, so it runs from 0 to n-1 with no gaps.
+    /// columns left after ZZZ_Index is removed, so it runs from 0 to n-1 with no gaps.
     /// </summary>
     public string BuildMergeValues(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
-        var list = bulk.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
+        BulkOperation bulk = context.Operation;
+        var list = bulk.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
         var result = new List<string>();
 
         for (int index = 0; index < list.Count; index++)
@@ -153,7 +153,7 @@ internal class BulkSqlBuilder3
             var rowIndex = 0;
             // With relative indexing the row part is 0 minus RowStart, so it is "0_" only when
             // RowStart is 0.
-            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
             result.Add(parameterName);
         }
 
@@ -166,7 +166,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildConcurrencyCondition(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         var condition = string.Join(" AND ", bulk.Context.ScaledColumns.Select(i => "DestinationTable." + i.DbTypeName + " = StagingTable." + i.ColumnName));
         if (!string.IsNullOrEmpty(condition))
@@ -198,26 +198,26 @@ internal class BulkSqlBuilder3
 
     public string BuildDeleteWhere(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Delete)
         {
             var mappings = bulk.Context.ConvertedColumns;
             var listRow = new List<string>();
 
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
                 var listMapping = new List<string>();
 
-                // The loop index keeps counting past the skipped DRALAVEL_Index column, so the
+                // The loop index keeps counting past the skipped ZZZ_Index column, so the
                 // indexes used here match BuildStagingUnion and BindAllValues, which number the
                 // same ConvertedColumns list.
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    if (mapping.CollationName != "DRALAVEL_Index")
+                    if (mapping.CollationName != "ZZZ_Index")
                     {
-                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                         listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
                     }
                 }
@@ -235,9 +235,9 @@ internal class BulkSqlBuilder3
         {
             var rowIndex = 0;
             var mapping = primaryKeys[index];
-            if (mapping.CollationName != "DRALAVEL_Index")
+            if (mapping.CollationName != "ZZZ_Index")
             {
-                var parameterName = "@PK_" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+                var parameterName = "@PK_" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                 result.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
             }
         }
@@ -251,7 +251,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildInsertValues(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
         var result = new List<string>();
 
         var list = bulk.Context.SkippedColumns;
@@ -263,7 +263,7 @@ internal class BulkSqlBuilder3
         var rowIndex = 0;
         for (int index = 0; index < list.Count; index++)
         {
-            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
             result.Add(parameterName);
         }
 
@@ -272,7 +272,7 @@ internal class BulkSqlBuilder3
 
     public string BuildMergeColumnNames(BulkContext context)
     {
-        var list = context.CurrentBulkOperation.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index");
+        var list = context.Operation.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index");
         return string.Join(", ", list.Select(i => i.DbTypeName));
     }
 
@@ -283,7 +283,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void PrepareDeleteCommand(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string query = DeleteSql
             .Replace("@(Model.DestinationTableName)", bulk.Context.TargetName)
@@ -298,7 +298,7 @@ internal class BulkSqlBuilder3
     {
         string query;
 
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         // With no audit and no default columns, one set-based statement reads every row from the
         // staging union. Otherwise each row is sent as its own INSERT ... RETURNING, so that
@@ -332,7 +332,7 @@ internal class BulkSqlBuilder3
 
     public void PrepareMergeCommand(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string query;
         // Without audit or default columns, a MERGE over the staging union is used. It includes a
@@ -382,7 +382,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string ResolveStagingTable(BulkContext context, DbCommand command, string query)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Insert)
         {
@@ -419,12 +419,12 @@ internal class BulkSqlBuilder3
 
     public string BuildStagingUnion(BulkContext context, DbCommand command, List<ColumnMappingState> listOutputInsert, string query)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         var innerQueryList = new List<string>();
 
-        var rowIndex = context.RowStart;
-        for (; rowIndex <= context.RowEnd; rowIndex++)
+        var rowIndex = context.CurrentIndex;
+        for (; rowIndex <= context.MaxIndex; rowIndex++)
         {
             var innerSelectList = new List<string>();
 
@@ -433,12 +433,12 @@ internal class BulkSqlBuilder3
                 var mapping = listOutputInsert[indexParameter];
                 // The skipped column still uses up its index, so the parameter numbers can have
                 // gaps. BindAllValues must skip the same column or skip that index too.
-                if (mapping.CollationName == "DRALAVEL_Index")
+                if (mapping.CollationName == "ZZZ_Index")
                 {
                     continue;
                 }
 
-                var postOutputParameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + indexParameter + bulk.CommandParameterSuffix;
+                var postOutputParameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + indexParameter + bulk.CommandParameterSuffix;
 
                 var selectColumn = postOutputParameterName;
 
@@ -558,7 +558,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void PrepareUpdateCommand(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string query;
         if (!(bulk.UseAudit || bulk.Context.DefaultColumns.Count > 0))
@@ -613,7 +613,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void BindAllValues(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Insert)
         {
@@ -623,19 +623,19 @@ internal class BulkSqlBuilder3
                 mappings = bulk.Context.ExpressionColumns;
             }
 
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
                 // Runs once per row before any GetValue call, so the values read for that row come
                 // from freshly loaded mapping properties.
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
-                // Every column in the insert list is bound here with no DRALAVEL_Index check,
+                // Every column in the insert list is bound here with no ZZZ_Index check,
                 // while BuildStagingUnion skips that column when declaring parameters.
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                    var value = context.InputRow.GetValue(mapping.Reference);
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
                 }
@@ -646,16 +646,16 @@ internal class BulkSqlBuilder3
 
         if (bulk.ActionType == BulkOperationActionType.Delete)
         {
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 var mappings = bulk.Context.ConvertedColumns;
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                    var value = context.InputRow.GetValue(mapping.Reference);
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
                 }
@@ -667,19 +667,19 @@ internal class BulkSqlBuilder3
         if (bulk.ActionType == BulkOperationActionType.Update)
         {
             var mappings = bulk.Context.AddedColumns;
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
                     // The index is still counted for the skipped column, which keeps it equal to
                     // the column's AddedColumns position used when declaring.
-                    if (mapping.CollationName != "DRALAVEL_Index")
+                    if (mapping.CollationName != "ZZZ_Index")
                     {
-                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                        var value = context.InputRow.GetValue(mapping.Reference);
+                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                        var value = context.CurrentData.GetValue(mapping.Reference);
                         var parameter = command.Parameters[parameterName];
                         parameter.Value = value ?? DBNull.Value;
                     }
@@ -693,17 +693,17 @@ internal class BulkSqlBuilder3
         {
             // The list is filtered before indexing, so indexes here run from 0 to n-1 with no
             // gaps. This matches BuildMergeValues, which numbers the same filtered list.
-            var mappings = bulk.Context.AddedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
+            var mappings = bulk.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
 
-            for (var rowIndex = context.RowStart; rowIndex <= context.RowEnd; rowIndex++)
+            for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
             {
-                context.InputRow.__LoadMappingProperties();
+                context.CurrentData.MoveNext();
 
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
-                    var value = context.InputRow.GetValue(mapping.Reference);
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
                 }
@@ -717,13 +717,13 @@ internal class BulkSqlBuilder3
     /// </summary>
     public void PrepareIndexRange(BulkContext context, DbCommand command)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         string parameterName;
-        parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.RowStart + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
+        parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.CurrentIndex + "_" : "") + "IndexStart" + bulk.CommandParameterSuffix;
 
         string parameterNameEnd;
-        parameterNameEnd = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.RowStart + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
+        parameterNameEnd = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? context.CurrentIndex + "_" : "") + "IndexEnd" + bulk.CommandParameterSuffix;
 
         command.Parameters[parameterName].Value = 0;
         command.Parameters[parameterNameEnd].Value = int.MaxValue;
@@ -736,10 +736,10 @@ internal class BulkSqlBuilder3
 
     public string BuildInsertColumnNames(BulkContext context)
     {
-        var list = context.CurrentBulkOperation.Context.SkippedColumns;
-        if (context.CurrentBulkOperation.InsertKeepIdentity)
+        var list = context.Operation.Context.SkippedColumns;
+        if (context.Operation.InsertKeepIdentity)
         {
-            list = context.CurrentBulkOperation.Context.ExpressionColumns;
+            list = context.Operation.Context.ExpressionColumns;
         }
 
         return string.Join(", ", list.Select(i => i.DbTypeName));
@@ -751,10 +751,10 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildInsertStagingNames(BulkContext context)
     {
-        var list = context.CurrentBulkOperation.Context.SkippedColumns;
-        if (context.CurrentBulkOperation.InsertKeepIdentity)
+        var list = context.Operation.Context.SkippedColumns;
+        if (context.Operation.InsertKeepIdentity)
         {
-            list = context.CurrentBulkOperation.Context.ExpressionColumns;
+            list = context.Operation.Context.ExpressionColumns;
         }
 
         return string.Join(", ", list.Select(i => i.Mapping == null || string.IsNullOrEmpty(i.Mapping.FormulaInsert) ? i.ColumnName : i.Mapping.FormulaInsert));
@@ -765,7 +765,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildSelectColumns(BulkContext context)
     {
-        var result = string.Join(", ", context.CurrentBulkOperation.Context.OutputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
+        var result = string.Join(", ", context.Operation.Context.OutputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
         if (string.IsNullOrEmpty(result))
         {
             result = "1";
@@ -780,18 +780,18 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildReturningColumns(BulkContext context)
     {
-        if (context.CurrentBulkOperation.Context.InputColumns.Count == 0)
+        if (context.Operation.Context.InputColumns.Count == 0)
         {
             return "1";
         }
 
-        if (context.CurrentBulkOperation.ActionType == BulkOperationActionType.Insert)
+        if (context.Operation.ActionType == BulkOperationActionType.Insert)
         {
-            var result = string.Join(", ", context.CurrentBulkOperation.Context.InputColumns.Select(i => i.DbTypeName));
+            var result = string.Join(", ", context.Operation.Context.InputColumns.Select(i => i.DbTypeName));
             return result;
         }
 
-        var result2 = string.Join(", ", context.CurrentBulkOperation.Context.InputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
+        var result2 = string.Join(", ", context.Operation.Context.InputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
         return result2;
     }
 
@@ -805,7 +805,7 @@ internal class BulkSqlBuilder3
     {
         var listMapping = new List<string>();
 
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         var useAuditOrOutput = bulk.UseAudit
                                || bulk.Context.DefaultColumns.Count > 0;
@@ -824,9 +824,9 @@ internal class BulkSqlBuilder3
                     var mapping = mappings[index];
                     var columnIndex = bulk.Context.AddedColumns.IndexOf(mapping);
 
-                    if (mapping.CollationName != "DRALAVEL_Index")
+                    if (mapping.CollationName != "ZZZ_Index")
                     {
-                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + columnIndex + bulk.CommandParameterSuffix;
+                        var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + columnIndex + bulk.CommandParameterSuffix;
                         listMapping.Add("DestinationTable." + mapping.DbTypeName + " = " + parameterName);
                     }
                 }
@@ -840,9 +840,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaUpdateKey))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyUpdate))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaUpdateKey;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyUpdate;
                         }
                     }
 
@@ -854,9 +854,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaUpdateKey))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyUpdate))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaUpdateKey;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyUpdate;
                     }
                 }
 
@@ -872,9 +872,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaDelete))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyDelete))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaDelete;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyDelete;
                         }
                     }
 
@@ -886,9 +886,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaDelete))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyDelete))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaDelete;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyDelete;
                     }
                 }
 
@@ -904,9 +904,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaMerge))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyMerge))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaMerge;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyMerge;
                         }
                     }
 
@@ -918,9 +918,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaMerge))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeyMerge))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaMerge;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeyMerge;
                     }
                 }
 
@@ -936,9 +936,9 @@ internal class BulkSqlBuilder3
                 {
                     if (mapping.Mapping != null)
                     {
-                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaSynchronize))
+                        if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeySynchronize))
                         {
-                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaSynchronize;
+                            return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeySynchronize;
                         }
                     }
 
@@ -950,9 +950,9 @@ internal class BulkSqlBuilder3
             {
                 if (mapping.Mapping != null)
                 {
-                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaSynchronize))
+                    if (!string.IsNullOrEmpty(mapping.Mapping.FormulaPrimaryKeySynchronize))
                     {
-                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaSynchronize;
+                        return "DestinationTable." + mapping.DbTypeName + " = " + mapping.Mapping.FormulaPrimaryKeySynchronize;
                     }
                 }
 
@@ -969,7 +969,7 @@ internal class BulkSqlBuilder3
     /// </summary>
     public string BuildUpdateSetClause(BulkContext context)
     {
-        BulkOperation bulk = context.CurrentBulkOperation;
+        BulkOperation bulk = context.Operation;
 
         if (bulk.ActionType == BulkOperationActionType.Update)
         {
@@ -994,13 +994,13 @@ internal class BulkSqlBuilder3
             // For the parameter-based UPDATE, each SET value is the parameter for row position 0,
             // numbered by the column's AddedColumns position so it matches the parameter the
             // staging union declares.
-            var list = bulk.Context.TypedColumns.Where(i => i.CollationName != "DRALAVEL_Index").ToList();
+            var list = bulk.Context.TypedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
             var listMapping = new List<string>();
             foreach (var mapping in list)
             {
                 var rowIndex = 0;
                 var index = bulk.Context.AddedColumns.IndexOf(mapping);
-                var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.RowStart) + "_") + index + bulk.CommandParameterSuffix;
+                var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
                 var value = parameterName;
                 listMapping.Add($"DestinationTable.{mapping.DbTypeName} = {value}");
             }

@@ -76,7 +76,7 @@ internal class DataReaderCursor : AccessorIterator
     public override object GetValue(ColumnValue accessor)
     {
         // A zero root accessor stands for the row position, not a column value.
-        if (accessor.IsZero)
+        if (accessor.CanCache)
         {
             if (accessor is RootAccessor)
             {
@@ -333,7 +333,7 @@ internal class DataReaderCursor : AccessorIterator
         var custom = Reader as IBulkDataTarget;
         if (custom != null)
         {
-            return custom.GetItemAt(i);
+            return custom.GetValueAt(i);
         }
         return base.GetItemAt(i);
     }

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Data.Common;
 using System.Threading.Tasks;
-using Z.EntityFramework.Extensions.Internal;
 using Z.EntityFramework.Extensions.Core.Mapping;
 using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
@@ -21,7 +20,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using System.Data.Entity;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.Entity.Infrastructure;
-using Z.EntityFramework.Extensions.Internal.Enumerable;
 #endif
 
 internal static class DataReaderExtensions

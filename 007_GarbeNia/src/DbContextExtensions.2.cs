@@ -73,12 +73,12 @@ public static partial class DbContextExtensions
 				// qualifies when its unwrapped inner connection matches.
 				if (context.Database.Connection is System.Data.SqlClient.SqlConnection || connectionFullName == "Microsoft.Data.SqlClient.SqlConnection" || toLower.Contains("npgsql") || toLower.Contains("sqliteconnection") || (toLower.Contains("mysql.data") || toLower.Contains("devart.data.mysql")) && EntityFrameworkManager.UseMySqlEntityFrameworkPropagation
 					|| toLower.Contains("devart.data.oracle.oracleconnection") || toLower.Contains("oracle.dataaccess") || toLower.Contains("oracle.manageddataaccess") || toLower.Contains("effort.provider.effortconnection")
-					|| toLower.Contains("glimpsedbconnection") && ConnectionUnwrapper2.UnwrapGlimpseConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
-					|| toLower.Contains("stackexchange.profiling.data.profileddbconnection") && ConnectionUnwrapper2.UnwrapProfiledConnection(context.Database.Connection)?.GetType().Name == "SqlConnection"
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection")
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess")
-					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapProfilerAppenderConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess"))
+					|| toLower.Contains("glimpsedbconnection") && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
+					|| toLower.Contains("stackexchange.profiling.data.profileddbconnection") && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection)?.GetType().Name == "SqlConnection"
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection) is System.Data.SqlClient.SqlConnection
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("devart.data.oracle.oracleconnection")
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.dataaccess")
+					|| connectionFullName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture) && ConnectionUnwrapper2.UnwrapConnection(context.Database.Connection).ToString().ToLower(CultureInfo.InvariantCulture).Contains("oracle.manageddataaccess"))
 				{
 					new AsyncFieldLoader(context, bulkContext.OnBuild).Execute();
 
@@ -154,7 +154,7 @@ public static partial class DbContextExtensions
         // Every propagation step receives this delegate. It may open the connection or start a
         // transaction and records that in ConnectionOpenedByUs and OwnedTransaction, so both are
         // reset first.
-        Action<BulkOperation> prepare = bulkContext.Prepare;
+        Action<BulkOperation> prepare = bulkContext.OnBuild;
 
         try
 		{
@@ -244,7 +244,7 @@ public static partial class DbContextExtensions
 
 			// The failure is wrapped and rethrown, and PostBulkSaveChanges is not called on this
 			// path.
-			throw new Exception(ErrorMessages.BulkSaveChangesError, ex);
+			throw new Exception(ErrorMessages.UpdateEntriesErrorMessage, ex);
         }
 
         if (EntityFrameworkManager.PostBulkSaveChanges != null)
@@ -263,7 +263,7 @@ public static partial class DbContextExtensions
         adapter = GetRealType(objectContext).GetField("_adapter", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(objectContext);
         // The adapter gets the context's EntityConnection before the translator is built around
         // it, so the translator works against the same connection as the context.
-        GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(adapter, DatabaseExtensions.GetEntityConnection(context.Database), null);
+        GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(adapter, Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(context.Database), null);
         updateTranslator = Activator.CreateInstance(GetRealType(objectContext).Assembly.GetType("System.Data.Entity.Core.Mapping.Update.Internal.UpdateTranslator"), new object[] { adapter });
 
         MethodInfo method = updateTranslator.GetType().GetMethod("PullModifiedEntriesFromStateManager", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);

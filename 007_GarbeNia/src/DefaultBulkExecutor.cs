@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
-using Z.Expressions;
 
 /// <summary>Runs a bulk operation with the default execution settings.</summary>
 internal class DefaultBulkExecutor
@@ -17,7 +16,7 @@ internal class DefaultBulkExecutor
 		var operation = new BulkExecution
 			{
 				Operation = bulkOperation,
-				BulkCopyDisabled = false,
+				BulkCopyAllowed = false,
 				ParallelEnabled = true,
 				ResolutionCheckEnabled = true,
 			};

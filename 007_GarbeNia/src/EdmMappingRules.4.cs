@@ -14,8 +14,8 @@ internal partial class EdmMappingRules
             matcher.navigation = i;
             // The relationship name is resolved the same way as other type names before it is used
             // as a key in nyx.
-            var relationshipName = TypeResolver.crd(matcher.navigation.Relationship, ".");
-            var relationship = ModelSchema.nyx[relationshipName];
+            var relationshipName = TypeResolver.GetLastPart(matcher.navigation.Relationship, ".");
+            var relationship = ModelSchema.AssociationsDictionary[relationshipName];
             // Single throws unless exactly one end carries the role, so a missing or duplicated
             // role name stops binding.
             var fromEnd = System.Linq.Enumerable.Single<Z.EntityFramework.Extensions.Core.SchemaObjectModel.RelationshipEnd>(relationship.Ends, matcher.MatchesFromRole);
@@ -45,7 +45,7 @@ internal partial class EdmMappingRules
         internal void BindPropertyRef(Z.EntityFramework.Extensions.Core.SchemaObjectModel.PropertyRefElement i)
         {
             // The referenced name must exist in nzd, otherwise the indexer throws.
-            i.Property = entityType.nzd[i.Name];
+            i.Property = entityType.PropertiesByName[i.Name];
         }
     }
 
@@ -102,9 +102,9 @@ internal partial class EdmMappingRules
 
         internal void ResolveEndType(Z.EntityFramework.Extensions.Core.SchemaObjectModel.RelationshipEnd i)
         {
-            var typeName = TypeResolver.crd(i.Type, ".");
+            var typeName = TypeResolver.GetLastPart(i.Type, ".");
             // The end type must exist in the conceptual schema, otherwise the indexer throws.
-            var entityType = conceptualSchema.nyz[typeName];
+            var entityType = conceptualSchema.EntityTypesDictionary[typeName];
             i.EntityType = entityType;
         }
     }
@@ -120,7 +120,7 @@ internal partial class EdmMappingRules
             var binder = new EdmMappingRules.EntityTypeMappingBinder();
             binder.owner = this;
             binder.entitySetMapping = i;
-            var conceptualSet = conceptualSchema.nzb.nyn[binder.entitySetMapping.Name];
+            var conceptualSet = conceptualSchema.EntityContainer.EntitySetsDictionary[binder.entitySetMapping.Name];
             binder.entitySetMapping.ConceptualSet = conceptualSet;
             conceptualSet.EntitySetMapping = binder.entitySetMapping;
             // Each type mapping must be bound before the inheritance check below, because the
@@ -179,8 +179,8 @@ internal partial class EdmMappingRules
                 // An "IsTypeOf(" name also has its closing parenthesis removed after resolving, so
                 // both forms look up the same conceptual entity type.
                 var isTypeOf = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture);
-                var typeName = isTypeOf ? TypeResolver.crd(i.TypeName, ".").Replace(")", "") : TypeResolver.crd(i.TypeName, ".");
-                var entityType = owner.conceptualSchema.nyz[typeName];
+                var typeName = isTypeOf ? TypeResolver.GetLastPart(i.TypeName, ".").Replace(")", "") : TypeResolver.GetLastPart(i.TypeName, ".");
+                var entityType = owner.conceptualSchema.EntityTypesDictionary[typeName];
                 i.EntityType = entityType;
                 // A later mapping for the same entity type overwrites this back-reference, so the
                 // last fragment processed wins.
@@ -192,7 +192,7 @@ internal partial class EdmMappingRules
                     entityType.GenericEntitySetMapping = i;
                 }
 
-                var storeSet = owner.storeSchema.nzb.nyn[i.MappingFragment.StoreEntitySetName];
+                var storeSet = owner.storeSchema.EntityContainer.EntitySetsDictionary[i.MappingFragment.StoreEntitySetName];
                 storeSet.EntitySetMapping = entitySetMapping;
                 i.MappingFragment.StoreEntitySet = storeSet;
                 // The complex-property delegate is created on first use and stored on the owner,
@@ -201,8 +201,8 @@ internal partial class EdmMappingRules
                 return;
             }
 
-            var functionTypeName = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture) ? TypeResolver.crd(i.TypeName, ".").Replace(")", "") : TypeResolver.crd(i.TypeName, ".");
-            owner.conceptualSchema.nyz[functionTypeName].FunctionMapping = i.ModificationFunctionMapping;
+            var functionTypeName = i.TypeName.StartsWith("IsTypeOf(", System.StringComparison.InvariantCulture) ? TypeResolver.GetLastPart(i.TypeName, ".").Replace(")", "") : TypeResolver.GetLastPart(i.TypeName, ".");
+            owner.conceptualSchema.EntityTypesDictionary[functionTypeName].FunctionMapping = i.ModificationFunctionMapping;
         }
     }
 
@@ -212,10 +212,10 @@ internal partial class EdmMappingRules
 
         internal void BindEntitySet(Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerEntitySet i)
         {
-            var typeName = TypeResolver.crd(i.EntityTypeName, ".");
+            var typeName = TypeResolver.GetLastPart(i.EntityTypeName, ".");
             // The entity type lookup throws when the name is absent. The set and the type are
             // linked in both directions.
-            var entityType = conceptualSchema.nyz[typeName];
+            var entityType = conceptualSchema.EntityTypesDictionary[typeName];
             i.EntityType = entityType;
             entityType.EntitySet = i;
         }
@@ -229,10 +229,10 @@ internal partial class EdmMappingRules
         {
             var endBinder = new EdmMappingRules.AssociationSetEndBinder();
             endBinder.owner = this;
-            var associationName = TypeResolver.crd(i.AssociationName, ".");
+            var associationName = TypeResolver.GetLastPart(i.AssociationName, ".");
             // An association that is not found leaves the set unbound instead of throwing, unlike
             // the dictionary lookups used elsewhere.
-            endBinder.relationship = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Relationship>(schema.nyx, associationName);
+            endBinder.relationship = TypeResolver.GetValueOrDefault<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.Relationship>(schema.AssociationsDictionary, associationName);
             if (endBinder.relationship != null)
             {
                 i.Association = endBinder.relationship;
@@ -256,7 +256,8 @@ internal partial class EdmMappingRules
             var relationshipEnd = relationship.Ends.Single(matcher.MatchesSetEndRole);
             matcher.setEnd.AssociationEnd = relationshipEnd;
             relationshipEnd.AssociationSetEnd = matcher.setEnd;
-            var entitySet = owner.schema.nzb.nyn[matcher.setEnd.EntitySetName];
+            relationshipEnd.AssociationSetEnd = matcher.setEnd;
+            var entitySet = owner.schema.EntityContainer.EntitySetsDictionary[matcher.setEnd.EntitySetName];
             matcher.setEnd.EntitySet = entitySet;
             // Each bound set end is appended to its entity set's list, so binding the same set
             // twice adds duplicates.
@@ -282,13 +283,13 @@ internal partial class EdmMappingRules
         internal void MapAssociationSet(Z.EntityFramework.Extensions.Core.Mapping.AssociationSetMapping i)
         {
             var mapper = new EdmMappingRules.EndPropertyMapper();
-            var typeName = TypeResolver.crd(i.TypeName, ".");
+            var typeName = TypeResolver.GetLastPart(i.TypeName, ".");
             // The lookup is first made by the resolved short name, then in a second collection by
             // the full name as written.
-            mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.nzb.nyo, typeName);
+            mapper.associationSet = TypeResolver.GetValueOrDefault<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsDictionary, typeName);
             if (mapper.associationSet == null)
             {
-                mapper.associationSet = TypeResolver.crb<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.nzb.nyp, i.TypeName);
+                mapper.associationSet = TypeResolver.GetValueOrDefault<string, Z.EntityFramework.Extensions.Core.SchemaObjectModel.EntityContainerAssociationSet>(conceptualSchema.EntityContainer.AssociationSetsAssociationDictionary, i.TypeName);
             }
 
             // When neither lookup finds a set, the mapping is skipped, including its store set
@@ -300,7 +301,7 @@ internal partial class EdmMappingRules
                 i.EndProperties.ForEach(mapper.MapEndProperty);
                 // The store set lookup throws KeyNotFoundException when the name is absent, unlike
                 // the tolerant conceptual lookup above.
-                var storeSet = storeSchema.nzb.nyn[i.StoreEntitySetName];
+                var storeSet = storeSchema.EntityContainer.EntitySetsDictionary[i.StoreEntitySetName];
                 i.StoreEntitySet = storeSet;
             }
         }

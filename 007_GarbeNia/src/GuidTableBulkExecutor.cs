@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using GarbeNia;
 using Z.EntityFramework.Extensions;
-using Z.Expressions;
 
 /// <summary>Runs a bulk operation whose temporary table name is generated from a GUID.</summary>
 internal class GuidTableBulkExecutor
@@ -19,11 +18,11 @@ internal class GuidTableBulkExecutor
 		var operation = new BulkExecution
 		{
 			Operation = bulkOperation,
-			BulkCopyDisabled = true,
+			BulkCopyAllowed = true,
 			ParallelEnabled = true,
 			ResolutionCheckEnabled = false,
 			SuppressDirectInsert = true,
-			TempTableNameGeneration = TemporaryTableNameGenerationType.Guid
+			TempTableNameGeneration = TemporaryTableNameGenerationType.Default
 		};
 
 		// A new execution object is built per call, so every run gets its own GUID-based temporary

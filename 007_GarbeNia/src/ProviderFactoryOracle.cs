@@ -27,7 +27,7 @@ class ArrayBindWriter : OracleBulkProvider
             {
                 // These providers wrap the command, so the count is set on the converted inner
                 // command.
-                cmd = CommandCloner.Convert(command);
+                cmd = CommandCloner.GetInnerCommand(command);
                 CoreExtensions.GetPropertyCore(cmd.GetType(), "ArrayBindCount").SetValue(cmd, bulkOperation.Context.ColumnCount, null);
             }
             else
@@ -37,12 +37,12 @@ class ArrayBindWriter : OracleBulkProvider
         }
 
         if (bulkOperation.IsLoggingEnabled())
-            bulkOperation.OpenConnection(command);
+            bulkOperation.LogCommandExecuting(command);
 
         var result = command.ExecuteNonQuery();
 
         if (bulkOperation.IsLoggingEnabled())
-            bulkOperation.CloseConnection(command, result.ToString());
+            bulkOperation.LogCommandExecuted(command, result.ToString());
 
         return result;
     }
@@ -59,7 +59,7 @@ class ArrayBindWriter : OracleBulkProvider
     /// </summary>
     public override ConnectionHolder CreateConnectionHandle(BulkContext context)
     {
-        return new DefaultConnectionOpener(context.Connection);
+        return new DefaultConnectionOpener(context.Operation);
     }
 }
 #endregion

@@ -17,7 +17,7 @@ internal class TempTableBulkExecutor
         var bulkExecution = new BulkExecution
         {
             Operation = bulkOperation,
-            BulkCopyDisabled = true,
+            BulkCopyAllowed = true,
             ParallelEnabled = true,
             ResolutionCheckEnabled = true
         };
@@ -29,7 +29,7 @@ internal class TempTableBulkExecutor
                         && (!bulkOperation.HasColumnEncrypted || bulkOperation.UseTempDbForColumnEncrypted);
 
         bulkExecution.TempTableNameGeneration = useTempDb
-            ? TemporaryTableNameGenerationType.TempDb
+            ? TemporaryTableNameGenerationType.HashGuid
             : TemporaryTableNameGenerationType.Default;
 
         return bulkExecution.Execute();

@@ -42,7 +42,7 @@ internal partial class AsyncFieldLoader
 
         internal EdmProperty ResolveProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
     }
 
@@ -57,12 +57,12 @@ internal partial class AsyncFieldLoader
         /// </summary>
         internal EdmProperty ResolveClauseProperty(DbModificationClause clause)
         {
-            return Source.ebf[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
+            return Source.PropertiesByName[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
         }
 
         internal EdmProperty ResolveKeyProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
     }
 
@@ -87,7 +87,7 @@ internal partial class AsyncFieldLoader
 
         internal EdmProperty ResolveProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
     }
 
@@ -114,7 +114,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.ebl, column.Value);
+                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     // Conversion applies only to non-null values whose column has a recorded type.
@@ -129,9 +129,9 @@ internal partial class AsyncFieldLoader
                             {
                                 value = DbGeometry.FromText(value.ToString());
                             }
-                            else if (columnType == EntityFrameworkManager.ejf.Value)
+                            else if (columnType == EntityFrameworkManager.HierarchyIdType.Value)
                             {
-                                value = EntityFrameworkManager.ejg.Value.Invoke(value.ToString());
+                                value = EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
                             }
                             else
                             {
@@ -170,12 +170,12 @@ internal partial class AsyncFieldLoader
 
         internal EdmProperty ResolveClauseProperty(DbModificationClause clause)
         {
-            return Source.ebf[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
+            return Source.PropertiesByName[((DbPropertyExpression)((DbSetClause)clause).Property).Property.Name];
         }
 
         internal EdmProperty ResolveKeyProperty(KeyValuePair<string, object> pair)
         {
-            return Source.ebf[pair.Key];
+            return Source.PropertiesByName[pair.Key];
         }
 
         internal void ReadRows()
@@ -184,7 +184,7 @@ internal partial class AsyncFieldLoader
             {
                 // ebe is indexed by the same ordinal as ColumnOrdinals. Only computed columns are
                 // copied in this pass, and key columns follow in the second loop.
-                if (!Source.ebe[column.Value].IsStoreGeneratedComputed)
+                if (!Source.Properties[column.Value].IsStoreGeneratedComputed)
                 {
                     continue;
                 }
@@ -193,7 +193,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.ebl, column.Value);
+                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     if (SkipConversion && value != DBNull.Value)
@@ -205,9 +205,9 @@ internal partial class AsyncFieldLoader
                             {
                                 value = DbGeometry.FromText(value.ToString());
                             }
-                            else if (columnType == EntityFrameworkManager.ejf.Value)
+                            else if (columnType == EntityFrameworkManager.HierarchyIdType.Value)
                             {
-                                value = EntityFrameworkManager.ejg.Value.Invoke(value.ToString());
+                                value = EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
                             }
                             else
                             {
@@ -235,7 +235,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.ebl, column.Value);
+                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     if (SkipConversion && value != DBNull.Value)
@@ -247,9 +247,9 @@ internal partial class AsyncFieldLoader
                             {
                                 value = DbGeometry.FromText(value.ToString());
                             }
-                            else if (columnType == EntityFrameworkManager.ejf.Value)
+                            else if (columnType == EntityFrameworkManager.HierarchyIdType.Value)
                             {
-                                value = EntityFrameworkManager.ejg.Value.Invoke(value.ToString());
+                                value = EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
                             }
                             else
                             {
@@ -308,7 +308,7 @@ internal partial class AsyncFieldLoader
             // callback runs last, so its settings win.
             operation.Connection = null;
             operation.Transaction = null;
-            DbContextExtensions.bgf(operation, Owner.dbContext);
+            DbContextExtensions.ApplyBulkOperationOptions(operation, Owner.dbContext);
 
             if (EntityFrameworkManager.BulkOperationBuilder != null)
             {
@@ -356,47 +356,47 @@ internal partial class AsyncFieldLoader
             // is a SqlConnection. Glimpse is tested first, then the HibernatingRhinos appender,
             // then MiniProfiler, and the first match decides.
             bool isGlimpse = contextConnection.GetType().Name == "GlimpseDbConnection"
-                && ConnectionUnwrapper2.npv(contextConnection) is SqlConnection;
+                && ConnectionUnwrapper2.UnwrapConnection(contextConnection) is SqlConnection;
 
             bool isMiniProfiler = false;
             if (connectionTypeName.Contains("StackExchange.Profiling.Data.ProfiledDbConnection"))
             {
-                DbConnection wrappedConnection = ConnectionUnwrapper2.npu(contextConnection);
+                DbConnection wrappedConnection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
                 string wrappedTypeName = wrappedConnection == null ? null : wrappedConnection.GetType().Name;
                 isMiniProfiler = wrappedTypeName == "SqlConnection";
             }
 
             bool isHibernatingProfiler = connectionTypeName.StartsWith("HibernatingRhinos.Profiler.Appender", StringComparison.InvariantCulture)
-                && ConnectionUnwrapper2.npw(contextConnection) is SqlConnection;
+                && ConnectionUnwrapper2.UnwrapConnection(contextConnection) is SqlConnection;
 
             if (isGlimpse)
             {
-                operation.Connection = ConnectionUnwrapper2.npv(contextConnection);
-                if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
+                operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
+                if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
-                    operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                    operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                 }
             }
             else if (isHibernatingProfiler)
             {
-                operation.Connection = ConnectionUnwrapper2.npw(contextConnection);
-                if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
+                operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
+                if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
-                    operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                    operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                 }
             }
             else if (isMiniProfiler)
             {
-                operation.Connection = ConnectionUnwrapper2.npu(contextConnection);
-                if (DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
+                operation.Connection = ConnectionUnwrapper2.UnwrapConnection(contextConnection);
+                if (Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database) != null)
                 {
-                    operation.Transaction = TransactionHelper.GetWrappedTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                    operation.Transaction = TransactionHelper.GetWrappedTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                 }
             }
             else
             {
                 operation.Connection = contextConnection;
-                operation.Transaction = DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
+                operation.Transaction = Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
             }
 
             // ConnectionOpened records that this method opened the connection. An already open
@@ -404,7 +404,7 @@ internal partial class AsyncFieldLoader
             if (operation.Connection.State == ConnectionState.Closed)
             {
                 ConnectionOpened = true;
-                DbContextExtensions.bgd(operation.Connection, Owner.dbContext);
+                DbContextExtensions.OpenConnection(operation.Connection, Owner.dbContext);
             }
 
             if (operation.Transaction == null)
@@ -422,12 +422,12 @@ internal partial class AsyncFieldLoader
                         }
                         catch
                         {
-                            ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.ihw);
+                            ScopeTransaction = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(Owner.dbContext.Database, operation.TransactionIsolationLevel);
                         }
                     }
                     else
                     {
-                        ScopeTransaction = DatabaseExtensions.cfz(Owner.dbContext.Database, operation.ihw);
+                        ScopeTransaction = Z.EntityFramework.Extensions.DatabaseExtensions.BeginTransaction(Owner.dbContext.Database, operation.TransactionIsolationLevel);
                     }
 
                     // These branches return, so the ambient enlistment at the end never runs when
@@ -435,23 +435,23 @@ internal partial class AsyncFieldLoader
                     // ScopeTransaction stays null and Transaction is whatever the context reports.
                     if (isGlimpse)
                     {
-                        operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                        operation.Transaction = TransactionHelper.UnwrapGlimpseTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                         return;
                     }
 
                     if (isHibernatingProfiler)
                     {
-                        operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                        operation.Transaction = TransactionHelper.UnwrapProfiledTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                         return;
                     }
 
                     if (isMiniProfiler)
                     {
-                        operation.Transaction = TransactionHelper.GetWrappedTransaction(DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
+                        operation.Transaction = TransactionHelper.GetWrappedTransaction(Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database));
                         return;
                     }
 
-                    operation.Transaction = DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
+                    operation.Transaction = Z.EntityFramework.Extensions.DatabaseExtensions.GetDbTransaction(Owner.dbContext.Database);
                     return;
                 }
             }

@@ -12,7 +12,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
     {
         DbConnection connection = ConnectionUnwrapper2.UnwrapConnection(context.Operation.Connection);
         // With no context transaction, null is passed and the copy runs without a transaction.
-        DbTransaction transaction = context.Transaction != null ? TransactionHelper.UnwrapTransaction(context.Transaction) : null;
+        DbTransaction transaction = context.Transaction != null ? TransactionHelper.GetWrappedTransaction(context.Transaction) : null;
         BulkCopyCore(context, connection, transaction);
     }
 
@@ -25,7 +25,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommand(command);
+                operation.LogCommandExecuting(command);
             }
 
             // The profiler is read through reflection from a non-public "_profiler" field, so the
@@ -60,7 +60,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogException(ex);
+                operation.LogError(ex);
             }
 
             // A bare throw keeps the original stack trace.
@@ -77,7 +77,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
         {
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommand(command);
+                operation.LogCommandExecuting(command);
             }
 
             // The affected row count is logged as text only after a successful execution.
@@ -85,7 +85,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogCommandResult(command, affectedRows.ToString());
+                operation.LogCommandExecuted(command, affectedRows.ToString());
             }
 
             result = affectedRows;
@@ -99,7 +99,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
 
             if (operation.IsLoggingEnabled())
             {
-                operation.LogException(ex);
+                operation.LogError(ex);
             }
 
             throw;
@@ -111,7 +111,7 @@ internal class BulkOperationExecutor : BulkCopyProvider
     public override void BulkInsert(BulkContext context)
     {
         DbConnection connection = ConnectionUnwrapper2.UnwrapConnection(context.Operation.Connection);
-        DbTransaction transaction = context.Transaction != null ? TransactionHelper.UnwrapTransaction(context.Transaction) : null;
+        DbTransaction transaction = context.Transaction != null ? TransactionHelper.GetWrappedTransaction(context.Transaction) : null;
         // The insert begins with retry attempt 0.
         BulkInsertCore(context, connection, transaction, 0);
     }

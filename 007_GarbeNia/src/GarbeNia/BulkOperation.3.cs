@@ -107,7 +107,7 @@ namespace GarbeNia
                                     CollationName = column.Name,
                                     DbTypeName = column.EscapedName,
                                     ColumnName = column.EscapedName,
-                                    DataTypeName = column.DataTypeName
+                                    DataTypeName = column.Alias
                                 };
 
                             Context.SizedColumns.Add(mappingState);
@@ -154,7 +154,8 @@ namespace GarbeNia
             // An identity mapping makes the operation transactional. For Input direction it is
             // also added to DefaultColumns unless output is ignored or the state is already in
             // DroppedColumns.
-            if (columnMapping.IsIdentity)
+            // A concurrency column makes the operation compare and read back its value.
+            if (columnMapping.IsConcurrencyColumn)
             {
                 Context.IsTransactional = true;
                 Context.ScaledColumns.Add(mappingState);
@@ -167,16 +168,16 @@ namespace GarbeNia
                 }
             }
 
-            // INSERT value
-            if (!string.IsNullOrEmpty(columnMapping.FormulaInsert))
+            // Source of the value
+            if (!string.IsNullOrEmpty(columnMapping.SourceName))
                 Context.StagedColumns.Add(mappingState);
-            else if (columnMapping.InsertParameterIndex != -1)
+            else if (columnMapping.SourceOrdinal != -1)
                 Context.ValidatedColumns.Add(mappingState);
-            else if (columnMapping.InsertValue != null)
+            else if (columnMapping.SourceExpression != null)
                 Context.TargetColumns.Add(mappingState);
-            else if (columnMapping.InsertValueExpression != null)
+            else if (columnMapping.ConstantValue != null)
                 Context.RenamedColumns.Add(mappingState);
-            else if (columnMapping.InsertValueFactory != null)
+            else if (columnMapping.SourceValueFactory != null)
             {
                 // The Contains check keeps the state from being added twice when ColumnValueGetter
                 // already registered it.
@@ -184,12 +185,12 @@ namespace GarbeNia
                     Context.DroppedColumns.Add(mappingState);
             }
 
-            // UPDATE value
-            if (!string.IsNullOrEmpty(columnMapping.FormulaUpdate))
+            // Destination column
+            if (!string.IsNullOrEmpty(columnMapping.DestinationName))
                 Context.UniqueColumns.Add(mappingState);
-            else if (columnMapping.UpdateParameterIndex != -1)
+            else if (columnMapping.DestinationOrdinal != -1)
                 Context.IndexedColumns.Add(mappingState);
-            else if (columnMapping.UpdateValue != null)
+            else if (columnMapping.DestinationExpression != null)
                 Context.NullableColumns.Add(mappingState);
 
             // AUDIT
@@ -225,7 +226,9 @@ namespace GarbeNia
             if (columnMapping.IsPrimaryKey)
                 Context.ConvertedColumns.Add(mappingState);
 
-            if (columnMapping.IsComputed)
+            // Identity and computed columns are neither inserted nor updated; the database
+            // produces their value.
+            if (columnMapping.IsIdentity || columnMapping.IsComputed)
                 mappingState.IsComputed = true;
 
             // CASE SENSITIVE
@@ -234,7 +237,7 @@ namespace GarbeNia
             // Sensitive sets both flags. DestinationInsensitive sets only the source flag, and
             // SourceInsensitive sets only the destination flag. Any other non-default value clears
             // both. Default keeps the context settings.
-            if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Default)
+            if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit)
             {
                 sourceCaseSensitive = (columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive) ||
                                       (columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive);
@@ -264,7 +267,7 @@ namespace GarbeNia
             Exception ex = null;
             try
             {
-                var sourceNames = GetSourceMemberNames();
+                var sourceNames = GetColumnNames();
 
                 // KEY
                 var keyNames = ResolveKeyColumnNames();
@@ -294,7 +297,7 @@ namespace GarbeNia
                                 CollationName = column.Name,
                                 DbTypeName = column.EscapedName,
                                 ColumnName = column.EscapedName,
-                                DataTypeName = column.DataTypeName,
+                                DataTypeName = column.Alias,
                                 IsMapped = true
                             };
 
@@ -334,10 +337,10 @@ namespace GarbeNia
                         // to the four SQL Server provider types listed.
                         if (column.DbType != null)
                             if (column.DbType.ToString() == "Timestamp")
-                                if ((ConnectionProvider == ProviderType.GlimpseSqlServer) ||
-                                    (ConnectionProvider == ProviderType.MiniProfilerSqlServer) ||
-                                    (ConnectionProvider == ProviderType.HibernatingRhinosAppenderSqlServer) ||
-                                    (ConnectionProvider == ProviderType.SqlServer))
+                                if ((Provider == ProviderType.GlimpseSqlServer) ||
+                                    (Provider == ProviderType.MiniProfilerSqlServer) ||
+                                    (Provider == ProviderType.HibernatingRhinosAppenderSqlServer) ||
+                                    (Provider == ProviderType.SqlServer))
                                     continue;
 
                         // A Timestamp column on the SQL Server providers stops at the continue
@@ -394,11 +397,11 @@ namespace GarbeNia
                             break;
 
                         var column = Context.SchemaTable.Columns[i];
-                        // With MatchTarget, identity columns are skipped without advancing
+                        // With Insert, identity columns are skipped without advancing
                         // sourceOrdinal. For example, with 3 source fields and destination columns
                         // Id (identity), A, B, C, D, the fields map to A, B and C, and Id is never
                         // mapped.
-                        if ((ActionType != BulkOperationActionType.MatchTarget) || !column.IsIdentity)
+                        if ((ActionType != BulkOperationActionType.Insert) || !column.IsIdentity)
                         {
                             var mappingState =
                                 new ColumnMappingState
@@ -408,7 +411,7 @@ namespace GarbeNia
                                     CollationName = column.Name,
                                     DbTypeName = column.EscapedName,
                                     ColumnName = column.EscapedName,
-                                    DataTypeName = column.DataTypeName,
+                                    DataTypeName = column.Alias,
                                     IsMapped = true
                                 };
 

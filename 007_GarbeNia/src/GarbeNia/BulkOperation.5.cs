@@ -162,7 +162,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Each member path is resolved to a schema column and flagged as a primary key. A name
-        /// from dictAttributes wins, then a single attribute key that starts with the path, then
+        /// from ColumnNameOverrides wins, then a single attribute key that starts with the path, then
         /// the column name read from the member, and finally the path text itself.
         /// </summary>
         private void ResolvePrimaryKeys()
@@ -183,15 +183,15 @@ namespace GarbeNia
                     MemberInfo propertyDeclaringType = path.Members.Last();
                     string propertyValue = null;
 
-                    if (dictAttributes != null && dictAttributes.ContainsKey(matcher.Prefix))
+                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(matcher.Prefix))
                     {
-                        propertyValue = dictAttributes[matcher.Prefix];
+                        propertyValue = ColumnNameOverrides[matcher.Prefix];
                     }
-                    else if (dictAttributes != null && dictAttributes.Keys.Count(matcher.StartsWithPrefix) == 1)
+                    else if (ColumnNameOverrides != null && ColumnNameOverrides.Keys.Count(matcher.StartsWithPrefix) == 1)
                     {
-                        var newFullPropertyName = dictAttributes.Keys.Single(matcher.StartsWithPrefixAgain);
+                        var newFullPropertyName = ColumnNameOverrides.Keys.Single(matcher.StartsWithPrefixAgain);
                         path = new MemberAccessor(newFullPropertyName);
-                        propertyValue = dictAttributes[newFullPropertyName];
+                        propertyValue = ColumnNameOverrides[newFullPropertyName];
                     }
                     else
                     {
@@ -204,7 +204,7 @@ namespace GarbeNia
                         }
                     }
 
-                    var destinationNameSource = Context.Metadata.ResolveDestinationMetaData(path);
+                    var destinationNameSource = Context.Metadata.CreateAccessor(path);
 
                     Column column = FindColumn(propertyValue, Context.IsTempTable, CaseSensitive2, false);
                     bool exist = false;
@@ -247,7 +247,7 @@ namespace GarbeNia
                         mapping.CollationName = mapping.SchemaColumn.Name;
                         mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                         mapping.ColumnName = mapping.DbTypeName;
-                        mapping.DataTypeName = mapping.SchemaColumn.DataType;
+                        mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                         Context.SizedColumns.Add(mapping);
                         Context.ReadOnlyColumns.Add(mapping);
@@ -289,9 +289,9 @@ namespace GarbeNia
                     MemberInfo propertyDeclaringType = path.Members.Last();
                     string propertyValue = null;
 
-                    if (dictAttributes != null && dictAttributes.ContainsKey(fullPath))
+                    if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(fullPath))
                     {
-                        propertyValue = dictAttributes[fullPath];
+                        propertyValue = ColumnNameOverrides[fullPath];
                     }
                     else
                     {
@@ -301,7 +301,7 @@ namespace GarbeNia
                         }
                     }
 
-                    var destinationNameSource = Context.Metadata.ResolveDestinationMetaData(path);
+                    var destinationNameSource = Context.Metadata.CreateAccessor(path);
 
                     Column column = FindColumn(propertyValue, Context.IsTempTable, CaseSensitive2, false);
                     bool exist = false;
@@ -337,7 +337,7 @@ namespace GarbeNia
                         mapping.CollationName = mapping.SchemaColumn.Name;
                         mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                         mapping.ColumnName = mapping.DbTypeName;
-                        mapping.DataTypeName = mapping.SchemaColumn.DataType;
+                        mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                         Context.SizedColumns.Add(mapping);
                         Context.ReadOnlyColumns.Add(mapping);
@@ -505,7 +505,7 @@ namespace GarbeNia
             string propertyNameSmartMatch = (UseSmartMatchNames) ? propertyName.Replace(".", "").Replace("_", "").Replace(" ", "") : propertyName.Replace(".", "_");
 
             Dictionary<string, Column> primaryKeys = Context.SchemaTable.GetColumnPrimaryKeySmart(this);
-            Dictionary<string, Column> autoincrements = Context.SchemaTable.GetColumnIdentitySmart(this);
+            Dictionary<string, Column> autoincrements = Context.SchemaTable.GetAvailableColumns(this);
             HashSet<string> computedColumns = Context.SchemaTable.GetColumnComputedSmart(this);
 
             // When hasSmartNamesMatchNames is true, only the primaryKeys dictionary and, if
@@ -583,7 +583,7 @@ namespace GarbeNia
                 {
                     // using custom name mapping since it has been specified
                     column.ColumnName = (string.IsNullOrEmpty(column.Mapping.CustomPropertyName)) ? column.SchemaColumn.Name : column.Mapping.CustomPropertyName;
-                    column.DataTypeName = column.SchemaColumn.DataType;
+                    column.DataTypeName = column.SchemaColumn.Alias;
                 }
 
                 isAdded = true;
@@ -659,7 +659,7 @@ namespace GarbeNia
                                         // A custom property name overrides the escaped column name
                                         // that is used as ColumnName.
                                         column.ColumnName = (string.IsNullOrEmpty(column.Mapping.CustomPropertyName)) ? column.DbTypeName : column.Mapping.CustomPropertyName;
-                                        column.DataTypeName = column.SchemaColumn.DataType;
+                                        column.DataTypeName = column.SchemaColumn.Alias;
                                         continue;
                                     }
                                     catch (Exception)
@@ -678,7 +678,7 @@ namespace GarbeNia
                     column.CollationName = column.SchemaColumn.Name;
                     column.DbTypeName = column.SchemaColumn.EscapedName;
                     column.ColumnName = (string.IsNullOrEmpty(column.Mapping.CustomPropertyName)) ? column.DbTypeName : column.Mapping.CustomPropertyName;
-                    column.DataTypeName = column.SchemaColumn.DataType;
+                    column.DataTypeName = column.SchemaColumn.Alias;
                 }
 
                 isAdded = true;
@@ -699,6 +699,15 @@ namespace GarbeNia
         /// missing; it is collected and handed to HandleMissingColumn after the loop, so that all
         /// found columns are resolved first.
         /// </summary>
+        private void HandleMissingColumn(ColumnMappingState column)
+        {
+            // An optional mapping whose column the table lacks takes no part in the operation.
+            foreach (var list in new[] { Context.SizedColumns, Context.ScaledColumns, Context.ForeignKeyColumns, Context.DefaultColumns, Context.StagedColumns, Context.ValidatedColumns, Context.TargetColumns, Context.RenamedColumns, Context.DroppedColumns, Context.UniqueColumns, Context.IndexedColumns, Context.NullableColumns, Context.FormulaColumns, Context.ConvertedColumns, Context.ReadOnlyColumns })
+            {
+                list.Remove(column);
+            }
+        }
+
         private void ResolveMappingsByName()
         {
             bool isAdded = false;

@@ -31,7 +31,7 @@ namespace GarbeNia
                     item.CollationName = item.SchemaColumn.Name;
                     item.DbTypeName = item.SchemaColumn.EscapedName;
                     item.ColumnName = !string.IsNullOrEmpty(item.Mapping.DestinationName) ? item.Mapping.DestinationName : item.DbTypeName;
-                    item.DataTypeName = item.SchemaColumn.ColumnName;
+                    item.DataTypeName = item.SchemaColumn.Alias;
                 }
 
                 isSuccess = true;
@@ -65,7 +65,7 @@ namespace GarbeNia
 
                 foreach (ColumnMappingState item in Context.SizedColumns)
                 {
-                    hasMapping = item.Mapping != null && item.Mapping.IsMapped;
+                    hasMapping = item.Mapping != null && item.Mapping.IsAutoMapped;
 
                     if (item.Direction != ColumnMappingDirectionType.Formula &&
                         item.Direction != ColumnMappingDirectionType.Input &&
@@ -220,7 +220,7 @@ namespace GarbeNia
                 return true;
             }
 
-            return metadata is DataRowCursor && !Context.Metadata.IsEmpty;
+            return metadata is DataRowCursor && Context.Metadata.HasElement;
         }
 
         #endregion
@@ -285,7 +285,7 @@ namespace GarbeNia
             {
                 foreach (ColumnMappingState item in Context.TargetColumns)
                 {
-                    MemberAccessor memberPath = LambdaExpressionExtensions.GetMemberPath(item.Mapping.SourceExpressionValue);
+                    MemberAccessor memberPath = LambdaExpressionExtensions.GetMemberPath(item.Mapping.SourceExpression);
                     item.Reference = Context.Metadata.CreateAccessor(memberPath);
                 }
 
@@ -494,7 +494,7 @@ namespace GarbeNia
             {
                 foreach (ColumnMappingState item in Context.DroppedColumns)
                 {
-                    item.Reference = new ComputedAccessor(item.Mapping.SourceExpressionValueFromFactory);
+                    item.Reference = new ComputedAccessor(item.Mapping.SourceValueFactory);
                 }
 
                 isSuccess = true;
@@ -523,8 +523,8 @@ namespace GarbeNia
             {
                 if (item.Reference == null &&
                     item.Mapping.ConstantValue == null &&
-                    item.Mapping.SourceExpressionValueFromFactory == null &&
-                    item.Mapping.Formula == null)
+                    item.Mapping.SourceValueFactory == null &&
+                    item.Mapping.FormulaInsert == null)
                 {
                     isValid = false;
                     break;
@@ -599,15 +599,15 @@ namespace GarbeNia
                 ColumnMappingState columnMapping = new ColumnMappingState()
                 {
                     Reference = new RootAccessor(),
-                    CollationName = "DRALAVEL_INDEX",
-                    ColumnName = "DRALAVEL_INDEX",
-                    DbTypeName = "\"DRALAVEL_INDEX\"",
-                    DataTypeName = "DRALAVEL_INDEX",
+                    CollationName = "ZZZ_INDEX",
+                    ColumnName = "ZZZ_INDEX",
+                    DbTypeName = "\"ZZZ_INDEX\"",
+                    DataTypeName = "ZZZ_INDEX",
                     SchemaColumn = new Column()
                     {
-                        ColumnName = "DRALAVEL_INDEX",
-                        Name = "DRALAVEL_INDEX",
-                        columnDdl = "NUMBER(38)",
+                        Alias = "ZZZ_INDEX",
+                        Name = "ZZZ_INDEX",
+                        TypeDefinition = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
                     },
                     IsUnique = true
@@ -617,10 +617,10 @@ namespace GarbeNia
                 return;
             }
 
-            if (ConnectionProvider == ProviderType.SqlServer ||
-                ConnectionProvider == ProviderType.GlimpseSqlServer ||
-                ConnectionProvider == ProviderType.HibernatingRhinosAppenderSqlServer ||
-                ConnectionProvider == ProviderType.MiniProfilerSqlServer)
+            if (Provider == ProviderType.SqlServer ||
+                Provider == ProviderType.GlimpseSqlServer ||
+                Provider == ProviderType.HibernatingRhinosAppenderSqlServer ||
+                Provider == ProviderType.MiniProfilerSqlServer)
             {
                 // The SQL Server variants share a bracketed, NOT NULL INT definition.
                 object targetDbTypeSqlServer = SqlDbType.Int;
@@ -628,13 +628,13 @@ namespace GarbeNia
                 ColumnMappingState columnMapping = new ColumnMappingState()
                 {
                     Reference = new RootAccessor(),
-                    CollationName = "DRALAVEL_Index",
-                    ColumnName = "DRALAVEL_Index",
-                    DbTypeName = "[DRALAVEL_Index]",
+                    CollationName = "ZZZ_Index",
+                    ColumnName = "ZZZ_Index",
+                    DbTypeName = "[ZZZ_Index]",
                     SchemaColumn = new Column()
                     {
-                        Name = "DRALAVEL_Index",
-                        columnDdl = "[INT] NOT NULL",
+                        Name = "ZZZ_Index",
+                        TypeDefinition = "[INT] NOT NULL",
                         DbType = targetDbTypeSqlServer
                     },
                     IsUnique = true
@@ -648,11 +648,11 @@ namespace GarbeNia
             // and is replaced by a provider-specific number for the two PostgreSQL providers. The
             // name is still bracketed here.
             object targetDbType = SqlDbType.Int;
-            if (ConnectionProvider == ProviderType.PostgreSql)
+            if (Provider == ProviderType.PostgreSql)
             {
                 targetDbType = 9;
             }
-            else if (ConnectionProvider == ProviderType.PostgreSqlDevArt)
+            else if (Provider == ProviderType.PostgreSqlDevArt)
             {
                 targetDbType = 23;
             }
@@ -660,13 +660,13 @@ namespace GarbeNia
             ColumnMappingState defaultColumnMapping = new ColumnMappingState()
             {
                 Reference = new RootAccessor(),
-                CollationName = "DRALAVEL_Index",
-                ColumnName = "DRALAVEL_Index",
-                DbTypeName = "[DRALAVEL_Index]",
+                CollationName = "ZZZ_Index",
+                ColumnName = "ZZZ_Index",
+                DbTypeName = "[ZZZ_Index]",
                 SchemaColumn = new Column()
                 {
-                    Name = "DRALAVEL_Index",
-                    columnDdl = "int",
+                    Name = "ZZZ_Index",
+                    TypeDefinition = "int",
                     DbType = targetDbType
                 },
                 IsUnique = true

@@ -16,7 +16,7 @@ public partial class BulkOperation : IDisposable
 
         // Check if there are any permissions
         if ((DefaultValueResolution == DefaultValueResolutionType.Null && destinationDefaultValues.Any(x => !x.IsPrimaryKey && x.DefaultValue == null && x.IsDefaultSet))
-            || destinationDefaultValues.Any(x => x.IsDefaultSet && x.SchemaColumn != null && x.SchemaColumn.DefaultValue == null && x.DefaultValue == null))
+            || destinationDefaultValues.Any(x => x.IsDefaultSet && x.SchemaColumn != null && x.SchemaColumn.DefaultValueSql == null && x.DefaultValue == null))
         {
             throw new Exception(
                 "Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
@@ -77,54 +77,55 @@ public partial class BulkOperation : IDisposable
                 // A property mapping with ResolvedDirection None can reach DefaultColumns here,
                 // and a later branch can add other mappings there too. DefaultColumns is a list,
                 // so the same mapping may appear more than once across these steps.
-                if (columnMapping.IsPropertyMapping)
+                // A concurrency column makes the operation compare and read back its value.
+                if (columnMapping.IsConcurrencyColumn)
                 {
                     Context.IsTransactional = true;
                     Context.ScaledColumns.Add(mapping);
 
-                    if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.None)
+                    if (columnMapping.Direction == ColumnMappingDirectionType.None)
                     {
                         Context.ForeignKeyColumns.Add(mapping);
 
-                        if (columnMapping.IsOutputIgnored == false)
+                        if (columnMapping.IgnoreOutput == false)
                         {
                             Context.DefaultColumns.Add(mapping);
                         }
                     }
                 }
 
-                // Destination mapping
-                if (string.IsNullOrEmpty(columnMapping.DestinationName) == false)
+                // Source mapping: where the value of the column is read
+                if (string.IsNullOrEmpty(columnMapping.SourceName) == false)
                 {
                     Context.StagedColumns.Add(mapping);
                 }
-                else if (columnMapping.DestinationColumnIndex != -1)
+                else if (columnMapping.SourceOrdinal != -1)
                 {
                     Context.ValidatedColumns.Add(mapping);
                 }
-                else if (columnMapping.destinationColumn != null)
+                else if (columnMapping.SourceExpression != null)
                 {
                     Context.TargetColumns.Add(mapping);
                 }
-                else if (columnMapping.DestinationFormula != null)
+                else if (columnMapping.ConstantValue != null)
                 {
                     Context.RenamedColumns.Add(mapping);
                 }
-                else if (columnMapping.SourceFormula != null)
+                else if (columnMapping.SourceValueFactory != null)
                 {
                     Context.DroppedColumns.Add(mapping);
                 }
 
-                // Source mapping
-                if (string.IsNullOrEmpty(columnMapping.SourceName) == false)
+                // Destination mapping: which column of the table receives it
+                if (string.IsNullOrEmpty(columnMapping.DestinationName) == false)
                 {
                     Context.UniqueColumns.Add(mapping);
                 }
-                else if (columnMapping.SourceColumnIndex != -1)
+                else if (columnMapping.DestinationOrdinal != -1)
                 {
                     Context.IndexedColumns.Add(mapping);
                 }
-                else if (columnMapping.SourceExpression != null)
+                else if (columnMapping.DestinationExpression != null)
                 {
                     Context.NullableColumns.Add(mapping);
                 }
@@ -140,26 +141,26 @@ public partial class BulkOperation : IDisposable
                 }
 
                 // Specific mapping
-                if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.Input)
+                if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                 {
                     Context.ReadOnlyColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.Output)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.Output)
                 {
                     Context.DefaultColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.InputOutput)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.InputOutput)
                 {
                     // InputOutput counts as both input and output, so the mapping is added to both
                     // lists.
                     Context.ReadOnlyColumns.Add(mapping);
                     Context.DefaultColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.Formula)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.Formula)
                 {
                     Context.ForeignKeyColumns.Add(mapping);
                 }
-                else if (columnMapping.ResolvedDirection == ColumnMappingDirectionType.FormulaOutput)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.FormulaOutput)
                 {
                     Context.ForeignKeyColumns.Add(mapping);
                     Context.DefaultColumns.Add(mapping);
@@ -167,16 +168,18 @@ public partial class BulkOperation : IDisposable
 
                 // These flags are set on the state object, not added to lists, so later steps read
                 // them from the mapping itself.
-                if (columnMapping.DesinationIsPrimaryKeyDefined)
+                if (columnMapping.IsRowVersion)
                     mapping.IsRowVersion = true;
 
-                if (columnMapping.SourceIsPrimaryKeyDefined)
+                if (columnMapping.HasCustomSource)
                     mapping.HasCustomSource = true;
 
-                if (columnMapping.IsColumnComputed)
+                if (columnMapping.IsPrimaryKey)
                     Context.ConvertedColumns.Add(mapping);
 
-                if (columnMapping.SourceIsVariableName)
+                // Identity and computed columns are neither inserted nor updated; the database
+                // produces their value.
+                if (columnMapping.IsIdentity || columnMapping.IsComputed)
                     mapping.IsComputed = true;
 
                 // The context-wide defaults apply unless the mapping sets its own CaseSensitive
@@ -185,7 +188,7 @@ public partial class BulkOperation : IDisposable
                 bool isCaseSensitive = Context.IsIdentityInsert;
                 bool isDestinationCaseSensitive = Context.IsTempTable;
 
-                if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.None)
+                if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit)
                 {
                     isCaseSensitive = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive ||
                                       columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
@@ -234,7 +237,7 @@ public partial class BulkOperation : IDisposable
         // through FormulaColumns gets a deleted-value output column. Otherwise only the
         // audit-included mappings in PrimaryKeys are used. The "_zzzdeleted" suffix keeps these
         // names apart from the real column names.
-        if (SkipAudit && auditMode == AuditModeType.None)
+        if (SkipAudit && auditMode == AuditModeType.IncludeAll)
             foreach (var destinationColumn in Context.SchemaTable.Columns)
             {
                 if (Context.FormulaColumns.Exists(x => x.SchemaColumn == destinationColumn))
@@ -247,7 +250,7 @@ public partial class BulkOperation : IDisposable
                     DbTypeName = destinationColumn.EscapedName,
                     Direction = ColumnMappingDirectionType.None,
                     ColumnName = Executor.FormatSubsetValue(destinationColumn.Name + "_zzzdeleted"),
-                    DataTypeName = destinationColumn.DefaultValue
+                    DataTypeName = destinationColumn.Alias
                 });
             }
         else
@@ -269,7 +272,7 @@ public partial class BulkOperation : IDisposable
 
     private void BuildInsertedColumnMappings()
     {
-        if (SkipAudit && auditMode == AuditModeType.None)
+        if (SkipAudit && auditMode == AuditModeType.IncludeAll)
             foreach (var destinationColumn in Context.SchemaTable.Columns)
             {
                 if (Context.FormulaColumns.Exists(x => x.SchemaColumn == destinationColumn))
@@ -413,7 +416,7 @@ public partial class BulkOperation : IDisposable
                 // below turn on truncation, using the schema size. A sized column with a null
                 // DbType throws unless UnsafeMode is true, and the continue skips the SqlDbType
                 // handling below.
-                if (ConnectionProvider == ProviderType.PostgreSql)
+                if (Provider == ProviderType.PostgreSql)
                 {
                     object dataType = columnMapping.SchemaColumn.DbType;
                     if (columnMapping.SchemaColumn.Size != 0 && dataType is int)
@@ -421,8 +424,8 @@ public partial class BulkOperation : IDisposable
                         var numericDbType = (int)dataType;
                         if (numericDbType == 6 || numericDbType == 19)
                         {
-                            columnMapping.Reference.AutoTruncateNvarChar = true;
-                            columnMapping.Reference.AutotruncateSize = columnMapping.SchemaColumn.Size;
+                            columnMapping.Reference.IsKey = true;
+                            columnMapping.Reference.Size = columnMapping.SchemaColumn.Size;
                         }
                     }
 
@@ -441,14 +444,14 @@ public partial class BulkOperation : IDisposable
                 {
                     case SqlDbType.Char:
                     case SqlDbType.VarChar:
-                        columnMapping.Reference.AutoTruncateNvarChar = true;
-                        columnMapping.Reference.AutotruncateSize = columnMapping.SchemaColumn.Size;
+                        columnMapping.Reference.IsKey = true;
+                        columnMapping.Reference.Size = columnMapping.SchemaColumn.Size;
                         break;
 
                     case SqlDbType.NChar:
                     case SqlDbType.NVarChar:
-                        columnMapping.Reference.AutoTruncateNvarChar = true;
-                        columnMapping.Reference.AutotruncateSize = columnMapping.SchemaColumn.Size;
+                        columnMapping.Reference.IsKey = true;
+                        columnMapping.Reference.Size = columnMapping.SchemaColumn.Size;
                         break;
                 }
             }
@@ -463,7 +466,7 @@ public partial class BulkOperation : IDisposable
 
         if (isCompleted == false)
         {
-            isCompleted = ColumnMappings.Any(x => x.CaseSensitive != ColumnMappingCaseSensitiveType.None);
+            isCompleted = ColumnMappings.Any(x => x.CaseSensitive != ColumnMappingCaseSensitiveType.Inherit);
         }
 
         Context.IsCompleted = isCompleted;
@@ -475,7 +478,7 @@ public partial class BulkOperation : IDisposable
         {
             // Primary-key mappings are left out unless SoftDeleteFlag is set. Identity and
             // computed columns are never included.
-            if (columnMapping.IsPrimaryKey && SoftDeleteFlag == false)
+            if (columnMapping.IsPrimaryKey && AllowUpdatePrimaryKeys == false)
                 continue;
 
             if (columnMapping.SchemaColumn.IsIdentity == false && columnMapping.IsComputed == false)
@@ -523,22 +526,22 @@ public partial class BulkOperation : IDisposable
                 var name = columnStagingTableFormulaName;
                 // The lookup uses the renamed destination name, but the formula mapping below is
                 // still created from the original staging name.
-                if (StagingColumnNameMappings != null && StagingColumnNameMappings.ContainsKey(name))
-                    name = StagingColumnNameMappings[name];
+                if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(name))
+                    name = ColumnNameOverrides[name];
                 try
                 {
                     destinationColumn = FindColumn(name, Context.IsTempTable, CaseSensitive2, false);
 
                     ColumnMappingState mapping = new ColumnMappingState
                                             {
-                                                Reference = Context.Metadata.CreateFormulaMapping(columnStagingTableFormulaName),
+                                                Reference = Context.Metadata.CreateAccessor(columnStagingTableFormulaName),
                                                 SchemaColumn = destinationColumn,
                                                 Direction = ColumnMappingDirectionType.Input
                                             };
                     mapping.CollationName = mapping.SchemaColumn.Name;
                     mapping.DbTypeName = mapping.SchemaColumn.EscapedName;
                     mapping.ColumnName = mapping.DbTypeName;
-                    mapping.DataTypeName = mapping.SchemaColumn.DefaultValue;
+                    mapping.DataTypeName = mapping.SchemaColumn.Alias;
 
                     // This guard keeps SizedColumns unique by CollationName. ForeignKeyColumns is
                     // only extended together with it, so a resolved name that is already present
