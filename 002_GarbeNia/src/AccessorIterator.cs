@@ -163,7 +163,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
     public virtual object GetValue(Accessor accessor)
     {
         // The row-index accessor returns the current position even when the current item is null.
-        if (accessor.IsIndexer && accessor is EmptyAccessor)
+        if (accessor.IsReadOnly && accessor is EmptyAccessor)
         {
             return this.CurrentIndex;
         }
@@ -200,7 +200,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
     {
         // Reading a type may consume the first item, so this must be called before enumeration
         // starts or the PendingFirstRead replay is lost.
-        if (accessor.IsIndexer && accessor is EmptyAccessor)
+        if (accessor.IsReadOnly && accessor is EmptyAccessor)
             return typeof(int);
 
         // move next if not already used

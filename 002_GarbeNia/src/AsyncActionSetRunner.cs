@@ -29,7 +29,7 @@ internal static class AsyncActionSetRunner
             {
                 // The original builder is read before the null-connection check, so a failure
                 // there leaves the action set unchanged.
-                actionSet.BulkOptionsBuilder = AttributeChecker.aql(builder);
+                actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(builder);
 
                 actionSet.juh = true;
             }
@@ -58,7 +58,7 @@ internal static class AsyncActionSetRunner
         {
             if (!actionSet.juh)
             {
-                actionSet.BulkOptionsBuilder = AttributeChecker.aql(builder);
+                actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(builder);
 
                 actionSet.juh = true;
             }
@@ -85,7 +85,7 @@ internal static class AsyncActionSetRunner
         {
             if (!actionSet.juh)
             {
-                actionSet.BulkOptionsBuilder = AttributeChecker.aql(builder);
+                actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(builder);
 
                 actionSet.juh = true;
             }

@@ -17,7 +17,7 @@ public void BeforeExecute(BulkOperation operation)
 }
 public void DelayBetweenBatches2(OperationContext operationContext, BulkOperation operation)
 {
-Thread.Sleep(operation.BatchDelay);
+Thread.Sleep(operation.BatchDelayInterval);
 }
 /// <summary>
 /// Turns merge output into audit entries. Each row's "$action" selects the kind. Inserts read the
@@ -32,51 +32,51 @@ AuditEntry entry = null;
 if (row["$action"].ToString() == "INSERT")
 {
 entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Insert;
 entry.Values = new List<AuditEntryItem>();
-foreach (var column in operation.context.hdt)
+foreach (var column in operation.context.InsertedOutputColumns)
 {
-var newValue = row[column.hcr + "_zzzinserted"];
-entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, NewValue = newValue});
+var newValue = row[column.Name + "_zzzinserted"];
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, NewValue = newValue});
 }
 }
 else if (row["$action"].ToString() == "UPDATE")
 {
 entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Update;
 entry.Values = new List<AuditEntryItem>();
-foreach (var column in operation.context.hds)
+foreach (var column in operation.context.DeletedOutputColumns)
 {
-var oldValue = row[column.hcr + "_zzzdeleted"];
-var newValue = row[column.hcr + "_zzzinserted"];
-entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, OldValue = oldValue, NewValue = newValue});
+var oldValue = row[column.Name + "_zzzdeleted"];
+var newValue = row[column.Name + "_zzzinserted"];
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, OldValue = oldValue, NewValue = newValue});
 }
 }
 else if (row["$action"].ToString() == "DELETE")
 {
 entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Delete;
 entry.Values = new List<AuditEntryItem>();
-foreach (var column in operation.context.hds)
+foreach (var column in operation.context.DeletedOutputColumns)
 {
-var oldValue = row[column.hcr + "_zzzdeleted"];
-entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, OldValue = oldValue});
+var oldValue = row[column.Name + "_zzzdeleted"];
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, OldValue = oldValue});
 }
 }
 // A row whose action is none of the three still adds a null entry here, so cuo can hold one null
 // per such row.
-operation.cuo.Add(entry);
+operation.AuditBag.Add(entry);
 }
 }
 public override DisposableConnectionBase CreateSessionContext(OperationContext operationContext)
 {
-return new StringConnectionOpener(operationContext.grx);
+return new StringConnectionOpener(operationContext.BulkOperation);
 }
 /// <summary>
 /// Despite its name, this deletes rows. Each source row's key is sought and, if found, that row is
@@ -86,46 +86,46 @@ protected internal void WriteUpdateRows(OperationContext operationContext, DbCom
 {
 if (string.IsNullOrEmpty(command.CommandText))
 {
-command.CommandText = operationContext.grx.context.jtf;
+command.CommandText = operationContext.BulkOperation.context.DestinationTableName;
 command.CommandType = CommandType.TableDirect;
 // The index is set only when the command is first prepared, so a reused command keeps the index
 // chosen on that first call.
-CommandFactory.htr(command, operationContext.grx.context.hfp.hoe);
+CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.DestinationTable.PrimaryKeyIndex);
 }
-var operation = operationContext.grx;
+var operation = operationContext.BulkOperation;
 // The array is allocated once and refilled for every row. Each key goes to slot hct, so hct must
 // run 0 to Count-1 with no gaps or repeats, or values collide or the array overflows.
-var keyValues = new object[operation.context.hes.Count];
-using (var reader = CommandFactory.hts(command, 1))
+var keyValues = new object[operation.context.PrimaryKeyMappings.Count];
+using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
 // The row range is inclusive at both ends. For gsb 0 and gsa 9, ten rows are written.
-for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
-operationContext.grz.__na6e6d93557fd8f8dac766a7b();
-foreach (var keyColumn in operation.context.hes)
+operationContext.Source.MoveNext();
+foreach (var keyColumn in operation.context.PrimaryKeyMappings)
 {
-keyValues[keyColumn.hct] = operationContext.grz.GetValue(keyColumn.hcy);
+keyValues[keyColumn.OrdinalIndex] = operationContext.Source.GetValue(keyColumn.Accessor);
 }
 if (DataReaderAccessors.SeekRow(reader, 1, keyValues))
 {
 // Read runs after a successful seek so the reader is placed on the found row before values are
 // taken or the row is deleted.
 reader.Read();
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
-operation.dga(BulkOperation.nn.Starting, 1);
-operation.dga(BulkOperation.nn.Deleted, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
 var entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Delete;
 entry.Values = new List<AuditEntryItem>();
 // The entry joins cuo before its values are filled, so the list and the entry always share the
 // same item list.
-if (operation.cjx)
-operation.cuo.Add(entry);
-foreach (var column in operation.context.hds)
-entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, OldValue = reader.GetValue(column.hcp.Ordinal)});
+if (operation.UseAudit)
+operation.AuditBag.Add(entry);
+foreach (var column in operation.context.DeletedOutputColumns)
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, OldValue = reader.GetValue(column.DestinationColumn.Ordinal)});
 }
 // Old values must be read before this call, because the row is gone afterwards.
 DataReaderAccessors.DeleteRow(reader);
@@ -137,48 +137,48 @@ protected internal void InsertRowsAndReadOutput(OperationContext operationContex
 {
 if (string.IsNullOrEmpty(command.CommandText))
 {
-command.CommandText = operationContext.grx.context.jtf;
+command.CommandText = operationContext.BulkOperation.context.DestinationTableName;
 command.CommandType = CommandType.TableDirect;
 }
-var operation = operationContext.grx;
-using (var reader = CommandFactory.hts(command, 1))
+var operation = operationContext.BulkOperation;
+using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
-for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
-operationContext.grz.__na6e6d93557fd8f8dac766a7b();
+operationContext.Source.MoveNext();
 var record = DataReaderAccessors.CreateDataRecord(reader);
-foreach (var column in operation.context.heg)
+foreach (var column in operation.context.InsertColumns)
 {
-var ordinal = column.hcp.Ordinal;
-RecordValueSetter.SetRecordValue(record, ordinal, operationContext.grz.GetValue(column.hcy));
+var ordinal = column.DestinationColumn.Ordinal;
+RecordValueSetter.SetRecordValue(record, ordinal, operationContext.Source.GetValue(column.Accessor));
 }
 // (has output)
-if (operation.jqi || operation.context.hej.Count > 0)
+if (operation.UseRowsAffected || operation.context.OutputMappings.Count > 0)
 DataReaderAccessors.InsertRow(reader, record, 2);
 else
 DataReaderAccessors.InsertRow(reader, record, 1);
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
-operation.dga(BulkOperation.nn.Starting, 1);
-operation.dga(BulkOperation.nn.Inserted, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 var entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Insert;
 entry.Values = new List<AuditEntryItem>();
-if (operation.cjx)
-operation.cuo.Add(entry);
-foreach (var column in operation.context.hds)
-entry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, NewValue = reader.GetValue(column.hcp.Ordinal)});
+if (operation.UseAudit)
+operation.AuditBag.Add(entry);
+foreach (var column in operation.context.DeletedOutputColumns)
+entry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, NewValue = reader.GetValue(column.DestinationColumn.Ordinal)});
 }
-if (operation.context.hej.Count > 0)
-foreach (var outputColumn in operation.context.hej)
+if (operation.context.OutputMappings.Count > 0)
+foreach (var outputColumn in operation.context.OutputMappings)
 {
-var ordinal = outputColumn.hcp.Ordinal;
+var ordinal = outputColumn.DestinationColumn.Ordinal;
 var value = reader.GetValue(ordinal);
 // The output value is written to gru at the current row, so gru must stay in step with grz's
 // position.
-operationContext.gru.SetValue(outputColumn.hcy, value);
+operationContext.Source.SetValue(outputColumn.Accessor, value);
 }
 }
 }
@@ -194,78 +194,78 @@ Func<ColumnMapping2, bool> updateFilter = null;
 Func<ColumnMapping2, bool> insertFilter = null;
 if (string.IsNullOrEmpty(command.CommandText))
 {
-command.CommandText = operationContext.grx.context.jtf;
+command.CommandText = operationContext.BulkOperation.context.DestinationTableName;
 command.CommandType = CommandType.TableDirect;
-CommandFactory.htr(command, operationContext.grx.context.hfp.hoe);
+CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.DestinationTable.PrimaryKeyIndex);
 }
-var operation = operationContext.grx;
-var keyValues = new object[operation.context.hes.Count];
-using (var reader = CommandFactory.hts(command, 1))
+var operation = operationContext.BulkOperation;
+var keyValues = new object[operation.context.PrimaryKeyMappings.Count];
+using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
-for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
-operationContext.grz.__na6e6d93557fd8f8dac766a7b();
-foreach (var keyColumn in operation.context.hes)
+operationContext.Source.MoveNext();
+foreach (var keyColumn in operation.context.PrimaryKeyMappings)
 {
-keyValues[keyColumn.hct] = operationContext.grz.GetValue(keyColumn.hcy);
+keyValues[keyColumn.OrdinalIndex] = operationContext.Source.GetValue(keyColumn.Accessor);
 }
 if (DataReaderAccessors.SeekRow(reader, 1, keyValues))
 {
 reader.Read();
 AuditEntry entry = null;
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
-operation.dga(BulkOperation.nn.Starting, 1);
-operation.dga(BulkOperation.nn.Updated, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Update;
 entry.Values = new List<AuditEntryItem>();
-if (operation.cjx)
-operation.cuo.Add(entry);
-foreach (var column in operation.context.hds)
+if (operation.UseAudit)
+operation.AuditBag.Add(entry);
+foreach (var column in operation.context.DeletedOutputColumns)
 entry.Values.Add(
-new AuditEntryItem() {ColumnName = column.hcr, OldValue = reader.GetValue(column.hcp.Ordinal)});
+new AuditEntryItem() {ColumnName = column.Name, OldValue = reader.GetValue(column.DestinationColumn.Ordinal)});
 }
 // The filters are built on first use and then reused for the rest of the batch. They depend only
 // on the action type and the column, so caching them changes no result.
 if (updateFilter == null)
 updateFilter = column =>
 {
-if (operationContext.grx.ActionType == BulkOperationActionType.Merge)
+if (operationContext.BulkOperation.ActionType == BulkOperationActionType.Merge)
 {
 // For Merge, columns flagged hdd and columns with IgnoreOnMergeUpdate keep their stored values.
 // Any other action updates every hfe column.
 if (!column.hdd)
-return column.hck == null || !column.hck.IgnoreOnMergeUpdate;
+return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeUpdate;
 return false;
 }
 return true;
 };
-foreach (var column in operation.context.hfe.Where(updateFilter).ToList())
+foreach (var column in operation.context.UpdateColumns.Where(updateFilter).ToList())
 {
-var ordinal = column.hcp.Ordinal;
-DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.grz.GetValue(column.hcy));
+var ordinal = column.DestinationColumn.Ordinal;
+DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.Source.GetValue(column.Accessor));
 }
 // New values are read only after UpdateRow, so the audit and output copies show what was stored,
 // including any values the database computed.
 DataReaderAccessors.UpdateRow(reader);
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
 // output data
-for (int index = 0; index < operation.context.hds.Count; index++)
+for (int index = 0; index < operation.context.DeletedOutputColumns.Count; index++)
 {
-var column = operation.context.hds[index];
+var column = operation.context.DeletedOutputColumns[index];
 // This relies on entry.Values holding one item per hds column in the same order, which the loop
 // that read the old values guarantees.
-entry.Values[index].NewValue = reader.GetValue(column.hcp.Ordinal);
+entry.Values[index].NewValue = reader.GetValue(column.DestinationColumn.Ordinal);
 }
 }
-if (operation.context.hej.Count > 0)
-foreach (var outputColumn in operation.context.hej)
+if (operation.context.OutputMappings.Count > 0)
+foreach (var outputColumn in operation.context.OutputMappings)
 {
-operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp.Ordinal));
+operationContext.Source.SetValue(outputColumn.Accessor, reader.GetValue(outputColumn.DestinationColumn.Ordinal));
 }
 }
 else
@@ -274,43 +274,43 @@ var record = DataReaderAccessors.CreateDataRecord(reader);
 if (insertFilter == null)
 insertFilter = column =>
 {
-if (operationContext.grx.ActionType == BulkOperationActionType.Merge)
+if (operationContext.BulkOperation.ActionType == BulkOperationActionType.Merge)
 {
 // This is the insert-side twin of the update filter, using hdc and IgnoreOnMergeInsert.
 if (!column.hdc)
-return column.hck == null || !column.hck.IgnoreOnMergeInsert;
+return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeInsert;
 return false;
 }
 return true;
 };
-foreach (var column in operation.context.heg.Where(insertFilter).ToList())
+foreach (var column in operation.context.InsertColumns.Where(insertFilter).ToList())
 {
-var ordinal = column.hcp.Ordinal;
-RecordValueSetter.SetRecordValue(record, ordinal, operationContext.grz.GetValue(column.hcy));
+var ordinal = column.DestinationColumn.Ordinal;
+RecordValueSetter.SetRecordValue(record, ordinal, operationContext.Source.GetValue(column.Accessor));
 }
 // (has output)
-if (operation.jqi || operation.context.hej.Count > 0)
+if (operation.UseRowsAffected || operation.context.OutputMappings.Count > 0)
 DataReaderAccessors.InsertRow(reader, record, 2);
 else
 DataReaderAccessors.InsertRow(reader, record, 1);
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
-operation.dga(BulkOperation.nn.Starting, 1);
-operation.dga(BulkOperation.nn.Inserted, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 insertEntry = new AuditEntry();
-insertEntry.TableName = operation.context.jtf;
+insertEntry.TableName = operation.context.DestinationTableName;
 insertEntry.Date = DateTime.Now;
 insertEntry.Action = AuditActionType.Insert;
 insertEntry.Values = new List<AuditEntryItem>();
-if (operation.cjx)
-operation.cuo.Add(insertEntry);
-foreach (var column in operation.context.hds)
-insertEntry.Values.Add(new AuditEntryItem() {ColumnName = column.hcr, NewValue = reader.GetValue(column.hcp.Ordinal)});
+if (operation.UseAudit)
+operation.AuditBag.Add(insertEntry);
+foreach (var column in operation.context.DeletedOutputColumns)
+insertEntry.Values.Add(new AuditEntryItem() {ColumnName = column.Name, NewValue = reader.GetValue(column.DestinationColumn.Ordinal)});
 }
-if (operation.context.hej.Count > 0)
-foreach (var outputColumn in operation.context.hej)
+if (operation.context.OutputMappings.Count > 0)
+foreach (var outputColumn in operation.context.OutputMappings)
 {
-operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp.Ordinal));
+operationContext.Source.SetValue(outputColumn.Accessor, reader.GetValue(outputColumn.DestinationColumn.Ordinal));
 }
 }
 }
@@ -324,69 +324,69 @@ protected internal void WriteUpsertRows(OperationContext operationContext, DbCom
 {
 if (string.IsNullOrEmpty(command.CommandText))
 {
-command.CommandText = operationContext.grx.context.jtf;
+command.CommandText = operationContext.BulkOperation.context.DestinationTableName;
 command.CommandType = CommandType.TableDirect;
-CommandFactory.htr(command, operationContext.grx.context.hfp.hoe);
+CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.DestinationTable.PrimaryKeyIndex);
 }
-var operation = operationContext.grx;
-var keyValues = new object[operation.context.hes.Count];
-using (var reader = CommandFactory.hts(command, 1))
+var operation = operationContext.BulkOperation;
+var keyValues = new object[operation.context.PrimaryKeyMappings.Count];
+using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
-for (var row = operationContext.gsb; row <= operationContext.gsa; row++)
+for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
-operationContext.grz.__na6e6d93557fd8f8dac766a7b();
-foreach (var keyColumn in operation.context.hes)
+operationContext.Source.MoveNext();
+foreach (var keyColumn in operation.context.PrimaryKeyMappings)
 {
-keyValues[keyColumn.hct] = operationContext.grz.GetValue(keyColumn.hcy);
+keyValues[keyColumn.OrdinalIndex] = operationContext.Source.GetValue(keyColumn.Accessor);
 }
 if (DataReaderAccessors.SeekRow(reader, 1, keyValues))
 {
 reader.Read();
 AuditEntry entry = null;
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
-operation.dga(BulkOperation.nn.Starting, 1);
-operation.dga(BulkOperation.nn.Updated, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+operation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 entry = new AuditEntry();
-entry.TableName = operation.context.jtf;
+entry.TableName = operation.context.DestinationTableName;
 entry.Date = DateTime.Now;
 entry.Action = AuditActionType.Update;
 entry.Values = new List<AuditEntryItem>();
-if (operation.cjx)
-operation.cuo.Add(entry);
-foreach (var column in operation.context.hds)
+if (operation.UseAudit)
+operation.AuditBag.Add(entry);
+foreach (var column in operation.context.DeletedOutputColumns)
 entry.Values.Add(
-new AuditEntryItem() {ColumnName = column.hcr, OldValue = reader.GetValue(column.hcp.Ordinal)});
+new AuditEntryItem() {ColumnName = column.Name, OldValue = reader.GetValue(column.DestinationColumn.Ordinal)});
 }
-foreach (var column in operation.context.hfe)
+foreach (var column in operation.context.UpdateColumns)
 {
-var ordinal = column.hcp.Ordinal;
+var ordinal = column.DestinationColumn.Ordinal;
 // check if there is an update formula of type "UpdateIfNotNull"
-if (column.hck != null && column.hck.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+if (column.ColumnMapping != null && column.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
 {
-var value = operationContext.grz.GetValue(column.hcy);
+var value = operationContext.Source.GetValue(column.Accessor);
 if (value != DBNull.Value && value != null)
-DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.grz.GetValue(column.hcy));
+DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.Source.GetValue(column.Accessor));
 }
 else
 {
-DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.grz.GetValue(column.hcy));
+DataReaderAccessors.SetRowValue(reader, ordinal, operationContext.Source.GetValue(column.Accessor));
 }
 }
 DataReaderAccessors.UpdateRow(reader);
-if (operation.jqi)
+if (operation.UseRowsAffected)
 {
 // output data
-for (int index = 0; index < operation.context.hds.Count; index++)
+for (int index = 0; index < operation.context.DeletedOutputColumns.Count; index++)
 {
-var column = operation.context.hds[index];
-entry.Values[index].NewValue = reader.GetValue(column.hcp.Ordinal);
+var column = operation.context.DeletedOutputColumns[index];
+entry.Values[index].NewValue = reader.GetValue(column.DestinationColumn.Ordinal);
 }
 }
-if (operation.context.hej.Count > 0)
-foreach (var outputColumn in operation.context.hej)
+if (operation.context.OutputMappings.Count > 0)
+foreach (var outputColumn in operation.context.OutputMappings)
 {
-operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp.Ordinal));
+operationContext.Source.SetValue(outputColumn.Accessor, reader.GetValue(outputColumn.DestinationColumn.Ordinal));
 }
 }
 }
@@ -398,12 +398,12 @@ operationContext.gru.SetValue(outputColumn.hcy, reader.GetValue(outputColumn.hcp
 /// </summary>
 protected internal ColumnOptions FindPrimaryKeyIndex(OperationContext operationContext)
 {
-foreach (var index in operationContext.grx.context.hfr.hom)
+foreach (var index in operationContext.BulkOperation.context.DestinationTable.Indexes)
 {
 var entityConfigurationItem = true;
-foreach (var column in operationContext.grx.context.hes)
+foreach (var column in operationContext.BulkOperation.context.PrimaryKeyMappings)
 {
-entityConfigurationItem = index.Labels.Contains(column.hcr);
+entityConfigurationItem = index.Labels.Contains(column.Name);
 if (!entityConfigurationItem)
 break;
 }
@@ -420,16 +420,16 @@ throw new Exception("No index found for the primary keys.");
 }
 internal void ApplyOutputValues(OperationContext operationContext, DataTable table)
 {
-var operation = operationContext.grx;
+var operation = operationContext.BulkOperation;
 foreach (DataRow outputRow in table.Rows)
 {
 // DRALAVEL_Index gives the source row each output row belongs to, so output rows can arrive in any
 // order.
 var row = Convert.ToInt32(outputRow["DRALAVEL_Index"]);
-foreach (var outputColumn in operation.context.hej)
+foreach (var outputColumn in operation.context.OutputMappings)
 {
-var value = outputRow[outputColumn.hcr + "_zzzinserted"];
-operationContext.gru.SetValue(row, outputColumn.hcy, value);
+var value = outputRow[outputColumn.Name + "_zzzinserted"];
+operationContext.Source.SetValue(row, outputColumn.Accessor, value);
 }
 }
 }
@@ -441,7 +441,7 @@ public override void AfterInsertCommand(OperationContext operationContext, DbCom
 {
 InsertRowsAndReadOutput(operationContext, command);
 }
-public override void __neac246d156cce3167223053c(OperationContext operationContext, DbCommand command)
+public override void AfterMergeCommand(OperationContext operationContext, DbCommand command)
 {
 WriteMergeRows(operationContext, command);
 }

@@ -74,8 +74,8 @@ internal class BatchPlanner
                 catch { }
                 var single = new OperationContext()
                 {
-                    Order = StageKind.Single,
-                    BulkOperations = actions,
+                    Stage = StageKind.Chunked,
+                    GroupActions = actions,
                     Source = Operation.context.Source,
                     BatchSize = batchSize
                 };
@@ -89,8 +89,8 @@ internal class BatchPlanner
             {
                 var groupAction = new OperationContext()
                 {
-                    Order = StageKind.GroupSingle,
-                    BulkOperations = actions
+                    Stage = StageKind.Parallel,
+                    GroupActions = actions
                 };
                 result.Add(groupAction);
             }
@@ -106,8 +106,8 @@ internal class BatchPlanner
           {
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Direct,
-                  Operation = Operation,
+                  Stage = StageKind.Streaming,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
               });
@@ -167,8 +167,8 @@ internal class BatchPlanner
               var tableName = GenerateTempTableName(Operation);
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Direct,
-                  Operation = Operation,
+                  Stage = StageKind.Streaming,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item,
                   TemporaryTableName = tableName
@@ -190,16 +190,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DefinedTempTable,
-                      Operation = Operation,
+                      Stage = StageKind.Copy,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.CreateTempTable,
-                  Operation = Operation,
+                  Stage = StageKind.Insert,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
               });
@@ -209,16 +209,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.AddPrimaryKeyUsing,
-                      Operation = Operation,
+                      Stage = StageKind.Identity,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Insert,
-                  Operation = Operation,
+                  Stage = StageKind.None,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
@@ -229,8 +229,8 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DropWorkingTable,
-                      Operation = Operation,
+                      Stage = StageKind.Merge,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
@@ -243,7 +243,7 @@ internal class BatchPlanner
       {
           // With KeepIdentity the identity column is part of the copy, so the column set checked
           // depends on it; no columns means nothing to bulk copy.
-          bool hasColumns = ((Operation.IsKeepIdentity == true ? Operation.context.ColumnsWithIdentity : Operation.context.ColumnsWithoutIdentity).Count > 0);
+          bool hasColumns = ((Operation.IsKeepIdentity == true ? Operation.context.InsertColumnsWithIdentity : Operation.context.InsertColumns).Count > 0);
           bool canBulkCopy = BulkCopyDisabled == true && Operation.DisableSqlBulkCopyDirect == false && hasColumns
             && Operation.InternalOptions.SkipInsertForInternalFeatures == false;
           // Check constraints disabled on insert apply only to SQL Server providers, and then the
@@ -261,7 +261,7 @@ internal class BatchPlanner
           // none of these.
           if ((Operation.Resolution == ResolutionType.Smart) &&
               !((count != -1) && (count < Operation.TempMinRecord) && (SkipStaging == false)) &&
-              (Operation.context.OutputColumns.Count == 0) &&
+              (Operation.context.OutputMappings.Count == 0) &&
               (Operation.UseAudit == false) && (Operation.InsertIfNotExists == false) && (Operation.AllowDuplicateKeys == false) &&
               (Operation.UsePostgreSqlInsertOverridingSystemValue == false) &&
               (Operation.UsePostgreSqlInsertOverridingUserValue == false) && (Operation.context.HasInsertFormula == false) && (Operation.RetryCount == 0) &&
@@ -279,7 +279,7 @@ internal class BatchPlanner
               // it, errors throw, and no log is kept.
               canBulkCopy = (hasBulkCopyOptions || isSimpleInsert) &&
                             Operation.ErrorMode == ErrorModeType.ThrowException &&
-                            Operation.UseLog == false;
+                            Operation.NotificationsEnabled == false;
           }
 
           return canBulkCopy;
@@ -340,8 +340,8 @@ internal class BatchPlanner
           {
               result.Add(new OperationContext()
               {
-                  Order = StageKind.SqlBulkCopyDirect,
-                  Operation = Operation,
+                  Stage = StageKind.Copy,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
               });
@@ -358,8 +358,8 @@ internal class BatchPlanner
               var tableName = GenerateTempTableName(Operation);
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Direct,
-                  Operation = Operation,
+                  Stage = StageKind.Streaming,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item,
                   TemporaryTableName = tableName
@@ -399,16 +399,16 @@ internal class BatchPlanner
 
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DefinedTempTable,
-                      Operation = Operation,
+                      Stage = StageKind.Copy,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.CreateTempTable,
-                  Operation = Operation,
+                  Stage = StageKind.Insert,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
               });
@@ -421,16 +421,16 @@ internal class BatchPlanner
                   {
                       result.Add(new OperationContext()
                       {
-                          Order = StageKind.AddPrimaryKeyUsing,
-                          Operation = Operation,
+                          Stage = StageKind.Identity,
+                          BulkOperation = Operation,
                           TemporaryTableName = tableName
                       });
                   }
 
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.Insert,
-                      Operation = Operation,
+                      Stage = StageKind.None,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName,
                       BatchSize = Operation.context.BatchSize,
                       Source = item
@@ -439,8 +439,8 @@ internal class BatchPlanner
                   {
                       result.Add(new OperationContext()
                       {
-                          Order = StageKind.DropWorkingTable,
-                          Operation = Operation,
+                          Stage = StageKind.Merge,
+                          BulkOperation = Operation,
                           TemporaryTableName = tableName
                       });
                   }
@@ -493,8 +493,8 @@ internal class BatchPlanner
               var tableName = GenerateTempTableName(Operation);
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Direct,
-                  Operation = Operation,
+                  Stage = StageKind.Streaming,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item,
                   TemporaryTableName = tableName
@@ -515,16 +515,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DefinedTempTable,
-                      Operation = Operation,
+                      Stage = StageKind.Copy,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.CreateTempTable,
-                  Operation = Operation,
+                  Stage = StageKind.Insert,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
               });
@@ -532,16 +532,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.AddPrimaryKeyUsing,
-                      Operation = Operation,
+                      Stage = StageKind.Identity,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName,
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Insert,
-                  Operation = Operation,
+                  Stage = StageKind.None,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
@@ -550,8 +550,8 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DropWorkingTable,
-                      Operation = Operation,
+                      Stage = StageKind.Merge,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                       ,
                   });
@@ -607,7 +607,7 @@ internal class BatchPlanner
                       // 2500 rows with a chunk of 1000 yield chunks of 1000, 1000 and 500.
                       while (item.Position < item.Count - 1)
                       {
-                          result.Add(new List<AccessorIteratorBase>() { item.TakeNext(chunkSize) });
+                          result.Add(new List<AccessorIteratorBase>() { item.TakeBatch(chunkSize) });
                       }
                   }
                   else
@@ -638,8 +638,8 @@ internal class BatchPlanner
                   case ProviderType.SQLiteMicrosoft:
                       result.Add(new OperationContext()
                       {
-                          Order = StageKind.Direct,
-                          Operation = Operation,
+                          Stage = StageKind.Streaming,
+                          BulkOperation = Operation,
                           BatchSize = Operation.context.BatchSize,
                           Source = item,
                           TemporaryTableName = tableName
@@ -652,16 +652,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DefinedTempTable,
-                      Operation = Operation,
+                      Stage = StageKind.Copy,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.CreateTempTable,
-                  Operation = Operation,
+                  Stage = StageKind.Insert,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
               });
@@ -669,16 +669,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.AddPrimaryKeyUsing,
-                      Operation = Operation,
+                      Stage = StageKind.Identity,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Insert,
-                  Operation = Operation,
+                  Stage = StageKind.None,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
@@ -687,8 +687,8 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DropWorkingTable,
-                      Operation = Operation,
+                      Stage = StageKind.Merge,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
@@ -796,7 +796,7 @@ internal class BatchPlanner
                   {
                       while (item.Position < item.Count - 1)
                       {
-                          taskGroup.Add(item.TakeNext(chunkSize));
+                          taskGroup.Add(item.TakeBatch(chunkSize));
                       }
                   }
                   else
@@ -816,8 +816,8 @@ internal class BatchPlanner
           {
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Direct,
-                  Operation = Operation,
+                  Stage = StageKind.Streaming,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
               });
@@ -869,8 +869,8 @@ internal class BatchPlanner
               var tableName = GenerateTempTableName(Operation);
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Direct,
-                  Operation = Operation,
+                  Stage = StageKind.Streaming,
+                  BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item,
                   TemporaryTableName = tableName
@@ -890,16 +890,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DefinedTempTable,
-                      Operation = Operation,
+                      Stage = StageKind.Copy,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.CreateTempTable,
-                  Operation = Operation,
+                  Stage = StageKind.Insert,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
               });
@@ -907,16 +907,16 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.AddPrimaryKeyUsing,
-                      Operation = Operation,
+                      Stage = StageKind.Identity,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
               }
 
               result.Add(new OperationContext()
               {
-                  Order = StageKind.Insert,
-                  Operation = Operation,
+                  Stage = StageKind.None,
+                  BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
@@ -925,8 +925,8 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Order = StageKind.DropWorkingTable,
-                      Operation = Operation,
+                      Stage = StageKind.Merge,
+                      BulkOperation = Operation,
                       TemporaryTableName = tableName,
                   });
               }

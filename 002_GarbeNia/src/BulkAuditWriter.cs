@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using Persistence.BulkOperations;
+using GarbeNia;
 
 internal class BulkAuditWriter : BulkOperationExecutor2
 {
@@ -21,14 +21,14 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                 string parameterName;
                 object? newValue;
 
-                parameterName = "@out_" + col.NetName;
+                parameterName = "@out_" + col.Name;
                 // Every audit column must have a matching "@out_" parameter on the command, or the
                 // indexer throws.
                 newValue = command.Parameters[parameterName].Value;
 
                 auditEntry.Values.Add(new AuditEntryItem
                 {
-                    ColumnName = col.DbName,
+                    ColumnName = col.Name,
                     NewValue = newValue
                 });
             }
@@ -55,17 +55,17 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             string parameterName;
             object? newValue, oldValue;
 
-            parameterName = "@out_" + col.NetName;
+            parameterName = "@out_" + col.Name;
             newValue = command.Parameters[parameterName].Value;
             oldValue = null;
             if (row != null)
             {
-                oldValue = row[col.DbName];
+                oldValue = row[col.Name];
             }
 
             auditEntry.Values.Add(new AuditEntryItem
             {
-                ColumnName = col.DbName,
+                ColumnName = col.Name,
                 OldValue = oldValue,
                 NewValue = newValue
             });
@@ -88,11 +88,11 @@ internal class BulkAuditWriter : BulkOperationExecutor2
         auditEntry.Values = new List<AuditEntryItem>();
         foreach (var col in bulk.context.AuditColumns)
         {
-            oldValue = row[col.DbName];
+            oldValue = row[col.Name];
 
             auditEntry.Values.Add(new AuditEntryItem
             {
-                ColumnName = col.DbName,
+                ColumnName = col.Name,
                 OldValue = oldValue
             });
         }
@@ -158,7 +158,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             {
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulk.context.Name,
+                    TableName = bulk.context.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
@@ -166,11 +166,11 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
                 foreach (var col in bulk.context.AuditColumns)
                 {
-                    var newValue = row1[col.DbName + "_zzzinserted"];
+                    var newValue = row1[col.Name + "_zzzinserted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = col.DbName,
+                        ColumnName = col.Name,
                         NewValue = newValue
                     });
                 }
@@ -179,7 +179,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             {
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulk.context.Name,
+                    TableName = bulk.context.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
@@ -188,14 +188,14 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                 // UPDATE and DELETE entries record only the primary key columns, while INSERT
                 // records all audit columns. An UPDATE row needs a matched second-table row,
                 // because the new value is read from it.
-                foreach (var col in bulk.context.PrimaryKeys)
+                foreach (var col in bulk.context.PrimaryKeyColumns)
                 {
-                    object? oldValue = row1[col.DbName + "_zzzdeleted"];
-                    object? newValue = row2[col.DbName + "_zzzinserted"];
+                    object? oldValue = row1[col.Name + "_zzzdeleted"];
+                    object? newValue = row2[col.Name + "_zzzinserted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = col.DbName,
+                        ColumnName = col.Name,
                         OldValue = oldValue,
                         NewValue = newValue
                     });
@@ -205,19 +205,19 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             {
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulk.context.Name,
+                    TableName = bulk.context.DestinationTableName,
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (var col in bulk.context.PrimaryKeys)
+                foreach (var col in bulk.context.PrimaryKeyColumns)
                 {
-                    var oldValue = row1[col.DbName + "_zzzdeleted"];
+                    var oldValue = row1[col.Name + "_zzzdeleted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = col.DbName,
+                        ColumnName = col.Name,
                         OldValue = oldValue
                     });
                 }
@@ -229,7 +229,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext execute)
     {
-        return new CachedConnectionOpener(execute.Bulk);
+        return new CachedConnectionOpener(execute.BulkOperation);
     }
 
     public DataSet ExecuteToDataSet(DbCommand command, BulkOperation bulk)
@@ -238,7 +238,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
         // Timing and logging hooks run only when stopwatch timing is enabled, in matching before
         // and after pairs.
-        if (bulk.ShouldUseStopwatchTiming()) bulk.BeforeExemptLogExecute(command);
+        if (bulk.ShouldUseStopwatchTiming()) bulk.Log_AddLogExecutingSqlCommand(command);
 
         var adapter = ProviderAdapterFactory.CreateFirebirdAdapter();
         try
@@ -270,7 +270,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             row[name] = param.Value;
         }
 
-        if (bulk.ShouldUseStopwatchTiming()) bulk.AfterExemptLogExecute(command, dataSet.Tables.Count + " tables");
+        if (bulk.ShouldUseStopwatchTiming()) bulk.Log_AddLogExecutedSqlCommand(command, dataSet.Tables.Count + " tables");
 
         return dataSet;
     }
@@ -278,7 +278,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
     public DataTable ExecuteToDataTable(DbCommand command, BulkOperation bulk)
     {
         var output = new DataTable();
-        if (bulk.ShouldUseStopwatchTiming()) bulk.BeforeExemptLogExecute(command);
+        if (bulk.ShouldUseStopwatchTiming()) bulk.Log_AddLogExecutingSqlCommand(command);
 
         var adapter = ProviderAdapterFactory.CreateFirebirdAdapter();
         try
@@ -292,18 +292,18 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             adapter?.Dispose();
         }
 
-        if (bulk.ShouldUseStopwatchTiming()) bulk.AfterExemptLogExecute(command, output.Rows.Count + " rows");
+        if (bulk.ShouldUseStopwatchTiming()) bulk.Log_AddLogExecutedSqlCommand(command, output.Rows.Count + " rows");
 
         return output;
     }
 
     public int ExecuteNonQueryLogged(DbCommand command, BulkOperation bulk)
     {
-        if (bulk.ShouldUseStopwatchTiming()) bulk.BeforeExemptLogExecute(command);
+        if (bulk.ShouldUseStopwatchTiming()) bulk.Log_AddLogExecutingSqlCommand(command);
 
         var rowsAffected = command.ExecuteNonQuery();
 
-        if (bulk.ShouldUseStopwatchTiming()) bulk.AfterExemptLogExecute(command, rowsAffected.ToString());
+        if (bulk.ShouldUseStopwatchTiming()) bulk.Log_AddLogExecutedSqlCommand(command, rowsAffected.ToString());
 
         return rowsAffected;
     }
@@ -314,15 +314,15 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
         // Only the item at StartIndex receives values, so each command covers a single item. Every
         // identity column needs an "@out_" parameter.
-        var primaryKeyProperties = execute.Bulk.context.IdentityColumns;
+        var primaryKeyProperties = execute.BulkOperation.context.IdentityColumns;
 
         while (i < primaryKeyProperties.Count)
         {
             var primaryKeyProperty = primaryKeyProperties[i];
 
-            string parameterName = "@out_" + primaryKeyProperty.NetName;
+            string parameterName = "@out_" + primaryKeyProperty.Name;
             var value = commandQuery.Parameters[parameterName].Value;
-            execute.ItemsList.SetValue(execute.StartIndex, primaryKeyProperty.PropertyName, value);
+            execute.Source.SetValue(execute.StartIndex, primaryKeyProperty.Accessor, value);
             i += 1;
         }
     }
@@ -343,7 +343,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             // This starts as every item index in the batch, StartIndex to StopIndex inclusive.
             // Each UPDATE row then removes its own index.
             var idsNoUpdated = new HashSet<int>();
-            for (int i = execute.StartIndex; i <= execute.StopIndex; i++)
+            for (int i = execute.StartIndex; i <= execute.EndIndex; i++)
             {
                 idsNoUpdated.Add(i);
             }
@@ -359,10 +359,10 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                 {
                     var index = Convert.ToInt32(row["DRALAVEL_Index"]);
                     idsNoUpdated.Remove(index);
-                    foreach (var prop in execute.Bulk.context.IdentityColumns)
+                    foreach (var prop in execute.BulkOperation.context.IdentityColumns)
                     {
-                        var value = row[prop.DbName + "_zzzinserted"];
-                        execute.ItemsList.SetValue(index, prop.PropertyName, value);
+                        var value = row[prop.Name + "_zzzinserted"];
+                        execute.Source.SetValue(index, prop.Accessor, value);
                     }
                 }
             }
@@ -380,10 +380,10 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                 dataSetRow = dataSetRowsNoInsert[dataSetIndex];
                 iIndex = idsNoInserted[dataSetIndex];
 
-                foreach (var col in execute.Bulk.context.IdentityColumns)
+                foreach (var col in execute.BulkOperation.context.IdentityColumns)
                 {
-                    var value = dataSetRow[col.DbName + "_zzzinserted"];
-                    execute.ItemsList.SetValue(iIndex, col.PropertyName, value);
+                    var value = dataSetRow[col.Name + "_zzzinserted"];
+                    execute.Source.SetValue(iIndex, col.Accessor, value);
                 }
 
                 dataSetIndex += 1;
@@ -403,10 +403,10 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                     // back in item order.
                     iIndex = execute.StartIndex + dataSetIndex;
 
-                    foreach (var prop in execute.Bulk.context.IdentityColumns)
+                    foreach (var prop in execute.BulkOperation.context.IdentityColumns)
                     {
-                        var value = row[prop.DbName + "_zzzinserted"];
-                        execute.ItemsList.SetValue(iIndex, prop.PropertyName, value);
+                        var value = row[prop.Name + "_zzzinserted"];
+                        execute.Source.SetValue(iIndex, prop.Accessor, value);
                     }
                 }
                 else if (row["$action"].ToString() == "UPDATE")
@@ -415,10 +415,10 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                     // not matter.
                     var index = Convert.ToInt32(row["DRALAVEL_Index"]);
 
-                    foreach (var prop in execute.Bulk.context.IdentityColumns)
+                    foreach (var prop in execute.BulkOperation.context.IdentityColumns)
                     {
-                        var value = row[prop.DbName + "_zzzinserted"];
-                        execute.ItemsList.SetValue(index, prop.PropertyName, value);
+                        var value = row[prop.Name + "_zzzinserted"];
+                        execute.Source.SetValue(index, prop.Accessor, value);
                     }
                 }
 
@@ -441,30 +441,30 @@ internal class BulkAuditWriter : BulkOperationExecutor2
     {
         // && binds tighter than ||. The extra work happens when audit is on, or when there are
         // identity columns and the action is not Delete.
-        if (execute.Bulk.UseAudit || execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+        if (execute.BulkOperation.UseAudit || execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             DataTable? output = null;
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
                 // The command text is swapped for the audit query and run first, so the rows are
                 // read before the statement changes them. The text is then restored, so the real
                 // statement runs next with the same parameters.
                 var commandText = command.CommandText;
                 commandBuilder.PrepareAuditCommand(execute, command);
-                output = ExecuteToDataTable(command, execute.Bulk);
+                output = ExecuteToDataTable(command, execute.BulkOperation);
                 command.CommandText = commandText;
             }
 
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
 
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
-                AddDeleteAudit(execute.Bulk, output!);
+                AddDeleteAudit(execute.BulkOperation, output!);
             }
         }
         else
         {
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
         }
     }
 
@@ -480,25 +480,25 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
     public override void AfterInsertCommand(OperationContext execute, DbCommand command)
     {
-        if (execute.Bulk.UseAudit || execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+        if (execute.BulkOperation.UseAudit || execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
 
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
                 // Output parameters are read only after ExecuteNonQuery, because their values are
                 // set when the command executes.
-                AddOutputAudit(execute.Bulk, command);
+                AddOutputAudit(execute.BulkOperation, command);
             }
 
-            if (execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+            if (execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyOutputValues(execute, command);
             }
         }
         else
         {
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
         }
     }
 
@@ -515,37 +515,37 @@ internal class BulkAuditWriter : BulkOperationExecutor2
     public override void AfterMergeCommand(OperationContext execute, DbCommand command)
     {
         // A Synchronize batch with StopIndex of -1 or less holds no items, so no statement is run.
-        if (execute.Bulk.ActionType == BulkOperationActionType.Synchronize && execute.StopIndex <= -1)
+        if (execute.BulkOperation.ActionType == BulkOperationActionType.Synchronize && execute.EndIndex <= -1)
         {
             return;
         }
 
-        if (execute.Bulk.UseAudit || execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+        if (execute.BulkOperation.UseAudit || execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             DataTable? output = null;
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
                 var commandText = command.CommandText;
                 commandBuilder.PrepareAuditCommand(execute, command);
-                output = ExecuteToDataTable(command, execute.Bulk);
+                output = ExecuteToDataTable(command, execute.BulkOperation);
                 command.CommandText = commandText;
             }
 
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
 
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
-                AddUpdateAudit(execute.Bulk, command, output!);
+                AddUpdateAudit(execute.BulkOperation, command, output!);
             }
 
-            if (execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+            if (execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyOutputValues(execute, command);
             }
         }
         else
         {
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
         }
     }
 
@@ -555,24 +555,24 @@ internal class BulkAuditWriter : BulkOperationExecutor2
         // matches the destination snapshot.
         var dataSource = new DataTable();
         execute.SourceTable = dataSource;
-        foreach (var col in execute.Bulk.context.Columns)
+        foreach (var col in execute.BulkOperation.context.StagingColumns)
         {
-            dataSource.Columns.Add(col.NetName);
+            dataSource.Columns.Add(col.Name);
         }
 
         var selectSql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable)";
 
         // Every mapped column is selected, not only the keys. The result becomes the destination
         // snapshot compared in OnSynchronizeCompleted.
-        var primaryKeys = string.Join(", ", execute.Bulk.context.Columns.Select(i => i.NetName));
+        var primaryKeys = string.Join(", ", execute.BulkOperation.context.StagingColumns.Select(i => i.Name));
 
-        selectSql = selectSql.Replace("@(Model.PrimaryKeys)", primaryKeys).Replace("@(Model.DestinationTable)", execute.Bulk.context.Name);
+        selectSql = selectSql.Replace("@(Model.PrimaryKeys)", primaryKeys).Replace("@(Model.DestinationTable)", execute.BulkOperation.context.DestinationTableName);
 
-        var cmdReader = execute.Session.Connection.CreateCommand();
-        cmdReader.CommandTimeout = execute.Bulk.context.CommandTimeout;
+        var cmdReader = execute.ConnectionScope.Connection.CreateCommand();
+        cmdReader.CommandTimeout = execute.BulkOperation.context.CommandTimeout;
         cmdReader.Transaction = execute.Transaction;
         cmdReader.CommandText = selectSql;
-        var destination = ExecuteToDataTable(cmdReader, execute.Bulk);
+        var destination = ExecuteToDataTable(cmdReader, execute.BulkOperation);
         execute.DestinationTable = destination;
     }
 
@@ -621,10 +621,10 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
         // ReSharper disable once UseObjectOrCollectionInitializer
         bulkDelete.DataSource = dictPrimaryKeys.Select(i => i.Value).ToList();
-        bulkDelete.BatchSize = execute.Bulk.BatchSize;
-        bulkDelete.DestinationTableName = execute.Bulk.context.Name;
-        bulkDelete.Connection = execute.Session.Connection;
-        bulkDelete.Transaction = execute.Bulk.Transaction;
+        bulkDelete.BatchSize = execute.BulkOperation.BatchSize;
+        bulkDelete.DestinationTableName = execute.BulkOperation.context.DestinationTableName;
+        bulkDelete.Connection = execute.ConnectionScope.Connection;
+        bulkDelete.Transaction = execute.BulkOperation.Transaction;
         foreach (DataColumn col in tableTarget.Columns)
         {
             // Every destination column is mapped with the flag set to true, so the whole row is
@@ -647,32 +647,32 @@ internal class BulkAuditWriter : BulkOperationExecutor2
 
     public override void AfterUpdateCommand(OperationContext execute, DbCommand command)
     {
-        if (execute.Bulk.UseAudit || execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+        if (execute.BulkOperation.UseAudit || execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             DataTable? output = null;
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
                 var commandText = command.CommandText;
                 commandBuilder.PrepareAuditCommand(execute, command);
-                output = ExecuteToDataTable(command, execute.Bulk);
+                output = ExecuteToDataTable(command, execute.BulkOperation);
                 command.CommandText = commandText;
             }
 
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
 
-            if (execute.Bulk.UseAudit)
+            if (execute.BulkOperation.UseAudit)
             {
-                AddUpdateAudit(execute.Bulk, command, output!);
+                AddUpdateAudit(execute.BulkOperation, command, output!);
             }
 
-            if (execute.Bulk.context.IdentityColumns.Count > 0 && execute.Bulk.ActionType != BulkOperationActionType.Delete)
+            if (execute.BulkOperation.context.IdentityColumns.Count > 0 && execute.BulkOperation.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyOutputValues(execute, command);
             }
         }
         else
         {
-            ExecuteNonQueryLogged(command, execute.Bulk);
+            ExecuteNonQueryLogged(command, execute.BulkOperation);
         }
     }
 

@@ -112,7 +112,7 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(DeleteSqlCache))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool returnOutput = bulkOperation.ReturnOutput || bulkOperation.context.RequiresOutput;
+            bool returnOutput = bulkOperation.ForceSelectOutput || bulkOperation.context.RequiresOutput;
             string cmdText = DeleteNotInStagingSql;
             cmdText = cmdText.Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyJoin(context)).Replace("@(Model.ConcurrencyCondition)", ConcurrencyCondition(context))
                 .Replace("@(Model.RowNumberCondition)", bulkOperation.ApplyRowNumber ? "AND ZZZ_Row_Number = 1 " : "");
@@ -185,10 +185,10 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(InsertSqlCache))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool returnOutput = context.BulkOperation.ReturnOutput || context.BulkOperation.context.OutputMappings.Count > 0;
+            bool returnOutput = context.BulkOperation.ForceSelectOutput || context.BulkOperation.context.OutputMappings.Count > 0;
             // Sequence values are tracked only when the table has a sequence and output is wanted.
             // Otherwise the plain INSERT ... SELECT or default-row template is used.
-            bool returnSequence = !string.IsNullOrEmpty(context.BulkOperation.context.Table.SequenceName) && returnOutput;
+            bool returnSequence = !string.IsNullOrEmpty(context.BulkOperation.context.DestinationTable.SequenceName) && returnOutput;
             string cmdText;
 
             if (bulkOperation.context.InsertColumns.Count > 0)
@@ -202,11 +202,11 @@ internal class BulkCommandBuilder
                 // An empty Columns list would throw here.
                 cmdText = returnSequence ? InsertDefaultIdentitySql : InsertDefaultSql;
 
-                Column column = context.BulkOperation.context.Table.IdentityColumn;
+                Column column = context.BulkOperation.context.DestinationTable.IdentityColumn;
 
                 if (column == null)
                 {
-                    column = context.BulkOperation.context.Table.Columns[0];
+                    column = context.BulkOperation.context.DestinationTable.Columns[0];
                 }
 
                 cmdText = cmdText.Replace("@(Model.FirstColumn)", column.EscapedName);
@@ -222,7 +222,7 @@ internal class BulkCommandBuilder
             {
                 // The sequence name is substituted only when output is returned, which is the only
                 // case where a sequence template was chosen.
-                cmdText = cmdText.Replace("@(Model.OutputInserted)", OutputInsertedColumns(context)).Replace("@(Model.SequenceName)", bulkOperation.context.Table.SequenceName);
+                cmdText = cmdText.Replace("@(Model.OutputInserted)", OutputInsertedColumns(context)).Replace("@(Model.SequenceName)", bulkOperation.context.DestinationTable.SequenceName);
                 cmdText = WrapWithOutputTable(context, cmdText, false, true);
             }
 
@@ -257,7 +257,7 @@ internal class BulkCommandBuilder
             .Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName)
             .Replace("@(Model.IdentityTableName)", context.IdentityTableName)
             .Replace("@(Model.OutputInserted)", OutputInsertedColumns(context))
-            .Replace("@(Model.IdentityName)", context.BulkOperation.context.Table.IdentityColumn.EscapedName);
+            .Replace("@(Model.IdentityName)", context.BulkOperation.context.DestinationTable.IdentityColumn.EscapedName);
 
         command.CommandText = cmdText;
     }
@@ -295,8 +295,8 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(UpdateSqlCache))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool returnOutput = context.BulkOperation.ReturnOutput || context.BulkOperation.context.OutputMappings.Count > 0;
-            bool returnSequence = !string.IsNullOrEmpty(context.BulkOperation.context.Table.SequenceName) && returnOutput;
+            bool returnOutput = context.BulkOperation.ForceSelectOutput || context.BulkOperation.context.OutputMappings.Count > 0;
+            bool returnSequence = !string.IsNullOrEmpty(context.BulkOperation.context.DestinationTable.SequenceName) && returnOutput;
             string cmdText;
 
             // Without update columns, the default-row insert template is used and the update
@@ -347,7 +347,7 @@ internal class BulkCommandBuilder
             .Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyJoin(context))
             .Replace("@(Model.InsertColumnNames)", InsertColumnNames(context))
             .Replace("@(Model.InsertStagingNames)", InsertStagingNames(context))
-            .Replace("@(Model.SequenceName)", context.BulkOperation.context.Table.SequenceName);
+            .Replace("@(Model.SequenceName)", context.BulkOperation.context.DestinationTable.SequenceName);
         command.CommandText = ResolveBindings(context, command, cmdText, false)
             .Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName)
             .Replace("@(Model.IdentityTableName)", context.IdentityTableName);
@@ -366,7 +366,7 @@ internal class BulkCommandBuilder
             .Replace("@(Model.OutputInserted)", OutputInsertedColumns(context))
             .Replace("@(Model.PrimaryKeyStagingJoin)", PrimaryKeyJoin(context))
             .Replace("@(Model.IdentityTableName)", context.IdentityTableName)
-            .Replace("@(Model.IdentityName)", context.BulkOperation.context.Table.IdentityColumn.EscapedName);
+            .Replace("@(Model.IdentityName)", context.BulkOperation.context.DestinationTable.IdentityColumn.EscapedName);
         command.CommandText = ResolveBindings(context, command, command.CommandText, false);
     }
 
@@ -414,7 +414,7 @@ internal class BulkCommandBuilder
     {
         // Parameters staging inlines one bound value per cell. Any other staging reads an index
         // range from the temporary table.
-        sqlTemplate = context.Staging == StageKind.Parameters ? BuildListBindings(context, command, sqlTemplate, addParameters) : BuildRangeBindings(context, command, sqlTemplate, addParameters);
+        sqlTemplate = context.Stage == StageKind.Parameters ? BuildListBindings(context, command, sqlTemplate, addParameters) : BuildRangeBindings(context, command, sqlTemplate, addParameters);
 
         return sqlTemplate;
     }
@@ -428,7 +428,7 @@ internal class BulkCommandBuilder
         List<ColumnMapping2> columns = context.BulkOperation.ActionType == BulkOperationActionType.Delete ? bulkOperation.context.DeleteTemporaryColumns : bulkOperation.context.TemporaryColumns;
         List<string> list = new List<string>();
 
-        for (int index = context.IndexStart; index <= context.IndexEnd; index++)
+        for (int index = context.StartIndex; index <= context.EndIndex; index++)
         {
             List<string> listSelect = new List<string>();
 
@@ -441,8 +441,8 @@ internal class BulkCommandBuilder
                 // batches share one command. Example: IndexStart 100, row 102, column 3 gives "z_"
                 // + prefix + "2_3" + suffix when not multiple, and "z_" + prefix + "102_3" +
                 // suffix when multiple.
-                string rowText = !context.BulkOperation.IsMultiple ? (index - context.IndexStart).ToString() + "_" : index.ToString() + "_";
-                string parameterName = "z_" + context.BulkOperation.ParameterNamePrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
+                string rowText = !context.BulkOperation.UseAbsoluteParameterIndex ? (index - context.StartIndex).ToString() + "_" : index.ToString() + "_";
+                string parameterName = "z_" + context.BulkOperation.CommandParameterPrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
 
                 // ZZZ_INDEX is aliased in double quotes so it keeps its exact upper-case name. The
                 // INSERT ALL and output templates select it as "ZZZ_INDEX".
@@ -456,12 +456,12 @@ internal class BulkCommandBuilder
 
                 // Columns whose DbType prints as "Int" get ParameterTypeCode instead of their
                 // DbType. Every other column passes its DbType through ParameterValueSetter.
-                if (column.Column.DbType.ToString() == "Int")
+                if (column.DestinationColumn.DbType.ToString() == "Int")
                     ParameterValueSetter(parameter, ParameterTypeCode);
                 else
-                    ParameterValueSetter(parameter, column.Column.DbType);
+                    ParameterValueSetter(parameter, column.DestinationColumn.DbType);
 
-                parameter.Size = column.Column.Size;
+                parameter.Size = column.DestinationColumn.Size;
 
                 // The name and type are computed even when addParameters is false, so the
                 // statement text matches the parameters an earlier call already added to the
@@ -486,7 +486,7 @@ internal class BulkCommandBuilder
         {
             finalSelect = RowNumberStagingSql
                 .Replace("@(Model.StagingTableTemplate)", finalSelect)
-                .Replace("@(Model.PrimaryKeysName)", string.Join(",", context.BulkOperation.context.PrimaryKeys.Select(x => x.StagingName)));
+                .Replace("@(Model.PrimaryKeysName)", string.Join(",", context.BulkOperation.context.PrimaryKeyColumns.Select(x => x.StagingName)));
         }
 
         sqlTemplate = sqlTemplate.Replace("@(Model.StagingTable)", finalSelect);
@@ -502,23 +502,23 @@ internal class BulkCommandBuilder
         // Both names take IndexStart, not IndexEnd, as their multiple-batch part, so the pair of
         // one batch shares a prefix. BindRangeValues rebuilds these names character for character
         // and must stay in step with this.
-        string indexStartName = context.BulkOperation.ParameterNamePrefix + (context.BulkOperation.IsMultiple ? context.IndexStart.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-        string indexEndName = context.BulkOperation.ParameterNamePrefix + (context.BulkOperation.IsMultiple ? context.IndexStart.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+        string indexStartName = context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        string indexEndName = context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
         string commandText = SelectTempRangeSql;
 
         if (context.BulkOperation.ApplyRowNumber && context.BulkOperation.ActionType != BulkOperationActionType.Insert)
         {
             commandText = RowNumberStagingSql
                 .Replace("@(Model.StagingTableTemplate)", commandText)
-                .Replace("@(Model.PrimaryKeysName)", string.Join(",", context.BulkOperation.context.PrimaryKeys.Select(x => x.StagingName)));
+                .Replace("@(Model.PrimaryKeysName)", string.Join(",", context.BulkOperation.context.PrimaryKeyColumns.Select(x => x.StagingName)));
         }
 
         // Delete stages DeleteTemporaryColumns and every other action stages TemporaryColumns.
         // Each column is read by its OutputName when set, otherwise by its quoted name, and
         // aliased to its staging name.
         string cmdOutputCommand = context.BulkOperation.ActionType != BulkOperationActionType.Delete
-            ? string.Join(", ", context.BulkOperation.context.TemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.Column.QuotedName : x.OutputName) + " " + x.StagingName))
-            : string.Join(", ", context.BulkOperation.context.DeleteTemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.Column.QuotedName : x.OutputName) + " " + x.StagingName));
+            ? string.Join(", ", context.BulkOperation.context.TemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.DestinationColumn.EscapedName : x.OutputName) + " " + x.StagingName))
+            : string.Join(", ", context.BulkOperation.context.DeleteTemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.DestinationColumn.EscapedName : x.OutputName) + " " + x.StagingName));
 
         sqlTemplate = sqlTemplate.Replace("@(Model.StagingTable)", commandText)
             .Replace("@(Model.TemporaryTableName)", context.TemporaryTableName)
@@ -551,7 +551,7 @@ internal class BulkCommandBuilder
     public void SetBatchDeleteText(OperationContext context, DbCommand command)
     {
         BulkOperation bulkOperation = context.BulkOperation;
-        bool returnOutput = bulkOperation.ReturnOutput;
+        bool returnOutput = bulkOperation.ForceSelectOutput;
         string cmdText = returnOutput ? DeleteBatchOutputSql : DeleteMissingBatchSql;
 
         cmdText = cmdText.Replace("@(Model.DestinationTableName)", bulkOperation.context.DestinationTableName)
@@ -580,7 +580,7 @@ internal class BulkCommandBuilder
     {
         // Azure uses a keyed table, SQL Server a table variable copied into a table, and anything
         // else a global temporary table.
-        string cmdText = context.BulkOperation.context.Table.IsSqlAzure ? CreateTempTableWithKeySql : context.BulkOperation.context.Table.IsSqlServer ? DeclareTempVariableSql : CreateTempTableSql;
+        string cmdText = context.BulkOperation.context.DestinationTable.IsSqlAzure ? CreateTempTableWithKeySql : context.BulkOperation.context.DestinationTable.IsSqlServer ? DeclareTempVariableSql : CreateTempTableSql;
 
         cmdText = cmdText.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName)
             .Replace("@(Model.TemporaryTableNamePK)", context.TemporaryTableName.Replace(".", ""))
@@ -624,7 +624,7 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(UpdateOutputSqlCache))
         {
             BulkOperation bulkOperation = context.BulkOperation;
-            bool returnOutput = bulkOperation.ReturnOutput || bulkOperation.context.OutputMappings.Count > 0;
+            bool returnOutput = bulkOperation.ForceSelectOutput || bulkOperation.context.OutputMappings.Count > 0;
             string cmdText = UpdateJoinCopySql;
             // Concurrency and row-number placeholders are replaced if present. Replacements for
             // placeholders the template lacks change nothing.
@@ -697,7 +697,7 @@ internal class BulkCommandBuilder
     /// </summary>
     public void ApplyValues(OperationContext context, DbCommand command)
     {
-        if (context.Staging == StageKind.Parameters)
+        if (context.Stage == StageKind.Parameters)
         {
             BindRowValues(context, command);
             return;
@@ -724,18 +724,18 @@ internal class BulkCommandBuilder
 
             if (values.Count == 0)
             {
-                for (int index = context.IndexStart; index <= context.IndexEnd; index++)
+                for (int index = context.StartIndex; index <= context.EndIndex; index++)
                 {
                     // The reader is advanced once per index, and Read's result is not checked.
                     // Rows must arrive in the same order as IndexStart..IndexEnd.
-                    context.Reader.Read();
+                    context.DataReader.Read();
 
                     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                     {
                         ColumnMapping2 column = columns[columnIndex];
-                        string rowText = !context.BulkOperation.IsMultiple ? (index - context.IndexStart).ToString() + "_" : index.ToString() + "_";
-                        string parameterName = ParameterPrefix + "z_" + context.BulkOperation.ParameterNamePrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
-                        object value = context.Reader.GetValue(column.SourceIndex);
+                        string rowText = !context.BulkOperation.UseAbsoluteParameterIndex ? (index - context.StartIndex).ToString() + "_" : index.ToString() + "_";
+                        string parameterName = ParameterPrefix + "z_" + context.BulkOperation.CommandParameterPrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
+                        object value = context.DataReader.GetValue(column.SourceOrdinal);
 
                         // Null reader values are sent as DBNull, which the provider needs to bind
                         // SQL NULL.
@@ -756,16 +756,16 @@ internal class BulkCommandBuilder
 
         // This is the same naming and reading as above but without caching, so each call consumes
         // reader rows.
-        for (int index = context.IndexStart; index <= context.IndexEnd; index++)
+        for (int index = context.StartIndex; index <= context.EndIndex; index++)
         {
-            context.Reader.Read();
+            context.DataReader.Read();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 ColumnMapping2 column = columns[columnIndex];
-                string rowText = !context.BulkOperation.IsMultiple ? (index - context.IndexStart).ToString() + "_" : index.ToString() + "_";
-                string parameterName = ParameterPrefix + "z_" + context.BulkOperation.ParameterNamePrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
-                object value = context.Reader.GetValue(column.SourceIndex);
+                string rowText = !context.BulkOperation.UseAbsoluteParameterIndex ? (index - context.StartIndex).ToString() + "_" : index.ToString() + "_";
+                string parameterName = ParameterPrefix + "z_" + context.BulkOperation.CommandParameterPrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
+                object value = context.DataReader.GetValue(column.SourceOrdinal);
 
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -779,11 +779,11 @@ internal class BulkCommandBuilder
     {
         // These must equal the names added in BuildRangeBindings, including ParameterPrefix and
         // the IndexStart-based multiple-batch part.
-        string name1 = ParameterPrefix + context.BulkOperation.ParameterNamePrefix + (context.BulkOperation.IsMultiple ? context.IndexStart.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-        string name2 = ParameterPrefix + context.BulkOperation.ParameterNamePrefix + (context.BulkOperation.IsMultiple ? context.IndexStart.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+        string name1 = ParameterPrefix + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        string name2 = ParameterPrefix + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
-        command.Parameters[name1].Value = context.IndexStart;
-        command.Parameters[name2].Value = context.IndexEnd;
+        command.Parameters[name1].Value = context.StartIndex;
+        command.Parameters[name2].Value = context.EndIndex;
     }
 
     /// <summary>
@@ -793,8 +793,8 @@ internal class BulkCommandBuilder
     {
         // These names are built with "@" rather than ParameterPrefix. Setting 0 and int.MaxValue
         // makes the range filter accept every ZZZ_INDEX.
-        string name1 = "@" + context.BulkOperation.ParameterNamePrefix + (context.BulkOperation.IsMultiple ? context.IndexStart.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-        string name2 = "@" + context.BulkOperation.ParameterNamePrefix + (context.BulkOperation.IsMultiple ? context.IndexStart.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+        string name1 = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        string name2 = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
         command.Parameters[name1].Value = 0;
         command.Parameters[name2].Value = int.MaxValue;
@@ -851,7 +851,7 @@ internal class BulkCommandBuilder
 
             // A formula's InsertValue replaces the staging column in the same position, so it
             // keeps its alignment with InsertColumnNames.
-            InsertStagingCache = string.Join(", ", columns.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.InsertValue) ? x.Formula.InsertValue : x.StagingName));
+            InsertStagingCache = string.Join(", ", columns.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.InsertFormula) ? x.ColumnMapping.InsertFormula : x.StagingName));
         }
 
         return InsertStagingCache;
@@ -907,7 +907,7 @@ internal class BulkCommandBuilder
     {
         if (string.IsNullOrEmpty(TempTableDefCache))
         {
-            string cmdText = context.BulkOperation.context.Table.IsSqlAzure ? CreateTempTableWithKeySql : CreateTempTableSql;
+            string cmdText = context.BulkOperation.context.DestinationTable.IsSqlAzure ? CreateTempTableWithKeySql : CreateTempTableSql;
             List<string> insColumns = new List<string>();
             // Action and index are always the first two columns of the output table.
             insColumns.Add("[$action] VARCHAR(100) NULL");
@@ -920,7 +920,7 @@ internal class BulkCommandBuilder
                 if (context.BulkOperation.context.DeletedOutputColumns != null)
                 {
                     if (context.BulkOperation.context.DeletedOutputColumns.Count > 0)
-                        insColumns.AddRange(context.BulkOperation.context.DeletedOutputColumns.Select(x => x.StagingName + " " + x.Column.TypeDefinition));
+                        insColumns.AddRange(context.BulkOperation.context.DeletedOutputColumns.Select(x => x.StagingName + " " + x.DestinationColumn.DataTypeName));
                     else
                         insColumns.Add("ZZZ_Deleted INT NULL");
                 }
@@ -931,7 +931,7 @@ internal class BulkCommandBuilder
                 if (context.BulkOperation.context.InsertedOutputColumns != null)
                 {
                     if (context.BulkOperation.context.InsertedOutputColumns.Count > 0)
-                        insColumns.AddRange(context.BulkOperation.context.InsertedOutputColumns.Select(x => x.StagingName + " " + x.Column.TypeDefinition));
+                        insColumns.AddRange(context.BulkOperation.context.InsertedOutputColumns.Select(x => x.StagingName + " " + x.DestinationColumn.DataTypeName));
                     else
                         insColumns.Add("ZZZ_Inserted INT NULL");
                 }
@@ -977,7 +977,7 @@ internal class BulkCommandBuilder
     /// </summary>
     public string PrimaryKeyJoin(OperationContext context)
     {
-        List<ColumnMapping2> primaryKeys = context.BulkOperation.context.PrimaryKeys;
+        List<ColumnMapping2> primaryKeys = context.BulkOperation.context.PrimaryKeyColumns;
 
         if (context.BulkOperation.ActionType == BulkOperationActionType.Insert)
         {
@@ -1000,9 +1000,9 @@ internal class BulkCommandBuilder
             {
                 // A formula key for the action replaces the staging side of that key's comparison.
                 if (primaryKeys.Count > 1)
-                    UpdateJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.UpdateKey) ? ExpressionJoin(x, x.Formula.UpdateKey) : NullSafeJoin(x)));
+                    UpdateJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.UpdateKeyFormula) : NullSafeJoin(x)));
                 else
-                    UpdateJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.UpdateKey) ? ExpressionJoin(x, x.Formula.UpdateKey) : EqualityJoin(x)));
+                    UpdateJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.UpdateKeyFormula) : EqualityJoin(x)));
             }
 
             return UpdateJoinCache;
@@ -1013,9 +1013,9 @@ internal class BulkCommandBuilder
             if (string.IsNullOrEmpty(DeleteJoinCache))
             {
                 if (primaryKeys.Count > 1)
-                    DeleteJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.DeleteKey) ? ExpressionJoin(x, x.Formula.DeleteKey) : NullSafeJoin(x)));
+                    DeleteJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.DeleteKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.DeleteKeyFormula) : NullSafeJoin(x)));
                 else
-                    DeleteJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.DeleteKey) ? ExpressionJoin(x, x.Formula.DeleteKey) : EqualityJoin(x)));
+                    DeleteJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.DeleteKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.DeleteKeyFormula) : EqualityJoin(x)));
             }
 
             return DeleteJoinCache;
@@ -1026,9 +1026,9 @@ internal class BulkCommandBuilder
             if (string.IsNullOrEmpty(MergeJoinCache))
             {
                 if (primaryKeys.Count > 1)
-                    MergeJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.MergeKey) ? ExpressionJoin(x, x.Formula.MergeKey) : NullSafeJoin(x)));
+                    MergeJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.MergeKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.MergeKeyFormula) : NullSafeJoin(x)));
                 else
-                    MergeJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.MergeKey) ? ExpressionJoin(x, x.Formula.MergeKey) : EqualityJoin(x)));
+                    MergeJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.MergeKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.MergeKeyFormula) : EqualityJoin(x)));
             }
 
             return MergeJoinCache;
@@ -1039,9 +1039,9 @@ internal class BulkCommandBuilder
             if (string.IsNullOrEmpty(SyncJoinCache))
             {
                 if (primaryKeys.Count > 1)
-                    SyncJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.SynchronizeKey) ? ExpressionJoin(x, x.Formula.SynchronizeKey) : NullSafeJoin(x)));
+                    SyncJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.SynchronizeKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.SynchronizeKeyFormula) : NullSafeJoin(x)));
                 else
-                    SyncJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.Formula != null && !string.IsNullOrEmpty(x.Formula.SynchronizeKey) ? ExpressionJoin(x, x.Formula.SynchronizeKey) : EqualityJoin(x)));
+                    SyncJoinCache = string.Join(" AND ", primaryKeys.Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.SynchronizeKeyFormula) ? ExpressionJoin(x, x.ColumnMapping.SynchronizeKeyFormula) : EqualityJoin(x)));
             }
 
             return SyncJoinCache;
@@ -1078,7 +1078,7 @@ internal class BulkCommandBuilder
         {
             if (string.IsNullOrEmpty(DeletedColumnDefCache))
             {
-                DeletedColumnDefCache = string.Join(", ", context.BulkOperation.context.DeleteTemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.Column.QuotedName : x.OutputName) + " " + x.Column.TypeDefinition));
+                DeletedColumnDefCache = string.Join(", ", context.BulkOperation.context.DeleteTemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.DestinationColumn.EscapedName : x.OutputName) + " " + x.DestinationColumn.DataTypeName));
             }
 
             return DeletedColumnDefCache;
@@ -1086,7 +1086,7 @@ internal class BulkCommandBuilder
 
         if (string.IsNullOrEmpty(InsertedColumnDefCache))
         {
-            InsertedColumnDefCache = string.Join(", ", context.BulkOperation.context.TemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.Column.QuotedName : x.OutputName) + " " + x.Column.TypeDefinition));
+            InsertedColumnDefCache = string.Join(", ", context.BulkOperation.context.TemporaryColumns.Select(x => (string.IsNullOrEmpty(x.OutputName) ? x.DestinationColumn.EscapedName : x.OutputName) + " " + x.DestinationColumn.DataTypeName));
         }
 
         return InsertedColumnDefCache;
@@ -1117,11 +1117,11 @@ internal class BulkCommandBuilder
             UpdateSetFieldCache = string.Join(", ", context.BulkOperation.context.UpdateColumns.Select(x =>
             {
                 // UpdateIfNotNull keeps the existing value when the staged one is NULL.
-                if (x.Formula != null && x.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                if (x.ColumnMapping != null && x.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     return x.DestinationName + " = COALESCE(StagingTable." + x.StagingName + ", DestinationTable." + x.DestinationName + ")";
 
-                if (x.Formula != null && !string.IsNullOrEmpty(x.Formula.UpdateValue))
-                    return x.DestinationName + " = " + x.Formula.UpdateValue;
+                if (x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateFormula))
+                    return x.DestinationName + " = " + x.ColumnMapping.UpdateFormula;
 
                 return x.DestinationName + " = StagingTable." + x.StagingName;
             }));
@@ -1142,10 +1142,10 @@ internal class BulkCommandBuilder
                 // Here UpdateValue is checked before UpdateIfNotNull, the reverse of the order in
                 // UpdateSetFieldNames. The list must stay aligned, column by column, with
                 // UpdateSetFieldList.
-                if (x.Formula != null && !string.IsNullOrEmpty(x.Formula.UpdateValue))
-                    return x.Formula.UpdateValue;
+                if (x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateFormula))
+                    return x.ColumnMapping.UpdateFormula;
 
-                if (x.Formula != null && x.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                if (x.ColumnMapping != null && x.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     return "COALESCE(StagingTable." + x.StagingName + ", DestinationTable." + x.DestinationName + ")";
 
                 return "StagingTable." + x.StagingName;

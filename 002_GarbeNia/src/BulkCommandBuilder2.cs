@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Data;
-using Persistence.BulkOperations;
+using GarbeNia;
 using System.Transactions;
 using System.Linq;
 using System.Data.Common;
@@ -418,7 +418,7 @@ OUTPUT
     {
         if (condition)
         {
-            context.UsesNamedLock = value;
+            context.UseNamedLock = value;
         }
     }
 
@@ -447,7 +447,7 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(MatchedAndColumnCondition))
         {
-            var operation = context.Operation;
+            var operation = context.BulkOperation;
 
             MatchedAndColumnCondition = string.Join(" AND ", operation.context.MatchedAndColumns.Select(x => "(DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName + " OR (DestinationTable." + x.DestinationName + " IS NULL AND StagingTable." + x.StagingName + " IS NULL))"));
 
@@ -522,7 +522,7 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(MatchedAnd2ColumnCondition))
         {
-            var operation = context.Operation;
+            var operation = context.BulkOperation;
 
             if (operation.ActionType == BulkOperationActionType.Update)
             {
@@ -585,7 +585,7 @@ OUTPUT
     {
         if (!context.IsSingleKeyMatch.HasValue)
         {
-            context.IsSingleKeyMatch = IsSingleKeyMatchCandidate(context.Operation, primaryKeyJoin);
+            context.IsSingleKeyMatch = IsSingleKeyMatchCandidate(context.BulkOperation, primaryKeyJoin);
         }
     }
 
@@ -602,7 +602,7 @@ OUTPUT
                             || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
                             || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity);
 
-        var identity = operation.context.IdentityInfo.Column;
+        var identity = operation.context.DestinationTable.IdentityColumn;
 
         if (keepIdentity)
         {
@@ -624,8 +624,8 @@ OUTPUT
 
     public void AppendDeleteCommand(OperationContext context, DbCommand command)
     {
-        var operation = context.Operation;
-        bool hasOutput = operation.IsOutputRequested || operation.context.RequiresOutput;
+        var operation = context.BulkOperation;
+        bool hasOutput = operation.ForceSelectOutput || operation.context.RequiresOutput;
         string sql = hasOutput ? DeleteWithOutputSql : DeleteMatchedSql;
 
         string whereMatched = ResolveMatchedCondition(context, true);
@@ -651,15 +651,15 @@ OUTPUT
     public void AppendInsertCommand(OperationContext context, DbCommand command)
     {
         string primaryKeyJoin = "";
-        var operation = context.Operation;
-        bool requiresIdentityFetch = operation.IsOutputRequested || operation.context.OutputColumns.Count > 0;
+        var operation = context.BulkOperation;
+        bool requiresIdentityFetch = operation.ForceSelectOutput || operation.context.OutputMappings.Count > 0;
 
         primaryKeyJoin = PrimaryKeyJoin(context);
         ApplySkipKeyFlag(context, primaryKeyJoin);
 
         string sql = null;
         // A transaction, or UseGetLock, switches from LOCK TABLES to a named GET_LOCK.
-        bool useTransaction = operation.Transaction != null || Transaction.Current != null || context.Operation.UseGetLock;
+        bool useTransaction = operation.Transaction != null || Transaction.Current != null || context.BulkOperation.UseGetLock;
         string beginLock = "";
         string releaseLock = "";
 
@@ -670,7 +670,7 @@ OUTPUT
             // Without an identity column, or when rows can be matched by key, inserted rows are
             // read back through the key join, which must not be empty. Otherwise the identity
             // range path is taken under a lock.
-            if (requiresIdentityFetch && (operation.context.IdentityInfo.Column == null || context.IsSingleKeyMatch == true))
+            if (requiresIdentityFetch && (operation.context.DestinationTable.IdentityColumn == null || context.IsSingleKeyMatch == true))
             {
                 if (string.IsNullOrEmpty(primaryKeyJoin))
                 {
@@ -710,7 +710,7 @@ OUTPUT
         {
             // InsertIfNotExists needs staged columns to compare against, so an empty column list
             // is refused.
-            if (context.Operation.InsertIfNotExists)
+            if (context.BulkOperation.InsertIfNotExists)
             {
                 throw new Exception("Oops! You cannot perform an insert with no columns when using the InsertIfNotExists option. At least one column must be included in the insert.");
             }
@@ -735,9 +735,9 @@ OUTPUT
 
         if (requiresIdentityFetch)
         {
-            if (operation.context.IdentityInfo.Column != null && context.IsSingleKeyMatch != true)
+            if (operation.context.DestinationTable.IdentityColumn != null && context.IsSingleKeyMatch != true)
             {
-                sql = sql.Replace("@(Model.OutputInserted)", BuildInsertedOutputList(context)).Replace("@(Model.IdentityColumnName)", operation.context.IdentityInfo.Column.EscapedName);
+                sql = sql.Replace("@(Model.OutputInserted)", BuildInsertedOutputList(context)).Replace("@(Model.IdentityColumnName)", operation.context.DestinationTable.IdentityColumn.EscapedName);
             }
             else if (!string.IsNullOrEmpty(primaryKeyJoin))
             {
@@ -783,10 +783,10 @@ OUTPUT
         string insertStagingNames = BuildInsertStagingList(context);
         noInsert = insertStagingNames.Length == 0;
 
-        var operation = context.Operation;
-        bool hasOutputColumns = operation.context.OutputColumns.Count > 0;
-        bool hasOutput = operation.IsOutputRequested || context.Operation.context.RequiresOutput;
-        bool useTransaction = operation.Transaction != null || Transaction.Current != null || context.Operation.UseGetLock;
+        var operation = context.BulkOperation;
+        bool hasOutputColumns = operation.context.OutputMappings.Count > 0;
+        bool hasOutput = operation.ForceSelectOutput || context.BulkOperation.context.RequiresOutput;
+        bool useTransaction = operation.Transaction != null || Transaction.Current != null || context.BulkOperation.UseGetLock;
 
         string updateSetStagingNames = "";
         string beginLock = "";
@@ -810,7 +810,7 @@ OUTPUT
         // is set.
         operation.IsUpdateSkipped = noUpdate && !operation.ForceOutputFromUnmodifiedRow;
 
-        if (operation.context.IdentityInfo.Column == null || context.IsSingleKeyMatch == true)
+        if (operation.context.DestinationTable.IdentityColumn == null || context.IsSingleKeyMatch == true)
         {
             if (noInsert)
             {
@@ -909,7 +909,7 @@ OUTPUT
 
         if (replaceIdentityOutput)
         {
-            sql = sql.Replace("@(Model.OutputDeleted)", BuildDeletedOutputList(context)).Replace("@(Model.OutputInserted)", BuildInsertedOutputList(context)).Replace("@(Model.IdentityColumnName)", operation.context.IdentityInfo.Column.EscapedName);
+            sql = sql.Replace("@(Model.OutputDeleted)", BuildDeletedOutputList(context)).Replace("@(Model.OutputInserted)", BuildInsertedOutputList(context)).Replace("@(Model.IdentityColumnName)", operation.context.DestinationTable.IdentityColumn.EscapedName);
         }
         else if (replaceInsertedOutput)
         {
@@ -931,9 +931,9 @@ OUTPUT
 
     public string BuildStagingSelectUnion(OperationContext context, DbCommand command, string sql)
     {
-        var operation = context.Operation;
-        List<ColumnMapping2> columns = context.Operation.ActionType == BulkOperationActionType.Delete
-            ? (operation.context.DeleteKeyColumns.Count > 0 ? operation.context.DeleteKeyColumns : operation.context.DeleteColumns)
+        var operation = context.BulkOperation;
+        List<ColumnMapping2> columns = context.BulkOperation.ActionType == BulkOperationActionType.Delete
+            ? (operation.context.DeleteKeyColumns.Count > 0 ? operation.context.DeleteKeyColumns : operation.context.PrimaryKeyColumns)
             : operation.context.StagingColumns;
 
         var selects = new List<string>();
@@ -950,11 +950,11 @@ OUTPUT
                 // StartIndex 100, row 101 and column 2 this gives "@p1_2", or "@p101_2" with
                 // absolute indexing. BindRowParameters rebuilds the same names, so both must use
                 // the same column list and formula.
-                string parameterName = "@" + context.Operation.ParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.Operation.CommandParameterSuffix;
+                string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.BulkOperation.CommandParameterSuffix;
 
-                if (Equals(column.Column.DbType, 0) && column.Column.Precision != 0)
+                if (Equals(column.DestinationColumn.DbType, 0) && column.DestinationColumn.Precision != 0)
                 {
-                    values.Add($"CAST({parameterName} AS DECIMAL({column.Column.Precision}, {column.Column.Scale}))" + " AS " + column.StagingName);
+                    values.Add($"CAST({parameterName} AS DECIMAL({column.DestinationColumn.Precision}, {column.DestinationColumn.Scale}))" + " AS " + column.StagingName);
                 }
                 else
                 {
@@ -965,8 +965,8 @@ OUTPUT
                 // values later, looking each parameter up by name.
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
-                ParameterValueSetter(parameter, column.Column.DbType);
-                parameter.Size = column.Column.Size;
+                ParameterValueSetter(parameter, column.DestinationColumn.DbType);
+                parameter.Size = column.DestinationColumn.Size;
                 command.Parameters.Add(parameter);
             }
 
@@ -989,9 +989,9 @@ OUTPUT
 
     public void AppendUpdateCommand(OperationContext context, DbCommand command)
     {
-        var operation = context.Operation;
-        bool hasOutputColumns = operation.context.OutputColumns.Count > 0;
-        bool hasOutput = operation.IsOutputRequested || context.Operation.context.RequiresOutput;
+        var operation = context.BulkOperation;
+        bool hasOutputColumns = operation.context.OutputMappings.Count > 0;
+        bool hasOutput = operation.ForceSelectOutput || context.BulkOperation.context.RequiresOutput;
         string sql = hasOutput ? UpdateWithDeletedOutputSql : hasOutputColumns ? UpdateWithOutputSql : UpdateSql;
 
         sql = sql.Replace("@(Model.DestinationTableName)", operation.context.DestinationTableName)
@@ -1038,36 +1038,36 @@ OUTPUT
     /// </summary>
     public void BindRowParameters(OperationContext context, DbCommand command)
     {
-        var operation = context.Operation;
-        List<ColumnMapping2> columns = context.Operation.ActionType == BulkOperationActionType.Delete
-            ? (operation.context.DeleteKeyColumns.Count > 0 ? operation.context.DeleteKeyColumns : operation.context.DeleteColumns)
+        var operation = context.BulkOperation;
+        List<ColumnMapping2> columns = context.BulkOperation.ActionType == BulkOperationActionType.Delete
+            ? (operation.context.DeleteKeyColumns.Count > 0 ? operation.context.DeleteKeyColumns : operation.context.PrimaryKeyColumns)
             : operation.context.StagingColumns;
 
-        bool hasSubset = context.Operation.context.SubsetColumns.Count > 0;
+        bool hasSubset = context.BulkOperation.context.SubsetColumns.Count > 0;
         DataTable subsetTable = null;
 
         if (hasSubset)
         {
-            subsetTable = (DataTable)context.SubsetDataTable;
+            subsetTable = (DataTable)context.SubsetTable;
         }
 
         // Synchronize also copies key values into SynchronizeDataTable and subset columns into
         // SubsetDataTable, one DataRow per source row.
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
-            var synchronizeTable = (DataTable)context.SynchronizeDataTable;
+            var synchronizeTable = (DataTable)context.SubsetTable;
 
             for (int index = context.StartIndex; index <= context.EndIndex; index++)
             {
                 DataRow row = synchronizeTable.NewRow();
                 synchronizeTable.Rows.Add(row);
-                context.Reader.Read();
+                context.DataReader.Read();
 
                 for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                 {
                     var column = columns[columnIndex];
-                    string parameterName = "@" + context.Operation.ParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.Operation.CommandParameterSuffix;
-                    object value = context.Reader.GetValue(column.SourceOrdinal);
+                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.BulkOperation.CommandParameterSuffix;
+                    object value = context.DataReader.GetValue(column.SourceOrdinal);
 
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
 
@@ -1082,10 +1082,10 @@ OUTPUT
                     DataRow subsetRow = subsetTable.NewRow();
                     subsetTable.Rows.Add(subsetRow);
 
-                    foreach (var column in context.Operation.context.SubsetColumns)
+                    foreach (var column in context.BulkOperation.context.SubsetColumns)
                     {
-                        object value = context.Reader.GetValue(column.SourceOrdinal);
-                        subsetRow[BulkTableProvider.SubsetPrefix + column.SourceName] = value;
+                        object value = context.DataReader.GetValue(column.SourceOrdinal);
+                        subsetRow[BulkTableProvider.SubsetPrefix + column.Name] = value;
                     }
                 }
             }
@@ -1095,13 +1095,13 @@ OUTPUT
 
         for (int index = context.StartIndex; index <= context.EndIndex; index++)
         {
-            context.Reader.Read();
+            context.DataReader.Read();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 var column = columns[columnIndex];
-                string parameterName = "@" + context.Operation.ParameterPrefix + (context.Operation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.Operation.CommandParameterSuffix;
-                object value = context.Reader.GetValue(column.SourceOrdinal);
+                string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.BulkOperation.CommandParameterSuffix;
+                object value = context.DataReader.GetValue(column.SourceOrdinal);
 
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -1110,9 +1110,9 @@ OUTPUT
 
     public void BindIndexParameters(OperationContext context, DbCommand command)
     {
-        string indexPart = context.Operation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "";
-        string indexStartName = "@" + context.Operation.ParameterPrefix + indexPart + "IndexStart" + context.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + context.Operation.ParameterPrefix + indexPart + "IndexEnd" + context.Operation.CommandParameterSuffix;
+        string indexPart = context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "";
+        string indexStartName = "@" + context.BulkOperation.CommandParameterPrefix + indexPart + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        string indexEndName = "@" + context.BulkOperation.CommandParameterPrefix + indexPart + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
         command.Parameters[indexStartName].Value = 0;
         command.Parameters[indexEndName].Value = int.MaxValue;
@@ -1131,7 +1131,7 @@ OUTPUT
     /// </summary>
     public string BuildNotExistsClause(OperationContext context)
     {
-        var operation = context.Operation;
+        var operation = context.BulkOperation;
 
         if (operation.InsertIfNotExists)
         {
@@ -1139,7 +1139,7 @@ OUTPUT
 
             if (!operation.DisablePrimaryKeyNullCheck && operation.context.PrimaryKeyColumns.Count > 1)
             {
-                condition = string.Join(" AND ", operation.context.PrimaryKeyColumns.Select(x => BuildKeyComparison(context.Operation, x)));
+                condition = string.Join(" AND ", operation.context.PrimaryKeyColumns.Select(x => BuildKeyComparison(context.BulkOperation, x)));
             }
             else
             {
@@ -1165,7 +1165,7 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(InsertColumnList))
         {
-            var operation = context.Operation;
+            var operation = context.BulkOperation;
             bool keepIdentity = (operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity)
                                 || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
                                 || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity);
@@ -1174,19 +1174,19 @@ OUTPUT
 
             InsertColumnList = string.Join(", ", columns.Where(x =>
             {
-                if (context.Operation.ActionType == BulkOperationActionType.Insert && (x.IsIgnoredOnInsert || (x.Mapping != null && x.Mapping.IgnoreOnInsert)))
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Insert && (x.IgnoreOnInsert || (x.ColumnMapping != null && x.ColumnMapping.IgnoreOnInsert)))
                 {
                     return false;
                 }
 
-                if (context.Operation.ActionType == BulkOperationActionType.Merge && (x.IsIgnoredOnMergeInsert || (x.Mapping != null && x.Mapping.IgnoreOnMergeInsert)))
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Merge && (x.IgnoreOnMergeInsert || (x.ColumnMapping != null && x.ColumnMapping.IgnoreOnMergeInsert)))
                 {
                     return false;
                 }
 
-                if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    return !x.IsIgnoredOnSynchronizeInsert && (x.Mapping == null || !x.Mapping.IgnoreOnSynchronizeInsert);
+                    return !x.IgnoreOnSynchronizeInsert && (x.ColumnMapping == null || !x.ColumnMapping.IgnoreOnSynchronizeInsert);
                 }
 
                 return true;
@@ -1200,7 +1200,7 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(InsertStagingList))
         {
-            var operation = context.Operation;
+            var operation = context.BulkOperation;
             bool keepIdentity = (operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity)
                                 || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
                                 || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity);
@@ -1209,25 +1209,25 @@ OUTPUT
 
             InsertStagingList = string.Join(", ", columns.Where(x =>
             {
-                if (context.Operation.ActionType == BulkOperationActionType.Insert && (x.IsIgnoredOnInsert || (x.Mapping != null && x.Mapping.IgnoreOnInsert)))
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Insert && (x.IgnoreOnInsert || (x.ColumnMapping != null && x.ColumnMapping.IgnoreOnInsert)))
                 {
                     return false;
                 }
 
-                if (context.Operation.ActionType == BulkOperationActionType.Merge && (x.IsIgnoredOnMergeInsert || (x.Mapping != null && x.Mapping.IgnoreOnMergeInsert)))
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Merge && (x.IgnoreOnMergeInsert || (x.ColumnMapping != null && x.ColumnMapping.IgnoreOnMergeInsert)))
                 {
                     return false;
                 }
 
-                if (context.Operation.ActionType == BulkOperationActionType.Synchronize)
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    return !x.IsIgnoredOnSynchronizeInsert && (x.Mapping == null || !x.Mapping.IgnoreOnSynchronizeInsert);
+                    return !x.IgnoreOnSynchronizeInsert && (x.ColumnMapping == null || !x.ColumnMapping.IgnoreOnSynchronizeInsert);
                 }
 
                 // An InsertFormula replaces the staged value in the SELECT while the column stays
                 // in the column list.
                 return true;
-            }).Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.InsertFormula) ? x.Mapping.InsertFormula : x.StagingName));
+            }).Select(x => x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.InsertFormula) ? x.ColumnMapping.InsertFormula : x.StagingName));
         }
 
         return InsertStagingList;
@@ -1240,7 +1240,7 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(DeletedOutputList))
         {
-            DeletedOutputList = string.Join(", ", context.Operation.context.OutputDeletedColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+            DeletedOutputList = string.Join(", ", context.BulkOperation.context.DeletedOutputColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(DeletedOutputList))
             {
@@ -1258,7 +1258,7 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(InsertedOutputList))
         {
-            InsertedOutputList = string.Join(", ", context.Operation.context.OutputInsertedColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+            InsertedOutputList = string.Join(", ", context.BulkOperation.context.InsertedOutputColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(InsertedOutputList))
             {
@@ -1275,7 +1275,7 @@ OUTPUT
     /// </summary>
     public string PrimaryKeyJoin(OperationContext context)
     {
-        var operation = context.Operation;
+        var operation = context.BulkOperation;
 
         if (operation.ActionType == BulkOperationActionType.Update)
         {
@@ -1346,8 +1346,8 @@ OUTPUT
             else
             {
                 primaryKeyJoin = string.Join(" AND ", operation.context.PrimaryKeyColumns.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyUpdateFormula)
-                        ? "DestinationTable." + x.DestinationName + " = " + x.Mapping.PrimaryKeyUpdateFormula
+                    x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateKeyFormula)
+                        ? "DestinationTable." + x.DestinationName + " = " + x.ColumnMapping.UpdateKeyFormula
                         : "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
             }
 
@@ -1387,8 +1387,8 @@ OUTPUT
             else
             {
                 primaryKeyJoin = string.Join(" AND ", operation.context.PrimaryKeyColumns.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyDeleteFormula)
-                        ? "DestinationTable." + x.DestinationName + " = " + x.Mapping.PrimaryKeyDeleteFormula
+                    x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.DeleteKeyFormula)
+                        ? "DestinationTable." + x.DestinationName + " = " + x.ColumnMapping.DeleteKeyFormula
                         : "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
             }
 
@@ -1409,8 +1409,8 @@ OUTPUT
             else
             {
                 primaryKeyJoin = string.Join(" AND ", operation.context.PrimaryKeyColumns.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeyMergeFormula)
-                        ? "DestinationTable." + x.DestinationName + " = " + x.Mapping.PrimaryKeyMergeFormula
+                    x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.MergeKeyFormula)
+                        ? "DestinationTable." + x.DestinationName + " = " + x.ColumnMapping.MergeKeyFormula
                         : "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
             }
 
@@ -1431,8 +1431,8 @@ OUTPUT
             else
             {
                 primaryKeyJoin = string.Join(" AND ", operation.context.PrimaryKeyColumns.Select(x =>
-                    x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.PrimaryKeySynchronizeFormula)
-                        ? "DestinationTable." + x.DestinationName + " = " + x.Mapping.PrimaryKeySynchronizeFormula
+                    x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.SynchronizeKeyFormula)
+                        ? "DestinationTable." + x.DestinationName + " = " + x.ColumnMapping.SynchronizeKeyFormula
                         : "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName));
             }
 
@@ -1449,22 +1449,22 @@ OUTPUT
 
         string customSqlOperation = "";
 
-        if (item.Mapping != null)
+        if (item.ColumnMapping != null)
         {
             // Insert has no case here, so inserts always compare against the staging column.
             switch (operation.ActionType)
             {
                 case BulkOperationActionType.Delete:
-                    customSqlOperation = item.Mapping.FormulaPrimaryKeyDelete;
+                    customSqlOperation = item.ColumnMapping.DeleteKeyFormula;
                     break;
                 case BulkOperationActionType.Merge:
-                    customSqlOperation = item.Mapping.FormulaPrimaryKeyMerge;
+                    customSqlOperation = item.ColumnMapping.MergeKeyFormula;
                     break;
                 case BulkOperationActionType.Update:
-                    customSqlOperation = item.Mapping.FormulaPrimaryKeyUpdate;
+                    customSqlOperation = item.ColumnMapping.UpdateKeyFormula;
                     break;
                 case BulkOperationActionType.Synchronize:
-                    customSqlOperation = item.Mapping.FormulaPrimaryKeySynchronize;
+                    customSqlOperation = item.ColumnMapping.SynchronizeKeyFormula;
                     break;
             }
         }
@@ -1473,7 +1473,7 @@ OUTPUT
         {
             keyComparison = "DestinationTable." + item.DestinationName + " = " + customSqlOperation;
         }
-        else if (item.Column != null && item.Column.IsNullable)
+        else if (item.DestinationColumn != null && item.DestinationColumn.IsNullable)
         {
             keyComparison = "(DestinationTable." + item.DestinationName + " = StagingTable." + item.StagingName + " OR (DestinationTable." + item.DestinationName + " IS NULL AND StagingTable." + item.StagingName + " IS NULL))";
         }
@@ -1494,42 +1494,42 @@ OUTPUT
     {
         if (string.IsNullOrEmpty(UpdateSetClauseCache))
         {
-            if (context.Operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
+            if (context.BulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
             {
-                UpdateSetClauseCache = context.Operation.SynchronizeSoftDeleteFormula;
+                UpdateSetClauseCache = context.BulkOperation.SynchronizeSoftDeleteFormula;
             }
             else
             {
-                UpdateSetClauseCache = string.Join(", ", context.Operation.context.UpdateColumns.Where(x =>
+                UpdateSetClauseCache = string.Join(", ", context.BulkOperation.context.UpdateColumns.Where(x =>
                 {
-                    var operation = context.Operation;
+                    var operation = context.BulkOperation;
 
-                    if (operation.ActionType == BulkOperationActionType.Update && (x.IsIgnoredOnUpdate || (x.Mapping != null && x.Mapping.IgnoreOnUpdate)))
+                    if (operation.ActionType == BulkOperationActionType.Update && (x.IgnoreOnUpdate || (x.ColumnMapping != null && x.ColumnMapping.IgnoreOnUpdate)))
                     {
                         return false;
                     }
 
-                    if (operation.ActionType == BulkOperationActionType.Merge && (x.IsIgnoredOnMergeUpdate || (x.Mapping != null && x.Mapping.IgnoreOnMergeUpdate)))
+                    if (operation.ActionType == BulkOperationActionType.Merge && (x.IgnoreOnMergeUpdate || (x.ColumnMapping != null && x.ColumnMapping.IgnoreOnMergeUpdate)))
                     {
                         return false;
                     }
 
                     if (operation.ActionType == BulkOperationActionType.Synchronize)
                     {
-                        return !x.IsIgnoredOnSynchronizeUpdate && (x.Mapping == null || !x.Mapping.IgnoreOnSynchronizeUpdate);
+                        return !x.IgnoreOnSynchronizeUpdate && (x.ColumnMapping == null || !x.ColumnMapping.IgnoreOnSynchronizeUpdate);
                     }
 
                     return true;
                 }).Select(x =>
                 {
-                    var operation = context.Operation;
+                    var operation = context.BulkOperation;
 
-                    if (x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.UpdateFormula))
+                    if (x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.UpdateFormula))
                     {
-                        return "DestinationTable." + x.DestinationName + " = " + x.Mapping.UpdateFormula;
+                        return "DestinationTable." + x.DestinationName + " = " + x.ColumnMapping.UpdateFormula;
                     }
 
-                    bool useCoalesce = (x.Mapping != null && x.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                    bool useCoalesce = (x.ColumnMapping != null && x.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                                        || (operation.ActionType == BulkOperationActionType.Update && operation.OnUpdateUseCoalesce)
                                        || (operation.ActionType == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesce)
                                        || (operation.ActionType == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesce)

@@ -84,7 +84,7 @@ internal class BulkCommandBuilder3
     {
         var bulkOperation = context.BulkOperation;
 
-        return bulkOperation.context.ColumnUpdate.Where(i => IsUpdateColumn(bulkOperation, i)).ToList();
+        return bulkOperation.context.UpdateColumns.Where(i => IsUpdateColumn(bulkOperation, i)).ToList();
     }
 
     public void BuildDeleteCommand(OperationContext context, DbCommand dbCommand)
@@ -97,13 +97,13 @@ internal class BulkCommandBuilder3
         if (string.IsNullOrEmpty(cachedDeleteSql))
         {
             bool useAudit = bulkOperation.UseAudit;
-            bool hasOutput = bulkOperation.context.ColumnOutput.Count > 0;
+            bool hasOutput = bulkOperation.context.OutputMappings.Count > 0;
 
             // With audit, the row is selected before the delete so its old values can still be
             // read.
             string bulkDelete = useAudit ? SelectDeletedOutputSql + DeleteWhereSql : DeleteWhereSql;
 
-            bulkDelete = bulkDelete.Replace("@(Model.DestinationTableName)", bulkOperation.context.TableName);
+            bulkDelete = bulkDelete.Replace("@(Model.DestinationTableName)", bulkOperation.context.DestinationTableName);
 
             if (useAudit)
             {
@@ -121,7 +121,7 @@ internal class BulkCommandBuilder3
 
         // Each row gets its own statement, so the command text holds one DELETE per row from
         // BatchFromIndex to BatchToIndex inclusive.
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
             var rowPart = GetRowPart(context, i);
 
@@ -143,7 +143,7 @@ internal class BulkCommandBuilder3
         if (string.IsNullOrEmpty(cachedInsertSql))
         {
             bool useAudit = bulkOperation.UseAudit;
-            bool hasOutput = bulkOperation.context.ColumnOutput.Count > 0;
+            bool hasOutput = bulkOperation.context.OutputMappings.Count > 0;
             bool hasColumns = insertColumns != null && insertColumns.Count > 0;
 
             // InsertIfNotExists inserts only when no row matches the key; with no insert columns
@@ -152,10 +152,10 @@ internal class BulkCommandBuilder3
                 ? InsertIfAbsentMergeSql
                 : hasColumns ? InsertValuesSql : InsertDefaultValuesSql;
 
-            var postOutputColumns = bulkOperation.context.ColumnPostOutput;
+            var postOutputColumns = bulkOperation.context.InsertedOutputColumns;
             // A single identity output column can be read from last_insert_rowid() directly, with
             // no extra lookup.
-            bool isSingleIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].ColumnType.IsIdentity;
+            bool isSingleIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].DestinationColumn.IsIdentity;
 
             string bulkInsert;
 
@@ -177,7 +177,7 @@ internal class BulkCommandBuilder3
                 bulkInsert = insertSql;
             }
 
-            bulkInsert = bulkInsert.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.DestinationTableName)", bulkOperation.context.TableName);
+            bulkInsert = bulkInsert.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.DestinationTableName)", bulkOperation.context.DestinationTableName);
 
             if (useAudit || hasOutput)
             {
@@ -189,7 +189,7 @@ internal class BulkCommandBuilder3
 
         var bulkText = new StringBuilder();
 
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
             var rowPart = GetRowPart(context, i);
             var parameterNames = new List<string>();
@@ -231,7 +231,7 @@ internal class BulkCommandBuilder3
         if (string.IsNullOrEmpty(cachedMergeSql))
         {
             bool useAudit = bulkOperation.UseAudit;
-            bool hasOutput = bulkOperation.context.ColumnOutput.Count > 0;
+            bool hasOutput = bulkOperation.context.OutputMappings.Count > 0;
 
             // A merge with neither insert nor update columns would produce no statement, so it is
             // refused.
@@ -268,14 +268,14 @@ internal class BulkCommandBuilder3
                 bulkMerge = bulkMerge.Replace("@(Model.PostOutput)", GetPostOutputNames(context));
             }
 
-            bulkMerge = bulkMerge.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.DestinationTableName)", bulkOperation.context.TableName);
+            bulkMerge = bulkMerge.Replace("@(Model.InsertColumnNames)", GetInsertColumnNames(context)).Replace("@(Model.DestinationTableName)", bulkOperation.context.DestinationTableName);
 
             cachedMergeSql = bulkMerge;
         }
 
         var bulkText = new StringBuilder();
 
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
             var rowPart = GetRowPart(context, i);
 
@@ -296,14 +296,14 @@ internal class BulkCommandBuilder3
                 var parameterName = GetParameterName(context, "@u_", rowPart, index);
                 AddParameter(dbCommand, column, parameterName);
 
-                if (column.ColumnMappingSettings != null && !string.IsNullOrEmpty(column.ColumnMappingSettings.FormulaUpdate))
+                if (column.ColumnMapping != null && !string.IsNullOrEmpty(column.ColumnMapping.UpdateFormula))
                 {
-                    var formula = FormulaRewriter.RewriteFormula(column.ColumnMappingSettings.FormulaUpdate, column.ColumnName, parameterName);
-                    updateNames.Add(column.ColumnName + " = " + formula);
+                    var formula = FormulaRewriter.RewriteFormula(column.ColumnMapping.UpdateFormula, column.DestinationName, parameterName);
+                    updateNames.Add(column.DestinationName + " = " + formula);
                 }
                 else
                 {
-                    updateNames.Add(column.ColumnName + " = " + parameterName);
+                    updateNames.Add(column.DestinationName + " = " + parameterName);
                 }
             }
 
@@ -326,7 +326,7 @@ internal class BulkCommandBuilder3
                     var parameterName = GetParameterName(context, "@mer_", rowPart, index);
                     AddParameter(dbCommand, column, parameterName);
 
-                    sqlParameters.Add($"(({column.ColumnName} IS NULL AND {parameterName} IS NULL) OR {column.ColumnName} = {parameterName} )");
+                    sqlParameters.Add($"(({column.DestinationName} IS NULL AND {parameterName} IS NULL) OR {column.DestinationName} = {parameterName} )");
                 }
 
                 // The condition begins with " AND" because it is appended directly after the key
@@ -347,7 +347,7 @@ internal class BulkCommandBuilder3
                     var parameterName = GetParameterName(context, "@mno_", rowPart, index);
                     AddParameter(dbCommand, column, parameterName);
 
-                    sqlParameters.Add($"(({column.ColumnName} IS NULL AND {parameterName} IS NOT NULL) OR ({parameterName} IS NULL AND {column.ColumnName} IS NOT NULL) OR {column.ColumnName} <> {parameterName} )");
+                    sqlParameters.Add($"(({column.DestinationName} IS NULL AND {parameterName} IS NOT NULL) OR ({parameterName} IS NULL AND {column.DestinationName} IS NOT NULL) OR {column.DestinationName} <> {parameterName} )");
                 }
 
                 expressionExists = expressionExists + " AND (" + string.Join(" OR ", sqlParameters) + ")";
@@ -370,13 +370,13 @@ internal class BulkCommandBuilder3
         if (string.IsNullOrEmpty(cachedUpdateSql))
         {
             bool useAudit = bulkOperation.UseAudit;
-            bool hasOutput = bulkOperation.context.ColumnOutput.Count > 0;
+            bool hasOutput = bulkOperation.context.OutputMappings.Count > 0;
 
             string bulkUpdate = useAudit
                 ? SelectDeletedOutputSql + UpdateSetSql + SelectInsertedOutputSql
                 : hasOutput ? UpdateSetSql + SelectInsertedOutputSql : UpdateSetSql;
 
-            bulkUpdate = bulkUpdate.Replace("@(Model.DestinationTableName)", bulkOperation.context.TableName);
+            bulkUpdate = bulkUpdate.Replace("@(Model.DestinationTableName)", bulkOperation.context.DestinationTableName);
 
             if (useAudit)
             {
@@ -392,7 +392,7 @@ internal class BulkCommandBuilder3
 
         var bulkText = new StringBuilder();
 
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
             var rowPart = GetRowPart(context, i);
             string stagingNames = null;
@@ -416,18 +416,18 @@ internal class BulkCommandBuilder3
 
                     // UpdateIfNotNull keeps the current value when the incoming one is NULL, using
                     // CASE so it works in SQLite.
-                    if (column.ColumnMappingSettings != null && column.ColumnMappingSettings.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                    if (column.ColumnMapping != null && column.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     {
-                        setNames.Add(column.ColumnName + " = CASE WHEN " + parameterName + " IS NULL THEN " + column.ColumnName + " ELSE " + parameterName + " END");
+                        setNames.Add(column.DestinationName + " = CASE WHEN " + parameterName + " IS NULL THEN " + column.DestinationName + " ELSE " + parameterName + " END");
                     }
-                    else if (column.ColumnMappingSettings != null && !string.IsNullOrEmpty(column.ColumnMappingSettings.FormulaUpdate))
+                    else if (column.ColumnMapping != null && !string.IsNullOrEmpty(column.ColumnMapping.UpdateFormula))
                     {
-                        var formula = FormulaRewriter.RewriteFormula(column.ColumnMappingSettings.FormulaUpdate, column.ColumnName, parameterName);
-                        setNames.Add(column.ColumnName + " = " + formula);
+                        var formula = FormulaRewriter.RewriteFormula(column.ColumnMapping.UpdateFormula, column.DestinationName, parameterName);
+                        setNames.Add(column.DestinationName + " = " + formula);
                     }
                     else
                     {
-                        setNames.Add(column.ColumnName + " = " + parameterName);
+                        setNames.Add(column.DestinationName + " = " + parameterName);
                     }
                 }
 
@@ -446,13 +446,13 @@ internal class BulkCommandBuilder3
 
     public void AssignKeyValues(OperationContext context, DbCommand dbCommand)
     {
-        var primaryKeys = context.BulkOperation.context.ColumnPrimaryKey;
+        var primaryKeys = context.BulkOperation.context.PrimaryKeyColumns;
 
         // The staging reader is advanced once per row, in the same order as the rows the Build
         // method laid out, so each row's values land in that row's parameters.
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
-            context.StagingDataReaderEvents.MoveNext();
+            context.BatchRecords.MoveNext();
 
             var rowPart = GetRowPart(context, i);
 
@@ -460,7 +460,7 @@ internal class BulkCommandBuilder3
 
             // The parameter name uses the batch-relative offset, matching AddIndexParameter, while
             // its value is the absolute row index used to map output rows back.
-            dbCommand.Parameters["@ZZZ_Index_" + (i - context.BatchFromIndex)].Value = i;
+            dbCommand.Parameters["@ZZZ_Index_" + (i - context.StartIndex)].Value = i;
         }
     }
 
@@ -468,17 +468,17 @@ internal class BulkCommandBuilder3
     {
         var bulkOperation = context.BulkOperation;
         var insertColumns = GetInsertColumns(context);
-        var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+        var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
 
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
-            context.StagingDataReaderEvents.MoveNext();
+            context.BatchRecords.MoveNext();
 
             var rowPart = GetRowPart(context, i);
 
             AssignColumnValues(context, dbCommand, insertColumns, "@", rowPart);
 
-            dbCommand.Parameters["@ZZZ_Index_" + (i - context.BatchFromIndex)].Value = i;
+            dbCommand.Parameters["@ZZZ_Index_" + (i - context.StartIndex)].Value = i;
 
             // Key parameters exist only when the insert command was built with InsertIfNotExists,
             // so they are set only in that case.
@@ -494,7 +494,7 @@ internal class BulkCommandBuilder3
         var bulkOperation = context.BulkOperation;
         var insertColumns = GetInsertColumns(context);
         var updateColumns = GetUpdateColumns(context);
-        var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+        var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
         var lookupColumns = context.BulkOperation.context.ColumnLookupExpressionMerge;
         var lookupColumnsWithNull = context.BulkOperation.context.ColumnLookupExpressionMergeWithNull;
         bool hasSubset = context.BulkOperation.context.ColumnSubset.Count > 0;
@@ -503,23 +503,23 @@ internal class BulkCommandBuilder3
 
         if (hasSubset)
         {
-            subsetTable = (DataTable)context.SubsetDataTable;
+            subsetTable = (DataTable)context.SubsetTable;
         }
 
         // Synchronize keeps a copy of each row's key values, and subset values when subset columns
         // exist, in the data tables of the context while it fills parameters.
         if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
-            var keyTable = (DataTable)context.SynchronizeDataTable;
+            var keyTable = (DataTable)context.SubsetTable;
 
-            for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+            for (int i = context.StartIndex; i <= context.EndIndex; i++)
             {
                 // The key row is added before its values are set; a DataRow's columns can still be
                 // written after it has been added.
                 var keyRow = keyTable.NewRow();
                 keyTable.Rows.Add(keyRow);
 
-                context.StagingDataReaderEvents.MoveNext();
+                context.BatchRecords.MoveNext();
 
                 var rowPart = GetRowPart(context, i);
 
@@ -531,11 +531,11 @@ internal class BulkCommandBuilder3
                 for (int index = 0; index < primaryKeys.Count; index++)
                 {
                     var column = primaryKeys[index];
-                    var value = context.StagingDataReaderEvents.GetValue(column.ColumnIndex);
+                    var value = context.BatchRecords.GetValue(column.Accessor);
 
                     SetParameterValue(dbCommand, GetParameterName(context, "@pk_", rowPart, index), value);
 
-                    keyRow[column.ColumnName] = value;
+                    keyRow[column.DestinationName] = value;
                 }
 
                 if (hasSubset)
@@ -545,14 +545,14 @@ internal class BulkCommandBuilder3
 
                     foreach (var column in context.BulkOperation.context.ColumnSubset)
                     {
-                        var value = context.StagingDataReaderEvents.GetValue(column.ColumnIndex);
+                        var value = context.BatchRecords.GetValue(column.Accessor);
                         // Subset columns are stored under SubsetPrefix + MemberName, so the subset
                         // table must already have columns named that way.
-                        subsetRow[BulkTableProvider.SubsetPrefix + column.MemberName] = value;
+                        subsetRow[BulkTableProvider.SubsetPrefix + column.Name] = value;
                     }
                 }
 
-                dbCommand.Parameters["@ZZZ_Index_" + (i - context.BatchFromIndex)].Value = i;
+                dbCommand.Parameters["@ZZZ_Index_" + (i - context.StartIndex)].Value = i;
             }
 
             return;
@@ -560,9 +560,9 @@ internal class BulkCommandBuilder3
 
         // Other action types fill lookup parameters as well; when a lookup list is empty,
         // AssignColumnValues does nothing for it.
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
-            context.StagingDataReaderEvents.MoveNext();
+            context.BatchRecords.MoveNext();
 
             var rowPart = GetRowPart(context, i);
 
@@ -572,7 +572,7 @@ internal class BulkCommandBuilder3
             AssignColumnValues(context, dbCommand, lookupColumns, "@mer_", rowPart);
             AssignColumnValues(context, dbCommand, lookupColumnsWithNull, "@mno_", rowPart);
 
-            dbCommand.Parameters["@ZZZ_Index_" + (i - context.BatchFromIndex)].Value = i;
+            dbCommand.Parameters["@ZZZ_Index_" + (i - context.StartIndex)].Value = i;
         }
     }
 
@@ -580,18 +580,18 @@ internal class BulkCommandBuilder3
     {
         var bulkOperation = context.BulkOperation;
         var updateColumns = GetUpdateColumns(context);
-        var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+        var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
 
-        for (int i = context.BatchFromIndex; i <= context.BatchToIndex; i++)
+        for (int i = context.StartIndex; i <= context.EndIndex; i++)
         {
-            context.StagingDataReaderEvents.MoveNext();
+            context.BatchRecords.MoveNext();
 
             var rowPart = GetRowPart(context, i);
 
             AssignColumnValues(context, dbCommand, updateColumns, "@", rowPart);
             AssignColumnValues(context, dbCommand, primaryKeys, "@pk_", rowPart);
 
-            dbCommand.Parameters["@ZZZ_Index_" + (i - context.BatchFromIndex)].Value = i;
+            dbCommand.Parameters["@ZZZ_Index_" + (i - context.StartIndex)].Value = i;
         }
     }
 
@@ -599,7 +599,7 @@ internal class BulkCommandBuilder3
     {
         if (string.IsNullOrEmpty(cachedInsertColumnNames))
         {
-            cachedInsertColumnNames = string.Join(", ", GetInsertColumns(context).Select(i => i.ColumnName));
+            cachedInsertColumnNames = string.Join(", ", GetInsertColumns(context).Select(i => i.DestinationName));
         }
 
         return cachedInsertColumnNames;
@@ -611,12 +611,12 @@ internal class BulkCommandBuilder3
         {
             cachedInsertStagingNames = string.Join(", ", GetInsertColumnSource(context.BulkOperation).Select(i =>
             {
-                if (i.ColumnMappingSettings != null && !string.IsNullOrEmpty(i.ColumnMappingSettings.FormulaInsert))
+                if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.InsertFormula))
                 {
-                    return i.ColumnMappingSettings.FormulaInsert;
+                    return i.ColumnMapping.InsertFormula;
                 }
 
-                return i.InternalColumnName;
+                return i.StagingName;
             }));
         }
 
@@ -627,7 +627,7 @@ internal class BulkCommandBuilder3
     {
         if (string.IsNullOrEmpty(cachedPreOutputNames))
         {
-            cachedPreOutputNames = string.Join(", ", context.BulkOperation.context.ColumnPreOutput.Select(i => i.ColumnName + " AS " + i.InternalColumnName));
+            cachedPreOutputNames = string.Join(", ", context.BulkOperation.context.DeletedOutputColumns.Select(i => i.DestinationName + " AS " + i.StagingName));
 
             // An empty column list would leave "SELECT ..., FROM", so "1" is used as a placeholder
             // column.
@@ -643,8 +643,8 @@ internal class BulkCommandBuilder3
     public string GetPostOutputNames(OperationContext context)
     {
         var bulkOperation = context.BulkOperation;
-        var postOutputColumns = bulkOperation.context.ColumnPostOutput;
-        var isSingleIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].ColumnType.IsIdentity;
+        var postOutputColumns = bulkOperation.context.InsertedOutputColumns;
+        var isSingleIdentity = postOutputColumns.Count == 1 && postOutputColumns[0].DestinationColumn.IsIdentity;
 
         // A plain insert with a single identity output column returns only the output name,
         // matching the "last_insert_rowid() AS" form of the insert select.
@@ -652,12 +652,12 @@ internal class BulkCommandBuilder3
         {
             if (!bulkOperation.InsertIfNotExists)
             {
-                return postOutputColumns[0].InternalColumnName;
+                return postOutputColumns[0].StagingName;
             }
         }
 
         // This result is rebuilt on every call, so the cached field only holds the last value.
-        cachedPostOutputNames = string.Join(", ", postOutputColumns.Select(i => i.ColumnName + " AS " + i.InternalColumnName));
+        cachedPostOutputNames = string.Join(", ", postOutputColumns.Select(i => i.DestinationName + " AS " + i.StagingName));
 
         if (string.IsNullOrEmpty(cachedPostOutputNames))
         {
@@ -675,7 +675,7 @@ internal class BulkCommandBuilder3
         {
             if (string.IsNullOrEmpty(cachedInsertPrimaryKeyJoin))
             {
-                var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+                var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
 
                 // With more than one key column, nullable parts get a NULL-aware comparison
                 // through GetColumnJoinCondition.
@@ -685,7 +685,7 @@ internal class BulkCommandBuilder3
                 }
                 else
                 {
-                    cachedInsertPrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(i => "DestinationTable." + i.ColumnName + " = StagingTable." + i.InternalColumnName));
+                    cachedInsertPrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(i => "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName));
                 }
 
                 if (!string.IsNullOrEmpty(bulkOperation.InsertPrimaryKeyAndFormula))
@@ -701,7 +701,7 @@ internal class BulkCommandBuilder3
         {
             if (string.IsNullOrEmpty(cachedUpdatePrimaryKeyJoin))
             {
-                cachedUpdatePrimaryKeyJoin = string.Join(" AND ", bulkOperation.context.ColumnPrimaryKey.Select(i => GetColumnJoinCondition(context, i)));
+                cachedUpdatePrimaryKeyJoin = string.Join(" AND ", bulkOperation.context.PrimaryKeyColumns.Select(i => GetColumnJoinCondition(context, i)));
 
                 if (!string.IsNullOrEmpty(bulkOperation.UpdatePrimaryKeyAndFormula))
                 {
@@ -716,7 +716,7 @@ internal class BulkCommandBuilder3
         {
             if (string.IsNullOrEmpty(cachedDeletePrimaryKeyJoin))
             {
-                var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+                var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
 
                 if (!bulkOperation.DisablePrimaryKeyNullCheck && primaryKeys.Count > 1)
                 {
@@ -726,12 +726,12 @@ internal class BulkCommandBuilder3
                 {
                     cachedDeletePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(i =>
                     {
-                        if (i.ColumnMappingSettings != null && !string.IsNullOrEmpty(i.ColumnMappingSettings.FormulaJoinDelete))
+                        if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.DeleteKeyFormula))
                         {
-                            return "DestinationTable." + i.ColumnName + " = " + i.ColumnMappingSettings.FormulaJoinDelete;
+                            return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.DeleteKeyFormula;
                         }
 
-                        return "DestinationTable." + i.ColumnName + " = StagingTable." + i.InternalColumnName;
+                        return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                     }));
                 }
 
@@ -748,7 +748,7 @@ internal class BulkCommandBuilder3
         {
             if (string.IsNullOrEmpty(cachedMergePrimaryKeyJoin))
             {
-                var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+                var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
 
                 if (!bulkOperation.DisablePrimaryKeyNullCheck && primaryKeys.Count > 1)
                 {
@@ -758,12 +758,12 @@ internal class BulkCommandBuilder3
                 {
                     cachedMergePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(i =>
                     {
-                        if (i.ColumnMappingSettings != null && !string.IsNullOrEmpty(i.ColumnMappingSettings.FormulaJoinMerge))
+                        if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.MergeKeyFormula))
                         {
-                            return "DestinationTable." + i.ColumnName + " = " + i.ColumnMappingSettings.FormulaJoinMerge;
+                            return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.MergeKeyFormula;
                         }
 
-                        return "DestinationTable." + i.ColumnName + " = StagingTable." + i.InternalColumnName;
+                        return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                     }));
                 }
 
@@ -780,7 +780,7 @@ internal class BulkCommandBuilder3
         {
             if (string.IsNullOrEmpty(cachedSynchronizePrimaryKeyJoin))
             {
-                var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+                var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
 
                 if (!bulkOperation.DisablePrimaryKeyNullCheck && primaryKeys.Count > 1)
                 {
@@ -790,12 +790,12 @@ internal class BulkCommandBuilder3
                 {
                     cachedSynchronizePrimaryKeyJoin = string.Join(" AND ", primaryKeys.Select(i =>
                     {
-                        if (i.ColumnMappingSettings != null && !string.IsNullOrEmpty(i.ColumnMappingSettings.FormulaJoinSynchronize))
+                        if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.SynchronizeKeyFormula))
                         {
-                            return "DestinationTable." + i.ColumnName + " = " + i.ColumnMappingSettings.FormulaJoinSynchronize;
+                            return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.SynchronizeKeyFormula;
                         }
 
-                        return "DestinationTable." + i.ColumnName + " = StagingTable." + i.InternalColumnName;
+                        return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                     }));
                 }
             }
@@ -811,36 +811,36 @@ internal class BulkCommandBuilder3
     {
         string expression = "";
 
-        if (column.ColumnMappingSettings != null)
+        if (column.ColumnMapping != null)
         {
             switch (context.BulkOperation.ActionType)
             {
                 case BulkOperationActionType.Delete:
-                    expression = column.ColumnMappingSettings.FormulaPrimaryKeyDelete;
+                    expression = column.ColumnMapping.DeleteKeyFormula;
                     break;
                 case BulkOperationActionType.Merge:
-                    expression = column.ColumnMappingSettings.FormulaPrimaryKeyMerge;
+                    expression = column.ColumnMapping.MergeKeyFormula;
                     break;
                 case BulkOperationActionType.Update:
-                    expression = column.ColumnMappingSettings.FormulaPrimaryKeyUpdate;
+                    expression = column.ColumnMapping.UpdateKeyFormula;
                     break;
                 case BulkOperationActionType.Synchronize:
-                    expression = column.ColumnMappingSettings.FormulaPrimaryKeySynchronize;
+                    expression = column.ColumnMapping.SynchronizeKeyFormula;
                     break;
             }
         }
 
         if (!string.IsNullOrEmpty(expression))
         {
-            return "DestinationTable." + column.ColumnName + " = " + expression;
+            return "DestinationTable." + column.DestinationName + " = " + expression;
         }
 
-        if (column.ColumnType != null && column.ColumnType.IsNullable)
+        if (column.DestinationColumn != null && column.DestinationColumn.IsNullable)
         {
-            return $"(DestinationTable.{column.ColumnName} = StagingTable.{column.InternalColumnName} OR (DestinationTable.{column.ColumnName} IS NULL AND StagingTable.{column.InternalColumnName} IS NULL))";
+            return $"(DestinationTable.{column.DestinationName} = StagingTable.{column.StagingName} OR (DestinationTable.{column.DestinationName} IS NULL AND StagingTable.{column.StagingName} IS NULL))";
         }
 
-        return "DestinationTable." + column.ColumnName + " = StagingTable." + column.InternalColumnName;
+        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
     }
 
     public string GetUpdateSetNames(OperationContext context)
@@ -849,17 +849,17 @@ internal class BulkCommandBuilder3
         {
             cachedUpdateSetNames = string.Join(", ", GetUpdateColumns(context).Select(i =>
             {
-                if (i.ColumnMappingSettings != null && !string.IsNullOrEmpty(i.ColumnMappingSettings.FormulaUpdate))
+                if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.UpdateFormula))
                 {
-                    return i.ColumnName + " = " + i.ColumnMappingSettings.FormulaUpdate;
+                    return i.DestinationName + " = " + i.ColumnMapping.UpdateFormula;
                 }
 
-                if (i.ColumnMappingSettings != null && i.ColumnMappingSettings.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                if (i.ColumnMapping != null && i.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                 {
-                    return i.ColumnName + " = ISNULL(StagingTable." + i.InternalColumnName + ", DestinationTable." + i.ColumnName + ")";
+                    return i.DestinationName + " = ISNULL(StagingTable." + i.StagingName + ", DestinationTable." + i.DestinationName + ")";
                 }
 
-                return i.ColumnName + " = StagingTable." + i.InternalColumnName;
+                return i.DestinationName + " = StagingTable." + i.StagingName;
             }));
         }
 
@@ -872,22 +872,22 @@ internal class BulkCommandBuilder3
             || (bulkOperation.ActionType == BulkOperationActionType.Synchronize && bulkOperation.SynchronizeKeepIdentity)
             || (bulkOperation.ActionType == BulkOperationActionType.Insert && bulkOperation.InsertKeepIdentity))
         {
-            return bulkOperation.context.ColumnInsertKeepIdentity;
+            return bulkOperation.context.InsertColumnsWithIdentity;
         }
 
-        return bulkOperation.context.ColumnInsert;
+        return bulkOperation.context.InsertColumns;
     }
 
     private static bool IsInsertColumn(BulkOperation bulkOperation, ColumnMapping2 i)
     {
         if (bulkOperation.ActionType == BulkOperationActionType.Insert)
         {
-            if (i.ExcludeOnInsert)
+            if (i.IgnoreOnInsert)
             {
                 return false;
             }
 
-            if (i.ColumnMappingSettings != null && i.ColumnMappingSettings.IgnoreOnInsert)
+            if (i.ColumnMapping != null && i.ColumnMapping.IgnoreOnInsert)
             {
                 return false;
             }
@@ -895,12 +895,12 @@ internal class BulkCommandBuilder3
 
         if (bulkOperation.ActionType == BulkOperationActionType.Merge)
         {
-            if (i.ExcludeOnMergeInsert)
+            if (i.IgnoreOnMergeInsert)
             {
                 return false;
             }
 
-            if (i.ColumnMappingSettings != null && i.ColumnMappingSettings.IgnoreOnMergeInsert)
+            if (i.ColumnMapping != null && i.ColumnMapping.IgnoreOnMergeInsert)
             {
                 return false;
             }
@@ -908,12 +908,12 @@ internal class BulkCommandBuilder3
 
         if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
-            if (i.ExcludeOnSynchronizeInsert)
+            if (i.IgnoreOnSynchronizeInsert)
             {
                 return false;
             }
 
-            return i.ColumnMappingSettings == null || !i.ColumnMappingSettings.IgnoreOnSynchronizeInsert;
+            return i.ColumnMapping == null || !i.ColumnMapping.IgnoreOnSynchronizeInsert;
         }
 
         return true;
@@ -923,12 +923,12 @@ internal class BulkCommandBuilder3
     {
         if (bulkOperation.ActionType == BulkOperationActionType.Update)
         {
-            if (i.ExcludeOnUpdate)
+            if (i.IgnoreOnUpdate)
             {
                 return false;
             }
 
-            if (i.ColumnMappingSettings != null && i.ColumnMappingSettings.IgnoreOnUpdate)
+            if (i.ColumnMapping != null && i.ColumnMapping.IgnoreOnUpdate)
             {
                 return false;
             }
@@ -936,12 +936,12 @@ internal class BulkCommandBuilder3
 
         if (bulkOperation.ActionType == BulkOperationActionType.Merge)
         {
-            if (i.ExcludeOnMergeUpdate)
+            if (i.IgnoreOnMergeUpdate)
             {
                 return false;
             }
 
-            if (i.ColumnMappingSettings != null && i.ColumnMappingSettings.IgnoreOnMergeUpdate)
+            if (i.ColumnMapping != null && i.ColumnMapping.IgnoreOnMergeUpdate)
             {
                 return false;
             }
@@ -949,12 +949,12 @@ internal class BulkCommandBuilder3
 
         if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
-            if (i.ExcludeOnSynchronizeUpdate)
+            if (i.IgnoreOnSynchronizeUpdate)
             {
                 return false;
             }
 
-            return i.ColumnMappingSettings == null || !i.ColumnMappingSettings.IgnoreOnSynchronizeUpdate;
+            return i.ColumnMapping == null || !i.ColumnMapping.IgnoreOnSynchronizeUpdate;
         }
 
         return true;
@@ -962,30 +962,30 @@ internal class BulkCommandBuilder3
 
     private static string GetRowPart(OperationContext context, int row)
     {
-        if (context.BulkOperation.UseAbsoluteRowIndex)
+        if (context.BulkOperation.UseAbsoluteParameterIndex)
         {
             return row + "_";
         }
 
-        return (row - context.BatchFromIndex) + "_";
+        return (row - context.StartIndex) + "_";
     }
 
     private static string GetParameterName(OperationContext context, string prefix, string rowPart, int index)
     {
         var bulkOperation = context.BulkOperation;
 
-        return prefix + bulkOperation.ParameterNamePrefix + rowPart + index + bulkOperation.CommandParameterSuffix;
+        return prefix + bulkOperation.CommandParameterPrefix + rowPart + index + bulkOperation.CommandParameterSuffix;
     }
 
     private static void AddParameter(DbCommand dbCommand, ColumnMapping2 column, string parameterName)
     {
         var parameter = dbCommand.CreateParameter();
         parameter.ParameterName = parameterName;
-        parameter.DbType = (DbType)column.ColumnType.DbType;
+        parameter.DbType = (DbType)column.DestinationColumn.DbType;
 
-        if (column.ColumnType.Size != 0)
+        if (column.DestinationColumn.Size != 0)
         {
-            parameter.Size = column.ColumnType.Size;
+            parameter.Size = column.DestinationColumn.Size;
         }
 
         dbCommand.Parameters.Add(parameter);
@@ -994,7 +994,7 @@ internal class BulkCommandBuilder3
     private static string AddIndexParameter(OperationContext context, DbCommand dbCommand, int row)
     {
         var pZ_Index = dbCommand.CreateParameter();
-        pZ_Index.ParameterName = "@ZZZ_Index_" + (row - context.BatchFromIndex);
+        pZ_Index.ParameterName = "@ZZZ_Index_" + (row - context.StartIndex);
         pZ_Index.DbType = DbType.Int32;
         dbCommand.Parameters.Add(pZ_Index);
 
@@ -1004,7 +1004,7 @@ internal class BulkCommandBuilder3
     private static string BuildPrimaryKeyCondition(OperationContext context, DbCommand dbCommand, string rowPart, string andFormula)
     {
         var bulkOperation = context.BulkOperation;
-        var primaryKeys = bulkOperation.context.ColumnPrimaryKey;
+        var primaryKeys = bulkOperation.context.PrimaryKeyColumns;
         var conditions = new List<string>();
 
         for (int index = 0; index < primaryKeys.Count; index++)
@@ -1016,13 +1016,13 @@ internal class BulkCommandBuilder3
             // With more than one key column, a nullable key part also matches when both sides are
             // NULL, since "=" alone never matches NULL in SQL; a single-column key keeps plain
             // equality.
-            if (!bulkOperation.DisablePrimaryKeyNullCheck && bulkOperation.context.ColumnPrimaryKey.Count > 1 && pk.ColumnType.IsNullable)
+            if (!bulkOperation.DisablePrimaryKeyNullCheck && bulkOperation.context.PrimaryKeyColumns.Count > 1 && pk.DestinationColumn.IsNullable)
             {
-                conditions.Add($"({pk.ColumnName} = {parameterName} OR ({pk.ColumnName} IS NULL AND {parameterName} IS NULL))");
+                conditions.Add($"({pk.DestinationName} = {parameterName} OR ({pk.DestinationName} IS NULL AND {parameterName} IS NULL))");
             }
             else
             {
-                conditions.Add(pk.ColumnName + " = " + parameterName);
+                conditions.Add(pk.DestinationName + " = " + parameterName);
             }
         }
 
@@ -1041,7 +1041,7 @@ internal class BulkCommandBuilder3
         for (int index = 0; index < columns.Count; index++)
         {
             var name = GetParameterName(context, prefix, rowPart, index);
-            var value = context.StagingDataReaderEvents.GetValue(columns[index].ColumnIndex);
+            var value = context.BatchRecords.GetValue(columns[index].Accessor);
 
             SetParameterValue(dbCommand, name, value);
         }

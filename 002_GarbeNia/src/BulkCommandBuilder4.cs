@@ -58,13 +58,13 @@ internal class BulkCommandBuilder4
     /// </summary>
     public string BindReturningParameters(OperationContext context, DbCommand command, string commandText)
     {
-        if (context.BulkOperation.context.OutputColumns.Count == 0)
+        if (context.BulkOperation.context.OutputMappings.Count == 0)
         {
             // Remove Output
             return commandText.Replace("@(Model.Returning)", "1");
         }
 
-        List<ColumnMapping2> columnMappingList = context.BulkOperation.context.OutputColumns;
+        List<ColumnMapping2> columnMappingList = context.BulkOperation.context.OutputMappings;
 
         int index = 0;
 
@@ -83,7 +83,7 @@ internal class BulkCommandBuilder4
             DbParameter parameter = command.CreateParameter();
             parameter.Direction = ParameterDirection.Output;
             parameter.ParameterName = parameterOutName;
-            ProviderParameterSetters.SetFirebirdDbType(parameter, columnMapping.DbInfo.DbType);
+            ProviderParameterSetters.SetFirebirdDbType(parameter, columnMapping.DestinationColumn.DbType);
             command.Parameters.Add(parameter);
         }
 
@@ -104,7 +104,7 @@ internal class BulkCommandBuilder4
 
             var columnMappingIndex = context.BulkOperation.context.StagingColumns.IndexOf(columnMapping);
 
-            if (columnMapping.SourceName != "ZZZ_Index")
+            if (columnMapping.Name != "ZZZ_Index")
             {
                 string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + "0_" + columnMappingIndex + context.BulkOperation.CommandParameterSuffix;
                 winList.Add("DestinationTable." + columnMapping.DestinationName + " = " + parameterName);
@@ -124,7 +124,7 @@ internal class BulkCommandBuilder4
 
     public string BuildMergeValues(OperationContext context)
     {
-        List<ColumnMapping2> columnMappingList = context.BulkOperation.context.StagingColumns.Where(i => i.SourceName != "ZZZ_Index").ToList();
+        List<ColumnMapping2> columnMappingList = context.BulkOperation.context.StagingColumns.Where(i => i.Name != "ZZZ_Index").ToList();
 
         List<string> valueList = new List<string>();
 
@@ -133,9 +133,9 @@ internal class BulkCommandBuilder4
         {
             int stagingIndex = 0;
 
-            if (columnMappingList[index].SourceName != "ZZZ_Index")
+            if (columnMappingList[index].Name != "ZZZ_Index")
             {
-                string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                 valueList.Add(parameterName);
             }
 
@@ -194,9 +194,9 @@ internal class BulkCommandBuilder4
                 {
                     var columnMapping = columnMappingList[index];
 
-                    if (columnMapping.SourceName != "ZZZ_Index")
+                    if (columnMapping.Name != "ZZZ_Index")
                     {
-                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                         andList.Add("DestinationTable." + columnMapping.DestinationName + " = " + parameterName);
                     }
 
@@ -222,9 +222,9 @@ internal class BulkCommandBuilder4
                 int stagingIndex = 0;
                 var columnMapping = columnMappingList[index];
 
-                if (columnMapping.SourceName != "ZZZ_Index")
+                if (columnMapping.Name != "ZZZ_Index")
                 {
-                    string parameterName = "@PK_" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                    string parameterName = "@PK_" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                     andList.Add("DestinationTable." + columnMapping.DestinationName + " = " + parameterName);
                 }
 
@@ -248,13 +248,13 @@ internal class BulkCommandBuilder4
         // match BuildInsertColumnNames, BuildStagingSource and BindBatchParameters so the column
         // count and parameter names line up.
         if (context.BulkOperation.InsertKeepIdentity)
-            columnMappingList = context.BulkOperation.context.InsertKeepIdentityColumns;
+            columnMappingList = context.BulkOperation.context.InsertColumnsWithIdentity;
 
         int stagingIndex = 0;
 
         for (int index = 0; index < columnMappingList.Count; ++index)
         {
-            string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+            string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
             valueList.Add(parameterName);
         }
 
@@ -265,7 +265,7 @@ internal class BulkCommandBuilder4
 
     public string BuildMergeColumnNames(OperationContext context)
     {
-        return String.Join(", ", context.BulkOperation.context.StagingColumns.Where(i => i.SourceName != "ZZZ_Index").Select(i => i.DestinationName));
+        return String.Join(", ", context.BulkOperation.context.StagingColumns.Where(i => i.Name != "ZZZ_Index").Select(i => i.DestinationName));
     }
 
     public void ExecuteDeleteCommand(OperationContext context, DbCommand command)
@@ -374,7 +374,7 @@ internal class BulkCommandBuilder4
         {
             List<ColumnMapping2> columnMappingList = context.BulkOperation.context.InsertColumns;
             if (context.BulkOperation.InsertKeepIdentity)
-                columnMappingList = context.BulkOperation.context.InsertKeepIdentityColumns;
+                columnMappingList = context.BulkOperation.context.InsertColumnsWithIdentity;
 
             return BuildStagingUnionQuery(context, command, columnMappingList, commandText);
         }
@@ -419,16 +419,16 @@ internal class BulkCommandBuilder4
             {
                 columnMapping = columnMappingList[index];
 
-                if (columnMapping.SourceName != "ZZZ_Index")
+                if (columnMapping.Name != "ZZZ_Index")
                 {
                     // Name is prefix + row + "_" + column position + suffix. With prefix "p",
                     // empty suffix, StartIndex 100, row 102 and column 3, this gives "@p2_3" when
                     // CommandNonUniqueParameters is false and "@p102_3" when it is true. The
                     // position counts ZZZ_Index columns too, so the numbers can have gaps where
                     // that column is skipped.
-                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                     string parameterCast = parameterName;
-                    int databaseType = (int)columnMapping.DbInfo.DbType;
+                    int databaseType = (int)columnMapping.DestinationColumn.DbType;
 
                     // Each parameter is wrapped in a CAST so every branch of the UNION ALL has a
                     // fixed SQL type, instead of Firebird having to work out the type of a bare
@@ -441,22 +441,22 @@ internal class BulkCommandBuilder4
                         case 2:
                             // A Size of int.MaxValue marks an unbounded column, so it becomes BLOB
                             // rather than CHAR(2147483647).
-                            if (columnMapping.DbInfo.Size == int.MaxValue)
+                            if (columnMapping.DestinationColumn.Size == int.MaxValue)
                                 parameterCast = "CAST(" + parameterCast + " AS " + "BLOB" + ")";
                             else
-                                parameterCast = "CAST(" + parameterCast + " AS " + "CHAR(" + columnMapping.DbInfo.Size + ")" + ")";
+                                parameterCast = "CAST(" + parameterCast + " AS " + "CHAR(" + columnMapping.DestinationColumn.Size + ")" + ")";
                             break;
                         case 3:
                             parameterCast = "CAST(" + parameterCast + " AS " + "BOOLEAN" + ")";
                             break;
                         case 4:
-                            parameterCast = "CAST(" + parameterCast + " AS " + "CHAR(" + columnMapping.DbInfo.Size + ")" + ")";
+                            parameterCast = "CAST(" + parameterCast + " AS " + "CHAR(" + columnMapping.DestinationColumn.Size + ")" + ")";
                             break;
                         case 5:
                             parameterCast = "CAST(" + parameterCast + " AS " + "DATE" + ")";
                             break;
                         case 6:
-                            parameterCast = "CAST(" + parameterCast + " AS " + "DECIMAL(" + columnMapping.DbInfo.Precision + ", " + columnMapping.DbInfo.Scale + ")" + ")";
+                            parameterCast = "CAST(" + parameterCast + " AS " + "DECIMAL(" + columnMapping.DestinationColumn.Precision + ", " + columnMapping.DestinationColumn.Scale + ")" + ")";
                             break;
                         case 7:
                             parameterCast = "CAST(" + parameterCast + " AS " + "DOUBLE PRECISION" + ")";
@@ -471,7 +471,7 @@ internal class BulkCommandBuilder4
                             parameterCast = "CAST(" + parameterCast + " AS " + "INT" + ")";
                             break;
                         case 11:
-                            parameterCast = "CAST(" + parameterCast + " AS " + "NUMERIC(" + columnMapping.DbInfo.Precision + ", " + columnMapping.DbInfo.Scale + ")" + ")";
+                            parameterCast = "CAST(" + parameterCast + " AS " + "NUMERIC(" + columnMapping.DestinationColumn.Precision + ", " + columnMapping.DestinationColumn.Scale + ")" + ")";
                             break;
                         case 12:
                             parameterCast = "CAST(" + parameterCast + " AS " + "SMALLINT" + ")";
@@ -486,7 +486,7 @@ internal class BulkCommandBuilder4
                             parameterCast = "CAST(" + parameterCast + " AS " + "TIMESTAMP" + ")";
                             break;
                         case 16:
-                            parameterCast = "CAST(" + parameterCast + " AS " + "VARCHAR(" + columnMapping.DbInfo.Size + ")" + ")";
+                            parameterCast = "CAST(" + parameterCast + " AS " + "VARCHAR(" + columnMapping.DestinationColumn.Size + ")" + ")";
                             break;
                     }
 
@@ -496,8 +496,8 @@ internal class BulkCommandBuilder4
 
                     DbParameter parameter = command.CreateParameter();
                     parameter.ParameterName = parameterName;
-                    ProviderParameterSetters.SetFirebirdDbType(parameter, columnMapping.DbInfo.DbType);
-                    parameter.Size = columnMapping.DbInfo.Size;
+                    ProviderParameterSetters.SetFirebirdDbType(parameter, columnMapping.DestinationColumn.DbType);
+                    parameter.Size = columnMapping.DestinationColumn.Size;
                     command.Parameters.Add(parameter);
                 }
 
@@ -589,7 +589,7 @@ internal class BulkCommandBuilder4
         {
             List<ColumnMapping2> columnMappingList = context.BulkOperation.context.InsertColumns;
             if (context.BulkOperation.InsertKeepIdentity)
-                columnMappingList = context.BulkOperation.context.InsertKeepIdentityColumns;
+                columnMappingList = context.BulkOperation.context.InsertColumnsWithIdentity;
 
             for (int staginIndex = context.StartIndex; staginIndex <= context.EndIndex; ++staginIndex)
             {
@@ -603,7 +603,7 @@ internal class BulkCommandBuilder4
                 {
                     var columnMapping = columnMappingList[index];
 
-                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                     object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
 
                     // Fix NULL value to DBNull
@@ -630,7 +630,7 @@ internal class BulkCommandBuilder4
                 {
                     var columnMapping = columnMappingList[index];
 
-                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                     object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
 
                     // Fix NULL value to DBNull
@@ -660,9 +660,9 @@ internal class BulkCommandBuilder4
                     // ZZZ_Index gets no parameter in the staging source, so it is skipped here
                     // while index still advances, which keeps the numbering in line with
                     // BuildStagingUnionQuery.
-                    if (columnMapping.SourceName != "ZZZ_Index")
+                    if (columnMapping.Name != "ZZZ_Index")
                     {
-                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                         object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
 
                         // Fix NULL value to DBNull
@@ -680,7 +680,7 @@ internal class BulkCommandBuilder4
         {
             // ZZZ_Index is removed from the list before numbering, so index is a position in the
             // filtered list. BuildMergeValues numbers its names the same way.
-            List<ColumnMapping2> columnMappingList = context.BulkOperation.context.StagingColumns.Where(i => i.SourceName != "ZZZ_Index").ToList();
+            List<ColumnMapping2> columnMappingList = context.BulkOperation.context.StagingColumns.Where(i => i.Name != "ZZZ_Index").ToList();
 
             for (int staginIndex = context.StartIndex; staginIndex <= context.EndIndex; ++staginIndex)
             {
@@ -692,7 +692,7 @@ internal class BulkCommandBuilder4
                 {
                     var columnMapping = columnMappingList[index];
 
-                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
                     object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
 
                     // Fix NULL value to DBNull
@@ -712,8 +712,8 @@ internal class BulkCommandBuilder4
     /// </summary>
     public void BindIdentityParameters(OperationContext context, DbCommand command)
     {
-        string minIndexParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters ? context.StartIndex.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
-        string maxIndexParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters ? context.StartIndex.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
+        string minIndexParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexStart" + context.BulkOperation.CommandParameterSuffix;
+        string maxIndexParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + "IndexEnd" + context.BulkOperation.CommandParameterSuffix;
 
         command.Parameters[minIndexParameterName].Value = 0;
         command.Parameters[maxIndexParameterName].Value = int.MaxValue;
@@ -732,7 +732,7 @@ internal class BulkCommandBuilder4
     {
         List<ColumnMapping2> columnMappingList = context.BulkOperation.context.InsertColumns;
         if (context.BulkOperation.InsertKeepIdentity)
-            columnMappingList = context.BulkOperation.context.InsertKeepIdentityColumns;
+            columnMappingList = context.BulkOperation.context.InsertColumnsWithIdentity;
 
         string insertColumnNames = String.Join(", ", columnMappingList.Select(i => i.DestinationName));
 
@@ -743,14 +743,14 @@ internal class BulkCommandBuilder4
     {
         List<ColumnMapping2> columnMappingList = context.BulkOperation.context.InsertColumns;
         if (context.BulkOperation.InsertKeepIdentity)
-            columnMappingList = context.BulkOperation.context.InsertKeepIdentityColumns;
+            columnMappingList = context.BulkOperation.context.InsertColumnsWithIdentity;
 
         string insertStagingNames = String.Join(", ", columnMappingList.Select(i =>
         {
             // An InsertValueFormula is placed as raw SQL in the VALUES list instead of the staged
             // column.
-            if (i.Formula != null && String.IsNullOrEmpty(i.Formula.InsertValueFormula) is false)
-                return i.Formula.InsertValueFormula;
+            if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.InsertFormula) is false)
+                return i.ColumnMapping.InsertFormula;
 
             return i.StagingName;
         }));
@@ -778,18 +778,18 @@ internal class BulkCommandBuilder4
     /// </summary>
     public string BuildReturningClause(OperationContext context)
     {
-        if (context.BulkOperation.context.OutputColumns.Count == 0)
+        if (context.BulkOperation.context.OutputMappings.Count == 0)
         {
             return "1";
         }
         if (context.BulkOperation.ActionType == BulkOperationActionType.Insert)
         {
-            var output = String.Join(", ", context.BulkOperation.context.OutputColumns.Select(i => i.DestinationName));
+            var output = String.Join(", ", context.BulkOperation.context.OutputMappings.Select(i => i.DestinationName));
             return output;
         }
         else
         {
-            var output = String.Join(", ", context.BulkOperation.context.OutputColumns.Select(i => "DestinationTable." + i.DestinationName + " AS " + i.StagingName));
+            var output = String.Join(", ", context.BulkOperation.context.OutputMappings.Select(i => "DestinationTable." + i.DestinationName + " AS " + i.StagingName));
             return output;
         }
     }
@@ -811,16 +811,16 @@ internal class BulkCommandBuilder4
                 if (context.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                     return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                     {
-                        if (i.Formula != null && String.IsNullOrEmpty(i.Formula.UpdateKeyFormula) is false)
-                            return "DestinationTable." + i.DestinationName + " = " + i.Formula.UpdateKeyFormula;
+                        if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.UpdateKeyFormula) is false)
+                            return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.UpdateKeyFormula;
 
                         return "(DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName + " OR (DestinationTable." + i.DestinationName + " IS NULL AND StagingTable." + i.StagingName + " IS NULL))";
                     }));
                 else
                     return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                     {
-                        if (i.Formula != null && String.IsNullOrEmpty(i.Formula.UpdateKeyFormula) is false)
-                            return "DestinationTable." + i.DestinationName + " = " + i.Formula.UpdateKeyFormula;
+                        if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.UpdateKeyFormula) is false)
+                            return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.UpdateKeyFormula;
 
                         return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                     }));
@@ -840,9 +840,9 @@ internal class BulkCommandBuilder4
 
                     var columnMappingIndex = context.BulkOperation.context.StagingColumns.IndexOf(columnMapping);
 
-                    if (columnMapping.SourceName != "ZZZ_Index")
+                    if (columnMapping.Name != "ZZZ_Index")
                     {
-                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + columnMappingIndex.ToString() + context.BulkOperation.CommandParameterSuffix;
+                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + columnMappingIndex.ToString() + context.BulkOperation.CommandParameterSuffix;
                         whereList.Add("DestinationTable." + columnMapping.DestinationName + " = " + parameterName);
                     }
 
@@ -856,16 +856,16 @@ internal class BulkCommandBuilder4
             if (context.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                 {
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.DeleteKeyFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.DeleteKeyFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.DeleteKeyFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.DeleteKeyFormula;
 
                     return "(DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName + " OR (DestinationTable." + i.DestinationName + " IS NULL AND StagingTable." + i.StagingName + " IS NULL))";
                 }));
             else
                 return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                 {
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.DeleteKeyFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.DeleteKeyFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.DeleteKeyFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.DeleteKeyFormula;
 
                     return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                 }));
@@ -875,16 +875,16 @@ internal class BulkCommandBuilder4
             if (context.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                 {
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.MergeKeyFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.MergeKeyFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.MergeKeyFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.MergeKeyFormula;
 
                     return "(DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName + " OR (DestinationTable." + i.DestinationName + " IS NULL AND StagingTable." + i.StagingName + " IS NULL))";
                 }));
             else
                 return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                 {
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.MergeKeyFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.MergeKeyFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.MergeKeyFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.MergeKeyFormula;
 
                     return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                 }));
@@ -894,16 +894,16 @@ internal class BulkCommandBuilder4
             if (context.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                 {
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.SynchronizeKeyFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.SynchronizeKeyFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.SynchronizeKeyFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.SynchronizeKeyFormula;
 
                     return "(DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName + " OR (DestinationTable." + i.DestinationName + " IS NULL AND StagingTable." + i.StagingName + " IS NULL))";
                 }));
             else
                 return String.Join(" AND ", context.BulkOperation.context.PrimaryKeyColumns.Select(i =>
                 {
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.SynchronizeKeyFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.SynchronizeKeyFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.SynchronizeKeyFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.SynchronizeKeyFormula;
 
                     return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                 }));
@@ -923,11 +923,11 @@ internal class BulkCommandBuilder4
             {
                 return String.Join(", ", context.BulkOperation.context.UpdateColumns.Select(i =>
                 {
-                    if (i.Formula != null && i.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                    if (i.ColumnMapping != null && i.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                         return "DestinationTable." + i.DestinationName + " = IFNULL(StagingTable." + i.StagingName + ", DestinationTable." + i.DestinationName + ")";
 
-                    if (i.Formula != null && String.IsNullOrEmpty(i.Formula.UpdateValueFormula) is false)
-                        return "DestinationTable." + i.DestinationName + " = " + i.Formula.UpdateValueFormula;
+                    if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.UpdateFormula) is false)
+                        return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.UpdateFormula;
 
                     return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
                 }));
@@ -937,7 +937,7 @@ internal class BulkCommandBuilder4
                 // For audit updates, each SET value is bound to the parameter at the column's
                 // StagingColumns position for row 0, because the single-row UPDATE has no
                 // StagingTable to reference.
-                var updateColumnList = context.BulkOperation.context.UpdateColumns.Where(i => i.SourceName != "ZZZ_Index").ToList();
+                var updateColumnList = context.BulkOperation.context.UpdateColumns.Where(i => i.Name != "ZZZ_Index").ToList();
 
                 List<string> updateList = new List<string>();
 
@@ -948,11 +948,11 @@ internal class BulkCommandBuilder4
 
                     var updateColumnMapping = updateColumnList[updateIndex];
 
-                    if (updateColumnMapping.SourceName != "ZZZ_Index")
+                    if (updateColumnMapping.Name != "ZZZ_Index")
                     {
                         int columnMappingIndex = context.BulkOperation.context.StagingColumns.IndexOf(updateColumnMapping);
 
-                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.CommandNonUniqueParameters is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + (columnMappingIndex).ToString() + context.BulkOperation.CommandParameterSuffix;
+                        string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + (columnMappingIndex).ToString() + context.BulkOperation.CommandParameterSuffix;
                         updateList.Add("DestinationTable." + updateColumnMapping.DestinationName + " = " + parameterName);
                     }
 
@@ -968,11 +968,11 @@ internal class BulkCommandBuilder4
         {
             return String.Join(", ", context.BulkOperation.context.UpdateColumns.Select(i =>
             {
-                if (i.Formula != null && i.Formula.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                if (i.ColumnMapping != null && i.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     return "DestinationTable." + i.DestinationName + " = IFNULL(StagingTable." + i.StagingName + ", DestinationTable." + i.DestinationName + ")";
 
-                if (i.Formula != null && String.IsNullOrEmpty(i.Formula.UpdateValueFormula) is false)
-                    return "DestinationTable." + i.DestinationName + " = " + i.Formula.UpdateValueFormula;
+                if (i.ColumnMapping != null && String.IsNullOrEmpty(i.ColumnMapping.UpdateFormula) is false)
+                    return "DestinationTable." + i.DestinationName + " = " + i.ColumnMapping.UpdateFormula;
 
                 return "DestinationTable." + i.DestinationName + " = StagingTable." + i.StagingName;
             }));

@@ -13,7 +13,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
     /// </summary>
     public override void ExecuteInsert(OperationContext context)
     {
-        DbConnection conn = ConnectionBuilder.ToDbConnection(context.ConnectionWrapper.Connection);
+        DbConnection conn = ConnectionBuilder.UnwrapProfiledConnection(context.ConnectionScope.Connection);
         DbTransaction? trans = context.Transaction is not null ? TransactionUnwrapper.UnwrapWrapped(context.Transaction) : null;
 
         ExecuteBulkCopy(context, conn, trans);
@@ -26,7 +26,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
             var dataSet = new DataSet();
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.PreCommand(command);
+                operation.Log_AddLogExecutingSqlCommand(command);
             }
 
             object? profiler = null;
@@ -65,7 +65,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
             // logged twice.
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.OnError(e);
+                operation.Log_AddLogExecutedSqlCommandException(e);
             }
             // A bare throw keeps the original stack trace.
             throw;
@@ -78,7 +78,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
         {
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.PreCommand(command);
+                operation.Log_AddLogExecutingSqlCommand(command);
             }
 
             // The affected-row count is also handed to PostCommand as a string.
@@ -86,7 +86,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
 
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.PostCommand(command, result.ToString());
+                operation.Log_AddLogExecutedSqlCommand(command, result.ToString());
             }
 
             return result;
@@ -102,7 +102,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
 
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.OnError(e);
+                operation.Log_AddLogExecutedSqlCommandException(e);
             }
             throw;
         }
@@ -110,7 +110,7 @@ internal class BulkCommandExecutor : BulkOperationProvider
 
     public override void BulkCopyToTable(OperationContext context)
     {
-        DbConnection conn = ConnectionBuilder.ToDbConnection(context.ConnectionWrapper.Connection);
+        DbConnection conn = ConnectionBuilder.UnwrapProfiledConnection(context.ConnectionScope.Connection);
         DbTransaction? trans = context.Transaction is not null ? TransactionUnwrapper.UnwrapWrapped(context.Transaction) : null;
 
         // Starts at retry attempt zero.

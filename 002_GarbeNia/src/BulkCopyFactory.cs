@@ -21,13 +21,13 @@ internal class BulkCopyFactory
     {
         // The choice between the Microsoft and System client types is made per call. Each one has
         // its own cache field, so both can be built in one process.
-        switch (bulkOperation.context.hgc(bulkOperation))
+        switch (bulkOperation.context.IsMicrosoftDataSqlClient(bulkOperation))
         {
             case true:
             {
                 if (microsoftSqlBulkCopyFactory == null)
                 {
-                    var assembly = AssemblyResolver.hzr(bulkOperation);
+                    var assembly = AssemblyResolver.GetSqlClientAssembly(bulkOperation);
                     var bulkCopyType = assembly.GetType("Microsoft.Data.SqlClient.SqlBulkCopy");
                     var connectionType = assembly.GetType("Microsoft.Data.SqlClient.SqlConnection");
                     var optionsEnumType = assembly.GetType("Microsoft.Data.SqlClient.SqlBulkCopyOptions");
@@ -57,7 +57,7 @@ internal class BulkCopyFactory
             {
                 if (systemSqlBulkCopyFactory == null)
                 {
-                    var assembly = AssemblyResolver.hzr(bulkOperation);
+                    var assembly = AssemblyResolver.GetSqlClientAssembly(bulkOperation);
                     var bulkCopyType = assembly.GetType("System.Data.SqlClient.SqlBulkCopy");
                     var connectionType = assembly.GetType("System.Data.SqlClient.SqlConnection");
                     var optionsEnumType = assembly.GetType("System.Data.SqlClient.SqlBulkCopyOptions");
@@ -167,7 +167,7 @@ internal class BulkCopyFactory
     {
         if (oracleBulkCopyWriter == null)
         {
-            var assembly = AssemblyResolver.iaf();
+            var assembly = AssemblyResolver.GetOracleDataAccessAssembly();
             var connectionType = assembly.GetType("Oracle.DataAccess.Client.OracleConnection");
             var bulkType = assembly.GetType("Oracle.DataAccess.Client.OracleBulkCopy");
 
@@ -241,7 +241,7 @@ internal class BulkCopyFactory
         {
             // The last LONG column wins when there are several, and only that one is moved. Every
             // other column keeps its relative order.
-            if (attributes[i].hcp != null && attributes[i].hcp.hnv == "LONG")
+            if (attributes[i].DestinationColumn != null && attributes[i].DestinationColumn.DataTypeName == "LONG")
             {
                 idxLongRaw = i;
             }
@@ -261,7 +261,7 @@ internal class BulkCopyFactory
         
         // The reader is built from the reordered array, so its columns follow the order the
         // delegate maps by ordinal.
-        var dataReader = attributesDb.hrv(attributes.Select(x => x.hcy), configurationPropertyInternal.grx.CancellationToken);
+        var dataReader = attributesDb.ToDataReader(attributes.Select(x => x.Accessor), configurationPropertyInternal.BulkOperation.CancellationToken);
 
         oracleBulkCopyWriter(connection, tableName, attributes, dataReader);
     }
@@ -277,7 +277,7 @@ internal class BulkCopyFactory
     {
         if (devartOracleLoaderFactory == null)
         {
-            var assembly = AssemblyResolver.iah();
+            var assembly = AssemblyResolver.GetDevartOracleAssembly();
             var connectionType = assembly.GetType("Devart.Data.Oracle.OracleConnection");
             var bulkType = assembly.GetType("Devart.Data.Oracle.OracleLoader");
 
@@ -359,7 +359,7 @@ internal class BulkCopyFactory
 
                         // Values are set by column name, so the names in hcp.hnx must match the
                         // loader's columns.
-                        devartOracleSetValue(devartLoader, propertyKeyValue.hcp.hnx, value);
+                        devartOracleSetValue(devartLoader, propertyKeyValue.DestinationColumn.hnx, value);
                         i++;
                     } while (i < attributes.Length);
                 }
@@ -380,7 +380,7 @@ internal class BulkCopyFactory
     {
         if (pgSqlLoaderFactory == null)
         {
-            var assembly = AssemblyResolver.iae();
+            var assembly = AssemblyResolver.GetDevartPgSqlAssembly();
             var connectionType = assembly.GetType("Devart.Data.PostgreSql.PgSqlConnection");
             var bulkType = assembly.GetType("Devart.Data.PostgreSql.PgSqlLoader");
 
@@ -488,7 +488,7 @@ internal class BulkCopyFactory
                         // When the table name has a schema prefix, the escaped column name is
                         // used. Otherwise the plain name from hcm is used.
                         pgSqlSetValue(devartLoader,
-                            hasSchemaPrefix ? propertyKeyValue.hcp.EscapedName : propertyKeyValue.hcm,
+                            hasSchemaPrefix ? propertyKeyValue.DestinationColumn.EscapedName : propertyKeyValue.StagingName,
                             value);
 
                         i++;

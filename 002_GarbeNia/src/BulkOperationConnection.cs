@@ -31,7 +31,7 @@ internal class BulkOperationConnection : DisposableConnectionBase
         // Create a new connection
         if (!string.IsNullOrEmpty(bulk.context.ConnectionString))
         {
-            Connection = ConnectionBuilder.CreateConnection();
+            Connection = ConnectionBuilder.CreateConnection(bulk);
             Connection.ConnectionString = bulk.context.ConnectionString;
             Connection.Open();
             IsDisposed = true;

@@ -15,7 +15,7 @@ internal class BulkOperationExecutor
         // Unique staging names are used only off Azure SQL, without a fixed-name request, and with
         // no encrypted columns unless tempdb is allowed for them; any other case falls back to
         // Default.
-        executor.TableNameMode = !bulkOperation.context.ServerInfo.IsSqlAzure
+        executor.TableNameMode = !bulkOperation.context.DestinationTable.IsSqlAzure
             && !bulkOperation.UseTemporaryTableFixedName
             && (!bulkOperation.HasEncryptedColumns || bulkOperation.UseTempDbForColumnEncrypted)
                 ? TemporaryTableNameGenerationType.Unique

@@ -196,7 +196,7 @@ internal class BulkOperationExecutor2
             {
                 // IndexMin/IndexMax are shared action fields and are overwritten for every batch.
                 // The result callbacks read them only when the table arrives.
-                action.BatchRecords = action.Records;
+                action.BatchRecords = action.Source;
 
                 var indexMin = index;
                 // The upper bound is inclusive and capped by the record count, so 250 records with
@@ -204,8 +204,8 @@ internal class BulkOperationExecutor2
                 // plan is that row count.
                 var indexMax = Math.Min(index + action.BatchSize, startIndex + action.BatchRecords.Count) - 1;
 
-                action.IndexMin = indexMin;
-                action.IndexMax = indexMax;
+                action.StartIndex = indexMin;
+                action.EndIndex = indexMax;
 
                 var command = connection.CreateCommand();
                 Action<DataTable> onTableCreated = null;
@@ -217,7 +217,7 @@ internal class BulkOperationExecutor2
 
                     // Because && binds tighter than ||, ForceOutputTable alone is enough to attach
                     // a result callback.
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.OutputColumns.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
@@ -231,7 +231,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Context.PrepareMergeCommand(action, command);
                     action.BulkOperation.BulkWriter.Context.BindMergeParameters(action, command);
 
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.OutputColumns.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
@@ -245,7 +245,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Context.PrepareUpdateCommand(action, command);
                     action.BulkOperation.BulkWriter.Context.BindUpdateParameters(action, command);
 
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.OutputColumns.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
@@ -262,7 +262,7 @@ internal class BulkOperationExecutor2
 
                     // Deletes read back rows only for concurrency checking or when forced, since
                     // they have no output columns to fill.
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.CheckConcurrency)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.CheckConcurrency)
                     {
                         onTableCreated = table =>
                         {
@@ -273,10 +273,10 @@ internal class BulkOperationExecutor2
                     }
                 }
 
-                batches.Add(new Tuple<DbCommand, Action<DataTable>, int>(command, onTableCreated, action.IndexMax - action.IndexMin + 1));
+                batches.Add(new Tuple<DbCommand, Action<DataTable>, int>(command, onTableCreated, action.EndIndex - action.StartIndex + 1));
 
                 index += action.BatchSize;
-                hasNextBatch = index < action.Records.Count;
+                hasNextBatch = index < action.Source.Count;
             }
         }
 
@@ -390,7 +390,7 @@ internal class BulkOperationExecutor2
     public void ExecuteBatchPlan(DbConnection connection, DbTransaction transaction, OperationContext action, Tuple<DbCommand, Action<DataTable>, int> batch)
     {
         var sqlCommandSet = new SqlCommandSet { Connection = connection, Transaction = transaction };
-        sqlCommandSet.CommandTimeout = action.BulkOperation.context.BatchTimeout;
+        sqlCommandSet.CommandTimeout = action.BulkOperation.context.CommandTimeout;
 
         if (action.BulkOperation.ShouldUseStopwatchTiming())
             sqlCommandSet.LogBulkOperation = action.BulkOperation;
@@ -404,7 +404,7 @@ internal class BulkOperationExecutor2
     public void ExecuteCommandSet(DbConnection connection, DbTransaction transaction, OperationContext action, List<Tuple<DbCommand, Action<DataTable>, int>> commands, bool scopeEnabled)
     {
         var sqlCommandSet = new SqlCommandSet { Connection = connection, Transaction = transaction };
-        sqlCommandSet.CommandTimeout = action.BulkOperation.context.BatchTimeout;
+        sqlCommandSet.CommandTimeout = action.BulkOperation.context.CommandTimeout;
 
         if (action.BulkOperation.ShouldUseStopwatchTiming())
             sqlCommandSet.LogBulkOperation = action.BulkOperation;
@@ -423,7 +423,7 @@ internal class BulkOperationExecutor2
 
         if (commands.Count > 0)
         {
-            sqlCommandSet.CommandTimeout = action.BulkOperation.context.BatchTimeout;
+            sqlCommandSet.CommandTimeout = action.BulkOperation.context.CommandTimeout;
 
             if (action.BulkOperation.ShouldUseStopwatchTiming())
                 sqlCommandSet.LogBulkOperation = action.BulkOperation;
@@ -442,13 +442,13 @@ internal class BulkOperationExecutor2
     /// </summary>
     public void InvokeOperationCallbacks(BulkOperation bulkOperation)
     {
-        if (bulkOperation.UseAuditLog && (!bulkOperation.AppendAuditEntries || bulkOperation.AuditEntries == null))
+        if (bulkOperation.UseAudit && (!bulkOperation.KeepAuditLog || bulkOperation.AuditEntries == null))
         {
-            bulkOperation.AuditEntries = bulkOperation.CurrentAuditEntries.ToList();
+            bulkOperation.AuditEntries = bulkOperation.AuditBag.ToList();
         }
-        else if (bulkOperation.UseAuditLog && bulkOperation.AuditEntries != null && bulkOperation.AppendAuditEntries)
+        else if (bulkOperation.UseAudit && bulkOperation.AuditEntries != null && bulkOperation.KeepAuditLog)
         {
-            bulkOperation.AuditEntries.AddRange(bulkOperation.CurrentAuditEntries.ToList());
+            bulkOperation.AuditEntries.AddRange(bulkOperation.AuditBag.ToList());
         }
 
         if (bulkOperation.AfterBatchAction != null)
@@ -466,18 +466,18 @@ internal class BulkOperationExecutor2
     {
         if (action.BulkOperation.context.CheckConcurrency)
         {
-            var expectedCount = action.IndexMax - action.IndexMin + 1;
+            var expectedCount = action.EndIndex - action.StartIndex + 1;
 
             if (table.Rows.Count < expectedCount)
-                throw new DbBulkOperationConcurrencyException(table, action.BatchRecords, action.IndexMin, action.IndexMax);
+                throw new DbBulkOperationConcurrencyException(table, action.BatchRecords, action.StartIndex, action.EndIndex);
 
-            action.FetchedTable = null;
+            action.ResultTable = null;
         }
     }
 
     public void DelayBetweenBatches(OperationContext action, BulkOperation bulkOperation)
     {
-        Thread.Sleep(bulkOperation.BatchDelay);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -504,37 +504,37 @@ internal class BulkOperationExecutor2
 
         // A count of -1 means the length is unknown. Batches are taken until a buffer comes back
         // short of BatchSize.
-        if (action.Records.Count == -1)
+        if (action.Source.Count == -1)
         {
             AccessorIteratorBase recordsBuffered;
 
             do
             {
-                recordsBuffered = action.Records.TakeBatch(action.BatchSize);
+                recordsBuffered = action.Source.TakeBatch(action.BatchSize);
 
                 if (recordsBuffered != null)
                 {
-                    action.GroupActions.ForEach(action2 => action2.Records = recordsBuffered);
+                    action.GroupActions.ForEach(action2 => action2.Source = recordsBuffered);
                     Execute(action.GroupActions);
                 }
             }
-            while (recordsBuffered.CurrentIndex >= action.BatchSize - 1);
+            while (recordsBuffered.Position >= action.BatchSize - 1);
         }
-        else if (action.Records.Count > action.BatchSize)
+        else if (action.Source.Count > action.BatchSize)
         {
             // For a known length, batches are taken until CurrentIndex reaches the last record.
             // Each batch replaces Records on every grouped action before they run.
-            while (action.Records.CurrentIndex < action.Records.Count - 1)
+            while (action.Source.Position < action.Source.Count - 1)
             {
-                var recordsBuffered = action.Records.TakeBatch(action.BatchSize);
-                action.GroupActions.ForEach(action2 => action2.Records = recordsBuffered);
+                var recordsBuffered = action.Source.TakeBatch(action.BatchSize);
+                action.GroupActions.ForEach(action2 => action2.Source = recordsBuffered);
                 Execute(action.GroupActions);
             }
         }
         else
         {
-            var recordsBuffered = action.Records.TakeBatch(action.BatchSize);
-            action.GroupActions.ForEach(action2 => action2.Records = recordsBuffered);
+            var recordsBuffered = action.Source.TakeBatch(action.BatchSize);
+            action.GroupActions.ForEach(action2 => action2.Source = recordsBuffered);
             Execute(action.GroupActions);
         }
 
@@ -570,7 +570,7 @@ internal class BulkOperationExecutor2
                 // A value that refers to a parameter of the entity type is kept as an expression.
                 // Any other value is evaluated now: constants are read directly, and everything
                 // else is compiled and invoked.
-                ExpressionArgumentHelper.Arg<ParameterExpression>(expression, parameter =>
+                ExpressionReplacer<ParameterExpression>.Replace(expression, parameter =>
                 {
                     if (parameter.Type == type)
                         usesParameter = true;
@@ -625,12 +625,12 @@ internal class BulkOperationExecutor2
 
         using (var session = CreateSessionContext(action))
         {
-            var transaction = action.BulkOperation.ExternalTransaction;
+            var transaction = action.BulkOperation.Transaction;
             bool isNewTransaction = false;
 
             // ByOperation and ByThread open one transaction for every action in the list. It is
             // committed only after all actions run and rolled back on any failure.
-            if (action.BulkOperation.InternalTransactionMode == InternalTransactionType.ByOperation || action.BulkOperation.InternalTransactionMode == InternalTransactionType.ByThread)
+            if (action.BulkOperation.InternalTransaction == InternalTransactionType.ByOperation || action.BulkOperation.InternalTransaction == InternalTransactionType.ByThread)
             {
                 transaction = TransactionFactory.BeginTransaction(session.Connection, action.BulkOperation.TransactionIsolationLevel);
                 isNewTransaction = true;
@@ -674,7 +674,7 @@ internal class BulkOperationExecutor2
 
                         using (var command = session.Connection.CreateCommand())
                         {
-                            command.CommandTimeout = action2.BulkOperation.context.BatchTimeout;
+                            command.CommandTimeout = action2.BulkOperation.context.CommandTimeout;
                             command.Transaction = action2.Transaction;
 
                             OnBeforeBatch(action2);
@@ -683,7 +683,7 @@ internal class BulkOperationExecutor2
                             // from CurrentIndex + 1, so a source positioned on its last row at
                             // index 49 gives 50 rows.
                             if (action2.Stage == StageKind.Batch)
-                                count = action2.Records.Count > 0 ? action2.Records.Count : action2.Records.CurrentIndex + 1;
+                                count = action2.Source.Count > 0 ? action2.Source.Count : action2.Source.Position + 1;
 
                             while (hasNextBatch)
                             {
@@ -695,7 +695,7 @@ internal class BulkOperationExecutor2
                                     // In ByBatch mode each batch gets its own transaction. It is
                                     // committed after the batch runs and rolled back in the catch,
                                     // so earlier batches stay committed when a later one fails.
-                                    if (action2.BulkOperation.InternalTransactionMode == InternalTransactionType.ByBatch)
+                                    if (action2.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         transaction = TransactionFactory.BeginTransaction(session.Connection, action2.BulkOperation.TransactionIsolationLevel);
                                         command.Transaction = transaction;
@@ -707,22 +707,22 @@ internal class BulkOperationExecutor2
                                     // length. Rows are pulled BatchSize at a time, startIndex
                                     // records where this buffer begins, and an empty read ends the
                                     // loop.
-                                    if (action2.Stage == StageKind.Streaming && action2.Records.Count == -1)
+                                    if (action2.Stage == StageKind.Streaming && action2.Source.Count == -1)
                                     {
                                         startIndex = index;
-                                        recordsBuffered = ((DataReaderSource)action2.Records).ReadRows(action2.BatchSize);
+                                        recordsBuffered = ((DataReaderSource)action2.Source).ReadRows(action2.BatchSize);
 
                                         if (recordsBuffered.Count == 0)
                                             break;
                                     }
 
-                                    if (index != 0 && action2.BulkOperation.BatchDelay > 0)
+                                    if (index != 0 && action2.BulkOperation.BatchDelayInterval > 0)
                                         DelayBetweenBatches(action2, action2.BulkOperation);
 
                                     // When a reader buffer exists, the batch reads from it.
                                     // Otherwise it reads from the full record list, and
                                     // IndexMin/IndexMax address into it.
-                                    action2.BatchRecords = (AccessorIteratorBase)recordsBuffered ?? action2.Records;
+                                    action2.BatchRecords = (AccessorIteratorBase)recordsBuffered ?? action2.Source;
 
                                     var indexMin = index;
                                     // IndexMax is inclusive. For Streaming it is capped by the
@@ -733,14 +733,14 @@ internal class BulkOperationExecutor2
                                         ? Math.Min(index + action2.BatchSize, startIndex + action2.BatchRecords.Count) - 1
                                         : Math.Min(index + action2.BatchSize, count) - 1;
 
-                                    action2.IndexMin = indexMin;
-                                    action2.IndexMax = indexMax;
+                                    action2.StartIndex = indexMin;
+                                    action2.EndIndex = indexMax;
 
                                     // Only one row can be used for Single Actions
                                     if (action2.BulkOperation.IsSingleAction && indexMax != 0)
                                     {
                                         if (!canExecuteMultipleRows.HasValue)
-                                            canExecuteMultipleRows = !BulkOperationManager.IsCommunity && ServerBulkPolicy.AllowsMultipleRows(action2.BulkOperation.Provider2, action2.BulkOperation.IsEntityFramework, action2.BulkOperation._isDapperPlus, action2.BulkOperation._isLinqToSql, false);
+                                            canExecuteMultipleRows = !BulkOperationManager.IsCommunity && ServerBulkPolicy.AllowsMultipleRows(action2.BulkOperation.Provider, action2.BulkOperation.IsEntityFramework, action2.BulkOperation._isDapperPlus, action2.BulkOperation._isLinqToSql, false);
 
                                         if (!canExecuteMultipleRows.Value)
                                             throw new Exception("Oops! Single[Action] is limited to one row. If you wish to use it with more than one row with the `IncludeGraph` option, an Entity Framework Extensions license is required: (https://license.example/)");
@@ -799,12 +799,12 @@ internal class BulkOperationExecutor2
                                         // FetchedTable is cleared so it is never checked twice.
                                         if (action2.BulkOperation.context.CheckConcurrency)
                                         {
-                                            var expectedCount = action2.IndexMax - action2.IndexMin + 1;
+                                            var expectedCount = action2.EndIndex - action2.StartIndex + 1;
 
-                                            if (action2.FetchedTable != null && action2.FetchedTable.Rows.Count < expectedCount)
-                                                throw new DbBulkOperationConcurrencyException(action2.FetchedTable, action2.BatchRecords, action2.IndexMin, action2.IndexMax);
+                                            if (action2.ResultTable != null && action2.ResultTable.Rows.Count < expectedCount)
+                                                throw new DbBulkOperationConcurrencyException(action2.ResultTable, action2.BatchRecords, action2.StartIndex, action2.EndIndex);
 
-                                            action2.FetchedTable = null;
+                                            action2.ResultTable = null;
                                         }
                                     }
                                     else if (actionType == BulkOperationActionType.Delete)
@@ -817,12 +817,12 @@ internal class BulkOperationExecutor2
 
                                         if (action2.BulkOperation.context.CheckConcurrency)
                                         {
-                                            var expectedCount = action2.IndexMax - action2.IndexMin + 1;
+                                            var expectedCount = action2.EndIndex - action2.StartIndex + 1;
 
-                                            if (action2.FetchedTable != null && action2.FetchedTable.Rows.Count < expectedCount)
-                                                throw new DbBulkOperationConcurrencyException(action2.FetchedTable, action2.BatchRecords, action2.IndexMin, action2.IndexMax);
+                                            if (action2.ResultTable != null && action2.ResultTable.Rows.Count < expectedCount)
+                                                throw new DbBulkOperationConcurrencyException(action2.ResultTable, action2.BatchRecords, action2.StartIndex, action2.EndIndex);
 
-                                            action2.FetchedTable = null;
+                                            action2.ResultTable = null;
                                         }
                                     }
                                     else if (actionType == BulkOperationActionType.Merge || action2.BulkOperation.ActionType == BulkOperationActionType.Synchronize)
@@ -835,12 +835,12 @@ internal class BulkOperationExecutor2
 
                                         if (action2.BulkOperation.context.CheckConcurrency)
                                         {
-                                            var expectedCount = action2.IndexMax - action2.IndexMin + 1;
+                                            var expectedCount = action2.EndIndex - action2.StartIndex + 1;
 
-                                            if (action2.FetchedTable != null && action2.FetchedTable.Rows.Count < expectedCount)
-                                                throw new DbBulkOperationConcurrencyException(action2.FetchedTable, action2.BatchRecords, action2.IndexMin, action2.IndexMax);
+                                            if (action2.ResultTable != null && action2.ResultTable.Rows.Count < expectedCount)
+                                                throw new DbBulkOperationConcurrencyException(action2.ResultTable, action2.BatchRecords, action2.StartIndex, action2.EndIndex);
 
-                                            action2.FetchedTable = null;
+                                            action2.ResultTable = null;
                                         }
                                     }
                                     else
@@ -852,14 +852,14 @@ internal class BulkOperationExecutor2
 
                                     index += action2.BatchSize;
 
-                                    if (action2.BulkOperation.InternalTransactionMode == InternalTransactionType.ByBatch)
+                                    if (action2.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         command.Transaction.Commit();
                                         isNewTransaction = false;
                                     }
 
                                     if (action2.Stage == StageKind.Streaming)
-                                        hasNextBatch = index < action2.Records.Count || recordsBuffered != null;
+                                        hasNextBatch = index < action2.Source.Count || recordsBuffered != null;
                                     else
                                         hasNextBatch = index < count;
 
@@ -904,12 +904,12 @@ internal class BulkOperationExecutor2
                                         if (action2.BulkOperation.Errors == null)
                                             action2.BulkOperation.Errors = new List<BulkOperationError>();
 
-                                        if (action2.Records is AccessorIterator)
+                                        if (action2.Source is AccessorIterator)
                                         {
                                             action2.BulkOperation.Errors.Add(new BulkOperationError
                                             {
                                                 Exception = ex,
-                                                Record = action2.Records.GetItemAt(index)
+                                                Record = action2.Source.GetItemAt(index)
                                             });
                                         }
                                     }
@@ -918,14 +918,14 @@ internal class BulkOperationExecutor2
                                     // makes progress and cannot spin on the same rows.
                                     index += action2.BatchSize;
 
-                                    if (action2.BulkOperation.InternalTransactionMode == InternalTransactionType.ByBatch)
+                                    if (action2.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
                                     {
                                         command.Transaction.Rollback();
                                         isNewTransaction = false;
                                     }
 
                                     if (action2.Stage == StageKind.Streaming)
-                                        hasNextBatch = index < action2.Records.Count || recordsBuffered != null;
+                                        hasNextBatch = index < action2.Source.Count || recordsBuffered != null;
                                     else
                                         hasNextBatch = index < count;
 
@@ -1006,7 +1006,7 @@ internal class BulkOperationExecutor2
                     // Timeout
                     if (code == -2)
                     {
-                        var timeout = actions[0].BulkOperation.context.BatchTimeout;
+                        var timeout = actions[0].BulkOperation.context.CommandTimeout;
 
                         if (actions[0].BulkOperation.IsEntityFramework)
                         {
@@ -1026,7 +1026,7 @@ internal class BulkOperationExecutor2
                     // tableName always includes the quotes, it is never empty.
                     if (code == 8672)
                     {
-                        var tableName = "'" + action.BulkOperation.context.TableName + "'";
+                        var tableName = "'" + action.BulkOperation.context.DestinationTableName + "'";
                         var uniqueName = string.Join(", ", action.BulkOperation.context.PrimaryKeyColumns.Select(x => "'" + x.DestinationName + "'"));
 
                         if (!string.IsNullOrEmpty(tableName))
@@ -1068,7 +1068,7 @@ internal class BulkOperationExecutor2
                     }
 
                     if (action.BulkOperation.ShouldUseStopwatchTiming())
-                        action.BulkOperation.LogException(ex);
+                        action.BulkOperation.Log_AddLogExecutedSqlCommandException(ex);
 
                     throw;
                 }
@@ -1078,7 +1078,7 @@ internal class BulkOperationExecutor2
                 // back.
                 foreach (var action2 in actions)
                 {
-                    if (action2.ConcurrencyErrors.Value.Count > 0 || action2.AffectedRows.HasValue)
+                    if (action2.ConcurrencyErrors.Value.Count > 0 || action2.UseNamedLock.HasValue)
                         OnActionFailed(action2);
                 }
 
@@ -1094,7 +1094,7 @@ internal class BulkOperationExecutor2
                 }
 
                 if (action.BulkOperation.ShouldUseStopwatchTiming())
-                    action.BulkOperation.LogException(ex);
+                    action.BulkOperation.Log_AddLogExecutedSqlCommandException(ex);
 
                 // MySQL and PostgreSQL duplicate-key errors under InsertIfNotExists are mapped to
                 // the same message as SQL Server error 2627.
@@ -1145,7 +1145,7 @@ internal class BulkOperationExecutor2
 
         if (actions.Count > 0)
         {
-            sqlCommandSet.CommandTimeout = actions[0].BulkOperation.context.BatchTimeout;
+            sqlCommandSet.CommandTimeout = actions[0].BulkOperation.context.CommandTimeout;
 
             if (actions[0].BulkOperation.ShouldUseStopwatchTiming())
                 sqlCommandSet.LogBulkOperation = actions[0].BulkOperation;
@@ -1164,7 +1164,7 @@ internal class BulkOperationExecutor2
 
         if (actions.Count > 0)
         {
-            sqlCommandSetSecondary.CommandTimeout = actions[0].BulkOperation.context.BatchTimeout;
+            sqlCommandSetSecondary.CommandTimeout = actions[0].BulkOperation.context.CommandTimeout;
 
             if (actions[0].BulkOperation.ShouldUseStopwatchTiming())
                 sqlCommandSetSecondary.LogBulkOperation = actions[0].BulkOperation;
@@ -1189,7 +1189,7 @@ internal class BulkOperationExecutor2
 
         if (actions.Count > 0)
         {
-            sqlCommandSet.CommandTimeout = actions[0].BulkOperation.context.BatchTimeout;
+            sqlCommandSet.CommandTimeout = actions[0].BulkOperation.context.CommandTimeout;
 
             if (actions[0].BulkOperation.ShouldUseStopwatchTiming())
                 sqlCommandSet.LogBulkOperation = actions[0].BulkOperation;
@@ -1235,13 +1235,13 @@ internal class BulkOperationExecutor2
 
             while (hasNextBatch)
             {
-                action.BatchRecords = action.Records;
+                action.BatchRecords = action.Source;
 
                 var indexMin = index;
                 var indexMax = Math.Min(index + action.BatchSize, startIndex + action.BatchRecords.Count) - 1;
 
-                action.IndexMin = indexMin;
-                action.IndexMax = indexMax;
+                action.StartIndex = indexMin;
+                action.EndIndex = indexMax;
 
                 var command = connection.CreateCommand();
                 Action<DataTable> onTableCreated = null;
@@ -1251,7 +1251,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Context.PrepareInsertCommand(action, command);
                     action.BulkOperation.BulkWriter.Context.BindInsertParameters(action, command);
 
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.OutputColumns.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
@@ -1265,7 +1265,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Context.PrepareMergeCommand(action, command);
                     action.BulkOperation.BulkWriter.Context.BindMergeParameters(action, command);
 
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.OutputColumns.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
@@ -1279,7 +1279,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Context.PrepareUpdateCommand(action, command);
                     action.BulkOperation.BulkWriter.Context.BindUpdateParameters(action, command);
 
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.OutputColumns.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.OutputMappings.Count > 0 && action.BulkOperation.ActionType != BulkOperationActionType.Delete)
                     {
                         onTableCreated = table =>
                         {
@@ -1294,7 +1294,7 @@ internal class BulkOperationExecutor2
                     action.BulkOperation.BulkWriter.Context.PrepareDeleteCommand(action, command);
                     action.BulkOperation.BulkWriter.Context.BindDeleteParameters(action, command);
 
-                    if (action.BulkOperation.ForceOutputTable || action.BulkOperation.context.CheckConcurrency)
+                    if (action.BulkOperation.ForceSelectOutput || action.BulkOperation.context.CheckConcurrency)
                     {
                         onTableCreated = table =>
                         {
@@ -1308,7 +1308,7 @@ internal class BulkOperationExecutor2
                 commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, onTableCreated));
 
                 index += action.BatchSize;
-                hasNextBatch = index < action.Records.Count;
+                hasNextBatch = index < action.Source.Count;
             }
         }
 

@@ -62,7 +62,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
     {
         dbCommand.Transaction = operationContext.Transaction;
         dbCommand.CommandTimeout = operationContext.BulkOperation.context.CommandTimeout;
-        sqlBuilder.BuildValidateDuplicateKeyCommand(operationContext, dbCommand);
+        sqlBuilder.BuildCountQuery(operationContext, dbCommand);
         return dbCommand;
     }
 
@@ -107,7 +107,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
     {
         // This blocks the calling thread for the configured delay and does not observe the
         // cancellation token.
-        Thread.Sleep(bulkOperation.BatchDelay);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -122,14 +122,14 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         foreach (DataRow row in dataTable.Rows)
         {
             AuditEntry? audit = null;
-            currentBulkOperation.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Total, 1);
+            currentBulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
 
             // Insert audit reads the new values from the _zzzinserted columns, and only for the
             // insert audit column set. Updates and soft deletes pair these with the _zzzdeleted
             // columns, while deletes read only the old values.
             if (row["$action"].ToString() == "INSERT")
             {
-                currentBulkOperation.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Inserted, 1);
+                currentBulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
                 audit = new AuditEntry
                 {
@@ -141,13 +141,13 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
                 foreach (var property in currentBulkOperation.context.AuditInsertColumns)
                 {
-                    var currentValue = row[property.ColumnName + "_zzzinserted"];
-                    audit.Values.Add(new AuditEntryItem { ColumnName = property.ColumnName, NewValue = currentValue });
+                    var currentValue = row[property.Name + "_zzzinserted"];
+                    audit.Values.Add(new AuditEntryItem { ColumnName = property.DestinationName, NewValue = currentValue });
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
             {
-                currentBulkOperation.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Updated, 1);
+                currentBulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 
                 audit = new AuditEntry
                 {
@@ -159,15 +159,15 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
                 foreach (var property in currentBulkOperation.context.AuditColumns)
                 {
-                    var currentValue = row[property.ColumnName + "_zzzinserted"];
-                    var oldValue = row[property.ColumnName + "_zzzdeleted"];
+                    var currentValue = row[property.Name + "_zzzinserted"];
+                    var oldValue = row[property.Name + "_zzzdeleted"];
 
-                    audit.Values.Add(new AuditEntryItem { ColumnName = property.ColumnName, OldValue = oldValue, NewValue = currentValue });
+                    audit.Values.Add(new AuditEntryItem { ColumnName = property.DestinationName, OldValue = oldValue, NewValue = currentValue });
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
             {
-                currentBulkOperation.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Deleted, 1);
+                currentBulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
 
                 audit = new AuditEntry
                 {
@@ -179,13 +179,13 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
                 foreach (var property in currentBulkOperation.context.AuditColumns)
                 {
-                    var oldValue = row[property.ColumnName + "_zzzdeleted"];
-                    audit.Values.Add(new AuditEntryItem { ColumnName = property.ColumnName, OldValue = oldValue });
+                    var oldValue = row[property.Name + "_zzzdeleted"];
+                    audit.Values.Add(new AuditEntryItem { ColumnName = property.DestinationName, OldValue = oldValue });
                 }
             }
             else if (row["$action"].ToString() == "SOFTDELETE")
             {
-                currentBulkOperation.IncrementRowsAffected(BulkOperation.RowsAffectedKind.SoftDeleted, 1);
+                currentBulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedSoftDeleted, 1);
 
                 audit = new AuditEntry
                 {
@@ -197,10 +197,10 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
                 foreach (var property in currentBulkOperation.context.AuditColumns)
                 {
-                    var oldValue = row[property.ColumnName + "_zzzdeleted"];
-                    var currentValue = row[property.ColumnName + "_zzzinserted"];
+                    var oldValue = row[property.Name + "_zzzdeleted"];
+                    var currentValue = row[property.Name + "_zzzinserted"];
 
-                    audit.Values.Add(new AuditEntryItem { ColumnName = property.ColumnName, OldValue = oldValue, NewValue = currentValue });
+                    audit.Values.Add(new AuditEntryItem { ColumnName = property.DestinationName, OldValue = oldValue, NewValue = currentValue });
                 }
             }
 
@@ -245,8 +245,8 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
         // Keeping identity only flags the context when the table actually has an identity column.
         // The error handler relies on this flag to switch identity insert off again.
-        if (currentBulkOperation.InsertKeepIdentity && currentBulkOperation.context.Table.IdentityColumn != null)
-            operationContext.IdentityInsertEnabled = true;
+        if (currentBulkOperation.InsertKeepIdentity && currentBulkOperation.context.DestinationTable.IdentityColumn != null)
+            operationContext.IsSingleKeyMatch = true;
 
         // The bulk copy object is handled dynamically, so its properties are bound at run time on
         // the provider type the factory returns.
@@ -270,11 +270,11 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
             // Setting NotifyAfter to the batch size raises a progress notification per batch. This
             // only happens when a delay between batches is configured.
-            if (currentBulkOperation.BatchDelay > 0)
+            if (currentBulkOperation.BatchDelayInterval > 0)
                 sqlBulkCopy.NotifyAfter = currentBulkOperation.context.BatchSize;
 
             if (currentBulkOperation.ShouldUseStopwatchTiming())
-                currentBulkOperation.Log_AddLogExecutingBulkCopy(sqlBulkCopy);
+                currentBulkOperation.CheckInternalExecutionPerforming(sqlBulkCopy);
 
             // Geography columns need a reader that handles them specially, so the mapping is
             // inspected before the reader is created.
@@ -282,14 +282,14 @@ internal class BulkOperationProvider : BulkOperationExecutor2
             IDataReader? dataReader = null;
 
             if (hasGeography)
-                dataReader = operationContext.AccessorIterator.CreateDataReader(mappings.Select(x => x.Accessor), hasGeography, currentBulkOperation.CancellationToken);
+                dataReader = operationContext.Source.ToDataReader(mappings.Select(x => x.Accessor), hasGeography, currentBulkOperation.CancellationToken);
             else
-                dataReader = operationContext.AccessorIterator.CreateDataReader(mappings.Select(x => x.Accessor), currentBulkOperation.CancellationToken);
+                dataReader = operationContext.Source.ToDataReader(mappings.Select(x => x.Accessor), currentBulkOperation.CancellationToken);
 
             sqlBulkCopy.WriteToServer(dataReader);
 
             if (currentBulkOperation.ShouldUseStopwatchTiming())
-                currentBulkOperation.Log_AddLogExecutedBulkCopy(sqlBulkCopy);
+                currentBulkOperation.CheckInternalExecutionPerformed(sqlBulkCopy);
         }
     }
 
@@ -329,7 +329,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 				     i => FetchDataTable(dbCommand, currentBulkOperation, i));
 
 		    if (currentBulkOperation.ShouldUseStopwatchTiming())
-			    currentBulkOperation.Log_AddLogExecutedSqlCommandError(ex);
+			    currentBulkOperation.Log_AddLogExecutedSqlCommandException(ex);
 
 		    throw;
 	    }
@@ -400,7 +400,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         }
         else if (dataSet.Tables.Count == 2 && currentBulkOperation.ActionType == BulkOperationActionType.Merge
                  && currentBulkOperation.context.MergeMatchColumns.Count == 0
-                 && (currentBulkOperation.UseRowsAffected || currentBulkOperation.context.OutputColumns.Count > 0))
+                 && (currentBulkOperation.UseRowsAffected || currentBulkOperation.context.OutputMappings.Count > 0))
         {
             foreach (DataColumn column in dataSet.Tables[1].Columns)
             {
@@ -466,7 +466,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 				     i => ExecuteCommandWithRetry(dbCommand, currentBulkOperation, i));
 
 		    if (currentBulkOperation.ShouldUseStopwatchTiming())
-			    currentBulkOperation.Log_AddLogExecutedSqlCommandError(ex);
+			    currentBulkOperation.Log_AddLogExecutedSqlCommandException(ex);
 
 		    throw;
 	    }
@@ -492,8 +492,8 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 	    // any are set and the delete columns otherwise. All other actions copy the full staging
 	    // column set.
 	    var propertyColumns = currentBulkCopy.ActionType == BulkOperationActionType.Delete
-		    ? (currentBulkCopy.context.DeleteKeyColumns.Count > 0 ? currentBulkCopy.context.DeleteKeyColumns : currentBulkCopy.context.DeleteColumns)
-		    : currentBulkCopy.context.TemporaryTableColumns;
+		    ? (currentBulkCopy.context.DeleteKeyColumns.Count > 0 ? currentBulkCopy.context.DeleteKeyColumns : currentBulkCopy.context.PrimaryKeyColumns)
+		    : currentBulkCopy.context.StagingColumns;
 
 	    if (connection == null)
 		    connection = operationContext.ConnectionScope.Connection;
@@ -523,28 +523,28 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
 		    using (dynSqlBulkCopy)
 		    {
-			    dynSqlBulkCopy.BatchSize = currentBulkCopy.context.TemporaryTableBatchSize;
+			    dynSqlBulkCopy.BatchSize = currentBulkCopy.TempInsertBatchSize;
 			    dynSqlBulkCopy.BulkCopyTimeout = currentBulkCopy.context.CommandTimeout;
 			    dynSqlBulkCopy.DestinationTableName = operationContext.TemporaryTableName;
 
 			    for (var i = 0; i < propertyColumns.Count; i++)
-				    dynSqlBulkCopy.ColumnMappings.Add(i, propertyColumns[i].TemporaryColumnName);
+				    dynSqlBulkCopy.ColumnMappings.Add(i, propertyColumns[i].StagingName);
 
 			    if (currentBulkCopy.ShouldUseStopwatchTiming())
-				    currentBulkCopy.Log_AddLogExecutingBulkCopy(dynSqlBulkCopy);
+				    currentBulkCopy.CheckInternalExecutionPerforming(dynSqlBulkCopy);
 
 			    var hasGeography = SchemaLoader.MarkGeographyColumns(currentBulkCopy, propertyColumns);
 			    IDataReader? dataReader = null;
 
 			    if (hasGeography)
-				    dataReader = operationContext.AccessorIterator.CreateDataReader(propertyColumns.Select(x => x.Accessor), hasGeography, currentBulkCopy.CancellationToken);
+				    dataReader = operationContext.Source.ToDataReader(propertyColumns.Select(x => x.Accessor), hasGeography, currentBulkCopy.CancellationToken);
 			    else
-				    dataReader = operationContext.AccessorIterator.CreateDataReader(propertyColumns.Select(x => x.Accessor), currentBulkCopy.CancellationToken);
+				    dataReader = operationContext.Source.ToDataReader(propertyColumns.Select(x => x.Accessor), currentBulkCopy.CancellationToken);
 
 			    dynSqlBulkCopy.WriteToServer(dataReader);
 
 			    if (currentBulkCopy.ShouldUseStopwatchTiming())
-				    currentBulkCopy.Log_AddLogExecutedBulkCopy(dynSqlBulkCopy);
+				    currentBulkCopy.CheckInternalExecutionPerformed(dynSqlBulkCopy);
 		    }
 	    }
 	    catch (DbException ex)
@@ -556,7 +556,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 				     i => BulkCopyWithRetry(operationContext, connection, transaction, i));
 
 		    if (currentBulkCopy.ShouldUseStopwatchTiming())
-			    currentBulkCopy.Log_AddLogExecutedSqlCommandError(ex);
+			    currentBulkCopy.Log_AddLogExecutedSqlCommandException(ex);
 
 		    throw;
 	    }
@@ -579,10 +579,10 @@ internal class BulkOperationProvider : BulkOperationExecutor2
             // written back to the entity that produced the row.
             var index = Convert.ToInt32(row["ZZZ_Index"]);
 
-            foreach (var column in currentBulkOperation.context.OutputColumns)
+            foreach (var column in currentBulkOperation.context.OutputMappings)
             {
-                var value = row[column.ColumnName + "_zzzinserted"];
-                operationContext.AccessorIterator.SetValue(index, column.Accessor, value);
+                var value = row[column.Name + "_zzzinserted"];
+                operationContext.Source.SetValue(index, column.Accessor, value);
             }
         }
     }
@@ -613,7 +613,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
             WriteAuditLog(currentBulkOperation, dataTable);
 
         // A delete has nothing to write back, so output values are applied only for other actions.
-        if (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
             ApplyIdentityValues(operationContext, dataTable);
     }
 
@@ -677,7 +677,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         if (currentBulkOperation.UseRowsAffected)
             WriteAuditLog(currentBulkOperation, dataTable);
 
-        if (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
             ApplyIdentityValues(operationContext, dataTable);
     }
 
@@ -688,7 +688,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         // Reading results is needed when rows are counted or when output values must flow back to
         // entities.
         if (currentBulkOperation.UseRowsAffected
-            || (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete))
+            || (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete))
         {
             var dataTable = FetchDataTable(dbCommand, currentBulkOperation, 0);
             OnInsertResult(operationContext, dataTable);
@@ -718,7 +718,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         if (currentBulkOperation.UseRowsAffected)
             WriteAuditLog(currentBulkOperation, dataTable);
 
-        if (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
             ApplyIdentityValues(operationContext, dataTable);
     }
 
@@ -727,7 +727,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         var currentBulkOperation = operationContext.BulkOperation;
 
         if (currentBulkOperation.UseRowsAffected
-            || (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete))
+            || (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete))
         {
             var dataTable = FetchDataTable(dbCommand, currentBulkOperation, 0);
             OnMergeResult(operationContext, dataTable);
@@ -753,7 +753,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
             // These commands take the external transaction, not the operation context's
             // transaction. Both statements must share it so the delete pass and the merge rounds
             // commit together.
-            deleteCommand.Transaction = currentBulkOperation.ExternalTransaction;
+            deleteCommand.Transaction = currentBulkOperation.Transaction;
             deleteCommand.CommandTimeout = currentBulkOperation.context.CommandTimeout;
             sqlBuilder.BuildDeleteStatement(operationContext, deleteCommand);
             sqlBuilder.BindIndexRangeSorted(operationContext, deleteCommand);
@@ -766,7 +766,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
 
         using (var dbCommand = operationContext.ConnectionScope.Connection.CreateCommand())
         {
-            dbCommand.Transaction = currentBulkOperation.ExternalTransaction;
+            dbCommand.Transaction = currentBulkOperation.Transaction;
             dbCommand.CommandTimeout = currentBulkOperation.context.CommandTimeout;
             sqlBuilder.BuildMergeStatement(operationContext, dbCommand);
             sqlBuilder.BindIndexRangeSorted(operationContext, dbCommand);
@@ -818,7 +818,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         return BuildInsertCommand(operationContext, dbCommand);
     }
 
-    public override void CreateTemporaryTable(OperationContext operationContext)
+    public override void OnInsertAction(OperationContext operationContext)
     {
         using var dbCommand = BuildInsertCommand(operationContext);
         ExecuteCommandWithRetry(dbCommand, operationContext.BulkOperation, 0);
@@ -843,7 +843,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         return BuildMergeCommand(operationContext, dbCommand);
     }
 
-    public override void DropTemporaryTable(OperationContext operationContext)
+    public override void OnMergeAction(OperationContext operationContext)
     {
         using var dbCommand = BuildMergeCommand(operationContext);
         ExecuteCommandWithRetry(dbCommand, operationContext.BulkOperation, 0);
@@ -876,7 +876,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         if (currentBulkOperation.UseRowsAffected)
             WriteAuditLog(currentBulkOperation, dataTable);
 
-        if (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
+        if (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete)
             ApplyIdentityValues(operationContext, dataTable);
     }
 
@@ -885,7 +885,7 @@ internal class BulkOperationProvider : BulkOperationExecutor2
         var currentBulkOperation = operationContext.BulkOperation;
 
         if (currentBulkOperation.UseRowsAffected
-            || (currentBulkOperation.context.OutputColumns.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete))
+            || (currentBulkOperation.context.OutputMappings.Count > 0 && currentBulkOperation.ActionType != BulkOperationActionType.Delete))
         {
             var dataTable = FetchDataTable(dbCommand, currentBulkOperation, 0);
             OnUpdateResult(operationContext, dataTable);

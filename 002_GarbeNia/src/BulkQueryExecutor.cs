@@ -11,7 +11,7 @@ internal class BulkQueryExecutor : BulkOperationProvider
     {
         // Bulk copy needs the underlying connection; a traced wrapper would not be accepted by the
         // copy API.
-        DbConnection connection = ConnectionBuilder.UnwrapGlimpseConnection(context.ConnectionScope.Connection);
+        DbConnection connection = ConnectionBuilder.UnwrapProfiledConnection(context.ConnectionScope.Connection);
         // The transaction must be unwrapped the same way as the connection so both belong to the
         // same underlying session; a null transaction stays null.
         DbTransaction transaction = context.Transaction != null ? TransactionUnwrapper.UnwrapGlimpse(context.Transaction) : null;
@@ -20,7 +20,7 @@ internal class BulkQueryExecutor : BulkOperationProvider
 
     public override void BulkCopyToTable(OperationContext context)
     {
-        DbConnection connection = ConnectionBuilder.UnwrapGlimpseConnection(context.ConnectionScope.Connection);
+        DbConnection connection = ConnectionBuilder.UnwrapProfiledConnection(context.ConnectionScope.Connection);
         DbTransaction transaction = context.Transaction != null ? TransactionUnwrapper.UnwrapGlimpse(context.Transaction) : null;
         // Zero starts the retry counter for the copy.
         BulkCopyWithRetry(context, connection, transaction, 0);
@@ -33,7 +33,7 @@ internal class BulkQueryExecutor : BulkOperationProvider
             DataSet dataSet = new DataSet();
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationExecuting(command);
+                op.Log_AddLogExecutingSqlCommand(command);
 
             // The SqlClient adapter is wrapped in a Glimpse adapter so the fill runs through the
             // traced command.
@@ -56,7 +56,7 @@ internal class BulkQueryExecutor : BulkOperationProvider
             // Raised only when no retry was taken, so a failure that is retried does not report an
             // error.
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationError(ex);
+                op.Log_AddLogExecutedSqlCommandException(ex);
 
             // Rethrows with the original stack trace preserved.
             throw;
@@ -72,12 +72,12 @@ internal class BulkQueryExecutor : BulkOperationProvider
         try
         {
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationExecuting(command);
+                op.Log_AddLogExecutingSqlCommand(command);
 
             var rowsAffected = command.ExecuteNonQuery();
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationExecuted(command, rowsAffected.ToString());
+                op.Log_AddLogExecutedSqlCommand(command, rowsAffected.ToString());
 
             return rowsAffected;
         }
@@ -88,7 +88,7 @@ internal class BulkQueryExecutor : BulkOperationProvider
                 return SchemaLoader.RetryOnTransientError<int>(op, retryAttempt, ex, retry => ExecuteCommandWithRetry(command, op, retry));
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationError(ex);
+                op.Log_AddLogExecutedSqlCommandException(ex);
 
             throw;
         }

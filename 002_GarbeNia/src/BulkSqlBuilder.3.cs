@@ -19,12 +19,12 @@ internal partial class BulkSqlBuilder
 		List<ColumnMapping2> columns = bulk.ActionType == BulkOperationActionType.Delete
 			? bulk.context.DeleteKeyColumns.Count > 0
 				? bulk.context.DeleteKeyColumns
-				: bulk.context.DeleteStagingColumns
+				: bulk.context.PrimaryKeyColumns
 			: bulk.context.StagingColumns;
 
 		var sqlArray = new List<string>();
 
-		for (int i = bulkOperation.IndexStart; i <= bulkOperation.IndexEnd; i++)
+		for (int i = bulkOperation.StartIndex; i <= bulkOperation.EndIndex; i++)
 		{
 			var fields = new List<string>();
 			for (var j = 0; j < columns.Count; j++)
@@ -36,32 +36,32 @@ internal partial class BulkSqlBuilder
 				// IndexStart 100, row 102 and column 3, the name is "@p2_3", or "@p102_3" with
 				// absolute indexing. Absolute names differ between ranges that start at different
 				// indexes.
-				parameter.ParameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? $"{i}_" : $"{(i - bulkOperation.IndexStart)}_")}{j}{bulk.CommandParameterSuffix}";
-				var columnName = $"{parameter.ParameterName} AS {column.ColumnNameQuote}";
+				parameter.ParameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? $"{i}_" : $"{(i - bulkOperation.StartIndex)}_")}{j}{bulk.CommandParameterSuffix}";
+				var columnName = $"{parameter.ParameterName} AS {column.DestinationName}";
 				fields.Add(columnName);
 
 				bool? autoTruncate = bulk.AutoTruncate;
 				// Size is skipped only for Char, VarChar, NChar and NVarChar when AutoTruncate is
 				// explicitly false. Null or true still sets it.
-				if (autoTruncate != false || (SqlDbType)column.Column.DbType is not (SqlDbType.Char or SqlDbType.VarChar or SqlDbType.NChar or SqlDbType.NVarChar))
-					parameter.Size = column.Column.Size;
+				if (autoTruncate != false || (SqlDbType)column.DestinationColumn.DbType is not (SqlDbType.Char or SqlDbType.VarChar or SqlDbType.NChar or SqlDbType.NVarChar))
+					parameter.Size = column.DestinationColumn.Size;
 
-				ProviderParameterSetters.SetSqlDbType(bulk, parameter, column.Column.DbType);
-				ProviderParameterSetters.SetSqlPrecisionAndScale(bulk, parameter, Convert.ToByte(column.Column.Precision), Convert.ToByte(column.Column.Scale));
+				ProviderParameterSetters.SetSqlDbType(bulk, parameter, column.DestinationColumn.DbType);
+				ProviderParameterSetters.SetSqlPrecisionAndScale(bulk, parameter, Convert.ToByte(column.DestinationColumn.Precision), Convert.ToByte(column.DestinationColumn.Scale));
 
-				if ((SqlDbType)column.Column.DbType == SqlDbType.Udt)
+				if ((SqlDbType)column.DestinationColumn.DbType == SqlDbType.Udt)
 				{
 					// UDT names are matched by case-insensitive substring, so any name containing
 					// "sqlgeometry" maps to "Geometry". Unmatched names are passed through
 					// unchanged.
-					if (column.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeometry"))
+					if (column.DestinationColumn.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeometry"))
 						ProviderParameterSetters.SetSqlUdtTypeName(bulk, parameter, "Geometry");
-					else if (column.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeography"))
+					else if (column.DestinationColumn.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeography"))
 						ProviderParameterSetters.SetSqlUdtTypeName(bulk, parameter, "Geography");
-					else if (column.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
+					else if (column.DestinationColumn.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
 						ProviderParameterSetters.SetSqlUdtTypeName(bulk, parameter, "HierarchyId");
 					else
-						ProviderParameterSetters.SetSqlUdtTypeName(bulk, parameter, column.Column.UdtTypeName);
+						ProviderParameterSetters.SetSqlUdtTypeName(bulk, parameter, column.DestinationColumn.UdtTypeName);
 				}
 
 				command.Parameters.Add(parameter);
@@ -76,7 +76,7 @@ internal partial class BulkSqlBuilder
 		// An empty index range (IndexEnd < IndexStart) leaves sqlUnion empty and adds no
 		// parameters.
 		var sqlUnion = string.Join(@$"{Environment.NewLine}UNION ALL ", sqlArray);
-		if (bulk.PartitionStagingByPrimaryKey && bulk.context.PrimaryKeys.Count > 0)
+		if (bulk.PartitionStagingByPrimaryKey && bulk.context.PrimaryKeyColumns.Count > 0)
 		{
 			// Number the rows within each primary key, newest staging index first, so row number 1
 			// is the last occurrence of a duplicated key. The outer ORDER BY keeps the
@@ -85,7 +85,7 @@ internal partial class BulkSqlBuilder
 (@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
 "
 				.Replace("@(Model.StagingTableTemplate)", sqlUnion)
-				.Replace("@(Model.PrimaryKeysName)", string.Join(",", bulk.context.PrimaryKeys.Select(c => c.ColumnNameQuote)));
+				.Replace("@(Model.PrimaryKeysName)", string.Join(",", bulk.context.PrimaryKeyColumns.Select(c => c.DestinationName)));
 		}
 
 		// This also matches after the partition wrap above, which then gets wrapped a second time.
@@ -101,27 +101,27 @@ internal partial class BulkSqlBuilder
 		var bulk = bulkOperation.BulkOperation;
 		// The row prefix is added only with absolute indexing, so the two range parameters from
 		// different batches get different names, e.g. "@p100_IndexStart".
-		var rowPrefix = bulk.UseAbsoluteParameterIndex ? bulkOperation.IndexStart.ToString() + "_" : "";
+		var rowPrefix = bulk.UseAbsoluteParameterIndex ? bulkOperation.StartIndex.ToString() + "_" : "";
 		var indexStartName = $"@{bulk.CommandParameterPrefix}{rowPrefix}IndexStart{bulk.CommandParameterSuffix}";
 		var indexEndName = $"@{bulk.CommandParameterPrefix}{rowPrefix}IndexEnd{bulk.CommandParameterSuffix}";
 
 		string staging = @"SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)
 WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd) ORDER BY DRALAVEL_Index";
 
-		if (bulk.PartitionStagingByPrimaryKey && bulk.context.PrimaryKeys.Count > 0)
+		if (bulk.PartitionStagingByPrimaryKey && bulk.context.PrimaryKeyColumns.Count > 0)
 		{
 			staging = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
 (@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
 "
 				.Replace("@(Model.StagingTableTemplate)", staging)
-				.Replace("@(Model.PrimaryKeysName)", string.Join(",", bulk.context.PrimaryKeys.Select(c => c.ColumnNameQuote)));
+				.Replace("@(Model.PrimaryKeysName)", string.Join(",", bulk.context.PrimaryKeyColumns.Select(c => c.DestinationName)));
 		}
 
 		// The staging select is inserted first because it still holds the TemporaryTableName and
 		// IndexStart/IndexEnd placeholders. The later replacements fill those in.
 		sql = sql
 			.Replace("@(Model.StagingTable)", staging)
-			.Replace("@(Model.TemporaryTableName)", bulkOperation.Schema)
+			.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
 			.Replace("@(Model.IndexStart)", indexStartName)
 			.Replace("@(Model.IndexEnd)", indexEndName);
 
@@ -343,7 +343,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 			// SELECT TOP 0 INTO over a join that never matches (1 = 2) creates the table with the
 			// destination's column types but no rows.
 			string sql = @"SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS DRALAVEL_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;";
-			command.CommandText += sql.Replace("@(Model.TemporaryTableName)", bulkOperation.Schema)
+			command.CommandText += sql.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
 				.Replace("@(Model.TemporaryColumnNames)", this.BuildOutputColumnList(bulkOperation))
 				.Replace("@(Model.DestinationTableName)", bulk.context.DestinationTableName);
 		}
@@ -353,15 +353,15 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 			// shape of a table variable. Elsewhere a clustered index is added only if it is not
 			// disabled, neither the command transaction nor the ambient transaction is Snapshot,
 			// and the operation is not parallel.
-			string query = bulk.context.ConnectionType.IsSqlAzure
+			string query = bulk.context.DestinationTable.IsSqlAzure
 				? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( DRALAVEL_Index ASC) );"
-				: bulk.context.ConnectionType.IsSqlServer2008
+				: bulk.context.DestinationTable.IsSqlServer2008
 				? @"DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) ); SELECT * INTO @(Model.TemporaryTableName) FROM @@(Model.TemporaryTableName);"
 					: bulkOperation.BulkOperation.DisableTemporaryTableClusteredIndex
 						? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );"
 											: (command.Transaction == null || command.Transaction.IsolationLevel != System.Data.IsolationLevel.Snapshot) &&
 															(Transaction.Current == null || Transaction.Current.IsolationLevel != System.Transactions.IsolationLevel.Snapshot)
-							? !bulk.UseParallel
+							? !bulk.IsParallel
 								? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) )
 
 CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName) (DRALAVEL_Index ASC);"
@@ -370,11 +370,11 @@ CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName)
 
 			// Dots and brackets are removed to build the constraint and index name. For example,
 			// "[dbo].[#T]" becomes "dbo#T".
-			string temporaryTableNamePK = bulkOperation.Schema
+			string temporaryTableNamePK = bulkOperation.TemporaryTableName
 				.Replace(".", "").Replace("[", "").Replace("]", "");
 
 			string sql = query
-				.Replace("@(Model.TemporaryTableName)", bulkOperation.Schema)
+				.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
 				.Replace("@(Model.TemporaryTableNamePK)", temporaryTableNamePK)
 				.Replace("@(Model.TemporaryTableColumnCreate)", this.BuildActionColumnList(bulkOperation))
 				.Replace("@(Model.IndexName)", temporaryTableNamePK);
@@ -388,7 +388,7 @@ CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName)
 		{
 			command.CommandText += Environment.NewLine;
 			command.CommandText += Environment.NewLine;
-			command.CommandText += bulk.TemporaryTableAppendSql.Replace("@(Model.TemporaryTableName)", bulkOperation.Schema);
+			command.CommandText += bulk.TemporaryTableAppendSql.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName);
 		}
 	}
 
@@ -400,7 +400,7 @@ CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName)
 			&& !bulkOperation.BulkOperation.DropTemporaryTable
 				? "DELETE FROM @(Model.TemporaryTableName);"
 				: "DROP TABLE @(Model.TemporaryTableName);";
-		string sql = query.Replace("@(Model.TemporaryTableName)", bulkOperation.Schema);
+		string sql = query.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName);
 		command.CommandText += sql;
 	}
 }

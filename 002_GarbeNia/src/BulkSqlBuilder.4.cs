@@ -13,8 +13,8 @@ internal partial class BulkSqlBuilder
         // that changes the template must be fixed before the first call.
         if (string.IsNullOrEmpty(MergeSql))
         {
-            var bulk = context.Operation;
-            var isOutput = bulk.IsOutputIdentity || bulk.context.OutputColumnMappings.Count > 0;
+            var bulk = context.BulkOperation;
+            var isOutput = bulk.IsOutputIdentity || bulk.context.OutputMappings.Count > 0;
 
             if (bulk.UseSelectOnly)
             {
@@ -57,7 +57,7 @@ OUTPUT
 @(Model.OutputTable)
 @(Model.QueryHint)
 ;"
-                    : bulk.context.Configuration.UsingMergeHoldlockSemantices
+                    : bulk.context.DestinationTable.UsingMergeHoldlockSemantices
                         ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
 (
@@ -114,11 +114,11 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
         // non-empty TableHintSql overrides UseTableLock, and with neither set the hint placeholder
         // becomes empty.
         command.CommandText = FormatCommandText(context, command, MergeSql)
-            .Replace("@(Model.DestinationTableName)", context.Operation.context.DestinationTableName)
-            .Replace("@(Model.OutputTableName)", context.OutputTableName + "z")
-            .Replace("@(Model.OutputTableNamePK)", context.OutputTableName.Replace(".", "") + "z")
-            .Replace("@(IsLock)", !string.IsNullOrEmpty(context.Operation.TableHintSql) ? context.Operation.TableHintSql : context.Operation.UseTableLock ? "WITH (HOLDLOCK)" : "")
-            .Replace("@(IsTablock)", !string.IsNullOrEmpty(context.Operation.TableHintSql) ? context.Operation.TableHintSql : context.Operation.UseTableLock ? "WITH (TABLOCK)" : "");
+            .Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName)
+            .Replace("@(Model.OutputTableName)", context.TemporaryTableName + "z")
+            .Replace("@(Model.OutputTableNamePK)", context.TemporaryTableName.Replace(".", "") + "z")
+            .Replace("@(IsLock)", !string.IsNullOrEmpty(context.BulkOperation.TableHintSql) ? context.BulkOperation.TableHintSql : context.BulkOperation.UseTableLock ? "WITH (HOLDLOCK)" : "")
+            .Replace("@(IsTablock)", !string.IsNullOrEmpty(context.BulkOperation.TableHintSql) ? context.BulkOperation.TableHintSql : context.BulkOperation.UseTableLock ? "WITH (TABLOCK)" : "");
     }
 
     public void BindParametersForInsert(OperationContext context, DbCommand command)
@@ -142,7 +142,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
     /// </summary>
     public void BindParameters(OperationContext context, DbCommand command)
     {
-        if (context.BatchType == StageKind.Data)
+        if (context.Stage == StageKind.Data)
         {
             BindParameterValues(context, command);
         }
@@ -154,21 +154,21 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
 
     public void BindParameterValues(OperationContext context, DbCommand command)
     {
-        var bulk = context.Operation;
+        var bulk = context.BulkOperation;
 
         // Delete matches on KeyColumns when any are configured and otherwise on the primary key;
         // other actions bind every bulk column.
         var keys = bulk.ActionType == BulkOperationActionType.Delete
-            ? bulk.context.KeyColumns.Count > 0
-                    ? bulk.context.KeyColumns : bulk.context.PrimaryKeyColumns
-            : bulk.context.BulkColumns;
+            ? bulk.context.DeleteKeyColumns.Count > 0
+                    ? bulk.context.DeleteKeyColumns : bulk.context.PrimaryKeyColumns
+            : bulk.context.StagingColumns;
 
         SchemaLoader.MarkGeographyColumns(bulk, keys);
 
-        for (var i = context.InternalBulkStartIndex; i <= context.InternalBulkEndIndex; i++)
+        for (var i = context.StartIndex; i <= context.EndIndex; i++)
         {
             // Resets the reader's per-row state before the row's columns are read.
-            context.DataReader.ResetMemberwiseClone();
+            context.Source.MoveNext();
             for (var j = 0; j < keys.Count; j++)
             {
                 var column = keys[j];
@@ -178,8 +178,8 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
                 // CanBulkBatchAsSingle the absolute row index is used, so several batches can
                 // share one command; otherwise the index restarts at 0 per batch. Example: start
                 // index 100, row 102, column 3 gives 102_3 or 2_3.
-                var parameterName = $"@{bulk.ParameterNamePrefix}{(bulk.CanBulkBatchAsSingle ? i : i - context.InternalBulkStartIndex)}_{j}{cp}";
-                var value = context.DataReader.GetValue(column.Column);
+                var parameterName = $"@{bulk.CommandParameterPrefix}{(bulk.UseAbsoluteParameterIndex ? i : i - context.StartIndex)}_{j}{cp}";
+                var value = context.Source.GetValue(column.Accessor);
 
                 // Spatial values are sent as binary, so the parameter type is switched to
                 // VarBinary and the UDT type name cleared before the value is converted.
@@ -188,20 +188,20 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
                     var parameter = command.Parameters[parameterName];
                     ProviderParameterSetters.SetSqlDbType(bulk, parameter, (int)SqlDbType.VarBinary);
                     ProviderParameterSetters.SetSqlUdtTypeName(bulk, parameter, null);
-                    value = GeographyConverter.ToGeography(value, column.Column.IsGeography);
+                    value = GeographyConverter.ConvertGeometry(value, column.Accessor.IsGeography);
                 }
 
                 // Applies only when AutoTruncate is set to false explicitly; a null AutoTruncate
                 // leaves sizes untouched.
                 if (bulk.AutoTruncate != null && !bulk.AutoTruncate.Value)
                 {
-                    switch ((SqlDbType)column.Parameter.DbType)
+                    switch ((SqlDbType)column.DestinationColumn.DbType)
                     {
                         case SqlDbType.Char:
                         case SqlDbType.VarChar:
                         case SqlDbType.NChar:
                         case SqlDbType.NVarChar:
-                            var size = column.Parameter.Size;
+                            var size = column.DestinationColumn.Size;
                             // Size -1 (max length), null and DBNull keep the mapped size. Note
                             // that the first test uses a non-short-circuit OR, so it evaluates
                             // both operands.
@@ -235,18 +235,18 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
     {
         // With CanBulkBatchAsSingle the parameter names carry the batch start index, such as
         // 100_IndexStart, to keep batches in one command apart.
-        var index = context.Operation.CanBulkBatchAsSingle ? context.InternalBulkStartIndex + "_" : "";
-        var startParameterName = $"@{context.Operation.ParameterNamePrefix}{index}IndexStart{context.Operation.CommandParameterSuffix}";
-        var endParameterName = $"@{context.Operation.ParameterNamePrefix}{index}IndexEnd{context.Operation.CommandParameterSuffix}";
-        command.Parameters[startParameterName].Value = context.InternalBulkStartIndex;
-        command.Parameters[endParameterName].Value = context.InternalBulkEndIndex;
+        var index = context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex + "_" : "";
+        var startParameterName = $"@{context.BulkOperation.CommandParameterPrefix}{index}IndexStart{context.BulkOperation.CommandParameterSuffix}";
+        var endParameterName = $"@{context.BulkOperation.CommandParameterPrefix}{index}IndexEnd{context.BulkOperation.CommandParameterSuffix}";
+        command.Parameters[startParameterName].Value = context.StartIndex;
+        command.Parameters[endParameterName].Value = context.EndIndex;
     }
 
     public void BindIndexRangeSorted(OperationContext context, DbCommand command)
     {
-        var index = context.Operation.CanBulkBatchAsSingle ? context.InternalBulkStartIndex + "_" : "";
-        var startParameterName = $"@{context.Operation.ParameterNamePrefix}{index}IndexStart{context.Operation.CommandParameterSuffix}";
-        var endParameterName = $"@{context.Operation.ParameterNamePrefix}{index}IndexEnd{context.Operation.CommandParameterSuffix}";
+        var index = context.BulkOperation.UseAbsoluteParameterIndex ? context.StartIndex + "_" : "";
+        var startParameterName = $"@{context.BulkOperation.CommandParameterPrefix}{index}IndexStart{context.BulkOperation.CommandParameterSuffix}";
+        var endParameterName = $"@{context.BulkOperation.CommandParameterPrefix}{index}IndexEnd{context.BulkOperation.CommandParameterSuffix}";
         // Binds the full range from 0 to int.MaxValue, so every staged index is included no matter
         // which batch is being run.
         command.Parameters[startParameterName].Value = 0;
@@ -264,7 +264,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
         // can be appended straight after a join or WHEN MATCHED condition.
         if (string.IsNullOrEmpty(FilterPredicate))
         {
-            var bulk = context.Operation;
+            var bulk = context.BulkOperation;
 
             FilterPredicate = string.Join(" AND ", bulk.context.ConcurrencyColumns.Select(DelegateCache.Instance.BuildMatchClause));
             if (!string.IsNullOrEmpty(FilterPredicate))
@@ -348,7 +348,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
 
         if (string.IsNullOrEmpty(SelectColumnList))
         {
-            var bulk = filter.Context.Operation;
+            var bulk = filter.Context.BulkOperation;
 
             // When keep-identity is requested for the current action, the identity columns are
             // selected too; otherwise only insertable columns are.
@@ -356,11 +356,11 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
                 || (bulk.ActionType == BulkOperationActionType.Synchronize && bulk.SynchronizeKeepIdentity)
                 || (bulk.ActionType == BulkOperationActionType.Insert && bulk.InsertKeepIdentity))
             {
-                SelectColumnList = string.Join(", ", bulk.context.KeepIdentityColumns.Where(filter.IsInsertable).Select(DelegateCache.Instance.GetDestinationColumnName));
+                SelectColumnList = string.Join(", ", bulk.context.InsertColumnsWithIdentity.Where(filter.IsInsertable).Select(DelegateCache.Instance.GetDestinationColumnName));
             }
             else
             {
-                SelectColumnList = string.Join(", ", bulk.context.InsertableColumns.Where(filter.IsInsertableCheck).Select(DelegateCache.Instance.GetDestinationColumnNameForInsert));
+                SelectColumnList = string.Join(", ", bulk.context.InsertColumns.Where(filter.IsInsertableCheck).Select(DelegateCache.Instance.GetDestinationColumnNameForInsert));
             }
         }
 
@@ -374,18 +374,18 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
 
         if (string.IsNullOrEmpty(InsertColumnList))
         {
-            var bulk = action.Context.Operation;
+            var bulk = action.Context.BulkOperation;
 
             List<ColumnMapping2> columns;
             if ((bulk.ActionType == BulkOperationActionType.Merge && bulk.MergeKeepIdentity)
                 || (bulk.ActionType == BulkOperationActionType.Synchronize && bulk.SynchronizeKeepIdentity)
                 || (bulk.ActionType == BulkOperationActionType.Insert && bulk.InsertKeepIdentity))
             {
-                columns = bulk.context.KeepIdentityColumns;
+                columns = bulk.context.InsertColumnsWithIdentity;
             }
             else
             {
-                columns = bulk.context.InsertableColumns;
+                columns = bulk.context.InsertColumns;
             }
 
             InsertColumnList = string.Join(", ", columns.Where(action.IsInsertable).Select(action.BuildInsertDefault));
@@ -398,7 +398,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
     {
         // OutputColumnList is rebuilt on every call, unlike the cached lists. An empty result
         // becomes 1 so the generated SQL still has a valid select-list item.
-        OutputColumnList = string.Join(", ", context.Operation.context.OutputColumns.Select(DelegateCache.Instance.GetDestinationColumnAliased));
+        OutputColumnList = string.Join(", ", context.BulkOperation.context.OutputMappings.Select(DelegateCache.Instance.GetDestinationColumnAliased));
 
         if (string.IsNullOrEmpty(OutputColumnList))
         {
@@ -412,13 +412,13 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
     {
         // When deleted values are ignored, the constant 1 takes the deleted-columns slot so the
         // OUTPUT column positions stay the same.
-        if (context.Operation.context.IgnoreOutputDeleted)
+        if (context.BulkOperation.context.IgnoreOutputDeleted)
         {
             OutputColumnList = "1";
         }
         else
         {
-            OutputColumnList = string.Join(", ", context.Operation.context.OutputColumns.Select(DelegateCache.Instance.GetDeletedColumnAliased));
+            OutputColumnList = string.Join(", ", context.BulkOperation.context.OutputMappings.Select(DelegateCache.Instance.GetDeletedColumnAliased));
         }
 
         if (string.IsNullOrEmpty(OutputColumnList))

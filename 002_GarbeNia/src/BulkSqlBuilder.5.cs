@@ -16,15 +16,15 @@ internal partial class BulkSqlBuilder
     {
         if (string.IsNullOrEmpty(DeleteSql))
         {
-            string outputDeletedSQL = string.Join(", ", c.InputOptions.Mapping.OutputDeletedColumns.Select(s => "A.[" + s.ColumnName + "]"));
+            string outputDeletedSQL = string.Join(", ", c.BulkOperation.context.DeletedOutputColumns.Select(s => "A.[" + s.DestinationName + "]"));
             string primaryKeyStagingJoin = "";
-            if (c.InputOptions.Mapping.PrimaryKeys.Count > 1)
+            if (c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
             {
-                primaryKeyStagingJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "A.[" + s.ColumnName + "] = B.[" + s.ColumnName + "]"));
+                primaryKeyStagingJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "A.[" + s.DestinationName + "] = B.[" + s.DestinationName + "]"));
             }
             else
             {
-                primaryKeyStagingJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "A.[" + s.ColumnName + "] = B.[" + s.ColumnName + "]"));
+                primaryKeyStagingJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "A.[" + s.DestinationName + "] = B.[" + s.DestinationName + "]"));
             }
 
             // With no output-deleted columns the select list would end in a dangling comma, so a
@@ -44,7 +44,7 @@ WHERE 1 = 1 @(Model.ConcurrencyCondition)
 ;"
                 .Replace("@(Model.OutputDeleted)", outputDeletedSQL)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyStagingJoin)
-                .Replace("@(IsLock)", !string.IsNullOrEmpty(c.InputOptions.TableHintSql) ? c.InputOptions.TableHintSql : (c.InputOptions.UseTableLock) ?
+                .Replace("@(IsLock)", !string.IsNullOrEmpty(c.BulkOperation.TableHintSql) ? c.BulkOperation.TableHintSql : (c.BulkOperation.UseTableLock) ?
                  "WITH (HOLDLOCK)" : "")
                 .Replace("@(Model.ConcurrencyCondition)", BuildFilterSql(c).Replace("DestinationTable", "B").Replace("StagingTable", "A"));
         }
@@ -60,15 +60,15 @@ WHERE 1 = 1 @(Model.ConcurrencyCondition)
     {
         if (string.IsNullOrEmpty(InsertOutputSql))
         {
-            string outputInsertedSQL = string.Join(", ", c.InputOptions.Mapping.OutputInsertedColumns.Select(s => "A.[" + s.ColumnName + "]"));
+            string outputInsertedSQL = string.Join(", ", c.BulkOperation.context.InsertedOutputColumns.Select(s => "A.[" + s.DestinationName + "]"));
             string primaryKeyStagingJoin = "";
-            if (c.InputOptions.Mapping.DestinationColumns.Count == 1)
+            if (c.BulkOperation.context.DestinationColumns.Count == 1)
             {
-                primaryKeyStagingJoin = string.Join(" AND ", c.InputOptions.Mapping.DestinationColumns.Select(s => "A.[" + s.ColumnName + "] = B.[" + s.ColumnName + "]"));
+                primaryKeyStagingJoin = string.Join(" AND ", c.BulkOperation.context.DestinationColumns.Select(s => "A.[" + s.DestinationName + "] = B.[" + s.DestinationName + "]"));
             }
             else
             {
-                primaryKeyStagingJoin = string.Join(" AND ", c.InputOptions.Mapping.DestinationColumns.Select(s => "A.[" + s.ColumnName + "] = B.[" + s.ColumnName + "]"));
+                primaryKeyStagingJoin = string.Join(" AND ", c.BulkOperation.context.DestinationColumns.Select(s => "A.[" + s.DestinationName + "] = B.[" + s.DestinationName + "]"));
             }
 
             // An empty column list is replaced by 1 so that "A.* ,1" still parses.
@@ -79,7 +79,7 @@ WHERE 1 = 1 @(Model.ConcurrencyCondition)
 
             // A table variable needs its name prefixed with @, which is why that template reads
             // @@(Model.OutputTableName).
-            InsertOutputSql = ((c.InputOptions.Mapping.Connection.UseTableVariable) ?
+            InsertOutputSql = ((c.BulkOperation.context.DestinationTable.UseTableVariable) ?
                 @"SELECT  A.* ,@(Model.OutputInserted) FROM @@(Model.OutputTableName) AS A
 INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)
 ;" :
@@ -88,7 +88,7 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
 ;")
                     .Replace("@(Model.OutputInserted)", outputInsertedSQL)
                     .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyStagingJoin)
-                    .Replace("@(IsLock)", !string.IsNullOrEmpty(c.InputOptions.TableHintSql) ? c.InputOptions.TableHintSql : (c.InputOptions.UseTableLock) ?
+                    .Replace("@(IsLock)", !string.IsNullOrEmpty(c.BulkOperation.TableHintSql) ? c.BulkOperation.TableHintSql : (c.BulkOperation.UseTableLock) ?
                  "WITH (HOLDLOCK)" : "");
         }
 
@@ -103,13 +103,13 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
     {
         if (string.IsNullOrEmpty(OutputColumnList2))
         {
-            if (!c.InputOptions.Mapping.UseDestinationColumns)
+            if (!c.BulkOperation.context.UseDestinationColumns)
             {
-                OutputColumnList2 = string.Join(", ", c.InputOptions.Mapping.OutputInsertedColumns.Select(s => "A.[" + s.ColumnName + "]"));
+                OutputColumnList2 = string.Join(", ", c.BulkOperation.context.InsertedOutputColumns.Select(s => "A.[" + s.DestinationName + "]"));
             }
             else
             {
-                OutputColumnList2 = string.Join(", ", c.InputOptions.Mapping.DestinationColumns.Select(s => "A.[" + s.ColumnName + "]"));
+                OutputColumnList2 = string.Join(", ", c.BulkOperation.context.DestinationColumns.Select(s => "A.[" + s.DestinationName + "]"));
             }
             if (string.IsNullOrEmpty(OutputColumnList2))
             {
@@ -132,7 +132,7 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
 
             // On SQL Azure the staging table gets a clustered primary key on ZZZ_Index, which
             // needs that column to exist in the column list built below.
-            string text = (c.InputOptions.Mapping.Connection.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" : (c.InputOptions.Mapping.Connection.UseTableVariable) ?
+            string text = (c.BulkOperation.context.DestinationTable.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" : (c.BulkOperation.context.DestinationTable.UseTableVariable) ?
         "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
         "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );";
 
@@ -146,19 +146,19 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
 
             if (isOutputDeleted)
             {
-                if (c.InputOptions.Mapping.OutputDeletedColumns != null)
+                if (c.BulkOperation.context.DeletedOutputColumns != null)
                 {
-                    if (c.InputOptions.Mapping.UseDestinationColumns)
+                    if (c.BulkOperation.context.UseDestinationColumns)
                     {
                         // When destination columns are used, or no deleted columns are mapped, a
                         // single placeholder column ZZZ_Deleted stands in for them.
                         columnCreate.Add("ZZZ_Deleted INT NULL");
                     }
-                    else if (c.InputOptions.Mapping.OutputDeletedColumns.Count > 0)
+                    else if (c.BulkOperation.context.DeletedOutputColumns.Count > 0)
                     {
                         // Only DateTime2 carries its scale, so for example a scale of 7 yields
                         // "Col DateTime2(7) NULL", while other types use the bare SqlDbType name.
-                        columnCreate.AddRange(c.InputOptions.Mapping.OutputDeletedColumns.Select(s => s.ColumnName + " " + s.SqlDbType + (s.SqlDbType == SqlDbType.DateTime2 ? "(" + s.Scale + ")" : "") + " NULL"));
+                        columnCreate.AddRange(c.BulkOperation.context.DeletedOutputColumns.Select(s => s.DestinationName + " " + s.SqlDbType + (s.SqlDbType == SqlDbType.DateTime2 ? "(" + s.Scale + ")" : "") + " NULL"));
                     }
                     else
                     {
@@ -169,15 +169,15 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
 
             if (isOutputInserted)
             {
-                if (c.InputOptions.Mapping.OutputInsertedColumns != null)
+                if (c.BulkOperation.context.InsertedOutputColumns != null)
                 {
-                    if (c.InputOptions.Mapping.UseDestinationColumns)
+                    if (c.BulkOperation.context.UseDestinationColumns)
                     {
-                        columnCreate.AddRange(c.InputOptions.Mapping.DestinationColumns.Select(s => s.ColumnName + " " + s.SqlDbType + (s.SqlDbType == SqlDbType.DateTime2 ? "(" + s.Scale + ")" : "") + " NULL"));
+                        columnCreate.AddRange(c.BulkOperation.context.DestinationColumns.Select(s => s.DestinationName + " " + s.SqlDbType + (s.SqlDbType == SqlDbType.DateTime2 ? "(" + s.Scale + ")" : "") + " NULL"));
                     }
-                    else if (c.InputOptions.Mapping.OutputInsertedColumns.Count > 0)
+                    else if (c.BulkOperation.context.InsertedOutputColumns.Count > 0)
                     {
-                        columnCreate.AddRange(c.InputOptions.Mapping.OutputInsertedColumns.Select(s => s.ColumnName + " " + s.SqlDbType + (s.SqlDbType == SqlDbType.DateTime2 ? "(" + s.Scale + ")" : "") + " NULL"));
+                        columnCreate.AddRange(c.BulkOperation.context.InsertedOutputColumns.Select(s => s.DestinationName + " " + s.SqlDbType + (s.SqlDbType == SqlDbType.DateTime2 ? "(" + s.Scale + ")" : "") + " NULL"));
                     }
                     else
                     {
@@ -200,7 +200,7 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
         {
             // A table variable cannot be dropped, so its rows are deleted instead, while a
             // temporary table is dropped.
-            TemporaryTableCleanupSql = (c.InputOptions.Mapping.Connection.UseTableVariable) ? "DELETE FROM @@(Model.TemporaryTableName);" :
+            TemporaryTableCleanupSql = (c.BulkOperation.context.DestinationTable.UseTableVariable) ? "DELETE FROM @@(Model.TemporaryTableName);" :
             "DROP TABLE @(Model.TemporaryTableName);";
         }
 
@@ -212,92 +212,92 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
     /// </summary>
     public string? BuildPrimaryKeyJoin(OperationContext c)
     {
-        if (c.InputOptions.ActionType == BulkOperationActionType.Insert)
+        if (c.BulkOperation.ActionType == BulkOperationActionType.Insert)
         {
             if (string.IsNullOrEmpty(InsertPrimaryKeyJoin))
             {
                 // With more than one key and the null check on, each key uses the null-aware or
                 // formula comparison, while a single key always uses plain equality.
-                if (!c.InputOptions.DisablePrimaryKeyNullCheck && c.InputOptions.Mapping.PrimaryKeys.Count > 1)
+                if (!c.BulkOperation.DisablePrimaryKeyNullCheck && c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 {
-                    InsertPrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => this.BuildPrimaryKeyFormula(c, s)));
+                    InsertPrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
                 }
                 else
                 {
-                    InsertPrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.SourceName));
+                    InsertPrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.Name));
                 }
 
                 // A user formula is ANDed onto the key join in parentheses so that any OR inside
                 // it cannot widen the match.
-                if ((!string.IsNullOrEmpty(c.InputOptions.InsertPrimaryKeyAndFormula)))
+                if ((!string.IsNullOrEmpty(c.BulkOperation.InsertPrimaryKeyAndFormula)))
                 {
-                    InsertPrimaryKeyJoin += " AND ( " + c.InputOptions.InsertPrimaryKeyAndFormula + " )";
+                    InsertPrimaryKeyJoin += " AND ( " + c.BulkOperation.InsertPrimaryKeyAndFormula + " )";
                 }
             }
 
             return InsertPrimaryKeyJoin;
         }
 
-        if (c.InputOptions.ActionType == BulkOperationActionType.Update)
+        if (c.BulkOperation.ActionType == BulkOperationActionType.Update)
         {
             if (string.IsNullOrEmpty(UpdatePrimaryKeyJoin))
             {
-                if (!c.InputOptions.DisablePrimaryKeyNullCheck && c.InputOptions.Mapping.PrimaryKeys.Count > 1)
+                if (!c.BulkOperation.DisablePrimaryKeyNullCheck && c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 {
-                    UpdatePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => this.BuildPrimaryKeyFormula(c, s)));
+                    UpdatePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
                 }
                 else
                 {
-                    UpdatePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.SourceName));
+                    UpdatePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.Name));
                 }
 
-                if ((!string.IsNullOrEmpty(c.InputOptions.UpdatePrimaryKeyAndFormula)))
+                if ((!string.IsNullOrEmpty(c.BulkOperation.UpdatePrimaryKeyAndFormula)))
                 {
-                    UpdatePrimaryKeyJoin += " AND ( " + c.InputOptions.UpdatePrimaryKeyAndFormula + " )";
+                    UpdatePrimaryKeyJoin += " AND ( " + c.BulkOperation.UpdatePrimaryKeyAndFormula + " )";
                 }
             }
 
             return UpdatePrimaryKeyJoin;
         }
 
-        if (c.InputOptions.ActionType == BulkOperationActionType.Delete)
+        if (c.BulkOperation.ActionType == BulkOperationActionType.Delete)
         {
             if (string.IsNullOrEmpty(DeletePrimaryKeyJoin))
             {
-                if (!c.InputOptions.DisablePrimaryKeyNullCheck && c.InputOptions.Mapping.PrimaryKeys.Count > 1)
+                if (!c.BulkOperation.DisablePrimaryKeyNullCheck && c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 {
-                    DeletePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => this.BuildPrimaryKeyFormula(c, s)));
+                    DeletePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
                 }
                 else
                 {
-                    DeletePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.SourceName));
+                    DeletePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.Name));
                 }
 
-                if ((!string.IsNullOrEmpty(c.InputOptions.DeletePrimaryKeyAndFormula)))
+                if ((!string.IsNullOrEmpty(c.BulkOperation.DeletePrimaryKeyAndFormula)))
                 {
-                    DeletePrimaryKeyJoin += " AND ( " + c.InputOptions.DeletePrimaryKeyAndFormula + " )";
+                    DeletePrimaryKeyJoin += " AND ( " + c.BulkOperation.DeletePrimaryKeyAndFormula + " )";
                 }
             }
 
             return DeletePrimaryKeyJoin;
         }
 
-        if (c.InputOptions.ActionType == BulkOperationActionType.Merge)
+        if (c.BulkOperation.ActionType == BulkOperationActionType.Merge)
         {
             if (string.IsNullOrEmpty(MergePrimaryKeyJoin))
             {
-                if (!c.InputOptions.DisablePrimaryKeyNullCheck && c.InputOptions.Mapping.PrimaryKeys.Count > 1)
+                if (!c.BulkOperation.DisablePrimaryKeyNullCheck && c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 {
-                    MergePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => this.BuildPrimaryKeyFormula(c, s)));
+                    MergePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
                 }
                 else
                 {
-                    MergePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.SourceName));
+                    MergePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.Name));
                 }
 
-                if ((!string.IsNullOrEmpty(c.InputOptions.MergePrimaryKeyAndFormula)))
+                if ((!string.IsNullOrEmpty(c.BulkOperation.MergePrimaryKeyAndFormula)))
                 {
-                    MergePrimaryKeyJoin += " AND ( " + c.InputOptions.MergePrimaryKeyAndFormula + " )";
+                    MergePrimaryKeyJoin += " AND ( " + c.BulkOperation.MergePrimaryKeyAndFormula + " )";
                 }
             }
 
@@ -305,17 +305,17 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
         }
 
         // Synchronize takes no extra AND formula, unlike the other four actions.
-        if (c.InputOptions.ActionType == BulkOperationActionType.Synchronize)
+        if (c.BulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
             if ((string.IsNullOrEmpty(SynchronizePrimaryKeyJoin)))
             {
-                if (!c.InputOptions.DisablePrimaryKeyNullCheck && c.InputOptions.Mapping.PrimaryKeys.Count > 1)
+                if (!c.BulkOperation.DisablePrimaryKeyNullCheck && c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
                 {
-                    SynchronizePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => this.BuildPrimaryKeyFormula(c, s)));
+                    SynchronizePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
                 }
                 else
                 {
-                    SynchronizePrimaryKeyJoin = string.Join(" AND ", c.InputOptions.Mapping.PrimaryKeys.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.SourceName));
+                    SynchronizePrimaryKeyJoin = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.Name));
                 }
             }
 
@@ -332,21 +332,21 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
     public string BuildPrimaryKeyFormula(OperationContext c, ColumnMapping2 column)
     {
         string formula = "";
-        if (column.FormulaOptions != null)
+        if (column.ColumnMapping != null)
         {
-            switch (c.InputOptions.ActionType)
+            switch (c.BulkOperation.ActionType)
             {
                 case BulkOperationActionType.Delete:
-                    formula = column.FormulaOptions.FormulaPrimaryKeyDelete;
+                    formula = column.ColumnMapping.DeleteKeyFormula;
                     break;
                 case BulkOperationActionType.Merge:
-                    formula = column.FormulaOptions.FormulaPrimaryKeyMerge;
+                    formula = column.ColumnMapping.MergeKeyFormula;
                     break;
                 case BulkOperationActionType.Update:
-                    formula = column.FormulaOptions.FormulaPrimaryKeyUpdate;
+                    formula = column.ColumnMapping.UpdateKeyFormula;
                     break;
                 case BulkOperationActionType.Synchronize:
-                    formula = column.FormulaOptions.FormulaPrimaryKeySynchronize;
+                    formula = column.ColumnMapping.SynchronizeKeyFormula;
                     break;
             }
         }
@@ -359,13 +359,13 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
 
         // Nullable keys also match when both sides are NULL, because in SQL NULL = NULL is not
         // true.
-        if (column.ColumnInfo != null && column.ColumnInfo.IsNullable)
+        if (column.DestinationColumn != null && column.DestinationColumn.IsNullable)
         {
-            return "(DestinationTable." + column.DestinationName + " = StagingTable." + column.SourceName
-                + " OR (DestinationTable." + column.DestinationName + " IS NULL AND StagingTable." + column.SourceName + " IS NULL))";
+            return "(DestinationTable." + column.DestinationName + " = StagingTable." + column.Name
+                + " OR (DestinationTable." + column.DestinationName + " IS NULL AND StagingTable." + column.Name + " IS NULL))";
         }
 
-        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.SourceName;
+        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.Name;
     }
 
     /// <summary>
@@ -374,24 +374,24 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
     /// </summary>
     public string? BuildUpdateJoinCondition(OperationContext c)
     {
-        if (c.InputOptions.ActionType != BulkOperationActionType.Synchronize)
+        if (c.BulkOperation.ActionType != BulkOperationActionType.Synchronize)
         {
             throw new Exception("Unsupported Action!!!");
         }
 
         if (string.IsNullOrEmpty(UpdateJoinCondition))
         {
-            if (!string.IsNullOrEmpty(c.InputOptions.UpdateJoinFormula))
+            if (!string.IsNullOrEmpty(c.BulkOperation.UpdateJoinFormula))
             {
-                UpdateJoinCondition = c.InputOptions.UpdateJoinFormula;
+                UpdateJoinCondition = c.BulkOperation.UpdateJoinFormula;
             }
-            else if (c.InputOptions.Mapping.UpdateJoinColumns.Count > 1)
+            else if (c.BulkOperation.context.PrimaryKeyColumns.Count > 1)
             {
-                UpdateJoinCondition = string.Join(" AND ", c.InputOptions.Mapping.UpdateJoinColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
+                UpdateJoinCondition = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => this.BuildPrimaryKeyFormula(c, s)));
             }
             else
             {
-                UpdateJoinCondition = string.Join(" AND ", c.InputOptions.Mapping.UpdateJoinColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.SourceName));
+                UpdateJoinCondition = string.Join(" AND ", c.BulkOperation.context.PrimaryKeyColumns.Select(s => "DestinationTable." + s.DestinationName + " = StagingTable." + s.Name));
             }
         }
 
@@ -400,14 +400,14 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
 
     public string? BuildOutputColumnList(OperationContext c)
     {
-        if (c.InputOptions.ActionType == BulkOperationActionType.Delete)
+        if (c.BulkOperation.ActionType == BulkOperationActionType.Delete)
         {
             if (string.IsNullOrEmpty(CachedDeleteColumns))
             {
                 // Custom delete columns, when any are set, replace the default delete output
                 // columns.
-                List<ColumnMapping2> deleteColumns = c.InputOptions.Mapping.CustomDeleteColumns.Count > 0 ? c.InputOptions.Mapping.CustomDeleteColumns : c.InputOptions.Mapping.DeleteOutputColumns;
-                CachedDeleteColumns = string.Join(", ", deleteColumns.Select(s => "A.[" + s.ColumnName + "]"));
+                List<ColumnMapping2> deleteColumns = c.BulkOperation.context.DeleteTemporaryColumns.Count > 0 ? c.BulkOperation.context.DeleteTemporaryColumns : c.BulkOperation.context.DeletedOutputColumns;
+                CachedDeleteColumns = string.Join(", ", deleteColumns.Select(s => "A.[" + s.DestinationName + "]"));
             }
 
             return CachedDeleteColumns;
@@ -416,7 +416,7 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
         // Every action other than Delete shares the CachedInsertColumns list.
         if (string.IsNullOrEmpty(CachedInsertColumns))
         {
-            CachedInsertColumns = string.Join(", ", c.InputOptions.Mapping.OutputColumns.Select(s => "A.[" + s.ColumnName + "]"));
+            CachedInsertColumns = string.Join(", ", c.BulkOperation.context.OutputMappings.Select(s => "A.[" + s.DestinationName + "]"));
         }
 
         return CachedInsertColumns;

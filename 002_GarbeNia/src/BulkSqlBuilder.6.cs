@@ -22,14 +22,14 @@ internal partial class BulkSqlBuilder
             {
                 // Falls back to all mapped columns when no delete columns are set, so the delete
                 // staging definition always has columns whenever any column is mapped.
-                List<ColumnMapping2> deleteColumns = bulkOperation.context.DeleteColumns.Count > 0
-                    ? bulkOperation.context.DeleteColumns
-                    : bulkOperation.context.Columns;
+                List<ColumnMapping2> deleteColumns = bulkOperation.context.PrimaryKeyColumns.Count > 0
+                    ? bulkOperation.context.PrimaryKeyColumns
+                    : bulkOperation.context.StagingColumns;
 
                 // Each entry is the staging name followed by the destination type, for example "Id
                 // int, Name nvarchar(50)".
                 CachedDeleteColumns = string.Join(", ",
-                    deleteColumns.Select(x => x.StagingName + " " + x.DestinationColumn.TypeDefinition));
+                    deleteColumns.Select(x => x.StagingName + " " + x.DestinationColumn.DataTypeName));
             }
 
             return CachedDeleteColumns;
@@ -38,7 +38,7 @@ internal partial class BulkSqlBuilder
         if (string.IsNullOrEmpty(CachedInsertColumns))
         {
             CachedInsertColumns = string.Join(", ",
-                bulkOperation.context.InsertColumns.Select(x => x.StagingName + " " + x.DestinationColumn.TypeDefinition));
+                bulkOperation.context.InsertColumns.Select(x => x.StagingName + " " + x.DestinationColumn.DataTypeName));
         }
 
         return CachedInsertColumns;
@@ -66,8 +66,8 @@ internal partial class BulkSqlBuilder
                     // rests only on InsertUseCustomKeys; the same holds for the Merge and
                     // Synchronize branches below.
                     keyContext.rows = bulkOperation.ActionType != BulkOperationActionType.Insert || !bulkOperation.InsertUseCustomKeys
-                        ? bulkOperation.context.KeyColumns
-                        : bulkOperation.context.CustomKeyColumns;
+                        ? bulkOperation.context.DeleteKeyColumns
+                        : bulkOperation.context.KeyMappings;
 
                     // The duplicate-row filter is added only when every filter column is a key
                     // column; if any filter column is not, no row-number clause is built and only
@@ -113,8 +113,8 @@ internal partial class BulkSqlBuilder
                 {
                     var matchFinder = new MatchColumnFinder();
                     matchFinder.rows = bulkOperation.ActionType != BulkOperationActionType.Merge || !bulkOperation.MergeUseCustomKeys
-                        ? bulkOperation.context.KeyColumns
-                        : bulkOperation.context.CustomKeyColumns;
+                        ? bulkOperation.context.DeleteKeyColumns
+                        : bulkOperation.context.KeyMappings;
 
                     if (bulkOperation.context.FilterColumns.All(matchFinder.ContainsMatchColumn))
                     {
@@ -149,8 +149,8 @@ internal partial class BulkSqlBuilder
                 {
                     var synchronizeContext = new SynchronizeClauseContext();
                     synchronizeContext.rows = bulkOperation.ActionType != BulkOperationActionType.Synchronize || !bulkOperation.SynchronizeUseCustomKeys
-                        ? bulkOperation.context.KeyColumns
-                        : bulkOperation.context.CustomKeyColumns;
+                        ? bulkOperation.context.DeleteKeyColumns
+                        : bulkOperation.context.KeyMappings;
 
                     if (bulkOperation.context.FilterColumns.All(synchronizeContext.ContainsUniqueColumn))
                     {
@@ -209,18 +209,54 @@ internal partial class BulkSqlBuilder
         {
             // For Merge, a column that is update-ignored does not return here and falls through to
             // the false at the end.
-            if (Operation.ActionType == BulkOperationActionType.Merge && !column.IsMergeUpdateIgnored)
+            if (Operation.ActionType == BulkOperationActionType.Merge && !column.IgnoreOnMergeUpdate)
             {
                 return true;
             }
 
             if (Operation.ActionType == BulkOperationActionType.Synchronize)
             {
-                return !column.IsSynchronizeUpdateIgnored;
+                return !column.IgnoreOnSynchronizeUpdate;
             }
 
             return false;
         }
+    }
+
+    /// <summary>
+    /// The column-to-SQL selectors that BuildFilterSql, BuildSelectColumns and the OUTPUT lists
+    /// pass to Select. Destination columns are read through the DestinationTable alias and staged
+    /// values through the StagingTable alias.
+    /// </summary>
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new DelegateCache();
+
+        internal string BuildMatchClause(ColumnMapping2 x) => "DestinationTable." + x.DestinationName + " = StagingTable." + x.StagingName;
+
+        internal string BuildUpdateEqualityClause(ColumnMapping2 x) => BuildEqualityClause(x);
+        internal string BuildMergeEqualityClause(ColumnMapping2 x) => BuildEqualityClause(x);
+        internal string BuildSynchronizeEqualityClause(ColumnMapping2 x) => BuildEqualityClause(x);
+        internal string BuildDeleteEqualityClause(ColumnMapping2 x) => BuildEqualityClause(x);
+
+        internal string BuildUpdateChangeClause(ColumnMapping2 x) => BuildChangeClause(x);
+        internal string BuildMergeChangeClause(ColumnMapping2 x) => BuildChangeClause(x);
+        internal string BuildSynchronizeChangeClause(ColumnMapping2 x) => BuildChangeClause(x);
+        internal string BuildDeleteChangeClause(ColumnMapping2 x) => BuildChangeClause(x);
+
+        internal string GetDestinationColumnName(ColumnMapping2 x) => x.DestinationName;
+        internal string GetDestinationColumnNameForInsert(ColumnMapping2 x) => x.DestinationName;
+
+        internal string GetDestinationColumnAliased(ColumnMapping2 x) => "INSERTED." + x.DestinationName + " AS [" + x.Name + "_zzzinserted]";
+        internal string GetDeletedColumnAliased(ColumnMapping2 x) => "DELETED." + x.DestinationName + " AS [" + x.Name + "_zzzdeleted]";
+
+        /// <summary>Equal values, or NULL on both sides.</summary>
+        private static string BuildEqualityClause(ColumnMapping2 x)
+            => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} = StagingTable.{1})", x.DestinationName, x.StagingName);
+
+        /// <summary>Different values, counting NULL against a value as a difference.</summary>
+        private static string BuildChangeClause(ColumnMapping2 x)
+            => string.Format("((DestinationTable.{0} IS NULL AND StagingTable.{1} IS NOT NULL) OR (DestinationTable.{0} IS NOT NULL AND StagingTable.{1} IS NULL) OR DestinationTable.{0} <> StagingTable.{1})", x.DestinationName, x.StagingName);
     }
 
     private sealed class FilterContext
@@ -237,30 +273,30 @@ internal partial class BulkSqlBuilder
 
             if (actionType == BulkOperationActionType.Insert)
             {
-                if (column.IsInsertIgnored)
+                if (column.IgnoreOnInsert)
                     return false;
 
-                if (column.Options != null && column.Options.IgnoreOnInsert)
+                if (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnInsert)
                     return false;
             }
 
             if (actionType == BulkOperationActionType.Merge)
             {
-                if (column.IsMergeInsertIgnored)
+                if (column.IgnoreOnMergeInsert)
                     return false;
 
-                if (column.Options != null && column.Options.IgnoreOnMergeInsert)
+                if (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnMergeInsert)
                     return false;
             }
 
             if (actionType == BulkOperationActionType.Synchronize)
             {
-                if (column.IsSynchronizeInsertIgnored)
+                if (column.IgnoreOnSynchronizeInsert)
                     return false;
 
                 // For Synchronize the column's own ignore flag is checked first, then the options
                 // flag, with null options meaning not ignored.
-                return column.Options == null || !column.Options.IgnoreOnSynchronizeInsert;
+                return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnSynchronizeInsert;
             }
 
             return true;
@@ -275,28 +311,28 @@ internal partial class BulkSqlBuilder
 
             if (actionType == BulkOperationActionType.Insert)
             {
-                if (column.IsInsertIgnored)
+                if (column.IgnoreOnInsert)
                     return false;
 
-                if (column.Options != null && column.Options.IgnoreOnInsert)
+                if (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnInsert)
                     return false;
             }
 
             if (actionType == BulkOperationActionType.Merge)
             {
-                if (column.IsMergeInsertIgnored)
+                if (column.IgnoreOnMergeInsert)
                     return false;
 
-                if (column.Options != null && column.Options.IgnoreOnMergeInsert)
+                if (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnMergeInsert)
                     return false;
             }
 
             if (actionType == BulkOperationActionType.Synchronize)
             {
-                if (column.IsSynchronizeInsertIgnored)
+                if (column.IgnoreOnSynchronizeInsert)
                     return false;
 
-                return column.Options == null || !column.Options.IgnoreOnSynchronizeInsert;
+                return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnSynchronizeInsert;
             }
 
             return true;

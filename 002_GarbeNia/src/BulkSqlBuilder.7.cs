@@ -25,9 +25,9 @@ internal partial class BulkSqlBuilder
             var bulkOperation = Context.BulkOperation;
 
             // Direct Value
-            if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.FormulaInsert))
+            if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.InsertFormula))
             {
-                return i.ColumnMapping.FormulaInsert;
+                return i.ColumnMapping.InsertFormula;
             }
 
             // The per-column setting wins when it is explicit; the operation-wide Null resolution
@@ -41,14 +41,14 @@ internal partial class BulkSqlBuilder
             // Without Null resolution the staging value is inserted as is, NULL included.
             if (!useNullResolution)
             {
-                return i.ColumnNameInsert;
+                return i.StagingName;
             }
 
             // NULL is Expected
             if ((i.ColumnMapping == null || string.IsNullOrEmpty(i.ColumnMapping.DefaultValueSql))
-                && i.Column.DefaultValueSql == "DRALAVEL_NO_DEFAULT")
+                && i.DestinationColumn.DefaultValueSql == "DRALAVEL_NO_DEFAULT")
             {
-                return i.ColumnNameInsert;
+                return i.StagingName;
             }
 
             // Reaching this point means useNullResolution held, so this resolves to Null in every
@@ -61,10 +61,10 @@ internal partial class BulkSqlBuilder
             {
                 // A DefaultValueSql on the mapping takes precedence over the column's own default
                 // expression.
-                var logic = i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.DefaultValueSql) ? i.ColumnMapping.DefaultValueSql : i.Column.DefaultValueSql;
+                var logic = i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.DefaultValueSql) ? i.ColumnMapping.DefaultValueSql : i.DestinationColumn.DefaultValueSql;
                 // Only NULL staging values get the default, and explicit values pass through, e.g.
                 // CASE WHEN Price IS NULL THEN (0) ELSE Price END.
-                return $"CASE WHEN {i.ColumnNameInsert} IS NULL THEN {logic} ELSE {i.ColumnNameInsert} END";
+                return $"CASE WHEN {i.StagingName} IS NULL THEN {logic} ELSE {i.StagingName} END";
             }
 
             // Oops
@@ -138,7 +138,7 @@ internal partial class BulkSqlBuilder
         {
             // Matching uses column identity rather than name, so two mappings match only when they
             // share the same column object.
-            return ReferenceEquals(target.Column, i.Column);
+            return ReferenceEquals(target.DestinationColumn, i.DestinationColumn);
         }
     }
 
@@ -160,7 +160,7 @@ internal partial class BulkSqlBuilder
 
         internal bool MatchesMatchColumn(ColumnMapping2 i)
         {
-            return ReferenceEquals(target.Column, i.Column);
+            return ReferenceEquals(target.DestinationColumn, i.DestinationColumn);
         }
     }
 
@@ -182,7 +182,7 @@ internal partial class BulkSqlBuilder
 
         internal bool MatchesUniqueColumn(ColumnMapping2 i)
         {
-            return ReferenceEquals(target.Column, i.Column);
+            return ReferenceEquals(target.DestinationColumn, i.DestinationColumn);
         }
     }
 
@@ -198,9 +198,9 @@ internal partial class BulkSqlBuilder
         {
             var bulkOperation = context.BulkOperation;
 
-            return !(bulkOperation.ActionType == BulkOperationActionType.Update && (i.IsIgnoreOnUpdate || i.ColumnMapping?.IgnoreOnUpdate == true)
-                    || bulkOperation.ActionType == BulkOperationActionType.Merge && (i.IsIgnoreOnMergeUpdate || i.ColumnMapping?.IgnoreOnMergeUpdate == true)
-                    || bulkOperation.ActionType == BulkOperationActionType.Synchronize && (i.IsIgnoreOnSynchronizeUpdate || i.ColumnMapping?.IgnoreOnSynchronizeUpdate == true));
+            return !(bulkOperation.ActionType == BulkOperationActionType.Update && (i.IgnoreOnUpdate || i.ColumnMapping?.IgnoreOnUpdate == true)
+                    || bulkOperation.ActionType == BulkOperationActionType.Merge && (i.IgnoreOnMergeUpdate || i.ColumnMapping?.IgnoreOnMergeUpdate == true)
+                    || bulkOperation.ActionType == BulkOperationActionType.Synchronize && (i.IgnoreOnSynchronizeUpdate || i.ColumnMapping?.IgnoreOnSynchronizeUpdate == true));
         }
 
         internal string BuildUpdateAssignment(ColumnMapping2 i)
@@ -208,9 +208,9 @@ internal partial class BulkSqlBuilder
             var bulkOperation = context.BulkOperation;
 
             // Direct Value
-            if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.FormulaUpdate))
+            if (i.ColumnMapping != null && !string.IsNullOrEmpty(i.ColumnMapping.UpdateFormula))
             {
-                return i.ColumnNameDestination + " = " + i.ColumnMapping.FormulaUpdate;
+                return i.DestinationName + " = " + i.ColumnMapping.UpdateFormula;
             }
             // Use Coalesce
             else if (i.ColumnMapping != null && i.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
@@ -225,7 +225,7 @@ internal partial class BulkSqlBuilder
                 // update part of a row without clearing the columns they leave empty. A per-column
                 // UpdateIfNotNull formula type turns this on even when the operation-wide coalesce
                 // option is off.
-                return $"{i.ColumnNameDestination} = ISNULL(StagingTable.{i.ColumnNameInsert}, DestinationTable.{i.ColumnNameDestination})";
+                return $"{i.DestinationName} = ISNULL(StagingTable.{i.StagingName}, DestinationTable.{i.DestinationName})";
             }
             // Use Coalesce Destination
             else if ((bulkOperation.ActionType == BulkOperationActionType.Update && bulkOperation.OnUpdateUseCoalesceDestination // Update
@@ -238,12 +238,12 @@ internal partial class BulkSqlBuilder
                 // Keeps the destination value and uses the staging value only when the destination
                 // is NULL, the reverse of the coalesce branch above. This branch is reached only
                 // when no update formula is set and none of the coalesce conditions apply.
-                return $"{i.ColumnNameDestination} = ISNULL(DestinationTable.{i.ColumnNameDestination}, StagingTable.{i.ColumnNameInsert})";
+                return $"{i.DestinationName} = ISNULL(DestinationTable.{i.DestinationName}, StagingTable.{i.StagingName})";
             }
             // Use Default
             else
             {
-                return $"{i.ColumnNameDestination} = StagingTable.{i.ColumnNameInsert}";
+                return $"{i.DestinationName} = StagingTable.{i.StagingName}";
             }
         }
     }

@@ -219,7 +219,7 @@ internal partial class BulkSqlBuilder
         var commandText =
             "DECLARE @countGroupBy INT\r\nDECLARE @count INT\r\n\r\nSELECT @countGroupBy = COUNT(1)\r\nFROM\r\n  (SELECT 1 AS DistinctValues\r\n   FROM @(Model.TemporaryTableName)\r\n   GROUP BY @(Model.PrimaryKeysName)) AS GroupByTable\r\n\r\nSELECT @count = COUNT(*)\r\nFROM @(Model.TemporaryTableName)\r\n\r\nSELECT @countGroupBy AS [countGroupBy], @count AS [count]".Replace("@(Model.TemporaryTableName)", tableContext.TemporaryTableName);
         commandText = commandText.Replace("@(Model.PrimaryKeysName)",
-            string.Join(",", tableContext.BulkOperation.context.PrimaryKeyColumns.Select(x => x.ColumnName)));
+            string.Join(",", tableContext.BulkOperation.context.PrimaryKeyColumns.Select(x => x.DestinationName)));
         // The query is appended so it can run in the same batch after statements already on the
         // command.
         command.CommandText += commandText;
@@ -281,7 +281,7 @@ internal partial class BulkSqlBuilder
     /// This builds the delete statement against the staging source, or a select of matching rows
     /// when the staging-table option is on, and fills the current table names and hints.
     /// </summary>
-    public void BuildMergeCommand2(OperationContext tableContext, DbCommand command)
+    public void BuildDeleteCommand(OperationContext tableContext, DbCommand command)
     {
         // The statement is built only once per builder and reused. Later calls only redo the
         // substitutions below, so PendingCommandText must be cleared for option changes to take
@@ -314,7 +314,7 @@ internal partial class BulkSqlBuilder
                 // DELETE only when no output is needed.
                 string commandText = hasOutput
                     ? MergeDeleteMatchedOutput
-                    : bulkOperation.context.Options.UseMergeForDelete
+                    : bulkOperation.context.DestinationTable.UseMergeForDelete
                         ? MergeDeleteMatched
                         : DeleteJoinStaging;
 
@@ -353,7 +353,7 @@ internal partial class BulkSqlBuilder
         // where @(IsLock) appears and TABLOCK where @(IsTablock) appears. For a temporary table
         // "#T", the output table becomes "#Tz". The PK name drops dots, so "dbo.T" gives "dboTz".
         command.CommandText = FormatCommandText(tableContext, command, PendingCommandText)
-                                                .Replace("@(Model.DestinationTableName)", tableContext.BulkOperation.context.FullSqlTableName)
+                                                .Replace("@(Model.DestinationTableName)", tableContext.BulkOperation.context.DestinationTableName)
                                                 .Replace("@(Model.OutputTableName)", $"{tableContext.TemporaryTableName}z")
                                                 .Replace("@(Model.OutputTableNamePK)", $"{tableContext.TemporaryTableName.Replace(".", "")}z")
                                                 .Replace("@(IsLock)", !string.IsNullOrEmpty(tableContext.BulkOperation.TableHintSql) ? tableContext.BulkOperation.TableHintSql : (tableContext.BulkOperation.UseTableLock ? HoldLockHint : ""))

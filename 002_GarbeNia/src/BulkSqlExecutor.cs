@@ -22,7 +22,7 @@ internal class BulkSqlExecutor : MySqlBulkProcessor
         // Executing is raised only when stopwatch timing is on, so no listener sees a call that
         // timing has switched off.
         if (op.ShouldUseStopwatchTiming())
-            op.InvokeBulkOperationExecuting(command);
+            op.Log_AddLogExecutingSqlCommand(command);
 
         // The reader is disposed before Executed is raised, so the reported table count reflects a
         // fully read result.
@@ -34,7 +34,7 @@ internal class BulkSqlExecutor : MySqlBulkProcessor
         }
 
         if (op.ShouldUseStopwatchTiming())
-            op.InvokeBulkOperationExecuted(command, dataSet.Tables.Count.ToString() + " tables");
+            op.Log_AddLogExecutedSqlCommand(command, dataSet.Tables.Count.ToString() + " tables");
 
         return dataSet;
     }
@@ -48,7 +48,7 @@ internal class BulkSqlExecutor : MySqlBulkProcessor
         DataTable dataTable = new DataTable();
 
         if (op.ShouldUseStopwatchTiming())
-            op.InvokeBulkOperationExecuting(command);
+            op.Log_AddLogExecutingSqlCommand(command);
 
         using (DbDataReader reader = command.ExecuteReader())
         {
@@ -58,7 +58,7 @@ internal class BulkSqlExecutor : MySqlBulkProcessor
         }
 
         if (op.ShouldUseStopwatchTiming())
-            op.InvokeBulkOperationExecuted(command, dataTable.Rows.Count.ToString() + " rows");
+            op.Log_AddLogExecutedSqlCommand(command, dataTable.Rows.Count.ToString() + " rows");
 
         return dataTable;
     }
@@ -73,12 +73,12 @@ internal class BulkSqlExecutor : MySqlBulkProcessor
     public override int ExecuteCommand(DbCommand command, BulkOperation op)
     {
         if (op.ShouldUseStopwatchTiming())
-            op.InvokeBulkOperationExecuting(command);
+            op.Log_AddLogExecutingSqlCommand(command);
 
         var rowsAffected = command.ExecuteNonQuery();
 
         if (op.ShouldUseStopwatchTiming())
-            op.InvokeBulkOperationExecuted(command, rowsAffected.ToString());
+            op.Log_AddLogExecutedSqlCommand(command, rowsAffected.ToString());
 
         return rowsAffected;
     }

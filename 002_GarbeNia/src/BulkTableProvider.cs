@@ -17,7 +17,7 @@ internal abstract class BulkTableProvider
 
     internal abstract BulkOperationExecutor2 Context { get; }
 
-    internal abstract Table GetTable();
+    internal abstract Table GetInformationSchemaTable();
 
     internal abstract string GetTableName();
 

@@ -25,14 +25,14 @@ internal class BulkWriter : OracleBulkOperationProvider
             DataTable dataTable = new DataTable();
 
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.StartTiming(dbCommand);
+                bulkOperation.Log_AddLogExecutingSqlCommand(dbCommand);
             using (var sqlDataAdapter = ProviderAdapterFactory.CreateDevartOracleAdapter())
             {
                 sqlDataAdapter.SelectCommand = dbCommand;
                 sqlDataAdapter.Fill(dataTable);
             }
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.Log(dbCommand, dataTable.Rows.Count + " rows");
+                bulkOperation.Log_AddLogExecutedSqlCommand(dbCommand, dataTable.Rows.Count + " rows");
 
             return dataTable;
         }
@@ -50,7 +50,7 @@ internal class BulkWriter : OracleBulkOperationProvider
                 });
             }
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.LogError(ex);
+                bulkOperation.Log_AddLogExecutedSqlCommandException(ex);
             throw;
         }
     }
@@ -62,16 +62,16 @@ internal class BulkWriter : OracleBulkOperationProvider
     public override int ExecuteCounted(DbCommand dbCommand, BulkOperation bulkOperation, int retryAttempt = 0)
     {
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.StartTiming(dbCommand);
+            bulkOperation.Log_AddLogExecutingSqlCommand(dbCommand);
         int retval = dbCommand.ExecuteNonQuery();
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.Log(dbCommand, retval.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(dbCommand, retval.ToString());
         return retval;
     }
 
     public override void BulkCopy(OperationContext mergeExecuteParameter)
     {
-        BulkCopy(mergeExecuteParameter, mergeExecuteParameter.ConnectionWrapper.Connection, mergeExecuteParameter.DbTransaction);
+        BulkCopy(mergeExecuteParameter, mergeExecuteParameter.ConnectionScope.Connection, mergeExecuteParameter.Transaction);
     }
 
     /// <summary>
@@ -80,36 +80,36 @@ internal class BulkWriter : OracleBulkOperationProvider
     /// </summary>
     public override void BulkCopy(OperationContext mergeExecuteParameter, DbConnection dbConnection, DbTransaction dbTransaction)
     {
-        BulkOperation bulkOperation = mergeExecuteParameter.bulkOperation;
+        BulkOperation bulkOperation = mergeExecuteParameter.BulkOperation;
 
         if (dbConnection == null)
         {
-            dbConnection = mergeExecuteParameter.ConnectionWrapper.Connection;
+            dbConnection = mergeExecuteParameter.ConnectionScope.Connection;
         }
 
         // Streams the mapped accessors into the destination table, in the same column order as
         // ColumnMappings.
-        BulkCopyFactory.LoadDevartOracle(dbConnection, bulkOperation.context.DestinationTableName, bulkOperation.context.ColumnMappings.ToArray(), mergeExecuteParameter.DbCommandAdapter.CreateDataReader(bulkOperation.context.ColumnMappings.Select(i => i.Accessor), mergeExecuteParameter.bulkOperation.CancellationToken));
+        BulkCopyFactory.LoadDevartOracle(dbConnection, bulkOperation.context.DestinationTableName, bulkOperation.context.ColumnMappings.ToArray(), mergeExecuteParameter.Source.ToDataReader(bulkOperation.context.ColumnMappings.Select(i => i.Accessor), mergeExecuteParameter.BulkOperation.CancellationToken));
     }
 
     public override void BulkDelete(OperationContext mergeExecuteParameter)
     {
-        BulkDelete(mergeExecuteParameter, mergeExecuteParameter.ConnectionWrapper.Connection, mergeExecuteParameter.DbTransaction, 0);
+        BulkDelete(mergeExecuteParameter, mergeExecuteParameter.ConnectionScope.Connection, mergeExecuteParameter.Transaction, 0);
     }
 
     public override bool BulkDelete(OperationContext mergeExecuteParameter, DbConnection dbConnection, DbTransaction dbTransaction, int retryAttempt = 0)
     {
-        var bulkOperation = mergeExecuteParameter.bulkOperation;
+        var bulkOperation = mergeExecuteParameter.BulkOperation;
         // A plain delete loads only the delete key columns; every other action type loads the
         // temporary-table mappings.
-        var columns = bulkOperation.ActionType == BulkOperationActionType.Delete ? bulkOperation.context.DeleteColumnMappings : bulkOperation.context.TemporaryColumnMappings;
+        var columns = bulkOperation.ActionType == BulkOperationActionType.Delete ? bulkOperation.context.PrimaryKeyColumns : bulkOperation.context.StagingColumns;
 
         if (dbConnection == null)
         {
-            dbConnection = mergeExecuteParameter.ConnectionWrapper.Connection;
+            dbConnection = mergeExecuteParameter.ConnectionScope.Connection;
         }
 
-        IDataReader dataReader = mergeExecuteParameter.DbCommandAdapter.CreateDataReader(columns.Select(i => i.Accessor), mergeExecuteParameter.bulkOperation.CancellationToken);
+        IDataReader dataReader = mergeExecuteParameter.Source.ToDataReader(columns.Select(i => i.Accessor), mergeExecuteParameter.BulkOperation.CancellationToken);
         // Rows are copied into the temporary table, not deleted here; the method returns true
         // whatever happens to the rows afterwards.
         BulkCopyFactory.LoadDevartOracle(dbConnection, mergeExecuteParameter.TemporaryTableName, columns.ToArray(), dataReader);
@@ -119,6 +119,6 @@ internal class BulkWriter : OracleBulkOperationProvider
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext i)
     {
-        return new ReadyConnectionOpener(i.bulkOperation);
+        return new ReadyConnectionOpener(i.BulkOperation);
     }
 }

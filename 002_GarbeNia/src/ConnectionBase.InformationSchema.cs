@@ -24,10 +24,10 @@ internal class SchemaReader2 : InformationSchemaReader
         try
         {
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.StartTiming(dbCommand);
+                bulkOperation.Log_AddLogExecutingSqlCommand(dbCommand);
             DbDataReader retval = dbCommand.ExecuteReader(commandBehavior);
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.Log(dbCommand, "SqlDataReader");
+                bulkOperation.Log_AddLogExecutedSqlCommand(dbCommand, "SqlDataReader");
             return retval;
         }
         catch (DbException ex)
@@ -40,7 +40,7 @@ internal class SchemaReader2 : InformationSchemaReader
                 });
             }
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.LogError(ex);
+                bulkOperation.Log_AddLogExecutedSqlCommandException(ex);
             throw;
         }
     }
@@ -61,7 +61,7 @@ internal class SchemaReader2 : InformationSchemaReader
         return retval;
     }
 
-    internal override Table GetDestinationTable()
+    internal override Table GetInformationSchemaTable()
     {
         return GetInformationSchemaTable(false, new[] { Operation.context.DestinationTableName });
     }
@@ -77,7 +77,7 @@ internal class SchemaReader2 : InformationSchemaReader
         {
             // In cached mode, tables that already have a cache entry are dropped from the list,
             // and only the rest are queried.
-            tableNames = tableNames.Where(i => !InformationSchemaManager.TableCache.ContainsKey(GetCacheKey(i))).ToArray();
+            tableNames = tableNames.Where(i => !InformationSchemaManager.Current.ContainsKey(GetCacheKey(i))).ToArray();
         }
 
         // Returns null when there is nothing to load, including when every table is already
@@ -103,21 +103,21 @@ internal class SchemaReader2 : InformationSchemaReader
 
             foreach (var column in table.Columns)
             {
-                table.ColumnByName.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
 
                 // The case-insensitive map keeps only the first column with a given name; later
                 // ones are recorded as duplicates.
-                if (table.ColumnByNameCaseInsensitive.ContainsKey(column.Name))
+                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                     table.DuplicateColumnNames.Add(column.Name);
                 else
-                    table.ColumnByNameCaseInsensitive.Add(column.Name, column);
+                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
             }
 
             if (!Operation.DisableInformationSchemaCache)
             {
                 string key = GetCacheKey(table.Name);
                 // A newer read always replaces the cached entry.
-                InformationSchemaManager.TableCache.AddOrUpdate(key, table, (existingKey, existingTable) =>
+                InformationSchemaManager.Current.AddOrUpdate(key, table, (existingKey, existingTable) =>
                 {
                     return table;
                 });
@@ -186,11 +186,11 @@ internal class SchemaReader2 : InformationSchemaReader
                                 // built from the column size instead.
                                 if (providerType == 19 && numericPrecision == 0 && (numericScale == 0 || numericScale == -127))
                                 {
-                                    column.Datatype = $"{col_typeName}({columnSize})";
+                                    column.DataTypeName = $"{col_typeName}({columnSize})";
                                 }
                                 else if (providerType == 19 && numericPrecision != 0 && numericScale == -127)
                                 {
-                                    column.Datatype = $"{col_typeName}({numericPrecision})";
+                                    column.DataTypeName = $"{col_typeName}({numericPrecision})";
                                 }
                                 else
                                 {
@@ -200,26 +200,26 @@ internal class SchemaReader2 : InformationSchemaReader
                                         case 18:
                                         case 22:
                                         case 28:
-                                            column.Datatype = $"{col_typeName}({columnSize})";
+                                            column.DataTypeName = $"{col_typeName}({columnSize})";
                                             break;
                                         case 27:
-                                            column.Datatype = $"TIMESTAMP ({numericScale}) WITH TIME ZONE";
+                                            column.DataTypeName = $"TIMESTAMP ({numericScale}) WITH TIME ZONE";
                                             break;
                                         case 12:
-                                            column.Datatype = $"INTERVAL DAY ({numericPrecision}) TO SECOND ({numericScale})";
+                                            column.DataTypeName = $"INTERVAL DAY ({numericPrecision}) TO SECOND ({numericScale})";
                                             break;
                                         default:
                                             // In the default case zero counts as unset: precision
                                             // 10 with scale 2 gives "TYPE(10, 2)", and precision
                                             // 10 with scale 0 gives "TYPE(10)".
                                             if (numericPrecision == 0 && numericScale == 0)
-                                                column.Datatype = $"{col_typeName}";
+                                                column.DataTypeName = $"{col_typeName}";
                                             else if (numericPrecision != 0 && numericScale == 0)
-                                                column.Datatype = $"{col_typeName}({numericPrecision})";
+                                                column.DataTypeName = $"{col_typeName}({numericPrecision})";
                                             else if (numericPrecision == 0 && numericScale != 0)
-                                                column.Datatype = $"{col_typeName}({numericScale})";
+                                                column.DataTypeName = $"{col_typeName}({numericScale})";
                                             else
-                                                column.Datatype = $"{col_typeName}({numericPrecision}, {numericScale})";
+                                                column.DataTypeName = $"{col_typeName}({numericPrecision}, {numericScale})";
                                             break;
                                     }
                                 }

@@ -31,7 +31,7 @@ internal class ConnectionHolder : DisposableConnectionBase
         {
             // With no connection, no factory and a null or empty connection string, Connection is
             // never assigned here.
-            Connection = ConnectionBuilder.CreateProviderConnection();
+            Connection = ConnectionBuilder.CreateConnection(bulk);
             Connection.ConnectionString = bulk.context.ConnectionString;
             Connection.Open();
             IsDisposed = true;

@@ -16,11 +16,11 @@ internal class ConnectionProvider : SchemaProvider
             var connection = initializer.Connection;
             // The key joins this provider's type name, data source, database and connection type
             // name, so two connections differ in key whenever any of these differ.
-            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.context.ConnectionTypeName;
+            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.context.DestinationTableName;
         }
     }
 
-    internal override Table GetSchema()
+    internal override Table GetInformationSchemaTable()
     {
         return TableSchemaBuilder.GetSchema(true, Operation);
     }

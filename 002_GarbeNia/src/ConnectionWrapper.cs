@@ -13,7 +13,7 @@ internal static class ConnectionWrapper
     /// </summary>
     public static DbConnection OpenConnection(DbConnection dbconnection)
     {
-        return ConnectionBuilder.UnwrapGlimpseConnection(dbconnection);
+        return ConnectionBuilder.UnwrapProfiledConnection(dbconnection);
     }
     
     #endregion

@@ -20,7 +20,7 @@ internal class DataReaderAccessors
     {
         if (seek == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlReader = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             var options = assemblyCurrent.GetType("System.Data.SqlServerCe.DbSeekOptions");
 
@@ -48,7 +48,7 @@ internal class DataReaderAccessors
     {
         if (delete == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlReader = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeResultSet");
 
             var method = reader.GetType().GetMethodCore("Delete");
@@ -66,7 +66,7 @@ internal class DataReaderAccessors
     {
         if (update == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlReader = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeResultSet");
 
             var method = reader.GetType().GetMethodCore("Update");
@@ -87,7 +87,7 @@ internal class DataReaderAccessors
     {
         if (createRecord == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlReader = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeResultSet");
 
             var method = reader.GetType().GetMethodCore("CreateRecord");
@@ -109,7 +109,7 @@ internal class DataReaderAccessors
     {
         if (insert == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlReader = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeResultSet");
             var sqlRecord = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeUpdatableRecord");
             var options = assemblyCurrent.GetType("System.Data.SqlServerCe.DbInsertOptions");
@@ -138,7 +138,7 @@ internal class DataReaderAccessors
     {
         if (setValue == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlReader = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeResultSet");
 
             var method = reader.GetType().GetMethodCore("SetValue", typeof(int), typeof(object));

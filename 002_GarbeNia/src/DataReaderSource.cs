@@ -76,7 +76,7 @@ internal class DataReaderSource : AccessorIterator
 	public override object GetValue(Accessor accessor)
 	{
 		int providerFlag;
-		if (accessor.UseProvider) {
+		if (accessor.IsReadOnly) {
 			providerFlag = 0;
 		} else {
 			providerFlag = 1;

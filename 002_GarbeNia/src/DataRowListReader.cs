@@ -42,7 +42,7 @@ internal class DataRowListReader : SequenceReader<DataRow>
 	public override object GetValue(Accessor accessor)
 	{
 		int providerFlag;
-		if (accessor.UseProvider) {
+		if (accessor.IsReadOnly) {
 			providerFlag = 0;
 		} else {
 			providerFlag = 1;

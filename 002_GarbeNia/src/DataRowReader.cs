@@ -38,7 +38,7 @@ internal class DataRowReader : IDataReader
                 // A non-negative entry is the real column ordinal in Table. Negative values encode
                 // the other accessor kinds.
                 ColumnMap[index] = columnAccessor.ResolveTableOrdinal(Table);
-                if (accessor.TruncateValue)
+                if (accessor.HasLength)
                 {
                     HasCustomColumns = true;
                     CustomColumns[index] = accessor;
@@ -95,7 +95,7 @@ internal class DataRowReader : IDataReader
         // the per-column array lookup.
         if (HasCustomColumns
         && CustomColumns[i] != null
-        && CustomColumns[i].TruncateValue)
+        && CustomColumns[i].HasLength)
         {
             var customColumn = CustomColumns[i];
             var value = ((DataRow)Source.currentItem)[ColumnMap[i]];

@@ -64,7 +64,7 @@ internal class DataTableReader : SequenceReader<DataRow>
 	/// </summary>
 	public override object GetValue(Accessor accessor)
 	{
-		if (accessor.UseProvider) {
+		if (accessor.IsReadOnly) {
 			if (accessor is EmptyAccessor) {
 				return CurrentIndex;
 			}

@@ -1,14 +1,11 @@
 #pragma warning disable 1591
 
 /// <summary>
-/// Pending is zero, so an uninitialized phase reads as Pending.
+/// The kind of a segment of a member path; AccessorFactory follows Member segments.
 /// </summary>
 internal enum ExecutionPhase
 {
-    Pending = 0,
-    Started = 1,
-    Completed = 2,
-    Failed = 3
+    Member = 0
 }
 
 #pragma warning restore 1591

@@ -21,13 +21,13 @@ internal class ExecutorImpl : SynchronizeProvider
         // Both events fire only when stopwatch timing is on, and the received event only after the
         // reader is disposed.
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.RaiseReceivingSqlStatement(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
 
         using (var dr = command.ExecuteReader())
             ReaderDataSetLoader.LoadDataSet(dr, resultsValues);
 
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.RaiseReceivedSqlStatement(command, resultsValues.Tables.Count.ToString() + " tables");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, resultsValues.Tables.Count.ToString() + " tables");
 
         return resultsValues;
     }
@@ -37,13 +37,13 @@ internal class ExecutorImpl : SynchronizeProvider
         var results = new DataTable();
 
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.RaiseReceivingSqlStatement(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
 
         using (var dr = command.ExecuteReader())
             ReaderDataSetLoader.ReadTable(dr, results);
 
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.RaiseReceivedSqlStatement(command, results.Rows.Count.ToString() + " rows");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, results.Rows.Count.ToString() + " rows");
 
         return results;
     }
@@ -54,13 +54,13 @@ internal class ExecutorImpl : SynchronizeProvider
     public override int ExecuteCommand(DbCommand command, BulkOperation bulkOperation, int timeoutResult = 0)
     {
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.RaiseReceivingSqlStatement(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
 
         var affectedRows = command.ExecuteNonQuery();
 
         // Reports the affected row count as returned by ExecuteNonQuery.
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.RaiseReceivedSqlStatement(command, affectedRows.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, affectedRows.ToString());
 
         return affectedRows;
     }

@@ -9,18 +9,6 @@ using SelnoRen.Plus;
 
 internal static class ExpressionExtensions2
 {
-    /// <summary>
-    /// Removes casts such as boxing to object so the member or constant underneath can be read.
-    /// </summary>
-    internal static Expression StripConvert(this Expression expression)
-    {
-        while (expression.NodeType == ExpressionType.Convert
-            || expression.NodeType == ExpressionType.ConvertChecked)
-        {
-            expression = ((UnaryExpression)expression).Operand;
-        }
-        return expression;
-    }
 
     /// <summary>
     /// Walks a chain like x.A.B from the outside in back to the lambda parameter, producing a

@@ -29,12 +29,11 @@ internal class FallbackConnectionOpener : DisposableConnectionBase
         }
         else if (!String.IsNullOrEmpty(bulkOp.context.ConnectionString))
         {
-            // Builds the provider connection from the operation, then wraps it. Open is called on
-            // the wrapper that Connection holds.
+            // Builds the provider connection from the operation and opens it.
             DbConnection connection = ConnectionBuilder.CreateConnection(bulkOp);
             connection.ConnectionString = bulkOp.context.ConnectionString;
 
-            Connection = ConnectionBuilder.WrapConnection(connection);
+            Connection = connection;
             Connection.Open();
 
             // This connection was built here, so Dispose must release it.

@@ -18,10 +18,10 @@ internal class InformationSchemaReader : BulkTableProvider
     {
         try
         {
-            if (context.ShouldUseStopwatchTiming()) context.OnCacheUpload(command);
+            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutingSqlCommand(command);
             DbDataReader dataReader = command.ExecuteReader(commandBehavior);
 
-            if (context.ShouldUseStopwatchTiming()) context.OnCacheDownload(command, "SqlDataReader");
+            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
 
             return dataReader;
         }
@@ -35,7 +35,7 @@ internal class InformationSchemaReader : BulkTableProvider
                 }
             }
 
-            if (context.ShouldUseStopwatchTiming()) context.OnCacheError(ex);
+            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutedSqlCommandException(ex);
 
             throw;
         }
@@ -52,12 +52,12 @@ internal class InformationSchemaReader : BulkTableProvider
             // sleeping.
             if (context.RetryInterval != TimeSpan.Zero)
             {
-                if (context.ShouldUseStopwatchTiming()) context.OnRetry(ex, context.RetryInterval);
+                if (context.ShouldUseStopwatchTiming()) context.LogTransientRetry(ex, context.RetryInterval);
                 System.Threading.Thread.Sleep(context.RetryInterval);
             }
             else
             {
-                if (context.ShouldUseStopwatchTiming()) context.OnRetry(ex, context.RetryInterval);
+                if (context.ShouldUseStopwatchTiming()) context.LogTransientRetry(ex, context.RetryInterval);
             }
             attempt++;
             return callback(attempt);
@@ -65,7 +65,7 @@ internal class InformationSchemaReader : BulkTableProvider
         else
         {
             Exception e = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", context.RetryCount), ex);
-            if (context.ShouldUseStopwatchTiming()) context.OnError(e);
+            if (context.ShouldUseStopwatchTiming()) context.Log_AddLogExecutedSqlCommandException(e);
             throw e;
         }
     }
@@ -130,13 +130,13 @@ internal class InformationSchemaReader : BulkTableProvider
                 // ColumnsByName.Add throws on an exact duplicate name. Names that differ only in
                 // case keep the first column in ColumnsIgnoreCase and are recorded as duplicates.
                 lastTable.ColumnsByName.Add(column.Name, column);
-                if (lastTable.ColumnsIgnoreCase.ContainsKey(column.Name))
+                if (lastTable.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    lastTable.DuplicateColumnWithIgnoreCase.Add(column.Name);
+                    lastTable.DuplicateColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    lastTable.ColumnsIgnoreCase.Add(column.Name, column);
+                    lastTable.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }
             }
 
@@ -144,7 +144,7 @@ internal class InformationSchemaReader : BulkTableProvider
             {
                 string tableKey = GetCacheKey(lastTable.Name);
                 // The cache entry is replaced unconditionally, so the last load wins.
-                InformationSchemaManager.InformationSchemaTablesCache.AddOrUpdate(tableKey, lastTable, (key, existingVal) => lastTable);
+                InformationSchemaManager.Current.AddOrUpdate(tableKey, lastTable, (key, existingVal) => lastTable);
             }
         }
 
@@ -183,7 +183,7 @@ internal class InformationSchemaReader : BulkTableProvider
                         {
                             Column sourceColumn = new Column
                             {
-                                ColumnAlias = "COL_" + Convert.ToInt32(schemaRow["ColumnOrdinal"]).ToString(),
+                                Alias = "COL_" + Convert.ToInt32(schemaRow["ColumnOrdinal"]).ToString(),
                                 EscapedName = '"' + (Convert.ToString(schemaRow["ColumnName"])) + '"',
                                 Name = schemaRow["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(schemaRow["ColumnOrdinal"]),
@@ -199,27 +199,27 @@ internal class InformationSchemaReader : BulkTableProvider
 
                             if (sourceDbType == 101)
                             {
-                                sourceColumn.SqlDataType = "BFILE";
+                                sourceColumn.DataTypeName = "BFILE";
                             }
                             else if (sourceDbType == 102)
                             {
-                                sourceColumn.SqlDataType = "BLOB";
+                                sourceColumn.DataTypeName = "BLOB";
                             }
                             else if (sourceDbType == 103)
                             {
-                                sourceColumn.SqlDataType = "BYTE";
+                                sourceColumn.DataTypeName = "BYTE";
                             }
                             else if (sourceDbType == 104)
                             {
-                                sourceColumn.SqlDataType = "CHAR(" + sourceColumn.Size + ")";
+                                sourceColumn.DataTypeName = "CHAR(" + sourceColumn.Size + ")";
                             }
                             else if (sourceDbType == 105)
                             {
-                                sourceColumn.SqlDataType = "CLOB";
+                                sourceColumn.DataTypeName = "CLOB";
                             }
                             else if (sourceDbType == 106)
                             {
-                                sourceColumn.SqlDataType = "DATE";
+                                sourceColumn.DataTypeName = "DATE";
                             }
                             else if (sourceDbType == 107)
                             {
@@ -232,18 +232,18 @@ internal class InformationSchemaReader : BulkTableProvider
                                     // written as NUMBER(p,s), for example NUMBER(10,2).
                                     if ((!precision.HasValue) && (scale == 0))
                                     {
-                                        sourceColumn.SqlDataType = "NUMBER";
+                                        sourceColumn.DataTypeName = "NUMBER";
                                     }
                                     else if ((!precision.HasValue) && (scale == null))
                                     {
-                                        sourceColumn.SqlDataType = "NUMBER";
+                                        sourceColumn.DataTypeName = "NUMBER";
                                     }
                                     else if ((precision == 38) && (scale == 127))
                                     {
-                                        sourceColumn.SqlDataType = "NUMBER";
+                                        sourceColumn.DataTypeName = "NUMBER";
                                     }
                                     else
-                                        sourceColumn.SqlDataType = "NUMBER(" + precision + "," + scale + ")";
+                                        sourceColumn.DataTypeName = "NUMBER(" + precision + "," + scale + ")";
                                 }
                             }
                             else if (sourceDbType == 108)
@@ -252,11 +252,11 @@ internal class InformationSchemaReader : BulkTableProvider
                             }
                             else if (sourceDbType == 109)
                             {
-                                sourceColumn.SqlDataType = "LONG";
+                                sourceColumn.DataTypeName = "LONG";
                             }
                             else if (sourceDbType == 110)
                             {
-                                sourceColumn.SqlDataType = "LONGRAW";
+                                sourceColumn.DataTypeName = "LONGRAW";
                             }
                             else if (sourceDbType == 111)
                             {
@@ -274,27 +274,27 @@ internal class InformationSchemaReader : BulkTableProvider
                             {
                                 // The precision and scale reported for the column become the day
                                 // and second precisions.
-                                sourceColumn.SqlDataType = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
+                                sourceColumn.DataTypeName = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
                             }
                             else if (sourceDbType == 115)
                             {
-                                sourceColumn.SqlDataType = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
+                                sourceColumn.DataTypeName = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
                             }
                             else if (sourceDbType == 116)
                             {
-                                sourceColumn.SqlDataType = "NCLOB";
+                                sourceColumn.DataTypeName = "NCLOB";
                             }
                             else if (sourceDbType == 117)
                             {
-                                sourceColumn.SqlDataType = "NCHAR(" + sourceColumn.Size + ")";
+                                sourceColumn.DataTypeName = "NCHAR(" + sourceColumn.Size + ")";
                             }
                             else if (sourceDbType == 119)  // "NVARCHAR2"
                             {
-                                sourceColumn.SqlDataType = "NVARCHAR2(" + sourceColumn.Size + ")";
+                                sourceColumn.DataTypeName = "NVARCHAR2(" + sourceColumn.Size + ")";
                             }
                             else if (sourceDbType == 120)
                             {
-                                sourceColumn.SqlDataType = "RAW(" + sourceColumn.Size + ")";
+                                sourceColumn.DataTypeName = "RAW(" + sourceColumn.Size + ")";
                             }
                             else if (sourceDbType == 121)
                             {
@@ -306,7 +306,7 @@ internal class InformationSchemaReader : BulkTableProvider
                             }
                             else if (sourceDbType == 123)
                             {
-                                sourceColumn.SqlDataType = "TIMESTAMP(" + scale + ")";
+                                sourceColumn.DataTypeName = "TIMESTAMP(" + scale + ")";
                             }
                             else if (sourceDbType == 124)
                             {
@@ -318,7 +318,7 @@ internal class InformationSchemaReader : BulkTableProvider
                             }
                             else if (sourceDbType == 126)
                             {
-                                sourceColumn.SqlDataType = "VARCHAR2(" + sourceColumn.Size + ")";
+                                sourceColumn.DataTypeName = "VARCHAR2(" + sourceColumn.Size + ")";
                             }
                             else if (sourceDbType == 127)
                             {
@@ -424,7 +424,7 @@ end;
     }
     internal override Table GetInformationSchemaTable()
     {
-        return GetTables(false, Operation.context.LastDestinationTableWithPrefix);
+        return GetTables(false, Operation.context.DestinationTableName);
     }
 
     internal override void Prepare()
@@ -477,7 +477,7 @@ end;
 
     internal override string GetTableName()
     {
-        return GetCacheKey(Operation.context.LastDestinationTableWithPrefix);
+        return GetCacheKey(Operation.context.DestinationTableName);
     }
 
     /// <summary>
@@ -507,7 +507,7 @@ end;
 
     private bool IsNotInCache(string tableName)
     {
-        return !InformationSchemaManager.InformationSchemaTablesCache.ContainsKey(GetCacheKey(tableName));
+        return !InformationSchemaManager.Current.ContainsKey(GetCacheKey(tableName));
     }
 
 }

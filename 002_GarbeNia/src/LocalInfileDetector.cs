@@ -11,7 +11,7 @@ internal class LocalInfileDetector
 
         // The server check runs only while the setting is unset; the result is stored afterwards,
         // so later calls reuse it.
-        if (!bulkOperation.context.Settings.LocalInfile.HasValue)
+        if (!bulkOperation.context.DestinationTable.LocalInfile.HasValue)
         {
             if (bulkOperation.Connection != null)
             {
@@ -51,13 +51,13 @@ internal class LocalInfileDetector
 
             // A null connection also stores false here, so HasValue is true and Value below cannot
             // throw.
-            bulkOperation.context.Settings.LocalInfile = local_infile_result;
+            bulkOperation.context.DestinationTable.LocalInfile = local_infile_result;
         }
 
         return new BatchPlanner
         {
             Operation = bulkOperation,
-            BulkCopyDisabled = bulkOperation.context.Settings.LocalInfile.Value,
+            BulkCopyDisabled = bulkOperation.context.DestinationTable.LocalInfile.Value,
             ParallelDisabled = true,
             StagingEnabled = false
         }.Execute();

@@ -86,6 +86,10 @@ internal class MemberAccessor : Accessor
         get => ReadOnly;
     }
 
+    public bool HasLength { get; set; }
+
+    public int MaxLength { get; set; }
+
     /// <summary>
     /// Walks every segment but the last, creating null intermediates with their parameterless
     /// constructor so that a later set can reach the leaf. A single-segment path has nothing to
@@ -241,12 +245,12 @@ internal class MemberAccessor : Accessor
                 Binding = new MemberMapping(type, Path);
             }
 
-            return AccessorFactory.GetFunc<object>(type, Binding);
+            return AccessorFactory.CreateGetter<object>(type, Binding);
         }
 
         if (Members != null)
         {
-            return AccessorFactory.GetFunc<object>(type, Members);
+            return AccessorFactory.CreateGetter<object>(type, Members);
         }
 
         return null;
@@ -261,12 +265,12 @@ internal class MemberAccessor : Accessor
                 Binding = new MemberMapping(type, Path);
             }
 
-            return AccessorFactory.GetSetAction<object>(type, Binding);
+            return AccessorFactory.CreateSetter<object>(type, Binding);
         }
 
         if (Members != null)
         {
-            return AccessorFactory.GetSetAction<object>(type, Members);
+            return AccessorFactory.CreateSetter<object>(type, Members);
         }
 
         return null;

@@ -11,19 +11,19 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
     private readonly BulkOperationExecutor3 contextExecutor = new BulkOperationExecutor3();
     private readonly LegacyOperationRunner legacyRunner = new LegacyOperationRunner();
 
-    internal override Table GetTableInfo()
+    internal override Table GetInformationSchemaTable()
     {
         Column column = default, primaryKeyColumn = default;
 
-        var destinationTableName = this.Operation.BulkOperationInfo.DestinationTableName;
+        var destinationTableName = this.Operation.context.DestinationTableName;
         var destinationSchemaName = "";
         var destinationSchemaOrTableName = destinationTableName;
 
         // A dotted name is split at the first dot only: "dbo.Orders.Archive" gives schema "dbo"
         // and table "Orders.Archive". Without a dot the schema stays empty.
-        if (this.Operation.BulkOperationInfo.DestinationTableName.Contains("."))
+        if (this.Operation.context.DestinationTableName.Contains("."))
         {
-            destinationSchemaName = this.Operation.BulkOperationInfo.DestinationTableName.Split('.')[0];
+            destinationSchemaName = this.Operation.context.DestinationTableName.Split('.')[0];
             destinationSchemaOrTableName = destinationTableName.Substring(destinationSchemaName.Length + 1);
         }
 
@@ -48,12 +48,12 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
                 }
             }
 
-            table.TableInfo = tableInfoDynamic;
+            table.DbObject = tableInfoDynamic;
 
             foreach (var item in tableInfoDynamic.Properties)
             {
                 var c = (PropertyInfo)item;
-                table.Columns.Add(new Column { Name = c.Name, ColumnType = c.PropertyType });
+                table.Columns.Add(new Column { Name = c.Name, ClrType = c.PropertyType });
             }
 
             // Each key member must match exactly one column read above, since Single throws on
@@ -82,14 +82,14 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
         // so FoundDuplicateColumns is filled only if that add succeeds.
         foreach (var c in table.Columns)
         {
-            table.ColumnsDictionary.Add(c.Name, c);
-            if (table.ColumnsNamesDictionary.ContainsKey(c.Name))
+            table.ColumnsByName.Add(c.Name, c);
+            if (table.ColumnsByNameIgnoreCase.ContainsKey(c.Name))
             {
-                table.FoundDuplicateColumns.Add(c.Name);
+                table.DuplicateColumnNames.Add(c.Name);
             }
             else
             {
-                table.ColumnsNamesDictionary.Add(c.Name, c);
+                table.ColumnsByNameIgnoreCase.Add(c.Name, c);
             }
         }
 
@@ -157,7 +157,7 @@ internal class MemoryDatabaseSchemaProvider : BulkTableProvider
             DbConnection connection = opener.Connection;
             // The key joins the provider type, connection string and destination table, so the
             // same table over another connection gets its own entry.
-            return GetType().FullName + ";" + connection.ConnectionString + "." + this.Operation.BulkOperationInfo.DestinationTableName;
+            return GetType().FullName + ";" + connection.ConnectionString + "." + this.Operation.context.DestinationTableName;
         }
     }
 

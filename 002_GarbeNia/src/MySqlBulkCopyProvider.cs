@@ -24,7 +24,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
 
     public virtual void Write(OperationContext context)
     {
-        ExecuteBulkCopy(context, context.Connection.Connection, context.Transaction);
+        ExecuteBulkCopy(context, context.ConnectionScope.Connection, context.Transaction);
     }
 
     /// <summary>
@@ -35,7 +35,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
     {
         if (connection is null)
         {
-            connection = context.Connection.Connection;
+            connection = context.ConnectionScope.Connection;
         }
 
         // MySqlBulkCopy
@@ -43,12 +43,12 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
         // Timeout and table name come from the operation context, so a zero or empty value there
         // reaches the driver as is.
         bulkCopy.BulkCopyTimeout = context.BulkOperation.context.CommandTimeout;
-        bulkCopy.DestinationTableName = context.BulkOperation.context.TableName;
+        bulkCopy.DestinationTableName = context.BulkOperation.context.DestinationTableName;
 
         // Add mapping
-        List<ColumnMapping2> columns = context.BulkOperation.UseColumns
-            ? context.BulkOperation.context.Columns
-            : context.BulkOperation.context.Members;
+        List<ColumnMapping2> columns = context.BulkOperation.IsKeepIdentity
+            ? context.BulkOperation.context.InsertColumnsWithIdentity
+            : context.BulkOperation.context.InsertColumns;
 
         // The mapping index is the column's position in this list, and the data reader below is
         // built from the same list in the same order, so both must stay aligned.
@@ -64,27 +64,27 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
                     connection,
                     bulkCopy,
                     index,
-                    column.Column.Name,
+                    column.DestinationColumn.Name,
                     null);
         }
 
         // Notify
-        if (context.BulkOperation.BatchDelay > 0)
+        if (context.BulkOperation.BatchDelayInterval > 0)
         {
             // Progress notification is set only when a batch delay is configured; otherwise
             // NotifyAfter keeps the driver default.
-            bulkCopy.NotifyAfter = context.BulkOperation.context.RowNotifyAfter;
+            bulkCopy.NotifyAfter = context.BulkOperation.context.BatchSize;
         }
 
         // Log
         if (context.BulkOperation.ShouldUseStopwatchTiming())
         {
-            context.BulkOperation.Log_AddLogExecutingBulkCopy(bulkCopy);
+            context.BulkOperation.CheckInternalExecutionPerforming(bulkCopy);
         }
 
         // The reader yields one field per mapped column, in list order, and observes the
         // operation's cancellation token.
-        IDataReader dataReader = context.AccessorIterator.CreateDataReader(columns.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
+        IDataReader dataReader = context.Source.ToDataReader(columns.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
 
         try
         {
@@ -111,7 +111,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
         // it.
         if (context.BulkOperation.ShouldUseStopwatchTiming())
         {
-            context.BulkOperation.Log_AddLogExecutedBulkCopy(bulkCopy);
+            context.BulkOperation.CheckInternalExecutionPerformed(bulkCopy);
         }
     }
 
@@ -124,7 +124,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutingBulkCopy(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         using (var reader = command.ExecuteReader())
@@ -134,7 +134,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutedBulkCopy(command, $"{table.Tables.Count} tables");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, $"{table.Tables.Count} tables");
         }
 
         return table;
@@ -149,7 +149,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutingBulkCopy(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         using (var reader = command.ExecuteReader())
@@ -159,7 +159,7 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutedBulkCopy(command, $"{table.Rows.Count} rows");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, $"{table.Rows.Count} rows");
         }
 
         return table;
@@ -169,14 +169,14 @@ internal class MySqlBulkCopyProvider : MySqlBulkProcessor
     {
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutingBulkCopy(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         var result = command.ExecuteNonQuery();
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutedBulkCopy(command, result.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, result.ToString());
         }
 
         return result;

@@ -36,7 +36,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     {
         using (var cm = connection.Connection.CreateCommand())
         {
-            cm.CommandTimeout = ibo.Bo.context.CommandTimeout;
+            cm.CommandTimeout = ibo.BulkOperation.context.CommandTimeout;
             cm.Transaction = ibo.Transaction;
 
             // When a named lock is used, only RELEASE_LOCK is attempted, and the method returns
@@ -149,17 +149,17 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
             // Every pair counts as one affected row, including pairs whose action is none of
             // INSERT, UPDATE or DELETE. Those pairs also add a null audit entry when audit is
             // enabled.
-            bo.AddRowsAffected(BulkOperation.RowsAffectedType.Affected, 1);
+            bo.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
 
             if (row["$action"].ToString() == "INSERT")
             {
-                bo.AddRowsAffected(BulkOperation.RowsAffectedType.Inserted, 1);
+                bo.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
                 auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
                 foreach (var columnMapping in bo.context.InsertAuditColumnMappings)
                 {
-                    var value = row[columnMapping.SqlColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.SqlColumnName, NewValue = value });
+                    var value = row[columnMapping.Name + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.Name, NewValue = value });
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
@@ -168,18 +168,18 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 // delete, not as an update.
                 if (bo.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
                 {
-                    bo.AddRowsAffected(BulkOperation.RowsAffectedType.SoftDeleted, 1);
+                    bo.SetRowsAffected(NotificationType.CurrentTableRowsAffectedSoftDeleted, 1);
                     auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.SoftDelete, Values = new List<AuditEntryItem>() };
                 }
                 else
                 {
-                    bo.AddRowsAffected(BulkOperation.RowsAffectedType.Updated, 1);
+                    bo.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
                     auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
                 }
 
                 foreach (var columnMapping in bo.context.AuditColumnMappings)
                 {
-                    var oldValue = row[columnMapping.SqlColumnName + "_zzzdeleted"];
+                    var oldValue = row[columnMapping.Name + "_zzzdeleted"];
                     // An UPDATE audit needs the after row from the second table. A missing one
                     // throws. The throw sits inside the column loop, so it fires only when at
                     // least one audit column is mapped.
@@ -188,25 +188,25 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                         throw new Exception("Oops! a null DataRow has been found in the method 'CreateAuditEntry.CreateAuditEntry'.");
                     }
 
-                    var newValue = secondRow[columnMapping.SqlColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.SqlColumnName, OldValue = oldValue, NewValue = newValue });
+                    var newValue = secondRow[columnMapping.Name + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.Name, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
             {
-                bo.AddRowsAffected(BulkOperation.RowsAffectedType.Deleted, 1);
+                bo.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
                 auditEntry = new AuditEntry() { TableName = bo.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
 
                 foreach (var columnMapping in bo.context.AuditColumnMappings)
                 {
-                    var oldValue = row[columnMapping.SqlColumnName + "_zzzdeleted"];
-                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.SqlColumnName, OldValue = oldValue });
+                    var oldValue = row[columnMapping.Name + "_zzzdeleted"];
+                    auditEntry.Values.Add(new AuditEntryItem() { ColumnName = columnMapping.Name, OldValue = oldValue });
                 }
             }
 
-            if (bo.IsAuditEnabled)
+            if (bo.UseAudit)
             {
-                bo.AuditEntryList.Add(auditEntry);
+                bo.AuditBag.Add(auditEntry);
             }
         }
     }
@@ -218,7 +218,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <returns>The connection.</returns>
     public override DisposableConnectionBase CreateSessionContext(OperationContext ibo)
     {
-        return new ProviderConnectionOpener(ibo.Bo);
+        return new ProviderConnectionOpener(ibo.BulkOperation);
     }
 
     /// <summary>
@@ -234,7 +234,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         DataSet? ds = new();
         if (bo.ShouldUseStopwatchTiming())
         {
-            bo.LogStart(cmd);
+            bo.Log_AddLogExecutingSqlCommand(cmd);
         }
 
         using (var reader = cmd.ExecuteReader())
@@ -244,7 +244,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
         if (bo.ShouldUseStopwatchTiming())
         {
-            bo.LogEnd(cmd, ds.Tables.Count + " tables");
+            bo.Log_AddLogExecutedSqlCommand(cmd, ds.Tables.Count + " tables");
         }
 
         return ds;
@@ -261,7 +261,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         DataTable? ds = new();
         if (bo.ShouldUseStopwatchTiming())
         {
-            bo.LogStart(cmd);
+            bo.Log_AddLogExecutingSqlCommand(cmd);
         }
 
         using (var reader = cmd.ExecuteReader())
@@ -271,7 +271,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
         if (bo.ShouldUseStopwatchTiming())
         {
-            bo.LogEnd(cmd, ds.Rows.Count + " rows");
+            bo.Log_AddLogExecutedSqlCommand(cmd, ds.Rows.Count + " rows");
         }
 
         return ds;
@@ -287,7 +287,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     {
         if (bo.ShouldUseStopwatchTiming())
         {
-            bo.LogStart(cmd);
+            bo.Log_AddLogExecutingSqlCommand(cmd);
         }
 
         // The count is what the provider reports from ExecuteNonQuery. For MySQL that may differ
@@ -296,7 +296,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
         if (bo.ShouldUseStopwatchTiming())
         {
-            bo.LogEnd(cmd, i.ToString());
+            bo.Log_AddLogExecutedSqlCommand(cmd, i.ToString());
         }
 
         return i;
@@ -322,10 +322,10 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
             DataTable dtAll = new();
             // With index tracking on, CurrentTable is rebuilt as a list of every index seen, from
             // the first table and from each INSERT row. It is exposed through ibo, not read here.
-            if (ibo.Bo.context.UseIndexTracking)
+            if (ibo.BulkOperation.context.UseIndexTracking)
             {
                 dtAll.Columns.Add(new DataColumn("ZZZ_Index"));
-                ibo.CurrentTable = dtAll;
+                ibo.ResultTable = dtAll;
                 foreach (DataRow drAll in ds.Tables[0].Rows)
                 {
                     var index = Convert.ToInt32(drAll["ZZZ_Index"]);
@@ -337,7 +337,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             var indexToInsert = new HashSet<int>();
 
-            for (var index = ibo.FirstIndex; index <= ibo.LastIndex; index++)
+            for (var index = ibo.StartIndex; index <= ibo.EndIndex; index++)
             {
                 indexToInsert.Add(index);
             }
@@ -349,7 +349,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 {
                     drData.Add(dr);
 
-                    if (ibo.Bo.context.UseIndexTracking)
+                    if (ibo.BulkOperation.context.UseIndexTracking)
                     {
                         var index = Convert.ToInt32(dr["ZZZ_Index"]);
 
@@ -363,10 +363,10 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     var index = Convert.ToInt32(dr["ZZZ_Index"]);
                     indexToInsert.Remove(index);
 
-                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
                     {
-                        var value = dr[columnMapping.SqlColumnName + "_zzzinserted"];
-                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                        var value = dr[columnMapping.Name + "_zzzinserted"];
+                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
             }
@@ -387,24 +387,24 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     DataRow dr = drData[i];
                     var index = indexOf[i];
 
-                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
                     {
-                        var value = dr[columnMapping.SqlColumnName + "_zzzinserted"];
-                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                        var value = dr[columnMapping.Name + "_zzzinserted"];
+                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
             }
         }
         else
         {
-            if (ibo.Bo.context.UseIndexTracking)
+            if (ibo.BulkOperation.context.UseIndexTracking)
             {
-                ibo.CurrentTable = dtData;
+                ibo.ResultTable = dtData;
                 // For an update that returned two tables, the first table is the one exposed as
                 // CurrentTable, not the data table.
-                if (ds.Tables.Count == 2 && ibo.Bo.ActionType == BulkOperationActionType.Update)
+                if (ds.Tables.Count == 2 && ibo.BulkOperation.ActionType == BulkOperationActionType.Update)
                 {
-                    ibo.CurrentTable = ds.Tables[0];
+                    ibo.ResultTable = ds.Tables[0];
                 }
             }
 
@@ -417,22 +417,22 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     // Outside a merge, an INSERT row is mapped by its position in the output. Row
                     // i goes to entity FirstIndex + i, so the output order must match the batch
                     // order. UPDATE rows instead carry their own ZZZ_Index.
-                    var index = ibo.FirstIndex + i;
+                    var index = ibo.StartIndex + i;
 
-                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
                     {
-                        var value = row1[columnMapping.SqlColumnName + "_zzzinserted"];
-                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                        var value = row1[columnMapping.Name + "_zzzinserted"];
+                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
                 else if (row1["$action"].ToString() == "UPDATE")
                 {
                     var index = Convert.ToInt32(row1["ZZZ_Index"]);
 
-                    foreach (var columnMapping in ibo.Bo.context.OutputColumnMappings)
+                    foreach (var columnMapping in ibo.BulkOperation.context.OutputMappings)
                     {
-                        var value = row1[columnMapping.SqlColumnName + "_zzzinserted"];
-                        ibo.EntityList.SetValue(index, columnMapping.Accessor, value);
+                        var value = row1[columnMapping.Name + "_zzzinserted"];
+                        ibo.Source.SetValue(index, columnMapping.Accessor, value);
                     }
                 }
             }
@@ -469,15 +469,15 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     {
         // For a Delete, output values are only read back when index tracking is on. Audit alone
         // still forces the result set to be read.
-        var hasOutput = ibo.Bo.context.OutputColumnMappings.Count > 0 && (ibo.Bo.ActionType != BulkOperationActionType.Delete || ibo.Bo.context.UseIndexTracking);
+        var hasOutput = ibo.BulkOperation.context.OutputMappings.Count > 0 && (ibo.BulkOperation.ActionType != BulkOperationActionType.Delete || ibo.BulkOperation.context.UseIndexTracking);
 
-        if (ibo.Bo.IsAuditRequired || hasOutput)
+        if (ibo.BulkOperation.UseAudit || hasOutput)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
 
-            if (ibo.Bo.IsAuditRequired)
+            if (ibo.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.Bo, ds);
+                CreateAuditEntries(ibo.BulkOperation, ds);
             }
 
             if (!hasOutput)
@@ -487,12 +487,12 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             // The last table is renamed to the action type so that ApplyInsertedValues can tell a
             // Merge result from the others.
-            ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+            ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
             ApplyInsertedValues(ibo, ds);
             return;
         }
 
-        ExecuteCommand(cm, ibo.Bo);
+        ExecuteCommand(cm, ibo.BulkOperation);
     }
 
     /// <summary>
@@ -525,27 +525,27 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     {
         // The condition reads as audit, or (output mappings and not a Delete), because && binds
         // tighter than ||.
-        if (ibo.Bo.IsAuditRequired || ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+        if (ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
 
-            if (ibo.Bo.IsAuditRequired)
+            if (ibo.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.Bo, ds);
+                CreateAuditEntries(ibo.BulkOperation, ds);
             }
 
             // When only audit was needed, the values are never copied back.
-            if (ibo.Bo.context.OutputColumnMappings.Count <= 0 || ibo.Bo.ActionType == BulkOperationActionType.Delete)
+            if (ibo.BulkOperation.context.OutputMappings.Count <= 0 || ibo.BulkOperation.ActionType == BulkOperationActionType.Delete)
             {
                 return;
             }
 
-            ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+            ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
             ApplyInsertedValues(ibo, ds);
             return;
         }
 
-        ExecuteCommand(cm, ibo.Bo);
+        ExecuteCommand(cm, ibo.BulkOperation);
     }
 
     /// <summary>
@@ -578,28 +578,28 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     {
         // A synchronize batch with no incoming rows (LastIndex of -1 or less) has nothing to
         // execute or reconcile, so it returns before running the command.
-        if (ibo.Bo.ActionType == BulkOperationActionType.Synchronize && ibo.LastIndex <= -1)
+        if (ibo.BulkOperation.ActionType == BulkOperationActionType.Synchronize && ibo.EndIndex <= -1)
         {
             return;
         }
 
-        if (ibo.Bo.IsAuditRequired || ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+        if (ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
 
-            var hasOutput = ibo.Bo.context.OutputColumnMappings.Count > 0;
-            var needIndex = ibo.Bo.IsAuditRequired || ibo.Bo.context.UseIndexTracking;
+            var hasOutput = ibo.BulkOperation.context.OutputMappings.Count > 0;
+            var needIndex = ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.UseIndexTracking;
             // Any one of an explicit transaction, an ambient System.Transactions scope or an
             // internal transaction counts as being inside a transaction.
-            var inTransaction = ibo.Bo.Transaction != null || Transaction.Current != null || ibo.Bo.UseInternalTransaction;
+            var inTransaction = ibo.BulkOperation.Transaction != null || Transaction.Current != null || ibo.BulkOperation.UseInternalTransaction;
             // Change tracking counts as on when there is no permanent merge table, or when the
             // permanent tracking flag is explicitly true.
-            var changeTrackingEnabled = ibo.Bo.context.PermanentDataSource.MergeTable == null
-                                        || (ibo.PermanentChangeTracking.HasValue && ibo.PermanentChangeTracking.Value);
+            var changeTrackingEnabled = ibo.BulkOperation.context.DestinationTable.IdentityColumn == null
+                                        || (ibo.IsSingleKeyMatch.HasValue && ibo.IsSingleKeyMatch.Value);
 
             var importOutput = false;
 
-            if ((needIndex || (hasOutput && ibo.Bo.OutputInsertedOnly)) && changeTrackingEnabled)
+            if ((needIndex || (hasOutput && ibo.BulkOperation.OutputInsertedOnly)) && changeTrackingEnabled)
             {
                 // The last two tables are expected to be the changed-rows table and the output
                 // table, in that order. The whole branch depends on that layout of the result set.
@@ -637,7 +637,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 // When only inserted values are wanted, UPDATE rows are collected first and
                 // removed afterwards. Removing them while indexing through Rows would shift later
                 // rows and skip some.
-                if (ibo.Bo.OutputInsertedOnly)
+                if (ibo.BulkOperation.OutputInsertedOnly)
                 {
                     List<DataRow> updatedRows = new();
                     for (var i = 0; i < mergeOutputTable.Rows.Count; i++)
@@ -687,21 +687,21 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 }
             }
 
-            if (ibo.Bo.IsAuditRequired)
+            if (ibo.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.Bo, ds);
+                CreateAuditEntries(ibo.BulkOperation, ds);
             }
 
-            if (ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+            if (ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
             {
-                ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+                ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
                 ApplyInsertedValues(ibo, ds);
                 return;
             }
         }
         else
         {
-            ExecuteCommand(cm, ibo.Bo);
+            ExecuteCommand(cm, ibo.BulkOperation);
         }
     }
 
@@ -711,26 +711,26 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="ibo">OperationContext</param>
     public override void OnActionStarting(OperationContext ibo)
     {
-        var use_subset = ibo.Bo.context.SubsetKeyMappings.Count > 0;
+        var use_subset = ibo.BulkOperation.context.SubsetKeyMappings.Count > 0;
 
         var outputTable = new DataTable();
-        ibo.LocalTable = outputTable;
-        foreach (var destinationColumn in ibo.Bo.context.PrimaryKeyMappings)
+        ibo.SourceTable = outputTable;
+        foreach (var destinationColumn in ibo.BulkOperation.context.PrimaryKeyMappings)
         {
-            outputTable.Columns.Add(destinationColumn.SqlColumnNameWithTableName);
+            outputTable.Columns.Add(destinationColumn.DestinationName);
         }
 
         if (use_subset)
         {
             var outputTableFull = new DataTable();
-            foreach (var destinationColumn in ibo.Bo.context.SubsetKeyMappings)
+            foreach (var destinationColumn in ibo.BulkOperation.context.SubsetKeyMappings)
             {
                 // The subset columns are prefixed so that they cannot collide with primary key
                 // columns in the same row.
-                outputTableFull.Columns.Add(BulkTableProvider.SubsetPrefix + destinationColumn.SqlColumnName);
+                outputTableFull.Columns.Add(BulkTableProvider.SubsetPrefix + destinationColumn.Name);
             }
 
-            ibo.PermanentTable = outputTableFull;
+            ibo.SubsetTable = outputTableFull;
         }
 
         // This loads the distinct destination keys, plus subset columns when present, optionally
@@ -738,24 +738,24 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         // against the keys in LocalTable.
         var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
 
-        var sqlSelectColumns = string.Join(", ", ibo.Bo.context.PrimaryKeyMappings.Select(i => i.SqlColumnNameWithTableName));
+        var sqlSelectColumns = string.Join(", ", ibo.BulkOperation.context.PrimaryKeyMappings.Select(i => i.DestinationName));
         if (use_subset)
         {
-            sqlSelectColumns += ", " + string.Join(", ", ibo.Bo.context.SubsetKeyMappings.Select(i => i.SqlColumnNameWithTableName + " AS " + BulkTableProvider.SubsetPrefix + i.SqlColumnName));
+            sqlSelectColumns += ", " + string.Join(", ", ibo.BulkOperation.context.SubsetKeyMappings.Select(i => i.DestinationName + " AS " + BulkTableProvider.SubsetPrefix + i.Name));
         }
 
         // The filter formula is spliced into the SQL text unchanged, after WHERE.
-        var sqlFilter = string.IsNullOrEmpty(ibo.Bo.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + ibo.Bo.SynchronizeDeleteDestinationTableFilterFormula;
+        var sqlFilter = string.IsNullOrEmpty(ibo.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + ibo.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula;
 
-        sql = sql.Replace("@(Model.PrimaryKeys)", sqlSelectColumns).Replace("@(Model.DestinationTable)", ibo.Bo.context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", sqlFilter);
+        sql = sql.Replace("@(Model.PrimaryKeys)", sqlSelectColumns).Replace("@(Model.DestinationTable)", ibo.BulkOperation.context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", sqlFilter);
 
-        var cm = ibo.ConnectionProvider.Connection.CreateCommand();
-        cm.CommandTimeout = ibo.Bo.context.CommandTimeout;
+        var cm = ibo.ConnectionScope.Connection.CreateCommand();
+        cm.CommandTimeout = ibo.BulkOperation.context.CommandTimeout;
         cm.CommandText = sql;
         cm.Transaction = ibo.Transaction;
 
-        DataTable? dt = ExecuteDataTable(cm, ibo.Bo);
-        ibo.MemoryTable = dt;
+        DataTable? dt = ExecuteDataTable(cm, ibo.BulkOperation);
+        ibo.DestinationTable = dt;
     }
 
     /// <summary>
@@ -764,14 +764,14 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     /// <param name="ibo">OperationContext</param>
     public override void OnSynchronizeCompleted(OperationContext ibo)
     {
-        DataTable localTable = (DataTable)ibo.LocalTable;
-        DataTable permanentTable = (DataTable)ibo.MemoryTable;
+        DataTable localTable = (DataTable)ibo.SourceTable;
+        DataTable permanentTable = (DataTable)ibo.DestinationTable;
         DataTable? subsetTable = null;
 
-        var filterOnSubset = ibo.Bo.context.SubsetKeyMappings.Count > 0;
+        var filterOnSubset = ibo.BulkOperation.context.SubsetKeyMappings.Count > 0;
         if (filterOnSubset)
         {
-            subsetTable = (DataTable)ibo.PermanentTable;
+            subsetTable = (DataTable)ibo.SubsetTable;
         }
 
         // Destination rows are keyed by their column values joined with ";zzz;". NULL becomes "".
@@ -788,7 +788,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     // With a subset, the destination key is built only from the subset columns,
                     // while the source key at 724 uses every LocalTable column. The two keys match
                     // only when those columns line up in order.
-                    if (filterOnSubset && !ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (filterOnSubset && !ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -838,7 +838,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                     var values = new List<string>();
                     foreach (DataColumn col in permanentTable.Columns)
                     {
-                        if (ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                         {
                             values.Add(row[col] != DBNull.Value ? row[col].ToString() : "");
                         }
@@ -891,47 +891,47 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         // A non-empty soft delete formula turns the removal into a bulk update flagged as a soft
         // delete, and the hard delete is skipped. Audit, rows-affected results, log dump and log
         // are shared with the parent operation so that their totals accumulate.
-        if (!string.IsNullOrEmpty(ibo.Bo.SynchronizeSoftDeleteFormula))
+        if (!string.IsNullOrEmpty(ibo.BulkOperation.SynchronizeSoftDeleteFormula))
         {
             var ibodelete = new BulkOperation
             {
                 Transaction = ibo.Transaction,
-                DestinationTableName = ibo.Bo.context.DestinationTableName,
-                BatchSize = ibo.Bo.BatchSize,
+                DestinationTableName = ibo.BulkOperation.context.DestinationTableName,
+                BatchSize = ibo.BulkOperation.BatchSize,
                 DataSource = rowsToDelete,
-                Connection = ibo.ConnectionProvider.Connection,
-                SynchronizeSoftDeleteFormula = ibo.Bo.SynchronizeSoftDeleteFormula,
+                Connection = ibo.ConnectionScope.Connection,
+                SynchronizeSoftDeleteFormula = ibo.BulkOperation.SynchronizeSoftDeleteFormula,
                 InternalOptions =
                 {
                     IsBulkUpdateFromSynchronizeSoftDelete = true
                 }
             };
 
-            if (ibo.Bo.UseAudit)
+            if (ibo.BulkOperation.UseAudit)
             {
                 ibodelete.UseAudit = true;
-                ibodelete.AuditEntries = ibo.Bo.AuditEntries;
+                ibodelete.AuditEntries = ibo.BulkOperation.AuditEntries;
             }
-            if (ibo.Bo.UseRowsAffected)
+            if (ibo.BulkOperation.UseRowsAffected)
             {
                 ibodelete.UseRowsAffected = true;
-                ibodelete.ResultInfo = ibo.Bo.ResultInfo;
+                ibodelete.ResultInfo = ibo.BulkOperation.ResultInfo;
             }
-            if (ibo.Bo.UseLogDump)
+            if (ibo.BulkOperation.NotificationsEnabled)
             {
-                ibodelete.UseLogDump = true;
-                ibodelete.LogDump = ibo.Bo.LogDump;
+                ibodelete.NotificationsEnabled = true;
+                ibodelete._internalExecutionPerformedStringBuilder = ibo.BulkOperation._internalExecutionPerformedStringBuilder;
             }
-            if (ibo.Bo.Log != null)
+            if (ibo.BulkOperation.ProgressHandler != null)
             {
-                ibodelete.Log = ibo.Bo.Log;
+                ibodelete.ProgressHandler = ibo.BulkOperation.ProgressHandler;
             }
 
             // The child operation is keyed on the destination table's columns. With a subset, only
             // the subset columns are used.
             foreach (DataColumn col in permanentTable.Columns)
             {
-                if (filterOnSubset && !ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+                if (filterOnSubset && !ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -947,39 +947,39 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         var bo = new BulkOperation()
         {
             Transaction = ibo.Transaction,
-            DestinationTableName = ibo.Bo.context.DestinationTableName,
-            BatchSize = ibo.Bo.BatchSize,
+            DestinationTableName = ibo.BulkOperation.context.DestinationTableName,
+            BatchSize = ibo.BulkOperation.BatchSize,
             DataSource = rowsToDelete,
-            Connection = ibo.ConnectionProvider.Connection,
+            Connection = ibo.ConnectionScope.Connection,
         };
 
-        if (ibo.Bo.UseAudit)
+        if (ibo.BulkOperation.UseAudit)
         {
             bo.UseAudit = true;
-            bo.AuditEntries = ibo.Bo.AuditEntries;
+            bo.AuditEntries = ibo.BulkOperation.AuditEntries;
         }
 
-        if (ibo.Bo.UseRowsAffected)
+        if (ibo.BulkOperation.UseRowsAffected)
         {
             bo.UseRowsAffected = true;
-            bo.ResultInfo = ibo.Bo.ResultInfo;
+            bo.ResultInfo = ibo.BulkOperation.ResultInfo;
         }
 
-        if (ibo.Bo.UseLogDump)
+        if (ibo.BulkOperation.NotificationsEnabled)
         {
-            bo.UseLogDump = true;
-            bo.LogDump = ibo.Bo.LogDump;
+            bo.NotificationsEnabled = true;
+            bo._internalExecutionPerformedStringBuilder = ibo.BulkOperation._internalExecutionPerformedStringBuilder;
         }
 
-        if (ibo.Bo.Log != null)
+        if (ibo.BulkOperation.ProgressHandler != null)
         {
-            bo.Log = ibo.Bo.Log;
+            bo.ProgressHandler = ibo.BulkOperation.ProgressHandler;
         }
 
         // The same key-column rule applies to the hard delete.
         foreach (DataColumn col in permanentTable.Columns)
         {
-            if (filterOnSubset && !ibo.Bo.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.SqlColumnName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+            if (filterOnSubset && !ibo.BulkOperation.context.SubsetKeyMappings.Select(x => BulkTableProvider.SubsetPrefix + x.Name).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -1021,26 +1021,26 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
     {
         // This follows the same rule as inserts: read the result set when audit is needed, or when
         // there are output mappings and the action is not a Delete.
-        if (ibo.Bo.IsAuditRequired || ibo.Bo.context.OutputColumnMappings.Count > 0 && ibo.Bo.ActionType != BulkOperationActionType.Delete)
+        if (ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.OutputMappings.Count > 0 && ibo.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            DataSet? ds = ExecuteDataSet(cm, ibo.Bo);
+            DataSet? ds = ExecuteDataSet(cm, ibo.BulkOperation);
 
-            if (ibo.Bo.IsAuditRequired)
+            if (ibo.BulkOperation.UseAudit)
             {
-                CreateAuditEntries(ibo.Bo, ds);
+                CreateAuditEntries(ibo.BulkOperation, ds);
             }
 
-            if (ibo.Bo.context.OutputColumnMappings.Count <= 0 || ibo.Bo.ActionType == BulkOperationActionType.Delete)
+            if (ibo.BulkOperation.context.OutputMappings.Count <= 0 || ibo.BulkOperation.ActionType == BulkOperationActionType.Delete)
             {
                 return;
             }
 
-            ds.Tables[ds.Tables.Count - 1].TableName = ibo.Bo.ActionType.ToString();
+            ds.Tables[ds.Tables.Count - 1].TableName = ibo.BulkOperation.ActionType.ToString();
             ApplyInsertedValues(ibo, ds);
             return;
         }
 
-        ExecuteCommand(cm, ibo.Bo);
+        ExecuteCommand(cm, ibo.BulkOperation);
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ internal class MySqlFallbackBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutingBulkCopy(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         using (var reader = command.ExecuteReader())
@@ -47,7 +47,7 @@ internal class MySqlFallbackBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutedBulkCopy(command, $"{table.Tables.Count} tables");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, $"{table.Tables.Count} tables");
         }
 
         return table;
@@ -62,7 +62,7 @@ internal class MySqlFallbackBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutingBulkCopy(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         using (var reader = command.ExecuteReader())
@@ -72,7 +72,7 @@ internal class MySqlFallbackBulkCopyProvider : MySqlBulkProcessor
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutedBulkCopy(command, $"{table.Rows.Count} rows");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, $"{table.Rows.Count} rows");
         }
 
         return table;
@@ -85,14 +85,14 @@ internal class MySqlFallbackBulkCopyProvider : MySqlBulkProcessor
     {
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutingBulkCopy(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         var result = command.ExecuteNonQuery();
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.Log_AddLogExecutedBulkCopy(command, result.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, result.ToString());
         }
 
         return result;

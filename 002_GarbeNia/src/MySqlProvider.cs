@@ -1,3 +1,4 @@
+using GarbeNia;
 using System.Collections.Generic;
 using System.Data.Common;
 using GarbeNia.Internal.InformationSchema;
@@ -13,7 +14,7 @@ internal class MySqlProvider : MySqlSchemaProvider
 
     internal override Table GetInformationSchemaTable()
     {
-        Table toReturn = new() { Name = Operation.context.TableName };
+        Table toReturn = new() { Name = Operation.context.DestinationTableName };
 
         using ConnectionInitializer wrapper = new(Operation);
 
@@ -37,13 +38,13 @@ internal class MySqlProvider : MySqlSchemaProvider
             + "."
             + connection.Database
             + "."
-            + Operation.context.TableName;
+            + Operation.context.DestinationTableName;
     }
 
     internal static bool HasUnknownDbType(ColumnMapping2 column)
     {
         // A column with no Column object never counts as unknown.
-        return column.Column != null && (int)column.Column.DbType == 255;
+        return column.DestinationColumn != null && (int)column.DestinationColumn.DbType == 255;
     }
 
     internal override BulkOperationExecutor2 Context => bulkCopyProvider;

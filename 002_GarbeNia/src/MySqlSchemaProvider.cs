@@ -64,9 +64,9 @@ internal class MySqlSchemaProvider : BulkTableProvider
             throw new Exception(string.Format(ExceptionMessage.Type_NotSupported, name, "MySQL"));
     }
 
-    internal override Table LoadTable()
+    internal override Table GetInformationSchemaTable()
     {
-        Table table = new Table { Name = Operation.Options.DestinationTableName };
+        Table table = new Table { Name = Operation.context.DestinationTableName };
 
         using (ProviderConnectionOpener manager = new ProviderConnectionOpener(Operation))
         {
@@ -87,7 +87,7 @@ internal class MySqlSchemaProvider : BulkTableProvider
             {
                 command.Transaction = Operation.Transaction;
                 // LIMIT 0 returns no rows, so the reader yields only column metadata.
-                command.CommandText = "SELECT * FROM " + Operation.Options.DestinationTableName + " LIMIT 0";
+                command.CommandText = "SELECT * FROM " + Operation.context.DestinationTableName + " LIMIT 0";
 
                 // KeyInfo is requested so that the schema table fills IsKey and IsAutoIncrement.
                 using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
@@ -143,7 +143,7 @@ AND table_name = @tableName
                 string schemaName;
                 // Only a one-dot name is split into schema and table. "db.orders" gives schema db
                 // and table orders, and a name with more dots is used whole as the table name.
-                string[] splits = Operation.Options.DestinationTableName.Split('.');
+                string[] splits = Operation.context.DestinationTableName.Split('.');
                 if (splits.Length == 2)
                 {
                     // Backticks are stripped because INFORMATION_SCHEMA stores bare names, so
@@ -153,7 +153,7 @@ AND table_name = @tableName
                 }
                 else
                 {
-                    tableName = Operation.Options.DestinationTableName.Replace("`", "");
+                    tableName = Operation.context.DestinationTableName.Replace("`", "");
                     // With no schema part, the connection's current database stands in as
                     // table_schema.
                     schemaName = manager.Connection.Database.Replace("`", "");
@@ -223,12 +223,12 @@ AND table_name = @tableName
         // ColumnDuplicateName.
         foreach (var item in table.Columns)
         {
-            table.ColumnsDicByName.Add(item.Name, item);
+            table.ColumnsByName.Add(item.Name, item);
 
-            if (table.ColumnsDicByNameInsensitive.ContainsKey(item.Name))
-                table.ColumnDuplicateName.Add(item.Name);
+            if (table.ColumnsByNameIgnoreCase.ContainsKey(item.Name))
+                table.DuplicateColumnNames.Add(item.Name);
             else
-                table.ColumnsDicByNameInsensitive.Add(item.Name, item);
+                table.ColumnsByNameIgnoreCase.Add(item.Name, item);
         }
     }
 
@@ -243,7 +243,7 @@ AND table_name = @tableName
         {
             DbConnection c = manager.Connection;
             // The connection is opened only to read DataSource and Database for the key.
-            cacheKey = GetType().FullName + ";" + c.DataSource + "." + c.Database + "." + Operation.Options.DestinationTableName;
+            cacheKey = GetType().FullName + ";" + c.DataSource + "." + c.Database + "." + Operation.context.DestinationTableName;
         }
         return cacheKey;
     }

@@ -27,7 +27,7 @@ internal class NonQueryExecutor : OracleBulkOperationProvider2
         // Profiling starts and stops only when stopwatch timing is on, so untimed runs pay no
         // logging cost.
         if (bulkOperation.ShouldUseStopwatchTiming()) {
-            bulkOperation.StartCommandExecutionProfiling(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         int result = 0;
@@ -75,7 +75,7 @@ internal class NonQueryExecutor : OracleBulkOperationProvider2
         }
 
         if (bulkOperation.ShouldUseStopwatchTiming()) {
-            bulkOperation.StopCommandExecutionProfiling(command, result.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, result.ToString());
         }
 
         return result;

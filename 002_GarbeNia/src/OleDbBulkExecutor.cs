@@ -41,7 +41,7 @@ internal class OleDbBulkExecutor : BulkOperationProvider
             DataSet dataSet = new DataSet();
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationExecuting(command);
+                op.Log_AddLogExecutingSqlCommand(command);
 
             // The type is matched by name, so a plain SqlCommand uses the SqlClient adapter
             // directly without any profiling layer.
@@ -76,7 +76,7 @@ internal class OleDbBulkExecutor : BulkOperationProvider
                 return SchemaLoader.RetryOnTransientError<DataTable>(op, retryAttempt, ex, retry => FetchDataTable(command, op, retry));
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationError(ex);
+                op.Log_AddLogExecutedSqlCommandException(ex);
 
             // Rethrows with the original stack trace preserved.
             throw;
@@ -94,12 +94,12 @@ internal class OleDbBulkExecutor : BulkOperationProvider
         try
         {
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationExecuting(command);
+                op.Log_AddLogExecutingSqlCommand(command);
 
             var rowsAffected = command.ExecuteNonQuery();
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationExecuted(command, rowsAffected.ToString());
+                op.Log_AddLogExecutedSqlCommand(command, rowsAffected.ToString());
 
             return rowsAffected;
         }
@@ -110,7 +110,7 @@ internal class OleDbBulkExecutor : BulkOperationProvider
                 return SchemaLoader.RetryOnTransientError<int>(op, retryAttempt, ex, retry => ExecuteCommandWithRetry(command, op, retry));
 
             if (op.ShouldUseStopwatchTiming())
-                op.InvokeBulkOperationError(ex);
+                op.Log_AddLogExecutedSqlCommandException(ex);
 
             throw;
         }

@@ -22,7 +22,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetDeleteOutputText(bulkOperation, command);
-        DataTable local = FillTable(command, bulkOperation.grx, 0);
+        DataTable local = FillTable(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
         return local;
     }
@@ -30,13 +30,13 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     public void ExecuteCommandText(OperationContext bulkOperation, DbCommand command, string tableName)
     {
         SqlHelper.SetDropTempTableText(bulkOperation, command, tableName);
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
     }
 
     public void ExecuteCommandTextFallback(OperationContext bulkOperation, DbCommand command, string tableName)
     {
         SqlHelper.SetTruncateTempTableText(bulkOperation, command, tableName);
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
     }
 
     public void PrepareAndExecute(OperationContext bulkOperation, DbCommand command)
@@ -48,14 +48,14 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         command.ExecuteNonQuery();
         // Registers the identity table only after it was created, so OnActionFailed truncates and
         // drops only tables that exist.
-        bulkOperation.gsc.Value.Add(bulkOperation.jrl);
+        bulkOperation.ConcurrencyErrors.Value.Add(bulkOperation.IdentityTableName);
     }
 
     public DataTable SelectRowsAfterPrepare(OperationContext bulkOperation, DbCommand command)
     {
         command = CloneCommand(command);
         SqlHelper.SetSelectInsertedIdentityText(bulkOperation, command);
-        return FillTable(command, bulkOperation.grx, 0);
+        return FillTable(command, bulkOperation.BulkOperation, 0);
     }
 
     public void ExecuteSequenceSetup(OperationContext bulkOperation, DbCommand command)
@@ -76,7 +76,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetInsertNotExistsText(bulkOperation, command);
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
     }
 
@@ -84,7 +84,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetInsertAllNotExistsText(bulkOperation, command);
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
     }
 
@@ -92,7 +92,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetSelectOutputUnionText(bulkOperation, command);
-        DataTable dtGeneratedAlwaysAs = FillTable(command, bulkOperation.grx, 0);
+        DataTable dtGeneratedAlwaysAs = FillTable(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
         return dtGeneratedAlwaysAs;
     }
@@ -101,7 +101,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetTruncateTempText(bulkOperation, command);
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
     }
 
@@ -109,7 +109,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetSelectUpdatedInsertedText(bulkOperation, command);
-        DataTable dtSource = FillTable(command, bulkOperation.grx, 0);
+        DataTable dtSource = FillTable(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
         return dtSource;
     }
@@ -118,7 +118,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     {
         string originalCommandText = command.CommandText;
         SqlHelper.SetSelectUpdatedDeletedText(bulkOperation, command);
-        DataTable local = FillTable(command, bulkOperation.grx, 0);
+        DataTable local = FillTable(command, bulkOperation.BulkOperation, 0);
         command.CommandText = originalCommandText;
         return local;
     }
@@ -132,7 +132,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// </summary>
     public void PauseBetweenBatches(OperationContext context, BulkOperation bulkOperation)
     {
-        System.Threading.Thread.Sleep(bulkOperation.BatchDelay);
+        System.Threading.Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -147,15 +147,15 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
             // Counted before the action is checked, so a row with any other action still adds to
             // the total.
-            bulkOperation.dga(BulkOperation.nn.RowsAffected, 1);
+            bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
 
             if (dataRow["ZZZ_action"].ToString() == "INSERT")
             {
-                bulkOperation.dga(BulkOperation.nn.RowsAffectedInserted, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
                 ae = new AuditEntry()
                 {
-                    TableName = bulkOperation.context.jtf,
+                    TableName = bulkOperation.context.DestinationTableName,
                     Date = System.DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
@@ -163,52 +163,52 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
                 // Insert entries use the hdt mappings. Update and delete entries use hds. The
                 // column names come from the mapping name plus the "_zzzinserted" or "_zzzdeleted"
                 // suffix.
-                foreach (ColumnMapping2 bm in bulkOperation.context.hdt)
+                foreach (ColumnMapping2 bm in bulkOperation.context.InsertedOutputColumns)
                 {
-                    var value = dataRow[bm.hcr + "_zzzinserted"];
-                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.hcr, NewValue = value });
+                    var value = dataRow[bm.Name + "_zzzinserted"];
+                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.Name, NewValue = value });
                 }
             }
             else
             if (dataRow["ZZZ_action"].ToString() == "UPDATE")
             {
-                bulkOperation.dga(BulkOperation.nn.RowsAffectedUpdated, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 
                 ae = new AuditEntry()
                 {
-                    TableName = bulkOperation.context.jtf,
+                    TableName = bulkOperation.context.DestinationTableName,
                     Date = System.DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
                 };
-                foreach (ColumnMapping2 bm in bulkOperation.context.hds)
+                foreach (ColumnMapping2 bm in bulkOperation.context.DeletedOutputColumns)
                 {
-                    var oldValue = dataRow[bm.hcr + "_zzzdeleted"];
-                    var newValue = dataRow[bm.hcr + "_zzzinserted"];
-                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.hcr, OldValue = oldValue, NewValue = newValue });
+                    var oldValue = dataRow[bm.Name + "_zzzdeleted"];
+                    var newValue = dataRow[bm.Name + "_zzzinserted"];
+                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.Name, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else
             if (dataRow["ZZZ_action"].ToString() == "DELETE")
             {
-                bulkOperation.dga(BulkOperation.nn.RowsAffectedDeleted, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
 
                 ae = new AuditEntry()
                 {
-                    TableName = bulkOperation.context.jtf,
+                    TableName = bulkOperation.context.DestinationTableName,
                     Date = System.DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>()
                 };
-                foreach (ColumnMapping2 bm in bulkOperation.context.hds)
+                foreach (ColumnMapping2 bm in bulkOperation.context.DeletedOutputColumns)
                 {
-                    var value = dataRow[bm.hcr + "_zzzdeleted"];
-                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.hcr, OldValue = value });
+                    var value = dataRow[bm.Name + "_zzzdeleted"];
+                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.Name, OldValue = value });
                 }
             }
 
-            if (bulkOperation.cjx)
-                bulkOperation.cuo.Add(ae);
+            if (bulkOperation.UseAudit)
+                bulkOperation.AuditBag.Add(ae);
         }
     }
 
@@ -268,54 +268,54 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
             DataRow second = data.Second;
             AuditEntry ae = null;
 
-            bulkOperation.dga(BulkOperation.nn.RowsAffected, 1);
+            bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
 
             if (first["ZZZ_action"].ToString() == "INSERT")
             {
-                bulkOperation.dga(BulkOperation.nn.RowsAffectedInserted, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
                 ae = new AuditEntry()
                 {
-                    TableName = bulkOperation.context.jtf,
+                    TableName = bulkOperation.context.DestinationTableName,
                     Date = System.DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
                 };
-                foreach (ColumnMapping2 bm in bulkOperation.context.hdt)
+                foreach (ColumnMapping2 bm in bulkOperation.context.InsertedOutputColumns)
                 {
-                    var value = first[bm.hcr + "_zzzinserted"];
-                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.hcr, NewValue = value });
+                    var value = first[bm.Name + "_zzzinserted"];
+                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.Name, NewValue = value });
                 }
             }
             else
             if (first["ZZZ_action"].ToString() == "UPDATE")
             {
-                bulkOperation.dga(BulkOperation.nn.RowsAffectedUpdated, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 
                 ae = new AuditEntry()
                 {
-                    TableName = bulkOperation.context.jtf,
+                    TableName = bulkOperation.context.DestinationTableName,
                     Date = System.DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
                 };
-                foreach (ColumnMapping2 bm in bulkOperation.context.hds)
+                foreach (ColumnMapping2 bm in bulkOperation.context.DeletedOutputColumns)
                 {
-                    var oldValue = first[bm.hcr + "_zzzdeleted"];
+                    var oldValue = first[bm.Name + "_zzzdeleted"];
                     // The old value comes from First and the new value from Second.
-                    var newValue = second[bm.hcr + "_zzzinserted"];
-                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.hcr, OldValue = oldValue, NewValue = newValue });
+                    var newValue = second[bm.Name + "_zzzinserted"];
+                    ae.Values.Add(new AuditEntryItem { ColumnName = bm.Name, OldValue = oldValue, NewValue = newValue });
                 }
             }
 
-            if (bulkOperation.cjx)
-                bulkOperation.cuo.Add(ae);
+            if (bulkOperation.UseAudit)
+                bulkOperation.AuditBag.Add(ae);
         }
     }
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext bulkOperation)
     {
-        return new DefaultConnectionOpener(bulkOperation.grx);
+        return new DefaultConnectionOpener(bulkOperation.BulkOperation);
     }
 
     /// <summary>
@@ -333,16 +333,16 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public virtual void BulkCopy(OperationContext bulkOperation)
     {
-        BulkCopy(bulkOperation, bulkOperation.gry.Connection, bulkOperation.gsj);
+        BulkCopy(bulkOperation, bulkOperation.ConnectionScope.Connection, bulkOperation.Transaction);
     }
 
     public virtual void BulkCopy(OperationContext bulkOperation, DbConnection connection, DbTransaction transaction)
     {
-        BulkOperation o = bulkOperation.grx; // clearer code
+        BulkOperation o = bulkOperation.BulkOperation; // clearer code
 
         if (connection == null)
-            connection = bulkOperation.gry.Connection;
-        BulkCopyFactory.CreateOracleBulkCopy(connection, o.context.jtf, o.context.heg.ToArray(), bulkOperation.gru, bulkOperation);
+            connection = bulkOperation.ConnectionScope.Connection;
+        BulkCopyFactory.CreateOracleBulkCopy(connection, o.context.DestinationTableName, o.context.InsertColumns.ToArray(), bulkOperation.Source, bulkOperation);
     }
 
     /// <summary>
@@ -356,14 +356,14 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         {
             DataTable dt = new DataTable();
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.dfq(command);
+                bulkOperation.Log_AddLogExecutingSqlCommand(command);
             using (DbDataAdapter adapter = ProviderAdapterFactory.CreateOracleAdapter())
             {
                 adapter.SelectCommand = command;
                 adapter.Fill(dt);
             }
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.dfr(command, dt.Rows.Count + " rows");
+                bulkOperation.Log_AddLogExecutedSqlCommand(command, dt.Rows.Count + " rows");
             return dt;
         }
         catch (DbException ex)
@@ -372,7 +372,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
                 return SchemaLoader.RetryOnTransientError<DataTable>(bulkOperation, depth, ex, retryDepth => FillTable(command, bulkOperation, retryDepth));
 
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.dft(ex);
+                bulkOperation.Log_AddLogExecutedSqlCommandException(ex);
             throw;
         }
     }
@@ -383,16 +383,16 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     public virtual int ExecuteCounted(DbCommand command, BulkOperation bulkOperation, int depth = 0)
     {
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.dfq(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         int result = command.ExecuteNonQuery();
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.dfr(command, result.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, result.ToString());
         return result;
     }
 
     public virtual void BulkDelete(OperationContext bulkOperation)
     {
-        BulkDelete(bulkOperation, bulkOperation.gry.Connection, bulkOperation.gsj, 0);
+        BulkDelete(bulkOperation, bulkOperation.ConnectionScope.Connection, bulkOperation.Transaction, 0);
     }
 
     /// <summary>
@@ -401,12 +401,12 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// </summary>
     public virtual bool BulkDelete(OperationContext bulkOperation, DbConnection connection, DbTransaction transaction, int depth = 0)
     {
-        BulkOperation o = bulkOperation.grx; // clearer code
-        List<ColumnMapping2> maps = o.ActionType == BulkOperationActionType.Delete ? o.context.hfc : o.context.hfb;
+        BulkOperation o = bulkOperation.BulkOperation; // clearer code
+        List<ColumnMapping2> maps = o.ActionType == BulkOperationActionType.Delete ? o.context.PrimaryKeyColumns : o.context.StagingColumns;
 
         if (connection == null)
-            connection = bulkOperation.gry.Connection;
-        BulkCopyFactory.CreateOracleBulkCopy(connection, bulkOperation.gsi, maps.ToArray(), bulkOperation.gru, bulkOperation);
+            connection = bulkOperation.ConnectionScope.Connection;
+        BulkCopyFactory.CreateOracleBulkCopy(connection, bulkOperation.TemporaryTableName, maps.ToArray(), bulkOperation.Source, bulkOperation);
         return true;
     }
 
@@ -416,14 +416,14 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// </summary>
     internal void WriteSequenceValues(OperationContext bulkOperation, DataTable dt)
     {
-        BulkOperation bo = bulkOperation.grx; // clearer code
+        BulkOperation bo = bulkOperation.BulkOperation; // clearer code
         foreach (DataRow dr in dt.Rows)
         {
             int index = System.Convert.ToInt32(dr["ZZZ_INDEX"]);
-            foreach (ColumnMapping2 bm in bo.context.hej)
+            foreach (ColumnMapping2 bm in bo.context.OutputMappings)
             {
-                object newValue = dr[bm.hcr + "_zzzinserted"];
-                bulkOperation.gru.SetValue(index, bm.hcy, newValue);
+                object newValue = dr[bm.Name + "_zzzinserted"];
+                bulkOperation.Source.SetValue(index, bm.Accessor, newValue);
             }
         }
     }
@@ -438,25 +438,25 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         SqlHelper.SetDeleteCommandText(bulkOperation, command);
     }
 
-    public override void __nc52c5cb159fd21bc7eede5ba(OperationContext bulkOperation, DbCommand command)
+    public override void BindDeleteParameters(OperationContext bulkOperation, DbCommand command)
     {
         SqlHelper.ApplyDelete(bulkOperation, command);
     }
 
     public override void OnDeleteResult(OperationContext bulkOperation, DataTable dt)
     {
-        if (bulkOperation.grx.context.hfq)
+        if (bulkOperation.BulkOperation.context.HasCustomKey)
         {
-            bulkOperation.gsf = dt;
+            bulkOperation.ResultTable = dt;
         }
 
-        if (bulkOperation.grx.jqi)
+        if (bulkOperation.BulkOperation.UseRowsAffected)
         {
-            WriteAuditEntries(bulkOperation.grx, dt);
+            WriteAuditEntries(bulkOperation.BulkOperation, dt);
         }
 
         // No values are written back for a plain delete, since nothing was generated.
-        if (bulkOperation.grx.context.hej.Count > 0 && bulkOperation.grx.ActionType != BulkOperationActionType.Delete)
+        if (bulkOperation.BulkOperation.context.OutputMappings.Count > 0 && bulkOperation.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             WriteSequenceValues(bulkOperation, dt);
         }
@@ -467,15 +467,15 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// </summary>
     public override void AfterDeleteCommand(OperationContext bulkOperation, DbCommand command)
     {
-        if (bulkOperation.grx.jqi || bulkOperation.grx.context.hfq)
+        if (bulkOperation.BulkOperation.UseRowsAffected || bulkOperation.BulkOperation.context.HasCustomKey)
         {
             DataTable dt = SelectRowsPreservingText(bulkOperation, command);
-            ExecuteCounted(command, bulkOperation.grx, 0);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
             OnDeleteResult(bulkOperation, dt);
             return;
         }
 
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
     }
 
     public override void OnActionFailed(OperationContext bulkOperation)
@@ -485,10 +485,10 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         using (DisposableConnectionBase connection = CreateSessionContext(bulkOperation))
         using (DbCommand command = connection.Connection.CreateCommand())
         {
-            command.CommandTimeout = bulkOperation.grx.context.hdw;
-            command.Transaction = bulkOperation.gsj;
+            command.CommandTimeout = bulkOperation.BulkOperation.context.CommandTimeout;
+            command.Transaction = bulkOperation.Transaction;
 
-            foreach (string tableName in bulkOperation.gsc.Value)
+            foreach (string tableName in bulkOperation.ConcurrencyErrors.Value)
             {
                 // Each table is handled on its own, so an error on one table does not stop the
                 // cleanup of the rest. The original failure is the one that reaches the caller.
@@ -505,7 +505,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         }
     }
 
-    public override void __nff8c0dca41cfb35f2bafe21d(OperationContext bulkOperation, DbCommand command)
+    public override void PrepareInsertCommand(OperationContext bulkOperation, DbCommand command)
     {
         SqlHelper.SetInsertCommandText(bulkOperation, command);
     }
@@ -517,12 +517,12 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public override void OnInsertResult(OperationContext bulkOperation, DataTable dt)
     {
-        if (bulkOperation.grx.jqi)
+        if (bulkOperation.BulkOperation.UseRowsAffected)
         {
-            WriteAuditEntries(bulkOperation.grx, dt);
+            WriteAuditEntries(bulkOperation.BulkOperation, dt);
         }
 
-        if (bulkOperation.grx.context.hej.Count > 0 && bulkOperation.grx.ActionType != BulkOperationActionType.Delete)
+        if (bulkOperation.BulkOperation.context.OutputMappings.Count > 0 && bulkOperation.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             WriteSequenceValues(bulkOperation, dt);
         }
@@ -536,19 +536,19 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// </summary>
     public override void AfterInsertCommand(OperationContext bulkOperation, DbCommand command)
     {
-        bool hasOutput = bulkOperation.grx.jqi || bulkOperation.grx.context.hej.Count > 0;
-        if (!string.IsNullOrEmpty(bulkOperation.grx.context.hfr.hox) && hasOutput)
+        bool hasOutput = bulkOperation.BulkOperation.UseRowsAffected || bulkOperation.BulkOperation.context.OutputMappings.Count > 0;
+        if (!string.IsNullOrEmpty(bulkOperation.BulkOperation.context.DestinationTable.IdentitySequenceName) && hasOutput)
         {
-            if (!bulkOperation.grx.UseOracleGlobalSequenceIndexTable)
+            if (!bulkOperation.BulkOperation.UseOracleGlobalSequenceIndexTable)
                 PrepareAndExecute(bulkOperation, command);
 
-            ExecuteCounted(command, bulkOperation.grx, 0);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
 
             DataTable dt = SelectRowsAfterPrepare(bulkOperation, command);
 
             // A global table is kept and only truncated, so later batches can reuse it. A
             // per-batch table is dropped.
-            if (bulkOperation.grx.UseOracleGlobalSequenceIndexTable)
+            if (bulkOperation.BulkOperation.UseOracleGlobalSequenceIndexTable)
                 ExecuteSequenceSetup(bulkOperation, command);
             else
                 ExecuteBatchSetup(bulkOperation, command);
@@ -561,13 +561,13 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         // OnInsertResult then records no audit entries and writes no values.
         if (hasOutput)
         {
-            ExecuteCounted(command, bulkOperation.grx, 0);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
             DataTable dt = new DataTable();
             OnInsertResult(bulkOperation, dt);
             return;
         }
 
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
     }
 
     public override void PrepareMergeCommand(OperationContext bulkOperation, DbCommand command)
@@ -582,21 +582,21 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public void FillAuditTables(OperationContext bulkOperation, DataTable existing, DataTable inserted)
     {
-        if (bulkOperation.grx.context.hfq)
+        if (bulkOperation.BulkOperation.context.HasCustomKey)
         {
-            bulkOperation.gsf = inserted;
+            bulkOperation.ResultTable = inserted;
         }
 
-        if (bulkOperation.grx.jqi)
+        if (bulkOperation.BulkOperation.UseRowsAffected)
         {
             var ds = new DataSet();
             ds.Tables.Add(existing);
             ds.Tables.Add(inserted);
 
-            PairRowsByIndex(bulkOperation.grx, ds);
+            PairRowsByIndex(bulkOperation.BulkOperation, ds);
         }
 
-        if (bulkOperation.grx.context.hej.Count > 0)
+        if (bulkOperation.BulkOperation.context.OutputMappings.Count > 0)
         {
             WriteSequenceValues(bulkOperation, inserted);
         }
@@ -606,28 +606,28 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// Merge with output. The old values are read before the merge runs, because once the merge has
     /// run they would be overwritten. The inserted and updated rows are read afterwards.
     /// </summary>
-    public override void __neac246d156cce3167223053c(OperationContext bulkOperation, DbCommand command)
+    public override void AfterMergeCommand(OperationContext bulkOperation, DbCommand command)
     {
         DataTable dtOutput = null;
-        bool hasOutput = bulkOperation.grx.jqi || bulkOperation.grx.context.hej.Count > 0;
-        if (!string.IsNullOrEmpty(bulkOperation.grx.context.hfr.hox) && hasOutput)
+        bool hasOutput = bulkOperation.BulkOperation.UseRowsAffected || bulkOperation.BulkOperation.context.OutputMappings.Count > 0;
+        if (!string.IsNullOrEmpty(bulkOperation.BulkOperation.context.DestinationTable.IdentitySequenceName) && hasOutput)
         {
-            if (!bulkOperation.grx.UseOracleGlobalSequenceIndexTable)
+            if (!bulkOperation.BulkOperation.UseOracleGlobalSequenceIndexTable)
                 PrepareAndExecute(bulkOperation, command);
 
             DataTable dtSource = new DataTable();
             // Old values are needed only for audit. Without audit, an empty table is passed on.
-            if (bulkOperation.grx.jqi)
+            if (bulkOperation.BulkOperation.UseRowsAffected)
                 dtSource = SelectIndexedRows(bulkOperation, command);
 
-            ExecuteCounted(command, bulkOperation.grx, 0);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
 
             // Inserts the missing rows and then selects the union of the output. Both helpers put
             // the text of the main command back.
             ExecuteRestoringText(bulkOperation, command);
             dtOutput = SelectRowsKeepingText(bulkOperation, command);
 
-            if (bulkOperation.grx.UseOracleGlobalSequenceIndexTable)
+            if (bulkOperation.BulkOperation.UseOracleGlobalSequenceIndexTable)
                 ExecuteSequenceSetup(bulkOperation, command);
             else
                 ExecuteBatchSetup(bulkOperation, command);
@@ -638,12 +638,12 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
         if (hasOutput)
         {
-            ExecuteCounted(command, bulkOperation.grx, 0);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
             return;
         }
 
         // Without output, the merge is followed by an insert of the rows that do not exist yet.
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
         ApplyTextAndRestore(bulkOperation, command);
     }
 
@@ -673,17 +673,17 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public override DbCommand BuildInsertCommand(OperationContext bulkOperation, DbCommand command)
     {
-        command.Transaction = bulkOperation.gsj;
-        command.CommandTimeout = bulkOperation.grx.context.hdw;
+        command.Transaction = bulkOperation.Transaction;
+        command.CommandTimeout = bulkOperation.BulkOperation.context.CommandTimeout;
         SqlHelper.SetCreateTempTableText(bulkOperation, command);
         return command;
     }
 
     public override DbCommand BuildInsertCommand(OperationContext bulkOperation)
     {
-        DbCommand command = bulkOperation.gry.Connection.CreateCommand();
-        command.Transaction = bulkOperation.gsj;
-        command.CommandTimeout = bulkOperation.grx.context.hdw;
+        DbCommand command = bulkOperation.ConnectionScope.Connection.CreateCommand();
+        command.Transaction = bulkOperation.Transaction;
+        command.CommandTimeout = bulkOperation.BulkOperation.context.CommandTimeout;
         return BuildInsertCommand(bulkOperation, command);
     }
 
@@ -691,13 +691,13 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// The temporary table is added to gsc only after it was created, so failure cleanup never
     /// tries to drop a table that does not exist.
     /// </summary>
-    public override void __n7097acaff887f30a1ada2cdc(OperationContext bulkOperation)
+    public override void OnInsertAction(OperationContext bulkOperation)
     {
         DbCommand command = BuildInsertCommand(bulkOperation);
         try
         {
-            ExecuteCounted(command, bulkOperation.grx, 0);
-            bulkOperation.gsc.Value.Add(bulkOperation.gsi);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
+            bulkOperation.ConcurrencyErrors.Value.Add(bulkOperation.TemporaryTableName);
         }
         finally
         {
@@ -707,17 +707,17 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public override DbCommand BuildMergeCommand(OperationContext bulkOperation, DbCommand command)
     {
-        command.Transaction = bulkOperation.gsj;
-        command.CommandTimeout = bulkOperation.grx.context.hdw;
+        command.Transaction = bulkOperation.Transaction;
+        command.CommandTimeout = bulkOperation.BulkOperation.context.CommandTimeout;
         SqlHelper.AppendDropTempTableText(bulkOperation, command);
         return command;
     }
 
     public override DbCommand BuildMergeCommand(OperationContext bulkOperation)
     {
-        DbCommand command = bulkOperation.gry.Connection.CreateCommand();
-        command.Transaction = bulkOperation.gsj;
-        command.CommandTimeout = bulkOperation.grx.context.hdw;
+        DbCommand command = bulkOperation.ConnectionScope.Connection.CreateCommand();
+        command.Transaction = bulkOperation.Transaction;
+        command.CommandTimeout = bulkOperation.BulkOperation.context.CommandTimeout;
         return BuildMergeCommand(bulkOperation, command);
     }
 
@@ -725,14 +725,14 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// Truncates and then drops the temporary table. It is removed from gsc only after both
     /// succeeded. If either step fails, the table stays listed, and OnActionFailed tries again.
     /// </summary>
-    public override void __nb50c70715eb4c08cb9cacfe3(OperationContext bulkOperation)
+    public override void OnMergeAction(OperationContext bulkOperation)
     {
         DbCommand command = BuildMergeCommand(bulkOperation);
         try
         {
             RestoreCommandText(bulkOperation, command);
-            ExecuteCounted(command, bulkOperation.grx, 0);
-            bulkOperation.gsc.Value.Remove(bulkOperation.gsi);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
+            bulkOperation.ConcurrencyErrors.Value.Remove(bulkOperation.TemporaryTableName);
         }
         finally
         {
@@ -757,21 +757,21 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
 
     public void FillAuditTablesWithRetry(OperationContext bulkOperation, DataTable existing, DataTable inserted)
     {
-        if (bulkOperation.grx.context.hfq)
+        if (bulkOperation.BulkOperation.context.HasCustomKey)
         {
-            bulkOperation.gsf = inserted;
+            bulkOperation.ResultTable = inserted;
         }
 
-        if (bulkOperation.grx.jqi)
+        if (bulkOperation.BulkOperation.UseRowsAffected)
         {
             var ds = new DataSet();
             ds.Tables.Add(existing);
             ds.Tables.Add(inserted);
 
-            PairRowsByIndex(bulkOperation.grx, ds);
+            PairRowsByIndex(bulkOperation.BulkOperation, ds);
         }
 
-        if (bulkOperation.grx.context.hej.Count > 0 && bulkOperation.grx.ActionType != BulkOperationActionType.Delete)
+        if (bulkOperation.BulkOperation.context.OutputMappings.Count > 0 && bulkOperation.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             WriteSequenceValues(bulkOperation, inserted);
         }
@@ -783,20 +783,20 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
     /// </summary>
     public override void AfterUpdateCommand(OperationContext bulkOperation, DbCommand command)
     {
-        if (bulkOperation.grx.jqi || bulkOperation.grx.context.hej.Count > 0)
+        if (bulkOperation.BulkOperation.UseRowsAffected || bulkOperation.BulkOperation.context.OutputMappings.Count > 0)
         {
             DataTable dtSource = new DataTable();
-            if (bulkOperation.grx.jqi)
+            if (bulkOperation.BulkOperation.UseRowsAffected)
                 dtSource = SelectIndexedRows(bulkOperation, command);
 
-            ExecuteCounted(command, bulkOperation.grx, 0);
+            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
 
             DataTable dtInserted = SelectSequenceRows(bulkOperation, command);
             FillAuditTablesWithRetry(bulkOperation, dtSource, dtInserted);
             return;
         }
 
-        ExecuteCounted(command, bulkOperation.grx, 0);
+        ExecuteCounted(command, bulkOperation.BulkOperation, 0);
     }
 
     /// <summary>

@@ -63,13 +63,13 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.StartCommandTiming(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         var result = command.ExecuteNonQuery();
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.StopCommandTiming(command, result.ToString());
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, result.ToString());
         }
 
         return result;
@@ -87,10 +87,10 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
                 // ZZZ_INDEX carries the source item's index, so values are written back to the
                 // item that produced the row, whatever the row order.
                 var num = Convert.ToInt32(dataRow["ZZZ_INDEX"]);
-                foreach (var columnMapping in bulkOperation.context.OutputColumns)
+                foreach (var columnMapping in bulkOperation.context.OutputMappings)
                 {
-                    var value = dataRow[columnMapping.SourceName + "_zzzinserted"];
-                    operationContext.DataSource.SetValue(num, columnMapping.Accessor, value);
+                    var value = dataRow[columnMapping.Name + "_zzzinserted"];
+                    operationContext.Source.SetValue(num, columnMapping.Accessor, value);
                 }
             }
         }
@@ -105,9 +105,9 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
     {
         for (var i = operationContext.StartIndex; i <= operationContext.EndIndex; i++)
         {
-            for (var num = 0; num < operationContext.BulkOperation.context.OutputColumns.Count; num++)
+            for (var num = 0; num < operationContext.BulkOperation.context.OutputMappings.Count; num++)
             {
-                var columnMapping = operationContext.BulkOperation.context.OutputColumns[num];
+                var columnMapping = operationContext.BulkOperation.context.OutputMappings[num];
                 // Output parameters are named by their position in OutputColumns, so that order
                 // must match the order used when the command was built.
                 var paramName = BulkHelpers.ParameterPrefix + "ZZZOUTPUT_" + num.ToString();
@@ -117,7 +117,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
                 object value = values[i - operationContext.StartIndex];
                 if (value == null)
                 {
-                    operationContext.DataSource.SetValue(i, columnMapping.Accessor, DBNull.Value);
+                    operationContext.Source.SetValue(i, columnMapping.Accessor, DBNull.Value);
                     continue;
                 }
 
@@ -150,19 +150,19 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
                         }
                     }
 
-                    operationContext.DataSource.SetValue(i, columnMapping.Accessor, value);
+                    operationContext.Source.SetValue(i, columnMapping.Accessor, value);
                     continue;
                 }
 
                 var flag = Convert.ToBoolean(propertyInfo2.GetValue(value, null));
                 if (flag)
                 {
-                    operationContext.DataSource.SetValue(i, columnMapping.Accessor, DBNull.Value);
+                    operationContext.Source.SetValue(i, columnMapping.Accessor, DBNull.Value);
                     continue;
                 }
 
                 var value4 = propertyInfo.GetValue(value, null);
-                operationContext.DataSource.SetValue(i, columnMapping.Accessor, value4);
+                operationContext.Source.SetValue(i, columnMapping.Accessor, value4);
             }
         }
     }
@@ -180,8 +180,8 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
     public override void AfterDeleteCommand(OperationContext operationContext, DbCommand command)
     {
         var nbRow = ExecuteWithArrayBind(command, operationContext.BulkOperation);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffected, nbRow);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffectedDeleted, nbRow);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, nbRow);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, nbRow);
     }
 
     public override void PrepareInsertCommand(OperationContext operationContext, DbCommand command)
@@ -196,7 +196,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public void ReadOutputIfAny(OperationContext operationContext, DbCommand command)
     {
-        if (operationContext.BulkOperation.context.OutputColumns.Count <= 0 || operationContext.BulkOperation.ActionType == BulkOperationActionType.Delete)
+        if (operationContext.BulkOperation.context.OutputMappings.Count <= 0 || operationContext.BulkOperation.ActionType == BulkOperationActionType.Delete)
         {
             return;
         }
@@ -214,10 +214,10 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
         // Outputs are read only after execution, because the provider fills output arrays during
         // ExecuteNonQuery.
-        var isIdentity = operationContext.BulkOperation.IsIdentity || operationContext.BulkOperation.context.OutputColumns.Count > 0;
+        var isIdentity = operationContext.BulkOperation.IsIdentity || operationContext.BulkOperation.context.OutputMappings.Count > 0;
         var nbRow = ExecuteWithArrayBind(command, operationContext.BulkOperation);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffected, nbRow);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffectedInserted, nbRow);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, nbRow);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, nbRow);
         if (isIdentity)
         {
             ReadOutputIfAny(operationContext, command);
@@ -234,17 +234,17 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
         var dbCommand = command.Connection.CreateCommand();
         dbCommand.Transaction = command.Transaction;
         var enumerable = operationContext.BulkOperation.context.SourceColumns;
-        var source = enumerable.Where(i => i.SourceName != "ZZZ_INDEX");
+        var source = enumerable.Where(i => i.Name != "ZZZ_INDEX");
         var source2 = source;
         // Every column needs a known database type name to build the temporary table definition.
-        if (source2.Any(i => i.DestinationColumn == null || i.DestinationColumn.DbTypeName == null))
+        if (source2.Any(i => i.DestinationColumn == null || i.DestinationColumn.DataTypeName == null))
         {
             throw new Exception("Oops! One or more columns type is still not supported for the `InsertIfNotExists` options. " + ExceptionMessage.PleaseReportTheIssue39());
         }
 
         var separator = "," + Environment.NewLine;
         var enumerable2 = source;
-        var arg = string.Join(separator, enumerable2.Select(i => "\"" + i.DestinationColumn.Name + "\" " + i.DestinationColumn.DbTypeName));
+        var arg = string.Join(separator, enumerable2.Select(i => "\"" + i.DestinationColumn.Name + "\" " + i.DestinationColumn.DataTypeName));
         // ON COMMIT PRESERVE DEFINITION keeps the table through commits until the explicit DROP at
         // the end.
         dbCommand.CommandText = $"\r\ncreate private temporary table {text} (\r\n{arg}\r\n)\r\nON COMMIT PRESERVE DEFINITION";
@@ -263,15 +263,15 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
         command.CommandText = commandText;
         var insertCommand = command.Connection.CreateCommand();
         insertCommand.Transaction = command.Transaction;
-        var enumerable3 = operationContext.BulkOperation.context.DestinationColumns.Where(i => !i.IsIdentityColumn && (i.Options == null || !i.Options.IgnoreOnInsert));
+        var enumerable3 = operationContext.BulkOperation.context.DestinationColumns.Where(i => !i.IsIdentity && (i.ColumnMapping == null || !i.ColumnMapping.IgnoreOnInsert));
         var includedColumns = string.Join(",", enumerable3.Select(i => i.DestinationName));
         var arg2 = BulkHelpers.BuildPrimaryKeyJoinWithAlias(operationContext, text);
         // Only rows with no primary key match in the destination are copied, so the row counts
         // report just the newly inserted rows.
         insertCommand.CommandText = $"\r\n                INSERT {operationContext.BulkOperation.OracleInsertTableHintSql} INTO {operationContext.BulkOperation.context.DestinationTableName} ({includedColumns})\r\n                SELECT {includedColumns} FROM {text}\r\n                WHERE NOT EXISTS (SELECT {operationContext.BulkOperation.OracleSelectInsertIfNotExistsTableHintSql} 1 FROM {operationContext.BulkOperation.context.DestinationTableName} WHERE {arg2})";
         var num = ExecuteWithArrayBind(insertCommand, operationContext.BulkOperation);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffected, num);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffectedInserted, num);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, num);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, num);
         var dbCommand2 = command.Connection.CreateCommand();
         dbCommand2.Transaction = command.Transaction;
         dbCommand2.CommandText = "DROP TABLE " + text;
@@ -290,7 +290,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public void ReadOutputAfterMerge(OperationContext operationContext, DbCommand command)
     {
-        if (operationContext.BulkOperation.context.OutputColumns.Count <= 0 || operationContext.BulkOperation.ActionType == BulkOperationActionType.Delete)
+        if (operationContext.BulkOperation.context.OutputMappings.Count <= 0 || operationContext.BulkOperation.ActionType == BulkOperationActionType.Delete)
         {
             return;
         }
@@ -301,12 +301,12 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
     public override void AfterMergeCommand(OperationContext operationContext, DbCommand command)
     {
         var bulkOperation = operationContext.BulkOperation;
-        var flag = bulkOperation.IsIdentity || bulkOperation.context.OutputColumns.Count > 0;
+        var flag = bulkOperation.IsIdentity || bulkOperation.context.OutputMappings.Count > 0;
         var nbRow = ExecuteWithArrayBind(command, bulkOperation);
-        bulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffected, nbRow);
+        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, nbRow);
         // The first pass counts only rows matched by the update; inserted rows are counted after
         // the retry.
-        bulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffectedUpdated, nbRow);
+        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, nbRow);
         // Every parameter's full array is saved before parameters are shrunk to the unmatched
         // rows, so the original values can be put back afterwards.
         var array2 = new List<Array>();
@@ -430,8 +430,8 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
             }
 
             nbRow = ExecuteWithArrayBind(command, bulkOperation);
-            bulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffected, nbRow);
-            bulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffectedInserted, nbRow);
+            bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, nbRow);
+            bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, nbRow);
             foreach (var item4 in list5)
             {
                 command.Parameters.Insert(item4.Item1, item4.Item2);
@@ -489,7 +489,7 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public void ReadOutputAfterUpsert(OperationContext operationContext, DbCommand command)
     {
-        if (operationContext.BulkOperation.context.OutputColumns.Count <= 0 || operationContext.BulkOperation.ActionType == BulkOperationActionType.Delete)
+        if (operationContext.BulkOperation.context.OutputMappings.Count <= 0 || operationContext.BulkOperation.ActionType == BulkOperationActionType.Delete)
         {
             return;
         }
@@ -499,10 +499,10 @@ internal class OracleBulkOperationProvider2 : BulkOperationExecutor2
 
     public override void AfterUpdateCommand(OperationContext operationContext, DbCommand command)
     {
-        var flag = operationContext.BulkOperation.IsIdentity || operationContext.BulkOperation.context.OutputColumns.Count > 0;
+        var flag = operationContext.BulkOperation.IsIdentity || operationContext.BulkOperation.context.OutputMappings.Count > 0;
         var nbRow = ExecuteWithArrayBind(command, operationContext.BulkOperation);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffected, nbRow);
-        operationContext.BulkOperation.AddRowsAffected(BulkOperation.RowsAffectedType.RowsAffectedUpdated, nbRow);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, nbRow);
+        operationContext.BulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, nbRow);
         if (flag)
         {
             ReadOutputAfterUpsert(operationContext, command);

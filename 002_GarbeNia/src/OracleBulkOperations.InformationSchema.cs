@@ -65,14 +65,14 @@ internal class OracleSchemaProvider : BulkTableProvider
     {
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.StartStopwatch(command);
+            bulkOperation.Log_AddLogExecutingSqlCommand(command);
         }
 
         var reader = command.ExecuteReader(behavior);
 
         if (bulkOperation.ShouldUseStopwatchTiming())
         {
-            bulkOperation.StopStopwatch(command, "SqlDataReader");
+            bulkOperation.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
         }
 
         return reader;
@@ -109,9 +109,9 @@ internal class OracleSchemaProvider : BulkTableProvider
         return "\"" + name + "\"";
     }
 
-    internal override Table LoadTable()
+    internal override Table GetInformationSchemaTable()
     {
-        return LoadTables(false, Operation.context.TableName);
+        return LoadTables(false, Operation.context.DestinationTableName);
     }
 
     internal string ExtractTableName(string name)
@@ -129,7 +129,7 @@ internal class OracleSchemaProvider : BulkTableProvider
 
     internal override string GetTableName()
     {
-        return BuildTableCacheKey(Operation.context.TableName);
+        return BuildTableCacheKey(Operation.context.DestinationTableName);
     }
 
     internal virtual string BuildTableCacheKey(string tableName)
@@ -210,13 +210,13 @@ internal class OracleSchemaProvider : BulkTableProvider
                 // When two columns share a name, the first one stays in ColumnsByAdjustedName and
                 // the name is recorded as a duplicate. ColumnsByName.Add above throws on a
                 // duplicate name before this point is reached.
-                if (table.Value.ColumnsByAdjustedName.ContainsKey(column.Name))
+                if (table.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    table.Value.ColumnsByAdjustedNameDuplicates.Add(column.Name);
+                    table.Value.DuplicateColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    table.Value.ColumnsByAdjustedName.Add(column.Name, column);
+                    table.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }
             }
 
@@ -225,7 +225,7 @@ internal class OracleSchemaProvider : BulkTableProvider
             if (!Operation.DisableInformationSchemaCache)
             {
                 var key = BuildTableCacheKey(table.Value.Name);
-                InformationSchemaManager._informationSchemaByTable.AddOrUpdate(key, table.Value, (_, _) => table.Value);
+                InformationSchemaManager.Current.AddOrUpdate(key, table.Value, (_, _) => table.Value);
             }
         }
 
@@ -284,27 +284,27 @@ internal class OracleSchemaProvider : BulkTableProvider
 
                     if (oracleType == (int)OracleDbType.BFile)
                     {
-                        column.DbTypeName = "BFILE";
+                        column.DataTypeName = "BFILE";
                     }
                     else if (oracleType == (int)OracleDbType.Blob)
                     {
-                        column.DbTypeName = "BLOB";
+                        column.DataTypeName = "BLOB";
                     }
                     else if (oracleType == (int)OracleDbType.Byte)
                     {
-                        column.DbTypeName = "BYTE";
+                        column.DataTypeName = "BYTE";
                     }
                     else if (oracleType == (int)OracleDbType.Char)
                     {
-                        column.DbTypeName = "CHAR(" + size + ")";
+                        column.DataTypeName = "CHAR(" + size + ")";
                     }
                     else if (oracleType == (int)OracleDbType.Clob)
                     {
-                        column.DbTypeName = "CLOB";
+                        column.DataTypeName = "CLOB";
                     }
                     else if (oracleType == (int)OracleDbType.Date)
                     {
-                        column.DbTypeName = "DATE";
+                        column.DataTypeName = "DATE";
                     }
                     else if (oracleType == (int)OracleDbType.Decimal ||
                         oracleType == (int)OracleDbType.Int16 ||
@@ -316,72 +316,72 @@ internal class OracleSchemaProvider : BulkTableProvider
                         // 10 and scale 2 gives "NUMBER(10,2)".
                         if (!precision.HasValue && scale == 0)
                         {
-                            column.DbTypeName = "NUMBER";
+                            column.DataTypeName = "NUMBER";
                         }
                         else if (!precision.HasValue && !scale.HasValue)
                         {
-                            column.DbTypeName = "NUMBER";
+                            column.DataTypeName = "NUMBER";
                         }
                         else if (precision == 38 && scale == 127)
                         {
-                            column.DbTypeName = "NUMBER";
+                            column.DataTypeName = "NUMBER";
                         }
                         else
                         {
-                            column.DbTypeName = "NUMBER(" + precision + "," + scale + ")";
+                            column.DataTypeName = "NUMBER(" + precision + "," + scale + ")";
                         }
                     }
                     else if (oracleType == (int)OracleDbType.Long)
                     {
-                        column.DbTypeName = "LONG";
+                        column.DataTypeName = "LONG";
                     }
                     else if (oracleType == (int)OracleDbType.LongRaw)
                     {
-                        column.DbTypeName = "LONGRAW";
+                        column.DataTypeName = "LONGRAW";
                     }
                     else if (oracleType == (int)OracleDbType.IntervalDS)
                     {
                         // Interval leading and fractional precisions come from NumericPrecision
                         // and NumericScale. When these are DBNull, the parentheses end up empty.
-                        column.DbTypeName = $"INTERVAL DAY({precision}) TO SECOND({scale})";
+                        column.DataTypeName = $"INTERVAL DAY({precision}) TO SECOND({scale})";
                     }
                     else if (oracleType == (int)OracleDbType.IntervalYM)
                     {
-                        column.DbTypeName = $"INTERVAL YEAR({precision}) TO MONTH";
+                        column.DataTypeName = $"INTERVAL YEAR({precision}) TO MONTH";
                     }
                     else if (oracleType == (int)OracleDbType.NClob)
                     {
-                        column.DbTypeName = "NCLOB";
+                        column.DataTypeName = "NCLOB";
                     }
                     else if (oracleType == (int)OracleDbType.NChar)
                     {
-                        column.DbTypeName = "NCHAR(" + size + ")";
+                        column.DataTypeName = "NCHAR(" + size + ")";
                     }
                     else if (oracleType == (int)OracleDbType.NVarchar2)
                     {
-                        column.DbTypeName = "NVARCHAR2(" + size + ")";
+                        column.DataTypeName = "NVARCHAR2(" + size + ")";
                     }
                     else if (oracleType == (int)OracleDbType.Raw)
                     {
-                        column.DbTypeName = "RAW(" + size + ")";
+                        column.DataTypeName = "RAW(" + size + ")";
                     }
                     else if (oracleType == (int)OracleDbType.TimeStamp)
                     {
                         // Fractional seconds precision is taken from NumericScale, so scale 6
                         // gives "TIMESTAMP(6)".
-                        column.DbTypeName = "TIMESTAMP(" + scale + ")";
+                        column.DataTypeName = "TIMESTAMP(" + scale + ")";
                     }
                     else if (oracleType == (int)OracleDbType.Varchar2)
                     {
-                        column.DbTypeName = "VARCHAR2(" + size + ")";
+                        column.DataTypeName = "VARCHAR2(" + size + ")";
                     }
                     else if (oracleType == (int)OracleDbType.BinaryDouble)
                     {
-                        column.DbTypeName = "BINARY_DOUBLE";
+                        column.DataTypeName = "BINARY_DOUBLE";
                     }
                     else if (oracleType == (int)OracleDbType.BinaryFloat)
                     {
-                        column.DbTypeName = "BINARY_FLOAT";
+                        column.DataTypeName = "BINARY_FLOAT";
                     }
 
 
@@ -389,7 +389,7 @@ internal class OracleSchemaProvider : BulkTableProvider
                     if (column.IsIdentity)
                     {
                         // When there is more than one identity column, the last one read is kept.
-                        table.HasOutputIdentity = column;
+                        table.IdentityColumn = column;
                     }
 
                     // To load PrimaryKeys only.
@@ -411,6 +411,6 @@ internal class OracleSchemaProvider : BulkTableProvider
     private bool HasNotBeenCached(string tableName)
     {
         var key = BuildTableCacheKey(tableName);
-        return !InformationSchemaManager._informationSchemaByTable.ContainsKey(key);
+        return !InformationSchemaManager.Current.ContainsKey(key);
     }
 }

@@ -77,7 +77,7 @@ internal class OracleBulkSqlBuilder {
         // These providers get the command replaced by one from CommandFactory. All parameters
         // below are added to that replacement command.
         if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracle || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt) {
-            command = CommandFactory.HibernatingRhinoCreateOracle(command);
+            command = CommandFactory.GetProviderCommand(command);
         } // if
 
         // ODP.NET's "OracleCommand" class must use "BindByName".
@@ -100,10 +100,10 @@ internal class OracleBulkSqlBuilder {
         foreach (ColumnMapping2 columnMapping in filteredMappings) {
             // This leaves the method, not just the loop, so no mapping after the first "ZZZ_INDEX"
             // mapping gets a parameter.
-            if (columnMapping.ParameterName == "ZZZ_INDEX") { // identity field
+            if (columnMapping.StagingName == "ZZZ_INDEX") { // identity field
                 return;
             } // if
-            var name = columnMapping.ParameterName;
+            var name = columnMapping.StagingName;
             p = command.CreateParameter();
             p.ParameterName = ParameterPrefix + name;
             p.Size = columnMapping.DestinationColumn.Size;
@@ -151,8 +151,8 @@ internal class OracleBulkSqlBuilder {
         // This has to run before the SQL is built, because the join and the value lists read
         // ParameterName. "ZZZ_INDEX" keeps its name so the binding methods can still skip it.
         for (var i = 0; i < bulkOperation.context.ColumnMappings.Count; i++) {
-            if (bulkOperation.context.ColumnMappings[i].ParameterName != "ZZZ_INDEX") {
-                bulkOperation.context.ColumnMappings[i].ParameterName = "P_" + i;
+            if (bulkOperation.context.ColumnMappings[i].StagingName != "ZZZ_INDEX") {
+                bulkOperation.context.ColumnMappings[i].StagingName = "P_" + i;
             } // if
         } // for
 
@@ -174,8 +174,8 @@ internal class OracleBulkSqlBuilder {
         var bulkOperation = operationContext.BulkOperation;
 
         for (var i = 0; i < bulkOperation.context.ColumnMappings.Count; i++) {
-            if (bulkOperation.context.ColumnMappings[i].ParameterName != "ZZZ_INDEX") {
-                bulkOperation.context.ColumnMappings[i].ParameterName = "P_" + i;
+            if (bulkOperation.context.ColumnMappings[i].StagingName != "ZZZ_INDEX") {
+                bulkOperation.context.ColumnMappings[i].StagingName = "P_" + i;
             } // if
         } // for
 
@@ -189,7 +189,7 @@ internal class OracleBulkSqlBuilder {
                 operationString = (hasCallbackInsertSelectOutput ? InsertReturningSqlTemplate : InsertSqlTemplate);
             } else {
                 operationString = (hasCallbackInsertSelectOutput ? InsertDefaultReturningSqlTemplate : InsertDefaultSqlTemplate);
-                var firstInsertColumn = bulkOperation.context.DestinationTable.PrimaryKeyColumn ?? bulkOperation.context.DestinationTable.Columns[0];
+                var firstInsertColumn = bulkOperation.context.DestinationTable.IdentityColumn ?? bulkOperation.context.DestinationTable.Columns[0];
                 operationString = operationString.Replace("@(Model.FirstColumn)", firstInsertColumn.EscapedName);
             } // if
 
@@ -218,8 +218,8 @@ internal class OracleBulkSqlBuilder {
         var bulkOperation = operationContext.BulkOperation;
 
         for (int i = 0; i < bulkOperation.context.ColumnMappings.Count; i++) {
-            if (bulkOperation.context.ColumnMappings[i].ParameterName != "ZZZ_INDEX") {
-                bulkOperation.context.ColumnMappings[i].ParameterName = "P_" + i;
+            if (bulkOperation.context.ColumnMappings[i].StagingName != "ZZZ_INDEX") {
+                bulkOperation.context.ColumnMappings[i].StagingName = "P_" + i;
             } // if
         } // for
 
@@ -259,8 +259,8 @@ internal class OracleBulkSqlBuilder {
         var bulkOperation = operationContext.BulkOperation;
 
         for (int i = 0; i < bulkOperation.context.ColumnMappings.Count; i++) {
-            if (bulkOperation.context.ColumnMappings[i].ParameterName != "ZZZ_INDEX") {
-                bulkOperation.context.ColumnMappings[i].ParameterName = "P_" + i;
+            if (bulkOperation.context.ColumnMappings[i].StagingName != "ZZZ_INDEX") {
+                bulkOperation.context.ColumnMappings[i].StagingName = "P_" + i;
             } // if
         } // for
 
@@ -289,7 +289,7 @@ internal class OracleBulkSqlBuilder {
     public void BindArrayParameters(OperationContext operationContext, DbCommand command, List<ColumnMapping2> filteredMappings) {
         // "ZZZ_INDEX" never got a parameter in BindParameters, so it is dropped here to avoid
         // looking up a missing name.
-        filteredMappings = filteredMappings.Where(columnMapping => columnMapping.ParameterName != "ZZZ_INDEX").ToList();
+        filteredMappings = filteredMappings.Where(columnMapping => columnMapping.StagingName != "ZZZ_INDEX").ToList();
 
         var values = new Dictionary<ColumnMapping2, List<object>>();
         foreach (var columnMapping in filteredMappings) {
@@ -300,9 +300,9 @@ internal class OracleBulkSqlBuilder {
         // EndIndex is inclusive. StartIndex 0 and EndIndex 99 read 100 rows. The reader moves one
         // row per index, and the return value of Read is not checked.
         for (var rowIndex = operationContext.StartIndex; rowIndex <= operationContext.EndIndex; rowIndex++) {
-            operationContext.Reader.Read();
+            operationContext.DataReader.Read();
             foreach (var columnMapping in filteredMappings) {
-                var value = operationContext.Reader.GetValue(columnMapping.SourceOrdinal);
+                var value = operationContext.DataReader.GetValue(columnMapping.SourceOrdinal);
                 // DBNull becomes null inside the array, so each element marks its own null for
                 // that row.
                 if (value == DBNull.Value) {
@@ -315,7 +315,7 @@ internal class OracleBulkSqlBuilder {
         } // for
 
         foreach (var columnMapping in filteredMappings) {
-            var name = ParameterPrefix + columnMapping.ParameterName;
+            var name = ParameterPrefix + columnMapping.StagingName;
             // The parameter must already have been added by BindParameters under the same prefixed
             // name. The whole column is assigned as one array.
             command.Parameters[name].Value = values[columnMapping].ToArray();
@@ -408,7 +408,7 @@ internal class OracleBulkSqlBuilder {
             } // if
         }
 
-        var params1 = (from columnMapping in mappingColumns select columnMapping.EscapedDestinationName).ToList();
+        var params1 = (from columnMapping in mappingColumns select columnMapping.DestinationName).ToList();
         var params2 = mappingColumns.Select((columnMapping, i) => ReturnParameterName(columnMapping, i)).ToList();
 
         if (isUpdatedParam) {
@@ -442,7 +442,7 @@ internal class OracleBulkSqlBuilder {
                        ? (IEnumerable<ColumnMapping2>)bulkOperation.context.InsertTargetMappings
                        : bulkOperation.context.ColumnMappings.Where(csc => csc.DestinationName != "ZZZ_INDEX");
 
-        var param1 = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping.EscapedDestinationName).ToList();
+        var param1 = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping.DestinationName).ToList();
 
         var returning = string.Join(", ", param1);
 
@@ -456,28 +456,28 @@ internal class OracleBulkSqlBuilder {
                        : bulkOperation.context.ColumnMappings.Where(csc => csc.DestinationName != "ZZZ_INDEX");
 
         var insertMappings = (from columnMapping in mappings where ShouldIncludeInsertColumn(operationContext, columnMapping) select columnMapping).ToList();
-        var formulaList = insertMappings.Where(csc => csc.ColumnMappingFormula != null && !string.IsNullOrEmpty(csc.ColumnMappingFormula.FormulaInsert));
+        var formulaList = insertMappings.Where(csc => csc.ColumnMapping != null && !string.IsNullOrEmpty(csc.ColumnMapping.InsertFormula));
 
         foreach (var columnMapping in formulaList) {
-            var formula = columnMapping.ColumnMappingFormula;
-            formula.ResolvedFormulaInsert = formula.FormulaInsert;
+            var formula = columnMapping.ColumnMapping;
+            formula.InsertFormula = formula.InsertFormula;
             foreach (var columnMapping1 in insertMappings) {
                 // Staging references in the formula become bind parameters. For example,
                 // "StagingTable.Name" becomes ":P_2". Four spellings are tried, with and without
                 // quotes and escaping.
-                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.ParameterName);
-                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + columnMapping1.EscapedDestinationName, ":" + columnMapping1.ParameterName);
-                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.ParameterName);
-                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("StagingTable." + columnMapping1.EscapedDestinationName, ":" + columnMapping1.ParameterName);
+                formula.InsertFormula = formula.InsertFormula.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.InsertFormula = formula.InsertFormula.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.InsertFormula = formula.InsertFormula.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.InsertFormula = formula.InsertFormula.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
             } // foreach
             // Runs after the substitutions, so every double quote left in the formula becomes a
             // single quote.
-            formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("\"", "'");
+            formula.InsertFormula = formula.InsertFormula.Replace("\"", "'");
         } // foreach
 
         // A column with an insert formula gets the resolved formula in place of its plain bind
         // name.
-        var returning = string.Join(", ", from columnMapping in insertMappings select columnMapping.ColumnMappingFormula == null || string.IsNullOrEmpty(columnMapping.ColumnMappingFormula.FormulaInsert) ? ":" + columnMapping.ParameterName : columnMapping.ColumnMappingFormula.ResolvedFormulaInsert);
+        var returning = string.Join(", ", from columnMapping in insertMappings select columnMapping.ColumnMapping == null || string.IsNullOrEmpty(columnMapping.ColumnMapping.InsertFormula) ? ":" + columnMapping.StagingName : columnMapping.ColumnMapping.InsertFormula);
         return returning;
     } // BuildParameterNames
 
@@ -503,28 +503,28 @@ internal class OracleBulkSqlBuilder {
             // contain nulls still find their row.
             primaryKeyJoinString = string.Join(" AND ", from columnMapping in context.MatchTargetMappings select BuildPrimaryKeyMatch(columnMapping));
         } else {
-            primaryKeyJoinString = string.Join(" AND ", from columnMapping in context.MatchTargetMappings select columnMapping.EscapedDestinationName + " = :" + columnMapping.ParameterName);
+            primaryKeyJoinString = string.Join(" AND ", from columnMapping in context.MatchTargetMappings select columnMapping.DestinationName + " = :" + columnMapping.StagingName);
         } // if
 
         if (bulkOperation.ActionType == BulkOperationActionType.Update) {
             if (context.UpdateMatchTargetMappings.Count > 0) {
                 // Extra update conditions: the row is touched only if each listed column equals
                 // its parameter, with null treated as equal to null.
-                primaryKeyJoinString = primaryKeyJoinString + " AND " + string.Join(" AND ", from columnMapping in context.UpdateMatchTargetMappings select string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", columnMapping.EscapedDestinationName, columnMapping.ParameterName));
+                primaryKeyJoinString = primaryKeyJoinString + " AND " + string.Join(" AND ", from columnMapping in context.UpdateMatchTargetMappings select string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", columnMapping.DestinationName, columnMapping.StagingName));
             } // if
 
             if (context.UpdateMatchTargetMappingsOr.Count > 0) {
                 // OR conditions: the row matches when at least one listed column differs from its
                 // parameter, with null against a value counted as different.
-                primaryKeyJoinString = primaryKeyJoinString + " AND (" + string.Join(" OR ", from columnMapping in context.UpdateMatchTargetMappingsOr select string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", columnMapping.EscapedDestinationName, columnMapping.ParameterName)) + ")";
+                primaryKeyJoinString = primaryKeyJoinString + " AND (" + string.Join(" OR ", from columnMapping in context.UpdateMatchTargetMappingsOr select string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", columnMapping.DestinationName, columnMapping.StagingName)) + ")";
             }
         } else if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
             if (context.DeleteMatchTargetMappings.Count > 0) {
-                primaryKeyJoinString = primaryKeyJoinString + " AND " + string.Join(" AND ", from columnMapping in context.DeleteMatchTargetMappings select string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", columnMapping.EscapedDestinationName, columnMapping.ParameterName));
+                primaryKeyJoinString = primaryKeyJoinString + " AND " + string.Join(" AND ", from columnMapping in context.DeleteMatchTargetMappings select string.Format("(({0} IS NULL AND :{1} IS NULL) OR {0} = :{1})", columnMapping.DestinationName, columnMapping.StagingName));
             } // if
 
             if (context.DeleteMatchTargetMappingsOr.Count > 0) {
-                primaryKeyJoinString = primaryKeyJoinString + " AND (" + string.Join(" OR ", from columnMapping in context.DeleteMatchTargetMappingsOr select string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", columnMapping.EscapedDestinationName, columnMapping.ParameterName)) + ")";
+                primaryKeyJoinString = primaryKeyJoinString + " AND (" + string.Join(" OR ", from columnMapping in context.DeleteMatchTargetMappingsOr select string.Format("(({0} IS NULL AND :{1} IS NOT NULL) OR ({0} IS NOT NULL AND :{1} IS NULL) OR {0} <> :{1})", columnMapping.DestinationName, columnMapping.StagingName)) + ")";
             } // if
 
             if (!string.IsNullOrEmpty(bulkOperation.DeleteMatchedAndFormula)) {
@@ -551,18 +551,18 @@ internal class OracleBulkSqlBuilder {
 
             // Resolves staging references to bind names and destination references to escaped
             // column names. This is limited to the mappings that are kept in the SET list.
-            foreach (var columnMapping in updateSetMappings.Where(csc => csc.ColumnMappingFormula != null && !string.IsNullOrEmpty(csc.ColumnMappingFormula.FormulaUpdate))) {
-                var formula = columnMapping.ColumnMappingFormula;
-                formula.ResolvedFormulaUpdate = formula.FormulaUpdate;
+            foreach (var columnMapping in updateSetMappings.Where(csc => csc.ColumnMapping != null && !string.IsNullOrEmpty(csc.ColumnMapping.UpdateFormula))) {
+                var formula = columnMapping.ColumnMapping;
+                formula.ResolvedFormulaUpdate = formula.UpdateFormula;
                 foreach (var columnMapping1 in updateSetMappings) {
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.ParameterName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + columnMapping1.EscapedDestinationName, ":" + columnMapping1.ParameterName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.ParameterName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("StagingTable." + columnMapping1.EscapedDestinationName, ":" + columnMapping1.ParameterName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("DestinationTable." + columnMapping1.DestinationName, columnMapping1.EscapedDestinationName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + columnMapping1.EscapedDestinationName, columnMapping1.EscapedDestinationName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + columnMapping1.DestinationName, columnMapping1.EscapedDestinationName);
-                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("DestinationTable." + columnMapping1.EscapedDestinationName, columnMapping1.EscapedDestinationName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("DestinationTable." + columnMapping1.DestinationName, columnMapping1.DestinationName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + columnMapping1.DestinationName, columnMapping1.DestinationName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + columnMapping1.DestinationName, columnMapping1.DestinationName);
+                    formula.ResolvedFormulaUpdate = formula.ResolvedFormulaUpdate.Replace("DestinationTable." + columnMapping1.DestinationName, columnMapping1.DestinationName);
                 } // foreach
             } // foreach
 
@@ -573,7 +573,7 @@ internal class OracleBulkSqlBuilder {
 
     private static bool ShouldIncludeInsertColumn(OperationContext operationContext, ColumnMapping2 columnMapping) {
         var actionType = operationContext.BulkOperation.ActionType;
-        var formula = columnMapping.ColumnMappingFormula;
+        var formula = columnMapping.ColumnMapping;
 
         if (actionType == BulkOperationActionType.Insert) {
             if (columnMapping.IgnoreOnInsert || (formula != null && formula.IgnoreOnInsert)) {
@@ -597,7 +597,7 @@ internal class OracleBulkSqlBuilder {
 
     private static bool ShouldIncludeUpdateColumn(OperationContext operationContext, ColumnMapping2 columnMapping) {
         var actionType = operationContext.BulkOperation.ActionType;
-        var formula = columnMapping.ColumnMappingFormula;
+        var formula = columnMapping.ColumnMapping;
 
         if (actionType == BulkOperationActionType.Update) {
             if (columnMapping.IgnoreOnUpdate || (formula != null && formula.IgnoreOnUpdate)) {
@@ -621,11 +621,11 @@ internal class OracleBulkSqlBuilder {
     private static string BuildUpdateAssignment(OperationContext operationContext, ColumnMapping2 columnMapping) {
         var bulkOperation = operationContext.BulkOperation;
         var actionType = bulkOperation.ActionType;
-        var formula = columnMapping.ColumnMappingFormula;
-        var name = columnMapping.EscapedDestinationName;
-        var parameterName = columnMapping.ParameterName;
+        var formula = columnMapping.ColumnMapping;
+        var name = columnMapping.DestinationName;
+        var parameterName = columnMapping.StagingName;
 
-        if (formula != null && !string.IsNullOrEmpty(formula.FormulaUpdateValue)) {
+        if (formula != null && !string.IsNullOrEmpty(formula.UpdateFormula)) {
             return name + " = " + formula.ResolvedFormulaUpdate;
         } // if
 
@@ -634,9 +634,9 @@ internal class OracleBulkSqlBuilder {
             || (actionType == BulkOperationActionType.Update && bulkOperation.OnUpdateUseCoalesce)
             || (actionType == BulkOperationActionType.Merge && bulkOperation.OnMergeUpdateUseCoalesce)
             || (actionType == BulkOperationActionType.Synchronize && bulkOperation.OnSynchronizeUpdateUseCoalesce)
-            || (actionType == BulkOperationActionType.Update && columnMapping.UpdateCoalesce)
-            || (actionType == BulkOperationActionType.Merge && columnMapping.MergeUpdateCoalesce)
-            || (actionType == BulkOperationActionType.Synchronize && columnMapping.SynchronizeUpdateCoalesce)) {
+            || (actionType == BulkOperationActionType.Update && columnMapping.UseCoalesceOnUpdate)
+            || (actionType == BulkOperationActionType.Merge && columnMapping.UseCoalesceOnMergeUpdate)
+            || (actionType == BulkOperationActionType.Synchronize && columnMapping.UseCoalesceOnSynchronizeUpdate)) {
             return $"{name} = COALESCE(:{parameterName}, {name})";
         } // if
 
@@ -644,9 +644,9 @@ internal class OracleBulkSqlBuilder {
         if ((actionType == BulkOperationActionType.Update && bulkOperation.OnUpdateUseCoalesceDestination)
             || (actionType == BulkOperationActionType.Merge && bulkOperation.OnMergeUpdateUseCoalesceDestination)
             || (actionType == BulkOperationActionType.Synchronize && bulkOperation.OnSynchronizeUpdateUseCoalesceDestination)
-            || (actionType == BulkOperationActionType.Update && columnMapping.UpdateCoalesceDestination)
-            || (actionType == BulkOperationActionType.Merge && columnMapping.MergeUpdateCoalesceDestination)
-            || (actionType == BulkOperationActionType.Synchronize && columnMapping.SynchronizeUpdateCoalesceDestination)) {
+            || (actionType == BulkOperationActionType.Update && columnMapping.UseCoalesceDestinationOnUpdate)
+            || (actionType == BulkOperationActionType.Merge && columnMapping.UseCoalesceDestinationOnMergeUpdate)
+            || (actionType == BulkOperationActionType.Synchronize && columnMapping.UseCoalesceDestinationOnSynchronizeUpdate)) {
             return $"{name} = COALESCE({name}, :{parameterName})";
         } // if
 
@@ -655,7 +655,7 @@ internal class OracleBulkSqlBuilder {
 
     private static string BuildPrimaryKeyNullSafeClause(OperationContext operationContext, string stagingTableAlias, ColumnMapping2 columnMapping) {
         var tableName = operationContext.BulkOperation.context.DestinationTableName;
-        var name = columnMapping.EscapedDestinationName;
+        var name = columnMapping.DestinationName;
 
         if (columnMapping.DestinationColumn != null && columnMapping.DestinationColumn.IsNullable) {
             // A nullable column also matches when both sides are null.
@@ -667,17 +667,17 @@ internal class OracleBulkSqlBuilder {
 
     private static string BuildPrimaryKeyEqualsClause(OperationContext operationContext, string stagingTableAlias, ColumnMapping2 columnMapping) {
         var tableName = operationContext.BulkOperation.context.DestinationTableName;
-        var name = columnMapping.EscapedDestinationName;
+        var name = columnMapping.DestinationName;
 
         return $"{tableName}.{name} = {stagingTableAlias}.{name}";
     } // BuildPrimaryKeyEqualsClause
 
     private static string BuildPrimaryKeyMatch(ColumnMapping2 columnMapping) {
         if (columnMapping.DestinationColumn != null && columnMapping.DestinationColumn.IsNullable) {
-            return "(" + columnMapping.EscapedDestinationName + " = :" + columnMapping.ParameterName + " OR (" + columnMapping.EscapedDestinationName + " IS NULL AND :" + columnMapping.ParameterName + " IS NULL))";
+            return "(" + columnMapping.DestinationName + " = :" + columnMapping.StagingName + " OR (" + columnMapping.DestinationName + " IS NULL AND :" + columnMapping.StagingName + " IS NULL))";
         } // if
 
-        return columnMapping.EscapedDestinationName + " = :" + columnMapping.ParameterName;
+        return columnMapping.DestinationName + " = :" + columnMapping.StagingName;
     } // BuildPrimaryKeyMatch
 
     private string ReturnParameterName(ColumnMapping2 c, int i) {

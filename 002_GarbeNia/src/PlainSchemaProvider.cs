@@ -6,9 +6,9 @@ internal class PlainSchemaProvider : MySqlSchemaProvider {
     /// <summary>
     /// Opens a new connection for each load rather than a cached one.
     /// </summary>
-    internal override Table LoadTable()
+    internal override Table GetInformationSchemaTable()
     {
-        var table = new Table { Name = Operation.context.TableName };
+        var table = new Table { Name = Operation.context.DestinationTableName };
         using (var opener = new NewConnectionOpener(Operation))
         {
             // true marks these columns as belonging to the target table.
@@ -27,7 +27,7 @@ internal class PlainSchemaProvider : MySqlSchemaProvider {
         {
             var connection = opener.Connection;
 
-            schema = String.Concat(this.GetType().FullName, ";", connection.DataSource, ".", connection.Database, ".", Operation.context.TableName);
+            schema = String.Concat(this.GetType().FullName, ";", connection.DataSource, ".", connection.Database, ".", Operation.context.DestinationTableName);
         }
 
         return schema;

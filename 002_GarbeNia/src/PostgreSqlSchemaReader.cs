@@ -47,7 +47,7 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
     }
 
     internal PostgresBulkProvider ResultWriterField = new PostgresBulkProvider();
-    internal ResultReader ResultReaderField = new ResultReader();
+    internal OperationRunner ResultReaderField = new OperationRunner();
 
     #region SqlData
 
@@ -62,15 +62,15 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
         try
         {
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.StartCommandTiming(dbCommand);
+                bulkOperation.Log_AddLogExecutingSqlCommand(dbCommand);
 
             if (bulkOperation.UsePostgreSqlUnprepare)
-                FeatureFlags.UnprepareCommand(dbCommand);
+                FeatureFlags.ExecuteUnprepare(dbCommand);
 
             dr = dbCommand.ExecuteReader(behavior);
 
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.StopCommandTiming(dbCommand, "SqlDataReader");
+                bulkOperation.Log_AddLogExecutedSqlCommand(dbCommand, "SqlDataReader");
         }
         catch (DbException ex)
         {
@@ -78,7 +78,7 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
                 return RetryAfterTransientError(bulkOperation, retry, ex, r => ExecuteReaderWithRetry(dbCommand, behavior, bulkOperation, r));
 
             if (bulkOperation.ShouldUseStopwatchTiming())
-                bulkOperation.TraceCommandError(ex);
+                bulkOperation.Log_AddLogExecutedSqlCommandException(ex);
 
             throw;
         }
@@ -97,14 +97,14 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
             if (bulkOperation.RetryInterval != default(TimeSpan))
             {
                 if (bulkOperation.ShouldUseStopwatchTiming())
-                    bulkOperation.TraceRetry(e, bulkOperation.RetryInterval);
+                    bulkOperation.LogTransientRetry(e, bulkOperation.RetryInterval);
 
                 System.Threading.Thread.Sleep(bulkOperation.RetryInterval);
             }
             else
             {
                 if (bulkOperation.ShouldUseStopwatchTiming())
-                    bulkOperation.TraceRetry(e, bulkOperation.RetryInterval);
+                    bulkOperation.LogTransientRetry(e, bulkOperation.RetryInterval);
             }
 
             retry++;
@@ -114,7 +114,7 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
         var exception = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", bulkOperation.RetryCount), e);
 
         if (bulkOperation.ShouldUseStopwatchTiming())
-            bulkOperation.TraceError(exception);
+            bulkOperation.Log_AddLogExecutedSqlCommandException(exception);
 
         throw exception;
     }
@@ -157,7 +157,7 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
         tableNames = tableNames.Select(x => NormalizeName(x)).ToArray();
 
         if (useCache)
-            tableNames = tableNames.Where(x => InformationSchemaManager.PostgreSQLCacheInformationSchemaTable.ContainsKey(BuildQualifiedName(x)) == false).ToArray();
+            tableNames = tableNames.Where(x => InformationSchemaManager.Current.ContainsKey(BuildQualifiedName(x)) == false).ToArray();
 
         // all metadata is already in cache, so no need to call the database 
         if (tableNames.Length == 0)
@@ -201,18 +201,18 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
             {
                 // Add throws on a duplicate name. The case-sensitive cache below records
                 // duplicates as conflicts instead of failing.
-                item.Value.PostgreSqlCacheColumn.Add(column.Name, column);
+                item.Value.ColumnsByName.Add(column.Name, column);
 
-                if (item.Value.PostgreSqlCacheColumnCaseSensitive.ContainsKey(column.Name))
-                    item.Value.PostgreSqlCacheColumnCaseSensitiveConflict.Add(column.Name);
+                if (item.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
+                    item.Value.DuplicateColumnNames.Add(column.Name);
                 else
-                    item.Value.PostgreSqlCacheColumnCaseSensitive.Add(column.Name, column);
+                    item.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
             }
 
             if (Operation.DisableInformationSchemaCache == false)
             {
                 var cacheName = BuildQualifiedName(item.Value.Name);
-                InformationSchemaManager.PostgreSQLCacheInformationSchemaTable.AddOrUpdate(cacheName, item.Value, (k, v) => item.Value);
+                InformationSchemaManager.Current.AddOrUpdate(cacheName, item.Value, (k, v) => item.Value);
             }
         }
         // Only the first table is returned. The others are reachable only through the cache.
@@ -278,7 +278,7 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
                                     Precision = Convert.ToInt32(schemaRow["NumericPrecision"]),
                                     Scale = Convert.ToInt32(schemaRow["NumericScale"]),
                                     DataTypeName = schemaTable.Columns.Contains("DataTypeName") ? $"{schemaRow["DataTypeName"]}" : "",
-                                    AllowDBNull = Convert.ToBoolean(schemaRow["AllowDBNull"]),
+                                    IsNullable = Convert.ToBoolean(schemaRow["AllowDBNull"]),
 
                                 };
 
@@ -689,7 +689,7 @@ WHERE {0} TABLE_NAME = @tableName
                             UdtTypeName = reader.GetString(reader.GetOrdinal("UdtName")),
                             Precision = reader.IsDBNull(reader.GetOrdinal("NumericPrecision")) ? 0 : reader.GetInt32(reader.GetOrdinal("NumericPrecision")),
                             Scale = reader.IsDBNull(reader.GetOrdinal("NumericScale")) ? 0 : reader.GetInt32(reader.GetOrdinal("NumericScale")),
-                            AllowDBNull = String.Equals(reader.GetString(reader.GetOrdinal("AllowDBNull")), "YES", StringComparison.OrdinalIgnoreCase),
+                            IsNullable = String.Equals(reader.GetString(reader.GetOrdinal("AllowDBNull")), "YES", StringComparison.OrdinalIgnoreCase),
                             Size = reader.IsDBNull(reader.GetOrdinal("ColumnSize")) ? -1 : reader.GetInt32(reader.GetOrdinal("ColumnSize"))
                         };
 
@@ -1014,7 +1014,7 @@ WHERE {0} TABLE_NAME = @tableName
         }
     }
 
-    internal override InformationSchema.Table GetTableSchema()
+    internal override InformationSchema.Table GetInformationSchemaTable()
     {
         return GetTableInformation(false, Operation.context.DestinationTableName);
     }
@@ -1028,8 +1028,8 @@ WHERE {0} TABLE_NAME = @tableName
     {
         var maxVariables = 2090;
         var listCount = Operation.ActionType == BulkOperationActionType.Delete
-                ? Operation.context.ColumnPrimaryKeys.Count
-                : Operation.context.ColumnInsert.Count;
+                ? Operation.context.PrimaryKeyColumns.Count
+                : Operation.context.InsertColumns.Count;
 
         var maxList = maxVariables / listCount;
 

@@ -40,7 +40,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
         // Copies the old (_zzzdeleted) audit values from the merge table onto the main rows that
         // share an index. Main rows without a match keep their values.
-        var matchColumns = BuildColumnMappings(context, dataMain, "_zzzdeleted", context.BulkContext.context.ColumnsAudit);
+        var matchColumns = BuildColumnMappings(context, dataMain, "_zzzdeleted", context.BulkOperation.context.ColumnsAudit);
 
         foreach (DataRow row in dataMain.Rows)
         {
@@ -55,7 +55,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     internal List<Tuple<string, Accessor>> BuildColumnMappings(OperationContext context, DataTable data, string suffix, List<ColumnMapping2> columns)
     {
-        var bulk = context.BulkContext;
+        var bulk = context.BulkOperation;
         var result = new List<Tuple<string, Accessor>>();
         foreach (var column in columns)
         {
@@ -122,7 +122,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
     {
         // BatchDelay is passed straight to Thread.Sleep, so it blocks the calling thread and is
         // read as milliseconds.
-        Thread.Sleep(bulk.BatchDelay);
+        Thread.Sleep(bulk.BatchDelayInterval);
     }
 
     public void AddAuditEntries(BulkOperation bulk, DataTable data)
@@ -136,13 +136,13 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
             if (row["$action"].ToString() == "NOACTION")
                 continue;
 
-            bulk.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Total, 1);
+            bulk.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
 
             if (row["$action"].ToString() == "INSERT")
             {
-                bulk.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Inserted, 1);
+                bulk.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
                 // Audit dates use local time from DateTime.Now.
-                entry = new AuditEntry { TableName = bulk.context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
+                entry = new AuditEntry { TableName = bulk.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
                 // Inserts record only new values, over the insert audit column list. Updates and
                 // deletes use the general audit column list.
@@ -154,8 +154,8 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
             }
             else if (row["$action"].ToString() == "UPDATE")
             {
-                bulk.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Updated, 1);
-                entry = new AuditEntry { TableName = bulk.context.TableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
+                bulk.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
+                entry = new AuditEntry { TableName = bulk.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
                 foreach (var column in bulk.context.ColumnsAudit)
                 {
@@ -166,8 +166,8 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
             }
             else if (row["$action"].ToString() == "DELETE")
             {
-                bulk.IncrementRowsAffected(BulkOperation.RowsAffectedKind.Deleted, 1);
-                entry = new AuditEntry { TableName = bulk.context.TableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
+                bulk.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
+                entry = new AuditEntry { TableName = bulk.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
 
                 foreach (var column in bulk.context.ColumnsAudit)
                 {
@@ -183,24 +183,24 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext context)
     {
-        return new ResolvingConnectionOpener(context.BulkContext);
+        return new ResolvingConnectionOpener(context.BulkOperation);
     }
 
     public virtual void RunBinaryImport(OperationContext context)
     {
-        ExecuteBinaryImport(context, context.DisposableConnection.Connection, context.Transaction);
+        ExecuteBinaryImport(context, context.ConnectionScope.Connection, context.Transaction);
     }
 
     public void ExecuteBinaryImport(OperationContext context, DbConnection connection, DbTransaction transaction)
     {
-        var bulk = context.BulkContext;
-        var columns = context.BulkContext.UseAllColumnsForCopy ? bulk.context.ColumnsCopyAll : bulk.context.ColumnsCopy;
+        var bulk = context.BulkOperation;
+        var columns = context.BulkOperation.IsKeepIdentity ? bulk.context.InsertColumnsWithIdentity : bulk.context.InsertColumns;
 
         foreach (var cInfo in columns)
         {
             // Validates every column before the COPY starts, so no partial stream is sent for a
             // column whose type cannot be resolved.
-            object dbType = cInfo.Column.DbType;
+            object dbType = cInfo.DestinationColumn.DbType;
 
             if (dbType is not null)
             {
@@ -208,15 +208,15 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                     throw new Exception("Oops! One of the PostgreSQL columns has an unexpected `dbType == \"Int\"` value. " + ExceptionMessage.PleaseReportTheIssue40());
             }
             // An unspecified type code is accepted only when a UDT type name can be used instead.
-            if (cInfo.Column.NpgsqlDbType == NpgsqlDbTypeUnspecified)
+            if (cInfo.DestinationColumn.NpgsqlDbType == NpgsqlDbTypeUnspecified)
             {
-                if (string.IsNullOrEmpty(cInfo.Column.UdtTypeName))
+                if (string.IsNullOrEmpty(cInfo.DestinationColumn.UdtTypeName))
                     throw new Exception("Oops! One of the PostgreSQL columns has no specified NpgsqlDbType. " + ExceptionMessage.PleaseReportTheIssue40());
             }
         }
 
-        var tmpName = bulk.context.TableName;
-        string list = string.Join(",", columns.Select(cInfo => cInfo.Column.EscapedName));
+        var tmpName = bulk.context.DestinationTableName;
+        string list = string.Join(",", columns.Select(cInfo => cInfo.DestinationColumn.EscapedName));
 
         var sql = string.Format(@"COPY {0} ({1}) FROM STDIN BINARY", tmpName, list);
 
@@ -241,12 +241,12 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
 
         if (bulk.ShouldUseStopwatchTiming())
-            bulk.StartBinaryImportTiming(binaryImport);
+            bulk.CheckInternalExecutionPerforming(binaryImport);
 
         // Disposing the importer without calling the finishing method discards the copied rows.
         using (binaryImport)
         {
-            var reader = context.ValueAccessor.GetDataReader(columns.Select(e => e.Accessor), context.BulkContext.CancellationToken);
+            var reader = context.Source.ToDataReader(columns.Select(e => e.Accessor), context.BulkOperation.CancellationToken);
 
             // The finishing method is looked up as Commit, then as Complete. If neither exists,
             // the import is disposed without finishing and an exception is thrown.
@@ -269,7 +269,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                         var type = value.GetType();
                         if (type is not null)
                         {
-                            var column = columns[i].Column;
+                            var column = columns[i].DestinationColumn;
 
                             // Caches the resolved type code per column for the first runtime type
                             // written. Later values of the same runtime type bypass every mapping
@@ -377,7 +377,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
 
         if (bulk.ShouldUseStopwatchTiming())
-            bulk.StopBinaryImportTiming(binaryImport);
+            bulk.CheckInternalExecutionPerformed(binaryImport);
     }
 
     public virtual DataSet FetchDataSet(DbCommand command, BulkOperation bo, int overloading = 0)
@@ -385,7 +385,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         var dataSet = new DataSet();
 
         if (bo.ShouldUseStopwatchTiming())
-            bo.StartCommandTiming(command);
+            bo.Log_AddLogExecutingSqlCommand(command);
 
         // Unprepare runs before the command executes, when the option is on.
         if (bo.UsePostgreSqlUnprepare)
@@ -405,7 +405,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
 
         if (bo.ShouldUseStopwatchTiming())
-            bo.StopCommandTiming(command, dataSet.Tables.Count + " tables");
+            bo.Log_AddLogExecutedSqlCommand(command, dataSet.Tables.Count + " tables");
 
         return dataSet;
     }
@@ -415,7 +415,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         var dataTable = new DataTable();
 
         if (bo.ShouldUseStopwatchTiming())
-            bo.StartCommandTiming(command);
+            bo.Log_AddLogExecutingSqlCommand(command);
 
         if (bo.UsePostgreSqlUnprepare)
             FeatureFlags.ExecuteUnprepare(command);
@@ -433,7 +433,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
 
         if (bo.ShouldUseStopwatchTiming())
-            bo.StopCommandTiming(command, dataTable.Rows.Count + " rows");
+            bo.Log_AddLogExecutedSqlCommand(command, dataTable.Rows.Count + " rows");
 
         return dataTable;
     }
@@ -441,7 +441,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
     public virtual int ExecuteCommand(DbCommand command, BulkOperation bo, int overloading = 0)
     {
         if (bo.ShouldUseStopwatchTiming())
-            bo.StartCommandTiming(command);
+            bo.Log_AddLogExecutingSqlCommand(command);
 
         if (bo.UsePostgreSqlUnprepare)
             FeatureFlags.ExecuteUnprepare(command);
@@ -451,7 +451,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         var result = bo.TestExecuteAsync ? ExecuteCommandAsync(command, bo, overloading).Result : command.ExecuteNonQuery();
 
         if (bo.ShouldUseStopwatchTiming())
-            bo.StopCommandTiming(command, result.ToString());
+            bo.Log_AddLogExecutedSqlCommand(command, result.ToString());
 
         return result;
     }
@@ -463,21 +463,21 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public virtual void RunTemporaryTableInsert(OperationContext context)
     {
-        ExecuteTemporaryTableInsert(context, context.DisposableConnection.Connection, context.Transaction, 0);
+        ExecuteTemporaryTableInsert(context, context.ConnectionScope.Connection, context.Transaction, 0);
     }
 
     public bool ExecuteTemporaryTableInsert(OperationContext context, DbConnection connection, DbTransaction transaction, int overloading = 0)
     {
-        var bulk = context.BulkContext;
+        var bulk = context.BulkOperation;
         // A delete copies only the delete columns, or the primary key when none are configured.
         // Every other action copies all columns.
         var columns = bulk.ActionType == BulkOperationActionType.Delete ?
-            bulk.context.ColumnsDelete.Count > 0 ? bulk.context.ColumnsDelete : bulk.context.ColumnsPrimaryKey
-            : bulk.context.Columns;
+            bulk.context.DeleteKeyColumns.Count > 0 ? bulk.context.DeleteKeyColumns : bulk.context.PrimaryKeyColumns
+            : bulk.context.StagingColumns;
 
         foreach (var cInfo in columns)
         {
-            var column = cInfo.Column;
+            var column = cInfo.DestinationColumn;
 
             object dbType = column.DbType;
 
@@ -486,15 +486,15 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                 if (dbType.ToString() == "Int")
                     throw new Exception("Oops! One of the PostgreSQL columns has an unexpected `dbType == \"Int\"` value. " + ExceptionMessage.PleaseReportTheIssue40());
             }
-            if (cInfo.Column.NpgsqlDbType == NpgsqlDbTypeUnspecified)
+            if (cInfo.DestinationColumn.NpgsqlDbType == NpgsqlDbTypeUnspecified)
             {
-                if (string.IsNullOrEmpty(cInfo.Column.UdtTypeName))
+                if (string.IsNullOrEmpty(cInfo.DestinationColumn.UdtTypeName))
                     throw new Exception("Oops! One of the PostgreSQL columns has no specified NpgsqlDbType. " + ExceptionMessage.PleaseReportTheIssue40());
             }
         }
 
         var tmpName = context.TemporaryTableName;
-        var list = string.Join(",", columns.Select(cInfo => cInfo.FormattedName));
+        var list = string.Join(",", columns.Select(cInfo => cInfo.StagingName));
 
         var sql = string.Format(@"COPY {0} ({1}) FROM STDIN BINARY", tmpName, list);
 
@@ -516,11 +516,11 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
             }
         }
         if (bulk.ShouldUseStopwatchTiming())
-            bulk.StartBinaryImportTiming(binaryImport);
+            bulk.CheckInternalExecutionPerforming(binaryImport);
 
         using (binaryImport)
         {
-            var reader = context.ValueAccessor.GetDataReader(columns.Select(cInfo => cInfo.Accessor), context.BulkContext.CancellationToken);
+            var reader = context.Source.ToDataReader(columns.Select(cInfo => cInfo.Accessor), context.BulkOperation.CancellationToken);
 
             var types = new Tuple<Type, int>[reader.FieldCount];
 
@@ -537,7 +537,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                         var type = value.GetType();
                         if (type is not null)
                         {
-                            var column = columns[i].Column;
+                            var column = columns[i].DestinationColumn;
                             var type_dbType = types[i];
                             if (type_dbType is not null)
                             {
@@ -630,16 +630,16 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
 
         if (bulk.ShouldUseStopwatchTiming())
-            bulk.StopBinaryImportTiming(binaryImport);
+            bulk.CheckInternalExecutionPerformed(binaryImport);
 
         return true;
     }
 
     internal void WriteBackOutputValues(OperationContext context, DataTable data)
     {
-        var bulk = context.BulkContext;
+        var bulk = context.BulkOperation;
 
-        var matchColumns = BuildColumnMappings(context, data, "_zzzinserted", bulk.context.ColumnsOutputIdentity);
+        var matchColumns = BuildColumnMappings(context, data, "_zzzinserted", bulk.context.OutputMappings);
 
         foreach (DataRow row in data.Rows)
         {
@@ -653,7 +653,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
             foreach (var matchColumn in matchColumns)
             {
                 var value = row[matchColumn.Item1];
-                context.ValueAccessor.SetValue(index, matchColumn.Item2, value);
+                context.Source.SetValue(index, matchColumn.Item2, value);
             }
         }
     }
@@ -668,21 +668,21 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         Commands.AppendDeleteCommand(context, command);
     }
 
-    public override void PrepareStagingCommand(OperationContext context, DbCommand command)
+    public override void BindDeleteParameters(OperationContext context, DbCommand command)
     {
         Commands.AppendStagingOperation(context, command);
     }
 
     public override void OnDeleteResult(OperationContext context, DataTable data)
     {
-        if (context.BulkContext.context.HasOutputDataTable)
-            context.OutputDataTable = data;
+        if (context.BulkOperation.context.HasOutputDataTable)
+            context.ResultTable = data;
 
-        if (context.BulkContext.IsAuditEnabled)
-            AddAuditEntries(context.BulkContext, data);
+        if (context.BulkOperation.UseAudit)
+            AddAuditEntries(context.BulkOperation, data);
 
         // Delete output is never written back to the source objects.
-        if (context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete)
+        if (context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
             WriteBackOutputValues(context, data);
     }
 
@@ -690,14 +690,14 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
     {
         // Rows are only fetched when audit or an output table needs them. Otherwise the statement
         // runs as a non-query.
-        if (context.BulkContext.IsAuditEnabled || context.BulkContext.context.HasOutputDataTable)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.context.HasOutputDataTable)
         {
-            var data = FetchDataTable(command, context.BulkContext, 0);
+            var data = FetchDataTable(command, context.BulkOperation, 0);
             OnDeleteResult(context, data);
             return;
         }
 
-        ExecuteCommand(command, context.BulkContext, 0);
+        ExecuteCommand(command, context.BulkOperation, 0);
     }
 
     public override void PrepareInsertCommand(OperationContext context, DbCommand command)
@@ -712,10 +712,10 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override void OnInsertResult(OperationContext context, DataTable data)
     {
-        if (context.BulkContext.IsAuditEnabled)
-            AddAuditEntries(context.BulkContext, data);
+        if (context.BulkOperation.UseAudit)
+            AddAuditEntries(context.BulkOperation, data);
 
-        var hasOutputIdentity = context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete;
+        var hasOutputIdentity = context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete;
         if (hasOutputIdentity)
         {
             // Insert output rows are assumed to come back in source order, so each row's ordinal
@@ -724,7 +724,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
             for (var i = 0; i < data.Rows.Count; i++)
             {
-                data.Rows[i]["ZZZ_Index"] = context.BulkCopyCurrentRowNumber + i;
+                data.Rows[i]["ZZZ_Index"] = context.StartIndex + i;
             }
 
             WriteBackOutputValues(context, data);
@@ -733,12 +733,12 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override void AfterInsertCommand(OperationContext context, DbCommand command)
     {
-        var needOutput = context.BulkContext.IsAuditEnabled
-            || context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete;
+        var needOutput = context.BulkOperation.UseAudit
+            || context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete;
 
         // When merge output is used for inserts, the result sets are laid out as for a merge, so
         // they are handled by AfterMergeCommand.
-        if (context.BulkContext.UseMergeOutputForInsert && needOutput)
+        if (context.BulkOperation.UseMergeOutputForInsert && needOutput)
         {
             AfterMergeCommand(context, command);
             return;
@@ -746,12 +746,12 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
         if (needOutput)
         {
-            var data = FetchDataTable(command, context.BulkContext, 0);
+            var data = FetchDataTable(command, context.BulkOperation, 0);
             OnInsertResult(context, data);
             return;
         }
 
-        ExecuteCommand(command, context.BulkContext, 0);
+        ExecuteCommand(command, context.BulkOperation, 0);
     }
 
     public override void PrepareMergeCommand(OperationContext context, DbCommand command)
@@ -770,9 +770,9 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         var index = 0;
         var dataTableIndex = 0;
 
-        if (context.BulkContext.IsAuditEnabled || context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            var dataSet = FetchDataSet(command, context.BulkContext, 0);
+            var dataSet = FetchDataSet(command, context.BulkOperation, 0);
 
             table0 = dataSet.Tables[0];
             // With more than two result sets, the second one is the table that is completed and
@@ -781,23 +781,23 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
             if (dataSet.Tables.Count > 2)
                 table0 = dataSet.Tables[1];
 
-            var hasInsertStagingTableFilterFormula = context.BulkContext.ActionType == BulkOperationActionType.Insert && !string.IsNullOrEmpty(context.BulkContext.InsertStagingTableFilterFormula);
+            var hasInsertStagingTableFilterFormula = context.BulkOperation.ActionType == BulkOperationActionType.Insert && !string.IsNullOrEmpty(context.BulkOperation.InsertStagingTableFilterFormula);
 
             if (dataSet.Tables.Count > 1)
             {
                 var hasCustomConditions = false;
 
-                if (context.BulkContext.ActionType == BulkOperationActionType.Merge)
+                if (context.BulkOperation.ActionType == BulkOperationActionType.Merge)
                 {
-                    hasCustomConditions = !string.IsNullOrEmpty(context.BulkContext.MergeInsertWhere) ||
-                                          context.BulkContext.context.MergeInsertCustomColumns.Count > 0 ||
-                                          context.BulkContext.context.MergeInsertCustomColumnsValue.Count > 0;
+                    hasCustomConditions = !string.IsNullOrEmpty(context.BulkOperation.MergeInsertWhere) ||
+                                          context.BulkOperation.context.MergeInsertCustomColumns.Count > 0 ||
+                                          context.BulkOperation.context.MergeInsertCustomColumnsValue.Count > 0;
                 }
-                else if (context.BulkContext.ActionType == BulkOperationActionType.Synchronize)
+                else if (context.BulkOperation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    hasCustomConditions = !string.IsNullOrEmpty(context.BulkContext.SynchronizeInsertWhere) ||
-                                          context.BulkContext.context.SynchronizeInsertCustomColumns.Count > 0 ||
-                                          context.BulkContext.context.SynchronizeInsertCustomColumnsValue.Count > 0;
+                    hasCustomConditions = !string.IsNullOrEmpty(context.BulkOperation.SynchronizeInsertWhere) ||
+                                          context.BulkOperation.context.SynchronizeInsertCustomColumns.Count > 0 ||
+                                          context.BulkOperation.context.SynchronizeInsertCustomColumnsValue.Count > 0;
                 }
 
                 // Custom insert conditions or a staging filter can drop source rows, so merged
@@ -812,7 +812,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                 index = 0;
                 dataTableIndex = 0;
 
-                var left = context.BulkCopyCurrentRowNumber;
+                var left = context.StartIndex;
 
                 try
                 {
@@ -834,7 +834,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                                 // receive a merged row, taken in ascending order. The loop covers
                                 // left through BulkCopyLastRowNumber inclusive. More matches than
                                 // merged rows throws rather than indexing past dtmerged.
-                                for (var i = left; i <= context.BulkCopyLastRowNumber; i++)
+                                for (var i = left; i <= context.EndIndex; i++)
                                 {
                                     if (set.Contains(i))
                                     {
@@ -899,7 +899,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                         }
                         catch (IndexOutOfRangeException ex)
                         {
-                            if (context.BulkContext.context.HasOutputDataTable)
+                            if (context.BulkOperation.context.HasOutputDataTable)
                                 throw new Exception("Oops! A concurrency error happened and a wrong number of rows has been returned.", ex);
 
                             throw;
@@ -931,20 +931,20 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                 // copied onto the matching rows of table0 by index.
                 if (dataSet.Tables.Count > 2)
                 {
-                    if (context.BulkContext.IsAuditEnabled && dtori.Rows.Count > 0 && table0.Rows.Count > 0)
+                    if (context.BulkOperation.UseAudit && dtori.Rows.Count > 0 && table0.Rows.Count > 0)
                         CopyExistingColumnValues(context, dtori, table0);
                 }
             }
 
-            if (context.BulkContext.context.HasOutputDataTable)
-                context.OutputDataTable = table0;
+            if (context.BulkOperation.context.HasOutputDataTable)
+                context.ResultTable = table0;
 
-            if (context.BulkContext.IsAuditEnabled)
-                AddAuditEntries(context.BulkContext, table0);
+            if (context.BulkOperation.UseAudit)
+                AddAuditEntries(context.BulkOperation, table0);
 
             // The early return only skips the end of the method. Output table and audit have
             // already been handled above.
-            if (context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete)
+            if (context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
             {
                 WriteBackOutputValues(context, table0);
                 return;
@@ -952,31 +952,31 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
         else
         {
-            ExecuteCommand(command, context.BulkContext, 0);
+            ExecuteCommand(command, context.BulkOperation, 0);
         }
     }
 
     public override void OnActionStarting(OperationContext context)
     {
-        var command = context.DisposableConnection.Connection.CreateCommand();
+        var command = context.ConnectionScope.Connection.CreateCommand();
         try
         {
             // This command uses the external transaction, while the other builders use
             // context.Transaction.
-            command.Transaction = context.BulkContext.ExternalTransaction;
-            command.CommandTimeout = context.BulkContext.context.CommandTimeout;
+            command.Transaction = context.BulkOperation.Transaction;
+            command.CommandTimeout = context.BulkOperation.context.CommandTimeout;
 
             Commands.AppendSynchronizeCommand(context, command);
             Commands.AppendUnboundedIndexRangeQuery(context, command);
 
-            if (context.BulkContext.IsAuditEnabled)
+            if (context.BulkOperation.UseAudit)
             {
-                var table = FetchDataTable(command, context.BulkContext, 0);
-                AddAuditEntries(context.BulkContext, table);
+                var table = FetchDataTable(command, context.BulkOperation, 0);
+                AddAuditEntries(context.BulkOperation, table);
             }
             else
             {
-                ExecuteCommand(command, context.BulkContext, 0);
+                ExecuteCommand(command, context.BulkOperation, 0);
             }
         }
         finally
@@ -989,7 +989,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
     public override DbCommand BuildInsertCommand(OperationContext context, DbCommand command)
     {
         command.Transaction = context.Transaction;
-        command.CommandTimeout = context.BulkContext.context.CommandTimeout;
+        command.CommandTimeout = context.BulkOperation.context.CommandTimeout;
 
         Commands.AppendCreateTempTable(context, command);
 
@@ -998,17 +998,17 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override DbCommand BuildInsertCommand(OperationContext context)
     {
-        var command = context.DisposableConnection.Connection.CreateCommand();
+        var command = context.ConnectionScope.Connection.CreateCommand();
 
         command.Transaction = context.Transaction;
-        command.CommandTimeout = context.BulkContext.context.CommandTimeout;
+        command.CommandTimeout = context.BulkOperation.context.CommandTimeout;
 
         return BuildInsertCommand(context, command);
     }
 
     public string GetTemporaryIndexScript(OperationContext context)
     {
-        var command = context.DisposableConnection.Connection.CreateCommand();
+        var command = context.ConnectionScope.Connection.CreateCommand();
 
         Commands.AppendUniqueIndexStatement(context, command);
         // The unique index must exist before CLUSTER, which is why the two statements are emitted
@@ -1019,7 +1019,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         return command.CommandText;
     }
 
-    public override void CreateTemporaryTable(OperationContext context)
+    public override void OnInsertAction(OperationContext context)
     {
         var needSnapshotIsolation = false;
         var command = BuildInsertCommand(context);
@@ -1027,11 +1027,11 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         {
             // The clustered index and cluster script are left out under snapshot isolation, on
             // Azure, or when disabled. In those cases the temporary table is created bare.
-            needSnapshotIsolation = command.Transaction is not null && command.Transaction.IsolationLevel == IsolationLevel.Snapshot;
+            needSnapshotIsolation = command.Transaction is not null && command.Transaction.IsolationLevel == System.Data.IsolationLevel.Snapshot;
 
-            if (!context.BulkContext.context.SqlProductVersion.IsSqlAzure)
+            if (!context.BulkOperation.context.DestinationTable.IsSqlAzure)
             {
-                if (!context.BulkContext.DisableTemporaryTableClusteredIndex)
+                if (!context.BulkOperation.DisableTemporaryTableClusteredIndex)
                 {
                     if (!needSnapshotIsolation)
                     {
@@ -1041,7 +1041,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
                 }
             }
 
-            ExecuteCommand(command, context.BulkContext, 0);
+            ExecuteCommand(command, context.BulkOperation, 0);
         }
         finally
         {
@@ -1052,7 +1052,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
     public override DbCommand BuildMergeCommand(OperationContext context, DbCommand command)
     {
         command.Transaction = context.Transaction;
-        command.CommandTimeout = context.BulkContext.context.CommandTimeout;
+        command.CommandTimeout = context.BulkOperation.context.CommandTimeout;
 
         Commands.AppendDropTable(context, command);
 
@@ -1061,20 +1061,20 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override DbCommand BuildMergeCommand(OperationContext context)
     {
-        var command = context.DisposableConnection.Connection.CreateCommand();
+        var command = context.ConnectionScope.Connection.CreateCommand();
 
         command.Transaction = context.Transaction;
-        command.CommandTimeout = context.BulkContext.context.CommandTimeout;
+        command.CommandTimeout = context.BulkOperation.context.CommandTimeout;
 
         return BuildMergeCommand(context, command);
     }
 
-    public override void ExecuteMergeCommand(OperationContext context)
+    public override void OnMergeAction(OperationContext context)
     {
         var command = BuildMergeCommand(context);
         try
         {
-            ExecuteCommand(command, context.BulkContext, 0);
+            ExecuteCommand(command, context.BulkOperation, 0);
         }
         finally
         {
@@ -1099,13 +1099,13 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override void OnUpdateResult(OperationContext context, DataTable data)
     {
-        if (context.BulkContext.context.HasOutputDataTable)
-            context.OutputDataTable = data;
+        if (context.BulkOperation.context.HasOutputDataTable)
+            context.ResultTable = data;
 
-        if (context.BulkContext.IsAuditEnabled)
-            AddAuditEntries(context.BulkContext, data);
+        if (context.BulkOperation.UseAudit)
+            AddAuditEntries(context.BulkOperation, data);
 
-        if (context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete)
+        if (context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
             // The update output carries its ordinal as lowercase zzz_index. It is copied into
             // ZZZ_Index because write-back reads that exact name.
@@ -1125,15 +1125,15 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
 
     public override void AfterUpdateCommand(OperationContext context, DbCommand command)
     {
-        if (context.BulkContext.IsAuditEnabled || context.BulkContext.context.ColumnsOutputIdentity.Count > 0 && context.BulkContext.ActionType != BulkOperationActionType.Delete)
+        if (context.BulkOperation.UseAudit || context.BulkOperation.context.OutputMappings.Count > 0 && context.BulkOperation.ActionType != BulkOperationActionType.Delete)
         {
-            var dataSet = FetchDataSet(command, context.BulkContext, 0);
+            var dataSet = FetchDataSet(command, context.BulkOperation, 0);
 
             var data = dataSet.Tables[0];
 
             // With audit and exactly two result sets, the second set is the result, and the first
             // supplies the old values.
-            if (context.BulkContext.IsAuditEnabled && dataSet.Tables.Count == 2)
+            if (context.BulkOperation.UseAudit && dataSet.Tables.Count == 2)
             {
                 data = dataSet.Tables[1];
                 CopyExistingColumnValues(context, dataSet.Tables[0], data);
@@ -1143,7 +1143,7 @@ internal class PostgresBulkProvider : BulkOperationExecutor2
         }
         else
         {
-            ExecuteCommand(command, context.BulkContext, 0);
+            ExecuteCommand(command, context.BulkOperation, 0);
         }
     }
 }

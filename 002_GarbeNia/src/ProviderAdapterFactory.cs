@@ -34,7 +34,7 @@ internal class ProviderAdapterFactory
             // delegate; the last write wins, and both delegates build the same adapter.
             if (microsoftDataAdapter == null)
             {
-                var assemblyCurrent = AssemblyResolver.GetCurrentMicrosoftAssembly(bulk);
+                var assemblyCurrent = AssemblyResolver.GetSqlClientAssembly(bulk);
                 var sqlDataAdapter = assemblyCurrent.GetType("Microsoft.Data.SqlClient.SqlDataAdapter");
                 var sqlCommand = assemblyCurrent.GetType("Microsoft.Data.SqlClient.SqlCommand");
                 var instanceCommand = Expression.Parameter(typeof(DbCommand));
@@ -50,7 +50,7 @@ internal class ProviderAdapterFactory
         {
             if (systemDataAdapter == null)
             {
-                var assemblyCurrent = AssemblyResolver.GetCurrentMicrosoftAssembly(bulk);
+                var assemblyCurrent = AssemblyResolver.GetSqlClientAssembly(bulk);
                 var sqlDataAdapter = assemblyCurrent.GetType("System.Data.SqlClient.SqlDataAdapter");
                 var sqlCommand = assemblyCurrent.GetType("System.Data.SqlClient.SqlCommand");
                 var instanceCommand = Expression.Parameter(typeof(DbCommand));
@@ -72,7 +72,7 @@ internal class ProviderAdapterFactory
         {
             if (microsoftDataAdapterWithoutCommand == null)
             {
-                var assemblyCurrent = AssemblyResolver.GetCurrentMicrosoftAssembly(bulk);
+                var assemblyCurrent = AssemblyResolver.GetSqlClientAssembly(bulk);
                 var sqlDataAdapter = assemblyCurrent.GetType("Microsoft.Data.SqlClient.SqlDataAdapter");
                 // GetConstructor is called with an empty type array, so it selects the
                 // parameterless constructor.
@@ -85,7 +85,7 @@ internal class ProviderAdapterFactory
         {
             if (systemDataAdapterWithoutCommand == null)
             {
-                var assemblyCurrent = AssemblyResolver.GetCurrentMicrosoftAssembly(bulk);
+                var assemblyCurrent = AssemblyResolver.GetSqlClientAssembly(bulk);
                 var sqlDataAdapter = assemblyCurrent.GetType("System.Data.SqlClient.SqlDataAdapter");
                 systemDataAdapterWithoutCommand = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter.GetConstructor(new Type[] { }))).Compile();
             }
@@ -104,7 +104,7 @@ internal class ProviderAdapterFactory
     {
         if (firebirdDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentFirebirdAssembly();
+            var assemblyCurrent = AssemblyResolver.GetFirebirdAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("FirebirdSql.Data.FirebirdClient.FbDataAdapter");
             // Expression.New(Type) needs a public parameterless constructor on the adapter type.
             firebirdDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
@@ -120,7 +120,7 @@ internal class ProviderAdapterFactory
     {
         if (sqliteDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSQLiteAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSQLiteAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("System.Data.SQLite.SQLiteDataAdapter");
             var sqlCommand = assemblyCurrent.GetType("System.Data.SQLite.SQLiteCommand");
             var instanceCommand = Expression.Parameter(typeof(DbCommand));
@@ -138,7 +138,7 @@ internal class ProviderAdapterFactory
     {
         if (mySqlDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentMySQLAssembly();
+            var assemblyCurrent = AssemblyResolver.GetMySqlDataAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("MySql.Data.MySqlClient.MySqlDataAdapter");
             mySqlDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -153,7 +153,7 @@ internal class ProviderAdapterFactory
     {
         if (devartMySqlDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentDevartMySQLAssembly();
+            var assemblyCurrent = AssemblyResolver.GetDevartMySqlAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("Devart.Data.MySql.MySqlDataAdapter");
             devartMySqlDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -167,7 +167,7 @@ internal class ProviderAdapterFactory
     {
         if (mySqlConnectorDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentMySqlConnectorAssembly();
+            var assemblyCurrent = AssemblyResolver.GetMySqlConnectorAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("MySqlConnector.MySqlDataAdapter");
             mySqlConnectorDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -183,7 +183,7 @@ internal class ProviderAdapterFactory
     {
         if (sqlCeDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentSqlCeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetSqlCeAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("System.Data.SqlServerCe.SqlCeDataAdapter");
             sqlCeDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -203,7 +203,7 @@ internal class ProviderAdapterFactory
     {
         if (glimpseDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentGlimpseAssembly();
+            var assemblyCurrent = AssemblyResolver.GetGlimpseAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("Glimpse.Ado.AlternateType.GlimpseDbDataAdapter");
             var instanceCommand = Expression.Parameter(typeof(DbDataAdapter));
             glimpseDataAdapter = Expression.Lambda<Func<DbDataAdapter, DbDataAdapter>>(Expression.New(sqlDataAdapter.GetConstructor(new[] { typeof(DbDataAdapter) }), instanceCommand), instanceCommand).Compile();
@@ -219,7 +219,7 @@ internal class ProviderAdapterFactory
     {
         if (stackExchangeDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentStackExchangeAssembly();
+            var assemblyCurrent = AssemblyResolver.GetStackExchangeAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("StackExchange.Profiling.Data.ProfiledDbDataAdapter");
             var miniProfiler = assemblyCurrent.GetType("StackExchange.Profiling.MiniProfiler");
 
@@ -247,7 +247,7 @@ internal class ProviderAdapterFactory
     {
         if (hibernateDataAdapter == null)
         {
-            var type = AssemblyResolver.GetCurrentHibernatingRhinosAssembly().GetType("HibernatingRhinos.Profiler.Appender.ProfiledDataAccess.ProfiledDbDataAdapter");
+            var type = AssemblyResolver.GetCustomAssembly().GetType("HibernatingRhinos.Profiler.Appender.ProfiledDataAccess.ProfiledDbDataAdapter");
             var instanceCommand = Expression.Parameter(typeof(DbDataAdapter));
             hibernateDataAdapter = Expression.Lambda<Func<DbDataAdapter, DbDataAdapter>>(Expression.New(type.GetConstructor(new[] { typeof(DbDataAdapter) }), instanceCommand), instanceCommand).Compile();
         }
@@ -262,7 +262,7 @@ internal class ProviderAdapterFactory
     {
         if (npgsqlDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentNpgsqlAssembly();
+            var assemblyCurrent = AssemblyResolver.GetNpgsqlAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("Npgsql.NpgsqlDataAdapter");
             npgsqlDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -277,7 +277,7 @@ internal class ProviderAdapterFactory
     {
         if (pgsqlDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentPgsqlAssembly();
+            var assemblyCurrent = AssemblyResolver.GetDevartPgSqlAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("Devart.Data.PostgreSql.PgSqlDataAdapter");
             pgsqlDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -292,7 +292,7 @@ internal class ProviderAdapterFactory
     {
         if (oracleDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentOracleAssembly();
+            var assemblyCurrent = AssemblyResolver.GetOracleDataAccessAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("Oracle.DataAccess.Client.OracleDataAdapter");
             oracleDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }
@@ -307,7 +307,7 @@ internal class ProviderAdapterFactory
     {
         if (devartOracleDataAdapter == null)
         {
-            var assemblyCurrent = AssemblyResolver.GetCurrentDevartOracleAssembly();
+            var assemblyCurrent = AssemblyResolver.GetDevartOracleAssembly();
             var sqlDataAdapter = assemblyCurrent.GetType("Devart.Data.Oracle.OracleDataAdapter");
             devartOracleDataAdapter = Expression.Lambda<Func<DbDataAdapter>>(Expression.New(sqlDataAdapter)).Compile();
         }

@@ -24,7 +24,7 @@ internal class ProviderValidator
             // The provider is detected by the bulk operation from the connection itself, so
             // non-DbConnection connections cannot be checked and throw.
             var bulkOperation = new BulkOperation(dbConnectionProvider);
-            bulkOperation.CheckProvider();
+            bulkOperation.DetectProvider();
             var provider = bulkOperation.Provider;
 
             return provider;

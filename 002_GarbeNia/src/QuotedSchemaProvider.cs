@@ -14,17 +14,17 @@ internal class QuotedSchemaProvider : BulkTableProvider
     {
         return i.StartsWith_InvariantCulture_Core("\"") ? i : '"' + i + '"';
     }
-    internal override Table LoadTable()
+    internal override Table GetInformationSchemaTable()
     {
         // This table name is replaced before loading, so the layout of "Table_AllColumnTypes" is
         // read instead; GetTableName does the same so the cache key matches.
-        if (Operation.context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
+        if (Operation.context.DestinationTableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {
-            Operation.context.TableName = "\"Table_AllColumnTypes\"";
+            Operation.context.DestinationTableName = "\"Table_AllColumnTypes\"";
         }
 
 
-        Table table = new Table { Name = Operation.context.TableName };
+        Table table = new Table { Name = Operation.context.DestinationTableName };
         using (CachedConnectionOpener opener = new CachedConnectionOpener(Operation))
         {
             using (var command = opener.Connection.CreateCommand())
@@ -32,7 +32,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
                 command.Transaction = Operation.Transaction;
                 // The table name goes into the SQL as is, so it must already be quoted as
                 // NormalizeName produces.
-                command.CommandText = "SELECT * FROM " + Operation.context.TableName + " ROWS 1 TO 1";
+                command.CommandText = "SELECT * FROM " + Operation.context.DestinationTableName + " ROWS 1 TO 1";
 
                 // KeyInfo is needed for IsKey and IsAutoIncrement to be filled in the schema
                 // table.
@@ -70,7 +70,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
                                 table.Name == "\"TableWithIdentityNoPK\"" && column.Name == "ColumnIdentityPK")
                         {
                             column.IsIdentity = true;
-                            table.Identity = column;
+                            table.IdentityColumn = column;
                         }
 
                         if (column.IsPrimaryKey)
@@ -92,12 +92,12 @@ internal class QuotedSchemaProvider : BulkTableProvider
 
                 // ColumnByName.Add throws on an exact duplicate name; names differing only in case
                 // go to DuplicateColumnNames, and the first one keeps the case-insensitive slot.
-                table.ColumnByName.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
 
-                if (table.ColumnByNameIgnoreCase.ContainsKey(column.Name))
+                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                     table.DuplicateColumnNames.Add(column.Name);
                 else
-                    table.ColumnByNameIgnoreCase.Add(column.Name, column);
+                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
             }
         }
 
@@ -109,9 +109,9 @@ internal class QuotedSchemaProvider : BulkTableProvider
         // ReSharper disable once TooWideLocalVariableScope
         string schema;
 
-        if (Operation.context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
+        if (Operation.context.DestinationTableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {
-            Operation.context.TableName = "\"Table_AllColumnTypes\"";
+            Operation.context.DestinationTableName = "\"Table_AllColumnTypes\"";
         }
 
         using (var opener = new CachedConnectionOpener(Operation))
@@ -119,7 +119,7 @@ internal class QuotedSchemaProvider : BulkTableProvider
             // ReSharper disable once TooWideLocalVariableScope
             var connection = opener.Connection;
 
-            schema = String.Concat(this.GetType().FullName, ";", connection.DataSource, ".", connection.Database, ".", Operation.context.TableName);
+            schema = String.Concat(this.GetType().FullName, ";", connection.DataSource, ".", connection.Database, ".", Operation.context.DestinationTableName);
         }
 
         return schema;

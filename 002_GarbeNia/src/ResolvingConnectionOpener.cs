@@ -29,7 +29,7 @@ internal class ResolvingConnectionOpener : DisposableConnectionBase
         {
             // The connection string must be set before Open. The connection is owned and disposed
             // by this opener.
-            Connection = ConnectionBuilder.CreateResolvedConnection();
+            Connection = ConnectionBuilder.CreateConnection(bulkOp);
             Connection.ConnectionString = bulkOp.context.ConnectionString;
             Connection.Open();
 

@@ -35,14 +35,14 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
                         // way.
                         if (bulkOp.ShouldUseStopwatchTiming())
                         {
-                            bulkOp.LogConnectionOpening(ActiveConnection);
+                            bulkOp.CheckInternalExecutionPerforming(ActiveConnection);
                         }
 
                         Connection.Open();
 
                         if (bulkOp.ShouldUseStopwatchTiming())
                         {
-                            bulkOp.LogConnectionOpened(ActiveConnection);
+                            bulkOp.CheckInternalExecutionPerformed(ActiveConnection);
                         }
 
                         // A successful Open leaves the loop. Only exceptions otherwise exit it.
@@ -79,7 +79,7 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
 
                             if (bulkOp.ShouldUseStopwatchTiming())
                             {
-                                bulkOp.LogRetryLimitExceeded(retryException);
+                                bulkOp.Log_AddLogExecutedSqlCommandException(retryException);
                             }
 
                             throw retryException;
@@ -87,7 +87,7 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
 
                         if (bulkOp.ShouldUseStopwatchTiming())
                         {
-                            bulkOp.LogConnectionFailed(ex);
+                            bulkOp.Log_AddLogExecutedSqlCommandException(ex);
                         }
 
                         // Rethrows with the original stack trace.
@@ -116,14 +116,14 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
                 {
                     if (bulkOp.ShouldUseStopwatchTiming())
                     {
-                        bulkOp.LogConnectionOpening(ActiveConnection);
+                        bulkOp.CheckInternalExecutionPerforming(ActiveConnection);
                     }
 
                     Connection.Open();
 
                     if (bulkOp.ShouldUseStopwatchTiming())
                     {
-                        bulkOp.LogConnectionOpened(ActiveConnection);
+                        bulkOp.CheckInternalExecutionPerformed(ActiveConnection);
                     }
 
                     break;
@@ -155,7 +155,7 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
 
                         if (bulkOp.ShouldUseStopwatchTiming())
                         {
-                            bulkOp.LogRetryLimitExceeded(retryException);
+                            bulkOp.Log_AddLogExecutedSqlCommandException(retryException);
                         }
 
                         throw retryException;
@@ -163,7 +163,7 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
 
                     if (bulkOp.ShouldUseStopwatchTiming())
                     {
-                        bulkOp.LogConnectionFailed(ex);
+                        bulkOp.Log_AddLogExecutedSqlCommandException(ex);
                     }
 
                     throw;

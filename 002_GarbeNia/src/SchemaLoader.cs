@@ -19,9 +19,9 @@ internal class SchemaLoader : BulkTableProvider
     {
         if (!operation.cto.HasValue)
         {
-            if (mappings.Any((ColumnMapping2 f) => f.hcp != null && ((SqlDbType)f.hcp.DbType == SqlDbType.Udt)))
+            if (mappings.Any((ColumnMapping2 f) => f.DestinationColumn != null && ((SqlDbType)f.DestinationColumn.DbType == SqlDbType.Udt)))
             {
-                foreach (ColumnPair<Column, Accessor> pair in mappings.Where((ColumnMapping2 f) => f.hcp != null && ((SqlDbType)f.hcp.DbType == SqlDbType.Udt)).Select((ColumnMapping2 f) => new ColumnPair<Column, Accessor>(f.hcp, f.hcy)))
+                foreach (ColumnPair<Column, Accessor> pair in mappings.Where((ColumnMapping2 f) => f.DestinationColumn != null && ((SqlDbType)f.DestinationColumn.DbType == SqlDbType.Udt)).Select((ColumnMapping2 f) => new ColumnPair<Column, Accessor>(f.DestinationColumn, f.Accessor)))
                 {
                     if (pair.jpq.hnw)
                         pair.jpr.IsGeography = true;
@@ -43,12 +43,12 @@ internal class SchemaLoader : BulkTableProvider
         {
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.dfq(command);
+                operation.Log_AddLogExecutingSqlCommand(command);
             }
             DbDataReader reader = command.ExecuteReader(behavior);
             if (operation.ShouldUseStopwatchTiming())
             {
-                operation.dfr(command, "SqlDataReader");
+                operation.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
             }
             dr = reader;
         }
@@ -64,7 +64,7 @@ internal class SchemaLoader : BulkTableProvider
             {
                 if (operation.ShouldUseStopwatchTiming())
                 {
-                    operation.dft(ex);
+                    operation.Log_AddLogExecutedSqlCommandException(ex);
                 }
                 throw;
             }
@@ -84,7 +84,7 @@ internal class SchemaLoader : BulkTableProvider
             {
                 if (operation.ShouldUseStopwatchTiming())
                 {
-                    operation.dfs(exception, operation.RetryInterval);
+                    operation.LogTransientRetry(exception, operation.RetryInterval);
                 }
                 // The wait blocks the calling thread. A zero interval retries immediately but
                 // still logs the retry.
@@ -92,7 +92,7 @@ internal class SchemaLoader : BulkTableProvider
             }
             else if (operation.ShouldUseStopwatchTiming())
             {
-                operation.dfs(exception, operation.RetryInterval);
+                operation.LogTransientRetry(exception, operation.RetryInterval);
             }
             attempt++;
             return retry(attempt);
@@ -100,7 +100,7 @@ internal class SchemaLoader : BulkTableProvider
         Exception error = new Exception(string.Format("The number of retry (RetryCount property) allowed for transient error is exceeded: {0}. See the inner exception for details.", operation.RetryCount), exception);
         if (operation.ShouldUseStopwatchTiming())
         {
-            operation.dfu(error);
+            operation.Log_AddLogExecutedSqlCommandException(error);
         }
         throw error;
     }
@@ -147,7 +147,7 @@ internal class SchemaLoader : BulkTableProvider
         {
             // With onlyMissing set, names already cached are dropped. If every name is cached this
             // returns null, not a Table.
-            tableNames = tableNames.Where((string f) => !InformationSchemaManager.gui.ContainsKey(BuildQualifiedName(f))).ToArray();
+            tableNames = tableNames.Where((string f) => !InformationSchemaManager.Current.ContainsKey(BuildQualifiedName(f))).ToArray();
         }
 
         if (tableNames.Length == 0)
@@ -161,7 +161,7 @@ internal class SchemaLoader : BulkTableProvider
 
         using (RetryingConnectionOpener opener = new RetryingConnectionOpener(Operation))
         {
-            if (BulkOperationManager.azx.Contains(opener.Connection.ConnectionString))
+            if (BulkOperationManager.SchemaFallbackConnectionStrings.Contains(opener.Connection.ConnectionString))
             {
                 dictionary = ReadTablesFromSchema(opener, tableNames).ToDictionary((Table f) => f.Name);
 
@@ -178,9 +178,9 @@ internal class SchemaLoader : BulkTableProvider
                     using (DbCommand dbCommand = opener.Connection.CreateCommand())
                     {
                         dbCommand.Transaction = Operation.Transaction;
-                        if (Operation.BatchTimeoutSeconds > 0)
+                        if (Operation.BatchTimeout > 0)
                         {
-                            dbCommand.CommandTimeout = Operation.BatchTimeoutSeconds;
+                            dbCommand.CommandTimeout = Operation.BatchTimeout;
                         }
 
                         dbCommand.CommandText = BuildTableInfoQuery(dbCommand, tableNames);
@@ -195,16 +195,16 @@ internal class SchemaLoader : BulkTableProvider
                                 Table table = new Table
                                 {
                                     Name = dbDataReader.GetString(0),
-                                    hop = version
+                                    ServerVersion = version
                                 };
                                 object value = dbDataReader.GetValue(1);
                                 // The trigger columns are 1 when a trigger exists and NULL
                                 // otherwise, so NULL must map to false.
-                                table.hos = value != DBNull.Value && Convert.ToBoolean(value);
+                                table.HasInsertTrigger = value != DBNull.Value && Convert.ToBoolean(value);
                                 value = dbDataReader.GetValue(2);
-                                table.hor = value != DBNull.Value && Convert.ToBoolean(value);
+                                table.HasUpdateTrigger = value != DBNull.Value && Convert.ToBoolean(value);
                                 value = dbDataReader.GetValue(3);
-                                table.hot = value != DBNull.Value && Convert.ToBoolean(value);
+                                table.HasDeleteTrigger = value != DBNull.Value && Convert.ToBoolean(value);
                                 dictionary.Add(table.Name, table);
                             }
 
@@ -216,7 +216,7 @@ internal class SchemaLoader : BulkTableProvider
                                 // from the previous result set, otherwise the lookup throws
                                 // KeyNotFoundException.
                                 Table table = dictionary[key];
-                                table.hov = (dbDataReader.GetInt32(11) == 1);
+                                table.IsSynonym = (dbDataReader.GetInt32(11) == 1);
                                 ReadColumnInfo(table, dbDataReader);
                             }
                         }
@@ -255,7 +255,7 @@ internal class SchemaLoader : BulkTableProvider
 
                     // The connection string is remembered, so later reads on the same connection
                     // skip the catalog query and go straight to the fallback.
-                    BulkOperationManager.azx.Add(opener.Connection.ConnectionString);
+                    BulkOperationManager.SchemaFallbackConnectionStrings.Add(opener.Connection.ConnectionString);
                     dictionary = ReadTablesFromSchema(opener, tableNames).ToDictionary((Table f) => f.Name);
                     if (dictionary.Count != tableNames.Length)
                     {
@@ -272,7 +272,7 @@ internal class SchemaLoader : BulkTableProvider
         {
             foreach (Table value in dictionary.Values)
             {
-                value.hot = (value.hos = (value.hor = true));
+                value.HasDeleteTrigger = (value.HasInsertTrigger = (value.HasUpdateTrigger = true));
             }
         }
 
@@ -292,12 +292,12 @@ internal class SchemaLoader : BulkTableProvider
             // each name, and later duplicates are recorded in hon.
             foreach (Column column in table.Columns)
             {
-                table.hog.Add(column.Name, column);
+                table.ColumnsByName.Add(column.Name, column);
 
-                if (table.hoh.ContainsKey(column.Name))
-                    table.hon.Add(column.Name);
+                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
+                    table.DuplicateColumnNames.Add(column.Name);
                 else
-                    table.hoh.Add(column.Name, column);
+                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
             }
 
             // A name starting with '#' is normalized to "[#...]", so '#' sits at index 1. Those
@@ -308,11 +308,11 @@ internal class SchemaLoader : BulkTableProvider
                 if (!Operation.DisableInformationSchemaCache)
                 {
                     string cacheKey = BuildQualifiedName(table.Name);
-                    InformationSchemaManager.gui.AddOrUpdate(cacheKey, table, (string existingKey, Table existingTable) => table);
+                    InformationSchemaManager.Current.AddOrUpdate(cacheKey, table, (string existingKey, Table existingTable) => table);
                 }
             }
             else
-                table.jud = true;
+                table.SkipCache = true;
         }
 
         // Returns the table that sorts first, which is the only table when a single name is
@@ -348,7 +348,7 @@ internal class SchemaLoader : BulkTableProvider
         bool isUserDefined = false;
         object defaultValue = reader.GetValue(14);
         column.DefaultValueSql = (defaultValue != DBNull.Value) ? Convert.ToString(defaultValue) : "";
-        column.hnz = reader.GetBoolean(15);
+        column.IsNullable = reader.GetBoolean(15);
         if ((SqlDbType)column.DbType == SqlDbType.Udt)
         {
             if (lowerTypeName.Contains("geometry"))
@@ -373,7 +373,7 @@ internal class SchemaLoader : BulkTableProvider
         if (reader.GetBoolean(12))
         {
             isUserDefined = true;
-            table.hou = true;
+            table.HasUserDefinedType = true;
         }
 
         if (lowerTypeName == "varchar" || lowerTypeName == "char" || lowerTypeName == "varbinary" || lowerTypeName == "binary")
@@ -384,11 +384,11 @@ internal class SchemaLoader : BulkTableProvider
                 // path checks int.MaxValue instead.
                 if (size == -1)
                 {
-                    column.hnv = lowerTypeName + " (max)  COLLATE " + collation + " NULL";
+                    column.DataTypeName = lowerTypeName + " (max)  COLLATE " + collation + " NULL";
                 }
                 else
                 {
-                    column.hnv = lowerTypeName + "(" + size + ") COLLATE " + collation + " NULL";
+                    column.DataTypeName = lowerTypeName + "(" + size + ") COLLATE " + collation + " NULL";
                 }
             }
             else
@@ -396,11 +396,11 @@ internal class SchemaLoader : BulkTableProvider
                 column.hnu = true;
                 if (size == -1)
                 {
-                    column.hnv = lowerTypeName + "(max) NULL";
+                    column.DataTypeName = lowerTypeName + "(max) NULL";
                 }
                 else
                 {
-                    column.hnv = lowerTypeName + "(" + size + ") NULL";
+                    column.DataTypeName = lowerTypeName + "(" + size + ") NULL";
                 }
             }
         }
@@ -410,7 +410,7 @@ internal class SchemaLoader : BulkTableProvider
             {
                 if (size == -1)
                 {
-                    column.hnv = lowerTypeName + " (max)  COLLATE " + collation + " NULL";
+                    column.DataTypeName = lowerTypeName + " (max)  COLLATE " + collation + " NULL";
                 }
                 else
                 {
@@ -418,7 +418,7 @@ internal class SchemaLoader : BulkTableProvider
                     // characters. Example: nvarchar(50) reports 100, and the type becomes
                     // nvarchar(50). With no collation the type is halved but Size keeps the byte
                     // count.
-                    column.hnv = lowerTypeName + "(" + size / 2 + ") COLLATE " + collation + " NULL";
+                    column.DataTypeName = lowerTypeName + "(" + size / 2 + ") COLLATE " + collation + " NULL";
                     column.Size = size / 2;
                 }
             }
@@ -427,49 +427,49 @@ internal class SchemaLoader : BulkTableProvider
                 column.hnu = true;
                 if (size == -1)
                 {
-                    column.hnv = lowerTypeName + "(max) NULL";
+                    column.DataTypeName = lowerTypeName + "(max) NULL";
                 }
                 else
                 {
-                    column.hnv = lowerTypeName + "(" + size / 2 + ") NULL";
+                    column.DataTypeName = lowerTypeName + "(" + size / 2 + ") NULL";
                 }
             }
         }
         else if (lowerTypeName == "datetime")
         {
-            column.hnv = "datetime NULL";
+            column.DataTypeName = "datetime NULL";
         }
         else if (lowerTypeName == "datetime2" || lowerTypeName == "datetimeoffset")
         {
-            column.hnv = lowerTypeName + "(" + scale + ") NULL";
+            column.DataTypeName = lowerTypeName + "(" + scale + ") NULL";
         }
         else if (lowerTypeName == "decimal" || lowerTypeName == "numeric")
         {
-            column.hnv = lowerTypeName + "(" + precision + ", " + scale + ") NULL";
+            column.DataTypeName = lowerTypeName + "(" + precision + ", " + scale + ") NULL";
         }
         else if (lowerTypeName.Contains("geometry"))
         {
-            column.hnv = "geometry NULL";
+            column.DataTypeName = "geometry NULL";
         }
         else if (lowerTypeName.Contains("geography"))
         {
-            column.hnv = "geography NULL";
+            column.DataTypeName = "geography NULL";
         }
         else if (lowerTypeName.Contains("hierarchyid"))
         {
-            column.hnv = "hierarchyid NULL";
+            column.DataTypeName = "hierarchyid NULL";
         }
         else if (lowerTypeName == "timestamp")
         {
-            column.hnv = "varbinary(8) NULL";
+            column.DataTypeName = "varbinary(8) NULL";
         }
         else if (isUserDefined)
         {
-            column.hnv = "[" + typeSchema + "].[" + typeName + "] NULL";
+            column.DataTypeName = "[" + typeSchema + "].[" + typeName + "] NULL";
         }
         else
         {
-            column.hnv = "[" + typeSchema + "].[" + lowerTypeName + "] NULL";
+            column.DataTypeName = "[" + typeSchema + "].[" + lowerTypeName + "] NULL";
         }
 
         if (lowerTypeName == "text" || lowerTypeName == "ntext" || lowerTypeName == "image")
@@ -478,7 +478,7 @@ internal class SchemaLoader : BulkTableProvider
         }
         if (column.IsIdentity)
         {
-            table.hof = column;
+            table.IdentityColumn = column;
         }
         if (column.IsPrimaryKey)
         {
@@ -548,9 +548,9 @@ internal class SchemaLoader : BulkTableProvider
         using RetryingConnectionOpener opener = new RetryingConnectionOpener(Operation);
         using DbCommand dbCommand = opener.Connection.CreateCommand();
         dbCommand.Transaction = Operation.Transaction;
-        if (Operation.BatchTimeoutSeconds > 0)
+        if (Operation.BatchTimeout > 0)
         {
-            dbCommand.CommandTimeout = Operation.BatchTimeoutSeconds;
+            dbCommand.CommandTimeout = Operation.BatchTimeout;
         }
 
         dbCommand.CommandText = BuildTempTableQuery(dbCommand, tableNames);
@@ -566,11 +566,11 @@ internal class SchemaLoader : BulkTableProvider
                 tables.Add(name, new Table
                 {
                     Name = name,
-                    hop = version,
-                    hov = true,
-                    hos = true,
-                    hor = true,
-                    hot = true,
+                    ServerVersion = version,
+                    IsSynonym = true,
+                    HasInsertTrigger = true,
+                    HasUpdateTrigger = true,
+                    HasDeleteTrigger = true,
                     how = true,
                     hoz = true
                 });
@@ -596,9 +596,9 @@ internal class SchemaLoader : BulkTableProvider
         using DbCommand dbCommand = opener.Connection.CreateCommand();
 
         dbCommand.Transaction = Operation.Transaction;
-        if (Operation.BatchTimeoutSeconds > 0)
+        if (Operation.BatchTimeout > 0)
         {
-            dbCommand.CommandTimeout = Operation.BatchTimeoutSeconds;
+            dbCommand.CommandTimeout = Operation.BatchTimeout;
         }
 
         dbCommand.CommandText = commandText;
@@ -617,7 +617,7 @@ internal class SchemaLoader : BulkTableProvider
                 Table item = new Table
                 {
                     Name = tableNames[result.Count],
-                    hop = version,
+                    ServerVersion = version,
                     hoz = true
                 };
                 result.Add(item);
@@ -634,7 +634,7 @@ internal class SchemaLoader : BulkTableProvider
                         IsIdentity = Convert.ToBoolean(dataRow["IsIdentity"]),
                         DbType = (SqlDbType)(int)dataRow["ProviderType"],
                         UdtTypeName = dataRow["UdtAssemblyQualifiedName"].ToString(),
-                        hnz = Convert.ToBoolean(dataRow["AllowDBNull"])
+                        IsNullable = Convert.ToBoolean(dataRow["AllowDBNull"])
                     };
 
                     string typeName = dataRow["DataTypeName"].ToString().ToLower_InvariantCulture_Core();
@@ -654,11 +654,11 @@ internal class SchemaLoader : BulkTableProvider
                         // The schema table reports int.MaxValue as the size of (max) types.
                         if (size == int.MaxValue)
                         {
-                            column.hnv = typeName + "(max) NULL";
+                            column.DataTypeName = typeName + "(max) NULL";
                         }
                         else
                         {
-                            column.hnv = typeName + "(" + size + ") NULL";
+                            column.DataTypeName = typeName + "(" + size + ") NULL";
                         }
                     }
                     else if (typeName == "nvarchar" || typeName == "nchar")
@@ -666,53 +666,53 @@ internal class SchemaLoader : BulkTableProvider
                         column.hnu = true;
                         if (size == int.MaxValue)
                         {
-                            column.hnv = typeName + "(max) NULL";
+                            column.DataTypeName = typeName + "(max) NULL";
                         }
                         else
                         {
-                            column.hnv = typeName + "(" + size + ") NULL";
+                            column.DataTypeName = typeName + "(" + size + ") NULL";
                         }
                     }
                     else if (typeName == "datetime")
                     {
-                        column.hnv = "datetime NULL";
+                        column.DataTypeName = "datetime NULL";
                     }
                     else if (typeName == "datetime2" || typeName == "datetimeoffset")
                     {
-                        column.hnv = typeName + "(" + scale + ") NULL";
+                        column.DataTypeName = typeName + "(" + scale + ") NULL";
                     }
                     else if (typeName == "decimal" || typeName == "numeric")
                     {
-                        column.hnv = typeName + "(" + precision + ", " + scale + ") NULL";
+                        column.DataTypeName = typeName + "(" + precision + ", " + scale + ") NULL";
                     }
                     else if (typeName == "timestamp")
                     {
-                        column.hnv = "varbinary(8) NULL";
+                        column.DataTypeName = "varbinary(8) NULL";
                     }
                     else if (typeName.Contains("sys.geometry"))
                     {
                         column.hnw = false;
-                        column.hnv = "geometry NULL";
+                        column.DataTypeName = "geometry NULL";
                         column.UdtTypeName = "sqlgeometry";
                     }
                     else if (typeName.Contains("sys.geography"))
                     {
-                        column.hnv = "geography NULL";
+                        column.DataTypeName = "geography NULL";
                         column.UdtTypeName = "sqlgeography";
                     }
                     else if (typeName.Contains("sys.hierarchyid"))
                     {
-                        column.hnv = "hierarchyid NULL";
+                        column.DataTypeName = "hierarchyid NULL";
                         column.UdtTypeName = "hierarchyid";
                     }
                     else if ((SqlDbType)column.DbType == SqlDbType.Udt)
                     {
-                        column.hnv = dataRow["DataTypeName"].ToString().Split('.').Last() + " NULL";
+                        column.DataTypeName = dataRow["DataTypeName"].ToString().Split('.').Last() + " NULL";
                         column.UdtTypeName = dataRow["DataTypeName"].ToString().Split('.').Last();
                     }
                     else
                     {
-                        column.hnv = dataRow["DataTypeName"] + " NULL";
+                        column.DataTypeName = dataRow["DataTypeName"] + " NULL";
                     }
 
                     if (typeName == "text" || typeName == "ntext" || typeName == "image")
@@ -721,7 +721,7 @@ internal class SchemaLoader : BulkTableProvider
                     }
                     if (column.IsIdentity)
                     {
-                        item.hof = column;
+                        item.IdentityColumn = column;
                     }
                     if (column.IsPrimaryKey)
                     {
@@ -735,11 +735,11 @@ internal class SchemaLoader : BulkTableProvider
         }
     }
 
-    internal override Table __nbc07fdc0d074166add6118ab()
+    internal override Table GetInformationSchemaTable()
     {
         return ReadTableSchema(false, new string[1]
         {
-            Operation.context.jtf
+            Operation.context.DestinationTableName
         });
     }
 
@@ -749,7 +749,7 @@ internal class SchemaLoader : BulkTableProvider
         // columns allow 209 records per batch. A count of zero would divide by zero.
         int maxParameters = 2090;
         // Deletes use hfd when it has entries, otherwise hfc. Every other action uses hfb.
-        int count = (Operation.ActionType == BulkOperationActionType.Delete) ? ((Operation.context.hfd.Count > 0) ? Operation.context.hfd.Count : Operation.context.hfc.Count) : Operation.context.hfb.Count;
+        int count = (Operation.ActionType == BulkOperationActionType.Delete) ? ((Operation.context.DeleteKeyColumns.Count > 0) ? Operation.context.DeleteKeyColumns.Count : Operation.context.PrimaryKeyColumns.Count) : Operation.context.StagingColumns.Count;
         int maxRecords = maxParameters / count;
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, maxRecords);
     }
@@ -774,7 +774,7 @@ internal class SchemaLoader : BulkTableProvider
 
     internal override string GetTableName()
     {
-        return BuildQualifiedName(Operation.context.jtf);
+        return BuildQualifiedName(Operation.context.DestinationTableName);
     }
 
     /// <summary>

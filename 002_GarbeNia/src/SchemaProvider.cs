@@ -21,12 +21,12 @@ internal class SchemaProvider : BulkTableProvider
     {
 
         if (bulk.ShouldUseStopwatchTiming())
-            bulk.BeforeExecuteReader(cmd);
+            bulk.Log_AddLogExecutingSqlCommand(cmd);
 
         var result = cmd.ExecuteReader(commandBehavior);
 
         if (bulk.ShouldUseStopwatchTiming())
-            bulk.AfterExecuteReader(cmd, "SqlDataReader");
+            bulk.Log_AddLogExecutedSqlCommand(cmd, "SqlDataReader");
 
         return result;
     }
@@ -64,7 +64,7 @@ internal class SchemaProvider : BulkTableProvider
 
         // Remove cached table from tableNames list
         if (discoverIdentity)
-            tableNames = tableNames.Where(x => !InformationSchemaManager.CachedTable.ContainsKey(BuildCacheKey(x))).ToArray();
+            tableNames = tableNames.Where(x => !InformationSchemaManager.Current.ContainsKey(BuildCacheKey(x))).ToArray();
 
         if (tableNames.Length == 0)
             return null;
@@ -124,7 +124,7 @@ internal class SchemaProvider : BulkTableProvider
 
                         if (column.IsIdentity)
                         {
-                            table.TryGetIdentity = column;
+                            table.IdentityColumn = column;
                         }
 
                         if (column.IsPrimaryKey)
@@ -140,12 +140,12 @@ internal class SchemaProvider : BulkTableProvider
                     // 
                     // A single INTEGER primary key column is treated as the identity
                     // 
-                    if (table.TryGetIdentity == null
+                    if (table.IdentityColumn == null
                         && table.PrimaryKeys.Count == 1
                         && schemaTableInfo.Equals("INTEGER", StringComparison.OrdinalIgnoreCase))
                     {
                         table.PrimaryKeys[0].IsIdentity = true;
-                        table.TryGetIdentity = table.PrimaryKeys[0];
+                        table.IdentityColumn = table.PrimaryKeys[0];
                     }
 
 
@@ -177,17 +177,17 @@ internal class SchemaProvider : BulkTableProvider
                 // are collected instead.
                 table.Value.ColumnsByName.Add(column.Name, column);
 
-                if (table.Value.ColumnsByNameInsensitive.ContainsKey(column.Name))
-                    table.Value.DuplicateColumnNamesInsensitive.Add(column.Name);
+                if (table.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
+                    table.Value.DuplicateColumnNames.Add(column.Name);
                 else
-                    table.Value.ColumnsByNameInsensitive.Add(column.Name, column);
+                    table.Value.ColumnsByNameIgnoreCase.Add(column.Name, column);
             }
 
             if (!Operation.DisableInformationSchemaCache)
             {
                 var cacheKey = BuildCacheKey(table.Value.Name);
                 // The newest read always replaces any cached entry for the same key.
-                InformationSchemaManager.CachedTable.AddOrUpdate(cacheKey, table.Value, (key, value) => table.Value);
+                InformationSchemaManager.Current.AddOrUpdate(cacheKey, table.Value, (key, value) => table.Value);
             }
         }
 
@@ -211,7 +211,7 @@ internal class SchemaProvider : BulkTableProvider
     }
 
 
-    internal override Table GetTableSchema()
+    internal override Table GetInformationSchemaTable()
     {
         return ReadTableSchema(false, Operation.context.DestinationTableName);
     }
@@ -222,7 +222,7 @@ internal class SchemaProvider : BulkTableProvider
         // columns gives 99 rows.
         const int maxCount = 998;
         // Deletes count only key columns; a count of zero makes the division throw.
-        var columnCount = Operation.ActionType == BulkOperationActionType.Delete ? Operation.context.PkMappedProperties.Count : Operation.context.MappedProperties.Count;
+        var columnCount = Operation.ActionType == BulkOperationActionType.Delete ? Operation.context.PrimaryKeyColumns.Count : Operation.context.InputMappings.Count;
         var rowPerBatchBySql = maxCount / columnCount;
         // This can only lower the existing batch size, never raise it.
         Operation.TempMinRecord = Math.Min(Operation.TempMinRecord, rowPerBatchBySql);

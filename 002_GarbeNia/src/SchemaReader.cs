@@ -35,13 +35,13 @@ internal class SchemaReader : OracleSchemaProvider
         try
         {
             if (bulkOperation.ShouldUseStopwatchTiming()) {
-                bulkOperation.StartCommandExecutionProfiling(command);
+                bulkOperation.Log_AddLogExecutingSqlCommand(command);
             }
 
             var dataReader = command.ExecuteReader(commandBehavior);
 
             if (bulkOperation.ShouldUseStopwatchTiming()) {
-                bulkOperation.StopCommandExecutionProfiling(command, "SqlDataReader");
+                bulkOperation.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
             }
 
             return dataReader;
@@ -49,7 +49,7 @@ internal class SchemaReader : OracleSchemaProvider
         catch (DbException exception)
         {
             if (bulkOperation.ShouldUseStopwatchTiming()) {
-                bulkOperation.LoggerExceptionDbTransaction(exception);
+                bulkOperation.Log_AddLogExecutedSqlCommandException(exception);
             }
             throw;
         }
@@ -107,7 +107,7 @@ internal class SchemaReader : OracleSchemaProvider
         return '"' + name + '"';
     }
 
-    internal override Table GetDestinationTable()
+    internal override Table GetInformationSchemaTable()
     {
         return GetTable(false, Operation.context.DestinationTableName);
     }
@@ -120,7 +120,7 @@ internal class SchemaReader : OracleSchemaProvider
         if (withInformationSchema)
         {
             // Don't execute when the cache exists and when we are asking explicitly for information schema
-            tableNames = tableNames.Where(n => !InformationSchemaManager.Dictionary.ContainsKey(BuildTableCacheKey(n))).ToArray();
+            tableNames = tableNames.Where(n => !InformationSchemaManager.Current.ContainsKey(BuildTableCacheKey(n))).ToArray();
         }
 
         if (tableNames.Length == 0) {
@@ -150,16 +150,16 @@ internal class SchemaReader : OracleSchemaProvider
             foreach (var column in tableColumnInfo.Columns)
             {
                 // All columns
-                tableColumnInfo.ColumnsDictionary.Add(column.Name, column);
+                tableColumnInfo.ColumnsByName.Add(column.Name, column);
 
                 // Track duplicated column names, needed for schema with the same column name
-                if (tableColumnInfo.ColumnsWithoutPrimaryKeyDictionary.ContainsKey(column.Name))
+                if (tableColumnInfo.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    tableColumnInfo.ColumnsWithoutPrimaryKey.Add(column.Name);
+                    tableColumnInfo.DuplicateColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    tableColumnInfo.ColumnsWithoutPrimaryKeyDictionary.Add(column.Name, column);
+                    tableColumnInfo.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }
             }
 
@@ -168,7 +168,7 @@ internal class SchemaReader : OracleSchemaProvider
             if (!Operation.DisableInformationSchemaCache)
             {
                 var key = BuildTableCacheKey(tableColumnInfo.Name);
-                InformationSchemaManager.Dictionary.AddOrUpdate(key, tableColumnInfo, (k, v) => tableColumnInfo);
+                InformationSchemaManager.Current.AddOrUpdate(key, tableColumnInfo, (k, v) => tableColumnInfo);
             }
         }
 
@@ -217,7 +217,7 @@ internal class SchemaReader : OracleSchemaProvider
                     // Get the details of each Column
                     var column = new Column
                     {
-                        ColumnAlias = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString(),
+                        Alias = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString(),
                         EscapedName = '"' + row["ColumnName"].ToString() + '"',
                         Name = row["ColumnName"].ToString(),
                         Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
@@ -268,7 +268,7 @@ internal class SchemaReader : OracleSchemaProvider
 
                     if (column.IsIdentity)
                     {
-                        table.PrimaryKeyIdentity = column;
+                        table.IdentityColumn = column;
                     }
 
                     if (column.IsPrimaryKey)

@@ -75,12 +75,12 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
         var method = WhereMethod.MakeGenericMethod(new Type[] { genericType });
 
-        foreach (var primaryKeys in action.BulkOperation.context.PrimaryKeys)
+        foreach (var primaryKeys in action.BulkOperation.context.PrimaryKeyColumns)
         {
-            var value = action.Reader.GetValue(primaryKeys.Accessor);
+            var value = action.BatchRecords.GetValue(primaryKeys.Accessor);
 
             var pe = Expression.Parameter(genericType, "x");
-            var left = Expression.PropertyOrField(pe, primaryKeys.PrimaryKeyColumn);
+            var left = Expression.PropertyOrField(pe, primaryKeys.Name);
             // The constant is typed to the member's type so Equal does not fail on mismatched
             // operands. A boxed value of another type, such as long for an int key, throws here.
             var right = Expression.Constant(value, left.Type);
@@ -112,7 +112,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     /// </summary>
     public void DelayBetweenBatches4(OperationContext action, BulkOperation bulkOperation)
     {
-        System.Threading.Thread.Sleep(bulkOperation.BatchDelay);
+        System.Threading.Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -129,37 +129,37 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
             {
                 case "INSERT":
                     {
-                        auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
+                        auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
                         // Insert entries use ColumnsToOperate, while update and delete entries use
                         // ColumnsToAudit, so the two column sets produce different audit shapes.
                         foreach (var col in bulkOperation.context.ColumnsToOperate)
                         {
-                            var value = row[col.PrimaryKeyColumn + "_zzzinserted"];
+                            var value = row[col.Name + "_zzzinserted"];
 
-                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, NewValue = value });
+                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, NewValue = value });
                         }
                         break;
                     }
                 case "UPDATE":
                     {
-                        auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
+                        auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
                         foreach (var col in bulkOperation.context.ColumnsToAudit)
                         {
-                            var oldValue = row[col.PrimaryKeyColumn + "_zzzdeleted"];
-                            var newValue = row[col.PrimaryKeyColumn + "_zzzinserted"];
+                            var oldValue = row[col.Name + "_zzzdeleted"];
+                            var newValue = row[col.Name + "_zzzinserted"];
 
-                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, OldValue = oldValue, NewValue = newValue });
+                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, OldValue = oldValue, NewValue = newValue });
                         }
                         break;
                     }
                 case "DELETE":
                     {
-                        auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
+                        auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
                         foreach (var col in bulkOperation.context.ColumnsToAudit)
                         {
-                            var oldValue = row[col.PrimaryKeyColumn + "_zzzdeleted"];
+                            var oldValue = row[col.Name + "_zzzdeleted"];
 
-                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, OldValue = oldValue});
+                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, OldValue = oldValue});
                         }
                         break;
                     }
@@ -182,7 +182,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     {
         var bulkOperation = action.BulkOperation;
         dynamic effortContext = bulkOperation.Connection;
-        dynamic dbObject = action.BulkOperation.context.Destination.DbObject;
+        dynamic dbObject = action.BulkOperation.context.DestinationTable.DbObject;
         object effortTable = effortContext.GetTable(dbObject);
 
         var entityType = effortTable.GetType().GetGenericArguments()[0];
@@ -203,9 +203,9 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
         // FirstIndex and LastIndex are inclusive, so the reader is advanced LastIndex - FirstIndex
         // + 1 times. For example, 10..19 gives ten reads, one per source row.
-        for (var index = action.FirstIndex; index <= action.LastIndex; index++)
+        for (var index = action.StartIndex; index <= action.EndIndex; index++)
         {
-            action.Reader.Read();
+            action.BatchRecords.MoveNext();
 
             var listItem = GetAllByPrimaryKeys(action, effortTable, entityType, transaction);
             if (listItem.Count > 0)
@@ -214,21 +214,21 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 {
                     if (bulkOperation.TrackChanges)
                     {
-                        bulkOperation.Notify(BulkOperation.ActionTypeEnum.Total, 1);
-                        bulkOperation.Notify(BulkOperation.ActionTypeEnum.Delete, 1);
+                        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
 
                         // The entry is added to AuditEntries before its values are filled, so the
                         // same reference sees the old values appended afterwards.
-                        var auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
+                        var auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
 
-                        if (bulkOperation.EnableAudit)
+                        if (bulkOperation.UseAudit)
                             bulkOperation.AuditEntries.Add(auditItem);
 
                         foreach (var col in bulkOperation.context.ColumnsToAudit)
                         {
-                            var value = item.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(item, null);
+                            var value = item.GetType().GetProperty(col.Name).GetValue(item, null);
 
-                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, OldValue = value });
+                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, OldValue = value });
                         }
                     }
 
@@ -245,7 +245,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     {
         var bulkOperation = action.BulkOperation;
         dynamic effortContext = bulkOperation.Connection;
-        dynamic dbObject = action.BulkOperation.context.Destination.DbObject;
+        dynamic dbObject = action.BulkOperation.context.DestinationTable.DbObject;
         object effortTable = effortContext.GetTable(dbObject);
 
         var entityType = effortTable.GetType().GetGenericArguments()[0];
@@ -261,9 +261,9 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 transaction = pi.GetValue(command.Transaction, null);
         }
 
-        for (var index = action.FirstIndex; index <= action.LastIndex; index++)
+        for (var index = action.StartIndex; index <= action.EndIndex; index++)
         {
-            action.Reader.Read();
+            action.BatchRecords.MoveNext();
 
             var listItem = GetAllByPrimaryKeys(action, effortTable, entityType, transaction);
             if (listItem.Count > 0)
@@ -273,27 +273,27 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                     AuditEntry auditItem = null;
                     if (bulkOperation.TrackChanges)
                     {
-                        bulkOperation.Notify(BulkOperation.ActionTypeEnum.Total, 1);
-                        bulkOperation.Notify(BulkOperation.ActionTypeEnum.Update, 1);
+                        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 
                         // OldValue entries are added in ColumnsToAudit order. The loop after the
                         // update relies on that order to fill NewValue by the same index i.
-                        auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
+                        auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
-                        if (bulkOperation.EnableAudit)
+                        if (bulkOperation.UseAudit)
                             bulkOperation.AuditEntries.Add(auditItem);
 
                         foreach (var col in bulkOperation.context.ColumnsToAudit)
                         {
-                            var value = item.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(item, null);
+                            var value = item.GetType().GetProperty(col.Name).GetValue(item, null);
 
-                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, OldValue = value });
+                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, OldValue = value });
                         }
                     }
 
                     foreach (var col in bulkOperation.context.ColumnsToOperateUpdate)
                     {
-                        object value = action.Reader.GetValue(col.Accessor);
+                        object value = action.BatchRecords.GetValue(col.Accessor);
                         value = ConvertValueForward(action, value, col.DestinationColumn.ClrType);
 
                         // Enums are stored as their underlying integer type, so a value of enum
@@ -303,7 +303,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
                         // Properties are set by name on the live stored entity before Update runs,
                         // so the entity is already mutated even if Update throws.
-                        item.GetType().GetProperty(col.PrimaryKeyColumn, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(item, value, null);
+                        item.GetType().GetProperty(col.Name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(item, value, null);
                     }
 
                     updateMethod.Invoke(effortTable, new object[] { item, transaction });
@@ -316,7 +316,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
                             // NewValue is read after Update so that values the table changed
                             // during the update are reflected.
-                            var value = item.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(item, null);
+                            var value = item.GetType().GetProperty(col.Name).GetValue(item, null);
 
                             auditItem.Values[i].NewValue = value;
                         }
@@ -328,10 +328,10 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                     {
                         foreach (var col in bulkOperation.context.UserDefinedColumns)
                         {
-                            var propertyInfo = item.GetType().GetProperty(col.PrimaryKeyColumn);
+                            var propertyInfo = item.GetType().GetProperty(col.Name);
                             var value = ConvertValueReverse(action, propertyInfo.GetValue(item, null), col.DestinationColumn.ClrType);
 
-                            action.Writer.SetValue(col.Accessor, value);
+                            action.Source.SetValue(col.Accessor, value);
                         }
                     }
                 }
@@ -346,14 +346,14 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     {
         var bulkOperation = action.BulkOperation;
         dynamic effortContext = bulkOperation.Connection;
-        dynamic dbObject = action.BulkOperation.context.Destination.DbObject;
+        dynamic dbObject = action.BulkOperation.context.DestinationTable.DbObject;
         object effortTable = effortContext.GetTable(dbObject);
 
         var entityType = effortTable.GetType().GetGenericArguments()[0];
         // EntityInitializer builds an entity from an array in destination column order, so
         // values[i] must line up with Destination.Columns[i].
         var entityInitializer = (Func<object[], object>)dbObject.EntityInitializer;
-        var destinationTable = action.BulkOperation.context.Destination;
+        var destinationTable = action.BulkOperation.context.DestinationTable;
 
         var updateMethod = effortTable.GetType().GetMethods().Single(m => m.Name == "Update" && m.GetParameters().Length == 2 && m.GetParameters()[0].ParameterType == entityType);
         // Finds Insert by name and arity only; Single throws if there is more than one
@@ -368,9 +368,9 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 transaction = property.GetValue(command.Transaction, null);
         }
 
-        for (var index = action.FirstIndex; index <= action.LastIndex; index++)
+        for (var index = action.StartIndex; index <= action.EndIndex; index++)
         {
-            action.Reader.Read();
+            action.BatchRecords.MoveNext();
 
             var listItem = GetAllByPrimaryKeys(action, effortTable, entityType, transaction);
             if (listItem.Count > 0)
@@ -380,31 +380,31 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                     AuditEntry auditItem = null;
                     if (bulkOperation.TrackChanges)
                     {
-                        bulkOperation.Notify(BulkOperation.ActionTypeEnum.Total, 1);
-                        bulkOperation.Notify(BulkOperation.ActionTypeEnum.Update, 1);
+                        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                        bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 
-                        auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
+                        auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
-                        if (bulkOperation.EnableAudit)
+                        if (bulkOperation.UseAudit)
                             bulkOperation.AuditEntries.Add(auditItem);
 
                         foreach (var col in bulkOperation.context.ColumnsToAudit)
                         {
-                            var value = item.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(item, null);
+                            var value = item.GetType().GetProperty(col.Name).GetValue(item, null);
 
-                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, OldValue = value });
+                            auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, OldValue = value });
                         }
                     }
 
                     foreach (var col in bulkOperation.context.ColumnsToOperateUpdate)
                     {
-                        object value = action.Reader.GetValue(col.Accessor);
+                        object value = action.BatchRecords.GetValue(col.Accessor);
                         value = ConvertValueForward(action, value, col.DestinationColumn.ClrType);
 
                         if (value != null && value.GetType().IsEnum)
                             value = Convert.ChangeType(value, value.GetType().GetEnumUnderlyingType());
 
-                        item.GetType().GetProperty(col.PrimaryKeyColumn, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(item, value, null);
+                        item.GetType().GetProperty(col.Name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).SetValue(item, value, null);
                     }
 
                     updateMethod.Invoke(effortTable, new object[] { item, transaction });
@@ -415,7 +415,7 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                         {
                             var col = bulkOperation.context.ColumnsToAudit[i];
 
-                            var value = item.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(item, null);
+                            var value = item.GetType().GetProperty(col.Name).GetValue(item, null);
 
                             auditItem.Values[i].NewValue = value;
                         }
@@ -425,10 +425,10 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                     {
                         foreach (var col in bulkOperation.context.UserDefinedColumns)
                         {
-                            var propertyInfo = item.GetType().GetProperty(col.PrimaryKeyColumn);
+                            var propertyInfo = item.GetType().GetProperty(col.Name);
                             var value = ConvertValueReverse(action, propertyInfo.GetValue(item, null), col.DestinationColumn.ClrType);
 
-                            action.Writer.SetValue(col.Accessor, value);
+                            action.Source.SetValue(col.Accessor, value);
                         }
                     }
                 }
@@ -441,11 +441,11 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 {
                     var column = destinationTable.Columns[i];
                     // SingleOrDefault throws when two mappings target the same destination column.
-                    var mapping = bulkOperation.context.ColumnMappings.SingleOrDefault(x => x.PrimaryKeyColumn == column.Name);
+                    var mapping = bulkOperation.context.ColumnMappings.SingleOrDefault(x => x.Name == column.Name);
 
                     if (mapping != null)
                     {
-                        object value = action.Reader.GetValue(mapping.Accessor);
+                        object value = action.BatchRecords.GetValue(mapping.Accessor);
                         value = ConvertValueForward(action, value, column.ClrType);
 
                         if (value != null && value.GetType().IsEnum)
@@ -480,19 +480,19 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
                 if (bulkOperation.TrackChanges)
                 {
-                    bulkOperation.Notify(BulkOperation.ActionTypeEnum.Total, 1);
-                    bulkOperation.Notify(BulkOperation.ActionTypeEnum.Insert, 1);
+                    bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                    bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
-                    var auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
+                    var auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
-                    if (bulkOperation.EnableAudit)
+                    if (bulkOperation.UseAudit)
                         bulkOperation.AuditEntries.Add(auditItem);
 
                     foreach (var col in bulkOperation.context.ColumnsToAudit)
                     {
-                        var value = effortFakeTableItem.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(effortFakeTableItem, null);
+                        var value = effortFakeTableItem.GetType().GetProperty(col.Name).GetValue(effortFakeTableItem, null);
 
-                        auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, NewValue = value });
+                        auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, NewValue = value });
                     }
                 }
 
@@ -500,10 +500,10 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 {
                     foreach (var col in bulkOperation.context.UserDefinedColumns)
                     {
-                        var propertyInfo = effortFakeTableItem.GetType().GetProperty(col.PrimaryKeyColumn);
+                        var propertyInfo = effortFakeTableItem.GetType().GetProperty(col.Name);
                         var value = ConvertValueReverse(action, propertyInfo.GetValue(effortFakeTableItem, null), col.DestinationColumn.ClrType);
 
-                        action.Writer.SetValue(col.Accessor, value);
+                        action.Source.SetValue(col.Accessor, value);
                     }
                 }
             }
@@ -518,12 +518,12 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     {
         var bulkOperation = action.BulkOperation;
         dynamic effortContext = bulkOperation.Connection;
-        dynamic dbObject = action.BulkOperation.context.Destination.DbObject;
+        dynamic dbObject = action.BulkOperation.context.DestinationTable.DbObject;
         object effortTable = effortContext.GetTable(dbObject);
 
         var add = effortTable.GetType().GetMethods().Single(m => m.Name == "Insert" && m.GetParameters().Length == 2);
         var entityInitializer = (Func<object[], object>)dbObject.EntityInitializer;
-        var destinationTable = action.BulkOperation.context.Destination;
+        var destinationTable = action.BulkOperation.context.DestinationTable;
 
         object transaction = null;
         if (command.Transaction != null)
@@ -533,20 +533,20 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
                 transaction = property.GetValue(command.Transaction, null);
         }
 
-        for (var index = action.FirstIndex; index <= action.LastIndex; index++)
+        for (var index = action.StartIndex; index <= action.EndIndex; index++)
         {
-            action.Reader.Read();
+            action.BatchRecords.MoveNext();
 
             var values = new object[destinationTable.Columns.Count];
 
             for (var i = 0; i < destinationTable.Columns.Count; i++)
             {
                 var column = destinationTable.Columns[i];
-                var mapping = bulkOperation.context.ColumnMappings.SingleOrDefault(x => x.PrimaryKeyColumn == column.Name);
+                var mapping = bulkOperation.context.ColumnMappings.SingleOrDefault(x => x.Name == column.Name);
 
                 if (mapping != null)
                 {
-                    object value = action.Reader.GetValue(mapping.Accessor);
+                    object value = action.BatchRecords.GetValue(mapping.Accessor);
                     value = ConvertValueForward(action, value, column.ClrType);
 
                     if (value != null && value.GetType().IsEnum)
@@ -582,19 +582,19 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
             if (bulkOperation.TrackChanges)
             {
-                bulkOperation.Notify(BulkOperation.ActionTypeEnum.Total, 1);
-                bulkOperation.Notify(BulkOperation.ActionTypeEnum.Insert, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                bulkOperation.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
-                var auditItem = new AuditEntry() { TableName = bulkOperation.context.TableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
+                var auditItem = new AuditEntry() { TableName = bulkOperation.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
-                if (bulkOperation.EnableAudit)
+                if (bulkOperation.UseAudit)
                     bulkOperation.AuditEntries.Add(auditItem);
 
                 foreach (var col in bulkOperation.context.ColumnsToAudit)
                 {
-                    var value = effortFakeTableItem.GetType().GetProperty(col.PrimaryKeyColumn).GetValue(effortFakeTableItem, null);
+                    var value = effortFakeTableItem.GetType().GetProperty(col.Name).GetValue(effortFakeTableItem, null);
 
-                    auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.PrimaryKeyColumn, NewValue = value });
+                    auditItem.Values.Add(new AuditEntryItem() { ColumnName = col.Name, NewValue = value });
                 }
             }
 
@@ -602,10 +602,10 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
             {
                 foreach (var col in bulkOperation.context.UserDefinedColumns)
                 {
-                    var propertyInfo = effortFakeTableItem.GetType().GetProperty(col.PrimaryKeyColumn);
+                    var propertyInfo = effortFakeTableItem.GetType().GetProperty(col.Name);
                     var value = ConvertValueReverse(action, propertyInfo.GetValue(effortFakeTableItem, null), col.DestinationColumn.ClrType);
 
-                    action.Writer.SetValue(col.Accessor, value);
+                    action.Source.SetValue(col.Accessor, value);
                 }
             }
         }
@@ -618,13 +618,13 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
     /// </summary>
     protected internal ColumnOptions GetPrimaryKeyIndex(OperationContext action)
     {
-        foreach (var index in action.BulkOperation.context.Destination.Indexes)
+        foreach (var index in action.BulkOperation.context.DestinationTable.Indexes)
         {
             var isMatch = true;
 
-            foreach (var primaryKey in action.BulkOperation.context.PrimaryKeys)
+            foreach (var primaryKey in action.BulkOperation.context.PrimaryKeyColumns)
             {
-                isMatch = index.Labels.Contains(primaryKey.PrimaryKeyColumn);
+                isMatch = index.Labels.Contains(primaryKey.Name);
                 if (!isMatch)
                     break;
             }
@@ -655,8 +655,8 @@ internal class BulkOperationExecutor3 : BulkOperationExecutor2
 
             foreach (var col in bulkOperation.context.UserDefinedColumns)
             {
-                var value = row[col.PrimaryKeyColumn + "_zzzinserted"];
-                action.Writer.SetValue(index, col.Accessor, value);
+                var value = row[col.Name + "_zzzinserted"];
+                action.Source.SetValue(index, col.Accessor, value);
             }
         }
     }

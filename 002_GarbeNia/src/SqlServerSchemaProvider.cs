@@ -1,3 +1,4 @@
+using InformationSchema = GarbeNia.Internal.InformationSchema;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -6,7 +7,7 @@ using GarbeNia.Internal;
 
 internal class SqlServerSchemaProvider : BulkTableProvider
 {
-    internal override InformationSchema.Table GetInformationSchema()
+    internal override InformationSchema.Table GetInformationSchemaTable()
     {
         string columnName = default;
         bool isPrimaryKey = default, isUnique = default;
@@ -118,17 +119,17 @@ internal class SqlServerSchemaProvider : BulkTableProvider
         {
             // Add throws on a duplicate exact name, so a table reporting the same column name
             // twice fails here.
-            metaData.ColumnsNames.Add(column.Name, column);
+            metaData.ColumnsByName.Add(column.Name, column);
 
             // Names that differ only by case are recorded in ColumnsDuplicate; the insensitive map
             // keeps the first column seen.
-            if (metaData.ColumnsNamesInsensitive.ContainsKey(column.Name))
+            if (metaData.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
             {
-                metaData.ColumnsDuplicate.Add(column.Name);
+                metaData.DuplicateColumnNames.Add(column.Name);
             }
             else
             {
-                metaData.ColumnsNamesInsensitive.Add(column.Name, column);
+                metaData.ColumnsByNameIgnoreCase.Add(column.Name, column);
             }
         }
 

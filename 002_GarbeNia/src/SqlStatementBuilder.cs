@@ -151,8 +151,8 @@ internal class SqlStatementBuilder
 	{
 		var query = ClusterIndexTemplate;
 
-		var ict = context.FullStagingTableName.Replace(".", "");
-		query = query.Replace("@(Model.TemporaryTableName)", context.FullStagingTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.Context.TemporaryTableSchemaName) ? ict :
+		var ict = context.TemporaryTableName.Replace(".", "");
+		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? ict :
 			"QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
 
 		command.CommandText += query;
@@ -162,8 +162,8 @@ internal class SqlStatementBuilder
 	{
 		var query = CreateUniqueIndexTemplate;
 
-		var ict = context.FullStagingTableName.Replace(".", "");
-		query = query.Replace("@(Model.TemporaryTableName)", context.FullStagingTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.Context.TemporaryTableSchemaName) ? ict :
+		var ict = context.TemporaryTableName.Replace(".", "");
+		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? ict :
 			"QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
 
 		command.CommandText += query;
@@ -175,19 +175,19 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public void AppendCreateTempTable(OperationContext context, DbCommand command)
 	{
-		var query = context.Context.context.ServerInformation.IsSqlAzure ? CreateTableWithIndexTemplate : CreateTempTableTemplate;
+		var query = context.BulkOperation.context.DestinationTable.IsSqlAzure ? CreateTableWithIndexTemplate : CreateTempTableTemplate;
 
-		query = query.Replace("@(Model.TemporaryTableName)", context.FullStagingTableName)
-			.Replace("@(Model.TemporaryTableNamePK)", context.FullStagingTableName.Replace(".", ""))
+		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName)
+			.Replace("@(Model.TemporaryTableNamePK)", context.TemporaryTableName.Replace(".", ""))
 			.Replace("@(Model.TemporaryTableColumnCreate)", GetOutputColumns(context))
-			.Replace("@(Model.DestinationTableName)", context.Context.context.DestinationTableName);
+			.Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName);
 
 		command.CommandText += query;
 	}
 
 	public void AppendDropTable(OperationContext context, DbCommand command)
 	{
-		var query = DropTempTableTemplate.Replace("@(Model.TemporaryTableName)", context.FullStagingTableName);
+		var query = DropTempTableTemplate.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName);
 		command.CommandText += query;
 	}
 	#endregion
@@ -199,7 +199,7 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public List<ColumnMapping2> GetInsertColumns(OperationContext context)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 		var columns = UsesIdentityInsertColumns(bulk) ? bulk.context.InsertColumnsWithIdentity : bulk.context.InsertColumns;
 
 		return columns.Where(x => CanInsertColumn(bulk, x)).ToList();
@@ -223,11 +223,11 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(InsertStagingNameList))
 		{
-			var bulk = context.Context;
+			var bulk = context.BulkOperation;
 			var columns = UsesIdentityInsertColumns(bulk) ? bulk.context.InsertColumnsWithIdentity : bulk.context.InsertColumns;
 
 			InsertStagingNameList = string.Join(", ", columns.Where(x => CanInsertColumn(bulk, x)).Select(x =>
-				x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert) ? x.Mapping.FormulaInsert : x.StagingName));
+				x.ColumnMapping != null && !string.IsNullOrEmpty(x.ColumnMapping.InsertFormula) ? x.ColumnMapping.InsertFormula : x.StagingName));
 		}
 
 		return InsertStagingNameList;
@@ -241,7 +241,7 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(OutputDeletedList))
 		{
-			OutputDeletedList = string.Join(", ", context.Context.context.DeletedOutputColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+			OutputDeletedList = string.Join(", ", context.BulkOperation.context.DeletedOutputColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
 
 			if (string.IsNullOrEmpty(OutputDeletedList))
 			{
@@ -260,7 +260,7 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(OutputInsertedList))
 		{
-			OutputInsertedList = string.Join(", ", context.Context.context.InsertedOutputColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
+			OutputInsertedList = string.Join(", ", context.BulkOperation.context.InsertedOutputColumns.Select(x => "DestinationTable." + x.DestinationName + " AS " + x.StagingName));
 
 			if (string.IsNullOrEmpty(OutputInsertedList))
 			{
@@ -280,24 +280,24 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(TemporaryTableColumnsSql))
 		{
-			var sql = context.Context.context.ServerInformation.IsSqlAzure ? CreateTableWithIndexTemplate : CreateTempTableTemplate;
+			var sql = context.BulkOperation.context.DestinationTable.IsSqlAzure ? CreateTableWithIndexTemplate : CreateTempTableTemplate;
 
 			var columns = new List<string>();
 			columns.Add("[$action] VARCHAR(100) NULL");
 			columns.Add("ZZZ_Index INT NULL");
 
-			if (includeDeleted && context.Context.context.DeletedOutputColumns != null)
+			if (includeDeleted && context.BulkOperation.context.DeletedOutputColumns != null)
 			{
-				if (context.Context.context.DeletedOutputColumns.Count > 0)
-					columns.AddRange(context.Context.context.DeletedOutputColumns.Select(x => x.StagingName + " " + x.DestinationColumn.FullTypeName));
+				if (context.BulkOperation.context.DeletedOutputColumns.Count > 0)
+					columns.AddRange(context.BulkOperation.context.DeletedOutputColumns.Select(x => x.StagingName + " " + x.DestinationColumn.DataTypeName));
 				else
 					columns.Add("ZZZ_Deleted INT NULL");
 			}
 
-			if (includeInserted && context.Context.context.InsertedOutputColumns != null)
+			if (includeInserted && context.BulkOperation.context.InsertedOutputColumns != null)
 			{
-				if (context.Context.context.InsertedOutputColumns.Count > 0)
-					columns.AddRange(context.Context.context.InsertedOutputColumns.Select(x => x.StagingName + " " + x.DestinationColumn.FullTypeName));
+				if (context.BulkOperation.context.InsertedOutputColumns.Count > 0)
+					columns.AddRange(context.BulkOperation.context.InsertedOutputColumns.Select(x => x.StagingName + " " + x.DestinationColumn.DataTypeName));
 				else
 					columns.Add("ZZZ_Inserted INT NULL");
 			}
@@ -335,7 +335,7 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public string GetOutputColumns(OperationContext context)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 
 		if (bulk.ActionType == BulkOperationActionType.Delete)
 		{
@@ -396,7 +396,7 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(UpdateSetStagingNames))
 		{
-			var bulk = context.Context;
+			var bulk = context.BulkOperation;
 			UpdateSetStagingNames = string.Join(", ", bulk.context.UpdateColumns.Where(x => CanUpdateColumn(bulk, x)).Select(x => GetUpdateSetExpression(bulk, x)));
 		}
 
@@ -412,13 +412,13 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public string GetWhereNotExistsClause(OperationContext context)
 	{
-		if (context.Context.InsertIfNotExistsEnabled && !context.Context.UsePostgreSqlInsertOnConflictDoNothing)
+		if (context.BulkOperation.InsertIfNotExistsEnabled && !context.BulkOperation.UsePostgreSqlInsertOnConflictDoNothing)
 		{
 			var formulaPrimaryKey = GetPrimaryKeyJoinCondition(context);
 			return Environment.NewLine + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE " + formulaPrimaryKey + ")";
 		}
 
-		if (context.Context.InsertIfNotExistsEnabled && context.Context.UsePostgreSqlInsertOnConflictDoNothing)
+		if (context.BulkOperation.InsertIfNotExistsEnabled && context.BulkOperation.UsePostgreSqlInsertOnConflictDoNothing)
 		{
 			var formulaPrimaryKey = GetPrimaryKeyJoinCondition(context);
 			// The same join text is used here as the ON CONFLICT column list. In this mode
@@ -440,7 +440,7 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(MatchedAndFilter))
 		{
-			var bulk = context.Context;
+			var bulk = context.BulkOperation;
 
 			MatchedAndFilter = string.Join(" AND ", bulk.context.MatchedAndConditionColumns.Select(NullSafeEquals));
 
@@ -495,11 +495,11 @@ internal class SqlStatementBuilder
 	/// <summary>
 	/// Builds the filter for the EXISTS subset test in synchronize deletes. The subset formula
 	/// wins. More than one key column goes through GetPrimaryKeyFormula; a single column uses its
-	/// FormulaSynchronizeKey or plain equality.
+	/// SynchronizeKeyFormula or plain equality.
 	/// </summary>
 	public string GetSynchronizeDeleteFilter(OperationContext context)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 
 		if (bulk.ActionType != BulkOperationActionType.Synchronize)
 		{
@@ -513,7 +513,7 @@ internal class SqlStatementBuilder
 			else if (bulk.context.SynchronizeDeleteKeyColumns.Count > 1)
 				SynchronizeDeleteFilter = string.Join(" AND ", bulk.context.SynchronizeDeleteKeyColumns.Select(x => GetPrimaryKeyFormula(context, x)));
 			else
-				SynchronizeDeleteFilter = string.Join(" AND ", bulk.context.SynchronizeDeleteKeyColumns.Select(x => JoinWithFormula(x, x.Mapping?.FormulaSynchronizeKey)));
+				SynchronizeDeleteFilter = string.Join(" AND ", bulk.context.SynchronizeDeleteKeyColumns.Select(x => JoinWithFormula(x, x.ColumnMapping?.SynchronizeKeyFormula)));
 		}
 
 		return SynchronizeDeleteFilter;
@@ -525,7 +525,7 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public string GetPrimaryKeyJoinCondition(OperationContext context)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 		var primaryKeys = bulk.context.PrimaryKeyColumns;
 
 		if (bulk.ActionType == BulkOperationActionType.Insert)
@@ -571,7 +571,7 @@ internal class SqlStatementBuilder
 		{
 			if (string.IsNullOrEmpty(UpdatePrimaryKeyJoin))
 			{
-				UpdatePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.Mapping?.FormulaUpdateKey), bulk.UpdatePrimaryKeyAndFormula);
+				UpdatePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.ColumnMapping?.UpdateKeyFormula), bulk.UpdatePrimaryKeyAndFormula);
 			}
 
 			return UpdatePrimaryKeyJoin;
@@ -581,7 +581,7 @@ internal class SqlStatementBuilder
 		{
 			if (string.IsNullOrEmpty(DeletePrimaryKeyJoin))
 			{
-				DeletePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.Mapping?.FormulaDeleteKey), bulk.DeletePrimaryKeyAndFormula);
+				DeletePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.ColumnMapping?.DeleteKeyFormula), bulk.DeletePrimaryKeyAndFormula);
 			}
 
 			return DeletePrimaryKeyJoin;
@@ -591,7 +591,7 @@ internal class SqlStatementBuilder
 		{
 			if (string.IsNullOrEmpty(MergePrimaryKeyJoin))
 			{
-				MergePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.Mapping?.FormulaMergeKey), bulk.MergePrimaryKeyAndFormula);
+				MergePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.ColumnMapping?.MergeKeyFormula), bulk.MergePrimaryKeyAndFormula);
 			}
 
 			return MergePrimaryKeyJoin;
@@ -601,7 +601,7 @@ internal class SqlStatementBuilder
 		{
 			if (string.IsNullOrEmpty(SynchronizePrimaryKeyJoin))
 			{
-				SynchronizePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.Mapping?.FormulaSynchronizeKey), null);
+				SynchronizePrimaryKeyJoin = BuildKeyJoin(context, x => JoinWithFormula(x, x.ColumnMapping?.SynchronizeKeyFormula), null);
 			}
 
 			return SynchronizePrimaryKeyJoin;
@@ -617,7 +617,7 @@ internal class SqlStatementBuilder
 	/// </summary>
 	private string BuildKeyJoin(OperationContext context, Func<ColumnMapping2, string> simpleJoin, string andFormula)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 		var primaryKeys = bulk.context.PrimaryKeyColumns;
 		string join;
 
@@ -641,7 +641,7 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public string GetPrimaryKeyJoinForInsertOnConflict(OperationContext context)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 		var primaryKeys = bulk.context.PrimaryKeyColumns;
 
 		if (bulk.ActionType == BulkOperationActionType.Merge)
@@ -696,21 +696,21 @@ internal class SqlStatementBuilder
 	{
 		string formula = "";
 
-		if (column.Mapping != null)
+		if (column.ColumnMapping != null)
 		{
-			switch (context.Context.ActionType)
+			switch (context.BulkOperation.ActionType)
 			{
 				case BulkOperationActionType.Delete:
-					formula = column.Mapping.FormulaPrimaryKeyDelete;
+					formula = column.ColumnMapping.DeleteKeyFormula;
 					break;
 				case BulkOperationActionType.Merge:
-					formula = column.Mapping.FormulaPrimaryKeyMerge;
+					formula = column.ColumnMapping.MergeKeyFormula;
 					break;
 				case BulkOperationActionType.Update:
-					formula = column.Mapping.FormulaPrimaryKeyUpdate;
+					formula = column.ColumnMapping.UpdateKeyFormula;
 					break;
 				case BulkOperationActionType.Synchronize:
-					formula = column.Mapping.FormulaPrimaryKeySynchronize;
+					formula = column.ColumnMapping.SynchronizeKeyFormula;
 					break;
 			}
 		}
@@ -738,8 +738,8 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(CachedDeleteSql))
 		{
-			var bulk = context.Context;
-			var hasOutput = bulk.RequiresOutput || bulk.context.HasOutputValues;
+			var bulk = context.BulkOperation;
+			var hasOutput = bulk.ForceSelectOutput || bulk.context.HasOutputValues;
 
 			var sql = hasOutput ? DeleteUsingReturningTemplate : DeleteUsingTemplate;
 			sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoinCondition(context))
@@ -767,8 +767,8 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(CachedInsertSql))
 		{
-			var bulk = context.Context;
-			var hasOutput = bulk.RequiresOutput || bulk.context.OutputColumns.Count > 0;
+			var bulk = context.BulkOperation;
+			var hasOutput = bulk.ForceSelectOutput || bulk.context.OutputMappings.Count > 0;
 			var insertStagingNames = GetInsertStagingNames(context);
 			var hasNoColumn = insertStagingNames.Length == 0;
 
@@ -848,7 +848,7 @@ internal class SqlStatementBuilder
 		// cached. IndexStart 10 and IndexEnd 12 give "(DEFAULT), (DEFAULT), (DEFAULT)".
 		if (UseDefaultValues)
 		{
-			var rowCount = context.IndexEnd - context.IndexStart + 1;
+			var rowCount = context.EndIndex - context.StartIndex + 1;
 			var values = new StringBuilder();
 
 			for (int k = 0; k < rowCount; k++)
@@ -878,8 +878,8 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(CachedMergeSql))
 		{
-			var bulk = context.Context;
-			var hasOutput = bulk.RequiresOutput || bulk.context.OutputColumns.Count > 0;
+			var bulk = context.BulkOperation;
+			var hasOutput = bulk.ForceSelectOutput || bulk.context.OutputMappings.Count > 0;
 			var hasUpdate = ContextChecks.HasColumnsToUpdate(context);
 			var hasOutputWithoutUpdate = !hasUpdate && hasOutput;
 			var insertColumnNames = GetInsertColumnNames(context);
@@ -969,7 +969,7 @@ internal class SqlStatementBuilder
 			// The SELECT is placed ahead of the UPDATE in the same command text, so OutputDeleted
 			// reads the destination values before the update changes them.
 			if (!hasOutputWithoutUpdate
-				&& (bulk.RequiresOutput
+				&& (bulk.ForceSelectOutput
 					|| (hasOutput && (!string.IsNullOrEmpty(bulk.MergeMatchedAndFilterFormula) || bulk.context.MergeMismatchColumns.Count > 0 || bulk.context.MergeMatchColumns.Count > 0))))
 			{
 				sql = SelectUpdatedRowsJoinTemplate + Environment.NewLine + sql;
@@ -1008,10 +1008,10 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public void AppendSynchronizeCommand(OperationContext context, DbCommand command)
 	{
-		BulkOperation bulk = context.Context;
+		BulkOperation bulk = context.BulkOperation;
 
-		var hasSoftDeleteDestinationTableFilterFormula = !string.IsNullOrEmpty(context.Context.SynchronizeSoftDeleteFormula);
-		var hasOutput = bulk.RequiresOutput;
+		var hasSoftDeleteDestinationTableFilterFormula = !string.IsNullOrEmpty(context.BulkOperation.SynchronizeSoftDeleteFormula);
+		var hasOutput = bulk.ForceSelectOutput;
 
 		var hasOutputPrimaryKeysExists =
 			bulk.context.SynchronizeDeleteKeyColumns.Count > 0 ||
@@ -1037,13 +1037,13 @@ internal class SqlStatementBuilder
 		var joinOnColumnName = GetPrimaryKeyJoinCondition(context);
 		if (bulk.ActionType == BulkOperationActionType.Synchronize)
 		{
-			if (!string.IsNullOrEmpty(context.Context.SynchronizePrimaryKeyAndFormulaDelete))
-				joinOnColumnName += " AND ( " + context.Context.SynchronizePrimaryKeyAndFormulaDelete + " )";
+			if (!string.IsNullOrEmpty(context.BulkOperation.SynchronizePrimaryKeyAndFormulaDelete))
+				joinOnColumnName += " AND ( " + context.BulkOperation.SynchronizePrimaryKeyAndFormulaDelete + " )";
 		}
 
 		if (hasSoftDeleteDestinationTableFilterFormula)
 		{
-			ResultFormula = ResultFormula.Replace("@(Model.Formula)", context.Context.SynchronizeSoftDeleteFormula);
+			ResultFormula = ResultFormula.Replace("@(Model.Formula)", context.BulkOperation.SynchronizeSoftDeleteFormula);
 		}
 
 		ResultFormula = ResultFormula
@@ -1082,12 +1082,12 @@ internal class SqlStatementBuilder
 	{
 		if (string.IsNullOrEmpty(CachedUpdateSql))
 		{
-			var bulk = context.Context;
-			var hasOutput = bulk.RequiresOutput || bulk.context.OutputColumns.Count > 0;
+			var bulk = context.BulkOperation;
+			var hasOutput = bulk.ForceSelectOutput || bulk.context.OutputMappings.Count > 0;
 
 			var sql = hasOutput ? UpdateReturningTemplate : UpdateTemplate;
 
-			if (bulk.RequiresOutput)
+			if (bulk.ForceSelectOutput)
 			{
 				sql = SelectUpdatedRowsTemplate + Environment.NewLine + sql;
 			}
@@ -1112,7 +1112,7 @@ internal class SqlStatementBuilder
 	#region Generic
 	public string BuildCommandText(OperationContext context, DbCommand command, string outputFormula)
 	{
-		outputFormula = context.StagingTable == StageKind.Template ?
+		outputFormula = context.Stage == StageKind.Template ?
 			CreateStagingTableTemplateFillParams(context, command, outputFormula) :
 			BuildRangeSelectCommand(context, command, outputFormula);
 
@@ -1126,12 +1126,12 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public virtual string CreateStagingTableTemplateFillParams(OperationContext context, DbCommand command, string outputFormula)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 		var columns = GetStagingColumns(bulk);
 		var rows = new List<string>();
 		var isEnumCodeLargeConnection = CoreExtensions.IsEnumCodeLargeConnection(command.Connection);
 
-		for (int index = context.IndexStart; index <= context.IndexEnd; index++)
+		for (int index = context.StartIndex; index <= context.EndIndex; index++)
 		{
 			List<string> stagingColumns = [];
 			for (int j = 0; j < columns.Count; j++)
@@ -1201,10 +1201,10 @@ internal class SqlStatementBuilder
 		var indexEndName = GetIndexParameterName(context, "IndexEnd");
 
 		var query = SelectIndexRangeTemplate;
-		query = ApplyLatestRowPerKey(context.Context, query);
+		query = ApplyLatestRowPerKey(context.BulkOperation, query);
 
 		outputFormula = outputFormula.Replace("@(Model.StagingTable)", query)
-			.Replace("@(Model.TemporaryTableName)", context.FullStagingTableName)
+			.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName)
 			.Replace("@(Model.IndexStart)", indexStartName)
 			.Replace("@(Model.IndexEnd)", indexEndName);
 
@@ -1240,7 +1240,7 @@ internal class SqlStatementBuilder
 
 	public void AppendOperation(OperationContext context, DbCommand command)
 	{
-		if (context.StagingTable == StageKind.Template)
+		if (context.Stage == StageKind.Template)
 		{
 			SetBulkParameterValues(context, command);
 			return;
@@ -1262,22 +1262,22 @@ internal class SqlStatementBuilder
 	/// </summary>
 	public void SetBulkParameterValues(OperationContext context, DbCommand command)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 		var columns = GetStagingColumns(bulk);
 		var isEnumCodeSmallConnection = CoreExtensions.IsEnumCodeSmallConnection(command.Connection);
 		var isEnumCodeLargeConnection = CoreExtensions.IsEnumCodeLargeConnection(command.Connection);
 
-		for (int index = context.IndexStart; index <= context.IndexEnd; index++)
+		for (int index = context.StartIndex; index <= context.EndIndex; index++)
 		{
 			// Call Read before reading any column of the row. The row count comes from the index
 			// range, not from the value Read returns.
-			context.StagingTableReader.Read();
+			context.DataReader.Read();
 
 			for (int j = 0; j < columns.Count; j++)
 			{
 				var mapping = columns[j];
 				var parameterName = GetParameterName(context, index, j);
-				var value = context.StagingTableReader.GetValue(mapping.SourceOrdinal);
+				var value = context.DataReader.GetValue(mapping.SourceOrdinal);
 
 				// This conversion only applies on small enum-code connections. An enum is turned
 				// into its underlying integer type unless the destination column has only a UDT
@@ -1361,8 +1361,8 @@ internal class SqlStatementBuilder
 		var indexStartName = GetIndexParameterName(context, "IndexStart");
 		var indexEndName = GetIndexParameterName(context, "IndexEnd");
 
-		command.Parameters[indexStartName].Value = context.IndexStart;
-		command.Parameters[indexEndName].Value = context.IndexEnd;
+		command.Parameters[indexStartName].Value = context.StartIndex;
+		command.Parameters[indexEndName].Value = context.EndIndex;
 	}
 
 	/// <summary>
@@ -1386,9 +1386,9 @@ internal class SqlStatementBuilder
 	private string FinishCommandText(OperationContext context, DbCommand command, string sql)
 	{
 		return BuildCommandText(context, command, sql)
-			.Replace("@(Model.DestinationTableName)", context.Context.context.DestinationTableName)
-			.Replace("@(Model.OutputTableName)", context.FullStagingTableName + "z")
-			.Replace("@(Model.OutputTableNamePK)", context.FullStagingTableName.Replace(".", "") + "z");
+			.Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName)
+			.Replace("@(Model.OutputTableName)", context.TemporaryTableName + "z")
+			.Replace("@(Model.OutputTableNamePK)", context.TemporaryTableName.Replace(".", "") + "z");
 	}
 
 	/// <summary>
@@ -1400,8 +1400,8 @@ internal class SqlStatementBuilder
 	{
 		if (bulk.ActionType == BulkOperationActionType.Insert
 			&& !bulk.InsertIfNotExists
-			&& string.IsNullOrEmpty(bulk.InsertPrimaryKeyExpression)
-			&& string.IsNullOrEmpty(bulk.InsertMatchedExpression))
+			&& string.IsNullOrEmpty(bulk.InsertPrimaryKeyAndFormula)
+			&& string.IsNullOrEmpty(bulk.InsertNotMatchedAndFormula))
 		{
 			return query;
 		}
@@ -1421,17 +1421,17 @@ internal class SqlStatementBuilder
 
 	private static string GetParameterName(OperationContext context, int index, int columnIndex)
 	{
-		var bulk = context.Context;
-		var rowPart = bulk.UseAbsoluteParameterIndex ? index.ToString() + "_" : (index - context.IndexStart).ToString() + "_";
+		var bulk = context.BulkOperation;
+		var rowPart = bulk.UseAbsoluteParameterIndex ? index.ToString() + "_" : (index - context.StartIndex).ToString() + "_";
 
-		return "@" + bulk.ParameterPrefix + rowPart + columnIndex + bulk.CommandParameterSuffix;
+		return "@" + bulk.CommandParameterPrefix + rowPart + columnIndex + bulk.CommandParameterSuffix;
 	}
 
 	private static string GetIndexParameterName(OperationContext context, string name)
 	{
-		var bulk = context.Context;
+		var bulk = context.BulkOperation;
 
-		return "@" + bulk.ParameterPrefix + (bulk.UseAbsoluteParameterIndex ? context.IndexStart.ToString() + "_" : "") + name + bulk.CommandParameterSuffix;
+		return "@" + bulk.CommandParameterPrefix + (bulk.UseAbsoluteParameterIndex ? context.StartIndex.ToString() + "_" : "") + name + bulk.CommandParameterSuffix;
 	}
 
 	/// <summary>
@@ -1442,7 +1442,7 @@ internal class SqlStatementBuilder
 	{
 		if (bulk.ActionType == BulkOperationActionType.Delete)
 		{
-			return bulk.context.DeleteKeyStagingColumns.Count > 0 ? bulk.context.DeleteKeyStagingColumns : bulk.context.DeleteStagingColumns;
+			return bulk.context.DeleteKeyColumns.Count > 0 ? bulk.context.DeleteKeyColumns : bulk.context.PrimaryKeyColumns;
 		}
 
 		return bulk.context.StagingColumns;
@@ -1478,19 +1478,19 @@ internal class SqlStatementBuilder
 	{
 		if (bulk.ActionType == BulkOperationActionType.Insert)
 		{
-			if (column.IgnoreOnInsert || (column.Mapping != null && column.Mapping.IgnoreOnInsert))
+			if (column.IgnoreOnInsert || (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnInsert))
 				return false;
 		}
 
 		if (bulk.ActionType == BulkOperationActionType.Merge)
 		{
-			if (column.IgnoreOnMergeInsert || (column.Mapping != null && column.Mapping.IgnoreOnMergeInsert))
+			if (column.IgnoreOnMergeInsert || (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnMergeInsert))
 				return false;
 		}
 
 		if (bulk.ActionType == BulkOperationActionType.Synchronize)
 		{
-			return !column.IgnoreOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
+			return !column.IgnoreOnSynchronizeInsert && (column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnSynchronizeInsert);
 		}
 
 		return true;
@@ -1503,19 +1503,19 @@ internal class SqlStatementBuilder
 	{
 		if (bulk.ActionType == BulkOperationActionType.Update)
 		{
-			if (column.IgnoreOnUpdate || (column.Mapping != null && column.Mapping.IgnoreOnUpdate))
+			if (column.IgnoreOnUpdate || (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnUpdate))
 				return false;
 		}
 
 		if (bulk.ActionType == BulkOperationActionType.Merge)
 		{
-			if (column.IgnoreOnMergeUpdate || (column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate))
+			if (column.IgnoreOnMergeUpdate || (column.ColumnMapping != null && column.ColumnMapping.IgnoreOnMergeUpdate))
 				return false;
 		}
 
 		if (bulk.ActionType == BulkOperationActionType.Synchronize)
 		{
-			return !column.IgnoreOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
+			return !column.IgnoreOnSynchronizeUpdate && (column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnSynchronizeUpdate);
 		}
 
 		return true;
@@ -1528,21 +1528,21 @@ internal class SqlStatementBuilder
 	/// </summary>
 	private static string GetUpdateSetExpression(BulkOperation bulk, ColumnMapping2 column)
 	{
-		if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
+		if (column.ColumnMapping != null && !string.IsNullOrEmpty(column.ColumnMapping.UpdateFormula))
 		{
-			return column.DestinationName + " = " + column.Mapping.FormulaUpdate;
+			return column.DestinationName + " = " + column.ColumnMapping.UpdateFormula;
 		}
 
 		var actionType = bulk.ActionType;
 		var isMergeOrSynchronize = actionType == BulkOperationActionType.Merge || actionType == BulkOperationActionType.Synchronize;
 
-		var useCoalesce = (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+		var useCoalesce = (column.ColumnMapping != null && column.ColumnMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
 			|| (actionType == BulkOperationActionType.Update && bulk.OnUpdateUseCoalesce)
 			|| (actionType == BulkOperationActionType.Merge && bulk.OnMergeUpdateUseCoalesce)
 			|| (actionType == BulkOperationActionType.Synchronize && bulk.OnSynchronizeUpdateUseCoalesce)
-			|| (actionType == BulkOperationActionType.Update && column.UpdateUseCoalesce)
-			|| (actionType == BulkOperationActionType.Merge && column.MergeUpdateUseCoalesce)
-			|| (actionType == BulkOperationActionType.Synchronize && column.SynchronizeUpdateUseCoalesce);
+			|| (actionType == BulkOperationActionType.Update && column.UseCoalesceOnUpdate)
+			|| (actionType == BulkOperationActionType.Merge && column.UseCoalesceOnMergeUpdate)
+			|| (actionType == BulkOperationActionType.Synchronize && column.UseCoalesceOnSynchronizeUpdate);
 
 		if (useCoalesce)
 		{
@@ -1560,9 +1560,9 @@ internal class SqlStatementBuilder
 		var useCoalesceDestination = (actionType == BulkOperationActionType.Update && bulk.OnUpdateUseCoalesceDestination)
 			|| (actionType == BulkOperationActionType.Merge && bulk.OnMergeUpdateUseCoalesceDestination)
 			|| (actionType == BulkOperationActionType.Synchronize && bulk.OnSynchronizeUpdateUseCoalesceDestination)
-			|| (actionType == BulkOperationActionType.Update && column.UpdateUseCoalesceDestination)
-			|| (actionType == BulkOperationActionType.Merge && column.MergeUpdateUseCoalesceDestination)
-			|| (actionType == BulkOperationActionType.Synchronize && column.SynchronizeUpdateUseCoalesceDestination);
+			|| (actionType == BulkOperationActionType.Update && column.UseCoalesceDestinationOnUpdate)
+			|| (actionType == BulkOperationActionType.Merge && column.UseCoalesceDestinationOnMergeUpdate)
+			|| (actionType == BulkOperationActionType.Synchronize && column.UseCoalesceDestinationOnSynchronizeUpdate);
 
 		if (useCoalesceDestination)
 		{
@@ -1601,7 +1601,7 @@ internal class SqlStatementBuilder
 			return GetNullColumnExpression(column.DestinationColumn, column.StagingName);
 		}
 
-		return "\"" + column.RawDestinationName + "\" AS " + column.StagingName;
+		return "\"" + column.Name + "\" AS " + column.StagingName;
 	}
 
 	/// <summary>

@@ -385,7 +385,7 @@ END";
                     // Only mapped, insertable columns are sent; defaulted, rowversion and unsized
                     // types are excluded through the map.
                     bulk.ColumnInputNames = dicTableColumnInputName.Select(i => i.Key).ToList();
-                    bulk.dicTableColInNames = dicTableColumnInputName;
+                    bulk.PropertyToColumnNames = dicTableColumnInputName;
 
                     ((BulkOperation)bulk).BulkInsert(entities);
                 }

@@ -1,20 +1,23 @@
 #pragma warning disable 1591
 
 /// <summary>
-/// Stage values run from 0 to 9 in sequence.
+/// The kind of step a planned OperationContext stands for.
 /// </summary>
 internal enum StageKind
 {
-    Stage0 = 0,
-    Stage1 = 1,
-    Stage2 = 2,
-    Stage3 = 3,
-    Stage4 = 4,
-    Stage5 = 5,
-    Stage6 = 6,
-    Stage7 = 7,
-    Stage8 = 8,
-    Stage9 = 9
+    None = 0,
+    Streaming = 1,
+    Batch = 2,
+    Chunked = 3,
+    Parallel = 4,
+    Insert = 5,
+    Copy = 6,
+    Merge = 7,
+    Identity = 8,
+    Parameters = 9,
+    Template = 10,
+    Data = 11,
+    Staging = 12
 }
 
 #pragma warning restore 1591

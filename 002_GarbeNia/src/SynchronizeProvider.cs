@@ -22,48 +22,48 @@ internal class SynchronizeProvider : BulkOperationExecutor2
     {
         DbCommand changeCommand = default;
         System.Data.DataTable cache = default;
-        bool hasSynchronizeKeys = i.Root.context.SynchronizeKeys.Count > 0;
+        bool hasSynchronizeKeys = i.BulkOperation.context.SynchronizeKeys.Count > 0;
 
         var sourceKeys = new System.Data.DataTable();
-        i.cacheValue = sourceKeys;
+        i.SourceTable = sourceKeys;
 
-        foreach (var x in i.Root.context.PrimaryKeys)
-            sourceKeys.Columns.Add(x.TableColumnName);
+        foreach (var x in i.BulkOperation.context.PrimaryKeyColumns)
+            sourceKeys.Columns.Add(x.Name);
 
         if (hasSynchronizeKeys)
         {
             var synchronizeKeys = new System.Data.DataTable();
 
-            foreach (var x in i.Root.context.SynchronizeKeys)
+            foreach (var x in i.BulkOperation.context.SynchronizeKeys)
                 synchronizeKeys.Columns.Add(BulkTableProvider.SubsetPrefix + x.DestinationName);
 
-            i.cacheValue3 = synchronizeKeys;
+            i.SubsetTable = synchronizeKeys;
         }
 
         // Column lists, the table name and the filter are pasted into the text, not bound as
         // parameters. So the filter formula must already be valid SQL for the destination.
         var commandText = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) DestinationTable @(Model.DestinationTableFilterFormula)";
 
-        var primaryKeysSQL = String.Join(", ", i.Root.context.PrimaryKeys.Select(x => x.TableColumnName));
+        var primaryKeysSQL = String.Join(", ", i.BulkOperation.context.PrimaryKeyColumns.Select(x => x.Name));
         // Synchronize-key columns are aliased with BulkTableProvider.SubsetPrefix. The later steps
         // tell them apart from primary-key columns by that prefix and a case-insensitive name
         // match.
-        primaryKeysSQL += (!hasSynchronizeKeys) ? "" : ", " + String.Join(", ", i.Root.context.SynchronizeKeys.Select(x => x.TableColumnName + " AS " + BulkTableProvider.SubsetPrefix + x.DestinationName));
-        var destinationTableFilterFormula = (String.IsNullOrEmpty(i.Root.SynchronizeDeleteDestinationTableFilterFormula) == true) ?
-                                "" : "WHERE " + i.Root.SynchronizeDeleteDestinationTableFilterFormula;
+        primaryKeysSQL += (!hasSynchronizeKeys) ? "" : ", " + String.Join(", ", i.BulkOperation.context.SynchronizeKeys.Select(x => x.Name + " AS " + BulkTableProvider.SubsetPrefix + x.DestinationName));
+        var destinationTableFilterFormula = (String.IsNullOrEmpty(i.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula) == true) ?
+                                "" : "WHERE " + i.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula;
 
         commandText = commandText
                             .Replace("@(Model.PrimaryKeys)", primaryKeysSQL)
-                            .Replace("@(Model.DestinationTable)", i.Root.context.DestinationTable)
+                            .Replace("@(Model.DestinationTable)", i.BulkOperation.context.DestinationTableName)
                             .Replace("@(Model.DestinationTableFilterFormula)", destinationTableFilterFormula);
 
-        changeCommand = i.engine.Connection.CreateCommand();
-        changeCommand.CommandTimeout = i.Root.context.CommandTimeout;
+        changeCommand = i.ConnectionScope.Connection.CreateCommand();
+        changeCommand.CommandTimeout = i.BulkOperation.context.CommandTimeout;
         changeCommand.Transaction = i.Transaction;
         changeCommand.CommandText = commandText;
 
-        cache = FetchDataTable(changeCommand, i.Root, 0);
-        i.cacheValue2 = cache;
+        cache = FetchDataTable(changeCommand, i.BulkOperation, 0);
+        i.DestinationTable = cache;
     }
 
     /// <summary>
@@ -73,12 +73,12 @@ internal class SynchronizeProvider : BulkOperationExecutor2
     /// </summary>
     public override void OnSynchronizeCompleted(OperationContext i)
     {
-        System.Data.DataTable destinationAll = (System.Data.DataTable)i.cacheValue;
-        System.Data.DataTable destinationLoad = (System.Data.DataTable)i.cacheValue2;
+        System.Data.DataTable destinationAll = (System.Data.DataTable)i.SourceTable;
+        System.Data.DataTable destinationLoad = (System.Data.DataTable)i.DestinationTable;
         System.Data.DataTable destinationSynchronizeLoad = null;
 
-        if (i.Root.context.SynchronizeKeys.Count > 0)
-            destinationSynchronizeLoad = (System.Data.DataTable)i.cacheValue3;
+        if (i.BulkOperation.context.SynchronizeKeys.Count > 0)
+            destinationSynchronizeLoad = (System.Data.DataTable)i.SubsetTable;
 
         var distinctValues = new Dictionary<string, System.Data.DataRow>();
         List<System.Data.DataRow> bulkRows;
@@ -94,8 +94,8 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                     // Subset columns are skipped here so the key matches the primary-key-only
                     // layout of cacheValue. Without the skip, no destination key would ever equal
                     // a source key.
-                    if (i.Root.context.SynchronizeKeys.Count > 0 &&
-                            i.Root.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.DestinationName).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
+                            i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.DestinationName).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
                         continue;
 
                     // DBNull and an empty string both become "". A row whose key columns are all
@@ -149,7 +149,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         // Limits deletion to subsets the source touches. For example, if the source has only rows
         // with TenantId = 5, destination rows with TenantId = 7 are removed from bulkRows and
         // kept.
-        if (i.Root.context.SynchronizeKeys.Count > 0)
+        if (i.BulkOperation.context.SynchronizeKeys.Count > 0)
         {
             Dictionary<string, List<System.Data.DataRow>> distinctSynchronizeValues;
             HashSet<string> distinctAllValues;
@@ -168,7 +168,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                         // This key uses only the subset columns, in destination column order. It
                         // has to match the column order of cacheValue3, which was built in
                         // SynchronizeKeys order.
-                        if (i.Root.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.DestinationName).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.DestinationName).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
                             values.Add(x[y] != DBNull.Value ? x[y].ToString() : "");
                     }
 
@@ -218,28 +218,28 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         // Bulk delete synchronize
 
         // SoftDelete
-        if (!String.IsNullOrEmpty(i.Root.SynchronizeSoftDeleteFormula))
+        if (!String.IsNullOrEmpty(i.BulkOperation.SynchronizeSoftDeleteFormula))
         {
             // When a soft-delete formula is set, it replaces hard deletion, and the return below
             // skips the BulkDelete.
             var bulk = new BulkOperation();
 
             bulk.Transaction = i.Transaction;
-            bulk.SynchronizeSoftDeleteFormula = i.Root.SynchronizeSoftDeleteFormula;
-            bulk.BatchSize = i.Root.BatchSize;
+            bulk.SynchronizeSoftDeleteFormula = i.BulkOperation.SynchronizeSoftDeleteFormula;
+            bulk.BatchSize = i.BulkOperation.BatchSize;
             bulk.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete = true;
 
-            bulk.Connection = i.engine.Connection;
+            bulk.Connection = i.ConnectionScope.Connection;
             bulk.DataSource = bulkRows;
-            bulk.DestinationTableName = i.Root.context.DestinationTable;
+            bulk.DestinationTableName = i.BulkOperation.context.DestinationTableName;
 
             // Subset-prefixed columns exist only as aliases in the load query, not in the
             // destination table, so they are left out of the mappings. Only primary-key columns
             // are mapped, as keys (true).
             foreach (System.Data.DataColumn x in destinationLoad.Columns)
             {
-                if (i.Root.context.SynchronizeKeys.Count > 0 &&
-                        i.Root.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.DestinationName).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
+                if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
+                        i.BulkOperation.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.DestinationName).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
                     continue;
 
                 bulk.ColumnMappings.Add(x.ColumnName, true);
@@ -253,17 +253,17 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         // HardDelete
         var bulk2 = new BulkOperation();
 
-        bulk2.BatchSize = i.Root.BatchSize;
+        bulk2.BatchSize = i.BulkOperation.BatchSize;
         bulk2.Transaction = i.Transaction;
 
-        bulk2.Connection = i.engine.Connection;
+        bulk2.Connection = i.ConnectionScope.Connection;
         bulk2.DataSource = bulkRows;
-        bulk2.DestinationTableName = i.Root.context.DestinationTable;
+        bulk2.DestinationTableName = i.BulkOperation.context.DestinationTableName;
 
         foreach (System.Data.DataColumn x in destinationLoad.Columns)
         {
-            if (i.Root.context.SynchronizeKeys.Count > 0 &&
-                    i.Root.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.DestinationName).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
+            if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
+                    i.BulkOperation.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.DestinationName).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
                 continue;
 
             bulk2.ColumnMappings.Add(x.ColumnName, true);
@@ -278,7 +278,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     public void SleepBetweenBatches(OperationContext i, BulkOperation s)
     {
-        System.Threading.Thread.Sleep(s.BatchDelay);
+        System.Threading.Thread.Sleep(s.BatchDelayInterval);
     }
 
     /// <summary>
@@ -295,24 +295,24 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             {
                 // The counters go up for every table, even one that returned no row and so gets no
                 // audit entry.
-                i.IncrementCounter(BulkOperation.CounterType.Total, 1);
-                i.IncrementCounter(BulkOperation.CounterType.Inserted, 1);
+                i.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                i.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
                 var insertedRow = s.Tables[index].Rows.Count > 0 ? s.Tables[index].Rows[0] : null;
 
                 if (insertedRow != null)
                 {
-                    var entry = new AuditEntry { TableName = i.context.DestinationTable, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
+                    var entry = new AuditEntry { TableName = i.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
 
                     foreach (var col in i.context.AuditColumns)
                     {
-                        var newValue = insertedRow[col.DestinationName + "_zzzinserted"];
+                        var newValue = insertedRow[col.Name + "_zzzinserted"];
                         entry.Values.Add(new AuditEntryItem { ColumnName = col.DestinationName, NewValue = newValue });
                     }
 
                     // Counters are updated even when AuditEntriesEnabled is false; only the entry
                     // list depends on it.
-                    if (i.AuditEntriesEnabled)
+                    if (i.UseAudit)
                         i.AuditEntries.Add(entry);
                 }
             }
@@ -326,24 +326,24 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             // (4,5); an odd trailing table is ignored.
             for (int index = 0; index < s.Tables.Count / 2; ++index)
             {
-                i.IncrementCounter(BulkOperation.CounterType.Total, 1);
-                i.IncrementCounter(BulkOperation.CounterType.Updated, 1);
+                i.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                i.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
 
                 var deletedRow = s.Tables[index * 2].Rows.Count > 0 ? s.Tables[index * 2].Rows[0] : null;
                 var insertedRow = s.Tables[(index * 2) + 1].Rows.Count > 0 ? s.Tables[(index * 2) + 1].Rows[0] : null;
 
                 if (deletedRow != null && insertedRow != null)
                 {
-                    var entry = new AuditEntry { TableName = i.context.DestinationTable, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
+                    var entry = new AuditEntry { TableName = i.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
 
                     foreach (var col in i.context.AuditColumns)
                     {
-                        var oldValue = deletedRow[col.DestinationName + "_zzzdeleted"];
-                        var newValue = insertedRow[col.DestinationName + "_zzzinserted"];
+                        var oldValue = deletedRow[col.Name + "_zzzdeleted"];
+                        var newValue = insertedRow[col.Name + "_zzzinserted"];
                         entry.Values.Add(new AuditEntryItem { ColumnName = col.DestinationName, OldValue = oldValue, NewValue = newValue });
                     }
 
-                    if (i.AuditEntriesEnabled)
+                    if (i.UseAudit)
                         i.AuditEntries.Add(entry);
                 }
             }
@@ -365,20 +365,20 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                 {
                     var action = deletedRow == null ? AuditActionType.Insert : AuditActionType.Update;
 
-                    i.IncrementCounter(BulkOperation.CounterType.Total, 1);
+                    i.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
 
                     if (action == AuditActionType.Update)
-                        i.IncrementCounter(BulkOperation.CounterType.Updated, 1);
+                        i.SetRowsAffected(NotificationType.CurrentTableRowsAffectedUpdated, 1);
                     else
-                        i.IncrementCounter(BulkOperation.CounterType.Inserted, 1);
+                        i.SetRowsAffected(NotificationType.CurrentTableRowsAffectedInserted, 1);
 
-                    var entry = new AuditEntry { TableName = i.context.DestinationTable, Date = DateTime.Now, Action = action, Values = new List<AuditEntryItem>() };
+                    var entry = new AuditEntry { TableName = i.context.DestinationTableName, Date = DateTime.Now, Action = action, Values = new List<AuditEntryItem>() };
 
                     if (action == AuditActionType.Insert)
                     {
                         foreach (var col in i.context.AuditColumns)
                         {
-                            var newValue = insertedRow[col.DestinationName + "_zzzinserted"];
+                            var newValue = insertedRow[col.Name + "_zzzinserted"];
                             entry.Values.Add(new AuditEntryItem { ColumnName = col.DestinationName, NewValue = newValue });
                         }
                     }
@@ -386,13 +386,13 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                     {
                         foreach (var col in i.context.AuditColumns)
                         {
-                            var oldValue = deletedRow[col.DestinationName + "_zzzdeleted"];
-                            var newValue = insertedRow[col.DestinationName + "_zzzinserted"];
+                            var oldValue = deletedRow[col.Name + "_zzzdeleted"];
+                            var newValue = insertedRow[col.Name + "_zzzinserted"];
                             entry.Values.Add(new AuditEntryItem { ColumnName = col.DestinationName, OldValue = oldValue, NewValue = newValue });
                         }
                     }
 
-                    if (i.AuditEntriesEnabled)
+                    if (i.UseAudit)
                         i.AuditEntries.Add(entry);
                 }
             }
@@ -404,22 +404,22 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         {
             for (int index = 0; index < s.Tables.Count; ++index)
             {
-                i.IncrementCounter(BulkOperation.CounterType.Total, 1);
-                i.IncrementCounter(BulkOperation.CounterType.Deleted, 1);
+                i.SetRowsAffected(NotificationType.CurrentTableRowsAffected, 1);
+                i.SetRowsAffected(NotificationType.CurrentTableRowsAffectedDeleted, 1);
 
                 var deletedRow = s.Tables[index].Rows.Count > 0 ? s.Tables[index].Rows[0] : null;
 
                 if (deletedRow != null)
                 {
-                    var entry = new AuditEntry { TableName = i.context.DestinationTable, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
+                    var entry = new AuditEntry { TableName = i.context.DestinationTableName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
 
                     foreach (var col in i.context.AuditColumns)
                     {
-                        var oldValue = deletedRow[col.DestinationName + "_zzzdeleted"];
+                        var oldValue = deletedRow[col.Name + "_zzzdeleted"];
                         entry.Values.Add(new AuditEntryItem { ColumnName = col.DestinationName, OldValue = oldValue });
                     }
 
-                    if (i.AuditEntriesEnabled)
+                    if (i.UseAudit)
                         i.AuditEntries.Add(entry);
                 }
             }
@@ -428,7 +428,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
 
     public override DisposableConnectionBase CreateSessionContext(OperationContext i)
     {
-        return new ConnectionHolder(i.Root);
+        return new ConnectionHolder(i.BulkOperation);
     }
 
     public virtual System.Data.DataSet FetchDataSet(DbCommand i, BulkOperation s)
@@ -438,11 +438,11 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         // The timing log brackets only the Fill call, so the logged time covers running the
         // command and reading its results.
         if (s.ShouldUseStopwatchTiming())
-            s.StartCommandLog(i);
+            s.Log_AddLogExecutingSqlCommand(i);
         using (var da = ProviderAdapterFactory.CreateSQLiteAdapter(i))
             da.Fill(result);
         if (s.ShouldUseStopwatchTiming())
-            s.EndCommandLog(i, result.Tables.Count.ToString() + " tables");
+            s.Log_AddLogExecutedSqlCommand(i, result.Tables.Count.ToString() + " tables");
 
         return result;
     }
@@ -452,11 +452,11 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         var result = new System.Data.DataTable();
 
         if (s.ShouldUseStopwatchTiming())
-            s.StartCommandLog(i);
+            s.Log_AddLogExecutingSqlCommand(i);
         using (var da = ProviderAdapterFactory.CreateSQLiteAdapter(i))
             da.Fill(result);
         if (s.ShouldUseStopwatchTiming())
-            s.EndCommandLog(i, result.Rows.Count.ToString() + " rows");
+            s.Log_AddLogExecutedSqlCommand(i, result.Rows.Count.ToString() + " rows");
 
         return result;
     }
@@ -464,10 +464,10 @@ internal class SynchronizeProvider : BulkOperationExecutor2
     public virtual int ExecuteCommand(DbCommand i, BulkOperation s, int loops = 0)
     {
         if (s.ShouldUseStopwatchTiming())
-            s.StartCommandLog(i);
+            s.Log_AddLogExecutingSqlCommand(i);
         var result = i.ExecuteNonQuery();
         if (s.ShouldUseStopwatchTiming())
-            s.EndCommandLog(i, result.ToString());
+            s.Log_AddLogExecutedSqlCommand(i, result.ToString());
 
         return result;
     }
@@ -516,19 +516,19 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             }
         }
 
-        var root = i.Root;
+        var root = i.BulkOperation;
 
         foreach (var row in rows)
         {
             var indexOfRow = Convert.ToInt32(row["ZZZ_Index"]);
 
-            foreach (var col in root.context.PropertiesListMapped)
+            foreach (var col in root.context.OutputMappings)
             {
-                var value = row[col.DestinationName + "_zzzinserted"];
+                var value = row[col.Name + "_zzzinserted"];
 
                 // Every mapped property is overwritten with the "_zzzinserted" column, so that
                 // column must exist in every collected result row.
-                i.dataSource.SetValue(indexOfRow, col.PropertyName, value);
+                i.Source.SetValue(indexOfRow, col.Accessor, value);
             }
         }
     }
@@ -550,22 +550,22 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         // Fast path: when there is no audit and no values to write back, the command runs as a
         // non-query and no result sets are read. The same rule is repeated in each After*Command
         // method.
-        if (i.Root.UseAudit == false &&
-                (i.Root.context.PropertiesListMapped.Count <= 0 || i.Root.ActionType == BulkOperationActionType.Delete))
+        if (i.BulkOperation.UseAudit == false &&
+                (i.BulkOperation.context.OutputMappings.Count <= 0 || i.BulkOperation.ActionType == BulkOperationActionType.Delete))
         {
-            ExecuteCommand(s, i.Root, 0);
+            ExecuteCommand(s, i.BulkOperation, 0);
             return;
         }
 
-        ds = FetchDataSet(s, i.Root);
+        ds = FetchDataSet(s, i.BulkOperation);
 
-        if (i.Root.UseAudit)
-            AddAuditEntries(i.Root, ds, "DELETE");
+        if (i.BulkOperation.UseAudit)
+            AddAuditEntries(i.BulkOperation, ds, "DELETE");
 
         // Read-back is skipped for Delete actions even when properties are mapped, because there
         // is nothing to copy back into deleted items.
-        if (i.Root.context.PropertiesListMapped.Count > 0 && i.Root.ActionType != BulkOperationActionType.Delete)
-            WriteBackIdentityValues(i, ds, "DELETE", i.Root.UseAudit);
+        if (i.BulkOperation.context.OutputMappings.Count > 0 && i.BulkOperation.ActionType != BulkOperationActionType.Delete)
+            WriteBackIdentityValues(i, ds, "DELETE", i.BulkOperation.UseAudit);
     }
 
     public override void PrepareInsertCommand(OperationContext i, DbCommand s)
@@ -582,20 +582,20 @@ internal class SynchronizeProvider : BulkOperationExecutor2
     {
         DataSet ds = default;
 
-        if (i.Root.UseAudit == false &&
-                (i.Root.context.PropertiesListMapped.Count <= 0 || i.Root.ActionType == BulkOperationActionType.Delete))
+        if (i.BulkOperation.UseAudit == false &&
+                (i.BulkOperation.context.OutputMappings.Count <= 0 || i.BulkOperation.ActionType == BulkOperationActionType.Delete))
         {
-            ExecuteCommand(s, i.Root, 0);
+            ExecuteCommand(s, i.BulkOperation, 0);
             return;
         }
 
-        ds = FetchDataSet(s, i.Root);
+        ds = FetchDataSet(s, i.BulkOperation);
 
-        if (i.Root.UseAudit)
-            AddAuditEntries(i.Root, ds, "INSERT");
+        if (i.BulkOperation.UseAudit)
+            AddAuditEntries(i.BulkOperation, ds, "INSERT");
 
-        if (i.Root.context.PropertiesListMapped.Count > 0 && i.Root.ActionType != BulkOperationActionType.Delete)
-            WriteBackIdentityValues(i, ds, "INSERT", i.Root.UseAudit);
+        if (i.BulkOperation.context.OutputMappings.Count > 0 && i.BulkOperation.ActionType != BulkOperationActionType.Delete)
+            WriteBackIdentityValues(i, ds, "INSERT", i.BulkOperation.UseAudit);
     }
 
     public override void PrepareMergeCommand(OperationContext i, DbCommand s)
@@ -612,20 +612,20 @@ internal class SynchronizeProvider : BulkOperationExecutor2
     {
         DataSet ds = default;
 
-        if (i.Root.UseAudit == false &&
-                (i.Root.context.PropertiesListMapped.Count <= 0 || i.Root.ActionType == BulkOperationActionType.Delete))
+        if (i.BulkOperation.UseAudit == false &&
+                (i.BulkOperation.context.OutputMappings.Count <= 0 || i.BulkOperation.ActionType == BulkOperationActionType.Delete))
         {
-            ExecuteCommand(s, i.Root, 0);
+            ExecuteCommand(s, i.BulkOperation, 0);
             return;
         }
 
-        ds = FetchDataSet(s, i.Root);
+        ds = FetchDataSet(s, i.BulkOperation);
 
-        if (i.Root.UseAudit)
-            AddAuditEntries(i.Root, ds, "MERGE");
+        if (i.BulkOperation.UseAudit)
+            AddAuditEntries(i.BulkOperation, ds, "MERGE");
 
-        if (i.Root.context.PropertiesListMapped.Count > 0 && i.Root.ActionType != BulkOperationActionType.Delete)
-            WriteBackIdentityValues(i, ds, "MERGE", i.Root.UseAudit);
+        if (i.BulkOperation.context.OutputMappings.Count > 0 && i.BulkOperation.ActionType != BulkOperationActionType.Delete)
+            WriteBackIdentityValues(i, ds, "MERGE", i.BulkOperation.UseAudit);
     }
 
     public override void PrepareUpdateCommand(OperationContext i, DbCommand s)
@@ -642,19 +642,19 @@ internal class SynchronizeProvider : BulkOperationExecutor2
     {
         DataSet ds = default;
 
-        if (i.Root.UseAudit == false &&
-                (i.Root.context.PropertiesListMapped.Count <= 0 || i.Root.ActionType == BulkOperationActionType.Delete))
+        if (i.BulkOperation.UseAudit == false &&
+                (i.BulkOperation.context.OutputMappings.Count <= 0 || i.BulkOperation.ActionType == BulkOperationActionType.Delete))
         {
-            ExecuteCommand(s, i.Root, 0);
+            ExecuteCommand(s, i.BulkOperation, 0);
             return;
         }
 
-        ds = FetchDataSet(s, i.Root);
+        ds = FetchDataSet(s, i.BulkOperation);
 
-        if (i.Root.UseAudit)
-            AddAuditEntries(i.Root, ds, "UPDATE");
+        if (i.BulkOperation.UseAudit)
+            AddAuditEntries(i.BulkOperation, ds, "UPDATE");
 
-        if (i.Root.context.PropertiesListMapped.Count > 0 && i.Root.ActionType != BulkOperationActionType.Delete)
-            WriteBackIdentityValues(i, ds, "UPDATE", i.Root.UseAudit);
+        if (i.BulkOperation.context.OutputMappings.Count > 0 && i.BulkOperation.ActionType != BulkOperationActionType.Delete)
+            WriteBackIdentityValues(i, ds, "UPDATE", i.BulkOperation.UseAudit);
     }
 }

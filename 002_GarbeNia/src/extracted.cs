@@ -1,3 +1,4 @@
+using InformationSchema = GarbeNia.Internal.InformationSchema;
 using System;
 using GarbeNia.Internal;
 using System.Data.Common;
@@ -23,29 +24,29 @@ internal class BulkCommandExecutor2 : OracleBulkOperationProvider2 {
     /// </summary>
     public override int ExecuteWithArrayBind(DbCommand command, BulkOperation operation, int level = 0) {
         DbCommand innerCommand = default;
-        if (operation.context.hdr != 0) {
+        if (operation.context.ArrayBindCount != 0) {
             // A custom setter takes precedence over the built-in reflection paths.
             if (operation.CustomProvider != null && operation.CustomProvider.SetArrayBindCount != null) {
-                operation.CustomProvider.SetArrayBindCount(command, operation.context.hdr);
+                operation.CustomProvider.SetArrayBindCount(command, operation.context.ArrayBindCount);
             }
             else if (operation.Provider == ProviderType.HibernatingRhinosAppenderOracle || operation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged || operation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt) {
                 // For these provider types the count is set on the command returned by htq rather
                 // than on the command passed in.
-                innerCommand = CommandFactory.htq(command);
-                innerCommand.GetType().GetPropertyCore("ArrayBindCount").SetValue(innerCommand, operation.context.hdr, null);
+                innerCommand = CommandFactory.GetProviderCommand(command);
+                innerCommand.GetType().GetPropertyCore("ArrayBindCount").SetValue(innerCommand, operation.context.ArrayBindCount, null);
             }
             else {
-                command.GetType().GetPropertyCore("ArrayBindCount").SetValue(command, operation.context.hdr, null);
+                command.GetType().GetPropertyCore("ArrayBindCount").SetValue(command, operation.context.ArrayBindCount, null);
             }
         }
         // Timing start and end are logged only when stopwatch timing is enabled; an exception from
         // ExecuteNonQuery skips the end log.
         if (operation.ShouldUseStopwatchTiming()) {
-            operation.dfq(command);
+            operation.Log_AddLogExecutingSqlCommand(command);
         }
         int rowsAffected = command.ExecuteNonQuery();
         if (operation.ShouldUseStopwatchTiming()) {
-            operation.dfr(command, rowsAffected.ToString());
+            operation.Log_AddLogExecutedSqlCommand(command, rowsAffected.ToString());
         }
         return rowsAffected;
     }
@@ -53,23 +54,23 @@ internal class BulkCommandExecutor2 : OracleBulkOperationProvider2 {
         BulkHelpers = new OracleParameterSetter();
     }
     public override DisposableConnectionBase CreateSessionContext(OperationContext context) {
-        return new FactoryConnectionOpener(context.grx);
+        return new FactoryConnectionOpener(context.BulkOperation);
     }
 }
 internal class BulkSchemaReader : OracleSchemaProvider {
     public override DbDataReader ExecuteDataReader(DbCommand command, CommandBehavior behavior, BulkOperation operation, int level = 0) {
         try {
             if (operation.ShouldUseStopwatchTiming()) {
-                operation.dfq(command);
+                operation.Log_AddLogExecutingSqlCommand(command);
             }
             var reader = command.ExecuteReader(behavior);
             if (operation.ShouldUseStopwatchTiming()) {
-                operation.dfr(command, "SqlDataReader");
+                operation.Log_AddLogExecutedSqlCommand(command, "SqlDataReader");
             }
             return reader;
         } catch (DbException ex) {
             if (operation.ShouldUseStopwatchTiming()) {
-                operation.dft(ex);
+                operation.Log_AddLogExecutedSqlCommandException(ex);
             }
             throw;
         }
@@ -113,11 +114,11 @@ internal class BulkSchemaReader : OracleSchemaProvider {
             foreach (var column in table.Columns) {
                 // Adding to hog throws on a repeated column name; hoh keeps the first column seen
                 // under a name and later repeats are collected in hon.
-                table.hog.Add(column.Name, column);
-                if (table.hoh.ContainsKey(column.Name)) {
-                    table.hon.Add(column.Name);
+                table.ColumnsByName.Add(column.Name, column);
+                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) {
+                    table.DuplicateColumnNames.Add(column.Name);
                 } else {
-                    table.hoh.Add(column.Name, column);
+                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }
             }
             // With the cache disabled the tables are read but never stored, so each call reads the
@@ -125,7 +126,7 @@ internal class BulkSchemaReader : OracleSchemaProvider {
             if (!Operation.DisableInformationSchemaCache) {
                 var cacheKey = BuildTableCacheKey(table.Name);
                 // Replaces any existing entry, so a fresh read always wins over a cached layout.
-                GarbeNia.InformationSchemaManager.gui.AddOrUpdate(cacheKey, table, (key, value) => table);
+                GarbeNia.InformationSchemaManager.Current.AddOrUpdate(cacheKey, table, (key, value) => table);
             }
         }
         // Returns the first table only; the others are cached as a side effect. ToDictionary
@@ -163,7 +164,7 @@ internal class BulkSchemaReader : OracleSchemaProvider {
                                 Size = Convert.ToInt32(row["ColumnSize"]),
                                 IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
                                 DbType = (int)row["ProviderType"],
-                                hnz = row["AllowDBNull"].ToString () != "False"
+                                IsNullable = row["AllowDBNull"].ToString () != "False"
                             };
                             var providerType = (int)row["ProviderType"];
                             var columnSize = Convert.ToInt32(row["ColumnSize"]);
@@ -173,67 +174,67 @@ internal class BulkSchemaReader : OracleSchemaProvider {
                             var scaleValue = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
 
                             if (providerType == 101) {
-                                column.hnv = "BFILE";
+                                column.DataTypeName = "BFILE";
                             } else if (providerType == 102) {
-                                column.hnv = "BLOB";
+                                column.DataTypeName = "BLOB";
                             } else if (providerType == 103) {
-                                column.hnv = "BYTE";
+                                column.DataTypeName = "BYTE";
                             } else if (providerType == 104) {
-                                column.hnv = "CHAR(" + columnSize + ")";
+                                column.DataTypeName = "CHAR(" + columnSize + ")";
                             } else if (providerType == 105) {
-                                column.hnv = "CLOB";
+                                column.DataTypeName = "CLOB";
                             } else if (providerType == 106) {
-                                column.hnv = "DATE";
+                                column.DataTypeName = "DATE";
                             } else if (providerType == 107 || providerType == 108 || providerType == 111 || providerType == 112 || providerType == 113) {
                                 // A missing precision, or precision 38 with scale 127, is written
                                 // as a plain NUMBER; any other pair becomes NUMBER(p,s), for
                                 // example precision 10 and scale 2 give NUMBER(10,2).
                                 if (precisionValue == null && scaleValue == 0) {
-                                    column.hnv = "NUMBER";
+                                    column.DataTypeName = "NUMBER";
                                 } else if (precisionValue == null && scaleValue == null) {
-                                    column.hnv = "NUMBER";
+                                    column.DataTypeName = "NUMBER";
                                 } else if (precisionValue == 38 && scaleValue == 127) {
-                                    column.hnv = "NUMBER";
+                                    column.DataTypeName = "NUMBER";
                                 } else {
-                                    column.hnv = "NUMBER(" + precisionValue + "," + scaleValue + ")";
+                                    column.DataTypeName = "NUMBER(" + precisionValue + "," + scaleValue + ")";
                                 }
                             } else if (providerType == 109) {
-                                column.hnv = "LONG";
+                                column.DataTypeName = "LONG";
                             } else if (providerType == 110) {
-                                column.hnv = "LONGRAW";
+                                column.DataTypeName = "LONGRAW";
                             } else if (providerType == 114) {
-                                column.hnv = "INTERVAL DAY(" + precisionValue + ") TO SECOND(" + scaleValue + ")";
+                                column.DataTypeName = "INTERVAL DAY(" + precisionValue + ") TO SECOND(" + scaleValue + ")";
                             } else if (providerType == 115) {
-                                column.hnv = $"INTERVAL YEAR({precisionValue}) TO MONTH";
+                                column.DataTypeName = $"INTERVAL YEAR({precisionValue}) TO MONTH";
                             } else if (providerType == 116) {
-                                column.hnv = "NCLOB";
+                                column.DataTypeName = "NCLOB";
                             } else if (providerType == 117) {
-                                column.hnv = "NCHAR(" + columnSize + ")";
+                                column.DataTypeName = "NCHAR(" + columnSize + ")";
                             } else if (providerType == 119) {
-                                column.hnv = "NVARCHAR2(" + columnSize + ")";
+                                column.DataTypeName = "NVARCHAR2(" + columnSize + ")";
                             } else if (providerType == 120) {
-                                column.hnv = "RAW(" + columnSize + ")";
+                                column.DataTypeName = "RAW(" + columnSize + ")";
                             } else if (providerType == 121 || providerType == 122) {
                                 // nothing
                             } else if (providerType == 123) {
-                                column.hnv = "TIMESTAMP(" + scaleValue + ")";
+                                column.DataTypeName = "TIMESTAMP(" + scaleValue + ")";
                             } else if (providerType == 124) {
                                 // nothing
                             } else if (providerType == 125) {
-                                column.hnv = "TIMESTAMP(" + scaleValue + ") with time zone";
+                                column.DataTypeName = "TIMESTAMP(" + scaleValue + ") with time zone";
                             } else if (providerType == 126) {
-                                column.hnv = "VARCHAR2(" + columnSize + ")";
+                                column.DataTypeName = "VARCHAR2(" + columnSize + ")";
                             } else if (providerType == 127 || providerType == 128 || providerType == 129 || providerType == 130) {
                                 // nothing
                             } else if (providerType == 132) {
-                                column.hnv = "BINARY_DOUBLE";
+                                column.DataTypeName = "BINARY_DOUBLE";
                             } else if (providerType == 133) {
-                                column.hnv = "BINARY_FLOAT";
+                                column.DataTypeName = "BINARY_FLOAT";
                             }
 
                             // When several identity columns appear, the last one read is kept.
                             if (column.IsIdentity) {
-                                table.hof = column;
+                                table.IdentityColumn = column;
                             }
                             if (column.IsPrimaryKey) {
                                 table.PrimaryKeys.Add(column);
@@ -249,11 +250,11 @@ internal class BulkSchemaReader : OracleSchemaProvider {
         }
         return tables;
     }
-    internal override InformationSchema.Table __nbc07fdc0d074166add6118ab() {
-        return GetTable(false, new string[] { Operation.context.jtf });
+    internal override InformationSchema.Table GetInformationSchemaTable() {
+        return GetTable(false, new string[] { Operation.context.DestinationTableName });
     }
     private bool IsNotCached(string tableName) {
-        return !GarbeNia.InformationSchemaManager.gui.ContainsKey(BuildTableCacheKey(tableName));
+        return !GarbeNia.InformationSchemaManager.Current.ContainsKey(BuildTableCacheKey(tableName));
     }
 }
 internal class DefaultSchemaProvider : BulkOperationExecutor4 {

@@ -14,7 +14,7 @@ namespace GarbeNia
         /// </summary>
         public virtual void BulkDelete(List<TEntity> datasource)
         {
-            dataSourceValue = datasource;
+            DataSource = datasource;
             BulkDelete();
         }
 
@@ -32,7 +32,7 @@ namespace GarbeNia
 
         public virtual void BulkInsert(List<TEntity> datasource)
         {
-            dataSourceValue = datasource;
+            DataSource = datasource;
             BulkInsert();
         }
 
@@ -44,7 +44,7 @@ namespace GarbeNia
 
         public virtual void BulkMerge(List<TEntity> datasource)
         {
-            dataSourceValue = datasource;
+            DataSource = datasource;
             BulkMerge();
         }
 
@@ -56,7 +56,7 @@ namespace GarbeNia
 
         public virtual void BulkSynchronize(List<TEntity> datasource)
         {
-            dataSourceValue = datasource;
+            DataSource = datasource;
             BulkSynchronize();
         }
 
@@ -68,7 +68,7 @@ namespace GarbeNia
 
         public virtual void BulkUpdate(List<TEntity> datasource)
         {
-            dataSourceValue = datasource;
+            DataSource = datasource;
             BulkUpdate();
         }
 

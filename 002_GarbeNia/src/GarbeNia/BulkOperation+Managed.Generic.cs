@@ -55,7 +55,7 @@ namespace GarbeNia
 
             // Assigned after the hook runs, so this argument replaces any value the hook wrote to
             // Connection2.
-            Connection2 = connection;
+            Connection = connection;
         }
 
         #endregion Public Constructors
@@ -92,14 +92,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The base. prefix is required because this property hides the inherited
-        /// ColumnOutputExpression of the same name. Without it, the getter and setter would call
-        /// themselves until the stack overflows.
+        /// Hides the untyped ColumnOutputExpression of the base class and shares its backing member.
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnOutputExpression
+        public new Expression<Func<TEntity, object>> ColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ColumnOutputExpression; }
-            set { base.ColumnOutputExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnOutputExpression2; }
+            set { ColumnOutputExpression2 = (LambdaExpression)value; }
         }
 
         /// <summary>

@@ -28,9 +28,9 @@ namespace GarbeNia
                 MemberInfo member = Enumerable.Last(ss.Members);
                 string j = null;
 
-                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(l))
+                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(l))
                 {
-                    j = _columnMappingNames[l];
+                    j = PropertyToColumnNames[l];
                 }
                 else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false))
                 {
@@ -43,21 +43,21 @@ namespace GarbeNia
 
                     var icm = new ColumnMapping2
                     {
-                        SourceName = context.SourceNameResolver.ResolveSourceName(ss),
+                        Accessor = context.Source.CreateAccessor(ss),
                         DestinationColumn = destinationColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };
-                    icm.DestinationColumnName = icm.DestinationColumn.Name;
-                    icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
-                    icm.DestinationName = icm.DestinationEscapedName;
-                    icm.DestinationDataType = icm.DestinationColumn.DataType;
+                    icm.Name = icm.DestinationColumn.Name;
+                    icm.DestinationName = icm.DestinationColumn.EscapedName;
+                    icm.DestinationName = icm.DestinationName;
+                    icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                     // Deduplicates on the escaped destination name, so when two accessors resolve
                     // to the same column only the first is kept and later ones are dropped
                     // silently.
                     if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
                     {
-                        context.Mappings.Add(icm);
+                        context.ColumnMappings.Add(icm);
                         context.InputMappings.Add(icm);
                     }
                 }
@@ -81,9 +81,9 @@ namespace GarbeNia
                                 // string and the nested property name, and is used both for
                                 // explicit mapping lookup and for source-name resolution.
                                 string myMemberKey = ss.ToString() + "." + property.Name;
-                                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(myMemberKey))
+                                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(myMemberKey))
                                 {
-                                    destination = _columnMappingNames[myMemberKey];
+                                    destination = PropertyToColumnNames[myMemberKey];
                                 }
                                 else if (!TryGetNameAttributeValue(member, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
                                 {
@@ -96,18 +96,18 @@ namespace GarbeNia
 
                                 var icm = new ColumnMapping2
                                 {
-                                    SourceName = context.SourceNameResolver.ResolveSourceName(myMemberKey),
+                                    Accessor = context.Source.CreateAccessor(myMemberKey),
                                     DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
                                     Direction = ColumnMappingDirectionType.Input
                                 };
-                                icm.DestinationColumnName = icm.DestinationColumn.Name;
-                                icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
-                                icm.DestinationName = icm.DestinationEscapedName;
-                                icm.DestinationDataType = icm.DestinationColumn.DataType;
+                                icm.Name = icm.DestinationColumn.Name;
+                                icm.DestinationName = icm.DestinationColumn.EscapedName;
+                                icm.DestinationName = icm.DestinationName;
+                                icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                                 if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
                                 {
-                                    context.Mappings.Add(icm);
+                                    context.ColumnMappings.Add(icm);
                                     context.InputMappings.Add(icm);
                                 }
                             }
@@ -129,7 +129,7 @@ namespace GarbeNia
         /// <summary>
         /// Same resolution and flattening rules as AddInsertMappings, but builds output-direction
         /// mappings and dedupes against OutputMappings. A column can therefore appear once as input
-        /// and once as output in context.Mappings.
+        /// and once as output in context.ColumnMappings.
         /// </summary>
         private bool AddOutputMappings(IEnumerable<MemberAccessor> i)
         {
@@ -139,9 +139,9 @@ namespace GarbeNia
                 MemberInfo member = Enumerable.Last(ss.Members);
                 string j = null;
 
-                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(l))
+                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(l))
                 {
-                    j = _columnMappingNames[l];
+                    j = PropertyToColumnNames[l];
                 }
                 else if (!TryGetNameAttributeValue(member, out j) || !TryResolveColumn(j, context.IsSourceCaseInsensitive, CaseSensitive2, false))
                 {
@@ -154,18 +154,18 @@ namespace GarbeNia
 
                     var icm = new ColumnMapping2
                     {
-                        SourceName = context.SourceNameResolver.ResolveSourceName(ss),
+                        Accessor = context.Source.CreateAccessor(ss),
                         DestinationColumn = destinationColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };
-                    icm.DestinationColumnName = icm.DestinationColumn.Name;
-                    icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
-                    icm.DestinationName = icm.DestinationEscapedName;
-                    icm.DestinationDataType = icm.DestinationColumn.DataType;
+                    icm.Name = icm.DestinationColumn.Name;
+                    icm.DestinationName = icm.DestinationColumn.EscapedName;
+                    icm.DestinationName = icm.DestinationName;
+                    icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                     if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
                     {
-                        context.Mappings.Add(icm);
+                        context.ColumnMappings.Add(icm);
                         context.OutputMappings.Add(icm);
                     }
                 }
@@ -184,9 +184,9 @@ namespace GarbeNia
                             {
                                 string destination = "";
                                 string myMemberKey = ss.ToString() + "." + property.Name;
-                                if (_columnMappingNames != null && _columnMappingNames.ContainsKey(myMemberKey))
+                                if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(myMemberKey))
                                 {
-                                    destination = _columnMappingNames[myMemberKey];
+                                    destination = PropertyToColumnNames[myMemberKey];
                                 }
                                 else if (!TryGetNameAttributeValue(member, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
                                 {
@@ -196,18 +196,18 @@ namespace GarbeNia
 
                                 var icm = new ColumnMapping2
                                 {
-                                    SourceName = context.SourceNameResolver.ResolveSourceName(myMemberKey),
+                                    Accessor = context.Source.CreateAccessor(myMemberKey),
                                     DestinationColumn = FindColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false),
                                     Direction = ColumnMappingDirectionType.Output
                                 };
-                                icm.DestinationColumnName = icm.DestinationColumn.Name;
-                                icm.DestinationEscapedName = icm.DestinationColumn.EscapedName;
-                                icm.DestinationName = icm.DestinationEscapedName;
-                                icm.DestinationDataType = icm.DestinationColumn.DataType;
+                                icm.Name = icm.DestinationColumn.Name;
+                                icm.DestinationName = icm.DestinationColumn.EscapedName;
+                                icm.DestinationName = icm.DestinationName;
+                                icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                                 if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
                                 {
-                                    context.Mappings.Add(icm);
+                                    context.ColumnMappings.Add(icm);
                                     context.OutputMappings.Add(icm);
                                 }
                             }
@@ -241,7 +241,7 @@ namespace GarbeNia
         {
             if (bk == BulkOperationActionType.Insert && InsertKeepIdentity) return true;
             if (bk == BulkOperationActionType.Merge && MergeKeepIdentity) return true;
-            if (bk == BulkOperationActionType.Synchronize) return SynchronizeKeepidentity;
+            if (bk == BulkOperationActionType.Synchronize) return SynchronizeKeepIdentity;
             return false;
         }
 
@@ -304,9 +304,9 @@ namespace GarbeNia
             {
                 // GetOrAdd keeps any schema another operation stored first under the same key.
                 // Tables marked SkipCache are never stored.
-                if (!DisableInformationSchemaCache && context.SchemaTable != null && !context.SchemaTable.SkipCache)
+                if (!DisableInformationSchemaCache && context.DestinationTable != null && !context.DestinationTable.SkipCache)
                 {
-                    InformationSchemaManager.Current.GetOrAdd(context.SchemaCacheKey, context.SchemaTable);
+                    InformationSchemaManager.Current.GetOrAdd(context.SchemaCacheKey, context.DestinationTable);
                 }
 
                 success = true;
@@ -335,7 +335,7 @@ namespace GarbeNia
             Exception ex = null;
             try
             {
-                context.SchemaTable = BulkWriter.GetInformationSchemaTable();
+                context.DestinationTable = BulkWriter.GetInformationSchemaTable();
                 success = true;
             }
             catch (Exception ex2)
@@ -351,7 +351,7 @@ namespace GarbeNia
                     try
                     {
                         context.IsLocalFunctionCall = true;
-                        context.SchemaTable = BulkWriter.GetInformationSchemaTable();
+                        context.DestinationTable = BulkWriter.GetInformationSchemaTable();
                         localSuccess = true;
                     }
                     catch (Exception)
@@ -398,7 +398,7 @@ namespace GarbeNia
             {
                 // The indexer throws when the key is absent. Callers are expected to have checked
                 // TryLoadSchemaFromCache first.
-                context.SchemaTable = InformationSchemaManager.Current[context.SchemaCacheKey];
+                context.DestinationTable = InformationSchemaManager.Current[context.SchemaCacheKey];
                 success = true;
             }
             catch (Exception ex2)
@@ -441,8 +441,8 @@ namespace GarbeNia
             MappingContext test = context;
             context = new MappingContext
             {
-                SchemaName = this.SchemaName,
-                TableName = this.TableName
+                SchemaName = this.DestinationSchemaName,
+                DestinationTableName = this.DestinationTableName
             };
 
             if (test != null)

@@ -11,6 +11,69 @@ namespace GarbeNia
     /// </summary>
     public partial class BulkOperation : IDisposable
     {
+        private bool _requiresOutputValidation;
+        private int _batchDelayInterval;
+        private int _batchSize;
+        private int _batchTimeout;
+        private bool _useTransactionScope;
+        private bool _useStagingTable;
+        private bool _testExecuteAsync;
+        private bool _useInternalRetry;
+        private bool _forceRowsAffectedValidation;
+        private InternalOptions _internalOptions = new InternalOptions();
+        private bool _mySqlDisableLocking;
+        private bool _insertOverridingSystemValue;
+        private bool _insertOverridingUserValue;
+        private TimeSpan _postgreSqlBinaryImportTimeout;
+        private bool _insertOnConflictDoNothing;
+        private bool _insertOnConflictDoUpdate;
+        private bool _usePostgreSqlTimeZone;
+        private bool _disableSpecializedCastForIdentity;
+        private bool _usePostgreSqlIgnoreLazyLoadingDetection;
+        private bool _usePostgreSqlUnprepare;
+        private bool _useCustomPrimaryKeyName;
+        private Action<string, ColumnMapping> _autoMapColumnBuilder;
+        private int _combineMaxCommand;
+        private List<string> _columnInputNames;
+        private List<string> _columnInputOutputNames;
+        private List<string> _columnOutputNames;
+        private List<string> _columnPrimaryKeyNames;
+        private List<string> _columnSynchronizeDeleteKeySubsetNames;
+        private List<string> _columnIgnoreOnMergeInsertNames;
+        private List<string> _columnIgnoreOnMergeUpdateNames;
+        private List<string> _columnIgnoreOnSynchronizeInsertNames;
+        private List<string> _columnIgnoreOnSynchronizeUpdateNames;
+        private List<string> _columnIgnoreOnInsertNames;
+        private List<string> _columnIgnoreOnUpdateNames;
+        private List<string> _mergeMatchedAndConditionNames;
+        private List<string> _mergeMatchedAndOneNotConditionNames;
+        private List<string> _updateMatchedAndConditionNames;
+        private List<string> _updateMatchedAndOneNotConditionNames;
+        private List<string> _deleteMatchedAndConditionNames;
+        private List<string> _deleteMatchedAndOneNotConditionNames;
+        private List<string> _synchronizeMatchedAndConditionNames;
+        private List<string> _synchronizeMatchedAndOneNotConditionNames;
+        private List<string> _columnIgnoreOnMergeMatchedAndConditionNames;
+        private List<string> _columnIgnoreOnMergeMatchedAndOneNotConditionNames;
+        private List<string> _columnIgnoreOnDeleteMatchedAndConditionNames;
+        private List<string> _columnIgnoreOnDeleteMatchedAndOneNotConditionNames;
+        private List<string> _columnIgnoreOnUpdateMatchedAndConditionNames;
+        private List<string> _columnIgnoreOnUpdateMatchedAndOneNotConditionNames;
+        private List<string> _columnIgnoreOnSynchronizeMatchedAndConditionNames;
+        private List<string> _columnIgnoreOnSynchronizeMatchedAndOneNotConditionNames;
+        private List<string> _columnCoalesceOnMergeUpdateNames;
+        private List<string> _columnCoalesceDestinationOnMergeUpdateNames;
+        private List<string> _columnCoalesceOnSynchronizeUpdateNames;
+        private List<string> _columnCoalesceDestinationOnSynchronizeUpdateNames;
+        private List<string> _columnCoalesceOnUpdateNames;
+        private List<string> _columnCoalesceDestinationOnUpdateNames;
+        private List<string> _columnOnMergeUpdateInputNames;
+        private List<string> _columnOnMergeInsertInputNames;
+        private List<string> _columnOnSynchronizeUpdateInputNames;
+        private List<string> _columnOnSynchronizeInsertInputNames;
+        private List<string> _columnStagingIntoFinalTableFormulaNames;
+        private List<string> _columnIgnoreColumnOutputNames;
+
         #region Constructor
 
         /// <summary>
@@ -36,10 +99,10 @@ namespace GarbeNia
                 // HibernatingRhinosAppender and MiniProfiler variants. A new SQL Server variant
                 // has to be added here and to every other list of SQL Server providers in this
                 // method.
-                if (Provider2 != ProviderType.SqlServer
-                    && Provider2 != ProviderType.GlimpseSqlServer
-                    && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
-                    && Provider2 != ProviderType.MiniProfilerSqlServer)
+                if (Provider != ProviderType.SqlServer
+                    && Provider != ProviderType.GlimpseSqlServer
+                    && Provider != ProviderType.HibernatingRhinosAppenderSqlServer
+                    && Provider != ProviderType.MiniProfilerSqlServer)
                 {
                     throw new Exception("Oops! The `ValidateNoDuplicateKey` option is only available for SQL Server.");
                 }
@@ -67,12 +130,12 @@ namespace GarbeNia
             // instance. The allowed providers are the four SQL Server entries and the two
             // PostgreSQL entries.
             if (InternalOptions.SkipInsertForInternalFeatures
-                && Provider2 != ProviderType.SqlServer
-                && Provider2 != ProviderType.GlimpseSqlServer
-                && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
-                && Provider2 != ProviderType.MiniProfilerSqlServer
-                && Provider2 != ProviderType.PostgreSql
-                && Provider2 != ProviderType.PostgreSqlDevArt)
+                && Provider != ProviderType.SqlServer
+                && Provider != ProviderType.GlimpseSqlServer
+                && Provider != ProviderType.HibernatingRhinosAppenderSqlServer
+                && Provider != ProviderType.MiniProfilerSqlServer
+                && Provider != ProviderType.PostgreSql
+                && Provider != ProviderType.PostgreSqlDevArt)
             {
                 throw new Exception("Oops! The `SkipInsertForInternalFeatures` option is only available for SQL Server, and PostgreSQL.");
             }
@@ -81,7 +144,7 @@ namespace GarbeNia
             // lists, the matched-and formula and the delete key subset formula are each rejected.
             // The rule covers all three MySQL providers and applies only when ActionType is
             // Synchronize.
-            if ((Provider2 == ProviderType.MySql || Provider2 == ProviderType.MySqlDevArt || Provider2 == ProviderType.MySqlConnector)
+            if ((Provider == ProviderType.MySql || Provider == ProviderType.MySqlDevArt || Provider == ProviderType.MySqlConnector)
                 && ActionType == BulkOperationActionType.Synchronize)
             {
                 // Each column list is tested through Count, so both lists on context must be
@@ -97,18 +160,18 @@ namespace GarbeNia
             // the SQL Server entries, the three SQLite providers, the three MySQL providers and
             // the two PostgreSQL providers.
             if (!string.IsNullOrEmpty(SynchronizeDeleteDestinationTableFilterFormula)
-                && Provider2 != ProviderType.SqlServer
-                && Provider2 != ProviderType.GlimpseSqlServer
-                && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
-                && Provider2 != ProviderType.MiniProfilerSqlServer
-                && Provider2 != ProviderType.SQLite
-                && Provider2 != ProviderType.SQLiteMicrosoft
-                && Provider2 != ProviderType.SQLiteDevArt
-                && Provider2 != ProviderType.MySql
-                && Provider2 != ProviderType.MySqlDevArt
-                && Provider2 != ProviderType.MySqlConnector
-                && Provider2 != ProviderType.PostgreSql
-                && Provider2 != ProviderType.PostgreSqlDevArt)
+                && Provider != ProviderType.SqlServer
+                && Provider != ProviderType.GlimpseSqlServer
+                && Provider != ProviderType.HibernatingRhinosAppenderSqlServer
+                && Provider != ProviderType.MiniProfilerSqlServer
+                && Provider != ProviderType.SQLite
+                && Provider != ProviderType.SQLiteMicrosoft
+                && Provider != ProviderType.SQLiteDevArt
+                && Provider != ProviderType.MySql
+                && Provider != ProviderType.MySqlDevArt
+                && Provider != ProviderType.MySqlConnector
+                && Provider != ProviderType.PostgreSql
+                && Provider != ProviderType.PostgreSqlDevArt)
             {
                 throw new Exception("Oops! The `SynchronizeDeleteDestinationTableFilterFormula` option is only available for SQL Server, SQLite, and MySQL.");
             }
@@ -116,12 +179,12 @@ namespace GarbeNia
             // This uses the same provider set as SkipInsertForInternalFeatures: the four SQL
             // Server entries and the two PostgreSQL providers.
             if (DisableTemporaryTableClusteredIndex
-                && Provider2 != ProviderType.SqlServer
-                && Provider2 != ProviderType.GlimpseSqlServer
-                && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
-                && Provider2 != ProviderType.MiniProfilerSqlServer
-                && Provider2 != ProviderType.PostgreSql
-                && Provider2 != ProviderType.PostgreSqlDevArt)
+                && Provider != ProviderType.SqlServer
+                && Provider != ProviderType.GlimpseSqlServer
+                && Provider != ProviderType.HibernatingRhinosAppenderSqlServer
+                && Provider != ProviderType.MiniProfilerSqlServer
+                && Provider != ProviderType.PostgreSql
+                && Provider != ProviderType.PostgreSqlDevArt)
             {
                 throw new Exception("Oops! The `DisableTemporaryTableClusteredIndex` option is only available for SQL Server, and PostgreSQL.");
             }
@@ -135,7 +198,7 @@ namespace GarbeNia
                 && (LambdaPrimaryKeyExpression != null
                     || (ColumnPrimaryKeyNames != null && ColumnPrimaryKeyNames.Count > 0)))
             {
-                WriteLine("WARNING: Specifying a custom primary key with `BulkInsert` is only useful when used with the `InsertIfNotExists` options.");
+                ProgressHandler?.Invoke("WARNING: Specifying a custom primary key with `BulkInsert` is only useful when used with the `InsertIfNotExists` options.");
             }
 
             // Three rules apply here. The provider must be one of the two PostgreSQL providers.
@@ -144,7 +207,7 @@ namespace GarbeNia
             // rejected.
             if (UsePostgreSqlInsertOnConflictDoNothing)
             {
-                if (Provider2 != ProviderType.PostgreSql && Provider2 != ProviderType.PostgreSqlDevArt)
+                if (Provider != ProviderType.PostgreSql && Provider != ProviderType.PostgreSqlDevArt)
                 {
                     throw new Exception("Oops! The `UsePostgreSqlInsertOnConflictDoNothing` option is only availabblee for PostgreSQL.");
                 }
@@ -173,18 +236,18 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(SynchronizeSoftDeleteFormula))
             {
                 // The allowed providers are the SQL Server, PostgreSQL, SQLite and MySQL families.
-                if (Provider2 != ProviderType.SqlServer
-                    && Provider2 != ProviderType.GlimpseSqlServer
-                    && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
-                    && Provider2 != ProviderType.MiniProfilerSqlServer
-                    && Provider2 != ProviderType.PostgreSql
-                    && Provider2 != ProviderType.PostgreSqlDevArt
-                    && Provider2 != ProviderType.SQLite
-                    && Provider2 != ProviderType.SQLiteMicrosoft
-                    && Provider2 != ProviderType.SQLiteDevArt
-                    && Provider2 != ProviderType.MySql
-                    && Provider2 != ProviderType.MySqlDevArt
-                    && Provider2 != ProviderType.MySqlConnector)
+                if (Provider != ProviderType.SqlServer
+                    && Provider != ProviderType.GlimpseSqlServer
+                    && Provider != ProviderType.HibernatingRhinosAppenderSqlServer
+                    && Provider != ProviderType.MiniProfilerSqlServer
+                    && Provider != ProviderType.PostgreSql
+                    && Provider != ProviderType.PostgreSqlDevArt
+                    && Provider != ProviderType.SQLite
+                    && Provider != ProviderType.SQLiteMicrosoft
+                    && Provider != ProviderType.SQLiteDevArt
+                    && Provider != ProviderType.MySql
+                    && Provider != ProviderType.MySqlDevArt
+                    && Provider != ProviderType.MySqlConnector)
                 {
                     throw new Exception("Oops! The `SynchronizeSoftDeleteFormula` option is not yet available for this provider.");
                 }
@@ -203,17 +266,17 @@ namespace GarbeNia
             if (InsertIfNotExists && ActionType == BulkOperationActionType.Insert && !string.IsNullOrEmpty(InsertStagingTableFilterFormula))
             {
                 // Both PostgreSQL providers are covered by this check.
-                if (Provider2 == ProviderType.PostgreSql || Provider2 == ProviderType.PostgreSqlDevArt)
+                if (Provider == ProviderType.PostgreSql || Provider == ProviderType.PostgreSqlDevArt)
                 {
                     throw new Exception("Oops! The `InsertStagingTableFilterFormula` option is not yet compatible with the `InsertIfNotExists` option for this provider.");
                 }
             }
 
             // IsReadOnly is accepted only for the four SQL Server entries.
-            if (IsReadOnly && Provider2 != ProviderType.SqlServer
-                           && Provider2 != ProviderType.GlimpseSqlServer
-                           && Provider2 != ProviderType.HibernatingRhinosAppenderSqlServer
-                           && Provider2 != ProviderType.MiniProfilerSqlServer)
+            if (IsReadOnly && Provider != ProviderType.SqlServer
+                           && Provider != ProviderType.GlimpseSqlServer
+                           && Provider != ProviderType.HibernatingRhinosAppenderSqlServer
+                           && Provider != ProviderType.MiniProfilerSqlServer)
             {
                 throw new Exception("Oops! The option 'IsReadOnly' is only supported by SQL Server at this moment.");
             }
@@ -487,13 +550,13 @@ namespace GarbeNia
         /// Gets or sets the interval between batch.
         /// </summary>
         /// <value>The interval between batch.</value>
-        public int BatchDelayInterval { get => BatchDelay; set => BatchDelay = value; }
+        public int BatchDelayInterval { get => _batchDelayInterval; set => _batchDelayInterval = value; }
 
         /// <summary>
         /// Gets or sets the batch size used to split bulk operation in multiple process.
         /// </summary>
         /// <value>The size of the batch.</value>
-        public int BatchSize { get => BatchSizeLimit; set => BatchSizeLimit = value; }
+        public int BatchSize { get => _batchSize; set => _batchSize = value; }
 
         /// <summary>
         /// Gets or sets the maximum batch bulk operation to combine in a single command.
@@ -509,15 +572,15 @@ namespace GarbeNia
         /// <value>The batch timeout in second.</value>
         public int BatchTimeout
         {
-            get => BatchTimeoutSeconds;
+            get => _batchTimeout;
             set
             {
-                BatchTimeoutSeconds = value;
+                _batchTimeout = value;
                 // A timeout of exactly 0 turns NoTimeout on, and any other value, negatives
                 // included, turns it off. For example, BatchTimeout = 0 gives NoTimeout = true,
                 // and BatchTimeout = 30 gives NoTimeout = false. Each assignment overwrites
                 // whatever NoTimeout held before.
-                NoTimeout = BatchTimeoutSeconds == 0;
+                NoTimeout = BatchTimeout == 0;
             }
         }
         #endregion
@@ -792,7 +855,7 @@ namespace GarbeNia
         /// <value>
         /// The expression output.
         /// </value>
-        public LambdaExpression LambdaOutputExpression { get => ColumnOutputExpression; set => ColumnOutputExpression = (Expression<Func<object, object>>)value; }
+        public LambdaExpression LambdaOutputExpression { get => ColumnOutputExpression2; set => ColumnOutputExpression2 = value; }
 
         /// <summary>
         /// Gets or sets the expression for the primary key.
@@ -1013,7 +1076,7 @@ namespace GarbeNia
         /// <value>
         /// The expression output.
         /// </value>
-        public Expression<Func<object, object>> ColumnOutputExpression { get => (Expression<Func<object, object>>)ColumnOutputExpression; set => ColumnOutputExpression = value; }
+        public Expression<Func<object, object>> ColumnOutputExpression { get => (Expression<Func<object, object>>)ColumnOutputExpression2; set => ColumnOutputExpression2 = value; }
 
         /// <summary>
         /// Gets or sets the column primary key expression.
@@ -1022,6 +1085,257 @@ namespace GarbeNia
         /// The column primary key expression.
         /// </value>
         public Expression<Func<object, object>> ColumnPrimaryKeyExpression { get => (Expression<Func<object, object>>)PrimaryKeyExpression; set => PrimaryKeyExpression = value; }
+        #endregion
+
+        #region Options and state read by the engine
+
+        public Action<object, StringBuilder> AddLogExecuted { get => _onExecuted; set => _onExecuted = value; }
+        public Action<object, StringBuilder> AddLogExecuting { get => _onExecuting; set => _onExecuting = value; }
+        public bool AllowDuplicateKeys { get; set; }
+        public bool AllowUpdatePrimaryKeys { get; set; }
+        public bool AutoMapOutputDirection { get; set; } = true;
+        public bool? AutoTruncate { get; set; }
+        public Action<BulkOperation> BulkOperationExecuted { get; set; }
+        public Action<BulkOperation> BulkOperationExecuting { get; set; }
+        public ColumnMappingCollection ColumnMappings { get; set; } = new ColumnMappingCollection();
+        public string ColumnSynchronizeDeleteKeySubsetFormula { get; set; }
+        public bool CommandParameterAddRowIndex { get; set; }
+        public string CommandParameterPrefix { get; set; }
+        public string CommandParameterSuffix { get; set; }
+        public Func<DbConnection> ConnectionFactory { get; set; }
+        public string ConnectionName { get; set; }
+        public CustomProvider CustomProvider { get; set; }
+        public object DataSource { get; set; }
+        public bool Debug1 { get; set; }
+        public DefaultValueResolutionType DefaultValueResolution { get; set; }
+        public Action<BulkOperation> DeleteFromQueryExecuted { get; set; }
+        public string DeleteMatchedAndFormula { get; set; }
+        public string DeletePrimaryKeyAndFormula { get; set; }
+        public string DeleteStagingTableFilterFormula { get; set; }
+        public string DestinationSchemaName { get; set; }
+        public string DestinationTableName { get; set; }
+        public bool DisableColumnPrimaryKeyAutoInput { get; set; }
+        public bool DisableDotCheckForEscapeTableName { get; set; }
+        public bool DisableInformationSchemaCache { get; set; }
+        public bool DisablePrimaryKeyNullCheck { get; set; }
+        public bool DisableSqlBulkCopyDirect { get; set; }
+        public bool DisableTemporaryTableClusteredIndex { get; set; }
+        public ErrorModeType ErrorMode { get; set; }
+        public List<BulkOperationError> Errors { get; set; } = new List<BulkOperationError>();
+        public bool ForceOutputFromUnmodifiedRow { get; set; }
+        public bool HasColumnEncrypted { get; set; }
+        public bool IgnoreOnMergeInsert { get; set; }
+        public bool IgnoreOnMergeUpdate { get; set; }
+        public bool IncludeGraph { get; set; }
+        public Action<BulkOperation> IncludeGraphOperationBuilder { get; set; }
+        public bool InsertIfNotExists { get; set; }
+        public bool InsertKeepIdentity { get; set; }
+        public string InsertNotMatchedAndFormula { get; set; }
+        public string InsertPrimaryKeyAndFormula { get; set; }
+        public string InsertStagingTableFilterFormula { get; set; }
+        public InternalTransactionType InternalTransaction { get; set; }
+        public bool IsCheckConstraintOnInsertDisabled { get; set; }
+        public bool IsReadOnly { get; set; }
+        public Func<string, string> MatchNameFactory { get; set; }
+        public bool MatchNamesWithUnderscores { get; set; }
+        public bool MergeKeepIdentity { get; set; }
+        public string MergeMatchedAndFormula { get; set; }
+        public string MergeNotMatchedAndFormula { get; set; }
+        public string MergePrimaryKeyAndFormula { get; set; }
+        public string MergeStagingTableFilterFormula { get; set; }
+        public bool OnMergeUpdateUseCoalesce { get; set; }
+        public bool OnMergeUpdateUseCoalesceDestination { get; set; }
+        public bool OnSynchronizeUpdateUseCoalesce { get; set; }
+        public bool OnSynchronizeUpdateUseCoalesceDestination { get; set; }
+        public bool OnUpdateUseCoalesce { get; set; }
+        public bool OnUpdateUseCoalesceDestination { get; set; }
+        public string OracleDeleteTableHintSql { get; set; }
+        public string OracleInsertTableHintSql { get; set; }
+        public string OracleMergeInsertTableHintSql { get; set; }
+        public string OracleMergeUpdateTableHintSql { get; set; }
+        public string OracleSelectInsertIfNotExistsTableHintSql { get; set; }
+        public string OracleUpdateTableHintSql { get; set; }
+        public Assembly ProviderAssembly { get; set; }
+        public string QueryHint { get; set; }
+        public ResolutionType Resolution { get; set; } = ResolutionType.Smart;
+        public int RetryCount { get; set; }
+        public TimeSpan RetryInterval { get; set; } = TimeSpan.Zero;
+        public int? SqlBulkCopyOptions { get; set; }
+        public string SynchronizeDeleteDestinationTableFilterFormula { get; set; }
+        public bool SynchronizeIgnoreInsert { get; set; }
+        public bool SynchronizeIgnoreUpdate { get; set; }
+        public string SynchronizeMatchedAndFormula { get; set; }
+        public string SynchronizeNotMatchedAndFormula { get; set; }
+        public bool SynchronizeOnlyDelete { get; set; }
+        public string SynchronizePrimaryKeyAndFormulaDelete { get; set; }
+        public string SynchronizePrimaryKeyAndFormulaMerge { get; set; }
+        public string SynchronizeSoftDeleteFormula { get; set; }
+        public string TableHintSql { get; set; }
+        public int TempBatchByTableSize { get; set; } = 1;
+        public int TempInsertBatchSize { get; set; }
+        public int TempMinRecord { get; set; } = 11;
+        public string TemporaryTableAppendSql { get; set; }
+        public bool TemporaryTableCreate { get; set; }
+        public bool TemporaryTableCreateAndDrop { get; set; }
+        public bool TemporaryTableIsMemory { get; set; }
+        public string TemporaryTableName { get; set; }
+        public bool TemporaryTablePersist { get; set; }
+        public string TemporaryTableSchemaName { get; set; }
+        public bool TemporaryTableUseSameName { get; set; }
+        public bool TemporaryTableUseTableLock { get; set; }
+        public DbTransaction Transaction { get; set; }
+        public System.Data.IsolationLevel? TransactionIsolationLevel { get; set; }
+        public bool UnsafeMode { get; set; }
+        public string UpdateMatchedAndFormula { get; set; }
+        public string UpdatePrimaryKeyAndFormula { get; set; }
+        public string UpdateStagingTableFilterFormula { get; set; }
+        public bool UseCompile { get; set; }
+        public bool UseLegacyBatchOperation { get; set; }
+        public bool UseOracleGlobalSequenceIndexTable { get; set; }
+        public bool UsePermanentTable { get; set; }
+        public bool UseRowsAffected { get; set; }
+        public bool UseSmartMatchNames { get; set; }
+        public bool UseTableLock { get; set; }
+        public bool UseTempDbForColumnEncrypted { get; set; }
+        public bool ValidateAllDestinationMapped { get; set; }
+        public bool ValidateAllSourceMapped { get; set; }
+        public bool ValidateNoDuplicateKey { get; set; }
+
+        internal bool _isDapperPlus;
+        internal bool _isLinqToSql;
+        internal Action<BulkOperation> AfterBatchAction;
+        internal Action<BulkOperation> AfterOperationAction;
+        internal bool AlwaysResetCommand;
+        internal bool ApplyRowNumber;
+        internal System.Collections.Concurrent.ConcurrentBag<AuditEntry> AuditBag = new System.Collections.Concurrent.ConcurrentBag<AuditEntry>();
+        internal List<AuditEntry> AuditEntries2;
+        internal LambdaExpression AuditExpression;
+        internal AuditModeType auditMode;
+        internal List<ColumnMapping> basicMappings;
+        internal BulkTableProvider BulkWriter;
+        internal string ByIndexerName;
+        internal LambdaExpression ByIndexerNameSelector;
+        internal string ByName;
+        internal LambdaExpression ByNameSelector;
+        internal System.Threading.CancellationToken cancellationToken;
+        internal CaseSensitiveType CaseSensitivity;
+        internal LambdaExpression CheckExpression;
+        internal LambdaExpression ChildExpression;
+        internal LambdaExpression cnt;
+        internal LambdaExpression ColumnInputExpression2;
+        internal LambdaExpression ColumnInputExpression3;
+        internal LambdaExpression ColumnInputOutputExpression2;
+        internal LambdaExpression ComputedExpression;
+        internal DbConnection Connection;
+        internal bool cpu;
+        internal LambdaExpression CreatedExpression;
+        internal bool? cto;
+        internal string CurrentTemporaryTableName;
+        internal LambdaExpression CustomFilter;
+        internal LambdaExpression DefaultExpression;
+        internal LambdaExpression DefaultValueExpression;
+        internal string DeleteMatchedAndFilterFormula;
+        internal LambdaExpression DeleteMatchExpression;
+        internal Dictionary<string, string> DestinationToSourceColumnsMapping;
+        internal List<ColumnMapping> directMappings;
+        internal bool DropTemporaryTable;
+        internal bool escapeTableName;
+        internal LambdaExpression FilterExpression;
+        internal bool ForceOutputFromExistingRow;
+        internal LambdaExpression ForeignKeyExpression;
+        internal LambdaExpression GeneratedExpression;
+        internal bool HasDuplicateColumnAlias;
+        internal bool HasEncryptedColumns;
+        internal bool HasNoActionSelect;
+        internal bool hasSkipNull;
+        internal LambdaExpression IdentityExpression;
+        internal LambdaExpression IgnoredExpression;
+        internal LambdaExpression IgnoreOnUpdateMatchedExpression;
+        internal bool IgnoreSqlBulkCopyOptions;
+        internal LambdaExpression IncludeExpression;
+        internal Func<string, object, object> IndexerValueGetter;
+        internal LambdaExpression InputExpression;
+        internal bool InsertIfNotExistsEnabled;
+        internal bool InsertOverride;
+        internal bool InsertPrimaryKeyOnExistingIdentityColumn;
+        internal bool InsertUseCustomKeys;
+        internal IList InternalColumnMappings;
+        internal bool IsEntityFramework;
+        internal bool IsIdentity;
+        internal bool IsInputDataRowNumberOriginalAll;
+        /// <summary>Whether the running action copies the source identity values (its KeepIdentity option).</summary>
+        internal bool IsKeepIdentity => (ActionType == BulkOperationActionType.Insert && InsertKeepIdentity)
+                                        || (ActionType == BulkOperationActionType.Merge && MergeKeepIdentity)
+                                        || (ActionType == BulkOperationActionType.Synchronize && SynchronizeKeepIdentity);
+        internal bool IsOutputIdentity;
+        internal bool IsSingleAction;
+        internal bool IsSqlBulkCopyInsertIntoDestination;
+        internal bool IsUpdateSkipped;
+        internal bool jqj;
+        internal bool KeepAuditLog;
+        internal AutoMapType MappingType;
+        internal int MaxCommandsPerBatch;
+        internal LambdaExpression MergeInsertInput;
+        internal bool MergeInsertOverride;
+        internal string MergeInsertWhere;
+        internal string MergeMatchedAndFilterFormula;
+        internal LambdaExpression MergeUpdateInput;
+        internal bool MergeUseCustomKeys;
+        internal bool NoTimeout;
+        internal LambdaExpression NullableExpression;
+        internal string OracleDeleteTableHint;
+        internal string OracleInsertTableHint;
+        internal string OracleMergeInsertTableHint;
+        internal string OracleMergeUpdateTableHint;
+        internal string OracleUpdateTableHint;
+        internal LambdaExpression OutputExpression;
+        internal LambdaExpression ColumnOutputExpression2;
+        internal bool OutputInsertedOnly;
+        internal int ParallelBatchPerTask = 1;
+        internal int ParallelBatchThreshold;
+        internal LambdaExpression ParentExpression;
+        internal bool PartitionStagingByPrimaryKey;
+        internal LambdaExpression PrimaryKeyExpression;
+        internal LambdaExpression PrimaryKeyExpression2;
+        internal Dictionary<string, string> PropertyToColumnNames;
+        internal LambdaExpression ReadOnlyExpression;
+        internal bool RemoveDuplicateKeys;
+        internal bool RequireReadOnly;
+        internal LambdaExpression RowVersionExpression;
+        internal LambdaExpression SequenceExpression;
+        internal bool SkipAuditing;
+        internal LambdaExpression SoftDeleteExpression;
+        internal int? SqlBulkCopyOptionsValue;
+        internal LambdaExpression SynchronizeDeleteKeyExpression;
+        internal string SynchronizeDeleteKeySubsetFormula;
+        internal string SynchronizeDeleteSubsetFormula;
+        internal LambdaExpression SynchronizeInsertInput;
+        internal string SynchronizeInsertWhere;
+        internal bool SynchronizeKeepIdentity;
+        internal string SynchronizeMatchedAndFilterFormula;
+        internal LambdaExpression SynchronizeUpdateInput;
+        internal bool SynchronizeUseCustomKeys;
+        internal bool SyncInsertOverride;
+        internal LambdaExpression TenantExpression;
+        internal bool TrackChanges;
+        internal LambdaExpression UniqueExpression;
+        internal LambdaExpression UpdatedExpression;
+        internal string UpdateJoinFormula;
+        internal string UpdateMatchedAndFilterFormula;
+        internal bool UseAbsoluteParameterIndex;
+        internal bool UseGetLock;
+        internal bool UseMergeOutput;
+        internal bool UseMergeOutputForInsert;
+        internal bool UseRowNumber;
+        internal bool UseRowNumberCondition;
+        internal bool UseRowNumberFilter;
+        internal bool UseSelectOnly;
+        internal bool UseSqlServerSynchronize;
+        internal bool UseTemporaryTableFixedName;
+        internal LambdaExpression VersionExpression;
+
+        internal bool UseInternalTransaction => InternalTransaction != InternalTransactionType.None;
+
         #endregion
     }
 }

@@ -23,9 +23,9 @@ namespace GarbeNia
     {
         private bool IsColumnIncluded(ColumnMapping2 i)
         {
-            if (ActionType == BulkOperationActionType.Insert && (i.HasIgnoreOnInsert || i.Meta != null && i.Meta.IgnoreOnInsert) || ActionType == BulkOperationActionType.Merge && (i.HasIgnoreOnMergeInsert || i.Meta != null && i.Meta.IgnoreOnMergeInsert) || ActionType == BulkOperationActionType.Synchronize && (i.HasIgnoreOnSynchronizeInsert || i.Meta != null && i.Meta.IgnoreOnSynchronizeInsert))
+            if (ActionType == BulkOperationActionType.Insert && (i.IgnoreOnInsert || i.ColumnMapping != null && i.ColumnMapping.IgnoreOnInsert) || ActionType == BulkOperationActionType.Merge && (i.IgnoreOnMergeInsert || i.ColumnMapping != null && i.ColumnMapping.IgnoreOnMergeInsert) || ActionType == BulkOperationActionType.Synchronize && (i.IgnoreOnSynchronizeInsert || i.ColumnMapping != null && i.ColumnMapping.IgnoreOnSynchronizeInsert))
             {
-                return i.HasMaxLength || i.Column != null && i.Column.IsIdentity;
+                return i.HasMaxLength || i.DestinationColumn != null && i.DestinationColumn.IsIdentity;
             }
 
             return true;

@@ -30,11 +30,11 @@ namespace GarbeNia
         private List<string> GetColumnNames()
         {
             var columns = new List<string>();
-            var sourceData = context.SourceData;
+            var sourceData = context.Source;
 
             // With no data source value, the names come from EntityType's public members rather
             // than from any row.
-            if (dataSourceValue == null)
+            if (DataSource == null)
             {
                 var properties = EntityType.GetProperties();
                 var fields = EntityType.GetFields();
@@ -98,40 +98,40 @@ namespace GarbeNia
                             // IList<ExpandoObject> would also match the second test. Only the
                             // first row's keys are read, so keys that appear only in later rows
                             // are not seen.
-                            if (dataSourceValue is IList<ExpandoObject>)
+                            if (DataSource is IList<ExpandoObject>)
                             {
-                                if (((IList<ExpandoObject>)sourceData.Rows).FirstOrDefault() is { } expObj1)
+                                if (((IList<ExpandoObject>)sourceData.Source).FirstOrDefault() is { } expObj1)
                                 {
                                     var dictionary1 = (IDictionary<string, object>) expObj1;
                                     columns.AddRange(dictionary1.Keys);
                                 }
                             }
-                            else if (dataSourceValue is IEnumerable<ExpandoObject>)
+                            else if (DataSource is IEnumerable<ExpandoObject>)
                             {
-                                if ((ExpandoObject)((IEnumerable<object>)sourceData.Rows).FirstOrDefault() is { } expObj2)
+                                if ((ExpandoObject)((IEnumerable<object>)sourceData.Source).FirstOrDefault() is { } expObj2)
                                 {
                                     var dictionary1 = (IDictionary<string, object>)expObj2;
                                     columns.AddRange(dictionary1.Keys);
                                 }
                             }
-                            else if (dataSourceValue.GetType().IsGenericTypeCore())
+                            else if (DataSource.GetType().IsGenericTypeCore())
                             {
                                 // The first generic argument is taken as the row type.
-                                var type = dataSourceValue.GetType().GenericTypeArguments[0];
+                                var type = DataSource.GetType().GenericTypeArguments[0];
 
                                 // For a SelectMany iterator with more than one generic argument,
                                 // the second argument is used instead, since it is the type of the
                                 // rows produced.
-                                if (dataSourceValue.GetType().Name.StartsWith("<SelectManyIterator>") 
-                                    && dataSourceValue.GetType().GetGenericArguments().Length > 1)
-                                    type = dataSourceValue.GetType().GenericTypeArguments[1];
+                                if (DataSource.GetType().Name.StartsWith("<SelectManyIterator>") 
+                                    && DataSource.GetType().GetGenericArguments().Length > 1)
+                                    type = DataSource.GetType().GenericTypeArguments[1];
 
                                 // The match is by name only. Unlike the other branches, an empty
                                 // sequence or a null first row throws here instead of returning no
                                 // columns.
                                 if (type.Name == "DapperRow")
                                 {
-                                    if (sourceData.Rows is IEnumerable<object> rows)
+                                    if (sourceData.Source is IEnumerable<object> rows)
                                     {
                                         var obj = rows.FirstOrDefault();
 
@@ -161,7 +161,7 @@ namespace GarbeNia
                                         {
                                             if (!type.FullName.StartsWith_InvariantCulture_Core("System."))
                                             {
-                                                if (!dataSourceValue.ToString().Contains("__AnonymousType"))
+                                                if (!DataSource.ToString().Contains("__AnonymousType"))
                                                 {
                                                     var properties = type.GetProperties();
                                                     var fields = type.GetFields();
@@ -189,9 +189,9 @@ namespace GarbeNia
 
                                     // Reading the first row's runtime type covers anonymous and
                                     // System types. With many rows, only the first is inspected.
-                                    if (dataSourceValue is  IEnumerable<object>)
+                                    if (DataSource is  IEnumerable<object>)
                                     {
-                                        var obj = ((IEnumerable<object>)sourceData.Rows).FirstOrDefault();
+                                        var obj = ((IEnumerable<object>)sourceData.Source).FirstOrDefault();
 
                                         // A null or missing first row gives an empty column list.
                                         if (obj == null) break;
@@ -218,9 +218,9 @@ namespace GarbeNia
                                         }
                                     }
                                 }
-                                else if (dataSourceValue is  IEnumerable<object>)
+                                else if (DataSource is  IEnumerable<object>)
                                 {
-                                    var obj = ((IEnumerable<object>)sourceData.Rows).FirstOrDefault();
+                                    var obj = ((IEnumerable<object>)sourceData.Source).FirstOrDefault();
 
                                     if (obj != null)
                                     {

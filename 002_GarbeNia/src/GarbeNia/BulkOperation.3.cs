@@ -47,11 +47,11 @@ public partial class BulkOperation : IDisposable
 
     private void MarkFirstUnmappedColumn()
     {
-        foreach (ColumnMapping2 mappings in context.ColumnMappings.Where(IsIdentityOutputCandidate))
+        foreach (ColumnMapping2 mappings in context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection))
         {
             // Only mappings flagged as identity, on the mapping or on the destination column, are
             // considered.
-            if (!mappings.IsIdentity && (mappings.Destination == null || !mappings.Destination.IsIdentity)) continue;
+            if (!mappings.IsIdentity && (mappings.DestinationColumn == null || !mappings.DestinationColumn.IsIdentity)) continue;
 
             // Only the first identity candidate is used. If it is already an output mapping,
             // nothing is added.
@@ -69,7 +69,7 @@ public partial class BulkOperation : IDisposable
         // The string form takes precedence over the selector. Empty entries are dropped, so "A;;B"
         // gives A and B.
         if (!string.IsNullOrEmpty(ByName)) list = ByName.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-        else if (ByNameSelector != null) list = ExpressionMemberExtensions.GetMembers(ByNameSelector).Select((n) => n.Member.Name).ToList();
+        else if (ByNameSelector != null) list = ExpressionMemberExtensions.GetMembers(ByNameSelector).Select((n) => n.Members.Last().Name).ToList();
 
         return list;
     }
@@ -80,7 +80,7 @@ public partial class BulkOperation : IDisposable
         Exception exception = null;
         try
         {
-            List<string> columnNames = GetSourceColumnNames();
+            List<string> columnNames = GetColumnNames();
             Dictionary<string, Internal.InformationSchema.Column> columns = context.DestinationTable.GetMatchingColumnsDictionary(this);
 
             if (columnNames.Count > 0)
@@ -95,12 +95,11 @@ public partial class BulkOperation : IDisposable
 
                         ColumnMapping2 mapping = new ColumnMapping2
                         {
-                            Source = context.Source.CreateIndexAccessor(columnName),
-                            Destination = column,
-                            DestinationName = column.Name,
-                            DestinationNameWithSchema = column.EscapedName,
-                            DestinationNameWithEscape = column.EscapedName,
-                            DestinationNameEscapeType = column.EscapeType
+                            Accessor = context.Source.CreateIndexAccessor(columnName),
+                            DestinationColumn = column,
+                            Name = column.Name,
+                            DestinationName = column.EscapedName,
+                            DestinationNameEscapeType = column.EscapedName
                         };
 
                         context.ColumnMappings.Add(mapping);
@@ -128,7 +127,7 @@ public partial class BulkOperation : IDisposable
         // The string form takes precedence over the selector here too, and empty entries are
         // dropped by the split.
         if (!string.IsNullOrEmpty(ByIndexerName)) list = ByIndexerName.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
-        else if (ByIndexerNameSelector != null) list = ExpressionMemberExtensions.GetMembers(ByIndexerNameSelector).Select((n) => n.Member.Name).ToList();
+        else if (ByIndexerNameSelector != null) list = ExpressionMemberExtensions.GetMembers(ByIndexerNameSelector).Select((n) => n.Members.Last().Name).ToList();
 
         return list;
     }
@@ -161,25 +160,25 @@ public partial class BulkOperation : IDisposable
 
         // Only the first insert setting present is used, in this order: formula, index, value,
         // factory, ValueFactory. An index of -1 means no index was set.
-        if (!string.IsNullOrEmpty(cm.InsertFormula))
+        if (!string.IsNullOrEmpty(cm.SourceName))
             context.InsertFormulaMappings.Add(mapping);
-        else if (cm.InsertValueIndex != -1)
+        else if (cm.SourceOrdinal != -1)
             context.InsertIndexMappings.Add(mapping);
-        else if (cm.InsertValue != null)
+        else if (cm.SourceExpression != null)
             context.InsertValueMappings.Add(mapping);
-        else if (cm.InsertValueFactory != null)
+        else if (cm.SourceConstant != null)
             context.InsertFactoryMappings.Add(mapping);
-        else if (cm.ValueFactory != null)
+        else if (cm.SourceFactory != null)
         {
             if (!context.ValueMappings.Contains(mapping)) context.ValueMappings.Add(mapping);
         }
 
         // The same first-match rule applies to updates: formula, then index, then value.
-        if (!string.IsNullOrEmpty(cm.UpdateFormula))
+        if (!string.IsNullOrEmpty(cm.DestinationName))
             context.UpdateFormulaMappings.Add(mapping);
-        else if (cm.UpdateValueIndex != -1)
+        else if (cm.DestinationOrdinal != -1)
             context.UpdateIndexMappings.Add(mapping);
-        else if (cm.UpdateValue != null)
+        else if (cm.DestinationExpression != null)
             context.UpdateValueMappings.Add(mapping);
 
         if (cm.AuditMode == ColumnMappingAuditModeType.Exclude)
@@ -248,7 +247,7 @@ public partial class BulkOperation : IDisposable
         Exception exception = null;
         try
         {
-            List<string> sourceColumns = GetAutoMapColumnNames();
+            List<string> sourceColumns = GetColumnNames();
             List<string> byIndexerNames = GetByIndexerNames();
             List<string> byNames = GetByNames();
             Dictionary<string, Internal.InformationSchema.Column> columns = context.DestinationTable.GetMatchingColumnsDictionary(this);
@@ -263,12 +262,11 @@ public partial class BulkOperation : IDisposable
 
                     ColumnMapping2 mapping = new ColumnMapping2
                     {
-                        Source = context.Source.CreateNameAccessor(columnName),
-                        Destination = column,
-                        DestinationName = column.Name,
-                        DestinationNameWithSchema = column.EscapedName,
-                        DestinationNameWithEscape = column.EscapedName,
-                        DestinationNameEscapeType = column.EscapeType,
+                        Accessor = context.Source.CreateAccessor(columnName),
+                        DestinationColumn = column,
+                        Name = column.Name,
+                        DestinationName = column.EscapedName,
+                        DestinationNameEscapeType = column.EscapedName,
                         IsAutoMapped = true
                     };
 
@@ -276,7 +274,7 @@ public partial class BulkOperation : IDisposable
                     {
                         // The delegate accessor wraps the name accessor, and the mapping is
                         // registered as a value mapping so the getter supplies its value.
-                        mapping.Source = new ConstantOrDelegateAccessor(columnName, IndexerValueGetter, mapping.Source);
+                        mapping.Accessor = new ConstantOrDelegateAccessor(columnName, IndexerValueGetter, mapping.Accessor);
                         context.ValueMappings.Add(mapping);
                     }
 
@@ -317,7 +315,7 @@ public partial class BulkOperation : IDisposable
                     {
                         if (column.DbType.ToString() == "Timestamp")
                         {
-                            switch (Provider2)
+                            switch (Provider)
                             {
                                 case ProviderType.GlimpseSqlServer:
                                 case ProviderType.MiniProfilerSqlServer:
@@ -387,12 +385,11 @@ public partial class BulkOperation : IDisposable
                     {
                         ColumnMapping2 mapping = new ColumnMapping2
                         {
-                            Source = source.CreateIndexAccessor(sourceIndex),
-                            Destination = column,
-                            DestinationName = column.Name,
-                            DestinationNameWithSchema = column.EscapedName,
-                            DestinationNameWithEscape = column.EscapedName,
-                            DestinationNameEscapeType = column.EscapeType,
+                            Accessor = source.CreateIndexAccessor(sourceIndex),
+                            DestinationColumn = column,
+                            Name = column.Name,
+                            DestinationName = column.EscapedName,
+                            DestinationNameEscapeType = column.EscapedName,
                             IsAutoMapped = true
                         };
 
@@ -415,21 +412,21 @@ public partial class BulkOperation : IDisposable
     private void ValidateBatchDelay()
     {
         // Zero is accepted.
-        if (BatchDelay < 0) throw new Exception("Invalid BatchDelayInterval value. The value must be greater than or equal to Zero.");
+        if (BatchDelayInterval < 0) throw new Exception("Invalid BatchDelayInterval value. The value must be greater than or equal to Zero.");
     }
 
     /// <exception cref="Exception"></exception>
     private void ValidateBatchSize()
     {
         // The accepted range is 0 to 1,000,000 inclusive.
-        if (BatchSizeLimit < 0 || BatchSizeLimit > 1000000) throw new Exception("Invalid BatchSize value. The value must be greater than or equal to Zero and less or equal to one million.");
+        if (BatchSize < 0 || BatchSize > 1000000) throw new Exception("Invalid BatchSize value. The value must be greater than or equal to Zero and less or equal to one million.");
     }
 
     /// <exception cref="Exception"></exception>
     private void ValidateBatchTimeout()
     {
         // Zero is accepted.
-        if (BatchTimeoutSeconds < 0) throw new Exception("Invalid BatchTimeout value. The value must be greater than or equal to Zero.");
+        if (BatchTimeout < 0) throw new Exception("Invalid BatchTimeout value. The value must be greater than or equal to Zero.");
     }
 
     private bool HasCustomFilter()

@@ -12,7 +12,7 @@ namespace GarbeNia
         #region ResolveColumnInputs
 
         /// <summary>
-        /// Turns each member of ColumnInputExpression2 into column mappings in context.Mappings and
+        /// Turns each member of ColumnInputExpression2 into column mappings in context.ColumnMappings and
         /// context.ColumnMappings, and expands nested class properties when needed.
         /// </summary>
         private void ResolveColumnInputs()
@@ -27,13 +27,13 @@ namespace GarbeNia
                     var itemName = item.ToString();
                     // A member that already has mappings reuses them, so repeated resolution does
                     // not create a second mapping object for the same property name.
-                    var hasMapping = this.context.Mappings.Any(column => column.Propertyname == itemName);
+                    var hasMapping = this.context.ColumnMappings.Any(column => column.Accessor.ToString() == itemName);
 
                     if (hasMapping)
                     {
                         // Every existing mapping with this property name is copied into
                         // ColumnMappings. More than one can match, and each is added.
-                        foreach (var existingMapping in this.context.Mappings.Where(column => column.Propertyname == itemName))
+                        foreach (var existingMapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == itemName))
                         {
                             this.context.ColumnMappings.Add(existingMapping);
                         }
@@ -46,11 +46,11 @@ namespace GarbeNia
 
                     // The precedence is the override dictionary first, then the name attribute if
                     // it resolves to a real column, then the raw member path text.
-                    if (this.OverrideColumnName != null && this.OverrideColumnName.ContainsKey(expression))
+                    if (this.PropertyToColumnNames != null && this.PropertyToColumnNames.ContainsKey(expression))
                     {
-                        inspectorName = this.OverrideColumnName[expression];
+                        inspectorName = this.PropertyToColumnNames[expression];
                     }
-                    else if (!TryGetNameAttributeValue(member, out inspectorName) || !TryResolveColumn(inspectorName, this.context.ColumnList, this.CaseSensitive2, false))
+                    else if (!TryGetNameAttributeValue(member, out inspectorName) || !TryResolveColumn(inspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false))
                     {
                         inspectorName = expression;
                     }
@@ -59,27 +59,27 @@ namespace GarbeNia
                     // tries the member as a nested object before giving up.
                     try
                     {
-                        var columnInformation = FindColumn(inspectorName, this.context.ColumnList, this.CaseSensitive2, false);
+                        var columnInformation = FindColumn(inspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false);
 
                         var mapping = new ColumnMapping2
                         {
-                            Propertyname = this.context.PropertyNames.Get(item),
-                            ColumnOriginInformationSchema = columnInformation,
-                            ColumnDirection = ColumnMappingDirectionType.None
+                            Accessor = this.context.Source.CreateAccessor(item),
+                            DestinationColumn = columnInformation,
+                            Direction = ColumnMappingDirectionType.None
                         };
                         // The mapping's names all come from the resolved schema entry. SourceName
                         // is set to the escaped column name, not to the property name.
-                        mapping.ColumnOrigin = mapping.ColumnOriginInformationSchema.Name;
-                        mapping.ColumnName = mapping.ColumnOriginInformationSchema.EscapedName;
-                        mapping.SourceName = mapping.ColumnName;
-                        mapping.SqlParameterName = mapping.ColumnOriginInformationSchema.EscapedParameterName;
+                        mapping.Name = mapping.DestinationColumn.Name;
+                        mapping.DestinationName = mapping.DestinationColumn.EscapedName;
+                        mapping.Name = mapping.DestinationName;
+                        mapping.StagingName = mapping.DestinationColumn.EscapedName;
 
                         // Mappings are compared by column schema reference, so when two members
                         // resolve to the same column only the first one gets a mapping and the
                         // later one is dropped without error.
-                        if (!this.context.Mappings.Any(column => column.ColumnOriginInformationSchema == mapping.ColumnOriginInformationSchema))
+                        if (!this.context.ColumnMappings.Any(column => column.DestinationColumn == mapping.DestinationColumn))
                         {
-                            this.context.Mappings.Add(mapping);
+                            this.context.ColumnMappings.Add(mapping);
                             this.context.ColumnMappings.Add(mapping);
                         }
                     }
@@ -108,11 +108,11 @@ namespace GarbeNia
 
                                 // An explicit override keyed by the full nested path takes
                                 // precedence over any name attribute on the nested property.
-                                if (this.OverrideColumnName != null && this.OverrideColumnName.ContainsKey(deepExpression))
+                                if (this.PropertyToColumnNames != null && this.PropertyToColumnNames.ContainsKey(deepExpression))
                                 {
-                                    deepInspectorName = this.OverrideColumnName[deepExpression];
+                                    deepInspectorName = this.PropertyToColumnNames[deepExpression];
                                 }
-                                else if (!TryGetNameAttributeValue(deepProperty, out deepInspectorName) || !TryResolveColumn(deepInspectorName, this.context.ColumnList, this.CaseSensitive2, false))
+                                else if (!TryGetNameAttributeValue(deepProperty, out deepInspectorName) || !TryResolveColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false))
                                 {
                                     // If the override and the name attribute give nothing, the
                                     // nested name is the parent path plus the property name. For
@@ -123,24 +123,24 @@ namespace GarbeNia
                                     // Nested properties with no matching column are skipped
                                     // silently. Only properties that resolve to a column produce a
                                     // mapping.
-                                    if (!TryResolveColumn(deepInspectorName, this.context.ColumnList, this.CaseSensitive2, false))
+                                    if (!TryResolveColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false))
                                         continue;
                                 }
 
                                 var deepMapping = new ColumnMapping2
                                 {
-                                    Propertyname = this.context.PropertyNames.Get(deepExpression),
-                                    ColumnOriginInformationSchema = FindColumn(deepInspectorName, this.context.ColumnList, this.CaseSensitive2, false),
-                                    ColumnDirection = ColumnMappingDirectionType.None
+                                    Accessor = this.context.Source.CreateAccessor(deepExpression),
+                                    DestinationColumn = FindColumn(deepInspectorName, this.context.DestinationCaseSensitive, this.CaseSensitive2, false),
+                                    Direction = ColumnMappingDirectionType.None
                                 };
-                                deepMapping.ColumnOrigin = deepMapping.ColumnOriginInformationSchema.Name;
-                                deepMapping.ColumnName = deepMapping.ColumnOriginInformationSchema.EscapedName;
-                                deepMapping.SourceName = deepMapping.ColumnName;
-                                deepMapping.SqlParameterName = deepMapping.ColumnOriginInformationSchema.EscapedParameterName;
+                                deepMapping.Name = deepMapping.DestinationColumn.Name;
+                                deepMapping.DestinationName = deepMapping.DestinationColumn.EscapedName;
+                                deepMapping.Name = deepMapping.DestinationName;
+                                deepMapping.StagingName = deepMapping.DestinationColumn.EscapedName;
 
-                                if (!this.context.Mappings.Any(column => column.ColumnOriginInformationSchema == deepMapping.ColumnOriginInformationSchema))
+                                if (!this.context.ColumnMappings.Any(column => column.DestinationColumn == deepMapping.DestinationColumn))
                                 {
-                                    this.context.Mappings.Add(deepMapping);
+                                    this.context.ColumnMappings.Add(deepMapping);
                                     this.context.ColumnMappings.Add(deepMapping);
                                 }
                             }
@@ -356,7 +356,7 @@ namespace GarbeNia
 
         private bool HasCorrelateExpression()
         {
-            return this.ColumnOutputExpression != null;
+            return this.ColumnOutputExpression2 != null;
         }
 
         internal bool HasSourceKeyExpression()
@@ -377,7 +377,7 @@ namespace GarbeNia
         {
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.PrimaryKeyExpression2))
             {
-                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
                     mapping.IsPrimaryKey = true;
                 }
@@ -392,7 +392,7 @@ namespace GarbeNia
         {
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.IdentityExpression))
             {
-                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
                     mapping.IsIdentity = true;
                 }
@@ -407,7 +407,7 @@ namespace GarbeNia
         {
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.ComputedExpression))
             {
-                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
                     mapping.IsComputed = true;
                 }
@@ -421,7 +421,7 @@ namespace GarbeNia
         {
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoredExpression))
             {
-                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
                     mapping.IsIgnored = true;
                 }
@@ -429,14 +429,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Matching mappings are removed from FilteredMappings only, so context.Mappings keeps
+        /// Matching mappings are removed from FilteredMappings only, so context.ColumnMappings keeps
         /// them. Removing one that is absent has no effect.
         /// </summary>
         private void RemoveExcludedColumns()
         {
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.CustomFilter))
             {
-                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
                     this.context.FilteredMappings.Remove(mapping);
                 }
@@ -451,7 +451,7 @@ namespace GarbeNia
         {
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.ReadOnlyExpression))
             {
-                foreach (var mapping in this.context.Mappings.Where(column => column.Propertyname == item.ToString()))
+                foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
                     mapping.IsReadOnly = true;
                 }
@@ -469,8 +469,8 @@ namespace GarbeNia
 
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.MergeInsertInput))
             {
-                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
-                var outputMapping = GetOutputMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+                var matchedMappings = this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()).ToList();
+                var outputMapping = GetOutputMappings().FirstOrDefault(column => column.Accessor.ToString() == item.ToString());
 
                 // This check runs before the output check, so an unknown member reports "not
                 // found" rather than "invalid".
@@ -489,7 +489,7 @@ namespace GarbeNia
 
             // Contains compares mapping references, so only the exact mapping objects gathered
             // above get the flag.
-            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            foreach (var mapping in this.context.ColumnMappings.Where(column => inputMappings.Contains(column)))
             {
                 mapping.IsOnMergeInsertInputExpression = true;
             }
@@ -505,8 +505,8 @@ namespace GarbeNia
 
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.SynchronizeUpdateInput))
             {
-                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
-                var primaryMapping = GetPrimaryMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+                var matchedMappings = this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()).ToList();
+                var primaryMapping = GetPrimaryMappings().FirstOrDefault(column => column.Accessor.ToString() == item.ToString());
 
                 if (matchedMappings.Count == 0)
                 {
@@ -521,7 +521,7 @@ namespace GarbeNia
                 inputMappings.AddRange(matchedMappings);
             }
 
-            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            foreach (var mapping in this.context.ColumnMappings.Where(column => inputMappings.Contains(column)))
             {
                 mapping.IsOnSynchronizeUpdateInputExpression = true;
             }
@@ -537,8 +537,8 @@ namespace GarbeNia
 
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.SynchronizeInsertInput))
             {
-                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
-                var outputMapping = GetOutputMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+                var matchedMappings = this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()).ToList();
+                var outputMapping = GetOutputMappings().FirstOrDefault(column => column.Accessor.ToString() == item.ToString());
 
                 if (matchedMappings.Count == 0)
                 {
@@ -553,7 +553,7 @@ namespace GarbeNia
                 inputMappings.AddRange(matchedMappings);
             }
 
-            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            foreach (var mapping in this.context.ColumnMappings.Where(column => inputMappings.Contains(column)))
             {
                 mapping.IsOnSynchronizeInsertInputExpression = true;
             }
@@ -569,8 +569,8 @@ namespace GarbeNia
 
             foreach (var item in ExpressionMemberExtensions.GetMembers(this.MergeUpdateInput))
             {
-                var matchedMappings = this.context.Mappings.Where(column => column.Propertyname == item.ToString()).ToList();
-                var primaryMapping = GetPrimaryMappings().FirstOrDefault(column => column.Propertyname == item.ToString());
+                var matchedMappings = this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()).ToList();
+                var primaryMapping = GetPrimaryMappings().FirstOrDefault(column => column.Accessor.ToString() == item.ToString());
 
                 if (matchedMappings.Count == 0)
                 {
@@ -585,7 +585,7 @@ namespace GarbeNia
                 inputMappings.AddRange(matchedMappings);
             }
 
-            foreach (var mapping in this.context.Mappings.Where(column => inputMappings.Contains(column)))
+            foreach (var mapping in this.context.ColumnMappings.Where(column => inputMappings.Contains(column)))
             {
                 mapping.IsOnMergeUpdateInputExpression = true;
             }

@@ -34,24 +34,24 @@ namespace GarbeNia
 
                 foreach (var item in context.DestinationNameMappings)
                 {
-                    item.Column =
-                        FindColumn(item.Mapping.DestinationName, item.IsDestinationCaseSensitive,
+                    item.DestinationColumn =
+                        FindColumn(item.ColumnMapping.DestinationName, item.CaseSensitiveDestination,
                             CaseSensitive2, item.IsOptional);
 
                     // Only optional mappings may come back without a column. A required mapping
                     // with a null Column falls through, and the member access below throws, which
                     // becomes the wrapped error.
-                    if (item.Column == null && item.IsOptional)
+                    if (item.DestinationColumn == null && item.IsOptional)
                     {
                         toRemove.Add(item);
                         continue;
                     }
 
-                    item.ColumnName = item.Column.Name;
-                    item.ColumnNameEscaped = item.Column.EscapedName;
+                    item.DestinationName = item.DestinationColumn.Name;
+                    item.DestinationName = item.DestinationColumn.EscapedName;
                     // An explicit DbParameterName wins; otherwise the escaped column name doubles
                     // as the parameter name.
-                    item.ColumnNameDbParameter = string.IsNullOrEmpty(item.Mapping.DbParameterName) ? item.ColumnNameEscaped : item.Mapping.DbParameterName;
+                    item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DbParameterName) ? item.DestinationName : item.ColumnMapping.DbParameterName;
                 }
 
                 if (toRemove.Count > 0)
@@ -89,11 +89,11 @@ namespace GarbeNia
             {
                 foreach (var item in context.DestinationOrdinalMappings)
                 {
-                    var dbColumn = context.DestinationTable.Columns[item.Mapping.DestinationOrdinal];
-                    item.Column = dbColumn;
-                    item.ColumnName = dbColumn.Name;
-                    item.ColumnNameEscaped = dbColumn.EscapedName;
-                    item.ColumnNameDbParameter = string.IsNullOrEmpty(item.Mapping.DbParameterName) ? item.ColumnNameEscaped : item.Mapping.DbParameterName;
+                    var dbColumn = context.DestinationTable.Columns[item.ColumnMapping.DestinationOrdinal];
+                    item.DestinationColumn = dbColumn;
+                    item.DestinationName = dbColumn.Name;
+                    item.DestinationName = dbColumn.EscapedName;
+                    item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DbParameterName) ? item.DestinationName : item.ColumnMapping.DbParameterName;
                     // Unlike the by-name path, this path also copies the column's SourceName onto
                     // the mapping.
                     item.ColumnNameSource = dbColumn.SourceName;
@@ -130,7 +130,7 @@ namespace GarbeNia
                 {
                     // The flag is overwritten on every pass, so at the throw it reflects the
                     // mapping that was being checked when the loop stopped.
-                    isObject = item.Mapping != null && item.Mapping.isObject;
+                    isObject = item.ColumnMapping != null && item.ColumnMapping.isObject;
 
                     if (item.Direction != ColumnMappingDirectionType.Formula
                         && item.Direction != ColumnMappingDirectionType.Input
@@ -141,12 +141,12 @@ namespace GarbeNia
 
                     // Names are compared with the default HashSet comparer, so "Name" and "name"
                     // count as different columns here.
-                    if (columns.Contains(item.ColumnName))
+                    if (columns.Contains(item.DestinationName))
                     {
-                        throw new Exception($"The following destination column is mapped more than once: '{item.ColumnName}'.");
+                        throw new Exception($"The following destination column is mapped more than once: '{item.DestinationName}'.");
                     }
 
-                    columns.Add(item.ColumnName);
+                    columns.Add(item.DestinationName);
                 }
 
                 check = true;
@@ -184,7 +184,7 @@ namespace GarbeNia
             {
                 if (item.Direction != ColumnMappingDirectionType.Formula)
                 {
-                    if (item.Column == null)
+                    if (item.DestinationColumn == null)
                     {
                         check = false;
                         break;
@@ -213,12 +213,12 @@ namespace GarbeNia
                 var columns = context.DestinationTable.Columns.Count;
                 foreach (var item in context.DestinationOrdinalMappings)
                 {
-                    switch (item.Mapping.destinationOrdinal)
+                    switch (item.ColumnMapping.DestinationOrdinal)
                     {
                         case int n when n < 0:
-                            throw new Exception($"The destination ordinal: '{item.Mapping.destinationOrdinal}' is out of range. The ordinal value must be between 0 and '{(columns - 1)}.");
+                            throw new Exception($"The destination ordinal: '{item.ColumnMapping.DestinationOrdinal}' is out of range. The ordinal value must be between 0 and '{(columns - 1)}.");
                         case int n when n >= columns:
-                            throw new Exception($"The destination ordinal: '{item.Mapping.destinationOrdinal}' is out of range. The ordinal value must be between 0 and '{(columns - 1)}.");
+                            throw new Exception($"The destination ordinal: '{item.ColumnMapping.DestinationOrdinal}' is out of range. The ordinal value must be between 0 and '{(columns - 1)}.");
                         default:
                             break;
                     }
@@ -248,51 +248,7 @@ namespace GarbeNia
         /// only when it is not dynamic.
         /// </summary>
         private bool CanUseSourceDirectly()
-            => context.Source is DataTableReader || context.Source is DataReaderSource || (context.Source is DataRowListReader && !context.Source.IsDynamic);
-
-        /// <summary>
-        /// Returns the source's column names in order. An unrecognized source yields an empty list,
-        /// and so does a DataRowListReader with no rows, because its columns are read from the
-        /// first row's table.
-        /// </summary>
-        private List<string> GetSourceColumnNames2()
-        {
-            var columnNames = new List<string>();
-            var source = context.Source;
-            if (source is DataTableReader)
-            {
-                var dataTable = (source as DataTableReader).Table;
-                for (var i = 0; i < dataTable.Columns.Count; i++)
-                {
-                    columnNames.Add(dataTable.Columns[i].ColumnName);
-                }
-            }
-            else if (source is DataRowListReader)
-            {
-                var dataRow = (source as DataRowListReader).Rows.FirstOrDefault();
-
-                if (dataRow != null)
-                {
-                    var dataTable = dataRow.Table;
-
-                    for (var i = 0; i < dataTable.Columns.Count; i++)
-                    {
-                        columnNames.Add(dataTable.Columns[i].ColumnName);
-                    }
-                }
-            }
-            else if (source is DataReaderSource)
-            {
-                var dataReader = (source as DataReaderSource).Reader;
-
-                for (var i = 0; i < dataReader.FieldCount; i++)
-                {
-                    columnNames.Add(dataReader.GetName(i));
-                }
-            }
-
-            return columnNames;
-        }
+            => context.Source is DataTableReader || context.Source is DataReaderSource || (context.Source is DataRowListReader && !context.Source.IsStreaming2);
 
         /// <summary>
         /// Turns each expression mapping into an accessor for the single member the expression
@@ -307,8 +263,8 @@ namespace GarbeNia
             {
                 foreach (var item in context.ExpressionMappings)
                 {
-                    var member = ExpressionMemberExtensions.GetSingleMember(item.Mapping.SourceExpression);
-                    item.SourceNameMapping = context.Source.CreateAccessor(member);
+                    var member = ExpressionMemberExtensions.GetSingleMember(item.ColumnMapping.SourceExpression);
+                    item.Accessor = context.Source.CreateAccessor(member);
                 }
 
                 success = true;
@@ -333,7 +289,7 @@ namespace GarbeNia
         {
             // Declared outside the try so the error message can name the mapping that failed.
             string? nameMapping = null;
-            var sourceColumns = GetSourceColumnNames2();
+            var sourceColumns = GetSourceColumnNames();
 
             var success = false;
             Exception? innerException = null;
@@ -370,20 +326,20 @@ namespace GarbeNia
 
                 foreach (var item in context.NameMappings)
                 {
-                    nameMapping = item.Mapping.SourceName;
+                    nameMapping = item.ColumnMapping.SourceName;
 
                     // Names starting with "(?" are passed to MemberAccessor as they are, with no
                     // lookup against the source columns. The "(??" test is already covered by the
                     // "(?" prefix.
                     if (nameMapping.StartsWith_InvariantCulture_Core("(?") || nameMapping.StartsWith_InvariantCulture_Core("(??"))
                     {
-                        item.SourceNameMapping = new MemberAccessor(item.Mapping.SourceName);
+                        item.Accessor = new MemberAccessor(item.ColumnMapping.SourceName);
                         continue;
                     }
 
                     if (sourceColumns.Count > 0)
                     {
-                        if (item.IsCaseSensitive)
+                        if (item.CaseSensitiveDestination)
                         {
                             if (columnByNameCaseSensitive.ContainsKey(nameMapping))
                             {
@@ -393,7 +349,7 @@ namespace GarbeNia
                                 }
                                 else
                                 {
-                                    item.SourceNameMapping = context.Source.CreateAccessor(nameMapping);
+                                    item.Accessor = context.Source.CreateAccessor(nameMapping);
                                 }
                             }
                             else
@@ -414,7 +370,7 @@ namespace GarbeNia
                                     // The dictionary value holds the source's own spelling, so the
                                     // accessor receives the real column name rather than the
                                     // caller's casing.
-                                    item.SourceNameMapping = context.Source.CreateAccessor(columnByNameIgnoreCase[nameMapping]);
+                                    item.Accessor = context.Source.CreateAccessor(columnByNameIgnoreCase[nameMapping]);
                                 }
                             }
                             else
@@ -425,15 +381,15 @@ namespace GarbeNia
                     }
                     else
                     {
-                        if (item.IsCaseSensitive)
+                        if (item.CaseSensitiveDestination)
                         {
-                            item.SourceNameMapping = context.Source.CreateAccessor(nameMapping);
+                            item.Accessor = context.Source.CreateAccessor(nameMapping);
                         }
                         else
                         {
                             // With no known column list, case-insensitivity is signaled to the
                             // accessor by the "(?i:)" prefix on the name.
-                            item.SourceNameMapping = context.Source.CreateAccessor("(?i:)" + nameMapping);
+                            item.Accessor = context.Source.CreateAccessor("(?i:)" + nameMapping);
                         }
                     }
                 }
@@ -467,7 +423,7 @@ namespace GarbeNia
             {
                 foreach (var item in context.OrdinalMappings)
                 {
-                    item.SourceNameMapping = context.Source.CreateIndexAccessor(item.Mapping.SourceOrdinal);
+                    item.Accessor = context.Source.CreateIndexAccessor(item.ColumnMapping.SourceOrdinal);
                 }
 
                 success = true;
@@ -492,7 +448,7 @@ namespace GarbeNia
             {
                 foreach (var item in context.ConstantMappings)
                 {
-                    item.SourceNameMapping = new ConstantAccessor(item.Mapping.SourceConstant);
+                    item.Accessor = new ConstantAccessor(item.ColumnMapping.SourceConstant);
                 }
 
                 success = true;
@@ -519,7 +475,7 @@ namespace GarbeNia
                 {
                     // A factory mapping's accessor is built from SourceFactory; the accessor's
                     // type name implies it takes either a constant or a delegate.
-                    item.SourceNameMapping = new ConstantOrDelegateAccessor(item.Mapping.SourceFactory);
+                    item.Accessor = new ConstantOrDelegateAccessor(item.ColumnMapping.SourceFactory);
                 }
 
                 success = true;
@@ -544,13 +500,13 @@ namespace GarbeNia
             var check = true;
             foreach (var item in context.SourceMappings)
             {
-                if (item.SourceNameMapping == null)
+                if (item.Accessor == null)
                 {
-                    if (item.Mapping.SourceConstant is null)
+                    if (item.ColumnMapping.SourceConstant is null)
                     {
-                        if (item.Mapping.SourceFactory is null)
+                        if (item.ColumnMapping.SourceFactory is null)
                         {
-                            if (item.Mapping.sourceCustom is null)
+                            if (item.ColumnMapping.sourceCustom is null)
                             {
                                 check = false;
                                 break;
@@ -588,12 +544,12 @@ namespace GarbeNia
 
                 foreach (var item in context.OrdinalMappings)
                 {
-                    switch (item.Mapping.SourceOrdinal)
+                    switch (item.ColumnMapping.SourceOrdinal)
                     {
                         case int n when n < 0:
-                            throw new Exception($"The source ordinal: '{item.Mapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{(sourceColumns - 1)}.");
+                            throw new Exception($"The source ordinal: '{item.ColumnMapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{(sourceColumns - 1)}.");
                         case int n when n >= sourceColumns:
-                            throw new Exception($"The source ordinal: '{item.Mapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{(sourceColumns - 1)}.");
+                            throw new Exception($"The source ordinal: '{item.ColumnMapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{(sourceColumns - 1)}.");
                         default:
                             break;
                     }
@@ -636,16 +592,16 @@ namespace GarbeNia
             {
                 cm = new ColumnMapping2
                 {
-                    SourceNameMapping = new EmptyAccessor(),
-                    ColumnName = "ZZZ_INDEX",
-                    ColumnNameDbParameter = "ZZZ_INDEX",
-                    ColumnNameEscaped = "\"ZZZ_INDEX\"",
+                    Accessor = new EmptyAccessor(),
+                    Name = "ZZZ_INDEX",
+                    StagingName = "ZZZ_INDEX",
+                    DestinationName = "\"ZZZ_INDEX\"",
                     ColumnNameSource = "ZZZ_INDEX",
-                    Column = new Column
+                    DestinationColumn = new Column
                     {
                         SourceName = "ZZZ_INDEX",
                         Name = "ZZZ_INDEX",
-                        NativeType = "NUMBER(38)",
+                        DataTypeName = "NUMBER(38)",
                         DbType = (Provider == ProviderType.OracleDevArt ? 19 : 107)
                     },
                     IsDapperPlusGeneratedIndex = true
@@ -660,23 +616,23 @@ namespace GarbeNia
             #region SqlServer
 
             // The SQL Server family uses a bracket-escaped, NOT NULL INT column.
-            if (Provider2 == ProviderType.SqlServer
-                || Provider2 == ProviderType.GlimpseSqlServer
-                || Provider2 == ProviderType.HibernatingRhinosAppenderSqlServer
-                || Provider2 == ProviderType.MiniProfilerSqlServer)
+            if (Provider == ProviderType.SqlServer
+                || Provider == ProviderType.GlimpseSqlServer
+                || Provider == ProviderType.HibernatingRhinosAppenderSqlServer
+                || Provider == ProviderType.MiniProfilerSqlServer)
             {
                 var dbType = System.Data.SqlDbType.Int;
 
                 cm = new ColumnMapping2
                 {
-                    SourceNameMapping = new EmptyAccessor(),
-                    ColumnName = "ZZZ_Index",
-                    ColumnNameDbParameter = "ZZZ_Index",
-                    ColumnNameEscaped = "[ZZZ_Index]",
-                    Column = new Column
+                    Accessor = new EmptyAccessor(),
+                    Name = "ZZZ_Index",
+                    StagingName = "ZZZ_Index",
+                    DestinationName = "[ZZZ_Index]",
+                    DestinationColumn = new Column
                     {
                         Name = "ZZZ_Index",
-                        NativeType = "[INT] NOT NULL",
+                        DataTypeName = "[INT] NOT NULL",
                         DbType = dbType
                     },
                     IsDapperPlusGeneratedIndex = true
@@ -695,33 +651,33 @@ namespace GarbeNia
             // PostgreSQL providers replace it with their own numeric type codes, and only plain
             // PostgreSql also sets NpgsqlDbType.
             object dbType2 = System.Data.SqlDbType.Int;
-            if (Provider2 == ProviderType.PostgreSql)
+            if (Provider == ProviderType.PostgreSql)
             {
                 dbType2 = 9;
             }
-            else if (Provider2 == ProviderType.PostgreSqlDevArt)
+            else if (Provider == ProviderType.PostgreSqlDevArt)
             {
                 dbType2 = 23;
             }
 
             cm = new ColumnMapping2
             {
-                SourceNameMapping = new EmptyAccessor(),
-                ColumnName = "ZZZ_Index",
-                ColumnNameDbParameter = "ZZZ_Index",
-                ColumnNameEscaped = "[ZZZ_Index]",
-                Column = new Column
+                Accessor = new EmptyAccessor(),
+                Name = "ZZZ_Index",
+                StagingName = "ZZZ_Index",
+                DestinationName = "[ZZZ_Index]",
+                DestinationColumn = new Column
                 {
                     Name = "ZZZ_Index",
-                    NativeType = "int",
+                    DataTypeName = "int",
                     DbType = dbType2
                 },
                 IsDapperPlusGeneratedIndex = true
             };
 
-            if (Provider2 == ProviderType.PostgreSql)
+            if (Provider == ProviderType.PostgreSql)
             {
-                cm.Column.NpgsqlDbType = 9;
+                cm.DestinationColumn.NpgsqlDbType = 9;
             }
 
             context.InputMappings.Add(cm);
@@ -742,23 +698,23 @@ namespace GarbeNia
 
             try
             {
-                context.Mappings.AddRange(columnMappings.Select(item => new ColumnMapping() { Mapping = item }));
+                context.Mappings.AddRange(ColumnMappings);
 
-                if (col != null)
+                if (InternalColumnMappings != null)
                 {
                     // Every element of col is cast to ColumnMapping, so an element of any other
                     // type throws InvalidCastException, which is reported wrapped.
-                    context.Mappings.AddRange(col.Cast<ColumnMapping>());
+                    context.Mappings.AddRange(InternalColumnMappings.Cast<ColumnMapping>());
                 }
 
                 if (basicMappings != null)
                 {
-                    context.Mappings.AddRange(basicMappings.Select(item => new ColumnMapping() { Mapping = item }));
+                    context.Mappings.AddRange(basicMappings);
                 }
 
                 if (directMappings != null)
                 {
-                    context.Mappings.AddRange(directMappings.Select(item => new ColumnMapping() { Mapping = item }));
+                    context.Mappings.AddRange(directMappings);
                 }
 
                 success = true;

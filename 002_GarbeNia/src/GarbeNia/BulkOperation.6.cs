@@ -45,10 +45,10 @@ namespace GarbeNia
                         sourceColumnName = DestinationToSourceColumnsMapping[sourceColumnName];
                     }
 
-                    ColumnName name = context.ColumnNameResolver.Resolve(columnName);
+                    Accessor name = context.Source.CreateAccessor(columnName);
 
                     // Try to find the destination column
-                    column = FindColumn(sourceColumnName, context.UseDestinationNames, CaseSensitive2, false);
+                    column = FindColumn(sourceColumnName, context.DestinationCaseSensitive, CaseSensitive2, false);
 
                     // Check if the column is found on destination
                     columnIsFound = false;
@@ -59,18 +59,18 @@ namespace GarbeNia
                     {
                         if (item.DestinationColumn == column)
                         {
-                            if (item.ColumnName.ToString() == name.ToString())
+                            if (item.Accessor.ToString() == name.ToString())
                             {
                                 columnIsFound = true;
 
                                 // This Contains check stops a key from being added twice when it
                                 // is both listed in the subset and already a primary key.
-                                if (context.ColumnPrimaryKeys.Contains(item))
+                                if (context.PrimaryKeyColumns.Contains(item))
                                 {
                                     break;
                                 }
 
-                                context.ColumnPrimaryKeys.Add(item);
+                                context.PrimaryKeyColumns.Add(item);
                                 // Only the first matching mapping is used, so each subset name
                                 // adds at most one key.
                                 break;
@@ -86,17 +86,15 @@ namespace GarbeNia
                         // no input or output value flow.
                         ColumnMapping2 newColumnMapping = new ColumnMapping2
                         {
-                            ColumnName = name,
+                            Accessor = name,
                             DestinationColumn = column,
-                            ColumnMappingDirectionType = ColumnMappingDirectionType.None,
+                            Direction = ColumnMappingDirectionType.None,
                         };
 
                         // The escaped name is what appears in generated SQL, and the raw name is
-                        // used to read the data reader. Name copies DestinationName, so
-                        // DestinationName must be set first.
+                        // used to read the data reader.
                         newColumnMapping.DestinationName = newColumnMapping.DestinationColumn.EscapedName;
-                        newColumnMapping.DataReaderName = newColumnMapping.DestinationColumn.Name;
-                        newColumnMapping.Name = newColumnMapping.DestinationName;
+                        newColumnMapping.Name = newColumnMapping.DestinationColumn.Name;
                         newColumnMapping.Ordinal = newColumnMapping.DestinationColumn.Ordinal;
 
                         context.ColumnMappings.Add(newColumnMapping);
@@ -107,7 +105,7 @@ namespace GarbeNia
                             context.DataReaderColumnMappings.Add(newColumnMapping);
                         }
 
-                        context.ColumnPrimaryKeys.Add(newColumnMapping);
+                        context.PrimaryKeyColumns.Add(newColumnMapping);
                     }
                 }
 
@@ -146,19 +144,19 @@ namespace GarbeNia
 
         private bool HasConnection()
         {
-            return this.Connection2 != null;
+            return this.Connection != null;
         }
 
         private bool HasConnectionName()
         {
-            return !string.IsNullOrEmpty(this.ConnectionName2);
+            return !string.IsNullOrEmpty(this.ConnectionName);
         }
 
         private bool HasProviderName()
         {
             // This reads the configuration entry by ConnectionName2. It assumes such an entry
             // exists; HasConnectionName only checks that the name is not empty.
-            return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[this.ConnectionName2].ProviderName);
+            return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[this.ConnectionName].ProviderName);
         }
 
         private bool HasProvider()
@@ -169,7 +167,7 @@ namespace GarbeNia
 
         private void LoadConnectionString()
         {
-            context.ConnectionString = ConfigurationManager.ConnectionStrings[this.ConnectionName2].ConnectionString;
+            context.ConnectionString = ConfigurationManager.ConnectionStrings[this.ConnectionName].ConnectionString;
         }
 
         /// <summary>
@@ -182,15 +180,15 @@ namespace GarbeNia
         {
             DbConnection innerConnection;
             bool success = false;
-            if (Connection2 != null)
+            if (Connection != null)
             {
                 
                 // SqlConnection is checked by short type name, so more than one client namespace
                 // can match. It runs before CustomProvider, so a SqlConnection always resolves to
                 // SqlServer, even when a custom provider is set.
-                if (Connection2.GetType().IsOfTypeName("SqlConnection"))
+                if (Connection.GetType().IsOfTypeName("SqlConnection"))
                 {
-                    AssemblyLoader.SetSqlClientAssembly(this, Connection2.GetType().GetAssemblyCore());
+                    AssemblyLoader.SetSqlClientAssembly(this, Connection.GetType().GetAssemblyCore());
                     Provider = ProviderType.SqlServer;
                     success = true;
                 }
@@ -210,90 +208,90 @@ namespace GarbeNia
                 {
                     // Most checks below are exact full-name matches. Renamed or derived connection
                     // types are not matched, except where StartsWith is used.
-                    string connFullName = Connection2.GetType().FullName;
+                    string connFullName = Connection.GetType().FullName;
 
                     if (connFullName == "System.Data.SqlServerCe.SqlCeConnection")
                     {
-                        AssemblyLoader.SqlServerCeAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.SqlServerCeAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SqlServerCompact;
                         success = true;
                     }
                     else if (connFullName == "MySql.Data.MySqlClient.MySqlConnection")
                     {
-                        AssemblyLoader.MySqlAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.MySqlAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.MySql;
                         success = true;
                     }
                     else if (connFullName == "Devart.Data.MySql.MySqlConnection" || connFullName == "Devart.Data.MySql.Entity.MySqlEntityConnection")
                     {
-                        AssemblyLoader.MySqlDevArtAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.MySqlDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.MySqlDevArt;
                         success = true;
                     }
                     else if (connFullName == "MySqlConnector.MySqlConnection")
                     {
-                        AssemblyLoader.MySqlConnectorAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.MySqlConnectorAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.MySqlConnector;
                         success = true;
                     }
                     else if (connFullName == "System.Data.SQLite.SQLiteConnection")
                     {
-                        AssemblyLoader.SQLiteAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.SQLiteAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SQLite;
                         success = true;
                     }
                     else if (connFullName == "Microsoft.Data.Sqlite.SqliteConnection")
                     {
-                        AssemblyLoader.SqliteMicrosoftAssembly = this.Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.SqliteMicrosoftAssembly = this.Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SQLiteMicrosoft;
                         success = true;
                     }
                     else if (connFullName == "Devart.Data.SQLite.SQLiteConnection" || connFullName.StartsWith("Devart.Data.SQLite.Entity."))
                     {
-                        AssemblyLoader.SQLiteDevArtAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.SQLiteDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SQLiteDevArt;
                         success = true;
                     }
                     else if (connFullName == "Npgsql.NpgsqlConnection")
                     {
-                        AssemblyLoader.NpgsqlAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.NpgsqlAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.PostgreSql;
                         success = true;
                     }
                     else if (connFullName == "Devart.Data.PostgreSql.PgSqlConnection")
                     {
-                        AssemblyLoader.PostgreSqlDevArtAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.PostgreSqlDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.PostgreSqlDevArt;
                         success = true;
                     }
                     else if (connFullName == "FirebirdSql.Data.FirebirdClient.FbConnection")
                     {
-                        AssemblyLoader.FirebirdAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.FirebirdAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.Firebird;
                         success = true;
                     }
                     else if (connFullName == "Oracle.DataAccess.Client.OracleConnection")
                     {
-                        AssemblyLoader.OracleAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.OracleAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.Oracle;
                         success = true;
                     }
                     else if (connFullName == "Oracle.ManagedDataAccess.Client.OracleConnection")
                     {
-                        AssemblyLoader.OracleManagedAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.OracleManagedAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.OracleManaged;
                         success = true;
                     }
                     else if (connFullName == "Devart.Data.Oracle.OracleConnection" || connFullName.StartsWith("Devart.Data.Oracle.Entity."))
                     {
-                        AssemblyLoader.OracleDevArtAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.OracleDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.OracleDevArt;
                         success = true;
                     }
                     else if (connFullName == "Glimpse.Ado.AlternateType.GlimpseDbConnection")
                     {
-                        AssemblyLoader.GlimpseAssembly = Connection2.GetType().GetAssemblyCore();
-                        DbConnection conn = GlimpseConnectionUnwrapper.Unwrap(Connection2);
+                        AssemblyLoader.GlimpseAssembly = Connection.GetType().GetAssemblyCore();
+                        DbConnection conn = ConnectionBuilder.UnwrapProfiledConnection(Connection);
                         if (conn.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlClientAssembly(this, conn.GetType().GetAssemblyCore());
@@ -302,13 +300,13 @@ namespace GarbeNia
                         }
                         else
                         {
-                            connFullName = Connection2.GetType().FullName;
+                            connFullName = Connection.GetType().FullName;
                         }
                     }
                     else if (connFullName == "StackExchange.Profiling.Data.ProfiledDbConnection")
                     {
-                        AssemblyLoader.MiniProfilerAssembly = Connection2.GetType().GetAssemblyCore();
-                        DbConnection conn = ConnectionResolver.UnwrapProfiledConnection(Connection2);
+                        AssemblyLoader.MiniProfilerAssembly = Connection.GetType().GetAssemblyCore();
+                        DbConnection conn = ConnectionBuilder.UnwrapProfiledConnection(Connection);
                         if (conn.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlClientAssembly(this, conn.GetType().GetAssemblyCore());
@@ -317,13 +315,13 @@ namespace GarbeNia
                         }
                         else
                         {
-                            connFullName = Connection2.GetType().FullName;
+                            connFullName = Connection.GetType().FullName;
                         }
                     }
                     else if (connFullName.StartsWith_InvariantCulture_Core("HibernatingRhinos.Profiler.Appender"))
                     {
-                        AssemblyLoader.HibernatingRhinosAssembly = Connection2.GetType().GetAssemblyCore();
-                        DbConnection conn = AppenderConnectionUnwrapper.Unwrap(Connection2);
+                        AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
+                        DbConnection conn = ConnectionBuilder.UnwrapProfiledConnection(Connection);
                         // For this wrapper the provider comes from the inner connection. Besides
                         // SqlConnection, three Oracle client types are also recognised. No
                         // assembly is recorded for the Oracle inner client, only the wrapper's.
@@ -339,19 +337,19 @@ namespace GarbeNia
                             connFullName = conn.GetType().FullName;
                             if (connFullName == "Oracle.DataAccess.Client.OracleConnection")
                             {
-                                AssemblyLoader.HibernatingRhinosAssembly = Connection2.GetType().GetAssemblyCore();
+                                AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                                 Provider = ProviderType.HibernatingRhinosAppenderOracle;
                                 success = true;
                             }
                             else if (connFullName == "Oracle.ManagedDataAccess.Client.OracleConnection")
                             {
-                                AssemblyLoader.HibernatingRhinosAssembly = Connection2.GetType().GetAssemblyCore();
+                                AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                                 Provider = ProviderType.HibernatingRhinosAppenderOracleManaged;
                                 success = true;
                             }
                             else if (connFullName == "Devart.Data.Oracle.OracleConnection")
                             {
-                                AssemblyLoader.HibernatingRhinosAssembly = Connection2.GetType().GetAssemblyCore();
+                                AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                                 Provider = ProviderType.HibernatingRhinosAppenderOracleDevArt;
                                 success = true;
                             }
@@ -359,17 +357,17 @@ namespace GarbeNia
                     }
                     else if (connFullName == "Effort.Provider.EffortConnection")
                     {
-                        AssemblyLoader.EffortAssembly = Connection2.GetType().GetAssemblyCore();
+                        AssemblyLoader.EffortAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.Effort;
                         success = true;
                     }
                 }
             }
-            else if (this.ConnectionFactory2 != null)
+            else if (this.ConnectionFactory != null)
             {
                 // If the factory returns null, the GetType call below throws a
                 // NullReferenceException rather than the message at the end.
-                DbConnection conn = this.ConnectionFactory2();
+                DbConnection conn = this.ConnectionFactory();
 
                 // This branch does not check CustomProvider, unlike the Connection2 path. A
                 // factory connection is resolved from its type alone.
@@ -466,7 +464,7 @@ namespace GarbeNia
                     else if (connFullName == "Glimpse.Ado.AlternateType.GlimpseDbConnection")
                     {
                         AssemblyLoader.GlimpseAssembly = conn.GetType().GetAssemblyCore();
-                        innerConnection = GlimpseConnectionUnwrapper.Unwrap(conn);
+                        innerConnection = ConnectionBuilder.UnwrapProfiledConnection(conn);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlClientAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -479,7 +477,7 @@ namespace GarbeNia
                     else if (connFullName == "StackExchange.Profiling.Data.ProfiledDbConnection")
                     {
                         AssemblyLoader.MiniProfilerAssembly = conn.GetType().GetAssemblyCore();
-                        innerConnection = ConnectionResolver.UnwrapProfiledConnection(conn);
+                        innerConnection = ConnectionBuilder.UnwrapProfiledConnection(conn);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlClientAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -492,7 +490,7 @@ namespace GarbeNia
                     else if (connFullName.StartsWith_InvariantCulture_Core("HibernatingRhinos.Profiler.Appender"))
                     {
                         AssemblyLoader.HibernatingRhinosAssembly = conn.GetType().GetAssemblyCore();
-                        innerConnection = AppenderConnectionUnwrapper.Unwrap(conn);
+                        innerConnection = ConnectionBuilder.UnwrapProfiledConnection(conn);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlClientAssembly(this, innerConnection.GetType().GetAssemblyCore());

@@ -20,7 +20,7 @@ public partial class BulkOperation : IDisposable
         var provider = false;
         // SchemaName takes priority as the connection string; context.hfi is used only when it is
         // null or empty.
-        var connectionString = string.IsNullOrEmpty(SchemaName) ? context.hfi : SchemaName;
+        var connectionString = string.IsNullOrEmpty(DestinationSchemaName) ? context.SchemaName : DestinationSchemaName;
         context.hfx = true;
 
         try
@@ -28,7 +28,7 @@ public partial class BulkOperation : IDisposable
             // The type is looked up by name so neither SqlClient assembly is a compile-time
             // dependency; a missing type makes the null-forgiving call throw, which the catch
             // turns into "try the next client".
-            var signType = AssemblyResolver.hzr(this).GetType("System.Data.SqlClient.SqlConnectionStringBuilder");
+            var signType = AssemblyResolver.GetSqlClientAssembly(this).GetType("System.Data.SqlClient.SqlConnectionStringBuilder");
             var connectionStringBuilder = signType!.GetConstructor(new Type[] { typeof(string) })!.Invoke(new object[] { connectionString });
 
             // dynamic binding is needed because the builder type is only known at run time.
@@ -40,7 +40,7 @@ public partial class BulkOperation : IDisposable
 
             // The connection is opened and disposed only to prove reachability; nothing from it is
             // kept.
-            using (var connection = ConnectionBuilder.huj(this))
+            using (var connection = ConnectionBuilder.CreateConnection(this))
             {
                 connection.ConnectionString = (string)bindingConnectionString;
                 connection.Open();
@@ -60,14 +60,14 @@ public partial class BulkOperation : IDisposable
                 // connection; it is reset in the catch so a failed probe leaves it false.
                 context.hfw = true;
 
-                var signType = AssemblyResolver.hzr(this).GetType("Microsoft.Data.SqlClient.SqlConnectionStringBuilder");
+                var signType = AssemblyResolver.GetSqlClientAssembly(this).GetType("Microsoft.Data.SqlClient.SqlConnectionStringBuilder");
                 var connectionStringBuilder = signType!.GetConstructor(new Type[] { typeof(string) })!.Invoke(new object[] { connectionString });
 
                 dynamic bindingConnectionStringBuilder = connectionStringBuilder;
                 bindingConnectionStringBuilder.ConnectTimeout = 1;
                 dynamic bindingConnectionString = bindingConnectionStringBuilder.ConnectionString;
 
-                using (var connection = ConnectionBuilder.huj(this))
+                using (var connection = ConnectionBuilder.CreateConnection(this))
                 {
                     connection.ConnectionString = (string)bindingConnectionString;
                     connection.Open();
@@ -92,7 +92,7 @@ public partial class BulkOperation : IDisposable
         // Fails with a NullReferenceException, not the friendly message, when the name is missing
         // or has no provider name; ValidateConnectionNameExists is meant to run first for the
         // missing-name case.
-        var providerName = ConfigurationManager.ConnectionStrings[ConnectionName2].ProviderName.Trim().ToLower_InvariantCulture_Core();
+        var providerName = ConfigurationManager.ConnectionStrings[ConnectionName].ProviderName.Trim().ToLower_InvariantCulture_Core();
 
         if (providerName is "system.data.sqlclient")
         {
@@ -195,7 +195,7 @@ public partial class BulkOperation : IDisposable
     /// </summary>
     private void ValidateConnectionSource()
     {
-        if (string.IsNullOrEmpty(SchemaName) == false || string.IsNullOrEmpty(ConnectionName2) == false || ConnectionFactory2 != null)
+        if (string.IsNullOrEmpty(DestinationSchemaName) == false || string.IsNullOrEmpty(ConnectionName) == false || ConnectionFactory != null)
             return;
 
         throw new Exception("The Connection must be created dynamically. You must set a valid _connectionString, ConnectionName or ConnectionFactory");
@@ -211,21 +211,21 @@ public partial class BulkOperation : IDisposable
     private void ValidateExclusiveConnection()
     {
         var exclusive = true;
-        var hasConnection = Connection2 != null;
+        var hasConnection = Connection != null;
 
-        if (string.IsNullOrEmpty(SchemaName) == false)
+        if (string.IsNullOrEmpty(DestinationSchemaName) == false)
         {
             exclusive = !hasConnection;
             hasConnection = true;
         }
 
-        if (exclusive && string.IsNullOrEmpty(ConnectionName2) == false)
+        if (exclusive && string.IsNullOrEmpty(ConnectionName) == false)
         {
             exclusive = !hasConnection;
             hasConnection = true;
         }
 
-        if (exclusive && ConnectionFactory2 != null)
+        if (exclusive && ConnectionFactory != null)
         {
             exclusive = !hasConnection;
         }
@@ -238,13 +238,13 @@ public partial class BulkOperation : IDisposable
 
     private void ValidateConnectionNameExists()
     {
-        if (ConfigurationManager.ConnectionStrings[ConnectionName2] == null)
+        if (ConfigurationManager.ConnectionStrings[ConnectionName] == null)
             throw new Exception("The ConnectionName doesn't exists. You must specify a valid ConnectionName.");
     }
 
     private void ValidateConnectionSpecified()
     {
-        if (Connection2 != null || string.IsNullOrEmpty(SchemaName) == false || string.IsNullOrEmpty(ConnectionName2) == false || ConnectionFactory2 != null)
+        if (Connection != null || string.IsNullOrEmpty(DestinationSchemaName) == false || string.IsNullOrEmpty(ConnectionName) == false || ConnectionFactory != null)
             return;
 
         throw new Exception("The Connection cannot be null. You must specify a valid Connection, _connectionString, ConnectionName or ConnectionFactory.");
@@ -256,7 +256,7 @@ public partial class BulkOperation : IDisposable
     /// </summary>
     private void ValidateConnectionOpen()
     {
-        if (Connection2!.State == ConnectionState.Open)
+        if (Connection!.State == ConnectionState.Open)
             return;
 
         throw new Exception("The Connection State is invalid. The Connection State must be open.");

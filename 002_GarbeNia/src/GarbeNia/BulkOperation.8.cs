@@ -80,21 +80,21 @@ namespace GarbeNia
         private void PrepareColumnsForDataTable()
         {
             System.Data.DataTable table = default;
-            if (context.hej.Count > 0)
+            if (context.OutputMappings.Count > 0)
             {
-                if (dataSourceValue is DataTable)
+                if (DataSource is DataTable)
                 {
                     context.hfh = new List<System.Data.DataColumn>();
-                    table = (System.Data.DataTable)dataSourceValue;
-                    using (IEnumerator<ColumnMapping2> enumerator = context.hej.GetEnumerator())
+                    table = (System.Data.DataTable)DataSource;
+                    using (IEnumerator<ColumnMapping2> enumerator = context.OutputMappings.GetEnumerator())
                         while (enumerator.MoveNext())
                         {
                             ColumnMapping2 mapping = enumerator.Current;
-                            if (mapping.hck != null)
+                            if (mapping.ColumnMapping != null)
                             {
                                 // The source name takes priority over the ordinal when both are
                                 // present.
-                                System.Data.DataColumn column = (mapping.hck.SourceName != null) ? table.Columns[mapping.hck.SourceName] : table.Columns[mapping.hck.SourceOrdinal];
+                                System.Data.DataColumn column = (mapping.ColumnMapping.SourceName != null) ? table.Columns[mapping.ColumnMapping.SourceName] : table.Columns[mapping.ColumnMapping.SourceOrdinal];
                                 // Only columns that were read-only are recorded in context.hfh, so
                                 // LockReadOnlyColumns restores exactly those and leaves writable
                                 // columns writable.
@@ -106,19 +106,19 @@ namespace GarbeNia
                             }
                         }
                 }
-                else if (dataSourceValue is IEnumerable<DataRow>)
+                else if (DataSource is IEnumerable<DataRow>)
                 {
                     context.hfh = new List<System.Data.DataColumn>();
                     // The table is taken from the first row, which assumes all rows belong to one
                     // table. First throws on an empty sequence.
-                    table = ((IEnumerable<System.Data.DataRow>)dataSourceValue).First().Table;
-                    using (IEnumerator<ColumnMapping2> enumerator = context.hej.GetEnumerator())
+                    table = ((IEnumerable<System.Data.DataRow>)DataSource).First().Table;
+                    using (IEnumerator<ColumnMapping2> enumerator = context.OutputMappings.GetEnumerator())
                         while (enumerator.MoveNext())
                         {
                             ColumnMapping2 mapping = enumerator.Current;
-                            if (mapping.hck != null)
+                            if (mapping.ColumnMapping != null)
                             {
-                                System.Data.DataColumn column = (mapping.hck.SourceName != null) ? table.Columns[mapping.hck.SourceName] : table.Columns[mapping.hck.SourceOrdinal];
+                                System.Data.DataColumn column = (mapping.ColumnMapping.SourceName != null) ? table.Columns[mapping.ColumnMapping.SourceName] : table.Columns[mapping.ColumnMapping.SourceOrdinal];
                                 if (column.ReadOnly)
                                 {
                                     column.ReadOnly = false;
@@ -154,16 +154,16 @@ namespace GarbeNia
             bool succeeded = false; Exception error = null;
             try
             {
-                if (dataSourceValue == null)
+                if (DataSource == null)
                 {
                     // With no data source, an empty AccessorIterator is used, so later code can
                     // always read context.hdu without a null check.
                     var iterator = new AccessorIterator();
-                    context.hdu = iterator;
+                    context.Source = iterator;
                 }
                 else
                 {
-                    context.hdu = AccessorIterator.CreateIterator(dataSourceValue);
+                    context.Source = AccessorIterator.CreateIterator(DataSource);
                 }
                 succeeded = true;
             }
@@ -179,7 +179,7 @@ namespace GarbeNia
 
         private void ValidateDataSourceNotNull()
         {
-            if (dataSourceValue == null)
+            if (DataSource == null)
             {
                 throw new Exception("The DataSource property cannot be null. You must specify a valid DataSource.");
             }
@@ -189,9 +189,9 @@ namespace GarbeNia
         {
             var builder = new System.Text.StringBuilder();
             builder.AppendLine("Original DataSource Type: " + DataSource.GetType().FullName);
-            builder.AppendLine("IsStreaming: " + context.hdu.jtt.ToString());
-            builder.AppendLine("IteratorType: " + context.hdu.GetType().FullName);
-            AccessorIteratorBase iteratorBase = context.hdu;
+            builder.AppendLine("IsStreaming: " + context.Source.IsStreaming2.ToString());
+            builder.AppendLine("IteratorType: " + context.Source.GetType().FullName);
+            AccessorIteratorBase iteratorBase = context.Source;
             if (iteratorBase is AccessorIterator)
             {
                 AccessorIterator iterator = (AccessorIterator)iteratorBase;
@@ -217,25 +217,25 @@ namespace GarbeNia
 
         private void QuoteSchemaName()
         {
-            context.jtf = BulkWriter.BuildSubsetName(DestinationSchemaName, context.jtf);
+            context.DestinationTableName = BulkWriter.BuildSubsetName(DestinationSchemaName, context.DestinationTableName);
         }
 
         private void QuoteTableName()
         {
-            context.jtf = BulkWriter.NormalizeName(context.jtf);
+            context.DestinationTableName = BulkWriter.NormalizeName(context.DestinationTableName);
         }
 
         private bool HasDestinationTableName()
         {
-            return (!string.IsNullOrEmpty(context.jtf));
+            return (!string.IsNullOrEmpty(context.DestinationTableName));
         }
 
         private void ResolveDestinationTableName()
         {
             string tableName = "";
-            if (!(dataSourceValue is null))
+            if (!(DataSource is null))
             {
-                object source = context.hdu.jtw;
+                object source = context.Source.Source;
                 if (source is DataTable)
                 {
                     tableName = ((System.Data.DataTable)source).TableName;
@@ -246,9 +246,9 @@ namespace GarbeNia
                     // empty.
                     tableName = ((IList<DataRow>)source).AsEnumerable().First().Table.TableName;
                 }
-                else if (dataSourceValue.GetType().IsGenericTypeCore())
+                else if (DataSource.GetType().IsGenericTypeCore())
                 {
-                    System.Type elementType = dataSourceValue.GetType().GetGenericArgumentsCore()[0];
+                    System.Type elementType = DataSource.GetType().GetGenericArgumentsCore()[0];
                     if (elementType != typeof(object))
                     {
                         if (elementType != typeof(ExpandoObject))
@@ -297,7 +297,7 @@ namespace GarbeNia
             // An empty result leaves any previously set destination name in place.
             if (!string.IsNullOrEmpty(tableName))
             {
-                context.jtf = tableName;
+                context.DestinationTableName = tableName;
                 if (escapeTableName)
                 {
                     ResolveEscapedTableName();
@@ -307,7 +307,7 @@ namespace GarbeNia
 
         private void ValidateDestinationTableName()
         {
-            if ((string.IsNullOrEmpty(context.jtf)))
+            if ((string.IsNullOrEmpty(context.DestinationTableName)))
             {
                 throw new Exception("The DestinationTableName cannot be null or empty. You must specify a valid DestinationTableName.");
             }
@@ -315,10 +315,10 @@ namespace GarbeNia
 
         private void ResolveEscapedTableName()
         {
-            context.hfn = NameEscaper.aws(context.jtf, true);
+            context.hfn = NameEscaper.EscapeTableName(context.DestinationTableName, true);
             // hfl records whether escaping changed the name, comparing the original with the
             // escaped value using ordinal string equality.
-            context.hfl = context.jtf.Equals(context.hfn) == false;
+            context.hfl = context.DestinationTableName.Equals(context.hfn) == false;
         }
 
         private void ConvertBitColumns()
@@ -326,25 +326,25 @@ namespace GarbeNia
             string tempColumnName; int number = default;
             if (cpu)
             {
-                if (dataSourceValue is IBulkValueSource)
+                if (DataSource is IBulkValueSource)
                 {
-                    ((IBulkValueSource)dataSourceValue).__nd3bff2f46df9d97c71c9e1e2(context.hfb);
+                    ((IBulkValueSource)DataSource).__nd3bff2f46df9d97c71c9e1e2(context.StagingColumns);
                     // The value source converts its own columns, so the DataTable path below is
                     // not run for it.
                     return;
                 }
-                if (dataSourceValue is DataTable)
+                if (DataSource is DataTable)
                 {
-                    System.Data.DataTable table = (System.Data.DataTable)dataSourceValue;
-                    using (List<ColumnMapping2>.Enumerator enumerator = context.hfb.GetEnumerator())
+                    System.Data.DataTable table = (System.Data.DataTable)DataSource;
+                    using (List<ColumnMapping2>.Enumerator enumerator = context.StagingColumns.GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
                             ColumnMapping2 mapping = enumerator.Current;
-                            System.Data.DataColumn column = table.Columns[mapping.hcy.ToString()];
-                            if (mapping.hcp.DbType != null)
+                            System.Data.DataColumn column = table.Columns[mapping.Accessor.ToString()];
+                            if (mapping.DestinationColumn.DbType != null)
                             {
-                                if (mapping.hcp.DbType.Equals(System.Data.SqlDbType.Bit))
+                                if (mapping.DestinationColumn.DbType.Equals(System.Data.SqlDbType.Bit))
                                 {
                                     if (column.DataType == typeof(string))
                                     {
@@ -399,7 +399,7 @@ namespace GarbeNia
         {
             // Once hfq is true, it stays true. Otherwise it is forced on by jqj, or else takes
             // ForceRowsAffectedValidation.
-            context.hfq = (((context.hfq) || (true == jqj)) ? true : ForceRowsAffectedValidation);
+            context.HasCustomKey = (((context.HasCustomKey) || (true == jqj)) ? true : ForceRowsAffectedValidation);
         }
 
         private bool BuildColumnMappings(IEnumerable<string> names)
@@ -408,30 +408,30 @@ namespace GarbeNia
             foreach (string name in names)
             {
                 string key = name;
-                if (jqm != null)
+                if (PropertyToColumnNames != null)
                 {
-                    if (jqm.ContainsKey(key))
+                    if (PropertyToColumnNames.ContainsKey(key))
                     {
                         // Names found in jqm are translated to another column name before lookup.
                         // The mapping still keeps the untranslated name for reading values from
                         // the iterator.
-                        key = jqm[key];
+                        key = PropertyToColumnNames[key];
                     }
                 }
                 try
                 {
-                    column = FindColumn(key, context.hfj, CaseSensitive2, false);
-                    var mapping = new ColumnMapping2() { hcy = context.hdu.__n8b9794607bbcacfe485db95b(name), hcp = column, hcs = ColumnMappingDirectionType.Input };
-                    mapping.hcr = mapping.hcp.Name;
-                    mapping.hcq = mapping.hcp.EscapedName;
-                    mapping.hcm = mapping.hcq;
-                    mapping.hcn = mapping.hcp.hnx;
+                    column = FindColumn(key, context.DestinationCaseSensitive, CaseSensitive2, false);
+                    var mapping = new ColumnMapping2() { Accessor = context.Source.CreateAccessor(name), DestinationColumn = column, Direction = ColumnMappingDirectionType.Input };
+                    mapping.Name = mapping.DestinationColumn.Name;
+                    mapping.DestinationName = mapping.DestinationColumn.EscapedName;
+                    mapping.StagingName = mapping.DestinationName;
+                    mapping.ColumnNameSource = mapping.DestinationColumn.hnx;
                     // A table column is mapped at most once. If a later source name resolves to
                     // the same table column, it is skipped, so the first match wins.
-                    if (!context.hef.Any(it => it.hcp == mapping.hcp))
+                    if (!context.InputMappings.Any(it => it.DestinationColumn == mapping.DestinationColumn))
                     {
-                        context.hff.Add(mapping);
-                        context.hef.Add(mapping);
+                        context.ColumnMappings.Add(mapping);
+                        context.InputMappings.Add(mapping);
                     }
                 }
                 catch

@@ -34,11 +34,11 @@ public partial class BulkOperation : IDisposable
 			// Name resolution order: custom mapping by full path, then the name attribute if it
 			// resolves to a column, else the path itself. A custom mapping is not checked with
 			// TryResolveColumn, so a bad one surfaces in FindColumn inside the try.
-			if (CustomMappings != null && CustomMappings.ContainsKey(path))
+			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(path))
 			{
-				name2 = CustomMappings[path];
+				name2 = PropertyToColumnNames[path];
 			}
-			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.StrictColumnLookup, CaseSensitive2, false))
+			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false))
 			{
 				name2 = path;
 			}
@@ -46,19 +46,19 @@ public partial class BulkOperation : IDisposable
 			try
 			{
 				InputMappingState state = new InputMappingState();
-				Column column = FindColumn(name2, context.StrictColumnLookup, CaseSensitive2, false);
+				Column column = FindColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false);
 				state.Mapping = new ColumnMapping2
 				{
-					SourceColumn = context.Mapping.GetDbColumnName(accessor),
+					Accessor = context.Source.CreateAccessor(accessor),
 					DestinationColumn = column,
-					MappingDirection = ColumnMappingDirectionType.Input
+					Direction = ColumnMappingDirectionType.Input
 				};
 				// Destination name, escaped name and data type are copied from the resolved column
 				// so that later SQL generation does not have to look at DestinationColumn again.
-				state.Mapping.DestinationName = state.Mapping.DestinationColumn.Name;
-				state.Mapping.EscapedDestinationName = state.Mapping.DestinationColumn.EscapedName;
-				state.Mapping.EscapedName = state.Mapping.EscapedDestinationName;
-				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataType;
+				state.Mapping.Name = state.Mapping.DestinationColumn.Name;
+				state.Mapping.DestinationName = state.Mapping.DestinationColumn.EscapedName;
+				state.Mapping.StagingName = state.Mapping.DestinationName;
+				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataTypeName;
 
 				// A mapping is skipped when one already in BulkCopyMappings matches it, so the
 				// same column is never bulk-copied twice. ColumnMappings and BulkCopyMappings are
@@ -89,18 +89,18 @@ public partial class BulkOperation : IDisposable
 						{
 							name = "";
 							string key = path + "." + pi.Name;
-							if (CustomMappings != null && CustomMappings.ContainsKey(key))
+							if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(key))
 							{
-								name = CustomMappings[key];
+								name = PropertyToColumnNames[key];
 							}
-							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
 							{
 								// Fallback to the dotted path. For example, member "Address" with
 								// sub-property "City" gives the column name "Address.City". A
 								// sub-property that resolves to no column is skipped silently
 								// rather than failing the whole expansion.
 								name = path + "." + pi.Name;
-								if (!TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+								if (!TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
 								{
 									continue;
 								}
@@ -108,14 +108,14 @@ public partial class BulkOperation : IDisposable
 
 							memberState.Mapping = new ColumnMapping2
 							{
-								SourceColumn = context.Mapping.GetDbColumnName(key),
-								DestinationColumn = FindColumn(name, context.StrictColumnLookup, CaseSensitive2, false),
-								MappingDirection = ColumnMappingDirectionType.Input
+								Accessor = context.Source.CreateAccessor(key),
+								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false),
+								Direction = ColumnMappingDirectionType.Input
 							};
-							memberState.Mapping.DestinationName = memberState.Mapping.DestinationColumn.Name;
-							memberState.Mapping.EscapedDestinationName = memberState.Mapping.DestinationColumn.EscapedName;
-							memberState.Mapping.EscapedName = memberState.Mapping.EscapedDestinationName;
-							memberState.Mapping.DestinationDataType = memberState.Mapping.DestinationColumn.DataType;
+							memberState.Mapping.Name = memberState.Mapping.DestinationColumn.Name;
+							memberState.Mapping.DestinationName = memberState.Mapping.DestinationColumn.EscapedName;
+							memberState.Mapping.StagingName = memberState.Mapping.DestinationName;
+							memberState.Mapping.DestinationDataType = memberState.Mapping.DestinationColumn.DataTypeName;
 
 							if (!context.BulkCopyMappings.Any(memberState.Matches))
 							{
@@ -146,24 +146,24 @@ public partial class BulkOperation : IDisposable
 			string customMappedName = item;
 			// The custom mapping changes only the destination lookup. SourceColumn is still
 			// derived from the original name.
-			if (CustomMappings != null && CustomMappings.ContainsKey(customMappedName))
+			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(customMappedName))
 			{
-				customMappedName = CustomMappings[customMappedName];
+				customMappedName = PropertyToColumnNames[customMappedName];
 			}
 
 			try
 			{
-				Column column = FindColumn(customMappedName, context.StrictColumnLookup, CaseSensitive2, false);
-				ColumnMapping2 columnMapping = new() { SourceColumn = context.Mapping.GetDbColumnName(item), DestinationColumn = column, MappingDirection = ColumnMappingDirectionType.Output };
+				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
+				ColumnMapping2 columnMapping = new() { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Output };
 				columnMapping.DestinationName = columnMapping.DestinationColumn.Name;
-				columnMapping.EscapedDestinationName = columnMapping.DestinationColumn.EscapedName;
-				columnMapping.EscapedName = columnMapping.EscapedDestinationName;
-				columnMapping.DestinationDataType = columnMapping.DestinationColumn.DataType;
+				columnMapping.DestinationName = columnMapping.DestinationColumn.EscapedName;
+				columnMapping.DestinationName = columnMapping.DestinationName;
+				columnMapping.DestinationDataType = columnMapping.DestinationColumn.DataTypeName;
 
 				// Output mappings from plain names are appended without a duplicate check, unlike
 				// AddOutputColumnMappings.
 				context.ColumnMappings.Add(columnMapping);
-				context.OutputColumns.Add(columnMapping);
+				context.OutputMappings.Add(columnMapping);
 			}
 			catch
 			{
@@ -190,33 +190,33 @@ public partial class BulkOperation : IDisposable
 			string name2 = null;
 			// Same resolution order as the input path: custom mapping, then a resolvable name
 			// attribute, then the raw path.
-			if (CustomMappings != null && CustomMappings.ContainsKey(path))
+			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(path))
 			{
-				name2 = CustomMappings[path];
+				name2 = PropertyToColumnNames[path];
 			}
-			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.StrictColumnLookup, CaseSensitive2, false))
+			else if (!TryGetNameAttributeValue(memberInfo, out name2) || !TryResolveColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false))
 			{
 				name2 = path;
 			}
 
 			try
 			{
-				Column column = FindColumn(name2, context.StrictColumnLookup, CaseSensitive2, false);
+				Column column = FindColumn(name2, context.DestinationCaseSensitive, CaseSensitive2, false);
 				ColumnMapping2 item = new()
 				{
-					SourceColumn = context.Mapping.GetDbColumnName(accessor),
+					Accessor = context.Source.CreateAccessor(accessor),
 					DestinationColumn = column,
-					MappingDirection = ColumnMappingDirectionType.Output
+					Direction = ColumnMappingDirectionType.Output
 				};
 				item.DestinationName = item.DestinationColumn.Name;
-				item.EscapedDestinationName = item.DestinationColumn.EscapedName;
-				item.EscapedName = item.EscapedDestinationName;
-				item.DestinationDataType = item.DestinationColumn.DataType;
+				item.DestinationName = item.DestinationColumn.EscapedName;
+				item.DestinationName = item.DestinationName;
+				item.DestinationDataType = item.DestinationColumn.DataTypeName;
 
 				// Output mappings from member paths are appended without a duplicate check, unlike
 				// the input paths.
 				context.ColumnMappings.Add(item);
-				context.OutputColumns.Add(item);
+				context.OutputMappings.Add(item);
 			}
 			catch
 			{
@@ -234,14 +234,14 @@ public partial class BulkOperation : IDisposable
 						{
 							string name = "";
 							string key = path + "." + pi.Name;
-							if (CustomMappings != null && CustomMappings.ContainsKey(key))
+							if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(key))
 							{
-								name = CustomMappings[key];
+								name = PropertyToColumnNames[key];
 							}
-							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
 							{
 								name = path + "." + pi.Name;
-								if (!TryResolveColumn(name, context.StrictColumnLookup, CaseSensitive2, false))
+								if (!TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
 								{
 									continue;
 								}
@@ -249,17 +249,17 @@ public partial class BulkOperation : IDisposable
 
 							ColumnMapping2 item2 = new()
 							{
-								SourceColumn = context.Mapping.GetDbColumnName(key),
-								DestinationColumn = FindColumn(name, context.StrictColumnLookup, CaseSensitive2, false),
-								MappingDirection = ColumnMappingDirectionType.Output
+								Accessor = context.Source.CreateAccessor(key),
+								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false),
+								Direction = ColumnMappingDirectionType.Output
 							};
 							item2.DestinationName = item2.DestinationColumn.Name;
-							item2.EscapedDestinationName = item2.DestinationColumn.EscapedName;
-							item2.EscapedName = item2.EscapedDestinationName;
-							item2.DestinationDataType = item2.DestinationColumn.DataType;
+							item2.DestinationName = item2.DestinationColumn.EscapedName;
+							item2.DestinationName = item2.DestinationName;
+							item2.DestinationDataType = item2.DestinationColumn.DataTypeName;
 
 							context.ColumnMappings.Add(item2);
-							context.OutputColumns.Add(item2);
+							context.OutputMappings.Add(item2);
 						}
 					}
 				}
@@ -284,20 +284,20 @@ public partial class BulkOperation : IDisposable
 			string customMappedName = item;
 			// The custom mapping changes only the destination lookup. SourceColumn still uses the
 			// original item.
-			if (CustomMappings != null && CustomMappings.ContainsKey(item))
+			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(item))
 			{
-				customMappedName = CustomMappings[item];
+				customMappedName = PropertyToColumnNames[item];
 			}
 
 			try
 			{
 				InputNameMappingState state = new InputNameMappingState();
-				Column column = FindColumn(customMappedName, context.StrictColumnLookup, CaseSensitive2, false);
-				state.Mapping = new ColumnMapping2 { SourceColumn = context.Mapping.GetDbColumnName(item), DestinationColumn = column, MappingDirection = ColumnMappingDirectionType.Input };
-				state.Mapping.DestinationName = state.Mapping.DestinationColumn.Name;
-				state.Mapping.EscapedDestinationName = state.Mapping.DestinationColumn.EscapedName;
-				state.Mapping.EscapedName = state.Mapping.EscapedDestinationName;
-				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataType;
+				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
+				state.Mapping = new ColumnMapping2 { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Input };
+				state.Mapping.Name = state.Mapping.DestinationColumn.Name;
+				state.Mapping.DestinationName = state.Mapping.DestinationColumn.EscapedName;
+				state.Mapping.StagingName = state.Mapping.DestinationName;
+				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataTypeName;
 
 				if (!context.BulkCopyMappings.Any(state.Matches))
 				{
@@ -325,27 +325,27 @@ public partial class BulkOperation : IDisposable
 		foreach (string item in list)
 		{
 			string customMappedName = item;
-			if (CustomMappings != null && CustomMappings.ContainsKey(customMappedName))
+			if (PropertyToColumnNames != null && PropertyToColumnNames.ContainsKey(customMappedName))
 			{
-				customMappedName = CustomMappings[customMappedName];
+				customMappedName = PropertyToColumnNames[customMappedName];
 			}
 
 			try
 			{
 				OutputNameMappingState state = new OutputNameMappingState();
-				Column column = FindColumn(customMappedName, context.StrictColumnLookup, CaseSensitive2, false);
-				state.Mapping = new ColumnMapping2 { SourceColumn = context.Mapping.GetDbColumnName(item), DestinationColumn = column, MappingDirection = ColumnMappingDirectionType.Output };
-				state.Mapping.DestinationName = state.Mapping.DestinationColumn.Name;
-				state.Mapping.EscapedDestinationName = state.Mapping.DestinationColumn.EscapedName;
-				state.Mapping.EscapedName = state.Mapping.EscapedDestinationName;
-				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataType;
+				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
+				state.Mapping = new ColumnMapping2 { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Output };
+				state.Mapping.Name = state.Mapping.DestinationColumn.Name;
+				state.Mapping.DestinationName = state.Mapping.DestinationColumn.EscapedName;
+				state.Mapping.StagingName = state.Mapping.DestinationName;
+				state.Mapping.DestinationDataType = state.Mapping.DestinationColumn.DataTypeName;
 
 				// Only OutputColumns is checked for duplicates here. The other output methods
 				// append without checking.
-				if (!context.OutputColumns.Any(state.Matches))
+				if (!context.OutputMappings.Any(state.Matches))
 				{
 					context.ColumnMappings.Add(state.Mapping);
-					context.OutputColumns.Add(state.Mapping);
+					context.OutputMappings.Add(state.Mapping);
 				}
 			}
 			catch
@@ -359,4 +359,20 @@ public partial class BulkOperation : IDisposable
 
 		return true;
 	}
+
+	/// <summary>
+	/// A mapping being added, and the test that finds it among those already added: two mappings
+	/// match when they write the same destination column.
+	/// </summary>
+	private class MappingState
+	{
+		public ColumnMapping2 Mapping;
+
+		internal bool Matches(ColumnMapping2 other) => other.DestinationColumn == Mapping.DestinationColumn;
+	}
+
+	private sealed class InputMappingState : MappingState { }
+	private sealed class MemberMappingState : MappingState { }
+	private sealed class InputNameMappingState : MappingState { }
+	private sealed class OutputNameMappingState : MappingState { }
 }

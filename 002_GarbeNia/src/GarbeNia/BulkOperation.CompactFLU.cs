@@ -17,7 +17,7 @@ namespace GarbeNia
             var columns = ExpressionMemberExtensions.GetMembers(this.ForeignKeyExpression);
             // Clearing before AddRange keeps a repeat call from listing each column twice.
             this.context.heo.Clear();
-            this.context.heo.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection1));
+            this.context.heo.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -27,7 +27,7 @@ namespace GarbeNia
                 // Matches are looked up in hff, not heo, so removing from heo inside this loop
                 // leaves the enumerated sequence untouched. A matched column the filter left out
                 // is not in heo, so removing it changes nothing.
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.heo.Remove(remove);
                 }
@@ -42,14 +42,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.UniqueExpression);
             this.context.hep.Clear();
-            this.context.hep.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection2));
+            this.context.hep.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope12();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hep.Remove(remove);
                 }
@@ -64,14 +64,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ComputedExpression);
             this.context.hem.Clear();
-            this.context.hem.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection3));
+            this.context.hem.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope13();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hem.Remove(remove);
                 }
@@ -86,14 +86,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.DefaultValueExpression);
             this.context.hen.Clear();
-            this.context.hen.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection4));
+            this.context.hen.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope14();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hen.Remove(remove);
                 }
@@ -112,7 +112,7 @@ namespace GarbeNia
                 var scope = new KeyFilterScope15();
                 scope.Member = col;
 
-                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     dbColumn.hdb = true;
                 }
@@ -129,7 +129,7 @@ namespace GarbeNia
                 var scope = new EditedFlagScope();
                 scope.Member = col;
 
-                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     dbColumn.hde = true;
                 }
@@ -146,7 +146,7 @@ namespace GarbeNia
                 var scope = new ArchivedFlagScope();
                 scope.Member = col;
 
-                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     dbColumn.hdf = true;
                 }
@@ -163,9 +163,9 @@ namespace GarbeNia
                 var scope = new KeyFilterScope18();
                 scope.Member = col;
 
-                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    dbColumn.hdk = true;
+                    dbColumn.IgnoreOnUpdate = true;
                 }
             }
         }
@@ -181,9 +181,9 @@ namespace GarbeNia
                 var scope = new KeyFilterScope19();
                 scope.Member = col;
 
-                foreach (var dbColumn in this.context.hff.Where(scope.IsMatch))
+                foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    dbColumn.hdj = true;
+                    dbColumn.IgnoreOnInsert = true;
                 }
             }
         }
@@ -195,14 +195,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ParentExpression);
             this.context.hek.Clear();
-            this.context.hek.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection5));
+            this.context.hek.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope20();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hek.Remove(remove);
                 }
@@ -217,14 +217,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ChildExpression);
             this.context.hel.Clear();
-            this.context.hel.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection6));
+            this.context.hel.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope21();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hel.Remove(remove);
                 }
@@ -239,14 +239,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.NullableExpression);
             this.context.heq.Clear();
-            this.context.heq.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection7));
+            this.context.heq.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope22();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.heq.Remove(remove);
                 }
@@ -265,7 +265,7 @@ namespace GarbeNia
                 var scope = new AppendHeoScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.heo.Add(add);
                 }
@@ -283,7 +283,7 @@ namespace GarbeNia
                 var scope = new AppendHemScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hem.Add(add);
                 }
@@ -301,7 +301,7 @@ namespace GarbeNia
                 var scope = new AppendHepScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hep.Add(add);
                 }
@@ -319,7 +319,7 @@ namespace GarbeNia
                 var scope = new AppendHenScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hen.Add(add);
                 }
@@ -336,7 +336,7 @@ namespace GarbeNia
                 var scope = new AppendHeqScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.heq.Add(add);
                 }
@@ -351,14 +351,14 @@ namespace GarbeNia
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.SequenceExpression);
             this.context.her.Clear();
-            this.context.her.AddRange(this.context.hff.Where(AttributeFilters2.Instance.IsNotOutputDirection8));
+            this.context.her.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope28();
                 scope.Member = col;
 
-                foreach (var remove in this.context.hff.Where(scope.IsMatch))
+                foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.her.Remove(remove);
                 }
@@ -376,7 +376,7 @@ namespace GarbeNia
                 var scope = new AppendHerScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.her.Add(add);
                 }
@@ -394,11 +394,43 @@ namespace GarbeNia
                 var scope = new AppendHelScope();
                 scope.Member = col;
 
-                foreach (var add in this.context.hff.Where(scope.IsMatch))
+                foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
                     this.context.hel.Add(add);
                 }
             }
         }
+
+        /// <summary>
+        /// One member that an option expression selects, and the test that finds the mappings
+        /// reading that member (same accessor path).
+        /// </summary>
+        private class MemberScope
+        {
+            public MemberAccessor Member;
+
+            internal bool IsMatch(ColumnMapping2 mapping) => mapping.Accessor.ToString() == Member.ToString();
+        }
+
+        private sealed class AppendHelScope : MemberScope { }
+        private sealed class AppendHemScope : MemberScope { }
+        private sealed class AppendHenScope : MemberScope { }
+        private sealed class AppendHeoScope : MemberScope { }
+        private sealed class AppendHepScope : MemberScope { }
+        private sealed class AppendHeqScope : MemberScope { }
+        private sealed class AppendHerScope : MemberScope { }
+        private sealed class ArchivedFlagScope : MemberScope { }
+        private sealed class EditedFlagScope : MemberScope { }
+        private sealed class KeyFilterScope11 : MemberScope { }
+        private sealed class KeyFilterScope12 : MemberScope { }
+        private sealed class KeyFilterScope13 : MemberScope { }
+        private sealed class KeyFilterScope14 : MemberScope { }
+        private sealed class KeyFilterScope15 : MemberScope { }
+        private sealed class KeyFilterScope18 : MemberScope { }
+        private sealed class KeyFilterScope19 : MemberScope { }
+        private sealed class KeyFilterScope20 : MemberScope { }
+        private sealed class KeyFilterScope21 : MemberScope { }
+        private sealed class KeyFilterScope22 : MemberScope { }
+        private sealed class KeyFilterScope28 : MemberScope { }
     }
 }

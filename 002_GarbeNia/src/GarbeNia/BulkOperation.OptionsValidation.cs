@@ -24,7 +24,7 @@ namespace GarbeNia
             // source. This check applies only when the action has not already required a temporary
             // table.
             if (!requiresTemporaryTable &&
-                (Provider2 == ProviderType.MySql || Provider2 == ProviderType.MySqlDevArt || Provider2 == ProviderType.MySqlConnector) &&
+                (Provider == ProviderType.MySql || Provider == ProviderType.MySqlDevArt || Provider == ProviderType.MySqlConnector) &&
                 ActionType == BulkOperationActionType.Insert)
             {
                 var hasOutput = UseAudit || context.OutputMappings.Count > 0;
@@ -34,7 +34,7 @@ namespace GarbeNia
                 // Staging is forced only when output or audit is requested and no primary-key join
                 // could be built. On top of that, either the table has no identity column or the
                 // key qualifies as a single-key match.
-                if (hasOutput && (context.Info.IdentityColumn == null | isSingleKeyMatch) && string.IsNullOrEmpty(primaryKeyJoin))
+                if (hasOutput && (context.DestinationTable.IdentityColumn == null | isSingleKeyMatch) && string.IsNullOrEmpty(primaryKeyJoin))
                 {
                     requiresTemporaryTable = true;
                 }
@@ -57,10 +57,10 @@ namespace GarbeNia
             var primaryKeyList = new List<ColumnMapping2>();
             var invalidPrimaryKeys = false;
 
-            foreach (var primaryKey in context.Info.PrimaryKeys)
+            foreach (var primaryKey in context.DestinationTable.PrimaryKeys)
             {
                 var found = false;
-                foreach (var mapping in context.Mappings)
+                foreach (var mapping in context.ColumnMappings)
                 {
                     // Only the first mapping that targets the key column is taken, so duplicate
                     // mappings to one column add a single key.
@@ -95,16 +95,16 @@ namespace GarbeNia
         /// </summary>
         bool TryMarkIdentityColumn()
         {
-            var identityColumn = context.Info.IdentityColumn;
+            var identityColumn = context.DestinationTable.IdentityColumn;
 
-            if (identityColumn == null && !context.Mappings.Exists(m => m.IsIdentityColumn))
+            if (identityColumn == null && !context.ColumnMappings.Exists(m => m.IsIdentity))
             {
                 return false;
             }
 
-            foreach (var mapping in context.Mappings)
+            foreach (var mapping in context.ColumnMappings)
             {
-                if (mapping.DestinationColumn == identityColumn || mapping.IsIdentityColumn)
+                if (mapping.DestinationColumn == identityColumn || mapping.IsIdentity)
                 {
                     mapping.IsPrimaryKey = true;
                     context.KeyMappings.Add(mapping);
@@ -301,7 +301,7 @@ namespace GarbeNia
         /// </summary>
         void SetIndexOrdinals()
         {
-            var uniqueIndex = context.UniqueIndex;
+            var uniqueIndex = context.DestinationTable.PrimaryKeyIndex;
 
             for (int i = 0; i < uniqueIndex.Labels.Count; i++)
             {
@@ -326,7 +326,7 @@ namespace GarbeNia
         {
             bool found = false;
 
-            foreach (var index in context.Info.ConstraintsIndexes)
+            foreach (var index in context.DestinationTable.Indexes)
             {
                 if (!index.Visible)
                     continue;
@@ -348,7 +348,7 @@ namespace GarbeNia
                 // one. The last match in ConstraintsIndexes order is the one kept.
                 if (foundInIndex)
                 {
-                    context.UniqueIndex = index;
+                    context.DestinationTable.PrimaryKeyIndex = index;
                     found = true;
                 }
             }
@@ -368,14 +368,18 @@ namespace GarbeNia
             }
         }
 
+        private static bool IsPrimaryMapping(ColumnMapping2 mapping) => mapping.IsPrimaryKey;
+
+        private static bool IsOutputMapping(ColumnMapping2 mapping) => mapping.Direction == ColumnMappingDirectionType.Output || mapping.Direction == ColumnMappingDirectionType.InputOutput;
+
         internal IEnumerable<ColumnMapping2> GetPrimaryMappings()
         {
-            return context.DefaultMappings.Where(IsPrimaryMapping);
+            return context.ColumnMappings.Where(IsPrimaryMapping);
         }
 
         internal IEnumerable<ColumnMapping2> GetOutputMappings()
         {
-            return context.DefaultMappings.Where(IsOutputMapping);
+            return context.ColumnMappings.Where(IsOutputMapping);
         }
 
         void ValidateTempBatchByTable()
@@ -403,7 +407,7 @@ namespace GarbeNia
 
         bool HasInternalTransaction()
         {
-            return InternalTransactionMode != InternalTransactionType.None;
+            return InternalTransaction != InternalTransactionType.None;
         }
 
         /// <summary>
@@ -411,7 +415,7 @@ namespace GarbeNia
         /// </summary>
         void ValidateTransactionExclusive()
         {
-            if (ExternalTransaction != null && InternalTransactionMode != InternalTransactionType.None)
+            if (Transaction != null && InternalTransaction != InternalTransactionType.None)
             {
                 throw new Exception("The Transaction must be exclusive. You cannot use an external transaction and set an InternalTransaction value.");
             }
@@ -421,7 +425,7 @@ namespace GarbeNia
         /// </summary>
         void ValidateExternalTransactionParallel()
         {
-            if (IsParallel && ExternalTransaction != null)
+            if (IsParallel && Transaction != null)
             {
                 throw new Exception("An external transaction cannot be used with parallel. Use an internal transaction instead.");
             }
@@ -431,7 +435,7 @@ namespace GarbeNia
         /// </summary>
         void ValidateByOperationParallel()
         {
-            if (IsParallel && InternalTransactionMode == InternalTransactionType.ByOperation)
+            if (IsParallel && InternalTransaction == InternalTransactionType.ByOperation)
             {
                 throw new Exception("The InternalTransaction value 'ByOperation' cannot be used with parallel.");
             }
@@ -442,9 +446,9 @@ namespace GarbeNia
             // The first list must contain at least one persisted context, because First throws on
             // an empty sequence. Only the first persisted name is compared against the second
             // list.
-            var tableName = temporaryTables1.Where(t => t.IsPersisted).First().Name;
+            var tableName = temporaryTables1.Where(t => t.IsPersisted).First().TemporaryTableName;
             
-            var all = temporaryTables2.Where(t => t.Name == tableName);
+            var all = temporaryTables2.Where(t => t.TemporaryTableName == tableName);
             
             // A persisted table name must not be shared with an operation that treats the same
             // name as non-persisted.
@@ -466,12 +470,12 @@ namespace GarbeNia
         /// </summary>
         internal void ValidateSourceMapped()
         {
-            if (ValidateSourceEnabled)
+            if (ValidateAllSourceMapped)
             {
                 bool valid = true;
                 var invalidSourceMapping = new List<string>();
-                var sourceMappings = GetTemporaryMappings();
-                var destinationColumns = context.Info.GetFilteredColumnInformation(this);
+                var sourceMappings = GetColumnNames();
+                var destinationColumns = context.DestinationTable.GetFilteredColumnInformation(this);
 
                 foreach (var sourceMapping in sourceMappings)
                 {
@@ -486,11 +490,11 @@ namespace GarbeNia
                     {
                         // The lookup follows the operation's column-name and case-sensitivity
                         // settings, so it matches the same way the mappings were built.
-                        var column = FindColumn(sourceMapping, context.UseColumnName, CaseSensitive2, false);
+                        var column = FindColumn(sourceMapping, context.DestinationCaseSensitive, CaseSensitive2, false);
 
                         // The column exists, but no mapping writes to it, so the member is still
                         // reported.
-                        if (context.Mappings.All(m => m.DestinationColumn != column))
+                        if (context.ColumnMappings.All(m => m.DestinationColumn != column))
                         {
                             valid = false;
                             invalidSourceMapping.Add(sourceMapping);
@@ -510,13 +514,13 @@ namespace GarbeNia
         /// </summary>
         void ValidateDestinationMapped()
         {
-            if (ValidateDestinationEnabled)
+            if (ValidateAllDestinationMapped)
             {
                 bool valid = true;
                 var missing = new List<string>();
-                foreach (var column in context.Info.Columns)
+                foreach (var column in context.DestinationTable.Columns)
                 {
-                    if (context.Mappings.All(m => m.DestinationColumn.Name != column.Name))
+                    if (context.ColumnMappings.All(m => m.DestinationColumn.Name != column.Name))
                     {
                         valid = false;
                         missing.Add(column.Name);

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
@@ -10,6 +11,72 @@ namespace GarbeNia;
 
 public partial class BulkOperation : IDisposable
 {
+    #region Constructors and actions
+
+    public BulkOperation()
+    {
+    }
+
+    public BulkOperation(DbConnection connection)
+    {
+        Connection = connection;
+    }
+
+    /// <summary>Deletes the rows of DataSource from the destination table.</summary>
+    public virtual void BulkDelete()
+    {
+        ActionType = BulkOperationActionType.Delete;
+        Execute();
+    }
+
+    /// <summary>Inserts the rows of DataSource into the destination table.</summary>
+    public virtual void BulkInsert()
+    {
+        ActionType = BulkOperationActionType.Insert;
+        Execute();
+    }
+
+    /// <summary>Sets DataSource, then inserts its rows.</summary>
+    public virtual void BulkInsert(object datasource)
+    {
+        DataSource = datasource;
+        BulkInsert();
+    }
+
+    /// <summary>Updates the rows of DataSource that exist and inserts the others.</summary>
+    public virtual void BulkMerge()
+    {
+        ActionType = BulkOperationActionType.Merge;
+        Execute();
+    }
+
+    /// <summary>Merges the rows of DataSource and deletes the destination rows it does not hold.</summary>
+    public virtual void BulkSynchronize()
+    {
+        ActionType = BulkOperationActionType.Synchronize;
+        Execute();
+    }
+
+    /// <summary>Updates the rows of DataSource in the destination table.</summary>
+    public virtual void BulkUpdate()
+    {
+        ActionType = BulkOperationActionType.Update;
+        Execute();
+    }
+
+    public void Dispose()
+    {
+        DataSource = null;
+    }
+
+    /// <summary>Marks the operation as a Single action, which works on one row.</summary>
+    public void SetSingle()
+    {
+        IsSingleAction = true;
+    }
+
+    #endregion
+
     #region Methods
 
     internal void Execute()
@@ -20,10 +87,10 @@ public partial class BulkOperation : IDisposable
 
         // ??= keeps an existing builder, so log text builds up across runs.
         if (NotificationsEnabled)
-            LogBuilder ??= new StringBuilder();
+            _internalExecutionPerformedStringBuilder ??= new StringBuilder();
 
         if (UseStopwatchForSqlExecutingTime)
-            SqlStopwatch ??= new Stopwatch();
+            _stopwatchForSqlExecutingTime ??= new Stopwatch();
 
         InitializeContext();
 
@@ -120,6 +187,10 @@ public partial class BulkOperation : IDisposable
                 ResolveByName();
         }
 
+        // Auto-mapped identity columns come back into the source (AutoMapOutputDirection).
+        if (AutoMapOutputDirection)
+            MarkFirstUnmappedColumn();
+
         // Rows need a key for matching here: mapped primary keys first, else an identity column,
         // and ThrowIfNoPrimaryKey runs after both.
         if (RequiresTemporaryTable())
@@ -133,28 +204,32 @@ public partial class BulkOperation : IDisposable
             ThrowIfNoPrimaryKey();
 
             // An early return skips column building, the writer and all callbacks.
-            if (ShouldContinueExecution() == false)
+            if (CanSkipEmptyRows())
                 return;
         }
 
         BuildMergeColumnList();
         BuildStagingColumns();
+        CollectIdentityInsertColumns();
+        ClassifyInputColumns();
+        BuildInsertColumns();
+        BuildDeleteColumns();
 
         // Zero means unset; for example, BatchSizeLimit 0 gives batches of 10000 rows.
-        context.BatchSize = BatchSizeLimit == 0 ? 10000 : BatchSizeLimit;
+        context.BatchSize = BatchSize == 0 ? 10000 : BatchSize;
 
         // Zero means unset. The fallback is the connection's ConnectionTimeout, or 15 seconds with
         // no connection; for example, a connection timeout of 30 gives 30.
-        context.Timeout = BatchTimeoutSeconds == 0
-            ? (Connection2 != null ? Connection2.ConnectionTimeout : 15)
-            : BatchTimeoutSeconds;
+        context.CommandTimeout = BatchTimeout == 0
+            ? (Connection != null ? Connection.ConnectionTimeout : 15)
+            : BatchTimeout;
 
         // This overrides both values above; in ADO.NET a command timeout of 0 waits without limit.
         if (NoTimeout)
-            context.Timeout = 0;
+            context.CommandTimeout = 0;
 
-        if (ExecutingCallback != null)
-            ExecutingCallback(this);
+        if (BulkOperationExecuting != null)
+            BulkOperationExecuting(this);
 
         var columns = BulkWriter.GetColumns();
         BulkWriter.SetColumns(columns);
@@ -169,16 +244,16 @@ public partial class BulkOperation : IDisposable
                 AuditEntries2.AddRange(AuditBag.ToList());
         }
 
-        if (ExecutedCallback != null)
+        if (BulkOperationExecuted != null)
             BulkOperationExecuted(this);
 
-        if (CompletedCallback != null)
-            CompletedCallback(this);
+        if (AfterOperationAction != null)
+            AfterOperationAction(this);
     }
 
     internal ProviderType DetectProvider()
     {
-        if (Connection2 == null)
+        if (Connection == null)
             throw new Exception("Yo oublie pas de set la connection seul truc utile pour check une connection xD");
 
         InitializeContext();
@@ -216,7 +291,7 @@ public partial class BulkOperation : IDisposable
     /// </summary>
     private bool CanSkipEmptyRows()
     {
-        return context.MemoryDataSource.Count == 0 &&
+        return context.Source.Count == 0 &&
                ActionType != BulkOperationActionType.Synchronize;
     }
 
@@ -226,7 +301,7 @@ public partial class BulkOperation : IDisposable
 
     private bool IsEnumerableObjectSource()
     {
-        return context.MemoryDataSource.DataReader && dataSourceValue is IEnumerable<object>;
+        return context.Source.IsStreaming2 && DataSource is IEnumerable<object>;
     }
 
     #endregion
@@ -235,7 +310,7 @@ public partial class BulkOperation : IDisposable
 
     private bool IsSourceFlagged()
     {
-        return context.MemoryDataSource.DataReader;
+        return context.Source.IsStreaming2;
     }
 
     #endregion
@@ -263,11 +338,11 @@ public partial class BulkOperation : IDisposable
         {
             // IEnumerable<DataRow> is tested first because, through covariance, it would also
             // match IEnumerable<object> and lose the DataRow handling.
-            if (dataSourceValue is IEnumerable<DataRow> ienumerableDataRow)
-                context.MemoryDataSource = AccessorIterator.FromDataRows(ienumerableDataRow.ToList());
+            if (DataSource is IEnumerable<DataRow> ienumerableDataRow)
+                context.Source = AccessorIterator.FromDataRows(ienumerableDataRow.ToList());
             else
-            if (dataSourceValue is IEnumerable<object> ienu)
-                context.MemoryDataSource = AccessorIterator.FromList<object>(ienu.ToList());
+            if (DataSource is IEnumerable<object> ienu)
+                context.Source = AccessorIterator.FromList<object>(ienu.ToList());
             else
                 throw new Exception("Unsupported DataSource Type. The DataSource cannot be converted to a Memory DataSource.");
 
@@ -290,7 +365,7 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            if (dataSourceValue is IDataReader dataReader)
+            if (DataSource is IDataReader dataReader)
             {
                 var table = new DataTable();
 
@@ -298,14 +373,14 @@ public partial class BulkOperation : IDisposable
                 // memory.
                 table.Load(dataReader);
 
-                context.MemoryDataSource = new DataTableReader(table);
+                context.Source = new DataTableReader(table);
             }
             else
-            if (dataSourceValue is IEnumerable<DataRow> ienumerableDataRow)
-                context.MemoryDataSource = AccessorIterator.FromDataRows(ienumerableDataRow.ToList());
+            if (DataSource is IEnumerable<DataRow> ienumerableDataRow)
+                context.Source = AccessorIterator.FromDataRows(ienumerableDataRow.ToList());
             else
-            if (dataSourceValue is IEnumerable ienu)
-                context.MemoryDataSource = AccessorIterator.FromList<object>(((IEnumerable<object>)ienu).ToList());
+            if (DataSource is IEnumerable ienu)
+                context.Source = AccessorIterator.FromList<object>(((IEnumerable<object>)ienu).ToList());
             else
                 throw new Exception("Unsupported DataSource Type. The DataSource cannot be converted to a Memory DataSource.");
 

@@ -12,6 +12,8 @@ namespace GarbeNia
     {
         private sealed partial class OnMergeUpdateInputNamesState
         {
+            public List<string> MergeUpdateInputNames;
+
             /// <summary>
             /// Hands the MergeUpdateInputNames reference to the operation. Nothing here copies or
             /// sorts the names or removes duplicates from them. A null list is assigned as is.
@@ -700,7 +702,7 @@ namespace GarbeNia
             internal void ApplyLog(BulkOperation i)
             {
                 // The log callback is stored and never invoked here. Null is assigned as is.
-                i.Log = Log;
+                i.ProgressHandler = Log;
             }
         }
 
@@ -712,7 +714,7 @@ namespace GarbeNia
             {
                 // The StringBuilder reference goes to the operation as is, and any text already in
                 // it is kept. UseLogDump is a separate flag with its own state.
-                i.LogDump = LogDump;
+                i._internalExecutionPerformedStringBuilder = LogDump;
             }
         }
 
@@ -722,7 +724,7 @@ namespace GarbeNia
 
             internal void ApplyUseLogDump(BulkOperation i)
             {
-                i.UseLogDump = UseLogDump;
+                i.NotificationsEnabled = UseLogDump;
             }
         }
 
@@ -954,7 +956,7 @@ namespace GarbeNia
             {
                 // Only the flag is copied. The parallel thresholds are applied by their own
                 // states.
-                i.UseParallel = UseParallel;
+                i.IsParallel = UseParallel;
             }
         }
 
@@ -1280,6 +1282,186 @@ namespace GarbeNia
             internal void ApplyIsCheckConstraintOnInsertDisabled(BulkOperation i)
             {
                 i.IsCheckConstraintOnInsertDisabled = IsCheckConstraintOnInsertDisabled;
+            }
+        }
+
+        private sealed class LambdaInputExpressionSetter
+        {
+            public LambdaExpression LambdaInputExpression2;
+
+            internal void ApplyLambdaInputExpression(BulkOperation i)
+            {
+                i.LambdaInputExpression = LambdaInputExpression2;
+            }
+        }
+
+        private sealed class LambdaInputOutputExpressionSetter
+        {
+            public LambdaExpression LambdaInputOutputExpression2;
+
+            internal void ApplyLambdaInputOutputExpression(BulkOperation i)
+            {
+                i.LambdaInputOutputExpression = LambdaInputOutputExpression2;
+            }
+        }
+
+        private sealed class LambdaOutputExpressionSetter
+        {
+            public LambdaExpression LambdaOutputExpression2;
+
+            internal void ApplyLambdaOutputExpression(BulkOperation i)
+            {
+                i.LambdaOutputExpression = LambdaOutputExpression2;
+            }
+        }
+
+        private sealed class LambdaPrimaryKeyExpressionSetter
+        {
+            public LambdaExpression LambdaPrimaryKeyExpression2;
+
+            internal void ApplyLambdaPrimaryKeyExpression(BulkOperation i)
+            {
+                i.LambdaPrimaryKeyExpression = LambdaPrimaryKeyExpression2;
+            }
+        }
+
+        private sealed class LambdaSynchronizeDeleteKeySubsetExpressionSetter
+        {
+            public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression2;
+
+            internal void ApplyLambdaSynchronizeDeleteKeySubsetExpression(BulkOperation i)
+            {
+                i.LambdaSynchronizeDeleteKeySubsetExpression = LambdaSynchronizeDeleteKeySubsetExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreColumnOutputExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreColumnOutputExpression2;
+
+            internal void ApplyLambdaIgnoreColumnOutputExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreColumnOutputExpression = LambdaIgnoreColumnOutputExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreOnInsertExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreOnInsertExpression2;
+
+            internal void ApplyLambdaIgnoreOnInsertExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreOnInsertExpression = LambdaIgnoreOnInsertExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreOnUpdateExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreOnUpdateExpression2;
+
+            internal void ApplyLambdaIgnoreOnUpdateExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreOnUpdateExpression = LambdaIgnoreOnUpdateExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreOnMergeInsertExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreOnMergeInsertExpression2;
+
+            internal void ApplyLambdaIgnoreOnMergeInsertExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreOnMergeInsertExpression = LambdaIgnoreOnMergeInsertExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreOnMergeUpdateExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreOnMergeUpdateExpression2;
+
+            internal void ApplyLambdaIgnoreOnMergeUpdateExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreOnMergeUpdateExpression = LambdaIgnoreOnMergeUpdateExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreOnSynchronizeInsertExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression2;
+
+            internal void ApplyLambdaIgnoreOnSynchronizeInsertExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreOnSynchronizeInsertExpression = LambdaIgnoreOnSynchronizeInsertExpression2;
+            }
+        }
+
+        private sealed class LambdaIgnoreOnSynchronizeUpdateExpressionSetter
+        {
+            public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression2;
+
+            internal void ApplyLambdaIgnoreOnSynchronizeUpdateExpression(BulkOperation i)
+            {
+                i.LambdaIgnoreOnSynchronizeUpdateExpression = LambdaIgnoreOnSynchronizeUpdateExpression2;
+            }
+        }
+
+        private sealed class LambdaMergeMatchedAndConditionExpressionSetter
+        {
+            public LambdaExpression LambdaMergeMatchedAndConditionExpression2;
+
+            internal void ApplyLambdaMergeMatchedAndConditionExpression(BulkOperation i)
+            {
+                i.LambdaMergeMatchedAndConditionExpression = LambdaMergeMatchedAndConditionExpression2;
+            }
+        }
+
+        private sealed class LambdaMergeMatchedAndOneNotConditionExpressionSetter
+        {
+            public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression2;
+
+            internal void ApplyLambdaMergeMatchedAndOneNotConditionExpression(BulkOperation i)
+            {
+                i.LambdaMergeMatchedAndOneNotConditionExpression = LambdaMergeMatchedAndOneNotConditionExpression2;
+            }
+        }
+
+        private sealed class LambdaUpdateMatchedAndConditionExpressionSetter
+        {
+            public LambdaExpression LambdaUpdateMatchedAndConditionExpression2;
+
+            internal void ApplyLambdaUpdateMatchedAndConditionExpression(BulkOperation i)
+            {
+                i.LambdaUpdateMatchedAndConditionExpression = LambdaUpdateMatchedAndConditionExpression2;
+            }
+        }
+
+        private sealed class LambdaUpdateMatchedAndOneNotConditionExpressionSetter
+        {
+            public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression2;
+
+            internal void ApplyLambdaUpdateMatchedAndOneNotConditionExpression(BulkOperation i)
+            {
+                i.LambdaUpdateMatchedAndOneNotConditionExpression = LambdaUpdateMatchedAndOneNotConditionExpression2;
+            }
+        }
+
+        private sealed class LambdaDeleteMatchedAndConditionExpressionSetter
+        {
+            public LambdaExpression LambdaDeleteMatchedAndConditionExpression2;
+
+            internal void ApplyLambdaDeleteMatchedAndConditionExpression(BulkOperation i)
+            {
+                i.LambdaDeleteMatchedAndConditionExpression = LambdaDeleteMatchedAndConditionExpression2;
+            }
+        }
+
+        private sealed class LambdaDeleteMatchedAndOneNotConditionExpressionSetter
+        {
+            public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression2;
+
+            internal void ApplyLambdaDeleteMatchedAndOneNotConditionExpression(BulkOperation i)
+            {
+                i.LambdaDeleteMatchedAndOneNotConditionExpression = LambdaDeleteMatchedAndOneNotConditionExpression2;
             }
         }
     }

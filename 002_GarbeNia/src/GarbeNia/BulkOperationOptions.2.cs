@@ -26,7 +26,7 @@ namespace GarbeNia
                 SynchronizeMatchedAndCondition = value;
                 // A null value is not filtered out. It is stored and queued like any other value,
                 // so the queued entry assigns null on the operation.
-                jpy.Add(operation => operation.LambdaSynchronizeMatchedAndConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaSynchronizeMatchedAndConditionExpression = value);
             }
         }
 
@@ -42,7 +42,7 @@ namespace GarbeNia
             set
             {
                 SynchronizeMatchedAndOneNotCondition = value;
-                jpy.Add(operation => operation.LambdaSynchronizeMatchedAndOneNotConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -58,7 +58,7 @@ namespace GarbeNia
             set
             {
                 IgnoreOnMergeMatchedAndCondition = value;
-                jpy.Add(operation => operation.LambdaIgnoreOnMergeMatchedAndConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaIgnoreOnMergeMatchedAndConditionExpression = value);
             }
         }
 
@@ -74,7 +74,7 @@ namespace GarbeNia
             set
             {
                 IgnoreOnMergeMatchedAndOneNotCondition = value;
-                jpy.Add(operation => operation.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -90,7 +90,7 @@ namespace GarbeNia
             set
             {
                 IgnoreOnDeleteMatchedAndCondition = value;
-                jpy.Add(operation => operation.LambdaIgnoreOnDeleteMatchedAndConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaIgnoreOnDeleteMatchedAndConditionExpression = value);
             }
         }
 
@@ -106,7 +106,7 @@ namespace GarbeNia
             set
             {
                 IgnoreOnDeleteMatchedAndOneNotCondition = value;
-                jpy.Add(operation => operation.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -122,7 +122,7 @@ namespace GarbeNia
             set
             {
                 IgnoreOnSynchronizeMatchedAndCondition = value;
-                jpy.Add(operation => operation.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value);
             }
         }
 
@@ -138,7 +138,7 @@ namespace GarbeNia
             set
             {
                 IgnoreOnSynchronizeMatchedAndOneNotCondition = value;
-                jpy.Add(operation => operation.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
 
@@ -159,7 +159,7 @@ namespace GarbeNia
             set
             {
                 CoalesceOnMergeUpdate = value;
-                jpy.Add(operation => operation.LambdaCoalesceOnMergeUpdateExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaCoalesceOnMergeUpdateExpression = value);
             }
         }
 
@@ -175,7 +175,7 @@ namespace GarbeNia
             set
             {
                 CoalesceDestinationOnMergeUpdate = value;
-                jpy.Add(operation => operation.LambdaCoalesceDestinationOnMergeUpdateExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaCoalesceDestinationOnMergeUpdateExpression = value);
             }
         }
 
@@ -191,7 +191,7 @@ namespace GarbeNia
             set
             {
                 CoalesceOnSynchronizeUpdate = value;
-                jpy.Add(operation => operation.LambdaCoalesceOnSynchronizeUpdateExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaCoalesceOnSynchronizeUpdateExpression = value);
             }
         }
 
@@ -207,7 +207,7 @@ namespace GarbeNia
             set
             {
                 CoalesceDestinationOnSynchronizeUpdate = value;
-                jpy.Add(operation => operation.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value);
             }
         }
 
@@ -223,7 +223,7 @@ namespace GarbeNia
             set
             {
                 CoalesceOnUpdate = value;
-                jpy.Add(operation => operation.LambdaCoalesceOnUpdateExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaCoalesceOnUpdateExpression = value);
             }
         }
 
@@ -239,7 +239,7 @@ namespace GarbeNia
             set
             {
                 CoalesceDestinationOnUpdate = value;
-                jpy.Add(operation => operation.LambdaCoalesceDestinationOnUpdateExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaCoalesceDestinationOnUpdateExpression = value);
             }
         }
 
@@ -259,7 +259,7 @@ namespace GarbeNia
             set
             {
                 OnMergeUpdateInput = value;
-                jpy.Add(operation => operation.LambdaOnMergeUpdateInputExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaOnMergeUpdateInputExpression = value);
             }
         }
 
@@ -275,7 +275,7 @@ namespace GarbeNia
             set
             {
                 OnMergeInsertInput = value;
-                jpy.Add(operation => operation.LambdaOnMergeInsertInputExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaOnMergeInsertInputExpression = value);
             }
         }
 
@@ -295,7 +295,7 @@ namespace GarbeNia
             set
             {
                 ColumnStagingTableFormula = value;
-                jpy.Add(operation => operation.LambdaColumnStagingTableFormulaExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaColumnStagingTableFormulaExpression = value);
             }
         }
 
@@ -315,7 +315,7 @@ namespace GarbeNia
             set
             {
                 OnSynchronizeUpdateInput = value;
-                jpy.Add(operation => operation.LambdaOnSynchronizeUpdateInputExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaOnSynchronizeUpdateInputExpression = value);
             }
         }
 
@@ -331,7 +331,7 @@ namespace GarbeNia
             set
             {
                 OnSynchronizeInsertInput = value;
-                jpy.Add(operation => operation.LambdaOnSynchronizeInsertInputExpression = value);
+                BulkOperationActions.Add(operation => operation.LambdaOnSynchronizeInsertInputExpression = value);
             }
         }
 
@@ -358,7 +358,7 @@ namespace GarbeNia
                 // assignment to ColumnInput therefore does not change what this entry applies.
                 // Every set adds one more entry, so setting the property twice queues two
                 // assignments.
-                jpy.Add(operation => operation.ColumnInputExpression = value);
+                BulkOperationActions.Add(operation => operation.ColumnInputExpression = value);
             }
         }
 
@@ -376,7 +376,7 @@ namespace GarbeNia
             set
             {
                 ColumnInputOutput = value;
-                jpy.Add(operation => operation.ColumnInputOutputExpression = value);
+                BulkOperationActions.Add(operation => operation.ColumnInputOutputExpression = value);
             }
         }
 
@@ -394,7 +394,7 @@ namespace GarbeNia
             set
             {
                 ColumnOutput = value;
-                jpy.Add(operation => operation.ColumnOutputExpression = value);
+                BulkOperationActions.Add(operation => operation.ColumnOutputExpression = value);
             }
         }
 

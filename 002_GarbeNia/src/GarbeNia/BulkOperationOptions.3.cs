@@ -5,6 +5,28 @@ namespace GarbeNia
 {
     public partial class BulkOperationOptions : System.IDisposable
     {
+        internal List<string> columnInputNameList;
+        internal List<string> columnInputOutputNameList;
+        internal List<string> columnOutputNameList;
+        internal List<string> deleteKeySubsetNameList;
+        internal List<string> deleteMatchedConditionNameList;
+        internal List<string> deleteMatchedOneNotNameList;
+        internal List<string> ignoreInsertNameList;
+        internal List<string> ignoreMergeInsertNameList;
+        internal List<string> ignoreMergeUpdateNameList;
+        internal List<string> ignoreSyncInsertNameList;
+        internal List<string> ignoreSyncUpdateNameList;
+        internal List<string> ignoreUpdateNameList;
+        internal Func<string, string> matchNameFactoryDelegate;
+        internal List<string> mergeMatchedConditionNameList;
+        internal List<string> mergeMatchedOneNotNameList;
+        internal List<string> primaryKeyNameList;
+        internal bool smartMatching;
+        internal List<string> synchronizeMatchedConditionNameList;
+        internal bool underscoreMatching;
+        internal List<string> updateMatchedConditionNameList;
+        internal List<string> updateMatchedOneNotNameList;
+
         /// <summary>
         /// Each setter stores the value and also queues an action on jpy that applies it to the
         /// operation later. Setting a property twice queues two actions, and the one queued last
@@ -19,20 +41,13 @@ namespace GarbeNia
                 // call, even if the property is set again before the actions run.
                 var resolution = value;
                 defaultValueResolution = resolution;
-                // The resolution is written to the operation's qpx, not to its match rule M, so
-                // the order relative to the match-rule setters does not matter here.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).qpx.bkp = resolution;
+                    ((BulkOperation)op).DefaultValueResolution = resolution;
                 });
             }
         }
 
-        /// <summary>
-        /// Setting this replaces M with a new MatchRule. Only kqi through kql are refilled from
-        /// qpx, so list values queued earlier into kqm through kqz do not survive. Set those lists
-        /// after this property.
-        /// </summary>
         public bool MatchNamesWithUnderscores
         {
             get => underscoreMatching;
@@ -40,28 +55,13 @@ namespace GarbeNia
             {
                 var matchWithUnderscores = value;
                 underscoreMatching = matchWithUnderscores;
-                // qpx.bkc decides which flag carries the setting. With true, exactly one of kqg
-                // and kqh is true; with false, both are false.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).M = new MatchRule()
-                    {
-                        kqg = !((BulkOperation)op).qpx.bkc && matchWithUnderscores,
-                        kqh = ((BulkOperation)op).qpx.bkc && matchWithUnderscores,
-                        kqi = ((BulkOperation)op).qpx.bkv,
-                        kqj = ((BulkOperation)op).qpx.bku,
-                        kqk = ((BulkOperation)op).qpx.bkw,
-                        kql = ((BulkOperation)op).qpx.bkx
-                    };
+                    ((BulkOperation)op).MatchNamesWithUnderscores = matchWithUnderscores;
                 });
             }
         }
 
-        /// <summary>
-        /// Like the other name-matching setters, this replaces M as a whole. It also leaves kqg and
-        /// kqh at their defaults, so a factory queued after MatchNamesWithUnderscores drops that
-        /// setting.
-        /// </summary>
         public Func<string, string> MatchNameFactory
         {
             get => matchNameFactoryDelegate;
@@ -69,26 +69,13 @@ namespace GarbeNia
             {
                 var nameFactory = value;
                 matchNameFactoryDelegate = nameFactory;
-                // The delegate is stored as given. A null value is passed on to kqf unchanged.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).M = new MatchRule()
-                    {
-                        kqf = nameFactory,
-                        kqi = ((BulkOperation)op).qpx.bkv,
-                        kqj = ((BulkOperation)op).qpx.bku,
-                        kqk = ((BulkOperation)op).qpx.bkw,
-                        kql = ((BulkOperation)op).qpx.bkx
-                    };
+                    ((BulkOperation)op).MatchNameFactory = nameFactory;
                 });
             }
         }
 
-        /// <summary>
-        /// The flag is inverted here. true clears both kqg and kqh, and false sets whichever one
-        /// qpx.bkc selects. Like the other two, it replaces M and drops list values queued before
-        /// it.
-        /// </summary>
         public bool UseSmartMatchNames
         {
             get => smartMatching;
@@ -96,17 +83,9 @@ namespace GarbeNia
             {
                 var smartMatch = value;
                 smartMatching = smartMatch;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    ((BulkOperation)op).M = new MatchRule()
-                    {
-                        kqg = !((BulkOperation)op).qpx.bkc && !smartMatch,
-                        kqh = ((BulkOperation)op).qpx.bkc && !smartMatch,
-                        kqi = ((BulkOperation)op).qpx.bkv,
-                        kqj = ((BulkOperation)op).qpx.bku,
-                        kqk = ((BulkOperation)op).qpx.bkw,
-                        kql = ((BulkOperation)op).qpx.bkx
-                    };
+                    ((BulkOperation)op).UseSmartMatchNames = smartMatch;
                 });
             }
         }
@@ -122,20 +101,14 @@ namespace GarbeNia
         /// </summary>
         public List<string> ColumnInputNames
         {
-            // The list instance is stored and handed to the rule by reference, not copied. Changes
-            // made to it after setting are seen by both.
             get => columnInputNameList;
             set
             {
                 var names = value;
                 columnInputNameList = names;
-                // M is read, changed and assigned back, so the change persists whether MatchRule
-                // is a class or a value type. Every other field of the current rule is kept.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqi = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).ColumnInputNames = names;
                 });
             }
         }
@@ -150,13 +123,9 @@ namespace GarbeNia
             {
                 var names = value;
                 columnInputOutputNameList = names;
-                // This follows the same read-modify-write pattern. It only touches kqj, so it must
-                // run after any setter that replaces M, or it is lost.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqj = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).ColumnInputOutputNames = names;
                 });
             }
         }
@@ -171,13 +140,9 @@ namespace GarbeNia
             {
                 var names = value;
                 columnOutputNameList = names;
-                // This writes kqk. A null list is stored as null; nothing here replaces it with an
-                // empty list.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqk = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).ColumnOutputNames = names;
                 });
             }
         }
@@ -189,13 +154,9 @@ namespace GarbeNia
             {
                 var names = value;
                 primaryKeyNameList = names;
-                // This writes kql, which the name-matching setters refill from qpx.bkx when they
-                // rebuild M. A value set here before them is therefore overwritten.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kql = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).ColumnPrimaryKeyNames = names;
                 });
             }
         }
@@ -207,13 +168,9 @@ namespace GarbeNia
             {
                 var names = value;
                 deleteKeySubsetNameList = names;
-                // This writes kqm, which no other setter refills, so it survives only if queued
-                // after the last rebuild of M.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqm = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).ColumnSynchronizeDeleteKeySubsetNames = names;
                 });
             }
         }
@@ -225,13 +182,9 @@ namespace GarbeNia
             {
                 var names = value;
                 ignoreMergeInsertNameList = names;
-                // kqn through kqs hold the skip lists for merge, synchronize, and plain insert and
-                // update. Each setter touches only its own field.
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqn = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).IgnoreOnMergeInsertNames = names;
                 });
             }
         }
@@ -243,11 +196,9 @@ namespace GarbeNia
             {
                 var names = value;
                 ignoreMergeUpdateNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqo = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).IgnoreOnMergeUpdateNames = names;
                 });
             }
         }
@@ -259,11 +210,9 @@ namespace GarbeNia
             {
                 var names = value;
                 ignoreSyncInsertNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqp = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).IgnoreOnSynchronizeInsertNames = names;
                 });
             }
         }
@@ -275,11 +224,9 @@ namespace GarbeNia
             {
                 var names = value;
                 ignoreSyncUpdateNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqq = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).IgnoreOnSynchronizeUpdateNames = names;
                 });
             }
         }
@@ -291,11 +238,9 @@ namespace GarbeNia
             {
                 var names = value;
                 ignoreInsertNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqr = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).IgnoreOnInsertNames = names;
                 });
             }
         }
@@ -307,11 +252,9 @@ namespace GarbeNia
             {
                 var names = value;
                 ignoreUpdateNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqs = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).IgnoreOnUpdateNames = names;
                 });
             }
         }
@@ -326,11 +269,9 @@ namespace GarbeNia
             {
                 var names = value;
                 mergeMatchedConditionNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqt = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).MergeMatchedAndConditionNames = names;
                 });
             }
         }
@@ -345,11 +286,9 @@ namespace GarbeNia
             {
                 var names = value;
                 mergeMatchedOneNotNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqu = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).MergeMatchedAndOneNotConditionNames = names;
                 });
             }
         }
@@ -364,11 +303,9 @@ namespace GarbeNia
             {
                 var names = value;
                 updateMatchedConditionNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqv = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).UpdateMatchedAndConditionNames = names;
                 });
             }
         }
@@ -383,11 +320,9 @@ namespace GarbeNia
             {
                 var names = value;
                 updateMatchedOneNotNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqw = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).UpdateMatchedAndOneNotConditionNames = names;
                 });
             }
         }
@@ -402,11 +337,9 @@ namespace GarbeNia
             {
                 var names = value;
                 deleteMatchedConditionNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqx = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).DeleteMatchedAndConditionNames = names;
                 });
             }
         }
@@ -421,11 +354,9 @@ namespace GarbeNia
             {
                 var names = value;
                 deleteMatchedOneNotNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqy = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).DeleteMatchedAndOneNotConditionNames = names;
                 });
             }
         }
@@ -438,15 +369,11 @@ namespace GarbeNia
             get => synchronizeMatchedConditionNameList;
             set
             {
-                // This writes kqz, the last list field. Like every list setter, it keeps the rest
-                // of the current rule.
                 var names = value;
                 synchronizeMatchedConditionNameList = names;
-                jpy.Add(op =>
+                BulkOperationActions.Add(op =>
                 {
-                    var rule = ((BulkOperation)op).M;
-                    rule.kqz = names;
-                    ((BulkOperation)op).M = rule;
+                    ((BulkOperation)op).SynchronizeMatchedAndConditionNames = names;
                 });
             }
         }

@@ -63,7 +63,7 @@ namespace GarbeNia
                 // later one wins. The list reference is captured, not copied. Items added to or
                 // removed from the same list after assignment are therefore visible to the
                 // operation when the action runs.
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     // A null value is forwarded as null, not as an empty list. Assigning null
                     // after an earlier list queues a second action that sets the operation's value
@@ -81,7 +81,7 @@ namespace GarbeNia
                 this.ignoreOnMergeMatchedAndConditionNames = value;
                 // The same queue pattern applies here. Every set adds another action, even when
                 // the value is unchanged.
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnMergeMatchedAndConditionNames = value;
                 });
@@ -94,7 +94,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnMergeMatchedAndOneNotConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnMergeMatchedAndOneNotConditionNames = value;
                 });
@@ -107,7 +107,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnDeleteMatchedAndConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnDeleteMatchedAndConditionNames = value;
                 });
@@ -120,7 +120,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnDeleteMatchedAndOneNotConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnDeleteMatchedAndOneNotConditionNames = value;
                 });
@@ -133,7 +133,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnUpdateMatchedAndConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnUpdateMatchedAndConditionNames = value;
                 });
@@ -146,7 +146,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnUpdateMatchedAndOneNotConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnUpdateMatchedAndOneNotConditionNames = value;
                 });
@@ -159,7 +159,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnSynchronizeMatchedAndConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnSynchronizeMatchedAndConditionNames = value;
                 });
@@ -172,7 +172,7 @@ namespace GarbeNia
             set
             {
                 this.ignoreOnSynchronizeMatchedAndOneNotConditionNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = value;
                 });
@@ -187,7 +187,7 @@ namespace GarbeNia
                 // The field and the queued action always receive the same reference. Mutating the
                 // list later affects both the getter result and the value handed to the operation.
                 this.coalesceOnMergeUpdateNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CoalesceOnMergeUpdateNames = value;
                 });
@@ -202,7 +202,7 @@ namespace GarbeNia
                 // This is paired with CoalesceOnMergeUpdateNames but set independently. Each one
                 // queues its own action, and neither clears the other.
                 this.coalesceDestinationOnMergeUpdateNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CoalesceDestinationOnMergeUpdateNames = value;
                 });
@@ -215,7 +215,7 @@ namespace GarbeNia
             set
             {
                 this.coalesceOnSynchronizeUpdateNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CoalesceOnSynchronizeUpdateNames = value;
                 });
@@ -228,7 +228,7 @@ namespace GarbeNia
             set
             {
                 this.coalesceDestinationOnSynchronizeUpdateNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CoalesceDestinationOnSynchronizeUpdateNames = value;
                 });
@@ -241,7 +241,7 @@ namespace GarbeNia
             set
             {
                 this.coalesceOnUpdateNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CoalesceOnUpdateNames = value;
                 });
@@ -256,7 +256,7 @@ namespace GarbeNia
                 // Assigning this does not touch CoalesceOnUpdateNames. Both lists can be set at
                 // once and are forwarded separately.
                 this.coalesceDestinationOnUpdateNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CoalesceDestinationOnUpdateNames = value;
                 });
@@ -271,7 +271,7 @@ namespace GarbeNia
                 // The update and insert input lists for merge are separate properties. Setting one
                 // leaves the other at whatever was last assigned, or null.
                 this.onMergeUpdateInputNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.OnMergeUpdateInputNames = value;
                 });
@@ -284,7 +284,7 @@ namespace GarbeNia
             set
             {
                 this.onMergeInsertInputNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.OnMergeInsertInputNames = value;
                 });
@@ -299,7 +299,7 @@ namespace GarbeNia
                 // This mirrors OnMergeUpdateInputNames for synchronize. The two are forwarded
                 // independently, so setting one does not carry over to the other.
                 this.onSynchronizeUpdateInputNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.OnSynchronizeUpdateInputNames = value;
                 });
@@ -312,7 +312,7 @@ namespace GarbeNia
             set
             {
                 this.onSynchronizeInsertInputNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.OnSynchronizeInsertInputNames = value;
                 });
@@ -327,7 +327,7 @@ namespace GarbeNia
                 // The list is forwarded exactly as given, with no check that the names exist or
                 // are unique. Duplicates or unknown names reach the operation unchanged.
                 this.columnStagingTableFormulaNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.ColumnStagingTableFormulaNames = value;
                 });
@@ -342,7 +342,7 @@ namespace GarbeNia
                 // As with the other lists, a later assignment queues a further action instead of
                 // merging with the earlier list.
                 this.ignoreColumnOutputNames = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.IgnoreColumnOutputNames = value;
                 });
@@ -357,7 +357,7 @@ namespace GarbeNia
                 // The value is captured per assignment. Toggling true then false queues both
                 // actions, and if they run in queue order the operation ends with false.
                 this.commandParameterAddRowIndex = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CommandParameterAddRowIndex = value;
                 });
@@ -372,7 +372,7 @@ namespace GarbeNia
                 // The prefix is captured as given, whether null or not, and is applied on replay.
                 // Changing it later queues an additional action.
                 this.commandParameterPrefix = value;
-                this.bulkOperationActions.Add(bulkOperation =>
+                this.BulkOperationActions.Add(bulkOperation =>
                 {
                     bulkOperation.CommandParameterPrefix = value;
                 });

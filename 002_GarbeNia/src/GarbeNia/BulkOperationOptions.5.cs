@@ -9,6 +9,30 @@ namespace GarbeNia
     /// </summary>
     public partial class BulkOperationOptions : IDisposable
     {
+        internal Action<BulkOperation> bulkOperationExecuted;
+        internal Action<BulkOperation> bulkOperationExecuting;
+        internal Dictionary<string, string> columnMappings;
+        internal string commandParameterSuffix;
+        internal DbConnection connection;
+        internal Func<DbConnection> connectionFactory;
+        internal string connectionName;
+        internal string connectionString;
+        internal object dataSource;
+        internal bool debugMode;
+        internal Action<BulkOperation> deleteFromQueryExecuted;
+        internal string destinationSchemaName;
+        internal string destinationTableName;
+        internal bool disableColumnPrimaryKeyAutoInput;
+        internal bool disableDotCheckForEscapeTableName;
+        internal ErrorModeType errorMode;
+        internal List<BulkOperationError> errors;
+        internal bool forceRowsAffectedValidation;
+        internal bool includeGraph;
+        internal Action<BulkOperation> includeGraphOperationBuilder;
+        internal bool skipValidation;
+        internal bool useCompile;
+        internal bool useLegacyBatchOperation;
+
         /// <summary>
         /// Gets or sets the SQL Command parameter suffix.
         /// </summary>
@@ -24,7 +48,7 @@ namespace GarbeNia
                 // Every setter queues a step before storing the field, so replaying the queue on a
                 // bulk operation gives it the same value; each assignment adds a step, so setting
                 // this twice queues two steps and the last one replayed wins.
-                jpy.Add(option => option.CommandParameterSuffix = value);
+                BulkOperationActions.Add(option => option.CommandParameterSuffix = value);
                 this.commandParameterSuffix = value;
             }
         }
@@ -40,7 +64,7 @@ namespace GarbeNia
             }
             set
             {
-                jpy.Add(option => option.UseCompile = value);
+                BulkOperationActions.Add(option => option.UseCompile = value);
                 this.useCompile = value;
             }
         }
@@ -58,7 +82,7 @@ namespace GarbeNia
             {
                 // The captured connection is the same instance handed to the operation when the
                 // queue is replayed; no copy of the connection is made here.
-                jpy.Add(option => option.Connection = value);
+                BulkOperationActions.Add(option => option.Connection = value);
                 this.connection = value;
             }
         }
@@ -76,7 +100,7 @@ namespace GarbeNia
             {
                 // The factory delegate is queued as given and is not invoked at assignment time,
                 // so no connection is created by setting it.
-                jpy.Add(option => option.ConnectionFactory = value);
+                BulkOperationActions.Add(option => option.ConnectionFactory = value);
                 this.connectionFactory = value;
             }
         }
@@ -93,7 +117,7 @@ namespace GarbeNia
             }
             set
             {
-                jpy.Add(option => option.ConnectionName = value);
+                BulkOperationActions.Add(option => option.ConnectionName = value);
                 this.connectionName = value;
             }
         }
@@ -110,7 +134,7 @@ namespace GarbeNia
             }
             set
             {
-                jpy.Add(option => option.ConnectionString = value);
+                BulkOperationActions.Add(option => option.ConnectionString = value);
                 this.connectionString = value;
             }
         }
@@ -127,7 +151,7 @@ namespace GarbeNia
             get { return customProvider ?? BulkOperationManager.CustomProvider; }
             set
             {
-                jpy.Add(option => option.CustomProvider = value);
+                BulkOperationActions.Add(option => option.CustomProvider = value);
                 this.customProvider = value;
             }
         }
@@ -146,7 +170,7 @@ namespace GarbeNia
             {
                 // The step captures the object reference, not a snapshot, so changes made to the
                 // data source after this assignment are what the replayed operation sees.
-                jpy.Add(option => option.DataSource = value);
+                BulkOperationActions.Add(option => option.DataSource = value);
                 this.dataSource = value;
             }
         }
@@ -162,7 +186,7 @@ namespace GarbeNia
             {
                 // The public name Debug1 stores into the field debugMode, so both names refer to
                 // the same setting.
-                jpy.Add(option => option.Debug1 = value);
+                BulkOperationActions.Add(option => option.Debug1 = value);
                 debugMode = value;
             }
         }
@@ -176,7 +200,7 @@ namespace GarbeNia
             get { return destinationTableName; }
             set
             {
-                jpy.Add(option => option.DestinationTableName = value);
+                BulkOperationActions.Add(option => option.DestinationTableName = value);
                 // Null and empty names are queued and stored unchecked, so a null table name
                 // reaches the operation unchanged.
                 this.destinationTableName = value;
@@ -195,7 +219,7 @@ namespace GarbeNia
             }
             set
             {
-                jpy.Add(option => option.DestinationSchemaName = value);
+                BulkOperationActions.Add(option => option.DestinationSchemaName = value);
                 // A null schema name is queued and stored the same way as any other value.
                 destinationSchemaName = value;
             }
@@ -212,7 +236,7 @@ namespace GarbeNia
             get { return includeGraph; }
             set
             {
-                jpy.Add(option => option.IncludeGraph = value);
+                BulkOperationActions.Add(option => option.IncludeGraph = value);
                 this.includeGraph = value;
             }
         }
@@ -229,7 +253,7 @@ namespace GarbeNia
             set
             {
                 // The builder delegate is replayed as given; queuing it does not run it.
-                jpy.Add(option => option.IncludeGraphOperationBuilder = value);
+                BulkOperationActions.Add(option => option.IncludeGraphOperationBuilder = value);
                 this.includeGraphOperationBuilder = value;
             }
         }
@@ -255,7 +279,7 @@ namespace GarbeNia
             get { return useLegacyBatchOperation; }
             set
             {
-                jpy.Add(option => option.UseLegacyBatchOperation = value);
+                BulkOperationActions.Add(option => option.UseLegacyBatchOperation = value);
                 this.useLegacyBatchOperation = value;
             }
         }
@@ -268,7 +292,7 @@ namespace GarbeNia
             get { return autoMapOutputDirection; }
             set
             {
-                jpy.Add(option => option.AutoMapOutputDirection = value);
+                BulkOperationActions.Add(option => option.AutoMapOutputDirection = value);
                 this.autoMapOutputDirection = value;
             }
         }
@@ -281,7 +305,7 @@ namespace GarbeNia
             get { return disableColumnPrimaryKeyAutoInput; }
             set
             {
-                jpy.Add(option => option.DisableColumnPrimaryKeyAutoInput = value);
+                BulkOperationActions.Add(option => option.DisableColumnPrimaryKeyAutoInput = value);
                 this.disableColumnPrimaryKeyAutoInput = value;
             }
         }
@@ -294,7 +318,7 @@ namespace GarbeNia
             get { return disableDotCheckForEscapeTableName; }
             set
             {
-                jpy.Add(option => option.DisableDotCheckForEscapeTableName = value);
+                BulkOperationActions.Add(option => option.DisableDotCheckForEscapeTableName = value);
                 this.disableDotCheckForEscapeTableName = value;
             }
         }
@@ -309,7 +333,7 @@ namespace GarbeNia
             {
                 // The error mode is queued like the other settings, so the replayed operation
                 // starts with the same mode set here.
-                jpy.Add(option => option.ErrorMode = value);
+                BulkOperationActions.Add(option => option.ErrorMode = value);
                 this.errorMode = value;
             }
         }
@@ -328,7 +352,7 @@ namespace GarbeNia
                 errors = value;
                 // The step captures the list reference itself, so the target operation and these
                 // options end up sharing one Errors list rather than separate copies.
-                jpy.Add(option => option.Errors = value);
+                BulkOperationActions.Add(option => option.Errors = value);
             }
         }
 
@@ -343,7 +367,7 @@ namespace GarbeNia
                 // Both callbacks are stored as single delegates, so assigning one replaces the
                 // earlier handler rather than adding to it, and the replay repeats that
                 // replacement.
-                jpy.Add(option => option.BulkOperationExecuted = value);
+                BulkOperationActions.Add(option => option.BulkOperationExecuted = value);
                 this.bulkOperationExecuted = value;
             }
         }
@@ -356,7 +380,7 @@ namespace GarbeNia
             get { return bulkOperationExecuting; }
             set
             {
-                jpy.Add(option => option.BulkOperationExecuting = value);
+                BulkOperationActions.Add(option => option.BulkOperationExecuting = value);
                 this.bulkOperationExecuting = value;
             }
         }
@@ -369,7 +393,7 @@ namespace GarbeNia
             get { return deleteFromQueryExecuted; }
             set
             {
-                jpy.Add(option => option.DeleteFromQueryExecuted = value);
+                BulkOperationActions.Add(option => option.DeleteFromQueryExecuted = value);
                 this.deleteFromQueryExecuted = value;
             }
         }
@@ -382,7 +406,7 @@ namespace GarbeNia
             get { return forceRowsAffectedValidation; }
             set
             {
-                jpy.Add(option => option.ForceRowsAffectedValidation = value);
+                BulkOperationActions.Add(option => option.ForceRowsAffectedValidation = value);
                 this.forceRowsAffectedValidation = value;
             }
         }

@@ -54,7 +54,7 @@ namespace GarbeNia
                 // The lambda captures this assignment's value, not the field, so a later set or a
                 // direct write to the field leaves this entry unchanged. Every assignment adds a
                 // new entry, even a repeated value or null.
-                jpy.Add(x => x.MergeStagingTableFilterFormula = value);
+                BulkOperationActions.Add(x => x.MergeStagingTableFilterFormula = value);
             }
         }
 
@@ -68,7 +68,7 @@ namespace GarbeNia
             set
             {
                 insertStagingFilter = value;
-                jpy.Add(x => x.InsertStagingTableFilterFormula = value);
+                BulkOperationActions.Add(x => x.InsertStagingTableFilterFormula = value);
             }
         }
 
@@ -82,7 +82,7 @@ namespace GarbeNia
             set
             {
                 updateStagingFilter = value;
-                jpy.Add(x => x.UpdateStagingTableFilterFormula = value);
+                BulkOperationActions.Add(x => x.UpdateStagingTableFilterFormula = value);
             }
         }
 
@@ -96,7 +96,7 @@ namespace GarbeNia
             set
             {
                 deleteStagingFilter = value;
-                jpy.Add(x => x.DeleteStagingTableFilterFormula = value);
+                BulkOperationActions.Add(x => x.DeleteStagingTableFilterFormula = value);
             }
         }
 
@@ -111,7 +111,7 @@ namespace GarbeNia
             set
             {
                 synchronizeDeleteDestinationFilter = value;
-                jpy.Add(x => x.SynchronizeDeleteDestinationTableFilterFormula = value);
+                BulkOperationActions.Add(x => x.SynchronizeDeleteDestinationTableFilterFormula = value);
             }
         }
 
@@ -125,7 +125,7 @@ namespace GarbeNia
             set
             {
                 synchronizeSoftDeleteFilter = value;
-                jpy.Add(x => x.SynchronizeSoftDeleteFormula = value);
+                BulkOperationActions.Add(x => x.SynchronizeSoftDeleteFormula = value);
             }
         }
 
@@ -140,7 +140,7 @@ namespace GarbeNia
             set
             {
                 insertNotMatchedFilter = value;
-                jpy.Add(x => x.InsertNotMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.InsertNotMatchedAndFormula = value);
             }
         }
 
@@ -153,7 +153,7 @@ namespace GarbeNia
             set
             {
                 mergeNotMatchedFilter = value;
-                jpy.Add(x => x.MergeNotMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.MergeNotMatchedAndFormula = value);
             }
         }
 
@@ -166,7 +166,7 @@ namespace GarbeNia
             set
             {
                 synchronizeNotMatchedFilter = value;
-                jpy.Add(x => x.SynchronizeNotMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.SynchronizeNotMatchedAndFormula = value);
             }
         }
 
@@ -179,7 +179,7 @@ namespace GarbeNia
             set
             {
                 mergeMatchedFilter = value;
-                jpy.Add(x => x.MergeMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.MergeMatchedAndFormula = value);
             }
         }
 
@@ -192,7 +192,7 @@ namespace GarbeNia
             set
             {
                 synchronizeMatchedFilter = value;
-                jpy.Add(x => x.SynchronizeMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.SynchronizeMatchedAndFormula = value);
             }
         }
 
@@ -205,7 +205,7 @@ namespace GarbeNia
             set
             {
                 updateMatchedFilter = value;
-                jpy.Add(x => x.UpdateMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.UpdateMatchedAndFormula = value);
             }
         }
 
@@ -218,7 +218,7 @@ namespace GarbeNia
             set
             {
                 deleteMatchedFilter = value;
-                jpy.Add(x => x.DeleteMatchedAndFormula = value);
+                BulkOperationActions.Add(x => x.DeleteMatchedAndFormula = value);
             }
         }
 
@@ -233,7 +233,7 @@ namespace GarbeNia
             set
             {
                 updatePrimaryKeyFilter = value;
-                jpy.Add(x => x.UpdatePrimaryKeyAndFormula = value);
+                BulkOperationActions.Add(x => x.UpdatePrimaryKeyAndFormula = value);
             }
         }
 
@@ -246,7 +246,7 @@ namespace GarbeNia
             set
             {
                 mergePrimaryKeyFilter = value;
-                jpy.Add(x => x.MergePrimaryKeyAndFormula = value);
+                BulkOperationActions.Add(x => x.MergePrimaryKeyAndFormula = value);
             }
         }
 
@@ -259,7 +259,7 @@ namespace GarbeNia
             set
             {
                 insertPrimaryKeyFilter = value;
-                jpy.Add(x => x.InsertPrimaryKeyAndFormula = value);
+                BulkOperationActions.Add(x => x.InsertPrimaryKeyAndFormula = value);
             }
         }
 
@@ -272,7 +272,7 @@ namespace GarbeNia
             set
             {
                 deletePrimaryKeyFilter = value;
-                jpy.Add(x => x.DeletePrimaryKeyAndFormula = value);
+                BulkOperationActions.Add(x => x.DeletePrimaryKeyAndFormula = value);
             }
         }
 
@@ -287,7 +287,7 @@ namespace GarbeNia
             set
             {
                 synchronizePrimaryKeyDeleteFilter = value;
-                jpy.Add(x => x.SynchronizePrimaryKeyAndFormulaDelete = value);
+                BulkOperationActions.Add(x => x.SynchronizePrimaryKeyAndFormulaDelete = value);
             }
         }
 
@@ -300,7 +300,7 @@ namespace GarbeNia
             set
             {
                 synchronizePrimaryKeyMergeFilter = value;
-                jpy.Add(x => x.SynchronizePrimaryKeyAndFormulaMerge = value);
+                BulkOperationActions.Add(x => x.SynchronizePrimaryKeyAndFormulaMerge = value);
             }
         }
 
@@ -316,7 +316,7 @@ namespace GarbeNia
             set
             {
                 columnSynchronizeDeleteKeySubsetFilter = value;
-                jpy.Add(x => x.ColumnSynchronizeDeleteKeySubsetFormula = value);
+                BulkOperationActions.Add(x => x.ColumnSynchronizeDeleteKeySubsetFormula = value);
             }
         }
 
@@ -331,7 +331,7 @@ namespace GarbeNia
             set
             {
                 useStopwatch = value;
-                jpy.Add(x => x.UseStopwatchForSqlExecutingTime = value);
+                BulkOperationActions.Add(x => x.UseStopwatchForSqlExecutingTime = value);
             }
         }
 
@@ -347,7 +347,7 @@ namespace GarbeNia
             set
             {
                 sqlStopwatch = value;
-                jpy.Add(x => x.StopwatchForSqlExecutingTime = value);
+                BulkOperationActions.Add(x => x.StopwatchForSqlExecutingTime = value);
             }
         }
 
@@ -362,7 +362,7 @@ namespace GarbeNia
             set
             {
                 logAction = value;
-                jpy.Add(x => x.Log = value);
+                BulkOperationActions.Add(x => x.ProgressHandler = value);
             }
         }
     }

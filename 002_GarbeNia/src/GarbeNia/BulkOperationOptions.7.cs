@@ -5,6 +5,29 @@ namespace GarbeNia;
 
 public partial class BulkOperationOptions : IDisposable
 {
+        internal bool IgnoreInsertOnMerge;
+        internal bool IgnoreUpdateOnMerge;
+        internal StringBuilder LogDumpBuffer;
+        internal bool LogDumpEnabled;
+        internal Action<object, StringBuilder> LogExecutedHandler;
+        internal Action<object, StringBuilder> LogExecutingHandler;
+        internal int MinBatchSize;
+        internal int MinRecordCount;
+        internal bool MySqlLockingDisabled;
+        internal string OracleDeleteHint;
+        internal bool OracleGlobalSequenceIndex;
+        internal string OracleInsertHint;
+        internal string OracleMergeInsertHint;
+        internal string OracleMergeUpdateHint;
+        internal string OracleSelectInsertHint;
+        internal string OracleUpdateHint;
+        internal bool ParallelEnabled;
+        internal bool PostgreOnMergeConflictUpdate;
+        internal bool PostgreSqlOverridingSystem;
+        internal bool PostgreSqlOverridingUser;
+        internal bool TestAsyncEnabled;
+        internal bool forcedSelect;
+
     /// <summary>
     /// Every setter in this class stores the value and also queues an action that copies it onto
     /// the operation later. Setting a property twice queues two actions; they replay in order, so
@@ -21,7 +44,7 @@ public partial class BulkOperationOptions : IDisposable
             // The StringBuilder reference itself is queued, so the operation appends into the same
             // buffer that this getter returns, and the caller can read the dump here after the
             // run.
-            BulkOperationActions.Add(operation => operation.LogDump = value);
+            BulkOperationActions.Add(operation => operation._internalExecutionPerformedStringBuilder = value);
         }
     }
 
@@ -31,7 +54,7 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             LogDumpEnabled = value;
-            BulkOperationActions.Add(operation => operation.UseLogDump = value);
+            BulkOperationActions.Add(operation => operation.NotificationsEnabled = value);
         }
     }
 
@@ -224,7 +247,7 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             ParallelEnabled = value;
-            BulkOperationActions.Add(operation => operation.UseParallel = value);
+            BulkOperationActions.Add(operation => operation.IsParallel = value);
         }
     }
 

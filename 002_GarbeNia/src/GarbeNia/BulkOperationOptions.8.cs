@@ -35,7 +35,7 @@ namespace GarbeNia
                 // the same property on a qj. Keeping this pair is what makes a change also reach
                 // the running operation. If the queue step is left out, the getter here reports a
                 // value the operation never gets.
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -61,7 +61,7 @@ namespace GarbeNia
             set
             {
                 InsertOnConflictDoNothingEnabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -86,7 +86,7 @@ namespace GarbeNia
             set
             {
                 TimeZoneEnabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -108,7 +108,7 @@ namespace GarbeNia
             set
             {
                 SpecializedCastDisabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -131,7 +131,7 @@ namespace GarbeNia
             set
             {
                 InformationSchema2Enabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -153,7 +153,7 @@ namespace GarbeNia
             set
             {
                 UnprepareEnabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -182,7 +182,7 @@ namespace GarbeNia
             set
             {
                 DuplicateKeysAllowed = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -208,7 +208,7 @@ namespace GarbeNia
             set
             {
                 PrimaryKeyUpdatesAllowed = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -229,7 +229,7 @@ namespace GarbeNia
             set
             {
                 InsertIfMissing = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -252,7 +252,7 @@ namespace GarbeNia
             set
             {
                 PrimaryKeyNullCheckDisabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -272,7 +272,7 @@ namespace GarbeNia
             set
             {
                 ProviderKind = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -294,7 +294,7 @@ namespace GarbeNia
             set
             {
                 ProviderAssemblyOverride = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -319,7 +319,7 @@ namespace GarbeNia
             set
             {
                 ResolutionMode = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -347,7 +347,7 @@ namespace GarbeNia
                 // The override is stored as a non-null bool here, so after any assignment the
                 // global default no longer affects this instance.
                 TriggerResolutionOverride = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -373,7 +373,7 @@ namespace GarbeNia
             set
             {
                 InformationSchemaCacheDisabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -383,13 +383,6 @@ namespace GarbeNia
             }
         }
         internal bool InformationSchemaCacheDisabled;
-        #endregion
-        #region ResultInfo
-        /// <summary>
-        /// This holds the object that RowsAffected reads and writes, so it must be set before
-        /// RowsAffected is used.
-        /// </summary>
-        internal ResultInfo ResultDetails;
         /// <summary>
         /// Gets/Sets the result information of the bulk operation.
         /// </summary>
@@ -401,7 +394,7 @@ namespace GarbeNia
                 // Replacing the ResultInfo drops any count stored in the earlier instance, and
                 // RowsAffected afterwards reads and writes the new object.
                 ResultDetails = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -426,7 +419,7 @@ namespace GarbeNia
                 // instance sees the change. The queued action then sets the value again on the
                 // target options.
                 ResultDetails.RowsAffected = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -444,7 +437,7 @@ namespace GarbeNia
             set
             {
                 RowsAffectedUsed = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -468,7 +461,7 @@ namespace GarbeNia
             set
             {
                 NoDuplicateKeyValidation = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -488,7 +481,7 @@ namespace GarbeNia
             set
             {
                 TemporaryClusteredIndexDisabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -509,7 +502,7 @@ namespace GarbeNia
             {
                 // The text is stored and queued exactly as given, including null or empty.
                 TemporaryAppendSql = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -529,7 +522,7 @@ namespace GarbeNia
             set
             {
                 SqlBulkCopyDirectDisabled = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 
@@ -549,7 +542,7 @@ namespace GarbeNia
             set
             {
                 UnmodifiedRowOutput = value;
-                jpy.Add(qj =>
+                BulkOperationActions.Add(qj =>
 
                 {
 

@@ -131,7 +131,7 @@ namespace GarbeNia
                 // The property name differs in casing from the field and from the Merge and Insert
                 // variants. Any replay or reflection lookup has to use the property name exactly
                 // as written.
-                BulkOperationActions.Add(x => x.SynchronizeKeepidentity = value);
+                BulkOperationActions.Add(x => x.SynchronizeKeepIdentity = value);
             }
         }
 
@@ -261,7 +261,7 @@ namespace GarbeNia
                 TemporaryTableBatchByTableValue = value;
                 // Zero is the default when this is never assigned. Because of that, an explicit 0
                 // cannot be told apart from "not set".
-                BulkOperationActions.Add(x => x.TemporaryTableBatchByTable = value);
+                BulkOperationActions.Add(x => x.TempBatchByTableSize = value);
             }
         }
 
@@ -280,11 +280,9 @@ namespace GarbeNia
                 // Zero is the default when this is never assigned. A negative value is not
                 // rejected here.
                 TemporaryTableInsertBatchSizeValue = value;
-                BulkOperationActions.Add(x => x.TemporaryTableInsertBatchSize = value);
+                BulkOperationActions.Add(x => x.TempInsertBatchSize = value);
             }
         }
-
-        internal int TemporaryTableMinRecordValue;
 
         /// <summary>
         ///     Indicate the minimal number of record to nuse a temporary table for the bulk operation instead of multiple inserts.
@@ -297,11 +295,9 @@ namespace GarbeNia
                 TemporaryTableMinRecordValue = value;
                 // Zero is the default when this is never assigned, and no range check happens on
                 // assignment.
-                BulkOperationActions.Add(x => x.TemporaryTableMinRecord = value);
+                BulkOperationActions.Add(x => x.TempMinRecord = value);
             }
         }
-
-        internal bool TemporaryTableUseTableLockValue;
 
         /// <summary>
         ///     Only used on MySQL client. Use the table lock option in sqlbulkcopy

@@ -15,13 +15,14 @@ namespace GarbeNia
         /// The backing fields are internal, so code in this assembly can write them directly. Such
         /// writes bypass the queue and no apply action is recorded for them.
         /// </summary>
+        /// <summary>
+        /// One action per option set, in the order the options were set; ToAction replays them on
+        /// an operation.
+        /// </summary>
+        internal List<Action<BulkOperation>> BulkOperationActions = new List<Action<BulkOperation>>();
+
         internal int batchDelayInterval;
         internal int batchSize;
-        /// <summary>
-        /// CombineMaxCommand reads and writes this field, not batchSize. BatchSize and
-        /// CombineMaxCommand therefore stay independent of each other.
-        /// </summary>
-        internal int bulkBatchSize;
         internal int batchTimeout;
         /// <summary>
         /// This flag is kept in step with batchTimeout only through the BatchTimeout setter.
@@ -29,10 +30,12 @@ namespace GarbeNia
         /// </summary>
         internal bool noBatchTimeout;
         internal CaseSensitiveType caseSensitive;
-        internal LambdaExpression? ColumnInput;
-        internal LambdaExpression? ColumnInputOutput;
-        internal LambdaExpression? ColumnOutput;
         internal LambdaExpression? PrimaryKeyColumnLambda;
+        internal LambdaExpression? AutoMapKeyLambda;
+        internal LambdaExpression? AutoMapIdentityLambda;
+        internal LambdaExpression? IgnoreOnUpdateMatchedAndConditionLambda;
+        internal LambdaExpression? IgnoreOnUpdateMatchedAndOneNotConditionLambda;
+        internal CustomProvider customProvider;
         internal LambdaExpression? SynchronizeDeleteKeySubsetLambda;
         internal LambdaExpression? IgnoreColumnOutputLambda;
         internal LambdaExpression? IgnoreOnMergeInsertLambda;
@@ -60,13 +63,13 @@ namespace GarbeNia
                 // value from its own call. Setting the property twice queues two separate entries,
                 // even when the value repeats. Nothing here removes or merges earlier entries.
                 var state = new BatchDelayIntervalState();
-                state.BatchDelayInterval2 = value;
-                batchDelayInterval = state.BatchDelayInterval2;
+                state.BatchDelayInterval = value;
+                batchDelayInterval = state.BatchDelayInterval;
                 // Every setter follows the same order. It builds a fresh state object, copies the
                 // value into it, stores it in the backing field, and then queues the state's apply
                 // method. Because the field is written first, the getter returns the new value at
                 // once, before any queued action runs.
-                jpy.Add(state.ApplyBatchDelayInterval);
+                BulkOperationActions.Add(state.ApplyBatchDelayInterval);
             }
         }
 
@@ -81,9 +84,9 @@ namespace GarbeNia
                 // No range check is made, so zero or negative batch sizes are stored and queued as
                 // given.
                 var state = new BatchSizeState();
-                state.BatchSize2 = value;
-                batchSize = state.BatchSize2;
-                jpy.Add(state.ApplyBatchSize);
+                state.BatchSize = value;
+                batchSize = state.BatchSize;
+                BulkOperationActions.Add(state.ApplyBatchSize);
             }
         }
 
@@ -97,9 +100,9 @@ namespace GarbeNia
             {
                 // As with BatchSize, any int is accepted here without validation.
                 var state = new CombineMaxCommandState();
-                state.CombineMaxCommand2 = value;
-                bulkBatchSize = state.CombineMaxCommand2;
-                jpy.Add(state.ApplyCombineMaxCommand);
+                state.CombineMaxCommand = value;
+                bulkBatchSize = state.CombineMaxCommand;
+                BulkOperationActions.Add(state.ApplyCombineMaxCommand);
             }
         }
 
@@ -113,15 +116,15 @@ namespace GarbeNia
             {
                 // No range check is made, so negative timeouts are stored and queued unchanged.
                 var state = new BatchTimeoutState();
-                state.BatchTimeout2 = value;
-                batchTimeout = state.BatchTimeout2;
+                state.BatchTimeout = value;
+                batchTimeout = state.BatchTimeout;
                 // A timeout of exactly zero sets the no-timeout flag, so 0 gives true while 30 or
                 // -5 gives false. The flag is recomputed on every assignment, so setting 0 and
                 // then 30 clears it again.
                 noBatchTimeout = batchTimeout == 0;
                 // The flag is derived here and is not carried by the queued state object. Only the
                 // timeout value itself is replayed through the queued action.
-                jpy.Add(state.ApplyBatchTimeout);
+                BulkOperationActions.Add(state.ApplyBatchTimeout);
             }
         }
 
@@ -136,9 +139,9 @@ namespace GarbeNia
                 // The enum value is stored without a range check, so a cast out-of-range value is
                 // kept as is.
                 var state = new CaseSensitiveState();
-                state.CaseSensitive2 = value;
-                caseSensitive = state.CaseSensitive2;
-                jpy.Add(state.ApplyCaseSensitive);
+                state.CaseSensitive = value;
+                caseSensitive = state.CaseSensitive;
+                BulkOperationActions.Add(state.ApplyCaseSensitive);
             }
         }
 
@@ -155,7 +158,7 @@ namespace GarbeNia
                 var state = new LambdaInputExpressionSetter();
                 state.LambdaInputExpression2 = value;
                 ColumnInput = state.LambdaInputExpression2;
-                jpy.Add(state.ApplyLambdaInputExpression);
+                BulkOperationActions.Add(state.ApplyLambdaInputExpression);
             }
         }
 
@@ -170,7 +173,7 @@ namespace GarbeNia
                 var state = new LambdaInputOutputExpressionSetter();
                 state.LambdaInputOutputExpression2 = value;
                 ColumnInputOutput = state.LambdaInputOutputExpression2;
-                jpy.Add(state.ApplyLambdaInputOutputExpression);
+                BulkOperationActions.Add(state.ApplyLambdaInputOutputExpression);
             }
         }
 
@@ -185,7 +188,7 @@ namespace GarbeNia
                 var state = new LambdaOutputExpressionSetter();
                 state.LambdaOutputExpression2 = value;
                 ColumnOutput = state.LambdaOutputExpression2;
-                jpy.Add(state.ApplyLambdaOutputExpression);
+                BulkOperationActions.Add(state.ApplyLambdaOutputExpression);
             }
         }
 
@@ -202,7 +205,7 @@ namespace GarbeNia
                 var state = new LambdaPrimaryKeyExpressionSetter();
                 state.LambdaPrimaryKeyExpression2 = value;
                 PrimaryKeyColumnLambda = state.LambdaPrimaryKeyExpression2;
-                jpy.Add(state.ApplyLambdaPrimaryKeyExpression);
+                BulkOperationActions.Add(state.ApplyLambdaPrimaryKeyExpression);
             }
         }
 
@@ -218,7 +221,7 @@ namespace GarbeNia
                 var state = new LambdaSynchronizeDeleteKeySubsetExpressionSetter();
                 state.LambdaSynchronizeDeleteKeySubsetExpression2 = value;
                 SynchronizeDeleteKeySubsetLambda = state.LambdaSynchronizeDeleteKeySubsetExpression2;
-                jpy.Add(state.ApplyLambdaSynchronizeDeleteKeySubsetExpression);
+                BulkOperationActions.Add(state.ApplyLambdaSynchronizeDeleteKeySubsetExpression);
             }
         }
 
@@ -233,7 +236,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreColumnOutputExpressionSetter();
                 state.LambdaIgnoreColumnOutputExpression2 = value;
                 IgnoreColumnOutputLambda = state.LambdaIgnoreColumnOutputExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreColumnOutputExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreColumnOutputExpression);
             }
         }
 
@@ -250,7 +253,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreOnInsertExpressionSetter();
                 state.LambdaIgnoreOnInsertExpression2 = value;
                 IgnoreOnInsertLambda = state.LambdaIgnoreOnInsertExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreOnInsertExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreOnInsertExpression);
             }
         }
 
@@ -267,7 +270,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreOnUpdateExpressionSetter();
                 state.LambdaIgnoreOnUpdateExpression2 = value;
                 IgnoreOnUpdateLambda = state.LambdaIgnoreOnUpdateExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreOnUpdateExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreOnUpdateExpression);
             }
         }
 
@@ -282,7 +285,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreOnMergeInsertExpressionSetter();
                 state.LambdaIgnoreOnMergeInsertExpression2 = value;
                 IgnoreOnMergeInsertLambda = state.LambdaIgnoreOnMergeInsertExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreOnMergeInsertExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreOnMergeInsertExpression);
             }
         }
 
@@ -297,7 +300,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreOnMergeUpdateExpressionSetter();
                 state.LambdaIgnoreOnMergeUpdateExpression2 = value;
                 IgnoreOnMergeUpdateLambda = state.LambdaIgnoreOnMergeUpdateExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreOnMergeUpdateExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreOnMergeUpdateExpression);
             }
         }
 
@@ -312,7 +315,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreOnSynchronizeInsertExpressionSetter();
                 state.LambdaIgnoreOnSynchronizeInsertExpression2 = value;
                 IgnoreOnSynchronizeInsertLambda = state.LambdaIgnoreOnSynchronizeInsertExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreOnSynchronizeInsertExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreOnSynchronizeInsertExpression);
             }
         }
 
@@ -329,7 +332,7 @@ namespace GarbeNia
                 var state = new LambdaIgnoreOnSynchronizeUpdateExpressionSetter();
                 state.LambdaIgnoreOnSynchronizeUpdateExpression2 = value;
                 IgnoreOnSynchronizeUpdateLambda = state.LambdaIgnoreOnSynchronizeUpdateExpression2;
-                jpy.Add(state.ApplyLambdaIgnoreOnSynchronizeUpdateExpression);
+                BulkOperationActions.Add(state.ApplyLambdaIgnoreOnSynchronizeUpdateExpression);
             }
         }
 
@@ -346,7 +349,7 @@ namespace GarbeNia
                 var state = new LambdaMergeMatchedAndConditionExpressionSetter();
                 state.LambdaMergeMatchedAndConditionExpression2 = value;
                 MergeMatchedAndConditionLambda = state.LambdaMergeMatchedAndConditionExpression2;
-                jpy.Add(state.ApplyLambdaMergeMatchedAndConditionExpression);
+                BulkOperationActions.Add(state.ApplyLambdaMergeMatchedAndConditionExpression);
             }
         }
 
@@ -363,7 +366,7 @@ namespace GarbeNia
                 var state = new LambdaMergeMatchedAndOneNotConditionExpressionSetter();
                 state.LambdaMergeMatchedAndOneNotConditionExpression2 = value;
                 MergeMatchedAndOneNotConditionLambda = state.LambdaMergeMatchedAndOneNotConditionExpression2;
-                jpy.Add(state.ApplyLambdaMergeMatchedAndOneNotConditionExpression);
+                BulkOperationActions.Add(state.ApplyLambdaMergeMatchedAndOneNotConditionExpression);
             }
         }
 
@@ -380,7 +383,7 @@ namespace GarbeNia
                 var state = new LambdaUpdateMatchedAndConditionExpressionSetter();
                 state.LambdaUpdateMatchedAndConditionExpression2 = value;
                 UpdateMatchedAndConditionLambda = state.LambdaUpdateMatchedAndConditionExpression2;
-                jpy.Add(state.ApplyLambdaUpdateMatchedAndConditionExpression);
+                BulkOperationActions.Add(state.ApplyLambdaUpdateMatchedAndConditionExpression);
             }
         }
 
@@ -395,7 +398,7 @@ namespace GarbeNia
                 var state = new LambdaUpdateMatchedAndOneNotConditionExpressionSetter();
                 state.LambdaUpdateMatchedAndOneNotConditionExpression2 = value;
                 UpdateMatchedAndOneNotConditionLambda = state.LambdaUpdateMatchedAndOneNotConditionExpression2;
-                jpy.Add(state.ApplyLambdaUpdateMatchedAndOneNotConditionExpression);
+                BulkOperationActions.Add(state.ApplyLambdaUpdateMatchedAndOneNotConditionExpression);
             }
         }
 
@@ -411,7 +414,7 @@ namespace GarbeNia
                 var state = new LambdaDeleteMatchedAndConditionExpressionSetter();
                 state.LambdaDeleteMatchedAndConditionExpression2 = value;
                 DeleteMatchedAndConditionLambda = state.LambdaDeleteMatchedAndConditionExpression2;
-                jpy.Add(state.ApplyLambdaDeleteMatchedAndConditionExpression);
+                BulkOperationActions.Add(state.ApplyLambdaDeleteMatchedAndConditionExpression);
             }
         }
 
@@ -426,8 +429,20 @@ namespace GarbeNia
                 var state = new LambdaDeleteMatchedAndOneNotConditionExpressionSetter();
                 state.LambdaDeleteMatchedAndOneNotConditionExpression2 = value;
                 DeleteMatchedAndOneNotConditionLambda = state.LambdaDeleteMatchedAndOneNotConditionExpression2;
-                jpy.Add(state.ApplyLambdaDeleteMatchedAndOneNotConditionExpression);
+                BulkOperationActions.Add(state.ApplyLambdaDeleteMatchedAndOneNotConditionExpression);
             }
+        }
+
+        /// <summary>An action that applies every option set so far, in order, to an operation.</summary>
+        internal Action<BulkOperation> ToAction()
+        {
+            return InvokeConfigurationActions;
+        }
+
+        /// <summary>Forgets the options queued so far.</summary>
+        public void Dispose()
+        {
+            BulkOperationActions.Clear();
         }
     }
 }

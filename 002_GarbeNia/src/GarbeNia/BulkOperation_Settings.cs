@@ -11,8 +11,8 @@ public partial class BulkOperation
     {
         // && binds tighter than ||, so a mapping matching HasNullErrorDefaultValue throws whatever
         // DefaultValueResolution is, while HasErrorDefaultValue throws only under Null resolution.
-        if (DefaultValueResolution == DefaultValueResolutionType.Null && context.hef.Any(AttributeFilters2.Instance.HasErrorDefaultValue) ||
-            context.hef.Any(AttributeFilters2.Instance.HasNullErrorDefaultValue))
+        if (DefaultValueResolution == DefaultValueResolutionType.Null && context.InputMappings.Any(AttributeFilters2.Instance.HasErrorDefaultValue) ||
+            context.InputMappings.Any(AttributeFilters2.Instance.HasNullErrorDefaultValue))
         {
             // security access to view database value.
             throw new Exception(
@@ -21,8 +21,8 @@ public partial class BulkOperation
 
         // Same precedence as above: HasNullUnknownDefaultValue throws in any mode,
         // HasUnknownDefaultValue only under Null resolution.
-        if (DefaultValueResolution == DefaultValueResolutionType.Null && context.hef.Any(AttributeFilters2.Instance.HasUnknownDefaultValue) ||
-            context.hef.Any(AttributeFilters2.Instance.HasNullUnknownDefaultValue))
+        if (DefaultValueResolution == DefaultValueResolutionType.Null && context.InputMappings.Any(AttributeFilters2.Instance.HasUnknownDefaultValue) ||
+            context.InputMappings.Any(AttributeFilters2.Instance.HasNullUnknownDefaultValue))
         {
             // security access to view database value.
             throw new Exception(
@@ -32,15 +32,15 @@ public partial class BulkOperation
 
     private void ClassifyInputColumns()
     {
-        foreach (var columnMapping in context.hef)
+        foreach (var columnMapping in context.InputMappings)
         {
             // Identity and hcx mappings are kept out of heg but still go into heh.
-            if (!columnMapping.hcp.IsIdentity && !columnMapping.hcx)
+            if (!columnMapping.DestinationColumn.IsIdentity && !columnMapping.IsIdentity)
             {
-                context.heg.Add(columnMapping);
+                context.InsertColumns.Add(columnMapping);
             }
 
-            context.heh.Add(columnMapping);
+            context.InsertColumnsWithIdentity.Add(columnMapping);
         }
     }
 
@@ -48,136 +48,136 @@ public partial class BulkOperation
     {
         try
         {
-            foreach (var columnMapping in context.hei)
+            foreach (var columnMapping in context.Mappings)
             {
                 var mapping = new ColumnMapping2
                 {
-                    hck = columnMapping,
-                    hcs = columnMapping.Direction,
-                    hcv = columnMapping.IsPrimaryKey,
-                    hdh = columnMapping.IsOptional,
-                    hco = columnMapping.DefaultValueSql
+                    ColumnMapping = columnMapping,
+                    Direction = columnMapping.Direction,
+                    IsPrimaryKey = columnMapping.IsPrimaryKey,
+                    IsOptional = columnMapping.IsOptional,
+                    DefaultValueSql = columnMapping.DefaultValueSql
                 };
 
-                context.hff.Add(mapping);
+                context.ColumnMappings.Add(mapping);
 
                 // A mapping with fla and Input direction also reaches hef in the direction switch
                 // below, so it ends up in hfg, hef and hee, and in hej unless jqr is set.
-                if (columnMapping.fla)
+                if (columnMapping.IsKey)
                 {
-                    context.hfq = true;
-                    context.hfg.Add(mapping);
-                    if (columnMapping.flg == ColumnMappingDirectionType.Input)
+                    context.HasCustomKey = true;
+                    context.KeyMappings.Add(mapping);
+                    if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                     {
-                        context.hee.Add(mapping);
+                        context.FormulaMappings.Add(mapping);
 
-                        if (!columnMapping.jqr)
+                        if (!columnMapping.SkipOutput)
                         {
-                            context.hej.Add(mapping);
+                            context.OutputMappings.Add(mapping);
                         }
                     }
                 }
 
                 // Each else-if chain adds a mapping to at most one list, and the first matching
                 // test wins, so reordering the branches changes which list a mapping lands in.
-                if (string.IsNullOrEmpty(columnMapping.fma))
+                if (!string.IsNullOrEmpty(columnMapping.SourceName))
                 {
-                    context.hex.Add(mapping);
+                    context.InsertFormulaMappings.Add(mapping);
                 }
-                else if (columnMapping.fmb != -1)
+                else if (columnMapping.SourceOrdinal != -1)
                 {
-                    context.hey.Add(mapping);
+                    context.InsertIndexMappings.Add(mapping);
                 }
-                else if (columnMapping.flz is not null)
+                else if (columnMapping.SourceExpression is not null)
                 {
-                    context.hew.Add(mapping);
+                    context.InsertValueMappings.Add(mapping);
                 }
-                else if (columnMapping.fmc is not null)
+                else if (columnMapping.SourceConstant is not null)
                 {
-                    context.hez.Add(mapping);
+                    context.InsertFactoryMappings.Add(mapping);
                 }
-                else if (columnMapping.fmd is not null)
+                else if (columnMapping.SourceFactory is not null)
                 {
-                    context.hfa.Add(mapping);
+                    context.ValueMappings.Add(mapping);
                 }
 
-                if (string.IsNullOrEmpty(columnMapping.fle))
+                if (!string.IsNullOrEmpty(columnMapping.DestinationName))
                 {
-                    context.hec.Add(mapping);
+                    context.UpdateFormulaMappings.Add(mapping);
                 }
-                else if (columnMapping.flf != -1)
+                else if (columnMapping.DestinationOrdinal != -1)
                 {
-                    context.hed.Add(mapping);
+                    context.UpdateIndexMappings.Add(mapping);
                 }
-                else if (columnMapping.fld is not null)
+                else if (columnMapping.DestinationExpression is not null)
                 {
-                    context.heb.Add(mapping);
+                    context.UpdateValueMappings.Add(mapping);
                 }
 
                 // A mode other than Exclude or Include leaves the mapping out of both audit lists.
-                if (columnMapping.fky == ColumnMappingAuditModeType.Exclude)
+                if (columnMapping.AuditMode == ColumnMappingAuditModeType.Exclude)
                 {
-                    context.hdx.Add(mapping);
+                    context.AuditExcludedMappings.Add(mapping);
                 }
-                else if (columnMapping.fky == ColumnMappingAuditModeType.Include)
+                else if (columnMapping.AuditMode == ColumnMappingAuditModeType.Include)
                 {
-                    context.hdy.Add(mapping);
+                    context.AuditIncludedMappings.Add(mapping);
                 }
 
                 // InputOutput and FormulaOutput add the same mapping to two lists, and a direction
                 // matching none of these branches adds it to none.
-                if (columnMapping.flg == ColumnMappingDirectionType.Input)
+                if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                 {
                     // support input
-                    context.hef.Add(mapping);
+                    context.InputMappings.Add(mapping);
                 }
-                else if (columnMapping.flg == ColumnMappingDirectionType.Output)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.Output)
                 {
                     // support output
-                    context.hej.Add(mapping);
+                    context.OutputMappings.Add(mapping);
                 }
-                else if (columnMapping.flg == ColumnMappingDirectionType.InputOutput)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.InputOutput)
                 {
                     // support input output
-                    context.hef.Add(mapping);
-                    context.hej.Add(mapping);
+                    context.InputMappings.Add(mapping);
+                    context.OutputMappings.Add(mapping);
                 }
-                else if (columnMapping.flg == ColumnMappingDirectionType.Formula)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.Formula)
                 {
                     // support formula
-                    context.hee.Add(mapping);
+                    context.FormulaMappings.Add(mapping);
                 }
-                else if (columnMapping.flg == ColumnMappingDirectionType.FormulaOutput)
+                else if (columnMapping.Direction == ColumnMappingDirectionType.FormulaOutput)
                 {
                     // support formula output
-                    context.hee.Add(mapping);
-                    context.hej.Add(mapping);
+                    context.FormulaMappings.Add(mapping);
+                    context.OutputMappings.Add(mapping);
                 }
 
-                if (columnMapping.fkv)
+                if (columnMapping.IgnoreOnInsert)
                 {
-                    mapping.hdj = true;
+                    mapping.IgnoreOnInsert = true;
                 }
 
-                if (columnMapping.fkw)
+                if (columnMapping.IgnoreOnUpdate)
                 {
-                    mapping.hdk = true;
+                    mapping.IgnoreOnUpdate = true;
                 }
 
-                if (columnMapping.fly)
+                if (columnMapping.IsPrimaryKey)
                 {
-                    context.hes.Add(mapping);
+                    context.PrimaryKeyMappings.Add(mapping);
                 }
 
-                if (columnMapping.flq)
+                if (columnMapping.IsIdentity)
                 {
-                    mapping.hcx = true;
+                    mapping.IsIdentity = true;
                 }
 
                 // Context-wide flags apply unless the mapping sets its own CaseSensitive, which
                 // then replaces both flags.
-                bool isSensitive = context.hft;
-                bool isSourceSensitive = context.hfj;
+                bool isSensitive = context.SourceCaseSensitive;
+                bool isSourceSensitive = context.DestinationCaseSensitive;
                 if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Default)
                 {
                     // DestinationInsensitive yields isSensitive true and isSourceSensitive false,
@@ -192,25 +192,25 @@ public partial class BulkOperation
                                         ColumnMappingCaseSensitiveType.SourceInsensitive;
                 }
 
-                mapping.hcw = isSensitive;
-                mapping.hcu = isSourceSensitive;
+                mapping.CaseSensitiveSource = isSensitive;
+                mapping.CaseSensitiveDestination = isSourceSensitive;
 
                 if (isSensitive)
                 {
-                    context.hev.Add(mapping);
+                    context.SourceSensitiveMappings.Add(mapping);
                 }
                 else
                 {
-                    context.heu.Add(mapping);
+                    context.SourceInsensitiveMappings.Add(mapping);
                 }
 
                 if (isSourceSensitive)
                 {
-                    context.hea.Add(mapping);
+                    context.DestinationSensitiveMappings.Add(mapping);
                 }
                 else
                 {
-                    context.hdz.Add(mapping);
+                    context.DestinationInsensitiveMappings.Add(mapping);
                 }
             }
         }
@@ -229,34 +229,34 @@ public partial class BulkOperation
         // hdx, matched by name. Otherwise only the hdy mappings are used.
         if (SkipAuditing && auditMode == AuditModeType.Include)
         {
-            foreach (var columnMapping in context.hfr.Columns)
+            foreach (var columnMapping in context.DestinationTable.Columns)
             {
-                if (!context.hdx.Exists(p => p.hcp.Name == columnMapping.Name))
+                if (!context.AuditExcludedMappings.Exists(p => p.DestinationColumn.Name == columnMapping.Name))
                 {
-                    context.hds.Add(new ColumnMapping2
+                    context.DeletedOutputColumns.Add(new ColumnMapping2
                     {
-                        hcp = columnMapping,
-                        hcr = columnMapping.Name,
-                        hcq = columnMapping.EscapedName,
-                        hcs = ColumnMappingDirectionType.None,
-                        hcm = BulkWriter.QualifyName($"{columnMapping.Name}_zzzdeleted"),
-                        hcn = columnMapping.hnx
+                        DestinationColumn = columnMapping,
+                        Name = columnMapping.Name,
+                        DestinationName = columnMapping.EscapedName,
+                        Direction = ColumnMappingDirectionType.None,
+                        StagingName = BulkWriter.QualifyName($"{columnMapping.Name}_zzzdeleted"),
+                        ColumnNameSource = columnMapping.hnx
                     });
                 }
             }
         }
         else
         {
-            foreach (var columnMapping in context.hdy)
+            foreach (var columnMapping in context.AuditIncludedMappings)
             {
-                context.hds.Add(new ColumnMapping2
+                context.DeletedOutputColumns.Add(new ColumnMapping2
                 {
-                    hcp = columnMapping.hcp,
-                    hcr = columnMapping.hcr, //Name
-                    hcq = columnMapping.hcq,
-                    hcs = ColumnMappingDirectionType.None,
-                    hcm = BulkWriter.QualifyName(columnMapping.hcp.Name + "_zzzdeleted"),
-                    hcn = columnMapping.hcn
+                    DestinationColumn = columnMapping.DestinationColumn,
+                    Name = columnMapping.Name, //Name
+                    DestinationName = columnMapping.DestinationName,
+                    Direction = ColumnMappingDirectionType.None,
+                    StagingName = BulkWriter.QualifyName(columnMapping.DestinationColumn.Name + "_zzzdeleted"),
+                    ColumnNameSource = columnMapping.ColumnNameSource
                 });
             }
         }
@@ -266,18 +266,18 @@ public partial class BulkOperation
     {
         if (SkipAuditing && auditMode == AuditModeType.Include)
         {
-            foreach (var columnMapping in context.hfr.Columns)
+            foreach (var columnMapping in context.DestinationTable.Columns)
             {
-                if (!context.hdx.Exists(p => p.hcp.Name == columnMapping.Name))
+                if (!context.AuditExcludedMappings.Exists(p => p.DestinationColumn.Name == columnMapping.Name))
                 {
-                    context.hdt.Add(new ColumnMapping2
+                    context.InsertedOutputColumns.Add(new ColumnMapping2
                     {
-                        hcp = columnMapping,
-                        hcr = columnMapping.Name,
-                        hcq = columnMapping.EscapedName,
-                        hcs = ColumnMappingDirectionType.None,
-                        hcm = BulkWriter.QualifyName($"{columnMapping.Name}_zzzinserted"),
-                        hdi = columnMapping.IsPrimaryKey
+                        DestinationColumn = columnMapping,
+                        Name = columnMapping.Name,
+                        DestinationName = columnMapping.EscapedName,
+                        Direction = ColumnMappingDirectionType.None,
+                        StagingName = BulkWriter.QualifyName($"{columnMapping.Name}_zzzinserted"),
+                        IsPrimaryKey = columnMapping.IsPrimaryKey
                     });
                 }
             }
@@ -287,31 +287,31 @@ public partial class BulkOperation
             // Union returns distinct references, but two mappings can still share one hcr. The
             // second pass keeps one entry per name, and its hcp comes from the first mapping with
             // that name.
-            var auditColumns = context.hdy.Union(context.hej).ToList().Distinct().ToList();
-            foreach (var columnMapping in auditColumns.Select(p => p.hcr).ToList().Distinct().ToList())
+            var auditColumns = context.AuditIncludedMappings.Union(context.OutputMappings).ToList().Distinct().ToList();
+            foreach (var columnMapping in auditColumns.Select(p => p.Name).ToList().Distinct().ToList())
             {
-                context.hdt.Add(new ColumnMapping2
+                context.InsertedOutputColumns.Add(new ColumnMapping2
                 {
-                    hcp = auditColumns.First(p => p.hcr == columnMapping).hcp,
-                    hcr = columnMapping,
-                    hcq = BulkWriter.QualifyName(columnMapping),
-                    hcs = ColumnMappingDirectionType.None,
-                    hcm = BulkWriter.QualifyName(columnMapping + "_zzzinserted")
+                    DestinationColumn = auditColumns.First(p => p.Name == columnMapping).DestinationColumn,
+                    Name = columnMapping,
+                    DestinationName = BulkWriter.QualifyName(columnMapping),
+                    Direction = ColumnMappingDirectionType.None,
+                    StagingName = BulkWriter.QualifyName(columnMapping + "_zzzinserted")
                 });
             }
         }
         else
         {
-            foreach (var columnMapping in context.hej)
+            foreach (var columnMapping in context.OutputMappings)
             {
-                context.hdt.Add(new ColumnMapping2
+                context.InsertedOutputColumns.Add(new ColumnMapping2
                 {
-                    hcp = columnMapping.hcp,
-                    hcr = columnMapping.hcp.Name,
-                    hcq = BulkWriter.QualifyName(columnMapping.hcp.Name),
-                    hcs = ColumnMappingDirectionType.None,
-                    hcm = BulkWriter.QualifyName(columnMapping.hcp.Name + "_zzzinserted"),
-                    hdi = columnMapping.hcv
+                    DestinationColumn = columnMapping.DestinationColumn,
+                    Name = columnMapping.DestinationColumn.Name,
+                    DestinationName = BulkWriter.QualifyName(columnMapping.DestinationColumn.Name),
+                    Direction = ColumnMappingDirectionType.None,
+                    StagingName = BulkWriter.QualifyName(columnMapping.DestinationColumn.Name + "_zzzinserted"),
+                    IsPrimaryKey = columnMapping.IsPrimaryKey
                 });
             }
         }
@@ -319,69 +319,69 @@ public partial class BulkOperation
 
     private void BuildMergeColumnList()
     {
-        foreach (var columnMapping in context.hef)
+        foreach (var columnMapping in context.InputMappings)
         {
-            context.hfb.Add(columnMapping);
+            context.StagingColumns.Add(columnMapping);
         }
 
-        foreach (var columnMapping in context.hes)
+        foreach (var columnMapping in context.PrimaryKeyMappings)
         {
             // hes entries are skipped only when the same reference is already present.
-            if (!context.hfb.Contains(columnMapping))
+            if (!context.StagingColumns.Contains(columnMapping))
             {
-                context.hfb.Add(columnMapping);
+                context.StagingColumns.Add(columnMapping);
             }
         }
 
         foreach (var columnMapping in context.het)
         {
-            if (!context.hfb.Contains(columnMapping))
+            if (!context.StagingColumns.Contains(columnMapping))
             {
                 // het entries are also skipped when any column with the same hcp.Name is already
                 // present, so a second mapping of one column is dropped.
-                if (!context.hfb.Any(p => p.hcp.Name == columnMapping.hcp.Name))
+                if (!context.StagingColumns.Any(p => p.DestinationColumn.Name == columnMapping.DestinationColumn.Name))
                 {
-                    context.hfb.Add(columnMapping);
+                    context.StagingColumns.Add(columnMapping);
                 }
             }
         }
 
         // hee entries are appended without a duplicate check.
-        foreach (var columnMapping in context.hee)
+        foreach (var columnMapping in context.FormulaMappings)
         {
-            context.hfb.Add(columnMapping);
+            context.StagingColumns.Add(columnMapping);
         }
     }
 
     private void BuildColumnSelection()
     {
-        if (context.heo.Count > 0 || context.hep.Count > 0 || context.hee.Count > 0)
+        if (context.heo.Count > 0 || context.hep.Count > 0 || context.FormulaMappings.Count > 0)
         {
             // hfd starts as a copy of hfc at call time, so columns added to hfc afterwards do not
             // appear in hfd.
-            context.hfd = new List<ColumnMapping2>(context.hfc);
+            context.DeleteKeyColumns = new List<ColumnMapping2>(context.PrimaryKeyColumns);
 
             foreach (var columnMapping in context.heo)
             {
-                if (!context.hfd.Contains(columnMapping))
+                if (!context.DeleteKeyColumns.Contains(columnMapping))
                 {
-                    context.hfd.Add(columnMapping);
+                    context.DeleteKeyColumns.Add(columnMapping);
                 }
             }
 
             foreach (var columnMapping in context.hep)
             {
-                if (!context.hfd.Contains(columnMapping))
+                if (!context.DeleteKeyColumns.Contains(columnMapping))
                 {
-                    context.hfd.Add(columnMapping);
+                    context.DeleteKeyColumns.Add(columnMapping);
                 }
             }
 
-            foreach (var columnMapping in context.hee)
+            foreach (var columnMapping in context.FormulaMappings)
             {
-                if (!context.hfd.Contains(columnMapping))
+                if (!context.DeleteKeyColumns.Contains(columnMapping))
                 {
-                    context.hfd.Add(columnMapping);
+                    context.DeleteKeyColumns.Add(columnMapping);
                 }
             }
         }
@@ -389,12 +389,12 @@ public partial class BulkOperation
                  !string.IsNullOrEmpty(DeleteStagingTableFilterFormula) ||
                  !string.IsNullOrEmpty(DeletePrimaryKeyAndFormula))
         {
-            context.hfd = new List<ColumnMapping2>(context.hfc);
-            foreach (var columnMapping in context.hef)
+            context.DeleteKeyColumns = new List<ColumnMapping2>(context.PrimaryKeyColumns);
+            foreach (var columnMapping in context.InputMappings)
             {
-                if (!context.hfd.Contains(columnMapping))
+                if (!context.DeleteKeyColumns.Contains(columnMapping))
                 {
-                    context.hfd.Add(columnMapping);
+                    context.DeleteKeyColumns.Add(columnMapping);
                 }
             }
         }
@@ -402,14 +402,14 @@ public partial class BulkOperation
 
     private void BuildStagingColumns()
     {
-        foreach (var columnMapping in context.hes)
+        foreach (var columnMapping in context.PrimaryKeyMappings)
         {
-            context.hfc.Add(columnMapping);
+            context.PrimaryKeyColumns.Add(columnMapping);
         }
 
-        foreach (var columnMapping in context.hfg)
+        foreach (var columnMapping in context.KeyMappings)
         {
-            context.hfc.Add(columnMapping);
+            context.PrimaryKeyColumns.Add(columnMapping);
         }
     }
 
@@ -419,30 +419,30 @@ public partial class BulkOperation
         {
             if (AutoTruncate.Value)
             {
-                foreach (var columnMapping1 in context.hef)
+                foreach (var columnMapping1 in context.InputMappings)
                 {
                     // hdg is set on every hef mapping, even one whose type gets no truncation
                     // length below.
-                    columnMapping1.hdg = true;
-                    if (columnMapping1.hcy != null && columnMapping1.hcp != null)
+                    columnMapping1.HasMaxLength = true;
+                    if (columnMapping1.Accessor != null && columnMapping1.DestinationColumn != null)
                     {
-                        if (Provider2 == ProviderType.PostgreSql)
+                        if (Provider == ProviderType.PostgreSql)
                         {
-                            var dbType = columnMapping1.hcp.DbType;
+                            var dbType = columnMapping1.DestinationColumn.DbType;
                             // A size of 0 gives no truncation length. Only DbType values 6 and 19
                             // get one.
-                            if (columnMapping1.hcp.Size != 0)
+                            if (columnMapping1.DestinationColumn.Size != 0)
                             {
                                 if (dbType is int i && (i == 6 || i == 19))
                                 {
-                                    columnMapping1.hcy.jua = true;
-                                    columnMapping1.hcy.jub = columnMapping1.hcp.Size;
+                                    columnMapping1.Accessor.HasLength = true;
+                                    columnMapping1.Accessor.MaxLength = columnMapping1.DestinationColumn.Size;
                                 }
                             }
 
                             // This runs whether or not Size is 0. A null DbType with a positive
                             // size fails unless UnsafeMode is set.
-                            if (dbType == null && columnMapping1.hcp.Size > 0 && !UnsafeMode)
+                            if (dbType == null && columnMapping1.DestinationColumn.Size > 0 && !UnsafeMode)
                             {
                                 // not supported
                                 throw new Exception("Oops! The option 'AutoTruncate = true' has been enabled but " +
@@ -453,7 +453,7 @@ public partial class BulkOperation
                         }
                         else
                         {
-                            var sd = (System.Data.SqlDbType)columnMapping1.hcp.DbType;
+                            var sd = (System.Data.SqlDbType)columnMapping1.DestinationColumn.DbType;
                             // Only NChar, Char, NVarChar and VarChar receive a truncation length.
                             // Any other type moves on to the next mapping.
                             if (sd != System.Data.SqlDbType.NChar)
@@ -470,8 +470,8 @@ public partial class BulkOperation
                                 }
                             }
 
-                            columnMapping1.hcy.jua = true;
-                            columnMapping1.hcy.jub = columnMapping1.hcp.Size;
+                            columnMapping1.Accessor.HasLength = true;
+                            columnMapping1.Accessor.MaxLength = columnMapping1.DestinationColumn.Size;
                         }
                     }
                 }
@@ -481,12 +481,12 @@ public partial class BulkOperation
 
     private void ResolveDefaultValueFlag()
     {
-        bool isNullResolution = defaultValueMode == DefaultValueResolutionType.Null;
+        bool isNullResolution = DefaultValueResolution == DefaultValueResolutionType.Null;
         if (!isNullResolution)
         {
             // Null resolution applies if it is the global mode or if any single mapping asks for
             // it.
-            isNullResolution = ColumnMappings!.Any(p => p.flp == ColumnMappingDefaultValueResolutionType.Null);
+            isNullResolution = ColumnMappings!.Any(p => p.DefaultValueResolution == DefaultValueResolutionType.Null);
         }
 
         context.hfz = isNullResolution;
@@ -494,18 +494,18 @@ public partial class BulkOperation
 
     private void CollectIdentityInsertColumns()
     {
-        foreach (var columnMapping in context.hef)
+        foreach (var columnMapping in context.InputMappings)
         {
             // Primary keys are left out unless updatePrimaryKey is set. Identity and hcx mappings
             // are always left out.
-            if (columnMapping.hcv && !updatePrimaryKey)
+            if (columnMapping.IsPrimaryKey && !AllowUpdatePrimaryKeys)
             {
                 continue;
             }
 
-            if (!columnMapping.hcp.IsIdentity && !columnMapping.hcx)
+            if (!columnMapping.DestinationColumn.IsIdentity && !columnMapping.IsIdentity)
             {
-                context.hfe.Add(columnMapping);
+                context.UpdateColumns.Add(columnMapping);
             }
         }
     }
@@ -534,40 +534,40 @@ public partial class BulkOperation
             foreach (string str in ColumnStagingTableFormulaNames!)
             {
                 // Names are compared with hcq, the escaped name, not with the plain column name.
-                if (!context.hff.Any(p => p.hcq == str))
+                if (!context.ColumnMappings.Any(p => p.DestinationName == str))
                 {
                     string strname = str;
                     // The jqm lookup changes only the name used to find the column. hcy is still
                     // built from the original str.
-                    if (jqm is not null)
+                    if (PropertyToColumnNames is not null)
                     {
-                        if (jqm.ContainsKey(strname))
+                        if (PropertyToColumnNames.ContainsKey(strname))
                         {
-                            strname = jqm[strname];
+                            strname = PropertyToColumnNames[strname];
                         }
                     }
 
                     try
                     {
-                        var column = FindColumn(strname, context.hfj, CaseSensitive2, false);
+                        var column = FindColumn(strname, context.DestinationCaseSensitive, CaseSensitive2, false);
                         var mapping = new ColumnMapping2
                         {
-                            hcy = context.hdu.__n8b9794607bbcacfe485db95b(str),
-                            hcp = column,
-                            hcs = ColumnMappingDirectionType.Input
+                            Accessor = context.Source.CreateAccessor(str),
+                            DestinationColumn = column,
+                            Direction = ColumnMappingDirectionType.Input
                         };
 
-                        mapping.hcr = mapping.hcp.Name;
-                        mapping.hcq = mapping.hcp.EscapedName;
-                        mapping.hcm = mapping.hcq;
-                        mapping.hcn = mapping.hcp.hnx;
+                        mapping.Name = mapping.DestinationColumn.Name;
+                        mapping.DestinationName = mapping.DestinationColumn.EscapedName;
+                        mapping.StagingName = mapping.DestinationName;
+                        mapping.ColumnNameSource = mapping.DestinationColumn.hnx;
 
                         // After aliasing, the column found may already be mapped under its escaped
                         // name. In that case no second mapping is added.
-                        if (!context.hff.Any(p => p.hcq == mapping.hcq))
+                        if (!context.ColumnMappings.Any(p => p.DestinationName == mapping.DestinationName))
                         {
-                            context.hff.Add(mapping);
-                            context.hee.Add(mapping);
+                            context.ColumnMappings.Add(mapping);
+                            context.FormulaMappings.Add(mapping);
                         }
                     }
                     catch
@@ -584,9 +584,9 @@ public partial class BulkOperation
                 {
                     // Every existing mapping with that escaped name is added to hee, not just the
                     // first one.
-                    foreach (var columnMapping in context.hff.Where(p => p.hcq == str))
+                    foreach (var columnMapping in context.ColumnMappings.Where(p => p.DestinationName == str))
                     {
-                        context.hee.Add(columnMapping);
+                        context.FormulaMappings.Add(columnMapping);
                     }
                 }
             }

@@ -40,7 +40,7 @@ internal class ConnectionInitializer : DisposableConnectionBase
         // create connection from configuration
         if (!string.IsNullOrEmpty(context.context.ConnectionString))
         {
-            Connection = ConnectionBuilder.CreateConnection();
+            Connection = ConnectionBuilder.CreateConnection(context);
             Connection.ConnectionString = context.context.ConnectionString;
             Connection.Open();
 

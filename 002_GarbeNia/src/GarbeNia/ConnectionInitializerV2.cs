@@ -38,7 +38,7 @@ internal class ConnectionInitializerV2 : DisposableConnectionBase
         // create connection from configuration
         if (!string.IsNullOrEmpty(context.context.ConnectionString))
         {
-            Connection = ConnectionBuilder.CreateDbConnection();
+            Connection = ConnectionBuilder.CreateConnection(context);
             Connection.ConnectionString = context.context.ConnectionString;
             Connection.Open();
 

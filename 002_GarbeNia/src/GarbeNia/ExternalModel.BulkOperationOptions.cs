@@ -2,12 +2,26 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace GarbeNia
 {
     // PUBLIC PROPERTIES
     public partial class BulkOperationOptions : IDisposable
     {
+        internal InternalTransactionType internalTransactionKind;
+        internal int retryAttempts;
+        internal TimeSpan retryDelay;
+        internal bool temporaryTableCreateAndDropFlag;
+        internal bool temporaryTableCreateFlag;
+        internal bool temporaryTableIsMemoryFlag;
+        internal bool temporaryTablePersistFlag;
+        internal DbTransaction transactionHandle;
+        internal IsolationLevel? transactionIsolation;
+        internal bool unsafeModeEnabled;
+        internal bool validateDestinationMapped;
+        internal bool validateSourceMapped;
+
         public bool TemporaryTableCreate
         {
             get
@@ -19,7 +33,7 @@ namespace GarbeNia
                 this.temporaryTableCreateFlag = value;
                 // Each setter stores the value locally and also queues a closure that captures it.
                 // The operation later receives the value held at set time, not the current field.
-                this.postConfigureActions.Add(o => o.TemporaryTableCreate = value);
+                this.BulkOperationActions.Add(o => o.TemporaryTableCreate = value);
             }
         }
 
@@ -32,7 +46,7 @@ namespace GarbeNia
             set
             {
                 this.temporaryTableCreateAndDropFlag = value;
-                this.postConfigureActions.Add(o => o.TemporaryTableCreateAndDrop = value);
+                this.BulkOperationActions.Add(o => o.TemporaryTableCreateAndDrop = value);
             }
         }
 
@@ -45,7 +59,7 @@ namespace GarbeNia
             set
             {
                 this.temporaryTablePersistFlag = value;
-                this.postConfigureActions.Add(o => o.TemporaryTablePersist = value);
+                this.BulkOperationActions.Add(o => o.TemporaryTablePersist = value);
             }
         }
 
@@ -58,7 +72,7 @@ namespace GarbeNia
             set
             {
                 this.temporaryTableIsMemoryFlag = value;
-                this.postConfigureActions.Add(o => o.TemporaryTableIsMemory = value);
+                this.BulkOperationActions.Add(o => o.TemporaryTableIsMemory = value);
             }
         }
 
@@ -73,7 +87,7 @@ namespace GarbeNia
                 this.transactionHandle = value;
                 // The captured reference is handed to the operation on replay. Setting null queues
                 // a null assignment, which overrides any earlier transaction.
-                this.postConfigureActions.Add(o => o.Transaction = value);
+                this.BulkOperationActions.Add(o => o.Transaction = value);
             }
         }
 
@@ -86,7 +100,7 @@ namespace GarbeNia
             set
             {
                 this.internalTransactionKind = value;
-                this.postConfigureActions.Add(o => o.InternalTransaction = value);
+                this.BulkOperationActions.Add(o => o.InternalTransaction = value);
             }
         }
 
@@ -102,7 +116,7 @@ namespace GarbeNia
             set
             {
                 this.transactionIsolation = value;
-                this.postConfigureActions.Add(o => o.TransactionIsolationLevel = value);
+                this.BulkOperationActions.Add(o => o.TransactionIsolationLevel = value);
             }
         }
 
@@ -118,7 +132,7 @@ namespace GarbeNia
             set
             {
                 this.retryAttempts = value;
-                this.postConfigureActions.Add(o => o.RetryCount = value);
+                this.BulkOperationActions.Add(o => o.RetryCount = value);
             }
         }
 
@@ -131,7 +145,7 @@ namespace GarbeNia
             set
             {
                 this.retryDelay = value;
-                this.postConfigureActions.Add(o => o.RetryInterval = value);
+                this.BulkOperationActions.Add(o => o.RetryInterval = value);
             }
         }
 
@@ -144,7 +158,7 @@ namespace GarbeNia
             set
             {
                 this.unsafeModeEnabled = value;
-                this.postConfigureActions.Add(o => o.UnsafeMode = value);
+                this.BulkOperationActions.Add(o => o.UnsafeMode = value);
             }
         }
 
@@ -157,7 +171,7 @@ namespace GarbeNia
             set
             {
                 this.validateSourceMapped = value;
-                this.postConfigureActions.Add(o => o.ValidateAllSourceMapped = value);
+                this.BulkOperationActions.Add(o => o.ValidateAllSourceMapped = value);
             }
         }
 
@@ -170,23 +184,17 @@ namespace GarbeNia
             set
             {
                 this.validateDestinationMapped = value;
-                this.postConfigureActions.Add(o => o.ValidateAllDestinationMapped = value);
+                this.BulkOperationActions.Add(o => o.ValidateAllDestinationMapped = value);
             }
         }
 
         internal bool enableDefaults = true;
 
-        /// <summary>
-        /// Grows by one entry on every property set and is never trimmed here, so setting a value
-        /// repeatedly adds repeated replays rather than replacing the earlier one.
-        /// </summary>
-        private List<Action<BulkOperation>> postConfigureActions = new List<Action<BulkOperation>>();
-
         internal DefaultValueResolutionType defaultValueResolution = DefaultValueResolutionType.None;
 
         private InternalOptions internalOptions = new InternalOptions();
 
-        internal List<ColumnMapping> ColumnMappingList = new List<ColumnMapping>();
+        internal ColumnMappingCollection ColumnMappingList = new ColumnMappingCollection();
 
         internal int bulkBatchSize = 25;
 
@@ -209,19 +217,10 @@ namespace GarbeNia
         /// </summary>
         private void InvokeConfigurationActions(BulkOperation operation)
         {
-            foreach (var action in postConfigureActions)
+            foreach (var action in BulkOperationActions)
             {
                 action(operation);
             }
-
-            // Assigned after the replay loop, so the callback is attached only once the queued
-            // settings have been copied onto the operation.
-            operation.cqr = RunCallbacks;
-        }
-
-        private void RunCallbacks(BulkOperation operation)
-        {
-            bkv(operation);
         }
     }
 }

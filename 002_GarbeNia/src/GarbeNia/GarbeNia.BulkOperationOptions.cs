@@ -27,11 +27,11 @@ public partial class BulkOperationOptions : IDisposable
             // The closure captures the value passed to this setter, not the property. Assigning
             // again later does not change what an earlier closure applies; it only adds another
             // closure.
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
                 // A null value is captured and replayed like any other value, so setting null
                 // clears this setting on the operation.
-                operation.ColumnPrimaryKeyExpression = value;
+                operation.LambdaPrimaryKeyExpression = value;
             });
         }
     }
@@ -45,9 +45,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             SynchronizeDeleteKeySubsetLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.ColumnSynchronizeDeleteKeySubsetExpression
+                operation.LambdaSynchronizeDeleteKeySubsetExpression
                     = value;
             });
         }
@@ -59,9 +59,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreColumnOutputLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreColumnOutputExpression = value;
+                operation.LambdaIgnoreColumnOutputExpression = value;
             });
         }
     }
@@ -72,9 +72,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreOnInsertLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreOnInsertExpression = value;
+                operation.LambdaIgnoreOnInsertExpression = value;
             });
         }
     }
@@ -85,9 +85,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreOnUpdateLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreOnUpdateExpression = value;
+                operation.LambdaIgnoreOnUpdateExpression = value;
             });
         }
     }
@@ -98,9 +98,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreOnMergeInsertLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreOnMergeInsertExpression = value;
+                operation.LambdaIgnoreOnMergeInsertExpression = value;
             });
         }
     }
@@ -111,9 +111,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreOnMergeUpdateLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreOnMergeUpdateExpression = value;
+                operation.LambdaIgnoreOnMergeUpdateExpression = value;
             });
         }
     }
@@ -124,9 +124,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreOnSynchronizeInsertLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreOnSynchronizeInsertExpression = value;
+                operation.LambdaIgnoreOnSynchronizeInsertExpression = value;
             });
         }
     }
@@ -137,9 +137,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             IgnoreOnSynchronizeUpdateLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.IgnoreOnSynchronizeUpdateExpression = value;
+                operation.LambdaIgnoreOnSynchronizeUpdateExpression = value;
             });
         }
     }
@@ -157,9 +157,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             MergeMatchedAndConditionLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.MergeMatchedAndConditionExpression = value;
+                operation.LambdaMergeMatchedAndConditionExpression = value;
             });
         }
     }
@@ -170,9 +170,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             MergeMatchedAndOneNotConditionLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.MergeMatchedAndOneNotConditionExpression = value;
+                operation.LambdaMergeMatchedAndOneNotConditionExpression = value;
             });
         }
     }
@@ -183,9 +183,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             UpdateMatchedAndConditionLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.UpdateMatchedAndConditionExpression = value;
+                operation.LambdaUpdateMatchedAndConditionExpression = value;
             });
         }
     }
@@ -196,9 +196,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             UpdateMatchedAndOneNotConditionLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.UpdateMatchedAndOneNotConditionExpression = value;
+                operation.LambdaUpdateMatchedAndOneNotConditionExpression = value;
             });
         }
     }
@@ -209,9 +209,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             DeleteMatchedAndConditionLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.DeleteMatchedAndConditionExpression = value;
+                operation.LambdaDeleteMatchedAndConditionExpression = value;
             });
         }
     }
@@ -222,9 +222,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             DeleteMatchedAndOneNotConditionLambda = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.DeleteMatchedAndOneNotConditionExpression = value;
+                operation.LambdaDeleteMatchedAndOneNotConditionExpression = value;
             });
         }
     }
@@ -241,9 +241,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             SynchronizeMatchedAndCondition = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.SynchronizeMatchedAndConditionExpression = value;
+                operation.LambdaSynchronizeMatchedAndConditionExpression = value;
             });
         }
     }
@@ -254,9 +254,9 @@ public partial class BulkOperationOptions : IDisposable
         set
         {
             SynchronizeMatchedAndOneNotCondition = value;
-            onOptionsChanged.Add((operation) =>
+            BulkOperationActions.Add((operation) =>
             {
-                operation.SynchronizeMatchedAndOneNotConditionExpression = value;
+                operation.LambdaSynchronizeMatchedAndOneNotConditionExpression = value;
             });
         }
     }
@@ -278,9 +278,9 @@ public partial class BulkOperationOptions : IDisposable
         {
             IgnoreOnMergeMatchedAndCondition = value;
 
-            onOptionsChanged.Add(operation =>
+            BulkOperationActions.Add(operation =>
             {
-                operation.IgnoreOnMergeMatchedAndConditionExpression = value;
+                operation.LambdaIgnoreOnMergeMatchedAndConditionExpression = value;
             });
         }
     }
@@ -295,9 +295,9 @@ public partial class BulkOperationOptions : IDisposable
         {
             IgnoreOnMergeMatchedAndOneNotCondition = value;
 
-            onOptionsChanged.Add(operation =>
+            BulkOperationActions.Add(operation =>
             {
-                operation.IgnoreOnMergeMatchedAndOneNotConditionExpression = value;
+                operation.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = value;
             });
         }
     }
@@ -320,9 +320,9 @@ public partial class BulkOperationOptions : IDisposable
         {
             IgnoreOnDeleteMatchedAndCondition = value;
 
-            onOptionsChanged.Add(operation =>
+            BulkOperationActions.Add(operation =>
             {
-                operation.IgnoreOnDeleteMatchedAndConditionExpression = value;
+                operation.LambdaIgnoreOnDeleteMatchedAndConditionExpression = value;
             });
         }
     }
@@ -337,9 +337,9 @@ public partial class BulkOperationOptions : IDisposable
         {
             IgnoreOnDeleteMatchedAndOneNotCondition = value;
 
-            onOptionsChanged.Add(operation =>
+            BulkOperationActions.Add(operation =>
             {
-                operation.IgnoreOnDeleteMatchedAndOneNotConditionExpression = value;
+                operation.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value;
             });
         }
     }

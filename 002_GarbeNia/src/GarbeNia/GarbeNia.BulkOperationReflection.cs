@@ -8,7 +8,7 @@ namespace GarbeNia
     {
         public static string Get_InternalColumnMapping_DestinationColumn_TemporaryName(object internalColumnMapping)
         {
-            return ((ColumnMapping2)internalColumnMapping).DestinationColumn.TemporaryName;
+            return ((ColumnMapping2)internalColumnMapping).DestinationColumn.EscapedName;
         }
 
         /// <summary>

@@ -228,7 +228,7 @@ namespace GarbeNia.Internal
             return @this.GetMethod(propertyName);
         }
 
-        public static MethodInfo GetMethodCore(this Type @this, string propertyName, Type[] types)
+        public static MethodInfo GetMethodCore(this Type @this, string propertyName, params Type[] types)
         {
             return @this.GetMethod(propertyName, types);
         }

@@ -17,7 +17,7 @@ internal class RecordValueSetter
     {
         if (setter == null)
         {
-            Type recordType = AssemblyResolver.hzz().GetType("System.Data.SqlServerCe.SqlCeUpdatableRecord");
+            Type recordType = AssemblyResolver.GetSqlCeAssembly().GetType("System.Data.SqlServerCe.SqlCeUpdatableRecord");
             ParameterExpression recordParameter = Expression.Parameter(typeof(IDataRecord));
             MethodInfo setValueMethod = CoreExtensions.GetMethodCore(record.GetType(), "SetValue", new Type[] { typeof(int), typeof(object) });
 

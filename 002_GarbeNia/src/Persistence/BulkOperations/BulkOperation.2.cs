@@ -2,193 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Persistence.BulkOperations.Internal.InformationSchema;
+using GarbeNia.Internal.InformationSchema;
 
-namespace Persistence.BulkOperations
+namespace GarbeNia
 {
     /// <summary>Represents a bulk operation.</summary>
     public partial class BulkOperation : IDisposable
     {
-        internal bool CaseSensitive2;
 
         internal bool UseDefaultMapping;
 
         internal bool AutoMapColumns;
-
-        internal MappingContext context;
-
-        /// <summary>Gets or sets the column input names use for the current operation.</summary>
-        /// <value>The column input names use for the current operation.</value>
-        public List<string> ColumnInputNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the column input/output names use for the current operation.
-        /// </summary>
-        /// <value>The column input/output names use for the current operation.</value>
-        public List<string> ColumnInputOutputNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the column output names use for the current operation.
-        /// </summary>
-        /// <value>The column output names use for the current operation.</value>
-        public List<string> ColumnOutputNames { get; set; }
-
-        /// <summary>Gets or sets the column primary key names use for the current operation.</summary>
-        /// <value>The column primary key names use for the current operation.</value>
-        public List<string> ColumnPrimaryKeyNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the column synchronize delete key subset expression names use for the current
-        /// operation.
-        /// </summary>
-        /// <value>
-        /// The column synchronize delete key subset expression names use for the current operation.
-        /// </value>
-        public List<string> ColumnSynchronizeDeleteKeySubsetNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on merge insert names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on merge insert names use for the current operation.</value>
-        public List<string> IgnoreOnMergeInsertNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on merge update names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on merge update names use for the current operation.</value>
-        public List<string> IgnoreOnMergeUpdateNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on synchronize insert names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on synchronize insert names use for the current operation.</value>
-        public List<string> IgnoreOnSynchronizeInsertNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on synchronize update names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on synchronize update names use for the current operation.</value>
-        public List<string> IgnoreOnSynchronizeUpdateNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on insert names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on insert names use for the current operation.</value>
-        public List<string> IgnoreOnInsertNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on update names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on update names use for the current operation.</value>
-        public List<string> IgnoreOnUpdateNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the merge matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The merge matched and condition names use for the current operation.</value>
-        public List<string> MergeMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the merge matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The merge matched and one not condition names use for the current operation.</value>
-        public List<string> MergeMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the update matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The update matched and condition names use for the current operation.</value>
-        public List<string> UpdateMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the update matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The update matched and one not condition names use for the current operation.</value>
-        public List<string> UpdateMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the delete matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The delete matched and condition names use for the current operation.</value>
-        public List<string> DeleteMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the delete matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The delete matched and one not condition names use for the current operation.</value>
-        public List<string> DeleteMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the synchronize matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The synchronize matched and condition names use for the current operation.</value>
-        public List<string> SynchronizeMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the synchronize matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The synchronize matched and one not condition names use for the current operation.</value>
-        public List<string> SynchronizeMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on merge matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on merge matched and condition names use for the current operation.</value>
-        public List<string> IgnoreOnMergeMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on merge matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on merge matched and one not condition names use for the current operation.</value>
-        public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on update matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on update matched and condition names use for the current operation.</value>
-        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on update matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on update matched and one not condition names use for the current operation.</value>
-        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on synchronize matched and condition names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on synchronize matched and condition names use for the current operation.</value>
-        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the ignore on synchronize matched and one not condition names use for the current operation.
-        /// </summary>
-        /// <value>The ignore on synchronize matched and one not condition names use for the current operation.</value>
-        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the coalesce on merge update names use for the current operation.
-        /// </summary>
-        /// <value>The coalesce on merge update name use for the current operation.</value>
-        public List<string> CoalesceOnMergeUpdateNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the coalesce destination on merge update name use for the current operation.
-        /// </summary>
-        /// <value>The coalesce destination on merge update name use for the current operation.</value>
-        public List<string> CoalesceDestinationOnMergeUpdateNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the coalesce on update names use for the current operation.
-        /// </summary>
-        /// <value>The coalesce on update names use for the current operation.</value>
-        public List<string> CoalesceOnUpdateNames { get; set; }
-
-        /// <summary>
-        /// Gets or sets the coalesce destination on update name use for the current operation.
-        /// </summary>
-        /// <value>The coalesce destination on update name use for the current operation.</value>
-        public List<string> CoalesceDestinationOnUpdateNames { get; set; }
 
         /// <summary>
         /// Synchronizes the ignore on synchronize insert names.
@@ -200,7 +24,7 @@ namespace Persistence.BulkOperations
             // with HasIgnoreOnSynchronizeInsert.
             foreach(string ignoreOnSynchronizeInsertName in IgnoreOnSynchronizeInsertNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == ignoreOnSynchronizeInsertName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnSynchronizeInsertName))
                 {
                     mapping.IgnoreOnSynchronizeInsert = true;
                 }
@@ -226,7 +50,7 @@ namespace Persistence.BulkOperations
             // skipped without error.
             foreach(string ignoreOnSynchronizeMatchedAndConditionName in ignoreOnSynchronizeMatchedAndConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == ignoreOnSynchronizeMatchedAndConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnSynchronizeMatchedAndConditionName))
                 {
                     // Remove drops one occurrence per call. A mapping not in the list, such as an
                     // output mapping, is a no-op.
@@ -251,7 +75,7 @@ namespace Persistence.BulkOperations
             foreach(string ignoreOnSynchronizeMatchedAndOneNotConditionName in ignoreOnSynchronizeMatchedAndOneNotConditionNames)
             {
                 foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable =>
-                    variable.ColumnName == ignoreOnSynchronizeMatchedAndOneNotConditionName))
+                    variable.DestinationName == ignoreOnSynchronizeMatchedAndOneNotConditionName))
                 {
                     context.CompleteSynchronizeMatchedAndOneNotConditionNames.Remove(mapping);
                 }
@@ -267,7 +91,7 @@ namespace Persistence.BulkOperations
             // HasIgnoreOnSynchronizeUpdate.
             foreach(string ignoreOnSynchronizeUpdateName in IgnoreOnSynchronizeUpdateNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == ignoreOnSynchronizeUpdateName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnSynchronizeUpdateName))
                 {
                     mapping.IgnoreOnSynchronizeUpdate = true;
                 }
@@ -283,7 +107,7 @@ namespace Persistence.BulkOperations
             // HasIgnoreOnUpdate.
             foreach(string ignoreOnUpdateName in IgnoreOnUpdateNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == ignoreOnUpdateName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnUpdateName))
                 {
                     mapping.IgnoreOnUpdate = true;
                 }
@@ -305,7 +129,7 @@ namespace Persistence.BulkOperations
             // A null ignore list throws here. Guard with HasIgnoreOnUpdateMatchedAndCondition.
             foreach(string ignoreOnUpdateMatchedAndConditionName in ignoreOnUpdateMatchedAndConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == ignoreOnUpdateMatchedAndConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnUpdateMatchedAndConditionName))
                 {
                     context.CompleteUpdateMatchedAndConditionNames.Remove(mapping);
                 }
@@ -328,7 +152,7 @@ namespace Persistence.BulkOperations
             // HasIgnoreOnUpdateMatchedAndOneNotCondition.
             foreach(string ignoreOnUpdateMatchedAndOneNotConditionName in ignoreOnUpdateMatchedAndOneNotConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == ignoreOnUpdateMatchedAndOneNotConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnUpdateMatchedAndOneNotConditionName))
                 {
                     context.CompleteUpdateMatchedAndOneNotConditionNames.Remove(mapping);
                 }
@@ -344,7 +168,7 @@ namespace Persistence.BulkOperations
             // again. A name matching two mappings adds both. A null list throws.
             foreach(string mergeMatchedAndConditionName in MergeMatchedAndConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == mergeMatchedAndConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == mergeMatchedAndConditionName))
                 {
                     context.CompleteMergeMatchedAndConditionNames.Add(mapping);
                 }
@@ -359,7 +183,7 @@ namespace Persistence.BulkOperations
             // Appends without clearing, like CollectMergeMatchedAndCondition.
             foreach(string mergeMatchedAndOneNotConditionName in MergeMatchedAndOneNotConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == mergeMatchedAndOneNotConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == mergeMatchedAndOneNotConditionName))
                 {
                     context.CompleteMergeMatchedAndOneNotConditionNames.Add(mapping);
                 }
@@ -471,7 +295,7 @@ namespace Persistence.BulkOperations
             // Whichever runs later decides the final content.
             foreach(string synchronizeMatchedAndConditionName in SynchronizeMatchedAndConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == synchronizeMatchedAndConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == synchronizeMatchedAndConditionName))
                 {
                     context.CompleteSynchronizeMatchedAndConditionNames.Add(mapping);
                 }
@@ -487,7 +311,7 @@ namespace Persistence.BulkOperations
             // fills. The order of the two calls matters.
             foreach(string synchronizeMatchedAndOneNotConditionName in SynchronizeMatchedAndOneNotConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == synchronizeMatchedAndOneNotConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == synchronizeMatchedAndOneNotConditionName))
                 {
                     context.CompleteSynchronizeMatchedAndOneNotConditionNames.Add(mapping);
                 }
@@ -503,7 +327,7 @@ namespace Persistence.BulkOperations
             // order of the two calls matters.
             foreach(string updateMatchedAndConditionName in UpdateMatchedAndConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == updateMatchedAndConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == updateMatchedAndConditionName))
                 {
                     context.CompleteUpdateMatchedAndConditionNames.Add(mapping);
                 }
@@ -519,7 +343,7 @@ namespace Persistence.BulkOperations
             // fills. The order of the two calls matters.
             foreach(string updateMatchedAndOneNotConditionName in UpdateMatchedAndOneNotConditionNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.ColumnName == updateMatchedAndOneNotConditionName))
+                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == updateMatchedAndOneNotConditionName))
                 {
                     context.CompleteUpdateMatchedAndOneNotConditionNames.Add(mapping);
                 }
@@ -895,10 +719,10 @@ namespace Persistence.BulkOperations
                         variable = PropertyToColumnNames[variable];
                     }
 
-                    Accessor expressionInfos = context.ExpressionParserManager.GetPropertyNameExpressionInfos(columnPrimaryKeyName);
+                    Accessor expressionInfos = context.Source.CreateAccessor(columnPrimaryKeyName);
 
                     // CaseSensitive2 controls whether the table lookup compares case.
-                    column = FindColumn(variable, context.SqlTable, CaseSensitive2, false);
+                    column = FindColumn(variable, context.DestinationCaseSensitive, CaseSensitive2, false);
 
                     found = false;
 
@@ -907,23 +731,23 @@ namespace Persistence.BulkOperations
                     // different object does not match.
                     foreach(ColumnMapping2 mapping in context.MappingTemplateColumns)
                     {
-                        if(ReferenceEquals(mapping.Column, column))
+                        if(ReferenceEquals(mapping.DestinationColumn, column))
                         {
-                            if(mapping.InputExpressionInfos.ToString() == expressionInfos.ToString())
+                            if(mapping.Accessor.ToString() == expressionInfos.ToString())
                             {
                                 found = true;
 
                                 // A mapping already flagged is neither flagged again nor added to
                                 // MappingPrimaryKeys again. So a key name listed twice is recorded
                                 // only once.
-                                if(mapping.IsIgnoreOnMergeInsert)
+                                if(mapping.IgnoreOnMergeInsert)
                                 {
                                     break;
                                 }
 
                                 // A matched key column is flagged IsIgnoreOnMergeInsert before it
                                 // is added to the key list.
-                                mapping.IsIgnoreOnMergeInsert = true;
+                                mapping.IgnoreOnMergeInsert = true;
                                 context.MappingPrimaryKeys.Add(mapping);
                                 break;
                             }
@@ -935,14 +759,12 @@ namespace Persistence.BulkOperations
                     // output mapping.
                     if(found == false)
                     {
-                        ColumnMapping2 mapping = new ColumnMapping2() {InputExpressionInfos = expressionInfos, Column = column, Direction = ColumnMappingDirectionType.None};
+                        ColumnMapping2 mapping = new ColumnMapping2() {Accessor = expressionInfos, DestinationColumn = column, Direction = ColumnMappingDirectionType.None};
 
                         // All three names are taken from the column, not from the caller's string.
                         // Here ColumnName equals the column's escaped name.
-                        mapping.ColumnAttributeName = mapping.Column.Name;
-                        mapping.PropertyName = mapping.Column.EscapedName;
-                        mapping.ColumnName = mapping.PropertyName;
-                        mapping.QualifiedName = mapping.Column.QualifiedName;
+                        mapping.ColumnAttributeName = mapping.DestinationColumn.Name;
+                        mapping.DestinationName = mapping.DestinationColumn.EscapedName;
 
                         context.MappingColumns.Add(mapping);
 

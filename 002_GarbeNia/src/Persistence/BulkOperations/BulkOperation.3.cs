@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Data.Common;
-using Persistence.BulkOperations.Internal.InformationSchema;
+using GarbeNia.Internal.InformationSchema;
 using System.Transactions;
 using System.Text;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
 
-namespace Persistence.BulkOperations
+namespace GarbeNia
 {
     /// <summary>Represents the base class for all bulk operations.</summary>
     public partial class BulkOperation : IDisposable
@@ -45,11 +45,6 @@ namespace Persistence.BulkOperations
 
         internal int _parallelBatchByTask;
 
-        internal MappingContext context;
-
-        /// <summary>Gets or sets the internal options reserved for internal use.</summary>
-        public InternalOptions InternalOptions { get; set; }
-
         /// <summary>Gets or sets the database connection string.</summary>
         public string ConnectionString { get; set; }
 
@@ -59,7 +54,7 @@ namespace Persistence.BulkOperations
 
         /// <summary>Gets the stopwatch instance for the sql query execution.</summary>
         /// <eremarks><para><para>Use UseStopwatchForSqlExecutingTime property to activate the Stopwatch.</para></para></eremarks>
-        public Stopwatch StopwatchForSqlExecutingTime { get; set; }
+        public Stopwatch StopwatchForSqlExecutingTime { get => _stopwatchForSqlExecutingTime; set => _stopwatchForSqlExecutingTime = value; }
 
         /// <summary>Gets or sets a boolean value which specify if the 'OUTPUT' part of SQL will be sent to Microsoft Sql Server even through the output is not required.</summary>
         public bool ForceSelectOutput { get; set; }
@@ -225,7 +220,7 @@ namespace Persistence.BulkOperations
             _onExecuting?.Invoke(adaptor, sbOnExecuting);
 
             // The log names the table from context, so context must be set before this is called.
-            sbOnExecuting.AppendLine("Copy : " + context.TableName);
+            sbOnExecuting.AppendLine("Copy : " + context.DestinationTableName);
             sbOnExecuting.AppendLine("Executing at " + DateTime.Now);
 
             s = sbOnExecuting.ToString();
@@ -269,6 +264,110 @@ namespace Persistence.BulkOperations
             ProgressHandler?.Invoke(s);
         }
 
+        internal void Log_AddLogExecutingSqlCommand(DbCommand command)
+        {
+            if (NotificationsEnabled && _internalExecutionPerformedStringBuilder == null)
+            {
+                _internalExecutionPerformedStringBuilder = new StringBuilder();
+            }
+
+            if (UseStopwatchForSqlExecutingTime)
+            {
+                _stopwatchForSqlExecutingTime ??= new Stopwatch();
+
+                if (_stopwatchForSqlExecutingTime.IsRunning)
+                {
+                    throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
+                }
+
+                _stopwatchForSqlExecutingTime.Start();
+            }
+
+            var sb = new StringBuilder();
+
+            _onExecuting?.Invoke(command, sb);
+
+            sb.AppendLine(command.CommandText);
+
+            foreach (DbParameter parameter in command.Parameters)
+            {
+                sb.AppendLine("-- " + parameter.ParameterName + ": " + parameter.Value + " (Type = " + parameter.DbType + ", Size = " + parameter.Size + ")");
+            }
+
+            sb.AppendLine("-- CommandTimeout:" + command.CommandTimeout);
+            sb.AppendLine("-- Executing at " + DateTime.Now);
+
+            WriteLog(sb.ToString());
+        }
+
+        internal void Log_AddLogExecutedSqlCommand(DbCommand command, string result)
+        {
+            if (UseStopwatchForSqlExecutingTime && _stopwatchForSqlExecutingTime != null)
+            {
+                _stopwatchForSqlExecutingTime.Stop();
+            }
+
+            var sb = new StringBuilder();
+
+            _onExecuted?.Invoke(command, sb);
+
+            sb.AppendLine("-- Completed at " + DateTime.Now);
+            sb.AppendLine("-- Result: " + result);
+            sb.AppendLine();
+            sb.AppendLine();
+
+            WriteLog(sb.ToString());
+        }
+
+        internal void Log_AddLogExecutedSqlCommandException(Exception exception)
+        {
+            if (UseStopwatchForSqlExecutingTime && _stopwatchForSqlExecutingTime != null)
+            {
+                _stopwatchForSqlExecutingTime.Stop();
+            }
+
+            var sb = new StringBuilder();
+            sb.AppendLine("-- Failed with error: " + exception.Message);
+
+            if (exception.InnerException != null)
+            {
+                sb.AppendLine("-- Inner Exception: " + exception.InnerException.Message);
+            }
+
+            sb.AppendLine();
+            sb.AppendLine();
+
+            WriteLog(sb.ToString());
+        }
+
+        internal void LogTransientRetry(DbException exception, TimeSpan retryInterval)
+        {
+            if (UseStopwatchForSqlExecutingTime && _stopwatchForSqlExecutingTime != null)
+            {
+                _stopwatchForSqlExecutingTime.Stop();
+            }
+
+            var sb = new StringBuilder();
+            sb.AppendLine("-- Failed with error: " + exception.Message);
+            sb.AppendLine("-- Retry in: " + retryInterval.TotalMilliseconds + "ms");
+            sb.AppendLine();
+            sb.AppendLine();
+
+            WriteLog(sb.ToString());
+        }
+
+        private void WriteLog(string s)
+        {
+            if (NotificationsEnabled)
+            {
+                _internalExecutionPerformedStringBuilder.Append(s);
+            }
+
+            ErrorHandler?.Invoke(s);
+
+            ProgressHandler?.Invoke(s);
+        }
+
         /// <summary>
         /// Each count goes both to the current table's entry and to the operation-wide ResultInfo
         /// totals. For example, two calls with Inserted and rows = 3 on table A give
@@ -281,14 +380,14 @@ namespace Persistence.BulkOperations
 
             // The entry for a table is created on first use and tagged with EntityType. Later
             // calls for the same table name add to that same entry.
-            if (ResultInfo.ResultByTableName.TryGetValue(context.TableName, out resultInfo) == false)
+            if (ResultInfo.ResultByTableName.TryGetValue(context.DestinationTableName, out resultInfo) == false)
             {
                 resultInfo = new ResultInfo
                 {
                     Type = EntityType
                 };
 
-                ResultInfo.ResultByTableName.Add(context.TableName, resultInfo);
+                ResultInfo.ResultByTableName.Add(context.DestinationTableName, resultInfo);
             }
 
             switch (type)
@@ -327,7 +426,7 @@ namespace Persistence.BulkOperations
         /// </summary>
         internal bool UseTriggerResolution()
         {
-            if (context.Table.HasInsertTrigger || ForceTriggerResolution)
+            if (context.DestinationTable.HasInsertTrigger || ForceTriggerResolution)
             {
                 if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {
@@ -335,7 +434,7 @@ namespace Persistence.BulkOperations
                 }
             }
 
-            if (context.Table.HasUpdateTrigger || ForceTriggerResolution)
+            if (context.DestinationTable.HasUpdateTrigger || ForceTriggerResolution)
             {
                 if (ActionType == BulkOperationActionType.Update)
                 {
@@ -345,7 +444,7 @@ namespace Persistence.BulkOperations
 
             // This branch returns directly, so no check after it is reached once a delete trigger
             // exists or resolution is forced.
-            if (context.Table.HasDeleteTrigger || ForceTriggerResolution)
+            if (context.DestinationTable.HasDeleteTrigger || ForceTriggerResolution)
             {
                 return ActionType == BulkOperationActionType.Delete;
             }
@@ -363,7 +462,7 @@ namespace Persistence.BulkOperations
         {
             // UseTriggerResolution reads context.Table, so a null table skips it and counts as no
             // trigger resolution.
-            bool useTriggerResolution = context.Table != null && UseTriggerResolution();
+            bool useTriggerResolution = context.DestinationTable != null && UseTriggerResolution();
 
             if (BulkOperationManager.ForceSelectOutput || _forceSelectOutput || useTriggerResolution)
             {
@@ -376,17 +475,17 @@ namespace Persistence.BulkOperations
 
                 // When both the mapping and the table mark key columns, the table's definition
                 // wins over the mapped flags.
-                if (context.Columns.Count > 0 && context.Columns.Any(x => x.IsPrimaryKey) && context.Table.Columns.Any(x => x.IsPrimaryKey))
+                if (context.StagingColumns.Count > 0 && context.StagingColumns.Any(x => x.IsPrimaryKey) && context.DestinationTable.Columns.Any(x => x.IsPrimaryKey))
                 {
                     context.IsColumnsPrimaryKeyResolved = true;
-                    context.ColumnsPrimaryKey = context.Table.Columns.Where(x => x.IsPrimaryKey).ToList();
+                    context.ColumnsPrimaryKey = context.DestinationTable.Columns.Where(x => x.IsPrimaryKey).ToList();
                     return;
                 }
 
-                if (context.Columns.Count > 0 && context.Columns.Any(x => x.IsPrimaryKey))
+                if (context.StagingColumns.Count > 0 && context.StagingColumns.Any(x => x.IsPrimaryKey))
                 {
                     context.IsColumnsPrimaryKeyResolved = true;
-                    context.ColumnsPrimaryKey = context.Columns.Where(x => x.IsPrimaryKey).Select(x => x.Column).ToList();
+                    context.ColumnsPrimaryKey = context.StagingColumns.Where(x => x.IsPrimaryKey).Select(x => x.DestinationColumn).ToList();
                     return;
                 }
 
@@ -396,17 +495,17 @@ namespace Persistence.BulkOperations
 
                 if (context.PrimaryKeyMappings != null && context.PrimaryKeyMappings.Count > 0)
                 {
-                    context.ColumnsPrimaryKey = context.PrimaryKeyMappings.Select(x => x.Column).ToList();
+                    context.ColumnsPrimaryKey = context.PrimaryKeyMappings.Select(x => x.DestinationColumn).ToList();
                     return;
                 }
 
-                context.ColumnsPrimaryKey = context.Table.Columns.Where(x => x.IsPrimaryKey).ToList();
+                context.ColumnsPrimaryKey = context.DestinationTable.Columns.Where(x => x.IsPrimaryKey).ToList();
 
                 // When the table has no key, every mapped column is used as the key, but only if
                 // the table allows a mapped key and every mapping has a resolved Column.
-                if (context.ColumnsPrimaryKey.Count == 0 && context.Table.AllowMappedPrimaryKey && context.Columns.All(x => x.Column != null))
+                if (context.ColumnsPrimaryKey.Count == 0 && context.DestinationTable.AllowMappedPrimaryKey && context.StagingColumns.All(x => x.DestinationColumn != null))
                 {
-                    context.ColumnsPrimaryKey = context.Columns.Select(x => x.Column).ToList();
+                    context.ColumnsPrimaryKey = context.StagingColumns.Select(x => x.DestinationColumn).ToList();
                 }
             }
         }
@@ -452,7 +551,7 @@ namespace Persistence.BulkOperations
             // The property name is compared by exact, case-sensitive string. An empty
             // ColumnsCompare satisfies All, so it counts as having no SoftDeleted column.
             if ((ActionType == BulkOperationActionType.Update
-                && context.ColumnsCompare.All(x => x.PropertyName != "SoftDeleted")
+                && context.ColumnsCompare.All(x => x.Accessor.ToString() != "SoftDeleted")
                 && !_isOnlyUpdateIfSynchronizeHasBeenPreformed))
             {
                 return InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete;

@@ -2,12 +2,12 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
 using System.Reflection;
-using Persistence.BulkOperations.Internal;
-using Persistence.BulkOperations.Internal.InformationSchema;
+using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
 #pragma warning disable IDE0130 // Namespace does not match folder structure
 // ReSharper disable PartialTypeWithSinglePart
 
-namespace Persistence.BulkOperations;
+namespace GarbeNia;
 
 /// <summary>
 /// Represents a bulk operation.
@@ -24,7 +24,7 @@ public partial class BulkOperation : IDisposable
     {
         foreach (var member in ExpressionMemberExtensions.GetMembers(IncludeExpression))
         {
-            foreach (var mapping in context.hff.Where(x => x.hcy.ToString() == member.ToString()))
+            foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
                 context.hek.Add(mapping);
             }
@@ -35,7 +35,7 @@ public partial class BulkOperation : IDisposable
     {
         foreach (var member in ExpressionMemberExtensions.GetMembers(OutputExpression))
         {
-            foreach (var mapping in context.hff.Where(x => x.hcy.ToString() == member.ToString()))
+            foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
                 mapping.hdc = true;
             }
@@ -46,7 +46,7 @@ public partial class BulkOperation : IDisposable
     {
         foreach (var member in ExpressionMemberExtensions.GetMembers(DeleteMatchExpression))
         {
-            foreach (var mapping in context.hff.Where(x => x.hcy.ToString() == member.ToString()))
+            foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
                 mapping.hdd = true;
             }
@@ -165,46 +165,46 @@ public partial class BulkOperation : IDisposable
                 string? columnPath = null;
 
                 // when custom expression
-                if (jqm is not null && jqm.ContainsKey(memberKey))
+                if (PropertyToColumnNames is not null && PropertyToColumnNames.ContainsKey(memberKey))
                 {
-                    columnPath = jqm[memberKey];
+                    columnPath = PropertyToColumnNames[memberKey];
                 }
-                else if ((jqm is not null)
-                    && (jqm.Keys.Count(x => x.EndsWith(memberKey)) == 1))
+                else if ((PropertyToColumnNames is not null)
+                    && (PropertyToColumnNames.Keys.Count(x => x.EndsWith(memberKey)) == 1))
                 {
                     // foreign key extract
-                    var foreignKeyPath = jqm.Keys.Single(x => x.EndsWith(memberKey));
+                    var foreignKeyPath = PropertyToColumnNames.Keys.Single(x => x.EndsWith(memberKey));
                     // The accessor is replaced so the mapping name is resolved from the full path
                     // rather than the short member path.
                     exp = new MemberAccessor(foreignKeyPath);
-                    columnPath = jqm[foreignKeyPath];
+                    columnPath = PropertyToColumnNames[foreignKeyPath];
                 }
                 else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
-                    || !TryResolveColumn(columnPath, context.hfj, CaseSensitive2, false))
+                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false))
                 {
                     // use default
                     columnPath = memberKey;
                 }
 
                 // resolve mapping name by class
-                var columnName = context.hdu.Resolve(exp);
-                Column? column = FindColumn(columnPath, context.hfj, CaseSensitive2, false);
+                var columnName = context.Source.CreateAccessor(exp);
+                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false);
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
-                foreach (var fmn in context.hef)
+                foreach (var fmn in context.InputMappings)
                 {
                     // Both the column and the member path must match for reuse. The same column
                     // reached through a different member gets its own mapping.
-                    if ((fmn.hcp == column) && (fmn.hcy.ToString() == columnName.ToString()))
+                    if ((fmn.DestinationColumn == column) && (fmn.Accessor.ToString() == columnName.ToString()))
                     {
                         isMappingAlreadyDefined = true;
 
                         // Column can only be used once, first mapping win
-                        if (fmn.hcv) break;
+                        if (fmn.IsPrimaryKey) break;
 
-                        fmn.hcv = true;
-                        context.hes.Add(fmn);
+                        fmn.IsPrimaryKey = true;
+                        context.PrimaryKeyMappings.Add(fmn);
                         break;
                     }
                 }
@@ -214,28 +214,28 @@ public partial class BulkOperation : IDisposable
                 {
                     var csp = new ColumnMapping2
                     {
-                        hcy = columnName,
-                        hcp = column,
-                        hcs = ColumnMappingDirectionType.None
+                        Accessor = columnName,
+                        DestinationColumn = column,
+                        Direction = ColumnMappingDirectionType.None
                     };
 
                     // Names are copied from the resolved column. If FindColumn returns null this
                     // throws, and the error is wrapped below.
-                    csp.hcr = csp.hcp.Name;
-                    csp.hcq = csp.hcp.EscapedName;
-                    csp.hcm = csp.hcq;
-                    csp.hcn = csp.hcp.hnx;
+                    csp.Name = csp.DestinationColumn.Name;
+                    csp.DestinationName = csp.DestinationColumn.EscapedName;
+                    csp.StagingName = csp.DestinationName;
+                    csp.ColumnNameSource = csp.DestinationColumn.hnx;
 
-                    context.hff.Add(csp);
+                    context.ColumnMappings.Add(csp);
 
                     // With automatic column mapping the key mapping stays out of hef, but it is
                     // still tracked in hff and hes.
                     if (!AutoMapColumns)
                     {
-                        context.hef.Add(csp);
+                        context.InputMappings.Add(csp);
                     }
 
-                    context.hes.Add(csp);
+                    context.PrimaryKeyMappings.Add(csp);
                 }
             }
 
@@ -275,26 +275,26 @@ public partial class BulkOperation : IDisposable
                 string? columnPath = null;
 
                 // when custom expression
-                if (jqm is not null && jqm.ContainsKey(memberKey))
+                if (PropertyToColumnNames is not null && PropertyToColumnNames.ContainsKey(memberKey))
                 {
-                    columnPath = jqm[memberKey];
+                    columnPath = PropertyToColumnNames[memberKey];
                 }
                 else if (!TryGetNameAttributeValue(memberInfo, out columnPath)
-                    || !TryResolveColumn(columnPath, context.hfj, CaseSensitive2, false))
+                    || !TryResolveColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false))
                 {
                     // use default
                     columnPath = memberKey;
                 }
 
                 // resolve mapping name by class
-                var columnName = context.hdu.Resolve(exp);
-                Column? column = FindColumn(columnPath, context.hfj, CaseSensitive2, false);
+                var columnName = context.Source.CreateAccessor(exp);
+                Column? column = FindColumn(columnPath, context.DestinationCaseSensitive, CaseSensitive2, false);
                 var isMappingAlreadyDefined = false;
 
                 // Check if mapped column name has already been defined
-                foreach (var fmn in context.hef)
+                foreach (var fmn in context.InputMappings)
                 {
-                    if ((fmn.hcp == column) && (fmn.hcy.ToString() == columnName.ToString()))
+                    if ((fmn.DestinationColumn == column) && (fmn.Accessor.ToString() == columnName.ToString()))
                     {
                         isMappingAlreadyDefined = true;
 
@@ -311,21 +311,21 @@ public partial class BulkOperation : IDisposable
                 {
                     var csp = new ColumnMapping2
                     {
-                        hcy = columnName,
-                        hcp = column,
-                        hcs = ColumnMappingDirectionType.None
+                        Accessor = columnName,
+                        DestinationColumn = column,
+                        Direction = ColumnMappingDirectionType.None
                     };
 
-                    csp.hcr = csp.hcp.Name;
-                    csp.hcq = csp.hcp.EscapedName;
-                    csp.hcm = csp.hcq;
-                    csp.hcn = csp.hcp.hnx;
+                    csp.Name = csp.DestinationColumn.Name;
+                    csp.DestinationName = csp.DestinationColumn.EscapedName;
+                    csp.StagingName = csp.DestinationName;
+                    csp.ColumnNameSource = csp.DestinationColumn.hnx;
 
-                    context.hff.Add(csp);
+                    context.ColumnMappings.Add(csp);
 
                     if (!AutoMapColumns)
                     {
-                        context.hef.Add(csp);
+                        context.InputMappings.Add(csp);
                     }
 
                     context.het.Add(csp);
@@ -349,11 +349,11 @@ public partial class BulkOperation : IDisposable
 
     #region Resolve Expression Columns
 
-    private bool HasInputMappings() => context.heb.Count > 0;
-    private bool HasOutputMappings() => context.hec.Count > 0;
-    private bool HasPrimaryKeyMappings() => context.hed.Count > 0;
+    private bool HasInputMappings() => context.UpdateValueMappings.Count > 0;
+    private bool HasOutputMappings() => context.UpdateFormulaMappings.Count > 0;
+    private bool HasPrimaryKeyMappings() => context.UpdateIndexMappings.Count > 0;
 
-    private bool HasNoDeleteKeys() => context.hdz.Count == 0;
+    private bool HasNoDeleteKeys() => context.DestinationInsensitiveMappings.Count == 0;
 
     /// <summary>
     /// Binds each mapping in hea to its schema column by exact, case-sensitive name. Dictionary.Add
@@ -370,18 +370,18 @@ public partial class BulkOperation : IDisposable
             // Init table columns given by pk
             var tableColumns = new Dictionary<string, Column>();
 
-            foreach (var column in context.hfr.Columns)
+            foreach (var column in context.DestinationTable.Columns)
             {
                 tableColumns.Add(column.Name, column);
             }
 
             // Update ExpColCritTemp
-            foreach (var item in context.hea)
+            foreach (var item in context.DestinationSensitiveMappings)
             {
-                if (!tableColumns.ContainsKey(item.hcr))
-                    throw new Exception($"The following column could not be found in the table schema: '{item.hcr}'");
+                if (!tableColumns.ContainsKey(item.Name))
+                    throw new Exception($"The following column could not be found in the table schema: '{item.Name}'");
 
-                item.hcp = tableColumns[item.hcr];
+                item.DestinationColumn = tableColumns[item.Name];
             }
 
             success = true;
@@ -414,7 +414,7 @@ public partial class BulkOperation : IDisposable
             var tableColumns = new Dictionary<string, Column>();
             var duplicateKeys = new HashSet<string>();
 
-            foreach (var column in context.hfr.Columns)
+            foreach (var column in context.DestinationTable.Columns)
             {
                 var columnName = column.Name.ToLower_InvariantCulture_Core();
 
@@ -425,19 +425,19 @@ public partial class BulkOperation : IDisposable
             }
 
             // Update ExpColTemp
-            foreach (var item in context.hdz)
+            foreach (var item in context.DestinationInsensitiveMappings)
             {
-                var columnName = item.hcr.ToLower_InvariantCulture_Core();
+                var columnName = item.Name.ToLower_InvariantCulture_Core();
 
                 if (duplicateKeys.Contains(columnName))
-                    throw new Exception($"The following column could not be found or has been found more than once in the table schema: '{item.hcr}'");
+                    throw new Exception($"The following column could not be found or has been found more than once in the table schema: '{item.Name}'");
 
                 // A missing name and a duplicate name share one message because the caller cannot
                 // tell them apart at this point.
                 if (!tableColumns.ContainsKey(columnName))
-                    throw new Exception($"The following column could not be found or has been found more than once in the table schema: '{item.hcr}'");
+                    throw new Exception($"The following column could not be found or has been found more than once in the table schema: '{item.Name}'");
 
-                item.hcp = tableColumns[columnName];
+                item.DestinationColumn = tableColumns[columnName];
             }
 
             success = true;
@@ -485,9 +485,9 @@ public partial class BulkOperation : IDisposable
             ? expression.Replace(".", "").Replace("_", "").Replace(" ", "")
             : expression.Replace(".", "_");
 
-        var dicColumnsNotPK = context.hfr.hpe(this);
-        var dicColumnsPK = context.hfr.hpf(this);
-        var hashColumnsPK = context.hfr.hpg(this);
+        var dicColumnsNotPK = context.DestinationTable.GetMatchingColumnsDictionary(this);
+        var dicColumnsPK = context.DestinationTable.GetFilteredColumnInformation(this);
+        var hashColumnsPK = context.DestinationTable.hpg(this);
 
         if (hasPrimaryKey)
         {
@@ -540,7 +540,7 @@ public partial class BulkOperation : IDisposable
     {
         var message = "Missing Column : " + expression;
         if (EntityType != null) message = message + "\nOn entity : " + EntityType.Name;
-        if (!string.IsNullOrEmpty(context.jtf)) message = message + "\nOn Table : " + context.jtf;
+        if (!string.IsNullOrEmpty(context.DestinationTableName)) message = message + "\nOn Table : " + context.DestinationTableName;
         return message;
     }
 
@@ -552,11 +552,11 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            foreach (var item in context.hfb)
+            foreach (var item in context.StagingColumns)
             {
                 // using destination name when exists or source name otherwise
-                item.hcm = (string.IsNullOrEmpty(item.hck.flc)) ? item.hcp.Name : item.hck.flc;
-                item.hcn = item.hcp.hnx;
+                item.StagingName = (string.IsNullOrEmpty(item.ColumnMapping.DestinationName)) ? item.DestinationColumn.Name : item.ColumnMapping.DestinationName;
+                item.ColumnNameSource = item.DestinationColumn.hnx;
             }
 
             success = true;
@@ -585,10 +585,10 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            foreach (var item in context.heb)
+            foreach (var item in context.UpdateValueMappings)
             {
                 // get the generic type used for .PrimaryKey<Tkey>(...);
-                var keySelector = item.hck.flz == item.hck.fld ? item.hck.flz : item.hck.fld;
+                var keySelector = item.ColumnMapping.SourceExpression == item.ColumnMapping.DestinationExpression ? item.ColumnMapping.SourceExpression : item.ColumnMapping.DestinationExpression;
 
                 var type = keySelector.Type;
 
@@ -618,13 +618,13 @@ public partial class BulkOperation : IDisposable
                                 // try to use the Display.Name to resolve the column mapping
                                 try
                                 {
-                                    item.hcp = FindColumn(name, item.hcu, CaseSensitive2, false);
-                                    item.hcr = item.hcp.Name;
-                                    item.hcq = item.hcp.EscapedName;
+                                    item.DestinationColumn = FindColumn(name, item.CaseSensitiveDestination, CaseSensitive2, false);
+                                    item.Name = item.DestinationColumn.Name;
+                                    item.DestinationName = item.DestinationColumn.EscapedName;
                                     // An explicit destination name in flc takes precedence over
                                     // the escaped column name.
-                                    item.hcm = string.IsNullOrEmpty(item.hck.flc) ? item.hcq : item.hck.flc;
-                                    item.hcn = item.hcp.hnx;
+                                    item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DestinationName) ? item.DestinationName : item.ColumnMapping.DestinationName;
+                                    item.ColumnNameSource = item.DestinationColumn.hnx;
                                     continue;
                                 }
                                 catch (Exception)
@@ -638,19 +638,19 @@ public partial class BulkOperation : IDisposable
 
 
                 // use the PrimaryKey propert name to find the column
-                var expression = item.hck.flz == item.hck.fld
-                    ? item.hcy.ToString()
-                    : ExpressionMemberExtensions.GetSingleMember(item.hck.fld).ToString();
+                var expression = item.ColumnMapping.SourceExpression == item.ColumnMapping.DestinationExpression
+                    ? item.Accessor.ToString()
+                    : ExpressionMemberExtensions.GetSingleMember((LambdaExpression)item.ColumnMapping.DestinationExpression).ToString();
 
                 switch (expression)
                 {
                     // use the entity property name to resolve the column mapping
                     default:
-                        item.hcp = FindColumn(expression, item.hcu, CaseSensitive2, false);
-                        item.hcr = item.hcp.Name;
-                        item.hcq = item.hcp.EscapedName;
-                        item.hcm = string.IsNullOrEmpty(item.hck.flc) ? item.hcq : item.hck.flc;
-                        item.hcn = item.hcp.hnx;
+                        item.DestinationColumn = FindColumn(expression, item.CaseSensitiveDestination, CaseSensitive2, false);
+                        item.Name = item.DestinationColumn.Name;
+                        item.DestinationName = item.DestinationColumn.EscapedName;
+                        item.StagingName = string.IsNullOrEmpty(item.ColumnMapping.DestinationName) ? item.DestinationName : item.ColumnMapping.DestinationName;
+                        item.ColumnNameSource = item.DestinationColumn.hnx;
                         break;
                 }
             }

@@ -2,35 +2,42 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 
-namespace Persistence.BulkOperations
+namespace GarbeNia
 {
     /// <summary>A bulk operation options.</summary>
     public partial class BulkOperationOptions:IDisposable
     {
+        internal bool OnMergeUpdateUseCoalesceDestinationFlag;
+        internal bool OnMergeUpdateUseCoalesceFlag;
+        internal bool OnSynchronizeUpdateUseCoalesceDestinationFlag;
+        internal bool OnSynchronizeUpdateUseCoalesceFlag;
+        internal bool OnUpdateUseCoalesceDestinationFlag;
+        internal bool OnUpdateUseCoalesceFlag;
+
         /// <summary>Gets or sets the ignore on update matched and condition expression.</summary>
         /// <value>The ignore on update matched and condition expression.</value>
-        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; set { IgnoreOnUpdateMatchedAndConditionLambda = value; jpy.Add(x => x.IgnoreOnUpdateMatchedAndConditionExpression = value); } }
+        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; set { IgnoreOnUpdateMatchedAndConditionLambda = value; BulkOperationActions.Add(x => x.IgnoreOnUpdateMatchedExpression = value); } }
 
         /// <summary>Gets or sets the on merge update use coalesce expression.</summary>
         /// <value>The on merge update use coalesce expression.</value>
-        public bool OnMergeUpdateUseCoalesce { get => OnMergeUpdateUseCoalesceFlag; set { OnMergeUpdateUseCoalesceFlag = value; jpy.Add(x => x.OnMergeUpdateUseCoalesce = value); } }
+        public bool OnMergeUpdateUseCoalesce { get => OnMergeUpdateUseCoalesceFlag; set { OnMergeUpdateUseCoalesceFlag = value; BulkOperationActions.Add(x => x.OnMergeUpdateUseCoalesce = value); } }
 
         /// <summary>Gets or sets the ignore on update matched and one not condition expression.</summary>
         /// <value>The ignore on update matched and one not condition expression.</value>
-        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; jpy.Add(x => x.IgnoreOnUpdateMatchedAndOneNotConditionExpression = value); } }
+        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; BulkOperationActions.Add(x => x.DefaultValueExpression = value); } }
 
         /// <summary>Gets or sets the ignore on synchronize matched and condition expression.</summary>
         /// <value>The ignore on synchronize matched and condition expression.</value>
-        public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnSynchronizeMatchedAndCondition; set { IgnoreOnSynchronizeMatchedAndCondition = value; jpy.Add(x => x.IgnoreOnSynchronizeMatchedAndConditionExpression = value); } }
+        public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnSynchronizeMatchedAndCondition; set { IgnoreOnSynchronizeMatchedAndCondition = value; BulkOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value); } }
 
         /// <summary>Gets or sets the on merge update use coalesce destination expression.</summary>
         /// <value>The on merge update use coalesce destination expression.</value>
-        public bool OnMergeUpdateUseCoalesceDestination { get => OnMergeUpdateUseCoalesceDestinationFlag; set { OnMergeUpdateUseCoalesceDestinationFlag = value; jpy.Add(x => x.OnMergeUpdateUseCoalesceDestination = value); } }
+        public bool OnMergeUpdateUseCoalesceDestination { get => OnMergeUpdateUseCoalesceDestinationFlag; set { OnMergeUpdateUseCoalesceDestinationFlag = value; BulkOperationActions.Add(x => x.OnMergeUpdateUseCoalesceDestination = value); } }
 
         /// <summary>Gets or sets the ignore on synchronize matched and one not condition expression.
         ///  </summary>
         /// <value>The ignore on synchronize matched and one not condition expression.</value>
-        public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnSynchronizeMatchedAndOneNotCondition; set { IgnoreOnSynchronizeMatchedAndOneNotCondition = value; jpy.Add(x => x.IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value); } }
+        public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnSynchronizeMatchedAndOneNotCondition; set { IgnoreOnSynchronizeMatchedAndOneNotCondition = value; BulkOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value); } }
 
         /// <summary>
         /// Gets or sets the coalesce on merge update expression.
@@ -40,11 +47,11 @@ namespace Persistence.BulkOperations
         /// <para>ex:  CoalesceOnMergeUpdateExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The coalesce on merge update expression.</value>
-        public Expression<Func<object, object>> CoalesceOnMergeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceOnMergeUpdate; set { CoalesceOnMergeUpdate = value; jpy.Add(x => x.CoalesceOnMergeUpdateExpression = value); } }
+        public Expression<Func<object, object>> CoalesceOnMergeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceOnMergeUpdate; set { CoalesceOnMergeUpdate = value; BulkOperationActions.Add(x => x.LambdaCoalesceOnMergeUpdateExpression = value); } }
 
         /// <summary>Gets or sets the on update use coalesce expression.</summary>
         /// <value>The on update use coalesce expression.</value>
-        public bool OnUpdateUseCoalesce { get => OnUpdateUseCoalesceFlag; set { OnUpdateUseCoalesceFlag = value; jpy.Add(x => x.OnUpdateUseCoalesce = value); } }
+        public bool OnUpdateUseCoalesce { get => OnUpdateUseCoalesceFlag; set { OnUpdateUseCoalesceFlag = value; BulkOperationActions.Add(x => x.OnUpdateUseCoalesce = value); } }
 
         /// <summary>
         /// Gets or sets the coalesce destination on merge update expression.
@@ -54,11 +61,11 @@ namespace Persistence.BulkOperations
         /// <para>ex:  CoalesceDestinationOnMergeUpdateExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The coalesce destination on merge update expression.</value>
-        public Expression<Func<object, object>> CoalesceDestinationOnMergeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceDestinationOnMergeUpdate; set { CoalesceDestinationOnMergeUpdate = value; jpy.Add(x => x.CoalesceDestinationOnMergeUpdateExpression = value); } }
+        public Expression<Func<object, object>> CoalesceDestinationOnMergeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceDestinationOnMergeUpdate; set { CoalesceDestinationOnMergeUpdate = value; BulkOperationActions.Add(x => x.LambdaCoalesceDestinationOnMergeUpdateExpression = value); } }
 
         /// <summary>Gets or sets the on update use coalesce destination expression.</summary>
         /// <value>The on update use coalesce destination expression.</value>
-        public bool OnUpdateUseCoalesceDestination { get => OnUpdateUseCoalesceDestinationFlag; set { OnUpdateUseCoalesceDestinationFlag = value; jpy.Add(x => x.OnUpdateUseCoalesceDestination = value); } }
+        public bool OnUpdateUseCoalesceDestination { get => OnUpdateUseCoalesceDestinationFlag; set { OnUpdateUseCoalesceDestinationFlag = value; BulkOperationActions.Add(x => x.OnUpdateUseCoalesceDestination = value); } }
 
         /// <summary>
         /// Gets or sets the coalesce on synchronize update expression.
@@ -68,11 +75,11 @@ namespace Persistence.BulkOperations
         /// <para>ex:  CoalesceOnSynchronizeUpdateExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The coalesce on synchronize update expression.</value>
-        public Expression<Func<object, object>> CoalesceOnSynchronizeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceOnSynchronizeUpdate; set { CoalesceOnSynchronizeUpdate = value; jpy.Add(x => x.CoalesceOnSynchronizeUpdateExpression = value); } }
+        public Expression<Func<object, object>> CoalesceOnSynchronizeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceOnSynchronizeUpdate; set { CoalesceOnSynchronizeUpdate = value; BulkOperationActions.Add(x => x.LambdaCoalesceOnSynchronizeUpdateExpression = value); } }
 
         /// <summary>Gets or sets the on synchronize update use coalesce expression.</summary>
         /// <value>The on synchronize update use coalesce expression.</value>
-        public bool OnSynchronizeUpdateUseCoalesce { get => OnSynchronizeUpdateUseCoalesceFlag; set { OnSynchronizeUpdateUseCoalesceFlag = value; jpy.Add(x => x.OnSynchronizeUpdateUseCoalesce = value); } }
+        public bool OnSynchronizeUpdateUseCoalesce { get => OnSynchronizeUpdateUseCoalesceFlag; set { OnSynchronizeUpdateUseCoalesceFlag = value; BulkOperationActions.Add(x => x.OnSynchronizeUpdateUseCoalesce = value); } }
 
         /// <summary>
         /// Gets or sets the coalesce destination on synchronize update expression.
@@ -82,12 +89,12 @@ namespace Persistence.BulkOperations
         /// <para>ex:  CoalesceDestinationOnSynchronizeUpdateExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The coalesce destination on synchronize update expression.</value>
-        public Expression<Func<object, object>> CoalesceDestinationOnSynchronizeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceDestinationOnSynchronizeUpdate; set { CoalesceDestinationOnSynchronizeUpdate = value; jpy.Add(x => x.CoalesceDestinationOnSynchronizeUpdateExpression = value); } }
+        public Expression<Func<object, object>> CoalesceDestinationOnSynchronizeUpdateExpression { get => (Expression<Func<object, object>>)CoalesceDestinationOnSynchronizeUpdate; set { CoalesceDestinationOnSynchronizeUpdate = value; BulkOperationActions.Add(x => x.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value); } }
 
         /// <summary>Gets or sets the on synchronize update use coalesce destination expression
         ///  .</summary>
         /// <value>The on synchronize update use coalesce destination expression.</value>
-        public bool OnSynchronizeUpdateUseCoalesceDestination { get => OnSynchronizeUpdateUseCoalesceDestinationFlag; set { OnSynchronizeUpdateUseCoalesceDestinationFlag = value; jpy.Add(x => x.OnSynchronizeUpdateUseCoalesceDestination = value); } }
+        public bool OnSynchronizeUpdateUseCoalesceDestination { get => OnSynchronizeUpdateUseCoalesceDestinationFlag; set { OnSynchronizeUpdateUseCoalesceDestinationFlag = value; BulkOperationActions.Add(x => x.OnSynchronizeUpdateUseCoalesceDestination = value); } }
 
         /// <summary>
         /// Gets or sets the coalesce on update expression.
@@ -97,7 +104,7 @@ namespace Persistence.BulkOperations
         /// <para>ex:  CoalesceOnUpdateExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The coalesce on update expression.</value>
-        public Expression<Func<object, object>> CoalesceOnUpdateExpression { get => (Expression<Func<object, object>>)CoalesceOnUpdate; set { CoalesceOnUpdate = value; jpy.Add(x => x.CoalesceOnUpdateExpression = value); } }
+        public Expression<Func<object, object>> CoalesceOnUpdateExpression { get => (Expression<Func<object, object>>)CoalesceOnUpdate; set { CoalesceOnUpdate = value; BulkOperationActions.Add(x => x.LambdaCoalesceOnUpdateExpression = value); } }
 
         /// <summary>
         /// Gets or sets the coalesce destination on update expression.
@@ -107,7 +114,7 @@ namespace Persistence.BulkOperations
         /// <para>ex:  CoalesceDestinationOnUpdateExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The coalesce destination on update expression.</value>
-        public Expression<Func<object, object>> CoalesceDestinationOnUpdateExpression { get => (Expression<Func<object, object>>)CoalesceDestinationOnUpdate; set { CoalesceDestinationOnUpdate = value; jpy.Add(x => x.CoalesceDestinationOnUpdateExpression = value); } }
+        public Expression<Func<object, object>> CoalesceDestinationOnUpdateExpression { get => (Expression<Func<object, object>>)CoalesceDestinationOnUpdate; set { CoalesceDestinationOnUpdate = value; BulkOperationActions.Add(x => x.LambdaCoalesceDestinationOnUpdateExpression = value); } }
 
         /// <summary>
         /// Gets or sets the on merge update input expression.
@@ -117,7 +124,7 @@ namespace Persistence.BulkOperations
         /// <para>ex:  OnMergeUpdateInputExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The on merge update input expression.</value>
-        public Expression<Func<object, object>> OnMergeUpdateInputExpression { get => (Expression<Func<object, object>>)OnMergeUpdateInput; set { OnMergeUpdateInput = value; jpy.Add(x => x.OnMergeUpdateInputExpression = value); } }
+        public Expression<Func<object, object>> OnMergeUpdateInputExpression { get => (Expression<Func<object, object>>)OnMergeUpdateInput; set { OnMergeUpdateInput = value; BulkOperationActions.Add(x => x.LambdaOnMergeUpdateInputExpression = value); } }
 
         /// <summary>
         /// Gets or sets the on merge insert input expression.
@@ -127,7 +134,7 @@ namespace Persistence.BulkOperations
         /// <para>ex:  OnMergeInsertInputExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The on merge insert input expression.</value>
-        public Expression<Func<object, object>> OnMergeInsertInputExpression { get => (Expression<Func<object, object>>)OnMergeInsertInput; set { OnMergeInsertInput = value; jpy.Add(x => x.OnMergeInsertInputExpression = value); } }
+        public Expression<Func<object, object>> OnMergeInsertInputExpression { get => (Expression<Func<object, object>>)OnMergeInsertInput; set { OnMergeInsertInput = value; BulkOperationActions.Add(x => x.LambdaOnMergeInsertInputExpression = value); } }
 
         /// <summary>
         /// Gets or sets the on synchronize update input expression.
@@ -137,7 +144,7 @@ namespace Persistence.BulkOperations
         /// <para>ex:  OnSynchronizeUpdateInputExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The on synchronize update input expression.</value>
-        public Expression<Func<object, object>> OnSynchronizeUpdateInputExpression { get => (Expression<Func<object, object>>)OnSynchronizeUpdateInput; set { OnSynchronizeUpdateInput = value; jpy.Add(x => x.OnSynchronizeUpdateInputExpression = value); } }
+        public Expression<Func<object, object>> OnSynchronizeUpdateInputExpression { get => (Expression<Func<object, object>>)OnSynchronizeUpdateInput; set { OnSynchronizeUpdateInput = value; BulkOperationActions.Add(x => x.LambdaOnSynchronizeUpdateInputExpression = value); } }
 
         /// <summary>
         /// Gets or sets the on synchronize insert input expression.
@@ -147,17 +154,17 @@ namespace Persistence.BulkOperations
         /// <para>ex:  OnSynchronizeInsertInputExpression = x => x.CustomerId == constValue ? value1 : value2. </para>
         /// </summary>
         /// <value>The on synchronize insert input expression.</value>
-        public Expression<Func<object, object>> OnSynchronizeInsertInputExpression { get => (Expression<Func<object, object>>)OnSynchronizeInsertInput; set { OnSynchronizeInsertInput = value; jpy.Add(x => x.OnSynchronizeInsertInputExpression = value); } }
+        public Expression<Func<object, object>> OnSynchronizeInsertInputExpression { get => (Expression<Func<object, object>>)OnSynchronizeInsertInput; set { OnSynchronizeInsertInput = value; BulkOperationActions.Add(x => x.LambdaOnSynchronizeInsertInputExpression = value); } }
 
         /// <summary>
         /// <para>Gets or sets the column staging table formula expression.               </para>
         /// ex: ColumnStagingTableFormulaExpression = x => x.GetName()
         /// </summary>
         /// <value>The column staging table formula expression.</value>
-        public Expression<Func<object, object>> ColumnStagingTableFormulaExpression { get => (Expression<Func<object, object>>)ColumnStagingTableFormula; set { ColumnStagingTableFormula = value; jpy.Add(x => x.ColumnStagingTableFormulaExpression = value); } }
+        public Expression<Func<object, object>> ColumnStagingTableFormulaExpression { get => (Expression<Func<object, object>>)ColumnStagingTableFormula; set { ColumnStagingTableFormula = value; BulkOperationActions.Add(x => x.LambdaColumnStagingTableFormulaExpression = value); } }
 
         /// <summary>Gets or sets the column mappings.</summary>
         /// <value>The column mappings.</value>
-        public List<ColumnMapping> ColumnMappings { get => ColumnMappingList; set { ColumnMappingList = value; jpy.Add(x => x.ColumnMappings = value); } }
+        public ColumnMappingCollection ColumnMappings { get => ColumnMappingList; set { ColumnMappingList = value; BulkOperationActions.Add(x => x.ColumnMappings = value); } }
     }
 }

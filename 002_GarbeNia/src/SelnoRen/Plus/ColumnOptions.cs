@@ -1,5 +1,3 @@
-namespace SelnoRen.Plus;
-
 /// <summary>
 /// A plain options holder; every field starts at its default (false or null) until assigned.
 /// </summary>

@@ -1,7 +1,5 @@
 using System.Data;
 
-namespace SelnoRen.Plus;
-
 internal class ColumnValueAccessor : MemberAccessor
 {
     internal IDataReader? _reader;

@@ -1,5 +1,3 @@
-namespace SelnoRen.Plus;
-
 internal class ConstantOrDelegateAccessor : MemberAccessor
 {
     private readonly Func<object?, object?>? fnDelegate;

@@ -88,7 +88,7 @@ public static partial class DapperPlusExtensions
         // Unlike the connection-only overloads, this call does not name mapperKey, so overload
         // resolution alone must select the string overload for the null. If an overload is added
         // or a parameter type changes, check that this call still reaches the mapperKey form.
-        return BulkSynchronize(connection, context, null!, items);
+        return BulkSynchronize(connection, context, mapperKey: null!, items);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public static partial class DapperPlusExtensions
     {
         // Forwards a bare null to the async mapper-key overload, which goes through an empty
         // options builder.
-        return connection.BulkUpdateAsync(context, null!, items);
+        return connection.BulkUpdateAsync(context, mapperKey: null!, items);
     }
 
     /// <summary>
@@ -296,7 +296,7 @@ public static partial class DapperPlusExtensions
     public static DapperPlusActionSet<T> BulkUpdate<T>(this IDbConnection connection, DapperPlusContext context, params T[] items)
     {
         // Forwards a bare null; overload resolution selects the mapper-key form below.
-        return BulkUpdate(connection, context, null!, items);
+        return BulkUpdate(connection, context, mapperKey: null!, items);
     }
 
     /// <summary>

@@ -164,7 +164,7 @@ namespace SelnoRen.Plus
         {
             // The null binds to the string mapperKey of the three-argument overload, the only
             // other overload with that arity, so the item is deleted with no mapping key.
-            return SingleDeleteAsync(transaction, null, item);
+            return SingleDeleteAsync(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace SelnoRen.Plus
             // exists and before the operation starts; the operation uses whatever builder the root
             // holds at that moment. If this line is removed, the root keeps the bare SetSingle
             // builder.
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             // The single item goes into a new one-element list so it can take the bulk path. The
             // item is not checked here: a null item is accepted and becomes the list's only entry.
             return actionSetRoot.BulkDeleteAsync(mapperKey, new List<T>() { item });
@@ -204,7 +204,7 @@ namespace SelnoRen.Plus
         public static void SingleDelete<T>(this IDbTransaction transaction, T item)
         {
             // The null goes to mapperKey, so no mapping key is used.
-            SingleDelete(transaction, null, item);
+            SingleDelete(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace SelnoRen.Plus
             // Same steps as SingleDeleteAsync: a fresh root with SetSingle for this call only,
             // then its builder wrapped. The call blocks until the bulk delete returns.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             // The list is built inside the call, so a caller that holds only the item has no way
             // to change what is deleted while the operation runs.
             actionSetRoot.BulkDelete(mapperKey, new List<T>() { item });
@@ -239,7 +239,7 @@ namespace SelnoRen.Plus
         public static Task SingleInsertAsync<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            return SingleInsertAsync(transaction, null, item);
+            return SingleInsertAsync(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace SelnoRen.Plus
             // The root is per call, and its builder is replaced by the wrapped one before the
             // insert starts. Keep this order.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             // A one-element list, so a single insert takes the same bulk path as a list of one.
             // Whatever the bulk insert writes back to the item, it writes to the caller's own
             // object, because the list holds that same reference for reference types.
@@ -275,7 +275,7 @@ namespace SelnoRen.Plus
         public static void SingleInsert<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            SingleInsert(transaction, null, item);
+            SingleInsert(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace SelnoRen.Plus
             // Same per-call root and builder wrapping as the other Single methods; the wrap must
             // come after creation and before the insert.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             actionSetRoot.BulkInsert(mapperKey, new List<T>() { item });
         }
 
@@ -308,7 +308,7 @@ namespace SelnoRen.Plus
         public static Task SingleMergeAsync<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            return SingleMergeAsync(transaction, null, item);
+            return SingleMergeAsync(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace SelnoRen.Plus
             // The merge gets the same single-row root and wrapped builder as the other Single
             // methods, built new for each call.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             // The item is sent as a one-element list; no null check is done here.
             return actionSetRoot.BulkMergeAsync(mapperKey, new List<T> {item});
         }
@@ -343,7 +343,7 @@ namespace SelnoRen.Plus
         public static Task SingleSynchronizeAsync<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            return SingleSynchronizeAsync(transaction, null, item);
+            return SingleSynchronizeAsync(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -359,7 +359,7 @@ namespace SelnoRen.Plus
             // The synchronize runs on a root built for this call with SetSingle, then its builder
             // is wrapped before the operation starts.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             // Only this one item is in the list passed to the bulk synchronize.
             return actionSetRoot.BulkSynchronizeAsync(mapperKey, new List<T> {item});
         }
@@ -378,7 +378,7 @@ namespace SelnoRen.Plus
         public static Task SingleUpdateAsync<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            return SingleUpdateAsync(transaction, null, item);
+            return SingleUpdateAsync(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -393,7 +393,7 @@ namespace SelnoRen.Plus
         {
             // A per-call root with its builder wrapped, in that order, before the update starts.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             // The update sees a one-element list; the item is not validated here.
             return actionSetRoot.BulkUpdateAsync(mapperKey, new List<T>() { item });
         }
@@ -411,7 +411,7 @@ namespace SelnoRen.Plus
         public static void SingleUpdate<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            SingleUpdate(transaction, null, item);
+            SingleUpdate(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace SelnoRen.Plus
             // Same root creation and builder wrapping as SingleUpdateAsync, but the call blocks
             // until the update returns.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             actionSetRoot.BulkUpdate(mapperKey, new List<T>() { item });
         }
 
@@ -443,7 +443,7 @@ namespace SelnoRen.Plus
         public static void SingleSynchronize<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            SingleSynchronize(transaction, null, item);
+            SingleSynchronize(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -458,7 +458,7 @@ namespace SelnoRen.Plus
             // A per-call single-row root; its builder is wrapped before the synchronize, as in
             // every Single method.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             actionSetRoot.BulkSynchronize(mapperKey, new List<T> {item});
         }
 
@@ -475,7 +475,7 @@ namespace SelnoRen.Plus
         public static void SingleMerge<T>(this IDbTransaction transaction, T item)
         {
             // Forwards with a null mapping key.
-            SingleMerge(transaction, null, item);
+            SingleMerge(transaction, mapperKey: null, item);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace SelnoRen.Plus
         {
             // A per-call single-row root; its builder is wrapped before the merge.
             var actionSetRoot = transaction.UseBulkOptions(x => x.SetSingle());
-            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.Wrap(actionSetRoot.BulkOptionsBuilder);
+            actionSetRoot.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSetRoot.BulkOptionsBuilder);
             actionSetRoot.BulkMerge(mapperKey, new List<T> { item });
         }
 
@@ -521,7 +521,7 @@ namespace SelnoRen.Plus
         {
             // This routes through the builder overload, so a root made from options also always
             // uses the default context. The options are turned into a builder at this call.
-            return UseBulkOptions(transaction, options.CreateBulkOperationBuilder());
+            return UseBulkOptions(transaction, options.ToAction());
         }
 
         #endregion

@@ -1,3 +1,4 @@
+using GarbeNia;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
@@ -124,7 +125,7 @@ namespace SelnoRen.Plus
         public static Task SingleDeleteAsync<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            return options.BulkDeleteAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -136,7 +137,7 @@ namespace SelnoRen.Plus
         public static void SingleDelete<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            options.BulkDelete<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -148,7 +149,7 @@ namespace SelnoRen.Plus
         public static Task SingleInsertAsync<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            return options.BulkInsertAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -160,7 +161,7 @@ namespace SelnoRen.Plus
         public static void SingleInsert<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            options.BulkInsert<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -172,7 +173,7 @@ namespace SelnoRen.Plus
         public static Task SingleMergeAsync<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            return options.BulkMergeAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -184,7 +185,7 @@ namespace SelnoRen.Plus
         public static Task SingleSynchronizeAsync<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            return options.BulkSynchronizeAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -196,7 +197,7 @@ namespace SelnoRen.Plus
         public static Task SingleUpdateAsync<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            return options.BulkUpdateAsync<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -208,7 +209,7 @@ namespace SelnoRen.Plus
         public static void SingleUpdate<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            options.BulkUpdate<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -220,7 +221,7 @@ namespace SelnoRen.Plus
         public static void SingleSynchronize<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            options.BulkSynchronize<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
@@ -232,18 +233,18 @@ namespace SelnoRen.Plus
         public static void SingleMerge<T>(this IDbTransaction transaction, DapperPlusContext context, string mapperKey, T item)
         {
            var options = UseBulkOptions(transaction, context, static _ => { });
-           options.BulkOptionsBuilder = BulkOptionsHelper.aqi(options.BulkOptionsBuilder);
+           options.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(options.BulkOptionsBuilder);
            options.BulkMerge<T>(mapperKey, (IEnumerable<T>)new List<T>{item});
         }
         
-        public static DapperPlusActionSetRoot<object> UseBulkOptions(this IDbTransaction transaction, DapperPlusContext context, System.Action<BulkOperations.BulkOperation> bulkOptionsBuilder)
+        public static DapperPlusActionSetRoot<object> UseBulkOptions(this IDbTransaction transaction, DapperPlusContext context, System.Action<BulkOperation> bulkOptionsBuilder)
         {
             return new DapperPlusActionSetRoot<object>(context, transaction, bulkOptionsBuilder);
         }
         
-        public static DapperPlusActionSetRoot<object> UseBulkOptions(this IDbTransaction transaction, DapperPlusContext context, BulkOperations.BulkOperationOptions options)
+        public static DapperPlusActionSetRoot<object> UseBulkOptions(this IDbTransaction transaction, DapperPlusContext context, BulkOperationOptions options)
         {
-            return UseBulkOptions(transaction, context, options.bku());
+            return UseBulkOptions(transaction, context, options.ToAction());
         }
     }
 }

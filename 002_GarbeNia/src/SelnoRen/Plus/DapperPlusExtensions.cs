@@ -1,3 +1,4 @@
+using GarbeNia;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -189,11 +190,11 @@ public static partial class DapperPlusExtensions
         // parameter is taken, so the Single methods never run against a context chosen by the
         // caller.
         var actionSet = connection.UseBulkOptions(options => { });
-        // The builder returned by BulkOptionsHelper.aqi replaces the one the action set was
+        // The builder returned by BulkOptionsHelper.ForSingleItem replaces the one the action set was
         // created with. This assignment has to stay after the action set is created and before the
         // delete is called, because the delete runs on this same action set. Every Single method,
         // async or not, repeats this step in this order.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         // The item is wrapped in a one-element list so that the sequence overload runs with no
         // selectors. A null item is not rejected here; it is passed on as the list's only element.
         // The Task<DapperPlusActionSetForAsync<T>> is returned as a plain Task, so callers can
@@ -211,7 +212,7 @@ public static partial class DapperPlusExtensions
         var actionSet = connection.UseBulkOptions(options => { });
         // Swap the builder after the action set exists and before the insert, in the same order as
         // the other Single methods.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         // The item is wrapped in a one-element list with no selectors, and the action set is not
         // returned to the caller.
         return actionSet.BulkInsertAsync<T>(mapperKey, new List<T> { item });
@@ -227,7 +228,7 @@ public static partial class DapperPlusExtensions
         var actionSet = connection.UseBulkOptions(options => { });
         // Same builder swap before the merge; moving it after the call would leave the merge
         // running with the builder from UseBulkOptions.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         return actionSet.BulkMergeAsync<T>(mapperKey, new List<T> { item });
     }
 
@@ -240,7 +241,7 @@ public static partial class DapperPlusExtensions
     {
         var actionSet = connection.UseBulkOptions(options => { });
         // Same builder swap before the synchronize runs on this action set.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         return actionSet.BulkSynchronizeAsync<T>(mapperKey, new List<T> { item });
     }
 
@@ -253,7 +254,7 @@ public static partial class DapperPlusExtensions
     {
         var actionSet = connection.UseBulkOptions(options => { });
         // Same builder swap before the update runs on this action set.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         return actionSet.BulkUpdateAsync<T>(mapperKey, new List<T> { item });
     }
 
@@ -265,7 +266,7 @@ public static partial class DapperPlusExtensions
     public static void SingleUpdate<T>(this IDbConnection connection, string? mapperKey, T item)
     {
         var actionSet = connection.UseBulkOptions(options => { });
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         // The synchronous Single methods discard the action set the bulk call returns, so callers
         // get nothing back from the operation.
         actionSet.BulkUpdate<T>(mapperKey, new List<T> { item });
@@ -280,7 +281,7 @@ public static partial class DapperPlusExtensions
     {
         var actionSet = connection.UseBulkOptions(options => { });
         // Same builder swap, here before the synchronous synchronize.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         actionSet.BulkSynchronize<T>(mapperKey, new List<T> { item });
     }
 
@@ -292,7 +293,7 @@ public static partial class DapperPlusExtensions
     public static void SingleMerge<T>(this IDbConnection connection, string? mapperKey, T item)
     {
         var actionSet = connection.UseBulkOptions(options => { });
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         actionSet.BulkMerge<T>(mapperKey, new List<T> { item });
     }
 
@@ -305,7 +306,7 @@ public static partial class DapperPlusExtensions
     {
         var actionSet = connection.UseBulkOptions(options => { });
         // Same builder swap, here before the synchronous insert.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         actionSet.BulkInsert<T>(mapperKey, new List<T> { item });
     }
 
@@ -318,7 +319,7 @@ public static partial class DapperPlusExtensions
     {
         var actionSet = connection.UseBulkOptions(options => { });
         // Same builder swap, here before the synchronous delete.
-        actionSet.BulkOptionsBuilder = BulkOptionsHelper.aqi(actionSet.BulkOptionsBuilder);
+        actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(actionSet.BulkOptionsBuilder);
         actionSet.BulkDelete<T>(mapperKey, new List<T> { item });
     }
 

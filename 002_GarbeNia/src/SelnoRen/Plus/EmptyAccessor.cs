@@ -1,5 +1,3 @@
-namespace SelnoRen.Plus;
-
 internal class EmptyAccessor : MemberAccessor
 {
     /// <summary>

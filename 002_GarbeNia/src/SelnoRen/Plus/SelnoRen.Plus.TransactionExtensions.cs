@@ -1,3 +1,4 @@
+using GarbeNia;
 using System.Threading;
 using System.Linq.Expressions;
 using System.Threading.Tasks;

@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    public enum AuditActionType
+    {
+        Insert,
+        Update,
+        Delete,
+        SoftDelete,
+    }
+}

@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    public enum AutoMapType
+    {
+        ByName,
+        ByOrdinal,
+        ByIndexerName,
+        EntityMapping,
+    }
+}

@@ -1,0 +1,13 @@
+namespace GarbeNia
+{
+    internal enum BulkOperationActionType
+    {
+        Insert,
+        Update,
+        Delete,
+        Merge,
+        Synchronize,
+        DeleteFromQuery,
+        UpdateFromQuery,
+    }
+}

@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    public enum CaseSensitiveType
+    {
+        Sensitive,
+        Insensitive,
+        SourceInsensitive,
+        DestinationInsensitive,
+    }
+}

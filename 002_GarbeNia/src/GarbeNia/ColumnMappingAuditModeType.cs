@@ -1,0 +1,9 @@
+namespace GarbeNia
+{
+    public enum ColumnMappingAuditModeType
+    {
+        Default,
+        Include,
+        Exclude,
+    }
+}

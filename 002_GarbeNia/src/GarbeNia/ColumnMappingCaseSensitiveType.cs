@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    public enum ColumnMappingCaseSensitiveType
+    {
+        Default,
+        Sensitive,
+        SourceInsensitive,
+        DestinationInsensitive,
+    }
+}

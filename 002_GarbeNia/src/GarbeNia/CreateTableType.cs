@@ -1,0 +1,9 @@
+namespace GarbeNia
+{
+    public enum CreateTableType
+    {
+        Permanent,
+        Temporary,
+        GlobalTemporary,
+    }
+}

@@ -1,0 +1,9 @@
+namespace GarbeNia
+{
+    public enum DefaultValueResolutionType
+    {
+        Default,
+        None,
+        Null,
+    }
+}

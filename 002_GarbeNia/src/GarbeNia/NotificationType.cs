@@ -1,0 +1,11 @@
+namespace GarbeNia
+{
+    internal enum NotificationType
+    {
+        CurrentTableRowsAffected,
+        CurrentTableRowsAffectedInserted,
+        CurrentTableRowsAffectedUpdated,
+        CurrentTableRowsAffectedDeleted,
+        CurrentTableRowsAffectedSoftDeleted,
+    }
+}

@@ -1,0 +1,11 @@
+namespace GarbeNia
+{
+    public enum TemporaryTableNameGenerationType
+    {
+        Default,
+        Sequence,
+        Guid,
+        HashGuid,
+        Unique,
+    }
+}

@@ -1,0 +1,4 @@
+/// <summary>An iterator over a typed sequence of items.</summary>
+internal interface ISequence<T> : AccessorIteratorBase
+{
+}

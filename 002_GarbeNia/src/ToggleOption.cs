@@ -1,0 +1,4 @@
+/// <summary>A member path nested under another one (MemberMapping.NestedLinks).</summary>
+internal class ToggleOption
+{
+}
