@@ -190,7 +190,7 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Stage = StageKind.Copy,
+                      Stage = StageKind.Insert,
                       BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
@@ -198,7 +198,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.Insert,
+                  Stage = StageKind.Copy,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
@@ -217,7 +217,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.None,
+                  Stage = StageKind.Batch,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
@@ -340,7 +340,7 @@ internal class BatchPlanner
           {
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.Copy,
+                  Stage = StageKind.None,
                   BulkOperation = Operation,
                   BatchSize = Operation.context.BatchSize,
                   Source = item
@@ -399,7 +399,7 @@ internal class BatchPlanner
 
                   result.Add(new OperationContext()
                   {
-                      Stage = StageKind.Copy,
+                      Stage = StageKind.Insert,
                       BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
@@ -407,7 +407,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.Insert,
+                  Stage = StageKind.Copy,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
@@ -429,7 +429,7 @@ internal class BatchPlanner
 
                   result.Add(new OperationContext()
                   {
-                      Stage = StageKind.None,
+                      Stage = StageKind.Batch,
                       BulkOperation = Operation,
                       TemporaryTableName = tableName,
                       BatchSize = Operation.context.BatchSize,
@@ -515,7 +515,7 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Stage = StageKind.Copy,
+                      Stage = StageKind.Insert,
                       BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
@@ -523,7 +523,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.Insert,
+                  Stage = StageKind.Copy,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
@@ -540,7 +540,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.None,
+                  Stage = StageKind.Batch,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
@@ -652,7 +652,7 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Stage = StageKind.Copy,
+                      Stage = StageKind.Insert,
                       BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
@@ -660,7 +660,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.Insert,
+                  Stage = StageKind.Copy,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
@@ -677,7 +677,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.None,
+                  Stage = StageKind.Batch,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,
@@ -890,7 +890,7 @@ internal class BatchPlanner
               {
                   result.Add(new OperationContext()
                   {
-                      Stage = StageKind.Copy,
+                      Stage = StageKind.Insert,
                       BulkOperation = Operation,
                       TemporaryTableName = tableName
                   });
@@ -898,7 +898,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.Insert,
+                  Stage = StageKind.Copy,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   Source = item
@@ -915,7 +915,7 @@ internal class BatchPlanner
 
               result.Add(new OperationContext()
               {
-                  Stage = StageKind.None,
+                  Stage = StageKind.Batch,
                   BulkOperation = Operation,
                   TemporaryTableName = tableName,
                   BatchSize = Operation.context.BatchSize,

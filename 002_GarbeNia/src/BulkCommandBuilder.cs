@@ -414,7 +414,7 @@ internal class BulkCommandBuilder
     {
         // Parameters staging inlines one bound value per cell. Any other staging reads an index
         // range from the temporary table.
-        sqlTemplate = context.Stage == StageKind.Parameters ? BuildListBindings(context, command, sqlTemplate, addParameters) : BuildRangeBindings(context, command, sqlTemplate, addParameters);
+        sqlTemplate = context.Stage == StageKind.Streaming ? BuildListBindings(context, command, sqlTemplate, addParameters) : BuildRangeBindings(context, command, sqlTemplate, addParameters);
 
         return sqlTemplate;
     }
@@ -697,7 +697,7 @@ internal class BulkCommandBuilder
     /// </summary>
     public void ApplyValues(OperationContext context, DbCommand command)
     {
-        if (context.Stage == StageKind.Parameters)
+        if (context.Stage == StageKind.Streaming)
         {
             BindRowValues(context, command);
             return;
@@ -728,14 +728,14 @@ internal class BulkCommandBuilder
                 {
                     // The reader is advanced once per index, and Read's result is not checked.
                     // Rows must arrive in the same order as IndexStart..IndexEnd.
-                    context.DataReader.Read();
+                    context.BatchRecords.MoveNext();
 
                     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                     {
                         ColumnMapping2 column = columns[columnIndex];
                         string rowText = !context.BulkOperation.UseAbsoluteParameterIndex ? (index - context.StartIndex).ToString() + "_" : index.ToString() + "_";
                         string parameterName = ParameterPrefix + "z_" + context.BulkOperation.CommandParameterPrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
-                        object value = context.DataReader.GetValue(column.SourceOrdinal);
+                        object value = context.BatchRecords.GetValue(column.Accessor);
 
                         // Null reader values are sent as DBNull, which the provider needs to bind
                         // SQL NULL.
@@ -758,14 +758,14 @@ internal class BulkCommandBuilder
         // reader rows.
         for (int index = context.StartIndex; index <= context.EndIndex; index++)
         {
-            context.DataReader.Read();
+            context.BatchRecords.MoveNext();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 ColumnMapping2 column = columns[columnIndex];
                 string rowText = !context.BulkOperation.UseAbsoluteParameterIndex ? (index - context.StartIndex).ToString() + "_" : index.ToString() + "_";
                 string parameterName = ParameterPrefix + "z_" + context.BulkOperation.CommandParameterPrefix + rowText + columnIndex + context.BulkOperation.CommandParameterSuffix;
-                object value = context.DataReader.GetValue(column.SourceOrdinal);
+                object value = context.BatchRecords.GetValue(column.Accessor);
 
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }

@@ -1055,19 +1055,19 @@ OUTPUT
         // SubsetDataTable, one DataRow per source row.
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
-            var synchronizeTable = (DataTable)context.SubsetTable;
+            var synchronizeTable = (DataTable)context.SourceTable;
 
             for (int index = context.StartIndex; index <= context.EndIndex; index++)
             {
                 DataRow row = synchronizeTable.NewRow();
                 synchronizeTable.Rows.Add(row);
-                context.DataReader.Read();
+                context.BatchRecords.MoveNext();
 
                 for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                 {
                     var column = columns[columnIndex];
                     string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.BulkOperation.CommandParameterSuffix;
-                    object value = context.DataReader.GetValue(column.SourceOrdinal);
+                    object value = context.BatchRecords.GetValue(column.Accessor);
 
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
 
@@ -1084,7 +1084,7 @@ OUTPUT
 
                     foreach (var column in context.BulkOperation.context.SubsetColumns)
                     {
-                        object value = context.DataReader.GetValue(column.SourceOrdinal);
+                        object value = context.BatchRecords.GetValue(column.Accessor);
                         subsetRow[BulkTableProvider.SubsetPrefix + column.Name] = value;
                     }
                 }
@@ -1095,13 +1095,13 @@ OUTPUT
 
         for (int index = context.StartIndex; index <= context.EndIndex; index++)
         {
-            context.DataReader.Read();
+            context.BatchRecords.MoveNext();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 var column = columns[columnIndex];
                 string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex ? index : index - context.StartIndex) + "_" + columnIndex + context.BulkOperation.CommandParameterSuffix;
-                object value = context.DataReader.GetValue(column.SourceOrdinal);
+                object value = context.BatchRecords.GetValue(column.Accessor);
 
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }

@@ -510,7 +510,7 @@ internal class BulkCommandBuilder3
         // exist, in the data tables of the context while it fills parameters.
         if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
-            var keyTable = (DataTable)context.SubsetTable;
+            var keyTable = (DataTable)context.SourceTable;
 
             for (int i = context.StartIndex; i <= context.EndIndex; i++)
             {
@@ -535,7 +535,7 @@ internal class BulkCommandBuilder3
 
                     SetParameterValue(dbCommand, GetParameterName(context, "@pk_", rowPart, index), value);
 
-                    keyRow[column.DestinationName] = value;
+                    keyRow[column.Name] = value;
                 }
 
                 if (hasSubset)

@@ -595,7 +595,7 @@ internal class BulkCommandBuilder4
             {
                 // Read must come before GetValue so the values come from the row whose parameters
                 // are being filled.
-                context.DataReader.Read();
+                context.BatchRecords.MoveNext();
 
                 int index = 0;
 
@@ -604,7 +604,7 @@ internal class BulkCommandBuilder4
                     var columnMapping = columnMappingList[index];
 
                     string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
-                    object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
+                    object value = context.BatchRecords.GetValue(columnMapping.Accessor);
 
                     // Fix NULL value to DBNull
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -620,7 +620,7 @@ internal class BulkCommandBuilder4
         {
             for (int staginIndex = context.StartIndex; staginIndex <= context.EndIndex; ++staginIndex)
             {
-                context.DataReader.Read();
+                context.BatchRecords.MoveNext();
 
                 List<ColumnMapping2> columnMappingList = context.BulkOperation.context.PrimaryKeyColumns;
 
@@ -631,7 +631,7 @@ internal class BulkCommandBuilder4
                     var columnMapping = columnMappingList[index];
 
                     string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
-                    object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
+                    object value = context.BatchRecords.GetValue(columnMapping.Accessor);
 
                     // Fix NULL value to DBNull
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -649,7 +649,7 @@ internal class BulkCommandBuilder4
 
             for (int staginIndex = context.StartIndex; staginIndex <= context.EndIndex; ++staginIndex)
             {
-                context.DataReader.Read();
+                context.BatchRecords.MoveNext();
 
                 int index = 0;
 
@@ -663,7 +663,7 @@ internal class BulkCommandBuilder4
                     if (columnMapping.Name != "ZZZ_Index")
                     {
                         string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
-                        object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
+                        object value = context.BatchRecords.GetValue(columnMapping.Accessor);
 
                         // Fix NULL value to DBNull
                         command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -684,7 +684,7 @@ internal class BulkCommandBuilder4
 
             for (int staginIndex = context.StartIndex; staginIndex <= context.EndIndex; ++staginIndex)
             {
-                context.DataReader.Read();
+                context.BatchRecords.MoveNext();
 
                 int index = 0;
 
@@ -693,7 +693,7 @@ internal class BulkCommandBuilder4
                     var columnMapping = columnMappingList[index];
 
                     string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
-                    object value = context.DataReader.GetValue(columnMapping.SourceOrdinal);
+                    object value = context.BatchRecords.GetValue(columnMapping.Accessor);
 
                     // Fix NULL value to DBNull
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;

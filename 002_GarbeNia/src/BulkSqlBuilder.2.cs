@@ -688,7 +688,7 @@ internal partial class BulkSqlBuilder
     {
         // The same template is wrapped differently depending on whether the source is a staging
         // table or an inline batch.
-        return operationContext.Stage == StageKind.Staging
+        return operationContext.Stage == StageKind.Streaming
             ? BuildStagingSelect(operationContext, command, sqlTemplate)
             : BuildBatchSelect(operationContext, command, sqlTemplate);
     }

@@ -142,7 +142,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", bulk.U
     /// </summary>
     public void BindParameters(OperationContext context, DbCommand command)
     {
-        if (context.Stage == StageKind.Data)
+        if (context.Stage == StageKind.Streaming)
         {
             BindParameterValues(context, command);
         }

@@ -120,12 +120,10 @@ internal class MappingContext
     public List<ColumnMapping2> InsertAuditColumnMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> InsertColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> InsertColumnsWithIdentity = new List<ColumnMapping2>();
-    public List<ColumnMapping2> InsertFactoryMappings = new List<ColumnMapping2>();
-    public List<ColumnMapping2> InsertFormulaMappings = new List<ColumnMapping2>();
+    public List<ColumnMapping2> NameMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> InsertIdentityColumns = new List<ColumnMapping2>();
-    public List<ColumnMapping2> InsertIndexMappings = new List<ColumnMapping2>();
+    public List<ColumnMapping2> OrdinalMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> InsertTargetMappings = new List<ColumnMapping2>();
-    public List<ColumnMapping2> InsertValueMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> KeyMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> MappingColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> MappingPrimaryKeys = new List<ColumnMapping2>();
@@ -143,10 +141,8 @@ internal class MappingContext
     public List<ColumnMapping2> MergeUpdateMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> MergeValueChangedColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> MergeValueUnchangedColumns = new List<ColumnMapping2>();
-    public List<ColumnMapping2> NameMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> OracleBatchDeleteParameterMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> OracleBatchInsertParameterMappings = new List<ColumnMapping2>();
-    public List<ColumnMapping2> OrdinalMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> OutputMappings = new List<ColumnMapping2>();
     public List<Column> ColumnsPrimaryKey = new List<Column>();
     public List<ColumnMapping2> PrimaryKeyColumns = new List<ColumnMapping2>();
@@ -169,8 +165,6 @@ internal class MappingContext
     public List<ColumnMapping2> SynchronizeMismatchColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> TemporaryColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateColumns = new List<ColumnMapping2>();
-    public List<ColumnMapping2> UpdateFormulaMappings = new List<ColumnMapping2>();
-    public List<ColumnMapping2> UpdateIndexMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateMatchColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateMatchedAndConditionColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateMatchedAndOneNotConditionColumns = new List<ColumnMapping2>();
@@ -178,10 +172,8 @@ internal class MappingContext
     public List<ColumnMapping2> UpdateMatchTargetMappingsOr = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateMismatchColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateValueChangedColumns = new List<ColumnMapping2>();
-    public List<ColumnMapping2> UpdateValueMappings = new List<ColumnMapping2>();
     public List<ColumnMapping2> UpdateValueUnchangedColumns = new List<ColumnMapping2>();
     public List<ColumnMapping2> UserDefinedColumns = new List<ColumnMapping2>();
-    public List<ColumnMapping2> ValueMappings = new List<ColumnMapping2>();
 
     /// <summary>True when the connection comes from Microsoft.Data.SqlClient rather than System.Data.SqlClient.</summary>
     public bool IsMicrosoftDataSqlClient(BulkOperation bulkOperation)

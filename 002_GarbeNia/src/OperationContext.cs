@@ -13,7 +13,6 @@ internal class OperationContext
 
     public AccessorIteratorBase Source;
     public AccessorIteratorBase BatchRecords;
-    public IDataReader DataReader;
     public object ParameterValues;
 
     public int BatchSize;

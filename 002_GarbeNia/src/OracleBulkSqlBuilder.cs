@@ -300,9 +300,9 @@ internal class OracleBulkSqlBuilder {
         // EndIndex is inclusive. StartIndex 0 and EndIndex 99 read 100 rows. The reader moves one
         // row per index, and the return value of Read is not checked.
         for (var rowIndex = operationContext.StartIndex; rowIndex <= operationContext.EndIndex; rowIndex++) {
-            operationContext.DataReader.Read();
+            operationContext.BatchRecords.MoveNext();
             foreach (var columnMapping in filteredMappings) {
-                var value = operationContext.DataReader.GetValue(columnMapping.SourceOrdinal);
+                var value = operationContext.BatchRecords.GetValue(columnMapping.Accessor);
                 // DBNull becomes null inside the array, so each element marks its own null for
                 // that row.
                 if (value == DBNull.Value) {
@@ -460,24 +460,24 @@ internal class OracleBulkSqlBuilder {
 
         foreach (var columnMapping in formulaList) {
             var formula = columnMapping.ColumnMapping;
-            formula.InsertFormula = formula.InsertFormula;
+            formula.ResolvedFormulaInsert = formula.InsertFormula;
             foreach (var columnMapping1 in insertMappings) {
                 // Staging references in the formula become bind parameters. For example,
                 // "StagingTable.Name" becomes ":P_2". Four spellings are tried, with and without
                 // quotes and escaping.
-                formula.InsertFormula = formula.InsertFormula.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
-                formula.InsertFormula = formula.InsertFormula.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
-                formula.InsertFormula = formula.InsertFormula.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
-                formula.InsertFormula = formula.InsertFormula.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
+                formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("StagingTable." + columnMapping1.DestinationName, ":" + columnMapping1.StagingName);
             } // foreach
             // Runs after the substitutions, so every double quote left in the formula becomes a
             // single quote.
-            formula.InsertFormula = formula.InsertFormula.Replace("\"", "'");
+            formula.ResolvedFormulaInsert = formula.ResolvedFormulaInsert.Replace("\"", "'");
         } // foreach
 
         // A column with an insert formula gets the resolved formula in place of its plain bind
         // name.
-        var returning = string.Join(", ", from columnMapping in insertMappings select columnMapping.ColumnMapping == null || string.IsNullOrEmpty(columnMapping.ColumnMapping.InsertFormula) ? ":" + columnMapping.StagingName : columnMapping.ColumnMapping.InsertFormula);
+        var returning = string.Join(", ", from columnMapping in insertMappings select columnMapping.ColumnMapping == null || string.IsNullOrEmpty(columnMapping.ColumnMapping.InsertFormula) ? ":" + columnMapping.StagingName : columnMapping.ColumnMapping.ResolvedFormulaInsert);
         return returning;
     } // BuildParameterNames
 

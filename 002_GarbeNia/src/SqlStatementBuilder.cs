@@ -1112,7 +1112,7 @@ internal class SqlStatementBuilder
 	#region Generic
 	public string BuildCommandText(OperationContext context, DbCommand command, string outputFormula)
 	{
-		outputFormula = context.Stage == StageKind.Template ?
+		outputFormula = context.Stage == StageKind.Streaming ?
 			CreateStagingTableTemplateFillParams(context, command, outputFormula) :
 			BuildRangeSelectCommand(context, command, outputFormula);
 
@@ -1240,7 +1240,7 @@ internal class SqlStatementBuilder
 
 	public void AppendOperation(OperationContext context, DbCommand command)
 	{
-		if (context.Stage == StageKind.Template)
+		if (context.Stage == StageKind.Streaming)
 		{
 			SetBulkParameterValues(context, command);
 			return;
@@ -1271,13 +1271,13 @@ internal class SqlStatementBuilder
 		{
 			// Call Read before reading any column of the row. The row count comes from the index
 			// range, not from the value Read returns.
-			context.DataReader.Read();
+			context.BatchRecords.MoveNext();
 
 			for (int j = 0; j < columns.Count; j++)
 			{
 				var mapping = columns[j];
 				var parameterName = GetParameterName(context, index, j);
-				var value = context.DataReader.GetValue(mapping.SourceOrdinal);
+				var value = context.BatchRecords.GetValue(mapping.Accessor);
 
 				// This conversion only applies on small enum-code connections. An enum is turned
 				// into its underlying integer type unless the destination column has only a UDT

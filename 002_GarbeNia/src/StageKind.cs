@@ -13,11 +13,7 @@ internal enum StageKind
     Insert = 5,
     Copy = 6,
     Merge = 7,
-    Identity = 8,
-    Parameters = 9,
-    Template = 10,
-    Data = 11,
-    Staging = 12
+    Identity = 8
 }
 
 #pragma warning restore 1591

@@ -35,7 +35,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             var synchronizeKeys = new System.Data.DataTable();
 
             foreach (var x in i.BulkOperation.context.SynchronizeKeys)
-                synchronizeKeys.Columns.Add(BulkTableProvider.SubsetPrefix + x.DestinationName);
+                synchronizeKeys.Columns.Add(BulkTableProvider.SubsetPrefix + x.Name);
 
             i.SubsetTable = synchronizeKeys;
         }
@@ -48,7 +48,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         // Synchronize-key columns are aliased with BulkTableProvider.SubsetPrefix. The later steps
         // tell them apart from primary-key columns by that prefix and a case-insensitive name
         // match.
-        primaryKeysSQL += (!hasSynchronizeKeys) ? "" : ", " + String.Join(", ", i.BulkOperation.context.SynchronizeKeys.Select(x => x.Name + " AS " + BulkTableProvider.SubsetPrefix + x.DestinationName));
+        primaryKeysSQL += (!hasSynchronizeKeys) ? "" : ", " + String.Join(", ", i.BulkOperation.context.SynchronizeKeys.Select(x => x.Name + " AS " + BulkTableProvider.SubsetPrefix + x.Name));
         var destinationTableFilterFormula = (String.IsNullOrEmpty(i.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula) == true) ?
                                 "" : "WHERE " + i.BulkOperation.SynchronizeDeleteDestinationTableFilterFormula;
 
@@ -95,7 +95,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                     // layout of cacheValue. Without the skip, no destination key would ever equal
                     // a source key.
                     if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
-                            i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.DestinationName).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
+                            i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.Name).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
                         continue;
 
                     // DBNull and an empty string both become "". A row whose key columns are all
@@ -168,7 +168,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
                         // This key uses only the subset columns, in destination column order. It
                         // has to match the column order of cacheValue3, which was built in
                         // SynchronizeKeys order.
-                        if (i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.DestinationName).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (i.BulkOperation.context.SynchronizeKeys.Select(z => BulkTableProvider.SubsetPrefix + z.Name).Contains(y.ColumnName, StringComparer.OrdinalIgnoreCase))
                             values.Add(x[y] != DBNull.Value ? x[y].ToString() : "");
                     }
 
@@ -239,7 +239,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
             foreach (System.Data.DataColumn x in destinationLoad.Columns)
             {
                 if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
-                        i.BulkOperation.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.DestinationName).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        i.BulkOperation.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.Name).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
                     continue;
 
                 bulk.ColumnMappings.Add(x.ColumnName, true);
@@ -263,7 +263,7 @@ internal class SynchronizeProvider : BulkOperationExecutor2
         foreach (System.Data.DataColumn x in destinationLoad.Columns)
         {
             if (i.BulkOperation.context.SynchronizeKeys.Count > 0 &&
-                    i.BulkOperation.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.DestinationName).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    i.BulkOperation.context.SynchronizeKeys.Select(y => BulkTableProvider.SubsetPrefix + y.Name).Contains(x.ColumnName, StringComparer.OrdinalIgnoreCase))
                 continue;
 
             bulk2.ColumnMappings.Add(x.ColumnName, true);

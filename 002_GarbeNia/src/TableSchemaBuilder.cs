@@ -5,17 +5,13 @@ using GarbeNia.Internal;
 using GarbeNia.Internal.InformationSchema;
 
 /// <summary>
-/// Schema reader for Microsoft.Data.Sqlite connections. Their schema table has no ProviderType
-/// column, so the column layout is read with PRAGMA table_info and the DbType comes from the
-/// declared type's affinity. Everything else works as for the other SQLite provider.
+/// Schema reader for SQLite providers whose schema table has no ProviderType column
+/// (Microsoft.Data.Sqlite, and Devart's through ConnectionProvider): the column layout is read
+/// with PRAGMA table_info and the DbType comes from the declared type's affinity. Rows are
+/// written as for ConnectionProvider, through plain data readers.
 /// </summary>
-internal class TableSchemaBuilder : SchemaProvider
+internal class TableSchemaBuilder : ConnectionProvider
 {
-    internal override Table GetInformationSchemaTable()
-    {
-        return GetSchema(false, Operation);
-    }
-
     /// <summary>
     /// With discoverIdentity, a table already in the cache is returned from it without a query.
     /// </summary>

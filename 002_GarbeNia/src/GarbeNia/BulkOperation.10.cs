@@ -49,7 +49,7 @@ namespace GarbeNia
                     };
                     icm.Name = icm.DestinationColumn.Name;
                     icm.DestinationName = icm.DestinationColumn.EscapedName;
-                    icm.DestinationName = icm.DestinationName;
+                    icm.StagingName = icm.DestinationName;
                     icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                     // Deduplicates on the escaped destination name, so when two accessors resolve
@@ -102,7 +102,7 @@ namespace GarbeNia
                                 };
                                 icm.Name = icm.DestinationColumn.Name;
                                 icm.DestinationName = icm.DestinationColumn.EscapedName;
-                                icm.DestinationName = icm.DestinationName;
+                                icm.StagingName = icm.DestinationName;
                                 icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                                 if (!context.InputMappings.Any(x => x.DestinationName == icm.DestinationName))
@@ -160,7 +160,7 @@ namespace GarbeNia
                     };
                     icm.Name = icm.DestinationColumn.Name;
                     icm.DestinationName = icm.DestinationColumn.EscapedName;
-                    icm.DestinationName = icm.DestinationName;
+                    icm.StagingName = icm.DestinationName;
                     icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                     if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))
@@ -202,7 +202,7 @@ namespace GarbeNia
                                 };
                                 icm.Name = icm.DestinationColumn.Name;
                                 icm.DestinationName = icm.DestinationColumn.EscapedName;
-                                icm.DestinationName = icm.DestinationName;
+                                icm.StagingName = icm.DestinationName;
                                 icm.DestinationDataType = icm.DestinationColumn.DataTypeName;
 
                                 if (!context.OutputMappings.Any(x => x.DestinationName == icm.DestinationName))

@@ -99,6 +99,7 @@ public partial class BulkOperation : IDisposable
                             DestinationColumn = column,
                             Name = column.Name,
                             DestinationName = column.EscapedName,
+                            StagingName = column.EscapedName,
                             DestinationNameEscapeType = column.EscapedName
                         };
 
@@ -153,7 +154,7 @@ public partial class BulkOperation : IDisposable
                 {
                     // A key is added to outputs only when it is not already a value mapping. Here
                     // the Contains check does not guard against an existing output entry.
-                    if (!context.ValueMappings.Contains(mapping)) context.OutputMappings.Add(mapping);
+                    if (!context.FactoryMappings.Contains(mapping)) context.OutputMappings.Add(mapping);
                 }
             }
         }
@@ -161,25 +162,25 @@ public partial class BulkOperation : IDisposable
         // Only the first insert setting present is used, in this order: formula, index, value,
         // factory, ValueFactory. An index of -1 means no index was set.
         if (!string.IsNullOrEmpty(cm.SourceName))
-            context.InsertFormulaMappings.Add(mapping);
+            context.NameMappings.Add(mapping);
         else if (cm.SourceOrdinal != -1)
-            context.InsertIndexMappings.Add(mapping);
+            context.OrdinalMappings.Add(mapping);
         else if (cm.SourceExpression != null)
-            context.InsertValueMappings.Add(mapping);
+            context.ExpressionMappings.Add(mapping);
         else if (cm.SourceConstant != null)
-            context.InsertFactoryMappings.Add(mapping);
+            context.ConstantMappings.Add(mapping);
         else if (cm.SourceFactory != null)
         {
-            if (!context.ValueMappings.Contains(mapping)) context.ValueMappings.Add(mapping);
+            if (!context.FactoryMappings.Contains(mapping)) context.FactoryMappings.Add(mapping);
         }
 
         // The same first-match rule applies to updates: formula, then index, then value.
         if (!string.IsNullOrEmpty(cm.DestinationName))
-            context.UpdateFormulaMappings.Add(mapping);
+            context.DestinationNameMappings.Add(mapping);
         else if (cm.DestinationOrdinal != -1)
-            context.UpdateIndexMappings.Add(mapping);
+            context.DestinationOrdinalMappings.Add(mapping);
         else if (cm.DestinationExpression != null)
-            context.UpdateValueMappings.Add(mapping);
+            context.DestinationMappings.Add(mapping);
 
         if (cm.AuditMode == ColumnMappingAuditModeType.Exclude)
             context.AuditExcludedMappings.Add(mapping);
@@ -266,6 +267,7 @@ public partial class BulkOperation : IDisposable
                         DestinationColumn = column,
                         Name = column.Name,
                         DestinationName = column.EscapedName,
+                        StagingName = column.EscapedName,
                         DestinationNameEscapeType = column.EscapedName,
                         IsAutoMapped = true
                     };
@@ -275,7 +277,7 @@ public partial class BulkOperation : IDisposable
                         // The delegate accessor wraps the name accessor, and the mapping is
                         // registered as a value mapping so the getter supplies its value.
                         mapping.Accessor = new ConstantOrDelegateAccessor(columnName, IndexerValueGetter, mapping.Accessor);
-                        context.ValueMappings.Add(mapping);
+                        context.FactoryMappings.Add(mapping);
                     }
 
                     if (byIndexerNames.Count > 0)
@@ -389,6 +391,7 @@ public partial class BulkOperation : IDisposable
                             DestinationColumn = column,
                             Name = column.Name,
                             DestinationName = column.EscapedName,
+                            StagingName = column.EscapedName,
                             DestinationNameEscapeType = column.EscapedName,
                             IsAutoMapped = true
                         };

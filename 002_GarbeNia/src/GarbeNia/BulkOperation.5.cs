@@ -47,7 +47,7 @@ namespace GarbeNia
                         continue;
                     }
 
-                    item.DestinationName = item.DestinationColumn.Name;
+                    item.Name = item.DestinationColumn.Name;
                     item.DestinationName = item.DestinationColumn.EscapedName;
                     // An explicit DbParameterName wins; otherwise the escaped column name doubles
                     // as the parameter name.
@@ -571,8 +571,8 @@ namespace GarbeNia
         private bool HasColumnMappings() => context.Mappings.Count > 0;
 
         /// <summary>
-        /// Adds a generated row-index column, marked IsDapperPlusGeneratedIndex, to both the input
-        /// and output mappings. The name, escaping and type depend on the provider. Its value comes
+        /// Adds a generated row-index column, marked IsDapperPlusGeneratedIndex, to the input
+        /// mappings, so the staging rows carry it. The name, escaping and type depend on the provider. Its value comes
         /// from EmptyAccessor, not from the source. Each provider branch returns early, so exactly
         /// one index mapping is added.
         /// </summary>
@@ -607,7 +607,6 @@ namespace GarbeNia
                     IsDapperPlusGeneratedIndex = true
                 };
 
-                context.OutputMappings.Add(cm);
                 context.InputMappings.Add(cm);
 
                 return;
@@ -638,7 +637,6 @@ namespace GarbeNia
                     IsDapperPlusGeneratedIndex = true
                 };
                 context.InputMappings.Add(cm);
-                context.OutputMappings.Add(cm);
 
                 return;
             }
@@ -680,8 +678,9 @@ namespace GarbeNia
                 cm.DestinationColumn.NpgsqlDbType = 9;
             }
 
+            // The index is read back from each result row as ZZZ_Index, not written back into the
+            // source, so it is an input of the staging rows only.
             context.InputMappings.Add(cm);
-            context.OutputMappings.Add(cm);
 
             #endregion
         }

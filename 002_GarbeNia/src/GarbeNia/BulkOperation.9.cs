@@ -155,9 +155,9 @@ public partial class BulkOperation : IDisposable
 			{
 				Column column = FindColumn(customMappedName, context.DestinationCaseSensitive, CaseSensitive2, false);
 				ColumnMapping2 columnMapping = new() { Accessor = context.Source.CreateAccessor(item), DestinationColumn = column, Direction = ColumnMappingDirectionType.Output };
-				columnMapping.DestinationName = columnMapping.DestinationColumn.Name;
+				columnMapping.Name = columnMapping.DestinationColumn.Name;
 				columnMapping.DestinationName = columnMapping.DestinationColumn.EscapedName;
-				columnMapping.DestinationName = columnMapping.DestinationName;
+				columnMapping.StagingName = columnMapping.DestinationName;
 				columnMapping.DestinationDataType = columnMapping.DestinationColumn.DataTypeName;
 
 				// Output mappings from plain names are appended without a duplicate check, unlike
@@ -208,9 +208,9 @@ public partial class BulkOperation : IDisposable
 					DestinationColumn = column,
 					Direction = ColumnMappingDirectionType.Output
 				};
-				item.DestinationName = item.DestinationColumn.Name;
+				item.Name = item.DestinationColumn.Name;
 				item.DestinationName = item.DestinationColumn.EscapedName;
-				item.DestinationName = item.DestinationName;
+				item.StagingName = item.DestinationName;
 				item.DestinationDataType = item.DestinationColumn.DataTypeName;
 
 				// Output mappings from member paths are appended without a duplicate check, unlike
@@ -253,9 +253,9 @@ public partial class BulkOperation : IDisposable
 								DestinationColumn = FindColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false),
 								Direction = ColumnMappingDirectionType.Output
 							};
-							item2.DestinationName = item2.DestinationColumn.Name;
+							item2.Name = item2.DestinationColumn.Name;
 							item2.DestinationName = item2.DestinationColumn.EscapedName;
-							item2.DestinationName = item2.DestinationName;
+							item2.StagingName = item2.DestinationName;
 							item2.DestinationDataType = item2.DestinationColumn.DataTypeName;
 
 							context.ColumnMappings.Add(item2);

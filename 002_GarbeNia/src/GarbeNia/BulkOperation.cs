@@ -188,7 +188,7 @@ public partial class BulkOperation : IDisposable
         }
 
         // Auto-mapped identity columns come back into the source (AutoMapOutputDirection).
-        if (AutoMapOutputDirection)
+        if (AutoMapOutputDirection && ActionType != BulkOperationActionType.Delete)
             MarkFirstUnmappedColumn();
 
         // Rows need a key for matching here: mapped primary keys first, else an identity column,
@@ -208,12 +208,16 @@ public partial class BulkOperation : IDisposable
                 return;
         }
 
-        BuildMergeColumnList();
-        BuildStagingColumns();
+        // The insert, update and output lists are taken before the row index joins the inputs,
+        // so only the staging rows carry it.
         CollectIdentityInsertColumns();
         ClassifyInputColumns();
         BuildInsertColumns();
         BuildDeleteColumns();
+        AddIndexMapping();
+
+        BuildMergeColumnList();
+        BuildStagingColumns();
 
         // Zero means unset; for example, BatchSizeLimit 0 gives batches of 10000 rows.
         context.BatchSize = BatchSize == 0 ? 10000 : BatchSize;

@@ -82,36 +82,36 @@ public partial class BulkOperation
                 // test wins, so reordering the branches changes which list a mapping lands in.
                 if (!string.IsNullOrEmpty(columnMapping.SourceName))
                 {
-                    context.InsertFormulaMappings.Add(mapping);
+                    context.NameMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceOrdinal != -1)
                 {
-                    context.InsertIndexMappings.Add(mapping);
+                    context.OrdinalMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceExpression is not null)
                 {
-                    context.InsertValueMappings.Add(mapping);
+                    context.ExpressionMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceConstant is not null)
                 {
-                    context.InsertFactoryMappings.Add(mapping);
+                    context.ConstantMappings.Add(mapping);
                 }
                 else if (columnMapping.SourceFactory is not null)
                 {
-                    context.ValueMappings.Add(mapping);
+                    context.FactoryMappings.Add(mapping);
                 }
 
                 if (!string.IsNullOrEmpty(columnMapping.DestinationName))
                 {
-                    context.UpdateFormulaMappings.Add(mapping);
+                    context.DestinationNameMappings.Add(mapping);
                 }
                 else if (columnMapping.DestinationOrdinal != -1)
                 {
-                    context.UpdateIndexMappings.Add(mapping);
+                    context.DestinationOrdinalMappings.Add(mapping);
                 }
                 else if (columnMapping.DestinationExpression is not null)
                 {
-                    context.UpdateValueMappings.Add(mapping);
+                    context.DestinationMappings.Add(mapping);
                 }
 
                 // A mode other than Exclude or Include leaves the mapping out of both audit lists.

@@ -47,6 +47,7 @@ namespace GarbeNia
         public string InsertFormula;
         public string UpdateFormula;
         public ColumnMappingFormulaType FormulaType;
+        internal string ResolvedFormulaInsert;
         internal string ResolvedFormulaUpdate;
 
         public string DeleteKeyFormula;

@@ -349,9 +349,9 @@ public partial class BulkOperation : IDisposable
 
     #region Resolve Expression Columns
 
-    private bool HasInputMappings() => context.UpdateValueMappings.Count > 0;
-    private bool HasOutputMappings() => context.UpdateFormulaMappings.Count > 0;
-    private bool HasPrimaryKeyMappings() => context.UpdateIndexMappings.Count > 0;
+    private bool HasInputMappings() => context.DestinationMappings.Count > 0;
+    private bool HasOutputMappings() => context.DestinationNameMappings.Count > 0;
+    private bool HasPrimaryKeyMappings() => context.DestinationOrdinalMappings.Count > 0;
 
     private bool HasNoDeleteKeys() => context.DestinationInsensitiveMappings.Count == 0;
 
@@ -585,7 +585,7 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            foreach (var item in context.UpdateValueMappings)
+            foreach (var item in context.DestinationMappings)
             {
                 // get the generic type used for .PrimaryKey<Tkey>(...);
                 var keySelector = item.ColumnMapping.SourceExpression == item.ColumnMapping.DestinationExpression ? item.ColumnMapping.SourceExpression : item.ColumnMapping.DestinationExpression;
