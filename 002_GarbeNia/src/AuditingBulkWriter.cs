@@ -95,14 +95,14 @@ CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.Dest
 var operation = operationContext.BulkOperation;
 // The array is allocated once and refilled for every row. Each key goes to slot hct, so hct must
 // run 0 to Count-1 with no gaps or repeats, or values collide or the array overflows.
-var keyValues = new object[operation.context.PrimaryKeyMappings.Count];
+var keyValues = new object[operation.context.PrimaryKeyColumns.Count];
 using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
 // The row range is inclusive at both ends. For gsb 0 and gsa 9, ten rows are written.
 for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
 operationContext.Source.MoveNext();
-foreach (var keyColumn in operation.context.PrimaryKeyMappings)
+foreach (var keyColumn in operation.context.PrimaryKeyColumns)
 {
 keyValues[keyColumn.OrdinalIndex] = operationContext.Source.GetValue(keyColumn.Accessor);
 }
@@ -199,13 +199,13 @@ command.CommandType = CommandType.TableDirect;
 CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.DestinationTable.PrimaryKeyIndex);
 }
 var operation = operationContext.BulkOperation;
-var keyValues = new object[operation.context.PrimaryKeyMappings.Count];
+var keyValues = new object[operation.context.PrimaryKeyColumns.Count];
 using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
 for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
 operationContext.Source.MoveNext();
-foreach (var keyColumn in operation.context.PrimaryKeyMappings)
+foreach (var keyColumn in operation.context.PrimaryKeyColumns)
 {
 keyValues[keyColumn.OrdinalIndex] = operationContext.Source.GetValue(keyColumn.Accessor);
 }
@@ -329,13 +329,13 @@ command.CommandType = CommandType.TableDirect;
 CommandFactory.SetIndexName(command, operationContext.BulkOperation.context.DestinationTable.PrimaryKeyIndex);
 }
 var operation = operationContext.BulkOperation;
-var keyValues = new object[operation.context.PrimaryKeyMappings.Count];
+var keyValues = new object[operation.context.PrimaryKeyColumns.Count];
 using (var reader = CommandFactory.ExecuteResultSet(command, 1))
 {
 for (var row = operationContext.StartIndex; row <= operationContext.EndIndex; row++)
 {
 operationContext.Source.MoveNext();
-foreach (var keyColumn in operation.context.PrimaryKeyMappings)
+foreach (var keyColumn in operation.context.PrimaryKeyColumns)
 {
 keyValues[keyColumn.OrdinalIndex] = operationContext.Source.GetValue(keyColumn.Accessor);
 }
@@ -401,7 +401,7 @@ protected internal ColumnOptions FindPrimaryKeyIndex(OperationContext operationC
 foreach (var index in operationContext.BulkOperation.context.DestinationTable.Indexes)
 {
 var entityConfigurationItem = true;
-foreach (var column in operationContext.BulkOperation.context.PrimaryKeyMappings)
+foreach (var column in operationContext.BulkOperation.context.PrimaryKeyColumns)
 {
 entityConfigurationItem = index.Labels.Contains(column.Name);
 if (!entityConfigurationItem)
@@ -423,9 +423,9 @@ internal void ApplyOutputValues(OperationContext operationContext, DataTable tab
 var operation = operationContext.BulkOperation;
 foreach (DataRow outputRow in table.Rows)
 {
-// DRALAVEL_Index gives the source row each output row belongs to, so output rows can arrive in any
+// ZZZ_Index gives the source row each output row belongs to, so output rows can arrive in any
 // order.
-var row = Convert.ToInt32(outputRow["DRALAVEL_Index"]);
+var row = Convert.ToInt32(outputRow["ZZZ_Index"]);
 foreach (var outputColumn in operation.context.OutputMappings)
 {
 var value = outputRow[outputColumn.Name + "_zzzinserted"];

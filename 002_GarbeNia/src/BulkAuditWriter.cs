@@ -111,7 +111,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
         var t1Dic = new Dictionary<int, List<RowPair<DataRow, DataRow>>>();
         foreach (DataRow row in dataTable1.Rows)
         {
-            var index = Convert.ToInt32(row["DRALAVEL_Index"]);
+            var index = Convert.ToInt32(row["ZZZ_Index"]);
             if (!t1Dic.ContainsKey(index))
             {
                 var join = new RowPair<DataRow, DataRow>(row);
@@ -131,7 +131,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
         {
             foreach (DataRow row in dataTable2.Rows)
             {
-                var index = Convert.ToInt32(row["DRALAVEL_Index"]);
+                var index = Convert.ToInt32(row["ZZZ_Index"]);
                 if (t1Dic.ContainsKey(index))
                 {
                     // Every first-table row with this index gets the same second-table row. If
@@ -357,7 +357,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                 }
                 else if (row["$action"].ToString() == "UPDATE")
                 {
-                    var index = Convert.ToInt32(row["DRALAVEL_Index"]);
+                    var index = Convert.ToInt32(row["ZZZ_Index"]);
                     idsNoUpdated.Remove(index);
                     foreach (var prop in execute.BulkOperation.context.IdentityColumns)
                     {
@@ -413,7 +413,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
                 {
                     // UPDATE rows carry their own item index, so their position in the table does
                     // not matter.
-                    var index = Convert.ToInt32(row["DRALAVEL_Index"]);
+                    var index = Convert.ToInt32(row["ZZZ_Index"]);
 
                     foreach (var prop in execute.BulkOperation.context.IdentityColumns)
                     {

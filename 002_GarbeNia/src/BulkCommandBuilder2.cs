@@ -55,7 +55,7 @@ ON @(Model.PrimaryKeyStagingJoin)
     /// join and condition. Both statements must keep identical join and WHERE text, or the output
     /// will list rows other than those removed.
     /// </summary>
-    internal const string DeleteWithOutputSql = @"SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)
+    internal const string DeleteWithOutputSql = @"SELECT StagingTable.ZZZ_Index, 'DELETE' AS $action, @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -73,7 +73,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 ;";
 
     /// <summary>
-    /// ORDER BY makes rows insert in staging order. The staging select must carry a DRALAVEL_Index
+    /// ORDER BY makes rows insert in staging order. The staging select must carry a ZZZ_Index
     /// column.
     /// </summary>
     internal const string InsertSelectSql = @"INSERT  INTO @(Model.DestinationTableName)
@@ -82,7 +82,7 @@ SELECT  @(Model.InsertStagingNames)
 FROM    (
 @(Model.StagingTable)
 ) AS StagingTable@(Model.WhereNotExists)
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 ";
 
     /// <summary>
@@ -95,9 +95,9 @@ SELECT  @(Model.InsertStagingNames)
 FROM    (
 @(Model.StagingTable)
 ) AS StagingTable@(Model.WhereNotExists)
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 
-SELECT StagingTable.DRALAVEL_Index, 'INSERT' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'INSERT' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -109,7 +109,7 @@ ON @(Model.PrimaryKeyStagingJoin)
     /// Inserted rows are read back by identity range. LAST_INSERT_ID() gives the first value the
     /// INSERT generated and row_count() the number of rows it added, so a first value of 101 with 3
     /// rows returns identities 101, 102 and 103. The range lines up with the staged rows only
-    /// because the INSERT runs in DRALAVEL_Index order under the lock from BeginLock, which holds
+    /// because the INSERT runs in ZZZ_Index order under the lock from BeginLock, which holds
     /// off other sessions taking the same table or named lock. When no rows are inserted,
     /// row_count() is 0 and the range is empty.
     /// </summary>
@@ -121,9 +121,9 @@ SELECT  @(Model.InsertStagingNames)
 FROM    (
 @(Model.StagingTable)
 ) AS StagingTable@(Model.WhereNotExists)
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 
-SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,
+SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,
         'INSERT' AS $action,
         @(Model.OutputInserted)
 FROM     @(Model.DestinationTableName) AS DestinationTable
@@ -143,7 +143,7 @@ VALUES @(Model.EmptyValueList)
 INSERT  INTO @(Model.DestinationTableName)
 VALUES @(Model.EmptyValueList);
 
-SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,
+SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,
         'INSERT' AS $action,
         @(Model.OutputInserted)
 FROM     @(Model.DestinationTableName) AS DestinationTable
@@ -169,7 +169,7 @@ INNER JOIN (
 ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
 SET     @(Model.UpdateSetStagingNames);
 
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -182,7 +182,7 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
     /// second matched condition, which leaves out the MatchedAndColumns block the first condition
     /// starts with.
     /// </summary>
-    internal const string UpdateWithDeletedOutputSql = @"SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
+    internal const string UpdateWithDeletedOutputSql = @"SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -196,7 +196,7 @@ INNER JOIN (
 ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
 SET     @(Model.UpdateSetStagingNames);
 
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -227,7 +227,7 @@ FROM    (
 WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE 
     @(Model.PrimaryKeyStagingJoin)
 )
-ORDER BY DRALAVEL_Index;";
+ORDER BY ZZZ_Index;";
 
     internal const string UpdateOnlySql = @"UPDATE  @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
@@ -250,7 +250,7 @@ SET     @(Model.UpdateSetStagingNames);";
     /// statements and is tagged TOCHECK rather than UPDATE or INSERT, since a row there may come
     /// from either statement.
     /// </summary>
-    internal const string UpdateInsertCheckSql = @"SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
+    internal const string UpdateInsertCheckSql = @"SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -261,16 +261,16 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);
 
 @(Model.Insert)
 
-SELECT StagingTable.DRALAVEL_Index, 'TOCHECK' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'TOCHECK' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
 ) AS StagingTable
 ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column) 
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 ";
 
-    internal const string UpdateInsertOrderedCheckSql = @"SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
+    internal const string UpdateInsertOrderedCheckSql = @"SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -281,16 +281,16 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);
 
 @(Model.Insert)
 
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
 ) AS StagingTable
 ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column)
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 ";
 
-    internal const string MergeUpdateInsertIdentitySql = @"SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
+    internal const string MergeUpdateInsertIdentitySql = @"SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -299,7 +299,7 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);
 
 @(Model.Update)
 
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -310,13 +310,13 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column);
 
 @(Model.InsertOrderBy)
 
-SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,
+SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,
         'INSERT' AS $action,
         @(Model.OutputInserted)
 FROM     @(Model.DestinationTableName) AS DestinationTable
 WHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()
         AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 
 @(Model.ReleaseLock);
 ";
@@ -326,19 +326,19 @@ ORDER BY DRALAVEL_Index;
 
 @(Model.Insert)
 
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
 ) AS StagingTable
 ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 ";
 
     internal const string UpdateInsertIdentityLockSql = @"
 @(Model.Update)
 
-SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
+SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)
 FROM @(Model.DestinationTableName) AS DestinationTable
 INNER JOIN (
 @(Model.StagingTable)
@@ -349,13 +349,13 @@ ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn);
 
 @(Model.InsertOrderBy)
 
-SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,
+SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,
         'INSERT' AS $action,
         @(Model.OutputInserted)
 FROM     @(Model.DestinationTableName) AS DestinationTable
 WHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()
         AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()
-ORDER BY DRALAVEL_Index;
+ORDER BY ZZZ_Index;
 
 @(Model.ReleaseLock)
 ";
@@ -382,7 +382,7 @@ WHEN NOT MATCHED THEN
     VALUES ( @(Model.InsertStagingNames) )
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 ;";

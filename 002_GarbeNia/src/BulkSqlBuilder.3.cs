@@ -81,16 +81,16 @@ internal partial class BulkSqlBuilder
 			// Number the rows within each primary key, newest staging index first, so row number 1
 			// is the last occurrence of a duplicated key. The outer ORDER BY keeps the
 			// staging-index order.
-			sqlUnion = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
-(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
+			sqlUnion = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS DRALAVEL_Row_Number FROM 
+(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index
 "
 				.Replace("@(Model.StagingTableTemplate)", sqlUnion)
 				.Replace("@(Model.PrimaryKeysName)", string.Join(",", bulk.context.PrimaryKeyColumns.Select(c => c.DestinationName)));
 		}
 
 		// This also matches after the partition wrap above, which then gets wrapped a second time.
-		if (sqlUnion.Contains("DRALAVEL_Index"))
-			sqlUnion = @$"SELECT TOP 100 PERCENT * FROM ({sqlUnion}) AS StagingTable ORDER BY DRALAVEL_Index";
+		if (sqlUnion.Contains("ZZZ_Index"))
+			sqlUnion = @$"SELECT TOP 100 PERCENT * FROM ({sqlUnion}) AS StagingTable ORDER BY ZZZ_Index";
 
 		sql = sql.Replace("@(Model.StagingTable)", sqlUnion);
 		return sql;
@@ -106,12 +106,12 @@ internal partial class BulkSqlBuilder
 		var indexEndName = $"@{bulk.CommandParameterPrefix}{rowPrefix}IndexEnd{bulk.CommandParameterSuffix}";
 
 		string staging = @"SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)
-WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd) ORDER BY DRALAVEL_Index";
+WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER BY ZZZ_Index";
 
 		if (bulk.PartitionStagingByPrimaryKey && bulk.context.PrimaryKeyColumns.Count > 0)
 		{
-			staging = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
-(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
+			staging = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS DRALAVEL_Row_Number FROM 
+(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index
 "
 				.Replace("@(Model.StagingTableTemplate)", staging)
 				.Replace("@(Model.PrimaryKeysName)", string.Join(",", bulk.context.PrimaryKeyColumns.Select(c => c.DestinationName)));
@@ -148,8 +148,8 @@ WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexE
 		// only destination rows that also match the subset condition can be deleted.
 		var synchronizeDelete = bulk.context.SynchronizeDeleteKeyColumns.Count > 0 || !string.IsNullOrEmpty(bulk.SynchronizeDeleteSubsetFormula);
 		string query = synchronizeDelete
-			? "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;"
-			: "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS DRALAVEL_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock)\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
+			? "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\nAND EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoinSubset))\r\n@(Model.DestinationTableFilterFormula)\r\n;"
+			: "SELECT\r\n    'DELETE' AS [$action],\r\n    -1 AS ZZZ_Index,\r\n    @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock)\r\nWHERE NOT EXISTS (SELECT 1 FROM (\r\n@(Model.StagingTable)\r\n) AS StagingTable \r\nWHERE @(Model.PrimaryKeyStagingJoin))\r\n@(Model.DestinationTableFilterFormula)\r\n;";
 
 		string sql = query.Replace("@(Model.DestinationTableName)", bulk.context.DestinationTableName)
 			.Replace("@(Model.PrimaryKeyStagingJoin)", this.BuildPrimaryKeyJoin(bulkOperation))
@@ -193,7 +193,7 @@ THEN
     SET     @(Model.Formula)
 OUTPUT
     'SOFTDELETE' AS [$action],
-    -1 AS DRALAVEL_Index,
+    -1 AS ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -223,7 +223,7 @@ WHEN NOT MATCHED BY SOURCE @(Model.DestinationTableFilterFormula) THEN
     SET     @(Model.Formula)
 OUTPUT
     'SOFTDELETE' AS [$action], 
-    -1 AS DRALAVEL_Index,
+    -1 AS ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -245,7 +245,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 				? (useMerge ? @"DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock) 
 OUTPUT
     'DELETE' AS [$action],
-    -1 AS DRALAVEL_Index,
+    -1 AS ZZZ_Index,
     @(Model.OutputDeleted)
 @(Model.OutputTable)
 FROM @(Model.DestinationTableName) AS DestinationTable
@@ -274,7 +274,7 @@ WHERE @(Model.PrimaryKeyStagingJoinSubset))
 				: (useMerge ? @"DELETE TOP (@(Model.BatchSize)) FROM DestinationTable @(IsLock)
 OUTPUT
     'DELETE' AS [$action],
-    -1 AS DRALAVEL_Index,
+    -1 AS ZZZ_Index,
     @(Model.OutputDeleted)
 @(Model.OutputTable)
 FROM @(Model.DestinationTableName) AS DestinationTable
@@ -342,7 +342,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 		{
 			// SELECT TOP 0 INTO over a join that never matches (1 = 2) creates the table with the
 			// destination's column types but no rows.
-			string sql = @"SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS DRALAVEL_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;";
+			string sql = @"SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS ZZZ_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;";
 			command.CommandText += sql.Replace("@(Model.TemporaryTableName)", bulkOperation.TemporaryTableName)
 				.Replace("@(Model.TemporaryColumnNames)", this.BuildOutputColumnList(bulkOperation))
 				.Replace("@(Model.DestinationTableName)", bulk.context.DestinationTableName);
@@ -354,7 +354,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 			// disabled, neither the command transaction nor the ambient transaction is Snapshot,
 			// and the operation is not parallel.
 			string query = bulk.context.DestinationTable.IsSqlAzure
-				? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( DRALAVEL_Index ASC) );"
+				? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );"
 				: bulk.context.DestinationTable.IsSqlServer2008
 				? @"DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) ); SELECT * INTO @(Model.TemporaryTableName) FROM @@(Model.TemporaryTableName);"
 					: bulkOperation.BulkOperation.DisableTemporaryTableClusteredIndex
@@ -364,7 +364,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 							? !bulk.IsParallel
 								? @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) )
 
-CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName) (DRALAVEL_Index ASC);"
+CREATE CLUSTERED INDEX [INDEX_@(Model.IndexName)] ON @(Model.TemporaryTableName) (ZZZ_Index ASC);"
 									: @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );"
 										: @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );";
 

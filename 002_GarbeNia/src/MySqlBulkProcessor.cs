@@ -715,7 +715,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
         var outputTable = new DataTable();
         ibo.SourceTable = outputTable;
-        foreach (var destinationColumn in ibo.BulkOperation.context.PrimaryKeyMappings)
+        foreach (var destinationColumn in ibo.BulkOperation.context.PrimaryKeyColumns)
         {
             outputTable.Columns.Add(destinationColumn.DestinationName);
         }
@@ -738,7 +738,7 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
         // against the keys in LocalTable.
         var sql = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
 
-        var sqlSelectColumns = string.Join(", ", ibo.BulkOperation.context.PrimaryKeyMappings.Select(i => i.DestinationName));
+        var sqlSelectColumns = string.Join(", ", ibo.BulkOperation.context.PrimaryKeyColumns.Select(i => i.DestinationName));
         if (use_subset)
         {
             sqlSelectColumns += ", " + string.Join(", ", ibo.BulkOperation.context.SubsetKeyMappings.Select(i => i.DestinationName + " AS " + BulkTableProvider.SubsetPrefix + i.Name));

@@ -407,9 +407,11 @@ public partial class BulkOperation
             context.PrimaryKeyColumns.Add(columnMapping);
         }
 
+        // A declared primary key that the key resolution also found is listed once.
         foreach (var columnMapping in context.KeyMappings)
         {
-            context.PrimaryKeyColumns.Add(columnMapping);
+            if (!context.PrimaryKeyColumns.Contains(columnMapping))
+                context.PrimaryKeyColumns.Add(columnMapping);
         }
     }
 
