@@ -6,6 +6,7 @@ using System.Data.Common;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using GarbeNia.Internal.InformationSchema;
 
 namespace GarbeNia;
 
@@ -253,6 +254,44 @@ public partial class BulkOperation : IDisposable
 
         if (AfterOperationAction != null)
             AfterOperationAction(this);
+    }
+
+    /// <summary>
+    /// Resolves the destination table the way Execute does (name, provider, schema) without
+    /// running an action, so callers can name the table (TruncateTable, CreateTable).
+    /// </summary>
+    internal Table ResolveDestinationTable()
+    {
+        InitializeContext();
+        CreateValueIterator();
+
+        if (HasDestinationTableName() == false)
+            ResolveDestinationTableName();
+
+        ValidateDestinationTableName();
+
+        if (HasProvider() == false)
+        {
+            if (HasConnectionStringSet())
+                ResolveSqlServerProvider();
+            else
+                ResolveProvider();
+        }
+
+        SetProviderWriter();
+
+        QuoteTableName();
+        LoadSchemaKey();
+
+        if (TryLoadSchemaFromCache())
+            GetCachedSchemaTable();
+        else
+        {
+            LoadSchemaTable();
+            CacheSchemaTable();
+        }
+
+        return context.DestinationTable;
     }
 
     internal ProviderType DetectProvider()

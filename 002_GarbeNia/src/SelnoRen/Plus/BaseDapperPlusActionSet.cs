@@ -121,6 +121,10 @@ public class BaseDapperPlusActionSet
 
             BulkOptionsBuilder?.Invoke(bulkOperation);
 
+            // The first destination table given for a type under a key defines that mapping.
+            if (mapper.TableName == null && !string.IsNullOrEmpty(bulkOperation.DestinationTableName))
+                mapper.TableName = bulkOperation.DestinationTableName;
+
             switch (actionKind)
             {
                 case DapperPlusActionKind.Insert:
@@ -139,9 +143,6 @@ public class BaseDapperPlusActionSet
                     bulkOperation.BulkSynchronize();
                     break;
             }
-
-            if (mapper.TableName == null && bulkOperation.context != null)
-                mapper.TableName = bulkOperation.context.DestinationTableName;
         }
     }
 }

@@ -3,9 +3,10 @@ using System;
 namespace SelnoRen.Plus;
 
 /// <summary>
-/// The mapping of one entity type under one mapper key. It is defined the first time the type is
-/// used with that key, and it keeps the destination table the first operation resolved for it, so
-/// later calls for the same type and key (TruncateTable, CreateTable) name the same table.
+/// The mapping of one entity type under one mapper key, defined the first time the type is used
+/// with that key. It keeps the first destination table an operation was given for it (through
+/// its bulk options), so later calls for the same type and key (Bulk*, TruncateTable,
+/// CreateTable) use that table; without one, the table is named after the type.
 /// </summary>
 public class DapperPlusEntityMapper
 {
@@ -21,7 +22,7 @@ public class DapperPlusEntityMapper
 
     internal string TableName;
 
-    /// <summary>The destination table of this mapping, or null while no operation has resolved it.</summary>
+    /// <summary>The destination table of this mapping, or null while none was given.</summary>
     public string GetTable()
     {
         return TableName;

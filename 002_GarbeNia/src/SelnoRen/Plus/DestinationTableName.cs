@@ -103,7 +103,7 @@ namespace SelnoRen.Plus
                 throw new Exception("Oops! The current transaction is not a DbTransaction.");
             }
 
-            return bulkOperation.context.DestinationTable.Name;
+            return bulkOperation.ResolveDestinationTable().Name;
         }
     }
 }
