@@ -162,12 +162,13 @@ public class SQLiteJobTests
 
         connection.UseBulkOptions(x => x.DestinationTableName = "p002_customer_copy").BulkInsert("p002_copy", Jobs.Customers("C", 1));
         connection.BulkInsert("p002_copy", Jobs.Customers("K", 1));
+        connection.UseBulkOptions(x => x.DestinationTableName = "p002_customer_copy").BulkInsert(null, Jobs.Customers("O", 1));
         connection.BulkInsert(Jobs.Customers("N", 1));
 
         Assert.Equal(new[] { "1:N1:1" }, Db.Customers(connection));
         Assert.Equal("p002_customer_copy", DapperPlusManager.Entity<p002_customer>("p002_copy").GetTable());
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM p002_customer_copy";
-        Assert.Equal(2L, (long)command.ExecuteScalar());
+        Assert.Equal(3L, (long)command.ExecuteScalar());
     }
 }

@@ -121,8 +121,9 @@ public class BaseDapperPlusActionSet
 
             BulkOptionsBuilder?.Invoke(bulkOperation);
 
-            // The first destination table given for a type under a key defines that mapping.
-            if (mapper.TableName == null && !string.IsNullOrEmpty(bulkOperation.DestinationTableName))
+            // The first destination table given for a type under a key defines that mapping; the
+            // type's default mapping (no key) keeps no table.
+            if (mapperKey != null && mapper.TableName == null && !string.IsNullOrEmpty(bulkOperation.DestinationTableName))
                 mapper.TableName = bulkOperation.DestinationTableName;
 
             switch (actionKind)

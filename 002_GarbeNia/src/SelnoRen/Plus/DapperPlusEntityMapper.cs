@@ -4,7 +4,7 @@ namespace SelnoRen.Plus;
 
 /// <summary>
 /// The mapping of one entity type under one mapper key, defined the first time the type is used
-/// with that key. It keeps the first destination table an operation was given for it (through
+/// with that key. A keyed mapping keeps the first destination table an operation was given for it (through
 /// its bulk options), so later calls for the same type and key (Bulk*, TruncateTable,
 /// CreateTable) use that table; without one, the table is named after the type.
 /// </summary>
