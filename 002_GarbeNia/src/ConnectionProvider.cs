@@ -14,8 +14,8 @@ internal class ConnectionProvider : SchemaProvider
         using (var initializer = new ConnectionInitializerV2(Operation))
         {
             var connection = initializer.Connection;
-            // The key joins this provider's type name, data source, database and connection type
-            // name, so two connections differ in key whenever any of these differ.
+            // The key joins this provider's type name, data source, database and destination
+            // table name, so two tables or connections differ in key whenever any of these differ.
             return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + Operation.context.DestinationTableName;
         }
     }

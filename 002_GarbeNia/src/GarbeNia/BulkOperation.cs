@@ -220,7 +220,7 @@ public partial class BulkOperation : IDisposable
         BuildMergeColumnList();
         BuildStagingColumns();
 
-        // Zero means unset; for example, BatchSizeLimit 0 gives batches of 10000 rows.
+        // Zero means unset; for example, BatchSize 0 gives batches of 10000 rows.
         context.BatchSize = BatchSize == 0 ? 10000 : BatchSize;
 
         // Zero means unset. The fallback is the connection's ConnectionTimeout, or 15 seconds with

@@ -85,9 +85,7 @@ public static partial class DapperPlusExtensions
     /// <param name="items">The items to be synchronized.</param>
     public static DapperPlusActionSet<T> BulkSynchronize<T>(this IDbConnection connection, DapperPlusContext context, params T[] items)
     {
-        // Unlike the connection-only overloads, this call does not name mapperKey, so overload
-        // resolution alone must select the string overload for the null. If an overload is added
-        // or a parameter type changes, check that this call still reaches the mapperKey form.
+        // The null is passed by name to mapperKey, so the call reaches the mapperKey form.
         return BulkSynchronize(connection, context, mapperKey: null!, items);
     }
 
