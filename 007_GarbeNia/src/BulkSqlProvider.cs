@@ -405,9 +405,6 @@ class BulkSqlProvider : BulkExecutor
             var dataSet = RunDataSetQuery(command, bulkContext.Operation);
             var hasDefaultColumns = bulkContext.Operation.Context.DefaultColumns.Count > 0;
             var needsAllRows = bulkContext.Operation.RequiresRowsAffectedValidation || bulkContext.Operation.Context.IsTransactional;
-            // This is true when there is an explicit transaction, an ambient System.Transactions
-            // transaction, or batching. It is false only when all three are absent.
-            var isInTransaction = !(bulkContext.Operation.Transaction == null && System.Transactions.Transaction.Current == null && !bulkContext.Operation.IsBatchEnabled);
             var mergeTables = false;
 
             // Rows marked TOCHECK are resolved here. A ZZZ_Index that also appears in the
@@ -461,9 +458,9 @@ class BulkSqlProvider : BulkExecutor
             }
             else
             {
-                // Outside the branch above, the last two tables are combined only when there is no
-                // transaction of any kind. A single returned table can never be combined.
-                mergeTables = (needsAllRows || hasDefaultColumns) && !isInTransaction;
+                // Outside the branch above, the last two tables (the updated rows, then the inserted
+                // ones) are combined. A single returned table can never be combined.
+                mergeTables = needsAllRows || hasDefaultColumns;
 
                 if (mergeTables && (bulkContext.Operation.Context.SchemaTable.IdentityColumn == null || (bulkContext.IsIdentityInsertEnabled.HasValue && bulkContext.IsIdentityInsertEnabled.Value)))
                 {

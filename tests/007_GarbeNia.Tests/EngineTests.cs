@@ -129,6 +129,25 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public void Merge_in_a_transaction_returns_each_key_to_its_row()
+        {
+            using (var connection = Fresh())
+            {
+                var rows = Seed(connection);
+                var merged = new List<Member> { new Member { Id = rows[0].Id, Name = "Anna", Points = 10 }, new Member { Name = "Dee", Points = 4 } };
+
+                using (var transaction = connection.BeginTransaction())
+                {
+                    Execute(connection, BulkOperationActionType.Merge, merged, x => x.Transaction = transaction);
+                    transaction.Commit();
+                }
+
+                Assert.Equal(rows[0].Id, merged[0].Id);
+                Assert.Equal(Read(connection).Single(x => x.Name == "Dee").Id, merged[1].Id);
+            }
+        }
+
+        [Fact]
         public void Synchronize_merges_and_deletes_the_rest()
         {
             using (var connection = Fresh())
