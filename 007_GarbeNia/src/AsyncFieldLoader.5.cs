@@ -312,7 +312,7 @@ internal partial class AsyncFieldLoader
 
         // The sort is closed over the internal command type here because callers only hold
         // commands as object.
-        tryTopologicalSortMethod = typeof(EntityFrameworkManager).GetMethod("TryTopologicalSort", staticFlags).MakeGenericMethod(updateCommandType);
+        tryTopologicalSortMethod = typeof(AsyncFieldLoader).GetMethod("TryTopologicalSort", staticFlags).MakeGenericMethod(updateCommandType);
 
         var errorTranslator = Expression.Parameter(typeof(object));
         var remainderCommands = Expression.Parameter(typeof(IEnumerable));

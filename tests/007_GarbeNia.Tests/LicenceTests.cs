@@ -20,5 +20,31 @@ namespace GarbeNia.Tests
                 }
             }
         }
+
+        /// <summary>
+        /// BulkSaveChanges orders Entity Framework's own update commands and writes each group
+        /// through a public bulk operation, which checks the licence; the refusal rolls back.
+        /// </summary>
+        [Fact]
+        public void BulkSaveChanges_refuses_in_its_nested_bulk_writes_and_saves_nothing()
+        {
+            using (var context = ShopContext.Create())
+            {
+                context.Customers.AddRange(new[] { new Customer { Name = "Ann", Points = 1 }, new Customer { Name = "Bob", Points = 2 } });
+                context.SaveChanges();
+                var customers = context.Customers.OrderBy(x => x.Id).ToList();
+                customers[0].Points = 10;
+                context.Customers.Remove(customers[1]);
+                context.Customers.Add(new Customer { Name = "Cid", Points = 3 });
+
+                var error = Assert.Throws<Exception>(() => context.BulkSaveChanges());
+
+                Assert.Contains("The trial period is expired", error.InnerException.Message);
+                using (var fresh = new ShopContext(ShopContext.CloneConnection(context)))
+                {
+                    Assert.Equal(new[] { "Ann:1", "Bob:2" }, fresh.Customers.OrderBy(x => x.Id).ToList().Select(x => x.Name + ":" + x.Points));
+                }
+            }
+        }
     }
 }
