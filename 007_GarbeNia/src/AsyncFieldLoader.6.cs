@@ -44,7 +44,7 @@ internal partial class AsyncFieldLoader
         var spatialHelpersType = assembly.GetType("System.Data.Entity.Spatial.SpatialHelpers");
 
         // Topological sort
-        sortMethod = typeof(EntityFrameworkManager).GetMethod("TryBatchTopologicalSort", staticFlags).MakeGenericMethod(updateCommandType);
+        sortMethod = typeof(AsyncFieldLoader).GetMethod("TryBatchTopologicalSort", staticFlags).MakeGenericMethod(updateCommandType);
 
         // Interceptable command constructor
         {

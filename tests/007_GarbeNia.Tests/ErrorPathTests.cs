@@ -63,6 +63,19 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public void BatchSaveChanges_outside_SQL_Server_is_refused()
+        {
+            using (var context = ShopContext.Create())
+            {
+                context.Customers.Add(new Customer { Name = "Ann" });
+
+                var error = Assert.Throws<Exception>(() => context.BatchSaveChanges());
+
+                Assert.Equal("Oops! Only SQL Server is currently supported for BatchSaveChanges. More provider is coming soon.", error.Message);
+            }
+        }
+
+        [Fact]
         public void An_entity_type_outside_the_model_is_refused()
         {
             using (var context = ShopContext.Create())
