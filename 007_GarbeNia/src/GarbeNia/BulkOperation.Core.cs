@@ -8,8 +8,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using GarbeNia.Internal;
 
 namespace GarbeNia
@@ -165,7 +163,6 @@ namespace GarbeNia
         public string ParameterPrefix { get; set; }
         public bool UseAbsoluteParameterIndex { get; set; }
         public bool UseBatchIndexInParameterNames { get; set; }
-        public bool UseCheckConstraintFilter { get; set; }
         public bool UseExpressionColumns { get; set; }
         public bool UseInsertExpressionColumns { get; set; }
         public bool UseMergeExpressionColumns { get; set; }
@@ -488,36 +485,6 @@ namespace GarbeNia
             BulkDelete(datasource, DataRowState.Deleted);
             BulkUpdate(datasource, DataRowState.Modified);
             BulkInsert(datasource, DataRowState.Added);
-        }
-
-        public virtual Task BulkDeleteAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancellationToken = cancellationToken;
-            return Task.Run(() => BulkDelete(), cancellationToken);
-        }
-
-        public virtual Task BulkInsertAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancellationToken = cancellationToken;
-            return Task.Run(() => BulkInsert(), cancellationToken);
-        }
-
-        public virtual Task BulkMergeAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancellationToken = cancellationToken;
-            return Task.Run(() => BulkMerge(), cancellationToken);
-        }
-
-        public virtual Task BulkSynchronizeAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancellationToken = cancellationToken;
-            return Task.Run(() => BulkSynchronize(), cancellationToken);
-        }
-
-        public virtual Task BulkUpdateAsync(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            CancellationToken = cancellationToken;
-            return Task.Run(() => BulkUpdate(), cancellationToken);
         }
 
         /// <summary>

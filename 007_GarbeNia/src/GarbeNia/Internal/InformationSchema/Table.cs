@@ -16,7 +16,7 @@ namespace GarbeNia.Internal.InformationSchema
         internal string SequenceName;
         internal string FullSequenceIdentityName;
         internal string ReadSql;
-        internal dynamic TableInfo;
+        internal object TableInfo;
 
         internal List<Column> Columns = new List<Column>();
         internal List<Column> PrimaryKeys = new List<Column>();

@@ -8,8 +8,6 @@ namespace Z.EntityFramework.Extensions.Core.Mapping
     /// <summary>The mapping of a conceptual container to a store container.</summary>
     public class EntityContainerMapping
     {
-        [XmlAttribute("StorageEntityContainer")] public string StorageEntityContainer { get; set; }
-        [XmlAttribute("CdmEntityContainer")] public string CdmEntityContainer { get; set; }
         [XmlElement("EntitySetMapping")] public List<EntitySetMapping> EntitySetMappings { get; set; } = new List<EntitySetMapping>();
         [XmlElement("AssociationSetMapping")] public List<AssociationSetMapping> AssociationSetMappings { get; set; } = new List<AssociationSetMapping>();
     }

@@ -9,7 +9,6 @@ namespace Z.EntityFramework.Extensions.Core.Mapping
     [XmlRoot("Mapping")]
     public class SchemaMapping
     {
-        [XmlAttribute("Space")] public string Space { get; set; }
         [XmlElement("EntityContainerMapping")] public List<EntityContainerMapping> EntityContainerMappings { get; set; } = new List<EntityContainerMapping>();
 
         /// <summary>The container mapping the model works with: the first one, holding the set mappings of the others.</summary>

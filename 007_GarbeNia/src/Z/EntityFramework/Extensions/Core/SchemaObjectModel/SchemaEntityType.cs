@@ -11,7 +11,6 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
     {
         [XmlAttribute("Name")] public string Name { get; set; }
         [XmlAttribute("BaseType")] public string BaseTypeName { get; set; }
-        [XmlAttribute("Abstract")] public bool Abstract { get; set; }
         [XmlElement("Key")] public SchemaEntityKey Key { get; set; }
         [XmlElement("Property")] public List<Property> Properties { get; set; } = new List<Property>();
         [XmlElement("NavigationProperty")] public List<NavigationProperty> NavigationProperties { get; set; } = new List<NavigationProperty>();

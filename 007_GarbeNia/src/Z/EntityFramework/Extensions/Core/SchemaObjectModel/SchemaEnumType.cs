@@ -10,7 +10,6 @@ namespace Z.EntityFramework.Extensions.Core.SchemaObjectModel
     {
         [XmlAttribute("Name")] public string Name { get; set; }
         [XmlAttribute("UnderlyingType")] public string UnderlyingTypeName { get; set; }
-        [XmlAttribute("IsFlags")] public bool IsFlags { get; set; }
 
         [XmlIgnore] public Type Type { get; set; }
     }
