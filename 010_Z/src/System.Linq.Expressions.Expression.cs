@@ -7,7 +7,7 @@ using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeCompiler.CSharp;
 #nullable disable
 
-internal static partial class ExpressionBuilder
+internal static partial class ConstantFolder
 {
         #region CompileBinary
 
@@ -19,7 +19,7 @@ internal static partial class ExpressionBuilder
         /// identity to choose each branch. Operands may be replaced along the way, so later steps
         /// always read leftExpression and rightExpression, not the original arguments.
         /// </summary>
-        internal static Expression CompileBinary(ExpressionScope scope, SyntaxNode node, Expression leftExpression, Expression rightExpression, Func<Expression, Expression, Expression> expressionCompileMethod)
+        internal static Expression BuildBinaryExpression(ExpressionScope scope, SyntaxNode node, Expression leftExpression, Expression rightExpression, Func<Expression, Expression, Expression> expressionCompileMethod)
         {
             #region Modified
 
@@ -34,7 +34,7 @@ internal static partial class ExpressionBuilder
                 // A bare null constant takes the type of the other operand. If that type is
                 // already nullable it is used as is; otherwise it is wrapped as Nullable<T>. For
                 // example, null == 5 becomes a comparison of two int? values.
-                if (DefaultInstanceFactory.IsNullableType(rightExpression.Type))
+                if (TypeExtensions.IsReferenceOrNullable(rightExpression.Type))
                 {
                     leftExpression = Expression.Constant(left.Value, rightExpression.Type);
                     left = leftExpression as ConstantExpression;
@@ -48,7 +48,7 @@ internal static partial class ExpressionBuilder
             }
             else if (right != null && right.Value == null && leftExpression.Type != typeof(object))
             {
-                if (DefaultInstanceFactory.IsNullableType(leftExpression.Type))
+                if (TypeExtensions.IsReferenceOrNullable(leftExpression.Type))
                 {
                     rightExpression = Expression.Constant(right.Value, leftExpression.Type);
                     right = rightExpression as ConstantExpression;
@@ -64,31 +64,31 @@ internal static partial class ExpressionBuilder
             // Two constants are folded at once unless one of them is an untyped object null while
             // dynamic resolution is on. That case falls through so the late-bound path can decide.
             if (left != null && right != null)
-                if (scope.globalScope.DisableDynamicResolution || ((left.Value != null || left.Type != typeof(object)) && (right.Value != null || right.Type != typeof(object))))
+                if (scope.TopScope.DisableDynamicResolution || ((left.Value != null || left.Type != typeof(object)) && (right.Value != null || right.Type != typeof(object))))
                 {
-                    expression = FoldBinaryConstants(scope, node, left, right);
+                    expression = EvaluateBinary(scope, node, left, right);
                     return expression;
                 }
 
             // Late binding is forced when either side is dynamic, or when exactly one side is
             // typed object. Static binding cannot join object with a concrete type here.
-            bool isForceDynamic = !scope.globalScope.DisableDynamicResolution && (IsDynamic(leftExpression) || IsDynamic(rightExpression) || ((leftExpression.Type == typeof(object) && rightExpression.Type != typeof(object)) || (leftExpression.Type != typeof(object) && rightExpression.Type == typeof(object))));
+            bool isForceDynamic = !scope.TopScope.DisableDynamicResolution && (IsDynamicCandidate(leftExpression) || IsDynamicCandidate(rightExpression) || ((leftExpression.Type == typeof(object) && rightExpression.Type != typeof(object)) || (leftExpression.Type != typeof(object) && rightExpression.Type == typeof(object))));
 
             if (!isForceDynamic)
             {
                 // Equality and inequality on object stay static, which gives reference comparison,
                 // unless ForceObjectAsDynamic is set. Every other operator is late-bound when
                 // either side is object, including a member whose declared type is object.
-                if ((expressionCompileMethod != Expression.Equal && expressionCompileMethod != Expression.NotEqual) || scope.globalScope.ForceObjectAsDynamic)
+                if ((expressionCompileMethod != Expression.Equal && expressionCompileMethod != Expression.NotEqual) || scope.TopScope.ForceObjectAsDynamic)
                 {
-                    if (!scope.globalScope.DisableDynamicResolution && (leftExpression.Type == typeof(object) || rightExpression.Type == typeof(object)
-                        || (leftExpression.NodeType == ExpressionType.MemberAccess && BindingHelper.GetMemberType(((MemberExpression)leftExpression).Member) == typeof(object))
-                        || (rightExpression.NodeType == ExpressionType.MemberAccess && BindingHelper.GetMemberType(((MemberExpression)rightExpression).Member) == typeof(object))))
+                    if (!scope.TopScope.DisableDynamicResolution && (leftExpression.Type == typeof(object) || rightExpression.Type == typeof(object)
+                        || (leftExpression.NodeType == ExpressionType.MemberAccess && BindingFlagsHelper.GetMemberType(((MemberExpression)leftExpression).Member) == typeof(object))
+                        || (rightExpression.NodeType == ExpressionType.MemberAccess && BindingFlagsHelper.GetMemberType(((MemberExpression)rightExpression).Member) == typeof(object))))
                         isForceDynamic = true;
                 }
             }
 
-            ExpressionErrors.CreateScopeExpressionVariable(rightExpression, node);
+            ErrorMessages.RequireNonNullExpression(rightExpression, node);
 
             if (isForceDynamic)
             {
@@ -97,7 +97,7 @@ internal static partial class ExpressionBuilder
                     // The generic method is closed over both static operand types. The operator
                     // delegate is passed as a constant so it can be applied at run time to the
                     // actual values.
-                    expression = Expression.Call(typeof(ExpressionBuilder).GetMethod("CompileBinaryDynamic", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public)!.MakeGenericMethod(leftExpression.Type, rightExpression.Type), leftExpression, rightExpression, Expression.Constant(expressionCompileMethod));
+                    expression = Expression.Call(typeof(ConstantFolder).GetMethod("CompileBinaryDynamic", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public)!.MakeGenericMethod(leftExpression.Type, rightExpression.Type), leftExpression, rightExpression, Expression.Constant(expressionCompileMethod));
                     if (expressionCompileMethod == Expression.AddAssign
                         || expressionCompileMethod == Expression.AddAssignChecked
                         || expressionCompileMethod == Expression.AndAssign
@@ -143,8 +143,8 @@ internal static partial class ExpressionBuilder
             }
 
             // When both sides are enums, the left enum type wins.
-            Type enumType = TypeExtensions.IsEnumType(leftExpression.Type) ? leftExpression.Type : (TypeExtensions.IsEnumType(rightExpression.Type) ? rightExpression.Type : null);
-            Type expressionType = GetPromotedType(leftExpression.Type, rightExpression.Type);
+            Type enumType = TypeHelper.IsEnumType(leftExpression.Type) ? leftExpression.Type : (TypeHelper.IsEnumType(rightExpression.Type) ? rightExpression.Type : null);
+            Type expressionType = GetCommonNumericType(leftExpression.Type, rightExpression.Type);
             Type expressionTypeInt = null;
             // The underlying integer type is kept so enum arithmetic and comparisons can be done
             // on plain integers further down.
@@ -156,36 +156,36 @@ internal static partial class ExpressionBuilder
             // operator is applied right away.
             if (expressionType == typeof(object))
             {
-                if (TypeExtensions.HasGenericArguments(leftExpression.Type) && leftExpression.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
+                if (TypeHelper.IsGenericType(leftExpression.Type) && leftExpression.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
                 {
-                    if (!TypeExtensions.HasGenericArguments(rightExpression.Type) || leftExpression.Type.GetGenericTypeDefinition() != rightExpression.Type.GetGenericTypeDefinition())
+                    if (!TypeHelper.IsGenericType(rightExpression.Type) || leftExpression.Type.GetGenericTypeDefinition() != rightExpression.Type.GetGenericTypeDefinition())
                     {
                         rightExpression = Expression.Convert(rightExpression, leftExpression.Type);
                         expression = expressionCompileMethod(leftExpression, rightExpression);
                     }
                 }
-                else if (TypeExtensions.HasGenericArguments(rightExpression.Type) && rightExpression.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
+                else if (TypeHelper.IsGenericType(rightExpression.Type) && rightExpression.Type.GetGenericTypeDefinition() == typeof(Nullable<>))
                 {
-                    if (!TypeExtensions.HasGenericArguments(leftExpression.Type) || leftExpression.Type.GetGenericTypeDefinition() != rightExpression.Type.GetGenericTypeDefinition())
+                    if (!TypeHelper.IsGenericType(leftExpression.Type) || leftExpression.Type.GetGenericTypeDefinition() != rightExpression.Type.GetGenericTypeDefinition())
                     {
                         leftExpression = Expression.Convert(leftExpression, rightExpression.Type);
                         expression = expressionCompileMethod(leftExpression, rightExpression);
                     }
                 }
-                else if (!IsDynamic(leftExpression) && IsDynamic(rightExpression))
+                else if (!IsDynamicCandidate(leftExpression) && IsDynamicCandidate(rightExpression))
                 {
                     rightExpression = Expression.Convert(rightExpression, leftExpression.Type);
                 }
-                else if (!IsDynamic(rightExpression) && IsDynamic(leftExpression))
+                else if (!IsDynamicCandidate(rightExpression) && IsDynamicCandidate(leftExpression))
                 {
                     leftExpression = Expression.Convert(leftExpression, rightExpression.Type);
                 }
 
                 // BuildBinaryOperator is tried only outside LINQ mode. In LINQ mode the plain
                 // factory is used, so the tree stays made of standard nodes.
-                if (expression == null && !scope.globalScope.IsLinq)
+                if (expression == null && !scope.TopScope.IsLinq)
                 {
-                    expression = BuildBinaryOperator(scope, node, leftExpression, rightExpression);
+                    expression = BuildBinaryOperatorCall(scope, node, leftExpression, rightExpression);
                 }
 
                 if (expression != null)
@@ -262,15 +262,15 @@ internal static partial class ExpressionBuilder
                 // that is a non-negative integer is retyped as ulong. For example, x > 5 with x of
                 // type ulong compares against 5UL. A negative constant is left unchanged, so the
                 // operator factory below reports the error.
-                if ((left != null && TypeExtensions.GetTypeCode(left.Type) != TypeCode.UInt64 || (right != null && TypeExtensions.GetTypeCode(right.Type) != TypeCode.UInt64))
-                    && (TypeExtensions.GetTypeCode(leftExpression.Type) == TypeCode.UInt64 || TypeExtensions.GetTypeCode(rightExpression.Type) == TypeCode.UInt64))
+                if ((left != null && TypeHelper.GetTypeCode(left.Type) != TypeCode.UInt64 || (right != null && TypeHelper.GetTypeCode(right.Type) != TypeCode.UInt64))
+                    && (TypeHelper.GetTypeCode(leftExpression.Type) == TypeCode.UInt64 || TypeHelper.GetTypeCode(rightExpression.Type) == TypeCode.UInt64))
                 {
-                    if (left != null && TypeExtensions.GetTypeCode(left.Type) != TypeCode.UInt64)
+                    if (left != null && TypeHelper.GetTypeCode(left.Type) != TypeCode.UInt64)
                     {
-                        if (IsNonNegativeInteger(TypeExtensions.GetTypeCode(left.Type), left.Value))
+                        if (IsNonNegativeInteger(TypeHelper.GetTypeCode(left.Type), left.Value))
                             leftExpression = Expression.Constant(Convert.ToUInt64(left.Value), typeof(ulong));
                     }
-                    else if (right != null && IsNonNegativeInteger(TypeExtensions.GetTypeCode(right.Type), right.Value))
+                    else if (right != null && IsNonNegativeInteger(TypeHelper.GetTypeCode(right.Type), right.Value))
                     {
                         rightExpression = Expression.Constant(Convert.ToUInt64(right.Value), typeof(ulong));
                     }
@@ -281,7 +281,7 @@ internal static partial class ExpressionBuilder
             {
                 // Expression trees define no arithmetic or ordering on enum types, so these
                 // operators run on the underlying integer type.
-                if (node.RawKind == SyntaxKind.AddExpression || node.RawKind == SyntaxKind.SubtractExpression || node.RawKind == SyntaxKind.BitwiseAndExpression || node.RawKind == SyntaxKind.BitwiseOrExpression || node.RawKind == SyntaxKind.ExclusiveOrExpression || node.RawKind == SyntaxKind.EqualsExpression || node.RawKind == SyntaxKind.NotEqualsExpression || node.RawKind == SyntaxKind.GreaterThanExpression || node.RawKind == SyntaxKind.GreaterThanOrEqualExpression || node.RawKind == SyntaxKind.LessThanExpression || node.RawKind == SyntaxKind.LessThanOrEqualExpression)
+                if (node.Kind == SyntaxKind.AddExpression || node.Kind == SyntaxKind.SubtractExpression || node.Kind == SyntaxKind.BitwiseAndExpression || node.Kind == SyntaxKind.BitwiseOrExpression || node.Kind == SyntaxKind.ExclusiveOrExpression || node.Kind == SyntaxKind.EqualsExpression || node.Kind == SyntaxKind.NotEqualsExpression || node.Kind == SyntaxKind.GreaterThanExpression || node.Kind == SyntaxKind.GreaterThanOrEqualExpression || node.Kind == SyntaxKind.LessThanExpression || node.Kind == SyntaxKind.LessThanOrEqualExpression)
                 {
                     leftExpression = Expression.Convert(leftExpression, expressionTypeInt);
                     rightExpression = Expression.Convert(rightExpression, expressionTypeInt);
@@ -297,12 +297,12 @@ internal static partial class ExpressionBuilder
             }
             catch (Exception ex)
             {
-                throw ExpressionErrors.GetException(ex.Message, node);
+                throw ErrorMessages.CreateError(ex.Message, node);
             }
 
             if (enumType != null && expression.Type == expressionType)
             {
-                expression = Expression.Constant(Enum.ToObject(enumType, ((ConstantExpression)expression).Value));
+                expression = Expression.Convert(expression, enumType);
                 goto label_End;
             }
 
@@ -310,7 +310,7 @@ internal static partial class ExpressionBuilder
             // Comparisons produce bool, so this check never matches them.
             if (enumType != null && expressionTypeInt != null && expression.Type == expressionTypeInt && expressionType != null && expressionType.IsEnum)
             {
-                if (node.RawKind == SyntaxKind.AddExpression || node.RawKind == SyntaxKind.SubtractExpression || node.RawKind == SyntaxKind.BitwiseAndExpression || node.RawKind == SyntaxKind.BitwiseOrExpression || node.RawKind == SyntaxKind.ExclusiveOrExpression || node.RawKind == SyntaxKind.EqualsExpression || node.RawKind == SyntaxKind.NotEqualsExpression || node.RawKind == SyntaxKind.GreaterThanExpression || node.RawKind == SyntaxKind.GreaterThanOrEqualExpression || node.RawKind == SyntaxKind.LessThanExpression || node.RawKind == SyntaxKind.LessThanOrEqualExpression)
+                if (node.Kind == SyntaxKind.AddExpression || node.Kind == SyntaxKind.SubtractExpression || node.Kind == SyntaxKind.BitwiseAndExpression || node.Kind == SyntaxKind.BitwiseOrExpression || node.Kind == SyntaxKind.ExclusiveOrExpression || node.Kind == SyntaxKind.EqualsExpression || node.Kind == SyntaxKind.NotEqualsExpression || node.Kind == SyntaxKind.GreaterThanExpression || node.Kind == SyntaxKind.GreaterThanOrEqualExpression || node.Kind == SyntaxKind.LessThanExpression || node.Kind == SyntaxKind.LessThanOrEqualExpression)
                 {
                     expression = Expression.Convert(expression, expressionType);
                 }
