@@ -343,68 +343,86 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// Builds the lambda of a Func argument whose parameter types generic inference has found; its
-    /// delegate type, made from those types and the body's type, tells inference the result type.
-    /// A body that is an array, a string or a List becomes IEnumerable&lt;T&gt; when the parameter
-    /// expects one (as SelectMany does).
+    /// Builds a lambda whose parameter types come from tAgr, leaving Expression.Lambda to infer the
+    /// delegate type from the parameters and body.
     /// </summary>
-    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter parameter, SyntaxNode node, List<Type> parameterTypes)
-    {
-        var previousHasPendingTypedLabel = scope.HasPendingTypedLabel;
-        var previousHasPendingLabel = scope.HasPendingLabel;
-        var previousLabelType = scope.LabelType;
+    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter buildFnObject, SyntaxNode exNode, List<Type> tAgr) {
+        var oldIsLambdaArgument = scope.HasPendingTypedLabel;
+        var oldIsMemberAccess = scope.HasPendingLabel;
+        Type oldCurrentType = scope.LabelType;
 
-        try
-        {
-            var lambdaScope = scope.CreateNestedScope();
-            var parameters = new List<ParameterExpression>();
+        try {
+            var newScope = scope.CreateNestedScope();
 
-            for (var i = 0; i < parameterTypes.Count; i++)
-            {
-                string parameterName;
+            var parameterExpression = new List<ParameterExpression>();
 
-                if (node.Left != null && node.Left.Arguments != null)
-                {
-                    parameterName = node.Left.Arguments.Nodes.Count == 1 && node.Left.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer
-                        ? node.Left.Arguments.Nodes[0].Nodes[i].Token.Value
-                        : node.Left.Arguments.Nodes[i].Token.Value;
+            if (tAgr.Count > 0) {
+                for (int i = 0; i < tAgr.Count; ++i) {
+                    Type p = tAgr[i];
+                    string name = "";
+                    if (exNode.Left != null && exNode.Left.Arguments != null) {
+                        if (exNode.Left.Arguments.Nodes.Count == 1 && exNode.Left.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer) {
+                            name = exNode.Left.Arguments.Nodes[0].Nodes[i].Token.Value;
+                        }
+                        else if (exNode.Left.Arguments.Nodes != null) {
+                            name = exNode.Left.Arguments.Nodes[i].Token.Value;
+                        }
+                        else {
+                            name = exNode.Left.Arguments.Token.Value;
+                        }
+                    }
+                    else if (i == 0) {
+                        name = exNode.Left.Token.Value;
+                    }
+                    else {
+                        throw ErrorMessages.CreateError("Oops! The parameter count is invalid" + "Contact our support team for more information " + "or if you believe it's an error on our part: info@vendor.example", exNode);
+                    }
+
+                    var newVariableExpression = newScope.CreateParameter(p, name);
+                    parameterExpression.Add(newVariableExpression);
                 }
-                else if (i == 0)
-                {
-                    parameterName = node.Left.Token.Value;
-                }
-                else
-                {
-                    throw ErrorMessages.CreateError("Oops! The parameter count is invalid", node);
-                }
-
-                parameters.Add(lambdaScope.CreateParameter(parameterTypes[i], parameterName));
             }
 
-            lambdaScope.HasPendingTypedLabel = false;
-            lambdaScope.HasPendingLabel = true;
+            // Unlike CreateDelegateLambda, labels here are typed and no new label is forced, and LabelType
+            // is not set in the new scope.
+            newScope.HasPendingTypedLabel = false;
+            newScope.HasPendingLabel = true;
 
-            BuildExpression(lambdaScope, node.Right, null, true);
+            BuildExpression(newScope, exNode.Right, null, true);
 
-            var body = lambdaScope.CreateBody(false, null);
-            var parameterType = parameter.MethodParameter.ParameterType;
-            var delegateType = TypeHelper.IsGenericType(parameterType) && parameterType.GetGenericTypeDefinition() == typeof(Expression<>) ? parameterType.GetGenericArguments()[0] : parameterType;
+            var bodyExpression = newScope.CreateBody(false, null);
 
-            if ((body.Type.IsArray || body.Type == typeof(string) || (TypeHelper.IsGenericType(body.Type) && body.Type.GetGenericTypeDefinition() == typeof(List<>)))
-                && TypeHelper.IsGenericType(delegateType) && delegateType.GetGenericTypeDefinition() == typeof(Func<,>)
-                && TypeHelper.IsGenericType(delegateType.GetGenericArguments()[1]) && delegateType.GetGenericArguments()[1].GetGenericTypeDefinition() == typeof(IEnumerable<>))
-            {
-                var elementType = body.Type.IsArray ? body.Type.GetElementType() : body.Type == typeof(string) ? typeof(char) : body.Type.GetGenericArguments()[0];
-                body = Expression.Convert(body, typeof(IEnumerable<>).MakeGenericType(elementType));
+            // Arrays, strings and List<T> bodies are cast to IEnumerable<T> when the target is
+            // Func<_, IEnumerable<_>> or its Expression<> form, so the inferred delegate type
+            // matches the overload, e.g. SelectMany.
+            if (bodyExpression.Type.IsArray || bodyExpression.Type == typeof(string) || (TypeHelper.IsGenericType(bodyExpression.Type) && bodyExpression.Type.GetGenericTypeDefinition() == typeof(List<>))) {
+                if (TypeHelper.IsGenericType(buildFnObject.MethodParameter.ParameterType)) {
+                    if (
+                         buildFnObject.MethodParameter.ParameterType.GetGenericTypeDefinition() == typeof(Func<,>) && TypeHelper.IsGenericType(buildFnObject.MethodParameter.ParameterType.GetGenericArguments()[1]) && buildFnObject.MethodParameter.ParameterType.GetGenericArguments()[1].GetGenericTypeDefinition() == typeof(IEnumerable<>) ||
+                         buildFnObject.MethodParameter.ParameterType.GetGenericTypeDefinition() == typeof(Expression<>) && TypeHelper.IsGenericType(buildFnObject.MethodParameter.ParameterType.GetGenericArguments()[0]) && buildFnObject.MethodParameter.ParameterType.GetGenericArguments()[0].GetGenericTypeDefinition() == typeof(Func<,>) && TypeHelper.IsGenericType(buildFnObject.MethodParameter.ParameterType.GetGenericArguments()[0].GetGenericArguments()[1]) && buildFnObject.MethodParameter.ParameterType.GetGenericArguments()[0].GetGenericArguments()[1].GetGenericTypeDefinition() == typeof(IEnumerable<>)
+                    ) {
+                        if (bodyExpression.Type.IsArray) {
+                            bodyExpression = Expression.Convert(bodyExpression, typeof(IEnumerable<>).MakeGenericType(bodyExpression.Type.GetElementType()));
+                        }
+                        else if (bodyExpression.Type == typeof(string)) {
+                            // A string is enumerated as chars, so it becomes IEnumerable<char>.
+                            bodyExpression = Expression.Convert(bodyExpression, typeof(IEnumerable<>).MakeGenericType(typeof(char)));
+                        }
+                        else {
+                            bodyExpression = Expression.Convert(bodyExpression, typeof(IEnumerable<>).MakeGenericType(bodyExpression.Type.GetGenericArguments()[0]));
+                        }
+                    }
+                }
             }
 
-            return Expression.Lambda(body, parameters);
+            var toDelegate = Expression.Lambda(bodyExpression, parameterExpression);
+
+            return toDelegate;
         }
-        finally
-        {
-            scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
-            scope.HasPendingLabel = previousHasPendingLabel;
-            scope.LabelType = previousLabelType;
+        finally {
+            scope.HasPendingTypedLabel = oldIsLambdaArgument;
+            scope.HasPendingLabel = oldIsMemberAccess;
+            scope.LabelType = oldCurrentType;
         }
     }
 
