@@ -42,24 +42,24 @@ internal static class ParserErrorMessages
     /// </summary>
     internal static EvalException ErrorAtToken(string message, string tokenText, TokenInfo token)
     {
-        return CreateError(message, token.ParserText, tokenText, token.startPosition);
+        return CreateError(message, token.ParserText, tokenText, token.StartPosition);
     }
 
     internal static EvalException ErrorAtTokenQuoted(string message, TokenInfo token)
     {
         // Quotes are escaped so the token sits inside the message's quoted "{0}" without breaking
         // it.
-        return CreateError(message, token.ParserText, token.ToString().Replace("\"", "\\\""), token.startPosition);
+        return CreateError(message, token.ParserText, token.ToString().Replace("\"", "\\\""), token.StartPosition);
     }
 
     internal static EvalException ErrorWithText(string message, TokenInfo token, string text)
     {
-        return CreateError(message, token.ParserText, text.Replace("\"", "\\\""), token.startPosition);
+        return CreateError(message, token.ParserText, text.Replace("\"", "\\\""), token.StartPosition);
     }
 
     internal static EvalException ErrorWithInner(string message, Exception exception, TokenInfo token)
     {
-        return CreateError(message, token.ParserText, token.ToString().Replace("\"", "\\\""), token.startPosition, exception);
+        return CreateError(message, token.ParserText, token.ToString().Replace("\"", "\\\""), token.StartPosition, exception);
     }
 
     /// <summary>
