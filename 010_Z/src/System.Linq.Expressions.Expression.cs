@@ -181,7 +181,7 @@ internal static partial class ConstantFolder
                     leftExpression = Expression.Convert(leftExpression, rightExpression.Type);
                 }
 
-                // BuildBinaryOperator is tried only outside LINQ mode. In LINQ mode the plain
+                // BuildBinaryOperatorCall is tried only outside LINQ mode. In LINQ mode the plain
                 // factory is used, so the tree stays made of standard nodes.
                 if (expression == null && !scope.TopScope.IsLinq)
                 {
