@@ -140,19 +140,19 @@ internal class ParameterBinderBase
     /// <summary>The rows about to be deleted, with their old values.</summary>
     public void PrepareSelectDeletedOutput(BulkOperationContext context, DbCommand command)
     {
-        command.CommandText = SelectMatched(context, "DELETE", context.BulkOperation.Context.OutputDeletedMappings);
+        SelectMatched(context, command, "DELETE", context.BulkOperation.Context.OutputDeletedMappings);
     }
 
     /// <summary>The rows about to be updated, with their old values.</summary>
     public void PrepareSelectUpdatedDeleteOutput(BulkOperationContext context, DbCommand command)
     {
-        command.CommandText = SelectMatched(context, "UPDATE", context.BulkOperation.Context.OutputDeletedMappings);
+        SelectMatched(context, command, "UPDATE", context.BulkOperation.Context.OutputDeletedMappings);
     }
 
     /// <summary>The updated rows, with their new values.</summary>
     public void PrepareSelectUpdatedOutput(BulkOperationContext context, DbCommand command)
     {
-        command.CommandText = SelectMatched(context, "UPDATE", context.BulkOperation.Context.OutputInsertedMappings);
+        SelectMatched(context, command, "UPDATE", context.BulkOperation.Context.OutputInsertedMappings);
     }
 
     /// <summary>The rows the inserts took their keys for, with their new values.</summary>
@@ -264,11 +264,13 @@ internal class ParameterBinderBase
         return hasBranch ? sql : "SELECT COUNT(*) FROM " + context.TableName + " StagingTable WHERE " + IndexRange();
     }
 
-    private string SelectMatched(BulkOperationContext context, string action, List<ColumnMapping2> columns)
+    private void SelectMatched(BulkOperationContext context, DbCommand command, string action, List<ColumnMapping2> columns)
     {
-        return "SELECT StagingTable.\"ZZZ_INDEX\", '" + action + "' AS \"ZZZ_action\", " + OutputNames(columns)
+        command.CommandText = "SELECT StagingTable.\"ZZZ_INDEX\", '" + action + "' AS \"ZZZ_action\", " + OutputNames(columns)
             + " FROM " + context.BulkOperation.Context.DestinationTableName + " DestinationTable INNER JOIN " + context.TableName + " StagingTable ON " + PrimaryKeyJoin(context)
-            + " WHERE StagingTable.\"ZZZ_INDEX\" BETWEEN " + context.RowCount + " AND " + context.BatchOffset;
+            + " WHERE " + IndexRange();
+        AddIndexParameters(command);
+        BindIndexRange(context, command);
     }
 
     private static string OutputNames(List<ColumnMapping2> columns)
