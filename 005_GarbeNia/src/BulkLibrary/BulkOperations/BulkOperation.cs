@@ -363,7 +363,6 @@ namespace GarbeNia
                 }
             }
 
-            // The check is on OnExecuting, but the callback invoked is BulkOperationExecuted.
             if (this.BulkOperationExecuted != null)
             {
                 this.BulkOperationExecuted(this);
