@@ -17,11 +17,6 @@ internal static class Behind
         }
     }
 
-    internal static void Run<T>(BasicBulkOperation<T> operation, BulkOperationActionType action, object source) where T : class
-    {
-        Run(operation.Operation, action, source);
-    }
-
     internal static object Scalar(DbConnection connection, string sql)
     {
         using (var command = connection.CreateCommand())

@@ -39,15 +39,4 @@ public class MicrosoftSqliteTests
             Assert.Equal("Invalid License.", Assert.Throws<Exception>(() => Behind.Run(operation(), BulkOperationActionType.Synchronize, new List<Order> { orders[0], added })).Message);
         }
     }
-
-    private static IEnumerable<long> Ids(SqliteConnection connection)
-    {
-        using (var command = connection.CreateCommand())
-        {
-            command.CommandText = "SELECT Id FROM p005_order ORDER BY Id";
-            using (var reader = command.ExecuteReader())
-                while (reader.Read())
-                    yield return reader.GetInt64(0);
-        }
-    }
 }
