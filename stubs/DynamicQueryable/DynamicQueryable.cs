@@ -1,5 +1,5 @@
-// Stand-in for DynamicQueryable of the Dynamic LINQ package the original product ships with (its
-// maker's string-expression library). Only what 005 calls is here: Select with a "new (a, b.c)"
+// Stand-in for DynamicQueryable of the maker's string-expression LINQ library, which the original
+// product ships with. Only what 005 calls is here: Select with a "new (a, b.c)"
 // projection of member paths, and Take.
 using System;
 using System.Collections.Concurrent;

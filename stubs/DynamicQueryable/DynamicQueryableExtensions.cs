@@ -1,4 +1,4 @@
-// Stand-in for DynamicQueryableExtensions, the newer Dynamic LINQ entry point of the same package
+// Stand-in for DynamicQueryableExtensions, the newer string-expression entry point of the same package
 // (see DynamicQueryable.cs); it offers the same Select and Take.
 using System.Linq;
 
