@@ -238,7 +238,7 @@ internal class BulkOperationExecutor
 		var maxBatchCount = actions[0].Operation.TemporaryTableBatchByTable;
 		var maxBatchSize = actions[0].Operation.Context.BatchSize;
 
-		// A group can take an entry only while it holds fewer than gky commands and its total rows
+		// A group can take an entry only while it holds fewer than TemporaryTableBatchByTable commands and its total rows
 		// stay within BatchSize. Example: with BatchSize 1000, entries of 600 and 300 fit
 		// together, but a further 200 does not.
 		Func<List<Tuple<DbCommand, Action<DataTable>, int>>, Tuple<DbCommand, Action<DataTable>, int>, bool> canAddToBatch = (list, item) =>
@@ -318,7 +318,7 @@ internal class BulkOperationExecutor
 			}
 
 			// When no large entries remain, the first small entry goes into an empty group.
-			// canAddToBatch accepts it whenever gky is positive, since an entry under BatchSize
+			// canAddToBatch accepts it whenever TemporaryTableBatchByTable is positive, since an entry under BatchSize
 			// always fits.
 			while (smallItems.Count > 0)
 			{
@@ -687,7 +687,7 @@ internal class BulkOperationExecutor
 		}
 
 		// A Count of -1 means the row total is unknown. Batches are taken until one comes back
-		// with fewer rows than BatchSize, based on mtc.
+		// with fewer rows than BatchSize, based on Position.
 		if (action.Mappings.Count == -1)
 		{
 			DataSource2 list;
@@ -705,7 +705,7 @@ internal class BulkOperationExecutor
 		}
 		else if (action.Mappings.Count > action.BatchSize)
 		{
-			// mtc moves forward with each TakeBatch, so the loop ends once the last index has been
+			// Position moves forward with each TakeBatch, so the loop ends once the last index has been
 			// consumed.
 			while (action.Mappings.Position < action.Mappings.Count - 1)
 			{
@@ -877,7 +877,7 @@ internal class BulkOperationExecutor
 
 							if (action.Configuration == BatchOptions.FullBatch)
 							{
-								// When Count is not positive, the row count comes from mtc, which
+								// When Count is not positive, the row count comes from Position, which
 								// is treated as the last index, hence the +1.
 								rowCount = action.Mappings.Count > 0 ? action.Mappings.Count : action.Mappings.Position + 1;
 							}

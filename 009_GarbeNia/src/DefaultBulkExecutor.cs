@@ -4,7 +4,7 @@ using GarbeNia;
 
 /// <summary>
 /// Writer side of the SQL Server provider that unwraps the connection and transaction through the
-/// "mew" and "mlv" members before handing them to the base bulk copy.
+/// Glimpse unwrapping members before handing them to the base bulk copy.
 /// </summary>
 internal class DefaultBulkExecutor : SqlServerBulkProvider
 {

@@ -12,7 +12,7 @@ internal partial class EdmxModelLoader
     {
         internal void ResolvePropertyType2(Property property)
         {
-            // Any property that reaches this resolver gets Type set from the result of ccs,
+            // Any property that reaches this resolver gets Type set from the result of ResolveType,
             // replacing any value it already held; qualified names are resolved separately against
             // the model's complex and enum lookups.
             property.Type = CollectionHelpers.ResolveType(property.TypeName, null);
@@ -28,7 +28,7 @@ internal partial class EdmxModelLoader
         internal void ResolveEnumUnderlyingType(SchemaEnumType enumType)
         {
             // A null or empty underlying type name falls back to int, so every enum type leaves
-            // this method with a non-null Type as long as ccs returns one.
+            // this method with a non-null Type as long as ResolveType returns one.
             if (!string.IsNullOrEmpty(enumType.UnderlyingTypeName))
             {
                 enumType.Type = CollectionHelpers.ResolveType(enumType.UnderlyingTypeName, null);
@@ -401,8 +401,8 @@ internal partial class EdmxModelLoader
         }
 
         /// <summary>
-        /// Strips the name with ccr using "." and looks the result up first among the types in mos,
-        /// then among the enums in mou. When a name is found in both, the complex match wins.
+        /// Strips the name with ParseValue using "." and looks the result up first among the complex
+        /// types, then among the enums. When a name is found in both, the complex match wins.
         /// </summary>
         internal void ResolvePropertyTarget(Property property)
         {
@@ -514,7 +514,7 @@ internal partial class EdmxModelLoader
                 DelegateCache.PropertyAction04 = resolveType = new Action<Property>(DelegateCache.Instance.ResolvePropertyType2);
             }
 
-            // Unqualified names are resolved directly by ccs; qualified names are left to the
+            // Unqualified names are resolved directly by ResolveType; qualified names are left to the
             // model lookup below.
             unqualifiedProperties.ForEach(resolveType);
             List<Property> allProperties = binder.EntityType.Properties;

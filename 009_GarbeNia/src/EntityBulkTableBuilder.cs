@@ -103,7 +103,7 @@ internal class EntityBulkTableBuilder
                         object accessor_value = null;
                         try
                         {
-                            // If ery rejects the entity, a non-key property stops the row unless
+                            // If HasMember rejects the entity, a non-key property stops the row unless
                             // isError is set, while a foreign key just stays null.
                             if (accessor.HasMember(@object))
                                 accessor_value = accessor.GetValue(@object);

@@ -10,7 +10,7 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         /// <summary>
-        /// Every column whose km equals a listed name is flagged, including several columns sharing
+        /// Every column whose DefaultExpression equals a listed name is flagged, including several columns sharing
         /// one name. A null name list throws on enumeration.
         /// </summary>
         private void MarkCoalesceDestinationOnSynchronizeUpdate()
@@ -173,7 +173,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Rebuilds Parameters from scratch: first every column whose kq is true, then the named
+        /// Rebuilds Parameters from scratch: first every non-key column, then the named
         /// ones are dropped. Names matching no column are silently ignored, unlike the Apply
         /// methods, which throw.
         /// </summary>

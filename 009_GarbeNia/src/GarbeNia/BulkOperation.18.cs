@@ -500,7 +500,7 @@ namespace GarbeNia
 
 		/// <summary>
 		/// Matches a column against a reference column on both converter text and schema column
-		/// name. It also requires the candidate's Mapping to be present with mqf set.
+		/// name. It also requires the candidate's Mapping to be present with IsMarked set.
 		/// </summary>
 		private sealed class ColumnPairFilter
 		{
@@ -509,7 +509,7 @@ namespace GarbeNia
 			internal bool Matches(BulkColumnInfo column)
 			{
 				// The && chain short-circuits, so the Mapping null check must stay ahead of the
-				// mqf read. Otherwise a column without a mapping throws instead of returning
+				// IsMarked read. Otherwise a column without a mapping throws instead of returning
 				// false. A null Converter or SchemaColumn on either side throws before that check
 				// is reached.
 				return column.Converter.ToString() == Reference.Converter.ToString()
@@ -994,7 +994,7 @@ namespace GarbeNia
 
 		/// <summary>
 		/// Same four-part test as ColumnPairFilter. A column is accepted only when converter text,
-		/// schema name and the mqf flag all agree with Reference.
+		/// schema name and the IsMarked flag all agree with Reference.
 		/// </summary>
 		private sealed class RowIdentityFilter
 		{
@@ -1002,7 +1002,7 @@ namespace GarbeNia
 
 			internal bool MatchesRow(BulkColumnInfo column)
 			{
-				// The order matters: the Mapping null test guards the mqf read that follows it.
+				// The order matters: the Mapping null test guards the IsMarked read that follows it.
 				return column.Converter.ToString() == Reference.Converter.ToString()
 					&& column.SchemaColumn.Name == Reference.SchemaColumn.Name
 					&& column.Mapping != null
