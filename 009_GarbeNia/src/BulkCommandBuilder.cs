@@ -1245,9 +1245,9 @@ internal class BulkCommandBuilder
                 }
 
                 var hasMappingDefault = mapping != null && !string.IsNullOrEmpty(mapping.DefaultValueSql);
-                // The "ZZZ_NO_DEFAULT" marker means no schema default exists. The raw staging
+                // The "DRALAVEL_NO_DEFAULT" marker means no schema default exists. The raw staging
                 // value is then used unless the mapping gives a default.
-                if (!hasMappingDefault && column.SchemaColumn.DefaultValueSql == "ZZZ_NO_DEFAULT")
+                if (!hasMappingDefault && column.SchemaColumn.DefaultValueSql == "DRALAVEL_NO_DEFAULT")
                 {
                     return column.SourceName;
                 }

@@ -61,12 +61,12 @@ namespace GarbeNia.Internal.Data.SqlClient
                     using (var adapter = DataAdapterFactory.CreateSqlAdapterFromCommand(CheckSqlServerBulkOperations, command))
                         adapter.Fill(ds);
 
-                    // First remove all table without the custom column "DRALAVEL_Index"
+                    // First remove all table without the custom column "ZZZ_Index"
                     var list = new List<DataTable>();
-                    // Only tables carrying the DRALAVEL_Index column are results meant for
+                    // Only tables carrying the ZZZ_Index column are results meant for
                     // callbacks; the others are dropped so indexes line up with callbacks.
                     foreach (DataTable table in ds.Tables)
-                        if (!table.Columns.Contains("DRALAVEL_Index"))
+                        if (!table.Columns.Contains("ZZZ_Index"))
                             list.Add(table);
 
                     list.ForEach(x => ds.Tables.Remove(x));
