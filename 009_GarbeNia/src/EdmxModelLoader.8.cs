@@ -81,6 +81,10 @@ internal partial class EdmxModelLoader
                 rootType = rootType.BaseType;
             // A derived type without its own mapping keeps its columns in the root type's fragment.
             var mappedType = otherEnd.EntityType.EntityTypeMapping == null ? rootType : otherEnd.EntityType;
+            // Only the end whose table holds the association's columns gets accessors; the other
+            // end's mapping names its own key columns.
+            if (mappedType.EntityTypeMapping.MappingFragment.StoreEntitySet != AssociationSet.StoreEntitySet)
+                return;
             var accessors = mappedType.EntityTypeMapping.MappingFragment.ScalarAccessors;
             bool principalIsSingle = (targetMultiplicity == "0..1" || targetMultiplicity == "1") && otherMultiplicity == "*";
 
@@ -149,6 +153,10 @@ internal partial class EdmxModelLoader
             while (rootType.BaseType != null)
                 rootType = rootType.BaseType;
             var mappedType = firstEnd.EntityType.EntityTypeMapping == null ? rootType : firstEnd.EntityType;
+            // Only the end whose table holds the association's columns gets accessors; the other
+            // end's mapping names its own key columns.
+            if (mappedType.EntityTypeMapping.MappingFragment.StoreEntitySet != AssociationSet.StoreEntitySet)
+                return;
             var accessors = mappedType.EntityTypeMapping.MappingFragment.ScalarAccessors;
             bool targetIsSingle = (targetMultiplicity == "0..1" || targetMultiplicity == "1") && firstMultiplicity == "*";
 

@@ -36,7 +36,7 @@ internal class ScalarMappingBuilder
 
 				// The prefix keeps association key columns apart from property columns sharing the
 				// same column name; BuildEntityRow writes to these same prefixed names.
-				reader.Columns.Add(new ReaderColumn("DRALAVEL_Association_" + accessor.ColumnName, accessor.Type));
+				reader.Columns.Add(new ReaderColumn("ZZZ_Association_" + accessor.ColumnName, accessor.Type));
 				continue;
 			}
 			// A property filter also drops every association accessor, since those are handled
@@ -142,7 +142,7 @@ internal class ScalarMappingBuilder
 							}
 							else
 							{
-								row["DRALAVEL_Association_" + accessor.ColumnName] = DBNull.Value;
+								row["ZZZ_Association_" + accessor.ColumnName] = DBNull.Value;
 							}
 
 							if (entitiesWithDefaultKeys != null && addedEntities.Contains(entity) == false)
@@ -157,7 +157,7 @@ internal class ScalarMappingBuilder
 						}
 					}
 
-					row["DRALAVEL_Association_" + accessor.ColumnName] = keyValue ?? DBNull.Value;
+					row["ZZZ_Association_" + accessor.ColumnName] = keyValue ?? DBNull.Value;
 					continue;
 				}
 

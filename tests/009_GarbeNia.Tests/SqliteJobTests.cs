@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data.Entity.Infrastructure;
 using System.Linq;
 using Z.EntityFramework.Extensions;
 using Xunit;
@@ -16,6 +17,22 @@ public class SqliteJobTests
             BulkWriteHelper.InvokeBulkInsert(new Behind<Customer>(ctx), ctx, customers);
             Assert.Equal(2L, db.Scalar("SELECT COUNT(*) FROM p009_customer"));
             Assert.Equal(new[] { 1L, 2L }, customers.Select(x => x.Id));
+        }
+    }
+
+    [Fact]
+    public void BulkInsert_on_a_DbContext_writes_the_key_of_an_association_that_has_no_key_property()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_customer (Name, Score) VALUES ('a', 1)");
+            var notes = new List<Note> { new Note { Text = "n" } };
+            ctx.Notes.Add(notes[0]);
+            ctx.Customers.Single().Notes = notes;
+            ((IObjectContextAdapter)ctx).ObjectContext.DetectChanges();
+            BulkWriteHelper.InvokeBulkInsert(new Behind<Note>(ctx), ctx, notes);
+            Assert.Equal(1L, db.Scalar("SELECT CustomerId FROM p009_note"));
         }
     }
 

@@ -11,6 +11,7 @@ public class Customer
     public string Name { get; set; }
     public int Score { get; set; }
     public ICollection<Invoice> Invoices { get; set; }
+    public ICollection<Note> Notes { get; set; }
 }
 
 public class Invoice
@@ -22,6 +23,13 @@ public class Invoice
     public Customer Customer { get; set; }
 }
 
+/// <summary>A note of a customer (Customer.Notes); its CustomerId column is mapped through the association alone.</summary>
+public class Note
+{
+    public long Id { get; set; }
+    public string Text { get; set; }
+}
+
 public class P009Context : DbContext
 {
     public P009Context(string connectionString) : base(connectionString)
@@ -31,6 +39,8 @@ public class P009Context : DbContext
     public DbSet<Customer> Customers { get { return Set<Customer>(); } }
 
     public DbSet<Invoice> Invoices { get { return Set<Invoice>(); } }
+
+    public DbSet<Note> Notes { get { return Set<Note>(); } }
 }
 
 /// <summary>A SQLite database file with the model's tables, and the entity connection string on it.</summary>
@@ -40,7 +50,8 @@ public sealed class SqliteDatabase : System.IDisposable
     {
         Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "p009_" + System.Guid.NewGuid().ToString("N") + ".db");
         Execute("CREATE TABLE p009_customer (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT, Score INT NOT NULL)",
-                "CREATE TABLE p009_invoice (Number INT NOT NULL, Line INT NOT NULL, CustomerId INTEGER NOT NULL, Amount INT NOT NULL, PRIMARY KEY (Number, Line))");
+                "CREATE TABLE p009_invoice (Number INT NOT NULL, Line INT NOT NULL, CustomerId INTEGER NOT NULL, Amount INT NOT NULL, PRIMARY KEY (Number, Line))",
+                "CREATE TABLE p009_note (Id INTEGER PRIMARY KEY AUTOINCREMENT, Text TEXT, CustomerId INTEGER NOT NULL)");
         ConnectionString = "metadata=res://009_GarbeNia.Tests/P009Model.csdl|res://009_GarbeNia.Tests/P009Model.ssdl|res://009_GarbeNia.Tests/P009Model.msl;provider=System.Data.SQLite;provider connection string=\"Data Source=" + Path + "\"";
     }
 
