@@ -95,7 +95,7 @@ internal class BulkSqlBuilder
 			var column = columns[index];
 			var parameterIndex = batch.Operation.Context.Overrides.IndexOf(column);
 
-			if (column.DefaultExpression != "DRALAVEL_Index")
+			if (column.DefaultExpression != "ZZZ_Index")
 			{
 				var parameterName = "@" + batch.Operation.ConnectionName2 + "0_" + parameterIndex + batch.Operation.CommandParameterSuffix;
 				conditions.Add("DestinationTable." + column.Collation + " = " + parameterName);
@@ -116,7 +116,7 @@ internal class BulkSqlBuilder
 	/// </summary>
 	public string BuildMergeValues(BulkBatch batch)
 	{
-		var columns = batch.Operation.Context.Overrides.Where(i => i.DefaultExpression != "DRALAVEL_Index").ToList();
+		var columns = batch.Operation.Context.Overrides.Where(i => i.DefaultExpression != "ZZZ_Index").ToList();
 		var values = new List<string>();
 		var position = 0;
 
@@ -191,7 +191,7 @@ internal class BulkSqlBuilder
 				for (var index = 0; index < columns.Count; index++)
 				{
 					var column = columns[index];
-					if (column.DefaultExpression != "DRALAVEL_Index")
+					if (column.DefaultExpression != "ZZZ_Index")
 					{
 						var parameterName = "@" + batch.Operation.ConnectionName2 +
 											(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
@@ -215,7 +215,7 @@ internal class BulkSqlBuilder
 		for (var index = 0; index < keyColumns.Count; index++)
 		{
 			var column = keyColumns[index];
-			if (column.DefaultExpression != "DRALAVEL_Index")
+			if (column.DefaultExpression != "ZZZ_Index")
 			{
 				var parameterName = "@PK_" + batch.Operation.ConnectionName2 +
 									(batch.Operation.ForceLowerCase ? keyPosition : keyPosition - batch.EndIndex) + "_" +
@@ -250,7 +250,7 @@ internal class BulkSqlBuilder
 
 	public string BuildMergeColumnNames(BulkBatch batch)
 	{
-		var columns = batch.Operation.Context.Overrides.Where(i => i.DefaultExpression != "DRALAVEL_Index");
+		var columns = batch.Operation.Context.Overrides.Where(i => i.DefaultExpression != "ZZZ_Index");
 		return string.Join(", ", columns.Select(i => i.Collation));
 	}
 
@@ -393,13 +393,13 @@ internal class BulkSqlBuilder
 		{
 			var items = new List<string>();
 
-			// The index is the column's position in the full list, counted before DRALAVEL_Index
+			// The index is the column's position in the full list, counted before ZZZ_Index
 			// columns are skipped. Skipped positions leave gaps in the parameter names, and the
 			// binder must count the same way.
 			for (var index = 0; index < columns.Count; index++)
 			{
 				var column = columns[index];
-				if (column.DefaultExpression == "DRALAVEL_Index")
+				if (column.DefaultExpression == "ZZZ_Index")
 				{
 					continue;
 				}
@@ -627,7 +627,7 @@ internal class BulkSqlBuilder
 				for (var index = 0; index < columns.Count; index++)
 				{
 					var column = columns[index];
-					if (column.DefaultExpression == "DRALAVEL_Index")
+					if (column.DefaultExpression == "ZZZ_Index")
 					{
 						continue;
 					}
@@ -649,10 +649,10 @@ internal class BulkSqlBuilder
 			var columns = batch.Operation.ActionType == BulkOperationActionType.Delete
 				? bulkOperation.Context.Fallbacks
 				: bulkOperation.Context.Overrides;
-			// The list is rebuilt without DRALAVEL_Index columns, so index here counts filtered
+			// The list is rebuilt without ZZZ_Index columns, so index here counts filtered
 			// positions. BuildStagingValuesTable counts unfiltered positions, so the names match
 			// only when no such column comes before another.
-			columns = columns.Where(i => i.DefaultExpression != "DRALAVEL_Index").ToList();
+			columns = columns.Where(i => i.DefaultExpression != "ZZZ_Index").ToList();
 
 			// Inside the Merge branch, ActionType cannot also be Synchronize, so this block does
 			// not run here.
@@ -834,7 +834,7 @@ internal class BulkSqlBuilder
 				var column = columns[index];
 				var parameterIndex = batch.Operation.Context.Overrides.IndexOf(column);
 
-				if (column.DefaultExpression != "DRALAVEL_Index")
+				if (column.DefaultExpression != "ZZZ_Index")
 				{
 					var parameterName = "@" + batch.Operation.ConnectionName2 +
 										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
@@ -948,7 +948,7 @@ internal class BulkSqlBuilder
 
 			// In the audit path, assignments use row-0 parameters indexed by position in
 			// Overrides, so they line up with the staging parameters of the single row.
-			var columns = batch.Operation.Context.Batches.Where(i => i.DefaultExpression != "DRALAVEL_Index").ToList();
+			var columns = batch.Operation.Context.Batches.Where(i => i.DefaultExpression != "ZZZ_Index").ToList();
 			var assignments = new List<string>();
 
 			for (var index = 0; index < columns.Count; index++)
@@ -956,7 +956,7 @@ internal class BulkSqlBuilder
 				var position = 0;
 				var column = columns[index];
 
-				if (column.DefaultExpression != "DRALAVEL_Index")
+				if (column.DefaultExpression != "ZZZ_Index")
 				{
 					var parameterIndex = batch.Operation.Context.Overrides.IndexOf(column);
 					var parameterName = "@" + batch.Operation.ConnectionName2 +
