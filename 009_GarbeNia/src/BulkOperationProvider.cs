@@ -118,9 +118,9 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		GarbeNia.BulkOperation operation = batch.Operation;
 		foreach (System.Data.DataRow row in table.Rows)
 		{
-			// ZZZ_INDEX is the row's position in the batch mappings. Generated values are written
+			// DRALAVEL_INDEX is the row's position in the batch mappings. Generated values are written
 			// back to that entity, so the output must keep this column.
-			int index = System.Convert.ToInt32(row["ZZZ_INDEX"]);
+			int index = System.Convert.ToInt32(row["DRALAVEL_INDEX"]);
 			foreach (BulkColumnInfo column in operation.Context.Filters)
 			{
 				// Output columns follow the pattern "<column>_zzzinserted" for new values and
@@ -259,7 +259,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 			operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Total, 1);
 			// The action text must be exactly INSERT, UPDATE or DELETE. Any other value creates no
 			// entry, and null is what gets passed on.
-			if (row["ZZZ_action"].ToString() == "INSERT")
+			if (row["DRALAVEL_action"].ToString() == "INSERT")
 			{
 				operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Inserted, 1);
 				entry = new GarbeNia.AuditEntry()
@@ -282,7 +282,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					});
 				}
 			}
-			else if (row["ZZZ_action"].ToString() == "UPDATE")
+			else if (row["DRALAVEL_action"].ToString() == "UPDATE")
 			{
 				operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Updated, 1);
 				entry = new GarbeNia.AuditEntry()
@@ -304,7 +304,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					});
 				}
 			}
-			else if (row["ZZZ_action"].ToString() == "DELETE")
+			else if (row["DRALAVEL_action"].ToString() == "DELETE")
 			{
 				operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Deleted, 1);
 				entry = new GarbeNia.AuditEntry()
@@ -357,12 +357,12 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		System.Data.DataTable targetTable = dataSet.Tables.Count > 1 ? dataSet.Tables[1] : null;
 		System.Collections.Generic.List<BulkOperationProvider.RowPair<System.Data.DataRow, System.Data.DataRow>> pairs = new System.Collections.Generic.List<BulkOperationProvider.RowPair<System.Data.DataRow, System.Data.DataRow>>();
 		System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<BulkOperationProvider.RowPair<System.Data.DataRow, System.Data.DataRow>>> pairsByIndex = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<BulkOperationProvider.RowPair<System.Data.DataRow, System.Data.DataRow>>>();
-		// Rows are grouped by ZZZ_INDEX so every source row with the same index receives the
+		// Rows are grouped by DRALAVEL_INDEX so every source row with the same index receives the
 		// matching target row. For example, source rows with index 5 and 5 both get the one target
 		// row with index 5.
 		foreach (System.Data.DataRow row in sourceTable.Rows)
 		{
-			int index = System.Convert.ToInt32(row["ZZZ_INDEX"]);
+			int index = System.Convert.ToInt32(row["DRALAVEL_INDEX"]);
 			if (pairsByIndex.ContainsKey(index) == false)
 			{
 				var pair = new BulkOperationProvider.RowPair<System.Data.DataRow, System.Data.DataRow>(row);
@@ -384,7 +384,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		{
 			foreach (System.Data.DataRow row in targetTable.Rows)
 			{
-				int index = System.Convert.ToInt32(row["ZZZ_INDEX"]);
+				int index = System.Convert.ToInt32(row["DRALAVEL_INDEX"]);
 				if (pairsByIndex.ContainsKey(index))
 				{
 					foreach (var pair in pairsByIndex[index])
@@ -405,7 +405,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 			System.Data.DataRow targetRow = pair.Target;
 			GarbeNia.AuditEntry entry = null;
 			operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Total, 1);
-			if (sourceRow["ZZZ_action"].ToString() == "INSERT")
+			if (sourceRow["DRALAVEL_action"].ToString() == "INSERT")
 			{
 				operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Inserted, 1);
 				entry = new GarbeNia.AuditEntry()
@@ -425,7 +425,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					});
 				}
 			}
-			else if (sourceRow["ZZZ_action"].ToString() == "UPDATE")
+			else if (sourceRow["DRALAVEL_action"].ToString() == "UPDATE")
 			{
 				operation.AddRowsAffected(GarbeNia.BulkOperation.RowOperationKind.Updated, 1);
 				entry = new GarbeNia.AuditEntry()
@@ -880,7 +880,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 				sourceTable = QuerySourceTable(batch, command);
 			}
 			// Old values are read before the update and new values after it. Audit entries pair
-			// the two through ZZZ_INDEX.
+			// the two through DRALAVEL_INDEX.
 			ExecuteNonQueryTracked(command, batch.Operation, 0);
 			targetTable = QueryTargetTable(batch, command);
 			ProcessSourceAndTargetTables(batch, sourceTable, targetTable);

@@ -110,9 +110,9 @@ internal class OracleBulkProvider : BulkOperationExecutor
         {
             var row = (DataRow)rows.Current;
 
-            // ZZZ_INDEX holds the position of the source entity in the batch, which is where each
+            // DRALAVEL_INDEX holds the position of the source entity in the batch, which is where each
             // output value is copied back.
-            int index = Convert.ToInt32(row["ZZZ_INDEX"]);
+            int index = Convert.ToInt32(row["DRALAVEL_INDEX"]);
 
             #region Columns
 
@@ -357,7 +357,7 @@ internal class OracleBulkProvider : BulkOperationExecutor
         DbCommand ddlCmd = cmd.Connection.CreateCommand();
         ddlCmd.Transaction = cmd.Transaction;
 
-        var properties = c.Operation.Context.Overrides.Where(oo => oo.DefaultExpression != "ZZZ_INDEX");
+        var properties = c.Operation.Context.Overrides.Where(oo => oo.DefaultExpression != "DRALAVEL_INDEX");
 
         // Every column needs a known SQL type to build the temporary table, so unsupported types
         // fail before any statement runs.
@@ -493,7 +493,7 @@ ON COMMIT PRESERVE DEFINITION";
 
         // Each row's "is updated" flag is returned in one output array; a null or zero flag marks
         // a row the merge did not touch, which still has to be inserted.
-        var isUpdated = ((IEnumerable)cmd.Parameters[Statements.ParameterPrefix + "ZZZ_IS_UPDATED"].Value).GetEnumerator();
+        var isUpdated = ((IEnumerable)cmd.Parameters[Statements.ParameterPrefix + "DRALAVEL_IS_UPDATED"].Value).GetEnumerator();
 
         for (int i = 0; isUpdated.MoveNext(); i++)
         {

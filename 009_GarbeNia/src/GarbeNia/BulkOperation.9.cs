@@ -585,14 +585,14 @@ namespace GarbeNia
                 {
                     Converter = new RootAccessor(),
 
-                    DefaultExpression = "ZZZ_INDEX",
-                    SourceName = "ZZZ_INDEX",
-                    Collation = "\"ZZZ_INDEX\"",
-                    TargetName = "ZZZ_INDEX",
+                    DefaultExpression = "DRALAVEL_INDEX",
+                    SourceName = "DRALAVEL_INDEX",
+                    Collation = "\"DRALAVEL_INDEX\"",
+                    TargetName = "DRALAVEL_INDEX",
                     SchemaColumn = new GarbeNia.Internal.InformationSchema.Column()
                     {
-                        clrTypeName = "ZZZ_INDEX",
-                        Name = "ZZZ_INDEX",
+                        clrTypeName = "DRALAVEL_INDEX",
+                        Name = "DRALAVEL_INDEX",
                         tableSchema = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
                     },
