@@ -21,12 +21,12 @@ internal class ConnectionInitializer : ConnectionHolder
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.DatabaseConnectionString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             // This is tried only when neither a connection nor a factory is given. With an empty
             // string as well, Connection stays unset.
             Connection = ConnectionFactory.CreateMySqlConnectorConnection();
-            Connection.ConnectionString = bulkOperation.Context.DatabaseConnectionString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
 
             Connection.Open();
             OwnsConnection = true;
@@ -54,10 +54,10 @@ internal class ConnectionSetup : ConnectionHolder
                 OwnsConnection = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.DatabaseConnectionString))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionFactory.CreateDevartSQLiteConnection();
-            Connection.ConnectionString = bulkOperation.Context.DatabaseConnectionString;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
 
             Connection.Open();
             OwnsConnection = true;

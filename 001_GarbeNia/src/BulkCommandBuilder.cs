@@ -60,18 +60,18 @@ internal class BulkCommandBuilder
 
     public List<ColumnMapping2> GetUpdateColumns(BulkBatch batch)
     {
-        return batch.Operation.Context.UpdatableColumnMappings.Where(x => IncludeInUpdate(batch, x)).ToList();
+        return batch.Operation.Context.UpdateColumns.Where(x => IncludeInUpdate(batch, x)).ToList();
     }
 
     private static List<ColumnMapping2> GetSourceColumns(BulkBatch batch)
     {
         var operation = batch.Operation;
 
-        var useAllColumns = (operation.ActionType == BulkOperationActionType.Merge && operation.allowUpdates)
-            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.allowDeletes)
-            || (operation.ActionType == BulkOperationActionType.Insert && operation.includeAllRows);
+        var useAllColumns = (operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity)
+            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
+            || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity);
 
-        return useAllColumns ? operation.Context.AllColumnMappings : operation.Context.ColumnMappings;
+        return useAllColumns ? operation.Context.AllColumns : operation.Context.AllColumns;
     }
 
     private static bool IncludeInInsert(BulkBatch batch, ColumnMapping2 column)
@@ -142,12 +142,12 @@ internal class BulkCommandBuilder
         {
             var operation = batch.Operation;
             var useAudit = operation.UseAudit;
-            var hasOutput = operation.Context.OutputColumnMappings.Count > 0;
+            var hasOutput = operation.Context.OutputColumns.Count > 0;
 
             // With audit on, the pre-delete SELECT is placed before the DELETE so the row's values
             // can still be read.
             var sql = useAudit ? SelectDeletedOutputSql + DeleteSql : DeleteSql;
-            sql = sql.Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            sql = sql.Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
 
             if (useAudit)
             {
@@ -194,7 +194,7 @@ internal class BulkCommandBuilder
         {
             var operation = batch.Operation;
             var useAudit = operation.UseAudit;
-            var hasOutput = operation.Context.OutputColumnMappings.Count > 0;
+            var hasOutput = operation.Context.OutputColumns.Count > 0;
             var hasColumns = columns != null && columns.Count > 0;
 
             // InsertIfNotExists takes priority over the columnless case. When there are no insert
@@ -202,7 +202,7 @@ internal class BulkCommandBuilder
             var insertSql = operation.InsertIfNotExists ? InsertSelectWhereNotExistsSql : (hasColumns ? InsertValuesSql : InsertDefaultValuesSql);
             // A single identity output column can be read directly from last_insert_rowid()
             // without querying the table again.
-            var isSingleIdentity = operation.Context.PostOutputColumnMappings.Count == 1 && operation.Context.PostOutputColumnMappings[0].Column.IsIdentity;
+            var isSingleIdentity = operation.Context.OutputColumns.Count == 1 && operation.Context.OutputColumns[0].Column.IsIdentity;
 
             string sql;
             if (useAudit || hasOutput)
@@ -223,7 +223,7 @@ internal class BulkCommandBuilder
                 sql = insertSql;
             }
 
-            sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(batch)).Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(batch)).Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
 
             if (useAudit)
             {
@@ -281,7 +281,7 @@ internal class BulkCommandBuilder
         {
             var operation = batch.Operation;
             var useAudit = operation.UseAudit;
-            var hasOutput = operation.Context.OutputColumnMappings.Count > 0;
+            var hasOutput = operation.Context.OutputColumns.Count > 0;
 
             // A merge with neither column set would produce no SQL, so it fails here before any
             // template is cached.
@@ -317,7 +317,7 @@ internal class BulkCommandBuilder
                 sql = sql.Replace("@(Model.PostOutput)", GetPostOutputColumns(batch));
             }
 
-            sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(batch)).Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            sql = sql.Replace("@(Model.InsertColumnNames)", GetInsertColumnList(batch)).Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
 
             MergeTemplate = sql;
         }
@@ -355,14 +355,14 @@ internal class BulkCommandBuilder
 
                 // An update formula receives both the column and the parameter. This lets it
                 // combine the current value with the new one instead of overwriting it.
-                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.UpdateFormula))
+                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
                 {
-                    var formula = FormulaBuilder.Format(column.Mapping.UpdateFormula, column.QuotedColumnName, parameterName);
-                    updateSetList.Add(column.QuotedColumnName + " = " + formula);
+                    var formula = FormulaBuilder.Format(column.Mapping.FormulaUpdate, column.EscapedName, parameterName);
+                    updateSetList.Add(column.EscapedName + " = " + formula);
                 }
                 else
                 {
-                    updateSetList.Add(column.QuotedColumnName + " = " + parameterName);
+                    updateSetList.Add(column.EscapedName + " = " + parameterName);
                 }
             }
 
@@ -370,9 +370,9 @@ internal class BulkCommandBuilder
 
             var keyCondition = AddPrimaryKeyParameters(batch, command, batchIndex, batch.Operation.MergePrimaryKeyAndFormula);
 
-            if (batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.Context.MatchedAndConditionColumnMappings.Count > 0)
+            if (batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.Context.MergeMatchedAndColumns.Count > 0)
             {
-                var matchedColumns = batch.Operation.Context.MatchedAndConditionColumnMappings;
+                var matchedColumns = batch.Operation.Context.MergeMatchedAndColumns;
                 var matchedConditions = new List<string>();
 
                 for (int index = 0; index < matchedColumns.Count; index++)
@@ -390,9 +390,9 @@ internal class BulkCommandBuilder
                 concurrencyCondition = concurrencyCondition + " AND (" + string.Join(" AND ", matchedConditions) + ")";
             }
 
-            if (batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.Context.MatchedAndOneNotConditionColumnMappings.Count > 0)
+            if (batch.Operation.ActionType == BulkOperationActionType.Merge && batch.Operation.Context.MergeMatchedOrColumns.Count > 0)
             {
-                var matchedNotColumns = batch.Operation.Context.MatchedAndOneNotConditionColumnMappings;
+                var matchedNotColumns = batch.Operation.Context.MergeMatchedOrColumns;
                 var matchedNotConditions = new List<string>();
 
                 for (int index = 0; index < matchedNotColumns.Count; index++)
@@ -427,13 +427,13 @@ internal class BulkCommandBuilder
         {
             var operation = batch.Operation;
             var useAudit = operation.UseAudit;
-            var hasOutput = operation.Context.OutputColumnMappings.Count > 0;
+            var hasOutput = operation.Context.OutputColumns.Count > 0;
 
             var sql = useAudit
                 ? SelectDeletedOutputSql + UpdateSetSql + SelectInsertedOutputSql
                 : (hasOutput ? UpdateSetSql + SelectInsertedOutputSql : UpdateSetSql);
 
-            sql = sql.Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            sql = sql.Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
 
             if (useAudit)
             {
@@ -475,16 +475,16 @@ internal class BulkCommandBuilder
                     // UpdateIfNotNull keeps the stored value when the incoming parameter is NULL.
                     if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     {
-                        assignments.Add(column.QuotedColumnName + " = CASE WHEN " + parameterName + " IS NULL THEN " + column.QuotedColumnName + " ELSE " + parameterName + " END");
+                        assignments.Add(column.EscapedName + " = CASE WHEN " + parameterName + " IS NULL THEN " + column.EscapedName + " ELSE " + parameterName + " END");
                     }
-                    else if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.UpdateFormula))
+                    else if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
                     {
-                        var formula = FormulaBuilder.Format(column.Mapping.UpdateFormula, column.QuotedColumnName, parameterName);
-                        assignments.Add(column.QuotedColumnName + " = " + formula);
+                        var formula = FormulaBuilder.Format(column.Mapping.FormulaUpdate, column.EscapedName, parameterName);
+                        assignments.Add(column.EscapedName + " = " + formula);
                     }
                     else
                     {
-                        assignments.Add(column.QuotedColumnName + " = " + parameterName);
+                        assignments.Add(column.EscapedName + " = " + parameterName);
                     }
                 }
 
@@ -509,7 +509,7 @@ internal class BulkCommandBuilder
 
     public void BindKeyParameters(BulkBatch batch, DbCommand command)
     {
-        var keyColumns = batch.Operation.Context.PrimaryKeyColumnMappings;
+        var keyColumns = batch.Operation.Context.PrimaryKeyColumns;
 
         for (int batchIndex = batch.RowCount; batchIndex <= batch.BatchNumber; batchIndex++)
         {
@@ -527,7 +527,7 @@ internal class BulkCommandBuilder
     {
         var operation = batch.Operation;
         var columns = GetInsertColumns(batch);
-        var keyColumns = operation.Context.PrimaryKeyColumnMappings;
+        var keyColumns = operation.Context.PrimaryKeyColumns;
 
         for (int batchIndex = batch.RowCount; batchIndex <= batch.BatchNumber; batchIndex++)
         {
@@ -549,12 +549,12 @@ internal class BulkCommandBuilder
         var operation = batch.Operation;
         var insertColumns = GetInsertColumns(batch);
         var updateColumns = GetUpdateColumns(batch);
-        var keyColumns = operation.Context.PrimaryKeyColumnMappings;
-        var matchedColumns = batch.Operation.Context.MatchedAndConditionColumnMappings;
-        var matchedNotColumns = batch.Operation.Context.MatchedAndOneNotConditionColumnMappings;
+        var keyColumns = operation.Context.PrimaryKeyColumns;
+        var matchedColumns = batch.Operation.Context.MergeMatchedAndColumns;
+        var matchedNotColumns = batch.Operation.Context.MergeMatchedOrColumns;
 
         DataTable subsetTable = null;
-        var hasSubset = batch.Operation.Context.SubsetColumnMappings.Count > 0;
+        var hasSubset = batch.Operation.Context.SubsetColumns.Count > 0;
 
         if (hasSubset)
         {
@@ -580,15 +580,15 @@ internal class BulkCommandBuilder
                 for (int index = 0; index < keyColumns.Count; index++)
                 {
                     var column = keyColumns[index];
-                    var value = batch.Destination.GetValue(column.Accessor);
+                    var value = batch.Destination.GetValue(column.Binding);
 
                     // The key parameters are set one by one here, not through BindValues, so the
                     // same value can also be copied into the key row.
                     SetParameterValue(command, GetParameterName(batch, "@pk_", batchIndex, index), value);
 
-                    if (operation.Context.PrimaryKeyColumnMappings.Contains(column))
+                    if (operation.Context.PrimaryKeyColumns.Contains(column))
                     {
-                        keyRow[column.QuotedColumnName] = value;
+                        keyRow[column.EscapedName] = value;
                     }
                 }
 
@@ -599,10 +599,10 @@ internal class BulkCommandBuilder
                     var subsetRow = subsetTable.NewRow();
                     subsetTable.Rows.Add(subsetRow);
 
-                    foreach (var column in batch.Operation.Context.SubsetColumnMappings)
+                    foreach (var column in batch.Operation.Context.SubsetColumns)
                     {
-                        var value = batch.Destination.GetValue(column.Accessor);
-                        subsetRow[BulkOperationBase.SubsetPrefix + column.SourceName] = value;
+                        var value = batch.Destination.GetValue(column.Binding);
+                        subsetRow[BulkOperationBase.SubsetPrefix + column.Name] = value;
                     }
                 }
 
@@ -631,7 +631,7 @@ internal class BulkCommandBuilder
     {
         var operation = batch.Operation;
         var columns = GetUpdateColumns(batch);
-        var keyColumns = operation.Context.PrimaryKeyColumnMappings;
+        var keyColumns = operation.Context.PrimaryKeyColumns;
 
         for (int batchIndex = batch.RowCount; batchIndex <= batch.BatchNumber; batchIndex++)
         {
@@ -652,7 +652,7 @@ internal class BulkCommandBuilder
     {
         if (string.IsNullOrEmpty(InsertColumnNames))
         {
-            InsertColumnNames = string.Join(", ", GetInsertColumns(batch).Select(x => x.QuotedColumnName));
+            InsertColumnNames = string.Join(", ", GetInsertColumns(batch).Select(x => x.EscapedName));
         }
 
         return InsertColumnNames;
@@ -665,7 +665,7 @@ internal class BulkCommandBuilder
             var columns = GetSourceColumns(batch);
 
             // A select formula, when present, replaces the plain output name of that column.
-            SelectColumnNames = string.Join(", ", columns.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.SelectFormula) ? x.Mapping.SelectFormula : x.OutputName));
+            SelectColumnNames = string.Join(", ", columns.Select(x => x.Mapping != null && !string.IsNullOrEmpty(x.Mapping.FormulaInsert) ? x.Mapping.FormulaInsert : x.StagingName));
         }
 
         return SelectColumnNames;
@@ -675,7 +675,7 @@ internal class BulkCommandBuilder
     {
         if (string.IsNullOrEmpty(PreOutputColumns))
         {
-            PreOutputColumns = string.Join(", ", batch.Operation.Context.PreOutputColumnMappings.Select(x => x.QuotedColumnName + " AS " + x.OutputName));
+            PreOutputColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(x => x.EscapedName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(PreOutputColumns))
             {
@@ -689,7 +689,7 @@ internal class BulkCommandBuilder
 
     public string GetPostOutputColumns(BulkBatch batch)
     {
-        var columns = batch.Operation.Context.PostOutputColumnMappings;
+        var columns = batch.Operation.Context.OutputColumns;
         var isSingleIdentity = columns.Count == 1 && columns[0].Column.IsIdentity;
 
         // For a plain identity insert, only the alias is returned. The identity template already
@@ -698,13 +698,13 @@ internal class BulkCommandBuilder
         {
             if (!batch.Operation.InsertIfNotExists)
             {
-                return columns[0].OutputName;
+                return columns[0].StagingName;
             }
         }
 
         // This value is rebuilt on every call and not reused like the other cached lists. The
         // cached field only keeps the latest result.
-        PostOutputColumns = string.Join(", ", columns.Select(x => x.QuotedColumnName + " AS " + x.OutputName));
+        PostOutputColumns = string.Join(", ", columns.Select(x => x.EscapedName + " AS " + x.StagingName));
 
         if (string.IsNullOrEmpty(PostOutputColumns))
         {
@@ -731,17 +731,17 @@ internal class BulkCommandBuilder
     /// </summary>
     private static string GetUpdateAssignment(ColumnMapping2 column)
     {
-        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.UpdateFormula))
+        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
         {
-            return column.QuotedColumnName + " = " + column.Mapping.UpdateFormula;
+            return column.EscapedName + " = " + column.Mapping.FormulaUpdate;
         }
 
         if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
         {
-            return column.QuotedColumnName + " = ISNULL(StagingTable." + column.OutputName + ", DestinationTable." + column.QuotedColumnName + ")";
+            return column.EscapedName + " = ISNULL(StagingTable." + column.StagingName + ", DestinationTable." + column.EscapedName + ")";
         }
 
-        return column.QuotedColumnName + " = StagingTable." + column.OutputName;
+        return column.EscapedName + " = StagingTable." + column.StagingName;
     }
 
     private static string GetParameterName(BulkBatch batch, string prefix, int batchIndex, int index)
@@ -750,7 +750,7 @@ internal class BulkCommandBuilder
 
         // Absolute numbering uses batchIndex itself. Relative numbering restarts at 0 for each
         // batch.
-        return prefix + operation.ParameterPrefix + (operation.UseAbsoluteParameterIndex ? batchIndex : batchIndex - batch.RowCount) + "_" + index + operation.CommandParameterSuffix;
+        return prefix + operation.CommandParameterPrefix + (operation.UseAbsoluteParameterIndex ? batchIndex : batchIndex - batch.RowCount) + "_" + index + operation.CommandParameterSuffix;
     }
 
     private static DbParameter AddParameter(DbCommand command, string parameterName, ColumnMapping2 column)
@@ -787,7 +787,7 @@ internal class BulkCommandBuilder
     private static string AddPrimaryKeyParameters(BulkBatch batch, DbCommand command, int batchIndex, string andFormula)
     {
         var operation = batch.Operation;
-        var keyColumns = operation.Context.PrimaryKeyColumnMappings;
+        var keyColumns = operation.Context.PrimaryKeyColumns;
         var conditions = new List<string>();
 
         for (int index = 0; index < keyColumns.Count; index++)
@@ -798,13 +798,13 @@ internal class BulkCommandBuilder
 
             // For composite keys, null-safe equality is used unless it is disabled. A
             // single-column key always uses plain equality.
-            if (!operation.DisablePrimaryKeyNullCheck && operation.Context.PrimaryKeyColumnMappings.Count > 1)
+            if (!operation.DisablePrimaryKeyNullCheck && operation.Context.PrimaryKeyColumns.Count > 1)
             {
                 conditions.Add(NullSafeSqlFilters.NullSafeEquals(column, parameterName));
             }
             else
             {
-                conditions.Add(column.QuotedColumnName + " = " + parameterName);
+                conditions.Add(column.EscapedName + " = " + parameterName);
             }
         }
 
@@ -826,7 +826,7 @@ internal class BulkCommandBuilder
         {
             // Values are looked up by parameter name, so the matching Build method must have added
             // these parameters to this command first.
-            var value = batch.Destination.GetValue(columns[index].Accessor);
+            var value = batch.Destination.GetValue(columns[index].Binding);
             SetParameterValue(command, GetParameterName(batch, prefix, batchIndex, index), value);
         }
     }

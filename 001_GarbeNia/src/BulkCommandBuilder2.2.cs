@@ -62,7 +62,7 @@ OUTPUT
 @(Model.OutputTable)
 @(Model.QueryHint)
 ;"
-                        : bulk.Context.Table.UseMergeStatement
+                        : bulk.Context.InformationSchemaTable.UseMergeStatement
                             ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
 (
@@ -84,7 +84,7 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                 sqlDelete = sqlDelete
                     .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyCondition(ctx))
                     .Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(ctx))
-                    .Replace("@(Model.RowNumberCondition)", bulk.UseRowNumber ? "AND ZZZ_Row_Number = 1 " : "")
+                    .Replace("@(Model.RowNumberCondition)", bulk.EnableRowNumber ? "AND ZZZ_Row_Number = 1 " : "")
                     .Replace("@(Model.QueryHint)", bulk.QueryHint ?? "");
 
                 if (hasOutput)
@@ -121,7 +121,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", ctx.Op
         }
 
         var sql = ApplyStagingSource(ctx, command, DeleteSql);
-        command.CommandText = sql.Replace("@(Model.DestinationTableName)", ctx.Operation.Context.DestinationTableName)
+        command.CommandText = sql.Replace("@(Model.DestinationTableName)", ctx.Operation.Context.TableName)
                             .Replace("@(Model.OutputTableName)", ctx.TableName + "z")
                             .Replace("@(Model.OutputTableNamePK)", ctx.TableName.Replace(".", "") + "z")
                             .Replace("@(IsLock)", string.IsNullOrEmpty(ctx.Operation.TableHintSql) ? (ctx.Operation.UseTableLock ? "WITH (HOLDLOCK)" : "") : ctx.Operation.TableHintSql)
@@ -139,7 +139,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", ctx.Op
         {
             var bulk = ctx.Operation;
 
-            bool hasOutput = bulk.ForceOutput || bulk.Context.InsertOutputColumns.Count > 0;
+            bool hasOutput = bulk.ForceOutput || bulk.Context.OutputColumns.Count > 0;
             // Identity output reads inserted rows back with a join on the key. Without output
             // columns it selects the constant 1, so only $action and ZZZ_Index carry meaning.
             if (bulk.OutputIdentity)
@@ -291,7 +291,7 @@ WHEN NOT MATCHED THEN
 ;";
                         }
                     }
-                    else if (bulk.Context.Table.UseMergeStatement || !string.IsNullOrEmpty(ctx.Operation.InsertNotMatchedAndFormula))
+                    else if (bulk.Context.InformationSchemaTable.UseMergeStatement || !string.IsNullOrEmpty(ctx.Operation.InsertNotMatchedAndFormula))
                     {
                         sqlInsert = @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
@@ -361,9 +361,9 @@ FROM (@(Model.StagingTable)) AS StagingTable
 
                 // The IDENTITY_INSERT ON/OFF wrapper becomes part of the cached text, so it runs
                 // on every later call. IsRunning is set only on the call that builds it.
-                if (ctx.Operation.includeAllRows)
+                if (ctx.Operation.InsertKeepIdentity)
                 {
-                    if (ctx.Operation.Context.Table.IdentityColumn != null)
+                    if (ctx.Operation.Context.InformationSchemaTable.IdentityColumn != null)
                     {
                         string SETIDENTITYINSERTON = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         string SETIDENTITYINSERTOFF = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -395,7 +395,7 @@ WHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", ctx.Op
 
         var sql = ApplyStagingSource(ctx, command, InsertSql);
 
-        command.CommandText = sql.Replace("@(Model.DestinationTableName)", ctx.Operation.Context.DestinationTableName)
+        command.CommandText = sql.Replace("@(Model.DestinationTableName)", ctx.Operation.Context.TableName)
                             .Replace("@(Model.OutputTableName)", ctx.TableName + "z")
                             .Replace("@(Model.OutputTableNamePK)", ctx.TableName.Replace(".", "") + "z")
                             .Replace("@(IsLock)", string.IsNullOrEmpty(ctx.Operation.TableHintSql) ? (ctx.Operation.UseTableLock ? "WITH (HOLDLOCK)" : "") : ctx.Operation.TableHintSql)

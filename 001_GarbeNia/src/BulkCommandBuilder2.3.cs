@@ -11,7 +11,7 @@ internal partial class BulkCommandBuilder2
         // A subset, given as columns or as a formula, limits removal to destination rows matching
         // some staging row on the subset keys. Without it, every destination row missing from
         // staging qualifies.
-        var hasSubset = operation.Context.SubsetColumns.Count > 0 || (!string.IsNullOrEmpty(operation.SynchronizeSubsetFormula));
+        var hasSubset = operation.Context.SubsetColumns.Count > 0 || (!string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula));
         var template = hasSubset
             ? @"SELECT
     'DELETE' AS [$action],
@@ -41,7 +41,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
 ;";
 
         var sql = template
-                .Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyCondition(batch))
                 .Replace("@(Model.BatchSize)", operation.Context.BatchSize.ToString())
                 .Replace("@(IsLock)", !string.IsNullOrEmpty(batch.Operation.TableHintSql) ? batch.Operation.TableHintSql : (batch.Operation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
@@ -65,13 +65,13 @@ WHERE @(Model.PrimaryKeyStagingJoin))
         var isSoftDelete = !string.IsNullOrEmpty(batch.Operation.SynchronizeSoftDeleteFormula);
         // Rows are reported back only when output is required and not disabled. Otherwise, the
         // plain UPDATE or DELETE forms without an OUTPUT clause are used.
-        var mark_as_deleted = operation.IsOutputRequired && !operation.Context.IsOutputDisabled;
+        var mark_as_deleted = operation.ForceOutput && !operation.Context.IsOutputDisabled;
 
         var context = operation.Context;
 
         string sql = null;
 
-        var hasSubset = context.SubsetColumns.Count > 0 || (!string.IsNullOrEmpty(operation.SynchronizeSubsetFormula));
+        var hasSubset = context.SubsetColumns.Count > 0 || (!string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula));
 
         if (isSoftDelete)
         {
@@ -214,7 +214,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
             sql = sql.Replace("@(Model.Formula)", batch.Operation.SynchronizeSoftDeleteFormula);
         }
 
-        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName)
+        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", DestinationTableJoinStatement)
                 .Replace("@(Model.BatchSize)", operation.Context.BatchSize.ToString())
                 .Replace("@(IsLock)", !string.IsNullOrEmpty(batch.Operation.TableHintSql) ? batch.Operation.TableHintSql : (batch.Operation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
@@ -248,16 +248,16 @@ WHERE @(Model.PrimaryKeyStagingJoin))
             var createSql = "SELECT TOP 0 @(Model.TemporaryColumnNames) INTO @(Model.TemporaryTableName) FROM (SELECT 1 AS ZZZ_Index) AS A LEFT JOIN @(Model.DestinationTableName) AS B ON 1 = 2;"
         .Replace("@(Model.TemporaryTableName)", batch.TableName)
         .Replace("@(Model.TemporaryColumnNames)", BuildColumnList(batch))
-        .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+        .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
         ;
             command.CommandText += createSql;
         }
         else
         {
             string template;
-            if (!batch.Operation.Context.Provider.IsSqlAzure)
+            if (!batch.Operation.Context.InformationSchemaTable.IsSqlAzure)
             {
-                if (!batch.Operation.Context.Provider.UseTableVariable)
+                if (!batch.Operation.Context.InformationSchemaTable.UseTableVariable)
                 {
                     // The clustered index on ZZZ_Index is skipped under snapshot isolation, on
                     // either the ADO.NET transaction or the ambient System.Transactions one, and
@@ -331,7 +331,7 @@ WHERE @(Model.PrimaryKeyStagingJoin))
         {
             var operation = batch.Operation;
 
-            var hasOutput = operation.IsOutputRequired || operation.Context.OutputColumns.Count > 0;
+            var hasOutput = operation.ForceOutput || operation.Context.OutputColumns.Count > 0;
             if (operation.UseSelectForExisting)
             {
                 var selectSql = @"
@@ -371,7 +371,7 @@ OUTPUT
 @(Model.OutputTable)
 @(Model.QueryHint)
 ;"
-: operation.Context.Provider.IsSqlAzureDw ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
+: operation.Context.InformationSchemaTable.IsSqlAzureDw ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
 (
 @(Model.StagingTable)
@@ -394,7 +394,7 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                     .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyCondition(batch))
                     .Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch))
                     .Replace("@(Model.UpdateSetStagingNames)", BuildComputedColumnList(batch))
-                    .Replace("@(Model.RowNumberCondition)", operation.UseRowNumber ? "AND ZZZ_Row_Number = 1 " : "")
+                    .Replace("@(Model.RowNumberCondition)", operation.EnableRowNumber ? "AND ZZZ_Row_Number = 1 " : "")
                     .Replace("@(Model.QueryHint)", operation.QueryHintSql ?? "");
 
                 if (hasOutput)
@@ -430,7 +430,7 @@ WHERE @(Model.FormulaWhereFilter)";
         // The staging source is substituted first, so any name placeholders it brings in are still
         // replaced by the calls that follow.
         command.CommandText = ApplyStagingSource(batch, command, PendingCommandText)
-        .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+        .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
         .Replace("@(Model.OutputTableName)", batch.TableName + "z")
         .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z")
         .Replace("@(IsLock)", !string.IsNullOrEmpty(batch.Operation.TableHintSql) ? batch.Operation.TableHintSql : (batch.Operation.UseTableLock ? "WITH (HOLDLOCK)" : ""))
@@ -457,7 +457,7 @@ WHERE @(Model.FormulaWhereFilter)";
     {
         // The State option binds one parameter set per row. Any other option binds a range start
         // instead.
-        if (batch.Options == ColumnKind.State)
+        if (batch.Options == ColumnKind.Direct)
         {
             AddParameters(batch, command);
         }
@@ -473,7 +473,7 @@ WHERE @(Model.FormulaWhereFilter)";
 
         var columns = (batch.Operation.ActionType == BulkOperationActionType.Delete)
         ? operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.PrimaryKeyColumns
-        : operation.Context.Columns;
+        : operation.Context.AllColumns;
 
         // Columns are chosen before any row is read. A delete binds only the delete key columns,
         // or the primary key when none are set; every other action binds all columns.
@@ -484,7 +484,7 @@ WHERE @(Model.FormulaWhereFilter)";
         // BatchNumber. For example, 10 and 14 give five rows.
         for (var row = batch.RowCount; row <= batch.BatchNumber; row++)
         {
-            batch.Destination.Reset();
+            batch.Destination.MoveNext();
             for (var index = 0; index < columns.Count; index++)
             {
                 var column = columns[index];
@@ -495,11 +495,11 @@ WHERE @(Model.FormulaWhereFilter)";
                 var rowPart = (batch.Operation.UseAbsoluteParameterIndex ? row : row - batch.RowCount) + "_";
                 // For example, prefix "p", row part "3_", column index 2 and an empty suffix give
                 // "@p3_2".
-                var nameParts = new object[] { "@", batch.Operation.ParameterPrefix, rowPart, index, batch.Operation.CommandParameterSuffix };
+                var nameParts = new object[] { "@", batch.Operation.CommandParameterPrefix, rowPart, index, batch.Operation.CommandParameterSuffix };
 
                 var parameterName = string.Concat(nameParts);
 
-                var value = batch.Destination.GetValue(column.Property);
+                var value = batch.Destination.GetValue(column.Binding);
 
                 if (value != null)
                 {
@@ -520,7 +520,7 @@ WHERE @(Model.FormulaWhereFilter)";
                             ParameterBinding.SetTypeName(operation, parameter, null);
                         }
 
-                        value = GeographyConverter.Convert(value, column.Property.IsGeography);
+                        value = GeographyConverter.Convert(value, string.Equals(column.Column.UdtTypeName, "geography", StringComparison.OrdinalIgnoreCase));
                     }
                 }
 
@@ -528,10 +528,10 @@ WHERE @(Model.FormulaWhereFilter)";
                 // sizes untouched.
                 if (operation.AutoTruncate != null && !operation.AutoTruncate.Value)
                 {
-                    var sqlDbType = (System.Data.SqlDbType)column.DestinationColumn.DbType;
+                    var sqlDbType = (System.Data.SqlDbType)column.Column.DbType;
                     if (sqlDbType == System.Data.SqlDbType.VarChar || sqlDbType == System.Data.SqlDbType.NVarChar || sqlDbType == System.Data.SqlDbType.NChar || sqlDbType == System.Data.SqlDbType.Char)
                     {
-                        var size = column.DestinationColumn.Size;
+                        var size = column.Column.Size;
                         // A size of -1 is copied straight to the parameter and never compared with
                         // the value length.
                         if (size == -1)

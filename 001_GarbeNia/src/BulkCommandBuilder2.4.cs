@@ -18,17 +18,17 @@ internal partial class BulkCommandBuilder2
             return this.InsertColumnList;
         }
 
-        if ((info.Operation.OperationType == BulkOperationActionType.Merge && info.Operation.MergeKeepIdentity)
-            || (info.Operation.OperationType == BulkOperationActionType.Synchronize && info.Operation.SynchronizeKeepIdentity)
-            || (info.Operation.OperationType == BulkOperationActionType.Insert && info.Operation.InsertKeepIdentity))
+        if ((info.Operation.ActionType == BulkOperationActionType.Merge && info.Operation.MergeKeepIdentity)
+            || (info.Operation.ActionType == BulkOperationActionType.Synchronize && info.Operation.SynchronizeKeepIdentity)
+            || (info.Operation.ActionType == BulkOperationActionType.Insert && info.Operation.InsertKeepIdentity))
         {
-            this.InsertColumnList = string.Join(", ", info.Operation.Columns.ColumnsToInsertWithIdentity
+            this.InsertColumnList = string.Join(", ", info.Operation.Context.InsertColumnsWithIdentity
                 .Where(x => info.Operation.IncludeIdentity || !x.IsIdentity || x.IsPrimaryKey)
                 .Select(x => x.SqlQuote()));
         }
         else
         {
-            this.InsertColumnList = string.Join(", ", info.Operation.Columns.ColumnsToInsert
+            this.InsertColumnList = string.Join(", ", info.Operation.Context.InsertColumns
                 .Where(x => x.IsPrimaryKey || x.InStagingTable)
                 .Select(x => x.SqlQuote()));
         }
@@ -42,9 +42,9 @@ internal partial class BulkCommandBuilder2
 
     public void BindRangeStart(BulkBatch info, DbCommand command)
     {
-        var batchName = info.Operation.UseBatchParameterName ? info.RowCount.ToString() + "_" : "";
-        var indexStart = "@" + info.Operation.CommandParameterName + batchName + "IndexStart" + info.Operation.CommandParameterSuffix;
-        var indexEnd = "@" + info.Operation.CommandParameterName + batchName + "IndexEnd" + info.Operation.CommandParameterSuffix;
+        var batchName = info.Operation.UseBatchPrefix ? info.RowCount.ToString() + "_" : "";
+        var indexStart = "@" + info.Operation.CommandParameterPrefix + batchName + "IndexStart" + info.Operation.CommandParameterSuffix;
+        var indexEnd = "@" + info.Operation.CommandParameterPrefix + batchName + "IndexEnd" + info.Operation.CommandParameterSuffix;
 
         command.Parameters[indexStart].Value = info.RowCount;
         command.Parameters[indexEnd].Value = info.BatchNumber;
@@ -56,9 +56,9 @@ internal partial class BulkCommandBuilder2
     /// </summary>
     public void BindRangeEnd(BulkBatch info, DbCommand command)
     {
-        var batchName = info.Operation.UseBatchParameterName ? info.RowCount.ToString() + "_" : "";
-        var indexStart = "@" + info.Operation.CommandParameterName + batchName + "IndexStart" + info.Operation.CommandParameterSuffix;
-        var indexEnd = "@" + info.Operation.CommandParameterName + batchName + "IndexEnd" + info.Operation.CommandParameterSuffix;
+        var batchName = info.Operation.UseBatchPrefix ? info.RowCount.ToString() + "_" : "";
+        var indexStart = "@" + info.Operation.CommandParameterPrefix + batchName + "IndexStart" + info.Operation.CommandParameterSuffix;
+        var indexEnd = "@" + info.Operation.CommandParameterPrefix + batchName + "IndexEnd" + info.Operation.CommandParameterSuffix;
 
         command.Parameters[indexStart].Value = 0;
         command.Parameters[indexEnd].Value = int.MaxValue;
@@ -85,7 +85,7 @@ internal partial class BulkCommandBuilder2
         }
 
         // Null-safe equality: two NULLs count as a match, which plain "=" in SQL would reject.
-        var conditions = info.Operation.Columns.ColumnConcurrencyAll.Select(x =>
+        var conditions = info.Operation.Context.ConcurrencyColumns.Select(x =>
              "(DestinationTable." + x.ColumnInfo.SqlQuote() + " = StagingTable." + x.ColumnInfo.SqlQuote() +
              " OR (DestinationTable." + x.ColumnInfo.SqlQuote() + " IS NULL AND StagingTable." + x.ColumnInfo.SqlQuote() + " IS NULL))"
             );
@@ -100,19 +100,19 @@ internal partial class BulkCommandBuilder2
             this.MatchCondition = " AND ( " + this.MatchCondition + " ) ";
         }
 
-        if (info.Operation.OperationType == BulkOperationActionType.Update)
+        if (info.Operation.ActionType == BulkOperationActionType.Update)
         {
-            if (info.Operation.Columns.ColumnConcurrencyVersions.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Columns.ColumnConcurrencyVersions.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
             }
 
-            if (info.Operation.Columns.ColumnConcurrencyTimestamps.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
                 // Update timestamps need both equality and the staged value being older than the
                 // destination value. Several timestamp columns are joined with OR, so one passing
                 // column is enough for the whole group.
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Columns.ColumnConcurrencyTimestamps.Select(x => $" ({x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.PropertyName + "] AND StagingTable.[" + x.PropertyName + "] < DestinationTable.[" + x.PropertyName + "]) "))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" ({x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "] AND StagingTable.[" + x.Name + "] < DestinationTable.[" + x.Name + "]) "))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencyCondition))
@@ -120,18 +120,18 @@ internal partial class BulkCommandBuilder2
                 this.MatchCondition = this.MatchCondition + " AND ( " + info.Operation.ConcurrencyCondition + " ) ";
             }
         }
-        else if (info.Operation.OperationType == BulkOperationActionType.Merge)
+        else if (info.Operation.ActionType == BulkOperationActionType.Merge)
         {
-            if (info.Operation.Columns.ColumnConcurrencyMergeVersions.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Columns.ColumnConcurrencyMergeVersions.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
             }
 
-            if (info.Operation.Columns.ColumnConcurrencyMergeTimestamps.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
                 // Unlike Update and Synchronize, Merge and Delete timestamp checks test equality
                 // only, with no ordering against the destination.
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Columns.ColumnConcurrencyMergeTimestamps.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencyMergeCondition))
@@ -139,19 +139,19 @@ internal partial class BulkCommandBuilder2
                 this.MatchCondition = this.MatchCondition + " AND ( " + info.Operation.ConcurrencyMergeCondition + " ) ";
             }
         }
-        else if (info.Operation.OperationType == BulkOperationActionType.Synchronize)
+        else if (info.Operation.ActionType == BulkOperationActionType.Synchronize)
         {
-            if (info.Operation.Columns.ColumnConcurrencySynchronizeVersions.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Columns.ColumnConcurrencySynchronizeVersions.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
             }
 
-            if (info.Operation.Columns.ColumnConcurrencySynchronizeTimestamps.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
                 // Each alternative here has no inner parentheses, so AND binds tighter than OR;
                 // with two columns this reads "a = x AND x < y OR b = z AND z < w", which groups
                 // the same way as the Update form.
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Columns.ColumnConcurrencySynchronizeTimestamps.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.PropertyName + "] AND StagingTable.[" + x.PropertyName + "] < DestinationTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "] AND StagingTable.[" + x.Name + "] < DestinationTable.[" + x.Name + "]"))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencySynchronizeCondition))
@@ -159,16 +159,16 @@ internal partial class BulkCommandBuilder2
                 this.MatchCondition = this.MatchCondition + " AND ( " + info.Operation.ConcurrencySynchronizeCondition + " ) ";
             }
         }
-        else if (info.Operation.OperationType == BulkOperationActionType.Delete)
+        else if (info.Operation.ActionType == BulkOperationActionType.Delete)
         {
-            if (info.Operation.Columns.ColumnConcurrencyDeleteVersions.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Columns.ColumnConcurrencyDeleteVersions.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
             }
 
-            if (info.Operation.Columns.ColumnConcurrencyDeleteTimestamps.Count > 0)
+            if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Columns.ColumnConcurrencyDeleteTimestamps.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.PropertyName + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencyDeleteCondition))
@@ -195,11 +195,11 @@ internal partial class BulkCommandBuilder2
             return this.KeyColumnList;
         }
 
-        var columns = (info.Operation.OperationType == BulkOperationActionType.Merge && info.Operation.MergeKeepIdentity)
-            || (info.Operation.OperationType == BulkOperationActionType.Synchronize && info.Operation.SynchronizeKeepIdentity)
-            || (info.Operation.OperationType == BulkOperationActionType.Insert && info.Operation.InsertKeepIdentity)
-            ? info.Operation.Columns.ColumnsToInsertWithIdentity
-            : info.Operation.Columns.ColumnsToInsert;
+        var columns = (info.Operation.ActionType == BulkOperationActionType.Merge && info.Operation.MergeKeepIdentity)
+            || (info.Operation.ActionType == BulkOperationActionType.Synchronize && info.Operation.SynchronizeKeepIdentity)
+            || (info.Operation.ActionType == BulkOperationActionType.Insert && info.Operation.InsertKeepIdentity)
+            ? info.Operation.Context.InsertColumnsWithIdentity
+            : info.Operation.Context.InsertColumns;
 
         this.KeyColumnList = string.Join(", ", columns
             .Where(x => x.IsPrimaryKey)
@@ -214,7 +214,7 @@ internal partial class BulkCommandBuilder2
     /// </summary>
     public string BuildValueList(BulkBatch info)
     {
-        this.SpareText07 = string.Join(", ", info.Operation.Columns.ValueColumns.Select(x => x.SqlQuote()));
+        this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.SqlQuote()));
 
         if (string.IsNullOrEmpty(this.SpareText07))
         {
@@ -229,13 +229,13 @@ internal partial class BulkCommandBuilder2
     /// </summary>
     public string BuildValueListWhenSet(BulkBatch info)
     {
-        if (info.Operation.Columns.UseAllColumns)
+        if (info.Operation.Context.UseAllColumns)
         {
             this.SpareText07 = "1";
         }
         else
         {
-            this.SpareText07 = string.Join(", ", info.Operation.Columns.ValueColumns.Select(x => x.SqlQuote()));
+            this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.SqlQuote()));
         }
 
         if (string.IsNullOrEmpty(this.SpareText07))
@@ -257,13 +257,13 @@ internal partial class BulkCommandBuilder2
             return this.MatchColumnList;
         }
 
-        if (info.Operation.Columns.UseAllColumns)
+        if (info.Operation.Context.UseAllColumns)
         {
-            this.MatchColumnList = string.Join(", ", info.Operation.Columns.KeyColumns.Select(x => x.SqlQuote()));
+            this.MatchColumnList = string.Join(", ", info.Operation.Context.PrimaryKeyColumns.Select(x => x.SqlQuote()));
         }
         else
         {
-            this.MatchColumnList = string.Join(", ", info.Operation.Columns.OutputColumns.Select(x => x.SqlQuote()));
+            this.MatchColumnList = string.Join(", ", info.Operation.Context.OutputColumns.Select(x => x.SqlQuote()));
         }
 
         if (string.IsNullOrEmpty(this.MatchColumnList))
@@ -286,16 +286,16 @@ internal partial class BulkCommandBuilder2
         }
 
         // Destination-side values are read through alias B, which is the joined destination row.
-        var outputDeleted = string.Join(", ", info.Operation.Columns.ValueColumns.Select(x => "B." + x.SqlQuote()));
+        var outputDeleted = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => "B." + x.SqlQuote()));
         string primaryKeyJoin;
 
-        if (info.Operation.Columns.ColumnPrimaryKeys.Count > 1)
+        if (info.Operation.Context.PrimaryKeyColumns.Count > 1)
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Columns.ColumnPrimaryKeys.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
         }
         else
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Columns.ColumnPrimaryKeys.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
         }
 
         if (string.IsNullOrEmpty(outputDeleted))
@@ -333,16 +333,16 @@ internal partial class BulkCommandBuilder2
             return this.InsertOutputSql;
         }
 
-        var outputInserted = string.Join(", ", info.Operation.Columns.OutputColumns.Select(x => "B." + x.SqlQuote()));
+        var outputInserted = string.Join(", ", info.Operation.Context.OutputColumns.Select(x => "B." + x.SqlQuote()));
         string primaryKeyJoin;
 
-        if (info.Operation.Columns.KeyColumns.Count == 1)
+        if (info.Operation.Context.PrimaryKeyColumns.Count == 1)
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Columns.KeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
         }
         else
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Columns.KeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
         }
 
         if (string.IsNullOrEmpty(outputInserted))
@@ -352,7 +352,7 @@ internal partial class BulkCommandBuilder2
 
         // For a table variable the template adds an extra '@' in front of the name placeholder, so
         // the name supplied later must not begin with '@' itself.
-        var template = info.Operation.Columns.OutputTable.IsTableVariable
+        var template = info.Operation.Context.InformationSchemaTable.UseTableVariable
             ? "SELECT  A.* ,@(Model.OutputInserted) FROM @@(Model.OutputTableName) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\n;"
             : "SELECT   A.* ,@(Model.OutputInserted) FROM @(Model.OutputTableName) AS A\r\nINNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeyStagingJoin)\r\n;";
 

@@ -20,8 +20,8 @@ internal partial class BulkCommandBuilder2
             // Three variants. The IsSqlAzure branch adds a clustered primary key on ZZZ_Index. The
             // jbp branch declares a table variable, where the extra leading @ makes the
             // substituted name a variable name. Otherwise a plain table is created.
-            string sql = (bulk.Operation.eci.isk.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" :
-                         (bulk.Operation.eci.isk.jbp) ? "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
+            string sql = (bulk.Operation.Context.InformationSchemaTable.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" :
+                         (bulk.Operation.Context.InformationSchemaTable.jbp) ? "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
                          "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );";
 
             List<string> columns = new List<string>();
@@ -36,17 +36,17 @@ internal partial class BulkCommandBuilder2
             // No deleted columns are added when iqk is null, even if the flag is set.
             if (includeDeletedColumns)
             {
-                if (bulk.Operation.eci.iqk != null)
+                if (bulk.Operation.Context.OutputDeletedColumns != null)
                 {
                     // When iqh is set, a single ZZZ_Deleted marker is used even if iqk lists
                     // columns. An empty iqk also falls back to that marker.
-                    if (bulk.Operation.eci.iqh)
+                    if (bulk.Operation.Context.iqh)
                     {
                         columns.Add("ZZZ_Deleted INT NULL");
                     }
-                    else if (bulk.Operation.eci.iqk.Count > 0)
+                    else if (bulk.Operation.Context.OutputDeletedColumns.Count > 0)
                     {
-                        columns.AddRange(bulk.Operation.eci.iqk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grq));
+                        columns.AddRange(bulk.Operation.Context.OutputDeletedColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grq));
                     }
                     else
                     {
@@ -57,17 +57,17 @@ internal partial class BulkCommandBuilder2
 
             if (includeInsertedColumns)
             {
-                if (bulk.Operation.eci.iql != null)
+                if (bulk.Operation.Context.OutputColumns != null)
                 {
                     // When iqh is set, the inserted columns come from iqi rather than from the iql
                     // mappings.
-                    if (bulk.Operation.eci.iqh)
+                    if (bulk.Operation.Context.iqh)
                     {
-                        columns.AddRange(bulk.Operation.eci.iqi.Select<Column, string>(DelegateCache.SelectorFactory.grr));
+                        columns.AddRange(bulk.Operation.Context.iqi.Select<Column, string>(DelegateCache.SelectorFactory.grr));
                     }
-                    else if (bulk.Operation.eci.iql.Count > 0)
+                    else if (bulk.Operation.Context.OutputColumns.Count > 0)
                     {
-                        columns.AddRange(bulk.Operation.eci.iql.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grs));
+                        columns.AddRange(bulk.Operation.Context.OutputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grs));
                     }
                     else
                     {
@@ -91,7 +91,7 @@ internal partial class BulkCommandBuilder2
         if (string.IsNullOrEmpty(this.CleanupSql))
         {
             // A table variable cannot be dropped, so in the jbp case its rows are deleted instead.
-            string sql = (bulk.Operation.eci.isk.jbp) ? "DELETE FROM @@(Model.TemporaryTableName);" : "DROP TABLE @(Model.TemporaryTableName);";
+            string sql = (bulk.Operation.Context.InformationSchemaTable.jbp) ? "DELETE FROM @@(Model.TemporaryTableName);" : "DROP TABLE @(Model.TemporaryTableName);";
             this.CleanupSql = sql;
         }
         return this.CleanupSql;
@@ -108,20 +108,20 @@ internal partial class BulkCommandBuilder2
         closure.gso = this;
 
         // $IDENTIFIER with Primary Key
-        if (bulk.Operation.ecf == BulkOperationActionType.Insert)
+        if (bulk.Operation.ActionType == BulkOperationActionType.Insert)
         {
             if (string.IsNullOrEmpty(this.InsertPrimaryKeyCondition))
             {
                 // The null-aware selector is used only for composite keys, and only when
                 // DisablePrimaryKeyNullCheck is off. A single key column always uses the plain
                 // selector.
-                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gsq));
+                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gsq));
                 }
                 else
                 {
-                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grt));
+                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grt));
                 }
 
                 // The user formula is wrapped in parentheses so an OR inside it cannot escape the
@@ -135,17 +135,17 @@ internal partial class BulkCommandBuilder2
 
             return this.InsertPrimaryKeyCondition;
         }
-        else if (bulk.Operation.ecf == BulkOperationActionType.Update)
+        else if (bulk.Operation.ActionType == BulkOperationActionType.Update)
         {
             if (string.IsNullOrEmpty(this.SpareText19))
             {
-                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.SpareText19 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gsr));
+                    this.SpareText19 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gsr));
                 }
                 else
                 {
-                    this.SpareText19 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gru));
+                    this.SpareText19 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gru));
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.UpdatePrimaryKeyAndFormula))
@@ -156,17 +156,17 @@ internal partial class BulkCommandBuilder2
 
             return this.SpareText19;
         }
-        else if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+        else if (bulk.Operation.ActionType == BulkOperationActionType.Delete)
         {
             if (string.IsNullOrEmpty(this.DeletePrimaryKeyCondition))
             {
-                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gss));
+                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gss));
                 }
                 else
                 {
-                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grv));
+                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grv));
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.DeletePrimaryKeyAndFormula))
@@ -177,17 +177,17 @@ internal partial class BulkCommandBuilder2
 
             return this.DeletePrimaryKeyCondition;
         }
-        else if (bulk.Operation.ecf == BulkOperationActionType.Merge)
+        else if (bulk.Operation.ActionType == BulkOperationActionType.Merge)
         {
             if (string.IsNullOrEmpty(this.MergePrimaryKeyCondition))
             {
-                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gst));
+                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gst));
                 }
                 else
                 {
-                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grw));
+                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grw));
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.MergePrimaryKeyAndFormula))
@@ -198,18 +198,18 @@ internal partial class BulkCommandBuilder2
 
             return this.MergePrimaryKeyCondition;
         }
-        else if (bulk.Operation.ecf == BulkOperationActionType.Synchronize)
+        else if (bulk.Operation.ActionType == BulkOperationActionType.Synchronize)
         {
             // Synchronize has no user AND-formula, unlike the other actions.
             if (string.IsNullOrEmpty(this.SpareText20))
             {
-                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.eci.irk.Count > 1)
+                if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.SpareText20 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(closure.gsu));
+                    this.SpareText20 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gsu));
                 }
                 else
                 {
-                    this.SpareText20 = string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grx));
+                    this.SpareText20 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grx));
                 }
             }
 
@@ -227,23 +227,23 @@ internal partial class BulkCommandBuilder2
     {
         string jsonIdentifierKeyFormula = "";
 
-        if (property.ipc != null)
+        if (property.Mapping != null)
         {
-            if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+            if (bulk.Operation.ActionType == BulkOperationActionType.Delete)
             {
-                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeyDelete;
+                jsonIdentifierKeyFormula = property.Mapping.FormulaPrimaryKeyDelete;
             }
-            else if (bulk.Operation.ecf == BulkOperationActionType.Merge)
+            else if (bulk.Operation.ActionType == BulkOperationActionType.Merge)
             {
-                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeyMerge;
+                jsonIdentifierKeyFormula = property.Mapping.FormulaPrimaryKeyMerge;
             }
-            else if (bulk.Operation.ecf == BulkOperationActionType.Update)
+            else if (bulk.Operation.ActionType == BulkOperationActionType.Update)
             {
-                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeyUpdate;
+                jsonIdentifierKeyFormula = property.Mapping.FormulaPrimaryKeyUpdate;
             }
-            else if (bulk.Operation.ecf == BulkOperationActionType.Synchronize)
+            else if (bulk.Operation.ActionType == BulkOperationActionType.Synchronize)
             {
-                jsonIdentifierKeyFormula = property.ipc.FormulaPrimaryKeySynchronize;
+                jsonIdentifierKeyFormula = property.Mapping.FormulaPrimaryKeySynchronize;
             }
         }
 
@@ -257,7 +257,7 @@ internal partial class BulkCommandBuilder2
         {
             // A per-action formula replaces the default comparison and is compared against the
             // destination column named by ipi.
-            syntax = $"DestinationTable.{property.ipi} = {jsonIdentifierKeyFormula}";
+            syntax = $"DestinationTable.{property.EscapedName} = {jsonIdentifierKeyFormula}";
         }
 
         return syntax;
@@ -271,7 +271,7 @@ internal partial class BulkCommandBuilder2
 
         // Valid only for Synchronize. The check runs before the cache lookup, so even a cached
         // condition is never returned for another action.
-        if (bulk.Operation.ecf != BulkOperationActionType.Synchronize)
+        if (bulk.Operation.ActionType != BulkOperationActionType.Synchronize)
         {
             throw new Exception("Unsupported Action!!!");
         }
@@ -279,17 +279,17 @@ internal partial class BulkCommandBuilder2
         if (string.IsNullOrEmpty(this.SourceKeyCondition))
         {
             // A non-empty dyv replaces the generated condition entirely.
-            if (!string.IsNullOrEmpty(bulk.Operation.dyv))
+            if (!string.IsNullOrEmpty(bulk.Operation.ColumnSynchronizeDeleteKeySubsetFormula))
             {
-                this.SourceKeyCondition = bulk.Operation.dyv;
+                this.SourceKeyCondition = bulk.Operation.ColumnSynchronizeDeleteKeySubsetFormula;
             }
-            else if (bulk.Operation.eci.irl.Count > 1)
+            else if (bulk.Operation.Context.SubsetColumns.Count > 1)
             {
-                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.eci.irl.Select<ColumnMapping2, string>(closure.gsx));
+                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.Context.SubsetColumns.Select<ColumnMapping2, string>(closure.gsx));
             }
             else
             {
-                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.eci.irl.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gry));
+                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.Context.SubsetColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gry));
             }
         }
 
@@ -298,13 +298,13 @@ internal partial class BulkCommandBuilder2
 
     public string BuildColumnList(BulkBatch bulk)
     {
-        if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+        if (bulk.Operation.ActionType == BulkOperationActionType.Delete)
         {
             if (string.IsNullOrEmpty(this.DeleteColumnList))
             {
                 // Explicit delete columns in irv take precedence. iru is used only when irv is
                 // empty.
-                List<ColumnMapping2> deleteColumns = bulk.Operation.eci.irv.Count > 0 ? bulk.Operation.eci.irv : bulk.Operation.eci.iru;
+                List<ColumnMapping2> deleteColumns = bulk.Operation.Context.DeleteKeyColumns.Count > 0 ? bulk.Operation.Context.DeleteKeyColumns : bulk.Operation.Context.DeleteColumns;
                 this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grz));
             }
 
@@ -313,7 +313,7 @@ internal partial class BulkCommandBuilder2
 
         if (string.IsNullOrEmpty(this.InsertColumnList2))
         {
-            this.InsertColumnList2 = string.Join(", ", bulk.Operation.eci.irt.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsa));
+            this.InsertColumnList2 = string.Join(", ", bulk.Operation.Context.InputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsa));
         }
 
         return this.InsertColumnList2;
@@ -326,11 +326,11 @@ internal partial class BulkCommandBuilder2
     /// </summary>
     public string BuildColumnListCopy(BulkBatch bulk)
     {
-        if (bulk.Operation.ecf == BulkOperationActionType.Delete)
+        if (bulk.Operation.ActionType == BulkOperationActionType.Delete)
         {
             if (string.IsNullOrEmpty(this.DeleteColumnList))
             {
-                List<ColumnMapping2> deleteColumns = bulk.Operation.eci.irv.Count > 0 ? bulk.Operation.eci.irv : bulk.Operation.eci.iru;
+                List<ColumnMapping2> deleteColumns = bulk.Operation.Context.DeleteKeyColumns.Count > 0 ? bulk.Operation.Context.DeleteKeyColumns : bulk.Operation.Context.DeleteColumns;
                 this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsb));
             }
 
@@ -339,7 +339,7 @@ internal partial class BulkCommandBuilder2
 
         if (string.IsNullOrEmpty(this.InsertColumnList2))
         {
-            this.InsertColumnList2 = string.Join(", ", bulk.Operation.eci.irt.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsc));
+            this.InsertColumnList2 = string.Join(", ", bulk.Operation.Context.InputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsc));
         }
 
         return this.InsertColumnList2;
@@ -347,7 +347,7 @@ internal partial class BulkCommandBuilder2
 
     public string BuildNotMatchedCondition(BulkBatch bulk)
     {
-        if (bulk.Operation.ecf == BulkOperationActionType.Insert)
+        if (bulk.Operation.ActionType == BulkOperationActionType.Insert)
         {
             // The cache test is null, not empty, because "" is a valid cached result meaning no
             // extra filter.
@@ -356,21 +356,21 @@ internal partial class BulkCommandBuilder2
                 // The row-number filter is emitted only when eac is set, there is at least one key
                 // column, and every key column satisfies the closure predicate. Otherwise only the
                 // user formula, if any, is used.
-                if (bulk.Operation.eac && bulk.Operation.eci.irk.Count > 0)
+                if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
                     MatchClosure closure = new MatchClosure();
                     // ear selects iqz instead of iqy as the set the key columns are tested
                     // against.
-                    closure.gsy = (bulk.Operation.ecf == BulkOperationActionType.Insert && bulk.Operation.ear) ? bulk.Operation.eci.iqz : bulk.Operation.eci.iqy;
+                    closure.gsy = (bulk.Operation.ActionType == BulkOperationActionType.Insert && bulk.Operation.InsertKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
 
-                    if (bulk.Operation.eci.irk.All(closure.gsz))
+                    if (bulk.Operation.Context.PrimaryKeyColumns.All(closure.gsz))
                     {
                         StringBuilder sb = new StringBuilder();
                         // The filter starts with " AND" so it can be appended directly to an
                         // existing WHERE clause. It keeps the first row per ZZZ_Row_Number, plus
                         // later rows that satisfy the key comparison.
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                        sb.AppendLine(string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsd)));
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsd)));
                         sb.AppendLine("))");
                         this.InsertNotMatchedFilter = sb.ToString();
                     }
@@ -391,21 +391,21 @@ internal partial class BulkCommandBuilder2
             return this.InsertNotMatchedFilter;
         }
 
-        if (bulk.Operation.ecf == BulkOperationActionType.Merge)
+        if (bulk.Operation.ActionType == BulkOperationActionType.Merge)
         {
             if (this.MergeNotMatchedFilter == null)
             {
-                if (bulk.Operation.eac && bulk.Operation.eci.irk.Count > 0)
+                if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
                     MergeMatchClosure closure = new MergeMatchClosure();
                     // eas selects iqz for Merge, the same way ear does for Insert.
-                    closure.gtc = (bulk.Operation.ecf == BulkOperationActionType.Merge && bulk.Operation.eas) ? bulk.Operation.eci.iqz : bulk.Operation.eci.iqy;
+                    closure.gtc = (bulk.Operation.ActionType == BulkOperationActionType.Merge && bulk.Operation.MergeKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
 
-                    if (bulk.Operation.eci.irk.All(closure.gtd))
+                    if (bulk.Operation.Context.PrimaryKeyColumns.All(closure.gtd))
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                        sb.AppendLine(string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gse)));
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gse)));
                         sb.AppendLine("))");
                         this.MergeNotMatchedFilter = sb.ToString();
                     }
@@ -424,21 +424,21 @@ internal partial class BulkCommandBuilder2
             return this.MergeNotMatchedFilter;
         }
 
-        if (bulk.Operation.ecf == BulkOperationActionType.Synchronize)
+        if (bulk.Operation.ActionType == BulkOperationActionType.Synchronize)
         {
             if (this.SpareText15 == null)
             {
-                if (bulk.Operation.eac && bulk.Operation.eci.irk.Count > 0)
+                if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
                     SynchronizeMatchClosure closure = new SynchronizeMatchClosure();
                     // eat selects iqz for Synchronize, the same way ear does for Insert.
-                    closure.gtg = (bulk.Operation.ecf == BulkOperationActionType.Synchronize && bulk.Operation.eat) ? bulk.Operation.eci.iqz : bulk.Operation.eci.iqy;
+                    closure.gtg = (bulk.Operation.ActionType == BulkOperationActionType.Synchronize && bulk.Operation.SynchronizeKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
 
-                    if (bulk.Operation.eci.irk.All(closure.gth))
+                    if (bulk.Operation.Context.PrimaryKeyColumns.All(closure.gth))
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                        sb.AppendLine(string.Join(" AND ", bulk.Operation.eci.irk.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsf)));
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsf)));
                         sb.AppendLine("))");
                         this.SpareText15 = sb.ToString();
                     }
@@ -470,7 +470,7 @@ internal partial class BulkCommandBuilder2
         // recomputed on each call.
         if (string.IsNullOrEmpty(this.ComputedColumnList))
         {
-            this.ComputedColumnList = string.Join(", ", bulk.Operation.eci.irw.Where<ColumnMapping2>(closure.gtl).Select<ColumnMapping2, string>(closure.gtm));
+            this.ComputedColumnList = string.Join(", ", bulk.Operation.Context.UpdateColumns.Where<ColumnMapping2>(closure.gtl).Select<ColumnMapping2, string>(closure.gtm));
         }
 
         return this.ComputedColumnList;

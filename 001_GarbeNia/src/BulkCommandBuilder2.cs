@@ -263,8 +263,8 @@ internal partial class BulkCommandBuilder2
             // batches share one command.
             string parameterName = string.Concat(
                 "@",
-                batch.Operation.ParameterPrefix,
-                batch.Operation.IsBatchParameterPrefix ? batch.RowCount.ToString() + "_" : "",
+                batch.Operation.CommandParameterPrefix,
+                batch.Operation.UseBatchPrefix ? batch.RowCount.ToString() + "_" : "",
                 "QueryFilter",
                 "_",
                 parameterIndex.ToString(),

@@ -67,14 +67,14 @@ internal class BulkCommandBuilder3
 
     public void PrepareDeleteCommand(BulkBatch c, DbCommand command)
     {
-        for (int i = 0; i < c.Operation.Context.irt.Count; i++)
+        for (int i = 0; i < c.Operation.Context.InputColumns.Count; i++)
         {
             // Every column except the row-index column is renamed P_0, P_1, … by its position, so
             // the SQL names and the bound parameter names always match; this runs before the cache
             // check because parameters are rebuilt on every call.
-            if ((c.Operation.Context.irt[i].ipe == "ZZZ_INDEX") == false)
+            if ((c.Operation.Context.InputColumns[i].StagingName == "ZZZ_INDEX") == false)
             {
-                c.Operation.Context.irt[i].ipe = "P_" + i.ToString();
+                c.Operation.Context.InputColumns[i].StagingName = "P_" + i.ToString();
             }
         }
 
@@ -86,25 +86,25 @@ internal class BulkCommandBuilder3
             string sql = DeleteStagingTemplate;
             sql = sql.
                 Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(c)).
-                Replace("@(Model.OracleDeleteTableHint)", c.Operation.dzt);
+                Replace("@(Model.OracleDeleteTableHint)", c.Operation.OracleDeleteTableHintSql);
 
             this.CachedDeleteSql = sql;
         }
 
-        AddInputParameters(c, command, c.Operation.Context.irk);
+        AddInputParameters(c, command, c.Operation.Context.PrimaryKeyColumns);
         // The destination table name is left as a placeholder in the cache and substituted last,
         // so one cached statement serves any target name.
-        command.CommandText = this.CachedDeleteSql.Replace("@(Model.DestinationTableName)", c.Operation.Context.mxv);
+        command.CommandText = this.CachedDeleteSql.Replace("@(Model.DestinationTableName)", c.Operation.Context.TableName);
     }
 
 
     public void PrepareInsertCommand(BulkBatch c, DbCommand command)
     {
-        for (int i = 0; i < c.Operation.Context.irt.Count; i++)
+        for (int i = 0; i < c.Operation.Context.InputColumns.Count; i++)
         {
-            if ((c.Operation.Context.irt[i].ipe == "ZZZ_INDEX") == false)
+            if ((c.Operation.Context.InputColumns[i].StagingName == "ZZZ_INDEX") == false)
             {
-                c.Operation.Context.irt[i].ipe = "P_" + i.ToString();
+                c.Operation.Context.InputColumns[i].StagingName = "P_" + i.ToString();
             }
         }
 
@@ -113,12 +113,12 @@ internal class BulkCommandBuilder3
             BulkOperation bo = c.Operation;
             // A RETURNING clause is needed when output columns exist or audit is off;
             // BuildReturningClause throws if audit is off with no output columns.
-            bool b = bo.IsAuditDisabled || bo.Context.irb.Count > 0;
+            bool b = bo.UseAudit || bo.Context.OutputColumns.Count > 0;
 
             string sql;
             // With no insert columns the statement inserts default values into a single column,
             // since Oracle rejects an empty column list.
-            if (bo.Context.iqy.Count > 0)
+            if (bo.Context.InputColumns.Count > 0)
             {
                 sql = (b ? InsertReturningTemplate : InsertTemplate);
             }
@@ -127,11 +127,11 @@ internal class BulkCommandBuilder3
                 sql = (b ? InsertDefaultReturningTemplate : InsertDefaultTemplate);
 
                 // An insert without columns still needs one column name: the first key, else the first column.
-                GarbeNia.Internal.InformationSchema.Column cd = c.Operation.Context.isk.jba;
+                GarbeNia.Internal.InformationSchema.Column cd = c.Operation.Context.InformationSchemaTable.IdentityColumn;
                 if (cd == null)
                 {
                     // Throws if the table has no key column and no columns at all.
-                    cd = c.Operation.Context.isk.Columns[0];
+                    cd = c.Operation.Context.InformationSchemaTable.Columns[0];
                 }
 
                 sql = sql.Replace("@(Model.FirstColumn)", cd.EscapedName);
@@ -140,7 +140,7 @@ internal class BulkCommandBuilder3
             sql = sql.
                 Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(c)).
                 Replace("@(Model.ParameterNames)", BuildParameterNames(c)).
-                Replace("@(Model.OracleInsertTableHint)", c.Operation.dzr);
+                Replace("@(Model.OracleInsertTableHint)", c.Operation.OracleInsertTableHintSql);
 
             if (b)
             {
@@ -154,27 +154,27 @@ internal class BulkCommandBuilder3
 
         // InsertIfNotExists binds every mapped column, not only the insert columns, so the
         // parameter set matches the column list chosen by BuildInsertColumnNames.
-        AddInputParameters(c, command, c.Operation.InsertIfNotExists ? c.Operation.Context.irt : c.Operation.Context.iqy);
+        AddInputParameters(c, command, c.Operation.InsertIfNotExists ? c.Operation.Context.InputColumns : c.Operation.Context.InputColumns);
 
         AddRowParameters(c, command, false);
 
-        command.CommandText = this.CachedInsertSql.Replace("@(Model.DestinationTableName)", c.Operation.Context.mxv);
+        command.CommandText = this.CachedInsertSql.Replace("@(Model.DestinationTableName)", c.Operation.Context.TableName);
     }
 
 
     public void PrepareUpdateCommand(BulkBatch c, DbCommand command)
     {
-        for (int i = 0; i < c.Operation.Context.irt.Count; i++)
+        for (int i = 0; i < c.Operation.Context.InputColumns.Count; i++)
         {
-            if ((c.Operation.Context.irt[i].ipe == "ZZZ_INDEX") == false)
+            if ((c.Operation.Context.InputColumns[i].StagingName == "ZZZ_INDEX") == false)
             {
-                c.Operation.Context.irt[i].ipe = "P_" + i.ToString();
+                c.Operation.Context.InputColumns[i].StagingName = "P_" + i.ToString();
             }
         }
 
         if (string.IsNullOrEmpty(this.CachedUpdateSql))
         {
-            bool auditOutput = c.Operation.IsAuditDisabled || c.Operation.Context.irb.Count > 0;
+            bool auditOutput = c.Operation.UseAudit || c.Operation.Context.OutputColumns.Count > 0;
 
             // The INSERT part follows a SQL line comment, so only the UPDATE runs; the insert text
             // is kept in the statement but never executes.
@@ -185,8 +185,8 @@ internal class BulkCommandBuilder3
                 Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(c)).
                 Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(c)).
                 Replace("@(Model.ParameterNames)", BuildParameterNames(c)).
-                Replace("@(Model.OracleInsertTableHint)", c.Operation.dzv).
-                Replace("@(Model.OracleUpdateTableHint)", c.Operation.dzw);
+                Replace("@(Model.OracleInsertTableHint)", c.Operation.OracleInsertTableHintSql).
+                Replace("@(Model.OracleUpdateTableHint)", c.Operation.OracleUpdateTableHintSql);
 
             // The templates here have no ArrayBindingInitialize placeholder, so that replace
             // leaves the text unchanged; both branches give the same result.
@@ -207,37 +207,37 @@ internal class BulkCommandBuilder3
 
         // Set-clause columns are bound first, then key columns; a column in both lists would be
         // added twice under the same name.
-        AddInputParameters(c, command, c.Operation.Context.irw);
-        AddInputParameters(c, command, c.Operation.Context.irk);
+        AddInputParameters(c, command, c.Operation.Context.UpdateColumns);
+        AddInputParameters(c, command, c.Operation.Context.PrimaryKeyColumns);
         // The update flag output parameter is added because BuildReturningClause(c, true) always
         // adds it to the statement.
         AddRowParameters(c, command, true);
 
-        command.CommandText = this.CachedUpdateSql.Replace("@(Model.DestinationTableName)", c.Operation.Context.mxv);
+        command.CommandText = this.CachedUpdateSql.Replace("@(Model.DestinationTableName)", c.Operation.Context.TableName);
     }
 
 
     public void PrepareUpdateOnlyCommand(BulkBatch c, DbCommand command)
     {
-        for (int i = 0; i < c.Operation.Context.irt.Count; i++)
+        for (int i = 0; i < c.Operation.Context.InputColumns.Count; i++)
         {
-            if ((c.Operation.Context.irt[i].ipe == "ZZZ_INDEX") == false)
+            if ((c.Operation.Context.InputColumns[i].StagingName == "ZZZ_INDEX") == false)
             {
-                c.Operation.Context.irt[i].ipe = "P_" + i.ToString();
+                c.Operation.Context.InputColumns[i].StagingName = "P_" + i.ToString();
             }
         }
 
         if (string.IsNullOrEmpty(this.CachedUpdateOnlySql))
         {
             BulkOperation bo = c.Operation;
-            bool auditOutput = bo.IsAuditDisabled || bo.Context.irb.Count > 0;
+            bool auditOutput = bo.UseAudit || bo.Context.OutputColumns.Count > 0;
 
             string sql = (auditOutput ? UpdateReturningTemplate : UpdateTemplate);
 
             sql = sql.
                 Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(c)).
                 Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(c)).
-                Replace("@(Model.OracleUpdateTableHint)", c.Operation.dzs);
+                Replace("@(Model.OracleUpdateTableHint)", c.Operation.OracleUpdateTableHintSql);
 
             if (auditOutput)
             {
@@ -249,26 +249,26 @@ internal class BulkCommandBuilder3
             this.CachedUpdateOnlySql = sql;
         }
 
-        AddInputParameters(c, command, c.Operation.Context.irw);
-        AddInputParameters(c, command, c.Operation.Context.irk);
+        AddInputParameters(c, command, c.Operation.Context.UpdateColumns);
+        AddInputParameters(c, command, c.Operation.Context.PrimaryKeyColumns);
         AddRowParameters(c, command, false);
 
-        command.CommandText = this.CachedUpdateOnlySql.Replace("@(Model.DestinationTableName)", c.Operation.Context.mxv);
+        command.CommandText = this.CachedUpdateOnlySql.Replace("@(Model.DestinationTableName)", c.Operation.Context.TableName);
     }
 
 
     public string BuildReturningClause(BulkBatch c, bool includeIsUpdated = false)
     {
-        List<ColumnMapping2> ao = c.Operation.Context.irb;
+        List<ColumnMapping2> ao = c.Operation.Context.OutputColumns;
         // With audit off and nothing to return, an insert or update-only statement would have an
         // empty RETURNING list, so the call fails early; with includeIsUpdated the flag alone
         // fills the clause.
-        if (ao.Count == 0 && c.Operation.IsAuditDisabled && (includeIsUpdated == false))
+        if (ao.Count == 0 && c.Operation.UseAudit && (includeIsUpdated == false))
         {
             throw new Exception("Oops! The UseAudit feature is not supported for Oracle yet.");
         }
 
-        List<string> aomn = ao.Select(i => i.ipi).ToList();
+        List<string> aomn = ao.Select(i => i.EscapedName).ToList();
         // Output names follow the position in the output list, e.g. the third output column binds
         // to :ZZZOUTPUT_2; AddRowParameters and BindArrayParameters use the same numbering.
         List<string> aomp = ao.Select((i, j) => ":" + OutputParameterPrefix + j.ToString()).ToList();
@@ -288,7 +288,7 @@ internal class BulkCommandBuilder3
     {
         // Only columns whose DbType converts to 107 get an initializer line; all others give an
         // empty string, which still adds a line break.
-        List<string> s = c.Operation.Context.irb.Select((p, i) => Convert.ToInt32(p.iph.DbType) == 107 ? ":" + OutputParameterPrefix + i.ToString() + " := 0;" : "").ToList();
+        List<string> s = c.Operation.Context.OutputColumns.Select((p, i) => Convert.ToInt32(p.Column.DbType) == 107 ? ":" + OutputParameterPrefix + i.ToString() + " := 0;" : "").ToList();
 
         return string.Join(System.Environment.NewLine, s);
     }
@@ -301,17 +301,17 @@ internal class BulkCommandBuilder3
         // index column; every other case uses the insert column list.
         if (c.Operation.ActionType != BulkOperationActionType.Insert || c.Operation.InsertIfNotExists == false)
         {
-            l = c.Operation.Context.iqy;
+            l = c.Operation.Context.InputColumns;
         }
         else
         {
-            l = c.Operation.Context.irt.Where(x => x.ipj != "ZZZ_INDEX");
+            l = c.Operation.Context.InputColumns.Where(x => x.Name != "ZZZ_INDEX");
         }
 
         // A column is dropped when it is ignored for the current action, either by its own flag or
         // by the column option; the filter must stay identical to the one in BuildParameterNames
         // so names and values line up.
-        return string.Join(", ", l.Where(i => ((c.Operation.ActionType == BulkOperationActionType.Insert && (i.ips || (i.ipc != null && i.ipc.IgnoreOnInsert))) || (c.Operation.ActionType == BulkOperationActionType.Merge && (i.ipu || (i.ipc != null && i.ipc.IgnoreOnMergeInsert))) || (c.Operation.ActionType == BulkOperationActionType.Synchronize && (i.ipw || (i.ipc != null && i.ipc.IgnoreOnSynchronizeInsert)))) == false).Select(i => i.ipi));
+        return string.Join(", ", l.Where(i => ((c.Operation.ActionType == BulkOperationActionType.Insert && (i.IgnoreOnInsert || (i.Mapping != null && i.Mapping.IgnoreOnInsert))) || (c.Operation.ActionType == BulkOperationActionType.Merge && (i.IgnoreOnMergeInsert || (i.Mapping != null && i.Mapping.IgnoreOnMergeInsert))) || (c.Operation.ActionType == BulkOperationActionType.Synchronize && (i.IgnoreOnSynchronizeInsert || (i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert)))) == false).Select(i => i.EscapedName));
     }
 
 
@@ -320,36 +320,36 @@ internal class BulkCommandBuilder3
         IEnumerable<ColumnMapping2> l;
         if (c.Operation.ActionType != BulkOperationActionType.Insert || c.Operation.InsertIfNotExists == false)
         {
-            l = c.Operation.Context.iqy;
+            l = c.Operation.Context.InputColumns;
         }
         else
         {
-            l = c.Operation.Context.irt.Where(x => x.ipj != "ZZZ_INDEX");
+            l = c.Operation.Context.InputColumns.Where(x => x.Name != "ZZZ_INDEX");
         }
 
-        List<ColumnMapping2> columns = l.Where(i => ((c.Operation.ActionType == BulkOperationActionType.Insert && (i.ips || (i.ipc != null && i.ipc.IgnoreOnInsert))) || (c.Operation.ActionType == BulkOperationActionType.Merge && (i.ipu || (i.ipc != null && i.ipc.IgnoreOnMergeInsert))) || (c.Operation.ActionType == BulkOperationActionType.Synchronize && (i.ipw || (i.ipc != null && i.ipc.IgnoreOnSynchronizeInsert)))) == false).ToList();
+        List<ColumnMapping2> columns = l.Where(i => ((c.Operation.ActionType == BulkOperationActionType.Insert && (i.IgnoreOnInsert || (i.Mapping != null && i.Mapping.IgnoreOnInsert))) || (c.Operation.ActionType == BulkOperationActionType.Merge && (i.IgnoreOnMergeInsert || (i.Mapping != null && i.Mapping.IgnoreOnMergeInsert))) || (c.Operation.ActionType == BulkOperationActionType.Synchronize && (i.IgnoreOnSynchronizeInsert || (i.Mapping != null && i.Mapping.IgnoreOnSynchronizeInsert)))) == false).ToList();
 
         // Insert formulas replace staging column references with the matching bind parameter. For
         // example "StagingTable.Price * 2" becomes ":P_3 * 2" when Price is at position 3.
-        foreach (ColumnMapping2 cm in columns.Where(x => x.ipc != null && string.IsNullOrEmpty(x.ipc.FormulaInsert) == false))
+        foreach (ColumnMapping2 cm in columns.Where(x => x.Mapping != null && string.IsNullOrEmpty(x.Mapping.FormulaInsert) == false))
         {
-            cm.ipc.mvh = cm.ipc.FormulaInsert;
+            cm.Mapping.ResolvedFormulaInsert = cm.Mapping.FormulaInsert;
 
             foreach (ColumnMapping2 y in columns)
             {
-                cm.ipc.mvh = cm.ipc.mvh.Replace("StagingTable." + y.ipj, ":" + y.ipe);
-                cm.ipc.mvh = cm.ipc.mvh.Replace("\"StagingTable.\"" + y.ipi, ":" + y.ipe);
-                cm.ipc.mvh = cm.ipc.mvh.Replace("\"StagingTable.\"" + y.ipj, ":" + y.ipe);
-                cm.ipc.mvh = cm.ipc.mvh.Replace("StagingTable." + y.ipi, ":" + y.ipe);
+                cm.Mapping.ResolvedFormulaInsert = cm.Mapping.ResolvedFormulaInsert.Replace("StagingTable." + y.Name, ":" + y.StagingName);
+                cm.Mapping.ResolvedFormulaInsert = cm.Mapping.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + y.EscapedName, ":" + y.StagingName);
+                cm.Mapping.ResolvedFormulaInsert = cm.Mapping.ResolvedFormulaInsert.Replace("\"StagingTable.\"" + y.Name, ":" + y.StagingName);
+                cm.Mapping.ResolvedFormulaInsert = cm.Mapping.ResolvedFormulaInsert.Replace("StagingTable." + y.EscapedName, ":" + y.StagingName);
             }
 
             // Double quotes left after the replacements become single quotes, so quoted names in a
             // formula end up as Oracle string literals.
-            cm.ipc.mvh = cm.ipc.mvh.Replace("\"", "'");
+            cm.Mapping.ResolvedFormulaInsert = cm.Mapping.ResolvedFormulaInsert.Replace("\"", "'");
         }
 
         // A column with an insert formula takes the formula text in place of its bind parameter.
-        return string.Join(", ", columns.Select(i => (i.ipc != null && string.IsNullOrEmpty(i.ipc.FormulaInsert) == false) ? i.ipc.mvh : ":" + i.ipe));
+        return string.Join(", ", columns.Select(i => (i.Mapping != null && string.IsNullOrEmpty(i.Mapping.FormulaInsert) == false) ? i.Mapping.ResolvedFormulaInsert : ":" + i.StagingName));
     }
 
 
@@ -385,18 +385,18 @@ internal class BulkCommandBuilder3
 
         foreach (ColumnMapping2 y in columns)
         {
-            if (y.ipe == "ZZZ_INDEX")
+            if (y.StagingName == "ZZZ_INDEX")
             {
                 // The loop stops at the index column, so any column listed after it gets no
                 // parameter.
                 return;
             }
 
-            string qm = y.ipe;
+            string qm = y.StagingName;
             p = command.CreateParameter();
             p.ParameterName = ParameterPrefix + qm;
-            p.Size = y.iph.Size;
-            ParameterBinder(p, y.iph.DbType);
+            p.Size = y.Column.Size;
+            ParameterBinder(p, y.Column.DbType);
 
             command.Parameters.Add(p);
         }
@@ -406,17 +406,17 @@ internal class BulkCommandBuilder3
     public void AddRowParameters(BulkBatch c, DbCommand command, bool addIsUpdated = false)
     {
         DbParameter p;
-        for (int i = 0; i < c.Operation.Context.irb.Count; i++)
+        for (int i = 0; i < c.Operation.Context.OutputColumns.Count; i++)
         {
-            ColumnMapping2 cm = c.Operation.Context.irb[i];
+            ColumnMapping2 cm = c.Operation.Context.OutputColumns[i];
             string name = OutputParameterPrefix + i.ToString();
             p = command.CreateParameter();
             p.ParameterName = ParameterPrefix + name;
-            p.Size = cm.iph.Size;
+            p.Size = cm.Column.Size;
             // Output parameters become InputOutput with array values later in BindArrayParameters,
             // before execution.
             p.Direction = ParameterDirection.Output;
-            ParameterBinder(p, cm.iph.DbType);
+            ParameterBinder(p, cm.Column.DbType);
 
             command.Parameters.Add(p);
         }
@@ -438,7 +438,7 @@ internal class BulkCommandBuilder3
     public void BindArrayParameters(BulkBatch c, DbCommand command, bool bindIsUpdated = false)
     {
         DbParameter p;
-        for (int index = 0; index < c.Operation.Context.irb.Count; index++)
+        for (int index = 0; index < c.Operation.Context.OutputColumns.Count; index++)
         {
             string name = ParameterPrefix + OutputParameterPrefix + index.ToString();
             p = command.Parameters[name];
@@ -449,13 +449,13 @@ internal class BulkCommandBuilder3
             {
                 // iqj is the row count from ExecuteArrayBinding, so the input binding must run
                 // before this method.
-                p.Size = c.Operation.Context.iqj;
-                int[] arrayBindSizes = Enumerable.Range(0, c.Operation.Context.iqj).Select(x => c.Operation.Context.irb[index].iph.Size).ToArray();
+                p.Size = c.Operation.Context.ArrayBindCount;
+                int[] arrayBindSizes = Enumerable.Range(0, c.Operation.Context.ArrayBindCount).Select(x => c.Operation.Context.OutputColumns[index].Column.Size).ToArray();
                 arrayBindSize.SetValue(p, arrayBindSizes, null);
             }
 
-            object[] values = new object[c.Operation.Context.iqj];
-            for (int j = 0; j < c.Operation.Context.iqj; j++)
+            object[] values = new object[c.Operation.Context.ArrayBindCount];
+            for (int j = 0; j < c.Operation.Context.ArrayBindCount; j++)
             {
                 values[j] = DBNull.Value;
             }
@@ -471,7 +471,7 @@ internal class BulkCommandBuilder3
             string name = ParameterPrefix + IsUpdatedColumnName;
             p = command.Parameters[name];
             p.Direction = ParameterDirection.InputOutput;
-            object[] values = new object[c.Operation.Context.iqj];
+            object[] values = new object[c.Operation.Context.ArrayBindCount];
             for (int j = 0; j < values.Length; j++)
             {
                 values[j] = DBNull.Value;
@@ -484,13 +484,13 @@ internal class BulkCommandBuilder3
 
     public void BindDeleteParameters(BulkBatch c, DbCommand command)
     {
-        ExecuteArrayBinding(c, command, c.Operation.Context.irk);
+        ExecuteArrayBinding(c, command, c.Operation.Context.PrimaryKeyColumns);
     }
 
 
     public void BindInsertParameters(BulkBatch c, DbCommand command)
     {
-        ExecuteArrayBinding(c, command, c.Operation.InsertIfNotExists ? c.Operation.Context.irt : c.Operation.Context.iqy);
+        ExecuteArrayBinding(c, command, c.Operation.InsertIfNotExists ? c.Operation.Context.InputColumns : c.Operation.Context.InputColumns);
         BindArrayParameters(c, command, false);
     }
 
@@ -499,7 +499,7 @@ internal class BulkCommandBuilder3
     {
         // Union drops a column that is in both the set list and the key list, so each parameter
         // gets its value only once.
-        List<ColumnMapping2> columns = c.Operation.Context.irw.Union(c.Operation.Context.irk).ToList();
+        List<ColumnMapping2> columns = c.Operation.Context.UpdateColumns.Union(c.Operation.Context.PrimaryKeyColumns).ToList();
         ExecuteArrayBinding(c, command, columns);
         BindArrayParameters(c, command, true);
     }
@@ -507,7 +507,7 @@ internal class BulkCommandBuilder3
 
     public void BindSynchronizeParameters(BulkBatch c, DbCommand command)
     {
-        List<ColumnMapping2> columns = c.Operation.Context.irw.Union(c.Operation.Context.irk).ToList();
+        List<ColumnMapping2> columns = c.Operation.Context.UpdateColumns.Union(c.Operation.Context.PrimaryKeyColumns).ToList();
         ExecuteArrayBinding(c, command, columns);
         BindArrayParameters(c, command, false);
     }
@@ -517,7 +517,7 @@ internal class BulkCommandBuilder3
     {
         // The index column has no parameter, since AddInputParameters stops there, so it is not
         // bound either.
-        columns = columns.Where(x => x.ipe != "ZZZ_INDEX").ToList();
+        columns = columns.Where(x => x.StagingName != "ZZZ_INDEX").ToList();
 
         Dictionary<ColumnMapping2, List<object>> values = new Dictionary<ColumnMapping2, List<object>>();
         foreach (ColumnMapping2 cm in columns)
@@ -530,11 +530,11 @@ internal class BulkCommandBuilder3
         // each call advances the reader by one row.
         for (int row = c.RowCount; row <= c.BatchNumber; row++)
         {
-            c.Destination.__nc1f2b4b3c8d9f1c2cb5cc969();
+            c.Destination.MoveNext();
 
             foreach (ColumnMapping2 cm in columns)
             {
-                object value = c.Destination.GetValue(cm.ipq);
+                object value = c.Destination.GetValue(cm.Binding);
                 if (value == DBNull.Value)
                 {
                     // DBNull is stored as null inside the value array given to the provider.
@@ -551,12 +551,12 @@ internal class BulkCommandBuilder3
 
         foreach (ColumnMapping2 cm in columns)
         {
-            string name = ParameterPrefix + cm.ipe;
+            string name = ParameterPrefix + cm.StagingName;
             command.Parameters[name].Value = values[cm].ToArray();
         }
 
         // The row count read is stored for the output arrays that BindArrayParameters sizes next.
-        c.Operation.Context.iqj = rowCount;
+        c.Operation.Context.ArrayBindCount = rowCount;
     }
 
 
@@ -569,10 +569,10 @@ internal class BulkCommandBuilder3
     public string BuildKeyCondition(BulkBatch c, string stagingAlias)
     {
         BulkOperation bo = c.Operation;
-        string destination = bo.Context.mxv;
+        string destination = bo.Context.TableName;
         // Null-safe matching applies only to composite keys; a single key column is always
         // compared with plain equality.
-        bool ns = bo.DisablePrimaryKeyNullCheck == false && bo.Context.irk.Count > 1;
+        bool ns = bo.DisablePrimaryKeyNullCheck == false && bo.Context.PrimaryKeyColumns.Count > 1;
         string sql;
 
         if (bo.ActionType == BulkOperationActionType.Insert)
@@ -581,50 +581,50 @@ internal class BulkCommandBuilder3
             {
                 // A nullable key column also matches when both sides are NULL, since NULL = NULL
                 // is not true in SQL.
-                sql = string.Join(" AND ", bo.Context.irk.Select(col => (col.iph != null && col.iph.jav) ?
-                    "(" + destination + "." + col.ipi + " = " + stagingAlias + "." + col.ipi + " OR (" + destination + "." + col.ipi + "  IS NULL AND " + stagingAlias + "." + col.ipi + " IS NULL))" :
-                    destination + "." + col.ipi + " = " + stagingAlias + "." + col.ipi));
+                sql = string.Join(" AND ", bo.Context.PrimaryKeyColumns.Select(col => (col.Column != null && col.Column.IsNullable) ?
+                    "(" + destination + "." + col.EscapedName + " = " + stagingAlias + "." + col.EscapedName + " OR (" + destination + "." + col.EscapedName + "  IS NULL AND " + stagingAlias + "." + col.EscapedName + " IS NULL))" :
+                    destination + "." + col.EscapedName + " = " + stagingAlias + "." + col.EscapedName));
             }
             else
             {
-                sql = string.Join(" AND ", bo.Context.irk.Select(col => destination + "." + col.ipi + " = " + stagingAlias + "." + col.ipi));
+                sql = string.Join(" AND ", bo.Context.PrimaryKeyColumns.Select(col => destination + "." + col.EscapedName + " = " + stagingAlias + "." + col.EscapedName));
             }
         }
         else if (ns)
         {
-            sql = string.Join(" AND ", bo.Context.irk.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
+            sql = string.Join(" AND ", bo.Context.PrimaryKeyColumns.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
         }
         else
         {
             // Outside insert, keys compare the table column with its own bind parameter, e.g. "ID
             // = :P_0".
-            sql = string.Join(" AND ", bo.Context.irk.Select(col => col.ipi + " = :" + col.ipe));
+            sql = string.Join(" AND ", bo.Context.PrimaryKeyColumns.Select(col => col.EscapedName + " = :" + col.StagingName));
         }
 
         if (bo.ActionType == BulkOperationActionType.Update)
         {
-            if (bo.Context.ire.Count > 0)
+            if (bo.Context.IreColumns.Count > 0)
             {
-                sql = sql + " AND " + string.Join(" AND ", bo.Context.ire.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
+                sql = sql + " AND " + string.Join(" AND ", bo.Context.IreColumns.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
             }
 
-            if (bo.Context.irf.Count > 0)
+            if (bo.Context.IrfColumns.Count > 0)
             {
                 // These conditions are combined with OR inside parentheses, so a row qualifies
                 // when at least one of the listed columns differs.
-                sql = sql + " AND (" + string.Join(" OR ", bo.Context.irf.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
+                sql = sql + " AND (" + string.Join(" OR ", bo.Context.IrfColumns.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
             }
         }
         else if (bo.ActionType == BulkOperationActionType.Delete)
         {
-            if (bo.Context.irg.Count > 0)
+            if (bo.Context.IrgColumns.Count > 0)
             {
-                sql = sql + " AND " + string.Join(" AND ", bo.Context.irg.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
+                sql = sql + " AND " + string.Join(" AND ", bo.Context.IrgColumns.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
             }
 
-            if (bo.Context.irh.Count > 0)
+            if (bo.Context.IrhColumns.Count > 0)
             {
-                sql = sql + " AND (" + string.Join(" OR ", bo.Context.irh.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
+                sql = sql + " AND (" + string.Join(" OR ", bo.Context.IrhColumns.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
             }
 
             if (string.IsNullOrEmpty(bo.DeleteMatchedAndFormula) == false)
@@ -652,49 +652,49 @@ internal class BulkCommandBuilder3
         // set keeps the first clause.
         if (string.IsNullOrEmpty(this.CachedSetClause))
         {
-            List<ColumnMapping2> wh = c.Operation.Context.irw.Where(i =>
-                (c.Operation.ActionType != BulkOperationActionType.Update || (i.ipt == false && (i.ipc == null || (i.ipc.IgnoreOnUpdate == false)))) &&
-                (c.Operation.ActionType != BulkOperationActionType.Merge || (i.ipv == false && (i.ipc == null || (i.ipc.IgnoreOnMergeUpdate == false)))) &&
-                (c.Operation.ActionType != BulkOperationActionType.Synchronize || (i.ipx == false && (i.ipc == null || (i.ipc.IgnoreOnSynchronizeUpdate == false))))).ToList();
+            List<ColumnMapping2> wh = c.Operation.Context.UpdateColumns.Where(i =>
+                (c.Operation.ActionType != BulkOperationActionType.Update || (i.IgnoreOnUpdate == false && (i.Mapping == null || (i.Mapping.IgnoreOnUpdate == false)))) &&
+                (c.Operation.ActionType != BulkOperationActionType.Merge || (i.IgnoreOnMergeUpdate == false && (i.Mapping == null || (i.Mapping.IgnoreOnMergeUpdate == false)))) &&
+                (c.Operation.ActionType != BulkOperationActionType.Synchronize || (i.IgnoreOnSynchronizeUpdate == false && (i.Mapping == null || (i.Mapping.IgnoreOnSynchronizeUpdate == false))))).ToList();
 
-            foreach (ColumnMapping2 cm in wh.Where(x => x.ipc != null && string.IsNullOrEmpty(x.ipc.FormulaUpdate) == false))
+            foreach (ColumnMapping2 cm in wh.Where(x => x.Mapping != null && string.IsNullOrEmpty(x.Mapping.FormulaUpdate) == false))
             {
-                cm.ipc.mvi = cm.ipc.FormulaUpdate;
+                cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.FormulaUpdate;
 
                 foreach (ColumnMapping2 y in wh)
                 {
                     // Staging references become bind parameters and destination references become
                     // plain column names, e.g. "DestinationTable.Qty + StagingTable.Qty" becomes
                     // "QTY + :P_2".
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("StagingTable." + y.ipj, ":" + y.ipe);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("\"StagingTable.\"" + y.ipi, ":" + y.ipe);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("\"StagingTable.\"" + y.ipj, ":" + y.ipe);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("StagingTable." + y.ipi, ":" + y.ipe);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("DestinationTable." + y.ipj, y.ipi);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("\"DestinationTable.\"" + y.ipi, y.ipi);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("\"DestinationTable.\"" + y.ipj, y.ipi);
-                    cm.ipc.mvi = cm.ipc.mvi.Replace("DestinationTable." + y.ipi, y.ipi);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("StagingTable." + y.Name, ":" + y.StagingName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + y.EscapedName, ":" + y.StagingName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("\"StagingTable.\"" + y.Name, ":" + y.StagingName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("StagingTable." + y.EscapedName, ":" + y.StagingName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("DestinationTable." + y.Name, y.EscapedName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + y.EscapedName, y.EscapedName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("\"DestinationTable.\"" + y.Name, y.EscapedName);
+                    cm.Mapping.ResolvedFormulaUpdate = cm.Mapping.ResolvedFormulaUpdate.Replace("DestinationTable." + y.EscapedName, y.EscapedName);
                 }
             }
 
             this.CachedSetClause = string.Join(", ", wh.Select(i =>
-                    (i.ipc != null && (string.IsNullOrEmpty(i.ipc.gvy) == false)) ? i.ipi + " = " + i.ipc.mvi :
-                    ((i.ipc != null) && (i.ipc.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)) ||
+                    (i.Mapping != null && (string.IsNullOrEmpty(i.Mapping.FormulaUpdate) == false)) ? i.EscapedName + " = " + i.Mapping.ResolvedFormulaUpdate :
+                    ((i.Mapping != null) && (i.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)) ||
                     (c.Operation.ActionType == BulkOperationActionType.Update && c.Operation.OnUpdateUseCoalesce) ||
                     (c.Operation.ActionType == BulkOperationActionType.Merge && c.Operation.OnMergeUpdateUseCoalesce) ||
                     (c.Operation.ActionType == BulkOperationActionType.Synchronize && c.Operation.OnSynchronizeUpdateUseCoalesce) ||
-                    (c.Operation.ActionType == BulkOperationActionType.Update && i.iqd) ||
-                    (c.Operation.ActionType == BulkOperationActionType.Merge && i.iqb) ||
-                    (c.Operation.ActionType == BulkOperationActionType.Synchronize && i.iqf) ?
-                    i.ipi + " = COALESCE(:" + i.ipe + ", " + i.ipi + ")" : // "I.ColumnName = COALESCE(:NameParameter, I.ColumnName)"
+                    (c.Operation.ActionType == BulkOperationActionType.Update && i.CoalesceOnUpdate) ||
+                    (c.Operation.ActionType == BulkOperationActionType.Merge && i.CoalesceOnMergeUpdate) ||
+                    (c.Operation.ActionType == BulkOperationActionType.Synchronize && i.CoalesceOnSynchronizeUpdate) ?
+                    i.EscapedName + " = COALESCE(:" + i.StagingName + ", " + i.EscapedName + ")" : // "I.ColumnName = COALESCE(:NameParameter, I.ColumnName)"
                     ((c.Operation.ActionType == BulkOperationActionType.Update && c.Operation.OnUpdateUseCoalesceDestination) ||
                     (c.Operation.ActionType == BulkOperationActionType.Merge && c.Operation.OnMergeUpdateUseCoalesceDestination) ||
                     (c.Operation.ActionType == BulkOperationActionType.Synchronize && c.Operation.OnSynchronizeUpdateUseCoalesceDestination) ||
-                    (c.Operation.ActionType == BulkOperationActionType.Update && i.iqe) ||
-                    (c.Operation.ActionType == BulkOperationActionType.Merge && i.iqc) ||
-                    (c.Operation.ActionType == BulkOperationActionType.Synchronize && i.iqg)) ?
-                    i.ipi + " = COALESCE(" + i.ipi + ", :" + i.ipe + ")" : // "I.ColumnName = COALESCE(I.ColumnName, :NameParameter)"
-                    i.ipi + " = :" + i.ipe // "I.ColumnName = :NameParameter"
+                    (c.Operation.ActionType == BulkOperationActionType.Update && i.CoalesceDestinationOnUpdate) ||
+                    (c.Operation.ActionType == BulkOperationActionType.Merge && i.CoalesceDestinationOnMergeUpdate) ||
+                    (c.Operation.ActionType == BulkOperationActionType.Synchronize && i.CoalesceDestinationOnSynchronizeUpdate)) ?
+                    i.EscapedName + " = COALESCE(" + i.EscapedName + ", :" + i.StagingName + ")" : // "I.ColumnName = COALESCE(I.ColumnName, :NameParameter)"
+                    i.EscapedName + " = :" + i.StagingName // "I.ColumnName = :NameParameter"
                 ));
         }
 

@@ -47,7 +47,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
     /// </summary>
     internal static bool HasUnknownDbType(ColumnMapping2 column)
     {
-        return column.ColumnMetadata != null && column.ColumnMetadata.DbType == ColumnDbType.Unknown;
+        return column.Column != null && column.Column.DbType == ColumnDbType.Unknown;
     }
 
     internal override BulkExecutor4 Metadata

@@ -200,7 +200,7 @@ internal class BulkExecutor4
 		DbCommand command = null;
 		List<DbCommand> commands = new List<DbCommand>();
 
-		foreach (var action in actions.Where(x => x.Options == ColumnKind.Output))
+		foreach (var action in actions.Where(x => x.Options == ColumnKind.CreateTemporaryTable))
 		{
 			command = connection.CreateCommand();
 			action.Operation.Mapper.Executor.PrepareOutputCommand(action, command);
@@ -213,7 +213,7 @@ internal class BulkExecutor4
 
 		var mergeActions = new List<BulkBatch>();
 
-		foreach (var action in actions.Where(x => x.Options == ColumnKind.Merge))
+		foreach (var action in actions.Where(x => x.Options == ColumnKind.CopyToTemporaryTable))
 		{
 			// Each merge batch is bound to the caller's connection and transaction, so it runs
 			// inside the same unit of work as the commands above.
@@ -226,7 +226,7 @@ internal class BulkExecutor4
 
 		mergeActions.ForEach(x => x.Operation.Mapper.Executor.Execute(new List<BulkBatch> { x }));
 
-		foreach (var action in actions.Where(x => x.Options == ColumnKind.Parallel))
+		foreach (var action in actions.Where(x => x.Options == ColumnKind.Group))
 		{
 			// TryExecuteParallel checks only actions[0]. A match here dispatches the whole list,
 			// and nothing after this loop runs.
@@ -236,7 +236,7 @@ internal class BulkExecutor4
 			}
 		}
 
-		foreach (var action in actions.Where(x => x.Options == ColumnKind.Chunked))
+		foreach (var action in actions.Where(x => x.Options == ColumnKind.Chunk))
 		{
 			if (action.Operation.Mapper.Executor.TryExecuteBatched(actions))
 			{
@@ -270,7 +270,7 @@ internal class BulkExecutor4
 		DbCommand command = null;
 		List<DbCommand> commands = new List<DbCommand>();
 
-		foreach (var action in actions.Where(x => x.Options == ColumnKind.Raw))
+		foreach (var action in actions.Where(x => x.Options == ColumnKind.DropTemporaryTable))
 		{
 			command = connection.CreateCommand();
 			command = PrepareRawCommand(action, command);
@@ -289,7 +289,7 @@ internal class BulkExecutor4
 	{
 		List<Tuple<DbCommand, Action<DataTable>, int>> commands = new List<Tuple<DbCommand, Action<DataTable>, int>>();
 
-		foreach (var action in actions.Where(x => x.Options == ColumnKind.Batched || x.Options == ColumnKind.Rows))
+		foreach (var action in actions.Where(x => x.Options == ColumnKind.Direct || x.Options == ColumnKind.FromTemporaryTable))
 		{
 			int executedRows = 0;
 			bool hasMoreRows = true;
@@ -443,7 +443,7 @@ internal class BulkExecutor4
 	/// </summary>
 	public void RaiseCompletionEvents(BulkOperation operation)
 	{
-		if (operation.IsAuditDisabled)
+		if (operation.UseAudit)
 		{
 			if (!operation.AuditRetainList || operation.AuditEntries == null)
 			{
@@ -455,9 +455,9 @@ internal class BulkExecutor4
 			}
 		}
 
-		if (operation.ExecutedCallback != null)
+		if (operation.BulkOperationExecuted != null)
 		{
-			operation.ExecutedCallback(operation);
+			operation.BulkOperationExecuted(operation);
 		}
 
 		if (operation.CompletedCallback != null)
@@ -470,7 +470,7 @@ internal class BulkExecutor4
 	{
 		// Blocks the calling thread. Execute calls this only between batches, never before the
 		// first one.
-		Thread.Sleep(operation.batchDelayInterval);
+		Thread.Sleep(operation.BatchDelayInterval);
 	}
 
 	/// <summary>
@@ -479,7 +479,7 @@ internal class BulkExecutor4
 	/// </summary>
 	public bool TryExecuteParallel(List<BulkBatch> actions)
 	{
-		if (actions[0].Options == ColumnKind.Parallel)
+		if (actions[0].Options == ColumnKind.Group)
 		{
 			Parallel.ForEach(actions, x => Execute(x.ChildBatches));
 			return true;
@@ -496,7 +496,7 @@ internal class BulkExecutor4
 	{
 		var action = actions[0];
 
-		if (action.Options != ColumnKind.Chunked)
+		if (action.Options != ColumnKind.Chunk)
 		{
 			return false;
 		}
@@ -641,7 +641,7 @@ internal class BulkExecutor4
 
 		using (var context = CreateConnectionContext(first))
 		{
-			var transaction = first.Operation.ExternalTransaction;
+			var transaction = first.Operation.Transaction;
 			bool ownsTransaction = false;
 
 			// In these two modes, one transaction is opened for the whole list and committed after
@@ -668,18 +668,18 @@ internal class BulkExecutor4
 					// through the row loop.
 					bool isSpecialAction = true;
 
-					if (action.Options == ColumnKind.Batched || action.Options == ColumnKind.Rows)
+					if (action.Options == ColumnKind.Direct || action.Options == ColumnKind.FromTemporaryTable)
 					{
 						isSpecialAction = actionType == BulkOperationActionType.DeleteFromQuery || actionType == BulkOperationActionType.UpdateFromQuery;
 					}
 
 					if (isSpecialAction)
 					{
-						if (action.Options == ColumnKind.Batched && actionType == BulkOperationActionType.DeleteFromQuery)
+						if (action.Options == ColumnKind.Direct && actionType == BulkOperationActionType.DeleteFromQuery)
 						{
 							OnDeleteFromQuery(action);
 						}
-						else if (action.Options == ColumnKind.Batched && actionType == BulkOperationActionType.UpdateFromQuery)
+						else if (action.Options == ColumnKind.Direct && actionType == BulkOperationActionType.UpdateFromQuery)
 						{
 							OnUpdateFromQuery(action);
 						}
@@ -687,19 +687,19 @@ internal class BulkExecutor4
 						{
 							OnInsertStarted(action);
 						}
-						else if (action.Options == ColumnKind.Output)
+						else if (action.Options == ColumnKind.CreateTemporaryTable)
 						{
 							OnRawInsert(action);
 						}
-						else if (action.Options == ColumnKind.Merge)
+						else if (action.Options == ColumnKind.CopyToTemporaryTable)
 						{
 							OnRowsUpdated(action);
 						}
-						else if (action.Options == ColumnKind.Raw)
+						else if (action.Options == ColumnKind.DropTemporaryTable)
 						{
 							OnRowsMerged(action);
 						}
-						else if (action.Options == ColumnKind.Synchronize)
+						else if (action.Options == ColumnKind.ValidateDuplicateKey)
 						{
 							OnSynchronized(action);
 						}
@@ -739,7 +739,7 @@ internal class BulkExecutor4
 						command.Transaction = action.ActiveTransaction;
 						OnBeforeCommand(action);
 
-						if (action.Options == ColumnKind.Rows)
+						if (action.Options == ColumnKind.FromTemporaryTable)
 						{
 							// Sources with no known Count fall back to their current position. For
 							// example, CurrentIndex 49 means 50 rows.
@@ -766,7 +766,7 @@ internal class BulkExecutor4
 								// Streaming reader source: rows are pulled in slices, and an empty
 								// slice ends the loop. selectedCount keeps the absolute row offset
 								// at which the current slice starts.
-								if (action.Options == ColumnKind.Batched && action.Mappings.Count == -1)
+								if (action.Options == ColumnKind.Direct && action.Mappings.Count == -1)
 								{
 									selectedCount = executedRows;
 									readerBatch = ((DataReaderSource)action.Mappings).ReadBatch(action.BatchSize);
@@ -777,7 +777,7 @@ internal class BulkExecutor4
 									}
 								}
 
-								if (executedRows != 0 && action.Operation.batchDelayInterval > 0)
+								if (executedRows != 0 && action.Operation.BatchDelayInterval > 0)
 								{
 									WaitBetweenBatches(action, action.Operation);
 								}
@@ -788,7 +788,7 @@ internal class BulkExecutor4
 								// lastRow is inclusive. For example, 250 rows with BatchSize 100
 								// give lastRow 99, 199 and 249. For a reader slice, the bound is
 								// the slice start plus the slice length.
-								int lastRow = action.Options == ColumnKind.Batched
+								int lastRow = action.Options == ColumnKind.Direct
 									? Math.Min(executedRows + action.BatchSize, selectedCount + action.Destination.Count) - 1
 									: Math.Min(executedRows + action.BatchSize, totalRows) - 1;
 
@@ -934,7 +934,7 @@ internal class BulkExecutor4
 									ownsTransaction = false;
 								}
 
-								if (action.Options == ColumnKind.Batched)
+								if (action.Options == ColumnKind.Direct)
 								{
 									// For a reader source, Count stays -1, so the loop continues
 									// until an empty slice triggers the break above.
@@ -1005,7 +1005,7 @@ internal class BulkExecutor4
 									ownsTransaction = false;
 								}
 
-								if (action.Options == ColumnKind.Batched)
+								if (action.Options == ColumnKind.Direct)
 								{
 									hasMoreRows = executedRows < action.Mappings.Count || readerBatch != null;
 								}
@@ -1095,7 +1095,7 @@ internal class BulkExecutor4
 						// tableName always contains at least its quotes, so the last fallback
 						// message below is never reached from here.
 						string tableName = "'" + first.Operation.Context.TableName + "'";
-						string keyNames = string.Join(", ", first.Operation.Context.PrimaryKeys.Select(x => "'" + x.ColumnName + "'"));
+						string keyNames = string.Join(", ", first.Operation.Context.PrimaryKeyColumns.Select(x => "'" + x.Name + "'"));
 
 						if (!string.IsNullOrEmpty(tableName) && !string.IsNullOrEmpty(keyNames))
 						{
@@ -1296,7 +1296,7 @@ internal class BulkExecutor4
 
 		foreach (var action in actions)
 		{
-			if (action.Options != ColumnKind.Output)
+			if (action.Options != ColumnKind.CreateTemporaryTable)
 			{
 				continue;
 			}
@@ -1319,7 +1319,7 @@ internal class BulkExecutor4
 
 		foreach (var action in actions)
 		{
-			if (action.Options != ColumnKind.Batched)
+			if (action.Options != ColumnKind.Direct)
 			{
 				continue;
 			}
@@ -1360,7 +1360,7 @@ internal class BulkExecutor4
 
 		foreach (var action in actions)
 		{
-			if (action.Options == ColumnKind.Parallel)
+			if (action.Options == ColumnKind.Group)
 			{
 				if (action.Operation.Mapper.Executor.TryExecuteParallel(actions))
 				{
@@ -1368,7 +1368,7 @@ internal class BulkExecutor4
 				}
 			}
 
-			if (action.Options == ColumnKind.Chunked)
+			if (action.Options == ColumnKind.Chunk)
 			{
 				if (action.Operation.Mapper.Executor.TryExecuteBatched(actions))
 				{
@@ -1376,7 +1376,7 @@ internal class BulkExecutor4
 				}
 			}
 
-			if (action.Options == ColumnKind.Merge)
+			if (action.Options == ColumnKind.CopyToTemporaryTable)
 			{
 				action.ActiveTransaction = transaction;
 				action.Operation.Connection = connection;
@@ -1392,7 +1392,7 @@ internal class BulkExecutor4
 				bulkOperations.Add(action);
 			}
 
-			if (action.Options == ColumnKind.Rows)
+			if (action.Options == ColumnKind.FromTemporaryTable)
 			{
 				action.ActiveTransaction = transaction;
 				action.Operation.Connection = connection;
@@ -1409,7 +1409,7 @@ internal class BulkExecutor4
 
 				// Only bulk copy and Rows batches raise completion events here. For merge batches,
 				// the events are left to whatever runs them.
-				if (x.Options == ColumnKind.BulkCopy || x.Options == ColumnKind.Rows)
+				if (x.Options == ColumnKind.BulkCopy || x.Options == ColumnKind.FromTemporaryTable)
 				{
 					RaiseCompletionEvents(x.Operation);
 				}
@@ -1424,7 +1424,7 @@ internal class BulkExecutor4
 
 		foreach (var action in actions)
 		{
-			if (action.Options != ColumnKind.Raw)
+			if (action.Options != ColumnKind.DropTemporaryTable)
 			{
 				continue;
 			}

@@ -18,14 +18,14 @@ internal class BulkOperationAuditor : BulkExecutor4
             auditEntry.Values = new List<AuditEntryItem>();
             foreach (var column in bulkOperation.Context.AuditColumns)
             {
-                var parameterName = "@out_" + column.InternalSourceColumnName;
+                var parameterName = "@out_" + column.StagingName;
                 // The indexer expects a parameter named "@out_" plus the source column name to be
                 // present on the command.
                 var value = command.Parameters[parameterName].Value;
                 
                 auditEntry.Values.Add(new AuditEntryItem()
                 {
-                    ColumnName = column.InternalColumnName,
+                    ColumnName = column.Name,
                     NewValue = value
                 });
             }
@@ -53,18 +53,18 @@ internal class BulkOperationAuditor : BulkExecutor4
         auditEntry.Values = new List<AuditEntryItem>();
         foreach (var column in bulkOperation.Context.AuditColumns)
         {
-            var parameterName = "@out_" + column.InternalSourceColumnName;
+            var parameterName = "@out_" + column.StagingName;
             var newValue = command.Parameters[parameterName].Value;
             object oldValue = null;
 
             if (row != null)
             {
-                oldValue = row[column.InternalColumnName];
+                oldValue = row[column.Name];
             }
 
             auditEntry.Values.Add(new AuditEntryItem()
             {
-                ColumnName = column.InternalColumnName,
+                ColumnName = column.Name,
                 NewValue = newValue,
                 OldValue = oldValue
             });
@@ -92,12 +92,12 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             if (row != null)
             {
-                oldValue = row[column.InternalColumnName];
+                oldValue = row[column.Name];
             }
 
             auditEntry.Values.Add(new AuditEntryItem()
             {
-                ColumnName = column.InternalColumnName,
+                ColumnName = column.Name,
                 OldValue = oldValue
             });
         }
@@ -166,8 +166,8 @@ internal class BulkOperationAuditor : BulkExecutor4
             {
                 auditEntry = new AuditEntry()
                 {
-                    TableName = bulkOperation.Context.OriginalDestinationTableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    TableName = bulkOperation.Context.TableName,
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
@@ -177,11 +177,11 @@ internal class BulkOperationAuditor : BulkExecutor4
                 {
                     // Inserted values are read only from the audit row. An INSERT therefore does
                     // not depend on a production match.
-                    var newValue = auditTable[key.InternalColumnName + "_zzzinserted"];
+                    var newValue = auditTable[key.Name + "_zzzinserted"];
                     
                     auditEntry.Values.Add(new AuditEntryItem()
                     {
-                        ColumnName = key.InternalColumnName,
+                        ColumnName = key.Name,
                         NewValue = newValue
                     });
                 }
@@ -192,24 +192,24 @@ internal class BulkOperationAuditor : BulkExecutor4
             {
                 auditEntry = new AuditEntry()
                 {
-                    TableName = bulkOperation.Context.OriginalDestinationTableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    TableName = bulkOperation.Context.TableName,
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (var column in bulkOperation.Context.MergeAuditColumns)
+                foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = auditTable[column.InternalColumnName + "_zzzdeleted"];
+                    var oldValue = auditTable[column.Name + "_zzzdeleted"];
                     // The new value is read from the production row, so an UPDATE needs a
                     // production row with the same ZZZ_Index. The old value comes from the audit
                     // row.
-                    var newValue = existingTable[column.InternalColumnName + "_zzzinserted"];
+                    var newValue = existingTable[column.Name + "_zzzinserted"];
                     
                     auditEntry.Values.Add(new AuditEntryItem()
                     {
-                        ColumnName = column.InternalColumnName,
+                        ColumnName = column.Name,
                         OldValue = oldValue,
                         NewValue = newValue
                     });
@@ -219,20 +219,20 @@ internal class BulkOperationAuditor : BulkExecutor4
             {
                 auditEntry = new AuditEntry()
                 {
-                    TableName = bulkOperation.Context.OriginalDestinationTableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    TableName = bulkOperation.Context.TableName,
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (var column in bulkOperation.Context.MergeAuditColumns)
+                foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = auditTable[column.InternalColumnName + "_zzzdeleted"];
+                    var oldValue = auditTable[column.Name + "_zzzdeleted"];
                     
                     auditEntry.Values.Add(new AuditEntryItem()
                     {
-                        ColumnName = column.InternalColumnName,
+                        ColumnName = column.Name,
                         OldValue = oldValue
                     });
                 }
@@ -342,11 +342,11 @@ internal class BulkOperationAuditor : BulkExecutor4
         {
             var p = props[index];
             
-            string parameterNameWithoutCharacter = "@out_" + p.InternalSourceColumnName;
+            string parameterNameWithoutCharacter = "@out_" + p.StagingName;
             var result = cmd.Parameters[parameterNameWithoutCharacter].Value;
             // Output values from a single command are written only to row ctx.RowCount, so this
             // handles one entity per command.
-            ctx.Mappings.SetValue(i, p.InternalDestinationColumnName, result);
+            ctx.Mappings.SetValue(i, p.Binding, result);
         }
     }
 
@@ -388,8 +388,8 @@ internal class BulkOperationAuditor : BulkExecutor4
 
                     foreach (var property in objectInfo.Context.OutputColumns)
                     {
-                        var result = dataRow[property.InternalColumnName + "_zzzinserted"];
-                        ctx.Mappings.SetValue(index, property.InternalDestinationColumnName, result);
+                        var result = dataRow[property.Name + "_zzzinserted"];
+                        ctx.Mappings.SetValue(index, property.Binding, result);
                     }
                 }
             }
@@ -408,8 +408,8 @@ internal class BulkOperationAuditor : BulkExecutor4
 
                 foreach (var property in ctx.Operation.Context.OutputColumns)
                 {
-                    var result = dataRow[property.InternalColumnName + "_zzzinserted"];
-                    ctx.Mappings.SetValue(index, property.InternalDestinationColumnName, result);
+                    var result = dataRow[property.Name + "_zzzinserted"];
+                    ctx.Mappings.SetValue(index, property.Binding, result);
                 }
             }
         }
@@ -431,8 +431,8 @@ internal class BulkOperationAuditor : BulkExecutor4
 
                     foreach (var property in objectInfo.Context.OutputColumns)
                     {
-                        var result = dataRow[property.InternalColumnName + "_zzzinserted"];
-                        ctx.Mappings.SetValue(i, property.InternalDestinationColumnName, result);
+                        var result = dataRow[property.Name + "_zzzinserted"];
+                        ctx.Mappings.SetValue(i, property.Binding, result);
                     }
                 }
                 else if (dataRow["$action"].ToString() == "UPDATE")
@@ -442,8 +442,8 @@ internal class BulkOperationAuditor : BulkExecutor4
 
                     foreach (var property in objectInfo.Context.OutputColumns)
                     {
-                        var result = dataRow[property.InternalColumnName + "_zzzinserted"];
-                        ctx.Mappings.SetValue(i, property.InternalDestinationColumnName, result);
+                        var result = dataRow[property.Name + "_zzzinserted"];
+                        ctx.Mappings.SetValue(i, property.Binding, result);
                     }
                 }
             }
@@ -462,11 +462,11 @@ internal class BulkOperationAuditor : BulkExecutor4
 
     public override void ApplyDeleteResult(BulkBatch ctx, DbCommand cmd)
     {
-        if (ctx.Operation.IsAuditDisabled || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
+        if (ctx.Operation.UseAudit || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable existingTable = null;
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 var originalCommandText = cmd.CommandText;
 
@@ -479,7 +479,7 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             ExecuteCommand(cmd, ctx.Operation);
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 AuditDeletedValues(ctx.Operation, existingTable);
             }
@@ -502,11 +502,11 @@ internal class BulkOperationAuditor : BulkExecutor4
 
     public override void ApplySynchronizeCommand(BulkBatch ctx, DbCommand cmd)
     {
-        if (ctx.Operation.IsAuditDisabled || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
+        if (ctx.Operation.UseAudit || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
         {
             ExecuteCommand(cmd, ctx.Operation);
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 AuditInsertedValues(ctx.Operation, cmd);
             }
@@ -544,11 +544,11 @@ internal class BulkOperationAuditor : BulkExecutor4
             }
         }
 
-        if (ctx.Operation.IsAuditDisabled || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
+        if (ctx.Operation.UseAudit || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable existingTable = null;
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 // SetAuditCommand replaces the text of the same command object, which keeps its
                 // parameters. The text is restored afterwards so that the real statement runs with
@@ -566,7 +566,7 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             ExecuteCommand(cmd, ctx.Operation);
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 AuditUpdatedValues(ctx.Operation, cmd, existingTable);
             }
@@ -590,22 +590,22 @@ internal class BulkOperationAuditor : BulkExecutor4
         // subtracts from the snapshot.
         ctx.CachedKey = keyTable;
 
-        foreach (var key in ctx.Operation.Context.Keys)
+        foreach (var key in ctx.Operation.Context.PrimaryKeyColumns)
         {
-            keyTable.Columns.Add(key.InternalSourceColumnName);
+            keyTable.Columns.Add(key.StagingName);
         }
 
         var commandText = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable)";
 
-        var keys = string.Join(", ", ctx.Operation.Context.Keys.Select(x => x.InternalSourceColumnName));
+        var keys = string.Join(", ", ctx.Operation.Context.PrimaryKeyColumns.Select(x => x.StagingName));
 
         // The table name and key names are spliced in by plain text replacement, with no quoting
         // added.
-        commandText = commandText.Replace("@(Model.PrimaryKeys)", keys).Replace("@(Model.DestinationTable)", ctx.Operation.Context.OriginalDestinationTableName);
+        commandText = commandText.Replace("@(Model.PrimaryKeys)", keys).Replace("@(Model.DestinationTable)", ctx.Operation.Context.TableName);
     
         using (var cmd = ctx.Context.Connection.CreateCommand())
         {
-            cmd.CommandTimeout = ctx.Operation.Context.CommandTimeout;
+            cmd.CommandTimeout = ctx.Operation.Context.BatchTimeout;
             cmd.Transaction = ctx.ActiveTransaction;
             cmd.CommandText = commandText;
 
@@ -668,7 +668,7 @@ internal class BulkOperationAuditor : BulkExecutor4
         bulkOperation.Connection = ctx.Context.Connection;
         bulkOperation.Transaction = ctx.Operation.Transaction;
         bulkOperation.BatchSize = ctx.Operation.BatchSize;
-        bulkOperation.DestinationTableName = ctx.Operation.Context.OriginalDestinationTableName;
+        bulkOperation.DestinationTableName = ctx.Operation.Context.TableName;
 
         foreach (DataColumn column in dt.Columns)
         {
@@ -690,11 +690,11 @@ internal class BulkOperationAuditor : BulkExecutor4
 
     public override void ApplyUpdateResult(BulkBatch ctx, DbCommand cmd)
     {
-        if (ctx.Operation.IsAuditDisabled || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
+        if (ctx.Operation.UseAudit || (ctx.Operation.Context.OutputColumns.Count > 0 && ctx.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable existingTable = null;
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 var originalCommandText = cmd.CommandText;
 
@@ -707,7 +707,7 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             ExecuteCommand(cmd, ctx.Operation);
 
-            if (ctx.Operation.IsAuditDisabled)
+            if (ctx.Operation.UseAudit)
             {
                 AuditUpdatedValues(ctx.Operation, cmd, existingTable);
             }

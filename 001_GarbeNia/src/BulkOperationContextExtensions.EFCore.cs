@@ -57,7 +57,7 @@ internal class BulkOperationPreparer
             try
             {
                 BulkOperationExtensions2.AssignContext(bop, state.Context);
-                using (var connectionScope = bop.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bop.InMemoryContext), false) : new OpenedConnectionScope(bop.SqlConnection, false))
+                using (var connectionScope = bop.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bop.InMemoryContext), false) : new OpenedConnectionScope(bop.Connection, false))
                 {
                     bop.Connection = connectionScope.connection;
                     bop.BulkOperationPrepareMappingConvertion();

@@ -34,7 +34,7 @@ internal static partial class BulkOperationDispatcher
         // Options set by customAction can still turn combining off, so this check has to come
         // after the callback has run.
         useTransaction = useTransaction && !bulkOperationInfo.ForceSelectOutput && !bulkOperationInfo.ForceTriggerResolution;
-        bulkOperationInfo.Connection = BulkOperationExtensions2.GetProviderDbConnection(bulkOperationInfo._originalContext);
+        bulkOperationInfo.Connection = BulkOperationExtensions2.GetProviderDbConnection(bulkOperationInfo.OriginalContext);
 
         // Unless UnsafeMode is set, reader batches are checked before anything is written, so an
         // unsupported result set mapping throws with no partial save.
@@ -78,7 +78,7 @@ internal static partial class BulkOperationDispatcher
                     // it, and if that read returns null the cache is read again.
                     if (!InformationSchemaManager.informationSchemaInfosList.TryGetValue(informationSchemaKey, out var informationSchemaInfo))
                     {
-                        using (var connectionScope = new OpenedConnectionScope(bulkOperationInfo._originalContext, false))
+                        using (var connectionScope = new OpenedConnectionScope(bulkOperationInfo.OriginalContext, false))
                         {
                             bulkOperationInfo.Connection = connectionScope.connection;
                             informationSchemaInfo = informationSchemaRetrieveActionKey.GetInformationSchemaInfo(true, new[] { tableName });
@@ -201,7 +201,7 @@ internal static partial class BulkOperationDispatcher
             customAction?.Invoke(bulkOperationInfo);
 
             BulkOperationExtensions2.AssignContext(bulkOperationInfo, @this);
-            using (var connectionScope = new OpenedConnectionScope(bulkOperationInfo._originalContext, false))
+            using (var connectionScope = new OpenedConnectionScope(bulkOperationInfo.OriginalContext, false))
             {
                 bulkOperationInfo.Connection = connectionScope.connection;
                 var executor = new SqlBulkOperationExecutor();

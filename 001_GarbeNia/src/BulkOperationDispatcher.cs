@@ -204,7 +204,7 @@ internal static partial class BulkOperationDispatcher
 
             // An in-memory provider gets a wrapper connection over its context; otherwise the
             // internal connection is opened for the scope and released when the using block ends.
-            using var conn = optionsInstance.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(optionsInstance.InMemoryContext), false) : new OpenedConnectionScope(optionsInstance.InternalConnection, false);
+            using var conn = optionsInstance.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(optionsInstance.InMemoryContext), false) : new OpenedConnectionScope(optionsInstance.OriginalContext, false);
             optionsInstance.Connection = conn.connection;
 
             // Checked after Prepare and connection setup, so the parameter limit is judged on the
@@ -473,7 +473,7 @@ internal static partial class BulkOperationDispatcher
 
             BulkOperationExtensions2.Prepare(optionsInstance, @this, entityType, list, BulkOperationActionType.Merge);
 
-            using var conn = optionsInstance.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(optionsInstance.InMemoryContext), false) : new OpenedConnectionScope(optionsInstance.InternalConnection, false);
+            using var conn = optionsInstance.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(optionsInstance.InMemoryContext), false) : new OpenedConnectionScope(optionsInstance.OriginalContext, false);
             optionsInstance.Connection = conn.connection;
 
             BulkTarget.ThrowIfHasMoreThanVariableLimit(optionsInstance);

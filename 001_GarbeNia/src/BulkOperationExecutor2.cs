@@ -26,11 +26,11 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor3
             connection = batch.Context.Connection;
         }
 
-        var tableName = operation.Context.DestinationTableName;
-        var columns = operation.Context.Columns.ToArray();
+        var tableName = operation.Context.TableName;
+        var columns = operation.Context.AllColumns.ToArray();
         // The reader yields only the bindings of the context columns, in the same order as the
         // columns array passed to the loader.
-        var reader = batch.Mappings.CreateDataReader(operation.Context.Columns.Select(x => x.Binding), batch.Operation.DataSource);
+        var reader = batch.Mappings.CreateDataReader(operation.Context.AllColumns.Select(x => x.Binding), batch.Operation.DataSource);
 
         // The final true flag is passed here for the destination table, while the temporary table
         // load passes false.

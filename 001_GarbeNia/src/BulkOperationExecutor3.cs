@@ -53,7 +53,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             tempDic.Add(Convert.ToInt32(row[indexName]), row);
         }
 
-        var inColumns = BuildOutputColumnMappings(batch, insert, "_zzzdeleted", batch.Operation.Context.iqk);
+        var inColumns = BuildOutputColumnMappings(batch, insert, "_zzzdeleted", batch.Operation.Context.OutputDeletedColumns);
         // Rows in the insert table with no match in the output keep their own values. Unmatched
         // rows are not an error.
         foreach (DataRow row in insert.Rows)
@@ -82,13 +82,13 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         {
             var hasColumn = false;
 
-            var name = string.Concat(o.ipj, columnExtension);
+            var name = string.Concat(o.Name, columnExtension);
             const int columnNameMax = 63;
             // Names of 63 characters or fewer are accepted without checking that the table has
             // them.
             if (name.Length <= columnNameMax)
             {
-                inColumns.Add(new Tuple<string, ColumnBinding>(name, o.ipq));
+                inColumns.Add(new Tuple<string, ColumnBinding>(name, o.Binding));
                 continue;
             }
 
@@ -103,7 +103,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
             if (hasColumn)
             {
-                inColumns.Add(new Tuple<string, ColumnBinding>(name, o.ipq));
+                inColumns.Add(new Tuple<string, ColumnBinding>(name, o.Binding));
                 continue;
             }
 
@@ -125,7 +125,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                     throw new Exception($"Oops! The following outputted column name '{name}' ('{name2}' truncated to 63 characters) has been found more than once. " + ExceptionMessage.ContactUsForMoreInformation());
                 }
 
-                inColumns.Add(new Tuple<string, ColumnBinding>(name.Substring(0, columnNameMax), o.ipq));
+                inColumns.Add(new Tuple<string, ColumnBinding>(name.Substring(0, columnNameMax), o.Binding));
                 hasColumn = true;
             }
 
@@ -153,7 +153,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public void WaitForDelay(BulkBatch batch, BulkOperation setOp)
     {
-        Thread.Sleep(setOp.batchDelayInterval);
+        Thread.Sleep(setOp.BatchDelayInterval);
     }
 
     /// <summary>
@@ -180,19 +180,19 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
                 auditEntry = new AuditEntry
                 {
-                    TableName = setOp.Context.mxv,
-                    RawTableName = setOp.enr(),
+                    TableName = setOp.Context.TableName,
+                    RawTableName = setOp.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>(),
                 };
 
-                foreach (var column in setOp.Context.iql)
+                foreach (var column in setOp.Context.OutputColumns)
                 {
-                    var newValue = row[column.ipj + "_zzzinserted"];
+                    var newValue = row[column.Name + "_zzzinserted"];
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = column.ipj,
+                        ColumnName = column.Name,
                         NewValue = newValue
                     });
                 }
@@ -203,24 +203,24 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
                 auditEntry = new AuditEntry
                 {
-                    TableName = setOp.Context.mxv,
-                    RawTableName = setOp.enr(),
+                    TableName = setOp.Context.TableName,
+                    RawTableName = setOp.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>(),
                 };
 
-                foreach (var column in setOp.Context.iqk)
+                foreach (var column in setOp.Context.OutputDeletedColumns)
                 {
                     object oldValue = null;
                     object newValue = null;
 
-                    newValue = row[column.ipj + "_zzzinserted"];
-                    oldValue = row[column.ipj + "_zzzdeleted"];
+                    newValue = row[column.Name + "_zzzinserted"];
+                    oldValue = row[column.Name + "_zzzdeleted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = column.ipj,
+                        ColumnName = column.Name,
                         OldValue = oldValue,
                         NewValue = newValue
                     });
@@ -232,20 +232,20 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
                 auditEntry = new AuditEntry
                 {
-                    TableName = setOp.Context.mxv,
-                    RawTableName = setOp.enr(),
+                    TableName = setOp.Context.TableName,
+                    RawTableName = setOp.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>(),
                 };
 
-                foreach (var column in setOp.Context.iqk)
+                foreach (var column in setOp.Context.OutputDeletedColumns)
                 {
-                    var oldValue = row[column.ipj + "_zzzdeleted"];
+                    var oldValue = row[column.Name + "_zzzdeleted"];
 
                     auditEntry.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = column.ipj,
+                        ColumnName = column.Name,
                         OldValue = oldValue
                     });
                 }
@@ -274,13 +274,13 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public void ExecuteBulkCopyTableDirect(BulkBatch batch, DbConnection connection, DbTransaction transaction)
     {
         var setOp = batch.Operation;
-        var columnInfoToUse = batch.Operation.includeAllRows ? setOp.Context.iqz : setOp.Context.iqy;
+        var columnInfoToUse = batch.Operation.InsertKeepIdentity ? setOp.Context.AllColumns : setOp.Context.InputColumns;
 
         // Fails before the COPY starts if a column has the invalid DbType "Int", or has neither an
         // NpgsqlDbType nor a UDT name. Failing mid-stream would leave the importer half written.
         foreach (var columnInfo in columnInfoToUse)
         {
-            var dbType = columnInfo.iph.DbType;
+            var dbType = columnInfo.Column.DbType;
             if (dbType != null)
             {
                 if (dbType.ToString() == "Int")
@@ -289,19 +289,19 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 }
             }
 
-            if (columnInfo.iph.NpgsqlDbType == Int32.MinValue && string.IsNullOrEmpty(columnInfo.iph.UdtTypeName))
+            if (columnInfo.Column.NpgsqlDbType == Int32.MinValue && string.IsNullOrEmpty(columnInfo.Column.UdtTypeName))
             {
                 throw new Exception("Oops! One of the PostgreSQL columns has no specified NpgsqlDbType. " + ExceptionMessage.PleaseReportTheIssue40());
             }
         }
 
-        var tableName = setOp.Context.mxv;
-        var strColumnInfoAll = string.Join(",", columnInfoToUse.Select(p => p.iph.EscapedName));
+        var tableName = setOp.Context.TableName;
+        var strColumnInfoAll = string.Join(",", columnInfoToUse.Select(p => p.Column.EscapedName));
 
         var commandText = string.Format("COPY {0} ({1}) FROM STDIN BINARY", tableName, strColumnInfoAll);
         var writer = ProviderBulkCopyAdapters.GetBinaryImporter(connection, commandText);
-        var isNodaTime = CoreExtensions.itp(connection);
-        var isEnum = CoreExtensions.itq(connection);
+        var isNodaTime = CoreExtensions.IsNodaTimeConnection(connection);
+        var isEnum = CoreExtensions.RequiresEnumConversion(connection);
         // The Timeout property is set through reflection because not every importer type has it.
         // Asking for a timeout it cannot honour throws rather than being ignored.
         if (setOp.PostgreSqlBinaryImportTimeout != default(TimeSpan))
@@ -326,7 +326,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         // written with the type of columnInfoToUse[i].
         using (writer)
         {
-            var dr = batch.Mappings.__n54f6c2c8befae0d0c8ac7725(columnInfoToUse.Select(x => x.ipq), batch.Operation.muf);
+            var dr = batch.Mappings.CreateDataReader(columnInfoToUse.Select(x => x.Binding), batch.Operation.ReaderOptions);
             // Per-column cache of the first non-null value's CLR type and the type code chosen for
             // it. Later values of the same type fall through to the same branches, while a value
             // of another type is written with the cached code.
@@ -342,7 +342,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 for (var i = 0; i < dr.FieldCount; i++)
                 {
                     var value = dr.GetValue(i);
-                    var columnInfo = columnInfoToUse[i].iph;
+                    var columnInfo = columnInfoToUse[i].Column;
                     var mapped = map[i];
 
                     if (value == null || value == DBNull.Value)
@@ -562,12 +562,12 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     {
         var setOp = batch.Operation;
         var columnInfoToUse = setOp.ActionType == BulkOperationActionType.Delete
-            ? (setOp.Context.irv.Count > 0 ? setOp.Context.irv : setOp.Context.iru)
-            : setOp.Context.irt;
+            ? (setOp.Context.DeleteKeyColumns.Count > 0 ? setOp.Context.DeleteKeyColumns : setOp.Context.DeleteColumns)
+            : setOp.Context.InputColumns;
 
         foreach (var columnInfo in columnInfoToUse)
         {
-            var dbType = columnInfo.iph.DbType;
+            var dbType = columnInfo.Column.DbType;
             if (dbType != null)
             {
                 if (dbType.ToString() == "Int")
@@ -576,19 +576,19 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 }
             }
 
-            if (columnInfo.iph.NpgsqlDbType == Int32.MinValue && string.IsNullOrEmpty(columnInfo.iph.UdtTypeName))
+            if (columnInfo.Column.NpgsqlDbType == Int32.MinValue && string.IsNullOrEmpty(columnInfo.Column.UdtTypeName))
             {
                 throw new Exception("Oops! One of the PostgreSQL columns has no specified NpgsqlDbType. " + ExceptionMessage.PleaseReportTheIssue40());
             }
         }
 
         var tableName = batch.TableName;
-        var strColumnInfoAll = string.Join(",", columnInfoToUse.Select(p => p.ipe));
+        var strColumnInfoAll = string.Join(",", columnInfoToUse.Select(p => p.StagingName));
 
         var commandText = string.Format("COPY {0} ({1}) FROM STDIN BINARY", tableName, strColumnInfoAll);
         var writer = ProviderBulkCopyAdapters.GetBinaryImporter(connection, commandText);
-        var isNodaTime = CoreExtensions.itp(connection);
-        var isEnum = CoreExtensions.itq(connection);
+        var isNodaTime = CoreExtensions.IsNodaTimeConnection(connection);
+        var isEnum = CoreExtensions.RequiresEnumConversion(connection);
         if (setOp.PostgreSqlBinaryImportTimeout != default(TimeSpan))
         {
             var timeout = writer.GetType().GetProperty("Timeout", BindingFlags.Public | BindingFlags.Instance);
@@ -609,7 +609,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
         using (writer)
         {
-            var dr = batch.Mappings.__n54f6c2c8befae0d0c8ac7725(columnInfoToUse.Select(x => x.ipq), batch.Operation.muf);
+            var dr = batch.Mappings.CreateDataReader(columnInfoToUse.Select(x => x.Binding), batch.Operation.ReaderOptions);
             var map = new Tuple<Type, int>[dr.FieldCount];
             for (var i = 0; i < dr.FieldCount; i++)
             {
@@ -622,7 +622,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 for (var i = 0; i < dr.FieldCount; i++)
                 {
                     var value = dr.GetValue(i);
-                    var columnInfo = columnInfoToUse[i].iph;
+                    var columnInfo = columnInfoToUse[i].Column;
                     var mapped = map[i];
 
                     if (value == null || value == DBNull.Value)
@@ -734,7 +734,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     {
         var setOp = batch.Operation;
 
-        var inColumns = BuildOutputColumnMappings(batch, output, "_zzzinserted", setOp.Context.irb);
+        var inColumns = BuildOutputColumnMappings(batch, output, "_zzzinserted", setOp.Context.OutputColumns);
         foreach (DataRow row in output.Rows)
         {
             if (row["$action"].ToString() != "NOACTION")
@@ -767,17 +767,17 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void __n7251274eafa01bbf49e54d46(BulkBatch batch, DataTable dt)
     {
         // With isj set, the result is kept on the batch for later use.
-        if (batch.Operation.Context.isj)
+        if (batch.Operation.Context.KeepResultTable)
         {
             batch.BatchTable = dt;
         }
 
-        if (batch.Operation.mui)
+        if (batch.Operation.UseAudit)
         {
             WriteAuditEntries(batch.Operation, dt);
         }
 
-        if (batch.Operation.Context.irb.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
+        if (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
         {
             SetOutputValues(batch, dt);
         }
@@ -785,7 +785,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void ApplyDeleteResult(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.mui || batch.Operation.Context.isj)
+        if (batch.Operation.UseAudit || batch.Operation.Context.KeepResultTable)
         {
             var dtOutput = FillDataTable(cmd, batch.Operation, 0);
             __n7251274eafa01bbf49e54d46(batch, dtOutput);
@@ -808,7 +808,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void OnInsertTableLoaded(BulkBatch batch, DataTable dt)
     {
-        if (batch.Operation.mui)
+        if (batch.Operation.UseAudit)
         {
             WriteAuditEntries(batch.Operation, dt);
         }
@@ -816,7 +816,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         // Insert output carries no index column, so returned rows are assumed to be in the same
         // order as the batch. Row i gets batch.RowCount + i, for example RowCount 1000 gives
         // indexes 1000, 1001 and so on.
-        if (batch.Operation.Context.irb.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
+        if (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
         {
             dt.Columns.Add("ZZZ_Index");
             for (var i = 0; i < dt.Rows.Count; i++)
@@ -835,14 +835,14 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         // single table.
         if (setOp.muk)
         {
-            if (setOp.mui || setOp.Context.irb.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+            if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyMergeResult(batch, cmd);
                 return;
             }
         }
 
-        if (setOp.mui || setOp.Context.irb.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+        if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
         {
             var dtOutput = FillDataTable(cmd, setOp, 0);
             OnInsertTableLoaded(batch, dtOutput);
@@ -870,7 +870,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void ApplyMergeResult(BulkBatch batch, DbCommand cmd)
     {
         var setOp = batch.Operation;
-        if (setOp.mui || setOp.Context.irb.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+        if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
         {
             var ds = FillDataSet(cmd, setOp, 0);
             var table = ds.Tables[0];
@@ -884,8 +884,8 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             {
                 // When a filter or extra condition can leave staging rows out of the output, the
                 // rows' indexes cannot be worked out by counting alone.
-                var hasTempTable = (setOp.ActionType == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(setOp.dyl) || setOp.Context.ird.Count > 0 || setOp.Context.irc.Count > 0))
-                                   || (setOp.ActionType == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(setOp.dym) || setOp.Context.irj.Count > 0 || setOp.Context.iri.Count > 0))
+                var hasTempTable = (setOp.ActionType == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(setOp.MergeMatchedAndFormula) || setOp.Context.IrdColumns.Count > 0 || setOp.Context.IrcColumns.Count > 0))
+                                   || (setOp.ActionType == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(setOp.SynchronizeMatchedAndFormula) || setOp.Context.IrjColumns.Count > 0 || setOp.Context.IriColumns.Count > 0))
                                    || inSelectionFilter;
 
                 var output = ds.Tables[0];
@@ -981,7 +981,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                         }
                         catch (IndexOutOfRangeException ex)
                         {
-                            if (setOp.Context.isj)
+                            if (setOp.Context.KeepResultTable)
                             {
                                 throw new Exception("Oops! A concurrency error happened and a wrong number of rows has been returned.", ex);
                             }
@@ -1017,24 +1017,24 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 {
                     // With three or more tables, old values come from the first table and are
                     // copied into the merged rows for auditing.
-                    if (setOp.mui && output.Rows.Count > 0 && table.Rows.Count > 0)
+                    if (setOp.UseAudit && output.Rows.Count > 0 && table.Rows.Count > 0)
                     {
                         CopyUnmatchedRowValues(batch, output, table);
                     }
                 }
             }
 
-            if (setOp.Context.isj)
+            if (setOp.Context.KeepResultTable)
             {
                 batch.BatchTable = table;
             }
 
-            if (setOp.mui)
+            if (setOp.UseAudit)
             {
                 WriteAuditEntries(setOp, table);
             }
 
-            if (setOp.Context.irb.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+            if (setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
             {
                 SetOutputValues(batch, table);
             }
@@ -1053,15 +1053,15 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     {
         using (var cmd = batch.Context.Connection.CreateCommand())
         {
-            cmd.Transaction = batch.Operation.eby;
-            cmd.CommandTimeout = batch.Operation.Context.iqo;
+            cmd.Transaction = batch.Operation.Transaction;
+            cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
             Helpers.AppendSynchronizeDeleteCommand(batch, cmd);
             Helpers.SetFullRangeParameters(batch, cmd);
 
-            if (batch.Operation.mui)
+            if (batch.Operation.UseAudit)
             {
                 var output = FillDataTable(cmd, batch.Operation, 0);
-                if (batch.Operation.mui)
+                if (batch.Operation.UseAudit)
                 {
                     WriteAuditEntries(batch.Operation, output);
                 }
@@ -1076,7 +1076,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override DbCommand __n7097acaff887f30a1ada2cdc(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.iqo;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         Helpers.AppendCreateTempTableCommand(batch, cmd);
 
         return cmd;
@@ -1087,7 +1087,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         var cmd = batch.Context.Connection.CreateCommand();
 
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.iqo;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
 
         return __n7097acaff887f30a1ada2cdc(batch, cmd);
     }
@@ -1114,7 +1114,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             // Set if snapshot
             isSnapshot = cmd.Transaction != null && cmd.Transaction.IsolationLevel == IsolationLevel.Snapshot;
 
-            if (!batch.Operation.Context.isk.IsSqlAzure)
+            if (!batch.Operation.Context.InformationSchemaTable.IsSqlAzure)
             {
                 if (!batch.Operation.DisableTemporaryTableClusteredIndex)
                 {
@@ -1133,7 +1133,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override DbCommand __nb50c70715eb4c08cb9cacfe3(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.iqo;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         Helpers.AppendDropTableCommand(batch, cmd);
 
         return cmd;
@@ -1144,7 +1144,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         var cmd = batch.Context.Connection.CreateCommand();
 
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.iqo;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         return __nb50c70715eb4c08cb9cacfe3(batch, cmd);
     }
 
@@ -1173,19 +1173,19 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void OnUpdateTableLoaded(BulkBatch batch, DataTable dt)
     {
-        if (batch.Operation.Context.isj)
+        if (batch.Operation.Context.KeepResultTable)
         {
             batch.BatchTable = dt;
         }
 
-        if (batch.Operation.mui)
+        if (batch.Operation.UseAudit)
         {
             WriteAuditEntries(batch.Operation, dt);
         }
 
         // Update output uses the lower-case "zzz_index". It is copied into "ZZZ_Index" because
         // SetOutputValues reads that name.
-        if (batch.Operation.Context.irb.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
+        if (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
         {
             if (!dt.Columns.Contains("zzz_index"))
             {
@@ -1205,13 +1205,13 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void ApplyUpdateResult(BulkBatch batch, DbCommand cmd)
     {
         var setOp = batch.Operation;
-        if (setOp.mui || setOp.Context.irb.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+        if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
         {
             var ds = FillDataSet(cmd, setOp, 0);
             var output = ds.Tables[0];
             // With audit on and two result sets, the second table holds the updated rows, and old
             // values from the first table are merged into it before the output is processed.
-            if (setOp.mui && ds.Tables.Count == 2)
+            if (setOp.UseAudit && ds.Tables.Count == 2)
             {
                 output = ds.Tables[1];
                 CopyUnmatchedRowValues(batch, ds.Tables[0], output);

@@ -31,7 +31,7 @@ internal static class BulkOperationExtensions
                 action2(info);
             }
 
-            info.Cancellation = cancellationToken;
+            info.CancellationToken = cancellationToken;
         });
         // The connection stays open for the whole background run and is closed by the scope once
         // the task completes or faults. In-memory providers get a ContextDbConnection wrapper
@@ -63,7 +63,7 @@ internal static class BulkOperationExtensions
                 action2(info);
             }
 
-            info.Cancellation = cancellationToken;
+            info.CancellationToken = cancellationToken;
         });
         using (OpenedConnectionScope connectionScope = BulkOperationExtensions2.IsInMemoryProvider(context) ? new OpenedConnectionScope(new ContextDbConnection(context), false) : new OpenedConnectionScope(context, false))
         {
@@ -88,7 +88,7 @@ internal static class BulkOperationExtensions
                 action2(info);
             }
 
-            info.Cancellation = cancellationToken;
+            info.CancellationToken = cancellationToken;
         });
         using (OpenedConnectionScope connectionScope = BulkOperationExtensions2.IsInMemoryProvider(context) ? new OpenedConnectionScope(new ContextDbConnection(context), false) : new OpenedConnectionScope(context, false))
         {

@@ -17,7 +17,7 @@ internal static partial class BulkOperationExtensions2 {
     /// <param name="entityType">The entity type.</param>
     public static void BuildColumnMappings<T>(this BulkOperation<T> @this, IEntityType entityType) where T : class {
         // Only the first command is used to build mappings.
-        var command = @this.muz[0];
+        var command = @this.ModificationCommands[0];
         if (@this.__nd4d752a4adccc14c763e622e()) {
             return;
         }
@@ -73,11 +73,11 @@ internal static partial class BulkOperationExtensions2 {
                 // Added rows skip the predicate unless concurrency is enabled for bulk operations
                 // and one of dwi, dwl or dwk is set.
                 if (command.EntityState != EntityState.Modified && command.EntityState != EntityState.Deleted
-                    && (!@this.EnableConcurrencyForBulkOperation || (!@this.dwi && !@this.dwl && !@this.dwk))) {
+                    && (!@this.EnableConcurrencyForBulkOperation || (!@this.dwi && !@this.UsesModificationCommands && !@this.dwk))) {
                     continue;
                 }
                 @this.ColumnMappings.Add(new ColumnMapping<T> {
-                    mvg = direction == ColumnMappingDirectionType.Output || direction == ColumnMappingDirectionType.InputOutput,
+                    IsOutput = direction == ColumnMappingDirectionType.Output || direction == ColumnMappingDirectionType.InputOutput,
                     IsConcurrencyColumn = true,
                     Direction = ColumnMappingDirectionType.None,
                     SourceName = $"DRALAVELPredicate_{propertyPath}",

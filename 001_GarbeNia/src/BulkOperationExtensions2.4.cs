@@ -64,7 +64,7 @@ internal static partial class BulkOperationExtensions2
                 throw new Exception("Oops! Custom mapping is currently not supported with self-hierarchy at this moment.");
             }
 
-            var destinationColumn = columnZInfo.ColumnName(entityZDefinition);
+            var destinationColumn = columnZInfo.GetColumnName(entityZDefinition);
 
             conconcurrencyProperties.Add(columnZInfo);
 
@@ -115,9 +115,9 @@ internal static partial class BulkOperationExtensions2
                 // Under self-hierarchy, a column is recorded without a mapping when it is not a
                 // matched column, is not a custom auto-map column, and is not a key while no
                 // matched columns are set.
-                if ((@this.BulkOperationInfo.MergeColumns.MatchedColumns == null ||
-                     !@this.BulkOperationInfo.MergeColumns.MatchedColumns.Contains(columnZInfo)) &&
-                    (@this.BulkOperationInfo.MergeColumns.MatchedColumns != null || !columnZInfo.IsKey) &&
+                if ((@this.BulkOperationInfo.MatchedColumns == null ||
+                     !@this.BulkOperationInfo.MatchedColumns.Contains(columnZInfo)) &&
+                    (@this.BulkOperationInfo.MatchedColumns != null || !columnZInfo.IsKey) &&
                     !@this.BulkOperationInfo.CustomColumnsForAutoMap.Contains(columnZInfo))
                 {
                     addedColumns.Add(columnPathKey, destinationColumn);

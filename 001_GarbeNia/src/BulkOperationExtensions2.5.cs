@@ -35,7 +35,7 @@ internal static partial class BulkOperationExtensions2
             foreach (var parameter in ExpressionExtensions2.ToMemberPaths(@this.ColumnAddOrUpdateInputOutputExpression))
             {
                 var memberName = parameter.ToString();
-                var selectedColumns = @this.ColumnMappings.Where(column => column.Property == memberName).ToList();
+                var selectedColumns = @this.ColumnMappings.Where(column => column.SourceName == memberName).ToList();
 
                 // A member with no existing mapping is added as an extra column, and a resolver
                 // with no flags is registered once so repeated names do not throw on a duplicate
@@ -45,8 +45,8 @@ internal static partial class BulkOperationExtensions2
                     // NEW COLUMN
                     @this.ColumnMappingsExtended.Add(parameter);
 
-                    if (!@this.ColumnMappingNameByPropertyNameCache.ContainsKey(memberName))
-                        @this.ColumnMappingNameByPropertyNameCache.Add(memberName, new BulkPropertyResolver { Flags = ColumnFlags.None });
+                    if (!@this.DictionaryZInfo.ContainsKey(memberName))
+                        @this.DictionaryZInfo.Add(memberName, new BulkPropertyResolver { Flags = ColumnFlags.None });
                 }
                 else if (selectedColumns.Count == 1)
                 {
@@ -88,14 +88,14 @@ internal static partial class BulkOperationExtensions2
             {
                 // Names here are matched against the formatted source (the column side), while the
                 // expression resolver matches on the property name.
-                var selectedColumns = @this.ColumnMappings.Where(column => column.FormattedSource == mappingName).ToList();
+                var selectedColumns = @this.ColumnMappings.Where(column => column.SourceName == mappingName).ToList();
                 if (selectedColumns.Count == 0)
                 {
                     // NEW COLUMN
                     @this.ColumnMappingNamesExtended.Add(mappingName);
 
-                    if (!@this.ColumnMappingNameByPropertyNameCache.ContainsKey(mappingName))
-                        @this.ColumnMappingNameByPropertyNameCache.Add(mappingName, new BulkPropertyResolver { Flags = ColumnFlags.None });
+                    if (!@this.DictionaryZInfo.ContainsKey(mappingName))
+                        @this.DictionaryZInfo.Add(mappingName, new BulkPropertyResolver { Flags = ColumnFlags.None });
                 }
                 else if (selectedColumns.Count == 1)
                 {

@@ -387,7 +387,7 @@ internal static partial class BulkOperationExtensions2
         internal bool IsNotExcluded(ref ColumnHolder<T> holder)
         {
             // Exclusion is applied only when SkipExclusion is true; otherwise every holder passes.
-            return !SkipExclusion || !Operation.muy.lwy.Contains(holder.bou);
+            return !SkipExclusion || !Operation.SavingSelector.lwy.Contains(holder.bou);
         }
 
         internal bool IsNonKeyMatch(IProperty property)
@@ -576,7 +576,7 @@ internal static partial class BulkOperationExtensions2
         internal void InvokeAndMarkDone(BulkOperation<T> operation)
         {
             PostAction?.Invoke(operation);
-            operation.ecj = true;
+            operation.IsPreconfigured = true;
         }
     }
 
@@ -587,7 +587,7 @@ internal static partial class BulkOperationExtensions2
         internal void InvokeAndMarkDoneUntyped(BulkOperation operation)
         {
             PostAction?.Invoke(operation);
-            operation.ecj = true;
+            operation.IsPreconfigured = true;
         }
     }
 
@@ -618,8 +618,8 @@ internal static partial class BulkOperationExtensions2
         internal void ApplyFlags(BulkOperation<T> operation)
         {
             PostAction?.Invoke(operation);
-            operation.mug = IsMergeEnabled;
-            operation.muh = IsUpdateEnabled;
+            operation.IncludeGraphMerge = IsMergeEnabled;
+            operation.IncludeGraphUpdate = IsUpdateEnabled;
         }
     }
 }

@@ -10,8 +10,6 @@ using Z.EntityFramework.Extensions;
 
 internal static partial class BulkOperationExtensions2
 {
-    public static Func<IProperty, bool> PropertyFilter;
-
     internal static Action<T> CombineActions<T>(this Action<T> action, Action<T> action2) where T : class
     {
         return new ActionCombiner<T>() { BeforeAction = action, AfterAction = action2 }.InvokeBoth;

@@ -34,7 +34,7 @@ internal class BulkOperationHandler : BulkExecutor4
 
             foreach (var column in context.SubsetColumns)
             {
-                subsetTable.Columns.Add(BulkOperationBase.SubsetPrefix + column.UnescapedName);
+                subsetTable.Columns.Add(BulkOperationBase.SubsetPrefix + column.Name);
             }
 
             batch.Marker = subsetTable;
@@ -47,18 +47,18 @@ internal class BulkOperationHandler : BulkExecutor4
         var primaryKeys = string.Join(", ", context.PrimaryKeyColumns.Select(x => x.EscapedName));
         // Subset columns are aliased with SubsetPrefix so ApplySynchronizeDelete can tell them
         // apart from key columns by name.
-        primaryKeys = primaryKeys + (hasSubset ? ", " + string.Join(", ", context.SubsetColumns.Select(x => x.EscapedName + " AS " + BulkOperationBase.SubsetPrefix + x.UnescapedName)) : "");
+        primaryKeys = primaryKeys + (hasSubset ? ", " + string.Join(", ", context.SubsetColumns.Select(x => x.EscapedName + " AS " + BulkOperationBase.SubsetPrefix + x.Name)) : "");
 
         // An empty or null filter formula leaves the query without a WHERE clause, so it reads
         // keys for the whole table.
         var destinationFilterFormula = string.IsNullOrEmpty(batch.Operation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + batch.Operation.SynchronizeDeleteDestinationTableFilterFormula;
 
-        sql = sql.Replace("@(Model.PrimaryKeys)", primaryKeys).Replace("@(Model.DestinationTable)", context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", destinationFilterFormula);
+        sql = sql.Replace("@(Model.PrimaryKeys)", primaryKeys).Replace("@(Model.DestinationTable)", context.TableName).Replace("@(Model.DestinationTableFilterFormula)", destinationFilterFormula);
 
         var command = batch.Context.Connection.CreateCommand();
         command.CommandText = sql;
         command.Transaction = batch.ActiveTransaction;
-        command.CommandTimeout = context.CommandTimeout;
+        command.CommandTimeout = context.BatchTimeout;
 
         var dt = FillDataTable(command, batch.Operation, 0);
         batch.CachedValue = dt;
@@ -95,7 +95,7 @@ internal class BulkOperationHandler : BulkExecutor4
 
                 foreach (DataColumn dc in destinationTable.Columns)
                 {
-                    if (hasSubset && entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.UnescapedName).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
+                    if (hasSubset && entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.Name).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -152,7 +152,7 @@ internal class BulkOperationHandler : BulkExecutor4
                     // will never compare equal.
                     foreach (DataColumn dc in destinationTable.Columns)
                     {
-                        if (entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.UnescapedName).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
+                        if (entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.Name).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
                         {
                             values.Add(row[dc] != DBNull.Value ? row[dc].ToString() : "");
                         }
@@ -212,7 +212,7 @@ internal class BulkOperationHandler : BulkExecutor4
         {
             var bulkOperation = new BulkOperation();
             bulkOperation.Connection = batch.Context.Connection;
-            bulkOperation.DestinationTableName = entity.Context.DestinationTableName;
+            bulkOperation.DestinationTableName = entity.Context.TableName;
             bulkOperation.Transaction = batch.ActiveTransaction;
             bulkOperation.BatchSize = entity.BatchSize;
             bulkOperation.DataSource = rows;
@@ -221,7 +221,7 @@ internal class BulkOperationHandler : BulkExecutor4
             // the fetched data and are not real destination columns.
             foreach (DataColumn dc in destinationTable.Columns)
             {
-                if (hasSubset && entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.UnescapedName).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
+                if (hasSubset && entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.Name).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -236,7 +236,7 @@ internal class BulkOperationHandler : BulkExecutor4
             // Save deleted entities instead of deleting them
             var bulkOperation = new BulkOperation();
             bulkOperation.Connection = batch.Context.Connection;
-            bulkOperation.DestinationTableName = entity.Context.DestinationTableName;
+            bulkOperation.DestinationTableName = entity.Context.TableName;
             bulkOperation.Transaction = batch.ActiveTransaction;
             bulkOperation.BatchSize = entity.BatchSize;
             bulkOperation.DataSource = rows;
@@ -247,7 +247,7 @@ internal class BulkOperationHandler : BulkExecutor4
 
             foreach (DataColumn dc in destinationTable.Columns)
             {
-                if (hasSubset && entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.UnescapedName).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
+                if (hasSubset && entity.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.Name).Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -266,7 +266,7 @@ internal class BulkOperationHandler : BulkExecutor4
     public void PauseBetweenBatches(BulkBatch batch, BulkOperation entity)
     {
         // Blocks the calling thread for the configured delay between batches.
-        Thread.Sleep(entity.batchDelayInterval);
+        Thread.Sleep(entity.BatchDelayInterval);
     }
 
     /// <summary>
@@ -288,23 +288,23 @@ internal class BulkOperationHandler : BulkExecutor4
                 {
                     var ai = new AuditEntry()
                     {
-                        TableName = entity.Context.DestinationTableName,
-                        RawTableName = entity.GetDestinationUnescapedName(),
+                        TableName = entity.Context.TableName,
+                        RawTableName = entity.GetRawTableName(),
                         Date = DateTime.Now,
                         Action = AuditActionType.Insert,
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.Columns)
+                    foreach (var c in entity.Context.AllColumns)
                     {
                         // Result columns are named by the unescaped column name plus
                         // "_zzzinserted" or "_zzzdeleted". A missing column throws.
-                        object newValue = dr[c.UnescapedName + "_zzzinserted"];
-                        ai.Values.Add(new AuditEntryItem() { ColumnName = c.UnescapedName, NewValue = newValue });
+                        object newValue = dr[c.Name + "_zzzinserted"];
+                        ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, NewValue = newValue });
                     }
 
                     // Entries are added to AuditBag only when IsAuditDisabled is true.
-                    if (entity.IsAuditDisabled)
+                    if (entity.UseAudit)
                     {
                         entity.AuditBag.Add(ai);
                     }
@@ -326,21 +326,21 @@ internal class BulkOperationHandler : BulkExecutor4
                 {
                     var ai = new AuditEntry()
                     {
-                        TableName = entity.Context.DestinationTableName,
-                        RawTableName = entity.GetDestinationUnescapedName(),
+                        TableName = entity.Context.TableName,
+                        RawTableName = entity.GetRawTableName(),
                         Date = DateTime.Now,
                         Action = AuditActionType.Update,
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.Columns)
+                    foreach (var c in entity.Context.AllColumns)
                     {
-                        object oldValue = deleted[c.UnescapedName + "_zzzdeleted"];
-                        object newValue = inserted[c.UnescapedName + "_zzzinserted"];
-                        ai.Values.Add(new AuditEntryItem() { ColumnName = c.UnescapedName, OldValue = oldValue, NewValue = newValue });
+                        object oldValue = deleted[c.Name + "_zzzdeleted"];
+                        object newValue = inserted[c.Name + "_zzzinserted"];
+                        ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, OldValue = oldValue, NewValue = newValue });
                     }
 
-                    if (entity.IsAuditDisabled)
+                    if (entity.UseAudit)
                     {
                         entity.AuditBag.Add(ai);
                     }
@@ -373,8 +373,8 @@ internal class BulkOperationHandler : BulkExecutor4
 
                     var ai = new AuditEntry()
                     {
-                        TableName = entity.Context.DestinationTableName,
-                        RawTableName = entity.GetDestinationUnescapedName(),
+                        TableName = entity.Context.TableName,
+                        RawTableName = entity.GetRawTableName(),
                         Date = DateTime.Now,
                         Action = at,
                         Values = new List<AuditEntryItem>()
@@ -382,23 +382,23 @@ internal class BulkOperationHandler : BulkExecutor4
 
                     if (at == AuditActionType.Insert)
                     {
-                        foreach (var c in entity.Context.Columns)
+                        foreach (var c in entity.Context.AllColumns)
                         {
-                            object newValue = inserted[c.UnescapedName + "_zzzinserted"];
-                            ai.Values.Add(new AuditEntryItem() { ColumnName = c.UnescapedName, NewValue = newValue });
+                            object newValue = inserted[c.Name + "_zzzinserted"];
+                            ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, NewValue = newValue });
                         }
                     }
                     else
                     {
-                        foreach (var c in entity.Context.Columns)
+                        foreach (var c in entity.Context.AllColumns)
                         {
-                            object oldValue = deleted[c.UnescapedName + "_zzzdeleted"];
-                            object newValue = inserted[c.UnescapedName + "_zzzinserted"];
-                            ai.Values.Add(new AuditEntryItem() { ColumnName = c.UnescapedName, OldValue = oldValue, NewValue = newValue });
+                            object oldValue = deleted[c.Name + "_zzzdeleted"];
+                            object newValue = inserted[c.Name + "_zzzinserted"];
+                            ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, OldValue = oldValue, NewValue = newValue });
                         }
                     }
 
-                    if (entity.IsAuditDisabled)
+                    if (entity.UseAudit)
                     {
                         entity.AuditBag.Add(ai);
                     }
@@ -417,20 +417,20 @@ internal class BulkOperationHandler : BulkExecutor4
                 {
                     var ai = new AuditEntry()
                     {
-                        TableName = entity.Context.DestinationTableName,
-                        RawTableName = entity.GetDestinationUnescapedName(),
+                        TableName = entity.Context.TableName,
+                        RawTableName = entity.GetRawTableName(),
                         Date = DateTime.Now,
                         Action = AuditActionType.Delete,
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.Columns)
+                    foreach (var c in entity.Context.AllColumns)
                     {
-                        object oldValue = dr[c.UnescapedName + "_zzzdeleted"];
-                        ai.Values.Add(new AuditEntryItem() { ColumnName = c.UnescapedName, OldValue = oldValue });
+                        object oldValue = dr[c.Name + "_zzzdeleted"];
+                        ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, OldValue = oldValue });
                     }
 
-                    if (entity.IsAuditDisabled)
+                    if (entity.UseAudit)
                     {
                         entity.AuditBag.Add(ai);
                     }
@@ -565,8 +565,8 @@ internal class BulkOperationHandler : BulkExecutor4
 
             foreach (var c in table.Context.OutputColumns)
             {
-                var value = row[c.UnescapedName + "_zzzinserted"];
-                batch.Mappings.SetValue(index, c.Property, value);
+                var value = row[c.Name + "_zzzinserted"];
+                batch.Mappings.SetValue(index, c.Binding, value);
             }
         }
     }

@@ -41,7 +41,7 @@ internal class BulkOperationProvider : BulkExecutor4
         // Each primary key column adds its own Where call on top of the previous one. A composite
         // key of two columns becomes Where(x => x.A == a).Where(x => x.B == b), which is an AND of
         // all key parts. With no primary keys the query is the bare table and returns every row.
-        foreach (ColumnMapping2 column in operation.Context.PrimaryKeys) {
+        foreach (ColumnMapping2 column in operation.Context.PrimaryKeyColumns) {
             object value = action.Destination.GetValue(column.Binding);
             System.Linq.Expressions.ParameterExpression parameter = System.Linq.Expressions.Expression.Parameter(genericType, "x");
             System.Linq.Expressions.MemberExpression member = System.Linq.Expressions.Expression.PropertyOrField(parameter, column.Name);
@@ -68,7 +68,7 @@ internal class BulkOperationProvider : BulkExecutor4
     public void WaitForDelay(BulkBatch batch, GarbeNia.BulkOperation operation)
     {
         // Blocks the calling thread for the configured interval between batches.
-        System.Threading.Thread.Sleep(operation.batchDelayInterval);
+        System.Threading.Thread.Sleep(operation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ internal class BulkOperationProvider : BulkExecutor4
             GarbeNia.AuditEntry entry = null;
             if (row["$action"].ToString() == "INSERT") {
                 entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
-                foreach (ColumnMapping2 column in operation.Context.InsertAuditColumns) {
+                foreach (ColumnMapping2 column in operation.Context.AuditColumns) {
                     // Insert audits use InsertAuditColumns, while update and delete audits use
                     // AuditColumns.
                     object newValue = row[column.Name + "_zzzinserted"];
@@ -115,7 +115,7 @@ internal class BulkOperationProvider : BulkExecutor4
     protected internal void DeleteEntities(BulkBatch batch, System.Data.Common.DbCommand command) {
         var operation = batch.Operation;
         dynamic connection = operation.Connection;
-        dynamic entityTable = batch.Operation.Context.Table.EntityTable;
+        dynamic entityTable = batch.Operation.Context.InformationSchemaTable.EntityTable;
 
         object table = connection.GetTable(entityTable);
 
@@ -140,7 +140,7 @@ internal class BulkOperationProvider : BulkExecutor4
         // values, so the loop bounds decide how many source rows this batch consumes. Reads
         // through Destination then refer to the current row only.
         for (int row = batch.RowCount; row <= batch.BatchNumber; row++) {
-            batch.Destination.NextRow();
+            batch.Destination.MoveNext();
             System.Collections.Generic.List<object> entities = GetAllByPrimaryKeys(batch, table, entityType, transaction);
 
             // A source row whose key matches nothing deletes nothing and records no count.
@@ -154,7 +154,7 @@ internal class BulkOperationProvider : BulkExecutor4
                         // One audit entry and one count per deleted entity. A key that matches
                         // several rows counts several times.
                         GarbeNia.AuditEntry entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Delete, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
-                        if (operation.IsAuditDisabled)
+                        if (operation.UseAudit)
                         {
                             operation.AuditBag.Add(entry);
                         }
@@ -172,11 +172,11 @@ internal class BulkOperationProvider : BulkExecutor4
     protected internal void InsertEntities(BulkBatch batch, System.Data.Common.DbCommand command) {
         var operation = batch.Operation;
         dynamic connection = operation.Connection;
-        dynamic entityTable = batch.Operation.Context.Table.EntityTable;
+        dynamic entityTable = batch.Operation.Context.InformationSchemaTable.EntityTable;
         object table = connection.GetTable(entityTable);
         System.Reflection.MethodInfo insertMethod = System.Linq.Enumerable.Single<System.Reflection.MethodInfo>(table.GetType().GetMethods(), x => x.Name == "Insert" && x.GetParameters().Length == 2);
         System.Func<object[], object> initializer = (System.Func<object[], object>)entityTable.EntityInitializer;
-        var schemaTable = batch.Operation.Context.Table;
+        var schemaTable = batch.Operation.Context.InformationSchemaTable;
         object transaction = null;
         if (command.Transaction != null) {
             // Here transaction stays null when the command's transaction has no
@@ -187,7 +187,7 @@ internal class BulkOperationProvider : BulkExecutor4
             }
         }
         for (int row = batch.RowCount; row <= batch.BatchNumber; row++) {
-            batch.Destination.NextRow();
+            batch.Destination.MoveNext();
             // One slot per schema column, in schema order. The entity initializer expects its
             // arguments positioned exactly like Context.Table.Columns.
             object[] values = new object[schemaTable.Columns.Count];
@@ -195,7 +195,7 @@ internal class BulkOperationProvider : BulkExecutor4
                 GarbeNia.Internal.InformationSchema.Column column = schemaTable.Columns[index];
                 // SingleOrDefault throws if two mappings share a column name. That makes unique
                 // names per table a precondition of inserts.
-                ColumnMapping2 mapping = System.Linq.Enumerable.SingleOrDefault<ColumnMapping2>(operation.Context.ColumnMappings, x => x.Name == column.Name);
+                ColumnMapping2 mapping = System.Linq.Enumerable.SingleOrDefault<ColumnMapping2>(operation.Context.AllColumns, x => x.Name == column.Name);
                 if (mapping != null) {
                     object value = batch.Destination.GetValue(mapping.Binding);
                     value = ConvertValue(batch, value, column.ClrType);
@@ -255,7 +255,7 @@ internal class BulkOperationProvider : BulkExecutor4
                 // The audit entry is filled from the entity after Insert, so NewValue holds stored
                 // and generated values.
                 var entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
-                if (operation.IsAuditDisabled) {
+                if (operation.UseAudit) {
                     operation.AuditBag.Add(entry);
                 }
                 foreach (ColumnMapping2 column in operation.Context.AuditColumns) {
@@ -278,11 +278,11 @@ internal class BulkOperationProvider : BulkExecutor4
     protected internal void UpdateEntities(BulkBatch batch, System.Data.Common.DbCommand command) {
         var operation = batch.Operation;
         dynamic connection = operation.Connection;
-        dynamic entityTable = batch.Operation.Context.Table.EntityTable;
+        dynamic entityTable = batch.Operation.Context.InformationSchemaTable.EntityTable;
         object table = connection.GetTable(entityTable);
         System.Type entityType = table.GetType().GetGenericArguments()[0];
         System.Func<object[], object> initializer = (System.Func<object[], object>)entityTable.EntityInitializer;
-        var schemaTable = batch.Operation.Context.Table;
+        var schemaTable = batch.Operation.Context.InformationSchemaTable;
         System.Reflection.MethodInfo updateMethod = System.Linq.Enumerable.Single<System.Reflection.MethodInfo>(table.GetType().GetMethods(), x => x.Name == "Update" && x.GetParameters().Length == 2 && x.GetParameters()[0].ParameterType == entityType);
         System.Reflection.MethodInfo insertMethod = System.Linq.Enumerable.Single<System.Reflection.MethodInfo>(table.GetType().GetMethods(), x => x.Name == "Insert" && x.GetParameters().Length == 2);
         object transaction = null;
@@ -293,7 +293,7 @@ internal class BulkOperationProvider : BulkExecutor4
             }
         }
         for (int row = batch.RowCount; row <= batch.BatchNumber; row++) {
-            batch.Destination.NextRow();
+            batch.Destination.MoveNext();
             // Matching existing rows by primary key decides the path. Found rows are updated in
             // place, and when none are found the row is inserted with the same logic
             // InsertEntities uses.
@@ -306,7 +306,7 @@ internal class BulkOperationProvider : BulkExecutor4
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Updated, 1);
                         entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
-                        if (operation.IsAuditDisabled) {
+                        if (operation.UseAudit) {
                             operation.AuditBag.Add(entry);
                         }
                         foreach (ColumnMapping2 column in operation.Context.AuditColumns) {
@@ -354,7 +354,7 @@ internal class BulkOperationProvider : BulkExecutor4
                 object[] values = new object[schemaTable.Columns.Count];
                 for (int index = 0; index < schemaTable.Columns.Count; index++) {
                     GarbeNia.Internal.InformationSchema.Column column = schemaTable.Columns[index];
-                    ColumnMapping2 mapping = System.Linq.Enumerable.SingleOrDefault<ColumnMapping2>(operation.Context.ColumnMappings, x => x.Name == column.Name);
+                    ColumnMapping2 mapping = System.Linq.Enumerable.SingleOrDefault<ColumnMapping2>(operation.Context.AllColumns, x => x.Name == column.Name);
                     if (mapping != null) {
                         object value = batch.Destination.GetValue(mapping.Binding);
                         value = ConvertValue(batch, value, column.ClrType);
@@ -406,7 +406,7 @@ internal class BulkOperationProvider : BulkExecutor4
                     operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                     operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Inserted, 1);
                     GarbeNia.AuditEntry entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
-                    if (operation.IsAuditDisabled) {
+                    if (operation.UseAudit) {
                         operation.AuditBag.Add(entry);
                     }
                     foreach (ColumnMapping2 column in operation.Context.AuditColumns) {
@@ -432,7 +432,7 @@ internal class BulkOperationProvider : BulkExecutor4
     protected internal void UpdateEntitiesWithValues(BulkBatch batch, System.Data.Common.DbCommand command) {
         var operation = batch.Operation;
         dynamic connection = operation.Connection;
-        dynamic entityTable = batch.Operation.Context.Table.EntityTable;
+        dynamic entityTable = batch.Operation.Context.InformationSchemaTable.EntityTable;
         object table = connection.GetTable(entityTable);
         System.Type entityType = table.GetType().GetGenericArguments()[0];
         System.Reflection.MethodInfo updateMethod = System.Linq.Enumerable.Single<System.Reflection.MethodInfo>(table.GetType().GetMethods(), x => x.Name == "Update" && x.GetParameters().Length == 2 && x.GetParameters()[0].ParameterType == entityType);
@@ -444,7 +444,7 @@ internal class BulkOperationProvider : BulkExecutor4
             }
         }
         for (int row = batch.RowCount; row <= batch.BatchNumber; row++) {
-            batch.Destination.NextRow();
+            batch.Destination.MoveNext();
             System.Collections.Generic.List<object> entities = GetAllByPrimaryKeys(batch, table, entityType, transaction);
             if (entities.Count > 0) {
                 foreach (object entity in entities) {
@@ -454,7 +454,7 @@ internal class BulkOperationProvider : BulkExecutor4
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Updated, 1);
                         entry = new GarbeNia.AuditEntry() { TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>() };
-                        if (operation.IsAuditDisabled) {
+                        if (operation.UseAudit) {
                             operation.AuditBag.Add(entry);
                         }
                         foreach (ColumnMapping2 column in operation.Context.AuditColumns) {
@@ -498,9 +498,9 @@ internal class BulkOperationProvider : BulkExecutor4
     /// keys, the first index matches.
     /// </summary>
     protected internal IndexInfo GetPrimaryKeyIndex(BulkBatch batch) {
-        foreach (IndexInfo index in batch.Operation.Context.Table.Indexes) {
+        foreach (IndexInfo index in batch.Operation.Context.InformationSchemaTable.Indexes) {
             bool containsKeys = true;
-            foreach (ColumnMapping2 key in batch.Operation.Context.PrimaryKeys) {
+            foreach (ColumnMapping2 key in batch.Operation.Context.PrimaryKeyColumns) {
                 containsKeys = index.ColumnNames.Contains(key.Name);
                 if (!containsKeys) {
                     break;

@@ -503,7 +503,7 @@ end;
 
     public string ResolveStagingPlaceholders(BulkBatch batch, DbCommand command, string sql, bool addParameters = true)
     {
-        sql = batch.Options == ColumnKind.Parameter
+        sql = batch.Options == ColumnKind.Direct
             ? BuildStagingValuesUnion(batch, command, sql, addParameters)
             : BuildIndexRangeStaging(batch, command, sql, addParameters);
         return sql;
@@ -698,7 +698,7 @@ end;
 
     public void DispatchByMode(BulkBatch batch, DbCommand command)
     {
-        if (batch.Options == ColumnKind.Parameter)
+        if (batch.Options == ColumnKind.Direct)
         {
             BindEntityParameters(batch, command);
             return;

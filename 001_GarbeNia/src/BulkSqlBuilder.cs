@@ -52,7 +52,7 @@ internal class BulkSqlBuilder {
         BulkOperation bulkOperation = batch.Operation;
 
         string t = AuditSelect
-            .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", bulkOperation.Context.TableName)
             .Replace("@(Model.AuditPK)", BuildKeyAssignments(batch));
 
         command.CommandText = t;
@@ -61,11 +61,11 @@ internal class BulkSqlBuilder {
     public string AddReturningParameters(BulkBatch batch, DbCommand command, string query) {
         // With no returning columns, "RETURNING 1" keeps the statement valid and no output
         // parameters are added.
-        if (batch.Operation.Context.ReturningColumns.Count == 0) {
+        if (batch.Operation.Context.OutputColumns.Count == 0) {
             return query.Replace("@(Model.Returning)", "1");
         }
 
-        var item = batch.Operation.Context.ReturningColumns;
+        var item = batch.Operation.Context.OutputColumns;
         var names = new List<string>();
 
         for (int j = 0; j < item.Count; j++) {
@@ -73,15 +73,15 @@ internal class BulkSqlBuilder {
 
             // Output parameter names are "@out_" followed by the column name. Readers of the
             // returned keys must use the same names.
-            string parameterName = "@out_" + columnInfo.PropertyColumnName;
+            string parameterName = "@out_" + columnInfo.EscapedName;
 
             DbParameter dbParameter = command.CreateParameter();
             dbParameter.ParameterName = parameterName;
-            ParameterBinding.SetDbType(dbParameter, columnInfo.ParameterInformation.DbType);
+            ParameterBinding.SetDbType(dbParameter, columnInfo.Column.DbType);
             dbParameter.Direction = ParameterDirection.Output;
             command.Parameters.Add(dbParameter);
 
-            names.Add(columnInfo.PropertyColumnName);
+            names.Add(columnInfo.EscapedName);
         }
 
         return query.Replace("@(Model.Returning)", string.Join(", ", names));
@@ -90,7 +90,7 @@ internal class BulkSqlBuilder {
     public string BuildKeyAssignments(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        var uis = bulkOperation.Context.PrimaryKeys;
+        var uis = bulkOperation.Context.PrimaryKeyColumns;
         List<string> parts = new();
 
         for (int j = 0; j < uis.Count; j++) {
@@ -98,13 +98,13 @@ internal class BulkSqlBuilder {
             // The column index comes from OperationColumns, not from the key list. That matches
             // the numbering of staging parameters built over OperationColumns for Update and
             // Merge.
-            var indexOf = bulkOperation.Context.OperationColumns.IndexOf(columnInfo);
+            var indexOf = bulkOperation.Context.AllColumns.IndexOf(columnInfo);
 
             // DRALAVEL_Index is skipped here, just as it is skipped when staging parameters are
             // created.
-            if (columnInfo.PropertyName != "DRALAVEL_Index") {
-                string columnName = $"@{bulkOperation.ParameterPrefix}0_{indexOf}{bulkOperation.CommandParameterSuffix}";
-                parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnName}");
+            if (columnInfo.Name != "DRALAVEL_Index") {
+                string columnName = $"@{bulkOperation.CommandParameterPrefix}0_{indexOf}{bulkOperation.CommandParameterSuffix}";
+                parts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnName}");
             }
         }
 
@@ -116,7 +116,7 @@ internal class BulkSqlBuilder {
     public string BuildMergeMatchingList(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        var columns = String.Join(", ", bulkOperation.Context.PrimaryKeys.Select(i => i.PropertyColumnName));
+        var columns = String.Join(", ", bulkOperation.Context.PrimaryKeyColumns.Select(i => i.EscapedName));
 
         return columns;
     }
@@ -124,14 +124,14 @@ internal class BulkSqlBuilder {
     public string BuildMergeValues(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        var values = bulkOperation.Context.OperationColumns.Where(x => x.PropertyName != "DRALAVEL_Index").ToList();
+        var values = bulkOperation.Context.AllColumns.Where(x => x.Name != "DRALAVEL_Index").ToList();
         List<string> parts = new();
 
         int i = 0;
         for (int j = 0; j < values.Count; j++) {
             // i stays 0, so every column gets row index 0, or -RowCount when UseAbsoluteIndex is
             // false. The values map to the first row's staging parameters only.
-            string columnName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+            string columnName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
             parts.Add(columnName);
         }
 
@@ -152,12 +152,12 @@ internal class BulkSqlBuilder {
         // columns. OR conditions are grouped in parentheses so they do not bind with the AND
         // terms.
         if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
-            if (bulkOperation.Context.MergeConditionColumns.Count > 0) {
-                condition = condition + " AND " + string.Join(" AND ", bulkOperation.Context.MergeConditionColumns.Select(x => ColumnNameFormatter.FormatEqualityCondition(x)));
+            if (bulkOperation.Context.MergeMatchedAndColumns.Count > 0) {
+                condition = condition + " AND " + string.Join(" AND ", bulkOperation.Context.MergeMatchedAndColumns.Select(x => ColumnNameFormatter.FormatEqualityCondition(x)));
             }
 
-            if (bulkOperation.Context.MergeOrConditionColumns.Count > 0) {
-                condition = condition + " AND (" + string.Join(" OR ", bulkOperation.Context.MergeOrConditionColumns.Select(x => ColumnNameFormatter.FormatOrCondition(x))) + ")";
+            if (bulkOperation.Context.MergeMatchedOrColumns.Count > 0) {
+                condition = condition + " AND (" + string.Join(" OR ", bulkOperation.Context.MergeMatchedOrColumns.Select(x => ColumnNameFormatter.FormatOrCondition(x))) + ")";
             }
         }
 
@@ -168,7 +168,7 @@ internal class BulkSqlBuilder {
         BulkOperation bulkOperation = batch.Operation;
 
         if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
-            var uis = bulkOperation.Context.PrimaryKeys;
+            var uis = bulkOperation.Context.PrimaryKeyColumns;
             List<string> rows = new();
 
             // Builds one parenthesised AND group per row and joins the groups with OR, so deleting
@@ -179,12 +179,12 @@ internal class BulkSqlBuilder {
                 for (int j = 0; j < uis.Count; j++) {
                     ColumnMapping2 columnInfo = uis[j];
 
-                    if (columnInfo.PropertyName != "DRALAVEL_Index") {
+                    if (columnInfo.Name != "DRALAVEL_Index") {
                         // These names use the same row and column indices as
                         // BuildStagingUnionQuery over PrimaryKeys. That lets the WHERE reuse the
                         // parameters that BindStagingSource creates.
-                        string columnName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
-                        parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnName}");
+                        string columnName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                        parts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnName}");
                     }
                 }
 
@@ -196,7 +196,7 @@ internal class BulkSqlBuilder {
 
         // For actions other than Delete this builds a single-row condition whose names start with
         // @PK_.
-        var keys = bulkOperation.Context.PrimaryKeys;
+        var keys = bulkOperation.Context.PrimaryKeyColumns;
         List<string> keyParts = new();
 
         for (int j = 0; j < keys.Count; j++) {
@@ -205,9 +205,9 @@ internal class BulkSqlBuilder {
             int i = 0;
             ColumnMapping2 columnInfo = keys[j];
 
-            if (columnInfo.PropertyName != "DRALAVEL_Index") {
-                string columnName = $"@PK_{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
-                keyParts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnName}");
+            if (columnInfo.Name != "DRALAVEL_Index") {
+                string columnName = $"@PK_{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                keyParts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnName}");
             }
         }
 
@@ -228,7 +228,7 @@ internal class BulkSqlBuilder {
         for (int j = 0; j < infos.Count; j++) {
             // i is fixed at 0, so the VALUES list refers only to the first row's parameters in the
             // batch.
-            string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+            string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
             values.Add(parameterName);
         }
 
@@ -238,7 +238,7 @@ internal class BulkSqlBuilder {
     public string BuildMergeColumnNames(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        var columns = String.Join(", ", bulkOperation.Context.OperationColumns.Where(i => i.PropertyName != "DRALAVEL_Index").Select(i => i.PropertyColumnName));
+        var columns = String.Join(", ", bulkOperation.Context.AllColumns.Where(i => i.Name != "DRALAVEL_Index").Select(i => i.EscapedName));
 
         return columns;
     }
@@ -247,7 +247,7 @@ internal class BulkSqlBuilder {
         var sb = batch.Operation;
 
         string t = DeleteByKey
-            .Replace("@(Model.DestinationTableName)", sb.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", sb.Context.TableName)
             .Replace("@(Model.PrimaryKeyWhere)", BuildPrimaryKeyWhere(batch));
 
         t = this.BindStagingSource(batch, command, t);
@@ -264,7 +264,7 @@ internal class BulkSqlBuilder {
         // RETURNING with output parameters.
         if ((sb.UseAudit || sb.Context.AuditColumns.Count > 0)) {
             t = InsertFromStaging
-                .Replace("@(Model.DestinationTableName)", sb.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", sb.Context.TableName)
                 .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch));
 
             t = this.BindStagingSource(batch, command, t);
@@ -272,7 +272,7 @@ internal class BulkSqlBuilder {
         }
         else {
             t = InsertReturning
-                .Replace("@(Model.DestinationTableName)", sb.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", sb.Context.TableName)
                 .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
                 .Replace("@(Model.InsertValues)", BuildInsertValues(batch))
                 .Replace("@(Model.Returning)", BuildReturningList(batch));
@@ -295,10 +295,10 @@ internal class BulkSqlBuilder {
         // With audit on, MERGE runs over the staging union. It falls back to insert-only when
         // there are no columns to update, because an empty SET is invalid.
         if ((bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0)) {
-            t = (bulkOperation.Context.UpdateSetColumns.Count > 0
+            t = (bulkOperation.Context.UpdateColumns.Count > 0
                 ? MergeUpsert
                 : MergeInsertOnly)
-                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.TableName)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", BuildStagingJoinCondition(batch))
                 .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetList(batch))
                 .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
@@ -312,7 +312,7 @@ internal class BulkSqlBuilder {
             // Without audit, Firebird's UPDATE OR INSERT … MATCHING is used. The keys in MATCHING
             // decide whether a row is updated or inserted.
             t = UpdateOrInsertFirebird
-                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.TableName)
                 .Replace("@(Model.MergeColumnNames)", BuildMergeColumnNames(batch))
                 .Replace("@(Model.MergeValues)", BuildMergeValues(batch))
                 .Replace("@(Model.MergeMatching)", BuildMergeMatchingList(batch));
@@ -349,15 +349,15 @@ internal class BulkSqlBuilder {
         }
 
         if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
-            return BuildStagingUnionQuery(batch, command, bulkOperation.Context.PrimaryKeys, query);
+            return BuildStagingUnionQuery(batch, command, bulkOperation.Context.PrimaryKeyColumns, query);
         }
 
         if (bulkOperation.ActionType == BulkOperationActionType.Update) {
-            return BuildStagingUnionQuery(batch, command, bulkOperation.Context.OperationColumns, query);
+            return BuildStagingUnionQuery(batch, command, bulkOperation.Context.AllColumns, query);
         }
 
         if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
-            var infos = bulkOperation.Context.OperationColumns;
+            var infos = bulkOperation.Context.AllColumns;
             return BuildStagingUnionQuery(batch, command, infos, query);
         }
 
@@ -381,16 +381,16 @@ internal class BulkSqlBuilder {
             for (int j = 0; j < infos.Count; j++) {
 
                 var item = infos[j];
-                if (item.PropertyName != "DRALAVEL_Index") {
+                if (item.Name != "DRALAVEL_Index") {
 
                     // Parameter names are "@" + prefix + row + "_" + column index + suffix. With
                     // UseAbsoluteIndex false the row part is i - RowCount, so the first row of
                     // every batch is 0; with it true, row 10 stays 10.
-                    string parameterName = $"@{sb.ParameterPrefix}{(sb.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{sb.CommandParameterSuffix}";
+                    string parameterName = $"@{sb.CommandParameterPrefix}{(sb.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{sb.CommandParameterSuffix}";
                     // The DbType value is cast straight to the private FirebirdDbType enum by its
                     // number. A DbType value that matches no member gets no CAST and is emitted as
                     // a bare parameter.
-                    var dbType = (FirebirdDbType)(int)item.ParameterInformation.DbType;
+                    var dbType = (FirebirdDbType)(int)item.Column.DbType;
                     string columnValue = $"{parameterName}";
 
                     if (dbType == FirebirdDbType.BigInt) {
@@ -399,24 +399,24 @@ internal class BulkSqlBuilder {
                     else if (dbType == FirebirdDbType.Binary) {
                         // A size of int.MaxValue marks an unbounded binary column, which gets
                         // BLOB. Any other size is cast to CHAR of that length.
-                        if (item.ParameterInformation.Size == int.MaxValue) {
+                        if (item.Column.Size == int.MaxValue) {
                             columnValue = $"CAST({columnValue} AS BLOB)";
                         }
                         else {
-                            columnValue = $"CAST({columnValue} AS CHAR({item.ParameterInformation.Size}))";
+                            columnValue = $"CAST({columnValue} AS CHAR({item.Column.Size}))";
                         }
                     }
                     else if (dbType == FirebirdDbType.Boolean) {
                         columnValue = $"CAST({columnValue} AS BOOLEAN)";
                     }
                     else if (dbType == FirebirdDbType.Char) {
-                        columnValue = $"CAST({columnValue} AS CHAR({item.ParameterInformation.Size}))";
+                        columnValue = $"CAST({columnValue} AS CHAR({item.Column.Size}))";
                     }
                     else if (dbType == FirebirdDbType.Date) {
                         columnValue = $"CAST({columnValue} AS DATE)";
                     }
                     else if (dbType == FirebirdDbType.Decimal) {
-                        columnValue = $"CAST({columnValue} AS DECIMAL({item.ParameterInformation.Precision}, {item.ParameterInformation.Scale}))";
+                        columnValue = $"CAST({columnValue} AS DECIMAL({item.Column.Precision}, {item.Column.Scale}))";
                     }
                     else if (dbType == FirebirdDbType.Double) {
                         columnValue = $"CAST({columnValue} AS DOUBLE PRECISION)";
@@ -431,7 +431,7 @@ internal class BulkSqlBuilder {
                         columnValue = $"CAST({columnValue} AS INT)";
                     }
                     else if (dbType == FirebirdDbType.Numeric) {
-                        columnValue = $"CAST({columnValue} AS NUMERIC({item.ParameterInformation.Precision}, {item.ParameterInformation.Scale}))";
+                        columnValue = $"CAST({columnValue} AS NUMERIC({item.Column.Precision}, {item.Column.Scale}))";
                     }
                     else if (dbType == FirebirdDbType.SmallInt) {
                         columnValue = $"CAST({columnValue} AS SMALLINT)";
@@ -446,12 +446,12 @@ internal class BulkSqlBuilder {
                         columnValue = $"CAST({columnValue} AS TIMESTAMP)";
                     }
                     else if (dbType == FirebirdDbType.VarChar) {
-                        columnValue = $"CAST({columnValue} AS VARCHAR({item.ParameterInformation.Size}))";
+                        columnValue = $"CAST({columnValue} AS VARCHAR({item.Column.Size}))";
                     }
 
                     // Each value is aliased to its StagingColumnName so the joins and SET lists
                     // can refer to StagingTable.<name>.
-                    singleSelectLines.Add($"{columnValue} AS {item.StagingColumnName}");
+                    singleSelectLines.Add($"{columnValue} AS {item.StagingName}");
 
                     // A parameter is created for every row and column here, with no value yet. The
                     // Bind*Parameters methods fill the values later, so this method has to run
@@ -459,8 +459,8 @@ internal class BulkSqlBuilder {
                     DbParameter dbParameter = command.CreateParameter();
                     dbParameter.ParameterName = parameterName;
 
-                    ParameterBinding.SetDbType(dbParameter, item.ParameterInformation.DbType);
-                    dbParameter.Size = item.ParameterInformation.Size;
+                    ParameterBinding.SetDbType(dbParameter, item.Column.DbType);
+                    dbParameter.Size = item.Column.Size;
 
                     command.Parameters.Add(dbParameter);
                 }
@@ -495,7 +495,7 @@ internal class BulkSqlBuilder {
         // concurrency condition ride on the match.
         if ((bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0)) {
             t = MergeUpdateOnly
-                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.TableName)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", BuildStagingJoinCondition(batch))
                 .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetList(batch))
                 .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch));
@@ -506,7 +506,7 @@ internal class BulkSqlBuilder {
         }
         else {
             t = UpdateReturning
-                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName)
+                .Replace("@(Model.DestinationTableName)", bulkOperation.Context.TableName)
                 .Replace("@(Model.PrimaryKeyStagingJoin)", BuildStagingJoinCondition(batch))
                 .Replace("@(Model.UpdateSetStagingNames)", BuildUpdateSetList(batch));
 
@@ -547,13 +547,13 @@ internal class BulkSqlBuilder {
             }
 
             for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
-                batch.Destination.Read();
+                batch.Destination.MoveNext();
                 for (int j = 0; j < item.Count; j++) {
                     ColumnMapping2 columnInfo = item[j];
 
-                    string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                    string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
 
-                    var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                    var value = batch.Destination.GetValue(columnInfo.Binding);
                     // A null value becomes DBNull.Value, because ADO.NET does not send a null
                     // parameter Value as SQL NULL.
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -562,31 +562,31 @@ internal class BulkSqlBuilder {
         }
         else if (bulkOperation.ActionType == BulkOperationActionType.Delete) {
             for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
-                batch.Destination.Read();
-                var item = bulkOperation.Context.PrimaryKeys;
+                batch.Destination.MoveNext();
+                var item = bulkOperation.Context.PrimaryKeyColumns;
                 for (int j = 0; j < item.Count; j++) {
                     ColumnMapping2 columnInfo = item[j];
 
-                    string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                    string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
 
-                    var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                    var value = batch.Destination.GetValue(columnInfo.Binding);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
                 }
             }
         }
         else if (bulkOperation.ActionType == BulkOperationActionType.Update) {
-            var item = bulkOperation.Context.OperationColumns;
+            var item = bulkOperation.Context.AllColumns;
             for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
-                batch.Destination.Read();
+                batch.Destination.MoveNext();
                 for (int j = 0; j < item.Count; j++) {
                     ColumnMapping2 columnInfo = item[j];
 
                     // Update skips DRALAVEL_Index but keeps j from the full list, matching the
                     // gaps in the staging numbering.
-                    if (columnInfo.PropertyName != "DRALAVEL_Index") {
-                        string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                    if (columnInfo.Name != "DRALAVEL_Index") {
+                        string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
 
-                        var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                        var value = batch.Destination.GetValue(columnInfo.Binding);
                         command.Parameters[parameterName].Value = value ?? DBNull.Value;
                     }
                 }
@@ -595,15 +595,15 @@ internal class BulkSqlBuilder {
         else if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
             // Merge filters DRALAVEL_Index out first, so j here counts the filtered list. That
             // differs from the unfiltered staging numbering used by BuildStagingUnionQuery.
-            var item = bulkOperation.Context.OperationColumns.Where(x => x.PropertyName != "DRALAVEL_Index").ToList();
+            var item = bulkOperation.Context.AllColumns.Where(x => x.Name != "DRALAVEL_Index").ToList();
             for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
-                batch.Destination.Read();
+                batch.Destination.MoveNext();
                 for (int j = 0; j < item.Count; j++) {
                     ColumnMapping2 columnInfo = item[j];
 
-                    string parameterName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                    string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
 
-                    var value = batch.Destination.GetValue(columnInfo.PropertyNameInDataReader);
+                    var value = batch.Destination.GetValue(columnInfo.Binding);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
                 }
             }
@@ -615,8 +615,8 @@ internal class BulkSqlBuilder {
 
         // With UseAbsoluteIndex true, the batch's RowCount goes between the prefix and
         // IndexStart/IndexEnd. For example, RowCount 10 gives "@<prefix>10_IndexStart<suffix>".
-        string parameterStart = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? batch.RowCount + "_" : "")}IndexStart{bulkOperation.CommandParameterSuffix}";
-        string parameterEnd = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? batch.RowCount + "_" : "")}IndexEnd{bulkOperation.CommandParameterSuffix}";
+        string parameterStart = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexStart{bulkOperation.CommandParameterSuffix}";
+        string parameterEnd = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexEnd{bulkOperation.CommandParameterSuffix}";
 
         // The range is set from 0 to int.MaxValue, so it covers every index. These parameters must
         // already exist on the command, or the indexer lookup fails.
@@ -636,7 +636,7 @@ internal class BulkSqlBuilder {
             infos = bulkOperation.Context.InsertColumnsWithIdentity;
         }
 
-        return string.Join(", ", infos.Select(i => i.PropertyColumnName));
+        return string.Join(", ", infos.Select(i => i.EscapedName));
     }
 
     public string BuildInsertStagingNames(BulkBatch batch) {
@@ -651,11 +651,11 @@ internal class BulkSqlBuilder {
         // StagingTable's column is used.
         return string.Join(", ", infos.Select(s => s.Mapping != null && !string.IsNullOrEmpty(s.Mapping.FormulaInsert)
             ? s.Mapping.FormulaInsert
-            : s.StagingColumnName));
+            : s.StagingName));
     }
 
     public string BuildReturningColumns(BulkBatch batch) {
-        var returning = string.Join(", ", batch.Operation.Context.OutputColumns.Select(s => $"DestinationTable.{s.PropertyColumnName} AS {s.StagingColumnName}"));
+        var returning = string.Join(", ", batch.Operation.Context.OutputColumns.Select(s => $"DestinationTable.{s.EscapedName} AS {s.StagingName}"));
         if (string.IsNullOrEmpty(returning)) {
             returning = "1";
         }
@@ -666,17 +666,17 @@ internal class BulkSqlBuilder {
     public string BuildReturningList(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        if (bulkOperation.Context.ReturningColumns.Count == 0) {
+        if (bulkOperation.Context.OutputColumns.Count == 0) {
             return "1";
         }
 
         // For Insert the RETURNING list uses bare column names, because that statement has no
         // DestinationTable alias.
         if (bulkOperation.ActionType == BulkOperationActionType.Insert) {
-            return string.Join(", ", bulkOperation.Context.ReturningColumns.Select(s => s.PropertyColumnName));
+            return string.Join(", ", bulkOperation.Context.OutputColumns.Select(s => s.EscapedName));
         }
 
-        return string.Join(", ", bulkOperation.Context.ReturningColumns.Select(s => $"DestinationTable.{s.PropertyColumnName} AS {s.StagingColumnName}"));
+        return string.Join(", ", bulkOperation.Context.OutputColumns.Select(s => $"DestinationTable.{s.EscapedName} AS {s.StagingName}"));
     }
 
     public string BuildStagingJoinCondition(BulkBatch batch) {
@@ -689,75 +689,75 @@ internal class BulkSqlBuilder {
             if (uas) {
                 List<string> parts = new();
 
-                var uis = sb.Context.PrimaryKeys;
+                var uis = sb.Context.PrimaryKeyColumns;
 
                 for (int j = 0; j < uis.Count; j++) {
                     int i = 0;
                     ColumnMapping2 columnInfo = uis[j];
-                    var indexOf = sb.Context.OperationColumns.IndexOf(columnInfo);
+                    var indexOf = sb.Context.AllColumns.IndexOf(columnInfo);
 
-                    if (columnInfo.PropertyName != "DRALAVEL_Index") {
+                    if (columnInfo.Name != "DRALAVEL_Index") {
 
-                        string columnName = $"@{sb.ParameterPrefix}{(sb.UseAbsoluteIndex ? i : i - batch.RowCount)}_{indexOf}{sb.CommandParameterSuffix}";
+                        string columnName = $"@{sb.CommandParameterPrefix}{(sb.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{indexOf}{sb.CommandParameterSuffix}";
                         string columnValue = $"{columnName}";
 
-                        parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnValue}");
+                        parts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnValue}");
                     }
                 }
 
                 return string.Join(" AND ", parts);
             }
             else {
-                var uis = sb.Context.PrimaryKeys;
+                var uis = sb.Context.PrimaryKeyColumns;
                 // With more than one key column, each term goes through ColumnNameFormatter; a
                 // single key uses a plain equality on StagingTable. A non-empty per-action formula
                 // overrides either form.
                 if (uis.Count > 1) {
                     return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
-                        ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdate}"
+                        ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaUpdate}"
                         : ColumnNameFormatter.FormatEqualityCondition(i)));
                 }
 
                 return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
-                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdate}"
-                    : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+                    ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaUpdate}"
+                    : $"DestinationTable.{i.EscapedName} = StagingTable.{i.StagingName}"));
             }
         }
         else if (sb.ActionType == BulkOperationActionType.Delete) {
-            var uis = sb.Context.PrimaryKeys;
+            var uis = sb.Context.PrimaryKeyColumns;
             if (uis.Count > 1) {
-                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaDelete)
-                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaDelete}"
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete)
+                    ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeyDelete}"
                     : ColumnNameFormatter.FormatEqualityCondition(i)));
             }
 
-            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaDelete)
-                ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaDelete}"
-                : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete)
+                ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeyDelete}"
+                : $"DestinationTable.{i.EscapedName} = StagingTable.{i.StagingName}"));
         }
         else if (sb.ActionType == BulkOperationActionType.Merge) {
-            var uis = sb.Context.PrimaryKeys;
+            var uis = sb.Context.PrimaryKeyColumns;
             if (uis.Count > 1) {
-                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaMerge)
-                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaMerge}"
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge)
+                    ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeyMerge}"
                     : ColumnNameFormatter.FormatEqualityCondition(i)));
             }
 
-            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaMerge)
-                ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaMerge}"
-                : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge)
+                ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeyMerge}"
+                : $"DestinationTable.{i.EscapedName} = StagingTable.{i.StagingName}"));
         }
         else if (sb.ActionType == BulkOperationActionType.Synchronize) {
-            var uis = sb.Context.PrimaryKeys;
+            var uis = sb.Context.PrimaryKeyColumns;
             if (uis.Count > 1) {
-                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaSynchronize)
-                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaSynchronize}"
+                return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize)
+                    ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeySynchronize}"
                     : ColumnNameFormatter.FormatEqualityCondition(i)));
             }
 
-            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaSynchronize)
-                ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaSynchronize}"
-                : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+            return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize)
+                ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeySynchronize}"
+                : $"DestinationTable.{i.EscapedName} = StagingTable.{i.StagingName}"));
         }
 
         // Any action type not handled above throws, so Insert callers must not ask for a join
@@ -772,43 +772,43 @@ internal class BulkSqlBuilder {
             if (bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0) {
                 // In audit mode, SET values are row-0 parameters found through
                 // OperationColumns.IndexOf. A column missing from OperationColumns gives index -1.
-                var values = bulkOperation.Context.UpdateSetColumns.Where(i => i.PropertyName != "DRALAVEL_Index").ToList();
+                var values = bulkOperation.Context.UpdateColumns.Where(i => i.Name != "DRALAVEL_Index").ToList();
                 List<string> parts = new();
 
                 for (int j = 0; j < values.Count; j++) {
                     int i = 0;
                     ColumnMapping2 columnInfo = values[j];
 
-                    var indexOf = bulkOperation.Context.OperationColumns.IndexOf(columnInfo);
+                    var indexOf = bulkOperation.Context.AllColumns.IndexOf(columnInfo);
 
-                    string columnName = $"@{bulkOperation.ParameterPrefix}{(bulkOperation.UseAbsoluteIndex ? i : i - batch.RowCount)}_{indexOf}{bulkOperation.CommandParameterSuffix}";
+                    string columnName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{indexOf}{bulkOperation.CommandParameterSuffix}";
                     string columnValue = $"{columnName}";
 
-                    parts.Add($"DestinationTable.{columnInfo.PropertyColumnName} = {columnValue}");
+                    parts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnValue}");
                 }
 
                 return string.Join(", ", parts);
             }
             else {
-                var eops = bulkOperation.Context.UpdateSetColumns;
+                var eops = bulkOperation.Context.UpdateColumns;
 
                 // UpdateIfNotNull keeps the existing value when the staging value is NULL; this
                 // takes priority over FormulaUpdateSet.
                 return string.Join(", ", eops.Select(i => i.Mapping != null && i.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
-                    ? $"DestinationTable.{i.PropertyColumnName} = IFNULL(StagingTable.{i.StagingColumnName}, DestinationTable.{i.PropertyColumnName})"
-                    : i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdateSet)
-                        ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdateSet}"
-                        : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+                    ? $"DestinationTable.{i.EscapedName} = IFNULL(StagingTable.{i.StagingName}, DestinationTable.{i.EscapedName})"
+                    : i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
+                        ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaUpdate}"
+                        : $"DestinationTable.{i.EscapedName} = StagingTable.{i.StagingName}"));
             }
         }
         else {
-            var eops = bulkOperation.Context.UpdateSetColumns;
+            var eops = bulkOperation.Context.UpdateColumns;
 
             return string.Join(", ", eops.Select(i => i.Mapping != null && i.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull
-                ? $"DestinationTable.{i.PropertyColumnName} = IFNULL(StagingTable.{i.StagingColumnName}, DestinationTable.{i.PropertyColumnName})"
-                : i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdateSet)
-                    ? $"DestinationTable.{i.PropertyColumnName} = {i.Mapping.FormulaUpdateSet}"
-                    : $"DestinationTable.{i.PropertyColumnName} = StagingTable.{i.StagingColumnName}"));
+                ? $"DestinationTable.{i.EscapedName} = IFNULL(StagingTable.{i.StagingName}, DestinationTable.{i.EscapedName})"
+                : i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
+                    ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaUpdate}"
+                    : $"DestinationTable.{i.EscapedName} = StagingTable.{i.StagingName}"));
         }
     }
 }

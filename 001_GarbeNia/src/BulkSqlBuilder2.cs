@@ -545,34 +545,34 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             BulkOperationActionType actionType = batch.Operation.ActionType;
             if (actionType == BulkOperationActionType.Insert)
             {
-                if (column.IsIgnoredOnInsert || (column.SourceMapping != null && column.SourceMapping.IgnoreOnInsert))
+                if (column.IgnoreOnInsert || (column.Mapping != null && column.Mapping.IgnoreOnInsert))
                 {
                     return false;
                 }
             }
             if (actionType == BulkOperationActionType.Merge)
             {
-                if (column.IsIgnoredOnMergeInsert || (column.SourceMapping != null && column.SourceMapping.IgnoreOnMergeInsert))
+                if (column.IgnoreOnMergeInsert || (column.Mapping != null && column.Mapping.IgnoreOnMergeInsert))
                 {
                     return false;
                 }
             }
             if (actionType == BulkOperationActionType.Synchronize)
             {
-                return !column.IsIgnoredOnSynchronizeInsert && (column.SourceMapping == null || !column.SourceMapping.IgnoreOnSynchronizeInsert);
+                return !column.IgnoreOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
             }
             return true;
         };
 
         BulkOperation operation = batch.Operation;
-        if ((operation.ActionType == BulkOperationActionType.Merge && operation.allowUpdates)
-            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.allowDeletes)
-            || (operation.ActionType == BulkOperationActionType.Insert && operation.includeAllRows))
+        if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity)
+            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
+            || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity))
         {
-            return operation.Context.ColumnsWithIdentity.Where(isInsertColumn).ToList();
+            return operation.Context.InsertColumnsWithIdentity.Where(isInsertColumn).ToList();
         }
 
-        return operation.Context.ColumnsWithoutIdentity.Where(isInsertColumn).ToList();
+        return operation.Context.InsertColumns.Where(isInsertColumn).ToList();
     }
 
     /// <summary>
@@ -582,13 +582,13 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     /// </summary>
     public string BuildInsertNotExistsClause(BulkBatch batch)
     {
-        if (batch.Operation.useInsertIfNotExists && !batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
+        if (batch.Operation.InsertIfNotExists && !batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
         {
             string keyJoin = GetPrimaryKeyJoin(batch);
             return Environment.NewLine + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE " + keyJoin + ")";
         }
 
-        if (batch.Operation.useInsertIfNotExists && batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
+        if (batch.Operation.InsertIfNotExists && batch.Operation.UsePostgreSqlInsertOnConflictDoNothing)
         {
             // For an insert with ON CONFLICT, GetPrimaryKeyJoin returns a comma list of key column
             // names instead of a join condition.
@@ -610,7 +610,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             BulkOperation operation = batch.Operation;
             var context = operation.Context;
 
-            CachedMatchFilter = string.Join(" AND ", context.MatchedAndColumns.Select(ColumnNameFormatter.FormatAndCondition));
+            CachedMatchFilter = string.Join(" AND ", context.MergeMatchedAndColumns.Select(ColumnNameFormatter.FormatAndCondition));
             // Leading " AND" lets the filter be appended straight after the key join; without
             // columns the string stays empty.
             if (!string.IsNullOrEmpty(CachedMatchFilter))
@@ -628,9 +628,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedMatchFilter = CachedMatchFilter + " AND (" + string.Join(" AND ", context.MergeMatchedAndColumns.Select(ColumnNameFormatter.FormatAndCondition)) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.mergeMatchedAndFormula))
+                if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
-                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.mergeMatchedAndFormula + " ) ";
+                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.MergeMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Update)
@@ -643,9 +643,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedMatchFilter = CachedMatchFilter + " AND (" + string.Join(" AND ", context.UpdateMatchedAndColumns.Select(ColumnNameFormatter.FormatAndCondition)) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.updateMatchedAndFormula))
+                if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
-                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.updateMatchedAndFormula + " ) ";
+                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.UpdateMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
@@ -658,9 +658,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedMatchFilter = CachedMatchFilter + " AND (" + string.Join(" AND ", context.DeleteMatchedAndColumns.Select(ColumnNameFormatter.FormatAndCondition)) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.deleteMatchedAndFormula))
+                if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
-                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.deleteMatchedAndFormula + " ) ";
+                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.DeleteMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Synchronize)
@@ -673,9 +673,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedMatchFilter = CachedMatchFilter + " AND (" + string.Join(" AND ", context.SynchronizeMatchedAndColumns.Select(ColumnNameFormatter.FormatAndCondition)) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.synchronizeMatchedAndFormula))
+                if (!string.IsNullOrEmpty(operation.SynchronizeMatchedAndFormula))
                 {
-                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.synchronizeMatchedAndFormula + " ) ";
+                    CachedMatchFilter = CachedMatchFilter + " AND ( " + operation.SynchronizeMatchedAndFormula + " ) ";
                 }
             }
         }
@@ -697,9 +697,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 throw new Exception("Unsupported Action!!!");
             }
 
-            if (!string.IsNullOrEmpty(batch.Operation.synchronizeSubsetFormula))
+            if (!string.IsNullOrEmpty(batch.Operation.ColumnSynchronizeDeleteKeySubsetFormula))
             {
-                CachedSubsetJoin = batch.Operation.synchronizeSubsetFormula;
+                CachedSubsetJoin = batch.Operation.ColumnSynchronizeDeleteKeySubsetFormula;
             }
             else if (batch.Operation.Context.SubsetColumns.Count > 1)
             {
@@ -709,11 +709,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             {
                 CachedSubsetJoin = string.Join(" AND ", batch.Operation.Context.SubsetColumns.Select(column =>
                 {
-                    if (column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaPrimaryKeySynchronize))
+                    if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeySynchronize))
                     {
-                        return "DestinationTable." + column.DestinationName + " = " + column.SourceMapping.ResolvedFormulaPrimaryKeySynchronize;
+                        return "DestinationTable." + column.EscapedName + " = " + column.Mapping.FormulaPrimaryKeySynchronize;
                     }
-                    return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+                    return "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
                 }));
             }
         }
@@ -726,7 +726,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedDeleteSql))
         {
             BulkOperation operation = batch.Operation;
-            bool useOutput = operation.requiresOutput || operation.Context.HasDeleteOutput;
+            bool useOutput = operation.ForceOutput || operation.Context.HasDeleteOutput;
             string sql = useOutput ? MergeDeleteReturningTemplate : MergeDeleteTemplate;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(batch))
                 .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", BuildAdditionalFilter(batch));
@@ -741,7 +741,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // filled on every call because the staging source and the batch table name change per
         // batch.
         command.CommandText = ExpandSqlTemplate(batch, command, CachedDeleteSql)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
@@ -751,7 +751,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedInsertSql))
         {
             BulkOperation operation = batch.Operation;
-            bool useOutput = operation.requiresOutput || operation.Context.OutputColumns.Count > 0;
+            bool useOutput = operation.ForceOutput || operation.Context.OutputColumns.Count > 0;
             string insertStagingNames = GetInsertStagingNames(batch);
             // When no column can be inserted, the VALUES templates insert rows made only of
             // defaults.
@@ -781,7 +781,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 sql = useOutput ? InsertValuesReturningTemplate : InsertValuesTemplate;
                 // The check runs after the template is chosen and before anything is cached, so
                 // nothing is cached when it throws.
-                if (operation.useInsertIfNotExists)
+                if (operation.InsertIfNotExists)
                 {
                     throw new Exception("Oops! The option `InsertIfNotExists` cannot be used if there is no columns to insert and our library need to output values.");
                 }
@@ -790,7 +790,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // A NOACTION select runs before the insert, listing staged rows that already have a
             // matching key; the insert then returns only the rows it added. hasNoActionOutput
             // tells the reader to expect that extra result.
-            if (operation.useInsertIfNotExists && useOutput && !hasNoColumn)
+            if (operation.InsertIfNotExists && useOutput && !hasNoColumn)
             {
                 operation.hasNoActionOutput = true;
                 sql = NoActionOutputSelectTemplate + " " + sql;
@@ -859,7 +859,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         }
 
         command.CommandText = ExpandSqlTemplate(batch, command, commandSql)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
@@ -869,7 +869,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedMergeSql))
         {
             BulkOperation operation = batch.Operation;
-            bool useOutput = operation.requiresOutput || operation.Context.OutputColumns.Count > 0;
+            bool useOutput = operation.ForceOutput || operation.Context.OutputColumns.Count > 0;
             string sql = null;
             string insertColumnNames = GetInsertColumnNames(batch);
             // hasUpdate and hasInsert decide the template: both give update then insert, insert
@@ -958,8 +958,8 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // on and merge match filters could exclude rows from the update; this captures values
             // before the update changes them.
             if (!outputWithoutUpdate
-                && (operation.requiresOutput
-                    || (useOutput && (!string.IsNullOrEmpty(operation.mergeMatchedAndFormula) || operation.Context.MergeMatchedOrColumns.Count > 0 || operation.Context.MergeMatchedAndColumns.Count > 0))))
+                && (operation.ForceOutput
+                    || (useOutput && (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula) || operation.Context.MergeMatchedOrColumns.Count > 0 || operation.Context.MergeMatchedAndColumns.Count > 0))))
             {
                 sql = MergeOutputSelectTemplate + Environment.NewLine + sql;
             }
@@ -1001,7 +1001,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         }
 
         command.CommandText = ExpandSqlTemplate(batch, command, CachedMergeSql)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
@@ -1010,7 +1010,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // Substitutes the staging source into the cached SQL and adds this batch's parameters to
         // the command, so it must run once per command and before any value is bound.
-        sql = batch.Options == ColumnKind.Parameters ? BuildStagingValuesSource(batch, command, sql) : BuildTemporarySelectCommand(batch, command, sql);
+        sql = batch.Options == ColumnKind.Direct ? BuildStagingValuesSource(batch, command, sql) : BuildTemporarySelectCommand(batch, command, sql);
         return sql;
     }
 
@@ -1026,7 +1026,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // set; AssignParameterValues uses the same choice, so both must stay in step.
         List<ColumnMapping2> columns = operation.ActionType == BulkOperationActionType.Delete
             ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns)
-            : operation.Context.StagingColumns;
+            : operation.Context.TemporaryTableColumns;
         var selects = new List<string>();
         bool isNodaTimeConnection = CoreExtensions.IsNodaTimeConnection(command.Connection);
 
@@ -1039,8 +1039,8 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 // With relative indexes every batch reuses names starting at 0_ (row 12 of a batch
                 // starting at 10 gives "2_"); with absolute indexes the row number itself is used
                 // ("12_"), so batches can share one command without clashing names.
-                string rowPrefix = !operation.useAbsoluteParameterIndex ? (row - batch.RowCount).ToString() + "_" : row.ToString() + "_";
-                string parameterName = "@" + operation.parameterPrefix + rowPrefix + index + operation.CommandParameterSuffix;
+                string rowPrefix = !operation.UseAbsoluteParameterIndex ? (row - batch.RowCount).ToString() + "_" : row.ToString() + "_";
+                string parameterName = "@" + operation.CommandParameterPrefix + rowPrefix + index + operation.CommandParameterSuffix;
                 string castStart = "";
                 string castEnd = "";
 
@@ -1096,9 +1096,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         // Plain inserts with no InsertIfNotExists, key formula or filter formula keep every staged
         // row; every other operation may keep only the highest ZZZ_Index per key, so the last
         // duplicate in the source wins.
-        if (!(operation.ActionType == BulkOperationActionType.Insert && !operation.InsertIfNotExists && string.IsNullOrEmpty(operation.insertKeyFormula) && string.IsNullOrEmpty(operation.insertFilterFormula)))
+        if (!(operation.ActionType == BulkOperationActionType.Insert && !operation.InsertIfNotExists && string.IsNullOrEmpty(operation.InsertPrimaryKeyAndFormula) && string.IsNullOrEmpty(operation.InsertStagingTableFilterFormula)))
         {
-            if (operation.removeDuplicateKeys && operation.Context.PrimaryKeyColumns.Count > 0)
+            if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyColumns.Count > 0)
             {
                 stagingSql = SelectLatestRowTemplate.Replace("@(Model.StagingTableTemplate)", stagingSql)
                     .Replace("@(Model.PrimaryKeysName)", string.Join(",", operation.Context.PrimaryKeyColumns.Select(column => column.StagingName)));
@@ -1114,16 +1114,16 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         BulkOperation operation = batch.Operation;
         // Range parameter names carry the batch start only with absolute indexes; otherwise every
         // batch uses the same IndexStart and IndexEnd names and only their values change.
-        string rowPrefix = operation.useAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "";
-        string indexStartName = "@" + operation.parameterPrefix + rowPrefix + "IndexStart" + operation.CommandParameterSuffix;
-        string indexEndName = "@" + operation.parameterPrefix + rowPrefix + "IndexEnd" + operation.CommandParameterSuffix;
+        string rowPrefix = operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "";
+        string indexStartName = "@" + operation.CommandParameterPrefix + rowPrefix + "IndexStart" + operation.CommandParameterSuffix;
+        string indexEndName = "@" + operation.CommandParameterPrefix + rowPrefix + "IndexEnd" + operation.CommandParameterSuffix;
         string stagingSql = SelectRangeTemplate;
 
         // Same rule as for parameter staging: duplicate keys are collapsed only when
         // removeDuplicateKeys is set, keys exist and the operation is not a plain insert.
-        if (!(operation.ActionType == BulkOperationActionType.Insert && !operation.InsertIfNotExists && string.IsNullOrEmpty(operation.insertKeyFormula) && string.IsNullOrEmpty(operation.insertFilterFormula)))
+        if (!(operation.ActionType == BulkOperationActionType.Insert && !operation.InsertIfNotExists && string.IsNullOrEmpty(operation.InsertPrimaryKeyAndFormula) && string.IsNullOrEmpty(operation.InsertStagingTableFilterFormula)))
         {
-            if (operation.removeDuplicateKeys && operation.Context.PrimaryKeyColumns.Count > 0)
+            if (operation.AllowDuplicateKeys && operation.Context.PrimaryKeyColumns.Count > 0)
             {
                 stagingSql = SelectLatestRowTemplate.Replace("@(Model.StagingTableTemplate)", stagingSql)
                     .Replace("@(Model.PrimaryKeysName)", string.Join(",", operation.Context.PrimaryKeyColumns.Select(column => column.StagingName)));
@@ -1154,8 +1154,8 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         BulkOperation operation = batch.Operation;
         bool useSoftDelete = !string.IsNullOrEmpty(batch.Operation.SynchronizeSoftDeleteFormula);
-        bool useOutput = operation.requiresOutput;
-        bool useSubset = operation.Context.SubsetColumns.Count > 0 || !string.IsNullOrEmpty(operation.synchronizeSubsetFormula);
+        bool useOutput = operation.ForceOutput;
+        bool useSubset = operation.Context.SubsetColumns.Count > 0 || !string.IsNullOrEmpty(operation.ColumnSynchronizeDeleteKeySubsetFormula);
 
         // The soft delete templates have no RETURNING clause, so output cannot be given with them.
         if (useSoftDelete && useOutput)
@@ -1183,7 +1183,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             sql = sql.Replace("@(Model.Formula)", batch.Operation.SynchronizeSoftDeleteFormula);
         }
 
-        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName)
+        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
             .Replace("@(Model.PrimaryKeyStagingJoin)", keyJoin)
             .Replace("@(Model.DestinationTableFilterFormula)", string.IsNullOrEmpty(operation.SynchronizeDeleteDestinationTableFilterFormula) ? "" : " AND ( " + operation.SynchronizeDeleteDestinationTableFilterFormula + " )");
 
@@ -1210,11 +1210,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // The primary key variant is chosen by the server info flag and defines the columns itself
         // instead of copying them.
-        string sql = batch.Operation.Context.ServerInfo.IsSqlAzure ? CreateTempTableWithPrimaryKeyTemplate : CreateTempTableTemplate;
+        string sql = batch.Operation.Context.InformationSchemaTable.IsSqlAzure ? CreateTempTableWithPrimaryKeyTemplate : CreateTempTableTemplate;
         sql = sql.Replace("@(Model.TemporaryTableName)", batch.TableName)
             .Replace("@(Model.TemporaryTableNamePK)", batch.TableName.Replace(".", ""))
             .Replace("@(Model.TemporaryTableColumnCreate)", GetDeleteSelectColumns(batch))
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
         command.CommandText += sql;
     }
 
@@ -1229,10 +1229,10 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedUpdateSql))
         {
             BulkOperation operation = batch.Operation;
-            bool useOutput = operation.requiresOutput || operation.Context.OutputColumns.Count > 0;
+            bool useOutput = operation.ForceOutput || operation.Context.OutputColumns.Count > 0;
             string sql = useOutput ? MergeUpdateReturningTemplate : MergeUpdateTemplate;
 
-            if (operation.requiresOutput)
+            if (operation.ForceOutput)
             {
                 sql = MergeOutputSelectTemplate + Environment.NewLine + sql;
             }
@@ -1251,7 +1251,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         }
 
         command.CommandText = ExpandSqlTemplate(batch, command, CachedUpdateSql)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
@@ -1275,7 +1275,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // Parameter staging binds one value per row and column; temporary-table staging only needs
         // the two range bounds.
-        if (batch.Options == ColumnKind.Parameters)
+        if (batch.Options == ColumnKind.Direct)
         {
             AssignParameterValues(batch, command);
             return;
@@ -1289,7 +1289,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         BulkOperation operation = batch.Operation;
         List<ColumnMapping2> columns = operation.ActionType == BulkOperationActionType.Delete
             ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns)
-            : operation.Context.StagingColumns;
+            : operation.Context.TemporaryTableColumns;
         bool convertEnumValues = CoreExtensions.RequiresEnumConversion(command.Connection);
         bool isNodaTimeConnection = CoreExtensions.IsNodaTimeConnection(command.Connection);
 
@@ -1304,9 +1304,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 ColumnMapping2 column = columns[index];
                 // This must build exactly the names that BuildStagingValuesSource created, or the
                 // indexer lookup below finds no parameter for this row and column.
-                string rowPrefix = !operation.useAbsoluteParameterIndex ? (row - batch.RowCount).ToString() + "_" : row.ToString() + "_";
-                string parameterName = "@" + operation.parameterPrefix + rowPrefix + index + operation.CommandParameterSuffix;
-                object value = batch.Destination.GetValue(column.Accessor);
+                string rowPrefix = !operation.UseAbsoluteParameterIndex ? (row - batch.RowCount).ToString() + "_" : row.ToString() + "_";
+                string parameterName = "@" + operation.CommandParameterPrefix + rowPrefix + index + operation.CommandParameterSuffix;
+                object value = batch.Destination.GetValue(column.Binding);
 
                 // Enums are turned into their underlying integer type when the connection needs
                 // it, but only for columns with a provider type, since a type-name-only column may
@@ -1396,9 +1396,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     public void SetRangeParameters(BulkBatch batch, DbCommand command)
     {
         BulkOperation operation = batch.Operation;
-        string rowPrefix = operation.useAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "";
-        string indexStartName = "@" + operation.parameterPrefix + rowPrefix + "IndexStart" + operation.CommandParameterSuffix;
-        string indexEndName = "@" + operation.parameterPrefix + rowPrefix + "IndexEnd" + operation.CommandParameterSuffix;
+        string rowPrefix = operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "";
+        string indexStartName = "@" + operation.CommandParameterPrefix + rowPrefix + "IndexStart" + operation.CommandParameterSuffix;
+        string indexEndName = "@" + operation.CommandParameterPrefix + rowPrefix + "IndexEnd" + operation.CommandParameterSuffix;
 
         // The names must match those built in BuildTemporarySelectCommand; a different prefix or
         // suffix makes the lookup fail.
@@ -1409,9 +1409,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     public void SetFullRangeParameters(BulkBatch batch, DbCommand command)
     {
         BulkOperation operation = batch.Operation;
-        string rowPrefix = operation.useAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "";
-        string indexStartName = "@" + operation.parameterPrefix + rowPrefix + "IndexStart" + operation.CommandParameterSuffix;
-        string indexEndName = "@" + operation.parameterPrefix + rowPrefix + "IndexEnd" + operation.CommandParameterSuffix;
+        string rowPrefix = operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "";
+        string indexStartName = "@" + operation.CommandParameterPrefix + rowPrefix + "IndexStart" + operation.CommandParameterSuffix;
+        string indexEndName = "@" + operation.CommandParameterPrefix + rowPrefix + "IndexEnd" + operation.CommandParameterSuffix;
 
         // Opens the range to every ZZZ_Index from 0 to int.MaxValue, so the whole temporary table
         // is read in one run.
@@ -1428,7 +1428,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedInsertColumnNames))
         {
-            CachedInsertColumnNames = string.Join(", ", GetInsertableColumns(batch).Select(column => column.DestinationName));
+            CachedInsertColumnNames = string.Join(", ", GetInsertableColumns(batch).Select(column => column.EscapedName));
         }
 
         return CachedInsertColumnNames;
@@ -1444,43 +1444,43 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         {
             BulkOperation operation = batch.Operation;
             List<ColumnMapping2> columns;
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.allowUpdates)
-                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.allowDeletes)
-                || (operation.ActionType == BulkOperationActionType.Insert && operation.includeAllRows))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity)
+                || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
+                || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity))
             {
-                columns = operation.Context.ColumnsWithIdentity;
+                columns = operation.Context.InsertColumnsWithIdentity;
             }
             else
             {
-                columns = operation.Context.ColumnsWithoutIdentity;
+                columns = operation.Context.InsertColumns;
             }
 
             IEnumerable<ColumnMapping2> insertColumns = columns.Where(column =>
             {
                 if (operation.ActionType == BulkOperationActionType.Insert)
                 {
-                    if (column.IsIgnoredOnInsert || (column.SourceMapping != null && column.SourceMapping.IgnoreOnInsert))
+                    if (column.IgnoreOnInsert || (column.Mapping != null && column.Mapping.IgnoreOnInsert))
                     {
                         return false;
                     }
                 }
                 if (operation.ActionType == BulkOperationActionType.Merge)
                 {
-                    if (column.IsIgnoredOnMergeInsert || (column.SourceMapping != null && column.SourceMapping.IgnoreOnMergeInsert))
+                    if (column.IgnoreOnMergeInsert || (column.Mapping != null && column.Mapping.IgnoreOnMergeInsert))
                     {
                         return false;
                     }
                 }
                 if (operation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    return !column.IsIgnoredOnSynchronizeInsert && (column.SourceMapping == null || !column.SourceMapping.IgnoreOnSynchronizeInsert);
+                    return !column.IgnoreOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
                 }
                 return true;
             });
 
             CachedInsertStagingNames = string.Join(", ", insertColumns.Select(column =>
-                column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaInsert)
-                    ? column.SourceMapping.ResolvedFormulaInsert
+                column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.ResolvedFormulaInsert)
+                    ? column.Mapping.ResolvedFormulaInsert
                     : column.StagingName));
         }
 
@@ -1494,7 +1494,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputDeletedColumns))
         {
-            CachedOutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
+            CachedOutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(column => "DestinationTable." + column.EscapedName + " AS " + column.StagingName));
             if (string.IsNullOrEmpty(CachedOutputDeletedColumns))
             {
                 CachedOutputDeletedColumns = "1";
@@ -1511,7 +1511,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputInsertedColumns))
         {
-            CachedOutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputInsertedColumns.Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
+            CachedOutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(column => "DestinationTable." + column.EscapedName + " AS " + column.StagingName));
             if (string.IsNullOrEmpty(CachedOutputInsertedColumns))
             {
                 CachedOutputInsertedColumns = "1";
@@ -1530,7 +1530,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         if (string.IsNullOrEmpty(CachedTempTableColumns))
         {
             var context = batch.Operation.Context;
-            string sql = context.ServerInfo.IsSqlAzure ? CreateTempTableWithPrimaryKeyTemplate : CreateTempTableTemplate;
+            string sql = context.InformationSchemaTable.IsSqlAzure ? CreateTempTableWithPrimaryKeyTemplate : CreateTempTableTemplate;
             var columns = new List<string>();
             columns.Add("ZZZ_Index INT NULL");
             columns.Add("[$action] VARCHAR(100) NULL");
@@ -1547,11 +1547,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
             }
 
-            if (includeInserted && context.OutputInsertedColumns != null)
+            if (includeInserted && context.OutputColumns != null)
             {
-                if (context.OutputInsertedColumns.Count > 0)
+                if (context.OutputColumns.Count > 0)
                 {
-                    columns.AddRange(context.OutputInsertedColumns.Select(column => column.StagingName + " " + column.Column.TypeDefinition));
+                    columns.AddRange(context.OutputColumns.Select(column => column.StagingName + " " + column.Column.TypeDefinition));
                 }
                 else
                 {
@@ -1609,12 +1609,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                         throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` option cannot be used with the `InsertPrimaryKeyAndFormula` option.");
                     }
 
-                    if (keyColumns.Any(column => !column.DestinationName.Equals(column.StagingName, StringComparison.OrdinalIgnoreCase)))
+                    if (keyColumns.Any(column => !column.EscapedName.Equals(column.StagingName, StringComparison.OrdinalIgnoreCase)))
                     {
                         throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` option cannot be used with primary key columns that doesn't exists in the database.");
                     }
 
-                    CachedInsertKeyJoin = string.Join(", ", keyColumns.Select(column => column.DestinationName));
+                    CachedInsertKeyJoin = string.Join(", ", keyColumns.Select(column => column.EscapedName));
                 }
                 else if (!operation.DisablePrimaryKeyNullCheck && keyColumns.Count > 1)
                 {
@@ -1622,7 +1622,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
                 else
                 {
-                    CachedInsertKeyJoin = string.Join(" AND ", keyColumns.Select(column => "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName));
+                    CachedInsertKeyJoin = string.Join(" AND ", keyColumns.Select(column => "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName));
                 }
 
                 if (!string.IsNullOrEmpty(operation.InsertPrimaryKeyAndFormula))
@@ -1646,11 +1646,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedUpdateKeyJoin = string.Join(" AND ", keyColumns.Select(column =>
                     {
-                        if (column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaPrimaryKeyUpdate))
+                        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyUpdate))
                         {
-                            return "DestinationTable." + column.DestinationName + " = " + column.SourceMapping.ResolvedFormulaPrimaryKeyUpdate;
+                            return "DestinationTable." + column.EscapedName + " = " + column.Mapping.FormulaPrimaryKeyUpdate;
                         }
-                        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+                        return "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
                     }));
                 }
 
@@ -1675,11 +1675,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedDeleteKeyJoin = string.Join(" AND ", keyColumns.Select(column =>
                     {
-                        if (column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaPrimaryKeyDelete))
+                        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyDelete))
                         {
-                            return "DestinationTable." + column.DestinationName + " = " + column.SourceMapping.ResolvedFormulaPrimaryKeyDelete;
+                            return "DestinationTable." + column.EscapedName + " = " + column.Mapping.FormulaPrimaryKeyDelete;
                         }
-                        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+                        return "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
                     }));
                 }
 
@@ -1704,11 +1704,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedMergeKeyJoin = string.Join(" AND ", keyColumns.Select(column =>
                     {
-                        if (column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaPrimaryKeyMerge))
+                        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeyMerge))
                         {
-                            return "DestinationTable." + column.DestinationName + " = " + column.SourceMapping.ResolvedFormulaPrimaryKeyMerge;
+                            return "DestinationTable." + column.EscapedName + " = " + column.Mapping.FormulaPrimaryKeyMerge;
                         }
-                        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+                        return "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
                     }));
                 }
 
@@ -1733,11 +1733,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 {
                     CachedSynchronizeKeyJoin = string.Join(" AND ", keyColumns.Select(column =>
                     {
-                        if (column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaPrimaryKeySynchronize))
+                        if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaPrimaryKeySynchronize))
                         {
-                            return "DestinationTable." + column.DestinationName + " = " + column.SourceMapping.ResolvedFormulaPrimaryKeySynchronize;
+                            return "DestinationTable." + column.EscapedName + " = " + column.Mapping.FormulaPrimaryKeySynchronize;
                         }
-                        return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+                        return "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
                     }));
                 }
             }
@@ -1766,12 +1766,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with the `MergePrimaryKeyAndFormula` option.");
                 }
 
-                if (operation.Context.PrimaryKeyColumns.Any(column => !column.DestinationName.Equals(column.StagingName, StringComparison.OrdinalIgnoreCase)))
+                if (operation.Context.PrimaryKeyColumns.Any(column => !column.EscapedName.Equals(column.StagingName, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with primary key columns that doesn't exists in the database.");
                 }
 
-                CachedMergeConflictColumns = string.Join(", ", operation.Context.PrimaryKeyColumns.Select(column => column.DestinationName));
+                CachedMergeConflictColumns = string.Join(", ", operation.Context.PrimaryKeyColumns.Select(column => column.EscapedName));
             }
 
             return CachedMergeConflictColumns;
@@ -1787,12 +1787,12 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with the `SynchronizePrimaryKeyAndFormulaMerge` option.");
                 }
 
-                if (operation.Context.PrimaryKeyColumns.Any(column => !column.DestinationName.Equals(column.StagingName, StringComparison.OrdinalIgnoreCase)))
+                if (operation.Context.PrimaryKeyColumns.Any(column => !column.EscapedName.Equals(column.StagingName, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Oops! the `UsePostgreSqlInsertOnConflictDoNothing` and `UsePostgreOnMergeSqlInsertOnConflictDoUpdate` option cannot be used with primary key columns that doesn't exists in the database.");
                 }
 
-                CachedSynchronizeConflictColumns = string.Join(", ", operation.Context.PrimaryKeyColumns.Select(column => column.DestinationName));
+                CachedSynchronizeConflictColumns = string.Join(", ", operation.Context.PrimaryKeyColumns.Select(column => column.EscapedName));
             }
 
             return CachedSynchronizeConflictColumns;
@@ -1809,21 +1809,21 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         string formula = "";
 
-        if (column.SourceMapping != null)
+        if (column.Mapping != null)
         {
             switch (batch.Operation.ActionType)
             {
                 case BulkOperationActionType.Delete:
-                    formula = column.SourceMapping.FormulaPrimaryKeyDelete;
+                    formula = column.Mapping.FormulaPrimaryKeyDelete;
                     break;
                 case BulkOperationActionType.Merge:
-                    formula = column.SourceMapping.FormulaPrimaryKeyMerge;
+                    formula = column.Mapping.FormulaPrimaryKeyMerge;
                     break;
                 case BulkOperationActionType.Update:
-                    formula = column.SourceMapping.FormulaPrimaryKeyUpdate;
+                    formula = column.Mapping.FormulaPrimaryKeyUpdate;
                     break;
                 case BulkOperationActionType.Synchronize:
-                    formula = column.SourceMapping.FormulaPrimaryKeySynchronize;
+                    formula = column.Mapping.FormulaPrimaryKeySynchronize;
                     break;
             }
         }
@@ -1833,7 +1833,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             return ColumnNameFormatter.FormatAndCondition(column);
         }
 
-        return "DestinationTable." + column.DestinationName + " = " + formula;
+        return "DestinationTable." + column.EscapedName + " = " + formula;
     }
 
     /// <summary>
@@ -1857,7 +1857,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 return GetNullCastExpression(column.Column, column.StagingName);
             }
 
-            return "\"" + column.DestinationNameUnquoted + "\" AS " + column.StagingName;
+            return "\"" + column.Name + "\" AS " + column.StagingName;
         };
 
         var context = batch.Operation.Context;
@@ -1874,7 +1874,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
         if (string.IsNullOrEmpty(CachedSelectColumns))
         {
-            CachedSelectColumns = string.Join(", ", context.StagingColumns.Select(formatSelectColumn));
+            CachedSelectColumns = string.Join(", ", context.TemporaryTableColumns.Select(formatSelectColumn));
         }
 
         return CachedSelectColumns;
@@ -1935,42 +1935,42 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             {
                 if (operation.ActionType == BulkOperationActionType.Update)
                 {
-                    if (column.IsIgnoredOnUpdate || (column.SourceMapping != null && column.SourceMapping.IgnoreOnUpdate))
+                    if (column.IgnoreOnUpdate || (column.Mapping != null && column.Mapping.IgnoreOnUpdate))
                     {
                         return false;
                     }
                 }
                 if (operation.ActionType == BulkOperationActionType.Merge)
                 {
-                    if (column.IsIgnoredOnMergeUpdate || (column.SourceMapping != null && column.SourceMapping.IgnoreOnMergeUpdate))
+                    if (column.IgnoreOnMergeUpdate || (column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate))
                     {
                         return false;
                     }
                 }
                 if (operation.ActionType == BulkOperationActionType.Synchronize)
                 {
-                    return !column.IsIgnoredOnSynchronizeUpdate && (column.SourceMapping == null || !column.SourceMapping.IgnoreOnSynchronizeUpdate);
+                    return !column.IgnoreOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
                 }
                 return true;
             };
 
             Func<ColumnMapping2, string> formatUpdateSetColumn = column =>
             {
-                if (column.SourceMapping != null && !string.IsNullOrEmpty(column.SourceMapping.ResolvedFormulaUpdate))
+                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.ResolvedFormulaUpdate))
                 {
-                    return column.DestinationName + " = " + column.SourceMapping.ResolvedFormulaUpdate;
+                    return column.EscapedName + " = " + column.Mapping.ResolvedFormulaUpdate;
                 }
 
                 BulkOperationActionType actionType = operation.ActionType;
                 bool isMergeOrSynchronize = actionType == BulkOperationActionType.Merge || actionType == BulkOperationActionType.Synchronize;
 
-                bool useCoalesce = (column.SourceMapping != null && column.SourceMapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                bool useCoalesce = (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                     || (actionType == BulkOperationActionType.Update && operation.OnUpdateUseCoalesce)
                     || (actionType == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesce)
                     || (actionType == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesce)
-                    || (actionType == BulkOperationActionType.Update && column.UseCoalesceOnUpdate)
-                    || (actionType == BulkOperationActionType.Merge && column.UseCoalesceOnMergeUpdate)
-                    || (actionType == BulkOperationActionType.Synchronize && column.UseCoalesceOnSynchronizeUpdate);
+                    || (actionType == BulkOperationActionType.Update && column.CoalesceOnUpdate)
+                    || (actionType == BulkOperationActionType.Merge && column.CoalesceOnMergeUpdate)
+                    || (actionType == BulkOperationActionType.Synchronize && column.CoalesceOnSynchronizeUpdate);
 
                 if (useCoalesce)
                 {
@@ -1981,15 +1981,15 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                         throw new Exception("Oops! The 'COALESCE' column mapping option is not supported when using 'UsePostgreOnMergeSqlInsertOnConflictDoUpdate'.");
                     }
 
-                    return column.DestinationName + " = COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";
+                    return column.EscapedName + " = COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.EscapedName + ")";
                 }
 
                 bool useCoalesceDestination = (actionType == BulkOperationActionType.Update && operation.OnUpdateUseCoalesceDestination)
                     || (actionType == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesceDestination)
                     || (actionType == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesceDestination)
-                    || (actionType == BulkOperationActionType.Update && column.UseCoalesceDestinationOnUpdate)
-                    || (actionType == BulkOperationActionType.Merge && column.UseCoalesceDestinationOnMergeUpdate)
-                    || (actionType == BulkOperationActionType.Synchronize && column.UseCoalesceDestinationOnSynchronizeUpdate);
+                    || (actionType == BulkOperationActionType.Update && column.CoalesceDestinationOnUpdate)
+                    || (actionType == BulkOperationActionType.Merge && column.CoalesceDestinationOnMergeUpdate)
+                    || (actionType == BulkOperationActionType.Synchronize && column.CoalesceDestinationOnSynchronizeUpdate);
 
                 if (useCoalesceDestination)
                 {
@@ -1998,17 +1998,17 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                         throw new Exception("Oops! The 'COALESCE' column mapping option is not supported when using 'UsePostgreOnMergeSqlInsertOnConflictDoUpdate'.");
                     }
 
-                    return column.DestinationName + " = COALESCE(DestinationTable." + column.DestinationName + ", StagingTable." + column.StagingName + ")";
+                    return column.EscapedName + " = COALESCE(DestinationTable." + column.EscapedName + ", StagingTable." + column.StagingName + ")";
                 }
 
                 if (isMergeOrSynchronize && operation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate)
                 {
                     // Inside ON CONFLICT DO UPDATE the proposed row is read through EXCLUDED,
                     // which carries the staging names because the insert list selects them.
-                    return column.DestinationName + " = EXCLUDED." + column.StagingName;
+                    return column.EscapedName + " = EXCLUDED." + column.StagingName;
                 }
 
-                return column.DestinationName + " = StagingTable." + column.StagingName;
+                return column.EscapedName + " = StagingTable." + column.StagingName;
             };
 
             CachedUpdateSetColumns = string.Join(", ", operation.Context.UpdateColumns.Where(isUpdatableColumn).Select(formatUpdateSetColumn));

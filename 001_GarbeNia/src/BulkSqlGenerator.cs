@@ -412,7 +412,7 @@ internal class BulkSqlGenerator
 
             // Empty when iry has no entries; the wrapper is then skipped so no stray " AND (  ) "
             // appears.
-            MatchedAndColumnCondition = string.Join(" AND ", operation.Context.iry.Select(t => ColumnNameFormatter.isx(t)));
+            MatchedAndColumnCondition = string.Join(" AND ", operation.Context.MergeMatchedAndColumns.Select(t => ColumnNameFormatter.isx(t)));
             if (!string.IsNullOrEmpty(MatchedAndColumnCondition))
             {
                 MatchedAndColumnCondition = " AND ( " + MatchedAndColumnCondition + " ) ";
@@ -422,47 +422,47 @@ internal class BulkSqlGenerator
             // raw formula; other action types add nothing.
             if (operation.ActionType == BulkOperationActionType.Update)
             {
-                if (operation.Context.irf.Count > 0)
+                if (operation.Context.IrfColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.irf.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
                 }
-                if (operation.Context.ire.Count > 0)
+                if (operation.Context.IreColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.ire.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.dyn))
+                if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND ( " + operation.dyn + " ) ";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND ( " + operation.UpdateMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
             {
-                if (operation.Context.ird.Count > 0)
+                if (operation.Context.IrdColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.ird.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
                 }
-                if (operation.Context.irc.Count > 0)
+                if (operation.Context.IrcColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.irc.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.dyl))
+                if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND ( " + operation.dyl + " ) ";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND ( " + operation.MergeMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
             {
-                if (operation.Context.irh.Count > 0)
+                if (operation.Context.IrhColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.irh.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
                 }
-                if (operation.Context.irg.Count > 0)
+                if (operation.Context.IrgColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.irg.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.dyo))
+                if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND ( " + operation.dyo + " ) ";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND ( " + operation.DeleteMatchedAndFormula + " ) ";
                 }
             }
         }
@@ -480,47 +480,47 @@ internal class BulkSqlGenerator
 
             if (operation.ActionType == BulkOperationActionType.Update)
             {
-                if (operation.Context.irf.Count > 0)
+                if (operation.Context.IrfColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.irf.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
                 }
-                if (operation.Context.ire.Count > 0)
+                if (operation.Context.IreColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.ire.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.dyn))
+                if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND ( " + operation.dyn + " ) ";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND ( " + operation.UpdateMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
             {
-                if (operation.Context.ird.Count > 0)
+                if (operation.Context.IrdColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.ird.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
                 }
-                if (operation.Context.irc.Count > 0)
+                if (operation.Context.IrcColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.irc.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.dyl))
+                if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND ( " + operation.dyl + " ) ";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND ( " + operation.MergeMatchedAndFormula + " ) ";
                 }
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
             {
-                if (operation.Context.irh.Count > 0)
+                if (operation.Context.IrhColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.irh.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
                 }
-                if (operation.Context.irg.Count > 0)
+                if (operation.Context.IrgColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.irg.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
                 }
-                if (!string.IsNullOrEmpty(operation.dyo))
+                if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND ( " + operation.dyo + " ) ";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND ( " + operation.DeleteMatchedAndFormula + " ) ";
                 }
             }
         }
@@ -544,11 +544,11 @@ internal class BulkSqlGenerator
     {
         // For these option combinations identity output is used only with a single-column primary
         // key that is the identity column and a non-empty key join.
-        if ((bulkOperation.ActionType == BulkOperationActionType.Merge && bulkOperation.allowUpdates) ||
-            (bulkOperation.ActionType == BulkOperationActionType.Synchronize && bulkOperation.allowDeletes) ||
-            (bulkOperation.ActionType == BulkOperationActionType.Insert && bulkOperation.includeAllRows))
+        if ((bulkOperation.ActionType == BulkOperationActionType.Merge && bulkOperation.MergeKeepIdentity) ||
+            (bulkOperation.ActionType == BulkOperationActionType.Synchronize && bulkOperation.SynchronizeKeepIdentity) ||
+            (bulkOperation.ActionType == BulkOperationActionType.Insert && bulkOperation.InsertKeepIdentity))
         {
-            if ((bulkOperation.Context.isk.jba != null) && (bulkOperation.Context.isk.jba.IsPrimaryKey) && (!String.IsNullOrEmpty(primaryKeyJoin)) && (bulkOperation.Context.irk.Count == 1))
+            if ((bulkOperation.Context.InformationSchemaTable.IdentityColumn != null) && (bulkOperation.Context.InformationSchemaTable.IdentityColumn.IsPrimaryKey) && (!String.IsNullOrEmpty(primaryKeyJoin)) && (bulkOperation.Context.PrimaryKeyColumns.Count == 1))
             {
                 return true;
             }
@@ -558,14 +558,14 @@ internal class BulkSqlGenerator
 
         bool shouldUseIdentityOutput = false;
 
-        if ((bulkOperation.Context.isk.jba != null) && (bulkOperation.Context.isk.jba.IsPrimaryKey))
+        if ((bulkOperation.Context.InformationSchemaTable.IdentityColumn != null) && (bulkOperation.Context.InformationSchemaTable.IdentityColumn.IsPrimaryKey))
         {
             if (!String.IsNullOrEmpty(primaryKeyJoin))
             {
                 // Otherwise identity output is used only when dti is set and the key join does not
                 // already mention the identity column name, compared case-insensitively by
                 // substring.
-                if ((bulkOperation.dti != null) && (primaryKeyJoin.IndexOf(bulkOperation.Context.isk.jba.Name, StringComparison.OrdinalIgnoreCase) == -1))
+                if ((bulkOperation.dti != null) && (primaryKeyJoin.IndexOf(bulkOperation.Context.InformationSchemaTable.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1))
                 {
                     shouldUseIdentityOutput = true;
                 }
@@ -583,7 +583,7 @@ internal class BulkSqlGenerator
         BulkOperation operation = batch.Operation;
 
         // Returning deleted rows switches to the template with the preceding SELECT.
-        bool isDeleteAllDestination = (operation.mui || (operation.Context.isj));
+        bool isDeleteAllDestination = (operation.UseAudit || (operation.Context.KeepResultTable));
 
         string sql = isDeleteAllDestination ? DeleteOutputSql : DeleteSql;
 
@@ -600,9 +600,9 @@ internal class BulkSqlGenerator
             where = "WHERE 1 = 1 " + where;
         }
 
-        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.mxv)
+        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                   .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(batch))
-                  .Replace("@(Model.RowNumberCondition)", (operation.eac) ? "AND DRALAVEL_Row_Number = 1 " : "")
+                  .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND DRALAVEL_Row_Number = 1 " : "")
                   .Replace("@(Model.WhereMatched)", where);
 
         // The staging table goes in after the other placeholders; the output columns are
@@ -625,7 +625,7 @@ internal class BulkSqlGenerator
     {
         string primaryKeyJoin = "";
         BulkOperation operation = batch.Operation;
-        bool hasOutputRows = operation.mui || operation.Context.irb.Count > 0;
+        bool hasOutputRows = operation.UseAudit || operation.Context.OutputColumns.Count > 0;
 
         primaryKeyJoin = GetPrimaryKeyJoin(batch);
         SetOutputRequired(batch, primaryKeyJoin);
@@ -633,7 +633,7 @@ internal class BulkSqlGenerator
 
         // A transaction is assumed when one is passed explicitly, an ambient System.Transactions
         // scope exists, mug is set, or the EF context has an enlisted transaction.
-        bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.mug;
+        bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
         if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.GetEnlistedTransaction() != null)
         {
@@ -650,7 +650,7 @@ internal class BulkSqlGenerator
             // Rows can be returned by joining on the key only when there is no identity column or
             // the identity is covered by the output path; otherwise the identity range after
             // LAST_INSERT_ID() is read under a lock.
-            if (hasOutputRows && ((operation.Context.isk.jba == null) || (batch.HasIdentity.HasValue && batch.HasIdentity.Value)))
+            if (hasOutputRows && ((operation.Context.InformationSchemaTable.IdentityColumn == null) || (batch.HasIdentity.HasValue && batch.HasIdentity.Value)))
             {
                 // Without a key join the inserted rows cannot be matched back to their staging
                 // index.
@@ -684,7 +684,7 @@ internal class BulkSqlGenerator
         sql = sql.Replace("@(Model.BeginLock)", sqlBeginLock)
                  .Replace("@(Model.ReleaseLock)", sqlEndlock)
                  .Replace("@(Model.WhereNotExists)", BuildInsertNotExistsCondition(batch))
-                 .Replace("@(Model.DestinationTableName)", operation.Context.mxv)
+                 .Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                  .Replace("@(Model.InsertColumnNames)", insertColumnNames)
                  .Replace("@(Model.InsertStagingNames)", insertStagingNames);
 
@@ -698,7 +698,7 @@ internal class BulkSqlGenerator
         {
             // A NOT EXISTS check needs columns to compare, so the empty-column form cannot be
             // combined with it.
-            if (batch.Operation.eae)
+            if (batch.Operation.InsertIfNotExists)
                 throw new Exception("Oops! You cannot perform an insert with no columns when using the InsertIfNotExists option. At least one column must be included in the insert.");
 
             // Number of empty rows for a column-less insert. With RowCount 10 and BatchNumber 14
@@ -726,10 +726,10 @@ internal class BulkSqlGenerator
         {
             // Identity path: output rows are located by the identity column range, not by the key
             // join.
-            if ((operation.Context.isk.jba != null) && ((!batch.HasIdentity.HasValue) || (!batch.HasIdentity.Value)))
+            if ((operation.Context.InformationSchemaTable.IdentityColumn != null) && ((!batch.HasIdentity.HasValue) || (!batch.HasIdentity.Value)))
             {
                 sql = sql.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(batch))
-                         .Replace("@(Model.IdentityColumnName)", operation.Context.isk.jba.EscapedName);
+                         .Replace("@(Model.IdentityColumnName)", operation.Context.InformationSchemaTable.IdentityColumn.EscapedName);
             }
             else if (!string.IsNullOrEmpty(primaryKeyJoin))
             {
@@ -785,11 +785,11 @@ internal class BulkSqlGenerator
 
         BulkOperation operation = batch.Operation;
 
-        bool hasUpdate = (operation.Context.irb.Count > 0);
+        bool hasUpdate = (operation.Context.OutputColumns.Count > 0);
 
-        bool isDeleteAllDestination = (operation.mui || (batch.Operation.Context.isj));
+        bool isDeleteAllDestination = (operation.UseAudit || (batch.Operation.Context.KeepResultTable));
 
-        bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.mug;
+        bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
         if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.GetEnlistedTransaction() != null)
         {
@@ -802,7 +802,7 @@ internal class BulkSqlGenerator
 
         // Set clause comes from BuildSoftDeleteFormula, which returns the soft-delete formula or
         // the update assignments; empty means nothing to update.
-        if (operation.Context.irw.Count > 0)
+        if (operation.Context.UpdateColumns.Count > 0)
         {
             updateSetStagingNames = BuildSoftDeleteFormula(batch);
 
@@ -821,7 +821,7 @@ internal class BulkSqlGenerator
 
         // Identity present but not covered by key output: insert rows are read back by identity
         // range under a WRITE lock.
-        if ((operation.Context.isk.jba != null) && ((!batch.HasIdentity.HasValue) || (!batch.HasIdentity.Value)))
+        if ((operation.Context.InformationSchemaTable.IdentityColumn != null) && ((!batch.HasIdentity.HasValue) || (!batch.HasIdentity.Value)))
         {
             sql = isDeleteAllDestination
                 ? MergeUpdateInsertLockSql
@@ -906,12 +906,12 @@ internal class BulkSqlGenerator
 
         sql = sql.Replace("@(Model.BeginLock)", sqlBeginLock)
                  .Replace("@(Model.ReleaseLock)", sqlEndlock)
-                 .Replace("@(Model.DestinationTableName)", operation.Context.mxv)
+                 .Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                  .Replace("@(Model.PrimaryKeyStagingJoin)", primaryKeyJoin)
                  .Replace("@(Model.UpdateSetStagingNames)", updateSetStagingNames)
                  .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
                  .Replace("@(Model.InsertStagingNames)", insertStagingNames)
-                 .Replace("@(Model.RowNumberCondition)", (operation.eac) ? "AND DRALAVEL_Row_Number = 1 " : "")
+                 .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND DRALAVEL_Row_Number = 1 " : "")
                  .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", BuildMatchedCondition(batch, true))
                  .Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", BuildMatchedCondition(batch, false));
 
@@ -924,7 +924,7 @@ internal class BulkSqlGenerator
         {
             sql = sql.Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(batch))
                      .Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(batch))
-                     .Replace("@(Model.IdentityColumnName)", operation.Context.isk.jba.EscapedName);
+                     .Replace("@(Model.IdentityColumnName)", operation.Context.InformationSchemaTable.IdentityColumn.EscapedName);
         }
         else if (replaceInsertedOutput)
         {
@@ -949,7 +949,7 @@ internal class BulkSqlGenerator
         BulkOperation operation = batch.Operation;
         // Delete uses irv when it has entries and otherwise iru; every other action uses irt.
         // BindRowParameters picks columns by the same rule so indexes line up.
-        List<ColumnMapping2> columns = (batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.irv.Count > 0 ? operation.Context.irv : operation.Context.iru) : operation.Context.irt;
+        List<ColumnMapping2> columns = (batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.InputColumns;
 
         List<string> rowsSelect = new List<string>();
 
@@ -966,21 +966,21 @@ internal class BulkSqlGenerator
                 // The row part is relative to the batch start unless dvj is set, in which case the
                 // absolute row number is used; for row 12 of a batch starting at 10 that is "2_"
                 // or "12_". BindRowParameters builds the same name and must stay in step.
-                string rowPart = (!batch.Operation.dvj ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
+                string rowPart = (!batch.Operation.UseAbsoluteParameterIndex ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
                 // Name layout is prefix, row part, column index, suffix, e.g. prefix "p", row
                 // "2_", index 3 gives "@p2_3" plus suffix; the value binders look parameters up by
                 // this exact string.
-                string parameterName = $"@{batch.Operation.dvk}{rowPart}{index}{batch.Operation.CommandParameterSuffix}";
+                string parameterName = $"@{batch.Operation.CommandParameterPrefix}{rowPart}{index}{batch.Operation.CommandParameterSuffix}";
 
                 // Decimal-typed columns with a precision are cast so the derived table keeps the
                 // declared precision and scale instead of the server's inferred type.
-                if (object.Equals(columnMapping.iph.DbType, 0) && columnMapping.iph.Precision != 0)
+                if (object.Equals(columnMapping.Column.DbType, 0) && columnMapping.Column.Precision != 0)
                 {
-                    valuesSelect.Add($"CAST({parameterName} AS DECIMAL({columnMapping.iph.Precision}, {columnMapping.iph.Scale})) AS {columnMapping.ipe}");
+                    valuesSelect.Add($"CAST({parameterName} AS DECIMAL({columnMapping.Column.Precision}, {columnMapping.Column.Scale})) AS {columnMapping.StagingName}");
                 }
                 else
                 {
-                    valuesSelect.Add($"{parameterName} AS {columnMapping.ipe}");
+                    valuesSelect.Add($"{parameterName} AS {columnMapping.StagingName}");
                 }
 
                 // Parameters are created here with type and size only; values are filled later by
@@ -989,8 +989,8 @@ internal class BulkSqlGenerator
                 DbParameter parameter = command.CreateParameter();
 
                 parameter.ParameterName = parameterName;
-                ParameterBinder2(parameter, columnMapping.iph.DbType);
-                parameter.Size = columnMapping.iph.Size;
+                ParameterBinder2(parameter, columnMapping.Column.DbType);
+                parameter.Size = columnMapping.Column.Size;
                 command.Parameters.Add(parameter);
             }
 
@@ -1020,9 +1020,9 @@ internal class BulkSqlGenerator
     {
         BulkOperation operation = batch.Operation;
 
-        bool hasUpdate = (operation.Context.irb.Count > 0);
+        bool hasUpdate = (operation.Context.OutputColumns.Count > 0);
 
-        bool isDeleteAllDestination = (operation.mui || (batch.Operation.Context.isj));
+        bool isDeleteAllDestination = (operation.UseAudit || (batch.Operation.Context.KeepResultTable));
 
         // Old values are returned only when deleted rows are requested; a plain output request
         // gets only new values.
@@ -1030,12 +1030,12 @@ internal class BulkSqlGenerator
             ? UpdateDeleteOutputSql
             : (hasUpdate) ? UpdateOutputSql : UpdateSql;
 
-        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.mxv)
+        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                   .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(batch))
                   .Replace("@(Model.UpdateSetStagingNames)", BuildSoftDeleteFormula(batch))
                   .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", BuildMatchedCondition(batch, true))
                   .Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", BuildMatchedCondition(batch, false))
-                  .Replace("@(Model.RowNumberCondition)", (operation.eac) ? "AND DRALAVEL_Row_Number = 1 " : "");
+                  .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND DRALAVEL_Row_Number = 1 " : "");
 
         sql = ApplyStagingTable(batch, command, sql);
 
@@ -1076,9 +1076,9 @@ internal class BulkSqlGenerator
     {
         BulkOperation operation = batch.Operation;
 
-        List<ColumnMapping2> columns = ((batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.irv.Count > 0 ? operation.Context.irv : operation.Context.iru) : operation.Context.irt);
+        List<ColumnMapping2> columns = ((batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.InputColumns);
 
-        bool hasSubsetColumns = batch.Operation.Context.irl.Count > 0;
+        bool hasSubsetColumns = batch.Operation.Context.SubsetColumns.Count > 0;
         DataTable subsetTable = null;
 
         if (hasSubsetColumns)
@@ -1099,21 +1099,21 @@ internal class BulkSqlGenerator
 
                 // Advances the source to the next row before its values are read; one call per
                 // staged row.
-                batch.Destination.__nc1f2b4b3c8d9f1c2cb5cc969();
+                batch.Destination.MoveNext();
                 for (int index = 0; index < columns.Count; index++)
                 {
                     ColumnMapping2 column = columns[index];
 
-                    string rowPart = (!batch.Operation.dvj ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
-                    string parameterName = $"@{batch.Operation.dvk}{rowPart}{index}{batch.Operation.CommandParameterSuffix}";
-                    object value = batch.Destination.GetValue(column.ipq);
+                    string rowPart = (!batch.Operation.UseAbsoluteParameterIndex ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
+                    string parameterName = $"@{batch.Operation.CommandParameterPrefix}{rowPart}{index}{batch.Operation.CommandParameterSuffix}";
+                    object value = batch.Destination.GetValue(column.Binding);
                     // Lookup by name throws if the parameter was not created for this batch, so
                     // the row range must match the one used when building SQL.
                     command.Parameters[parameterName].Value = value == null ? DBNull.Value : value;
 
-                    if (operation.Context.irk.Contains(column))
+                    if (operation.Context.PrimaryKeyColumns.Contains(column))
                     {
-                        keyRow[column.ipi] = value;
+                        keyRow[column.EscapedName] = value;
                     }
                 }
 
@@ -1122,10 +1122,10 @@ internal class BulkSqlGenerator
                     DataRow subsetRow = subsetTable.NewRow();
                     subsetTable.Rows.Add(subsetRow);
 
-                    foreach (ColumnMapping2 subsetColumn in batch.Operation.Context.irl)
+                    foreach (ColumnMapping2 subsetColumn in batch.Operation.Context.SubsetColumns)
                     {
-                        object value = batch.Destination.GetValue(subsetColumn.ipq);
-                        subsetRow[BulkOperationBase.SubsetPrefix + subsetColumn.ipj] = value;
+                        object value = batch.Destination.GetValue(subsetColumn.Binding);
+                        subsetRow[BulkOperationBase.SubsetPrefix + subsetColumn.Name] = value;
                     }
                 }
             }
@@ -1135,14 +1135,14 @@ internal class BulkSqlGenerator
 
         for (int i = batch.RowCount; i <= batch.BatchNumber; i++)
         {
-            batch.Destination.__nc1f2b4b3c8d9f1c2cb5cc969();
+            batch.Destination.MoveNext();
             for (int index = 0; index < columns.Count; index++)
             {
                 ColumnMapping2 column = columns[index];
 
-                string rowPart = (!batch.Operation.dvj ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
-                string parameterName = $"@{batch.Operation.dvk}{rowPart}{index}{batch.Operation.CommandParameterSuffix}";
-                object value = batch.Destination.GetValue(column.ipq);
+                string rowPart = (!batch.Operation.UseAbsoluteParameterIndex ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
+                string parameterName = $"@{batch.Operation.CommandParameterPrefix}{rowPart}{index}{batch.Operation.CommandParameterSuffix}";
+                object value = batch.Destination.GetValue(column.Binding);
                 command.Parameters[parameterName].Value = value == null ? DBNull.Value : value;
             }
         }
@@ -1152,8 +1152,8 @@ internal class BulkSqlGenerator
     {
         // The row number is included only when dvj is set, mirroring the row part of the staging
         // names.
-        string indexStartName = "@" + batch.Operation.dvk + (batch.Operation.dvj ? batch.RowCount.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
-        string indexEndName = "@" + batch.Operation.dvk + (batch.Operation.dvj ? batch.RowCount.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
+        string indexStartName = "@" + batch.Operation.CommandParameterPrefix + (batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
+        string indexEndName = "@" + batch.Operation.CommandParameterPrefix + (batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
         // The range 0 to int.MaxValue covers every row index.
         command.Parameters[indexStartName].Value = 0;
@@ -1175,19 +1175,19 @@ internal class BulkSqlGenerator
     /// </summary>
     public string BuildInsertNotExistsCondition(BulkBatch batch)
     {
-        if (batch.Operation.eae)
+        if (batch.Operation.InsertIfNotExists)
         {
             string sql = "";
 
             // Composite keys use the per-column formatter unless the null check is disabled;
             // single keys use plain equality.
-            if ((!batch.Operation.DisablePrimaryKeyNullCheck) && (batch.Operation.Context.irk.Count > 1))
+            if ((!batch.Operation.DisablePrimaryKeyNullCheck) && (batch.Operation.Context.PrimaryKeyColumns.Count > 1))
             {
-                sql = string.Join(" AND ", batch.Operation.Context.irk.Select(m => BuildPrimaryKeyJoinColumn(batch.Operation, m)));
+                sql = string.Join(" AND ", batch.Operation.Context.PrimaryKeyColumns.Select(m => BuildPrimaryKeyJoinColumn(batch.Operation, m)));
             }
             else
             {
-                sql = string.Join(" AND ", batch.Operation.Context.irk.Select(t => "DestinationTable." + t.ipi + " = StagingTable." + t.ipe));
+                sql = string.Join(" AND ", batch.Operation.Context.PrimaryKeyColumns.Select(t => "DestinationTable." + t.EscapedName + " = StagingTable." + t.StagingName));
             }
 
             if (!String.IsNullOrEmpty(batch.Operation.InsertPrimaryKeyAndFormula))
@@ -1214,16 +1214,16 @@ internal class BulkSqlGenerator
 
             // These option combinations insert from iqz; all others from iqy.
             // BuildInsertStagingNames must choose the same list so names and values line up.
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.allowUpdates) || (operation.ActionType == BulkOperationActionType.Synchronize && operation.allowDeletes) || (operation.ActionType == BulkOperationActionType.Insert && operation.includeAllRows))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity))
             {
-                columns = operation.Context.iqz;
+                columns = operation.Context.AllColumns;
             }
             else
             {
-                columns = operation.Context.iqy;
+                columns = operation.Context.InputColumns;
             }
 
-            InsertColumnNames = string.Join(", ", columns.Where(i => ShouldInsertColumn(operation, i)).Select(t => t.ipi));
+            InsertColumnNames = string.Join(", ", columns.Where(i => ShouldInsertColumn(operation, i)).Select(t => t.EscapedName));
         }
         return InsertColumnNames;
     }
@@ -1235,17 +1235,17 @@ internal class BulkSqlGenerator
             BulkOperation operation = batch.Operation;
             List<ColumnMapping2> columns;
 
-            if ((operation.ActionType == BulkOperationActionType.Merge && operation.allowUpdates) || (operation.ActionType == BulkOperationActionType.Synchronize && operation.allowDeletes) || (operation.ActionType == BulkOperationActionType.Insert && operation.includeAllRows))
+            if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity))
             {
-                columns = operation.Context.iqz;
+                columns = operation.Context.AllColumns;
             }
             else
             {
-                columns = operation.Context.iqy;
+                columns = operation.Context.InputColumns;
             }
 
             // A column with a gvs expression inserts that expression instead of its staging value.
-            InsertStagingNames = string.Join(", ", columns.Where(i => ShouldInsertColumn(operation, i)).Select(t => (t.ipc != null && !string.IsNullOrEmpty(t.ipc.gvs)) ? t.ipc.gvs : t.ipe));
+            InsertStagingNames = string.Join(", ", columns.Where(i => ShouldInsertColumn(operation, i)).Select(t => (t.Mapping != null && !string.IsNullOrEmpty(t.Mapping.FormulaInsert)) ? t.Mapping.FormulaInsert : t.StagingName));
         }
         return InsertStagingNames;
     }
@@ -1258,7 +1258,7 @@ internal class BulkSqlGenerator
     {
         if (operation.ActionType == BulkOperationActionType.Insert)
         {
-            if (column.ips || (column.ipc != null && column.ipc.IgnoreOnInsert))
+            if (column.IgnoreOnInsert || (column.Mapping != null && column.Mapping.IgnoreOnInsert))
             {
                 return false;
             }
@@ -1266,7 +1266,7 @@ internal class BulkSqlGenerator
 
         if (operation.ActionType == BulkOperationActionType.Merge)
         {
-            if (column.ipu || (column.ipc != null && column.ipc.IgnoreOnMergeInsert))
+            if (column.IgnoreOnMergeInsert || (column.Mapping != null && column.Mapping.IgnoreOnMergeInsert))
             {
                 return false;
             }
@@ -1274,7 +1274,7 @@ internal class BulkSqlGenerator
 
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
-            return !column.ipw && (column.ipc == null || !column.ipc.IgnoreOnSynchronizeInsert);
+            return !column.IgnoreOnSynchronizeInsert && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeInsert);
         }
 
         return true;
@@ -1287,7 +1287,7 @@ internal class BulkSqlGenerator
     {
         if (string.IsNullOrEmpty(OutputDeletedColumns))
         {
-            OutputDeletedColumns = string.Join(", ", batch.Operation.Context.iqk.Select(t => "DestinationTable." + t.ipi + " AS " + t.ipe));
+            OutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(t => "DestinationTable." + t.EscapedName + " AS " + t.StagingName));
             if (String.IsNullOrEmpty(OutputDeletedColumns))
             {
                 OutputDeletedColumns = "1";
@@ -1300,7 +1300,7 @@ internal class BulkSqlGenerator
     {
         if (string.IsNullOrEmpty(OutputInsertedColumns))
         {
-            OutputInsertedColumns = string.Join(", ", batch.Operation.Context.iql.Select(t => "DestinationTable." + t.ipi + " AS " + t.ipe));
+            OutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(t => "DestinationTable." + t.EscapedName + " AS " + t.StagingName));
             if (String.IsNullOrEmpty(OutputInsertedColumns))
             {
                 OutputInsertedColumns = "1";
@@ -1368,7 +1368,7 @@ internal class BulkSqlGenerator
     public static string BuildPrimaryKeyJoin(BulkOperation bulkOperation)
     {
         string result = null;
-        List<ColumnMapping2> primaryKeys = bulkOperation.Context.irk;
+        List<ColumnMapping2> primaryKeys = bulkOperation.Context.PrimaryKeyColumns;
 
         if (bulkOperation.ActionType == BulkOperationActionType.Update)
         {
@@ -1378,7 +1378,7 @@ internal class BulkSqlGenerator
             }
             else
             {
-                result = string.Join(" AND ", primaryKeys.Select(i => (i.ipc != null && !string.IsNullOrEmpty(i.ipc.gvw)) ? "DestinationTable." + i.ipi + " = " + i.ipc.gvw : "DestinationTable." + i.ipi + " = StagingTable." + i.ipe));
+                result = string.Join(" AND ", primaryKeys.Select(i => (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyUpdate)) ? "DestinationTable." + i.EscapedName + " = " + i.Mapping.FormulaPrimaryKeyUpdate : "DestinationTable." + i.EscapedName + " = StagingTable." + i.StagingName));
             }
 
             if (!String.IsNullOrEmpty(bulkOperation.UpdatePrimaryKeyAndFormula))
@@ -1397,7 +1397,7 @@ internal class BulkSqlGenerator
             }
             else
             {
-                result = string.Join(" AND ", primaryKeys.Select(i => "DestinationTable." + i.ipi + " = StagingTable." + i.ipe));
+                result = string.Join(" AND ", primaryKeys.Select(i => "DestinationTable." + i.EscapedName + " = StagingTable." + i.StagingName));
             }
 
             if (!String.IsNullOrEmpty(bulkOperation.InsertPrimaryKeyAndFormula))
@@ -1416,7 +1416,7 @@ internal class BulkSqlGenerator
             }
             else
             {
-                result = string.Join(" AND ", primaryKeys.Select(i => (i.ipc != null && !string.IsNullOrEmpty(i.ipc.gvt)) ? "DestinationTable." + i.ipi + " = " + i.ipc.gvt : "DestinationTable." + i.ipi + " = StagingTable." + i.ipe));
+                result = string.Join(" AND ", primaryKeys.Select(i => (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete)) ? "DestinationTable." + i.EscapedName + " = " + i.Mapping.FormulaPrimaryKeyDelete : "DestinationTable." + i.EscapedName + " = StagingTable." + i.StagingName));
             }
 
             if (!String.IsNullOrEmpty(bulkOperation.DeletePrimaryKeyAndFormula))
@@ -1435,7 +1435,7 @@ internal class BulkSqlGenerator
             }
             else
             {
-                result = string.Join(" AND ", primaryKeys.Select(i => (i.ipc != null && !string.IsNullOrEmpty(i.ipc.gvu)) ? "DestinationTable." + i.ipi + " = " + i.ipc.gvu : "DestinationTable." + i.ipi + " = StagingTable." + i.ipe));
+                result = string.Join(" AND ", primaryKeys.Select(i => (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge)) ? "DestinationTable." + i.EscapedName + " = " + i.Mapping.FormulaPrimaryKeyMerge : "DestinationTable." + i.EscapedName + " = StagingTable." + i.StagingName));
             }
 
             if (!String.IsNullOrEmpty(bulkOperation.MergePrimaryKeyAndFormula))
@@ -1454,7 +1454,7 @@ internal class BulkSqlGenerator
             }
             else
             {
-                result = string.Join(" AND ", primaryKeys.Select(i => (i.ipc != null && !string.IsNullOrEmpty(i.ipc.gvv)) ? "DestinationTable." + i.ipi + " = " + i.ipc.gvv : "DestinationTable." + i.ipi + " = StagingTable." + i.ipe));
+                result = string.Join(" AND ", primaryKeys.Select(i => (i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize)) ? "DestinationTable." + i.EscapedName + " = " + i.Mapping.FormulaPrimaryKeySynchronize : "DestinationTable." + i.EscapedName + " = StagingTable." + i.StagingName));
             }
 
             return result;
@@ -1470,21 +1470,21 @@ internal class BulkSqlGenerator
     public static string BuildPrimaryKeyJoinColumn(BulkOperation bulkOperation, ColumnMapping2 item)
     {
         string format = "";
-        if (item.ipc != null)
+        if (item.Mapping != null)
         {
             switch (bulkOperation.ActionType)
             {
                 case BulkOperationActionType.Delete:
-                    format = item.ipc.FormulaPrimaryKeyDelete;
+                    format = item.Mapping.FormulaPrimaryKeyDelete;
                     break;
                 case BulkOperationActionType.Update:
-                    format = item.ipc.FormulaPrimaryKeyUpdate;
+                    format = item.Mapping.FormulaPrimaryKeyUpdate;
                     break;
                 case BulkOperationActionType.Merge:
-                    format = item.ipc.FormulaPrimaryKeyMerge;
+                    format = item.Mapping.FormulaPrimaryKeyMerge;
                     break;
                 case BulkOperationActionType.Synchronize:
-                    format = item.ipc.FormulaPrimaryKeySynchronize;
+                    format = item.Mapping.FormulaPrimaryKeySynchronize;
                     break;
             }
         }
@@ -1497,7 +1497,7 @@ internal class BulkSqlGenerator
         }
         else
         {
-            sqlCode = "DestinationTable." + item.ipi + " = " + format;
+            sqlCode = "DestinationTable." + item.EscapedName + " = " + format;
         }
 
         return sqlCode;
@@ -1517,7 +1517,7 @@ internal class BulkSqlGenerator
             }
             else
             {
-                SynchronizeSoftDeleteFormula = string.Join(", ", batch.Operation.Context.irw.Where(i => ShouldUpdateColumn(batch.Operation, i)).Select(t => BuildUpdateSetClause(batch.Operation, t)));
+                SynchronizeSoftDeleteFormula = string.Join(", ", batch.Operation.Context.UpdateColumns.Where(i => ShouldUpdateColumn(batch.Operation, i)).Select(t => BuildUpdateSetClause(batch.Operation, t)));
             }
         }
         return SynchronizeSoftDeleteFormula;
@@ -1527,7 +1527,7 @@ internal class BulkSqlGenerator
     {
         if (operation.ActionType == BulkOperationActionType.Update)
         {
-            if (column.ipt || (column.ipc != null && column.ipc.IgnoreOnUpdate))
+            if (column.IgnoreOnUpdate || (column.Mapping != null && column.Mapping.IgnoreOnUpdate))
             {
                 return false;
             }
@@ -1535,7 +1535,7 @@ internal class BulkSqlGenerator
 
         if (operation.ActionType == BulkOperationActionType.Merge)
         {
-            if (column.ipv || (column.ipc != null && column.ipc.IgnoreOnMergeUpdate))
+            if (column.IgnoreOnMergeUpdate || (column.Mapping != null && column.Mapping.IgnoreOnMergeUpdate))
             {
                 return false;
             }
@@ -1543,7 +1543,7 @@ internal class BulkSqlGenerator
 
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
-            return !column.ipx && (column.ipc == null || !column.ipc.IgnoreOnSynchronizeUpdate);
+            return !column.IgnoreOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
         }
 
         return true;
@@ -1555,37 +1555,37 @@ internal class BulkSqlGenerator
     /// </summary>
     private static string BuildUpdateSetClause(BulkOperation operation, ColumnMapping2 t)
     {
-        if (t.ipc != null && !string.IsNullOrEmpty(t.ipc.gvy))
+        if (t.Mapping != null && !string.IsNullOrEmpty(t.Mapping.FormulaUpdate))
         {
-            return "DestinationTable." + t.ipi + " = " + t.ipc.gvy;
+            return "DestinationTable." + t.EscapedName + " = " + t.Mapping.FormulaUpdate;
         }
 
-        if ((t.ipc != null && t.ipc.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull) ||
+        if ((t.Mapping != null && t.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull) ||
             (operation.ActionType == BulkOperationActionType.Update && operation.OnUpdateUseCoalesce) ||
             (operation.ActionType == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesce) ||
             (operation.ActionType == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesce) ||
-            (operation.ActionType == BulkOperationActionType.Update && t.iqd) ||
-            (operation.ActionType == BulkOperationActionType.Merge && t.iqb) ||
-            (operation.ActionType == BulkOperationActionType.Synchronize && t.iqf))
+            (operation.ActionType == BulkOperationActionType.Update && t.CoalesceOnUpdate) ||
+            (operation.ActionType == BulkOperationActionType.Merge && t.CoalesceOnMergeUpdate) ||
+            (operation.ActionType == BulkOperationActionType.Synchronize && t.CoalesceOnSynchronizeUpdate))
         {
             // IFNULL keeps the current value when the incoming one is null, e.g. staging NULL over
             // 5 leaves 5.
-            return "DestinationTable." + t.ipi + " = IFNULL(StagingTable." + t.ipe + ", DestinationTable." + t.ipi + ")";
+            return "DestinationTable." + t.EscapedName + " = IFNULL(StagingTable." + t.StagingName + ", DestinationTable." + t.EscapedName + ")";
         }
 
         if ((operation.ActionType == BulkOperationActionType.Update && operation.OnUpdateUseCoalesceDestination) ||
             (operation.ActionType == BulkOperationActionType.Merge && operation.OnMergeUpdateUseCoalesceDestination) ||
             (operation.ActionType == BulkOperationActionType.Synchronize && operation.OnSynchronizeUpdateUseCoalesceDestination) ||
-            (operation.ActionType == BulkOperationActionType.Update && t.iqe) ||
-            (operation.ActionType == BulkOperationActionType.Merge && t.iqc) ||
-            (operation.ActionType == BulkOperationActionType.Synchronize && t.iqg))
+            (operation.ActionType == BulkOperationActionType.Update && t.CoalesceDestinationOnUpdate) ||
+            (operation.ActionType == BulkOperationActionType.Merge && t.CoalesceDestinationOnMergeUpdate) ||
+            (operation.ActionType == BulkOperationActionType.Synchronize && t.CoalesceDestinationOnSynchronizeUpdate))
         {
             // Reversed: the incoming value is written only where the destination is null, e.g. 5
             // stays 5 and NULL becomes the staging value.
-            return "DestinationTable." + t.ipi + " = IFNULL(DestinationTable." + t.ipi + ", StagingTable." + t.ipe + ")";
+            return "DestinationTable." + t.EscapedName + " = IFNULL(DestinationTable." + t.EscapedName + ", StagingTable." + t.StagingName + ")";
         }
 
-        return "DestinationTable." + t.ipi + " = StagingTable." + t.ipe;
+        return "DestinationTable." + t.EscapedName + " = StagingTable." + t.StagingName;
     }
 
     #endregion

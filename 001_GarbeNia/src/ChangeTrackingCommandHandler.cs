@@ -9,7 +9,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
     public void Throttle(BulkBatch batch, GarbeNia.BulkOperation operation)
     {
         // This blocks the calling thread for the whole delay between batches.
-        System.Threading.Thread.Sleep(operation.batchDelayInterval);
+        System.Threading.Thread.Sleep(operation.BatchDelayInterval);
     }
 
     public void BuildAuditEntries(GarbeNia.BulkOperation operation, System.Data.DataTable table)
@@ -23,37 +23,37 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             if (row["$action"].ToString() == "INSERT")
             {
                 entry = new GarbeNia.AuditEntry()
-                {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
                 // Inserts use AuditInsertColumns, while updates and deletes use AuditColumns, so
                 // the two lists may differ.
-                foreach (var column in operation.Context.AuditInsertColumns)
+                foreach (var column in operation.Context.AuditColumns)
                 {
-                    var newValue = row[column.DestinationName + "_zzzinserted"];
+                    var newValue = row[column.Name + "_zzzinserted"];
                     entry.Values.Add(new GarbeNia.AuditEntryItem()
-                    {ColumnName = column.DestinationName, NewValue = newValue});
+                    {ColumnName = column.Name, NewValue = newValue});
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
             {
                 entry = new GarbeNia.AuditEntry()
-                {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
                 foreach (var column in operation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.DestinationName + "_zzzdeleted"];
-                    var newValue = row[column.DestinationName + "_zzzinserted"];
+                    var oldValue = row[column.Name + "_zzzdeleted"];
+                    var newValue = row[column.Name + "_zzzinserted"];
                     entry.Values.Add(new GarbeNia.AuditEntryItem()
-                    {ColumnName = column.DestinationName, OldValue = oldValue, NewValue = newValue});
+                    {ColumnName = column.Name, OldValue = oldValue, NewValue = newValue});
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
             {
                 entry = new GarbeNia.AuditEntry()
-                {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Delete, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Delete, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
                 foreach (var column in operation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.DestinationName + "_zzzdeleted"];
+                    var oldValue = row[column.Name + "_zzzdeleted"];
                     entry.Values.Add(new GarbeNia.AuditEntryItem()
-                    {ColumnName = column.DestinationName, OldValue = oldValue});
+                    {ColumnName = column.Name, OldValue = oldValue});
                 }
             }
 
@@ -76,7 +76,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         // key index to be set.
         if (string.IsNullOrEmpty(command.CommandText))
         {
-            command.CommandText = batch.Operation.Context.DestinationTableName;
+            command.CommandText = batch.Operation.Context.TableName;
             command.CommandType = System.Data.CommandType.TableDirect;
             CommandUnwrapper.SetIndexName(command, batch.Operation.Context.PrimaryKeyIndex.Name);
         }
@@ -87,13 +87,13 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         {
             for (var rowIndex = batch.RowCount; rowIndex <= batch.BatchNumber; rowIndex++)
             {
-                batch.Destination.MoveNextRow();
+                batch.Destination.MoveNext();
                 foreach (var column in operation.Context.PrimaryKeyColumns)
                 {
                     // KeyIndex places each source value at its position in the index key, so the
                     // key order need not match PrimaryKeyColumns order. The array is reused for
                     // every row, and every slot is overwritten before each Seek.
-                    keyValues[column.KeyIndex] = batch.Destination.GetValue(column.SourceOrdinal);
+                    keyValues[column.KeyIndex] = batch.Destination.GetValue(column.Binding);
                 }
 
                 // Rows whose key is not found are skipped silently: they count toward nothing and
@@ -108,8 +108,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Deleted, 1);
                         var entry = new GarbeNia.AuditEntry()
-                        {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Delete, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                        if (operation.IsAuditDisabled)
+                        {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Delete, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                        if (operation.UseAudit)
                         {
                             // The entry goes into the bag before its values are filled in. The bag
                             // holds the same object, so items added afterwards still appear in it.
@@ -119,7 +119,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         foreach (var column in operation.Context.AuditColumns)
                         {
                             entry.Values.Add(new GarbeNia.AuditEntryItem()
-                                {ColumnName = column.DestinationName, OldValue = reader.GetValue(column.DestinationColumn.Ordinal)});
+                                {ColumnName = column.Name, OldValue = reader.GetValue(column.Column.Ordinal)});
                         }
                     }
 
@@ -134,7 +134,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         // No index is set here, because inserts never seek.
         if (string.IsNullOrEmpty(command.CommandText))
         {
-            command.CommandText = batch.Operation.Context.DestinationTableName;
+            command.CommandText = batch.Operation.Context.TableName;
             command.CommandType = System.Data.CommandType.TableDirect;
         }
 
@@ -143,14 +143,14 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         {
             for (var rowIndex = batch.RowCount; rowIndex <= batch.BatchNumber; rowIndex++)
             {
-                batch.Destination.MoveNextRow();
+                batch.Destination.MoveNext();
                 System.Data.IDataRecord record = DataReaderHelper.CreateRecord(reader);
                 foreach (var column in operation.Context.InsertColumns)
                 {
-                    var ordinal = column.DestinationColumn.Ordinal;
+                    var ordinal = column.Column.Ordinal;
                     // Values are matched by destination ordinal, not by name, so the record layout
                     // must follow the table's column ordinals.
-                    DataRecordHelper.SetValue(record, ordinal, batch.Destination.GetValue(column.SourceOrdinal));
+                    DataRecordHelper.SetValue(record, ordinal, batch.Destination.GetValue(column.Binding));
                 }
 
                 if (operation.UseResultTracking || operation.Context.OutputColumns.Count > 0)
@@ -170,8 +170,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                     operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Inserted, 1);
                     var entry = new GarbeNia.AuditEntry()
-                    {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                    if (operation.IsAuditDisabled)
+                    {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                    if (operation.UseAudit)
                     {
                         operation.AuditBag.Add(entry);
                     }
@@ -179,7 +179,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     foreach (var column in operation.Context.AuditColumns)
                     {
                         entry.Values.Add(new GarbeNia.AuditEntryItem()
-                        {ColumnName = column.DestinationName, NewValue = reader.GetValue(column.DestinationColumn.Ordinal)});
+                        {ColumnName = column.Name, NewValue = reader.GetValue(column.Column.Ordinal)});
                     }
                 }
 
@@ -187,10 +187,10 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                 {
                     foreach (var column in operation.Context.OutputColumns)
                     {
-                        var value = reader.GetValue(column.DestinationColumn.Ordinal);
+                        var value = reader.GetValue(column.Column.Ordinal);
                         // Values read from the newly inserted row, such as generated ones, are
                         // copied back to the caller's row at the source ordinal.
-                        batch.Mappings.SetValue(column.SourceOrdinal, value);
+                        batch.Mappings.SetValue(column.Binding, value);
                     }
                 }
             }
@@ -203,7 +203,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         filter.Context = batch;
         if (string.IsNullOrEmpty(command.CommandText))
         {
-            command.CommandText = batch.Operation.Context.DestinationTableName;
+            command.CommandText = batch.Operation.Context.TableName;
             command.CommandType = System.Data.CommandType.TableDirect;
             CommandUnwrapper.SetIndexName(command, batch.Operation.Context.PrimaryKeyIndex.Name);
         }
@@ -214,10 +214,10 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         {
             for (var rowIndex = batch.RowCount; rowIndex <= batch.BatchNumber; rowIndex++)
             {
-                batch.Destination.MoveNextRow();
+                batch.Destination.MoveNext();
                 foreach (var column in operation.Context.PrimaryKeyColumns)
                 {
-                    keyValues[column.KeyIndex] = batch.Destination.GetValue(column.SourceOrdinal);
+                    keyValues[column.KeyIndex] = batch.Destination.GetValue(column.Binding);
                 }
 
                 // A key hit updates the existing row; a miss falls through to an insert, so each
@@ -233,8 +233,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Updated, 1);
                         entry = new GarbeNia.AuditEntry()
-                        {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                        if (operation.IsAuditDisabled)
+                        {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                        if (operation.UseAudit)
                         {
                             // The entry is added now, and its NewValue fields are completed after
                             // Update. Any later change to the entry object is visible through the
@@ -245,7 +245,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         foreach (var column in operation.Context.AuditColumns)
                         {
                             entry.Values.Add(new GarbeNia.AuditEntryItem()
-                            {ColumnName = column.DestinationName, OldValue = reader.GetValue(column.DestinationColumn.Ordinal)});
+                            {ColumnName = column.Name, OldValue = reader.GetValue(column.Column.Ordinal)});
                         }
                     }
 
@@ -257,8 +257,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     // evaluated once per row and is not affected by writes into the reader.
                     foreach (var column in operation.Context.UpdateColumns.Where(updateFilter).ToList())
                     {
-                        var ordinal = column.DestinationColumn.Ordinal;
-                        DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.SourceOrdinal));
+                        var ordinal = column.Column.Ordinal;
+                        DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.Binding));
                     }
 
                     DataReaderHelper.Update(reader);
@@ -272,7 +272,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                             // Reordering either loop, or filtering one of them, would pair new
                             // values with the wrong column names. The entry is non-null here
                             // because both blocks share the UseResultTracking condition.
-                            entry.Values[auditIndex].NewValue = reader.GetValue(column.DestinationColumn.Ordinal);
+                            entry.Values[auditIndex].NewValue = reader.GetValue(column.Column.Ordinal);
                         }
                     }
 
@@ -280,7 +280,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     {
                         foreach (var column in operation.Context.OutputColumns)
                         {
-                            batch.Mappings.SetValue(column.SourceOrdinal, reader.GetValue(column.DestinationColumn.Ordinal));
+                            batch.Mappings.SetValue(column.Binding, reader.GetValue(column.Column.Ordinal));
                         }
                     }
                 }
@@ -290,8 +290,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     var insertFilter = filter.MergeInsertFilter ?? (filter.MergeInsertFilter = filter.IsInsertColumn);
                     foreach (var column in operation.Context.InsertColumns.Where(insertFilter).ToList())
                     {
-                        var ordinal = column.DestinationColumn.Ordinal;
-                        DataRecordHelper.SetValue(record, ordinal, batch.Destination.GetValue(column.SourceOrdinal));
+                        var ordinal = column.Column.Ordinal;
+                        DataRecordHelper.SetValue(record, ordinal, batch.Destination.GetValue(column.Binding));
                     }
 
                     if (operation.UseResultTracking || operation.Context.OutputColumns.Count > 0)
@@ -310,8 +310,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Inserted, 1);
                         var entry = new GarbeNia.AuditEntry()
-                        {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                        if (operation.IsAuditDisabled)
+                        {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Insert, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                        if (operation.UseAudit)
                         {
                             operation.AuditBag.Add(entry);
                         }
@@ -319,7 +319,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         foreach (var column in operation.Context.AuditColumns)
                         {
                             entry.Values.Add(new GarbeNia.AuditEntryItem()
-                                {ColumnName = column.DestinationName, NewValue = reader.GetValue(column.DestinationColumn.Ordinal)});
+                                {ColumnName = column.Name, NewValue = reader.GetValue(column.Column.Ordinal)});
                         }
                     }
 
@@ -327,7 +327,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     {
                         foreach (var column in operation.Context.OutputColumns)
                         {
-                            batch.Mappings.SetValue(column.SourceOrdinal, reader.GetValue(column.DestinationColumn.Ordinal));
+                            batch.Mappings.SetValue(column.Binding, reader.GetValue(column.Column.Ordinal));
                         }
                     }
                 }
@@ -339,7 +339,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
     {
         if (string.IsNullOrEmpty(command.CommandText))
         {
-            command.CommandText = batch.Operation.Context.DestinationTableName;
+            command.CommandText = batch.Operation.Context.TableName;
             command.CommandType = System.Data.CommandType.TableDirect;
             CommandUnwrapper.SetIndexName(command, batch.Operation.Context.PrimaryKeyIndex.Name);
         }
@@ -350,10 +350,10 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
         {
             for (var rowIndex = batch.RowCount; rowIndex <= batch.BatchNumber; rowIndex++)
             {
-                batch.Destination.MoveNextRow();
+                batch.Destination.MoveNext();
                 foreach (var column in operation.Context.PrimaryKeyColumns)
                 {
-                    keyValues[column.KeyIndex] = batch.Destination.GetValue(column.SourceOrdinal);
+                    keyValues[column.KeyIndex] = batch.Destination.GetValue(column.Binding);
                 }
 
                 if (DataReaderHelper.Seek(reader, 1, keyValues))
@@ -366,8 +366,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Total, 1);
                         operation.RecordRowsAffected(GarbeNia.BulkOperation.AffectedKind.Updated, 1);
                         entry = new GarbeNia.AuditEntry()
-                        {TableName = operation.Context.DestinationTableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
-                        if (operation.IsAuditDisabled)
+                        {TableName = operation.Context.TableName, RawTableName = operation.GetRawTableName(), Date = System.DateTime.Now, Action = GarbeNia.AuditActionType.Update, Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>()};
+                        if (operation.UseAudit)
                         {
                             operation.AuditBag.Add(entry);
                         }
@@ -375,29 +375,29 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                         foreach (var column in operation.Context.AuditColumns)
                         {
                             entry.Values.Add(new GarbeNia.AuditEntryItem()
-                                {ColumnName = column.DestinationName, OldValue = reader.GetValue(column.DestinationColumn.Ordinal)});
+                                {ColumnName = column.Name, OldValue = reader.GetValue(column.Column.Ordinal)});
                         }
                     }
 
                     foreach (var column in operation.Context.UpdateColumns)
                     {
-                        var ordinal = column.DestinationColumn.Ordinal;
+                        var ordinal = column.Column.Ordinal;
                         if (column.Mapping != null && column.Mapping.FormulaType == GarbeNia.ColumnMappingFormulaType.UpdateIfNotNull)
                         {
-                            var value = batch.Destination.GetValue(column.SourceOrdinal);
+                            var value = batch.Destination.GetValue(column.Binding);
                             // Both DBNull and a CLR null leave the stored value unchanged for
                             // UpdateIfNotNull columns. Only a non-null source value overwrites the
                             // column.
                             if (value != (object)System.DBNull.Value && value != null)
                             {
-                                DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.SourceOrdinal));
+                                DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.Binding));
                             }
                         }
                         else
                         {
                             // Columns without the UpdateIfNotNull formula are always written,
                             // including null values.
-                            DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.SourceOrdinal));
+                            DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.Binding));
                         }
                     }
 
@@ -412,7 +412,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                             // Same pairing rule as in the merge path: position auditIndex in
                             // entry.Values must belong to AuditColumns[auditIndex], which holds
                             // because the old-value loop above appended in that order.
-                            entry.Values[auditIndex].NewValue = reader.GetValue(column.DestinationColumn.Ordinal);
+                            entry.Values[auditIndex].NewValue = reader.GetValue(column.Column.Ordinal);
                         }
                     }
 
@@ -420,7 +420,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                     {
                         foreach (var column in operation.Context.OutputColumns)
                         {
-                            batch.Mappings.SetValue(column.SourceOrdinal, reader.GetValue(column.DestinationColumn.Ordinal));
+                            batch.Mappings.SetValue(column.Binding, reader.GetValue(column.Column.Ordinal));
                         }
                     }
                 }
@@ -434,12 +434,12 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
     /// </summary>
     protected internal IndexInfo FindUniqueIndex(BulkBatch batch)
     {
-        foreach (var index in batch.Operation.Context.Schema.Indexes)
+        foreach (var index in batch.Operation.Context.InformationSchemaTable.Indexes)
         {
             var containsAllKeys = true;
             foreach (var column in batch.Operation.Context.PrimaryKeyColumns)
             {
-                containsAllKeys = index.ColumnNames.Contains(column.DestinationName);
+                containsAllKeys = index.ColumnNames.Contains(column.Name);
                 if (!containsAllKeys)
                 {
                     break;
@@ -478,8 +478,8 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             {
                 // Output values come from the post-change column, which carries the _zzzinserted
                 // suffix.
-                var value = row[column.DestinationName + "_zzzinserted"];
-                batch.Mappings.SetValue(index, column.SourceOrdinal, value);
+                var value = row[column.Name + "_zzzinserted"];
+                batch.Mappings.SetValue(index, column.Binding, value);
             }
         }
     }
@@ -520,7 +520,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             // type updates every column in UpdateColumns.
             if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {
-                if (!column.ExcludeFromUpdate)
+                if (!column.IgnoreOnUpdate)
                 {
                     // A column with no mapping is always included, unless ExcludeFromUpdate is
                     // set.
@@ -543,7 +543,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
             // apply only under Merge.
             if (Context.Operation.ActionType == GarbeNia.BulkOperationActionType.Merge)
             {
-                if (!column.ExcludeFromInsert)
+                if (!column.IgnoreOnInsert)
                 {
                     return column.Mapping == null || !column.Mapping.IgnoreOnMergeInsert;
                 }

@@ -36,7 +36,7 @@ internal class ConnectionFactory
     {
         // The Microsoft and System SqlClient choices keep separate caches, so a process can create
         // either kind depending on the operation.
-        if (operation.Context.UseMicrosoftDataSqlClient(operation)) {
+        if (operation.Context.UseMicrosoftDataSqlClient) {
             if (microsoftSqlConnectionFactory == null) {
                 // Passing null as the parameter list gives a lambda with no parameters; GetType
                 // returning null would make Expression.New throw.

@@ -34,7 +34,7 @@ internal static partial class BulkOperationDispatcher
 
             // Assigned after the user options, so the caller's forceSpecificTypeMapping value
             // always wins over anything the options set.
-            bulkOperation.muv = forceSpecificTypeMapping;
+            bulkOperation.ForceUseSpecificType = forceSpecificTypeMapping;
 
             if ((bulkOperation.LegacyIncludeGraph == true) || (bulkOperation.IncludeGraph == true))
             {
@@ -50,7 +50,7 @@ internal static partial class BulkOperationDispatcher
 
             // The connection scope wraps only the actual database work; the operation must already
             // be prepared so the connection it uses is known.
-            using (var con = new OpenedConnectionScope(bulkOperation.mux, false))
+            using (var con = new OpenedConnectionScope(bulkOperation.OriginalContext, false))
             {
                 bulkOperation.Connection = con.connection;
 
@@ -110,8 +110,8 @@ internal static partial class BulkOperationDispatcher
         // These settings are copied out before the instance may be disposed below, because the
         // rest of the method still needs them afterwards.
         legacyIncludeGraph = bulkOperation.LegacyIncludeGraph;
-        useModificationCommands = bulkOperation.dwl;
-        modificationCommands = bulkOperation.dxw;
+        useModificationCommands = bulkOperation.UsesModificationCommands;
+        modificationCommands = bulkOperation.ModificationCommands;
         dictionaryEqualityComparer = bulkOperation.DictionaryEqualityComparer;
         isAsync = bulkOperation.IncludeGraph;
         userOptionsIsBulkSaveChanges = bulkOperation.dre;
@@ -228,7 +228,7 @@ internal static partial class BulkOperationDispatcher
         {
             bulkOperation.OriginalContext = config.Context;
             bulkOperation.InternalOptions.DoNotUse_IsBulkUpdate = true;
-            bulkOperation.muy = savingSelector;
+            bulkOperation.SavingSelector = savingSelector;
 
             if (options != null)
             {
@@ -236,7 +236,7 @@ internal static partial class BulkOperationDispatcher
             }
 
             // Set after the user options so the caller's argument takes precedence.
-            bulkOperation.muv = forceSpecificTypeMapping;
+            bulkOperation.ForceUseSpecificType = forceSpecificTypeMapping;
 
             if (bulkOperation.LegacyIncludeGraph)
             {
@@ -247,18 +247,18 @@ internal static partial class BulkOperationDispatcher
                 return null;
             }
 
-            if (bulkOperation.dxw == null)
+            if (bulkOperation.ModificationCommands == null)
             {
-                if (bulkOperation.muy != null)
+                if (bulkOperation.SavingSelector != null)
                 {
-                    if (bulkOperation.muy.lxi.ShouldOverwrite)
+                    if (bulkOperation.SavingSelector.lxi.ShouldOverwrite)
                     {
                         bulkOperation.flf();
                     }
                 }
             }
 
-            bulkOperation.dze = entityType;
+            bulkOperation.ModelEntityType = entityType;
 
             if (bulkOperation.IncludeGraphOperationBuilder != null)
             {
@@ -271,7 +271,7 @@ internal static partial class BulkOperationDispatcher
                 {
                     List<BulkOperation> results = null;
 
-                    if (!bulkOperation.dwl && bulkOperation.muz == null)
+                    if (!bulkOperation.UsesModificationCommands && bulkOperation.ModificationCommands == null)
                     {
                         MethodInfo method = typeof(Z.EntityFramework.Extensions.PublicInternalBulkOperationManager).GetMethod(nameof(PublicInternalBulkOperationManager.BulkUpdateCastWithSavingSelector), BindingFlags.Public | BindingFlags.Static).MakeGenericMethod(type, typeof(T));
 
@@ -314,7 +314,7 @@ internal static partial class BulkOperationDispatcher
 
             // In-memory providers get a connection built around the in-memory context, because
             // there is no database connection to open for them.
-            using (var con = bulkOperation.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkOperation.InMemoryContext), false) : new OpenedConnectionScope(bulkOperation.mux, false))
+            using (var con = bulkOperation.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkOperation.InMemoryContext), false) : new OpenedConnectionScope(bulkOperation.OriginalContext, false))
             {
                 bulkOperation.Connection = con.connection;
 

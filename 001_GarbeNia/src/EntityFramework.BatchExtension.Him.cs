@@ -351,22 +351,22 @@ internal class EntityDataReader : IDataReader, IDataRecord, IDisposable, IRowSou
     {
         foreach (var mapping in mappings)
         {
-            if (string.IsNullOrEmpty(mapping.Property.ToString()) == false)
+            if (string.IsNullOrEmpty(mapping.Binding.ToString()) == false)
             {
                 if (HasValueReader)
                 {
                     // Columns are added only once per distinct exact name before the lookup below,
                     // which needs the column to exist.
-                    if (Columns.All(column => column.ColumnName != mapping.Property.ToString()))
-                        Columns.Add(mapping.Property.ToString());
+                    if (Columns.All(column => column.ColumnName != mapping.Binding.ToString()))
+                        Columns.Add(mapping.Binding.ToString());
                 }
 
-                var columnItem = DictionaryExtensions.GetIgnoringCase(ColumnsByName, mapping.Property.ToString());
+                var columnItem = DictionaryExtensions.GetIgnoringCase(ColumnsByName, mapping.Binding.ToString());
 
                 // A Bit target with a string source column is recorded so those string values can
                 // be handled apart from other columns during the save.
-                if (mapping.TypeMapping.DbType != null &&
-                    mapping.TypeMapping.DbType.Equals(System.Data.SqlDbType.Bit) &&
+                if (mapping.Column.DbType != null &&
+                    mapping.Column.DbType.Equals(System.Data.SqlDbType.Bit) &&
                     columnItem.ColumnType == typeof(string))
                     StringColumns.Add(columnItem);
             }

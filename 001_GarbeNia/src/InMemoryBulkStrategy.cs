@@ -40,7 +40,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
     /// </summary>
     public void ApplyDelay(BulkBatch objectInfo, BulkOperation bulkOperation)
     {
-        Thread.Sleep(bulkOperation.batchDelayInterval);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -59,17 +59,17 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 audit = new AuditEntry
                 {
                     TableName = bulkOperation.Context.TableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
                 };
 
                 // An insert has no previous row, so only NewValue is filled, for every key column.
-                foreach (ColumnMapping2 key in bulkOperation.Context.AllPropertiesKeys)
+                foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                 {
-                    var value = row[key.SqlName + "_" + "zzzinserted"];
-                    audit.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, NewValue = value });
+                    var value = row[key.EscapedName + "_" + "zzzinserted"];
+                    audit.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, NewValue = value });
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
@@ -77,7 +77,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 audit = new AuditEntry
                 {
                     TableName = bulkOperation.Context.TableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
                     Values = new List<AuditEntryItem>()
@@ -85,11 +85,11 @@ internal class InMemoryBulkStrategy : BulkExecutor4
 
                 // An update records both sides for each matched key, so the audit shows any key
                 // change.
-                foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                 {
-                    var oldValue = row[key.SqlName + "_" + "zzzdeleted"];
-                    var newValue = row[key.SqlName + "_" + "zzzinserted"];
-                    audit.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, OldValue = oldValue, NewValue = newValue });
+                    var oldValue = row[key.EscapedName + "_" + "zzzdeleted"];
+                    var newValue = row[key.EscapedName + "_" + "zzzinserted"];
+                    audit.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
@@ -97,17 +97,17 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 audit = new AuditEntry
                 {
                     TableName = bulkOperation.Context.TableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
                     Values = new List<AuditEntryItem>()
                 };
 
                 // A delete has no new row, so only OldValue is filled.
-                foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                 {
-                    var value = row[key.SqlName + "_" + "zzzdeleted"];
-                    audit.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, OldValue = value });
+                    var value = row[key.EscapedName + "_" + "zzzdeleted"];
+                    audit.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, OldValue = value });
                 }
             }
 
@@ -181,7 +181,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         // GetValue so that they read the current row.
         for (int i = objectInfo.RowCount; i <= objectInfo.BatchNumber; i++)
         {
-            objectInfo.Destination.LoadDataRow();
+            objectInfo.Destination.MoveNext();
             var obj = objectInfo.Destination.GetObject(i);
             Type entityType = obj.GetType();
 
@@ -213,32 +213,32 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                         AuditEntry row = new AuditEntry
                         {
                             TableName = bulkOperation.Context.TableName,
-                            RawTableName = bulkOperation.GetTableName(),
+                            RawTableName = bulkOperation.GetRawTableName(),
                             Date = DateTime.Now,
                             Action = AuditActionType.Delete,
                             Values = new List<AuditEntryItem>()
                         };
-                        if (bulkOperation.IsAuditDisabled)
+                        if (bulkOperation.UseAudit)
                         {
                             bulkOperation.AuditBag.Add(row);
                         }
-                        foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                        foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                         {
                             object value1 = null;
                             // Nested keys go through the dotted path. Otherwise a missing
                             // top-level property leaves the audit value null instead of throwing.
-                            if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                             {
                                 var getter = new PropertyAccessor(propertyName);
                                 value1 = getter.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.EscapedName);
                                 if (prop != null) value1 = prop.GetValue(tableRowGood, null);
                             }
 
-                            row.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, OldValue = value1 });
+                            row.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, OldValue = value1 });
                         }
                     }
 
@@ -269,8 +269,8 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         // The column set depends on whether identity values from the source are kept. Without
         // InsertKeepIdentity, the identity columns are left for the store to generate.
         var bulckColumnMapping = bulkOperation.InsertKeepIdentity
-            ? bulkOperation.Context.MatchedPropertiesKeepIdentityKeys
-            : bulkOperation.Context.MatchedPropertiesNoKeepIdentityKeys;
+            ? bulkOperation.Context.PrimaryKeyColumns
+            : bulkOperation.Context.PrimaryKeyColumns;
         List<object> entries = [];
         // Maps a combined key hash to the entity queued for that key. Two rows count as duplicates
         // exactly when their combined hashes are equal.
@@ -278,7 +278,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
 
         for (int i = objectInfo.RowCount; i <= objectInfo.BatchNumber; i++)
         {
-            objectInfo.Destination.LoadDataRow();
+            objectInfo.Destination.MoveNext();
             var obj = objectInfo.Destination.GetObject(i);
             Type entityType = obj.GetType();
 
@@ -310,13 +310,13 @@ internal class InMemoryBulkStrategy : BulkExecutor4
             {
                 if (!columnMap.IgnoreOnInsert)
                 {
-                    var currentValue = objectInfo.Destination.GetValue(columnMap.PropertyName);
-                    var setter = new PropertyAccessor(columnMap.PropertyName.ToString());
+                    var currentValue = objectInfo.Destination.GetValue(columnMap.Binding);
+                    var setter = new PropertyAccessor(columnMap.Binding.ToString());
                     setter.Initialize(entityNew);
                     // A value is set only when the type has a public member with exactly this
                     // name. The check uses the full name, so a dotted path passes only if a member
                     // carries that literal name.
-                    if (entityNew.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == columnMap.PropertyName.ToString()))
+                    if (entityNew.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == columnMap.Binding.ToString()))
                     {
                         setter.SetValue(entityNew, currentValue);
                     }
@@ -328,9 +328,9 @@ internal class InMemoryBulkStrategy : BulkExecutor4
             if (bulkOperation.AllowDuplicateKeys)
             {
                 List<object> keyValues = [];
-                foreach (var item in bulkOperation.Context.AllPropertiesKeysNoReadOnly)
+                foreach (var item in bulkOperation.Context.PrimaryKeyColumns)
                 {
-                    var currentValue = objectInfo.Destination.GetValue(item.PropertyName);
+                    var currentValue = objectInfo.Destination.GetValue(item.Binding);
                     keyValues.Add(currentValue);
                 }
 
@@ -361,32 +361,32 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 AuditEntry row = new AuditEntry
                 {
                     TableName = bulkOperation.Context.TableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
                 };
                 // The audit entry is added to the bag before its Values are filled. Because the
                 // same object is filled in afterwards, the bag sees the full list.
-                if (bulkOperation.IsAuditDisabled)
+                if (bulkOperation.UseAudit)
                 {
                     bulkOperation.AuditBag.Add(row);
                 }
-                foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                 {
                     object value1 = null;
-                    if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                    if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                     {
                         var getter = new PropertyAccessor(propertyName);
                         value1 = getter.GetValue(entry);
                     }
                     else
                     {
-                        PropertyInfo prop = entry.GetType().GetProperty(key.SqlName);
+                        PropertyInfo prop = entry.GetType().GetProperty(key.EscapedName);
                         if (prop != null) value1 = prop.GetValue(entry, null);
                     }
 
-                    row.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, NewValue = value1 });
+                    row.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, NewValue = value1 });
                 }
             }
             // Read-only key columns, such as generated identities, are copied from the saved
@@ -396,18 +396,18 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 foreach (ColumnMapping2 key in bulkOperation.Context.AllPropertiesKeysReadOnly)
                 {
                     object value1 = null;
-                    if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                    if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                     {
                         var getter = new PropertyAccessor(propertyName);
                         value1 = getter.GetValue(entry);
                     }
                     else
                     {
-                        PropertyInfo prop = entry.GetType().GetProperty(key.SqlName);
+                        PropertyInfo prop = entry.GetType().GetProperty(key.EscapedName);
                         if (prop != null) value1 = prop.GetValue(entry, null);
                     }
 
-                    objectInfo.Mappings.SetValue(key.PropertyName, value1);
+                    objectInfo.Mappings.SetValue(key.Binding, value1);
                 }
             }
         }
@@ -439,7 +439,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
 
         for (int i = objectInfo.RowCount; i <= objectInfo.BatchNumber; i++)
         {
-            objectInfo.Destination.LoadDataRow();
+            objectInfo.Destination.MoveNext();
             var obj = objectInfo.Destination.GetObject(i);
             Type entityType = obj.GetType();
 
@@ -467,43 +467,43 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                         row = new AuditEntry
                         {
                             TableName = bulkOperation.Context.TableName,
-                            RawTableName = bulkOperation.GetTableName(),
+                            RawTableName = bulkOperation.GetRawTableName(),
                             Date = DateTime.Now,
                             Action = AuditActionType.Update,
                             Values = new List<AuditEntryItem>()
                         };
                         bulkOperation.RecordRowsAffected(BulkOperation.AffectedKind.Updated, 1);
-                        if (bulkOperation.IsAuditDisabled)
+                        if (bulkOperation.UseAudit)
                         {
                             bulkOperation.AuditBag.Add(row);
                         }
-                        foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                        foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                         {
                             object value1 = null;
-                            if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                             {
                                 var getter = new PropertyAccessor(propertyName);
                                 value1 = getter.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.EscapedName);
                                 if (prop != null) value1 = prop.GetValue(tableRowGood, null);
                             }
 
-                            row.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, OldValue = value1 });
+                            row.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, OldValue = value1 });
                         }
                     }
                     // Only the update-only columns are written. A column marked
                     // IgnoreOnMergeUpdate keeps its stored value.
-                    foreach (var matchedProperty in bulkOperation.Context.MatchedPropertiesUpdateOnly)
+                    foreach (var matchedProperty in bulkOperation.Context.UpdateColumns)
                     {
                         if (!matchedProperty.IgnoreOnMergeUpdate)
                         {
-                            var currentValue = objectInfo.Destination.GetValue(matchedProperty.PropertyName);
-                            var setter = new PropertyAccessor(matchedProperty.PropertyName.ToString());
+                            var currentValue = objectInfo.Destination.GetValue(matchedProperty.Binding);
+                            var setter = new PropertyAccessor(matchedProperty.Binding.ToString());
                             setter.Initialize(tableRowGood);
-                            if (tableRowGood.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == matchedProperty.PropertyName.ToString()))
+                            if (tableRowGood.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == matchedProperty.Binding.ToString()))
                             {
                                 setter.SetValue(tableRowGood, currentValue);
                             }
@@ -519,18 +519,18 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                         // keeping the same order and count as when OldValue entries were added
                         // above. Example: keys [Id, Code] put OldValue in slots 0 and 1, and
                         // NewValue goes into the same two slots.
-                        for (int indexPropertyInfo = 0; indexPropertyInfo < bulkOperation.Context.MatchedPropertiesKeys.Count; indexPropertyInfo++)
+                        for (int indexPropertyInfo = 0; indexPropertyInfo < bulkOperation.Context.PrimaryKeyColumns.Count; indexPropertyInfo++)
                         {
-                            var key = bulkOperation.Context.MatchedPropertiesKeys[indexPropertyInfo];
+                            var key = bulkOperation.Context.PrimaryKeyColumns[indexPropertyInfo];
                             object value2 = null;
-                            if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                             {
                                 var getter = new PropertyAccessor(propertyName);
                                 value2 = getter.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.EscapedName);
                                 if (prop != null) value2 = prop.GetValue(tableRowGood, null);
                             }
 
@@ -544,18 +544,18 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                         foreach (var matchedProperty in bulkOperation.Context.AllPropertiesKeysReadOnly)
                         {
                             object value1 = null;
-                            if (propertyMapping2.TryGetValue(matchedProperty.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(matchedProperty.EscapedName, out string propertyName))
                             {
                                 var valueProp = new PropertyAccessor(propertyName);
                                 value1 = valueProp.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(matchedProperty.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(matchedProperty.EscapedName);
                                 if (prop != null) value1 = prop.GetValue(tableRowGood, null);
                             }
 
-                            objectInfo.Mappings.SetValue(matchedProperty.PropertyName, value1);
+                            objectInfo.Mappings.SetValue(matchedProperty.Binding, value1);
                         }
                     }
                 }
@@ -565,17 +565,17 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 // The insert path of the merge uses the same identity rule as InsertEntities. It
                 // filters columns by IsReadOnly instead of IgnoreOnInsert.
                 var bulckColumnMapping = bulkOperation.InsertKeepIdentity
-                    ? bulkOperation.Context.MatchedPropertiesKeepIdentityKeys
-                    : bulkOperation.Context.MatchedPropertiesNoKeepIdentityKeys;
+                    ? bulkOperation.Context.PrimaryKeyColumns
+                    : bulkOperation.Context.PrimaryKeyColumns;
                 object entityNew = Activator.CreateInstance(obj.GetType(), true);
                 foreach (var columnMap in bulckColumnMapping)
                 {
                     if (!columnMap.IsReadOnly)
                     {
-                        var currentValue = objectInfo.Destination.GetValue(columnMap.PropertyName);
-                        var setter = new PropertyAccessor(columnMap.PropertyName.ToString());
+                        var currentValue = objectInfo.Destination.GetValue(columnMap.Binding);
+                        var setter = new PropertyAccessor(columnMap.Binding.ToString());
                         setter.Initialize(entityNew);
-                        if (entityNew.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == columnMap.PropertyName.ToString()))
+                        if (entityNew.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == columnMap.Binding.ToString()))
                         {
                             setter.SetValue(entityNew, currentValue);
                         }
@@ -586,9 +586,9 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 if (bulkOperation.AllowDuplicateKeys)
                 {
                     List<object> keyValues = [];
-                    foreach (var item in bulkOperation.Context.AllPropertiesKeysNoReadOnly)
+                    foreach (var item in bulkOperation.Context.PrimaryKeyColumns)
                     {
-                        var currentValue = objectInfo.Destination.GetValue(item.PropertyName);
+                        var currentValue = objectInfo.Destination.GetValue(item.Binding);
                         keyValues.Add(currentValue);
                     }
 
@@ -617,31 +617,31 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 AuditEntry row = new AuditEntry
                 {
                     TableName = bulkOperation.Context.TableName,
-                    RawTableName = bulkOperation.GetTableName(),
+                    RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
                     Values = new List<AuditEntryItem>()
                 };
                 bulkOperation.RecordRowsAffected(BulkOperation.AffectedKind.Inserted, 1);
-                if (bulkOperation.IsAuditDisabled)
+                if (bulkOperation.UseAudit)
                 {
                     bulkOperation.AuditBag.Add(row);
                 }
-                foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                 {
                     object value1 = null;
-                    if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                    if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                     {
                         var getter = new PropertyAccessor(propertyName);
                         value1 = getter.GetValue(entry);
                     }
                     else
                     {
-                        PropertyInfo prop = entry.GetType().GetProperty(key.SqlName);
+                        PropertyInfo prop = entry.GetType().GetProperty(key.EscapedName);
                         if (prop != null) value1 = prop.GetValue(entry, null);
                     }
 
-                    row.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, NewValue = value1 });
+                    row.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, NewValue = value1 });
                 }
             }
             if (bulkOperation.Context.AllPropertiesKeysReadOnly.Count > 0)
@@ -649,18 +649,18 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                 foreach (ColumnMapping2 key in bulkOperation.Context.AllPropertiesKeysReadOnly)
                 {
                     object value1 = null;
-                    if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                    if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                     {
                         var getter = new PropertyAccessor(propertyName);
                         value1 = getter.GetValue(entry);
                     }
                     else
                     {
-                        PropertyInfo prop = entry.GetType().GetProperty(key.SqlName);
+                        PropertyInfo prop = entry.GetType().GetProperty(key.EscapedName);
                         if (prop != null) value1 = prop.GetValue(entry, null);
                     }
 
-                    objectInfo.Mappings.SetValue(key.PropertyName, value1);
+                    objectInfo.Mappings.SetValue(key.Binding, value1);
                 }
             }
         }
@@ -688,7 +688,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
 
         for (int i = objectInfo.RowCount; i <= objectInfo.BatchNumber; i++)
         {
-            objectInfo.Destination.LoadDataRow();
+            objectInfo.Destination.MoveNext();
             var obj = objectInfo.Destination.GetObject(i);
             Type entityType = obj.GetType();
 
@@ -715,41 +715,41 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                         row = new AuditEntry
                         {
                             TableName = bulkOperation.Context.TableName,
-                            RawTableName = bulkOperation.GetTableName(),
+                            RawTableName = bulkOperation.GetRawTableName(),
                             Date = DateTime.Now,
                             Action = AuditActionType.Update,
                             Values = new List<AuditEntryItem>()
                         };
-                        if (bulkOperation.IsAuditDisabled)
+                        if (bulkOperation.UseAudit)
                         {
                             bulkOperation.AuditBag.Add(row);
                         }
-                        foreach (ColumnMapping2 key in bulkOperation.Context.MatchedPropertiesKeys)
+                        foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
                         {
                             object value1 = null;
-                            if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                             {
                                 var getter = new PropertyAccessor(propertyName);
                                 value1 = getter.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.EscapedName);
                                 if (prop != null) value1 = prop.GetValue(tableRowGood, null);
                             }
 
-                            row.Values.Add(new AuditEntryItem { ColumnName = key.SqlName, OldValue = value1 });
+                            row.Values.Add(new AuditEntryItem { ColumnName = key.EscapedName, OldValue = value1 });
                         }
                     }
                     // Columns marked IgnoreOnUpdate keep their stored value.
-                    foreach (var columnMap in bulkOperation.Context.MatchedPropertiesUpdateOnly)
+                    foreach (var columnMap in bulkOperation.Context.UpdateColumns)
                     {
                         if (!columnMap.IgnoreOnUpdate)
                         {
-                            var currentValue = objectInfo.Destination.GetValue(columnMap.PropertyName);
-                            var setter = new PropertyAccessor(columnMap.PropertyName.ToString());
+                            var currentValue = objectInfo.Destination.GetValue(columnMap.Binding);
+                            var setter = new PropertyAccessor(columnMap.Binding.ToString());
                             setter.Initialize(tableRowGood);
-                            if (tableRowGood.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == columnMap.PropertyName.ToString()))
+                            if (tableRowGood.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy).Any(member => member.Name == columnMap.Binding.ToString()))
                             {
                                 setter.SetValue(tableRowGood, currentValue);
                             }
@@ -764,18 +764,18 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                     if (bulkOperation.UseAudit)
                     {
                         // Filled by position in the same key order used for OldValue above.
-                        for (int entityIndex = 0; entityIndex < bulkOperation.Context.MatchedPropertiesKeys.Count; entityIndex++)
+                        for (int entityIndex = 0; entityIndex < bulkOperation.Context.PrimaryKeyColumns.Count; entityIndex++)
                         {
-                            var key = bulkOperation.Context.MatchedPropertiesKeys[entityIndex];
+                            var key = bulkOperation.Context.PrimaryKeyColumns[entityIndex];
                             object value2 = null;
-                            if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                             {
                                 var getter = new PropertyAccessor(propertyName);
                                 value2 = getter.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.EscapedName);
                                 if (prop != null) value2 = prop.GetValue(tableRowGood, null);
                             }
 
@@ -787,18 +787,18 @@ internal class InMemoryBulkStrategy : BulkExecutor4
                         foreach (ColumnMapping2 key in bulkOperation.Context.AllPropertiesKeysReadOnly)
                         {
                             object value1 = null;
-                            if (propertyMapping2.TryGetValue(key.SqlName, out string propertyName))
+                            if (propertyMapping2.TryGetValue(key.EscapedName, out string propertyName))
                             {
                                 var getter = new PropertyAccessor(propertyName);
                                 value1 = getter.GetValue(tableRowGood);
                             }
                             else
                             {
-                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.SqlName);
+                                PropertyInfo prop = tableRowGood.GetType().GetProperty(key.EscapedName);
                                 if (prop != null) value1 = prop.GetValue(tableRowGood, null);
                             }
 
-                            objectInfo.Mappings.SetValue(key.PropertyName, value1);
+                            objectInfo.Mappings.SetValue(key.Binding, value1);
                         }
                     }
                 }
@@ -838,12 +838,12 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         Expression entityMapLambda = (Expression)fieldInform.GetValue(entitiesMaps);
         // Each key adds one Where. Example: keys Id and TenantId give list.Where(x => x.Id ==
         // 3).Where(x => x.TenantId == 1).
-        foreach (ColumnMapping2 key in bulkOperation.Context.AllPropertiesKeysNoReadOnly)
+        foreach (ColumnMapping2 key in bulkOperation.Context.PrimaryKeyColumns)
         {
-            object value2 = action.Destination.GetValue(key.PropertyName);
+            object value2 = action.Destination.GetValue(key.Binding);
 
             // A dotted key walks nested members, so "Address.Id" becomes x.Address.Id.
-            propertyOrFieldParts = key.PropertyName.ToString().Split('.');
+            propertyOrFieldParts = key.Binding.ToString().Split('.');
             parameterX = Expression.Parameter(entityType, "x");
 
             parameterExpression = parameterX;
@@ -900,8 +900,8 @@ internal class InMemoryBulkStrategy : BulkExecutor4
             {
                 // The new value comes from the "<SqlName>_zzzinserted" column for each read-only
                 // key.
-                object newValue = row[matchedProperty.SqlName + "_" + "zzzinserted"];
-                objectInfo.Mappings.SetValue(indexEntity, matchedProperty.PropertyName, newValue);
+                object newValue = row[matchedProperty.EscapedName + "_" + "zzzinserted"];
+                objectInfo.Mappings.SetValue(indexEntity, matchedProperty.Binding, newValue);
             }
         }
     }

@@ -21,13 +21,13 @@ internal class InMemoryDialect : BulkOperationBase
     {
         // The entity type is matched by comparing its full table name with the operation's table
         // name, and the first match wins.
-        var entityType = Operation.OriginalContext.Model.GetEntityTypes().FirstOrDefault(x => BulkOperationExtensions2.GetFullTableName(x, false) == Operation.Context.FullTableName);
+        var entityType = Operation.OriginalContext.Model.GetEntityTypes().FirstOrDefault(x => BulkOperationExtensions2.GetFullTableName(x, false) == Operation.Context.TableName);
 
         // An unknown table stops the operation here, before any column is built.
         if (entityType == null)
-            throw new Exception("Oops! The entity type cannot be found: " + Operation.Context.FullTableName);
+            throw new Exception("Oops! The entity type cannot be found: " + Operation.Context.TableName);
 
-        var tableName = Operation.Context.FullTableName;
+        var tableName = Operation.Context.TableName;
         var schemaTable = new Table { Name = tableName };
 
         var entityTypeZInfo = entityType.ToZInfo();
@@ -41,7 +41,7 @@ internal class InMemoryDialect : BulkOperationBase
             var column = new GarbeNia.Internal.InformationSchema.Column
             {
                 Name = propertyZInfo.ColumnName(entityTypeZInfo),
-                DataType = property.ClrType,
+                ClrType = property.ClrType,
                 IsPrimaryKey = propertyZInfo.IsKey
             };
 
@@ -49,7 +49,7 @@ internal class InMemoryDialect : BulkOperationBase
 
             // A table holds at most one identity column, so once one is set, later properties are
             // never checked.
-            if (schemaTable.Identity == null)
+            if (schemaTable.IdentityColumn == null)
             {
                 if (property.ValueGenerated == ValueGenerated.OnAdd)
                 {
@@ -62,7 +62,7 @@ internal class InMemoryDialect : BulkOperationBase
                             if (!propertyZInfo.IsIdentity(ref identityPropertyName, Operation, entityType))
                             {
                                 column.IsIdentity = true;
-                                schemaTable.Identity = column;
+                                schemaTable.IdentityColumn = column;
                             }
                         }
                     }
@@ -83,17 +83,17 @@ internal class InMemoryDialect : BulkOperationBase
         // them.
         foreach (var column in schemaTable.Columns)
         {
-            schemaTable.ColumnDictionary.Add(column.Name, column);
+            schemaTable.ColumnsByName.Add(column.Name, column);
             // A name that has already been seen, for example a column shared by an owner and an
             // owned type, goes into ColumnNotUser instead of being added twice;
             // ColumnDictionary.Add runs first and would throw on a duplicate.
-            if (schemaTable.ColumnNotUserDictionary.ContainsKey(column.Name))
+            if (schemaTable.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
-                schemaTable.ColumnNotUser.Add(column.Name);
+                schemaTable.DuplicateInsensitiveColumnNames.Add(column.Name);
             }
             else
             {
-                schemaTable.ColumnNotUserDictionary.Add(column.Name, column);
+                schemaTable.ColumnsByNameInsensitive.Add(column.Name, column);
             }
         }
 
@@ -113,21 +113,21 @@ internal class InMemoryDialect : BulkOperationBase
                 var column = new GarbeNia.Internal.InformationSchema.Column
                 {
                     Name = propertyZInfo.ColumnName(entityTypeZInfo),
-                    DataType = property.ClrType,
+                    ClrType = property.ClrType,
                     IsPrimaryKey = propertyZInfo.IsKey,
                 };
 
                 schemaTable.Columns.Add(column);
 
                 // Owned columns can supply the identity only if the owner's properties left none.
-                if (schemaTable.Identity == null)
+                if (schemaTable.IdentityColumn == null)
                 {
                     if (property.ValueGenerated == ValueGenerated.OnAdd)
                     {
                         if (propertyZInfo.IsKey)
                         {
                             column.IsIdentity = true;
-                            schemaTable.Identity = column;
+                            schemaTable.IdentityColumn = column;
                         }
                     }
                 }
@@ -240,7 +240,7 @@ internal class InMemoryDialect : BulkOperationBase
                 ";",
                 connectionInitializer.Connection.ConnectionString,
                 ".",
-                Operation.Context.FullTableName
+                Operation.Context.TableName
             };
 
             return string.Concat(values);

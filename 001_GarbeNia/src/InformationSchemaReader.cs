@@ -116,13 +116,13 @@ internal class InformationSchemaReader : SchemaLoaderBase
 
 				// A name seen again goes into CacheCaseInsensitive instead of being added twice;
 				// ColumnsByName.Add itself throws on an exact duplicate.
-				if (ti.ColumnsByCaseInsensitiveName.ContainsKey(column.Name))
+				if (ti.ColumnsByNameInsensitive.ContainsKey(column.Name))
 				{
-					ti.CacheCaseInsensitive.Add(column.Name);
+					ti.DuplicateInsensitiveColumnNames.Add(column.Name);
 				}
 				else
 				{
-					ti.ColumnsByCaseInsensitiveName.Add(column.Name, column);
+					ti.ColumnsByNameInsensitive.Add(column.Name, column);
 				}
 			}
 
@@ -218,7 +218,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 
 							if (column.IsIdentity)
 							{
-								tableInfo.Identity = column;
+								tableInfo.IdentityColumn = column;
 							}
 
 							if (column.IsPrimaryKey)
@@ -242,7 +242,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 
 	internal override GarbeNia.Internal.InformationSchema.Table GetFirstTableInfoIfNotFound()
 	{
-		return LoadTableSchema(false, BulkOperation.Context.DestinationTableName);
+		return LoadTableSchema(false, BulkOperation.Context.TableName);
 	}
 
 	/// <summary>

@@ -12,7 +12,7 @@ internal class LocalInfileDetector
         bool isInfileEnable = false;
         // The local infile check runs once per context; after that the stored setting is reused,
         // even when it is false.
-        if (bulkOperation.Context.Settings.IsInfileEnable == null)
+        if (bulkOperation.Context.IsInfileEnable == null)
         {
             if (bulkOperation.Connection != null)
             {
@@ -51,13 +51,13 @@ internal class LocalInfileDetector
                 }
             }
             // Stored even when no connection exists, so later calls skip the check.
-            bulkOperation.Context.Settings.IsInfileEnable = isInfileEnable;
+            bulkOperation.Context.IsInfileEnable = isInfileEnable;
         }
 
         List<BulkBatch> list = new BatchActionPlanner()
         {
             Operation = bulkOperation,
-            DisableDirectCopy = bulkOperation.Context.Settings.IsInfileEnable.Value,
+            DisableDirectCopy = bulkOperation.Context.IsInfileEnable.Value,
             DisableParallel = true,
             SkipTemporaryTable = false
         }.Execute();

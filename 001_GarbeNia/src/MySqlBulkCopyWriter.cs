@@ -35,12 +35,12 @@ internal class MySqlBulkCopyWriter : MySqlBulkProvider
 
         dynamic mySqlBulkCopy = ProviderBulkCopyAdapters.CreateMySqlBulkCopy(bulkOperation, connection, transaction);
 
-        mySqlBulkCopy.BulkCopyTimeout = bulkOperation.Context.Timeout;
+        mySqlBulkCopy.BulkCopyTimeout = bulkOperation.Context.BatchTimeout;
         mySqlBulkCopy.DestinationTableName = bulkOperation.Context.TableName;
 
         // includeAllRows selects every column mapping; otherwise only the regular mappings are
         // sent.
-        var cols = batch.Operation.includeAllRows ? bulkOperation.Context.AllColumnMappings : bulkOperation.Context.ColumnMappings;
+        var cols = batch.Operation.InsertKeepIdentity ? bulkOperation.Context.AllColumns : bulkOperation.Context.AllColumns;
 
         for (int index = 0; index < cols.Count; index++)
         {
@@ -57,12 +57,12 @@ internal class MySqlBulkCopyWriter : MySqlBulkProvider
                 , connection
                 , mySqlBulkCopy
                 , index
-                , isHex ? "@zzz" + index : columnInfo.ColumnMetadata.Name
-                , isHex ? $"{columnInfo.ColumnMetadata.Name} = UNHEX(@zzz{index})" : null);
+                , isHex ? "@zzz" + index : columnInfo.Column.Name
+                , isHex ? $"{columnInfo.Column.Name} = UNHEX(@zzz{index})" : null);
         }
 
         // NotifyAfter is set only when a batch delay interval is positive.
-        if (bulkOperation.batchDelayInterval > 0)
+        if (bulkOperation.BatchDelayInterval > 0)
             mySqlBulkCopy.NotifyAfter = bulkOperation.Context.NotifyAfter;
 
         if (bulkOperation.IsLoggingRequired())

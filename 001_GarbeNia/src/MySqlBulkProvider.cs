@@ -22,7 +22,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 	{
 		using (var command = connectionHolder.Connection.CreateCommand())
 		{
-			command.CommandTimeout = batch.Operation.Context.CommandTimeout;
+			command.CommandTimeout = batch.Operation.Context.BatchTimeout;
 			command.Transaction = batch.ActiveTransaction;
 
 			// When output is forced, a named lock keyed by the temp-table name is held instead of
@@ -132,27 +132,27 @@ internal class MySqlBulkProvider : BulkExecutor4
 			{
 				// Every pair adds one to the total count, even when its action is neither INSERT,
 				// UPDATE nor DELETE.
-				bulk.RecordRowsAffected(BulkOperation.AffectedKind.Count, 1);
+				bulk.RecordRowsAffected(BulkOperation.AffectedKind.Total, 1);
 				if (drInsert["$action"].ToString() == "INSERT")
 				{
-					bulk.RecordRowsAffected(BulkOperation.AffectedKind.CountInserted, 1);
+					bulk.RecordRowsAffected(BulkOperation.AffectedKind.Inserted, 1);
 
 					auditEntry = new AuditEntry
 					{
-						TableName = bulk.Context.DestinationTableName,
-						RawTableName = bulk.GetDestinationTableName(),
+						TableName = bulk.Context.TableName,
+						RawTableName = bulk.GetRawTableName(),
 						Date = DateTime.Now,
 						Action = AuditActionType.Insert,
 						Values = new List<AuditEntryItem>()
 					};
-					foreach (var pk in bulk.Context.ColumnsPrimary)
+					foreach (var pk in bulk.Context.PrimaryKeyColumns)
 					{
 						// Inserted values are read from columns suffixed "_zzzinserted", and
 						// previous values from columns suffixed "_zzzdeleted".
-						var value = drInsert[pk.DestinationName + "_zzzinserted"];
+						var value = drInsert[pk.EscapedName + "_zzzinserted"];
 						auditEntry.Values.Add(new AuditEntryItem
 						{
-							ColumnName = pk.DestinationName,
+							ColumnName = pk.EscapedName,
 							NewValue = value
 						});
 					}
@@ -161,11 +161,11 @@ internal class MySqlBulkProvider : BulkExecutor4
 				{
 					if (bulk.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
 					{
-						bulk.RecordRowsAffected(BulkOperation.AffectedKind.CountSoftDeleted, 1);
+						bulk.RecordRowsAffected(BulkOperation.AffectedKind.SoftDeleted, 1);
 						auditEntry = new AuditEntry
 						{
-							TableName = bulk.Context.DestinationTableName,
-							RawTableName = bulk.GetDestinationTableName(),
+							TableName = bulk.Context.TableName,
+							RawTableName = bulk.GetRawTableName(),
 							Date = DateTime.Now,
 							Action = AuditActionType.SoftDelete,
 							Values = new List<AuditEntryItem>()
@@ -173,31 +173,31 @@ internal class MySqlBulkProvider : BulkExecutor4
 					}
 					else
 					{
-						bulk.RecordRowsAffected(BulkOperation.AffectedKind.CountUpdated, 1);
+						bulk.RecordRowsAffected(BulkOperation.AffectedKind.Updated, 1);
 						auditEntry = new AuditEntry
 						{
-							TableName = bulk.Context.DestinationTableName,
-							RawTableName = bulk.GetDestinationTableName(),
+							TableName = bulk.Context.TableName,
+							RawTableName = bulk.GetRawTableName(),
 							Date = DateTime.Now,
 							Action = AuditActionType.Update,
 							Values = new List<AuditEntryItem>()
 						};
 					}
 
-					foreach (var pk in bulk.Context.ColumnsPrimaryAndIdentity)
+					foreach (var pk in bulk.Context.PrimaryKeyColumns)
 					{
-						var oldValue = drInsert[pk.DestinationName + "_zzzdeleted"];
+						var oldValue = drInsert[pk.EscapedName + "_zzzdeleted"];
 
 						// An UPDATE needs a matching output row to supply its new key values;
 						// without one an exception is thrown here.
 						if (drUpdate == null)
 							throw new Exception("Oops! a null DataRow has been found in the method 'CreateAuditEntry.CreateAuditEntry'.");
 
-						var newValue = drUpdate[pk.DestinationName + "_zzzinserted"];
+						var newValue = drUpdate[pk.EscapedName + "_zzzinserted"];
 
 						auditEntry.Values.Add(new AuditEntryItem
 						{
-							ColumnName = pk.DestinationName,
+							ColumnName = pk.EscapedName,
 							OldValue = oldValue,
 							NewValue = newValue
 						});
@@ -205,29 +205,29 @@ internal class MySqlBulkProvider : BulkExecutor4
 				}
 				else if (drInsert["$action"].ToString() == "DELETE")
 				{
-					bulk.RecordRowsAffected(BulkOperation.AffectedKind.CountDeleted, 1);
+					bulk.RecordRowsAffected(BulkOperation.AffectedKind.Deleted, 1);
 					auditEntry = new AuditEntry
 					{
-						TableName = bulk.Context.DestinationTableName,
-						RawTableName = bulk.GetDestinationTableName(),
+						TableName = bulk.Context.TableName,
+						RawTableName = bulk.GetRawTableName(),
 						Date = DateTime.Now,
 						Action = AuditActionType.Delete,
 						Values = new List<AuditEntryItem>()
 					};
-					foreach (var pk in bulk.Context.ColumnsPrimaryAndIdentity)
+					foreach (var pk in bulk.Context.PrimaryKeyColumns)
 					{
-						var oldValue = drInsert[pk.DestinationName + "_zzzdeleted"];
+						var oldValue = drInsert[pk.EscapedName + "_zzzdeleted"];
 
 						auditEntry.Values.Add(new AuditEntryItem
 						{
-							ColumnName = pk.DestinationName,
+							ColumnName = pk.EscapedName,
 							OldValue = oldValue
 						});
 					}
 				}
 			}
 
-			if (bulk.IsAuditDisabled)
+			if (bulk.UseAudit)
 			{
 				bulk.AuditBag.Add(auditEntry);
 			}
@@ -356,10 +356,10 @@ internal class MySqlBulkProvider : BulkExecutor4
 					var rowIndex = Convert.ToInt32(dr["ZZZ_Index"]);
 					set.Remove(rowIndex);
 
-					foreach (var col in bulk.Context.ColumnsAll)
+					foreach (var col in bulk.Context.AllColumns)
 					{
-						var value = dr[col.DestinationName + "_zzzinserted"];
-						batch.Mappings.SetValue(rowIndex, col.SourceOrdinal, value);
+						var value = dr[col.EscapedName + "_zzzinserted"];
+						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
 			}
@@ -381,10 +381,10 @@ internal class MySqlBulkProvider : BulkExecutor4
 					var rowIndex = listRows2[index];
 					var bulk = batch.Operation;
 
-					foreach (var col in bulk.Context.ColumnsAll)
+					foreach (var col in bulk.Context.AllColumns)
 					{
-						var value = drSource[col.DestinationName + "_zzzinserted"];
-						batch.Mappings.SetValue(rowIndex, col.SourceOrdinal, value);
+						var value = drSource[col.EscapedName + "_zzzinserted"];
+						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
 			}
@@ -410,10 +410,10 @@ internal class MySqlBulkProvider : BulkExecutor4
 					// first row, not its ZZZ_Index.
 					var rowIndex = batch.RowCount + index;
 
-					foreach (var col in bulk.Context.ColumnsAll)
+					foreach (var col in bulk.Context.AllColumns)
 					{
-						var value = drSource[col.DestinationName + "_zzzinserted"];
-						batch.Mappings.SetValue(rowIndex, col.SourceOrdinal, value);
+						var value = drSource[col.EscapedName + "_zzzinserted"];
+						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
 				else if (drSource["$action"].ToString() == "UPDATE")
@@ -421,10 +421,10 @@ internal class MySqlBulkProvider : BulkExecutor4
 					var bulk = batch.Operation;
 					var rowIndex = Convert.ToInt32(drSource["ZZZ_Index"]);
 
-					foreach (var col in bulk.Context.ColumnsAll)
+					foreach (var col in bulk.Context.AllColumns)
 					{
-						var value = drSource[col.DestinationName + "_zzzinserted"];
-						batch.Mappings.SetValue(rowIndex, col.SourceOrdinal, value);
+						var value = drSource[col.EscapedName + "_zzzinserted"];
+						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
 			}
@@ -445,13 +445,13 @@ internal class MySqlBulkProvider : BulkExecutor4
 	{
 		var bulk = batch.Operation;
 		// With a single '|', both operands are always evaluated; this has no side effects here.
-		var hasOutput = bulk.Context.ColumnsAll.Count > 0 && (bulk.ActionType != BulkOperationActionType.Delete || bulk.Context.IsVirtualIdentity);
+		var hasOutput = bulk.Context.AllColumns.Count > 0 && (bulk.ActionType != BulkOperationActionType.Delete || bulk.Context.IsVirtualIdentity);
 
-		if (bulk.IsAuditEnabled | hasOutput)
+		if (bulk.UseAudit | hasOutput)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 
-			if (bulk.IsAuditEnabled)
+			if (bulk.UseAudit)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
@@ -484,16 +484,16 @@ internal class MySqlBulkProvider : BulkExecutor4
 	{
 		var bulk = batch.Operation;
 
-		if (bulk.IsAuditEnabled || bulk.Context.ColumnsAll.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+		if (bulk.UseAudit || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 
-			if (bulk.IsAuditEnabled)
+			if (bulk.UseAudit)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
 
-			if (bulk.Context.ColumnsAll.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+			if (bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 			{
 				dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulk.ActionType.ToString();
 				SyncTempTable(batch, dataSet);
@@ -526,11 +526,11 @@ internal class MySqlBulkProvider : BulkExecutor4
 			return;
 		}
 
-		if (bulk.IsAuditEnabled || bulk.Context.ColumnsAll.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+		if (bulk.UseAudit || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
-			var hasOutput = bulk.Context.ColumnsAll.Count > 0;
-			var needIdentity = bulk.IsAuditEnabled || bulk.Context.IsVirtualIdentity;
+			var hasOutput = bulk.Context.AllColumns.Count > 0;
+			var needIdentity = bulk.UseAudit || bulk.Context.IsVirtualIdentity;
 
 			// An ambient transaction, an explicit one, or one enlisted on the EF Core context all
 			// count. This flag decides below whether the last two result tables are combined.
@@ -616,12 +616,12 @@ internal class MySqlBulkProvider : BulkExecutor4
 				}
 			}
 
-			if (bulk.IsAuditEnabled)
+			if (bulk.UseAudit)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
 
-			if (bulk.Context.ColumnsAll.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+			if (bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 			{
 				dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulk.ActionType.ToString();
 				SyncTempTable(batch, dataSet);
@@ -636,23 +636,23 @@ internal class MySqlBulkProvider : BulkExecutor4
 	public override void OnPrepare(BulkBatch batch)
 	{
 		var bulk = batch.Operation;
-		var hasColumnsAny = bulk.Context.ColumnsAny.Count > 0;
+		var hasColumnsAny = bulk.Context.SubsetColumns.Count > 0;
 
 		var dataTableTemp = new DataTable();
 		// The empty key table is stored on the batch and later read by OnComplete as the set of
 		// source keys.
 		batch.CachedKey = dataTableTemp;
-		foreach (var col in bulk.Context.ColumnsKey)
+		foreach (var col in bulk.Context.PrimaryKeyColumns)
 		{
-			dataTableTemp.Columns.Add(col.ColumnName);
+			dataTableTemp.Columns.Add(col.Name);
 		}
 
 		if (hasColumnsAny)
 		{
 			var dataTableAny = new DataTable();
-			foreach (var col in bulk.Context.ColumnsAny)
+			foreach (var col in bulk.Context.SubsetColumns)
 			{
-				dataTableAny.Columns.Add(BulkOperationBase.SubsetPrefix + col.DestinationName);
+				dataTableAny.Columns.Add(BulkOperationBase.SubsetPrefix + col.EscapedName);
 			}
 			batch.Marker = dataTableAny;
 		}
@@ -661,17 +661,17 @@ internal class MySqlBulkProvider : BulkExecutor4
 		// destination rows are considered for synchronize deletion.
 		var text = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) AS DestinationTable @(Model.DestinationTableFilterFormula)";
 
-		var primaryKeysList = string.Join(", ", bulk.Context.ColumnsKey.Select(x => x.ColumnName));
+		var primaryKeysList = string.Join(", ", bulk.Context.PrimaryKeyColumns.Select(x => x.Name));
 		// Subset columns are aliased with the subset prefix so that OnComplete can tell them apart
 		// from key columns by name.
-		primaryKeysList += hasColumnsAny ? ", " + string.Join(", ", bulk.Context.ColumnsAny.Select(x => x.ColumnName + " AS " + BulkOperationBase.SubsetPrefix + x.DestinationName)) : "";
+		primaryKeysList += hasColumnsAny ? ", " + string.Join(", ", bulk.Context.SubsetColumns.Select(x => x.Name + " AS " + BulkOperationBase.SubsetPrefix + x.EscapedName)) : "";
 
 		var whereClause = string.IsNullOrEmpty(bulk.SynchronizeDeleteDestinationTableFilterFormula) ? "" : "WHERE " + bulk.SynchronizeDeleteDestinationTableFilterFormula;
 
-		text = text.Replace("@(Model.PrimaryKeys)", primaryKeysList).Replace("@(Model.DestinationTable)", bulk.Context.DestinationTableName).Replace("@(Model.DestinationTableFilterFormula)", whereClause);
+		text = text.Replace("@(Model.PrimaryKeys)", primaryKeysList).Replace("@(Model.DestinationTable)", bulk.Context.TableName).Replace("@(Model.DestinationTableFilterFormula)", whereClause);
 
 		var command = batch.Context.Connection.CreateCommand();
-		command.CommandTimeout = bulk.Context.CommandTimeout;
+		command.CommandTimeout = bulk.Context.BatchTimeout;
 		command.Transaction = batch.ActiveTransaction;
 		command.CommandText = text;
 		// The destination keys are read before the batch runs and stored for OnComplete to compare
@@ -688,7 +688,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 		var dataTableDestination = (DataTable)batch.CachedValue;
 
 		DataTable dataTableAny = null;
-		var hasColumnsAny = bulk.Context.ColumnsAny.Count > 0;
+		var hasColumnsAny = bulk.Context.SubsetColumns.Count > 0;
 		if (hasColumnsAny)
 		{
 			dataTableAny = (DataTable)batch.Marker;
@@ -707,7 +707,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 					// Subset columns are left out of the key so that destination rows match
 					// temp-table rows by key columns alone; the temp table holds only key columns,
 					// so both sides must build ids from the same column list.
-					if (hasColumnsAny && bulk.Context.ColumnsAny.Select(x => BulkOperationBase.SubsetPrefix + x.DestinationName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+					if (hasColumnsAny && bulk.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.EscapedName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
 						continue;
 
 					// DBNull becomes an empty string, so a null key part and an empty-string key
@@ -765,7 +765,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 					foreach (DataColumn col in dataTableDestination.Columns)
 					{
-						if (bulk.Context.ColumnsAny.Select(x => BulkOperationBase.SubsetPrefix + x.DestinationName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+						if (bulk.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.EscapedName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
 						{
 							columns.Add(drDestination[col] != DBNull.Value ? drDestination[col].ToString() : "");
 						}
@@ -833,7 +833,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 			// commit or roll back together with the parent.
 			bulkUpdate.Transaction = batch.ActiveTransaction;
 			bulkUpdate.BatchSize = bulk.BatchSize;
-			bulkUpdate.DestinationTableName = bulk.Context.DestinationTableName;
+			bulkUpdate.DestinationTableName = bulk.Context.TableName;
 
 			if (bulk.UseAudit)
 			{
@@ -862,7 +862,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 			// filtering above and do not belong to the destination table.
 			foreach (DataColumn col in dataTableDestination.Columns)
 			{
-				if (hasColumnsAny && bulk.Context.ColumnsAny.Select(x => BulkOperationBase.SubsetPrefix + x.DestinationName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+				if (hasColumnsAny && bulk.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.EscapedName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
 					continue;
 				bulkUpdate.ColumnMappings.Add(col.ColumnName, true);
 			}
@@ -877,7 +877,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 		bulkDelete.Connection = batch.Context.Connection;
 		bulkDelete.Transaction = batch.ActiveTransaction;
 		bulkDelete.BatchSize = bulk.BatchSize;
-		bulkDelete.DestinationTableName = bulk.Context.DestinationTableName;
+		bulkDelete.DestinationTableName = bulk.Context.TableName;
 
 		if (bulk.UseAudit)
 		{
@@ -904,7 +904,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 		foreach (DataColumn col in dataTableDestination.Columns)
 		{
-			if (hasColumnsAny && bulk.Context.ColumnsAny.Select(x => BulkOperationBase.SubsetPrefix + x.DestinationName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
+			if (hasColumnsAny && bulk.Context.SubsetColumns.Select(x => BulkOperationBase.SubsetPrefix + x.EscapedName).Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
 				continue;
 			bulkDelete.ColumnMappings.Add(col.ColumnName, true);
 		}
@@ -926,16 +926,16 @@ internal class MySqlBulkProvider : BulkExecutor4
 	{
 		var bulk = batch.Operation;
 
-		if (bulk.IsAuditEnabled || bulk.Context.ColumnsAll.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+		if (bulk.UseAudit || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 
-			if (bulk.IsAuditEnabled)
+			if (bulk.UseAudit)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
 
-			if (bulk.Context.ColumnsAll.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+			if (bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 			{
 				dataSet.Tables[dataSet.Tables.Count - 1].TableName = bulk.ActionType.ToString();
 				SyncTempTable(batch, dataSet);

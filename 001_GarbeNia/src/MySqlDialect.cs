@@ -101,7 +101,7 @@ internal class MySqlDialect : BulkOperationBase
 
     internal override Table GetTableInformations()
     {
-        var table = new Table { Name = Operation.TypeHelper.TableName };
+        var table = new Table { Name = Operation.Context.TableName };
 
         using (var context = new ConnectionInitializer03(Operation))
         {
@@ -131,7 +131,7 @@ internal class MySqlDialect : BulkOperationBase
 
                 // A name like shop.orders splits into schema and table; without a dot the
                 // connection's current database is used as the schema.
-                var parts = Operation.TypeHelper.TableName.Split('.');
+                var parts = Operation.Context.TableName.Split('.');
 
                 if (parts.Length == 2)
                 {
@@ -178,7 +178,7 @@ WHERE table_schema = @schemaName
 AND table_name = @tableName
 ";
                     command.CommandText = commandText;
-                    AddParameter(command, "@tableName", Operation.TypeHelper.TableName.Replace("`", ""));
+                    AddParameter(command, "@tableName", Operation.Context.TableName.Replace("`", ""));
                     AddParameter(command, "@schemaName", context.Connection.Database.Replace("`", ""));
                 }
 
@@ -220,7 +220,7 @@ AND table_name = @tableName
                             DbType = GetMySqlTypeCode(dataType),
                             Precision = precision,
                             Scale = scale,
-                            AllowDBNull = allowDBNull
+                            IsNullable = allowDBNull
                         };
 
                         if (column.IsIdentity)
@@ -245,7 +245,7 @@ AND table_name = @tableName
             {
                 command.Transaction = Operation.Transaction;
 
-                command.CommandText = "SELECT * FROM " + Operation.TypeHelper.TableName + " LIMIT 0";
+                command.CommandText = "SELECT * FROM " + Operation.Context.TableName + " LIMIT 0";
                 // KeyInfo is needed for the schema table to include IsKey and IsAutoIncrement;
                 // LIMIT 0 returns metadata without reading rows.
                 using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
@@ -261,7 +261,7 @@ AND table_name = @tableName
                             IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
                             IsIdentity = Convert.ToBoolean(row["IsAutoIncrement"]),
                             DbType = (int)row["ProviderType"],
-                            AllowDBNull = Convert.ToBoolean(row["AllowDBNull"])
+                            IsNullable = Convert.ToBoolean(row["AllowDBNull"])
                         };
 
                         if (column.IsIdentity)
@@ -285,17 +285,17 @@ AND table_name = @tableName
         {
             // Dictionary.Add throws on a duplicate key, so every column name must be unique under
             // this dictionary's comparer.
-            table._ColumnsByName.Add(column.Name, column);
+            table.ColumnsByName.Add(column.Name, column);
 
             // The first column under a given key is kept for lookup; any later column under the
             // same key is only recorded as ambiguous.
-            if (!table._ColumnsByCaseInsensitive.ContainsKey(column.Name))
+            if (!table.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
-                table._ColumnsByCaseInsensitive.Add(column.Name, column);
+                table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
             else
             {
-                table._Ambiguous.Add(column.Name);
+                table.DuplicateInsensitiveColumnNames.Add(column.Name);
             }
         }
     }
@@ -325,7 +325,7 @@ AND table_name = @tableName
                 ".",
                 connection.Database,
                 ".",
-                Operation.TypeHelper.TableName
+                Operation.Context.TableName
             };
 
             return string.Concat(args);

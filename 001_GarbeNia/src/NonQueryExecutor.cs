@@ -22,13 +22,13 @@ internal class NonQueryExecutor : OracleBulkProvider
 
 		int rowAffected = 0;
 
-		if (bulkOperation.Context.RecursiveCount != 0)
+		if (bulkOperation.Context.ArrayBindCount != 0)
 		{
 			// A custom ExecuteArray delegate, when set, takes precedence over every built-in
 			// provider path.
 			if (bulkOperation.CustomProvider != null && bulkOperation.CustomProvider.ExecuteArray != null)
 			{
-				rowAffected = bulkOperation.CustomProvider.ExecuteArray(command, bulkOperation.Context.RecursiveCount);
+				rowAffected = bulkOperation.CustomProvider.ExecuteArray(command, bulkOperation.Context.ArrayBindCount);
 			}
 			else if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracle
 				|| bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleDevArt)
@@ -36,18 +36,18 @@ internal class NonQueryExecutor : OracleBulkProvider
 				// The wrapped command is unwrapped first because ExecuteArray is looked up by
 				// reflection on the runtime type, which a wrapper would not expose.
 				var devArtCommand = CommandUnwrapper.UnwrapCommand(command);
-				rowAffected = (int)devArtCommand.GetType().GetMethodCore("ExecuteArray", new[] { typeof(int) }).Invoke(devArtCommand, new object[] { bulkOperation.Context.RecursiveCount });
+				rowAffected = (int)devArtCommand.GetType().GetMethodCore("ExecuteArray", new[] { typeof(int) }).Invoke(devArtCommand, new object[] { bulkOperation.Context.ArrayBindCount });
 			}
 			else if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged)
 			{
 				var managedCommand = CommandUnwrapper.UnwrapCommand(command);
-				rowAffected = (int)managedCommand.GetType().GetMethodCore("ExecuteArray", new[] { typeof(int) }).Invoke(managedCommand, new object[] { bulkOperation.Context.RecursiveCount });
+				rowAffected = (int)managedCommand.GetType().GetMethodCore("ExecuteArray", new[] { typeof(int) }).Invoke(managedCommand, new object[] { bulkOperation.Context.ArrayBindCount });
 			}
 			else
 			{
 				// Any other provider is expected to expose ExecuteArray(int) on the command
 				// itself.
-				rowAffected = (int)command.GetType().GetMethodCore("ExecuteArray", new[] { typeof(int) }).Invoke(command, new object[] { bulkOperation.Context.RecursiveCount });
+				rowAffected = (int)command.GetType().GetMethodCore("ExecuteArray", new[] { typeof(int) }).Invoke(command, new object[] { bulkOperation.Context.ArrayBindCount });
 			}
 		}
 		else

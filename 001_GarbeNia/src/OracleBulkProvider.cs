@@ -73,10 +73,10 @@ internal class OracleBulkProvider : BulkExecutor4
         foreach (DataRow dataRow in dataTable.Rows)
         {
             var index = Convert.ToInt32(dataRow["ZZZ_INDEX"]);
-            foreach (ColumnMapping2 mapping in bulk.Context.OutputColumnsMappingInsert)
+            foreach (ColumnMapping2 mapping in bulk.Context.OutputColumns)
             {
                 var value = dataRow[mapping.Name + "_zzzinserted"];
-                batch.Mappings.SetValue(index, mapping.Member, value);
+                batch.Mappings.SetValue(index, mapping.Binding, value);
             }
         }
     }
@@ -87,9 +87,9 @@ internal class OracleBulkProvider : BulkExecutor4
         // For example, RowCount 100 and BatchNumber 149 read slots 0 to 49.
         for (int index = batch.RowCount; index <= batch.BatchNumber; index++)
         {
-            for (int i = 0; i < batch.Operation.Context.OutputColumnsMappingInsert.Count; i++)
+            for (int i = 0; i < batch.Operation.Context.OutputColumns.Count; i++)
             {
-                var mapping = batch.Operation.Context.OutputColumnsMappingInsert[i];
+                var mapping = batch.Operation.Context.OutputColumns[i];
                 string parameterName = Operations.ParameterPrefix + "ZZZOUTPUT_" + i.ToString();
                 object parameterValue = dbCommand.Parameters[parameterName].Value;
                 // The output array is accessed dynamically because its element type depends on the
@@ -97,7 +97,7 @@ internal class OracleBulkProvider : BulkExecutor4
                 object entity = ((dynamic)parameterValue)[index - batch.RowCount];
                 if (entity == null)
                 {
-                    batch.Mappings.SetValue(index, mapping.Member, DBNull.Value);
+                    batch.Mappings.SetValue(index, mapping.Binding, DBNull.Value);
                     continue;
                 }
                 var p = entity.GetType().GetPropertyCore("Value");
@@ -107,10 +107,10 @@ internal class OracleBulkProvider : BulkExecutor4
                     // For DbType 19, a raw decimal is narrowed to int or long when the target
                     // member has that type. The narrowing happens only if the value round-trips as
                     // text unchanged, so values with fractions or out of range stay decimal.
-                    if (mapping.Column != null && object.Equals(mapping.Column.DbType, 19) && entity != null && entity.GetType() == typeof(decimal) && mapping.Member != null && mapping.Member.GetType() == typeof(PropertyAccessor) && ((PropertyAccessor)mapping.Member).PropertyInfos != null && ((PropertyAccessor)mapping.Member).PropertyInfos.Length != 0)
+                    if (mapping.Column != null && object.Equals(mapping.Column.DbType, 19) && entity != null && entity.GetType() == typeof(decimal) && mapping.Binding != null && mapping.Binding.GetType() == typeof(PropertyAccessor) && ((PropertyAccessor)mapping.Binding).Members != null && ((PropertyAccessor)mapping.Binding).Members.Length != 0)
                     {
-                        var m = mapping.Member as PropertyAccessor;
-                        var mi = m.PropertyInfos[m.PropertyInfos.Length - 1];
+                        var m = mapping.Binding as PropertyAccessor;
+                        var mi = m.Members[m.Members.Length - 1];
                         var type = mi is System.Reflection.PropertyInfo ? ((System.Reflection.PropertyInfo)mi).PropertyType : mi is System.Reflection.FieldInfo ? ((System.Reflection.FieldInfo)mi).FieldType : typeof(object);
                         var value = entity.ToString();
 
@@ -136,17 +136,17 @@ internal class OracleBulkProvider : BulkExecutor4
                             }
                         }
                     }
-                    batch.Mappings.SetValue(index, mapping.Member, entity);
+                    batch.Mappings.SetValue(index, mapping.Binding, entity);
                 }
                 else if (Convert.ToBoolean(pNull.GetValue(entity, null)))
                 {
                     //NULL
-                    batch.Mappings.SetValue(index, mapping.Member, DBNull.Value);
+                    batch.Mappings.SetValue(index, mapping.Binding, DBNull.Value);
                 }
                 else
                 {
                     object value = p.GetValue(entity, null);
-                    batch.Mappings.SetValue(index, mapping.Member, value);
+                    batch.Mappings.SetValue(index, mapping.Binding, value);
                 }
             }
         }
@@ -181,7 +181,7 @@ internal class OracleBulkProvider : BulkExecutor4
 
     public void ReadBackIfNeeded(BulkBatch batch, DbCommand dbCommand)
     {
-        if (batch.Operation.Context.OutputColumnsMappingInsert.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
+        if (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ReadOutputValues(batch, dbCommand);
         }
@@ -197,7 +197,7 @@ internal class OracleBulkProvider : BulkExecutor4
         {
             // Read-back happens only after the insert has executed, since the output parameters
             // are filled by execution.
-            bool trackEntities = batch.Operation.IsAuditDisabled || batch.Operation.Context.OutputColumnsMappingInsert.Count > 0;
+            bool trackEntities = batch.Operation.UseAudit || batch.Operation.Context.OutputColumns.Count > 0;
             int result = ExecuteBatch(dbCommand, batch.Operation, 0);
             batch.Operation.RecordRowsAffected(BulkOperation.AffectedKind.Total, result);
             batch.Operation.RecordRowsAffected(BulkOperation.AffectedKind.Inserted, result);
@@ -220,7 +220,7 @@ internal class OracleBulkProvider : BulkExecutor4
         var tmpCommand = dbCommand.Connection.CreateCommand();
         tmpCommand.Transaction = dbCommand.Transaction;
 
-        var columnMappings = batch.Operation.Context.MappingsIdentity.Where(c => c.Name != "ZZZ_INDEX");
+        var columnMappings = batch.Operation.Context.InsertColumnsWithIdentity.Where(c => c.Name != "ZZZ_INDEX");
         // Each column needs a database type name to declare the temporary table, so a mapping
         // without one fails before anything runs.
         if (columnMappings.Any(c => c.Column == null || c.Column.ObjectName == null))
@@ -253,7 +253,7 @@ internal class OracleBulkProvider : BulkExecutor4
 
         // Columns marked IgnoreOnInsert or excluded are left out of both the INSERT list and the
         // SELECT list, so the two lists stay aligned.
-        string columnWithoutIgnoreInsert = string.Join(",", batch.Operation.Context.Mappings.Where(c => !c.IsExcluded && (c.SourceMapping == null || !c.SourceMapping.IgnoreOnInsert)).Select(c => c.NameQuoted));
+        string columnWithoutIgnoreInsert = string.Join(",", batch.Operation.Context.AllColumns.Where(c => !c.IgnoreOnInsert && (c.Mapping == null || !c.Mapping.IgnoreOnInsert)).Select(c => c.EscapedName));
         string keyCondition = Operations.BuildKeyCondition(batch, tableName2);
 
         // Can't use wildcard "*"
@@ -281,7 +281,7 @@ internal class OracleBulkProvider : BulkExecutor4
 
     public void ReadBackAfterInsert(BulkBatch batch, DbCommand dbCommand)
     {
-        if (batch.Operation.Context.OutputColumnsMappingInsert.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
+        if (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ReadOutputValues(batch, dbCommand);
         }
@@ -293,7 +293,7 @@ internal class OracleBulkProvider : BulkExecutor4
     /// </summary>
     public override void ApplyMergeResult(BulkBatch batch, DbCommand dbCommand)
     {
-        bool trackEntities = batch.Operation.IsAuditDisabled || batch.Operation.Context.OutputColumnsMappingInsert.Count > 0;
+        bool trackEntities = batch.Operation.UseAudit || batch.Operation.Context.OutputColumns.Count > 0;
         int count = ExecuteBatch(dbCommand, batch.Operation, 0);
         batch.Operation.RecordRowsAffected(BulkOperation.AffectedKind.Total, count);
         batch.Operation.RecordRowsAffected(BulkOperation.AffectedKind.Updated, count);
@@ -395,10 +395,10 @@ internal class OracleBulkProvider : BulkExecutor4
                     continue;
                 }
 
-                if (batch.Operation.Context.Mapping != null)
+                if (batch.Operation.Context.ColumnMappingUserDefined != null)
                 {
                     // Check if value exists in one of the columns
-                    if (batch.Operation.Context.Mapping.Any(c => !string.IsNullOrEmpty(c.FormulaInsert) && c.FormulaInsertText.Contains(parameter.ParameterName)))
+                    if (batch.Operation.Context.ColumnMappingUserDefined.Any(c => !string.IsNullOrEmpty(c.FormulaInsert) && c.FormulaInsert.Contains(parameter.ParameterName)))
                     {
                         continue;
                     }
@@ -474,7 +474,7 @@ internal class OracleBulkProvider : BulkExecutor4
 
     public void ReadBackAfterMerge(BulkBatch batch, DbCommand dbCommand)
     {
-        if (batch.Operation.Context.OutputColumnsMappingInsert.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
+        if (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete)
         {
             ReadOutputValues(batch, dbCommand);
         }
@@ -482,7 +482,7 @@ internal class OracleBulkProvider : BulkExecutor4
 
     public override void ApplyUpdateResult(BulkBatch batch, DbCommand dbCommand)
     {
-        bool trackEntities = batch.Operation.IsAuditDisabled || batch.Operation.Context.OutputColumnsMappingInsert.Count > 0;
+        bool trackEntities = batch.Operation.UseAudit || batch.Operation.Context.OutputColumns.Count > 0;
         int count = ExecuteBatch(dbCommand, batch.Operation, 0);
         batch.Operation.RecordRowsAffected(BulkOperation.AffectedKind.Total, count);
         batch.Operation.RecordRowsAffected(BulkOperation.AffectedKind.Updated, count);

@@ -125,7 +125,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     /// </summary>
     public void WaitBetweenRetries(BulkBatch batch, BulkOperation bulk)
     {
-        Thread.Sleep(bulk.batchDelayInterval);
+        Thread.Sleep(bulk.BatchDelayInterval);
     }
 
     /// <summary>
@@ -154,16 +154,16 @@ internal class OracleBulkProvider2 : BulkExecutor4
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (ColumnMapping2 item in bulk.Context.AuditInsertColumns)
+                foreach (ColumnMapping2 item in bulk.Context.AuditColumns)
                 {
                     // Result columns carry the property name plus "_zzzinserted" for new values
                     // and "_zzzdeleted" for old values, so the SQL builder must use the same
                     // suffixes.
-                    var value = dr[item.PropertyName + "_zzzinserted"];
+                    var value = dr[item.Name + "_zzzinserted"];
 
                     audit.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = item.PropertyName,
+                        ColumnName = item.Name,
                         NewValue = value
                     });
                 }
@@ -181,14 +181,14 @@ internal class OracleBulkProvider2 : BulkExecutor4
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (ColumnMapping2 item in bulk.Context.AuditUpdateColumns)
+                foreach (ColumnMapping2 item in bulk.Context.AuditColumns)
                 {
-                    var oldValue = dr[item.PropertyName + "_zzzdeleted"];
-                    var newValue = dr[item.PropertyName + "_zzzinserted"];
+                    var oldValue = dr[item.Name + "_zzzdeleted"];
+                    var newValue = dr[item.Name + "_zzzinserted"];
 
                     audit.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = item.PropertyName,
+                        ColumnName = item.Name,
                         OldValue = oldValue,
                         NewValue = newValue
                     });
@@ -209,19 +209,19 @@ internal class OracleBulkProvider2 : BulkExecutor4
 
                 // Delete entries reuse the update column list and fill only OldValue, since a
                 // deleted row has no new value.
-                foreach (ColumnMapping2 item in bulk.Context.AuditUpdateColumns)
+                foreach (ColumnMapping2 item in bulk.Context.AuditColumns)
                 {
-                    var oldValue = dr[item.PropertyName + "_zzzdeleted"];
+                    var oldValue = dr[item.Name + "_zzzdeleted"];
 
                     audit.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = item.PropertyName,
+                        ColumnName = item.Name,
                         OldValue = oldValue
                     });
                 }
             }
 
-            if (bulk.IsAuditDisabled)
+            if (bulk.UseAudit)
             {
                 bulk.AuditBag.Add(audit);
             }
@@ -306,13 +306,13 @@ internal class OracleBulkProvider2 : BulkExecutor4
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (ColumnMapping2 item in bulk.Context.AuditInsertColumns)
+                foreach (ColumnMapping2 item in bulk.Context.AuditColumns)
                 {
-                    var value = dr[item.PropertyName + "_zzzinserted"];
+                    var value = dr[item.Name + "_zzzinserted"];
 
                     audit.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = item.PropertyName,
+                        ColumnName = item.Name,
                         NewValue = value
                     });
                 }
@@ -330,24 +330,24 @@ internal class OracleBulkProvider2 : BulkExecutor4
                     Values = new List<AuditEntryItem>()
                 };
 
-                foreach (ColumnMapping2 item in bulk.Context.AuditUpdateColumns)
+                foreach (ColumnMapping2 item in bulk.Context.AuditColumns)
                 {
-                    var oldValue = dr[item.PropertyName + "_zzzdeleted"];
+                    var oldValue = dr[item.Name + "_zzzdeleted"];
                     // The new value comes from the paired "after" row. A "before" row that never
                     // got a partner has a null Right, so this read needs a match for every UPDATE
                     // row.
-                    var newValue = dr2[item.PropertyName + "_zzzinserted"];
+                    var newValue = dr2[item.Name + "_zzzinserted"];
 
                     audit.Values.Add(new AuditEntryItem
                     {
-                        ColumnName = item.PropertyName,
+                        ColumnName = item.Name,
                         OldValue = oldValue,
                         NewValue = newValue
                     });
                 }
             }
 
-            if (bulk.IsAuditDisabled)
+            if (bulk.UseAudit)
             {
                 bulk.AuditBag.Add(audit);
             }
@@ -492,8 +492,8 @@ internal class OracleBulkProvider2 : BulkExecutor4
 
             foreach (ColumnMapping2 item in bulk.Context.OutputColumns)
             {
-                object value = dr[item.PropertyName + "_zzzinserted"];
-                batch.Mappings.SetValue(index, item.Property, value);
+                object value = dr[item.Name + "_zzzinserted"];
+                batch.Mappings.SetValue(index, item.Binding, value);
             }
         }
     }
@@ -519,7 +519,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     /// </summary>
     public override void OnDeleteTableLoaded(BulkBatch batch, DataTable dtOut)
     {
-        if (batch.Operation.Context.IsOutputRequested)
+        if (batch.Operation.Context.HasOutput)
         {
             batch.BatchTable = dtOut;
         }
@@ -537,7 +537,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
 
     public override void ApplyDeleteResult(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.UseAudit || batch.Operation.Context.IsOutputRequested)
+        if (batch.Operation.UseAudit || batch.Operation.Context.HasOutput)
         {
             // The affected rows are read before the delete runs, because once it runs they are
             // gone and cannot be selected.
@@ -560,7 +560,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
         {
             using (DbCommand command = holder.Connection.CreateCommand())
             {
-                command.CommandTimeout = batch.Operation.Context.CommandTimeout;
+                command.CommandTimeout = batch.Operation.Context.BatchTimeout;
                 command.Transaction = batch.ActiveTransaction;
 
                 foreach (string tableName in batch.PendingColumns.Value)
@@ -610,7 +610,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
 
         // Row values can only be read back through the index table when a merge source query
         // exists.
-        if (!string.IsNullOrEmpty(batch.Operation.Context.Statement.MergeSourceSql) && performOutput)
+        if (!string.IsNullOrEmpty(batch.Operation.Context.MergeSourceSql) && performOutput)
         {
             if (batch.Operation.UseOracleGlobalSequenceIndexTable == false)
             {
@@ -664,7 +664,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     /// </summary>
     public void BuildSyncDataSet(BulkBatch batch, DataTable dtIn, DataTable dtOn)
     {
-        if (batch.Operation.Context.IsOutputRequested)
+        if (batch.Operation.Context.HasOutput)
         {
             batch.BatchTable = dtOn;
         }
@@ -690,7 +690,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
 
         // Same rule as in ApplySynchronizeCommand: reading rows back needs a merge source query
         // and a reason to read them.
-        if (!string.IsNullOrEmpty(batch.Operation.Context.Statement.MergeSourceSql) && performOutput)
+        if (!string.IsNullOrEmpty(batch.Operation.Context.MergeSourceSql) && performOutput)
         {
             if (batch.Operation.UseOracleGlobalSequenceIndexTable == false)
             {
@@ -764,7 +764,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     public override DbCommand CreateTempTableCommand(BulkBatch batch, DbCommand command)
     {
         command.Transaction = batch.ActiveTransaction;
-        command.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        command.CommandTimeout = batch.Operation.Context.BatchTimeout;
         SqlHelper.CreateTempTableCommand(batch, command);
         return command;
     }
@@ -773,7 +773,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     {
         var command = batch.Context.Connection.CreateCommand();
         command.Transaction = batch.ActiveTransaction;
-        command.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        command.CommandTimeout = batch.Operation.Context.BatchTimeout;
         return CreateTempTableCommand(batch, command);
     }
 
@@ -791,7 +791,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     public override DbCommand CreateDropTempTableCommand(BulkBatch batch, DbCommand command)
     {
         command.Transaction = batch.ActiveTransaction;
-        command.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        command.CommandTimeout = batch.Operation.Context.BatchTimeout;
         SqlHelper.DropTempTable(batch, command);
         return command;
     }
@@ -800,7 +800,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     {
         var command = batch.Context.Connection.CreateCommand();
         command.Transaction = batch.ActiveTransaction;
-        command.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        command.CommandTimeout = batch.Operation.Context.BatchTimeout;
         return CreateDropTempTableCommand(batch, command);
     }
 
@@ -833,7 +833,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
 
     public void BuildSyncDataSetFromRows(BulkBatch batch, DataTable dtIn, DataTable dtOn)
     {
-        if (batch.Operation.Context.IsOutputRequested)
+        if (batch.Operation.Context.HasOutput)
         {
             batch.BatchTable = dtOn;
         }

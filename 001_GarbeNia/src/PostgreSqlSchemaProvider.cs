@@ -153,10 +153,10 @@ internal class PostgreSqlSchemaProvider : BulkOperationBase
                 // ColumnsByName is case-sensitive and throws on an exact duplicate. Names that
                 // differ only by case are recorded in DuplicateColumnNames, and the first one
                 // stays in the case-insensitive map.
-                if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
-                    table.DuplicateColumnNames.Add(column.Name);
+                if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
+                    table.DuplicateInsensitiveColumnNames.Add(column.Name);
                 else
-                    table.ColumnsByNameIgnoreCase.Add(column.Name, column);
+                    table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
 
             if (!Operation.DisableInformationSchemaCache)
@@ -232,7 +232,7 @@ internal class PostgreSqlSchemaProvider : BulkOperationBase
                                     Precision = Convert.ToInt32(row["NumericPrecision"]),
                                     Scale = Convert.ToInt32(row["NumericScale"]),
                                     DataTypeName = schemaTable.Columns.Contains("DataTypeName") ? row["DataTypeName"].ToString() : "",
-                                    Nullable = Convert.ToBoolean(row["AllowDBNull"])
+                                    IsNullable = Convert.ToBoolean(row["AllowDBNull"])
                                 };
                                 column.IsJsonB = column.DataTypeName?.Equals("jsonb", StringComparison.OrdinalIgnoreCase) == true;
 
@@ -392,7 +392,7 @@ internal class PostgreSqlSchemaProvider : BulkOperationBase
                                 if (!isSkipped)
                                 {
                                     if (column.IsIdentity)
-                                        table.Identity = column;
+                                        table.IdentityColumn = column;
                                     if (column.IsPrimaryKey)
                                         table.PrimaryKeys.Add(column);
 
@@ -691,7 +691,7 @@ WHERE {0} TABLE_NAME = @TableName
                             UdtTypeName = reader.GetString(reader.GetOrdinal("UdtName")),
                             Precision = reader.IsDBNull(reader.GetOrdinal("NumericPrecision")) ? 0 : reader.GetInt32(reader.GetOrdinal("NumericPrecision")),
                             Scale = reader.IsDBNull(reader.GetOrdinal("NumericScale")) ? 0 : reader.GetInt32(reader.GetOrdinal("NumericScale")),
-                            Nullable = string.Equals(reader.GetString(reader.GetOrdinal("AllowDBNull")), "YES", StringComparison.OrdinalIgnoreCase),
+                            IsNullable = string.Equals(reader.GetString(reader.GetOrdinal("AllowDBNull")), "YES", StringComparison.OrdinalIgnoreCase),
                             Size = reader.IsDBNull(reader.GetOrdinal("ColumnSize")) ? -1 : reader.GetInt32(reader.GetOrdinal("ColumnSize"))
                         };
 
@@ -702,7 +702,7 @@ WHERE {0} TABLE_NAME = @TableName
                                 continue;
 
                         if (column.IsIdentity)
-                            table.Identity = column;
+                            table.IdentityColumn = column;
                         if (column.IsPrimaryKey)
                             table.PrimaryKeys.Add(column);
 
@@ -840,7 +840,7 @@ WHERE {0} TABLE_NAME = @TableName
         // example 10 columns allow at most 209 rows. Deletes count only key columns. Zero columns
         // would divide by zero.
         var maxParameters = 2090;
-        var columnCount = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Context.KeyColumns.Count : Operation.Context.Columns.Count;
+        var columnCount = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Context.PrimaryKeyColumns.Count : Operation.Context.AllColumns.Count;
         var maxRows = maxParameters / columnCount;
         Operation.InternalBatchSize = Math.Min(Operation.InternalBatchSize, maxRows);
     }

@@ -33,12 +33,12 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
 
     public override int ExecuteBatch(DbCommand cmd, BulkOperation bulkOperation, int dbParametersIndex = 0)
     {
-        if (bulkOperation.Context.iqj != 0)
+        if (bulkOperation.Context.ArrayBindCount != 0)
         {
             // A custom provider's setter takes precedence over the reflection paths below.
             if (bulkOperation.CustomProvider != null && bulkOperation.CustomProvider.SetArrayBindCount != null)
             {
-                bulkOperation.CustomProvider.SetArrayBindCount.Invoke(cmd, bulkOperation.Context.iqj);
+                bulkOperation.CustomProvider.SetArrayBindCount.Invoke(cmd, bulkOperation.Context.ArrayBindCount);
             }
             else if (bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracle
                 || bulkOperation.Provider == ProviderType.HibernatingRhinosAppenderOracleManaged
@@ -47,13 +47,13 @@ internal class BulkCommandExecutor2 : OracleBulkProvider
                 // For these providers the command is unwrapped first, since ArrayBindCount is
                 // looked up on the runtime type of the inner command.
                 var innerCommand = CommandUnwrapper.UnwrapCommand(cmd);
-                CoreExtensions.GetPropertyCore(innerCommand.GetType(), "ArrayBindCount").SetValue(innerCommand, bulkOperation.Context.iqj, null);
+                CoreExtensions.GetPropertyCore(innerCommand.GetType(), "ArrayBindCount").SetValue(innerCommand, bulkOperation.Context.ArrayBindCount, null);
             }
             else
             {
                 // ArrayBindCount is looked up by name through reflection on the command's runtime
                 // type.
-                CoreExtensions.GetPropertyCore(cmd.GetType(), "ArrayBindCount").SetValue(cmd, bulkOperation.Context.iqj, null);
+                CoreExtensions.GetPropertyCore(cmd.GetType(), "ArrayBindCount").SetValue(cmd, bulkOperation.Context.ArrayBindCount, null);
             }
         }
 
@@ -158,11 +158,11 @@ internal class SchemaLoader : SchemaLoaderBase
                 table.Columns.Add(new Column { Name = "columnIntTest" });
             foreach (var column in table.Columns)
             {
-                table.jbb.Add(column.Name, column);
-                if (table.jbc.ContainsKey(column.Name))
-                    table.jbi.Add(column.Name);
+                table.ColumnsByName.Add(column.Name, column);
+                if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
+                    table.DuplicateInsensitiveColumnNames.Add(column.Name);
                 else
-                    table.jbc.Add(column.Name, column);
+                    table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
             if(!gzp.DisableInformationSchemaCache)
             {
@@ -208,7 +208,7 @@ internal class SchemaLoader : SchemaLoaderBase
 
                             var column = new Column();
                             // The alias is built from the ordinal, e.g. ordinal 3 gives "COL_3".
-                            column.jat = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString();
+                            column.Alias = "COL_" + Convert.ToInt32(row["ColumnOrdinal"]).ToString();
                             column.EscapedName = "\"" + row["ColumnName"] + "\"";
                             column.Name = row["ColumnName"].ToString();
                             column.Ordinal = Convert.ToInt32(row["ColumnOrdinal"]);
@@ -217,7 +217,7 @@ internal class SchemaLoader : SchemaLoaderBase
                             column.DbType = (int)row["ProviderType"];
                             // Any AllowDBNull value other than the text "False", including DBNull,
                             // counts as nullable.
-                            column.jav = row["AllowDBNull"].ToString() != "False";
+                            column.IsNullable = row["AllowDBNull"].ToString() != "False";
 
                             int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
                             int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
@@ -227,22 +227,22 @@ internal class SchemaLoader : SchemaLoaderBase
                             switch (providerType)
                             {
                                 case 101:
-                                    column.jar = "BFILE";
+                                    column.SqlType = "BFILE";
                                     break;
                                 case 102:
-                                    column.jar = "BLOB";
+                                    column.SqlType = "BLOB";
                                     break;
                                 case 103:
-                                    column.jar = "BYTE";
+                                    column.SqlType = "BYTE";
                                     break;
                                 case 104:
-                                    column.jar = "CHAR(" + columnSize.ToString() + ")";
+                                    column.SqlType = "CHAR(" + columnSize.ToString() + ")";
                                     break;
                                 case 105:
-                                    column.jar = "CLOB";
+                                    column.SqlType = "CLOB";
                                     break;
                                 case 106:
-                                    column.jar = "DATE";
+                                    column.SqlType = "DATE";
                                     break;
                                 case 107:
                                 case 108:
@@ -252,61 +252,61 @@ internal class SchemaLoader : SchemaLoaderBase
                                     // With no precision and a scale that is zero or missing, the
                                     // type name is plain "NUMBER".
                                     if (!precision.HasValue && (scale == 0 || !scale.HasValue))
-                                        column.jar = "NUMBER";
+                                        column.SqlType = "NUMBER";
                                     else if (precision.GetValueOrDefault() == 38 && scale.GetValueOrDefault() == 127)
-                                        column.jar = "NUMBER";
+                                        column.SqlType = "NUMBER";
                                     else
-                                        column.jar = "NUMBER(" + precision + "," + scale + ")";
+                                        column.SqlType = "NUMBER(" + precision + "," + scale + ")";
                                     break;
                                 case 109:
-                                    column.jar = "LONG";
+                                    column.SqlType = "LONG";
                                     break;
                                 case 110:
-                                    column.jar = "LONGRAW";
+                                    column.SqlType = "LONGRAW";
                                     break;
                                 case 114:
                                     // A null precision or scale formats as empty text, e.g.
                                     // "INTERVAL DAY() TO SECOND()".
-                                    column.jar = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
+                                    column.SqlType = string.Format("INTERVAL DAY({0}) TO SECOND({1})", precision, scale);
                                     break;
                                 case 115:
-                                    column.jar = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
+                                    column.SqlType = string.Format("INTERVAL YEAR({0}) TO MONTH", precision);
                                     break;
                                 case 116:
-                                    column.jar = "NCLOB";
+                                    column.SqlType = "NCLOB";
                                     break;
                                 case 117:
-                                    column.jar = "NCHAR(" + columnSize.ToString() + ")";
+                                    column.SqlType = "NCHAR(" + columnSize.ToString() + ")";
                                     break;
                                 case 119:
-                                    column.jar = "NVARCHAR2(" + columnSize.ToString() + ")";
+                                    column.SqlType = "NVARCHAR2(" + columnSize.ToString() + ")";
                                     break;
                                 case 120:
-                                    column.jar = "RAW(" + columnSize.ToString() + ")";
+                                    column.SqlType = "RAW(" + columnSize.ToString() + ")";
                                     break;
                                 case 123:
                                     // The timestamp type name uses the scale, e.g. scale 6 gives
                                     // "TIMESTAMP(6)".
-                                    column.jar = "TIMESTAMP(" + scale + ")";
+                                    column.SqlType = "TIMESTAMP(" + scale + ")";
                                     break;
                                 case 125:
-                                    column.jar = "TIMESTAMP(" + scale + ") with time zone";
+                                    column.SqlType = "TIMESTAMP(" + scale + ") with time zone";
                                     break;
                                 case 126:
-                                    column.jar = "VARCHAR2(" + columnSize.ToString() + ")";
+                                    column.SqlType = "VARCHAR2(" + columnSize.ToString() + ")";
                                     break;
                                 case 132:
-                                    column.jar = "BINARY_DOUBLE";
+                                    column.SqlType = "BINARY_DOUBLE";
                                     break;
                                 case 133:
-                                    column.jar = "BINARY_FLOAT";
+                                    column.SqlType = "BINARY_FLOAT";
                                     break;
                             }
 
                             // When several columns are identity columns, the last one processed is
                             // kept.
                             if (column.IsIdentity)
-                                table.jba = column;
+                                table.IdentityColumn = column;
                             if (column.IsPrimaryKey)
                                 table.PrimaryKeys.Add(column);
                             table.Columns.Add(column);

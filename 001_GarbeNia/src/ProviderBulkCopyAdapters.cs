@@ -59,7 +59,7 @@ internal class ProviderBulkCopyAdapters
         // The first branch builds the bulk copy from the Microsoft.Data.SqlClient types, the
         // second from System.Data.SqlClient; each has its own cached delegate so both can be used
         // in one process.
-        if (bulkOperation.Context.isv(bulkOperation))
+        if (bulkOperation.Context.UseMicrosoftDataSqlClient)
         {
             if (funcCreateNewSqlBulkCopy is null)
             {
@@ -310,7 +310,7 @@ internal class ProviderBulkCopyAdapters
         {
             var columnMapping = columnMappings[i];
 
-            if (columnMapping.iph != null && columnMapping.iph.jar == "LONG")
+            if (columnMapping.Column != null && columnMapping.Column.SqlType == "LONG")
             {
                 longColumnIndex = i;
             }
@@ -333,8 +333,8 @@ internal class ProviderBulkCopyAdapters
 
         // The reader is built from the reordered mappings, so its column ordinals match the
         // ordinals added to ColumnMappings by the compiled loop.
-        var dataReader = columnSource.__n54f6c2c8befae0d0c8ac7725(columnMappings.Select(c => c.ipq),
-            batch.Operation.muf);
+        var dataReader = columnSource.CreateDataReader(columnMappings.Select(c => c.Binding),
+            batch.Operation.ReaderOptions);
 
         funcBulkInsertNewOracleConnection(connection, tableName, columnMappings, dataReader);
     }
@@ -436,7 +436,7 @@ internal class ProviderBulkCopyAdapters
                     value = guid.ToByteArray();
                 }
 
-                funcAddValueToListRow!(loader, columnMapping.iph.jat, value);
+                funcAddValueToListRow!(loader, columnMapping.Column.Alias, value);
             }
 
             // NextRow is called once per reader row, after every column of that row has been set.
@@ -573,7 +573,7 @@ internal class ProviderBulkCopyAdapters
                 // escapeName picks the escaped column name; otherwise the mapping's plain name is
                 // used.
                 funcSetValueToListDevartRow!(loader,
-                    escapeName ? columnMapping.iph.EscapedName : columnMapping.ipe, value!);
+                    escapeName ? columnMapping.Column.EscapedName : columnMapping.StagingName, value!);
             }
 
             funcNextRowDevartNpgsqlConnection!(loader);

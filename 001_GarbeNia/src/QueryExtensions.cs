@@ -337,7 +337,7 @@ internal static partial class QueryExtensions
 
                 // The output list records column and property names in the same order as the
                 // projected properties.
-                columnNameAndPropertyNames.Add((zProperty.ColumnName(zProperty.Property), zProperty.InnerProperty.Name));
+                columnNameAndPropertyNames.Add((zProperty.GetColumnName(zProperty.Property), zProperty.InnerProperty.Name));
             }
 
             // The check happens after columnNameAndPropertyNames has already been appended to, so

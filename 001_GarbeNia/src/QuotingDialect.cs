@@ -98,7 +98,7 @@ internal class QuotingDialect : BulkOperationBase
                             column.IsIdentity = true;
                             // If several columns qualify, the last one read becomes the table
                             // identity.
-                            table.Identity = column;
+                            table.IdentityColumn = column;
                         }
 
                         if (column.IsPrimaryKey)
@@ -125,15 +125,15 @@ internal class QuotingDialect : BulkOperationBase
         {
             // ColumnByName.Add throws on an exact duplicate name. The case-insensitive map keeps
             // the first column and records later matches in AnyDuplicateInsensitiveColumns.
-            table.ColumnByName.Add(tableColumn.Name, tableColumn);
+            table.ColumnsByName.Add(tableColumn.Name, tableColumn);
 
-            if (table.ColumnByNameInsensitive.ContainsKey(tableColumn.Name))
+            if (table.ColumnsByNameInsensitive.ContainsKey(tableColumn.Name))
             {
-                table.AnyDuplicateInsensitiveColumns.Add(tableColumn.Name);
+                table.DuplicateInsensitiveColumnNames.Add(tableColumn.Name);
             }
             else
             {
-                table.ColumnByNameInsensitive.Add(tableColumn.Name, tableColumn);
+                table.ColumnsByNameInsensitive.Add(tableColumn.Name, tableColumn);
             }
         }
 

@@ -226,7 +226,7 @@ internal class SchemaLoader2 : BulkOperationBase
 
                             var column = new Column
                             {
-                                Temporary = "COL_" + Convert.ToInt32(dataRow["ColumnOrdinal"]),
+                                Alias = "COL_" + Convert.ToInt32(dataRow["ColumnOrdinal"]),
                                 EscapedName = $"\"{dataRow["ColumnName"]}\"",
                                 Name = dataRow["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(dataRow["ColumnOrdinal"]),
@@ -375,7 +375,7 @@ internal class SchemaLoader2 : BulkOperationBase
                             {
                                 // If more than one column is marked identity, the last one read
                                 // wins.
-                                dT.Identity = column;
+                                dT.IdentityColumn = column;
                             }
 
                             if (column.IsPrimaryKey)
@@ -390,7 +390,7 @@ internal class SchemaLoader2 : BulkOperationBase
                 }
 
                 //Identity mangement
-                if (tables.Last().Identity != null)
+                if (tables.Last().IdentityColumn != null)
                 {
                     // The catalog query compares the bare name without quotes or owner, so a
                     // same-named table in another schema can match too.
@@ -416,7 +416,7 @@ where o.object_name = :tableName
 
                     DbParameter columnNameParameter = command.CreateParameter();
                     columnNameParameter.ParameterName = "columnName";
-                    columnNameParameter.Value = tables.Last().Identity.Name;
+                    columnNameParameter.Value = tables.Last().IdentityColumn.Name;
                     command.Parameters.Add(columnNameParameter);
 
                     // The query opens a quote before the sequence name and does not close it; the
@@ -427,7 +427,7 @@ where o.object_name = :tableName
                     // the next statement.
                     command.Parameters.Clear();
 
-                    tables.Last().IdentitySeed = sequenceName;                        
+                    tables.Last().IdentitySequenceName = sequenceName;                        
                 }
 
                 if (Operation.UseOracleGlobalSequenceIndexTable)
@@ -461,7 +461,7 @@ where o.object_name = :tableName
 
     internal override Table GetDestinationTable()
     {
-        return LoadTables(false, Operation.Context.DestinationTableName);
+        return LoadTables(false, Operation.Context.TableName);
     }
 
     internal override void Refresh()
@@ -470,7 +470,7 @@ where o.object_name = :tableName
         int maxBindVariablesPossible = 2090;
         // Delete sizes the batch by the insert column list and every other action by the update
         // list; an empty list makes the division below throw DivideByZeroException.
-        int amountOfRows = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Context.AllColumnsSourceTableForInsert.Count : Operation.Context.AllColumnsSourceTableForUpdate.Count;
+        int amountOfRows = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Context.TemporaryTableColumns.Count : Operation.Context.TemporaryTableColumns.Count;
         // Integer division rounds down, so one batch stays within the bind limit. With 10 columns
         // this gives 2090 / 10 = 209 rows; with 3000 columns it gives 0.
         int maxBatchSizePossible = maxBindVariablesPossible / amountOfRows;
@@ -499,7 +499,7 @@ where o.object_name = :tableName
 
     internal override string GetName()
     {
-        return BuildCacheKey(Operation.Context.DestinationTableName);
+        return BuildCacheKey(Operation.Context.TableName);
     }
 
     internal virtual string BuildCacheKey(string tableName)

@@ -24,7 +24,7 @@ internal class SchemaTableProvider : BulkSchemaProvider
 
             // The key joins the type name, data source, database and context name, so two contexts
             // on the same database get different keys.
-            return GetType().FullName + ";" + dbConnection.DataSource + "." + dbConnection.Database + "." + Operation.Context.Name;
+            return GetType().FullName + ";" + dbConnection.DataSource + "." + dbConnection.Database + "." + Operation.Context.TableName;
         }
     }
 

@@ -266,11 +266,11 @@ VALUES ( @(Model.InsertStagingNames) )")
                 // Identity insert is wrapped only for these action and flag combinations; ON must
                 // precede the MERGE and OFF must follow it, because the setting is per session and
                 // table.
-                if (((batch.Operation.ActionType == BulkOperationActionType.Merge) && batch.Operation.allowUpdates) ||
-                    ((batch.Operation.ActionType == BulkOperationActionType.Synchronize) && batch.Operation.allowDeletes))
+                if (((batch.Operation.ActionType == BulkOperationActionType.Merge) && batch.Operation.MergeKeepIdentity) ||
+                    ((batch.Operation.ActionType == BulkOperationActionType.Synchronize) && batch.Operation.SynchronizeKeepIdentity))
                 {
                     // IDENTITY INSERT
-                    if (batch.Operation.Context.ColumnInfo.IdentityColumn != null)
+                    if (batch.Operation.Context.InformationSchemaTable.IdentityColumn != null)
                     {
                         var identityOn = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         var identityOff = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -313,7 +313,7 @@ WHERE @(Model.FormulaWhereFilter)";
 
         // Build final sql command
         command.CommandText = ApplyStagingSource(batch, command, GeneratedSql)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z")
             .Replace("@(IsLock)", string.IsNullOrEmpty(batch.Operation.TableHintSql) == false ? batch.Operation.TableHintSql : (batch.Operation.UseTableLock ? "WITH (HOLDLOCK)" : ""));
@@ -363,7 +363,7 @@ WHERE @(Model.FormulaWhereFilter)";
 
             // With a simple column filter the output target becomes a table variable, hence the
             // extra @.
-            sql = batch.Operation.Context.ColumnInfo.HasSimpleColumnFilter
+            sql = batch.Operation.Context.InformationSchemaTable.HasSimpleColumnFilter
                 ? sql.Replace("@(Model.OutputTable)", "INTO @@(Model.OutputTableName)")
                 : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
 
@@ -393,7 +393,7 @@ WHERE @(Model.FormulaWhereFilter)";
         }
 
         // Replace StagingTableTemplate
-        sql = batch.Options == ColumnKind.Union ? BuildValuesStagingSource(batch, command, sql) : BuildIndexedStagingSource(batch, command, sql);
+        sql = batch.Options == ColumnKind.Direct ? BuildValuesStagingSource(batch, command, sql) : BuildIndexedStagingSource(batch, command, sql);
         return sql;
     }
 
@@ -406,8 +406,8 @@ WHERE @(Model.FormulaWhereFilter)";
         // Deletes send only key columns, using the filtered key set when present; other actions
         // send every non-identity column.
         var columnNames = userBulkOperation.ActionType == BulkOperationActionType.Delete
-            ? (userBulkOperation.Context.PrimaryKeysColumnsFilter.Count > 0 ? userBulkOperation.Context.PrimaryKeysColumnsFilter : userBulkOperation.Context.PrimaryKeysColumns)
-            : userBulkOperation.Context.NonIdentityColumns;
+            ? (userBulkOperation.Context.PrimaryKeyColumns.Count > 0 ? userBulkOperation.Context.PrimaryKeyColumns : userBulkOperation.Context.PrimaryKeyColumns)
+            : userBulkOperation.Context.InsertColumns;
         var stagingTableTemplates = new List<string>();
 
         // Generates one SELECT per row from RowCount to BatchNumber inclusive; for example
@@ -418,7 +418,7 @@ WHERE @(Model.FormulaWhereFilter)";
             foreach (var columnMapping in columnNames)
             {
                 // Create reference to parameter to avoid SQL Injection.
-                var parameterName = "@" + userBulkOperation.CommandParameterName + (userBulkOperation.UseAbsoluteParameterIndex ? $"{i}_" : $"{i - batch.RowCount}_") + columnValues.Count + userBulkOperation.CommandParameterSuffix;
+                var parameterName = "@" + userBulkOperation.CommandParameterPrefix + (userBulkOperation.UseAbsoluteParameterIndex ? $"{i}_" : $"{i - batch.RowCount}_") + columnValues.Count + userBulkOperation.CommandParameterSuffix;
                 var parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
 
@@ -430,52 +430,52 @@ WHERE @(Model.FormulaWhereFilter)";
                     {
                         // With AutoTruncate off, character types get no explicit size so an
                         // over-long value raises an error instead of being cut off silently.
-                        var columnTypeUsingSize = (SqlDbType)columnMapping.ColumnType.DbType;
+                        var columnTypeUsingSize = (SqlDbType)columnMapping.Column.DbType;
                         if (columnTypeUsingSize != SqlDbType.Char &&
                             columnTypeUsingSize != SqlDbType.VarChar &&
                             columnTypeUsingSize != SqlDbType.NChar &&
                             columnTypeUsingSize != SqlDbType.NVarChar)
-                            parameter.Size = columnMapping.ColumnType.Size;
+                            parameter.Size = columnMapping.Column.Size;
                     }
                     else
                     {
-                        parameter.Size = columnMapping.ColumnType.Size;
+                        parameter.Size = columnMapping.Column.Size;
                     }
                 }
                 else
                 {
-                    parameter.Size = columnMapping.ColumnType.Size;
+                    parameter.Size = columnMapping.Column.Size;
                 }
 
-                ParameterBinding.SetDbParameter(userBulkOperation, parameter, columnMapping.ColumnType.DbType);
-                ParameterBinding.SetDbParameterPrecisionScale(userBulkOperation, parameter, Convert.ToByte(columnMapping.ColumnType.Precision), Convert.ToByte(columnMapping.ColumnType.Scale));
+                ParameterBinding.SetDbParameter(userBulkOperation, parameter, columnMapping.Column.DbType);
+                ParameterBinding.SetDbParameterPrecisionScale(userBulkOperation, parameter, Convert.ToByte(columnMapping.Column.Precision), Convert.ToByte(columnMapping.Column.Scale));
 
                 // Custom Type Udt
-                if ((SqlDbType)columnMapping.ColumnType.DbType == SqlDbType.Udt)
+                if ((SqlDbType)columnMapping.Column.DbType == SqlDbType.Udt)
                 {
                     // Spatial UDTs are sent as binary; hierarchyid and other UDTs are bound by
                     // type name.
-                    if (columnMapping.ColumnType.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeometry"))
+                    if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeometry"))
                     {
                         parameter.DbType = DbType.Binary;
                     }
-                    else if (columnMapping.ColumnType.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeography"))
+                    else if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeography"))
                     {
                         parameter.DbType = DbType.Binary;
                     }
-                    else if (columnMapping.ColumnType.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
+                    else if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
                     {
                         ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, "HierarchyId");
                     }
                     else
                     {
-                        ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, columnMapping.ColumnType.UdtTypeName);
+                        ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, columnMapping.Column.UdtTypeName);
                     }
                 }
 
                 command.Parameters.Add(parameter);
 
-                columnValues.Add(parameterName + " AS " + columnMapping.ColumnName);
+                columnValues.Add(parameterName + " AS " + columnMapping.Name);
             }
 
             var sqlColumnUnionResult = "SELECT " + string.Join(", ", columnValues);
@@ -487,13 +487,13 @@ WHERE @(Model.FormulaWhereFilter)";
 
         // ROW_NUMBER ordered by index descending gives number 1 to the last row for each key, so
         // only the most recent duplicate updates the target.
-        if (batch.Operation.EnableRowNumber && batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Count > 0)
+        if (batch.Operation.EnableRowNumber && batch.Operation.Context.PrimaryKeyColumns.Count > 0)
         {
             var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
 (@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
 ".Replace("@(Model.StagingTableTemplate)", sqlUnionTemplate);
 
-            sqlUnionTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Select(x => x.ColumnName)));
+            sqlUnionTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.PrimaryKeyColumns.Select(x => x.Name)));
         }
 
         // Keep order
@@ -517,8 +517,8 @@ WHERE @(Model.FormulaWhereFilter)";
     {
         // Table staging reads a range of rows from the staging table, bounded by two integer
         // parameters whose values are set per batch elsewhere.
-        var sqlParameterIndexStart = $"@{batch.Operation.CommandParameterName}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexStart{batch.Operation.CommandParameterSuffix}";
-        var sqlParameterIndexEnd = $"@{batch.Operation.CommandParameterName}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexEnd{batch.Operation.CommandParameterSuffix}";
+        var sqlParameterIndexStart = $"@{batch.Operation.CommandParameterPrefix}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexStart{batch.Operation.CommandParameterSuffix}";
+        var sqlParameterIndexEnd = $"@{batch.Operation.CommandParameterPrefix}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexEnd{batch.Operation.CommandParameterSuffix}";
 
         var parameterIndexStart = command.CreateParameter();
         parameterIndexStart.ParameterName = sqlParameterIndexStart;
@@ -535,13 +535,13 @@ WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexE
 
         var stagingTableTemplate = sqlSelect;
 
-        if (batch.Operation.EnableRowNumber && batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Count > 0)
+        if (batch.Operation.EnableRowNumber && batch.Operation.Context.PrimaryKeyColumns.Count > 0)
         {
             var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
 (@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
 ".Replace("@(Model.StagingTableTemplate)", stagingTableTemplate);
 
-            stagingTableTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Select(x => x.ColumnName)));
+            stagingTableTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.PrimaryKeyColumns.Select(x => x.Name)));
         }
 
         // Both range bounds are inclusive, so start 0 and end 99 select 100 rows.

@@ -31,7 +31,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         using (var connectionContext = CreateConnectionContext(batch))
         using (var cmd = connectionContext.Connection.CreateCommand())
         {
-            cmd.CommandTimeout = bulkOperation.Context.CommandTimeout;
+            cmd.CommandTimeout = bulkOperation.Context.BatchTimeout;
             cmd.Transaction = batch.ActiveTransaction;
 
             if (bulkOperation.IsLoggingRequired())
@@ -43,7 +43,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             {
                 // The table name is spliced into the text, so it must already be a valid, quoted
                 // SQL Server name.
-                cmd.CommandText = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;".Replace("@(Model.DestinationTableName)", bulkOperation.Context.DestinationTableName);
+                cmd.CommandText = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;".Replace("@(Model.DestinationTableName)", bulkOperation.Context.TableName);
                 var rowsAffected = cmd.ExecuteNonQuery();
                 if (bulkOperation.IsLoggingRequired())
                 {
@@ -67,7 +67,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     public override DbCommand ResolveCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         commandBuilder.AppendGroupByCountCommand(batch, cmd);
         return cmd;
     }
@@ -76,7 +76,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     {
         var cmd = batch.Context.Connection.CreateCommand();
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         return ResolveCommand(batch, cmd);
     }
 
@@ -114,7 +114,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     /// </summary>
     public void WaitBetweenBatches2(BulkBatch batch, BulkOperation bulkOperation)
     {
-        Thread.Sleep(bulkOperation.batchDelayInterval);
+        Thread.Sleep(bulkOperation.BatchDelayInterval);
     }
 
     /// <summary>
@@ -133,7 +133,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
                 bulkOperation.RecordRowsAffected(BulkOperation.AffectedKind.Inserted, 1);
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.DestinationTableName,
+                    TableName = bulkOperation.Context.TableName,
                     RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Insert,
@@ -141,12 +141,12 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
                 };
 
                 // Inserts use InsertAuditColumns; update, delete and soft delete use AuditColumns.
-                foreach (var column in bulkOperation.Context.InsertAuditColumns)
+                foreach (var column in bulkOperation.Context.AuditColumns)
                 {
                     // Result columns are named with a "_zzzinserted" suffix for new values and
                     // "_zzzdeleted" for old ones, so the generated SQL must emit both forms.
-                    var newValue = row[column.ColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, NewValue = newValue });
+                    var newValue = row[column.Name + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "UPDATE")
@@ -154,7 +154,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
                 bulkOperation.RecordRowsAffected(BulkOperation.AffectedKind.Updated, 1);
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.DestinationTableName,
+                    TableName = bulkOperation.Context.TableName,
                     RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Update,
@@ -163,9 +163,9 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
                 foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    var newValue = row[column.ColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = newValue });
+                    var oldValue = row[column.Name + "_zzzdeleted"];
+                    var newValue = row[column.Name + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, OldValue = oldValue, NewValue = newValue });
                 }
             }
             else if (row["$action"].ToString() == "DELETE")
@@ -173,7 +173,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
                 bulkOperation.RecordRowsAffected(BulkOperation.AffectedKind.Deleted, 1);
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.DestinationTableName,
+                    TableName = bulkOperation.Context.TableName,
                     RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.Delete,
@@ -182,8 +182,8 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
                 foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, OldValue = oldValue });
+                    var oldValue = row[column.Name + "_zzzdeleted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, OldValue = oldValue });
                 }
             }
             else if (row["$action"].ToString() == "SOFTDELETE")
@@ -191,7 +191,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
                 bulkOperation.RecordRowsAffected(BulkOperation.AffectedKind.SoftDeleted, 1);
                 auditEntry = new AuditEntry
                 {
-                    TableName = bulkOperation.Context.DestinationTableName,
+                    TableName = bulkOperation.Context.TableName,
                     RawTableName = bulkOperation.GetRawTableName(),
                     Date = DateTime.Now,
                     Action = AuditActionType.SoftDelete,
@@ -200,13 +200,13 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
                 foreach (var column in bulkOperation.Context.AuditColumns)
                 {
-                    var oldValue = row[column.ColumnName + "_zzzdeleted"];
-                    var newValue = row[column.ColumnName + "_zzzinserted"];
-                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.ColumnName, OldValue = oldValue, NewValue = newValue });
+                    var oldValue = row[column.Name + "_zzzdeleted"];
+                    var newValue = row[column.Name + "_zzzinserted"];
+                    auditEntry.Values.Add(new AuditEntryItem { ColumnName = column.Name, OldValue = oldValue, NewValue = newValue });
                 }
             }
 
-            if (bulkOperation.IsAuditDisabled)
+            if (bulkOperation.UseAudit)
             {
                 bulkOperation.AuditBag.Add(auditEntry);
             }
@@ -237,11 +237,11 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         var bulkCopyOptions = bulkOperation.BulkCopyOptions.HasValue
             ? bulkOperation.BulkCopyOptions.Value
             : bulkOperation.IsCheckConstraintOnInsertDisabled
-                ? (bulkOperation.includeAllRows ? FireTriggersOption | KeepIdentityOption : FireTriggersOption)
-                : (bulkOperation.includeAllRows ? FireTriggersOption | CheckConstraintsOption | KeepIdentityOption : FireTriggersOption | CheckConstraintsOption);
+                ? (bulkOperation.InsertKeepIdentity ? FireTriggersOption | KeepIdentityOption : FireTriggersOption)
+                : (bulkOperation.InsertKeepIdentity ? FireTriggersOption | CheckConstraintsOption | KeepIdentityOption : FireTriggersOption | CheckConstraintsOption);
 
         // Copying all columns with an identity column present marks the batch as running.
-        if (bulkOperation.includeAllRows)
+        if (bulkOperation.InsertKeepIdentity)
         {
             if (bulkOperation.Context.Identity.Column != null)
             {
@@ -253,21 +253,21 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         using (dr)
         {
             dr.BatchSize = bulkOperation.Context.BatchSize;
-            dr.BulkCopyTimeout = bulkOperation.Context.CommandTimeout;
-            dr.DestinationTableName = bulkOperation.Context.DestinationTableName;
+            dr.BulkCopyTimeout = bulkOperation.Context.BatchTimeout;
+            dr.DestinationTableName = bulkOperation.Context.TableName;
 
             // Column ordinal i of the reader maps to the property name at index i; reader and
             // mappings both come from props in the same order.
-            var props = batch.Operation.includeAllRows ? bulkOperation.Context.AllColumns : bulkOperation.Context.InsertColumns;
+            var props = batch.Operation.InsertKeepIdentity ? bulkOperation.Context.AllColumns : bulkOperation.Context.InsertColumns;
             for (var i = 0; i < props.Count; i++)
             {
                 var item = props[i];
-                dr.ColumnMappings.Add(i, item.Property.Name);
+                dr.ColumnMappings.Add(i, item.Binding.ToString());
             }
 
             // NotifyAfter is set only when a delay between batches is configured, making progress
             // notifications fire once per batch.
-            if (bulkOperation.batchDelayInterval > 0)
+            if (bulkOperation.BatchDelayInterval > 0)
             {
                 dr.NotifyAfter = bulkOperation.Context.BatchSize;
             }
@@ -411,7 +411,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             // appended to the first table so callers see one table.
             if (bulkOperation.Context.PrimaryKeyColumns.Count == 0)
             {
-                if (!bulkOperation.IsAuditing)
+                if (!bulkOperation.UseAudit)
                 {
                     if (bulkOperation.Context.OutputColumns.Count > 0)
                     {
@@ -534,7 +534,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     {
         var bulkOperation = batch.Operation;
         List<ColumnMapping2> props = bulkOperation.ActionType == BulkOperationActionType.Delete
-            ? bulkOperation.Context.CustomKeyColumns.Count > 0 ? bulkOperation.Context.CustomKeyColumns : bulkOperation.Context.KeyColumns
+            ? bulkOperation.Context.DeleteKeyColumns.Count > 0 ? bulkOperation.Context.DeleteKeyColumns : bulkOperation.Context.PrimaryKeyColumns
             : bulkOperation.Context.TemporaryTableColumns;
 
         if (connection == null)
@@ -565,14 +565,14 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             using (dr)
             {
                 dr.BatchSize = bulkOperation.Context.TemporaryTableBatchSize;
-                dr.BulkCopyTimeout = bulkOperation.Context.CommandTimeout;
+                dr.BulkCopyTimeout = bulkOperation.Context.BatchTimeout;
                 dr.DestinationTableName = batch.TableName;
                 for (var i = 0; i < props.Count; i++)
                 {
                     var item = props[i];
                     // Source ordinal i maps to the temporary column name, so props must be in the
                     // same order as the reader built from props below.
-                    dr.ColumnMappings.Add(i, item.TemporaryColumnName);
+                    dr.ColumnMappings.Add(i, item.StagingName);
                 }
 
                 if (bulkOperation.IsLoggingRequired())
@@ -633,7 +633,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             var index = Convert.ToInt32(row["ZZZ_Index"]);
             foreach (var column in bulkOperation.Context.OutputColumns)
             {
-                var value = row[column.ColumnName + "_zzzinserted"];
+                var value = row[column.Name + "_zzzinserted"];
                 batch.Mappings.SetValue(index, column.Binding, value);
             }
         }
@@ -661,7 +661,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             batch.BatchTable = table;
         }
 
-        if (batch.Operation.IsAuditing)
+        if (batch.Operation.UseAudit)
         {
             BuildAuditEntries(batch.Operation, table);
         }
@@ -679,7 +679,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     /// </summary>
     public override void ApplyDeleteResult(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.IsAuditing || batch.Operation.Context.KeepResultTable)
+        if (batch.Operation.UseAudit || batch.Operation.Context.KeepResultTable)
         {
             var table = ExecuteTable(cmd, batch.Operation, 0);
             OnDeleteTableLoaded(batch, table);
@@ -699,7 +699,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         using (var connectionContext = CreateConnectionContext(batch))
         using (var cmd = connectionContext.Connection.CreateCommand())
         {
-            cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+            cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
             cmd.Transaction = batch.ActiveTransaction;
 
             // ToList takes a snapshot, so the registry may change while tables are being dropped.
@@ -729,7 +729,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
     public override void OnInsertTableLoaded(BulkBatch batch, DataTable table)
     {
-        if (batch.Operation.IsAuditing)
+        if (batch.Operation.UseAudit)
         {
             BuildAuditEntries(batch.Operation, table);
         }
@@ -746,7 +746,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     /// </summary>
     public override void ApplySynchronizeCommand(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.IsAuditing
+        if (batch.Operation.UseAudit
             || (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             var table = ExecuteTable(cmd, batch.Operation, 0);
@@ -775,7 +775,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             batch.BatchTable = table;
         }
 
-        if (batch.Operation.IsAuditing)
+        if (batch.Operation.UseAudit)
         {
             BuildAuditEntries(batch.Operation, table);
         }
@@ -788,7 +788,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
     public override void ApplyMergeResult(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.IsAuditing
+        if (batch.Operation.UseAudit
             || (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             var table = ExecuteTable(cmd, batch.Operation, 0);
@@ -808,17 +808,17 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     {
         var bulkOperation = batch.Operation;
 
-        if (bulkOperation.IsAuditing && bulkOperation.Context.HasOutput)
+        if (bulkOperation.UseAudit && bulkOperation.Context.HasOutput)
         {
             using (var cmd = batch.Context.Connection.CreateCommand())
             {
-                cmd.Transaction = bulkOperation.CurrentTransaction;
-                cmd.CommandTimeout = bulkOperation.Context.CommandTimeout;
+                cmd.Transaction = bulkOperation.Transaction;
+                cmd.CommandTimeout = bulkOperation.Context.BatchTimeout;
                 commandBuilder.AppendDelete(batch, cmd);
                 commandBuilder.BindRangeEnd(batch, cmd);
 
                 var table = ExecuteTable(cmd, bulkOperation, 0);
-                if (bulkOperation.IsAuditing)
+                if (bulkOperation.UseAudit)
                 {
                     BuildAuditEntries(bulkOperation, table);
                 }
@@ -827,8 +827,8 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
         using (var cmd = batch.Context.Connection.CreateCommand())
         {
-            cmd.Transaction = bulkOperation.CurrentTransaction;
-            cmd.CommandTimeout = bulkOperation.Context.CommandTimeout;
+            cmd.Transaction = bulkOperation.Transaction;
+            cmd.CommandTimeout = bulkOperation.Context.BatchTimeout;
             commandBuilder.AppendSynchronizeDelete(batch, cmd);
             commandBuilder.BindRangeEnd(batch, cmd);
 
@@ -840,10 +840,10 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             // through the target in several passes.
             do
             {
-                if (bulkOperation.IsAuditing && bulkOperation.Context.HasOutput)
+                if (bulkOperation.UseAudit && bulkOperation.Context.HasOutput)
                 {
                     var table = ExecuteTable(cmd, bulkOperation, 0);
-                    if (bulkOperation.IsAuditing)
+                    if (bulkOperation.UseAudit)
                     {
                         BuildAuditEntries(bulkOperation, table);
                     }
@@ -862,7 +862,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     public override DbCommand CreateTemporaryTableCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         commandBuilder.AppendCreateTemporaryTable(batch, cmd);
         return cmd;
     }
@@ -871,7 +871,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     {
         var cmd = batch.Context.Connection.CreateCommand();
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         return CreateTemporaryTableCommand(batch, cmd);
     }
 
@@ -889,7 +889,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     public override DbCommand DropTemporaryTableCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         commandBuilder.AppendDropTemporaryTable(batch, cmd);
         return cmd;
     }
@@ -898,7 +898,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     {
         var cmd = batch.Context.Connection.CreateCommand();
         cmd.Transaction = batch.ActiveTransaction;
-        cmd.CommandTimeout = batch.Operation.Context.CommandTimeout;
+        cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
         return DropTemporaryTableCommand(batch, cmd);
     }
 
@@ -934,7 +934,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
             batch.BatchTable = table;
         }
 
-        if (batch.Operation.IsAuditing)
+        if (batch.Operation.UseAudit)
         {
             BuildAuditEntries(batch.Operation, table);
         }
@@ -947,7 +947,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
 
     public override void ApplyUpdateResult(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.IsAuditing
+        if (batch.Operation.UseAudit
             || (batch.Operation.Context.OutputColumns.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             var table = ExecuteTable(cmd, batch.Operation, 0);

@@ -13,10 +13,10 @@ internal static class SqlFilterBuilder
         {
             // SQL "=" yields unknown when either side is null, so the IS NULL pair is needed to
             // make two nulls match.
-            return $"(({mapping.DestinationName} = :{mapping.ParameterName}) OR ({mapping.DestinationName} IS NULL AND :{mapping.ParameterName} IS NULL))";
+            return $"(({mapping.EscapedName} = :{mapping.StagingName}) OR ({mapping.EscapedName} IS NULL AND :{mapping.StagingName} IS NULL))";
         }
 
-        return string.Concat("", mapping.DestinationName, " = :", mapping.ParameterName);
+        return string.Concat("", mapping.EscapedName, " = :", mapping.StagingName);
     }
 
     /// <summary>
@@ -28,9 +28,9 @@ internal static class SqlFilterBuilder
         {
             // With "<>" alone a null on one side yields unknown and the row is missed, so both
             // one-sided null cases are added; two nulls never count as different.
-            return $"(({mapping.DestinationName} <> :{mapping.ParameterName}) OR ({mapping.DestinationName} IS NULL AND :{mapping.ParameterName} IS NOT NULL) OR ({mapping.DestinationName} IS NOT NULL AND :{mapping.ParameterName} IS NULL))";
+            return $"(({mapping.EscapedName} <> :{mapping.StagingName}) OR ({mapping.EscapedName} IS NULL AND :{mapping.StagingName} IS NOT NULL) OR ({mapping.EscapedName} IS NOT NULL AND :{mapping.StagingName} IS NULL))";
         }
 
-        return string.Concat("", mapping.DestinationName, " <> :", mapping.ParameterName);
+        return string.Concat("", mapping.EscapedName, " <> :", mapping.StagingName);
     }
 }

@@ -32,7 +32,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
             // The key joins this provider's type name, the server's data source and the table
             // name, so the same table name on another server gets its own entry.
-            sqlCopyTable = GetType().FullName + ";" + connection.DataSource + "." + Operation.Context.mxv;
+            sqlCopyTable = GetType().FullName + ";" + connection.DataSource + "." + Operation.Context.TableName;
         }
 
         return sqlCopyTable;
@@ -74,7 +74,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
         string columnName, key;
         bool isPrimaryKey, isUnique;
 
-        Table table = new() { Name = Operation.Context.mxv };
+        Table table = new() { Name = Operation.Context.TableName };
 
         using (var connectionDatabaseInformation = new ConnectionInitializer10(Operation))
         {
@@ -85,7 +85,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
                 command.Transaction = Operation.Transaction;
                 // TOP 0 returns no rows but still yields the result schema; KeyInfo is needed so
                 // IsKey and IsIdentity are filled in.
-                command.CommandText = "SELECT TOP 0 * FROM " + QuoteTableName(Operation.Context.mxv) + ";";
+                command.CommandText = "SELECT TOP 0 * FROM " + QuoteTableName(Operation.Context.TableName) + ";";
 
                 using (var reader = command.ExecuteReader(CommandBehavior.KeyInfo))
                 {
@@ -98,7 +98,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
                         if (tableColumn.IsIdentity)
                         {
                             // If more than one column reports identity, the last one read wins.
-                            table.jba = tableColumn;
+                            table.IdentityColumn = tableColumn;
                         }
 
                         if (tableColumn.IsPrimaryKey)
@@ -126,12 +126,12 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
                 // The table name is inlined as a literal, so single quotes are doubled; a null
                 // name leaves the placeholder replaced by nothing.
-                key = key.Replace("@(Model.DestinationTableName)", Operation.Context.mxv?.Replace("'", "''"));
+                key = key.Replace("@(Model.DestinationTableName)", Operation.Context.TableName?.Replace("'", "''"));
                 command.CommandText = key;
 
                 using (var reader = command.ExecuteReader())
                 {
-                    table.jbh = [];
+                    table.Indexes = [];
 
                     // Rows arrive ordered by index name then ordinal, so a change of name marks
                     // the start of the next index.
@@ -148,17 +148,17 @@ internal class SqlServerSchemaProvider : BulkOperationBase
                         // index; a name that reappears later would start a second entry.
                         if (index is null || index.Name != indexName)
                         {
-                            index = new IndexInfo() { Name = indexName, jay = isPrimaryKey, jaz = isUnique, jax = [] };
-                            table.jbh.Add(index);
+                            index = new IndexInfo() { Name = indexName, IsPrimaryKey = isPrimaryKey, IsUnique = isUnique, ColumnNames = [] };
+                            table.Indexes.Add(index);
 
-                            if (index.jay)
+                            if (index.IsPrimaryKey)
                             {
                                 // With several primary-key indexes, the last one seen is kept.
-                                table.jbj = index;
+                                table.PrimaryKeyIndex = index;
                             }
                         }
 
-                        index.jax.Add(columnName);
+                        index.ColumnNames.Add(columnName);
                     }
                 }
 
@@ -179,15 +179,15 @@ internal class SqlServerSchemaProvider : BulkOperationBase
         {
             // Adding a name already present throws, so duplicate column names must not reach this
             // dictionary.
-            table.jbb.Add(column.Name, column);
+            table.ColumnsByName.Add(column.Name, column);
             // A name already in jbc is recorded in jbi instead of replacing the first column.
-            if (table.jbc.ContainsKey(column.Name))
+            if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
-                table.jbi.Add(column.Name);
+                table.DuplicateInsensitiveColumnNames.Add(column.Name);
             }
             else
             {
-                table.jbc.Add(column.Name, column);
+                table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
         }
 

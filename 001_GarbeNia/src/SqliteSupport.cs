@@ -104,7 +104,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                             tableInfo.Columns.Add(column);
 
                             if (column.IsIdentity)
-                                tableInfo.Identity = column;
+                                tableInfo.IdentityColumn = column;
 
                             if (column.IsPrimaryKey)
                             {
@@ -114,7 +114,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                         }
 
                         //SQLite fallback
-                        if (tableInfo.Identity == null && tableInfo.PrimaryKeys.Count == 1)
+                        if (tableInfo.IdentityColumn == null && tableInfo.PrimaryKeys.Count == 1)
                         {
                             // The type checked is from the last key column read, so this test only
                             // holds when the single key was the last key row; an INTEGER key is
@@ -123,7 +123,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                             if (primaryKeyType.Equals("INTEGER", StringComparison.OrdinalIgnoreCase))
                             {
                                 tableInfo.PrimaryKeys[0].IsIdentity = true;
-                                tableInfo.Identity = tableInfo.PrimaryKeys[0];
+                                tableInfo.IdentityColumn = tableInfo.PrimaryKeys[0];
                             }
                         }
 
@@ -150,17 +150,17 @@ internal class BulkSchemaProvider : BulkOperationBase
 
             foreach (var column in tableInfo.Value.Columns)
             {
-                tableInfo.Value.Descriptors.Add(column.Name, column);
+                tableInfo.Value.ColumnsByName.Add(column.Name, column);
 
                 // Names that differ only by case go into DescriptorsAmbiguous; the first column
                 // keeps the case-insensitive slot.
-                if (tableInfo.Value.DescriptorsInsensitive.ContainsKey(column.Name))
+                if (tableInfo.Value.ColumnsByNameInsensitive.ContainsKey(column.Name))
                 {
-                    tableInfo.Value.DescriptorsAmbiguous.Add(column.Name);
+                    tableInfo.Value.DuplicateInsensitiveColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    tableInfo.Value.DescriptorsInsensitive.Add(column.Name, column);
+                    tableInfo.Value.ColumnsByNameInsensitive.Add(column.Name, column);
                 }
             }
 
@@ -212,11 +212,11 @@ internal class BulkSchemaProvider : BulkOperationBase
 
         if (Operation.ActionType == BulkOperationActionType.Delete)
         {
-            columnsLength = Operation.Context.PropertyIdentityColumns.Count;
+            columnsLength = Operation.Context.InsertColumnsWithIdentity.Count;
         }
         else
         {
-            columnsLength = Operation.Context.PropertyColumnNamesForInsertOrUpdate.Count;
+            columnsLength = Operation.Context.InsertColumns.Count;
         }
         // Each row uses columnsLength parameters, so 998 / 5 columns gives at most 199 rows per
         // batch; with zero columns this division throws.

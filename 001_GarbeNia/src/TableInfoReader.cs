@@ -15,14 +15,14 @@ internal class TableInfoReader : BulkOperationBase
     internal override Table __nbc07fdc0d074166add6118ab()
     {
         Column column = null;
-        var tableFullName = Operation.eci.mxv;
+        var tableFullName = Operation.Context.TableName;
         var schemaName = "";
         // With no dot the whole name is the table and the schema stays empty; with a dot only the
         // text before the first dot is the schema, so "a.b.c" gives schema "a" and table "b.c".
         var tableName = tableFullName;
-        if (Operation.eci.mxv.Contains("."))
+        if (Operation.Context.TableName.Contains("."))
         {
-            schemaName = Operation.eci.mxv.Split('.')[0];
+            schemaName = Operation.Context.TableName.Split('.')[0];
             tableName = tableFullName.Substring(schemaName.Length + 1);
         }
         var table = new Table() { Name = tableFullName };
@@ -43,7 +43,7 @@ internal class TableInfoReader : BulkOperationBase
                     identityEnabled = identityEnabledField.GetValue(clrType);
             }
 
-            table.jbt = dbType;
+            table.EntityTable = dbType;
 
             foreach (var item in dbType.Properties)
             {
@@ -52,7 +52,7 @@ internal class TableInfoReader : BulkOperationBase
                 table.Columns.Add(new Column()
                 {
                     Name = propertyInfo.Name,
-                    jau = propertyInfo.PropertyType
+                    ClrType = propertyInfo.PropertyType
                 });
             }
 
@@ -71,20 +71,20 @@ internal class TableInfoReader : BulkOperationBase
             if (dbType.IdentityField != null && identityEnabled)
             {
                 var identityField = (System.Reflection.PropertyInfo)dbType.IdentityField;
-                table.jba = table.Columns.Single(x => x.Name == identityField.Name);
-                table.jba.IsIdentity = true;
+                table.IdentityColumn = table.Columns.Single(x => x.Name == identityField.Name);
+                table.IdentityColumn.IsIdentity = true;
             }
         }
 
         foreach (Column column1 in table.Columns)
         {
-            table.jbb.Add(column1.Name, column1);
+            table.ColumnsByName.Add(column1.Name, column1);
             // The first column with a given name is kept in jbc; every later one with that name is
             // listed in jbi. jbb.Add throws on the duplicate, though.
-            if (table.jbc.ContainsKey(column1.Name))
-                table.jbi.Add(column1.Name);
+            if (table.ColumnsByNameInsensitive.ContainsKey(column1.Name))
+                table.DuplicateInsensitiveColumnNames.Add(column1.Name);
             else
-                table.jbc.Add(column1.Name, column1);
+                table.ColumnsByNameInsensitive.Add(column1.Name, column1);
         }
 
         return table;
@@ -143,7 +143,7 @@ internal class TableInfoReader : BulkOperationBase
 
             // The key joins the reader type, the connection string and the table name, so the same
             // table on two databases is cached apart.
-            return string.Concat(new[] { GetType().FullName, ";", dbConnection.ConnectionString, ".", Operation.eci.mxv });
+            return string.Concat(new[] { GetType().FullName, ";", dbConnection.ConnectionString, ".", Operation.Context.TableName });
         }
     }
 

@@ -53,12 +53,12 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
             {
                 // Dictionary.Add throws on a repeated column name here, whereas CachedColumnByName
                 // below records repeats in CachedColumnByNameContainsDuplicateKeys instead.
-                t.CachedSchemaTableColumnName.Add(i.Name, i);
+                t.ColumnsByName.Add(i.Name, i);
 
-                if (t.CachedColumnByName.ContainsKey(i.Name))
-                    t.CachedColumnByNameContainsDuplicateKeys.Add(i.Name);
+                if (t.ColumnsByNameInsensitive.ContainsKey(i.Name))
+                    t.DuplicateInsensitiveColumnNames.Add(i.Name);
                 else
-                    t.CachedColumnByName.Add(i.Name, i);
+                    t.ColumnsByNameInsensitive.Add(i.Name, i);
             }
 
             if (!Operation.DisableInformationSchemaCache)
@@ -506,7 +506,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
 
     internal override Table GetDestinationTable()
     {
-        return GetTables(false, new string[] { Operation.TableMapping.DestinationTableName });
+        return GetTables(false, new string[] { Operation.Context.TableName });
     }
 
     internal override BulkExecutor4 Metadata => bulkExecutor;

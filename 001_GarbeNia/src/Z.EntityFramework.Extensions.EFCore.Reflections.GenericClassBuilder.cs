@@ -29,7 +29,7 @@ internal class BulkPropertyResolver
 
         if (Flags.HasFlag(ColumnFlags.EqualGeneratedValue))
         {
-            Result = ColumnKind2.EqualGeneratedValue;
+            Result = ColumnKind2.EntryValue;
             return;
         }
 
@@ -37,13 +37,13 @@ internal class BulkPropertyResolver
         // version. That is why the null and generated flags are checked before it.
         if (bulk.UseRowVersion)
         {
-            Result = ColumnKind2.EqualRowVersion;
+            Result = ColumnKind2.CustomValue;
             return;
         }
 
         if (!ignoreOnSet && Flags.HasFlag(ColumnFlags.ExcludedFromSet))
         {
-            Result = ColumnKind2.ExcludedFromSet;
+            Result = ColumnKind2.None;
             return;
         }
 
@@ -58,14 +58,14 @@ internal class BulkPropertyResolver
                 throw new Exception("ERROR_35: Oops! the error occured in the bulk operations." + ExceptionMessage.PleaseReportTheIssue39());
             }
 
-            Result = ColumnKind2.ConcurrencyProperty;
+            Result = ColumnKind2.Shadow;
 
             // A property with more than one nested part needs the selector chain narrowed first.
             // For example, a path of three parts makes up to three lookups.
             if (Property.Properties.Count > 1)
             {
                 FilterSelectors(selector);
-                Result = ColumnKind2.ConcurrencySelector;
+                Result = ColumnKind2.SelectedValue;
 
                 // Shadow values are not on the entity, so the result stays a selector kind and the
                 // entity-value flag is not set.
@@ -74,20 +74,20 @@ internal class BulkPropertyResolver
                     return;
                 }
 
-                Result = ColumnKind2.ConcurrencySelectorValue;
-                if (!Flags.HasFlag(ColumnFlags.RequiresEntityValue))
+                Result = ColumnKind2.SelectedValueOrClr;
+                if (!Flags.HasFlag(ColumnFlags.WriteBack))
                 {
-                    Flags |= ColumnFlags.RequiresEntityValue;
+                    Flags |= ColumnFlags.WriteBack;
                 }
                 return;
             }
 
             if (!Property.IsShadowProperty)
             {
-                Result = ColumnKind2.ConcurrencyValue;
-                if (!Flags.HasFlag(ColumnFlags.RequiresEntityValue))
+                Result = ColumnKind2.ShadowValue;
+                if (!Flags.HasFlag(ColumnFlags.WriteBack))
                 {
-                    Flags |= ColumnFlags.RequiresEntityValue;
+                    Flags |= ColumnFlags.WriteBack;
                 }
             }
             return;
@@ -108,20 +108,20 @@ internal class BulkPropertyResolver
                 {
                     if (Property.IsShadowProperty)
                     {
-                        Result = ColumnKind2.DatabaseKey;
+                        Result = ColumnKind2.ShadowResolved;
                         return;
                     }
 
                     if (Property.IsNavigationKey)
                     {
-                        Result = ColumnKind2.NavigationKey;
+                        Result = ColumnKind2.NavigationValue;
                         return;
                     }
 
                     Result = ColumnKind2.KeyValue;
-                    if (!Flags.HasFlag(ColumnFlags.RequiresEntityValue))
+                    if (!Flags.HasFlag(ColumnFlags.WriteBack))
                     {
-                        Flags |= ColumnFlags.RequiresEntityValue;
+                        Flags |= ColumnFlags.WriteBack;
                     }
                     return;
                 }
@@ -129,22 +129,22 @@ internal class BulkPropertyResolver
 
             if (selector.ConcurrencyProperties.ContainsKey(Property))
             {
-                Result = ColumnKind2.ConcurrencyForeignKey;
+                Result = ColumnKind2.TrackedValueIfKey;
 
                 if (Property.Properties.Count > 1)
                 {
                     FilterSelectors(selector);
-                    Result = ColumnKind2.ConcurrencyForeignKeySelector;
+                    Result = ColumnKind2.PathValueIfKey;
 
                     if (Property.IsShadowProperty)
                     {
                         return;
                     }
 
-                    Result = ColumnKind2.ConcurrencyForeignKeySelectorValue;
-                    if (!Flags.HasFlag(ColumnFlags.RequiresEntityValue))
+                    Result = ColumnKind2.PathValueOrClr;
+                    if (!Flags.HasFlag(ColumnFlags.WriteBack))
                     {
-                        Flags |= ColumnFlags.RequiresEntityValue;
+                        Flags |= ColumnFlags.WriteBack;
                     }
                     return;
                 }
@@ -154,10 +154,10 @@ internal class BulkPropertyResolver
                     return;
                 }
 
-                Result = ColumnKind2.ConcurrencyForeignKeyValue;
-                if (!Flags.HasFlag(ColumnFlags.RequiresEntityValue))
+                Result = ColumnKind2.TrackedValueOrClr;
+                if (!Flags.HasFlag(ColumnFlags.WriteBack))
                 {
-                    Flags |= ColumnFlags.RequiresEntityValue;
+                    Flags |= ColumnFlags.WriteBack;
                 }
                 return;
             }
@@ -166,7 +166,7 @@ internal class BulkPropertyResolver
             {
                 if (!Property.IsShadowProperty)
                 {
-                    Result = ColumnKind2.ConcurrencyFilterValue;
+                    Result = ColumnKind2.AppliedClrValue;
                     return;
                 }
 
@@ -189,11 +189,11 @@ internal class BulkPropertyResolver
             // Properties that are not part of this entity type's own set are treated as external.
             if (PublicExtensions.ToZInfo(entityType).PropertiesHashSet.Contains(Property.InnerProperty))
             {
-                Result = ColumnKind2.EntityProperty;
+                Result = ColumnKind2.ClrValue;
                 return;
             }
 
-            Result = ColumnKind2.ExternalProperty;
+            Result = ColumnKind2.PropertyValue;
             return;
         }
 
@@ -203,20 +203,20 @@ internal class BulkPropertyResolver
         {
             if (Property.IsShadowProperty || Property.IsKey)
             {
-                Result = ColumnKind2.DatabaseKey;
+                Result = ColumnKind2.ShadowResolved;
                 return;
             }
 
             if (Property.IsNavigationKey)
             {
-                Result = ColumnKind2.NavigationKey;
+                Result = ColumnKind2.NavigationValue;
                 return;
             }
 
             Result = ColumnKind2.KeyValue;
-            if (!Flags.HasFlag(ColumnFlags.RequiresEntityValue))
+            if (!Flags.HasFlag(ColumnFlags.WriteBack))
             {
-                Flags |= ColumnFlags.RequiresEntityValue;
+                Flags |= ColumnFlags.WriteBack;
             }
             return;
         }
@@ -226,7 +226,7 @@ internal class BulkPropertyResolver
             && (actionType != BulkOperationActionType.Delete || Property.UseOnDelete)
             && Property.HasGeneratedValue(ref valueGenerationManager, bulk, entityType))
         {
-            Result = ColumnKind2.GeneratedValue;
+            Result = ColumnKind2.UpdateValues;
             return;
         }
 
@@ -234,7 +234,7 @@ internal class BulkPropertyResolver
         // to it.
         if (!Property.IsNullable && Property.IsShadowProperty)
         {
-            Result = ColumnKind2.NonNullableShadow;
+            Result = ColumnKind2.ShadowDate;
             return;
         }
 
@@ -244,7 +244,7 @@ internal class BulkPropertyResolver
         }
         else if (Property.IsComputed)
         {
-            Result = ColumnKind2.Computed;
+            Result = ColumnKind2.None;
         }
     }
 

@@ -20,7 +20,7 @@ internal class BulkCommandExecutor : OracleBulkProvider2
 
         // The destination mappings give both the column list and the order of values the reader
         // produces, so the two must match.
-        ProviderBulkCopyAdapters.LoadDevartOracle(connection, bo.Context.DestinationTableName, bo.Context.DestinationMappings.ToArray(), context.Mappings.CreateReader(bo.Context.DestinationMappings.Select(b => b.Binding), context.Operation.ReaderOptions));
+        ProviderBulkCopyAdapters.LoadDevartOracle(connection, bo.Context.TableName, bo.Context.AllColumns.ToArray(), context.Mappings.CreateDataReader(bo.Context.AllColumns.Select(b => b.Binding), context.Operation.ReaderOptions));
     }
 
     public override System.Data.DataTable FillDataTable(System.Data.Common.DbCommand command, GarbeNia.BulkOperation bo, int RetryCount = 0)
@@ -82,13 +82,13 @@ internal class BulkCommandExecutor : OracleBulkProvider2
         // Delete loads only key columns into the temporary table. The other actions load the full
         // temp-table mapping.
         var columns = bo.ActionType == GarbeNia.BulkOperationActionType.Delete 
-                       ? bo.Context.KeyMappings 
-                       : bo.Context.TempTableMappings;
+                       ? bo.Context.PrimaryKeyColumns 
+                       : bo.Context.TemporaryTableColumns;
 
         if (connection == null)
             connection = context.Context.Connection;
 
-        var source = context.Mappings.CreateReader(columns.Select(b => b.Binding), context.Operation.ReaderOptions);
+        var source = context.Mappings.CreateDataReader(columns.Select(b => b.Binding), context.Operation.ReaderOptions);
 
         ProviderBulkCopyAdapters.LoadDevartOracle(connection, context.TableName, columns.ToArray(), source);
 
@@ -98,7 +98,7 @@ internal class BulkCommandExecutor : OracleBulkProvider2
 
     public BulkCommandExecutor()
     {
-        SqlHelper = new OracleSqlHelper();
+        SqlHelper = new ProviderSqlBuilder();
     }
 
     public override ConnectionHolder CreateConnectionContext(BulkBatch context)
@@ -200,16 +200,16 @@ internal class SchemaTableReader : SchemaLoader2
             foreach (var item in keyValuePair.Value.Columns)
             {
                 // Add throws if two columns have exactly the same name.
-                keyValuePair.Value.ColumnsLookup.Add(item.Name, item);
+                keyValuePair.Value.ColumnsByName.Add(item.Name, item);
                 // Names that differ only by case are kept once in the case-insensitive lookup;
                 // every later one is recorded as duplicated. This relies on that dictionary's
                 // comparer ignoring case.
-                if (keyValuePair.Value.ColumnsLookupCaseInsensitive.ContainsKey(item.Name))
+                if (keyValuePair.Value.ColumnsByNameInsensitive.ContainsKey(item.Name))
                 {
-                    keyValuePair.Value.ColumnsLookupCaseInsensitiveDuplicated.Add(item.Name);
+                    keyValuePair.Value.DuplicateInsensitiveColumnNames.Add(item.Name);
                     continue;
                 }
-                keyValuePair.Value.ColumnsLookupCaseInsensitive.Add(item.Name, item);
+                keyValuePair.Value.ColumnsByNameInsensitive.Add(item.Name, item);
             }
             // Each read table is cached under a key built from data source, database and escaped
             // name. AddOrUpdate replaces any stale entry.
@@ -410,7 +410,7 @@ end;
 
     internal override GarbeNia.Internal.InformationSchema.Table GetDestinationTable()
     {
-        return GetTables(false, new string[] { Operation.Context.DestinationTableName });
+        return GetTables(false, new string[] { Operation.Context.TableName });
     }
 
     private bool IsNotCached(string tableName)

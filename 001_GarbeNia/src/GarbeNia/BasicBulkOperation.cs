@@ -196,7 +196,7 @@ namespace GarbeNia
         {
             // This overload writes SourceData directly instead of the DataSource property used by
             // the other list overloads.
-            operation.SourceData = datasource;
+            operation.DataSource = datasource;
             BulkSynchronize();
         }
 

@@ -24,7 +24,7 @@ namespace GarbeNia
         {
             bool i = false;
             // ConnectionStringValue wins over Context.ConnectionString whenever it is non-empty.
-            string s = ((!string.IsNullOrEmpty(ConnectionStringValue)) ? ConnectionStringValue : Context.ConnectionString);
+            string s = ((!string.IsNullOrEmpty(ConnectionString)) ? ConnectionString : Context.ConnectionString);
             Context.IsProviderResolvedDynamically = true;
             try
             {
@@ -122,7 +122,7 @@ namespace GarbeNia
             // Throws if NamedConnection is not configured or its ProviderName is null, so
             // ValidateConnectionName should run first. The name is trimmed and lowercased, so
             // matching ignores case and surrounding spaces.
-            string s = ConfigurationManager.ConnectionStrings[NamedConnection].ProviderName.Trim().ToLower_InvariantCulture_Core();
+            string s = ConfigurationManager.ConnectionStrings[ConnectionName].ProviderName.Trim().ToLower_InvariantCulture_Core();
             // The two SqlClient names must match exactly. Every other check only tests the prefix.
             if (s == "system.data.sqlclient")
             {
@@ -210,7 +210,7 @@ namespace GarbeNia
         {
             // Passes if any one of the connection string, the connection name or the factory is
             // set. An existing _connection alone is not enough here.
-            if (!string.IsNullOrEmpty(ConnectionStringValue) || (!string.IsNullOrEmpty(NamedConnection) || DynamicConnectionFactory != null))
+            if (!string.IsNullOrEmpty(ConnectionString) || (!string.IsNullOrEmpty(ConnectionName) || ConnectionFactory != null))
             {
                 return;
             }
@@ -227,18 +227,18 @@ namespace GarbeNia
         private void ValidateExclusiveConnection()
         {
             bool flag = true;
-            bool flag2 = _connection != null;
-            if (!string.IsNullOrEmpty(ConnectionStringValue))
+            bool flag2 = Connection != null;
+            if (!string.IsNullOrEmpty(ConnectionString))
             {
                 flag = !flag2;
                 flag2 = true;
             }
-            if (flag && !string.IsNullOrEmpty(NamedConnection))
+            if (flag && !string.IsNullOrEmpty(ConnectionName))
             {
                 flag = !flag2;
                 flag2 = true;
             }
-            if (flag && DynamicConnectionFactory != null)
+            if (flag && ConnectionFactory != null)
             {
                 flag = !flag2;
             }
@@ -250,7 +250,7 @@ namespace GarbeNia
 
         private void ValidateConnectionName()
         {
-            if (ConfigurationManager.ConnectionStrings[NamedConnection] == null)
+            if (ConfigurationManager.ConnectionStrings[ConnectionName] == null)
             {
                 throw new Exception("The ConnectionName doesn't exists. You must specify a valid ConnectionName.");
             }
@@ -258,7 +258,7 @@ namespace GarbeNia
 
         private void ValidateConnectionPresent()
         {
-            if (_connection != null || !string.IsNullOrEmpty(ConnectionStringValue) || !string.IsNullOrEmpty(NamedConnection) || DynamicConnectionFactory != null)
+            if (Connection != null || !string.IsNullOrEmpty(ConnectionString) || !string.IsNullOrEmpty(ConnectionName) || ConnectionFactory != null)
             {
                 return;
             }
@@ -269,7 +269,7 @@ namespace GarbeNia
         {
             // Dereferences _connection, so it only suits the path where a connection object was
             // supplied.
-            if (_connection.State != ConnectionState.Open)
+            if (Connection.State != ConnectionState.Open)
             {
                 throw new Exception("The Connection State is invalid. The Connection State must be open.");
             }

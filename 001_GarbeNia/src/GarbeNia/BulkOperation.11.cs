@@ -100,17 +100,17 @@ namespace GarbeNia
             // they were.
             if (Context.SourceMappings.Count > 0)
             {
-                if (SourceData is DataTable)
+                if (DataSource is DataTable)
                 {
-                    DataTable dt = (DataTable)SourceData;
+                    DataTable dt = (DataTable)DataSource;
                     Context.UnlockedColumns = new List<DataColumn>();
 
                     foreach (ColumnMapping2 i in Context.SourceMappings)
                     {
-                        if (i.SourceColumn != null)
+                        if (i.Mapping != null)
                         {
                             // SourceName takes precedence over SourceOrdinal when both are set.
-                            var source = (i.SourceColumn.SourceName != null) ? dt.Columns[i.SourceColumn.SourceName] : dt.Columns[i.SourceColumn.SourceOrdinal];
+                            var source = (i.Mapping.SourceName != null) ? dt.Columns[i.Mapping.SourceName] : dt.Columns[i.Mapping.SourceOrdinal];
                             if (source.ReadOnly)
                             {
                                 source.ReadOnly = false;
@@ -119,18 +119,18 @@ namespace GarbeNia
                         }
                     }
                 }
-                else if (SourceData is IEnumerable<DataRow>)
+                else if (DataSource is IEnumerable<DataRow>)
                 {
                     Context.UnlockedColumns = new List<DataColumn>();
                     // All rows are assumed to share the table of the first row. First() throws on
                     // an empty sequence.
-                    DataTable dt = ((IEnumerable<DataRow>)SourceData).First().Table;
+                    DataTable dt = ((IEnumerable<DataRow>)DataSource).First().Table;
 
                     foreach (ColumnMapping2 i in Context.SourceMappings)
                     {
-                        if (i.SourceColumn != null)
+                        if (i.Mapping != null)
                         {
-                            var source =  (i.SourceColumn.SourceName != null) ? dt.Columns[i.SourceColumn.SourceName] : dt.Columns[i.SourceColumn.SourceOrdinal];
+                            var source =  (i.Mapping.SourceName != null) ? dt.Columns[i.Mapping.SourceName] : dt.Columns[i.Mapping.SourceOrdinal];
                             if (source.ReadOnly)
                             {
                                 source.ReadOnly = false;
@@ -161,7 +161,7 @@ namespace GarbeNia
             {
                 // A null source gets an empty ObjectRecordSource, and any failure during
                 // conversion is rethrown with the original exception as its inner exception.
-                Context.Iterator = SourceData == null ? new ObjectRecordSource() : ObjectRecordSource.Create(SourceData);
+                Context.DataSource = DataSource == null ? new ObjectRecordSource() : ObjectRecordSource.CreateBinding(DataSource);
                 flag = true;
             }
             catch (Exception e)
@@ -177,7 +177,7 @@ namespace GarbeNia
 
         private void ValidateDataSource()
         {
-            if (SourceData == null)
+            if (DataSource == null)
             {
                 throw new Exception("The DataSource property cannot be null. You must specify a valid DataSource.");
             }
@@ -188,23 +188,23 @@ namespace GarbeNia
             StringBuilder sb = new StringBuilder();
 
             sb.AppendLine("Original DataSource Type: " + DataSource.GetType().FullName);
-            sb.AppendLine("IteratorType: " + Context.Iterator.GetType().FullName);
-            sb.AppendLine("IsStreaming: " + Context.Iterator.IsStreaming.ToString());
-            if (Context.Iterator is ObjectRecordSource)
+            sb.AppendLine("IteratorType: " + Context.DataSource.GetType().FullName);
+            sb.AppendLine("IsStreaming: " + Context.DataSource.IsStreaming.ToString());
+            if (Context.DataSource is ObjectRecordSource)
             {
-                ObjectRecordSource rasIterator = (ObjectRecordSource)Context.Iterator;
+                ObjectRecordSource rasIterator = (ObjectRecordSource)Context.DataSource;
                 // Reading exhausts the iterator. That is acceptable only because this method
                 // always ends by throwing.
-                while (rasIterator.Read())
+                while (rasIterator.MoveNext())
                 {
                     if (rasIterator.Current == null)
                     {
-                        sb.AppendLine("Iterator Null Value At: " + rasIterator.Position);
+                        sb.AppendLine("Iterator Null Value At: " + rasIterator.CurrentIndex);
 
                         if (rasIterator.Values != null)
                         {
                             // Values is indexed by the iterator's current Position.
-                            object value = rasIterator.Values[rasIterator.Position];
+                            object value = rasIterator.Values[rasIterator.CurrentIndex];
                             sb.AppendLine("ValueList IsNull? " + (value == null));
                         }
                     }
@@ -233,9 +233,9 @@ namespace GarbeNia
         {
             string tableName = "";
 
-            if (SourceData != null)
+            if (DataSource != null)
             {
-                object ao = Context.Iterator.OriginalSource;
+                object ao = Context.DataSource.OriginalSource;
                 // The DataTable and DataRow checks use the iterator's OriginalSource, while the
                 // generic check uses SourceData.
                 if (ao is DataTable) { 
@@ -243,12 +243,12 @@ namespace GarbeNia
                 } else if (ao is IList<DataRow>) { 
                     tableName = ((IList<DataRow>) ao).First().Table.TableName;
                 } 
-                else if (SourceData.GetType().IsGenericTypeCore())
+                else if (DataSource.GetType().IsGenericTypeCore())
                 {
                     // The first generic argument is the element type, so List<Customer> yields
                     // Customer. Object, ExpandoObject, names starting with "<>" and types under
                     // "System." give no name.
-                    Type iteratorType = SourceData.GetType().GetGenericArgumentsCore()[0];
+                    Type iteratorType = DataSource.GetType().GetGenericArgumentsCore()[0];
                     if (iteratorType != typeof(object) && iteratorType != typeof(System.Dynamic.ExpandoObject))
                     {
                         if (!iteratorType.Name.StartsWith_InvariantCulture_Core("<>"))
@@ -327,17 +327,17 @@ namespace GarbeNia
             // DataTable in place.
             if (IgnoreErrors)
             {
-                if (SourceData is IRowProvider)
+                if (DataSource is IRowSource)
                 {
-                    ((IRowProvider)SourceData).PrepareColumns(Context.DestinationMappings);
+                    ((IRowSource)DataSource).MapColumns(Context.AllColumns);
                 }
-                else if (SourceData is DataTable)
+                else if (DataSource is DataTable)
                 {
-                    DataTable dt = (DataTable)SourceData;
+                    DataTable dt = (DataTable)DataSource;
 
-                    foreach (ColumnMapping2 m in Context.DestinationMappings)
+                    foreach (ColumnMapping2 m in Context.AllColumns)
                     {
-                        var dataTableColumn = dt.Columns[m.SourceKey.ToString()];
+                        var dataTableColumn = dt.Columns[m.Binding.ToString()];
 
                         // A string source column bound to a Bit destination is rebuilt as a bool
                         // column, row by row. DBNull values stay DBNull.
@@ -412,25 +412,25 @@ namespace GarbeNia
 
                 // ColumnNameMap renames the destination lookup only. SourceKey is still built from
                 // the original source name.
-                if (ColumnNameMap != null && ColumnNameMap.ContainsKey(value))
-                    value = ColumnNameMap[value];
+                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(value))
+                    value = ColumnNameMappings[value];
 
                 try
                 {
-                    var column = FindColumn(value, Context.Columns, CaseSensitive2, false);
+                    var column = FindColumn(value, Context.AllColumns, CaseSensitive2, false);
 
-                    var columnMapping = new ColumnMapping2 { SourceKey = Context.Iterator.GetSourceKey(mapping), Column = column, Direction = ColumnMappingDirectionType.Input };
+                    var columnMapping = new ColumnMapping2 { Binding = Context.DataSource.CreateBinding(mapping), Column = column, Direction = ColumnMappingDirectionType.Input };
                     columnMapping.Name = columnMapping.Column.Name;
                     columnMapping.EscapedName = columnMapping.Column.EscapedName;
-                    columnMapping.FormattedName = columnMapping.EscapedName;
+                    columnMapping.StagingName = columnMapping.EscapedName;
                     columnMapping.TypeDeclaration = columnMapping.Column.TypeDeclaration;
 
                     // A duplicate name, compared case-insensitively, is skipped, so the first
                     // mapping wins. InputMappings and AllMappings are always updated together.
-                    if (!Context.AllMappings.Any(q => string.Equals(q.Name, columnMapping.Name, StringComparison.OrdinalIgnoreCase)))
+                    if (!Context.AllColumns.Any(q => string.Equals(q.Name, columnMapping.Name, StringComparison.OrdinalIgnoreCase)))
                     {
-                        Context.InputMappings.Add(columnMapping);
-                        Context.AllMappings.Add(columnMapping);
+                        Context.InputColumns.Add(columnMapping);
+                        Context.AllColumns.Add(columnMapping);
                     }
                 }
                 catch

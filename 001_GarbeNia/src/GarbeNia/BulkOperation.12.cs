@@ -17,7 +17,7 @@ namespace GarbeNia
         /// InputColumns. A column already in InputColumns under the same PostgreSQL identifier is
         /// skipped, so repeated paths add one column.
         /// </summary>
-        private bool MapInputMembers(IEnumerable<MemberPath> list)
+        private bool MapInputMembers(IEnumerable<PropertyAccessor> list)
         {            
             foreach (var item in list)
             {
@@ -28,14 +28,14 @@ namespace GarbeNia
                 // Lookup order: an explicit mapping keyed by the full path wins. Next comes the
                 // member's own mapping, if it names a real column. Otherwise the path text itself
                 // is used.
-                if (mappings != null && mappings.ContainsKey(path))
+                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(path))
                 {
-                    name = mappings[path];
+                    name = ColumnNameMappings[path];
                 }
                 else
                 {
                     // Value was not in mapping dictionary, try to map from property name
-                    if (!(TryGetMapping(memberInfo, out name) && IsValidColumn(name, Context.Connection, CaseSensitive2, false)))
+                    if (!(TryGetMapping(memberInfo, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                     {
                         name = path;
                     }
@@ -45,24 +45,24 @@ namespace GarbeNia
                 {
                     // GetColumn can throw when no column matches. The catch below then tries to
                     // expand the member as a nested complex type.
-                    var column = GetColumn(name, Context.Connection, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
-                    var columnMapping = new ColumnDescriptor()
+                    var columnMapping = new ColumnMapping2()
                     {
-                        PostgreSQLColumnName = Context.Provider.GetPgIdentifier(item),
+                        Binding = Context.DataSource.CreateBinding(item),
                         Column = column,
                         EscapedName = column.EscapedName,
-                        DataType = column.DataType,
+                        DataType = column.ClrType,
                         Direction = ColumnMappingDirectionType.Input,
                     };
 
                     // Duplicates are judged by PostgreSQL identifier, not by column name. Two
                     // paths that map to the same table column but give different identifiers are
                     // both added.
-                    if (!Context.InputColumns.Any(x => x.PostgreSQLColumnName == columnMapping.PostgreSQLColumnName))
+                    if (!Context.InputColumns.Any(x => x.Binding == columnMapping.Binding))
                     {
                         // ColumnOrdinal holds the escaped column name, not a numeric position.
-                        columnMapping.ColumnOrdinal = columnMapping.EscapedName;
+                        columnMapping.StagingName = columnMapping.EscapedName;
                         columnMapping.Name = column.Name;
 
                         Context.AllColumns.Add(columnMapping);
@@ -93,22 +93,22 @@ namespace GarbeNia
                                 // "Address.City".
                                 var key = item.ToString() + "." + property.Name;
 
-                                if (mappings != null && mappings.ContainsKey(key))
+                                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(key))
                                 {
-                                    childName = mappings[key];
+                                    childName = ColumnNameMappings[key];
                                 }
                                 else
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
                                     if (!(TryGetMapping(memberInfo, out childName) &&
-                                        IsValidColumn(childName, Context.Connection, CaseSensitive2, false)))
+                                        TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;
 
                                         // A child property with no matching column is skipped
                                         // silently, so a complex type may map only some of its
                                         // properties.
-                                        if (!IsValidColumn(childName, Context.Connection, CaseSensitive2, false))
+                                        if (!TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                                         {
                                             continue;
                                         }
@@ -118,19 +118,19 @@ namespace GarbeNia
                                 // The identifier comes from the dotted key string rather than from
                                 // a member path. Duplicate checks therefore compare against
                                 // "Parent.Child" text.
-                                var columnMapping = new ColumnDescriptor()
+                                var columnMapping = new ColumnMapping2()
                                 {
-                                    PostgreSQLColumnName = Context.Provider.GetPgIdentifier(key),
-                                    Column = GetColumn(childName, Context.Connection, CaseSensitive2, false),
+                                    Binding = Context.DataSource.CreateBinding(key),
+                                    Column = FindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false),
                                     Direction = ColumnMappingDirectionType.Input,
                                 };
 
                                 columnMapping.EscapedName = columnMapping.Column.EscapedName;
-                                columnMapping.DataType = columnMapping.Column.DataType;
+                                columnMapping.DataType = columnMapping.Column.ClrType;
 
-                                if (!Context.InputColumns.Any(x => x.PostgreSQLColumnName == columnMapping.PostgreSQLColumnName))
+                                if (!Context.InputColumns.Any(x => x.Binding == columnMapping.Binding))
                                 {
-                                    columnMapping.ColumnOrdinal = columnMapping.EscapedName;
+                                    columnMapping.StagingName = columnMapping.EscapedName;
                                     columnMapping.Name = columnMapping.Column.Name;
 
                                     Context.AllColumns.Add(columnMapping);
@@ -156,7 +156,7 @@ namespace GarbeNia
         private bool MapOutputNames(IEnumerable<string> list)
         {
             // This holds only the most recent descriptor; each iteration replaces it.
-            ColumnDescriptor columnMappingOutput = default(ColumnDescriptor);
+            ColumnMapping2 columnMappingOutput = default(ColumnMapping2);
 
             foreach (var item in list)
             {
@@ -165,29 +165,29 @@ namespace GarbeNia
                 // identifier for "Total" on the column amount_total.
                 var name = item;
 
-                if (mappings != null)
+                if (ColumnNameMappings != null)
                 {
-                    if (mappings.ContainsKey(name))
+                    if (ColumnNameMappings.ContainsKey(name))
                     {
-                        name = mappings[name];
+                        name = ColumnNameMappings[name];
                     }
                 }
 
                 try
                 {
-                    var column = GetColumn(name, Context.Connection, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
-                    columnMappingOutput = new ColumnDescriptor()
+                    columnMappingOutput = new ColumnMapping2()
                     {
-                        PostgreSQLColumnName = Context.Provider.GetPgIdentifier(item),
+                        Binding = Context.DataSource.CreateBinding(item),
                         Column = column,
                         EscapedName = column.EscapedName,
-                        DataType = column.DataType,
+                        DataType = column.ClrType,
                         Direction = ColumnMappingDirectionType.Output,
                     };
 
                     columnMappingOutput.Name = column.Name;
-                    columnMappingOutput.ColumnOrdinal = columnMappingOutput.EscapedName;
+                    columnMappingOutput.StagingName = columnMappingOutput.EscapedName;
 
                     Context.AllColumns.Add(columnMappingOutput);
                     Context.OutputColumns.Add(columnMappingOutput);
@@ -209,9 +209,9 @@ namespace GarbeNia
         /// no duplicate check. It expands nested complex properties the same way the input mapping
         /// does.
         /// </summary>
-        private bool MapOutputMembers(IEnumerable<MemberPath> list)
+        private bool MapOutputMembers(IEnumerable<PropertyAccessor> list)
         {
-            ColumnDescriptor columnMappingOutput = default(ColumnDescriptor);
+            ColumnMapping2 columnMappingOutput = default(ColumnMapping2);
 
             foreach (var item in list)
             {
@@ -220,14 +220,14 @@ namespace GarbeNia
 
                 // Same lookup order as for input members: an explicit path mapping, then the
                 // member's own mapping if it names a real column, then the path text.
-                if (mappings != null && mappings.ContainsKey(name))
+                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(name))
                 {
-                    name = mappings[name];
+                    name = ColumnNameMappings[name];
                 }
                 else
                 {
                     // Value was not in mapping dictionary, try to map from property name
-                    if (!(TryGetMapping(memberInformation, out name) && IsValidColumn(name, Context.Connection, CaseSensitive2, false)))
+                    if (!(TryGetMapping(memberInformation, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                     {
                         name = item.ToString();
                     }
@@ -235,19 +235,19 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = GetColumn(name, Context.Connection, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
-                    columnMappingOutput = new ColumnDescriptor()
+                    columnMappingOutput = new ColumnMapping2()
                     {
-                        PostgreSQLColumnName = Context.Provider.GetPgIdentifier(item),
+                        Binding = Context.DataSource.CreateBinding(item),
                         Column = column,
                         EscapedName = column.EscapedName,
-                        DataType = column.DataType,
+                        DataType = column.ClrType,
                         Direction = ColumnMappingDirectionType.Output,
                     };
 
                     columnMappingOutput.Name = column.Name;
-                    columnMappingOutput.ColumnOrdinal = columnMappingOutput.EscapedName;
+                    columnMappingOutput.StagingName = columnMappingOutput.EscapedName;
 
                     Context.AllColumns.Add(columnMappingOutput);
                     Context.OutputColumns.Add(columnMappingOutput);
@@ -273,21 +273,21 @@ namespace GarbeNia
                                 // mapping lookup and for the PostgreSQL identifier.
                                 var key = item.ToString() + "." + property.Name;
 
-                                if (mappings != null && mappings.ContainsKey(key))
+                                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(key))
                                 {
-                                    childName = mappings[key];
+                                    childName = ColumnNameMappings[key];
                                 }
                                 else
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
                                     if (!(TryGetMapping(memberInformation, out childName) &&
-                                        IsValidColumn(childName, Context.Connection, CaseSensitive2, false)))
+                                        TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;
 
                                         // Child properties without a matching column are skipped
                                         // instead of failing the whole member.
-                                        if (!IsValidColumn(childName, Context.Connection, CaseSensitive2, false))
+                                        if (!TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                                         {
                                             continue;
                                         }
@@ -296,17 +296,17 @@ namespace GarbeNia
 
                                 // EscapedName and DataType are set after construction because they
                                 // depend on the Column resolved in this initializer.
-                                columnMappingOutput = new ColumnDescriptor()
+                                columnMappingOutput = new ColumnMapping2()
                                 {
-                                    PostgreSQLColumnName = Context.Provider.GetPgIdentifier(key),
-                                    Column = GetColumn(childName, Context.Connection, CaseSensitive2, false),
+                                    Binding = Context.DataSource.CreateBinding(key),
+                                    Column = FindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false),
                                     Direction = ColumnMappingDirectionType.Output,
                                 };
 
                                 columnMappingOutput.EscapedName = columnMappingOutput.Column.EscapedName;
-                                columnMappingOutput.DataType = columnMappingOutput.Column.DataType;
+                                columnMappingOutput.DataType = columnMappingOutput.Column.ClrType;
                                 columnMappingOutput.Name = columnMappingOutput.Column.Name;
-                                columnMappingOutput.ColumnOrdinal = columnMappingOutput.EscapedName;
+                                columnMappingOutput.StagingName = columnMappingOutput.EscapedName;
 
                                 Context.AllColumns.Add(columnMappingOutput);
                                 Context.OutputColumns.Add(columnMappingOutput);
@@ -334,32 +334,32 @@ namespace GarbeNia
                 var name = item;
 
                 // A null mappings dictionary leaves every name unchanged.
-                if (mappings != null)
+                if (ColumnNameMappings != null)
                 {
-                    if (mappings.ContainsKey(name))
+                    if (ColumnNameMappings.ContainsKey(name))
                     {
-                        name = mappings[name];
+                        name = ColumnNameMappings[name];
                     }
                 }
 
                 try
                 {
-                    var column = GetColumn(name, Context.Connection, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
-                    ColumnDescriptor columnMapping = new ColumnDescriptor()
+                    ColumnMapping2 columnMapping = new ColumnMapping2()
                     {
-                        PostgreSQLColumnName = Context.Provider.GetPgIdentifier(item),
+                        Binding = Context.DataSource.CreateBinding(item),
                         Column = column,
                         EscapedName = column.EscapedName,
-                        DataType = column.DataType,
+                        DataType = column.ClrType,
                         Direction = ColumnMappingDirectionType.Input,
                     };
 
                     // The identifier is derived from the unmapped item. Two different source names
                     // mapped to one column are therefore both kept.
-                    if (!Context.InputColumns.Any(x => x.PostgreSQLColumnName == columnMapping.PostgreSQLColumnName))
+                    if (!Context.InputColumns.Any(x => x.Binding == columnMapping.Binding))
                     {
-                        columnMapping.ColumnOrdinal = columnMapping.EscapedName;
+                        columnMapping.StagingName = columnMapping.EscapedName;
                         columnMapping.Name = column.Name;
 
                         Context.AllColumns.Add(columnMapping);
@@ -388,33 +388,33 @@ namespace GarbeNia
             {
                 var name = item;
 
-                if (mappings != null)
+                if (ColumnNameMappings != null)
                 {
-                    if (mappings.ContainsKey(name))
+                    if (ColumnNameMappings.ContainsKey(name))
                     {
-                        name = mappings[name];
+                        name = ColumnNameMappings[name];
                     }
                 }
 
                 try
                 {
-                    var column = GetColumn(name, Context.Connection, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
-                    ColumnDescriptor columnMapping = new ColumnDescriptor()
+                    ColumnMapping2 columnMapping = new ColumnMapping2()
                     {
-                        PostgreSQLColumnName = Context.Provider.GetPgIdentifier(item),
+                        Binding = Context.DataSource.CreateBinding(item),
                         Column = column,
                         EscapedName = column.EscapedName,
-                        DataType = column.DataType,
+                        DataType = column.ClrType,
                         Direction = ColumnMappingDirectionType.Output,
                     };
 
                     // Only OutputColumns is checked for duplicates. The same column may already
                     // sit in AllColumns as an input, so it can appear there twice, once per
                     // direction.
-                    if (!Context.OutputColumns.Any(x => x.PostgreSQLColumnName == columnMapping.PostgreSQLColumnName))
+                    if (!Context.OutputColumns.Any(x => x.Binding == columnMapping.Binding))
                     {
-                        columnMapping.ColumnOrdinal = columnMapping.EscapedName;
+                        columnMapping.StagingName = columnMapping.EscapedName;
                         columnMapping.Name = column.Name;
 
                         Context.AllColumns.Add(columnMapping);

@@ -18,9 +18,9 @@ namespace GarbeNia
         /// otherwise from the member path text itself. Always returns true; failures either throw
         /// or are skipped under IgnoreErrors.
         /// </summary>
-        private bool AddInputMappings(IEnumerable<MemberPath> columnInputOnly)
+        private bool AddInputMappings(IEnumerable<PropertyAccessor> columnInputOnly)
         {
-            foreach (MemberPath info in columnInputOnly)
+            foreach (PropertyAccessor info in columnInputOnly)
             {
                 string key = info.ToString();
 
@@ -32,39 +32,39 @@ namespace GarbeNia
                 {
                     destinationColumn = ColumnNameMappings[key];
                 }
-                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.UseSchemaName, CaseSensitive2, false) == false)
+                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
                 {
                     destinationColumn = key;
                 }
 
                 try
                 {
-                    InformationSchema.Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.UseSchemaName, CaseSensitive2, false);
-                    ColumnDescriptor item = new ColumnDescriptor
+                    InformationSchema.Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    ColumnMapping2 item = new ColumnMapping2
                     {
-                        SourceName = Context.SourceNameResolver.GetSourceName(info),
-                        DestinationName = destinationInformationSchemaColumn,
+                        Name = Context.DataSource.GetSourceName(info),
+                        Column = destinationInformationSchemaColumn,
                         Direction = ColumnMappingDirectionType.Input
                     };
 
                     {
-                        item.DestinationEscapedName = item.DestinationName.EscapedName;
-                        item.DestinationFormattedName = item.DestinationEscapedName;
-                        item.DestinationUnescapedName = item.DestinationName.Name;
-                        item.DestinationTypeDeclaration = item.DestinationName.TypeDeclaration;
+                        item.EscapedName = item.Column.EscapedName;
+                        item.StagingName = item.EscapedName;
+                        item.Name = item.Column.Name;
+                        item.TypeDeclaration = item.Column.TypeDeclaration;
 
                         // The first mapping wins. A later member with the same source name or the
                         // same escaped destination column is dropped, and the check covers input
                         // mappings only.
-                        if (Context.InputColumnMappings.Any(p => p.SourceName == item.SourceName || p.DestinationName.EscapedName == item.DestinationName.EscapedName))
+                        if (Context.InputColumns.Any(p => p.Name == item.Name || p.Column.EscapedName == item.Column.EscapedName))
                         {
                             continue;
                         }
                     }
 
-                    Context.AllColumnMappings.Add(item);
+                    Context.AllColumns.Add(item);
 
-                    Context.InputColumnMappings.Add(item);
+                    Context.InputColumns.Add(item);
                 }
                 catch
                 {
@@ -91,38 +91,38 @@ namespace GarbeNia
                                 {
                                     valueKey = ColumnNameMappings[keyName];
                                 }
-                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.UseSchemaName, CaseSensitive2, false) == false)
+                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
                                 {
                                     valueKey = info + "." + propertyInfo.Name;
-                                    if (TryFindColumn(valueKey, Context.UseSchemaName, CaseSensitive2, false) == false)
+                                    if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
                                     {
                                         continue;
                                     }
                                 }
 
-                                InformationSchema.Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.UseSchemaName, CaseSensitive2, false);
-                                ColumnDescriptor item = new ColumnDescriptor
+                                InformationSchema.Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                                ColumnMapping2 item = new ColumnMapping2
                                 {
-                                    SourceName = Context.SourceNameResolver.GetSourceName(keyName),
-                                    DestinationName = destinationInformationSchemaColumn,
+                                    Name = Context.DataSource.GetSourceName(keyName),
+                                    Column = destinationInformationSchemaColumn,
                                     Direction = ColumnMappingDirectionType.Input
                                 };
 
                                 {
-                                    item.DestinationEscapedName = item.DestinationName.EscapedName;
-                                    item.DestinationFormattedName = item.DestinationEscapedName;
-                                    item.DestinationUnescapedName = item.DestinationName.Name;
-                                    item.DestinationTypeDeclaration = item.DestinationName.TypeDeclaration;
+                                    item.EscapedName = item.Column.EscapedName;
+                                    item.StagingName = item.EscapedName;
+                                    item.Name = item.Column.Name;
+                                    item.TypeDeclaration = item.Column.TypeDeclaration;
 
-                                    if (Context.InputColumnMappings.Any(p => p.SourceName == item.SourceName || p.DestinationName.EscapedName == item.DestinationName.EscapedName))
+                                    if (Context.InputColumns.Any(p => p.Name == item.Name || p.Column.EscapedName == item.Column.EscapedName))
                                     {
                                         continue;
                                     }
                                 }
 
-                                Context.AllColumnMappings.Add(item);
+                                Context.AllColumns.Add(item);
 
-                                Context.InputColumnMappings.Add(item);
+                                Context.InputColumns.Add(item);
                             }
 
                             continue;
@@ -139,9 +139,9 @@ namespace GarbeNia
         /// Same resolution as AddInputMappings, but duplicates are checked only against output
         /// mappings, so one member can be mapped both as input and as output.
         /// </summary>
-        private bool AddOutputMappings(IEnumerable<MemberPath> columnInputAndOutput)
+        private bool AddOutputMappings(IEnumerable<PropertyAccessor> columnInputAndOutput)
         {
-            foreach (MemberPath info in columnInputAndOutput)
+            foreach (PropertyAccessor info in columnInputAndOutput)
             {
                 string key = info.ToString();
 
@@ -153,38 +153,38 @@ namespace GarbeNia
                 {
                     destinationColumn = ColumnNameMappings[key];
                 }
-                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.UseSchemaName, CaseSensitive2, false) == false)
+                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
                 {
                     destinationColumn = key;
                 }
 
                 try
                 {
-                    InformationSchema.Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.UseSchemaName, CaseSensitive2, false);
-                    ColumnDescriptor item = new ColumnDescriptor
+                    InformationSchema.Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    ColumnMapping2 item = new ColumnMapping2
                     {
-                        SourceName = Context.SourceNameResolver.GetSourceName(info),
-                        DestinationName = destinationInformationSchemaColumn,
+                        Name = Context.DataSource.GetSourceName(info),
+                        Column = destinationInformationSchemaColumn,
                         Direction = ColumnMappingDirectionType.Output
                     };
 
                     {
-                        item.DestinationEscapedName = item.DestinationName.EscapedName;
-                        item.DestinationFormattedName = item.DestinationEscapedName;
-                        item.DestinationUnescapedName = item.DestinationName.Name;
-                        item.DestinationTypeDeclaration = item.DestinationName.TypeDeclaration;
+                        item.EscapedName = item.Column.EscapedName;
+                        item.StagingName = item.EscapedName;
+                        item.Name = item.Column.Name;
+                        item.TypeDeclaration = item.Column.TypeDeclaration;
 
                         // The first mapping wins among outputs with the same source name or
                         // escaped destination column.
-                        if (Context.OutputColumnMappings.Any(p => p.SourceName == item.SourceName || p.DestinationName.EscapedName == item.DestinationName.EscapedName))
+                        if (Context.OutputColumns.Any(p => p.Name == item.Name || p.Column.EscapedName == item.Column.EscapedName))
                         {
                             continue;
                         }
                     }
 
-                    Context.AllColumnMappings.Add(item);
+                    Context.AllColumns.Add(item);
 
-                    Context.OutputColumnMappings.Add(item);
+                    Context.OutputColumns.Add(item);
                 }
                 catch
                 {
@@ -206,38 +206,38 @@ namespace GarbeNia
                                 {
                                     valueKey = ColumnNameMappings[keyName];
                                 }
-                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.UseSchemaName, CaseSensitive2, false) == false)
+                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
                                 {
                                     valueKey = info + "." + propertyInfo.Name;
-                                    if (TryFindColumn(valueKey, Context.UseSchemaName, CaseSensitive2, false) == false)
+                                    if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
                                     {
                                         continue;
                                     }
                                 }
 
-                                InformationSchema.Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.UseSchemaName, CaseSensitive2, false);
-                                ColumnDescriptor item = new ColumnDescriptor
+                                InformationSchema.Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                                ColumnMapping2 item = new ColumnMapping2
                                 {
-                                    SourceName = Context.SourceNameResolver.GetSourceName(keyName),
-                                    DestinationName = destinationInformationSchemaColumn,
+                                    Name = Context.DataSource.GetSourceName(keyName),
+                                    Column = destinationInformationSchemaColumn,
                                     Direction = ColumnMappingDirectionType.Output
                                 };
 
                                 {
-                                    item.DestinationEscapedName = item.DestinationName.EscapedName;
-                                    item.DestinationFormattedName = item.DestinationEscapedName;
-                                    item.DestinationUnescapedName = item.DestinationName.Name;
-                                    item.DestinationTypeDeclaration = item.DestinationName.TypeDeclaration;
+                                    item.EscapedName = item.Column.EscapedName;
+                                    item.StagingName = item.EscapedName;
+                                    item.Name = item.Column.Name;
+                                    item.TypeDeclaration = item.Column.TypeDeclaration;
 
-                                    if (Context.OutputColumnMappings.Any(p => p.SourceName == item.SourceName || p.DestinationName.EscapedName == item.DestinationName.EscapedName))
+                                    if (Context.OutputColumns.Any(p => p.Name == item.Name || p.Column.EscapedName == item.Column.EscapedName))
                                     {
                                         continue;
                                     }
                                 }
 
-                                Context.AllColumnMappings.Add(item);
+                                Context.AllColumns.Add(item);
 
-                                Context.OutputColumnMappings.Add(item);
+                                Context.OutputColumns.Add(item);
                             }
 
                             continue;
@@ -332,9 +332,9 @@ namespace GarbeNia
             BulkPropertyResolver propertyResolver;
 
             //Self-hierarchy
-            if (preSettingsInfo != null)
+            if (BulkOperationInfo != null)
             {
-                if (preSettingsInfo.HasSelfHierarchyMapping)
+                if (BulkOperationInfo.HasSelfHierarchyMapping)
                 {
                     if (columnName == null)
                     {
@@ -363,7 +363,7 @@ namespace GarbeNia
                             // For ids, the only quiet return is a mapped column that is not a
                             // self-hierarchy foreign key. An unmapped name also reaches the throw
                             // below.
-                            if (preSettingsInfo.SelfHierarchyForeignKeys.Contains(propertyResolver.Property) == false)
+                            if (BulkOperationInfo.SelfHierarchyForeignKeys.Contains(propertyResolver.Property) == false)
                             {
                                 return;
                             }
@@ -372,9 +372,9 @@ namespace GarbeNia
                         throw new Exception("Oops! The foreign key '" + columnName + "' used for the self-hiearchy cannot be used in a custom key." + ExceptionMessage.PleaseReportTheIssue37());
                     }
 
-                    if (preSettingsInfo.CustomKeyForeignKeys == null)
+                    if (BulkOperationInfo.CustomKeyForeignKeys == null)
                     {
-                        preSettingsInfo.CustomKeyForeignKeys = new HashSet<PropertyZInfo>();
+                        BulkOperationInfo.CustomKeyForeignKeys = new HashSet<PropertyZInfo>();
                     }
 
                     BulkPropertyResolver foreignKeyPropertyResolver = null;
@@ -403,14 +403,14 @@ namespace GarbeNia
                         throw new Exception("Oops! The property '" + columnName + "' was not found in the mapping." + ExceptionMessage.PleaseReportTheIssue37());
                     }
 
-                    if (preSettingsInfo.SelfHierarchyForeignKeys.Contains(foreignKeyPropertyResolver.Property))
+                    if (BulkOperationInfo.SelfHierarchyForeignKeys.Contains(foreignKeyPropertyResolver.Property))
                     {
                         throw new Exception("Oops! The foreign key '" + columnName + "' used for the self-hiearchy cannot be used in the custom key." + ExceptionMessage.PleaseReportTheIssue37());
                     }
 
                     // CustomKeyForeignKeys is a set, so adding the same property twice keeps one
                     // entry.
-                    preSettingsInfo.CustomKeyForeignKeys.Add(foreignKeyPropertyResolver.Property);
+                    BulkOperationInfo.CustomKeyForeignKeys.Add(foreignKeyPropertyResolver.Property);
                 }
             }
         }

@@ -194,17 +194,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Replaces Context with a fresh BulkTarget for each operation. Only the attribute
+        /// Replaces Context with a fresh MappingContext for each operation. Only the attribute
         /// allow/ignore lists and EntityAllow are carried over from the previous context; all other
         /// state starts over.
         /// </summary>
         private void InitializeSchemaState()
         {
             var previousContext = Context;
-            Context = new BulkTarget
+            Context = new MappingContext
             {
-                ConnectionString = ConnectionStringValue,
-                SchemaName = SourceSchemaName
+                ConnectionString = ConnectionString,
+                SchemaName = DestinationSchemaName
             };
 
             if (previousContext != null)
@@ -217,52 +217,52 @@ namespace GarbeNia
             // Default makes both source and destination case-insensitive. Each "Insensitive"
             // option affects only its own side, and any other value leaves both sides
             // case-sensitive.
-            Context.IsDestinationCaseInsensitive = CaseSensitivity == CaseSensitiveType.Default || CaseSensitivity == CaseSensitiveType.DestinationInsensitive;
-            Context.IsSourceCaseInsensitive = CaseSensitivity == CaseSensitiveType.Default || CaseSensitivity == CaseSensitiveType.SourceInsensitive;
+            Context.IsDestinationCaseInsensitive = CaseSensitive == CaseSensitiveType.Default || CaseSensitive == CaseSensitiveType.DestinationInsensitive;
+            Context.IsSourceCaseInsensitive = CaseSensitive == CaseSensitiveType.Default || CaseSensitive == CaseSensitiveType.SourceInsensitive;
         }
 
         internal bool IsLoggingRequired()
         {
-            return SqlLogHandler != null || IsLoggingEnabled || LogAction != null || UseStopwatchForSqlExecutingTime;
+            return Log != null || UseLogDump || Log != null || UseStopwatchForSqlExecutingTime;
         }
 
         internal void Log_AddLogExecutingBulkCopy(dynamic bulkCopy)
         {
             string info;
 
-            if (IsLoggingEnabled)
+            if (UseLogDump)
             {
-                if (LogBuffer == null)
+                if (LogDump == null)
                 {
-                    LogBuffer = new StringBuilder();
+                    LogDump = new StringBuilder();
                 }
             }
 
             if (UseStopwatchForSqlExecutingTime)
             {
-                if (SqlStopwatch == null)
+                if (StopwatchForSqlExecutingTime == null)
                 {
-                    SqlStopwatch = new Stopwatch();
+                    StopwatchForSqlExecutingTime = new Stopwatch();
                 }
 
                 // Starts and stops must alternate. A second start without a
                 // Log_AddLogExecutedBulkCopy in between throws instead of restarting the timing.
-                if (SqlStopwatch.IsRunning)
+                if (StopwatchForSqlExecutingTime.IsRunning)
                 {
                     throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
                 }
                 else
                 {
-                    SqlStopwatch.Start();
+                    StopwatchForSqlExecutingTime.Start();
                 }
             }
 
             var sb = new StringBuilder();
-            if (BeforeExecuting != null)
+            if (AddLogExecuting != null)
             {
                 // BeforeExecuting writes into the same builder first, so its text comes before the
                 // standard lines.
-                BeforeExecuting(bulkCopy, sb);
+                AddLogExecuting(bulkCopy, sb);
             }
 
             sb.AppendLine("SqlBulkCopy: " + bulkCopy.DestinationTableName);
@@ -273,19 +273,19 @@ namespace GarbeNia
 
             info = sb.ToString();
 
-            if (IsLoggingEnabled)
+            if (UseLogDump)
             {
-                LogBuffer.Append(info);
+                LogDump.Append(info);
             }
 
-            if (SqlLogHandler != null)
+            if (Log != null)
             {
-                SqlLogHandler(info);
+                Log(info);
             }
 
-            if (LogAction != null)
+            if (Log != null)
             {
-                LogAction(info);
+                Log(info);
             }
         }
 
@@ -299,15 +299,15 @@ namespace GarbeNia
 
             if (UseStopwatchForSqlExecutingTime)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
 
             var sb = new StringBuilder();
-            if (AfterExecuting != null)
+            if (AddLogExecuted != null)
             {
                 // AfterExecuting output comes before the completion timestamp. The two blank lines
                 // that follow separate this entry from the next one.
-                AfterExecuting(bulkCopy, sb);
+                AddLogExecuted(bulkCopy, sb);
             }
 
             sb.AppendLine("Completed at " + DateTime.Now);
@@ -315,19 +315,19 @@ namespace GarbeNia
             sb.AppendLine();
             info = sb.ToString();
 
-            if (IsLoggingEnabled)
+            if (UseLogDump)
             {
-                LogBuffer.Append(info);
+                LogDump.Append(info);
             }
 
-            if (SqlLogHandler != null)
+            if (Log != null)
             {
-                SqlLogHandler(info);
+                Log(info);
             }
 
-            if (LogAction != null)
+            if (Log != null)
             {
-                LogAction(info);
+                Log(info);
             }
         }
     }

@@ -20,40 +20,40 @@ public partial class BulkOperation : IDisposable
 
         // The buffer is created lazily, and only while logging is enabled. The Append further down
         // is guarded by the same flag, so it never runs on a null buffer.
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            if (LogBuffer == null)
+            if (LogDump == null)
             {
-                LogBuffer = new StringBuilder();
+                LogDump = new StringBuilder();
             }
         }
 
         if (UseStopwatchForSqlExecutingTime)
         {
-            if (SqlStopwatch == null)
+            if (StopwatchForSqlExecutingTime == null)
             {
-                SqlStopwatch = new Stopwatch();
+                StopwatchForSqlExecutingTime = new Stopwatch();
             }
 
             // Start throws while the stopwatch is running, so every LogCommandExecuting must be
             // followed by LogCommandCompleted, LogCommandError, LogRetry or LogException, which
             // stop it, before the next command or copy is logged.
-            if (SqlStopwatch.IsRunning)
+            if (StopwatchForSqlExecutingTime.IsRunning)
             {
                 throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
             }
 
-            SqlStopwatch.Start();
+            StopwatchForSqlExecutingTime.Start();
         }
 
         var logInfo = new StringBuilder();
 
         //BeforeExecuting
-        if (BeforeExecuting != null)
+        if (AddLogExecuting != null)
         {
             // The hook runs before the command text is written, so whatever it appends appears
             // above the command in the log entry.
-            BeforeExecuting(dbCommand, logInfo);
+            AddLogExecuting(dbCommand, logInfo);
         }
 
         logInfo.AppendLine("-- Executing Command:");
@@ -71,21 +71,21 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine("-- Executing at " + DateTime.Now);
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
         // The same text goes to the buffer, then SqlLogHandler, then LogAction. An exception in
         // the handler stops LogAction from receiving it.
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -102,16 +102,16 @@ public partial class BulkOperation : IDisposable
         {
             // There is no null check here, so this relies on LogCommandExecuting having run first
             // with the flag on; that call is what creates SqlStopwatch.
-            SqlStopwatch.Stop();
+            StopwatchForSqlExecutingTime.Stop();
         }
 
         var logInfo = new StringBuilder();
 
         //AfterExecuting
-        if (AfterExecuting != null)
+        if (AddLogExecuted != null)
         {
             // The hook runs before the completion lines, so its text comes first in this entry.
-            AfterExecuting(dbCommand, logInfo);
+            AddLogExecuted(dbCommand, logInfo);
         }
 
         logInfo.AppendLine("-- Completed at " + DateTime.Now);
@@ -121,19 +121,19 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine();
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -149,17 +149,17 @@ public partial class BulkOperation : IDisposable
         {
             // The stopwatch is stopped rather than reset, so the elapsed time keeps adding up
             // across later starts. Stopping one that is not running has no effect.
-            if (SqlStopwatch != null)
+            if (StopwatchForSqlExecutingTime != null)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
         }
 
         var logInfo = new StringBuilder();
         //AfterExecuting
-        if (AfterExecuting != null)
+        if (AddLogExecuted != null)
         {
-            AfterExecuting(dbException, logInfo);
+            AddLogExecuted(dbException, logInfo);
         }
 
         logInfo.AppendLine("-- Failed with error: " + dbException.Message);
@@ -171,19 +171,19 @@ public partial class BulkOperation : IDisposable
 
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -196,17 +196,17 @@ public partial class BulkOperation : IDisposable
         var log = "";
         if (UseStopwatchForSqlExecutingTime)
         {
-            if (SqlStopwatch != null)
+            if (StopwatchForSqlExecutingTime != null)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
         }
 
         var logInfo = new StringBuilder();
         //AfterExecuting
-        if (AfterExecuting != null)
+        if (AddLogExecuted != null)
         {
-            AfterExecuting(dbException, logInfo);
+            AddLogExecuted(dbException, logInfo);
         }
 
         logInfo.AppendLine("-- Failed with error: " + dbException.Message);
@@ -214,19 +214,19 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine();
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -240,17 +240,17 @@ public partial class BulkOperation : IDisposable
 
         if (UseStopwatchForSqlExecutingTime)
         {
-            if (SqlStopwatch != null)
+            if (StopwatchForSqlExecutingTime != null)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
         }
 
         var logInfo = new StringBuilder();
         //AfterExecuting
-        if (AfterExecuting != null)
+        if (AddLogExecuted != null)
         {
-            AfterExecuting(exception, logInfo);
+            AddLogExecuted(exception, logInfo);
         }
 
         logInfo.AppendLine("-- Failed with error: " + exception.Message);
@@ -264,19 +264,19 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine();
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -292,26 +292,26 @@ public partial class BulkOperation : IDisposable
         {
             // Opening a connection ends any timing still running, so connection time is not
             // counted as command time.
-            if (SqlStopwatch != null)
+            if (StopwatchForSqlExecutingTime != null)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
         }
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            if (LogBuffer == null)
+            if (LogDump == null)
             {
-                LogBuffer = new StringBuilder();
+                LogDump = new StringBuilder();
             }
         }
 
         var logInfo = new StringBuilder();
 
         //BeforeExecuting
-        if (BeforeExecuting != null)
+        if (AddLogExecuting != null)
         {
-            BeforeExecuting(dbConnection, logInfo);
+            AddLogExecuting(dbConnection, logInfo);
         }
 
         // The connection string is masked before it reaches any of the three outputs.
@@ -319,19 +319,19 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine("Executing at " + DateTime.Now);
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -379,18 +379,18 @@ public partial class BulkOperation : IDisposable
 
         if (UseStopwatchForSqlExecutingTime)
         {
-            if (SqlStopwatch != null)
+            if (StopwatchForSqlExecutingTime != null)
             {
-                SqlStopwatch.Stop();
+                StopwatchForSqlExecutingTime.Stop();
             }
         }
 
         var logInfo = new StringBuilder();
 
         //AfterExecuting
-        if (AfterExecuting != null)
+        if (AddLogExecuted != null)
         {
-            AfterExecuting(dbConnection, logInfo);
+            AddLogExecuted(dbConnection, logInfo);
         }
 
         logInfo.AppendLine("Completed at " + DateTime.Now);
@@ -398,19 +398,19 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine();
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -420,11 +420,11 @@ public partial class BulkOperation : IDisposable
     /// <param name="message">The message.</param>
     internal void LogMessage(string message)
     {
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            if (LogBuffer == null)
+            if (LogDump == null)
             {
-                LogBuffer = new StringBuilder();
+                LogDump = new StringBuilder();
             }
         }
 
@@ -439,19 +439,19 @@ public partial class BulkOperation : IDisposable
 
         var log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -463,37 +463,37 @@ public partial class BulkOperation : IDisposable
     {
         var log = "";
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            if (LogBuffer == null)
+            if (LogDump == null)
             {
-                LogBuffer = new StringBuilder();
+                LogDump = new StringBuilder();
             }
         }
 
         if (UseStopwatchForSqlExecutingTime)
         {
-            if (SqlStopwatch == null)
+            if (StopwatchForSqlExecutingTime == null)
             {
-                SqlStopwatch = new Stopwatch();
+                StopwatchForSqlExecutingTime = new Stopwatch();
             }
 
             // The same pairing rule as for commands applies: a copy may only start once the
             // previous command or copy timing has been stopped.
-            if (SqlStopwatch.IsRunning)
+            if (StopwatchForSqlExecutingTime.IsRunning)
             {
                 throw new Exception("Oops! The StopwatchForSqlExecutingTime is already running.");
             }
 
-            SqlStopwatch.Start();
+            StopwatchForSqlExecutingTime.Start();
         }
 
         var logInfo = new StringBuilder();
 
         //BeforeExecuting
-        if (BeforeExecuting != null)
+        if (AddLogExecuting != null)
         {
-            BeforeExecuting(objectType, logInfo);
+            AddLogExecuting(objectType, logInfo);
         }
 
         // The header uses Context.TableName; objectType is only passed on to the hook.
@@ -501,19 +501,19 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine("Executing at " + DateTime.Now);
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
     }
 
@@ -529,15 +529,15 @@ public partial class BulkOperation : IDisposable
         {
             // There is no null check here, so this relies on LogCopyStarting having created
             // SqlStopwatch while the flag was on.
-            SqlStopwatch.Stop();
+            StopwatchForSqlExecutingTime.Stop();
         }
 
         var logInfo = new StringBuilder();
 
         //AfterExecuting
-        if (AfterExecuting != null)
+        if (AddLogExecuted != null)
         {
-            AfterExecuting(objectType, logInfo);
+            AddLogExecuted(objectType, logInfo);
         }
 
         logInfo.AppendLine("Completed at " + DateTime.Now);
@@ -545,20 +545,32 @@ public partial class BulkOperation : IDisposable
         logInfo.AppendLine();
         log = logInfo.ToString();
 
-        if (IsLoggingEnabled)
+        if (UseLogDump)
         {
-            LogBuffer.Append(log);
+            LogDump.Append(log);
         }
 
-        if (SqlLogHandler != null)
+        if (Log != null)
         {
-            SqlLogHandler(log);
+            Log(log);
         }
 
-        if (LogAction != null)
+        if (Log != null)
         {
-            LogAction(log);
+            Log(log);
         }
+    }
+
+    /// <summary>
+    /// What a call to RecordRowsAffected counts: every affected row (Total) or one kind of change.
+    /// </summary>
+    internal enum AffectedKind
+    {
+        Total,
+        Inserted,
+        Updated,
+        Deleted,
+        SoftDeleted,
     }
 
     /// <summary>
@@ -581,9 +593,9 @@ public partial class BulkOperation : IDisposable
 
         switch (operationType)
         {
-            // All is a separate counter and is not the sum of the kind counters. Recording
+            // Total is a separate counter and is not the sum of the kind counters. Recording
             // Inserted does not raise RowsAffected.
-            case AffectedKind.All:
+            case AffectedKind.Total:
                 resultInfo.RowsAffected += rowsAffected;
                 // Every kind adds to both the table's entry and the overall total, so the overall
                 // counts are the sums across tables. A kind not listed in the switch is ignored

@@ -71,7 +71,7 @@ namespace GarbeNia
 
         /// <summary>Initialize the BulkOperation class with a DbConnection.</summary>
         /// <param name="connection">The connection.</param>
-        public BulkOperation(DbConnection connection) : this() { _connection = connection; }
+        public BulkOperation(DbConnection connection) : this() { Connection = connection; }
 
         /// <summary>
         /// Get or set the column mappings.
@@ -363,7 +363,7 @@ namespace GarbeNia
             // SourceData is stored on the instance before the base operation runs, because the
             // parameterless BulkDelete reads its rows from there. Two operations running on one
             // instance at the same time would overwrite each other's data.
-            SourceData = datasource;
+            DataSource = datasource;
             BulkDelete();
         }
 
@@ -389,7 +389,7 @@ namespace GarbeNia
         {
             // The rows are handed over through SourceData, so the instance keeps a reference to
             // this list after the call returns.
-            SourceData = datasource;
+            DataSource = datasource;
             BulkInsert();
         }
 
@@ -414,7 +414,7 @@ namespace GarbeNia
         {
             // SourceData is set before BulkMerge so the parameterless overload merges exactly this
             // list.
-            SourceData = datasource;
+            DataSource = datasource;
             BulkMerge();
         }
 
@@ -438,7 +438,7 @@ namespace GarbeNia
         {
             // SourceData is set before BulkSynchronize so the synchronize works on this list of
             // rows.
-            SourceData = datasource;
+            DataSource = datasource;
             BulkSynchronize();
         }
 
@@ -462,7 +462,7 @@ namespace GarbeNia
         {
             // SourceData is set before BulkUpdate so the parameterless overload updates exactly
             // these rows.
-            SourceData = datasource;
+            DataSource = datasource;
             BulkUpdate();
         }
 

@@ -25,7 +25,7 @@ public partial class BulkOperation : IDisposable
 
         // With no source data the names come from EntityType alone: non-indexer public properties
         // first, then public fields.
-        if (SourceData == null)
+        if (DataSource == null)
         {
             PropertyInfo[] propertyInfos = EntityType.GetProperties();
             FieldInfo[] fieldInfos = EntityType.GetFields();
@@ -86,7 +86,7 @@ public partial class BulkOperation : IDisposable
                 columnNames.Add(dataReader.GetName(i));
             }
         }
-        else if (SourceData is IList<ExpandoObject>)
+        else if (DataSource is IList<ExpandoObject>)
         {
             // Expando members can differ per instance; names come from the first item only, so
             // members found only on later items are not returned.
@@ -98,7 +98,7 @@ public partial class BulkOperation : IDisposable
                 columnNames.AddRange(properties.Keys);
             }
         }
-        else if (SourceData is IEnumerable<ExpandoObject>)
+        else if (DataSource is IEnumerable<ExpandoObject>)
         {
             ExpandoObject item = (ExpandoObject)((IEnumerable<object>)dataSource.Items).FirstOrDefault();
 
@@ -108,14 +108,14 @@ public partial class BulkOperation : IDisposable
                 columnNames.AddRange(properties.Keys);
             }
         }
-        else if (SourceData.GetType().IsGenericTypeCore())
+        else if (DataSource.GetType().IsGenericTypeCore())
         {
-            Type type = SourceData.GetType().GetGenericArguments()[0];
+            Type type = DataSource.GetType().GetGenericArguments()[0];
 
             // For this iterator type the item type is the second generic argument, not the first.
-            if (SourceData.GetType().Name.StartsWith("<SelectManyIterator>", StringComparison.Ordinal) && SourceData.GetType().GetGenericArguments().Length > 1)
+            if (DataSource.GetType().Name.StartsWith("<SelectManyIterator>", StringComparison.Ordinal) && DataSource.GetType().GetGenericArguments().Length > 1)
             {
-                type = SourceData.GetType().GetGenericArguments()[1];
+                type = DataSource.GetType().GetGenericArguments()[1];
             }
 
             // DapperRow is matched by name and read as a dictionary of column name to value.
@@ -137,7 +137,7 @@ public partial class BulkOperation : IDisposable
 
                 columnNames.AddRange(((IDictionary<string, object>)item).Keys);
             }
-            else if (type != typeof(object) && type != typeof(ExpandoObject) && !type.Name.StartsWith_InvariantCulture_Core("<>") && !type.FullName.StartsWith_InvariantCulture_Core("System.") && !SourceData.ToString().Contains("__AnonymousType"))
+            else if (type != typeof(object) && type != typeof(ExpandoObject) && !type.Name.StartsWith_InvariantCulture_Core("<>") && !type.FullName.StartsWith_InvariantCulture_Core("System.") && !DataSource.ToString().Contains("__AnonymousType"))
             {
                 PropertyInfo[] propertyInfos = type.GetProperties();
                 FieldInfo[] fieldInfos = type.GetFields();
@@ -155,7 +155,7 @@ public partial class BulkOperation : IDisposable
                     columnNames.Add(fieldInfo.Name);
                 }
             }
-            else if (SourceData is IEnumerable<object>)
+            else if (DataSource is IEnumerable<object>)
             {
                 dynamic item = ((IEnumerable<object>)dataSource.Items).FirstOrDefault();
 
@@ -190,7 +190,7 @@ public partial class BulkOperation : IDisposable
                 }
             }
         }
-        else if (SourceData is IEnumerable<object>)
+        else if (DataSource is IEnumerable<object>)
         {
             dynamic item = ((IEnumerable<object>)dataSource.Items).FirstOrDefault();
 

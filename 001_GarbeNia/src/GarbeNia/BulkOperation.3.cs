@@ -59,7 +59,7 @@ namespace GarbeNia
         /// <value>
         /// The update input expression.
         /// </value>
-        public Expression<Func<object,object>> OnMergeUpdateInputExpression { get; set; }
+        public Expression<Func<object,object>> OnMergeUpdateInputExpression { get { return MergeUpdateExpression as Expression<Func<object,object>>; } set { MergeUpdateExpression = value; } }
 
         /// <summary>
         /// Gets or sets the inset input expression.
@@ -67,14 +67,14 @@ namespace GarbeNia
         /// <value>
         /// The inset input expression.
         /// </value>
-        public Expression<Func<object,object>> OnMergeInsertInputExpression { get; set; }
+        public Expression<Func<object,object>> OnMergeInsertInputExpression { get { return MergeInsertExpression as Expression<Func<object,object>>; } set { MergeInsertExpression = value; } }
         /// <summary>
         /// Gets or sets the update input expression.
         /// </summary>
         /// <value>
         /// The update input expression.
         /// </value>
-        public Expression<Func<object,object>> OnSynchronizeUpdateInputExpression { get; set; }
+        public Expression<Func<object,object>> OnSynchronizeUpdateInputExpression { get { return SynchronizeUpdateExpression as Expression<Func<object,object>>; } set { SynchronizeUpdateExpression = value; } }
 
         /// <summary>
         /// Gets or sets the inset input expression.
@@ -82,7 +82,7 @@ namespace GarbeNia
         /// <value>
         /// The inset input expression.
         /// </value>
-        public Expression<Func<object,object>> OnSynchronizeInsertInputExpression { get; set; }
+        public Expression<Func<object,object>> OnSynchronizeInsertInputExpression { get { return SynchronizeInsertExpression as Expression<Func<object,object>>; } set { SynchronizeInsertExpression = value; } }
         /// <summary>
         /// Resolves each member path of ColumnInputExpression2 to a SQL column and appends the
         /// descriptors to ColumnInputListSort in expression order. Any failure is wrapped in one
@@ -101,9 +101,9 @@ namespace GarbeNia
                     // A path that already has descriptors is not resolved again. Its existing
                     // descriptors are appended to the sort list once more, so the sort order
                     // follows this expression and no new descriptor is created.
-                    if (Context.ColumnInputList.Any(c => c.PropertyInfo == column))
+                    if (Context.InputColumns.Any(c => c.PropertyInfo == column))
                     {
-                        foreach (var existingColumn in Context.ColumnInputList.Where(c => c.PropertyInfo == column))
+                        foreach (var existingColumn in Context.InputColumns.Where(c => c.PropertyInfo == column))
                         {
                             Context.ColumnInputListSort.Add(existingColumn);
                         }
@@ -111,17 +111,17 @@ namespace GarbeNia
                     }
 
                     string mappingPath = column.ToString();
-                    MemberInfo propMemberInfo = column.PropertyChain.Last();
+                    MemberInfo propMemberInfo = column.Members.Last();
                     string sqlColumnInput = null;
 
                     // Check if any column mapping
-                    if (_columnInputMapping != null && _columnInputMapping.ContainsKey(mappingPath))
+                    if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(mappingPath))
                     {
                         // An explicit mapping keyed by the full path text wins over both the
                         // attribute name and the path itself.
-                        sqlColumnInput = _columnInputMapping[mappingPath];
+                        sqlColumnInput = ColumnNameMappings[mappingPath];
                     }
-                    else if (!TryGetAttributeName(propMemberInfo, out sqlColumnInput) || !TryFindColumn(sqlColumnInput, Context.UseSchemaInfo, CaseSensitive2, false))
+                    else if (!TryGetAttributeName(propMemberInfo, out sqlColumnInput) || !TryFindColumn(sqlColumnInput, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                     {
                         // Falls back to the path text when there is no attribute name or the
                         // attribute name matches no column.
@@ -132,25 +132,25 @@ namespace GarbeNia
                     {
                         // Any exception from the lookup, or from reading SqlColumn below, goes to
                         // the catch, which may expand the member instead of failing.
-                        sqlColumn = FindColumn(sqlColumnInput, Context.UseSchemaInfo, CaseSensitive2, false);
+                        sqlColumn = FindColumn(sqlColumnInput, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
-                        var columnMapping = new ColumnDescriptor()
+                        var columnMapping = new ColumnMapping2()
                         {
-                            PropertyInfo = Context.MappingExpressionVisitor.GetMemberExpression(column),
-                            SqlColumn = sqlColumn,
-                            OutputDirectionType = ColumnMappingDirectionType.None,
+                            PropertyInfo = Context.DataSource.GetMemberExpression(column),
+                            Column = sqlColumn,
+                            Direction = ColumnMappingDirectionType.None,
                         };
-                        columnMapping.Name = columnMapping.SqlColumn.Name;
-                        columnMapping.EscapedName = columnMapping.SqlColumn.EscapedName;
-                        columnMapping.DestinationName = columnMapping.EscapedName;
-                        columnMapping.TypeDeclaration = columnMapping.SqlColumn.TypeDeclaration;
+                        columnMapping.Name = columnMapping.Column.Name;
+                        columnMapping.EscapedName = columnMapping.Column.EscapedName;
+                        columnMapping.StagingName = columnMapping.EscapedName;
+                        columnMapping.TypeDeclaration = columnMapping.Column.TypeDeclaration;
 
                         // Deduplicates on SQL column name only. If two paths resolve to the same
                         // column, only the first descriptor is kept, and the second is added to
                         // neither list.
-                        if (!Context.ColumnInputList.Any(c => c.SqlColumn != null && c.SqlColumn.Name == sqlColumn.Name))
+                        if (!Context.InputColumns.Any(c => c.Column != null && c.Column.Name == sqlColumn.Name))
                         {
-                            Context.ColumnInputList.Add(columnMapping);
+                            Context.InputColumns.Add(columnMapping);
                             Context.ColumnInputListSort.Add(columnMapping);
                         }
                     }
@@ -159,9 +159,9 @@ namespace GarbeNia
                         // With IgnoreErrors set, a class-typed property other than string is
                         // expanded into its public properties. Each one is tried as its own column
                         // named after the parent path plus "." plus the sub-property name.
-                        if (IgnoreErrors && column.PropertyChain != null && column.PropertyChain.Length > 0 && column.PropertyChain.Last() is PropertyInfo && ((PropertyInfo)column.PropertyChain.Last()).PropertyType.IsClassCore() && ((PropertyInfo)column.PropertyChain.Last()).PropertyType != typeof(string))
+                        if (IgnoreErrors && column.Members != null && column.Members.Length > 0 && column.Members.Last() is PropertyInfo && ((PropertyInfo)column.Members.Last()).PropertyType.IsClassCore() && ((PropertyInfo)column.Members.Last()).PropertyType != typeof(string))
                         {
-                            foreach (var subProperty in ((PropertyInfo)column.PropertyChain.Last()).PropertyType.GetProperties())
+                            foreach (var subProperty in ((PropertyInfo)column.Members.Last()).PropertyType.GetProperties())
                             {
                                 // Sub-properties carrying a key attribute never become input
                                 // columns.
@@ -171,39 +171,39 @@ namespace GarbeNia
 
 
                                 string subMappingKey = column.ToString() + "." + subProperty.Name;
-                                if (_columnInputMapping != null && _columnInputMapping.ContainsKey(subMappingKey))
+                                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(subMappingKey))
                                 {
                                     // An explicit mapping for the sub-path wins, as at the top
                                     // level.
-                                    subProperty2 = _columnInputMapping[subMappingKey];
+                                    subProperty2 = ColumnNameMappings[subMappingKey];
                                 }
-                                else if (!TryGetAttributeName(propMemberInfo, out subProperty2) || !TryFindColumn(subProperty2, Context.UseSchemaInfo, CaseSensitive2, false))
+                                else if (!TryGetAttributeName(propMemberInfo, out subProperty2) || !TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                                 {
                                     subProperty2 = column.ToString() + "." + subProperty.Name;
                                     // A sub-property with no matching column is skipped silently
                                     // rather than failing the whole resolve.
-                                    if (!TryFindColumn(subProperty2, Context.UseSchemaInfo, CaseSensitive2, false))
+                                    if (!TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                                         continue;
                                 }
 
-                                var sqlColumn2 = new ColumnDescriptor()
+                                var sqlColumn2 = new ColumnMapping2()
                                 {
-                                    PropertyInfo = Context.MappingExpressionVisitor.GetMemberExpression(subMappingKey),
-                                    SqlColumn = FindColumn(subProperty2, Context.UseSchemaInfo, CaseSensitive2, false),
-                                    OutputDirectionType = ColumnMappingDirectionType.None,
+                                    PropertyInfo = Context.DataSource.GetMemberExpression(subMappingKey),
+                                    Column = FindColumn(subProperty2, Context.IsDestinationCaseSensitive, CaseSensitive2, false),
+                                    Direction = ColumnMappingDirectionType.None,
                                 };
-                                sqlColumn2.Name = sqlColumn2.SqlColumn.Name;
-                                sqlColumn2.EscapedName = sqlColumn2.SqlColumn.EscapedName;
-                                sqlColumn2.DestinationName = sqlColumn2.EscapedName;
-                                sqlColumn2.TypeDeclaration = sqlColumn2.SqlColumn.TypeDeclaration;
+                                sqlColumn2.Name = sqlColumn2.Column.Name;
+                                sqlColumn2.EscapedName = sqlColumn2.Column.EscapedName;
+                                sqlColumn2.StagingName = sqlColumn2.EscapedName;
+                                sqlColumn2.TypeDeclaration = sqlColumn2.Column.TypeDeclaration;
 
                                 // Unlike the top-level check, a duplicate here needs both the same
                                 // SQL column name and the same last member. Two different members
                                 // that share one column name are both kept.
-                                if (!Context.ColumnInputList.Any(c => c.SqlColumn != null && c.SqlColumn.Name == sqlColumn2.SqlColumn.Name
-                                    && c.PropertyInfo != null && c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == sqlColumn2.PropertyInfo.PropertyChain.ElementAt(sqlColumn2.PropertyInfo.PropertyChain.Length - 1)))
+                                if (!Context.InputColumns.Any(c => c.Column != null && c.Column.Name == sqlColumn2.Column.Name
+                                    && c.PropertyInfo != null && c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == sqlColumn2.PropertyInfo.Members.ElementAt(sqlColumn2.PropertyInfo.Members.Length - 1)))
                                 {
-                                    Context.ColumnInputList.Add(sqlColumn2);
+                                    Context.InputColumns.Add(sqlColumn2);
                                     Context.ColumnInputListSort.Add(sqlColumn2);
                                 }
                             }
@@ -287,7 +287,7 @@ namespace GarbeNia
             foreach (var columnName in ExpressionParser.ToMemberPaths(UpdateKeyExpression))
             {
                 //Try to get column
-                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
                     column.IsUpdateKey = true;
@@ -303,7 +303,7 @@ namespace GarbeNia
             foreach (var columnName in ExpressionParser.ToMemberPaths(MatchColumnExpression))
             {
                 //Try to get column
-                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
                     column.IsMatchColumn = true;
@@ -318,7 +318,7 @@ namespace GarbeNia
             foreach (var columnName in ExpressionParser.ToMemberPaths(UpdateColumnExpression))
             {
                 //Try to get column
-                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
                     column.IsUpdateColumn = true;
@@ -333,7 +333,7 @@ namespace GarbeNia
             foreach (var columnName in ExpressionParser.ToMemberPaths(InsertColumnExpression))
             {
                 //Try to get column
-                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
                     column.IsInsertColumn = true;
@@ -349,7 +349,7 @@ namespace GarbeNia
             foreach (var columnName in ExpressionParser.ToMemberPaths(KeyExpression))
             {
                 //Try to get column
-                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     Context.SelectedColumnList.Remove(column);
                 }
@@ -363,7 +363,7 @@ namespace GarbeNia
             foreach (var columnName in ExpressionParser.ToMemberPaths(ColumnBindExpression))
             {
                 //Try to get column
-                foreach (var column in Context.ColumnInputList.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
+                foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
                     column.IsColumnBind = true;
@@ -377,16 +377,16 @@ namespace GarbeNia
         /// </summary>
         void ResolveMergeInsertColumns()
         {
-            var columns = new List<ColumnDescriptor>();
+            var columns = new List<ColumnMapping2>();
 
             foreach (var columnName in ExpressionParser.ToMemberPaths(MergeInsertExpression))
             {
                 // Every descriptor in ColumnInputList needs a non-null PropertyInfo here, because
                 // this filter calls ToString on it without a check.
-                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 // Validity is checked against the insert input columns by last member only. Any
                 // insert column ending in the same member satisfies it, even on a different path.
-                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 // A path with no input descriptor fails the whole call before any ignore flag is
                 // set.
@@ -405,10 +405,10 @@ namespace GarbeNia
             }
             // Only sets the flag to true and never clears it, so flags from an earlier call
             // remain.
-            var temp = Context.ColumnInputList;
+            var temp = Context.InputColumns;
             foreach (var column in temp.Where(c => !columns.Contains(c)))
             {
-                column.IgnoreOnMergeInsertInput = true;
+                column.IgnoreOnMergeInsert = true;
             }
         }
         /// <summary>
@@ -417,13 +417,13 @@ namespace GarbeNia
         /// </summary>
         void ResolveSynchronizeUpdateColumns()
         {
-            var columns = new List<ColumnDescriptor>();
+            var columns = new List<ColumnMapping2>();
 
             foreach (var columnName in ExpressionParser.ToMemberPaths(SynchronizeUpdateExpression))
             {
-                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 // Matches on last member only, as in the merge insert.
-                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 if (listGivenColumns.Count == 0)
                 {
@@ -438,10 +438,10 @@ namespace GarbeNia
                     columns.Add(column);
                 }
             }
-            var temp = Context.ColumnInputList;
+            var temp = Context.InputColumns;
             foreach (var column in temp.Where(c => !columns.Contains(c)))
             {
-                column.IgnoreOnSynchronizeUpdateInput = true;
+                column.IgnoreOnSynchronizeUpdate = true;
             }
         }
         /// <summary>
@@ -450,12 +450,12 @@ namespace GarbeNia
         /// </summary>
         void ResolveSynchronizeInsertColumns()
         {
-            var columns = new List<ColumnDescriptor>();
+            var columns = new List<ColumnMapping2>();
 
             foreach (var columnName in ExpressionParser.ToMemberPaths(SynchronizeInsertExpression))
             {
-                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
-                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+                var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 if (listGivenColumns.Count == 0)
                 {
@@ -470,10 +470,10 @@ namespace GarbeNia
                     columns.Add(column);
                 }
             }
-            var temp = Context.ColumnInputList;
+            var temp = Context.InputColumns;
             foreach (var column in temp.Where(c => !columns.Contains(c)))
             {
-                column.IgnoreOnSynchronizeInsertInput = true;
+                column.IgnoreOnSynchronizeInsert = true;
             }
         }
         /// <summary>
@@ -482,12 +482,12 @@ namespace GarbeNia
         /// </summary>
         void ResolveMergeUpdateColumns()
         {
-            var columns = new List<ColumnDescriptor>();
+            var columns = new List<ColumnMapping2>();
 
             foreach (var columnName in ExpressionParser.ToMemberPaths(MergeUpdateExpression))
             {
-                var listGivenColumns = Context.ColumnInputList.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
-                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.PropertyChain.ElementAt(columnName.PropertyChain.Length - 1));
+                var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
+                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 if (listGivenColumns.Count == 0)
                 {
@@ -502,10 +502,10 @@ namespace GarbeNia
                     columns.Add(column);
                 }
             }
-            var temp = Context.ColumnInputList;
+            var temp = Context.InputColumns;
             foreach (var column in temp.Where(c => !columns.Contains(c)))
             {
-                column.IgnoreOnMergeUpdateInput = true;
+                column.IgnoreOnMergeUpdate = true;
             }
         }
     }

@@ -9,32 +9,6 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         /// <summary>
-        /// Each selector below is used only for the member names ExpressionParser.ToMemberPaths
-        /// yields from it; columns are matched to those names by PropertyInfo.Name.
-        /// </summary>
-        internal LambdaExpression DeleteExpression ;
-        internal LambdaExpression InsertExpression ;
-        internal LambdaExpression ColumnSelectExpression ;
-        internal LambdaExpression AppendIreSelector ;
-        internal LambdaExpression AppendIrfSelector ;
-        internal LambdaExpression AppendIrgSelector ;
-        internal LambdaExpression AppendIrhSelector ;
-        internal LambdaExpression AppendIriSelector ;
-        internal LambdaExpression AppendIrjSelector ;
-        internal LambdaExpression PruneIrcSource ;
-        internal LambdaExpression PruneIrdSource ;
-        internal LambdaExpression PruneIrgSource ;
-        internal LambdaExpression PruneIrhSource ;
-        internal LambdaExpression IdentityExpression ;
-        internal LambdaExpression PruneIrfSource ;
-        internal LambdaExpression PruneIriSource ;
-        internal LambdaExpression OutputColumnExpression2 ;
-        internal LambdaExpression DefaultExpression ;
-        internal LambdaExpression NullExpression ;
-
-
-        internal MappingContext Context;
-        /// <summary>
         /// Rebuilds IrgColumns from scratch. It starts from every column in AllColumns without
         /// IsIptFlagged, then drops any column named by PruneIrgSource. Example: AllColumns {Id,
         /// Name, Price}, Id flagged, PruneIrgSource selects Price, result {Name}. FlagIptMatches
@@ -47,7 +21,7 @@ namespace GarbeNia
             // after this rebuild.
             Context.IrgColumns.Clear();
 
-            Context.IrgColumns.AddRange(Context.AllColumns.Where(column => !column.IsIptFlagged));
+            Context.IrgColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -68,7 +42,7 @@ namespace GarbeNia
             var properties = ExpressionParser.ToMemberPaths(PruneIrhSource);
             Context.IrhColumns.Clear();
 
-            Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpwFlagged));
+            Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeInsert));
 
             foreach (var memberPath in properties)
             {
@@ -87,7 +61,7 @@ namespace GarbeNia
             var properties = ExpressionParser.ToMemberPaths(IdentityExpression);
             Context.IreColumns.Clear();
 
-            Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpxFlagged));
+            Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -106,7 +80,7 @@ namespace GarbeNia
             var properties = ExpressionParser.ToMemberPaths(PruneIrfSource);
             Context.IrfColumns.Clear();
 
-            Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqcFlagged));
+            Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.CoalesceDestinationOnMergeUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -128,7 +102,7 @@ namespace GarbeNia
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIptFlagged = true;
+                    property.IgnoreOnUpdate = true;
                 }
             }
         }
@@ -139,7 +113,7 @@ namespace GarbeNia
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIpwFlagged = true;
+                    property.IgnoreOnSynchronizeInsert = true;
                 }
             }
         }
@@ -150,7 +124,7 @@ namespace GarbeNia
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIpxFlagged = true;
+                    property.IgnoreOnSynchronizeUpdate = true;
                 }
             }
         }
@@ -161,7 +135,7 @@ namespace GarbeNia
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIqcFlagged = true;
+                    property.CoalesceDestinationOnMergeUpdate = true;
                 }
             }
         }
@@ -176,7 +150,7 @@ namespace GarbeNia
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIqbFlagged = true;
+                    property.CoalesceOnMergeUpdate = true;
                 }
             }
         }
@@ -206,7 +180,7 @@ namespace GarbeNia
             var properties = ExpressionParser.ToMemberPaths(PruneIrdSource);
             Context.IrdColumns.Clear();
 
-            Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpuFlagged));
+            Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeInsert));
 
             foreach (var memberPath in properties)
             {
@@ -381,7 +355,7 @@ namespace GarbeNia
             var properties = ExpressionParser.ToMemberPaths(OutputColumnExpression2);
             Context.IrjColumns.Clear();
 
-            Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpvFlagged));
+            Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeUpdate));
 
             foreach (var memberPath in properties)
             {

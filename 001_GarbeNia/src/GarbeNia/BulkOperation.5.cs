@@ -186,36 +186,36 @@ namespace GarbeNia
                     // The column name is chosen in this order: an exact MergeColumnMappingBy key,
                     // then the one key that matches loosely, then a mapping attribute name that
                     // resolves to a column, and finally the member path itself.
-                    if (MergeColumnMappingBy != null && MergeColumnMappingBy.ContainsKey(lookup.Name))
+                    if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(lookup.Name))
                     {
-                        columnName = MergeColumnMappingBy[lookup.Name];
+                        columnName = ColumnNameMappings[lookup.Name];
                     }
-                    else if (MergeColumnMappingBy != null && MergeColumnMappingBy.Keys.Count(lookup.MatchesKey) == 1)
+                    else if (ColumnNameMappings != null && ColumnNameMappings.Keys.Count(lookup.MatchesKey) == 1)
                     {
                         // Single uses a different predicate from the Count above. If it does not
                         // find exactly one key, it throws and the wrapper below reports the error.
-                        string key = MergeColumnMappingBy.Keys.Single(lookup.MatchesSingleKey);
+                        string key = ColumnNameMappings.Keys.Single(lookup.MatchesSingleKey);
                         // The binding is then resolved from the matched mapping key, not from the
                         // expression path.
                         path = new PropertyAccessor(key);
-                        columnName = MergeColumnMappingBy[key];
+                        columnName = ColumnNameMappings[key];
                     }
-                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false))
+                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                     {
                         columnName = lookup.Name;
                     }
 
-                    global::ColumnBinding binding = Context.MemberBindings.Resolve(path);
+                    global::ColumnBinding binding = Context.DataSource.CreateBinding(path);
                     // FindColumn is called with returnNullIfNotFound false, so it throws on a miss
                     // and tableColumn is never null below.
-                    tableColumn = FindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false);
+                    tableColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
                     find = false;
-                    foreach (ColumnMapping2 column in Context.EntityColumns)
+                    foreach (ColumnMapping2 column in Context.AllColumns)
                     {
                         // An existing mapping is reused only when it points to the same schema
                         // column object and its binding text is equal.
-                        if (ReferenceEquals(column.TableColumn, tableColumn) && column.Binding.ToString() == binding.ToString())
+                        if (ReferenceEquals(column.Column, tableColumn) && column.Binding.ToString() == binding.ToString())
                         {
                             find = true;
 
@@ -226,7 +226,7 @@ namespace GarbeNia
                             }
 
                             column.IsPrimaryKey = true;
-                            Context.ColumnPrimaryKeys.Add(column);
+                            Context.PrimaryKeyColumns.Add(column);
                             AddSelfHierarchyKey(lookup.Name, true, false);
                             break;
                         }
@@ -240,23 +240,23 @@ namespace GarbeNia
                         ColumnMapping2 columnMapping = new ColumnMapping2()
                         {
                             Binding = binding,
-                            TableColumn = tableColumn,
-                            ColumnDirection = ColumnMappingDirectionType.None
+                            Column = tableColumn,
+                            Direction = ColumnMappingDirectionType.None
                         };
-                        columnMapping.ColumnName = columnMapping.TableColumn.Name;
-                        columnMapping.EscapedName = columnMapping.TableColumn.EscapedName;
-                        columnMapping.SourceName = columnMapping.EscapedName;
-                        columnMapping.ColumnType = columnMapping.TableColumn.TypeDeclaration;
+                        columnMapping.Name = columnMapping.Column.Name;
+                        columnMapping.EscapedName = columnMapping.Column.EscapedName;
+                        columnMapping.StagingName = columnMapping.EscapedName;
+                        columnMapping.TypeDeclaration = columnMapping.Column.TypeDeclaration;
                         Context.ComparableColumns.Add(columnMapping);
 
                         // With identity columns excluded, the key is still compared on and still
                         // counted as a primary key.
                         if (!ExcludeIdentityColumns)
                         {
-                            Context.EntityColumns.Add(columnMapping);
+                            Context.AllColumns.Add(columnMapping);
                         }
 
-                        Context.ColumnPrimaryKeys.Add(columnMapping);
+                        Context.PrimaryKeyColumns.Add(columnMapping);
                         AddSelfHierarchyKey(lookup.Name, true, true);
                     }
                 }
@@ -294,22 +294,22 @@ namespace GarbeNia
 
                     // Unlike the primary key, only an exact MergeColumnMappingBy key is used here.
                     // There is no loose key match.
-                    if (MergeColumnMappingBy != null && MergeColumnMappingBy.ContainsKey(itemName))
+                    if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(itemName))
                     {
-                        columnName = MergeColumnMappingBy[itemName];
+                        columnName = ColumnNameMappings[itemName];
                     }
-                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false))
+                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
                     {
                         columnName = itemName;
                     }
 
-                    global::ColumnBinding binding = Context.MemberBindings.Resolve(item);
-                    tableColumn = FindColumn(columnName, Context.UseCaseSensitiveMatch, CaseSensitive2, false);
+                    global::ColumnBinding binding = Context.DataSource.CreateBinding(item);
+                    tableColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
                     find = false;
-                    foreach (ColumnMapping2 column in Context.EntityColumns)
+                    foreach (ColumnMapping2 column in Context.AllColumns)
                     {
-                        if (ReferenceEquals(column.TableColumn, tableColumn) && column.Binding.ToString() == binding.ToString())
+                        if (ReferenceEquals(column.Column, tableColumn) && column.Binding.ToString() == binding.ToString())
                         {
                             find = true;
 
@@ -329,18 +329,18 @@ namespace GarbeNia
                         ColumnMapping2 comparableColumn = new ColumnMapping2()
                         {
                             Binding = binding,
-                            TableColumn = tableColumn,
-                            ColumnDirection = ColumnMappingDirectionType.None
+                            Column = tableColumn,
+                            Direction = ColumnMappingDirectionType.None
                         };
-                        comparableColumn.ColumnName = comparableColumn.TableColumn.Name;
-                        comparableColumn.EscapedName = comparableColumn.TableColumn.EscapedName;
-                        comparableColumn.SourceName = comparableColumn.EscapedName;
-                        comparableColumn.ColumnType = comparableColumn.TableColumn.TypeDeclaration;
+                        comparableColumn.Name = comparableColumn.Column.Name;
+                        comparableColumn.EscapedName = comparableColumn.Column.EscapedName;
+                        comparableColumn.StagingName = comparableColumn.EscapedName;
+                        comparableColumn.TypeDeclaration = comparableColumn.Column.TypeDeclaration;
                         Context.ComparableColumns.Add(comparableColumn);
 
                         if (!ExcludeIdentityColumns)
                         {
-                            Context.EntityColumns.Add(comparableColumn);
+                            Context.AllColumns.Add(comparableColumn);
                         }
 
                         Context.ComparableColumnsSynchronizeDelete.Add(comparableColumn);
@@ -379,7 +379,7 @@ namespace GarbeNia
         /// </summary>
         private bool HasNoKeyColumns()
         {
-            return Context.ColumnUserInputs.Count == 0;
+            return Context.InputColumns.Count == 0;
         }
 
         private void ResolveColumnsByName()
@@ -392,20 +392,20 @@ namespace GarbeNia
                 // Lookup is exact and case-sensitive. Two schema columns with the same name make
                 // Add throw, and that error is wrapped below.
                 Dictionary<string, Column> columnsDict = new Dictionary<string, Column>();
-                foreach (Column item in Context.SourceTable.Columns)
+                foreach (Column item in Context.InformationSchemaTable.Columns)
                 {
                     columnsDict.Add(item.Name, item);
                 }
 
-                foreach (ColumnMapping2 columnZInfo in Context.ColumnNameInputs)
+                foreach (ColumnMapping2 columnZInfo in Context.AllColumns)
                 {
-                    if (!columnsDict.ContainsKey(columnZInfo.ColumnName))
+                    if (!columnsDict.ContainsKey(columnZInfo.Name))
                     {
-                        throw new Exception(string.Format("The following column could not be found in the table schema: '{0}'", columnZInfo.ColumnName));
+                        throw new Exception(string.Format("The following column could not be found in the table schema: '{0}'", columnZInfo.Name));
                     }
 
-                    Column column = columnsDict[columnZInfo.ColumnName];
-                    columnZInfo.TableColumn = column;
+                    Column column = columnsDict[columnZInfo.Name];
+                    columnZInfo.Column = column;
                 }
 
                 success = true;
@@ -432,7 +432,7 @@ namespace GarbeNia
                 // Names are lowercased with the invariant culture. For "Name" and "NAME", the
                 // first column is kept under "name" and "name" is recorded as a conflict.
                 HashSet<string> columnMultipleConflicts = new HashSet<string>();
-                foreach (Column item in Context.SourceTable.Columns)
+                foreach (Column item in Context.InformationSchemaTable.Columns)
                 {
                     string itemNameLower = GarbeNia.Internal.CoreExtensions.ToLower_InvariantCulture_Core(item.Name);
                     if (columnsDict.ContainsKey(itemNameLower))
@@ -445,23 +445,23 @@ namespace GarbeNia
                     }
                 }
 
-                foreach (ColumnMapping2 columnUserInput in Context.ColumnUserInputs)
+                foreach (ColumnMapping2 columnUserInput in Context.InputColumns)
                 {
-                    string columnName = GarbeNia.Internal.CoreExtensions.ToLower_InvariantCulture_Core(columnUserInput.ColumnName);
+                    string columnName = GarbeNia.Internal.CoreExtensions.ToLower_InvariantCulture_Core(columnUserInput.Name);
                     // A conflicting name is rejected even though the dictionary holds an entry for
                     // it, because that entry could be the wrong column.
                     if (columnMultipleConflicts.Contains(columnName))
                     {
-                        throw new Exception(string.Format("The following column could not be found or has been found more than once in the table schema: '{0}'", columnUserInput.ColumnName));
+                        throw new Exception(string.Format("The following column could not be found or has been found more than once in the table schema: '{0}'", columnUserInput.Name));
                     }
 
                     if (!columnsDict.ContainsKey(columnName))
                     {
-                        throw new Exception(string.Format("The following column could not be found or has been found more than once in the table schema: '{0}'", columnUserInput.ColumnName));
+                        throw new Exception(string.Format("The following column could not be found or has been found more than once in the table schema: '{0}'", columnUserInput.Name));
                     }
 
                     Column column = columnsDict[columnName];
-                    columnUserInput.TableColumn = column;
+                    columnUserInput.Column = column;
                 }
 
                 success = true;
@@ -505,9 +505,9 @@ namespace GarbeNia
             // "Address_City".
             string nameSmart = UseSmartMatchNames ? name.Replace(".", "").Replace("_", "").Replace(" ", "") : name.Replace(".", "_");
 
-            Dictionary<string, Column> columnsSensitive = Context.SourceTable.GetSchemaColumnSensitiveDictionary(this);
-            Dictionary<string, Column> columns = Context.SourceTable.GetSchemaColumnInsensitiveDictionary(this);
-            HashSet<string> columnConflictsInsensitive = Context.SourceTable.GetSchemaColumnConflictsInsensitiveList(this);
+            Dictionary<string, Column> columnsSensitive = Context.InformationSchemaTable.GetSchemaColumnSensitiveDictionary(this);
+            Dictionary<string, Column> columns = Context.InformationSchemaTable.GetSchemaColumnInsensitiveDictionary(this);
+            HashSet<string> columnConflictsInsensitive = Context.InformationSchemaTable.GetSchemaColumnConflictsInsensitiveList(this);
 
             if (caseSensitive)
             {
@@ -596,12 +596,12 @@ namespace GarbeNia
 
             try
             {
-                foreach (ColumnMapping2 columnZInfo in Context.ComparableColumnMappingProperty)
+                foreach (ColumnMapping2 columnZInfo in Context.AllColumns)
                 {
                     // An empty or null source column name falls back to the table column name.
-                    columnZInfo.SourceName = !string.IsNullOrEmpty(columnZInfo.SourceColumn.Name) ? columnZInfo.SourceColumn.Name : columnZInfo.TableColumn.Name;
+                    columnZInfo.StagingName = !string.IsNullOrEmpty(columnZInfo.Mapping.SourceName) ? columnZInfo.Mapping.SourceName : columnZInfo.Column.Name;
 
-                    columnZInfo.ColumnType = columnZInfo.TableColumn.TypeDeclaration;
+                    columnZInfo.TypeDeclaration = columnZInfo.Column.TypeDeclaration;
 
                 }
 

@@ -28,9 +28,9 @@ namespace GarbeNia
                 {
                     // The same reference on both sides means one expression was given for source
                     // and destination; otherwise the destination expression decides the column.
-                    var expression = ReferenceEquals(info.ColumnMapping.SourceExpression, info.ColumnMapping.DestinationExpression)
-                        ? info.ColumnMapping.SourceExpression
-                        : info.ColumnMapping.DestinationExpression;
+                    var expression = ReferenceEquals(info.Mapping.SourceExpression, info.Mapping.DestinationExpression)
+                        ? info.Mapping.SourceExpression
+                        : info.Mapping.DestinationExpression;
 
                     var expressionType = expression.Type;
 
@@ -78,14 +78,14 @@ namespace GarbeNia
                                     // not swallowed.
                                     try
                                     {
-                                        info.DestinationColumnInfo = GetDestinationColumnInfoByName(name, info.Mappings, CaseSensitive2, false);
+                                        info.Column = FindColumn(name, info.CaseSensitiveDestination, CaseSensitive2, false);
 
-                                        info.DestinationName = info.DestinationColumnInfo.Name;
-                                        info.DestinationEscapedName = info.DestinationColumnInfo.EscapedName;
+                                        info.Name = info.Column.Name;
+                                        info.EscapedName = info.Column.EscapedName;
                                         // A label given by the user wins; a null or empty label
                                         // falls back to the escaped column name.
-                                        info.DestinationLabel = string.IsNullOrEmpty(info.ColumnMapping.DestinationLabel) ? info.DestinationEscapedName : info.ColumnMapping.DestinationLabel;
-                                        info.IsPrimaryKey = info.DestinationColumnInfo.IsPrimaryKey;
+                                        info.StagingName = string.IsNullOrEmpty(info.Mapping.DestinationAlias) ? info.EscapedName : info.Mapping.DestinationAlias;
+                                        info.IsPrimaryKey = info.Column.IsPrimaryKey;
                                         // The attribute name resolved, so the member-path lookup
                                         // is skipped.
                                         continue;
@@ -102,12 +102,12 @@ namespace GarbeNia
                     // When both sides share one expression, the column name is the text of the
                     // resolved provider expression, so ProviderSourceExpression must already be
                     // set here; a null value throws, and the outer handler wraps it.
-                    var memberName = ReferenceEquals(info.ColumnMapping.SourceExpression, info.ColumnMapping.DestinationExpression) ? info.ProviderSourceExpression.ToString() : ExpressionParser.ToMemberPath(info.ColumnMapping.DestinationExpression).ToString();
-                    info.DestinationColumnInfo = GetDestinationColumnInfoByName(memberName, info.Mappings, CaseSensitive2, false);
-                    info.DestinationName = info.DestinationColumnInfo.Name;
-                    info.DestinationEscapedName = info.DestinationColumnInfo.EscapedName;
-                    info.DestinationLabel = string.IsNullOrEmpty(info.ColumnMapping.DestinationLabel) ? info.DestinationEscapedName : info.ColumnMapping.DestinationLabel;
-                    info.IsPrimaryKey = info.DestinationColumnInfo.IsPrimaryKey;
+                    var memberName = ReferenceEquals(info.Mapping.SourceExpression, info.Mapping.DestinationExpression) ? info.Binding.ToString() : ExpressionParser.ToMemberPath(info.Mapping.DestinationExpression).ToString();
+                    info.Column = FindColumn(memberName, info.CaseSensitiveDestination, CaseSensitive2, false);
+                    info.Name = info.Column.Name;
+                    info.EscapedName = info.Column.EscapedName;
+                    info.StagingName = string.IsNullOrEmpty(info.Mapping.DestinationAlias) ? info.EscapedName : info.Mapping.DestinationAlias;
+                    info.IsPrimaryKey = info.Column.IsPrimaryKey;
                 }
 
                 succeeded = true;
@@ -132,23 +132,23 @@ namespace GarbeNia
 
             try
             {
-                var ignoreMappingErrors = new List<ColumnDescriptor>();
+                var ignoreMappingErrors = new List<ColumnMapping2>();
 
                 foreach (var info in Context.DestinationNameMappings)
                 {
                     // A null result is tolerated only for entries flagged to ignore mapping
                     // errors; any other null throws on the next dereference and is wrapped.
-                    info.DestinationColumnInfo = GetDestinationColumnInfoByName(info.ColumnMapping.DestinationName, info.Mappings, CaseSensitive2, info.IgnoreMappingErrors);
+                    info.Column = FindColumn(info.Mapping.DestinationName, info.CaseSensitiveDestination, CaseSensitive2, info.IgnoreMappingErrors);
 
-                    if (info.DestinationColumnInfo == null && info.IgnoreMappingErrors)
+                    if (info.Column == null && info.IgnoreMappingErrors)
                     {
                         ignoreMappingErrors.Add(info);
                         continue;
                     }
 
-                    info.DestinationName = info.DestinationColumnInfo.Name;
-                    info.DestinationEscapedName = info.DestinationColumnInfo.EscapedName;
-                    info.DestinationLabel = string.IsNullOrEmpty(info.ColumnMapping.DestinationLabel) ? info.DestinationEscapedName : info.ColumnMapping.DestinationLabel;
+                    info.Name = info.Column.Name;
+                    info.EscapedName = info.Column.EscapedName;
+                    info.StagingName = string.IsNullOrEmpty(info.Mapping.DestinationAlias) ? info.EscapedName : info.Mapping.DestinationAlias;
                 }
 
                 // Removal waits until the loop above has finished enumerating, so no mapping is
@@ -182,11 +182,11 @@ namespace GarbeNia
                 {
                     // Relies on the ordinal range check; an index failure here is wrapped as
                     // InvalidOperationException, unlike the other resolvers.
-                    info.DestinationColumnInfo = Context.Destination.Columns[info.ColumnMapping.DestinationOrdinal];
-                    info.DestinationName = info.DestinationColumnInfo.Name;
-                    info.DestinationEscapedName = info.DestinationColumnInfo.EscapedName;
-                    info.DestinationLabel = string.IsNullOrEmpty(info.ColumnMapping.DestinationLabel) ? info.DestinationEscapedName : info.ColumnMapping.DestinationLabel;
-                    info.IsPrimaryKey = info.DestinationColumnInfo.IsPrimaryKey;
+                    info.Column = Context.InformationSchemaTable.Columns[info.Mapping.DestinationOrdinal];
+                    info.Name = info.Column.Name;
+                    info.EscapedName = info.Column.EscapedName;
+                    info.StagingName = string.IsNullOrEmpty(info.Mapping.DestinationAlias) ? info.EscapedName : info.Mapping.DestinationAlias;
+                    info.IsPrimaryKey = info.Column.IsPrimaryKey;
                 }
 
                 succeeded = true;
@@ -214,27 +214,27 @@ namespace GarbeNia
                 // second null DestinationName is reported as a duplicate.
                 var destinationNames = new HashSet<string>();
 
-                foreach (var info in Context.DestinationMappings)
+                foreach (var info in Context.AllColumns)
                 {
                     // Reflects the entry being examined when the loop stopped, which on failure is
                     // the duplicate entry.
-                    isMapping = info.ColumnMapping != null && info.ColumnMapping.HasMapping;
+                    isMapping = info.Mapping != null && info.Mapping.HasMapping;
 
                     // Only Formula, Input and InputOutput entries must have unique destinations;
                     // entries with any other direction are skipped and may share one.
-                    if (info.ColumnMappingDirection != ColumnMappingDirectionType.Formula
-                        && info.ColumnMappingDirection != ColumnMappingDirectionType.Input
-                        && info.ColumnMappingDirection != ColumnMappingDirectionType.InputOutput)
+                    if (info.Direction != ColumnMappingDirectionType.Formula
+                        && info.Direction != ColumnMappingDirectionType.Input
+                        && info.Direction != ColumnMappingDirectionType.InputOutput)
                     {
                         continue;
                     }
 
-                    if (destinationNames.Contains(info.DestinationName))
+                    if (destinationNames.Contains(info.Name))
                     {
-                        throw new Exception($"The following destination column is mapped more than once: '{info.DestinationName}'.");
+                        throw new Exception($"The following destination column is mapped more than once: '{info.Name}'.");
                     }
 
-                    destinationNames.Add(info.DestinationName);
+                    destinationNames.Add(info.Name);
                 }
 
                 succeeded = true;
@@ -264,11 +264,11 @@ namespace GarbeNia
         {
             bool succeeded = true;
 
-            foreach (var info in Context.DestinationMappings)
+            foreach (var info in Context.AllColumns)
             {
                 // Every non-Formula entry must have a destination column; the check stops at the
                 // first missing one, and the message does not name it.
-                if (info.ColumnMappingDirection != ColumnMappingDirectionType.Formula && info.DestinationColumnInfo == null)
+                if (info.Direction != ColumnMappingDirectionType.Formula && info.Column == null)
                 {
                     succeeded = false;
                     break;
@@ -288,16 +288,16 @@ namespace GarbeNia
 
             try
             {
-                var count = Context.Destination.Columns.Count;
+                var count = Context.InformationSchemaTable.Columns.Count;
 
                 foreach (var info in Context.DestinationOrdinalMappings)
                 {
-                    switch (info.ColumnMapping.RawDestinationOrdinal)
+                    switch (info.Mapping.DestinationOrdinal)
                     {
                         // Valid range is 0 to count - 1, e.g. 5 columns allow 0 to 4; with no
                         // columns every ordinal fails and the message reads "between 0 and '-1".
                         case var ordinal when ordinal >= 0 && ordinal < count: break;
-                        default: throw new Exception($"The destination ordinal: '{info.ColumnMapping.RawDestinationOrdinal}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
+                        default: throw new Exception($"The destination ordinal: '{info.Mapping.DestinationOrdinal}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
                     }
                 }
 
@@ -345,10 +345,10 @@ namespace GarbeNia
         /// </summary>
         private bool HasSourceData()
         {
-            if (Context.Source is DataTableSource || Context.Source is DataReaderSource)
+            if (Context.DataSource is DataTableSource || Context.DataSource is DataReaderSource)
                 return true;
 
-            return Context.Source is DataRowSource && !Context.Source.IsEmpty;
+            return Context.DataSource is DataRowSource && !Context.DataSource.IsEmpty;
         }
 
         #region SourceColumnNameList
@@ -362,7 +362,7 @@ namespace GarbeNia
             var index = 0;
             var columns = new List<string>();
 
-            switch (Context.Source)
+            switch (Context.DataSource)
             {
                 case DataTableSource dataTableSource:
                     {
@@ -420,8 +420,8 @@ namespace GarbeNia
             {
                 foreach (var info in Context.SourceExpressionMappings)
                 {
-                    var memberPath = ExpressionParser.ToMemberPath(info.ColumnMapping.SourceExpression);
-                    info.ProviderSourceExpression = Context.Source.ResolveMember(memberPath);
+                    var memberPath = ExpressionParser.ToMemberPath(info.Mapping.SourceExpression);
+                    info.Binding = Context.DataSource.CreateBinding(memberPath);
                 }
 
                 succeeded = true;
@@ -489,16 +489,16 @@ namespace GarbeNia
 
                 foreach (var info in Context.SourceNameMappings)
                 {
-                    var sourceName = info.ColumnMapping.RawSourceName;
+                    var sourceName = info.Mapping.SourceName;
                     // Kept so the error names the mapping that failed, next to every valid name
                     // comma-joined, e.g. Column Name: 'Nme', Valid Value: "Id,Name".
                     withValue = sourceName;
 
-                    // Names starting with "(?" skip the column lookup and become a MemberPath
+                    // Names starting with "(?" skip the column lookup and become a PropertyAccessor
                     // exactly as written.
-                    if (info.ColumnMapping.RawSourceName.StartsWith_InvariantCulture_Core("(?") || info.ColumnMapping.RawSourceName.StartsWith_InvariantCulture_Core("(??"))
+                    if (info.Mapping.SourceName.StartsWith_InvariantCulture_Core("(?") || info.Mapping.SourceName.StartsWith_InvariantCulture_Core("(??"))
                     {
-                        info.ProviderSourceExpression = new MemberPath(info.ColumnMapping.RawSourceName);
+                        info.Binding = new PropertyAccessor(info.Mapping.SourceName);
                         continue;
                     }
 
@@ -507,18 +507,18 @@ namespace GarbeNia
                     // becomes "(?i:)name".
                     if (members.Count == 0)
                     {
-                        if (info.IsCaseSensitive)
+                        if (info.CaseSensitiveSource)
                         {
-                            info.ProviderSourceExpression = Context.Source.ResolveMember(sourceName);
+                            info.Binding = Context.DataSource.CreateBinding(sourceName);
                         }
                         else
                         {
-                            info.ProviderSourceExpression = Context.Source.ResolveMember("(?i:)" + sourceName);
+                            info.Binding = Context.DataSource.CreateBinding("(?i:)" + sourceName);
                         }
                         continue;
                     }
 
-                    if (info.IsCaseSensitive)
+                    if (info.CaseSensitiveSource)
                     {
                         if (!caseSensitiveNames.ContainsKey(sourceName))
                         {
@@ -530,7 +530,7 @@ namespace GarbeNia
                             throw new Exception("Duplicate Name");
                         }
 
-                        info.ProviderSourceExpression = Context.Source.ResolveMember(sourceName);
+                        info.Binding = Context.DataSource.CreateBinding(sourceName);
                     }
                     else
                     {
@@ -544,7 +544,7 @@ namespace GarbeNia
                             throw new Exception("Duplicate Name");
                         }
 
-                        info.ProviderSourceExpression = Context.Source.ResolveMember(caseInsensitiveNames[sourceName]);
+                        info.Binding = Context.DataSource.CreateBinding(caseInsensitiveNames[sourceName]);
                     }
                 }
 
@@ -572,7 +572,7 @@ namespace GarbeNia
             {
                 foreach (var info in Context.SourceOrdinalMappings)
                 {
-                    info.ProviderSourceExpression = Context.Source.ResolveOrdinal(info.ColumnMapping.SourceOrdinal);
+                    info.Binding = Context.DataSource.CreateBinding(info.Mapping.SourceOrdinal);
                 }
 
                 succeeded = true;
@@ -597,7 +597,7 @@ namespace GarbeNia
             {
                 foreach (var info in Context.ConstantValueMappings)
                 {
-                    info.ProviderSourceExpression = new ConstantValue(info.ColumnMapping.Constant);
+                    info.Binding = new ConstantValue(info.Mapping.Constant);
                 }
 
                 succeeded = true;
@@ -622,7 +622,7 @@ namespace GarbeNia
             {
                 foreach (var info in Context.ValueFactoryMappings)
                 {
-                    info.ProviderSourceExpression = new ValueFactory(info.ColumnMapping.AsValueFactory);
+                    info.Binding = new ValueFactory(info.Mapping.ValueFactory);
                 }
 
                 succeeded = true;
@@ -650,7 +650,7 @@ namespace GarbeNia
             {
                 // A null Constant counts as absent, so a constant mapping of null passes only
                 // through the ProviderSourceExpression set when constant values are resolved.
-                if (info.ProviderSourceExpression == null && info.ColumnMapping.Constant == null && info.ColumnMapping.AsValueFactory == null && info.ColumnMapping.Formula == null)
+                if (info.Binding == null && info.Mapping.Constant == null && info.Mapping.ValueFactory == null && info.Mapping.FormulaInsert == null)
                 {
                     succeeded = false;
                     break;
@@ -672,7 +672,7 @@ namespace GarbeNia
             {
                 int count;
 
-                switch (Context.Source)
+                switch (Context.DataSource)
                 {
                     case DataTableSource dataTableSource: { count = dataTableSource.Table.Columns.Count; } break;
                     case DataReaderSource dataReaderSource: { count = dataReaderSource.Reader.FieldCount; } break;
@@ -686,10 +686,10 @@ namespace GarbeNia
 
                 foreach (var info in Context.SourceOrdinalMappings)
                 {
-                    switch (info.ColumnMapping.SourceOrdinal)
+                    switch (info.Mapping.SourceOrdinal)
                     {
                         case var ordinal when ordinal >= 0 && ordinal < count: break;
-                        default: throw new Exception($"The source ordinal: '{info.ColumnMapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
+                        default: throw new Exception($"The source ordinal: '{info.Mapping.SourceOrdinal}' is out of range. The ordinal value must be between 0 and '{count - 1}.");
                     }
                 }
 
@@ -708,7 +708,7 @@ namespace GarbeNia
 
         private bool HasColumnMappings()
         {
-            return Context.ColumnMappings.Count > 0;
+            return Context.AllColumns.Count > 0;
         }
 
         #endregion

@@ -14,9 +14,9 @@ namespace GarbeNia
 			// nothing and raises no error.
 			foreach (var ignoreName in IgnoreOnMergeInsertNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
-					prop.IsIgnoredOnMergeInsert = true;
+					prop.IgnoreOnMergeInsert = true;
 				}
 			}
 		}
@@ -28,13 +28,13 @@ namespace GarbeNia
 			Context.DeleteMatchedAndConditionAllProperties.Clear();
 			// Primary-key columns are never candidates, so naming a key column in the ignore
 			// option has nothing to remove.
-			Context.DeleteMatchedAndConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.DeleteMatchedAndConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
 				// Every column with the mapping name is removed; a name matching no column is
 				// passed over without error.
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.DeleteMatchedAndConditionAllProperties.Remove(prop);
 				}
@@ -47,11 +47,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnMergeMatchedAndConditionNames;
 			Context.MergeMatchedAndConditionAllProperties.Clear();
-			Context.MergeMatchedAndConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.MergeMatchedAndConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.MergeMatchedAndConditionAllProperties.Remove(prop);
 				}
@@ -64,11 +64,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnDeleteMatchedAndOneNotConditionNames;
 			Context.DeleteMatchedAndOneNotConditionAllProperties.Clear();
-			Context.DeleteMatchedAndOneNotConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.DeleteMatchedAndOneNotConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.DeleteMatchedAndOneNotConditionAllProperties.Remove(prop);
 				}
@@ -81,11 +81,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnMergeMatchedAndOneNotConditionNames;
 			Context.MergeMatchedAndOneNotConditionAllProperties.Clear();
-			Context.MergeMatchedAndOneNotConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.MergeMatchedAndOneNotConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.MergeMatchedAndOneNotConditionAllProperties.Remove(prop);
 				}
@@ -96,11 +96,11 @@ namespace GarbeNia
 		{
 			// Whitelist rule: every column not named in OnMergeInsertInputNames ends up flagged as
 			// ignored on merge insert, so an empty name list flags every column.
-			var specifiedProperties1 = new List<ColumnDescriptor>();
+			var specifiedProperties1 = new List<ColumnMapping2>();
 
 			foreach (var propertyName in OnMergeInsertInputNames)
 			{
-				var specifiedProperties = Context.AllProperties.Where(x => x.GetMappingName() == propertyName).ToList();
+				var specifiedProperties = Context.AllColumns.Where(x => x.GetMappingName() == propertyName).ToList();
 				var specifiedProperty = GetInsertableColumns().FirstOrDefault(x => x.GetMappingName() == propertyName);
 
 				// The not-found check runs before the invalid check, so a name matching no column
@@ -125,9 +125,9 @@ namespace GarbeNia
 
 			// Flags are only ever set to true, so a column already ignored through another option
 			// stays ignored even when named here.
-			foreach (var prop in Context.AllProperties.Where(x => !specifiedProperties1.Contains(x)))
+			foreach (var prop in Context.AllColumns.Where(x => !specifiedProperties1.Contains(x)))
 			{
-				prop.IsIgnoredOnMergeInsert = true;
+				prop.IgnoreOnMergeInsert = true;
 			}
 		}
 
@@ -135,11 +135,11 @@ namespace GarbeNia
 		{
 			// Same whitelist rule as ResolveOnMergeInsertInputs, but names are checked against
 			// updatable columns and the synchronize-update flag is set.
-			var specifiedProperties1 = new List<ColumnDescriptor>();
+			var specifiedProperties1 = new List<ColumnMapping2>();
 
 			foreach (var propertyName in OnSynchronizeUpdateInputNames)
 			{
-				var specifiedProperties = Context.AllProperties.Where(x => x.GetMappingName() == propertyName).ToList();
+				var specifiedProperties = Context.AllColumns.Where(x => x.GetMappingName() == propertyName).ToList();
 				var specifiedProperty = GetUpdatableColumns().FirstOrDefault(x => x.GetMappingName() == propertyName);
 
 				if (specifiedProperties.Count == 0)
@@ -158,9 +158,9 @@ namespace GarbeNia
 				}
 			}
 
-			foreach (var prop in Context.AllProperties.Where(x => !specifiedProperties1.Contains(x)))
+			foreach (var prop in Context.AllColumns.Where(x => !specifiedProperties1.Contains(x)))
 			{
-				prop.IsIgnoredOnSynchronizeUpdate = true;
+				prop.IgnoreOnSynchronizeUpdate = true;
 			}
 		}
 
@@ -168,11 +168,11 @@ namespace GarbeNia
 		{
 			// Same whitelist rule as ResolveOnMergeInsertInputs, setting the synchronize-insert
 			// flag.
-			var specifiedProperties1 = new List<ColumnDescriptor>();
+			var specifiedProperties1 = new List<ColumnMapping2>();
 
 			foreach (var propertyName in OnSynchronizeInsertInputNames)
 			{
-				var specifiedProperties = Context.AllProperties.Where(x => x.GetMappingName() == propertyName).ToList();
+				var specifiedProperties = Context.AllColumns.Where(x => x.GetMappingName() == propertyName).ToList();
 				var specifiedProperty = GetInsertableColumns().FirstOrDefault(x => x.GetMappingName() == propertyName);
 
 				if (specifiedProperties.Count == 0)
@@ -191,9 +191,9 @@ namespace GarbeNia
 				}
 			}
 
-			foreach (var prop in Context.AllProperties.Where(x => !specifiedProperties1.Contains(x)))
+			foreach (var prop in Context.AllColumns.Where(x => !specifiedProperties1.Contains(x)))
 			{
-				prop.IsIgnoredOnSynchronizeInsert = true;
+				prop.IgnoreOnSynchronizeInsert = true;
 			}
 		}
 
@@ -201,11 +201,11 @@ namespace GarbeNia
 		{
 			// Same whitelist rule as ResolveOnMergeInsertInputs, checked against updatable columns
 			// and setting the merge-update flag.
-			var specifiedProperties1 = new List<ColumnDescriptor>();
+			var specifiedProperties1 = new List<ColumnMapping2>();
 
 			foreach (var propertyName in OnMergeUpdateInputNames)
 			{
-				var specifiedProperties = Context.AllProperties.Where(x => x.GetMappingName() == propertyName).ToList();
+				var specifiedProperties = Context.AllColumns.Where(x => x.GetMappingName() == propertyName).ToList();
 				var specifiedProperty = GetUpdatableColumns().FirstOrDefault(x => x.GetMappingName() == propertyName);
 
 				if (specifiedProperties.Count == 0)
@@ -224,9 +224,9 @@ namespace GarbeNia
 				}
 			}
 
-			foreach (var prop in Context.AllProperties.Where(x => !specifiedProperties1.Contains(x)))
+			foreach (var prop in Context.AllColumns.Where(x => !specifiedProperties1.Contains(x)))
 			{
-				prop.IsIgnoredOnMergeUpdate = true;
+				prop.IgnoreOnMergeUpdate = true;
 			}
 		}
 
@@ -234,9 +234,9 @@ namespace GarbeNia
 		{
 			foreach (var ignoreName in IgnoreOnMergeUpdateNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
-					prop.IsIgnoredOnMergeUpdate = true;
+					prop.IgnoreOnMergeUpdate = true;
 				}
 			}
 		}
@@ -245,9 +245,9 @@ namespace GarbeNia
 		{
 			foreach (var ignoreName in IgnoreOnSynchronizeInsertNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
-					prop.IsIgnoredOnSynchronizeInsert = true;
+					prop.IgnoreOnSynchronizeInsert = true;
 				}
 			}
 		}
@@ -258,11 +258,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnSynchronizeMatchedAndConditionNames;
 			Context.SynchronizeMatchedAndConditionAllProperties.Clear();
-			Context.SynchronizeMatchedAndConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.SynchronizeMatchedAndConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.SynchronizeMatchedAndConditionAllProperties.Remove(prop);
 				}
@@ -275,11 +275,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnSynchronizeMatchedAndOneNotConditionNames;
 			Context.SynchronizeMatchedAndOneNotConditionAllProperties.Clear();
-			Context.SynchronizeMatchedAndOneNotConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.SynchronizeMatchedAndOneNotConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.SynchronizeMatchedAndOneNotConditionAllProperties.Remove(prop);
 				}
@@ -290,9 +290,9 @@ namespace GarbeNia
 		{
 			foreach (var ignoreName in IgnoreOnSynchronizeUpdateNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
-					prop.IsIgnoredOnSynchronizeUpdate = true;
+					prop.IgnoreOnSynchronizeUpdate = true;
 				}
 			}
 		}
@@ -301,9 +301,9 @@ namespace GarbeNia
 		{
 			foreach (var ignoreName in IgnoreOnUpdateNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
-					prop.IsIgnoredOnUpdate = true;
+					prop.IgnoreOnUpdate = true;
 				}
 			}
 		}
@@ -314,11 +314,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnUpdateMatchedAndConditionNames;
 			Context.UpdateMatchedAndConditionAllProperties.Clear();
-			Context.UpdateMatchedAndConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.UpdateMatchedAndConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.UpdateMatchedAndConditionAllProperties.Remove(prop);
 				}
@@ -331,11 +331,11 @@ namespace GarbeNia
 			// ignored names.
 			var ignoreConditionNames = IgnoreOnUpdateMatchedAndOneNotConditionNames;
 			Context.UpdateMatchedAndOneNotConditionAllProperties.Clear();
-			Context.UpdateMatchedAndOneNotConditionAllProperties.AddRange(Context.AllProperties.Where(x => !x.IsPrimaryKey));
+			Context.UpdateMatchedAndOneNotConditionAllProperties.AddRange(Context.AllColumns.Where(x => !x.IsPrimaryKey));
 
 			foreach (var ignoreName in ignoreConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => ignoreName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => ignoreName == x.GetMappingName()))
 				{
 					Context.UpdateMatchedAndOneNotConditionAllProperties.Remove(prop);
 				}
@@ -348,7 +348,7 @@ namespace GarbeNia
 			// methods does not leave out primary-key columns.
 			foreach (var conditionName in MergeMatchedAndConditionNames)
 			{
-				foreach (var prop in Context.AllProperties.Where(x => conditionName == x.GetMappingName()))
+				foreach (var prop in Context.AllColumns.Where(x => conditionName == x.GetMappingName()))
 				{
 					Context.MergeMatchedAndConditionAllProperties.Add(prop);
 				}

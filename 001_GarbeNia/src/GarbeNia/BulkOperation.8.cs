@@ -17,8 +17,8 @@ public partial class BulkOperation : IDisposable
         foreach (string name in MergeMatchedAndOneNotConditionNames)
         {
             string columnName = name;
-            foreach (ColumnDescriptor column in Context.AllColumns.Where(e => e.ActualName == columnName))
-                Context.MergeMatchedConditionColumnsAndOneNotCondition.Add(column);
+            foreach (ColumnMapping2 column in Context.AllColumns.Where(e => e.Name == columnName))
+                Context.MergeMatchedOrColumns.Add(column);
         }
     }
 
@@ -163,8 +163,8 @@ public partial class BulkOperation : IDisposable
         foreach (string name in SynchronizeMatchedAndConditionNames)
         {
             string columnName = name;
-            foreach (ColumnDescriptor column in Context.AllColumns.Where(e => e.ActualName == columnName))
-                Context.SynchronizeMatchedConditionColumns.Add(column);
+            foreach (ColumnMapping2 column in Context.AllColumns.Where(e => e.Name == columnName))
+                Context.SynchronizeMatchedAndColumns.Add(column);
         }
     }
 
@@ -177,8 +177,8 @@ public partial class BulkOperation : IDisposable
         foreach (string name in SynchronizeMatchedAndOneNotConditionNames)
         {
             string columnName = name;
-            foreach (ColumnDescriptor column in Context.AllColumns.Where(e => e.ActualName == columnName))
-                Context.SynchronizeMatchedConditionColumnsAndOneNotCondition.Add(column);
+            foreach (ColumnMapping2 column in Context.AllColumns.Where(e => e.Name == columnName))
+                Context.SynchronizeMatchedOrColumns.Add(column);
         }
     }
 
@@ -187,8 +187,8 @@ public partial class BulkOperation : IDisposable
         foreach (string name in UpdateMatchedAndConditionNames)
         {
             string columnName = name;
-            foreach (ColumnDescriptor column in Context.AllColumns.Where(e => e.ActualName == columnName))
-                Context.UpdateMatchedConditionColumns.Add(column);
+            foreach (ColumnMapping2 column in Context.AllColumns.Where(e => e.Name == columnName))
+                Context.UpdateMatchedAndColumns.Add(column);
         }
     }
 
@@ -197,8 +197,8 @@ public partial class BulkOperation : IDisposable
         foreach (string name in UpdateMatchedAndOneNotConditionNames)
         {
             string columnName = name;
-            foreach (ColumnDescriptor column in Context.AllColumns.Where(e => e.ActualName == columnName))
-                Context.UpdateMatchedConditionColumnsAndOneNotCondition.Add(column);
+            foreach (ColumnMapping2 column in Context.AllColumns.Where(e => e.Name == columnName))
+                Context.UpdateMatchedOrColumns.Add(column);
         }
     }
 
@@ -362,14 +362,14 @@ public partial class BulkOperation : IDisposable
                 string columnName = name;
                 // The mapped name is used only to look up the table column. The binding below is
                 // still built from the name as given, so both spellings matter when matching.
-                if (_columnNameMappings != null && _columnNameMappings.ContainsKey(columnName))
-                    columnName = _columnNameMappings[columnName];
+                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(columnName))
+                    columnName = ColumnNameMappings[columnName];
 
-                ColumnBinding binding = Context.BindingFactory.Create(name);
-                Column column = FindColumn(columnName, Context.UseTemporaryTable, CaseSensitive2, false);
+                ColumnBinding binding = Context.DataSource.CreateBinding(name);
+                Column column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
                 bool found = false;
 
-                foreach (ColumnDescriptor mapping in Context.MappedColumns)
+                foreach (ColumnMapping2 mapping in Context.AllColumns)
                 {
                     // A fresh binding is created for every name, so bindings are compared by their
                     // string form, not by reference. A match needs both the same Column instance
@@ -395,10 +395,10 @@ public partial class BulkOperation : IDisposable
                 {
                     // A key column with no mapping gets a descriptor with Direction None, so it
                     // takes part in matching but is neither an input nor an output column.
-                    ColumnDescriptor newMapping = new ColumnDescriptor { Binding = binding, Column = column, Direction = ColumnMappingDirectionType.None };
-                    newMapping.ColumnName = newMapping.Column.Name;
+                    ColumnMapping2 newMapping = new ColumnMapping2 { Binding = binding, Column = column, Direction = ColumnMappingDirectionType.None };
+                    newMapping.Name = newMapping.Column.Name;
                     newMapping.EscapedName = newMapping.Column.EscapedName;
-                    newMapping.SourceEscapedName = newMapping.EscapedName;
+                    newMapping.StagingName = newMapping.EscapedName;
                     newMapping.TypeDeclaration = newMapping.Column.TypeDeclaration;
                     Context.AllColumns.Add(newMapping);
                     AddSelfHierarchyKey(columnName, false, true);
@@ -406,7 +406,7 @@ public partial class BulkOperation : IDisposable
                     // With either exclusion flag set, the new key column is kept out of
                     // MappedColumns but still goes into AllColumns and PrimaryKeyColumns.
                     if (!ExcludeComputedColumns && !ExcludeIdentityColumns)
-                        Context.MappedColumns.Add(newMapping);
+                        Context.AllColumns.Add(newMapping);
                     Context.PrimaryKeyColumns.Add(newMapping);
                 }
             }
@@ -440,40 +440,40 @@ public partial class BulkOperation : IDisposable
             foreach (string name in ColumnSynchronizeDeleteKeySubsetNames)
             {
                 string columnName = name;
-                if (_columnNameMappings != null && _columnNameMappings.ContainsKey(columnName))
-                    columnName = _columnNameMappings[columnName];
+                if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(columnName))
+                    columnName = ColumnNameMappings[columnName];
 
-                ColumnBinding binding = Context.BindingFactory.Create(name);
-                Column column = FindColumn(columnName, Context.UseTemporaryTable, CaseSensitive2, false);
+                ColumnBinding binding = Context.DataSource.CreateBinding(name);
+                Column column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
                 bool found = false;
 
-                foreach (ColumnDescriptor mapping in Context.MappedColumns)
+                foreach (ColumnMapping2 mapping in Context.AllColumns)
                 {
                     if (mapping.Column == column && mapping.Binding.ToString() == binding.ToString())
                     {
                         found = true;
                         // Unlike the key path, an existing mapping is not flagged here. The
                         // Contains check alone keeps repeated names from adding it twice.
-                        if (!Context.SynchronizeDeleteKeySubsetColumns.Contains(mapping))
-                            Context.SynchronizeDeleteKeySubsetColumns.Add(mapping);
+                        if (!Context.SubsetColumns.Contains(mapping))
+                            Context.SubsetColumns.Add(mapping);
                         break;
                     }
                 }
 
                 if (!found)
                 {
-                    ColumnDescriptor newMapping = new ColumnDescriptor { Binding = binding, Column = column, Direction = ColumnMappingDirectionType.None };
-                    newMapping.ColumnName = newMapping.Column.Name;
+                    ColumnMapping2 newMapping = new ColumnMapping2 { Binding = binding, Column = column, Direction = ColumnMappingDirectionType.None };
+                    newMapping.Name = newMapping.Column.Name;
                     newMapping.EscapedName = newMapping.Column.EscapedName;
-                    newMapping.SourceEscapedName = newMapping.EscapedName;
+                    newMapping.StagingName = newMapping.EscapedName;
                     newMapping.TypeDeclaration = newMapping.Column.TypeDeclaration;
                     Context.AllColumns.Add(newMapping);
 
                     // Only ExcludeIdentityColumns gates this, whereas the key path also checks
                     // ExcludeComputedColumns.
                     if (!ExcludeIdentityColumns)
-                        Context.MappedColumns.Add(newMapping);
-                    Context.SynchronizeDeleteKeySubsetColumns.Add(newMapping);
+                        Context.AllColumns.Add(newMapping);
+                    Context.SubsetColumns.Add(newMapping);
                 }
             }
             resolved = true;
@@ -508,12 +508,12 @@ public partial class BulkOperation : IDisposable
 
     private bool HasDbConnection()
     {
-        return _connection != null;
+        return Connection != null;
     }
 
     private bool HasConnectionName()
     {
-        return !string.IsNullOrEmpty(NamedConnection);
+        return !string.IsNullOrEmpty(ConnectionName);
     }
 
     /// <summary>
@@ -522,7 +522,7 @@ public partial class BulkOperation : IDisposable
     /// </summary>
     private bool HasConnectionProviderName()
     {
-        return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[NamedConnection].ProviderName);
+        return !string.IsNullOrEmpty(ConfigurationManager.ConnectionStrings[ConnectionName].ProviderName);
     }
 
     private bool HasProvider()
@@ -535,6 +535,6 @@ public partial class BulkOperation : IDisposable
     {
         // Same precondition as HasConnectionProviderName, since this reads the named entry without
         // checking for null.
-        Context.ConnectionString = ConfigurationManager.ConnectionStrings[NamedConnection].ConnectionString;
+        Context.ConnectionString = ConfigurationManager.ConnectionStrings[ConnectionName].ConnectionString;
     }
 }

@@ -25,13 +25,13 @@ namespace GarbeNia
 
             // A given connection always wins over DynamicConnectionFactory, so the factory is only
             // called when _connection is null.
-            if (_connection != null)
+            if (Connection != null)
             {
                 // Checked before CustomProvider and before the name switch, so any type matching
                 // "SqlConnection" resolves to SqlServer even when a CustomProvider is set.
-                if (_connection.GetType().IsOfTypeName("SqlConnection"))
+                if (Connection.GetType().IsOfTypeName("SqlConnection"))
                 {
-                    AssemblyLoader.SetSqlServerAssembly(this, _connection.GetType().GetAssemblyCore());
+                    AssemblyLoader.SetSqlServerAssembly(this, Connection.GetType().GetAssemblyCore());
                     Provider = ProviderType.SqlServer;
                     isProviderSet = true;
                 }
@@ -58,21 +58,21 @@ namespace GarbeNia
                 // Matches on the full type name instead of the type, so client libraries that are
                 // not referenced at build time can still be recognised. A name not listed here
                 // falls to the default branch.
-                switch (_connection.GetType().FullName)
+                switch (Connection.GetType().FullName)
                 {
                     case "System.Data.SqlServerCe.SqlCeConnection":
-                        AssemblyLoader.SqlServerCeAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.SqlServerCeAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SqlServerCompact;
                         isProviderSet = true;
                         break;
                     case "MySql.Data.MySqlClient.MySqlConnection":
-                        AssemblyLoader.MySqlAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.MySqlAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.MySql;
                         isProviderSet = true;
                         break;
                     case "Devart.Data.MySql.MySqlConnection":
                     case "Devart.Data.MySql.Entity.MySqlEntityConnection":
-                        AssemblyLoader.MySqlDevArtAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.MySqlDevArtAssembly = Connection.GetType().GetAssemblyCore();
 
                         // The connection type may live in an assembly that does not define
                         // MySqlParameter; the search then moves to the loaded assembly named
@@ -110,17 +110,17 @@ namespace GarbeNia
                         isProviderSet = true;
                         break;
                     case "MySqlConnector.MySqlConnection":
-                        AssemblyLoader.MySqlConnectorAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.MySqlConnectorAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.MySqlConnector;
                         isProviderSet = true;
                         break;
                     case "System.Data.SQLite.SQLiteConnection":
-                        AssemblyLoader.SQLiteAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.SQLiteAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SQLite;
                         isProviderSet = true;
                         break;
                     case "Microsoft.Data.Sqlite.SqliteConnection":
-                        AssemblyLoader.SQLiteMicrosoftAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.SQLiteMicrosoftAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SQLiteMicrosoft;
                         isProviderSet = true;
                         break;
@@ -128,37 +128,37 @@ namespace GarbeNia
                     // The pattern case shares the body with the exact name above, so any type
                     // under this namespace is treated as the Devart SQLite client.
                     case var name when name.StartsWith("Devart.Data.SQLite.Entity."):
-                        AssemblyLoader.SQLiteDevArtAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.SQLiteDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.SQLiteDevArt;
                         isProviderSet = true;
                         break;
                     case "Npgsql.NpgsqlConnection":
-                        AssemblyLoader.PostgreSqlAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.PostgreSqlAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.PostgreSql;
                         isProviderSet = true;
                         break;
                     case "Devart.Data.PostgreSql.PgSqlConnection":
-                        AssemblyLoader.PostgreSqlDevArtAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.PostgreSqlDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.PostgreSqlDevArt;
                         isProviderSet = true;
                         break;
                     case "FirebirdSql.Data.FirebirdClient.FbConnection":
-                        AssemblyLoader.FirebirdAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.FirebirdAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.Firebird;
                         isProviderSet = true;
                         break;
                     case "Oracle.DataAccess.Client.OracleConnection":
-                        AssemblyLoader.OracleAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.OracleAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.Oracle;
                         isProviderSet = true;
                         break;
                     case "Oracle.ManagedDataAccess.Client.OracleConnection":
-                        AssemblyLoader.OracleManagedAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.OracleManagedAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.OracleManaged;
                         isProviderSet = true;
                         break;
                     case "Devart.Data.Oracle.OracleConnection":
-                        AssemblyLoader.OracleDevArtAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.OracleDevArtAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.OracleDevArt;
                         isProviderSet = true;
                         break;
@@ -166,8 +166,8 @@ namespace GarbeNia
                         // The command's Connection is taken as the real client connection; it
                         // replaces _connection, so every later step of the operation uses that
                         // connection instead of the wrapper.
-                        innerConnection = _connection.CreateCommand().Connection;
-                        _connection = innerConnection;
+                        innerConnection = Connection.CreateCommand().Connection;
+                        Connection = innerConnection;
                         AssemblyLoader.OracleDevArtAssembly = innerConnection.GetType().GetAssemblyCore();
                         Provider = ProviderType.OracleDevArt;
                         isProviderSet = true;
@@ -177,8 +177,8 @@ namespace GarbeNia
                     // supported; any other leaves the provider unset, and the check at the end
                     // throws.
                     case "Glimpse.Ado.AlternateType.GlimpseDbConnection":
-                        AssemblyLoader.GlimpseAssembly = _connection.GetType().GetAssemblyCore();
-                        innerConnection = BulkConnectionHelper.GetConnection(_connection);
+                        AssemblyLoader.GlimpseAssembly = Connection.GetType().GetAssemblyCore();
+                        innerConnection = BulkConnectionHelper.GetConnection(Connection);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlServerAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -188,8 +188,8 @@ namespace GarbeNia
 
                         break;
                     case "StackExchange.Profiling.Data.ProfiledDbConnection":
-                        AssemblyLoader.MiniProfilerAssembly = _connection.GetType().GetAssemblyCore();
-                        innerConnection = ConnectionFactory.GetWrappedConnection(_connection);
+                        AssemblyLoader.MiniProfilerAssembly = Connection.GetType().GetAssemblyCore();
+                        innerConnection = ConnectionFactory.GetWrappedConnection(Connection);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlServerAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -201,11 +201,11 @@ namespace GarbeNia
                     // Matches every type whose name starts with this prefix, compared with the
                     // invariant culture so the current culture cannot change the result.
                     case var name when name.StartsWith_InvariantCulture_Core("HibernatingRhinos.Profiler.Appender"):
-                        AssemblyLoader.HibernatingRhinosAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                         // The connection inside the appender is inspected. SqlConnection is
                         // checked first; the three Oracle client names are matched only after it,
                         // and any other inner type leaves the provider unset.
-                        innerConnection = EntityConnectionHelper.GetConnection(_connection);
+                        innerConnection = EntityConnectionHelper.GetConnection(Connection);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlServerAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -221,26 +221,26 @@ namespace GarbeNia
                                 // Stores the same assembly as the start of this case, so
                                 // HibernatingRhinosAssembly stays the appender's assembly and not
                                 // the Oracle client's.
-                                AssemblyLoader.HibernatingRhinosAssembly = _connection.GetType().GetAssemblyCore();
+                                AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                                 Provider = ProviderType.HibernatingRhinosAppenderOracle;
                                 isProviderSet = true;
                             }
                             else if (innerConnectionFullName == "Oracle.ManagedDataAccess.Client.OracleConnection")
                             {
-                                AssemblyLoader.HibernatingRhinosAssembly = _connection.GetType().GetAssemblyCore();
+                                AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                                 Provider = ProviderType.HibernatingRhinosAppenderOracleManaged;
                                 isProviderSet = true;
                             }
                             else if (innerConnectionFullName == "Devart.Data.Oracle.OracleConnection")
                             {
-                                AssemblyLoader.HibernatingRhinosAssembly = _connection.GetType().GetAssemblyCore();
+                                AssemblyLoader.HibernatingRhinosAssembly = Connection.GetType().GetAssemblyCore();
                                 Provider = ProviderType.HibernatingRhinosAppenderOracleDevArt;
                                 isProviderSet = true;
                             }
                         }
                         break;
                     case "Effort.Provider.EffortConnection":
-                        AssemblyLoader.EffortAssembly = _connection.GetType().GetAssemblyCore();
+                        AssemblyLoader.EffortAssembly = Connection.GetType().GetAssemblyCore();
                         Provider = ProviderType.Effort;
                         isProviderSet = true;
                         break;
@@ -256,12 +256,12 @@ namespace GarbeNia
                         break;
                 }
             }
-            else if (DynamicConnectionFactory != null)
+            else if (ConnectionFactory != null)
             {
 
                 // The factory is called once just to read the connection type. The connection is
                 // kept only in this local, and _connection is left null.
-                innerConnection = DynamicConnectionFactory();
+                innerConnection = ConnectionFactory();
 
                 // The same precedence as the branch above, except no CustomProvider is consulted
                 // on this path.

@@ -25,14 +25,14 @@ namespace GarbeNia
             // for this one.
             RowsAffected = -1;
 
-            if (IsLoggingEnabled)
+            if (UseLogDump)
             {
-                LogBuffer ??= new StringBuilder();
+                LogDump ??= new StringBuilder();
             }
 
             if (UseStopwatchForSqlExecutingTime)
             {
-                SqlStopwatch ??= new Stopwatch();
+                StopwatchForSqlExecutingTime ??= new Stopwatch();
             }
 
             InitializeSchemaState();
@@ -50,7 +50,7 @@ namespace GarbeNia
 
             // An existing transaction supplies the connection; otherwise the connection is
             // prepared directly. Both must happen before the connection checks below.
-            if (HasTransaction())
+            if (IsTransactionEnabled())
                 PrepareTransaction();
             else
                 PrepareConnection();
@@ -64,21 +64,21 @@ namespace GarbeNia
             if (HasConnectionName())
             {
                 ValidateConnectionName();
-                LoadConnectionFromName();
+                LoadConnectionString();
 
-                if (HasProviderName())
+                if (HasConnectionProviderName())
                     ResolveProviderByName();
             }
 
-            if (IsConnectionOpenRequired())
+            if (HasDbConnection())
                 ValidateConnectionOpen();
 
             // The provider may already be resolved by name in the connection-name branch above;
             // otherwise it is detected here, after the connection is validated and opened if
             // required.
-            if (!IsProviderResolved())
+            if (!HasProvider())
             {
-                if (UseProviderFactory())
+                if (HasConnectionStringValue())
                     ResolveProvider2();
                 else
                     ResolveProvider();
@@ -106,12 +106,12 @@ namespace GarbeNia
             ResolveColumnMappings();
             ClassifyColumnMappings();
 
-            if (HasRawMappings())
+            if (HasColumnMappings())
             {
-                if (HasExpressionMappings())
+                if (HasColumnExpressions())
                     ResolveExpressionColumns();
 
-                if (HasNameMappings())
+                if (HasColumnNames())
                     ResolveColumnNames();
 
                 if (NeedsExpressionMappingResolution())
@@ -139,7 +139,7 @@ namespace GarbeNia
                     ApplyNameAutoMap();
             }
 
-            if (RequiresMemorySource())
+            if (IsMemorySource())
             {
                 if (!IsMemorySourceReady() && !TryConvertSource())
                     TryConvertSourceFallback();
@@ -156,17 +156,17 @@ namespace GarbeNia
             PrepareOutput();
 
             // A zero batch size means "not set" and falls back to 10000 rows per batch.
-            Context.BatchSize = BatchSize2 == 0 ? 10000 : BatchSize2;
+            Context.BatchSize = BatchSize == 0 ? 10000 : BatchSize;
             // A zero timeout falls back to the connection's own timeout, or to 15 seconds when no
             // connection object is held.
-            Context.BatchTimeout = Timeout == 0 ? (_connection != null ? _connection.ConnectionTimeout : 15) : Timeout;
+            Context.BatchTimeout = BatchTimeout == 0 ? (Connection != null ? Connection.ConnectionTimeout : 15) : BatchTimeout;
 
             // Checked after the defaults so that an unlimited timeout always wins and the batch
             // timeout ends up as 0, even when a timeout was set.
             if (UnlimitedTimeout)
                 Context.BatchTimeout = 0;
 
-            ExecutingCallback?.Invoke(this);
+            BulkOperationExecuting?.Invoke(this);
 
             var columns = Mapper.GetColumns();
             Mapper.SetColumns(columns);
@@ -174,17 +174,17 @@ namespace GarbeNia
             // Without list retention, or with no list yet, the audit list is replaced by a
             // snapshot of the bag. With retention and an existing list, entries are appended
             // instead.
-            if (IsAuditDisabled && (!AuditRetainList || AuditEntries == null))
+            if (UseAudit && (!AuditRetainList || AuditEntries == null))
             {
                 AuditEntries = AuditBag.ToList();
             }
-            else if (IsAuditDisabled && AuditEntries != null && AuditRetainList)
+            else if (UseAudit && AuditEntries != null && AuditRetainList)
             {
                 AuditEntries.AddRange(AuditBag.ToList());
             }
 
             // Event
-            if (ExecutedCallback != null)
+            if (BulkOperationExecuted != null)
                 BulkOperationExecuted.Invoke(this);
 
             CompletedCallback?.Invoke(this);
@@ -196,7 +196,7 @@ namespace GarbeNia
         /// </summary>
         internal ProviderType DetectProvider()
         {
-            if (_connection == null)
+            if (Connection == null)
                 throw new Exception("Yo oublie pas de set la connection seul truc utile pour check une connection xD");
 
             InitializeSchemaState();
@@ -211,9 +211,9 @@ namespace GarbeNia
 
         internal void PrepareSession()
         {
-            if (!IsProviderResolved())
+            if (!HasProvider())
             {
-                if (UseProviderFactory())
+                if (HasConnectionStringValue())
                     ResolveProvider2();
                 else
                     ResolveProvider();
@@ -233,7 +233,7 @@ namespace GarbeNia
         private bool IsEnumerableSourceInMemory()
         {
             return Context.DataSource.IsMemoryDataReader
-                   && SourceData is IEnumerable<object>;
+                   && DataSource is IEnumerable<object>;
         }
 
         private bool IsMemorySource()
@@ -257,10 +257,10 @@ namespace GarbeNia
             Exception innerException = null;
             try
             {
-                if (SourceData is IEnumerable<DataRow>)
-                    Context.DataSource = MemoryDataSourceFactory.Create(((IEnumerable<DataRow>)SourceData).ToList());
-                else if (SourceData is IEnumerable<object>)
-                    Context.DataSource = MemoryDataSourceFactory.Create<object>(((IEnumerable<object>)SourceData).ToList());
+                if (DataSource is IEnumerable<DataRow>)
+                    Context.DataSource = MemoryDataSourceFactory.Create(((IEnumerable<DataRow>)DataSource).ToList());
+                else if (DataSource is IEnumerable<object>)
+                    Context.DataSource = MemoryDataSourceFactory.Create<object>(((IEnumerable<object>)DataSource).ToList());
                 else
                     throw new Exception("Unsupported DataSource Type. The DataSource cannot be converted to a Memory DataSource.");
 
@@ -282,19 +282,19 @@ namespace GarbeNia
             Exception innerException = null;
             try
             {
-                if (SourceData is IDataReader)
+                if (DataSource is IDataReader)
                 {
                     DataTable dataTable = new DataTable();
                     // DataTable.Load reads the reader to its end, so the original reader cannot be
                     // read again afterwards.
-                    dataTable.Load((IDataReader)SourceData);
+                    dataTable.Load((IDataReader)DataSource);
 
                     Context.DataSource = new DataTableSource(dataTable);
                 }
-                else if (SourceData is IEnumerable<DataRow>)
-                    Context.DataSource = MemoryDataSourceFactory.Create(((IEnumerable<DataRow>)SourceData).ToList());
-                else if (SourceData is IEnumerable)
-                    Context.DataSource = MemoryDataSourceFactory.Create<object>(((IEnumerable<object>)SourceData).ToList());
+                else if (DataSource is IEnumerable<DataRow>)
+                    Context.DataSource = MemoryDataSourceFactory.Create(((IEnumerable<DataRow>)DataSource).ToList());
+                else if (DataSource is IEnumerable)
+                    Context.DataSource = MemoryDataSourceFactory.Create<object>(((IEnumerable<object>)DataSource).ToList());
                 else
                     throw new Exception("Unsupported DataSource Type. The DataSource cannot be converted to a Memory DataSource.");
 

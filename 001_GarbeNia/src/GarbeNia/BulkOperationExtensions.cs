@@ -148,18 +148,18 @@ namespace GarbeNia
 
                         // MappedColumnNames only redirects the schema lookup. The Member below is
                         // still resolved from the name as given.
-                        if (MappedColumnNames != null && MappedColumnNames.ContainsKey(defaultColumnName))
+                        if (ColumnNameMappings != null && ColumnNameMappings.ContainsKey(defaultColumnName))
                         {
-                            defaultColumnName = MappedColumnNames[defaultColumnName];
+                            defaultColumnName = ColumnNameMappings[defaultColumnName];
                         }
 
                         try
                         {
-                            Column columnInformation = FindColumn(defaultColumnName, Context.UsePropertyName, CaseSensitive2, false);
+                            Column columnInformation = FindColumn(defaultColumnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
                             var columnInput = new ColumnMapping2
                             {
-                                Member = Context.Accessor.GetMember(columnName),
+                                Binding = Context.DataSource.CreateBinding(columnName),
                                 Column = columnInformation,
                                 Direction = ColumnMappingDirectionType.Input
                             };
@@ -168,7 +168,7 @@ namespace GarbeNia
                             // name supplied in the list.
                             columnInput.Name = columnInput.Column.Name;
                             columnInput.EscapedName = columnInput.Column.EscapedName;
-                            columnInput.SourceEscapedName = columnInput.EscapedName;
+                            columnInput.StagingName = columnInput.EscapedName;
                             columnInput.TypeDeclaration = columnInput.Column.TypeDeclaration;
 
                             // Two entries can resolve to the same database column, for example
@@ -401,7 +401,7 @@ namespace GarbeNia
                     while (enumerator.MoveNext())
                     {
                         ColumnMapping2 columnMapping = enumerator.Current;
-                        Context.DeleteMatchedAndOneNotColumns.Add(columnMapping);
+                        Context.DeleteMatchedOrColumns.Add(columnMapping);
                     }
                 }
                 finally
@@ -463,16 +463,10 @@ namespace GarbeNia
             }
         }
 
-        internal bool CaseSensitive2;
         internal bool IsUnsafeMode;
-        internal bool ThrowOnError;
         internal bool SkipIdentityColumns;
         internal ProviderType activeProvider;
         internal DefaultValueResolutionType DefaultValueResolution;
-        /// <summary>
-        /// Holds every column list these methods read and fill.
-        /// </summary>
-        internal BulkTarget Context;
 
         /// <summary>
         /// Order matters. Explicitly mapped columns come first. Key columns are then added only if
@@ -482,12 +476,12 @@ namespace GarbeNia
         /// </summary>
         private void CollectMergeColumns()
         {
-            foreach (ColumnMapping2 columnMapped in Context.MappedColumns)
+            foreach (ColumnMapping2 columnMapped in Context.AllColumns)
             {
                 Context.MergeColumns.Add(columnMapped);
             }
 
-            foreach (ColumnMapping2 columnKey in Context.KeyColumns)
+            foreach (ColumnMapping2 columnKey in Context.PrimaryKeyColumns)
             {
                 if (!Context.MergeColumns.Contains(columnKey))
                 {
@@ -521,7 +515,7 @@ namespace GarbeNia
         /// </summary>
         private void ResolveDeleteColumns()
         {
-            if (Context.DeleteMatchedAndColumns.Count > 0 || Context.DeleteMatchedAndOneNotColumns.Count > 0 || Context.InputColumns.Count > 0)
+            if (Context.DeleteMatchedAndColumns.Count > 0 || Context.DeleteMatchedOrColumns.Count > 0 || Context.InputColumns.Count > 0)
             {
                 // This is a copy, so appending the condition and input columns below leaves
                 // UpdateColumns untouched. Duplicates are skipped by reference, so a column keeps
@@ -536,7 +530,7 @@ namespace GarbeNia
                     }
                 }
 
-                foreach (ColumnMapping2 columnOneNot in Context.DeleteMatchedAndOneNotColumns)
+                foreach (ColumnMapping2 columnOneNot in Context.DeleteMatchedOrColumns)
                 {
                     if (!Context.DeleteColumns.Contains(columnOneNot))
                     {
@@ -555,7 +549,7 @@ namespace GarbeNia
             else if (!(string.IsNullOrEmpty(DeleteMatchedAndFormula) && string.IsNullOrEmpty(DeleteStagingTableFilterFormula) && string.IsNullOrEmpty(DeletePrimaryKeyAndFormula) && (!IsUnsafeMode || string.IsNullOrEmpty(DeleteStagingTableFilterFormula))))
             {
                 Context.DeleteColumns = new List<ColumnMapping2>(Context.UpdateColumns);
-                foreach (ColumnMapping2 input in Context.MappedColumns)
+                foreach (ColumnMapping2 input in Context.AllColumns)
                 {
                     if (!Context.DeleteColumns.Contains(input))
                     {
@@ -571,7 +565,7 @@ namespace GarbeNia
         /// </summary>
         private void CollectUpdateColumns()
         {
-            foreach (ColumnMapping2 columnKey in Context.KeyColumns)
+            foreach (ColumnMapping2 columnKey in Context.PrimaryKeyColumns)
             {
                 Context.UpdateColumns.Add(columnKey);
             }
@@ -594,11 +588,11 @@ namespace GarbeNia
                 return;
             }
 
-            foreach (ColumnMapping2 column in Context.MappedColumns)
+            foreach (ColumnMapping2 column in Context.AllColumns)
             {
                 column.IsAutoTruncate = true;
 
-                if (column.Member != null && column.Column != null)
+                if (column.Binding != null && column.Column != null)
                 {
                     if (activeProvider == ProviderType.PostgreSql)
                     {
@@ -612,8 +606,8 @@ namespace GarbeNia
                                 int num = (int)dbType;
                                 if (num == 6 || num == 19)
                                 {
-                                    column.Member.IsCharacter = true;
-                                    column.Member.CharacterMaximumLength = column.Column.Size;
+                                    column.Binding.HasMaxLength = true;
+                                    column.Binding.MaxLength = column.Column.Size;
                                 }
                             }
                         }
@@ -634,13 +628,13 @@ namespace GarbeNia
                         {
                             case SqlDbType.Char:
                             case SqlDbType.VarChar:
-                                column.Member.IsCharacter = true;
-                                column.Member.CharacterMaximumLength = column.Column.Size;
+                                column.Binding.HasMaxLength = true;
+                                column.Binding.MaxLength = column.Column.Size;
                                 break;
                             case SqlDbType.NChar:
                             case SqlDbType.NVarChar:
-                                column.Member.IsCharacter = true;
-                                column.Member.CharacterMaximumLength = column.Column.Size;
+                                column.Binding.HasMaxLength = true;
+                                column.Binding.MaxLength = column.Column.Size;
                                 break;
                         }
                     }
@@ -665,7 +659,7 @@ namespace GarbeNia
 
         private void CollectInsertColumns2()
         {
-            foreach (ColumnMapping2 column in Context.MappedColumns)
+            foreach (ColumnMapping2 column in Context.AllColumns)
             {
                 if (column.IsPrimaryKey && !SkipIdentityColumns)
                 {

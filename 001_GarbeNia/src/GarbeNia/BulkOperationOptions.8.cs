@@ -257,19 +257,19 @@ namespace GarbeNia
             }
         }
 
-        internal HashSet<MemberPath> PrimaryKeys
+        internal HashSet<PropertyAccessor> PrimaryKeys
         {
             get => primaryKeys;
             set => primaryKeys = value;
         }
 
-        internal HashSet<MemberPath> ForeignKeys
+        internal HashSet<PropertyAccessor> ForeignKeys
         {
             get => foreignKeys;
             set => foreignKeys = value;
         }
 
-        internal HashSet<MemberPath> AlternateKeys
+        internal HashSet<PropertyAccessor> AlternateKeys
         {
             get => alternateKeys;
             set => alternateKeys = value;

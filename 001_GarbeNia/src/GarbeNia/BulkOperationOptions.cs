@@ -369,7 +369,7 @@ namespace GarbeNia
                 // The replay target is the operation's DbContext property, so a mocked context
                 // assigned here replaces the context the operation runs against, not just the one
                 // stored on these options.
-                Callbacks.Add((bulkOperation) => bulkOperation.DbContext = value);
+                Callbacks.Add((bulkOperation) => bulkOperation.OriginalContext = value);
             } }
 
         /// <summary>

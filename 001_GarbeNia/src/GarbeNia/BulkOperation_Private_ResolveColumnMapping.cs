@@ -26,45 +26,43 @@ namespace GarbeNia
                 || Provider == ProviderType.HibernatingRhinosAppenderOracleManaged
                 )
             {
-                ColumnDescriptor columnMappingInfoIndex = new ColumnDescriptor
+                ColumnMapping2 columnMappingInfoIndex = new ColumnMapping2
                 {
-                    NameRules = new ColumnNameRules(),
-                    DestinationName = "ZZZ_INDEX",
-                    SourceName = "ZZZ_INDEX",
-                    DestinationPropertyNameEscaped = "\"ZZZ_INDEX\"",
-                    DestinationPropertyName = "ZZZ_INDEX",
+                    Name = "ZZZ_INDEX",
+                    StagingName = "ZZZ_INDEX",
+                    EscapedName = "\"ZZZ_INDEX\"",
+                    Name = "ZZZ_INDEX",
                     Column = new Column
                     {
                         PropertyName = "ZZZ_INDEX",
                         Name = "ZZZ_INDEX",
-                        ColumnTypeSql = "NUMBER(38)",
+                        TypeDeclaration = "NUMBER(38)",
                         DbType = Provider == ProviderType.OracleDevArt ? 19 : 107
                     },
                     IncludeInAll = true
                 };
-                Context.ColumnMappingInfoColumnsTemp.Add(columnMappingInfoIndex);
-                Context.ColumnMappingInfoColumnsTempInsert.Add(columnMappingInfoIndex);
+                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
+                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
             }
             else if (activeProvider is ProviderType.SqlServer or ProviderType.GlimpseSqlServer or ProviderType.HibernatingRhinosAppenderSqlServer or ProviderType.MiniProfilerSqlServer)
             {
                 object dataType = System.Data.SqlDbType.Int;
 
-                ColumnDescriptor columnMappingInfoIndex = new ColumnDescriptor
+                ColumnMapping2 columnMappingInfoIndex = new ColumnMapping2
                 {
-                    NameRules = new ColumnNameRules(),
-                    DestinationName = "ZZZ_Index",
-                    SourceName = "ZZZ_Index",
-                    DestinationPropertyNameEscaped = "[ZZZ_Index]",
+                    Name = "ZZZ_Index",
+                    StagingName = "ZZZ_Index",
+                    EscapedName = "[ZZZ_Index]",
                     Column = new Column
                     {
                         Name = "ZZZ_Index",
-                        ColumnTypeSql = "[INT] NOT NULL",
+                        TypeDeclaration = "[INT] NOT NULL",
                         DbType = dataType
                     },
                     IncludeInAll = true
                 };
-                Context.ColumnMappingInfoColumnsTemp.Add(columnMappingInfoIndex);
-                Context.ColumnMappingInfoColumnsTempInsert.Add(columnMappingInfoIndex);
+                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
+                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
             }
             else
             {
@@ -82,16 +80,15 @@ namespace GarbeNia
                     dataType = 23;
                 }
 
-                ColumnDescriptor columnMappingInfoIndex = new ColumnDescriptor
+                ColumnMapping2 columnMappingInfoIndex = new ColumnMapping2
                 {
-                    NameRules = new ColumnNameRules(),
-                    DestinationName = "ZZZ_Index",
-                    SourceName = "ZZZ_Index",
-                    DestinationPropertyNameEscaped = "[ZZZ_Index]",
+                    Name = "ZZZ_Index",
+                    StagingName = "ZZZ_Index",
+                    EscapedName = "[ZZZ_Index]",
                     Column = new Column
                     {
                         Name = "ZZZ_Index",
-                        ColumnTypeSql = "int",
+                        TypeDeclaration = "int",
                         DbType = dataType
                     },
                     IncludeInAll = true
@@ -104,8 +101,8 @@ namespace GarbeNia
                     columnMappingInfoIndex.Column.NpgsqlDbType = 9;
                 }
 
-                Context.ColumnMappingInfoColumnsTemp.Add(columnMappingInfoIndex);
-                Context.ColumnMappingInfoColumnsTempInsert.Add(columnMappingInfoIndex);
+                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
+                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
             }
         }
 
@@ -147,7 +144,7 @@ namespace GarbeNia
             // whether or not a default value was found.
             if (DefaultValueResolution == DefaultValueResolutionType.Null)
             {
-                if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValueError))
+                if (Context.InputColumns.Any(x => x.Column.DefaultValueError))
                 {
                     throw new Exception("Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
                 }
@@ -156,7 +153,7 @@ namespace GarbeNia
             // This check runs under every resolution mode. A column with a default value whose
             // definition could not be read always fails, while one without a default value passes
             // unless the Null mode above applies.
-            if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueError) == true)
+            if (Context.InputColumns.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueError) == true)
             {
                 throw new Exception("Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
             }
@@ -166,13 +163,13 @@ namespace GarbeNia
             // a default value.
             if (DefaultValueResolution == DefaultValueResolutionType.Null)
             {
-                if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValueUnresolved))
+                if (Context.InputColumns.Any(x => x.Column.DefaultValueUnresolved))
                 {
                     throw new Exception("Oops! You have enabled default value resolution, but it's currently impossible for the library to determine if the table have default value or not. It might be caused by security access.");
                 }
             }
 
-            if (Context.ColumnMappingInfoColumnsAllInsert.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueUnresolved))
+            if (Context.InputColumns.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueUnresolved))
             {
                 throw new Exception("Oops! You have enabled default value resolution, but it's currently impossible for the library to determine if the table have default value or not. It might be caused by security access.");
             }
@@ -182,17 +179,17 @@ namespace GarbeNia
         {
             // Identity columns and columns ignored on insert stay out of the available insert set,
             // but every input column still goes into the input-all set.
-            foreach (var columnMappingInfo in Context.ColumnMappingInfoColumnsAllInsert)
+            foreach (var columnMappingInfo in Context.InputColumns)
             {
                 if (!columnMappingInfo.Column.IsIdentity)
                 {
                     if (!columnMappingInfo.IgnoreOnInsert)
                     {
-                        Context.ColumnMappingInfoColumnsAvailableInsert.Add(columnMappingInfo);
+                        Context.InsertColumns.Add(columnMappingInfo);
                     }
                 }
 
-                Context.ColumnMappingInfoColumnsInputAll.Add(columnMappingInfo);
+                Context.InsertColumns.Add(columnMappingInfo);
             }
         }
 
@@ -203,7 +200,7 @@ namespace GarbeNia
         /// </summary>
         private void ClassifyColumnMappings()
         {
-            ColumnDescriptor columnMappingInfo = null;
+            ColumnMapping2 columnMappingInfo = null;
             bool isSuccess = false;
             Exception innerException = null;
 
@@ -211,77 +208,77 @@ namespace GarbeNia
             {
                 foreach (var columnMapping in Context.ColumnMappingUserDefined)
                 {
-                    columnMappingInfo = new ColumnDescriptor
+                    columnMappingInfo = new ColumnMapping2
                     {
-                        ColumnMapping = columnMapping,
+                        Mapping = columnMapping,
                         Direction = columnMapping.Direction,
                         IsPrimaryKey = columnMapping.IsPrimaryKey,
                         IsOptional = columnMapping.IsOptional,
                         DefaultValueSql = columnMapping.DefaultValueSql,
                     };
-                    Context.ColumnMappingInfoColumnsAll.Add(columnMappingInfo);
+                    Context.AllColumns.Add(columnMappingInfo);
 
                     if (columnMapping.HasFormula)
                     {
                         Context.HasFormulaColumns = true;
-                        Context.ColumnMappingInfoColumnsWithFormula.Add(columnMappingInfo);
+                        Context.FormulaColumns.Add(columnMappingInfo);
                         // An input formula column is added to the merge list here unless its
                         // output is skipped. A later direction check never adds Input to merge, so
                         // there is no double entry.
                         if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                         {
-                            Context.ColumnMappingInfoColumnsFormula.Add(columnMappingInfo);
-                            if (!columnMapping.SkipFormulaOutput)
+                            Context.FormulaColumns.Add(columnMappingInfo);
+                            if (!columnMapping.ExcludeFromOutput)
                             {
-                                Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                                Context.OutputColumns.Add(columnMappingInfo);
                             }
                         }
                     }
 
                     // Only the first matching expression kind is used. A column name wins over a
                     // number, and -1 means no number was set.
-                    if (!string.IsNullOrEmpty(columnMapping.ExpressionColumn))
+                    if (!string.IsNullOrEmpty(columnMapping.ValueName))
                     {
-                        Context.ColumnMappingInfoExpressionColumns.Add(columnMappingInfo);
+                        Context.ValueNameMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.ExpressionNumber != -1)
+                    else if (columnMapping.ValueOrdinal != -1)
                     {
-                        Context.ColumnMappingInfoExpressionNumbers.Add(columnMappingInfo);
+                        Context.ValueOrdinalMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.ExpressionString != null)
+                    else if (columnMapping.Constant != null)
                     {
-                        Context.ColumnMappingInfoExpressionStrings.Add(columnMappingInfo);
+                        Context.ValueExpressionMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.ExpressionDateTime != null)
+                    else if (columnMapping.Constant != null)
                     {
-                        Context.ColumnMappingInfoExpressionDateTimes.Add(columnMappingInfo);
+                        Context.ValueExpressionMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.ExpressionGuid != null)
+                    else if (columnMapping.Constant != null)
                     {
-                        Context.ColumnMappingInfoExpressionGuids.Add(columnMappingInfo);
+                        Context.ValueExpressionMappings.Add(columnMappingInfo);
                     }
 
                     // Same priority rule for default values, with -1 again meaning no number.
-                    if (!string.IsNullOrEmpty(columnMapping.DefaultValueColumn))
+                    if (!string.IsNullOrEmpty(columnMapping.DefaultValueSql))
                     {
-                        Context.ColumnMappingInfoDefaultValueColumns.Add(columnMappingInfo);
+                        Context.ConstantValueMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.DefaultValueNumber != -1)
+                    else if (columnMapping.ValueOrdinal != -1)
                     {
-                        Context.ColumnMappingInfoDefaultValueNumbers.Add(columnMappingInfo);
+                        Context.ConstantValueMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.DefaultValueString != null)
+                    else if (columnMapping.Constant != null)
                     {
-                        Context.ColumnMappingInfoDefaultValueStrings.Add(columnMappingInfo);
+                        Context.ConstantValueMappings.Add(columnMappingInfo);
                     }
 
-                    if (columnMapping.AuditMode == ColumnMappingAuditModeType.Exclude)
+                    if (columnMapping.Audit == ColumnMappingAuditModeType.Exclude)
                     {
-                        Context.ColumnMappingInfoColumnsAuditExclude.Add(columnMappingInfo);
+                        Context.AuditExcludeMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.AuditMode == ColumnMappingAuditModeType.Include)
+                    else if (columnMapping.Audit == ColumnMappingAuditModeType.Include)
                     {
-                        Context.ColumnMappingInfoColumnsAuditInclude.Add(columnMappingInfo);
+                        Context.AuditColumns.Add(columnMappingInfo);
                     }
 
                     // Input and InputOutput feed the insert list, while Output, InputOutput and
@@ -289,25 +286,25 @@ namespace GarbeNia
                     // into neither.
                     if (columnMapping.Direction == ColumnMappingDirectionType.Input)
                     {
-                        Context.ColumnMappingInfoColumnsAllInsert.Add(columnMappingInfo);
+                        Context.InputColumns.Add(columnMappingInfo);
                     }
                     else if (columnMapping.Direction == ColumnMappingDirectionType.Output)
                     {
-                        Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                        Context.OutputColumns.Add(columnMappingInfo);
                     }
                     else if (columnMapping.Direction == ColumnMappingDirectionType.InputOutput)
                     {
-                        Context.ColumnMappingInfoColumnsAllInsert.Add(columnMappingInfo);
-                        Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                        Context.InputColumns.Add(columnMappingInfo);
+                        Context.OutputColumns.Add(columnMappingInfo);
                     }
                     else if (columnMapping.Direction == ColumnMappingDirectionType.Formula)
                     {
-                        Context.ColumnMappingInfoColumnsFormula.Add(columnMappingInfo);
+                        Context.FormulaColumns.Add(columnMappingInfo);
                     }
                     else if (columnMapping.Direction == ColumnMappingDirectionType.FormulaOutput)
                     {
-                        Context.ColumnMappingInfoColumnsFormula.Add(columnMappingInfo);
-                        Context.ColumnMappingInfoColumnsAllMerge.Add(columnMappingInfo);
+                        Context.FormulaColumns.Add(columnMappingInfo);
+                        Context.OutputColumns.Add(columnMappingInfo);
                     }
 
                     if (columnMapping.IsOutput)
@@ -320,9 +317,9 @@ namespace GarbeNia
                         columnMappingInfo.IsIdentityColumn = true;
                     }
 
-                    if (columnMapping.ForceOutput)
+                    if (columnMapping.IsOutput)
                     {
-                        Context.ColumnMappingInfoColumnsAllOutput.Add(columnMappingInfo);
+                        Context.OutputColumns.Add(columnMappingInfo);
                     }
 
                     if (columnMapping.IgnoreOnInsert)
@@ -334,8 +331,8 @@ namespace GarbeNia
                     // both sides case-sensitive. DestinationInsensitive leaves the destination
                     // sensitive and the source insensitive, and SourceInsensitive is the reverse.
                     // Any other non-default value makes both sides insensitive.
-                    bool caseSensitiveDestination = Context.CaseSensitiveDestinationDefault;
-                    bool caseSensitiveSource = Context.CaseSensitiveSourceDefault;
+                    bool caseSensitiveDestination = Context.IsDestinationCaseSensitive;
+                    bool caseSensitiveSource = Context.IsSourceCaseSensitive;
 
                     if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Default)
                     {
@@ -351,20 +348,20 @@ namespace GarbeNia
                     // source list.
                     if (caseSensitiveDestination)
                     {
-                        Context.ColumnMappingInfosCaseSensitiveDestination.Add(columnMappingInfo);
+                        Context.DestinationCaseSensitiveMappings.Add(columnMappingInfo);
                     }
                     else
                     {
-                        Context.ColumnMappingInfosCaseInsensitiveDestination.Add(columnMappingInfo);
+                        Context.DestinationCaseInsensitiveMappings.Add(columnMappingInfo);
                     }
 
                     if (caseSensitiveSource)
                     {
-                        Context.ColumnMappingInfosCaseSensitiveSource.Add(columnMappingInfo);
+                        Context.SourceCaseSensitiveMappings.Add(columnMappingInfo);
                     }
                     else
                     {
-                        Context.ColumnMappingInfosCaseInsensitiveSource.Add(columnMappingInfo);
+                        Context.SourceCaseInsensitiveMappings.Add(columnMappingInfo);
                     }
                 }
 
@@ -389,83 +386,83 @@ namespace GarbeNia
             // With IncludeAll, every table column is captured except those the user excluded from
             // auditing. This compares by Column reference, so an excluded mapping must point at
             // the same Column instance as the table.
-            if (IsAuditDisabled && auditMode == AuditModeType.IncludeAll)
+            if (UseAudit && AuditMode == AuditModeType.IncludeAll)
             {
-                foreach (var columnInfo in Context.Table.Columns)
+                foreach (var columnInfo in Context.InformationSchemaTable.Columns)
                 {
-                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    if (Context.AuditExcludeMappings.Exists(x => x.Column == columnInfo))
                     {
                         continue;
                     }
 
-                    Context.ColumnMappingInfosTempDelete.Add(new ColumnDescriptor
+                    Context.DeleteColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
-                        DestinationName = columnInfo.Name,
-                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Name = columnInfo.Name,
+                        EscapedName = columnInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
-                        DestinationPropertyName = columnInfo.PropertyName
+                        StagingName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
+                        Name = columnInfo.PropertyName
                     });
                 }
             }
-            else if (IsAuditDisabled && AuditMode == AuditModeType.IncludeInputAndKey)
+            else if (UseAudit && AuditMode == AuditModeType.IncludeInputAndKey)
             {
-                List<ColumnDescriptor> columnMappingInfos = new List<ColumnDescriptor>();
+                List<ColumnMapping2> columnMappingInfos = new List<ColumnMapping2>();
 
                 // Merge with updates, Synchronize with deletes and Insert with all rows included
                 // can affect rows beyond the inserted ones, so every input column is considered.
                 // Identity and insert-ignored columns are not filtered out here.
-                if ((ActionType == BulkOperationActionType.Merge && allowUpdates)
-                    || (ActionType == BulkOperationActionType.Synchronize && allowDeletes)
-                    || (ActionType == BulkOperationActionType.Insert && includeAllRows))
+                if ((ActionType == BulkOperationActionType.Merge && MergeKeepIdentity)
+                    || (ActionType == BulkOperationActionType.Synchronize && SynchronizeKeepIdentity)
+                    || (ActionType == BulkOperationActionType.Insert && InsertKeepIdentity))
                 {
-                    columnMappingInfos = Context.ColumnMappingInfoColumnsInputAll.Where(IsDeleteAuditColumn).ToList();
+                    columnMappingInfos = Context.InsertColumns.Where(IsDeleteAuditColumn).ToList();
                 }
                 else if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {
-                    columnMappingInfos = Context.ColumnMappingInfoColumnsAvailableInsert.Where(IsDeleteAuditInsertColumn).ToList();
+                    columnMappingInfos = Context.InsertColumns.Where(IsDeleteAuditInsertColumn).ToList();
                 }
 
                 if (ActionType == BulkOperationActionType.Update || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {
-                    columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsUpdate.Where(IsDeleteAuditUpdateColumn).ToList());
+                    columnMappingInfos.AddRange(Context.UpdateColumns.Where(IsDeleteAuditUpdateColumn).ToList());
                 }
 
-                columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsAllOutput);
+                columnMappingInfos.AddRange(Context.OutputColumns);
 
                 // Distinct on Column means a column reached by the input, update and output lists
                 // together gets a single "_zzzdeleted" entry, in the order it was first seen.
                 foreach (var columnInfo in columnMappingInfos.Select(x => x.Column).Distinct())
                 {
-                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    if (Context.AuditExcludeMappings.Exists(x => x.Column == columnInfo))
                     {
                         continue;
                     }
 
-                    Context.ColumnMappingInfosTempDelete.Add(new ColumnDescriptor
+                    Context.DeleteColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
-                        DestinationName = columnInfo.Name,
-                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Name = columnInfo.Name,
+                        EscapedName = columnInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
-                        DestinationPropertyName = columnInfo.PropertyName
+                        StagingName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
+                        Name = columnInfo.PropertyName
                     });
                 }
             }
             else
             {
-                foreach (var columnMappingInfo in Context.ColumnMappingInfoColumnsAuditInclude)
+                foreach (var columnMappingInfo in Context.AuditColumns)
                 {
-                    Context.ColumnMappingInfosTempDelete.Add(new ColumnDescriptor
+                    Context.DeleteColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfo.Column,
-                        DestinationName = columnMappingInfo.DestinationName,
-                        DestinationPropertyNameEscaped = columnMappingInfo.DestinationPropertyNameEscaped,
+                        Name = columnMappingInfo.EscapedName,
+                        EscapedName = columnMappingInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzdeleted"),
-                        DestinationPropertyName = columnMappingInfo.DestinationPropertyName
+                        StagingName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzdeleted"),
+                        Name = columnMappingInfo.Name
                     });
                 }
             }
@@ -477,101 +474,101 @@ namespace GarbeNia
         /// </summary>
         private void BuildInsertColumns()
         {
-            if (IsAuditDisabled && auditMode == AuditModeType.IncludeAll)
+            if (UseAudit && AuditMode == AuditModeType.IncludeAll)
             {
-                foreach (var columnInfo in Context.Table.Columns)
+                foreach (var columnInfo in Context.InformationSchemaTable.Columns)
                 {
-                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    if (Context.AuditExcludeMappings.Exists(x => x.Column == columnInfo))
                     {
                         continue;
                     }
 
-                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    Context.TemporaryTableColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
-                        DestinationName = columnInfo.Name,
-                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Name = columnInfo.Name,
+                        EscapedName = columnInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzinserted"),
-                        IsKeyColumn = columnInfo.IsPrimaryKey
+                        StagingName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzinserted"),
+                        IsPrimaryKey = columnInfo.IsPrimaryKey
                     });
                 }
             }
-            else if (IsAuditDisabled && AuditMode == AuditModeType.IncludeInputAndKey)
+            else if (UseAudit && AuditMode == AuditModeType.IncludeInputAndKey)
             {
-                List<ColumnDescriptor> columnMappingInfos = new List<ColumnDescriptor>();
+                List<ColumnMapping2> columnMappingInfos = new List<ColumnMapping2>();
 
-                if ((ActionType == BulkOperationActionType.Merge && allowUpdates)
-                    || (ActionType == BulkOperationActionType.Synchronize && allowDeletes)
-                    || (ActionType == BulkOperationActionType.Insert && includeAllRows))
+                if ((ActionType == BulkOperationActionType.Merge && MergeKeepIdentity)
+                    || (ActionType == BulkOperationActionType.Synchronize && SynchronizeKeepIdentity)
+                    || (ActionType == BulkOperationActionType.Insert && InsertKeepIdentity))
                 {
-                    columnMappingInfos = Context.ColumnMappingInfoColumnsInputAll.Where(IsInsertAuditColumn).ToList();
+                    columnMappingInfos = Context.InsertColumns.Where(IsInsertAuditColumn).ToList();
                 }
                 else if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {
-                    columnMappingInfos = Context.ColumnMappingInfoColumnsAvailableInsert.Where(IsInsertAuditInsertColumn).ToList();
+                    columnMappingInfos = Context.InsertColumns.Where(IsInsertAuditInsertColumn).ToList();
                 }
 
                 if (ActionType == BulkOperationActionType.Update || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {
-                    columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsUpdate.Where(IsInsertAuditUpdateColumn).ToList());
+                    columnMappingInfos.AddRange(Context.UpdateColumns.Where(IsInsertAuditUpdateColumn).ToList());
                 }
 
-                columnMappingInfos.AddRange(Context.ColumnMappingInfoColumnsAllOutput);
+                columnMappingInfos.AddRange(Context.OutputColumns);
 
                 // Columns that are merged back to the source are always captured in the inserted
                 // audit set, even when no input, update or output rule picked them. The union is
                 // by descriptor, so the later Distinct on Column is what stops a column reached
                 // through two descriptors from being added twice.
-                foreach (var columnInfo in columnMappingInfos.Union(Context.ColumnMappingInfoColumnsAllMerge).Select(x => x.Column).Distinct().ToList())
+                foreach (var columnInfo in columnMappingInfos.Union(Context.OutputColumns).Select(x => x.Column).Distinct().ToList())
                 {
-                    if (Context.ColumnMappingInfoColumnsAuditExclude.Exists(x => x.Column == columnInfo))
+                    if (Context.AuditExcludeMappings.Exists(x => x.Column == columnInfo))
                     {
                         continue;
                     }
 
-                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    Context.TemporaryTableColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
-                        DestinationName = columnInfo.Name,
-                        DestinationPropertyNameEscaped = columnInfo.EscapedName,
+                        Name = columnInfo.Name,
+                        EscapedName = columnInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzinserted"),
-                        IsKeyColumn = columnInfo.IsPrimaryKey
+                        StagingName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzinserted"),
+                        IsPrimaryKey = columnInfo.IsPrimaryKey
                     });
                 }
             }
-            else if (IsAuditDisabled)
+            else if (UseAudit)
             {
                 // Union already drops repeated descriptors. The next step deduplicates by column
                 // name, so two descriptors pointing at same-named columns give a single
                 // "_zzzinserted" entry that takes its Column from the first match in this list.
-                List<ColumnDescriptor> columnMappingInfos = Context.ColumnMappingInfoColumnsAuditInclude.Union(Context.ColumnMappingInfoColumnsAllMerge).Distinct().ToList();
+                List<ColumnMapping2> columnMappingInfos = Context.AuditColumns.Union(Context.OutputColumns).Distinct().ToList();
 
                 foreach (var columnName in columnMappingInfos.Select(x => x.Column.Name).Distinct().ToList())
                 {
-                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    Context.TemporaryTableColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfos.First(x => x.Column.Name == columnName).Column,
-                        DestinationName = columnName,
-                        DestinationPropertyNameEscaped = Mapper.QuoteIdentifier(columnName),
+                        Name = columnName,
+                        EscapedName = Mapper.QuoteIdentifier(columnName),
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnName + "_zzzinserted")
+                        StagingName = Mapper.QuoteIdentifier(columnName + "_zzzinserted")
                     });
                 }
             }
             else
             {
-                foreach (var columnMappingInfo in Context.ColumnMappingInfoColumnsAllMerge)
+                foreach (var columnMappingInfo in Context.OutputColumns)
                 {
-                    Context.ColumnMappingInfosTempInsert.Add(new ColumnDescriptor
+                    Context.TemporaryTableColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfo.Column,
-                        DestinationName = columnMappingInfo.Column.Name,
-                        DestinationPropertyNameEscaped = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name),
+                        Name = columnMappingInfo.Column.Name,
+                        EscapedName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name),
                         Direction = ColumnMappingDirectionType.None,
-                        SourceName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzinserted"),
-                        IsKeyColumn = columnMappingInfo.IsPrimaryKey
+                        StagingName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzinserted"),
+                        IsPrimaryKey = columnMappingInfo.IsPrimaryKey
                     });
                 }
             }

@@ -18,7 +18,7 @@ namespace GarbeNia
         {
             List<string> columnsDataObject = new List<string>();
 
-            switch (Context.Source)
+            switch (Context.DataSource)
             {
                 case DataTableSource dataTableSource:
                     DataTable dataTable = dataTableSource.Table;
@@ -61,20 +61,20 @@ namespace GarbeNia
             // Only the first filtered mapping that is an output column or an identity column is
             // used. The method returns after handling it, even when that mapping was already
             // present.
-            foreach (ColumnDescriptor mapping in Context.AllMappings.Where(AssemblyFilters.AssemblyPredicates.FilterMapping))
+            foreach (ColumnMapping2 mapping in Context.AllColumns.Where(AssemblyFilters.AssemblyPredicates.FilterMapping))
             {
                 // A mapping with no resolved Column counts only when it is flagged as an output
                 // column.
-                if (!mapping.IsOutputColumn && (mapping.Column == null || !mapping.Column.IsIdentity))
+                if (!mapping.IsOutput && (mapping.Column == null || !mapping.Column.IsIdentity))
                 {
                     continue;
                 }
 
                 // The check keeps OutputMappings free of duplicates when the column was already
                 // added as a key or by its direction.
-                if (!Context.OutputMappings.Contains(mapping))
+                if (!Context.OutputColumns.Contains(mapping))
                 {
-                    Context.OutputMappings.Add(mapping);
+                    Context.OutputColumns.Add(mapping);
                 }
 
                 return;
@@ -105,7 +105,7 @@ namespace GarbeNia
         private void ApplyIndexerAutoMap()
         {
             Dictionary<string, Column> columnsInfo = null;
-            ColumnDescriptor columnOrigin = null;
+            ColumnMapping2 columnOrigin = null;
             bool status = false;
             Exception exception = null;
             try
@@ -115,7 +115,7 @@ namespace GarbeNia
                 // The case-insensitive dictionary is only a quick pre-filter.
                 // FindDestinationColumn then resolves the actual column using the configured case
                 // rules.
-                columnsInfo = Context.InformationTable.CreateCaseInsensitiveDictionary(this);
+                columnsInfo = Context.InformationSchemaTable.CreateCaseInsensitiveDictionary(this);
 
                 // With no source columns, status stays false and the method throws with a null
                 // inner exception.
@@ -127,20 +127,19 @@ namespace GarbeNia
                         // Source columns that have no destination column are skipped silently.
                         if (columnsInfo.ContainsKey(columnName))
                         {
-                            Column column = FindDestinationColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
+                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
 
-                            columnOrigin = new ColumnDescriptor
+                            columnOrigin = new ColumnMapping2
                             {
-                                ValueAccessor = Context.Source.CreateIndexerAccessor(columnName),
+                                Binding = Context.DataSource.CreateBinding(columnName),
                                 Column = column,
-                                DestinationColumnName = column.Name,
-                                DestinationColumnEscapeName = column.EscapedName,
-                                DestinationMatchingColumnEscapeName = column.EscapedName,
-                                DestinationMatchingColumnMapping = column.MappingName,
+                                Name = column.Name,
+                                EscapedName = column.EscapedName,
+                                StagingName = column.EscapedName,
                             };
 
-                            Context.AllMappings.Add(columnOrigin);
-                            Context.InputMappings.Add(columnOrigin);
+                            Context.AllColumns.Add(columnOrigin);
+                            Context.InputColumns.Add(columnOrigin);
                         }
                     }
 
@@ -183,7 +182,7 @@ namespace GarbeNia
         /// <summary>Applies the column builder options to an auto mapped column.</summary>
         /// <param name="columnName">Name of the column.</param>
         /// <param name="mapping">The mapping.</param>
-        private void ApplyColumnMapping(string columnName, ColumnDescriptor mapping)
+        private void ApplyColumnMapping(string columnName, ColumnMapping2 mapping)
         {
             ColumnMapping columnMapping = new ColumnMapping(columnName);
             // The user builder fills columnMapping before any of the flags below are read.
@@ -197,13 +196,13 @@ namespace GarbeNia
                 // column. It is not added to outputs when ExcludeFromOutput is set or when it
                 // already takes its value from a factory.
                 Context.HasPrimaryKey = true;
-                Context.PrimaryKeyMappings.Add(mapping);
+                Context.PrimaryKeyColumns.Add(mapping);
                 if (columnMapping.Direction == default(ColumnMappingDirectionType))
                 {
-                    Context.MatchMappings.Add(mapping);
+                    Context.PrimaryKeyColumns.Add(mapping);
                     if (!columnMapping.ExcludeFromOutput && !Context.ValueFactoryMappings.Contains(mapping))
                     {
-                        Context.OutputMappings.Add(mapping);
+                        Context.OutputColumns.Add(mapping);
                     }
                 }
             }
@@ -260,20 +259,20 @@ namespace GarbeNia
             // key branch above.
             if (columnMapping.Direction != ColumnMappingDirectionType.Input)
             {
-                if ((columnMapping.Direction == ColumnMappingDirectionType.Output || columnMapping.Direction == ColumnMappingDirectionType.InputOutput) && !Context.OutputMappings.Contains(mapping))
+                if ((columnMapping.Direction == ColumnMappingDirectionType.Output || columnMapping.Direction == ColumnMappingDirectionType.InputOutput) && !Context.OutputColumns.Contains(mapping))
                 {
-                    Context.OutputMappings.Add(mapping);
+                    Context.OutputColumns.Add(mapping);
                 }
                 else if (columnMapping.Direction == ColumnMappingDirectionType.Formula)
                 {
-                    Context.MatchMappings.Add(mapping);
+                    Context.PrimaryKeyColumns.Add(mapping);
                 }
                 else if (columnMapping.Direction == ColumnMappingDirectionType.FormulaOutput)
                 {
-                    Context.MatchMappings.Add(mapping);
-                    if (!Context.OutputMappings.Contains(mapping))
+                    Context.PrimaryKeyColumns.Add(mapping);
+                    if (!Context.OutputColumns.Contains(mapping))
                     {
-                        Context.OutputMappings.Add(mapping);
+                        Context.OutputColumns.Add(mapping);
                     }
                 }
             }
@@ -289,11 +288,11 @@ namespace GarbeNia
 
             if (columnMapping.IsInputColumn)
             {
-                Context.InputColumnMappings.Add(mapping);
+                Context.InputColumns.Add(mapping);
             }
             if (columnMapping.IsOutputColumn)
             {
-                mapping.IsOutputColumn = true;
+                mapping.IsOutput = true;
             }
 
             // Matching
@@ -311,8 +310,8 @@ namespace GarbeNia
                                          columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.SourceInsensitive);
             }
 
-            mapping.IsDestinationCaseSensitive = isDestinationCaseSensitive;
-            mapping.IsSourceCaseSensitive = isSourceCaseSensitive;
+            mapping.CaseSensitiveDestination = isDestinationCaseSensitive;
+            mapping.CaseSensitiveSource = isSourceCaseSensitive;
 
             // Sensitive
             if (isDestinationCaseSensitive)
@@ -352,7 +351,7 @@ namespace GarbeNia
 
                 outputColumnNames = GetOutputColumnNames();
 
-                columnsInfo = Context.InformationTable.CreateCaseInsensitiveDictionary(this);
+                columnsInfo = Context.InformationSchemaTable.CreateCaseInsensitiveDictionary(this);
 
                 if (columnsDataObject.Count > 0)
                 {
@@ -361,15 +360,14 @@ namespace GarbeNia
                     {
                         if (columnsInfo.ContainsKey(columnName))
                         {
-                            Column column = FindDestinationColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
-                            ColumnDescriptor columnOrigin = new ColumnDescriptor
+                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
+                            ColumnMapping2 columnOrigin = new ColumnMapping2
                             {
-                                ValueAccessor = Context.Source.CreateNameAccessor(columnName),
+                                Binding = Context.DataSource.CreateBinding(columnName),
                                 Column = column,
-                                DestinationColumnName = column.Name,
-                                DestinationColumnEscapeName = column.EscapedName,
-                                DestinationMatchingColumnEscapeName = column.EscapedName,
-                                DestinationMatchingColumnMapping = column.MappingName,
+                                Name = column.Name,
+                                EscapedName = column.EscapedName,
+                                StagingName = column.EscapedName,
                                 IsAutoMap = true
                             };
 
@@ -379,7 +377,7 @@ namespace GarbeNia
                             // a second time.
                             if (ColumnValueFunction != null)
                             {
-                                columnOrigin.ValueAccessor = new ColumnValueWrapper(columnName, ColumnValueFunction, columnOrigin.ValueAccessor);
+                                columnOrigin.Binding = new ColumnValueWrapper(columnName, ColumnValueFunction, columnOrigin.Binding);
                                 Context.ValueFactoryMappings.Add(columnOrigin);
                             }
 
@@ -401,20 +399,20 @@ namespace GarbeNia
                                 (outputColumnNames.Contains(columnName) ||
                                  (!string.IsNullOrEmpty(OutputColumnNames) && (outputColumnNames.Contains(column.Name) || OutputColumnNames == column.Name))))
                             {
-                                columnOrigin.IsOutputColumn = true;
+                                columnOrigin.IsOutput = true;
                             }
 
                             #endregion
 
                             if (columnOrigin.IsInputColumn)
                             {
-                                Context.InputColumnMappings.Add(columnOrigin);
+                                Context.InputColumns.Add(columnOrigin);
                             }
 
                             // The mapping is added to AllMappings before any filtering. A column
                             // skipped below therefore still counts for output and identity
                             // handling.
-                            Context.AllMappings.Add(columnOrigin);
+                            Context.AllColumns.Add(columnOrigin);
 
                             // The builder runs only when one is set. Without it, no key, direction
                             // or case flags are applied to auto-mapped columns.
@@ -434,7 +432,7 @@ namespace GarbeNia
                             // written.
                             if (columnOrigin.Direction != ColumnMappingDirectionType.Output && columnOrigin.Direction != ColumnMappingDirectionType.Formula)
                             {
-                                Context.InputMappings.Add(columnOrigin);
+                                Context.InputColumns.Add(columnOrigin);
                             }
                         }
                     }
@@ -460,7 +458,7 @@ namespace GarbeNia
             Exception exception = null;
             try
             {
-                ColumnSource source = Context.Source;
+                ColumnSource source = Context.DataSource;
                 // A source type not listed here gives -1, which makes the method throw. A
                 // DataRowSource with no rows throws in First(), and that exception is wrapped
                 // below.
@@ -477,27 +475,26 @@ namespace GarbeNia
                     // For example, with 3 source fields and destination columns (Id identity, A,
                     // B, C) under the default action type, Id is skipped and the fields map to A,
                     // B and C.
-                    for (int i = 0; i < Context.InformationTable.Columns.Count && ordinalCount != count; i++)
+                    for (int i = 0; i < Context.InformationSchemaTable.Columns.Count && ordinalCount != count; i++)
                     {
-                        Column column = Context.InformationTable.Columns[i];
+                        Column column = Context.InformationSchemaTable.Columns[i];
 
                         // Identity columns are skipped only for the default action type. For every
                         // other action, they take a source field like any other column.
                         if (ActionType != default(BulkOperationActionType) || !column.IsIdentity)
                         {
-                            ColumnDescriptor columnMappingOrigin = new ColumnDescriptor
+                            ColumnMapping2 columnMappingOrigin = new ColumnMapping2
                             {
-                                ValueAccessor = source.CreateIndexerAccessor(ordinalCount),
+                                Binding = source.CreateBinding(ordinalCount),
                                 Column = column,
-                                DestinationColumnName = column.Name,
-                                DestinationColumnEscapeName = column.EscapedName,
-                                DestinationMatchingColumnEscapeName = column.EscapedName,
-                                DestinationMatchingColumnMapping = column.MappingName,
+                                Name = column.Name,
+                                EscapedName = column.EscapedName,
+                                StagingName = column.EscapedName,
                                 IsAutoMap = true
                             };
 
-                            Context.AllMappings.Add(columnMappingOrigin);
-                            Context.InputMappings.Add(columnMappingOrigin);
+                            Context.AllColumns.Add(columnMappingOrigin);
+                            Context.InputColumns.Add(columnMappingOrigin);
 
                             ordinalCount++;
                         }
@@ -522,7 +519,7 @@ namespace GarbeNia
         private void ValidateBatchDelayInterval()
         {
             // Zero is allowed and means no delay value is applied beyond zero.
-            if (batchDelayInterval < 0)
+            if (BatchDelayInterval < 0)
             {
                 throw new Exception("Invalid BatchDelayInterval value. The value must be greater than or equal to Zero.");
             }
@@ -533,7 +530,7 @@ namespace GarbeNia
         private void ValidateBatchSize()
         {
             // The inclusive range is 0 to 1,000,000. A value of 1,000,001 throws.
-            if (BatchSize2 < 0 || BatchSize2 > 1000000)
+            if (BatchSize < 0 || BatchSize > 1000000)
             {
                 throw new Exception("Invalid BatchSize value. The value must be greater than or equal to Zero and less or equal to one million.");
             }
@@ -544,7 +541,7 @@ namespace GarbeNia
         private void ValidateBatchTimeout()
         {
             // Zero passes this check. Only negative values are rejected.
-            if (Timeout < 0)
+            if (BatchTimeout < 0)
             {
                 throw new Exception("Invalid BatchTimeout value. The value must be greater than or equal to Zero.");
             }

@@ -83,12 +83,12 @@ namespace GarbeNia
                 BulkOperationExtensions2.AssignContext(bulkFrom, contextFrom);
                 // The in-memory provider has no database connection, so the context itself is
                 // wrapped in one.
-                using (var connection = bulkFrom.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkFrom.InMemoryContext), true) : new OpenedConnectionScope(bulkFrom.InternalConnection, true))
+                using (var connection = bulkFrom.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkFrom.InMemoryContext), true) : new OpenedConnectionScope(bulkFrom.OriginalContext, true))
                 {
                     bulkFrom.IsConnectionOwned = true;
                     bulkFrom.Connection = connection.connection;
                     bulkFrom.InitializeColumnsConfiguration();
-                    nameFrom = bulkFrom.Context.DestinationTableName;
+                    nameFrom = bulkFrom.Context.TableName;
                     providerFrom = bulkFrom.Provider;
                 }
             }
@@ -99,13 +99,13 @@ namespace GarbeNia
                 BulkOperationExtensions2.SetDestinationTableName(bulkTo, entityTypeTo, contextTo);
                 bulkTo.IsEFCoreInMemory = isEFCoreInMemory;
                 BulkOperationExtensions2.AssignContext(bulkTo, contextTo);
-                using (var connection = bulkTo.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkTo.InMemoryContext), true) : new OpenedConnectionScope(bulkTo.InternalConnection, true))
+                using (var connection = bulkTo.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkTo.InMemoryContext), true) : new OpenedConnectionScope(bulkTo.OriginalContext, true))
                 {
                     bulkTo.IsConnectionOwned = true;
                     bulkTo.Connection = connection.connection;
                     bulkTo.InitializeColumnsConfiguration();
-                    nameTo = bulkTo.Context.DestinationTableName;
-                    schemaTo = bulkTo.Context.DestinationTableSchema;
+                    nameTo = bulkTo.Context.TableName;
+                    schemaTo = bulkTo.Context.SchemaName;
                     providerTo = bulkTo.Provider;
                 }
             }

@@ -29,6 +29,15 @@ public class Column {
 
 	internal bool IsInsertable = true;
 
+	/// <summary>The database's own type name for the column (Oracle: BLOB, LONG...).</summary>
+	internal string? SqlType;
+
+	/// <summary>The alias the column's value takes in a generated select (COL_ and its ordinal).</summary>
+	internal string? Alias;
+
+	/// <summary>The entity property the column stands for, when it is not its name.</summary>
+	internal string? PropertyName;
+
 	/// <summary>
 	/// Shallow copy: DbType and ClrType references are shared, so changing the object behind DbType
 	/// affects both columns.

@@ -83,7 +83,7 @@ namespace Z.EntityFramework.Extensions
 				  {
 					  new System.Collections.Generic.List<ColumnSource>()
 					  {
-						  this.Operation.Context.Source
+						  this.Operation.Context.DataSource
 					  }
 				  };
 
@@ -136,7 +136,7 @@ namespace Z.EntityFramework.Extensions
 								{
 									Options = ColumnKind.Chunk,
 									ChildBatches = actions,
-									Mappings = Operation.Context.Source,
+									Mappings = Operation.Context.DataSource,
 									BatchSize = batchSize
 								};
 					// This replaces whatever result held before with a single Chunk step that owns
@@ -200,7 +200,7 @@ namespace Z.EntityFramework.Extensions
 			// a known count (not -1) below DirectActionMaxCount and no duplicate-key validation;
 			// or WorkingTable resolution.
 			var canUseNamedTable = this.SkipTemporaryTable == false
-				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.Source.Count != -1 && this.Operation.Context.Source.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
+				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.DataSource.Count != -1 && this.Operation.Context.DataSource.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
 				|| this.Operation.Resolution == GarbeNia.ResolutionType.WorkingTable;
 
 			// Optimization must not be disabled, and the single-step path is refused only when an
@@ -325,7 +325,7 @@ namespace Z.EntityFramework.Extensions
 		/// </summary>
 		public bool ShouldUseSqlBulkCopy()
 		{
-			var hasColumns = (this.Operation.includeAllRows ? Operation.Context.AllInsertColumns : Operation.Context.InsertColumns).Count > 0;
+			var hasColumns = (this.Operation.InsertKeepIdentity ? Operation.Context.InsertColumnsWithIdentity : Operation.Context.InsertColumns).Count > 0;
 
 			var canBulkCopy = this.DisableDirectCopy && this.Operation.DisableSqlBulkCopyDirect == false && hasColumns && Operation.InternalOptions.SkipInsertForInternalFeatures == false;
 			var isCheckConstraintDisabled = this.Operation.IsCheckConstraintOnInsertDisabled && (
@@ -339,7 +339,7 @@ namespace Z.EntityFramework.Extensions
 			// A known count below DirectActionMaxCount makes this false, so small sources take
 			// another path. Every option that needs output, matching, formulas, retries, query
 			// filters or a synonym destination also rules out the simple insert.
-			var isSimpleInsert = this.Operation.Resolution == GarbeNia.ResolutionType.Smart && !(this.Operation.Context.Source.Count != -1 && this.Operation.Context.Source.Count < this.Operation.DirectActionMaxCount && this.DisableOptimization == false) && this.Operation.Context.OutputColumns.Count == 0 && this.Operation.IsMergeStatementRequired == false && this.Operation.IsInsertIfNotExists == false && this.Operation.AllowDuplicateKeys == false && this.Operation.UsePostgreSqlInsertOverridingSystemValue == false && this.Operation.UsePostgreSqlInsertOverridingUserValue == false && this.Operation.Context.HasDefaultValueResolution == false && this.Operation.RetryCount == 0 && string.IsNullOrEmpty(this.Operation.InsertPrimaryKeyAndFormula) && string.IsNullOrEmpty(this.Operation.InsertStagingTableFilterFormula) && string.IsNullOrEmpty(this.Operation.InsertNotMatchedAndFormula) && this.Operation.ValidateNoDuplicateKey == false && this.Operation.UsesQueryFilter == false && this.Operation.Context.DestinationTable.IsSynonym == false;
+			var isSimpleInsert = this.Operation.Resolution == GarbeNia.ResolutionType.Smart && !(this.Operation.Context.DataSource.Count != -1 && this.Operation.Context.DataSource.Count < this.Operation.DirectActionMaxCount && this.DisableOptimization == false) && this.Operation.Context.OutputColumns.Count == 0 && this.Operation.IsMergeStatementRequired == false && this.Operation.InsertIfNotExists == false && this.Operation.AllowDuplicateKeys == false && this.Operation.UsePostgreSqlInsertOverridingSystemValue == false && this.Operation.UsePostgreSqlInsertOverridingUserValue == false && this.Operation.Context.HasDefaultValueResolution == false && this.Operation.RetryCount == 0 && string.IsNullOrEmpty(this.Operation.InsertPrimaryKeyAndFormula) && string.IsNullOrEmpty(this.Operation.InsertStagingTableFilterFormula) && string.IsNullOrEmpty(this.Operation.InsertNotMatchedAndFormula) && this.Operation.ValidateNoDuplicateKey == false && this.Operation.UsesQueryFilter == false && this.Operation.Context.InformationSchemaTable.IsSynonym == false;
 
 			var result = canBulkCopy;
 			// On the SQL Server family with the check constraint disabled, nothing beyond
@@ -375,7 +375,7 @@ namespace Z.EntityFramework.Extensions
 
 			// No columns, a skipped check, or a small known source without an error threshold are
 			// all reported as optimized with no tips.
-			if (hasColumns == false || Operation.SkipOptimizationCheck || (hasErrorThreshold == false && Operation.Context.Source.Count != -1 && Operation.Context.Source.Count < Operation.DirectActionMaxCount && this.DisableOptimization == false))
+			if (hasColumns == false || Operation.SkipOptimizationCheck || (hasErrorThreshold == false && Operation.Context.DataSource.Count != -1 && Operation.Context.DataSource.Count < Operation.DirectActionMaxCount && this.DisableOptimization == false))
 			{
 				Operation.OptimizedAnalysis.SetOptimizedResult(true);
 				return;
@@ -426,7 +426,7 @@ namespace Z.EntityFramework.Extensions
 						analysis.AddTip(entityType, $"The option `Resolution != ResolutionType.Smart` forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);
 					}
 
-					if (this.Operation.IsInsertIfNotExists)
+					if (this.Operation.InsertIfNotExists)
 					{
 						hasPenalty = true;
 						analysis.AddTip(entityType, $"The option `InsertIfNotExists = true` forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);
@@ -470,7 +470,7 @@ namespace Z.EntityFramework.Extensions
 
 					if (this.Operation.IsMergeStatementRequired)
 					{
-						if (this.Operation.IsAuditDisabled)
+						if (this.Operation.UseAudit)
 						{
 							hasPenalty = true;
 							analysis.AddTip(entityType, $"The option `UseAudit = true` forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);
@@ -513,7 +513,7 @@ namespace Z.EntityFramework.Extensions
 						analysis.AddTip(entityType, $"The option `ValidateNoDuplicateKey = true` forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);
 					}
 
-					if (this.Operation.Context.DestinationTable.IsSynonym)
+					if (this.Operation.Context.InformationSchemaTable.IsSynonym)
 					{
 						hasPenalty = true;
 						analysis.AddTip(entityType, $"Using a synonym as the destination table forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);
@@ -542,7 +542,7 @@ namespace Z.EntityFramework.Extensions
 		public bool NeedsWorkingTableForInsert()
 		{
 			var canUseNamedTable = this.SkipTemporaryTable == false
-				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.Source.Count != -1 && this.Operation.Context.Source.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
+				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.DataSource.Count != -1 && this.Operation.Context.DataSource.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
 				|| this.Operation.Resolution == GarbeNia.ResolutionType.WorkingTable;
 
 			// Unlike the other action types, inserts also refuse this path when
@@ -705,7 +705,7 @@ namespace Z.EntityFramework.Extensions
 		public bool NeedsWorkingTableForMerge()
 		{
 			var canUseNamedTable = this.SkipTemporaryTable == false
-				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.Source.Count != -1 && this.Operation.Context.Source.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
+				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.DataSource.Count != -1 && this.Operation.Context.DataSource.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
 				|| this.Operation.Resolution == GarbeNia.ResolutionType.WorkingTable;
 
 			return canUseNamedTable && this.DisableOptimization == false && (this.Operation.HasColumnEncrypted == false || this.Operation.Context.UsesEncryptedKey == false);
@@ -821,7 +821,7 @@ namespace Z.EntityFramework.Extensions
 			// example, 10,500 rows with a batch size of 5,000 give 15,499 / 5,000 = 3 batches.
 			// ParallelMinRecord of 0 and ParallelBatchByTask of 0 each switch off their own check.
 			// Synchronize never runs in parallel.
-			return this.DisableParallel && this.Operation.SkipValidation && (this.Operation.ParallelMinRecord == 0 || this.Operation.Context.Source.Count > this.Operation.ParallelMinRecord) && (this.Operation.ParallelBatchByTask == 0 || (this.Operation.Context.Source.Count + this.Operation.Context.BatchSize - 1) / this.Operation.Context.BatchSize > this.Operation.ParallelMinBatchCount) && !(this.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize);
+			return this.DisableParallel && this.Operation.SkipValidation && (this.Operation.ParallelMinRecord == 0 || this.Operation.Context.DataSource.Count > this.Operation.ParallelMinRecord) && (this.Operation.ParallelBatchByTask == 0 || (this.Operation.Context.DataSource.Count + this.Operation.Context.BatchSize - 1) / this.Operation.Context.BatchSize > this.Operation.ParallelMinBatchCount) && !(this.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize);
 		}
 
 		public System.Collections.Generic.List<System.Collections.Generic.List<ColumnSource>> ParallelizeBatches(System.Collections.Generic.List<System.Collections.Generic.List<ColumnSource>> sources)
@@ -860,11 +860,11 @@ namespace Z.EntityFramework.Extensions
 						// Each pass adds one chunk of up to limit rows as its own group. The loop
 						// ends only once Position reaches Count - 1, so it depends on TakeChunk
 						// moving Position forward.
-						while (item.Position < item.Count - 1)
+						while (item.CurrentIndex < item.Count - 1)
 						{
 							list.Add(new System.Collections.Generic.List<ColumnSource>()
 									 {
-										 item.TakeChunk(limit)
+										 item.TakeBatch(limit)
 									 });
 						}
 					}
@@ -1108,9 +1108,9 @@ namespace Z.EntityFramework.Extensions
 					{
 						// As with the parallel split, each pass takes up to limit rows and the
 						// loop ends once Position reaches Count - 1.
-						while (item.Position < item.Count - 1)
+						while (item.CurrentIndex < item.Count - 1)
 						{
-							chunks.Add(item.TakeChunk(limit));
+							chunks.Add(item.TakeBatch(limit));
 						}
 					}
 					else
@@ -1152,7 +1152,7 @@ namespace Z.EntityFramework.Extensions
 		public bool NeedsWorkingTableForUpdate()
 		{
 			var canUseNamedTable = this.SkipTemporaryTable == false
-				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.Source.Count != -1 && this.Operation.Context.Source.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
+				|| (this.Operation.Resolution == GarbeNia.ResolutionType.Smart && this.Operation.Context.DataSource.Count != -1 && this.Operation.Context.DataSource.Count < this.Operation.DirectActionMaxCount && this.Operation.ValidateNoDuplicateKey == false)
 				|| this.Operation.Resolution == GarbeNia.ResolutionType.WorkingTable;
 
 			return canUseNamedTable && this.DisableOptimization == false && (this.Operation.HasColumnEncrypted == false || this.Operation.Context.UsesEncryptedKey == false);

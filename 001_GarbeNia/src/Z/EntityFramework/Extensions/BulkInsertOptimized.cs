@@ -125,7 +125,7 @@ internal static class BulkOperationRunner2
             BulkOperationExtensions2.AssignContext(context, dbContext);
 
 
-            using (var conn = new OpenedConnectionScope(context.CurrentContext, false))
+            using (var conn = new OpenedConnectionScope(context.OriginalContext, false))
             {
                 context.Connection = conn.connection;
                 var executableCmds = new SqlBulkOperationExecutor();
@@ -173,7 +173,7 @@ internal static class BulkOperationRunner2
             {
                 BulkOperationExtensions2.AssignContext(context, dbContext);
                 useOptimizedBatch = useOptimizedBatch && context.ForceSelectOutput == false && context.ForceTriggerResolution == false;
-                var connection = BulkOperationExtensions2.GetProviderDbConnection(context.CurrentContext);
+                var connection = BulkOperationExtensions2.GetProviderDbConnection(context.OriginalContext);
                 context.Connection = connection;
             }
         }
@@ -282,7 +282,7 @@ internal static class BulkOperationRunner2
                     // null.
                     if (!InformationSchemaManager.TableCache.TryGetValue(columnItem.OriginalTableName(key), out informationSchemaTable))
                     {
-                        using (var conn = new OpenedConnectionScope(context.CurrentContext, false))
+                        using (var conn = new OpenedConnectionScope(context.OriginalContext, false))
                         {
                             context.Connection = conn.connection;
                             informationSchemaTable = columnItem.TryGetSchemaTable(true, new[] { key });
@@ -318,7 +318,7 @@ internal static class BulkOperationRunner2
                 {
                     currentBatch = commands.Count;
                     ExecuteSelectorAction(dbContext, saveInfo, commands, savePart, embeddedTransaction);
-                    var commands1 = commands.Where(y => y.Options == ColumnKind.Output).ToList();
+                    var commands1 = commands.Where(y => y.Options == ColumnKind.CreateTemporaryTable).ToList();
 
                     // When every output batch targets a different table, the new batches stay
                     // queued for the next selector. Example: outputs for tables A and B give 2 of

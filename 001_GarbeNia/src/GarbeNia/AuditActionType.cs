@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    public enum AuditActionType
+    {
+        Delete,
+        Insert,
+        Update,
+        SoftDelete,
+    }
+}

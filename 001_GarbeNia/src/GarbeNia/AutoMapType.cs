@@ -1,0 +1,9 @@
+namespace GarbeNia
+{
+    public enum AutoMapType
+    {
+        ByName,
+        ByOrdinal,
+        ByIndexerName,
+    }
+}

@@ -1,0 +1,603 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Diagnostics;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Update;
+using GarbeNia.Internal.InformationSchema;
+using Z.EntityFramework.Extensions;
+
+namespace GarbeNia
+{
+    /// <summary>
+    /// The options of a bulk operation (each BulkOperationOptions setting is replayed onto the
+    /// property of the same name) and the state one run keeps.
+    /// </summary>
+    public partial class BulkOperation
+    {
+        public bool AcceptAllChangesOnSuccess { get; set; }
+        public bool AllowConcurrency { get; set; }
+        public bool AllowDuplicateKeys { get; set; }
+        public bool AllowUpdatePrimaryKeys { get; set; }
+        public List<AuditEntry> AuditEntries { get; set; }
+        public AuditModeType AuditMode { get; set; }
+        public AutoMapType AutoMap { get; set; }
+        public Action<string, ColumnMapping> AutoMapColumnBuilder { get; set; }
+        public LambdaExpression AutoMapIdentityExpression { get { return OutputColumnExpression; } set { OutputColumnExpression = value; } }
+        public string AutoMapIdentityName { get; set; }
+        public LambdaExpression AutoMapKeyExpression { get { return InputColumnExpression; } set { InputColumnExpression = value; } }
+        public string AutoMapKeyName { get; set; }
+        public bool AutoMapOutputDirection { get; set; }
+        public Func<string, object, object> AutoMapValueFactory { get; set; }
+        public int BatchDelayInterval { get; set; }
+        public int BatchSize { get; set; }
+        public int BatchTimeout { get; set; }
+        public Action<BulkOperation> BulkOperationExecuted { get; set; }
+        public Action<BulkOperation> BulkOperationExecuting { get; set; }
+        public CaseSensitiveType CaseSensitive { get; set; }
+        public LambdaExpression CoalesceDestinationOnMergeUpdateExpression { get { return NullExpression; } set { NullExpression = value; } }
+        public LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpression { get { return UpdateKeyExpression; } set { UpdateKeyExpression = value; } }
+        public LambdaExpression CoalesceOnMergeUpdateExpression { get { return DefaultExpression; } set { DefaultExpression = value; } }
+        public LambdaExpression CoalesceOnSynchronizeUpdateExpression { get { return UpdateColumnExpression; } set { UpdateColumnExpression = value; } }
+        public LambdaExpression CoalesceOnUpdateExpression { get { return InsertColumnExpression; } set { InsertColumnExpression = value; } }
+        public List<string> ColumnAddOrUpdateInputNames { get; set; }
+        public List<string> ColumnAddOrUpdateInputOutputNames { get; set; }
+        public List<string> ColumnAddOrUpdateOutputNames { get; set; }
+        public LambdaExpression ColumnInputExpression { get { return ColumnInputExpression3; } set { ColumnInputExpression3 = value; } }
+        public List<string> ColumnInputNames { get; set; }
+        public LambdaExpression ColumnInputOutputExpression { get { return ColumnInputOutputExpression2; } set { ColumnInputOutputExpression2 = value; } }
+        public List<string> ColumnInputOutputNames { get; set; }
+        public List<string> ColumnOutputNames { get; set; }
+        public List<string> ColumnPrimaryKeyNames { get; set; }
+        public string ColumnSynchronizeDeleteKeySubsetFormula { get; set; }
+        public List<string> ColumnSynchronizeDeleteKeySubsetNames { get; set; }
+        public int CombineMaxCommand { get; set; }
+        public string CommandParameterSuffix { get; set; }
+        public DbConnection Connection { get; set; }
+        public Func<DbConnection> ConnectionFactory { get; set; }
+        public string ConnectionName { get; set; }
+        public string ConnectionString { get; set; }
+        public CustomProvider CustomProvider { get; set; }
+        public object DataSource { get; set; }
+        public bool Debug1 { get; set; }
+        public Action<BulkOperation> DeleteFromQueryExecuted { get; set; }
+        public LambdaExpression DeleteMatchedAndConditionExpression { get { return AppendIrgSelector; } set { AppendIrgSelector = value; } }
+        public LambdaExpression DeleteMatchedAndOneNotConditionExpression { get { return AppendIrhSelector; } set { AppendIrhSelector = value; } }
+        public string DestinationSchemaName { get; set; }
+        public string DestinationTableName { get; set; }
+        public IEqualityComparer<object> DictionaryEqualityComparer { get; set; }
+        public bool DisableColumnPrimaryKeyAutoInput { get; set; }
+        public bool DisableDotCheckForEscapeTableName { get; set; }
+        public bool DisableGetShadowValueFromTracking { get; set; }
+        public bool DisableInformationSchemaCache { get; set; }
+        public bool DisablePostgreSqlSpecializedCastForIdentity { get; set; }
+        public bool DisablePrimaryKeyNullCheck { get; set; }
+        public bool DisableSqlBulkCopyDirect { get; set; }
+        public bool DisableTemporaryTableClusteredIndex { get; set; }
+        public bool DisableValueGenerated { get; set; }
+        public bool EnableConcurrencyForBulkOperation { get; set; }
+        public ErrorModeType ErrorMode { get; set; }
+        public List<BulkOperationError> Errors { get; set; }
+        public ExplicitValueResolutionMode ExplicitValueResolutionMode { get; set; }
+        public bool ForceOutputFromUnmodifiedRow { get; set; }
+        public bool ForceRowsAffectedValidation { get; set; }
+        public bool ForceSelectOutput { get; set; }
+        public bool ForceTriggerResolution { get; set; }
+        public bool HasColumnEncrypted { get; set; }
+        public LambdaExpression IgnoreOnDeleteMatchedAndConditionExpression { get { return PruneIrgSource; } set { PruneIrgSource = value; } }
+        public LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return PruneIrhSource; } set { PruneIrhSource = value; } }
+        public bool IgnoreOnMergeInsert { get; set; }
+        public List<string> IgnoreOnMergeInsertNames { get; set; }
+        public LambdaExpression IgnoreOnMergeMatchedAndConditionExpression { get { return PruneIrcSource; } set { PruneIrcSource = value; } }
+        public List<string> IgnoreOnMergeMatchedAndConditionNames { get; set; }
+        public LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionExpression { get { return PruneIrdSource; } set { PruneIrdSource = value; } }
+        public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames { get; set; }
+        public bool IgnoreOnMergeUpdate { get; set; }
+        public List<string> IgnoreOnMergeUpdateNames { get; set; }
+        public List<string> IgnoreOnSynchronizeInsertNames { get; set; }
+        public LambdaExpression IgnoreOnSynchronizeMatchedAndConditionExpression { get { return PruneIriSource; } set { PruneIriSource = value; } }
+        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get; set; }
+        public LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return OutputColumnExpression2; } set { OutputColumnExpression2 = value; } }
+        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get; set; }
+        public List<string> IgnoreOnSynchronizeUpdateNames { get; set; }
+        public LambdaExpression IgnoreOnUpdateMatchedAndConditionExpression { get { return IdentityExpression; } set { IdentityExpression = value; } }
+        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get; set; }
+        public LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionExpression { get { return PruneIrfSource; } set { PruneIrfSource = value; } }
+        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get; set; }
+        public List<string> IgnoreOnUpdateNames { get; set; }
+        public DbContext InMemoryContext { get; set; }
+        public bool IncludeGraph { get; set; }
+        public Action<BulkOperation> IncludeGraphOperationBuilder { get; set; }
+        public bool InsertIfNotExists { get; set; }
+        public bool InsertKeepIdentity { get; set; }
+        public string InsertNotMatchedAndFormula { get; set; }
+        public string InsertPrimaryKeyAndFormula { get; set; }
+        public string InsertStagingTableFilterFormula { get; set; }
+        public bool InternalDisableSetUsedValueForForeignKey { get; set; }
+        public InternalTransactionType InternalTransaction { get; set; }
+        public bool IsCheckConstraintOnInsertDisabled { get; set; }
+        public bool IsEFCoreInMemory { get; set; }
+        public bool IsReadOnly { get; set; }
+        public LambdaExpression LambdaAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } }
+        public LambdaExpression LambdaAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
+        public LambdaExpression LambdaAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
+        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get { return NullExpression; } set { NullExpression = value; } }
+        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get { return UpdateKeyExpression; } set { UpdateKeyExpression = value; } }
+        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get { return MatchColumnExpression; } set { MatchColumnExpression = value; } }
+        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression { get { return DefaultExpression; } set { DefaultExpression = value; } }
+        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression { get { return UpdateColumnExpression; } set { UpdateColumnExpression = value; } }
+        public LambdaExpression LambdaCoalesceOnUpdateExpression { get { return InsertColumnExpression; } set { InsertColumnExpression = value; } }
+        public LambdaExpression LambdaColumnStagingTableFormulaExpression { get { return ColumnInputExpression2; } set { ColumnInputExpression2 = value; } }
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression { get { return AppendIrgSelector; } set { AppendIrgSelector = value; } }
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression { get { return AppendIrhSelector; } set { AppendIrhSelector = value; } }
+        public LambdaExpression LambdaIgnoreColumnOutputExpression { get { return KeyExpression; } set { KeyExpression = value; } }
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression { get { return PruneIrgSource; } set { PruneIrgSource = value; } }
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return PruneIrhSource; } set { PruneIrhSource = value; } }
+        public LambdaExpression LambdaIgnoreOnInsertExpression { get { return ColumnBindExpression; } set { ColumnBindExpression = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeInsertExpression { get { return MatchedExpression; } set { MatchedExpression = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression { get { return PruneIrcSource; } set { PruneIrcSource = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression { get { return PruneIrdSource; } set { PruneIrdSource = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression { get { return NotMatchedExpression; } set { NotMatchedExpression = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression { get { return DeleteExpression; } set { DeleteExpression = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression { get { return PruneIriSource; } set { PruneIriSource = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return OutputColumnExpression2; } set { OutputColumnExpression2 = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression { get { return InsertExpression; } set { InsertExpression = value; } }
+        public LambdaExpression LambdaIgnoreOnUpdateExpression { get { return ColumnSelectExpression; } set { ColumnSelectExpression = value; } }
+        public LambdaExpression LambdaInputExpression { get { return ColumnInputExpression3; } set { ColumnInputExpression3 = value; } }
+        public LambdaExpression LambdaInputOutputExpression { get { return ColumnInputOutputExpression2; } set { ColumnInputOutputExpression2 = value; } }
+        public LambdaExpression LambdaMergeMatchedAndConditionExpression { get { return OrderExpression; } set { OrderExpression = value; } }
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get { return CountExpression; } set { CountExpression = value; } }
+        public LambdaExpression LambdaOnMergeInsertInputExpression { get { return MergeInsertExpression; } set { MergeInsertExpression = value; } }
+        public LambdaExpression LambdaOnMergeUpdateInputExpression { get { return MergeUpdateExpression; } set { MergeUpdateExpression = value; } }
+        public LambdaExpression LambdaOnSynchronizeInsertInputExpression { get { return SynchronizeInsertExpression; } set { SynchronizeInsertExpression = value; } }
+        public LambdaExpression LambdaOnSynchronizeUpdateInputExpression { get { return SynchronizeUpdateExpression; } set { SynchronizeUpdateExpression = value; } }
+        public LambdaExpression LambdaOutputExpression { get { return ColumnOutputExpression2; } set { ColumnOutputExpression2 = value; } }
+        public LambdaExpression LambdaPrimaryKeyExpression { get { return KeyOutputExpression; } set { KeyOutputExpression = value; } }
+        public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression { get { return RowFilterExpression; } set { RowFilterExpression = value; } }
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression { get { return AppendIriSelector; } set { AppendIriSelector = value; } }
+        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression { get { return AppendIrjSelector; } set { AppendIrjSelector = value; } }
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression { get { return AppendIreSelector; } set { AppendIreSelector = value; } }
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression { get { return AppendIrfSelector; } set { AppendIrfSelector = value; } }
+        public bool LegacyIncludeGraph { get; set; }
+        public bool LoadLazyNavigations { get; set; }
+        public Action<string> Log { get; set; }
+        public StringBuilder LogDump { get; set; }
+        public bool MergeKeepIdentity { get; set; }
+        public List<string> MergeMatchedAndConditionNames { get; set; }
+        public string MergeMatchedAndFormula { get; set; }
+        public LambdaExpression MergeMatchedAndOneNotConditionExpression { get { return CountExpression; } set { CountExpression = value; } }
+        public List<string> MergeMatchedAndOneNotConditionNames { get; set; }
+        public string MergeNotMatchedAndFormula { get; set; }
+        public string MergePrimaryKeyAndFormula { get; set; }
+        public string MergeStagingTableFilterFormula { get; set; }
+        public bool MySqlDisableLocking { get; set; }
+        public bool OnMergeUpdateUseCoalesce { get; set; }
+        public bool OnMergeUpdateUseCoalesceDestination { get; set; }
+        public bool OnSynchronizeUpdateUseCoalesce { get; set; }
+        public bool OnSynchronizeUpdateUseCoalesceDestination { get; set; }
+        public bool OnUpdateUseCoalesce { get; set; }
+        public bool OnUpdateUseCoalesceDestination { get; set; }
+        public string OracleDeleteTableHintSql { get; set; }
+        public string OracleInsertTableHintSql { get; set; }
+        public string OracleMergeInsertTableHintSql { get; set; }
+        public string OracleMergeUpdateTableHintSql { get; set; }
+        public string OracleSelectInsertIfNotExistsTableHintSql { get; set; }
+        public string OracleUpdateTableHintSql { get; set; }
+        public DbContext OriginalContext { get; set; }
+        public int ParallelBatchByTask { get; set; }
+        public int ParallelMinBatch { get; set; }
+        public int ParallelMinRecord { get; set; }
+        public TimeSpan PostgreSqlBinaryImportTimeout { get; set; }
+        public Action<IEntityType, int> PrototypeOnReaderMoveToCurrentPosition { get; set; }
+        public ProviderType Provider { get; set; }
+        public Assembly ProviderAssembly { get; set; }
+        public string QueryFilterPrimaryKeyAndFormula { get; set; }
+        public string QueryHint { get; set; }
+        public ResolutionType Resolution { get; set; }
+        public ResultInfo ResultInfo { get; set; }
+        public int RetryCount { get; set; }
+        public TimeSpan RetryInterval { get; set; }
+        public int RowsAffected { get; set; }
+        public Stopwatch StopwatchForSqlExecutingTime { get; set; }
+        public int StreamSize { get; set; }
+        public string SynchronizeDeleteDestinationTableFilterFormula { get; set; }
+        public bool SynchronizeIgnoreInsert { get; set; }
+        public bool SynchronizeIgnoreUpdate { get; set; }
+        public bool SynchronizeKeepidentity { get; set; }
+        public LambdaExpression SynchronizeMatchedAndConditionExpression { get { return AppendIriSelector; } set { AppendIriSelector = value; } }
+        public List<string> SynchronizeMatchedAndConditionNames { get; set; }
+        public string SynchronizeMatchedAndFormula { get; set; }
+        public LambdaExpression SynchronizeMatchedAndOneNotConditionExpression { get { return AppendIrjSelector; } set { AppendIrjSelector = value; } }
+        public List<string> SynchronizeMatchedAndOneNotConditionNames { get; set; }
+        public string SynchronizeNotMatchedAndFormula { get; set; }
+        public string SynchronizePrimaryKeyAndFormulaDelete { get; set; }
+        public string SynchronizePrimaryKeyAndFormulaMerge { get; set; }
+        public string SynchronizeSoftDeleteFormula { get; set; }
+        public string TableHintSql { get; set; }
+        public string TemporaryTableAppendSql { get; set; }
+        public bool TemporaryTableCreate { get; set; }
+        public bool TemporaryTableCreateAndDrop { get; set; }
+        public bool TemporaryTableIsMemory { get; set; }
+        public string TemporaryTableName { get; set; }
+        public bool TemporaryTablePersist { get; set; }
+        public string TemporaryTableSchemaName { get; set; }
+        public bool TemporaryTableUseSameName { get; set; }
+        public bool TemporaryTableUseTableLock { get; set; }
+        public bool TestExecuteAsync { get; set; }
+        public DbTransaction Transaction { get; set; }
+        public LambdaExpression UpdateMatchedAndConditionExpression { get { return AppendIreSelector; } set { AppendIreSelector = value; } }
+        public List<string> UpdateMatchedAndConditionNames { get; set; }
+        public string UpdateMatchedAndFormula { get; set; }
+        public LambdaExpression UpdateMatchedAndOneNotConditionExpression { get { return AppendIrfSelector; } set { AppendIrfSelector = value; } }
+        public List<string> UpdateMatchedAndOneNotConditionNames { get; set; }
+        public string UpdatePrimaryKeyAndFormula { get; set; }
+        public string UpdateStagingTableFilterFormula { get; set; }
+        public bool UseAudit { get; set; }
+        public bool UseInternalTransaction { get; set; }
+        public bool UseLegacyBatchOperation { get; set; }
+        public bool UseLogDump { get; set; }
+        public bool UseOracleGlobalSequenceIndexTable { get; set; }
+        public bool UseParallel { get; set; }
+        public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate { get; set; }
+        public bool UsePostgreSqlGetInformationSchema2 { get; set; }
+        public bool UsePostgreSqlInsertOnConflictDoNothing { get; set; }
+        public bool UsePostgreSqlInsertOverridingSystemValue { get; set; }
+        public bool UsePostgreSqlInsertOverridingUserValue { get; set; }
+        public bool UsePostgreSqlTimeZone { get; set; }
+        public bool UsePostgreSqlUnprepare { get; set; }
+        public bool UseRowsAffected { get; set; }
+        public bool UseStopwatchForSqlExecutingTime { get; set; }
+        public bool UseStream { get; set; }
+        public bool UseTableLock { get; set; }
+        public bool UseTempDbForColumnEncrypted { get; set; }
+        public bool ValidateAllDestinationMapped { get; set; }
+        public bool ValidateAllSourceMapped { get; set; }
+        public bool ValidateNoDuplicateKey { get; set; }
+        /// <summary>The action Execute runs.</summary>
+        internal BulkOperationActionType ActionType;
+
+        /// <summary>The provider dialect: schema, SQL and the executor.</summary>
+        internal BulkOperationBase Mapper;
+
+        /// <summary>The audit entries the batches add, possibly from several threads.</summary>
+        internal ConcurrentBag<AuditEntry> AuditBag = new ConcurrentBag<AuditEntry>();
+
+        public bool SynchronizeKeepIdentity { get; set; }
+
+        /// <summary>Parameter names number rows from the start of the source rather than of the batch.</summary>
+        internal bool UseAbsoluteParameterIndex;
+
+        /// <summary>Parameter names carry the batch prefix, so commands of several batches can run together.</summary>
+        internal bool UseBatchPrefix;
+
+        internal string BatchPrefix;
+
+        /// <summary>The staging rows are numbered per key, so one row a key is merged.</summary>
+        internal bool EnableRowNumber;
+
+        internal bool UsePermanentTable;
+
+        /// <summary>A configuration callback has already run on this operation.</summary>
+        internal bool IsPreconfigured;
+
+        internal bool IncludeGraphMerge;
+
+        internal bool IncludeGraphUpdate;
+
+        /// <summary>Rows of derived types are written with the given entity type.</summary>
+        internal bool ForceUseSpecificType;
+
+        /// <summary>The graph of entities a save or an IncludeGraph operation works through.</summary>
+        internal SavingSelector SavingSelector;
+
+        internal object ReaderOptions;
+
+        /// <summary>The rows come from the change tracker's modification commands.</summary>
+        internal bool UsesModificationCommands;
+
+        internal List<ModificationCommand> ModificationCommands;
+
+        public CancellationToken CancellationToken { get; set; }
+
+        /// <summary>Runs once the operation and its batches are done.</summary>
+        internal Action<BulkOperation> CompletedCallback;
+
+        public Type EntityType { get; set; }
+
+        /// <summary>The entity type of the context model the rows belong to.</summary>
+        internal IEntityType ModelEntityType;
+
+        /// <summary>The self-hierarchy settings of an IncludeGraph operation.</summary>
+        internal BulkOperationInfo BulkOperationInfo;
+
+        /// <summary>How each mapped property is read, by mapping name.</summary>
+        internal Dictionary<string, BulkPropertyResolver> DictionaryZInfo = new Dictionary<string, BulkPropertyResolver>();
+
+        /// <summary>Destination column names by source name.</summary>
+        internal Dictionary<string, string> ColumnNameMappings;
+
+        /// <summary>Runs before each command or bulk copy, with the text logged for it.</summary>
+        public Action<object, StringBuilder> AddLogExecuting { get; set; }
+
+        /// <summary>Runs after each command or bulk copy, with the text logged for it.</summary>
+        public Action<object, StringBuilder> AddLogExecuted { get; set; }
+
+        /// <summary>Starts the name of every parameter the generated commands use.</summary>
+        public string CommandParameterPrefix { get; set; }
+
+        /// <summary>Values are read back even when no column asks for it.</summary>
+        internal bool ForceOutput;
+
+        internal bool _isDapperPlus;
+
+        internal bool _isLinqToSql;
+
+        /// <summary>The PostConfiguration callback of BulkOperation&lt;T&gt;, run before the operation executes.</summary>
+        internal Delegate _postConfiguration;
+
+        /// <summary>The property mappings the column resolution reads, by mapping name.</summary>
+        internal Dictionary<string, PropertyZInfo> _propertyMappings = new Dictionary<string, PropertyZInfo>();
+
+        internal List<string> _addOrUpdateInputNames;
+
+        internal List<string> _addOrUpdateInputOutputNames;
+
+        internal List<string> _addOrUpdateOutputNames;
+
+        internal LambdaExpression ColumnAddOrUpdateInputNameExpression;
+
+        internal LambdaExpression ColumnAddOrUpdateInputOutputNameExpression;
+
+        internal LambdaExpression ColumnAddOrUpdateOutputNameExpression;
+
+        internal LambdaExpression InputColumnExpression;
+
+        internal LambdaExpression OutputColumnExpression;
+
+        internal LambdaExpression PredicateExpression;
+        internal LambdaExpression LambdaQueryFilterPrimaryKeyExpression { get { return PredicateExpression; } set { PredicateExpression = value; } }
+
+        internal bool AlwaysBuildCommand;
+
+        internal bool AuditRetainList;
+
+        /// <summary>The column mappings a BasicBulkOperation gives by name and direction.</summary>
+        internal IEnumerable<BasicColumnMapping> basicMappings;
+
+        /// <summary>The column mappings a BasicBulkOperation&lt;T&gt; gives.</summary>
+        internal IEnumerable<ColumnMappingBase> sourceMappings;
+
+        /// <summary>The ColumnMappings of BulkOperation&lt;T&gt;.</summary>
+        internal IEnumerable<ColumnMapping> objectSources;
+
+        internal int BatchChunkCount;
+
+        internal int? BulkCopyOptions;
+
+        internal bool BulkInsertDeferred;
+
+        internal bool? BulkInsertType;
+
+        internal bool BulkMergeType;
+
+        internal bool BulkUpdateType;
+
+        internal bool BulkSynchronizePreserveInsertOrder;
+
+        internal List<PropertyAccessor> ColumnMappingsExtended = new List<PropertyAccessor>();
+
+        internal List<string> ColumnMappingNamesExtended = new List<string>();
+
+        /// <summary>The column mappings of the model's properties, by path.</summary>
+        internal Dictionary<string, BulkPropertyResolver> columnMappings;
+
+        internal Dictionary<ColumnMapping, BulkPropertyResolver> ColumnMappingsDic = new Dictionary<ColumnMapping, BulkPropertyResolver>();
+
+        internal Func<string, object, object> ColumnValueFunction;
+
+        internal string ConcurrencyCondition;
+
+        internal string ConcurrencyDeleteCondition;
+
+        internal string ConcurrencyMergeCondition;
+
+        internal string ConcurrencySynchronizeCondition;
+
+        internal Dictionary<string, NavigationEntry> currentEntityTypeDictionaryByName = new Dictionary<string, NavigationEntry>();
+
+        internal string CurrentTemporaryTableName;
+
+        internal IEnumerable<BulkBatch> DataRows;
+
+        internal bool DefaultRowCheck;
+
+        internal int DirectActionMaxCount = 20;
+
+        internal bool DisableTemporaryTableIndex;
+
+        /// <summary>Unchanged rows are left out of the output.</summary>
+        internal bool dqg;
+
+        /// <summary>The operation runs for BulkSaveChanges.</summary>
+        internal bool dre;
+
+        /// <summary>The identity column to read inserted rows back by, when keys are not read back.</summary>
+        internal Column dti;
+
+        internal bool dwh;
+
+        internal bool dwi;
+
+        internal bool dwk;
+
+        internal bool DropTemporaryTable;
+
+        internal int? ErrorThreshold;
+
+        internal bool ExcludeComputedColumns;
+
+        internal bool ExcludeIdentityColumns;
+
+        internal LambdaExpression IncludeQueryFilter;
+
+        internal LambdaExpression ExcludeQueryFilter;
+
+        internal List<string> FirstColumnList;
+
+        internal List<string> SecondColumnList;
+
+        internal List<string> ThirdColumnList;
+
+        internal List<BulkOperation> GraphOperations;
+
+        internal BulkOperation GraphParent;
+
+        internal bool HasComputedColumns;
+
+        internal bool HasDuplicateAlias;
+
+        internal bool HasIdentityColumn;
+
+        internal bool HasKeyColumns;
+
+        internal bool HasMixedEntityTypes;
+
+        internal bool hasNoActionOutput;
+
+        internal bool HasOutput;
+
+        internal bool IgnoreIdentityColumn;
+
+        internal Delegate IncludeGraphBuilder;
+
+        internal bool IncludeIdentity;
+
+        internal string InputColumnNames;
+
+        internal string OutputColumnNames;
+
+        internal bool InputValuesOnly;
+
+        internal bool OutputValuesOnly;
+
+        internal int InternalBatchSize;
+
+        internal InternalBulkAction InternalBulkAction;
+
+        internal bool InternalIncludeGraph;
+
+        internal InternalOptions InternalOptions = new InternalOptions();
+
+        internal InternalTransactionType InternalTransactionMode;
+
+        internal bool IsBatchPart;
+
+        internal bool IsColumnsFromMetadata;
+
+        internal bool IsConnectionOwned;
+
+        internal bool IsMergeStatementRequired;
+
+        internal bool IsPrepareOnly;
+
+        internal bool IsRowsAffectedUsed;
+
+        internal bool IsSingleAction;
+
+        internal bool IsStagingTableCustomized;
+
+        internal bool IsSyncFromDatabaseValues;
+
+        internal bool IsTransactional => Transaction != null;
+
+        internal bool IsUsingQueryFilter;
+
+        internal int MaxCommandsPerSet;
+
+        internal bool muk;
+
+        internal BulkOptimizedAnalysis OptimizedAnalysis;
+
+        internal string OptionClause;
+
+        internal bool OutputIdentity;
+
+        internal int ParallelBatchFactor;
+
+        internal int ParallelMinBatchCount;
+
+        internal SavingSelector ParentSavingSelector;
+
+        internal List<BulkBatch> PendingBatches;
+
+        internal ProviderInfo ProviderInfo;
+
+        internal List<Func<DbCommand, string, string>> QueryFilterInfoList;
+
+        internal string QueryHintSql;
+
+        internal Dictionary<string, string> RelationalModificationColumnNameByName = new Dictionary<string, string>();
+
+        internal bool RequiresWritableMode;
+
+        internal bool ResolveTableNames;
+
+        internal List<string> RetainedNames;
+
+        internal List<string> RetainedAlternateNames;
+
+        internal List<string> RetainedSecondaryNames;
+
+        internal bool RowsAffectedRequired;
+
+        internal bool SkipInternalTransaction;
+
+        internal bool SkipOptimizationCheck;
+
+        internal bool SkipTypeGrouping;
+
+        internal bool SkipValidation;
+
+        internal LambdaExpression SourceQuery;
+
+        internal LambdaExpression TargetQuery;
+
+        internal List<Func<DbCommand, string, string>> StagingFilterFactories = new List<Func<DbCommand, string, string>>();
+
+        internal List<Func<DbCommand, string, string>> StagingTableFilterFormulaParameters = new List<Func<DbCommand, string, string>>();
+
+        internal List<Func<string, string>> StagingTableFilters = new List<Func<string, string>>();
+
+        internal List<Func<string, string>> StagingTableFormatters = new List<Func<string, string>>();
+
+        internal bool UnlimitedTimeout;
+
+        internal bool UseBulkOptions;
+
+        internal bool UseExternalEntityType;
+
+        internal bool UseIncludeGraph;
+
+        internal bool UseResultTracking;
+
+        internal bool UseRowVersion;
+
+        internal bool UseSelectForExisting;
+
+        internal bool UseSelectOutput;
+
+        internal bool UsesQueryFilter;
+
+        internal bool UseStagingFilterFactories;
+
+        internal bool UseStagingTableFilter;
+
+        internal bool UseSmartMatchNames;
+    }
+}

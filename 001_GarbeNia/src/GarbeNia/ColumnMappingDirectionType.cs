@@ -1,0 +1,12 @@
+namespace GarbeNia
+{
+    public enum ColumnMappingDirectionType
+    {
+        None,
+        Input,
+        Output,
+        InputOutput,
+        Formula,
+        FormulaOutput,
+    }
+}

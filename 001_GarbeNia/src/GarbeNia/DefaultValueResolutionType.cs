@@ -1,0 +1,8 @@
+namespace GarbeNia
+{
+    public enum DefaultValueResolutionType
+    {
+        None,
+        Null,
+    }
+}

@@ -1,0 +1,10 @@
+namespace GarbeNia
+{
+    public enum InternalTransactionType
+    {
+        None,
+        ByOperation,
+        ByBatch,
+        ByThread,
+    }
+}

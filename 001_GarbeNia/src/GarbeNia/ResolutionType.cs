@@ -1,0 +1,8 @@
+namespace GarbeNia
+{
+    public enum ResolutionType
+    {
+        Smart,
+        WorkingTable,
+    }
+}
