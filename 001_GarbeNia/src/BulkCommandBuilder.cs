@@ -71,7 +71,7 @@ internal class BulkCommandBuilder
             || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
             || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity);
 
-        return useAllColumns ? operation.Context.AllColumns : operation.Context.AllColumns;
+        return useAllColumns ? operation.Context.InsertColumnsWithIdentity : operation.Context.InsertColumns;
     }
 
     private static bool IncludeInInsert(BulkBatch batch, ColumnMapping2 column)
@@ -675,7 +675,9 @@ internal class BulkCommandBuilder
     {
         if (string.IsNullOrEmpty(PreOutputColumns))
         {
-            PreOutputColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(x => x.EscapedName + " AS " + x.StagingName));
+            // The values before the change come back as <name>_zzzdeleted, the name the result
+            // reader looks for.
+            PreOutputColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(x => x.EscapedName + " AS \"" + x.Name + "_zzzdeleted\""));
 
             if (string.IsNullOrEmpty(PreOutputColumns))
             {
@@ -698,13 +700,15 @@ internal class BulkCommandBuilder
         {
             if (!batch.Operation.InsertIfNotExists)
             {
-                return columns[0].StagingName;
+                return "\"" + columns[0].Name + "_zzzinserted\"";
             }
         }
 
         // This value is rebuilt on every call and not reused like the other cached lists. The
         // cached field only keeps the latest result.
-        PostOutputColumns = string.Join(", ", columns.Select(x => x.EscapedName + " AS " + x.StagingName));
+        // The values after the change come back as <name>_zzzinserted, the name the result reader
+        // looks for.
+        PostOutputColumns = string.Join(", ", columns.Select(x => x.EscapedName + " AS \"" + x.Name + "_zzzinserted\""));
 
         if (string.IsNullOrEmpty(PostOutputColumns))
         {
@@ -757,12 +761,15 @@ internal class BulkCommandBuilder
     {
         var p = command.CreateParameter();
         p.ParameterName = parameterName;
-        // The stored DbType value is cast straight to System.Data.DbType, so it must hold a value
-        // from that enumeration.
-        p.DbType = (DbType)column.Column.DbType;
+        // A DbType read from the schema is used as is; without one (Microsoft.Data.Sqlite reports
+        // none) the provider infers the type from the value.
+        if (column.Column.DbType is DbType dbType)
+        {
+            p.DbType = dbType;
+        }
 
-        // A size of 0 is taken to mean not set, and the provider default then applies.
-        if (column.Column.Size != 0)
+        // A size of 0 or less is taken to mean not set, and the provider default then applies.
+        if (column.Column.Size > 0)
         {
             p.Size = column.Column.Size;
         }

@@ -515,9 +515,9 @@ WHERE @(Model.FormulaWhereFilter)";
                             // value is sent with the spatial type.
                             var parameter = command.Parameters[parameterName];
 
-                            ParameterBinding.SetProviderType(operation, parameter, 21);
+                            ParameterBinding.SetDbType(parameter, 21);
 
-                            ParameterBinding.SetTypeName(operation, parameter, null);
+                            ParameterBinding.SetTypeName(parameter, null);
                         }
 
                         value = GeographyConverter.Convert(value, string.Equals(column.Column.UdtTypeName, "geography", StringComparison.OrdinalIgnoreCase));

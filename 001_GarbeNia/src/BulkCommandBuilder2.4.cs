@@ -23,14 +23,14 @@ internal partial class BulkCommandBuilder2
             || (info.Operation.ActionType == BulkOperationActionType.Insert && info.Operation.InsertKeepIdentity))
         {
             this.InsertColumnList = string.Join(", ", info.Operation.Context.InsertColumnsWithIdentity
-                .Where(x => info.Operation.IncludeIdentity || !x.IsIdentity || x.IsPrimaryKey)
-                .Select(x => x.SqlQuote()));
+                .Where(x => info.Operation.IncludeIdentity || !x.IsIdentityColumn || x.IsPrimaryKey)
+                .Select(x => x.EscapedName));
         }
         else
         {
             this.InsertColumnList = string.Join(", ", info.Operation.Context.InsertColumns
-                .Where(x => x.IsPrimaryKey || x.InStagingTable)
-                .Select(x => x.SqlQuote()));
+                .Where(x => x.IsPrimaryKey || info.Operation.Context.TemporaryTableColumns.Contains(x))
+                .Select(x => x.EscapedName));
         }
 
         return this.InsertColumnList;
@@ -86,8 +86,8 @@ internal partial class BulkCommandBuilder2
 
         // Null-safe equality: two NULLs count as a match, which plain "=" in SQL would reject.
         var conditions = info.Operation.Context.ConcurrencyColumns.Select(x =>
-             "(DestinationTable." + x.ColumnInfo.SqlQuote() + " = StagingTable." + x.ColumnInfo.SqlQuote() +
-             " OR (DestinationTable." + x.ColumnInfo.SqlQuote() + " IS NULL AND StagingTable." + x.ColumnInfo.SqlQuote() + " IS NULL))"
+             "(DestinationTable." + x.EscapedName + " = StagingTable." + x.EscapedName +
+             " OR (DestinationTable." + x.EscapedName + " IS NULL AND StagingTable." + x.EscapedName + " IS NULL))"
             );
 
         this.MatchCondition = string.Join(" AND ", conditions);
@@ -104,7 +104,7 @@ internal partial class BulkCommandBuilder2
         {
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.EscapedName + " = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
@@ -112,7 +112,7 @@ internal partial class BulkCommandBuilder2
                 // Update timestamps need both equality and the staged value being older than the
                 // destination value. Several timestamp columns are joined with OR, so one passing
                 // column is enough for the whole group.
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" ({x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "] AND StagingTable.[" + x.Name + "] < DestinationTable.[" + x.Name + "]) "))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" ({x.EscapedName} = StagingTable.[" + x.Name + "] AND StagingTable.[" + x.Name + "] < DestinationTable.[" + x.Name + "]) "))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencyCondition))
@@ -124,14 +124,14 @@ internal partial class BulkCommandBuilder2
         {
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.EscapedName + " = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
                 // Unlike Update and Synchronize, Merge and Delete timestamp checks test equality
                 // only, with no ordering against the destination.
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.EscapedName} = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencyMergeCondition))
@@ -143,7 +143,7 @@ internal partial class BulkCommandBuilder2
         {
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.EscapedName + " = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
@@ -151,7 +151,7 @@ internal partial class BulkCommandBuilder2
                 // Each alternative here has no inner parentheses, so AND binds tighter than OR;
                 // with two columns this reads "a = x AND x < y OR b = z AND z < w", which groups
                 // the same way as the Update form.
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "] AND StagingTable.[" + x.Name + "] < DestinationTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.EscapedName} = StagingTable.[" + x.Name + "] AND StagingTable.[" + x.Name + "] < DestinationTable.[" + x.Name + "]"))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencySynchronizeCondition))
@@ -163,12 +163,12 @@ internal partial class BulkCommandBuilder2
         {
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.ColumnInfo.SqlQuote() + " = StagingTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" AND ", info.Operation.Context.ConcurrencyColumns.Select(x => x.EscapedName + " = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (info.Operation.Context.ConcurrencyColumns.Count > 0)
             {
-                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.ColumnInfo.SqlQuote()} = StagingTable.[" + x.Name + "]"))})";
+                this.MatchCondition = this.MatchCondition + $" AND ({string.Join(" OR ", info.Operation.Context.ConcurrencyColumns.Select(x => $" {x.EscapedName} = StagingTable.[" + x.Name + "]"))})";
             }
 
             if (!string.IsNullOrEmpty(info.Operation.ConcurrencyDeleteCondition))
@@ -203,7 +203,7 @@ internal partial class BulkCommandBuilder2
 
         this.KeyColumnList = string.Join(", ", columns
             .Where(x => x.IsPrimaryKey)
-            .Select(x => x.SqlQuote()));
+            .Select(x => x.EscapedName));
 
         return this.KeyColumnList;
     }
@@ -214,7 +214,7 @@ internal partial class BulkCommandBuilder2
     /// </summary>
     public string BuildValueList(BulkBatch info)
     {
-        this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.SqlQuote()));
+        this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.EscapedName));
 
         if (string.IsNullOrEmpty(this.SpareText07))
         {
@@ -235,7 +235,7 @@ internal partial class BulkCommandBuilder2
         }
         else
         {
-            this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.SqlQuote()));
+            this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.EscapedName));
         }
 
         if (string.IsNullOrEmpty(this.SpareText07))
@@ -259,11 +259,11 @@ internal partial class BulkCommandBuilder2
 
         if (info.Operation.Context.UseAllColumns)
         {
-            this.MatchColumnList = string.Join(", ", info.Operation.Context.PrimaryKeyColumns.Select(x => x.SqlQuote()));
+            this.MatchColumnList = string.Join(", ", info.Operation.Context.PrimaryKeyColumns.Select(x => x.EscapedName));
         }
         else
         {
-            this.MatchColumnList = string.Join(", ", info.Operation.Context.OutputColumns.Select(x => x.SqlQuote()));
+            this.MatchColumnList = string.Join(", ", info.Operation.Context.OutputColumns.Select(x => x.EscapedName));
         }
 
         if (string.IsNullOrEmpty(this.MatchColumnList))
@@ -286,16 +286,16 @@ internal partial class BulkCommandBuilder2
         }
 
         // Destination-side values are read through alias B, which is the joined destination row.
-        var outputDeleted = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => "B." + x.SqlQuote()));
+        var outputDeleted = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => "B." + x.EscapedName));
         string primaryKeyJoin;
 
         if (info.Operation.Context.PrimaryKeyColumns.Count > 1)
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.EscapedName + " = B." + x.EscapedName));
         }
         else
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.EscapedName + " = B." + x.EscapedName));
         }
 
         if (string.IsNullOrEmpty(outputDeleted))
@@ -333,16 +333,16 @@ internal partial class BulkCommandBuilder2
             return this.InsertOutputSql;
         }
 
-        var outputInserted = string.Join(", ", info.Operation.Context.OutputColumns.Select(x => "B." + x.SqlQuote()));
+        var outputInserted = string.Join(", ", info.Operation.Context.OutputColumns.Select(x => "B." + x.EscapedName));
         string primaryKeyJoin;
 
         if (info.Operation.Context.PrimaryKeyColumns.Count == 1)
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.EscapedName + " = B." + x.EscapedName));
         }
         else
         {
-            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.SqlQuote() + " = B." + x.SqlQuote()));
+            primaryKeyJoin = string.Join(" AND ", info.Operation.Context.PrimaryKeyColumns.Select(x => "A." + x.EscapedName + " = B." + x.EscapedName));
         }
 
         if (string.IsNullOrEmpty(outputInserted))

@@ -21,7 +21,7 @@ internal partial class BulkCommandBuilder2
             // jbp branch declares a table variable, where the extra leading @ makes the
             // substituted name a variable name. Otherwise a plain table is created.
             string sql = (bulk.Operation.Context.InformationSchemaTable.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" :
-                         (bulk.Operation.Context.InformationSchemaTable.jbp) ? "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
+                         (bulk.Operation.Context.InformationSchemaTable.UseTableVariable) ? "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
                          "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) );";
 
             List<string> columns = new List<string>();
@@ -91,7 +91,7 @@ internal partial class BulkCommandBuilder2
         if (string.IsNullOrEmpty(this.CleanupSql))
         {
             // A table variable cannot be dropped, so in the jbp case its rows are deleted instead.
-            string sql = (bulk.Operation.Context.InformationSchemaTable.jbp) ? "DELETE FROM @@(Model.TemporaryTableName);" : "DROP TABLE @(Model.TemporaryTableName);";
+            string sql = (bulk.Operation.Context.InformationSchemaTable.UseTableVariable) ? "DELETE FROM @@(Model.TemporaryTableName);" : "DROP TABLE @(Model.TemporaryTableName);";
             this.CleanupSql = sql;
         }
         return this.CleanupSql;
@@ -103,9 +103,8 @@ internal partial class BulkCommandBuilder2
     /// </summary>
     public string BuildPrimaryKeyCondition(BulkBatch bulk)
     {
-        PrimaryKeyClosure closure = new PrimaryKeyClosure();
-        closure.gsp = bulk;
-        closure.gso = this;
+        // Composite keys compare null-safely, honouring per-action key formulas.
+        Func<ColumnMapping2, string> nullSafeKey = column => GetPrimaryKeyFormula(bulk, column);
 
         // $IDENTIFIER with Primary Key
         if (bulk.Operation.ActionType == BulkOperationActionType.Insert)
@@ -117,7 +116,7 @@ internal partial class BulkCommandBuilder2
                 // selector.
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gsq));
+                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
@@ -141,7 +140,7 @@ internal partial class BulkCommandBuilder2
             {
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.SpareText19 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gsr));
+                    this.SpareText19 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
@@ -162,7 +161,7 @@ internal partial class BulkCommandBuilder2
             {
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gss));
+                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
@@ -183,7 +182,7 @@ internal partial class BulkCommandBuilder2
             {
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gst));
+                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
@@ -205,7 +204,7 @@ internal partial class BulkCommandBuilder2
             {
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.SpareText20 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(closure.gsu));
+                    this.SpareText20 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
@@ -251,7 +250,7 @@ internal partial class BulkCommandBuilder2
 
         if (string.IsNullOrEmpty(jsonIdentifierKeyFormula))
         {
-            syntax = ColumnNameFormatter.isx(property);
+            syntax = ColumnNameFormatter.FormatAndCondition(property);
         }
         else
         {
@@ -265,10 +264,6 @@ internal partial class BulkCommandBuilder2
 
     public string BuildSourceKeyCondition(BulkBatch bulk)
     {
-        SourceKeyClosure closure = new SourceKeyClosure();
-        closure.gsv = this;
-        closure.gsw = bulk;
-
         // Valid only for Synchronize. The check runs before the cache lookup, so even a cached
         // condition is never returned for another action.
         if (bulk.Operation.ActionType != BulkOperationActionType.Synchronize)
@@ -285,7 +280,7 @@ internal partial class BulkCommandBuilder2
             }
             else if (bulk.Operation.Context.SubsetColumns.Count > 1)
             {
-                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.Context.SubsetColumns.Select<ColumnMapping2, string>(closure.gsx));
+                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.Context.SubsetColumns.Select<ColumnMapping2, string>(ColumnNameFormatter.FormatAndCondition));
             }
             else
             {
@@ -358,12 +353,11 @@ internal partial class BulkCommandBuilder2
                 // user formula, if any, is used.
                 if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
-                    MatchClosure closure = new MatchClosure();
-                    // ear selects iqz instead of iqy as the set the key columns are tested
-                    // against.
-                    closure.gsy = (bulk.Operation.ActionType == BulkOperationActionType.Insert && bulk.Operation.InsertKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
+                    // With InsertKeepIdentity the key columns are tested against all columns, else
+                    // against the input columns.
+                    var sentColumns = (bulk.Operation.ActionType == BulkOperationActionType.Insert && bulk.Operation.InsertKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
 
-                    if (bulk.Operation.Context.PrimaryKeyColumns.All(closure.gsz))
+                    if (bulk.Operation.Context.PrimaryKeyColumns.All(sentColumns.Contains))
                     {
                         StringBuilder sb = new StringBuilder();
                         // The filter starts with " AND" so it can be appended directly to an
@@ -397,11 +391,10 @@ internal partial class BulkCommandBuilder2
             {
                 if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
-                    MergeMatchClosure closure = new MergeMatchClosure();
-                    // eas selects iqz for Merge, the same way ear does for Insert.
-                    closure.gtc = (bulk.Operation.ActionType == BulkOperationActionType.Merge && bulk.Operation.MergeKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
+                    // MergeKeepIdentity selects all columns, the same way InsertKeepIdentity does.
+                    var sentColumns = (bulk.Operation.ActionType == BulkOperationActionType.Merge && bulk.Operation.MergeKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
 
-                    if (bulk.Operation.Context.PrimaryKeyColumns.All(closure.gtd))
+                    if (bulk.Operation.Context.PrimaryKeyColumns.All(sentColumns.Contains))
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
@@ -430,11 +423,10 @@ internal partial class BulkCommandBuilder2
             {
                 if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
-                    SynchronizeMatchClosure closure = new SynchronizeMatchClosure();
-                    // eat selects iqz for Synchronize, the same way ear does for Insert.
-                    closure.gtg = (bulk.Operation.ActionType == BulkOperationActionType.Synchronize && bulk.Operation.SynchronizeKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
+                    // SynchronizeKeepIdentity selects all columns, the same way InsertKeepIdentity does.
+                    var sentColumns = (bulk.Operation.ActionType == BulkOperationActionType.Synchronize && bulk.Operation.SynchronizeKeepIdentity) ? bulk.Operation.Context.AllColumns : bulk.Operation.Context.InputColumns;
 
-                    if (bulk.Operation.Context.PrimaryKeyColumns.All(closure.gth))
+                    if (bulk.Operation.Context.PrimaryKeyColumns.All(sentColumns.Contains))
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
@@ -461,16 +453,64 @@ internal partial class BulkCommandBuilder2
         throw new Exception("Unsupported Action!!!");
     }
 
+    /// <summary>
+    /// The SET list of an update: each update column not ignored for the action, set from its
+    /// formula, a COALESCE when asked, or the staging value.
+    /// </summary>
     public string BuildComputedColumnList(BulkBatch bulk)
     {
-        ComputedColumnClosure closure = new ComputedColumnClosure();
-        closure.gtk = bulk;
+        var operation = bulk.Operation;
 
-        // Only mappings passing the gtl filter are listed. An empty result is not cached and is
-        // recomputed on each call.
+        Func<ColumnMapping2, bool> isUpdated = column =>
+        {
+            switch (operation.ActionType)
+            {
+                case BulkOperationActionType.Update:
+                    return !column.IgnoreOnUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnUpdate);
+                case BulkOperationActionType.Merge:
+                    return !column.IgnoreOnMergeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnMergeUpdate);
+                case BulkOperationActionType.Synchronize:
+                    return !column.IgnoreOnSynchronizeUpdate && (column.Mapping == null || !column.Mapping.IgnoreOnSynchronizeUpdate);
+                default:
+                    return true;
+            }
+        };
+
+        Func<ColumnMapping2, string> setValue = column =>
+        {
+            var destination = "DestinationTable." + column.EscapedName;
+            var staging = "StagingTable." + column.StagingName;
+
+            if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.ResolvedFormulaUpdate))
+            {
+                return destination + " = " + column.Mapping.ResolvedFormulaUpdate;
+            }
+
+            var actionType = operation.ActionType;
+            bool useCoalesce = (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
+                || (actionType == BulkOperationActionType.Update && (operation.OnUpdateUseCoalesce || column.CoalesceOnUpdate))
+                || (actionType == BulkOperationActionType.Merge && (operation.OnMergeUpdateUseCoalesce || column.CoalesceOnMergeUpdate))
+                || (actionType == BulkOperationActionType.Synchronize && (operation.OnSynchronizeUpdateUseCoalesce || column.CoalesceOnSynchronizeUpdate));
+            if (useCoalesce)
+            {
+                return destination + " = COALESCE(" + staging + ", " + destination + ")";
+            }
+
+            bool useCoalesceDestination = (actionType == BulkOperationActionType.Update && (operation.OnUpdateUseCoalesceDestination || column.CoalesceDestinationOnUpdate))
+                || (actionType == BulkOperationActionType.Merge && (operation.OnMergeUpdateUseCoalesceDestination || column.CoalesceDestinationOnMergeUpdate))
+                || (actionType == BulkOperationActionType.Synchronize && (operation.OnSynchronizeUpdateUseCoalesceDestination || column.CoalesceDestinationOnSynchronizeUpdate));
+            if (useCoalesceDestination)
+            {
+                return destination + " = COALESCE(" + destination + ", " + staging + ")";
+            }
+
+            return destination + " = " + staging;
+        };
+
+        // An empty result is not cached and is recomputed on each call.
         if (string.IsNullOrEmpty(this.ComputedColumnList))
         {
-            this.ComputedColumnList = string.Join(", ", bulk.Operation.Context.UpdateColumns.Where<ColumnMapping2>(closure.gtl).Select<ColumnMapping2, string>(closure.gtm));
+            this.ComputedColumnList = string.Join(", ", operation.Context.UpdateColumns.Where(isUpdated).Select(setValue));
         }
 
         return this.ComputedColumnList;

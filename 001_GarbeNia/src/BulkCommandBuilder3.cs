@@ -61,7 +61,7 @@ internal class BulkCommandBuilder3
     {
         // Defaults to the shared binder; callers may swap it to map a DbType value onto a
         // provider-specific parameter type.
-        ParameterBinder = ParameterBinding.jks;
+        ParameterBinder = ParameterBinding.SetDbType;
     }
 
 

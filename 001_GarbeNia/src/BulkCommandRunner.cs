@@ -8,7 +8,7 @@ using GarbeNia;
 /// </summary>
 internal class BulkCommandRunner : SqlBulkOperationExecutor {
 	public override void BulkCopy(BulkBatch batch) {
-		var connection = ConnectionFactory.UnwrapInnerConnection(batch.Context.mvl);
+		var connection = ConnectionFactory.UnwrapInnerConnection(batch.Context.Connection);
 		// With no active transaction, null is passed and the copy runs without one.
 		var dbTransaction = batch.ActiveTransaction != null ? TransactionUnwrapper.UnwrapGlimpseTransaction(batch.ActiveTransaction) : null;
 		PerformBulkCopy(batch, connection, dbTransaction);
@@ -25,7 +25,7 @@ internal class BulkCommandRunner : SqlBulkOperationExecutor {
 				operation.LogCommandExecuting(command);
 			}
 
-			using (var adapter = AdapterFactory.jiy(AdapterFactory.jiq(operation))) {
+			using (var adapter = AdapterFactory.CreateDataAdapter()) {
 				adapter.SelectCommand = command;
 				adapter.Fill(ds);
 			}
@@ -37,7 +37,7 @@ internal class BulkCommandRunner : SqlBulkOperationExecutor {
 			// Retries only transient errors and only when a retry count is set; the retry reenters
 			// this method with the next try number.
 			if (TransientErrorExtensions.IsTransientError(dbException) && operation.RetryCount > 0) {
-				return RetryPolicy.gtr<DataTable>(operation, tryNumber, dbException, r => ExecuteTable(command, operation, r));
+				return RetryPolicy.Retry<DataTable>(operation, tryNumber, dbException, r => ExecuteTable(command, operation, r));
 			}
 
 			// The error is logged only once retrying is ruled out, so a retried failure writes no
@@ -70,7 +70,7 @@ internal class BulkCommandRunner : SqlBulkOperationExecutor {
 			// Same rule as ExecuteTable: transient errors with a positive retry count reenter with
 			// the next try number.
 			if (TransientErrorExtensions.IsTransientError(dbException) && operation.RetryCount > 0) {
-				return RetryPolicy.gtr<int>(operation, tryNumber, dbException, r => ExecuteCommand(command, operation, r));
+				return RetryPolicy.Retry<int>(operation, tryNumber, dbException, r => ExecuteCommand(command, operation, r));
 			}
 
 			if (operation.IsLoggingRequired()) {
@@ -82,7 +82,7 @@ internal class BulkCommandRunner : SqlBulkOperationExecutor {
 	}
 
 	public override void ExecuteBatch(BulkBatch batch) {
-		var connection = ConnectionFactory.UnwrapInnerConnection(batch.Context.mvl);
+		var connection = ConnectionFactory.UnwrapInnerConnection(batch.Context.Connection);
 		var dbTransaction = batch.ActiveTransaction != null ? TransactionUnwrapper.UnwrapGlimpseTransaction(batch.ActiveTransaction) : null;
 		// The batched merge always starts at zero.
 		ExecuteBatchedMerge(batch, connection, dbTransaction, 0);

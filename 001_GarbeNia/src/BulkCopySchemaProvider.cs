@@ -33,7 +33,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
         }
     }
 
-    internal override Table GetTableSchema()
+    internal override Table GetTable()
     {
         Table schema = new Table() { Name = Operation.Context.TableName };
         // The connection context is disposed as soon as the columns are read.
@@ -47,7 +47,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
     /// </summary>
     internal static bool HasUnknownDbType(ColumnMapping2 column)
     {
-        return column.Column != null && column.Column.DbType == ColumnDbType.Unknown;
+        return column.Column != null && column.Column.DbType != null && column.Column.DbType.ToString() == "Unknown";
     }
 
     internal override BulkExecutor4 Metadata

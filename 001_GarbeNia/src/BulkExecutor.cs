@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data.Common;
+using Z.EntityFramework.Extensions;
 
 /// <summary>
 /// Represents an executor that plans the batches of a bulk operation.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using GarbeNia;
+using Z.EntityFramework.Extensions;
 
 internal class BulkExecutor3
 {

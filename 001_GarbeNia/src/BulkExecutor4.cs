@@ -203,7 +203,7 @@ internal class BulkExecutor4
 		foreach (var action in actions.Where(x => x.Options == ColumnKind.CreateTemporaryTable))
 		{
 			command = connection.CreateCommand();
-			action.Operation.Mapper.Executor.PrepareOutputCommand(action, command);
+			action.Operation.Mapper.Metadata.PrepareOutputCommand(action, command);
 			commands.Add(command);
 		}
 
@@ -224,13 +224,13 @@ internal class BulkExecutor4
 			mergeActions.Add(action);
 		}
 
-		mergeActions.ForEach(x => x.Operation.Mapper.Executor.Execute(new List<BulkBatch> { x }));
+		mergeActions.ForEach(x => x.Operation.Mapper.Metadata.Execute(new List<BulkBatch> { x }));
 
 		foreach (var action in actions.Where(x => x.Options == ColumnKind.Group))
 		{
 			// TryExecuteParallel checks only actions[0]. A match here dispatches the whole list,
 			// and nothing after this loop runs.
-			if (action.Operation.Mapper.Executor.TryExecuteParallel(actions))
+			if (action.Operation.Mapper.Metadata.TryExecuteParallel(actions))
 			{
 				return;
 			}
@@ -238,7 +238,7 @@ internal class BulkExecutor4
 
 		foreach (var action in actions.Where(x => x.Options == ColumnKind.Chunk))
 		{
-			if (action.Operation.Mapper.Executor.TryExecuteBatched(actions))
+			if (action.Operation.Mapper.Metadata.TryExecuteBatched(actions))
 			{
 				return;
 			}
@@ -257,7 +257,7 @@ internal class BulkExecutor4
 
 		bulkCopyActions.ForEach(x =>
 		{
-			x.Operation.Mapper.Executor.Execute(new List<BulkBatch> { x });
+			x.Operation.Mapper.Metadata.Execute(new List<BulkBatch> { x });
 			RaiseCompletionEvents(x.Operation);
 		});
 	}
@@ -573,7 +573,7 @@ internal class BulkExecutor4
 
 				// Checks whether the value reads the entity parameter. Only values that do not
 				// read it can be evaluated once here.
-				ExpressionHelper.Visit<ParameterExpression>(expression, parameter =>
+				ExpressionHelper.ReplaceNodes<ParameterExpression>(expression, parameter =>
 				{
 					if (parameter.Type == type)
 					{
@@ -799,7 +799,7 @@ internal class BulkExecutor4
 								{
 									if (!isLicensed.HasValue)
 									{
-										isLicensed = !BulkOperationManager.IsCommunity && LicenseValidator.Validate(action.Operation.activeProvider, action.Operation.IgnoreErrors, action.Operation._isDapperPlus, action.Operation._isLinqToSql, false);
+										isLicensed = !BulkOperationManager.IsCommunity && LicenseValidator.Validate(action.Operation.Provider, action.Operation.IgnoreErrors, action.Operation._isDapperPlus, action.Operation._isLinqToSql, false);
 									}
 
 									if (!isLicensed.Value)
@@ -1302,7 +1302,7 @@ internal class BulkExecutor4
 			}
 
 			command = connection.CreateCommand();
-			action.Operation.Mapper.Executor.PrepareOutputCommand(action, command);
+			action.Operation.Mapper.Metadata.PrepareOutputCommand(action, command);
 
 			commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, null));
 		}
@@ -1362,7 +1362,7 @@ internal class BulkExecutor4
 		{
 			if (action.Options == ColumnKind.Group)
 			{
-				if (action.Operation.Mapper.Executor.TryExecuteParallel(actions))
+				if (action.Operation.Mapper.Metadata.TryExecuteParallel(actions))
 				{
 					return;
 				}
@@ -1370,7 +1370,7 @@ internal class BulkExecutor4
 
 			if (action.Options == ColumnKind.Chunk)
 			{
-				if (action.Operation.Mapper.Executor.TryExecuteBatched(actions))
+				if (action.Operation.Mapper.Metadata.TryExecuteBatched(actions))
 				{
 					return;
 				}
@@ -1405,7 +1405,7 @@ internal class BulkExecutor4
 		{
 			bulkOperations.ForEach(x =>
 			{
-				x.Operation.Mapper.Executor.Execute(new List<BulkBatch> { x });
+				x.Operation.Mapper.Metadata.Execute(new List<BulkBatch> { x });
 
 				// Only bulk copy and Rows batches raise completion events here. For merge batches,
 				// the events are left to whatever runs them.
@@ -1447,45 +1447,45 @@ internal class BulkExecutor4
 
 		if (action.Operation.ActionType == BulkOperationActionType.Insert)
 		{
-			action.Operation.Mapper.Executor.ApplyInsertCommand(action, command);
-			action.Operation.Mapper.Executor.ApplyInsertOptions(action, command);
+			action.Operation.Mapper.Metadata.ApplyInsertCommand(action, command);
+			action.Operation.Mapper.Metadata.ApplyInsertOptions(action, command);
 
 			if (action.Operation.UseAudit ||
 				action.Operation.Context.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Executor.OnInsertTableLoaded(action, dt);
+					action.Operation.Mapper.Metadata.OnInsertTableLoaded(action, dt);
 					RaiseCompletionEvents(action.Operation);
 				};
 			}
 		}
 		else if (action.Operation.ActionType == BulkOperationActionType.Merge)
 		{
-			action.Operation.Mapper.Executor.ApplyMergeCommand(action, command);
-			action.Operation.Mapper.Executor.ApplyMergeOptions(action, command);
+			action.Operation.Mapper.Metadata.ApplyMergeCommand(action, command);
+			action.Operation.Mapper.Metadata.ApplyMergeOptions(action, command);
 
 			if (action.Operation.UseAudit ||
 				action.Operation.Context.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Executor.OnMergeTableLoaded(action, dt);
+					action.Operation.Mapper.Metadata.OnMergeTableLoaded(action, dt);
 					RaiseCompletionEvents(action.Operation);
 				};
 			}
 		}
 		else if (action.Operation.ActionType == BulkOperationActionType.Update)
 		{
-			action.Operation.Mapper.Executor.ApplyUpdateCommand(action, command);
-			action.Operation.Mapper.Executor.ApplyUpdateOptions(action, command);
+			action.Operation.Mapper.Metadata.ApplyUpdateCommand(action, command);
+			action.Operation.Mapper.Metadata.ApplyUpdateOptions(action, command);
 
 			if (action.Operation.UseAudit ||
 				action.Operation.Context.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Executor.OnUpdateTableLoaded(action, dt);
+					action.Operation.Mapper.Metadata.OnUpdateTableLoaded(action, dt);
 
 					if (action.Operation.Context.CheckConcurrency)
 					{
@@ -1507,14 +1507,14 @@ internal class BulkExecutor4
 		}
 		else if (action.Operation.ActionType == BulkOperationActionType.Delete)
 		{
-			action.Operation.Mapper.Executor.ApplyDeleteCommand(action, command);
-			action.Operation.Mapper.Executor.ApplyDeleteOptions(action, command);
+			action.Operation.Mapper.Metadata.ApplyDeleteCommand(action, command);
+			action.Operation.Mapper.Metadata.ApplyDeleteOptions(action, command);
 
 			if (action.Operation.UseAudit || action.Operation.Context.CheckConcurrency)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Executor.OnDeleteTableLoaded(action, dt);
+					action.Operation.Mapper.Metadata.OnDeleteTableLoaded(action, dt);
 
 					if (action.Operation.Context.CheckConcurrency)
 					{

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using GarbeNia;
+using Z.EntityFramework.Extensions;
 
 /// <summary>
 /// Plans batches with parallel execution turned off, while direct copy and the temporary table stay

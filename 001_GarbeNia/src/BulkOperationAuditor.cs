@@ -617,7 +617,7 @@ internal class BulkOperationAuditor : BulkExecutor4
         }
     }
 
-    public override void OnComplete(BulkBatch ctx)
+    public override void OnSynchronizeCompleted(BulkBatch ctx)
     {
         // CachedKey and CachedValue are set in OnPrepare, so this must run after it for the same
         // batch.

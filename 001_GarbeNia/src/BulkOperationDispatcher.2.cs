@@ -24,7 +24,7 @@ internal static partial class BulkOperationDispatcher
 
         // Combining is only tried on SQL Server, and only when none of the global flags for
         // command order, disabled bulk command batching or forced select output is set.
-        bool useTransaction = BulkOperationExtensions2.IsSqlServerProvider(@this) && !Z.EntityFramework.Extensions.EntityFrameworkManager.PreserveCommandOrder && !Z.EntityFramework.Extensions.EntityFrameworkManager.DisableBulkCommandBatch && !Z.EntityFramework.Extensions.EntityFrameworkManager.ForceSelectOutput;
+        bool useTransaction = BulkOperationExtensions2.IsSqlServerProvider(@this) && !Z.EntityFramework.Extensions.EFCoreConfig.PreserveCommandOrder && !Z.EntityFramework.Extensions.EFCoreConfig.DisableBulkCommandBatch && !Z.EntityFramework.Extensions.EFCoreConfig.ForceSelectOutput;
 
         var bulkOperationInfo = new BulkOperation() { OriginalContext = @this };
 
@@ -70,32 +70,32 @@ internal static partial class BulkOperationDispatcher
 
                     var informationSchemaRetrieveActionKey = new RetryPolicy()
                     {
-                        bulkOperation = bulkOperationInfo
+                        Operation = bulkOperationInfo
                     };
 
-                    var informationSchemaKey = informationSchemaRetrieveActionKey.GetConcatenateInformationSchemaKey(tableName);
+                    var informationSchemaKey = informationSchemaRetrieveActionKey.BuildCacheKey(tableName);
                     // Schema info is cached per key. Only on a miss is a connection opened to read
                     // it, and if that read returns null the cache is read again.
-                    if (!InformationSchemaManager.informationSchemaInfosList.TryGetValue(informationSchemaKey, out var informationSchemaInfo))
+                    if (!InformationSchemaManager.TableCache.TryGetValue(informationSchemaKey, out var informationSchemaInfo))
                     {
                         using (var connectionScope = new OpenedConnectionScope(bulkOperationInfo.OriginalContext, false))
                         {
                             bulkOperationInfo.Connection = connectionScope.connection;
-                            informationSchemaInfo = informationSchemaRetrieveActionKey.GetInformationSchemaInfo(true, new[] { tableName });
+                            informationSchemaInfo = informationSchemaRetrieveActionKey.LoadTable(true, tableName);
                             if (informationSchemaInfo == null)
                             {
-                                InformationSchemaManager.informationSchemaInfosList.TryGetValue(informationSchemaKey, out informationSchemaInfo);
+                                InformationSchemaManager.TableCache.TryGetValue(informationSchemaKey, out informationSchemaInfo);
                             }
                         }
                     }
 
                     // A table that uses a table variable, or has an identity or computed column,
                     // is run on its own instead of being combined.
-                    if (!informationSchemaInfo.IsTableVariableUsed)
+                    if (!informationSchemaInfo.UseTableVariable)
                     {
-                        if (!informationSchemaInfo.IdentityColumnDetected)
+                        if (informationSchemaInfo.IdentityColumn == null)
                         {
-                            if (informationSchemaInfo.ComputedColumnDetected)
+                            if (informationSchemaInfo.HasComputedColumns)
                             {
                                 useTransactionBatch = false;
                             }
@@ -134,7 +134,7 @@ internal static partial class BulkOperationDispatcher
                     if (columnInfosToCompare.Count() != columnInfosToCompare.Select(DelegateCache.Instance.GetColumnName).Distinct().Count())
                     {
                         var lastAdditionalCommandList = saveContext.Entries.Skip(tableId).ToList();
-                        BulkOperation.MergeBulkOperationCommandList(lastAdditionalCommandList, saveContext.Entries);
+                        BulkOperation.MergeBatches(lastAdditionalCommandList, saveContext.Entries);
                         saveContext.Entries.RemoveRange(tableId, saveContext.Entries.Count - tableId);
                         saveContext.ClearState(false);
                         saveContext.Entries.AddRange(lastAdditionalCommandList);

@@ -17,8 +17,7 @@ internal static partial class BulkOperationDispatcher
         foreach (var row in rows)
         {
             var lastMainKeyEntry = default(IUpdateEntry);
-            var propagationPropertyValues = new CommandValues();
-            propagationPropertyValues.Values = new Dictionary<IProperty, object>();
+            var propagationPropertyValues = new Dictionary<IProperty, object>();
 
             // Only read columns are collected; the final loop also touches only read columns, so
             // every key it looks up has a value here.
@@ -28,22 +27,19 @@ internal static partial class BulkOperationDispatcher
             // needed.
             if (row.Entries.Count == 1)
             {
-                var projector = new CurrentValueProjector();
-                projector.UpdateEntry = row.Entries[0];
+                var updateEntry = row.Entries[0];
 
-                typeMaterializationInfos
-                    .Select(projector.Project)
-                    .ToList().ForEach(propagationPropertyValues.AddValue);
+                foreach (var typeMaterializationInfo in typeMaterializationInfos)
+                {
+                    propagationPropertyValues.Add(typeMaterializationInfo.Property!, updateEntry.GetCurrentValue(typeMaterializationInfo.Property!));
+                }
             }
             else
             {
                 foreach (var typeMaterializationInfo in typeMaterializationInfos)
                 {
-                    var matcher = new EntityTypeMatcher();
-                    matcher.Materialization = typeMaterializationInfo;
-
-                    // Try to find main
-                    lastMainKeyEntry = row.Entries.FirstOrDefault(matcher.Matches);
+                    // Try to find main: the entry whose type owns the property.
+                    lastMainKeyEntry = row.Entries.FirstOrDefault(entry => entry.EntityType == BulkOperationExtensions2.GetOwningEntityType(typeMaterializationInfo.Property!));
 
                     // No entry's type matched directly, so walk each entry's base types and take
                     // the first entry that inherits from the type owning the property.
@@ -70,7 +66,7 @@ internal static partial class BulkOperationDispatcher
                     }
 
                     // Add throws if two read columns map to the same property.
-                    propagationPropertyValues.Values.Add(typeMaterializationInfo.Property!, lastMainKeyEntry.GetCurrentValue(typeMaterializationInfo.Property!));
+                    propagationPropertyValues.Add(typeMaterializationInfo.Property!, lastMainKeyEntry.GetCurrentValue(typeMaterializationInfo.Property!));
                 }
             }
 
@@ -81,7 +77,7 @@ internal static partial class BulkOperationDispatcher
                 if (!columnModification.IsRead)
                     continue;
 
-                columnModification.Value = propagationPropertyValues.Values[columnModification.Property!];
+                columnModification.Value = propagationPropertyValues[columnModification.Property!];
             }
         }
     }

@@ -18,6 +18,51 @@ using Z.EntityFramework.Extensions;
 
 internal static partial class BulkOperationDispatcher
 {
+    // The EF Core members the bulk save reaches, compiled once by the static constructor below.
+    internal static Func<DatabaseFacade, object> CommandLoggerAccessor;
+
+    internal static Func<StateManager, IList<IUpdateEntry>> EntriesToSaveIList;
+
+    internal static Func<StateManager, List<InternalEntityEntry>> EntriesToSaveList;
+
+    internal static Func<StateManager, IReadOnlyList<IUpdateEntry>> EntriesToSaveReadOnly;
+
+    internal static Func<StateManager, IConcurrencyDetector> ConcurrencyDetectorAccessor;
+
+    internal static Func<DbContext, ChangeTracker> ChangeTrackerAccessor;
+
+    internal static Func<StateManager, IDatabase> StateManagerDatabase;
+
+    internal static Func<RelationalDatabase, RelationalDatabaseDependencies> GetDatabaseDependencies;
+
+    internal static Func<Database, object> DatabaseDependencies;
+
+    internal static Func<CommandBatchPreparer, IParameterNameGeneratorFactory> ParameterNameGeneratorFactoryAccessor;
+
+    internal static Func<CommandBatchPreparer, IComparer<IReadOnlyModificationCommand>> CommandComparerAccessor;
+
+    internal static Func<CommandBatchPreparer, IModificationCommandBatchFactory> ModificationCommandBatchFactoryAccessor;
+
+    internal static Func<CommandBatchPreparer, object, object, Func<string>, IEnumerable<IReadOnlyModificationCommand>> CreateCommandsDelegate;
+
+    internal static Func<CommandBatchPreparer, IEnumerable<ModificationCommand>, IReadOnlyList<List<IReadOnlyModificationCommand>>> TopologicalSortDelegate;
+
+    internal static Func<ReaderModificationCommandBatch, RawSqlCommand> RawSqlCommandFactory;
+
+    internal static Action<ReaderModificationCommandBatch, int> SetCommandTextLength;
+
+    internal static Action<ReaderModificationCommandBatch, int> SetCommandResultSetCount;
+
+    internal static Action<ReaderModificationCommandBatch, int> SetPendingParameters;
+
+    internal static Func<ReaderModificationCommandBatch, StringBuilder> CommandTextBuilderFactory;
+
+    internal static Func<ReaderModificationCommandBatch, List<IReadOnlyModificationCommand>> CommandsAccessor;
+
+    internal static Func<ReaderModificationCommandBatch, IList<ResultSetMapping>> ResultSetMappingsAccessor;
+
+    internal static Func<IStateManager, InternalEntityEntry, IForeignKey, InternalEntityEntry> PrincipalFinder;
+
     /// <summary>
     /// Runs once per app domain and caches compiled delegates, so reflection cost is paid only
     /// here. If any member lookup below returns null, the Expression factory throws. The whole
@@ -47,8 +92,8 @@ internal static partial class BulkOperationDispatcher
 
         // Exactly one of EntriesToSaveIList, EntriesToSaveList or EntriesToSaveReadOnly is
         // assigned, and the other two stay null. Callers must pick the one that matches the same
-        // EntityFrameworkManager.ldl test and return-type check.
-        if (EntityFrameworkManager.ldl)
+        // EFCoreConfig.IsUpdateEntryList test and return-type check.
+        if (EFCoreConfig.IsUpdateEntryList)
         {
             EntriesToSaveIList = Expression.Lambda<Func<StateManager, IList<IUpdateEntry>>>(getEntriesToSaveCall, entriesStateManager).Compile();
         }
@@ -83,9 +128,9 @@ internal static partial class BulkOperationDispatcher
         PropertyInfo relationalDependenciesProperty = typeof(RelationalDatabase).GetProperty("RelationalDependencies", flags);
         GetDatabaseDependencies = Expression.Lambda<Func<RelationalDatabase, RelationalDatabaseDependencies>>(Expression.Property(relationalDatabaseParameter, relationalDependenciesProperty), relationalDatabaseParameter).Compile();
 
-        // DatabaseDependencies stays null when EntityFrameworkManager.ldm is false, so callers
+        // DatabaseDependencies stays null when EFCoreConfig.HasUpdateAdapter is false, so callers
         // must guard before invoking it.
-        if (EntityFrameworkManager.ldm)
+        if (EFCoreConfig.HasUpdateAdapter)
         {
             ParameterExpression databaseParameter = Expression.Parameter(typeof(Database));
             PropertyInfo databaseDependenciesProperty = typeof(Database).GetProperty("Dependencies", flags);
@@ -120,12 +165,12 @@ internal static partial class BulkOperationDispatcher
 
         // Entries arrive as object and are cast only when the delegate runs. A list of the other
         // interface type fails at that point with InvalidCastException.
-        UnaryExpression entriesExpression = EntityFrameworkManager.ldl
+        UnaryExpression entriesExpression = EFCoreConfig.IsUpdateEntryList
             ? Expression.Convert(entriesParameter, typeof(IList<IUpdateEntry>))
             : Expression.Convert(entriesParameter, typeof(IReadOnlyList<IUpdateEntry>));
 
         Expression updateAdapterExpression;
-        if (EntityFrameworkManager.ldm)
+        if (EFCoreConfig.HasUpdateAdapter)
         {
             // IUpdateAdapter is looked up by full name in the EF Core assembly. If GetType returns
             // null, Expression.Convert throws and class initialization fails.
@@ -133,7 +178,7 @@ internal static partial class BulkOperationDispatcher
         }
         else
         {
-            // Without EntityFrameworkManager.ldm, the update adapter argument is accepted, to keep
+            // Without EFCoreConfig.HasUpdateAdapter, the update adapter argument is accepted, to keep
             // one delegate signature, but never passed to the method.
             updateAdapterExpression = updateAdapterParameter;
         }
@@ -141,7 +186,7 @@ internal static partial class BulkOperationDispatcher
         MethodInfo createModificationCommandsMethod = typeof(CommandBatchPreparer).GetMethod("CreateModificationCommands", flags);
         // The two call shapes differ only by the update adapter argument. The argument order must
         // match the CreateModificationCommands overload for each branch.
-        MethodCallExpression createModificationCommandsCall = EntityFrameworkManager.ldm
+        MethodCallExpression createModificationCommandsCall = EFCoreConfig.HasUpdateAdapter
             ? Expression.Call(createPreparer, createModificationCommandsMethod, entriesExpression, updateAdapterExpression, generateParameterName)
             : Expression.Call(createPreparer, createModificationCommandsMethod, entriesExpression, generateParameterName);
         // Both entries and the update adapter are typed object, so one delegate type serves every

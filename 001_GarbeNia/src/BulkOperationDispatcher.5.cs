@@ -276,13 +276,11 @@ internal static partial class BulkOperationDispatcher
     /// </summary>
     internal static bool CanBatchCommand(ModificationCommand command, List<IEntityType> selfHierarchyTypes, List<IEntityType> previousEntityTypes, Dictionary<string, List<ModificationCommand>> batchesByKey, string columnKey)
     {
-        EntityTypeFilter filter = new EntityTypeFilter();
-        filter.ExcludedTypes = previousEntityTypes;
         bool result = false;
-        filter.IncludedTypes = command.Entries.Select(DelegateCache.EntryEntityTypeSelector ??= DelegateCache.Instance.GetEntityType2).ToList();
+        var commandEntityTypes = command.Entries.Select(DelegateCache.EntryEntityTypeSelector ??= DelegateCache.Instance.GetEntityType2).ToList();
         if (selfHierarchyTypes.Count > 0)
         {
-            if (selfHierarchyTypes.Any(filter.IsIncluded) || selfHierarchyTypes.Any(filter.IsExcluded))
+            if (selfHierarchyTypes.Any(commandEntityTypes.Contains) || selfHierarchyTypes.Any(previousEntityTypes.Contains))
             {
                 if (batchesByKey.Count != 0 && !batchesByKey.ContainsKey(columnKey))
                 {
@@ -440,6 +438,30 @@ internal static partial class BulkOperationDispatcher
         internal IEntityType GetEntityType(IUpdateEntry entry)
         {
             return entry.EntityType;
+        }
+
+        internal Z.EntityFramework.Extensions.EntityTypeZInfo GetZInfo(IUpdateEntry entry)
+        {
+            return Z.EntityFramework.Extensions.PublicExtensions.ToZInfo(entry.EntityType);
+        }
+
+        internal IEntityType GetEntityType2(IUpdateEntry entry)
+        {
+            return entry.EntityType;
+        }
+
+        /// <summary>
+        /// A type is also in a self-hierarchy when one of its derived types holds a foreign key to
+        /// the hierarchy.
+        /// </summary>
+        internal void ApplySelfHierarchy(Z.EntityFramework.Extensions.EntityTypeZInfo info)
+        {
+            info.IsSelfHierarchy = info.IsSelfHierarchy || info.InnerEntityType.GetDerivedTypes().SelectMany(x => x.GetDeclaredForeignKeys()).Any(x => x.PrincipalEntityType.IsAssignableFrom(info.InnerEntityType));
+        }
+
+        internal bool HasSelfHierarchy(Z.EntityFramework.Extensions.EntityTypeZInfo info)
+        {
+            return info.IsSelfHierarchy;
         }
 
         internal IEnumerable<Z.EntityFramework.Extensions.EntityTypeZInfo> GetCommandEntityTypes(IReadOnlyModificationCommand command)

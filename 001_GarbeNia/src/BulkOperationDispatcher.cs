@@ -1,3 +1,4 @@
+using System;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Update;
@@ -11,6 +12,9 @@ using Z.EntityFramework.Extensions;
 
 internal static partial class BulkOperationDispatcher
 {
+    /// <summary>The legacy graph strategy (a graph saved entity by entity) is not part of this build.</summary>
+    internal const string LegacyIncludeGraphNotSupported = "Oops! The `IncludeGraphLegacy` option is not supported by this build. Save each entity type with its own call, principals first.";
+
     /// <summary>
     /// Inserts a list of entities for one entity type and returns the operations run. The legacy
     /// graph path, the update and merge redirects, the CLR-type-mismatch path and a direct insert
@@ -38,16 +42,7 @@ internal static partial class BulkOperationDispatcher
                     optionsInstance.InternalBulkAction.WarningForLegacyIncludeGraph(typeof(T), "The option `IncludeGraphLegacy` uses an older and less efficient strategy, resulting in a considerable performance penalty. You can learn more about the improved performance of the new `IncludeGraph` option here: https://docs.example/v7-100-0-0-include-graph", false);
                 }
 
-                var includeGraphOperationBuilder = optionsInstance.IncludeGraphOperationBuilder;
-
-                DbContextExtensions.BulkExecuteLegacyIncludeGraph(EntityFrameworkManager.ToLegacyIncludeGraphList(@this, optionsInstance, list), action =>
-                {
-                    action.BulkOptions = optionsInstance;
-                    action.IncludeGraphOperationBuilder = includeGraphOperationBuilder;
-                }, @this);
-                // The legacy graph path runs the whole graph itself and returns null despite the
-                // non-nullable return type, so callers must handle a null list.
-                return null!;
+                throw new NotSupportedException(LegacyIncludeGraphNotSupported);
             }
 
             if (isOptimized)
@@ -73,18 +68,18 @@ internal static partial class BulkOperationDispatcher
                 // here.
                 var entities = (IEnumerable<T>)list;
 
-                if (EntityFrameworkManager.PreBulkUpdate is not null)
+                if (EFCoreConfig.PreBulkUpdate is not null)
                 {
-                    EntityFrameworkManager.PreBulkUpdate.Invoke(@this, entities);
+                    EFCoreConfig.PreBulkUpdate.Invoke(@this, entities);
                 }
 
                 // The user options delegate is passed on again, so BulkUpdate configures its own
                 // options instance from it instead of reusing this one.
                 bulkOperations = BulkUpdate<T>(@this, entities, null, options, true);
 
-                if (EntityFrameworkManager.PostBulkUpdate is not null)
+                if (EFCoreConfig.PostBulkUpdate is not null)
                 {
-                    EntityFrameworkManager.PostBulkUpdate.Invoke(@this, entities);
+                    EFCoreConfig.PostBulkUpdate.Invoke(@this, entities);
                 }
 
                 return bulkOperations;
@@ -94,16 +89,16 @@ internal static partial class BulkOperationDispatcher
             {
                 var entities = (IEnumerable<T>)list;
 
-                if (EntityFrameworkManager.PreBulkMerge is not null)
+                if (EFCoreConfig.PreBulkMerge is not null)
                 {
-                    EntityFrameworkManager.PreBulkMerge.Invoke(@this, entities);
+                    EFCoreConfig.PreBulkMerge.Invoke(@this, entities);
                 }
 
                 bulkOperations = BulkMerge<T>(@this, entities, null, options, true);
 
-                if (EntityFrameworkManager.PostBulkMerge is not null)
+                if (EFCoreConfig.PostBulkMerge is not null)
                 {
-                    EntityFrameworkManager.PostBulkMerge.Invoke(@this, entities);
+                    EFCoreConfig.PostBulkMerge.Invoke(@this, entities);
                 }
 
                 return bulkOperations;
@@ -123,9 +118,9 @@ internal static partial class BulkOperationDispatcher
                 }
             }
 
-            // EntityType must be assigned before the graph builder is invoked and before Prepare,
+            // ModelEntityType must be assigned before the graph builder is invoked and before Prepare,
             // since both work from the options instance.
-            optionsInstance.EntityType = entityType;
+            optionsInstance.ModelEntityType = entityType;
 
             if (optionsInstance.IncludeGraphOperationBuilder is not null)
             {
@@ -324,7 +319,7 @@ internal static partial class BulkOperationDispatcher
                     ((IReadOnlyTypeBase)descriptor.SelectorGroups[0].Single().EntityType).ClrType == typeof(T))
                 {
                     var savingSelector = descriptor.SelectorGroups[0].Single();
-                    var results = BulkMerge(@this, savingSelector.EntityType, savingSelector.ListEntities, options: options, savingSelector: savingSelector, forceSpecificTypeMapping: false);
+                    var results = BulkMerge(@this, savingSelector.EntityType, savingSelector.Entities, options: options, savingSelector: savingSelector, forceSpecificTypeMapping: false);
 
                     if (results is not null)
                     {
@@ -350,9 +345,9 @@ internal static partial class BulkOperationDispatcher
                 BulkOperationRunner2.DispatchBulkOperation<T>(@this, descriptor, BulkOperationActionType.Merge, optionsInstanceToUse, options, false);
             }
 
-            // Clears the per-selector row mapping caches and group references so the mapped rows
-            // can be collected once the merge is done.
-            descriptor.Selectors.ForEach(x => x.DataReader.RowMappingCacheList = null);
+            // Clears the per-selector entity lists and group references so the rows can be
+            // collected once the merge is done.
+            descriptor.Selectors.ForEach(x => x.Entities = null);
             descriptor.SelectorGroups = null;
             descriptor = null;
         }
@@ -380,15 +375,7 @@ internal static partial class BulkOperationDispatcher
 
             if (optionsInstance.LegacyIncludeGraph)
             {
-                var includeGraphOperationBuilder = optionsInstance.IncludeGraphOperationBuilder;
-
-                DbContextExtensions.BulkExecuteLegacyIncludeGraph(EntityFrameworkManager.ToLegacyIncludeGraphList(@this, optionsInstance, list), action =>
-                {
-                    action.BulkOptions = optionsInstance;
-                    action.IncludeGraphOperationBuilder = includeGraphOperationBuilder;
-                }, @this);
-                // Like the insert path, this returns null after the legacy graph runs.
-                return null!;
+                throw new NotSupportedException(LegacyIncludeGraphNotSupported);
             }
 
             if (optionsInstance.ModificationCommands is null)
@@ -402,7 +389,7 @@ internal static partial class BulkOperationDispatcher
                 }
             }
 
-            optionsInstance.EntityType = entityType;
+            optionsInstance.ModelEntityType = entityType;
 
             if (optionsInstance.IncludeGraphOperationBuilder is not null)
             {
@@ -524,5 +511,241 @@ internal static partial class BulkOperationDispatcher
         // The final false is passed positionally to the synchronize overload; its meaning comes
         // from that overload's signature.
         BulkSynchronize(@this, entityType, list, options, false);
+    }
+
+
+    /// <summary>
+    /// Inserts entities of type T. An empty input returns an empty list without touching the
+    /// database. As for a merge, the entities are grouped by entity type (and, with IncludeGraph,
+    /// by graph level); a single group is inserted directly, several go through the selector
+    /// dispatch in order.
+    /// </summary>
+    internal static List<BulkOperation> BulkInsert<T>(this DbContext @this, IEnumerable<object> entities, BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options, bool isBulkSaveChanges, bool isOptimized) where T : class
+    {
+        List<BulkOperation> bulkOperations = new();
+
+        var list = entities.ToList();
+
+        if (list.Count == 0)
+        {
+            return bulkOperations;
+        }
+
+        var disposeOptionsInstance = false;
+        BulkOperation<T>? optionsInstanceToUse;
+
+        if (optionsInstance is not null)
+        {
+            optionsInstanceToUse = optionsInstance;
+        }
+        else
+        {
+            optionsInstanceToUse = new();
+            options?.Invoke(optionsInstanceToUse);
+            disposeOptionsInstance = true;
+        }
+
+        #pragma warning disable CS0618 // Type or member is obsolete
+        var includeGraph = optionsInstanceToUse.LegacyIncludeGraph;
+        #pragma warning restore CS0618 // Type or member is obsolete
+
+        var modificationCommands = optionsInstanceToUse.ModificationCommands;
+        var equalityComparer = optionsInstanceToUse.DictionaryEqualityComparer;
+        var isIncludeGraph = optionsInstanceToUse.IncludeGraph;
+        var includeGraphOperationBuilder = optionsInstanceToUse.IncludeGraphOperationBuilder is not null;
+
+        optionsInstanceToUse.OriginalContext = @this;
+
+        var tableMapping = BulkOperationExtensions2.ResolveEntityType<T>(@this, list, modificationCommands);
+        var entityTypeZInfo = tableMapping.ToZInfo();
+
+        if (isBulkSaveChanges || includeGraph)
+        {
+            if (disposeOptionsInstance)
+            {
+                optionsInstanceToUse.Dispose();
+            }
+
+            List<BulkOperation>? results = BulkInsert(@this, tableMapping, list, options, null, false, isOptimized);
+
+            if (results is not null)
+            {
+                bulkOperations.AddRange(results);
+            }
+
+            return bulkOperations;
+        }
+
+        var descriptor = BulkOperationFactory.Create(@this, entityTypeZInfo, equalityComparer, list, BulkOperationActionType.Insert, optionsInstanceToUse, isIncludeGraph, modificationCommands is not null, false);
+
+        if (disposeOptionsInstance)
+        {
+            optionsInstanceToUse.Dispose();
+            optionsInstanceToUse = null;
+        }
+
+        var isSingleSelectorInserted = false;
+
+        // A single group holding one selector is inserted directly. With include graph and a
+        // builder, this happens only when that selector's CLR type is T.
+        if (descriptor.Threshold == 1 && descriptor.SelectorGroups[0].Count() == 1)
+        {
+            if (!(isIncludeGraph && includeGraphOperationBuilder) ||
+                ((IReadOnlyTypeBase)descriptor.SelectorGroups[0].Single().EntityType).ClrType == typeof(T))
+            {
+                var savingSelector = descriptor.SelectorGroups[0].Single();
+                var results = BulkInsert(@this, savingSelector.EntityType, savingSelector.Entities, options, savingSelector, false, isOptimized);
+
+                if (results is not null)
+                {
+                    bulkOperations.AddRange(results);
+                }
+
+                isSingleSelectorInserted = true;
+            }
+        }
+
+        if (!isSingleSelectorInserted)
+        {
+            BulkOperationRunner2.DispatchBulkOperation<T>(@this, descriptor, BulkOperationActionType.Insert, optionsInstanceToUse, options, false);
+        }
+
+        descriptor.SelectorGroups = null;
+
+        return bulkOperations;
+    }
+
+    /// <summary>
+    /// Inserts entities of type T like BulkInsert, then tells whether the insert could take the
+    /// fastest path (a direct bulk copy) and, if not, which options prevented it.
+    /// </summary>
+    internal static BulkOptimizedAnalysis BulkInsertOptimized<T>(this DbContext @this, IEnumerable<object> entities, BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options, bool isBulkSaveChanges) where T : class
+    {
+        var analysis = new BulkOptimizedAnalysis();
+
+        Action<BulkOperation<T>> analyzedOptions = operation =>
+        {
+            options?.Invoke(operation);
+            operation.OptimizedAnalysis = analysis;
+        };
+
+        if (optionsInstance is not null)
+        {
+            optionsInstance.OptimizedAnalysis = analysis;
+        }
+
+        BulkInsert<T>(@this, entities, optionsInstance, analyzedOptions, isBulkSaveChanges, true);
+
+        // No batch was planned (for example, no entity): nothing prevented the fastest path.
+        if (!analysis.OptimizedFlag.HasValue)
+        {
+            analysis.SetOptimizedResult(true);
+        }
+
+        analysis.BuildTipsText();
+        return analysis;
+    }
+
+    /// <summary>
+    /// Deletes entities of type T. An empty input returns an empty list without touching the
+    /// database. IncludeGraph is refused; the entities are grouped by entity type and each group
+    /// is deleted by its key.
+    /// </summary>
+    internal static List<BulkOperation> BulkDelete<T>(this DbContext @this, IEnumerable<object> entities, BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options, bool isBulkSaveChanges) where T : class
+    {
+        List<BulkOperation> bulkOperations = new();
+
+        var list = entities.ToList();
+
+        if (list.Count == 0)
+        {
+            return bulkOperations;
+        }
+
+        var disposeOptionsInstance = false;
+        BulkOperation<T>? optionsInstanceToUse;
+
+        if (optionsInstance is not null)
+        {
+            optionsInstanceToUse = optionsInstance;
+        }
+        else
+        {
+            optionsInstanceToUse = new();
+            options?.Invoke(optionsInstanceToUse);
+            disposeOptionsInstance = true;
+        }
+
+        if (optionsInstanceToUse.LegacyIncludeGraph || optionsInstanceToUse.IncludeGraph)
+        {
+            throw new Exception(@"Oops! The `BulkDelete` and `BulkSynchronize` methods do not support the IncludeGraph option.");
+        }
+
+        var modificationCommands = optionsInstanceToUse.ModificationCommands;
+        var equalityComparer = optionsInstanceToUse.DictionaryEqualityComparer;
+
+        optionsInstanceToUse.OriginalContext = @this;
+
+        var tableMapping = BulkOperationExtensions2.ResolveEntityType<T>(@this, list, modificationCommands);
+
+        if (isBulkSaveChanges)
+        {
+            if (disposeOptionsInstance)
+            {
+                optionsInstanceToUse.Dispose();
+            }
+
+            bulkOperations.AddRange(BulkDelete(@this, tableMapping, list, options, null, false));
+            return bulkOperations;
+        }
+
+        var descriptor = BulkOperationFactory.Create(@this, tableMapping.ToZInfo(), equalityComparer, list, BulkOperationActionType.Delete, optionsInstanceToUse, false, modificationCommands is not null, false);
+
+        if (disposeOptionsInstance)
+        {
+            optionsInstanceToUse.Dispose();
+            optionsInstanceToUse = null;
+        }
+
+        if (descriptor.Threshold == 1 && descriptor.SelectorGroups[0].Count() == 1)
+        {
+            var savingSelector = descriptor.SelectorGroups[0].Single();
+            bulkOperations.AddRange(BulkDelete(@this, savingSelector.EntityType, savingSelector.Entities, options, savingSelector, false));
+        }
+        else
+        {
+            BulkOperationRunner2.DispatchBulkOperation<T>(@this, descriptor, BulkOperationActionType.Delete, optionsInstanceToUse, options, false);
+        }
+
+        descriptor.SelectorGroups = null;
+
+        return bulkOperations;
+    }
+
+    /// <summary>Deletes the entities of one entity type by their key.</summary>
+    internal static List<BulkOperation> BulkDelete<T>(this DbContext @this, IEntityType entityType, IEnumerable<object> list, Action<BulkOperation<T>>? options, SavingSelector? savingSelector = null, bool forceSpecificTypeMapping = false) where T : class
+    {
+        using (var bulkOperation = new BulkOperation<T>())
+        {
+            bulkOperation.OriginalContext = @this;
+            bulkOperation.SavingSelector = savingSelector;
+            options?.Invoke(bulkOperation);
+
+            // Set after the user options so the caller's argument takes precedence.
+            bulkOperation.ForceUseSpecificType = forceSpecificTypeMapping;
+
+            BulkOperationExtensions2.Prepare(bulkOperation, @this, entityType, list, BulkOperationActionType.Delete);
+
+            using (var con = bulkOperation.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkOperation.InMemoryContext), false) : new OpenedConnectionScope(bulkOperation.OriginalContext, false))
+            {
+                bulkOperation.Connection = con.connection;
+
+                BulkTarget.ThrowIfHasMoreThanVariableLimit(bulkOperation);
+
+                bulkOperation.BulkDelete();
+            }
+
+            return new List<BulkOperation> { bulkOperation };
+        }
     }
 }

@@ -86,7 +86,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor3
         FeatureFlags.PerformPreExecuteActions(command);
         // The adapter takes the caller's command as its select command and is disposed here; the
         // command itself is left for the caller to dispose.
-        using (var adp = AdapterFactory.CreateDbDataAdapter())
+        using (var adp = AdapterFactory.CreateDataAdapter())
         {
             adp.SelectCommand = command;
             adp.Fill(ds);
@@ -113,7 +113,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor3
 
         // The timeout argument is not applied to the command here.
         FeatureFlags.PerformPreExecuteActions(command);
-        using (var adp = AdapterFactory.CreateDbDataAdapter())
+        using (var adp = AdapterFactory.CreateDataAdapter())
         {
             adp.SelectCommand = command;
             adp.Fill(dt);

@@ -467,10 +467,10 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         // Applied before execution so the command is not run prepared.
         if (setOp.UsePostgreSqlUnprepare)
         {
-            FeatureFlags.jlb(cmd);
+            FeatureFlags.Unprepare(cmd);
         }
 
-        using (var adapter = AdapterFactory.jja())
+        using (var adapter = AdapterFactory.CreateDataAdapter())
         {
             adapter.SelectCommand = cmd;
             adapter.Fill(ds);
@@ -494,10 +494,10 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
         if (setOp.UsePostgreSqlUnprepare)
         {
-            FeatureFlags.jlb(cmd);
+            FeatureFlags.Unprepare(cmd);
         }
 
-        using (var adapter = AdapterFactory.jja())
+        using (var adapter = AdapterFactory.CreateDataAdapter())
         {
             adapter.SelectCommand = cmd;
             adapter.Fill(dt);
@@ -520,7 +520,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
         if (setOp.UsePostgreSqlUnprepare)
         {
-            FeatureFlags.jlb(cmd);
+            FeatureFlags.Unprepare(cmd);
         }
 
         int result;
@@ -754,7 +754,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         ExecuteBulkCopyDirect(batch);
     }
 
-    public override void __nc52c5cb159fd21bc7eede5ba(BulkBatch batch, DbCommand cmd)
+    public override void ApplyDeleteCommand(BulkBatch batch, DbCommand cmd)
     {
         Helpers.AppendDeleteCommand(batch, cmd);
     }
@@ -764,7 +764,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         Helpers.AppendSynchronizeCommand(batch, cmd);
     }
 
-    public override void __n7251274eafa01bbf49e54d46(BulkBatch batch, DataTable dt)
+    public override void OnDeleteTableLoaded(BulkBatch batch, DataTable dt)
     {
         // With isj set, the result is kept on the batch for later use.
         if (batch.Operation.Context.KeepResultTable)
@@ -788,7 +788,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         if (batch.Operation.UseAudit || batch.Operation.Context.KeepResultTable)
         {
             var dtOutput = FillDataTable(cmd, batch.Operation, 0);
-            __n7251274eafa01bbf49e54d46(batch, dtOutput);
+            OnDeleteTableLoaded(batch, dtOutput);
         }
         else
         {
@@ -857,7 +857,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         Helpers.AppendMergeCommand(batch, cmd);
     }
 
-    public override void __neac246d156cce3167223053c(BulkBatch batch, DbCommand cmd)
+    public override void ApplyMergeOptions(BulkBatch batch, DbCommand cmd)
     {
         Helpers.AppendUpsertCommand(batch, cmd);
     }
@@ -1073,7 +1073,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         }
     }
 
-    public override DbCommand __n7097acaff887f30a1ada2cdc(BulkBatch batch, DbCommand cmd)
+    public override DbCommand PrepareOutputCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
@@ -1082,14 +1082,14 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         return cmd;
     }
 
-    public override DbCommand __n7097acaff887f30a1ada2cdc(BulkBatch batch)
+    public override DbCommand PrepareOutputCommand(BulkBatch batch)
     {
         var cmd = batch.Context.Connection.CreateCommand();
 
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
 
-        return __n7097acaff887f30a1ada2cdc(batch, cmd);
+        return PrepareOutputCommand(batch, cmd);
     }
 
     public string BuildCommandText(BulkBatch batch)
@@ -1109,7 +1109,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void OnRawInsert(BulkBatch batch)
     {
         var isSnapshot = false;
-        using (var cmd = __n7097acaff887f30a1ada2cdc(batch))
+        using (var cmd = PrepareOutputCommand(batch))
         {
             // Set if snapshot
             isSnapshot = cmd.Transaction != null && cmd.Transaction.IsolationLevel == IsolationLevel.Snapshot;
@@ -1130,7 +1130,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         }
     }
 
-    public override DbCommand __nb50c70715eb4c08cb9cacfe3(BulkBatch batch, DbCommand cmd)
+    public override DbCommand PrepareRawCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
@@ -1139,18 +1139,18 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         return cmd;
     }
 
-    public override DbCommand __nb50c70715eb4c08cb9cacfe3(BulkBatch batch)
+    public override DbCommand PrepareRawCommand(BulkBatch batch)
     {
         var cmd = batch.Context.Connection.CreateCommand();
 
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
-        return __nb50c70715eb4c08cb9cacfe3(batch, cmd);
+        return PrepareRawCommand(batch, cmd);
     }
 
     public override void OnRowsMerged(BulkBatch batch)
     {
-        using (var cmd = __nb50c70715eb4c08cb9cacfe3(batch))
+        using (var cmd = PrepareRawCommand(batch))
         {
             ExecuteCommand(cmd, batch.Operation, 0);
         }

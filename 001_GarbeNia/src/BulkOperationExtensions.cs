@@ -133,8 +133,8 @@ internal static class BulkOperationExtensions
     {
         // For an async query the context comes from GetDbContext; otherwise it comes from the
         // query source. This choice decides which connection the scope opens.
-        bool isAsync = QueryExtensions.IsAsyncQuery<T>(query, "UpdateFromQueryAsync");
-        using (OpenedConnectionScope connectionScope = (isAsync ? new OpenedConnectionScope(new ContextDbConnection(QueryExtensions.GetDbContext<T>(query)), false) : new OpenedConnectionScope(QueryExtensions.GetDbContextFromSource<T>(query), false)))
+        bool isAsync = QueryExtensions.IsUsingInMemoryDatabase<T>(query, "UpdateFromQueryAsync");
+        using (OpenedConnectionScope connectionScope = (isAsync ? new OpenedConnectionScope(new ContextDbConnection(QueryExtensions.GetDbContext<T>(query)), false) : new OpenedConnectionScope(QueryExtensions.GetDbContext<T>(query), false)))
         {
             int result = await Task.Run(function, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             return result;
@@ -147,8 +147,8 @@ internal static class BulkOperationExtensions
     /// </summary>
     internal static async Task<int> UpdateFromQuery<T>(this IQueryable<T> query, Func<int> function) where T : class
     {
-        bool isAsync = QueryExtensions.IsAsyncQuery<T>(query, "UpdateFromQueryAsync");
-        using (OpenedConnectionScope connectionScope = (isAsync ? new OpenedConnectionScope(new ContextDbConnection(QueryExtensions.GetDbContext<T>(query)), false) : new OpenedConnectionScope(QueryExtensions.GetDbContextFromSource<T>(query), false)))
+        bool isAsync = QueryExtensions.IsUsingInMemoryDatabase<T>(query, "UpdateFromQueryAsync");
+        using (OpenedConnectionScope connectionScope = (isAsync ? new OpenedConnectionScope(new ContextDbConnection(QueryExtensions.GetDbContext<T>(query)), false) : new OpenedConnectionScope(QueryExtensions.GetDbContext<T>(query), false)))
         {
             int result = await Task.Run(function).ConfigureAwait(continueOnCapturedContext: false);
             return result;
@@ -159,8 +159,8 @@ internal static class BulkOperationExtensions
     {
         // The name passed for the async check is "DeleteFromQuery", while the update paths pass
         // "UpdateFromQueryAsync".
-        bool isAsync = QueryExtensions.IsAsyncQuery<T>(query, "DeleteFromQuery");
-        using (OpenedConnectionScope connectionScope = (isAsync ? new OpenedConnectionScope(new ContextDbConnection(QueryExtensions.GetDbContext<T>(query)), false) : new OpenedConnectionScope(QueryExtensions.GetDbContextFromSource<T>(query), false)))
+        bool isAsync = QueryExtensions.IsUsingInMemoryDatabase<T>(query, "DeleteFromQuery");
+        using (OpenedConnectionScope connectionScope = (isAsync ? new OpenedConnectionScope(new ContextDbConnection(QueryExtensions.GetDbContext<T>(query)), false) : new OpenedConnectionScope(QueryExtensions.GetDbContext<T>(query), false)))
         {
             int result = await Task.Run(function, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             return result;

@@ -26,11 +26,6 @@ internal static partial class BulkOperationExtensions2
 		bulkContext.Operation = bulkOperation;
 		bulkContext.ActionType = actionType;
 		bulkContext.EntityType = entityType;
-		bulkContext.Operation.IsOracle = IsOracleProvider(bulkContext.Context);
-		bulkContext.Operation.IsMySql = IsMySqlProvider(bulkContext.Context);
-		bulkContext.Operation.IsPostgreSql = IsNpgsqlProvider(bulkContext.Context);
-		bulkContext.Operation.IsSqlite = IsSqliteProvider(bulkContext.Context);
-		bulkContext.Operation.IsInMemory = IsInMemoryProvider(bulkContext.Context);
 
 		// Provider flags are set before this branch so that both data-source paths see them.
 		if (bulkContext.Operation.ModificationCommands != null)
@@ -204,6 +199,36 @@ internal static partial class BulkOperationExtensions2
 		return parentPropertyFound;
 	}
 
+	/// <summary>
+	/// Readies an operation for one entity type of a context: ties it to the context, names the
+	/// destination table, maps each stored property to its column (from the modification commands
+	/// of a save, else from the model), applies the column options and the query filter, and makes
+	/// the entities the source.
+	/// </summary>
+	internal static void Prepare<T>(BulkOperation<T> bulkOperation, DbContext db, IEntityType entityType, IEnumerable<object> entities, BulkOperationActionType actionType) where T : class
+	{
+		AssignContext(bulkOperation, db);
+		bulkOperation.ModelEntityType = entityType;
+		SetDestinationTableName(bulkOperation, entityType, db);
+
+		var entityTypeZInfo = PublicExtensions.ToZInfo(entityType);
+
+		if (bulkOperation.ModificationCommands != null)
+		{
+			bulkOperation.BuildColumnMappings(entityType);
+		}
+		else if (!bulkOperation.HasUserColumnMappings())
+		{
+			var properties = new HashSet<PropertyZInfo>(entityTypeZInfo.PropertiesHashSetWithOwnedSameTableMappingLogique.Value.Select(x => PublicExtensions.ToZInfo(x)));
+			bulkOperation.AddedColumns = new Dictionary<string, string>();
+			bulkOperation.BuildColumnMappings(actionType, entityTypeZInfo.IsSelfHierarchy, bulkOperation.AddedColumns, entityType, new List<PropertyZInfo>(), properties, bulkOperation.PropertyResolvers);
+		}
+
+		bulkOperation.ResolveColumnExpressions();
+		bulkOperation.ValidateQueryFilters(db, entities, entityType, actionType);
+		bulkOperation.ExecuteBulkOperation(db, entityType, entities, actionType);
+	}
+
 	public static void PrepareDataSource<T>(this BulkOperation<T> bulkOperation, DbContext db, IEntityType entityType, IEnumerable<object> entities) where T : class
 	{
 		var binder = new CommandParameterBinder<T>();
@@ -228,7 +253,7 @@ internal static partial class BulkOperationExtensions2
 			}
 			else if (!ReferenceEquals(binder.Commands[x], item))
 			{
-				if (OverridesEquality.HasCustomEquality(x.GetType()))
+				if (OverridesEquality(x.GetType()))
 				{
 					throw new Exception("Oops! An issue happened when trying to find the root entity. That issue happened because you override the `GetHashCode` or `Equals` method. You can fix this issue by specifying a custom comparer in the option `DictionaryEqualityComparer` and using the `UnsafeMode = true`." + GarbeNia.ExceptionMessage.ContactUsForMoreInformation());
 				}
@@ -272,11 +297,19 @@ internal static partial class BulkOperationExtensions2
 		collector.Binder.Operation.DataSource = collector.Binder.Entry;
 	}
 
+	/// <summary>True when the type (or a base other than object) declares its own Equals or GetHashCode.</summary>
+	private static bool OverridesEquality(Type type)
+	{
+		var equals = type.GetMethod("Equals", new[] { typeof(object) });
+		var hash = type.GetMethod("GetHashCode", Type.EmptyTypes);
+		return (equals != null && equals.DeclaringType != typeof(object)) || (hash != null && hash.DeclaringType != typeof(object));
+	}
+
 	public static void SetDestinationTableName(this BulkOperation bulkOperation, IEntityType entityType, DbContext db)
 	{
 		if (string.IsNullOrEmpty(bulkOperation.DestinationTableName))
 		{
-			bool usesModificationCommands = bulkOperation.UsesModificationCommands();
+			bool usesModificationCommands = bulkOperation.UsesModificationCommands;
 
 			if (usesModificationCommands)
 			{
@@ -309,5 +342,102 @@ internal static partial class BulkOperationExtensions2
 				bulkOperation.DestinationTableName = GetFullTableName(entityType, false);
 			}
 		}
+	}
+
+	/// <summary>One batch of entities as the entity data reader reads it: the context, the
+	/// operation, the rows, and the state managers and generators the values come from.</summary>
+	private sealed class BulkContext<T> where T : class
+	{
+		public DbContext Context;
+		public BulkOperation<T> Operation;
+		public BulkOperationActionType ActionType;
+		public IEntityType EntityType;
+		public EntityTypeZInfo EntityZInfo;
+		public List<object> Values;
+		public ValueGenerationManager ValueGenerators;
+
+		/// <summary>The state manager the entries of the batch are created in.</summary>
+		public StateManager StateManagerCache;
+
+		/// <summary>The state manager of the original context, where tracked values are read.</summary>
+		public StateManager StateTracker;
+
+		public bool HasOwnedNavigation;
+		public bool IsResolved;
+		public bool IsInitialized;
+		public ModelZInfo ModelInfo;
+		public EntityDataReader PropertyReader;
+
+		/// <summary>The entity type of a runtime type, for an entity of a derived type.</summary>
+		internal IEntityType FindEntityType2(Type clrType)
+		{
+			return Context.Model.FindEntityType(clrType);
+		}
+
+		/// <summary>The entity of a row.</summary>
+		internal object GetValue2(int index)
+		{
+			return Values[index];
+		}
+
+		/// <summary>
+		/// Follows a dotted name ("Address.City") down to the owned object that holds the last
+		/// member, and points the name and entity at it. False when an owned object on the way is
+		/// null, so there is nothing to set.
+		/// </summary>
+		internal bool ValidateOwnedPath(ref KeyedValueContext<T> keyed)
+		{
+			var parts = keyed.Name.Split('.');
+			var target = keyed.Entity;
+
+			for (var i = 0; i < parts.Length - 1; i++)
+			{
+				target = PropertyReader.GetOrAddNamedValue(parts[i]).GetValue(target);
+				if (target == null)
+				{
+					return false;
+				}
+			}
+
+			keyed.Entity = target;
+			keyed.Name = parts[parts.Length - 1];
+			return true;
+		}
+	}
+
+	/// <summary>The column name and the entity a value read back from the database is written to.</summary>
+	private struct KeyedValueContext<T> where T : class
+	{
+		public string Name;
+		public object Entity;
+	}
+
+	/// <summary>The predicates that tell which kinds of property values a batch reads.</summary>
+	private sealed class KeyValueKindFilters<T> where T : class
+	{
+		public static readonly KeyValueKindFilters<T> Instance = new KeyValueKindFilters<T>();
+
+		/// <summary>Values read from an entry whose owned navigations are loaded.</summary>
+		internal bool IsKindTenOrTwo(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.OwnedEntryValue || item.Value.Result == ColumnKind2.UpdateValues;
+
+		internal bool IsKindOne(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.EntryValue;
+
+		internal bool IsKindThreeOrSix(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.KeyValue || item.Value.Result == ColumnKind2.IfHeaderInsert;
+
+		/// <summary>Values read from the entries the original context tracks.</summary>
+		internal bool IsKindTwentyOrTwentyOne(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.ShadowResolved || item.Value.Result == ColumnKind2.PathValueIfKey || item.Value.Result == ColumnKind2.TrackedValueIfKey;
+	}
+
+	/// <summary>The selectors over the entity types of a modification command.</summary>
+	private sealed class EntityTypeSelectors<T> where T : class
+	{
+		public static readonly EntityTypeSelectors<T> Instance = new EntityTypeSelectors<T>();
+
+		internal IEntityType GetEntityType(IUpdateEntry entry) => entry.EntityType;
+
+		/// <summary>The type holds an owned type mapped to a JSON column.</summary>
+		internal bool IsKnhEnabled(IEntityType entityType) => entityType.IsMappedToJson() || entityType.GetNavigations().Any(x => x.TargetEntityType.IsMappedToJson());
+
+		internal EntityTypeZInfo ToZInfo(IEntityType entityType) => entityType.ToZInfo();
 	}
 }

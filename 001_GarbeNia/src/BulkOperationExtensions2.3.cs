@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore.Update;
 using System;
 using System.Linq;
 using GarbeNia;
+using Z.EntityFramework.Extensions;
 
 /// <summary>
 /// Extension methods that prepare bulk operations for saving tracked changes.
@@ -18,7 +19,7 @@ internal static partial class BulkOperationExtensions2 {
     public static void BuildColumnMappings<T>(this BulkOperation<T> @this, IEntityType entityType) where T : class {
         // Only the first command is used to build mappings.
         var command = @this.ModificationCommands[0];
-        if (@this.__nd4d752a4adccc14c763e622e()) {
+        if (@this.HasUserColumnMappings()) {
             return;
         }
         var columnModifications = GetColumnModifications(command);
@@ -65,13 +66,13 @@ internal static partial class BulkOperationExtensions2 {
                 }
             }
             var propertyPath = property.GetFlatternHierarchyPath(entityType);
-            @this.ColumnMappings.Add(propertyPath, columnModification.ColumnName, property.IsKey, direction);
+            @this.ColumnMappings.Add(new ColumnMapping<T> { SourceName = propertyPath, DestinationName = columnModification.ColumnName, IsPrimaryKey = property.IsKey, Direction = direction });
             // A concurrency token gets a second mapping used as a predicate, so the original value
             // can be compared against the database while the first mapping still carries the new
             // value.
-            if (!property.ltg && columnModification.Property.IsConcurrencyToken && @this.AllowConcurrency) {
+            if (columnModification.Property.IsConcurrencyToken && @this.AllowConcurrency) {
                 // Added rows skip the predicate unless concurrency is enabled for bulk operations
-                // and one of dwi, dwl or dwk is set.
+                // and one of dwi, UsesModificationCommands or dwk is set.
                 if (command.EntityState != EntityState.Modified && command.EntityState != EntityState.Deleted
                     && (!@this.EnableConcurrencyForBulkOperation || (!@this.dwi && !@this.UsesModificationCommands && !@this.dwk))) {
                     continue;
@@ -80,9 +81,9 @@ internal static partial class BulkOperationExtensions2 {
                     IsOutput = direction == ColumnMappingDirectionType.Output || direction == ColumnMappingDirectionType.InputOutput,
                     IsConcurrencyColumn = true,
                     Direction = ColumnMappingDirectionType.None,
-                    SourceName = $"DRALAVELPredicate_{propertyPath}",
+                    SourceName = $"ZZZPredicate_{propertyPath}",
                     DestinationName = columnModification.ColumnName,
-                    DestinationAlias = $"DRALAVELPredicate_{j}",
+                    DestinationAlias = $"ZZZPredicate_{j}",
                 });
             }
         }

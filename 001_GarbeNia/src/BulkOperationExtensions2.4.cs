@@ -180,9 +180,9 @@ internal static partial class BulkOperationExtensions2
 
                 // A generated key with output possible is sent as input only when client key
                 // values are allowed. Otherwise it is sent and read back.
-                if (isKey && autoMapOutputPossible && (@this.AllowClientNonTemporaryKeyValue(state.ActionType) || (isSaved && columnZInfo.HasValueConverter(ref valueGenerationManager, @this, entityType))))
+                if (isKey && autoMapOutputPossible && (@this.KeepsIdentity(state.ActionType) || (isSaved && columnZInfo.HasValueConverter(ref valueGenerationManager, @this, entityType))))
                 {
-                    if (@this.AllowClientNonTemporaryKeyValue(state.ActionType))
+                    if (@this.KeepsIdentity(state.ActionType))
                         AddColumnMapping(@this, isSelfHierarchy, columnPathKey, columnZInfo, isNoColumnKey, ColumnMappingDirectionType.Input, state.ActionType, null, destinationColumn);
                     else
                         AddColumnMapping(@this, isSelfHierarchy, columnPathKey, columnZInfo, isNoColumnKey, ColumnMappingDirectionType.InputOutput, state.ActionType, null, destinationColumn);
@@ -251,7 +251,7 @@ internal static partial class BulkOperationExtensions2
                 }
                 else if (isKey && !(@this.AutoMapOutputDirection && columnZInfo.IsShadowProperty == false))
                 {
-                    direction = (@this.AllowClientNonTemporaryKeyValue(state.ActionType) || columnZInfo.HasValueConverter(ref valueGenerationManager, @this, entityType))
+                    direction = (@this.KeepsIdentity(state.ActionType) || columnZInfo.HasValueConverter(ref valueGenerationManager, @this, entityType))
                         ? ColumnMappingDirectionType.Input
                         : ColumnMappingDirectionType.InputOutput;
                     AddColumnMapping(@this, isSelfHierarchy, columnPathKey, columnZInfo, isNoColumnKey, direction, state.ActionType, null, destinationColumn);
@@ -317,7 +317,7 @@ internal static partial class BulkOperationExtensions2
                 if (@this.BulkOperationInfo.CustomColumns.Contains(columnZInfo))
                 {
                     if (direction == ColumnMappingDirectionType.Output)
-                        throw new Exception(ExceptionMessages.M_BulkOperation_InvalidMergeCustomColumn);
+                        throw new Exception(ExceptionMessage.BulkOperation_InvalidMergeCustomColumn);
 
                     propertyToCheck |= ColumnFlags.ManuallyMapped;
                 }
@@ -338,5 +338,37 @@ internal static partial class BulkOperationExtensions2
             addedColumns.Add(columnPathKey, destinationColumn);
             propertiesNotMappedInfo.Add(columnPathKey, new BulkPropertyResolver { Flags = propertyToCheck, Property = columnZInfo });
         }
+    }
+
+    /// <summary>
+    /// Adds the mapping BuildColumnMappings decided for one property: its path is the source, its
+    /// column the destination. Without user keys, the entity key is the key. ignoreOnUpdate true
+    /// leaves the value out of every update (the database sets it there), false out of every
+    /// insert; null sends it on both.
+    /// </summary>
+    private static void AddColumnMapping<T>(BulkOperation<T> operation, bool isSelfHierarchy, string columnPathKey, PropertyZInfo property, bool isNoColumnKey, ColumnMappingDirectionType direction, BulkOperationActionType actionType, bool? ignoreOnUpdate, string destinationColumn) where T : class
+    {
+        var mapping = new ColumnMapping<T>
+        {
+            SourceName = columnPathKey,
+            DestinationName = destinationColumn,
+            Direction = direction,
+            IsPrimaryKey = isNoColumnKey && property.IsKey
+        };
+
+        if (ignoreOnUpdate == true)
+        {
+            mapping.IgnoreOnUpdate = true;
+            mapping.IgnoreOnMergeUpdate = true;
+            mapping.IgnoreOnSynchronizeUpdate = true;
+        }
+        else if (ignoreOnUpdate == false)
+        {
+            mapping.IgnoreOnInsert = true;
+            mapping.IgnoreOnMergeInsert = true;
+            mapping.IgnoreOnSynchronizeInsert = true;
+        }
+
+        operation.ColumnMappings.Add(mapping);
     }
 }

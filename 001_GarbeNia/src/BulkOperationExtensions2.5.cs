@@ -45,8 +45,8 @@ internal static partial class BulkOperationExtensions2
                     // NEW COLUMN
                     @this.ColumnMappingsExtended.Add(parameter);
 
-                    if (!@this.DictionaryZInfo.ContainsKey(memberName))
-                        @this.DictionaryZInfo.Add(memberName, new BulkPropertyResolver { Flags = ColumnFlags.None });
+                    if (!@this.PropertyResolvers.ContainsKey(memberName))
+                        @this.PropertyResolvers.Add(memberName, new BulkPropertyResolver { Flags = ColumnFlags.None });
                 }
                 else if (selectedColumns.Count == 1)
                 {
@@ -94,8 +94,8 @@ internal static partial class BulkOperationExtensions2
                     // NEW COLUMN
                     @this.ColumnMappingNamesExtended.Add(mappingName);
 
-                    if (!@this.DictionaryZInfo.ContainsKey(mappingName))
-                        @this.DictionaryZInfo.Add(mappingName, new BulkPropertyResolver { Flags = ColumnFlags.None });
+                    if (!@this.PropertyResolvers.ContainsKey(mappingName))
+                        @this.PropertyResolvers.Add(mappingName, new BulkPropertyResolver { Flags = ColumnFlags.None });
                 }
                 else if (selectedColumns.Count == 1)
                 {
@@ -119,6 +119,83 @@ internal static partial class BulkOperationExtensions2
 
         if (!success)
             throw new Exception("An error occured while resolving ColumnAddOrUpdateOutput expression or name (Bulk). See the inner exception for details.", error);
+    }
+
+    internal static void ResolveInputExpressionColumns<T>(this BulkOperation<T> @this) where T : class
+        => ResolveColumnsByExpression(@this, @this.ColumnAddOrUpdateInputExpression, ColumnMappingDirectionType.Input, "ColumnAddOrUpdateInput");
+
+    internal static void ResolveInputColumns<T>(this BulkOperation<T> @this) where T : class
+        => ResolveColumnsByName(@this, @this.ColumnAddOrUpdateInputNames, ColumnMappingDirectionType.Input, "ColumnAddOrUpdateInput");
+
+    internal static void ResolveInputOutputColumns<T>(this BulkOperation<T> @this) where T : class
+        => ResolveColumnsByName(@this, @this.ColumnAddOrUpdateInputOutputNames, ColumnMappingDirectionType.InputOutput, "ColumnAddOrUpdateInputOutput");
+
+    internal static void ResolveOutputColumns<T>(this BulkOperation<T> @this) where T : class
+        => ResolveColumnsByExpression(@this, @this.ColumnAddOrUpdateOutputExpression, ColumnMappingDirectionType.Output, "ColumnAddOrUpdateOutput");
+
+    /// <summary>
+    /// Same rules as ResolveInputOutputColumns2, for any direction: a member with no mapping is
+    /// added as an extra column, a member with one mapping gets the direction, and a member with
+    /// several mappings is an error.
+    /// </summary>
+    private static void ResolveColumnsByExpression<T>(BulkOperation<T> @this, System.Linq.Expressions.LambdaExpression expression, ColumnMappingDirectionType direction, string optionName) where T : class
+    {
+        try
+        {
+            foreach (var parameter in ExpressionExtensions2.ToMemberPaths(expression))
+            {
+                var memberName = parameter.ToString();
+                var selectedColumns = @this.ColumnMappings.Where(column => column.SourceName == memberName).ToList();
+                if (selectedColumns.Count == 0)
+                {
+                    @this.ColumnMappingsExtended.Add(parameter);
+                    if (!@this.PropertyResolvers.ContainsKey(memberName))
+                        @this.PropertyResolvers.Add(memberName, new BulkPropertyResolver { Flags = ColumnFlags.None });
+                }
+                else if (selectedColumns.Count == 1)
+                {
+                    selectedColumns[0].Direction = direction;
+                }
+                else
+                {
+                    throw new Exception(string.Format(ExceptionMessageCore.Unexpected_FoundMoreThanOneProperty, memberName));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            throw new Exception("An error occured while resolving " + optionName + " expression or name (EFE). See the inner exception for details.", ex);
+        }
+    }
+
+    /// <summary>Same as ResolveColumnsByExpression, with the members given by name.</summary>
+    private static void ResolveColumnsByName<T>(BulkOperation<T> @this, List<string> names, ColumnMappingDirectionType direction, string optionName) where T : class
+    {
+        try
+        {
+            foreach (var mappingName in names)
+            {
+                var selectedColumns = @this.ColumnMappings.Where(column => column.SourceName == mappingName).ToList();
+                if (selectedColumns.Count == 0)
+                {
+                    @this.ColumnMappingNamesExtended.Add(mappingName);
+                    if (!@this.PropertyResolvers.ContainsKey(mappingName))
+                        @this.PropertyResolvers.Add(mappingName, new BulkPropertyResolver { Flags = ColumnFlags.None });
+                }
+                else if (selectedColumns.Count == 1)
+                {
+                    selectedColumns[0].Direction = direction;
+                }
+                else
+                {
+                    throw new Exception(string.Format(ExceptionMessageCore.Unexpected_FoundMoreThanOneProperty, mappingName));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            throw new Exception("An error occured while resolving " + optionName + " expression or name (Bulk). See the inner exception for details.", ex);
+        }
     }
 
     /// <summary>
@@ -252,6 +329,42 @@ internal static partial class BulkOperationExtensions2
         }
 
         return entityType;
+    }
+
+    /// <summary>
+    /// Ties an operation to a context: the original context, the in-memory flag and context, the
+    /// context's current transaction and its command timeout (when the operation sets none), and
+    /// the command log.
+    /// </summary>
+    internal static void AssignContext(BulkOperation @this, DbContext context)
+    {
+        if (@this.OriginalContext == null)
+            @this.OriginalContext = context;
+
+        if (IsInMemoryProvider(context))
+        {
+            @this.IsEFCoreInMemory = true;
+            if (@this.InMemoryContext == null)
+                @this.InMemoryContext = context;
+            return;
+        }
+
+        if (@this.Transaction == null)
+        {
+            var currentTransaction = context.Database.CurrentTransaction;
+            if (currentTransaction != null)
+                @this.Transaction = Microsoft.EntityFrameworkCore.Storage.DbContextTransactionExtensions.GetDbTransaction(currentTransaction);
+        }
+
+        if (@this.BatchTimeout == 0)
+        {
+            var timeout = context.Database.GetCommandTimeout();
+            if (timeout.HasValue)
+                @this.BatchTimeout = timeout.Value;
+        }
+
+        if (@this.Log == null)
+            @this.EnableCommandLogging(context);
     }
 
     internal static void EnableCommandLogging(this BulkOperation @this, DbContext context)

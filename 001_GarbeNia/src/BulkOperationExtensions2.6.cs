@@ -47,7 +47,7 @@ internal static partial class BulkOperationExtensions2
       // One branch calls the static IsShadowProperty extension; the other reads the
       // IsShadowProperty instance property. The IPropertyBase delegate is assignable through
       // parameter contravariance.
-      if (EntityFrameworkManager.ldl)
+      if (EFCoreConfig.IsUpdateEntryList)
       {
         ParameterExpression parameterExpression = Expression.Parameter(typeof (IPropertyBase));
         BulkOperationExtensions2.PropertyFilter = Expression.Lambda<Func<IPropertyBase, bool>>((Expression) Expression.Call(typeof (PropertyBaseExtensions).GetMethod("IsShadowProperty", BindingFlags.Static | BindingFlags.Public), (Expression) parameterExpression), new ParameterExpression[1]
@@ -80,9 +80,9 @@ internal static partial class BulkOperationExtensions2
 
   public static bool IsValueGeneratedForAction(this IProperty @this, BulkOperationActionType i)
   {
-    // None is handled like an insert: only values generated on add apply. Merge and Synchronize
-    // may insert or update, so every generated kind applies.
-    if (i == BulkOperationActionType.None)
+    // For an insert only values generated on add apply. Merge and Synchronize may insert or
+    // update, so every generated kind applies.
+    if (i == BulkOperationActionType.Insert)
       return @this.ValueGenerated == ValueGenerated.OnAdd || @this.ValueGenerated == ValueGenerated.OnAddOrUpdate;
     if (i == BulkOperationActionType.Update)
       return @this.ValueGenerated == ValueGenerated.OnAddOrUpdate || @this.ValueGenerated == ValueGenerated.OnUpdate;
@@ -93,7 +93,7 @@ internal static partial class BulkOperationExtensions2
 
   public static IUpdateEntry ResolveOwnedEntry(this IReadOnlyList<IUpdateEntry> @this)
   {
-    IUpdateEntry updateEntry1 = @this.FirstOrDefault<IUpdateEntry>(BulkOperationExtensions2.OwnedEntityCache.NotOwnedEntryPredicate ?? (BulkOperationExtensions2.OwnedEntityCache.NotOwnedEntryPredicate = new Func<IUpdateEntry, bool>(BulkOperationExtensions2.OwnedEntityCache.Instance.IsNotOwnedEntry)));
+    IUpdateEntry updateEntry1 = @this.FirstOrDefault<IUpdateEntry>(entry => !((IEntityType)entry.EntityType).IsOwned());
     if (updateEntry1 != null)
       return updateEntry1;
     // No unowned entry exists, so start from the first entry and climb the owner chain until an
@@ -112,9 +112,9 @@ internal static partial class BulkOperationExtensions2
       {
         // An owned type with more than one ownership key has no single owner to climb to, so this
         // throws instead of picking one.
-        if (foreignKeys.Where<IForeignKey>(BulkOperationExtensions2.OwnedEntityCache.OwnershipKeyPredicate ?? (BulkOperationExtensions2.OwnedEntityCache.OwnershipKeyPredicate = new Func<IForeignKey, bool>(BulkOperationExtensions2.OwnedEntityCache.Instance.IsOwnershipKey))).Count<IForeignKey>() > 1)
+        if (foreignKeys.Where<IForeignKey>(key => key.IsOwnership).Count<IForeignKey>() > 1)
           throw new Exception("Oops! More than one entity (owner) own the same owned." + ExceptionMessage.PleaseReportTheIssue4());
-        foreignKey1 = foreignKeys.Where<IForeignKey>(BulkOperationExtensions2.OwnedEntityCache.OwnershipForeignKeyPredicate ?? (BulkOperationExtensions2.OwnedEntityCache.OwnershipForeignKeyPredicate = new Func<IForeignKey, bool>(BulkOperationExtensions2.OwnedEntityCache.Instance.IsOwnershipForeignKey))).First<IForeignKey>();
+        foreignKey1 = foreignKeys.Where<IForeignKey>(key => key.IsOwnership).First<IForeignKey>();
         internalEntityEntry2 = BulkOperationDispatcher.PrincipalFinder(internalEntityEntry1.StateManager, internalEntityEntry1, foreignKey1);
       }
       // Stop at the last entry that shares its table with its owner. Owned types mapped to the

@@ -88,11 +88,11 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.muy.lxj[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.lxj[Property2].ContainsKey(Entity))
             {
                 var closure = new KeyLookupClosure<T>();
-                closure.KeyValue = operation.muy.lxj[Property2][Entity];
-                SavingSelector selector = operation.muy;
+                closure.KeyValue = operation.SavingSelector.lxj[Property2][Entity];
+                SavingSelector selector = operation.SavingSelector;
                 closure.Property3 = null;
 
                 // The loop runs through CurrentIndex inclusive so Property3 ends as the property
@@ -151,15 +151,15 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.muy.lxj[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.lxj[Property2].ContainsKey(Entity))
             {
-                var key = operation.muy.lxj[Property2][Entity];
+                var key = operation.SavingSelector.lxj[Property2][Entity];
                 // The hash must be built the same way as when the value was stored: the key's
                 // hash, or the operation comparer's hash when one is set, combined with the hash
                 // of Property2.nci.
                 var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? key.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(key), Property2.nci.GetHashCode());
 
-                if (!operation.muy.lxi.lxv.TryGetValue(hash, out Value))
+                if (!operation.SavingSelector.SelectorSet.ExtraValues.TryGetValue(hash, out Value))
                 {
                     throw new Exception("Oops! A property has been found but no value was set in the internal tracking. " + ExceptionMessage.PleaseReportTheIssue2());
                 }
@@ -185,11 +185,11 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.muy.lxj[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.lxj[Property2].ContainsKey(Entity))
             {
                 var closure = new PathLookupClosure<T>();
-                closure.KeyValue = operation.muy.lxj[Property2][Entity];
-                SavingSelector selector = operation.muy;
+                closure.KeyValue = operation.SavingSelector.lxj[Property2][Entity];
+                SavingSelector selector = operation.SavingSelector;
                 closure.Property4 = null;
 
                 for (var index = 0; index <= Config.CurrentIndex; index++)
@@ -214,7 +214,7 @@ internal static partial class BulkOperationExtensions2
                 // with Property2.nci as HasTrackedValue does.
                 var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? closure.KeyValue.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(closure.KeyValue), closure.Property4.GetHashCode());
 
-                if (!operation.muy.lxi.lxv.TryGetValue(hash, out Value))
+                if (!operation.SavingSelector.SelectorSet.ExtraValues.TryGetValue(hash, out Value))
                 {
                     throw new Exception("Oops! A property in the path has been found but no value was set in the internal tracking. " + ExceptionMessage.PleaseReportTheIssue2());
                 }
@@ -230,9 +230,9 @@ internal static partial class BulkOperationExtensions2
             return found;
         }
 
-        internal bool MatchesProperty(NavigationEntry navigation)
+        internal bool MatchesProperty(NavigationZInfo navigation)
         {
-            return ReferenceEquals(navigation.nay, Property2.lti);
+            return ReferenceEquals(navigation.InnerNavigation.ForeignKey, Property2.lti);
         }
     }
 
@@ -293,9 +293,9 @@ internal static partial class BulkOperationExtensions2
         /// </summary>
         internal void BindParameterValue(int index, string name, object value)
         {
-            if (name.StartsWith("DRALAVELPredicate_"))
+            if (name.StartsWith("ZZZPredicate_"))
             {
-                name = name.Replace("DRALAVELPredicate_", "");
+                name = name.Replace("ZZZPredicate_", "");
             }
 
             var entity = Keys[index];
@@ -355,7 +355,7 @@ internal static partial class BulkOperationExtensions2
                 // can check the value it had before the change.
                 if (property.IsConcurrencyToken && row.Table.Columns.Any(closure.MatchesColumnName))
                 {
-                    row["DRALAVELPredicate_" + closure.ColumnName] = property.ConvertValueToProvider(Binder.Context, Binder.Operation, column.OriginalValue);
+                    row["ZZZPredicate_" + closure.ColumnName] = property.ConvertValueToProvider(Binder.Context, Binder.Operation, column.OriginalValue);
                 }
 
                 // Every column value is converted to its provider form, including one taken
@@ -373,8 +373,14 @@ internal static partial class BulkOperationExtensions2
 
         internal bool MatchesColumnName(ColumnInfo column)
         {
-            return column.ColumnName == "DRALAVELPredicate_" + ColumnName;
+            return column.ColumnName == "ZZZPredicate_" + ColumnName;
         }
+    }
+
+    /// <summary>The property BuildColumnMappings is deciding on, handed by reference to the exclusion check.</summary>
+    private struct ColumnHolder<T> where T : class
+    {
+        public PropertyZInfo Column;
     }
 
     private sealed class MappingState<T> where T : class
@@ -387,7 +393,7 @@ internal static partial class BulkOperationExtensions2
         internal bool IsNotExcluded(ref ColumnHolder<T> holder)
         {
             // Exclusion is applied only when SkipExclusion is true; otherwise every holder passes.
-            return !SkipExclusion || !Operation.SavingSelector.lwy.Contains(holder.bou);
+            return !SkipExclusion || !Operation.SavingSelector.lwy.Contains(holder.Column);
         }
 
         internal bool IsNonKeyMatch(IProperty property)
@@ -411,12 +417,12 @@ internal static partial class BulkOperationExtensions2
         public Action<BulkOperation<T>> PostAction;
 
         /// <summary>
-        /// The callback runs before dwh is set, so the callback still sees the earlier flag value.
+        /// The callback runs before UseExternalEntityType is set, so the callback still sees the earlier flag value.
         /// </summary>
         internal void InvokePostAction(BulkOperation<T> operation)
         {
             PostAction?.Invoke(operation);
-            operation.dwh = true;
+            operation.UseExternalEntityType = true;
         }
     }
 

@@ -12,7 +12,7 @@ internal static partial class BulkOperationExtensions2
 {
     internal static Action<T> CombineActions<T>(this Action<T> action, Action<T> action2) where T : class
     {
-        return new ActionCombiner<T>() { BeforeAction = action, AfterAction = action2 }.InvokeBoth;
+        return x => { action?.Invoke(x); action2?.Invoke(x); };
     }
 
     // Call method in batch by Stream Size to prevent ORA-01795/Impossible de charger
@@ -49,8 +49,8 @@ internal static partial class BulkOperationExtensions2
         where TEntity : class
     {
         BatchState<TEntity> batchState = new BatchState<TEntity>();
-        batchState.Action = action;
-        Action<BulkOperation<TEntity>> bulkOperationAction = batchState.Action;
+        batchState.PostAction = action;
+        Action<BulkOperation<TEntity>> bulkOperationAction = batchState.PostAction;
 
         // When unmapped properties are ignored, the batch is re-dispatched once with the flag off,
         // so this branch runs at most once per batch.
@@ -136,14 +136,14 @@ internal static partial class BulkOperationExtensions2
 
         var dynamicQueryFilter = bulkOperation.IncludeQueryFilter ?? bulkOperation.ExcludeQueryFilter;
         var propNameAndValueList = new List<(string, string)>();
-        var queryable = dynamicQueryFilter.Compile().Invoke(item);
+        var queryable = (IQueryable<TEntity>)dynamicQueryFilter.Compile().DynamicInvoke(item);
 
         List<string> queryFilterPkList = new List<string>();
         IQueryable data;
         if (!string.IsNullOrEmpty(bulkOperation.QueryFilterPrimaryKeyAndFormula))
         {
             QueryExtensions.ApplyPrimaryKeyFilter(queryable, bulkOperation, propNameAndValueList, entityTypeInfo);
-            queryFilterPkList = entityTypeInfo.PropertiesWithDerivedFalse.Select(ColumnNameSelectors<TEntity>.Instance.GetColumnName).Distinct().ToList();
+            queryFilterPkList = entityTypeInfo.PropertiesWithDerivedFalse.Where(x => x.IsPrimaryKey()).Select(x => x.ToZInfo().GetColumnName(entityTypeInfo)).Distinct().ToList();
             data = QueryExtensions.CreateQueryFilterQuery(queryable, bulkOperation, queryFilterPkList, null, default);
         }
         else
@@ -164,7 +164,7 @@ internal static partial class BulkOperationExtensions2
             pkListStr = string.Join(Environment.NewLine + "AND ", propNameAndValueList.Select(x => $"StagingTable.[{x.Item1}] = QueryFilter.[{x.Item1}]"));
         }
 
-        IRelationalCommand command = data.CreateCommand(out var relationalQueryContext);
+        IRelationalCommand command = data.GetRelationalCommand(out var relationalQueryContext);
         string sqlSelect = command.CommandText;
 
         // An include filter uses the filtered template and an exclude filter the exists template;

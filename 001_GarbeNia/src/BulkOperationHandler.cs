@@ -68,7 +68,7 @@ internal class BulkOperationHandler : BulkExecutor4
     /// Works out which destination rows have no matching source key, then either bulk deletes them
     /// or, when a soft-delete formula is set, bulk updates them through that formula.
     /// </summary>
-    public override void ApplySynchronizeDelete(BulkBatch batch)
+    public override void OnSynchronizeCompleted(BulkBatch batch)
     {
         var entity = batch.Operation;
         var keyTable = (DataTable)batch.CachedKey;
@@ -648,7 +648,7 @@ internal class BulkOperationHandler : BulkExecutor4
         Dispatcher.BuildMergeCommand(batch, command);
     }
 
-    public override void ApplySynchronizeOptions(BulkBatch batch, DbCommand command)
+    public override void ApplyMergeOptions(BulkBatch batch, DbCommand command)
     {
         Dispatcher.BindSynchronizeParameters(batch, command);
     }

@@ -525,7 +525,7 @@ internal class BulkOperationProvider : BulkExecutor4
     internal void SetGeneratedValues(BulkBatch batch, System.Data.DataTable table) {
         var operation = batch.Operation;
         foreach (System.Data.DataRow row in table.Rows) {
-            int index = System.Convert.ToInt32(row["DRALAVEL_Index"]);
+            int index = System.Convert.ToInt32(row["ZZZ_Index"]);
             foreach (ColumnMapping2 column in operation.Context.OutputColumns) {
                 // Result columns follow the convention of column name plus a suffix. Inserted
                 // values use the _zzzinserted suffix and old values use _zzzdeleted.

@@ -317,7 +317,7 @@ end;
         if (string.IsNullOrEmpty(DeleteCommandTemplate))
         {
             BulkOperation operation = batch.Operation;
-            bool hasOutput = operation.HasOutput || operation.Context.RequiresOutput;
+            bool hasOutput = operation.HasOutput || operation.Context.HasOutput;
             string sql = DeleteExistingTemplate;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
@@ -330,7 +330,7 @@ end;
             DeleteCommandTemplate = sql;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, DeleteCommandTemplate, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
@@ -338,7 +338,7 @@ end;
     public void BuildDeleteOutputSelect(BulkBatch batch, DbCommand command)
     {
         command.CommandText = DeleteOutputSelectSql
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(batch))
             .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
             .Replace("@(Model.Action)", "DELETE");
@@ -362,8 +362,8 @@ end;
         if (string.IsNullOrEmpty(InsertCommandTemplate))
         {
             BulkOperation operation = batch.Operation;
-            bool hasOutput = batch.Operation.HasOutput || batch.Operation.Context.IdentityOutputColumns.Count > 0;
-            bool useSequence = !string.IsNullOrEmpty(batch.Operation.Context.Table.SequenceName) & hasOutput;
+            bool hasOutput = batch.Operation.HasOutput || batch.Operation.Context.OutputColumns.Count > 0;
+            bool useSequence = !string.IsNullOrEmpty(batch.Operation.Context.InformationSchemaTable.IdentitySequenceName) & hasOutput;
             string sql;
             if (operation.Context.InsertColumns.Count > 0)
             {
@@ -372,7 +372,7 @@ end;
             else
             {
                 sql = useSequence ? OracleInsertAllDefaultTemplate : OracleInsertDefaultTemplate;
-                var firstColumn = batch.Operation.Context.Table.IdentityColumn ?? batch.Operation.Context.Table.Columns[0];
+                var firstColumn = batch.Operation.Context.InformationSchemaTable.IdentityColumn ?? batch.Operation.Context.InformationSchemaTable.Columns[0];
                 sql = sql.Replace("@(Model.FirstColumn)", firstColumn.EscapedName);
             }
             sql = sql.Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch));
@@ -381,13 +381,13 @@ end;
             if (hasOutput)
             {
                 sql = sql.Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(batch))
-                    .Replace("@(Model.SequenceName)", operation.Context.Table.SequenceName);
+                    .Replace("@(Model.SequenceName)", operation.Context.InformationSchemaTable.IdentitySequenceName);
                 sql = ApplyOutputClause(batch, sql, false, true);
             }
             InsertCommandTemplate = sql;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, InsertCommandTemplate, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
     }
 
@@ -400,10 +400,10 @@ end;
     public void SelectIdentityOutput(BulkBatch batch, DbCommand command)
     {
         string sql = IdentityOutputSelectSql
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName)
             .Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(batch))
-            .Replace("@(Model.IdentityName)", batch.Operation.Context.Table.IdentityColumn.EscapedName);
+            .Replace("@(Model.IdentityName)", batch.Operation.Context.InformationSchemaTable.IdentityColumn.EscapedName);
         command.CommandText = sql;
     }
 
@@ -424,8 +424,8 @@ end;
         if (string.IsNullOrEmpty(UpdateCommandTemplate))
         {
             BulkOperation operation = batch.Operation;
-            bool hasOutput = batch.Operation.HasOutput || batch.Operation.Context.IdentityOutputColumns.Count > 0;
-            bool useSequence = !string.IsNullOrEmpty(batch.Operation.Context.Table.SequenceName) & hasOutput;
+            bool hasOutput = batch.Operation.HasOutput || batch.Operation.Context.OutputColumns.Count > 0;
+            bool useSequence = !string.IsNullOrEmpty(batch.Operation.Context.InformationSchemaTable.IdentitySequenceName) & hasOutput;
             string sql;
             if (operation.Context.InsertColumns.Count > 0)
             {
@@ -441,7 +441,7 @@ end;
             UpdateCommandTemplate = sql;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, UpdateCommandTemplate, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
     }
 
     public void BuildInsertNotExistsCommand(BulkBatch batch, DbCommand command)
@@ -451,7 +451,7 @@ end;
             .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
             .Replace("@(Model.InsertStagingNames)", BuildInsertStagingNames(batch));
         command.CommandText = ResolveStagingPlaceholders(batch, command, sql, false)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName);
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
     }
 
     public void BuildOracleInsertNotExistsCommand(BulkBatch batch, DbCommand command)
@@ -460,20 +460,20 @@ end;
         sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
             .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
             .Replace("@(Model.InsertStagingNames)", BuildInsertStagingNames(batch))
-            .Replace("@(Model.SequenceName)", batch.Operation.Context.Table.SequenceName);
+            .Replace("@(Model.SequenceName)", batch.Operation.Context.InformationSchemaTable.IdentitySequenceName);
         command.CommandText = ResolveStagingPlaceholders(batch, command, sql, false)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
     }
 
     public void SelectMergeOutput(BulkBatch batch, DbCommand command)
     {
         command.CommandText = OracleMergeOutputSelectTemplate
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(batch))
             .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
             .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName)
-            .Replace("@(Model.IdentityName)", batch.Operation.Context.Table.IdentityColumn.EscapedName);
+            .Replace("@(Model.IdentityName)", batch.Operation.Context.InformationSchemaTable.IdentityColumn.EscapedName);
         command.CommandText = ResolveStagingPlaceholders(batch, command, command.CommandText, false);
     }
 
@@ -512,7 +512,7 @@ end;
     public string BuildStagingValuesUnion(BulkBatch batch, DbCommand command, string sql, bool addParameters)
     {
         BulkOperation operation = batch.Operation;
-        List<ColumnMapping2> columns = batch.Operation.ActionType == BulkOperationActionType.Delete ? operation.Context.DeleteColumns : operation.Context.StagingColumns;
+        List<ColumnMapping2> columns = batch.Operation.ActionType == BulkOperationActionType.Delete ? operation.Context.DeleteColumns : operation.Context.TemporaryTableColumns;
         var rows = new List<string>();
         for (int rowIndex = batch.RowCount; rowIndex <= batch.BatchNumber; rowIndex++)
         {
@@ -571,7 +571,7 @@ end;
         }
 
         string columnAlias = operation.ActionType != BulkOperationActionType.Delete
-            ? string.Join(", ", operation.Context.StagingColumns.Select(column => GetTemporaryName(column) + " " + column.StagingName))
+            ? string.Join(", ", operation.Context.TemporaryTableColumns.Select(column => GetTemporaryName(column) + " " + column.StagingName))
             : string.Join(", ", operation.Context.DeleteColumns.Select(column => GetTemporaryName(column) + " " + column.StagingName));
 
         sql = sql.Replace("@(Model.StagingTable)", staging)
@@ -600,7 +600,7 @@ end;
         BulkOperation operation = batch.Operation;
         bool hasOutput = operation.HasOutput;
         string sql = hasOutput ? BatchDeleteOutputTemplate : BatchDeleteTemplate;
-        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.DestinationTableName)
+        sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
             .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
             .Replace("@(Model.BatchSize)", operation.Context.BatchSize.ToString());
         sql = ResolveStagingPlaceholders(batch, command, sql, true);
@@ -614,9 +614,9 @@ end;
 
     public void CreateTempTableCommand(BulkBatch batch, DbCommand command)
     {
-        string sql = batch.Operation.Context.Table.IsSqlAzure
+        string sql = batch.Operation.Context.InformationSchemaTable.IsSqlAzure
             ? CreateTempTablePrimaryKeySql
-            : batch.Operation.Context.Table.UseTableVariable ? SqlServerTempTableDeclareSql : CreateTempTableSql;
+            : batch.Operation.Context.InformationSchemaTable.UseTableVariable ? SqlServerTempTableDeclareSql : CreateTempTableSql;
         sql = sql.Replace("@(Model.TemporaryTableName)", batch.TableName)
             .Replace("@(Model.TemporaryTableNamePK)", batch.TableName.Replace(".", ""))
             .Replace("@(Model.TemporaryTableColumnCreate)", BuildTemporaryTableColumnList(batch));
@@ -640,7 +640,7 @@ end;
         if (string.IsNullOrEmpty(MergeCommandTemplate))
         {
             BulkOperation operation = batch.Operation;
-            bool hasOutput = operation.HasOutput || operation.Context.IdentityOutputColumns.Count > 0;
+            bool hasOutput = operation.HasOutput || operation.Context.OutputColumns.Count > 0;
             string sql = UpdateSetTemplate;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.ConcurrencyCondition)", BuildConcurrencyCondition(batch))
@@ -656,7 +656,7 @@ end;
             MergeCommandTemplate = sql;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, MergeCommandTemplate, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
@@ -664,7 +664,7 @@ end;
     public void SelectUpdatedRows(BulkBatch batch, DbCommand command)
     {
         command.CommandText = InsertOutputSelectSql
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(batch))
             .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
             .Replace("@(Model.Action)", "UPDATE");
@@ -674,7 +674,7 @@ end;
     public void SelectUpdatedDeletedRows(BulkBatch batch, DbCommand command)
     {
         command.CommandText = DeleteOutputSelectSql
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(batch))
             .Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
             .Replace("@(Model.Action)", "UPDATE");
@@ -709,7 +709,7 @@ end;
     public void BindEntityParameters(BulkBatch batch, DbCommand command)
     {
         BulkOperation operation = batch.Operation;
-        List<ColumnMapping2> columns = batch.Operation.ActionType == BulkOperationActionType.Delete ? operation.Context.DeleteColumns : operation.Context.StagingColumns;
+        List<ColumnMapping2> columns = batch.Operation.ActionType == BulkOperationActionType.Delete ? operation.Context.DeleteColumns : operation.Context.TemporaryTableColumns;
 
         if (batch.Result != null)
         {
@@ -722,7 +722,7 @@ end;
                     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
                     {
                         string name = ParameterPrefix + GetRowParameterName(batch, rowIndex, columnIndex);
-                        object value = batch.Destination.GetValue(columns[columnIndex].Accessor);
+                        object value = batch.Destination.GetValue(columns[columnIndex].Binding);
                         values.Add(name, value ?? DBNull.Value);
                     }
                 }
@@ -741,7 +741,7 @@ end;
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 string name = ParameterPrefix + GetRowParameterName(batch, rowIndex, columnIndex);
-                object value = batch.Destination.GetValue(columns[columnIndex].Accessor);
+                object value = batch.Destination.GetValue(columns[columnIndex].Binding);
                 command.Parameters[name].Value = value ?? DBNull.Value;
             }
         }
@@ -773,7 +773,7 @@ end;
         if (string.IsNullOrEmpty(ConcurrencyConditionCache))
         {
             ConcurrencyConditionCache = string.Join(", ", batch.Operation.Context.ConcurrencyColumns
-                .Select(column => "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName));
+                .Select(column => "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName));
             if (!string.IsNullOrEmpty(ConcurrencyConditionCache))
             {
                 ConcurrencyConditionCache = "AND " + ConcurrencyConditionCache;
@@ -787,9 +787,9 @@ end;
         if (string.IsNullOrEmpty(InsertColumnNamesCache))
         {
             List<ColumnMapping2> columns = UsesAllInsertColumns(batch.Operation)
-                ? batch.Operation.Context.InsertColumnsWithKeys
+                ? batch.Operation.Context.InsertColumnsWithIdentity
                 : batch.Operation.Context.InsertColumns;
-            InsertColumnNamesCache = string.Join(", ", columns.Select(column => column.DestinationName));
+            InsertColumnNamesCache = string.Join(", ", columns.Select(column => column.EscapedName));
         }
         return InsertColumnNamesCache;
     }
@@ -799,11 +799,11 @@ end;
         if (string.IsNullOrEmpty(InsertStagingNamesCache))
         {
             List<ColumnMapping2> columns = UsesAllInsertColumns(batch.Operation)
-                ? batch.Operation.Context.InsertColumnsWithKeys
+                ? batch.Operation.Context.InsertColumnsWithIdentity
                 : batch.Operation.Context.InsertColumns;
             InsertStagingNamesCache = string.Join(", ", columns.Select(column =>
-                column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.InsertFormula)
-                    ? column.Mapping.InsertFormula
+                column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaInsert)
+                    ? column.Mapping.FormulaInsert
                     : column.StagingName));
         }
         return InsertStagingNamesCache;
@@ -814,7 +814,7 @@ end;
         if (string.IsNullOrEmpty(OutputDeletedColumnsCache))
         {
             OutputDeletedColumnsCache = string.Join(", ", batch.Operation.Context.OutputDeletedColumns
-                .Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
+                .Select(column => "DestinationTable." + column.EscapedName + " AS " + column.StagingName));
             if (string.IsNullOrEmpty(OutputDeletedColumnsCache))
             {
                 OutputDeletedColumnsCache = "1";
@@ -827,8 +827,8 @@ end;
     {
         if (string.IsNullOrEmpty(OutputInsertedColumnsCache))
         {
-            OutputInsertedColumnsCache = string.Join(", ", batch.Operation.Context.OutputInsertedColumns
-                .Select(column => "DestinationTable." + column.DestinationName + " AS " + column.StagingName));
+            OutputInsertedColumnsCache = string.Join(", ", batch.Operation.Context.OutputColumns
+                .Select(column => "DestinationTable." + column.Name + " AS " + column.StagingName));
             if (string.IsNullOrEmpty(OutputInsertedColumnsCache))
             {
                 OutputInsertedColumnsCache = "1";
@@ -841,7 +841,7 @@ end;
     {
         if (string.IsNullOrEmpty(TemporaryTableDefinitionCache))
         {
-            string sql = batch.Operation.Context.Table.IsSqlAzure ? CreateTempTablePrimaryKeySql : CreateTempTableSql;
+            string sql = batch.Operation.Context.InformationSchemaTable.IsSqlAzure ? CreateTempTablePrimaryKeySql : CreateTempTableSql;
             var columns = new List<string>();
             columns.Add("[$action] VARCHAR(100) NULL");
             columns.Add("ZZZ_INDEX NUMBER(38) NULL");
@@ -850,7 +850,7 @@ end;
             {
                 if (batch.Operation.Context.OutputDeletedColumns.Count > 0)
                 {
-                    columns.AddRange(batch.Operation.Context.OutputDeletedColumns.Select(column => column.StagingName + " " + column.Column.TypeDefinition));
+                    columns.AddRange(batch.Operation.Context.OutputDeletedColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
                 }
                 else
                 {
@@ -858,11 +858,11 @@ end;
                 }
             }
 
-            if (includeInserted && batch.Operation.Context.OutputInsertedColumns != null)
+            if (includeInserted && batch.Operation.Context.OutputColumns != null)
             {
-                if (batch.Operation.Context.OutputInsertedColumns.Count > 0)
+                if (batch.Operation.Context.OutputColumns.Count > 0)
                 {
-                    columns.AddRange(batch.Operation.Context.OutputInsertedColumns.Select(column => column.StagingName + " " + column.Column.TypeDefinition));
+                    columns.AddRange(batch.Operation.Context.OutputColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
                 }
                 else
                 {
@@ -911,7 +911,7 @@ end;
         {
             if (string.IsNullOrEmpty(PrimaryKeyJoinUpdateCache))
             {
-                PrimaryKeyJoinUpdateCache = JoinKeys(keys, column => column.Mapping?.UpdateKeyFormula);
+                PrimaryKeyJoinUpdateCache = JoinKeys(keys, column => column.Mapping?.FormulaPrimaryKeyUpdate);
             }
             return PrimaryKeyJoinUpdateCache;
         }
@@ -920,7 +920,7 @@ end;
         {
             if (string.IsNullOrEmpty(PrimaryKeyJoinDeleteCache))
             {
-                PrimaryKeyJoinDeleteCache = JoinKeys(keys, column => column.Mapping?.DeleteKeyFormula);
+                PrimaryKeyJoinDeleteCache = JoinKeys(keys, column => column.Mapping?.FormulaPrimaryKeyDelete);
             }
             return PrimaryKeyJoinDeleteCache;
         }
@@ -929,7 +929,7 @@ end;
         {
             if (string.IsNullOrEmpty(PrimaryKeyJoinMergeCache))
             {
-                PrimaryKeyJoinMergeCache = JoinKeys(keys, column => column.Mapping?.MergeKeyFormula);
+                PrimaryKeyJoinMergeCache = JoinKeys(keys, column => column.Mapping?.FormulaPrimaryKeyMerge);
             }
             return PrimaryKeyJoinMergeCache;
         }
@@ -938,7 +938,7 @@ end;
         {
             if (string.IsNullOrEmpty(PrimaryKeyJoinSynchronizeCache))
             {
-                PrimaryKeyJoinSynchronizeCache = JoinKeys(keys, column => column.Mapping?.SynchronizeKeyFormula);
+                PrimaryKeyJoinSynchronizeCache = JoinKeys(keys, column => column.Mapping?.FormulaPrimaryKeySynchronize);
             }
             return PrimaryKeyJoinSynchronizeCache;
         }
@@ -953,15 +953,15 @@ end;
             if (string.IsNullOrEmpty(TemporaryColumnsDeleteCache))
             {
                 TemporaryColumnsDeleteCache = string.Join(", ", batch.Operation.Context.DeleteColumns
-                    .Select(column => GetTemporaryName(column) + " " + column.Column.TypeDefinition));
+                    .Select(column => GetTemporaryName(column) + " " + column.Column.TypeDeclaration));
             }
             return TemporaryColumnsDeleteCache;
         }
 
         if (string.IsNullOrEmpty(TemporaryColumnsCache))
         {
-            TemporaryColumnsCache = string.Join(", ", batch.Operation.Context.StagingColumns
-                .Select(column => GetTemporaryName(column) + " " + column.Column.TypeDefinition));
+            TemporaryColumnsCache = string.Join(", ", batch.Operation.Context.TemporaryTableColumns
+                .Select(column => GetTemporaryName(column) + " " + column.Column.TypeDeclaration));
         }
         return TemporaryColumnsCache;
     }
@@ -970,7 +970,7 @@ end;
     {
         if (string.IsNullOrEmpty(UpdateSetFieldsCache))
         {
-            UpdateSetFieldsCache = string.Join(", ", batch.Operation.Context.UpdateColumns.Select(column => column.DestinationName));
+            UpdateSetFieldsCache = string.Join(", ", batch.Operation.Context.UpdateColumns.Select(column => column.EscapedName));
         }
         return UpdateSetFieldsCache;
     }
@@ -983,13 +983,13 @@ end;
             {
                 if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                 {
-                    return column.DestinationName + " = COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";
+                    return column.EscapedName + " = COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.EscapedName + ")";
                 }
-                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.UpdateFormula))
+                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
                 {
-                    return column.DestinationName + " = " + column.Mapping.UpdateFormula;
+                    return column.EscapedName + " = " + column.Mapping.FormulaUpdate;
                 }
-                return column.DestinationName + " = StagingTable." + column.StagingName;
+                return column.EscapedName + " = StagingTable." + column.StagingName;
             }));
         }
         return UpdateSetFieldNamesCache;
@@ -1001,13 +1001,13 @@ end;
         {
             UpdateSetValuesCache = string.Join(", ", batch.Operation.Context.UpdateColumns.Select(column =>
             {
-                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.UpdateFormula))
+                if (column.Mapping != null && !string.IsNullOrEmpty(column.Mapping.FormulaUpdate))
                 {
-                    return column.Mapping.UpdateFormula;
+                    return column.Mapping.FormulaUpdate;
                 }
                 if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                 {
-                    return "COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.DestinationName + ")";
+                    return "COALESCE(StagingTable." + column.StagingName + ", DestinationTable." + column.EscapedName + ")";
                 }
                 return "StagingTable." + column.StagingName;
             }));
@@ -1017,27 +1017,27 @@ end;
 
     private static bool UsesAllInsertColumns(BulkOperation operation)
     {
-        return (operation.ActionType == BulkOperationActionType.Merge && operation.allowUpdates)
-            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.allowDeletes)
-            || (operation.ActionType == BulkOperationActionType.Insert && operation.includeAllRows);
+        return (operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity)
+            || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity)
+            || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity);
     }
 
     private static string GetTemporaryName(ColumnMapping2 column)
     {
-        return string.IsNullOrEmpty(column.CustomTemporaryName) ? column.Column.TemporaryName : column.CustomTemporaryName;
+        return string.IsNullOrEmpty(column.CustomTemporaryName) ? column.Column.Alias : column.CustomTemporaryName;
     }
 
     private static string GetRowParameterName(BulkBatch batch, int rowIndex, int columnIndex)
     {
         BulkOperation operation = batch.Operation;
-        int rowNumber = operation.UseAbsoluteRowIndex ? rowIndex : rowIndex - batch.RowCount;
-        return "z_" + operation.ParameterNamePrefix + rowNumber + "_" + columnIndex + operation.CommandParameterSuffix;
+        int rowNumber = operation.UseAbsoluteParameterIndex ? rowIndex : rowIndex - batch.RowCount;
+        return "z_" + operation.CommandParameterPrefix + rowNumber + "_" + columnIndex + operation.CommandParameterSuffix;
     }
 
     private static string GetIndexParameterName(BulkBatch batch, string name)
     {
         BulkOperation operation = batch.Operation;
-        return operation.ParameterNamePrefix + (operation.UseAbsoluteRowIndex ? batch.RowCount + "_" : "") + name + operation.CommandParameterSuffix;
+        return operation.CommandParameterPrefix + (operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "") + name + operation.CommandParameterSuffix;
     }
 
     private static string WrapWithRowNumber(BulkBatch batch, string staging)
@@ -1055,14 +1055,14 @@ end;
             string customFormula = formula(column);
             if (!string.IsNullOrEmpty(customFormula))
             {
-                return "DestinationTable." + column.DestinationName + " = " + customFormula;
+                return "DestinationTable." + column.EscapedName + " = " + customFormula;
             }
             if (nullSafe)
             {
-                return "(DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName
-                    + " OR (DestinationTable." + column.DestinationName + " IS NULL AND StagingTable." + column.StagingName + " IS NULL))";
+                return "(DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName
+                    + " OR (DestinationTable." + column.EscapedName + " IS NULL AND StagingTable." + column.StagingName + " IS NULL))";
             }
-            return "DestinationTable." + column.DestinationName + " = StagingTable." + column.StagingName;
+            return "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
         }));
     }
 }

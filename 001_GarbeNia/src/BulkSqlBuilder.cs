@@ -9,25 +9,25 @@ using GarbeNia;
 
 internal class BulkSqlBuilder {
     internal const string AuditSelect = "SELECT * FROM @(Model.DestinationTableName) AS DestinationTable WHERE @(Model.AuditPK)";
-    internal const string DeletedOutputSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
-    internal const string InsertedOutputSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
-    internal const string InsertedRowIdSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
-    internal const string InsertedRowSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
-    internal const string InsertedRowOrStagingSelect = "SELECT @(Model.DRALAVEL_Index) AS DRALAVEL_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string DeletedOutputSelect = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Deleted' AS \"$action\", @(Model.PreOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedOutputSelect = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
+    internal const string InsertedRowIdSelect = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
+    internal const string InsertedRowSelect = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
+    internal const string InsertedRowOrStagingSelect = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
     internal const string DeleteByKey = "DELETE  FROM @(Model.DestinationTableName)  AS DestinationTable\r\nWHERE @(Model.PrimaryKeyWhere)\r\n;";
-    internal const string DeleteFromStagingJoin = "SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
+    internal const string DeleteFromStagingJoin = "SELECT StagingTable.ZZZ_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nDELETE  DestinationTable\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;";
     internal const string InsertFromStaging = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\n@(Model.StagingTable)\r\n";
     internal const string InsertReturning = "INSERT  INTO @(Model.DestinationTableName) (@(Model.InsertColumnNames))\r\nVALUES (@(Model.InsertValues)) RETURNING @(Model.Returning)\r\n";
     internal const string InsertEmptyValues = "INSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList)\r\n;";
-    internal const string InsertIdentityMySql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
-    internal const string InsertIdentityLockedMySql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
+    internal const string InsertIdentityMySql = "\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n";
+    internal const string InsertIdentityLockedMySql = "LOCK TABLES @(Model.DestinationTableName) WRITE, @(Model.DestinationTableName) AS DestinationTable READ;\r\n\r\nINSERT  INTO @(Model.DestinationTableName)\r\nVALUES @(Model.EmptyValueList);\r\n\r\nSELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n        'INSERT' AS $action,\r\n        @(Model.OutputInserted)\r\nFROM     @(Model.DestinationTableName) AS DestinationTable\r\nWHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\nORDER BY @(Model.IdentityColumnName);\r\n\r\nUNLOCK TABLES;\r\n";
     internal const string MergeUpdateOnly = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\n";
     internal const string UpdateReturning = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nSET @(Model.UpdateSetStagingNames)\r\nWHERE @(Model.PrimaryKeyStagingJoin) RETURNING @(Model.Returning)\r\n";
-    internal const string UpdateFromStagingJoin = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
+    internal const string UpdateFromStagingJoin = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n\r\nUPDATE  @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nSET     @(Model.UpdateSetStagingNames);\r\n\r\nSELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\nFROM @(Model.DestinationTableName) AS DestinationTable\r\nINNER JOIN (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin);\r\n";
     internal const string MergeUpsert = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN MATCHED @(Model.ConcurrencyCondition) THEN\r\n    UPDATE\r\n    SET     @(Model.UpdateSetStagingNames)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
     internal const string UpdateOrInsertFirebird = "UPDATE or INSERT INTO @(Model.DestinationTableName) \r\n(@(Model.MergeColumnNames))\r\nVALUES (@(Model.MergeValues))\r\nMATCHING (@(Model.MergeMatching)) RETURNING @(Model.Returning)";
     internal const string MergeInsertOnly = "MERGE INTO @(Model.DestinationTableName) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )";
-    internal const string MergeInsertWithOutput = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.DRALAVEL_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
+    internal const string MergeInsertWithOutput = "MERGE INTO @(Model.DestinationTableName) WITH (HOLDLOCK) AS DestinationTable\r\nUSING\r\n(\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\nWHEN NOT MATCHED THEN\r\n    INSERT ( @(Model.InsertColumnNames) )\r\n    VALUES ( @(Model.InsertStagingNames) )\r\nOUTPUT\r\n    $action,\r\n    StagingTable.ZZZ_Index,\r\n    @(Model.OutputDeleted),\r\n    @(Model.OutputInserted)\r\n;";
 
     private enum FirebirdDbType {
         BigInt = 1,
@@ -100,9 +100,9 @@ internal class BulkSqlBuilder {
             // Merge.
             var indexOf = bulkOperation.Context.AllColumns.IndexOf(columnInfo);
 
-            // DRALAVEL_Index is skipped here, just as it is skipped when staging parameters are
+            // ZZZ_Index is skipped here, just as it is skipped when staging parameters are
             // created.
-            if (columnInfo.Name != "DRALAVEL_Index") {
+            if (columnInfo.Name != "ZZZ_Index") {
                 string columnName = $"@{bulkOperation.CommandParameterPrefix}0_{indexOf}{bulkOperation.CommandParameterSuffix}";
                 parts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnName}");
             }
@@ -124,7 +124,7 @@ internal class BulkSqlBuilder {
     public string BuildMergeValues(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        var values = bulkOperation.Context.AllColumns.Where(x => x.Name != "DRALAVEL_Index").ToList();
+        var values = bulkOperation.Context.AllColumns.Where(x => x.Name != "ZZZ_Index").ToList();
         List<string> parts = new();
 
         int i = 0;
@@ -143,7 +143,7 @@ internal class BulkSqlBuilder {
 
         // An empty condition stays empty. Otherwise it is prefixed with " AND " so it can follow
         // "WHEN MATCHED" directly.
-        string condition = string.Join(" AND ", bulkOperation.Context.ConcurrencyColumns.Select(x => ColumnNameFormatter.FormatEqualityCondition(x)));
+        string condition = string.Join(" AND ", bulkOperation.Context.ConcurrencyColumns.Select(x => ColumnNameFormatter.FormatAndCondition(x)));
         if (!string.IsNullOrEmpty(condition)) {
             condition = " AND " + condition;
         }
@@ -153,7 +153,7 @@ internal class BulkSqlBuilder {
         // terms.
         if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
             if (bulkOperation.Context.MergeMatchedAndColumns.Count > 0) {
-                condition = condition + " AND " + string.Join(" AND ", bulkOperation.Context.MergeMatchedAndColumns.Select(x => ColumnNameFormatter.FormatEqualityCondition(x)));
+                condition = condition + " AND " + string.Join(" AND ", bulkOperation.Context.MergeMatchedAndColumns.Select(x => ColumnNameFormatter.FormatAndCondition(x)));
             }
 
             if (bulkOperation.Context.MergeMatchedOrColumns.Count > 0) {
@@ -179,7 +179,7 @@ internal class BulkSqlBuilder {
                 for (int j = 0; j < uis.Count; j++) {
                     ColumnMapping2 columnInfo = uis[j];
 
-                    if (columnInfo.Name != "DRALAVEL_Index") {
+                    if (columnInfo.Name != "ZZZ_Index") {
                         // These names use the same row and column indices as
                         // BuildStagingUnionQuery over PrimaryKeys. That lets the WHERE reuse the
                         // parameters that BindStagingSource creates.
@@ -205,7 +205,7 @@ internal class BulkSqlBuilder {
             int i = 0;
             ColumnMapping2 columnInfo = keys[j];
 
-            if (columnInfo.Name != "DRALAVEL_Index") {
+            if (columnInfo.Name != "ZZZ_Index") {
                 string columnName = $"@PK_{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
                 keyParts.Add($"DestinationTable.{columnInfo.EscapedName} = {columnName}");
             }
@@ -238,7 +238,7 @@ internal class BulkSqlBuilder {
     public string BuildMergeColumnNames(BulkBatch batch) {
         BulkOperation bulkOperation = batch.Operation;
 
-        var columns = String.Join(", ", bulkOperation.Context.AllColumns.Where(i => i.Name != "DRALAVEL_Index").Select(i => i.EscapedName));
+        var columns = String.Join(", ", bulkOperation.Context.AllColumns.Where(i => i.Name != "ZZZ_Index").Select(i => i.EscapedName));
 
         return columns;
     }
@@ -381,7 +381,7 @@ internal class BulkSqlBuilder {
             for (int j = 0; j < infos.Count; j++) {
 
                 var item = infos[j];
-                if (item.Name != "DRALAVEL_Index") {
+                if (item.Name != "ZZZ_Index") {
 
                     // Parameter names are "@" + prefix + row + "_" + column index + suffix. With
                     // UseAbsoluteIndex false the row part is i - RowCount, so the first row of
@@ -581,9 +581,9 @@ internal class BulkSqlBuilder {
                 for (int j = 0; j < item.Count; j++) {
                     ColumnMapping2 columnInfo = item[j];
 
-                    // Update skips DRALAVEL_Index but keeps j from the full list, matching the
+                    // Update skips ZZZ_Index but keeps j from the full list, matching the
                     // gaps in the staging numbering.
-                    if (columnInfo.Name != "DRALAVEL_Index") {
+                    if (columnInfo.Name != "ZZZ_Index") {
                         string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
 
                         var value = batch.Destination.GetValue(columnInfo.Binding);
@@ -593,9 +593,9 @@ internal class BulkSqlBuilder {
             }
         }
         else if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
-            // Merge filters DRALAVEL_Index out first, so j here counts the filtered list. That
+            // Merge filters ZZZ_Index out first, so j here counts the filtered list. That
             // differs from the unfiltered staging numbering used by BuildStagingUnionQuery.
-            var item = bulkOperation.Context.AllColumns.Where(x => x.Name != "DRALAVEL_Index").ToList();
+            var item = bulkOperation.Context.AllColumns.Where(x => x.Name != "ZZZ_Index").ToList();
             for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
                 batch.Destination.MoveNext();
                 for (int j = 0; j < item.Count; j++) {
@@ -696,7 +696,7 @@ internal class BulkSqlBuilder {
                     ColumnMapping2 columnInfo = uis[j];
                     var indexOf = sb.Context.AllColumns.IndexOf(columnInfo);
 
-                    if (columnInfo.Name != "DRALAVEL_Index") {
+                    if (columnInfo.Name != "ZZZ_Index") {
 
                         string columnName = $"@{sb.CommandParameterPrefix}{(sb.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{indexOf}{sb.CommandParameterSuffix}";
                         string columnValue = $"{columnName}";
@@ -715,7 +715,7 @@ internal class BulkSqlBuilder {
                 if (uis.Count > 1) {
                     return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
                         ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaUpdate}"
-                        : ColumnNameFormatter.FormatEqualityCondition(i)));
+                        : ColumnNameFormatter.FormatAndCondition(i)));
                 }
 
                 return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaUpdate)
@@ -728,7 +728,7 @@ internal class BulkSqlBuilder {
             if (uis.Count > 1) {
                 return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete)
                     ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeyDelete}"
-                    : ColumnNameFormatter.FormatEqualityCondition(i)));
+                    : ColumnNameFormatter.FormatAndCondition(i)));
             }
 
             return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyDelete)
@@ -740,7 +740,7 @@ internal class BulkSqlBuilder {
             if (uis.Count > 1) {
                 return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge)
                     ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeyMerge}"
-                    : ColumnNameFormatter.FormatEqualityCondition(i)));
+                    : ColumnNameFormatter.FormatAndCondition(i)));
             }
 
             return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeyMerge)
@@ -752,7 +752,7 @@ internal class BulkSqlBuilder {
             if (uis.Count > 1) {
                 return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize)
                     ? $"DestinationTable.{i.EscapedName} = {i.Mapping.FormulaPrimaryKeySynchronize}"
-                    : ColumnNameFormatter.FormatEqualityCondition(i)));
+                    : ColumnNameFormatter.FormatAndCondition(i)));
             }
 
             return string.Join(" AND ", uis.Select(i => i.Mapping != null && !string.IsNullOrEmpty(i.Mapping.FormulaPrimaryKeySynchronize)
@@ -772,7 +772,7 @@ internal class BulkSqlBuilder {
             if (bulkOperation.UseAudit || bulkOperation.Context.AuditColumns.Count > 0) {
                 // In audit mode, SET values are row-0 parameters found through
                 // OperationColumns.IndexOf. A column missing from OperationColumns gives index -1.
-                var values = bulkOperation.Context.UpdateColumns.Where(i => i.Name != "DRALAVEL_Index").ToList();
+                var values = bulkOperation.Context.UpdateColumns.Where(i => i.Name != "ZZZ_Index").ToList();
                 List<string> parts = new();
 
                 for (int j = 0; j < values.Count; j++) {

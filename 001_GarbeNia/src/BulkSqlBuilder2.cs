@@ -18,7 +18,7 @@ internal class BulkSqlBuilder2
     /// <summary>
     /// Set the parameter for the command.
     /// </summary>
-    public Action<DbParameter, object> ParameterValueSetter = ParameterBinding.SetParameterValue;
+    public Action<DbParameter, object> ParameterValueSetter = ParameterBinding.SetDbType;
 
     /// <summary>
     /// Set when the insert has no column to insert; every later batch then fills the empty value
@@ -1079,7 +1079,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 else
                 {
                     // Without a provider type the parameter is typed by its type name instead.
-                    ParameterBinding.SetParameterDataTypeName(parameter, column.Column.UdtTypeName);
+                    ParameterBinding.SetTypeName(parameter, column.Column.UdtTypeName);
                 }
 
                 parameter.Size = column.Column.Size;
@@ -1539,7 +1539,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             {
                 if (context.OutputDeletedColumns.Count > 0)
                 {
-                    columns.AddRange(context.OutputDeletedColumns.Select(column => column.StagingName + " " + column.Column.TypeDefinition));
+                    columns.AddRange(context.OutputDeletedColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
                 }
                 else
                 {
@@ -1551,7 +1551,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             {
                 if (context.OutputColumns.Count > 0)
                 {
-                    columns.AddRange(context.OutputColumns.Select(column => column.StagingName + " " + column.Column.TypeDefinition));
+                    columns.AddRange(context.OutputColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
                 }
                 else
                 {

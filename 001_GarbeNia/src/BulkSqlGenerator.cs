@@ -56,7 +56,7 @@ internal class BulkSqlGenerator
     /// The SELECT runs before the DELETE so the rows can still be read; it yields the staging index
     /// with the old column values.
     /// </summary>
-    internal const string DeleteOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\n"
+    internal const string DeleteOutputSql = "SELECT StagingTable.ZZZ_Index, 'DELETE' AS $action, @(Model.OutputDeleted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -67,7 +67,7 @@ internal class BulkSqlGenerator
         + DeleteSql;
 
     /// <summary>
-    /// ORDER BY DRALAVEL_Index keeps staging order so auto-increment ids are assigned in row order,
+    /// ORDER BY ZZZ_Index keeps staging order so auto-increment ids are assigned in row order,
     /// which the identity read-back relies on.
     /// </summary>
     internal const string InsertSql = "INSERT  INTO @(Model.DestinationTableName)\r\n"
@@ -76,12 +76,12 @@ internal class BulkSqlGenerator
         + "FROM    (\r\n"
         + "@(Model.StagingTable)\r\n"
         + ") AS StagingTable@(Model.WhereNotExists)\r\n"
-        + "ORDER BY DRALAVEL_Index;\r\n";
+        + "ORDER BY ZZZ_Index;\r\n";
 
     internal const string InsertOutputSql = "\r\n"
         + InsertSql
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'INSERT' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'INSERT' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -90,13 +90,13 @@ internal class BulkSqlGenerator
 
     /// <summary>
     /// The identity range query matches rows to staging order only because insert order follows
-    /// DRALAVEL_Index and the lock stops other inserts in between.
+    /// ZZZ_Index and the lock stops other inserts in between.
     /// </summary>
     internal const string InsertIdentitySql = "@(Model.BeginLock)\r\n"
         + "\r\n"
         + InsertSql
         + "\r\n"
-        + "SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n"
+        + "SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n"
         + "        'INSERT' AS $action,\r\n"
         + "        @(Model.OutputInserted)\r\n"
         + "FROM     @(Model.DestinationTableName) AS DestinationTable\r\n"
@@ -115,7 +115,7 @@ internal class BulkSqlGenerator
         + "INSERT  INTO @(Model.DestinationTableName)\r\n"
         + "VALUES @(Model.EmptyValueList);\r\n"
         + "\r\n"
-        + "SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n"
+        + "SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n"
         + "        'INSERT' AS $action,\r\n"
         + "        @(Model.OutputInserted)\r\n"
         + "FROM     @(Model.DestinationTableName) AS DestinationTable\r\n"
@@ -140,7 +140,7 @@ internal class BulkSqlGenerator
         + "ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\n"
         + "SET     @(Model.UpdateSetStagingNames);\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -151,7 +151,7 @@ internal class BulkSqlGenerator
     /// <summary>
     /// Old values are read before the update and new values after it, each as its own result set.
     /// </summary>
-    internal const string UpdateDeleteOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
+    internal const string UpdateDeleteOutputSql = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -165,7 +165,7 @@ internal class BulkSqlGenerator
         + "ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\n"
         + "SET     @(Model.UpdateSetStagingNames);\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -191,7 +191,7 @@ internal class BulkSqlGenerator
         + "WHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) AS DestinationTable WHERE \r\n"
         + "    @(Model.PrimaryKeyStagingJoin)\r\n"
         + ")\r\n"
-        + "ORDER BY DRALAVEL_Index;";
+        + "ORDER BY ZZZ_Index;";
 
     internal const string UpdateOnlySql = "UPDATE  @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
@@ -208,7 +208,7 @@ internal class BulkSqlGenerator
     /// Rows read after both update and insert are tagged TOCHECK because this query alone cannot
     /// tell which action produced them.
     /// </summary>
-    internal const string MergeUpdateInsertOutputSql = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
+    internal const string MergeUpdateInsertOutputSql = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -219,15 +219,15 @@ internal class BulkSqlGenerator
         + "\r\n"
         + "@(Model.Insert)\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'TOCHECK' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'TOCHECK' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
         + ") AS StagingTable\r\n"
         + "ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column) \r\n"
-        + "ORDER BY DRALAVEL_Index;\r\n";
+        + "ORDER BY ZZZ_Index;\r\n";
 
-    internal const string MergeUpdateInsertIdentitySql = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
+    internal const string MergeUpdateInsertIdentitySql = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -238,19 +238,19 @@ internal class BulkSqlGenerator
         + "\r\n"
         + "@(Model.Insert)\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
         + ") AS StagingTable\r\n"
         + "ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAnd2Column)\r\n"
-        + "ORDER BY DRALAVEL_Index;\r\n";
+        + "ORDER BY ZZZ_Index;\r\n";
 
     /// <summary>
     /// Update rows are read back by key join before the lock is taken; only the insert and its
     /// identity range read run inside the lock.
     /// </summary>
-    internal const string MergeUpdateInsertLockSql = "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
+    internal const string MergeUpdateInsertLockSql = "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputDeleted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -259,7 +259,7 @@ internal class BulkSqlGenerator
         + "\r\n"
         + "@(Model.Update)\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -270,13 +270,13 @@ internal class BulkSqlGenerator
         + "\r\n"
         + "@(Model.InsertOrderBy)\r\n"
         + "\r\n"
-        + "SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n"
+        + "SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n"
         + "        'INSERT' AS $action,\r\n"
         + "        @(Model.OutputInserted)\r\n"
         + "FROM     @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "WHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n"
         + "        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\n"
-        + "ORDER BY DRALAVEL_Index;\r\n"
+        + "ORDER BY ZZZ_Index;\r\n"
         + "\r\n"
         + "@(Model.ReleaseLock);\r\n";
 
@@ -285,18 +285,18 @@ internal class BulkSqlGenerator
         + "\r\n"
         + "@(Model.Insert)\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
         + ") AS StagingTable\r\n"
         + "ON @(Model.PrimaryKeyStagingJoin) @(Model.ResolveSqlMergeMatchedAndColumn)\r\n"
-        + "ORDER BY DRALAVEL_Index;\r\n";
+        + "ORDER BY ZZZ_Index;\r\n";
 
     internal const string MergeUpdateInsertLockOrderedSql = "\r\n"
         + "@(Model.Update)\r\n"
         + "\r\n"
-        + "SELECT StagingTable.DRALAVEL_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
+        + "SELECT StagingTable.ZZZ_Index, 'UPDATE' AS $action, @(Model.OutputInserted)\r\n"
         + "FROM @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
@@ -307,13 +307,13 @@ internal class BulkSqlGenerator
         + "\r\n"
         + "@(Model.InsertOrderBy)\r\n"
         + "\r\n"
-        + "SELECT  @(Model.IdentityColumnName) AS DRALAVEL_Index,\r\n"
+        + "SELECT  @(Model.IdentityColumnName) AS ZZZ_Index,\r\n"
         + "        'INSERT' AS $action,\r\n"
         + "        @(Model.OutputInserted)\r\n"
         + "FROM     @(Model.DestinationTableName) AS DestinationTable\r\n"
         + "WHERE   @(Model.IdentityColumnName) >= LAST_INSERT_ID()\r\n"
         + "        AND @(Model.IdentityColumnName)  < LAST_INSERT_ID() + row_count()\r\n"
-        + "ORDER BY DRALAVEL_Index;\r\n"
+        + "ORDER BY ZZZ_Index;\r\n"
         + "\r\n"
         + "@(Model.ReleaseLock)\r\n";
 
@@ -343,7 +343,7 @@ internal class BulkSqlGenerator
         + "    VALUES ( @(Model.InsertStagingNames) )\r\n"
         + "OUTPUT\r\n"
         + "    $action,\r\n"
-        + "    StagingTable.DRALAVEL_Index,\r\n"
+        + "    StagingTable.ZZZ_Index,\r\n"
         + "    @(Model.OutputDeleted),\r\n"
         + "    @(Model.OutputInserted)\r\n"
         + ";";
@@ -368,7 +368,7 @@ internal class BulkSqlGenerator
     {
         // Binder that applies a column DbType to a created parameter; used for every staging
         // parameter.
-        ParameterBinder2 = ParameterBinding.jkm;
+        ParameterBinder2 = ParameterBinding.SetDbType;
     }
 
     #region Method Abstract
@@ -412,7 +412,7 @@ internal class BulkSqlGenerator
 
             // Empty when iry has no entries; the wrapper is then skipped so no stray " AND (  ) "
             // appears.
-            MatchedAndColumnCondition = string.Join(" AND ", operation.Context.MergeMatchedAndColumns.Select(t => ColumnNameFormatter.isx(t)));
+            MatchedAndColumnCondition = string.Join(" AND ", operation.Context.MergeMatchedAndColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t)));
             if (!string.IsNullOrEmpty(MatchedAndColumnCondition))
             {
                 MatchedAndColumnCondition = " AND ( " + MatchedAndColumnCondition + " ) ";
@@ -424,11 +424,11 @@ internal class BulkSqlGenerator
             {
                 if (operation.Context.IrfColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
                 if (operation.Context.IreColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
@@ -439,11 +439,11 @@ internal class BulkSqlGenerator
             {
                 if (operation.Context.IrdColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
                 if (operation.Context.IrcColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
@@ -454,11 +454,11 @@ internal class BulkSqlGenerator
             {
                 if (operation.Context.IrhColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
                 if (operation.Context.IrgColumns.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
@@ -482,11 +482,11 @@ internal class BulkSqlGenerator
             {
                 if (operation.Context.IrfColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
                 if (operation.Context.IreColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
@@ -497,11 +497,11 @@ internal class BulkSqlGenerator
             {
                 if (operation.Context.IrdColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
                 if (operation.Context.IrcColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
@@ -512,11 +512,11 @@ internal class BulkSqlGenerator
             {
                 if (operation.Context.IrhColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.isy(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
                 if (operation.Context.IrgColumns.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.isx(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
@@ -602,7 +602,7 @@ internal class BulkSqlGenerator
 
         sql = sql.Replace("@(Model.DestinationTableName)", operation.Context.TableName)
                   .Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(batch))
-                  .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND DRALAVEL_Row_Number = 1 " : "")
+                  .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND ZZZ_Row_Number = 1 " : "")
                   .Replace("@(Model.WhereMatched)", where);
 
         // The staging table goes in after the other placeholders; the output columns are
@@ -632,10 +632,10 @@ internal class BulkSqlGenerator
         string sql = null;
 
         // A transaction is assumed when one is passed explicitly, an ambient System.Transactions
-        // scope exists, mug is set, or the EF context has an enlisted transaction.
+        // scope exists, mug is set, or the EF context has a current transaction.
         bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
-        if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.GetEnlistedTransaction() != null)
+        if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.CurrentTransaction != null)
         {
             useTransaction = true;
         }
@@ -791,7 +791,7 @@ internal class BulkSqlGenerator
 
         bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
-        if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.GetEnlistedTransaction() != null)
+        if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.CurrentTransaction != null)
         {
             useTransaction = true;
         }
@@ -911,7 +911,7 @@ internal class BulkSqlGenerator
                  .Replace("@(Model.UpdateSetStagingNames)", updateSetStagingNames)
                  .Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(batch))
                  .Replace("@(Model.InsertStagingNames)", insertStagingNames)
-                 .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND DRALAVEL_Row_Number = 1 " : "")
+                 .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND ZZZ_Row_Number = 1 " : "")
                  .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", BuildMatchedCondition(batch, true))
                  .Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", BuildMatchedCondition(batch, false));
 
@@ -1035,7 +1035,7 @@ internal class BulkSqlGenerator
                   .Replace("@(Model.UpdateSetStagingNames)", BuildSoftDeleteFormula(batch))
                   .Replace("@(Model.ResolveSqlMergeMatchedAndColumn)", BuildMatchedCondition(batch, true))
                   .Replace("@(Model.ResolveSqlMergeMatchedAnd2Column)", BuildMatchedCondition(batch, false))
-                  .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND DRALAVEL_Row_Number = 1 " : "");
+                  .Replace("@(Model.RowNumberCondition)", (operation.EnableRowNumber) ? "AND ZZZ_Row_Number = 1 " : "");
 
         sql = ApplyStagingTable(batch, command, sql);
 
@@ -1493,7 +1493,7 @@ internal class BulkSqlGenerator
 
         if (String.IsNullOrEmpty(format))
         {
-            sqlCode = ColumnNameFormatter.isx(item);
+            sqlCode = ColumnNameFormatter.FormatAndCondition(item);
         }
         else
         {

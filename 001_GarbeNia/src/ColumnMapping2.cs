@@ -50,6 +50,9 @@ internal class ColumnMapping2
     /// <summary>The name the column takes in the staging table and in output aliases.</summary>
     internal string StagingName;
 
+    /// <summary>The name the column takes in a staging table, when it is not the schema column's alias.</summary>
+    internal string CustomTemporaryName;
+
     /// <summary>The column type as written in a CREATE TABLE of the staging table.</summary>
     internal string TypeDeclaration;
 

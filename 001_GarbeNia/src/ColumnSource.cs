@@ -49,7 +49,8 @@ internal abstract class ColumnSource
 
     internal virtual object GetValue(ColumnBinding binding)
     {
-        return binding is ExpandoIndexBinding ? CurrentIndex : binding.GetValue(CurrentItem);
+        // A null binding stands for the row index column (ZZZ_Index).
+        return binding == null || binding is ExpandoIndexBinding ? CurrentIndex : binding.GetValue(CurrentItem);
     }
 
     internal virtual void SetValue(ColumnBinding binding, object value)

@@ -2,7 +2,7 @@ internal class ColumnTypeMapper : BulkCommandBuilder3
 {
     public ColumnTypeMapper()
     {
-        ParameterBinder = ParameterBinding.jkt;
+        ParameterBinder = ParameterBinding.SetDbType;
         // Parameter names in commands get a ":" prefix.
         ParameterPrefix = ":";
         // The output type is set to provider code 112.

@@ -1,3 +1,4 @@
+using Z.EntityFramework.Extensions;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Data;

@@ -42,7 +42,7 @@ internal class DataReaderSource : ColumnSource
 
     internal override object GetValue(ColumnBinding binding)
     {
-        if (binding is ExpandoIndexBinding)
+        if (binding == null || binding is ExpandoIndexBinding)
         {
             return CurrentIndex;
         }

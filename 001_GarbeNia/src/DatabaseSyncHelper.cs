@@ -44,7 +44,7 @@ internal class DatabaseSyncHelper
             syncPropertyNames = new List<string>();
             foreach (var prop in entityTypeZInfo.PropertiesWithDerivedFalse.Select(i => i.ToZInfo()).Where(i => i.IsShadowProperty == false))
             {
-                syncPropertyNames.Add(prop.ColumnName(entityTypeZInfo));
+                syncPropertyNames.Add(prop.GetColumnName(entityTypeZInfo));
             }
 
             // BulkMerge doesn't allow duplicate properties for Sync/Update/Excluded column

@@ -775,16 +775,16 @@ public static partial class DbContextExtensions
         var bulkOperation = new BulkOperation<T>();
         if (options != null) options(bulkOperation);
 
-        // In streamed mode, ExecuteInBatches drives the delete through
-        // BulkDeleteCache<T>.Instance.DeleteBatch and receives the hooks so it can run them
+        // In streamed mode, ExecuteInBatches drives the delete one batch at a time and receives
+        // the hooks so it can run them
         // itself. In non-streamed mode the hooks are invoked here, once around the whole sequence.
         if (bulkOperation.UseStream)
         {
             // The final false is passed the same way on both the streamed and non-streamed delete
             // paths.
             BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperation, options,
-                BulkDeleteCache<T>.Instance.DeleteBatch, EntityFrameworkManager.PreBulkDelete,
-                EntityFrameworkManager.PostBulkDelete, false);
+                (context, batch, operation, action) => BulkOperationDispatcher.BulkDelete<T>(context, batch, operation, action, false), EFCoreConfig.PreBulkDelete,
+                EFCoreConfig.PostBulkDelete, false);
         }
         else
         {
@@ -792,9 +792,9 @@ public static partial class DbContextExtensions
             // is skipped. PostBulkDelete runs only after the dispatcher returns, so a delete that
             // throws never reaches it. The same entities instance goes to both hooks and to the
             // dispatcher.
-            EntityFrameworkManager.PreBulkDelete?.Invoke(@this, entities);
+            EFCoreConfig.PreBulkDelete?.Invoke(@this, entities);
             BulkOperationDispatcher.BulkDelete<T>(@this, entities, bulkOperation, options, false);
-            EntityFrameworkManager.PostBulkDelete?.Invoke(@this, entities);
+            EFCoreConfig.PostBulkDelete?.Invoke(@this, entities);
         }
 
         // Dispose runs after either branch completes, because both paths share this operation.
@@ -879,16 +879,9 @@ public static partial class DbContextExtensions
     public static Task BulkDeleteAsync<T>(this DbContext @this, IEnumerable<T> entities,
         Action<BulkOperation<T>> options, CancellationToken cancellationToken) where T : class
     {
-        // The sequence and the context are stored on a state object, and state.CreateAction is
-        // passed as a method group, so the runner gets an action bound to them. Unlike the
-        // synchronous form, this method itself invokes no PreBulkDelete or PostBulkDelete hook.
-        var state = new BulkDeleteAsyncState<T>();
-        state.Entities = entities;
-        state.Context = @this;
-
-        // Options and the token go to RunBulkOperationAsync exactly as received. This overload
-        // neither wraps nor checks them.
-        return BulkOperationExtensions.RunBulkOperationAsync<T>(state.Context, state.CreateAction,
+        // The runner gets an action that runs the synchronous BulkDelete on the context and the
+        // sequence. Options and the token go to RunBulkOperationAsync exactly as received.
+        return BulkOperationExtensions.RunBulkOperationAsync<T>(@this, wrapped => () => @this.BulkDelete(entities, wrapped),
             options, cancellationToken);
     }
 
@@ -955,11 +948,9 @@ public static partial class DbContextExtensions
     public static BulkOptimizedAnalysis BulkInsertOptimized<T>(this DbContext @this, IEnumerable<T> entities,
         Action<BulkOperation<T>> options) where T : class
     {
-        // The state object exists before the stream decision because the streamed branch passes
-        // state.InsertBatch to ExecuteInBatches. Only the non-streamed branch assigns
-        // state.Analysis in this method, so a streamed call returns whatever InsertBatch stored
-        // there.
-        var state = new BulkInsertOptimizedState<T>();
+        // The analysis exists before the stream decision: in streamed mode each batch stores its
+        // own analysis there, and the last one is returned.
+        BulkOptimizedAnalysis analysis = null;
 
         var bulkOperation = new BulkOperation<T>();
         if (options != null) options(bulkOperation);
@@ -969,26 +960,30 @@ public static partial class DbContextExtensions
         if (bulkOperation.UseStream)
         {
             BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperation, options,
-                state.InsertBatch, EntityFrameworkManager.PreBulkInsert,
-                EntityFrameworkManager.PostBulkInsert, false);
+                (context, batch, operation, action) =>
+                {
+                    analysis = BulkOperationDispatcher.BulkInsertOptimized<T>(context, batch, operation, action, false);
+                    return null;
+                }, EFCoreConfig.PreBulkInsert,
+                EFCoreConfig.PostBulkInsert, false);
         }
         else
         {
             // These are the same hooks BulkInsert invokes, so handlers run for both insert forms.
             // PostBulkInsert fires only after the dispatcher returns.
-            EntityFrameworkManager.PreBulkInsert?.Invoke(@this, entities);
-            // The analysis is stored on state, not returned here, so the single return at the end
-            // serves both branches.
-            state.Analysis = BulkOperationDispatcher.BulkInsertOptimized<T>(@this, entities, bulkOperation, options, false);
-            EntityFrameworkManager.PostBulkInsert?.Invoke(@this, entities);
+            EFCoreConfig.PreBulkInsert?.Invoke(@this, entities);
+            // The analysis is kept, not returned here, so the single return at the end serves
+            // both branches.
+            analysis = BulkOperationDispatcher.BulkInsertOptimized<T>(@this, entities, bulkOperation, options, false);
+            EFCoreConfig.PostBulkInsert?.Invoke(@this, entities);
         }
 
-        // Dispose runs before the return. The returned analysis is read from state, not from the
-        // disposed operation.
+        // Dispose runs before the return. The returned analysis is not read from the disposed
+        // operation.
         bulkOperation.Dispose();
         bulkOperation = null;
 
-        return state.Analysis;
+        return analysis;
     }
 
 
@@ -1041,19 +1036,18 @@ public static partial class DbContextExtensions
 
         if (bulkOperation.UseStream)
         {
-            // The batch method comes from the shared BulkInsertCache<T> instance. No per-call
-            // state is created here because this method returns nothing.
+            // Each batch runs through the dispatcher's insert.
             BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperation, options,
-                BulkInsertCache<T>.Instance.InsertBatch, EntityFrameworkManager.PreBulkInsert,
-                EntityFrameworkManager.PostBulkInsert, false);
+                (context, batch, operation, action) => BulkOperationDispatcher.BulkInsert<T>(context, batch, operation, action, false, false), EFCoreConfig.PreBulkInsert,
+                EFCoreConfig.PostBulkInsert, false);
         }
         else
         {
             // The hooks run once around the whole sequence, and PostBulkInsert only after the
             // dispatcher returns.
-            EntityFrameworkManager.PreBulkInsert?.Invoke(@this, entities);
+            EFCoreConfig.PreBulkInsert?.Invoke(@this, entities);
             BulkOperationDispatcher.BulkInsert<T>(@this, entities, bulkOperation, options, false, false);
-            EntityFrameworkManager.PostBulkInsert?.Invoke(@this, entities);
+            EFCoreConfig.PostBulkInsert?.Invoke(@this, entities);
         }
 
         // Dispose runs after whichever branch was taken.

@@ -126,7 +126,7 @@ public static partial class DbContextExtensions
         {
           // The streamed path does not materialize the entities here. The batch executor receives
           // the configured operation, the raw sequence and both merge hooks.
-          BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulk, options, (op, newEntities, bulkConfig, initializer) => new List<BulkOperation>(), EntityFrameworkManager.PreBulkMerge, EntityFrameworkManager.PostBulkMerge, true);
+          BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulk, options, (op, newEntities, bulkConfig, initializer) => new List<BulkOperation>(), EFCoreConfig.PreBulkMerge, EFCoreConfig.PostBulkMerge, true);
         }
         else
         {
@@ -144,8 +144,8 @@ public static partial class DbContextExtensions
 
           // The pre and post merge hooks run here only for the mixed-type path. The streamed path
           // hands the same hooks to the batch executor instead.
-          if (EntityFrameworkManager.PreBulkMerge != null)
-              EntityFrameworkManager.PreBulkMerge(@this, list);
+          if (EFCoreConfig.PreBulkMerge != null)
+              EFCoreConfig.PreBulkMerge(@this, list);
 
           Action<BulkOperation<T>> initalizeAction = bulk2 =>
             {
@@ -160,8 +160,8 @@ public static partial class DbContextExtensions
 
           // The post hook is reached only if the dispatch returns normally. An exception from the
           // merge skips it.
-          if (EntityFrameworkManager.PostBulkMerge != null)
-              EntityFrameworkManager.PostBulkMerge(@this, list);
+          if (EFCoreConfig.PostBulkMerge != null)
+              EFCoreConfig.PostBulkMerge(@this, list);
         }
 
         // Disposal is reached only on the streamed and mixed-type paths, because the typed path
@@ -287,8 +287,8 @@ public static partial class DbContextExtensions
             return;
         }
 
-        if (EntityFrameworkManager.PreBulkSynchronize != null)
-            EntityFrameworkManager.PreBulkSynchronize(@this, list);
+        if (EFCoreConfig.PreBulkSynchronize != null)
+            EFCoreConfig.PreBulkSynchronize(@this, list);
             
         Action<BulkOperation<T>> initalizeAction = bulk =>
         {
@@ -299,8 +299,8 @@ public static partial class DbContextExtensions
         BulkOperationDispatcher.BulkSynchronize<T>(@this, list, null, initalizeAction);
 
         // The post hook is reached only if synchronize returns normally. An exception skips it.
-        if (EntityFrameworkManager.PostBulkSynchronize != null)
-            EntityFrameworkManager.PostBulkSynchronize(@this, list);
+        if (EFCoreConfig.PostBulkSynchronize != null)
+            EFCoreConfig.PostBulkSynchronize(@this, list);
     }
 
     public static void BulkSynchronize(this DbContext @this, Type type, IEnumerable<object> entities)

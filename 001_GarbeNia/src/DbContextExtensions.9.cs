@@ -22,20 +22,20 @@ public static partial class DbContextExtensions
         using (var bulkOperation = new BulkOperation<T>())
         {
             // The caller's options run before UseStream is read, so only the callback can select
-            // the stream path. With null options the defaults stay and the batch path is taken.
+            // the stream path. With null options the defaults stay and the whole list is sent.
             options?.Invoke(bulkOperation);
 
-            if (!bulkOperation.UseStream)
+            if (bulkOperation.UseStream)
             {
-                // On the batch path the pre and post hooks go to ExecuteInBatches and are not
+                // On the stream path the pre and post hooks go to ExecuteInBatches and are not
                 // called here.
                 BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperation, options,
-                    CreateBulkUpdateOperations<T>,
-                    EntityFrameworkManager.PreBulkUpdate,
-                    EntityFrameworkManager.PostBulkUpdate,
+                    (context, batch, operation, action) => BulkOperationDispatcher.BulkUpdate<T>(context, batch, operation, action, false),
+                    EFCoreConfig.PreBulkUpdate,
+                    EFCoreConfig.PostBulkUpdate,
                     true);
             }
-            else // Stream
+            else
             {
                 // The items are materialized once, so the type check, both hooks and the
                 // dispatcher all see the same list and the source is enumerated a single time.
@@ -51,8 +51,8 @@ public static partial class DbContextExtensions
                     return;
                 }
 
-                if (EntityFrameworkManager.PreBulkUpdate != null)
-                    EntityFrameworkManager.PreBulkUpdate(@this, list);
+                if (EFCoreConfig.PreBulkUpdate != null)
+                    EFCoreConfig.PreBulkUpdate(@this, list);
 
                 // This is set after the options callback has run, so it overrides any value the
                 // callback gave it.
@@ -63,8 +63,8 @@ public static partial class DbContextExtensions
                 BulkOperationDispatcher.BulkUpdate<T>(@this, list, bulkOperation, bulkOperation1 => { options?.Invoke(bulkOperation1); }, false);
 
                 // There is no try/finally, so if the dispatch throws, the post hook is not called.
-                if (EntityFrameworkManager.PostBulkUpdate != null)
-                    EntityFrameworkManager.PostBulkUpdate(@this, list);
+                if (EFCoreConfig.PostBulkUpdate != null)
+                    EFCoreConfig.PostBulkUpdate(@this, list);
             }
         }
     }

@@ -44,17 +44,17 @@ public static partial class DbContextExtensions {
             // rely on running only once.
             if (options != null) options(operation);
 
-            if (!operation.UseStream)
+            if (operation.UseStream)
             {
-                // Non-stream path: the entities go to ExecuteInBatches without being materialized
+                // Stream path: the entities go to ExecuteInBatches without being materialized
                 // here. It also gets the configured operation, the raw callback and both delete
-                // hooks, and each lambda call runs one delete through InternalExecuteBulk.
+                // hooks, and each lambda call runs one delete through the dispatcher.
                 BulkOperationExtensions2.ExecuteInBatches(@this, entities, operation, options, (ctx, entityList, op, opt) =>
                 {
-                    return InternalExecuteBulk(() => BulkDeleteInfo(ctx, entityList, op, opt));
+                    return BulkOperationDispatcher.BulkDelete<T>(ctx, entityList, op, opt, false);
                 },
-                EntityFrameworkManager.PreBulkDelete,
-                EntityFrameworkManager.PostBulkDelete,
+                EFCoreConfig.PreBulkDelete,
+                EFCoreConfig.PostBulkDelete,
                 true);
             }
             else
@@ -77,9 +77,9 @@ public static partial class DbContextExtensions {
 
                 // The hook gets the whole materialized list in one call, including items that are
                 // not T. It runs before the dispatcher.
-                if (EntityFrameworkManager.PreBulkDelete != null)
+                if (EFCoreConfig.PreBulkDelete != null)
                 {
-                    EntityFrameworkManager.PreBulkDelete(@this, entityList);
+                    EFCoreConfig.PreBulkDelete(@this, entityList);
                 }
 
                 // Wraps the caller's callback for the dispatcher. UseStream is forced on first and
@@ -102,9 +102,9 @@ public static partial class DbContextExtensions {
 
                 // Runs only when the dispatcher returns normally; an exception from the dispatcher
                 // skips this hook. It receives the same list instance as the pre hook.
-                if (EntityFrameworkManager.PostBulkDelete != null)
+                if (EFCoreConfig.PostBulkDelete != null)
                 {
-                    EntityFrameworkManager.PostBulkDelete(@this, entityList);
+                    EFCoreConfig.PostBulkDelete(@this, entityList);
                 }
             }
 
@@ -396,9 +396,9 @@ public static partial class DbContextExtensions {
             // further down. It must give the same answer on every call.
             if (options != null) options(operation);
 
-            if (!operation.UseStream)
+            if (operation.UseStream)
             {
-                // Non-stream path: the entities go to ExecuteInBatches with the configured
+                // Stream path: the entities go to ExecuteInBatches with the configured
                 // operation, the raw callback and the insert hooks. The optimized insert shares
                 // its hooks with BulkInsert.
                 BulkOperationExtensions2.ExecuteInBatches(@this, entities, operation, options, (ctx, entityList, bulk, opt) =>
@@ -406,11 +406,11 @@ public static partial class DbContextExtensions {
                         // The analysis leaves through the captured info rather than the lambda's
                         // return value, which is always null. If the callback runs more than once,
                         // each run overwrites info and only the last result is returned.
-                        info = InternalExecuteBulk(() => BulkInsertOptimizedInfo(ctx, entityList, bulk, opt));
+                        info = BulkOperationDispatcher.BulkInsertOptimized<T>(ctx, entityList, bulk, opt, false);
                         return null;
                     },
-                    EntityFrameworkManager.PreBulkInsert,
-                    EntityFrameworkManager.PostBulkInsert,
+                    EFCoreConfig.PreBulkInsert,
+                    EFCoreConfig.PostBulkInsert,
                     true);
             }
             else
@@ -427,9 +427,9 @@ public static partial class DbContextExtensions {
                     return BulkInsertOptimized(@this, entityList.Cast<T>(), options);
                 }
 
-                if (EntityFrameworkManager.PreBulkInsert != null)
+                if (EFCoreConfig.PreBulkInsert != null)
                 {
-                    EntityFrameworkManager.PreBulkInsert(@this, entityList);
+                    EFCoreConfig.PreBulkInsert(@this, entityList);
                 }
 
                 // UseStream is set before the caller's settings are applied, so the caller's
@@ -450,11 +450,11 @@ public static partial class DbContextExtensions {
                 // once the post hook has run.
                 info = BulkOperationDispatcher.BulkInsertOptimized<T>(@this, entityList, operation, opt, false);
 
-                if (EntityFrameworkManager.PostBulkInsert != null)
+                if (EFCoreConfig.PostBulkInsert != null)
                 {
                     // Runs only when the dispatcher returns normally. It receives the same list
                     // instance as the pre hook.
-                    EntityFrameworkManager.PostBulkInsert(@this, entityList);
+                    EFCoreConfig.PostBulkInsert(@this, entityList);
                 }
             }
 
@@ -571,15 +571,15 @@ public static partial class DbContextExtensions {
             // further down. It must give the same answer on every call.
             if (options != null) options(operation);
 
-            if (!operation.UseStream)
+            if (operation.UseStream)
             {
-                // Non-stream path: the entities go to ExecuteInBatches without being materialized
+                // Stream path: the entities go to ExecuteInBatches without being materialized
                 // here. It also gets the configured operation, the raw callback and both insert
                 // hooks.
                 BulkOperationExtensions2.ExecuteInBatches(@this, entities, operation, options, (ctx, entityList, op, opt) =>
                 {
-                    return InternalExecuteBulk(() => BulkInsertInfo(ctx, entityList, op, opt));
-                }, EntityFrameworkManager.PreBulkInsert, EntityFrameworkManager.PostBulkInsert, true);
+                    return BulkOperationDispatcher.BulkInsert<T>(ctx, entityList, op, opt, false, false);
+                }, EFCoreConfig.PreBulkInsert, EFCoreConfig.PostBulkInsert, true);
             }
             else
             {
@@ -596,9 +596,9 @@ public static partial class DbContextExtensions {
                     return;
                 }
 
-                if (EntityFrameworkManager.PreBulkInsert != null)
+                if (EFCoreConfig.PreBulkInsert != null)
                 {
-                    EntityFrameworkManager.PreBulkInsert(@this, entityList);
+                    EFCoreConfig.PreBulkInsert(@this, entityList);
                 }
 
                 // UseStream is set before the caller's settings are applied, so the caller's
@@ -617,11 +617,11 @@ public static partial class DbContextExtensions {
                 operation.HasMixedEntityTypes = true;
                 BulkOperationDispatcher.BulkInsert<T>(@this, entityList, operation, opt, false, false);
 
-                if (EntityFrameworkManager.PostBulkInsert != null)
+                if (EFCoreConfig.PostBulkInsert != null)
                 {
                     // Runs only when the dispatcher returns normally. It receives the same list
                     // instance as the pre hook.
-                    EntityFrameworkManager.PostBulkInsert(@this, entityList);
+                    EFCoreConfig.PostBulkInsert(@this, entityList);
                 }
             }
 

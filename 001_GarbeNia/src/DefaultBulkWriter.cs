@@ -17,7 +17,7 @@ internal class DefaultBulkWriter : MySqlBulkProvider
     /// Opens its own connection context just to release table locks, and disposes it once they are
     /// released.
     /// </summary>
-    public override void ReleaseLocks(BulkBatch batch)
+    public override void RestorePendingColumns(BulkBatch batch)
     {
         using (var connectionHolder = CreateConnectionContext(batch))
             ReleaseTableLocks(batch, connectionHolder);

@@ -54,7 +54,7 @@ internal static partial class BulkOperationDispatcher
             {
                 bulkOperation.Connection = con.connection;
 
-                BulkTarget.isw<T>(bulkOperation);
+                BulkTarget.ThrowIfHasMoreThanVariableLimit(bulkOperation);
 
                 bulkOperation.BulkSynchronize();
             }
@@ -114,7 +114,7 @@ internal static partial class BulkOperationDispatcher
         modificationCommands = bulkOperation.ModificationCommands;
         dictionaryEqualityComparer = bulkOperation.DictionaryEqualityComparer;
         isAsync = bulkOperation.IncludeGraph;
-        userOptionsIsBulkSaveChanges = bulkOperation.dre;
+        userOptionsIsBulkSaveChanges = bulkOperation.IsBulkSaveChanges;
         fallbackToClassicBulkInsert = bulkOperation.IncludeGraphOperationBuilder != null;
 
         bulkOperation.OriginalContext = @this;
@@ -200,9 +200,9 @@ internal static partial class BulkOperationDispatcher
                 BulkOperationRunner2.DispatchBulkOperation<T>(@this, info, BulkOperationActionType.Update, bulkOperation, options, false);
             }
 
-            // Selectors are reset in the shared per-T cache so state from this call does not carry
-            // into the next one.
-            info.Selectors.ForEach(new Action<SavingSelector>(SavingSelectorCache<T>.Instance.Reset));
+            // The selectors let go of their entities so state from this call does not carry into
+            // the next one.
+            info.Selectors.ForEach(x => x.Entities = null);
             info.SelectorGroups = null;
             info = null;
         }
@@ -220,13 +220,9 @@ internal static partial class BulkOperationDispatcher
     {
         List<BulkOperation> outputResults = null;
 
-        BulkOperationConfig<T> config = new BulkOperationConfig<T>();
-        config.Context = @this;
-        config.Operation = new BulkOperation<T>();
-
-        using (BulkOperation<T> bulkOperation = config.Operation)
+        using (BulkOperation<T> bulkOperation = new BulkOperation<T>())
         {
-            bulkOperation.OriginalContext = config.Context;
+            bulkOperation.OriginalContext = @this;
             bulkOperation.InternalOptions.DoNotUse_IsBulkUpdate = true;
             bulkOperation.SavingSelector = savingSelector;
 
@@ -240,20 +236,16 @@ internal static partial class BulkOperationDispatcher
 
             if (bulkOperation.LegacyIncludeGraph)
             {
-                config.GraphBuilder = bulkOperation.IncludeGraphOperationBuilder;
-
-                DbContextExtensions.awr(Z.EntityFramework.Extensions.EntityFrameworkManager.ldp(config.Context, bulkOperation, list), new Action<BulkOperation>(config.Configure), config.Context);
-
-                return null;
+                throw new NotSupportedException(LegacyIncludeGraphNotSupported);
             }
 
             if (bulkOperation.ModificationCommands == null)
             {
                 if (bulkOperation.SavingSelector != null)
                 {
-                    if (bulkOperation.SavingSelector.lxi.ShouldOverwrite)
+                    if (bulkOperation.SavingSelector.SelectorSet.ShouldOverwrite)
                     {
-                        bulkOperation.flf();
+                        bulkOperation.InitializeAuditIncludeGraph();
                     }
                 }
             }
@@ -277,7 +269,7 @@ internal static partial class BulkOperationDispatcher
 
                         try
                         {
-                            results = (List<BulkOperation>)method.Invoke(null, new object[] { bulkOperation, config.Context, entityType, list, savingSelector, forceSpecificTypeMapping });
+                            results = (List<BulkOperation>)method.Invoke(null, new object[] { bulkOperation, @this, entityType, list, savingSelector, forceSpecificTypeMapping });
                         }
                         catch (TargetInvocationException ex)
                         {
@@ -294,7 +286,7 @@ internal static partial class BulkOperationDispatcher
 
                     try
                     {
-                        results = (List<BulkOperation>)castMethod.Invoke(null, new object[] { bulkOperation, config.Context, list });
+                        results = (List<BulkOperation>)castMethod.Invoke(null, new object[] { bulkOperation, @this, list });
                     }
                     catch (TargetInvocationException ex)
                     {
@@ -310,7 +302,7 @@ internal static partial class BulkOperationDispatcher
                 bulkOperation.IncludeGraphOperationBuilder(bulkOperation);
             }
 
-            BulkOperationExtensions2.Prepare<T>(bulkOperation, config.Context, entityType, list, BulkOperationActionType.Update);
+            BulkOperationExtensions2.Prepare<T>(bulkOperation, @this, entityType, list, BulkOperationActionType.Update);
 
             // In-memory providers get a connection built around the in-memory context, because
             // there is no database connection to open for them.
@@ -318,7 +310,7 @@ internal static partial class BulkOperationDispatcher
             {
                 bulkOperation.Connection = con.connection;
 
-                BulkTarget.isw<T>(bulkOperation);
+                BulkTarget.ThrowIfHasMoreThanVariableLimit(bulkOperation);
 
                 bulkOperation.BulkUpdate();
             }
@@ -331,9 +323,9 @@ internal static partial class BulkOperationDispatcher
 
     public static IEnumerable<ModificationCommandBatch> CreateCommandBatches(CommandBatchPreparer preparer, object currentValue, List<IUpdateEntry> entries)
     {
-        // The -2 argument is passed as is to the enumerator; enumeration starts only when the
-        // result is iterated.
-        return new CommandBatchEnumerator(-2) { Preparer = preparer, CurrentValue = currentValue, Entries = entries };
+        // EF Core's own batching of the entries: commands sorted so that principals come before
+        // their dependents. Enumeration starts only when the result is iterated.
+        return preparer.BatchCommands(entries, (IUpdateAdapter)currentValue);
     }
 
     /// <summary>
@@ -344,7 +336,7 @@ internal static partial class BulkOperationDispatcher
     /// </summary>
     public static void BulkSaveEntries(DbContext @this, List<ModificationCommand> modificationCommands, List<BulkBatch> outputBinded, List<ModificationCommand> deleteModificationCommands, Action<BulkOperation<object>> options)
     {
-        BatchCommandsAssigner assigner = new BatchCommandsAssigner();
+        BulkCommandsAssigner assigner = new BulkCommandsAssigner();
         assigner.Callback = options;
         assigner.Commands = modificationCommands;
 

@@ -116,20 +116,20 @@ internal class BulkFilterQuery<T> : IDisposable where T : class
 		bool hasQueryHook = false;
 		SourceQuery = PublicMethods.GetInnerForLinqKit<T>(SourceQuery);
 
-		QueryShapeVisitor visitor = new QueryShapeVisitor();
+		QueryMethodVisitor visitor = new QueryMethodVisitor();
 		visitor.Visit(SourceQuery.Expression);
 
-		if (visitor.HasQueryHook == true)
+		if (visitor.TagWithApplied == true)
 		{
 			hasQueryHook = true;
 		}
 		// Take and Skip are rejected because the query is rewritten into a join against the
 		// uploaded items.
-		if (visitor.TakeOk == true)
+		if (visitor.TakeApplied == true)
 		{
 			throw new Exception("Oops! You cannot use the LINQ 'Take' method when using the 'WhereBulkContainsFilterList' and 'WhereBulkNotContainsFilterList' features.");
 		}
-		if (visitor.SkipOk == true)
+		if (visitor.SkipApplied == true)
 		{
 			throw new Exception("Oops! You cannot use the LINQ 'Skip' method when using the 'WhereBulkContainsFilterList' and 'WhereBulkNotContainsFilterList' features.");
 		}
@@ -319,7 +319,7 @@ internal class BulkFilterQuery<T> : IDisposable where T : class
 								Connection = ctx.Database.GetDbConnection()
 							};
 
-							ParameterBinding.FixHierarchyId(bulkOperation, dbParameter, "HierarchyId");
+							ParameterBinding.SetUdtType(dbParameter, "HierarchyId");
 						}
 					}
 				}

@@ -8,7 +8,7 @@ using GarbeNia.Internal;
 /// </summary>
 internal class EntityBatchExecutor : SqlBulkOperationExecutor {
 	public override void BulkCopy(BulkBatch batch) {
-		var connection = ConnectionFactory.UnwrapToBaseConnection(batch.Context.mvl);
+		var connection = ConnectionFactory.UnwrapToBaseConnection(batch.Context.Connection);
 		// With no active transaction, null is passed and the copy runs without one.
 		var dbTransaction = batch.ActiveTransaction != null ? TransactionUnwrapper.UnwrapProfiledTransaction(batch.ActiveTransaction) : null;
 		PerformBulkCopy(batch, connection, dbTransaction);
@@ -24,12 +24,12 @@ internal class EntityBatchExecutor : SqlBulkOperationExecutor {
 			// The type is matched by name, so any command type named SqlCommand takes the plain
 			// adapter and every other type takes the wrapped one.
 			if (CoreExtensions.IsOfTypeName(command.GetType(), "SqlCommand")) {
-				using (var adapter = AdapterFactory.jiq(operation)) {
+				using (var adapter = AdapterFactory.CreateDataAdapter()) {
 					adapter.SelectCommand = command;
 					adapter.Fill(ds);
 				}
 			} else {
-				using (var adapter = AdapterFactory.jiz(AdapterFactory.jiq(operation))) {
+				using (var adapter = AdapterFactory.CreateDataAdapter()) {
 					adapter.SelectCommand = command;
 					adapter.Fill(ds);
 				}
@@ -42,7 +42,7 @@ internal class EntityBatchExecutor : SqlBulkOperationExecutor {
 			// Retries only transient errors and only when a retry count is set; the retry reenters
 			// this method with the next try number.
 			if (TransientErrorExtensions.IsTransientError(dbException) && operation.RetryCount > 0) {
-				return RetryPolicy.gtr<DataTable>(operation, tryNumber, dbException, r => ExecuteTable(command, operation, r));
+				return RetryPolicy.Retry<DataTable>(operation, tryNumber, dbException, r => ExecuteTable(command, operation, r));
 			}
 
 			// The error is logged only once retrying is ruled out.
@@ -70,7 +70,7 @@ internal class EntityBatchExecutor : SqlBulkOperationExecutor {
 		} catch (DbException dbException) {
 			// Same retry rule as ExecuteTable; only the final failure is logged.
 			if (TransientErrorExtensions.IsTransientError(dbException) && operation.RetryCount > 0) {
-				return RetryPolicy.gtr<int>(operation, tryNumber, dbException, r => ExecuteCommand(command, operation, r));
+				return RetryPolicy.Retry<int>(operation, tryNumber, dbException, r => ExecuteCommand(command, operation, r));
 			}
 
 			if (operation.IsLoggingRequired()) {
@@ -82,7 +82,7 @@ internal class EntityBatchExecutor : SqlBulkOperationExecutor {
 	}
 
 	public override void ExecuteBatch(BulkBatch batch) {
-		var connection = ConnectionFactory.UnwrapToBaseConnection(batch.Context.mvl);
+		var connection = ConnectionFactory.UnwrapToBaseConnection(batch.Context.Connection);
 		var dbTransaction = batch.ActiveTransaction != null ? TransactionUnwrapper.UnwrapProfiledTransaction(batch.ActiveTransaction) : null;
 		// The batched merge always starts at zero.
 		ExecuteBatchedMerge(batch, connection, dbTransaction, 0);

@@ -70,7 +70,7 @@ internal class SavingSelectorSet
     {
         // A selector matches the exact entity type or any type in its AllBaseTypes, so a saving
         // type can be matched through its inheritance chain.
-        return Selectors.Any(selector => selector.entityType == savingEntityType || selector.entityTypeZ.AllBaseTypes.Contains(savingEntityType));
+        return Selectors.Any(selector => selector.entityType == savingEntityType || selector.entityTypeZ.AllBaseTypesAscending.Contains(savingEntityType));
     }
 
     public void ApplySelectors(PropertyZInfo propertyMetadata)

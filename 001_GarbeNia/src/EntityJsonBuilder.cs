@@ -97,16 +97,16 @@ internal class EntityJsonBuilder
         return jsonObject;
     }
 
-    internal static object? GetNavigationValue(NavigationEntry key, object entity)
+    internal static object? GetNavigationValue(NavigationZInfo key, object entity)
     {
         object? navigationValue = null;
         if (key.IsCollection)
         {
-            navigationValue = key.getCollection(entity);
+            navigationValue = key.GetTargetEntities(entity);
         }
         else
         {
-            navigationValue = key.getSingleRef(entity);
+            navigationValue = key.GetTargetEntity(entity);
         }
 
         return navigationValue;
@@ -179,11 +179,11 @@ internal class EntityJsonBuilder
 
             if (columns.Count() == 1)
             {
-                propertyZInfo = columns.Single();
+                propertyZInfo = columns.Single().ToZInfo();
 
                 if (bulkOperationInfo.RelationalModificationColumnNameByName.ContainsKey(columnModification.ColumnName) == false)
                 {
-                    bulkOperationInfo.RelationalModificationColumnNameByName.Add(columnModification.ColumnName, propertyZInfo);
+                    bulkOperationInfo.RelationalModificationColumnNameByName.Add(columnModification.ColumnName, propertyZInfo.InnerProperty.Name);
                 }
                 else
                 {

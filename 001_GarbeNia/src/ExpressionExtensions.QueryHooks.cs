@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Z.EntityFramework.Extensions;
+using Z.EntityFramework.Plus;
 
 internal class ConstantMemberVisitor : ExpressionVisitor
 {

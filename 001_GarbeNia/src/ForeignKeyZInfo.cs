@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore.Metadata;
 using System.Collections.Generic;
 using System.Linq;
 using GarbeNia;
+using Z.EntityFramework.Extensions;
 
 public class ForeignKeyZInfo
 {

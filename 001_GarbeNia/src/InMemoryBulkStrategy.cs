@@ -175,7 +175,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         // "Address.Id". It covers only mapped names that contain a dot. Other columns are read as
         // a top-level property whose name equals the column name.
         var propertyMapping2 = propertyMapping.Where(keyValue => keyValue.Key.Contains("."))
-            .ToDictionary(k => k.Value, k => k.Key);
+            .GroupBy(k => k.Value.ColumnName).ToDictionary(g => g.Key, g => g.First().Key);
 
         // The bounds are inclusive on both ends. LoadDataRow must run before GetObject and
         // GetValue so that they read the current row.
@@ -263,7 +263,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         var inMemoryContext = bulkOperation.InMemoryContext;
         var propertyMapping = bulkOperation._propertyMappings;
         var propertyMapping2 = propertyMapping.Where(keyValue => keyValue.Key.Contains("."))
-            .ToDictionary(k => k.Value, k => k.Key);
+            .GroupBy(k => k.Value.ColumnName).ToDictionary(g => g.Key, g => g.First().Key);
 
         ConcurrentDictionary<Type, object> dbSetCache = new ConcurrentDictionary<Type, object>();
         // The column set depends on whether identity values from the source are kept. Without
@@ -423,7 +423,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         var inMemoryContext = bulkOperation.InMemoryContext;
         var propertyMapping = bulkOperation._propertyMappings;
         var propertyMapping2 = propertyMapping.Where(keyValue => keyValue.Key.Contains("."))
-            .ToDictionary(k => k.Value, k => k.Key);
+            .GroupBy(k => k.Value.ColumnName).ToDictionary(g => g.Key, g => g.First().Key);
 
         // Graph inclusion is rejected before any row is read or changed.
         if (bulkOperation.UseIncludeGraph || bulkOperation.IncludeGraph)
@@ -676,7 +676,7 @@ internal class InMemoryBulkStrategy : BulkExecutor4
         var inMemoryContext = bulkOperation.InMemoryContext;
         var propertyMapping = bulkOperation._propertyMappings;
         var propertyMapping2 = propertyMapping.Where(keyValue => keyValue.Key.Contains("."))
-            .ToDictionary(k => k.Value, k => k.Key);
+            .GroupBy(k => k.Value.ColumnName).ToDictionary(g => g.Key, g => g.First().Key);
 
         // Graph inclusion is rejected here as well, before any lookup.
         if (bulkOperation.UseIncludeGraph || bulkOperation.IncludeGraph)

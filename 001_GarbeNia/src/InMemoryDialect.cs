@@ -17,7 +17,7 @@ internal class InMemoryDialect : BulkOperationBase
 
     /// <summary>Gets the schema table information.</summary>
     /// <returns>The schema information of the table.</returns>
-    internal override Table GetSchemaTable()
+    internal override Table GetTable()
     {
         // The entity type is matched by comparing its full table name with the operation's table
         // name, and the first match wins.
@@ -31,7 +31,6 @@ internal class InMemoryDialect : BulkOperationBase
         var schemaTable = new Table { Name = tableName };
 
         var entityTypeZInfo = entityType.ToZInfo();
-        object identityPropertyName = null;
 
 
         // Only the declared properties are read here; owned child types are added after this loop.
@@ -40,7 +39,7 @@ internal class InMemoryDialect : BulkOperationBase
             var propertyZInfo = property.ToZInfo();
             var column = new GarbeNia.Internal.InformationSchema.Column
             {
-                Name = propertyZInfo.ColumnName(entityTypeZInfo),
+                Name = propertyZInfo.GetColumnName(entityTypeZInfo),
                 ClrType = property.ClrType,
                 IsPrimaryKey = propertyZInfo.IsKey
             };
@@ -55,15 +54,11 @@ internal class InMemoryDialect : BulkOperationBase
                 {
                     if (propertyZInfo.IsKey)
                     {
-                        // The key is marked as identity only when neither the insert bulk flag nor
-                        // the identity check applies to it.
-                        if (!Operation.hasAnyOfBulkFlag(BulkOperationActionType.Insert, propertyZInfo))
+                        // The key is marked as identity unless the insert sends the key column.
+                        if (!Operation.ShouldUseKeyColumn(BulkOperationActionType.Insert, propertyZInfo))
                         {
-                            if (!propertyZInfo.IsIdentity(ref identityPropertyName, Operation, entityType))
-                            {
-                                column.IsIdentity = true;
-                                schemaTable.IdentityColumn = column;
-                            }
+                            column.IsIdentity = true;
+                            schemaTable.IdentityColumn = column;
                         }
                     }
                 }
@@ -112,7 +107,7 @@ internal class InMemoryDialect : BulkOperationBase
                 var propertyZInfo = property.ToZInfo();
                 var column = new GarbeNia.Internal.InformationSchema.Column
                 {
-                    Name = propertyZInfo.ColumnName(entityTypeZInfo),
+                    Name = propertyZInfo.GetColumnName(entityTypeZInfo),
                     ClrType = property.ClrType,
                     IsPrimaryKey = propertyZInfo.IsKey,
                 };

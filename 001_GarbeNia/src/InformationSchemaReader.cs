@@ -11,8 +11,8 @@ internal class InformationSchemaReader : SchemaLoaderBase
 {
 	public InformationSchemaReader()
 	{
-		Provider = new NonQueryExecutor();
-		Executor = new DefaultBulkExecutor();
+		Executor = new NonQueryExecutor();
+		Planner = new DefaultBulkExecutor();
 	}
 
 	/// <summary>
@@ -21,7 +21,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 	/// </summary>
 	internal override string BuildCacheKey(string tableName)
 	{
-		using (var connectionInitializer = new ConnectionInitializer05(BulkOperation))
+		using (var connectionInitializer = new ConnectionInitializer05(Operation))
 		{
 			var connection = connectionInitializer.Connection;
 			return GetType().FullName
@@ -79,7 +79,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 		if (cachedLookup)
 		{
 			// filter all already cached
-			tableNames = tableNames.Where(x => InformationSchemaManager.Tables.ContainsKey(BuildCacheKey(x)) == false).ToArray();
+			tableNames = tableNames.Where(x => InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(x)) == false).ToArray();
 		}
 
 		// Returns null when every name is already cached, so callers must handle null.
@@ -91,7 +91,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 
 
 		var tiDictionary = new Dictionary<string, Table>();
-		using (var connectionInitializer = new ConnectionInitializer05(BulkOperation))
+		using (var connectionInitializer = new ConnectionInitializer05(Operation))
 		{
 			var tiList = ReadTableSchemas(connectionInitializer, tableNames);
 			// ToDictionary throws if two requested names quote to the same string.
@@ -126,11 +126,11 @@ internal class InformationSchemaReader : SchemaLoaderBase
 				}
 			}
 
-			if (!this.BulkOperation.DisableInformationSchemaCache)
+			if (!this.Operation.DisableInformationSchemaCache)
 			{
 				var key = BuildCacheKey(ti.Name);
 				// The freshly read schema always replaces any cached entry for the same key.
-				InformationSchemaManager.Tables.AddOrUpdate(key, ti, ((s, table) => ti));
+				InformationSchemaManager.TableCache.AddOrUpdate(key, ti, ((s, table) => ti));
 			}
 		}
 
@@ -153,11 +153,11 @@ internal class InformationSchemaReader : SchemaLoaderBase
 
 			using (var command = connectionInitializer.Connection.CreateCommand())
 			{
-				command.Transaction = BulkOperation.Transaction;
+				command.Transaction = Operation.Transaction;
 				command.CommandText = CheckSQLQuery;
 
 				// KeyInfo is needed so the schema table reports IsKey for primary key columns.
-				using (var reader = ExecuteReader(command, CommandBehavior.KeyInfo, BulkOperation, 0))
+				using (var reader = ExecuteReader(command, CommandBehavior.KeyInfo, Operation, 0))
 				{
 					do
 					{
@@ -231,7 +231,7 @@ internal class InformationSchemaReader : SchemaLoaderBase
 
 						// Each result set becomes its own Table entry named after the same
 						// restriction.
-						OnMetaDataRetrieved(tableInfo);
+						result.Add(tableInfo);
 					} while (reader.NextResult());
 				}
 			}
@@ -240,9 +240,9 @@ internal class InformationSchemaReader : SchemaLoaderBase
 		return result;
 	}
 
-	internal override GarbeNia.Internal.InformationSchema.Table GetFirstTableInfoIfNotFound()
+	internal override GarbeNia.Internal.InformationSchema.Table GetTable()
 	{
-		return LoadTableSchema(false, BulkOperation.Context.TableName);
+		return LoadTableSchema(false, Operation.Context.TableName);
 	}
 
 	/// <summary>

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Reflection;
 using GarbeNia;
+using Z.EntityFramework.Extensions;
 
 internal class LocalInfileDetector
 {

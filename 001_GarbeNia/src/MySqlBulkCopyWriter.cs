@@ -150,7 +150,7 @@ internal class MySqlBulkCopyWriter : MySqlBulkProvider
         WriteBulk(batch);
     }
 
-    public override void ReleaseLocks(BulkBatch batch)
+    public override void RestorePendingColumns(BulkBatch batch)
     {
         using (var connectionHolder = CreateConnectionContext(batch))
             ReleaseTableLocks(batch, connectionHolder);

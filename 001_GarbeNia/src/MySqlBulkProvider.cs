@@ -10,7 +10,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 {
 	internal BulkSqlGenerator SqlHelper = new BulkSqlGenerator();
 
-	public override void OnCleanup(BulkBatch batch)
+	public override void RestorePendingColumns(BulkBatch batch)
 	{
 		using (var connectionHolder = CreateConnectionContext(batch))
 		{
@@ -534,7 +534,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 			// An ambient transaction, an explicit one, or one enlisted on the EF Core context all
 			// count. This flag decides below whether the last two result tables are combined.
-			var inTransaction = bulk.Transaction != null || Transaction.Current != null || bulk.HasExternalTransaction;
+			var inTransaction = bulk.Transaction != null || Transaction.Current != null || bulk.InternalTransaction != InternalTransactionType.None;
 			if (!inTransaction && bulk.OriginalContext != null && TransactionsDatabaseFacadeExtensions.GetEnlistedTransaction(bulk.OriginalContext.Database) != null)
 			{
 				inTransaction = true;
@@ -681,7 +681,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 		batch.CachedValue = dataTableDestination;
 	}
 
-	public override void OnComplete(BulkBatch batch)
+	public override void OnSynchronizeCompleted(BulkBatch batch)
 	{
 		var bulk = batch.Operation;
 		var dataTableTemp = (DataTable)batch.CachedKey;

@@ -99,7 +99,7 @@ internal class MySqlDialect : BulkOperationBase
         throw new Exception(string.Format(ExceptionMessage.Type_NotSupported, sqlType, "MySQL"));
     }
 
-    internal override Table GetTableInformations()
+    internal override Table GetTable()
     {
         var table = new Table { Name = Operation.Context.TableName };
 

@@ -1,3 +1,4 @@
+using Z.EntityFramework.Extensions;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Data;
@@ -33,7 +34,7 @@ internal class OpenedConnectionScope : IDisposable
     }
   }
 
-  public OpenedConnectionScope(ContextDbConnection connection, bool keepOpen = false)
+  public OpenedConnectionScope(DbConnection connection, bool keepOpen = false)
   {
     this.connection = connection;
     if (this.connection.State != ConnectionState.Closed)

@@ -424,7 +424,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
         {
             if (TransientErrorExtensions.IsTransientError(ex) && bulk.RetryCount > 0)
             {
-                return RetryPolicy.Execute<DataTable>(bulk, retryCount, ex, retry);
+                return RetryPolicy.Retry<DataTable>(bulk, retryCount, ex, retry);
             }
 
             if (bulk.IsLoggingRequired())
@@ -554,7 +554,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
     /// For each pending table, the table is truncated first and then dropped. A failure on one
     /// table is swallowed so the remaining tables are still tried.
     /// </summary>
-    public override void ReleasePendingTables(BulkBatch batch)
+    public override void RestorePendingColumns(BulkBatch batch)
     {
         using (ConnectionHolder holder = CreateConnectionContext(batch))
         {
@@ -653,7 +653,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
         SqlHelper.BuildUpdateCommand(batch, cmd);
     }
 
-    public override void ApplyUpsertCommand(BulkBatch batch, DbCommand cmd)
+    public override void ApplyMergeOptions(BulkBatch batch, DbCommand cmd)
     {
         SqlHelper.BuildUpsertCommand(batch, cmd);
     }
@@ -761,7 +761,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
         throw new Exception("BulkSynchronize is not yet supported for Oracle.");
     }
 
-    public override DbCommand CreateTempTableCommand(BulkBatch batch, DbCommand command)
+    public override DbCommand PrepareOutputCommand(BulkBatch batch, DbCommand command)
     {
         command.Transaction = batch.ActiveTransaction;
         command.CommandTimeout = batch.Operation.Context.BatchTimeout;
@@ -769,17 +769,17 @@ internal class OracleBulkProvider2 : BulkExecutor4
         return command;
     }
 
-    public override DbCommand CreateTempTableCommand(BulkBatch batch)
+    public override DbCommand PrepareOutputCommand(BulkBatch batch)
     {
         var command = batch.Context.Connection.CreateCommand();
         command.Transaction = batch.ActiveTransaction;
         command.CommandTimeout = batch.Operation.Context.BatchTimeout;
-        return CreateTempTableCommand(batch, command);
+        return PrepareOutputCommand(batch, command);
     }
 
     public override void OnRawInsert(BulkBatch batch)
     {
-        using (DbCommand command = CreateTempTableCommand(batch))
+        using (DbCommand command = PrepareOutputCommand(batch))
         {
             ExecuteCommand(command, batch.Operation, 0);
             // The table is registered only after it has been created, so cleanup never tries to
@@ -788,7 +788,7 @@ internal class OracleBulkProvider2 : BulkExecutor4
         }
     }
 
-    public override DbCommand CreateDropTempTableCommand(BulkBatch batch, DbCommand command)
+    public override DbCommand PrepareRawCommand(BulkBatch batch, DbCommand command)
     {
         command.Transaction = batch.ActiveTransaction;
         command.CommandTimeout = batch.Operation.Context.BatchTimeout;
@@ -796,17 +796,17 @@ internal class OracleBulkProvider2 : BulkExecutor4
         return command;
     }
 
-    public override DbCommand CreateDropTempTableCommand(BulkBatch batch)
+    public override DbCommand PrepareRawCommand(BulkBatch batch)
     {
         var command = batch.Context.Connection.CreateCommand();
         command.Transaction = batch.ActiveTransaction;
         command.CommandTimeout = batch.Operation.Context.BatchTimeout;
-        return CreateDropTempTableCommand(batch, command);
+        return PrepareRawCommand(batch, command);
     }
 
     public override void OnRowsMerged(BulkBatch batch)
     {
-        using (DbCommand command = CreateDropTempTableCommand(batch))
+        using (DbCommand command = PrepareRawCommand(batch))
         {
             RunCleanup(batch, command);
             ExecuteCommand(command, batch.Operation, 0);

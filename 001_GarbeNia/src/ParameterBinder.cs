@@ -2,7 +2,7 @@ internal class ParameterBinder : BulkSqlGenerator
 {
     public ParameterBinder()
     {
-        // Every instance binds its parameter values through ParameterBinding.BindValue.
-        ParameterBinder2 = ParameterBinding.BindValue;
+        // Every instance binds its parameter values through ParameterBinding.SetDbType.
+        ParameterBinder2 = ParameterBinding.SetDbType;
     }
 }

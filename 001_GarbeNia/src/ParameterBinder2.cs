@@ -5,10 +5,10 @@ internal class ParameterBinder2 : BulkSqlBuilder2 {
 		// Lazily creates the delegate on first construction and caches it; later builders reuse
 		// the same instance.
 		if (vt0 == null) {
-			vt0 = new System.Action<System.Data.Common.DbParameter, object>(ParameterBinding.SetValue);
+			vt0 = new System.Action<System.Data.Common.DbParameter, object>(ParameterBinding.SetDbType);
 			BinderCache.parameterBinder = vt0;
 		}
-		// Every parameter this builder creates gets its value through ParameterBinding.SetValue.
+		// Every parameter this builder creates gets its value through ParameterBinding.SetDbType.
 		vt.ParameterValueSetter = vt0;
 	}
 

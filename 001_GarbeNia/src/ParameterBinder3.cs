@@ -1,12 +1,12 @@
 using System.Data.Common;
 
 /// <summary>
-/// Binds parameter values through ParameterBinding.SetParameterValue for the bulk copy writer.
+/// Binds parameter values through ParameterBinding.SetDbType for the bulk copy writer.
 /// </summary>
 internal class ParameterBinder3 : BulkSqlGenerator
 {
     public ParameterBinder3()
     {
-        ParameterBinder2 = ParameterBinding.SetParameterValue;
+        ParameterBinder2 = ParameterBinding.SetDbType;
     }
 }

@@ -6,7 +6,7 @@ internal class ParameterConfigurator : BulkCommandBuilder3
 	{
 		// Parameters are bound by value with no name prefix; OutputDbType 19 matches the DbType
 		// given to NUMBER columns in the schema reader.
-		ParameterBinder = ParameterBinding.ApplyValue;
+		ParameterBinder = ParameterBinding.SetDbType;
 		ParameterPrefix = "";
 		OutputDbType = 19;
 	}

@@ -829,7 +829,7 @@ WHERE {0} TABLE_NAME = @TableName
         command.Parameters.Add(parameter);
     }
 
-    internal override Table GetSchema()
+    internal override Table GetTable()
     {
         return GetTableSchema(false, Operation.Context.TableName);
     }
@@ -868,7 +868,7 @@ WHERE {0} TABLE_NAME = @TableName
         using (var connectionInitializer = new ConnectionInitializer08(Operation))
         {
             var connection = connectionInitializer.Connection;
-            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + EscapeValue(tableName) + "." + ConnectionInfo.GetConnectionKey(connection);
+            return GetType().FullName + ";" + connection.DataSource + "." + connection.Database + "." + EscapeValue(tableName);
         }
     }
 

@@ -142,4 +142,25 @@ internal class PropertyAccessor : ColumnBinding
     {
         return path;
     }
+
+    /// <summary>Two accessors are the same column when they read the same path.</summary>
+    public override bool Equals(object obj)
+    {
+        return obj is PropertyAccessor other && other.path == path;
+    }
+
+    public override int GetHashCode()
+    {
+        return path.GetHashCode();
+    }
+
+    public static bool operator ==(PropertyAccessor left, PropertyAccessor right)
+    {
+        return ReferenceEquals(left, right) || (left is not null && left.Equals(right));
+    }
+
+    public static bool operator !=(PropertyAccessor left, PropertyAccessor right)
+    {
+        return !(left == right);
+    }
 }

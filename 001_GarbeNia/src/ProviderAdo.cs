@@ -11,7 +11,7 @@ internal class ProviderSqlBuilder : BulkOperationSqlBuilder
 {
     public ProviderSqlBuilder()
     {
-        ParameterValueSetter = ParameterBinding.jku;
+        ParameterValueSetter = ParameterBinding.SetDbType;
         ParameterPrefix = "";
         ParameterIndexSeed = 19;
     }
@@ -74,14 +74,14 @@ internal class SchemaLoader : SchemaLoaderBase
 {
     public SchemaLoader()
     {
-        hma = new BulkCommandExecutor2();
-        hmb = new DefaultTableSchemaLoader();
+        Executor = new BulkCommandExecutor2();
+        Planner = new DefaultTableSchemaLoader();
     }
 
     #region Method
 
     #region DbDataReader
-    public override DbDataReader ExecuteReaderTracked(DbCommand cmd, CommandBehavior commandBehavior, BulkOperation bulkOperation, int dbParametersIndex = 0)
+    public override DbDataReader ExecuteReader(DbCommand cmd, CommandBehavior commandBehavior, BulkOperation bulkOperation, int dbParametersIndex = 0)
     {
         try
         {
@@ -109,7 +109,7 @@ internal class SchemaLoader : SchemaLoaderBase
     internal override string BuildCacheKey(string tableName)
     {
         // A connection scope is opened just to read DataSource and Database for the key.
-        using (var scope = new ConnectionInitializer06(gzp))
+        using (var scope = new ConnectionInitializer06(Operation))
         {
             var connection = scope.Connection;
 
@@ -121,7 +121,7 @@ internal class SchemaLoader : SchemaLoaderBase
                     ".",
                     connection.Database,
                     ".",
-                    __nffdd50dda2e596e1a951fe52(tableName)
+                    QuoteQualifiedName(tableName)
                 };
 
             return string.Concat(x);
@@ -132,17 +132,17 @@ internal class SchemaLoader : SchemaLoaderBase
     {
         // Names pass through the same transform that BuildCacheKey applies, so lookups and inserts
         // hash alike.
-        pTables = pTables.Select(__nffdd50dda2e596e1a951fe52).ToArray();
+        pTables = pTables.Select(QuoteQualifiedName).ToArray();
         // With excludeCacheTable, tables already cached are skipped; if every table is cached,
         // null is returned.
         if(excludeCacheTable)
-            pTables = pTables.Where(o => !InformationSchemaManager.igy.ContainsKey(BuildCacheKey(o))).ToArray();
+            pTables = pTables.Where(o => !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(o))).ToArray();
         if (!pTables.Any())
             return null;
 
         var dic = new Dictionary<string, Table>();
 
-        using (var scope = new ConnectionInitializer06(gzp))
+        using (var scope = new ConnectionInitializer06(Operation))
         {
             var tables = LoadTables(scope, pTables);
 
@@ -164,11 +164,11 @@ internal class SchemaLoader : SchemaLoaderBase
                 else
                     table.ColumnsByNameInsensitive.Add(column.Name, column);
             }
-            if(!gzp.DisableInformationSchemaCache)
+            if(!Operation.DisableInformationSchemaCache)
             {
                 var cacheKey = BuildCacheKey(table.Name);
                 // A fresh load always replaces any cached entry for the same key.
-                InformationSchemaManager.igy.AddOrUpdate(cacheKey, table, (key, oldValue) => table);
+                InformationSchemaManager.TableCache.AddOrUpdate(cacheKey, table, (key, oldValue) => table);
             }
         }
 
@@ -187,11 +187,11 @@ internal class SchemaLoader : SchemaLoaderBase
 
             using (var command = scope.Connection.CreateCommand())
             {
-                command.Transaction = gzp.Transaction;
+                command.Transaction = Operation.Transaction;
                 command.CommandText = commandText;
 
                 // KeyInfo is requested so the schema table fills IsKey for primary key detection.
-                using (var reader = ExecuteReaderTracked(command, CommandBehavior.KeyInfo, gzp, 0))
+                using (var reader = ExecuteReader(command, CommandBehavior.KeyInfo, Operation, 0))
                 {
                     // One Table is built per result set, so a reader with more results adds
                     // further tables under the same name.
@@ -313,7 +313,7 @@ internal class SchemaLoader : SchemaLoaderBase
                         }
 
                         // Runs once per result set, after every column is added.
-                        hmg(table);
+                        tables.Add(table);
                     } while (reader.NextResult());
                 }
             }
@@ -322,10 +322,10 @@ internal class SchemaLoader : SchemaLoaderBase
         return tables;
     }
 
-    internal override Table __nbc07fdc0d074166add6118ab()
+    internal override Table GetTable()
     {
         // Loads the table named in the context and bypasses the cache-exclusion filter.
-        return LoadTable(false, gzp.Context.mxv);
+        return LoadTable(false, Operation.Context.TableName);
     }
     
     #endregion

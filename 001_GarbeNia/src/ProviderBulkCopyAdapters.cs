@@ -63,7 +63,7 @@ internal class ProviderBulkCopyAdapters
         {
             if (funcCreateNewSqlBulkCopy is null)
             {
-                var assembly = AssemblyLoader.jmm(bulkOperation);
+                var assembly = AssemblyLoader.GetSqlClientAssembly(bulkOperation);
                 var bulkCopyType = assembly.GetType("Microsoft.Data.SqlClient.SqlBulkCopy")!;
                 var connectionType = assembly.GetType("Microsoft.Data.SqlClient.SqlConnection")!;
                 var optionsType = assembly.GetType("Microsoft.Data.SqlClient.SqlBulkCopyOptions")!;
@@ -96,7 +96,7 @@ internal class ProviderBulkCopyAdapters
 
         if (funcCreateLegacySqlBulkCopy is null)
         {
-            var legacyAssembly = AssemblyLoader.jmm(bulkOperation);
+            var legacyAssembly = AssemblyLoader.GetSqlClientAssembly(bulkOperation);
             var legacyBulkCopyType = legacyAssembly.GetType("System.Data.SqlClient.SqlBulkCopy")!;
             var legacyConnectionType = legacyAssembly.GetType("System.Data.SqlClient.SqlConnection")!;
             var legacyOptionsType = legacyAssembly.GetType("System.Data.SqlClient.SqlBulkCopyOptions")!;
@@ -200,7 +200,7 @@ internal class ProviderBulkCopyAdapters
     {
         if (funcBulkInsertNewOracleConnection is null)
         {
-            var assembly = AssemblyLoader.jna();
+            var assembly = AssemblyLoader.GetOracleDataAccessAssembly();
             var connectionType = assembly.GetType("Oracle.DataAccess.Client.OracleConnection")!;
             var bulkCopyType = assembly.GetType("Oracle.DataAccess.Client.OracleBulkCopy")!;
 
@@ -344,7 +344,7 @@ internal class ProviderBulkCopyAdapters
     {
         if (funcBulkCopyNewDevartOracleConnection is null)
         {
-            var assembly = AssemblyLoader.jnc();
+            var assembly = AssemblyLoader.GetDevartOracleAssembly();
             var connectionType = assembly.GetType("Devart.Data.Oracle.OracleConnection")!;
             var loaderType = assembly.GetType("Devart.Data.Oracle.OracleLoader")!;
 
@@ -449,7 +449,7 @@ internal class ProviderBulkCopyAdapters
     {
         if (funcBulkCopyNewDevartNpgsqlConnection is null)
         {
-            var assembly = AssemblyLoader.jmz();
+            var assembly = AssemblyLoader.GetDevartPostgreSqlAssembly();
             var connectionType = assembly.GetType("Devart.Data.PostgreSql.PgSqlConnection")!;
             var loaderType = assembly.GetType("Devart.Data.PostgreSql.PgSqlLoader")!;
 

@@ -3,7 +3,7 @@
 /// </summary>
 internal class ProviderFactory : InformationSchemaReader {
 	public ProviderFactory() {
-		hma = new ProviderSettings();
-		hmb = new ProviderOptions();
+		Executor = new ProviderSettings();
+		Planner = new ProviderOptions();
 	}
 }

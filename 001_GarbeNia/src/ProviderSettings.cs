@@ -3,6 +3,6 @@
 /// </summary>
 internal class ProviderSettings : NonQueryExecutor {
 	public ProviderSettings() {
-		hkz = new ParameterConfigurator();
+		Operations = new ParameterConfigurator();
 	}
 }

@@ -47,7 +47,7 @@ internal static partial class QueryExtensions
                 }
                 else if (type.FullName == "Microsoft.EntityFrameworkCore.HierarchyId")
                 {
-                    ParameterBinding.HandleHierarchyId(new BulkOperation { Connection = context.Database.GetDbConnection() }, dbParameter, "HierarchyId");
+                    ParameterBinding.SetUdtType(dbParameter, "HierarchyId");
                 }
             }
         }
@@ -299,7 +299,7 @@ internal static partial class QueryExtensions
     {
         IQueryable? queryAction;
 
-        if (bulkOperation.HasColumnPrimaryKeyNames())
+        if (bulkOperation.HasPrimaryKeyNames())
         {
             AddPrimaryKeyColumnNames(columnNameAndPropertyNames, bulkOperation.ColumnPrimaryKeyNames, zInfo);
 
@@ -308,7 +308,7 @@ internal static partial class QueryExtensions
                 bulkOperation.ColumnPrimaryKeyNames,
                 null, QueryFilterMode.None);
         }
-        else if (bulkOperation.HasColumnPrimaryKeyExpression())
+        else if (bulkOperation.HasKeyOutputExpression())
         {
             var columnNames = ExpressionTextHelper.GetMemberNames(bulkOperation.ColumnPrimaryKeyExpression).ToList();
 
@@ -323,7 +323,7 @@ internal static partial class QueryExtensions
         else
         {
             // Default: Column Mapping property including Primary key / without concurrency
-            var columnMappings = bulkOperation.ColumnMappings.Where(o => o.IsPrimaryKey && !o.IsConcurrencyColumn).Select(o => o.SourceName).ToList();
+            var columnMappings = bulkOperation.ColumnMappings.Where(o => o.IsPrimaryKey && !o.IsConcurrencyColumn).ToList();
 
             if (columnMappings.Count() == 0)
                 throw new Exception("Oops! Keyless entity is not supported for the 'SelectColumnFromPrimaryKey' method");
@@ -332,12 +332,12 @@ internal static partial class QueryExtensions
 
             foreach (var columnMapping in columnMappings)
             {
-                PropertyZInfo zProperty = bulkOperation.ColumnMappingsDic[columnMapping].ZProperty;
+                PropertyZInfo zProperty = bulkOperation.ColumnMappingsDic[columnMapping].Property;
                 properties.Add(zProperty.InnerProperty);
 
                 // The output list records column and property names in the same order as the
                 // projected properties.
-                columnNameAndPropertyNames.Add((zProperty.GetColumnName(zProperty.Property), zProperty.InnerProperty.Name));
+                columnNameAndPropertyNames.Add((zProperty.GetColumnName(zProperty.DeclaringEntityType), zProperty.InnerProperty.Name));
             }
 
             // The check happens after columnNameAndPropertyNames has already been appended to, so
@@ -368,7 +368,7 @@ internal static partial class QueryExtensions
 
         foreach (var property in properties)
         {
-            var columnName = PublicExtensions.ToZInfo(property).ColumnName(zInfo);
+            var columnName = PublicExtensions.ToZInfo(property).GetColumnName(zInfo);
             if (columnName == null)
                 throw new Exception($"Oops! No column name has been found for the property '{property.Name}'; Method: SelectColumnFromPrimaryKey_AddColumnName");
 
@@ -390,6 +390,31 @@ internal static partial class QueryExtensions
     {
         if (IsUsingInMemoryDatabase(queyrable, methodName))
             throw new Exception($"Oops! The feature {methodName} is not supported for 'InMemory' context.");
+    }
+
+    /// <summary>
+    /// True when the query runs on the EF Core in-memory provider, whose connection is only a
+    /// stand-in; the feature name is the one the caller reports for such a context.
+    /// </summary>
+    public static bool IsUsingInMemoryDatabase<T0>(this IQueryable<T0> queryable, string methodName)
+    {
+        return BulkOperationExtensions2.IsInMemoryProvider(GetDbContext(queryable));
+    }
+
+    /// <summary>
+    /// The DbContext the query was built on: EntityQueryProvider keeps its query compiler in a
+    /// private field, and every query context that compiler's factory creates carries the context.
+    /// </summary>
+    public static DbContext GetDbContext<T0>(this IQueryable<T0> queryable)
+    {
+        return GetDbContext((IQueryable)queryable);
+    }
+
+    public static DbContext GetDbContext(this IQueryable queryable)
+    {
+        var queryCompiler = typeof(EntityQueryProvider).GetField("_queryCompiler", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(queryable.Provider)!;
+        var queryContextFactory = (IQueryContextFactory)PublicMethods.GetQueryContextFactory(queryCompiler);
+        return queryContextFactory.Create().Context;
     }
 
     /// <summary>
@@ -612,7 +637,7 @@ internal static partial class QueryExtensions
         {
             var param = Expression.Parameter(type);
 
-            var tupleExpression = TupleListBuilder.BuildTupleExpression(propertyNames.Select((name, i) =>
+            var tupleExpression = BuildTupleExpression(propertyNames.Select((name, i) =>
                 new Tuple<string, Expression>(name, Expression.Property(param, type.GetProperty(propertyNames[i])!))).ToList());
 
             var lambdaExpression = Expression.Lambda(tupleExpression, param);
@@ -751,47 +776,26 @@ internal static partial class QueryExtensions
 
     #region Expression helpers
 
-    internal static PropertyPath GetPropertyPath(this LambdaExpression @this)
+    /// <summary>
+    /// A Tuple construction over the given values, nested through the last slot when there are
+    /// more than seven (Tuple&lt;T1..T7, Tuple&lt;...&gt;&gt;).
+    /// </summary>
+    internal static NewExpression BuildTupleExpression(List<Tuple<string, Expression>> items)
     {
-        ParameterExpression parameterExpression = @this.Parameters.Single();
-        // An anonymous-type body such as o => new { o.A } is unwrapped to its member. More than
-        // one member is rejected.
-        NewExpression? newExpression = @this.Body.UnwrapConvert() as NewExpression;
-        if (newExpression != null)
+        var values = items.Select(x => x.Item2).ToList();
+        if (values.Count <= 7)
         {
-            if (newExpression.Arguments.Count > 1)
-                throw new Exception("More than one property or field found in the @this.");
-
-            return newExpression.Arguments[0].GetPropertyPathFromExpression(parameterExpression);
+            var types = values.Select(x => x.Type).ToArray();
+            var tupleType = Type.GetType("System.Tuple`" + types.Length)!.MakeGenericType(types);
+            return Expression.New(tupleType.GetConstructor(types)!, values);
         }
 
-        return @this.Body.GetPropertyPathFromExpression(parameterExpression);
-    }
-
-    internal static PropertyPath[] GetPropertyPaths(this LambdaExpression @this)
-    {
-        ParameterExpression parameter = @this.Parameters.Single();
-
-        NewExpression? newExpression = @this.Body.UnwrapConvert() as NewExpression;
-        if (newExpression != null)
-        {
-            return newExpression.Arguments
-                .Select(o => o.GetPropertyPathFromExpression(parameter))
-                .ToArray();
-        }
-
-        return [@this.Body.GetPropertyPathFromExpression(parameter)];
-    }
-
-    internal static Expression UnwrapConvert(this Expression @this)
-    {
-        // Nested casts are all removed, for example (object)(long)o.Id becomes o.Id.
-        while (@this.NodeType == ExpressionType.Convert || @this.NodeType == ExpressionType.ConvertChecked)
-        {
-            @this = ((UnaryExpression)@this).Operand;
-        }
-
-        return @this;
+        var rest = BuildTupleExpression(items.Skip(7).ToList());
+        var head = values.Take(7).ToList();
+        head.Add(rest);
+        var allTypes = head.Select(x => x.Type).ToArray();
+        var type8 = typeof(Tuple<,,,,,,,>).MakeGenericType(allTypes);
+        return Expression.New(type8.GetConstructor(allTypes)!, head);
     }
 
     internal static MemberInfo GetMemberInfo(this Expression @this, ParameterExpression rootParamter)
@@ -814,44 +818,6 @@ internal static partial class QueryExtensions
         // A member that is neither a property nor a field was already rejected above, so at least
         // one of the two is non-null here.
         return (MemberInfo?)propertyInfo?? fieldInfo!;
-    }
-
-    internal static PropertyPath GetPropertyPathFromExpression(this Expression @this, ParameterExpression rootParamter)
-    {
-        List<MemberInfo> memberInfos = new List<MemberInfo>();
-        while (true)
-        {
-            MemberExpression? memberExpression = @this.UnwrapConvert() as MemberExpression;
-            if (memberExpression == null)
-            {
-                throw new Exception("Invalid expression.");
-            }
-
-            PropertyInfo? propertyInfo = memberExpression.Member as PropertyInfo;
-
-
-            FieldInfo? fieldInfo = memberExpression.Member as FieldInfo;
-            if (propertyInfo != null)
-            {
-                memberInfos.Add(propertyInfo);
-            }
-
-            if (fieldInfo != null)
-            {
-                memberInfos.Add(fieldInfo);
-            }
-
-            // The walk moves from the outer member inward. A chain that never reaches the root
-            // parameter ends at a non-member node and throws.
-            @this = memberExpression.Expression!;
-            if (memberExpression.Expression == rootParamter)
-                break;
-        }
-
-        // Members were collected from the outermost inward, so they are reversed to give
-        // root-first order. For example, o => o.A.B gives [A, B].
-        memberInfos.Reverse();
-        return new PropertyPath(memberInfos.AsReadOnly());
     }
 
     #endregion

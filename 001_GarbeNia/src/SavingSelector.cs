@@ -53,7 +53,7 @@ internal class SavingSelector
 
     internal List<PropertyZInfo> excludes = new List<PropertyZInfo>();
 
-    internal List<PropertyZInfo> markedProperties = new List<PropertyZInfo>();
+    internal HashSet<PropertyZInfo> markedProperties = new HashSet<PropertyZInfo>();
 
     internal IEntityType lxh => EntityType;
 

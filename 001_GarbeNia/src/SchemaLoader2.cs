@@ -128,7 +128,7 @@ internal class SchemaLoader2 : BulkOperationBase
         {
             // Despite the flag's name, this keeps only names with no cache entry yet; names
             // already cached are dropped and are not reloaded here.
-            tableNames = tableNames.Where(tableName => !InformationSchemaManager.TableSchemaCache.ContainsKey(BuildCacheKey(tableName))).ToArray();
+            tableNames = tableNames.Where(tableName => !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(tableName))).ToArray();
         }
 
         // This returns null when every requested name was filtered out above, so callers must
@@ -178,7 +178,7 @@ internal class SchemaLoader2 : BulkOperationBase
             {
                 //Insert or Update Cache
                 string cacheKey = BuildCacheKey(table.Name);
-                InformationSchemaManager.TableSchemaCache.AddOrUpdate(cacheKey, table, (key, i) => table);
+                InformationSchemaManager.TableCache.AddOrUpdate(cacheKey, table, (key, i) => table);
             }
         }
 
@@ -459,7 +459,7 @@ where o.object_name = :tableName
         return tables;
     }
 
-    internal override Table GetDestinationTable()
+    internal override Table GetTable()
     {
         return LoadTables(false, Operation.Context.TableName);
     }

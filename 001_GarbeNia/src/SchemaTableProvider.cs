@@ -9,9 +9,10 @@ internal class SchemaTableProvider : BulkSchemaProvider
 
     #region Methods
 
-    internal override Table InitBulkOperationDestinationObject()
+    internal override Table GetTable()
     {
-        return EfCoreInformationSchema.InitEntity(true, Operation);
+        // Devart's SQLite connection reads the schema the same way as the other SQLite providers.
+        return base.GetTable();
     }
 
     internal override string GetName()

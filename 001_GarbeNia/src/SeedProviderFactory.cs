@@ -1,9 +1,9 @@
 /// <summary>
 /// Wires ReaderSeedSettings and SeedOptions into the base slots.
 /// </summary>
-internal class SeedProviderFactory : SchemaLoaderBase {
+internal class SeedProviderFactory : SchemaLoader {
 	public SeedProviderFactory() {
-		hma = new ReaderSeedSettings();
-		hmb = new SeedOptions();
+		Executor = new ReaderSeedSettings();
+		Planner = new SeedOptions();
 	}
 }

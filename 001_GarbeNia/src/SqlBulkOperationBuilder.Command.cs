@@ -42,7 +42,7 @@ internal partial class BulkCommandBuilder2
                 // INSERT
                 var sqlInsert = @"
 SELECT  @(Model.Action) AS [$action],
-		StagingTable.DRALAVEL_Index,
+		StagingTable.ZZZ_Index,
 		@(Model.Output)
 FROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) 
 INNER JOIN (@(Model.StagingTable)
@@ -83,7 +83,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 @Model.WhenNotMatched
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -134,7 +134,7 @@ UPDATE SET @isForceOutputFromUnmodifiedRow = 1
 @Model.WhenNotMatched
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -154,7 +154,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 @Model.WhenNotMatched
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -186,7 +186,7 @@ ON @(Model.PrimaryKeyStagingJoin)
                 // keeps one staging row per key so MERGE does not match the same target row twice.
                 if (userBulkOperation.ForceOutputFromUnmodifiedRow && haveNoWhenMatched)
                 {
-                    sqlText = sqlText.Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch)).Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND DRALAVEL_Row_Number = 1 " : "");
+                    sqlText = sqlText.Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch)).Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND ZZZ_Row_Number = 1 " : "");
                 }
 
                 if (haveNoWhenMatched == false)
@@ -207,7 +207,7 @@ UPDATE
 SET     @(Model.UpdateSetStagingNames)")
                             .Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch))
                             .Replace("@(Model.UpdateSetStagingNames)", sqlUpdateSetStagingNames)
-                            .Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND DRALAVEL_Row_Number = 1 " : "");
+                            .Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND ZZZ_Row_Number = 1 " : "");
                     }
                 }
 
@@ -326,10 +326,13 @@ WHERE @(Model.FormulaWhereFilter)";
     /// </summary>
     public string ResolveOutputTable(BulkBatch batch, string sql, bool outputPrimaryKey, bool outputDeleted, bool onlyOutputDeleted = false)
     {
-        var filter = new OperationFilter();
-        filter.Operation = batch.Operation;
+        var filter = new OperationFilter { Operation = batch.Operation };
 
-        if (filter.Operation.Context.UseTemporaryTableOutput && onlyOutputDeleted == false)
+        // SQL Server refuses OUTPUT without INTO on a table with triggers, so the output then goes
+        // through a temporary table.
+        var useTemporaryTableOutput = filter.Operation.ForceTriggerResolution || BulkOperationManager.ForceTriggerResolution || filter.Operation.Context.InformationSchemaTable.HasTriggers;
+
+        if (useTemporaryTableOutput && onlyOutputDeleted == false)
         {
             var sqlCreateTemporaryTable =
                 BuildTempTableCreateSql(batch, outputPrimaryKey, outputDeleted)
@@ -343,7 +346,7 @@ WHERE @(Model.FormulaWhereFilter)";
             // operations with at least one column matching the filter.
             if ((actionType == BulkOperationActionType.Update) ||
                 (actionType == BulkOperationActionType.Delete) ||
-                (((actionType == BulkOperationActionType.Merge) || (actionType == BulkOperationActionType.Synchronize)) && filter.Operation.Context.Columns.Any(filter.Matches)))
+                (((actionType == BulkOperationActionType.Merge) || (actionType == BulkOperationActionType.Synchronize)) && filter.Operation.Context.AllColumns.Any(filter.Matches)))
             {
                 sqlTemporaryTableInto = BuildDeleteSql(batch) + Environment.NewLine;
             }
@@ -368,13 +371,6 @@ WHERE @(Model.FormulaWhereFilter)";
                 : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
 
             return sql;
-        }
-
-        // Obsolete trigger resolution needs a temporary output table, so it fails here when none
-        // is configured.
-        if (filter.Operation.UseObsoleteTriggerResolution())
-        {
-            throw new Exception(ExceptionMessage.ResolveCommandOutputToTemporaryTable_ObsoleteTriggerResolution);
         }
 
         sql = sql.Replace("@(Model.OutputTable)", "");
@@ -447,8 +443,8 @@ WHERE @(Model.FormulaWhereFilter)";
                     parameter.Size = columnMapping.Column.Size;
                 }
 
-                ParameterBinding.SetDbParameter(userBulkOperation, parameter, columnMapping.Column.DbType);
-                ParameterBinding.SetDbParameterPrecisionScale(userBulkOperation, parameter, Convert.ToByte(columnMapping.Column.Precision), Convert.ToByte(columnMapping.Column.Scale));
+                ParameterBinding.SetDbType(parameter, columnMapping.Column.DbType);
+                ParameterBinding.SetPrecisionScale(parameter, Convert.ToByte(columnMapping.Column.Precision), Convert.ToByte(columnMapping.Column.Scale));
 
                 // Custom Type Udt
                 if ((SqlDbType)columnMapping.Column.DbType == SqlDbType.Udt)
@@ -465,11 +461,11 @@ WHERE @(Model.FormulaWhereFilter)";
                     }
                     else if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
                     {
-                        ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, "HierarchyId");
+                        ParameterBinding.SetUdtType(parameter, "HierarchyId");
                     }
                     else
                     {
-                        ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, columnMapping.Column.UdtTypeName);
+                        ParameterBinding.SetUdtType(parameter, columnMapping.Column.UdtTypeName);
                     }
                 }
 
@@ -489,19 +485,19 @@ WHERE @(Model.FormulaWhereFilter)";
         // only the most recent duplicate updates the target.
         if (batch.Operation.EnableRowNumber && batch.Operation.Context.PrimaryKeyColumns.Count > 0)
         {
-            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
-(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
+            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM 
+(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index
 ".Replace("@(Model.StagingTableTemplate)", sqlUnionTemplate);
 
             sqlUnionTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.PrimaryKeyColumns.Select(x => x.Name)));
         }
 
         // Keep order
-        if (sqlUnionTemplate.Contains("DRALAVEL_Index"))
+        if (sqlUnionTemplate.Contains("ZZZ_Index"))
         {
             // TOP 100 PERCENT lets ORDER BY appear inside a derived table so output follows the
             // original row order.
-            sqlUnionTemplate = "SELECT TOP 100 PERCENT * FROM (" + sqlUnionTemplate + ") AS StagingTable ORDER BY DRALAVEL_Index";
+            sqlUnionTemplate = "SELECT TOP 100 PERCENT * FROM (" + sqlUnionTemplate + ") AS StagingTable ORDER BY ZZZ_Index";
         }
 
         sql = sql.Replace("@(Model.StagingTable)", sqlUnionTemplate);
@@ -531,14 +527,14 @@ WHERE @(Model.FormulaWhereFilter)";
         command.Parameters.Add(parameterIndexEnd);
 
         const string sqlSelect = @"SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)
-WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd) ORDER BY DRALAVEL_Index";
+WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER BY ZZZ_Index";
 
         var stagingTableTemplate = sqlSelect;
 
         if (batch.Operation.EnableRowNumber && batch.Operation.Context.PrimaryKeyColumns.Count > 0)
         {
-            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
-(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
+            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM 
+(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index
 ".Replace("@(Model.StagingTableTemplate)", stagingTableTemplate);
 
             stagingTableTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.PrimaryKeyColumns.Select(x => x.Name)));

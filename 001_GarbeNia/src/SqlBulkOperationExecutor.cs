@@ -694,7 +694,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
     /// Drops every temporary table still registered. Each drop is attempted separately and its
     /// errors are ignored, so one failed drop does not stop the rest.
     /// </summary>
-    public override void DropTemporaryTables(BulkBatch batch)
+    public override void RestorePendingColumns(BulkBatch batch)
     {
         using (var connectionContext = CreateConnectionContext(batch))
         using (var cmd = connectionContext.Connection.CreateCommand())
@@ -859,7 +859,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         }
     }
 
-    public override DbCommand CreateTemporaryTableCommand(BulkBatch batch, DbCommand cmd)
+    public override DbCommand PrepareOutputCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
@@ -867,17 +867,17 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         return cmd;
     }
 
-    public override DbCommand CreateTemporaryTableCommand(BulkBatch batch)
+    public override DbCommand PrepareOutputCommand(BulkBatch batch)
     {
         var cmd = batch.Context.Connection.CreateCommand();
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
-        return CreateTemporaryTableCommand(batch, cmd);
+        return PrepareOutputCommand(batch, cmd);
     }
 
     public override void OnRawInsert(BulkBatch batch)
     {
-        using (var cmd = CreateTemporaryTableCommand(batch))
+        using (var cmd = PrepareOutputCommand(batch))
         {
             ExecuteCommand(cmd, batch.Operation, 0);
             // The table is registered so DropTemporaryTables can clean it up if the operation
@@ -886,7 +886,7 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         }
     }
 
-    public override DbCommand DropTemporaryTableCommand(BulkBatch batch, DbCommand cmd)
+    public override DbCommand PrepareRawCommand(BulkBatch batch, DbCommand cmd)
     {
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
@@ -894,17 +894,17 @@ internal class SqlBulkOperationExecutor : BulkExecutor4
         return cmd;
     }
 
-    public override DbCommand DropTemporaryTableCommand(BulkBatch batch)
+    public override DbCommand PrepareRawCommand(BulkBatch batch)
     {
         var cmd = batch.Context.Connection.CreateCommand();
         cmd.Transaction = batch.ActiveTransaction;
         cmd.CommandTimeout = batch.Operation.Context.BatchTimeout;
-        return DropTemporaryTableCommand(batch, cmd);
+        return PrepareRawCommand(batch, cmd);
     }
 
     public override void OnRowsMerged(BulkBatch batch)
     {
-        using (var cmd = DropTemporaryTableCommand(batch))
+        using (var cmd = PrepareRawCommand(batch))
         {
             ExecuteCommand(cmd, batch.Operation, 0);
             // Unregistered after dropping, so cleanup does not try to drop it again.

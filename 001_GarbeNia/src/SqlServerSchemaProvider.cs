@@ -69,7 +69,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region CreateSchema
 
-    internal override Table __nbc07fdc0d074166add6118ab()
+    internal override Table GetTable()
     {
         string columnName, key;
         bool isPrimaryKey, isUnique;

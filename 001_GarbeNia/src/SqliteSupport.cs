@@ -50,7 +50,7 @@ internal class BulkSchemaProvider : BulkOperationBase
     {
         Func<string, bool> whereNotCached = e =>
             {
-                return InformationSchemaManager.InformationSchemaManagerCache.ContainsKey(this.BuildQualifiedTableName(e)) == false;
+                return InformationSchemaManager.TableCache.ContainsKey(this.BuildQualifiedTableName(e)) == false;
             };
 
         // Names are escaped before filtering and lookup, so cache keys, dictionary keys and the
@@ -96,7 +96,10 @@ internal class BulkSchemaProvider : BulkOperationBase
                             column.Name = row["ColumnName"].ToString();
                             column.EscapedName = "\"" + column.Name + "\"";
                             column.IsPrimaryKey = row["IsKey"].ToString() == "True";
-                            column.DbType = (DbType)row["ProviderType"];
+                            // System.Data.SQLite reports the DbType as ProviderType; Microsoft.Data.Sqlite
+                            // has no such column and leaves the type to the value.
+                            if (dt.Columns.Contains("ProviderType"))
+                                column.DbType = (DbType)row["ProviderType"];
                             column.IsNullable = row["AllowDBNull"].ToString() == "True";
                             column.IsIdentity = row["IsAutoIncrement"].ToString() == "True";
                             column.Size = Convert.ToInt32(row["ColumnSize"]);
@@ -170,7 +173,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                 Table temp = tableInfo.Value;
                 // AddOrUpdate replaces any earlier schema for this key, so a fresh read always
                 // overwrites a cached one.
-                InformationSchemaManager.InformationSchemaManagerCache.AddOrUpdate(tableName, tableInfo.Value, (k, v) => temp);
+                InformationSchemaManager.TableCache.AddOrUpdate(tableName, tableInfo.Value, (k, v) => temp);
             }
         }
 

@@ -3,7 +3,7 @@
 /// </summary>
 internal class TableFactory : SchemaLoader {
 	public TableFactory() {
-		hma = new TableSettings();
-		hmb = new TableSeedCalculator();
+		Executor = new TableSettings();
+		Planner = new TableSeedCalculator();
 	}
 }

@@ -5,14 +5,13 @@ using System.Data;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using GarbeNia.Internal.InformationSchema;
-using Z.Expressions;
 
 internal class TableInfoReader : BulkOperationBase
 {
     private readonly BulkOperationProvider bulkOperationProvider = new BulkOperationProvider();
     private readonly BulkOperationRunner bulkOperationRunner = new BulkOperationRunner();
 
-    internal override Table __nbc07fdc0d074166add6118ab()
+    internal override Table GetTable()
     {
         Column column = null;
         var tableFullName = Operation.Context.TableName;

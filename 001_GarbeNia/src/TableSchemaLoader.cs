@@ -17,7 +17,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
 
         if (!disableCache)
         {
-            // With the cache enabled, tables already in InformationSchemaManager.CachedTables are
+            // With the cache enabled, tables already in InformationSchemaManager.TableCache are
             // dropped, so only unseen tables reach the database.
             s = s.Where(AllowGetTableInformation).ToArray();
         }
@@ -66,7 +66,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                 string key = BuildQualifiedTableName(t.Name);
                 // AddOrUpdate replaces any earlier entry for the same qualified name, so the
                 // latest read wins.
-                InformationSchemaManager.CachedTables.AddOrUpdate(key, t, (a, b) => t);
+                InformationSchemaManager.TableCache.AddOrUpdate(key, t, (a, b) => t);
             }
         }
 
@@ -504,7 +504,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
         return result;
     }
 
-    internal override Table GetDestinationTable()
+    internal override Table GetTable()
     {
         return GetTables(false, new string[] { Operation.Context.TableName });
     }
@@ -526,6 +526,6 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
     {
         // The key built here must match the one GetTables writes with BuildQualifiedTableName, or
         // cached tables would be read again.
-        return !InformationSchemaManager.CachedTables.ContainsKey(BuildQualifiedTableName(i));
+        return !InformationSchemaManager.TableCache.ContainsKey(BuildQualifiedTableName(i));
     }
 }

@@ -3,6 +3,6 @@
 /// </summary>
 internal class TableSettings : BulkCommandExecutor2 {
 	public TableSettings() {
-		hkz = new ColumnTypeMapper();
+		Operations = new ColumnTypeMapper();
 	}
 }

@@ -21,7 +21,7 @@ internal class TempTableSelector
 
         // Default naming is used on Azure SQL, when ebp is set, or when eap is set without
         // UseTempDbForColumnEncrypted; otherwise temporary tables go to TempDb.
-        field.NameGenerationType = bulkOperation.Context.InformationSchemaTable.IsSqlAzure || bulkOperation.UsePermanentTable || (bulkOperation.HasColumnEncrypted && !bulkOperation.UseTempDbForColumnEncrypted) ? TemporaryTableNameGenerationType.Default : TemporaryTableNameGenerationType.TempDb;
+        field.NameGenerationType = bulkOperation.Context.InformationSchemaTable.IsSqlAzure || bulkOperation.UsePermanentTable || (bulkOperation.HasColumnEncrypted && !bulkOperation.UseTempDbForColumnEncrypted) ? TemporaryTableNameGenerationType.Guid : TemporaryTableNameGenerationType.HashGuid;
 
         return field.Execute();
     }

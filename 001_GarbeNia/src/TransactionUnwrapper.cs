@@ -1,6 +1,7 @@
 using System;
 using System.Data.Common;
 using System.Linq.Expressions;
+using GarbeNia;
 using GarbeNia.Internal;
 
 internal class TransactionUnwrapper
@@ -16,7 +17,7 @@ internal class TransactionUnwrapper
     {
         if (_glimpseInnerTransaction == null)
         {
-            var type = AssemblyLoader.jmv().GetType("Glimpse.Ado.AlternateType.GlimpseDbTransaction");
+            var type = AssemblyLoader.GetGlimpseAssembly().GetType("Glimpse.Ado.AlternateType.GlimpseDbTransaction");
             var param = Expression.Parameter(typeof(DbTransaction));
             var body = Expression.Convert(param, type);
             var prop = type.GetPropertyCore("InnerTransaction");
@@ -56,7 +57,7 @@ internal class TransactionUnwrapper
     {
         if (_profiledInnerTransaction is null)
         {
-            var type = AssemblyLoader.jmx().GetType("HibernatingRhinos.Profiler.Appender.ProfiledDataAccess.ProfiledTransaction");
+            var type = AssemblyLoader.GetHibernatingRhinosAssembly().GetType("HibernatingRhinos.Profiler.Appender.ProfiledDataAccess.ProfiledTransaction");
             var param = Expression.Parameter(typeof(DbTransaction));
             var body = Expression.Convert(param, type);
             var prop = type.GetPropertyCore("Inner");

@@ -41,4 +41,17 @@ internal static class TransientErrorExtensions
 
         return isTransient;
     }
+
+    /// <summary>True for a provider exception that carries an error number (SqlClient's Number).</summary>
+    private static bool IsDbException(this DbException exception)
+    {
+        return exception != null && exception.GetType().GetProperty("Number") != null;
+    }
+
+    /// <summary>The provider's error number: SqlClient's Number, else the ErrorCode.</summary>
+    private static int GetDbErrorCode(this DbException exception)
+    {
+        var number = exception.GetType().GetProperty("Number")?.GetValue(exception);
+        return number is int value ? value : exception.ErrorCode;
+    }
 }

@@ -344,7 +344,7 @@ internal class ContainsQueryHelper
             throw new Exception("Oops! The entity type '" + typeof(T2).Name + "' could not be found in the current DbContext model.");
         }
 
-        var keyProperties = GetKeyProperties<T2>(keyExpression, keyNames, entityType).Select(x => PublicExtensions.ToZInfo(x)).ToList();
+        var keyProperties = GetKeyProperties<T2>(keyExpression, keyNames, entityType).Select(x => Z.EntityFramework.Extensions.PublicExtensions.ToZInfo(x)).ToList();
 
         // Bulk is chosen upfront only on SQL Server or PostgreSQL, and only when keys × values
         // exceeds the threshold. With the default of 4000, 2 keys × 2001 values gives 4002, which

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.ValueGeneration;
 using GarbeNia;
@@ -15,6 +16,59 @@ internal static partial class BulkOperationExtensions2
 {
 	private sealed partial class ContextState<T0> where T0 : class
 	{
+		public BulkContext<T0> Batch;
+
+		/// <summary>The row last read, -1 before the first.</summary>
+		public int Position;
+
+		public object CurrentEntity;
+		public InternalEntityEntry CurrentEntry;
+		public EntityEntry CurrentEntityEntry;
+
+		/// <summary>The entry the original context tracks for the current entity, once looked up.</summary>
+		public InternalEntityEntry ExistingEntry;
+
+		/// <summary>A tracked value was missing for the current entity, so no more are looked up.</summary>
+		public bool HasPendingChange;
+
+		/// <summary>The current entry has been moved to Added.</summary>
+		public bool IsFirst;
+
+		/// <summary>The last row of the batch.</summary>
+		public int LastIndex;
+
+		/// <summary>No row has had a tracked value yet.</summary>
+		public bool IsEnabled;
+
+		public Dictionary<int, ValueGenerator> GeneratorCache;
+
+		/// <summary>The row and entity a value read back was last written to.</summary>
+		public int CachedIndex;
+		public object CachedItem;
+
+		/// <summary>The value generator of a property, made once per property for the batch.</summary>
+		internal ValueGenerator GetOrCreateGenerator(IEntityType entityType, PropertyZInfo property)
+		{
+			var key = property.GetHashCode();
+
+			if (!GeneratorCache.TryGetValue(key, out var generator))
+			{
+				generator = Batch.Context.GetService<IValueGeneratorSelector>().Select(property.InnerProperty, entityType);
+				GeneratorCache.Add(key, generator);
+			}
+
+			return generator;
+		}
+
+		/// <summary>Shadow values come from the original context's tracked entries, so its state manager is needed.</summary>
+		internal void InitializeShadowState()
+		{
+			if (Batch.StateTracker == null)
+			{
+				Batch.StateTracker = (StateManager)Batch.Operation.OriginalContext.GetService<IStateManager>();
+			}
+		}
+
 		/// <summary>
 		/// Returns one column's value for the reader's current row. It moves the per-row state when
 		/// the row changes, reads the value according to the column's kind, may write it back to
@@ -48,7 +102,7 @@ internal static partial class BulkOperationExtensions2
 				&& Batch.IsInitialized
 			)
 			{
-				LastIndex = Math.Min(Batch.Operation.eci.iqn, Batch.Values.Count) - 1;
+				LastIndex = Math.Min(Batch.Operation.Context.BatchSize, Batch.Values.Count) - 1;
 			}
 			if (
 				Position
@@ -115,7 +169,7 @@ internal static partial class BulkOperationExtensions2
 			context.Value = null;
 			context.ShouldUpdate = false;
 			context.HasValue = true;
-			context.Config = Batch.Operation.mum[name];
+			context.Config = Batch.Operation.PropertyResolvers[name];
 			context.Property2 = context.Config.Property;
 			ColumnKind2 kind = context.Config.Result;
 			switch (kind)
@@ -283,7 +337,7 @@ internal static partial class BulkOperationExtensions2
 						{
 							break;
 						}
-						if (!Batch.Operation.muy.lxi.lxz)
+						if (!Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
 						{
 							if (!context.Property2.ltu(navigationValue))
 							{
@@ -313,7 +367,7 @@ internal static partial class BulkOperationExtensions2
 							{
 								break;
 							}
-							if (Batch.Operation.muy.lxi.lxz)
+							if (Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
 							{
 								throw new Exception(
 									"ERROR_39: Oops! the error occured in the bulk operations." + ExceptionMessage.PleaseReportTheIssue39()
@@ -329,7 +383,7 @@ internal static partial class BulkOperationExtensions2
 						// When lxz is set, the value is pushed onto the navigation object only if
 						// it differs from what that object already holds. Matching values are left
 						// alone.
-						if (Batch.Operation.muy.lxi.lxz)
+						if (Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
 						{
 							var foreignKeyValue = context.Property2.GetClrValue(navigationValue);
 							if (
@@ -351,9 +405,9 @@ internal static partial class BulkOperationExtensions2
 					{
 						// lxj holds one value map per property, keyed by entity. An entity missing
 						// from its map yields null.
-						if (Batch.Operation.muy.lxj[context.Property2].ContainsKey(context.Entity))
+						if (Batch.Operation.SavingSelector.lxj[context.Property2].ContainsKey(context.Entity))
 						{
-							context.Value = context.Property2.nci.GetClrValue(Batch.Operation.muy.lxj[context.Property2][context.Entity]);
+							context.Value = context.Property2.nci.GetClrValue(Batch.Operation.SavingSelector.lxj[context.Property2][context.Entity]);
 							break;
 						}
 						context.Value = null;
@@ -361,9 +415,9 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.ShadowValue:
 					{
-						if (Batch.Operation.muy.lxj[context.Property2].ContainsKey(context.Entity))
+						if (Batch.Operation.SavingSelector.lxj[context.Property2].ContainsKey(context.Entity))
 						{
-							context.Value = context.Property2.nci.GetClrValue(Batch.Operation.muy.lxj[context.Property2][context.Entity]);
+							context.Value = context.Property2.nci.GetClrValue(Batch.Operation.SavingSelector.lxj[context.Property2][context.Entity]);
 							if (Batch.Operation.InternalDisableSetUsedValueForForeignKey)
 							{
 								context.ShouldUpdate = true;
@@ -559,14 +613,14 @@ internal static partial class BulkOperationExtensions2
 						EntityTypeZInfo owned = context.Property2.lth.ToZInfo();
 						// First throws if no navigation on the principal type matches this
 						// property.
-						NavigationEntry currentProperty = context.Property2.lti.PrincipalEntityType.ToZInfo().kmx.Value.Where(context.MatchesProperty).First();
+						NavigationZInfo currentProperty = context.Property2.lti.PrincipalEntityType.ToZInfo().Navigations.Value.Where(context.MatchesProperty).First();
 						// nbo chooses whether nbm or nbl supplies the owned data, and with it the
 						// last argument passed to ToJsonNode. A null node gives a null column
 						// value.
-						if (currentProperty.nbo)
+						if (currentProperty.IsCollection)
 						{
 							JsonNode jsonNode = EntityJsonBuilder.ToJsonNode(
-								currentProperty.nbm(context.Entity),
+								currentProperty.GetTargetEntities(context.Entity),
 								owned,
 								null,
 								true
@@ -576,7 +630,7 @@ internal static partial class BulkOperationExtensions2
 						else
 						{
 							JsonNode jsonNode = EntityJsonBuilder.ToJsonNode(
-								currentProperty.nbl(context.Entity),
+								currentProperty.GetTargetEntity(context.Entity),
 								owned,
 								null,
 								false
@@ -595,7 +649,7 @@ internal static partial class BulkOperationExtensions2
 					if (!context.Property2.IsShadowProperty)
 					{
 						if (
-							!Batch.Operation.dwh
+							!Batch.Operation.UseExternalEntityType
 						)
 						{
 							context.Config.Property.SetValue(
@@ -635,7 +689,7 @@ internal static partial class BulkOperationExtensions2
 							context.Entity
 						);
 				}
-				Batch.Operation.muy.lxi.lxv.Add(
+				Batch.Operation.SavingSelector.SelectorSet.ExtraValues.Add(
 					HashCodeCombiner.Combine2(
 						keyHashCode,
 						context.Property2.GetHashCode()
@@ -645,7 +699,7 @@ internal static partial class BulkOperationExtensions2
 			}
 			// Conversion to the provider type comes last, so that write-back and the cache keep
 			// the model-side value.
-			if (!Batch.Operation.dwf)
+			if (!Batch.Operation.IsEFCoreInMemory)
 			{
 				if ((context.Config.Flags & ColumnFlags.SkipConversion) != ColumnFlags.SkipConversion)
 				{
@@ -668,7 +722,7 @@ internal static partial class BulkOperationExtensions2
 		{
 			KeyedValueContext<T0>
 			keyed = default;
-			keyed.bnw = name;
+			keyed.Name = name;
 			if (Batch.Operation.EnableConcurrencyForBulkOperation)
 			{
 				if (
@@ -677,9 +731,9 @@ internal static partial class BulkOperationExtensions2
 					|| Batch.ActionType == BulkOperationActionType.Merge
 				)
 				{
-					if (keyed.bnw.StartsWith("ZZZPredicate_"))
+					if (keyed.Name.StartsWith("ZZZPredicate_"))
 					{
-						keyed.bnw = keyed.bnw.Replace("ZZZPredicate_", "");
+						keyed.Name = keyed.Name.Replace("ZZZPredicate_", "");
 					}
 				}
 			}
@@ -690,8 +744,8 @@ internal static partial class BulkOperationExtensions2
 				CachedIndex = index;
 				CachedItem = Batch.Values[index];
 			}
-			keyed.bnx = CachedItem;
-			BulkPropertyResolver resolver = Batch.Operation.mum[keyed.bnw];
+			keyed.Entity = CachedItem;
+			BulkPropertyResolver resolver = Batch.Operation.PropertyResolvers[keyed.Name];
 			if ((resolver.Flags & ColumnFlags.SkipConversion) != ColumnFlags.SkipConversion)
 			{
 				value = resolver.Property.ConvertValueFromProvider(
@@ -707,16 +761,16 @@ internal static partial class BulkOperationExtensions2
 				int keyHashCode = 0;
 				if (Batch.Operation.DictionaryEqualityComparer == null)
 				{
-					keyHashCode = keyed.bnx.GetHashCode();
+					keyHashCode = keyed.Entity.GetHashCode();
 				}
 				else
 				{
 					keyHashCode =
 						Batch.Operation.DictionaryEqualityComparer.GetHashCode(
-							keyed.bnx
+							keyed.Entity
 						);
 				}
-				Batch.Operation.muy.lxi.lxv.Add(
+				Batch.Operation.SavingSelector.SelectorSet.ExtraValues.Add(
 					HashCodeCombiner.Combine2(
 						keyHashCode,
 						resolver.Property.GetHashCode()
@@ -728,7 +782,7 @@ internal static partial class BulkOperationExtensions2
 				return;
 			}
 			if (
-				!Batch.Operation.dwh
+				!Batch.Operation.UseExternalEntityType
 				&& (resolver.Flags & ColumnFlags.SkipConversion) != ColumnFlags.SkipConversion
 			)
 			{
@@ -741,9 +795,9 @@ internal static partial class BulkOperationExtensions2
 				{
 					resolver.Property.SetValue(
 						Batch.PropertyReader,
-						keyed.bnx,
+						keyed.Entity,
 						value,
-						keyed.bnw
+						keyed.Name
 					);
 				}
 				return;
@@ -751,30 +805,30 @@ internal static partial class BulkOperationExtensions2
 			// A dotted name points into an owned path and must pass ValidateOwnedPath before it is
 			// set. A plain name is set directly through the named accessor.
 			if (
-				keyed.bnw.Contains(".")
+				keyed.Name.Contains(".")
 			)
 			{
 				if (
 					Batch.ValidateOwnedPath(ref keyed)
 				)
 				{
-					Batch.PropertyReader.GetOrAddNamedValue(keyed.bnw).SetValue(
-						keyed.bnx,
+					Batch.PropertyReader.GetOrAddNamedValue(keyed.Name).SetValue(
+						keyed.Entity,
 						value
 					);
 				}
 			}
 			else
 			{
-				Batch.PropertyReader.GetOrAddNamedValue(keyed.bnw).SetValue(
-					keyed.bnx,
+				Batch.PropertyReader.GetOrAddNamedValue(keyed.Name).SetValue(
+					keyed.Entity,
 					value
 				);
 			}
 		}
 	}
 
-	private sealed partial class PropertyContext<T0> where T0 : class
+	private sealed partial class PropertyContext<T> where T : class
 	{
 		public object Value;
 		public bool ShouldUpdate;
@@ -782,7 +836,7 @@ internal static partial class BulkOperationExtensions2
 		public object Entity;
 		public BulkPropertyResolver Config;
 		public bool HasValue;
-		public ContextState<T0> Owner;
+		public ContextState<T> Owner;
 		public PropertyContext()
 		{
 		}

@@ -183,7 +183,7 @@ internal class BulkPropertyResolver
         // the entity type or outside it is decided next.
         if (ignoreOnSet
             || (Property.IsReadOnly.HasValue && !Property.IsReadOnly.Value && Property.ComputedColumnSql == null && !Property.IsNavigationKey)
-            || (!bulk.IsPropertyIgnored(actionType, Property) && Property.IsOnlyOnChanges && Property.UseEntityEntryValue)
+            || (!bulk.ShouldUseKeyColumn(actionType, Property) && Property.IsOnlyOnChanges && Property.UseEntityEntryValue)
             || (Property.IsShadowProperty && Property.IsKey && Property.ComputedColumnSql == null))
         {
             // Properties that are not part of this entity type's own set are treated as external.
@@ -222,7 +222,7 @@ internal class BulkPropertyResolver
         }
 
         // Delete operations only use generated values for properties that opt in with UseOnDelete.
-        if (!bulk.IsPropertyIgnored(actionType, Property)
+        if (!bulk.ShouldUseKeyColumn(actionType, Property)
             && (actionType != BulkOperationActionType.Delete || Property.UseOnDelete)
             && Property.HasGeneratedValue(ref valueGenerationManager, bulk, entityType))
         {

@@ -216,7 +216,7 @@ internal class SchemaTableReader : SchemaLoader2
             if (!Operation.DisableInformationSchemaCache)
             {
                 string key = BuildCacheKey(keyValuePair.Value.Name);
-                GarbeNia.InformationSchemaManager.InformationSchemaTables.AddOrUpdate(key, keyValuePair.Value, (i, h) => keyValuePair.Value);
+                GarbeNia.InformationSchemaManager.TableCache.AddOrUpdate(key, keyValuePair.Value, (i, h) => keyValuePair.Value);
             }
         }
 
@@ -408,14 +408,14 @@ end;
         return tables;
     }
 
-    internal override GarbeNia.Internal.InformationSchema.Table GetDestinationTable()
+    internal override GarbeNia.Internal.InformationSchema.Table GetTable()
     {
         return GetTables(false, new string[] { Operation.Context.TableName });
     }
 
     private bool IsNotCached(string tableName)
     {
-        return !GarbeNia.InformationSchemaManager.InformationSchemaTables.ContainsKey(BuildCacheKey(tableName));
+        return !GarbeNia.InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(tableName));
     }
 }
 internal class DefaultSchemaProvider : DefaultBulkOperation

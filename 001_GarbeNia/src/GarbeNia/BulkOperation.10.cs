@@ -32,7 +32,7 @@ namespace GarbeNia
                 // needs that assembly at run time, not at compile time. If the type is missing,
                 // GetType returns null and the call throws, which sends control to the catch and
                 // on to the next probe.
-                object obj = AssemblyLoader.GetProviderAssembly(this).GetType("System.Data.SqlClient.SqlConnectionStringBuilder").GetConstructor(new Type[1]
+                object obj = AssemblyLoader.GetSqlClientAssembly(this).GetType("System.Data.SqlClient.SqlConnectionStringBuilder").GetConstructor(new Type[1]
                 {
                     typeof(string)
                 })
@@ -77,7 +77,7 @@ namespace GarbeNia
                     // The flag is set before probing, which may matter to ConnectionFactory when
                     // it creates the connection. It is cleared in the catch if this probe fails.
                     Context.UseMicrosoftDataSqlClient = true;
-                    object obj3 = AssemblyLoader.GetProviderAssembly(this).GetType("Microsoft.Data.SqlClient.SqlConnectionStringBuilder").GetConstructor(new Type[1]
+                    object obj3 = AssemblyLoader.GetSqlClientAssembly(this).GetType("Microsoft.Data.SqlClient.SqlConnectionStringBuilder").GetConstructor(new Type[1]
                     {
                         typeof(string)
                     })

@@ -18,7 +18,7 @@ namespace GarbeNia
             // The attribute is matched by full type name instead of by type, so a matching name
             // from any assembly counts. Inherited attributes are ignored, and zero or several
             // matches return false.
-            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.TableAttribute").ToArray();
+            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.DatabaseGeneratedAttribute").ToArray();
 
             if (attribute.Length == 1)
             {
@@ -42,7 +42,7 @@ namespace GarbeNia
 
         internal static bool TryGetColumnAttributeName(MemberInfo member, out string value)
         {
-            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.TableAttribute").ToArray();
+            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.ColumnAttribute").ToArray();
 
             if (attribute.Length == 1)
             {
@@ -65,7 +65,7 @@ namespace GarbeNia
 
         private bool TryGetAttributeName(MemberInfo member, out string value)
         {
-            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.TableAttribute").ToArray();
+            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.ColumnAttribute").ToArray();
 
             if (attribute.Length == 1)
             {
@@ -86,9 +86,9 @@ namespace GarbeNia
             return false;
         }
 
-        private bool HasKeyAttribute(MemberInfo member)
+        private bool HasNotMappedAttribute(MemberInfo member)
         {
-            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.TableAttribute").ToArray();
+            var attribute = member.GetCustomAttributes(false).Where(q => q.GetType().FullName == "System.ComponentModel.DataAnnotations.Schema.NotMappedAttribute").ToArray();
 
             return attribute.Length == 1;
         }
@@ -161,7 +161,7 @@ namespace GarbeNia
             {
                 // A null source gets an empty ObjectRecordSource, and any failure during
                 // conversion is rethrown with the original exception as its inner exception.
-                Context.DataSource = DataSource == null ? new ObjectRecordSource() : ObjectRecordSource.CreateBinding(DataSource);
+                Context.DataSource = DataSource == null ? new ObjectRecordSource() : ObjectRecordSource.Create(DataSource);
                 flag = true;
             }
             catch (Exception e)
@@ -417,7 +417,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(value, Context.AllColumns, CaseSensitive2, false);
+                    var column = FindColumn(value, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
 
                     var columnMapping = new ColumnMapping2 { Binding = Context.DataSource.CreateBinding(mapping), Column = column, Direction = ColumnMappingDirectionType.Input };
                     columnMapping.Name = columnMapping.Column.Name;

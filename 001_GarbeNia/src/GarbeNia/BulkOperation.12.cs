@@ -35,7 +35,7 @@ namespace GarbeNia
                 else
                 {
                     // Value was not in mapping dictionary, try to map from property name
-                    if (!(TryGetMapping(memberInfo, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
+                    if (!(TryGetAttributeName(memberInfo, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                     {
                         name = path;
                     }
@@ -85,7 +85,7 @@ namespace GarbeNia
 
                         foreach (var property in childProperties)
                         {
-                            if (!ShouldExclude(property))
+                            if (!HasNotMappedAttribute(property))
                             {
                                 var childName = "";
                                 // Child keys join the parent path and the property name with a
@@ -100,7 +100,7 @@ namespace GarbeNia
                                 else
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
-                                    if (!(TryGetMapping(memberInfo, out childName) &&
+                                    if (!(TryGetAttributeName(memberInfo, out childName) &&
                                         TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;
@@ -227,7 +227,7 @@ namespace GarbeNia
                 else
                 {
                     // Value was not in mapping dictionary, try to map from property name
-                    if (!(TryGetMapping(memberInformation, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
+                    if (!(TryGetAttributeName(memberInformation, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                     {
                         name = item.ToString();
                     }
@@ -266,7 +266,7 @@ namespace GarbeNia
 
                         foreach (var property in childProperties)
                         {
-                            if (!ShouldExclude(property))
+                            if (!HasNotMappedAttribute(property))
                             {
                                 var childName = "";
                                 // The key follows the "Parent.Child" form. It serves both for the
@@ -280,7 +280,7 @@ namespace GarbeNia
                                 else
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
-                                    if (!(TryGetMapping(memberInformation, out childName) &&
+                                    if (!(TryGetAttributeName(memberInformation, out childName) &&
                                         TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using GarbeNia.Internal;
+using GarbeNia.Internal.InformationSchema;
 using Z.EntityFramework.Extensions;
 
 namespace GarbeNia
@@ -39,7 +40,7 @@ namespace GarbeNia
 
                 try
                 {
-                    InformationSchema.Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
                     ColumnMapping2 item = new ColumnMapping2
                     {
                         Name = Context.DataSource.GetSourceName(info),
@@ -81,7 +82,7 @@ namespace GarbeNia
 
                             foreach (PropertyInfo propertyInfo in propertiesInfo)
                             {
-                                if (HasKeyAttribute(propertyInfo)) continue;
+                                if (HasNotMappedAttribute(propertyInfo)) continue;
 
                                 string valueKey = "";
 
@@ -100,7 +101,7 @@ namespace GarbeNia
                                     }
                                 }
 
-                                InformationSchema.Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                                Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
                                 ColumnMapping2 item = new ColumnMapping2
                                 {
                                     Name = Context.DataSource.GetSourceName(keyName),
@@ -160,7 +161,7 @@ namespace GarbeNia
 
                 try
                 {
-                    InformationSchema.Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
                     ColumnMapping2 item = new ColumnMapping2
                     {
                         Name = Context.DataSource.GetSourceName(info),
@@ -196,7 +197,7 @@ namespace GarbeNia
 
                             foreach (PropertyInfo propertyInfo in propertiesInfo)
                             {
-                                if (HasKeyAttribute(propertyInfo)) continue;
+                                if (HasNotMappedAttribute(propertyInfo)) continue;
 
                                 string valueKey = "";
 
@@ -215,7 +216,7 @@ namespace GarbeNia
                                     }
                                 }
 
-                                InformationSchema.Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                                Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
                                 ColumnMapping2 item = new ColumnMapping2
                                 {
                                     Name = Context.DataSource.GetSourceName(keyName),
@@ -249,7 +250,7 @@ namespace GarbeNia
             }
             return true;
         }
-        internal string GetEscapedTableName()
+        internal string GetRawTableName()
         {
             if (Context.EscapedTableName == null)
             {
@@ -345,9 +346,9 @@ namespace GarbeNia
 
                     if (isFromIds)
                     {
-                        if (DictionaryZInfo != null && DictionaryZInfo.ContainsKey(columnName))
+                        if (PropertyResolvers != null && PropertyResolvers.ContainsKey(columnName))
                         {
-                            propertyResolver = DictionaryZInfo[columnName];
+                            propertyResolver = PropertyResolvers[columnName];
 
                             if (propertyResolver.Property.IsKey)
                             {
@@ -379,21 +380,21 @@ namespace GarbeNia
 
                     BulkPropertyResolver foreignKeyPropertyResolver = null;
 
-                    if (DictionaryZInfo != null)
+                    if (PropertyResolvers != null)
                     {
-                        if (DictionaryZInfo.ContainsKey(columnName))
+                        if (PropertyResolvers.ContainsKey(columnName))
                         {
-                            foreignKeyPropertyResolver = DictionaryZInfo[columnName];
+                            foreignKeyPropertyResolver = PropertyResolvers[columnName];
                         }
                         else if (isPrimaryKey)
                         {
                             // A primary key name that is not mapped falls back to the single
                             // mapped name containing a dot. With none or several such names,
                             // nothing is resolved and the next check throws.
-                            if (DictionaryZInfo.Keys.Count(p => p.Contains(".")) == 1)
+                            if (PropertyResolvers.Keys.Count(p => p.Contains(".")) == 1)
                             {
-                                string key = DictionaryZInfo.Keys.Single(p => p.Contains("."));
-                                foreignKeyPropertyResolver = DictionaryZInfo[key];
+                                string key = PropertyResolvers.Keys.Single(p => p.Contains("."));
+                                foreignKeyPropertyResolver = PropertyResolvers[key];
                             }
                         }
                     }

@@ -29,7 +29,7 @@ namespace GarbeNia
             Exception ex = null;
             try
             {
-                Context.InformationSchemaTable = Mapper.GetInformationSchemaTable();
+                Context.InformationSchemaTable = Mapper.GetTable();
                 hasSuccessful = true;
             }
             catch (Exception e)
@@ -47,7 +47,7 @@ namespace GarbeNia
                         // The second attempt runs with IsTempTableAlreadyRetrieved set to true.
                         // The finally block resets it, so a failed retry leaves the flag false.
                         Context.IsTempTableAlreadyRetrieved = true;
-                        Context.InformationSchemaTable = Mapper.GetInformationSchemaTable();
+                        Context.InformationSchemaTable = Mapper.GetTable();
                         hasSuccessful5 = true;
                     }
                     catch (Exception)
@@ -93,7 +93,7 @@ namespace GarbeNia
 
             if (hasCollation)
             {
-                if (columnMappings != null && columnMappings.Count() > 0)
+                if (AddedColumns != null && AddedColumns.Count() > 0)
                 {
                     if (OriginalContext != null)
                     {
@@ -103,20 +103,20 @@ namespace GarbeNia
 
                         foreach (var column in Context.InformationSchemaTable.Columns.Where(x => x.Collation == null))
                         {
-                            if (column.Definition != null)
+                            if (column.TypeDeclaration != null)
                             {
-                                if (column.Definition.EndsWith(sqlDefaultNull))
+                                if (column.TypeDeclaration.EndsWith(sqlDefaultNull))
                                 {
                                     // A mapping matches when its key ends with "." plus the column
                                     // name with double quotes removed. Zero or several matches
                                     // leave the definition unchanged, so an ambiguous name never
                                     // gets a collation.
-                                    var nav = columnMappings.Where(x => x.Key.EndsWith("." + column.Name.Replace("\"", ""))).ToList();
+                                    var nav = AddedColumns.Where(x => x.Key.EndsWith("." + column.Name.Replace("\"", ""))).ToList();
 
                                     if (nav.Count == 1)
                                     {
                                         var info = nav.First();
-                                        var navigation = currentEntityTypeDictionaryByName[info.Key];
+                                        var navigation = PropertyResolvers[info.Key];
                                         var owningType = BulkOperationExtensions2.GetOwningEntityType(navigation.Property.InnerProperty);
                                         IEntityType entity = entityModel.FindEntityType(owningType.ClrType);
 
@@ -133,8 +133,8 @@ namespace GarbeNia
                                                     // "nvarchar(50) NULL" becomes "nvarchar(50)" and
                                                     // then "nvarchar(50) COLLATE Latin1_General_CS_AS
                                                     // NULL".
-                                                    var originalDefinition = column.Definition.Substring(0, column.Definition.Length - sqlDefaultNull.Length);
-                                                    column.Definition = originalDefinition + " COLLATE " + collation + sqlDefaultNull;
+                                                    var originalDefinition = column.TypeDeclaration.Substring(0, column.TypeDeclaration.Length - sqlDefaultNull.Length);
+                                                    column.TypeDeclaration = originalDefinition + " COLLATE " + collation + sqlDefaultNull;
                                                 }
                                             }
                                         }
@@ -159,7 +159,7 @@ namespace GarbeNia
             {
                 // An absent key raises an exception from the dictionary indexer. It is wrapped in
                 // an InvalidOperationException rather than letting a null schema through.
-                Context.InformationSchemaTable = InformationSchemaManager.informationSchemaTableDictionary[Context.InformationSchemaTableKey];
+                Context.InformationSchemaTable = InformationSchemaManager.TableCache[Context.InformationSchemaTableKey];
                 hasSuccessful = true;
             }
             catch (Exception e)

@@ -96,7 +96,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (var column in ExpressionParser.ToMemberPaths(ColumnInputExpression2))
+                foreach (var column in ExpressionExtensions2.ToMemberPaths(ColumnInputExpression2))
                 {
                     // A path that already has descriptors is not resolved again. Its existing
                     // descriptors are appended to the sort list once more, so the sort order
@@ -165,7 +165,7 @@ namespace GarbeNia
                             {
                                 // Sub-properties carrying a key attribute never become input
                                 // columns.
-                                if (HasKeyAttribute(subProperty)) continue;
+                                if (HasNotMappedAttribute(subProperty)) continue;
 
                                 var subProperty2 = "";
 
@@ -284,7 +284,7 @@ namespace GarbeNia
         /// </summary>
         void MarkUpdateKeyColumns()
         {
-            foreach (var columnName in ExpressionParser.ToMemberPaths(UpdateKeyExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(UpdateKeyExpression))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -300,7 +300,7 @@ namespace GarbeNia
         /// </summary>
         void MarkMatchedColumns()
         {
-            foreach (var columnName in ExpressionParser.ToMemberPaths(MatchColumnExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(MatchColumnExpression))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -315,7 +315,7 @@ namespace GarbeNia
         /// </summary>
         void MarkUpdateColumns()
         {
-            foreach (var columnName in ExpressionParser.ToMemberPaths(UpdateColumnExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(UpdateColumnExpression))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -330,7 +330,7 @@ namespace GarbeNia
         /// </summary>
         void MarkInsertColumns()
         {
-            foreach (var columnName in ExpressionParser.ToMemberPaths(InsertColumnExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(InsertColumnExpression))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -346,7 +346,7 @@ namespace GarbeNia
         /// </summary>
         void RemoveExcludedColumns()
         {
-            foreach (var columnName in ExpressionParser.ToMemberPaths(KeyExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(KeyExpression))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -360,7 +360,7 @@ namespace GarbeNia
         /// </summary>
         void MarkColumnBinds()
         {
-            foreach (var columnName in ExpressionParser.ToMemberPaths(ColumnBindExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(ColumnBindExpression))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -379,14 +379,14 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionParser.ToMemberPaths(MergeInsertExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(MergeInsertExpression))
             {
                 // Every descriptor in ColumnInputList needs a non-null PropertyInfo here, because
                 // this filter calls ToString on it without a check.
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 // Validity is checked against the insert input columns by last member only. Any
                 // insert column ending in the same member satisfies it, even on a different path.
-                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
+                var givenColumn = GetInsertableColumns().FirstOrDefault(c => c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 // A path with no input descriptor fails the whole call before any ignore flag is
                 // set.
@@ -419,11 +419,11 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionParser.ToMemberPaths(SynchronizeUpdateExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(SynchronizeUpdateExpression))
             {
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 // Matches on last member only, as in the merge insert.
-                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
+                var givenColumn = GetUpdatableColumns().FirstOrDefault(c => c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 if (listGivenColumns.Count == 0)
                 {
@@ -452,10 +452,10 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionParser.ToMemberPaths(SynchronizeInsertExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(SynchronizeInsertExpression))
             {
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
-                var givenColumn = GetInsertInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
+                var givenColumn = GetInsertableColumns().FirstOrDefault(c => c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 if (listGivenColumns.Count == 0)
                 {
@@ -484,10 +484,10 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionParser.ToMemberPaths(MergeUpdateExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(MergeUpdateExpression))
             {
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
-                var givenColumn = GetUpdateInputColumns().FirstOrDefault(c => c.PropertyInfo.PropertyChain.ElementAt(c.PropertyInfo.PropertyChain.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
+                var givenColumn = GetUpdatableColumns().FirstOrDefault(c => c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
 
                 if (listGivenColumns.Count == 0)
                 {

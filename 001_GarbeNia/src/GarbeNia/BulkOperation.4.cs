@@ -16,7 +16,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrgAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrgSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrgSource);
             // Clearing first discards anything AppendIrgMatches added earlier, so appends must run
             // after this rebuild.
             Context.IrgColumns.Clear();
@@ -39,7 +39,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrhAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrhSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrhSource);
             Context.IrhColumns.Clear();
 
             Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeInsert));
@@ -58,7 +58,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIreAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(IdentityExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(IdentityExpression);
             Context.IreColumns.Clear();
 
             Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeUpdate));
@@ -77,7 +77,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrfAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrfSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrfSource);
             Context.IrfColumns.Clear();
 
             Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.CoalesceDestinationOnMergeUpdate));
@@ -97,7 +97,7 @@ namespace GarbeNia
         /// </summary>
         private void FlagIptMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(ColumnSelectExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(ColumnSelectExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -108,7 +108,7 @@ namespace GarbeNia
         }
         private void FlagIpwMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(DeleteExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(DeleteExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -119,7 +119,7 @@ namespace GarbeNia
         }
         private void FlagIpxMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(InsertExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(InsertExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -130,7 +130,7 @@ namespace GarbeNia
         }
         private void FlagIqcMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(NullExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(NullExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -145,7 +145,7 @@ namespace GarbeNia
         /// </summary>
         private void FlagIqbMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(DefaultExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(DefaultExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -159,7 +159,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrcAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrcSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrcSource);
             Context.IrcColumns.Clear();
 
             Context.IrcColumns.AddRange(Context.AllColumns.Where(column => !column.IsIprFlagged));
@@ -177,7 +177,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrdAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrdSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrdSource);
             Context.IrdColumns.Clear();
 
             Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeInsert));
@@ -195,7 +195,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIriAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIriSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIriSource);
             Context.IriColumns.Clear();
 
             Context.IriColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqaFlagged));
@@ -215,7 +215,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIrgMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrgSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrgSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -304,7 +304,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIreMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIreSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIreSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -315,7 +315,7 @@ namespace GarbeNia
         }
         private void AppendIrhMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrhSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrhSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -326,7 +326,7 @@ namespace GarbeNia
         }
         private void AppendIrfMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrfSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrfSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -337,7 +337,7 @@ namespace GarbeNia
         }
         private void AppendIriMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIriSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIriSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -352,7 +352,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrjAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(OutputColumnExpression2);
+            var properties = ExpressionExtensions2.ToMemberPaths(OutputColumnExpression2);
             Context.IrjColumns.Clear();
 
             Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeUpdate));
@@ -371,7 +371,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIrjMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrjSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrjSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))

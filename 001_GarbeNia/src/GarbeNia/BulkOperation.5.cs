@@ -21,9 +21,9 @@ namespace GarbeNia
 
                 // Every comparable column the closure matches is added, so one member path can
                 // contribute several columns.
-                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                foreach (ColumnMapping2 column in Context.AllColumns.Where(closure.IsMatch))
                 {
-                    Context.InsertColumns.Add(column);
+                    Context.MergeMatchedOrColumns.Add(column);
                 }
             }
         }
@@ -35,9 +35,9 @@ namespace GarbeNia
                 OutputClosure closure = new OutputClosure();
                 closure.Path = item;
 
-                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                foreach (ColumnMapping2 column in Context.AllColumns.Where(closure.IsMatch))
                 {
-                    Context.OutputColumns.Add(column);
+                    Context.MergeMatchedAndColumns.Add(column);
                 }
             }
         }
@@ -49,10 +49,10 @@ namespace GarbeNia
                 UpdateClosure closure = new UpdateClosure();
                 closure.Path = item;
 
-                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                foreach (ColumnMapping2 column in Context.AllColumns.Where(closure.IsMatch))
                 {
                     // This only sets the flag. Columns flagged earlier keep it.
-                    column.IsUpdateColumn = true;
+                    column.IgnoreOnMergeInsert = true;
                 }
             }
         }
@@ -64,9 +64,9 @@ namespace GarbeNia
                 SetClosure closure = new SetClosure();
                 closure.Path = item;
 
-                foreach (ColumnMapping2 column in Context.ComparableColumns.Where(closure.IsMatch))
+                foreach (ColumnMapping2 column in Context.AllColumns.Where(closure.IsMatch))
                 {
-                    column.IsSetColumn = true;
+                    column.IgnoreOnMergeUpdate = true;
                 }
             }
         }
@@ -616,6 +616,48 @@ namespace GarbeNia
             {
                 throw new InvalidOperationException("An error occured while resolving mapping by expression. See the inner exception for details.", ex);
             }
+        }
+
+        /// <summary>
+        /// The member a column option names, matched against a column's member path; one class per
+        /// option (merge conditions, merge ignores) keeps the delegates apart.
+        /// </summary>
+        private sealed class InsertClosure
+        {
+            public PropertyAccessor Path;
+
+            internal bool IsMatch(ColumnMapping2 column) => column.PropertyInfo != null && column.PropertyInfo.ToString() == Path.ToString();
+        }
+
+        private sealed class OutputClosure
+        {
+            public PropertyAccessor Path;
+
+            internal bool IsMatch(ColumnMapping2 column) => column.PropertyInfo != null && column.PropertyInfo.ToString() == Path.ToString();
+        }
+
+        private sealed class UpdateClosure
+        {
+            public PropertyAccessor Path;
+
+            internal bool IsMatch(ColumnMapping2 column) => column.PropertyInfo != null && column.PropertyInfo.ToString() == Path.ToString();
+        }
+
+        private sealed class SetClosure
+        {
+            public PropertyAccessor Path;
+
+            internal bool IsMatch(ColumnMapping2 column) => column.PropertyInfo != null && column.PropertyInfo.ToString() == Path.ToString();
+        }
+
+        /// <summary>A member path looked up among the keys of ColumnNameMappings, without case.</summary>
+        private sealed class NameLookupState
+        {
+            public string Name;
+
+            internal bool MatchesKey(string key) => string.Equals(key, Name, StringComparison.OrdinalIgnoreCase);
+
+            internal bool MatchesSingleKey(string key) => string.Equals(key, Name, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

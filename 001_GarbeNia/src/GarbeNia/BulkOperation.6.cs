@@ -102,7 +102,7 @@ namespace GarbeNia
                     // When both sides share one expression, the column name is the text of the
                     // resolved provider expression, so ProviderSourceExpression must already be
                     // set here; a null value throws, and the outer handler wraps it.
-                    var memberName = ReferenceEquals(info.Mapping.SourceExpression, info.Mapping.DestinationExpression) ? info.Binding.ToString() : ExpressionParser.ToMemberPath(info.Mapping.DestinationExpression).ToString();
+                    var memberName = ReferenceEquals(info.Mapping.SourceExpression, info.Mapping.DestinationExpression) ? info.Binding.ToString() : ExpressionExtensions2.ToMemberPath(info.Mapping.DestinationExpression).ToString();
                     info.Column = FindColumn(memberName, info.CaseSensitiveDestination, CaseSensitive2, false);
                     info.Name = info.Column.Name;
                     info.EscapedName = info.Column.EscapedName;
@@ -420,7 +420,7 @@ namespace GarbeNia
             {
                 foreach (var info in Context.SourceExpressionMappings)
                 {
-                    var memberPath = ExpressionParser.ToMemberPath(info.Mapping.SourceExpression);
+                    var memberPath = ExpressionExtensions2.ToMemberPath(info.Mapping.SourceExpression);
                     info.Binding = Context.DataSource.CreateBinding(memberPath);
                 }
 

@@ -189,7 +189,7 @@ namespace GarbeNia
                         break;
                     case "StackExchange.Profiling.Data.ProfiledDbConnection":
                         AssemblyLoader.MiniProfilerAssembly = Connection.GetType().GetAssemblyCore();
-                        innerConnection = ConnectionFactory.GetWrappedConnection(Connection);
+                        innerConnection = global::ConnectionFactory.GetWrappedConnection(Connection);
                         if (innerConnection.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlServerAssembly(this, innerConnection.GetType().GetAssemblyCore());
@@ -366,7 +366,7 @@ namespace GarbeNia
                         break;
                     case "StackExchange.Profiling.Data.ProfiledDbConnection":
                         AssemblyLoader.MiniProfilerAssembly = innerConnection.GetType().GetAssemblyCore();
-                        var innerConnection3 = ConnectionFactory.GetWrappedConnection(innerConnection);
+                        var innerConnection3 = global::ConnectionFactory.GetWrappedConnection(innerConnection);
                         if (innerConnection3.GetType().IsOfTypeName("SqlConnection"))
                         {
                             AssemblyLoader.SetSqlServerAssembly(this, innerConnection3.GetType().GetAssemblyCore());

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Diagnostics;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
@@ -21,8 +22,8 @@ namespace GarbeNia
     /// </summary>
     public partial class BulkOperation
     {
-        public bool AcceptAllChangesOnSuccess { get; set; }
-        public bool AllowConcurrency { get; set; }
+        public bool AcceptAllChangesOnSuccess { get; set; } = true;
+        public bool AllowConcurrency { get; set; } = true;
         public bool AllowDuplicateKeys { get; set; }
         public bool AllowUpdatePrimaryKeys { get; set; }
         public List<AuditEntry> AuditEntries { get; set; }
@@ -33,7 +34,7 @@ namespace GarbeNia
         public string AutoMapIdentityName { get; set; }
         public LambdaExpression AutoMapKeyExpression { get { return InputColumnExpression; } set { InputColumnExpression = value; } }
         public string AutoMapKeyName { get; set; }
-        public bool AutoMapOutputDirection { get; set; }
+        public bool AutoMapOutputDirection { get; set; } = true;
         public Func<string, object, object> AutoMapValueFactory { get; set; }
         public int BatchDelayInterval { get; set; }
         public int BatchSize { get; set; }
@@ -43,26 +44,36 @@ namespace GarbeNia
         public CaseSensitiveType CaseSensitive { get; set; }
         public LambdaExpression CoalesceDestinationOnMergeUpdateExpression { get { return NullExpression; } set { NullExpression = value; } }
         public LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpression { get { return UpdateKeyExpression; } set { UpdateKeyExpression = value; } }
+        public LambdaExpression CoalesceDestinationOnUpdateExpression { get { return MatchColumnExpression; } set { MatchColumnExpression = value; } }
         public LambdaExpression CoalesceOnMergeUpdateExpression { get { return DefaultExpression; } set { DefaultExpression = value; } }
         public LambdaExpression CoalesceOnSynchronizeUpdateExpression { get { return UpdateColumnExpression; } set { UpdateColumnExpression = value; } }
         public LambdaExpression CoalesceOnUpdateExpression { get { return InsertColumnExpression; } set { InsertColumnExpression = value; } }
+        public LambdaExpression ColumnAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } }
         public List<string> ColumnAddOrUpdateInputNames { get; set; }
+        public LambdaExpression ColumnAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
         public List<string> ColumnAddOrUpdateInputOutputNames { get; set; }
+        public LambdaExpression ColumnAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
         public List<string> ColumnAddOrUpdateOutputNames { get; set; }
         public LambdaExpression ColumnInputExpression { get { return ColumnInputExpression3; } set { ColumnInputExpression3 = value; } }
         public List<string> ColumnInputNames { get; set; }
         public LambdaExpression ColumnInputOutputExpression { get { return ColumnInputOutputExpression2; } set { ColumnInputOutputExpression2 = value; } }
         public List<string> ColumnInputOutputNames { get; set; }
+        public LambdaExpression ColumnOutputExpression { get { return ColumnOutputExpression2; } set { ColumnOutputExpression2 = value; } }
         public List<string> ColumnOutputNames { get; set; }
+        public LambdaExpression ColumnPrimaryKeyExpression { get { return KeyOutputExpression; } set { KeyOutputExpression = value; } }
         public List<string> ColumnPrimaryKeyNames { get; set; }
+        public LambdaExpression ColumnStagingTableFormulaExpression { get { return ColumnInputExpression2; } set { ColumnInputExpression2 = value; } }
+        public LambdaExpression ColumnSynchronizeDeleteKeySubsetExpression { get { return RowFilterExpression; } set { RowFilterExpression = value; } }
         public string ColumnSynchronizeDeleteKeySubsetFormula { get; set; }
         public List<string> ColumnSynchronizeDeleteKeySubsetNames { get; set; }
-        public int CombineMaxCommand { get; set; }
+        public int CombineMaxCommand { get; set; } = 25;
+        public bool CommandParameterAddRowIndex { get; set; }
         public string CommandParameterSuffix { get; set; }
         public DbConnection Connection { get; set; }
         public Func<DbConnection> ConnectionFactory { get; set; }
         public string ConnectionName { get; set; }
         public string ConnectionString { get; set; }
+        public Func<DbContext, DbContext> ContextFactory { get; set; }
         public CustomProvider CustomProvider { get; set; }
         public object DataSource { get; set; }
         public bool Debug1 { get; set; }
@@ -90,22 +101,29 @@ namespace GarbeNia
         public bool ForceSelectOutput { get; set; }
         public bool ForceTriggerResolution { get; set; }
         public bool HasColumnEncrypted { get; set; }
+        public LambdaExpression IgnoreColumnOutputExpression { get { return KeyExpression; } set { KeyExpression = value; } }
         public LambdaExpression IgnoreOnDeleteMatchedAndConditionExpression { get { return PruneIrgSource; } set { PruneIrgSource = value; } }
         public LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return PruneIrhSource; } set { PruneIrhSource = value; } }
+        public LambdaExpression IgnoreOnInsertExpression { get { return ColumnBindExpression; } set { ColumnBindExpression = value; } }
         public bool IgnoreOnMergeInsert { get; set; }
+        public LambdaExpression IgnoreOnMergeInsertExpression { get { return MatchedExpression; } set { MatchedExpression = value; } }
         public List<string> IgnoreOnMergeInsertNames { get; set; }
         public LambdaExpression IgnoreOnMergeMatchedAndConditionExpression { get { return PruneIrcSource; } set { PruneIrcSource = value; } }
         public List<string> IgnoreOnMergeMatchedAndConditionNames { get; set; }
         public LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionExpression { get { return PruneIrdSource; } set { PruneIrdSource = value; } }
         public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames { get; set; }
         public bool IgnoreOnMergeUpdate { get; set; }
+        public LambdaExpression IgnoreOnMergeUpdateExpression { get { return NotMatchedExpression; } set { NotMatchedExpression = value; } }
         public List<string> IgnoreOnMergeUpdateNames { get; set; }
+        public LambdaExpression IgnoreOnSynchronizeInsertExpression { get { return DeleteExpression; } set { DeleteExpression = value; } }
         public List<string> IgnoreOnSynchronizeInsertNames { get; set; }
         public LambdaExpression IgnoreOnSynchronizeMatchedAndConditionExpression { get { return PruneIriSource; } set { PruneIriSource = value; } }
         public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get; set; }
         public LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return OutputColumnExpression2; } set { OutputColumnExpression2 = value; } }
         public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get; set; }
+        public LambdaExpression IgnoreOnSynchronizeUpdateExpression { get { return InsertExpression; } set { InsertExpression = value; } }
         public List<string> IgnoreOnSynchronizeUpdateNames { get; set; }
+        public LambdaExpression IgnoreOnUpdateExpression { get { return ColumnSelectExpression; } set { ColumnSelectExpression = value; } }
         public LambdaExpression IgnoreOnUpdateMatchedAndConditionExpression { get { return IdentityExpression; } set { IdentityExpression = value; } }
         public List<string> IgnoreOnUpdateMatchedAndConditionNames { get; set; }
         public LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionExpression { get { return PruneIrfSource; } set { PruneIrfSource = value; } }
@@ -169,6 +187,7 @@ namespace GarbeNia
         public Action<string> Log { get; set; }
         public StringBuilder LogDump { get; set; }
         public bool MergeKeepIdentity { get; set; }
+        public LambdaExpression MergeMatchedAndConditionExpression { get { return OrderExpression; } set { OrderExpression = value; } }
         public List<string> MergeMatchedAndConditionNames { get; set; }
         public string MergeMatchedAndFormula { get; set; }
         public LambdaExpression MergeMatchedAndOneNotConditionExpression { get { return CountExpression; } set { CountExpression = value; } }
@@ -198,6 +217,7 @@ namespace GarbeNia
         public ProviderType Provider { get; set; }
         public Assembly ProviderAssembly { get; set; }
         public string QueryFilterPrimaryKeyAndFormula { get; set; }
+        public LambdaExpression QueryFilterPrimaryKeyExpression { get { return PredicateExpression; } set { PredicateExpression = value; } }
         public string QueryHint { get; set; }
         public ResolutionType Resolution { get; set; }
         public ResultInfo ResultInfo { get; set; }
@@ -216,19 +236,23 @@ namespace GarbeNia
         public LambdaExpression SynchronizeMatchedAndOneNotConditionExpression { get { return AppendIrjSelector; } set { AppendIrjSelector = value; } }
         public List<string> SynchronizeMatchedAndOneNotConditionNames { get; set; }
         public string SynchronizeNotMatchedAndFormula { get; set; }
+        public bool SynchronizeOnlyDelete { get; set; }
         public string SynchronizePrimaryKeyAndFormulaDelete { get; set; }
         public string SynchronizePrimaryKeyAndFormulaMerge { get; set; }
         public string SynchronizeSoftDeleteFormula { get; set; }
         public string TableHintSql { get; set; }
         public string TemporaryTableAppendSql { get; set; }
+        public int TemporaryTableBatchByTable { get; set; }
         public bool TemporaryTableCreate { get; set; }
         public bool TemporaryTableCreateAndDrop { get; set; }
+        public int TemporaryTableInsertBatchSize { get => Context.TemporaryTableBatchSize; set => Context.TemporaryTableBatchSize = value; }
         public bool TemporaryTableIsMemory { get; set; }
+        public int TemporaryTableMinRecord { get; set; }
         public string TemporaryTableName { get; set; }
         public bool TemporaryTablePersist { get; set; }
         public string TemporaryTableSchemaName { get; set; }
         public bool TemporaryTableUseSameName { get; set; }
-        public bool TemporaryTableUseTableLock { get; set; }
+        public bool TemporaryTableUseTableLock { get; set; } = true;
         public bool TestExecuteAsync { get; set; }
         public DbTransaction Transaction { get; set; }
         public LambdaExpression UpdateMatchedAndConditionExpression { get { return AppendIreSelector; } set { AppendIreSelector = value; } }
@@ -239,7 +263,8 @@ namespace GarbeNia
         public string UpdatePrimaryKeyAndFormula { get; set; }
         public string UpdateStagingTableFilterFormula { get; set; }
         public bool UseAudit { get; set; }
-        public bool UseInternalTransaction { get; set; }
+        public bool UseCompile { get; set; }
+        public bool UseInternalTransaction { get; set; } = true;
         public bool UseLegacyBatchOperation { get; set; }
         public bool UseLogDump { get; set; }
         public bool UseOracleGlobalSequenceIndexTable { get; set; }
@@ -316,9 +341,6 @@ namespace GarbeNia
         /// <summary>The self-hierarchy settings of an IncludeGraph operation.</summary>
         internal BulkOperationInfo BulkOperationInfo;
 
-        /// <summary>How each mapped property is read, by mapping name.</summary>
-        internal Dictionary<string, BulkPropertyResolver> DictionaryZInfo = new Dictionary<string, BulkPropertyResolver>();
-
         /// <summary>Destination column names by source name.</summary>
         internal Dictionary<string, string> ColumnNameMappings;
 
@@ -394,8 +416,8 @@ namespace GarbeNia
 
         internal List<string> ColumnMappingNamesExtended = new List<string>();
 
-        /// <summary>The column mappings of the model's properties, by path.</summary>
-        internal Dictionary<string, BulkPropertyResolver> columnMappings;
+        /// <summary>The destination column of each model property BuildColumnMappings mapped, by path.</summary>
+        internal Dictionary<string, string> AddedColumns;
 
         internal Dictionary<ColumnMapping, BulkPropertyResolver> ColumnMappingsDic = new Dictionary<ColumnMapping, BulkPropertyResolver>();
 
@@ -409,7 +431,8 @@ namespace GarbeNia
 
         internal string ConcurrencySynchronizeCondition;
 
-        internal Dictionary<string, NavigationEntry> currentEntityTypeDictionaryByName = new Dictionary<string, NavigationEntry>();
+        /// <summary>How each mapped model property is read and written back, by path.</summary>
+        internal Dictionary<string, BulkPropertyResolver> PropertyResolvers = new Dictionary<string, BulkPropertyResolver>();
 
         internal string CurrentTemporaryTableName;
 
@@ -425,7 +448,7 @@ namespace GarbeNia
         internal bool dqg;
 
         /// <summary>The operation runs for BulkSaveChanges.</summary>
-        internal bool dre;
+        internal bool IsBulkSaveChanges;
 
         /// <summary>The identity column to read inserted rows back by, when keys are not read back.</summary>
         internal Column dti;
@@ -599,5 +622,87 @@ namespace GarbeNia
         internal bool UseStagingTableFilter;
 
         internal bool UseSmartMatchNames;
+
+        /// <summary>The inserted entities stay tracked by the context after the operation.</summary>
+        public bool TrackInsertedEntities { get; set; }
+
+        /// <summary>Customizes the BatchDelete a DeleteFromQuery of this operation builds.</summary>
+        public Action<Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilder { get; set; }
+
+        /// <summary>Customizes the BatchUpdate an UpdateFromQuery of this operation builds.</summary>
+        public Action<Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateBuilder { get; set; }
+
+        /// <summary>The updated entities stay tracked by the context after the operation.</summary>
+        public bool TrackUpdatedEntities { get; set; }
+
+        /// <summary>The entries of the operation are made in the context's own state manager.</summary>
+        public bool UseContextStateManager { get; set; }
+
+        internal bool HasIncludeGraphOperationBuilder => IncludeGraphOperationBuilder != null;
+
+        /// <summary>The members ColumnAddOrUpdateInputExpression selects.</summary>
+        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateInputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateInputNameExpression);
+
+        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateInputOutputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateInputOutputNameExpression);
+
+        internal IEnumerable<PropertyAccessor> ColumnAddOrUpdateOutputMembers => ExpressionExtensions2.ToMemberPaths(ColumnAddOrUpdateOutputNameExpression);
+
+        /// <summary>Values are read as the entities hold them, none made by a value generator.</summary>
+        internal bool RequiresValueGeneration()
+        {
+            return DisableValueGenerated;
+        }
+
+        /// <summary>Computed columns are left out of the mapping.</summary>
+        internal bool IsComputedColumnDisabled()
+        {
+            return ExcludeComputedColumns;
+        }
+
+        /// <summary>The user mapped the columns already, so the model adds none.</summary>
+        internal bool HasUserColumnMappings()
+        {
+            return (ColumnMappings != null && ColumnMappings.Count > 0) || (objectSources != null && objectSources.Any());
+        }
+
+        /// <summary>The operations of a graph append their audit entries to one list.</summary>
+        internal void InitializeAuditIncludeGraph()
+        {
+            if (UseAudit)
+            {
+                AuditRetainList = true;
+                AuditEntries ??= new List<AuditEntry>();
+            }
+        }
+
+        /// <summary>The columns an insert can write: input columns that are not identity columns.</summary>
+        private List<ColumnMapping2> GetInsertableColumns()
+        {
+            return Context.InputColumns.Where(x => x.Column == null || !x.Column.IsIdentity).ToList();
+        }
+
+        /// <summary>The columns an update can set: input columns that are neither keys nor identity columns.</summary>
+        private List<ColumnMapping2> GetUpdatableColumns()
+        {
+            return Context.InputColumns.Where(x => !x.IsPrimaryKey && (x.Column == null || !x.Column.IsIdentity)).ToList();
+        }
+
+        /// <summary>
+        /// Batches moved back into a queue that already holds batches for the same temporary
+        /// table get a table of their own, so the two never share one.
+        /// </summary>
+        internal static void MergeBatches(List<BulkBatch> batches, List<BulkBatch> allBatches)
+        {
+            var usedNames = new HashSet<string>(allBatches.Except(batches).Where(x => x.TableName != null).Select(x => x.TableName));
+
+            foreach (var group in batches.Where(x => x.TableName != null && usedNames.Contains(x.TableName)).GroupBy(x => x.TableName).ToList())
+            {
+                var newName = group.Key + "_" + Guid.NewGuid().ToString("N");
+                foreach (var batch in group)
+                {
+                    batch.TableName = newName;
+                }
+            }
+        }
     }
 }

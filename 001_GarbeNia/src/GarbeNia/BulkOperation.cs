@@ -14,12 +14,48 @@ using System.IO;
 using System.Collections;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using System.Text.Json;
+using GarbeNia.Internal.InformationSchema;
 
 namespace GarbeNia
 {
     public partial class BulkOperation : IDisposable
     {
+        public BulkOperation()
+        {
+        }
+
+        /// <summary>An operation on the given connection.</summary>
+        public BulkOperation(System.Data.Common.DbConnection connection)
+        {
+            Connection = connection;
+        }
+
+        /// <summary>Releases the source, so a disposed operation keeps no reference to the rows.</summary>
+        public void Dispose()
+        {
+            DataSource = null;
+        }
+
         internal void Execute()
+        {
+            if (!PrepareExecution())
+                return;
+
+            // License
+            if (!LicenseValidator.Validate(Provider, IgnoreErrors, _isDapperPlus, _isLinqToSql, false))
+            {
+                throw new Exception(LicenseValidator.GetErrorMessage(Provider, IgnoreErrors, _isDapperPlus, _isLinqToSql));
+            }
+
+            ExecuteBulk();
+        }
+
+        /// <summary>
+        /// Everything the operation settles before the licence check: options, connection,
+        /// provider, schema, column mappings, source and command. False when the source holds no
+        /// row, so there is nothing to run.
+        /// </summary>
+        internal bool PrepareExecution()
         {
             // Reset on every run so a count left over from an earlier execution is never reported
             // for this one.
@@ -114,6 +150,18 @@ namespace GarbeNia
                 if (HasColumnNames())
                     ResolveColumnNames();
 
+                if (HasColumnOrdinals())
+                {
+                    CheckSourceOrdinal();
+                    ResolveProviderOrdinals();
+                }
+
+                if (HasColumnConstantValues())
+                    ResolveProviderConstantValue();
+
+                if (HasColumnValueFactory())
+                    ResolveProviderValueFactory();
+
                 if (NeedsExpressionMappingResolution())
                     ResolveMappingByExpression();
 
@@ -131,8 +179,8 @@ namespace GarbeNia
             ValidateDestinationMappings();
             ValidateUniqueDestinations();
 
-            // Name-based auto-mapping only runs when no explicit column expressions are pending,
-            // so explicit mappings are never overridden.
+            // Name-based auto-mapping only runs when no column is mapped explicitly, so explicit
+            // mappings are never overridden.
             if (!HasPendingColumns())
             {
                 if (IsByName())
@@ -149,7 +197,7 @@ namespace GarbeNia
                 // Returning here skips command preparation, the batch settings, every callback and
                 // the audit collection.
                 if (!HasRowsToProcess())
-                    return;
+                    return false;
             }
 
             PrepareCommand();
@@ -166,6 +214,12 @@ namespace GarbeNia
             if (UnlimitedTimeout)
                 Context.BatchTimeout = 0;
 
+            return true;
+        }
+
+        /// <summary>Runs the prepared operation: its commands, then the audit and the callbacks.</summary>
+        internal void ExecuteBulk()
+        {
             BulkOperationExecuting?.Invoke(this);
 
             var columns = Mapper.GetColumns();
@@ -189,6 +243,574 @@ namespace GarbeNia
 
             CompletedCallback?.Invoke(this);
         }
+
+        #region Actions
+
+        /// <summary>Inserts the rows of the DataSource into the destination table.</summary>
+        public void BulkInsert()
+        {
+            ActionType = BulkOperationActionType.Insert;
+            Execute();
+        }
+
+        /// <summary>Updates the destination rows that match the rows of the DataSource by key.</summary>
+        public void BulkUpdate()
+        {
+            ActionType = BulkOperationActionType.Update;
+            Execute();
+        }
+
+        /// <summary>Deletes the destination rows that match the rows of the DataSource by key.</summary>
+        public void BulkDelete()
+        {
+            ActionType = BulkOperationActionType.Delete;
+            Execute();
+        }
+
+        /// <summary>Updates the matching rows and inserts the others.</summary>
+        public void BulkMerge()
+        {
+            ActionType = BulkOperationActionType.Merge;
+            Execute();
+        }
+
+        /// <summary>Merges the rows and deletes the destination rows the DataSource does not hold.</summary>
+        public void BulkSynchronize()
+        {
+            ActionType = BulkOperationActionType.Synchronize;
+            Execute();
+        }
+
+        /// <summary>Reads the settings a schema needs: provider, dialect and destination table name.</summary>
+        internal void InitializeColumnsConfiguration()
+        {
+            InitializeSchemaState();
+            PrepareSession();
+            InitializeMapping();
+            PrepareInformationSchema();
+        }
+
+        /// <summary>Reads the destination table's schema into the cache, as an operation would.</summary>
+        internal void BulkOperationPrepareMappingConvertion()
+        {
+            InitializeColumnsConfiguration();
+            LoadInformationSchemaKey();
+
+            if (!HasInformationSchemaInMemory())
+            {
+                LoadInformationSchema();
+                CacheInformationSchema();
+            }
+        }
+
+        #endregion
+
+        #region Execute steps
+
+        /// <summary>
+        /// The temporary table settings must not be negative, and an external transaction leaves no
+        /// room for an internal one.
+        /// </summary>
+        private void ValidateOptions()
+        {
+            if (TemporaryTableBatchByTable < 0)
+                throw new Exception(ExceptionMessage.TemporaryTable_ValidateIsBatchByTableInRange_IsFalse);
+
+            if (TemporaryTableInsertBatchSize < 0)
+                throw new Exception(ExceptionMessage.TemporaryTable_ValidateIsBatchInsertBatchSizeInRange_IsFalse);
+
+            if (TemporaryTableMinRecord < 0)
+                throw new Exception(ExceptionMessage.TemporaryTable_ValidateIsMinRecordInRange_IsFalse);
+
+            if (Transaction != null && InternalTransaction != InternalTransactionType.None)
+                throw new Exception(ExceptionMessage.Transaction_ValidateIsExclusive_IsFalse);
+        }
+
+        /// <summary>The parallel settings only matter when the operation runs in parallel.</summary>
+        private bool IsBatchValidationSkipped()
+        {
+            return !UseParallel;
+        }
+
+        private void ValidateBatchOptions()
+        {
+            if (ParallelBatchByTask < 0)
+                throw new Exception(ExceptionMessage.Parallel_ValidateIsBatchByTaskInRange_IsFalse);
+
+            if (ParallelMinBatch < 0)
+                throw new Exception(ExceptionMessage.Parallel_ValidateIsMinBatchInRange_IsFalse);
+
+            if (ParallelMinRecord < 0)
+                throw new Exception(ExceptionMessage.Parallel_ValidateIsMinRecordInRange_IsFalse);
+        }
+
+        /// <summary>Runs the PostConfiguration callback of BulkOperation&lt;T&gt; before the run.</summary>
+        private void InitializeEvents()
+        {
+            _postConfiguration?.DynamicInvoke(this);
+        }
+
+        /// <summary>An external transaction brings its connection; parallel batches cannot share it.</summary>
+        private void PrepareTransaction()
+        {
+            if (UseParallel)
+                throw new Exception(ExceptionMessage.Transaction_ValidateIsValid_IsFalse);
+
+            if (Connection == null)
+                Connection = Transaction.Connection;
+        }
+
+        /// <summary>Without an external transaction, parallel batches cannot hold one for the whole operation.</summary>
+        private void PrepareConnection()
+        {
+            if (UseParallel && InternalTransaction == InternalTransactionType.ByOperation)
+                throw new Exception(ExceptionMessage.Transaction_ValidateTypeIsValid_IsFalse);
+        }
+
+        /// <summary>No connection object is given, so one is made from the connection source.</summary>
+        private bool HasConnectionSource()
+        {
+            return Connection == null;
+        }
+
+        /// <summary>
+        /// Chooses the provider's dialect (its schema reader, SQL and executor), reads the source
+        /// and settles the destination table name.
+        /// </summary>
+        private void InitializeMapping()
+        {
+            Mapper = CreateMapper();
+            Mapper.Operation = this;
+
+            CreateAccessorIterator();
+
+            Context.TableName = DestinationTableName;
+
+            if (!HasDestinationTableName())
+                ResolveDestinationTableName();
+
+            ValidateDestinationTableName();
+        }
+
+        /// <summary>The dialect of each provider.</summary>
+        private BulkOperationBase CreateMapper()
+        {
+            switch (Provider)
+            {
+                case ProviderType.SqlServer:
+                case ProviderType.MiniProfilerSqlServer:
+                    return new RetryPolicy();
+                case ProviderType.GlimpseSqlServer:
+                    return new BulkRunnerFactory();
+                case ProviderType.HibernatingRhinosAppenderSqlServer:
+                    return new EntityFactory();
+                case ProviderType.SqlServerCompact:
+                    return new SqlServerSchemaProvider();
+                case ProviderType.MySql:
+                    return new MySqlDialect();
+                case ProviderType.MySqlDevArt:
+                    return new ConnectionDialect();
+                case ProviderType.MySqlConnector:
+                    return new BulkCopySchemaProvider();
+                case ProviderType.PostgreSql:
+                    return new PostgreSqlSchemaProvider();
+                case ProviderType.PostgreSqlDevArt:
+                    return new TableSchemaLoader();
+                case ProviderType.SQLite:
+                case ProviderType.SQLiteMicrosoft:
+                    return new BulkSchemaProvider();
+                case ProviderType.SQLiteDevArt:
+                    return new SchemaTableProvider();
+                case ProviderType.Oracle:
+                    return new SchemaLoader2();
+                case ProviderType.OracleManaged:
+                    return new SchemaLoader();
+                case ProviderType.OracleDevArt:
+                    return new SchemaTableReader();
+                case ProviderType.HibernatingRhinosAppenderOracle:
+                    return new SeedProviderFactory();
+                case ProviderType.HibernatingRhinosAppenderOracleManaged:
+                    return new TableFactory();
+                case ProviderType.HibernatingRhinosAppenderOracleDevArt:
+                    return new ProviderFactory();
+                case ProviderType.Firebird:
+                    return new QuotingDialect();
+                case ProviderType.Effort:
+                    return new TableInfoReader();
+                case ProviderType.EFCoreInMemory:
+                    return new InMemoryDialect();
+                default:
+                    throw new Exception(ExceptionMessage.Provider_ResolveSetProvider_IsFalse);
+            }
+        }
+
+        /// <summary>Qualifies the table name with the schema and quotes it the provider's way.</summary>
+        private void PrepareInformationSchema()
+        {
+            if (!string.IsNullOrEmpty(DestinationSchemaName))
+                ApplySchemaName();
+
+            NormalizeTableName();
+        }
+
+        /// <summary>The table was read before under the same key and is still cached.</summary>
+        private bool HasInformationSchemaInMemory()
+        {
+            Context.SettingFullIndex = Context.InformationSchemaTableKey;
+            var found = TryLoadSchemaFromCache();
+            Context.InformationSchemaTableKey = Context.SettingFullIndex;
+            return found;
+        }
+
+        private void CacheInformationSchema()
+        {
+            Context.SettingFullIndex = Context.InformationSchemaTableKey;
+            AddSchemaToCache();
+        }
+
+        /// <summary>
+        /// The schema of the destination table alone, as the operation reads it before mapping any
+        /// column.
+        /// </summary>
+        internal Table ReadTable()
+        {
+            InitializeColumnsConfiguration();
+            LoadInformationSchema();
+            return Context.InformationSchemaTable;
+        }
+
+        private void ResolveExpressionColumns()
+        {
+            ResolveProviderExpressions();
+        }
+
+        private void ResolveColumnNames()
+        {
+            ResolveProviderNames();
+        }
+
+        private bool NeedsExpressionMappingResolution()
+        {
+            return Context.DestinationExpressionMappings.Count > 0;
+        }
+
+        private void ResolveMappingByExpression()
+        {
+            MapColumnExpressions();
+        }
+
+        private bool NeedsNameMappingResolution()
+        {
+            return Context.DestinationNameMappings.Count > 0 || Context.DestinationOrdinalMappings.Count > 0;
+        }
+
+        private void ResolveMappingByName()
+        {
+            if (Context.DestinationNameMappings.Count > 0)
+                MapColumnNames();
+
+            if (Context.DestinationOrdinalMappings.Count > 0)
+            {
+                CheckDestinationOrdinal();
+                MapColumnOrdinals();
+            }
+        }
+
+        /// <summary>A mapping whose destination column is missing and may be missing leaves every list.</summary>
+        private void RemoveIgnoredMapping(ColumnMapping2 mapping)
+        {
+            Context.AllColumns.Remove(mapping);
+            Context.InputColumns.Remove(mapping);
+            Context.OutputColumns.Remove(mapping);
+            Context.SourceNameMappings.Remove(mapping);
+            Context.SourceOrdinalMappings.Remove(mapping);
+            Context.SourceExpressionMappings.Remove(mapping);
+        }
+
+        /// <summary>The input, output and key columns are also chosen by expression or by name.</summary>
+        private bool HasColumnFilters()
+        {
+            return HasKeyMatchLambda() || HasMatchedExpression() || HasGroupExpression()
+                || HasColumnInputNames() || HasColumnInputOutputNames() || HasColumnOutputNames()
+                || HasKeyOutputExpression() || HasPrimaryKeyNames()
+                || HasRowFilterExpression() || HasColumnSynchronizeDeleteKeySubsetNames()
+                || HasColumnInputExpression() || HasColumnStagingTableFormulaNames();
+        }
+
+        private void ApplyColumnFilters()
+        {
+            if (HasKeyMatchLambda())
+                ResolveColumnInput();
+
+            if (HasMatchedExpression())
+                ResolveColumnInputOutput();
+
+            if (HasGroupExpression())
+                ResolveColumnOutput();
+
+            if (HasColumnInputNames())
+                ValidateColumnInput();
+
+            if (HasColumnInputOutputNames())
+                ValidateInputOutput();
+
+            if (HasColumnOutputNames())
+                ValidateOutput();
+
+            if (HasKeyOutputExpression())
+                ResolvePrimaryKey();
+
+            if (HasPrimaryKeyNames())
+                ResolvePrimaryKeyColumns();
+
+            if (HasRowFilterExpression())
+                ResolveSynchronizeDeleteKey();
+
+            if (HasColumnSynchronizeDeleteKeySubsetNames())
+                ResolveSynchronizeDeleteKeySubsetColumns();
+
+            if (HasColumnInputExpression())
+                ResolveColumnInputs();
+
+            if (HasColumnStagingTableFormulaNames())
+                ResolveColumnInputs2();
+        }
+
+        /// <summary>Some column is ignored, coalesced or compared by an action's own option.</summary>
+        private bool HasColumnOptions()
+        {
+            return HasColumnSelectExpression() || HasDeleteExpression() || HasInsertExpression() || HasTimestampExpression() || HasIdentityExpression()
+                || HasSourceExpression() || HasNotMatchedExpression() || HasColumnBindExpression() || HasKeyExpression()
+                || HasUpdateKeyExpression() || HasMatchColumnExpression() || HasUpdateColumnExpression() || HasInsertColumnExpression()
+                || HasMergeInsertExpression() || HasMergeUpdateExpression() || HasSynchronizeInsertExpression() || HasSynchronizeUpdateExpression()
+                || HasOrderExpression() || HasResultExpression()
+                || HasKeyDeleteExpression() || HasKeyInsertExpression() || HasKeyMatchExpression() || HasVersionExpression() || HasSortExpression() || HasTargetExpression() || HasOutputColumnExpression() || HasDefaultExpression()
+                || HasProjectExpression() || HasSkipExpression() || HasHavingExpression() || HasTakeExpression() || HasJoinExpression() || HasCountExpression()
+                || HasIgnoreOnInsertNames() || HasIgnoreOnUpdateNames() || HasIgnoreOnMergeInsertNames() || HasIgnoreOnMergeUpdateNames() || HasIgnoreOnSynchronizeInsertNames() || HasIgnoreOnSynchronizeUpdateNames() || HasIgnoreColumnOutputNames()
+                || HasCoalesceOnUpdateNames() || HasCoalesceOnMergeUpdateNames() || HasCoalesceOnSynchronizeUpdateNames() || HasCoalesceDestinationOnUpdateNames() || HasCoalesceDestinationOnMergeUpdateNames() || HasCoalesceDestinationOnSynchronizeUpdateNames()
+                || HasOnMergeInsertInputNames() || HasOnMergeUpdateInputNames() || HasOnSynchronizeInsertInputNames() || HasOnSynchronizeUpdateInputNames()
+                || HasMergeMatchedAndConditionNames() || HasMergeMatchedAndOneNotConditionNames() || HasUpdateMatchedAndConditionNames() || HasUpdateMatchedAndOneNotConditionNames() || HasSynchronizeMatchedAndConditionNames() || HasSynchronizeMatchedAndOneNotConditionNames()
+                || HasDeleteMatchedAndConditionNames() || HasDeleteMatchedAndOneNotConditionNames()
+                || HasIgnoreOnMergeMatchedAndConditionNames() || HasIgnoreOnMergeMatchedAndOneNotConditionNames() || HasIgnoreOnUpdateMatchedAndConditionNames() || HasIgnoreOnUpdateMatchedAndOneNotConditionNames() || HasIgnoreOnSynchronizeMatchedAndConditionNames() || HasIgnoreOnSynchronizeMatchedAndOneNotConditionNames() || HasIgnoreOnDeleteMatchedAndConditionNames() || HasIgnoreOnDeleteMatchedAndOneNotConditionNames();
+        }
+
+        private void ApplyColumnOptions()
+        {
+            // Options given by expression: the flags first, since the condition lists read them.
+            if (HasColumnSelectExpression()) FlagIptMatches();
+            if (HasDeleteExpression()) FlagIpwMatches();
+            if (HasInsertExpression()) FlagIpxMatches();
+            if (HasTimestampExpression()) FlagIqcMatches();
+            if (HasIdentityExpression()) FlagIqbMatches();
+            if (HasSourceExpression()) MarkUpdateColumns2();
+            if (HasNotMatchedExpression()) MarkSetColumns();
+            if (HasColumnBindExpression()) MarkColumnBinds();
+            if (HasKeyExpression()) RemoveExcludedColumns();
+            if (HasUpdateKeyExpression()) MarkUpdateKeyColumns();
+            if (HasMatchColumnExpression()) MarkMatchedColumns();
+            if (HasUpdateColumnExpression()) MarkUpdateColumns();
+            if (HasInsertColumnExpression()) MarkInsertColumns();
+            if (HasMergeInsertExpression()) ResolveMergeInsertColumns();
+            if (HasMergeUpdateExpression()) ResolveMergeUpdateColumns();
+            if (HasSynchronizeInsertExpression()) ResolveSynchronizeInsertColumns();
+            if (HasSynchronizeUpdateExpression()) ResolveSynchronizeUpdateColumns();
+            if (HasOrderExpression()) CollectOutputColumns();
+            if (HasResultExpression()) CollectInsertColumns();
+            if (HasSortExpression()) RebuildIrcAndPrune();
+            if (HasTargetExpression()) RebuildIrdAndPrune();
+            if (HasKeyMatchExpression()) RebuildIreAndPrune();
+            if (HasVersionExpression()) RebuildIrfAndPrune();
+            if (HasKeyDeleteExpression()) RebuildIrgAndPrune();
+            if (HasKeyInsertExpression()) RebuildIrhAndPrune();
+            if (HasOutputColumnExpression()) RebuildIriAndPrune();
+            if (HasDefaultExpression()) RebuildIrjAndPrune();
+            if (HasSkipExpression()) AppendIreMatches();
+            if (HasTakeExpression()) AppendIrfMatches();
+            if (HasProjectExpression()) AppendIrgMatches();
+            if (HasHavingExpression()) AppendIrhMatches();
+            if (HasJoinExpression()) AppendIriMatches();
+            if (HasCountExpression()) AppendIrjMatches();
+
+            // The same options given by name.
+            if (HasIgnoreOnInsertNames()) FlagIgnoreOnInsert();
+            if (HasIgnoreOnUpdateNames()) MarkIgnoredOnUpdate();
+            if (HasIgnoreOnMergeInsertNames()) MarkIgnoredOnMergeInsert();
+            if (HasIgnoreOnMergeUpdateNames()) MarkIgnoredOnMergeUpdate();
+            if (HasIgnoreOnSynchronizeInsertNames()) MarkIgnoredOnSynchronizeInsert();
+            if (HasIgnoreOnSynchronizeUpdateNames()) MarkIgnoredOnSynchronizeUpdate();
+            if (HasIgnoreColumnOutputNames()) RemoveIgnoredColumnOutputs();
+            if (HasCoalesceOnUpdateNames()) FlagUpdateCoalesces();
+            if (HasCoalesceOnMergeUpdateNames()) FlagMergeCoalesces();
+            if (HasCoalesceOnSynchronizeUpdateNames()) FlagSynchronizeCoalesces();
+            if (HasCoalesceDestinationOnUpdateNames()) FlagUpdateCoalesceDestinations();
+            if (HasCoalesceDestinationOnMergeUpdateNames()) FlagMergeCoalesceDestinations();
+            if (HasCoalesceDestinationOnSynchronizeUpdateNames()) FlagSynchronizeCoalesceDestinations();
+            if (HasOnMergeInsertInputNames()) ResolveOnMergeInsertInputs();
+            if (HasOnMergeUpdateInputNames()) ResolveOnMergeUpdateInputs();
+            if (HasOnSynchronizeInsertInputNames()) ResolveOnSynchronizeInsertInputs();
+            if (HasOnSynchronizeUpdateInputNames()) ResolveOnSynchronizeUpdateInputs();
+            if (HasMergeMatchedAndConditionNames()) CollectMergeMatchedConditionColumns();
+            if (HasMergeMatchedAndOneNotConditionNames()) AddMergeMatchedOneNotConditionRows();
+            if (HasUpdateMatchedAndConditionNames()) AddUpdateMatchedRows();
+            if (HasUpdateMatchedAndOneNotConditionNames()) AddUpdateUnmatchedRows();
+            if (HasSynchronizeMatchedAndConditionNames()) AddSynchronizeMatchedRows();
+            if (HasSynchronizeMatchedAndOneNotConditionNames()) AddSynchronizeUnmatchedRows();
+            if (HasDeleteMatchedAndConditionNames()) CollectDeleteMatchedAndConditions();
+            if (HasDeleteMatchedAndOneNotConditionNames()) CollectDeleteMatchedAndOneNotConditions();
+            if (HasIgnoreOnMergeMatchedAndConditionNames()) BuildMergeMatchedConditionColumns();
+            if (HasIgnoreOnMergeMatchedAndOneNotConditionNames()) BuildMergeMatchedOneNotColumns();
+            if (HasIgnoreOnUpdateMatchedAndConditionNames()) BuildUpdateMatchedConditionColumns();
+            if (HasIgnoreOnUpdateMatchedAndOneNotConditionNames()) BuildUpdateMatchedOneNotColumns();
+            if (HasIgnoreOnSynchronizeMatchedAndConditionNames()) BuildSynchronizeMatchedConditionColumns();
+            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionNames()) BuildSynchronizeMatchedOneNotColumns();
+            if (HasIgnoreOnDeleteMatchedAndConditionNames()) BuildDeleteMatchedConditionColumns();
+            if (HasIgnoreOnDeleteMatchedAndOneNotConditionNames()) BuildDeleteMatchedOneNotColumns();
+        }
+
+        /// <summary>Every mapped source has a value and every mapped destination a column.</summary>
+        private void ValidateSourceNames()
+        {
+            CheckProviderMapping();
+        }
+
+        private void ValidateDestinationMappings()
+        {
+            CheckDestinationMapping();
+        }
+
+        private void ValidateUniqueDestinations()
+        {
+            IsValidDestinationMapping();
+        }
+
+        /// <summary>An in-memory source that is already a list of rows needs no copy.</summary>
+        private bool IsMemorySourceReady()
+        {
+            return !(DataSource is IDataReader) && !(DataSource is IEnumerable<DataRow> && !(DataSource is IList<DataRow>));
+        }
+
+        /// <summary>Copies the source into memory; a source that cannot be read so is refused.</summary>
+        private bool TryConvertSource()
+        {
+            if (DataSource is IEnumerable<DataRow>)
+            {
+                ConvertDataRowsToMemory();
+                return true;
+            }
+
+            if (DataSource is IDataReader)
+            {
+                ConvertDataSourceToMemory();
+                return true;
+            }
+
+            return false;
+        }
+
+        private void TryConvertSourceFallback()
+        {
+            ConvertDataSourceToMemory();
+        }
+
+        /// <summary>A DataTable source gets its read-only output columns opened and its text bits converted.</summary>
+        private void PrepareTemporaryTable()
+        {
+            PrepareDataTableColumns();
+            UnlockReadOnlyColumns();
+        }
+
+        private bool HasRowsToProcess()
+        {
+            return !IsEmptyNonSyncOperation();
+        }
+
+        /// <summary>
+        /// The key, insert, update, staging and delete columns of the commands: the mapped keys
+        /// first, else the table's primary key, else its identity column.
+        /// </summary>
+        private void PrepareCommand()
+        {
+            if (Context.DataSource is DataReaderSource && DataSource is IRowSource rowSource)
+                rowSource.MapColumns(Context.AllColumns);
+
+            foreach (var column in Context.AllColumns)
+            {
+                if (column.IsPrimaryKey && !Context.PrimaryKeyColumns.Contains(column))
+                    Context.PrimaryKeyColumns.Add(column);
+            }
+
+            if (Context.PrimaryKeyColumns.Count == 0 && IsKeyRequired())
+            {
+                var tableKeys = Context.AllColumns.Where(x => x.Column != null && x.Column.IsPrimaryKey).ToList();
+                if (tableKeys.Count == 0)
+                    tableKeys = Context.AllColumns.Where(x => x.Column != null && x.Column.IsIdentity).Take(1).ToList();
+
+                foreach (var column in tableKeys)
+                {
+                    column.IsPrimaryKey = true;
+                    Context.PrimaryKeyColumns.Add(column);
+                }
+
+                if (Context.PrimaryKeyColumns.Count == 0)
+                    throw new Exception(ExceptionMessage.PrimaryKey_ValidateIsSetted_IsFalse);
+            }
+
+            CollectIdentityColumns();
+
+            foreach (var column in Context.InputColumns)
+            {
+                if ((column.IsPrimaryKey && !AllowUpdatePrimaryKeys) || (column.Column != null && column.Column.IsIdentity) || Context.UpdateColumns.Contains(column))
+                    continue;
+
+                Context.UpdateColumns.Add(column);
+            }
+
+            foreach (var column in Context.AllColumns)
+            {
+                if (!Context.TemporaryTableColumns.Contains(column))
+                    Context.TemporaryTableColumns.Add(column);
+            }
+
+            AddIndexColumns();
+
+            if (ActionType == BulkOperationActionType.Delete && !UseAudit && Context.DeleteColumns.Count == 0)
+            {
+                Context.DeleteColumns.AddRange(Context.PrimaryKeyColumns);
+                Context.DeleteColumns.AddRange(Context.DeleteMatchedAndColumns.Concat(Context.DeleteMatchedOrColumns).Where(x => !Context.DeleteColumns.Contains(x)));
+                Context.DeleteColumns.Add(Context.TemporaryTableColumns.Last());
+            }
+        }
+
+        /// <summary>Only these actions find their rows by key.</summary>
+        private bool IsKeyRequired()
+        {
+            if (ActionType == BulkOperationActionType.Insert)
+                return InsertIfNotExists;
+
+            return ActionType == BulkOperationActionType.Update
+                || ActionType == BulkOperationActionType.Delete
+                || ActionType == BulkOperationActionType.Merge
+                || ActionType == BulkOperationActionType.Synchronize;
+        }
+
+        /// <summary>The audit columns, the row count check and the per-column value rules.</summary>
+        private void PrepareOutput()
+        {
+            if (UseAudit)
+            {
+                BuildDeleteColumns();
+                BuildInsertColumns();
+            }
+
+            ResolveRowsAffectedValidation();
+            ApplyAutoTruncate();
+            ResolveNullDefaults();
+
+            if (DefaultValueResolution != DefaultValueResolutionType.None)
+                CheckDefaultValueResolution();
+        }
+
+        #endregion
 
         /// <summary>
         /// Throws when no connection is set, and also when the provider still cannot be identified
@@ -309,24 +931,25 @@ namespace GarbeNia
                 throw new Exception("An error occured while converting the DataSource to a Memory DataSource. A Memory DataSource is required when using parallel operation or limiting the temporary table size. See the inner exception for details.", innerException);
         }
 
+        /// <summary>The user mapped columns, so no column is mapped automatically.</summary>
         private bool HasPendingColumns()
         {
-            return Context.ColumnInputExpressions.Count > 0;
+            return Context.ColumnMappingUserDefined.Count > 0;
         }
 
         private bool IsByIndexerName()
         {
-            return AutoMapType == AutoMapType.ByIndexerName;
+            return AutoMap == AutoMapType.ByIndexerName;
         }
 
         private bool IsByName()
         {
-            return AutoMapType == AutoMapType.ByName;
+            return AutoMap == AutoMapType.ByName;
         }
 
         private bool IsByOrdinal()
         {
-            return AutoMapType == AutoMapType.ByOrdinal;
+            return AutoMap == AutoMapType.ByOrdinal;
         }
     }
 }

@@ -2,13 +2,13 @@ namespace GarbeNia
 {
     internal enum BulkOperationActionType
     {
-        None,
         Insert,
         Delete,
         Update,
         Merge,
         DeleteFromQuery,
         UpdateFromQuery,
+        SaveChanges,
         Synchronize,
     }
 }

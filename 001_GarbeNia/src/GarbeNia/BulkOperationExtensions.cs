@@ -97,7 +97,7 @@ namespace GarbeNia
         /// <summary>
         /// The column mappings
         /// </summary>
-        public List<ColumnMapping> ColumnMappings { get; set; }
+        public List<ColumnMapping> ColumnMappings { get; set; } = new List<ColumnMapping>();
         /// <summary>
         /// The delete staging table filter formula
         /// </summary>
@@ -465,7 +465,6 @@ namespace GarbeNia
 
         internal bool IsUnsafeMode;
         internal bool SkipIdentityColumns;
-        internal ProviderType activeProvider;
         internal DefaultValueResolutionType DefaultValueResolution;
 
         /// <summary>
@@ -594,7 +593,7 @@ namespace GarbeNia
 
                 if (column.Binding != null && column.Column != null)
                 {
-                    if (activeProvider == ProviderType.PostgreSql)
+                    if (Provider == ProviderType.PostgreSql)
                     {
                         object dbType = column.Column.DbType;
                         // A size of 0 gives no length to truncate to, so the column is not marked
@@ -651,8 +650,7 @@ namespace GarbeNia
             bool flag = DefaultValueResolution == DefaultValueResolutionType.Null;
             if (!flag)
             {
-                List<ColumnMapping> columnMappings = ColumnMappings;
-                flag = columnMappings.Any(columnMapping => columnMapping.DefaultValueResolution == DefaultValueResolutionType.Null);
+                flag = Context.ColumnMappingUserDefined.Any(columnMapping => columnMapping.DefaultValueResolution == DefaultValueResolutionType.Null);
             }
             Context.HasNullDefaultValue = flag;
         }

@@ -395,5 +395,8 @@ namespace GarbeNia
                 Callbacks.Add(state.ApplyDisableTemporaryTableClusteredIndex);
             }
         }
+
+        // Each capture class below holds one option value and copies it onto the BulkOperation
+        // when the callback it was added as runs.
     }
 }

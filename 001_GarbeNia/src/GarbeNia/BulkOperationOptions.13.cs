@@ -134,5 +134,187 @@ namespace GarbeNia
         #endregion
 
         #endregion
+
+        // Each capture class below holds one option value and copies it onto the BulkOperation
+        // when the callback it was added as runs.
+        private sealed class IsReadOnlySetter
+        {
+            public bool IsReadOnlyValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.IsReadOnly = IsReadOnlyValue;
+            }
+        }
+
+        private sealed class CheckConstraintOnInsertState
+        {
+            public bool IsCheckConstraintOnInsertDisabledValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.IsCheckConstraintOnInsertDisabled = IsCheckConstraintOnInsertDisabledValue;
+            }
+        }
+
+        private sealed class SqlBulkCopyOptionsSetter
+        {
+            public int? SqlBulkCopyOptionsValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.BulkCopyOptions = SqlBulkCopyOptionsValue;
+            }
+        }
+
+        private sealed class MergeKeepIdentitySetter
+        {
+            public bool MergeKeepIdentityValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.MergeKeepIdentity = MergeKeepIdentityValue;
+            }
+        }
+
+        private sealed class SynchronizeKeepIdentitySetter
+        {
+            public bool SynchronizeKeepIdentityValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.SynchronizeKeepidentity = SynchronizeKeepIdentityValue;
+            }
+        }
+
+        private sealed class InsertKeepIdentitySetter
+        {
+            public bool InsertKeepIdentityValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.InsertKeepIdentity = InsertKeepIdentityValue;
+            }
+        }
+
+        private sealed class HasColumnEncryptedSetter
+        {
+            public bool HasColumnEncryptedValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.HasColumnEncrypted = HasColumnEncryptedValue;
+            }
+        }
+
+        private sealed class UseTempDbForColumnEncryptedSetter
+        {
+            public bool UseTempDbForColumnEncryptedValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.UseTempDbForColumnEncrypted = UseTempDbForColumnEncryptedValue;
+            }
+        }
+
+        private sealed class SynchronizeOnlyDeleteSetter
+        {
+            public bool SynchronizeOnlyDeleteValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.SynchronizeOnlyDelete = SynchronizeOnlyDeleteValue;
+            }
+        }
+
+        private sealed class SynchronizeIgnoreUpdateSetter
+        {
+            public bool SynchronizeIgnoreUpdateValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.SynchronizeIgnoreUpdate = SynchronizeIgnoreUpdateValue;
+            }
+        }
+
+        private sealed class SynchronizeIgnoreInsertSetter
+        {
+            public bool SynchronizeIgnoreInsertValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.SynchronizeIgnoreInsert = SynchronizeIgnoreInsertValue;
+            }
+        }
+
+        private sealed class QueryHintSetter
+        {
+            public string QueryHintValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.QueryHint = QueryHintValue;
+            }
+        }
+
+        private sealed class TemporaryTableBatchByTableSetter
+        {
+            public int TemporaryTableBatchByTableValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.TemporaryTableBatchByTable = TemporaryTableBatchByTableValue;
+            }
+        }
+
+        private sealed class TemporaryTableInsertBatchSizeSetter
+        {
+            public int TemporaryTableInsertBatchSizeValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.TemporaryTableInsertBatchSize = TemporaryTableInsertBatchSizeValue;
+            }
+        }
+
+        private sealed class TemporaryTableMinRecordSetter
+        {
+            public int TemporaryTableMinRecordValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.TemporaryTableMinRecord = TemporaryTableMinRecordValue;
+            }
+        }
+
+        private sealed class TemporaryTableUseTableLockSetter
+        {
+            public bool TemporaryTableUseTableLockValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.TemporaryTableUseTableLock = TemporaryTableUseTableLockValue;
+            }
+        }
+
+        private sealed class UseTableLockSetter
+        {
+            public bool UseTableLockValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.UseTableLock = UseTableLockValue;
+            }
+        }
+
+        private sealed class TableHintSqlSetter
+        {
+            public string TableHintSqlValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.TableHintSql = TableHintSqlValue;
+            }
+        }
     }
 }

@@ -7,12 +7,14 @@ namespace GarbeNia
 {
     public partial class BulkOperationOptions : IDisposable
     {
+        private string temporaryTableSchemaName;
+
         /// <summary>
         /// Specify temporary table schema for BulkCopyTemporary.
         /// </summary>
         public string TemporaryTableSchemaName
         {
-            get { return cmd; }
+            get { return temporaryTableSchemaName; }
             set
             {
                 // Each setter records an action and also stores the value, so the getter reflects
@@ -26,7 +28,7 @@ namespace GarbeNia
                 });
                 // The action is added before the field is updated; the getter returns this field
                 // and not the operation's value.
-                cmd = value;
+                temporaryTableSchemaName = value;
             }
         }
 
@@ -730,6 +732,11 @@ namespace GarbeNia
             /// Nullable so that no value given can be told apart from an explicit true or false.
             /// </summary>
             public bool? AutoTruncateValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.AutoTruncate = AutoTruncateValue;
+            }
         }
     }
 }

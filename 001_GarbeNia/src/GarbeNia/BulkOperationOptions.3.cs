@@ -314,5 +314,217 @@ namespace GarbeNia
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
+
+        // Each capture class below holds one option value and copies it onto the BulkOperation
+        // when the callback it was added as runs.
+        private sealed class LambdaMergeMatchedAndOneNotConditionExpressionSetter
+        {
+            public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaMergeMatchedAndOneNotConditionExpression = LambdaMergeMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class LambdaUpdateMatchedAndConditionExpressionSetter
+        {
+            public LambdaExpression LambdaUpdateMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaUpdateMatchedAndConditionExpression = LambdaUpdateMatchedAndConditionExpressionValue;
+            }
+        }
+
+        private sealed class LambdaUpdateMatchedAndOneNotConditionExpressionSetter
+        {
+            public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaUpdateMatchedAndOneNotConditionExpression = LambdaUpdateMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class DeleteMatchedState
+        {
+            public LambdaExpression LambdaDeleteMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaDeleteMatchedAndConditionExpression = LambdaDeleteMatchedAndConditionExpressionValue;
+            }
+        }
+
+        private sealed class DeleteMatchedOneNotState
+        {
+            public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaDeleteMatchedAndOneNotConditionExpression = LambdaDeleteMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class LambdaSynchronizeMatchedAndConditionExpressionSetter
+        {
+            public LambdaExpression LambdaSynchronizeMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaSynchronizeMatchedAndConditionExpression = LambdaSynchronizeMatchedAndConditionExpressionValue;
+            }
+        }
+
+        private sealed class LambdaSynchronizeMatchedAndOneNotConditionExpressionSetter
+        {
+            public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaSynchronizeMatchedAndOneNotConditionExpression = LambdaSynchronizeMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnMergeMatchedState
+        {
+            public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaIgnoreOnMergeMatchedAndConditionExpression = LambdaIgnoreOnMergeMatchedAndConditionExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnMergeMatchedOneNotState
+        {
+            public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression = LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnDeleteMatchedState
+        {
+            public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaIgnoreOnDeleteMatchedAndConditionExpression = LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnDeleteMatchedOneNotState
+        {
+            public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnSynchronizeMatchedState
+        {
+            public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnSynchronizeMatchedOneNotState
+        {
+            public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
+            }
+        }
+
+        private sealed class CoalesceOnMergeUpdateState
+        {
+            public LambdaExpression LambdaCoalesceOnMergeUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaCoalesceOnMergeUpdateExpression = LambdaCoalesceOnMergeUpdateExpressionValue;
+            }
+        }
+
+        private sealed class CoalesceDestinationOnMergeUpdateState
+        {
+            public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaCoalesceDestinationOnMergeUpdateExpression = LambdaCoalesceDestinationOnMergeUpdateExpressionValue;
+            }
+        }
+
+        private sealed class CoalesceOnSynchronizeUpdateState
+        {
+            public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaCoalesceOnSynchronizeUpdateExpression = LambdaCoalesceOnSynchronizeUpdateExpressionValue;
+            }
+        }
+
+        private sealed class CoalesceDestinationOnSynchronizeUpdateState
+        {
+            public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = LambdaCoalesceDestinationOnSynchronizeUpdateExpressionValue;
+            }
+        }
+
+        private sealed class CoalesceOnUpdateState
+        {
+            public LambdaExpression LambdaCoalesceOnUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaCoalesceOnUpdateExpression = LambdaCoalesceOnUpdateExpressionValue;
+            }
+        }
+
+        private sealed class CoalesceDestinationOnUpdateState
+        {
+            public LambdaExpression LambdaCoalesceDestinationOnUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaCoalesceDestinationOnUpdateExpression = LambdaCoalesceDestinationOnUpdateExpressionValue;
+            }
+        }
+
+        private sealed class LambdaOnMergeUpdateInputExpressionSetter
+        {
+            public LambdaExpression LambdaOnMergeUpdateInputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaOnMergeUpdateInputExpression = LambdaOnMergeUpdateInputExpressionValue;
+            }
+        }
+
+        private sealed class LambdaOnMergeInsertInputExpressionSetter
+        {
+            public LambdaExpression LambdaOnMergeInsertInputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaOnMergeInsertInputExpression = LambdaOnMergeInsertInputExpressionValue;
+            }
+        }
     }
 }

@@ -329,5 +329,207 @@ namespace GarbeNia
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
+
+        // Each capture class below holds one option value and copies it onto the BulkOperation
+        // when the callback it was added as runs.
+        private sealed class LambdaColumnStagingTableFormulaExpressionSetter
+        {
+            public LambdaExpression LambdaColumnStagingTableFormulaExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaColumnStagingTableFormulaExpression = LambdaColumnStagingTableFormulaExpressionValue;
+            }
+        }
+
+        private sealed class LambdaOnSynchronizeUpdateInputExpressionSetter
+        {
+            public LambdaExpression LambdaOnSynchronizeUpdateInputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaOnSynchronizeUpdateInputExpression = LambdaOnSynchronizeUpdateInputExpressionValue;
+            }
+        }
+
+        private sealed class LambdaOnSynchronizeInsertInputExpressionSetter
+        {
+            public LambdaExpression LambdaOnSynchronizeInsertInputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.LambdaOnSynchronizeInsertInputExpression = LambdaOnSynchronizeInsertInputExpressionValue;
+            }
+        }
+
+        private sealed class ColumnInputContext
+        {
+            public Expression<Func<object, object>> ColumnInputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnInputExpression = ColumnInputExpressionValue;
+            }
+        }
+
+        private sealed class ColumnInputOutputContext
+        {
+            public Expression<Func<object, object>> ColumnInputOutputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnInputOutputExpression = ColumnInputOutputExpressionValue;
+            }
+        }
+
+        private sealed class ColumnOutputContext
+        {
+            public Expression<Func<object, object>> ColumnOutputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnOutputExpression2 = ColumnOutputExpressionValue;
+            }
+        }
+
+        private sealed class ColumnAddOrUpdateInputContext
+        {
+            public Expression<Func<object, object>> ColumnAddOrUpdateInputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnAddOrUpdateInputNameExpression = ColumnAddOrUpdateInputExpressionValue;
+            }
+        }
+
+        private sealed class ColumnAddOrUpdateInputOutputContext
+        {
+            public Expression<Func<object, object>> ColumnAddOrUpdateInputOutputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnAddOrUpdateInputOutputNameExpression = ColumnAddOrUpdateInputOutputExpressionValue;
+            }
+        }
+
+        private sealed class ColumnAddOrUpdateOutputContext
+        {
+            public Expression<Func<object, object>> ColumnAddOrUpdateOutputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnAddOrUpdateOutputNameExpression = ColumnAddOrUpdateOutputExpressionValue;
+            }
+        }
+
+        private sealed class QueryFilterPrimaryKeyContext
+        {
+            public Expression<Func<object, object>> QueryFilterPrimaryKeyExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.PredicateExpression = QueryFilterPrimaryKeyExpressionValue;
+            }
+        }
+
+        private sealed class ColumnPrimaryKeyContext
+        {
+            public Expression<Func<object, object>> ColumnPrimaryKeyExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.KeyOutputExpression = ColumnPrimaryKeyExpressionValue;
+            }
+        }
+
+        private sealed class ColumnSynchronizeDeleteKeySubsetContext
+        {
+            public Expression<Func<object, object>> ColumnSynchronizeDeleteKeySubsetExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.RowFilterExpression = ColumnSynchronizeDeleteKeySubsetExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreColumnOutputContext
+        {
+            public Expression<Func<object, object>> IgnoreColumnOutputExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.KeyExpression = IgnoreColumnOutputExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnInsertContext
+        {
+            public Expression<Func<object, object>> IgnoreOnInsertExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnBindExpression = IgnoreOnInsertExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnUpdateContext
+        {
+            public Expression<Func<object, object>> IgnoreOnUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.ColumnSelectExpression = IgnoreOnUpdateExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnMergeInsertContext
+        {
+            public Expression<Func<object, object>> IgnoreOnMergeInsertExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.MatchedExpression = IgnoreOnMergeInsertExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnMergeUpdateContext
+        {
+            public Expression<Func<object, object>> IgnoreOnMergeUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.NotMatchedExpression = IgnoreOnMergeUpdateExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnSynchronizeInsertContext
+        {
+            public Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.DeleteExpression = IgnoreOnSynchronizeInsertExpressionValue;
+            }
+        }
+
+        private sealed class IgnoreOnSynchronizeUpdateContext
+        {
+            public Expression<Func<object, object>> IgnoreOnSynchronizeUpdateExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.InsertExpression = IgnoreOnSynchronizeUpdateExpressionValue;
+            }
+        }
+
+        private sealed class MergeMatchedAndConditionContext
+        {
+            public Expression<Func<object, object>> MergeMatchedAndConditionExpressionValue;
+
+            internal void Apply(BulkOperation operation)
+            {
+                operation.OrderExpression = MergeMatchedAndConditionExpressionValue;
+            }
+        }
     }
 }

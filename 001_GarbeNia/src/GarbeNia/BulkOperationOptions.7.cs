@@ -172,5 +172,217 @@ namespace GarbeNia
         /// <c>true</c> if compile; otherwise, <c>false</c>.
         /// </value>
         public bool UseCompile { get { return OptionFlag12; } set { UseCompileBinder binder = new UseCompileBinder(); binder.UseCompile2 = value; OptionFlag12 = binder.UseCompile2; Callbacks.Add(binder.AssignUseCompile); } }
+
+        // Each capture class below holds one option value and copies it onto the BulkOperation
+        // when the callback it was added as runs.
+        private sealed class IgnoreOnDeleteMatchedAndOneNotConditionNamesBinder
+        {
+            public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames2;
+
+            internal void AssignIgnoreOnDeleteMatchedAndOneNotConditionNames(BulkOperation operation)
+            {
+                operation.IgnoreOnDeleteMatchedAndOneNotConditionNames = IgnoreOnDeleteMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        private sealed class IgnoreOnUpdateMatchedAndConditionNamesBinder
+        {
+            public List<string> IgnoreOnUpdateMatchedAndConditionNames2;
+
+            internal void AssignIgnoreOnUpdateMatchedAndConditionNames(BulkOperation operation)
+            {
+                operation.IgnoreOnUpdateMatchedAndConditionNames = IgnoreOnUpdateMatchedAndConditionNames2;
+            }
+        }
+
+        private sealed class IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder
+        {
+            public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames2;
+
+            internal void AssignIgnoreOnUpdateMatchedAndOneNotConditionNames(BulkOperation operation)
+            {
+                operation.IgnoreOnUpdateMatchedAndOneNotConditionNames = IgnoreOnUpdateMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        private sealed class IgnoreOnSynchronizeMatchedAndConditionNamesBinder
+        {
+            public List<string> IgnoreOnSynchronizeMatchedAndConditionNames2;
+
+            internal void AssignIgnoreOnSynchronizeMatchedAndConditionNames(BulkOperation operation)
+            {
+                operation.IgnoreOnSynchronizeMatchedAndConditionNames = IgnoreOnSynchronizeMatchedAndConditionNames2;
+            }
+        }
+
+        private sealed class IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder
+        {
+            public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames2;
+
+            internal void AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames(BulkOperation operation)
+            {
+                operation.IgnoreOnSynchronizeMatchedAndOneNotConditionNames = IgnoreOnSynchronizeMatchedAndOneNotConditionNames2;
+            }
+        }
+
+        private sealed class CoalesceOnMergeUpdateNamesBinder
+        {
+            public List<string> CoalesceOnMergeUpdateNames2;
+
+            internal void AssignCoalesceOnMergeUpdateNames(BulkOperation operation)
+            {
+                operation.CoalesceOnMergeUpdateNames = CoalesceOnMergeUpdateNames2;
+            }
+        }
+
+        private sealed class CoalesceDestinationOnMergeUpdateNamesBinder
+        {
+            public List<string> CoalesceDestinationOnMergeUpdateNames2;
+
+            internal void AssignCoalesceDestinationOnMergeUpdateNames(BulkOperation operation)
+            {
+                operation.CoalesceDestinationOnMergeUpdateNames = CoalesceDestinationOnMergeUpdateNames2;
+            }
+        }
+
+        private sealed class CoalesceOnSynchronizeUpdateNamesBinder
+        {
+            public List<string> CoalesceOnSynchronizeUpdateNames2;
+
+            internal void AssignCoalesceOnSynchronizeUpdateNames(BulkOperation operation)
+            {
+                operation.CoalesceOnSynchronizeUpdateNames = CoalesceOnSynchronizeUpdateNames2;
+            }
+        }
+
+        private sealed class CoalesceDestinationOnSynchronizeUpdateNamesBinder
+        {
+            public List<string> CoalesceDestinationOnSynchronizeUpdateNames2;
+
+            internal void AssignCoalesceDestinationOnSynchronizeUpdateNames(BulkOperation operation)
+            {
+                operation.CoalesceDestinationOnSynchronizeUpdateNames = CoalesceDestinationOnSynchronizeUpdateNames2;
+            }
+        }
+
+        private sealed class CoalesceOnUpdateNamesBinder
+        {
+            public List<string> CoalesceOnUpdateNames2;
+
+            internal void AssignCoalesceOnUpdateNames(BulkOperation operation)
+            {
+                operation.CoalesceOnUpdateNames = CoalesceOnUpdateNames2;
+            }
+        }
+
+        private sealed class CoalesceDestinationOnUpdateNamesBinder
+        {
+            public List<string> CoalesceDestinationOnUpdateNames2;
+
+            internal void AssignCoalesceDestinationOnUpdateNames(BulkOperation operation)
+            {
+                operation.CoalesceDestinationOnUpdateNames = CoalesceDestinationOnUpdateNames2;
+            }
+        }
+
+        private sealed class OnMergeUpdateInputNamesBinder
+        {
+            public List<string> OnMergeUpdateInputNames2;
+
+            internal void AssignOnMergeUpdateInputNames(BulkOperation operation)
+            {
+                operation.OnMergeUpdateInputNames = OnMergeUpdateInputNames2;
+            }
+        }
+
+        private sealed class OnMergeInsertInputNamesBinder
+        {
+            public List<string> OnMergeInsertInputNames2;
+
+            internal void AssignOnMergeInsertInputNames(BulkOperation operation)
+            {
+                operation.OnMergeInsertInputNames = OnMergeInsertInputNames2;
+            }
+        }
+
+        private sealed class OnSynchronizeUpdateInputNamesBinder
+        {
+            public List<string> OnSynchronizeUpdateInputNames2;
+
+            internal void AssignOnSynchronizeUpdateInputNames(BulkOperation operation)
+            {
+                operation.OnSynchronizeUpdateInputNames = OnSynchronizeUpdateInputNames2;
+            }
+        }
+
+        private sealed class OnSynchronizeInsertInputNamesBinder
+        {
+            public List<string> OnSynchronizeInsertInputNames2;
+
+            internal void AssignOnSynchronizeInsertInputNames(BulkOperation operation)
+            {
+                operation.OnSynchronizeInsertInputNames = OnSynchronizeInsertInputNames2;
+            }
+        }
+
+        private sealed class ColumnStagingTableFormulaNamesBinder
+        {
+            public List<string> ColumnStagingTableFormulaNames2;
+
+            internal void AssignColumnStagingTableFormulaNames(BulkOperation operation)
+            {
+                operation.ColumnStagingTableFormulaNames = ColumnStagingTableFormulaNames2;
+            }
+        }
+
+        private sealed class IgnoreColumnOutputNamesBinder
+        {
+            public List<string> IgnoreColumnOutputNames2;
+
+            internal void AssignIgnoreColumnOutputNames(BulkOperation operation)
+            {
+                operation.IgnoreColumnOutputNames = IgnoreColumnOutputNames2;
+            }
+        }
+
+        private sealed class CommandParameterAddRowIndexBinder
+        {
+            public bool CommandParameterAddRowIndex2;
+
+            internal void AssignCommandParameterAddRowIndex(BulkOperation operation)
+            {
+                operation.CommandParameterAddRowIndex = CommandParameterAddRowIndex2;
+            }
+        }
+
+        private sealed class CommandParameterPrefixBinder
+        {
+            public string CommandParameterPrefix2;
+
+            internal void AssignCommandParameterPrefix(BulkOperation operation)
+            {
+                operation.CommandParameterPrefix = CommandParameterPrefix2;
+            }
+        }
+
+        private sealed class CommandParameterSuffixBinder
+        {
+            public string CommandParameterSuffix2;
+
+            internal void AssignCommandParameterSuffix(BulkOperation operation)
+            {
+                operation.CommandParameterSuffix = CommandParameterSuffix2;
+            }
+        }
+
+        private sealed class UseCompileBinder
+        {
+            public bool UseCompile2;
+
+            internal void AssignUseCompile(BulkOperation operation)
+            {
+                operation.UseCompile = UseCompile2;
+            }
+        }
     }
 }

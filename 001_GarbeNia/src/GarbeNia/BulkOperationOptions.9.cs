@@ -146,7 +146,7 @@ namespace GarbeNia
         internal bool StagingEnabled { get => contextFlag; set => contextFlag = value; }
         internal DbContext StagingContext { get => ContextPrimary; set => ContextPrimary = value; }
         internal DbContext TransactionContext { get => ContextSecondary; set => ContextSecondary = value; }
-        internal Z.EntityFramework.Extensions.SavingSelector SelectorForSaving { get => SavingSelectorValue; set => SavingSelectorValue = value; }
+        internal global::SavingSelector SelectorForSaving { get => SavingSelectorValue; set => SavingSelectorValue = value; }
 
         internal List<ModificationCommand> ModificationCommands
         {
@@ -373,6 +373,218 @@ namespace GarbeNia
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInsertStagingTableFilterFormula));
             }
             get => SettingText23;
+        }
+
+        // Each capture class below holds one option value and copies it onto the BulkOperation
+        // when the callback it was added as runs.
+        private sealed class InternalDisableSetUsedValueForForeignKeyBinder
+        {
+            public bool InternalDisableSetUsedValueForForeignKey2;
+
+            internal void AssignInternalDisableSetUsedValueForForeignKey(BulkOperation operation)
+            {
+                operation.InternalDisableSetUsedValueForForeignKey = InternalDisableSetUsedValueForForeignKey2;
+            }
+        }
+
+        private sealed class ExplicitResolutionState
+        {
+            public Z.EntityFramework.Extensions.ExplicitValueResolutionMode ExplicitValueResolutionMode2;
+
+            internal void AssignExplicitValueResolutionMode(BulkOperation operation)
+            {
+                operation.ExplicitValueResolutionMode = ExplicitValueResolutionMode2;
+            }
+        }
+
+        private sealed class DisableValueGeneratedBinder
+        {
+            public bool DisableValueGenerated2;
+
+            internal void AssignDisableValueGenerated(BulkOperation operation)
+            {
+                operation.DisableValueGenerated = DisableValueGenerated2;
+            }
+        }
+
+        private sealed class AcceptAllChangesOnSuccessBinder
+        {
+            public bool AcceptAllChangesOnSuccess2;
+
+            internal void AssignAcceptAllChangesOnSuccess(BulkOperation operation)
+            {
+                operation.AcceptAllChangesOnSuccess = AcceptAllChangesOnSuccess2;
+            }
+        }
+
+        private sealed class BatchDeleteBuilderBinder
+        {
+            public Action<global::Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilder2;
+
+            internal void AssignBatchDeleteBuilder(BulkOperation operation)
+            {
+                operation.BatchDeleteBuilder = BatchDeleteBuilder2;
+            }
+        }
+
+        private sealed class BatchUpdateBuilderBinder
+        {
+            public Action<global::Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateBuilder2;
+
+            internal void AssignBatchUpdateBuilder(BulkOperation operation)
+            {
+                operation.BatchUpdateBuilder = BatchUpdateBuilder2;
+            }
+        }
+
+        private sealed class InMemoryFlagState
+        {
+            public bool IsEFCoreInMemory2;
+
+            internal void AssignIsEFCoreInMemory(BulkOperation operation)
+            {
+                operation.IsEFCoreInMemory = IsEFCoreInMemory2;
+            }
+        }
+
+        private sealed class InMemoryContextBinder
+        {
+            public DbContext InMemoryContext2;
+
+            internal void AssignInMemoryContext(BulkOperation operation)
+            {
+                operation.InMemoryContext = InMemoryContext2;
+            }
+        }
+
+        private sealed class ContextFactoryBinder
+        {
+            public Func<DbContext, DbContext> ContextFactory3;
+
+            internal void AssignContextFactory(BulkOperation operation)
+            {
+                operation.ContextFactory = ContextFactory3;
+            }
+        }
+
+        private sealed class PostConfigurationBinder
+        {
+            public Action<BulkOperation> PostConfiguration2;
+
+            internal void AssignPostConfiguration(BulkOperation operation)
+            {
+                operation._postConfiguration = PostConfiguration2;
+            }
+        }
+
+        private sealed class AllowConcurrencyBinder
+        {
+            public bool AllowConcurrency2;
+
+            internal void AssignAllowConcurrency(BulkOperation operation)
+            {
+                operation.AllowConcurrency = AllowConcurrency2;
+            }
+        }
+
+        private sealed class StreamSizeBinder
+        {
+            public int StreamSize2;
+
+            internal void AssignStreamSize(BulkOperation operation)
+            {
+                operation.StreamSize = StreamSize2;
+            }
+        }
+
+        private sealed class UseStreamBinder
+        {
+            public bool UseStream2;
+
+            internal void AssignUseStream(BulkOperation operation)
+            {
+                operation.UseStream = UseStream2;
+            }
+        }
+
+        private sealed class ErrorModeBinder
+        {
+            public ErrorModeType ErrorMode2;
+
+            internal void AssignErrorMode(BulkOperation operation)
+            {
+                operation.ErrorMode = ErrorMode2;
+            }
+        }
+
+        private sealed class ErrorsBinder
+        {
+            public List<BulkOperationError> Errors2;
+
+            internal void AssignErrors(BulkOperation operation)
+            {
+                operation.Errors = Errors2;
+            }
+        }
+
+        private sealed class BulkOperationExecutingBinder
+        {
+            public Action<BulkOperation> BulkOperationExecuting2;
+
+            internal void AssignBulkOperationExecuting(BulkOperation operation)
+            {
+                operation.BulkOperationExecuting = BulkOperationExecuting2;
+            }
+        }
+
+        private sealed class BulkOperationExecutedBinder
+        {
+            public Action<BulkOperation> BulkOperationExecuted2;
+
+            internal void AssignBulkOperationExecuted(BulkOperation operation)
+            {
+                operation.BulkOperationExecuted = BulkOperationExecuted2;
+            }
+        }
+
+        private sealed class DeleteFromQueryExecutedBinder
+        {
+            public Action<BulkOperation> DeleteFromQueryExecuted2;
+
+            internal void AssignDeleteFromQueryExecuted(BulkOperation operation)
+            {
+                operation.DeleteFromQueryExecuted = DeleteFromQueryExecuted2;
+            }
+        }
+
+        private sealed class ForceRowsAffectedValidationBinder
+        {
+            public bool ForceRowsAffectedValidation2;
+
+            internal void AssignForceRowsAffectedValidation(BulkOperation operation)
+            {
+                operation.ForceRowsAffectedValidation = ForceRowsAffectedValidation2;
+            }
+        }
+
+        private sealed class MergeFilterFormulaState
+        {
+            public string MergeStagingTableFilterFormula2;
+
+            internal void AssignMergeStagingTableFilterFormula(BulkOperation operation)
+            {
+                operation.MergeStagingTableFilterFormula = MergeStagingTableFilterFormula2;
+            }
+        }
+
+        private sealed class InsertFilterFormulaState
+        {
+            public string InsertStagingTableFilterFormula2;
+
+            internal void AssignInsertStagingTableFilterFormula(BulkOperation operation)
+            {
+                operation.InsertStagingTableFilterFormula = InsertStagingTableFilterFormula2;
+            }
         }
     }
 }

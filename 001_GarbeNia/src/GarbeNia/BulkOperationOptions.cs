@@ -54,7 +54,6 @@ namespace GarbeNia
         internal int BatchTimeoutValue;
         internal bool BatchTimeoutIsDefault;
         internal bool SortByKeyFlag;
-        internal List<MappedRow> ExcludedPropertyList;
         internal CaseSensitiveType CaseSensitiveValue;
         internal bool CaseSensitiveFlag;
         internal LambdaExpression ExpressionSlot01;
@@ -101,7 +100,6 @@ namespace GarbeNia
         internal LambdaExpression ExpressionSlot42;
         internal LambdaExpression columnStagingTableFormulaExpression;
         internal List<BasicColumnMapping> BasicColumnMappings;
-        internal IEnumerable<SourceMapping> EntityKeys;
         internal IEnumerable<object> ObjectValues;
         internal bool OptionFlag01;
         internal bool OptionFlag02;

@@ -31,7 +31,7 @@ namespace GarbeNia
                     Name = "ZZZ_INDEX",
                     StagingName = "ZZZ_INDEX",
                     EscapedName = "\"ZZZ_INDEX\"",
-                    Name = "ZZZ_INDEX",
+                    PropertyName = "ZZZ_INDEX",
                     Column = new Column
                     {
                         PropertyName = "ZZZ_INDEX",
@@ -42,9 +42,8 @@ namespace GarbeNia
                     IncludeInAll = true
                 };
                 Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
-                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
             }
-            else if (activeProvider is ProviderType.SqlServer or ProviderType.GlimpseSqlServer or ProviderType.HibernatingRhinosAppenderSqlServer or ProviderType.MiniProfilerSqlServer)
+            else if (Provider is ProviderType.SqlServer or ProviderType.GlimpseSqlServer or ProviderType.HibernatingRhinosAppenderSqlServer or ProviderType.MiniProfilerSqlServer)
             {
                 object dataType = System.Data.SqlDbType.Int;
 
@@ -55,13 +54,12 @@ namespace GarbeNia
                     EscapedName = "[ZZZ_Index]",
                     Column = new Column
                     {
-                        Name = "ZZZ_Index",
+                        PropertyName = "ZZZ_Index",
                         TypeDeclaration = "[INT] NOT NULL",
                         DbType = dataType
                     },
                     IncludeInAll = true
                 };
-                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
                 Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
             }
             else
@@ -70,12 +68,12 @@ namespace GarbeNia
                 // two PostgreSQL providers replace it with their own numeric codes.
                 object dataType = System.Data.SqlDbType.Int;
 
-                if (activeProvider == ProviderType.PostgreSql)
+                if (Provider == ProviderType.PostgreSql)
                 {
                     dataType = 9;
                 }
 
-                else if (activeProvider == ProviderType.PostgreSqlDevArt)
+                else if (Provider == ProviderType.PostgreSqlDevArt)
                 {
                     dataType = 23;
                 }
@@ -87,7 +85,7 @@ namespace GarbeNia
                     EscapedName = "[ZZZ_Index]",
                     Column = new Column
                     {
-                        Name = "ZZZ_Index",
+                        PropertyName = "ZZZ_Index",
                         TypeDeclaration = "int",
                         DbType = dataType
                     },
@@ -96,12 +94,11 @@ namespace GarbeNia
 
                 // Only the non-DevArt PostgreSQL provider also gets NpgsqlDbType set. DevArt keeps
                 // just its DbType.
-                if (activeProvider == ProviderType.PostgreSql)
+                if (Provider == ProviderType.PostgreSql)
                 {
                     columnMappingInfoIndex.Column.NpgsqlDbType = 9;
                 }
 
-                Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
                 Context.TemporaryTableColumns.Add(columnMappingInfoIndex);
             }
         }
@@ -121,11 +118,11 @@ namespace GarbeNia
                 // Mappings are appended in a fixed order: explicit mappings, then object sources,
                 // then basic name/direction pairs, then source mappings. Source mappings are
                 // always marked as primary keys. Later steps go through this list in this order.
-                Context.ColumnMappingUserDefined.AddRange(columnMappings.Select(x => x));
+                if (ColumnMappings != null) Context.ColumnMappingUserDefined.AddRange(ColumnMappings);
                 // Cast throws InvalidCastException if an element of objectSources is not a
                 // ColumnMapping. That is caught below and wrapped.
                 if (objectSources != null) Context.ColumnMappingUserDefined.AddRange(objectSources.Cast<ColumnMapping>());
-                if (basicMappings != null) Context.ColumnMappingUserDefined.AddRange(basicMappings.Select(x => new ColumnMapping(x.Name, x.Direction)));
+                if (basicMappings != null) Context.ColumnMappingUserDefined.AddRange(basicMappings.Select(x => x.mapping));
                 if (sourceMappings != null) Context.ColumnMappingUserDefined.AddRange(sourceMappings.Select(x => new ColumnMapping(x) { IsPrimaryKey = true }));
                 isSuccess = true;
             }
@@ -153,7 +150,7 @@ namespace GarbeNia
             // This check runs under every resolution mode. A column with a default value whose
             // definition could not be read always fails, while one without a default value passes
             // unless the Null mode above applies.
-            if (Context.InputColumns.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueError) == true)
+            if (Context.InputColumns.Any(x => x.Column.DefaultValueSql != null && x.Column.DefaultValueError) == true)
             {
                 throw new Exception("Oops! You have enabled default value resolution, but the current user doesn't have the right to view database default value. The minimum security required is \"GRANT VIEW DEFINITION\" to the SQL User.");
             }
@@ -169,7 +166,7 @@ namespace GarbeNia
                 }
             }
 
-            if (Context.InputColumns.Any(x => x.Column.DefaultValue != null && x.Column.DefaultValueUnresolved))
+            if (Context.InputColumns.Any(x => x.Column.DefaultValueSql != null && x.Column.DefaultValueUnresolved))
             {
                 throw new Exception("Oops! You have enabled default value resolution, but it's currently impossible for the library to determine if the table have default value or not. It might be caused by security access.");
             }
@@ -189,7 +186,7 @@ namespace GarbeNia
                     }
                 }
 
-                Context.InsertColumns.Add(columnMappingInfo);
+                Context.InsertColumnsWithIdentity.Add(columnMappingInfo);
             }
         }
 
@@ -235,41 +232,43 @@ namespace GarbeNia
                         }
                     }
 
-                    // Only the first matching expression kind is used. A column name wins over a
-                    // number, and -1 means no number was set.
-                    if (!string.IsNullOrEmpty(columnMapping.ValueName))
+                    // Only the first matching source kind is used: a member name wins over an
+                    // ordinal (-1 means none), then an expression, then a constant value, then a
+                    // value factory.
+                    if (!string.IsNullOrEmpty(columnMapping.SourceName))
                     {
-                        Context.ValueNameMappings.Add(columnMappingInfo);
+                        Context.SourceNameMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.ValueOrdinal != -1)
+                    else if (columnMapping.SourceOrdinal != -1)
                     {
-                        Context.ValueOrdinalMappings.Add(columnMappingInfo);
+                        Context.SourceOrdinalMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.Constant != null)
+                    else if (columnMapping.SourceExpression != null)
                     {
-                        Context.ValueExpressionMappings.Add(columnMappingInfo);
-                    }
-                    else if (columnMapping.Constant != null)
-                    {
-                        Context.ValueExpressionMappings.Add(columnMappingInfo);
+                        Context.SourceExpressionMappings.Add(columnMappingInfo);
                     }
                     else if (columnMapping.Constant != null)
                     {
-                        Context.ValueExpressionMappings.Add(columnMappingInfo);
+                        Context.ConstantValueMappings.Add(columnMappingInfo);
+                    }
+                    else if (columnMapping.ValueFactory != null)
+                    {
+                        Context.ValueFactoryMappings.Add(columnMappingInfo);
                     }
 
-                    // Same priority rule for default values, with -1 again meaning no number.
-                    if (!string.IsNullOrEmpty(columnMapping.DefaultValueSql))
+                    // Same priority rule for the destination column, with -1 again meaning no
+                    // ordinal.
+                    if (!string.IsNullOrEmpty(columnMapping.DestinationName))
                     {
-                        Context.ConstantValueMappings.Add(columnMappingInfo);
+                        Context.DestinationNameMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.ValueOrdinal != -1)
+                    else if (columnMapping.DestinationOrdinal != -1)
                     {
-                        Context.ConstantValueMappings.Add(columnMappingInfo);
+                        Context.DestinationOrdinalMappings.Add(columnMappingInfo);
                     }
-                    else if (columnMapping.Constant != null)
+                    else if (columnMapping.DestinationExpression != null)
                     {
-                        Context.ConstantValueMappings.Add(columnMappingInfo);
+                        Context.DestinationExpressionMappings.Add(columnMappingInfo);
                     }
 
                     if (columnMapping.Audit == ColumnMappingAuditModeType.Exclude)
@@ -377,6 +376,39 @@ namespace GarbeNia
         }
 
         /// <summary>
+        /// The audit filters of BuildDeleteColumns and BuildInsertColumns: a column is audited
+        /// unless its mapping excludes it, and an insert or update column only when the current
+        /// action sends it.
+        /// </summary>
+        private bool IsDeleteAuditColumn(ColumnMapping2 column) => IsAudited(column);
+
+        private bool IsDeleteAuditInsertColumn(ColumnMapping2 column) => IsAudited(column) && !IsIgnoredOnInsert(column);
+
+        private bool IsDeleteAuditUpdateColumn(ColumnMapping2 column) => IsAudited(column) && !IsIgnoredOnUpdate(column);
+
+        private bool IsInsertAuditColumn(ColumnMapping2 column) => IsAudited(column);
+
+        private bool IsInsertAuditInsertColumn(ColumnMapping2 column) => IsAudited(column) && !IsIgnoredOnInsert(column);
+
+        private bool IsInsertAuditUpdateColumn(ColumnMapping2 column) => IsAudited(column) && !IsIgnoredOnUpdate(column);
+
+        private static bool IsAudited(ColumnMapping2 column) => column.Mapping == null || column.Mapping.Audit != ColumnMappingAuditModeType.Exclude;
+
+        private bool IsIgnoredOnInsert(ColumnMapping2 column)
+        {
+            return ActionType == BulkOperationActionType.Merge ? column.IgnoreOnMergeInsert
+                : ActionType == BulkOperationActionType.Synchronize ? column.IgnoreOnSynchronizeInsert
+                : column.IgnoreOnInsert;
+        }
+
+        private bool IsIgnoredOnUpdate(ColumnMapping2 column)
+        {
+            return ActionType == BulkOperationActionType.Merge ? column.IgnoreOnMergeUpdate
+                : ActionType == BulkOperationActionType.Synchronize ? column.IgnoreOnSynchronizeUpdate
+                : column.IgnoreOnUpdate;
+        }
+
+        /// <summary>
         /// Builds the column list kept for deleted rows. Each audited column gets a quoted source
         /// alias made of its name plus "_zzzdeleted", for example Price becomes the quoted form of
         /// Price_zzzdeleted.
@@ -402,7 +434,7 @@ namespace GarbeNia
                         EscapedName = columnInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
                         StagingName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
-                        Name = columnInfo.PropertyName
+                        PropertyName = columnInfo.PropertyName
                     });
                 }
             }
@@ -417,7 +449,7 @@ namespace GarbeNia
                     || (ActionType == BulkOperationActionType.Synchronize && SynchronizeKeepIdentity)
                     || (ActionType == BulkOperationActionType.Insert && InsertKeepIdentity))
                 {
-                    columnMappingInfos = Context.InsertColumns.Where(IsDeleteAuditColumn).ToList();
+                    columnMappingInfos = Context.InsertColumnsWithIdentity.Where(IsDeleteAuditColumn).ToList();
                 }
                 else if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {
@@ -447,7 +479,7 @@ namespace GarbeNia
                         EscapedName = columnInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
                         StagingName = Mapper.QuoteIdentifier(columnInfo.Name + "_zzzdeleted"),
-                        Name = columnInfo.PropertyName
+                        PropertyName = columnInfo.PropertyName
                     });
                 }
             }
@@ -458,11 +490,11 @@ namespace GarbeNia
                     Context.DeleteColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfo.Column,
-                        Name = columnMappingInfo.EscapedName,
+                        Name = columnMappingInfo.Name,
                         EscapedName = columnMappingInfo.EscapedName,
                         Direction = ColumnMappingDirectionType.None,
                         StagingName = Mapper.QuoteIdentifier(columnMappingInfo.Column.Name + "_zzzdeleted"),
-                        Name = columnMappingInfo.Name
+                        PropertyName = columnMappingInfo.PropertyName
                     });
                 }
             }
@@ -502,7 +534,7 @@ namespace GarbeNia
                     || (ActionType == BulkOperationActionType.Synchronize && SynchronizeKeepIdentity)
                     || (ActionType == BulkOperationActionType.Insert && InsertKeepIdentity))
                 {
-                    columnMappingInfos = Context.InsertColumns.Where(IsInsertAuditColumn).ToList();
+                    columnMappingInfos = Context.InsertColumnsWithIdentity.Where(IsInsertAuditColumn).ToList();
                 }
                 else if (ActionType == BulkOperationActionType.Insert || ActionType == BulkOperationActionType.Merge || ActionType == BulkOperationActionType.Synchronize)
                 {

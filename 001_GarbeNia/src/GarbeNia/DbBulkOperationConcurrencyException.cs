@@ -10,7 +10,7 @@ namespace GarbeNia
 		public IEnumerable<object> Entries;
 		internal object Tag;
 
-		internal DbBulkOperationConcurrencyException(DataTable proxyTable, DataSource bulkOperation, int startIndex, int endIndex)
+		internal DbBulkOperationConcurrencyException(DataTable proxyTable, ColumnSource bulkOperation, int startIndex, int endIndex)
 			: base("A concurrency exception has occured. Entities may have been modified or deleted since entities were loaded.")
 		{
 			if (bulkOperation.Count != -1)
@@ -32,8 +32,8 @@ namespace GarbeNia
 					}
 				}
 
-				// Select is deferred, so GetEntityAt runs whenever Entries is enumerated.
-				IEnumerable<object> entries = indexesWithConcurrencyException.Select<int, object>(bulkOperation.GetEntityAt);
+				// Select is deferred, so GetRecord runs whenever Entries is enumerated.
+				IEnumerable<object> entries = indexesWithConcurrencyException.Select<int, object>(bulkOperation.GetRecord);
 				Entries = entries;
 			}
 		}

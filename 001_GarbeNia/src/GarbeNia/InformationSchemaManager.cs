@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using GarbeNia.Internal.InformationSchema;
 using GarbeNia.Internal;
+using Z.EntityFramework.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using DbContext = Microsoft.EntityFrameworkCore.DbContext;
@@ -13,15 +14,15 @@ namespace GarbeNia
     public class InformationSchemaManager
     {
         #region DatabaseInformationSchema
-        internal static ConcurrentDictionary<string, InformationSchema.Table>
-            TableCache = new ConcurrentDictionary<string, InformationSchema.Table>();
+        internal static ConcurrentDictionary<string, Table>
+            TableCache = new ConcurrentDictionary<string, Table>();
 
         public static void ClearInformationSchemaTable()
         {
             // This assigns a new dictionary instead of clearing the old one. Code that already
             // holds the old instance keeps seeing its entries.
             TableCache =
-                new ConcurrentDictionary<string, InformationSchema.Table>();
+                new ConcurrentDictionary<string, Table>();
         }
 
         public static Table GetTable(DbConnection connection, string tableName)

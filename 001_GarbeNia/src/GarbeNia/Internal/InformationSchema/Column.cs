@@ -38,6 +38,21 @@ public class Column {
 	/// <summary>The entity property the column stands for, when it is not its name.</summary>
 	internal string? PropertyName;
 
+	/// <summary>The collation the column declares, or null.</summary>
+	internal string? Collation;
+
+	/// <summary>The name of the type object behind the column (Oracle object and collection types).</summary>
+	internal string? ObjectName;
+
+	/// <summary>The default value exists but the user may not read its definition.</summary>
+	internal bool DefaultValueError;
+
+	/// <summary>Whether the column has a default value could not be found out.</summary>
+	internal bool DefaultValueUnresolved;
+
+	/// <summary>The column is left out when a staging table is created from the schema.</summary>
+	internal bool IgnoreColumnToCreate;
+
 	/// <summary>
 	/// Shallow copy: DbType and ClrType references are shared, so changing the object behind DbType
 	/// affects both columns.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace GarbeNia.Internal.InformationSchema
 {
@@ -52,6 +53,26 @@ namespace GarbeNia.Internal.InformationSchema
 
         internal bool IsSystemVersioned;
 
+        internal bool IsSqlAzureDw;
+
+        /// <summary>
+        /// A copy with its own lists and dictionaries; the column objects are shared.
+        /// </summary>
+        internal Table Clone()
+        {
+            var table = (Table)MemberwiseClone();
+            table.Columns = new List<Column>(Columns);
+            table.PrimaryKeys = new List<Column>(PrimaryKeys);
+            table.ColumnsByName = new Dictionary<string, Column>(ColumnsByName);
+            table.ColumnsByNameInsensitive = new Dictionary<string, Column>(ColumnsByNameInsensitive, StringComparer.OrdinalIgnoreCase);
+            table.DuplicateInsensitiveColumnNames = new List<string>(DuplicateInsensitiveColumnNames);
+            table.Indexes = new List<IndexInfo>(Indexes);
+            return table;
+        }
+
+        /// <summary>The destination name is a synonym of another table.</summary>
+        internal bool IsSynonym;
+
         /// <summary>
         /// The columns by name without case. Two columns whose names differ only by case keep the
         /// first one.
@@ -69,6 +90,34 @@ namespace GarbeNia.Internal.InformationSchema
             }
 
             return dictionary;
+        }
+
+        /// <summary>The columns by their exact name.</summary>
+        internal Dictionary<string, Column> GetSchemaColumnSensitiveDictionary(BulkOperation bulkOperation)
+        {
+            var dictionary = new Dictionary<string, Column>();
+
+            foreach (var column in Columns)
+            {
+                dictionary[column.Name] = column;
+            }
+
+            return dictionary;
+        }
+
+        internal Dictionary<string, Column> GetSchemaColumnInsensitiveDictionary(BulkOperation bulkOperation)
+        {
+            return CreateCaseInsensitiveDictionary(bulkOperation);
+        }
+
+        /// <summary>
+        /// The names, normalized as FindColumn normalizes them, that two columns share when case
+        /// is ignored: a name found there cannot pick one column.
+        /// </summary>
+        internal HashSet<string> GetSchemaColumnConflictsInsensitiveList(BulkOperation bulkOperation)
+        {
+            var names = Columns.Select(x => bulkOperation.UseSmartMatchNames ? x.Name.Replace(".", "").Replace("_", "").Replace(" ", "") : x.Name.Replace(".", "_"));
+            return new HashSet<string>(names.GroupBy(x => x, StringComparer.OrdinalIgnoreCase).Where(x => x.Count() > 1).Select(x => x.Key), StringComparer.OrdinalIgnoreCase);
         }
     }
 }

@@ -6,13 +6,16 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+        /// <summary>The nullability flags.</summary>
+        public readonly byte[] NullableFlags;
+
         /// <summary>Creates the attribute with a single nullability flag.</summary>
         /// <param name="i">The nullability flag.</param>
-        public NullableAttribute(byte i) => this.aso = new byte[1] { i };
+        public NullableAttribute(byte i) => this.NullableFlags = new byte[1] { i };
 
         /// <summary>Creates the attribute with an array of nullability flags.</summary>
         /// <param name="i">The nullability flags.</param>
-        public NullableAttribute(byte[] i) => this.aso = i;
+        public NullableAttribute(byte[] i) => this.NullableFlags = i;
 
         /// <summary>
         /// Maps an integer key to a fixed constant. Only the keys listed below have their own

@@ -1024,7 +1024,7 @@ namespace Z.EntityFramework.Extensions
 			{
 				switch (this.NameGenerationType)
 				{
-					case GarbeNia.TemporaryTableNameGenerationType.HashTextBase64:
+					case GarbeNia.TemporaryTableNameGenerationType.Guid:
 						{
 							s = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
 							break;

@@ -161,9 +161,9 @@ internal static class BulkOperationRunner2
         #region Optimization code
 
         var useOptimizedBatch = BulkOperationExtensions2.IsSqlServerProvider(dbContext) &&
-            !EntityFrameworkManager.PreserveCommandOrder &&
-            !EntityFrameworkManager.DisableBulkCommandBatch &&
-            !EntityFrameworkManager.ForceSelectOutput;
+            !EFCoreConfig.PreserveCommandOrder &&
+            !EFCoreConfig.DisableBulkCommandBatch &&
+            !EFCoreConfig.ForceSelectOutput;
 
         // The optimized path is only set up when errors are not ignored; forced select output or
         // trigger resolution on the context also turn it off.
@@ -280,15 +280,15 @@ internal static class BulkOperationRunner2
                     // Table metadata comes from the shared cache first; a connection is opened
                     // only on a miss, and the cache is read again if the direct lookup returns
                     // null.
-                    if (!InformationSchemaManager.TableCache.TryGetValue(columnItem.OriginalTableName(key), out informationSchemaTable))
+                    if (!InformationSchemaManager.TableCache.TryGetValue(columnItem.BuildCacheKey(key), out informationSchemaTable))
                     {
                         using (var conn = new OpenedConnectionScope(context.OriginalContext, false))
                         {
                             context.Connection = conn.connection;
-                            informationSchemaTable = columnItem.TryGetSchemaTable(true, new[] { key });
+                            informationSchemaTable = columnItem.LoadTable(true, key);
                             if (informationSchemaTable == null)
                             {
-                                InformationSchemaManager.TableCache.TryGetValue(columnItem.OriginalTableName(key), out informationSchemaTable);
+                                InformationSchemaManager.TableCache.TryGetValue(columnItem.BuildCacheKey(key), out informationSchemaTable);
                             }
                         }
                     }

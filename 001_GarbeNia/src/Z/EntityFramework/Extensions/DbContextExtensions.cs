@@ -5,8 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using GarbeNia;
-
-namespace Z.EntityFramework.Extensions;
+using Z.EntityFramework.Extensions;
 
 public static partial class DbContextExtensions
 {
@@ -16,12 +15,9 @@ public static partial class DbContextExtensions
     /// </summary>
     public static Task<BulkOptimizedAnalysis> BulkInsertOptimizedAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<BulkOperation<T>> options, CancellationToken cancellationToken) where T : class
     {
-        // The state object holds the context and entities so that its CreateAnalysis can be handed
-        // over as a method group.
-        var state = new BulkInsertOptimizedState2<T>();
-        state.Context = @this;
-        state.Entities = entities;
-        return BulkOperationExtensions.AnalyzeBulkOperationAsync<T>(state.Context, state.CreateAnalysis, options, cancellationToken);
+        // The callback runs the synchronous BulkInsertOptimized on the thread pool and hands its
+        // analysis back.
+        return BulkOperationExtensions.AnalyzeBulkOperationAsync<T>(@this, wrapped => () => @this.BulkInsertOptimized(entities, wrapped), options, cancellationToken);
     }
 
     /// <summary>
@@ -45,12 +41,8 @@ public static partial class DbContextExtensions
 
     public static Task BulkInsertAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<BulkOperation<T>>? options, CancellationToken cancellationToken) where T : class
     {
-        // The state holds the context and entities for CreateAction, which RunBulkOperationAsync
-        // receives together with the caller's options and token.
-        var state = new BulkInsertState2<T>();
-        state.Context = @this;
-        state.Entities = entities;
-        return BulkOperationExtensions.RunBulkOperationAsync<T>(state.Context, state.CreateAction, options, cancellationToken);
+        // The callback runs the synchronous BulkInsert on the thread pool with the wrapped options.
+        return BulkOperationExtensions.RunBulkOperationAsync<T>(@this, wrapped => () => @this.BulkInsert(entities, wrapped), options, cancellationToken);
     }
 
     /// <summary>
@@ -75,27 +67,21 @@ public static partial class DbContextExtensions
         // same callback is still passed on below, so it may configure another operation as well.
         if (bulkOperationInner.UseStream)
         {
-            // The merge delegate is cached per T. If two calls race, each may create and store its
-            // own delegate and the last store wins; both remain usable.
-            var bulkMerge = BulkMergeDelegateCache<T>.CachedBulkMerge;
-            if (bulkMerge == null)
-            {
-                bulkMerge = BulkMergeDelegateCache<T>.Instance.BulkMerge;
-                BulkMergeDelegateCache<T>.CachedBulkMerge = bulkMerge;
-            }
+            Func<DbContext, IEnumerable<object>, BulkOperation<T>, Action<BulkOperation<T>>, List<BulkOperation>> bulkMerge =
+                (context, batch, operation, action) => BulkOperationDispatcher.BulkMerge<T>(context, batch, operation, action, false);
 
             // On the streamed path the pre and post hooks go to ExecuteInBatches instead of
             // running here. This method does not run them itself.
-            BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperationInner, options, bulkMerge, EntityFrameworkManager.PreBulkMerge, EntityFrameworkManager.PostBulkMerge, false);
+            BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperationInner, options, bulkMerge, EFCoreConfig.PreBulkMerge, EFCoreConfig.PostBulkMerge, false);
         }
         else
         {
             // On the non-streamed path each hook runs once around the whole set and receives the
             // same entities sequence as the dispatcher.
-            EntityFrameworkManager.PreBulkMerge?.Invoke(@this, entities);
+            EFCoreConfig.PreBulkMerge?.Invoke(@this, entities);
             BulkOperationDispatcher.BulkMerge<T>(@this, entities, bulkOperationInner, options, false);
             // The post hook runs only if the dispatcher returns normally; an exception skips it.
-            EntityFrameworkManager.PostBulkMerge?.Invoke(@this, entities);
+            EFCoreConfig.PostBulkMerge?.Invoke(@this, entities);
         }
 
         bulkOperationInner.Dispose();
@@ -116,10 +102,8 @@ public static partial class DbContextExtensions
 
     public static Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<BulkOperation<T>>? options, CancellationToken cancellationToken) where T : class
     {
-        var state = new BulkMergeAsyncState<T>();
-        state.Context = @this;
-        state.Entities = entities;
-        return BulkOperationExtensions.RunBulkOperationAsync<T>(state.Context, state.CreateAction, options, cancellationToken);
+        // The callback runs the synchronous BulkMerge on the thread pool with the wrapped options.
+        return BulkOperationExtensions.RunBulkOperationAsync<T>(@this, wrapped => () => @this.BulkMerge(entities, wrapped), options, cancellationToken);
     }
 
     public static Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
@@ -135,9 +119,9 @@ public static partial class DbContextExtensions
     {
         // Synchronize never builds a local BulkOperation and has no streamed path: null is
         // dispatched and the options callback goes straight through. UseStream is never read here.
-        EntityFrameworkManager.PreBulkSynchronize?.Invoke(@this, entities);
+        EFCoreConfig.PreBulkSynchronize?.Invoke(@this, entities);
         BulkOperationDispatcher.BulkSynchronize<T>(@this, entities, null, options);
-        EntityFrameworkManager.PostBulkSynchronize?.Invoke(@this, entities);
+        EFCoreConfig.PostBulkSynchronize?.Invoke(@this, entities);
     }
 
     public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
@@ -154,10 +138,8 @@ public static partial class DbContextExtensions
 
     public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<BulkOperation<T>>? options, CancellationToken cancellationToken) where T : class
     {
-        var state = new BulkSynchronizeAsyncState<T>();
-        state.Context = @this;
-        state.Entities = entities;
-        return BulkOperationExtensions.RunBulkOperationAsync<T>(state.Context, state.CreateAction, options, cancellationToken);
+        // The callback runs the synchronous BulkSynchronize on the thread pool with the wrapped options.
+        return BulkOperationExtensions.RunBulkOperationAsync<T>(@this, wrapped => () => @this.BulkSynchronize(entities, wrapped), options, cancellationToken);
     }
 
     public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
@@ -178,24 +160,18 @@ public static partial class DbContextExtensions
         // batching and a single dispatch.
         if (bulkOperationInner.UseStream)
         {
-            // The delegate is cached per T in the same way as the merge delegate, and a racing
-            // store is harmless in the same way.
-            var bulkUpdate = BulkUpdateDelegateCache<T>.CachedBulkUpdate;
-            if (bulkUpdate == null)
-            {
-                bulkUpdate = BulkUpdateDelegateCache<T>.Instance.BulkUpdate;
-                BulkUpdateDelegateCache<T>.CachedBulkUpdate = bulkUpdate;
-            }
+            Func<DbContext, IEnumerable<object>, BulkOperation<T>, Action<BulkOperation<T>>, List<BulkOperation>> bulkUpdate =
+                (context, batch, operation, action) => BulkOperationDispatcher.BulkUpdate<T>(context, batch, operation, action, false);
 
             // The hooks go to ExecuteInBatches here, so this method does not invoke them itself.
-            BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperationInner, options, bulkUpdate, EntityFrameworkManager.PreBulkUpdate, EntityFrameworkManager.PostBulkUpdate, false);
+            BulkOperationExtensions2.ExecuteInBatches<T>(@this, entities, bulkOperationInner, options, bulkUpdate, EFCoreConfig.PreBulkUpdate, EFCoreConfig.PostBulkUpdate, false);
         }
         else
         {
-            EntityFrameworkManager.PreBulkUpdate?.Invoke(@this, entities);
+            EFCoreConfig.PreBulkUpdate?.Invoke(@this, entities);
             BulkOperationDispatcher.BulkUpdate<T>(@this, entities, bulkOperationInner, options, false);
             // The post hook is skipped if BulkUpdate throws.
-            EntityFrameworkManager.PostBulkUpdate?.Invoke(@this, entities);
+            EFCoreConfig.PostBulkUpdate?.Invoke(@this, entities);
         }
 
         bulkOperationInner.Dispose();
@@ -216,10 +192,8 @@ public static partial class DbContextExtensions
 
     public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, Action<BulkOperation<T>>? options, CancellationToken cancellationToken) where T : class
     {
-        var state = new BulkUpdateAsyncState<T>();
-        state.Context = @this;
-        state.Entities = entities;
-        return BulkOperationExtensions.RunBulkOperationAsync<T>(state.Context, state.CreateAction, options, cancellationToken);
+        // The callback runs the synchronous BulkUpdate on the thread pool with the wrapped options.
+        return BulkOperationExtensions.RunBulkOperationAsync<T>(@this, wrapped => () => @this.BulkUpdate(entities, wrapped), options, cancellationToken);
     }
 
     public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
@@ -245,18 +219,16 @@ public static partial class DbContextExtensions
 
     public static Task WhereExistsBulkInsertAsync<T>(this IQueryable<T> query, IEnumerable<T> entities, Action<BulkOperation<T>>? options, CancellationToken cancellationToken) where T : class
     {
-        var state = new WhereExistsBulkInsertAsyncState<T>();
-        state.Query = query;
         // Rejects in-memory queries before the context is resolved. The method name is passed
         // through for the failure.
-        QueryExtensions.EnsureNotInMemory(state.Query, "WhereExistsBulkInsertAsync");
+        QueryExtensions.EnsureNotInMemory(query, "WhereExistsBulkInsertAsync");
         // The context comes from the query itself, so the insert targets whichever context the
         // query was built on.
-        DbContext context = QueryExtensions.GetDbContext(state.Query);
-        // The caller's options are merged with state.ConfigureOptions into one callback. The
-        // conditional insert then reuses the ordinary BulkInsertAsync path, including its
-        // null-options handling.
-        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, state.ConfigureOptions);
+        DbContext context = QueryExtensions.GetDbContext(query);
+        // The caller's options are merged with the query filter into one callback: only the
+        // entities the query holds are inserted. The conditional insert then reuses the ordinary
+        // BulkInsertAsync path, including its null-options handling.
+        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.IncludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
         return BulkInsertAsync(context, entities, combinedOptions, cancellationToken);
     }
 
@@ -270,13 +242,11 @@ public static partial class DbContextExtensions
     /// </summary>
     public static void WhereExistsBulkInsert<T>(this IQueryable<T> query, IEnumerable<T> entities, Action<BulkOperation<T>>? options = null) where T : class
     {
-        var state = new WhereExistsBulkInsertState<T>();
-        state.Query = query;
-        QueryExtensions.EnsureNotInMemory(state.Query, "WhereExistsBulkInsert");
-        DbContext context = QueryExtensions.GetDbContext(state.Query);
-        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, state.ConfigureOptions);
+        QueryExtensions.EnsureNotInMemory(query, "WhereExistsBulkInsert");
+        DbContext context = QueryExtensions.GetDbContext(query);
+        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.IncludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
         // The combined callback is never null here, so BulkInsert always receives options.
-        BulkInsert(context, entities, combinedOptions);
+        context.BulkInsert(entities, combinedOptions);
     }
 
     #endregion
@@ -288,6 +258,15 @@ public static partial class DbContextExtensions
 
     public static Task WhereNotExistsBulkInsertAsync<T>(this IQueryable<T> query, IEnumerable<T> entities, Action<BulkOperation<T>>? options) where T : class =>
         query.WhereNotExistsBulkInsertAsync(entities, options, CancellationToken.None);
+
+    /// <summary>Inserts only the entities the query does not hold.</summary>
+    public static Task WhereNotExistsBulkInsertAsync<T>(this IQueryable<T> query, IEnumerable<T> entities, Action<BulkOperation<T>>? options, CancellationToken cancellationToken) where T : class
+    {
+        QueryExtensions.EnsureNotInMemory(query, "WhereNotExistsBulkInsertAsync");
+        DbContext context = QueryExtensions.GetDbContext(query);
+        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.ExcludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
+        return BulkInsertAsync(context, entities, combinedOptions, cancellationToken);
+    }
 
     #endregion
 }

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
+using Microsoft.EntityFrameworkCore.Update;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Internal;
 using GarbeNia;
@@ -34,7 +38,7 @@ namespace Z.EntityFramework.Extensions
                         if (parameterInfo.ParameterType.IsAssignableFrom(typeof(DbContextOptions)))
                         {
                             // Reuses the existing context's configured options.
-                            options = ((DbContextOptions)context.GetDbContextDependencies().ContextOptions);
+                            options = (DbContextOptions)Microsoft.EntityFrameworkCore.Infrastructure.AccessorExtensions.GetService<Microsoft.EntityFrameworkCore.Infrastructure.IDbContextOptions>(context);
                             break;
                         }
                         if (parameterInfo.ParameterType.IsAssignableFrom(typeof(DbContext)))
@@ -66,6 +70,24 @@ namespace Z.EntityFramework.Extensions
             return (DbContext)Activator.CreateInstance(context.GetType(), options);
 #pragma warning restore CA1062
         };
+
+        /// <summary>
+        /// True when the state manager hands its entries to save as IList&lt;IUpdateEntry&gt;, as
+        /// EF Core 3 and later do; older versions return a list of internal entries.
+        /// </summary>
+        internal static readonly bool IsUpdateEntryList = typeof(StateManager).GetMethod("GetEntriesToSave", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.ReturnType == typeof(IList<IUpdateEntry>);
+
+        /// <summary>True when the command batch preparer takes an update adapter (EF Core 3 and later).</summary>
+        internal static readonly bool HasUpdateAdapter = typeof(DbContext).Assembly.GetType("Microsoft.EntityFrameworkCore.Update.IUpdateAdapter") != null;
+
+        /// <summary>
+        /// A new context of the same kind as the given one, made by the operation's own
+        /// ContextFactory, else by the configured one.
+        /// </summary>
+        internal static DbContext CreateOperationContext(DbContext context, BulkOperation bulkOperation)
+        {
+            return (bulkOperation.ContextFactory ?? ContextFactory)(context);
+        }
 
         /// <summary>(Optional) Adds license.</summary>
         /// <param name="licenseName">Name of the license.</param>

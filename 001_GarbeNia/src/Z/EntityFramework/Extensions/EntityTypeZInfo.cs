@@ -18,9 +18,9 @@ namespace Z.EntityFramework.Extensions
         {
             InnerEntityType = entityType;
 
-            TableNameEF = entityType.GetTableName();
+            TableNameEF = RelationalEntityTypeExtensions.GetTableName(entityType);
             SchemaNameEF = entityType.GetSchema();
-            ViewNameEF = entityType.GetViewName();
+            ViewNameEF = RelationalEntityTypeExtensions.GetViewName(entityType);
             ViewSchemaEF = entityType.GetViewSchema();
             TableNameWithSchema = string.IsNullOrEmpty(SchemaNameEF) ? TableNameEF : SchemaNameEF + "." + TableNameEF;
 
@@ -62,12 +62,18 @@ namespace Z.EntityFramework.Extensions
                 || ForeignKeys_OwnedOne_SameTable.Value.Any(x => x.DeclaringEntityType.ToZInfo().HasOwned_OtherTableTrueCheckProfondeur);
         }
 
+        /// <summary>The type has no primary key.</summary>
+        public bool IsKeyless => InnerEntityType.FindPrimaryKey() == null;
+
+        /// <summary>An owned type stored as JSON inside its owner's column.</summary>
+        public bool IsInjected => IsOwned && InnerEntityType.IsMappedToJson();
+
         public IEntityType InnerEntityType { get; }
 
         private static string GetTableNameWithSchema(IEntityType entityType)
         {
             var schema = entityType.GetSchema();
-            return string.IsNullOrEmpty(schema) ? entityType.GetTableName() : schema + "." + entityType.GetTableName();
+            return string.IsNullOrEmpty(schema) ? RelationalEntityTypeExtensions.GetTableName(entityType) : schema + "." + RelationalEntityTypeExtensions.GetTableName(entityType);
         }
 
         /// <summary>The type whose table columns this type's columns belong to: the owner for a type owned in its table.</summary>
@@ -101,7 +107,7 @@ namespace Z.EntityFramework.Extensions
 
         public bool IsView { get; }
 
-        public bool IsSelfHierarchy { get; }
+        public bool IsSelfHierarchy { get; internal set; }
 
         public bool HasSystemVersioningTemporalTable { get; }
 
@@ -119,6 +125,24 @@ namespace Z.EntityFramework.Extensions
 
         /// <summary>The properties, with those of the types it owns in its own table.</summary>
         public Lazy<HashSet<IProperty>> PropertiesHashSetWithOwnedSameTableMappingLogique { get; }
+
+        /// <summary>
+        /// Every property stored in this type's table, owned types in the same table included,
+        /// keyed by its path from this type ("Address.City"). The first property of a path wins.
+        /// </summary>
+        public Dictionary<string, IProperty> AllPathWithProperties
+        {
+            get
+            {
+                var result = new Dictionary<string, IProperty>();
+                foreach (var property in PropertiesHashSetWithOwnedSameTableMappingLogique.Value)
+                {
+                    result.TryAdd(property.ToZInfo().GetFlatternHierarchyPath(InnerEntityType), property);
+                }
+
+                return result;
+            }
+        }
 
         public Lazy<List<IProperty>> OwnedPropertiesLazy { get; }
 

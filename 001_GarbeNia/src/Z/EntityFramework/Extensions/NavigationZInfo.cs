@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 
-using Z.EntityFramework.Core;
 
 namespace Z.EntityFramework.Extensions
 {
@@ -74,6 +73,15 @@ namespace Z.EntityFramework.Extensions
         }
 
         public Microsoft.EntityFrameworkCore.Metadata.INavigation GetterNavigation { get; set; }
+
+        /// <summary>The navigation itself (EF Core's INavigation).</summary>
+        public Microsoft.EntityFrameworkCore.Metadata.INavigation Navigation => InnerNavigation;
+
+        /// <summary>The type the navigation leads to.</summary>
+        public EntityTypeZInfo NextMapping => TargetEntityTypeInfo;
+
+        /// <summary>A navigation ignored for JSON writing: one that points back to the owner.</summary>
+        public bool IsExcluded => InnerNavigation.ForeignKey.IsOwnership && InnerNavigation.IsOnDependent;
 
         public bool IsCollection { get; set; }
 

@@ -95,6 +95,11 @@ namespace Z.EntityFramework.Extensions
 
         internal PropertyInfo PropertyInfo => InnerProperty.PropertyInfo;
 
+        /// <summary>The CLR type, with Nullable&lt;T&gt; unwrapped to T.</summary>
+        internal Type ClrTypeWithoutNullable => Nullable.GetUnderlyingType(ClrType) ?? ClrType;
+
+
+
         /// <summary>The column of the property's own table.</summary>
         internal string ColumnName => InnerProperty.GetColumnName();
 

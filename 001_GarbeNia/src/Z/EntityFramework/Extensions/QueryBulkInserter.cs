@@ -159,9 +159,9 @@ namespace Z.EntityFramework.Extensions
             // The in-memory provider has no SQL, so rows are materialised and added through a
             // separate context. PrecomputedRowCount then makes Execute return without running a
             // command.
-            if (QueryExtensions.IsInMemoryProvider(query, "InsertFromQuery"))
+            if (QueryExtensions.IsUsingInMemoryDatabase(query, "InsertFromQuery"))
             {
-                var context = EntityFrameworkManager.CreateOperationContext(QueryExtensions.GetCurrentContext(query), new BulkOperation());
+                var context = EFCoreConfig.CreateOperationContext(QueryExtensions.GetDbContext(query), new BulkOperation());
                 var entities = query.AsNoTracking()
                     .Select(batchInsert.SelectExpression)
                     .ToList();
@@ -303,7 +303,7 @@ namespace Z.EntityFramework.Extensions
             }
             else
             {
-                throw new Exception(string.Format(ExceptionMessages.AutomaticAliasNotYetSupported, databaseCreatorName));
+                throw new Exception(string.Format(ExceptionMessage.AutomaticAliasNotYetSupported, databaseCreatorName));
             }
 
             // INIT query
@@ -590,7 +590,7 @@ namespace Z.EntityFramework.Extensions
             string selectColumns2 = "";
             var isAliasRewritten = false;
 
-            var relationalCommand = ProjectedQuery.CreateCommand(out RelationalQueryContext queryContext);
+            var relationalCommand = ProjectedQuery.GetRelationalCommand(out RelationalQueryContext queryContext);
             var sql = relationalCommand.CommandText;
 
             // OutputAlias is set only when the selector was rewritten through GetAlias or

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 
 using System.Data.Common;
-using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
+using Z.EntityFramework.Plus;
 
 namespace Z.EntityFramework.Extensions
 {
@@ -11,14 +11,13 @@ namespace Z.EntityFramework.Extensions
     {
         public static IQueryable<T> Hook<T>(this IQueryable<T> @this, IQueryHook hook)
         {
-            return QueryHookManager.AddOrAppendHook(@this, hook);
+            return QueryHookManager.Hook(@this, new QueryHookAction(typeof(T), hook.Execute));
         }
 
         public static IQueryable<T> HookExecuting<T>(this IQueryable<T> @this, Action<DbCommand, DbContext> action)
         {
-            // The context is looked up from the query when this method is called, before the hook
-            // is created, not when the query executes.
-            return QueryHookManager.AddOrAppendHook(@this, new QueryHookExecuting(QueryExtensions.GetContext<T>(@this), action));
+            // The action receives the context that executes the command.
+            return QueryHookManager.Hook(@this, new QueryHookAction(typeof(T), action));
         }
     }
 }

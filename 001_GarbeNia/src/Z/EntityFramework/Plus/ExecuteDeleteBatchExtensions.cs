@@ -1,9 +1,15 @@
+using System;
+using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Linq.Expressions;
 using System.Runtime.ExceptionServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage;
+using Z.EntityFramework.Extensions;
 
 // ReSharper disable once CheckNamespace
 namespace Z.EntityFramework.Plus;
@@ -35,7 +41,7 @@ public static class ExecuteDeleteBatchExtensions
         // remove 1000, 1000 and 500, and the total is 2500.
         query = query.Take(batchSize);
 
-        var isInMemory = query.IsInMemory("ExecuteDeleteBatch");
+        var isInMemory = query.IsUsingInMemoryDatabase("ExecuteDeleteBatch");
 
         if (isInMemory)
         {
@@ -119,7 +125,7 @@ public static class ExecuteDeleteBatchExtensions
 
         query = query.Take(batchSize);
 
-        var isInMemory = query.IsInMemory("ExecuteDeleteBatch");
+        var isInMemory = query.IsUsingInMemoryDatabase("ExecuteDeleteBatch");
 
         if (isInMemory)
         {
@@ -264,7 +270,7 @@ public static class ExecuteDeleteBatchExtensions
             parameterTracker.ReplaceParameter = false;
             // The projection's own parameter is the one to look for inside each selector.
             parameterTracker.PeObjType = valueExpression.Parameters[0];
-            ExpressionHelper.Visit<ParameterExpression>(selector, parameterTracker.HandleOldExpressionParameter);
+            ExpressionHelper.ReplaceNodes<ParameterExpression>(selector, parameterTracker.HandleOldExpressionParameter);
 
             // A selector that never reads the row is a plain value and is passed as a
             // constant-like expression; one that does must become a lambda over the row.

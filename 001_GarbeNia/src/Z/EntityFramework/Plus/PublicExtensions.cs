@@ -10,28 +10,6 @@ namespace Z.EntityFramework.Plus
 	/// </summary>
 	public static class PublicExtensions
 	{
-		private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Microsoft.EntityFrameworkCore.Metadata.IReadOnlyEntityType, Z.EntityFramework.Extensions.EntityTypeZInfo> EntityTypeZInfos = new();
-
-		private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Microsoft.EntityFrameworkCore.Metadata.IReadOnlyPropertyBase, Z.EntityFramework.Extensions.PropertyZInfo> PropertyZInfos = new();
-
-		private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Microsoft.EntityFrameworkCore.Metadata.IModel, Z.EntityFramework.Extensions.ModelZInfo> ModelZInfos = new();
-
-		/// <summary>The bulk operations' view of an entity type, built once per type.</summary>
-		public static Z.EntityFramework.Extensions.EntityTypeZInfo ToZInfo(this Microsoft.EntityFrameworkCore.Metadata.IEntityType entityType)
-		{
-			return EntityTypeZInfos.GetValue(entityType, x => new Z.EntityFramework.Extensions.EntityTypeZInfo((Microsoft.EntityFrameworkCore.Metadata.IEntityType)x));
-		}
-
-		internal static Z.EntityFramework.Extensions.PropertyZInfo ToZInfo(this Microsoft.EntityFrameworkCore.Metadata.IProperty property)
-		{
-			return PropertyZInfos.GetValue(property, x => new Z.EntityFramework.Extensions.PropertyZInfo((Microsoft.EntityFrameworkCore.Metadata.IProperty)x));
-		}
-
-		public static Z.EntityFramework.Extensions.ModelZInfo ToZInfo(this Microsoft.EntityFrameworkCore.Metadata.IModel model)
-		{
-			return ModelZInfos.GetValue(model, x => new Z.EntityFramework.Extensions.ModelZInfo(x));
-		}
-
 		#region Get TagWith CallSite
 
 		/// <summary>

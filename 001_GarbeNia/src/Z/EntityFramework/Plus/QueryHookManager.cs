@@ -22,8 +22,6 @@ public static class QueryHookManager
     /// </summary>
     internal static DateTimeOffset? SuppressExpiration;
 
-    private static DbCommandInterceptor hookCommandInterceptor = null!;
-
     public static string HookPrefix = "DRALAVELQueryHook;";
 
     /// <summary>
@@ -36,8 +34,7 @@ public static class QueryHookManager
     /// </summary>
     static QueryHookManager()
     {
-        hookCommandInterceptor = new QueryHookCommandInterceptor();
-        DbInterception.Add(hookCommandInterceptor);
+        QueryHookCommandInterceptor.Register();
 
         cacheWeakHookActionDictionary = new ConditionalWeakTable<DbContext, ConcurrentDictionary<string, BaseQueryHookAction>>();
     }
@@ -79,48 +76,28 @@ public static class QueryHookManager
         return query.TagWith(HookPrefix + key);
     }
 
+    /// <summary>
+    /// EF Core's command logger caches for a short time whether anyone listens to command events.
+    /// A context that looked before the hook observer subscribed would skip the event, so the
+    /// cache is expired by hand (private field of RelationalCommandDiagnosticsLogger).
+    /// </summary>
     public static void ResetSuppressCommandExecuteExpiration(DbContext context)
     {
-        // Uses private reflection over the context's resolved services to find the
-        // RelationalCommandDiagnosticsLogger. If none is found, nothing is changed.
-        var serviceProvider = context.Database.GetInfrastructure<IServiceProvider>();
-
-        var dictionaryServiceResolver = serviceProvider.GetType().GetProperty("ResolvedServices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(serviceProvider);
-
-        var enumerator = (System.Collections.IEnumerator)dictionaryServiceResolver.GetType().GetMethod("GetEnumerator").Invoke(dictionaryServiceResolver, null);
-
-        enumerator.MoveNext();
-
-        var property = enumerator.Current.GetType().GetProperty("Value", BindingFlags.Instance | BindingFlags.Public);
-
-        object value = property.GetValue(enumerator.Current);
-        while (value == null || value.GetType() != typeof(Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger))
+        var logger = context.GetService<Microsoft.EntityFrameworkCore.Diagnostics.IRelationalCommandDiagnosticsLogger>();
+        var field = logger?.GetType().GetField("_suppressCommandExecuteExpiration", BindingFlags.Instance | BindingFlags.NonPublic);
+        if (field == null)
         {
-            if (!enumerator.MoveNext())
-            {
-                break;
-            }
-
-            value = property.GetValue(enumerator.Current);
+            return;
         }
 
-        if (value != null && value.GetType() == typeof(Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger))
+        if (!SuppressExpiration.HasValue)
         {
-            var internalValue = (Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger)value;
-
-            var field = ((object)internalValue).GetType().GetField("_suppressCommandExecuteExpiration", BindingFlags.Instance | BindingFlags.NonPublic);
-
-            if (!SuppressExpiration.HasValue)
-            {
-                var fieldValue = ((DateTimeOffset)field.GetValue(internalValue)).AddSeconds(1);
-
-                var defaultValue = DateTimeOffset.Now.AddSeconds(2);
-
-                SuppressExpiration = fieldValue > defaultValue ? fieldValue : defaultValue;
-            }
-
-            // Setting MinValue makes the logger's stored expiration already past.
-            field.SetValue(internalValue, DateTimeOffset.MinValue);
+            var fieldValue = ((DateTimeOffset)field.GetValue(logger)!).AddSeconds(1);
+            var defaultValue = DateTimeOffset.Now.AddSeconds(2);
+            SuppressExpiration = fieldValue > defaultValue ? fieldValue : defaultValue;
         }
+
+        // MinValue makes the stored expiration already past, so the next command asks again.
+        field.SetValue(logger, DateTimeOffset.MinValue);
     }
 }

@@ -61,7 +61,7 @@ namespace GarbeNia.Internal.Data.SqlClient
 		  if (item.Item2.Count > 0)
 		  {
 			DataSet dataSet = new DataSet();
-			using (var adapter = CheckSqlServerBulkOperations.GetDbDataAdapter(command))
+			using (var adapter = AdapterFactory.CreateDataAdapter(command))
 			{
 			  adapter.Fill(dataSet);
 			}
@@ -124,7 +124,7 @@ namespace GarbeNia.Internal.Data.SqlClient
 			commandTextBuilder.AppendLine(subCommand.CommandText);
 			// Parameters are cloned onto the combined command so the originals stay attached to
 			// their own commands.
-			foreach (DbParameter p in subCommand.Parameters) command.Parameters.Add(p.Clone(command));
+			foreach (DbParameter p in subCommand.Parameters) command.Parameters.Add(ParameterBinding.Clone(p, command));
 			if (item.Item2 != null) actions.Add(item.Item2);
 			combineCommands.Add(item);
 			// An exact fill stops early; no further command with parameters could fit.

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GarbeNia;
+using GarbeNia.Internal.InformationSchema;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking.Internal;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.EntityFrameworkCore.Update;
+using Z.EntityFramework.Extensions;
+
+/// <summary>
+/// The column selectors the SQL Server command builder passes to LINQ, kept as methods of one
+/// shared instance. (The bulk save's own lambdas stand in BulkOperationDispatcher.DelegateCache.)
+/// </summary>
+internal sealed class DelegateCache
+{
+    /// <summary>The column selectors of the SQL Server command builder.</summary>
+    public static readonly Selectors SelectorFactory = new Selectors();
+
+    internal sealed class Selectors
+    {
+        internal string grq(ColumnMapping2 column) => column.StagingName + " " + column.Column.SqlType + " NULL";
+
+        internal string grr(Column column) => "[" + column.Name + "] " + column.SqlType + " NULL";
+
+        internal string grs(ColumnMapping2 column) => column.StagingName + " " + column.Column.SqlType + " NULL";
+
+        internal string grt(ColumnMapping2 column) => KeyEquality(column);
+
+        internal string gru(ColumnMapping2 column) => KeyEquality(column);
+
+        internal string grv(ColumnMapping2 column) => KeyEquality(column);
+
+        internal string grw(ColumnMapping2 column) => KeyEquality(column);
+
+        internal string grx(ColumnMapping2 column) => KeyEquality(column);
+
+        internal string gry(ColumnMapping2 column) => KeyEquality(column);
+
+        internal string grz(ColumnMapping2 column) => column.StagingName;
+
+        internal string gsa(ColumnMapping2 column) => column.StagingName;
+
+        internal string gsb(ColumnMapping2 column) => column.StagingName;
+
+        internal string gsc(ColumnMapping2 column) => column.StagingName;
+
+        internal string gsd(ColumnMapping2 column) => KeyIsNull(column);
+
+        internal string gse(ColumnMapping2 column) => KeyIsNull(column);
+
+        internal string gsf(ColumnMapping2 column) => KeyIsNull(column);
+
+        /// <summary>The text a placeholder replaces, longest first.</summary>
+        internal int GetValueLength(KeyValuePair<string, string> pair) => pair.Key.Length;
+
+        internal string GetColumnName(ColumnMapping2 column) => column.StagingName;
+
+        private static string KeyEquality(ColumnMapping2 column) => "DestinationTable." + column.EscapedName + " = StagingTable." + column.StagingName;
+
+        private static string KeyIsNull(ColumnMapping2 column) => "StagingTable." + column.StagingName + " IS NULL";
+    }
+}
