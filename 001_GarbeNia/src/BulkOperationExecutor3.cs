@@ -563,7 +563,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         var setOp = batch.Operation;
         var columnInfoToUse = setOp.ActionType == BulkOperationActionType.Delete
             ? (setOp.Context.DeleteKeyColumns.Count > 0 ? setOp.Context.DeleteKeyColumns : setOp.Context.DeleteColumns)
-            : setOp.Context.InputColumns;
+            : setOp.Context.TemporaryTableColumns;
 
         foreach (var columnInfo in columnInfoToUse)
         {

@@ -1494,7 +1494,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputDeletedColumns))
         {
-            CachedOutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(column => "DestinationTable." + column.EscapedName + " AS " + column.StagingName));
+            CachedOutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(column => "DestinationTable." + column.EscapedName + " AS \"" + column.Name + "_zzzdeleted\""));
             if (string.IsNullOrEmpty(CachedOutputDeletedColumns))
             {
                 CachedOutputDeletedColumns = "1";
@@ -1511,7 +1511,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputInsertedColumns))
         {
-            CachedOutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(column => "DestinationTable." + column.EscapedName + " AS " + column.StagingName));
+            CachedOutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(column => "DestinationTable." + column.EscapedName + " AS \"" + column.Name + "_zzzinserted\""));
             if (string.IsNullOrEmpty(CachedOutputInsertedColumns))
             {
                 CachedOutputInsertedColumns = "1";

@@ -949,7 +949,7 @@ internal class BulkSqlGenerator
         BulkOperation operation = batch.Operation;
         // Delete uses irv when it has entries and otherwise iru; every other action uses irt.
         // BindRowParameters picks columns by the same rule so indexes line up.
-        List<ColumnMapping2> columns = (batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.InputColumns;
+        List<ColumnMapping2> columns = (batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.TemporaryTableColumns;
 
         List<string> rowsSelect = new List<string>();
 
@@ -1076,7 +1076,7 @@ internal class BulkSqlGenerator
     {
         BulkOperation operation = batch.Operation;
 
-        List<ColumnMapping2> columns = ((batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.InputColumns);
+        List<ColumnMapping2> columns = ((batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.TemporaryTableColumns);
 
         bool hasSubsetColumns = batch.Operation.Context.SubsetColumns.Count > 0;
         DataTable subsetTable = null;
@@ -1113,7 +1113,7 @@ internal class BulkSqlGenerator
 
                     if (operation.Context.PrimaryKeyColumns.Contains(column))
                     {
-                        keyRow[column.EscapedName] = value;
+                        keyRow[column.Name] = value;
                     }
                 }
 
@@ -1287,7 +1287,7 @@ internal class BulkSqlGenerator
     {
         if (string.IsNullOrEmpty(OutputDeletedColumns))
         {
-            OutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(t => "DestinationTable." + t.EscapedName + " AS " + t.StagingName));
+            OutputDeletedColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(t => "DestinationTable." + t.EscapedName + " AS `" + t.Name + "_zzzdeleted`"));
             if (String.IsNullOrEmpty(OutputDeletedColumns))
             {
                 OutputDeletedColumns = "1";
@@ -1300,7 +1300,7 @@ internal class BulkSqlGenerator
     {
         if (string.IsNullOrEmpty(OutputInsertedColumns))
         {
-            OutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(t => "DestinationTable." + t.EscapedName + " AS " + t.StagingName));
+            OutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(t => "DestinationTable." + t.EscapedName + " AS `" + t.Name + "_zzzinserted`"));
             if (String.IsNullOrEmpty(OutputInsertedColumns))
             {
                 OutputInsertedColumns = "1";

@@ -32,7 +32,7 @@ internal class ColumnSourceDataReader : DbDataReader
     {
         var value = source.GetValue(bindings[ordinal]);
 
-        if (value != null && bindings[ordinal].HasMaxLength && bindings[ordinal].MaxLength > 0 && value is string text && text.Length > bindings[ordinal].MaxLength)
+        if (value != null && bindings[ordinal] != null && bindings[ordinal].HasMaxLength && bindings[ordinal].MaxLength > 0 && value is string text && text.Length > bindings[ordinal].MaxLength)
         {
             value = text.Substring(0, bindings[ordinal].MaxLength);
         }

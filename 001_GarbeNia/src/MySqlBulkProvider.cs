@@ -149,7 +149,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 					{
 						// Inserted values are read from columns suffixed "_zzzinserted", and
 						// previous values from columns suffixed "_zzzdeleted".
-						var value = drInsert[pk.EscapedName + "_zzzinserted"];
+						var value = drInsert[pk.Name + "_zzzinserted"];
 						auditEntry.Values.Add(new AuditEntryItem
 						{
 							ColumnName = pk.EscapedName,
@@ -186,14 +186,14 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 					foreach (var pk in bulk.Context.PrimaryKeyColumns)
 					{
-						var oldValue = drInsert[pk.EscapedName + "_zzzdeleted"];
+						var oldValue = drInsert[pk.Name + "_zzzdeleted"];
 
 						// An UPDATE needs a matching output row to supply its new key values;
 						// without one an exception is thrown here.
 						if (drUpdate == null)
 							throw new Exception("Oops! a null DataRow has been found in the method 'CreateAuditEntry.CreateAuditEntry'.");
 
-						var newValue = drUpdate[pk.EscapedName + "_zzzinserted"];
+						var newValue = drUpdate[pk.Name + "_zzzinserted"];
 
 						auditEntry.Values.Add(new AuditEntryItem
 						{
@@ -216,7 +216,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 					};
 					foreach (var pk in bulk.Context.PrimaryKeyColumns)
 					{
-						var oldValue = drInsert[pk.EscapedName + "_zzzdeleted"];
+						var oldValue = drInsert[pk.Name + "_zzzdeleted"];
 
 						auditEntry.Values.Add(new AuditEntryItem
 						{
@@ -356,9 +356,9 @@ internal class MySqlBulkProvider : BulkExecutor4
 					var rowIndex = Convert.ToInt32(dr["ZZZ_Index"]);
 					set.Remove(rowIndex);
 
-					foreach (var col in bulk.Context.AllColumns)
+					foreach (var col in bulk.Context.OutputColumns)
 					{
-						var value = dr[col.EscapedName + "_zzzinserted"];
+						var value = dr[col.Name + "_zzzinserted"];
 						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
@@ -381,9 +381,9 @@ internal class MySqlBulkProvider : BulkExecutor4
 					var rowIndex = listRows2[index];
 					var bulk = batch.Operation;
 
-					foreach (var col in bulk.Context.AllColumns)
+					foreach (var col in bulk.Context.OutputColumns)
 					{
-						var value = drSource[col.EscapedName + "_zzzinserted"];
+						var value = drSource[col.Name + "_zzzinserted"];
 						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
@@ -410,9 +410,9 @@ internal class MySqlBulkProvider : BulkExecutor4
 					// first row, not its ZZZ_Index.
 					var rowIndex = batch.RowCount + index;
 
-					foreach (var col in bulk.Context.AllColumns)
+					foreach (var col in bulk.Context.OutputColumns)
 					{
-						var value = drSource[col.EscapedName + "_zzzinserted"];
+						var value = drSource[col.Name + "_zzzinserted"];
 						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}
@@ -421,9 +421,9 @@ internal class MySqlBulkProvider : BulkExecutor4
 					var bulk = batch.Operation;
 					var rowIndex = Convert.ToInt32(drSource["ZZZ_Index"]);
 
-					foreach (var col in bulk.Context.AllColumns)
+					foreach (var col in bulk.Context.OutputColumns)
 					{
-						var value = drSource[col.EscapedName + "_zzzinserted"];
+						var value = drSource[col.Name + "_zzzinserted"];
 						batch.Mappings.SetValue(rowIndex, col.Binding, value);
 					}
 				}

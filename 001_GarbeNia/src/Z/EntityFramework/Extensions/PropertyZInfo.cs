@@ -86,8 +86,11 @@ namespace Z.EntityFramework.Extensions
         /// <summary>The database computes the value on every save.</summary>
         internal bool IsComputed => ComputedColumnSql != null || InnerProperty.ValueGenerated == ValueGenerated.OnAddOrUpdate;
 
-        /// <summary>The value may not change once saved: a generated key, for example. Null is never given.</summary>
-        internal bool? IsReadOnly => InnerProperty.GetAfterSaveBehavior() == PropertySaveBehavior.Throw && InnerProperty.ValueGenerated != ValueGenerated.Never;
+        /// <summary>
+        /// The CLR member cannot be written (a getter-only property without a backing field); null
+        /// for a shadow property, which has no CLR member.
+        /// </summary>
+        internal bool? IsReadOnly => IsShadowProperty ? null : InnerProperty.FieldInfo == null && (InnerProperty.PropertyInfo == null || !InnerProperty.PropertyInfo.CanWrite);
 
         internal PropertySaveBehavior BeforeSaveBehavior => InnerProperty.GetBeforeSaveBehavior();
 
