@@ -74,7 +74,7 @@ public static class ExecuteDeleteBatchExtensions
                 // A cancellation requested mid-loop surfaces here or from the check above it, and
                 // the catch rolls back the transaction opened below, so chunks already deleted in
                 // it are undone.
-                rowsAffected = await query.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+                rowsAffected = await new BatchDelete().ExecuteAsync(query, cancellationToken).ConfigureAwait(false);
 
                 // A count of -1 would never equal batchSize, so the loop would end silently after
                 // one chunk; throwing keeps a partial delete from being reported as complete.
@@ -152,7 +152,8 @@ public static class ExecuteDeleteBatchExtensions
             do
             {
                 // Unlike the async version, this loop has no cancellation check between chunks.
-                rowsAffected = query.ExecuteDelete();
+                // BatchDelete runs EF Core's ExecuteDelete, or the keyed delete MySQL servers accept.
+                rowsAffected = new BatchDelete().Execute(query);
                 if (rowsAffected == -1)
                 {
                     throw new Exception("Oops! The affected row count was negative (-1), which is not expected.");

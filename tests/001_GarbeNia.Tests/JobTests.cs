@@ -4,18 +4,21 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage;
 using Xunit;
+using Z.EntityFramework.Extensions;
+using Z.EntityFramework.Plus;
 
 namespace GarbeNia.Tests
 {
     /// <summary>
-    /// The EF Core jobs on the database servers the test script starts (BACKEND_PGSQL,
-    /// BACKEND_MARIADB), behind the licence gate. Each test drops and creates the p001_ tables.
+    /// The EF Core jobs on SQLite and on the database servers the test script starts
+    /// (BACKEND_PGSQL, BACKEND_MARIADB), behind the licence gate. Each test drops and creates the
+    /// p001_ tables.
     /// </summary>
-    public abstract class ServerJobTests
+    public abstract class JobTests
     {
         protected abstract TestContext NewContext();
 
-        protected TestContext CreateTables()
+        protected virtual TestContext CreateTables()
         {
             var context = NewContext();
             context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_customer");
@@ -23,7 +26,7 @@ namespace GarbeNia.Tests
             return context;
         }
 
-        private static Customer[] Seed(TestContext context)
+        protected static Customer[] Seed(TestContext context)
         {
             var customers = new[] { new Customer { Name = "Ann", Age = 30 }, new Customer { Name = "Bob", Age = 40 }, new Customer { Name = "Cid", Age = 50 } };
             context.Customers.AddRange(customers);
@@ -73,6 +76,46 @@ namespace GarbeNia.Tests
             Assert.Equal(41, rows[1].Age);
         }
 
+        [Fact]
+        public void DeleteFromQuery_and_UpdateFromQuery_change_the_rows_the_query_selects()
+        {
+            using var context = CreateTables();
+            Seed(context);
+
+            Assert.Equal(1, context.Customers.Where(x => x.Name == "Bob").DeleteFromQuery());
+            Assert.Equal(2, context.Customers.Where(x => x.Age >= 30).UpdateFromQuery(x => new Customer { Age = x.Age + 1, Name = "N" + x.Name }));
+
+            var rows = context.Customers.AsNoTracking().OrderBy(x => x.Id).ToList();
+            Assert.Equal(new[] { "NAnn", "NCid" }, rows.Select(x => x.Name).ToArray());
+            Assert.Equal(new[] { 31, 51 }, rows.Select(x => x.Age).ToArray());
+        }
+
+        [Fact]
+        public void ExecuteDeleteBatch_deletes_in_chunks_and_SetProperties_sets_by_name()
+        {
+            using var context = CreateTables();
+            Seed(context);
+
+            context.Customers.ExecuteUpdate(b => b.SetProperties(new System.Collections.Generic.Dictionary<string, object> { ["Age"] = 7 }));
+            Assert.All(context.Customers.AsNoTracking().ToList(), x => Assert.Equal(7, x.Age));
+
+            Assert.Equal(2, context.Customers.Where(x => x.Name != "Bob").ExecuteDeleteBatch(1));
+            Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void HookExecuting_runs_the_action_with_the_command_of_the_query()
+        {
+            using var context = CreateTables();
+            Seed(context);
+            string commandText = null;
+
+            var names = context.Customers.Where(x => x.Age > 35).HookExecuting((command, db) => commandText = command.CommandText).Select(x => x.Name).ToList();
+
+            Assert.Equal(2, names.Count);
+            Assert.Contains("p001_customer", commandText);
+        }
+
         /// <summary>
         /// Synchronize on MariaDB deletes the rows not given through a BulkDelete of its own, which
         /// checks the licence again (refused behind the gate); PostgreSQL does all in one statement.
@@ -103,14 +146,14 @@ namespace GarbeNia.Tests
         }
     }
 
-    public class PostgreSqlJobTests : ServerJobTests
+    public class PostgreSqlJobTests : JobTests
     {
         protected override TestContext NewContext() => new TestContext(o => o.UseNpgsql(Environment.GetEnvironmentVariable("BACKEND_PGSQL")));
 
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => false;
     }
 
-    public class MariaDbJobTests : ServerJobTests
+    public class MariaDbJobTests : JobTests
     {
         protected override TestContext NewContext() => new TestContext(o => o.UseMySQL(Environment.GetEnvironmentVariable("BACKEND_MARIADB")));
 
