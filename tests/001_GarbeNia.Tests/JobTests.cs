@@ -116,6 +116,49 @@ namespace GarbeNia.Tests
             Assert.Contains("p001_customer", commandText);
         }
 
+        private sealed class Row
+        {
+            public int Id { get; set; }
+            public string Name { get; set; }
+            public int Age { get; set; }
+        }
+
+        private static void RunEngine(BulkOperation<Row> operation, BulkOperationActionType action, System.Collections.Generic.List<Row> rows)
+        {
+            operation.DataSource = rows;
+            operation.ActionType = action;
+            if (operation.PrepareExecution())
+            {
+                operation.ExecuteBulk();
+            }
+        }
+
+        /// <summary>The engine alone: BulkOperation&lt;T&gt; on the context's connection, no EF Core model.</summary>
+        [Fact]
+        public void Engine_inserts_with_output_then_updates_by_mapped_key()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var rows = new System.Collections.Generic.List<Row> { new Row { Name = "Ann", Age = 30 }, new Row { Name = "Bob", Age = 40 } };
+
+            var insert = new BulkOperation<Row>(connection) { DestinationTableName = "p001_customer" };
+            insert.ColumnMappings.Add(x => x.Name);
+            insert.ColumnMappings.Add(x => x.Age);
+            insert.ColumnMappings.Add(x => x.Id, ColumnMappingDirectionType.Output);
+            RunEngine(insert, BulkOperationActionType.Insert, rows);
+
+            Assert.All(rows, x => Assert.True(x.Id > 0));
+
+            rows[1].Name = "Bobby";
+            var update = new BulkOperation<Row>(connection) { DestinationTableName = "p001_customer" };
+            update.ColumnMappings.Add("Id", true);
+            update.ColumnMappings.Add("Name");
+            RunEngine(update, BulkOperationActionType.Update, rows);
+
+            Assert.Equal(new[] { "Ann", "Bobby" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+        }
+
         /// <summary>
         /// Synchronize on MariaDB deletes the rows not given through a BulkDelete of its own, which
         /// checks the licence again (refused behind the gate); PostgreSQL does all in one statement.

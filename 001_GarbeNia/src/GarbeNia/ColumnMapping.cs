@@ -54,7 +54,8 @@ namespace GarbeNia
         /// <summary>The alias the destination column takes in a generated select.</summary>
         public string DestinationAlias { get; set; }
 
-        public ColumnMappingDirectionType Direction { get; set; }
+        /// <summary>Input by default: a mapping takes part in output only when Direction is changed.</summary>
+        public ColumnMappingDirectionType Direction { get; set; } = ColumnMappingDirectionType.Input;
 
         public bool IsPrimaryKey { get; set; }
 

@@ -5,7 +5,8 @@ using System.Linq.Expressions;
 namespace GarbeNia
 {
     /// <summary>
-    /// Add overloads for column mapping lists, so a mapping can be written in one call:
+    /// Add overloads for column mapping lists, so a mapping can be written in one call (a single
+    /// name or member stands for both the source and the destination column):
     /// <c>ColumnMappings.Add("Id", true)</c> or <c>ColumnMappings.Add(x => x.Name, "FullName")</c>.
     /// </summary>
     public static class ColumnMappingListExtensions
@@ -56,10 +57,10 @@ namespace GarbeNia
             => list.Add(new ColumnMapping<TEntity> { SourceName = sourceName, DestinationName = destinationName, IsPrimaryKey = isPrimaryKey });
 
         public static void Add<TEntity>(this List<ColumnMapping<TEntity>> list, Expression<Func<TEntity, object>> sourceExpression)
-            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression });
+            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, DestinationExpression = sourceExpression });
 
         public static void Add<TEntity>(this List<ColumnMapping<TEntity>> list, Expression<Func<TEntity, object>> sourceExpression, bool isPrimaryKey)
-            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, IsPrimaryKey = isPrimaryKey });
+            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, DestinationExpression = sourceExpression, IsPrimaryKey = isPrimaryKey });
 
         public static void Add<TEntity>(this List<ColumnMapping<TEntity>> list, Expression<Func<TEntity, object>> sourceExpression, string destinationName)
             => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, DestinationName = destinationName });
@@ -68,9 +69,9 @@ namespace GarbeNia
             => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, DestinationName = destinationName, IsPrimaryKey = isPrimaryKey });
 
         public static void Add<TEntity>(this List<ColumnMapping<TEntity>> list, Expression<Func<TEntity, object>> sourceExpression, ColumnMappingDirectionType direction)
-            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, Direction = direction });
+            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, DestinationExpression = sourceExpression, Direction = direction });
 
         public static void Add<TEntity>(this List<ColumnMapping<TEntity>> list, Expression<Func<TEntity, object>> sourceExpression, bool isPrimaryKey, ColumnMappingDirectionType direction)
-            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, IsPrimaryKey = isPrimaryKey, Direction = direction });
+            => list.Add(new ColumnMapping<TEntity> { SourceExpression = sourceExpression, DestinationExpression = sourceExpression, IsPrimaryKey = isPrimaryKey, Direction = direction });
     }
 }
