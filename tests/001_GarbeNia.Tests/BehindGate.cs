@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.EntityFrameworkCore.Update;
+using Microsoft.EntityFrameworkCore.Update.Internal;
 
 namespace GarbeNia.Tests
 {
@@ -33,6 +36,55 @@ namespace GarbeNia.Tests
             }
 
             return operation;
+        }
+
+        /// <summary>
+        /// BulkSaveChanges as BulkOperationDispatcher runs it on a database other than SQL Server
+        /// (ExecuteBulkSaveChanges, then ExecuteBatchByEntityState for each group of commands),
+        /// each group run behind the gate; then the values the database made go back to the
+        /// entries and the changes are accepted.
+        /// </summary>
+        internal static void SaveChanges(DbContext context)
+        {
+            // BulkSaveChanges asks ChangeTracker.HasChanges() first, which detects the changes.
+            context.ChangeTracker.DetectChanges();
+            var stateManager = BulkOperationExtensions2.GetStateManager(context);
+            var entries = BulkOperationExtensions2.GetEntriesToSave(stateManager);
+            var database = (RelationalDatabase)BulkOperationDispatcher.StateManagerDatabase(stateManager);
+            var preparer = (CommandBatchPreparer)BulkOperationDispatcher.GetDatabaseDependencies(database).BatchPreparer;
+            object updateAdapter = ((dynamic)BulkOperationDispatcher.DatabaseDependencies(database)).UpdateAdapterFactory.Create();
+            var info = new BulkOperation { OriginalContext = context };
+
+            using (var transaction = context.Database.BeginTransaction())
+            {
+                foreach (var batch in BulkOperationDispatcher.CreateCommandBatches(preparer, updateAdapter, entries.Cast<IUpdateEntry>().ToList()))
+                {
+                    foreach (var commands in BulkOperationDispatcher.BuildModificationBatches(batch, info))
+                    {
+                        var list = commands.Select(x => BulkOperationExtensions2.ResolveOwnedEntry(x.Entries).ToEntityEntry().Entity).ToList();
+                        var action = commands[0].EntityState == EntityState.Added ? BulkOperationActionType.Insert
+                            : commands[0].EntityState == EntityState.Modified ? BulkOperationActionType.Update
+                            : BulkOperationActionType.Delete;
+
+                        var operation = new BulkOperation<object> { OriginalContext = context };
+                        new BulkCommandsAssigner { Commands = commands }.Apply(operation);
+                        var entityType = BulkOperationExtensions2.ResolveEntityType<object>(context, list, commands);
+                        BulkOperationExtensions2.Prepare(operation, context, entityType, list, action);
+                        operation.Connection = context.Database.GetDbConnection();
+                        operation.ActionType = action;
+                        if (operation.PrepareExecution())
+                        {
+                            operation.ExecuteBulk();
+                        }
+
+                        BulkOperationDispatcher.PropagateResults(commands);
+                    }
+                }
+
+                transaction.Commit();
+            }
+
+            entries.ForEach(x => x.AcceptChanges());
         }
     }
 }

@@ -116,6 +116,36 @@ namespace GarbeNia.Tests
             Assert.Contains("p001_customer", commandText);
         }
 
+        [Fact]
+        public void BulkSaveChanges_saves_added_modified_and_deleted_entities()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            context.Customers.AttachRange(customers);
+            customers[0].Name = "Anna";
+            context.Customers.Remove(customers[1]);
+            var added = new Customer { Name = "Dee", Age = 60 };
+            context.Customers.Add(added);
+
+            BehindGate.SaveChanges(context);
+
+            Assert.True(added.Id > 0);
+            Assert.Equal(EntityState.Unchanged, context.Entry(added).State);
+            Assert.Equal(new[] { "Anna", "Cid", "Dee" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void BulkSaveChanges_refuses_without_a_licence_and_discards_nothing()
+        {
+            using var context = CreateTables();
+            context.Customers.Add(new Customer { Name = "Ann", Age = 30 });
+
+            var error = Assert.Throws<Exception>(() => context.BulkSaveChanges());
+
+            Assert.Contains("trial", error.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(0, context.Customers.AsNoTracking().Count());
+        }
+
         private sealed class Row
         {
             public int Id { get; set; }
@@ -198,7 +228,11 @@ namespace GarbeNia.Tests
 
     public class MariaDbJobTests : JobTests
     {
-        protected override TestContext NewContext() => new TestContext(o => o.UseMySQL(Environment.GetEnvironmentVariable("BACKEND_MARIADB")));
+        /// <summary>
+        /// Inside a transaction the MySQL statements keep a named lock's result in a user variable,
+        /// which MySql.Data allows only with "Allow User Variables".
+        /// </summary>
+        protected override TestContext NewContext() => new TestContext(o => o.UseMySQL(Environment.GetEnvironmentVariable("BACKEND_MARIADB") + ";Allow User Variables=true"));
 
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => true;
     }

@@ -202,6 +202,33 @@ public static partial class DbContextExtensions
     public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class =>
         @this.BulkUpdateAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
     
+    #region BulkSaveChanges
+
+    /// <summary>
+    /// Saves every pending change of the context like SaveChanges, with one bulk statement for
+    /// each group of changes that share a table, a state and a column shape.
+    /// </summary>
+    public static void BulkSaveChanges(this DbContext @this) =>
+        @this.BulkSaveChanges((Action<BulkOperation>?)null);
+
+    public static void BulkSaveChanges(this DbContext @this, Action<BulkOperation>? options)
+    {
+        EFCoreConfig.PreBulkSaveChanges?.Invoke(@this);
+        BulkOperationDispatcher.BulkSaveChanges(@this, options);
+        EFCoreConfig.PostBulkSaveChanges?.Invoke(@this);
+    }
+
+    public static Task BulkSaveChangesAsync(this DbContext @this, CancellationToken cancellationToken = default) =>
+        @this.BulkSaveChangesAsync(null, cancellationToken);
+
+    public static Task BulkSaveChangesAsync(this DbContext @this, Action<BulkOperation>? options, CancellationToken cancellationToken = default)
+    {
+        // The synchronous save runs on the thread pool; the token only stops it from starting.
+        return Task.Run(() => @this.BulkSaveChanges(options), cancellationToken);
+    }
+
+    #endregion
+
     #region WhereBulkInsert
 
     /// <summary>

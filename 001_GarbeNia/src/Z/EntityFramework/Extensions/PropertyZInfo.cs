@@ -323,10 +323,27 @@ namespace Z.EntityFramework.Extensions
             return converter == null || value == null || value == DBNull.Value ? value : converter.ConvertToProvider(value);
         }
 
+        /// <summary>
+        /// The value as the model holds it: through the property's value converter, else changed
+        /// to the property's type when the provider returns another one (SQLite gives every
+        /// integer as a long).
+        /// </summary>
         internal object ConvertValueFromProvider(DbContext context, BulkOperation bulkOperation, object value)
         {
+            if (value == null || value == DBNull.Value)
+            {
+                return value;
+            }
+
             var converter = InnerProperty.GetValueConverter() ?? InnerProperty.GetTypeMapping().Converter;
-            return converter == null || value == null || value == DBNull.Value ? value : converter.ConvertFromProvider(value);
+            if (converter != null)
+            {
+                return converter.ConvertFromProvider(value);
+            }
+
+            return value is IConvertible && !ClrTypeWithoutNullable.IsInstanceOfType(value) && typeof(IConvertible).IsAssignableFrom(ClrTypeWithoutNullable) && !ClrTypeWithoutNullable.IsEnum
+                ? Convert.ChangeType(value, ClrTypeWithoutNullable, System.Globalization.CultureInfo.InvariantCulture)
+                : value;
         }
 
         /// <summary>A SQL Server hierarchyid from its text, through the HierarchyId type the model uses.</summary>
