@@ -12,7 +12,7 @@ public static class WhereBulkContainsFilter
     internal static List<T1> ApplyContainsFilter<T0, T1>(this IQueryable<T0> @this, IEnumerable<T1> i, Expression<Func<T0, object>> s, List<string> ss) where T0 : class
     {
         var ret = new List<T1>();
-        var list = EntityListBuilder.ifz(i);
+        var list = EntityListBuilder.ToObjectList(i);
         // An empty input returns a new empty list before any query object is built, so nothing is
         // sent to the database.
         if (list.Count() == 0) return ret;
@@ -51,7 +51,7 @@ public static class WhereBulkContainsFilter
     internal static List<T1> ApplyNotContainsFilter<T0, T1>(this IQueryable<T0> @this, IEnumerable<T1> i, Expression<Func<T0, object>> s, List<string> ss) where T0 : class
     {
         var all = new List<T1>();
-        var list = EntityListBuilder.ifz(i);
+        var list = EntityListBuilder.ToObjectList(i);
         // An empty input returns an empty list without querying the database.
         if (list.Count() == 0) return all;
 

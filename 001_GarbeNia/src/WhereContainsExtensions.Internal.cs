@@ -320,7 +320,7 @@ internal class ContainsQueryHelper
         }
         else
         {
-            values = EntityListBuilder.BuildList(listNotResolveOrObject);
+            values = EntityListBuilder.ToObjectList(listNotResolveOrObject);
         }
 
         // An empty list matches nothing for Contains, while for NotContains the query is returned
@@ -392,7 +392,7 @@ internal class ContainsQueryHelper
 
             // The original list is passed, not the extracted values, so the bulk path reads the
             // keys again itself.
-            return WhereBulkContainsExtensions.WhereBulkContainsInternal<T, T2>(query, list ?? listNotResolveOrObject, keyExpression, keyNames, false);
+            return WhereBulkContainsExtensions.WhereBulkContainsInternal<T, T2>(query, list ?? listNotResolveOrObject, keyExpression, keyNames, IsNotContains, IsInclud);
         }
 
         return query;
@@ -405,12 +405,18 @@ internal class ContainsQueryHelper
     internal static List<IProperty> GetKeyProperties<T>(Expression<Func<T, object>> keyExpression, List<string> keyNames, IEntityType entityType)
         where T : class
     {
-        var memberNames = new List<string>();
-        var otherNames = new List<string>();
-        var keyProperties = new List<IProperty>();
+        // The names come from the key expression, else from the key names, else the primary key
+        // is used.
+        var names = keyExpression != null
+            ? ExpressionExtensions2.ToMemberPaths(keyExpression).Select(x => x.ToString()).ToList()
+            : keyNames;
 
-        WhereBulkContainsBuilder<T>.ResolveKeyProperties(keyNames, keyExpression, memberNames, otherNames, entityType, keyProperties);
+        if (names == null || names.Count == 0)
+        {
+            var primaryKey = entityType.FindPrimaryKey() ?? throw new Exception("Oops! No key has been found in the entity type '" + entityType.DisplayName() + "'. Specify the keys with a key expression or key names.");
+            return primaryKey.Properties.ToList();
+        }
 
-        return keyProperties;
+        return names.Select(name => entityType.FindProperty(name) ?? throw new Exception("Oops! The property '" + name + "' has not been found in the entity type '" + entityType.DisplayName() + "'.")).Cast<IProperty>().ToList();
     }
 }

@@ -146,6 +146,21 @@ namespace GarbeNia.Tests
             Assert.Equal(0, context.Customers.AsNoTracking().Count());
         }
 
+        [Fact]
+        public void BulkRead_and_WhereBulkContains_filter_by_the_keys_of_a_list()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+
+            var read = context.Customers.BulkRead(new[] { customers[0], customers[2] });
+            Assert.Equal(new[] { "Ann", "Cid" }, read.OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+
+            Assert.Equal(new[] { "Bob" }, context.Customers.WhereBulkNotContains(new[] { customers[0], customers[2] }).Select(x => x.Name).ToArray());
+            Assert.Equal(new[] { "Cid" }, context.Customers.WhereBulkContains(new[] { "Cid", "Dee" }, x => x.Name).Select(x => x.Name).ToArray());
+            Assert.Equal(new[] { "Bob" }, context.Customers.WhereContains(new[] { new { Name = "Bob" } }, "Name").Select(x => x.Name).ToArray());
+            Assert.Empty(context.Customers.WhereBulkContains(new Customer[0]).ToList());
+        }
+
         private sealed class Row
         {
             public int Id { get; set; }

@@ -98,6 +98,12 @@ namespace Z.EntityFramework.Extensions
 
         internal PropertyInfo PropertyInfo => InnerProperty.PropertyInfo;
 
+        /// <summary>
+        /// The converter the key's values pass through on the way to the database, if any; such a
+        /// key is compared value by value rather than with a list Contains.
+        /// </summary>
+        internal Microsoft.EntityFrameworkCore.Storage.ValueConversion.ValueConverter Lookup => InnerProperty.GetValueConverter();
+
         /// <summary>The CLR type, with Nullable&lt;T&gt; unwrapped to T.</summary>
         internal Type ClrTypeWithoutNullable => Nullable.GetUnderlyingType(ClrType) ?? ClrType;
 

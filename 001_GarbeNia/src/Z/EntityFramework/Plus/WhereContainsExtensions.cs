@@ -208,7 +208,7 @@ namespace Z.EntityFramework.Plus
 
             // This copies the whole sequence once, so a lazy or single-pass source is enumerated
             // here and only here.
-            var collection = entities.ToList();
+            var collection = EntityListBuilder.ToObjectList(entities);
 
             // The Count check is needed because All returns true on an empty list. An empty or
             // mixed list therefore goes to Execute as an untyped object list instead of being
@@ -256,7 +256,7 @@ namespace Z.EntityFramework.Plus
                 return @this.WhereContainsTyped(typedIsInList, keyExpression, keyNames, killMeAfterUse);
             }
 
-            var collection = isInList.ToList();
+            var collection = EntityListBuilder.ToObjectList(isInList);
 
             // The same empty-list rule applies here: the Count guard keeps an empty list on the
             // untyped Execute call instead of the typed one.
