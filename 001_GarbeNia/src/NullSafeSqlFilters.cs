@@ -6,10 +6,10 @@ internal static class NullSafeSqlFilters
 	{
 		string r = "";
 
-		if (i.Mapping.IsColumnNullable == false)
-			r = i.Column + " = " + s;
+		if (i.Mapping != null && i.Mapping.IsColumnNullable == false)
+			r = i.EscapedName + " = " + s;
 		else
-			r = "((" + i.Column + " = " + s + ") OR (" + i.Column + " IS NULL AND " + s + " IS NULL))";
+			r = "((" + i.EscapedName + " = " + s + ") OR (" + i.EscapedName + " IS NULL AND " + s + " IS NULL))";
 
 		return r;
 	}
@@ -18,10 +18,10 @@ internal static class NullSafeSqlFilters
 	{
 		string r = "";
 
-		if (i.Mapping.IsColumnNullable == false)
-			r = i.Column + " <> " + s;
+		if (i.Mapping != null && i.Mapping.IsColumnNullable == false)
+			r = i.EscapedName + " <> " + s;
 		else
-			r = "((" + i.Column + " IS NULL AND " + s + " IS NOT NULL) OR (" + s + " IS NULL AND " + i.Column + " IS NOT NULL) OR " + i.Column + " <> " + s + " )";
+			r = "((" + i.EscapedName + " IS NULL AND " + s + " IS NOT NULL) OR (" + s + " IS NULL AND " + i.EscapedName + " IS NOT NULL) OR " + i.EscapedName + " <> " + s + " )";
 
 		return r;
 	}

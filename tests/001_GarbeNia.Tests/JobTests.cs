@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -21,6 +24,8 @@ namespace GarbeNia.Tests
         protected virtual TestContext CreateTables()
         {
             var context = NewContext();
+            context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_order");
+            context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_tag");
             context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_customer");
             context.GetService<IRelationalDatabaseCreator>().CreateTables();
             return context;
@@ -142,7 +147,7 @@ namespace GarbeNia.Tests
 
             var error = Assert.Throws<Exception>(() => context.BulkSaveChanges());
 
-            Assert.Contains("trial", error.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
             Assert.Equal(0, context.Customers.AsNoTracking().Count());
         }
 
@@ -159,6 +164,106 @@ namespace GarbeNia.Tests
             Assert.Equal(new[] { "Cid" }, context.Customers.WhereBulkContains(new[] { "Cid", "Dee" }, x => x.Name).Select(x => x.Name).ToArray());
             Assert.Equal(new[] { "Bob" }, context.Customers.WhereContains(new[] { new { Name = "Bob" } }, "Name").Select(x => x.Name).ToArray());
             Assert.Empty(context.Customers.WhereBulkContains(new Customer[0]).ToList());
+        }
+
+        [Fact]
+        public void BulkMerge_by_composite_key_and_by_ColumnPrimaryKeyExpression()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            context.Tags.Add(new Tag { Code = "a", Lang = "en", Label = "A" });
+            context.SaveChanges();
+            context.ChangeTracker.Clear();
+
+            BehindGate.Run(context, new[] { new Tag { Code = "a", Lang = "en", Label = "A2" }, new Tag { Code = "a", Lang = "fr", Label = "A3" } }, BulkOperationActionType.Merge);
+            Assert.Equal(new[] { "A2", "A3" }, context.Tags.AsNoTracking().OrderBy(x => x.Lang).Select(x => x.Label).ToArray());
+
+            var byName = new[] { new Customer { Name = "Bob", Age = 44 }, new Customer { Name = "Dee", Age = 60 } };
+            BehindGate.Run(context, byName, BulkOperationActionType.Merge, o => o.ColumnPrimaryKeyExpression = x => x.Name);
+            var rows = context.Customers.AsNoTracking().OrderBy(x => x.Id).ToList();
+            Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee" }, rows.Select(x => x.Name).ToArray());
+            Assert.Equal(44, rows[1].Age);
+        }
+
+        [Fact]
+        public void BulkInsert_of_a_dependent_keeps_its_foreign_key()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            var orders = new[] { new Order { CustomerId = customers[1].Id, Total = 5 }, new Order { CustomerId = customers[1].Id, Total = 7 } };
+
+            BehindGate.Run(context, orders, BulkOperationActionType.Insert);
+
+            Assert.All(orders, x => Assert.True(x.Id > 0));
+            Assert.Equal(12, context.Orders.Where(x => x.Customer.Name == "Bob").Sum(x => x.Total));
+        }
+
+        [Fact]
+        public async Task Async_entries_run_the_job_on_the_thread_pool_with_the_options()
+        {
+            using var context = CreateTables();
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 } };
+
+            await BulkOperationExtensions.RunBulkOperationAsync<Customer>(context, wrapped => () => BehindGate.Run(context, customers, BulkOperationActionType.Insert, wrapped), o => o.BatchSize = 1, CancellationToken.None);
+
+            Assert.True(customers[0].Id > 0);
+        }
+
+        [Fact]
+        public void UpdatePartial_saves_only_the_selected_properties()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            var changed = new Customer { Id = customers[0].Id, Name = "Anna", Age = 99 };
+
+            context.UpdatePartial(changed, x => new { x.Name });
+            context.SaveChanges();
+
+            var row = context.Customers.AsNoTracking().Single(x => x.Id == changed.Id);
+            Assert.Equal(("Anna", 30), (row.Name, row.Age));
+        }
+
+        [Fact]
+        public void Error_paths_end_in_the_library_messages()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var rows = new List<Row> { new Row { Name = "Ann", Age = 30 } };
+
+            var noKey = new BulkOperation<Row>(connection) { DestinationTableName = "p001_tag" };
+            noKey.ColumnMappings.Add("Label");
+            var error = Assert.ThrowsAny<Exception>(() => RunEngine(noKey, BulkOperationActionType.Merge, rows));
+            Assert.Contains("primary key", AllMessages(error), StringComparison.OrdinalIgnoreCase);
+
+            var missing = new BulkOperation<Row>(connection) { DestinationTableName = "p001_missing" };
+            error = Assert.ThrowsAny<Exception>(() => RunEngine(missing, BulkOperationActionType.Insert, rows));
+            Assert.Contains("p001_missing", AllMessages(error));
+
+            error = Assert.Throws<Exception>(() => context.BulkSynchronize(new[] { new Customer { Name = "Ann" } }, o => o.UseStream = true));
+            Assert.Contains("'UseStream' option is not compatible", error.Message);
+        }
+
+        private static string AllMessages(Exception error)
+        {
+            var messages = new List<string>();
+            for (var current = error; current != null; current = current.InnerException)
+            {
+                messages.Add(current.Message);
+            }
+
+            return string.Join(" | ", messages);
+        }
+
+        [Fact]
+        public void LicenseManager_keeps_added_licenses_and_validates_none()
+        {
+            EFCoreConfig.AddLicense("p001", "not-a-key");
+
+            Assert.False(EFCoreConfig.ValidateLicense(out var message));
+            Assert.Contains("p001", message);
+            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsLicenseAdded());
+            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsTrialExpired());
         }
 
         private sealed class Row
@@ -221,7 +326,7 @@ namespace GarbeNia.Tests
             if (SynchronizeDeletesThroughNestedBulkDelete)
             {
                 var error = Assert.Throws<Exception>(() => BehindGate.Run(context, new[] { customers[0], added }, BulkOperationActionType.Synchronize));
-                Assert.Contains("trial", error.Message, StringComparison.OrdinalIgnoreCase);
+                Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
                 Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
                 return;
             }

@@ -10,6 +10,22 @@ namespace GarbeNia.Tests
         public int Age { get; set; }
     }
 
+    public class Order
+    {
+        public int Id { get; set; }
+        public int CustomerId { get; set; }
+        public Customer Customer { get; set; }
+        public int Total { get; set; }
+    }
+
+    /// <summary>A label per code and language: a composite key.</summary>
+    public class Tag
+    {
+        public string Code { get; set; }
+        public string Lang { get; set; }
+        public string Label { get; set; }
+    }
+
     /// <summary>The test model, on SQLite (a temporary file), PostgreSQL or MariaDB.</summary>
     public class TestContext : DbContext
     {
@@ -22,11 +38,19 @@ namespace GarbeNia.Tests
 
         public DbSet<Customer> Customers { get; set; }
 
+        public DbSet<Order> Orders { get; set; }
+
+        public DbSet<Tag> Tags { get; set; }
+
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) => configure(optionsBuilder);
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             modelBuilder.Entity<Customer>().ToTable("p001_customer");
+            modelBuilder.Entity<Order>().ToTable("p001_order");
+            modelBuilder.Entity<Tag>().ToTable("p001_tag").HasKey(x => new { x.Code, x.Lang });
+            modelBuilder.Entity<Tag>().Property(x => x.Code).HasMaxLength(20);
+            modelBuilder.Entity<Tag>().Property(x => x.Lang).HasMaxLength(5);
         }
     }
 }

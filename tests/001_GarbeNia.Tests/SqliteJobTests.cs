@@ -32,7 +32,7 @@ namespace GarbeNia.Tests
         {
             using var context = CreateTables();
             var error = Assert.Throws<Exception>(() => context.BulkInsert(new[] { new Customer { Name = "Ann", Age = 30 } }));
-            Assert.Contains("trial", error.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
             Assert.Equal(0, context.Customers.Count());
         }
     }

@@ -59,7 +59,7 @@ namespace GarbeNia
                     // Duplicates are judged by PostgreSQL identifier, not by column name. Two
                     // paths that map to the same table column but give different identifiers are
                     // both added.
-                    if (!Context.InputColumns.Any(x => x.Binding == columnMapping.Binding))
+                    if (!Context.InputColumns.Any(x => x.Binding != null && x.Binding.Equals(columnMapping.Binding)))
                     {
                         // ColumnOrdinal holds the escaped column name, not a numeric position.
                         columnMapping.StagingName = columnMapping.EscapedName;
@@ -128,7 +128,7 @@ namespace GarbeNia
                                 columnMapping.EscapedName = columnMapping.Column.EscapedName;
                                 columnMapping.DataType = columnMapping.Column.ClrType;
 
-                                if (!Context.InputColumns.Any(x => x.Binding == columnMapping.Binding))
+                                if (!Context.InputColumns.Any(x => x.Binding != null && x.Binding.Equals(columnMapping.Binding)))
                                 {
                                     columnMapping.StagingName = columnMapping.EscapedName;
                                     columnMapping.Name = columnMapping.Column.Name;
@@ -357,7 +357,7 @@ namespace GarbeNia
 
                     // The identifier is derived from the unmapped item. Two different source names
                     // mapped to one column are therefore both kept.
-                    if (!Context.InputColumns.Any(x => x.Binding == columnMapping.Binding))
+                    if (!Context.InputColumns.Any(x => x.Binding != null && x.Binding.Equals(columnMapping.Binding)))
                     {
                         columnMapping.StagingName = columnMapping.EscapedName;
                         columnMapping.Name = column.Name;
@@ -412,7 +412,7 @@ namespace GarbeNia
                     // Only OutputColumns is checked for duplicates. The same column may already
                     // sit in AllColumns as an input, so it can appear there twice, once per
                     // direction.
-                    if (!Context.OutputColumns.Any(x => x.Binding == columnMapping.Binding))
+                    if (!Context.OutputColumns.Any(x => x.Binding != null && x.Binding.Equals(columnMapping.Binding)))
                     {
                         columnMapping.StagingName = columnMapping.EscapedName;
                         columnMapping.Name = column.Name;
