@@ -582,7 +582,7 @@ internal static partial class BulkOperationExtensions2
         internal void InvokeAndMarkDone(BulkOperation<T> operation)
         {
             PostAction?.Invoke(operation);
-            operation.IsPreconfigured = true;
+            operation.IsSingleAction = true;
         }
     }
 
@@ -593,7 +593,7 @@ internal static partial class BulkOperationExtensions2
         internal void InvokeAndMarkDoneUntyped(BulkOperation operation)
         {
             PostAction?.Invoke(operation);
-            operation.IsPreconfigured = true;
+            operation.IsSingleAction = true;
         }
     }
 

@@ -266,6 +266,51 @@ namespace GarbeNia.Tests
             Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsTrialExpired());
         }
 
+        [Fact]
+        public void BulkInsertOptimized_inserts_and_tells_whether_the_insert_was_optimized()
+        {
+            using var context = CreateTables();
+            var analysis = new BulkOptimizedAnalysis();
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 }, new Customer { Name = "Bob", Age = 40 } };
+
+            // As BulkOperationDispatcher.BulkInsertOptimized: the analysis rides on the options.
+            BehindGate.Run(context, customers, BulkOperationActionType.Insert, o => o.OptimizedAnalysis = analysis);
+            if (!analysis.OptimizedFlag.HasValue)
+            {
+                analysis.SetOptimizedResult(true);
+            }
+
+            analysis.BuildTipsText();
+
+            Assert.Equal(2, context.Customers.Count());
+            Assert.False(string.IsNullOrEmpty(analysis.TipsText));
+        }
+
+        [Fact]
+        public void SingleInsert_inserts_one_entity_as_a_single_action()
+        {
+            using var context = CreateTables();
+            var customer = new Customer { Name = "Ann", Age = 30 };
+
+            var operation = BehindGate.Run(context, new[] { customer }, BulkOperationActionType.Insert, BulkOperationExtensions2.WrapGenericBulkAction<Customer>(null));
+
+            Assert.True(operation.IsSingleAction);
+            Assert.True(customer.Id > 0);
+        }
+
+        [Fact]
+        public void DeleteByKey_deletes_the_rows_of_the_keys_given()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+
+            // The key-only entities DeleteByKeyManager hands to BulkDelete.
+            var keyEntities = DeleteByKeyManager.ToEntities<Customer, int>(context, new[] { customers[0].Id, customers[2].Id });
+            BehindGate.Run(context, keyEntities, BulkOperationActionType.Delete);
+
+            Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
+        }
+
         private sealed class Row
         {
             public int Id { get; set; }

@@ -53,7 +53,7 @@ namespace Z.EntityFramework.Extensions
             return keyValues.Length == 1 ? keyValues[0] : keyValues;
         }
 
-        private static List<TEntity> ToEntities<TEntity, T>(DbContext context, IEnumerable<T> keys) where TEntity : class
+        internal static List<TEntity> ToEntities<TEntity, T>(DbContext context, IEnumerable<T> keys) where TEntity : class
         {
             var keyProperties = context.Model.FindEntityType(typeof(TEntity)).FindPrimaryKey().Properties;
             var entities = new List<TEntity>();
