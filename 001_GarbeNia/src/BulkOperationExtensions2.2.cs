@@ -209,6 +209,12 @@ internal static partial class BulkOperationExtensions2
 	{
 		AssignContext(bulkOperation, db);
 		bulkOperation.ModelEntityType = entityType;
+
+		// A group of an IncludeGraph takes the keys of its principals, saved by the groups before.
+		if (bulkOperation.SavingSelector != null && bulkOperation.SavingSelector.SelectorSet.IsEnabled && actionType != BulkOperationActionType.Delete)
+		{
+			BulkOperationFactory.ApplyForeignKeys(bulkOperation.SavingSelector);
+		}
 		SetDestinationTableName(bulkOperation, entityType, db);
 
 		var entityTypeZInfo = PublicExtensions.ToZInfo(entityType);

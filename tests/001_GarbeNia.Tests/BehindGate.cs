@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Update;
 using Microsoft.EntityFrameworkCore.Update.Internal;
+using Z.EntityFramework.Extensions;
 
 namespace GarbeNia.Tests
 {
@@ -36,6 +37,33 @@ namespace GarbeNia.Tests
             }
 
             return operation;
+        }
+
+        /// <summary>
+        /// IncludeGraph as the dispatcher runs it (BulkOperationFactory's saving selectors, then
+        /// BulkOperationRunner2.DispatchBulkOperation group by group), each selector behind the gate.
+        /// </summary>
+        internal static void RunGraph<T>(DbContext context, IEnumerable<T> entities, BulkOperationActionType action) where T : class
+        {
+            var list = entities.Cast<object>().ToList();
+            var entityType = BulkOperationExtensions2.ResolveEntityType<T>(context, list);
+            var set = BulkOperationFactory.Create<T>(context, entityType.ToZInfo(), null, list, action, null, true, false, false);
+            using var scope = new OpenedConnectionScope(context);
+
+            for (var i = 0; i < set.Threshold; i++)
+            {
+                foreach (var selector in set.SelectorGroups[i])
+                {
+                    var operation = new BulkOperation<T> { OriginalContext = context, SavingSelector = selector };
+                    BulkOperationExtensions2.Prepare(operation, context, selector.EntityType, selector.Entities, action);
+                    operation.Connection = scope.connection;
+                    operation.ActionType = action;
+                    if (operation.PrepareExecution())
+                    {
+                        operation.ExecuteBulk();
+                    }
+                }
+            }
         }
 
         /// <summary>

@@ -311,6 +311,22 @@ namespace GarbeNia.Tests
             Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
         }
 
+        [Fact]
+        public void BulkInsert_with_IncludeGraph_inserts_the_related_rows_with_their_keys()
+        {
+            using var context = CreateTables();
+            var customers = new[]
+            {
+                new Customer { Name = "Ann", Age = 30, Orders = new List<Order> { new Order { Total = 5 }, new Order { Total = 7 } } },
+                new Customer { Name = "Bob", Age = 40, Orders = new List<Order> { new Order { Total = 9 } } },
+            };
+
+            BehindGate.RunGraph(context, customers, BulkOperationActionType.Insert);
+
+            Assert.All(customers.SelectMany(x => x.Orders), x => Assert.True(x.Id > 0));
+            Assert.Equal(new[] { 12, 9 }, context.Customers.OrderBy(x => x.Id).Select(x => x.Orders.Sum(o => o.Total)).ToArray());
+        }
+
         private sealed class Row
         {
             public int Id { get; set; }

@@ -8,6 +8,8 @@ namespace GarbeNia.Tests
         public int Id { get; set; }
         public string Name { get; set; }
         public int Age { get; set; }
+
+        public System.Collections.Generic.List<Order> Orders { get; set; }
     }
 
     public class Order

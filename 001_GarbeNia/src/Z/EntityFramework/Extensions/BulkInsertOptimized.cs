@@ -167,7 +167,7 @@ internal static class BulkOperationRunner2
 
         // The optimized path is only set up when errors are not ignored; forced select output or
         // trigger resolution on the context also turn it off.
-        if (context.IgnoreErrors == false)
+        if (context != null && context.IgnoreErrors == false)
         {
             if (useOptimizedBatch)
             {
