@@ -12,8 +12,16 @@ using Z.EntityFramework.Extensions;
 
 internal static partial class BulkOperationDispatcher
 {
-    /// <summary>The legacy graph strategy (a graph saved entity by entity) is not part of this build.</summary>
-    internal const string LegacyIncludeGraphNotSupported = "Oops! The `IncludeGraphLegacy` option is not supported by this build. Save each entity type with its own call, principals first.";
+    /// <summary>The caller's options, then IncludeGraph in place of the legacy graph strategy.</summary>
+    internal static Action<BulkOperation<T>> AsIncludeGraph<T>(Action<BulkOperation<T>> options) where T : class
+    {
+        return operation =>
+        {
+            options?.Invoke(operation);
+            operation.LegacyIncludeGraph = false;
+            operation.IncludeGraph = true;
+        };
+    }
 
     /// <summary>
     /// Inserts a list of entities for one entity type and returns the operations run. The legacy
@@ -42,7 +50,8 @@ internal static partial class BulkOperationDispatcher
                     optionsInstance.InternalBulkAction.WarningForLegacyIncludeGraph(typeof(T), "The option `IncludeGraphLegacy` uses an older and less efficient strategy, resulting in a considerable performance penalty. You can learn more about the improved performance of the new `IncludeGraph` option here: https://docs.example/v7-100-0-0-include-graph", false);
                 }
 
-                throw new NotSupportedException(LegacyIncludeGraphNotSupported);
+                // The legacy strategy saves the same graph: it runs as IncludeGraph.
+                return BulkInsert<T>(@this, list, null, AsIncludeGraph(options), false, isOptimized);
             }
 
             if (isOptimized)
@@ -375,7 +384,8 @@ internal static partial class BulkOperationDispatcher
 
             if (optionsInstance.LegacyIncludeGraph)
             {
-                throw new NotSupportedException(LegacyIncludeGraphNotSupported);
+                // The legacy strategy saves the same graph: it runs as IncludeGraph.
+                return BulkMerge<T>(@this, list, null, AsIncludeGraph(options), false);
             }
 
             if (optionsInstance.ModificationCommands is null)

@@ -236,7 +236,8 @@ internal static partial class BulkOperationDispatcher
 
             if (bulkOperation.LegacyIncludeGraph)
             {
-                throw new NotSupportedException(LegacyIncludeGraphNotSupported);
+                // The legacy strategy saves the same graph: it runs as IncludeGraph.
+                return BulkUpdate<T>(@this, list, null, AsIncludeGraph(options), false);
             }
 
             if (bulkOperation.ModificationCommands == null)
