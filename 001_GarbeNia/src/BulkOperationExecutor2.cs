@@ -26,11 +26,11 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor3
             connection = batch.Context.Connection;
         }
 
-        var tableName = operation.Context.DestinationTableName;
-        var columns = operation.Context.Columns.ToArray();
+        var tableName = operation.Context.TableName;
+        var columns = operation.Context.AllColumns.ToArray();
         // The reader yields only the bindings of the context columns, in the same order as the
         // columns array passed to the loader.
-        var reader = batch.Mappings.CreateDataReader(operation.Context.Columns.Select(x => x.Binding), batch.Operation.DataSource);
+        var reader = batch.Mappings.CreateDataReader(operation.Context.AllColumns.Select(x => x.Binding), batch.Operation.DataSource);
 
         // The final true flag is passed here for the destination table, while the temporary table
         // load passes false.
@@ -86,7 +86,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor3
         FeatureFlags.PerformPreExecuteActions(command);
         // The adapter takes the caller's command as its select command and is disposed here; the
         // command itself is left for the caller to dispose.
-        using (var adp = AdapterFactory.CreateDbDataAdapter())
+        using (var adp = AdapterFactory.CreateDataAdapter())
         {
             adp.SelectCommand = command;
             adp.Fill(ds);
@@ -113,7 +113,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor3
 
         // The timeout argument is not applied to the command here.
         FeatureFlags.PerformPreExecuteActions(command);
-        using (var adp = AdapterFactory.CreateDbDataAdapter())
+        using (var adp = AdapterFactory.CreateDataAdapter())
         {
             adp.SelectCommand = command;
             adp.Fill(dt);

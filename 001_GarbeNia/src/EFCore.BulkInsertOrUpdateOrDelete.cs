@@ -34,7 +34,7 @@ internal static partial class BulkOperationDispatcher
 
             // Assigned after the user options, so the caller's forceSpecificTypeMapping value
             // always wins over anything the options set.
-            bulkOperation.muv = forceSpecificTypeMapping;
+            bulkOperation.ForceUseSpecificType = forceSpecificTypeMapping;
 
             if ((bulkOperation.LegacyIncludeGraph == true) || (bulkOperation.IncludeGraph == true))
             {
@@ -50,11 +50,11 @@ internal static partial class BulkOperationDispatcher
 
             // The connection scope wraps only the actual database work; the operation must already
             // be prepared so the connection it uses is known.
-            using (var con = new OpenedConnectionScope(bulkOperation.mux, false))
+            using (var con = new OpenedConnectionScope(bulkOperation.OriginalContext, false))
             {
                 bulkOperation.Connection = con.connection;
 
-                BulkTarget.isw<T>(bulkOperation);
+                BulkTarget.ThrowIfHasMoreThanVariableLimit(bulkOperation);
 
                 bulkOperation.BulkSynchronize();
             }
@@ -110,11 +110,11 @@ internal static partial class BulkOperationDispatcher
         // These settings are copied out before the instance may be disposed below, because the
         // rest of the method still needs them afterwards.
         legacyIncludeGraph = bulkOperation.LegacyIncludeGraph;
-        useModificationCommands = bulkOperation.dwl;
-        modificationCommands = bulkOperation.dxw;
+        useModificationCommands = bulkOperation.UsesModificationCommands;
+        modificationCommands = bulkOperation.ModificationCommands;
         dictionaryEqualityComparer = bulkOperation.DictionaryEqualityComparer;
         isAsync = bulkOperation.IncludeGraph;
-        userOptionsIsBulkSaveChanges = bulkOperation.dre;
+        userOptionsIsBulkSaveChanges = bulkOperation.IsBulkSaveChanges;
         fallbackToClassicBulkInsert = bulkOperation.IncludeGraphOperationBuilder != null;
 
         bulkOperation.OriginalContext = @this;
@@ -200,9 +200,9 @@ internal static partial class BulkOperationDispatcher
                 BulkOperationRunner2.DispatchBulkOperation<T>(@this, info, BulkOperationActionType.Update, bulkOperation, options, false);
             }
 
-            // Selectors are reset in the shared per-T cache so state from this call does not carry
-            // into the next one.
-            info.Selectors.ForEach(new Action<SavingSelector>(SavingSelectorCache<T>.Instance.Reset));
+            // The selectors let go of their entities so state from this call does not carry into
+            // the next one.
+            info.Selectors.ForEach(x => x.Entities = null);
             info.SelectorGroups = null;
             info = null;
         }
@@ -220,15 +220,11 @@ internal static partial class BulkOperationDispatcher
     {
         List<BulkOperation> outputResults = null;
 
-        BulkOperationConfig<T> config = new BulkOperationConfig<T>();
-        config.Context = @this;
-        config.Operation = new BulkOperation<T>();
-
-        using (BulkOperation<T> bulkOperation = config.Operation)
+        using (BulkOperation<T> bulkOperation = new BulkOperation<T>())
         {
-            bulkOperation.OriginalContext = config.Context;
+            bulkOperation.OriginalContext = @this;
             bulkOperation.InternalOptions.DoNotUse_IsBulkUpdate = true;
-            bulkOperation.muy = savingSelector;
+            bulkOperation.SavingSelector = savingSelector;
 
             if (options != null)
             {
@@ -236,29 +232,26 @@ internal static partial class BulkOperationDispatcher
             }
 
             // Set after the user options so the caller's argument takes precedence.
-            bulkOperation.muv = forceSpecificTypeMapping;
+            bulkOperation.ForceUseSpecificType = forceSpecificTypeMapping;
 
             if (bulkOperation.LegacyIncludeGraph)
             {
-                config.GraphBuilder = bulkOperation.IncludeGraphOperationBuilder;
-
-                DbContextExtensions.awr(Z.EntityFramework.Extensions.EntityFrameworkManager.ldp(config.Context, bulkOperation, list), new Action<BulkOperation>(config.Configure), config.Context);
-
-                return null;
+                // The legacy strategy saves the same graph: it runs as IncludeGraph.
+                return BulkUpdate<T>(@this, list, null, AsIncludeGraph(options), false);
             }
 
-            if (bulkOperation.dxw == null)
+            if (bulkOperation.ModificationCommands == null)
             {
-                if (bulkOperation.muy != null)
+                if (bulkOperation.SavingSelector != null)
                 {
-                    if (bulkOperation.muy.lxi.ShouldOverwrite)
+                    if (bulkOperation.SavingSelector.SelectorSet.ShouldOverwrite)
                     {
-                        bulkOperation.flf();
+                        bulkOperation.InitializeAuditIncludeGraph();
                     }
                 }
             }
 
-            bulkOperation.dze = entityType;
+            bulkOperation.ModelEntityType = entityType;
 
             if (bulkOperation.IncludeGraphOperationBuilder != null)
             {
@@ -271,13 +264,13 @@ internal static partial class BulkOperationDispatcher
                 {
                     List<BulkOperation> results = null;
 
-                    if (!bulkOperation.dwl && bulkOperation.muz == null)
+                    if (!bulkOperation.UsesModificationCommands && bulkOperation.ModificationCommands == null)
                     {
                         MethodInfo method = typeof(Z.EntityFramework.Extensions.PublicInternalBulkOperationManager).GetMethod(nameof(PublicInternalBulkOperationManager.BulkUpdateCastWithSavingSelector), BindingFlags.Public | BindingFlags.Static).MakeGenericMethod(type, typeof(T));
 
                         try
                         {
-                            results = (List<BulkOperation>)method.Invoke(null, new object[] { bulkOperation, config.Context, entityType, list, savingSelector, forceSpecificTypeMapping });
+                            results = (List<BulkOperation>)method.Invoke(null, new object[] { bulkOperation, @this, entityType, list, savingSelector, forceSpecificTypeMapping });
                         }
                         catch (TargetInvocationException ex)
                         {
@@ -294,7 +287,7 @@ internal static partial class BulkOperationDispatcher
 
                     try
                     {
-                        results = (List<BulkOperation>)castMethod.Invoke(null, new object[] { bulkOperation, config.Context, list });
+                        results = (List<BulkOperation>)castMethod.Invoke(null, new object[] { bulkOperation, @this, list });
                     }
                     catch (TargetInvocationException ex)
                     {
@@ -310,15 +303,15 @@ internal static partial class BulkOperationDispatcher
                 bulkOperation.IncludeGraphOperationBuilder(bulkOperation);
             }
 
-            BulkOperationExtensions2.Prepare<T>(bulkOperation, config.Context, entityType, list, BulkOperationActionType.Update);
+            BulkOperationExtensions2.Prepare<T>(bulkOperation, @this, entityType, list, BulkOperationActionType.Update);
 
             // In-memory providers get a connection built around the in-memory context, because
             // there is no database connection to open for them.
-            using (var con = bulkOperation.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkOperation.InMemoryContext), false) : new OpenedConnectionScope(bulkOperation.mux, false))
+            using (var con = bulkOperation.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkOperation.InMemoryContext), false) : new OpenedConnectionScope(bulkOperation.OriginalContext, false))
             {
                 bulkOperation.Connection = con.connection;
 
-                BulkTarget.isw<T>(bulkOperation);
+                BulkTarget.ThrowIfHasMoreThanVariableLimit(bulkOperation);
 
                 bulkOperation.BulkUpdate();
             }
@@ -331,9 +324,9 @@ internal static partial class BulkOperationDispatcher
 
     public static IEnumerable<ModificationCommandBatch> CreateCommandBatches(CommandBatchPreparer preparer, object currentValue, List<IUpdateEntry> entries)
     {
-        // The -2 argument is passed as is to the enumerator; enumeration starts only when the
-        // result is iterated.
-        return new CommandBatchEnumerator(-2) { Preparer = preparer, CurrentValue = currentValue, Entries = entries };
+        // EF Core's own batching of the entries: commands sorted so that principals come before
+        // their dependents. Enumeration starts only when the result is iterated.
+        return preparer.BatchCommands(entries, (IUpdateAdapter)currentValue);
     }
 
     /// <summary>
@@ -344,7 +337,7 @@ internal static partial class BulkOperationDispatcher
     /// </summary>
     public static void BulkSaveEntries(DbContext @this, List<ModificationCommand> modificationCommands, List<BulkBatch> outputBinded, List<ModificationCommand> deleteModificationCommands, Action<BulkOperation<object>> options)
     {
-        BatchCommandsAssigner assigner = new BatchCommandsAssigner();
+        BulkCommandsAssigner assigner = new BulkCommandsAssigner();
         assigner.Callback = options;
         assigner.Commands = modificationCommands;
 

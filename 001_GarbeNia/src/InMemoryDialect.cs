@@ -17,21 +17,20 @@ internal class InMemoryDialect : BulkOperationBase
 
     /// <summary>Gets the schema table information.</summary>
     /// <returns>The schema information of the table.</returns>
-    internal override Table GetSchemaTable()
+    internal override Table GetTable()
     {
         // The entity type is matched by comparing its full table name with the operation's table
         // name, and the first match wins.
-        var entityType = Operation.OriginalContext.Model.GetEntityTypes().FirstOrDefault(x => BulkOperationExtensions2.GetFullTableName(x, false) == Operation.Context.FullTableName);
+        var entityType = Operation.OriginalContext.Model.GetEntityTypes().FirstOrDefault(x => BulkOperationExtensions2.GetFullTableName(x, false) == Operation.Context.TableName);
 
         // An unknown table stops the operation here, before any column is built.
         if (entityType == null)
-            throw new Exception("Oops! The entity type cannot be found: " + Operation.Context.FullTableName);
+            throw new Exception("Oops! The entity type cannot be found: " + Operation.Context.TableName);
 
-        var tableName = Operation.Context.FullTableName;
+        var tableName = Operation.Context.TableName;
         var schemaTable = new Table { Name = tableName };
 
         var entityTypeZInfo = entityType.ToZInfo();
-        object identityPropertyName = null;
 
 
         // Only the declared properties are read here; owned child types are added after this loop.
@@ -40,8 +39,8 @@ internal class InMemoryDialect : BulkOperationBase
             var propertyZInfo = property.ToZInfo();
             var column = new GarbeNia.Internal.InformationSchema.Column
             {
-                Name = propertyZInfo.ColumnName(entityTypeZInfo),
-                DataType = property.ClrType,
+                Name = propertyZInfo.GetColumnName(entityTypeZInfo),
+                ClrType = property.ClrType,
                 IsPrimaryKey = propertyZInfo.IsKey
             };
 
@@ -49,21 +48,17 @@ internal class InMemoryDialect : BulkOperationBase
 
             // A table holds at most one identity column, so once one is set, later properties are
             // never checked.
-            if (schemaTable.Identity == null)
+            if (schemaTable.IdentityColumn == null)
             {
                 if (property.ValueGenerated == ValueGenerated.OnAdd)
                 {
                     if (propertyZInfo.IsKey)
                     {
-                        // The key is marked as identity only when neither the insert bulk flag nor
-                        // the identity check applies to it.
-                        if (!Operation.hasAnyOfBulkFlag(BulkOperationActionType.Insert, propertyZInfo))
+                        // The key is marked as identity unless the insert sends the key column.
+                        if (!Operation.ShouldUseKeyColumn(BulkOperationActionType.Insert, propertyZInfo))
                         {
-                            if (!propertyZInfo.IsIdentity(ref identityPropertyName, Operation, entityType))
-                            {
-                                column.IsIdentity = true;
-                                schemaTable.Identity = column;
-                            }
+                            column.IsIdentity = true;
+                            schemaTable.IdentityColumn = column;
                         }
                     }
                 }
@@ -83,17 +78,17 @@ internal class InMemoryDialect : BulkOperationBase
         // them.
         foreach (var column in schemaTable.Columns)
         {
-            schemaTable.ColumnDictionary.Add(column.Name, column);
+            schemaTable.ColumnsByName.Add(column.Name, column);
             // A name that has already been seen, for example a column shared by an owner and an
             // owned type, goes into ColumnNotUser instead of being added twice;
             // ColumnDictionary.Add runs first and would throw on a duplicate.
-            if (schemaTable.ColumnNotUserDictionary.ContainsKey(column.Name))
+            if (schemaTable.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
-                schemaTable.ColumnNotUser.Add(column.Name);
+                schemaTable.DuplicateInsensitiveColumnNames.Add(column.Name);
             }
             else
             {
-                schemaTable.ColumnNotUserDictionary.Add(column.Name, column);
+                schemaTable.ColumnsByNameInsensitive.Add(column.Name, column);
             }
         }
 
@@ -112,22 +107,22 @@ internal class InMemoryDialect : BulkOperationBase
                 var propertyZInfo = property.ToZInfo();
                 var column = new GarbeNia.Internal.InformationSchema.Column
                 {
-                    Name = propertyZInfo.ColumnName(entityTypeZInfo),
-                    DataType = property.ClrType,
+                    Name = propertyZInfo.GetColumnName(entityTypeZInfo),
+                    ClrType = property.ClrType,
                     IsPrimaryKey = propertyZInfo.IsKey,
                 };
 
                 schemaTable.Columns.Add(column);
 
                 // Owned columns can supply the identity only if the owner's properties left none.
-                if (schemaTable.Identity == null)
+                if (schemaTable.IdentityColumn == null)
                 {
                     if (property.ValueGenerated == ValueGenerated.OnAdd)
                     {
                         if (propertyZInfo.IsKey)
                         {
                             column.IsIdentity = true;
-                            schemaTable.Identity = column;
+                            schemaTable.IdentityColumn = column;
                         }
                     }
                 }
@@ -240,7 +235,7 @@ internal class InMemoryDialect : BulkOperationBase
                 ";",
                 connectionInitializer.Connection.ConnectionString,
                 ".",
-                Operation.Context.FullTableName
+                Operation.Context.TableName
             };
 
             return string.Concat(values);

@@ -59,11 +59,11 @@ internal class ProviderBulkCopyAdapters
         // The first branch builds the bulk copy from the Microsoft.Data.SqlClient types, the
         // second from System.Data.SqlClient; each has its own cached delegate so both can be used
         // in one process.
-        if (bulkOperation.Context.isv(bulkOperation))
+        if (bulkOperation.Context.UseMicrosoftDataSqlClient)
         {
             if (funcCreateNewSqlBulkCopy is null)
             {
-                var assembly = AssemblyLoader.jmm(bulkOperation);
+                var assembly = AssemblyLoader.GetSqlClientAssembly(bulkOperation);
                 var bulkCopyType = assembly.GetType("Microsoft.Data.SqlClient.SqlBulkCopy")!;
                 var connectionType = assembly.GetType("Microsoft.Data.SqlClient.SqlConnection")!;
                 var optionsType = assembly.GetType("Microsoft.Data.SqlClient.SqlBulkCopyOptions")!;
@@ -96,7 +96,7 @@ internal class ProviderBulkCopyAdapters
 
         if (funcCreateLegacySqlBulkCopy is null)
         {
-            var legacyAssembly = AssemblyLoader.jmm(bulkOperation);
+            var legacyAssembly = AssemblyLoader.GetSqlClientAssembly(bulkOperation);
             var legacyBulkCopyType = legacyAssembly.GetType("System.Data.SqlClient.SqlBulkCopy")!;
             var legacyConnectionType = legacyAssembly.GetType("System.Data.SqlClient.SqlConnection")!;
             var legacyOptionsType = legacyAssembly.GetType("System.Data.SqlClient.SqlBulkCopyOptions")!;
@@ -200,7 +200,7 @@ internal class ProviderBulkCopyAdapters
     {
         if (funcBulkInsertNewOracleConnection is null)
         {
-            var assembly = AssemblyLoader.jna();
+            var assembly = AssemblyLoader.GetOracleDataAccessAssembly();
             var connectionType = assembly.GetType("Oracle.DataAccess.Client.OracleConnection")!;
             var bulkCopyType = assembly.GetType("Oracle.DataAccess.Client.OracleBulkCopy")!;
 
@@ -310,7 +310,7 @@ internal class ProviderBulkCopyAdapters
         {
             var columnMapping = columnMappings[i];
 
-            if (columnMapping.iph != null && columnMapping.iph.jar == "LONG")
+            if (columnMapping.Column != null && columnMapping.Column.SqlType == "LONG")
             {
                 longColumnIndex = i;
             }
@@ -333,8 +333,8 @@ internal class ProviderBulkCopyAdapters
 
         // The reader is built from the reordered mappings, so its column ordinals match the
         // ordinals added to ColumnMappings by the compiled loop.
-        var dataReader = columnSource.__n54f6c2c8befae0d0c8ac7725(columnMappings.Select(c => c.ipq),
-            batch.Operation.muf);
+        var dataReader = columnSource.CreateDataReader(columnMappings.Select(c => c.Binding),
+            batch.Operation.ReaderOptions);
 
         funcBulkInsertNewOracleConnection(connection, tableName, columnMappings, dataReader);
     }
@@ -344,7 +344,7 @@ internal class ProviderBulkCopyAdapters
     {
         if (funcBulkCopyNewDevartOracleConnection is null)
         {
-            var assembly = AssemblyLoader.jnc();
+            var assembly = AssemblyLoader.GetDevartOracleAssembly();
             var connectionType = assembly.GetType("Devart.Data.Oracle.OracleConnection")!;
             var loaderType = assembly.GetType("Devart.Data.Oracle.OracleLoader")!;
 
@@ -436,7 +436,7 @@ internal class ProviderBulkCopyAdapters
                     value = guid.ToByteArray();
                 }
 
-                funcAddValueToListRow!(loader, columnMapping.iph.jat, value);
+                funcAddValueToListRow!(loader, columnMapping.Column.Alias, value);
             }
 
             // NextRow is called once per reader row, after every column of that row has been set.
@@ -449,7 +449,7 @@ internal class ProviderBulkCopyAdapters
     {
         if (funcBulkCopyNewDevartNpgsqlConnection is null)
         {
-            var assembly = AssemblyLoader.jmz();
+            var assembly = AssemblyLoader.GetDevartPostgreSqlAssembly();
             var connectionType = assembly.GetType("Devart.Data.PostgreSql.PgSqlConnection")!;
             var loaderType = assembly.GetType("Devart.Data.PostgreSql.PgSqlLoader")!;
 
@@ -573,7 +573,7 @@ internal class ProviderBulkCopyAdapters
                 // escapeName picks the escaped column name; otherwise the mapping's plain name is
                 // used.
                 funcSetValueToListDevartRow!(loader,
-                    escapeName ? columnMapping.iph.EscapedName : columnMapping.ipe, value!);
+                    escapeName ? columnMapping.Column.EscapedName : columnMapping.StagingName, value!);
             }
 
             funcNextRowDevartNpgsqlConnection!(loader);

@@ -128,7 +128,7 @@ internal class SchemaLoader2 : BulkOperationBase
         {
             // Despite the flag's name, this keeps only names with no cache entry yet; names
             // already cached are dropped and are not reloaded here.
-            tableNames = tableNames.Where(tableName => !InformationSchemaManager.TableSchemaCache.ContainsKey(BuildCacheKey(tableName))).ToArray();
+            tableNames = tableNames.Where(tableName => !InformationSchemaManager.TableCache.ContainsKey(BuildCacheKey(tableName))).ToArray();
         }
 
         // This returns null when every requested name was filtered out above, so callers must
@@ -178,7 +178,7 @@ internal class SchemaLoader2 : BulkOperationBase
             {
                 //Insert or Update Cache
                 string cacheKey = BuildCacheKey(table.Name);
-                InformationSchemaManager.TableSchemaCache.AddOrUpdate(cacheKey, table, (key, i) => table);
+                InformationSchemaManager.TableCache.AddOrUpdate(cacheKey, table, (key, i) => table);
             }
         }
 
@@ -226,7 +226,7 @@ internal class SchemaLoader2 : BulkOperationBase
 
                             var column = new Column
                             {
-                                Temporary = "COL_" + Convert.ToInt32(dataRow["ColumnOrdinal"]),
+                                Alias = "COL_" + Convert.ToInt32(dataRow["ColumnOrdinal"]),
                                 EscapedName = $"\"{dataRow["ColumnName"]}\"",
                                 Name = dataRow["ColumnName"].ToString(),
                                 Ordinal = Convert.ToInt32(dataRow["ColumnOrdinal"]),
@@ -375,7 +375,7 @@ internal class SchemaLoader2 : BulkOperationBase
                             {
                                 // If more than one column is marked identity, the last one read
                                 // wins.
-                                dT.Identity = column;
+                                dT.IdentityColumn = column;
                             }
 
                             if (column.IsPrimaryKey)
@@ -390,7 +390,7 @@ internal class SchemaLoader2 : BulkOperationBase
                 }
 
                 //Identity mangement
-                if (tables.Last().Identity != null)
+                if (tables.Last().IdentityColumn != null)
                 {
                     // The catalog query compares the bare name without quotes or owner, so a
                     // same-named table in another schema can match too.
@@ -416,7 +416,7 @@ where o.object_name = :tableName
 
                     DbParameter columnNameParameter = command.CreateParameter();
                     columnNameParameter.ParameterName = "columnName";
-                    columnNameParameter.Value = tables.Last().Identity.Name;
+                    columnNameParameter.Value = tables.Last().IdentityColumn.Name;
                     command.Parameters.Add(columnNameParameter);
 
                     // The query opens a quote before the sequence name and does not close it; the
@@ -427,7 +427,7 @@ where o.object_name = :tableName
                     // the next statement.
                     command.Parameters.Clear();
 
-                    tables.Last().IdentitySeed = sequenceName;                        
+                    tables.Last().IdentitySequenceName = sequenceName;                        
                 }
 
                 if (Operation.UseOracleGlobalSequenceIndexTable)
@@ -459,9 +459,9 @@ where o.object_name = :tableName
         return tables;
     }
 
-    internal override Table GetDestinationTable()
+    internal override Table GetTable()
     {
-        return LoadTables(false, Operation.Context.DestinationTableName);
+        return LoadTables(false, Operation.Context.TableName);
     }
 
     internal override void Refresh()
@@ -470,7 +470,7 @@ where o.object_name = :tableName
         int maxBindVariablesPossible = 2090;
         // Delete sizes the batch by the insert column list and every other action by the update
         // list; an empty list makes the division below throw DivideByZeroException.
-        int amountOfRows = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Context.AllColumnsSourceTableForInsert.Count : Operation.Context.AllColumnsSourceTableForUpdate.Count;
+        int amountOfRows = Operation.ActionType == BulkOperationActionType.Delete ? Operation.Context.TemporaryTableColumns.Count : Operation.Context.TemporaryTableColumns.Count;
         // Integer division rounds down, so one batch stays within the bind limit. With 10 columns
         // this gives 2090 / 10 = 209 rows; with 3000 columns it gives 0.
         int maxBatchSizePossible = maxBindVariablesPossible / amountOfRows;
@@ -499,7 +499,7 @@ where o.object_name = :tableName
 
     internal override string GetName()
     {
-        return BuildCacheKey(Operation.Context.DestinationTableName);
+        return BuildCacheKey(Operation.Context.TableName);
     }
 
     internal virtual string BuildCacheKey(string tableName)

@@ -9,9 +9,10 @@ internal class SchemaTableProvider : BulkSchemaProvider
 
     #region Methods
 
-    internal override Table InitBulkOperationDestinationObject()
+    internal override Table GetTable()
     {
-        return EfCoreInformationSchema.InitEntity(true, Operation);
+        // Devart's SQLite connection reads the schema the same way as the other SQLite providers.
+        return base.GetTable();
     }
 
     internal override string GetName()
@@ -24,7 +25,7 @@ internal class SchemaTableProvider : BulkSchemaProvider
 
             // The key joins the type name, data source, database and context name, so two contexts
             // on the same database get different keys.
-            return GetType().FullName + ";" + dbConnection.DataSource + "." + dbConnection.Database + "." + Operation.Context.Name;
+            return GetType().FullName + ";" + dbConnection.DataSource + "." + dbConnection.Database + "." + Operation.Context.TableName;
         }
     }
 

@@ -42,7 +42,7 @@ internal partial class BulkCommandBuilder2
                 // INSERT
                 var sqlInsert = @"
 SELECT  @(Model.Action) AS [$action],
-		StagingTable.DRALAVEL_Index,
+		StagingTable.ZZZ_Index,
 		@(Model.Output)
 FROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) 
 INNER JOIN (@(Model.StagingTable)
@@ -83,7 +83,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 @Model.WhenNotMatched
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -134,7 +134,7 @@ UPDATE SET @isForceOutputFromUnmodifiedRow = 1
 @Model.WhenNotMatched
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -154,7 +154,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 @Model.WhenNotMatched
 OUTPUT
     $action,
-    StagingTable.DRALAVEL_Index,
+    StagingTable.ZZZ_Index,
     @(Model.OutputDeleted),
     @(Model.OutputInserted)
 @(Model.OutputTable)
@@ -186,7 +186,7 @@ ON @(Model.PrimaryKeyStagingJoin)
                 // keeps one staging row per key so MERGE does not match the same target row twice.
                 if (userBulkOperation.ForceOutputFromUnmodifiedRow && haveNoWhenMatched)
                 {
-                    sqlText = sqlText.Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch)).Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND DRALAVEL_Row_Number = 1 " : "");
+                    sqlText = sqlText.Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch)).Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND ZZZ_Row_Number = 1 " : "");
                 }
 
                 if (haveNoWhenMatched == false)
@@ -207,7 +207,7 @@ UPDATE
 SET     @(Model.UpdateSetStagingNames)")
                             .Replace("@(Model.ConcurrencyCondition)", BuildMatchCondition(batch))
                             .Replace("@(Model.UpdateSetStagingNames)", sqlUpdateSetStagingNames)
-                            .Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND DRALAVEL_Row_Number = 1 " : "");
+                            .Replace("@(Model.RowNumberCondition)", userBulkOperation.EnableRowNumber ? "AND ZZZ_Row_Number = 1 " : "");
                     }
                 }
 
@@ -266,11 +266,11 @@ VALUES ( @(Model.InsertStagingNames) )")
                 // Identity insert is wrapped only for these action and flag combinations; ON must
                 // precede the MERGE and OFF must follow it, because the setting is per session and
                 // table.
-                if (((batch.Operation.ActionType == BulkOperationActionType.Merge) && batch.Operation.allowUpdates) ||
-                    ((batch.Operation.ActionType == BulkOperationActionType.Synchronize) && batch.Operation.allowDeletes))
+                if (((batch.Operation.ActionType == BulkOperationActionType.Merge) && batch.Operation.MergeKeepIdentity) ||
+                    ((batch.Operation.ActionType == BulkOperationActionType.Synchronize) && batch.Operation.SynchronizeKeepIdentity))
                 {
                     // IDENTITY INSERT
-                    if (batch.Operation.Context.ColumnInfo.IdentityColumn != null)
+                    if (batch.Operation.Context.InformationSchemaTable.IdentityColumn != null)
                     {
                         var identityOn = "SET IDENTITY_INSERT @(Model.DestinationTableName) ON;";
                         var identityOff = "SET IDENTITY_INSERT @(Model.DestinationTableName) OFF;";
@@ -313,7 +313,7 @@ WHERE @(Model.FormulaWhereFilter)";
 
         // Build final sql command
         command.CommandText = ApplyStagingSource(batch, command, GeneratedSql)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.DestinationTableName)
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
             .Replace("@(Model.OutputTableName)", batch.TableName + "z")
             .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z")
             .Replace("@(IsLock)", string.IsNullOrEmpty(batch.Operation.TableHintSql) == false ? batch.Operation.TableHintSql : (batch.Operation.UseTableLock ? "WITH (HOLDLOCK)" : ""));
@@ -326,10 +326,13 @@ WHERE @(Model.FormulaWhereFilter)";
     /// </summary>
     public string ResolveOutputTable(BulkBatch batch, string sql, bool outputPrimaryKey, bool outputDeleted, bool onlyOutputDeleted = false)
     {
-        var filter = new OperationFilter();
-        filter.Operation = batch.Operation;
+        var filter = new OperationFilter { Operation = batch.Operation };
 
-        if (filter.Operation.Context.UseTemporaryTableOutput && onlyOutputDeleted == false)
+        // SQL Server refuses OUTPUT without INTO on a table with triggers, so the output then goes
+        // through a temporary table.
+        var useTemporaryTableOutput = filter.Operation.ForceTriggerResolution || BulkOperationManager.ForceTriggerResolution || filter.Operation.Context.InformationSchemaTable.HasTriggers;
+
+        if (useTemporaryTableOutput && onlyOutputDeleted == false)
         {
             var sqlCreateTemporaryTable =
                 BuildTempTableCreateSql(batch, outputPrimaryKey, outputDeleted)
@@ -343,7 +346,7 @@ WHERE @(Model.FormulaWhereFilter)";
             // operations with at least one column matching the filter.
             if ((actionType == BulkOperationActionType.Update) ||
                 (actionType == BulkOperationActionType.Delete) ||
-                (((actionType == BulkOperationActionType.Merge) || (actionType == BulkOperationActionType.Synchronize)) && filter.Operation.Context.Columns.Any(filter.Matches)))
+                (((actionType == BulkOperationActionType.Merge) || (actionType == BulkOperationActionType.Synchronize)) && filter.Operation.Context.AllColumns.Any(filter.Matches)))
             {
                 sqlTemporaryTableInto = BuildDeleteSql(batch) + Environment.NewLine;
             }
@@ -363,18 +366,11 @@ WHERE @(Model.FormulaWhereFilter)";
 
             // With a simple column filter the output target becomes a table variable, hence the
             // extra @.
-            sql = batch.Operation.Context.ColumnInfo.HasSimpleColumnFilter
+            sql = batch.Operation.Context.InformationSchemaTable.HasSimpleColumnFilter
                 ? sql.Replace("@(Model.OutputTable)", "INTO @@(Model.OutputTableName)")
                 : sql.Replace("@(Model.OutputTable)", "INTO @(Model.OutputTableName)");
 
             return sql;
-        }
-
-        // Obsolete trigger resolution needs a temporary output table, so it fails here when none
-        // is configured.
-        if (filter.Operation.UseObsoleteTriggerResolution())
-        {
-            throw new Exception(ExceptionMessage.ResolveCommandOutputToTemporaryTable_ObsoleteTriggerResolution);
         }
 
         sql = sql.Replace("@(Model.OutputTable)", "");
@@ -393,7 +389,7 @@ WHERE @(Model.FormulaWhereFilter)";
         }
 
         // Replace StagingTableTemplate
-        sql = batch.Options == ColumnKind.Union ? BuildValuesStagingSource(batch, command, sql) : BuildIndexedStagingSource(batch, command, sql);
+        sql = batch.Options == ColumnKind.Direct ? BuildValuesStagingSource(batch, command, sql) : BuildIndexedStagingSource(batch, command, sql);
         return sql;
     }
 
@@ -406,8 +402,8 @@ WHERE @(Model.FormulaWhereFilter)";
         // Deletes send only key columns, using the filtered key set when present; other actions
         // send every non-identity column.
         var columnNames = userBulkOperation.ActionType == BulkOperationActionType.Delete
-            ? (userBulkOperation.Context.PrimaryKeysColumnsFilter.Count > 0 ? userBulkOperation.Context.PrimaryKeysColumnsFilter : userBulkOperation.Context.PrimaryKeysColumns)
-            : userBulkOperation.Context.NonIdentityColumns;
+            ? (userBulkOperation.Context.PrimaryKeyColumns.Count > 0 ? userBulkOperation.Context.PrimaryKeyColumns : userBulkOperation.Context.PrimaryKeyColumns)
+            : userBulkOperation.Context.InsertColumns;
         var stagingTableTemplates = new List<string>();
 
         // Generates one SELECT per row from RowCount to BatchNumber inclusive; for example
@@ -418,7 +414,7 @@ WHERE @(Model.FormulaWhereFilter)";
             foreach (var columnMapping in columnNames)
             {
                 // Create reference to parameter to avoid SQL Injection.
-                var parameterName = "@" + userBulkOperation.CommandParameterName + (userBulkOperation.UseAbsoluteParameterIndex ? $"{i}_" : $"{i - batch.RowCount}_") + columnValues.Count + userBulkOperation.CommandParameterSuffix;
+                var parameterName = "@" + userBulkOperation.CommandParameterPrefix + (userBulkOperation.UseAbsoluteParameterIndex ? $"{i}_" : $"{i - batch.RowCount}_") + columnValues.Count + userBulkOperation.CommandParameterSuffix;
                 var parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
 
@@ -430,52 +426,52 @@ WHERE @(Model.FormulaWhereFilter)";
                     {
                         // With AutoTruncate off, character types get no explicit size so an
                         // over-long value raises an error instead of being cut off silently.
-                        var columnTypeUsingSize = (SqlDbType)columnMapping.ColumnType.DbType;
+                        var columnTypeUsingSize = (SqlDbType)columnMapping.Column.DbType;
                         if (columnTypeUsingSize != SqlDbType.Char &&
                             columnTypeUsingSize != SqlDbType.VarChar &&
                             columnTypeUsingSize != SqlDbType.NChar &&
                             columnTypeUsingSize != SqlDbType.NVarChar)
-                            parameter.Size = columnMapping.ColumnType.Size;
+                            parameter.Size = columnMapping.Column.Size;
                     }
                     else
                     {
-                        parameter.Size = columnMapping.ColumnType.Size;
+                        parameter.Size = columnMapping.Column.Size;
                     }
                 }
                 else
                 {
-                    parameter.Size = columnMapping.ColumnType.Size;
+                    parameter.Size = columnMapping.Column.Size;
                 }
 
-                ParameterBinding.SetDbParameter(userBulkOperation, parameter, columnMapping.ColumnType.DbType);
-                ParameterBinding.SetDbParameterPrecisionScale(userBulkOperation, parameter, Convert.ToByte(columnMapping.ColumnType.Precision), Convert.ToByte(columnMapping.ColumnType.Scale));
+                ParameterBinding.SetDbType(parameter, columnMapping.Column.DbType);
+                ParameterBinding.SetPrecisionScale(parameter, Convert.ToByte(columnMapping.Column.Precision), Convert.ToByte(columnMapping.Column.Scale));
 
                 // Custom Type Udt
-                if ((SqlDbType)columnMapping.ColumnType.DbType == SqlDbType.Udt)
+                if ((SqlDbType)columnMapping.Column.DbType == SqlDbType.Udt)
                 {
                     // Spatial UDTs are sent as binary; hierarchyid and other UDTs are bound by
                     // type name.
-                    if (columnMapping.ColumnType.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeometry"))
+                    if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeometry"))
                     {
                         parameter.DbType = DbType.Binary;
                     }
-                    else if (columnMapping.ColumnType.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeography"))
+                    else if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("sqlgeography"))
                     {
                         parameter.DbType = DbType.Binary;
                     }
-                    else if (columnMapping.ColumnType.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
+                    else if (columnMapping.Column.UdtTypeName.ToLower_InvariantCulture_Core().Contains("hierarchyid"))
                     {
-                        ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, "HierarchyId");
+                        ParameterBinding.SetUdtType(parameter, "HierarchyId");
                     }
                     else
                     {
-                        ParameterBinding.SetDbParameterUdt(userBulkOperation, parameter, columnMapping.ColumnType.UdtTypeName);
+                        ParameterBinding.SetUdtType(parameter, columnMapping.Column.UdtTypeName);
                     }
                 }
 
                 command.Parameters.Add(parameter);
 
-                columnValues.Add(parameterName + " AS " + columnMapping.ColumnName);
+                columnValues.Add(parameterName + " AS " + columnMapping.Name);
             }
 
             var sqlColumnUnionResult = "SELECT " + string.Join(", ", columnValues);
@@ -487,21 +483,21 @@ WHERE @(Model.FormulaWhereFilter)";
 
         // ROW_NUMBER ordered by index descending gives number 1 to the last row for each key, so
         // only the most recent duplicate updates the target.
-        if (batch.Operation.EnableRowNumber && batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Count > 0)
+        if (batch.Operation.EnableRowNumber && batch.Operation.Context.PrimaryKeyColumns.Count > 0)
         {
-            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
-(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
+            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM 
+(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index
 ".Replace("@(Model.StagingTableTemplate)", sqlUnionTemplate);
 
-            sqlUnionTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Select(x => x.ColumnName)));
+            sqlUnionTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.PrimaryKeyColumns.Select(x => x.Name)));
         }
 
         // Keep order
-        if (sqlUnionTemplate.Contains("DRALAVEL_Index"))
+        if (sqlUnionTemplate.Contains("ZZZ_Index"))
         {
             // TOP 100 PERCENT lets ORDER BY appear inside a derived table so output follows the
             // original row order.
-            sqlUnionTemplate = "SELECT TOP 100 PERCENT * FROM (" + sqlUnionTemplate + ") AS StagingTable ORDER BY DRALAVEL_Index";
+            sqlUnionTemplate = "SELECT TOP 100 PERCENT * FROM (" + sqlUnionTemplate + ") AS StagingTable ORDER BY ZZZ_Index";
         }
 
         sql = sql.Replace("@(Model.StagingTable)", sqlUnionTemplate);
@@ -517,8 +513,8 @@ WHERE @(Model.FormulaWhereFilter)";
     {
         // Table staging reads a range of rows from the staging table, bounded by two integer
         // parameters whose values are set per batch elsewhere.
-        var sqlParameterIndexStart = $"@{batch.Operation.CommandParameterName}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexStart{batch.Operation.CommandParameterSuffix}";
-        var sqlParameterIndexEnd = $"@{batch.Operation.CommandParameterName}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexEnd{batch.Operation.CommandParameterSuffix}";
+        var sqlParameterIndexStart = $"@{batch.Operation.CommandParameterPrefix}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexStart{batch.Operation.CommandParameterSuffix}";
+        var sqlParameterIndexEnd = $"@{batch.Operation.CommandParameterPrefix}{(batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount + "_" : "")}IndexEnd{batch.Operation.CommandParameterSuffix}";
 
         var parameterIndexStart = command.CreateParameter();
         parameterIndexStart.ParameterName = sqlParameterIndexStart;
@@ -531,17 +527,17 @@ WHERE @(Model.FormulaWhereFilter)";
         command.Parameters.Add(parameterIndexEnd);
 
         const string sqlSelect = @"SELECT TOP 100 PERCENT * FROM @(Model.TemporaryTableName)
-WHERE DRALAVEL_Index >= @(Model.IndexStart) AND DRALAVEL_Index <= @(Model.IndexEnd) ORDER BY DRALAVEL_Index";
+WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd) ORDER BY ZZZ_Index";
 
         var stagingTableTemplate = sqlSelect;
 
-        if (batch.Operation.EnableRowNumber && batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Count > 0)
+        if (batch.Operation.EnableRowNumber && batch.Operation.Context.PrimaryKeyColumns.Count > 0)
         {
-            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY DRALAVEL_Index DESC ) AS DRALAVEL_Row_Number FROM 
-(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY DRALAVEL_Index
+            var sqlWithRowNumber = @"SELECT TOP 100 PERCENT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM 
+(@(Model.StagingTableTemplate))  AS StagingTable  ORDER BY ZZZ_Index
 ".Replace("@(Model.StagingTableTemplate)", stagingTableTemplate);
 
-            stagingTableTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.NonIdentityNonReadOnlyPrimaryKeys.Select(x => x.ColumnName)));
+            stagingTableTemplate = sqlWithRowNumber.Replace("@(Model.PrimaryKeysName)", string.Join(",", batch.Operation.Context.PrimaryKeyColumns.Select(x => x.Name)));
         }
 
         // Both range bounds are inclusive, so start 0 and end 99 select 100 rows.

@@ -50,7 +50,7 @@ internal class BulkSchemaProvider : BulkOperationBase
     {
         Func<string, bool> whereNotCached = e =>
             {
-                return InformationSchemaManager.InformationSchemaManagerCache.ContainsKey(this.BuildQualifiedTableName(e)) == false;
+                return InformationSchemaManager.TableCache.ContainsKey(this.BuildQualifiedTableName(e)) == false;
             };
 
         // Names are escaped before filtering and lookup, so cache keys, dictionary keys and the
@@ -96,7 +96,10 @@ internal class BulkSchemaProvider : BulkOperationBase
                             column.Name = row["ColumnName"].ToString();
                             column.EscapedName = "\"" + column.Name + "\"";
                             column.IsPrimaryKey = row["IsKey"].ToString() == "True";
-                            column.DbType = (DbType)row["ProviderType"];
+                            // System.Data.SQLite reports the DbType as ProviderType; Microsoft.Data.Sqlite
+                            // has no such column and leaves the type to the value.
+                            if (dt.Columns.Contains("ProviderType"))
+                                column.DbType = (DbType)row["ProviderType"];
                             column.IsNullable = row["AllowDBNull"].ToString() == "True";
                             column.IsIdentity = row["IsAutoIncrement"].ToString() == "True";
                             column.Size = Convert.ToInt32(row["ColumnSize"]);
@@ -104,7 +107,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                             tableInfo.Columns.Add(column);
 
                             if (column.IsIdentity)
-                                tableInfo.Identity = column;
+                                tableInfo.IdentityColumn = column;
 
                             if (column.IsPrimaryKey)
                             {
@@ -114,7 +117,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                         }
 
                         //SQLite fallback
-                        if (tableInfo.Identity == null && tableInfo.PrimaryKeys.Count == 1)
+                        if (tableInfo.IdentityColumn == null && tableInfo.PrimaryKeys.Count == 1)
                         {
                             // The type checked is from the last key column read, so this test only
                             // holds when the single key was the last key row; an INTEGER key is
@@ -123,7 +126,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                             if (primaryKeyType.Equals("INTEGER", StringComparison.OrdinalIgnoreCase))
                             {
                                 tableInfo.PrimaryKeys[0].IsIdentity = true;
-                                tableInfo.Identity = tableInfo.PrimaryKeys[0];
+                                tableInfo.IdentityColumn = tableInfo.PrimaryKeys[0];
                             }
                         }
 
@@ -150,17 +153,17 @@ internal class BulkSchemaProvider : BulkOperationBase
 
             foreach (var column in tableInfo.Value.Columns)
             {
-                tableInfo.Value.Descriptors.Add(column.Name, column);
+                tableInfo.Value.ColumnsByName.Add(column.Name, column);
 
                 // Names that differ only by case go into DescriptorsAmbiguous; the first column
                 // keeps the case-insensitive slot.
-                if (tableInfo.Value.DescriptorsInsensitive.ContainsKey(column.Name))
+                if (tableInfo.Value.ColumnsByNameInsensitive.ContainsKey(column.Name))
                 {
-                    tableInfo.Value.DescriptorsAmbiguous.Add(column.Name);
+                    tableInfo.Value.DuplicateInsensitiveColumnNames.Add(column.Name);
                 }
                 else
                 {
-                    tableInfo.Value.DescriptorsInsensitive.Add(column.Name, column);
+                    tableInfo.Value.ColumnsByNameInsensitive.Add(column.Name, column);
                 }
             }
 
@@ -170,7 +173,7 @@ internal class BulkSchemaProvider : BulkOperationBase
                 Table temp = tableInfo.Value;
                 // AddOrUpdate replaces any earlier schema for this key, so a fresh read always
                 // overwrites a cached one.
-                InformationSchemaManager.InformationSchemaManagerCache.AddOrUpdate(tableName, tableInfo.Value, (k, v) => temp);
+                InformationSchemaManager.TableCache.AddOrUpdate(tableName, tableInfo.Value, (k, v) => temp);
             }
         }
 
@@ -212,11 +215,11 @@ internal class BulkSchemaProvider : BulkOperationBase
 
         if (Operation.ActionType == BulkOperationActionType.Delete)
         {
-            columnsLength = Operation.Context.PropertyIdentityColumns.Count;
+            columnsLength = Operation.Context.InsertColumnsWithIdentity.Count;
         }
         else
         {
-            columnsLength = Operation.Context.PropertyColumnNamesForInsertOrUpdate.Count;
+            columnsLength = Operation.Context.InsertColumns.Count;
         }
         // Each row uses columnsLength parameters, so 998 / 5 columns gives at most 199 rows per
         // batch; with zero columns this division throws.

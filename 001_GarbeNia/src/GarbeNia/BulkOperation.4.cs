@@ -9,32 +9,6 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         /// <summary>
-        /// Each selector below is used only for the member names ExpressionParser.ToMemberPaths
-        /// yields from it; columns are matched to those names by PropertyInfo.Name.
-        /// </summary>
-        internal LambdaExpression DeleteExpression ;
-        internal LambdaExpression InsertExpression ;
-        internal LambdaExpression ColumnSelectExpression ;
-        internal LambdaExpression AppendIreSelector ;
-        internal LambdaExpression AppendIrfSelector ;
-        internal LambdaExpression AppendIrgSelector ;
-        internal LambdaExpression AppendIrhSelector ;
-        internal LambdaExpression AppendIriSelector ;
-        internal LambdaExpression AppendIrjSelector ;
-        internal LambdaExpression PruneIrcSource ;
-        internal LambdaExpression PruneIrdSource ;
-        internal LambdaExpression PruneIrgSource ;
-        internal LambdaExpression PruneIrhSource ;
-        internal LambdaExpression IdentityExpression ;
-        internal LambdaExpression PruneIrfSource ;
-        internal LambdaExpression PruneIriSource ;
-        internal LambdaExpression OutputColumnExpression2 ;
-        internal LambdaExpression DefaultExpression ;
-        internal LambdaExpression NullExpression ;
-
-
-        internal MappingContext Context;
-        /// <summary>
         /// Rebuilds IrgColumns from scratch. It starts from every column in AllColumns without
         /// IsIptFlagged, then drops any column named by PruneIrgSource. Example: AllColumns {Id,
         /// Name, Price}, Id flagged, PruneIrgSource selects Price, result {Name}. FlagIptMatches
@@ -42,12 +16,12 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrgAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrgSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrgSource);
             // Clearing first discards anything AppendIrgMatches added earlier, so appends must run
             // after this rebuild.
             Context.IrgColumns.Clear();
 
-            Context.IrgColumns.AddRange(Context.AllColumns.Where(column => !column.IsIptFlagged));
+            Context.IrgColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -65,10 +39,10 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrhAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrhSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrhSource);
             Context.IrhColumns.Clear();
 
-            Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpwFlagged));
+            Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeInsert));
 
             foreach (var memberPath in properties)
             {
@@ -84,10 +58,10 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIreAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(IdentityExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(IdentityExpression);
             Context.IreColumns.Clear();
 
-            Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpxFlagged));
+            Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -103,10 +77,10 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrfAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrfSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrfSource);
             Context.IrfColumns.Clear();
 
-            Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqcFlagged));
+            Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.CoalesceDestinationOnMergeUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -123,45 +97,45 @@ namespace GarbeNia
         /// </summary>
         private void FlagIptMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(ColumnSelectExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(ColumnSelectExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIptFlagged = true;
+                    property.IgnoreOnUpdate = true;
                 }
             }
         }
         private void FlagIpwMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(DeleteExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(DeleteExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIpwFlagged = true;
+                    property.IgnoreOnSynchronizeInsert = true;
                 }
             }
         }
         private void FlagIpxMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(InsertExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(InsertExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIpxFlagged = true;
+                    property.IgnoreOnSynchronizeUpdate = true;
                 }
             }
         }
         private void FlagIqcMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(NullExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(NullExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIqcFlagged = true;
+                    property.CoalesceDestinationOnMergeUpdate = true;
                 }
             }
         }
@@ -171,12 +145,12 @@ namespace GarbeNia
         /// </summary>
         private void FlagIqbMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(DefaultExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(DefaultExpression);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    property.IsIqbFlagged = true;
+                    property.CoalesceOnMergeUpdate = true;
                 }
             }
         }
@@ -185,7 +159,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrcAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrcSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrcSource);
             Context.IrcColumns.Clear();
 
             Context.IrcColumns.AddRange(Context.AllColumns.Where(column => !column.IsIprFlagged));
@@ -203,10 +177,10 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrdAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIrdSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrdSource);
             Context.IrdColumns.Clear();
 
-            Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpuFlagged));
+            Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeInsert));
 
             foreach (var memberPath in properties)
             {
@@ -221,7 +195,7 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIriAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(PruneIriSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(PruneIriSource);
             Context.IriColumns.Clear();
 
             Context.IriColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqaFlagged));
@@ -241,7 +215,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIrgMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrgSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrgSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -330,7 +304,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIreMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIreSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIreSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -341,7 +315,7 @@ namespace GarbeNia
         }
         private void AppendIrhMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrhSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrhSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -352,7 +326,7 @@ namespace GarbeNia
         }
         private void AppendIrfMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrfSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrfSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -363,7 +337,7 @@ namespace GarbeNia
         }
         private void AppendIriMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIriSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIriSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -378,10 +352,10 @@ namespace GarbeNia
         /// </summary>
         private void RebuildIrjAndPrune()
         {
-            var properties = ExpressionParser.ToMemberPaths(OutputColumnExpression2);
+            var properties = ExpressionExtensions2.ToMemberPaths(OutputColumnExpression2);
             Context.IrjColumns.Clear();
 
-            Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IsIpvFlagged));
+            Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -397,7 +371,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIrjMatches()
         {
-            var properties = ExpressionParser.ToMemberPaths(AppendIrjSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrjSelector);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))

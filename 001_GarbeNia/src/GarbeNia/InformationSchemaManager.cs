@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using GarbeNia.Internal.InformationSchema;
 using GarbeNia.Internal;
+using Z.EntityFramework.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using DbContext = Microsoft.EntityFrameworkCore.DbContext;
@@ -13,15 +14,15 @@ namespace GarbeNia
     public class InformationSchemaManager
     {
         #region DatabaseInformationSchema
-        internal static ConcurrentDictionary<string, InformationSchema.Table>
-            TableCache = new ConcurrentDictionary<string, InformationSchema.Table>();
+        internal static ConcurrentDictionary<string, Table>
+            TableCache = new ConcurrentDictionary<string, Table>();
 
         public static void ClearInformationSchemaTable()
         {
             // This assigns a new dictionary instead of clearing the old one. Code that already
             // holds the old instance keeps seeing its entries.
             TableCache =
-                new ConcurrentDictionary<string, InformationSchema.Table>();
+                new ConcurrentDictionary<string, Table>();
         }
 
         public static Table GetTable(DbConnection connection, string tableName)
@@ -83,12 +84,12 @@ namespace GarbeNia
                 BulkOperationExtensions2.AssignContext(bulkFrom, contextFrom);
                 // The in-memory provider has no database connection, so the context itself is
                 // wrapped in one.
-                using (var connection = bulkFrom.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkFrom.InMemoryContext), true) : new OpenedConnectionScope(bulkFrom.InternalConnection, true))
+                using (var connection = bulkFrom.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkFrom.InMemoryContext), true) : new OpenedConnectionScope(bulkFrom.OriginalContext, true))
                 {
                     bulkFrom.IsConnectionOwned = true;
                     bulkFrom.Connection = connection.connection;
                     bulkFrom.InitializeColumnsConfiguration();
-                    nameFrom = bulkFrom.Context.DestinationTableName;
+                    nameFrom = bulkFrom.Context.TableName;
                     providerFrom = bulkFrom.Provider;
                 }
             }
@@ -99,13 +100,13 @@ namespace GarbeNia
                 BulkOperationExtensions2.SetDestinationTableName(bulkTo, entityTypeTo, contextTo);
                 bulkTo.IsEFCoreInMemory = isEFCoreInMemory;
                 BulkOperationExtensions2.AssignContext(bulkTo, contextTo);
-                using (var connection = bulkTo.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkTo.InMemoryContext), true) : new OpenedConnectionScope(bulkTo.InternalConnection, true))
+                using (var connection = bulkTo.IsEFCoreInMemory ? new OpenedConnectionScope(new ContextDbConnection(bulkTo.InMemoryContext), true) : new OpenedConnectionScope(bulkTo.OriginalContext, true))
                 {
                     bulkTo.IsConnectionOwned = true;
                     bulkTo.Connection = connection.connection;
                     bulkTo.InitializeColumnsConfiguration();
-                    nameTo = bulkTo.Context.DestinationTableName;
-                    schemaTo = bulkTo.Context.DestinationTableSchema;
+                    nameTo = bulkTo.Context.TableName;
+                    schemaTo = bulkTo.Context.SchemaName;
                     providerTo = bulkTo.Provider;
                 }
             }

@@ -29,6 +29,30 @@ public class Column {
 
 	internal bool IsInsertable = true;
 
+	/// <summary>The database's own type name for the column (Oracle: BLOB, LONG...).</summary>
+	internal string? SqlType;
+
+	/// <summary>The alias the column's value takes in a generated select (COL_ and its ordinal).</summary>
+	internal string? Alias;
+
+	/// <summary>The entity property the column stands for, when it is not its name.</summary>
+	internal string? PropertyName;
+
+	/// <summary>The collation the column declares, or null.</summary>
+	internal string? Collation;
+
+	/// <summary>The name of the type object behind the column (Oracle object and collection types).</summary>
+	internal string? ObjectName;
+
+	/// <summary>The default value exists but the user may not read its definition.</summary>
+	internal bool DefaultValueError;
+
+	/// <summary>Whether the column has a default value could not be found out.</summary>
+	internal bool DefaultValueUnresolved;
+
+	/// <summary>The column is left out when a staging table is created from the schema.</summary>
+	internal bool IgnoreColumnToCreate;
+
 	/// <summary>
 	/// Shallow copy: DbType and ClrType references are shared, so changing the object behind DbType
 	/// affects both columns.

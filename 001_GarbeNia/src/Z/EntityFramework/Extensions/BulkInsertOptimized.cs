@@ -125,7 +125,7 @@ internal static class BulkOperationRunner2
             BulkOperationExtensions2.AssignContext(context, dbContext);
 
 
-            using (var conn = new OpenedConnectionScope(context.CurrentContext, false))
+            using (var conn = new OpenedConnectionScope(context.OriginalContext, false))
             {
                 context.Connection = conn.connection;
                 var executableCmds = new SqlBulkOperationExecutor();
@@ -161,19 +161,19 @@ internal static class BulkOperationRunner2
         #region Optimization code
 
         var useOptimizedBatch = BulkOperationExtensions2.IsSqlServerProvider(dbContext) &&
-            !EntityFrameworkManager.PreserveCommandOrder &&
-            !EntityFrameworkManager.DisableBulkCommandBatch &&
-            !EntityFrameworkManager.ForceSelectOutput;
+            !EFCoreConfig.PreserveCommandOrder &&
+            !EFCoreConfig.DisableBulkCommandBatch &&
+            !EFCoreConfig.ForceSelectOutput;
 
         // The optimized path is only set up when errors are not ignored; forced select output or
         // trigger resolution on the context also turn it off.
-        if (context.IgnoreErrors == false)
+        if (context != null && context.IgnoreErrors == false)
         {
             if (useOptimizedBatch)
             {
                 BulkOperationExtensions2.AssignContext(context, dbContext);
                 useOptimizedBatch = useOptimizedBatch && context.ForceSelectOutput == false && context.ForceTriggerResolution == false;
-                var connection = BulkOperationExtensions2.GetProviderDbConnection(context.CurrentContext);
+                var connection = BulkOperationExtensions2.GetProviderDbConnection(context.OriginalContext);
                 context.Connection = connection;
             }
         }
@@ -280,15 +280,15 @@ internal static class BulkOperationRunner2
                     // Table metadata comes from the shared cache first; a connection is opened
                     // only on a miss, and the cache is read again if the direct lookup returns
                     // null.
-                    if (!InformationSchemaManager.TableCache.TryGetValue(columnItem.OriginalTableName(key), out informationSchemaTable))
+                    if (!InformationSchemaManager.TableCache.TryGetValue(columnItem.BuildCacheKey(key), out informationSchemaTable))
                     {
-                        using (var conn = new OpenedConnectionScope(context.CurrentContext, false))
+                        using (var conn = new OpenedConnectionScope(context.OriginalContext, false))
                         {
                             context.Connection = conn.connection;
-                            informationSchemaTable = columnItem.TryGetSchemaTable(true, new[] { key });
+                            informationSchemaTable = columnItem.LoadTable(true, key);
                             if (informationSchemaTable == null)
                             {
-                                InformationSchemaManager.TableCache.TryGetValue(columnItem.OriginalTableName(key), out informationSchemaTable);
+                                InformationSchemaManager.TableCache.TryGetValue(columnItem.BuildCacheKey(key), out informationSchemaTable);
                             }
                         }
                     }
@@ -318,7 +318,7 @@ internal static class BulkOperationRunner2
                 {
                     currentBatch = commands.Count;
                     ExecuteSelectorAction(dbContext, saveInfo, commands, savePart, embeddedTransaction);
-                    var commands1 = commands.Where(y => y.Options == ColumnKind.Output).ToList();
+                    var commands1 = commands.Where(y => y.Options == ColumnKind.CreateTemporaryTable).ToList();
 
                     // When every output batch targets a different table, the new batches stay
                     // queued for the next selector. Example: outputs for tables A and B give 2 of

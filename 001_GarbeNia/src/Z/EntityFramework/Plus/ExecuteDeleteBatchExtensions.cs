@@ -1,9 +1,15 @@
+using System;
+using System.Collections.Generic;
 using System.Dynamic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Linq.Expressions;
 using System.Runtime.ExceptionServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.EntityFrameworkCore.Storage;
+using Z.EntityFramework.Extensions;
 
 // ReSharper disable once CheckNamespace
 namespace Z.EntityFramework.Plus;
@@ -35,7 +41,7 @@ public static class ExecuteDeleteBatchExtensions
         // remove 1000, 1000 and 500, and the total is 2500.
         query = query.Take(batchSize);
 
-        var isInMemory = query.IsInMemory("ExecuteDeleteBatch");
+        var isInMemory = query.IsUsingInMemoryDatabase("ExecuteDeleteBatch");
 
         if (isInMemory)
         {
@@ -68,7 +74,7 @@ public static class ExecuteDeleteBatchExtensions
                 // A cancellation requested mid-loop surfaces here or from the check above it, and
                 // the catch rolls back the transaction opened below, so chunks already deleted in
                 // it are undone.
-                rowsAffected = await query.ExecuteDeleteAsync(cancellationToken).ConfigureAwait(false);
+                rowsAffected = await new BatchDelete().ExecuteAsync(query, cancellationToken).ConfigureAwait(false);
 
                 // A count of -1 would never equal batchSize, so the loop would end silently after
                 // one chunk; throwing keeps a partial delete from being reported as complete.
@@ -119,7 +125,7 @@ public static class ExecuteDeleteBatchExtensions
 
         query = query.Take(batchSize);
 
-        var isInMemory = query.IsInMemory("ExecuteDeleteBatch");
+        var isInMemory = query.IsUsingInMemoryDatabase("ExecuteDeleteBatch");
 
         if (isInMemory)
         {
@@ -146,7 +152,8 @@ public static class ExecuteDeleteBatchExtensions
             do
             {
                 // Unlike the async version, this loop has no cancellation check between chunks.
-                rowsAffected = query.ExecuteDelete();
+                // BatchDelete runs EF Core's ExecuteDelete, or the keyed delete MySQL servers accept.
+                rowsAffected = new BatchDelete().Execute(query);
                 if (rowsAffected == -1)
                 {
                     throw new Exception("Oops! The affected row count was negative (-1), which is not expected.");
@@ -264,7 +271,7 @@ public static class ExecuteDeleteBatchExtensions
             parameterTracker.ReplaceParameter = false;
             // The projection's own parameter is the one to look for inside each selector.
             parameterTracker.PeObjType = valueExpression.Parameters[0];
-            ExpressionHelper.Visit<ParameterExpression>(selector, parameterTracker.HandleOldExpressionParameter);
+            ExpressionHelper.ReplaceNodes<ParameterExpression>(selector, parameterTracker.HandleOldExpressionParameter);
 
             // A selector that never reads the row is a plain value and is passed as a
             // constant-like expression; one that does must become a lambda over the row.

@@ -1,0 +1,14 @@
+namespace GarbeNia
+{
+    internal enum BulkOperationActionType
+    {
+        Insert,
+        Delete,
+        Update,
+        Merge,
+        DeleteFromQuery,
+        UpdateFromQuery,
+        SaveChanges,
+        Synchronize,
+    }
+}

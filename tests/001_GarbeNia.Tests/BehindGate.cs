@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.EntityFrameworkCore.Update;
+using Microsoft.EntityFrameworkCore.Update.Internal;
+using Z.EntityFramework.Extensions;
+
+namespace GarbeNia.Tests
+{
+    /// <summary>
+    /// Runs a job the way the EF Core layer does for one entity type (BulkOperationDispatcher:
+    /// Prepare, then the context's connection), then the engine behind the licence gate:
+    /// PrepareExecution and ExecuteBulk, the two halves BulkOperation.Execute runs around the gate.
+    /// </summary>
+    internal static class BehindGate
+    {
+        internal static BulkOperation<T> Run<T>(DbContext context, IEnumerable<T> entities, BulkOperationActionType action, Action<BulkOperation<T>> options = null) where T : class
+        {
+            var list = entities.Cast<object>().ToList();
+            var operation = new BulkOperation<T>();
+            operation.OriginalContext = context;
+            options?.Invoke(operation);
+
+            var entityType = BulkOperationExtensions2.ResolveEntityType<T>(context, list);
+            BulkOperationExtensions2.Prepare(operation, context, entityType, list, action);
+
+            using (var scope = new OpenedConnectionScope(context))
+            {
+                operation.Connection = scope.connection;
+                operation.ActionType = action;
+                if (operation.PrepareExecution())
+                {
+                    operation.ExecuteBulk();
+                }
+            }
+
+            return operation;
+        }
+
+        /// <summary>
+        /// IncludeGraph as the dispatcher runs it (BulkOperationFactory's saving selectors, then
+        /// BulkOperationRunner2.DispatchBulkOperation group by group), each selector behind the gate.
+        /// </summary>
+        internal static void RunGraph<T>(DbContext context, IEnumerable<T> entities, BulkOperationActionType action) where T : class
+        {
+            var list = entities.Cast<object>().ToList();
+            var entityType = BulkOperationExtensions2.ResolveEntityType<T>(context, list);
+            var set = BulkOperationFactory.Create<T>(context, entityType.ToZInfo(), null, list, action, null, true, false, false);
+            using var scope = new OpenedConnectionScope(context);
+
+            for (var i = 0; i < set.Threshold; i++)
+            {
+                foreach (var selector in set.SelectorGroups[i])
+                {
+                    var operation = new BulkOperation<T> { OriginalContext = context, SavingSelector = selector };
+                    BulkOperationExtensions2.Prepare(operation, context, selector.EntityType, selector.Entities, action);
+                    operation.Connection = scope.connection;
+                    operation.ActionType = action;
+                    if (operation.PrepareExecution())
+                    {
+                        operation.ExecuteBulk();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// BulkSaveChanges as BulkOperationDispatcher runs it on a database other than SQL Server
+        /// (ExecuteBulkSaveChanges, then ExecuteBatchByEntityState for each group of commands),
+        /// each group run behind the gate; then the values the database made go back to the
+        /// entries and the changes are accepted.
+        /// </summary>
+        internal static void SaveChanges(DbContext context)
+        {
+            // BulkSaveChanges asks ChangeTracker.HasChanges() first, which detects the changes.
+            context.ChangeTracker.DetectChanges();
+            var stateManager = BulkOperationExtensions2.GetStateManager(context);
+            var entries = BulkOperationExtensions2.GetEntriesToSave(stateManager);
+            var database = (RelationalDatabase)BulkOperationDispatcher.StateManagerDatabase(stateManager);
+            var preparer = (CommandBatchPreparer)BulkOperationDispatcher.GetDatabaseDependencies(database).BatchPreparer;
+            object updateAdapter = ((dynamic)BulkOperationDispatcher.DatabaseDependencies(database)).UpdateAdapterFactory.Create();
+            var info = new BulkOperation { OriginalContext = context };
+
+            using (var transaction = context.Database.BeginTransaction())
+            {
+                foreach (var batch in BulkOperationDispatcher.CreateCommandBatches(preparer, updateAdapter, entries.Cast<IUpdateEntry>().ToList()))
+                {
+                    foreach (var commands in BulkOperationDispatcher.BuildModificationBatches(batch, info))
+                    {
+                        var list = commands.Select(x => BulkOperationExtensions2.ResolveOwnedEntry(x.Entries).ToEntityEntry().Entity).ToList();
+                        var action = commands[0].EntityState == EntityState.Added ? BulkOperationActionType.Insert
+                            : commands[0].EntityState == EntityState.Modified ? BulkOperationActionType.Update
+                            : BulkOperationActionType.Delete;
+
+                        var operation = new BulkOperation<object> { OriginalContext = context };
+                        new BulkCommandsAssigner { Commands = commands }.Apply(operation);
+                        var entityType = BulkOperationExtensions2.ResolveEntityType<object>(context, list, commands);
+                        BulkOperationExtensions2.Prepare(operation, context, entityType, list, action);
+                        operation.Connection = context.Database.GetDbConnection();
+                        operation.ActionType = action;
+                        if (operation.PrepareExecution())
+                        {
+                            operation.ExecuteBulk();
+                        }
+
+                        BulkOperationDispatcher.PropagateResults(commands);
+                    }
+                }
+
+                transaction.Commit();
+            }
+
+            entries.ForEach(x => x.AcceptChanges());
+        }
+    }
+}

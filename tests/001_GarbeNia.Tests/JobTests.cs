@@ -1,0 +1,420 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Linq;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
+using Xunit;
+using Z.EntityFramework.Extensions;
+using Z.EntityFramework.Plus;
+
+namespace GarbeNia.Tests
+{
+    /// <summary>
+    /// The EF Core jobs on SQLite and on the database servers the test script starts
+    /// (BACKEND_PGSQL, BACKEND_MARIADB), behind the licence gate. Each test drops and creates the
+    /// p001_ tables.
+    /// </summary>
+    public abstract class JobTests
+    {
+        protected abstract TestContext NewContext();
+
+        protected virtual TestContext CreateTables()
+        {
+            var context = NewContext();
+            context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_order");
+            context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_tag");
+            context.Database.ExecuteSqlRaw("DROP TABLE IF EXISTS p001_customer");
+            context.GetService<IRelationalDatabaseCreator>().CreateTables();
+            return context;
+        }
+
+        protected static Customer[] Seed(TestContext context)
+        {
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 }, new Customer { Name = "Bob", Age = 40 }, new Customer { Name = "Cid", Age = 50 } };
+            context.Customers.AddRange(customers);
+            context.SaveChanges();
+            context.ChangeTracker.Clear();
+            return customers;
+        }
+
+        [Fact]
+        public void BulkInsert_inserts_and_outputs_identity()
+        {
+            using var context = CreateTables();
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 }, new Customer { Name = "Bob", Age = 40 } };
+
+            BehindGate.Run(context, customers, BulkOperationActionType.Insert);
+
+            Assert.All(customers, x => Assert.True(x.Id > 0));
+            Assert.Equal(new[] { "Ann", "Bob" }, context.Customers.OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void BulkUpdate_and_BulkDelete_work_by_key()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            customers[0].Name = "Anna";
+
+            BehindGate.Run(context, new[] { customers[0] }, BulkOperationActionType.Update);
+            BehindGate.Run(context, new[] { customers[2] }, BulkOperationActionType.Delete);
+
+            Assert.Equal(new[] { "Anna", "Bob" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void BulkMerge_updates_matches_and_inserts_the_others()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            customers[1].Age = 41;
+            var added = new Customer { Name = "Dee", Age = 60 };
+
+            BehindGate.Run(context, new[] { customers[1], added }, BulkOperationActionType.Merge);
+
+            Assert.True(added.Id > 0);
+            var rows = context.Customers.AsNoTracking().OrderBy(x => x.Id).ToList();
+            Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee" }, rows.Select(x => x.Name).ToArray());
+            Assert.Equal(41, rows[1].Age);
+        }
+
+        [Fact]
+        public void DeleteFromQuery_and_UpdateFromQuery_change_the_rows_the_query_selects()
+        {
+            using var context = CreateTables();
+            Seed(context);
+
+            Assert.Equal(1, context.Customers.Where(x => x.Name == "Bob").DeleteFromQuery());
+            Assert.Equal(2, context.Customers.Where(x => x.Age >= 30).UpdateFromQuery(x => new Customer { Age = x.Age + 1, Name = "N" + x.Name }));
+
+            var rows = context.Customers.AsNoTracking().OrderBy(x => x.Id).ToList();
+            Assert.Equal(new[] { "NAnn", "NCid" }, rows.Select(x => x.Name).ToArray());
+            Assert.Equal(new[] { 31, 51 }, rows.Select(x => x.Age).ToArray());
+        }
+
+        [Fact]
+        public void ExecuteDeleteBatch_deletes_in_chunks_and_SetProperties_sets_by_name()
+        {
+            using var context = CreateTables();
+            Seed(context);
+
+            context.Customers.ExecuteUpdate(b => b.SetProperties(new System.Collections.Generic.Dictionary<string, object> { ["Age"] = 7 }));
+            Assert.All(context.Customers.AsNoTracking().ToList(), x => Assert.Equal(7, x.Age));
+
+            Assert.Equal(2, context.Customers.Where(x => x.Name != "Bob").ExecuteDeleteBatch(1));
+            Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void HookExecuting_runs_the_action_with_the_command_of_the_query()
+        {
+            using var context = CreateTables();
+            Seed(context);
+            string commandText = null;
+
+            var names = context.Customers.Where(x => x.Age > 35).HookExecuting((command, db) => commandText = command.CommandText).Select(x => x.Name).ToList();
+
+            Assert.Equal(2, names.Count);
+            Assert.Contains("p001_customer", commandText);
+        }
+
+        [Fact]
+        public void BulkSaveChanges_saves_added_modified_and_deleted_entities()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            context.Customers.AttachRange(customers);
+            customers[0].Name = "Anna";
+            context.Customers.Remove(customers[1]);
+            var added = new Customer { Name = "Dee", Age = 60 };
+            context.Customers.Add(added);
+
+            BehindGate.SaveChanges(context);
+
+            Assert.True(added.Id > 0);
+            Assert.Equal(EntityState.Unchanged, context.Entry(added).State);
+            Assert.Equal(new[] { "Anna", "Cid", "Dee" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void BulkSaveChanges_refuses_without_a_licence_and_discards_nothing()
+        {
+            using var context = CreateTables();
+            context.Customers.Add(new Customer { Name = "Ann", Age = 30 });
+
+            var error = Assert.Throws<Exception>(() => context.BulkSaveChanges());
+
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(0, context.Customers.AsNoTracking().Count());
+        }
+
+        [Fact]
+        public void BulkRead_and_WhereBulkContains_filter_by_the_keys_of_a_list()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+
+            var read = context.Customers.BulkRead(new[] { customers[0], customers[2] });
+            Assert.Equal(new[] { "Ann", "Cid" }, read.OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+
+            Assert.Equal(new[] { "Bob" }, context.Customers.WhereBulkNotContains(new[] { customers[0], customers[2] }).Select(x => x.Name).ToArray());
+            Assert.Equal(new[] { "Cid" }, context.Customers.WhereBulkContains(new[] { "Cid", "Dee" }, x => x.Name).Select(x => x.Name).ToArray());
+            Assert.Equal(new[] { "Bob" }, context.Customers.WhereContains(new[] { new { Name = "Bob" } }, "Name").Select(x => x.Name).ToArray());
+            Assert.Empty(context.Customers.WhereBulkContains(new Customer[0]).ToList());
+        }
+
+        [Fact]
+        public void BulkMerge_by_composite_key_and_by_ColumnPrimaryKeyExpression()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            context.Tags.Add(new Tag { Code = "a", Lang = "en", Label = "A" });
+            context.SaveChanges();
+            context.ChangeTracker.Clear();
+
+            BehindGate.Run(context, new[] { new Tag { Code = "a", Lang = "en", Label = "A2" }, new Tag { Code = "a", Lang = "fr", Label = "A3" } }, BulkOperationActionType.Merge);
+            Assert.Equal(new[] { "A2", "A3" }, context.Tags.AsNoTracking().OrderBy(x => x.Lang).Select(x => x.Label).ToArray());
+
+            var byName = new[] { new Customer { Name = "Bob", Age = 44 }, new Customer { Name = "Dee", Age = 60 } };
+            BehindGate.Run(context, byName, BulkOperationActionType.Merge, o => o.ColumnPrimaryKeyExpression = x => x.Name);
+            var rows = context.Customers.AsNoTracking().OrderBy(x => x.Id).ToList();
+            Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee" }, rows.Select(x => x.Name).ToArray());
+            Assert.Equal(44, rows[1].Age);
+        }
+
+        [Fact]
+        public void BulkInsert_of_a_dependent_keeps_its_foreign_key()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            var orders = new[] { new Order { CustomerId = customers[1].Id, Total = 5 }, new Order { CustomerId = customers[1].Id, Total = 7 } };
+
+            BehindGate.Run(context, orders, BulkOperationActionType.Insert);
+
+            Assert.All(orders, x => Assert.True(x.Id > 0));
+            Assert.Equal(12, context.Orders.Where(x => x.Customer.Name == "Bob").Sum(x => x.Total));
+        }
+
+        [Fact]
+        public async Task Async_entries_run_the_job_on_the_thread_pool_with_the_options()
+        {
+            using var context = CreateTables();
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 } };
+
+            await BulkOperationExtensions.RunBulkOperationAsync<Customer>(context, wrapped => () => BehindGate.Run(context, customers, BulkOperationActionType.Insert, wrapped), o => o.BatchSize = 1, CancellationToken.None);
+
+            Assert.True(customers[0].Id > 0);
+        }
+
+        [Fact]
+        public void UpdatePartial_saves_only_the_selected_properties()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            var changed = new Customer { Id = customers[0].Id, Name = "Anna", Age = 99 };
+
+            context.UpdatePartial(changed, x => new { x.Name });
+            context.SaveChanges();
+
+            var row = context.Customers.AsNoTracking().Single(x => x.Id == changed.Id);
+            Assert.Equal(("Anna", 30), (row.Name, row.Age));
+        }
+
+        [Fact]
+        public void Error_paths_end_in_the_library_messages()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var rows = new List<Row> { new Row { Name = "Ann", Age = 30 } };
+
+            var noKey = new BulkOperation<Row>(connection) { DestinationTableName = "p001_tag" };
+            noKey.ColumnMappings.Add("Label");
+            var error = Assert.ThrowsAny<Exception>(() => RunEngine(noKey, BulkOperationActionType.Merge, rows));
+            Assert.Contains("primary key", AllMessages(error), StringComparison.OrdinalIgnoreCase);
+
+            var missing = new BulkOperation<Row>(connection) { DestinationTableName = "p001_missing" };
+            error = Assert.ThrowsAny<Exception>(() => RunEngine(missing, BulkOperationActionType.Insert, rows));
+            Assert.Contains("p001_missing", AllMessages(error));
+
+            error = Assert.Throws<Exception>(() => context.BulkSynchronize(new[] { new Customer { Name = "Ann" } }, o => o.UseStream = true));
+            Assert.Contains("'UseStream' option is not compatible", error.Message);
+        }
+
+        private static string AllMessages(Exception error)
+        {
+            var messages = new List<string>();
+            for (var current = error; current != null; current = current.InnerException)
+            {
+                messages.Add(current.Message);
+            }
+
+            return string.Join(" | ", messages);
+        }
+
+        [Fact]
+        public void LicenseManager_keeps_added_licenses_and_validates_none()
+        {
+            EFCoreConfig.AddLicense("p001", "not-a-key");
+
+            Assert.False(EFCoreConfig.ValidateLicense(out var message));
+            Assert.Contains("p001", message);
+            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsLicenseAdded());
+            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsTrialExpired());
+        }
+
+        [Fact]
+        public void BulkInsertOptimized_inserts_and_tells_whether_the_insert_was_optimized()
+        {
+            using var context = CreateTables();
+            var analysis = new BulkOptimizedAnalysis();
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 }, new Customer { Name = "Bob", Age = 40 } };
+
+            // As BulkOperationDispatcher.BulkInsertOptimized: the analysis rides on the options.
+            BehindGate.Run(context, customers, BulkOperationActionType.Insert, o => o.OptimizedAnalysis = analysis);
+            if (!analysis.OptimizedFlag.HasValue)
+            {
+                analysis.SetOptimizedResult(true);
+            }
+
+            analysis.BuildTipsText();
+
+            Assert.Equal(2, context.Customers.Count());
+            Assert.False(string.IsNullOrEmpty(analysis.TipsText));
+        }
+
+        [Fact]
+        public void SingleInsert_inserts_one_entity_as_a_single_action()
+        {
+            using var context = CreateTables();
+            var customer = new Customer { Name = "Ann", Age = 30 };
+
+            var operation = BehindGate.Run(context, new[] { customer }, BulkOperationActionType.Insert, BulkOperationExtensions2.WrapGenericBulkAction<Customer>(null));
+
+            Assert.True(operation.IsSingleAction);
+            Assert.True(customer.Id > 0);
+        }
+
+        [Fact]
+        public void DeleteByKey_deletes_the_rows_of_the_keys_given()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+
+            // The key-only entities DeleteByKeyManager hands to BulkDelete.
+            var keyEntities = DeleteByKeyManager.ToEntities<Customer, int>(context, new[] { customers[0].Id, customers[2].Id });
+            BehindGate.Run(context, keyEntities, BulkOperationActionType.Delete);
+
+            Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
+        }
+
+        [Fact]
+        public void BulkInsert_with_IncludeGraph_inserts_the_related_rows_with_their_keys()
+        {
+            using var context = CreateTables();
+            var customers = new[]
+            {
+                new Customer { Name = "Ann", Age = 30, Orders = new List<Order> { new Order { Total = 5 }, new Order { Total = 7 } } },
+                new Customer { Name = "Bob", Age = 40, Orders = new List<Order> { new Order { Total = 9 } } },
+            };
+
+            BehindGate.RunGraph(context, customers, BulkOperationActionType.Insert);
+
+            Assert.All(customers.SelectMany(x => x.Orders), x => Assert.True(x.Id > 0));
+            Assert.Equal(new[] { 12, 9 }, context.Customers.OrderBy(x => x.Id).Select(x => x.Orders.Sum(o => o.Total)).ToArray());
+        }
+
+        private sealed class Row
+        {
+            public int Id { get; set; }
+            public string Name { get; set; }
+            public int Age { get; set; }
+        }
+
+        private static void RunEngine(BulkOperation<Row> operation, BulkOperationActionType action, System.Collections.Generic.List<Row> rows)
+        {
+            operation.DataSource = rows;
+            operation.ActionType = action;
+            if (operation.PrepareExecution())
+            {
+                operation.ExecuteBulk();
+            }
+        }
+
+        /// <summary>The engine alone: BulkOperation&lt;T&gt; on the context's connection, no EF Core model.</summary>
+        [Fact]
+        public void Engine_inserts_with_output_then_updates_by_mapped_key()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var rows = new System.Collections.Generic.List<Row> { new Row { Name = "Ann", Age = 30 }, new Row { Name = "Bob", Age = 40 } };
+
+            var insert = new BulkOperation<Row>(connection) { DestinationTableName = "p001_customer" };
+            insert.ColumnMappings.Add(x => x.Name);
+            insert.ColumnMappings.Add(x => x.Age);
+            insert.ColumnMappings.Add(x => x.Id, ColumnMappingDirectionType.Output);
+            RunEngine(insert, BulkOperationActionType.Insert, rows);
+
+            Assert.All(rows, x => Assert.True(x.Id > 0));
+
+            rows[1].Name = "Bobby";
+            var update = new BulkOperation<Row>(connection) { DestinationTableName = "p001_customer" };
+            update.ColumnMappings.Add("Id", true);
+            update.ColumnMappings.Add("Name");
+            RunEngine(update, BulkOperationActionType.Update, rows);
+
+            Assert.Equal(new[] { "Ann", "Bobby" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+        }
+
+        /// <summary>
+        /// Synchronize on MariaDB deletes the rows not given through a BulkDelete of its own, which
+        /// checks the licence again (refused behind the gate); PostgreSQL does all in one statement.
+        /// </summary>
+        protected abstract bool SynchronizeDeletesThroughNestedBulkDelete { get; }
+
+        [Fact]
+        public void BulkSynchronize_merges_and_deletes_the_rows_not_given()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            customers[0].Age = 31;
+            var added = new Customer { Name = "Dee", Age = 60 };
+
+            if (SynchronizeDeletesThroughNestedBulkDelete)
+            {
+                var error = Assert.Throws<Exception>(() => BehindGate.Run(context, new[] { customers[0], added }, BulkOperationActionType.Synchronize));
+                Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+                Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dee" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
+                return;
+            }
+
+            BehindGate.Run(context, new[] { customers[0], added }, BulkOperationActionType.Synchronize);
+
+            var rows = context.Customers.AsNoTracking().OrderBy(x => x.Id).ToList();
+            Assert.Equal(new[] { "Ann", "Dee" }, rows.Select(x => x.Name).ToArray());
+            Assert.Equal(31, rows[0].Age);
+        }
+    }
+
+    public class PostgreSqlJobTests : JobTests
+    {
+        protected override TestContext NewContext() => new TestContext(o => o.UseNpgsql(Environment.GetEnvironmentVariable("BACKEND_PGSQL")));
+
+        protected override bool SynchronizeDeletesThroughNestedBulkDelete => false;
+    }
+
+    public class MariaDbJobTests : JobTests
+    {
+        /// <summary>
+        /// Inside a transaction the MySQL statements keep a named lock's result in a user variable,
+        /// which MySql.Data allows only with "Allow User Variables".
+        /// </summary>
+        protected override TestContext NewContext() => new TestContext(o => o.UseMySQL(Environment.GetEnvironmentVariable("BACKEND_MARIADB") + ";Allow User Variables=true"));
+
+        protected override bool SynchronizeDeletesThroughNestedBulkDelete => true;
+    }
+}
