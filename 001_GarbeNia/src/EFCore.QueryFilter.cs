@@ -156,7 +156,7 @@ internal class BulkFilterQuery<T> : IDisposable where T : class
 
 		System.Collections.Generic.List<string> bulkColumns = new System.Collections.Generic.List<string>();
 		System.Collections.Generic.List<string> outputColumns = new System.Collections.Generic.List<string>();
-		WhereBulkContainsBuilder<T>.ResolveColumnNames(ColumnNames, KeySelector, bulkColumns, outputColumns, entity, null);
+		WhereBulkContainsBuilder<T>.ResolveKeyProperties(ColumnNames, KeySelector, bulkColumns, outputColumns, entity, null);
 
 		EntityTypeZInfo entityInfo;
 		entityInfo = entity.ToZInfo();

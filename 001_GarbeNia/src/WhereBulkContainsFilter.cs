@@ -21,7 +21,7 @@ public static class WhereBulkContainsFilter
         // disposes the query object even if matching throws.
         using (var ctx = new BulkFilterQuery<T0>() { BulkCopyItems = list, ColumnNames = ss, KeySelector = s, SourceQuery = @this, KeepOrder = false })
         {
-            ctx.kmj();
+            ctx.ExecuteBoost();
 
             // MatchedIndexes are positions in BulkCopyItems, so each matched item is cast back to
             // the caller's element type rather than read from the database rows.
@@ -61,7 +61,7 @@ public static class WhereBulkContainsFilter
         // input order.
         using (var ctx = new BulkFilterQuery<T0>() { BulkCopyItems = list, ColumnNames = ss, KeySelector = s, SourceQuery = @this, KeepOrder = true })
         {
-            ctx.kmj();
+            ctx.ExecuteBoost();
 
             // Despite its name, notFound collects the items that did match; the next step keeps
             // everything else.

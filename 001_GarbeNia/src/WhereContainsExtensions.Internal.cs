@@ -405,18 +405,12 @@ internal class ContainsQueryHelper
     internal static List<IProperty> GetKeyProperties<T>(Expression<Func<T, object>> keyExpression, List<string> keyNames, IEntityType entityType)
         where T : class
     {
-        // The names come from the key expression, else from the key names, else the primary key
-        // is used.
-        var names = keyExpression != null
-            ? ExpressionExtensions2.ToMemberPaths(keyExpression).Select(x => x.ToString()).ToList()
-            : keyNames;
+        var memberNames = new List<string>();
+        var otherNames = new List<string>();
+        var keyProperties = new List<IProperty>();
 
-        if (names == null || names.Count == 0)
-        {
-            var primaryKey = entityType.FindPrimaryKey() ?? throw new Exception("Oops! No key has been found in the entity type '" + entityType.DisplayName() + "'. Specify the keys with a key expression or key names.");
-            return primaryKey.Properties.ToList();
-        }
+        WhereBulkContainsBuilder<T>.ResolveKeyProperties(keyNames, keyExpression, memberNames, otherNames, entityType, keyProperties);
 
-        return names.Select(name => entityType.FindProperty(name) ?? throw new Exception("Oops! The property '" + name + "' has not been found in the entity type '" + entityType.DisplayName() + "'.")).Cast<IProperty>().ToList();
+        return keyProperties;
     }
 }

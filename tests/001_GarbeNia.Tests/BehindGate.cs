@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Update;
 using Microsoft.EntityFrameworkCore.Update.Internal;
 using Z.EntityFramework.Extensions;
+using Z.EntityFramework.Plus;
 
 namespace GarbeNia.Tests
 {
@@ -113,6 +115,40 @@ namespace GarbeNia.Tests
             }
 
             entries.ForEach(x => x.AcceptChanges());
+        }
+
+        /// <summary>
+        /// WhereBulkContainsFilterList as BulkFilterQuery.ExecuteBoost runs it on PostgreSQL: the
+        /// query's command with the index placeholder, the list copied into a temporary table by
+        /// BulkCopy's insert (behind the gate), the command joined to that table, then the positions
+        /// of the matched items read.
+        /// </summary>
+        internal static List<int> FilterList<T>(DbContext context, IQueryable<T> query, List<object> items) where T : class
+        {
+            var filter = new BulkFilterQuery<T> { SourceQuery = query, BulkCopyItems = items };
+            filter.ConfigProvider(context);
+            var entityType = context.Model.FindEntityType(typeof(T));
+            var command = filter.CreateCommand(query.Select(x => new { ZZZ_Index = "[ZZZ_Index]" }).Distinct(), entityType);
+            var propertyNames = new List<string>();
+            var columnNames = new List<string>();
+            WhereBulkContainsBuilder<T>.ResolveKeyProperties(null, null, propertyNames, columnNames, entityType, null);
+
+            context.Database.OpenConnection();
+            var tableName = new StringBuilder();
+            Run(context, items.Cast<T>(), BulkOperationActionType.Insert, WhereBulkContainsBuilder<T>.CopyOptions(propertyNames, 1, false, tableName));
+            command.CommandText = filter.CommandTextBuilder(entityType.GetSchema(), entityType.GetTableName(), tableName.ToString(), columnNames, command.CommandText, true, false, true, null);
+
+            var matched = new List<int>();
+            using (var reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    matched.Add(reader.GetInt32(0));
+                }
+            }
+
+            context.Database.CloseConnection();
+            return matched;
         }
     }
 }

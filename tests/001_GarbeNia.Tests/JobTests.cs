@@ -405,6 +405,23 @@ namespace GarbeNia.Tests
         protected override TestContext NewContext() => new TestContext(o => o.UseNpgsql(Environment.GetEnvironmentVariable("BACKEND_PGSQL")));
 
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => false;
+
+        /// <summary>
+        /// The list goes into a temporary table through a bulk insert, which checks the licence: the
+        /// public entry is refused, and the same steps behind the gate give the matched items.
+        /// </summary>
+        [Fact]
+        public void WhereBulkContainsFilterList_returns_the_items_the_query_holds()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+
+            var error = Assert.Throws<Exception>(() => context.Customers.WhereBulkContainsFilterList(new[] { customers[0] }));
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+
+            var matched = BehindGate.FilterList(context, context.Customers.Where(x => x.Age < 45), customers.Cast<object>().ToList());
+            Assert.Equal(new[] { 0, 1 }, matched.OrderBy(x => x).ToArray());
+        }
     }
 
     public class MariaDbJobTests : JobTests

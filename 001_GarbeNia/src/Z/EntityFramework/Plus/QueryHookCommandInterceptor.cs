@@ -1,77 +1,32 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Diagnostics;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Diagnostics;
+using Z.EntityFramework.Extensions;
 
 namespace Z.EntityFramework.Plus;
 
 /// <summary>
-/// Runs the hook actions of a tagged query just before its command executes. EF Core has no
-/// global interceptor list, so this observes EF Core's diagnostic listener: every
-/// CommandExecuting event hands over the DbCommand and its context, and the command text carries
-/// the hook keys as tag comments ("-- " + QueryHookManager.HookPrefix + key).
+/// Runs the hook actions of a tagged query just before its command executes: the command text
+/// carries the hook keys as tag comments ("-- " + QueryHookManager.HookPrefix + key).
+/// QueryHookManager adds it to DbInterception, so it sees the commands of every context.
 /// </summary>
-internal sealed class QueryHookCommandInterceptor : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+internal sealed class QueryHookCommandInterceptor : DbCommandInterceptor
 {
-    private static readonly object registerLock = new object();
-
-    private static QueryHookCommandInterceptor? instance;
-
-    private static readonly string commandExecutingName = RelationalEventId.CommandExecuting.Name!;
-
-    /// <summary>Subscribes once per process; later calls do nothing.</summary>
-    internal static void Register()
+    public override void NonQueryExecuting(DbCommand command, DbCommandInterceptionContext interceptionContext)
     {
-        if (instance != null)
-        {
-            return;
-        }
-
-        lock (registerLock)
-        {
-            if (instance != null)
-            {
-                return;
-            }
-
-            instance = new QueryHookCommandInterceptor();
-            DiagnosticListener.AllListeners.Subscribe(instance);
-        }
+        InterceptorForAllExecuting(command, interceptionContext.DbContext, true, false, interceptionContext.IsAsync);
     }
 
-    void IObserver<DiagnosticListener>.OnNext(DiagnosticListener listener)
+    public override void ReaderExecuting(DbCommand command, DbCommandInterceptionContext interceptionContext)
     {
-        if (listener.Name == DbLoggerCategory.Name)
-        {
-            listener.Subscribe(this);
-        }
+        InterceptorForAllExecuting(command, interceptionContext.DbContext, false, false, interceptionContext.IsAsync);
     }
 
-    void IObserver<KeyValuePair<string, object?>>.OnNext(KeyValuePair<string, object?> value)
+    public override void ScalarExecuting(DbCommand command, DbCommandInterceptionContext interceptionContext)
     {
-        if (value.Key == commandExecutingName && value.Value is CommandEventData data && data.Context != null)
-        {
-            InterceptorForAllExecuting(data.Command, data.Context, false, false, false);
-        }
-    }
-
-    void IObserver<DiagnosticListener>.OnCompleted()
-    {
-    }
-
-    void IObserver<DiagnosticListener>.OnError(Exception error)
-    {
-    }
-
-    void IObserver<KeyValuePair<string, object?>>.OnCompleted()
-    {
-    }
-
-    void IObserver<KeyValuePair<string, object?>>.OnError(Exception error)
-    {
+        InterceptorForAllExecuting(command, interceptionContext.DbContext, false, true, interceptionContext.IsAsync);
     }
 
     /// <summary>
@@ -81,7 +36,7 @@ internal sealed class QueryHookCommandInterceptor : IObserver<DiagnosticListener
     internal static void InterceptorForAllExecuting(DbCommand command, DbContext context, bool isNonQuery, bool isScalar, bool isAsync)
     {
         var commandText = command.CommandText;
-        if (string.IsNullOrEmpty(commandText) || commandText.IndexOf(QueryHookManager.HookPrefix, StringComparison.Ordinal) < 0)
+        if (context == null || string.IsNullOrEmpty(commandText) || commandText.IndexOf(QueryHookManager.HookPrefix, StringComparison.Ordinal) < 0)
         {
             return;
         }

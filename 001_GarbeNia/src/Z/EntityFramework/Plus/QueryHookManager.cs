@@ -22,6 +22,8 @@ public static class QueryHookManager
     /// </summary>
     internal static DateTimeOffset? SuppressExpiration;
 
+    private static DbCommandInterceptor hookCommandInterceptor = null!;
+
     public static string HookPrefix = "DRALAVELQueryHook;";
 
     /// <summary>
@@ -34,7 +36,8 @@ public static class QueryHookManager
     /// </summary>
     static QueryHookManager()
     {
-        QueryHookCommandInterceptor.Register();
+        hookCommandInterceptor = new QueryHookCommandInterceptor();
+        DbInterception.Add(hookCommandInterceptor);
 
         cacheWeakHookActionDictionary = new ConditionalWeakTable<DbContext, ConcurrentDictionary<string, BaseQueryHookAction>>();
     }

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Z.EntityFramework.Extensions;
+
+public class DbCommandInterceptionContext : DbInterceptionContext
+{
+    internal DbCommandInterceptionContext(DbContext dbContext, bool isAsync) : base(dbContext, isAsync)
+    {
+    }
+}

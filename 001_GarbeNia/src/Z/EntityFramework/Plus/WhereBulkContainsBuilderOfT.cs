@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata;
+using GarbeNia;
+using Z.EntityFramework.Extensions;
+
+namespace Z.EntityFramework.Plus;
+
+/// <summary>
+/// The list filters that go through a temporary table (WhereBulkContainsFilterList): the keys of the
+/// list are copied into a temporary table on the query's connection, then the table reference in
+/// the query's command text is replaced by a subquery joining the table to the temporary one.
+/// </summary>
+internal static class WhereBulkContainsBuilder<T> where T : class
+{
+    /// <summary>The column that carries each matched row's position in the list.</summary>
+    internal const string IndexFilterListColumn = "ZZZ_Index_FilterList";
+
+    private const string TemplateCommandTextBuilder = "( \r\nSELECT @(Model.AddZZZ_Index) @(Model.asGuidTable).* @(Model.TemporalColumn)\r\n    FROM @(Model.fromTableName) AS @(Model.asGuidTable)\r\nINNER JOIN @(Model.nameTempTable) AS @(Model.asGuidTemp)\r\nON @(Model.joinKey) )";
+
+    private const string TemplateCommandTextBuilderIsNotContains = "( \r\nSELECT @(Model.asGuidTable).* @(Model.TemporalColumn)\r\n    FROM @(Model.fromTableName) AS @(Model.asGuidTable)\r\n    WHERE NOT EXISTS ( SELECT 1 \r\n    FROM @(Model.nameTempTable) AS @(Model.asGuidTemp) \r\n    WHERE @(Model.joinKey) ))";
+
+    /// <summary>
+    /// PostgreSQL: every aliased reference to the table ("schema"."table" AS ) reads from the
+    /// subquery instead, which keeps the alias that followed the table name.
+    /// </summary>
+    internal static string CommandTextBuilderPostgreSQL(string schema, string tableName, string nameTempTable, List<string> keyNamesBD, string commandText, bool isLast, bool isNotContains, bool addZZZIndex)
+    {
+        // Npgsql quotes a name only where it must, so each form is looked for, schema first.
+        var names = new List<string>();
+        if (!string.IsNullOrEmpty(schema))
+        {
+            names.Add('"' + schema + "\".\"" + tableName + '"');
+            names.Add(schema + "." + tableName);
+        }
+
+        names.Add('"' + tableName + '"');
+        names.Add(tableName);
+
+        // A match at position 0 counts as not found: the table always follows a SELECT.
+        var fromTable = names.FirstOrDefault(x => commandText.IndexOf(x + " AS ", StringComparison.Ordinal) > 0)
+            ?? throw new Exception("Oops! The following table name `" + names[0] + " AS ` has not been found in the command text for the `WhereBulkContains` features.");
+        var search = fromTable + " AS ";
+
+        var temporaryTableName = nameTempTable.Replace("#", "");
+        var table = "\"ZZZ_Table_" + temporaryTableName + '"';
+        var temp = "\"ZZZ_Temp_" + temporaryTableName + '"';
+        var joinKey = string.Join(" AND ", keyNamesBD.Select(key => table + ".\"" + key + "\" = " + temp + ".\"" + key + '"'));
+
+        // The temporary table's index column was created unquoted, so PostgreSQL keeps it lower case.
+        var template = BuildTemplate(isNotContains, table, fromTable, nameTempTable, temp, "", joinKey, addZZZIndex ? temp + ".\"zzz_index\" AS \"" + IndexFilterListColumn + "\"," : "");
+
+        return commandText.Replace(search, template + "  AS ");
+    }
+
+    /// <summary>
+    /// SQL Server: the subquery becomes a common table expression put before the command (the last
+    /// builder opens the WITH), or replaces the table inline when isNotCTE. A temporal table's two
+    /// period columns are selected beside "*".
+    /// </summary>
+    internal static string CommandTextBuilderSQL(string schema, string tableName, string nameTempTable, List<string> keyNamesBD, string commandText, bool isLast, bool isNotContains, bool isNotCTE, bool addZZZIndex, Tuple<string, string> temporalName)
+    {
+        var search = "[" + tableName + "] AS [";
+        var fromTable = "[" + tableName + "]";
+        var keySchema = "[" + schema + "].";
+
+        if (commandText.IndexOf(keySchema + search, StringComparison.Ordinal) > 0)
+        {
+            search = keySchema + search;
+            fromTable = keySchema + fromTable;
+        }
+        else if (commandText.IndexOf(schema + "." + search, StringComparison.Ordinal) > 0)
+        {
+            search = schema + "." + search;
+            fromTable = schema + "." + fromTable;
+        }
+
+        if (commandText.IndexOf(search, StringComparison.Ordinal) <= 0)
+        {
+            throw new Exception("Oops! The following table name `" + search + "` has not been found in the command text for the `WhereBulkContains` features.");
+        }
+
+        var temporaryTableName = nameTempTable.Replace("#", "");
+        var cte = "[CTE_" + temporaryTableName + "]";
+        var table = "[ZZZ_Table_" + temporaryTableName + "]";
+        var temp = "[ZZZ_Temp_" + temporaryTableName + "]";
+        var temporalColumns = temporalName == null ? "" : ", " + table + ".[" + temporalName.Item1 + "], " + table + ".[" + temporalName.Item2 + "]";
+
+        // Null-safe matching applies to composite keys only, when the option is on.
+        var joinKey = string.Join(" AND ", keyNamesBD.Select(key =>
+        {
+            var equal = table + ".[" + key + "] = " + temp + ".[" + key + "]";
+            return keyNamesBD.Count > 1 && WhereBulkContainsBuilder.CheckForNullableKeyValue
+                ? "(" + equal + " OR (" + table + ".[" + key + "] IS NULL AND " + temp + ".[" + key + "] IS NULL))"
+                : equal;
+        }));
+
+        var template = BuildTemplate(isNotContains, table, fromTable, nameTempTable, temp, temporalColumns, joinKey, addZZZIndex ? temp + ".[ZZZ_Index] AS [" + IndexFilterListColumn + "]," : "");
+
+        if (isNotCTE)
+        {
+            return commandText.Replace(search, template + "  AS [");
+        }
+
+        // Each builder puts its expression in front of the command, so the last one opens the WITH.
+        return (isLast ? "WITH " : ", ") + cte + " AS " + template + Environment.NewLine + Environment.NewLine + commandText.Replace(search, cte + " AS [").Trim();
+    }
+
+    private static string BuildTemplate(bool isNotContains, string table, string fromTable, string nameTempTable, string temp, string temporalColumns, string joinKey, string addIndex)
+    {
+        return (isNotContains ? TemplateCommandTextBuilderIsNotContains : TemplateCommandTextBuilder)
+            .Replace("@(Model.AddZZZ_Index)", addIndex)
+            .Replace("@(Model.asGuidTable)", table)
+            .Replace("@(Model.TemporalColumn)", temporalColumns)
+            .Replace("@(Model.fromTableName)", fromTable)
+            .Replace("@(Model.nameTempTable)", nameTempTable)
+            .Replace("@(Model.asGuidTemp)", temp)
+            .Replace("@(Model.joinKey)", joinKey);
+    }
+
+    /// <summary>
+    /// The keys the list is compared by: the key names, else the members of the key expression,
+    /// else the primary key. Adds their property names, their column names and, when a list is
+    /// given, the properties themselves, all in the same order.
+    /// </summary>
+    internal static void ResolveKeyProperties(List<string> keyNames, LambdaExpression keyExpression, List<string> propertyNames, List<string> columnNames, IEntityType entityType, List<IProperty> keyProperties)
+    {
+        var names = keyNames != null && keyNames.Count > 0 ? keyNames
+            : keyExpression?.ToMemberPaths().Select(x => x.ToString()).ToList();
+
+        List<IProperty> properties;
+        if (names == null || names.Count == 0)
+        {
+            var primaryKey = entityType.FindPrimaryKey() ?? throw new Exception("Oops! No key has been found. Keyless entity is not supported.");
+            properties = primaryKey.Properties.ToList();
+        }
+        else
+        {
+            var missing = names.Where(x => entityType.FindProperty(x) == null).ToList();
+            if (missing.Count > 0)
+            {
+                throw new Exception("Oops! The following property names '" + string.Join(",", missing) + "' has not been found in the entity type '" + entityType.DisplayName() + "'.");
+            }
+
+            properties = names.Select(x => (IProperty)entityType.FindProperty(x)).ToList();
+        }
+
+        var entityInfo = entityType.ToZInfo();
+        propertyNames.AddRange(properties.Select(x => x.Name));
+        columnNames.AddRange(properties.Select(x => x.ToZInfo().GetColumnName(entityInfo)));
+        keyProperties?.AddRange(properties);
+    }
+
+    /// <summary>
+    /// Copies the key values of the list into a new temporary table, through a bulk insert that stops
+    /// once the table is filled (with its ZZZ_Index column, the position in the list). The table
+    /// stays on the connection for the query that reads it. Returns the table's name.
+    /// </summary>
+    internal static StringBuilder BulkCopy(DbContext context, List<string> keyNames, List<object> entities, Type entityType, int uniqueNameCounter, bool isSqlServer)
+    {
+        var toCopyTableName = new StringBuilder();
+        context.BulkInsert<T>(entities, CopyOptions(keyNames, uniqueNameCounter, isSqlServer, toCopyTableName));
+        return toCopyTableName;
+    }
+
+    /// <summary>The options of BulkCopy's insert; the insert writes the table's name into toCopyTableName.</summary>
+    internal static Action<BulkOperation<T>> CopyOptions(List<string> keyNames, int uniqueNameCounter, bool isSqlServer, StringBuilder toCopyTableName)
+    {
+        return operation =>
+        {
+            WhereBulkManager.BulkOperationBuilder?.Invoke(operation);
+
+            if (!WhereBulkManager.DisableFixedTemporaryTableName)
+            {
+                operation.TemporaryTableName = (isSqlServer ? "#ZZZ_" : "ZZZ_") + "TemporaryTable_" + uniqueNameCounter;
+                operation.TemporaryTableCreate = true;
+            }
+
+            operation.InternalOptions.SkipInsertForInternalFeatures = true;
+            operation.InternalOptions.ToCopyTableName = toCopyTableName;
+            operation.ColumnInputNames = keyNames;
+        };
+    }
+}
