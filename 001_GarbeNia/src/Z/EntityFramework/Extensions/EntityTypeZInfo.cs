@@ -154,10 +154,14 @@ namespace Z.EntityFramework.Extensions
 
         public Lazy<List<NavigationZInfo>> Navigations { get; }
 
-        /// <summary>The name and schema of the view the type maps to, for a type mapped to a view.</summary>
+        /// <summary>
+        /// The columns of a temporal table's period (start, end): a query of the table selects them
+        /// beside its columns (SQL Server's annotations name their properties).
+        /// </summary>
         public Tuple<string, string> ToViewDefinitionInfo(DbContext context)
         {
-            return new Tuple<string, string>(ViewNameEF, ViewSchemaEF);
+            string PeriodColumn(string annotation) => InnerEntityType.FindProperty((string)InnerEntityType.FindAnnotation(annotation)?.Value ?? "")?.GetColumnName();
+            return new Tuple<string, string>(PeriodColumn("SqlServer:TemporalPeriodStartPropertyName"), PeriodColumn("SqlServer:TemporalPeriodEndPropertyName"));
         }
 
         /// <summary>
