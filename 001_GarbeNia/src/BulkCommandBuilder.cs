@@ -141,7 +141,7 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(DeleteTemplate))
         {
             var operation = batch.Operation;
-            var useAudit = operation.UseAudit;
+            var useAudit = operation.ForceOutput;
             var hasOutput = operation.Context.OutputColumns.Count > 0;
 
             // With audit on, the pre-delete SELECT is placed before the DELETE so the row's values
@@ -193,7 +193,7 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(InsertTemplate))
         {
             var operation = batch.Operation;
-            var useAudit = operation.UseAudit;
+            var useAudit = operation.ForceOutput;
             var hasOutput = operation.Context.OutputColumns.Count > 0;
             var hasColumns = columns != null && columns.Count > 0;
 
@@ -280,7 +280,7 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(MergeTemplate))
         {
             var operation = batch.Operation;
-            var useAudit = operation.UseAudit;
+            var useAudit = operation.ForceOutput;
             var hasOutput = operation.Context.OutputColumns.Count > 0;
 
             // A merge with neither column set would produce no SQL, so it fails here before any
@@ -426,7 +426,7 @@ internal class BulkCommandBuilder
         if (string.IsNullOrEmpty(UpdateTemplate))
         {
             var operation = batch.Operation;
-            var useAudit = operation.UseAudit;
+            var useAudit = operation.ForceOutput;
             var hasOutput = operation.Context.OutputColumns.Count > 0;
 
             var sql = useAudit
@@ -677,7 +677,7 @@ internal class BulkCommandBuilder
         {
             // The values before the change come back as <name>_zzzdeleted, the name the result
             // reader looks for.
-            PreOutputColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(x => x.EscapedName + " AS \"" + x.Name + "_zzzdeleted\""));
+            PreOutputColumns = string.Join(", ", batch.Operation.Context.OutputDeletedColumns.Select(x => x.EscapedName + " AS " + x.StagingName));
 
             if (string.IsNullOrEmpty(PreOutputColumns))
             {

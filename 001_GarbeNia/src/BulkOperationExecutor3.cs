@@ -772,7 +772,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             batch.BatchTable = dt;
         }
 
-        if (batch.Operation.UseAudit)
+        if (batch.Operation.ForceOutput)
         {
             WriteAuditEntries(batch.Operation, dt);
         }
@@ -785,7 +785,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void ApplyDeleteResult(BulkBatch batch, DbCommand cmd)
     {
-        if (batch.Operation.UseAudit || batch.Operation.Context.KeepResultTable)
+        if (batch.Operation.ForceOutput || batch.Operation.Context.KeepResultTable)
         {
             var dtOutput = FillDataTable(cmd, batch.Operation, 0);
             OnDeleteTableLoaded(batch, dtOutput);
@@ -808,7 +808,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void OnInsertTableLoaded(BulkBatch batch, DataTable dt)
     {
-        if (batch.Operation.UseAudit)
+        if (batch.Operation.ForceOutput)
         {
             WriteAuditEntries(batch.Operation, dt);
         }
@@ -835,14 +835,14 @@ internal class BulkOperationExecutor3 : BulkExecutor4
         // single table.
         if (setOp.muk)
         {
-            if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+            if (setOp.ForceOutput || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
             {
                 ApplyMergeResult(batch, cmd);
                 return;
             }
         }
 
-        if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+        if (setOp.ForceOutput || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
         {
             var dtOutput = FillDataTable(cmd, setOp, 0);
             OnInsertTableLoaded(batch, dtOutput);
@@ -870,7 +870,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void ApplyMergeResult(BulkBatch batch, DbCommand cmd)
     {
         var setOp = batch.Operation;
-        if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+        if (setOp.ForceOutput || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
         {
             var ds = FillDataSet(cmd, setOp, 0);
             var table = ds.Tables[0];
@@ -1017,7 +1017,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 {
                     // With three or more tables, old values come from the first table and are
                     // copied into the merged rows for auditing.
-                    if (setOp.UseAudit && output.Rows.Count > 0 && table.Rows.Count > 0)
+                    if (setOp.ForceOutput && output.Rows.Count > 0 && table.Rows.Count > 0)
                     {
                         CopyUnmatchedRowValues(batch, output, table);
                     }
@@ -1029,7 +1029,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                 batch.BatchTable = table;
             }
 
-            if (setOp.UseAudit)
+            if (setOp.ForceOutput)
             {
                 WriteAuditEntries(setOp, table);
             }
@@ -1058,10 +1058,10 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             Helpers.AppendSynchronizeDeleteCommand(batch, cmd);
             Helpers.SetFullRangeParameters(batch, cmd);
 
-            if (batch.Operation.UseAudit)
+            if (batch.Operation.ForceOutput)
             {
                 var output = FillDataTable(cmd, batch.Operation, 0);
-                if (batch.Operation.UseAudit)
+                if (batch.Operation.ForceOutput)
                 {
                     WriteAuditEntries(batch.Operation, output);
                 }
@@ -1178,7 +1178,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             batch.BatchTable = dt;
         }
 
-        if (batch.Operation.UseAudit)
+        if (batch.Operation.ForceOutput)
         {
             WriteAuditEntries(batch.Operation, dt);
         }
@@ -1205,13 +1205,13 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void ApplyUpdateResult(BulkBatch batch, DbCommand cmd)
     {
         var setOp = batch.Operation;
-        if (setOp.UseAudit || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
+        if (setOp.ForceOutput || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
         {
             var ds = FillDataSet(cmd, setOp, 0);
             var output = ds.Tables[0];
             // With audit on and two result sets, the second table holds the updated rows, and old
             // values from the first table are merged into it before the output is processed.
-            if (setOp.UseAudit && ds.Tables.Count == 2)
+            if (setOp.ForceOutput && ds.Tables.Count == 2)
             {
                 output = ds.Tables[1];
                 CopyUnmatchedRowValues(batch, ds.Tables[0], output);

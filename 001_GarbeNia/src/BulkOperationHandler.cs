@@ -295,7 +295,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.AllColumns)
+                    foreach (var c in entity.Context.AuditColumns)
                     {
                         // Result columns are named by the unescaped column name plus
                         // "_zzzinserted" or "_zzzdeleted". A missing column throws.
@@ -333,7 +333,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.AllColumns)
+                    foreach (var c in entity.Context.AuditColumns)
                     {
                         object oldValue = deleted[c.Name + "_zzzdeleted"];
                         object newValue = inserted[c.Name + "_zzzinserted"];
@@ -382,7 +382,7 @@ internal class BulkOperationHandler : BulkExecutor4
 
                     if (at == AuditActionType.Insert)
                     {
-                        foreach (var c in entity.Context.AllColumns)
+                        foreach (var c in entity.Context.AuditColumns)
                         {
                             object newValue = inserted[c.Name + "_zzzinserted"];
                             ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, NewValue = newValue });
@@ -390,7 +390,7 @@ internal class BulkOperationHandler : BulkExecutor4
                     }
                     else
                     {
-                        foreach (var c in entity.Context.AllColumns)
+                        foreach (var c in entity.Context.AuditColumns)
                         {
                             object oldValue = deleted[c.Name + "_zzzdeleted"];
                             object newValue = inserted[c.Name + "_zzzinserted"];
@@ -424,7 +424,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.AllColumns)
+                    foreach (var c in entity.Context.AuditColumns)
                     {
                         object oldValue = dr[c.Name + "_zzzdeleted"];
                         ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, OldValue = oldValue });
@@ -587,18 +587,18 @@ internal class BulkOperationHandler : BulkExecutor4
 
         // A plain execute is used unless audit or write-back needs the rows the command returns. A
         // Delete action never writes output values back.
-        if (entity.UseAudit || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
+        if (entity.ForceOutput || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
         {
             var ds = FillDataSet(command, entity);
 
-            if (entity.UseAudit)
+            if (entity.ForceOutput)
             {
                 RecordAuditEntries(entity, ds, "DELETE");
             }
 
             if (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete)
             {
-                ApplyReturnedKeys(batch, ds, "DELETE", entity.UseAudit);
+                ApplyReturnedKeys(batch, ds, "DELETE", entity.ForceOutput);
             }
         }
         else
@@ -623,18 +623,18 @@ internal class BulkOperationHandler : BulkExecutor4
 
         // This synchronize path treats the returned rows as inserts for both audit and key
         // write-back.
-        if (entity.UseAudit || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
+        if (entity.ForceOutput || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
         {
             var ds = FillDataSet(command, entity);
 
-            if (entity.UseAudit)
+            if (entity.ForceOutput)
             {
                 RecordAuditEntries(entity, ds, "INSERT");
             }
 
             if (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete)
             {
-                ApplyReturnedKeys(batch, ds, "INSERT", entity.UseAudit);
+                ApplyReturnedKeys(batch, ds, "INSERT", entity.ForceOutput);
             }
         }
         else
@@ -657,18 +657,18 @@ internal class BulkOperationHandler : BulkExecutor4
     {
         var entity = batch.Operation;
 
-        if (entity.UseAudit || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
+        if (entity.ForceOutput || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
         {
             var ds = FillDataSet(command, entity);
 
-            if (entity.UseAudit)
+            if (entity.ForceOutput)
             {
                 RecordAuditEntries(entity, ds, "MERGE");
             }
 
             if (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete)
             {
-                ApplyReturnedKeys(batch, ds, "MERGE", entity.UseAudit);
+                ApplyReturnedKeys(batch, ds, "MERGE", entity.ForceOutput);
             }
         }
         else
@@ -691,18 +691,18 @@ internal class BulkOperationHandler : BulkExecutor4
     {
         var entity = batch.Operation;
 
-        if (entity.UseAudit || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
+        if (entity.ForceOutput || (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete))
         {
             var ds = FillDataSet(command, entity);
 
-            if (entity.UseAudit)
+            if (entity.ForceOutput)
             {
                 RecordAuditEntries(entity, ds, "UPDATE");
             }
 
             if (entity.Context.OutputColumns.Count > 0 && entity.ActionType != BulkOperationActionType.Delete)
             {
-                ApplyReturnedKeys(batch, ds, "UPDATE", entity.UseAudit);
+                ApplyReturnedKeys(batch, ds, "UPDATE", entity.ForceOutput);
             }
         }
         else

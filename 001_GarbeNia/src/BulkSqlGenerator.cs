@@ -583,7 +583,7 @@ internal class BulkSqlGenerator
         BulkOperation operation = batch.Operation;
 
         // Returning deleted rows switches to the template with the preceding SELECT.
-        bool isDeleteAllDestination = (operation.UseAudit || (operation.Context.KeepResultTable));
+        bool isDeleteAllDestination = (operation.ForceOutput || (operation.Context.KeepResultTable));
 
         string sql = isDeleteAllDestination ? DeleteOutputSql : DeleteSql;
 
@@ -625,7 +625,7 @@ internal class BulkSqlGenerator
     {
         string primaryKeyJoin = "";
         BulkOperation operation = batch.Operation;
-        bool hasOutputRows = operation.UseAudit || operation.Context.OutputColumns.Count > 0;
+        bool hasOutputRows = operation.ForceOutput || operation.Context.OutputColumns.Count > 0;
 
         primaryKeyJoin = GetPrimaryKeyJoin(batch);
         SetOutputRequired(batch, primaryKeyJoin);
@@ -787,7 +787,7 @@ internal class BulkSqlGenerator
 
         bool hasUpdate = (operation.Context.OutputColumns.Count > 0);
 
-        bool isDeleteAllDestination = (operation.UseAudit || (batch.Operation.Context.KeepResultTable));
+        bool isDeleteAllDestination = (operation.ForceOutput || (batch.Operation.Context.KeepResultTable));
 
         bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
@@ -1022,7 +1022,7 @@ internal class BulkSqlGenerator
 
         bool hasUpdate = (operation.Context.OutputColumns.Count > 0);
 
-        bool isDeleteAllDestination = (operation.UseAudit || (batch.Operation.Context.KeepResultTable));
+        bool isDeleteAllDestination = (operation.ForceOutput || (batch.Operation.Context.KeepResultTable));
 
         // Old values are returned only when deleted rows are requested; a plain output request
         // gets only new values.

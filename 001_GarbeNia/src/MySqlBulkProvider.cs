@@ -184,7 +184,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 						};
 					}
 
-					foreach (var pk in bulk.Context.PrimaryKeyColumns)
+					foreach (var pk in bulk.Context.OutputDeletedColumns)
 					{
 						var oldValue = drInsert[pk.Name + "_zzzdeleted"];
 
@@ -214,7 +214,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 						Action = AuditActionType.Delete,
 						Values = new List<AuditEntryItem>()
 					};
-					foreach (var pk in bulk.Context.PrimaryKeyColumns)
+					foreach (var pk in bulk.Context.OutputDeletedColumns)
 					{
 						var oldValue = drInsert[pk.Name + "_zzzdeleted"];
 
@@ -447,11 +447,11 @@ internal class MySqlBulkProvider : BulkExecutor4
 		// With a single '|', both operands are always evaluated; this has no side effects here.
 		var hasOutput = bulk.Context.AllColumns.Count > 0 && (bulk.ActionType != BulkOperationActionType.Delete || bulk.Context.IsVirtualIdentity);
 
-		if (bulk.UseAudit | hasOutput)
+		if (bulk.ForceOutput | hasOutput)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 
-			if (bulk.UseAudit)
+			if (bulk.ForceOutput)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
@@ -484,11 +484,11 @@ internal class MySqlBulkProvider : BulkExecutor4
 	{
 		var bulk = batch.Operation;
 
-		if (bulk.UseAudit || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+		if (bulk.ForceOutput || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 
-			if (bulk.UseAudit)
+			if (bulk.ForceOutput)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
@@ -526,11 +526,11 @@ internal class MySqlBulkProvider : BulkExecutor4
 			return;
 		}
 
-		if (bulk.UseAudit || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+		if (bulk.ForceOutput || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 			var hasOutput = bulk.Context.AllColumns.Count > 0;
-			var needIdentity = bulk.UseAudit || bulk.Context.IsVirtualIdentity;
+			var needIdentity = bulk.ForceOutput || bulk.Context.IsVirtualIdentity;
 
 			// An ambient transaction, an explicit one, or one enlisted on the EF Core context all
 			// count. This flag decides below whether the last two result tables are combined.
@@ -616,7 +616,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 				}
 			}
 
-			if (bulk.UseAudit)
+			if (bulk.ForceOutput)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}
@@ -926,11 +926,11 @@ internal class MySqlBulkProvider : BulkExecutor4
 	{
 		var bulk = batch.Operation;
 
-		if (bulk.UseAudit || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
+		if (bulk.ForceOutput || bulk.Context.AllColumns.Count > 0 && bulk.ActionType != BulkOperationActionType.Delete)
 		{
 			var dataSet = ExecuteDataSet(command, bulk);
 
-			if (bulk.UseAudit)
+			if (bulk.ForceOutput)
 			{
 				CreateAuditEntries(bulk, dataSet);
 			}

@@ -242,6 +242,10 @@ namespace GarbeNia.Tests
 
             error = Assert.Throws<Exception>(() => context.BulkSynchronize(new[] { new Customer { Name = "Ann" } }, o => o.UseStream = true));
             Assert.Contains("'UseStream' option is not compatible", error.Message);
+
+            // The read-only merge behind it is SQL Server's alone.
+            error = Assert.Throws<Exception>(() => context.SyncPropertiesFromDatabaseValues(new[] { new Customer { Id = 1 } }));
+            Assert.Contains("Only SQL Server is supported", error.Message);
         }
 
         private static string AllMessages(Exception error)
@@ -304,10 +308,13 @@ namespace GarbeNia.Tests
             using var context = CreateTables();
             var customers = Seed(context);
 
-            // The key-only entities DeleteByKeyManager hands to BulkDelete.
+            // The key-only entities and the options DeleteByKeyManager hands to BulkDelete; the
+            // count is what DeleteByKey returns.
             var keyEntities = DeleteByKeyManager.ToEntities<Customer, int>(context, new[] { customers[0].Id, customers[2].Id });
-            BehindGate.Run(context, keyEntities, BulkOperationActionType.Delete);
+            var resultInfo = new ResultInfo();
+            BehindGate.Run(context, keyEntities, BulkOperationActionType.Delete, DeleteByKeyManager.CountRowsAffected<Customer>(resultInfo));
 
+            Assert.Equal(2, resultInfo.RowsAffected);
             Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
         }
 

@@ -390,7 +390,7 @@ namespace GarbeNia
         private void ResolveRowsAffectedValidation()
         {
             // This only turns validation on and never clears a value already set.
-            Context.ValidateRowsAffected = Context.ValidateRowsAffected || RowsAffectedRequired || ForceRowsAffectedValidation;
+            Context.ValidateRowsAffected = Context.ValidateRowsAffected || UseRowsAffected || ForceRowsAffectedValidation;
         }
 
         internal bool ShouldApplyRowCheck()

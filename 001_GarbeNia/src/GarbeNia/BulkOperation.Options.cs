@@ -353,8 +353,11 @@ namespace GarbeNia
         /// <summary>Starts the name of every parameter the generated commands use.</summary>
         public string CommandParameterPrefix { get; set; }
 
-        /// <summary>Values are read back even when no column asks for it.</summary>
-        internal bool ForceOutput;
+        /// <summary>
+        /// The statements return the rows they touch even when no column asks for it: for the audit,
+        /// and to count the rows affected.
+        /// </summary>
+        internal bool ForceOutput => UseAudit || UseRowsAffected || ForceRowsAffectedValidation;
 
         internal bool _isDapperPlus;
 
@@ -529,8 +532,6 @@ namespace GarbeNia
 
         internal bool IsPrepareOnly;
 
-        internal bool IsRowsAffectedUsed;
-
         internal bool IsSingleAction;
 
         internal bool IsStagingTableCustomized;
@@ -576,8 +577,6 @@ namespace GarbeNia
         internal List<string> RetainedAlternateNames;
 
         internal List<string> RetainedSecondaryNames;
-
-        internal bool RowsAffectedRequired;
 
         internal bool SkipInternalTransaction;
 

@@ -773,7 +773,7 @@ namespace GarbeNia
 
             AddIndexColumns();
 
-            if (ActionType == BulkOperationActionType.Delete && !UseAudit && Context.DeleteColumns.Count == 0)
+            if (ActionType == BulkOperationActionType.Delete && Context.DeleteColumns.Count == 0)
             {
                 Context.DeleteColumns.AddRange(Context.PrimaryKeyColumns);
                 Context.DeleteColumns.AddRange(Context.DeleteMatchedAndColumns.Concat(Context.DeleteMatchedOrColumns).Where(x => !Context.DeleteColumns.Contains(x)));

@@ -427,7 +427,7 @@ namespace GarbeNia
                         continue;
                     }
 
-                    Context.DeleteColumns.Add(new ColumnMapping2
+                    Context.OutputDeletedColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
                         Name = columnInfo.Name,
@@ -472,7 +472,7 @@ namespace GarbeNia
                         continue;
                     }
 
-                    Context.DeleteColumns.Add(new ColumnMapping2
+                    Context.OutputDeletedColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
                         Name = columnInfo.Name,
@@ -487,7 +487,7 @@ namespace GarbeNia
             {
                 foreach (var columnMappingInfo in Context.AuditColumns)
                 {
-                    Context.DeleteColumns.Add(new ColumnMapping2
+                    Context.OutputDeletedColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfo.Column,
                         Name = columnMappingInfo.Name,

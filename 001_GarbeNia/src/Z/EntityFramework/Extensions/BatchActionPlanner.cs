@@ -476,7 +476,7 @@ namespace Z.EntityFramework.Extensions
 							analysis.AddTip(entityType, $"The option `UseAudit = true` forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);
 						}
 
-						if (this.Operation.IsRowsAffectedUsed)
+						if (this.Operation.UseRowsAffected)
 						{
 							hasPenalty = true;
 							analysis.AddTip(entityType, $"The option `UseRowsAffected = true` forces the use of a less efficient strategy, resulting in a considerable performance penalty.", false);

@@ -30,7 +30,7 @@ namespace Z.EntityFramework.Extensions
         {
             var context = dbSet.GetDbContext();
             var resultInfo = new ResultInfo();
-            context.BulkDelete(ToEntities<TEntity, T>(context, keys), options => { options.UseRowsAffected = true; options.ResultInfo = resultInfo; });
+            context.BulkDelete(ToEntities<TEntity, T>(context, keys), CountRowsAffected<TEntity>(resultInfo));
             return resultInfo.RowsAffected;
         }
 
@@ -38,8 +38,18 @@ namespace Z.EntityFramework.Extensions
         {
             var context = dbSet.GetDbContext();
             var resultInfo = new ResultInfo();
-            await context.BulkDeleteAsync(ToEntities<TEntity, T>(context, keys), options => { options.UseRowsAffected = true; options.ResultInfo = resultInfo; }, cancellationToken).ConfigureAwait(false);
+            await context.BulkDeleteAsync(ToEntities<TEntity, T>(context, keys), CountRowsAffected<TEntity>(resultInfo), cancellationToken).ConfigureAwait(false);
             return resultInfo.RowsAffected;
+        }
+
+        /// <summary>The delete counts the rows it removes into resultInfo.</summary>
+        internal static Action<BulkOperation<TEntity>> CountRowsAffected<TEntity>(ResultInfo resultInfo) where TEntity : class
+        {
+            return options =>
+            {
+                options.UseRowsAffected = true;
+                options.ResultInfo = resultInfo;
+            };
         }
 
         /// <summary>A single list given as one key is refused: DeleteRangeByKey takes lists.</summary>
