@@ -79,28 +79,48 @@ public static class QueryHookManager
         return query.TagWith(HookPrefix + key);
     }
 
-    /// <summary>
-    /// EF Core's command logger caches for a short time whether anyone listens to command events.
-    /// A context that looked before the hook observer subscribed would skip the event, so the
-    /// cache is expired by hand (private field of RelationalCommandDiagnosticsLogger).
-    /// </summary>
     public static void ResetSuppressCommandExecuteExpiration(DbContext context)
     {
-        var logger = context.GetService<Microsoft.EntityFrameworkCore.Diagnostics.IRelationalCommandDiagnosticsLogger>();
-        var field = logger?.GetType().GetField("_suppressCommandExecuteExpiration", BindingFlags.Instance | BindingFlags.NonPublic);
-        if (field == null)
+        // Uses private reflection over the context's resolved services to find the
+        // RelationalCommandDiagnosticsLogger. If none is found, nothing is changed.
+        var serviceProvider = context.Database.GetInfrastructure<IServiceProvider>();
+
+        var dictionaryServiceResolver = serviceProvider.GetType().GetProperty("ResolvedServices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(serviceProvider);
+
+        var enumerator = (System.Collections.IEnumerator)dictionaryServiceResolver.GetType().GetMethod("GetEnumerator").Invoke(dictionaryServiceResolver, null);
+
+        enumerator.MoveNext();
+
+        var property = enumerator.Current.GetType().GetProperty("Value", BindingFlags.Instance | BindingFlags.Public);
+
+        object value = property.GetValue(enumerator.Current);
+        while (value == null || value.GetType() != typeof(Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger))
         {
-            return;
+            if (!enumerator.MoveNext())
+            {
+                break;
+            }
+
+            value = property.GetValue(enumerator.Current);
         }
 
-        if (!SuppressExpiration.HasValue)
+        if (value != null && value.GetType() == typeof(Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger))
         {
-            var fieldValue = ((DateTimeOffset)field.GetValue(logger)!).AddSeconds(1);
-            var defaultValue = DateTimeOffset.Now.AddSeconds(2);
-            SuppressExpiration = fieldValue > defaultValue ? fieldValue : defaultValue;
-        }
+            var internalValue = (Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger)value;
 
-        // MinValue makes the stored expiration already past, so the next command asks again.
-        field.SetValue(logger, DateTimeOffset.MinValue);
+            var field = ((object)internalValue).GetType().GetField("_suppressCommandExecuteExpiration", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            if (!SuppressExpiration.HasValue)
+            {
+                var fieldValue = ((DateTimeOffset)field.GetValue(internalValue)).AddSeconds(1);
+
+                var defaultValue = DateTimeOffset.Now.AddSeconds(2);
+
+                SuppressExpiration = fieldValue > defaultValue ? fieldValue : defaultValue;
+            }
+
+            // Setting MinValue makes the logger's stored expiration already past.
+            field.SetValue(internalValue, DateTimeOffset.MinValue);
+        }
     }
 }
