@@ -109,19 +109,6 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
-        public void HookExecuting_runs_the_action_with_the_command_of_the_query()
-        {
-            using var context = CreateTables();
-            Seed(context);
-            string commandText = null;
-
-            var names = context.Customers.Where(x => x.Age > 35).HookExecuting((command, db) => commandText = command.CommandText).Select(x => x.Name).ToList();
-
-            Assert.Equal(2, names.Count);
-            Assert.Contains("p001_customer", commandText);
-        }
-
-        [Fact]
         public void BulkSaveChanges_saves_added_modified_and_deleted_entities()
         {
             using var context = CreateTables();
@@ -137,18 +124,6 @@ namespace GarbeNia.Tests
             Assert.True(added.Id > 0);
             Assert.Equal(EntityState.Unchanged, context.Entry(added).State);
             Assert.Equal(new[] { "Anna", "Cid", "Dee" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
-        }
-
-        [Fact]
-        public void BulkSaveChanges_refuses_without_a_licence_and_discards_nothing()
-        {
-            using var context = CreateTables();
-            context.Customers.Add(new Customer { Name = "Ann", Age = 30 });
-
-            var error = Assert.Throws<Exception>(() => context.BulkSaveChanges());
-
-            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
-            Assert.Equal(0, context.Customers.AsNoTracking().Count());
         }
 
         [Fact]
@@ -199,31 +174,6 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
-        public async Task Async_entries_run_the_job_on_the_thread_pool_with_the_options()
-        {
-            using var context = CreateTables();
-            var customers = new[] { new Customer { Name = "Ann", Age = 30 } };
-
-            await BulkOperationExtensions.RunBulkOperationAsync<Customer>(context, wrapped => () => BehindGate.Run(context, customers, BulkOperationActionType.Insert, wrapped), o => o.BatchSize = 1, CancellationToken.None);
-
-            Assert.True(customers[0].Id > 0);
-        }
-
-        [Fact]
-        public void UpdatePartial_saves_only_the_selected_properties()
-        {
-            using var context = CreateTables();
-            var customers = Seed(context);
-            var changed = new Customer { Id = customers[0].Id, Name = "Anna", Age = 99 };
-
-            context.UpdatePartial(changed, x => new { x.Name });
-            context.SaveChanges();
-
-            var row = context.Customers.AsNoTracking().Single(x => x.Id == changed.Id);
-            Assert.Equal(("Anna", 30), (row.Name, row.Age));
-        }
-
-        [Fact]
         public void Error_paths_end_in_the_library_messages()
         {
             using var context = CreateTables();
@@ -257,17 +207,6 @@ namespace GarbeNia.Tests
             }
 
             return string.Join(" | ", messages);
-        }
-
-        [Fact]
-        public void LicenseManager_keeps_added_licenses_and_validates_none()
-        {
-            EFCoreConfig.AddLicense("p001", "not-a-key");
-
-            Assert.False(EFCoreConfig.ValidateLicense(out var message));
-            Assert.Contains("p001", message);
-            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsLicenseAdded());
-            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsTrialExpired());
         }
 
         [Fact]

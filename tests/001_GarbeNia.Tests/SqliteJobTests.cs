@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using Z.EntityFramework.Extensions;
+using Z.EntityFramework.Plus;
 
 namespace GarbeNia.Tests
 {
@@ -37,6 +40,67 @@ namespace GarbeNia.Tests
             var error = Assert.Throws<Exception>(() => context.BulkInsert(new[] { new Customer { Name = "Ann", Age = 30 } }));
             Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
             Assert.Equal(0, context.Customers.Count());
+        }
+
+        [Fact]
+        public void HookExecuting_runs_the_action_with_the_command_of_the_query()
+        {
+            using var context = CreateTables();
+            Seed(context);
+            string commandText = null;
+
+            var names = context.Customers.Where(x => x.Age > 35).HookExecuting((command, db) => commandText = command.CommandText).Select(x => x.Name).ToList();
+
+            Assert.Equal(2, names.Count);
+            Assert.Contains("p001_customer", commandText);
+        }
+
+        [Fact]
+        public void BulkSaveChanges_refuses_without_a_licence_and_discards_nothing()
+        {
+            using var context = CreateTables();
+            context.Customers.Add(new Customer { Name = "Ann", Age = 30 });
+
+            var error = Assert.Throws<Exception>(() => context.BulkSaveChanges());
+
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(0, context.Customers.AsNoTracking().Count());
+        }
+
+        [Fact]
+        public async Task Async_entries_run_the_job_on_the_thread_pool_with_the_options()
+        {
+            using var context = CreateTables();
+            var customers = new[] { new Customer { Name = "Ann", Age = 30 } };
+
+            await BulkOperationExtensions.RunBulkOperationAsync<Customer>(context, wrapped => () => BehindGate.Run(context, customers, BulkOperationActionType.Insert, wrapped), o => o.BatchSize = 1, CancellationToken.None);
+
+            Assert.True(customers[0].Id > 0);
+        }
+
+        [Fact]
+        public void UpdatePartial_saves_only_the_selected_properties()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            var changed = new Customer { Id = customers[0].Id, Name = "Anna", Age = 99 };
+
+            context.UpdatePartial(changed, x => new { x.Name });
+            context.SaveChanges();
+
+            var row = context.Customers.AsNoTracking().Single(x => x.Id == changed.Id);
+            Assert.Equal(("Anna", 30), (row.Name, row.Age));
+        }
+
+        [Fact]
+        public void LicenseManager_keeps_added_licenses_and_validates_none()
+        {
+            EFCoreConfig.AddLicense("p001", "not-a-key");
+
+            Assert.False(EFCoreConfig.ValidateLicense(out var message));
+            Assert.Contains("p001", message);
+            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsLicenseAdded());
+            Assert.True(Z.EntityFramework.Extensions.LicenseManager.IsTrialExpired());
         }
 
         [Fact]

@@ -24,14 +24,12 @@ namespace Z.EntityFramework.Extensions
 
         public static Task<int> DeleteFromQueryAsync<T>(this IQueryable<T> query, CancellationToken cancellationToken = default) where T : class
         {
-            return new BatchDelete().ExecuteAsync(query, cancellationToken);
+            return DeleteFromQueryAsync(query, null, cancellationToken);
         }
 
         public static Task<int> DeleteFromQueryAsync<T>(this IQueryable<T> query, Action<BatchDelete> batchDeleteBuilder, CancellationToken cancellationToken = default) where T : class
         {
-            var batchDelete = new BatchDelete();
-            batchDeleteBuilder?.Invoke(batchDelete);
-            return batchDelete.ExecuteAsync(query, cancellationToken);
+            return BulkOperationExtensions.DeleteFromQueryAsync(query, () => query.DeleteFromQuery(batchDeleteBuilder), cancellationToken);
         }
 
         public static int UpdateFromQuery<T>(this IQueryable<T> query, Expression<Func<T, T>> updateFactory, Action<BatchUpdate> batchUpdateBuilder = null) where T : class
@@ -49,10 +47,7 @@ namespace Z.EntityFramework.Extensions
 
         public static Task<int> UpdateFromQueryAsync<T>(this IQueryable<T> query, Expression<Func<T, T>> updateFactory, Action<BatchUpdate> batchUpdateBuilder, CancellationToken cancellationToken = default) where T : class
         {
-            var batchUpdate = new BatchUpdate();
-            BatchUpdateManager.BatchUpdateBuilder?.Invoke(batchUpdate);
-            batchUpdateBuilder?.Invoke(batchUpdate);
-            return batchUpdate.ExecuteAsync(query, updateFactory, cancellationToken);
+            return BulkOperationExtensions.UpdateFromQueryAsync(query, () => query.UpdateFromQuery(updateFactory, batchUpdateBuilder), cancellationToken);
         }
     }
 }

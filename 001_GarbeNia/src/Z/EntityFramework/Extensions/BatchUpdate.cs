@@ -24,12 +24,6 @@ namespace Z.EntityFramework.Extensions
             return query.ExecuteUpdate(builder => ApplySetters(builder, setters));
         }
 
-        public Task<int> ExecuteAsync<T>(IQueryable<T> query, Expression<Func<T, T>> updateFactory, CancellationToken cancellationToken) where T : class
-        {
-            var setters = GetSetters(updateFactory);
-            return query.ExecuteUpdateAsync(builder => ApplySetters(builder, setters), cancellationToken);
-        }
-
         private static void ApplySetters<T>(UpdateSettersBuilder<T> builder, List<Tuple<LambdaExpression, LambdaExpression>> setters)
         {
             foreach (var setter in setters)
