@@ -144,8 +144,8 @@ internal class BulkCommandBuilder
             var useAudit = operation.ForceOutput;
             var hasOutput = operation.Context.OutputColumns.Count > 0;
 
-            // With audit on, the pre-delete SELECT is placed before the DELETE so the row's values
-            // can still be read.
+            // When rows are read back (audit, rows affected), the pre-delete SELECT is placed before
+            // the DELETE so the row's values can still be read.
             var sql = useAudit ? SelectDeletedOutputSql + DeleteSql : DeleteSql;
             sql = sql.Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
 

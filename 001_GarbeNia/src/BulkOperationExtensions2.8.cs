@@ -101,7 +101,7 @@ internal static partial class BulkOperationExtensions2
                 // with the property at index 2.
                 for (var index = 0; index <= Config.CurrentIndex; index++)
                 {
-                    closure.Property3 = Property2.nch.ElementAt(index);
+                    closure.Property3 = Property2.Properties.ElementAt(index);
                     if (index == Config.CurrentIndex)
                     {
                         continue;
@@ -194,7 +194,7 @@ internal static partial class BulkOperationExtensions2
 
                 for (var index = 0; index <= Config.CurrentIndex; index++)
                 {
-                    closure.Property4 = Property2.nch.ElementAt(index);
+                    closure.Property4 = Property2.Properties.ElementAt(index);
                     if (index == Config.CurrentIndex)
                     {
                         continue;

@@ -303,7 +303,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, NewValue = newValue });
                     }
 
-                    // Entries are added to AuditBag only when IsAuditDisabled is true.
+                    // Entries are added to AuditBag only when UseAudit is set.
                     if (entity.UseAudit)
                     {
                         entity.AuditBag.Add(ai);
@@ -530,7 +530,7 @@ internal class BulkOperationHandler : BulkExecutor4
         }
         else if (order == "UPDATE" || order == "MERGE")
         {
-            // isPairedResult is set from UseAudit. With audit on, the results come as
+            // isPairedResult is set from ForceOutput. When rows are read back, the results come as
             // deleted/inserted pairs, so only the odd tables hold the new values.
             if (isPairedResult)
             {

@@ -84,8 +84,6 @@ internal class ColumnMapping2
     /// <summary>The database generates the value; it is only read back.</summary>
     internal bool IsReadOnly => IsIdentityColumn || IsComputed || (Column != null && Column.IsIdentity);
 
-    internal bool IsSetColumn;
-
     internal bool IsAutoTruncate;
 
     internal bool IsComputed;

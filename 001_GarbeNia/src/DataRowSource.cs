@@ -12,8 +12,6 @@ internal class DataRowSource : ColumnSource
         OriginalSource = rows;
     }
 
-    internal IList<DataRow> RowList => Rows;
-
     internal override int Count => Rows.Count;
 
     internal override bool IsMemoryDataReader => true;

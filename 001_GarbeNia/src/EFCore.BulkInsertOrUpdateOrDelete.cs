@@ -175,12 +175,12 @@ internal static partial class BulkOperationDispatcher
             // builder, this is done only when the selector type equals T.
             if ((info.Threshold == 1) && info.SelectorGroups[0].Count() == 1)
             {
-                shouldFallbackToClassicBulkInsert = !(isAsync && fallbackToClassicBulkInsert) || (info.SelectorGroups[0].Single().lxh.ClrType == typeof(T));
+                shouldFallbackToClassicBulkInsert = !(isAsync && fallbackToClassicBulkInsert) || (info.SelectorGroups[0].Single().EntityType.ClrType == typeof(T));
 
                 if (shouldFallbackToClassicBulkInsert)
                 {
                     SavingSelector entityInfoSavingSelector = info.SelectorGroups[0].Single();
-                    List<BulkOperation> results = BulkUpdate<T>(@this, entityInfoSavingSelector.lxh, (IEnumerable<object>)entityInfoSavingSelector.lwx, options, entityInfoSavingSelector, false);
+                    List<BulkOperation> results = BulkUpdate<T>(@this, entityInfoSavingSelector.EntityType, (IEnumerable<object>)entityInfoSavingSelector.Entities, options, entityInfoSavingSelector, false);
 
                     if (results != null)
                     {

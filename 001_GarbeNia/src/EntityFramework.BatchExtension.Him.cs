@@ -70,14 +70,14 @@ internal class SavingSelectorSet
     {
         // A selector matches the exact entity type or any type in its AllBaseTypes, so a saving
         // type can be matched through its inheritance chain.
-        return Selectors.Any(selector => selector.entityType == savingEntityType || selector.entityTypeZ.AllBaseTypesAscending.Contains(savingEntityType));
+        return Selectors.Any(selector => selector.EntityType == savingEntityType || selector.entityTypeZ.AllBaseTypesAscending.Contains(savingEntityType));
     }
 
     public void ApplySelectors(PropertyZInfo propertyMetadata)
     {
-        for (int i = 0; i < propertyMetadata.properties.Count; i++)
+        for (int i = 0; i < propertyMetadata.Properties.Count; i++)
         {
-            var property = propertyMetadata.properties.ElementAt(i);
+            var property = propertyMetadata.Properties.ElementAt(i);
             // A property is marked only when some selector lists it as an include or an exclude.
             if (Selectors.Any(selector => selector.includes.Contains(property) || selector.excludes.Contains(property)))
                 Selectors.All(selector => selector.markedProperties.Add(property));

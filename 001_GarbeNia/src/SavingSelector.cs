@@ -54,12 +54,4 @@ internal class SavingSelector
     internal List<PropertyZInfo> excludes = new List<PropertyZInfo>();
 
     internal HashSet<PropertyZInfo> markedProperties = new HashSet<PropertyZInfo>();
-
-    internal IEntityType lxh => EntityType;
-
-    internal List<object> lwx => Entities;
-
-    internal SavingSelectorSet lxi => SelectorSet;
-
-    internal IEntityType entityType => EntityType;
 }

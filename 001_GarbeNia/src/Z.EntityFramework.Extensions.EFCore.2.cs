@@ -247,7 +247,7 @@ internal static partial class BulkOperationExtensions2
 									IEntityType entityType2 = Batch.FindEntityType2(keyValue.Item1.GetType());
 									if (entityType2 == null)
 									{
-										entityType2 = keyValue.Item2.ncj.InnerEntityType;
+										entityType2 = keyValue.Item2.DeclaringEntityType.InnerEntityType;
 									}
 									if (keyValue.Item2.luh(ref Batch.ValueGenerators, Batch.Operation, entityType2))
 									{
@@ -274,7 +274,7 @@ internal static partial class BulkOperationExtensions2
 									EntityTypeZInfo entityTypeRelational = innerEntityType == null ? null : innerEntityType.ToZInfo();
 									if (entityTypeRelational == null)
 									{
-										entityTypeRelational = keyValue.Item2.ncj;
+										entityTypeRelational = keyValue.Item2.DeclaringEntityType;
 									}
 									var entityTypeRelational2 = entityTypeRelational;
 									key = keyValue.Item2.ltt(entityTypeRelational2);

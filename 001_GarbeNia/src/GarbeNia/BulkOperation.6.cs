@@ -678,7 +678,7 @@ namespace GarbeNia
                     case DataReaderSource dataReaderSource: { count = dataReaderSource.Reader.FieldCount; } break;
                     // Only the first row's table is measured; with no rows the index throws and is
                     // reported as an out-of-range ordinal.
-                    case DataRowSource dataRowSource: { count = dataRowSource.RowList[0].Table.Columns.Count; } break;
+                    case DataRowSource dataRowSource: { count = dataRowSource.Rows[0].Table.Columns.Count; } break;
                     // -1 makes every ordinal fail for other sources, since no value is both >= 0
                     // and < -1.
                     default: { count = -1; } break;

@@ -456,8 +456,6 @@ namespace GarbeNia
         /// <summary>The identity column to read inserted rows back by, when keys are not read back.</summary>
         internal Column dti;
 
-        internal bool dwh;
-
         internal bool dwi;
 
         internal bool dwk;

@@ -13,9 +13,6 @@ namespace GarbeNia
         /// <summary>The provider an operation uses when it sets none itself.</summary>
         public static CustomProvider CustomProvider { get; set; }
 
-        /// <summary>Reads dictionary (ExpandoObject) entries by their whole name, even with dots.</summary>
-        public static bool ForceExpandoAsDictionaryEntryName { get; set; }
-
         /// <summary>Reads output values with a SELECT after the action instead of an OUTPUT clause.</summary>
         public static bool ForceSelectOutput { get; set; }
 

@@ -123,8 +123,6 @@ namespace GarbeNia
         /// <summary>The user's column mappings.</summary>
         internal List<ColumnMapping> ColumnMappingUserDefined = new List<ColumnMapping>();
 
-        internal List<LambdaExpression> ColumnInputExpressions = new List<LambdaExpression>();
-
         internal List<ColumnMapping2> SelectedColumnList = new List<ColumnMapping2>();
 
         /// <summary>The identity column, or a mapping with no Column when there is none.</summary>

@@ -40,11 +40,6 @@ namespace GarbeNia.Internal
             return s.IndexOf(text, StringComparison.Ordinal);
         }
 
-        public static IEnumerable<DataRow> AsEnumerableCore(this DataTable @this)
-        {
-            return @this.Rows.Cast<DataRow>();
-        }
-
         public static bool IsOfTypeName(this Type @this, string name)
         {
             for (var type = @this; type != null && type != typeof(object); type = type.BaseType)

@@ -267,14 +267,6 @@ namespace Z.EntityFramework.Extensions
         /// <summary>The principal key property this foreign key property references; the property itself otherwise.</summary>
         internal PropertyZInfo nci => ForeignKey == null ? this : ForeignKey.PrincipalKey.Properties[ForeignKey.Properties.ToList().IndexOf(InnerProperty)].ToZInfo();
 
-        internal IReadOnlyList<PropertyZInfo> nch => Properties;
-
-        internal IReadOnlyList<PropertyZInfo> properties => Properties;
-
-        internal EntityTypeZInfo ncj => DeclaringEntityType;
-
-        internal EntityTypeZInfo Property => DeclaringEntityType;
-
         /// <summary>The database generates the principal key.</summary>
         internal bool lss => InnerProperty.ValueGenerated != ValueGenerated.Never;
 
