@@ -392,7 +392,7 @@ internal class ContainsQueryHelper
 
             // The original list is passed, not the extracted values, so the bulk path reads the
             // keys again itself.
-            return WhereBulkContainsExtensions.WhereBulkContainsInternal<T, T2>(query, list ?? listNotResolveOrObject, keyExpression, keyNames, IsNotContains, IsInclud);
+            return WhereBulkContainsExtensions.WhereBulkContainsInternal<T, T2>(query, list ?? listNotResolveOrObject, keyExpression, keyNames, IsNotContains);
         }
 
         return query;

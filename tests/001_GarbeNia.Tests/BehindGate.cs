@@ -20,7 +20,12 @@ namespace GarbeNia.Tests
     {
         internal static BulkOperation<T> Run<T>(DbContext context, IEnumerable<T> entities, BulkOperationActionType action, Action<BulkOperation<T>> options = null) where T : class
         {
-            var list = entities.Cast<object>().ToList();
+            return RunList(context, entities.Cast<object>().ToList(), action, options);
+        }
+
+        /// <summary>The same for a list of other objects that carry the entity's columns.</summary>
+        internal static BulkOperation<T> RunList<T>(DbContext context, List<object> list, BulkOperationActionType action, Action<BulkOperation<T>> options) where T : class
+        {
             var operation = new BulkOperation<T>();
             operation.OriginalContext = context;
             options?.Invoke(operation);
@@ -149,6 +154,55 @@ namespace GarbeNia.Tests
 
             context.Database.CloseConnection();
             return matched;
+        }
+
+        /// <summary>
+        /// WhereBulkContains as the query hook runs it when the hooked query's command executes
+        /// (QueryHookCommandInterceptor, then WhereBulkContainsBuilder&lt;T&gt;.WhereBulkContains):
+        /// the provider checked, the list's keys copied into a temporary table by BulkCopy's insert
+        /// (behind the gate), the command's table replaced by its join to that table; an empty list
+        /// reads the table through the nothing builder. Gives the first column of the rows read.
+        /// </summary>
+        internal static List<object> BulkContains<T>(DbContext context, IQueryable query) where T : class
+        {
+            var commandText = query.ToQueryString();
+            var builder = QueryHookManager.AddOrGetHookActionDictionary(context).Values.OfType<WhereBulkContainsBuilder<T>>().Single(x => commandText.Contains(x.GetKey()));
+            using (var provider = new BulkFilterQuery<T>())
+            {
+                provider.ConfigProvider(context);
+                builder.isPostgreSql = provider.IsPostgreSql;
+            }
+
+            var entities = builder.Entities.ToList();
+            var entityType = builder.ResolveEntityType(context, entities);
+            context.Database.OpenConnection();
+            if (entities.Count == 0)
+            {
+                commandText = builder.CommandTextNothingBuilder(entityType.GetSchema(), entityType.GetTableName(), commandText, true, false, null, 1);
+            }
+            else
+            {
+                var propertyNames = new List<string>();
+                var columnNames = new List<string>();
+                WhereBulkContainsBuilder<T>.ResolveKeyProperties(builder.KeyNames, builder.KeyExpression, propertyNames, columnNames, entityType, null);
+                var tableName = new StringBuilder();
+                RunList<T>(context, entities.Select(x => x.BindToTypeOrExpando<T>(propertyNames)).ToList(), BulkOperationActionType.Insert, WhereBulkContainsBuilder<T>.CopyOptions(propertyNames, 1, !builder.isPostgreSql, tableName));
+                commandText = builder.CommandTextBuilder(entityType.GetSchema(), entityType.GetTableName(), tableName.ToString(), columnNames, commandText, true, false, null) + ";DROP TABLE " + tableName + ";";
+            }
+
+            var values = new List<object>();
+            using (var command = context.Database.GetDbConnection().CreateCommand())
+            {
+                command.CommandText = commandText;
+                using var reader = command.ExecuteReader();
+                while (reader.Read())
+                {
+                    values.Add(reader.GetValue(0));
+                }
+            }
+
+            context.Database.CloseConnection();
+            return values;
         }
     }
 }

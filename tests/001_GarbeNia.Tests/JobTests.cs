@@ -126,19 +126,23 @@ namespace GarbeNia.Tests
             Assert.Equal(new[] { "Anna", "Cid", "Dee" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
         }
 
+        /// <summary>
+        /// What BulkRead and WhereBulkContains answer without a licence when the hooked query runs:
+        /// on PostgreSQL the copy of the list into a temporary table meets the licence check; on
+        /// SQLite and MariaDB the hook refuses first, as it supports SQL Server and PostgreSQL only.
+        /// </summary>
+        protected abstract string WhereBulkContainsRefusal { get; }
+
         [Fact]
-        public void BulkRead_and_WhereBulkContains_filter_by_the_keys_of_a_list()
+        public void WhereContains_filters_by_a_small_list_and_BulkRead_is_refused()
         {
             using var context = CreateTables();
             var customers = Seed(context);
 
-            var read = context.Customers.BulkRead(new[] { customers[0], customers[2] });
-            Assert.Equal(new[] { "Ann", "Cid" }, read.OrderBy(x => x.Id).Select(x => x.Name).ToArray());
-
-            Assert.Equal(new[] { "Bob" }, context.Customers.WhereBulkNotContains(new[] { customers[0], customers[2] }).Select(x => x.Name).ToArray());
-            Assert.Equal(new[] { "Cid" }, context.Customers.WhereBulkContains(new[] { "Cid", "Dee" }, x => x.Name).Select(x => x.Name).ToArray());
             Assert.Equal(new[] { "Bob" }, context.Customers.WhereContains(new[] { new { Name = "Bob" } }, "Name").Select(x => x.Name).ToArray());
-            Assert.Empty(context.Customers.WhereBulkContains(new Customer[0]).ToList());
+
+            var error = Assert.Throws<Exception>(() => context.Customers.BulkRead(new[] { customers[0] }));
+            Assert.Contains(WhereBulkContainsRefusal, error.Message);
         }
 
         [Fact]
@@ -352,6 +356,39 @@ namespace GarbeNia.Tests
 
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => false;
 
+        protected override string WhereBulkContainsRefusal => "license";
+
+        /// <summary>
+        /// Behind the gate, the hooked queries read the rows of the list's keys (or the others)
+        /// through the temporary table. WhereContains falls back to the same hook when the list is
+        /// too large, and is refused there.
+        /// </summary>
+        [Fact]
+        public void WhereBulkContains_and_WhereBulkNotContains_read_through_a_temporary_table()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+
+            Assert.Equal(new object[] { "Ann", "Cid" }, BehindGate.BulkContains<Customer>(context, context.Customers.WhereBulkContains(new[] { customers[0], customers[2] }).OrderBy(x => x.Id).Select(x => x.Name)));
+            Assert.Equal(new object[] { "Bob" }, BehindGate.BulkContains<Customer>(context, context.Customers.WhereBulkNotContains(new[] { customers[0], customers[2] }).Select(x => x.Name)));
+            Assert.Equal(new object[] { "Cid" }, BehindGate.BulkContains<Customer>(context, context.Customers.WhereBulkContains(new[] { "Cid", "Dee" }, x => x.Name).Select(x => x.Name)));
+            Assert.Empty(BehindGate.BulkContains<Customer>(context, context.Customers.WhereBulkContains(new Customer[0])));
+            Assert.Equal(3, BehindGate.BulkContains<Customer>(context, context.Customers.WhereBulkNotContains(new Customer[0])).Count);
+
+            WhereContainsManager.UseWhereBulkSmart = true;
+            WhereContainsManager.MinValuesForWhereBulk = 1;
+            try
+            {
+                var error = Assert.Throws<Exception>(() => context.Customers.WhereContains(new[] { customers[0], customers[2] }, "Id").ToList());
+                Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+            }
+            finally
+            {
+                WhereContainsManager.UseWhereBulkSmart = false;
+                WhereContainsManager.MinValuesForWhereBulk = 4000;
+            }
+        }
+
         /// <summary>
         /// The list goes into a temporary table through a bulk insert, which checks the licence: the
         /// public entry is refused, and the same steps behind the gate give the matched items.
@@ -379,5 +416,7 @@ namespace GarbeNia.Tests
         protected override TestContext NewContext() => new TestContext(o => o.UseMySQL(Environment.GetEnvironmentVariable("BACKEND_MARIADB") + ";Allow User Variables=true"));
 
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => true;
+
+        protected override string WhereBulkContainsRefusal => "Only SQL Server and ProgreSQL providers";
     }
 }

@@ -27,6 +27,8 @@ namespace GarbeNia.Tests
 
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => true;
 
+        protected override string WhereBulkContainsRefusal => "Only SQL Server and ProgreSQL providers";
+
         public void Dispose()
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();

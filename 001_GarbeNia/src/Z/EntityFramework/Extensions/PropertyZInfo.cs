@@ -162,12 +162,21 @@ namespace Z.EntityFramework.Extensions
             return entity;
         }
 
-        /// <summary>The property's value on the entity; null for a shadow property or a missing owned object.</summary>
+        /// <summary>
+        /// The property's value on the entity; null for a shadow property or a missing owned object.
+        /// An item of another type (an anonymous object, an ExpandoObject) gives its member of the
+        /// property's name.
+        /// </summary>
         internal object GetClrValue(object entity)
         {
             if (IsShadowProperty)
             {
                 return null;
+            }
+
+            if (entity != null && OwnershipPath.Count == 0 && !InnerProperty.DeclaringType.ClrType.IsInstanceOfType(entity))
+            {
+                return new PropertyAccessor(InnerProperty.Name).GetValue(entity);
             }
 
             var owner = GetOwner(entity);

@@ -31,7 +31,8 @@ internal sealed class QueryHookCommandInterceptor : DbCommandInterceptor
 
     /// <summary>
     /// Finds the hook keys tagged in the command text and runs the actions stored for them on the
-    /// context. The flags are kept for the callers that run a command by hand; they change nothing.
+    /// context; the WhereBulkContains builders then rewrite the command text together, one table
+    /// builder each. The other flags are kept for the callers that run a command by hand.
     /// </summary>
     internal static void InterceptorForAllExecuting(DbCommand command, DbContext context, bool isNonQuery, bool isScalar, bool isAsync)
     {
@@ -53,6 +54,7 @@ internal sealed class QueryHookCommandInterceptor : DbCommandInterceptor
             }
         }
 
+        var commandTableBuilders = new List<QueryHookCommandTableBuilder>();
         foreach (var key in keys.Distinct())
         {
             if (!actions.TryGetValue(key, out var action))
@@ -68,9 +70,18 @@ internal sealed class QueryHookCommandInterceptor : DbCommandInterceptor
                 case QueryHookAction hook:
                     hook.Execute(command, context);
                     break;
+                case WhereBulkContainsBuilder whereBulkContains:
+                    var entityType = whereBulkContains.ResolveEntityType(context, whereBulkContains.Entities);
+                    commandTableBuilders.Add(new QueryHookCommandTableBuilder { SchemaName = entityType.GetSchema() ?? entityType.GetViewSchema(), TableName = entityType.GetTableName() ?? entityType.GetViewName(), WhereBulkContainsBuilder = whereBulkContains });
+                    break;
                 default:
                     throw new NotSupportedException("Oops! The query hook '" + action.GetType().Name + "' is only supported by SQL Server (table hints and temporal tables).");
             }
+        }
+
+        if (commandTableBuilders.Count > 0)
+        {
+            command.CommandText = commandTableBuilders[0].WhereBulkContainsBuilder.WhereBulkContains(context, command.CommandText, commandTableBuilders, false, false, isNonQuery);
         }
     }
 }

@@ -35,6 +35,9 @@ public abstract class WhereBulkContainsBuilder : BaseQueryHookAction
 
     internal bool isRewritten = false;
 
+    /// <summary>The command is PostgreSQL's, else SQL Server's; set when the command is rewritten.</summary>
+    internal bool isPostgreSql;
+
     internal abstract IEntityType? ResolveEntityType(DbContext context, IEnumerable<object> list);
 
     public abstract string CommandTextNothingBuilder(string schema, string tableName, string commandText, bool isLast, bool isNotCTE, Tuple<string, string>? temporalName, int uniqueNameCounter);
