@@ -315,7 +315,13 @@ namespace GarbeNia.Tests
             var update = new BulkOperation<Row>(connection) { DestinationTableName = "p001_customer" };
             update.ColumnMappings.Add("Id", true);
             update.ColumnMappings.Add("Name");
+            var log = new System.Collections.Generic.List<string>();
+            update.Log = log.Add;
             RunEngine(update, BulkOperationActionType.Update, rows);
+
+            // Log receives each entry once: the command, then its completion.
+            Assert.Contains(log, x => x.Contains("-- Executing Command:"));
+            Assert.All(log.Zip(log.Skip(1)), x => Assert.NotEqual(x.First, x.Second));
 
             Assert.Equal(new[] { "Ann", "Bobby" }, context.Customers.AsNoTracking().OrderBy(x => x.Id).Select(x => x.Name).ToArray());
         }

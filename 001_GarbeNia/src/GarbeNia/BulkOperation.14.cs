@@ -223,7 +223,7 @@ namespace GarbeNia
 
         internal bool IsLoggingRequired()
         {
-            return Log != null || UseLogDump || Log != null || UseStopwatchForSqlExecutingTime;
+            return Log != null || UseLogDump || UseStopwatchForSqlExecutingTime;
         }
 
         internal void Log_AddLogExecutingBulkCopy(dynamic bulkCopy)
@@ -282,11 +282,6 @@ namespace GarbeNia
             {
                 Log(info);
             }
-
-            if (Log != null)
-            {
-                Log(info);
-            }
         }
 
         /// <summary>
@@ -318,11 +313,6 @@ namespace GarbeNia
             if (UseLogDump)
             {
                 LogDump.Append(info);
-            }
-
-            if (Log != null)
-            {
-                Log(info);
             }
 
             if (Log != null)

@@ -76,13 +76,7 @@ public partial class BulkOperation : IDisposable
             LogDump.Append(log);
         }
 
-        // The same text goes to the buffer, then SqlLogHandler, then LogAction. An exception in
-        // the handler stops LogAction from receiving it.
-        if (Log != null)
-        {
-            Log(log);
-        }
-
+        // The same text goes to the buffer, then to Log.
         if (Log != null)
         {
             Log(log);
@@ -124,11 +118,6 @@ public partial class BulkOperation : IDisposable
         if (UseLogDump)
         {
             LogDump.Append(log);
-        }
-
-        if (Log != null)
-        {
-            Log(log);
         }
 
         if (Log != null)
@@ -180,11 +169,6 @@ public partial class BulkOperation : IDisposable
         {
             Log(log);
         }
-
-        if (Log != null)
-        {
-            Log(log);
-        }
     }
 
     /// <summary>
@@ -217,11 +201,6 @@ public partial class BulkOperation : IDisposable
         if (UseLogDump)
         {
             LogDump.Append(log);
-        }
-
-        if (Log != null)
-        {
-            Log(log);
         }
 
         if (Log != null)
@@ -273,11 +252,6 @@ public partial class BulkOperation : IDisposable
         {
             Log(log);
         }
-
-        if (Log != null)
-        {
-            Log(log);
-        }
     }
 
     /// <summary>
@@ -322,11 +296,6 @@ public partial class BulkOperation : IDisposable
         if (UseLogDump)
         {
             LogDump.Append(log);
-        }
-
-        if (Log != null)
-        {
-            Log(log);
         }
 
         if (Log != null)
@@ -407,11 +376,6 @@ public partial class BulkOperation : IDisposable
         {
             Log(log);
         }
-
-        if (Log != null)
-        {
-            Log(log);
-        }
     }
 
     /// <summary>
@@ -442,11 +406,6 @@ public partial class BulkOperation : IDisposable
         if (UseLogDump)
         {
             LogDump.Append(log);
-        }
-
-        if (Log != null)
-        {
-            Log(log);
         }
 
         if (Log != null)
@@ -510,11 +469,6 @@ public partial class BulkOperation : IDisposable
         {
             Log(log);
         }
-
-        if (Log != null)
-        {
-            Log(log);
-        }
     }
 
     /// <summary>
@@ -548,11 +502,6 @@ public partial class BulkOperation : IDisposable
         if (UseLogDump)
         {
             LogDump.Append(log);
-        }
-
-        if (Log != null)
-        {
-            Log(log);
         }
 
         if (Log != null)
