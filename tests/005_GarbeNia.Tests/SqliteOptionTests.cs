@@ -69,6 +69,30 @@ public class SqliteOptionTests : IDisposable
     }
 
     [Fact]
+    public void BulkUpdate_matches_rows_on_a_text_primary_key()
+    {
+        Behind.Execute(connection, "CREATE TABLE p005_coded (Code TEXT PRIMARY KEY, Name TEXT)");
+        Behind.Execute(connection, "INSERT INTO p005_coded VALUES ('A', 'old'), ('B', 'old')");
+
+        Behind.Run(new BulkOperation<Product>(connection) { DestinationTableName = "p005_coded" }, BulkOperationActionType.Update, new List<Product> { new Product { Code = "B", Name = "new" } });
+
+        Assert.Equal("new", Behind.Scalar(connection, "SELECT Name FROM p005_coded WHERE Code = 'B'"));
+        Assert.Equal("old", Behind.Scalar(connection, "SELECT Name FROM p005_coded WHERE Code = 'A'"));
+    }
+
+    [Fact]
+    public void ColumnMappings_given_as_expressions_write_their_members()
+    {
+        var operation = new BulkOperation<Order>(connection) { DestinationTableName = "p005_order" };
+        operation.ColumnMappings.Add(x => x.Name);
+
+        Behind.Run(operation, BulkOperationActionType.Insert, new List<Order> { new Order { Name = "a", Quantity = 99 } });
+
+        Assert.Equal("a", Behind.Scalar(connection, "SELECT Name FROM p005_order"));
+        Assert.Equal(7L, Behind.Scalar(connection, "SELECT Quantity FROM p005_order"));
+    }
+
+    [Fact]
     public void UseAudit_fills_AuditEntries()
     {
         var orders = Seed(2);

@@ -273,12 +273,12 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Only an Update with no gyf mapping outside a soft-delete sync depends on the internal
-        /// option. Every other case returns true.
+        /// Only an Update with no IsUpdateByColumn mapping (nothing to set) outside a soft-delete sync
+        /// depends on the internal option. Every other case returns true.
         /// </summary>
         private bool CanBulkUpdate()
         {
-            if (Action == BulkOperationActionType.Update && Context.InputMappings.All(e => e.IsIdentity == false))
+            if (Action == BulkOperationActionType.Update && Context.InputMappings.All(e => e.IsUpdateByColumn == false))
             {
                 if (!isSoftDeleteSync)
                 {
