@@ -70,6 +70,29 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public void UpdateFromQuery_computes_each_row_by_every_key_column_of_a_composite_key()
+        {
+            using (var context = ShopContext.Create())
+            {
+                context.Stocks.AddRange(new[]
+                {
+                    new Stock { Warehouse = "A", ProductId = 1, Quantity = 1 },
+                    new Stock { Warehouse = "A", ProductId = 2, Quantity = 2 },
+                    new Stock { Warehouse = "B", ProductId = 1, Quantity = 3 },
+                });
+                context.SaveChanges();
+
+                var updated = context.Stocks.Where(x => x.Quantity > 1).UpdateFromQuery(x => new Stock { Quantity = x.Quantity * 10 });
+
+                Assert.Equal(2, updated);
+                using (var fresh = new ShopContext(ShopContext.CloneConnection(context)))
+                {
+                    Assert.Equal(new[] { "A1:1", "A2:20", "B1:30" }, fresh.Stocks.AsNoTracking().OrderBy(x => x.Warehouse).ThenBy(x => x.ProductId).ToList().Select(x => x.Warehouse + x.ProductId + ":" + x.Quantity));
+                }
+            }
+        }
+
+        [Fact]
         public async Task BatchDeleteAsync_deletes_on_the_thread_pool()
         {
             using (var context = Seeded())

@@ -11,8 +11,7 @@ namespace Z.EntityFramework.Extensions
 {
     /// <summary>
     /// Updates in one statement the rows a query selects. A value that does not read the entity is
-    /// sent as a parameter; one that does is read, with the row's key, by a projection of the query
-    /// (entities with a single key).
+    /// sent as a parameter; one that does is read, with the row's key, by a projection of the query.
     /// </summary>
     public class BatchUpdate
     {
@@ -84,18 +83,17 @@ namespace Z.EntityFramework.Extensions
                     continue;
                 }
 
-                if (target.KeyProperties.Count != 1)
-                {
-                    throw new Exception("Oops! A value that reads the entity needs an entity with a single key.");
-                }
-
-                // Pair<key, value> by the query.
-                var valueType = assignment.Item2.Type;
-                var pairType = typeof(Pair<,>).MakeGenericType(target.KeyProperties[0].PropertyType, valueType);
+                // Pair<key, value> by the query, one Pair around the value for each key.
                 var selectorParameter = Expression.Parameter(typeof(T), "x");
                 var valueExpression = new ParameterReplacer(parameter, selectorParameter).Visit(assignment.Item2);
-                var selector = Expression.Lambda(Expression.New(pairType.GetConstructors()[0], new[] { Expression.Property(selectorParameter, target.KeyProperties[0]), valueExpression }, pairType.GetProperty("Item1"), pairType.GetProperty("Item2")), selectorParameter);
-                var projection = query.Provider.CreateQuery(Expression.Call(typeof(Queryable), "Select", new[] { typeof(T), pairType }, query.Expression, Expression.Quote(selector)));
+                foreach (var keyProperty in target.KeyProperties)
+                {
+                    var pairType = typeof(Pair<,>).MakeGenericType(keyProperty.PropertyType, valueExpression.Type);
+                    valueExpression = Expression.New(pairType.GetConstructors()[0], new[] { Expression.Property(selectorParameter, keyProperty), valueExpression }, pairType.GetProperty("Item1"), pairType.GetProperty("Item2"));
+                }
+
+                var selector = Expression.Lambda(valueExpression, selectorParameter);
+                var projection = query.Provider.CreateQuery(Expression.Call(typeof(Queryable), "Select", new[] { typeof(T), valueExpression.Type }, query.Expression, Expression.Quote(selector)));
                 var projectionSql = InterceptionContextFactory.GetCommandText(InterceptionContextFactory.GetObjectQuery(projection), false);
 
                 var alias = "zzz_value_" + index++;
@@ -111,12 +109,12 @@ namespace Z.EntityFramework.Extensions
                 }
 
                 // Entity Framework names the projected columns itself (and may put a constant
-                // column first), so the names are read from the statement: the last two columns
-                // are the key and the value, in that order.
+                // column first), so the value's name is read from the statement: the last column.
+                // A key column keeps its name, in an order of Entity Framework's own.
                 var names = ColumnNamesOf(objectQuery.Context, text, command);
-                var keyName = target.Quote(names[names.Count - 2]);
                 var valueName = target.Quote(names[names.Count - 1]);
-                sets.Add(target.Quote(column) + " = (SELECT " + alias + "." + valueName + " FROM (" + text + ") AS " + alias + " WHERE " + target.TableName + "." + target.Quote(target.KeyColumns[0]) + " = " + alias + "." + keyName + ")");
+                var keyJoin = string.Join(" AND ", target.KeyColumns.Select(x => target.TableName + "." + target.Quote(x) + " = " + alias + "." + target.Quote(x)));
+                sets.Add(target.Quote(column) + " = (SELECT " + alias + "." + valueName + " FROM (" + text + ") AS " + alias + " WHERE " + keyJoin + ")");
             }
 
             command.CommandText = "UPDATE " + target.TableName + " SET " + string.Join(", ", sets) + " WHERE EXISTS (SELECT 1 FROM (" + keySql.Item1 + ") AS zzz_keys WHERE " + target.KeyJoin(target.TableName, "zzz_keys") + ")";
