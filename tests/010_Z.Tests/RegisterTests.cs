@@ -116,4 +116,31 @@ public class RegisterTests
         Assert.Throws<EvalException>(() => clone.Execute("rate * 2"));
         Assert.Equal(4, context.Execute("rate * 2"));
     }
+
+    [Fact]
+    public void TheCacheGivesEachContextAndRegistrationItsOwnDelegate()
+    {
+        var first = new EvalContext();
+        first.RegisterGlobalVariable("bonus", 1);
+        Assert.Equal(2, first.Execute("bonus * 2 + 0"));
+
+        var second = new EvalContext();
+        second.RegisterGlobalVariable("bonus", 100);
+        Assert.Equal(200, second.Execute("bonus * 2 + 0"));
+
+        second.UnregisterGlobalVariable("bonus");
+        Assert.Throws<EvalException>(() => second.Execute("bonus * 2 + 0"));
+
+        Assert.Equal(1, first.Execute("3 ^ 2 + 0"));
+        Assert.Equal(9.0, new EvalContext { UseCaretForExponent = true }.Execute("3 ^ 2 + 0"));
+    }
+
+    [Fact]
+    public void RegisterUsingDirectiveOfANamespaceInSeveralAssemblies()
+    {
+        var context = new EvalContext();
+        context.RegisterUsingDirective("System.Text");
+        Assert.True(context.IsRegisteredUsingDirective("System.Text"));
+        Assert.Equal(3, context.Execute("new UTF8Encoding().GetByteCount(\"abc\")"));
+    }
 }

@@ -6,7 +6,7 @@ using System.Reflection;
 namespace Z.Expressions
 {
     /// <summary>
-    /// The types of several assemblies, for the registrations that scan every loaded assembly.
+    /// The public types of several assemblies, for the registrations that scan every loaded assembly.
     /// </summary>
     internal static class AssemblyTypeCollector
     {
@@ -29,7 +29,7 @@ namespace Z.Expressions
                     assemblyTypes = ex.Types.Where(x => x != null).ToArray();
                 }
 
-                types.AddRange(assemblyTypes);
+                types.AddRange(assemblyTypes.Where(x => x.IsPublic));
             }
 
             return types;

@@ -122,6 +122,7 @@ public partial class EvalContext : IDisposable
         // A later registration of the same keyword replaces the earlier method name rather than
         // throwing.
         AliasKeywords.AddOrUpdate(keyword, x => extensionMethodName, (x, y) => extensionMethodName);
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -208,6 +209,7 @@ public partial class EvalContext : IDisposable
             });
         }
 
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -251,6 +253,7 @@ public partial class EvalContext : IDisposable
             });
         }
 
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -294,6 +297,7 @@ public partial class EvalContext : IDisposable
             });
         }
 
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -327,6 +331,7 @@ public partial class EvalContext : IDisposable
         if (!AliasLocalVariables.TryAdd(name, value))
             throw new Exception($"The alias: '{name}' is already registered.");
 
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -344,6 +349,7 @@ public partial class EvalContext : IDisposable
         if (!AliasNames.TryAdd(alias, name))
             throw new Exception($"The alias: '{alias}' is already registered.");
 
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -446,6 +452,7 @@ public partial class EvalContext : IDisposable
         if (!AliasGlobalConstants.TryAdd(name, Expression.Constant(value)))
             throw new Exception($"The alias: '{name}' is already registered.");
 
+        ChangeRegistrationVersion();
         return this;
     }
 }

@@ -29,6 +29,7 @@ public partial class EvalContext : IDisposable
         {
             throw new Exception($"The alias: '{name}' is already registered.");
         }
+        ChangeRegistrationVersion();
 
         // With includeMembers, a null value throws at GetType, but only after the alias itself has
         // already been stored.
@@ -112,6 +113,7 @@ public partial class EvalContext : IDisposable
         // A new Guid key means two dictionaries never collide on their key, even if their own keys
         // overlap.
         AliasDictionaryGlobalVariables.TryAdd(Guid.NewGuid(), dictionary);
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -148,6 +150,7 @@ public partial class EvalContext : IDisposable
                 return d;
             });
         }
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -198,6 +201,7 @@ public partial class EvalContext : IDisposable
 
         // Extension methods are registered from the same types after the aliases are stored.
         RegisterExtensionMethod(types);
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -237,6 +241,7 @@ public partial class EvalContext : IDisposable
     {
         // Removing a keyword that is not registered does nothing.
         AliasKeywords.TryRemove(keyword, out _);
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -279,6 +284,7 @@ public partial class EvalContext : IDisposable
                 members.TryRemove(method, out _);
             }
         }
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -299,6 +305,7 @@ public partial class EvalContext : IDisposable
                 }
             }
         }
+        ChangeRegistrationVersion();
         return this;
     }
 
@@ -329,6 +336,7 @@ public partial class EvalContext : IDisposable
                 members.TryRemove(property, out _);
             }
         }
+        ChangeRegistrationVersion();
         return this;
     }
 }

@@ -101,6 +101,7 @@ namespace Z.Expressions
             AliasKeywords = new ConcurrentDictionary<string, string>(context.AliasKeywords);
             AutoAddMissingTypeAssemblies = new ConcurrentDictionary<Assembly, Assembly>(context.AutoAddMissingTypeAssemblies);
             InternalAddMethods = CopyInternalAddMethods(context.InternalAddMethods);
+            RegistrationVersion = context.RegistrationVersion;
         }
 
         internal static ConcurrentDictionary<Guid, Dictionary<string, object>> CopyDictionaryGlobalVariables(ConcurrentDictionary<Guid, Dictionary<string, object>> dictionary)
@@ -175,6 +176,7 @@ namespace Z.Expressions
                 AliasTypes.TryRemove(type.FullName, out _);
             }
             UnregisterExtensionMethod(types);
+            ChangeRegistrationVersion();
             return this;
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Extensions.Caching.Memory;
 using Z.Expressions.Compiler.Shared;
 
@@ -16,6 +17,15 @@ namespace Z.Expressions
 
         /// <summary>The compiled delegates of this context when UseLocalCache is set.</summary>
         internal ConcurrentDictionary<string, object> LocalCache;
+
+        /// <summary>
+        /// Renewed by every registration and unregistration, and copied with the registrations
+        /// (CopyFrom, Clone): contexts that hold it hold the same registrations. The cache key
+        /// carries it unless UseShortCacheKey is set.
+        /// </summary>
+        internal long RegistrationVersion;
+        private static long lastRegistrationVersion;
+        internal void ChangeRegistrationVersion() => RegistrationVersion = Interlocked.Increment(ref lastRegistrationVersion);
 
         private bool isInitialized;
         private bool useLocalCache;

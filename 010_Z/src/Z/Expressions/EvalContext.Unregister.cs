@@ -42,6 +42,7 @@ public partial class EvalContext
         methods.TryRemove(field, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -77,6 +78,7 @@ public partial class EvalContext
       AliasLocalVariables.TryRemove(alias, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -92,6 +94,7 @@ public partial class EvalContext
       AliasNames.TryRemove(alias, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -113,6 +116,7 @@ public partial class EvalContext
     AliasLocalVariables.Clear();
     AliasMembers.Clear();
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -209,6 +213,7 @@ public partial class EvalContext
       AliasGlobalConstants.TryRemove(alias, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -225,6 +230,7 @@ public partial class EvalContext
       AliasGlobalVariables.TryRemove(alias, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -244,6 +250,7 @@ public partial class EvalContext
       AliasDictionaryGlobalVariables.TryRemove(item.Key, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 
@@ -298,6 +305,7 @@ public partial class EvalContext
         methods.TryRemove(method, out _);
     }
 
+    ChangeRegistrationVersion();
     return this;
   }
 

@@ -66,6 +66,7 @@ public partial class EvalContext
             LastCompiledExpression = LastCompiledExpression,
             LastCompiledParameterExpressions = LastCompiledParameterExpressions,
             DisableConstantFolding = DisableConstantFolding,
+            RegistrationVersion = RegistrationVersion,
         };
 
         return result;

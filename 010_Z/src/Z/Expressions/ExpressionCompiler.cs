@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using Z.Expressions.CodeAnalysis;
 using Z.Expressions.CodeAnalysis.CSharp;
 using Z.Expressions.CodeCompiler.CSharp;
@@ -23,9 +25,14 @@ namespace Z.Expressions
         private const string LinqDictionaryName = "zzzlinqdictzzz_";
         private const string LinqDictionaryKeyPrefix = "zzzlinqdictkeyzzz_";
 
+        /// <summary>A number for each delegate a context hands to the compiler, for the cache key.</summary>
+        private static readonly ConditionalWeakTable<Delegate, object> DelegateIds = new ConditionalWeakTable<Delegate, object>();
+        private static long lastDelegateId;
+
         /// <summary>
         /// The delegate for the text, taken from the cache when UseCache is set and the same text
-        /// was compiled before with the same value types.
+        /// was compiled before with the same value types, registrations and settings (with
+        /// UseShortCacheKey, the same value types alone).
         /// </summary>
         internal static TDelegate Compile<TDelegate>(EvalContext context, string code, IDictionary<string, Type> parameterTypes, Type resultType, EvalCompilerParameterKind parameterKind, bool isLinq, bool includeMemberFromAllParameters, bool isInlineQueryable)
         {
@@ -33,6 +40,10 @@ namespace Z.Expressions
                 return CompileDelegate<TDelegate>(context, code, parameterTypes, resultType, parameterKind, isLinq, includeMemberFromAllParameters, isInlineQueryable);
 
             var cacheKey = context.CacheKeyPrefix + ";" + typeof(TDelegate).FullName + ";" + parameterKind + ";" + context.CustomCacheKey + ";"
+                           + (context.UseShortCacheKey ? "" : string.Join(",", context.RegistrationVersion, DelegateId(context.VariableFactory), DelegateId(context.DynamicGetMemberMissingValueFactory), DelegateId(context.CustomCompile),
+                               context.ForceCharAsString, context.UseEqualsAssignmentAsEqualsOperator, context.UseCaretForExponent, context.SafeMode, context.BindingFlags, context.DefaultNumberType, context.MaxLoopIteration,
+                               context.DisableConstantFolding, context.DisableDynamicResolution, context.DisableMethodActionFuncCreation, context.AllowAddSubtractOperatorToCollection, context.UseTypeBeforeDynamic,
+                               context.ForceObjectAsDynamic, context.ForceIncludeInstanceMethodFromParameter, context.UseSmartTypeResolution, context.UseNonGenericAnonymousType, context.IncludeMemberFromAllParameters) + ";")
                            + (parameterTypes == null ? "" : string.Join(";", parameterTypes.Select(x => x.Key + ":" + x.Value.FullName))) + ";" + code;
 
             if (context.GetVariable(cacheKey) is TDelegate cached)
@@ -160,6 +171,8 @@ namespace Z.Expressions
 
             return context.CustomCompile != null ? (TDelegate)(object)context.CustomCompile(lambda) : lambda.Compile();
         }
+
+        private static object DelegateId(Delegate value) => value == null ? null : DelegateIds.GetValue(value, _ => Interlocked.Increment(ref lastDelegateId));
 
         /// <summary>dictionary[key], read when the delegate runs.</summary>
         private static Expression ReadEntry(Expression dictionary, string key)
