@@ -235,9 +235,9 @@ updateFilter = column =>
 {
 if (operationContext.BulkOperation.ActionType == BulkOperationActionType.Merge)
 {
-// For Merge, columns flagged hdd and columns with IgnoreOnMergeUpdate keep their stored values.
+// For Merge, columns flagged IgnoreOnMergeUpdate (on the column or its mapping) keep their stored values.
 // Any other action updates every hfe column.
-if (!column.hdd)
+if (!column.IgnoreOnMergeUpdate)
 return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeUpdate;
 return false;
 }
@@ -276,8 +276,8 @@ insertFilter = column =>
 {
 if (operationContext.BulkOperation.ActionType == BulkOperationActionType.Merge)
 {
-// This is the insert-side twin of the update filter, using hdc and IgnoreOnMergeInsert.
-if (!column.hdc)
+// This is the insert-side twin of the update filter, using IgnoreOnMergeInsert.
+if (!column.IgnoreOnMergeInsert)
 return column.ColumnMapping == null || !column.ColumnMapping.IgnoreOnMergeInsert;
 return false;
 }

@@ -48,9 +48,6 @@ internal class ColumnMapping2
     public bool HasMaxLength;
     public bool CaseSensitiveSource;
     public bool CaseSensitiveDestination;
-    public bool hdc;
-    public bool hdd;
-    public bool hdb;
     public bool hde;
     public bool hdf;
 

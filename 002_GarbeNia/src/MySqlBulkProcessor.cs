@@ -589,9 +589,6 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
 
             var hasOutput = ibo.BulkOperation.context.OutputMappings.Count > 0;
             var needIndex = ibo.BulkOperation.UseAudit || ibo.BulkOperation.context.UseIndexTracking;
-            // Any one of an explicit transaction, an ambient System.Transactions scope or an
-            // internal transaction counts as being inside a transaction.
-            var inTransaction = ibo.BulkOperation.Transaction != null || Transaction.Current != null || ibo.BulkOperation.UseInternalTransaction;
             // Change tracking counts as on when there is no permanent merge table, or when the
             // permanent tracking flag is explicitly true.
             var changeTrackingEnabled = ibo.BulkOperation.context.DestinationTable.IdentityColumn == null
@@ -658,11 +655,9 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
             }
             else
             {
-                // Without a change-tracking pass, the actions are only reconciled by merging the
-                // output rows into the merge table. That merge runs only outside any transaction,
-                // meaning no explicit transaction, no ambient System.Transactions scope and no
-                // internal transaction.
-                importOutput = needIndex ? !inTransaction : hasOutput && !inTransaction;
+                // Without a change-tracking pass, the actions are reconciled by merging the
+                // output rows (the inserted ones) into the merge table (the updated ones).
+                importOutput = needIndex || hasOutput;
 
                 // With change tracking on and a single result table, there is no separate output
                 // table to import, so the import is skipped. Indexing Count - 2 would fail on a

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using SelnoRen.Plus;
 using SelnoRen.Sql;
 using Xunit;
@@ -43,5 +45,24 @@ public class ProviderJobTests
 
         using (var connection = Db.MariaDbMySqlData())
             Jobs.RunAll(connection);
+    }
+
+    [Fact]
+    public void MariaDb_merge_in_a_transaction_returns_each_key_to_its_row()
+    {
+        using var connection = Db.MariaDb();
+        var customers = Jobs.Customers("T", 3);
+        connection.BulkInsert(customers);
+        customers[1].Name = "changed";
+        var merged = new List<p002_customer> { customers[1], new p002_customer { Name = "new", Age = 4 } };
+
+        using (var transaction = connection.BeginTransaction())
+        {
+            transaction.BulkMerge(merged);
+            transaction.Commit();
+        }
+
+        Assert.Equal(new[] { 2, 4 }, merged.Select(x => x.Id));
+        Assert.Equal(new[] { "1:T1:1", "2:changed:2", "3:T3:3", "4:new:4" }, Db.Customers(connection));
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using SelnoRen.Plus;
@@ -120,6 +121,22 @@ public class SQLiteJobTests
 
         connection.BulkSynchronize("p002_key", added);
         Assert.Equal(new[] { "4:new:9" }, Db.Customers(connection));
+    }
+
+    [Fact]
+    public void Ignored_columns_keep_their_values_on_merge_and_update()
+    {
+        using var connection = Db.SQLite();
+        var customers = Jobs.Customers("I", 4);
+        connection.BulkInsert(customers);
+        customers.ForEach(x => { x.Name = "changed"; x.Age += 10; });
+
+        connection.UseBulkOptions(x => x.IgnoreOnMergeUpdateNames = new List<string> { "Age" }).BulkMerge(null, new[] { customers[0] });
+        connection.UseBulkOptions(x => x.IgnoreOnUpdateNames = new List<string> { "Age" }).BulkUpdate(null, new[] { customers[1] });
+        connection.UseBulkOptions(new BulkOperationOptions<p002_customer> { IgnoreOnMergeUpdateExpression = x => x.Age }).BulkMerge(null, new[] { customers[2] });
+        connection.UseBulkOptions(new BulkOperationOptions<p002_customer> { IgnoreOnUpdateExpression = x => x.Age }).BulkUpdate(null, new[] { customers[3] });
+
+        Assert.Equal(new[] { "1:changed:1", "2:changed:2", "3:changed:3", "4:changed:4" }, Db.Customers(connection));
     }
 
     [Fact]

@@ -101,9 +101,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Sets hdb on each hff column that DefaultExpression selects. Flags are only ever set to
-        /// true here, so one set by an earlier call stays set, and an expression selecting nothing
-        /// marks nothing.
+        /// Sets IgnoreOnUpdate on each hff column that DefaultExpression selects. Flags are only
+        /// ever set to true here, so one set by an earlier call stays set, and an expression
+        /// selecting nothing marks nothing.
         /// </summary>
         private void MarkPrimaryFlagRows()
         {
@@ -114,7 +114,7 @@ namespace GarbeNia
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    dbColumn.hdb = true;
+                    dbColumn.IgnoreOnUpdate = true;
                 }
             }
         }

@@ -192,6 +192,26 @@ public partial class BulkOperation : IDisposable
         if (AutoMapOutputDirection && ActionType != BulkOperationActionType.Delete)
             MarkFirstUnmappedColumn();
 
+        // The ignore options flag the resolved mappings an action leaves out, by expression and
+        // by name.
+        if (HasDefaultExpression())
+            MarkPrimaryFlagRows();
+
+        if (HasExcludeExpression())
+            MarkUpdateColumns();
+
+        if (HasFilterExpression())
+            MarkDeleteColumns();
+
+        if (HasIgnoreOnUpdate())
+            MarkIgnoredUpdate();
+
+        if (HasIgnoreOnMergeUpdate())
+            MarkIgnoreOnMergeUpdate();
+
+        if (HasIgnoreOnSynchronizeUpdate())
+            MarkIgnoredSynchronizeUpdate();
+
         // Rows need a key for matching here: mapped primary keys first, else an identity column,
         // and ThrowIfNoPrimaryKey runs after both.
         if (RequiresTemporaryTable())

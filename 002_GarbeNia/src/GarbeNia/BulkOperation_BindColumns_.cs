@@ -561,20 +561,5 @@ namespace GarbeNia
                 columnInfo.IsIgnoreOnMergeUpdate = true;
             }
         }
-
-        /// <summary>
-        /// Sets the same flag that ValidateOnMergeUpdateInputs sets for unlisted columns, so the
-        /// two options add up.
-        /// </summary>
-        private void MarkIgnoreOnMergeUpdate()
-        {
-            foreach (string columnName in this.IgnoreOnMergeUpdateNames)
-            {
-                foreach (ColumnMapping2 columnInfo in this.context.ColumnInfos.Where(ci => ci.ColumnName == columnName))
-                {
-                    columnInfo.IsIgnoreOnMergeUpdate = true;
-                }
-            }
-        }
     }
 }

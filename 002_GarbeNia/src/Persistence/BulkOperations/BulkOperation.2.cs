@@ -91,7 +91,7 @@ namespace GarbeNia
             // HasIgnoreOnSynchronizeUpdate.
             foreach(string ignoreOnSynchronizeUpdateName in IgnoreOnSynchronizeUpdateNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnSynchronizeUpdateName))
+                foreach(ColumnMapping2 mapping in context.ColumnMappings.Where(variable => variable.Name == ignoreOnSynchronizeUpdateName))
                 {
                     mapping.IgnoreOnSynchronizeUpdate = true;
                 }
@@ -107,9 +107,25 @@ namespace GarbeNia
             // HasIgnoreOnUpdate.
             foreach(string ignoreOnUpdateName in IgnoreOnUpdateNames)
             {
-                foreach(ColumnMapping2 mapping in context.MappingColumns.Where(variable => variable.DestinationName == ignoreOnUpdateName))
+                foreach(ColumnMapping2 mapping in context.ColumnMappings.Where(variable => variable.Name == ignoreOnUpdateName))
                 {
                     mapping.IgnoreOnUpdate = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Synchronizes the ignore on merge update names.
+        /// </summary>
+        private void MarkIgnoreOnMergeUpdate()
+        {
+            // Flags every exactly matching mapping. A null list throws, so guard with
+            // HasIgnoreOnMergeUpdate.
+            foreach(string ignoreOnMergeUpdateName in IgnoreOnMergeUpdateNames)
+            {
+                foreach(ColumnMapping2 mapping in context.ColumnMappings.Where(variable => variable.Name == ignoreOnMergeUpdateName))
+                {
+                    mapping.IgnoreOnMergeUpdate = true;
                 }
             }
         }

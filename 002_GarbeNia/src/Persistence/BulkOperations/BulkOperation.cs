@@ -37,7 +37,7 @@ public partial class BulkOperation : IDisposable
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
-                mapping.hdc = true;
+                mapping.IgnoreOnMergeInsert = true;
             }
         }
     }
@@ -48,7 +48,7 @@ public partial class BulkOperation : IDisposable
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
-                mapping.hdd = true;
+                mapping.IgnoreOnMergeUpdate = true;
             }
         }
     }
