@@ -202,7 +202,7 @@ internal class BulkCommandBuilder
             var insertSql = operation.InsertIfNotExists ? InsertSelectWhereNotExistsSql : (hasColumns ? InsertValuesSql : InsertDefaultValuesSql);
             // A single identity output column can be read directly from last_insert_rowid()
             // without querying the table again.
-            var isSingleIdentity = operation.Context.OutputColumns.Count == 1 && operation.Context.OutputColumns[0].Column.IsIdentity;
+            var isSingleIdentity = operation.Context.OutputInsertedColumns.Count == 1 && operation.Context.OutputInsertedColumns[0].Column.IsIdentity;
 
             string sql;
             if (useAudit || hasOutput)
@@ -691,7 +691,7 @@ internal class BulkCommandBuilder
 
     public string GetPostOutputColumns(BulkBatch batch)
     {
-        var columns = batch.Operation.Context.OutputColumns;
+        var columns = batch.Operation.Context.OutputInsertedColumns;
         var isSingleIdentity = columns.Count == 1 && columns[0].Column.IsIdentity;
 
         // For a plain identity insert, only the alias is returned. The identity template already

@@ -57,17 +57,17 @@ internal partial class BulkCommandBuilder2
 
             if (includeInsertedColumns)
             {
-                if (bulk.Operation.Context.OutputColumns != null)
+                if (bulk.Operation.Context.OutputInsertedColumns != null)
                 {
-                    // When iqh is set, the inserted columns come from iqi rather than from the iql
-                    // mappings.
+                    // When iqh is set, the inserted columns come from iqi rather than from
+                    // OutputInsertedColumns.
                     if (bulk.Operation.Context.iqh)
                     {
                         columns.AddRange(bulk.Operation.Context.iqi.Select<Column, string>(DelegateCache.SelectorFactory.grr));
                     }
-                    else if (bulk.Operation.Context.OutputColumns.Count > 0)
+                    else if (bulk.Operation.Context.OutputInsertedColumns.Count > 0)
                     {
-                        columns.AddRange(bulk.Operation.Context.OutputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grs));
+                        columns.AddRange(bulk.Operation.Context.OutputInsertedColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grs));
                     }
                     else
                     {

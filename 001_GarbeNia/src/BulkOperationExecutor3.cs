@@ -172,8 +172,8 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
             setOp.RecordRowsAffected(BulkOperation.AffectedKind.Total, 1);
 
-            // Inserts record only new values, taken from the "_zzzinserted" columns over the iql
-            // column list. Updates and deletes use the iqk list instead.
+            // Inserts record only new values, taken from the "_zzzinserted" columns over the
+            // OutputInsertedColumns list. Updates and deletes use OutputDeletedColumns instead.
             if (row["$action"].ToString() == "INSERT")
             {
                 setOp.RecordRowsAffected(BulkOperation.AffectedKind.Inserted, 1);
@@ -187,7 +187,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
                     Values = new List<AuditEntryItem>(),
                 };
 
-                foreach (var column in setOp.Context.OutputColumns)
+                foreach (var column in setOp.Context.OutputInsertedColumns)
                 {
                     var newValue = row[column.Name + "_zzzinserted"];
                     auditEntry.Values.Add(new AuditEntryItem

@@ -295,7 +295,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.AuditColumns)
+                    foreach (var c in entity.Context.OutputDeletedColumns)
                     {
                         // Result columns are named by the unescaped column name plus
                         // "_zzzinserted" or "_zzzdeleted". A missing column throws.
@@ -333,7 +333,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.AuditColumns)
+                    foreach (var c in entity.Context.OutputDeletedColumns)
                     {
                         object oldValue = deleted[c.Name + "_zzzdeleted"];
                         object newValue = inserted[c.Name + "_zzzinserted"];
@@ -382,7 +382,7 @@ internal class BulkOperationHandler : BulkExecutor4
 
                     if (at == AuditActionType.Insert)
                     {
-                        foreach (var c in entity.Context.AuditColumns)
+                        foreach (var c in entity.Context.OutputDeletedColumns)
                         {
                             object newValue = inserted[c.Name + "_zzzinserted"];
                             ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, NewValue = newValue });
@@ -390,7 +390,7 @@ internal class BulkOperationHandler : BulkExecutor4
                     }
                     else
                     {
-                        foreach (var c in entity.Context.AuditColumns)
+                        foreach (var c in entity.Context.OutputDeletedColumns)
                         {
                             object oldValue = deleted[c.Name + "_zzzdeleted"];
                             object newValue = inserted[c.Name + "_zzzinserted"];
@@ -424,7 +424,7 @@ internal class BulkOperationHandler : BulkExecutor4
                         Values = new List<AuditEntryItem>()
                     };
 
-                    foreach (var c in entity.Context.AuditColumns)
+                    foreach (var c in entity.Context.OutputDeletedColumns)
                     {
                         object oldValue = dr[c.Name + "_zzzdeleted"];
                         ai.Values.Add(new AuditEntryItem() { ColumnName = c.Name, OldValue = oldValue });

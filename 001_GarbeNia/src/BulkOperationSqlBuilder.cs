@@ -827,7 +827,7 @@ end;
     {
         if (string.IsNullOrEmpty(OutputInsertedColumnsCache))
         {
-            OutputInsertedColumnsCache = string.Join(", ", batch.Operation.Context.OutputColumns
+            OutputInsertedColumnsCache = string.Join(", ", batch.Operation.Context.OutputInsertedColumns
                 .Select(column => "DestinationTable." + column.Name + " AS " + column.StagingName));
             if (string.IsNullOrEmpty(OutputInsertedColumnsCache))
             {
@@ -858,11 +858,11 @@ end;
                 }
             }
 
-            if (includeInserted && batch.Operation.Context.OutputColumns != null)
+            if (includeInserted && batch.Operation.Context.OutputInsertedColumns != null)
             {
-                if (batch.Operation.Context.OutputColumns.Count > 0)
+                if (batch.Operation.Context.OutputInsertedColumns.Count > 0)
                 {
-                    columns.AddRange(batch.Operation.Context.OutputColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
+                    columns.AddRange(batch.Operation.Context.OutputInsertedColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
                 }
                 else
                 {

@@ -1511,7 +1511,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         if (string.IsNullOrEmpty(CachedOutputInsertedColumns))
         {
-            CachedOutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(column => "DestinationTable." + column.EscapedName + " AS \"" + column.Name + "_zzzinserted\""));
+            CachedOutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputInsertedColumns.Select(column => "DestinationTable." + column.EscapedName + " AS \"" + column.Name + "_zzzinserted\""));
             if (string.IsNullOrEmpty(CachedOutputInsertedColumns))
             {
                 CachedOutputInsertedColumns = "1";
@@ -1547,11 +1547,11 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 }
             }
 
-            if (includeInserted && context.OutputColumns != null)
+            if (includeInserted && context.OutputInsertedColumns != null)
             {
-                if (context.OutputColumns.Count > 0)
+                if (context.OutputInsertedColumns.Count > 0)
                 {
-                    columns.AddRange(context.OutputColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
+                    columns.AddRange(context.OutputInsertedColumns.Select(column => column.StagingName + " " + column.Column.TypeDeclaration));
                 }
                 else
                 {

@@ -1300,7 +1300,7 @@ internal class BulkSqlGenerator
     {
         if (string.IsNullOrEmpty(OutputInsertedColumns))
         {
-            OutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputColumns.Select(t => "DestinationTable." + t.EscapedName + " AS `" + t.Name + "_zzzinserted`"));
+            OutputInsertedColumns = string.Join(", ", batch.Operation.Context.OutputInsertedColumns.Select(t => "DestinationTable." + t.EscapedName + " AS `" + t.Name + "_zzzinserted`"));
             if (String.IsNullOrEmpty(OutputInsertedColumns))
             {
                 OutputInsertedColumns = "1";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using System.Transactions;
 using GarbeNia;
 
 internal class MySqlBulkProvider : BulkExecutor4
@@ -152,7 +151,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 						var value = drInsert[pk.Name + "_zzzinserted"];
 						auditEntry.Values.Add(new AuditEntryItem
 						{
-							ColumnName = pk.EscapedName,
+							ColumnName = pk.Name,
 							NewValue = value
 						});
 					}
@@ -197,7 +196,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 						auditEntry.Values.Add(new AuditEntryItem
 						{
-							ColumnName = pk.EscapedName,
+							ColumnName = pk.Name,
 							OldValue = oldValue,
 							NewValue = newValue
 						});
@@ -220,7 +219,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 						auditEntry.Values.Add(new AuditEntryItem
 						{
-							ColumnName = pk.EscapedName,
+							ColumnName = pk.Name,
 							OldValue = oldValue
 						});
 					}
@@ -532,15 +531,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 			var hasOutput = bulk.Context.AllColumns.Count > 0;
 			var needIdentity = bulk.ForceOutput || bulk.Context.IsVirtualIdentity;
 
-			// An ambient transaction, an explicit one, or one enlisted on the EF Core context all
-			// count. This flag decides below whether the last two result tables are combined.
-			var inTransaction = bulk.Transaction != null || Transaction.Current != null || bulk.InternalTransaction != InternalTransactionType.None;
-			if (!inTransaction && bulk.OriginalContext != null && TransactionsDatabaseFacadeExtensions.GetEnlistedTransaction(bulk.OriginalContext.Database) != null)
-			{
-				inTransaction = true;
-			}
-
-			var identityReady = bulk.Context.Identity.Column == null || batch.HasIdentity == true;
+			var identityReady = bulk.Context.InformationSchemaTable.IdentityColumn == null || batch.HasIdentity == true;
 			var mergeTables = false;
 
 			// Generated output rows can only be resolved when the identity is unset or the batch
@@ -592,7 +583,8 @@ internal class MySqlBulkProvider : BulkExecutor4
 			}
 			else
 			{
-				mergeTables = needIdentity ? !inTransaction : hasOutput && !inTransaction;
+				// The last two tables (the updated rows, then the inserted ones) are combined.
+				mergeTables = needIdentity || hasOutput;
 
 				// A single result table has nothing to combine with, and indexing Tables[Count -
 				// 2] would fail.

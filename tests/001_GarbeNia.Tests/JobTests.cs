@@ -82,6 +82,36 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public void BulkUpdate_with_UseAudit_gives_each_column_old_and_new_value()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            customers[0].Name = "Anna";
+            customers[1].Age = 41;
+
+            var operation = BehindGate.Run(context, new[] { customers[0], customers[1] }, BulkOperationActionType.Update, o => o.UseAudit = true);
+
+            // PostgreSQL's row version (xmin) is audited too.
+            var entries = operation.AuditEntries.Select(x => string.Join(" ", x.Values.Where(v => v.ColumnName != "xmin").OrderBy(v => v.ColumnName).Select(v => v.ColumnName + ":" + v.OldValue + ">" + v.NewValue))).OrderBy(x => x);
+            Assert.Equal(new[] { $"Age:30>30 Id:{customers[0].Id}>{customers[0].Id} Name:Ann>Anna", $"Age:40>41 Id:{customers[1].Id}>{customers[1].Id} Name:Bob>Bob" }, entries);
+        }
+
+        [Fact]
+        public void UseRowsAffected_counts_merged_and_deleted_rows_with_or_without_a_ResultInfo()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            customers[0].Age = 31;
+            var resultInfo = new ResultInfo();
+
+            BehindGate.Run(context, new[] { customers[0], new Customer { Name = "Dee", Age = 60 } }, BulkOperationActionType.Merge, o => { o.UseRowsAffected = true; o.ResultInfo = resultInfo; });
+            var delete = BehindGate.Run(context, new[] { customers[2] }, BulkOperationActionType.Delete, o => o.UseRowsAffected = true);
+
+            Assert.Equal((2, 1, 1), (resultInfo.RowsAffected, resultInfo.RowsAffectedUpdated, resultInfo.RowsAffectedInserted));
+            Assert.Equal(1, delete.ResultInfo.RowsAffectedDeleted);
+        }
+
+        [Fact]
         public void DeleteFromQuery_and_UpdateFromQuery_change_the_rows_the_query_selects()
         {
             using var context = CreateTables();
@@ -424,5 +454,24 @@ namespace GarbeNia.Tests
         protected override bool SynchronizeDeletesThroughNestedBulkDelete => true;
 
         protected override string WhereBulkContainsRefusal => "Only SQL Server and ProgreSQL providers";
+
+        [Fact]
+        public void BulkMerge_in_a_transaction_gives_each_entity_its_own_key()
+        {
+            using var context = CreateTables();
+            var customers = Seed(context);
+            var id = customers[0].Id;
+            customers[0].Age = 31;
+            var added = new Customer { Name = "Dee", Age = 60 };
+
+            using (var transaction = context.Database.BeginTransaction())
+            {
+                BehindGate.Run(context, new[] { customers[0], added }, BulkOperationActionType.Merge);
+                transaction.Commit();
+            }
+
+            Assert.Equal(id, customers[0].Id);
+            Assert.Equal(context.Customers.Single(x => x.Name == "Dee").Id, added.Id);
+        }
     }
 }

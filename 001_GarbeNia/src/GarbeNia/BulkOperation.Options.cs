@@ -220,7 +220,7 @@ namespace GarbeNia
         public LambdaExpression QueryFilterPrimaryKeyExpression { get { return PredicateExpression; } set { PredicateExpression = value; } }
         public string QueryHint { get; set; }
         public ResolutionType Resolution { get; set; }
-        public ResultInfo ResultInfo { get; set; }
+        public ResultInfo ResultInfo { get; set; } = new ResultInfo();
         public int RetryCount { get; set; }
         public TimeSpan RetryInterval { get; set; }
         public int RowsAffected { get; set; }

@@ -799,8 +799,10 @@ namespace GarbeNia
             if (UseAudit)
             {
                 BuildDeleteColumns();
-                BuildInsertColumns();
             }
+
+            // Without audit, the values read back after the change are the output columns alone.
+            BuildInsertColumns();
 
             ResolveRowsAffectedValidation();
             ApplyAutoTruncate();

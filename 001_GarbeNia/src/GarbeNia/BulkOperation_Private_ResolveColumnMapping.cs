@@ -515,7 +515,7 @@ namespace GarbeNia
                         continue;
                     }
 
-                    Context.TemporaryTableColumns.Add(new ColumnMapping2
+                    Context.OutputInsertedColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
                         Name = columnInfo.Name,
@@ -559,7 +559,7 @@ namespace GarbeNia
                         continue;
                     }
 
-                    Context.TemporaryTableColumns.Add(new ColumnMapping2
+                    Context.OutputInsertedColumns.Add(new ColumnMapping2
                     {
                         Column = columnInfo,
                         Name = columnInfo.Name,
@@ -579,7 +579,7 @@ namespace GarbeNia
 
                 foreach (var columnName in columnMappingInfos.Select(x => x.Column.Name).Distinct().ToList())
                 {
-                    Context.TemporaryTableColumns.Add(new ColumnMapping2
+                    Context.OutputInsertedColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfos.First(x => x.Column.Name == columnName).Column,
                         Name = columnName,
@@ -593,7 +593,7 @@ namespace GarbeNia
             {
                 foreach (var columnMappingInfo in Context.OutputColumns)
                 {
-                    Context.TemporaryTableColumns.Add(new ColumnMapping2
+                    Context.OutputInsertedColumns.Add(new ColumnMapping2
                     {
                         Column = columnMappingInfo.Column,
                         Name = columnMappingInfo.Column.Name,

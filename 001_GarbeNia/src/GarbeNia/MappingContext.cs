@@ -147,6 +147,9 @@ namespace GarbeNia
         /// <summary>The columns read back with their value before the change (audit).</summary>
         internal List<ColumnMapping2> OutputDeletedColumns = new List<ColumnMapping2>();
 
+        /// <summary>The columns read back with their value after the change: the output columns, and the audited ones.</summary>
+        internal List<ColumnMapping2> OutputInsertedColumns = new List<ColumnMapping2>();
+
         /// <summary>The columns that match a source row to a destination row.</summary>
         internal List<ColumnMapping2> PrimaryKeyColumns = new List<ColumnMapping2>();
 
