@@ -631,6 +631,15 @@ internal static partial class BulkOperationDispatcher
     /// </summary>
     internal static BulkOptimizedAnalysis BulkInsertOptimized<T>(this DbContext @this, IEnumerable<object> entities, BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options, bool isBulkSaveChanges) where T : class
     {
+        return AnalyzeInsertOptimized(optionsInstance, options, analyzedOptions => BulkInsert<T>(@this, entities, optionsInstance, analyzedOptions, isBulkSaveChanges, true));
+    }
+
+    /// <summary>
+    /// The analysis of an optimized insert: the insert runs with options that carry the analysis,
+    /// which the batch planner fills; then the result and the tips text are completed.
+    /// </summary>
+    internal static BulkOptimizedAnalysis AnalyzeInsertOptimized<T>(BulkOperation<T>? optionsInstance, Action<BulkOperation<T>>? options, Action<Action<BulkOperation<T>>> insert) where T : class
+    {
         var analysis = new BulkOptimizedAnalysis();
 
         Action<BulkOperation<T>> analyzedOptions = operation =>
@@ -644,7 +653,7 @@ internal static partial class BulkOperationDispatcher
             optionsInstance.OptimizedAnalysis = analysis;
         }
 
-        BulkInsert<T>(@this, entities, optionsInstance, analyzedOptions, isBulkSaveChanges, true);
+        insert(analyzedOptions);
 
         // No batch was planned (for example, no entity): nothing prevented the fastest path.
         if (!analysis.OptimizedFlag.HasValue)

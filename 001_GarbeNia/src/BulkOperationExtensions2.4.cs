@@ -370,5 +370,6 @@ internal static partial class BulkOperationExtensions2
         }
 
         operation.ColumnMappings.Add(mapping);
+        operation.ColumnMappingsDic.Add(mapping, new BulkPropertyResolver { Property = property });
     }
 }

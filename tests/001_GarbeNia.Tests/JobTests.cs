@@ -217,20 +217,15 @@ namespace GarbeNia.Tests
         public void BulkInsertOptimized_inserts_and_tells_whether_the_insert_was_optimized()
         {
             using var context = CreateTables();
-            var analysis = new BulkOptimizedAnalysis();
             var customers = new[] { new Customer { Name = "Ann", Age = 30 }, new Customer { Name = "Bob", Age = 40 } };
 
-            // As BulkOperationDispatcher.BulkInsertOptimized: the analysis rides on the options.
-            BehindGate.Run(context, customers, BulkOperationActionType.Insert, o => o.OptimizedAnalysis = analysis);
-            if (!analysis.OptimizedFlag.HasValue)
-            {
-                analysis.SetOptimizedResult(true);
-            }
-
-            analysis.BuildTipsText();
+            // The dispatcher's analysis around the insert; the batch planner fills it.
+            var analysis = BulkOperationDispatcher.AnalyzeInsertOptimized<Customer>(null, null, options => BehindGate.Run(context, customers, BulkOperationActionType.Insert, options));
 
             Assert.Equal(2, context.Customers.Count());
-            Assert.False(string.IsNullOrEmpty(analysis.TipsText));
+            Assert.True(analysis.IsOptimized);
+            Assert.Equal(analysis.Tips.Single(), analysis.TipsText);
+            Assert.Contains("currently supported for determining if your bulk insert is optimized", analysis.TipsText);
         }
 
         [Fact]
@@ -259,6 +254,12 @@ namespace GarbeNia.Tests
 
             Assert.Equal(2, resultInfo.RowsAffected);
             Assert.Equal(new[] { "Bob" }, context.Customers.AsNoTracking().Select(x => x.Name).ToArray());
+
+            // A composite key given as an object: its members match the key properties by name.
+            context.Tags.AddRange(new Tag { Code = "a", Lang = "en" }, new Tag { Code = "a", Lang = "fr" });
+            context.SaveChanges();
+            BehindGate.Run(context, DeleteByKeyManager.ToEntities<Tag, object>(context, new object[] { new { Lang = "fr", Code = "a" } }), BulkOperationActionType.Delete);
+            Assert.Equal(new[] { "en" }, context.Tags.AsNoTracking().Select(x => x.Lang).ToArray());
         }
 
         [Fact]

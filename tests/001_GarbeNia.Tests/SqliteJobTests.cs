@@ -44,6 +44,24 @@ namespace GarbeNia.Tests
             Assert.Equal(0, context.Customers.Count());
         }
 
+        /// <summary>
+        /// The query filter is joined to the entities by their key mappings when the insert is
+        /// prepared, before the licence check, which then refuses.
+        /// </summary>
+        [Fact]
+        public async Task WhereExistsBulkInsert_and_WhereNotExistsBulkInsertAsync_build_the_query_filter_then_refuse_without_a_licence()
+        {
+            using var context = CreateTables();
+            Seed(context);
+            var query = context.Customers.Where(x => x.Age > 35);
+
+            var error = Assert.Throws<Exception>(() => query.WhereExistsBulkInsert(new[] { new Customer { Name = "Dee", Age = 60 } }));
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+            error = await Assert.ThrowsAsync<Exception>(() => query.WhereNotExistsBulkInsertAsync(new[] { new Customer { Name = "Dee", Age = 60 } }));
+            Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Equal(3, context.Customers.Count());
+        }
+
         [Fact]
         public void HookExecuting_runs_the_action_with_the_command_of_the_query()
         {

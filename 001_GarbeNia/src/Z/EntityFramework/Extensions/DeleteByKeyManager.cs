@@ -10,9 +10,9 @@ using Microsoft.EntityFrameworkCore;
 namespace Z.EntityFramework.Extensions
 {
     /// <summary>
-    /// Deletes rows of a DbSet by key: each key (one value, or an array for a composite key, or the
-    /// entity itself) becomes an entity holding only its key, and those entities are deleted in
-    /// bulk. The count of deleted rows is returned.
+    /// Deletes rows of a DbSet by key: each key (one value, or an array or an object with members of
+    /// the key's names for a composite key, or the entity itself) becomes an entity holding only
+    /// its key, and those entities are deleted in bulk. The count of deleted rows is returned.
     /// </summary>
     public static class DeleteByKeyManager
     {
@@ -76,7 +76,9 @@ namespace Z.EntityFramework.Extensions
                     continue;
                 }
 
-                var values = key as object[] ?? new[] { key };
+                // A plain value is the key itself; an object (an anonymous type) gives its members
+                // of the key properties' names.
+                var values = key as object[] ?? (key is IConvertible || keyProperties.Count == 1 && keyProperties[0].ClrType.IsInstanceOfType(key) ? new[] { key } : keyProperties.Select(x => new PropertyAccessor(x.Name).GetValue(key)).ToArray());
                 if (values.Length != keyProperties.Count)
                 {
                     throw new Exception($"Oops! The key of '{typeof(TEntity).Name}' has {keyProperties.Count} value(s), but {values.Length} were given.");
