@@ -100,10 +100,10 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
             // call.
             if (!string.IsNullOrEmpty(ctx.Operation.DeleteStagingTableFilterFormula))
             {
-                // With custom staging formatters the whole source becomes the
-                // @(Model.FormulaWhereFilter) placeholder. That placeholder is left for the
-                // formatters to fill.
-                if (bulk.IsStagingTableCustomized && bulk.StagingTableFormatters.Count() > 0)
+                // With query filter parameters to bind, the whole source becomes the
+                // @(Model.FormulaWhereFilter) placeholder. That placeholder is left for
+                // ApplyStagingSource to fill.
+                if (bulk.UsesQueryFilter && bulk.StagingTableFilterFormulaParameters.Count() > 0)
                 {
                     DeleteSql = DeleteSql.Replace("@(Model.StagingTable)", "@(Model.FormulaWhereFilter)");
                 }
@@ -378,7 +378,7 @@ FROM (@(Model.StagingTable)) AS StagingTable
 
             if (!string.IsNullOrEmpty(ctx.Operation.InsertStagingTableFilterFormula))
             {
-                if (bulk.IsStagingTableCustomized && bulk.StagingTableFormatters.Count() > 0)
+                if (bulk.UsesQueryFilter && bulk.StagingTableFilterFormulaParameters.Count() > 0)
                 {
                     InsertSql = InsertSql.Replace("@(Model.StagingTable)", "@(Model.FormulaWhereFilter)");
                 }

@@ -409,9 +409,9 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
 
             if (!string.IsNullOrEmpty(batch.Operation.UpdateStagingTableFilterFormula))
             {
-                if (operation.UseStagingFilterFactories && operation.StagingFilterFactories.Count() > 0)
+                if (operation.UsesQueryFilter && operation.StagingTableFilterFormulaParameters.Count() > 0)
                 {
-                    // When staging filter factories exist, the staging source is swapped for the
+                    // When query filter parameters exist, the staging source is swapped for the
                     // filter placeholder itself. The later staging-source step then fills it in.
                     PendingCommandText = PendingCommandText.Replace("@(Model.StagingTable)", "@(Model.FormulaWhereFilter)");
                 }

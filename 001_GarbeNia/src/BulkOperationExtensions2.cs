@@ -127,8 +127,8 @@ internal static partial class BulkOperationExtensions2
             throw new Exception("NEED TEXT");
         }
 
-        bulkOperation.IsUsingQueryFilter = true;
-        bulkOperation.QueryFilterInfoList = new List<Func<System.Data.Common.DbCommand, string, string>>();
+        bulkOperation.UsesQueryFilter = true;
+        bulkOperation.StagingTableFilterFormulaParameters = new List<Func<System.Data.Common.DbCommand, string, string>>();
 
         var entityTypeInfo = entityType.ToZInfo();
         // The result is discarded; only the property access matters here.
@@ -174,7 +174,8 @@ internal static partial class BulkOperationExtensions2
             .Replace("{PrimaryKeys}", pkListStr);
 
         // Every parameter of the generated command must have a value in the query context, because
-        // each one is bound later through QueryFilterInfoList when the staging command runs.
+        // each one is bound later through StagingTableFilterFormulaParameters when the staging
+        // command runs.
         foreach (IRelationalParameter parameter in command.Parameters)
         {
             ParameterNameResolver<TEntity> resolver = new ParameterNameResolver<TEntity>();
@@ -199,7 +200,7 @@ internal static partial class BulkOperationExtensions2
                 }
             }
 
-            bulkOperation.QueryFilterInfoList.Add(resolver.BindAndGetName);
+            bulkOperation.StagingTableFilterFormulaParameters.Add(resolver.BindAndGetName);
         }
 
         string str = sqlFormula;

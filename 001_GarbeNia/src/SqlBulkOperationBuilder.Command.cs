@@ -288,9 +288,9 @@ VALUES ( @(Model.InsertStagingNames) )")
             // Custom filter on Staging Table
             if (string.IsNullOrEmpty(batch.Operation.MergeStagingTableFilterFormula) == false && batch.Operation.ActionType == BulkOperationActionType.Merge)
             {
-                // When staging filters are active, ApplyStagingSource later expands the formula
+                // With query filter parameters, ApplyStagingSource later expands the formula
                 // filter, so only the placeholder is swapped here.
-                if (bulkOperation.UseStagingTableFilter && bulkOperation.StagingTableFilters.Count() > 0)
+                if (bulkOperation.UsesQueryFilter && bulkOperation.StagingTableFilterFormulaParameters.Count() > 0)
                 {
                     GeneratedSql = GeneratedSql.Replace("@(Model.StagingTable)", "@(Model.FormulaWhereFilter)");
                 }
@@ -381,7 +381,7 @@ WHERE @(Model.FormulaWhereFilter)";
     public string ApplyStagingSource(BulkBatch batch, DbCommand command, string sql)
     {
         // Replace Filter For Staging Table
-        if (batch.Operation.UseStagingTableFilter && batch.Operation.StagingTableFilters.Count() > 0)
+        if (batch.Operation.UsesQueryFilter && batch.Operation.StagingTableFilterFormulaParameters.Count() > 0)
         {
             // Filtering runs first so the staging placeholder it introduces is expanded by the
             // staging source below.

@@ -46,20 +46,29 @@ namespace GarbeNia.Tests
 
         /// <summary>
         /// The query filter is joined to the entities by their key mappings when the insert is
-        /// prepared, before the licence check, which then refuses.
+        /// prepared, before the licence check, which then refuses: WhereExists keeps the staged
+        /// rows the query holds (EXISTS), WhereNotExists the others (NOT EXISTS), and the query's
+        /// parameter waits for the staging command under the names the planner and SQL Server read.
         /// </summary>
         [Fact]
         public async Task WhereExistsBulkInsert_and_WhereNotExistsBulkInsertAsync_build_the_query_filter_then_refuse_without_a_licence()
         {
             using var context = CreateTables();
             Seed(context);
-            var query = context.Customers.Where(x => x.Age > 35);
+            var minAge = 35;
+            var query = context.Customers.Where(x => x.Age > minAge);
+            BulkOperation<Customer> exists = null, notExists = null;
 
-            var error = Assert.Throws<Exception>(() => query.WhereExistsBulkInsert(new[] { new Customer { Name = "Dee", Age = 60 } }));
+            var error = Assert.Throws<Exception>(() => query.WhereExistsBulkInsert(new[] { new Customer { Name = "Dee", Age = 60 } }, o => exists = o));
             Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
-            error = await Assert.ThrowsAsync<Exception>(() => query.WhereNotExistsBulkInsertAsync(new[] { new Customer { Name = "Dee", Age = 60 } }));
+            error = await Assert.ThrowsAsync<Exception>(() => query.WhereNotExistsBulkInsertAsync(new[] { new Customer { Name = "Dee", Age = 60 } }, o => notExists = o));
             Assert.Contains("license", error.Message, StringComparison.OrdinalIgnoreCase);
             Assert.Equal(3, context.Customers.Count());
+
+            Assert.StartsWith("EXISTS (", exists.InsertStagingTableFilterFormula);
+            Assert.StartsWith("NOT EXISTS (", notExists.InsertStagingTableFilterFormula);
+            Assert.True(exists.UsesQueryFilter);
+            Assert.Single(exists.StagingTableFilterFormulaParameters);
         }
 
         [Fact]

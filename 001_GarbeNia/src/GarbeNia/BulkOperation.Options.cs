@@ -532,13 +532,9 @@ namespace GarbeNia
 
         internal bool IsSingleAction;
 
-        internal bool IsStagingTableCustomized;
-
         internal bool IsSyncFromDatabaseValues;
 
         internal bool IsTransactional => Transaction != null;
-
-        internal bool IsUsingQueryFilter;
 
         internal int MaxCommandsPerSet;
 
@@ -559,8 +555,6 @@ namespace GarbeNia
         internal List<BulkBatch> PendingBatches;
 
         internal ProviderInfo ProviderInfo;
-
-        internal List<Func<DbCommand, string, string>> QueryFilterInfoList;
 
         internal string QueryHintSql;
 
@@ -588,13 +582,7 @@ namespace GarbeNia
 
         internal LambdaExpression TargetQuery;
 
-        internal List<Func<DbCommand, string, string>> StagingFilterFactories = new List<Func<DbCommand, string, string>>();
-
         internal List<Func<DbCommand, string, string>> StagingTableFilterFormulaParameters = new List<Func<DbCommand, string, string>>();
-
-        internal List<Func<string, string>> StagingTableFilters = new List<Func<string, string>>();
-
-        internal List<Func<string, string>> StagingTableFormatters = new List<Func<string, string>>();
 
         internal bool UnlimitedTimeout;
 
@@ -613,10 +601,6 @@ namespace GarbeNia
         internal bool UseSelectOutput;
 
         internal bool UsesQueryFilter;
-
-        internal bool UseStagingFilterFactories;
-
-        internal bool UseStagingTableFilter;
 
         internal bool UseSmartMatchNames;
 

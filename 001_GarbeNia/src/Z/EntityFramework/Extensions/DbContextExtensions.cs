@@ -253,9 +253,10 @@ public static partial class DbContextExtensions
         // query was built on.
         DbContext context = QueryExtensions.GetDbContext(query);
         // The caller's options are merged with the query filter into one callback: only the
-        // entities the query holds are inserted. The conditional insert then reuses the ordinary
-        // BulkInsertAsync path, including its null-options handling.
-        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.IncludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
+        // entities the query holds are inserted (the exclude filter's EXISTS formula). The
+        // conditional insert then reuses the ordinary BulkInsertAsync path, including its
+        // null-options handling.
+        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.ExcludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
         return BulkInsertAsync(context, entities, combinedOptions, cancellationToken);
     }
 
@@ -271,7 +272,7 @@ public static partial class DbContextExtensions
     {
         QueryExtensions.EnsureNotInMemory(query, "WhereExistsBulkInsert");
         DbContext context = QueryExtensions.GetDbContext(query);
-        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.IncludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
+        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.ExcludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
         // The combined callback is never null here, so BulkInsert always receives options.
         context.BulkInsert(entities, combinedOptions);
     }
@@ -291,7 +292,7 @@ public static partial class DbContextExtensions
     {
         QueryExtensions.EnsureNotInMemory(query, "WhereNotExistsBulkInsertAsync");
         DbContext context = QueryExtensions.GetDbContext(query);
-        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.ExcludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
+        Action<BulkOperation<T>> combinedOptions = BulkOperationExtensions2.CombineActions<BulkOperation<T>>(options, operation => operation.IncludeQueryFilter = (System.Linq.Expressions.Expression<Func<T, IQueryable<T>>>)(item => query));
         return BulkInsertAsync(context, entities, combinedOptions, cancellationToken);
     }
 
