@@ -5,6 +5,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Threading;
 using GarbeNia;
+using Z.EntityFramework.Extensions;
 
 internal class BulkOperationHandler : BulkExecutor4
 {
@@ -441,7 +442,7 @@ internal class BulkOperationHandler : BulkExecutor4
 
     public override ConnectionHolder CreateConnectionContext(BulkBatch batch)
     {
-        return new BulkConnectionResolver(batch.Operation);
+        return batch.Operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(batch.Operation) : new BulkConnectionResolver(batch.Operation);
     }
 
     public virtual DataSet FillDataSet(DbCommand command, BulkOperation entity)

@@ -32,12 +32,6 @@ internal abstract class ColumnSource
 
     internal abstract bool MoveNext();
 
-    internal virtual void Reset()
-    {
-        CurrentIndex = -1;
-        CurrentItem = null;
-    }
-
     /// <summary>The row at a position.</summary>
     internal abstract object GetObject(int index);
 

@@ -87,10 +87,10 @@ internal class EntityJsonBuilder
         var navigations = mapping.Navigations.Value.Where(s => !s.IsExcluded).ToList();
         foreach (var key in navigations)
         {
-            if (key.Navigation.IsOnDependent) continue;
+            if (key.InnerNavigation.IsOnDependent) continue;
 
-            var navigationName = key.NextMapping.InnerEntityType.GetJsonPropertyName();
-            var navigationValue = ToJsonNode(GetNavigationValue(key, entity), key.NextMapping, null, key.IsCollection);
+            var navigationName = key.TargetEntityTypeInfo.InnerEntityType.GetJsonPropertyName();
+            var navigationValue = ToJsonNode(GetNavigationValue(key, entity), key.TargetEntityTypeInfo, null, key.IsCollection);
             jsonObject[navigationName] = navigationValue;
         }
 

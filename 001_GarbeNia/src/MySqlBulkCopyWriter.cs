@@ -84,7 +84,7 @@ internal class MySqlBulkCopyWriter : MySqlBulkProvider
         {
             // Server error 3948 is rethrown as is; every other failure is wrapped with a general
             // message.
-            if (ex is DbException dbException && CoreExtensions.HasErrorNumber(dbException) && CoreExtensions.GetErrorNumber(dbException) == 3948)
+            if (ex is DbException dbException && CoreExtensions.IsMySqlException(dbException) && CoreExtensions.GetMySqlErrorNumber(dbException) == 3948)
                 throw;
 
             throw new Exception("Oops! A general error occurred when trying to use 'MySqlBulkCopy' on the destination table. See the inner exception:", ex);

@@ -36,7 +36,6 @@ internal static class ParameterBinding
         }
     }
 
-    /// <summary>The type by name: UdtTypeName for SQL Server, DataTypeName for PostgreSQL.</summary>
     /// <summary>
     /// A new parameter of the command's provider with the same name, value, type, direction, size,
     /// precision and scale; a provider-specific type (SqlDbType, NpgsqlDbType...) is copied too.
@@ -61,6 +60,7 @@ internal static class ParameterBinding
         return clone;
     }
 
+    /// <summary>The type by name: UdtTypeName for SQL Server, DataTypeName for PostgreSQL.</summary>
     public static void SetTypeName(DbParameter parameter, string typeName)
     {
         var property = parameter.GetType().GetProperty("UdtTypeName") ?? parameter.GetType().GetProperty("DataTypeName");

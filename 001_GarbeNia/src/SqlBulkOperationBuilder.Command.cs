@@ -69,7 +69,7 @@ ON @(Model.PrimaryKeyStagingJoin)
 
                 // When the trigger helper allows WHEN MATCHED, the template keeps a placeholder
                 // for the update branch; otherwise only inserts are generated.
-                if (TriggerHelper.UseWhenMatched(batch))
+                if (TriggerHelper.HasUpdateColumns(batch))
                 {
                     if (isMerge)
                     {

@@ -68,7 +68,7 @@ internal class BulkSchemaProvider : BulkOperationBase
         var tables = new Dictionary<string, Table>();
         string primaryKeyType = string.Empty;
 
-        using (var connectionResolver = new BulkConnectionResolver(this.Operation))
+        using (ConnectionHolder connectionResolver = this.Operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(this.Operation) : new BulkConnectionResolver(this.Operation))
         {
             using (DbCommand command = connectionResolver.Connection.CreateCommand())
             {
@@ -258,7 +258,7 @@ internal class BulkSchemaProvider : BulkOperationBase
 
     internal string BuildQualifiedTableName(string tableName)
     {
-        using (var connectionResolver = new BulkConnectionResolver(this.Operation))
+        using (ConnectionHolder connectionResolver = this.Operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(this.Operation) : new BulkConnectionResolver(this.Operation))
         {
             DbConnection connection = connectionResolver.Connection;
 

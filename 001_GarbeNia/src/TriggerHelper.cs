@@ -28,7 +28,4 @@ internal static class TriggerHelper
 
         return true;
     }
-
-    /// <summary>A MERGE gets its WHEN MATCHED branch only when it updates matched rows.</summary>
-    internal static bool UseWhenMatched(BulkBatch batch) => HasUpdateColumns(batch);
 }

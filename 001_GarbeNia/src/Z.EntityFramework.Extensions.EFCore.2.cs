@@ -249,7 +249,7 @@ internal static partial class BulkOperationExtensions2
 									{
 										entityType2 = keyValue.Item2.DeclaringEntityType.InnerEntityType;
 									}
-									if (keyValue.Item2.luh(ref Batch.ValueGenerators, Batch.Operation, entityType2))
+									if (keyValue.Item2.HasValueConverter(ref Batch.ValueGenerators, Batch.Operation, entityType2))
 									{
 										ValueGenerator valueGenerator = GetOrCreateGenerator(entityType2, keyValue.Item2);
 										InternalEntityEntry entry = Batch.StateManagerCache.GetOrCreateEntry(keyValue.Item1, entityType2);

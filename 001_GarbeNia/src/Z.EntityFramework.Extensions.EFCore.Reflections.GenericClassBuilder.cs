@@ -224,7 +224,7 @@ internal class BulkPropertyResolver
         // Delete operations only use generated values for properties that opt in with UseOnDelete.
         if (!bulk.ShouldUseKeyColumn(actionType, Property)
             && (actionType != BulkOperationActionType.Delete || Property.UseOnDelete)
-            && Property.HasGeneratedValue(ref valueGenerationManager, bulk, entityType))
+            && Property.HasValueConverter(ref valueGenerationManager, bulk, entityType))
         {
             Result = ColumnKind2.UpdateValues;
             return;

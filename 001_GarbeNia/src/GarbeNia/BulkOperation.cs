@@ -145,10 +145,10 @@ namespace GarbeNia
             if (HasColumnMappings())
             {
                 if (HasColumnExpressions())
-                    ResolveExpressionColumns();
+                    ResolveProviderExpressions();
 
                 if (HasColumnNames())
-                    ResolveColumnNames();
+                    ResolveProviderNames();
 
                 if (HasColumnOrdinals())
                 {
@@ -163,7 +163,7 @@ namespace GarbeNia
                     ResolveProviderValueFactory();
 
                 if (NeedsExpressionMappingResolution())
-                    ResolveMappingByExpression();
+                    MapColumnExpressions();
 
                 if (NeedsNameMappingResolution())
                     ResolveMappingByName();
@@ -175,9 +175,9 @@ namespace GarbeNia
             if (HasColumnOptions())
                 ApplyColumnOptions();
 
-            ValidateSourceNames();
-            ValidateDestinationMappings();
-            ValidateUniqueDestinations();
+            CheckProviderMapping();
+            CheckDestinationMapping();
+            IsValidDestinationMapping();
 
             // Name-based auto-mapping only runs when no column is mapped explicitly, so explicit
             // mappings are never overridden.
@@ -190,13 +190,13 @@ namespace GarbeNia
             if (IsMemorySource())
             {
                 if (!IsMemorySourceReady() && !TryConvertSource())
-                    TryConvertSourceFallback();
+                    ConvertDataSourceToMemory();
 
                 PrepareTemporaryTable();
 
                 // Returning here skips command preparation, the batch settings, every callback and
                 // the audit collection.
-                if (!HasRowsToProcess())
+                if (IsEmptyNonSyncOperation())
                     return false;
             }
 
@@ -479,24 +479,9 @@ namespace GarbeNia
             return Context.InformationSchemaTable;
         }
 
-        private void ResolveExpressionColumns()
-        {
-            ResolveProviderExpressions();
-        }
-
-        private void ResolveColumnNames()
-        {
-            ResolveProviderNames();
-        }
-
         private bool NeedsExpressionMappingResolution()
         {
             return Context.DestinationExpressionMappings.Count > 0;
-        }
-
-        private void ResolveMappingByExpression()
-        {
-            MapColumnExpressions();
         }
 
         private bool NeedsNameMappingResolution()
@@ -667,22 +652,6 @@ namespace GarbeNia
             if (HasIgnoreOnDeleteMatchedAndOneNotConditionNames()) BuildDeleteMatchedOneNotColumns();
         }
 
-        /// <summary>Every mapped source has a value and every mapped destination a column.</summary>
-        private void ValidateSourceNames()
-        {
-            CheckProviderMapping();
-        }
-
-        private void ValidateDestinationMappings()
-        {
-            CheckDestinationMapping();
-        }
-
-        private void ValidateUniqueDestinations()
-        {
-            IsValidDestinationMapping();
-        }
-
         /// <summary>An in-memory source that is already a list of rows needs no copy.</summary>
         private bool IsMemorySourceReady()
         {
@@ -707,21 +676,11 @@ namespace GarbeNia
             return false;
         }
 
-        private void TryConvertSourceFallback()
-        {
-            ConvertDataSourceToMemory();
-        }
-
         /// <summary>A DataTable source gets its read-only output columns opened and its text bits converted.</summary>
         private void PrepareTemporaryTable()
         {
             PrepareDataTableColumns();
             UnlockReadOnlyColumns();
-        }
-
-        private bool HasRowsToProcess()
-        {
-            return !IsEmptyNonSyncOperation();
         }
 
         /// <summary>

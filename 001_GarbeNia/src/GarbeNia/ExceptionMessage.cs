@@ -28,9 +28,6 @@ namespace GarbeNia
         /// <summary>A custom column mapped output-only cannot be sent by a merge.</summary>
         public const string BulkOperation_InvalidMergeCustomColumn = "Oops! A custom column cannot be mapped with the Output direction only. A custom column must be sent to the database.";
 
-        /// <summary>{0} takes the name of the EF Core database provider.</summary>
-        public const string AutomaticAliasNotYetSupported = "Oops! The automatic alias is not yet supported for the provider '{0}'.";
-
         /// <summary>
         /// Composite format string with two slots: {0} takes the license name and {1} the license
         /// key.

@@ -115,7 +115,7 @@ namespace GarbeNia
                 // The case-insensitive dictionary is only a quick pre-filter.
                 // FindDestinationColumn then resolves the actual column using the configured case
                 // rules.
-                columnsInfo = Context.InformationSchemaTable.CreateCaseInsensitiveDictionary(this);
+                columnsInfo = Context.InformationSchemaTable.GetSchemaColumnInsensitiveDictionary(this);
 
                 // With no source columns, status stays false and the method throws with a null
                 // inner exception.
@@ -351,7 +351,7 @@ namespace GarbeNia
 
                 outputColumnNames = GetOutputColumnNames();
 
-                columnsInfo = Context.InformationSchemaTable.CreateCaseInsensitiveDictionary(this);
+                columnsInfo = Context.InformationSchemaTable.GetSchemaColumnInsensitiveDictionary(this);
 
                 if (columnsDataObject.Count > 0)
                 {

@@ -166,17 +166,6 @@ namespace GarbeNia.Internal
             return @this.IsMySqlException() ? Convert.ToInt32(@this.GetType().GetProperty("Number").GetValue(@this)) : 0;
         }
 
-        /// <summary>The exception carries a provider error number (MySQL).</summary>
-        internal static bool HasErrorNumber(this DbException @this)
-        {
-            return @this.IsMySqlException();
-        }
-
-        internal static int GetErrorNumber(this DbException @this)
-        {
-            return @this.GetMySqlErrorNumber();
-        }
-
         /// <summary>The connection is an Npgsql one with NodaTime types loaded.</summary>
         internal static bool IsNodaTimeConnection(DbConnection connection)
         {

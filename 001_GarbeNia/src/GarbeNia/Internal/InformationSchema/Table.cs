@@ -77,7 +77,7 @@ namespace GarbeNia.Internal.InformationSchema
         /// The columns by name without case. Two columns whose names differ only by case keep the
         /// first one.
         /// </summary>
-        internal Dictionary<string, Column> CreateCaseInsensitiveDictionary(BulkOperation bulkOperation)
+        internal Dictionary<string, Column> GetSchemaColumnInsensitiveDictionary(BulkOperation bulkOperation)
         {
             var dictionary = new Dictionary<string, Column>(StringComparer.OrdinalIgnoreCase);
 
@@ -103,11 +103,6 @@ namespace GarbeNia.Internal.InformationSchema
             }
 
             return dictionary;
-        }
-
-        internal Dictionary<string, Column> GetSchemaColumnInsensitiveDictionary(BulkOperation bulkOperation)
-        {
-            return CreateCaseInsensitiveDictionary(bulkOperation);
         }
 
         /// <summary>

@@ -80,15 +80,6 @@ namespace Z.EntityFramework.Extensions
         /// <summary>True when the command batch preparer takes an update adapter (EF Core 3 and later).</summary>
         internal static readonly bool HasUpdateAdapter = typeof(DbContext).Assembly.GetType("Microsoft.EntityFrameworkCore.Update.IUpdateAdapter") != null;
 
-        /// <summary>
-        /// A new context of the same kind as the given one, made by the operation's own
-        /// ContextFactory, else by the configured one.
-        /// </summary>
-        internal static DbContext CreateOperationContext(DbContext context, BulkOperation bulkOperation)
-        {
-            return (bulkOperation.ContextFactory ?? ContextFactory)(context);
-        }
-
         /// <summary>(Optional) Adds license.</summary>
         /// <param name="licenseName">Name of the license.</param>
         /// <param name="licenseKey"> The license key.</param>

@@ -74,12 +74,6 @@ namespace Z.EntityFramework.Extensions
 
         public Microsoft.EntityFrameworkCore.Metadata.INavigation GetterNavigation { get; set; }
 
-        /// <summary>The navigation itself (EF Core's INavigation).</summary>
-        public Microsoft.EntityFrameworkCore.Metadata.INavigation Navigation => InnerNavigation;
-
-        /// <summary>The type the navigation leads to.</summary>
-        public EntityTypeZInfo NextMapping => TargetEntityTypeInfo;
-
         /// <summary>A navigation ignored for JSON writing: one that points back to the owner.</summary>
         public bool IsExcluded => InnerNavigation.ForeignKey.IsOwnership && InnerNavigation.IsOnDependent;
 

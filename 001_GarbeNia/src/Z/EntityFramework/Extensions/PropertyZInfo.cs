@@ -313,16 +313,6 @@ namespace Z.EntityFramework.Extensions
             return selector.TrySelect(InnerProperty, entityType, out var generator) && generator != null && !generator.GeneratesTemporaryValues;
         }
 
-        internal bool HasGeneratedValue(ref ValueGenerationManager valueGenerationManager, BulkOperation bulkOperation, IEntityType entityType)
-        {
-            return HasValueConverter(ref valueGenerationManager, bulkOperation, entityType);
-        }
-
-        internal bool luh(ref ValueGenerationManager valueGenerationManager, BulkOperation bulkOperation, IEntityType entityType)
-        {
-            return HasValueConverter(ref valueGenerationManager, bulkOperation, entityType);
-        }
-
         /// <summary>The value as the provider stores it, through the property's value converter.</summary>
         internal object ConvertValueToProvider(DbContext context, BulkOperation bulkOperation, object value)
         {
