@@ -1334,8 +1334,6 @@ namespace GarbeNia
         internal bool UseTemporaryTableFixedName;
         internal LambdaExpression VersionExpression;
 
-        internal bool UseInternalTransaction => InternalTransaction != InternalTransactionType.None;
-
         #endregion
     }
 }

@@ -36,6 +36,14 @@ public class BaseDapperPlusActionSet
         Connection = connection ?? transaction?.Connection;
     }
 
+    internal BaseDapperPlusActionSet(BaseDapperPlusActionSet actionSet)
+        : this(actionSet.Context, actionSet.Connection, actionSet.Transaction)
+    {
+        BulkOptionsBuilder = actionSet.BulkOptionsBuilder;
+        CancellationToken = actionSet.CancellationToken;
+        juh = actionSet.juh;
+    }
+
     /// <summary>
     /// Runs the action on the items, then on what each selector returns for them (an entity, or
     /// a list of entities), grouped by entity type. A closed connection is opened for the run.

@@ -48,12 +48,8 @@ public class DapperPlusActionSet<TEntity> : BaseDapperPlusActionSet
         CancellationToken = cancellationToken;
     }
 
-    internal DapperPlusActionSet(BaseDapperPlusActionSet actionSet)
-        : base(actionSet.Context, actionSet.Connection, actionSet.Transaction)
+    internal DapperPlusActionSet(BaseDapperPlusActionSet actionSet) : base(actionSet)
     {
-        BulkOptionsBuilder = actionSet.BulkOptionsBuilder;
-        CancellationToken = actionSet.CancellationToken;
-        juh = actionSet.juh;
     }
 
     internal DapperPlusActionSet(DapperPlusContext context, IDbConnection connection, IDbTransaction transaction, Action<BulkOperation> bulkOptionsBuilder)

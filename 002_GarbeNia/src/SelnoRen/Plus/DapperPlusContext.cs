@@ -13,7 +13,7 @@ public class DapperPlusContext
     /// <summary>Returns the mapping of the type under the key, defining it on first use. A null key is the type's default mapping.</summary>
     public DapperPlusEntityMapper Entity(Type type, string mapperKey = null)
     {
-        return mappers.GetOrAdd(Tuple.Create(type, mapperKey ?? ""), key => new DapperPlusEntityMapper(key.Item1, mapperKey));
+        return mappers.GetOrAdd(Tuple.Create(type, mapperKey ?? ""), key => new DapperPlusEntityMapper());
     }
 
     public DapperPlusEntityMapper Entity<T>(string mapperKey = null)

@@ -1,5 +1,3 @@
-using System;
-
 namespace SelnoRen.Plus;
 
 /// <summary>
@@ -10,15 +8,9 @@ namespace SelnoRen.Plus;
 /// </summary>
 public class DapperPlusEntityMapper
 {
-    internal DapperPlusEntityMapper(Type entityType, string mapperKey)
+    internal DapperPlusEntityMapper()
     {
-        EntityType = entityType;
-        MapperKey = mapperKey;
     }
-
-    public Type EntityType { get; }
-
-    public string MapperKey { get; }
 
     internal string TableName;
 
