@@ -24,7 +24,7 @@ internal partial class AsyncFieldLoader
         if(modified.Count > 0) {
             // The Select is lazy, so each bit array is fetched while the loop below walks it.
             // Setting every bit marks every field of every modified entry.
-            var bitArrays = modified.Select(GetModifiedFields);
+            var bitArrays = modified.Select(LambdaCache.Instance.GetStateBitArray);
 
             // SET ALL FLAGS
             foreach(var bitArray in bitArrays)
@@ -345,13 +345,6 @@ internal partial class AsyncFieldLoader
                 var efDbCommands = commands;
                 var animals = efDbCommands.Select(x => x.Command);
                 return new Tuple<bool, List<List<List<BulkCommand>>>, System.Collections.IEnumerable>(flag1, first, animals);
-    }
-
-    /// <summary>The bits of an entry that mark its properties as modified (its _modifiedFields).</summary>
-    private static System.Collections.BitArray GetModifiedFields(System.Data.Entity.Core.Objects.ObjectStateEntry entry)
-    {
-        var field = entry.GetType().GetField("_modifiedFields", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        return (System.Collections.BitArray)field.GetValue(entry);
     }
 
     /// <summary>

@@ -303,7 +303,7 @@ internal partial class BulkSqlBuilder2
                 KeyColumnList = string.Join(", ", bulkContext.Operation.Context.ExpressionColumns.Where(filter.IsInsertableColumn).Select(ColumnSqlFormatters.Instance.SourceColumnName));
             } else
             {
-                KeyColumnList = string.Join(", ", bulkContext.Operation.Context.SkippedColumns.Where(filter.IsInsertColumnCandidate).Select(ColumnSqlFormatters.Instance.SourceColumnLabel));
+                KeyColumnList = string.Join(", ", bulkContext.Operation.Context.SkippedColumns.Where(filter.IsInsertableColumn).Select(ColumnSqlFormatters.Instance.SourceColumnLabel));
             }
         }
 

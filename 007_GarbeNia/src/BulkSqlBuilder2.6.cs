@@ -196,10 +196,5 @@ partial class BulkSqlBuilder2
 		{
 			return new ColumnListScope { Context = Request }.ShouldInsertColumn(i);
 		}
-
-		internal bool IsInsertColumnCandidate(ColumnMappingState i)
-		{
-			return new ColumnListScope { Context = Request }.ShouldInsertColumn(i);
-		}
 	}
 }

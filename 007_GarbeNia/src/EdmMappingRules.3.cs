@@ -34,21 +34,6 @@ internal partial class EdmMappingRules
 		internal static Func<Property, string> EntityTypePropertyNameSelector;
 		internal static Func<NavigationProperty, string> EntityTypeNavigationNameSelector;
 
-		internal bool IsUnqualifiedTypeName(Property i)
-		{
-			return !i.TypeName.Contains(".");
-		}
-
-		internal bool IsQualifiedTypeName(Property i)
-		{
-			return i.TypeName.Contains(".");
-		}
-
-		internal void ResolveType(Property i)
-		{
-			i.Type = TypeResolver.GetTypeFromName(i.TypeName, null);
-		}
-
 		internal void SetIsComputed(Property i)
 		{
 			// Only a computed value is left out of the columns written; an identity is written
@@ -57,11 +42,6 @@ internal partial class EdmMappingRules
 		}
 
 		internal bool IsPrimaryKeyProperty(Property i)
-		{
-			return i.IsPrimaryKey;
-		}
-
-		internal bool IsPrimaryKeyPropertyAlt(Property i)
 		{
 			return i.IsPrimaryKey;
 		}
@@ -181,58 +161,13 @@ internal partial class EdmMappingRules
 			return i;
 		}
 
-		internal EntityContainerEntitySet KeepEntitySetB(EntityContainerEntitySet i)
-		{
-			return i;
-		}
-
-		internal EntityContainerEntitySet KeepEntitySetC(EntityContainerEntitySet i)
-		{
-			return i;
-		}
-
-		internal EntityContainerEntitySet KeepEntitySetD(EntityContainerEntitySet i)
-		{
-			return i;
-		}
-
-		internal EntityContainerEntitySet KeepEntitySetE(EntityContainerEntitySet i)
-		{
-			return i;
-		}
-
 		internal EntityContainerEntitySet GetDependentEntitySet(Relationship i)
-		{
-			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
-		}
-
-		internal EntityContainerEntitySet GetDependentEntitySetB(Relationship i)
-		{
-			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
-		}
-
-		internal EntityContainerEntitySet GetDependentEntitySetC(Relationship i)
-		{
-			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
-		}
-
-		internal EntityContainerEntitySet GetDependentEntitySetD(Relationship i)
 		{
 			return i.ReferentialConstraint.Dependent.EntityType.EntitySet;
 		}
 
 		// A relationship of a table with itself never orders that table.
 		internal bool HasDifferentEndTypes(Relationship i)
-		{
-			return i.Ends[0].Type != i.Ends[1].Type;
-		}
-
-		internal bool HasDifferentEndTypesB(Relationship i)
-		{
-			return i.Ends[0].Type != i.Ends[1].Type;
-		}
-
-		internal bool HasDifferentEndTypesC(Relationship i)
 		{
 			return i.Ends[0].Type != i.Ends[1].Type;
 		}
@@ -253,37 +188,7 @@ internal partial class EdmMappingRules
 			return i.EntitySetMapping != null;
 		}
 
-		internal bool HasEntitySetMappingB(EntityContainerEntitySet i)
-		{
-			return i.EntitySetMapping != null;
-		}
-
-		internal bool HasEntitySetMappingC(EntityContainerEntitySet i)
-		{
-			return i.EntitySetMapping != null;
-		}
-
-		internal bool HasEntitySetMappingD(EntityContainerEntitySet i)
-		{
-			return i.EntitySetMapping != null;
-		}
-
 		internal EntityContainerEntitySet GetConceptualSet(EntityContainerEntitySet i)
-		{
-			return i.EntitySetMapping.ConceptualSet;
-		}
-
-		internal EntityContainerEntitySet GetConceptualSetB(EntityContainerEntitySet i)
-		{
-			return i.EntitySetMapping.ConceptualSet;
-		}
-
-		internal EntityContainerEntitySet GetConceptualSetC(EntityContainerEntitySet i)
-		{
-			return i.EntitySetMapping.ConceptualSet;
-		}
-
-		internal EntityContainerEntitySet GetConceptualSetD(EntityContainerEntitySet i)
 		{
 			return i.EntitySetMapping.ConceptualSet;
 		}
@@ -564,8 +469,8 @@ internal partial class EdmMappingRules
 			assigner.ParentEntityType.Properties.ForEach(assigner.SetParentEntity);
 			// Names without a dot are taken as primitive type names and resolved directly. Names
 			// with a dot go through the schema's complex and enum lookups in the next step.
-			assigner.ParentEntityType.Properties.Where(DelegateCache.UnqualifiedTypeFilter ?? (DelegateCache.UnqualifiedTypeFilter = DelegateCache.SharedInstance.IsUnqualifiedTypeName)).ToList().ForEach(DelegateCache.ResolveTypeAction ?? (DelegateCache.ResolveTypeAction = DelegateCache.SharedInstance.ResolveType));
-			assigner.ParentEntityType.Properties.Where(DelegateCache.QualifiedTypeFilter ?? (DelegateCache.QualifiedTypeFilter = DelegateCache.SharedInstance.IsQualifiedTypeName)).ToList().ForEach(this.ComplexPropertyAction ?? (this.ComplexPropertyAction = this.ResolveColumnType));
+			assigner.ParentEntityType.Properties.Where(DelegateCache.UnqualifiedTypeFilter ?? (DelegateCache.UnqualifiedTypeFilter = DelegateCache.SharedInstance.IsUnqualifiedTypeName2)).ToList().ForEach(DelegateCache.ResolveTypeAction ?? (DelegateCache.ResolveTypeAction = DelegateCache.SharedInstance.ResolvePropertyType));
+			assigner.ParentEntityType.Properties.Where(DelegateCache.QualifiedTypeFilter ?? (DelegateCache.QualifiedTypeFilter = DelegateCache.SharedInstance.IsQualifiedTypeName2)).ToList().ForEach(this.ComplexPropertyAction ?? (this.ComplexPropertyAction = this.ResolveColumnType));
 		}
 
 		internal void ResolveColumnType(Property prop)

@@ -256,7 +256,6 @@ internal partial class EdmMappingRules
             var relationshipEnd = relationship.Ends.Single(matcher.MatchesSetEndRole);
             matcher.setEnd.AssociationEnd = relationshipEnd;
             relationshipEnd.AssociationSetEnd = matcher.setEnd;
-            relationshipEnd.AssociationSetEnd = matcher.setEnd;
             var entitySet = owner.schema.EntityContainer.EntitySetsDictionary[matcher.setEnd.EntitySetName];
             matcher.setEnd.EntitySet = entitySet;
             // Each bound set end is appended to its entity set's list, so binding the same set

@@ -20,7 +20,7 @@ internal partial class EdmMappingRules
         filter.SetLookup = storeSchema.Associations
             .Select(cache.GetDependentEntitySet)
             .Distinct()
-            .ToDictionary(cache.KeepEntitySetB);
+            .ToDictionary(cache.KeepEntitySet);
 
         bool hasChanges = true;
         bool resolvedByRelationship = false;
@@ -39,22 +39,22 @@ internal partial class EdmMappingRules
                 filter.SetLookup = storeSchema.Associations
                     .Where(cache.HasDifferentEndTypes)
                     .Where(filter.IsRelationshipOutsideSets)
-                    .Select(cache.GetDependentEntitySetB)
+                    .Select(cache.GetDependentEntitySet)
                     .Distinct()
-                    .ToDictionary(cache.KeepEntitySetC);
+                    .ToDictionary(cache.KeepEntitySet);
                 readySets = filter.PendingSets.Where(filter.IsSetNotInLookup).ToList();
 
                 if (!readySets.Any())
                 {
                     List<Relationship> relationships = storeSchema.Associations
-                        .Where(cache.HasDifferentEndTypesB)
+                        .Where(cache.HasDifferentEndTypes)
                         .Where(filter.IsRelationshipBetweenExcludedSets)
                         .Where(cache.IsZeroOrOneToMany)
                         .ToList();
                     filter.SetLookup = relationships
-                        .Select(cache.GetDependentEntitySetC)
+                        .Select(cache.GetDependentEntitySet)
                         .Distinct()
-                        .ToDictionary(cache.KeepEntitySetD);
+                        .ToDictionary(cache.KeepEntitySet);
                     readySets = filter.PendingSets.Where(filter.IsSetNotMapped).ToList();
                 }
             }
@@ -88,11 +88,11 @@ internal partial class EdmMappingRules
                 // The lookup is rebuilt against the sets included so far, so the next pass sees
                 // this round's picks.
                 filter.SetLookup = storeSchema.Associations
-                    .Where(cache.HasDifferentEndTypesC)
+                    .Where(cache.HasDifferentEndTypes)
                     .Where(filter.IsRelationshipOutsideIncludedSets)
-                    .Select(cache.GetDependentEntitySetD)
+                    .Select(cache.GetDependentEntitySet)
                     .Distinct()
-                    .ToDictionary(cache.KeepEntitySetE);
+                    .ToDictionary(cache.KeepEntitySet);
             }
         }
 
@@ -108,18 +108,18 @@ internal partial class EdmMappingRules
             .Distinct()
             .ToList();
         model.DatabaseMapping.RelatedEntitySets = dependentSets
-            .Where(cache.HasEntitySetMappingB)
-            .Select(cache.GetConceptualSetB)
+            .Where(cache.HasEntitySetMapping)
+            .Select(cache.GetConceptualSet)
             .Distinct()
             .ToList();
         model.DatabaseMapping.MappedEntitySets = filter.IncludedSets
-            .Where(cache.HasEntitySetMappingC)
-            .Select(cache.GetConceptualSetC)
+            .Where(cache.HasEntitySetMapping)
+            .Select(cache.GetConceptualSet)
             .Distinct()
             .ToList();
         model.DatabaseMapping.OrderedEntitySets = filter.IncludedSets
-            .Where(cache.HasEntitySetMappingD)
-            .Select(cache.GetConceptualSetD)
+            .Where(cache.HasEntitySetMapping)
+            .Select(cache.GetConceptualSet)
             .Distinct()
             .ToList();
         model.DatabaseMapping.OrderedEntitySets.Reverse();

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.Entity.Core.EntityClient;
 using System.Data.Entity.Core.Objects;
@@ -49,11 +48,6 @@ internal static class InterceptionContextFactory
         return (ObjectQuery<T>)GetObjectQuery((IQueryable)query);
     }
 
-    internal static ObjectContext GetObjectContext<T>(IQueryable<T> query)
-    {
-        return GetObjectQuery((IQueryable)query).Context;
-    }
-
     /// <summary>
     /// The SQL of the query and its parameters, made by the store connection's provider. The query
     /// hooks of the query see it when the command runs, so hasQueryHook changes nothing here.
@@ -72,12 +66,6 @@ internal static class InterceptionContextFactory
         }
 
         return new Tuple<string, DbParameterCollection>(sql, command.Parameters);
-    }
-
-    /// <summary>Reads the entities of the query's type from a reader, through the query's context.</summary>
-    internal static IEnumerator<T> Translate<T>(ObjectQuery<T> query, DbDataReader reader)
-    {
-        return query.Context.Translate<T>(reader).GetEnumerator();
     }
 
     /// <summary>Copies the settings of source into target.</summary>

@@ -98,7 +98,6 @@ namespace GarbeNia
 
         #region Options
 
-        public Type ElementType { get; set; }
         public DbTransaction Transaction { get; set; }
         public InternalTransactionType InternalTransaction { get; set; }
         public IsolationLevel? TransactionIsolationLevel { get; set; }

@@ -25,9 +25,7 @@ namespace Z.EntityFramework.Extensions
             var target = QueryTarget.Resolve(query, typeof(T));
 
             // The keys of the selected rows, read by the query's own SQL.
-            var keySelect = QueryTarget.SelectKeys(query, target);
-            var keyQuery = InterceptionContextFactory.GetObjectQuery(keySelect);
-            var keySql = InterceptionContextFactory.GetCommandText(keyQuery, false);
+            var keySql = InterceptionContextFactory.GetCommandText(objectQuery, false);
 
             var command = InterceptionContextFactory.CreateStoreCommand(objectQuery.Context);
             command.CommandText = "DELETE FROM " + target.TableName + " WHERE EXISTS (SELECT 1 FROM (" + keySql.Item1 + ") AS zzz_keys WHERE " + target.KeyJoin(target.TableName, "zzz_keys") + ")";

@@ -64,7 +64,7 @@ namespace Z.EntityFramework.Extensions
             var target = QueryTarget.Resolve(query, typeof(T));
             var command = InterceptionContextFactory.CreateStoreCommand(objectQuery.Context);
 
-            var keySql = InterceptionContextFactory.GetCommandText(InterceptionContextFactory.GetObjectQuery(QueryTarget.SelectKeys(query, target)), false);
+            var keySql = InterceptionContextFactory.GetCommandText(objectQuery, false);
             command.AddParameters(keySql.Item2);
 
             var sets = new List<string>();
@@ -85,7 +85,7 @@ namespace Z.EntityFramework.Extensions
 
                 // Pair<key, value> by the query, one Pair around the value for each key.
                 var selectorParameter = Expression.Parameter(typeof(T), "x");
-                var valueExpression = new ParameterReplacer(parameter, selectorParameter).Visit(assignment.Item2);
+                var valueExpression = ExpressionVisitorHelper.Visit<ParameterExpression>(assignment.Item2, x => x == parameter ? selectorParameter : x);
                 foreach (var keyProperty in target.KeyProperties)
                 {
                     var pairType = typeof(Pair<,>).MakeGenericType(keyProperty.PropertyType, valueExpression.Type);
@@ -142,12 +142,7 @@ namespace Z.EntityFramework.Extensions
                     }
 
                     probe.CommandText = "SELECT * FROM (" + sql + ") AS zzz_probe WHERE 1 = 0";
-                    foreach (DbParameter parameter in parameters.Parameters)
-                    {
-                        var copy = probe.CreateParameter();
-                        InterceptionContextFactory.CloneWithName(copy, parameter, parameter.ParameterName);
-                        probe.Parameters.Add(copy);
-                    }
+                    probe.AddParameters(parameters.Parameters);
 
                     using (var reader = probe.ExecuteReader())
                     {
@@ -161,23 +156,6 @@ namespace Z.EntityFramework.Extensions
                 {
                     connection.Close();
                 }
-            }
-        }
-
-        private sealed class ParameterReplacer : ExpressionVisitor
-        {
-            private readonly ParameterExpression from;
-            private readonly ParameterExpression to;
-
-            internal ParameterReplacer(ParameterExpression from, ParameterExpression to)
-            {
-                this.from = from;
-                this.to = to;
-            }
-
-            protected override Expression VisitParameter(ParameterExpression node)
-            {
-                return node == from ? to : base.VisitParameter(node);
             }
         }
     }

@@ -30,11 +30,7 @@ namespace Z.EntityFramework.Extensions
         /// <summary>Builds one entity of T per key, holding only its key values.</summary>
         internal void Prepare()
         {
-            // The set reaches its context through its internal set.
-            const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-            var internalSet = typeof(DbSet<T>).GetField("_internalSet", flags).GetValue(set);
-            var internalContext = internalSet.GetType().GetProperty("InternalContext", flags).GetValue(internalSet, null);
-            context = (DbContext)internalContext.GetType().GetProperty("Owner", flags).GetValue(internalContext, null);
+            context = QueryTarget.GetDbContext(set);
             var entityType = ModelResourceExtensions.GetConceptualEntityType(context, ObjectContext.GetObjectType(typeof(T)).Name);
             while (entityType.BaseType != null)
             {

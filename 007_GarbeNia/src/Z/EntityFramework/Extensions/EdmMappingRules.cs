@@ -232,7 +232,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
 
                 if (AssociationSet.EndProperties[1].ConceptualAssociationSetEnd.EntitySet.EntityType.Properties.Any(context.MatchesKeyByName))
                 {
-                    propertyType = AssociationSet.EndProperties[1].ConceptualAssociationSetEnd.EntitySet.EntityType.Properties.First(DelegateCache.SharedInstance.IsPrimaryKeyPropertyAlt).Type;
+                    propertyType = AssociationSet.EndProperties[1].ConceptualAssociationSetEnd.EntitySet.EntityType.Properties.First(DelegateCache.SharedInstance.IsPrimaryKeyProperty).Type;
                 }
                 else
                 {

@@ -85,12 +85,6 @@ namespace Z.EntityFramework.Extensions
             return string.Join(" AND ", KeyColumns.Select((x, i) => tableName + "." + Quote(x) + " = " + alias + "." + Quote(KeyProperties[i].Name)));
         }
 
-        /// <summary>The query whose SQL lists the keys of the selected rows: the entity query itself.</summary>
-        internal static IQueryable SelectKeys<T>(IQueryable<T> query, QueryTarget target)
-        {
-            return query;
-        }
-
         internal static string ParameterPrefix(DbCommand command)
         {
             return command.GetType().Name.StartsWith("Oracle", StringComparison.Ordinal) ? ":" : "@";

@@ -33,15 +33,7 @@ namespace GarbeNia.Internal.Data.SqlClient
             }
             else
             {
-                parameter.ParameterName = @this.ParameterName;
-                parameter.DbType = @this.DbType;
-                parameter.Direction = @this.Direction;
-                parameter.IsNullable = @this.IsNullable;
-                parameter.Size = @this.Size;
-                parameter.Precision = @this.Precision;
-                parameter.Scale = @this.Scale;
-                parameter.SourceColumn = @this.SourceColumn;
-                parameter.Value = @this.Value;
+                InterceptionContextFactory.Clone(parameter, @this);
             }
 
             return parameter;
