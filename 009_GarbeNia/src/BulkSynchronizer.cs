@@ -367,7 +367,7 @@ internal class BulkSynchronizer : BulkOperationExecutor
 					AddParameter(command, valueSql, pair.Value == null ? typeof(object) : pair.Value.GetType(), pair.Value);
 				}
 
-				setValues.Add(QuoteName(column.DefaultExpression) + " = " + valueSql);
+				setValues.Add(operation.Compiler.QuoteName(column.DefaultExpression) + " = " + valueSql);
 			}
 
 			string join = ReadStagingJoin(command, query, operation);
@@ -412,12 +412,7 @@ internal class BulkSynchronizer : BulkOperationExecutor
 	{
 		command.CommandText = DynamicQueryHelper.Take(query, 1).ToString();
 		DataTable table = FillDataTable(command, operation);
-		return string.Join(" AND ", table.Columns.Cast<DataColumn>().Where(x => x.ColumnName != "C1").Select(x => "StagingTable." + QuoteName(x.ColumnName) + " = " + operation.Context.MappedName + "." + QuoteName(x.ColumnName)));
-	}
-
-	internal static string QuoteName(string name)
-	{
-		return "\"" + name + "\"";
+		return string.Join(" AND ", table.Columns.Cast<DataColumn>().Where(x => x.ColumnName != "C1").Select(x => "StagingTable." + operation.Compiler.QuoteName(x.ColumnName) + " = " + operation.Context.MappedName + "." + operation.Compiler.QuoteName(x.ColumnName)));
 	}
 
 	#endregion

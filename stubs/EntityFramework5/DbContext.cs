@@ -2,11 +2,9 @@
 // A Database-First context over the real ObjectContext of System.Data.Entity: only the members that
 // 009_GarbeNia calls, plus the private _internalContext field it reads by reflection.
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Internal;
 using System.Data.Entity.Validation;
-using System.Data.EntityClient;
 using System.Data.Objects;
 using System.Linq;
 
@@ -26,13 +24,6 @@ namespace System.Data.Entity
         public DbContext(string nameOrConnectionString)
             : this(new ObjectContext(InternalContext.ResolveConnectionString(nameOrConnectionString)), true)
         {
-        }
-
-        /// <summary>A context on an open or closed EntityConnection.</summary>
-        public DbContext(DbConnection existingConnection, bool contextOwnsConnection)
-            : this(new ObjectContext((EntityConnection)existingConnection), true)
-        {
-            _internalContext.OwnsConnection = contextOwnsConnection;
         }
 
         public DbContext(ObjectContext objectContext, bool dbContextOwnsObjectContext)

@@ -1,5 +1,5 @@
 // Stand-in for Entity Framework 5's System.Data.Entity.DbSet<T>: a DbQuery<T> over the context's ObjectSet<T>,
-// adding, attaching and removing through it.
+// adding through it.
 using System.Data.Entity.Infrastructure;
 using System.Data.Entity.Internal;
 using System.Data.Objects;
@@ -24,18 +24,6 @@ namespace System.Data.Entity
         public TEntity Add(TEntity entity)
         {
             ObjectSet.AddObject(entity);
-            return entity;
-        }
-
-        public TEntity Attach(TEntity entity)
-        {
-            ObjectSet.Attach(entity);
-            return entity;
-        }
-
-        public TEntity Remove(TEntity entity)
-        {
-            ObjectSet.DeleteObject(entity);
             return entity;
         }
     }

@@ -6,9 +6,5 @@ namespace System.Data.Entity
     public interface IDbSet<TEntity> : IQueryable<TEntity> where TEntity : class
     {
         TEntity Add(TEntity entity);
-
-        TEntity Attach(TEntity entity);
-
-        TEntity Remove(TEntity entity);
     }
 }

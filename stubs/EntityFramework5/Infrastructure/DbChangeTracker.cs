@@ -1,4 +1,4 @@
-// Stand-in for Entity Framework 5's DbChangeTracker: DetectChanges and Entries over the ObjectStateManager.
+// Stand-in for Entity Framework 5's DbChangeTracker: Entries over the ObjectStateManager.
 using System.Collections.Generic;
 using System.Data.Entity.Internal;
 using System.Linq;
@@ -12,11 +12,6 @@ namespace System.Data.Entity.Infrastructure
         internal DbChangeTracker(InternalContext internalContext)
         {
             _internalContext = internalContext;
-        }
-
-        public void DetectChanges()
-        {
-            _internalContext.ObjectContext.DetectChanges();
         }
 
         public IEnumerable<DbEntityEntry> Entries()

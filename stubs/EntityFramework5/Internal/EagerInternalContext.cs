@@ -14,7 +14,6 @@ namespace System.Data.Entity.Internal
         {
             _objectContext = objectContext;
             _ownsObjectContext = ownsObjectContext;
-            OwnsConnection = true;
         }
 
         public override ObjectContext ObjectContext
@@ -28,10 +27,7 @@ namespace System.Data.Entity.Internal
             {
                 var connection = _objectContext.Connection;
                 _objectContext.Dispose();
-                if (OwnsConnection)
-                {
-                    connection.Dispose();
-                }
+                connection.Dispose();
             }
         }
     }

@@ -23,8 +23,6 @@ namespace System.Data.Entity.Internal
 
         public abstract ObjectContext ObjectContext { get; }
 
-        public bool OwnsConnection { get; set; }
-
         public ObjectContext GetObjectContextWithoutDatabaseInitialization()
         {
             return ObjectContext;

@@ -78,10 +78,7 @@ public sealed class SqliteDatabase : System.IDisposable
             connection.Open();
             foreach (var text in sql)
             {
-                using (var command = new SQLiteCommand(text, connection))
-                {
-                    command.ExecuteNonQuery();
-                }
+                Behind.Execute(connection, text);
             }
         }
     }
@@ -91,10 +88,7 @@ public sealed class SqliteDatabase : System.IDisposable
         using (var connection = new SQLiteConnection("Data Source=" + Path))
         {
             connection.Open();
-            using (var command = new SQLiteCommand(sql, connection))
-            {
-                return command.ExecuteScalar();
-            }
+            return Behind.Scalar(connection, sql);
         }
     }
 
