@@ -9,26 +9,8 @@ namespace Microsoft.Extensions.DependencyInjection
     {
         public static CapOptions UseMySql(this CapOptions options, Action<MySqlOptions> configure)
         {
-            options.RegisterExtension(new MySqlCapOptionsExtension(configure));
+            options.RegisterExtension(new PlainStorageCapOptionsExtension<MySqlOptions>("MySql", configure));
             return options;
-        }
-
-        private class MySqlCapOptionsExtension : ICapOptionsExtension
-        {
-            private readonly Action<MySqlOptions> configure;
-
-            public MySqlCapOptionsExtension(Action<MySqlOptions> configure)
-            {
-                this.configure = configure;
-            }
-
-            public void AddServices(IServiceCollection services)
-            {
-                services.AddSingleton(new CapStorageMarkerService("MySql"));
-                services.Configure(configure);
-                services.AddSingleton<IDataStorage, PlainDataStorage>();
-                services.AddSingleton<IStorageInitializer, PlainStorageInitializer>();
-            }
         }
     }
 }

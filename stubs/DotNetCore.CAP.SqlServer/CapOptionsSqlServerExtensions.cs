@@ -9,26 +9,8 @@ namespace Microsoft.Extensions.DependencyInjection
     {
         public static CapOptions UseSqlServer(this CapOptions options, Action<SqlServerOptions> configure)
         {
-            options.RegisterExtension(new SqlServerCapOptionsExtension(configure));
+            options.RegisterExtension(new PlainStorageCapOptionsExtension<SqlServerOptions>("SqlServer", configure));
             return options;
-        }
-
-        private class SqlServerCapOptionsExtension : ICapOptionsExtension
-        {
-            private readonly Action<SqlServerOptions> configure;
-
-            public SqlServerCapOptionsExtension(Action<SqlServerOptions> configure)
-            {
-                this.configure = configure;
-            }
-
-            public void AddServices(IServiceCollection services)
-            {
-                services.AddSingleton(new CapStorageMarkerService("SqlServer"));
-                services.Configure(configure);
-                services.AddSingleton<IDataStorage, PlainDataStorage>();
-                services.AddSingleton<IStorageInitializer, PlainStorageInitializer>();
-            }
         }
     }
 }
