@@ -584,7 +584,7 @@ public static partial class DatabaseExtensions
                             // The reader is obtained through the Entity Framework interception
                             // dispatcher rather than by calling the command directly. Registered
                             // interceptors therefore see and can change this command.
-                            System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext interceptionContext = new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext(InterceptionContextFactory.CreateInterceptionContext(global::DbContextExtensions.GetObjectContext(DatabaseExtensions.GetDbContext(this.Database))));
+                            System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext interceptionContext = new System.Data.Entity.Infrastructure.Interception.DbCommandInterceptionContext(InterceptionContextFactory.Create(DbContextExtensions.GetObjectContext(DatabaseExtensions.GetDbContext(this.Database))));
                             readerAwaiter = System.Data.Entity.Infrastructure.Interception.DbInterception.Dispatch.Command.ReaderAsync(this.Command, interceptionContext, this.Token).ConfigureAwait(false).GetAwaiter();
                             if (!readerAwaiter.IsCompleted)
                             {
@@ -666,5 +666,22 @@ public static partial class DatabaseExtensions
         {
             this.Builder.SetStateMachine(stateMachine);
         }
+    }
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+    private partial struct DataTableAsyncMachine : System.Runtime.CompilerServices.IAsyncStateMachine
+    {
+        /// <summary>
+        /// Same state values as DataSetAsyncMachine.
+        /// </summary>
+        public int State;
+        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.Data.DataTable> Builder;
+        public System.Data.Entity.Database Database;
+        public System.Action<System.Data.Common.DbCommand> Configure;
+        public System.Threading.CancellationToken Cancellation;
+        private Z.EntityFramework.Extensions.EntityConnectionContainer Connection;
+        private System.Data.Common.DbCommand Command;
+        private System.Data.DataTable DataTable;
+        private System.Runtime.CompilerServices.ConfiguredTaskAwaitable.ConfiguredTaskAwaiter ConnectionAwaiter;
+        private System.Runtime.CompilerServices.ConfiguredTaskAwaitable<System.Data.Common.DbDataReader>.ConfiguredTaskAwaiter ReaderAwaiter;
     }
 }
