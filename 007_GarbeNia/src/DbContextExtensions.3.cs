@@ -68,7 +68,15 @@ public static partial class DbContextExtensions
     public static async Task BulkSynchronizeAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        await RunBulkSynchronizeAsync(context, new EntityBulkOperation<T>(context, options), entities.Cast<object>(), cancellationToken)
+        // The token goes into the operation options too; the token passed to Task.Run only stops
+        // the work if it is cancelled before the task starts, so cancelling mid-run has to reach
+        // the bulk operation through these options.
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        // If the token is already cancelled, the task is cancelled without running and awaiting it
+        // throws, so no records are touched.
+        await Task.Run(() =>
+            context.BulkSynchronize(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -80,9 +88,12 @@ public static partial class DbContextExtensions
     public static async Task BulkSynchronizeAsync<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        // The entity type comes from T, not from the items, which may be of any type.
-        var operation = new EntityBulkOperation<T>(context, options) { IsQueryable = true };
-        await RunBulkSynchronizeAsync(context, operation, entities, cancellationToken)
+        // This overload accepts untyped entities, while the options stay typed to T so the
+        // cancellation wrapper applies in the same way as in the generic overload.
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkSynchronize(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -94,7 +105,12 @@ public static partial class DbContextExtensions
     public static async Task BulkUpdateAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        await RunBulkUpdateAsync(context, new EntityBulkOperation<T>(context, options), entities.Cast<object>(), cancellationToken)
+        // The options are replaced before the task starts, so the closure below captures the
+        // wrapped delegate rather than the caller's original one.
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkUpdate(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -106,9 +122,12 @@ public static partial class DbContextExtensions
     public static async Task BulkUpdateAsync<T>(this DbContext context, IEnumerable<object> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        // The entity type comes from T, not from the items, which may be of any type.
-        var operation = new EntityBulkOperation<T>(context, options) { IsQueryable = true };
-        await RunBulkUpdateAsync(context, operation, entities, cancellationToken)
+        // Same wrapping as the generic update overload; the untyped entities are passed through
+        // unchanged.
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkUpdate(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -305,7 +324,10 @@ public static partial class DbContextExtensions
     public static async Task BulkInsertAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        await RunBulkInsertAsync(context, new EntityBulkOperation<T>(context, options), entities.Cast<object>(), cancellationToken)
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkInsert(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -317,7 +339,10 @@ public static partial class DbContextExtensions
     public static async Task BulkMergeAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        await RunBulkMergeAsync(context, new EntityBulkOperation<T>(context, options), entities.Cast<object>(), cancellationToken)
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkMerge(entities, options), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -342,55 +367,10 @@ public static partial class DbContextExtensions
     public static async Task BulkDeleteAsync<T>(this DbContext context, IEnumerable<T> entities, Action<EntityBulkOperation<T>> options, CancellationToken cancellationToken)
         where T : class
     {
-        await RunBulkDeleteAsync(context, new EntityBulkOperation<T>(context, options), entities.Cast<object>(), cancellationToken)
+        options = BulkOperationExtensions.WithCancellation2(options, cancellationToken);
+
+        await Task.Run(() =>
+            context.BulkDelete(entities, options), cancellationToken)
             .ConfigureAwait(false);
-    }
-    /// <summary>
-    /// Runs a bulk job of the operation on a thread-pool thread and disposes the operation after
-    /// it. The token reaches both the task (a cancelled token stops the job before it starts) and
-    /// the operation (checked again before any row is written).
-    /// </summary>
-    private static async Task RunBulkJobAsync<T>(EntityBulkOperation<T> operation, Action job, CancellationToken cancellationToken)
-        where T : class
-    {
-        using (operation)
-        {
-            if (cancellationToken != default(CancellationToken))
-            {
-                operation.CancellationToken = cancellationToken;
-            }
-
-            await Task.Run(job, cancellationToken).ConfigureAwait(false);
-        }
-    }
-
-    internal static Task RunBulkInsertAsync<T>(DbContext context, EntityBulkOperation<T> operation, IEnumerable<object> entities, CancellationToken cancellationToken)
-        where T : class
-    {
-        return RunBulkJobAsync(operation, () => BulkExecutor3.BulkInsert(context, operation, entities), cancellationToken);
-    }
-
-    internal static Task RunBulkUpdateAsync<T>(DbContext context, EntityBulkOperation<T> operation, IEnumerable<object> entities, CancellationToken cancellationToken)
-        where T : class
-    {
-        return RunBulkJobAsync(operation, () => BulkExecutor3.BulkUpdate(context, operation, entities), cancellationToken);
-    }
-
-    internal static Task RunBulkDeleteAsync<T>(DbContext context, EntityBulkOperation<T> operation, IEnumerable<object> entities, CancellationToken cancellationToken)
-        where T : class
-    {
-        return RunBulkJobAsync(operation, () => BulkExecutor3.BulkDelete(context, operation, entities), cancellationToken);
-    }
-
-    internal static Task RunBulkMergeAsync<T>(DbContext context, EntityBulkOperation<T> operation, IEnumerable<object> entities, CancellationToken cancellationToken)
-        where T : class
-    {
-        return RunBulkJobAsync(operation, () => BulkExecutor3.BulkMerge(context, operation, entities), cancellationToken);
-    }
-
-    internal static Task RunBulkSynchronizeAsync<T>(DbContext context, EntityBulkOperation<T> operation, IEnumerable<object> entities, CancellationToken cancellationToken)
-        where T : class
-    {
-        return RunBulkJobAsync(operation, () => BulkExecutor3.BulkSynchronize(context, operation, entities), cancellationToken);
     }
 }

@@ -128,53 +128,6 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
-        public async Task BulkMergeAsync_runs_the_merge_on_the_thread_pool()
-        {
-            using (var context = ShopContext.Create())
-            {
-                var customers = Seed(context, "Ann", "Bob");
-                var merged = new List<Customer> { new Customer { Id = customers[0].Id, Name = "Ana", Points = 7 }, new Customer { Name = "Fay", Points = 6 } };
-
-                await DbContextExtensions.RunBulkMergeAsync(context, new BehindGateOperation<Customer>(context), merged, CancellationToken.None);
-
-                Assert.True(merged[1].Id > 0);
-                Assert.Equal(new[] { "Ana", "Bob", "Fay" }, Read(context).Select(x => x.Name));
-            }
-        }
-
-        [Fact]
-        public async Task BulkInsertAsync_BulkUpdateAsync_and_BulkDeleteAsync_run_their_jobs()
-        {
-            using (var context = ShopContext.Create())
-            {
-                var customers = new List<Customer> { new Customer { Name = "Ann", Points = 1 }, new Customer { Name = "Bob", Points = 2 } };
-
-                await DbContextExtensions.RunBulkInsertAsync(context, new BehindGateOperation<Customer>(context), customers, CancellationToken.None);
-                Assert.All(customers, x => Assert.True(x.Id > 0));
-
-                customers[0].Points = 10;
-                await DbContextExtensions.RunBulkUpdateAsync(context, new BehindGateOperation<Customer>(context), new[] { customers[0] }, CancellationToken.None);
-                await DbContextExtensions.RunBulkDeleteAsync(context, new BehindGateOperation<Customer>(context), new[] { customers[1] }, CancellationToken.None);
-
-                Assert.Equal(new[] { "Ann:10" }, Read(context).Select(x => x.Name + ":" + x.Points));
-            }
-        }
-
-        [Fact]
-        public async Task A_cancelled_token_stops_the_async_job_before_it_writes()
-        {
-            using (var context = ShopContext.Create())
-            {
-                var cancelled = new CancellationToken(true);
-
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                    DbContextExtensions.RunBulkInsertAsync(context, new BehindGateOperation<Customer>(context), new[] { new Customer { Name = "Gil" } }, cancelled));
-
-                Assert.Empty(Read(context));
-            }
-        }
-
-        [Fact]
         public void Composite_keys_are_matched_on_every_key_column()
         {
             using (var context = ShopContext.Create())

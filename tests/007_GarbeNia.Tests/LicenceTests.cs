@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GarbeNia.Tests
@@ -14,6 +17,29 @@ namespace GarbeNia.Tests
                 var error = Assert.Throws<Exception>(() => context.BulkInsert(new[] { new Customer { Name = "Ann", Points = 1 } }));
 
                 Assert.Contains("The trial period is expired", error.Message);
+                using (var fresh = new ShopContext(ShopContext.CloneConnection(context)))
+                {
+                    Assert.Empty(fresh.Customers.ToList());
+                }
+            }
+        }
+
+        /// <summary>
+        /// The async jobs run the public job on the thread pool, which refuses the same way; a
+        /// token cancelled already stops the job before it starts.
+        /// </summary>
+        [Fact]
+        public async Task The_async_jobs_refuse_the_same_way_and_a_cancelled_token_stops_them_first()
+        {
+            using (var context = ShopContext.Create())
+            {
+                var customers = new List<Customer> { new Customer { Name = "Ann", Points = 1 } };
+                foreach (var job in new Func<CancellationToken, Task>[] { x => context.BulkInsertAsync(customers, null, x), x => context.BulkUpdateAsync(customers, null, x), x => context.BulkDeleteAsync(customers, null, x), x => context.BulkMergeAsync(customers, null, x), x => context.BulkSynchronizeAsync(customers, null, x) })
+                {
+                    Assert.Contains("The trial period is expired", (await Assert.ThrowsAsync<Exception>(() => job(CancellationToken.None))).Message);
+                    await Assert.ThrowsAnyAsync<OperationCanceledException>(() => job(new CancellationToken(true)));
+                }
+
                 using (var fresh = new ShopContext(ShopContext.CloneConnection(context)))
                 {
                     Assert.Empty(fresh.Customers.ToList());
