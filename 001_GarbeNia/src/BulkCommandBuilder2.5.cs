@@ -31,7 +31,7 @@ internal partial class BulkCommandBuilder2
             columns.Add("[$action] VARCHAR(100) NULL");
 
             // ZZZ_Index
-            columns.Add("ZZZ_Index INT NULL");
+            columns.Add(bulk.Operation.Context.InformationSchemaTable.IsSqlAzure ? "ZZZ_Index INT NOT NULL" : "ZZZ_Index INT NULL");
 
             // No deleted columns are added when iqk is null, even if the flag is set.
             if (includeDeletedColumns)
@@ -77,7 +77,7 @@ internal partial class BulkCommandBuilder2
             }
 
             // The columns are joined with ", ". With no output columns this gives "[$action]
-            // VARCHAR(100) NULL, ZZZ_Index INT NULL".
+            // VARCHAR(100) NULL, ZZZ_Index INT NULL", with ZZZ_Index NOT NULL in the IsSqlAzure case.
             sql = sql.Replace("@(Model.TemporaryTableColumnCreate)", string.Join(", ", columns));
             this.CreateTableSql = sql;
         }
