@@ -974,6 +974,12 @@ internal class BulkExecutor4
 								// is replayed row by row. Reader slices are never retried.
 								if (readerBatch == null && action.Operation.ErrorMode == ErrorModeType.RetrySingleAndContinue && !isRetryingSingle)
 								{
+									if (action.Operation.InternalTransactionMode == InternalTransactionType.ByBatch)
+									{
+										command.Transaction.Rollback();
+										ownsTransaction = false;
+									}
+
 									isRetryingSingle = true;
 									savedBatchSize = action.BatchSize;
 									action.BatchSize = 1;
