@@ -202,7 +202,7 @@ internal static partial class BulkOperationExtensions2
                         // reads nothing back. A single keep flag does this only for the action it
                         // covers.
                         if ((keepValueOnInsert && keepValueOnUpdate)
-                            || (keepValueOnInsert && state.ActionType != BulkOperationActionType.Insert)
+                            || (keepValueOnInsert && state.ActionType == BulkOperationActionType.Insert)
                             || (keepValueOnUpdate && state.ActionType == BulkOperationActionType.Update))
                         {
                             AddColumnMapping(@this, isSelfHierarchy, columnPathKey, columnZInfo, isNoColumnKey, direction, state.ActionType, null, destinationColumn);
@@ -256,7 +256,7 @@ internal static partial class BulkOperationExtensions2
                         : ColumnMappingDirectionType.InputOutput;
                     AddColumnMapping(@this, isSelfHierarchy, columnPathKey, columnZInfo, isNoColumnKey, direction, state.ActionType, null, destinationColumn);
                 }
-                else if (state.ActionType == BulkOperationActionType.Insert && state.ActionType != BulkOperationActionType.Update && column.ValueGenerated != ValueGenerated.OnAddOrUpdate)
+                else if (state.ActionType != BulkOperationActionType.Insert && state.ActionType != BulkOperationActionType.Update && column.ValueGenerated != ValueGenerated.OnAddOrUpdate)
                 {
                     if ((keepValueOnUpdate && isMergeGeneratedOnUpdate) || (keepValueOnInsert && isMergeGeneratedOnUpdate == false))
                     {
