@@ -215,11 +215,22 @@ internal static partial class BulkOperationExtensions2
             str = str.Replace($"{{QueryFilterPrimaryKeyAndFormula}}", "");
         }
 
-        // Only the insert action stores the formula; for other actions the built filter is not
-        // assigned here.
+        // Each action stores the formula in its own staging table filter formula.
         if (bulkOperationActionType == BulkOperationActionType.Insert)
         {
             bulkOperation.InsertStagingTableFilterFormula = str;
+        }
+        else if (bulkOperationActionType == BulkOperationActionType.Update)
+        {
+            bulkOperation.UpdateStagingTableFilterFormula = str;
+        }
+        else if (bulkOperationActionType == BulkOperationActionType.Delete)
+        {
+            bulkOperation.DeleteStagingTableFilterFormula = str;
+        }
+        else if (bulkOperationActionType == BulkOperationActionType.Merge)
+        {
+            bulkOperation.MergeStagingTableFilterFormula = str;
         }
         return;
     }
@@ -300,9 +311,9 @@ internal static partial class BulkOperationExtensions2
             : (IEntityType)property.DeclaringType;
 
     /// <summary>
-    /// Builds the name path for a property inside nested complex types. The loop appends each
-    /// enclosing complex property after the previous one, e.g. Inner then Outer gives
-    /// "Inner.Outer.Street". avoidDot has no effect on the result.
+    /// Builds the name path for a property inside nested complex types. The loop prepends each
+    /// enclosing complex property before the previous one, e.g. Inner then Outer gives
+    /// "Outer.Inner.Street". avoidDot has no effect on the result.
     /// </summary>
     internal static string GetPropertyPath(this IProperty property, bool avoidDot = false)
     {
@@ -319,7 +330,7 @@ internal static partial class BulkOperationExtensions2
                     break;
                 }
                 complexType = declaringComplexType;
-                value = $"{value}.{complexType.ComplexProperty.Name}";
+                value = $"{complexType.ComplexProperty.Name}.{value}";
             }
 
             value = $"{value}.{property.Name}";
