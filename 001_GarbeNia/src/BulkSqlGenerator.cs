@@ -86,7 +86,7 @@ internal class BulkSqlGenerator
         + "INNER JOIN (\r\n"
         + "@(Model.StagingTable)\r\n"
         + ") AS StagingTable\r\n"
-        + "ON @(Model.PrimaryKeyStagingJoin)\r\n";
+        + "ON @(Model.PrimaryKeyStagingJoin);\r\n";
 
     /// <summary>
     /// The identity range query matches rows to staging order only because insert order follows
