@@ -333,9 +333,9 @@ internal class BulkFilterQuery<T> : IDisposable where T : class
 			}
 
 			Type type;
-			if (isPostgreSql == true)
+			if (isPostgreSql == true && dbParameter.Value != null)
 			{
-				// This assumes the parameter value is non-null at this point.
+				// A null parameter value is left as it is.
 				type = dbParameter.Value.GetType();
 				// On PostgreSQL, enum values are sent as their underlying integral type. For
 				// example, an int-backed enum member becomes its int value.
