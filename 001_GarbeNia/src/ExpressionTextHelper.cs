@@ -46,7 +46,7 @@ internal class ExpressionTextHelper
 
             if (ignoreSchema)
             {
-                closingBracketIndex = index + querySqlLower.Length;
+                closingBracketIndex = index + querySqlLower.Length - 1;
             }
             else
             {
