@@ -142,6 +142,31 @@ namespace GarbeNia.Tests
             Assert.Contains("Only SQL Server and ProgreSQL providers", error.Message);
         }
 
+        private sealed class Person
+        {
+            public string FullName { get; set; }
+            public int Years { get; set; }
+        }
+
+        /// <summary>A list of column mappings assigned to BasicBulkOperation is the one the insert uses.</summary>
+        [Fact]
+        public void BasicBulkOperation_inserts_through_the_column_mappings_assigned_to_it()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var bulk = new BasicBulkOperation<Person> { Connection = connection, DestinationTableName = "p001_customer", DataSource = new List<Person> { new Person { FullName = "Ann", Years = 30 } } };
+            bulk.ColumnMappings = new List<BasicColumnMapping<Person>> { new BasicColumnMapping<Person>("FullName", "Name"), new BasicColumnMapping<Person>("Years", "Age") };
+
+            bulk.Advanced.ActionType = BulkOperationActionType.Insert;
+            if (bulk.Advanced.PrepareExecution())
+            {
+                bulk.Advanced.ExecuteBulk();
+            }
+
+            Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+        }
+
         /// <summary>Each interceptor bound to a context sees that context's events, and no other's.</summary>
         [Fact]
         public void BindInterceptor_hands_the_events_of_the_context_to_its_interceptors()

@@ -29,8 +29,7 @@ namespace GarbeNia
         public BasicBulkOperation()
         {
             // The inner operation is handed this list instance itself; replacing ColumnMappings
-            // later through the setter does not update operation.sourceMappings, which keeps the
-            // first list.
+            // later through the setter also updates operation.sourceMappings.
             operation.sourceMappings = columnMappings;
         }
 
@@ -48,9 +47,8 @@ namespace GarbeNia
         public List<BasicColumnMapping<TEntity>> ColumnMappings
         {
             get { return columnMappings; }
-            // Assigning a new list here leaves the inner operation on the old one, so add to the
-            // existing list rather than replacing it.
-            set { columnMappings = value; }
+            // Assigning a new list here also hands it to the inner operation.
+            set { columnMappings = value; operation.sourceMappings = value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnInputExpression
