@@ -303,14 +303,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Despite its name, this reads a property named "Value" from ConcurrencyCheckAttribute. If
+        /// Despite its name, this reads a property named "Value" from DefaultValueAttribute. If
         /// no such property exists, it returns false.
         /// </summary>
         internal static bool TryGetAttributeObject(MemberInfo i, out object s)
         {
             s = null;
             object[] array = (from d in i.GetCustomAttributes(inherit: false)
-                              where d.GetType().FullName == "System.ComponentModel.DataAnnotations.ConcurrencyCheckAttribute"
+                              where d.GetType().FullName == "System.ComponentModel.DefaultValueAttribute"
                               select d).ToArray();
             if (array.Length == 1)
             {
