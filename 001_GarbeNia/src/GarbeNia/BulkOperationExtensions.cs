@@ -659,7 +659,7 @@ namespace GarbeNia
         {
             foreach (ColumnMapping2 column in Context.AllColumns)
             {
-                if (column.IsPrimaryKey && !SkipIdentityColumns)
+                if (column.IsPrimaryKey && column.Column.IsIdentity && !SkipIdentityColumns)
                 {
                     continue;
                 }
