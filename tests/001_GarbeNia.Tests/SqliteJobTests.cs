@@ -167,6 +167,20 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>The options' after-execution hook writes into each command's completion entry.</summary>
+        [Fact]
+        public void AddLogExecuted_writes_into_the_completion_entry_of_the_log()
+        {
+            using var context = CreateTables();
+            var log = new List<string>();
+            var options = new BulkOperationOptions<Customer> { Log = log.Add, AddLogExecuted = (command, text) => text.AppendLine("-- after") };
+
+            BehindGate.Run(context, new[] { new Customer { Name = "Ann", Age = 30 } }, BulkOperationActionType.Insert, options.CreateCoreCallback());
+
+            Assert.Contains(log, x => x.StartsWith("-- after") && x.Contains("-- Completed at"));
+            Assert.DoesNotContain(log, x => x.Contains("-- after") && x.Contains("-- Executing Command:"));
+        }
+
         /// <summary>Each interceptor bound to a context sees that context's events, and no other's.</summary>
         [Fact]
         public void BindInterceptor_hands_the_events_of_the_context_to_its_interceptors()

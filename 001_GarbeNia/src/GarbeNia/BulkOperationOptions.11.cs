@@ -79,7 +79,7 @@ namespace GarbeNia
                 {
                     dynamic batch = x;
                     dynamic customValue = value;
-                    batch.AddLogExecuting = customValue;
+                    batch.AddLogExecuted = customValue;
                 });
             }
         }
