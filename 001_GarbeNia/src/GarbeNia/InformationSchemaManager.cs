@@ -128,7 +128,7 @@ namespace GarbeNia
             // The cached entry is cloned so that setting Name below leaves the 'From' context's
             // cached table unchanged.
             var modelCached = existingTable.Clone();
-            modelCached.Name = schemaTo;
+            modelCached.Name = nameTo;
             // TryAdd never overwrites. If the 'To' table name is already a key, this throws. That
             // includes the case where both contexts map to the same name as the 'From' entry.
             if (!TableCache.TryAdd(nameTo, modelCached))
