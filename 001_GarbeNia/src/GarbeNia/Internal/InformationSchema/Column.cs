@@ -67,6 +67,7 @@ public class Column {
 			IsPrimaryKey = IsPrimaryKey,
 			Name = Name,
 			Ordinal = Ordinal,
+			NpgsqlDbType = NpgsqlDbType,
 			Size = Size,
 			UdtTypeName = UdtTypeName,
 			IsUpdatable = IsUpdatable,
@@ -76,6 +77,7 @@ public class Column {
 			Scale = Scale,
 			ClrType = ClrType,
 			DefaultValueSql = DefaultValueSql,
+			IsJsonB = IsJsonB,
 			IsInsertable = IsInsertable,
 		};
 	}
