@@ -126,6 +126,11 @@ internal static class LexerExtensions
                 // newline characters.
                 position += line.Length;
 
+                // An empty line, or a whitespace-only line that the indentation starts with,
+                // yields an empty line.
+                if (indentation.StartsWith(line))
+                    line = indentation;
+
                 if (!line.StartsWith(indentation))
                     throw EvalErrorMessages.BuildEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", @string, literal, position, null);
 
