@@ -91,10 +91,10 @@ internal static partial class QueryExtensions
         // Bug fix for PostgreSql (ConvertToProvider with Enum value for example, the type Enum is not supported by Npgsql so need to convert as integer)
         if (isPostgreSql)
         {
-            // This assumes Value is never null here. ConfigureParameter turns a null value into
+            // Value may be null here. ConfigureParameter turns a null value into
             // DBNull, but a converter may still return null.
-            Type valueType = dbParameter.Value!.GetType();
-            if (valueType.IsEnum)
+            Type? valueType = dbParameter.Value?.GetType();
+            if (valueType != null && valueType.IsEnum)
             {
                 Type type2 = Enum.GetUnderlyingType(valueType);
                 // An enum becomes its underlying integral type. For example, a value backed by int
