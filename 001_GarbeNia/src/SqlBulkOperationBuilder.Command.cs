@@ -474,6 +474,7 @@ WHERE @(Model.FormulaWhereFilter)";
                 columnValues.Add(parameterName + " AS " + columnMapping.Name);
             }
 
+            columnValues.Add(i + " AS ZZZ_Index");
             var sqlColumnUnionResult = "SELECT " + string.Join(", ", columnValues);
             stagingTableTemplates.Add(sqlColumnUnionResult);
         }
