@@ -39,16 +39,6 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
             Table t = null;
             t = item.Value;
 
-            // Only this exact quoted table name gets an extra "columnIntTest" column before the
-            // name caches below are filled, so the lookups include it.
-            if (t.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                t.Columns.Add(new Column()
-                {
-                    Name = "columnIntTest"
-                });
-            }
-
             foreach (var i in t.Columns)
             {
                 // Dictionary.Add throws on a repeated column name here, whereas CachedColumnByName
@@ -318,9 +308,9 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                             // fallback path runs instead.
                             var check = dateTimeWithTimeZone[colName];
                             if (check == "date")
-                                last.Columns.Find(i => i.Name == colName).DbType = 7;
+                                last.Columns.Find(i => i.Name == colName).DbType = 1082;
                             else if (check == "interval")
-                                last.Columns.Find(i => i.Name == colName).DbType = 30;
+                                last.Columns.Find(i => i.Name == colName).DbType = 1186;
                         }
                     }
                 }
@@ -349,7 +339,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
         string s4 = null;
         List<Table> result = new List<Table>();
 
-        string commandText = "\r\nSELECT\t\r\n\ttable_schema AS \"BaseSchemaName\",\r\n\ttable_name AS \"BaseTableName\",\r\n\tcolumn_name AS \"ColumnName\",\r\n\tdata_type AS \"DateType\",\r\n\tordinal_position AS \"Ordinal\",\r\n    udt_name AS \"UdtName\",\r\n\tCASE WHEN EXISTS (\r\n\t\tSELECT 1 FROM\r\n\t\tINFORMATION_SCHEMA.TABLE_CONSTRAINTS X \r\n\t\tJOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) \r\n\t\tWHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) \r\n\tTHEN 1 ELSE 0 END AS \"IsKey\",\r\n    CASE WHEN pg_get_serial_sequence('{2}\"' || TABLE_NAME || '\"', COLUMN_NAME) IS NOT NULL\r\n    THEN 1 ELSE 0 END AS \"IsIdentity\"\r\nFROM INFORMATION_SCHEMA.COLUMNS AS A\r\nWHERE {1} TABLE_NAME = '{0}'\r\n";
+        string commandText = "\r\nSELECT\t\r\n\ttable_schema AS \"BaseSchemaName\",\r\n\ttable_name AS \"BaseTableName\",\r\n\tcolumn_name AS \"ColumnName\",\r\n\tdata_type AS \"DateType\",\r\n\tordinal_position AS \"Ordinal\",\r\n    udt_name AS \"UdtName\",\r\n\tCASE WHEN EXISTS (\r\n\t\tSELECT 1 FROM\r\n\t\tINFORMATION_SCHEMA.TABLE_CONSTRAINTS X \r\n\t\tJOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) \r\n\t\tWHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) \r\n\tTHEN 1 ELSE 0 END AS \"IsKey\",\r\n    CASE WHEN pg_get_serial_sequence('{2}\"' || TABLE_NAME || '\"', COLUMN_NAME) IS NOT NULL\r\n    THEN 1 ELSE 0 END AS \"IsIdentity\"\r\nFROM INFORMATION_SCHEMA.COLUMNS AS A\r\nWHERE {1} TABLE_NAME = '{0}'\r\n";
 
         foreach (string tableName in s)
         {
@@ -413,6 +403,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                                 break;
 
                             case "system.char":
+                            case "character":
                                 column.DbType = 1042;
                                 break;
 
