@@ -139,9 +139,9 @@ namespace Z.EntityFramework.Extensions
 									Mappings = Operation.Context.DataSource,
 									BatchSize = batchSize
 								};
-					// This replaces whatever result held before with a single Chunk step that owns
-					// this group's steps as children.
-					result = new System.Collections.Generic.List<BulkBatch>()
+					// This replaces the group's steps with a single Chunk step that owns them as
+					// children.
+					actions = new System.Collections.Generic.List<BulkBatch>()
 							 {
 								 chunk
 							 };
