@@ -188,6 +188,7 @@ namespace Z.EntityFramework.Extensions
                 context.SaveChanges();
 
                 PrecomputedRowCount = entities.Count;
+                return batchInsert;
             }
 
             Context = QueryExtensions.GetDbContext(query);
