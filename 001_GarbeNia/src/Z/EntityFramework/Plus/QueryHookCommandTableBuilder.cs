@@ -37,8 +37,8 @@ public class QueryHookCommandTableBuilder
 
         if (TemporalTableBuilder != null)
         {
-            // In this mode the dates go into the text as quoted literals using DateTime's default
-            // formatting, so the text depends on the current culture and no parameters are added.
+            // In this mode the dates go into the text as quoted ISO 8601 literals formatted with the
+            // invariant culture, and no parameters are added.
             if (TemporalTableManager.DisableDateTimeParameter)
             {
                 var filterKind = TemporalTableBuilder.FilterKind;
@@ -46,16 +46,16 @@ public class QueryHookCommandTableBuilder
                 switch (filterKind)
                 {
                     case TemporalTableFilterKind.AsOf:
-                        replaceBy += $"FOR SYSTEM_TIME AS OF '{TemporalTableBuilder.StartDateTime}' ";
+                        replaceBy += FormattableString.Invariant($"FOR SYSTEM_TIME AS OF '{TemporalTableBuilder.StartDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}' ");
                         break;
                     case TemporalTableFilterKind.FromTo:
-                        replaceBy += $"FOR SYSTEM_TIME FROM '{TemporalTableBuilder.StartDateTime}' TO '{TemporalTableBuilder.EndDateTime}' ";
+                        replaceBy += FormattableString.Invariant($"FOR SYSTEM_TIME FROM '{TemporalTableBuilder.StartDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}' TO '{TemporalTableBuilder.EndDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}' ");
                         break;
                     case TemporalTableFilterKind.Between:
-                        replaceBy += $"FOR SYSTEM_TIME BETWEEN '{TemporalTableBuilder.StartDateTime}' AND '{TemporalTableBuilder.EndDateTime}' ";
+                        replaceBy += FormattableString.Invariant($"FOR SYSTEM_TIME BETWEEN '{TemporalTableBuilder.StartDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}' AND '{TemporalTableBuilder.EndDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}' ");
                         break;
                     case TemporalTableFilterKind.ContainedIn:
-                        replaceBy += $"FOR SYSTEM_TIME CONTAINED IN ('{TemporalTableBuilder.StartDateTime}', '{TemporalTableBuilder.EndDateTime}') ";
+                        replaceBy += FormattableString.Invariant($"FOR SYSTEM_TIME CONTAINED IN ('{TemporalTableBuilder.StartDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}', '{TemporalTableBuilder.EndDateTime:yyyy-MM-ddTHH:mm:ss.fffffff}') ");
                         break;
                     case TemporalTableFilterKind.All:
                         replaceBy += "FOR SYSTEM_TIME ALL ";
