@@ -143,10 +143,6 @@ internal class PostgreSqlSchemaProvider : BulkOperationBase
         {
             var table = entry.Value;
 
-            // This one table name gets an extra column that has no database type set.
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                table.Columns.Add(new Column { Name = "columnIntTest" });
-
             foreach (var column in table.Columns)
             {
                 table.ColumnsByName.Add(column.Name, column);
@@ -622,7 +618,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence(@SchemaPrefix || '""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity"",
@@ -721,6 +717,7 @@ WHERE {0} TABLE_NAME = @TableName
                                 SetDbType(column, 2, npgsqlDbType);
                                 break;
                             case "system.char":
+                            case "character":
                                 SetDbType(column, 6, npgsqlDbType);
                                 break;
                             case "timestamp without time zone":
