@@ -44,10 +44,10 @@
 							// unchanged like any other error.
 							if (TransientErrorExtensions.IsTransientError(ex) && operation.RetryCount > 0)
 							{
-								// At most RetryCount attempts are made: with RetryCount 3,
-								// attempts run at retry 0, 1 and 2, and the third transient
+								// At most RetryCount retries are made: with RetryCount 3,
+								// attempts run at retry 0, 1, 2 and 3, and the fourth transient
 								// failure throws the wrapped exception.
-								if (retry < operation.RetryCount - 1)
+								if (retry < operation.RetryCount)
 								{
 									if (operation.IsLoggingRequired())
 									{
@@ -106,9 +106,9 @@
 					{
 						if (TransientErrorExtensions.IsTransientError(ex) && operation.RetryCount > 0)
 						{
-							// Same bound as the factory branch: RetryCount 3 gives three attempts
+							// Same bound as the factory branch: RetryCount 3 gives four attempts
 							// in total.
-							if (retry < operation.RetryCount - 1)
+							if (retry < operation.RetryCount)
 							{
 								if (operation.IsLoggingRequired())
 								{
