@@ -163,13 +163,6 @@ internal class SqlServerSchemaProvider : BulkOperationBase
                 }
 
                 #endregion
-
-                // This table name gets an extra column that does not exist in the database.
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    // Add faulty column for testing
-                    table.Columns.Add(new Column() { Name = "columnIntTest" });
-                }
             }
         }
         #region Cache Not Insensitive Column
