@@ -232,11 +232,6 @@ AND table_name = @tableName
                         table.Columns.Add(column);
                     }
                 }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
-                }
             }
         }
         else
@@ -272,11 +267,6 @@ AND table_name = @tableName
 
                         table.Columns.Add(column);
                     }
-                }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
                 }
             }
         }
