@@ -146,11 +146,6 @@ internal class BulkSchemaProvider : BulkOperationBase
 
         foreach (var tableInfo in tables)
         {
-            if (tableInfo.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                tableInfo.Value.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var column in tableInfo.Value.Columns)
             {
                 tableInfo.Value.ColumnsByName.Add(column.Name, column);
