@@ -102,14 +102,6 @@ internal class InformationSchemaReader : SchemaLoaderBase
 		{
 			var ti = kvp.Value;
 
-			if (ti.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-			{
-				ti.Columns.Add(new Column
-				{
-					Name = "columnIntTest",
-				});
-			}
-
 			foreach (var column in ti.Columns)
 			{
 				ti.ColumnsByName.Add(column.Name, column);
