@@ -154,8 +154,6 @@ internal class SchemaLoader : SchemaLoaderBase
         foreach (var dicItem in dic)
         {
             var table = dicItem.Value;
-            if (dicItem.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                table.Columns.Add(new Column { Name = "columnIntTest" });
             foreach (var column in table.Columns)
             {
                 table.ColumnsByName.Add(column.Name, column);
