@@ -109,15 +109,6 @@ internal class QuotingDialect : BulkOperationBase
                         table.Columns.Add(column);
                     }
                 }
-
-                // This name is compared without quotes, unlike the checks above.
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column
-                    {
-                        Name = "columnIntTest"
-                    });
-                }
             }
         }
 
