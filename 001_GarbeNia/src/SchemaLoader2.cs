@@ -152,11 +152,6 @@ internal class SchemaLoader2 : BulkOperationBase
         {
             Table table = item.Value;
 
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (Column column in table.Columns)
             {
                 // ColumnsByName.Add throws on a repeated exact name. Which name counts as a
@@ -392,8 +387,9 @@ internal class SchemaLoader2 : BulkOperationBase
                 //Identity mangement
                 if (tables.Last().IdentityColumn != null)
                 {
-                    // The catalog query compares the bare name without quotes or owner, so a
-                    // same-named table in another schema can match too.
+                    // The catalog query compares the bare name without quotes, and the owner when
+                    // the name carries one; a name without a schema takes the current schema's
+                    // table first, as Oracle resolves it.
                     string unqualifiedName = GetUnqualifiedName(tableName);
 
                     command.CommandText = @"
@@ -403,16 +399,24 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = :tableName
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = :columnName
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
                     DbParameter tableNameParameter = command.CreateParameter();
                     tableNameParameter.ParameterName = "tableName";
                     tableNameParameter.Value = unqualifiedName;
                     command.Parameters.Add(tableNameParameter);
+
+                    DbParameter ownerParameter = command.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    command.Parameters.Add(ownerParameter);
 
                     DbParameter columnNameParameter = command.CreateParameter();
                     columnNameParameter.ParameterName = "columnName";
