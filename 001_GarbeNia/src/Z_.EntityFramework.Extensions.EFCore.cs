@@ -192,11 +192,6 @@ internal class SchemaTableReader : SchemaLoader2
 
         foreach (var keyValuePair in dic)
         {
-            if (keyValuePair.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                keyValuePair.Value.Columns.Add(new GarbeNia.Internal.InformationSchema.Column() { Name = "columnIntTest" });
-            }
-
             foreach (var item in keyValuePair.Value.Columns)
             {
                 // Add throws if two columns have exactly the same name.
@@ -349,10 +344,17 @@ internal class SchemaTableReader : SchemaLoader2
                 if (tables.Last().IdentityColumn != null)
                 {
                     // The sequence query matches all_objects.object_name, so the schema-qualified
-                    // name is reduced to its unqualified form first.
+                    // name is reduced to its unqualified form first; its schema goes to the owner
+                    // filter, and a name without a schema takes the current schema's table first,
+                    // as Oracle resolves it.
                     var sequenceName = GetUnqualifiedName(tableName);
 
                     {
+                        var ownerParameter = command.CreateParameter();
+                        ownerParameter.ParameterName = "owner";
+                        ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : System.DBNull.Value;
+                        command.Parameters.Add(ownerParameter);
+
                         // Single quotes in the table and column names are doubled so they stay
                         // inside the SQL string literals.
                         command.CommandText = $@"
@@ -362,16 +364,20 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{sequenceName.Replace("'", "''")}'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{tables.Last().IdentityColumn.Name.Replace("'", "''")}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
                         // The query returns '"OWNER"."NAME' without the closing quote, so the
                         // quote is appended here, e.g. "HR"."ISEQ$$_123". A null scalar throws
                         // here because ToString is called on it.
                         sequenceName = command.ExecuteScalar().ToString() + '"';
+                        command.Parameters.Clear();
                     }
 
                     tables.Last().IdentitySequenceName = sequenceName;
