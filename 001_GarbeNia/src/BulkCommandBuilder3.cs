@@ -630,13 +630,18 @@ internal class BulkCommandBuilder3
             if (string.IsNullOrEmpty(bo.DeleteMatchedAndFormula) == false)
             {
                 string formula = bo.DeleteMatchedAndFormula;
-                // Replacements run with the unquoted prefix first, so in the quoted form the
-                // prefix inside the quotes is already replaced and only the quote marks are left
-                // behind.
-                formula = formula.Replace("StagingTable.", ":");
-                formula = formula.Replace("\"StagingTable.\"", ":");
-                formula = formula.Replace("DestinationTable.", "");
+                // Staging references become the bind parameters of their columns (P_0, P_1, …),
+                // and destination references lose their prefix, the quoted prefix first so no
+                // quote marks are left behind.
+                foreach (ColumnMapping2 y in bo.Context.InputColumns)
+                {
+                    formula = formula.Replace("StagingTable." + y.Name, ":" + y.StagingName);
+                    formula = formula.Replace("\"StagingTable.\"" + y.EscapedName, ":" + y.StagingName);
+                    formula = formula.Replace("\"StagingTable.\"" + y.Name, ":" + y.StagingName);
+                    formula = formula.Replace("StagingTable." + y.EscapedName, ":" + y.StagingName);
+                }
                 formula = formula.Replace("\"DestinationTable.\"", "");
+                formula = formula.Replace("DestinationTable.", "");
 
                 sql = sql + " AND (" + formula + ")";
             }
