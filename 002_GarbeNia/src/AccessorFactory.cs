@@ -130,22 +130,22 @@ internal static class AccessorFactory
                 // unbox cast would throw. Values outside the target range throw OverflowException.
                 if (leftExpression.Type == typeof(int) || leftExpression.Type == typeof(int?))
                 {
-                    // For an int? target this call yields an int, which the assignment lifts to
-                    // int?; a null value becomes 0, not null.
-                    rightExpression = Expression.Call(typeof(Convert).GetMethod("ToInt32", [typeof(object)]), rightExpression);
+                    // For an int? target this call yields an int, which is then cast to int?; a
+                    // null value becomes 0, not null.
+                    rightExpression = Expression.Convert(Expression.Call(typeof(Convert).GetMethod("ToInt32", [typeof(object)]), rightExpression), leftExpression.Type);
                 }
                 else if (leftExpression.Type == typeof(uint) || leftExpression.Type == typeof(uint?))
                 {
-                    rightExpression = Expression.Call(typeof(Convert).GetMethod("ToUInt32", [typeof(object)]), rightExpression);
+                    rightExpression = Expression.Convert(Expression.Call(typeof(Convert).GetMethod("ToUInt32", [typeof(object)]), rightExpression), leftExpression.Type);
                 }
                 else
                 if (leftExpression.Type == typeof(long) || leftExpression.Type == typeof(long?))
                 {
-                    rightExpression = Expression.Call(typeof(Convert).GetMethod("ToInt64", [typeof(object)]), rightExpression);
+                    rightExpression = Expression.Convert(Expression.Call(typeof(Convert).GetMethod("ToInt64", [typeof(object)]), rightExpression), leftExpression.Type);
                 }
                 else if (leftExpression.Type == typeof(ulong) || leftExpression.Type == typeof(ulong?))
                 {
-                    rightExpression = Expression.Call(typeof(Convert).GetMethod("ToUInt64", [typeof(object)]), rightExpression);
+                    rightExpression = Expression.Convert(Expression.Call(typeof(Convert).GetMethod("ToUInt64", [typeof(object)]), rightExpression), leftExpression.Type);
                 }
                 else
                 {
@@ -353,11 +353,11 @@ internal static class AccessorFactory
                 // gives "'a'".
                 var param = parameter.Substring(1, parameter.Length - 2);
 
-                // If a quote is present the key is passed as a string that still contains the
-                // quotes, e.g. "'a'"; otherwise the text must parse as an int.
+                // If a quote is present the key is passed as a string with the surrounding quotes
+                // removed, e.g. "a"; otherwise the text must parse as an int.
                 if (param.Contains("\"") || param.Contains("'"))
                 {
-                    memberCalled = Expression.Property(memberCalled, indexerName, Expression.Constant(param));
+                    memberCalled = Expression.Property(memberCalled, indexerName, Expression.Constant(param.Trim('"', '\'')));
                 }
                 else
                 {

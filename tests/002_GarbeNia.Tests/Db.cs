@@ -20,6 +20,13 @@ public class p002_nokey
     public int Age { get; set; }
 }
 
+/// <summary>A customer whose key may be null until the database gives it.</summary>
+public class p002_nullable
+{
+    public int? Id { get; set; }
+    public string Name { get; set; }
+}
+
 /// <summary>A type whose table no test creates.</summary>
 public class p002_missing
 {

@@ -37,6 +37,18 @@ public class SQLiteJobTests
     }
 
     [Fact]
+    public void BulkInsert_returns_identity_values_into_a_nullable_key()
+    {
+        using var connection = Db.SQLite();
+        Db.Execute(connection, "CREATE TABLE p002_nullable (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT)");
+        var items = new List<p002_nullable> { new p002_nullable { Name = "a" }, new p002_nullable { Name = "b" } };
+
+        connection.BulkInsert(items);
+
+        Assert.Equal(new int?[] { 1, 2 }, items.Select(x => x.Id));
+    }
+
+    [Fact]
     public async Task BulkUpdate_writes_the_changed_values()
     {
         using var connection = Db.SQLite();
