@@ -79,7 +79,7 @@ internal class BatchPlanner
                     Source = Operation.context.Source,
                     BatchSize = batchSize
                 };
-                result = new List<OperationContext> { single };
+                actions = new List<OperationContext> { single };
             }
 
             // A single group adds its steps flat; with several groups each group's steps are
