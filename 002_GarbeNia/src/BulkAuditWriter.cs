@@ -252,8 +252,6 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             adapter?.Dispose();
         }
 
-        command.ExecuteNonQuery();
-
         var dataTable = dataSet.Tables[0];
 
         // The output parameters are stored as one extra row added after the filled rows. Each
@@ -588,7 +586,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             var linePrimaryKey = "";
             foreach (DataColumn col in tableTarget.Columns)
             {
-                linePrimaryKey = row[col] != DBNull.Value ? row[col].ToString() : "";
+                linePrimaryKey += row[col] != DBNull.Value ? col.Ordinal + "=" + row[col].ToString() + ";" : "";
             }
 
             // Rows whose key comes out empty, including all-null ones, are never queued for
@@ -604,7 +602,7 @@ internal class BulkAuditWriter : BulkOperationExecutor2
             var linePrimaryKey = "";
             foreach (DataColumn col in tableSource.Columns)
             {
-                linePrimaryKey = row[col] != DBNull.Value ? row[col].ToString() : "";
+                linePrimaryKey += row[col] != DBNull.Value ? col.Ordinal + "=" + row[col].ToString() + ";" : "";
             }
 
             if (!string.IsNullOrEmpty(linePrimaryKey))
