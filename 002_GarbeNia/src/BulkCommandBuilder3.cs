@@ -25,10 +25,10 @@ internal class BulkCommandBuilder3
 
     internal const string SelectInsertedByRowIdSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
 
-    internal const string SelectInsertedMergeOrRowIdSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
+    internal const string SelectInsertedMergeOrRowIdSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR (changes() > 0 AND ROWID = last_insert_rowid());";
 
     internal const string SelectInsertedKeyOrRowIdSql =
-        "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+        "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR (changes() > 0 AND ROWID = last_insert_rowid());";
 
     internal const string InsertValuesSql = "INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) VALUES ( @(Model.InsertStagingNames) );";
 
@@ -164,7 +164,8 @@ internal class BulkCommandBuilder3
                 if (bulkOperation.InsertIfNotExists)
                 {
                     // With InsertIfNotExists no row may be inserted, so the select also matches by
-                    // key; otherwise last_insert_rowid() would point at an earlier insert.
+                    // key, and last_insert_rowid() counts only when this insert changed a row;
+                    // otherwise it would point at an earlier insert.
                     bulkInsert = insertSql + SelectInsertedMergeOrRowIdSql;
                 }
                 else
@@ -254,7 +255,7 @@ internal class BulkCommandBuilder3
             }
 
             // With audit, old values are selected before the change and new values after; the
-            // final select matches by key or, for a new row, by last_insert_rowid().
+            // final select matches by key or, for a row this insert added, by last_insert_rowid().
             string bulkMerge = useAudit
                 ? SelectDeletedOutputSql + script + SelectInsertedKeyOrRowIdSql
                 : hasOutput ? script + SelectInsertedKeyOrRowIdSql : script;
