@@ -142,7 +142,7 @@ INNER JOIN @(Model.DestinationTableName) AS B @(IsLock) ON  @(Model.PrimaryKeySt
             // follow them.
             columnCreate.Add("[$action] VARCHAR(100) NULL");
 
-            columnCreate.Add("ZZZ_Index INT NULL");
+            columnCreate.Add(c.BulkOperation.context.DestinationTable.IsSqlAzure ? "ZZZ_Index INT NOT NULL" : "ZZZ_Index INT NULL");
 
             if (isOutputDeleted)
             {
