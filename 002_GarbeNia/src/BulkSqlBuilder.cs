@@ -304,7 +304,7 @@ internal partial class BulkSqlBuilder
 
                 // A plain SELECT has no INSERTED pseudo-table. The output columns are built with
                 // that prefix and then rewritten to read from the joined destination row.
-                string replacement = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;".Replace("@(Model.Action)", "'INSERT'").Replace("@(Model.Output)", BuildOutputColumns2(tableContext)).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(tableContext))
+                string replacement = "\r\nSELECT  @(Model.Action) AS [$action],\r\n\t\tStagingTable.ZZZ_Index,\r\n\t\t@(Model.Output)\r\nFROM @(Model.DestinationTableName) AS DestinationTable @(IsLock) \r\nINNER JOIN (@(Model.StagingTable)\r\n) AS StagingTable\r\nON @(Model.PrimaryKeyStagingJoin)\r\n;".Replace("@(Model.Action)", "'DELETE'").Replace("@(Model.Output)", BuildOutputColumns2(tableContext)).Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyJoin(tableContext))
                     .Replace("INSERTED.", "DestinationTable.");
                 PendingCommandText = replacement;
             }
