@@ -96,11 +96,6 @@ internal class SchemaReader2 : InformationSchemaReader
         foreach (var tableValuePair in dictionary)
         {
             Table table = tableValuePair.Value;
-            if (table.Name == @"""TableWithIdentityPK_DestinationInsensitiveMany""")
-            {
-                table.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var column in table.Columns)
             {
                 table.ColumnsByName.Add(column.Name, column);
@@ -249,7 +244,7 @@ internal class SchemaReader2 : InformationSchemaReader
                 {
                     selectCommandText = UnquoteName(tableName);
 
-                    dbCommand.CommandText = "\r\nselect  '\"' || s.owner || '\"' || '.\"' || s.object_name sequence_name\r\nfrom  all_objects s,\r\n      all_objects o,\r\n      all_tab_columns c,\r\n      sys.idnseq$ i\r\nwhere o.object_name = :objectName\r\n      and c.table_name = o.object_name\r\n      and c.column_name = :columnName\r\n      and i.obj# = o.object_id\r\n      and i.intcol# = c.column_id\r\n      and s.object_id = i.seqobj#\r\n";
+                    dbCommand.CommandText = "\r\nselect  '\"' || s.owner || '\"' || '.\"' || s.object_name sequence_name\r\nfrom  all_objects s,\r\n      all_objects o,\r\n      all_tab_columns c,\r\n      sys.idnseq$ i\r\nwhere o.object_name = :objectName\r\n      and c.table_name = o.object_name\r\n      and c.owner = o.owner\r\n      and c.column_name = :columnName\r\n      and i.obj# = o.object_id\r\n      and i.intcol# = c.column_id\r\n      and s.object_id = i.seqobj#\r\norder by case when o.owner = sys_context('USERENV', 'CURRENT_SCHEMA') then 0 else 1 end\r\n";
 
                     var objectNameParameter = dbCommand.CreateParameter();
                     objectNameParameter.ParameterName = "objectName";
