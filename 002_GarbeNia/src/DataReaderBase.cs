@@ -227,13 +227,19 @@ internal class AccessorDataReader : IDataReader
     }
 
     /// <summary>
-    /// Constant and dynamic slots hold negative ordinals, so this passes a negative index to the
-    /// wrapped reader for them.
+    /// Constant and dynamic slots hold negative ordinals, so their type is taken from their value
+    /// rather than from the wrapped reader.
     /// </summary>
     public Type GetFieldType(int i)
     {
         if (i == this.SelfIndex)
             return typeof(int);
+
+        if (this.Ordinals[i] <= -1000000)
+        {
+            var value = this.GetValue(i);
+            return value != null ? value.GetType() : typeof(object);
+        }
 
         return this.Reader.GetFieldType(this.Ordinals[i]);
     }
