@@ -173,11 +173,14 @@ internal class DataReaderSource : AccessorIterator
 			return false;
 		}
 		// With a known count, the result comes from the index, not from Read; for TotalCount 2,
-		// the calls return true, then false, then stay false.
+		// the calls return true, true, then false, and Read runs only on the calls that return
+		// true, so the next batch's first row is left to the next batch.
 		if (TotalCount != -1) {
 			HasCurrentRow = CurrentIndex < TotalCount - 1;
-			Reader.Read ();
-			CurrentIndex++;
+			if (HasCurrentRow) {
+				Reader.Read ();
+				CurrentIndex++;
+			}
 			return HasCurrentRow;
 		}
 		// MaxRows of -1 means no limit; a batch of 500 stops after index 499, even if the reader
@@ -224,8 +227,8 @@ internal class DataReaderSource : AccessorIterator
 	}
 
 	/// <summary>
-	/// Copies up to rowsCount rows into a DataTable. Column types come from the schema DataType
-	/// name through Type.GetType.
+	/// Copies up to rowsCount rows into a DataTable. Column types come from the schema DataType,
+	/// or from its name through Type.GetType when it holds no Type.
 	/// </summary>
 	public DataRowListReader ReadRows(int rowsCount)
 	{
@@ -233,7 +236,7 @@ internal class DataReaderSource : AccessorIterator
 		foreach (DataRow schemaRow in CoreExtensions.GetSchemaTable_Core (Reader).Rows) {
 			System.Data.DataColumn column = new DataColumn ();
 			column.ColumnName = schemaRow ["ColumnName"].ToString ();
-			column.DataType = Type.GetType (schemaRow ["DataType"].ToString ());
+			column.DataType = schemaRow ["DataType"] as Type ?? Type.GetType (schemaRow ["DataType"].ToString ());
 			schemaTable.Columns.Add (column);
 		}
 		for (int rowIndex = 0; rowIndex < rowsCount; rowIndex++) {
