@@ -10,23 +10,23 @@ internal class FormulaRewriter
         string result = formula;
 
         result = result.Replace("StagingTable." + columnName.Replace("\"", ""), replacement);
-        result = result.Replace("[StagingTable\u00AD]." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("[StagingTable]." + columnName.Replace("\"", ""), replacement);
         result = result.Replace("[StagingTable].[" + columnName.Replace("\"", "") + "]", replacement);
         result = result.Replace("StagingTable.[" + columnName.Replace("\"", "") + "]", replacement);
 
         // Lowercase variants match the lowercase table name with the column lowercased, e.g.
         // "stagingtable.price" for column "Price".
         result = result.Replace("stagingtable." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
-        result = result.Replace("[stagingtable\u00AD]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("[stagingtable]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("[stagingtable].[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
         result = result.Replace("stagingtable.[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
 
-        result = result.Replace("\"StagingTable\u00AD\"." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("\"StagingTable\"." + columnName.Replace("\"", ""), replacement);
         // These forms keep the column's quotes, matching references written with the quoted name.
         result = result.Replace("\"StagingTable\"." + columnName, replacement);
         result = result.Replace("StagingTable." + columnName, replacement);
 
-        result = result.Replace("\"stagingtable\u00AD\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("\"stagingtable\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("\"stagingtable\"." + columnName.ToLowerInvariant(), replacement);
         result = result.Replace("stagingtable." + columnName.ToLowerInvariant(), replacement);
 

@@ -152,6 +152,23 @@ public class SQLiteJobTests
     }
 
     [Fact]
+    public void A_merge_update_formula_reads_the_staging_table()
+    {
+        using var connection = Db.SQLite();
+        var customers = Jobs.Customers("F", 1);
+        connection.BulkInsert(customers);
+
+        connection.UseBulkOptions(x =>
+        {
+            x.ColumnMappings.Add(new ColumnMapping("Id") { IsPrimaryKey = true });
+            x.ColumnMappings.Add(new ColumnMapping("Name"));
+            x.ColumnMappings.Add(new ColumnMapping("Age") { UpdateFormula = "[StagingTable].Age + 10" });
+        }).BulkMerge(null, customers);
+
+        Assert.Equal(new[] { "1:F1:11" }, Db.Customers(connection));
+    }
+
+    [Fact]
     public void Single_actions_work_on_one_row()
     {
         using var connection = Db.SQLite();
