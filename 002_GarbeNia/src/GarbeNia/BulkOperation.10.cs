@@ -85,7 +85,7 @@ namespace GarbeNia
                                 {
                                     destination = PropertyToColumnNames[myMemberKey];
                                 }
-                                else if (!TryGetNameAttributeValue(member, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                                else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
                                 {
                                     destination = ss.ToString() + "." + property.Name;
                                     // Nested properties with no matching column are skipped rather
@@ -188,7 +188,7 @@ namespace GarbeNia
                                 {
                                     destination = PropertyToColumnNames[myMemberKey];
                                 }
-                                else if (!TryGetNameAttributeValue(member, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
+                                else if (!TryGetNameAttributeValue(property, out destination) || !TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false))
                                 {
                                     destination = ss.ToString() + "." + property.Name;
                                     if (!TryResolveColumn(destination, context.IsSourceCaseInsensitive, CaseSensitive2, false)) continue;
