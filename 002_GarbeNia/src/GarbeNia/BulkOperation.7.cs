@@ -263,7 +263,7 @@ public partial class BulkOperation : IDisposable
     }
 
     /// <summary>
-    /// Returns true only when exactly one table-type attribute is present and its TypeName is
+    /// Returns true only when exactly one column attribute is present and its TypeName is
     /// non-empty. Two matching attributes are treated as none.
     /// </summary>
     internal static bool TryGetTypeNameAttribute(MemberInfo memberInfo, out string value)
@@ -272,7 +272,7 @@ public partial class BulkOperation : IDisposable
 
         var attributes = memberInfo.GetCustomAttributes(false);
 
-        var typeAttribute = attributes.Where(x => x.GetType().ToString() == "System.Data.Linq.Mapping.TypeAttribute" || x.GetType().ToString() == "System.ComponentModel.DataAnnotations.Schema.TableAttribute");
+        var typeAttribute = attributes.Where(x => x.GetType().ToString() == "System.Data.Linq.Mapping.ColumnAttribute" || x.GetType().ToString() == "System.ComponentModel.DataAnnotations.Schema.ColumnAttribute");
         if (typeAttribute.Count() == 1)
         {
             var tableAttribute = typeAttribute.ToArray()[0];
