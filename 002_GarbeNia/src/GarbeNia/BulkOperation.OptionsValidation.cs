@@ -308,7 +308,14 @@ namespace GarbeNia
                 var label = uniqueIndex.Labels[i];
                 // The ordinal is the label's position inside the chosen index. For labels [A, B],
                 // the mapping for A gets 0 and the mapping for B gets 1.
-                context.KeyMappings.Find(m => m.DestinationName == label).OrdinalIndex = i;
+                var keyMapping = context.KeyMappings.Find(m => m.DestinationName == label);
+
+                if (keyMapping == null)
+                {
+                    throw new Exception(string.Format("An error occured while setting index ordinal to column mapping. The index column '{0}' has no matching key mapping.", label));
+                }
+
+                keyMapping.OrdinalIndex = i;
             }
 
             // Each column must be ordered
