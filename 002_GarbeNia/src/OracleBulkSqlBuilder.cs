@@ -532,10 +532,12 @@ internal class OracleBulkSqlBuilder {
 
                 // Staging references become bind parameters. Destination references lose their
                 // prefix, because the DELETE names only one table.
-                formula = formula.Replace("StagingTable.", ":");
-                formula = formula.Replace("\"StagingTable.\"", ":");
-                formula = formula.Replace("DestinationTable.", "");
+                foreach (var stagingMapping in context.ColumnMappings) {
+                    formula = formula.Replace("\"StagingTable.\"" + stagingMapping.DestinationName, ":" + stagingMapping.StagingName);
+                    formula = formula.Replace("StagingTable." + stagingMapping.DestinationName, ":" + stagingMapping.StagingName);
+                } // foreach
                 formula = formula.Replace("\"DestinationTable.\"", "");
+                formula = formula.Replace("DestinationTable.", "");
 
                 primaryKeyJoinString = primaryKeyJoinString + " AND (" + formula + ")";
             } // if
