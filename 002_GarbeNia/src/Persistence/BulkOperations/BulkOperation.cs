@@ -521,7 +521,7 @@ public partial class BulkOperation : IDisposable
             return dicColumnsPK[expression];
         }
 
-        if (UseSmartMatchNames)
+        if (UseSmartMatchNames || smartExpression != expression)
         {
             if (dicColumnsPK.ContainsKey(smartExpression))
             {
