@@ -189,14 +189,6 @@ internal class PostgreSqlSchemaReader : BulkTableProvider
 
         foreach (var item in listTable)
         {
-            if (item.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                item.Value.Columns.Add(new InformationSchema.Column()
-                {
-                    Name = "columnIntTest",
-                });
-            }
-
             foreach (var column in item.Value.Columns)
             {
                 // Add throws on a duplicate name. The case-sensitive cache below records
@@ -617,7 +609,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence(@schemaPrefix || '""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity"",
@@ -726,6 +718,7 @@ WHERE {0} TABLE_NAME = @tableName
                                 continue;
 
                             case "system.char":
+                            case "character":
                                 column.DbType = (int)PostgreSqlDbType.Char;
                                 column.NpgsqlDbType = (int)Enum.ToObject(enumType, column.DbType);
                                 continue;
