@@ -47,6 +47,10 @@ internal class ReaderDataSetLoader
             string columnName = reader.GetName(i);
             Type fieldType    = reader.GetFieldType(i);
 
+            string baseName = columnName;
+            for (int n = 1; result.Columns.Contains(columnName); n++)
+                columnName = baseName + n;
+
             result.Columns.Add(new DataColumn(columnName, fieldType));
         }
 
