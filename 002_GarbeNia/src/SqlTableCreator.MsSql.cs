@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using GarbeNia;
@@ -284,6 +285,13 @@ END";
                     var defaultVal = (bool) defaultValue;
                     defaultValue = defaultVal ? 1 : 0;
                 }
+
+                if (defaultValue is string)
+                    defaultValue = "'" + ((string) defaultValue).Replace("'", "''") + "'";
+                else if (defaultValue is DateTime)
+                    defaultValue = "'" + ((DateTime) defaultValue).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
+                else if (defaultValue is IFormattable)
+                    defaultValue = ((IFormattable) defaultValue).ToString(null, CultureInfo.InvariantCulture);
 
                 strByteImplicitConvert += " DEFAULT " + (defaultValue ?? "NULL");
 
