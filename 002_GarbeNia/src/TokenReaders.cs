@@ -112,6 +112,11 @@ static class TokenReaders
 				string line = lines[k];
 				position += line.Length;
 
+				// An empty line, or a whitespace-only line that the indentation starts with,
+				// yields an empty line.
+				if (indentation.StartsWith(line))
+					line = indentation;
+
 				if (!line.StartsWith(indentation))
 				{
 					throw SyntaxErrorMessages.CreateErrorCore("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", @this, @this.ToString(i, end - i + 1), position, null);
@@ -1144,7 +1149,7 @@ static class TokenReaders
 
 					// Only a colon outside parentheses starts a specifier, so a colon inside a
 					// call's arguments stays in the expression.
-					if (next.Kind == SyntaxKind.ColonToken && parenthesisDepth == 0)
+					if (next.Kind == SyntaxKind.ColonToken && parenthesisDepth == 0 && !isFormatSpecifier)
 					{
 						isFormatSpecifier = true;
 					}
