@@ -167,5 +167,19 @@ namespace Z
         {
             return OriginalReader.Read();
         }
+
+        public override void Close()
+        {
+            OriginalReader.Close();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing)
+            {
+                OriginalReader.Dispose();
+            }
+        }
     }
 }
