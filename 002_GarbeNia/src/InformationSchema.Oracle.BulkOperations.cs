@@ -120,10 +120,6 @@ internal class InformationSchemaReader : BulkTableProvider
         foreach (var table in tablesDictionary)
         {
             Table lastTable = table.Value;
-            if (lastTable.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                lastTable.Columns.Add(new Column { Name = "columnIntTest" });
-            }
             foreach (Column column in lastTable.Columns)
             {
 
@@ -377,10 +373,12 @@ from  all_objects s,
       sys.idnseq$ i
 where o.object_name = '{0}'
       and c.table_name = o.object_name
+      and c.owner = o.owner
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by case when o.owner = sys_context('USERENV', 'CURRENT_SCHEMA') then 0 else 1 end
 ", tableNameWithoutQuote.Replace("'", "''"), tableList.Last().IdentityColumn.Name.Replace("'", "''"));
 
                         // The query's text ends with the sequence name unquoted, so the closing
