@@ -93,7 +93,7 @@ public partial class BulkOperation : IDisposable
 							{
 								name = PropertyToColumnNames[key];
 							}
-							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
+							else if (!TryGetNameAttributeValue(pi, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
 							{
 								// Fallback to the dotted path. For example, member "Address" with
 								// sub-property "City" gives the column name "Address.City". A
@@ -238,7 +238,7 @@ public partial class BulkOperation : IDisposable
 							{
 								name = PropertyToColumnNames[key];
 							}
-							else if (!TryGetNameAttributeValue(memberInfo, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
+							else if (!TryGetNameAttributeValue(pi, out name) || !TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
 							{
 								name = path + "." + pi.Name;
 								if (!TryResolveColumn(name, context.DestinationCaseSensitive, CaseSensitive2, false))
