@@ -23,8 +23,8 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
             // An already open factory connection is left alone and not marked for disposal.
             if (Connection.State != ConnectionState.Open)
             {
-                // Counts failed attempts. With RetryCount 3, attempts happen at retry 0, 1 and 2;
-                // the third transient failure throws, so there are 3 opens in all.
+                // Counts failed attempts. With RetryCount 3, attempts happen at retry 0, 1, 2 and 3;
+                // the fourth transient failure throws, so there are 4 opens in all.
                 var retry = 0;
 
                 while (retry <= bulkOp.RetryCount)
@@ -54,9 +54,9 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
                         // they came.
                         if (DbExceptionExtensions.IsTransientError(ex) && bulkOp.RetryCount > 0)
                         {
-                            // With RetryCount 1, this is false on the first failure, so there is a
-                            // single attempt before the wrapped exception.
-                            if (retry < bulkOp.RetryCount - 1)
+                            // With RetryCount 1, this is true on the first failure only, so there
+                            // are two attempts before the wrapped exception.
+                            if (retry < bulkOp.RetryCount)
                             {
                                 if (bulkOp.ShouldUseStopwatchTiming())
                                 {
@@ -106,7 +106,7 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
             Connection = ConnectionBuilder.CreateConnection(bulkOp);
             Connection.ConnectionString = bulkOp.context.ConnectionString;
 
-            // Same counting as above: RetryCount 3 gives up to 3 attempts; RetryCount 0 or 1 gives
+            // Same counting as above: RetryCount 3 gives up to 4 attempts; RetryCount 0 gives
             // one.
             var retry = 0;
 
@@ -134,7 +134,7 @@ internal class RetryingConnectionOpener : DisposableConnectionBase
                     // Anything else is logged and rethrown.
                     if (DbExceptionExtensions.IsTransientError(ex) && bulkOp.RetryCount > 0)
                     {
-                        if (retry < bulkOp.RetryCount - 1)
+                        if (retry < bulkOp.RetryCount)
                         {
                             if (bulkOp.ShouldUseStopwatchTiming())
                             {
