@@ -280,14 +280,6 @@ internal class SchemaLoader : BulkTableProvider
         {
             Table table = item.Value;
 
-            if (table.Name == "[TableWithIdentityPK_DestinationInsensitiveMany]")
-            {
-                table.Columns.Add(new Column
-                {
-                    Name = "columnIntTest"
-                });
-            }
-
             // hog takes every column and throws on a duplicate name. hoh keeps the first column of
             // each name, and later duplicates are recorded in hon.
             foreach (Column column in table.Columns)
