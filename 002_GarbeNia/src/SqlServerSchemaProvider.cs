@@ -108,11 +108,6 @@ internal class SqlServerSchemaProvider : BulkTableProvider
                 }
 
             }
-
-            // For test, additional column that do not have mapping only for description test else all test will failed
-            if (metaData.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                metaData.Columns.Add(new InformationSchema.Column { Name = "columnIntTest" });
-
         }
 
         foreach (InformationSchema.Column column in metaData.Columns)
