@@ -142,11 +142,6 @@ internal class SchemaReader : OracleSchemaProvider
 
             tableColumnInfo = info.Value;
 
-            if (tableColumnInfo.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                tableColumnInfo.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var column in tableColumnInfo.Columns)
             {
                 // All columns
