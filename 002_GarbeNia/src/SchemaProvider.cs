@@ -164,13 +164,6 @@ internal class SchemaProvider : BulkTableProvider
 
         foreach (KeyValuePair<string, Table> table in tablesByName)
         {
-            // For Testing only Purpose
-            if (table.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Value.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
-
             foreach (var column in table.Value.Columns)
             {
                 // An exact-case duplicate name throws here; duplicates that differ only in case
