@@ -78,13 +78,6 @@ internal class QuotedSchemaProvider : BulkTableProvider
                         table.Columns.Add(column);
                     }
                 }
-
-                // Compared unquoted, unlike the other names here, so it only matches a table name
-                // given without quotes.
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
-                }
             }
 
             foreach (var column in table.Columns)
