@@ -200,10 +200,6 @@ internal class OracleSchemaProvider : BulkTableProvider
 
         foreach (var table in result)
         {
-            if (table.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Value.Columns.Add(new Column { Name = "columnIntTest" });
-            }
             foreach (var column in table.Value.Columns)
             {
                 table.Value.ColumnsByName.Add(column.Name, column);
