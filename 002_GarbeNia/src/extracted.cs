@@ -108,9 +108,6 @@ internal class BulkSchemaReader : OracleSchemaProvider {
         }
         foreach (var kvp in tables) {
             var table = kvp.Value;
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"") {
-                table.Columns.Add(new InformationSchema.Column { Name = "columnIntTest" });
-            }
             foreach (var column in table.Columns) {
                 // Adding to hog throws on a repeated column name; hoh keeps the first column seen
                 // under a name and later repeats are collected in hon.
