@@ -113,9 +113,6 @@ internal class MySqlSchemaProvider : BulkTableProvider
                         table.Columns.Add(column);
                     }
                 }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
             }
         }
         else
@@ -213,8 +210,6 @@ AND table_name = @tableName
                         table.Columns.Add(column);
                     }
                 }
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
             }
         }
 
