@@ -882,13 +882,20 @@ internal class BulkOperationExecutor2
                                         OnRecordError(action2);
 
                                     // On the first failure in RetrySingleAndContinue mode (only
-                                    // without a reader buffer), the batch is replayed from the
-                                    // same index with BatchSize 1. `continue` skips advancing the
-                                    // index, so every row of the failed batch is tried on its own.
+                                    // without a reader buffer), the batch's own transaction is
+                                    // rolled back and the batch is replayed from the same index
+                                    // with BatchSize 1. `continue` skips advancing the index, so
+                                    // every row of the failed batch is tried on its own.
                                     if (recordsBuffered == null && action2.BulkOperation.ErrorMode == ErrorModeType.RetrySingleAndContinue)
                                     {
                                         if (!isRetryError)
                                         {
+                                            if (action2.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
+                                            {
+                                                command.Transaction.Rollback();
+                                                isNewTransaction = false;
+                                            }
+
                                             isRetryError = true;
                                             keepBatchSize = action2.BatchSize;
                                             action2.BatchSize = 1;
