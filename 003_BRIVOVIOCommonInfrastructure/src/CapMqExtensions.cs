@@ -44,10 +44,6 @@ namespace BRIVOVIO.Common.Infrastructure
                         SqlOption.ConnectionString = capConn;
                         SqlOption.UseSqlServer2008();
                     });
-                    x.UseMySql(SqlOption =>
-                    {
-                        SqlOption.ConnectionString = capConn;
-                    });
                 });
             }
         }

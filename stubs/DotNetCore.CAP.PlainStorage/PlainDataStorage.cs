@@ -1,4 +1,4 @@
-// Stand-in shared by the plain SqlServer and MySql add-ons of CAP (not served): a storage that keeps
+// Stand-in behind the plain SqlServer add-on of CAP (not served): a storage that keeps
 // no message. A stored message is handed back to CAP to be sent at once; since nothing is kept,
 // there is never a message to retry, schedule, expire or delete, and no lock held by another.
 using DotNetCore.CAP.Internal;

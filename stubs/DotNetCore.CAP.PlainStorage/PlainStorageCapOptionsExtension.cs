@@ -1,4 +1,4 @@
-// Stand-in shared by the plain SqlServer and MySql add-ons of CAP (not served): registers the
+// Stand-in behind the plain SqlServer add-on of CAP (not served): registers the
 // add-on's settings and the plain storage behind them.
 using Microsoft.Extensions.DependencyInjection;
 using System;

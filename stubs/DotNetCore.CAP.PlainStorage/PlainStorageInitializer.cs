@@ -1,4 +1,4 @@
-// Stand-in shared by the plain SqlServer and MySql add-ons of CAP (not served): there is no database
+// Stand-in behind the plain SqlServer add-on of CAP (not served): there is no database
 // to prepare, so the tables it names are never made.
 using System.Threading;
 using System.Threading.Tasks;

@@ -116,7 +116,8 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
             Assert.True(services.GetRequiredService<IBootstrapper>().IsStarted);
             var rabbit = services.GetRequiredService<IOptions<RabbitMQOptions>>().Value;
             Assert.Equal(("rabbit.test", 5673, "cap", "/cap"), (rabbit.HostName, rabbit.Port, rabbit.UserName, rabbit.VirtualHost));
-            Assert.Equal("Server=cap.test;Database=cap", services.GetRequiredService<IOptions<MySqlOptions>>().Value.ConnectionString);
+            Assert.Equal("SqlServer", services.GetRequiredService<CapStorageMarkerService>().Name);
+            Assert.Equal("Server=cap.test;Database=cap", services.GetRequiredService<IOptions<SqlServerOptions>>().Value.ConnectionString);
             Assert.True(services.GetRequiredService<IOptions<SqlServerOptions>>().Value.IsSqlServer2008);
         }
 
