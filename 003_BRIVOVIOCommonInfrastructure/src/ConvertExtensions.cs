@@ -1,4 +1,5 @@
 using BRIVOVIO.Common.Helpers;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -283,7 +284,7 @@ namespace BRIVOVIO.Common.Infrastructure
             // null or DBNull.
             var val = thisValue.ToString();
             if (!thisValue.ToString().Contains("."))
-                result = ($"{thisValue}" + ".".PadRight(totalLength - val.Length > pointLength ? pointLength + 1 : totalLength - val.Length, '0')).ObjToDecimal();
+                result = ($"{thisValue}" + ".".PadRight(Math.Max(0, totalLength - val.Length > pointLength ? pointLength + 1 : totalLength - val.Length), '0')).ObjToDecimal();
             else
             {
                 var arr = val.Split('.');
@@ -702,10 +703,10 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public static T ObjectToModal<T>(T t, object obj2)
         {
-            // obj2 must serialize to a JSON object, or JObject.Parse throws. t is changed in place
-            // and then returned.
+            // obj2 must serialize to a JSON object, or reading it as a JObject throws. Date-like
+            // text stays text. t is changed in place and then returned.
             string json2 = ToSerialize(obj2);
-            JObject ojb2 = JObject.Parse(json2);
+            JObject ojb2 = JsonConvert.DeserializeObject<JObject>(json2, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             PropertyInfo[] p1 = t.GetType().GetProperties();
             Dictionary<string, object> dobj2 = ojb2.ToObject<Dictionary<string, object>>();
             foreach (var kvp in dobj2)
@@ -718,7 +719,7 @@ namespace BRIVOVIO.Common.Infrastructure
                     // Only string, int, decimal and DateTime properties, and their nullable forms,
                     // are set. Keys for any other property type are ignored.
                     if (p.PropertyType == typeof(string))
-                        p.SetValue(t, kvp.Value);
+                        p.SetValue(t, kvp.Value?.ToString());
                     else if (p.PropertyType == typeof(int) || p.PropertyType == typeof(int?))
                         p.SetValue(t, kvp.Value.ObjToInt());
                     else if (p.PropertyType == typeof(decimal) || p.PropertyType == typeof(decimal?))

@@ -210,6 +210,10 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
 
             var date = await GetJsonAsync("api/jobs/convert?value=2024-05-10");
             Assert.Equal(("2024-05-10", true), ((string)date["date"], (bool)date["isDate"]));
+
+            Assert.Equal(12345m, 12345.ObjToDecimal(4, 2));
+            var model = ConvertExtensions.ObjectToModal(new Person(), new { name = 42, dept = "2024-05-01", age = "7" });
+            Assert.Equal(("42", "2024-05-01", 7), (model.Name, model.Dept, model.Age));
         }
     }
 }
