@@ -135,7 +135,7 @@ namespace BRIVOVIO.Common.Infrastructure
                             {
                                 if (databaseType == DatabaseType.Oracle)
                                 {
-                                    sqlWhere += $@" AND {p.Name}=TO_DATE('{val}','YYYY-MM-DD')";
+                                    sqlWhere += $@" AND {p.Name}=TO_DATE('{val.ObjToDate().ToString("yyyy-MM-dd")}','YYYY-MM-DD')";
                                 }
                                 else if (databaseType == DatabaseType.MySql)
                                 {
@@ -159,11 +159,11 @@ namespace BRIVOVIO.Common.Infrastructure
                                 else if (databaseType == DatabaseType.MySql)
                                 {
                                     // Mysql没有nvl函数，如果是数值类型，则把转换为0
-                                    sqlWhere += $@" AND ISNULL({p.Name},0)='{val}'";
+                                    sqlWhere += $@" AND IFNULL({p.Name},0)='{val}'";
                                 }
                                 else if (databaseType == DatabaseType.SqlServer)
                                 {
-                                    sqlWhere += $@" AND NVL({p.Name},0)='{val}'";
+                                    sqlWhere += $@" AND ISNULL({p.Name},0)='{val}'";
                                 }
                             }
                             else

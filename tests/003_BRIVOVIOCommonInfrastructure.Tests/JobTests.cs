@@ -192,9 +192,12 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
             Assert.Equal(new[] { "Dan", "Bob", "Hannah" }, names);
 
             var sql = await host.Client.GetStringAsync("api/jobs/wheresql?name=O'Ne&age=30&code=A1&begCreateTime=2024-05-01&endCreateTime=2024-05-10&databaseType=MySql");
-            Assert.Equal("1=1 AND Name like '%O''Ne%' AND ISNULL(Age,0)='30' AND Code='A1' AND CREATETIME >= '2024-05-01' AND CREATETIME < '2024-05-11'", sql);
+            Assert.Equal("1=1 AND Name like '%O''Ne%' AND IFNULL(Age,0)='30' AND Code='A1' AND CREATETIME >= '2024-05-01' AND CREATETIME < '2024-05-11'", sql);
             sql = await host.Client.GetStringAsync("api/jobs/wheresql?age=30&begCreateTime=2024-05-01&databaseType=Oracle");
             Assert.Equal("1=1 AND NVL(Age,0)='30' AND CREATETIME >= TO_DATE('2024-05-01','YYYY-MM-DD')", sql);
+            sql = await host.Client.GetStringAsync("api/jobs/wheresql?age=30&day=2024-05-01T08:30:00&databaseType=Oracle");
+            Assert.Equal("1=1 AND NVL(Age,0)='30' AND Day=TO_DATE('2024-05-01','YYYY-MM-DD')", sql);
+            Assert.Equal("1=1 AND ISNULL(Age,0)='30'", await host.Client.GetStringAsync("api/jobs/wheresql?age=30&databaseType=SqlServer"));
         }
 
         [Fact]

@@ -53,6 +53,7 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
         public DateTime? BegCreateTime { get; set; }
         [BinaryExpression(EnumBinaryExpression.LessThanAdd)]
         public DateTime? EndCreateTime { get; set; }
+        public DateTime? Day { get; set; }
     }
 
     [ApiController, Route("api/envelope/[action]"), ActionResultFilter]
