@@ -50,9 +50,9 @@ namespace BRIVOVIO.Common.Infrastructure
                 var matchedProperty = GetPropertyInfo(typeof(T), name);
                 if (matchedProperty != null)
                 {
-                    // A leading "-" or a leading "+" both sort descending; only a bare name sorts
+                    // A leading "-" sorts descending; a leading "+" or a bare name sorts
                     // ascending. For example "-Age,Name" gives "Age DESC,Name ASC".
-                    var order = p.StartsWith("-") || p.StartsWith("+") ? "DESC" : "ASC";
+                    var order = p.StartsWith("-") ? "DESC" : "ASC";
                     // The key keeps the caller's spelling, not the matched property's spelling.
                     orders.Add(name + " " + order);
                 }

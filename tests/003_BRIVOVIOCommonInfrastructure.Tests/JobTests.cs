@@ -190,6 +190,8 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
             Assert.Equal(new[] { "Dan", "Hannah", "Ann" }, names);
             names = (await GetJsonAsync("api/jobs/query?minAge=31&notDept=HR&orderBy=-age,-name")).Select(t => (string)t);
             Assert.Equal(new[] { "Dan", "Bob", "Hannah" }, names);
+            names = (await GetJsonAsync("api/jobs/query?minAge=31&orderBy=%2Bage,-name")).Select(t => (string)t);
+            Assert.Equal(new[] { "Hannah", "Dan", "Bob" }, names);
 
             var sql = await host.Client.GetStringAsync("api/jobs/wheresql?name=O'Ne&age=30&code=A1&begCreateTime=2024-05-01&endCreateTime=2024-05-10&databaseType=MySql");
             Assert.Equal("1=1 AND Name like '%O''Ne%' AND IFNULL(Age,0)='30' AND Code='A1' AND CREATETIME >= '2024-05-01' AND CREATETIME < '2024-05-11'", sql);
