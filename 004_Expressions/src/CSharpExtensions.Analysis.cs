@@ -219,10 +219,8 @@ internal static partial class ExpressionBuilder
                                 expressionScope.TryResolveType(errorMember.ToString(), out type);
                                 break;
                             case SyntaxKind.NullableTypeExpression:
-                                // Wraps the current type; also advances index past one extra
-                                // entry.
+                                // Wraps the current type.
                                 type = typeof(Nullable<>).MakeGenericType(type);
-                                index++;
                                 break;
                             case SyntaxKind.MethodGenericAccessExpression:
                                 errorMember.Append(type != null ? "+" : ".");
@@ -297,6 +295,9 @@ internal static partial class ExpressionBuilder
                                 // Empty brackets give a one-dimensional array. Otherwise, n
                                 // argument entries give rank n + 1; for example, 2 entries give
                                 // rank 3.
+                                if (type == null)
+                                    break;
+
                                 if (subNode.InternalArguments.InternalSubExpressions.Count == 0)
                                 {
                                     type = type.MakeArrayType();
