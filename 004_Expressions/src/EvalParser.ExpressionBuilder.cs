@@ -407,7 +407,7 @@ internal static partial class ExpressionBuilder
 		var elementType = collectionType.GetGenericArguments()[0];
 		// If the value is itself a sequence, the whole sequence is added or removed; otherwise it
 		// is handled as a single element.
-		if (value.Type.GetInterfaces().Count(type => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)) > 0)
+		if (!(elementType == typeof(string) && value.Type == typeof(string)) && value.Type.GetInterfaces().Count(type => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)) > 0)
 		{
 			bool isStaticCall = true;
 			// Single throws if the value implements IEnumerable<T> for more than one T.
