@@ -53,15 +53,15 @@ internal static partial class ExpressionBuilder
         if (constructorInfo != null && constructorInfo.DeclaringType != null && TypeExtensions.HasGenericArguments(constructorInfo.DeclaringType))
         {
             var genericTypeDefinition = constructorInfo.DeclaringType.GetGenericTypeDefinition();
-            if (scope.globalScope.AliasMembers[memberInfo.Name].Any(item => item.Key.DeclaringType == genericTypeDefinition))
+            if (scope.globalScope.AliasMembers.ContainsKey(memberInfo.Name) && scope.globalScope.AliasMembers[memberInfo.Name].Any(item => item.Key.DeclaringType == genericTypeDefinition))
                 isOK = true;
         }
         // A generic method is accepted when a same-named member is registered on the generic
         // definition of its declaring type.
-        if (methodInfo != null && methodInfo.DeclaringType != null && methodInfo.IsGenericMethod)
+        if (methodInfo != null && methodInfo.DeclaringType != null && methodInfo.IsGenericMethod && methodInfo.DeclaringType.IsGenericType)
         {
             var genericTypeDefinition = methodInfo.DeclaringType.GetGenericTypeDefinition();
-            if (scope.globalScope.AliasMembers[memberInfo.Name].Any(item => item.Key.DeclaringType == genericTypeDefinition))
+            if (scope.globalScope.AliasMembers.ContainsKey(memberInfo.Name) && scope.globalScope.AliasMembers[memberInfo.Name].Any(item => item.Key.DeclaringType == genericTypeDefinition))
                 isOK = true;
         }
         if (isOK)
