@@ -164,6 +164,11 @@ internal static partial class ExpressionBuilder
             }
         }
 
+        if (applicableMethod == null)
+        {
+            throw ExpressionErrors.CreateInvalidOperationExpression(string.Format(@"Oops! No applicable member has been found for the expression"), node);
+        }
+
         // Safe-mode validation runs only for calls that get here; the late-bound paths above
         // return before it.
         ValidateSafeModeMember(scope, applicableMethod.Method, node);
