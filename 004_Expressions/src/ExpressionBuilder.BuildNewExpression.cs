@@ -132,10 +132,9 @@ internal static partial class ExpressionBuilder
                 {
                     if (bodyNode.ben.Count > 0)
                     {
-                        // Parameterless New is used as the base for both member and list
-                        // initializers. This is valid only when overload resolution chose a
-                        // constructor with no required arguments.
-                        NewExpression newExpression = Expression.New(constructorInfo);
+                        // New with the chosen constructor and its arguments is used as the base
+                        // for both member and list initializers.
+                        NewExpression newExpression = Expression.New(constructorInfo, bestMatch.GetApplicableParameters(node));
                         // "{ A = 1 }" parses as an EqualsExpression, and "{ A = 1, B = 2 }" as a
                         // CommaContainer of BinaryContainers. Both shapes become member bindings.
                         if (bodyNode.ben[0].beu == SyntaxKind.EqualsExpression ||  (bodyNode.ben[0].beu == SyntaxKind.CommaContainer && bodyNode.ben[0].ben[0].beu == SyntaxKind.BinaryContainer))
@@ -285,10 +284,9 @@ internal static partial class ExpressionBuilder
                         if (initializers.Count == 1 && initializers[0] is BlockExpression block)
                         {
                             Type? addParameterType = null;
-                            // Here the method name only has to contain "Add", so names like
-                            // AddRange also count. In that case the count exceeds one and no
-                            // target type is inferred.
-                            List<MethodInfo> addMethods = newExpression.Type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(method => method.Name.Contains("Add")).ToList();
+                            // Here the method name must be exactly "Add". If more than one such
+                            // method exists, no target type is inferred.
+                            List<MethodInfo> addMethods = newExpression.Type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(method => method.Name == "Add").ToList();
                             if (addMethods.Count == 1)
                             {
                                 ParameterInfo[] addParameters = addMethods.First().GetParameters();
@@ -349,8 +347,7 @@ internal static partial class ExpressionBuilder
                             return Expression.ListInit(newExpression, listItems);
                         }
 
-                        // This uses an exact "Add" match, unlike the looser Contains check used
-                        // for the block path above.
+                        // This uses an exact "Add" match, as the block path above does.
                         List<MethodInfo> exactAddMethods = newExpression.Type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(x => x.Name == "Add").ToList();
                         List<Expression> convertedInitializers = new List<Expression>();
                         Type? elementType = null;
@@ -640,8 +637,8 @@ internal static partial class ExpressionBuilder
                 {
                     if (bodyNode.ben.Count > 0)
                     {
-                        // Unlike the argument-list branch, this path adds no Convert. The value
-                        // type must already be assignable to the member, or Bind throws.
+                        // As in the argument-list branch, a value whose type differs from the
+                        // member type is wrapped in a Convert before Bind.
                         if (bodyNode.ben[0].beu == SyntaxKind.EqualsExpression || (bodyNode.ben[0].beu == SyntaxKind.CommaContainer && bodyNode.ben[0].ben[0].beu == SyntaxKind.BinaryContainer))
                         {
                             NewExpression newExpression = Expression.New(constructorInfo);
@@ -660,6 +657,10 @@ internal static partial class ExpressionBuilder
                                 }
 
                                 Expression memberValue = BuildExpression(scope, memberValueNode, null, false);
+                                if (BindingHelper.vx(member) != memberValue.Type)
+                                {
+                                    memberValue = Expression.Convert(memberValue, BindingHelper.vx(member));
+                                }
                                 MemberAssignment binding = Expression.Bind(member, memberValue);
 
                                 bindings.Add(binding);
