@@ -79,7 +79,7 @@ internal static partial class ExpressionBuilder {
                         case TypeCode.Byte:
                         case TypeCode.UInt16:
                         {
-                            resultTypeCode = TypeCode.Int32;
+                            resultTypeCode = TypeCode.UInt32;
                             break;
                         }
                         case TypeCode.SByte:
@@ -300,6 +300,10 @@ internal static partial class ExpressionBuilder {
         var arguments = new List<Expression> { leftEx, rightEx };
 
         var types = new List<Type> { leftEx.Type, rightEx.Type };
+
+        if (methodInfosLeft == null || methodInfosRight == null) {
+            return null;
+        }
 
         // Union drops the duplicate list entries that appear when both operands have the same type
         // and report the same methods.
