@@ -2075,7 +2075,7 @@ internal static partial class ExpressionBuilder
                                 // A value-type result is lifted to Nullable<T> so the null branch
                                 // has a matching type. For example, "s?.Length" becomes int?. A
                                 // result that is already Nullable is left as it is.
-                                if (!result.Type.GetTypeInfo().IsClass)
+                                if (result.Type.GetTypeInfo().IsValueType)
                                 {
                                     if (!(TypeExtensions.HasGenericArguments(result.Type) && result.Type.GetGenericTypeDefinition() == typeof(Nullable<>)))
                                     {
