@@ -1259,13 +1259,12 @@ internal static class ExpressionParser
             return container;
         }
 
-        // Stops at the topmost operator that is not strictly weaker, then moves one step above it.
-        // Null there means the new operator becomes the root.
-        while (current.OperatorParent != null && operatorNode.Precedence <= current.Precedence)
+        // Climbs past every operator that binds at least as tightly as the new one. Reaching null
+        // means the new operator becomes the root.
+        while (current != null && operatorNode.Precedence <= current.Precedence)
         {
             current = current.OperatorParent;
         }
-        current = current.OperatorParent;
 
         if (current == null)
         {
