@@ -1580,7 +1580,7 @@ internal class OverloadResolver2
                         else
                         {
                             var canBeConverted = OverloadResolver.CanBeImplicitlyConverted(parameterItemValueExpression.Type, parameterExpectedType!) > -1;
-                            applicableMember.IsAccessible = canBeConverted;
+                            applicableMember.IsAccessible = applicableMember.IsAccessible && canBeConverted;
                         }
                     }
                 }
