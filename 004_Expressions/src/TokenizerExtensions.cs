@@ -665,7 +665,7 @@ internal static class TokenizerExtensions
           if (stringInterpolation && isStringInterpolationLevel0Escaped)
           {
             value.Append(peek1z);
-            value.Append(EscapeSequenceMap[new string(new[] { '\\', me[z + 1] })]);
+            value.Append(me[z + 1]);
 
             z++;
           }
@@ -880,17 +880,21 @@ internal static class TokenizerExtensions
           if (subtoken.Kind == SyntaxKind.OpenBraceToken)
           {
             braces++;
+            bracketTokens.Add(subtoken);
+            i = subtoken.End + 1;
           }
           else
           {
             if (subtoken.Kind == SyntaxKind.CloseBraceToken)
             {
               // Only the brace that brings the depth back to zero closes the hole. Braces nested
-              // inside the expression are skipped here.
+              // inside the expression stay part of it.
               braces--;
 
               if (braces != 0)
               {
+                bracketTokens.Add(subtoken);
+                i = subtoken.End + 1;
                 continue;
               }
 
