@@ -207,7 +207,7 @@ public class ExpressionScope
         {
             if (expression.Type == typeof(void))
             {
-                expression = Expression.Block(expression, Expression.Constant(DefaultInstanceFactory.CreateDefaultValue(tResult)));
+                expression = Expression.Block(expression, Expression.Constant(DefaultInstanceFactory.CreateDefaultValue(tResult), tResult));
             }
             else if (tResult == typeof(void) && expression is BlockExpression)
             {
