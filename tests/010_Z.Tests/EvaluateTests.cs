@@ -61,6 +61,14 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void OmittedOptionalNullableArgumentTakesItsDefault()
+    {
+        var context = new EvalContext();
+        context.RegisterType(typeof(P010Helpers));
+        Assert.Equal(3, context.Execute<int>("P010Helpers.Step(1)"));
+    }
+
+    [Fact]
     public void TextThatDoesNotParseIsAnEvalException()
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("1 + (2"));

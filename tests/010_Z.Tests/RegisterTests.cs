@@ -9,6 +9,8 @@ public static class P010Helpers
     public static int Twice(int value) => value * 2;
 
     public static int Thrice(this int value) => value * 3;
+
+    public static int Step(int value, int? step = 2) => value + step.Value;
 }
 
 public class P010Person

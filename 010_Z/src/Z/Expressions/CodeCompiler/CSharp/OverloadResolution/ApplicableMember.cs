@@ -185,8 +185,8 @@ namespace Z.Expressions.CodeCompiler.CSharp.OverloadResolution
                     else
                     {
                         // The constant takes the runtime type of the default value, which may
-                        // differ from the parameter type.
-                        arguments.Add(Expression.Constant(utilsMemberParameter.MethodParameter.DefaultValue));
+                        // differ from the parameter type, so it is converted to the parameter type.
+                        arguments.Add(Expression.Convert(Expression.Constant(utilsMemberParameter.MethodParameter.DefaultValue), utilsMemberParameter.MethodParameter.ParameterType));
                     }
                 }
                 else
