@@ -131,8 +131,8 @@ namespace Z.Expressions
                         continue;
                     }
 
-                    // Tokenizing is done at most once per name, and only when the code has a quote
-                    // character.
+                    // Tokenizing is done again after each replacement, and only when the code has a
+                    // quote character.
                     if (containsString == null)
                         containsString = code.Contains('\'') || code.Contains('"');
 
@@ -164,6 +164,7 @@ namespace Z.Expressions
                     // again.
                     code = code.Substring(0, pos) + temporaryKey + code.Substring(pos + resultIsInvalid.Length);
                     pos += temporaryKey.Length;
+                    containsStringTokenInfoList = null;
                 }
             }
         }
