@@ -226,7 +226,6 @@ internal static partial class ConstantFolder
                                     break;
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.NullableTypeExpression:
                                     typeResult = typeof(Nullable<>).MakeGenericType(typeResult);
-                                    index = index + 1;
                                     break;
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.MethodGenericAccessExpression:
                                     {
@@ -321,6 +320,9 @@ internal static partial class ConstantFolder
                                 case Z.Expressions.CodeAnalysis.SyntaxKind.IndexAccessExpression:
                                     // One or no argument gives a vector type such as int[]; two or
                                     // more give a multi-dimensional array, e.g. [,] has rank 2.
+                                    if (typeResult == null)
+                                        break;
+
                                     if (indexSyntaxNode.Arguments.Nodes.Count < 2)
                                     {
                                         typeResult = typeResult.MakeArrayType();

@@ -80,6 +80,7 @@ public class EvaluateTests
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("unknownName + 1"));
         Assert.Contains("unknownName", ex.Message);
+        Assert.Throws<EvalException>(() => new EvalContext().Execute("new List<UnknownType[]>()"));
     }
 
     [Fact]
