@@ -193,9 +193,13 @@ internal static partial class ConstantFolder
                 paramsInExpression);
         }
 
-        // By this point resolution is expected to have succeeded, so overloadResolution is
-        // dereferenced without a check.
-        EnsureMemberRegistered(scope, overloadResolution!.Method, node);
+        // Nothing resolved on an object or ExpandoObject receiver with dynamic resolution off.
+        if (overloadResolution == null)
+        {
+            throw ErrorMessages.CreateError("Oops! No applicable member has been found for the expression", node);
+        }
+
+        EnsureMemberRegistered(scope, overloadResolution.Method, node);
 
         if (otherValueToReturn != null)
         {

@@ -81,6 +81,7 @@ public class EvaluateTests
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("unknownName + 1"));
         Assert.Contains("unknownName", ex.Message);
         Assert.Throws<EvalException>(() => new EvalContext().Execute("new List<UnknownType[]>()"));
+        Assert.Throws<EvalException>(() => new EvalContext { DisableDynamicResolution = true }.Execute("X.UnknownMethod()", new { X = (object)1 }));
     }
 
     [Fact]
