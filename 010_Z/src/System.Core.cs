@@ -134,9 +134,8 @@ internal static partial class ConstantFolder
             {
                 if (initializer.Nodes.Count > 0)
                 {
-                    // The constructor call has no arguments here. Any constructor arguments
-                    // written before the initializer are not passed to this New expression.
-                    var newExpr = Expression.New(contructorInfo);
+                    // The chosen constructor is called with its arguments, then initialized.
+                    var newExpr = Expression.New(contructorInfo, overloadResolution.GetApplicableParameters(node));
                     // Object initializer: either a single EqualsExpression, or a comma list whose
                     // first entry is an assignment. Only the first entry decides the shape.
                     if (initializer.Nodes[0].Kind == SyntaxKind.EqualsExpression ||
@@ -556,8 +555,7 @@ internal static partial class ConstantFolder
 
             if (initializer != null && initializer.Nodes.Count > 0)
             {
-                // Unlike the constructor branch above, values are not converted to the member type
-                // here. A type mismatch makes Expression.Bind throw.
+                // As in the constructor branch above, values are converted to the member type.
                 if (initializer.Nodes[0].Kind == SyntaxKind.EqualsExpression ||
                     (initializer.Nodes[0].Kind == SyntaxKind.CommaContainer && initializer.Nodes[0].Nodes[0].Kind == SyntaxKind.BinaryContainer))
                 {
@@ -572,6 +570,8 @@ internal static partial class ConstantFolder
                         if (memberInfo == null)
                             memberInfo = newExpr.Type.GetField(left.Token.Value);
                         var right = BuildExpression(scope, expression4, null, false);
+                        if (BindingFlagsHelper.GetMemberType(memberInfo) != right.Type)
+                            right = Expression.Convert(right, BindingFlagsHelper.GetMemberType(memberInfo));
                         var memberAssignment = Expression.Bind(memberInfo, right);
                         memberBindings.Add(memberAssignment);
                     }

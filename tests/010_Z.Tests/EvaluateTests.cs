@@ -41,6 +41,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void ObjectInitializers()
+    {
+        Assert.Equal("a", new EvalContext().Execute<string>("new System.Text.StringBuilder(\"ab\") { Length = 1 }.ToString()"));
+        Assert.Equal(1L, new EvalContext().Execute<long>("var stream = new System.IO.MemoryStream { Capacity = 10, Position = 1 }; return stream.Position;"));
+    }
+
+    [Fact]
     public void StatementsLoopsAndReturn()
     {
         var code = "var total = 0; foreach (var item in Items) { if (item == 2) continue; total += item; } return total;";
