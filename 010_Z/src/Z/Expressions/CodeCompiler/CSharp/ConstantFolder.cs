@@ -313,7 +313,7 @@ using Z.Expressions.CodeCompiler.CSharp.Helper;
                         switch (typeCode2)
                         {
                             case TypeCode.Char or TypeCode.Byte or TypeCode.UInt16:
-                                result = TypeCode.Int32;
+                                result = TypeCode.UInt32;
                                 break;
                             case TypeCode.SByte or TypeCode.Int16 or TypeCode.Int32:
                                 // After the swap, value comes from the operand with the smaller
