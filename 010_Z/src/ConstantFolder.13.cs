@@ -45,8 +45,7 @@ internal static partial class ConstantFolder
             case SyntaxKind.RightShiftExpression: leftMethods = FindStaticMethods(scope, leftType, "op_RightShift"); rightMethods = FindStaticMethods(scope, rightType, "op_RightShift"); break;
             case SyntaxKind.LogicalOrExpression:
                 // Short-circuit operators are only looked up when both sides share one type;
-                // otherwise both method lists stay null and the Union below is reached with null
-                // lists.
+                // otherwise both method lists stay null and no user-defined operator applies.
                 if (leftType != rightType) break;
                 isShortCircuit = true;
                 leftMethods = FindStaticMethods(scope, leftType, "op_BitwiseOr");
@@ -72,6 +71,9 @@ internal static partial class ConstantFolder
         var arguments = new List<Expression>() { left, right };
 
         var argumentTypes = new List<Type>() { left.Type, right.Type }.ToArray();
+        if (leftMethods == null || rightMethods == null)
+            return null;
+
         // Union removes duplicates, so an operator declared once and found from both operand types
         // is a single candidate rather than an ambiguity.
         var candidates = leftMethods.Union(rightMethods);

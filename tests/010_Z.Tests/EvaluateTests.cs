@@ -100,6 +100,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void LogicalAndOfUnrelatedTypesNamesTheOperator()
+    {
+        var ex = Assert.ThrowsAny<Exception>(() => new EvalContext().Execute("P && L", new { P = new P010Person(), L = new List<int>() }));
+        Assert.Contains("AndAlso", ex.Message);
+    }
+
+    [Fact]
     public void TheTrialCountsAsOver()
     {
         Assert.True(TrialExpiryChecker.IsTrialExpired());
