@@ -1438,8 +1438,8 @@ internal static class ExpressionParser
     /// <summary>
     /// Same splice as AppendBinaryOperator, with different climbing rules. A strictly higher
     /// precedence attaches directly under the most recent operator. Equal or lower precedence
-    /// climbs with &lt;=, then goes one extra level up. This is what makes same-level chains such
-    /// as assignment or lambda group to the right.
+    /// climbs with &lt;=, past every operator that binds at least as tightly. This is what makes
+    /// same-level chains such as assignment or lambda group to the right.
     /// </summary>
     internal static SyntaxNode CombineBinary(SyntaxNode operatorNode, SyntaxNode left, SyntaxNode right)
     {
@@ -1482,12 +1482,10 @@ internal static class ExpressionParser
             return container;
         }
 
-        while (current.OperatorParent != null && operatorNode.Precedence <= current.Precedence)
+        // The new node hangs under the first operator that binds looser. Reaching null means it
+        // becomes the new root.
+        while (current != null && operatorNode.Precedence <= current.Precedence)
             current = current.OperatorParent;
-
-        // The extra step moves past the last operator that matched <=. The new node then hangs
-        // above it. Reaching null means it becomes the new root.
-        current = current.OperatorParent;
 
         if (current == null)
         {

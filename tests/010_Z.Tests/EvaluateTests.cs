@@ -64,6 +64,7 @@ public class EvaluateTests
         Assert.Equal(2.5, context.Execute("5 / 2.0"));
         Assert.Equal(7u, context.Execute("7u"));
         Assert.Equal(4000000097u, context.Execute("4000000000u + 'a'"));
+        Assert.Equal(513.0, context.Execute("2 ^^ 3 ^^ 2 + 1"));
         Assert.Equal(DayOfWeek.Tuesday, context.Execute("X + 1", new { X = DayOfWeek.Monday }));
         Assert.Equal(true, context.Execute("1 < 2 && !(3 >= 4) || false"));
     }
