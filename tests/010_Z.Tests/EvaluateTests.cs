@@ -31,6 +31,9 @@ public class EvaluateTests
     {
         var result = new EvalContext().Execute<string>("Name.ToUpper() + \":\" + Items.Where(x => x > 1).Select(x => x * 10).Sum()", new { Name = "ann", Items = new List<int> { 1, 2, 3 } });
         Assert.Equal("ANN:50", result);
+        Assert.Equal("3", new EvalContext().Execute<string>("$\"{ \"a\\tb\".Length }\""));
+        Assert.Equal("13:45", new EvalContext().Execute<string>("$\"{D:HH:mm}\"", new { D = new DateTime(2020, 1, 1, 13, 45, 0) }));
+        Assert.Equal("x\n\ny", new EvalContext().Execute<string>("\"\"\"\n    x\n\n    y\n    \"\"\""));
     }
 
     [Fact]
