@@ -56,6 +56,7 @@ public class EvaluateTests
         var code = "var total = 0; foreach (var item in Items) { if (item == 2) continue; total += item; } return total;";
         Assert.Equal(4, new EvalContext().Execute<int>(code, new { Items = new[] { 1, 2, 3 } }));
         Assert.Equal("two", new EvalContext().Execute<string>("switch (X) { case 1: return \"one\"; case 2: return \"two\"; default: return \"many\"; }", new { X = 2 }));
+        Assert.Null(new EvalContext().Execute<string>("Items.Clear()", new { Items = new List<int> { 1 } }));
     }
 
     [Fact]

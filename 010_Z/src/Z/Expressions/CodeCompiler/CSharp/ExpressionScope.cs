@@ -234,7 +234,7 @@ public class ExpressionScope
 				{
 					// A void body cannot produce a value, so the default instance of tResult is
 					// appended as the block result.
-					body = Expression.Block(body, Expression.Constant(TypeExtensions.GetDefaultInstance(tResult)));
+					body = Expression.Block(body, Expression.Constant(TypeExtensions.GetDefaultInstance(tResult), tResult));
 				}
 				else if (tResult == typeof(void) && tResult != body.Type)
 				{
