@@ -72,6 +72,10 @@ internal static class TokenizerExtensions
                 var sl = value[i];
                 length += sl.Length;
 
+                // An empty line, or a whitespace-only line that the indentation starts with,
+                // yields an empty line.
+                if (indentation.StartsWith(sl)) sl = indentation;
+
                 // length is a running sum of content line lengths. It is passed as the reported
                 // position.
                 if (!sl.StartsWith(indentation)) throw ParserErrors.BuildEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", source, source.ToString(start, end - start + 1), length, null);
@@ -596,10 +600,10 @@ internal static class TokenizerExtensions
             {
                 if (c == '\\' && i + 1 < source.Length && "\\\"0abfnrtv".IndexOf(source[i + 1]) >= 0)
                 {
-                    // Inside a quoted string within an interpolation, the backslash is kept so
-                    // that the inner literal can be tokenized again later.
-                    if (interpolated && inQuote) sb.Append(c);
-                    sb.Append(EscapeSequenceMap[new string(new char[] { c, source[i + 1] })]);
+                    // Inside a quoted string within an interpolation, the escape is kept as
+                    // written so that the inner literal can be tokenized again later.
+                    if (interpolated && inQuote) sb.Append(c).Append(source[i + 1]);
+                    else sb.Append(EscapeSequenceMap[new string(new char[] { c, source[i + 1] })]);
                     i++;
                 }
                 else if (c == '\\' && i + 1 < source.Length && source[i + 1] == 'u')
@@ -863,7 +867,8 @@ internal static class TokenizerExtensions
 
                     // A colon starts the format only outside parentheses. This keeps a colon
                     // inside the expression, such as in (a ? b : c), as part of the expression.
-                    if (sl.Kind == SyntaxKind.ColonToken && round == 0)
+                    // A colon inside the format, such as in HH:mm, belongs to the format.
+                    if (sl.Kind == SyntaxKind.ColonToken && round == 0 && !isFormat)
                     {
                         isFormat = true;
                     }
