@@ -250,7 +250,20 @@ internal class AccessorDataReader : IDataReader
         }
         else
         {
-            return this.Reader.GetFieldType(this.Ordinals[i]);
+            int ordinal = this.Ordinals[i];
+
+            if (ordinal <= -2000000)
+            {
+                return typeof(object);
+            }
+
+            if (ordinal <= -1000000)
+            {
+                object constant = this.ConstantValues[-ordinal - 1000000];
+                return constant != null && constant != DBNull.Value ? constant.GetType() : typeof(object);
+            }
+
+            return this.Reader.GetFieldType(ordinal);
         }
     }
 
