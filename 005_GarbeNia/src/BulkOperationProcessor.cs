@@ -511,7 +511,7 @@ internal class BulkOperationProcessor
             {
                 // Nested initializers become flattened column names joined by underscores. For
                 // example, Address = new Addr { City = c } yields "Address_City".
-                AddUpdateColumns(columns, assignment.Expression.Type, (MemberInitExpression)assignment.Expression, prefix + name + "_");
+                AddUpdateColumns(columns, tableType, (MemberInitExpression)assignment.Expression, prefix + name + "_");
             }
             else
             {
@@ -772,9 +772,10 @@ internal class BulkOperationProcessor
                                 }
                                 catch (Exception batchException)
                                 {
-                                    // ThrowException mode hands the error straight to the outer
-                                    // handler, which owns the transaction and maps the message.
-                                    if (item.BulkOperation.ErrorMode == ErrorModeType.ThrowException)
+                                    // ThrowException mode, and a cancellation in any mode, hand the
+                                    // error straight to the outer handler, which owns the
+                                    // transaction and maps the message.
+                                    if (item.BulkOperation.ErrorMode == ErrorModeType.ThrowException || batchException is OperationCanceledException)
                                         throw;
 
                                     if (item.UseMemorySource)
@@ -789,6 +790,11 @@ internal class BulkOperationProcessor
                                         retrying = true;
                                         savedBatchSize = item.BatchSize;
                                         item.BatchSize = 1;
+                                        if (item.BulkOperation.InternalTransaction == InternalTransactionType.ByBatch)
+                                        {
+                                            command.Transaction.Rollback();
+                                            ownsTransaction = false;
+                                        }
                                         continue;
                                     }
 
