@@ -153,11 +153,14 @@ internal class DataReaderWrapper : AccessorIterator
         if (this.CountValue != -1)
         {
             // In counted mode the result comes from the position, not from Read(). With CountValue
-            // 2, the calls return true, false. Read() is still called on every step, so the reader
-            // advances even on the last call.
+            // 2, the calls return true, true, false. Read() is called only on steps that return
+            // true, so the reader does not advance past the last row of the batch.
             this.HasCurrentRow = this.PositionValue < this.CountValue - 1;
             this.PositionValue++;
-            this.DataReader.Read();
+            if (this.HasCurrentRow)
+            {
+                this.DataReader.Read();
+            }
             return this.HasCurrentRow;
         }
 
@@ -204,11 +207,13 @@ internal class DataReaderWrapper : AccessorIterator
 
         var remaining = this.CountValue - this.RowsConsumed;
         // With a count, the last batch is trimmed. For example, count 10 with 7 rows remaining
-        // gives a batch of 7.
+        // gives a batch of 7. Position moves to the last row taken, so a caller that takes while
+        // Position is below Count - 1 stops after the last batch.
         var taken = Math.Min(count, remaining);
         var batch = new DataReaderWrapper(this.DataReader);
         batch.CountValue = taken;
         this.RowsConsumed += taken;
+        this.PositionValue += taken;
         return batch;
     }
 
@@ -221,8 +226,8 @@ internal class DataReaderWrapper : AccessorIterator
             var dc = new DataColumn();
             dc.ColumnName = row["ColumnName"].ToString();
             // Type.GetType on the schema DataType name. If that returns null, the column is left
-            // untyped.
-            dc.DataType = Type.GetType(row["DataType"].ToString());
+            // untyped (object).
+            dc.DataType = Type.GetType(row["DataType"].ToString()) ?? typeof(object);
             dt.Columns.Add(dc);
         }
 
