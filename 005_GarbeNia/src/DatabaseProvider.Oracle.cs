@@ -147,11 +147,6 @@ internal class OracleBulkProvider : SubsetBulkOperation
         {
             var table = schema.Value;
 
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var column in table.Columns)
             {
                 // Keep track off all columns
@@ -407,6 +402,13 @@ internal class OracleBulkProvider : SubsetBulkOperation
                 if (informationSchema.Last().IdentityColumn != null)
                 {
                     string rawIdentityName = ExtractTableName(tableNameQuery);
+                    string rawQualifiedName = tableNameQuery.Replace("\"", "");
+                    // A name without a schema takes the current schema's table first, as Oracle
+                    // resolves it.
+                    var ownerParameter = cmd.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = rawQualifiedName.Contains(".") ? (object)rawQualifiedName.Split('.')[0] : DBNull.Value;
+                    cmd.Parameters.Add(ownerParameter);
                     // http://stackoverflow.com/questions/6751070/get-sequence-name-from-identity-column-in-oracle?answertab=votes#tab-top
                     cmd.CommandText = string.Format(@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
@@ -415,16 +417,22 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{0}'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", rawIdentityName.Replace("'", "''"), informationSchema.Last().IdentityColumn.Name.Replace("'", "''"));
                     // The query opens the quote before object_name and does not close it, so the
                     // closing quote is appended here. The sequence name is stored in SchemaName.
-                    // If no row matches, ExecuteScalar returns null and ToString throws.
-                    informationSchema.Last().SchemaName = cmd.ExecuteScalar().ToString() + "\"";
+                    // If no row matches, ExecuteScalar returns null and SchemaName is left unset.
+                    var sequenceName = cmd.ExecuteScalar();
+                    if (sequenceName != null && sequenceName != DBNull.Value)
+                        informationSchema.Last().SchemaName = sequenceName + "\"";
+                    cmd.Parameters.Clear();
                 }
 
                 if (Operation.UseOracleGlobalSequenceIndexTable)
