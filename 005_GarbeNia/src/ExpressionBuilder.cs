@@ -323,9 +323,9 @@ internal static class ExpressionBuilder
         // or ambiguous method throws InvalidOperationException at this point.
         body = Expression.Call(body, methodName, null, args.ToArray());
 
-        // The explicit conversion is needed for non-object return types. For object, the lambda
-        // compiler boxes the result by itself.
-        if (typeof(TReturn) != typeof(object))
+        // The explicit conversion is needed whenever the method's return type differs from TReturn,
+        // which also boxes value-type results when TReturn is object.
+        if (body.Type != typeof(TReturn))
             return Expression.Lambda<Func<object, object[], TReturn>>(Expression.Convert(body, typeof(TReturn)), parameter, methodParameters).Compile();
         return Expression.Lambda<Func<object, object[], TReturn>>(body, parameter, methodParameters).Compile();
 
@@ -421,13 +421,13 @@ internal static class ExpressionBuilder
                     }
                 }
 
-                // The first and last characters are removed, so "[3]" gives 3. Any quotes inside
-                // are kept, so "['a']" looks up the key 'a' with its quotes.
+                // The first and last characters are removed, so "[3]" gives 3. Surrounding quotes
+                // are then removed from a string key, so "['a']" looks up the key a.
                 var pattern = memberPath.Substring(1, memberPath.Length - 2);
 
                 if (pattern.Contains("\"") || pattern.Contains("'"))
                 {
-                    var constant = Expression.Constant(pattern, typeof(string));
+                    var constant = Expression.Constant(pattern.Trim('"', '\''), typeof(string));
                     body = Expression.Property(body, indexerName, constant);
                 }
                 else
