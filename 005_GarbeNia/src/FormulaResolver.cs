@@ -17,21 +17,21 @@ internal class FormulaResolver
         // reference makes the formula throw. Double quotes are removed from the column name for
         // bracketed and bare forms, so a name given as "Price" still matches StagingTable.Price.
         result = result.Replace("StagingTable." + columnName.Replace("\"", ""), replacement);
-        result = result.Replace("[StagingTable\u00AD]." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("[StagingTable]." + columnName.Replace("\"", ""), replacement);
         result = result.Replace("[StagingTable].[" + columnName.Replace("\"", "") + "]", replacement);
         result = result.Replace("StagingTable.[" + columnName.Replace("\"", "") + "]", replacement);
         // Lowercase variants lower the column name too, so stagingtable.price is matched but
         // stagingtable.Price is not.
         result = result.Replace("stagingtable." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
-        result = result.Replace("[stagingtable\u00AD]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("[stagingtable]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("[stagingtable].[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
         result = result.Replace("stagingtable.[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
-        result = result.Replace("\"StagingTable\u00AD\"." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("\"StagingTable\"." + columnName.Replace("\"", ""), replacement);
         // These variants keep the quotes of the column name, for formulas that quote it
         // themselves.
         result = result.Replace("\"StagingTable\"." + columnName, replacement);
         result = result.Replace("StagingTable." + columnName, replacement);
-        result = result.Replace("\"stagingtable\u00AD\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("\"stagingtable\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("\"stagingtable\"." + columnName.ToLowerInvariant(), replacement);
         result = result.Replace("stagingtable." + columnName.ToLowerInvariant(), replacement);
 

@@ -93,6 +93,20 @@ public class SqliteOptionTests : IDisposable
     }
 
     [Fact]
+    public void FormulaUpdate_may_name_the_staging_table_in_brackets()
+    {
+        var orders = Seed(2);
+        orders[0].Quantity = 10;
+        var operation = new BulkOperation(connection) { DestinationTableName = "p005_order" };
+        operation.ColumnMappings.Add(new ColumnMapping("Id", true));
+        operation.ColumnMappings.Add(new ColumnMapping("Quantity") { FormulaUpdate = "[StagingTable].Quantity + DestinationTable.Quantity" });
+
+        Behind.Run(operation, BulkOperationActionType.Update, new List<Order> { orders[0] });
+
+        Assert.Equal(11L, Behind.Scalar(connection, "SELECT Quantity FROM p005_order WHERE Id = 1"));
+    }
+
+    [Fact]
     public void UseAudit_fills_AuditEntries()
     {
         var orders = Seed(2);
