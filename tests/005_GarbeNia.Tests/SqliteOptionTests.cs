@@ -135,6 +135,17 @@ public class SqliteOptionTests : IDisposable
     }
 
     [Fact]
+    public void ColumnMappings_set_on_a_BasicBulkOperation_write_only_their_columns()
+    {
+        var basic = new BasicBulkOperation<Order> { Connection = connection, DestinationTableName = "p005_order" };
+        basic.ColumnMappings = new List<BasicColumnMapping<Order>> { new BasicColumnMapping<Order>("Name") };
+
+        Behind.Run(basic.Advanced, BulkOperationActionType.Insert, new List<Order> { new Order { Name = "a", Quantity = 99 } });
+
+        Assert.Equal(7L, Behind.Scalar(connection, "SELECT Quantity FROM p005_order WHERE Name = 'a'"));
+    }
+
+    [Fact]
     public void A_missing_destination_table_ends_in_the_engine_message()
     {
         var operation = new BulkOperation<Order>(connection) { DestinationTableName = "p005_missing" };

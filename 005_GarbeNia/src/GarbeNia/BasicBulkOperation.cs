@@ -52,7 +52,7 @@ namespace GarbeNia
         public int BatchSize { get { return Operation.BatchSize; } set { Operation.BatchSize = value; } }
 
         /// <summary>Specified the columns collection. </summary>
-        public List<BasicColumnMapping<TEntity>> ColumnMappings { get { return _columnMappings; } set { _columnMappings = value; } }
+        public List<BasicColumnMapping<TEntity>> ColumnMappings { get { return _columnMappings; } set { _columnMappings = value; Operation.AdvancedColumnMappings = value; } }
 
         /// <summary>Specified the input column use during GetDataReader method. </summary>
         public Expression<Func<TEntity, object>> ColumnInputExpression
