@@ -164,34 +164,34 @@ namespace GarbeNia
 
 
         /// <summary>
-        /// Starts the delete on a thread-pool task and returns at once. No Task is handed back, so
-        /// the call cannot be awaited. The DataTable should not be changed while the task may still
+        /// Starts the delete on a thread-pool task and returns that Task at once; it carries any
+        /// exception the delete throws. The DataTable should not be changed while the task may still
         /// be reading it.
         /// </summary>
-        public void BulkDeleteAsync(DataTable dataTable)
+        public Task BulkDeleteAsync(DataTable dataTable)
         {
-            Task.Run(() => BulkDelete(dataTable));
+            return Task.Run(() => BulkDelete(dataTable));
 
         }
 
 
-        public void BulkDeleteAsync(DataTable dataTable, Action<DataBulkOptions> options)
+        public Task BulkDeleteAsync(DataTable dataTable, Action<DataBulkOptions> options)
         {
-            Task.Run(() => BulkDelete(dataTable, options));
+            return Task.Run(() => BulkDelete(dataTable, options));
 
         }
 
 
-        public void BulkDeleteAsync(DataTable dataTable, DataRowState rowState)
+        public Task BulkDeleteAsync(DataTable dataTable, DataRowState rowState)
         {
-            Task.Run(() => BulkDelete(dataTable, rowState));
+            return Task.Run(() => BulkDelete(dataTable, rowState));
 
         }
 
 
-        public void BulkDeleteAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
+        public Task BulkDeleteAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
         {
-            Task.Run(() => BulkDelete(dataTable, options, rowState));
+            return Task.Run(() => BulkDelete(dataTable, options, rowState));
 
         }
 
