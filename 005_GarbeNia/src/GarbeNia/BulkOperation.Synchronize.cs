@@ -101,9 +101,9 @@ namespace GarbeNia
         /// Bulk delete/insert/update entities which has had its property IsDeleted value changed.
         /// </summary>
         /// <param name="dataTable">DataTable to be deleted/inserted/updated.</param>
-        public void BulkSynchronizeAsync(DataTable dataTable)
+        public Task BulkSynchronizeAsync(DataTable dataTable)
         {
-            Task.Run(() => BulkSynchronize(dataTable));
+            return Task.Run(() => BulkSynchronize(dataTable));
         }
 
 
