@@ -163,11 +163,8 @@ namespace GarbeNia
 
             if (tableName.Contains("."))
             {
-                // Only the first two dot-separated parts are used; "db.dbo.T" becomes "[db].[dbo]"
-                // and the rest is dropped.
-                string schema = tableName.Split('.')[0];
-                string table = tableName.Split('.')[1];
-                return "[" + schema + "]" + '.' + "[" + table + "]";
+                // Each dot-separated part is bracketed; "db.dbo.T" becomes "[db].[dbo].[T]".
+                return string.Join(".", tableName.Split('.').Select(part => "[" + part + "]"));
             }
 
             return '[' + tableName + ']';
