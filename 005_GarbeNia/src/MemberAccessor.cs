@@ -11,6 +11,7 @@ using System.Reflection;
 internal class MemberAccessor : IAccessor
 {
     internal PropertyPath Path;
+    internal Type PathType;
     internal string PathText;
     internal Type[] TypeArguments;
     internal bool IsFixed;
@@ -116,18 +117,19 @@ internal class MemberAccessor : IAccessor
     }
 
     /// <summary>
-    /// A path takes precedence over a member list; when neither is set this returns null, and that
-    /// null is what the delegate cache stores.
+    /// A path takes precedence over a member list, and a member list over a lambda; when none is set
+    /// this returns null, and that null is what the delegate cache stores.
     /// </summary>
     public Func<object, object> CreateGetter(Type type, string key)
     {
         if (PathText != null)
         {
-            if (Path == null)
+            if (Path == null || PathType != type)
             {
-                // The path is parsed against the first type seen and then reused for every later
-                // type.
+                // The path is parsed against the given type and reused while that type stays the
+                // same.
                 Path = new PropertyPath(type, PathText);
+                PathType = type;
             }
             return ExpressionBuilder.BuildGetter2<object>(type, Path);
         }
@@ -137,6 +139,13 @@ internal class MemberAccessor : IAccessor
             return ExpressionBuilder.BuildGetterForMembers2<object>(type, Members);
         }
 
+        if (Lambda != null)
+        {
+            ParameterExpression parameter = Expression.Parameter(typeof(object), "obj");
+            Expression body = Expression.Invoke(Lambda, Expression.Convert(parameter, Lambda.Parameters[0].Type));
+            return Expression.Lambda<Func<object, object>>(Expression.Convert(body, typeof(object)), parameter).Compile();
+        }
+
         return null;
     }
 
@@ -144,9 +153,10 @@ internal class MemberAccessor : IAccessor
     {
         if (PathText != null)
         {
-            if (Path == null)
+            if (Path == null || PathType != type)
             {
                 Path = new PropertyPath(type, PathText);
+                PathType = type;
             }
             return ExpressionBuilder.BuildSetter2<object>(type, Path);
         }
