@@ -763,10 +763,11 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         if (requiresOutput)
         {
             ExecuteCommand(cmd, context.BulkOperation, 0);
+            RestoreCommandText(context, cmd);
             return;
         }
 
-        // RestoreCommandText runs only on the path with no output required.
+        // Without a sequence, RestoreCommandText runs the insert-not-exists step after the merge.
         ExecuteCommand(cmd, context.BulkOperation, 0);
         RestoreCommandText(context, cmd);
     }
@@ -997,12 +998,12 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
                 foreach (DbParameter parameter in selectCommand.Parameters)
                 {
                     // A match needs the trailing space, so a name like @p1 does not also match
-                    // @p10. The space is dropped in the replacement.
+                    // @p10. The space is kept in the replacement.
                     if (valueSql.Contains(parameter.ParameterName + " "))
                     {
                         parameterIndex++;
                         string parameterName = "@zzzupdate_" + parameterIndex.ToString();
-                        valueSql = valueSql.Replace(parameter.ParameterName + " ", parameterName);
+                        valueSql = valueSql.Replace(parameter.ParameterName + " ", parameterName + " ");
                         parameter.ParameterName = parameterName;
                         parameters.Add(parameter);
                     }
