@@ -89,10 +89,13 @@ class OracleProviderCompat
                 try
                 {
                     PropertyInfo unpreparedExecutionPropertyInfo = cmd.GetType().GetProperty("UnpreparedExecute", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                    unpreparedExecutionOnLAMBDA = (_cmd) =>
-                    {
-                        unpreparedExecutionPropertyInfo.SetValue(_cmd, true, null);
-                    };
+                    if (unpreparedExecutionPropertyInfo == null)
+                        unpreparedExecutionOnLAMBDA = NoOp;
+                    else
+                        unpreparedExecutionOnLAMBDA = (_cmd) =>
+                        {
+                            unpreparedExecutionPropertyInfo.SetValue(_cmd, true, null);
+                        };
                 }
                 catch (Exception)
                 {
@@ -113,7 +116,7 @@ class OracleProviderCompat
                 try
                 {
                     MethodInfo preapreMethod = cmd.GetType().GetMethod("Unprepare", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                    usePreparedUnpreparedCommandLAMBDA = (_cmd) => preapreMethod.Invoke(_cmd, null);
+                    usePreparedUnpreparedCommandLAMBDA = preapreMethod == null ? (Action<DbCommand>)NoOp : (_cmd) => preapreMethod.Invoke(_cmd, null);
                 }
                 catch (Exception)
                 {
@@ -124,7 +127,8 @@ class OracleProviderCompat
         }
 
         /// <summary>
-        /// Fallback delegate for when reflection setup throws; the command is left unchanged.
+        /// Fallback delegate for when reflection setup throws or finds no such member; the command is
+        /// left unchanged.
         /// </summary>
         public static void NoOp(DbCommand _cmd)
         {
