@@ -131,11 +131,6 @@ internal class OracleSchemaReader : OracleSchemaProvider
 
         foreach (KeyValuePair<string, Table> t in tables)
         {
-            if (t.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                t.Value.Columns.Add(new Column() { Name = "columnIntTest" });
-            }
-
             foreach (Column column in t.Value.Columns)
             {
                 // Add throws on a duplicate exact column name; names differing only in case go to
