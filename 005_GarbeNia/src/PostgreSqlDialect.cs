@@ -247,6 +247,9 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
                                 Name = tableNames[tables.Count],
                             };
                             tables.Add(it);
+                            // Only the last table's columns are corrected below, so the list holds
+                            // that table's names only.
+                            columnsToCheck.Clear();
 
                             foreach (DataRow row1 in dt.Rows)
                             {
@@ -663,8 +666,7 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
         Type enumType = BulkCopyBinder.ResolveNpgsqlDbType(connection.Connection);
         // Placeholder {0} is the table name, {1} is an optional schema filter ending in AND, and
         // {2} is the quoted schema prefix for serial detection. The IsKey subquery matches on
-        // table name only, so a same-named table in another schema can also mark a column as a
-        // key.
+        // both schema and table name.
         string commandTextTablesAPostgreSql7And8 = @"
 SELECT	
 	table_schema AS ""BaseSchemaName"",
@@ -679,7 +681,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence('{2}""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity"",
@@ -776,6 +778,7 @@ WHERE {1} TABLE_NAME = '{0}'
                                 column.NpgsqlDbType = (int)Enum.ToObject(enumType, column.DbType);
                                 break;
                             case "system.char":
+                            case "character":
                                 column.DbType = NpgsqlChar;
                                 column.NpgsqlDbType = (int)Enum.ToObject(enumType, column.DbType);
                                 break;
