@@ -24,9 +24,9 @@ internal static class ProjectionRewriter
         // be at least as long as properties.
         for (var index = 0; index < properties.Count; ++index)
         {
-            // Only NewExpression is expanded; any other argument, including a member-init, is kept
-            // whole as one leaf value.
-            if (!((argument = arguments[index]) is NewExpression newExpression))
+            // Only a NewExpression with a member list is expanded; any other argument, including a
+            // member-init or a plain constructor call, is kept whole as one leaf value.
+            if (!((argument = arguments[index]) is NewExpression newExpression) || newExpression.Members == null)
                 projectionEntryList.Add(new ProjectionEntry
                 {
                     Member = properties[index],
