@@ -52,10 +52,10 @@ internal class RetryingConnectionInitializer : DisposableConnection
                         // rethrow below unchanged.
                         if (DbExceptionExtensions.IsTransientError(ex) && bulkOperation.RetryCount > 0)
                         {
-                            // Worked example with RetryCount 3: failures at retry 0 and 1 sleep
-                            // and loop again. A failure at retry 2 throws the wrapped exception,
-                            // so there are three open attempts in total.
-                            if (retry < bulkOperation.RetryCount - 1)
+                            // Worked example with RetryCount 3: failures at retry 0, 1 and 2 sleep
+                            // and loop again. A failure at retry 3 throws the wrapped exception,
+                            // so there are four open attempts in total.
+                            if (retry < bulkOperation.RetryCount)
                             {
                                 if (bulkOperation.IsStopwatchRequired())
                                 {
@@ -122,9 +122,9 @@ internal class RetryingConnectionInitializer : DisposableConnection
                     // rethrow below unchanged.
                     if (DbExceptionExtensions.IsTransientError(ex) && bulkOperation.RetryCount > 0)
                     {
-                        // Worked example with RetryCount 3: a transient failure at retry 2 throws
+                        // Worked example with RetryCount 3: a transient failure at retry 3 throws
                         // the wrapped exception instead of retrying.
-                        if (retry < bulkOperation.RetryCount - 1)
+                        if (retry < bulkOperation.RetryCount)
                         {
                             if (bulkOperation.IsStopwatchRequired())
                             {
