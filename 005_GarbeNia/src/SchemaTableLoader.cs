@@ -44,12 +44,6 @@ internal class SchemaTableLoader : PostgreSqlDialect
         {
             var dt = table;
 
-            // Only this one table name gets an extra column added to its layout.
-            if (dt.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                dt.Value.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var lc in dt.Value.Columns)
             {
                 // ColumnsByName is filled here and not in the loaders. Calling this a second time
@@ -133,6 +127,9 @@ internal class SchemaTableLoader : PostgreSqlDialect
                             // pair the wrong name with the layout.
                             var tableInformationSchema = new Table { Name = tableNames[lresult.Count] };
                             lresult.Add(tableInformationSchema);
+                            // Only the last table's columns are checked after the batch, so the
+                            // queue holds that table's names only.
+                            lcolumnsToCheck.Clear();
 
                             foreach (DataRow row in lschemaTable.Rows)
                             {
@@ -321,13 +318,12 @@ internal class SchemaTableLoader : PostgreSqlDialect
                             var ldatatypename = udataTypeSql[cname];
                             if (ldatatypename == "date")
                             {
-                                // These codes differ from the ones used in the main mapping (1082
-                                // and 1186). They are assigned exactly as shown.
-                                llastTable.Columns.Find(x => x.Name == cname).DbType = 7;
+                                // The same codes as in the main mapping (1082 and 1186).
+                                llastTable.Columns.Find(x => x.Name == cname).DbType = 1082;
                             }
                             else if (ldatatypename == "interval")
                             {
-                                llastTable.Columns.Find(x => x.Name == cname).DbType = 30;
+                                llastTable.Columns.Find(x => x.Name == cname).DbType = 1186;
                             }
                         }
                     }
@@ -378,7 +374,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence('{2}""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity""
@@ -446,6 +442,7 @@ WHERE {1} TABLE_NAME = '{0}'
                                 c.DbType = 16;
                                 break;
                             case "system.char":
+                            case "character":
                                 c.DbType = 1042;
                                 break;
                             case "timestamp without time zone":
