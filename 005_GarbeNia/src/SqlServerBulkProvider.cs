@@ -1065,7 +1065,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                     {
                         parameterIndex++;
                         string parameterName = "@zzzupdate_" + parameterIndex.ToString();
-                        selectText = selectText.Replace(parameter.ParameterName + " ", parameterName);
+                        selectText = selectText.Replace(parameter.ParameterName + " ", parameterName + " ");
                         parameter.ParameterName = parameterName;
                         parameters.Add(parameter);
                     }
