@@ -114,6 +114,12 @@ internal static class TokenScanner {
       for (int lineIndex = 1; lineIndex < lines.Length - 1; lineIndex++) {
         string line = lines[lineIndex];
         offset += line.Length;
+        // An empty line, or a whitespace-only line that the indentation starts with, yields an
+        // empty line.
+        if (indentation.StartsWith(line)) {
+          line = indentation;
+        }
+
         if (!line.StartsWith(indentation)) {
           throw ErrorFactory.CreateEvalException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".",
                                                value, value.ToString(startIndex, endIndex - startIndex + 1), offset, null);
@@ -664,12 +670,12 @@ internal static class TokenScanner {
               value[position + 1] == 'r' ||
               value[position + 1] == 't' ||
               value[position + 1] == 'v')) {
-            // Inside a string nested within a hole, the backslash is kept along with the decoded
+            // Inside a string nested within a hole, the backslash is kept along with the escape
             // character. The nested literal is read again later by ReadNextToken on this value, so
             // it must stay in escaped form there.
             if (isInterpolated && inNestedString) {
               sb.Append(c);
-              sb.Append(EscapeSequences[new string(new[] { '\\', value[position + 1] })]);
+              sb.Append(value[position + 1]);
             }
             else {
               sb.Append(EscapeSequences[new string(new[] { c, value[position + 1] })]);
@@ -960,8 +966,9 @@ internal static class TokenScanner {
           }
 
           // Only a colon outside parentheses starts a format specifier. A colon inside a call such
-          // as f(a ? b : c) stays part of the expression.
-          if (t.Kind == SyntaxKind.ColonToken && innerParenthesisCount == 0) {
+          // as f(a ? b : c) stays part of the expression, and one inside the format, such as in
+          // HH:mm, belongs to the format.
+          if (t.Kind == SyntaxKind.ColonToken && innerParenthesisCount == 0 && !isFormatSpecifier) {
             isFormatSpecifier = true;
             position = t.EndIndex + 1;
             continue;
