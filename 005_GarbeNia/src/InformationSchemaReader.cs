@@ -211,6 +211,12 @@ internal class InformationSchemaReader : OracleBulkProvider
                 // turn.
                 if (tables.Last().IdentityColumn != null) {
                     string sequenceName = ExtractTableName(tableName);
+                    // A name without a schema takes the current schema's table first, as Oracle
+                    // resolves it.
+                    var ownerParameter = sqlCommand.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    sqlCommand.Parameters.Add(ownerParameter);
                     sqlCommand.CommandText = @"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
 from  all_objects s,
@@ -218,18 +224,24 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '" + sequenceName + @"'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '" + tables.Last().IdentityColumn.Name + @"'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
                     // The select leaves the closing quote off the object name, so it is added
-                    // here; ExecuteScalar returning null throws when no sequence row matches.
-                    string sequenceNameFull = sqlCommand.ExecuteScalar().ToString() + "\"";
+                    // here; when no sequence row matches, ExecuteScalar returns null and
+                    // SchemaName is left unset.
+                    object sequenceNameFull = sqlCommand.ExecuteScalar();
+                    sqlCommand.Parameters.Clear();
 
                     // SchemaName holds the quoted, owner-qualified sequence name.
-                    tables.Last().SchemaName = sequenceNameFull;
+                    if (sequenceNameFull != null && sequenceNameFull != DBNull.Value)
+                        tables.Last().SchemaName = sequenceNameFull + "\"";
                 }
 
                 // Any failure creating the temporary table turns the option off for the whole
