@@ -156,34 +156,34 @@ namespace GarbeNia
 
 
         /// <summary>
-        /// Starts the insert on a thread-pool task and returns at once. No Task is handed back, so
-        /// the call cannot be awaited. The DataTable should not be changed while the task may still
+        /// Starts the insert on a thread-pool task and returns that Task at once; it carries any
+        /// exception the insert throws. The DataTable should not be changed while the task may still
         /// be reading it.
         /// </summary>
-        public void BulkInsertAsync(DataTable dataTable)
+        public Task BulkInsertAsync(DataTable dataTable)
         {
-            Task.Run(() => BulkInsert(dataTable));
+            return Task.Run(() => BulkInsert(dataTable));
 
         }
 
 
-        public void BulkInsertAsync(DataTable dataTable, Action<DataBulkOptions> options)
+        public Task BulkInsertAsync(DataTable dataTable, Action<DataBulkOptions> options)
         {
-            Task.Run(() => BulkInsert(dataTable, options));
+            return Task.Run(() => BulkInsert(dataTable, options));
 
         }
 
 
-        public void BulkInsertAsync(DataTable dataTable, DataRowState rowState)
+        public Task BulkInsertAsync(DataTable dataTable, DataRowState rowState)
         {
-            Task.Run(() => BulkInsert(dataTable, rowState));
+            return Task.Run(() => BulkInsert(dataTable, rowState));
 
         }
 
 
-        public void BulkInsertAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
+        public Task BulkInsertAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
         {
-            Task.Run(() => BulkInsert(dataTable, options, rowState));
+            return Task.Run(() => BulkInsert(dataTable, options, rowState));
 
         }
 
