@@ -162,13 +162,13 @@ namespace GarbeNia
 
 
         /// <summary>
-        /// Starts the merge on a thread-pool task and returns at once. No Task is handed back, so
-        /// the call cannot be awaited. The DataTable should not be changed while the task may still
+        /// Starts the merge on a thread-pool task and returns that Task at once; it carries any
+        /// exception the merge throws. The DataTable should not be changed while the task may still
         /// be reading it.
         /// </summary>
-        public void BulkMergeAsync(DataTable dataTable)
+        public Task BulkMergeAsync(DataTable dataTable)
         {
-            Task.Run(() => BulkMerge(dataTable));
+            return Task.Run(() => BulkMerge(dataTable));
 
         }
 
@@ -177,23 +177,23 @@ namespace GarbeNia
         /// Goes through the options overload, so the DefaultMergeState step above also applies in
         /// the background.
         /// </summary>
-        public void BulkMergeAsync(DataTable dataTable, Action<DataBulkOptions> options)
+        public Task BulkMergeAsync(DataTable dataTable, Action<DataBulkOptions> options)
         {
-            Task.Run(() => BulkMerge(dataTable, options));
+            return Task.Run(() => BulkMerge(dataTable, options));
 
         }
 
 
-        public void BulkMergeAsync(DataTable dataTable, DataRowState rowState)
+        public Task BulkMergeAsync(DataTable dataTable, DataRowState rowState)
         {
-            Task.Run(() => BulkMerge(dataTable, rowState));
+            return Task.Run(() => BulkMerge(dataTable, rowState));
 
         }
 
 
-        public void BulkMergeAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
+        public Task BulkMergeAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
         {
-            Task.Run(() => BulkMerge(dataTable, options, rowState));
+            return Task.Run(() => BulkMerge(dataTable, options, rowState));
 
         }
 
