@@ -162,34 +162,34 @@ namespace GarbeNia
 
 
         /// <summary>
-        /// Starts the update on a thread-pool task and returns at once. No Task is handed back, so
-        /// the call cannot be awaited. The DataTable should not be changed while the task may still
+        /// Starts the update on a thread-pool task and returns that Task at once; it carries any
+        /// exception the update throws. The DataTable should not be changed while the task may still
         /// be reading it.
         /// </summary>
-        public void BulkUpdateAsync(DataTable dataTable)
+        public Task BulkUpdateAsync(DataTable dataTable)
         {
-            Task.Run(() => BulkUpdate(dataTable));
+            return Task.Run(() => BulkUpdate(dataTable));
 
         }
 
 
-        public void BulkUpdateAsync(DataTable dataTable, Action<DataBulkOptions> options)
+        public Task BulkUpdateAsync(DataTable dataTable, Action<DataBulkOptions> options)
         {
-            Task.Run(() => BulkUpdate(dataTable, options));
+            return Task.Run(() => BulkUpdate(dataTable, options));
 
         }
 
 
-        public void BulkUpdateAsync(DataTable dataTable, DataRowState rowState)
+        public Task BulkUpdateAsync(DataTable dataTable, DataRowState rowState)
         {
-            Task.Run(() => BulkUpdate(dataTable, rowState));
+            return Task.Run(() => BulkUpdate(dataTable, rowState));
 
         }
 
 
-        public void BulkUpdateAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
+        public Task BulkUpdateAsync(DataTable dataTable, Action<DataBulkOptions> options, DataRowState rowState)
         {
-            Task.Run(() => BulkUpdate(dataTable, options, rowState));
+            return Task.Run(() => BulkUpdate(dataTable, options, rowState));
 
         }
 
