@@ -289,12 +289,6 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
         foreach (var pair in tables) {
             var table = pair.Value;
 
-            if (table.Name == "[TableWithIdentityPK_DestinationInsensitiveMany]") {
-                table.Columns.Add(new Column {
-                    Name = "columnIntTest",
-                });
-            }
-
             foreach (var column in table.Columns) {
                 table.ColumnsByName.Add(column.Name, column);
 
