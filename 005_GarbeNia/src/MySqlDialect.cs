@@ -164,11 +164,6 @@ internal class MySqlDialect : SubsetBulkOperation
                         table.Columns.Add(column);
                     }
                 }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
-                }
             }
         }
         else
@@ -250,11 +245,6 @@ AND table_name = @TableName
 
                         table.Columns.Add(column);
                     }
-                }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
                 }
             }
         }
