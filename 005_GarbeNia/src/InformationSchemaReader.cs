@@ -87,10 +87,6 @@ internal class InformationSchemaReader : OracleBulkProvider
 		{
 			Table tc = item.Value;
 
-			if (tc.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"") {
-                tc.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
 			foreach (Column column in tc.Columns) {
 				tc.ColumnsByName.Add(column.Name, column);
 
