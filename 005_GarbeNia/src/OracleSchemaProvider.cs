@@ -73,9 +73,6 @@ internal class OracleSchemaProvider : SubsetBulkOperation
         {
             var table = kv.Value;
 
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                table.Columns.Add(new Column { Name = "columnIntTest" });
-
             foreach (var columns in table.Columns)
             {
                 table.ColumnsByName.Add(columns.Name, columns);
