@@ -100,7 +100,7 @@ namespace GarbeNia
                                 {
                                     nestedColumnName = ColumnMap[nestedMemberName];
                                 }
-                                else if (TryGetColumnAttributeName(member, out nestedColumnName) == false ||
+                                else if (TryGetColumnAttributeName(property, out nestedColumnName) == false ||
                                          TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                                 {
                                     // Falls back to the dotted path; a nested property with no
@@ -221,7 +221,7 @@ namespace GarbeNia
                                 {
                                     nestedColumnName = ColumnMap[nestedMemberName];
                                 }
-                                else if (TryGetColumnAttributeName(member, out nestedColumnName) == false ||
+                                else if (TryGetColumnAttributeName(property, out nestedColumnName) == false ||
                                          TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
                                 {
                                     nestedColumnName = accessor.ToString() + "." + property.Name;
