@@ -115,9 +115,8 @@ namespace GarbeNia
                                         continue;
                                     }
 
-                                    // Several things differ from the top-level path here. The
-                                    // attribute is read from the parent member, not from the child
-                                    // property. A child that resolves to no column is skipped
+                                    // The attribute is read from the child property. Unlike the
+                                    // top-level path, a child that resolves to no column is skipped
                                     // silently instead of throwing. Because the map-hit branch
                                     // does not check the mapped name, an unknown mapped column
                                     // still throws from FindColumn, and that throw is not caught
@@ -131,7 +130,7 @@ namespace GarbeNia
                                         {
                                             nestedColumnName = ColumnMap[nestedPath];
                                         }
-                                        else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             nestedColumnName = accessor + "." + property.Name;
                                             if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
@@ -140,7 +139,7 @@ namespace GarbeNia
                                             }
                                         }
                                     }
-                                    else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                     {
                                         nestedColumnName = accessor + "." + property.Name;
                                         if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
@@ -327,7 +326,7 @@ namespace GarbeNia
                                         {
                                             nestedColumnName = ColumnMap[nestedPath];
                                         }
-                                        else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                         {
                                             nestedColumnName = accessor + "." + property.Name;
                                             if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
@@ -336,7 +335,7 @@ namespace GarbeNia
                                             }
                                         }
                                     }
-                                    else if (!TryGetColumnAttributeName(member, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
                                     {
                                         nestedColumnName = accessor + "." + property.Name;
                                         if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
