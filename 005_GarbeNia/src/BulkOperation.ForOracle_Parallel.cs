@@ -632,13 +632,21 @@ internal class OracleBulkCommandBuilder
 
             if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
             {
-                // Staging references become bind parameter prefixes and destination references
-                // lose their prefix, so the formula reads unqualified destination columns.
-                var formula = operation.DeleteMatchedAndFormula
-                    .Replace("StagingTable.", ":")
-                    .Replace("\"StagingTable.\"", ":")
-                    .Replace("DestinationTable.", "")
-                    .Replace("\"DestinationTable.\"", "");
+                // Staging references become the bind parameters of their columns (P_0, P_1, ...)
+                // and destination references lose their prefix, the quoted prefix first, so the
+                // formula reads unqualified destination columns.
+                var formula = operation.DeleteMatchedAndFormula;
+                foreach (var other in operation.Context.Mappings)
+                {
+                    formula = formula
+                        .Replace("StagingTable." + other.DestinationName, ":" + other.ParameterName)
+                        .Replace("\"StagingTable.\"" + other.DestinationEscapedName, ":" + other.ParameterName)
+                        .Replace("\"StagingTable.\"" + other.DestinationName, ":" + other.ParameterName)
+                        .Replace("StagingTable." + other.DestinationEscapedName, ":" + other.ParameterName);
+                }
+                formula = formula
+                    .Replace("\"DestinationTable.\"", "")
+                    .Replace("DestinationTable.", "");
                 join = join + " AND (" + formula + ")";
             }
         }
