@@ -12,8 +12,8 @@ internal class BulkSqlBuilder2
     internal const string InsertOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoin);";
     internal const string InsertIdentityOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", last_insert_rowid() AS @(Model.PostOutput);";
     internal const string InsertRowIdOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
-    internal const string MergeInsertOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
-    internal const string KeyInsertOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string MergeInsertOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
+    internal const string KeyInsertOutputTemplate = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
 
     internal const string InsertValuesTemplate = "INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) VALUES ( @(Model.InsertStagingNames) );";
     internal const string MergeInsertNotExistsTemplate = "INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) SELECT @(Model.InsertStagingNames)\r\nWHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoinMerge));";
@@ -233,9 +233,9 @@ internal class BulkSqlBuilder2
             // A single identity output column is read with last_insert_rowid() directly. Any other
             // output set is read back through ROWID = last_insert_rowid().
             var isIdentity = operation.Context.OutputInsertedMappings.Count == 1 && operation.Context.OutputInsertedMappings[0].DestinationColumn.IsIdentity;
-            // With InsertIfNotExists, the output SELECT matches on the key join or on the last
-            // inserted ROWID, so it also returns a row that was already there and was not
-            // inserted.
+            // With InsertIfNotExists, the output SELECT matches on the key join or, when the insert
+            // added the row, on the last inserted ROWID, so it also returns a row that was already
+            // there and was not inserted.
             var commandPattern = (output || hasOutput) ? (operation.InsertIfNotExists ? baseCommand + MergeInsertOutputTemplate : baseCommand + (isIdentity ? InsertIdentityOutputTemplate : InsertRowIdOutputTemplate)) : baseCommand;
 
             commandPattern = commandPattern.Replace("@(Model.InsertColumnNames)", BuildInsertColumnNames(i)).Replace("@(Model.DestinationTableName)", i.BulkOperation.Context.DestinationTableName);
@@ -352,7 +352,8 @@ internal class BulkSqlBuilder2
                 baseCommand = UpdateOnlyTemplate;
 
             // UseOutput adds the pre-image SELECT ahead of the write. Any output afterwards reads
-            // rows by key join or by the last inserted ROWID.
+            // rows by key join or, when the statement before changed a row, by the last inserted
+            // ROWID.
             var commandPattern = output ? DeleteOutputTemplate + baseCommand + KeyInsertOutputTemplate : (hasOutput ? baseCommand + KeyInsertOutputTemplate : baseCommand);
 
             if (output)
