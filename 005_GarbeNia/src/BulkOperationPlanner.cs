@@ -98,7 +98,7 @@ internal class BulkOperationPlanner
                     BatchSize = batchSize
                 };
 
-                result = new List<BulkOperationContext>() { parallelContext };
+                contexts = new List<BulkOperationContext>() { parallelContext };
             }
 
             // A single partition keeps its contexts flat. Several partitions are each wrapped in a
