@@ -148,8 +148,10 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
         
         if (this.CurrentItem != null)
         {
-            // Throws if the member value is null, because GetType is called on it.
-            return accessor.GetValue(this.CurrentItem).GetType();
+            // The type comes from the member value; a null value carries no type, so object is
+            // returned for it.
+            var value = accessor.GetValue(this.CurrentItem);
+            return value == null || value == DBNull.Value ? typeof(object) : value.GetType();
         }
         else
         {
