@@ -255,16 +255,16 @@ internal class BulkSqlBuilder3
 
   public string BuildMergeValues(BulkOperationContext context)
   {
-    // ZZZ_Index is filtered out first, so the value positions here count only the remaining
-    // columns. These positions can differ from the indexes the staging parameters were named with.
+    // ZZZ_Index is filtered out first; each value takes the position of its column in
+    // UpdateColumns, the index the staging parameters were named with.
     var columns = context.BulkOperation.Context.UpdateColumns.Where(x => x.SourceName != "ZZZ_Index").ToList();
     var values = new List<string>();
     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
     {
-      int rowIndex = 0;
+      int rowIndex = context.RowCount;
       if (columns[columnIndex].SourceName != "ZZZ_Index")
       {
-        values.Add(GetParameterName(context, "@", rowIndex, columnIndex));
+        values.Add(GetParameterName(context, "@", rowIndex, context.BulkOperation.Context.UpdateColumns.IndexOf(columns[columnIndex])));
       }
     }
     return string.Join(", ", values);
@@ -350,7 +350,7 @@ internal class BulkSqlBuilder3
   {
     var values = new List<string>();
     var columns = GetInsertColumns(context.BulkOperation);
-    int rowIndex = 0;
+    int rowIndex = context.RowCount;
     for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
     {
       values.Add(GetParameterName(context, "@", rowIndex, columnIndex));
@@ -706,8 +706,8 @@ internal class BulkSqlBuilder3
     if (bulk.Action == BulkOperationActionType.Merge)
     {
       var columns = bulk.Action == BulkOperationActionType.Delete ? bulk.Context.DeleteKeyMappings : bulk.Context.UpdateColumns;
-      // The merge binder uses positions in the filtered list, which differ from the staging
-      // parameter indexes when ZZZ_Index is not the last column.
+      // ZZZ_Index is filtered out here; the merge loop below names each value by its column's
+      // position in UpdateColumns, the index the staging parameters were named with.
       columns = columns.Where(x => x.SourceName != "ZZZ_Index").ToList();
 
       if (bulk.Action == BulkOperationActionType.Synchronize)
@@ -739,7 +739,7 @@ internal class BulkSqlBuilder3
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
-          string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
+          string parameterName = GetParameterName(context, "@", rowIndex, bulk.Context.UpdateColumns.IndexOf(column));
           object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
@@ -838,7 +838,7 @@ internal class BulkSqlBuilder3
       var conditions = new List<string>();
       for (int i = 0; i < keyColumns.Count; i++)
       {
-        int rowIndex = 0;
+        int rowIndex = context.RowCount;
         ColumnMapping2 column = keyColumns[i];
         // Parameters were created in ColumnsUpdate order, so the key column's position in that
         // list picks its parameter. A key that is not in ColumnsUpdate gives -1.
@@ -900,7 +900,7 @@ internal class BulkSqlBuilder3
       var assignments = new List<string>();
       for (int i = 0; i < columns.Count; i++)
       {
-        int rowIndex = 0;
+        int rowIndex = context.RowCount;
         ColumnMapping2 column = columns[i];
         if (column.SourceName != "ZZZ_Index")
         {
