@@ -13,6 +13,7 @@ using System.Reflection;
 internal class Accessor : IAccessor
 {
     internal MemberPath Binding;
+    private Type BindingType;
     internal string Name;
     internal Type[] TypeArguments;
     internal bool SpecialFlag;
@@ -189,11 +190,12 @@ internal class Accessor : IAccessor
     {
         if (Name != null)
         {
-            // The member path is resolved against the first type seen and then reused for later
-            // types.
-            if (Binding == null)
+            // The member path is resolved against the given type and reused while that type stays
+            // the same.
+            if (Binding == null || BindingType != type)
             {
                 Binding = new MemberPath(type, Name);
+                BindingType = type;
             }
 
             return AccessorFactory.CreateGetter<object>(type, Binding);
@@ -210,9 +212,10 @@ internal class Accessor : IAccessor
     {
         if (Name != null)
         {
-            if (Binding == null)
+            if (Binding == null || BindingType != type)
             {
                 Binding = new MemberPath(type, Name);
+                BindingType = type;
             }
 
             return AccessorFactory.CreateSetter<object>(type, Binding);
