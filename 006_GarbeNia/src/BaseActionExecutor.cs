@@ -325,7 +325,7 @@ internal class BaseActionExecutor
                         ExecuteBatches(action.ChildOperations);
                     }
 
-                    if (data.Position < action.Position - 1)
+                    if (data == null || data.Position < action.Position - 1)
                         break;
                 }
             }
@@ -904,7 +904,7 @@ internal class BaseActionExecutor
                     action.Operation.ActionExecutor.BaseActionExecutor.ResolveCommandUpdate(action, commander);
                     action.Operation.ActionExecutor.BaseActionExecutor.ResolveParameterUpdate(action, commander);
 
-                    if (action.Operation.UseAudit || action.Operation.Options.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
+                    if (action.Operation.UseAudit || action.Operation.Options.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete || action.Operation.Options.ConcurrencyControl)
                     {
                         method = onUpdate ?? (onUpdate = new Action<DataTable>(data =>
                         {
@@ -954,6 +954,19 @@ internal class BaseActionExecutor
                                 action.Operation.ElementExecuted(action.Operation);
                         }));
                     }
+                }
+
+                if (method != null && action.Operation.Options.ConcurrencyControl)
+                {
+                    var batchFirst = action.EndIndex;
+                    var batchLast = action.StartIndex;
+                    var shared = method;
+                    method = data =>
+                    {
+                        action.EndIndex = batchFirst;
+                        action.StartIndex = batchLast;
+                        shared(data);
+                    };
                 }
 
                 commands.Add(new Tuple<DbCommand, Action<DataTable>>(commander, method));
