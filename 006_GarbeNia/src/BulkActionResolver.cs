@@ -531,12 +531,12 @@ internal class BulkActionResolver : BaseActionExecutor
             var localKey = "";
             foreach (DataColumn column in destinationTable.Columns)
             {
-                // The loop overwrites the key with each column in turn, so only the last key
-                // column's text forms the lookup key.
-                localKey = rowImport[column] != DBNull.Value ? rowImport[column].ToString() : "";
+                // The loop appends each key column's text in turn, separated by a control
+                // character, so all key columns form the lookup key.
+                localKey += (column.Ordinal > 0 ? "\u001F" : "") + (rowImport[column] != DBNull.Value ? rowImport[column].ToString() : "");
             }
             // Rows whose key is null or empty are never deleted by this step.
-            if (string.IsNullOrEmpty(localKey))
+            if (string.IsNullOrEmpty(localKey.Trim('\u001F')))
             {
                 continue;
             }
@@ -548,9 +548,9 @@ internal class BulkActionResolver : BaseActionExecutor
             var localKey = "";
             foreach (DataColumn column in sourceTable.Columns)
             {
-                localKey = row[column] != DBNull.Value ? row[column].ToString() : "";
+                localKey += (column.Ordinal > 0 ? "\u001F" : "") + (row[column] != DBNull.Value ? row[column].ToString() : "");
             }
-            if (!string.IsNullOrEmpty(localKey))
+            if (!string.IsNullOrEmpty(localKey.Trim('\u001F')))
             {
                 rows.Remove(localKey);
             }
