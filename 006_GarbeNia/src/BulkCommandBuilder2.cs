@@ -31,7 +31,7 @@ WHERE NOT EXISTS (SELECT 1 FROM (
 @(Model.StagingTable)
 ) AS StagingTable 
 WHERE @(Model.PrimaryKeyStagingJoin))
-RETURNING 'DELETE' AS ""$action"", StagingTable.""ZZZ_Index"", @(Model.OutputDeleted)
+RETURNING 'DELETE' AS ""$action"", CAST(NULL AS INT) AS ""ZZZ_Index"", @(Model.OutputDeleted)
 ;";
     /// <summary>
     /// DELETE ... USING joins the staging source as a second table. A destination row is removed
@@ -96,15 +96,15 @@ WHERE @(Model.PrimaryKeyStagingJoin)
 ;";
     /// <summary>
     /// The destination table appears again as OldValue so that RETURNING can also produce
-    /// pre-update values. OldValue has no join condition in this text, so the join to it comes only
-    /// from what the placeholders expand to.
+    /// pre-update values. OldValue is joined to the updated row by ctid, so it holds that row as it
+    /// was before the update.
     /// </summary>
     internal const string UpdateOutputSql = @"UPDATE  @(Model.DestinationTableName) AS DestinationTable
 SET     @(Model.UpdateSetStagingNames)
 FROM @(Model.DestinationTableName) AS OldValue, (
 @(Model.StagingTable)
 ) AS StagingTable
-WHERE @(Model.PrimaryKeyStagingJoin)
+WHERE @(Model.PrimaryKeyStagingJoin) AND OldValue.ctid = DestinationTable.ctid
 RETURNING 'UPDATE' AS ""$action"", StagingTable.ZZZ_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
 
 -- http://stackoverflow.com/questions/7923237/return-pre-update-column-values-using-sql-only-postgresql-version
@@ -147,8 +147,8 @@ SET     @(Model.UpdateSetStagingNames)
 FROM @(Model.DestinationTableName) AS OldValue, (
 @(Model.StagingTable)
 ) AS StagingTable
-WHERE @(Model.PrimaryKeyStagingJoin)
-RETURNING 'UPDATE' as ""$action"", StagingTable.ZZZ_Index, @(Model.OutputInserted), @(Model.OutputDeleted)
+WHERE @(Model.PrimaryKeyStagingJoin) AND OldValue.ctid = DestinationTable.ctid
+RETURNING 'UPDATE' as ""$action"", StagingTable.ZZZ_Index, @(Model.OutputInserted), @(Model.OutputDeletedOldValue)
 ;
 
 INSERT  INTO @(Model.DestinationTableName) AS DestinationTable
@@ -192,7 +192,7 @@ RETURNING 'INSERT' as ""$action"", @(Model.OutputInserted)
     /// Only used when UsePermanentTable is set. The primary key is on ZZZ_Index, so every staged
     /// row needs a distinct index.
     /// </summary>
-    internal const string CreateTableWithKeySql = @"CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT PK_@(Model.TemporaryTableNamePK) PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) )";
+    internal const string CreateTableWithKeySql = @"CREATE TABLE @(Model.TemporaryTableName) AS SELECT @(Model.TemporaryTableColumnCreate) FROM @(Model.DestinationTableName) LIMIT 0; ALTER TABLE @(Model.TemporaryTableName) ADD CONSTRAINT PK_@(Model.TemporaryTableNamePK) PRIMARY KEY ( ZZZ_Index )";
 
     internal const string SelectOutputSql = @"SELECT * FROM @(Model.OutputTableName)";
 
@@ -208,8 +208,9 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
     /// Numbers the rows within each key, newest ZZZ_Index first. The filter "ZZZ_Row_Number = 1"
     /// then keeps only the last occurrence of a duplicated key.
     /// </summary>
-    internal const string RowNumberStagingSql = @"SELECT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM 
+    internal const string RowNumberStagingSql = @"SELECT * FROM (SELECT *, ROW_NUMBER() OVER ( PARTITION BY @(Model.PrimaryKeysName) ORDER BY ZZZ_Index DESC ) AS ZZZ_Row_Number FROM 
 (@(Model.StagingTableTemplate))  AS StagingTable
+) AS StagingTable WHERE ZZZ_Row_Number = 1
 ";
 
     #endregion
@@ -288,7 +289,7 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
     /// </summary>
     public void BuildInsertCommand(BulkOperationContext context, DbCommand cmd)
     {
-        if (string.IsNullOrEmpty(cachedInsertSql))
+        if (string.IsNullOrEmpty(cachedInsertSql) || context.Operation.BulkOperationInfo.ColumnMappingsInsert.Count == 0)
         {
             BulkOperation bulk = context.Operation;
             bool hasOutput = bulk.OutputIdentity || bulk.BulkOperationInfo.ColumnOutput.Count > 0;
@@ -366,7 +367,7 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
             if (hasOutput)
             {
                 sqlCMD = sqlCMD
-                    .Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(context))
+                    .Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(context).Replace("DestinationTable.", "OldValue."))
                     .Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(context));
                 sqlCMD = WrapWithTempTableStatements(context, sqlCMD, true, true);
             }
@@ -570,6 +571,7 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
             if (hasOutput)
             {
                 sql = sql
+                    .Replace("@(Model.OutputDeletedOldValue)", BuildOutputDeletedColumns(context).Replace("DestinationTable.", "OldValue."))
                     .Replace("@(Model.OutputDeleted)", BuildOutputDeletedColumns(context))
                     .Replace("@(Model.OutputInserted)", BuildOutputInsertedColumns(context));
 
@@ -708,8 +710,8 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
 
     #region AppendTempTable
     /// <summary>
-    /// The permanent-table variant has a column list without types and a PRIMARY KEY CLUSTERED
-    /// clause. The temp variant copies column types from the destination through SELECT ... LIMIT
+    /// The permanent-table variant copies the same columns and then adds a primary key on
+    /// ZZZ_Index. The temp variant copies column types from the destination through SELECT ... LIMIT
     /// 0.
     /// </summary>
     public void AppendCreateTempTable(BulkOperationContext context, DbCommand cmd)
@@ -743,14 +745,14 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
         if (string.IsNullOrEmpty(cachedTempTableSql))
         {
             BulkOperation bulk = context.Operation;
-            string sqlCMD = bulk.BulkOperationInfo.Options.UsePermanentTable
-                ? CreateTableWithKeySql
-                : CreateTempTableSql;
+            string sqlCMD = (bulk.BulkOperationInfo.Options.UsePermanentTable
+                ? "CREATE TABLE"
+                : "CREATE TEMP TABLE") + " @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) )";
 
             List<string> columns = new List<string>();
-            // This bracketed name and the "$action" alias in the RETURNING clauses both have to
+            // This quoted name and the "$action" alias in the RETURNING clauses both have to
             // match the column that the output SELECT reads.
-            columns.Add("[$action] VARCHAR(100) NULL");
+            columns.Add("\"$action\" VARCHAR(100) NULL");
             columns.Add("ZZZ_Index INT NULL");
 
             if (isDelete && bulk.BulkOperationInfo.ColumnOutputDeleted != null)
@@ -1043,7 +1045,7 @@ WHERE ZZZ_Index >= @(Model.IndexStart) AND ZZZ_Index <= @(Model.IndexEnd)";
             {
                 if (c.Mapping != null && c.Mapping.FormulaType == ColumnMappingFormulaType.IgnoreNull)
                 {
-                    return c.Expression + " = ISNULL(StagingTable." + c.SourceName + ", DestinationTable." + c.Expression + ")";
+                    return c.Expression + " = COALESCE(StagingTable." + c.SourceName + ", DestinationTable." + c.Expression + ")";
                 }
 
                 if (c.Mapping != null && !string.IsNullOrEmpty(c.Mapping.FormulaUpdate))
