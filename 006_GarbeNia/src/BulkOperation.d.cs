@@ -66,7 +66,7 @@ internal class BulkActionPlanner {
             throw new System.Exception("Actions could not been resolved.");
 
           // With a multiplier above 1 and more than one action for this group, the actions are
-          // wrapped in a single BatchGroup. The wrapper then becomes the whole action list.
+          // wrapped in a single BatchGroup. The wrapper then becomes the group's action list.
           if (UsesMultipleBatches() && groupActions.Count > 1) {
             var position = Operation.ExecutionInfo.BatchSize;
 
@@ -80,7 +80,7 @@ internal class BulkActionPlanner {
             BulkOperationContext batchAction = new BulkOperationContext() {
              Provider = DatabaseKind.BatchGroup, ChildOperations = groupActions, Entities = Operation.ExecutionInfo.DataSource, Position = position
             };
-            actions = new System.Collections.Generic.List<BulkOperationContext>()
+            groupActions = new System.Collections.Generic.List<BulkOperationContext>()
             {
              batchAction
             };
