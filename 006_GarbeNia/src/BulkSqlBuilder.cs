@@ -294,7 +294,7 @@ OUTPUT
 
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
-            values.Add(BuildParameterName(context, "@", 0, columnIndex));
+            values.Add(BuildParameterName(context, "@", context.EndIndex, context.Operation.TableInfo.StagingColumns.IndexOf(columns[columnIndex])));
         }
 
         return string.Join(", ", values);
@@ -393,7 +393,7 @@ OUTPUT
 
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
-            values.Add(BuildParameterName(context, "@", 0, columnIndex));
+            values.Add(BuildParameterName(context, "@", context.EndIndex, columnIndex));
         }
 
         return string.Join(", ", values);
@@ -655,12 +655,9 @@ OUTPUT
             return;
         }
 
-        // The merge list drops the index column before assigning, so positions here count only the
-        // data columns.
-        List<ColumnDescriptor> mergeColumns = operation.TableInfo.StagingColumns
-            .Where(column => column.Formula != IndexColumnFormula)
-            .ToList();
-        AssignRowValues(context, command, mergeColumns, false);
+        // The index column is skipped while assigning, so positions here match the ones that
+        // BindStagingRows gives the staging columns.
+        AssignRowValues(context, command, operation.TableInfo.StagingColumns, true);
     }
 
     /// <summary>
@@ -774,7 +771,7 @@ OUTPUT
                     continue;
                 }
 
-                string parameterName = BuildParameterName(context, "@", 0, columnIndex);
+                string parameterName = BuildParameterName(context, "@", context.EndIndex, columnIndex);
                 conditions.Add("DestinationTable." + column.Expression + " = " + parameterName);
             }
 
@@ -829,7 +826,7 @@ OUTPUT
         {
             ColumnDescriptor column = columns[setIndex];
             int columnIndex = operation.TableInfo.StagingColumns.IndexOf(column);
-            string parameterName = BuildParameterName(context, "@", 0, columnIndex);
+            string parameterName = BuildParameterName(context, "@", context.EndIndex, columnIndex);
             assignments.Add("DestinationTable." + column.Expression + " = " + parameterName);
         }
 
