@@ -481,7 +481,9 @@ end;
         // statement itself is reused.
         command.CommandText = BuildStagingCommand(context, command, InsertSqlCache, true)
             .Replace("@(Model.DestinationTableName)", context.Operation.Model.DestinationTableName)
-            .Replace("@(Model.IdentityTableName)", context.SequenceIndexTableName);
+            .Replace("@(Model.IdentityTableName)", context.SequenceIndexTableName)
+            .Replace("@(Model.OutputTableName)", context.BaseTableName + "z")
+            .Replace("@(Model.OutputTableNamePK)", context.BaseTableName.Replace(".", "") + "z");
     }
 
     public void CreateIdentityTable(BulkOperationContext context, DbCommand command)
@@ -790,7 +792,9 @@ end;
         if (hasOutput)
         {
             sql = sql.Replace("@(Model.OutputDeleted)", GetOutputDeletedColumns(context));
-            sql = WrapWithOutputScript(context, sql, true, false);
+            sql = WrapWithOutputScript(context, sql, true, false)
+                .Replace("@(Model.OutputTableName)", context.BaseTableName + "z")
+                .Replace("@(Model.OutputTableNamePK)", context.BaseTableName.Replace(".", "") + "z");
         }
 
         command.CommandText += sql;
@@ -1003,15 +1007,15 @@ end;
     }
 
     /// <summary>
-    /// Binding 0 to int.MaxValue makes the range cover every staged row. Unlike
-    /// BindIndexParameters, these names are looked up with an "@" prefix.
+    /// Binding 0 to int.MaxValue makes the range cover every staged row. Like
+    /// BindIndexParameters, these names are looked up with ParameterPrefix.
     /// </summary>
     public void BindIndexRangeDefaults(BulkOperationContext context, DbCommand command)
     {
         var operation = context.Operation;
         var indexPart = operation.IsParameterIndexed ? context.EndIndex + "_" : "";
-        var indexStartName = "@" + operation.ParameterNamePrefix + indexPart + "IndexStart" + operation.CommandParameterSuffix;
-        var indexEndName = "@" + operation.ParameterNamePrefix + indexPart + "IndexEnd" + operation.CommandParameterSuffix;
+        var indexStartName = ParameterPrefix + operation.ParameterNamePrefix + indexPart + "IndexStart" + operation.CommandParameterSuffix;
+        var indexEndName = ParameterPrefix + operation.ParameterNamePrefix + indexPart + "IndexEnd" + operation.CommandParameterSuffix;
 
         command.Parameters[indexStartName].Value = 0;
         command.Parameters[indexEndName].Value = int.MaxValue;
