@@ -381,6 +381,7 @@ internal class BulkSqlBuilder4
 		{
 			text = text.Replace("@(Model.OutputDeleted)", BuildOutputDeletedNames(context));
 			text = WrapWithTempOutputTable(context, text, delete: true, insert: false, includeIndex: true);
+			text = text.Replace("@(Model.OutputTableName)", context.BaseTableName + "z").Replace("@(Model.OutputTableNamePK)", context.BaseTableName.Replace(".", "") + "z");
 		}
 		// Appends to existing CommandText, unlike the merge builders, which overwrite it.
 		command.CommandText += text;
@@ -608,7 +609,7 @@ internal class BulkSqlBuilder4
 		if (string.IsNullOrEmpty(this.cachedOutputJoin))
 		{
 			string text = string.Join(", ", context.Operation.TableInfo.OutputInsertedColumns.Select((ColumnDescriptor z) => "B." + z.Expression + " AS " + z.SourceName));
-			string text2 = string.Join("AND ", context.Operation.TableInfo.OutputKeyColumns.Select((MappedColumn z) => "A." + z.DataTypeName + " = " + "B." + z.DataTypeName));
+			string text2 = string.Join(" AND ", context.Operation.TableInfo.OutputKeyColumns.Select((MappedColumn z) => "A." + z.DataTypeName + " = " + "B." + z.DataTypeName));
 			this.cachedOutputJoin = OutputJoinSql.Replace("@(Model.OutputInserted)", text).Replace("@(Model.PrimaryKeyStagingJoin)", text2);
 		}
 		return this.cachedOutputJoin;
