@@ -179,10 +179,14 @@ internal class DataReaderSource : DataSourceBase
         if (ItemCount != -1)
         {
             // When the count is known, the result comes from the position and not from Read. For
-            // example, with ItemCount 3, the calls at positions -1 and 0 return true and the call
-            // at position 1 returns false, so the third row is read but reported as absent.
+            // example, with ItemCount 3, the calls at positions -1, 0 and 1 read a row and return
+            // true, and the call at position 2 returns false without reading, so the next batch's
+            // first row stays in the shared reader.
             HasCurrentRow = this.CurrentPosition < ItemCount - 1;
-            DataReader.Read();
+            if (HasCurrentRow)
+            {
+                DataReader.Read();
+            }
             CurrentPosition++;
             return HasCurrentRow;
         }
@@ -238,14 +242,15 @@ internal class DataReaderSource : DataSourceBase
         else
         {
             // For example, with 250 rows and a batch size of 100, the batches hold 100, 100 and 50
-            // rows. After that, further batches have a size of 0 or less until HasCurrentRow turns
-            // false.
+            // rows. Position moves to the last row of each batch, so a caller that takes batches
+            // while Position is below Count - 1 stops after the third.
             int batchToBeDone = this.ItemCount - this.RowsConsumed;
 
             int realBatchSize = Math.Min(batchSize, batchToBeDone);
             DataReaderSource newSourceReader = new DataReaderSource(this.DataReader);
             newSourceReader.ItemCount = realBatchSize;
             this.RowsConsumed += realBatchSize;
+            this.CurrentPosition += realBatchSize;
 
             return newSourceReader;
         }
