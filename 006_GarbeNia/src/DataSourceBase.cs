@@ -138,9 +138,10 @@ internal partial class DataSourceBase
 
         if (CurrentItem != null)
         {
-            // The type comes from the current value, so a null value here throws instead of
-            // returning a type.
-            return accessor.GetValue(CurrentItem).GetType();
+            // The type comes from the current value; a null value carries no type, so object is
+            // returned for it.
+            var value = accessor.GetValue(CurrentItem);
+            return value == null || value == DBNull.Value ? typeof(object) : value.GetType();
         }
 
         throw new Exception(String.Format("The item at position {0} is null. The DataSource cannot contains null DataRow/Entity. For more information, contact us: info@vendor.example", Position));
