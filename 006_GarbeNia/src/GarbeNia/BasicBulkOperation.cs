@@ -503,14 +503,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The setter replaces only the local field, not Operation2.ColumnMappings. After assigning
-        /// a new list, the operation keeps the list given at construction, so mapping through the
-        /// setter has no effect on execution. Add to the existing list instead.
+        /// The setter replaces both the local field and Operation2.ColumnMappings, so a newly
+        /// assigned list is the one used on execution.
         /// </summary>
         public List<BasicColumnMapping<TEntity>> ColumnMappings
         {
             get { return ColumnMappingList; }
-            set { ColumnMappingList = value; }
+            set { ColumnMappingList = value; Operation2.ColumnMappings = value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnInputExpression
