@@ -1678,8 +1678,8 @@ namespace GarbeNia
                 // A zero BatchTimeout means at least 120 seconds, or the connection timeout when
                 // it is longer. Example: ConnectionTimeout 300 gives 300; 30 gives 120.
                 _context.Timeout = _batchTimeout == 0 ? (_connection != null && _connection.ConnectionTimeout > 120 ? _connection.ConnectionTimeout : 120) : _batchTimeout;
-                // The context retry count is always set to 100000 here; RetryCount is not used.
-                _context.RetryCount = 100000;
+                // The context retry count comes from RetryCount.
+                _context.RetryCount = _retryCount;
 
                 if (_provider == ProviderType.MySql || _provider == ProviderType.MySqlDevArt)
                 {
