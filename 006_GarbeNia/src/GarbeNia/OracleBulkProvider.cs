@@ -260,12 +260,16 @@ where o.object_name = '{0}'
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
 ", tableNameSequence.Replace("'", "''"), ListTableDescription.Last().IdentityColumn.Name.Replace("'", "''"));
-                        // ExecuteScalar returns null when no sequence matches, and ToString then
-                        // throws. The query opens a quote before object_name, so the closing quote
-                        // is appended here.
-                        string identityObjectName = cmd.ExecuteScalar().ToString();
-                        identityObjectName = identityObjectName + '"';
-                        ListTableDescription.Last().SchemaText = identityObjectName;
+                        // ExecuteScalar returns null when no sequence matches, and SchemaText is
+                        // then left unset. The query opens a quote before object_name, so the
+                        // closing quote is appended here.
+                        object sequenceName = cmd.ExecuteScalar();
+                        if (sequenceName != null && sequenceName != DBNull.Value)
+                        {
+                            string identityObjectName = sequenceName.ToString();
+                            identityObjectName = identityObjectName + '"';
+                            ListTableDescription.Last().SchemaText = identityObjectName;
+                        }
                     }
                 }
             }
