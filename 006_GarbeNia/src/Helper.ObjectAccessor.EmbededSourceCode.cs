@@ -128,6 +128,7 @@ internal static class AccessorFactory
         // A direct unbox of a boxed long into int would throw.
         if (typeof(T0) != body.Type)
         {
+            value1 = Expression.Convert(value1, typeof(object));
             if (body.Type == typeof(int))
             {
                 value1 = Expression.Call(typeof(Convert).GetMethod("ToInt32", new Type[] { typeof(object) }), value1);
@@ -220,10 +221,10 @@ internal static class AccessorFactory
 
         propertyAccess = Expression.Call(propertyAccess, methodName, null, args.ToArray());
 
-        // For an object result the call is returned without a cast, so a method returning a value
-        // type cannot fit this lambda and Compile throws.
+        // For an object result the call result is boxed to object, and a method returning nothing
+        // yields null.
         if (typeof(T0) == typeof(object))
-            return Expression.Lambda<Func<object, object[], T0>>(propertyAccess, obj, parameters).Compile();
+            return Expression.Lambda<Func<object, object[], T0>>(propertyAccess.Type == typeof(void) ? (Expression)Expression.Block(propertyAccess, Expression.Constant(null)) : Expression.Convert(propertyAccess, typeof(object)), obj, parameters).Compile();
 
         return Expression.Lambda<Func<object, object[], T0>>(Expression.Convert(propertyAccess, typeof(T0)), obj, parameters).Compile();
     }
