@@ -328,8 +328,10 @@ internal class OracleBulkOperationProvider : BulkActionHandler
                 if (columnInfos.Last().Identity != null)
                 {
                     var name = GetUnqualifiedName(tableName);
-                    // The query uses only the unqualified table name, so the owner is not part of
-                    // the match.
+                    var unquotedName = tableName.Replace("\"", "");
+                    var ownerName = unquotedName.Contains(".") ? unquotedName.Split('.')[0] : null;
+                    // The query matches the unqualified table name within the given owner. Without
+                    // an owner, a table of the current schema comes first.
                     command.CommandText = @"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
 from  all_objects s,
@@ -342,6 +344,9 @@ where o.object_name = :objectName
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+      and c.owner = o.owner
+      and o.owner = nvl(:ownerName, o.owner)
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
 
                     var objectNameParameter = command.CreateParameter();
@@ -353,6 +358,11 @@ where o.object_name = :objectName
                     columnNameParameter.ParameterName = "columnName";
                     columnNameParameter.Value = columnInfos.Last().Identity.Name;
                     command.Parameters.Add(columnNameParameter);
+
+                    var ownerNameParameter = command.CreateParameter();
+                    ownerNameParameter.ParameterName = "ownerName";
+                    ownerNameParameter.Value = (object)ownerName ?? DBNull.Value;
+                    command.Parameters.Add(ownerNameParameter);
 
                     // The query builds "owner"."name without the trailing quote, so it is appended
                     // here. For example, "HR"."ISEQ$$_1 becomes "HR"."ISEQ$$_1".
