@@ -652,16 +652,17 @@ internal class OracleBulkResolver : BaseActionExecutor
             return;
         }
 
-        // With output requested but no sequence, only the main statement runs and no output is
-        // read back.
+        // With output requested but no sequence, the main statement and the follow-up insert run
+        // and no output is read back.
         if (hasOutput)
         {
             ExecuteNonQuery(command, action.Operation);
+            ExecuteRestoringCommandText(action, command);
             return;
         }
 
         ExecuteNonQuery(command, action.Operation);
-        // The follow-up insert runs only on the plain path that requests no output.
+        // The follow-up insert also runs on the plain path that requests no output.
         ExecuteRestoringCommandText(action, command);
     }
 
