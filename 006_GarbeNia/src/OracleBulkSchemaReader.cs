@@ -280,9 +280,12 @@ internal class OracleBulkSchemaReader : BulkActionHandler
                 // this point.
                 if (tables.Last().IdentityColumn != null)
                 {
-                    // The catalog query compares against an unquoted name without an owner. For
-                    // example, "HR"."T" becomes T.
+                    // The catalog query compares against an unquoted name and owner. For
+                    // example, "HR"."T" becomes T with owner HR; without an owner, a table of the
+                    // current schema comes first.
                     string objectName = StripSchemaName(tName);
+                    string unquotedName = tName.Replace("\"", "");
+                    string ownerName = unquotedName.Contains(".") ? unquotedName.Split('.')[0] : null;
 
                     command.CommandText = @"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
@@ -293,9 +296,12 @@ from  all_objects s,
 where o.object_name = :objectName
       and c.table_name = o.object_name
       and c.column_name = :columnName
+      and o.owner = nvl(:ownerName, o.owner)
+      and c.owner = o.owner
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
 
                     DbParameter objectNameParameter = command.CreateParameter();
@@ -307,6 +313,11 @@ where o.object_name = :objectName
                     columnNameParameter.ParameterName = "columnName";
                     columnNameParameter.Value = tables.Last().IdentityColumn.Name;
                     command.Parameters.Add(columnNameParameter);
+
+                    DbParameter ownerNameParameter = command.CreateParameter();
+                    ownerNameParameter.ParameterName = "ownerName";
+                    ownerNameParameter.Value = (object)ownerName ?? DBNull.Value;
+                    command.Parameters.Add(ownerNameParameter);
 
                     // The query returns the owner in quotes followed by an opening quote and the
                     // object name, so the closing quote is appended here. For example, owner HR
