@@ -237,11 +237,16 @@ where o.object_name = '{tableNameForSchema}'
       and s.object_id = i.seqobj#
 ";
 
-                    // ExecuteScalar returns null when no row matches, and ToString on it then
-                    // throws.
-                    string sequenceName = command.ExecuteScalar().ToString() + "\"";
+                    // ExecuteScalar returns null when no row matches; the sequence name is then
+                    // left unset.
+                    object sequenceResult = command.ExecuteScalar();
 
-                    mappings.Last().SchemaText = sequenceName;
+                    if (sequenceResult != null && sequenceResult != DBNull.Value)
+                    {
+                        string sequenceName = sequenceResult.ToString() + "\"";
+
+                        mappings.Last().SchemaText = sequenceName;
+                    }
                 }
 
                 // Creates the global temporary table only when it is absent; ON COMMIT PRESERVE
