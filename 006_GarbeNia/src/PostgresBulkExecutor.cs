@@ -228,6 +228,9 @@ internal class PostgresBulkExecutor : BulkActionHandler
                     informationSchemaTable = new TableDescriptor() { Name = tablesName[informationSchemasTables.Count] };
 
                     informationSchemasTables.Add(informationSchemaTable);
+                    // Only the last table's columns are corrected below, so the list holds that
+                    // table's names only.
+                    posgresqlDateTypeList.Clear();
                     foreach (DataRow row in dataTable.Rows)
                     {
                         MappedColumn informationSchemaColumn = new MappedColumn()
