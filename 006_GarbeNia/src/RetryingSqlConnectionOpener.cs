@@ -50,7 +50,7 @@ internal class RetryingSqlConnectionOpener : ConnectionHolder
                         // attempt at once.
                         if (TransientErrorExtensions.IsTransient(sqlException))
                         {
-                            if (i < bulk.RetryCount - 1)
+                            if (i < bulk.RetryCount)
                             {
                                 if (bulk.OnOpenConnection != null || bulk.TurnDiagnostics)
                                 {
@@ -126,7 +126,7 @@ internal class RetryingSqlConnectionOpener : ConnectionHolder
                 {
                     if (TransientErrorExtensions.IsTransient(sqlException))
                     {
-                        if (i < bulk.RetryCount - 1)
+                        if (i < bulk.RetryCount)
                         {
                             if (bulk.OnOpenConnection != null || bulk.TurnDiagnostics)
                             {
