@@ -96,10 +96,11 @@ internal class SqlServerBulkProvider2 : BulkActionHandler
 
             if (tableName.Contains("."))
             {
-                // Only the first two dot-separated parts are kept, so "dbo.Orders" becomes
-                // "[dbo].[Orders]" and any later part is dropped.
-                var schemaName = tableName.Split('.')[0].Replace("]", "]]");
-                var table = tableName.Split('.')[1].Replace("]", "]]");
+                // Every dot-separated part is kept and bracketed, so "dbo.Orders" becomes
+                // "[dbo].[Orders]" and "db.dbo.Orders" becomes "[db].[dbo].[Orders]".
+                var parts = tableName.Split('.');
+                var schemaName = string.Join("].[", parts.Take(parts.Length - 1).Select(p => p.Replace("]", "]]")));
+                var table = parts[parts.Length - 1].Replace("]", "]]");
                 return "[" + schemaName + "]" + "." + "[" + table + "]";
             }
 
