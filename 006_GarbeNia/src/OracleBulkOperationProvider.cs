@@ -365,13 +365,15 @@ order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
                     command.Parameters.Add(ownerNameParameter);
 
                     // The query builds "owner"."name without the trailing quote, so it is appended
-                    // here. For example, "HR"."ISEQ$$_1 becomes "HR"."ISEQ$$_1".
-                    var seqName = command.ExecuteScalar().ToString() + "\"";
+                    // here. For example, "HR"."ISEQ$$_1 becomes "HR"."ISEQ$$_1". When no row
+                    // matches, ExecuteScalar returns null and SchemaText is left unset.
+                    var seqName = command.ExecuteScalar();
                     // The same command object runs the next statement, so the bound parameters
                     // must not carry over.
                     command.Parameters.Clear();
 
-                    columnInfos.Last().SchemaText = seqName;
+                    if (seqName != null && seqName != DBNull.Value)
+                        columnInfos.Last().SchemaText = seqName + "\"";
                 }
 
 
