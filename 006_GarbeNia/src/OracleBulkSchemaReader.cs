@@ -322,9 +322,10 @@ order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
                     // The query returns the owner in quotes followed by an opening quote and the
                     // object name, so the closing quote is appended here. For example, owner HR
                     // and object ISEQ$$_1 give "HR"."ISEQ$$_1". If the query finds no row,
-                    // ExecuteScalar returns null and ToString throws.
-                    string sequenceName = command.ExecuteScalar().ToString() + '\"';
-                    tables.Last().SchemaText = sequenceName;
+                    // ExecuteScalar returns null and SchemaText is left unset.
+                    object sequenceName = command.ExecuteScalar();
+                    if (sequenceName != null && sequenceName != DBNull.Value)
+                        tables.Last().SchemaText = sequenceName.ToString() + '\"';
                 }
             }
         }
