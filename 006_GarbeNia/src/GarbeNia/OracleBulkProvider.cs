@@ -229,6 +229,9 @@ namespace GarbeNia
                     if (ListTableDescription.Last().IdentityColumn != null)
                     {
                         string tableNameSequence = StripSchemaName(tableName);
+                        // The owner named with the table narrows the match; without one, a table
+                        // of the current schema comes first.
+                        string ownerName = tableName.Replace("\"", "").Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : null;
                         // When quoting is disabled, names are compared lower-cased on both sides;
                         // otherwise they must match exactly. Single quotes are doubled so the
                         // names fit inside SQL literals.
@@ -245,6 +248,9 @@ where LOWER(o.object_name) = '{0}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+      and c.owner = o.owner
+      and LOWER(o.owner) = nvl(LOWER(:ownerName), LOWER(o.owner))
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", tableNameSequence.ToLower().Replace("'", "''"), ListTableDescription.Last().IdentityColumn.Name.ToLower().Replace("'", "''"));
                         else
                             cmd.CommandText = string.Format(@"
@@ -259,7 +265,14 @@ where o.object_name = '{0}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+      and c.owner = o.owner
+      and o.owner = nvl(:ownerName, o.owner)
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", tableNameSequence.Replace("'", "''"), ListTableDescription.Last().IdentityColumn.Name.Replace("'", "''"));
+                        DbParameter ownerNameParameter = cmd.CreateParameter();
+                        ownerNameParameter.ParameterName = "ownerName";
+                        ownerNameParameter.Value = (object)ownerName ?? DBNull.Value;
+                        cmd.Parameters.Add(ownerNameParameter);
                         // ExecuteScalar returns null when no sequence matches, and SchemaText is
                         // then left unset. The query opens a quote before object_name, so the
                         // closing quote is appended here.
