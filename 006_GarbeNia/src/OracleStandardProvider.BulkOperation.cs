@@ -220,9 +220,12 @@ internal class OracleSchemaLoader : OracleBulkOperationProvider
                     // literal below.
                     string tableNameForSchema = GetUnqualifiedName(tableName)?.Replace("'", "''");
                     string identityColumnName = mappings.Last().IdentityColumn.Name?.Replace("'", "''");
+                    string ownerName = tableName.Replace("\"", "").Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : null;
 
                     // Looks up the sequence behind the identity column through sys.idnseq$ and
                     // returns it as "owner"."name"; the closing quote is added after the query.
+                    // The owner named with the table narrows the match; without one, a table of
+                    // the current schema comes first.
                     command.CommandText = $@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
 from  all_objects s,
@@ -235,11 +238,20 @@ where o.object_name = '{tableNameForSchema}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+      and c.owner = o.owner
+      and o.owner = nvl(:ownerName, o.owner)
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
+                    DbParameter ownerNameParameter = command.CreateParameter();
+                    ownerNameParameter.ParameterName = "ownerName";
+                    ownerNameParameter.Value = (object)ownerName ?? DBNull.Value;
+                    command.Parameters.Add(ownerNameParameter);
 
                     // ExecuteScalar returns null when no row matches; the sequence name is then
-                    // left unset.
+                    // left unset. The same command runs the next statement, so the parameter is
+                    // removed again.
                     object sequenceResult = command.ExecuteScalar();
+                    command.Parameters.Clear();
 
                     if (sequenceResult != null && sequenceResult != DBNull.Value)
                     {
