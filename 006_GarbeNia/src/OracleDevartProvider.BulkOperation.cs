@@ -243,6 +243,9 @@ internal class OracleReaderExecutor : OracleBulkSchemaReader
                     // are inlined into the query text.
                     string tableNameForSchema = StripSchemaName(tableName)?.Replace("'", "''");
                     string identityColumnName = mappings.Last().IdentityColumn.Name?.Replace("'", "''");
+                    // The owner named with the table narrows the match; without one, a table of
+                    // the current schema comes first.
+                    string ownerName = tableName.Replace("\"", "").Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : null;
 
                     command.CommandText = $@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
@@ -256,13 +259,21 @@ where o.object_name = '{tableNameForSchema}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+      and c.owner = o.owner
+      and o.owner = nvl(:ownerName, o.owner)
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
+                    DbParameter ownerNameParameter = command.CreateParameter();
+                    ownerNameParameter.ParameterName = "ownerName";
+                    ownerNameParameter.Value = (object)ownerName ?? DBNull.Value;
+                    command.Parameters.Add(ownerNameParameter);
 
-                    // When no sequence row matches, ExecuteScalar returns null and ToString
-                    // throws.
-                    string sequenceName = command.ExecuteScalar().ToString() + "\"";
+                    // When no sequence row matches, ExecuteScalar returns null and the sequence
+                    // name is left unset.
+                    object sequenceName = command.ExecuteScalar();
 
-                    mappings.Last().SchemaText = sequenceName;
+                    if (sequenceName != null && sequenceName != DBNull.Value)
+                        mappings.Last().SchemaText = sequenceName.ToString() + "\"";
                 }
             }
         }
