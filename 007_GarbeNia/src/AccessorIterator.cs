@@ -239,8 +239,9 @@ internal class AccessorIterator : BulkDataWriter, IDisposable
         }
         if (this.CurrentItem != null)
         {
-            // The type comes from the current value, so a null value here throws.
-            return accessor.GetValue(this.CurrentItem).GetType();
+            // The type comes from the current value; a null value gives the object type.
+            var value = accessor.GetValue(this.CurrentItem);
+            return value != null ? value.GetType() : typeof(object);
         }
         throw new Exception($"The item at position {Position2} is null. The DataSource cannot contains null DataRow/Entity (AccessorIterator.GetValueType)." + global::GarbeNia.ExceptionMessage.ContactUsForMoreInformation());
     }
