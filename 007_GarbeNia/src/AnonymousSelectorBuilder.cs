@@ -28,11 +28,11 @@ internal static class AnonymousSelectorBuilder
         {
             Expression argument = arguments[index];
 
-            // A nested new contributes its leaves, not itself; the outer member name for that
-            // group is dropped.
+            // A nested new with a member list contributes its leaves, not itself; the outer member
+            // name for that group is dropped.
             NewExpression newExpression = argument as NewExpression;
 
-            if (newExpression != null)
+            if (newExpression != null && newExpression.Members != null)
             {
                 CollectBindings(
                     bindings,
