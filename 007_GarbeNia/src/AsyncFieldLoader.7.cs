@@ -87,9 +87,9 @@ internal partial class AsyncFieldLoader
     // WrapUpdateException, giving callers the same exception type as a normal SaveChanges.
     internalContext = @as.GetValue(dbContext);
 
-    // With automatic detection off, changes are detected here once so the state query below sees
+    // With automatic detection on, changes are detected here once so the state query below sees
     // every pending edit.
-    if ((!dbContext.Configuration.AutoDetectChangesEnabled))
+    if ((dbContext.Configuration.AutoDetectChangesEnabled))
     {
       changeDetector(stateManager);
     }
