@@ -90,10 +90,10 @@ internal partial class AsyncFieldLoader
         // Create the other remove columns
         foreach (var item in firstUpdate.Properties)
         {
-            // Non-computed predicate columns that are neither keys nor set columns become
+            // Store-computed predicate columns that are neither keys nor set columns become
             // output-only columns. Their values are read back after the update, and the recorded
             // ordinal ties each one to its parameter.
-            if (!item.IsStoreGeneratedComputed)
+            if (item.IsStoreGeneratedComputed)
             {
                 if (keys.All(key => key.Name != item.Name))
                 {
