@@ -520,7 +520,7 @@ internal class BulkCopyProvider : BulkExecutor
 
 			using (IDisposable disposable = bulkCopy)
 			{
-				bulkCopy.BatchSize = operation.Context.RetryCount;
+				bulkCopy.BatchSize = operation.Context.BatchSize;
 				bulkCopy.BulkCopyTimeout = operation.Context.TimeoutSeconds;
 				bulkCopy.DestinationTableName = context.TemporaryTableName;
 
