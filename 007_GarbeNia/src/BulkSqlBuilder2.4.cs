@@ -166,7 +166,7 @@ internal partial class BulkSqlBuilder2
 			// [$action] and ZZZ_Index are always the first two columns, whatever the flags.
 			columnSql.Add("[$action] VARCHAR(100) NULL");
 
-			columnSql.Add("ZZZ_Index INT NULL");
+			columnSql.Add(internalContext.SchemaTable.IsSqlAzure ? "ZZZ_Index INT NOT NULL" : "ZZZ_Index INT NULL");
 
 			if (includeDeleted)
 			{
