@@ -256,9 +256,9 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                         oeh = @"";
                     }
                     dr = obj.Replace(oef, oeh);
-                    // Output columns are filled in here only when neither row-count validation nor
-                    // msi is requested.
-                    if (!by)
+                    // Output columns are filled in here only when row-count validation or msi is
+                    // requested.
+                    if (by)
                     {
                         dr = dr.Replace(@"@(Model.OutputDeleted)", BuildOutputSelect(i));
                         dr = ApplyOutputClause(i, dr, true, false, false);
