@@ -166,9 +166,13 @@ internal class DataReaderCursor : AccessorIterator
         if (ElementCount != -1)
         {
             // With a known count the result of Read is ignored; the count decides when to stop.
-            // With ElementCount 5, the call at Position 3 reads the fifth row and returns false,
-            // so that row is counted but reported as the end.
+            // With ElementCount 5, the call at Position 3 reads the fifth row and returns true;
+            // the call at Position 4 reports the end without reading.
             IsRowReady = Position < (ElementCount - 1);
+            if (!IsRowReady)
+            {
+                return false;
+            }
 
             Reader.Read();
             Position++;
@@ -221,6 +225,9 @@ internal class DataReaderCursor : AccessorIterator
             DataReaderCursor dataReaderCursor = new DataReaderCursor(Reader);
             dataReaderCursor.ElementCount = rowCountForNextItem;
             BatchOffset += rowCountForNextItem;
+            // Position follows the rows handed out, so callers that loop until Position reaches
+            // Count - 1 stop after the last batch.
+            Position = BatchOffset - 1;
             return dataReaderCursor;
         }
 
