@@ -32,6 +32,9 @@ internal class DataReaderLoader
         for (var ordinal = 0; ordinal < fieldCount; ordinal++)
         {
             string columnName = reader.GetName(ordinal);
+            var baseName = columnName;
+            for (var suffix = 1; table.Columns.Contains(columnName) && table.Columns[columnName].ColumnName == columnName; suffix++)
+                columnName = baseName + suffix;
             // Each column takes the reader's field type, so values are stored with their own types
             // rather than as text.
             fieldType = reader.GetFieldType(ordinal);
