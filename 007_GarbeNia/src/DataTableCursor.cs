@@ -22,9 +22,8 @@ internal class DataTableCursor : SequenceCursor<DataRow>
         Table = items;
         // The rows are copied to a list so they can be reached by index.
         List = items.AsEnumerableCore().ToList();
-        // Enumerator2 is also set, so MoveNext walks the enumerator and MoveLast and MoveAt throw
-        // even though the list exists.
-        Enumerator2 = List.GetEnumerator();
+        // Enumerator2 is left unset, so the cursor moves through the list by index.
+        Enumerator2 = null;
         IsStreaming = false;
         // The count is taken from the table's rows at construction; rows added later are not
         // counted.
