@@ -24,8 +24,8 @@ using System.Threading.Tasks;
 public static partial class DatabaseExtensions
 {
 	/// <summary>
-	/// Runs the caller's command and maps only the first row to a new T. The result of ReadAsync is
-	/// ignored, so an empty result set still reaches the mapper with no current row.
+	/// Runs the caller's command and maps only the first row to a new T. An empty result set
+	/// returns the default of T without reaching the mapper.
 	/// </summary>
 	public async static Task<T> SqlQueryAsync<T>(this Database database, Action<DbCommand> commandAction, CancellationToken cancellationToken) where T : new()
 	{
@@ -64,7 +64,10 @@ public static partial class DatabaseExtensions
 
 		try
 		{
-			await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
+			if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+			{
+				return default(T);
+			}
 
 			T instance = DataReaderExtensions.MapReaderToObject<T>(reader);
 			return instance;
@@ -115,7 +118,10 @@ public static partial class DatabaseExtensions
 
 		try
 		{
-			await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
+			if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+			{
+				return default(T);
+			}
 
 			T instance = DataReaderExtensions.MapReaderToObjectWithSchema<T>(reader, entityInfoFinal);
 			return instance;
@@ -158,7 +164,10 @@ public static partial class DatabaseExtensions
 
 		try
 		{
-			await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
+			if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+			{
+				return null;
+			}
 
 			object instance = DataReaderExtensions.ReadExpando(reader);
 			return instance;
