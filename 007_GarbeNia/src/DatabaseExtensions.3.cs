@@ -160,7 +160,18 @@ public static partial class DatabaseExtensions
 
                 // The cast relies on the check above. Only SqlCommand offers
                 // ExecuteXmlReaderAsync, so other providers cannot reach this call.
-                return await ((SqlCommand)command).ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false);
+                // The results are copied into memory so the returned reader stays usable after the
+                // container closes the connection.
+                using (var xmlReader = await ((SqlCommand)command).ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false))
+                using (var text = new StringWriter())
+                {
+                    using (var writer = XmlWriter.Create(text, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                    {
+                        writer.WriteNode(xmlReader, true);
+                    }
+
+                    return XmlReader.Create(new StringReader(text.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+                }
             }
         }
     }
