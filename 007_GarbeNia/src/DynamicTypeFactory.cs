@@ -66,13 +66,14 @@ internal static class DynamicTypeFactory
     }
 
     /// <summary>
-    /// Example: ("Id", int), ("Name", string) gives "IdInt32;NameString;".
+    /// Example: ("Id", int), ("Name", string) gives "Id" and the assembly-qualified name of Int32,
+    /// then "Name" and that of String, each pair ending with ";".
     /// </summary>
     private static string GetKey(List<Tuple<string, Type>> pairs)
     {
         var sb = new StringBuilder();
         foreach (var item in pairs)
-            sb.Append(item.Item1).Append(item.Item2.Name).Append(";");
+            sb.Append(item.Item1).Append(item.Item2.AssemblyQualifiedName).Append(";");
         return sb.ToString();
     }
 
