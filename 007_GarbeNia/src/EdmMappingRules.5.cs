@@ -97,6 +97,7 @@ internal partial class EdmMappingRules
 
             if ((targetMultiplicity == "0..1" && firstMultiplicity == "*") ||
                 (targetMultiplicity == "*" && firstMultiplicity == "0..1") ||
+                (targetMultiplicity == "1" && firstMultiplicity == "*") ||
                 (targetMultiplicity == "1" && firstMultiplicity == "0..1") ||
                 (targetMultiplicity == "*" && firstMultiplicity == "1"))
             {
