@@ -24,7 +24,6 @@ internal partial class EdmMappingRules
 
         bool hasChanges = true;
         bool resolvedByRelationship = false;
-        bool fallbackUsed = false;
 
         // Every productive pass removes at least one pending set, so the loop ends once a pass
         // picks nothing.
@@ -59,9 +58,9 @@ internal partial class EdmMappingRules
                 }
             }
 
-            // The fallback may fire only once per call. If a later pass stalls again, the loop
-            // ends and the throw below reports the leftover sets.
-            if (readySets.Count == 0 && filter.PendingSets.Count > 0 && !fallbackUsed)
+            // The fallback may fire whenever a pass stalls. Each pick removes one pending set,
+            // so the loop still ends.
+            if (readySets.Count == 0 && filter.PendingSets.Count > 0)
             {
                 // Pending is known to be non-empty here. Ties in the count keep their pending
                 // order, because OrderByDescending is stable.
@@ -69,7 +68,6 @@ internal partial class EdmMappingRules
                     .OrderByDescending(cache.GetAssociationSetEndCount)
                     .First();
                 readySets = new List<EntityContainerEntitySet> { fallbackSet };
-                fallbackUsed = true;
             }
 
             if (readySets.Count > 0)
