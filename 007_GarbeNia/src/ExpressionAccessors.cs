@@ -267,9 +267,9 @@ internal static class ExpressionAccessors
         var @params = new List<Expression> { pExpressionParameterUnary };
         pExpression = Expression.Call(pExpression, functionName, null, @params.ToArray());
 
-        // When TResult is object, the call result is returned unconverted.
+        // When TResult is object, the call result is boxed, and a void call yields null.
         if (typeof(TResult) == typeof(object))
-            return Expression.Lambda<Func<object, object[], TResult>>(pExpression, pExpressionObject, pExpressionParameters).Compile();
+            return Expression.Lambda<Func<object, object[], TResult>>(pExpression.Type == typeof(void) ? (Expression)Expression.Block(pExpression, Expression.Constant(null)) : Expression.Convert(pExpression, typeof(object)), pExpressionObject, pExpressionParameters).Compile();
         else
             return Expression.Lambda<Func<object, object[], TResult>>(Expression.Convert(pExpression, typeof(TResult)), pExpressionObject, pExpressionParameters).Compile();
     }
@@ -360,7 +360,7 @@ internal static class ExpressionAccessors
                 // the text must parse as an int, or Convert.ToInt32 throws FormatException.
                 if (propertyGetterSetterSyntax.Contains("\"") || propertyGetterSetterSyntax.Contains("'"))
                 {
-                    ConstantExpression constantExpression = Expression.Constant(propertyGetterSetterSyntax, typeof(string));
+                    ConstantExpression constantExpression = Expression.Constant(propertyGetterSetterSyntax.Trim('"', '\''), typeof(string));
                     expression = Expression.Property(expression, name, new System.Linq.Expressions.Expression[] { constantExpression });
                 }
                 else
