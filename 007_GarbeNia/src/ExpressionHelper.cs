@@ -54,7 +54,7 @@ internal class ExpressionHelper
 
             // Each step is tested as the chain is walked, and AndAlso short-circuits, so a later
             // property is never read once an earlier one is null.
-            var exp = Expression.NotEqual(Expression.Constant(null), current);
+            var exp = Expression.NotEqual(Expression.Constant(null), Expression.Convert(current, typeof(object)));
 
             predicate = predicate == null ? exp : Expression.AndAlso(predicate, exp);
         }
