@@ -85,7 +85,7 @@ namespace GarbeNia
                                                 {
                                                     destinomappedPropName3 = ColumnNameOverrides[str];
                                                 }
-                                                else if (!TryGetColumnName(lastMember, out destinomappedPropName3) || !TryFindColumn(destinomappedPropName3, Context.IsTempTable, CaseSensitive2, false))
+                                                else if (!TryGetColumnName(prop1, out destinomappedPropName3) || !TryFindColumn(destinomappedPropName3, Context.IsTempTable, CaseSensitive2, false))
                                                 {
                                                     // Falls back to the dotted path as a column name. A
                                                     // nested property with no matching column is dropped
@@ -230,7 +230,7 @@ namespace GarbeNia
                                                 {
                                                     sourceMappedPropName = ColumnNameOverrides[str];
                                                 }
-                                                else if (!TryGetColumnName(lastMember, out sourceMappedPropName) || !TryFindColumn(sourceMappedPropName, Context.IsTempTable, CaseSensitive2, false))
+                                                else if (!TryGetColumnName(prop1, out sourceMappedPropName) || !TryFindColumn(sourceMappedPropName, Context.IsTempTable, CaseSensitive2, false))
                                                 {
                                                     // Dotted-path fallback. Output properties with no
                                                     // matching column are skipped, not reported.
