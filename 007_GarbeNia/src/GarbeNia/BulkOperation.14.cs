@@ -122,11 +122,9 @@ namespace GarbeNia
                                         }
                                         else
                                         {
-                                            // The lookup uses the parent member, not the child
-                                            // property. A match here maps every child property to
-                                            // the parent's column, and the duplicate check below
-                                            // then keeps only the first.
-                                            if (TryGetColumnName(member, out nestedColumnName) == false || TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false) == false)
+                                            // The lookup uses the child property's own column
+                                            // name, and falls back to the dotted path below.
+                                            if (TryGetColumnName(property, out nestedColumnName) == false || TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false) == false)
                                             {
                                                 nestedColumnName = path.ToString() + "." + property.Name;
 
@@ -271,10 +269,9 @@ namespace GarbeNia
                                         }
                                         else
                                         {
-                                            // As with input, the lookup uses the parent member's
-                                            // column name, so a match here is shared by every
-                                            // child property.
-                                            if (TryGetColumnName(member, out nestedColumnName) == false || TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false) == false)
+                                            // As with input, the lookup uses the child property's
+                                            // own column name.
+                                            if (TryGetColumnName(property, out nestedColumnName) == false || TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false) == false)
                                             {
                                                 nestedColumnName = path.ToString() + "." + property.Name;
 
