@@ -365,15 +365,15 @@ namespace GarbeNia {
                     return false;
                 }
 
-                if (i.Direction != ColumnMappingDirectionType.InputOutput) {
+                if (i.Direction == ColumnMappingDirectionType.InputOutput) {
                     return true;
                 }
 
-                if (i.Direction != ColumnMappingDirectionType.Output) {
+                if (i.Direction == ColumnMappingDirectionType.Output) {
                     return true;
                 }
 
-                return i.Direction != ColumnMappingDirectionType.FormulaOutput;
+                return i.Direction == ColumnMappingDirectionType.FormulaOutput;
             }
         }
 
