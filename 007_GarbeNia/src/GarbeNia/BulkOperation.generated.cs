@@ -113,7 +113,7 @@ namespace GarbeNia
                                     {
                                         nestedColumnName = ColumnNameOverrides[nestedPath];
                                     }
-                                    else if (!TryGetColumnName(member, out nestedColumnName) || !TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
+                                    else if (!TryGetColumnName(property, out nestedColumnName) || !TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
                                     {
                                         nestedColumnName = sourceState.Target.ToString() + "." + property.Name;
                                         if (!TryFindColumn(nestedColumnName, Context.IsTempTable, CaseSensitive2, false))
