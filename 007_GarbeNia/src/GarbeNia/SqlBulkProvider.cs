@@ -139,15 +139,12 @@ namespace GarbeNia
 
             if (value.Contains("."))
             {
-                // Only the first two dot-separated parts are used. For example, "a.b.c" becomes
-                // "[a].[b]" and the ".c" part is dropped. When the dot check is disabled, the
+                // Each dot-separated part is wrapped in its own brackets. For example, "a.b.c"
+                // becomes "[a].[b].[c]". When the dot check is disabled, the
                 // whole name is wrapped in a single pair of brackets.
                 if (!CurrentOperation.DisableDotCheckForEscapeTableName)
                 {
-                    var schemaName = value.Split('.')[0];
-                    var tableName = value.Split('.')[1];
-
-                    return "[" + schemaName + "].[" + tableName + "]";
+                    return "[" + string.Join("].[", value.Split('.')) + "]";
                 }
             }
 
@@ -308,13 +305,6 @@ namespace GarbeNia
             foreach (var keyValue in tablesInformation)
             {
                 var table = keyValue.Value;
-
-                // This adds a column to one specific named table after the columns were read from
-                // the database.
-                if (table.Name == "[TableWithIdentityPK_DestinationInsensitiveMany]")
-                {
-                    table.Columns.Add(new Column() { Name = "columnIntTest" });
-                }
                             
                 foreach (var column in table.Columns)
                 {
