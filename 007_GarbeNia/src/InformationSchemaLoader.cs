@@ -35,13 +35,6 @@ using GarbeNia.Internal;
             foreach (KeyValuePair<string, GarbeNia.Internal.InformationSchema.Table> keyValuePair in dictionary)
             {
                 GarbeNia.Internal.InformationSchema.Table value = keyValuePair.Value;
-                if (value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                {
-                    value.Columns.Add(new GarbeNia.Internal.InformationSchema.Column()
-                    {
-                        Name = "columnIntTest"
-                    });
-                }
                 // The first column with a given name goes into nal, and every later column with
                 // the same name is recorded in naq.
                 foreach (GarbeNia.Internal.InformationSchema.Column column in value.Columns)
@@ -251,6 +244,7 @@ using GarbeNia.Internal;
                                 });
                                 using (DbCommand identityCommand = connectionOpener.Connection.CreateCommand())
                                 {
+                                    identityCommand.Transaction = this.CurrentOperation.Transaction;
                                     identityCommand.CommandText = identityCommandText;
                                     using (DbDataReader identityReader = this.ExecuteReaderWithRetry(identityCommand, CommandBehavior.Default, this.CurrentOperation, 0))
                                     {
@@ -302,11 +296,11 @@ using GarbeNia.Internal;
                                 string columnDataType = dataTypes[columnName];
                                 if (columnDataType == "date")
                                 {
-                                    lastTable.Columns.Find((GarbeNia.Internal.InformationSchema.Column m) => m.Name == columnName).DbType = 7;
+                                    lastTable.Columns.Find((GarbeNia.Internal.InformationSchema.Column m) => m.Name == columnName).DbType = 1082;
                                 }
                                 else if (columnDataType == "interval")
                                 {
-                                    lastTable.Columns.Find((GarbeNia.Internal.InformationSchema.Column m) => m.Name == columnName).DbType = 30;
+                                    lastTable.Columns.Find((GarbeNia.Internal.InformationSchema.Column m) => m.Name == columnName).DbType = 1186;
                                 }
                             }
                         }
@@ -330,13 +324,12 @@ using GarbeNia.Internal;
 
         /// <summary>
         /// Builds layouts from information_schema, one query per table. Key detection matches on
-        /// table_name and column_name only, so a same-named table in another schema can mark extra
-        /// columns as keys.
+        /// table_schema, table_name and column_name.
         /// </summary>
         internal List<GarbeNia.Internal.InformationSchema.Table> ReadTableSchemasFallback(ScalarConnectionOpener connectionOpener, Exception innerException, params string[] tableNames)
         {
             List<GarbeNia.Internal.InformationSchema.Table> list = [];
-            string template = "\r\nSELECT\t\r\n\ttable_schema AS \"BaseSchemaName\",\r\n\ttable_name AS \"BaseTableName\",\r\n\tcolumn_name AS \"ColumnName\",\r\n\tdata_type AS \"DateType\",\r\n\tordinal_position AS \"Ordinal\",\r\n    udt_name AS \"UdtName\",\r\n\tCASE WHEN EXISTS (\r\n\t\tSELECT 1 FROM\r\n\t\tINFORMATION_SCHEMA.TABLE_CONSTRAINTS X \r\n\t\tJOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) \r\n\t\tWHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) \r\n\tTHEN 1 ELSE 0 END AS \"IsKey\",\r\n    CASE WHEN pg_get_serial_sequence('{2}\"' || TABLE_NAME || '\"', COLUMN_NAME) IS NOT NULL\r\n    THEN 1 ELSE 0 END AS \"IsIdentity\"\r\nFROM INFORMATION_SCHEMA.COLUMNS AS A\r\nWHERE {1} TABLE_NAME = '{0}'\r\n";
+            string template = "\r\nSELECT\t\r\n\ttable_schema AS \"BaseSchemaName\",\r\n\ttable_name AS \"BaseTableName\",\r\n\tcolumn_name AS \"ColumnName\",\r\n\tdata_type AS \"DateType\",\r\n\tordinal_position AS \"Ordinal\",\r\n    udt_name AS \"UdtName\",\r\n\tCASE WHEN EXISTS (\r\n\t\tSELECT 1 FROM\r\n\t\tINFORMATION_SCHEMA.TABLE_CONSTRAINTS X \r\n\t\tJOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) \r\n\t\tWHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) \r\n\tTHEN 1 ELSE 0 END AS \"IsKey\",\r\n    CASE WHEN pg_get_serial_sequence('{2}\"' || TABLE_NAME || '\"', COLUMN_NAME) IS NOT NULL\r\n    THEN 1 ELSE 0 END AS \"IsIdentity\"\r\nFROM INFORMATION_SCHEMA.COLUMNS AS A\r\nWHERE {1} TABLE_NAME = '{0}'\r\n";
             int index = 0;
             while (index < tableNames.Length)
             {
@@ -426,7 +419,7 @@ using GarbeNia.Internal;
                                 case "smallint":
                                     column.DbType = 21;
                                     break;
-                                case "system.char":
+                                case "character":
                                     column.DbType = 1042;
                                     break;
                                 case "double precision":
