@@ -295,7 +295,7 @@ internal class InsertFromQueryBuilder<T> where T : class
 
         // This keeps only the paths that have a store column, so the paths and _columnNames
         // describe the same set of properties.
-        accessorPath = accessorPath.Where(path => scalarAccessors.Any(x => x.AccessorPath == path)).ToList();
+        accessorPath = scalarAccessors.Where(x => accessorPath.Contains(x.AccessorPath)).Select(x => x.AccessorPath).ToList();
 
         // The property bindings and the INSERT column list are built from these two lists, so
         // their counts must match for the columns to line up.
