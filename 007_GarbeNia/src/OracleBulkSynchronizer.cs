@@ -657,6 +657,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
         if (hasCommandForDataTable)
         {
             ExecuteCommand(command, bulkOperation, 0);
+            RestoreCommandAndExecute(data, command);
             return;
         }
 
