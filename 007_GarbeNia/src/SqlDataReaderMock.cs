@@ -91,7 +91,7 @@ internal class ResultDataReader : IDataReader, IDataRecord, IDisposable, IBulkDa
     public DateTime GetDateTime(int i) { throw new NotImplementedException(); }
     public IDataReader GetData(int i) { throw new NotImplementedException(); }
     public bool IsDBNull(int i) { throw new NotImplementedException(); }
-    public int FieldCount { get; private set; }
+    public int FieldCount => Columns.Count;
     object IDataRecord.this[int i] => throw new NotImplementedException();
     object IDataRecord.this[string name] => throw new NotImplementedException();
     public void Close() { }
