@@ -25,7 +25,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Columns take the reader's names and field types; each row is copied in whole through
-        /// GetValues. A repeated column name makes Columns.Add throw.
+        /// GetValues. A repeated column name gets a number appended, as in "Id1".
         /// </summary>
         public static void Fill(DbDataReader reader, DataTable dt)
         {
@@ -34,6 +34,9 @@ namespace GarbeNia
             for (int column = 0; column < fieldCount; column++)
             {
                 string name = reader.GetName(column);
+                string baseName = name;
+                for (int suffix = 1; dt.Columns.Contains(name) && dt.Columns[name].ColumnName == name; suffix++)
+                    name = baseName + suffix;
                 fieldType = reader.GetFieldType(column);
                 dt.Columns.Add(new DataColumn(name, fieldType));
             }
