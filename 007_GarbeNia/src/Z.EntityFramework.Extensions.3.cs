@@ -294,7 +294,7 @@ internal class TimedConnectionOpener : ConnectionHolder
 /// <summary>
 /// Same source order as the other openers: caller connection, then factory, then stored settings.
 /// Opening in the factory and settings branches is retried on transient database errors, up to
-/// RetryCount attempts.
+/// RetryCount times.
 /// </summary>
 internal class RetryingConnectionOpener : ConnectionHolder
 {
@@ -326,10 +326,10 @@ internal class RetryingConnectionOpener : ConnectionHolder
                         // caller sees the provider's own error.
                         if (DbExceptionExtensions.IsTransientDbError(ex) && bulkOperation.RetryCount > 0)
                         {
-                            // Attempts run until attempted reaches RetryCount - 1. With RetryCount
-                            // 3, attempts 0 and 1 fail and retry, and the failure on attempt 2
-                            // throws. That makes three Open calls in all.
-                            if ((attempted) < bulkOperation.RetryCount - 1)
+                            // Attempts run until attempted reaches RetryCount. With RetryCount
+                            // 3, attempts 0, 1 and 2 fail and retry, and the failure on attempt 3
+                            // throws. That makes four Open calls in all.
+                            if ((attempted) < bulkOperation.RetryCount)
                             {
                                 if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
                                 // A zero interval skips the sleep, so retries then follow each
@@ -375,9 +375,9 @@ internal class RetryingConnectionOpener : ConnectionHolder
                     // and a RetryCount of zero means one attempt with no retry.
                     if (DbExceptionExtensions.IsTransientDbError(ex) && bulkOperation.RetryCount > 0)
                     {
-                        // With RetryCount 2, the first failure retries and the second throws, so
-                        // there are two Open calls.
-                        if ((attempted) < bulkOperation.RetryCount - 1)
+                        // With RetryCount 2, the first two failures retry and the third throws, so
+                        // there are three Open calls.
+                        if ((attempted) < bulkOperation.RetryCount)
                         {
                             if (bulkOperation.IsLoggingEnabled()) bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
                             if (bulkOperation.RetryInterval != System.TimeSpan.Zero) System.Threading.Thread.Sleep(bulkOperation.RetryInterval);
