@@ -220,11 +220,6 @@ internal class PostgreSqlSchemaProvider : SubsetOperationBase
         foreach (var tableResult in tableResults)
         {
             var table = tableResult.Value;
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new Column {Name = "columnIntTest"});
-            }
-
             foreach (var column in table.Columns)
             {
                 table.ColumnsByName.Add(column.Name, column);
@@ -799,7 +794,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence(@schemaPath || '""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity"",
@@ -906,6 +901,7 @@ WHERE {0} TABLE_NAME = @tableName
                                 column.DbType = (int) PostgreSqlType.Boolean;
                                 break;
                             case "system.char":
+                            case "character":
                                 column.DbType = (int) PostgreSqlType.Char;
                                 break;
                             case "timestamp without time zone":

@@ -37,7 +37,7 @@ namespace GarbeNia.Tests
             return connection;
         }
 
-        private static void Run(DbConnection connection, string sql)
+        protected static void Run(DbConnection connection, string sql)
         {
             using (var command = connection.CreateCommand())
             {
@@ -183,6 +183,28 @@ namespace GarbeNia.Tests
             var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("BACKEND_PGSQL"));
             connection.Open();
             return connection;
+        }
+
+        /// <summary>Read through the information schema, a same-named table in another schema lends it no key.</summary>
+        [Fact]
+        public void Update_takes_the_key_from_the_table_s_own_schema()
+        {
+            using (var connection = Open())
+            {
+                Run(connection, "DROP TABLE IF EXISTS p007_keyed; CREATE TABLE p007_keyed (id INT PRIMARY KEY, name TEXT NOT NULL, points INT NOT NULL); INSERT INTO p007_keyed VALUES (1, 'Ann', 1)");
+                Run(connection, "CREATE SCHEMA IF NOT EXISTS p007_other; DROP TABLE IF EXISTS p007_other.p007_keyed; CREATE TABLE p007_other.p007_keyed (name TEXT PRIMARY KEY)");
+
+                using (var operation = new BulkOperation { Connection = connection, DestinationTableName = "public.p007_keyed", DataSource = new List<Member> { new Member { Id = 1, Name = "Anna", Points = 10 } }, UsePostgreSqlGetInformationSchema2 = true, ActionType = BulkOperationActionType.Update })
+                {
+                    operation.ExecuteBulk();
+                }
+
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT name FROM p007_keyed";
+                    Assert.Equal("Anna", command.ExecuteScalar());
+                }
+            }
         }
     }
 
