@@ -144,19 +144,19 @@ internal class StagingFormulaResolver
         // Each bracketed variant runs after the plain "StagingTable." one, so the longer forms are
         // only reached when the plain form does not already cover them.
         result = result.Replace("StagingTable." + columnName.Replace("\"", ""), replacement);
-        result = result.Replace("[StagingTable\u00AD]." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("[StagingTable]." + columnName.Replace("\"", ""), replacement);
         result = result.Replace("[StagingTable].[" + columnName.Replace("\"", "") + "]", replacement);
         result = result.Replace("StagingTable.[" + columnName.Replace("\"", "") + "]", replacement);
         result = result.Replace("stagingtable." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
-        result = result.Replace("[stagingtable\u00AD]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("[stagingtable]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("[stagingtable].[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
         result = result.Replace("stagingtable.[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
-        result = result.Replace("\"StagingTable\u00AD\"." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("\"StagingTable\"." + columnName.Replace("\"", ""), replacement);
         // These use the column name as given, quotes included, unlike the earlier lines, which
         // strip double quotes first.
         result = result.Replace("\"StagingTable\"." + columnName, replacement);
         result = result.Replace("StagingTable." + columnName, replacement);
-        result = result.Replace("\"stagingtable\u00AD\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("\"stagingtable\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("\"stagingtable\"." + columnName.ToLowerInvariant(), replacement);
         result = result.Replace("stagingtable." + columnName.ToLowerInvariant(), replacement);
 

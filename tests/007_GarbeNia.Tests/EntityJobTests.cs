@@ -79,6 +79,23 @@ namespace GarbeNia.Tests
         }
 
         [Fact]
+        public void FormulaUpdate_may_name_the_staging_table_in_brackets()
+        {
+            using (var context = ShopContext.Create())
+            {
+                var customers = Seed(context, "Ann");
+
+                BulkExecutor3.BulkUpdate(context, new BehindGateOperation<Customer>(context, x =>
+                {
+                    x.ColumnMappings.Add(new ColumnMapping<Customer>("Id", "Id", ColumnMappingDirectionType.Input) { IsPrimaryKey = true });
+                    x.ColumnMappings.Add(new ColumnMapping<Customer>("Points", "Points", ColumnMappingDirectionType.Input) { FormulaUpdate = "[StagingTable].Points + DestinationTable.Points" });
+                }), new[] { new Customer { Id = customers[0].Id, Points = 10 } });
+
+                Assert.Equal(11, Read(context)[0].Points);
+            }
+        }
+
+        [Fact]
         public void BulkMerge_updates_existing_rows_and_inserts_new_ones()
         {
             using (var context = ShopContext.Create())
