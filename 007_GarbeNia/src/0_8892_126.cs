@@ -182,9 +182,6 @@ internal class InformationSchemaProvider : OracleSchemaReader
         {
             var tableSchema = tableSchemaAssociation.Value;
 
-            if (tableSchema.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                tableSchema.Columns.Add(new GarbeNia.Internal.InformationSchema.Column { Name = ("columnIntTest") });
-
             foreach (var column in tableSchema.Columns)
             {
                 // Exact-case names must be unique here, since Add throws on a repeated key.
