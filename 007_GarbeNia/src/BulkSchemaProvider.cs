@@ -166,11 +166,6 @@ internal class BulkSchemaProvider : SubsetOperationBase
         {
             var sqlTable = keyValuePair.Value;
 
-            if (sqlTable.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                sqlTable.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var column in sqlTable.Columns)
             {
                 // Add throws on an exact duplicate name; names clashing only by case go to
@@ -343,9 +338,15 @@ internal class BulkSchemaProvider : SubsetOperationBase
                 if (sqlTable.IdentityColumn != null)
                 {
                     string unqualifiedName = GetUnqualifiedName(tableName);
+                    // A name without a schema takes the current schema's table first, as Oracle
+                    // resolves it.
+                    var ownerParameter = cmd.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    cmd.Parameters.Add(ownerParameter);
 
-                    // Both names are embedded as literals with single quotes doubled; the
-                    // unqualified table name is used, so the owner is not part of the match.
+                    // Both names are embedded as literals with single quotes doubled; the owner
+                    // comes from the qualified name as a parameter.
                     cmd.CommandText = string.Format(@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
 from  all_objects s,
@@ -353,17 +354,21 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{0}'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", unqualifiedName.Replace("'", "''"), sqlTable.IdentityColumn.Name.Replace("'", "''"));
 
                     // The query text ends the name with the opening quote before object_name and
                     // no closing one, so the closing quote is appended here. ExecuteScalar returns
                     // null when no sequence row matches, and ToString then throws.
                     identityIseq = cmd.ExecuteScalar().ToString() + "\"";
+                    cmd.Parameters.Clear();
                     sqlTable.FullSequenceIdentityName = identityIseq;
                 }
 
