@@ -105,9 +105,6 @@ class TableSchemaLoader : BulkSchemaProvider
         {
             var table = kvp.Value;
 
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                table.Columns.Add(new Column { Name = "columnIntTest" });
-
             foreach (var column in table.Columns)
             {
                 // ColumnNamesDictionary.Add throws on a duplicate name; ColumnNamesList instead
@@ -249,6 +246,12 @@ class TableSchemaLoader : BulkSchemaProvider
                 if (tables.Last().IdentityColumn != null)
                 {
                     var command2 = GetUnqualifiedName(tableName);
+                    // A name without a schema takes the current schema's table first, as Oracle
+                    // resolves it.
+                    var ownerParameter = cmd.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    cmd.Parameters.Add(ownerParameter);
 
                     cmd.CommandText = string.Format(@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
@@ -257,13 +260,17 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{0}'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", command2?.Replace("'", "''"), tables.Last().IdentityColumn.Name?.Replace("'", "''"));
                     var val = cmd.ExecuteScalar().ToString();
+                    cmd.Parameters.Clear();
                     // The query leaves the name unclosed with a quote, so one is appended, giving
                     // "OWNER"."SEQ".
                     tables.Last().SequenceName = val.ToString() + "\"";
