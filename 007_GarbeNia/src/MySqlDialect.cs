@@ -109,14 +109,6 @@ internal class MySqlDialect : SubsetOperationBase
                         table.Columns.Add(column);
                     }
                 }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column()
-                    {
-                        Name = "columnIntTest"
-                    });
-                }
             }
         }
         else
@@ -213,14 +205,6 @@ AND table_name = @TableName
 
                         table.Columns.Add(column);
                     }
-                }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column()
-                    {
-                        Name = "columnIntTest"
-                    });
                 }
             }
         }
