@@ -91,11 +91,6 @@ internal class OracleSchemaReader : SubsetOperationBase
             {
                 var table = kvp.Value;
 
-                if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
-                }
-
                 foreach (var column in table.Columns)
                 {
                     table.ColumnsByName.Add(column.Name, column);
