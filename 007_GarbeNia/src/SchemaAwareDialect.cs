@@ -73,8 +73,6 @@ internal class SchemaAwareDialect : SubsetOperationBase
                         result.Columns.Add(column);
                     }
                 }
-
-                if (result.Name == "TableWithIdentityPK_DestinationInsensitiveMany") result.Columns.Add(new Column { Name = "columnIntTest" });
             }
         }
         // ColumnsHash.Add throws on a repeated name, and a repeated name in ColumnsLowerHash goes
