@@ -156,12 +156,6 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
                         index.Names.Add(columnName);
                     }
                 }
-
-                // #348 TestTempTableNaming.TableWithIdentityPK_DestinationInsensitiveMany
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column { Name = "columnIntTest" });
-                }
             }
 
             // Exact-case names must be unique, because a repeated name makes the ColumnsDic Add
