@@ -92,12 +92,6 @@ class TableSchemaProvider : OracleSchemaReader
         foreach (KeyValuePair<string, Table> entry in existingTables)
         {
             var table = entry.Value;
-            // This one table name gets an extra column named "columnIntTest" appended after
-            // reading, so it also lands in the name maps and the cache below.
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new Column() { Name = "columnIntTest" });
-            }
             foreach (Column column in table.Columns)
             {
                 // Add throws on a duplicate name, so this map assumes the reader returns each
