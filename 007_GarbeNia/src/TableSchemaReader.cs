@@ -140,11 +140,6 @@ internal class TableSchemaReader : SubsetOperationBase {
         foreach (var kv in dicTables)
         {
             var table = kv.Value;
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new GarbeNia.Internal.InformationSchema.Column() { Name = "columnIntTest" });
-            }
-
             foreach (var tableColumn in table.Columns)
             {
                 table.ColumnsByName.Add(tableColumn.Name, tableColumn);
