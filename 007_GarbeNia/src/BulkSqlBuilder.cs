@@ -53,18 +53,18 @@ internal class BulkSqlBuilder
     #region MergeInsertOutputTemplate
     /// <summary>
     /// Matches either an existing row by key or the row just inserted. When NOT EXISTS skips the
-    /// insert, last_insert_rowid() still holds the previous insert's rowid, and the key match can
-    /// return the existing row.
+    /// insert, changes() is 0, so the previous insert's rowid is not matched and the key match
+    /// returns the existing row.
     /// </summary>
     internal const string
         MergeInsertOutputTemplate =
-            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
+            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
     #endregion
 
     #region InsertOutputByKeyTemplate
     internal const string
         InsertOutputByKeyTemplate =
-            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+            "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
     #endregion
 
     #region InsertValuesTemplate
