@@ -1092,6 +1092,12 @@ internal class BulkExecutor
                                     // skipped and not retried.
                                     if (readerBatch == null && current.Operation.ErrorMode == ErrorModeType.RetrySingleAndContinue && !isRetryingSingle)
                                     {
+                                        if (current.Operation.InternalTransaction == InternalTransactionType.ByBatch)
+                                        {
+                                            command.Transaction.Rollback();
+                                            hasInternalTransaction = false;
+                                        }
+
                                         // Retry the failed batch one row at a time
                                         isRetryingSingle = true;
                                         originalBatchSize = current.BatchSize;
