@@ -115,6 +115,11 @@ internal static class TokenExtensions
                 string line = lines[j];
                 offset += line.Length;
 
+                // An empty line, or a whitespace-only line that the indentation starts with,
+                // yields an empty line.
+                if (indentation.StartsWith(line))
+                    line = indentation;
+
                 // Every line must start with the whitespace of the closing line.
                 if (!line.StartsWith(indentation))
                 {
