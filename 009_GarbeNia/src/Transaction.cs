@@ -404,7 +404,7 @@ internal class RetryingConnectionSetup : OwnedConnection
                         if (DbExceptionExtensions.IsTransientError(ex) && bulkOperation.RetryCount > 0)
                         {
                             // If on last retry attempt, wrap exception and throw
-                            if (retryAttempts < bulkOperation.RetryCount - 1)
+                            if (retryAttempts < bulkOperation.RetryCount)
                             {
                                 if (bulkOperation.IsSqlTimingEnabled()) bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
                                 // A zero RetryInterval retries at once without sleeping.
@@ -458,7 +458,7 @@ internal class RetryingConnectionSetup : OwnedConnection
                     if (DbExceptionExtensions.IsTransientError(ex) && bulkOperation.RetryCount > 0)
                     {
                         // If on last retry attempt, wrap exception and throw
-                        if (retryAttempts < bulkOperation.RetryCount - 1)
+                        if (retryAttempts < bulkOperation.RetryCount)
                         {
                             if (bulkOperation.IsSqlTimingEnabled()) bulkOperation.LogRetry(ex, bulkOperation.RetryInterval);
                             if (bulkOperation.RetryInterval != default(TimeSpan)) System.Threading.Thread.Sleep(bulkOperation.RetryInterval);
