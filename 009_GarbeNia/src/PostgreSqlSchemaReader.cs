@@ -185,15 +185,6 @@ internal class PostgreSqlSchemaReader : BulkSubsetOperationBase
       }
       foreach (var item in result)
       {
-          if(item.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-          {
-              item.Value.Columns.Add(
-              new InformationSchema.Column
-              {
-                  Name = "columnIntTest"
-              });
-          }
-
         foreach (var column in item.Value.Columns)
         {
             // ColumnsCaseSensitive.Add throws on a duplicate name. For the case-insensitive map, a
@@ -673,7 +664,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence('{2}""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity"",
@@ -762,6 +753,7 @@ WHERE {1} TABLE_NAME = '{0}'
                                 key.DbType = NpgsqlBoolean;
                                 continue;
                             case "system.char":
+                            case "character":
                                 key.DbType = NpgsqlChar;
                                 continue;
                             case "timestamp without time zone":
