@@ -51,11 +51,6 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
         {
             Table table = result.Value;
 
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                table.Columns.Add(new Column() { Name = "columnIntTest" });
-            }
-
             // The first column with a given name goes into ColumnByNameCache and later ones go
             // into DuplicateColumnCache. ColumnByEscapedNameCache.Add still throws on the second
             // one, because it is keyed by Name too.
@@ -347,7 +342,7 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
                     // This runs only if no interval or date column cleared the flag. The
                     // remembered time and timestamp columns are then checked against
                     // information_schema, and those the catalog reports as date or interval get
-                    // DbType 7 or 30. Those changes go to the last table only.
+                    // DbType 1082 or 1186. Those changes go to the last table only.
                     if (isIdentityPrimaryKey && userPrimaryKeys.Count > 0)
                     {
                         var lastTable = tables.Last();
@@ -378,11 +373,11 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
                             var dataType = haveMappedTypes[userPrimaryKey];
                             if (dataType == "date")
                             {
-                                lastTable.Columns.Find(_ => _.Name == userPrimaryKey).DbType = 7;
+                                lastTable.Columns.Find(_ => _.Name == userPrimaryKey).DbType = 1082;
                             }
                             else if (dataType == "interval")
                             {
-                                lastTable.Columns.Find(_ => _.Name == userPrimaryKey).DbType = 30;
+                                lastTable.Columns.Find(_ => _.Name == userPrimaryKey).DbType = 1186;
                             }
                         }
                     }
@@ -437,7 +432,7 @@ SELECT
 		SELECT 1 FROM
 		INFORMATION_SCHEMA.TABLE_CONSTRAINTS X 
 		JOIN INFORMATION_SCHEMA.CONSTRAINT_COLUMN_USAGE AS Y USING (constraint_schema, constraint_name) 
-		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
+		WHERE X.constraint_type = 'PRIMARY KEY' AND X.table_schema = A.table_schema AND X.table_name = A.table_name AND Y.column_name = A.column_name) 
 	THEN 1 ELSE 0 END AS ""IsKey"",
     CASE WHEN pg_get_serial_sequence('{2}""' || TABLE_NAME || '""', COLUMN_NAME) IS NOT NULL
     THEN 1 ELSE 0 END AS ""IsIdentity""
@@ -550,6 +545,7 @@ WHERE {1} TABLE_NAME = '{0}'
                                 column.DbType = 21;
                                 break;
                             case "system.char":
+                            case "character":
                                 // char
                                 column.DbType = 1042;
                                 break;
