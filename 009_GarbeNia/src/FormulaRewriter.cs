@@ -14,18 +14,18 @@ class FormulaRewriter
         // Quotes are stripped from the column name first, so "StagingTable.Col" matches a quoted
         // column name too.
         result = result.Replace("StagingTable." + columnName.Replace("\"", ""), replacement);
-        result = result.Replace("[StagingTable\u00AD]." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("[StagingTable]." + columnName.Replace("\"", ""), replacement);
         result = result.Replace("[StagingTable].[" + columnName.Replace("\"", "") + "]", replacement);
         result = result.Replace("StagingTable.[" + columnName.Replace("\"", "") + "]", replacement);
         result = result.Replace("stagingtable." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
-        result = result.Replace("[stagingtable\u00AD]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("[stagingtable]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("[stagingtable].[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
         result = result.Replace("stagingtable.[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
-        result = result.Replace("\"StagingTable\u00AD\"." + columnName.Replace("\"", ""), replacement);
+        result = result.Replace("\"StagingTable\"." + columnName.Replace("\"", ""), replacement);
         // These three forms keep the column name as given, quotes included.
         result = result.Replace("\"StagingTable\"." + columnName, replacement);
         result = result.Replace("StagingTable." + columnName, replacement);
-        result = result.Replace("\"stagingtable\u00AD\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        result = result.Replace("\"stagingtable\"." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         result = result.Replace("\"stagingtable\"." + columnName.ToLowerInvariant(), replacement);
         result = result.Replace("stagingtable." + columnName.ToLowerInvariant(), replacement);
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Data.Entity.Infrastructure;
+using System.Data.SQLite;
 using System.Linq;
+using GarbeNia;
 using Z.EntityFramework.Extensions;
 using Xunit;
 
@@ -86,6 +88,22 @@ public class SqliteJobTests
             BulkWriteHelper.InvokeBulkMerge(new Behind<Customer>(ctx), ctx, customers);
             Assert.Equal("a2", db.Scalar("SELECT Name FROM p009_customer WHERE Id = 1"));
             Assert.Equal(2L, customers[1].Id);
+        }
+    }
+
+    [Fact]
+    public void BulkUpdate_with_a_formula_may_name_the_staging_table_in_brackets()
+    {
+        using (var db = new SqliteDatabase())
+        using (var connection = new SQLiteConnection("Data Source=" + db.Path))
+        {
+            connection.Open();
+            db.Execute("INSERT INTO p009_customer (Name, Score) VALUES ('a', 1)");
+            var operation = new BulkOperation<Customer>(connection) { DestinationTableName = "p009_customer" };
+            operation.ColumnMappings.Add(new ColumnMapping<Customer>(x => x.Id, true));
+            operation.ColumnMappings.Add(new ColumnMapping<Customer>(x => x.Score) { FormulaUpdate = "[StagingTable].Score + DestinationTable.Score" });
+            Behind.Run(operation, BulkOperationActionType.Update, new List<Customer> { new Customer { Id = 1, Score = 10 } });
+            Assert.Equal(11, db.Scalar("SELECT Score FROM p009_customer"));
         }
     }
 
