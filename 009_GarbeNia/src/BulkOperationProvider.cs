@@ -1095,9 +1095,9 @@ internal class BulkOperationProvider : BulkOperationExecutor
 						{
 							parameterIndex++;
 							string parameterName = "@zzzupdate_" + parameterIndex.ToString();
-							// The trailing space is part of the match and is not put back. "@p0 +
-							// 1" becomes "@zzzupdate_3+ 1".
-							valueSql = valueSql.Replace(selectParameter.ParameterName + " ", parameterName);
+							// The trailing space is part of the match and is put back. "@p0 + 1"
+							// becomes "@zzzupdate_3 + 1".
+							valueSql = valueSql.Replace(selectParameter.ParameterName + " ", parameterName + " ");
 							selectParameter.ParameterName = parameterName;
 							parameters.Add(selectParameter);
 						}
