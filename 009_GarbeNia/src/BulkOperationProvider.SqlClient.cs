@@ -1239,7 +1239,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                         {
                             parameterIndex++;
                             string parameterName = "@zzzupdate_" + parameterIndex.ToString();
-                            setSql = setSql.Replace(selectParameter.ParameterName + " ", parameterName);
+                            setSql = setSql.Replace(selectParameter.ParameterName + " ", parameterName + " ");
                             selectParameter.ParameterName = parameterName;
                             valueParameters.Add(selectParameter);
                         }
