@@ -169,9 +169,6 @@ internal class BacktickDialect : BulkSubsetOperationBase
                         destinationTable.Columns.Add(column);
                     }
                 }
-
-                if (destinationTable.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                    destinationTable.Columns.Add(new Column { Name = "columnIntTest" });
             }
         }
         else
@@ -267,9 +264,6 @@ AND table_name = '{0}'
                         destinationTable.Columns.Add(column);
                     }
                 }
-
-                if (destinationTable.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                    destinationTable.Columns.Add(new Column { Name = "columnIntTest" });
             }
         }
 
