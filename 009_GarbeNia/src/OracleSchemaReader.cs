@@ -78,11 +78,6 @@ internal class OracleSchemaReader : BulkSubsetOperationBase
             var tableName = keyValue.Key;
             var informationSchema = keyValue.Value;
 
-            if(tableName == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                informationSchema.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach(var itemColumn in informationSchema.Columns)
             {
                 // CaseInsensitiveMappings.Add throws if a column name repeats. Only the conflicts
