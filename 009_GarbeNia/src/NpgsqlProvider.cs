@@ -111,10 +111,6 @@ internal class DoubleQuoteDialect : BulkSubsetOperationBase
                         destinationTable.Columns.Add(column);
                     }
                 }
-
-                // This table name has no quotes, while the checks above compare quoted names.
-                if (destinationTable.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                    destinationTable.Columns.Add(new Column {Name = "columnIntTest"});
             }
 
             // initcolumndictionaries
