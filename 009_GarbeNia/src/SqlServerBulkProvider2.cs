@@ -318,11 +318,6 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
                                     table = kvp.Value,
                                 };
 
-            if (tempTable.table.Name == "[TableWithIdentityPK_DestinationInsensitiveMany]")
-            {
-                tempTable.table.Columns.Add(new Column { Name = "columnIntTest" });
-            }
-
             foreach (var column in tempTable.table.Columns)
             {
                 // ColumnsByName is case-sensitive, so adding the same exact name twice would
