@@ -88,9 +88,6 @@ internal class SchemaProvider : OracleSchemaReader {
 
         foreach (var pair in dataReaderSchema) {
             GarbeNia.Internal.InformationSchema.Table table = pair.Value;
-            if (table.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"") {
-                table.Columns.Add(new GarbeNia.Internal.InformationSchema.Column { Name = "columnIntTest" });
-            }
             // The first column with a given name goes to DistinctColumnsByName; later ones are
             // recorded as duplicates. ColumnsByName.Add throws on a repeated name.
             foreach (var column in table.Columns) {
