@@ -110,11 +110,6 @@ internal class OracleTableSchemaReader : OracleSchemaReader
         }
         foreach (var informationTable in tables)
         {
-            if (informationTable.Value.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                informationTable.Value.Columns.Add(new Column() { Name = "columnIntTest" });
-            }
-
             foreach (var informationColumn in informationTable.Value.Columns)
             {
                 // The case-sensitive dictionary throws on a duplicate column name. The
