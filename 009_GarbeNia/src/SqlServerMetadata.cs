@@ -113,12 +113,6 @@ internal class SqlServerMetadata : BulkSubsetOperationBase
                         index.Tokens.Add(columnName);
                     }
                 }
-
-                if (table.Name == "TableWithIdentityPK_DestinationInsensitiveMany")
-                {
-                    table.Columns.Add(new Column() { Name = "columnIntTest" });
-
-                }
             }
 
             foreach (var column in table.Columns)
