@@ -158,15 +158,6 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
         {
             Table table = pair.Value;
 
-            // BEGIN TEST Identity PK
-            if (table.Name == @"""TableWithIdentityPK_DestinationInsensitiveMany""")
-            {
-                table.Columns.Add(new Column()
-                {
-                    Name = "columnIntTest"
-                });
-            }
-
             foreach (Column column in table.Columns)
             {
                 table.ColumnsDictionary.Add(column.Name, column);
@@ -368,6 +359,12 @@ internal class SchemaTableLoader : BulkSubsetOperationBase
                 if (lastTable.IdentityColumn != null)
                 {
                     string tableNameWoBrackets = GetUnqualifiedName(entityName);
+                    // A name without a schema takes the current schema's table first, as Oracle
+                    // resolves it.
+                    DbParameter ownerParameter = com.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = entityName.Contains(".") ? (object)entityName.Replace(@"""", "").Split('.')[0] : DBNull.Value;
+                    com.Parameters.Add(ownerParameter);
                     com.CommandText = string.Format(@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
 from  all_objects s,
@@ -375,17 +372,21 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{0}'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", tableNameWoBrackets.Replace("'", "''"), lastTable.IdentityColumn.Name.Replace("'", "''"));
 
                     // The query's select list opens the object name with a quote but never closes
                     // it, so the closing quote is appended here. ExecuteScalar returns null when
                     // no sequence row matches, and then ToString throws.
                     lastTable.SequenceName = com.ExecuteScalar().ToString() + @"""";
+                    com.Parameters.Clear();
                 }
 
 
