@@ -106,10 +106,6 @@ internal class InformationSchemaReader : SchemaTableLoader
         foreach (var table in allTables)
         {
             var item = table.Value;
-            if (item.Name == "\"TableWithIdentityPK_DestinationInsensitiveMany\"")
-            {
-                item.Columns.Add(new Column {Name = "columnIntTest"});
-            }
 
             foreach (var col in item.Columns)
             {
@@ -250,6 +246,12 @@ internal class InformationSchemaReader : SchemaTableLoader
                 if (tables.Last().IdentityColumn != null)
                 {
                     var identitySequenceNameQuerySmall = GetUnqualifiedName(tableName);
+                    // A name without a schema takes the current schema's table first, as Oracle
+                    // resolves it.
+                    var ownerParameter = command.CreateParameter();
+                    ownerParameter.ParameterName = "owner";
+                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    command.Parameters.Add(ownerParameter);
 
                     command.CommandText = string.Format(@"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
@@ -258,13 +260,17 @@ from  all_objects s,
       all_tab_columns c,
       sys.idnseq$ i
 where o.object_name = '{0}'
+      and o.owner = nvl(:owner, o.owner)
+      and c.owner = o.owner
       and c.table_name = o.object_name
       and c.column_name = '{1}'
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ", identitySequenceNameQuerySmall, tables.Last().IdentityColumn.Name);
                     var identitySequenceName = command.ExecuteScalar().ToString() + "\"";
+                    command.Parameters.Clear();
 
                     tables.Last().SequenceName = identitySequenceName;
                 }
