@@ -14,8 +14,8 @@ internal class BulkStatementBuilder
     internal const string InsertedLastRowIdSql = @"SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS ""$action"", last_insert_rowid() AS @(Model.PostOutput);";
     internal const string InsertedByRowIdSql = @"SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS ""$action"", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE ROWID = last_insert_rowid();";
 
-    internal const string InsertedMergeOrRowIdSql = @"SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS ""$action"", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
-    internal const string InsertedJoinOrRowIdSql = @"SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS ""$action"", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string InsertedMergeOrRowIdSql = @"SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS ""$action"", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
+    internal const string InsertedJoinOrRowIdSql = @"SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS ""$action"", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR (changes() = 1 AND ROWID = last_insert_rowid());";
 
     internal const string InsertValuesTemplate = @"INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) VALUES ( @(Model.InsertStagingNames) );";
     internal const string InsertIfNotExistsTemplate = "INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) SELECT @(Model.InsertStagingNames)\r\nWHERE NOT EXISTS (SELECT 1 FROM @(Model.DestinationTableName) WHERE @(Model.PrimaryKeyStagingJoinMerge));";
