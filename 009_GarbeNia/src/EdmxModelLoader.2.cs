@@ -11,7 +11,6 @@ internal partial class EdmxModelLoader
     {
         bool mapped = true;
         bool hasPossibleGroup = false;
-        bool found = false;
 
         var fc = new EntitySetFilterState();
         fc.AllowedEntitySets = new List<EntityContainerEntitySet>();
@@ -45,18 +44,13 @@ internal partial class EdmxModelLoader
 
             if (entitySets.Count == 0 && fc.RemovableEntitySets.Count > 0)
             {
-                // found is never reset, so a set is forced through at most once per call. A second
-                // stall ends the loop, and the leftover sets raise the exception below.
-                if (!found)
-                {
-                    // This picks the set with the highest GetAssociationSetEndCount.
-                    // OrderByDescending is stable, so a tie goes to the earliest set in the list.
-                    // First() cannot throw here because the list is known to be non-empty.
-                    var entitySet = fc.RemovableEntitySets.OrderByDescending(DelegateCache.Instance.GetAssociationSetEndCount).First();
-                    entitySets = new List<EntityContainerEntitySet> { entitySet };
-
-                    found = true;
-                }
+                // A set is forced through whenever a pass stalls; each forced pick removes one set,
+                // so the loop still ends. This picks the set with the highest
+                // GetAssociationSetEndCount. OrderByDescending is stable, so a tie goes to the
+                // earliest set in the list. First() cannot throw here because the list is known to
+                // be non-empty.
+                var entitySet = fc.RemovableEntitySets.OrderByDescending(DelegateCache.Instance.GetAssociationSetEndCount).First();
+                entitySets = new List<EntityContainerEntitySet> { entitySet };
             }
 
             if (entitySets.Count > 0)
