@@ -617,13 +617,18 @@ internal class OracleBulkCommandBuilder
             if (!string.IsNullOrEmpty(batch.Operation.DeleteMatchedAndFormula))
             {
                 string formula = batch.Operation.DeleteMatchedAndFormula;
-                // Staging references become bind markers and destination references become bare
-                // column names. The resulting formula must therefore name parameters that are
-                // bound.
-                formula = formula.Replace("StagingTable.", ":");
-                formula = formula.Replace("\"StagingTable.\"", ":");
-                formula = formula.Replace("DestinationTable.", "");
+                // Staging references become the bind parameters of their columns (P_0, P_1, ...),
+                // and destination references become bare column names, the quoted prefix first
+                // so no quote marks are left behind.
+                foreach (BulkColumnInfo column in batch.Operation.Context.Overrides)
+                {
+                    formula = formula.Replace("StagingTable." + column.DefaultExpression, ":" + column.SourceName);
+                    formula = formula.Replace("\"StagingTable.\"" + column.Collation, ":" + column.SourceName);
+                    formula = formula.Replace("\"StagingTable.\"" + column.DefaultExpression, ":" + column.SourceName);
+                    formula = formula.Replace("StagingTable." + column.Collation, ":" + column.SourceName);
+                }
                 formula = formula.Replace("\"DestinationTable.\"", "");
+                formula = formula.Replace("DestinationTable.", "");
                 condition = condition + " AND (" + formula + ")";
             }
         }
