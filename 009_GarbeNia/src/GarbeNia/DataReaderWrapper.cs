@@ -296,11 +296,13 @@ namespace GarbeNia
 
             if (this.TotalCount != -1) {
                 // In counted mode, the flag is decided from the count before advancing, and the
-                // result of Read is ignored. With TotalCount 3, the call made at position 2 reads
-                // once more and returns false.
+                // result of Read is ignored. With TotalCount 3, the call made at position 2 returns
+                // false without reading, so the next batch's first row stays in the reader.
                 this.HasCurrentRow = this.CurrentPosition < this.TotalCount - 1;
                 this.CurrentPosition++;
-                this.Reader.Read();
+                if (this.HasCurrentRow) {
+                    this.Reader.Read();
+                }
                 return this.HasCurrentRow;
             }
 
@@ -360,6 +362,8 @@ namespace GarbeNia
             DataReaderWrapper countedBatch = new DataReaderWrapper(this.Reader);
             countedBatch.TotalCount = count;
             this.ReadOffset += count;
+            // The position moves past the rows handed out, as when a batch is taken row by row.
+            this.CurrentPosition += count;
             return countedBatch;
         }
 
@@ -376,11 +380,11 @@ namespace GarbeNia
             DataTable table = new DataTable();
 
             // Columns come from the schema table, with each type resolved by its name through
-            // Type.GetType.
+            // Type.GetType; a name it cannot resolve leaves the column untyped (object).
             foreach (DataRow schemaRow in CoreExtensions.GetSchemaTable_Core(this.Reader).Rows) {
                 DataColumn column = new DataColumn();
                 column.ColumnName = schemaRow["ColumnName"].ToString();
-                column.DataType = Type.GetType(schemaRow["DataType"].ToString());
+                column.DataType = Type.GetType(schemaRow["DataType"].ToString()) ?? typeof(object);
                 table.Columns.Add(column);
             }
 
