@@ -60,7 +60,7 @@ namespace GarbeNia {
 
                                         if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(navPropKey)) {
                                             asName = ColumnNameOverrides[navPropKey];
-                                        } else if (!TryGetSchemaAttribute(property, out asName) || !TryFindColumn(asName, Context.UseIdentity, CaseSensitiveLookup, false)) {
+                                        } else if (!TryGetSchemaAttribute(navProperty, out asName) || !TryFindColumn(asName, Context.UseIdentity, CaseSensitiveLookup, false)) {
                                             asName = item.ToString() + "." + navProperty.Name;
                                             if (!TryFindColumn(asName, Context.UseIdentity, CaseSensitiveLookup, false))
                                                 continue;
@@ -172,7 +172,7 @@ namespace GarbeNia {
 
                                         if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(navPropKey)) {
                                             tableName = ColumnNameOverrides[navPropKey];
-                                        } else if (!TryGetSchemaAttribute(property, out tableName) || !TryFindColumn(tableName, Context.UseIdentity, CaseSensitiveLookup, false)) {
+                                        } else if (!TryGetSchemaAttribute(navProperty, out tableName) || !TryFindColumn(tableName, Context.UseIdentity, CaseSensitiveLookup, false)) {
                                             tableName = item.ToString() + "." + navProperty.Name;
                                             if (!TryFindColumn(tableName, Context.UseIdentity, CaseSensitiveLookup, false))
                                                 continue;
