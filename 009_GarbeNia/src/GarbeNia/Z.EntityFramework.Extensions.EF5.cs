@@ -76,7 +76,7 @@ namespace GarbeNia
                         string sourceName2 = sourceName + "." + propertyInfo.Name;
 
                         if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceName2)) destinationName2 = ColumnNameOverrides[sourceName2];
-                        else if (!TryGetSchemaAttribute(memberInfo, out destinationName2) || !TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false))
+                        else if (!TryGetSchemaAttribute(propertyInfo, out destinationName2) || !TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false))
                         {
                             destinationName2 = sourceName + "." + propertyInfo.Name;
                             // A nested member with no matching column is skipped silently instead
@@ -154,7 +154,7 @@ namespace GarbeNia
                         string sourceName2 = sourceName + "." + propertyInfo.Name;
 
                         if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(sourceName2)) destinationName2 = ColumnNameOverrides[sourceName2];
-                        else if (!TryGetSchemaAttribute(memberInfo, out destinationName2) || !TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false))
+                        else if (!TryGetSchemaAttribute(propertyInfo, out destinationName2) || !TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false))
                         {
                             destinationName2 = sourceName + "." + propertyInfo.Name;
                             if (!TryFindColumn(destinationName2, Context.UseIdentity, CaseSensitiveLookup, false)) continue;
