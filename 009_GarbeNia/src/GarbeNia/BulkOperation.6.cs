@@ -113,7 +113,7 @@ namespace GarbeNia
                                 {
                                     columnName = this.ColumnNameOverrides[propertyPath];
                                 }
-                                else if (!TryGetSchemaAttribute(lambdaMemberInfo, out columnName)
+                                else if (!TryGetSchemaAttribute(property, out columnName)
                                          || !TryFindColumn(columnName, this.Context.UseIdentity, this.CaseSensitiveLookup, false))
                                 {
                                     columnName = memberInput.ToString() + "." + property.Name;
