@@ -127,6 +127,11 @@ internal static class TokenizerExtensions
                 string line = lines[l];
                 position += line.Length;
 
+                // An empty line, or a whitespace-only line that the indentation starts with,
+                // yields an empty line.
+                if (indent.StartsWith(line))
+                    line = indent;
+
                 if (!line.StartsWith(indent))
                 {
                     throw ErrorFactory.CreateParserException("Line does not start with the same whitespace as the closing line of the raw string literal. The error happened at position {1} near \"{2}\".", i, text, position, null);
