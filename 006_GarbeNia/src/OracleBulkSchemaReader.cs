@@ -280,9 +280,12 @@ internal class OracleBulkSchemaReader : BulkActionHandler
                 // this point.
                 if (tables.Last().IdentityColumn != null)
                 {
-                    // The catalog query compares against an unquoted name without an owner. For
-                    // example, "HR"."T" becomes T.
+                    // The catalog query compares against an unquoted name and owner. For
+                    // example, "HR"."T" becomes T with owner HR; without an owner, a table of the
+                    // current schema comes first.
                     string objectName = StripSchemaName(tName);
+                    string unquotedName = tName.Replace("\"", "");
+                    string ownerName = unquotedName.Contains(".") ? unquotedName.Split('.')[0] : null;
 
                     command.CommandText = @"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name
@@ -293,9 +296,12 @@ from  all_objects s,
 where o.object_name = :objectName
       and c.table_name = o.object_name
       and c.column_name = :columnName
+      and o.owner = nvl(:ownerName, o.owner)
+      and c.owner = o.owner
       and i.obj# = o.object_id
       and i.intcol# = c.column_id
       and s.object_id = i.seqobj#
+order by decode(o.owner, sys_context('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 ";
 
                     DbParameter objectNameParameter = command.CreateParameter();
@@ -308,12 +314,18 @@ where o.object_name = :objectName
                     columnNameParameter.Value = tables.Last().IdentityColumn.Name;
                     command.Parameters.Add(columnNameParameter);
 
+                    DbParameter ownerNameParameter = command.CreateParameter();
+                    ownerNameParameter.ParameterName = "ownerName";
+                    ownerNameParameter.Value = (object)ownerName ?? DBNull.Value;
+                    command.Parameters.Add(ownerNameParameter);
+
                     // The query returns the owner in quotes followed by an opening quote and the
                     // object name, so the closing quote is appended here. For example, owner HR
                     // and object ISEQ$$_1 give "HR"."ISEQ$$_1". If the query finds no row,
-                    // ExecuteScalar returns null and ToString throws.
-                    string sequenceName = command.ExecuteScalar().ToString() + '\"';
-                    tables.Last().SchemaText = sequenceName;
+                    // ExecuteScalar returns null and SchemaText is left unset.
+                    object sequenceName = command.ExecuteScalar();
+                    if (sequenceName != null && sequenceName != DBNull.Value)
+                        tables.Last().SchemaText = sequenceName.ToString() + '\"';
                 }
             }
         }

@@ -142,6 +142,45 @@ namespace GarbeNia.Tests
             Assert.Contains("Only SQL Server and ProgreSQL providers", error.Message);
         }
 
+        private sealed class Person
+        {
+            public string FullName { get; set; }
+            public int Years { get; set; }
+        }
+
+        /// <summary>A list of column mappings assigned to BasicBulkOperation is the one the insert uses.</summary>
+        [Fact]
+        public void BasicBulkOperation_inserts_through_the_column_mappings_assigned_to_it()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var bulk = new BasicBulkOperation<Person> { Connection = connection, DestinationTableName = "p001_customer", DataSource = new List<Person> { new Person { FullName = "Ann", Years = 30 } } };
+            bulk.ColumnMappings = new List<BasicColumnMapping<Person>> { new BasicColumnMapping<Person>("FullName", "Name"), new BasicColumnMapping<Person>("Years", "Age") };
+
+            bulk.Advanced.ActionType = BulkOperationActionType.Insert;
+            if (bulk.Advanced.PrepareExecution())
+            {
+                bulk.Advanced.ExecuteBulk();
+            }
+
+            Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+        }
+
+        /// <summary>The options' after-execution hook writes into each command's completion entry.</summary>
+        [Fact]
+        public void AddLogExecuted_writes_into_the_completion_entry_of_the_log()
+        {
+            using var context = CreateTables();
+            var log = new List<string>();
+            var options = new BulkOperationOptions<Customer> { Log = log.Add, AddLogExecuted = (command, text) => text.AppendLine("-- after") };
+
+            BehindGate.Run(context, new[] { new Customer { Name = "Ann", Age = 30 } }, BulkOperationActionType.Insert, options.CreateCoreCallback());
+
+            Assert.Contains(log, x => x.StartsWith("-- after") && x.Contains("-- Completed at"));
+            Assert.DoesNotContain(log, x => x.Contains("-- after") && x.Contains("-- Executing Command:"));
+        }
+
         /// <summary>Each interceptor bound to a context sees that context's events, and no other's.</summary>
         [Fact]
         public void BindInterceptor_hands_the_events_of_the_context_to_its_interceptors()

@@ -37,6 +37,18 @@ public class SQLiteJobTests
     }
 
     [Fact]
+    public void BulkInsert_returns_identity_values_into_a_nullable_key()
+    {
+        using var connection = Db.SQLite();
+        Db.Execute(connection, "CREATE TABLE p002_nullable (Id INTEGER PRIMARY KEY AUTOINCREMENT, Name TEXT)");
+        var items = new List<p002_nullable> { new p002_nullable { Name = "a" }, new p002_nullable { Name = "b" } };
+
+        connection.BulkInsert(items);
+
+        Assert.Equal(new int?[] { 1, 2 }, items.Select(x => x.Id));
+    }
+
+    [Fact]
     public async Task BulkUpdate_writes_the_changed_values()
     {
         using var connection = Db.SQLite();
@@ -137,6 +149,23 @@ public class SQLiteJobTests
         connection.UseBulkOptions(new BulkOperationOptions<p002_customer> { IgnoreOnUpdateExpression = x => x.Age }).BulkUpdate(null, new[] { customers[3] });
 
         Assert.Equal(new[] { "1:changed:1", "2:changed:2", "3:changed:3", "4:changed:4" }, Db.Customers(connection));
+    }
+
+    [Fact]
+    public void A_merge_update_formula_reads_the_staging_table()
+    {
+        using var connection = Db.SQLite();
+        var customers = Jobs.Customers("F", 1);
+        connection.BulkInsert(customers);
+
+        connection.UseBulkOptions(x =>
+        {
+            x.ColumnMappings.Add(new ColumnMapping("Id") { IsPrimaryKey = true });
+            x.ColumnMappings.Add(new ColumnMapping("Name"));
+            x.ColumnMappings.Add(new ColumnMapping("Age") { UpdateFormula = "[StagingTable].Age + 10" });
+        }).BulkMerge(null, customers);
+
+        Assert.Equal(new[] { "1:F1:11" }, Db.Customers(connection));
     }
 
     [Fact]

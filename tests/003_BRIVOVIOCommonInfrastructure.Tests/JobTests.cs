@@ -116,7 +116,8 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
             Assert.True(services.GetRequiredService<IBootstrapper>().IsStarted);
             var rabbit = services.GetRequiredService<IOptions<RabbitMQOptions>>().Value;
             Assert.Equal(("rabbit.test", 5673, "cap", "/cap"), (rabbit.HostName, rabbit.Port, rabbit.UserName, rabbit.VirtualHost));
-            Assert.Equal("Server=cap.test;Database=cap", services.GetRequiredService<IOptions<MySqlOptions>>().Value.ConnectionString);
+            Assert.Equal("SqlServer", services.GetRequiredService<CapStorageMarkerService>().Name);
+            Assert.Equal("Server=cap.test;Database=cap", services.GetRequiredService<IOptions<SqlServerOptions>>().Value.ConnectionString);
             Assert.True(services.GetRequiredService<IOptions<SqlServerOptions>>().Value.IsSqlServer2008);
         }
 
@@ -189,11 +190,16 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
             Assert.Equal(new[] { "Dan", "Hannah", "Ann" }, names);
             names = (await GetJsonAsync("api/jobs/query?minAge=31&notDept=HR&orderBy=-age,-name")).Select(t => (string)t);
             Assert.Equal(new[] { "Dan", "Bob", "Hannah" }, names);
+            names = (await GetJsonAsync("api/jobs/query?minAge=31&orderBy=%2Bage,-name")).Select(t => (string)t);
+            Assert.Equal(new[] { "Hannah", "Dan", "Bob" }, names);
 
             var sql = await host.Client.GetStringAsync("api/jobs/wheresql?name=O'Ne&age=30&code=A1&begCreateTime=2024-05-01&endCreateTime=2024-05-10&databaseType=MySql");
-            Assert.Equal("1=1 AND Name like '%O''Ne%' AND ISNULL(Age,0)='30' AND Code='A1' AND CREATETIME >= '2024-05-01' AND CREATETIME < '2024-05-11'", sql);
+            Assert.Equal("1=1 AND Name like '%O''Ne%' AND IFNULL(Age,0)='30' AND Code='A1' AND CREATETIME >= '2024-05-01' AND CREATETIME < '2024-05-11'", sql);
             sql = await host.Client.GetStringAsync("api/jobs/wheresql?age=30&begCreateTime=2024-05-01&databaseType=Oracle");
             Assert.Equal("1=1 AND NVL(Age,0)='30' AND CREATETIME >= TO_DATE('2024-05-01','YYYY-MM-DD')", sql);
+            sql = await host.Client.GetStringAsync("api/jobs/wheresql?age=30&day=2024-05-01T08:30:00&databaseType=Oracle");
+            Assert.Equal("1=1 AND NVL(Age,0)='30' AND Day=TO_DATE('2024-05-01','YYYY-MM-DD')", sql);
+            Assert.Equal("1=1 AND ISNULL(Age,0)='30'", await host.Client.GetStringAsync("api/jobs/wheresql?age=30&databaseType=SqlServer"));
         }
 
         [Fact]
@@ -209,6 +215,10 @@ namespace BRIVOVIO.Common.Infrastructure.Tests
 
             var date = await GetJsonAsync("api/jobs/convert?value=2024-05-10");
             Assert.Equal(("2024-05-10", true), ((string)date["date"], (bool)date["isDate"]));
+
+            Assert.Equal(12345m, 12345.ObjToDecimal(4, 2));
+            var model = ConvertExtensions.ObjectToModal(new Person(), new { name = 42, dept = "2024-05-01", age = "7" });
+            Assert.Equal(("42", "2024-05-01", 7), (model.Name, model.Dept, model.Age));
         }
     }
 }

@@ -93,6 +93,20 @@ public class SqliteOptionTests : IDisposable
     }
 
     [Fact]
+    public void FormulaUpdate_may_name_the_staging_table_in_brackets()
+    {
+        var orders = Seed(2);
+        orders[0].Quantity = 10;
+        var operation = new BulkOperation(connection) { DestinationTableName = "p005_order" };
+        operation.ColumnMappings.Add(new ColumnMapping("Id", true));
+        operation.ColumnMappings.Add(new ColumnMapping("Quantity") { FormulaUpdate = "[StagingTable].Quantity + DestinationTable.Quantity" });
+
+        Behind.Run(operation, BulkOperationActionType.Update, new List<Order> { orders[0] });
+
+        Assert.Equal(11L, Behind.Scalar(connection, "SELECT Quantity FROM p005_order WHERE Id = 1"));
+    }
+
+    [Fact]
     public void UseAudit_fills_AuditEntries()
     {
         var orders = Seed(2);
@@ -118,6 +132,17 @@ public class SqliteOptionTests : IDisposable
 
         Assert.Equal(2, operation.ResultInfo.RowsAffected);
         Assert.Equal(2, operation.ResultInfo.RowsAffectedDeleted);
+    }
+
+    [Fact]
+    public void ColumnMappings_set_on_a_BasicBulkOperation_write_only_their_columns()
+    {
+        var basic = new BasicBulkOperation<Order> { Connection = connection, DestinationTableName = "p005_order" };
+        basic.ColumnMappings = new List<BasicColumnMapping<Order>> { new BasicColumnMapping<Order>("Name") };
+
+        Behind.Run(basic.Advanced, BulkOperationActionType.Insert, new List<Order> { new Order { Name = "a", Quantity = 99 } });
+
+        Assert.Equal(7L, Behind.Scalar(connection, "SELECT Quantity FROM p005_order WHERE Name = 'a'"));
     }
 
     [Fact]

@@ -31,6 +31,9 @@ public class EvaluateTests
     {
         var result = new EvalContext().Execute<string>("Name.ToUpper() + \":\" + Items.Where(x => x > 1).Select(x => x * 10).Sum()", new { Name = "ann", Items = new List<int> { 1, 2, 3 } });
         Assert.Equal("ANN:50", result);
+        Assert.Equal("3", new EvalContext().Execute<string>("$\"{ \"a\\tb\".Length }\""));
+        Assert.Equal("13:45", new EvalContext().Execute<string>("$\"{D:HH:mm}\"", new { D = new DateTime(2020, 1, 1, 13, 45, 0) }));
+        Assert.Equal("x\n\ny", new EvalContext().Execute<string>("\"\"\"\n    x\n\n    y\n    \"\"\""));
     }
 
     [Fact]
@@ -41,11 +44,19 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void ObjectInitializers()
+    {
+        Assert.Equal("a", new EvalContext().Execute<string>("new System.Text.StringBuilder(\"ab\") { Length = 1 }.ToString()"));
+        Assert.Equal(1L, new EvalContext().Execute<long>("var stream = new System.IO.MemoryStream { Capacity = 10, Position = 1 }; return stream.Position;"));
+    }
+
+    [Fact]
     public void StatementsLoopsAndReturn()
     {
         var code = "var total = 0; foreach (var item in Items) { if (item == 2) continue; total += item; } return total;";
         Assert.Equal(4, new EvalContext().Execute<int>(code, new { Items = new[] { 1, 2, 3 } }));
         Assert.Equal("two", new EvalContext().Execute<string>("switch (X) { case 1: return \"one\"; case 2: return \"two\"; default: return \"many\"; }", new { X = 2 }));
+        Assert.Null(new EvalContext().Execute<string>("Items.Clear()", new { Items = new List<int> { 1 } }));
     }
 
     [Fact]
@@ -56,8 +67,18 @@ public class EvaluateTests
         Assert.Equal(3L, context.Execute("Math.Max(X, 3L)", new { X = 2 }));
         Assert.Equal(2.5, context.Execute("5 / 2.0"));
         Assert.Equal(7u, context.Execute("7u"));
+        Assert.Equal(4000000097u, context.Execute("4000000000u + 'a'"));
+        Assert.Equal(513.0, context.Execute("2 ^^ 3 ^^ 2 + 1"));
         Assert.Equal(DayOfWeek.Tuesday, context.Execute("X + 1", new { X = DayOfWeek.Monday }));
         Assert.Equal(true, context.Execute("1 < 2 && !(3 >= 4) || false"));
+    }
+
+    [Fact]
+    public void OmittedOptionalNullableArgumentTakesItsDefault()
+    {
+        var context = new EvalContext();
+        context.RegisterType(typeof(P010Helpers));
+        Assert.Equal(3, context.Execute<int>("P010Helpers.Step(1)"));
     }
 
     [Fact]
@@ -72,6 +93,8 @@ public class EvaluateTests
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("unknownName + 1"));
         Assert.Contains("unknownName", ex.Message);
+        Assert.Throws<EvalException>(() => new EvalContext().Execute("new List<UnknownType[]>()"));
+        Assert.Throws<EvalException>(() => new EvalContext { DisableDynamicResolution = true }.Execute("X.UnknownMethod()", new { X = (object)1 }));
     }
 
     [Fact]
@@ -79,6 +102,13 @@ public class EvaluateTests
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("Math.Abs(\"text\")"));
         Assert.Contains("No applicable member", ex.Message);
+    }
+
+    [Fact]
+    public void LogicalAndOfUnrelatedTypesNamesTheOperator()
+    {
+        var ex = Assert.ThrowsAny<Exception>(() => new EvalContext().Execute("P && L", new { P = new P010Person(), L = new List<int>() }));
+        Assert.Contains("AndAlso", ex.Message);
     }
 
     [Fact]
