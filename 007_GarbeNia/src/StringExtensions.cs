@@ -6,9 +6,9 @@ internal static class StringExtensions
 	/// </summary>
 	internal static T0 Deserialize<T0>(this string @this)
 	{
-		// FromTypes is used instead of the constructor; the serializer for the one type is at
-		// index 0.
-		global::System.Xml.Serialization.XmlSerializer serializer = global::System.Xml.Serialization.XmlSerializer.FromTypes(new global::System.Type[] { typeof(T0) })[0];
+		// The constructor taking only a type is used; the runtime caches the serializer it
+		// generates for that type.
+		global::System.Xml.Serialization.XmlSerializer serializer = new global::System.Xml.Serialization.XmlSerializer(typeof(T0));
 		global::System.IO.StringReader reader = new global::System.IO.StringReader(@this);
 		global::System.Xml.XmlReaderSettings settings = new global::System.Xml.XmlReaderSettings { DtdProcessing = global::System.Xml.DtdProcessing.Prohibit, XmlResolver = null };
 		return (T0)serializer.Deserialize(global::System.Xml.XmlReader.Create((global::System.IO.TextReader)reader, settings));
