@@ -905,9 +905,12 @@ internal static class TokenExtensions
                             if (supportInterpolatedStrings && outputEscapedQuote)
                             {
                                 tokenString.Append(token);
+                                tokenString.Append(@this[pos + 1]);
                             }
-
-                            tokenString.Append(EscapeSequences[new string(new[] { token, @this[pos + 1] })]);
+                            else
+                            {
+                                tokenString.Append(EscapeSequences[new string(new[] { token, @this[pos + 1] })]);
+                            }
                             pos++;
                             continue;
                         }
@@ -1170,6 +1173,11 @@ internal static class TokenExtensions
 
                     if (position < scanString.Length && scanString[position] == ' ')
                     {
+                        if (isFormatSpecifier)
+                        {
+                            formatSpecifierTokens.Add(new TokenInfo(SyntaxKind.Trivia, " ", scanString, position, position));
+                        }
+
                         position++;
                         continue;
                     }
