@@ -144,8 +144,9 @@ internal class TokenExtractor
                     if (token.Value == text)
                     {
                         position = i;
-                        // found stays false here, so the next string in the same entry is also
-                        // checked as a key.
+                        // found is set here, so the value in the same entry is not checked as a
+                        // key.
+                        found = true;
                         continue;
                     }
 
