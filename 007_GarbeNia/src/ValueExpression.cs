@@ -54,12 +54,13 @@ internal class DataRecordAccessor : MemberAccessor
     {
         // A column-name lookup is redone whenever no ordinal is known, or the reader differs from
         // the one remembered by ResolveOrdinal.
+        var ordinal = this.Ordinal;
         if (HasOrdinal == false || (ReferenceEquals(this.Reader, reader) == false && this.ColumnName != null))
         {
-            this.Ordinal = reader.GetOrdinal(this.ColumnName);
+            ordinal = reader.GetOrdinal(this.ColumnName);
         }
 
-        return reader[Ordinal];
+        return reader[ordinal];
     }
 
     public int ResolveOrdinal(IDataReader reader)
@@ -474,6 +475,12 @@ internal class MemberAccessor : ColumnValue
 
             return ExpressionAccessors.CreateGetter<object>(type, Resolver);
         }
+        else if (Lambda != null)
+        {
+            var instance = Expression.Parameter(typeof(object));
+            var body = Expression.Invoke(Lambda, Expression.Convert(instance, Lambda.Parameters[0].Type));
+            return Expression.Lambda<Func<object, object>>(Expression.Convert(body, typeof(object)), instance).Compile();
+        }
         else if (Members != null)
         {
             return ExpressionAccessors.CreateMemberGetter<object>(type, Members);
@@ -492,6 +499,16 @@ internal class MemberAccessor : ColumnValue
             }
 
             return ExpressionAccessors.CreateSetter<object>(type, Resolver);
+        }
+        else if (Lambda != null)
+        {
+            var target = Lambda.Parameters[0];
+            var instance = Expression.Parameter(typeof(object));
+            var value = Expression.Parameter(typeof(object));
+            var body = Expression.Block(new[] { target },
+                Expression.Assign(target, Expression.Convert(instance, target.Type)),
+                Expression.Assign(Lambda.Body, Expression.Convert(value, Lambda.Body.Type)));
+            return Expression.Lambda<Action<object, object>>(body, instance, value).Compile();
         }
         else if (Members != null)
         {
