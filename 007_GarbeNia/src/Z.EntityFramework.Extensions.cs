@@ -261,10 +261,10 @@ internal partial class AsyncFieldLoader
                     object result = AsyncFieldLoader.addItemFunc.Invoke(item, value);
                     ((IList)Results).Add(result);
 
-                    // Unlike the computed pass, this uses Add without a check, so an index that
-                    // pass already recorded throws ArgumentException.
+                    // As in the computed pass, an index that pass already recorded keeps its
+                    // first value.
                     int index = AsyncFieldLoader.getIndexFunc.Invoke(item);
-                    if (index != -1)
+                    if (index != -1 && !ResultsByKey.ContainsKey(index))
                     {
                         ResultsByKey.Add(index, value);
                     }
