@@ -34,7 +34,7 @@ public static partial class DbContextExtensions
 
         // The update translator reads its connection from the adapter, so the context's entity
         // connection is assigned before the translator is built.
-        objectContext.GetType().Assembly.GetType("System.Data.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(entityAdapter, context.Database.GetEntityConnection(), null);
+        objectContext.GetType().Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(entityAdapter, context.Database.GetEntityConnection(), null);
 
         // A fresh translator is created for each call, so no state carries over between
         // validations.
