@@ -167,6 +167,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
                     if (context.TargetRole.Multiplicity == "0..1" && otherEnd.Multiplicity == "*"
                         || context.TargetRole.Multiplicity == "*" && otherEnd.Multiplicity == "0..1"
                         || context.TargetRole.Multiplicity == "1" && otherEnd.Multiplicity == "0..1"
+                        || context.TargetRole.Multiplicity == "1" && otherEnd.Multiplicity == "*"
                         || context.TargetRole.Multiplicity == "*" && otherEnd.Multiplicity == "1")
                     {
                         if (context.TargetRole.Multiplicity == "0..1" && otherEnd.Multiplicity == "*" || context.TargetRole.Multiplicity == "1" && otherEnd.Multiplicity == "*")
