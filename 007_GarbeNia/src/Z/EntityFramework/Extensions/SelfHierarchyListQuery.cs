@@ -156,9 +156,8 @@ namespace Z.EntityFramework.Extensions
                 {
                     name = name.Substring(1);
                 }
-                // Both loops restart numbering at 1, so a parameter from the root query and one
-                // from the set query with the same original name get the same new name and both
-                // are added to the command.
+                // The root query's parameters take the prefix Z_1_ and the set query's take Z_2_,
+                // so the same original name never gives the same new name on the command.
                 var newName = "Z_" + parameterCounter + "_" + name;
                 sql = sql.Replace("@" + name, ("@" + newName));
 
@@ -167,7 +166,7 @@ namespace Z.EntityFramework.Extensions
                 command.Parameters.Add(param);
             }
 
-            var parameterSelfCounter = 1;
+            var parameterSelfCounter = 2;
             var selfSqlCustomized = tupleSelfSelect.Item1;
             foreach (DbParameter selfParam in tupleSelfSelect.Item2)
             {
