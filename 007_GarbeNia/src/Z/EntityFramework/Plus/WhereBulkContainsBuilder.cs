@@ -125,9 +125,9 @@ namespace Z.EntityFramework.Plus
             }
             else if (commandText.IndexOf(s) <= 0 && commandText.IndexOf(tableName) > 0)
             {
-                // A bare, unquoted table name is used only when no schema was given. With an empty
-                // schema, the quoted pattern is kept.
-                if (schema == null)
+                // A bare, unquoted table name is used only when no schema was given, whether the
+                // schema is null or empty.
+                if (string.IsNullOrEmpty(schema))
                 {
                     s = tableName + " AS ";
                     keyTable = tableName ?? "";
@@ -219,7 +219,7 @@ namespace Z.EntityFramework.Plus
             }
             else if (commandText.IndexOf(i) <= 0 && commandText.IndexOf(tableName) > 0)
             {
-                if (schema == null)
+                if (string.IsNullOrEmpty(schema))
                 {
                     i = tableName + " AS ";
                     t = tableName ?? "";
