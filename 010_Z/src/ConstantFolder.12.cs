@@ -288,9 +288,10 @@ internal static partial class ConstantFolder
             var blockScope = scope.CreateChildScope();
             variable = blockScope.CreateVariable(expression.Type);
             blockScope.Expressions.Add(Expression.Assign(variable, expression));
-            // The dynamic unary only computes a new value and does not write it back to the
-            // operand; the block still returns the copy taken before it.
-            blockScope.Expressions.Add(TypeHelper.MakeDynamicUnary(binder, typeof(object), operand));
+            // The dynamic unary computes a new value, which is written back when the operand is a
+            // member read; the block still returns the copy taken before it.
+            var newValue = TypeHelper.MakeDynamicUnary(binder, typeof(object), operand);
+            blockScope.Expressions.Add(IsMemberAssignmentTarget(operand) ? BuildMemberAssignment(scope, node, operand, newValue) : newValue);
             blockScope.Expressions.Add(Expression.Return(blockScope.GetReturnLabelForType(null), variable));
             result = blockScope.CreateBody(true, expression.Type);
         }
