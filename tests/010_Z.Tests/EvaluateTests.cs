@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Dynamic;
 using System.Linq;
 using Xunit;
 using Z.Expressions;
@@ -33,7 +34,18 @@ public class EvaluateTests
         Assert.Equal("ANN:50", result);
         Assert.Equal("3", new EvalContext().Execute<string>("$\"{ \"a\\tb\".Length }\""));
         Assert.Equal("13:45", new EvalContext().Execute<string>("$\"{D:HH:mm}\"", new { D = new DateTime(2020, 1, 1, 13, 45, 0) }));
+        Assert.Equal("02 01 2020", new EvalContext().Execute<string>("$\"{D:dd MM yyyy}\"", new { D = new DateTime(2020, 1, 2) }));
         Assert.Equal("x\n\ny", new EvalContext().Execute<string>("\"\"\"\n    x\n\n    y\n    \"\"\""));
+    }
+
+    [Fact]
+    public void PostfixIncrementOfADynamicMemberStoresTheNewValue()
+    {
+        dynamic values = new ExpandoObject();
+        values.Inner = new ExpandoObject();
+        values.Inner.Count = 1;
+        Assert.Equal(1, new EvalContext().Execute("Values.Inner.Count++", new { Values = (object)values }));
+        Assert.Equal(2, (int)values.Inner.Count);
     }
 
     [Fact]
