@@ -884,6 +884,10 @@ internal static class TokenScanner {
           lastPosition = position;
 
           if (position < value.Length && value[position] == ' ') {
+            // A space inside the format, such as in "dd MM yyyy", belongs to the format.
+            if (isFormatSpecifier) {
+              formattingTokens.Add(new TokenInfo(SyntaxKind.Trivia, " ", value, position, position));
+            }
             position++;
             continue;
           }
