@@ -30,12 +30,13 @@ internal class ColumnAccessor : MemberAccessor
     /// </summary>
     public object GetValue(IDataReader reader)
     {
+        var ordinal = Ordinal;
         if (!HasOrdinal || (Reader != reader && ColumnName != null))
         {
-            Ordinal = reader.GetOrdinal(ColumnName!);
+            ordinal = reader.GetOrdinal(ColumnName!);
         }
 
-        return reader[Ordinal];
+        return reader[ordinal];
     }
 
     /// <summary>
