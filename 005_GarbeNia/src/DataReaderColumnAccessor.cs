@@ -25,14 +25,15 @@ internal class DataReaderColumnAccessor : MemberAccessor
     {
         // A name is looked up again when no ordinal is resolved yet or when a different reader is
         // passed; a position-only accessor never looks it up.
+        var ordinal = Ordinal;
         if (!UseOrdinal || (Reader != reader && ColumnName != null))
         {
             // This does not store the reader or set UseOrdinal, so later calls still look the name
             // up unless ResolveOrdinal is called first.
-            Ordinal = reader.GetOrdinal(ColumnName);
+            ordinal = reader.GetOrdinal(ColumnName);
         }
 
-        return reader[Ordinal];
+        return reader[ordinal];
     }
 
     public int ResolveOrdinal(IDataReader reader)
