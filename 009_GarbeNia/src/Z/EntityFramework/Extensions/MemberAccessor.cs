@@ -529,12 +529,13 @@ namespace Z.EntityFramework.Extensions
             // read from a reader other than the one last resolved by ResolveOrdinal; this method
             // never stores the reader, so with a name it keeps looking up on each call until
             // ResolveOrdinal has run for that reader.
+            var ordinal = Ordinal;
             if (!HasResolvedOrdinal || ((object)Reader != (object)reader && ColumnName != null))
             {
-                Ordinal = reader.GetOrdinal(ColumnName);
+                ordinal = reader.GetOrdinal(ColumnName);
             }
 
-            return ((IDataRecord)(reader))[Ordinal];
+            return ((IDataRecord)(reader))[ordinal];
         }
 
         public int ResolveOrdinal(IDataReader reader)
