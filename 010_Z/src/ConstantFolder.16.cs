@@ -240,6 +240,13 @@ internal static partial class ConstantFolder
                 else
                 {
                     result = BuildUnaryOperatorCall(r, me, exp);
+
+                    // A postfix form on a variable stores the new value and yields the one from before.
+                    if (exp is ParameterExpression && result != null && (what == Expression.PostIncrementAssign || what == Expression.PostDecrementAssign))
+                    {
+                        var before = Expression.Variable(exp.Type);
+                        result = Expression.Block(new[] { before }, Expression.Assign(before, exp), Expression.Assign(exp, result), before);
+                    }
                 }
             }
             else

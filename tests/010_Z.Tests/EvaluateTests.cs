@@ -39,13 +39,15 @@ public class EvaluateTests
     }
 
     [Fact]
-    public void PostfixIncrementOfADynamicMemberStoresTheNewValue()
+    public void PostfixIncrementOfADynamicMemberOrVariableStoresTheNewValue()
     {
         dynamic values = new ExpandoObject();
         values.Inner = new ExpandoObject();
         values.Inner.Count = 1;
         Assert.Equal(1, new EvalContext().Execute("Values.Inner.Count++", new { Values = (object)values }));
         Assert.Equal(2, (int)values.Inner.Count);
+        Assert.Equal(2, new EvalContext().Execute("dynamic x = 1; x++; return x;"));
+        Assert.Equal(1, new EvalContext().Execute("dynamic x = 1; return x++;"));
     }
 
     [Fact]
