@@ -28,7 +28,7 @@ internal static class AnonymousProjectionBuilder
             var arg = arguments[i];
 
             var nested = arg as NewExpression;
-            if (nested != null)
+            if (nested != null && nested.Members != null)
             {
                 CollectBindings(names, nested.Members.ToList(), nested.Arguments.ToList());
                 continue;
