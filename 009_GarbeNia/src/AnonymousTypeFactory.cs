@@ -87,8 +87,8 @@ internal static class AnonymousTypeFactory
     }
 
     /// <summary>
-    /// The key follows list order and uses the short type name, so ("A",int),("B",string) gives
-    /// "AInt32;BString;" and the same fields in another order give a different type.
+    /// The key follows list order and uses the assembly-qualified type name, so the same fields
+    /// in another order give a different type.
     /// </summary>
     private static string CreateProjectionKey(
         List<Tuple<string, Type>> tupleList)
@@ -98,7 +98,7 @@ internal static class AnonymousTypeFactory
         foreach (var tuple in tupleList)
         {
             builder.Append(tuple.Item1);
-            builder.Append(tuple.Item2.Name);
+            builder.Append(tuple.Item2.AssemblyQualifiedName);
             builder.Append(";");
         }
 
