@@ -123,7 +123,7 @@ internal class BulkActionBuilder
                     Mappings = Operation.Context.Options,
                     BatchSize = actualBatchSize
                 };
-                contextActions = new List<BulkBatch> { wrapAction };
+                subContextActions = new List<BulkBatch> { wrapAction };
             }
 
             // With a single group the steps go straight into the result. With several groups from
