@@ -1714,12 +1714,12 @@ internal class BulkCommandBuilder
             {
                 if (x.SkipOnInsert)
                 {
-                    return "1 AS " + x.Collation;
+                    return "1 AS " + x.SourceName;
                 }
 
                 if (x.SchemaColumn != null && x.SchemaColumn.IsIdentity)
                 {
-                    return "CONVERT(INT, 1) AS " + x.Collation;
+                    return "CONVERT(INT, 1) AS " + x.SourceName;
                 }
 
                 return x.Collation + " AS " + x.SourceName;
