@@ -117,7 +117,7 @@ internal class BulkMappingBuilder
                                     // AutoMapOutputDirection is on and this flag combination
                                     // holds. Otherwise the column keeps the direction it already
                                     // has.
-                                    if (!bulkOperation.InsertKeepIdentity && isMerge || !bulkOperation.MergeKeepIdentity && !isMerge && !forceOutput)
+                                    if (!bulkOperation.MergeKeepIdentity && isMerge || !bulkOperation.InsertKeepIdentity && !isMerge && !forceOutput)
                                     {
                                         columnMappingIdentity.Direction = ColumnMappingDirectionType.Output;
                                     }
