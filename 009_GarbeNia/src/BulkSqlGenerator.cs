@@ -284,6 +284,9 @@ internal class BulkSqlGenerator
             else
             {
                 sql2 = useIdentityTable ? InsertAllDefaultIdentityTemplate : InsertDefaultValuesTemplate;
+                Column firstColumn = context.TargetTable.IdentityColumn ?? context.TargetTable.Columns[0];
+                sql2 = sql2.Replace("@(Model.FirstColumn)", firstColumn.EscapedName)
+                    .Replace("@(Model.SequenceName)", context.TargetTable.SequenceName);
             }
 
             sql2 = sql2.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(batch))
@@ -294,7 +297,8 @@ internal class BulkSqlGenerator
         }
 
         command.CommandText = BuildCommandText(batch, command, CachedUpdateInsertSql, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.MappedName);
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.MappedName)
+            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
     }
 
     public void BuildInsertNotExistsCommand(BulkBatch batch, DbCommand command)
@@ -725,10 +729,10 @@ internal class BulkSqlGenerator
 
     public void SetIndexRangeDefaults(BulkBatch batch, DbCommand command)
     {
-        // These names use "@" rather than ParameterPrefix, so they match only parameters that were
-        // added under that prefix. The range 0 to int.MaxValue covers every non-negative index.
-        string indexStartName = "@" + GetIndexParameterName(batch, "IndexStart");
-        string indexEndName = "@" + GetIndexParameterName(batch, "IndexEnd");
+        // These names use ParameterPrefix, the prefix under which the range parameters were
+        // added. The range 0 to int.MaxValue covers every non-negative index.
+        string indexStartName = ParameterPrefix + GetIndexParameterName(batch, "IndexStart");
+        string indexEndName = ParameterPrefix + GetIndexParameterName(batch, "IndexEnd");
 
         command.Parameters[indexStartName].Value = 0;
         command.Parameters[indexEndName].Value = int.MaxValue;
