@@ -898,7 +898,7 @@ internal class BulkStatementBuilder
         {
             batch.ColumnMappings.MoveNext();
 
-            for (int k = 0; k < columns.Count; k++)
+            for (int k = 0; !batch.Operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete && k < columns.Count; k++)
             {
                 BulkColumnInfo column = columns[k];
                 string parameterName = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
@@ -1294,7 +1294,7 @@ internal class BulkStatementBuilder
                 if (x.Mapping != null && x.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                 {
                     // With UpdateIfNotNull, a NULL staging value keeps the destination value.
-                    return x.Collation + " = ISNULL(StagingTable." + x.SourceName + ", DestinationTable." + x.Collation + ")";
+                    return x.Collation + " = IFNULL(StagingTable." + x.SourceName + ", DestinationTable." + x.Collation + ")";
                 }
 
                 return x.Collation + " = StagingTable." + x.SourceName;
