@@ -73,8 +73,9 @@ internal class ColumnAccessor : MemberAccessor
     {
         // Same caching rule as for tables, keyed on the reader instance; GetOrdinal throws if the
         // name is absent.
-        if (this.isOrdinalBased == false || (this.reader != dr && this.columnName != null))
+        if (this.isOrdinalBased == false || ((this.reader != dr || this.table != null) && this.columnName != null))
         {
+            this.table = null;
             this.reader = dr;
             this.ordinal = dr.GetOrdinal(this.columnName);
             this.isOrdinalBased = true;
@@ -97,8 +98,9 @@ internal class ColumnAccessor : MemberAccessor
 
     public object GetValue(IDataReader dr)
     {
-        if (this.isOrdinalBased == false || (this.reader != dr && this.columnName != null))
+        if (this.isOrdinalBased == false || ((this.reader != dr || this.table != null) && this.columnName != null))
         {
+            this.table = null;
             this.reader = dr;
             this.ordinal = dr.GetOrdinal(this.columnName);
             this.isOrdinalBased = true;
