@@ -22,8 +22,8 @@ public static partial class DatabaseExtensions
         {
             using (var command = entityConnection.CreateCommand())
             {
-                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout != null)
-                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout.Value;
+                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout != null)
+                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 if (database.GetDbTransaction() != null)
                     command.Transaction = database.GetDbTransaction();
                 action(command);
@@ -32,9 +32,10 @@ public static partial class DatabaseExtensions
                     await entityConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
                 using (var dr = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    // The result of ReadAsync is not checked, so on an empty result the mapping
-                    // still runs against a reader positioned on no row.
-                    await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
+                    // An empty result returns the default value instead of mapping a reader
+                    // positioned on no row.
+                    if (!await dr.ReadAsync(cancellationToken).ConfigureAwait(false))
+                        return default(T);
                     return DataReaderExtensions.MapToObject<T>(dr);
                 }
             }
@@ -60,8 +61,8 @@ public static partial class DatabaseExtensions
             {
                 // Same setup order as the list variants: timeout and transaction first, then the
                 // caller's action, then open.
-                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout != null)
-                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout.Value;
+                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout != null)
+                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 if (database.GetDbTransaction() != null)
                     command.Transaction = database.GetDbTransaction();
                 action(command);
@@ -70,7 +71,8 @@ public static partial class DatabaseExtensions
                     await entityConnection.OpenAsync(cancellationToken).ConfigureAwait(false);
                 using (var dr = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
+                    if (!await dr.ReadAsync(cancellationToken).ConfigureAwait(false))
+                        return default(T);
                     // Mapping uses the conceptual entity found above, so column names follow the
                     // model rather than T's property names.
                     return DataReaderExtensions.MapToObjectWithSchema<T>(dr, entityType);
