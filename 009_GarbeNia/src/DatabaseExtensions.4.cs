@@ -26,7 +26,7 @@ public static partial class DatabaseExtensions
 
             // The context's command timeout is copied only when one is set, so otherwise the
             // provider's default timeout applies.
-            if(((IObjectContextAdapter)(object)database).ObjectContext.CommandTimeout.HasValue) command.CommandTimeout = ((IObjectContextAdapter)(object)database).ObjectContext.CommandTimeout.Value;
+            if(((IObjectContextAdapter)(object)database.GetDbContext()).ObjectContext.CommandTimeout.HasValue) command.CommandTimeout = ((IObjectContextAdapter)(object)database.GetDbContext()).ObjectContext.CommandTimeout.Value;
             // The command joins the database's current transaction, so it runs inside that
             // transaction and can see its uncommitted changes.
             if(database.GetDbTransaction() != null) command.Transaction = database.GetDbTransaction();
@@ -99,7 +99,7 @@ public static partial class DatabaseExtensions
         {
             var response = new DataTable();
 
-            if(((IObjectContextAdapter)(object)database).ObjectContext.CommandTimeout.HasValue) command.CommandTimeout = ((IObjectContextAdapter)(object)database).ObjectContext.CommandTimeout.Value;
+            if(((IObjectContextAdapter)(object)database.GetDbContext()).ObjectContext.CommandTimeout.HasValue) command.CommandTimeout = ((IObjectContextAdapter)(object)database.GetDbContext()).ObjectContext.CommandTimeout.Value;
             if(database.GetDbTransaction() != null) command.Transaction = database.GetDbTransaction();
 
             action(command);
