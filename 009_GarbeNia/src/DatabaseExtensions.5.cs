@@ -24,8 +24,8 @@ public static partial class DatabaseExtensions
             {
                 // A null timeout on the object context leaves the provider's default on the
                 // command rather than forcing one.
-                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout != null)
-                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout.Value;
+                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout != null)
+                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 // Enlisting in the context's current transaction keeps this command inside any
                 // work the caller already started on the same context.
                 if (database.GetDbTransaction() != null)
@@ -65,8 +65,8 @@ public static partial class DatabaseExtensions
 
             using (var command = entityConnection.CreateCommand())
             {
-                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout != null)
-                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database).ObjectContext.CommandTimeout.Value;
+                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout != null)
+                    command.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)database.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 if (database.GetDbTransaction() != null)
                     command.Transaction = database.GetDbTransaction();
                 action(command);
