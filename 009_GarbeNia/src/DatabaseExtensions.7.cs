@@ -23,8 +23,8 @@ public static partial class DatabaseExtensions
             {
                 // ObjectContext.CommandTimeout is nullable; only a set value is copied, otherwise
                 // the command keeps its provider default.
-                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)db).ObjectContext.CommandTimeout != null)
-                    cmd.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)db).ObjectContext.CommandTimeout.Value;
+                if (((System.Data.Entity.Infrastructure.IObjectContextAdapter)db.GetDbContext()).ObjectContext.CommandTimeout != null)
+                    cmd.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)db.GetDbContext()).ObjectContext.CommandTimeout.Value;
 
                 // Joining the context's current transaction keeps the query inside it; SQL Server
                 // rejects a command without it while a transaction is open on the connection.
