@@ -120,9 +120,9 @@ public static partial class DatabaseExtensions
             // procedure name, for example.
             command.CommandType = commandType;
             // This assignment runs after the context's active transaction was copied onto the
-            // command, so it replaces that transaction. Passing null leaves the command with no
-            // transaction, even when the context has one open.
-            command.Transaction = transaction;
+            // command, so a given transaction replaces it. Passing null keeps the context's
+            // transaction on the command.
+            if (transaction != null) command.Transaction = transaction;
 
             // set parameters
             if (parameters != null) command.Parameters.AddRange(parameters);
@@ -173,7 +173,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static T ExecuteEntityWithMapping<T>(this System.Data.Entity.Database @this, string cmdText, System.Data.CommandType commandType) where T : new()
     {
-        // No parameters are added, and the null transaction clears any context transaction from
+        // No parameters are added, and the null transaction keeps any context transaction on
         // the command.
         return @this.ExecuteEntityWithMapping<T>(cmdText, parameters: null, commandType: commandType, transaction: null);
     }
@@ -207,7 +207,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static T ExecuteEntityWithMapping<T>(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters) where T : new()
     {
-        // This defaults to plain text. The null transaction clears any context transaction from
+        // This defaults to plain text. The null transaction keeps any context transaction on
         // the command.
         return @this.ExecuteEntityWithMapping<T>(cmdText, parameters, commandType: System.Data.CommandType.Text, transaction: null);
     }
@@ -243,7 +243,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static T ExecuteEntityWithMapping<T>(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, System.Data.CommandType commandType) where T : new()
     {
-        // The null transaction clears any context transaction from the command.
+        // The null transaction keeps any context transaction on the command.
         return @this.ExecuteEntityWithMapping<T>(cmdText, parameters, commandType: commandType, transaction: null);
     }
 
@@ -712,8 +712,8 @@ public static partial class DatabaseExtensions
             // The command type decides how the provider interprets the command text.
             command.CommandType = commandType;
             // This runs after the context's transaction was applied, so the transaction passed in
-            // here replaces it. A null argument clears the transaction from the command.
-            command.Transaction = transaction;
+            // here replaces it. A null argument keeps the context's transaction on the command.
+            if (transaction != null) command.Transaction = transaction;
 
             // set parameters
             if (parameters != null) command.Parameters.AddRange(parameters);
@@ -730,7 +730,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static int ExecuteNonQuery(this System.Data.Entity.Database @this, string cmdText)
     {
-        // This defaults to plain text with no parameters. The null transaction clears any context
+        // This defaults to plain text with no parameters. The null transaction keeps any context
         // transaction.
         return @this.ExecuteNonQuery(cmdText, parameters: null, commandType: System.Data.CommandType.Text, transaction: null);
     }
@@ -762,7 +762,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static int ExecuteNonQuery(this System.Data.Entity.Database @this, string cmdText, System.Data.CommandType commandType)
     {
-        // No parameters are added, and the null transaction clears any context transaction.
+        // No parameters are added, and the null transaction keeps any context transaction.
         return @this.ExecuteNonQuery(cmdText, parameters: null, commandType: commandType, transaction: null);
     }
 
@@ -793,7 +793,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static int ExecuteNonQuery(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters)
     {
-        // This defaults to plain text. The null transaction clears any context transaction.
+        // This defaults to plain text. The null transaction keeps any context transaction.
         return @this.ExecuteNonQuery(cmdText, parameters, commandType: System.Data.CommandType.Text, transaction: null);
     }
 
@@ -825,7 +825,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static int ExecuteNonQuery(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, System.Data.CommandType commandType)
     {
-        // The null transaction clears any context transaction from the command.
+        // The null transaction keeps any context transaction on the command.
         return @this.ExecuteNonQuery(cmdText, parameters, commandType: commandType, transaction: null);
     }
 
