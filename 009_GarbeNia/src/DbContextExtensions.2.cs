@@ -28,19 +28,18 @@ public static partial class DbContextExtensions
     {
         BatchUpdate batchUpdate = new BatchUpdate();
 
-        // Without a factory no BulkOperation is created, and both the global builder and the
-        // per-call builder are skipped; the batch runs with BatchUpdate defaults.
+        // The global builder runs first and the per-call builder after it, so per-call
+        // settings overwrite global ones on the same BatchUpdate.
+        if (BatchUpdateManager.BatchUpdateBuilder != null)
+        {
+            BatchUpdateManager.BatchUpdateBuilder(batchUpdate);
+        }
+
+        // Without a factory no BulkOperation is created, and the per-call builder is skipped.
         if (bulkOperationFactory != null)
         {
             BulkOperation bulkOperation = new BulkOperation();
             bulkOperationFactory(bulkOperation);
-
-            // The global builder runs first and the per-call builder after it, so per-call
-            // settings overwrite global ones on the same BatchUpdate.
-            if (BatchUpdateManager.BatchUpdateBuilder != null)
-            {
-                BatchUpdateManager.BatchUpdateBuilder(batchUpdate);
-            }
 
             if (bulkOperation.BatchUpdateBuilder != null)
             {
@@ -293,9 +292,9 @@ public static partial class DbContextExtensions
         MemberInitExpression memberInitExpression = Expression.MemberInit(_newExpression, memberBindings);
 
         // Lambda
-        ParameterExpression e = Expression.Parameter(type);
-        // A fresh parameter is used, so any reference to the original lambda's parameter inside
-        // the reused argument expressions is left pointing at that old parameter.
+        ParameterExpression e = updateExpression.Parameters[0];
+        // The original lambda's parameter is reused, so references to it inside the reused
+        // argument expressions stay bound.
         Expression<Func<TEntity, TEntity>> _updateExpression = Expression.Lambda<Func<TEntity, TEntity>>(memberInitExpression, e);
 
         return query.ExecuteBatchUpdate(_updateExpression, bulkOperationFactory, async);
