@@ -246,7 +246,7 @@ public static partial class DbContextExtensions
         {
             // Only the first distinct type's base is used, and the base table is built from the
             // whole list.
-            if (typeList[0].BaseType != null)
+            if (typeList.Count > 0 && typeList[0].BaseType != null)
             {
                 dataSet.Tables.Add(dataContext.ToDataTable(plist, typeList[0].BaseType));
             }
