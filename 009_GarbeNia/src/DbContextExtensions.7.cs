@@ -238,8 +238,8 @@ public static partial class DbContextExtensions
     }
     internal bool IsNotOfEntityType(T0 entity)
     {
-      // Compares the stored type with itself and ignores the entity argument.
-      return ObjectContext.GetObjectType(EntityType) != EntityType;
+      // Compares the entity's runtime type, unwrapping proxies, with the stored type.
+      return ObjectContext.GetObjectType(entity.GetType()) != EntityType;
     }
     internal ReaderRow CreateBatch(EntityDataReader reader)
     {
@@ -324,7 +324,7 @@ public static partial class DbContextExtensions
     }
     internal bool IsNotOfEntityType(T0 entity)
     {
-      return ObjectContext.GetObjectType(EntityType) != EntityType;
+      return ObjectContext.GetObjectType(entity.GetType()) != EntityType;
     }
   }
   private sealed class EntityNameClosure<T0>
