@@ -40,7 +40,7 @@ public static partial class DbContextExtensions
 
 		// The translator type is looked up by its full name in the assembly that defines
 		// ObjectContext. If that name is not found there, CreateInstance receives null and throws.
-		UpdateTranslator = Activator.CreateInstance(objectContext.GetType().Assembly.GetType("System.Data.Entity.Core.Mapping.Update.Internal.UpdateTranslator"), ocAdapter);
+		UpdateTranslator = Activator.CreateInstance(objectContext.GetType().Assembly.GetType("System.Data.Mapping.Update.Internal.UpdateTranslator"), ocAdapter);
 
 		// The flags include Public as well as NonPublic, so the lookup finds the method at either
 		// visibility.
