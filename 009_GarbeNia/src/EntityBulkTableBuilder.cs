@@ -87,7 +87,7 @@ internal class EntityBulkTableBuilder
                                 )
                            )
                         {
-                            row[accessor.AccessorPath] = DBNull.Value;
+                            row["ZZZ_Association_" + accessor.ColumnName] = DBNull.Value;
                             if (outputKeysIgnoreAssociation != null)
                                 outputKeysIgnoreAssociation.Add(@object);
                         }
