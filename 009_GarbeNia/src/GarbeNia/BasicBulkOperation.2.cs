@@ -48,7 +48,7 @@ namespace GarbeNia
             [DebuggerStepThrough]
             get { return Mappings; }
             [DebuggerStepThrough]
-            set { Mappings = value; }
+            set { Mappings = value; Operation.ExpressionMappings = value; }
         }
 
         /// <summary>Gets or sets the batch size.</summary>
