@@ -197,7 +197,8 @@ namespace GarbeNia {
                         }
                     }
 
-                    throw;
+                    if (!ContinueOnError)
+                        throw;
                 }
             }
             return true;
