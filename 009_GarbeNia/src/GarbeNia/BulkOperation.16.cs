@@ -83,6 +83,8 @@ namespace GarbeNia
             {
                 // The match is by exact DefaultExpression equality with the token.
                 var mapping = Context.Warnings.Find(col => col.DefaultExpression == index.Tokens[i]);
+                if (mapping == null)
+                    throw new Exception("An error occured while setting index ordinal to column mapping. See the inner exception for details.");
                 mapping.Ordinal = i;
             }
 
