@@ -333,9 +333,9 @@ namespace GarbeNia
         public List<ColumnMapping<TEntity>> ColumnMappings
         {
             get { return _internalColumnMapping; }
-            // Replaces only this class's field. The base ObjectMappings keeps the list assigned in
-            // the constructor.
-            set { _internalColumnMapping = value; }
+            // Replaces this class's field and the base ObjectMappings, so both keep referencing the
+            // same list.
+            set { _internalColumnMapping = value; base.ObjectMappings = value; }
         }
 
         /// <summary>
