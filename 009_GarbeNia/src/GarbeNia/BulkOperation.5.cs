@@ -59,7 +59,7 @@ namespace GarbeNia
                 }
 
                 if (Context.Filters.Contains(columnInfo))
-                    break;
+                    continue;
 
                 Context.Filters.Add(columnInfo);
                 return;
