@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Z.EntityFramework.Extensions;
 using Xunit;
 
@@ -20,6 +21,18 @@ public class DatabaseTests
             Assert.Equal(new object[] { "a", "b" }, ctx.Database.ExecuteExpandoObjects(sql).Select(x => (object)((IDictionary<string, object>)x)["Name"]));
             Assert.Equal(6L, ctx.Database.ExecuteScalarAs<long>("SELECT SUM(Score) FROM p009_customer"));
             Assert.Equal(2, ctx.Database.ExecuteDataTable(sql).Rows.Count);
+        }
+    }
+
+    [Fact]
+    public async Task Raw_SQL_reads_the_first_entity_asynchronously_and_the_default_when_no_row_matches()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_customer (Name, Score) VALUES ('b', 5)");
+            Assert.Equal(5, (await ctx.Database.ExecuteEntityWithMappingAsync<Customer>("SELECT Id, Name, Score FROM p009_customer WHERE Name = 'b'")).Score);
+            Assert.Null(await ctx.Database.ExecuteEntityWithMappingAsync<Customer>("SELECT Id, Name, Score FROM p009_customer WHERE Name = 'c'"));
         }
     }
 }

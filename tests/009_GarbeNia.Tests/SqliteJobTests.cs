@@ -107,6 +107,21 @@ public class SqliteJobTests
         }
     }
 
+    [Fact]
+    public void BulkUpdate_writes_only_the_columns_of_a_ColumnMappings_list_assigned_whole()
+    {
+        using (var db = new SqliteDatabase())
+        using (var connection = new SQLiteConnection("Data Source=" + db.Path))
+        {
+            connection.Open();
+            db.Execute("INSERT INTO p009_customer (Name, Score) VALUES ('a', 1)");
+            var operation = new BulkOperation<Customer>(connection) { DestinationTableName = "p009_customer" };
+            operation.ColumnMappings = new List<ColumnMapping<Customer>> { new ColumnMapping<Customer>(x => x.Id, true), new ColumnMapping<Customer>(x => x.Score) };
+            Behind.Run(operation, BulkOperationActionType.Update, new List<Customer> { new Customer { Id = 1, Name = "b", Score = 10 } });
+            Assert.Equal("a:10", db.Scalar("SELECT Name || ':' || Score FROM p009_customer"));
+        }
+    }
+
     /// <summary>
     /// On SQLite the rows missing from the source are removed first, by a nested public BulkDelete
     /// that runs the licence check itself: behind the outer check the synchronize finds the rows to
