@@ -28,12 +28,12 @@ public static partial class DatabaseExtensions
 			}
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				// A null ObjectContext.CommandTimeout leaves the provider's default timeout on the
 				// command.
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				// The command joins the context's current transaction when there is one, so the
 				// statement sees and commits with the caller's uncommitted work.
@@ -69,10 +69,10 @@ public static partial class DatabaseExtensions
 		{
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				if (GetDbTransaction(obj) != null)
 				{
@@ -100,10 +100,10 @@ public static partial class DatabaseExtensions
 		{
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				if (GetDbTransaction(obj) != null)
 				{
@@ -133,10 +133,10 @@ public static partial class DatabaseExtensions
 		{
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				if (GetDbTransaction(obj) != null)
 				{
