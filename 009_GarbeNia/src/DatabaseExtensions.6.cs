@@ -53,10 +53,10 @@ public static partial class DatabaseExtensions
 				}
 				using (DbDataReader dataReader = await dbCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 				{
-					// ReadAsync's result is ignored, so an empty result set reaches the mapper
-					// with no current row; callers should not assume a default T comes back when
-					// no rows match.
-					await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false);
+					// An empty result gives the default value instead of mapping a reader
+					// positioned on no row.
+					if (!await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false))
+						return default(T);
 					return DataReaderExtensions.MapToObjectWithSchema<T>(dataReader, schemaEntityType);
 				}
 			}
@@ -85,9 +85,10 @@ public static partial class DatabaseExtensions
 				}
 				using (DbDataReader dataReader = await dbCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 				{
-					// The bool from ReadAsync is discarded, so on zero rows ToExpando runs against
-					// a reader positioned before any row.
-					await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false);
+					// Zero rows give null instead of running ToExpando on a reader positioned
+					// before any row.
+					if (!await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false))
+						return null;
 					return DataReaderExtensions.ToExpando(dataReader);
 				}
 			}
