@@ -503,8 +503,8 @@ public static partial class DatabaseExtensions
             // EXECUTE READER
             using (DbDataReader reader = command.ExecuteReader())
             {
-                // Read first record
-                reader.Read();
+                // Read first record; an empty result gives the default value
+                if (!reader.Read()) return default(T);
 
                 // Only the first row becomes the result, and the reader is still positioned on it
                 // here.
