@@ -78,8 +78,8 @@ public static partial class DatabaseExtensions
                 // execute
                 using (var reader = command.ExecuteReader())
                 {
-                    // move to first row
-                    reader.Read();
+                    // move to first row; an empty result gives the default value
+                    if (!reader.Read()) return default(T);
 
                     // map result to entity
                     return DataReaderExtensions.MapToObjectWithSchema<T>(reader, entityType);
@@ -289,8 +289,8 @@ public static partial class DatabaseExtensions
                 // execute
                 using (var reader = command.ExecuteReader())
                 {
-                    // move to first row
-                    reader.Read();
+                    // move to first row; an empty result gives null
+                    if (!reader.Read()) return null;
 
                     // map result to entity
                     return DataReaderExtensions.ToExpando(reader);
