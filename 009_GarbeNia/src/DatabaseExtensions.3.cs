@@ -206,9 +206,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
@@ -302,9 +305,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
@@ -417,9 +423,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
@@ -521,9 +530,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
