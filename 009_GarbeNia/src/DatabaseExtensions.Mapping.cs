@@ -327,8 +327,8 @@ public static partial class DatabaseExtensions
             // The command type decides how the provider interprets the command text.
             command.CommandType = commandType;
             // This runs after the context's transaction was applied, so the transaction passed in
-            // here replaces it. A null argument clears the transaction from the command.
-            command.Transaction = transaction;
+            // here replaces it. A null argument keeps the context's transaction on the command.
+            if (transaction != null) command.Transaction = transaction;
 
             // set parameters
             if (parameters != null) command.Parameters.AddRange(parameters);
@@ -345,7 +345,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static dynamic ExecuteExpandoObject(this System.Data.Entity.Database @this, string cmdText)
     {
-        // This defaults to plain text with no parameters. The null transaction clears any context
+        // This defaults to plain text with no parameters. The null transaction keeps any context
         // transaction.
         return @this.ExecuteExpandoObject(cmdText, parameters: null, commandType: System.Data.CommandType.Text, transaction: null);
     }
@@ -377,7 +377,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static dynamic ExecuteExpandoObject(this System.Data.Entity.Database @this, string cmdText, System.Data.CommandType commandType)
     {
-        // No parameters are added, and the null transaction clears any context transaction.
+        // No parameters are added, and the null transaction keeps any context transaction.
         return @this.ExecuteExpandoObject(cmdText, parameters: null, commandType: commandType, transaction: null);
     }
 
@@ -408,7 +408,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static dynamic ExecuteExpandoObject(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters)
     {
-        // This defaults to plain text. The null transaction clears any context transaction.
+        // This defaults to plain text. The null transaction keeps any context transaction.
         return @this.ExecuteExpandoObject(cmdText, parameters, commandType: System.Data.CommandType.Text, transaction: null);
     }
 
@@ -440,7 +440,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static dynamic ExecuteExpandoObject(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, System.Data.CommandType commandType)
     {
-        // The null transaction clears any context transaction from the command.
+        // The null transaction keeps any context transaction on the command.
         return @this.ExecuteExpandoObject(cmdText, parameters, commandType: commandType, transaction: null);
     }
 
@@ -522,8 +522,8 @@ public static partial class DatabaseExtensions
             // The command type decides how the provider interprets the command text.
             command.CommandType = commandType;
             // This runs after the context's transaction was applied, so the transaction passed in
-            // here replaces it. A null argument clears the transaction from the command.
-            command.Transaction = transaction;
+            // here replaces it. A null argument keeps the context's transaction on the command.
+            if (transaction != null) command.Transaction = transaction;
 
             // set parameters
             if (parameters != null) command.Parameters.AddRange(parameters);
@@ -540,7 +540,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static IEnumerable<dynamic> ExecuteExpandoObjects(this System.Data.Entity.Database @this, string cmdText)
     {
-        // This defaults to plain text with no parameters. The null transaction clears any context
+        // This defaults to plain text with no parameters. The null transaction keeps any context
         // transaction.
         return @this.ExecuteExpandoObjects(cmdText, parameters: null, commandType: System.Data.CommandType.Text, transaction: null);
     }
@@ -572,7 +572,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static IEnumerable<dynamic> ExecuteExpandoObjects(this System.Data.Entity.Database @this, string cmdText, System.Data.CommandType commandType)
     {
-        // No parameters are added, and the null transaction clears any context transaction.
+        // No parameters are added, and the null transaction keeps any context transaction.
         return @this.ExecuteExpandoObjects(cmdText, parameters: null, commandType: commandType, transaction: null);
     }
 
@@ -603,7 +603,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static IEnumerable<dynamic> ExecuteExpandoObjects(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters)
     {
-        // This defaults to plain text. The null transaction clears any context transaction.
+        // This defaults to plain text. The null transaction keeps any context transaction.
         return @this.ExecuteExpandoObjects(cmdText, parameters, commandType: System.Data.CommandType.Text, transaction: null);
     }
 
@@ -635,7 +635,7 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static IEnumerable<dynamic> ExecuteExpandoObjects(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, System.Data.CommandType commandType)
     {
-        // The null transaction clears any context transaction from the command.
+        // The null transaction keeps any context transaction on the command.
         return @this.ExecuteExpandoObjects(cmdText, parameters, commandType: commandType, transaction: null);
     }
 
@@ -903,8 +903,8 @@ public static partial class DatabaseExtensions
             // The command type decides how the provider interprets the command text.
             command.CommandType = commandType;
             // This runs after the context's transaction was applied, so the transaction passed in
-            // here replaces it. A null argument clears the transaction from the command.
-            command.Transaction = transaction;
+            // here replaces it. A null argument keeps the context's transaction on the command.
+            if (transaction != null) command.Transaction = transaction;
 
             // set parameters
             if (parameters != null) command.Parameters.AddRange(parameters);
@@ -919,7 +919,7 @@ public static partial class DatabaseExtensions
     /// <param name="readerAction">The action used to handle the data reader.</param>
     public static void ExecuteReader(this System.Data.Entity.Database @this, string cmdText, Action<DbDataReader> readerAction)
     {
-        // This defaults to plain text with no parameters. The null transaction clears any context
+        // This defaults to plain text with no parameters. The null transaction keeps any context
         // transaction.
         @this.ExecuteReader(cmdText, parameters: null, commandType: System.Data.CommandType.Text, transaction: null, readerAction: readerAction);
     }
@@ -947,7 +947,7 @@ public static partial class DatabaseExtensions
     /// <param name="readerAction">The action used to handle the data reader.</param>
     public static void ExecuteReader(this System.Data.Entity.Database @this, string cmdText, System.Data.CommandType commandType, Action<DbDataReader> readerAction)
     {
-        // No parameters are added, and the null transaction clears any context transaction.
+        // No parameters are added, and the null transaction keeps any context transaction.
         @this.ExecuteReader(cmdText, parameters: null, commandType: commandType, transaction: null, readerAction: readerAction);
     }
 
@@ -974,7 +974,7 @@ public static partial class DatabaseExtensions
     /// <param name="readerAction">The action used to handle the data reader.</param>
     public static void ExecuteReader(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, Action<DbDataReader> readerAction)
     {
-        // This defaults to plain text. The null transaction clears any context transaction.
+        // This defaults to plain text. The null transaction keeps any context transaction.
         @this.ExecuteReader(cmdText, parameters: parameters, commandType: System.Data.CommandType.Text, transaction: null, readerAction: readerAction);
     }
 
@@ -1002,7 +1002,7 @@ public static partial class DatabaseExtensions
     /// <param name="readerAction">The action used to handle the data reader.</param>
     public static void ExecuteReader(this System.Data.Entity.Database @this, string cmdText, DbParameter[] parameters, System.Data.CommandType commandType, Action<DbDataReader> readerAction)
     {
-        // The null transaction clears any context transaction from the command.
+        // The null transaction keeps any context transaction on the command.
         @this.ExecuteReader(cmdText, parameters: parameters, commandType: commandType, transaction: null, readerAction: readerAction);
     }
 
