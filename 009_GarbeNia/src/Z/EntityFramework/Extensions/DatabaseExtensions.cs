@@ -109,9 +109,9 @@ namespace Z.EntityFramework.Extensions {
 			return @this.ExecuteDataSetAsync((command) => {
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
-				// A null transaction leaves the command outside any transaction. A non-null
+				// A null transaction keeps the context's transaction on the command. A non-null
 				// transaction is expected to belong to the same connection the command runs on.
-				command.Transaction = transaction;
+				if (transaction != null) command.Transaction = transaction;
 
 				// A null parameter array means no parameters. The command is still run with only
 				// text, type and transaction set.
@@ -172,7 +172,7 @@ namespace Z.EntityFramework.Extensions {
 		/// Execute the query.
 		/// </summary>
 		public static Task<DataSet> ExecuteDataSetAsync(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, CancellationToken cancellationToken = default(CancellationToken)) {
-			// Keeps the caller's command type and parameters and runs outside any transaction.
+			// Keeps the caller's command type and parameters, with no explicit transaction.
 			return @this.ExecuteDataSetAsync(cmdText, parameters, commandType, (DbTransaction)null, cancellationToken);
 		}
 		
@@ -212,7 +212,7 @@ namespace Z.EntityFramework.Extensions {
 			return @this.ExecuteDataTableAsync((command) => {
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
-				command.Transaction = transaction;
+				if (transaction != null) command.Transaction = transaction;
 
 				// A null parameter array adds nothing to the command.
 				if (parameters != null) {
@@ -306,7 +306,7 @@ namespace Z.EntityFramework.Extensions {
 			return @this.ExecuteEntitiesAsync<T>((command) => {
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
-				command.Transaction = transaction;
+				if (transaction != null) command.Transaction = transaction;
 
 				// A null parameter array is allowed and adds nothing.
 				if (parameters != null) {
@@ -401,7 +401,7 @@ namespace Z.EntityFramework.Extensions {
 			return @this.ExecuteEntitiesWithMappingAsync<T>((command) => {
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
-				command.Transaction = transaction;
+				if (transaction != null) command.Transaction = transaction;
 
 				// A null parameter array adds nothing to the command.
 				if (parameters != null) {
@@ -495,7 +495,7 @@ namespace Z.EntityFramework.Extensions {
 			return @this.ExecuteEntityAsync<T>((command) => {
 				command.CommandText = cmdText;
 				command.CommandType = commandType;
-				command.Transaction = transaction;
+				if (transaction != null) command.Transaction = transaction;
 
 				// A null parameter array adds nothing to the command.
 				if (parameters != null) {
