@@ -30,7 +30,7 @@ internal static class ProjectionBuilder
             var argument = arguments[index];
             var newExpression = argument as NewExpression;
 
-            if (newExpression != null)
+            if (newExpression != null && newExpression.Members != null)
             {
                 FlattenBindings(bindings, newExpression.Members.ToList(), newExpression.Arguments.ToList());
             }
