@@ -1139,8 +1139,8 @@ internal class BulkSqlGenerator {
         }
         if (string.IsNullOrEmpty(CachedOutputNames)) {
             CachedOutputNames = String.Join(", ", operation.Context.StagingColumns.Select(c =>
-                c.IsTechnicalIdentity ? "1 AS " + c.DestinationName
-                : c.DestinationColumn != null && c.DestinationColumn.IsIdentity ? "CONVERT(INT, 1) AS " + c.DestinationName
+                c.IsTechnicalIdentity ? "1 AS " + c.StagingName
+                : c.DestinationColumn != null && c.DestinationColumn.IsIdentity ? "CONVERT(INT, 1) AS " + c.StagingName
                 : c.DestinationName + " AS " + c.StagingName));
         }
         return CachedOutputNames;
