@@ -434,6 +434,9 @@ end;
             else
             {
                 sql = useSequence ? OracleInsertAllDefaultTemplate : OracleInsertDefaultTemplate;
+                var firstColumn = batch.Operation.Context.InformationSchemaTable.IdentityColumn ?? batch.Operation.Context.InformationSchemaTable.Columns[0];
+                sql = sql.Replace("@(Model.FirstColumn)", firstColumn.EscapedName)
+                    .Replace("@(Model.SequenceName)", operation.Context.InformationSchemaTable.IdentitySequenceName);
             }
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.UpdateSetFields)", BuildUpdateSetFields(batch))
@@ -441,7 +444,8 @@ end;
             UpdateCommandTemplate = sql;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, UpdateCommandTemplate, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
+            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
     }
 
     public void BuildInsertNotExistsCommand(BulkBatch batch, DbCommand command)
