@@ -308,6 +308,9 @@ internal class BulkCommandBuilder
             else
             {
                 cmdText = returnSequence ? InsertDefaultIdentitySql : InsertDefaultSql;
+                Column column = context.BulkOperation.context.DestinationTable.IdentityColumn ?? context.BulkOperation.context.DestinationTable.Columns[0];
+                cmdText = cmdText.Replace("@(Model.FirstColumn)", column.EscapedName)
+                    .Replace("@(Model.SequenceName)", context.BulkOperation.context.DestinationTable.SequenceName);
             }
 
             // ConcurrencyCondition and RowNumberCondition are not substituted here. The update
@@ -319,7 +322,8 @@ internal class BulkCommandBuilder
         }
 
         command.CommandText = ResolveBindings(context, command, UpdateSqlCache, true)
-            .Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName);
+            .Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName)
+            .Replace("@(Model.IdentityTableName)", context.IdentityTableName);
     }
 
     /// <summary>
