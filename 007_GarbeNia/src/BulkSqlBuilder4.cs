@@ -293,6 +293,9 @@ internal class BulkSqlBuilder4
             else
             {
                 MergeCommandText = useSequence ? InsertAllDefaultIdentityTemplate : InsertDefaultValuesTemplate;
+                var firstColumn = context.Operation.Context.SchemaTable.IdentityColumn ?? context.Operation.Context.SchemaTable.Columns[0];
+                MergeCommandText = MergeCommandText.Replace("@(Model.FirstColumn)", firstColumn.EscapedName)
+                    .Replace("@(Model.SequenceName)", bulk.Context.SchemaTable.SequenceName);
             }
 
             MergeCommandText = MergeCommandText.Replace("@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyStagingJoin(context))
@@ -303,7 +306,8 @@ internal class BulkSqlBuilder4
         }
 
         cmd.CommandText = BuildStatementSql(context, cmd, CachedUpsertSql, true)
-            .Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName);
+            .Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName)
+            .Replace("@(Model.IdentityTableName)", context.IdentityTableName);
     }
 
     /// <summary>
