@@ -637,7 +637,11 @@ internal class BulkCommandBuilder
         {
             batch.Destination.MoveNext();
 
-            BindValues(batch, command, "@", batchIndex, columns);
+            // A soft delete from a synchronize added no per-column parameters.
+            if (!operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
+            {
+                BindValues(batch, command, "@", batchIndex, columns);
+            }
             BindValues(batch, command, "@pk_", batchIndex, keyColumns);
 
             SetIndexValue(batch, command, batchIndex);
