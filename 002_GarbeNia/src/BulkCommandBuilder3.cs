@@ -589,7 +589,11 @@ internal class BulkCommandBuilder3
 
             var rowPart = GetRowPart(context, i);
 
-            AssignColumnValues(context, dbCommand, updateColumns, "@", rowPart);
+            // A soft delete from a synchronize added no per-column parameters.
+            if (!bulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
+            {
+                AssignColumnValues(context, dbCommand, updateColumns, "@", rowPart);
+            }
             AssignColumnValues(context, dbCommand, primaryKeys, "@pk_", rowPart);
 
             dbCommand.Parameters["@ZZZ_Index_" + (i - context.StartIndex)].Value = i;
