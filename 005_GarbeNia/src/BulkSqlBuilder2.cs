@@ -502,9 +502,8 @@ internal class BulkSqlBuilder2
             string upNames = null;
 
             // A synchronize soft delete puts the formula in place of the whole SET list and
-            // creates no value parameters. AssignUpdateParameterValues still looks up the
-            // update-column parameters by name, so update columns are expected to be empty in this
-            // mode.
+            // creates no value parameters, so AssignUpdateParameterValues skips the update columns
+            // in this mode.
             if (i.BulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
             {
                 upNames = i.BulkOperation.SynchronizeSoftDeleteFormula;
@@ -798,7 +797,7 @@ internal class BulkSqlBuilder2
         {
             i.TargetKeyOrdinals.MoveNext();
 
-            for (int j = 0; j < updates.Count; j++)
+            for (int j = 0; !operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete && j < updates.Count; j++)
             {
                 var column = updates[j];
 
