@@ -950,7 +950,8 @@ internal class BulkSqlBuilder
     public void SetUpdateValues(BulkContext context, DbCommand command)
     {
         var localBulkOperation = context.Operation;
-        var updateColumns = GetUpdateColumns(context);
+        // A soft delete from a synchronize added no per-column parameters, so none are set.
+        var updateColumns = localBulkOperation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete ? new List<ColumnMappingState>() : GetUpdateColumns(context);
         var primaryKeyList = localBulkOperation.Context.ConvertedColumns;
 
         // Copy Data into Parameters
