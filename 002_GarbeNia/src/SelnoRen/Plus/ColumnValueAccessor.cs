@@ -89,8 +89,9 @@ internal class ColumnValueAccessor : MemberAccessor
 
         // The cache is keyed on the reader instance: a new reader with the same name triggers a
         // fresh GetOrdinal, which throws if the column is missing.
-        if (!this._useOrdinal || (this._reader != dr && this._columnName is not null))
+        if (!this._useOrdinal || ((this._reader != dr || this._table is not null) && this._columnName is not null))
         {
+            this._table = null;
             this._reader = dr;
             this._ordinal = dr.GetOrdinal(this._columnName!);
             this._useOrdinal = true;
@@ -126,8 +127,9 @@ internal class ColumnValueAccessor : MemberAccessor
     {
         #region RequireReset
 
-        if (!this._useOrdinal || (this._reader != dr && this._columnName is not null))
+        if (!this._useOrdinal || ((this._reader != dr || this._table is not null) && this._columnName is not null))
         {
+            this._table = null;
             this._reader = dr;
             this._ordinal = dr.GetOrdinal(this._columnName!);
             this._useOrdinal = true;
