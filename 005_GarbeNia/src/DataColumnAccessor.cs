@@ -73,8 +73,9 @@ internal class DataColumnAccessor : MemberAccessor
     {
         // Same caching rule per reader: GetOrdinal runs once per reader instance, and an unknown
         // name throws there.
-        if (UseOrdinal == false || (Reader != dataReader && ColumnName != null))
+        if (UseOrdinal == false || ((Reader != dataReader || Table != null) && ColumnName != null))
         {
+            Table = null;
             ColumnOrdinal = dataReader.GetOrdinal(ColumnName);
             Reader = dataReader;
             UseOrdinal = true;
@@ -97,8 +98,9 @@ internal class DataColumnAccessor : MemberAccessor
 
     public object GetValue(IDataReader dr)
     {
-        if (UseOrdinal == false || (Reader != dr && ColumnName != null))
+        if (UseOrdinal == false || ((Reader != dr || Table != null) && ColumnName != null))
         {
+            Table = null;
             ColumnOrdinal = dr.GetOrdinal(ColumnName);
             Reader = dr;
             UseOrdinal = true;
