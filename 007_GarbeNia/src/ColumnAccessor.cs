@@ -122,8 +122,9 @@ internal class ColumnAccessor : MemberAccessor
     {
         // Same caching rule as for rows: the reader's ordinal is looked up again only when the
         // reader instance changes.
-        if (!this.IsBound || (this.Reader != source && this.ColumnName != null))
+        if (!this.IsBound || ((this.Reader != source || this.Table != null) && this.ColumnName != null))
         {
+            this.Table = null;
             this.Reader = source;
             this.Ordinal = source.GetOrdinal(this.ColumnName);
             this.IsBound = true;
@@ -154,8 +155,9 @@ internal class ColumnAccessor : MemberAccessor
     /// <returns>An <see cref="T:System.Object" /> for the specified object.</returns>
     public object GetValue(IDataReader dr)
     {
-        if (!this.IsBound || (this.Reader != dr && this.ColumnName != null))
+        if (!this.IsBound || ((this.Reader != dr || this.Table != null) && this.ColumnName != null))
         {
+            Table = null;
             Reader = dr;
             Ordinal = dr.GetOrdinal(this.ColumnName);
             IsBound = true;
