@@ -76,7 +76,7 @@ namespace GarbeNia
         /// <summary>
         /// Get or set the column mappings.
         /// </summary>
-        public List<ColumnMapping<TEntity>> ColumnMappings { get { return _internalColumnMapping; } set { _internalColumnMapping = value; } }
+        public List<ColumnMapping<TEntity>> ColumnMappings { get { return _internalColumnMapping; } set { _internalColumnMapping = value; objectSources = value; } }
 
         /// <summary>
         /// Input
