@@ -68,7 +68,7 @@ namespace GarbeNia
         /// </summary>
         public List<ColumnMapping<TEntity>> ColumnMappings
         {
-            set { _internalColumnMapping = value; }
+            set { _internalColumnMapping = value; InternalColumnMappings = value; }
             get { return _internalColumnMapping; }
         }
 
