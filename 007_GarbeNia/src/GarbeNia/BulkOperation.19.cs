@@ -80,7 +80,7 @@ namespace GarbeNia
             // Returns the field itself, not a copy, so adding to the returned list changes the
             // mappings of this operation.
             get { return _internalColumnMapping; }
-            set { _internalColumnMapping = value; }
+            set { _internalColumnMapping = value; ObjectMappings = value; }
         }
 
         /// <summary>
