@@ -313,7 +313,7 @@ namespace GarbeNia
                             }
                         }
                     }
-                    else
+                    else if (!ThrowOnError)
                     {
                         throw;
                     }
