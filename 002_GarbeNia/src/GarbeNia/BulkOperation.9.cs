@@ -263,7 +263,7 @@ public partial class BulkOperation : IDisposable
 						}
 					}
 				}
-				else
+				else if (!ThrowOnError)
 				{
 					throw;
 				}
