@@ -210,8 +210,8 @@ namespace GarbeNia
                 }
                 catch
                 {
-                    // Same nested expansion as on the input side. Unlike input, any failure that
-                    // is not expanded here is rethrown whatever ThrowOnError holds.
+                    // Same nested expansion as on the input side. As on input, a failure that is
+                    // not expanded here is rethrown unless ThrowOnError is set.
                     if (IgnoreMappingErrors)
                         if (sourceColumn.Members != null)
                             if (sourceColumn.Members.Length != 0)
@@ -259,7 +259,7 @@ namespace GarbeNia
 
                     // Reached when IgnoreMappingErrors is off or the member is not an expandable
                     // class property. The column lookup error then propagates to the caller.
-                    throw;
+                    if (!ThrowOnError) throw;
                 }
             }
 
