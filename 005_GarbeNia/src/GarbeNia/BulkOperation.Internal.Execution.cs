@@ -137,9 +137,11 @@ namespace GarbeNia
             for (int i = 0; i < uniqueIndex.ColumnNames.Count; i++)
             {
                 string key = uniqueIndex.ColumnNames[i];
-                // Find returns null if no mapping has this destination name, so an index column
-                // with no mapping throws NullReferenceException before the check below.
-                this.Context.Mappings.Find(x => x.DestinationName == key).IndexOrdinal = i;
+                // An index column with no mapping fails with the same error as the check below.
+                var mapping = this.Context.Mappings.Find(x => x.DestinationName == key);
+                if (mapping == null)
+                    throw new Exception("An error occured while setting index ordinal to column mapping. See the inner exception for details.");
+                mapping.IndexOrdinal = i;
             }
 
             // Every mapping must end up with an ordinal. A mapped column outside the unique index
