@@ -183,7 +183,10 @@ namespace GarbeNia
                 // Each column gets the position of its CollationName in ProviderInfo.Names. For
                 // example, Names [Id, Code] gives Id ordinal 0 and Code ordinal 1. Names are
                 // matched exactly.
-                this.Context.ConvertedColumns.Find(x => x.CollationName == columnName).OrdinalPosition = i;
+                var mapping = this.Context.ConvertedColumns.Find(x => x.CollationName == columnName);
+                if (mapping == null)
+                    throw new Exception("An error occured while setting index ordinal to column mapping. See the inner exception for details.");
+                mapping.OrdinalPosition = i;
             }
 
             // Any converted column whose name is not in ProviderInfo.Names keeps a negative
