@@ -911,6 +911,7 @@ namespace GarbeNia
             bulkOperation.ImportPath = this.ImportPath;
             bulkOperation.LastParameters = this.LastParameters;
             bulkOperation.IncludeGraph = this.IncludeGraph;
+            bulkOperation.UsePostgreSqlInsertOnConflictDoNothing = this.UsePostgreSqlInsertOnConflictDoNothing;
             bulkOperation.EnableLogging = this.EnableLogging;
             // Per-operation hooks are cleared rather than carried over, so they do not fire a
             // second time on the copy. Completed is copied, so completion notification still

@@ -1879,8 +1879,7 @@ namespace GarbeNia
         /// </summary>
         public bool IncludeGraph
         {
-            // Kept in IsInitialized. UsePostgreSqlInsertOnConflictDoNothing also writes through
-            // this property, so that option and this one share one value.
+            // Kept in IsInitialized.
             get { return IsInitialized; }
             set { IsInitialized = value; }
         }

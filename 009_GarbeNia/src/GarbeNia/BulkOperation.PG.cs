@@ -26,11 +26,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlInsertOnConflictDoNothing
         {
-            // Reads and writes go through the public IncludeGraph property, so this flag and
-            // IncludeGraph always hold the same value, and turning one on turns the other on.
-            get { return IncludeGraph; }
-            set { IncludeGraph = value; }
+            // The value is kept in its own field, independent of IncludeGraph.
+            get { return _usePostgreSqlInsertOnConflictDoNothing; }
+            set { _usePostgreSqlInsertOnConflictDoNothing = value; }
         }
+
+        private bool _usePostgreSqlInsertOnConflictDoNothing;
 
         /// <summary>
         /// Use PostgreSql INSERT with ON CONFLICT DO UPDATE on merge.
