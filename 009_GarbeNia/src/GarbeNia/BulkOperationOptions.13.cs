@@ -22,7 +22,7 @@ namespace GarbeNia
             /// </summary>
             internal void ApplyIgnoreOnDeleteMatchedAndConditionExpression(BulkOperation operation)
             {
-                operation.IgnoreOnDeleteMatchedAndOneNotConditionExpression = IgnoreOnDeleteMatchedAndConditionExpression3;
+                operation.IgnoreOnDeleteMatchedAndConditionExpression = IgnoreOnDeleteMatchedAndConditionExpression3;
             }
         }
 
