@@ -104,9 +104,10 @@ namespace GarbeNia
         {
             object[] attributes = member.GetCustomAttributes(false);
 
-            // This is true only when exactly one attribute whose type name contains "KeyAttribute"
-            // is present, so a member with two such attributes reports false.
-            object[] attributesIs = attributes.Where(a => a.GetType().FullName.Contains("KeyAttribute")).ToArray();
+            // This is true only when exactly one attribute whose type name contains "KeyAttribute",
+            // other than a foreign-key attribute, is present, so a member with two such attributes
+            // reports false.
+            object[] attributesIs = attributes.Where(a => a.GetType().FullName.Contains("KeyAttribute") && !a.GetType().FullName.Contains("ForeignKeyAttribute")).ToArray();
 
             return attributesIs.Length == 1;
         }
