@@ -488,6 +488,16 @@ WHERE {1} TABLE_NAME = '{0}'
                             UdtTypeName = reader.GetString(reader.GetOrdinal("UdtName")),
                         };
 
+                        if (column.IsIdentity)
+                        {
+                            table.IdentityColumn = column;
+                        }
+
+                        if (column.IsPrimaryKey)
+                        {
+                            table.PrimaryKeys.Add(column);
+                        }
+
                         table.Columns.Add(column);
 
                         var dataType = reader.GetString(reader.GetOrdinal("DateType"));
