@@ -589,7 +589,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 
 				// With only one result table there is no separate insert table to fold in, so the
 				// move is cancelled.
-				if (moveRows && outputAllowed && dataSet.Tables.Count == 1) {
+				if (moveRows && dataSet.Tables.Count == 1) {
 					moveRows = false;
 				}
 			}
