@@ -145,7 +145,7 @@ internal static class ObjectContextExtensions
                 help = new ColumnMapping2()
                        {
                            ColumnPosition = (int)pos,
-                           ColumnName = name
+                           ColumnName = path + name
                        };
 
                 list.Add(help);
@@ -161,8 +161,7 @@ internal static class ObjectContextExtensions
             else if (value.GetType().Name == "RecordColumnMap")
             {
                 object arrayValue = ObjectReflectionExtensions.GetPropertyValue(value, "Properties");
-                // The nested prefix is passed on, but the scalar name added to the list does not
-                // include it.
+                // The nested prefix is passed on, and the scalar name added to the list includes it.
                 CollectColumnMappings(list, (Array)arrayValue, ObjectReflectionExtensions.GetPropertyValue2<string>(value, "Name") + ".");
             }
             else
