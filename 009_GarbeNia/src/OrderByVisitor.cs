@@ -17,9 +17,9 @@ internal class OrderByVisitor : ExpressionVisitor
     }
 
    protected override Expression VisitMethodCall(MethodCallExpression node){
-        // Matches only the exact name, so OrderByDescending and ThenBy leave the flag unset; once
+        // Matches OrderBy and OrderByDescending by exact name, so ThenBy leaves the flag unset; once
         // set it stays true for the rest of the walk.
-        if (node.Method.Name == "OrderBy") _status = true;
+        if (node.Method.Name == "OrderBy" || node.Method.Name == "OrderByDescending") _status = true;
        
         // Calling the base keeps walking into arguments, so an OrderBy nested deeper in the chain
         // is still found.
