@@ -108,10 +108,9 @@ internal class ProviderCompatibility
 			try
 			{
 				// GetProperty returns null rather than throwing when the property is absent, so
-				// the catch does not cover that case; the failure would appear when the delegate
-				// runs.
+				// the catch does not cover that case; a null result falls back to doing nothing.
 				var prop = cmd.GetType().GetProperty("UnpreparedExecute", BindingFlags.Public | BindingFlags.Instance);
-				_UnpreparedExecute = (cmd2) => prop.SetValue(cmd2, true, null);
+				_UnpreparedExecute = prop == null ? (Action<DbCommand>)DoNothing : (cmd2) => prop.SetValue(cmd2, true, null);
 			}
 			catch (Exception)
 			{
@@ -130,10 +129,10 @@ internal class ProviderCompatibility
 		{
 			try
 			{
-				// As with the property lookup, a missing method yields null here and only fails
-				// when the delegate is invoked.
+				// As with the property lookup, a missing method yields null here and falls back
+				// to doing nothing.
 				var method = cmd.GetType().GetMethod("Unprepare", BindingFlags.Public | BindingFlags.Instance);
-				_Unprepare = (cmd2) => method.Invoke(cmd2, null);
+				_Unprepare = method == null ? (Action<DbCommand>)DoNothing : (cmd2) => method.Invoke(cmd2, null);
 			}
 			catch (Exception)
 			{
