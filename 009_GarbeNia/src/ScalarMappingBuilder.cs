@@ -161,7 +161,7 @@ internal class ScalarMappingBuilder
 					continue;
 				}
 
-				if (propertyNames != null && propertyNames.Any(name => name == accessor.AccessorPath) == false)
+				if ((propertyNames != null && propertyNames.Any(name => name == accessor.AccessorPath) == false) || (accessor.IsNavigation && skipAssociations))
 				{
 					continue;
 				}
