@@ -143,7 +143,7 @@ internal class SchemaProvider : OracleSchemaReader {
                                 Ordinal = System.Convert.ToInt32(dataRow["ColumnOrdinal"]),
                                 Size = System.Convert.ToInt32(dataRow["ColumnSize"]),
                                 IsPrimaryKey = System.Convert.ToBoolean(dataRow["IsKey"]),
-                                IsIdentity = System.Convert.ToInt32(dataRow["IdentityType"]) == 3 || System.Convert.ToInt32(dataRow["IdentityType"]) == 2,
+                                IsIdentity = System.Convert.ToInt32(dataRow["IdentityType"]) == 3 || System.Convert.ToInt32(dataRow["IdentityType"]) == 2 || System.Convert.ToInt32(dataRow["IdentityType"]) == 1,
                                 DbType = (int) dataRow["ProviderType"]
                             };
                             int? precision = dataRow["NumericPrecision"] != DBNull.Value ? System.Convert.ToInt32(dataRow["NumericPrecision"]) : (int?) null;
