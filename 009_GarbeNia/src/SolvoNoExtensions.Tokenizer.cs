@@ -87,9 +87,9 @@ internal static class TokenizerExtensions
     internal static TokenInfo CreateRawStringToken(this StringBuilder i, int s, int e, int q)
     {
         // s..e covers the whole literal including q quotes on each side. The lines are split on
-        // Environment.NewLine only.
+        // "\r\n" or "\n", whatever the platform's newline.
         string text = i.ToString(s, e - s + 1);
-        string[] lines = text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+        string[] lines = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
         string value;
 
         if (lines.Length == 1)
@@ -408,7 +408,8 @@ internal static class TokenizerExtensions
                 }
 
                 q = true;
-                st.Append(Regex.Unescape(i.ToString(e, 5)));
+                st.Append(Regex.Unescape(i.ToString(e, 6)));
+                e += 5;
                 continue;
             }
 
@@ -1072,6 +1073,11 @@ internal static class TokenizerExtensions
 
                     if (p < value.Length && value[p] == ' ')
                     {
+                        if (f)
+                        {
+                            formatTokens.Add(new TokenInfo(SyntaxKind.Trivia, " ", value, p, p));
+                        }
+
                         p++;
                         continue;
                     }
