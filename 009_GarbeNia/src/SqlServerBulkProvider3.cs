@@ -250,9 +250,8 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
             }
         }
 
-        // The command runs a second time here after Fill, so that its output parameters are set
-        // before they are copied below.
-        command.ExecuteNonQuery();
+        // Fill has closed its reader, so the command's output parameters are already set before
+        // they are copied below.
 
         // One extra row is appended to the first table to hold the output parameter values.
         var row = ds.Tables[0].NewRow();
@@ -681,11 +680,12 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
         {
             var key = "";
 
-            // Each pass overwrites key, so the key ends up as the text of the last column only. A
-            // DBNull there gives an empty key, and that row is never deleted.
+            // Each pass appends the column's text with its length, so the key covers every key
+            // column. A DBNull column contributes an empty value.
             foreach (DataColumn column in destinationTable.Columns)
             {
-                key = row[column] != (object) DBNull.Value ? row[column].ToString() : "";
+                var part = row[column] != (object) DBNull.Value ? row[column].ToString() : "";
+                key += part.Length + ":" + part + ";";
             }
 
             if (!string.IsNullOrEmpty(key))
@@ -701,7 +701,8 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
 
             foreach (DataColumn column in sourceTable.Columns)
             {
-                key = row[column] != (object) DBNull.Value ? row[column].ToString() : "";
+                var part = row[column] != (object) DBNull.Value ? row[column].ToString() : "";
+                key += part.Length + ":" + part + ";";
             }
 
             if (!string.IsNullOrEmpty(key))
