@@ -499,7 +499,7 @@ partial class SqlStatementBuilder
                     // row is referenced as EXCLUDED.
                     if (isMergeOrSynchronize && operation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate)
                     {
-                        return c.Collation + " = EXCLUDED." + c.SourceName;
+                        return c.Collation + " = EXCLUDED." + c.Collation;
                     }
 
                     return c.Collation + " = StagingTable." + c.SourceName;
