@@ -842,7 +842,7 @@ OUTPUT
         // is forced.
         operation.EnableStreaming = noUpdateColumns && !operation.ForceOutputFromUnmodifiedRow;
 
-        if (operation.Context.TargetTable.IdentityColumn == null || batch.IsOutputEnabled == true)
+        if (operation.Context.TargetTable.IdentityColumn == null || batch.IsOutputEnabled == true || noInsertColumns)
         {
             if (noInsertColumns)
             {
