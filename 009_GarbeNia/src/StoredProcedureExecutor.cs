@@ -43,9 +43,9 @@ internal class StoredProcedureExecutor
 		// Throws a NullReferenceException when type is null or no conceptual entity type has its
 		// name, even though type is optional in the signature.
 		var function = model.ConceptualModel.EntityTypes.Find(x => x.Name == type.Name).FunctionMapping.DeleteFunction;
-		// Takes the part after the first dot of the mapped function name, so the name must contain
-		// a dot or this throws on the index.
-		var functionName = function.FunctionName.Split('.')[1];
+		// Takes the part after the last dot of the mapped function name, so namespaces that
+		// contain dots are skipped.
+		var functionName = function.FunctionName.Split('.').Last();
 		var functionCSDL = model.StoreModel.Functions.Find(i => i.Name == functionName); 
 		#endregion
 
@@ -140,7 +140,7 @@ internal class StoredProcedureExecutor
 		var model = context.GetModel();
 		var entityType = model.ConceptualModel.EntityTypes.Find(x => x.Name == type.Name);
         var function = entityType.FunctionMapping.InsertFunction;
-		var functionName = function.FunctionName.Split('.')[1];
+		var functionName = function.FunctionName.Split('.').Last();
 		var functionCSDL = model.StoreModel.Functions.Find(i => i.Name == functionName); 
 		#endregion
 
@@ -289,7 +289,7 @@ internal class StoredProcedureExecutor
 		var model = context.GetModel();
 		var entityType = model.ConceptualModel.EntityTypes.Find(x => x.Name == type.Name);
         var function = entityType.FunctionMapping.UpdateFunction;
-		var functionName = function.FunctionName.Split('.')[1];
+		var functionName = function.FunctionName.Split('.').Last();
 		var functionCSDL = model.StoreModel.Functions.Find(i => i.Name == functionName); 
 		#endregion
 
