@@ -6,14 +6,12 @@ using System.Linq.Expressions;
 internal static class XmlStringExtensions
 {
   /// <summary>
-  /// FromTypes builds a new serializer on each call; the reader starts at the string's first
+  /// The single-type serializer constructor reuses a cached assembly; the reader starts at the string's first
   /// character.
   /// </summary>
   internal static T0 DeserializeXml<T0>(this string @this)
   {
-    var serializer = XmlSerializer.FromTypes(new[] {
-      typeof(T0)
-    })[0];
+    var serializer = new XmlSerializer(typeof(T0));
     var reader = new StringReader(@this);
     return (T0)serializer.Deserialize(reader);
   }
