@@ -9,6 +9,7 @@ namespace Z.EntityFramework.Extensions
     using System.Data.EntityClient;
     using System.Data.Objects;
     using System.Data.SqlClient;
+    using System.IO;
     using System.Reflection;
     using System.Text;
     using System.Xml;
@@ -531,7 +532,16 @@ namespace Z.EntityFramework.Extensions
                         // The cast to SqlCommand assumes that the container creates SqlClient
                         // commands for a SqlConnection. ExecuteXmlReader exists only on
                         // SqlCommand, not on DbCommand.
-                        return ((SqlCommand)cmd).ExecuteXmlReader();
+                        // The result is buffered so that it stays readable after the command
+                        // and connection are released.
+                        var xml = new StringBuilder();
+                        using (XmlReader reader = ((SqlCommand)cmd).ExecuteXmlReader())
+                        using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                        {
+                            writer.WriteNode(reader, true);
+                        }
+
+                        return XmlReader.Create(new StringReader(xml.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
                     }
                 }
             }
