@@ -5,6 +5,8 @@ using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using System.Data.Entity.Infrastructure;
+using System.IO;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Linq.Expressions;
@@ -186,7 +188,22 @@ namespace Z.EntityFramework.Extensions
 
                     // ExecuteXmlReaderAsync exists only on SqlCommand, so this cast throws
                     // InvalidCastException for any provider other than SQL Server.
-                    return await ((SqlCommand)command).ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false);
+                    // The content is copied into memory so the returned reader does not depend on
+                    // the connection, which is released when this method returns.
+                    using (var xmlReader = await ((SqlCommand)command).ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false))
+                    {
+                        var builder = new StringBuilder();
+                        using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                        {
+                            xmlReader.Read();
+                            while (!xmlReader.EOF)
+                            {
+                                writer.WriteNode(xmlReader, true);
+                            }
+                        }
+
+                        return XmlReader.Create(new StringReader(builder.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+                    }
                 }
             }
         }
