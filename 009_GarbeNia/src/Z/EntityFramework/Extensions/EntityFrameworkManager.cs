@@ -51,15 +51,14 @@ namespace Z.EntityFramework.Extensions
 
             if ((HierarchyIdType.Value != null))
             {
-                ConstantExpression constant = Expression.Constant(HierarchyIdType.Value);
-                MethodInfo methodInfo = HierarchyIdType.Value.GetType().GetMethod(("Parse"), (BindingFlags.Instance | BindingFlags.NonPublic), null, new[] {
+                MethodInfo methodInfo = HierarchyIdType.Value.GetMethod(("Parse"), (BindingFlags.Static | BindingFlags.Public), null, new[] {
                 typeof(string)}, null);
                 if ((methodInfo != null))
                 {
-                    var parameter = Expression.Parameter(typeof(string));
+                    var parameter = Expression.Parameter(typeof(object));
                     // The lambda is compiled only once, because the Lazy caches the delegate for
                     // every later caller.
-                    result = Expression.Lambda<Func<object, object>>(Expression.Call(constant, methodInfo, parameter), parameter).Compile();
+                    result = Expression.Lambda<Func<object, object>>(Expression.Convert(Expression.Call(methodInfo, Expression.Convert(parameter, typeof(string))), typeof(object)), parameter).Compile();
                 }
             }
 
@@ -522,15 +521,21 @@ namespace Z.EntityFramework.Extensions
                     // The old value is saved first. While the flag is true, the source context's
                     // state manager reports itself as disposed during the adds to dbContext2.
                     fieldInfo.SetValue(objectStateManager, (object)true);
-                    var list = ObjectExtensions.ToOptimizedList<T0>(entities, 0);
-                    var set = dbContext2.Set<T0>();
-                    list.ForEach(delegate(T0 entity)
+                    try
                     {
-                        set.Add(entity);
-                    });
-                    // Restores the saved flag before returning, so the source context's state
-                    // manager no longer reports as disposed.
-                    fieldInfo.SetValue(objectStateManager, value);
+                        var list = ObjectExtensions.ToOptimizedList<T0>(entities, 0);
+                        var set = dbContext2.Set<T0>();
+                        list.ForEach(delegate(T0 entity)
+                        {
+                            set.Add(entity);
+                        });
+                    }
+                    finally
+                    {
+                        // Restores the saved flag, also when an Add throws, so the source
+                        // context's state manager no longer reports as disposed.
+                        fieldInfo.SetValue(objectStateManager, value);
+                    }
                     result = dbContext2;
                     return result;
                 }
@@ -570,6 +575,8 @@ namespace Z.EntityFramework.Extensions
             // The entries are snapshotted before any Detach so both passes walk the same entities
             // even though detaching changes tracking state.
             list = ObjectExtensions.ToOptimizedList<DbEntityEntry>(context.ChangeTracker.Entries(), 0);
+            var entitySetNames = new string[list.Count];
+            var index = 0;
 
             var enumerator = list.GetEnumerator();
             try
@@ -583,9 +590,13 @@ namespace Z.EntityFramework.Extensions
                         // are moved.
                         if (dbEntityEntry.Entity.GetType().FullName.StartsWith(("System.Data.Entity.DynamicProxies.")))
                         {
-                            objectContext.Detach(dbEntityEntry.Entity);
+                            var objectStateEntry = objectStateManager.GetObjectStateEntry(dbEntityEntry.Entity);
+                            entitySetNames[index] = (objectStateEntry.EntitySet.EntityContainer.Name + (".") + objectStateEntry.EntitySet.Name);
+                            DbContextExtensions.GetObjectContext(context).Detach(dbEntityEntry.Entity);
                         }
                     }
+
+                    index++;
                 }
             }
             finally
@@ -593,6 +604,7 @@ namespace Z.EntityFramework.Extensions
                 enumerator.Dispose();
             }
 
+            index = 0;
             enumerator = list.GetEnumerator();
             try
             {
@@ -601,14 +613,14 @@ namespace Z.EntityFramework.Extensions
                     var dbEntityEntry2 = enumerator.Current;
                     if (dbEntityEntry2.Entity != null && dbEntityEntry2.Entity.GetType().FullName.StartsWith(("System.Data.Entity.DynamicProxies.")))
                     {
-                        // The entity set name is read from the source context, so the entity must
-                        // still have a state entry there. GetObjectStateEntry throws
-                        // InvalidOperationException otherwise.
-                        var objectStateEntry = objectStateManager.GetObjectStateEntry(dbEntityEntry2.Entity);
+                        // The entity set name was read from the source context before the entity
+                        // was detached there.
                         // AttachTo needs a container-qualified set name. For example, container
                         // "BloggingContext" with set "Blogs" gives "BloggingContext.Blogs".
-                        objectContext.AttachTo((objectStateEntry.EntitySet.EntityContainer.Name + (".") + objectStateEntry.EntitySet.Name), dbEntityEntry2.Entity);
+                        objectContext.AttachTo(entitySetNames[index], dbEntityEntry2.Entity);
                     }
+
+                    index++;
                 }
             }
             finally
