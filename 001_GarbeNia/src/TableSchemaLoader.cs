@@ -477,6 +477,16 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                                 break;
                         }
 
+                        if (column.IsIdentity)
+                        {
+                            t.IdentityColumn = column;
+                        }
+
+                        if (column.IsPrimaryKey)
+                        {
+                            t.PrimaryKeys.Add(column);
+                        }
+
                         result.Last().Columns.Add(column);
                     }
 
