@@ -427,6 +427,14 @@ WHERE {1} TABLE_NAME = '{0}'
                             UdtTypeName = reader.GetString(reader.GetOrdinal("UdtName")),
                         };
 
+                        if (c.IsIdentity)
+                        {
+                            tableInformationSchema.IdentityColumn = c;
+                        }
+
+                        if (c.IsPrimaryKey)
+                            tableInformationSchema.PrimaryKeys.Add(c);
+
                         tableInformationSchema.Columns.Add(c);
 
                         var lglobalColumnType = reader.GetString(reader.GetOrdinal("DateType"));
