@@ -372,6 +372,14 @@ using GarbeNia.Internal;
                                 IsIdentity = (dbDataReader.GetInt32(dbDataReader.GetOrdinal("IsIdentity")) == 1),
                                 UdtTypeName = dbDataReader.GetString(dbDataReader.GetOrdinal("UdtName"))
                             };
+                            if (column.IsIdentity)
+                            {
+                                table.IdentityColumn = column;
+                            }
+                            if (column.IsPrimaryKey)
+                            {
+                                table.PrimaryKeys.Add(column);
+                            }
                             table.Columns.Add(column);
                             string dataType = dbDataReader.GetString(dbDataReader.GetOrdinal("DateType"));
                             // data_type values are the SQL-standard names. "ARRAY" always throws,
