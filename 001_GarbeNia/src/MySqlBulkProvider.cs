@@ -588,7 +588,7 @@ internal class MySqlBulkProvider : BulkExecutor4
 
 				// A single result table has nothing to combine with, and indexing Tables[Count -
 				// 2] would fail.
-				if (mergeTables && identityReady && dataSet.Tables.Count == 1)
+				if (mergeTables && dataSet.Tables.Count == 1)
 				{
 					mergeTables = false;
 				}
