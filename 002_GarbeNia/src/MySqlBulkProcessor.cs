@@ -659,10 +659,9 @@ internal class MySqlBulkProcessor : BulkOperationExecutor2
                 // output rows (the inserted ones) into the merge table (the updated ones).
                 importOutput = needIndex || hasOutput;
 
-                // With change tracking on and a single result table, there is no separate output
-                // table to import, so the import is skipped. Indexing Count - 2 would fail on a
-                // one-table set.
-                if (importOutput && changeTrackingEnabled && ds.Tables.Count == 1)
+                // With a single result table, there is no separate output table to import, so the
+                // import is skipped. Indexing Count - 2 would fail on a one-table set.
+                if (importOutput && ds.Tables.Count == 1)
                 {
                     importOutput = false;
                 }
