@@ -462,7 +462,7 @@ class BulkSqlProvider : BulkExecutor
                 // ones) are combined. A single returned table can never be combined.
                 mergeTables = needsAllRows || hasDefaultColumns;
 
-                if (mergeTables && (bulkContext.Operation.Context.SchemaTable.IdentityColumn == null || (bulkContext.IsIdentityInsertEnabled.HasValue && bulkContext.IsIdentityInsertEnabled.Value)))
+                if (mergeTables)
                 {
                     if (dataSet.Tables.Count == 1) { mergeTables = false; }
                 }
