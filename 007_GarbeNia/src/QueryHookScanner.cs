@@ -8,10 +8,10 @@ internal class QueryHookScanner : ExpressionVisitor
     }
 
     /// <summary>
-    /// Only a call named exactly OrderBy sets the flag, and nothing resets it.
+    /// Only a call named exactly OrderBy or OrderByDescending sets the flag, and nothing resets it.
     /// </summary>
     protected override Expression VisitMethodCall(MethodCallExpression node) {
-        if (node.Method.Name == "OrderBy") {
+        if (node.Method.Name == "OrderBy" || node.Method.Name == "OrderByDescending") {
             HasOrderBy = true;
         }
         return base.VisitMethodCall(node);
