@@ -259,7 +259,7 @@ internal class SchemaTableReader : SchemaLoader2
                                 Ordinal = System.Convert.ToInt32(dataRow["ColumnOrdinal"]),
                                 Size = System.Convert.ToInt32(dataRow["ColumnSize"]),
                                 IsPrimaryKey = System.Convert.ToBoolean(dataRow["IsKey"]),
-                                IsIdentity = System.Convert.ToInt32(dataRow["IdentityType"]) == 3 || System.Convert.ToInt32(dataRow["IdentityType"]) == 2,
+                                IsIdentity = System.Convert.ToInt32(dataRow["IdentityType"]) == 3 || System.Convert.ToInt32(dataRow["IdentityType"]) == 2 || System.Convert.ToInt32(dataRow["IdentityType"]) == 1,
                                 DbType = (int)dataRow["ProviderType"]
                             };
                             var columnLength = System.Convert.ToInt32(dataRow["ColumnSize"]);
