@@ -169,9 +169,9 @@ internal class InformationSchemaReader : SchemaLoaderBase
 							column.Ordinal = Convert.ToInt32(row["ColumnOrdinal"]);
 							column.Size = Convert.ToInt32(row["ColumnSize"]);
 							column.IsPrimaryKey = Convert.ToBoolean(row["IsKey"]);
-							// IdentityType 2 or 3 both count as identity; a second identity column
+							// IdentityType 1, 2 or 3 all count as identity; a second identity column
 							// would overwrite tableInfo.Identity.
-							column.IsIdentity = Convert.ToInt32(row["IdentityType"]) == 3 || Convert.ToInt32(row["IdentityType"]) == 2;
+							column.IsIdentity = Convert.ToInt32(row["IdentityType"]) == 3 || Convert.ToInt32(row["IdentityType"]) == 2 || Convert.ToInt32(row["IdentityType"]) == 1;
 							column.DbType = (int)row["ProviderType"];
 
 							// Null precision or scale is stored as 0.
