@@ -168,7 +168,7 @@ internal class SchemaReader2 : InformationSchemaReader
                                     Ordinal = Convert.ToInt32(fieldInformation["ColumnOrdinal"]),
                                     Size = Convert.ToInt32(fieldInformation["ColumnSize"]),
                                     IsPrimaryKey = Convert.ToBoolean(fieldInformation["IsKey"]),
-                                    IsIdentity = Convert.ToInt32(fieldInformation["IdentityType"]) == 3 || Convert.ToInt32(fieldInformation["IdentityType"]) == 2,
+                                    IsIdentity = Convert.ToInt32(fieldInformation["IdentityType"]) == 3 || Convert.ToInt32(fieldInformation["IdentityType"]) == 2 || Convert.ToInt32(fieldInformation["IdentityType"]) == 1,
                                     DbType = (int)fieldInformation["ProviderType"],
                                 };
 
