@@ -199,7 +199,7 @@ internal class OracleSchemaReader : OracleSchemaProvider
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
                                 Size = Convert.ToInt32(row["ColumnSize"]),
                                 IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
-                                IsIdentity = Convert.ToInt32(row["IdentityType"]) == 3 || Convert.ToInt32(row["IdentityType"]) == 2,
+                                IsIdentity = Convert.ToInt32(row["IdentityType"]) == 3 || Convert.ToInt32(row["IdentityType"]) == 2 || Convert.ToInt32(row["IdentityType"]) == 1,
                                 DbType = (int)row["ProviderType"],
                             };
 
