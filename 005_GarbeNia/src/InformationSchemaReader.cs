@@ -143,7 +143,7 @@ internal class InformationSchemaReader : OracleBulkProvider
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
                                 Size = Convert.ToInt32(row["ColumnSize"]),
                                 IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
-                                IsIdentity = (Convert.ToInt32(row["IdentityType"]) == 3) || (Convert.ToInt32(row["IdentityType"]) == 2),
+                                IsIdentity = (Convert.ToInt32(row["IdentityType"]) == 3) || (Convert.ToInt32(row["IdentityType"]) == 2) || (Convert.ToInt32(row["IdentityType"]) == 1),
                                 DbType = (int)row["ProviderType"]
                             };
                             var type = (int)row["ProviderType"];
