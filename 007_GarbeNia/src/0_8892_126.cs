@@ -253,7 +253,7 @@ internal class InformationSchemaProvider : OracleSchemaReader
                                 Ordinal = Convert.ToInt32(row["ColumnOrdinal"]),
                                 Size = Convert.ToInt32(row["ColumnSize"]),
                                 IsPrimaryKey = Convert.ToBoolean(row["IsKey"]),
-                                IsIdentity = Convert.ToInt32(row["IdentityType"]) == 3 || Convert.ToInt32(row["IdentityType"]) == 2,
+                                IsIdentity = Convert.ToInt32(row["IdentityType"]) == 3 || Convert.ToInt32(row["IdentityType"]) == 2 || Convert.ToInt32(row["IdentityType"]) == 1,
                                 DbType = (int)row["ProviderType"],
                             };
 
