@@ -177,7 +177,7 @@ internal class InformationSchemaReader : SchemaTableLoader
                                 Ordinal = Convert.ToInt32(column["ColumnOrdinal"]),
                                 Size = Convert.ToInt32(column["ColumnSize"]),
                                 IsPrimaryKey = Convert.ToBoolean(column["IsKey"]),
-                                IsIdentity = Convert.ToInt32(column["IdentityType"]) == 3 || Convert.ToInt32(column["IdentityType"]) == 2,
+                                IsIdentity = Convert.ToInt32(column["IdentityType"]) == 3 || Convert.ToInt32(column["IdentityType"]) == 2 || Convert.ToInt32(column["IdentityType"]) == 1,
                                 DbType = (int) column["ProviderType"]
                             };
 
