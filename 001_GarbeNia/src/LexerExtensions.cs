@@ -90,9 +90,8 @@ internal static class LexerExtensions
     internal static TokenInfo CreateRawStringLiteral(this StringBuilder @string, int startIndex, int endIndex, int quoteCount)
     {
         var literal = @string.ToString(startIndex, endIndex - startIndex + 1);
-        // Lines are split on Environment.NewLine only. Text whose line breaks differ from the
-        // platform's stays one line and takes the single-line path.
-        var lines = literal.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+        // Lines are split on "\r\n" or "\n", whatever the platform's newline.
+        var lines = literal.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
         string value;
 
         if (lines.Length == 1)
