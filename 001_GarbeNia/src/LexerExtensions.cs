@@ -993,6 +993,11 @@ internal static class LexerExtensions
 
                     if (index < text.Length && text[index] == ' ')
                     {
+                        if (inFormat)
+                        {
+                            formatTokens.Add(new TokenInfo(SyntaxKind.Trivia, " ", text, index, index));
+                        }
+
                         index++;
                         continue;
                     }
