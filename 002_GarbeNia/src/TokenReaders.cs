@@ -79,13 +79,13 @@ static class TokenReaders
 	/// i is the first opening quote and end the last closing quote. On a single line, the value
 	/// lies between the quote runs. On several lines, the opening line may hold only quotes and the
 	/// closing line only whitespace and quotes. That whitespace is stripped from every content
-	/// line, and each content line must start with it. Lines split on Environment.NewLine only. For
+	/// line, and each content line must start with it. Lines split on "\r\n" or "\n". For
 	/// lines """, "    a", "    """ the indentation is four spaces and the value is "a".
 	/// </summary>
 	internal static TokenInfo ReadRawStringLiteral(this StringBuilder @this, int i, int end, int numbersOfQuotes)
 	{
 		string value;
-		string[] lines = @this.ToString(i, end - i + 1).Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+		string[] lines = @this.ToString(i, end - i + 1).Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
 
 		if (lines.Length == 1)
 		{
