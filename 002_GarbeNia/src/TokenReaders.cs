@@ -1054,10 +1054,15 @@ static class TokenReaders
 					}
 					previousPosition = k;
 
-					// Spaces inside a hole are skipped here. They are kept in neither the argument
-					// nor the format specifier.
+					// Spaces inside a hole are skipped here. They are kept in the format specifier
+					// only, not in the argument.
 					if (k < text.Length && text[k] == ' ')
 					{
+						if (isFormatSpecifier)
+						{
+							formatTokens.Add(new TokenInfo(SyntaxKind.Trivia, " ", text, k, k));
+						}
+
 						k++;
 						continue;
 					}
