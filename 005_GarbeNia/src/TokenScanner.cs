@@ -82,9 +82,8 @@ internal static class TokenScanner {
   /// </summary>
   internal static TokenInfo ReadRawStringLiteral(this StringBuilder value, int startIndex, int endIndex, int quoteCount) {
     string text;
-    // Lines are split on Environment.NewLine only, so a raw literal whose line endings differ from
-    // the platform's is treated as a single line.
-    string[] lines = value.ToString(startIndex, endIndex - startIndex + 1).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+    // Lines are split on "\r\n" or "\n", whatever the platform's newline.
+    string[] lines = value.ToString(startIndex, endIndex - startIndex + 1).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 
     // A single-line raw literal just drops quoteCount quotes from each end. For example, with
     // three quotes, """ab""" gives ab.
