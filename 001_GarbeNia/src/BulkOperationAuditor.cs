@@ -248,8 +248,8 @@ internal class BulkOperationAuditor : BulkExecutor4
     }
 
     /// <summary>
-    /// Filling the adapter runs the command once, and ExecuteNonQuery runs it again. Output
-    /// parameter values are therefore the ones from the second run.
+    /// Filling the adapter runs the command once; the output parameter values are the ones it
+    /// leaves.
     /// </summary>
     public DataSet ExecuteToDataSet(DbCommand cmd, BulkOperation bulkOperation)
     {
@@ -266,7 +266,6 @@ internal class BulkOperationAuditor : BulkExecutor4
             da.SelectCommand = cmd;
             da.Fill(ds);
         }
-        cmd.ExecuteNonQuery();
 
         // One extra row is appended after the filled rows. It carries the output parameter values,
         // so Tables[0] must exist and contain a column for each of them.
