@@ -631,9 +631,10 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             foreach (DataColumn column in dt.Columns)
             {
-                // The assignment overwrites on each pass, so currentRow ends up holding the text
-                // of the last column only. A DBNull becomes "", and such rows are then skipped.
-                currentRow = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                // Each pass appends the column's text with its length, so currentRow covers every
+                // key column. A DBNull contributes an empty value.
+                var part = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                currentRow += part.Length + ":" + part + ";";
             }
 
             if (!string.IsNullOrEmpty(currentRow))
@@ -649,7 +650,8 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             foreach (DataColumn column in keyTable.Columns)
             {
-                currentRow = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                var part = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                currentRow += part.Length + ":" + part + ";";
             }
 
             if (!string.IsNullOrEmpty(currentRow))
