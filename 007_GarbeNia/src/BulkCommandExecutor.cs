@@ -234,15 +234,12 @@ internal class BulkCommandExecutor : BulkExecutor
         }
 
         var dataAdapter = DataAdapterFactory.CreateFirebirdAdapter();
-        // The adapter only runs the select to shape and fill the result tables; the command is
-        // executed again below, so the statement runs twice and its side effects happen twice.
+        // The adapter runs the command once and fills the result tables.
         using (dataAdapter)
         {
             dataAdapter.SelectCommand = command;
             dataAdapter.Fill(dataSet);
         }
-
-        command.ExecuteNonQuery();
 
         // Output parameters are copied into a new row appended to the first table, so callers see
         // them as one more row after any rows the adapter filled.
