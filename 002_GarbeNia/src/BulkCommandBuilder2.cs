@@ -810,7 +810,7 @@ OUTPUT
         // is set.
         operation.IsUpdateSkipped = noUpdate && !operation.ForceOutputFromUnmodifiedRow;
 
-        if (operation.context.DestinationTable.IdentityColumn == null || context.IsSingleKeyMatch == true)
+        if (operation.context.DestinationTable.IdentityColumn == null || context.IsSingleKeyMatch == true || noInsert)
         {
             if (noInsert)
             {
