@@ -460,8 +460,8 @@ internal class BulkSqlBuilder
 		operation.IsMergeUpdateSkipped = isUpdateEmpty && !operation.ForceOutputFromUnmodifiedRow;
 
 		// Without a server-generated identity, inserted rows can be found again through the key
-		// join, so no lock or LAST_INSERT_ID() range is needed.
-		if (operation.Context.Table.IdentityColumn == null || context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value)
+		// join, so no lock or LAST_INSERT_ID() range is needed; nor is it when nothing is inserted.
+		if (operation.Context.Table.IdentityColumn == null || context.IsIdentityInsert.HasValue && context.IsIdentityInsert.Value || isInsertEmpty)
 		{
 			if (isInsertEmpty)
 			{
