@@ -821,7 +821,7 @@ internal class BulkSqlGenerator
 
         // Identity present but not covered by key output: insert rows are read back by identity
         // range under a WRITE lock.
-        if ((operation.Context.InformationSchemaTable.IdentityColumn != null) && ((!batch.HasIdentity.HasValue) || (!batch.HasIdentity.Value)))
+        if ((operation.Context.InformationSchemaTable.IdentityColumn != null) && ((!batch.HasIdentity.HasValue) || (!batch.HasIdentity.Value)) && !noInsert)
         {
             sql = isDeleteAllDestination
                 ? MergeUpdateInsertLockSql
