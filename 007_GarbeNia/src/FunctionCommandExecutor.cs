@@ -45,9 +45,9 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
             myDBmodel = DbContextExtensions.GetModel(context);
             SchemaEntityType myEntity = myDBmodel.ConceptualModel.EntityTypes.Find(x => x.Name == entityType.Name);
             functionMapping = myEntity.FunctionMapping.DeleteFunction;
-            // The store function is found by the second dot-separated segment of the mapped name.
-            // E.g. "Model.DeleteOrder" gives "DeleteOrder", and any further segments are ignored.
-            string functionName = functionMapping.FunctionName.Split('.')[1];
+            // The store function is found by the last dot-separated segment of the mapped name.
+            // E.g. "My.Model.DeleteOrder" gives "DeleteOrder".
+            string functionName = functionMapping.FunctionName.Split('.').Last();
 
             functionConfig = myDBmodel.StoreModel.Functions.Find(x => x.Name == functionName);
             dataTable = context.ToDataTable(accumulator, entityType);
@@ -144,7 +144,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
             var myDBmodel = DbContextExtensions.GetModel(context);
             mySchemaEntity = myDBmodel.ConceptualModel.EntityTypes.Find(x => x.Name == entityType.Name);
             functionMapping = mySchemaEntity.FunctionMapping.InsertFunction;
-            string functionName = functionMapping.FunctionName.Split('.')[1];
+            string functionName = functionMapping.FunctionName.Split('.').Last();
 
             functionConfig = myDBmodel.StoreModel.Functions.Find(x => x.Name == functionName);
             dataTable = context.ToDataTable(accumulator, entityType);
@@ -295,7 +295,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
             var myDBmodel = DbContextExtensions.GetModel(context);
             mySchemaEntity = myDBmodel.ConceptualModel.EntityTypes.Find(x => x.Name == entityType.Name);
             functionMapping = mySchemaEntity.FunctionMapping.UpdateFunction;
-            string functionName = functionMapping.FunctionName.Split('.')[1];
+            string functionName = functionMapping.FunctionName.Split('.').Last();
 
             functionConfig = myDBmodel.StoreModel.Functions.Find(x => x.Name == functionName);
             dataTable = context.ToDataTable(accumulator, entityType);
