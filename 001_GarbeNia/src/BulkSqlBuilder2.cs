@@ -2004,8 +2004,8 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
                 if (isMergeOrSynchronize && operation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate)
                 {
                     // Inside ON CONFLICT DO UPDATE the proposed row is read through EXCLUDED,
-                    // which carries the staging names because the insert list selects them.
-                    return column.EscapedName + " = EXCLUDED." + column.StagingName;
+                    // which carries the destination column names.
+                    return column.EscapedName + " = EXCLUDED." + column.EscapedName;
                 }
 
                 return column.EscapedName + " = StagingTable." + column.StagingName;
