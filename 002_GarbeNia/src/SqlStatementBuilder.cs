@@ -1576,9 +1576,8 @@ internal class SqlStatementBuilder
 
 		if (isMergeOrSynchronize && bulk.UsePostgreOnMergeSqlInsertOnConflictDoUpdate)
 		{
-			// EXCLUDED is addressed by the staging name, so this relies on the staging name also
-			// naming the destination column.
-			return column.DestinationName + " = EXCLUDED." + column.StagingName;
+			// EXCLUDED carries the destination column names.
+			return column.DestinationName + " = EXCLUDED." + column.DestinationName;
 		}
 
 		return column.DestinationName + " = StagingTable." + column.StagingName;
