@@ -1700,10 +1700,10 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         }
 
         // Inside ON CONFLICT DO UPDATE there is no StagingTable alias; the proposed row is
-        // referenced as EXCLUDED, by its staging name.
+        // referenced as EXCLUDED, by its destination column name.
         if ((action == BulkOperationActionType.Merge || action == BulkOperationActionType.Synchronize) && bulkOperation.UsePostgreOnMergeSqlInsertOnConflictDoUpdate)
         {
-            return column.DestinationEscapedName + " = EXCLUDED." + column.StagingName;
+            return column.DestinationEscapedName + " = EXCLUDED." + column.DestinationEscapedName;
         }
 
         return column.DestinationEscapedName + " = StagingTable." + column.StagingName;
