@@ -36,6 +36,24 @@ public class ServerTests
     }
 
     [Fact]
+    public void A_merge_on_conflict_do_update_sets_a_column_staged_under_an_alias_on_PostgreSQL()
+    {
+        using (var connection = new NpgsqlConnection(Environment.GetEnvironmentVariable("BACKEND_PGSQL")))
+        {
+            connection.Open();
+            Behind.Execute(connection, "DROP TABLE IF EXISTS p009_conflict; CREATE TABLE p009_conflict (\"Id\" INTEGER PRIMARY KEY, \"Name\" TEXT NOT NULL, \"Score\" INTEGER NOT NULL); INSERT INTO p009_conflict VALUES (1, 'a', 1)");
+            var operation = new BulkOperation<Row>(connection) { DestinationTableName = "p009_conflict", UsePostgreOnMergeSqlInsertOnConflictDoUpdate = true };
+            operation.ColumnMappings.Add(new ColumnMapping<Row>(x => x.Id, true));
+            operation.ColumnMappings.Add(new ColumnMapping<Row>(x => x.Name));
+            operation.ColumnMappings.Add(new ColumnMapping<Row>(x => x.Score) { DestinationAlias = "StagedScore" });
+
+            Behind.Run(operation, BulkOperationActionType.Merge, new List<Row> { new Row { Id = 1, Name = "a", Score = 10 }, new Row { Id = 2, Name = "b", Score = 2 } });
+            Assert.Equal("1:10,2:2", Behind.Scalar(connection, "SELECT string_agg(\"Id\" || ':' || \"Score\", ',' ORDER BY \"Id\") FROM p009_conflict"));
+            Behind.Execute(connection, "DROP TABLE p009_conflict");
+        }
+    }
+
+    [Fact]
     public void The_jobs_in_turn_on_MariaDB()
     {
         using (var connection = new MySqlConnection(Environment.GetEnvironmentVariable("BACKEND_MARIADB")))
@@ -49,6 +67,26 @@ public class ServerTests
             var error = Assert.Throws<Exception>(() => Behind.Run(Operation(new BulkOperation<Row>(connection)), BulkOperationActionType.Synchronize, kept));
             Assert.StartsWith("The trial period is expired.", error.Message);
             Behind.Execute(connection, "DROP TABLE p009_row");
+        }
+    }
+
+    [Fact]
+    public void A_merge_with_no_column_to_insert_counts_only_updates_on_MariaDB()
+    {
+        using (var connection = new MySqlConnection(Environment.GetEnvironmentVariable("BACKEND_MARIADB")))
+        {
+            connection.Open();
+            Behind.Execute(connection, "DROP TABLE IF EXISTS p009_merge; CREATE TABLE p009_merge (Id INT AUTO_INCREMENT PRIMARY KEY, Name VARCHAR(20) NOT NULL, Score INT NOT NULL); INSERT INTO p009_merge (Name, Score) VALUES ('a', 1), ('b', 2), ('c', 3)");
+            var rows = new List<Row> { new Row { Id = 2, Name = "b", Score = 20 }, new Row { Id = 3, Name = "c", Score = 30 } };
+            var operation = Operation(new BulkOperation<Row>(connection));
+            operation.DestinationTableName = "p009_merge";
+            operation.ColumnMappings.Where(x => !x.IsPrimaryKey).ToList().ForEach(x => x.IgnoreOnMergeInsert = true);
+            operation.UseRowsAffected = true;
+
+            Behind.Run(operation, BulkOperationActionType.Merge, rows);
+            Assert.Equal(51, Convert.ToInt32(Behind.Scalar(connection, "SELECT SUM(Score) FROM p009_merge")));
+            Assert.Equal(new[] { 2, 0 }, new[] { operation.ResultInfo.RowsAffectedUpdated, operation.ResultInfo.RowsAffectedInserted });
+            Behind.Execute(connection, "DROP TABLE p009_merge");
         }
     }
 
