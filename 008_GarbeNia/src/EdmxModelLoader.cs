@@ -13,6 +13,7 @@ internal partial class EdmxModelLoader { public static void MapEntitySets(Z.Enti
 			while(changed)
 			{
 				changed = false;
+				forcedPickDone = false;
 
 				// First choice is pending sets that pass IsEntitySetUnmapped against the current
 				// map, which is rebuilt after every placement.
@@ -40,8 +41,8 @@ internal partial class EdmxModelLoader { public static void MapEntitySets(Z.Enti
 
 				if(candidates.Count == 0 && pruner.PendingEntitySets.Count > 0)
 				{
-					// Only one forced pick is allowed per run. If a later pass is stuck too, the
-					// loop ends and the exception below fires.
+					// Only one forced pick is allowed per pass. Each pick removes a pending set, so
+					// the loop still ends.
 					if(!forcedPickDone)
 					{
 						// Takes the pending set with the highest CountAssociationSetEnds.
