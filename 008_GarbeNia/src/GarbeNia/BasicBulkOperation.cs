@@ -67,12 +67,16 @@ namespace GarbeNia
 
         /// <summary>
         /// The getter returns the live list, so Add and Remove on it reach the operation through
-        /// the reference taken in the constructor.
+        /// the reference the operation holds.
         /// </summary>
         public List<BasicColumnMapping<TEntity>> ColumnMappings
         {
             get { return ColumnMappingList; }
-            set { ColumnMappingList = value; }
+            set
+            {
+                ColumnMappingList = value;
+                Operation.ExpressionMappings = ColumnMappingList;
+            }
         }
 
         public Expression<Func<TEntity, object>> ColumnInputExpression
