@@ -102,7 +102,7 @@ namespace GarbeNia
                                                 {
                                                     columnName2 = ColumnNameMappings[memberName];
                                                 }
-                                                else if (!TryGetColumnName(member, out columnName2) || !TryGetColumn(columnName2, Context.IsTransactional, MatchCase, false))
+                                                else if (!TryGetColumnName(property, out columnName2) || !TryGetColumn(columnName2, Context.IsTransactional, MatchCase, false))
                                                 {
                                                     columnName2 = accessor.ToString() + "." + property.Name;
                                                     if (!TryGetColumn(columnName2, Context.IsTransactional, MatchCase, false))
@@ -280,7 +280,7 @@ namespace GarbeNia
                                                 {
                                                     columnName2 = ColumnNameMappings[memberName];
                                                 }
-                                                else if (!TryGetColumnName(member, out columnName2) || !TryGetColumn(columnName2, Context.IsTransactional, MatchCase, false))
+                                                else if (!TryGetColumnName(property, out columnName2) || !TryGetColumn(columnName2, Context.IsTransactional, MatchCase, false))
                                                 {
                                                     columnName2 = accessor.ToString() + "." + property.Name;
                                                     if (!TryGetColumn(columnName2, Context.IsTransactional, MatchCase, false))
