@@ -184,6 +184,11 @@ namespace GarbeNia
         /// </summary>
         internal void LogError(Exception i)
         {
+            if (IsBuffering)
+            {
+                if (SqlBuilder == null) SqlBuilder = new StringBuilder();
+            }
+
             if (UseStopwatchForSqlExecutingTime)
                 if (SqlStopwatch != null) SqlStopwatch.Stop();
 
