@@ -398,7 +398,7 @@ namespace GarbeNia
         public List<ColumnMapping<TEntity>> ColumnMappings
         {
             get { return _internalColumnMapping; }
-            set { _internalColumnMapping = value; }
+            set { _internalColumnMapping = value; ObjectMappings = value; }
         }
         #endregion
 
