@@ -140,7 +140,7 @@ namespace GarbeNia
 
                                     if (mpt != null && mpt.ContainsKey(attributeMemberName))
                                         attributeColumnName = mpt[attributeMemberName];
-                                    else if (!TryGetColumnName(memberLastName, out attributeColumnName) || !TryGetColumn(attributeColumnName, Context.IsTransactional, MatchCase, false))
+                                    else if (!TryGetColumnName(manyToOneMap, out attributeColumnName) || !TryGetColumn(attributeColumnName, Context.IsTransactional, MatchCase, false))
                                     {
                                         // As a last resort the dotted path is used as the column
                                         // name. A nested property with no matching column is
