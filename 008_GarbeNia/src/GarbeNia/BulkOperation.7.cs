@@ -528,6 +528,11 @@ namespace GarbeNia
             {
                 // Providers other than the three listed give -1, so every source ordinal fails the
                 // range check for them. A DataRowReader is sized from the table of its first row.
+                // A DataRowReader with no rows exposes no columns, so its ordinals are not checked.
+                if (Context.Provider is DataRowReader && !((DataRowReader)Context.Provider).list2.Any())
+                {
+                    return;
+                }
                 int columnsLength = Context.Provider is DataTableReader ? ((DataTableReader)Context.Provider).table.Columns.Count : Context.Provider is DataReaderAdapter ? ((DataReaderAdapter)Context.Provider).reader.FieldCount : Context.Provider is DataRowReader ? ((DataRowReader)Context.Provider).list2[0].Table.Columns.Count : -1;
                 foreach (ColumnMapping2 mapping in Context.Databases)
                 {
