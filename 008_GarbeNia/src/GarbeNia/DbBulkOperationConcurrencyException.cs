@@ -50,7 +50,7 @@ namespace GarbeNia
 
 				// Only the first item decides the branch, which assumes every item in the list has
 				// the same type.
-				if (notExistsRecordAffectedList[0] is DataRow)
+				if (notExistsRecordAffectedList.Count > 0 && notExistsRecordAffectedList[0] is DataRow)
 				{
 					var dt = ((DataRow)notExistsRecordAffectedList[0]).Table;
 
