@@ -100,7 +100,7 @@ namespace GarbeNia
                             destinationName = expressionInfo + "." + subPropertyInfo.Name;
                             if (_columnMappingNames != null && _columnMappingNames.ContainsKey(destinationName))
                                 subSourceName = _columnMappingNames[destinationName];
-                            else if (TryGetColumnName(memberInfo, out subSourceName) == false || TryGetColumn(subSourceName, Context.IsTransactional, MatchCase, false) == false)
+                            else if (TryGetColumnName(subPropertyInfo, out subSourceName) == false || TryGetColumn(subSourceName, Context.IsTransactional, MatchCase, false) == false)
                             {
                                 // With no explicit mapping, the column must literally be named by
                                 // the dotted path; otherwise this sub-property is skipped silently
@@ -211,7 +211,7 @@ namespace GarbeNia
                             destinationName = expressionInfo + "." + subPropertyInfo.Name;
                             if (_columnMappingNames != null && _columnMappingNames.ContainsKey(destinationName))
                                 subSourceName = _columnMappingNames[destinationName];
-                            else if (TryGetColumnName(memberInfo, out subSourceName) == false || TryGetColumn(subSourceName, Context.IsTransactional, MatchCase, false) == false)
+                            else if (TryGetColumnName(subPropertyInfo, out subSourceName) == false || TryGetColumn(subSourceName, Context.IsTransactional, MatchCase, false) == false)
                             {
                                 subSourceName = expressionInfo + "." + subPropertyInfo.Name;
 
