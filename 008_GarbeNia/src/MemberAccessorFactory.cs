@@ -156,7 +156,7 @@ internal static class MemberAccessorFactory
 		}
 		else
 		{
-			expression = Expression.Assign(expression, fromExpr);
+			expression = Expression.Assign(expression, (fromExpr.Type == expression.Type) ? fromExpr : Expression.Convert(fromExpr, expression.Type));
 		}
 		return Expression.Lambda<Action<object, T0>>(expression, new ParameterExpression[2]
 		{
@@ -315,11 +315,11 @@ internal static class MemberAccessorFactory
 				}
 				// The brackets are stripped. For example, "[3]" gives "3".
 				string text2 = text.Substring(1, text.Length - 2);
-				// A value with any quote character is passed to a string indexer with its quotes
-				// still in it. For example, ["a"] looks up the key "a" with the quotes included.
+				// A value with any quote character is passed to a string indexer with its outer
+				// quotes removed. For example, ["a"] looks up the key a.
 				if (text2.Contains("\"") || text2.Contains("'"))
 				{
-					ConstantExpression index = Expression.Constant(text2, typeof(string));
+					ConstantExpression index = Expression.Constant(text2.Trim('"', '\''), typeof(string));
 					i = Expression.Property(i, name, index);
 				}
 				else
