@@ -286,6 +286,12 @@ internal class MemberAccessor : ValueAccessor
             return MemberAccessorFactory.CompileGetter<object>(type, this.Resolver);
         }
 
+        if (this.Expression != null)
+        {
+            Delegate compiled = this.Expression.Compile();
+            return obj => compiled.DynamicInvoke(obj);
+        }
+
         // The delegate is compiled from the member chain in array order, starting at the root
         // type.
         if (this.Members != null)
@@ -293,7 +299,7 @@ internal class MemberAccessor : ValueAccessor
             return MemberAccessorFactory.CompileGetterFromMembers<object>(type, this.Members);
         }
 
-        // Returns null when the accessor was built from an expression only.
+        // Returns null when the accessor has no path, expression or members.
         return null;
     }
 
