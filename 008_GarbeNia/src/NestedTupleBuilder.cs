@@ -37,7 +37,7 @@ internal static class NestedTupleBuilder
             argument = arguments[i];
             anonymousObject = argument as NewExpression;
 
-            if (anonymousObject != null)
+            if (anonymousObject != null && anonymousObject.Members != null)
             {
                 // The nested object's own member name is dropped; only its leaves are kept.
                 FlattenMembers(anonymousProperties, anonymousObject.Members.ToList(), anonymousObject.Arguments.ToList());
