@@ -532,13 +532,17 @@ internal class OracleBulkCommandBuilder
             if ((!string.IsNullOrEmpty(context.Operation.DeleteMatchedAndFormula)))
             {
                 string formula = context.Operation.DeleteMatchedAndFormula;
-                // Staging references become bind parameters and destination references lose their
-                // prefix. The plain "StagingTable." replace runs first, so a quoted form turns
-                // into '":' followed by a name.
-                formula = formula.Replace("StagingTable.", ":");
-                formula = formula.Replace("DestinationTable.", "");
-                formula = formula.Replace("\"StagingTable.\"", ":");
+                // Staging references become this statement's parameters and destination references
+                // lose their prefix. Quoted forms are replaced before plain ones.
+                foreach (ColumnMapping2 column in context.Operation.Context.AllColumns.Where(x => x.ParameterName != "ZZZ_INDEX"))
+                {
+                    formula = formula.Replace("\"StagingTable.\"" + column.DestinationNameFormatted, ":" + column.ParameterName);
+                    formula = formula.Replace("\"StagingTable.\"" + column.DestinationName, ":" + column.ParameterName);
+                    formula = formula.Replace("StagingTable." + column.DestinationNameFormatted, ":" + column.ParameterName);
+                    formula = formula.Replace("StagingTable." + column.DestinationName, ":" + column.ParameterName);
+                }
                 formula = formula.Replace("\"DestinationTable.\"", "");
+                formula = formula.Replace("DestinationTable.", "");
                 condition = condition + " AND (" + formula + ")";
             }
         }
