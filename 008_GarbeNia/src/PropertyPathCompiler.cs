@@ -52,7 +52,7 @@ internal class PropertyPathCompiler
             if (current.Type != step.Item1)
                 current = System.Linq.Expressions.Expression.Convert(current, step.Item1);
             current = System.Linq.Expressions.Expression.Property(current, step.Item2);
-            var notNull = System.Linq.Expressions.Expression.NotEqual(System.Linq.Expressions.Expression.Constant(null), current);
+            var notNull = System.Linq.Expressions.Expression.NotEqual(System.Linq.Expressions.Expression.Constant(null), System.Linq.Expressions.Expression.Convert(current, typeof(System.Object)));
             // AndAlso short-circuits, so a null link stops evaluation before the next property is
             // read.
             condition = (condition != null) ? System.Linq.Expressions.Expression.AndAlso(condition, notNull) : notNull;
