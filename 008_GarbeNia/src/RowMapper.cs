@@ -115,6 +115,11 @@ internal class RowMapper
                 {
                     if (accessor.moz)
                     {
+                        if ((!skipAssociations ? 0 : 1) != 0)
+                        {
+                            continue;
+                        }
+
                         if ((selectedPaths == null ? 0 : 1) == 0)
                         {
                             if ((!skipAssociations ? 0 : 1) == 0)
