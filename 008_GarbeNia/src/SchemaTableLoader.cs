@@ -138,6 +138,7 @@ internal class SchemaTableLoader : PostgreSqlSchemaReader
                     var tableName = "";
                     var schemaName = "";
                     var resolveUnresolvedTypes = true;
+                    var identityLookups = new List<Action>();
 
                     // KeyInfo is requested so the schema table carries IsKey and IsAutoIncrement.
                     // LIMIT 0 returns column metadata without any rows.
@@ -291,6 +292,8 @@ internal class SchemaTableLoader : PostgreSqlSchemaReader
                                 "TABLE_SCHEMA = '" + escapedSchemaName + "' AND ",
                                 "\"" + escapedSchemaName + "\".");
 
+                            identityLookups.Add(() =>
+                            {
                             using (var identityCommand = connectionOpener.Connection.CreateCommand())
                             {
                                 identityCommand.CommandText = identitySql;
@@ -313,7 +316,13 @@ internal class SchemaTableLoader : PostgreSqlSchemaReader
                                     }
                                 }
                             }
+                            });
                         } while (reader.NextResult());
+                    }
+
+                    foreach (var identityLookup in identityLookups)
+                    {
+                        identityLookup();
                     }
 
                     // This runs only after the batch reader is disposed, because the same command
@@ -352,11 +361,11 @@ internal class SchemaTableLoader : PostgreSqlSchemaReader
                             // the provisional value set during the read.
                             if (columnDataType == "date")
                             {
-                                lastTable.Columns.Find(x => x.Name == columnName).DbType = 7;
+                                lastTable.Columns.Find(x => x.Name == columnName).DbType = 1082;
                             }
                             else if (columnDataType == "interval")
                             {
-                                lastTable.Columns.Find(x => x.Name == columnName).DbType = 30;
+                                lastTable.Columns.Find(x => x.Name == columnName).DbType = 1186;
                             }
                         }
                     }
@@ -476,7 +485,7 @@ internal class SchemaTableLoader : PostgreSqlSchemaReader
                             case "boolean":
                                 column.DbType = 16;
                                 break;
-                            case "system.char":
+                            case "character":
                                 column.DbType = 1042;
                                 break;
                             case "timestamp without time zone":
