@@ -168,8 +168,8 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
         if (name.StartsWith_InvariantCulture_Core("["))
             return name;
 
-        // Only the first two parts of a dotted name are kept. "dbo.Table" becomes "[dbo].[Table]",
-        // while "db.dbo.Table" loses "Table".
+        // Each part of a dotted name is bracketed. "dbo.Table" becomes "[dbo].[Table]", and
+        // "db.dbo.Table" becomes "[db].[dbo].[Table]".
         if (name.Contains(".") && !Operation.DisableDotCheckForEscapeTableName)
         {
             string[] parts = name.Split('.');
@@ -177,7 +177,7 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
             string part1 = parts[0];
             string part2 = parts[1];
 
-            return "[" + part1 + "]" + "." + "[" + part2 + "]";
+            return parts.Length > 2 ? "[" + string.Join("].[", parts) + "]" : "[" + part1 + "]" + "." + "[" + part2 + "]";
         }
 
         return '[' + name + ']';
