@@ -15,13 +15,13 @@ internal class StagingFormulaBuilder
         var formula = originalFormula;
         // Quotes are removed from the column name so quoted and unquoted spellings both match.
         formula = formula.Replace("StagingTable." + columnName.Replace("\"", ""), replacement);
-        formula = formula.Replace("[StagingTable\u00AD]." + columnName.Replace("\"", ""), replacement);
+        formula = formula.Replace("[StagingTable]." + columnName.Replace("\"", ""), replacement);
         formula = formula.Replace("[StagingTable].[" + columnName.Replace("\"", "") + "]", replacement);
         formula = formula.Replace("StagingTable.[" + columnName.Replace("\"", "") + "]", replacement);
         // Lower-case table names are matched with the column lowered too; mixed case such as
         // stagingTable is not matched.
         formula = formula.Replace("stagingtable." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
-        formula = formula.Replace("[stagingtable\u00AD]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
+        formula = formula.Replace("[stagingtable]." + columnName.Replace("\"", "").ToLowerInvariant(), replacement);
         formula = formula.Replace("[stagingtable].[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
         formula = formula.Replace("stagingtable.[" + columnName.Replace("\"", "").ToLowerInvariant() + "]", replacement);
         formula = formula.Replace("\"StagingTable\u00AD\"." + columnName.Replace("\"", ""), replacement);
