@@ -164,7 +164,7 @@ internal class TokenLexer
 
                    // Alternative operators
                    {"^|", SyntaxKind.ExclusiveOrAlternativeExpression},
-                   {"^|=", SyntaxKind.ExclusiveOrAlternativeExpression},
+                   {"^|=", SyntaxKind.ExclusiveOrAssignmentExpression},
                    {"^^", SyntaxKind.ExponentExpression},
                    {"^^=", SyntaxKind.ExponentAssignmentExpression},
                    {"<>", SyntaxKind.NotEqualsExpression},
