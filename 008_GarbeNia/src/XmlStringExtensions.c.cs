@@ -9,8 +9,8 @@ internal static class XmlStringExtensions
 {
     internal static T DeserializeXml< T >(this string @this)
     {
-        // FromTypes returns one serializer per type in the array, so index 0 is the one for T.
-        var serializer = XmlSerializer.FromTypes(new Type[]{ typeof(T)})[0];
+        // The single-type constructor reuses the generated serializer assembly for T across calls.
+        var serializer = new XmlSerializer(typeof(T));
         var reader = new StringReader(@this);
         // DTDs are rejected and no external resources are resolved while reading the text.
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
