@@ -689,7 +689,7 @@ OUTPUT
 		var identity = operation.Context.TableInfo.IdentityColumn;
 		// Without an identity column, or with key-join output, inserted rows cannot be found by
 		// identity range, so only the key-join templates are used.
-		if (identity == null || context.UseKeyJoinOutput == true) {
+		if (identity == null || context.UseKeyJoinOutput == true || noInsert) {
 			if (noInsert) {
 				sql = hasDeletedOutput ? UpdateInsertOrderedTemplate : hasOutputColumns ? UpdateInsertOrderedNoUnionTemplate : UpdateInsertTemplate;
 				if (hasDeletedOutput) {
@@ -919,7 +919,7 @@ OUTPUT
 
 					foreach (var outputColumn in context.Operation.Context.SynchronizeOutputColumns) {
 						object value = context.Accessor.GetValue(outputColumn.Member);
-						outputRow[BulkSubsetOperationBase.SubsetPrefix + outputColumn.ColumnName] = value;
+						outputRow[BulkSubsetOperationBase.SubsetPrefix + outputColumn.ColumnName] = value ?? DBNull.Value;
 					}
 				}
 			}
