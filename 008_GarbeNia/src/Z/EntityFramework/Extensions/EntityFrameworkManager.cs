@@ -52,7 +52,7 @@ namespace Z.EntityFramework.Extensions
                 return null;
             #endregion
             var constant = Expression.Constant(HierarchyIdType.Value);
-            var methodInfo = HierarchyIdType.Value.GetType().GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(string) }, null);
+            var methodInfo = HierarchyIdType.Value.GetMethod("Parse", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
 
             #region filter 1
             if (methodInfo == null)
@@ -60,9 +60,9 @@ namespace Z.EntityFramework.Extensions
             #endregion
             // The compiled delegate takes a single string argument and returns the call's result
             // as object.
-            var parameterExpression = Expression.Parameter(typeof(string));
+            var parameterExpression = Expression.Parameter(typeof(object));
             return Expression.Lambda<Func<object, object>>(
-                Expression.Call(constant, methodInfo, parameterExpression), parameterExpression).Compile();
+                Expression.Convert(Expression.Call(methodInfo.IsStatic ? null : constant, methodInfo, Expression.Convert(parameterExpression, typeof(string))), typeof(object)), parameterExpression).Compile();
         });
         /// <summary>
         /// Resolution order: the operation's own factory first, then the global ContextFactory,
@@ -137,10 +137,16 @@ namespace Z.EntityFramework.Extensions
                     var disposedField = stateManager.GetType().GetField("_isDisposed", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     var previousValue = disposedField.GetValue(stateManager);
                     disposedField.SetValue(stateManager, true);
-                    var items = ObjectConversionExtensions.ToListOptimized(list, 0);
-                    var start = reattachedContext.Set<T>();
-                    items.ForEach(entitity => start.Add(entitity));
-                    disposedField.SetValue(stateManager, previousValue);
+                    try
+                    {
+                        var items = ObjectConversionExtensions.ToListOptimized(list, 0);
+                        var start = reattachedContext.Set<T>();
+                        items.ForEach(entitity => start.Add(entitity));
+                    }
+                    finally
+                    {
+                        disposedField.SetValue(stateManager, previousValue);
+                    }
                     return reattachedContext;
                 }
                 #endregion
