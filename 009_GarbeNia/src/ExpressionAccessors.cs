@@ -189,12 +189,12 @@ internal static class ExpressionAccessors
 		}
 
 		// Nullable integer targets take plain assignment: the
-		// Convert.ToInt32/ToUInt32/ToInt64/ToUInt64 call built above already yields the underlying
-		// integer, which Assign lifts to the nullable type. Every other mismatched target goes
+		// Convert.ToInt32/ToUInt32/ToInt64/ToUInt64 call built above yields the underlying
+		// integer, which is converted to the nullable type. Every other mismatched target goes
 		// through the null check below.
 		if (typeof(T0) == left.Type || (left.Type == typeof(int?) || left.Type == typeof(uint?) || left.Type == typeof(long?) || left.Type == typeof(ulong?)))
 		{
-			left = System.Linq.Expressions.Expression.Assign(left, right);
+			left = System.Linq.Expressions.Expression.Assign(left, right.Type == left.Type ? right : System.Linq.Expressions.Expression.Convert(right, left.Type));
 		}
 		else
 		{
