@@ -44,9 +44,8 @@ namespace GarbeNia
 
                 List<object> notAffectedByRowList = notAffectedByIndexList.Select(i => notAffectedBy.GetItemAt(i)).ToList();
 
-                // The code assumes at least one row was not affected. If every index in the range
-                // is present, the list is empty and indexing item [0] throws.
-                if (notAffectedByRowList[0] is DataRow)
+                // If every index in the range is present, the list is empty and no entry is kept.
+                if (notAffectedByRowList.Count > 0 && notAffectedByRowList[0] is DataRow)
                 {
 
                     // Assumes all untouched rows come from one table, so the first row's columns
