@@ -335,7 +335,7 @@ internal class SourceTokenizer { // Lexer
     {"->", SyntaxKind.MinusGreaterThanToken},
     {"AddMethodKeywordZZZ", SyntaxKind.AddMethodKeyword},
     {"^|", SyntaxKind.ExclusiveOrAlternativeExpression},
-    {"^|=", SyntaxKind.ExclusiveOrAlternativeExpression},
+    {"^|=", SyntaxKind.ExclusiveOrAssignmentAlternativeExpression},
     {"^^", SyntaxKind.ExponentExpression},
     {"^^=", SyntaxKind.ExponentAssignmentExpression},
     {"<>", SyntaxKind.NotEqualsExpression},
