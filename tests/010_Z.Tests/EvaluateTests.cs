@@ -88,6 +88,12 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void AlternativeExclusiveOrAssignmentAssigns()
+    {
+        Assert.Equal(6, new EvalContext().Execute<int>("var x = 5; x ^|= 3; return x;"));
+    }
+
+    [Fact]
     public void OmittedOptionalNullableArgumentTakesItsDefault()
     {
         var context = new EvalContext();
