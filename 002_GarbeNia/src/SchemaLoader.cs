@@ -117,8 +117,8 @@ internal class SchemaLoader : BulkTableProvider
 
     /// <summary>
     /// Names that already start with '[' pass through unchanged. "dbo.Customer" becomes
-    /// "[dbo].[Customer]". Only the first two dot-separated parts are kept, so "a.b.c" becomes
-    /// "[a].[b]".
+    /// "[dbo].[Customer]". Each dot-separated part is bracketed, so "a.b.c" becomes
+    /// "[a].[b].[c]".
     /// </summary>
     internal override string NormalizeName(string name)
     {
@@ -129,10 +129,8 @@ internal class SchemaLoader : BulkTableProvider
         {
             if (!Operation.DisableDotCheckForEscapeTableName)
             {
-                var schema = name.Split('.')[0];
-
                 // [Schema].[TableName]
-                return string.Concat('[', schema, "].[", name.Split('.')[1], ']');
+                return string.Concat('[', string.Join("].[", name.Split('.')), ']');
             }
         }
 
