@@ -124,21 +124,15 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
     }
 
     internal override string GetSubsetName(string escapeName) {
-        string schema;
-        string name;
-
         if (escapeName.StartsWith_InvariantCulture_Core("[")) {
             return escapeName;
         }
         
         if (escapeName.Contains(".")) {
             if (!Operation.DisableDotCheckForEscapeTableName) {
-                // Only the first two dot-separated parts are used, so "a.b.c" becomes "[a].[b]".
+                // Each dot-separated part is bracketed, so "a.b.c" becomes "[a].[b].[c]".
                 // Names that already start with '[' are returned unchanged.
-                schema = escapeName.Split('.')[0];
-                name = escapeName.Split('.')[1];
-
-                return '[' + schema + ']' + '.' + '[' + name + ']';
+                return '[' + string.Join("].[", escapeName.Split('.')) + ']';
             }
         }
 
