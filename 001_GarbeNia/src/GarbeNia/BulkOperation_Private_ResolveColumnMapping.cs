@@ -327,8 +327,8 @@ namespace GarbeNia
                     }
 
                     // An explicit case setting overrides the context defaults. Sensitive makes
-                    // both sides case-sensitive. DestinationInsensitive leaves the destination
-                    // sensitive and the source insensitive, and SourceInsensitive is the reverse.
+                    // both sides case-sensitive. DestinationInsensitive leaves the source
+                    // sensitive and the destination insensitive, and SourceInsensitive is the reverse.
                     // Any other non-default value makes both sides insensitive.
                     bool caseSensitiveDestination = Context.IsDestinationCaseSensitive;
                     bool caseSensitiveSource = Context.IsSourceCaseSensitive;
@@ -336,9 +336,9 @@ namespace GarbeNia
                     if (columnMapping.CaseSensitive != ColumnMappingCaseSensitiveType.Default)
                     {
                         caseSensitiveDestination = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive
-                                || columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
-                        caseSensitiveSource = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive
                                 || columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.SourceInsensitive;
+                        caseSensitiveSource = columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive
+                                || columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive;
                     }
                     columnMappingInfo.CaseSensitiveDestination = caseSensitiveDestination;
                     columnMappingInfo.CaseSensitiveSource = caseSensitiveSource;
