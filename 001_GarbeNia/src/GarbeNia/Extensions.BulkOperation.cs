@@ -304,10 +304,10 @@ namespace GarbeNia
             if (columnMapping.CaseSensitive != default(ColumnMappingCaseSensitiveType))
             {
                 isDestinationCaseSensitive = (columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive ||
-                                              columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive);
+                                              columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.SourceInsensitive);
 
                 isSourceCaseSensitive = (columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.Sensitive ||
-                                         columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.SourceInsensitive);
+                                         columnMapping.CaseSensitive == ColumnMappingCaseSensitiveType.DestinationInsensitive);
             }
 
             mapping.CaseSensitiveDestination = isDestinationCaseSensitive;
