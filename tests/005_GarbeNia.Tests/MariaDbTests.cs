@@ -55,6 +55,28 @@ public class MariaDbTests : IDisposable
     }
 
     [Fact]
+    public void A_merge_that_inserts_no_column_gives_the_new_row_no_identity()
+    {
+        using (var userVariables = new MySqlConnection(Environment.GetEnvironmentVariable("BACKEND_MARIADB") + ";AllowUserVariables=true"))
+        {
+            userVariables.Open();
+            Behind.Run(new BulkOperation<Order>(userVariables) { DestinationTableName = "p005_order" }, BulkOperationActionType.Insert, new List<Order> { new Order { Name = "a", Quantity = 1 } });
+            var added = new Order { Name = "b", Quantity = 2 };
+            using (var transaction = userVariables.BeginTransaction())
+            {
+                var operation = new BulkOperation<Order>(userVariables) { DestinationTableName = "p005_order", Transaction = transaction };
+                operation.ColumnMappings.Add(new ColumnMapping<Order>("Id", true, ColumnMappingDirectionType.InputOutput));
+                operation.ColumnMappings.Add(new ColumnMapping<Order>("Name") { IgnoreOnMergeInsert = true });
+                operation.ColumnMappings.Add(new ColumnMapping<Order>("Quantity") { IgnoreOnMergeInsert = true });
+                Behind.Run(operation, BulkOperationActionType.Merge, new List<Order> { added });
+                transaction.Commit();
+            }
+
+            Assert.Equal(0, added.Id);
+        }
+    }
+
+    [Fact]
     public void DeleteFromQuery_deletes_the_rows_of_the_query()
     {
         Behind.Run(Operation(), BulkOperationActionType.Insert, Enumerable.Range(1, 5).Select(i => new Order { Name = "n" + i, Quantity = i }).ToList());
