@@ -122,6 +122,30 @@ public class SqliteJobTests
         }
     }
 
+    public class NullableKeyCustomer
+    {
+        public int? Id { get; set; }
+        public string Name { get; set; }
+        public int Score { get; set; }
+    }
+
+    [Fact]
+    public void BulkInsert_by_column_names_brings_the_identity_back_into_a_nullable_key()
+    {
+        using (var db = new SqliteDatabase())
+        using (var connection = new SQLiteConnection("Data Source=" + db.Path))
+        {
+            connection.Open();
+            var operation = new BulkOperation<NullableKeyCustomer>(connection) { DestinationTableName = "p009_customer" };
+            operation.ColumnMappings.Add(new ColumnMapping<NullableKeyCustomer>("Id", true, ColumnMappingDirectionType.InputOutput) { CaseSensitive = ColumnMappingCaseSensitiveType.Sensitive });
+            operation.ColumnMappings.Add(new ColumnMapping<NullableKeyCustomer>("Name") { CaseSensitive = ColumnMappingCaseSensitiveType.Sensitive });
+            operation.ColumnMappings.Add(new ColumnMapping<NullableKeyCustomer>("Score") { CaseSensitive = ColumnMappingCaseSensitiveType.Sensitive });
+            var customers = new List<NullableKeyCustomer> { new NullableKeyCustomer { Name = "a", Score = 1 } };
+            Behind.Run(operation, BulkOperationActionType.Insert, customers);
+            Assert.Equal(1, customers[0].Id);
+        }
+    }
+
     /// <summary>
     /// On SQLite the rows missing from the source are removed first, by a nested public BulkDelete
     /// that runs the licence check itself: behind the outer check the synchronize finds the rows to
