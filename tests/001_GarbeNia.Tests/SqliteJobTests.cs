@@ -167,6 +167,25 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>A list of column mappings assigned to BulkOperation is the one the insert uses.</summary>
+        [Fact]
+        public void BulkOperation_inserts_through_the_column_mappings_assigned_to_it()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var bulk = new BulkOperation<Person>(connection) { DestinationTableName = "p001_customer", DataSource = new List<Person> { new Person { FullName = "Ann", Years = 30 } } };
+            bulk.ColumnMappings = new List<ColumnMapping<Person>> { new ColumnMapping<Person> { SourceName = "FullName", DestinationName = "Name" }, new ColumnMapping<Person> { SourceName = "Years", DestinationName = "Age" } };
+
+            bulk.ActionType = BulkOperationActionType.Insert;
+            if (bulk.PrepareExecution())
+            {
+                bulk.ExecuteBulk();
+            }
+
+            Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+        }
+
         /// <summary>The options' after-execution hook writes into each command's completion entry.</summary>
         [Fact]
         public void AddLogExecuted_writes_into_the_completion_entry_of_the_log()
