@@ -88,6 +88,7 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                     string BaseTableName = "";
                     var dateTimeWithTimeZoneName = new List<string>();
                     command.CommandText = commandText;
+                    var identityLookups = new List<Action>();
                     // KeyInfo makes the provider fill IsKey and BaseSchemaName/BaseTableName in
                     // the schema table, which the key and identity flags depend on.
                     using (var reader = ExecuteReaderWithRetry(command, CommandBehavior.KeyInfo, Operation, 0))
@@ -252,6 +253,8 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                                 "TABLE_SCHEMA = '" + escapedSchemaName + "' AND ",
                                 "\"" + escapedSchemaName + "\".");
 
+                            identityLookups.Add(() =>
+                            {
                             using (DbCommand command2 = connection.Connection.CreateCommand())
                             {
                                 command2.CommandText = commandText4;
@@ -273,8 +276,14 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
                                     }
                                 }
                             }
+                            });
 
                         } while (reader.NextResult());
+                    }
+
+                    foreach (var identityLookup in identityLookups)
+                    {
+                        identityLookup();
                     }
 
                     // Runs only when every DateTime or TimeSpan column lacked a provider-specific
