@@ -114,6 +114,7 @@ internal class SchemaTableLoader : PostgreSqlDialect
                     var ltableName = "";
                     command.CommandText = lsql;
 
+                    var identityLookups = new List<Action>();
                     // KeyInfo is needed so the schema table carries IsKey, IsAutoIncrement and the
                     // base schema and table names read below.
                     using (var reader = ExecuteReaderWithRetry(command, CommandBehavior.KeyInfo, Operation, 0))
@@ -264,6 +265,8 @@ internal class SchemaTableLoader : PostgreSqlDialect
                                 "TABLE_SCHEMA = '" + lschemaName.Replace("'", "''") + "' AND ",
                                 "\"" + lschemaName.Replace("'", "''") + "\".");
 
+                            identityLookups.Add(() =>
+                            {
                             using (var identityCommand = information.Connection.CreateCommand())
                             {
                                 identityCommand.CommandText = lidentityQuery;
@@ -287,7 +290,13 @@ internal class SchemaTableLoader : PostgreSqlDialect
                                     }
                                 }
                             }
+                            });
                         } while (reader.NextResult());
+                    }
+
+                    foreach (var identityLookup in identityLookups)
+                    {
+                        identityLookup();
                     }
 
                     // Only the last table in the batch is checked, because lschemaName and
