@@ -93,6 +93,7 @@ using GarbeNia.Internal;
                         string baseTableName = "";
                         string baseSchemaName = "";
                         bool resolveDateTypes = true;
+                        List<Action> identityLookups = new List<Action>();
                         // KeyInfo makes the schema table carry IsKey, IsAutoIncrement and the base
                         // schema and table names. No rows are read because every statement returns
                         // none.
@@ -242,6 +243,8 @@ using GarbeNia.Internal;
                                     "TABLE_SCHEMA = '" + EscapeLiteral(baseSchemaName) + "' AND ",
                                     "\"" + EscapeLiteral(baseSchemaName) + "\"."
                                 });
+                                identityLookups.Add(() =>
+                                {
                                 using (DbCommand identityCommand = connectionOpener.Connection.CreateCommand())
                                 {
                                     identityCommand.Transaction = this.CurrentOperation.Transaction;
@@ -262,8 +265,13 @@ using GarbeNia.Internal;
                                         }
                                     }
                                 }
+                                });
                             }
                             while (dbDataReader.NextResult());
+                        }
+                        foreach (Action identityLookup in identityLookups)
+                        {
+                            identityLookup();
                         }
                         // The date and interval refinement runs only when no column was resolved
                         // from the provider-specific Npgsql types. One NpgsqlDate or
