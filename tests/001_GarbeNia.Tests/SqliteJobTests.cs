@@ -186,6 +186,26 @@ namespace GarbeNia.Tests
             Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
         }
 
+        /// <summary>A destination-insensitive mapping finds its column whatever the case of the name.</summary>
+        [Fact]
+        public void A_destination_insensitive_mapping_finds_its_column_in_another_case()
+        {
+            using var context = CreateTables();
+            var connection = context.Database.GetDbConnection();
+            connection.Open();
+            var bulk = new BulkOperation<Person>(connection) { DestinationTableName = "p001_customer", DataSource = new List<Person> { new Person { FullName = "Ann", Years = 30 } } };
+            bulk.ColumnMappings.Add(new ColumnMapping<Person> { SourceName = "FullName", DestinationName = "name", CaseSensitive = ColumnMappingCaseSensitiveType.DestinationInsensitive });
+            bulk.ColumnMappings.Add(new ColumnMapping<Person> { SourceName = "Years", DestinationName = "age", CaseSensitive = ColumnMappingCaseSensitiveType.DestinationInsensitive });
+
+            bulk.ActionType = BulkOperationActionType.Insert;
+            if (bulk.PrepareExecution())
+            {
+                bulk.ExecuteBulk();
+            }
+
+            Assert.Equal("Ann 30", context.Customers.AsNoTracking().Select(x => x.Name + " " + x.Age).Single());
+        }
+
         /// <summary>The options' after-execution hook writes into each command's completion entry.</summary>
         [Fact]
         public void AddLogExecuted_writes_into_the_completion_entry_of_the_log()
