@@ -126,16 +126,14 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
 
     internal override string ToSubsetTableName(string table)
     {
-        string schemaName, tableName;
-
         // ReSharper disable once ConvertIfStatementToReturnStatement
         if (table.StartsWith_InvariantCulture_Core("["))
         {
             return table;
         }
 
-        // Only the first two dot parts are used. Example: "a.b.c" becomes "[a].[b]" and "c" is
-        // dropped. A name already starting with "[" is returned unchanged.
+        // Each dot part is bracketed. Example: "a.b.c" becomes "[a].[b].[c]". A name already
+        // starting with "[" is returned unchanged.
         if (table.Contains("."))
         {
             // With the dot check disabled, the whole dotted name is quoted as one identifier, e.g.
@@ -145,9 +143,7 @@ internal class SqlServerBulkProvider2 : BulkSubsetOperationBase
                 return "[" + table + "]";
             }
 
-            schemaName = table.Split('.')[0];
-            tableName = table.Split('.')[1];
-            return "[" + schemaName + "]" + "." + "[" + tableName + "]";
+            return "[" + string.Join("].[", table.Split('.')) + "]";
         }
 
         return "[" + table + "]";
