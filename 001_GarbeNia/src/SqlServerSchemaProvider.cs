@@ -214,11 +214,9 @@ internal class SqlServerSchemaProvider : BulkOperationBase
         {
             if (destinationTableName.Contains("."))
             {
-                // Only the first two dot-separated parts are used, so "a.b.c" becomes "[a].[b]";
-                // "]" is doubled in each part.
-                var table = destinationTableName.Split('.')[0].Replace("]", "]]");
-                var name = destinationTableName.Split('.')[1].Replace("]", "]]");
-                return "[" + table + "]" + '.' + '[' + name + ']';
+                // Each dot-separated part is bracketed, so "a.b.c" becomes "[a].[b].[c]"; "]" is
+                // doubled in each part.
+                return "[" + string.Join("].[", destinationTableName.Split('.').Select(x => x.Replace("]", "]]"))) + "]";
             }
             else
             {
