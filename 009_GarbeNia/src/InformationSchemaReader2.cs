@@ -117,6 +117,7 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
                     var baseSchema = "";
                     var baseTable = "";
                     var isIdentityPrimaryKey = true;
+                    var identityLookups = new List<Action>();
 
                     using (var reader = ExecuteReaderWithRetry(command, CommandBehavior.KeyInfo, Operation, 0))
                     {
@@ -317,7 +318,10 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
     WHERE {"TABLE_SCHEMA = '" + EscapeSqlLiteral(baseSchema) + "' AND "} TABLE_NAME = '{EscapeSqlLiteral(baseTable)}'
     ";
 
-                            // This command gets no transaction, unlike the batched command above.
+                            // This command gets no transaction, unlike the batched command above. It runs
+                            // once the batch reader is closed, as the connection takes one reader at a time.
+                            identityLookups.Add(() =>
+                            {
                             using (var isIdcommand = oc.Connection.CreateCommand())
                             {
                                 isIdcommand.CommandText = sqlIsIdentity;
@@ -336,7 +340,13 @@ internal class InformationSchemaReader2 : PostgreSqlSchemaReader
                                     }
                                 }
                             }
+                            });
                         } while (reader.NextResult());
+                    }
+
+                    foreach (var identityLookup in identityLookups)
+                    {
+                        identityLookup();
                     }
 
                     // This runs only if no interval or date column cleared the flag. The
