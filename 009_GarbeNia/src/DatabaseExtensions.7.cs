@@ -1,6 +1,8 @@
 using System;
 using System.Data.Common;
 using System.Data.Entity;
+using System.IO;
+using System.Text;
 using System.Xml;
 using Z.EntityFramework.Extensions;
 
@@ -41,7 +43,23 @@ public static partial class DatabaseExtensions
                 // The cast only works for SqlClient commands, which the type-name check above is
                 // meant to guarantee.
                 var sqlCommand = (System.Data.SqlClient.SqlCommand)cmd;
-                return await sqlCommand.ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false);
+
+                // The content is copied into memory so the returned reader does not depend on the
+                // connection, which is released when this method returns.
+                using (var xmlReader = await sqlCommand.ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    var builder = new StringBuilder();
+                    using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+                    {
+                        xmlReader.Read();
+                        while (!xmlReader.EOF)
+                        {
+                            writer.WriteNode(xmlReader, true);
+                        }
+                    }
+
+                    return XmlReader.Create(new StringReader(builder.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+                }
             }
         }
         throw new Exception("Unsupported Database");
