@@ -489,11 +489,22 @@ internal class AccessorDataReader : IDataReader
     /// <filterpriority>2</filterpriority>
     public Type GetFieldType(int i)
     {
-        // Only the row-index column is special-cased here; constant and delegate columns go
-        // straight to the reader with their negative codes.
+        // The row-index, constant and delegate columns are answered here; only reader columns
+        // go to the reader.
         if (i == currentIndexOrdinal)
         {
             return typeof (int);
+        }
+
+        int index = ordinals[i];
+        if (index <= -2000000)
+        {
+            return typeof (object);
+        }
+        if (index <= -1000000)
+        {
+            var constant = constantValues[-index - 1000000];
+            return constant != null ? constant.GetType() : typeof (object);
         }
 
         return reader.GetFieldType(ordinals[i]);
