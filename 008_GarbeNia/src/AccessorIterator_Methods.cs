@@ -181,9 +181,10 @@ internal partial class AccessorIterator
             throw new System.Exception(string.Format("The item at position {0} is null. The DataSource cannot contains null DataRow/Entity (AccessorIterator.GetValueType)." + ExceptionMessage.ContactUsForMoreInformation(), Position));
         }
         
-        // The type comes from the actual value, so a null member value in the first row throws
-        // here.
-        return accessor.GetValue(current).GetType();
+        // The type comes from the actual value; a null member value in the first row gives
+        // object.
+        var firstValue = accessor.GetValue(current);
+        return firstValue == null ? typeof(object) : firstValue.GetType();
     }
 
     /// <summary>
