@@ -13,10 +13,11 @@ internal static class AnonymousTypeFactory
     private static readonly AssemblyName AssemblyName;
     private static readonly ModuleBuilder ModuleBuilder;
     /// <summary>
-    /// Keyed by the field names and short type names in order, so the same fields in another order
+    /// Keyed by the field names and assembly-qualified type names in order, so the same fields in another order
     /// produce a different type.
     /// </summary>
     private static readonly Dictionary<string, Tuple<string, Type>> ModuleBuilderTypes;  // tuple: hashKey + typeName + Type 
+    private static int TypeNameCounter;
 
     static AnonymousTypeFactory()
     {
@@ -96,10 +97,9 @@ internal static class AnonymousTypeFactory
         {
             resultBuilder.Append(item.Item1);
             resultBuilder.Append(";");
-            // Only the short type name is used, so two types with the same name in different
-            // namespaces share one generated type; e.g. fields (Id, Int32) give the key
-            // "Id;Int32;".
-            resultBuilder.Append(item.Item2.Name);
+            // The assembly-qualified type name is used, so two types with the same short name in
+            // different namespaces get separate generated types.
+            resultBuilder.Append(item.Item2.AssemblyQualifiedName);
             resultBuilder.Append(";");
         }
 
@@ -120,9 +120,9 @@ internal static class AnonymousTypeFactory
 
             if (ModuleBuilderTypes.ContainsKey(hashKey) == false)
             {
-                // The suffix is the current count, so names stay unique as long as entries are
-                // never removed.
-                typeName = "<>f__AnonymousType" + ModuleBuilderTypes.Count;
+                // The suffix comes from a counter advanced on every attempt, so names stay unique
+                // even when a type creation fails.
+                typeName = "<>f__AnonymousType" + TypeNameCounter++;
 
                 TypeBuilder keyMembersBuilder = ModuleBuilder.DefineType(typeName, TypeAttributes.Public | TypeAttributes.Serializable);
 
