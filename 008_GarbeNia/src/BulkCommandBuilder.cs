@@ -31,8 +31,8 @@ internal class BulkCommandBuilder
     /// The merge key match finds a row that already existed. ROWID = last_insert_rowid() finds a
     /// row the INSERT just added, so either outcome is returned.
     /// </summary>
-    internal const string MergeInsertedOutputSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR ROWID = last_insert_rowid();";
-    internal const string JoinedInsertedOutputSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR ROWID = last_insert_rowid();";
+    internal const string MergeInsertedOutputSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoinMerge)) OR (changes() > 0 AND ROWID = last_insert_rowid());";
+    internal const string JoinedInsertedOutputSql = "SELECT @(Model.ZZZ_Index) AS ZZZ_Index, 'Inserted' AS \"$action\", @(Model.PostOutput) FROM @(Model.DestinationTableName) WHERE (@(Model.PrimaryKeyStagingJoin)) OR (changes() > 0 AND ROWID = last_insert_rowid());";
     internal const string InsertValuesSql = "INSERT INTO @(Model.DestinationTableName) ( @(Model.InsertColumnNames) ) VALUES ( @(Model.InsertStagingNames) );";
     /// <summary>
     /// Inserts the row only when no destination row matches the key, so a repeated key is skipped
@@ -521,7 +521,10 @@ internal class BulkCommandBuilder
         {
             context.Reader.MoveNext();
 
-            AssignColumnValues(context, command, "@", rowIndex, updateColumns);
+            if (!operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete)
+            {
+                AssignColumnValues(context, command, "@", rowIndex, updateColumns);
+            }
             AssignColumnValues(context, command, "@pk_", rowIndex, primaryKeys);
             AssignIndexValue(context, command, rowIndex);
         }
