@@ -180,6 +180,17 @@ internal class BulkExecutor
                         callback = table => CompleteDeleteTable(action, table);
                 }
 
+                if (callback != null)
+                {
+                    var sliceCallback = callback;
+                    callback = table =>
+                    {
+                        action.RangeStart = rangeStart;
+                        action.RangeEnd = rangeEnd;
+                        sliceCallback(table);
+                    };
+                }
+
                 commands.Add(new Tuple<DbCommand, Action<DataTable>, int>(command, callback, action.RangeEnd - action.RangeStart + 1));
 
                 rangeStartPoint += action.BatchSize;
@@ -1009,6 +1020,11 @@ internal class BulkExecutor
                                         retrying = true;
                                         originalBatchSize = action.BatchSize;
                                         action.BatchSize = 1;
+                                        if (action.Operation.TransactionKind == InternalTransactionType.ByBatch)
+                                        {
+                                            command.Transaction.Rollback();
+                                            ownsTransaction = false;
+                                        }
                                         continue; // retry the batch
                                     }
 
