@@ -11,15 +11,19 @@ using GarbeNia;
 internal static class BulkExtensions
 {
     /// <summary>
-    /// Each ObjectParameter is copied into a new provider parameter created by this command, so the
+    /// Each parameter is copied into a new provider parameter created by this command, so the
     /// parameter type matches the command's provider.
     /// </summary>
     internal static void AddParameters(this DbCommand command, DbParameterCollection objectParameterCollection)
     {
-        foreach (ObjectParameter objectParameter in objectParameterCollection)
+        foreach (DbParameter objectParameter in objectParameterCollection)
         {
             var parameter = command.CreateParameter();
-            ObjectQueryFactory.CopyParameter(parameter, objectParameter);
+            parameter.ParameterName = objectParameter.ParameterName;
+            parameter.DbType = objectParameter.DbType;
+            parameter.Direction = objectParameter.Direction;
+            parameter.Size = objectParameter.Size;
+            parameter.Value = objectParameter.Value;
             command.Parameters.Add(parameter);
         }
     }
@@ -123,7 +127,7 @@ internal static class BulkExtensions
             {
                 var scalarColumnPosition = ReflectionExtensions.GetPropertyValue(columnMap, "ColumnPos");
                 var scalarPropertyName = ReflectionExtensions.GetPropertyValue2<string>(columnMap, "Name");
-                var scalarQueryColumn = new ColumnInfo { ColumnPosition = (int)scalarColumnPosition, ColumnName = scalarPropertyName };
+                var scalarQueryColumn = new ColumnInfo { ColumnPosition = (int)scalarColumnPosition, ColumnName = prefix + scalarPropertyName };
                 queryColumns.Add(scalarQueryColumn);
             }
             else if (columnMap.GetType().Name == "DiscriminatedCollectionColumnMap")
