@@ -823,6 +823,7 @@ internal class BulkOperationExecutor3 : BulkExecutor
         if (needOutput)
         {
             ExecuteNonQueryLogged(command, context.BulkOperation, 0);
+            RestoreCommandText(context, command);
             return;
         }
 
@@ -1174,13 +1175,13 @@ internal class BulkOperationExecutor3 : BulkExecutor
                         // Parameters from each expression command are renamed to @zzzupdate_n,
                         // because separate commands can reuse the same names and all of them end
                         // up on one MERGE command. A parameter is renamed only where its name is
-                        // followed by a space in the cut text. The trailing space is also consumed
-                        // by the replacement.
+                        // followed by a space in the cut text. The trailing space is also written back
+                        // by the replacement text.
                         if (expressionSql.Contains(expressionParameter.ParameterName + " "))
                         {
                             parameterIndex++;
                             var parameterName = "@zzzupdate_" + parameterIndex.ToString();
-                            expressionSql = expressionSql.Replace(expressionParameter.ParameterName + " ", parameterName);
+                            expressionSql = expressionSql.Replace(expressionParameter.ParameterName + " ", parameterName + " ");
                             expressionParameter.ParameterName = parameterName;
                             updateParameters.Add(expressionParameter);
                         }
