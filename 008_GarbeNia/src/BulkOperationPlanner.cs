@@ -106,8 +106,7 @@ internal class BulkOperationPlanner
             }
 
             // Only when this batch produced more than one action are they wrapped in a single
-            // ParallelTasks entry. This replaces whatever result held before. The actions are
-            // still appended again by the step below.
+            // ParallelTasks entry. That entry takes the place of the actions in the step below.
             if (HasParallelBatches() && actions.Count > 1)
             {
                 int taskBatchSize = Operation.Context.BatchSize;
@@ -127,7 +126,7 @@ internal class BulkOperationPlanner
                     ActionKind = BulkActionKind.ParallelTasks, Actions = actions,
                     DataSource = Operation.Context.DataSource, BatchSize = taskBatchSize,
                 };
-                result = new System.Collections.Generic.List<BulkContext>() {parallelAction};
+                actions = new System.Collections.Generic.List<BulkContext>() {parallelAction};
             }
 
             // With one batch the actions are flattened into the result. With several, each batch
