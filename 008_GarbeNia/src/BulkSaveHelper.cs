@@ -159,7 +159,8 @@ internal class BulkSaveHelper
                                 {
                                     foreach (object related in entry.RelationshipManager.GetRelatedEnd(relationship.Name, relatedEnd.Role))
                                     {
-                                        if (context.GetObjectContext().ObjectStateManager.GetObjectStateEntry(related).State == EntityState.Added)
+                                        var relatedEntry = context.GetObjectContext().ObjectStateManager.GetObjectStateEntry(related);
+                                        if (relatedEntry.State == EntityState.Added && (!skipAcceptChanges || pending.Contains(relatedEntry)))
                                         {
                                             hasAddedRelated = true;
                                         }
@@ -190,9 +191,9 @@ internal class BulkSaveHelper
                                 }
                             }
 
-                            // Pending is rebuilt from the entries still in the Added state, so an
-                            // entry accepted in this pass is not inserted again.
-                            pending = ObjectConversionExtensions.ToListOptimized(pending.Where(x => x.State == EntityState.Added), 0);
+                            // Pending is rebuilt from the entries still in the Added state that
+                            // were not inserted in this pass, so no entry is inserted again.
+                            pending = ObjectConversionExtensions.ToListOptimized(pending.Where(x => x.State == EntityState.Added && !ready.Contains(x)), 0);
                             hasInserted = true;
                         }
                     } while (hasInserted);
