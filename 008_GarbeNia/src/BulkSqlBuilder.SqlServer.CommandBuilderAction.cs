@@ -1563,12 +1563,12 @@ internal partial class BulkSqlBuilder
             {
                 if (x.IsMarker)
                 {
-                    return "1 AS " + x.DestinationName;
+                    return "1 AS " + x.StagingName;
                 }
 
                 if (x.Column != null && x.Column.IsIdentity)
                 {
-                    return "CONVERT(INT, 1) AS " + x.DestinationName;
+                    return "CONVERT(INT, 1) AS " + x.StagingName;
                 }
 
                 return x.DestinationName + " AS " + x.StagingName;
