@@ -319,7 +319,7 @@ OUTPUT
             //parameter metadata
             var parameterName = string.Concat("@", bulkOperation.ConnectionStringName,
                 bulkOperation.SkipCache ? counter.ToString() + "_" : (counter - context.StartIndex).ToString() + "_",
-                index, bulkOperation.CommandParameterSuffix);
+                bulkOperation.Context.UpdateProperties.IndexOf(list[index]), bulkOperation.CommandParameterSuffix);
 
             // Every name built here has to match a parameter that BuildStagingUnionSource created,
             // or the command will not bind.
@@ -1079,8 +1079,8 @@ OUTPUT
         {
             List<ColumnMapping2> list = bulkOperation.ActionType == BulkOperationActionType.Delete ? bulkOperation.Context.DeleteProperties : bulkOperation.Context.UpdateProperties;
 
-            // ZZZ_Index is removed before the indexes are assigned, so the indexes count only the
-            // remaining columns.
+            // ZZZ_Index is removed from the list. Each parameter index is the column's position in
+            // UpdateProperties, the same index the staging select used.
             list = list.Where(i => i.PropertyName != "ZZZ_Index").ToList();
 
             for (var counter = context.StartIndex; counter <= context.EndIndex; counter++)
@@ -1093,7 +1093,7 @@ OUTPUT
 
                     //parameter metadata
                     var parameterName = string.Concat("@", bulkOperation.ConnectionStringName,
-                        bulkOperation.SkipCache ? counter.ToString() + "_" : (counter - context.StartIndex).ToString() + "_", index, bulkOperation.CommandParameterSuffix);
+                        bulkOperation.SkipCache ? counter.ToString() + "_" : (counter - context.StartIndex).ToString() + "_", bulkOperation.Context.UpdateProperties.IndexOf(column), bulkOperation.CommandParameterSuffix);
                     var parameterValue = context.SourceReader.GetValue(column.SourcePropertyName);
 
                     connection.Parameters[parameterName].Value = parameterValue == null ? DBNull.Value : parameterValue;
