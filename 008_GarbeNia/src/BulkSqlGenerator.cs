@@ -82,19 +82,20 @@ internal class BulkSqlGenerator
     public string CachedOutputColumns;
     public string CachedUpdateSetNames;
     public string CachedPrimaryKeyJoinFormula;
+    private string CachedTempIndexName;
 
     public void AppendClusterIndex(BulkContext arg, DbCommand command)
     {
         string sql = ClusterIndexSql;
 
         // The schema dot is removed so the table name can be used in an index name. With a temp
-        // schema, a fresh GUID name is used instead.
+        // schema, the GUID name generated for the unique index is used instead.
         string uniqueWithoutDot = arg.kvn.Replace(".", "");
 
         // replace
         sql = sql
             .Replace("@(Model.TemporaryTableName)", arg.kvn)
-            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(arg.kvc.TemporaryTableSchemaName) ? uniqueWithoutDot : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(arg.kvc.TemporaryTableSchemaName) ? uniqueWithoutDot : this.CachedTempIndexName);
 
         // Add sql
         command.CommandText += sql;
@@ -105,13 +106,14 @@ internal class BulkSqlGenerator
         string sql = CreateUniqueIndexSql;
 
         string uniqueWithoutDot = arg.kvn.Replace(".", "");
+        this.CachedTempIndexName = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
 
         // replace
         sql = sql.Replace("@(Model.TemporaryTableName)", arg.kvn)
                     .Replace("@(Model.IndexName)",
                         string.IsNullOrEmpty(arg.kvc.TemporaryTableSchemaName)
                             ? uniqueWithoutDot
-                            : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+                            : this.CachedTempIndexName);
 
         // Add sql
         command.CommandText += sql;
@@ -1583,10 +1585,10 @@ internal class BulkSqlGenerator
         }
 
         // In INSERT ... ON CONFLICT DO UPDATE the proposed row is named EXCLUDED, and it uses the
-        // staging alias (leq) as its column name.
+        // destination column name (lev) as its column name.
         if (isConflictUpdate)
         {
-            return column.lev + " = EXCLUDED." + column.leq;
+            return column.lev + " = EXCLUDED." + column.lev;
         }
 
         return column.lev + " = StagingTable." + column.leq;
