@@ -459,7 +459,9 @@ INNER JOIN  (
         // on each call.
         command.CommandText = RenderSql(context, command, CachedInsertSql)
             .Replace("@(Model.DestinationTableName)", context.BulkOperation.Context.DestinationTableName)
-            .Replace("@(Model.IdentityTableName)", context.SequenceTable);
+            .Replace("@(Model.IdentityTableName)", context.SequenceTable)
+            .Replace("@(Model.OutputTableName)", context.TemporaryTableName + "z")
+            .Replace("@(Model.OutputTableNamePK)", context.TemporaryTableName.Replace(".", "") + "z");
     }
 
     public void SetCreateIdentityTableCommand(BulkContext context, DbCommand command)
