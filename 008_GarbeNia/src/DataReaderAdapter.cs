@@ -18,6 +18,7 @@ internal class DataReaderAdapter : AccessorIterator
     public bool hasRow = true;
     public int limit = -1;
     public int batchOffset = -1;
+    private DataReaderAdapter lastBatch;
 
     public DataReaderAdapter(IDataReader item)
     {
@@ -127,7 +128,8 @@ internal class DataReaderAdapter : AccessorIterator
             // Known-count path: Read's result is ignored and hasRow comes from the count, so with
             // knownCount 2 the calls return true, false.
             hasRow = currentIndex < knownCount - 1;
-            reader.Read();
+            if (hasRow)
+                reader.Read();
             currentIndex++;
 
             return hasRow;
@@ -161,9 +163,16 @@ internal class DataReaderAdapter : AccessorIterator
         // continues where the previous stopped.
         if (knownCount == -1)
         {
+            if (lastBatch != null && !lastBatch.hasRow && lastBatch.currentIndex < lastBatch.limit - 1)
+            {
+                hasRow = false;
+                return null;
+            }
+
             var recordes = batchSize;
 
             var copy = new DataReaderAdapter(reader) {limit = recordes};
+            lastBatch = copy;
 
             batchOffset = batchOffset + recordes;
 
@@ -172,6 +181,11 @@ internal class DataReaderAdapter : AccessorIterator
 
         // Example: knownCount 2500, batchSize 1000 gives batches of 1000, 1000 and 500.
         var remainingRecordes = knownCount - batchOffset;
+        if (remainingRecordes <= 0)
+        {
+            hasRow = false;
+            return null;
+        }
         var batchTotal = Math.Min(batchSize, remainingRecordes);
 
         var copy2 = new DataReaderAdapter(reader) {knownCount = batchTotal};
