@@ -18,9 +18,9 @@ internal class DataTableReader : CollectionReader<DataRow>
         table = item;
         // list2 is a separate list of the rows, while GetListItem reads table.Rows directly.
         list2 = CoreExtensions.AsEnumerableCore(item).ToList();
-        // Because enumerator2 is set, MoveNext walks the enumerator, and MoveLast and MoveAt throw
-        // even though the rows are in a list.
-        enumerator2 = list2.GetEnumerator();
+        // enumerator2 is left unset so that MoveNext, MoveLast and MoveAt use the list
+        // of rows.
+        enumerator2 = null;
 
         isStreaming = false;
 
