@@ -82,9 +82,9 @@ public static partial class DatabaseExtensions
             {
                 // Copies the context's timeout only when one is set. When it is null, the command
                 // keeps the provider's default timeout.
-                if (((IObjectContextAdapter)@this).ObjectContext.CommandTimeout != null)
+                if (((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout != null)
                 {
-                    cmd.CommandTimeout = ((IObjectContextAdapter)@this).ObjectContext.CommandTimeout.Value;
+                    cmd.CommandTimeout = ((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 }
                 // Enlists the command in any transaction already open on the context's connection.
                 // Without this, a command on a connection with a pending local transaction would
@@ -243,9 +243,9 @@ public static partial class DatabaseExtensions
         {
             using (DbCommand cmd = connection.CreateCommand())
             {
-                if (((IObjectContextAdapter)@this).ObjectContext.CommandTimeout != null)
+                if (((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout != null)
                 {
-                    cmd.CommandTimeout = ((IObjectContextAdapter)@this).ObjectContext.CommandTimeout.Value;
+                    cmd.CommandTimeout = ((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 }
                 if (@this.GetDbTransaction() != null)
                 {
@@ -403,9 +403,9 @@ public static partial class DatabaseExtensions
         {
             using (DbCommand cmd = connection.CreateCommand())
             {
-                if (((IObjectContextAdapter)@this).ObjectContext.CommandTimeout != null)
+                if (((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout != null)
                 {
-                    cmd.CommandTimeout = ((IObjectContextAdapter)@this).ObjectContext.CommandTimeout.Value;
+                    cmd.CommandTimeout = ((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout.Value;
                 }
                 if (@this.GetDbTransaction() != null)
                 {
@@ -566,9 +566,9 @@ public static partial class DatabaseExtensions
             {
                 using (DbCommand cmd = connection.CreateCommand())
                 {
-                    if (((IObjectContextAdapter)@this).ObjectContext.CommandTimeout != null)
+                    if (((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout != null)
                     {
-                        cmd.CommandTimeout = ((IObjectContextAdapter)@this).ObjectContext.CommandTimeout.Value;
+                        cmd.CommandTimeout = ((IObjectContextAdapter)@this.GetDbContext()).ObjectContext.CommandTimeout.Value;
                     }
                     if (@this.GetDbTransaction() != null)
                     {
