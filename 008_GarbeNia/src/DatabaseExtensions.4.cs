@@ -40,7 +40,7 @@ public static partial class DatabaseExtensions
 
             var dataSet = new DataSet();
             // The adapter is chosen by the short type name of the context's connection; a type
-            // name not listed here leaves the adapter null.
+            // name not listed here takes the adapter from the connection's provider factory.
             var connectionTypeName = database.Connection.GetType().Name;
             DbDataAdapter dataAdapter = null;
 
@@ -74,6 +74,11 @@ public static partial class DatabaseExtensions
             if (connectionTypeName == "OracleConnection")
             {
                 dataAdapter = DataAdapterFactory.CreateDevartOracleAdapter();
+            }
+
+            if (dataAdapter == null)
+            {
+                dataAdapter = DbProviderFactories.GetFactory(database.Connection).CreateDataAdapter();
             }
 
             using (dataAdapter)
