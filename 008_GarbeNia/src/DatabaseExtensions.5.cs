@@ -56,7 +56,8 @@ public static partial class DatabaseExtensions
                 {
                     // Advances the reader onto the first row; only that row is mapped, and any
                     // further rows are dropped when the reader is disposed.
-                    await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
+                    if (!await dr.ReadAsync(cancellationToken).ConfigureAwait(false))
+                        return default(T);
                     // Columns are mapped through the entity's model mapping rather than by
                     // property name, so this can differ from SqlQueryAsync for the same T.
                     return EntityReaderMapper.MapRecordByMapping<T>(dr, typeEntity);
@@ -92,7 +93,8 @@ public static partial class DatabaseExtensions
             
             using (var dr = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
             {
-                await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
+                if (!await dr.ReadAsync(cancellationToken).ConfigureAwait(false))
+                    return default(T);
                 // Columns are mapped straight onto T, which need not be part of the model; the
                 // new() constraint lets the mapper create the instance.
                 return EntityReaderMapper.MapRecord<T>(dr);
@@ -126,7 +128,8 @@ public static partial class DatabaseExtensions
 
             using (var dr = await cmd.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
             {
-                await dr.ReadAsync(cancellationToken).ConfigureAwait(false);
+                if (!await dr.ReadAsync(cancellationToken).ConfigureAwait(false))
+                    return null;
                 // Builds a dynamic object from the current row's columns, so no type or model
                 // lookup is needed.
                 return EntityReaderMapper.ToExpando(dr);
