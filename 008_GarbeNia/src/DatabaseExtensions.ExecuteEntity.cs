@@ -134,12 +134,15 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static T ExecuteEntityWithMapping<T>(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction) where T : new()
     {
-        // The same callback shape as ExecuteEntity is used. Transaction is always assigned, so
-        // passing null clears the context's transaction on this command.
+        // The same callback shape as ExecuteEntity is used. Transaction is assigned only when
+        // not null, so passing null keeps the context's transaction on this command.
         return ExecuteEntityWithMapping<T>(@this, dbCommand =>
         {
             dbCommand.CommandType = commandType;
-            dbCommand.Transaction = transaction;
+            if (transaction != null)
+            {
+                dbCommand.Transaction = transaction;
+            }
             if (parameters != null)
             {
                 dbCommand.Parameters.AddRange(parameters);
@@ -306,12 +309,15 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static object ExecuteExpandoObject(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction)
     {
-        // Transaction is assigned unconditionally inside the callback, so a null argument removes
-        // the context transaction from the command.
+        // Transaction is assigned inside the callback only when not null, so a null argument keeps
+        // the context transaction on the command.
         return @this.ExecuteExpandoObject(dbCommand =>
         {
             dbCommand.CommandType = commandType;
-            dbCommand.Transaction = transaction;
+            if (transaction != null)
+            {
+                dbCommand.Transaction = transaction;
+            }
             if (parameters != null)
             {
                 dbCommand.Parameters.AddRange(parameters);
@@ -458,11 +464,14 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static IEnumerable<object> ExecuteExpandoObjects(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction)
     {
-        // Transaction is assigned even when null, which replaces any context transaction.
+        // Transaction is assigned only when not null, so a null argument keeps any context transaction.
         return @this.ExecuteExpandoObjects(dbCommand =>
         {
             dbCommand.CommandType = commandType;
-            dbCommand.Transaction = transaction;
+            if (transaction != null)
+            {
+                dbCommand.Transaction = transaction;
+            }
             if (parameters != null)
             {
                 dbCommand.Parameters.AddRange(parameters);
@@ -608,12 +617,15 @@ public static partial class DatabaseExtensions
     /// </returns>
     public static int ExecuteNonQuery(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction)
     {
-        // Transaction is assigned even when null, which overrides the context transaction for this
-        // command.
+        // Transaction is assigned only when not null, so a null argument keeps the context
+        // transaction for this command.
         return ExecuteNonQuery(@this, dbCommand =>
         {
             dbCommand.CommandType = commandType;
-            dbCommand.Transaction = transaction;
+            if (transaction != null)
+            {
+                dbCommand.Transaction = transaction;
+            }
             if (parameters != null)
             {
                 dbCommand.Parameters.AddRange(parameters);
@@ -718,12 +730,15 @@ public static partial class DatabaseExtensions
     /// </summary>
     public static void ExecuteReader(this Database @this, string cmdText, DbParameter[] parameters, CommandType commandType, DbTransaction transaction, Action<DbDataReader> readerAction)
     {
-        // Transaction is assigned even when null, which overrides the context transaction for this
-        // command.
+        // Transaction is assigned only when not null, so a null argument keeps the context
+        // transaction for this command.
         @this.ExecuteReader(dbCommand =>
         {
             dbCommand.CommandType = commandType;
-            dbCommand.Transaction = transaction;
+            if (transaction != null)
+            {
+                dbCommand.Transaction = transaction;
+            }
             if (parameters != null)
             {
                 dbCommand.Parameters.AddRange(parameters);
