@@ -405,9 +405,9 @@ internal class RetryingConnectionOpener : DisposableConnection
             if (Connection.State == ConnectionState.Open)
                 return;
 
-            // With RetryCount 3, Open runs at most three times. Failures on attempts 0 and 1 lead
-            // to a retry, and a failure on attempt 2 throws the wrapped exception. With RetryCount
-            // 1, the first transient failure throws the wrapped exception.
+            // With RetryCount 3, Open runs at most four times. Failures on attempts 0, 1 and 2 lead
+            // to a retry, and a failure on attempt 3 throws the wrapped exception. With RetryCount
+            // 1, the first transient failure is retried once.
             int attemptCount = 0;
             while (attemptCount <= bulkOperation.RetryCount)
             {
@@ -434,7 +434,7 @@ internal class RetryingConnectionOpener : DisposableConnection
                         throw;
                     }
 
-                    if (attemptCount < bulkOperation.RetryCount - 1)
+                    if (attemptCount < bulkOperation.RetryCount)
                     {
                         if (bulkOperation.HasActionCallbacks())
                             bulkOperation.LogRetryAfterError(dbException, bulkOperation.RetryInterval);
@@ -472,7 +472,7 @@ internal class RetryingConnectionOpener : DisposableConnection
             Connection.ConnectionString = bulkOperation.Context.ConnectionString;
 
             // The retry counting matches the factory path above: with RetryCount 3, Open runs at
-            // most three times.
+            // most four times.
             int attemptCount = 0;
             while (attemptCount <= bulkOperation.RetryCount)
             {
@@ -497,7 +497,7 @@ internal class RetryingConnectionOpener : DisposableConnection
                         throw;
                     }
 
-                    if (attemptCount < bulkOperation.RetryCount - 1)
+                    if (attemptCount < bulkOperation.RetryCount)
                     {
                         if (bulkOperation.HasActionCallbacks())
                             bulkOperation.LogRetryAfterError(dbException, bulkOperation.RetryInterval);
