@@ -107,14 +107,10 @@ public static partial class DbContextExtensions
             {
                 var list = entities.ToList();
 
-                // Each window is synchronized separately. Any meaning the synchronize step gives
-                // to rows absent from its input therefore applies per window and not to the whole
-                // set.
-                for (int start = 0; start < list.Count; start += (int) bulk.DataTableBatchSize)
-                {
-                    var entitiesPart = list.Skip(start).Take((int)bulk.DataTableBatchSize);
-                    BulkOperationHelper.SynchronizeTypeGraphSwapped(bulk, @this, entitiesPart);
-                }
+                // The whole set is synchronized in one call. Any meaning the synchronize step gives
+                // to rows absent from its input therefore applies to the whole set and not per
+                // window.
+                BulkOperationHelper.SynchronizeTypeGraphSwapped(bulk, @this, list);
             }
             else
             {
@@ -179,11 +175,7 @@ public static partial class DbContextExtensions
             {
                 var list = entities.ToList();
 
-                for (int start = 0; start < list.Count; start += (int) bulk.DataTableBatchSize)
-                {
-                    var entitiesPart = list.Skip(start).Take((int)bulk.DataTableBatchSize);
-                    await bulk.BulkSynchronizeAsync(@this, entitiesPart, cancellationToken);
-                }
+                await bulk.BulkSynchronizeAsync(@this, list, cancellationToken);
             }
             else
             {
