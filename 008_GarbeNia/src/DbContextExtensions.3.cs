@@ -34,8 +34,8 @@ public static partial class DbContextExtensions
     {
         var batchUpdate = new BatchUpdate();
 
-        // With no factory, the BatchUpdate runs with its default settings and no BulkOperation
-        // attached.
+        // With no factory, the BatchUpdate runs with only the global builder applied and no
+        // BulkOperation attached.
         if (bulkOperationFactory != null)
         {
             var bulkOperation = new BulkOperation();
@@ -60,6 +60,10 @@ public static partial class DbContextExtensions
             }
 
             batchUpdate.BulkOperation = bulkOperation;
+        }
+        else if (BatchUpdateManager.BatchUpdateBuilder != null)
+        {
+            BatchUpdateManager.BatchUpdateBuilder.Invoke(batchUpdate);
         }
 
         return batchUpdate.Execute(query, updateExpression);
