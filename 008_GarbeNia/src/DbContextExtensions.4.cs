@@ -200,7 +200,7 @@ public static partial class DbContextExtensions
             // is pointed back at [Extent1]. An empty update expression makes First() throw
             // InvalidOperationException, and the result depends on the property order that
             // AllProperties gives.
-            fromClause = fromClause.Replace("[Extent1]", tableAlias).Replace("[" + tableAlias + "]." + parser.MemberInitParser.ArgumentDataBuilder.AllProperties.First().ColumnName.Escape(), "[Extent1]." + parser.MemberInitParser.ArgumentDataBuilder.AllProperties.First().ColumnName.Escape());
+            fromClause = fromClause.Replace("[Extent1]", "[" + tableAlias + "]").Replace("[" + tableAlias + "]." + parser.MemberInitParser.ArgumentDataBuilder.AllProperties.First().ColumnName.Escape(), "[Extent1]." + parser.MemberInitParser.ArgumentDataBuilder.AllProperties.First().ColumnName.Escape());
             rowAffected = await query.InPlaceBulkOperation(parser.ToEntityExpression<TEntity>(), fromClause, bulkOperationFactory, cancellationToken);
         }
         return rowAffected;
