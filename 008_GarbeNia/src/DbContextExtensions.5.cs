@@ -616,6 +616,15 @@ public static partial class DbContextExtensions
                 catch { }
             }
 
+            if (saveContext.OwnsConnection)
+            {
+                try
+                {
+                    CloseConnection(@this.Database.Connection, @this);
+                }
+                catch { }
+            }
+
             // Every failure, including validation-free bulk errors from the helpers, reaches the
             // caller wrapped in this exception, with the cause in InnerException.
             throw new Exception(ExceptionMessages.UpdateEntriesErrorMessage, ex);
