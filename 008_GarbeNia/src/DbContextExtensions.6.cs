@@ -113,14 +113,14 @@ public static partial class DbContextExtensions
    internal static void PullAndValidateEntriesBySchema(DbContext @this)
    {
       // This variant repeats the same pull and validate sequence. It differs in resolving types
-      // from the context's own runtime type and in using a different adapter interface name.
+      // from the context's own runtime type.
       ObjectContext ctx = ((IObjectContextAdapter)@this).ObjectContext;
       object connection = null;
       object translator = null;
       // The adapter field is looked up on ctx.GetType() directly, not on the type returned by
       // GetRealType.
       connection = ctx.GetType().GetField("_adapter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ctx);
-      ctx.GetType().Assembly.GetType("System.Data.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(connection, @this.Database.GetEntityConnection(), null);
+      ctx.GetType().Assembly.GetType("System.Data.Entity.Core.EntityClient.Internal.IEntityAdapter").GetProperty("Connection").SetValue(connection, @this.Database.GetEntityConnection(), null);
       translator = Activator.CreateInstance(ctx.GetType().Assembly.GetType("System.Data.Entity.Core.Mapping.Update.Internal.UpdateTranslator"), connection);
       var methodInfo = translator.GetType().GetMethod("PullModifiedEntriesFromStateManager", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
       try
