@@ -63,10 +63,9 @@ public static partial class DbContextExtensions
 
         var connectionStringHashCode = GetConnectionStringHashCode(@this);
 
-        // The key is built from the connection string hash, so every context with the same
-        // connection string shares one model. Two contexts with different models but the same
-        // connection string would get whichever model was cached first.
-        var key = "Z.EntityFramework.Extensions.GetModel;" + connectionStringHashCode;
+        // The key is built from the context type and the connection string hash, so only contexts
+        // of the same type with the same connection string share one model.
+        var key = "Z.EntityFramework.Extensions.GetModel;" + @this.GetType().FullName + ";" + connectionStringHashCode;
 
         if (cache.Contains(key))
             return (DbModel) cache[key];
@@ -390,7 +389,7 @@ public static partial class DbContextExtensions
             // the base type of the first distinct runtime type found.
             if (entityType.IsTPT)
             {
-                if (types[0].BaseType != null)
+                if (types.Count > 0 && types[0].BaseType != null)
                     result.Tables.Add(@this.ToDataTable(list, types[0].BaseType));
             }
         }
