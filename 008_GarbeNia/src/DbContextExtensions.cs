@@ -148,7 +148,7 @@ public static partial class DbContextExtensions
                     {
                         items = list.Skip(i).Take(bulkOperation.DataTableBatchSize);
 
-                        BulkOperationHelper.InsertTypeGraphSwapped<T>(bulkOperation, @this, items);
+                        SqlBulkOperations.PerformDeleteAsync<T>(bulkOperation, @this, items, CancellationToken.None).GetAwaiter().GetResult();
 
                         i += bulkOperation.DataTableBatchSize;
                     }
@@ -157,7 +157,7 @@ public static partial class DbContextExtensions
                 {
                     // With no batch size, the original sequence goes through in a single call
                     // without first being copied to a list.
-                    BulkOperationHelper.InsertTypeGraphSwapped<T>(bulkOperation, @this, entities);
+                    SqlBulkOperations.PerformDeleteAsync<T>(bulkOperation, @this, entities, CancellationToken.None).GetAwaiter().GetResult();
                 }
             }
         }
