@@ -119,6 +119,7 @@ internal partial class EdmxModelLoader
                 // for example target "0..1" with first end "*".
                 bool isExternalKey = (targetMultiplicity == "0..1" && firstMultiplicity == "*")
                                      || (targetMultiplicity == "*" && firstMultiplicity == "0..1")
+                                     || (targetMultiplicity == "1" && firstMultiplicity == "*")
                                      || (targetMultiplicity == "1" && firstMultiplicity == "0..1")
                                      || (targetMultiplicity == "*" && firstMultiplicity == "1");
                 if (isExternalKey)
