@@ -1108,6 +1108,11 @@ internal class BulkOperationExecutor
 										isRetrying = true;
 										originalBatchSize = action.BatchSize;
 										action.BatchSize = 1;
+										if (action.Operation.TransactionMode == InternalTransactionType.ByBatch)
+										{
+											dbCommand.Transaction.Rollback();
+											isCurrentTransactionTemporary = false;
+										}
 										continue;
 									}
 
