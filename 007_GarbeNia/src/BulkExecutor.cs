@@ -139,9 +139,8 @@ internal class BulkExecutor
 
             while (hasMore)
             {
-                // CurrentIndex and MaxIndex are overwritten on every slice, so a callback that
-                // runs later sees the values of the last slice built for that action, not its own
-                // slice.
+                // CurrentIndex and MaxIndex are overwritten on every slice, so each callback sets
+                // its own slice's values again before it runs.
                 action.CurrentData = action.DataSource;
 
                 var currentIndex = index;
@@ -241,6 +240,17 @@ internal class BulkExecutor
                             FinalizeOperation(action.Operation);
                         };
                     }
+                }
+
+                if (callback != null)
+                {
+                    var sliceCallback = callback;
+                    callback = table =>
+                    {
+                        action.CurrentIndex = currentIndex;
+                        action.MaxIndex = lastIndex;
+                        sliceCallback(table);
+                    };
                 }
 
                 commands.Add(new Tuple<DbCommand, Action<DataTable>, int>(command, callback, action.MaxIndex - action.CurrentIndex + 1));
