@@ -311,6 +311,19 @@ internal class BulkExecutor4
 				var command = connection.CreateCommand();
 				Action<DataTable> callback = PrepareBatchCommand(action, command);
 
+				// The callbacks run after every command is built, so each one sets its own row
+				// range again.
+				if (callback != null)
+				{
+					var batchCallback = callback;
+					callback = dt =>
+					{
+						action.RowCount = startRow;
+						action.BatchNumber = lastRow;
+						batchCallback(dt);
+					};
+				}
+
 				commands.Add(new Tuple<DbCommand, Action<DataTable>, int>(command, callback, action.BatchNumber - action.RowCount + 1));
 
 				executedRows += action.BatchSize;
