@@ -272,9 +272,10 @@ internal class MappedDataReader2 : IDataReader
 	/// </summary>
 	public Type GetFieldType(int i)
 	{
-		// Constant and delegate columns hold negative codes, so asking their type reaches the
-		// inner reader with a negative ordinal.
+		// Constant and delegate columns hold negative codes, so their type is answered here.
 		if (i == PositionColumn) return typeof(int);
+		if (OrdinalMap[i] <= -2000000) return typeof(object);
+		if (OrdinalMap[i] <= -1000000) return Constants[-OrdinalMap[i] - 1000000]?.GetType() ?? typeof(object);
 		return InnerReader.GetFieldType(OrdinalMap[i]);
 	}
 
