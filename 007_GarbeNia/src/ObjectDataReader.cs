@@ -199,6 +199,14 @@ internal class ObjectDataReader : IDataReader, IDataRecord, IDisposable
         {
             return typeof(int);
         }
+        if (Ordinals[i] <= -2000000)
+        {
+            return typeof(object);
+        }
+        if (Ordinals[i] <= -1000000)
+        {
+            return Constants[-Ordinals[i] - 1000000]?.GetType() ?? typeof(object);
+        }
         return Reader.GetFieldType(Ordinals[i]);
     }
     public float GetFloat(int i)
