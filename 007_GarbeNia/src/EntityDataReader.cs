@@ -207,8 +207,10 @@ internal class EntityDataReader : IDataReader
     {
         if (i == this.OrdinalColumnIndex) return typeof(int);
 
-        // Only real table columns resolve here; a constant or computed code is negative and does
-        // not index Schema.Columns.
+        // A constant or computed code is negative and does not index Schema.Columns.
+        if (this.ColumnIndexes[i] <= -2000000) return typeof(object);
+        if (this.ColumnIndexes[i] <= -1000000) return this.ConstantValues[-this.ColumnIndexes[i] - 1000000]?.GetType() ?? typeof(object);
+
         return this.Schema.Columns[this.ColumnIndexes[i]].DataType;
     }
 
