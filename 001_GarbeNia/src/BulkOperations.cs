@@ -227,6 +227,10 @@ internal class DataRowReader:System.Data.IDataReader, System.Data.IDataRecord, S
         // by GetValue.
         if(i==ExpandoIndex) 
             return typeof(int); 
+        if(Ordinals[i]<=-2000000) 
+            return typeof(object); 
+        if(Ordinals[i]<=-1000000) 
+            return ConstantValues[-Ordinals[i]-1000000]?.GetType()??typeof(object); 
         return Table.Columns[Ordinals[i]].DataType; 
     } 
     public float GetFloat(int i) 
