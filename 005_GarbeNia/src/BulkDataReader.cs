@@ -204,7 +204,18 @@ internal class BulkDataReader :
             return typeof(int);
         }
 
-        // For constant or computed columns the negative ordinal would make this throw.
+        // Constant and computed columns have negative ordinals, so their type is answered here.
+        if (this.ColumnMap[i] <= -2000000)
+        {
+            return typeof(object);
+        }
+
+        if (this.ColumnMap[i] <= -1000000)
+        {
+            object constant = this.ConstantValues[-this.ColumnMap[i] - 1000000];
+            return constant != null ? constant.GetType() : typeof(object);
+        }
+
         return this.Schema.Columns[this.ColumnMap[i]].DataType;
     }
 
