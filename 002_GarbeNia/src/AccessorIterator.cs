@@ -211,7 +211,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
         }
 
         if (this.currentItem != null)
-            return accessor.GetValue(this.currentItem).GetType();
+            return accessor.GetValue(this.currentItem)?.GetType() ?? typeof(object);
 
         throw new Exception(message: string.Format(format: @"The item at position {0} is null. The DataSource cannot contains null DataRow/Entity (AccessorIterator.GetValueType)." + GarbeNia.ExceptionMessage.ContactUsForMoreInformation(), arg0: this.Position));
     }
