@@ -62,8 +62,8 @@ internal partial class AccessorIterator
 		}
 		if (Current != null)
 		{
-			// Throws when the accessor value of the sample item is null.
-			return accessor.GetValue(Current).GetType();
+			// A null accessor value of the sample item gives object.
+			return accessor.GetValue(Current)?.GetType() ?? typeof(object);
 		}
 		else
 		{
