@@ -19,6 +19,7 @@ internal static class DynamicTypeFactory
     private static readonly ModuleBuilder module = AssemblyBuilder.DefineDynamicAssembly(ass, AssemblyBuilderAccess.Run).DefineDynamicModule(ass.Name);
     // Cache, so the initialization (expensive part) is done once per projection
     private static readonly Dictionary<string, Tuple<string, Type>> cachedTypes = new Dictionary<string, Tuple<string, Type>>();
+    private static int typeNameCounter;
 
     // Initialize a new instance
     public static object Create(List<Tuple<string, object>> values)
@@ -84,16 +85,16 @@ internal static class DynamicTypeFactory
         try
         {
             // The lock covers lookup, naming and creation, because DefineType throws on a
-            // duplicate type name. Entries are never removed, so Count yields the suffixes 0, 1, 2
-            // in turn.
+            // duplicate type name. The counter moves on every attempt, so a failed creation does
+            // not leave its name to the next layout.
             Monitor.Enter(cachedTypes);
             var key = GetKey(values);
             // return the type if we already know the projection
             if (cachedTypes.ContainsKey(key))
                 return cachedTypes[key].Item2;
 
-            // the type name need do be unique, the index of the dic is a good candidate
-            var name = "<>f__AnonymousType" + cachedTypes.Count.ToString();
+            // the type name need do be unique
+            var name = "<>f__AnonymousType" + (typeNameCounter++).ToString();
 
             // create a public class type, without any base class or interface 
             var tb = module.DefineType(name, TypeAttributes.Public | TypeAttributes.Serializable, null, Type.EmptyTypes);
