@@ -728,12 +728,12 @@ internal class OracleBulkProvider2 : BulkExecutor4
         if (performOutput)
         {
             ExecuteCommand(cmd, batch.Operation, 0);
+            RunWithCommandRestore(batch, cmd);
             return;
         }
 
         ExecuteCommand(cmd, batch.Operation, 0);
-        // This insert-if-missing step runs only when no output is requested. The output-requested
-        // branch above returns without it.
+        // The insert-if-missing step runs after the merge.
         RunWithCommandRestore(batch, cmd);
     }
 
