@@ -639,6 +639,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
         if (hasOutput)
         {
             ExecuteCounted(command, bulkOperation.BulkOperation, 0);
+            ApplyTextAndRestore(bulkOperation, command);
             return;
         }
 
