@@ -750,6 +750,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 		else if (needsOutput)
 		{
 			ExecuteNonQueryTracked(command, batch.Operation, 0);
+			RunAndRestoreText(batch, command);
 		}
 		else
 		{
