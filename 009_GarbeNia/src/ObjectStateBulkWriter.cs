@@ -155,10 +155,11 @@ internal class ObjectStateBulkWriter
                                     {
                                         foreach (object relatedEntity in objectStateEntry.RelationshipManager.GetRelatedEnd(relationship.Name, parentEnd.Role))
                                         {
-                                            // Only an Added parent blocks the child. A parent that
-                                            // is Unchanged or Modified already has its row, so the
-                                            // child can go in this pass.
-                                            if (DbContextExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(relatedEntity).State == EntityState.Added)
+                                            // Only an Added parent not inserted yet blocks the child.
+                                            // A parent that is Unchanged or Modified already has
+                                            // its row, so the child can go in this pass.
+                                            ObjectStateEntry parentEntry = DbContextExtensions.GetObjectContext(context).ObjectStateManager.GetObjectStateEntry(relatedEntity);
+                                            if (parentEntry.State == EntityState.Added && (!acceptChangesAfterwards || remainingEntries.Contains(parentEntry)))
                                             {
                                                 hasAddedParent = true;
                                             }
@@ -193,8 +194,9 @@ internal class ObjectStateBulkWriter
                                 }
 
                                 // The remaining set is rebuilt from entries still in the Added
-                                // state, so inserted entries are not inserted again.
-                                remainingEntries = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(remainingEntries.Where(i => i.State == EntityState.Added), 0);
+                                // state and not inserted in this pass, so no entry is inserted
+                                // again.
+                                remainingEntries = ObjectExtensions.ToOptimizedList<ObjectStateEntry>(remainingEntries.Where(i => i.State == EntityState.Added && !readyEntries.Contains(i)), 0);
                                 hasProgress = true;
                             }
                         }
