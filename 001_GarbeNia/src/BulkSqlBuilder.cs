@@ -130,8 +130,9 @@ internal class BulkSqlBuilder {
         int i = 0;
         for (int j = 0; j < values.Count; j++) {
             // i stays 0, so every column gets row index 0, or -RowCount when UseAbsoluteIndex is
-            // false. The values map to the first row's staging parameters only.
-            string columnName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+            // false. The values map to the first row's staging parameters only. The column index
+            // is the position in AllColumns, as in the staging numbering.
+            string columnName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{bulkOperation.Context.AllColumns.IndexOf(values[j])}{bulkOperation.CommandParameterSuffix}";
             parts.Add(columnName);
         }
 
@@ -593,15 +594,15 @@ internal class BulkSqlBuilder {
             }
         }
         else if (bulkOperation.ActionType == BulkOperationActionType.Merge) {
-            // Merge filters ZZZ_Index out first, so j here counts the filtered list. That
-            // differs from the unfiltered staging numbering used by BuildStagingUnionQuery.
+            // Merge filters ZZZ_Index out first; the parameter index is the column's position in
+            // AllColumns, the unfiltered staging numbering used by BuildStagingUnionQuery.
             var item = bulkOperation.Context.AllColumns.Where(x => x.Name != "ZZZ_Index").ToList();
             for (int i = batch.RowCount; i <= batch.BatchNumber; i++) {
                 batch.Destination.MoveNext();
                 for (int j = 0; j < item.Count; j++) {
                     ColumnMapping2 columnInfo = item[j];
 
-                    string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{j}{bulkOperation.CommandParameterSuffix}";
+                    string parameterName = $"@{bulkOperation.CommandParameterPrefix}{(bulkOperation.UseAbsoluteParameterIndex ? i : i - batch.RowCount)}_{bulkOperation.Context.AllColumns.IndexOf(columnInfo)}{bulkOperation.CommandParameterSuffix}";
 
                     var value = batch.Destination.GetValue(columnInfo.Binding);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
