@@ -135,7 +135,7 @@ internal class BulkCommandBuilder4
 
             if (columnMappingList[index].Name != "ZZZ_Index")
             {
-                string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (stagingIndex - context.StartIndex).ToString() + "_" : stagingIndex.ToString() + "_") + context.BulkOperation.context.StagingColumns.IndexOf(columnMappingList[index]) + context.BulkOperation.CommandParameterSuffix;
                 valueList.Add(parameterName);
             }
 
@@ -678,8 +678,8 @@ internal class BulkCommandBuilder4
 
         if (context.BulkOperation.ActionType == BulkOperationActionType.Merge)
         {
-            // ZZZ_Index is removed from the list before numbering, so index is a position in the
-            // filtered list. BuildMergeValues numbers its names the same way.
+            // ZZZ_Index is removed from the list; each name takes the column's position in
+            // StagingColumns, as the staging select and BuildMergeValues do.
             List<ColumnMapping2> columnMappingList = context.BulkOperation.context.StagingColumns.Where(i => i.Name != "ZZZ_Index").ToList();
 
             for (int staginIndex = context.StartIndex; staginIndex <= context.EndIndex; ++staginIndex)
@@ -692,7 +692,7 @@ internal class BulkCommandBuilder4
                 {
                     var columnMapping = columnMappingList[index];
 
-                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + index + context.BulkOperation.CommandParameterSuffix;
+                    string parameterName = "@" + context.BulkOperation.CommandParameterPrefix + (context.BulkOperation.UseAbsoluteParameterIndex is false ? (staginIndex - context.StartIndex).ToString() + "_" : staginIndex.ToString() + "_") + context.BulkOperation.context.StagingColumns.IndexOf(columnMapping) + context.BulkOperation.CommandParameterSuffix;
                     object value = context.BatchRecords.GetValue(columnMapping.Accessor);
 
                     // Fix NULL value to DBNull
