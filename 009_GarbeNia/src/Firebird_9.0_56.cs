@@ -125,7 +125,7 @@ internal class BulkSqlBuilder
 			// position is never advanced, so every column refers to the same single row.
 			var parameterName = "@" + batch.Operation.ConnectionName2 +
 								(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
-								index + batch.Operation.CommandParameterSuffix;
+								batch.Operation.Context.Overrides.IndexOf(columns[index]) + batch.Operation.CommandParameterSuffix;
 			values.Add(parameterName);
 		}
 
@@ -649,9 +649,8 @@ internal class BulkSqlBuilder
 			var columns = batch.Operation.ActionType == BulkOperationActionType.Delete
 				? bulkOperation.Context.Fallbacks
 				: bulkOperation.Context.Overrides;
-			// The list is rebuilt without ZZZ_Index columns, so index here counts filtered
-			// positions. BuildStagingValuesTable counts unfiltered positions, so the names match
-			// only when no such column comes before another.
+			// The list is rebuilt without ZZZ_Index columns; each name takes the column's
+			// position in Overrides, the unfiltered position BuildStagingValuesTable counts.
 			columns = columns.Where(i => i.DefaultExpression != "ZZZ_Index").ToList();
 
 			// Inside the Merge branch, ActionType cannot also be Synchronize, so this block does
@@ -694,7 +693,7 @@ internal class BulkSqlBuilder
 					var column = columns[index];
 					var parameterName = "@" + batch.Operation.ConnectionName2 +
 										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
-										index + batch.Operation.CommandParameterSuffix;
+										bulkOperation.Context.Overrides.IndexOf(column) + batch.Operation.CommandParameterSuffix;
 					var value = batch.ColumnMappings.GetValue(column.Converter);
 					command.Parameters[parameterName].Value = value ?? DBNull.Value;
 				}
