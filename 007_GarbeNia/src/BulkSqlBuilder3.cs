@@ -153,7 +153,7 @@ internal class BulkSqlBuilder3
             var rowIndex = 0;
             // With relative indexing the row part is 0 minus RowStart, so it is "0_" only when
             // RowStart is 0.
-            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+            var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + bulk.Context.AddedColumns.IndexOf(list[index]) + bulk.CommandParameterSuffix;
             result.Add(parameterName);
         }
 
@@ -691,8 +691,8 @@ internal class BulkSqlBuilder3
 
         if (bulk.ActionType == BulkOperationActionType.Merge)
         {
-            // The list is filtered before indexing, so indexes here run from 0 to n-1 with no
-            // gaps. This matches BuildMergeValues, which numbers the same filtered list.
+            // The list is filtered, and each name takes the column's position in AddedColumns,
+            // the index BuildStagingUnion and BuildMergeValues use.
             var mappings = bulk.Context.AddedColumns.Where(i => i.CollationName != "ZZZ_Index").ToList();
 
             for (var rowIndex = context.CurrentIndex; rowIndex <= context.MaxIndex; rowIndex++)
@@ -702,7 +702,7 @@ internal class BulkSqlBuilder3
                 for (int index = 0; index < mappings.Count; index++)
                 {
                     var mapping = mappings[index];
-                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + index + bulk.CommandParameterSuffix;
+                    var parameterName = "@" + bulk.CommandParameterName + (bulk.UseAbsoluteParameterIndex ? rowIndex + "_" : (rowIndex - context.CurrentIndex) + "_") + bulk.Context.AddedColumns.IndexOf(mapping) + bulk.CommandParameterSuffix;
                     var value = context.CurrentData.GetValue(mapping.Reference);
                     var parameter = command.Parameters[parameterName];
                     parameter.Value = value ?? DBNull.Value;
