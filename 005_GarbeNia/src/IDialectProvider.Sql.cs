@@ -409,6 +409,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     public string CachedTemporaryTableColumns;
     public string CachedUpdateSetStagingNames;
     public string CachedMatchedAndCondition;
+    private string TemporaryIndexName;
 
     public Action<DbParameter, object> NpgsqlDbTypeSetter = new Action<DbParameter, object>(ProviderParameterBinders.SetNpgsqlDbType);
 
@@ -421,10 +422,9 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         string sql = SqlClusterTemporaryTable;
         string indexName = context.TableName.Replace(".", "");
         // With no schema name, the index name comes from the table name with its dots removed.
-        // With a schema, a fresh GUID name is used on every call, so this name matches the one
-        // from AddCreateUniqueIndexTemporaryTable only when there is no schema name. The CLUSTER
-        // must run after that index exists.
-        sql = sql.Replace("@(Model.TemporaryTableName)", context.TableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? indexName : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+        // With a schema, the GUID name drawn by AddCreateUniqueIndexTemporaryTable is used. The
+        // CLUSTER must run after that index exists.
+        sql = sql.Replace("@(Model.TemporaryTableName)", context.TableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? indexName : TemporaryIndexName);
         command.CommandText += sql;
     }
 
@@ -434,7 +434,8 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
         string indexName = context.TableName.Replace(".", "");
         // The index must exist before AddClusterTemporaryTable emits CLUSTER ... USING
         // INDEX_<name>, and both methods must produce the same name.
-        sql = sql.Replace("@(Model.TemporaryTableName)", context.TableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? indexName : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+        TemporaryIndexName = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
+        sql = sql.Replace("@(Model.TemporaryTableName)", context.TableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? indexName : TemporaryIndexName);
         command.CommandText += sql;
     }
 
