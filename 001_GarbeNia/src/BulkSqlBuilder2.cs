@@ -33,6 +33,7 @@ internal class BulkSqlBuilder2
     public string CachedInsertSql;
     public string CachedMergeSql;
     public string CachedUpdateSql;
+    private string TemporaryIndexName;
     public string CachedInsertColumnNames;
     public string CachedInsertStagingNames;
     public string CachedOutputDeletedColumns;
@@ -512,24 +513,25 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     public void AppendClusterIndexCommand(BulkBatch batch, DbCommand command)
     {
         string sql = ClusterIndexTemplate;
-        // Without a temporary schema the index name is the table name without dots; with one a new
-        // Guid-based name is used on every call.
+        // Without a temporary schema the index name is the table name without dots; with one the
+        // Guid-based name drawn by AppendUniqueIndexCommand is used.
         string indexName = batch.TableName.Replace(".", "");
         sql = sql.Replace("@(Model.TemporaryTableName)", batch.TableName)
-            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? indexName : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? indexName : TemporaryIndexName);
         command.CommandText += sql;
     }
 
     /// <summary>
-    /// Same naming rule as the cluster command; the two names agree only when no temporary schema
-    /// is set.
+    /// Same naming rule as the cluster command; with a temporary schema it draws the name the
+    /// cluster command reuses.
     /// </summary>
     public void AppendUniqueIndexCommand(BulkBatch batch, DbCommand command)
     {
         string sql = CreateUniqueIndexTemplate;
         string indexName = batch.TableName.Replace(".", "");
+        TemporaryIndexName = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
         sql = sql.Replace("@(Model.TemporaryTableName)", batch.TableName)
-            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? indexName : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? indexName : TemporaryIndexName);
         command.CommandText += sql;
     }
 
