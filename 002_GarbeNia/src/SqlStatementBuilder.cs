@@ -104,6 +104,8 @@ internal class SqlStatementBuilder
 
 	public string CachedUpdateSql;
 
+	private string TemporaryIndexName;
+
 	public string InsertColumnNameList;
 
 	public string InsertStagingNameList;
@@ -145,7 +147,7 @@ internal class SqlStatementBuilder
 	#region Temporary Table
 	/// <summary>
 	/// Without a schema name, the index name is the staging name with dots removed, so "tmp.t1"
-	/// gives "INDEX_tmpt1". With a schema name, each call generates a new GUID-based name.
+	/// gives "INDEX_tmpt1". With a schema name, the GUID-based name of the unique index is used.
 	/// </summary>
 	public void AppendClusterStatement(OperationContext context, DbCommand command)
 	{
@@ -153,7 +155,7 @@ internal class SqlStatementBuilder
 
 		var ict = context.TemporaryTableName.Replace(".", "");
 		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? ict :
-			"QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+			TemporaryIndexName);
 
 		command.CommandText += query;
 	}
@@ -163,8 +165,9 @@ internal class SqlStatementBuilder
 		var query = CreateUniqueIndexTemplate;
 
 		var ict = context.TemporaryTableName.Replace(".", "");
+		TemporaryIndexName = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
 		query = query.Replace("@(Model.TemporaryTableName)", context.TemporaryTableName).Replace("@(Model.IndexName)", string.IsNullOrEmpty(context.BulkOperation.TemporaryTableSchemaName) ? ict :
-			"QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+			TemporaryIndexName);
 
 		command.CommandText += query;
 	}
