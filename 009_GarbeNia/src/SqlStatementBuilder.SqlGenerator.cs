@@ -9,9 +9,11 @@ using GarbeNia.Internal;
 
 partial class SqlStatementBuilder
 {
+    private string TemporaryIndexName;
+
     /// <summary>
-    /// Appends a CLUSTER statement on ZZZ_Index. It must use the same IndexName as the unique
-    /// index, yet with a temporary-table schema set each call draws its own Guid.
+    /// Appends a CLUSTER statement on ZZZ_Index. It uses the same IndexName as the unique index;
+    /// with a temporary-table schema set, that is the Guid drawn by AppendUniqueIndexCommand.
     /// </summary>
     public void AppendClusterIndexCommand(BulkBatch batch, DbCommand command)
     {
@@ -20,7 +22,7 @@ partial class SqlStatementBuilder
         // suffix "st".
         var tableName1 = batch.TableName.Replace(".", "");
         commandText = commandText.Replace("@(Model.TemporaryTableName)", batch.TableName)
-            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? tableName1 : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? tableName1 : TemporaryIndexName);
 
         command.CommandText += commandText;
     }
@@ -29,8 +31,9 @@ partial class SqlStatementBuilder
     {
         var commandText = CreateUniqueIndexTemplate;
         var tableName1 = batch.TableName.Replace(".", "");
+        TemporaryIndexName = "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_");
         commandText = commandText.Replace("@(Model.TemporaryTableName)", batch.TableName)
-            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? tableName1 : "QuaroRix_" + Guid.NewGuid().ToString().Replace("-", "_"));
+            .Replace("@(Model.IndexName)", string.IsNullOrEmpty(batch.Operation.TemporaryTableSchemaName) ? tableName1 : TemporaryIndexName);
 
         command.CommandText += commandText;
     }
