@@ -388,7 +388,9 @@ end;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, InsertCommandTemplate, true)
             .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
-            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
+            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName)
+            .Replace("@(Model.OutputTableName)", batch.TableName + "z")
+            .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
 
     public void CreateIdentityTable(BulkBatch batch, DbCommand command)
