@@ -232,7 +232,9 @@ internal class BulkCommandBuilder
         // The identity table name is per context, so it is resolved after the cache.
         command.CommandText = ResolveBindings(context, command, InsertSqlCache, true)
             .Replace("@(Model.DestinationTableName)", context.BulkOperation.context.DestinationTableName)
-            .Replace("@(Model.IdentityTableName)", context.IdentityTableName);
+            .Replace("@(Model.IdentityTableName)", context.IdentityTableName)
+            .Replace("@(Model.OutputTableName)", context.TemporaryTableName + "z")
+            .Replace("@(Model.OutputTableNamePK)", context.TemporaryTableName.Replace(".", "") + "z");
     }
 
     /// <summary>
