@@ -237,7 +237,7 @@ internal class BulkSqlBuilder4
         }
         // The identity table name is replaced per call rather than cached, because it comes from
         // the context.
-        cmd.CommandText = BuildStatementSql(context, cmd, CachedInsertSql, true).Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName).Replace("@(Model.IdentityTableName)", context.IdentityTableName);
+        cmd.CommandText = BuildStatementSql(context, cmd, CachedInsertSql, true).Replace("@(Model.DestinationTableName)", context.Operation.Context.TargetName).Replace("@(Model.IdentityTableName)", context.IdentityTableName).Replace("@(Model.OutputTableName)", context.TemporaryTableName + "z").Replace("@(Model.OutputTableNamePK)", context.TemporaryTableName.Replace(".", "") + "z");
     }
 
     public void SetCreateIdentityTableCommand(BulkContext context, DbCommand cmd)
