@@ -7,8 +7,8 @@ using GarbeNia;
 using GarbeNia.Internal;
 
 /// <summary>
-/// Wraps a DataTable as a row list. Both List and Enumerator are set, so MoveNext streams through
-/// the enumerator while index access stays available.
+/// Wraps a DataTable as a row list. Enumerator stays null, so MoveNext, MoveLast and MoveAt work
+/// by index on the list.
 /// </summary>
 internal class DataTableReader : SequenceReader<DataRow>
 {
@@ -19,7 +19,6 @@ internal class DataTableReader : SequenceReader<DataRow>
 		SourceObject = dataTable;
 		Table = dataTable;
 		List = System.Linq.Enumerable.ToList (CoreExtensions.AsEnumerableCore (dataTable));
-		Enumerator = List.GetEnumerator ();
 		IsStreaming = false;
 		// Taken from the table at construction, so rows added later are not counted.
 		TotalCount = dataTable.Rows.Count;
