@@ -70,8 +70,7 @@ internal class SequenceReader<T> : AccessorIterator, ISequence<T>, AccessorItera
 		if (CancelToken.IsCancellationRequested) {
 			CancelToken.ThrowIfCancellationRequested ();
 		}
-		// Any non-null enumerator wins over the list, including the one DataTableReader sets
-		// alongside List.
+		// Any non-null enumerator wins over the list.
 		if (Enumerator != null) {
 			bool hasValue = Enumerator.MoveNext ();
 			if (hasValue) {
