@@ -21,9 +21,8 @@ internal class DataTableCursor : RowCursor<DataRow>
         // Later row additions or removals in the table are not seen by this list or by the count.
         this.list = dataTable.AsEnumerableCore().ToList();
 
-        // The enumerator is set even though StreamMode is false, so MoveNext walks the enumerator
-        // and MoveLast and MoveAt throw.
-        this.enumerator = this.list.GetEnumerator();
+        // The enumerator is left unset, so MoveNext, MoveLast and MoveAt use the list by index.
+        this.enumerator = null;
 
         this.StreamMode = false;
         this.CountValue = dataTable.Rows.Count;
