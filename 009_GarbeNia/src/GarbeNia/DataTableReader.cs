@@ -27,9 +27,8 @@ namespace GarbeNia
 
             // The rows are copied once into a list so they can be reached by index.
             this.SourceList = CoreExtensions.AsEnumerableCore(dataTable).ToList();
-            // Because an enumerator is set, MoveNext walks it, and MoveLast and MoveAt throw even
-            // though the list is present.
-            this.Enumerator2 = this.SourceList.GetEnumerator();
+            // No enumerator is set, so MoveNext, MoveLast and MoveAt use the list by index.
+            this.Enumerator2 = null;
 
             this.ElementsPending = false;
             // TotalCount comes from the table and matches the list just built. HasItems is not set
