@@ -49,18 +49,12 @@ public static partial class DbContextExtensions
       // message.
       if (bulkOperation.IncludeGraph)
         throw new Exception(ErrorMessages.IncludeGraphBulkDeleteMessage);
-      // A nonzero DataTableBatchSize splits the input into consecutive slices of that size, each
-      // sent as its own synchronize call. For example 2,500 entities with a size of 1,000 go as
-      // slices of 1,000, 1,000 and 500. An empty input makes no call at all.
+      // With a nonzero DataTableBatchSize the input is still synchronized in one call: rows
+      // absent from the input are judged against the whole set, not per slice.
       if (bulkOperation.DataTableBatchSize != 0)
       {
-        // The input is materialized once so Skip/Take slicing does not enumerate the source again
-        // for every batch.
         List<T> list = ObjectExtensions.ToOptimizedList<T>(entities, 0);
-        // A negative DataTableBatchSize would never advance the index past the list, so the size
-        // is expected to be positive whenever it is nonzero.
-        for (int index = 0; index < list.Count; index += bulkOperation.DataTableBatchSize)
-          BulkWriteHelper.InvokeBulkSynchronize<T>(bulkOperation, @this, (IEnumerable<T>) list.Skip<T>(index).Take<T>(bulkOperation.DataTableBatchSize));
+        BulkWriteHelper.InvokeBulkSynchronize<T>(bulkOperation, @this, (IEnumerable<T>) list);
       }
       else
         BulkWriteHelper.InvokeBulkSynchronize<T>(bulkOperation, @this, entities);
