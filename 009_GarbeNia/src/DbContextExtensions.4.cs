@@ -493,6 +493,16 @@ public static partial class DbContextExtensions
 				}
 				catch { }
 			}
+
+			if (connectionContext.ConnectionOpenedHere)
+			{
+				try
+				{
+					CloseOwnedConnection(@this.Database.Connection, @this);
+				}
+				catch { }
+			}
+
 			// Every failure inside the save is rethrown as a general Exception with the original
 			// kept as InnerException. Callers must inspect InnerException to find the actual
 			// cause.
