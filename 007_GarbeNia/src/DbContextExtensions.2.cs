@@ -242,6 +242,18 @@ public static partial class DbContextExtensions
 				}
 			}
 
+			if (bulkContext.ConnectionOpenedByUs)
+			{
+				try
+				{
+					CloseConnection(context.Database.Connection, context);
+				}
+				catch
+				{
+					// ignored
+				}
+			}
+
 			// The failure is wrapped and rethrown, and PostBulkSaveChanges is not called on this
 			// path.
 			throw new Exception(ErrorMessages.UpdateEntriesErrorMessage, ex);
