@@ -28,4 +28,19 @@ public class SaveChangesTests
             Assert.Equal("a:1", db.Scalar("SELECT group_concat(Name || ':' || Score) FROM p009_customer"));
         }
     }
+
+    [Fact]
+    public void A_failed_BulkSaveChanges_closes_the_connection_it_opened()
+    {
+        using (var db = new SqliteDatabase())
+        using (var ctx = db.CreateContext())
+        {
+            db.Execute("INSERT INTO p009_customer (Name, Score) VALUES ('a', 1)");
+            ctx.Customers.Single().Score = 2;
+
+            Assert.Throws<Exception>(() => ctx.BulkSaveChanges(true));
+
+            Assert.Equal(System.Data.ConnectionState.Closed, ctx.Database.Connection.State);
+        }
+    }
 }
