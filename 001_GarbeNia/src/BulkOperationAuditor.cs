@@ -248,8 +248,8 @@ internal class BulkOperationAuditor : BulkExecutor4
     }
 
     /// <summary>
-    /// Filling the adapter runs the command once, and ExecuteNonQuery runs it again. Output
-    /// parameter values are therefore the ones from the second run.
+    /// Filling the adapter runs the command once; the output parameter values are the ones it
+    /// leaves.
     /// </summary>
     public DataSet ExecuteToDataSet(DbCommand cmd, BulkOperation bulkOperation)
     {
@@ -266,7 +266,6 @@ internal class BulkOperationAuditor : BulkExecutor4
             da.SelectCommand = cmd;
             da.Fill(ds);
         }
-        cmd.ExecuteNonQuery();
 
         // One extra row is appended after the filled rows. It carries the output parameter values,
         // so Tables[0] must exist and contain a column for each of them.
@@ -632,9 +631,10 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             foreach (DataColumn column in dt.Columns)
             {
-                // The assignment overwrites on each pass, so currentRow ends up holding the text
-                // of the last column only. A DBNull becomes "", and such rows are then skipped.
-                currentRow = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                // Each pass appends the column's text with its length, so currentRow covers every
+                // key column. A DBNull contributes an empty value.
+                var part = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                currentRow += part.Length + ":" + part + ";";
             }
 
             if (!string.IsNullOrEmpty(currentRow))
@@ -650,7 +650,8 @@ internal class BulkOperationAuditor : BulkExecutor4
 
             foreach (DataColumn column in keyTable.Columns)
             {
-                currentRow = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                var part = dr[column] == DBNull.Value ? "" : dr[column].ToString();
+                currentRow += part.Length + ":" + part + ";";
             }
 
             if (!string.IsNullOrEmpty(currentRow))

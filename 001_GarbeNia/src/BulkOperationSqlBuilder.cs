@@ -388,7 +388,9 @@ end;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, InsertCommandTemplate, true)
             .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
-            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
+            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName)
+            .Replace("@(Model.OutputTableName)", batch.TableName + "z")
+            .Replace("@(Model.OutputTableNamePK)", batch.TableName.Replace(".", "") + "z");
     }
 
     public void CreateIdentityTable(BulkBatch batch, DbCommand command)
@@ -434,6 +436,9 @@ end;
             else
             {
                 sql = useSequence ? OracleInsertAllDefaultTemplate : OracleInsertDefaultTemplate;
+                var firstColumn = batch.Operation.Context.InformationSchemaTable.IdentityColumn ?? batch.Operation.Context.InformationSchemaTable.Columns[0];
+                sql = sql.Replace("@(Model.FirstColumn)", firstColumn.EscapedName)
+                    .Replace("@(Model.SequenceName)", operation.Context.InformationSchemaTable.IdentitySequenceName);
             }
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.UpdateSetFields)", BuildUpdateSetFields(batch))
@@ -441,7 +446,8 @@ end;
             UpdateCommandTemplate = sql;
         }
         command.CommandText = ResolveStagingPlaceholders(batch, command, UpdateCommandTemplate, true)
-            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName);
+            .Replace("@(Model.DestinationTableName)", batch.Operation.Context.TableName)
+            .Replace("@(Model.IdentityTableName)", batch.SequenceIndexTableName);
     }
 
     public void BuildInsertNotExistsCommand(BulkBatch batch, DbCommand command)

@@ -88,9 +88,12 @@ public static partial class DatabaseExtensions
         {
             command.CommandText = cmdText;
             command.CommandType = commandType;
-            // The transaction is assigned even when it is null, so it replaces the context's own
-            // transaction that was set on the command before this delegate runs.
-            command.Transaction = transaction;
+            // The transaction is assigned only when one is given, so otherwise the context's own
+            // transaction that was set on the command before this delegate runs is kept.
+            if (transaction != null)
+            {
+                command.Transaction = transaction;
+            }
             if (parameters != null)
             {
                 foreach (var parameter in parameters)
@@ -203,9 +206,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
@@ -299,9 +305,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
@@ -414,9 +423,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)
@@ -500,8 +512,8 @@ public static partial class DatabaseExtensions
             // EXECUTE READER
             using (DbDataReader reader = command.ExecuteReader())
             {
-                // Read first record
-                reader.Read();
+                // Read first record; an empty result gives the default value
+                if (!reader.Read()) return default(T);
 
                 // Only the first row becomes the result, and the reader is still positioned on it
                 // here.
@@ -518,9 +530,12 @@ public static partial class DatabaseExtensions
             {
                 command.CommandText = cmdText;
                 command.CommandType = commandType;
-                // The transaction is assigned even when it is null, so it replaces the context's
-                // own transaction that was set on the command before this delegate runs.
-                command.Transaction = transaction;
+                // The transaction is assigned only when one is given, so otherwise the context's
+                // own transaction that was set on the command before this delegate runs is kept.
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 if (parameters != null)
                 {
                     foreach (var parameter in parameters)

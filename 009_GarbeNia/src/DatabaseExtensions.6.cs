@@ -28,12 +28,12 @@ public static partial class DatabaseExtensions
 			}
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				// A null ObjectContext.CommandTimeout leaves the provider's default timeout on the
 				// command.
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				// The command joins the context's current transaction when there is one, so the
 				// statement sees and commits with the caller's uncommitted work.
@@ -53,10 +53,10 @@ public static partial class DatabaseExtensions
 				}
 				using (DbDataReader dataReader = await dbCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 				{
-					// ReadAsync's result is ignored, so an empty result set reaches the mapper
-					// with no current row; callers should not assume a default T comes back when
-					// no rows match.
-					await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false);
+					// An empty result gives the default value instead of mapping a reader
+					// positioned on no row.
+					if (!await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false))
+						return default(T);
 					return DataReaderExtensions.MapToObjectWithSchema<T>(dataReader, schemaEntityType);
 				}
 			}
@@ -69,10 +69,10 @@ public static partial class DatabaseExtensions
 		{
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				if (GetDbTransaction(obj) != null)
 				{
@@ -85,9 +85,10 @@ public static partial class DatabaseExtensions
 				}
 				using (DbDataReader dataReader = await dbCommand.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
 				{
-					// The bool from ReadAsync is discarded, so on zero rows ToExpando runs against
-					// a reader positioned before any row.
-					await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false);
+					// Zero rows give null instead of running ToExpando on a reader positioned
+					// before any row.
+					if (!await dataReader.ReadAsync(cancellationToken).ConfigureAwait(false))
+						return null;
 					return DataReaderExtensions.ToExpando(dataReader);
 				}
 			}
@@ -100,10 +101,10 @@ public static partial class DatabaseExtensions
 		{
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				if (GetDbTransaction(obj) != null)
 				{
@@ -133,10 +134,10 @@ public static partial class DatabaseExtensions
 		{
 			using (DbCommand dbCommand = entityConnectionContainer.CreateCommand())
 			{
-				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout;
+				int? commandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout;
 				if (commandTimeout.HasValue)
 				{
-					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)obj).ObjectContext.CommandTimeout.Value;
+					dbCommand.CommandTimeout = ((System.Data.Entity.Infrastructure.IObjectContextAdapter)GetDbContext(obj)).ObjectContext.CommandTimeout.Value;
 				}
 				if (GetDbTransaction(obj) != null)
 				{

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Dynamic;
 using System.Linq;
 using Xunit;
 using Z.Expressions;
@@ -33,7 +34,20 @@ public class EvaluateTests
         Assert.Equal("ANN:50", result);
         Assert.Equal("3", new EvalContext().Execute<string>("$\"{ \"a\\tb\".Length }\""));
         Assert.Equal("13:45", new EvalContext().Execute<string>("$\"{D:HH:mm}\"", new { D = new DateTime(2020, 1, 1, 13, 45, 0) }));
+        Assert.Equal("02 01 2020", new EvalContext().Execute<string>("$\"{D:dd MM yyyy}\"", new { D = new DateTime(2020, 1, 2) }));
         Assert.Equal("x\n\ny", new EvalContext().Execute<string>("\"\"\"\n    x\n\n    y\n    \"\"\""));
+    }
+
+    [Fact]
+    public void PostfixIncrementOfADynamicMemberOrVariableStoresTheNewValue()
+    {
+        dynamic values = new ExpandoObject();
+        values.Inner = new ExpandoObject();
+        values.Inner.Count = 1;
+        Assert.Equal(1, new EvalContext().Execute("Values.Inner.Count++", new { Values = (object)values }));
+        Assert.Equal(2, (int)values.Inner.Count);
+        Assert.Equal(2, new EvalContext().Execute("dynamic x = 1; x++; return x;"));
+        Assert.Equal(1, new EvalContext().Execute("dynamic x = 1; return x++;"));
     }
 
     [Fact]
@@ -71,6 +85,12 @@ public class EvaluateTests
         Assert.Equal(513.0, context.Execute("2 ^^ 3 ^^ 2 + 1"));
         Assert.Equal(DayOfWeek.Tuesday, context.Execute("X + 1", new { X = DayOfWeek.Monday }));
         Assert.Equal(true, context.Execute("1 < 2 && !(3 >= 4) || false"));
+    }
+
+    [Fact]
+    public void AlternativeExclusiveOrAssignmentAssigns()
+    {
+        Assert.Equal(6, new EvalContext().Execute<int>("var x = 5; x ^|= 3; return x;"));
     }
 
     [Fact]
