@@ -725,15 +725,8 @@ internal class OracleBulkProvider2 : BulkExecutor4
             return;
         }
 
-        if (performOutput)
-        {
-            ExecuteCommand(cmd, batch.Operation, 0);
-            RunWithCommandRestore(batch, cmd);
-            return;
-        }
-
         ExecuteCommand(cmd, batch.Operation, 0);
-        // The insert-if-missing step runs after the merge.
+        // The insert-if-missing step runs after the merge, with or without output.
         RunWithCommandRestore(batch, cmd);
     }
 

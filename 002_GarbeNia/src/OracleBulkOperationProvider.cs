@@ -636,14 +636,7 @@ internal class OracleBulkOperationProvider : BulkOperationExecutor2
             return;
         }
 
-        if (hasOutput)
-        {
-            ExecuteCounted(command, bulkOperation.BulkOperation, 0);
-            ApplyTextAndRestore(bulkOperation, command);
-            return;
-        }
-
-        // Without output, the merge is followed by an insert of the rows that do not exist yet.
+        // With or without output, the merge is followed by an insert of the rows that do not exist yet.
         ExecuteCounted(command, bulkOperation.BulkOperation, 0);
         ApplyTextAndRestore(bulkOperation, command);
     }

@@ -747,14 +747,9 @@ internal class BulkOperationProvider : BulkOperationExecutor
 			}
 			ProcessResultTables(batch, sourceTable, targetTable);
 		}
-		else if (needsOutput)
-		{
-			ExecuteNonQueryTracked(command, batch.Operation, 0);
-			RunAndRestoreText(batch, command);
-		}
 		else
 		{
-			// With no output needed, the follow-up insert still runs after the merge.
+			// With or without output, the follow-up insert runs after the merge.
 			ExecuteNonQueryTracked(command, batch.Operation, 0);
 			RunAndRestoreText(batch, command);
 		}
