@@ -1,8 +1,6 @@
 using System;
 using System.Data.Common;
 using System.Data.Entity;
-using System.IO;
-using System.Text;
 using System.Xml;
 using Z.EntityFramework.Extensions;
 
@@ -48,17 +46,7 @@ public static partial class DatabaseExtensions
                 // connection, which is released when this method returns.
                 using (var xmlReader = await sqlCommand.ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    var builder = new StringBuilder();
-                    using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
-                    {
-                        xmlReader.Read();
-                        while (!xmlReader.EOF)
-                        {
-                            writer.WriteNode(xmlReader, true);
-                        }
-                    }
-
-                    return XmlReader.Create(new StringReader(builder.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+                    return CopyXmlToMemory(xmlReader);
                 }
             }
         }

@@ -532,22 +532,35 @@ namespace Z.EntityFramework.Extensions
                         // The cast to SqlCommand assumes that the container creates SqlClient
                         // commands for a SqlConnection. ExecuteXmlReader exists only on
                         // SqlCommand, not on DbCommand.
-                        // The result is buffered so that it stays readable after the command
-                        // and connection are released.
-                        var xml = new StringBuilder();
                         using (XmlReader reader = ((SqlCommand)cmd).ExecuteXmlReader())
-                        using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
                         {
-                            writer.WriteNode(reader, true);
+                            return CopyXmlToMemory(reader);
                         }
-
-                        return XmlReader.Create(new StringReader(xml.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
                     }
                 }
             }
 
             // Any connection that failed the name check above ends here.
             throw new Exception("Unsupported Database");
+        }
+
+        /// <summary>
+        /// Copies the reader's content into memory, so the returned reader stays readable after the
+        /// command and connection are released.
+        /// </summary>
+        internal static XmlReader CopyXmlToMemory(XmlReader xmlReader)
+        {
+            var builder = new StringBuilder();
+            using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+            {
+                xmlReader.Read();
+                while (!xmlReader.EOF)
+                {
+                    writer.WriteNode(xmlReader, true);
+                }
+            }
+
+            return XmlReader.Create(new StringReader(builder.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
         }
 
         /// <summary>An Database extension method that executes the XML reader operation.</summary>

@@ -5,8 +5,6 @@ using System.Data.Entity;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using System.Data.Entity.Infrastructure;
-using System.IO;
-using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Linq.Expressions;
@@ -192,17 +190,7 @@ namespace Z.EntityFramework.Extensions
                     // the connection, which is released when this method returns.
                     using (var xmlReader = await ((SqlCommand)command).ExecuteXmlReaderAsync(cancellationToken).ConfigureAwait(false))
                     {
-                        var builder = new StringBuilder();
-                        using (var writer = XmlWriter.Create(builder, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
-                        {
-                            xmlReader.Read();
-                            while (!xmlReader.EOF)
-                            {
-                                writer.WriteNode(xmlReader, true);
-                            }
-                        }
-
-                        return XmlReader.Create(new StringReader(builder.ToString()), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+                        return CopyXmlToMemory(xmlReader);
                     }
                 }
             }
