@@ -126,10 +126,10 @@ internal static partial class ConstantFolder
             result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
 
             // the value before the increment is returned
-            BinaryExpression previousValue = Expression.Subtract(exp, CreateConstant(exp.Type, 1));
-            // A block yields its last expression, so this rereads the stored value and adds or
-            // subtracts one to give the value before the change.
-            result = Expression.Block(result, previousValue);
+            ParameterExpression previousValue = Expression.Variable(exp.Type);
+            // A block yields its last expression, so the value read before the change is kept in
+            // a variable and returned after the store.
+            result = Expression.Block(new[] { previousValue }, Expression.Assign(previousValue, exp), result, previousValue);
         }
         else if (what == Expression.PostDecrementAssign)
         {
@@ -143,8 +143,8 @@ internal static partial class ConstantFolder
             result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
 
             // the value before the decrement is returned
-            BinaryExpression previousValue = Expression.Add(exp, CreateConstant(exp.Type, 1));
-            result = Expression.Block(result, previousValue);
+            ParameterExpression previousValue = Expression.Variable(exp.Type);
+            result = Expression.Block(new[] { previousValue }, Expression.Assign(previousValue, exp), result, previousValue);
         }
         else if (what == Expression.PreIncrementAssign)
         {
