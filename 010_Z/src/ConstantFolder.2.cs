@@ -53,7 +53,7 @@ internal static partial class ConstantFolder
             else
             {
                 var exTypeRemove = typeof(ICollection<>).MakeGenericType(t2);
-                var methods = _base.Type.GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(p => p.Name == "Remove" && p.GetParameters().Length == 1 && exTypeRemove.IsAssignableFrom(p.GetParameters()[0].ParameterType)).ToList();
+                var methods = _base.Type.GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(p => p.Name == "Add" && p.GetParameters().Length == 1 && exTypeRemove.IsAssignableFrom(p.GetParameters()[0].ParameterType)).ToList();
                 if (methods.Count > 0)
                 {
                     method = methods.First();
