@@ -44,6 +44,11 @@ internal static partial class ConstantFolder
             return checked(left += right);
         }
 
+        if (factory == (Func<Expression, Expression, Expression>)Expression.AddChecked)
+        {
+            return checked(left + right);
+        }
+
         if (factory == Expression.And)
         {
             return left & right;
