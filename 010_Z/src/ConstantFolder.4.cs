@@ -1091,7 +1091,7 @@ internal static partial class ConstantFolder
                   // With UseCaretForExponent, ^= means power-assign. The node kind is rewritten
                   // permanently and the node is rebuilt through the exponent branch.
                   node2.Kind = SyntaxKind.ExponentAssignmentExpression;
-                  result = BuildExpression(scope, node2, valueExpression, addToScope);
+                  result = BuildExpression(scope, node2, valueExpression, false);
                } else
                {
                   result = BuildNodeExpression(scope, node2, Expression.ExclusiveOrAssign);
