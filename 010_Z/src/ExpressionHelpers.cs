@@ -218,7 +218,7 @@ internal static class ExpressionHelpers
         ArgumentBuilder rv = null;
         for (var i = 0; i < count; i++)
         {
-            if (lhs.IndexMap[i] == rhs.IndexMap[i])
+            if (!lhs.IndexMap.ContainsKey(i) || !rhs.IndexMap.ContainsKey(i) || lhs.IndexMap[i] == rhs.IndexMap[i])
             {
                 continue;
             }
@@ -337,7 +337,7 @@ internal static class ExpressionHelpers
             {
                 // An optional parameter with no matching argument receives its declared default
                 // value as a constant.
-                results.Add(Expression.Constant(param.DefaultValue));
+                results.Add(Expression.Convert(Expression.Constant(param.DefaultValue), param.ParameterType));
             }
         }
 
@@ -640,14 +640,14 @@ internal static class ExpressionHelpers
                     ? parameterType.Name.Substring(0, parameterType.Name.Length - 2)
                     : parameterType.Name;
 
-            if (name != info.TypeParameterName)
+            if (name != info.TypeParameterName || i >= info.ArgumentTypes.Length)
             {
                 continue;
             }
 
             if (parameterType.IsByRef)
             {
-                info.InferredType = info.ArgumentTypes[i].GetElementType();
+                info.InferredType = info.ArgumentTypes[i].IsByRef ? info.ArgumentTypes[i].GetElementType() : info.ArgumentTypes[i];
             }
             else if (parameterType.IsArray)
             {
@@ -713,6 +713,7 @@ internal static class ExpressionHelpers
 
                 info.SyntaxArguments.Add(node);
                 info.CollectedTypes.Add(signature);
+                info.SyntaxParameterIndexes.Add(info.ArgumentIndex);
                 continue;
             }
 
@@ -777,7 +778,7 @@ internal static class ExpressionHelpers
                         // GetGenericArguments(), which MakeGenericMethod relies on.
                         var tArgs = unassigned.Select(k => k.InferredType ?? typeof(object)).ToArray();
                         var mInfo = kpi.Candidate.InvokeMethod.MakeGenericMethod(tArgs);
-                        var expression = (LambdaExpression)ConstantFolder.CreateNestedLambda(kpi.Candidate.Scope, node, mInfo, mInfo.GetParameters()[1]);
+                        var expression = (LambdaExpression)ConstantFolder.CreateNestedLambda(kpi.Candidate.Scope, node, mInfo, mInfo.GetParameters()[kpi.SyntaxParameterIndexes[j]]);
 
                         if (expression != null)
                         {
@@ -951,5 +952,6 @@ internal static class ExpressionHelpers
         internal Type InferredType;
         internal List<SyntaxNode> SyntaxArguments = new List<SyntaxNode>();
         internal List<Type> CollectedTypes = new List<Type>();
+        internal List<int> SyntaxParameterIndexes = new List<int>();
     }
 }
