@@ -166,7 +166,9 @@ internal partial class MemberResolver
                                 // Rebuilds the constructed parameter type with the resolved
                                 // argument. For example, List<T> with T resolved to int gives
                                 // List<int>. Only the first type argument is replaced.
-                                parameterTypeArgument.Type = parameterType.GetGenericTypeDefinition().MakeGenericType(parameterResolvedType.Type);
+                                parameterTypeArgument.Type = parameterResolvedType.Type == null
+                                    ? null
+                                    : parameterType.GetGenericTypeDefinition().MakeGenericType(parameterResolvedType.Type);
                                 parameterResolvedType = parameterTypeArgument;
                             }
 
