@@ -789,6 +789,8 @@ internal static class TokenizerExtensions
 
                     if (i < sb.Length && sb[i] == ' ')
                     {
+                        // A space inside the format, such as in "dd MM yyyy", belongs to the format.
+                        if (isFormat) sl2.Add(new TokenInfo(SyntaxKind.Trivia, " ", sb, i, i));
                         i++;
                         continue;
                     }
