@@ -51,6 +51,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void PostfixIncrementAndDecrementOfAByteReturnTheValueBeforeTheChange()
+    {
+        Assert.Equal(255, new EvalContext().Execute<int>("byte b = 255; return b++;"));
+        Assert.Equal(0, new EvalContext().Execute<int>("byte b = 0; return b--;"));
+    }
+
+    [Fact]
     public void CastsAndTernary()
     {
         Assert.Equal(12, new EvalContext().Execute<int>("(int)Price > 10 ? (int)Price : 0", new { Price = 12.7m }));
