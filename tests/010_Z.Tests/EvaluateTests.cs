@@ -109,6 +109,14 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void OperatorMethodWithOmittedOptionalArgumentTakesItsDefault()
+    {
+        var values = new { A = new P010Money { Cents = 3 }, B = new P010Money { Cents = 4 } };
+        Assert.Equal(7, new EvalContext().Execute<P010Money>("A + B", values).Cents);
+        Assert.Equal(12, new EvalContext().Execute<P010Money>("A * B", values).Cents);
+    }
+
+    [Fact]
     public void TextThatDoesNotParseIsAnEvalException()
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("1 + (2"));

@@ -13,6 +13,17 @@ public static class P010Helpers
     public static int Step(int value, int? step = 2) => value + step.Value;
 }
 
+public class P010Money
+{
+    public int Cents;
+
+    public static P010Money op_Addition(P010Money a, P010Money b, string note = null) => new P010Money { Cents = a.Cents + b.Cents };
+
+    public static P010Money op_Multiply(P010Money a, P010Money b, int times = 1) => new P010Money { Cents = a.Cents * b.Cents * times };
+
+    public static P010Money op_Multiply(P010Money a, P010Money b, params int[] times) => null;
+}
+
 public class P010Person
 {
     public string Name { get; set; }
