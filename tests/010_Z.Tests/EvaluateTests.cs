@@ -117,6 +117,14 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void OverloadWithAListLambdaParameterOfAnUninferredTypeIsPassedOver()
+    {
+        var context = new EvalContext();
+        context.RegisterType(typeof(P010Runner));
+        Assert.Equal(7, context.Execute<int>("P010Runner.Run(() => 7)"));
+    }
+
+    [Fact]
     public void TextThatDoesNotParseIsAnEvalException()
     {
         var ex = Assert.Throws<EvalException>(() => new EvalContext().Execute("1 + (2"));

@@ -24,6 +24,13 @@ public class P010Money
     public static P010Money op_Multiply(P010Money a, P010Money b, params int[] times) => null;
 }
 
+public static class P010Runner
+{
+    public static R Run<T, R>(Func<List<T>, R> use) => use(new List<T>());
+
+    public static int Run(Func<int> use) => use();
+}
+
 public class P010Person
 {
     public string Name { get; set; }
