@@ -95,6 +95,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void CheckedAdditionWithAnObjectOperand()
+    {
+        Assert.Equal(3, new EvalContext().Execute("checked(X + 1)", new { X = (object)2 }));
+        Assert.Throws<OverflowException>(() => new EvalContext().Execute("checked(X + 1)", new { X = (object)int.MaxValue }));
+    }
+
+    [Fact]
     public void AlternativeExclusiveOrAssignmentAssigns()
     {
         Assert.Equal(6, new EvalContext().Execute<int>("var x = 5; x ^|= 3; return x;"));
