@@ -81,6 +81,14 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void CollectionPlusCollectionAddsTheItems()
+    {
+        var bag = new P010Bag { 1 };
+        new EvalContext { AllowAddSubtractOperatorToCollection = true }.Execute("Bag + Items", new { Bag = bag, Items = new List<int> { 1, 2 } });
+        Assert.Equal(new[] { 1, 1, 2 }, bag);
+    }
+
+    [Fact]
     public void OperatorPrecedenceAndNumberTypes()
     {
         var context = new EvalContext();

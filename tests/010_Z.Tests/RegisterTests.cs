@@ -31,6 +31,11 @@ public static class P010Runner
     public static int Run(Func<int> use) => use();
 }
 
+public class P010Bag : List<int>
+{
+    public void Remove(List<int> items) => RemoveAll(items.Contains);
+}
+
 public class P010Person
 {
     public string Name { get; set; }
