@@ -51,6 +51,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void PostfixIncrementAndDecrementOfAByteReturnTheValueBeforeTheChange()
+    {
+        Assert.Equal(255, new EvalContext().Execute<int>("byte b = 255; return b++;"));
+        Assert.Equal(0, new EvalContext().Execute<int>("byte b = 0; return b--;"));
+    }
+
+    [Fact]
     public void CastsAndTernary()
     {
         Assert.Equal(12, new EvalContext().Execute<int>("(int)Price > 10 ? (int)Price : 0", new { Price = 12.7m }));
@@ -74,6 +81,14 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void CollectionPlusCollectionAddsTheItems()
+    {
+        var bag = new P010Bag { 1 };
+        new EvalContext { AllowAddSubtractOperatorToCollection = true }.Execute("Bag + Items", new { Bag = bag, Items = new List<int> { 1, 2 } });
+        Assert.Equal(new[] { 1, 1, 2 }, bag);
+    }
+
+    [Fact]
     public void OperatorPrecedenceAndNumberTypes()
     {
         var context = new EvalContext();
@@ -88,6 +103,13 @@ public class EvaluateTests
     }
 
     [Fact]
+    public void CheckedAdditionWithAnObjectOperand()
+    {
+        Assert.Equal(3, new EvalContext().Execute("checked(X + 1)", new { X = (object)2 }));
+        Assert.Throws<OverflowException>(() => new EvalContext().Execute("checked(X + 1)", new { X = (object)int.MaxValue }));
+    }
+
+    [Fact]
     public void AlternativeExclusiveOrAssignmentAssigns()
     {
         Assert.Equal(6, new EvalContext().Execute<int>("var x = 5; x ^|= 3; return x;"));
@@ -99,6 +121,22 @@ public class EvaluateTests
         var context = new EvalContext();
         context.RegisterType(typeof(P010Helpers));
         Assert.Equal(3, context.Execute<int>("P010Helpers.Step(1)"));
+    }
+
+    [Fact]
+    public void OperatorMethodWithOmittedOptionalArgumentTakesItsDefault()
+    {
+        var values = new { A = new P010Money { Cents = 3 }, B = new P010Money { Cents = 4 } };
+        Assert.Equal(7, new EvalContext().Execute<P010Money>("A + B", values).Cents);
+        Assert.Equal(12, new EvalContext().Execute<P010Money>("A * B", values).Cents);
+    }
+
+    [Fact]
+    public void OverloadWithAListLambdaParameterOfAnUninferredTypeIsPassedOver()
+    {
+        var context = new EvalContext();
+        context.RegisterType(typeof(P010Runner));
+        Assert.Equal(7, context.Execute<int>("P010Runner.Run(() => 7)"));
     }
 
     [Fact]

@@ -13,6 +13,29 @@ public static class P010Helpers
     public static int Step(int value, int? step = 2) => value + step.Value;
 }
 
+public class P010Money
+{
+    public int Cents;
+
+    public static P010Money op_Addition(P010Money a, P010Money b, string note = null) => new P010Money { Cents = a.Cents + b.Cents };
+
+    public static P010Money op_Multiply(P010Money a, P010Money b, int times = 1) => new P010Money { Cents = a.Cents * b.Cents * times };
+
+    public static P010Money op_Multiply(P010Money a, P010Money b, params int[] times) => null;
+}
+
+public static class P010Runner
+{
+    public static R Run<T, R>(Func<List<T>, R> use) => use(new List<T>());
+
+    public static int Run(Func<int> use) => use();
+}
+
+public class P010Bag : List<int>
+{
+    public void Remove(List<int> items) => RemoveAll(items.Contains);
+}
+
 public class P010Person
 {
     public string Name { get; set; }
