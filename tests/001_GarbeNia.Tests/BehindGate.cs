@@ -159,36 +159,24 @@ namespace GarbeNia.Tests
         /// <summary>
         /// WhereBulkContains as the query hook runs it when the hooked query's command executes
         /// (QueryHookCommandInterceptor, then WhereBulkContainsBuilder&lt;T&gt;.WhereBulkContains):
-        /// the provider checked, the list's keys copied into a temporary table by BulkCopy's insert
-        /// (behind the gate), the command's table replaced by its join to that table; an empty list
-        /// reads the table through the nothing builder. Gives the first column of the rows read.
+        /// the provider checked, the list's keys copied into a temporary table by an insert with
+        /// BulkCopy's options (behind the gate), the command's table replaced by its join to that
+        /// table; an empty list reads the table through the nothing builder. Gives the first column
+        /// of the rows read.
         /// </summary>
         internal static List<object> BulkContains<T>(DbContext context, IQueryable query) where T : class
         {
             var commandText = query.ToQueryString();
             var builder = QueryHookManager.AddOrGetHookActionDictionary(context).Values.OfType<WhereBulkContainsBuilder<T>>().Single(x => commandText.Contains(x.GetKey()));
-            using (var provider = new BulkFilterQuery<T>())
-            {
-                provider.ConfigProvider(context);
-                builder.isPostgreSql = provider.IsPostgreSql;
-            }
-
-            var entities = builder.Entities.ToList();
-            var entityType = builder.ResolveEntityType(context, entities);
+            var entityType = builder.ResolveEntityType(context, null);
+            var commandTableBuilders = new List<QueryHookCommandTableBuilder> { new QueryHookCommandTableBuilder { SchemaName = entityType.GetSchema(), TableName = entityType.GetTableName(), WhereBulkContainsBuilder = builder } };
             context.Database.OpenConnection();
-            if (entities.Count == 0)
+            commandText = builder.WhereBulkContains(context, commandText, commandTableBuilders, false, (db, keyNames, items, type, uniqueNameCounter, isSqlServer) =>
             {
-                commandText = builder.CommandTextNothingBuilder(entityType.GetSchema(), entityType.GetTableName(), commandText, true, false, null, 1);
-            }
-            else
-            {
-                var propertyNames = new List<string>();
-                var columnNames = new List<string>();
-                WhereBulkContainsBuilder<T>.ResolveKeyProperties(builder.KeyNames, builder.KeyExpression, propertyNames, columnNames, entityType, null);
                 var tableName = new StringBuilder();
-                RunList<T>(context, entities.Select(x => x.BindToTypeOrExpando<T>(propertyNames)).ToList(), BulkOperationActionType.Insert, WhereBulkContainsBuilder<T>.CopyOptions(propertyNames, 1, !builder.isPostgreSql, tableName));
-                commandText = builder.CommandTextBuilder(entityType.GetSchema(), entityType.GetTableName(), tableName.ToString(), columnNames, commandText, true, false, null) + ";DROP TABLE " + tableName + ";";
-            }
+                RunList<T>(db, items, BulkOperationActionType.Insert, WhereBulkContainsBuilder<T>.CopyOptions(keyNames, uniqueNameCounter, isSqlServer, tableName));
+                return tableName;
+            });
 
             var values = new List<object>();
             using (var command = context.Database.GetDbConnection().CreateCommand())

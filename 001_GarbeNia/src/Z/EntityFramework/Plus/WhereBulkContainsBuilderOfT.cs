@@ -45,6 +45,12 @@ internal class WhereBulkContainsBuilder<T> : WhereBulkContainsBuilder where T : 
     /// </summary>
     public override string WhereBulkContains(DbContext context, string commandText, List<QueryHookCommandTableBuilder> commandTableBuilders, bool isNotCTE = false, bool isNotSelectOnly = false, bool isNonQueryExecuting = false)
     {
+        return WhereBulkContains(context, commandText, commandTableBuilders, isNotCTE, BulkCopy);
+    }
+
+    /// <summary>The same rewrite, with the step that copies a list into its temporary table given (BulkCopy).</summary>
+    internal string WhereBulkContains(DbContext context, string commandText, List<QueryHookCommandTableBuilder> commandTableBuilders, bool isNotCTE, Func<DbContext, List<string>, List<object>, Type, int, bool, StringBuilder> bulkCopy)
+    {
         bool isPostgreSql;
         using (var provider = new BulkFilterQuery<T>())
         {
@@ -77,7 +83,7 @@ internal class WhereBulkContainsBuilder<T> : WhereBulkContainsBuilder where T : 
 
             // Plain values become one-member objects named after the key.
             var items = entities.Select(x => x.BindToTypeOrExpando<T>(propertyNames)).ToList();
-            var temporaryTableName = BulkCopy(context, propertyNames, items, entityType.ClrType, UniqueNameCounter, !isPostgreSql).ToString();
+            var temporaryTableName = bulkCopy(context, propertyNames, items, entityType.ClrType, UniqueNameCounter, !isPostgreSql).ToString();
 
             commandText = builder.CommandTextBuilder(commandTableBuilder.SchemaName, commandTableBuilder.TableName, temporaryTableName, columnNames, commandText, i == commandTableBuilders.Count, isNotCTE, temporalName);
             dropTables.Add("DROP TABLE " + temporaryTableName + ";");
