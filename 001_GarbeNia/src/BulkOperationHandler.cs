@@ -442,7 +442,16 @@ internal class BulkOperationHandler : BulkExecutor4
 
     public override ConnectionHolder CreateConnectionContext(BulkBatch batch)
     {
-        return batch.Operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(batch.Operation) : new BulkConnectionResolver(batch.Operation);
+        return CreateConnectionContext(batch.Operation);
+    }
+
+    /// <summary>
+    /// The SQLite connection of an operation: BulkConnectionOpener for Microsoft.Data.Sqlite,
+    /// BulkConnectionResolver for System.Data.SQLite.
+    /// </summary>
+    internal static ConnectionHolder CreateConnectionContext(BulkOperation operation)
+    {
+        return operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(operation) : new BulkConnectionResolver(operation);
     }
 
     public virtual DataSet FillDataSet(DbCommand command, BulkOperation entity)

@@ -68,7 +68,7 @@ internal class BulkSchemaProvider : BulkOperationBase
         var tables = new Dictionary<string, Table>();
         string primaryKeyType = string.Empty;
 
-        using (ConnectionHolder connectionResolver = this.Operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(this.Operation) : new BulkConnectionResolver(this.Operation))
+        using (ConnectionHolder connectionResolver = BulkOperationHandler.CreateConnectionContext(this.Operation))
         {
             using (DbCommand command = connectionResolver.Connection.CreateCommand())
             {
@@ -253,7 +253,7 @@ internal class BulkSchemaProvider : BulkOperationBase
 
     internal string BuildQualifiedTableName(string tableName)
     {
-        using (ConnectionHolder connectionResolver = this.Operation.Provider == ProviderType.SQLiteMicrosoft ? new BulkConnectionOpener(this.Operation) : new BulkConnectionResolver(this.Operation))
+        using (ConnectionHolder connectionResolver = BulkOperationHandler.CreateConnectionContext(this.Operation))
         {
             DbConnection connection = connectionResolver.Connection;
 
