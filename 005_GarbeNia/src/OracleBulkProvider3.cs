@@ -760,14 +760,8 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
             return;
         }
 
-        if (requiresOutput)
-        {
-            ExecuteCommand(cmd, context.BulkOperation, 0);
-            RestoreCommandText(context, cmd);
-            return;
-        }
-
-        // Without a sequence, RestoreCommandText runs the insert-not-exists step after the merge.
+        // Without a sequence, with or without output, RestoreCommandText runs the
+        // insert-not-exists step after the merge.
         ExecuteCommand(cmd, context.BulkOperation, 0);
         RestoreCommandText(context, cmd);
     }
