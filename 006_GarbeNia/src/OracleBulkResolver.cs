@@ -652,17 +652,9 @@ internal class OracleBulkResolver : BaseActionExecutor
             return;
         }
 
-        // With output requested but no sequence, the main statement and the follow-up insert run
-        // and no output is read back.
-        if (hasOutput)
-        {
-            ExecuteNonQuery(command, action.Operation);
-            ExecuteRestoringCommandText(action, command);
-            return;
-        }
-
+        // Without a sequence, the main statement and the follow-up insert run, with or without
+        // output requested, and no output is read back.
         ExecuteNonQuery(command, action.Operation);
-        // The follow-up insert also runs on the plain path that requests no output.
         ExecuteRestoringCommandText(action, command);
     }
 
