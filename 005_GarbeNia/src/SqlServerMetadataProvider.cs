@@ -130,9 +130,10 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
         
         if (escapeName.Contains(".")) {
             if (!Operation.DisableDotCheckForEscapeTableName) {
-                // Each dot-separated part is bracketed, so "a.b.c" becomes "[a].[b].[c]".
-                // Names that already start with '[' are returned unchanged.
-                return '[' + string.Join("].[", escapeName.Split('.')) + ']';
+                // Each dot-separated part is bracketed, so "a.b.c" becomes "[a].[b].[c]", as
+                // SqlServerDialect.QuoteTableName does it. Names that already start with '[' are
+                // returned unchanged.
+                return SqlServerDialect.QuoteTableName(escapeName);
             }
         }
 
