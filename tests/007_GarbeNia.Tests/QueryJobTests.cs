@@ -23,6 +23,20 @@ namespace GarbeNia.Tests
             return context;
         }
 
+        /// <summary>Stocks A1:1, A2:2 and B1:3, keyed by warehouse and product.</summary>
+        private static ShopContext SeededStocks()
+        {
+            var context = ShopContext.Create();
+            context.Stocks.AddRange(new[]
+            {
+                new Stock { Warehouse = "A", ProductId = 1, Quantity = 1 },
+                new Stock { Warehouse = "A", ProductId = 2, Quantity = 2 },
+                new Stock { Warehouse = "B", ProductId = 1, Quantity = 3 },
+            });
+            context.SaveChanges();
+            return context;
+        }
+
         private static List<Customer> Read(ShopContext context)
         {
             using (var fresh = new ShopContext(ShopContext.CloneConnection(context)))
@@ -72,16 +86,8 @@ namespace GarbeNia.Tests
         [Fact]
         public void UpdateFromQuery_computes_each_row_by_every_key_column_of_a_composite_key()
         {
-            using (var context = ShopContext.Create())
+            using (var context = SeededStocks())
             {
-                context.Stocks.AddRange(new[]
-                {
-                    new Stock { Warehouse = "A", ProductId = 1, Quantity = 1 },
-                    new Stock { Warehouse = "A", ProductId = 2, Quantity = 2 },
-                    new Stock { Warehouse = "B", ProductId = 1, Quantity = 3 },
-                });
-                context.SaveChanges();
-
                 var updated = context.Stocks.Where(x => x.Quantity > 1).UpdateFromQuery(x => new Stock { Quantity = x.Quantity * 10 });
 
                 Assert.Equal(2, updated);
@@ -135,16 +141,8 @@ namespace GarbeNia.Tests
         [Fact]
         public void DeleteByKey_takes_composite_keys_as_arrays_or_objects()
         {
-            using (var context = ShopContext.Create())
+            using (var context = SeededStocks())
             {
-                context.Stocks.AddRange(new[]
-                {
-                    new Stock { Warehouse = "A", ProductId = 1, Quantity = 1 },
-                    new Stock { Warehouse = "A", ProductId = 2, Quantity = 2 },
-                    new Stock { Warehouse = "B", ProductId = 1, Quantity = 3 },
-                });
-                context.SaveChanges();
-
                 var executor = new DeleteByKeyExecutor<Stock>(context.Stocks, new object[] { new object[] { "A", 2 }, new { Warehouse = "B", ProductId = 1 } });
                 executor.Prepare();
                 executor.Execute(new BehindGateOperation<Stock>(executor.Context));
