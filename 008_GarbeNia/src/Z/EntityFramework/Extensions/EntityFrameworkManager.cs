@@ -51,18 +51,17 @@ namespace Z.EntityFramework.Extensions
             if (HierarchyIdType.Value == null)
                 return null;
             #endregion
-            var constant = Expression.Constant(HierarchyIdType.Value);
             var methodInfo = HierarchyIdType.Value.GetMethod("Parse", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(string) }, null);
 
             #region filter 1
             if (methodInfo == null)
                 return null;
             #endregion
-            // The compiled delegate takes a single string argument and returns the call's result
-            // as object.
+            // The compiled delegate takes the string as object, passes it to the static Parse
+            // and returns the call's result as object.
             var parameterExpression = Expression.Parameter(typeof(object));
             return Expression.Lambda<Func<object, object>>(
-                Expression.Convert(Expression.Call(methodInfo.IsStatic ? null : constant, methodInfo, Expression.Convert(parameterExpression, typeof(string))), typeof(object)), parameterExpression).Compile();
+                Expression.Convert(Expression.Call(methodInfo, Expression.Convert(parameterExpression, typeof(string))), typeof(object)), parameterExpression).Compile();
         });
         /// <summary>
         /// Resolution order: the operation's own factory first, then the global ContextFactory,
