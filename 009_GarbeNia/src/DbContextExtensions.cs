@@ -49,15 +49,9 @@ public static partial class DbContextExtensions
       // message.
       if (bulkOperation.IncludeGraph)
         throw new Exception(ErrorMessages.IncludeGraphBulkDeleteMessage);
-      // With a nonzero DataTableBatchSize the input is still synchronized in one call: rows
+      // DataTableBatchSize does not slice the input: it is synchronized in one call, so rows
       // absent from the input are judged against the whole set, not per slice.
-      if (bulkOperation.DataTableBatchSize != 0)
-      {
-        List<T> list = ObjectExtensions.ToOptimizedList<T>(entities, 0);
-        BulkWriteHelper.InvokeBulkSynchronize<T>(bulkOperation, @this, (IEnumerable<T>) list);
-      }
-      else
-        BulkWriteHelper.InvokeBulkSynchronize<T>(bulkOperation, @this, entities);
+      BulkWriteHelper.InvokeBulkSynchronize<T>(bulkOperation, @this, entities);
     }
     if (EntityFrameworkManager.PostBulkSynchronize == null)
       return;
@@ -135,8 +129,8 @@ public static partial class DbContextExtensions
         // This return also skips the post-update hook.
         return;
       }
-      // Same slicing as in BulkSynchronize: nonzero DataTableBatchSize sends fixed-size slices of
-      // one list, the last slice holding the remainder.
+      // A nonzero DataTableBatchSize sends fixed-size slices of one list, the last slice holding
+      // the remainder.
       if (bulkOperation.DataTableBatchSize != 0)
       {
         List<T> list = ObjectExtensions.ToOptimizedList<T>(entities, 0);
