@@ -14,7 +14,7 @@ namespace BRIVOVIO.Common.Infrastructure
     /// </summary>
     public class JQWebApi
     {
-        private readonly IHttpClientFactory httpClient;
+        private readonly IHttpClientFactory httpClientFactory;
         private readonly string oid;
         private readonly string uid;
         private readonly string baseAddress;
@@ -23,7 +23,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// When true, every call that checks this flag first fetches a new token, costing one extra
         /// round trip per request.
         /// </summary>
-        private bool isToken = false;
+        private bool fetchesToken = false;
 
         /// <summary>
         /// ÷’∂À”√ªß◊¢«£®hc.web¡¨Ω”api,◊–œ∏webœÓ∏…Ã–µƒ”«π˙£Ø
@@ -32,7 +32,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <param name="baseAddress"></param>
         public JQWebApi(IHttpClientFactory httpClient, string baseAddress)
         {
-            this.httpClient = httpClient;
+            this.httpClientFactory = httpClient;
             this.baseAddress = baseAddress;
         }
 
@@ -44,10 +44,10 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <param name="uid"></param>
         public JQWebApi(IHttpClientFactory httpClient, string oid, string uid)
         {
-            this.httpClient = httpClient;
+            this.httpClientFactory = httpClient;
             this.oid = oid;
             this.uid = uid;
-            this.isToken = true;
+            this.fetchesToken = true;
             // The gateway URI is normalized to end with exactly one slash.
             this.baseAddress = AppSettingHelper.App("AppSettings", "ApiGateway", "Uri", false).TrimEnd('/') + "/"; ;
         }
@@ -62,10 +62,10 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <param name="uid"></param>
         public JQWebApi(IHttpClientFactory httpClient, string baseAddress, string oid, string uid)
         {
-            this.httpClient = httpClient;
+            this.httpClientFactory = httpClient;
             this.oid = oid;
             this.uid = uid;
-            this.isToken = true;
+            this.fetchesToken = true;
             this.baseAddress = baseAddress;
         }
 
@@ -80,7 +80,7 @@ namespace BRIVOVIO.Common.Infrastructure
             };
 
             ApiToken token = new ApiToken();
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             // The token address joins the gateway URI and the identity path with no separator, so
             // the configured Api path must begin with "/".
             var tokenUri = AppSettingHelper.App("AppSettings", "ApiGateway", "Uri", false).TrimEnd('/') + AppSettingHelper.App("AppSettings", "IdentityService", "Api", false).TrimEnd('/');
@@ -108,8 +108,8 @@ namespace BRIVOVIO.Common.Infrastructure
         /// </summary>
         public async Task<string> GetStringAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 // A new token is fetched for every call; tokens are never cached or reused.
@@ -127,7 +127,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// </summary>
         public async Task<string> GetStringAsync(string uri)
         {
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
             var result = await client.GetAsync(uri);
             return await result.Content.ReadAsStringAsync();
@@ -142,7 +142,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public async Task<ApiResult> GetAidAsync<T>(T t, string uri, string token)
         {
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             // The caller's token is sent in a custom "WZAPI" header, not as a bearer token.
             client.DefaultRequestHeaders.Add("WZAPI", token);
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
@@ -177,7 +177,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public async Task<ApiResult> PostAidAsync<T>(T t, string uri, string token)
         {
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             
             client.DefaultRequestHeaders.Add("WZAPI", token);
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
@@ -214,7 +214,7 @@ namespace BRIVOVIO.Common.Infrastructure
         {
 
 
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
 
             var requesturi = uri.TrimEnd('/') + t.FormatFirstParam();
@@ -241,8 +241,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> GetAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -281,8 +281,8 @@ namespace BRIVOVIO.Common.Infrastructure
 
         public async Task<ApiResult> GetAsync(string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -320,8 +320,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<string> PostStringAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -348,8 +348,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> PostAsync<T>(T t, string uri, int timeoutSeconds = 0)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -404,8 +404,8 @@ namespace BRIVOVIO.Common.Infrastructure
 
         public async Task<S> PostAsync<T, S>(T t, string uri, int timeoutSeconds = 0)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -444,8 +444,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<string> PostAsync2<T>(T t, string uri, int timeoutSeconds = 0)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -479,8 +479,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> PutAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -502,8 +502,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> DeletAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
