@@ -50,11 +50,11 @@ namespace BRIVOVIO.Common.Infrastructure
             );
 
             //生成jwt的字符串形式的token
-            var agrJwt = new JwtSecurityTokenHandler().WriteToken(jwt);
+            var encodedJwt = new JwtSecurityTokenHandler().WriteToken(jwt);
             // expires_in is reported in seconds to match the exp set on the token above.
             ApiTokenSingle result = new ApiTokenSingle()
             {
-                access_token = agrJwt,
+                access_token = encodedJwt,
                 expires_in = (int)TimeSpan.FromMinutes(expiration).TotalSeconds,
                 token_type = "Bearer",
                 refresh_token = "",

@@ -69,13 +69,13 @@ namespace BRIVOVIO.Common.Infrastructure
         {
             // Keeps only characters from U+4E00 to U+9FA5, e.g. "abc中文123" gives "中文".
             // Punctuation, digits and letters are dropped. A null string throws.
-            string reg = "";
+            string chinese = "";
             for (int i = 0; i < str.Length; i++)
             {
                 if (str[i] >= 0x4e00 && str[i] <= 0x9FA5)
-                    reg += str[i].ToString();
+                    chinese += str[i].ToString();
             }
-            return reg;
+            return chinese;
         }
 
         /// <summary>

@@ -42,29 +42,29 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (val != null && entityType.GetProperty(p.Name) != null)
                 {
                     // 判断表达式类型
-                    EnumBinaryExpression numBinary = GetNnumBinary(p);
-                    switch (numBinary)
+                    EnumBinaryExpression comparison = GetComparison(p);
+                    switch (comparison)
                     {
                         case EnumBinaryExpression.Equal:
                             // 等于
-                            var eqieldname = Expression.PropertyOrField(entityParameter, p.Name);//object Name
+                            var eqProperty = Expression.PropertyOrField(entityParameter, p.Name);//object Name
                             // The constant is converted to the entity property's type so that, for
                             // example, an int value can be compared with an int? property.
-                            BinaryExpression eqpropertyValue = Expression.Equal(eqieldname, Expression.Convert(Expression.Constant(val), eqieldname.Type));
+                            BinaryExpression eqComparison = Expression.Equal(eqProperty, Expression.Convert(Expression.Constant(val), eqProperty.Type));
                             // Conditions are chained with And, so every filled-in field must
                             // match.
-                            expressionStarter = expressionStarter.And(Expression.Lambda<Func<TEntity, bool>>(eqpropertyValue, entityParameter));
+                            expressionStarter = expressionStarter.And(Expression.Lambda<Func<TEntity, bool>>(eqComparison, entityParameter));
                             break;
                         case EnumBinaryExpression.Contains:
                             // 模糊查询
-                            var loname = Expression.PropertyOrField(entityParameter, p.Name);//object Name
+                            var containsProperty = Expression.PropertyOrField(entityParameter, p.Name);//object Name
                             MethodInfo method = typeof(string).GetMethod("Contains", new[] { typeof(string) });
                             // The constant is typed as string, so a Contains field must hold a
                             // string value; any other runtime type makes Expression.Constant
                             // throw.
-                            ConstantExpression lovalue = Expression.Constant(val, typeof(string));//目标值
-                            MethodCallExpression lo2pty = Expression.Call(loname, method, lovalue);
-                            expressionStarter = expressionStarter.And(Expression.Lambda<Func<TEntity, bool>>(lo2pty, entityParameter));
+                            ConstantExpression containsValue = Expression.Constant(val, typeof(string));//目标值
+                            MethodCallExpression containsCall = Expression.Call(containsProperty, method, containsValue);
+                            expressionStarter = expressionStarter.And(Expression.Lambda<Func<TEntity, bool>>(containsCall, entityParameter));
                             break;
                         default:
                             break;
@@ -81,11 +81,11 @@ namespace BRIVOVIO.Common.Infrastructure
         /// </summary>
         /// <param name="property"></param>
         /// <returns></returns>
-        private static EnumBinaryExpression GetNnumBinary(System.Reflection.PropertyInfo property)
+        private static EnumBinaryExpression GetComparison(System.Reflection.PropertyInfo property)
         {
-            var em = (BinaryExpressionAttribute)Attribute.GetCustomAttribute(property, typeof(BinaryExpressionAttribute));
+            var attribute = (BinaryExpressionAttribute)Attribute.GetCustomAttribute(property, typeof(BinaryExpressionAttribute));
             // A property without BinaryExpressionAttribute is treated as an exact match.
-            return (EnumBinaryExpression)(em?.EnumBinaryExp ?? EnumBinaryExpression.Equal);
+            return (EnumBinaryExpression)(attribute?.EnumBinaryExp ?? EnumBinaryExpression.Equal);
         }
         #endregion
 
@@ -115,17 +115,17 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public static string GetWhereSql<Parameters>(this string sqlWhere, Parameters parameters, DatabaseType databaseType=DatabaseType.Oracle)
         {
-            var entityType = typeof(Parameters);
+            var parametersType = typeof(Parameters);
 
             foreach (var p in typeof(Parameters).GetProperties())
             {
                 var val = p.GetValue(parameters, null);
 
-                if (val != null && entityType.GetProperty(p.Name) != null)
+                if (val != null && parametersType.GetProperty(p.Name) != null)
                 {
                     // 判断表达式类型
-                    EnumBinaryExpression numBinary = GetNnumBinary(p);
-                    switch (numBinary)
+                    EnumBinaryExpression comparison = GetComparison(p);
+                    switch (comparison)
                     {
                         case EnumBinaryExpression.Equal:
                             // This matches on the lowercased type name, so both DateTime and

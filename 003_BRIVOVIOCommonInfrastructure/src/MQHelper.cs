@@ -19,7 +19,7 @@ namespace BRIVOVIO.Common.Infrastructure
         {
             // HostName and Port are read as plain text, while user name, password and virtual host
             // go through isDecrypt.
-            string ip = AppSettingHelper.App("AppSettings", settingName, "HostName");
+            string host = AppSettingHelper.App("AppSettings", settingName, "HostName");
             string port = AppSettingHelper.App("AppSettings", settingName, "Port");
             string userName = AppSettingHelper.App("AppSettings", settingName, "UserName", isDecrypt: true);
             string passWord = AppSettingHelper.App("AppSettings", settingName, "Password", isDecrypt: true);
@@ -33,7 +33,7 @@ namespace BRIVOVIO.Common.Infrastructure
             }
                 
 
-            return string.Format("host={0}{1};virtualHost={2};username={3};password={4}", ip, port, vHost, userName, passWord);
+            return string.Format("host={0}{1};virtualHost={2};username={3};password={4}", host, port, vHost, userName, passWord);
         }
     }
 }

@@ -25,13 +25,13 @@ namespace BRIVOVIO.Common.Infrastructure
 
             string apiTitle = AppSettingHelper.App("Service", "Title", "", false);
             var description = AppSettingHelper.App("Service", "Description", "", false);
-            services.AddSwaggerGen(context =>
+            services.AddSwaggerGen(options =>
             {
                 // One Swagger document is created for each name in EnumApiVersion; the enum name
                 // becomes the document name and the version shown.
                 typeof(EnumApiVersion).GetEnumNames().ToList().ForEach(version =>
                 {
-                    context.SwaggerDoc(version, new OpenApiInfo
+                    options.SwaggerDoc(version, new OpenApiInfo
                     {
                         Title = $"{apiTitle} Api {version} 文档",
                         Version = version,
@@ -40,7 +40,7 @@ namespace BRIVOVIO.Common.Infrastructure
                 });     // Ã Ù–‘Õÿ¬˙≥‰º∞“˝”√Swagger
                 // The requirement points at the "Bearer" definition by Id, so the two strings must
                 // stay identical.
-                context.AddSecurityRequirement(new OpenApiSecurityRequirement
+                options.AddSecurityRequirement(new OpenApiSecurityRequirement
                 {
                     {
                         new OpenApiSecurityScheme{Reference = new OpenApiReference{Id = "Bearer",Type  = ReferenceType.SecurityScheme}},
@@ -49,7 +49,7 @@ namespace BRIVOVIO.Common.Infrastructure
                 });
                 // Declared as an ApiKey in the Authorization header, so users must type the
                 // "Bearer " prefix themselves.
-                context.AddSecurityDefinition("Bearer", new OpenApiSecurityScheme
+                options.AddSecurityDefinition("Bearer", new OpenApiSecurityScheme
                 {
                     Description = "JWT授权(数据将在请求头中进行传输) 参数结构: \"Authorization: Bearer {token}\"",
                     Name = "Authorization",
@@ -63,7 +63,7 @@ namespace BRIVOVIO.Common.Infrastructure
                 string[] xmlPaths = Directory.GetFiles(basePath, basePatTemp);
                 foreach (var item in xmlPaths)
                 {
-                    context.IncludeXmlComments(item, true);
+                    options.IncludeXmlComments(item, true);
                 }
 
                 #endregion
@@ -75,7 +75,7 @@ namespace BRIVOVIO.Common.Infrastructure
                     // Extra names are given without the ".xml" extension. A missing file fails
                     // when the Swagger document is generated, not when the service is registered.
                     var xmlPath = Path.Combine(basePath, xmlName + ".xml");
-                    context.IncludeXmlComments(xmlPath, true);
+                    options.IncludeXmlComments(xmlPath, true);
                 }
 
                 #endregion
