@@ -85,7 +85,7 @@ namespace BRIVOVIO.Common.Infrastructure
         {
             var attribute = (BinaryExpressionAttribute)Attribute.GetCustomAttribute(property, typeof(BinaryExpressionAttribute));
             // A property without BinaryExpressionAttribute is treated as an exact match.
-            return (EnumBinaryExpression)(attribute?.EnumBinaryExp ?? EnumBinaryExpression.Equal);
+            return attribute?.EnumBinaryExp ?? EnumBinaryExpression.Equal;
         }
         #endregion
 

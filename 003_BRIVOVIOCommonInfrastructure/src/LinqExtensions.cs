@@ -34,7 +34,7 @@ namespace BRIVOVIO.Common.Infrastructure
         public static ExpressionStarter<T> AndIF<T>(this ExpressionStarter<T> d, bool condition, Expression<Func<T, bool>> expr2)
         {
             // When condition is false, d comes back unchanged and expr2 is never combined.
-            if (condition) return (ExpressionStarter<T>)d.And(expr2);
+            if (condition) return d.And(expr2);
             return d;
         }
 
