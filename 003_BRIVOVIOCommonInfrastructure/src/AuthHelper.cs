@@ -52,7 +52,7 @@ namespace BRIVOVIO.Common.Infrastructure
             //生成jwt的字符串形式的token
             var encodedJwt = new JwtSecurityTokenHandler().WriteToken(jwt);
             // expires_in is reported in seconds to match the exp set on the token above.
-            ApiTokenSingle result = new ApiTokenSingle()
+            return new ApiTokenSingle()
             {
                 access_token = encodedJwt,
                 expires_in = (int)TimeSpan.FromMinutes(expiration).TotalSeconds,
@@ -63,7 +63,6 @@ namespace BRIVOVIO.Common.Infrastructure
                 UserLoginID = UserLoginID,
                 UserID = userID
             };
-            return result;
         }
         public static JwtToken SerializeToken(string token)
         {

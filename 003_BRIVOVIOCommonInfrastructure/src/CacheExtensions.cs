@@ -19,8 +19,7 @@ namespace BRIVOVIO.Common.Infrastructure
             services.AddScoped<ICaching, MemoryCaching>();
             services.AddSingleton<IMemoryCache>(factory =>
             {
-                var cache = new MemoryCache(new MemoryCacheOptions());
-                return cache;
+                return new MemoryCache(new MemoryCacheOptions());
             });
 
             // The Redis helper is a singleton, so it lives for the whole app.

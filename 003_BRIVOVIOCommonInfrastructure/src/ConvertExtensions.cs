@@ -25,8 +25,7 @@ namespace BRIVOVIO.Common.Infrastructure
         {
             // Deep copy by serializing and deserializing, so only members the serializer writes
             // are carried over. The result is always a new instance.
-            var ret = SerializeHelper.Deserialize<T>(SerializeHelper.Serialize(thisValue));
-            return ret;
+            return SerializeHelper.Deserialize<T>(SerializeHelper.Serialize(thisValue));
         }
         /// <summary>
         /// <![CDATA[序列化成json格式字符串]]>
@@ -487,7 +486,6 @@ namespace BRIVOVIO.Common.Infrastructure
             else
             {
                 char firstChar = str[0];
-                string first = firstChar.ToString().ToUpper() + str.Remove(0, 1).ToLower();
                 return firstChar.ToString().ToUpper() + str.Remove(0, 1).ToLower();
             }
         }
@@ -499,7 +497,6 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public static string ToChineseMoney(this decimal money) /** 将数字转换为大写金额 **/
         {
-            string strResult = null;
             bool isNegative = false;
 
             // The sign is removed here and put back as a leading "负" at the end, so the digits are
@@ -682,15 +679,14 @@ namespace BRIVOVIO.Common.Infrastructure
             {
                 strSourceResult = "零圆整";
             }
-            strResult = strSourceResult;
 
             if (isNegative == true)
             {
-                return "负" + strResult;
+                return "负" + strSourceResult;
             }
             else
             {
-                return strResult;
+                return strSourceResult;
             }
         }
 

@@ -16,10 +16,9 @@ namespace BRIVOVIO.Common.Infrastructure
             //跨域。
             services.AddCors(c =>
             {
-                CorsPolicy cp = new CorsPolicy();
                 // Policies are added by AddPolicys to the CorsOptions passed in. The new
                 // CorsPolicy is only the receiver of that call.
-                cp.AddPolicys(c);
+                new CorsPolicy().AddPolicys(c);
             });
 
         }

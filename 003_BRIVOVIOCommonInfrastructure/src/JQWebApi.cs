@@ -156,9 +156,8 @@ namespace BRIVOVIO.Common.Infrastructure
             try
             {
                 string responseBody = await response.Content.ReadAsStringAsync();
-                ApiResult result = ConvertExtensions.ToDerialize<ApiResult>(responseBody);
                
-                return result;
+                return ConvertExtensions.ToDerialize<ApiResult>(responseBody);
             }
             catch
             {
@@ -193,9 +192,8 @@ namespace BRIVOVIO.Common.Infrastructure
             try
             {
                 string responseBody = await response.Content.ReadAsStringAsync();
-                ApiResult result = ConvertExtensions.ToDerialize<ApiResult>(responseBody);
                
-                return result;
+                return ConvertExtensions.ToDerialize<ApiResult>(responseBody);
             }
             catch
             {
@@ -225,9 +223,8 @@ namespace BRIVOVIO.Common.Infrastructure
             {
 
                 string responseBody = await response.Content.ReadAsStringAsync();
-                ApiResult result = ConvertExtensions.ToDerialize<ApiResult>(responseBody);
 
-                return result;
+                return ConvertExtensions.ToDerialize<ApiResult>(responseBody);
             }
             catch
             {
@@ -256,20 +253,18 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var result = content.ToDerialize<ApiResult>();
-                    return result;
+                    return content.ToDerialize<ApiResult>();
                 }
                 else
                 {
                     var errMsg = await response.Content.ReadAsStringAsync();
                     //apiButler apiresult±»Œ€∏ƒ∑≈Õ∑Œª÷√,¥À¥¶≥‚œ÷Œ Ã‚
-                    var errorResult = new ApiResult()
+                    return new ApiResult()
                     {
                         Message = (int)response.StatusCode + response.StatusCode.ToString() + errMsg,
                         Code = "-1",
                         Data = errMsg
                     };
-                    return errorResult;
                 }
             }
             catch
@@ -294,20 +289,18 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var result = content.ToDerialize<ApiResult>();
-                    return result;
+                    return content.ToDerialize<ApiResult>();
                 }
                 else
                 {
                     var errMsg = await response.Content.ReadAsStringAsync();
                     //apiButler apiresult±»Œ€∏ƒ∑≈Õ∑Œª÷√,¥À¥¶≥‚œ÷Œ Ã‚
-                    var errorResult = new ApiResult()
+                    return new ApiResult()
                     {
                         Message = (int)response.StatusCode + response.StatusCode.ToString() + errMsg,
                         Code = "-1",
                         Data = errMsg
                     };
-                    return errorResult;
                 }
             }
             catch
@@ -375,19 +368,17 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (response.IsSuccessStatusCode)
                 {
                     var responseBody = await response.Content.ReadAsStringAsync();
-                    var result = responseBody.ToDerialize<ApiResult>();
-                    return result;
+                    return responseBody.ToDerialize<ApiResult>();
                 }
                 else
                 {
                     var errMsg = await response.Content.ReadAsStringAsync();
-                    var errorResult = new ApiResult()
+                    return new ApiResult()
                     {
                         Message = (int)response.StatusCode + response.StatusCode.ToString() + errMsg,
                         Code = "-1",
                         Data = errMsg
                     };
-                    return errorResult;
                 }
             }
             catch
@@ -465,8 +456,7 @@ namespace BRIVOVIO.Common.Infrastructure
             {
 
                 var response = await client.PostAsync(uri, content);
-                var msg = await response.Content.ReadAsStringAsync();
-                return msg;
+                return await response.Content.ReadAsStringAsync();
             }
             catch
             {

@@ -22,8 +22,7 @@ namespace BRIVOVIO.Common.Infrastructure
             var properties = objType.GetProperties();
             // The match ignores letter case and takes the first public property found; the name
             // must not be null.
-            var matchedProperty = properties.FirstOrDefault(p => p.Name.ToUpper() == name.ToUpper());
-            return matchedProperty;
+            return properties.FirstOrDefault(p => p.Name.ToUpper() == name.ToUpper());
         }
 
         /// <summary>

@@ -17,8 +17,7 @@ namespace BRIVOVIO.Common.Infrastructure
         public static string GetDesc(this PropertyInfo t)
         {
             // Returns null when the property has no DescriptionAttribute.
-            var desc = (t.GetCustomAttribute(typeof(System.ComponentModel.DescriptionAttribute)) as System.ComponentModel.DescriptionAttribute)?.Description;
-            return desc;
+            return (t.GetCustomAttribute(typeof(System.ComponentModel.DescriptionAttribute)) as System.ComponentModel.DescriptionAttribute)?.Description;
         }
 
         #region property and fild  operate

@@ -59,8 +59,7 @@ namespace BRIVOVIO.Common.Infrastructure
 
                 #region  ‰»Îª˘¥°µƒswaggeræ¡µ˛Äø¬º
                 // Every BRIVOVIO*.xml file in the base directory is loaded automatically.
-                var basePatTemp = "BRIVOVIO*.xml";
-                string[] xmlPaths = Directory.GetFiles(basePath, basePatTemp);
+                string[] xmlPaths = Directory.GetFiles(basePath, "BRIVOVIO*.xml");
                 foreach (var item in xmlPaths)
                 {
                     options.IncludeXmlComments(item, true);
