@@ -1,5 +1,6 @@
 using BRIVOVIO.Common.Helpers;
 using BRIVOVIO.Common.Model;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Newtonsoft.Json;
@@ -27,23 +28,23 @@ namespace BRIVOVIO.Common.Infrastructure
                         // A null object value, including from an explicit NotFound or BadRequest
                         // object result, becomes a 404 envelope. The ObjectResult itself keeps its
                         // default status.
-                        context.Result = new ObjectResult(new ResultDto<int, string, string>(404, "未找到资源",""));
+                        context.Result = new ObjectResult(new ResultDto<int, string, string>(StatusCodes.Status404NotFound, "未找到资源",""));
                     }
                     else
                     {
                         // Any non-null value, whatever its status code, is reported as 200 inside
                         // the envelope.
-                        context.Result = new ObjectResult(new ResultDto<int, string, object>(200,"", objectResult.Value));
+                        context.Result = new ObjectResult(new ResultDto<int, string, object>(StatusCodes.Status200OK,"", objectResult.Value));
                     }
                 }
                 else if (context.Result is EmptyResult)
                 {
-                    context.Result = new ObjectResult(new ResultDto<int, string, string>(404, "未找到资源",""));
+                    context.Result = new ObjectResult(new ResultDto<int, string, string>(StatusCodes.Status404NotFound, "未找到资源",""));
                 }
                 else if (context.Result is ContentResult)
                 {
                     // Raw text content is placed in the envelope's data slot with code 200.
-                    context.Result = new ObjectResult(new ResultDto<int, string,string>(200, "",(context.Result as ContentResult).Content));
+                    context.Result = new ObjectResult(new ResultDto<int, string,string>(StatusCodes.Status200OK, "",(context.Result as ContentResult).Content));
                 }
             else if(context.Result is StatusCodeResult)
             {
