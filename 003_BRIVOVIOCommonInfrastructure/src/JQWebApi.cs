@@ -14,7 +14,7 @@ namespace BRIVOVIO.Common.Infrastructure
     /// </summary>
     public class JQWebApi
     {
-        private readonly IHttpClientFactory httpClient;
+        private readonly IHttpClientFactory httpClientFactory;
         private readonly string oid;
         private readonly string uid;
         private readonly string baseAddress;
@@ -23,7 +23,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// When true, every call that checks this flag first fetches a new token, costing one extra
         /// round trip per request.
         /// </summary>
-        private bool isToken = false;
+        private bool fetchesToken = false;
 
         /// <summary>
         /// ÷’∂À”√ªß◊¢«£®hc.web¡¨Ω”api,◊–œ∏webœÓ∏…Ã–µƒ”«π˙£Ø
@@ -32,7 +32,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <param name="baseAddress"></param>
         public JQWebApi(IHttpClientFactory httpClient, string baseAddress)
         {
-            this.httpClient = httpClient;
+            this.httpClientFactory = httpClient;
             this.baseAddress = baseAddress;
         }
 
@@ -44,10 +44,10 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <param name="uid"></param>
         public JQWebApi(IHttpClientFactory httpClient, string oid, string uid)
         {
-            this.httpClient = httpClient;
+            this.httpClientFactory = httpClient;
             this.oid = oid;
             this.uid = uid;
-            this.isToken = true;
+            this.fetchesToken = true;
             // The gateway URI is normalized to end with exactly one slash.
             this.baseAddress = AppSettingHelper.App("AppSettings", "ApiGateway", "Uri", false).TrimEnd('/') + "/"; ;
         }
@@ -62,10 +62,10 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <param name="uid"></param>
         public JQWebApi(IHttpClientFactory httpClient, string baseAddress, string oid, string uid)
         {
-            this.httpClient = httpClient;
+            this.httpClientFactory = httpClient;
             this.oid = oid;
             this.uid = uid;
-            this.isToken = true;
+            this.fetchesToken = true;
             this.baseAddress = baseAddress;
         }
 
@@ -80,7 +80,7 @@ namespace BRIVOVIO.Common.Infrastructure
             };
 
             ApiToken token = new ApiToken();
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             // The token address joins the gateway URI and the identity path with no separator, so
             // the configured Api path must begin with "/".
             var tokenUri = AppSettingHelper.App("AppSettings", "ApiGateway", "Uri", false).TrimEnd('/') + AppSettingHelper.App("AppSettings", "IdentityService", "Api", false).TrimEnd('/');
@@ -108,8 +108,8 @@ namespace BRIVOVIO.Common.Infrastructure
         /// </summary>
         public async Task<string> GetStringAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 // A new token is fetched for every call; tokens are never cached or reused.
@@ -127,7 +127,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// </summary>
         public async Task<string> GetStringAsync(string uri)
         {
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
             var result = await client.GetAsync(uri);
             return await result.Content.ReadAsStringAsync();
@@ -142,7 +142,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public async Task<ApiResult> GetAidAsync<T>(T t, string uri, string token)
         {
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             // The caller's token is sent in a custom "WZAPI" header, not as a bearer token.
             client.DefaultRequestHeaders.Add("WZAPI", token);
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
@@ -156,9 +156,8 @@ namespace BRIVOVIO.Common.Infrastructure
             try
             {
                 string responseBody = await response.Content.ReadAsStringAsync();
-                ApiResult result = ConvertExtensions.ToDerialize<ApiResult>(responseBody);
                
-                return result;
+                return ConvertExtensions.ToDerialize<ApiResult>(responseBody);
             }
             catch
             {
@@ -177,7 +176,7 @@ namespace BRIVOVIO.Common.Infrastructure
         /// <returns></returns>
         public async Task<ApiResult> PostAidAsync<T>(T t, string uri, string token)
         {
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             
             client.DefaultRequestHeaders.Add("WZAPI", token);
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
@@ -193,9 +192,8 @@ namespace BRIVOVIO.Common.Infrastructure
             try
             {
                 string responseBody = await response.Content.ReadAsStringAsync();
-                ApiResult result = ConvertExtensions.ToDerialize<ApiResult>(responseBody);
                
-                return result;
+                return ConvertExtensions.ToDerialize<ApiResult>(responseBody);
             }
             catch
             {
@@ -214,7 +212,7 @@ namespace BRIVOVIO.Common.Infrastructure
         {
 
 
-            var client = httpClient.CreateClient();
+            var client = httpClientFactory.CreateClient();
             client.BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/");
 
             var requesturi = uri.TrimEnd('/') + t.FormatFirstParam();
@@ -225,9 +223,8 @@ namespace BRIVOVIO.Common.Infrastructure
             {
 
                 string responseBody = await response.Content.ReadAsStringAsync();
-                ApiResult result = ConvertExtensions.ToDerialize<ApiResult>(responseBody);
 
-                return result;
+                return ConvertExtensions.ToDerialize<ApiResult>(responseBody);
             }
             catch
             {
@@ -241,8 +238,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> GetAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -256,20 +253,18 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var result = content.ToDerialize<ApiResult>();
-                    return result;
+                    return content.ToDerialize<ApiResult>();
                 }
                 else
                 {
                     var errMsg = await response.Content.ReadAsStringAsync();
                     //apiButler apiresult±»Œ€∏ƒ∑≈Õ∑Œª÷√,¥À¥¶≥‚œ÷Œ Ã‚
-                    var errorResult = new ApiResult()
+                    return new ApiResult()
                     {
                         Message = (int)response.StatusCode + response.StatusCode.ToString() + errMsg,
                         Code = "-1",
                         Data = errMsg
                     };
-                    return errorResult;
                 }
             }
             catch
@@ -281,8 +276,8 @@ namespace BRIVOVIO.Common.Infrastructure
 
         public async Task<ApiResult> GetAsync(string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -294,20 +289,18 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (response.IsSuccessStatusCode)
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var result = content.ToDerialize<ApiResult>();
-                    return result;
+                    return content.ToDerialize<ApiResult>();
                 }
                 else
                 {
                     var errMsg = await response.Content.ReadAsStringAsync();
                     //apiButler apiresult±»Œ€∏ƒ∑≈Õ∑Œª÷√,¥À¥¶≥‚œ÷Œ Ã‚
-                    var errorResult = new ApiResult()
+                    return new ApiResult()
                     {
                         Message = (int)response.StatusCode + response.StatusCode.ToString() + errMsg,
                         Code = "-1",
                         Data = errMsg
                     };
-                    return errorResult;
                 }
             }
             catch
@@ -320,8 +313,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<string> PostStringAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -348,8 +341,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> PostAsync<T>(T t, string uri, int timeoutSeconds = 0)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -375,19 +368,17 @@ namespace BRIVOVIO.Common.Infrastructure
                 if (response.IsSuccessStatusCode)
                 {
                     var responseBody = await response.Content.ReadAsStringAsync();
-                    var result = responseBody.ToDerialize<ApiResult>();
-                    return result;
+                    return responseBody.ToDerialize<ApiResult>();
                 }
                 else
                 {
                     var errMsg = await response.Content.ReadAsStringAsync();
-                    var errorResult = new ApiResult()
+                    return new ApiResult()
                     {
                         Message = (int)response.StatusCode + response.StatusCode.ToString() + errMsg,
                         Code = "-1",
                         Data = errMsg
                     };
-                    return errorResult;
                 }
             }
             catch
@@ -404,8 +395,8 @@ namespace BRIVOVIO.Common.Infrastructure
 
         public async Task<S> PostAsync<T, S>(T t, string uri, int timeoutSeconds = 0)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -444,8 +435,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<string> PostAsync2<T>(T t, string uri, int timeoutSeconds = 0)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -465,8 +456,7 @@ namespace BRIVOVIO.Common.Infrastructure
             {
 
                 var response = await client.PostAsync(uri, content);
-                var msg = await response.Content.ReadAsStringAsync();
-                return msg;
+                return await response.Content.ReadAsStringAsync();
             }
             catch
             {
@@ -479,8 +469,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> PutAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);
@@ -502,8 +492,8 @@ namespace BRIVOVIO.Common.Infrastructure
         }
         public async Task<ApiResult> DeletAsync<T>(T t, string uri)
         {
-            var client = httpClient.CreateClient();
-            if (isToken)
+            var client = httpClientFactory.CreateClient();
+            if (fetchesToken)
             {
                 var token = await GetToken();
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", token.access_token);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using System.Reflection;
 
@@ -22,8 +23,7 @@ namespace BRIVOVIO.Common.Infrastructure
             var properties = objType.GetProperties();
             // The match ignores letter case and takes the first public property found; the name
             // must not be null.
-            var matchedProperty = properties.FirstOrDefault(p => p.Name.ToUpper() == name.ToUpper());
-            return matchedProperty;
+            return properties.FirstOrDefault(p => p.Name.ToUpper() == name.ToUpper());
         }
 
         /// <summary>
