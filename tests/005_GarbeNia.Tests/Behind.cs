@@ -2,8 +2,8 @@ using System.Data.Common;
 using GarbeNia;
 
 /// <summary>
-/// The jobs as BulkOperation.Execute runs them, begun behind its licence check (PLAN.md "Licence
-/// checks"): the same preparation, then the same run, without the check between them.
+/// The jobs as BulkOperation.Execute runs them, begun behind its licence check: the same
+/// preparation, then the same run, without the check between them.
 /// </summary>
 internal static class Behind
 {

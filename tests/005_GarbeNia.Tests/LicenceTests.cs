@@ -6,7 +6,7 @@ using GarbeNia;
 using Xunit;
 
 /// <summary>
-/// No key is valid and the trial counts as over (PLAN.md "Licence checks"), so the public jobs
+/// No licence key is valid here and the trial counts as over, so the public jobs
 /// refuse with the product's message and LicenseManager answers accordingly.
 /// </summary>
 public class LicenceTests
