@@ -98,12 +98,12 @@ namespace GarbeNia
         /// </value>
         public LambdaExpression LambdaInputExpression
         {
-            get { return OnInsertExpression; }
+            get { return ColumnInputLambda; }
             set
             {
                 // A null expression is stored and queued like any other value. Assigning null
                 // after a real expression queues both, and the null comes last.
-                OnInsertExpression = value;
+                ColumnInputLambda = value;
                 ActionCallbacks.Add(b => { b.LambdaInputExpression = value; });
             }
         }
@@ -113,12 +113,12 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputOutputExpression
         {
-            get { return OnUpdateExpression; }
+            get { return ColumnInputOutputLambda; }
             set
             {
                 // The same store-then-queue order applies to every expression property below. The
                 // field is readable immediately, and one callback is added per assignment.
-                OnUpdateExpression = value;
+                ColumnInputOutputLambda = value;
                 ActionCallbacks.Add(b => { b.LambdaInputOutputExpression = value; });
             }
         }
@@ -187,12 +187,12 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnInsertExpression
         {
-            get { return ColumnSelectorExpression; }
+            get { return IgnoreOnInsertLambda; }
             set
             {
                 // This and the merge and synchronize ignore variants below are separate fields.
                 // Setting one does not fill in the others.
-                ColumnSelectorExpression = value;
+                IgnoreOnInsertLambda = value;
                 ActionCallbacks.Add(b => { b.LambdaIgnoreOnInsertExpression = value; });
             }
         }
@@ -281,12 +281,12 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndConditionExpression
         {
-            get { return FilterExpression; }
+            get { return MergeMatchedAndConditionLambda; }
             set
             {
                 // This is paired with LambdaMergeMatchedAndOneNotConditionExpression. The two are
                 // stored and queued independently, and neither setter clears the other.
-                FilterExpression = value;
+                MergeMatchedAndConditionLambda = value;
                 ActionCallbacks.Add(b => { b.LambdaMergeMatchedAndConditionExpression = value; });
             }
         }
@@ -316,12 +316,12 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
-            get { return GroupExpression; }
+            get { return UpdateMatchedAndConditionLambda; }
             set
             {
                 // This is the UPDATE-clause condition. It is stored apart from the merge
                 // conditions, so setting it leaves those untouched.
-                GroupExpression = value;
+                UpdateMatchedAndConditionLambda = value;
                 ActionCallbacks.Add(b => { b.LambdaUpdateMatchedAndConditionExpression = value; });
             }
         }
@@ -333,12 +333,12 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
         {
-            get { return OrderExpression; }
+            get { return UpdateMatchedAndOneNotConditionLambda; }
             set
             {
                 // This is independent of LambdaUpdateMatchedAndConditionExpression. Each queues
                 // its own callback.
-                OrderExpression = value;
+                UpdateMatchedAndOneNotConditionLambda = value;
                 ActionCallbacks.Add(b => { b.LambdaUpdateMatchedAndOneNotConditionExpression = value; });
             }
         }

@@ -15,7 +15,7 @@ namespace GarbeNia
 		/// Backing field names here do not follow the property names. Match each field to its
 		/// property through the getter and setter, not by name.
 		/// </summary>
-		internal LambdaExpression DeleteMatchedOneNotIgnoreExpression;
+		internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
 
 		/// <summary>
 		/// Gets or sets the ignore on delete matched and one not condition expression.
@@ -26,13 +26,13 @@ namespace GarbeNia
 			// The cast throws InvalidCastException if the internal field was given a lambda of
 			// another delegate type. Code that writes the field directly must store an
 			// Expression<Func<object, object>> or null.
-			get { return (Expression<Func<object, object>>)this.DeleteMatchedOneNotIgnoreExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
 			set
 			{
 				// The field is written before the callback is recorded, so the getter on this
 				// instance returns the new value at once, whether or not the callbacks are ever
 				// replayed.
-				DeleteMatchedOneNotIgnoreExpression = value;
+				IgnoreOnDeleteMatchedAndOneNotConditionLambda = value;
 				// Each assignment appends a callback instead of replacing one, so setting this
 				// twice records two callbacks. When they are replayed in order, the last value
 				// wins. Assigning null is recorded too, and replays as a null assignment.
@@ -44,7 +44,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs IgnoreOnUpdateMatchedAndConditionExpression, not a transform.
 		/// </summary>
-		internal LambdaExpression TransformExpression;
+		internal LambdaExpression IgnoreOnUpdateMatchedAndConditionLambda;
 
 		/// <summary>
 		/// Gets or sets the ignore on update matched and condition expression.
@@ -52,10 +52,10 @@ namespace GarbeNia
 		/// <value>The ignore on update matched and condition expression.</value>
 		public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.TransformExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnUpdateMatchedAndConditionLambda; }
 			set
 			{
-				TransformExpression = value;
+				IgnoreOnUpdateMatchedAndConditionLambda = value;
 				ActionCallbacks.Add(a => a.IgnoreOnUpdateMatchedAndConditionExpression = value);
 			}
 		}
@@ -64,7 +64,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs IgnoreOnUpdateMatchedAndOneNotConditionExpression.
 		/// </summary>
-		internal LambdaExpression MapExpression;
+		internal LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionLambda;
 
 		/// <summary>
 		/// Gets or sets the ignore on update matched and one not condition expression.
@@ -72,10 +72,10 @@ namespace GarbeNia
 		/// <value>The ignore on update matched and one not condition expression.</value>
 		public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.MapExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
 			set
 			{
-				MapExpression = value;
+				IgnoreOnUpdateMatchedAndOneNotConditionLambda = value;
 				ActionCallbacks.Add(a => a.IgnoreOnUpdateMatchedAndOneNotConditionExpression = value);
 			}
 		}
@@ -84,7 +84,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs IgnoreOnSynchronizeMatchedAndConditionExpression.
 		/// </summary>
-		internal LambdaExpression ReduceExpression;
+		internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionLambda;
 
 		/// <summary>
 		/// Gets or sets the ignore on synchronize matched and condition expression.
@@ -92,10 +92,10 @@ namespace GarbeNia
 		/// <value>The ignore on synchronize matched and condition expression.</value>
 		public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.ReduceExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnSynchronizeMatchedAndConditionLambda; }
 			set
 			{
-				ReduceExpression = value;
+				IgnoreOnSynchronizeMatchedAndConditionLambda = value;
 				ActionCallbacks.Add(a => a.IgnoreOnSynchronizeMatchedAndConditionExpression = value);
 			}
 		}
@@ -104,7 +104,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs IgnoreOnSynchronizeMatchedAndOneNotConditionExpression.
 		/// </summary>
-		internal LambdaExpression AggregateExpression;
+		internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
 
 		/// <summary>
 		/// Gets or sets the ignore on synchronize matched and one not condition expression.
@@ -112,10 +112,10 @@ namespace GarbeNia
 		/// <value>The ignore on synchronize matched and one not condition expression.</value>
 		public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.AggregateExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
 			set
 			{
-				AggregateExpression = value;
+				IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value;
 				ActionCallbacks.Add(a => a.IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
 			}
 		}
@@ -160,7 +160,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs CoalesceOnSynchronizeUpdateExpression, not a count.
 		/// </summary>
-		internal LambdaExpression CountExpression;
+		internal LambdaExpression CoalesceOnSynchronizeUpdateLambda;
 
 		/// <summary>
 		/// Gets or sets the coalesce on synchronize update expression.
@@ -168,10 +168,10 @@ namespace GarbeNia
 		/// <value>The coalesce on synchronize update expression.</value>
 		public Expression<Func<object, object>> CoalesceOnSynchronizeUpdateExpression
 		{
-			get { return (Expression<Func<object, object>>)this.CountExpression; }
+			get { return (Expression<Func<object, object>>)this.CoalesceOnSynchronizeUpdateLambda; }
 			set
 			{
-				CountExpression = value;
+				CoalesceOnSynchronizeUpdateLambda = value;
 				ActionCallbacks.Add(a => a.CoalesceOnSynchronizeUpdateExpression = value);
 			}
 		}
@@ -180,7 +180,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs CoalesceDestinationOnSynchronizeUpdateExpression.
 		/// </summary>
-		internal LambdaExpression MinimumExpression;
+		internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateLambda;
 
 		/// <summary>
 		/// Gets or sets the coalesce destination on synchronize update expression.
@@ -188,10 +188,10 @@ namespace GarbeNia
 		/// <value>The coalesce destination on synchronize update expression.</value>
 		public Expression<Func<object, object>> CoalesceDestinationOnSynchronizeUpdateExpression
 		{
-			get { return (Expression<Func<object, object>>)this.MinimumExpression; }
+			get { return (Expression<Func<object, object>>)this.CoalesceDestinationOnSynchronizeUpdateLambda; }
 			set
 			{
-				MinimumExpression = value;
+				CoalesceDestinationOnSynchronizeUpdateLambda = value;
 				ActionCallbacks.Add(a => a.CoalesceDestinationOnSynchronizeUpdateExpression = value);
 			}
 		}
@@ -202,7 +202,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs CoalesceOnUpdateExpression.
 		/// </summary>
-		internal LambdaExpression MaximumExpression;
+		internal LambdaExpression CoalesceOnUpdateLambda;
 
 		/// <summary>
 		/// Gets or sets the coalesce on update expression.
@@ -210,10 +210,10 @@ namespace GarbeNia
 		/// <value>The coalesce on update expression.</value>
 		public Expression<Func<object, object>> CoalesceOnUpdateExpression
 		{
-			get { return (Expression<Func<object, object>>)this.MaximumExpression; }
+			get { return (Expression<Func<object, object>>)this.CoalesceOnUpdateLambda; }
 			set
 			{
-				MaximumExpression = value;
+				CoalesceOnUpdateLambda = value;
 				ActionCallbacks.Add(a => a.CoalesceOnUpdateExpression = value);
 			}
 		}
@@ -222,7 +222,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs CoalesceDestinationOnUpdateExpression.
 		/// </summary>
-		internal LambdaExpression AverageExpression;
+		internal LambdaExpression CoalesceDestinationOnUpdateLambda;
 
 		/// <summary>
 		/// Gets or sets the coalesce destination on update expression.
@@ -230,10 +230,10 @@ namespace GarbeNia
 		/// <value>The coalesce destination on update expression.</value>
 		public Expression<Func<object, object>> CoalesceDestinationOnUpdateExpression
 		{
-			get { return (Expression<Func<object, object>>)this.AverageExpression; }
+			get { return (Expression<Func<object, object>>)this.CoalesceDestinationOnUpdateLambda; }
 			set
 			{
-				AverageExpression = value;
+				CoalesceDestinationOnUpdateLambda = value;
 				ActionCallbacks.Add(a => a.CoalesceDestinationOnUpdateExpression = value);
 			}
 		}
@@ -275,7 +275,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs OnSynchronizeUpdateInputExpression.
 		/// </summary>
-		internal LambdaExpression LookupExpression;
+		internal LambdaExpression OnSynchronizeUpdateInputLambda;
 
 		/// <summary>
 		/// Gets or sets the on synchronize update input expression.
@@ -283,10 +283,10 @@ namespace GarbeNia
 		/// <value>The on synchronize update input expression.</value>
 		public Expression<Func<object, object>> OnSynchronizeUpdateInputExpression
 		{
-			get { return (Expression<Func<object, object>>)this.LookupExpression; }
+			get { return (Expression<Func<object, object>>)this.OnSynchronizeUpdateInputLambda; }
 			set
 			{
-				LookupExpression = value;
+				OnSynchronizeUpdateInputLambda = value;
 				ActionCallbacks.Add(a => a.OnSynchronizeUpdateInputExpression = value);
 			}
 		}
@@ -294,7 +294,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs OnSynchronizeInsertInputExpression.
 		/// </summary>
-		internal LambdaExpression ExistsExpression;
+		internal LambdaExpression OnSynchronizeInsertInputLambda;
 
 		/// <summary>
 		/// Gets or sets the on synchronize insert input expression.
@@ -302,10 +302,10 @@ namespace GarbeNia
 		/// <value>The on synchronize insert input expression.</value>
 		public Expression<Func<object, object>> OnSynchronizeInsertInputExpression
 		{
-			get { return (Expression<Func<object, object>>)this.ExistsExpression; }
+			get { return (Expression<Func<object, object>>)this.OnSynchronizeInsertInputLambda; }
 			set
 			{
-				ExistsExpression = value;
+				OnSynchronizeInsertInputLambda = value;
 				ActionCallbacks.Add(a => a.OnSynchronizeInsertInputExpression = value);
 			}
 		}
@@ -313,7 +313,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs ColumnStagingTableFormulaExpression.
 		/// </summary>
-		internal LambdaExpression MatchExpression;
+		internal LambdaExpression ColumnStagingTableFormulaLambda;
 
 		/// <summary>
 		/// Gets or sets the column staging table formula expression.
@@ -321,10 +321,10 @@ namespace GarbeNia
 		/// <value>The column staging table formula expression.</value>
 		public Expression<Func<object, object>> ColumnStagingTableFormulaExpression
 		{
-			get { return (Expression<Func<object, object>>)this.MatchExpression; }
+			get { return (Expression<Func<object, object>>)this.ColumnStagingTableFormulaLambda; }
 			set
 			{
-				MatchExpression = value;
+				ColumnStagingTableFormulaLambda = value;
 				ActionCallbacks.Add(a => a.ColumnStagingTableFormulaExpression = value);
 			}
 		}

@@ -84,17 +84,17 @@ namespace GarbeNia
         /// This field, not a field named after the property, holds the IgnoreOnInsertExpression
         /// value. Internal readers must use this name to see what the caller set.
         /// </summary>
-        internal LambdaExpression ColumnSelectorExpression;
+        internal LambdaExpression IgnoreOnInsertLambda;
 		/// <summary>
 		/// Gets or sets ignore on insert expression use to ignore specific properties from the entity columns in the SQL INSERT statement.
 		/// </summary>
 		public Expression<Func<object, object>> IgnoreOnInsertExpression
 		{
-			get { return (Expression<Func<object, object>>)this.ColumnSelectorExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnInsertLambda; }
 			set
 			{
-				this.ColumnSelectorExpression = value;
-				// Passes the same value that was stored in ColumnSelectorExpression, so the getter
+				this.IgnoreOnInsertLambda = value;
+				// Passes the same value that was stored in IgnoreOnInsertLambda, so the getter
 				// and the queued call agree until the field is reassigned internally.
 				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnInsertExpression = value);
 			}
@@ -174,16 +174,16 @@ namespace GarbeNia
         /// Holds the MergeMatchedAndConditionExpression value. It is separate from
         /// MergeMatchedAndOneNotConditionLambda, and each has its own queued call.
         /// </summary>
-        internal LambdaExpression FilterExpression;
+        internal LambdaExpression MergeMatchedAndConditionLambda;
 		/// <summary>
 		/// Gets or sets merge matched and condition expression use to add certain conditions after the MERGE predicate on the SQL MATCHED with INSERT, UPDATE and DELETE clauses.
 		/// </summary>
 		public Expression<Func<object, object>> MergeMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.FilterExpression; }
+			get { return (Expression<Func<object, object>>)this.MergeMatchedAndConditionLambda; }
 			set
 			{
-				this.FilterExpression = value;
+				this.MergeMatchedAndConditionLambda = value;
 				// The callback receives value typed as Expression<Func<object, object>>, not the
 				// stored LambdaExpression field.
 				this.ActionCallbacks.Add(bulk => bulk.MergeMatchedAndConditionExpression = value);
@@ -208,16 +208,16 @@ namespace GarbeNia
         /// Holds the UpdateMatchedAndConditionExpression value. Reading or writing this field
         /// directly skips the callback queue.
         /// </summary>
-        internal LambdaExpression GroupExpression;
+        internal LambdaExpression UpdateMatchedAndConditionLambda;
 		/// <summary>
 		/// Gets or sets update matched and condition expression use to add certain conditions after the MERGE predicate on the SQL MATCHED with UPDATE clauses.
 		/// </summary>
 		public Expression<Func<object, object>> UpdateMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.GroupExpression; }
+			get { return (Expression<Func<object, object>>)this.UpdateMatchedAndConditionLambda; }
 			set
 			{
-				this.GroupExpression = value;
+				this.UpdateMatchedAndConditionLambda = value;
 				this.ActionCallbacks.Add(bulk => bulk.UpdateMatchedAndConditionExpression = value);
 			}
 		}
@@ -226,16 +226,16 @@ namespace GarbeNia
         /// Holds the UpdateMatchedAndOneNotConditionExpression value. Reading or writing this field
         /// directly skips the callback queue.
         /// </summary>
-        internal LambdaExpression OrderExpression;
+        internal LambdaExpression UpdateMatchedAndOneNotConditionLambda;
 		/// <summary>
 		/// Gets or sets update matched and one not condition expression use to add certain conditions after the MERGE predicate on the SQL MATCHED with UPDATE clauses.
 		/// </summary>
 		public Expression<Func<object, object>> UpdateMatchedAndOneNotConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.OrderExpression; }
+			get { return (Expression<Func<object, object>>)this.UpdateMatchedAndOneNotConditionLambda; }
 			set
 			{
-				this.OrderExpression = value;
+				this.UpdateMatchedAndOneNotConditionLambda = value;
 				this.ActionCallbacks.Add(bulk => bulk.UpdateMatchedAndOneNotConditionExpression = value);
 			}
 		}
@@ -272,16 +272,16 @@ namespace GarbeNia
         /// Holds the SynchronizeMatchedAndConditionExpression value. Reading or writing this field
         /// directly skips the callback queue.
         /// </summary>
-        internal LambdaExpression DefaultValueExpression;
+        internal LambdaExpression SynchronizeMatchedAndConditionLambda;
 		/// <summary>
 		/// Gets or sets synchronize matched and condition expression use to add certain conditions after the MERGE predicate on the SQL MATCHED with INSERT, UPDATE and DELETE clauses when in Synchronize mode.
 		/// </summary>
 		public Expression<Func<object, object>> SynchronizeMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.DefaultValueExpression; }
+			get { return (Expression<Func<object, object>>)this.SynchronizeMatchedAndConditionLambda; }
 			set
 			{
-				this.DefaultValueExpression = value;
+				this.SynchronizeMatchedAndConditionLambda = value;
 				// Synchronize conditions are queued like the others, so the callbacks take effect
 				// when the queue is applied, not at assignment.
 				this.ActionCallbacks.Add(bulk => bulk.SynchronizeMatchedAndConditionExpression = value);
@@ -292,16 +292,16 @@ namespace GarbeNia
         /// Holds the SynchronizeMatchedAndOneNotConditionExpression value. Reading or writing this
         /// field directly skips the callback queue.
         /// </summary>
-        internal LambdaExpression NullValueExpression;
+        internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
 		/// <summary>
 		/// Gets or sets synchronize matched and one not condition expression use to add certain conditions after the MERGE predicate on the SQL MATCHED with INSERT, UPDATE and DELETE clauses when in Synchronize mode.
 		/// </summary>
 		public Expression<Func<object, object>> SynchronizeMatchedAndOneNotConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.NullValueExpression; }
+			get { return (Expression<Func<object, object>>)this.SynchronizeMatchedAndOneNotConditionLambda; }
 			set
 			{
-				this.NullValueExpression = value;
+				this.SynchronizeMatchedAndOneNotConditionLambda = value;
 				this.ActionCallbacks.Add(bulk => bulk.SynchronizeMatchedAndOneNotConditionExpression = value);
 			}
 		}
@@ -310,16 +310,16 @@ namespace GarbeNia
         /// Holds the IgnoreOnMergeMatchedAndConditionExpression value. Reading or writing this
         /// field directly skips the callback queue.
         /// </summary>
-        internal LambdaExpression ConvertExpression;
+        internal LambdaExpression IgnoreOnMergeMatchedAndConditionLambda;
 		/// <summary>
 		/// Gets or sets ignore on merge matched and condition expression use to ignore specific properties on INSERT, UPDATE and DELETE SQL MATCHED statements.
 		/// </summary>
 		public Expression<Func<object, object>> IgnoreOnMergeMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.ConvertExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnMergeMatchedAndConditionLambda; }
 			set
 			{
-				this.ConvertExpression = value;
+				this.IgnoreOnMergeMatchedAndConditionLambda = value;
 				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnMergeMatchedAndConditionExpression = value);
 			}
 		}
@@ -342,16 +342,16 @@ namespace GarbeNia
         /// Holds the IgnoreOnDeleteMatchedAndConditionExpression value. Reading or writing this
         /// field directly skips the callback queue.
         /// </summary>
-        internal LambdaExpression FormatExpression;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
 		/// <summary>
 		/// Gets or sets ignore on delete matched and condition expression use to ignore specific properties on DELETE SQL MATCHED statements.
 		/// </summary>
 		public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndConditionExpression
 		{
-			get { return (Expression<Func<object, object>>)this.FormatExpression; }
+			get { return (Expression<Func<object, object>>)this.IgnoreOnDeleteMatchedAndConditionLambda; }
 			set
 			{
-				this.FormatExpression = value;
+				this.IgnoreOnDeleteMatchedAndConditionLambda = value;
 				this.ActionCallbacks.Add(bulk => bulk.IgnoreOnDeleteMatchedAndConditionExpression = value);
 			}
 		}

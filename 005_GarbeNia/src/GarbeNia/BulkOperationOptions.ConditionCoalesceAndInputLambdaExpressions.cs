@@ -12,12 +12,12 @@ namespace GarbeNia
         /// <summary>
         /// A Lambda expression as a object.
         /// </summary>
-        internal LambdaExpression OnInsertExpression;
+        internal LambdaExpression ColumnInputLambda;
 
         /// <summary>
         /// A Lambda expression as a object.
         /// </summary>
-        internal LambdaExpression OnUpdateExpression;
+        internal LambdaExpression ColumnInputOutputLambda;
 
 
 
@@ -43,16 +43,16 @@ namespace GarbeNia
         /// The lambda expression contains the destination alias (d) and input alias (i).
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression {
-            // DefaultValueExpression is the only storage for this property, so this getter returns
+            // SynchronizeMatchedAndConditionLambda is the only storage for this property, so this getter returns
             // the value most recently assigned through the setter below, or null if it was never
             // set.
             get {
-                return DefaultValueExpression;
+                return SynchronizeMatchedAndConditionLambda;
             }
             set {
                 // The field is set first so the getter shows the new value right away, whether or
                 // not the queued callback has run yet.
-                DefaultValueExpression = value;
+                SynchronizeMatchedAndConditionLambda = value;
                 // The lambda captures the value passed to this setter, not the field. Later
                 // assignments cannot change what this callback copies to the operation.
                 Action<BulkOperation> changes =
@@ -71,14 +71,14 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression {
             get {
-                // NullValueExpression holds the synchronize matched "and one not" condition. The
+                // SynchronizeMatchedAndOneNotConditionLambda holds the synchronize matched "and one not" condition. The
                 // getter reads only this field.
-                return NullValueExpression;
+                return SynchronizeMatchedAndOneNotConditionLambda;
             }
             set {
                 // This is stored before the callback is queued, so reading the property back
                 // matches the last assignment.
-                NullValueExpression = value;
+                SynchronizeMatchedAndOneNotConditionLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaSynchronizeMatchedAndOneNotConditionExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -90,14 +90,14 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression {
             get {
-                // ConvertExpression holds the merge matched "and" ignore condition for this
+                // IgnoreOnMergeMatchedAndConditionLambda holds the merge matched "and" ignore condition for this
                 // property.
-                return ConvertExpression;
+                return IgnoreOnMergeMatchedAndConditionLambda;
             }
             set {
                 // The field and the queued callback both take the same value, so the options
                 // object and the operation stay in step once the callbacks are applied.
-                ConvertExpression = value;
+                IgnoreOnMergeMatchedAndConditionLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaIgnoreOnMergeMatchedAndConditionExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -128,14 +128,14 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression {
             get {
-                // FormatExpression holds the delete matched "and" ignore condition for this
+                // IgnoreOnDeleteMatchedAndConditionLambda holds the delete matched "and" ignore condition for this
                 // property.
-                return FormatExpression;
+                return IgnoreOnDeleteMatchedAndConditionLambda;
             }
             set {
                 // The field and the callback each keep their own reference to the value passed in
                 // here.
-                FormatExpression = value;
+                IgnoreOnDeleteMatchedAndConditionLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaIgnoreOnDeleteMatchedAndConditionExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -148,13 +148,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression {
             get {
-                // DeleteMatchedOneNotIgnoreExpression is the only storage for this property.
-                return DeleteMatchedOneNotIgnoreExpression;
+                // IgnoreOnDeleteMatchedAndOneNotConditionLambda is the only storage for this property.
+                return IgnoreOnDeleteMatchedAndOneNotConditionLambda;
             }
             set {
                 // A later assignment replaces this field, but it does not remove callbacks that
                 // were queued before it.
-                DeleteMatchedOneNotIgnoreExpression = value;
+                IgnoreOnDeleteMatchedAndOneNotConditionLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -167,14 +167,14 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression {
             get {
-                // ReduceExpression holds the synchronize matched "and" ignore condition for this
+                // IgnoreOnSynchronizeMatchedAndConditionLambda holds the synchronize matched "and" ignore condition for this
                 // property.
-                return ReduceExpression;
+                return IgnoreOnSynchronizeMatchedAndConditionLambda;
             }
             set {
                 // The field is updated before the callback is queued, in the same order as the
                 // other setters.
-                ReduceExpression = value;
+                IgnoreOnSynchronizeMatchedAndConditionLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -187,13 +187,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression {
             get {
-                // AggregateExpression holds the synchronize matched "and one not" ignore condition
+                // IgnoreOnSynchronizeMatchedAndOneNotConditionLambda holds the synchronize matched "and one not" ignore condition
                 // for this property.
-                return AggregateExpression;
+                return IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
             }
             set {
                 // The callback below carries this same value to the operation.
-                AggregateExpression = value;
+                IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -242,13 +242,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression {
             get {
-                // CountExpression holds the synchronize update coalesce column for this property.
-                return CountExpression;
+                // CoalesceOnSynchronizeUpdateLambda holds the synchronize update coalesce column for this property.
+                return CoalesceOnSynchronizeUpdateLambda;
             }
             set {
                 // The value is copied to the operation's
                 // LambdaCoalesceOnSynchronizeUpdateExpression when the callback runs.
-                CountExpression = value;
+                CoalesceOnSynchronizeUpdateLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaCoalesceOnSynchronizeUpdateExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -261,13 +261,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression {
             get {
-                // MinimumExpression holds the synchronize update coalesce destination for this
+                // CoalesceDestinationOnSynchronizeUpdateLambda holds the synchronize update coalesce destination for this
                 // property.
-                return MinimumExpression;
+                return CoalesceDestinationOnSynchronizeUpdateLambda;
             }
             set {
                 // A callback is queued even when the assigned value equals the current one.
-                MinimumExpression = value;
+                CoalesceDestinationOnSynchronizeUpdateLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaCoalesceDestinationOnSynchronizeUpdateExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -279,12 +279,12 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnUpdateExpression {
             get {
-                // MaximumExpression holds the update coalesce column for this property.
-                return MaximumExpression;
+                // CoalesceOnUpdateLambda holds the update coalesce column for this property.
+                return CoalesceOnUpdateLambda;
             }
             set {
                 // The operation receives this value only when the queued callback runs.
-                MaximumExpression = value;
+                CoalesceOnUpdateLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaCoalesceOnUpdateExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -297,13 +297,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression {
             get {
-                // AverageExpression holds the update coalesce destination for this property.
-                return AverageExpression;
+                // CoalesceDestinationOnUpdateLambda holds the update coalesce destination for this property.
+                return CoalesceDestinationOnUpdateLambda;
             }
             set {
                 // Repeated assignments leave earlier callbacks in the list, and the last one
                 // applied wins.
-                AverageExpression = value;
+                CoalesceDestinationOnUpdateLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaCoalesceDestinationOnUpdateExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -353,13 +353,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnSynchronizeUpdateInputExpression {
             get {
-                // LookupExpression holds the synchronize update input for this property.
-                return LookupExpression;
+                // OnSynchronizeUpdateInputLambda holds the synchronize update input for this property.
+                return OnSynchronizeUpdateInputLambda;
             }
             set {
                 // The callback copies this value to the operation's
                 // LambdaOnSynchronizeUpdateInputExpression.
-                LookupExpression = value;
+                OnSynchronizeUpdateInputLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaOnSynchronizeUpdateInputExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -372,13 +372,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnSynchronizeInsertInputExpression {
             get {
-                // ExistsExpression holds the synchronize insert input for this property.
-                return ExistsExpression;
+                // OnSynchronizeInsertInputLambda holds the synchronize insert input for this property.
+                return OnSynchronizeInsertInputLambda;
             }
             set {
                 // This is stored before the callback is queued, so the getter reflects the
                 // assignment immediately.
-                ExistsExpression = value;
+                OnSynchronizeInsertInputLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaOnSynchronizeInsertInputExpression = value; };
                 ActionCallbacks.Add(changes);
@@ -390,16 +390,16 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<object, object>> ColumnInputExpression {
             get {
-                // OnInsertExpression is typed as LambdaExpression, so this cast works only if the
+                // ColumnInputLambda is typed as LambdaExpression, so this cast works only if the
                 // field holds an Expression<Func<object, object>> or null. A null field returns
                 // null. Any other lambda type stored in the field throws InvalidCastException
                 // here.
-                return (Expression<Func<object, object>>)OnInsertExpression;
+                return (Expression<Func<object, object>>)ColumnInputLambda;
             }
             set {
                 // Assigning the typed expression to the LambdaExpression field is an implicit
                 // upcast, which keeps the cast in the getter valid.
-                OnInsertExpression = value;
+                ColumnInputLambda = value;
                 // The operation's property here is LambdaColumnInputExpression, which differs in
                 // name from this options property.
                 Action<BulkOperation> changes = (bulkOperation) => { bulkOperation.LambdaInputExpression = value; };
@@ -412,14 +412,14 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<object, object>> ColumnInputOutputExpression {
             get {
-                // This cast has the same rule as ColumnInputExpression: OnUpdateExpression must
+                // This cast has the same rule as ColumnInputExpression: ColumnInputOutputLambda must
                 // hold an Expression<Func<object, object>> or null, or an InvalidCastException is
                 // thrown.
-                return (Expression<Func<object, object>>)OnUpdateExpression;
+                return (Expression<Func<object, object>>)ColumnInputOutputLambda;
             }
             set {
                 // Values set through this property always fit the cast in the getter.
-                OnUpdateExpression = value;
+                ColumnInputOutputLambda = value;
                 // The operation's property here is LambdaColumnInputOutputExpression.
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaInputOutputExpression = value; };
@@ -433,13 +433,13 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaColumnStagingTableFormulaExpression {
             get {
-                // MatchExpression holds the staging table formula for this property.
-                return MatchExpression;
+                // ColumnStagingTableFormulaLambda holds the staging table formula for this property.
+                return ColumnStagingTableFormulaLambda;
             }
             set {
                 // Each assignment queues its own callback, and the last one applied determines the
                 // operation's staging formula.
-                MatchExpression = value;
+                ColumnStagingTableFormulaLambda = value;
                 Action<BulkOperation> changes =
                     (bulkOperation) => { bulkOperation.LambdaColumnStagingTableFormulaExpression = value; };
                 ActionCallbacks.Add(changes);

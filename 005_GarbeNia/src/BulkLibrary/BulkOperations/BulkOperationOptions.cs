@@ -60,14 +60,14 @@ namespace GarbeNia
             // InvalidCastException.
             get
             {
-                return (Expression<Func<TEntity, object>>)this.OnInsertExpression;
+                return (Expression<Func<TEntity, object>>)this.ColumnInputLambda;
             }
             set
             {
                 // This setter and every setter below follow one rule. The value is stored on the
                 // base field first, so the getter reflects it at once. A callback is then queued
                 // that copies the same expression onto the bulk operation when the callbacks run.
-                this.OnInsertExpression = value;
+                this.ColumnInputLambda = value;
                 // Captures value, so each queued callback keeps the expression from its own
                 // assignment. Setting the property three times queues three callbacks, for example
                 // with expressions A, B and C, and each callback carries one of them.
@@ -85,13 +85,13 @@ namespace GarbeNia
                 // This property and the others below are stored in base fields whose names do not
                 // match the property names. Use the field named here when reading or changing this
                 // setting, not a field with a similar-sounding name.
-                return (Expression<Func<TEntity, object>>)this.OnUpdateExpression;
+                return (Expression<Func<TEntity, object>>)this.ColumnInputOutputLambda;
             }
             set
             {
                 // Assigning null is accepted. It stores null and still queues a callback that
                 // passes null on to the bulk operation.
-                this.OnUpdateExpression = value;
+                this.ColumnInputOutputLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnInputOutputExpression = value);
             }
         }
@@ -194,13 +194,13 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.ColumnSelectorExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnInsertLambda;
             }
             set
             {
-                // This setting is kept in ColumnSelectorExpression. Any other code that writes
+                // This setting is kept in IgnoreOnInsertLambda. Any other code that writes
                 // that base field also changes what IgnoreOnInsertExpression returns.
-                this.ColumnSelectorExpression = value;
+                this.IgnoreOnInsertLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnInsertExpression = value);
             }
         }
@@ -314,14 +314,14 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.FilterExpression;
+                return (Expression<Func<TEntity, object>>)this.MergeMatchedAndConditionLambda;
             }
             set
             {
-                // This condition is kept in FilterExpression. Other writers of that base field
+                // This condition is kept in MergeMatchedAndConditionLambda. Other writers of that base field
                 // change the value read here, but their writes queue no callback through this
                 // property.
-                this.FilterExpression = value;
+                this.MergeMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).MergeMatchedAndConditionExpression = value);
             }
         }
@@ -350,14 +350,14 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.GroupExpression;
+                return (Expression<Func<TEntity, object>>)this.UpdateMatchedAndConditionLambda;
             }
             set
             {
-                // This condition is kept in GroupExpression, and the next property uses
-                // OrderExpression. Keep each property paired with its own field when editing, or
+                // This condition is kept in UpdateMatchedAndConditionLambda, and the next property uses
+                // UpdateMatchedAndOneNotConditionLambda. Keep each property paired with its own field when editing, or
                 // the getters and callbacks will drift apart.
-                this.GroupExpression = value;
+                this.UpdateMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).UpdateMatchedAndConditionExpression = value);
             }
         }
@@ -369,11 +369,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.OrderExpression;
+                return (Expression<Func<TEntity, object>>)this.UpdateMatchedAndOneNotConditionLambda;
             }
             set
             {
-                this.OrderExpression = value;
+                this.UpdateMatchedAndOneNotConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).UpdateMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -419,14 +419,14 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.DefaultValueExpression;
+                return (Expression<Func<TEntity, object>>)this.SynchronizeMatchedAndConditionLambda;
             }
             set
             {
-                // Synchronize conditions are kept in DefaultValueExpression and
-                // NullValueExpression. These fields are only where the values are stored; what
+                // Synchronize conditions are kept in SynchronizeMatchedAndConditionLambda and
+                // SynchronizeMatchedAndOneNotConditionLambda. These fields are only where the values are stored; what
                 // they do is decided by the property each callback assigns.
-                this.DefaultValueExpression = value;
+                this.SynchronizeMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).SynchronizeMatchedAndConditionExpression = value);
             }
         }
@@ -438,11 +438,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.NullValueExpression;
+                return (Expression<Func<TEntity, object>>)this.SynchronizeMatchedAndOneNotConditionLambda;
             }
             set
             {
-                this.NullValueExpression = value;
+                this.SynchronizeMatchedAndOneNotConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).SynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -455,15 +455,15 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.ConvertExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnMergeMatchedAndConditionLambda;
             }
             set
             {
                 // Each ignore-condition property below is stored in a base field with an unrelated
-                // name, such as ConvertExpression, FormatExpression or TransformExpression. The
+                // name, such as IgnoreOnMergeMatchedAndConditionLambda, IgnoreOnDeleteMatchedAndConditionLambda or IgnoreOnUpdateMatchedAndConditionLambda. The
                 // pairing must stay one-to-one so that each getter returns what its own setter
                 // stored.
-                this.ConvertExpression = value;
+                this.IgnoreOnMergeMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnMergeMatchedAndConditionExpression = value);
             }
         }
@@ -491,11 +491,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.FormatExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnDeleteMatchedAndConditionLambda;
             }
             set
             {
-                this.FormatExpression = value;
+                this.IgnoreOnDeleteMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnDeleteMatchedAndConditionExpression = value);
             }
         }
@@ -507,11 +507,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.DeleteMatchedOneNotIgnoreExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnDeleteMatchedAndOneNotConditionLambda;
             }
             set
             {
-                this.DeleteMatchedOneNotIgnoreExpression = value;
+                this.IgnoreOnDeleteMatchedAndOneNotConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -523,11 +523,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.TransformExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnUpdateMatchedAndConditionLambda;
             }
             set
             {
-                this.TransformExpression = value;
+                this.IgnoreOnUpdateMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnUpdateMatchedAndConditionExpression = value);
             }
         }
@@ -539,11 +539,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.MapExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnUpdateMatchedAndOneNotConditionLambda;
             }
             set
             {
-                this.MapExpression = value;
+                this.IgnoreOnUpdateMatchedAndOneNotConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnUpdateMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -555,11 +555,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.ReduceExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnSynchronizeMatchedAndConditionLambda;
             }
             set
             {
-                this.ReduceExpression = value;
+                this.IgnoreOnSynchronizeMatchedAndConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnSynchronizeMatchedAndConditionExpression = value);
             }
         }
@@ -571,11 +571,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.AggregateExpression;
+                return (Expression<Func<TEntity, object>>)this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
             }
             set
             {
-                this.AggregateExpression = value;
+                this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -625,15 +625,15 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.CountExpression;
+                return (Expression<Func<TEntity, object>>)this.CoalesceOnSynchronizeUpdateLambda;
             }
             set
             {
-                // This value is kept in CountExpression, and the following properties use
-                // MinimumExpression, MaximumExpression and AverageExpression. Despite those names,
+                // This value is kept in CoalesceOnSynchronizeUpdateLambda, and the following properties use
+                // CoalesceDestinationOnSynchronizeUpdateLambda, CoalesceOnUpdateLambda and CoalesceDestinationOnUpdateLambda. Despite those names,
                 // these fields hold coalesce column selectors of type Expression<Func<TEntity,
                 // object>>.
-                this.CountExpression = value;
+                this.CoalesceOnSynchronizeUpdateLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).CoalesceOnSynchronizeUpdateExpression = value);
             }
         }
@@ -646,11 +646,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.MinimumExpression;
+                return (Expression<Func<TEntity, object>>)this.CoalesceDestinationOnSynchronizeUpdateLambda;
             }
             set
             {
-                this.MinimumExpression = value;
+                this.CoalesceDestinationOnSynchronizeUpdateLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).CoalesceDestinationOnSynchronizeUpdateExpression = value);
             }
         }
@@ -663,11 +663,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.MaximumExpression;
+                return (Expression<Func<TEntity, object>>)this.CoalesceOnUpdateLambda;
             }
             set
             {
-                this.MaximumExpression = value;
+                this.CoalesceOnUpdateLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).CoalesceOnUpdateExpression = value);
             }
         }
@@ -680,11 +680,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.AverageExpression;
+                return (Expression<Func<TEntity, object>>)this.CoalesceDestinationOnUpdateLambda;
             }
             set
             {
-                this.AverageExpression = value;
+                this.CoalesceDestinationOnUpdateLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).CoalesceDestinationOnUpdateExpression = value);
             }
         }
@@ -733,14 +733,14 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.LookupExpression;
+                return (Expression<Func<TEntity, object>>)this.OnSynchronizeUpdateInputLambda;
             }
             set
             {
-                // The synchronize input expressions are kept in LookupExpression and
-                // ExistsExpression. The cast in each getter depends on nothing else writing an
+                // The synchronize input expressions are kept in OnSynchronizeUpdateInputLambda and
+                // OnSynchronizeInsertInputLambda. The cast in each getter depends on nothing else writing an
                 // incompatible type into those fields.
-                this.LookupExpression = value;
+                this.OnSynchronizeUpdateInputLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).OnSynchronizeUpdateInputExpression = value);
             }
         }
@@ -752,11 +752,11 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.ExistsExpression;
+                return (Expression<Func<TEntity, object>>)this.OnSynchronizeInsertInputLambda;
             }
             set
             {
-                this.ExistsExpression = value;
+                this.OnSynchronizeInsertInputLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).OnSynchronizeInsertInputExpression = value);
             }
         }
@@ -769,14 +769,14 @@ namespace GarbeNia
         {
             get
             {
-                return (Expression<Func<TEntity, object>>)this.MatchExpression;
+                return (Expression<Func<TEntity, object>>)this.ColumnStagingTableFormulaLambda;
             }
             set
             {
-                // The staging table formula is kept in MatchExpression. As with every setter here,
+                // The staging table formula is kept in ColumnStagingTableFormulaLambda. As with every setter here,
                 // assigning it again queues another callback rather than replacing the earlier
                 // one.
-                this.MatchExpression = value;
+                this.ColumnStagingTableFormulaLambda = value;
                 this.ActionCallbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnStagingTableFormulaExpression = value);
             }
         }
