@@ -19,12 +19,12 @@ namespace GarbeNia
         public int BatchSize
         {
             // The getter reads the stored field, not any value pushed through the callbacks.
-            get { return ParallelBatchCount; }
+            get { return BatchSizeValue; }
             set
             {
                 // The field is written before the callback is queued, so the getter reflects the
                 // new value at once, whether or not the queued callbacks have run.
-                ParallelBatchCount = value;
+                BatchSizeValue = value;
                 // Each set appends a new callback and never removes an earlier one. Setting 100
                 // and then 500 queues two callbacks. Whatever replays them in order ends with 500,
                 // and the getter already returns 500.
@@ -37,11 +37,11 @@ namespace GarbeNia
         /// </summary>
         public int CombineMaxCommand
         {
-            get { return BatchSize3; }
+            get { return CombineMaxCommandValue; }
             set
             {
                 // A value of 0 is stored and queued like any other value. No check happens here.
-                BatchSize3 = value;
+                CombineMaxCommandValue = value;
                 // The queued value is the one passed to this call. Setting it again adds another
                 // entry rather than updating this one.
                 ActionCallbacks.Add(b => b.CombineMaxCommand = value);

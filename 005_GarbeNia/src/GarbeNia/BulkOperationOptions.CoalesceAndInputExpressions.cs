@@ -372,7 +372,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs OnMergeUpdateUseCoalesceDestination, not an identity setting.
 		/// </summary>
-		internal bool KeepIdentity;
+		internal bool OnMergeUpdateUseCoalesceDestinationValue;
 
 		/// <summary>
 		/// Gets or sets a value indicating whether on merge update by use destination.
@@ -380,10 +380,10 @@ namespace GarbeNia
 		/// <value><c>true</c> if on merge update by use destination; otherwise, <c>false</c>.</value>
 		public bool OnMergeUpdateUseCoalesceDestination
 		{
-			get { return this.KeepIdentity; }
+			get { return this.OnMergeUpdateUseCoalesceDestinationValue; }
 			set
 			{
-				KeepIdentity = value;
+				OnMergeUpdateUseCoalesceDestinationValue = value;
 				ActionCallbacks.Add(a => a.OnMergeUpdateUseCoalesceDestination = value);
 			}
 		}
@@ -391,7 +391,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs OnUpdateUseCoalesce, not output identity.
 		/// </summary>
-		internal bool SetOutputIdentity;
+		internal bool OnUpdateUseCoalesceValue;
 
 		/// <summary>
 		/// Gets or sets a value indicating whether on update by use coalesce.
@@ -399,10 +399,10 @@ namespace GarbeNia
 		/// <value><c>true</c> if on update by use coalesce; otherwise, <c>false</c>.</value>
 		public bool OnUpdateUseCoalesce
 		{
-			get { return this.SetOutputIdentity; }
+			get { return this.OnUpdateUseCoalesceValue; }
 			set
 			{
-				SetOutputIdentity = value;
+				OnUpdateUseCoalesceValue = value;
 				ActionCallbacks.Add(a => a.OnUpdateUseCoalesce = value);
 			}
 		}
@@ -410,7 +410,7 @@ namespace GarbeNia
 		/// <summary>
 		/// Backs OnUpdateUseCoalesceDestination, not timestamps.
 		/// </summary>
-		internal bool IncludeTimestamps;
+		internal bool OnUpdateUseCoalesceDestinationValue;
 
 		/// <summary>
 		/// Gets or sets a value indicating whether on update by use destination.
@@ -418,10 +418,10 @@ namespace GarbeNia
 		/// <value><c>true</c> if on update by use destination; otherwise, <c>false</c>.</value>
 		public bool OnUpdateUseCoalesceDestination
 		{
-			get { return this.IncludeTimestamps; }
+			get { return this.OnUpdateUseCoalesceDestinationValue; }
 			set
 			{
-				IncludeTimestamps = value;
+				OnUpdateUseCoalesceDestinationValue = value;
 				ActionCallbacks.Add(a => a.OnUpdateUseCoalesceDestination = value);
 			}
 		}

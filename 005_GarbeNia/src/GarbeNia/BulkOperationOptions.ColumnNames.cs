@@ -13,14 +13,14 @@ namespace GarbeNia
         /// </summary>
         public bool OnSynchronizeUpdateUseCoalesce
         {
-            // The getter returns the EnableSoftDelete field, so this property and EnableSoftDelete
+            // The getter returns the OnSynchronizeUpdateUseCoalesceValue field, so this property and OnSynchronizeUpdateUseCoalesceValue
             // always read and write the same value.
-            get { return EnableSoftDelete; } 
+            get { return OnSynchronizeUpdateUseCoalesceValue; } 
             set 
             {
                 // Store the value locally so the getter reflects it right away, then queue the
                 // same assignment so it is replayed onto the operation later.
-                EnableSoftDelete = value;
+                OnSynchronizeUpdateUseCoalesceValue = value;
                 // The lambda captures this call's value, and every set adds one more callback, so
                 // setting twice queues both assignments in order and the last one applied wins.
                 this.ActionCallbacks.Add(o => o.OnSynchronizeUpdateUseCoalesce = value);
@@ -33,12 +33,12 @@ namespace GarbeNia
         /// </summary>
         public bool OnSynchronizeUpdateUseCoalesceDestination
         {
-            // Backed by the TrackChanges field, so this property and TrackChanges always read and
+            // Backed by the OnSynchronizeUpdateUseCoalesceDestinationValue field, so this property and OnSynchronizeUpdateUseCoalesceDestinationValue always read and
             // write the same value.
-            get { return TrackChanges; }
+            get { return OnSynchronizeUpdateUseCoalesceDestinationValue; }
             set 
             {
-                TrackChanges = value;
+                OnSynchronizeUpdateUseCoalesceDestinationValue = value;
                 this.ActionCallbacks.Add(o => o.OnSynchronizeUpdateUseCoalesceDestination = value);
             }
         }
@@ -92,12 +92,12 @@ namespace GarbeNia
         /// </summary>
         public bool UseSmartMatchNames
         {
-            // Backed by the IgnoreCase field, so this property and IgnoreCase always read and
+            // Backed by the UseSmartMatchNamesValue field, so this property and UseSmartMatchNamesValue always read and
             // write the same value.
-            get { return IgnoreCase; }
+            get { return UseSmartMatchNamesValue; }
             set 
             {
-                IgnoreCase = value;
+                UseSmartMatchNamesValue = value;
                 this.ActionCallbacks.Add(o => o.UseSmartMatchNames = value);
             }
         }
@@ -195,12 +195,12 @@ namespace GarbeNia
         /// </summary>
         public List<string> IgnoreOnMergeUpdateNames
         {
-            // Backed by the IdentityColumns field, so this property and IdentityColumns always
+            // Backed by the IgnoreOnMergeUpdateNamesStore field, so this property and IgnoreOnMergeUpdateNamesStore always
             // read and write the same list.
-            get { return IdentityColumns; }
+            get { return IgnoreOnMergeUpdateNamesStore; }
             set
             {
-                IdentityColumns = value;
+                IgnoreOnMergeUpdateNamesStore = value;
                 this.ActionCallbacks.Add(o => o.IgnoreOnMergeUpdateNames = value);
             }
         }
@@ -210,12 +210,12 @@ namespace GarbeNia
         /// </summary>
         public List<string> IgnoreOnSynchronizeInsertNames
         {
-            // Backed by the ComputedColumns field, so this property and ComputedColumns always
+            // Backed by the IgnoreOnSynchronizeInsertNamesStore field, so this property and IgnoreOnSynchronizeInsertNamesStore always
             // read and write the same list.
-            get { return ComputedColumns; }
+            get { return IgnoreOnSynchronizeInsertNamesStore; }
             set
             {
-                ComputedColumns = value;
+                IgnoreOnSynchronizeInsertNamesStore = value;
                 this.ActionCallbacks.Add(o => o.IgnoreOnSynchronizeInsertNames = value);
             }
         }
@@ -251,26 +251,26 @@ namespace GarbeNia
         /// </summary>
         public  List<string> IgnoreOnUpdateNames
         { 
-            // Backed by the ForeignKeyColumns field, so this property and ForeignKeyColumns always
+            // Backed by the IgnoreOnUpdateNamesStore field, so this property and IgnoreOnUpdateNamesStore always
             // read and write the same list.
-            get { return ForeignKeyColumns; }
+            get { return IgnoreOnUpdateNamesStore; }
             set
             {
-                ForeignKeyColumns = value;
+                IgnoreOnUpdateNamesStore = value;
                 this.ActionCallbacks.Add(o => o.IgnoreOnUpdateNames = value);
             }
         }
 
         /// <summary>
-        /// Holds column names for the merge matched condition, stored in the IndexColumns field,
+        /// Holds column names for the merge matched condition, stored in the MergeMatchedAndConditionNamesStore field,
         /// which is shared by anything else using that field.
         /// </summary>
         public List<string> MergeMatchedAndConditionNames
         {
-            get { return IndexColumns; }
+            get { return MergeMatchedAndConditionNamesStore; }
             set
             {
-                IndexColumns = value;
+                MergeMatchedAndConditionNamesStore = value;
                 this.ActionCallbacks.Add(o => o.MergeMatchedAndConditionNames = value);
             }
         }
@@ -280,26 +280,26 @@ namespace GarbeNia
         ///</summary>
         public List<string> MergeMatchedAndOneNotConditionNames
         {
-            // Backed by the IncludedColumns field, so this property and IncludedColumns always
+            // Backed by the MergeMatchedAndOneNotConditionNamesStore field, so this property and MergeMatchedAndOneNotConditionNamesStore always
             // read and write the same list.
-            get { return IncludedColumns; }
+            get { return MergeMatchedAndOneNotConditionNamesStore; }
             set
             {
-                IncludedColumns = value;
+                MergeMatchedAndOneNotConditionNamesStore = value;
                 this.ActionCallbacks.Add(o => o.MergeMatchedAndOneNotConditionNames = value);
             }
         }
 
         /// <summary>
-        /// Holds column names for the update matched condition, stored in the ExcludedColumns
+        /// Holds column names for the update matched condition, stored in the UpdateMatchedAndConditionNamesStore
         /// field, which is shared by anything else using that field.
         /// </summary>
         public List<string> UpdateMatchedAndConditionNames
         {
-            get { return ExcludedColumns; }
+            get { return UpdateMatchedAndConditionNamesStore; }
             set
             {
-                ExcludedColumns = value;
+                UpdateMatchedAndConditionNamesStore = value;
                 this.ActionCallbacks.Add(o => o.UpdateMatchedAndConditionNames = value);
             }
         }
@@ -309,12 +309,12 @@ namespace GarbeNia
         ///</summary>
         public List<string> UpdateMatchedAndOneNotConditionNames
         {
-            // Backed by the SortColumns field, so this property and SortColumns always read and
+            // Backed by the UpdateMatchedAndOneNotConditionNamesStore field, so this property and UpdateMatchedAndOneNotConditionNamesStore always read and
             // write the same list.
-            get { return SortColumns; }
+            get { return UpdateMatchedAndOneNotConditionNamesStore; }
             set
             {
-                SortColumns = value;
+                UpdateMatchedAndOneNotConditionNamesStore = value;
                 this.ActionCallbacks.Add(o => o.UpdateMatchedAndOneNotConditionNames = value);
             }
         }

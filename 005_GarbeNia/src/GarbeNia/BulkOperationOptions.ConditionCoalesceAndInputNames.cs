@@ -13,11 +13,11 @@ namespace GarbeNia
         /// Holds the value of SynchronizeMatchedAndConditionNames, not a separate list of selected
         /// columns; renaming it must keep the getter and setter of that property in step.
         /// </summary>
-        internal System.Collections.Generic.List<string> SelectColumns;
+        internal System.Collections.Generic.List<string> SynchronizeMatchedAndConditionNamesStore;
         /// <summary>
         /// Holds the value of SynchronizeMatchedAndOneNotConditionNames, despite the field name.
         /// </summary>
-        internal System.Collections.Generic.List<string> DefaultColumns;
+        internal System.Collections.Generic.List<string> SynchronizeMatchedAndOneNotConditionNamesStore;
         internal System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndConditionNamesStore;
         internal System.Collections.Generic.List<string> IgnoreOnMergeMatchedAndOneNotConditionNamesStore;
         internal System.Collections.Generic.List<string> IgnoreOnDeleteMatchedAndConditionNamesStore;
@@ -39,7 +39,7 @@ namespace GarbeNia
         /// Holds the value of OnSynchronizeInsertInputNames; the getter and setter of that property
         /// read and write this field.
         /// </summary>
-        internal System.Collections.Generic.List<string> EscapedColumnNames;
+        internal System.Collections.Generic.List<string> OnSynchronizeInsertInputNamesStore;
         internal System.Collections.Generic.List<string> ColumnStagingTableFormulaNamesStore;
         /// <summary>
         /// Every setter here follows one pattern: the new list goes into a fresh binder, the store
@@ -67,32 +67,32 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Getter and setter use the SelectColumns field as the store.
+        /// Getter and setter use the SynchronizeMatchedAndConditionNamesStore field as the store.
         /// </summary>
         public System.Collections.Generic.List<string> SynchronizeMatchedAndConditionNames {
             get {
-                return SelectColumns;
+                return SynchronizeMatchedAndConditionNamesStore;
             }
             // The same store-and-queue pattern as DeleteMatchedAndOneNotConditionNames; a null
             // value is stored and queued as given, since nothing here checks it.
             set {
                 BulkOperationOptions.SynchronizeMatchedAndConditionNamesBinder binder = new BulkOperationOptions.SynchronizeMatchedAndConditionNamesBinder();
                 binder.SynchronizeMatchedAndConditionNames2 = value;
-                SelectColumns = binder.SynchronizeMatchedAndConditionNames2;
+                SynchronizeMatchedAndConditionNamesStore = binder.SynchronizeMatchedAndConditionNames2;
                 ActionCallbacks.Add(new System.Action<BulkOperation>(binder.AssignSynchronizeMatchedAndConditionNames));
             }
         }
         /// <summary>
-        /// Getter and setter use the DefaultColumns field as the store.
+        /// Getter and setter use the SynchronizeMatchedAndOneNotConditionNamesStore field as the store.
         /// </summary>
         public System.Collections.Generic.List<string> SynchronizeMatchedAndOneNotConditionNames {
             get {
-                return DefaultColumns;
+                return SynchronizeMatchedAndOneNotConditionNamesStore;
             }
             set {
                 BulkOperationOptions.SynchronizeMatchedAndOneNotConditionNamesBinder binder = new BulkOperationOptions.SynchronizeMatchedAndOneNotConditionNamesBinder();
                 binder.SynchronizeMatchedAndOneNotConditionNames2 = value;
-                DefaultColumns = binder.SynchronizeMatchedAndOneNotConditionNames2;
+                SynchronizeMatchedAndOneNotConditionNamesStore = binder.SynchronizeMatchedAndOneNotConditionNames2;
                 ActionCallbacks.Add(new System.Action<BulkOperation>(binder.AssignSynchronizeMatchedAndOneNotConditionNames));
             }
         }
@@ -296,17 +296,17 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Getter and setter use the EscapedColumnNames field as the store, so any other code
-        /// reading EscapedColumnNames sees this property's value.
+        /// Getter and setter use the OnSynchronizeInsertInputNamesStore field as the store, so any other code
+        /// reading OnSynchronizeInsertInputNamesStore sees this property's value.
         /// </summary>
         public System.Collections.Generic.List<string> OnSynchronizeInsertInputNames {
             get {
-                return EscapedColumnNames;
+                return OnSynchronizeInsertInputNamesStore;
             }
             set {
                 BulkOperationOptions.OnSynchronizeInsertInputNamesBinder binder = new BulkOperationOptions.OnSynchronizeInsertInputNamesBinder();
                 binder.OnSynchronizeInsertInputNames2 = value;
-                EscapedColumnNames = binder.OnSynchronizeInsertInputNames2;
+                OnSynchronizeInsertInputNamesStore = binder.OnSynchronizeInsertInputNames2;
                 ActionCallbacks.Add(new System.Action<BulkOperation>(binder.ApplyOnSynchronizeInsertInputNames));
             }
         }

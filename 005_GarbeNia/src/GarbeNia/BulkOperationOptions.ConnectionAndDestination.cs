@@ -16,7 +16,7 @@ namespace GarbeNia
         /// <value>The ignore column result names.</value>
         public List<string> IgnoreColumnOutputNames
         {
-            get { return CastColumnNames; }
+            get { return IgnoreColumnOutputNamesStore; }
             set
             {
                 // A fresh binder is created on each assignment, so a queued callback keeps the
@@ -27,7 +27,7 @@ namespace GarbeNia
                 // The value is read back from the binder instead of from value, so the getter
                 // returns whatever the binder holds. That is the same object that the queued
                 // callback will apply.
-                CastColumnNames = binder.IgnoreColumnOutputNames2;
+                IgnoreColumnOutputNamesStore = binder.IgnoreColumnOutputNames2;
                 // Every assignment appends a new callback and never replaces an earlier one.
                 // Setting this property twice queues two callbacks, each holding its own binder
                 // and value. Reading the property returns only the latest value.
@@ -275,14 +275,14 @@ namespace GarbeNia
         /// <value><c>true</c> if to disable dot check for escape table name; otherwise, <c>false</c>.</value>
         public bool DisableDotCheckForEscapeTableName
         {
-            get { return CheckConstraints; }
+            get { return DisableDotCheckForEscapeTableNameValue; }
             set
             {
                 var binder = new DisableDotCheckForEscapeTableNameBinder();
                 binder.DisableDotCheckForEscapeTableName2 = value;
                 // The getter reads back the field written here, so the value round-trips even
                 // though it is stored under a different name.
-                CheckConstraints = binder.DisableDotCheckForEscapeTableName2;
+                DisableDotCheckForEscapeTableNameValue = binder.DisableDotCheckForEscapeTableName2;
                 ActionCallbacks.Add(new Action<BulkOperation>(binder.ApplyDisableDotCheckForEscapeTableName));
             }
         }
@@ -293,14 +293,14 @@ namespace GarbeNia
         /// <value><c>true</c> if we do a legacy batch operation; otherwise, <c>false</c>.</value>
         public bool UseLegacyBatchOperation
         {
-            get { return IsPreviewMode; }
+            get { return UseLegacyBatchOperationValue; }
             set
             {
                 var binder = new LegacyBatchState();
                 binder.UseLegacyBatchOperation2 = value;
                 // The getter returns exactly this stored flag, so reading the property after
                 // assignment yields the assigned value.
-                IsPreviewMode = binder.UseLegacyBatchOperation2;
+                UseLegacyBatchOperationValue = binder.UseLegacyBatchOperation2;
                 ActionCallbacks.Add(new Action<BulkOperation>(binder.ApplyUseLegacyBatchOperation));
             }
         }
@@ -311,14 +311,14 @@ namespace GarbeNia
         /// <value><c>true</c> if to include graph; otherwise, <c>false</c>.</value>
         public bool IncludeGraph
         {
-            get { return EnableParallelism; }
+            get { return IncludeGraphValue; }
             set
             {
                 var binder = new GraphState();
                 binder.IncludeGraph2 = value;
                 // The getter reads the same field that this setter writes, so IncludeGraph
                 // round-trips the assigned value.
-                EnableParallelism = binder.IncludeGraph2;
+                IncludeGraphValue = binder.IncludeGraph2;
                 ActionCallbacks.Add(new Action<BulkOperation>(binder.ApplyIncludeGraph));
             }
         }
@@ -331,12 +331,12 @@ namespace GarbeNia
         {
             // The delegate is stored and queued as given, and this setter never invokes it. A null
             // delegate is queued like any other value.
-            get { return BeforeOperationCallback; }
+            get { return IncludeGraphOperationBuilderValue; }
             set
             {
                 var binder = new GraphBuilderState();
                 binder.IncludeGraphOperationBuilder2 = value;
-                BeforeOperationCallback = binder.IncludeGraphOperationBuilder2;
+                IncludeGraphOperationBuilderValue = binder.IncludeGraphOperationBuilder2;
                 ActionCallbacks.Add(new Action<BulkOperation>(binder.ApplyIncludeGraphOperationBuilder));
             }
         }
@@ -360,13 +360,13 @@ namespace GarbeNia
         /// <value><c>true</c> if [automatic map output direction]; otherwise, <c>false</c>.</value>
         public bool AutoMapOutputDirection
         {
-            get { return AllowImplicitMapping; }
+            get { return AutoMapOutputDirectionValue; }
             set
             {
                 var binder = new AutoMapOutputDirectionBinder();
                 binder.AutoMapOutputDirection2 = value;
                 // The getter reads this field, so the property returns the last assigned value.
-                AllowImplicitMapping = binder.AutoMapOutputDirection2;
+                AutoMapOutputDirectionValue = binder.AutoMapOutputDirection2;
                 ActionCallbacks.Add(new Action<BulkOperation>(binder.ApplyAutoMapOutputDirection));
             }
         }
@@ -377,14 +377,14 @@ namespace GarbeNia
         /// <value><c>true</c> if [disable column primary key automatic input]; otherwise, <c>false</c>.</value>
         public bool DisableColumnPrimaryKeyAutoInput
         {
-            get { return EmptyStringsAsNull; }
+            get { return DisableColumnPrimaryKeyAutoInputValue; }
             set
             {
                 var binder = new DisableColumnPrimaryKeyAutoInputBinder();
                 binder.DisableColumnPrimaryKeyAutoInput2 = value;
                 // The getter reads this same field, which keeps get and set consistent for this
                 // property.
-                EmptyStringsAsNull = binder.DisableColumnPrimaryKeyAutoInput2;
+                DisableColumnPrimaryKeyAutoInputValue = binder.DisableColumnPrimaryKeyAutoInput2;
                 ActionCallbacks.Add(new Action<BulkOperation>(binder.ApplyDisableColumnPrimaryKeyAutoInput));
             }
         }

@@ -8,11 +8,11 @@ namespace GarbeNia
         /// Holds the value of BulkOperationExecuted; the getter and setter below read and write
         /// only this field.
         /// </summary>
-        internal Action<BulkOperation> AfterOperationCallback;
+        internal Action<BulkOperation> BulkOperationExecutedValue;
 
         public Action<BulkOperation> BulkOperationExecuted
         {
-            get { return AfterOperationCallback; }
+            get { return BulkOperationExecutedValue; }
             // Every assignment queues one more reapply entry, even with the same delegate or null.
             // Assigning twice leaves two entries in ActionCallbacks, replayed in the order they
             // were assigned.
@@ -22,7 +22,7 @@ namespace GarbeNia
                 // from its own assignment and not whatever the property holds later.
                 BulkOperationExecutedBinder binder = new BulkOperationExecutedBinder();
                 binder.BulkOperationExecuted2 = value;
-                AfterOperationCallback = binder.BulkOperationExecuted2;
+                BulkOperationExecutedValue = binder.BulkOperationExecuted2;
                 ActionCallbacks.Add(binder.ApplyBulkOperationExecuted);
             }
         }
@@ -31,18 +31,18 @@ namespace GarbeNia
         /// Holds the value of BulkOperationExecuting, which despite the field name is the
         /// before-operation hook.
         /// </summary>
-        internal Action<BulkOperation> OnErrorCallback;
+        internal Action<BulkOperation> BulkOperationExecutingValue;
 
         public Action<BulkOperation> BulkOperationExecuting
         {
-            get { return OnErrorCallback; }
+            get { return BulkOperationExecutingValue; }
             // Same pattern as BulkOperationExecuted: store the value, then queue its
             // reapplication. A null assignment still queues an entry.
             set
             {
                 BulkOperationExecutingBinder binder = new BulkOperationExecutingBinder();
                 binder.BulkOperationExecuting2 = value;
-                OnErrorCallback = binder.BulkOperationExecuting2;
+                BulkOperationExecutingValue = binder.BulkOperationExecuting2;
                 ActionCallbacks.Add(binder.ApplyBulkOperationExecuting);
             }
         }
@@ -50,16 +50,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds the value of DeleteFromQueryExecuted.
         /// </summary>
-        internal Action<BulkOperation> OnCompleteCallback;
+        internal Action<BulkOperation> DeleteFromQueryExecutedValue;
 
         public Action<BulkOperation> DeleteFromQueryExecuted
         {
-            get { return OnCompleteCallback; }
+            get { return DeleteFromQueryExecutedValue; }
             set
             {
                 DeleteFromQueryClosure binder = new DeleteFromQueryClosure();
                 binder.DeleteFromQueryExecuted2 = value;
-                OnCompleteCallback = binder.DeleteFromQueryExecuted2;
+                DeleteFromQueryExecutedValue = binder.DeleteFromQueryExecuted2;
                 ActionCallbacks.Add(binder.ApplyDeleteFromQueryExecuted);
             }
         }
@@ -68,7 +68,7 @@ namespace GarbeNia
         /// Holds the value of ForceRowsAffectedValidation, not a completion flag; nothing in this
         /// class sets it except that property's setter.
         /// </summary>
-        internal bool IsCompleted;
+        internal bool ForceRowsAffectedValidationValue;
         /// <summary>
         /// Storage for IsValidationSuppressed only. Unlike the public settings, changing it queues
         /// nothing in ActionCallbacks.
@@ -87,14 +87,14 @@ namespace GarbeNia
 
         public bool ForceRowsAffectedValidation
         {
-            get { return IsCompleted; }
+            get { return ForceRowsAffectedValidationValue; }
             // Assigning false also queues an entry, so a replay can turn the check off again after
             // something else turned it on.
             set
             {
                 ForceRowsAffectedClosure binder = new ForceRowsAffectedClosure();
                 binder.ForceRowsAffectedValidation2 = value;
-                IsCompleted = binder.ForceRowsAffectedValidation2;
+                ForceRowsAffectedValidationValue = binder.ForceRowsAffectedValidation2;
                 ActionCallbacks.Add(binder.ApplyForceRowsAffectedValidation);
             }
         }
@@ -103,18 +103,18 @@ namespace GarbeNia
         /// Holds InsertNotMatchedAndFormula, an SQL fragment. The field names from here down do not
         /// describe their contents; each one stores only the formula of the property just below it.
         /// </summary>
-        internal string TableAlias;
+        internal string InsertNotMatchedAndFormulaValue;
 
         public string InsertNotMatchedAndFormula
         {
-            get { return TableAlias; }
+            get { return InsertNotMatchedAndFormulaValue; }
             // The string is stored exactly as given, with no trimming or validation. A null or
             // empty fragment is stored and queued the same way as any other value.
             set
             {
                 InsertNotMatchedAndClosure binder = new InsertNotMatchedAndClosure();
                 binder.InsertNotMatchedAndFormula2 = value;
-                TableAlias = binder.InsertNotMatchedAndFormula2;
+                InsertNotMatchedAndFormulaValue = binder.InsertNotMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplyInsertNotMatchedAndFormula);
             }
         }
@@ -122,16 +122,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds MergeNotMatchedAndFormula.
         /// </summary>
-        internal string SchemaOwner;
+        internal string MergeNotMatchedAndFormulaValue;
 
         public string MergeNotMatchedAndFormula
         {
-            get { return SchemaOwner; }
+            get { return MergeNotMatchedAndFormulaValue; }
             set
             {
                 MergeNotMatchedAndClosure binder = new MergeNotMatchedAndClosure();
                 binder.MergeNotMatchedAndFormula2 = value;
-                SchemaOwner = binder.MergeNotMatchedAndFormula2;
+                MergeNotMatchedAndFormulaValue = binder.MergeNotMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplyMergeNotMatchedAndFormula);
             }
         }
@@ -139,16 +139,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds SynchronizeNotMatchedAndFormula.
         /// </summary>
-        internal string CatalogName;
+        internal string SynchronizeNotMatchedAndFormulaValue;
 
         public string SynchronizeNotMatchedAndFormula
         {
-            get { return CatalogName; }
+            get { return SynchronizeNotMatchedAndFormulaValue; }
             set
             {
                 SynchronizeNotMatchedAndClosure binder = new SynchronizeNotMatchedAndClosure();
                 binder.SynchronizeNotMatchedAndFormula2 = value;
-                CatalogName = binder.SynchronizeNotMatchedAndFormula2;
+                SynchronizeNotMatchedAndFormulaValue = binder.SynchronizeNotMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplySynchronizeNotMatchedAndFormula);
             }
         }
@@ -156,16 +156,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds MergeMatchedAndFormula.
         /// </summary>
-        internal string ServerName;
+        internal string MergeMatchedAndFormulaValue;
 
         public string MergeMatchedAndFormula
         {
-            get { return ServerName; }
+            get { return MergeMatchedAndFormulaValue; }
             set
             {
                 MergeMatchedAndClosure binder = new MergeMatchedAndClosure();
                 binder.MergeMatchedAndFormula2 = value;
-                ServerName = binder.MergeMatchedAndFormula2;
+                MergeMatchedAndFormulaValue = binder.MergeMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplyMergeMatchedAndFormula);
             }
         }
@@ -173,16 +173,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds SynchronizeMatchedAndFormula.
         /// </summary>
-        internal string InstanceName;
+        internal string SynchronizeMatchedAndFormulaValue;
 
         public string SynchronizeMatchedAndFormula
         {
-            get { return InstanceName; }
+            get { return SynchronizeMatchedAndFormulaValue; }
             set
             {
                 SynchronizeMatchedAndClosure binder = new SynchronizeMatchedAndClosure();
                 binder.SynchronizeMatchedAndFormula2 = value;
-                InstanceName = binder.SynchronizeMatchedAndFormula2;
+                SynchronizeMatchedAndFormulaValue = binder.SynchronizeMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplySynchronizeMatchedAndFormula);
             }
         }
@@ -190,16 +190,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds UpdateMatchedAndFormula.
         /// </summary>
-        internal string LoginName;
+        internal string UpdateMatchedAndFormulaValue;
 
         public string UpdateMatchedAndFormula
         {
-            get { return LoginName; }
+            get { return UpdateMatchedAndFormulaValue; }
             set
             {
                 UpdateMatchedAndClosure binder = new UpdateMatchedAndClosure();
                 binder.UpdateMatchedAndFormula2 = value;
-                LoginName = binder.UpdateMatchedAndFormula2;
+                UpdateMatchedAndFormulaValue = binder.UpdateMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplyUpdateMatchedAndFormula);
             }
         }
@@ -207,16 +207,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds DeleteMatchedAndFormula.
         /// </summary>
-        internal string AuthenticationMode;
+        internal string DeleteMatchedAndFormulaValue;
 
         public string DeleteMatchedAndFormula
         {
-            get { return AuthenticationMode; }
+            get { return DeleteMatchedAndFormulaValue; }
             set
             {
                 DeleteMatchedAndClosure binder = new DeleteMatchedAndClosure();
                 binder.DeleteMatchedAndFormula2 = value;
-                AuthenticationMode = binder.DeleteMatchedAndFormula2;
+                DeleteMatchedAndFormulaValue = binder.DeleteMatchedAndFormula2;
                 ActionCallbacks.Add(binder.ApplyDeleteMatchedAndFormula);
             }
         }
@@ -224,16 +224,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds UpdatePrimaryKeyAndFormula.
         /// </summary>
-        internal string HostName;
+        internal string UpdatePrimaryKeyAndFormulaValue;
 
         public string UpdatePrimaryKeyAndFormula
         {
-            get { return HostName; }
+            get { return UpdatePrimaryKeyAndFormulaValue; }
             set
             {
                 UpdatePrimaryKeyAndClosure binder = new UpdatePrimaryKeyAndClosure();
                 binder.UpdatePrimaryKeyAndFormula2 = value;
-                HostName = binder.UpdatePrimaryKeyAndFormula2;
+                UpdatePrimaryKeyAndFormulaValue = binder.UpdatePrimaryKeyAndFormula2;
                 ActionCallbacks.Add(binder.ApplyUpdatePrimaryKeyAndFormula);
             }
         }
@@ -241,16 +241,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds MergePrimaryKeyAndFormula as a string.
         /// </summary>
-        internal string PortNumber;
+        internal string MergePrimaryKeyAndFormulaValue;
 
         public string MergePrimaryKeyAndFormula
         {
-            get { return PortNumber; }
+            get { return MergePrimaryKeyAndFormulaValue; }
             set
             {
                 MergePrimaryKeyAndClosure binder = new MergePrimaryKeyAndClosure();
                 binder.MergePrimaryKeyAndFormula2 = value;
-                PortNumber = binder.MergePrimaryKeyAndFormula2;
+                MergePrimaryKeyAndFormulaValue = binder.MergePrimaryKeyAndFormula2;
                 ActionCallbacks.Add(binder.ApplyMergePrimaryKeyAndFormula);
             }
         }
@@ -258,16 +258,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds InsertPrimaryKeyAndFormula.
         /// </summary>
-        internal string DataSourceName;
+        internal string InsertPrimaryKeyAndFormulaValue;
 
         public string InsertPrimaryKeyAndFormula
         {
-            get { return DataSourceName; }
+            get { return InsertPrimaryKeyAndFormulaValue; }
             set
             {
                 InsertPrimaryKeyAndClosure binder = new InsertPrimaryKeyAndClosure();
                 binder.InsertPrimaryKeyAndFormula2 = value;
-                DataSourceName = binder.InsertPrimaryKeyAndFormula2;
+                InsertPrimaryKeyAndFormulaValue = binder.InsertPrimaryKeyAndFormula2;
                 ActionCallbacks.Add(binder.ApplyInsertPrimaryKeyAndFormula);
             }
         }
@@ -275,16 +275,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds DeletePrimaryKeyAndFormula.
         /// </summary>
-        internal string InitialCatalog;
+        internal string DeletePrimaryKeyAndFormulaValue;
 
         public string DeletePrimaryKeyAndFormula
         {
-            get { return InitialCatalog; }
+            get { return DeletePrimaryKeyAndFormulaValue; }
             set
             {
                 DeletePrimaryKeyAndClosure binder = new DeletePrimaryKeyAndClosure();
                 binder.DeletePrimaryKeyAndFormula2 = value;
-                InitialCatalog = binder.DeletePrimaryKeyAndFormula2;
+                DeletePrimaryKeyAndFormulaValue = binder.DeletePrimaryKeyAndFormula2;
                 ActionCallbacks.Add(binder.ApplyDeletePrimaryKeyAndFormula);
             }
         }
@@ -293,16 +293,16 @@ namespace GarbeNia
         /// Holds SynchronizePrimaryKeyAndFormulaDelete. It is kept apart from the Merge variant
         /// below, so the two synchronize key fragments can differ.
         /// </summary>
-        internal string ApplicationName;
+        internal string SynchronizePrimaryKeyAndFormulaDeleteValue;
 
         public string SynchronizePrimaryKeyAndFormulaDelete
         {
-            get { return ApplicationName; }
+            get { return SynchronizePrimaryKeyAndFormulaDeleteValue; }
             set
             {
                 SynchronizePrimaryKeyAndFormulaDeleteBinder binder = new SynchronizePrimaryKeyAndFormulaDeleteBinder();
                 binder.SynchronizePrimaryKeyAndFormulaDelete2 = value;
-                ApplicationName = binder.SynchronizePrimaryKeyAndFormulaDelete2;
+                SynchronizePrimaryKeyAndFormulaDeleteValue = binder.SynchronizePrimaryKeyAndFormulaDelete2;
                 ActionCallbacks.Add(binder.ApplySynchronizePrimaryKeyAndFormulaDelete);
             }
         }
@@ -310,16 +310,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds SynchronizePrimaryKeyAndFormulaMerge.
         /// </summary>
-        internal string WorkstationId;
+        internal string SynchronizePrimaryKeyAndFormulaMergeValue;
 
         public string SynchronizePrimaryKeyAndFormulaMerge
         {
-            get { return WorkstationId; }
+            get { return SynchronizePrimaryKeyAndFormulaMergeValue; }
             set
             {
                 SynchronizePrimaryKeyAndFormulaMergeBinder binder = new SynchronizePrimaryKeyAndFormulaMergeBinder();
                 binder.SynchronizePrimaryKeyAndFormulaMerge2 = value;
-                WorkstationId = binder.SynchronizePrimaryKeyAndFormulaMerge2;
+                SynchronizePrimaryKeyAndFormulaMergeValue = binder.SynchronizePrimaryKeyAndFormulaMerge2;
                 ActionCallbacks.Add(binder.ApplySynchronizePrimaryKeyAndFormulaMerge);
             }
         }
@@ -327,16 +327,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds MergeStagingTableFilterFormula, the filter fragment for the merge staging table.
         /// </summary>
-        internal string TimeZoneName;
+        internal string MergeStagingTableFilterFormulaValue;
 
         public string MergeStagingTableFilterFormula
         {
-            get { return TimeZoneName; }
+            get { return MergeStagingTableFilterFormulaValue; }
             set
             {
                 MergeStagingFilterClosure binder = new MergeStagingFilterClosure();
                 binder.MergeStagingTableFilterFormula2 = value;
-                TimeZoneName = binder.MergeStagingTableFilterFormula2;
+                MergeStagingTableFilterFormulaValue = binder.MergeStagingTableFilterFormula2;
                 ActionCallbacks.Add(binder.ApplyMergeStagingTableFilterFormula);
             }
         }
@@ -344,16 +344,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds InsertStagingTableFilterFormula.
         /// </summary>
-        internal string CultureName;
+        internal string InsertStagingTableFilterFormulaValue;
 
         public string InsertStagingTableFilterFormula
         {
-            get { return CultureName; }
+            get { return InsertStagingTableFilterFormulaValue; }
             set
             {
                 InsertStagingFilterClosure binder = new InsertStagingFilterClosure();
                 binder.InsertStagingTableFilterFormula2 = value;
-                CultureName = binder.InsertStagingTableFilterFormula2;
+                InsertStagingTableFilterFormulaValue = binder.InsertStagingTableFilterFormula2;
                 ActionCallbacks.Add(binder.ApplyInsertStagingTableFilterFormula);
             }
         }
@@ -361,16 +361,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds UpdateStagingTableFilterFormula.
         /// </summary>
-        internal string DateFormat;
+        internal string UpdateStagingTableFilterFormulaValue;
 
         public string UpdateStagingTableFilterFormula
         {
-            get { return DateFormat; }
+            get { return UpdateStagingTableFilterFormulaValue; }
             set
             {
                 UpdateStagingFilterClosure binder = new UpdateStagingFilterClosure();
                 binder.UpdateStagingTableFilterFormula2 = value;
-                DateFormat = binder.UpdateStagingTableFilterFormula2;
+                UpdateStagingTableFilterFormulaValue = binder.UpdateStagingTableFilterFormula2;
                 ActionCallbacks.Add(binder.ApplyUpdateStagingTableFilterFormula);
             }
         }
@@ -378,16 +378,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds DeleteStagingTableFilterFormula.
         /// </summary>
-        internal string NumberFormat;
+        internal string DeleteStagingTableFilterFormulaValue;
 
         public string DeleteStagingTableFilterFormula
         {
-            get { return NumberFormat; }
+            get { return DeleteStagingTableFilterFormulaValue; }
             set
             {
                 DeleteStagingFilterClosure binder = new DeleteStagingFilterClosure();
                 binder.DeleteStagingTableFilterFormula2 = value;
-                NumberFormat = binder.DeleteStagingTableFilterFormula2;
+                DeleteStagingTableFilterFormulaValue = binder.DeleteStagingTableFilterFormula2;
                 ActionCallbacks.Add(binder.ApplyDeleteStagingTableFilterFormula);
             }
         }
@@ -396,16 +396,16 @@ namespace GarbeNia
         /// Holds SynchronizeDeleteDestinationTableFilterFormula. It filters the destination table,
         /// not a staging table.
         /// </summary>
-        internal string EncodingName;
+        internal string SynchronizeDeleteDestinationTableFilterFormulaValue;
 
         public string SynchronizeDeleteDestinationTableFilterFormula
         {
-            get { return EncodingName; }
+            get { return SynchronizeDeleteDestinationTableFilterFormulaValue; }
             set
             {
                 SynchronizeDeleteDestinationFilterClosure binder = new SynchronizeDeleteDestinationFilterClosure();
                 binder.SynchronizeDeleteDestinationTableFilterFormula2 = value;
-                EncodingName = binder.SynchronizeDeleteDestinationTableFilterFormula2;
+                SynchronizeDeleteDestinationTableFilterFormulaValue = binder.SynchronizeDeleteDestinationTableFilterFormula2;
                 ActionCallbacks.Add(binder.ApplySynchronizeDeleteDestinationTableFilterFormula);
             }
         }
@@ -413,16 +413,16 @@ namespace GarbeNia
         /// <summary>
         /// Holds SynchronizeSoftDeleteFormula.
         /// </summary>
-        internal string CollationName;
+        internal string SynchronizeSoftDeleteFormulaValue;
 
         public string SynchronizeSoftDeleteFormula
         {
-            get { return CollationName; }
+            get { return SynchronizeSoftDeleteFormulaValue; }
             set
             {
                 SynchronizeSoftDeleteClosure binder = new SynchronizeSoftDeleteClosure();
                 binder.SynchronizeSoftDeleteFormula2 = value;
-                CollationName = binder.SynchronizeSoftDeleteFormula2;
+                SynchronizeSoftDeleteFormulaValue = binder.SynchronizeSoftDeleteFormula2;
                 ActionCallbacks.Add(binder.ApplySynchronizeSoftDeleteFormula);
             }
         }

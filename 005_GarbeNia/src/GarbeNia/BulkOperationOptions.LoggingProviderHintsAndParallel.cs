@@ -16,16 +16,16 @@ namespace GarbeNia
         /// </summary>
         public string ColumnSynchronizeDeleteKeySubsetFormula
         {
-            get { return LanguageName; }
+            get { return ColumnSynchronizeDeleteKeySubsetFormulaValue; }
             set
             {
                 // Each set creates its own binder, so the queued callback keeps the value from
                 // this call even if the property is set again before the callbacks run.
                 ColumnSynchronizeDeleteKeySubsetFormulaBinder binder = new ColumnSynchronizeDeleteKeySubsetFormulaBinder();
                 binder.ColumnSynchronizeDeleteKeySubsetFormula2 = value;
-                // The getter returns LanguageName, so reading the property reflects the last set
+                // The getter returns ColumnSynchronizeDeleteKeySubsetFormulaValue, so reading the property reflects the last set
                 // even before any callback has been applied.
-                LanguageName = binder.ColumnSynchronizeDeleteKeySubsetFormula2;
+                ColumnSynchronizeDeleteKeySubsetFormulaValue = binder.ColumnSynchronizeDeleteKeySubsetFormula2;
                 // Every set appends a callback and nothing is ever removed, so setting the
                 // property twice queues two callbacks, which run in the order they were added.
                 ActionCallbacks.Add(binder.ApplyColumnSynchronizeDeleteKeySubsetFormula);
@@ -58,14 +58,14 @@ namespace GarbeNia
         /// </summary>
         public bool UseStopwatchForSqlExecutingTime
         {
-            get { return DumpEnabled; }
+            get { return UseStopwatchForSqlExecutingTimeValue; }
             set
             {
-                // The flag is stored in DumpEnabled and read back from it, so the getter returns
+                // The flag is stored in UseStopwatchForSqlExecutingTimeValue and read back from it, so the getter returns
                 // the value most recently set.
                 StopwatchFlagState binder = new StopwatchFlagState();
                 binder.UseStopwatchForSqlExecutingTime2 = value;
-                DumpEnabled = binder.UseStopwatchForSqlExecutingTime2;
+                UseStopwatchForSqlExecutingTimeValue = binder.UseStopwatchForSqlExecutingTime2;
                 // A null stopwatch is not rejected here; whatever was passed in is queued as is.
                 ActionCallbacks.Add(binder.ApplyUseStopwatchForSqlExecutingTime);
             }
@@ -124,14 +124,14 @@ namespace GarbeNia
         /// <summary>A flag indicating whether to use the log dump.</summary>
         public bool UseLogDump
         {
-            get { return IsLogging; }
+            get { return UseLogDumpValue; }
             set
             {
-                // This flag is kept in IsLogging; LogDump and AddLogExecuting are set separately
+                // This flag is kept in UseLogDumpValue; LogDump and AddLogExecuting are set separately
                 // and are not checked here.
                 UseLogDumpBinder binder = new UseLogDumpBinder();
                 binder.UseLogDump2 = value;
-                IsLogging = binder.UseLogDump2;
+                UseLogDumpValue = binder.UseLogDump2;
                 ActionCallbacks.Add(binder.ApplyUseLogDump);
             }
         }
@@ -141,13 +141,13 @@ namespace GarbeNia
         /// </summary>
         public Action<object, StringBuilder> AddLogExecuting
         {
-            get { return DumpWriter; }
+            get { return AddLogExecutingValue; }
             set
             {
                 // A null AddLogExecuting delegate is accepted and queued like any other value.
                 AddLogExecutingBinder binder = new AddLogExecutingBinder();
                 binder.AddLogExecuting2 = value;
-                DumpWriter = binder.AddLogExecuting2;
+                AddLogExecutingValue = binder.AddLogExecuting2;
                 ActionCallbacks.Add(binder.ApplyAddLogExecuting);
             }
         }
@@ -157,14 +157,14 @@ namespace GarbeNia
         /// </summary>
         public bool IgnoreOnMergeUpdate
         {
-            get { return IncludeStackTrace; }
+            get { return IgnoreOnMergeUpdateValue; }
             set
             {
-                // The update flag is stored in IncludeStackTrace and the insert flag in
-                // IncludeSql, so each can be set without affecting the other.
+                // The update flag is stored in IgnoreOnMergeUpdateValue and the insert flag in
+                // IgnoreOnMergeInsertValue, so each can be set without affecting the other.
                 IgnoreOnMergeUpdateBinder binder = new IgnoreOnMergeUpdateBinder();
                 binder.IgnoreOnMergeUpdate2 = value;
-                IncludeStackTrace = binder.IgnoreOnMergeUpdate2;
+                IgnoreOnMergeUpdateValue = binder.IgnoreOnMergeUpdate2;
                 ActionCallbacks.Add(binder.ApplyIgnoreOnMergeUpdate);
             }
         }
@@ -174,12 +174,12 @@ namespace GarbeNia
         /// </summary>
         public bool IgnoreOnMergeInsert
         {
-            get { return IncludeSql; }
+            get { return IgnoreOnMergeInsertValue; }
             set
             {
                 IgnoreOnMergeInsertBinder binder = new IgnoreOnMergeInsertBinder();
                 binder.IgnoreOnMergeInsert2 = value;
-                IncludeSql = binder.IgnoreOnMergeInsert2;
+                IgnoreOnMergeInsertValue = binder.IgnoreOnMergeInsert2;
                 ActionCallbacks.Add(binder.ApplyIgnoreOnMergeInsert);
             }
         }
@@ -187,13 +187,13 @@ namespace GarbeNia
         /// <summary>A flag used to test the async execution.</summary>
         public bool TestExecuteAsync
         {
-            get { return IncludeParameters; }
+            get { return TestExecuteAsyncValue; }
             set
             {
-                // The value is kept in IncludeParameters, which the getter reads.
+                // The value is kept in TestExecuteAsyncValue, which the getter reads.
                 TestExecuteAsyncBinder binder = new TestExecuteAsyncBinder();
                 binder.TestExecuteAsync2 = value;
-                IncludeParameters = binder.TestExecuteAsync2;
+                TestExecuteAsyncValue = binder.TestExecuteAsync2;
                 ActionCallbacks.Add(binder.ApplyTestExecuteAsync);
             }
         }
@@ -203,13 +203,13 @@ namespace GarbeNia
         /// </summary>
         public bool MySqlDisableLocking
         {
-            get { return IncludeTimings; }
+            get { return MySqlDisableLockingValue; }
             set
             {
-                // The value is kept in IncludeTimings, which the getter reads.
+                // The value is kept in MySqlDisableLockingValue, which the getter reads.
                 MySqlDisableLockingBinder binder = new MySqlDisableLockingBinder();
                 binder.MySqlDisableLocking2 = value;
-                IncludeTimings = binder.MySqlDisableLocking2;
+                MySqlDisableLockingValue = binder.MySqlDisableLocking2;
                 ActionCallbacks.Add(binder.ApplyMySqlDisableLocking);
             }
         }
@@ -219,13 +219,13 @@ namespace GarbeNia
         /// </summary>
         public bool UseOracleGlobalSequenceIndexTable
         {
-            get { return IncludeRowCounts; }
+            get { return UseOracleGlobalSequenceIndexTableValue; }
             set
             {
-                // The value is kept in IncludeRowCounts, which the getter reads.
+                // The value is kept in UseOracleGlobalSequenceIndexTableValue, which the getter reads.
                 OracleSequenceState binder = new OracleSequenceState();
                 binder.UseOracleGlobalSequenceIndexTable2 = value;
-                IncludeRowCounts = binder.UseOracleGlobalSequenceIndexTable2;
+                UseOracleGlobalSequenceIndexTableValue = binder.UseOracleGlobalSequenceIndexTable2;
                 ActionCallbacks.Add(binder.ApplyUseOracleGlobalSequenceIndexTable);
             }
         }
@@ -235,13 +235,13 @@ namespace GarbeNia
         /// </summary>
         public string OracleInsertTableHintSql
         {
-            get { return LogPrefix; }
+            get { return OracleInsertTableHintSqlValue; }
             set
             {
                 // The hint text is stored as given; null or empty strings are not checked here.
                 OracleInsertHintState binder = new OracleInsertHintState();
                 binder.OracleInsertTableHintSql2 = value;
-                LogPrefix = binder.OracleInsertTableHintSql2;
+                OracleInsertTableHintSqlValue = binder.OracleInsertTableHintSql2;
                 ActionCallbacks.Add(binder.ApplyOracleInsertTableHintSql);
             }
         }
@@ -251,14 +251,14 @@ namespace GarbeNia
         /// </summary>
         public string OracleSelectInsertIfNotExistsTableHintSql
         {
-            get { return LogFormat; }
+            get { return OracleSelectInsertIfNotExistsTableHintSqlValue; }
             set
             {
                 // Each Oracle hint has its own binder type and field, so setting one hint leaves
                 // the others unchanged.
                 OracleSelectHintState binder = new OracleSelectHintState();
                 binder.OracleSelectInsertIfNotExistsTableHintSql2 = value;
-                LogFormat = binder.OracleSelectInsertIfNotExistsTableHintSql2;
+                OracleSelectInsertIfNotExistsTableHintSqlValue = binder.OracleSelectInsertIfNotExistsTableHintSql2;
                 ActionCallbacks.Add(binder.ApplyOracleSelectInsertIfNotExistsTableHintSql);
             }
         }
@@ -268,12 +268,12 @@ namespace GarbeNia
         /// </summary>
         public string OracleUpdateTableHintSql
         {
-            get { return LogSuffix; }
+            get { return OracleUpdateTableHintSqlValue; }
             set
             {
                 OracleUpdateHintState binder = new OracleUpdateHintState();
                 binder.OracleUpdateTableHintSql2 = value;
-                LogSuffix = binder.OracleUpdateTableHintSql2;
+                OracleUpdateTableHintSqlValue = binder.OracleUpdateTableHintSql2;
                 ActionCallbacks.Add(binder.ApplyOracleUpdateTableHintSql);
             }
         }
@@ -283,12 +283,12 @@ namespace GarbeNia
         /// </summary>
         public string OracleDeleteTableHintSql
         {
-            get { return LogSeparator; }
+            get { return OracleDeleteTableHintSqlValue; }
             set
             {
                 OracleDeleteHintState binder = new OracleDeleteHintState();
                 binder.OracleDeleteTableHintSql2 = value;
-                LogSeparator = binder.OracleDeleteTableHintSql2;
+                OracleDeleteTableHintSqlValue = binder.OracleDeleteTableHintSql2;
                 ActionCallbacks.Add(binder.ApplyOracleDeleteTableHintSql);
             }
         }
@@ -298,12 +298,12 @@ namespace GarbeNia
         /// </summary>
         public string OracleMergeInsertTableHintSql
         {
-            get { return LogTemplate; }
+            get { return OracleMergeInsertTableHintSqlValue; }
             set
             {
                 OracleMergeInsertHintState binder = new OracleMergeInsertHintState();
                 binder.OracleMergeInsertTableHintSql2 = value;
-                LogTemplate = binder.OracleMergeInsertTableHintSql2;
+                OracleMergeInsertTableHintSqlValue = binder.OracleMergeInsertTableHintSql2;
                 ActionCallbacks.Add(binder.ApplyOracleMergeInsertTableHintSql);
             }
         }
@@ -313,12 +313,12 @@ namespace GarbeNia
         /// </summary>
         public string OracleMergeUpdateTableHintSql
         {
-            get { return LogMessageText; }
+            get { return OracleMergeUpdateTableHintSqlValue; }
             set
             {
                 OracleMergeUpdateHintState binder = new OracleMergeUpdateHintState();
                 binder.OracleMergeUpdateTableHintSql2 = value;
-                LogMessageText = binder.OracleMergeUpdateTableHintSql2;
+                OracleMergeUpdateTableHintSqlValue = binder.OracleMergeUpdateTableHintSql2;
                 ActionCallbacks.Add(binder.ApplyOracleMergeUpdateTableHintSql);
             }
         }
@@ -328,13 +328,13 @@ namespace GarbeNia
         /// </summary>
         public bool ForceSelectOutput
         {
-            get { return IsLogFlushed; }
+            get { return ForceSelectOutputValue; }
             set
             {
-                // The value is kept in IsLogFlushed, which the getter reads.
+                // The value is kept in ForceSelectOutputValue, which the getter reads.
                 ForceSelectOutputBinder binder = new ForceSelectOutputBinder();
                 binder.ForceSelectOutput2 = value;
-                IsLogFlushed = binder.ForceSelectOutput2;
+                ForceSelectOutputValue = binder.ForceSelectOutput2;
                 ActionCallbacks.Add(binder.ApplyForceSelectOutput);
             }
         }
@@ -344,15 +344,15 @@ namespace GarbeNia
         /// </summary>
         public int ParallelBatchByTask
         {
-            get { return Concurrency; }
+            get { return ParallelBatchByTaskValue; }
             set
             {
                 // No range check is made; zero or negative task counts are stored and queued as
                 // given.
                 BatchByTaskState binder = new BatchByTaskState();
                 binder.ParallelBatchByTask2 = value;
-                // The value is kept in Concurrency, which the getter reads.
-                Concurrency = binder.ParallelBatchByTask2;
+                // The value is kept in ParallelBatchByTaskValue, which the getter reads.
+                ParallelBatchByTaskValue = binder.ParallelBatchByTask2;
                 ActionCallbacks.Add(binder.ApplyParallelBatchByTask);
             }
         }
@@ -362,13 +362,13 @@ namespace GarbeNia
         /// </summary>
         public int ParallelMinBatch
         {
-            get { return LogBufferSize; }
+            get { return ParallelMinBatchValue; }
             set
             {
                 // No range check is made; zero or negative values are stored and queued as given.
                 MinBatchState binder = new MinBatchState();
                 binder.ParallelMinBatch2 = value;
-                LogBufferSize = binder.ParallelMinBatch2;
+                ParallelMinBatchValue = binder.ParallelMinBatch2;
                 ActionCallbacks.Add(binder.ApplyParallelMinBatch);
             }
         }
@@ -378,14 +378,14 @@ namespace GarbeNia
         /// </summary>
         public int ParallelMinRecord
         {
-            get { return LogFlushInterval; }
+            get { return ParallelMinRecordValue; }
             set
             {
-                // ParallelMinRecord is stored in LogFlushInterval, separately from
+                // ParallelMinRecord is stored in ParallelMinRecordValue, separately from
                 // ParallelMinBatch.
                 MinRecordState2 binder = new MinRecordState2();
                 binder.ParallelMinRecord2 = value;
-                LogFlushInterval = binder.ParallelMinRecord2;
+                ParallelMinRecordValue = binder.ParallelMinRecord2;
                 ActionCallbacks.Add(binder.ApplyParallelMinRecord);
             }
         }
@@ -395,14 +395,14 @@ namespace GarbeNia
         /// </summary>
         public bool UseParallel
         {
-            get { return IsVerbose; }
+            get { return UseParallelValue; }
             set
             {
                 // Setting UseParallel does not change ParallelBatchByTask, ParallelMinBatch or
                 // ParallelMinRecord; each is queued on its own.
                 ParallelState binder = new ParallelState();
                 binder.UseParallel2 = value;
-                IsVerbose = binder.UseParallel2;
+                UseParallelValue = binder.UseParallel2;
                 ActionCallbacks.Add(binder.ApplyUseParallel);
             }
         }

@@ -11,19 +11,19 @@ namespace GarbeNia
         #region Options
 
         ///<summary>Gets or sets a value to add to INSERT INTO SQL statement: OVERRIDING SYSTEM VALUE</summary>
-        public bool UsePostgreSqlInsertOverridingSystemValue { get { return UseAsyncExecution; } set { var binder = new UsePostgreSqlInsertOverridingSystemValueBinder(); binder.UsePostgreSqlInsertOverridingSystemValue2 = value; UseAsyncExecution = binder.UsePostgreSqlInsertOverridingSystemValue2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlInsertOverridingSystemValue); } }
+        public bool UsePostgreSqlInsertOverridingSystemValue { get { return UsePostgreSqlInsertOverridingSystemValueFlag; } set { var binder = new UsePostgreSqlInsertOverridingSystemValueBinder(); binder.UsePostgreSqlInsertOverridingSystemValue2 = value; UsePostgreSqlInsertOverridingSystemValueFlag = binder.UsePostgreSqlInsertOverridingSystemValue2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlInsertOverridingSystemValue); } }
 
         ///<summary>Gets or sets a value that determines if PostgreSQL ON CONFLICT DO UPDATE clause should be used instead of MERGE during the merge operation.</summary>
-        public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate { get { return IsCancelable; } set { var binder = new UsePostgreOnMergeSqlInsertOnConflictDoUpdateBinder(); binder.UsePostgreOnMergeSqlInsertOnConflictDoUpdate2 = value; IsCancelable = binder.UsePostgreOnMergeSqlInsertOnConflictDoUpdate2; ActionCallbacks.Add(binder.ApplyUsePostgreOnMergeSqlInsertOnConflictDoUpdate); } }
+        public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate { get { return UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue; } set { var binder = new UsePostgreOnMergeSqlInsertOnConflictDoUpdateBinder(); binder.UsePostgreOnMergeSqlInsertOnConflictDoUpdate2 = value; UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue = binder.UsePostgreOnMergeSqlInsertOnConflictDoUpdate2; ActionCallbacks.Add(binder.ApplyUsePostgreOnMergeSqlInsertOnConflictDoUpdate); } }
 
         ///<summary>Gets or sets a value to add to INSERT INTO SQL statement: OVERRIDING USER VALUE</summary>
-        public bool UsePostgreSqlInsertOverridingUserValue { get { return IsPaused; } set { var binder = new UsePostgreSqlInsertOverridingUserValueBinder(); binder.UsePostgreSqlInsertOverridingUserValue2 = value; IsPaused = binder.UsePostgreSqlInsertOverridingUserValue2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlInsertOverridingUserValue); } }
+        public bool UsePostgreSqlInsertOverridingUserValue { get { return UsePostgreSqlInsertOverridingUserValueFlag; } set { var binder = new UsePostgreSqlInsertOverridingUserValueBinder(); binder.UsePostgreSqlInsertOverridingUserValue2 = value; UsePostgreSqlInsertOverridingUserValueFlag = binder.UsePostgreSqlInsertOverridingUserValue2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlInsertOverridingUserValue); } }
 
         ///<summary>Gets or sets PostgreSQL binary import create timeout</summary>
-        public TimeSpan PostgreSqlBinaryImportTimeout { get { return ExecutionTimeout; } set { var binder = new PostgreSqlBinaryImportTimeoutBinder(); binder.PostgreSqlBinaryImportTimeout2 = value; ExecutionTimeout = binder.PostgreSqlBinaryImportTimeout2; ActionCallbacks.Add(binder.ApplyPostgreSqlBinaryImportTimeout); } }
+        public TimeSpan PostgreSqlBinaryImportTimeout { get { return PostgreSqlBinaryImportTimeoutValue; } set { var binder = new PostgreSqlBinaryImportTimeoutBinder(); binder.PostgreSqlBinaryImportTimeout2 = value; PostgreSqlBinaryImportTimeoutValue = binder.PostgreSqlBinaryImportTimeout2; ActionCallbacks.Add(binder.ApplyPostgreSqlBinaryImportTimeout); } }
 
         ///<summary>Gets or sets a value to add to INSERT INTO SQL statement: ON CONFLICT DO NOTHING</summary>
-        public bool UsePostgreSqlInsertOnConflictDoNothing { get { return IsDebugMode; } set { var binder = new UsePostgreSqlInsertOnConflictDoNothingBinder(); binder.UsePostgreSqlInsertOnConflictDoNothing2 = value; IsDebugMode = binder.UsePostgreSqlInsertOnConflictDoNothing2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlInsertOnConflictDoNothing); } }
+        public bool UsePostgreSqlInsertOnConflictDoNothing { get { return UsePostgreSqlInsertOnConflictDoNothingValue; } set { var binder = new UsePostgreSqlInsertOnConflictDoNothingBinder(); binder.UsePostgreSqlInsertOnConflictDoNothing2 = value; UsePostgreSqlInsertOnConflictDoNothingValue = binder.UsePostgreSqlInsertOnConflictDoNothing2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlInsertOnConflictDoNothing); } }
 
         ///<summary>Gets or sets a value indicating whether to use the PostgreSQL time zone setting</summary>
         public bool UsePostgreSqlTimeZone { get { return UsePostgreSqlTimeZoneValue; } set { var binder = new UsePostgreSqlTimeZoneBinder(); binder.UsePostgreSqlTimeZone2 = value; UsePostgreSqlTimeZoneValue = binder.UsePostgreSqlTimeZone2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlTimeZone); } }
@@ -32,10 +32,10 @@ namespace GarbeNia
         public bool DisablePostgreSqlSpecializedCastForIdentity { get { return DisablePostgreSqlSpecializedCastValue; } set { var binder = new DisablePostgreSqlSpecializedCastForIdentityBinder(); binder.DisablePostgreSqlSpecializedCastForIdentity2 = value; DisablePostgreSqlSpecializedCastValue = binder.DisablePostgreSqlSpecializedCastForIdentity2; ActionCallbacks.Add(binder.ApplyDisablePostgreSqlSpecializedCastForIdentity); } }
         
         ///<summary>Gets or sets PostgreSQL UseInformationSchema2</summary>
-        public bool UsePostgreSqlGetInformationSchema2 { get { return UseEventLog; } set { var binder = new UsePostgreSqlGetInformationSchema2Binder(); binder.UsePostgreSqlGetInformationSchema22 = value; UseEventLog = binder.UsePostgreSqlGetInformationSchema22; ActionCallbacks.Add(binder.ApplyUsePostgreSqlGetInformationSchema2); } }
+        public bool UsePostgreSqlGetInformationSchema2 { get { return UsePostgreSqlGetInformationSchema2Value; } set { var binder = new UsePostgreSqlGetInformationSchema2Binder(); binder.UsePostgreSqlGetInformationSchema22 = value; UsePostgreSqlGetInformationSchema2Value = binder.UsePostgreSqlGetInformationSchema22; ActionCallbacks.Add(binder.ApplyUsePostgreSqlGetInformationSchema2); } }
 
         ///<summary>Gets or sets PostgreSQL Unprepare</summary>
-        public bool UsePostgreSqlUnprepare { get { return UseFileLog; } set { var binder = new UsePostgreSqlUnprepareBinder(); binder.UsePostgreSqlUnprepare2 = value; UseFileLog = binder.UsePostgreSqlUnprepare2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlUnprepare); } }
+        public bool UsePostgreSqlUnprepare { get { return UsePostgreSqlUnprepareValue; } set { var binder = new UsePostgreSqlUnprepareBinder(); binder.UsePostgreSqlUnprepare2 = value; UsePostgreSqlUnprepareValue = binder.UsePostgreSqlUnprepare2; ActionCallbacks.Add(binder.ApplyUsePostgreSqlUnprepare); } }
 
         /// <summary>
         /// Unlike the public options above, this setter queues no callback in ActionCallbacks, so
@@ -80,10 +80,10 @@ namespace GarbeNia
         public int RowsAffected { get { return LastResult.RowsAffected; } set { var binder = new RowsAffectedBinder(); binder.RowsAffected2 = value; LastResult.RowsAffected = binder.RowsAffected2; ActionCallbacks.Add(binder.ApplyRowsAffected); } }
 
         ///<summary>Gets or sets a value indicating whether to use rows affected after operations</summary>
-        public bool UseRowsAffected { get { return IsCaseFolded; } set { var binder = new UseRowsAffectedBinder(); binder.UseRowsAffected2 = value; IsCaseFolded = binder.UseRowsAffected2; ActionCallbacks.Add(binder.ApplyUseRowsAffected); } }
+        public bool UseRowsAffected { get { return UseRowsAffectedValue; } set { var binder = new UseRowsAffectedBinder(); binder.UseRowsAffected2 = value; UseRowsAffectedValue = binder.UseRowsAffected2; ActionCallbacks.Add(binder.ApplyUseRowsAffected); } }
 
         ///<summary>Gets or sets a value indicating whether to validate no duplicate key</summary>
-        public bool ValidateNoDuplicateKey { get { return UseSchemaCache; } set { var binder = new ValidateNoDuplicateKeyBinder(); binder.ValidateNoDuplicateKey2 = value; UseSchemaCache = binder.ValidateNoDuplicateKey2; ActionCallbacks.Add(binder.ApplyValidateNoDuplicateKey); } }
+        public bool ValidateNoDuplicateKey { get { return ValidateNoDuplicateKeyValue; } set { var binder = new ValidateNoDuplicateKeyBinder(); binder.ValidateNoDuplicateKey2 = value; ValidateNoDuplicateKeyValue = binder.ValidateNoDuplicateKey2; ActionCallbacks.Add(binder.ApplyValidateNoDuplicateKey); } }
 
         #endregion
     }

@@ -8,7 +8,7 @@ namespace GarbeNia
     {
         #region Properties
 
-        internal bool EnableDefaultBehavior = true;
+        internal bool UseInternalTransactionValue = true;
 
 
         /// <summary>
@@ -17,10 +17,10 @@ namespace GarbeNia
         /// <returns>Returns the schema name used by the temp table.</returns>
         public string TemporaryTableSchemaName
         {
-            get { return this.ObjectNameText; }
+            get { return this.TemporaryTableSchemaNameValue; }
             set
             {
-                this.ObjectNameText = value;
+                this.TemporaryTableSchemaNameValue = value;
                 // Each assignment adds one more callback and never replaces an earlier one, so
                 // setting this property twice records two actions. The backing field and the
                 // replayed action both take the same value.
@@ -68,10 +68,10 @@ namespace GarbeNia
         {
             // The getter and setter use this backing field to store the temporary table name. Null
             // is recorded and replayed like any other value.
-            get { return this.StatementPrefix; }
+            get { return this.TemporaryTableNameValue; }
             set
             {
-                this.StatementPrefix = value;
+                this.TemporaryTableNameValue = value;
                 this.ActionCallbacks.Add(i => i.TemporaryTableName = value);
             }
         }
@@ -131,10 +131,10 @@ namespace GarbeNia
         {
             // The backing field name does not match the property. Go by the property name; the
             // field only stores this flag.
-            get { return this.IsReadOnlyMode; }
+            get { return this.TemporaryTableIsMemoryValue; }
             set
             {
-                this.IsReadOnlyMode = value;
+                this.TemporaryTableIsMemoryValue = value;
                 this.ActionCallbacks.Add(i => i.TemporaryTableIsMemory = value);
             }
         }
@@ -231,10 +231,10 @@ namespace GarbeNia
         {
             // The backing field name does not describe this setting. It only stores the UnsafeMode
             // flag, which is replayed through the UnsafeMode property.
-            get { return this.IsTransactionOwned; }
+            get { return this.UnsafeModeValue; }
             set
             {
-                this.IsTransactionOwned = value;
+                this.UnsafeModeValue = value;
                 this.ActionCallbacks.Add(i => i.UnsafeMode = value);
             }
         }
@@ -248,10 +248,10 @@ namespace GarbeNia
         {
             // The backing field name is unrelated to mapping validation. It only stores the
             // ValidateAllSourceMapped flag.
-            get { return this.IsNestedTransaction; }
+            get { return this.ValidateAllSourceMappedValue; }
             set
             {
-                this.IsNestedTransaction = value;
+                this.ValidateAllSourceMappedValue = value;
                 this.ActionCallbacks.Add(i => i.ValidateAllSourceMapped = value);
             }
         }
@@ -265,10 +265,10 @@ namespace GarbeNia
         {
             // The backing field name is unrelated to mapping validation. It only stores the
             // ValidateAllDestinationMapped flag.
-            get { return this.IsSavepointEnabled; }
+            get { return this.ValidateAllDestinationMappedValue; }
             set
             {
-                this.IsSavepointEnabled = value;
+                this.ValidateAllDestinationMappedValue = value;
                 this.ActionCallbacks.Add(i => i.ValidateAllDestinationMapped = value);
             }
         }
@@ -297,21 +297,21 @@ namespace GarbeNia
         /// These internal defaults are set by field initializers. No property setters record them,
         /// so RunOptionActions never replays them.
         /// </summary>
-        internal int BatchSize3 = 25;
+        internal int CombineMaxCommandValue = 25;
 
         internal List<ColumnMapping> ColumnMappings2 = new List<ColumnMapping>();
 
         internal DefaultValueResolutionType DefaultResolution = DefaultValueResolutionType.None;
 
-        internal bool AllowImplicitMapping = true;
+        internal bool AutoMapOutputDirectionValue = true;
 
-        internal int Concurrency = 1;
+        internal int ParallelBatchByTaskValue = 1;
 
         internal ResultInfo LastResult = new ResultInfo();
 
         internal int BatchByTableSetting = 11;
 
-        internal bool EnableStatistics = true;
+        internal bool TemporaryTableUseTableLockValue = true;
 
         /// <summary>
         /// Replays every recorded setter call on the operation in the order it was made. If a

@@ -18,11 +18,11 @@ namespace GarbeNia
         {
             // The getter reads only the stored member, not the running operation, so it reports
             // the last assigned value even before any callback runs.
-            get { return ForceInsertNulls; }
+            get { return AutoTruncateValue; }
             // Each assignment adds a new callback, so setting the option twice queues two
             // callbacks. Each lambda captures its own copy of value, so a later assignment never
             // changes a callback that is already queued.
-            set { ForceInsertNulls = value; ActionCallbacks.Add(b => b.AutoTruncate = value); }
+            set { AutoTruncateValue = value; ActionCallbacks.Add(b => b.AutoTruncate = value); }
         }
         #endregion
 
@@ -32,40 +32,40 @@ namespace GarbeNia
         /// </summary>
         public bool DisableSqlBulkCopyDirect
         {
-            get { return UseSequences; }
+            get { return DisableSqlBulkCopyDirectValue; }
             // The same pattern is used for every option: store the value first, then queue a
             // callback that copies it onto the operation passed in as b.
-            set { UseSequences = value; ActionCallbacks.Add(b => b.DisableSqlBulkCopyDirect = value); }
+            set { DisableSqlBulkCopyDirectValue = value; ActionCallbacks.Add(b => b.DisableSqlBulkCopyDirect = value); }
         }
         public bool HasColumnEncrypted
         {
-            get { return UseMergeStatement; }
+            get { return HasColumnEncryptedValue; }
             // The value is stored even if no operation ever receives the callback, so reading it
             // back always returns what was last assigned.
-            set { UseMergeStatement = value; ActionCallbacks.Add(b => b.HasColumnEncrypted = value); }
+            set { HasColumnEncryptedValue = value; ActionCallbacks.Add(b => b.HasColumnEncrypted = value); }
         }
 
 
         public bool InsertKeepIdentity
         {
-            get { return UseIdentityOutput; }
+            get { return InsertKeepIdentityValue; }
             // A false assignment is queued as well, so setting false after true still adds a
             // callback.
-            set { UseIdentityOutput = value; ActionCallbacks.Add(b => b.InsertKeepIdentity = value); }
+            set { InsertKeepIdentityValue = value; ActionCallbacks.Add(b => b.InsertKeepIdentity = value); }
         }
         public bool IsCheckConstraintOnInsertDisabled
         {
-            get { return UseTableVariable; }
-            set { UseTableVariable = value; ActionCallbacks.Add(b => b.IsCheckConstraintOnInsertDisabled = value); }
+            get { return IsCheckConstraintOnInsertDisabledValue; }
+            set { IsCheckConstraintOnInsertDisabledValue = value; ActionCallbacks.Add(b => b.IsCheckConstraintOnInsertDisabled = value); }
         }
         /// <summary>
         ///   Specifies on the bulk operation is in read only mode, so the bulk don't save the change.
         /// </summary>
         public bool IsReadOnly
         {
-            get { return UseXmlColumns; }
+            get { return IsReadOnlyValue; }
             // The read-only flag is replayed through its own callback, like every other option.
-            set { UseXmlColumns = value; ActionCallbacks.Add(b => b.IsReadOnly = value); }
+            set { IsReadOnlyValue = value; ActionCallbacks.Add(b => b.IsReadOnly = value); }
         }
 
         /// <summary>
@@ -74,33 +74,33 @@ namespace GarbeNia
         /// </summary>
         public bool DisableTemporaryTableClusteredIndex
         {
-            get { return UseMetadataCache; }
-            set { UseMetadataCache = value; ActionCallbacks.Add(b => b.DisableTemporaryTableClusteredIndex = value); }
+            get { return DisableTemporaryTableClusteredIndexValue; }
+            set { DisableTemporaryTableClusteredIndexValue = value; ActionCallbacks.Add(b => b.DisableTemporaryTableClusteredIndex = value); }
         }
         public bool ForceOutputFromUnmodifiedRow
         {
-            get { return UseTemporaryTables; }
-            set { UseTemporaryTables = value; ActionCallbacks.Add(b => b.ForceOutputFromUnmodifiedRow = value); }
+            get { return ForceOutputFromUnmodifiedRowValue; }
+            set { ForceOutputFromUnmodifiedRowValue = value; ActionCallbacks.Add(b => b.ForceOutputFromUnmodifiedRow = value); }
         }
         public bool MergeKeepIdentity
         {
-            get { return UseRowVersion; }
-            set { UseRowVersion = value; ActionCallbacks.Add(b => b.MergeKeepIdentity = value); }
+            get { return MergeKeepIdentityValue; }
+            set { MergeKeepIdentityValue = value; ActionCallbacks.Add(b => b.MergeKeepIdentity = value); }
         }
         public bool SynchronizeIgnoreInsert
         {
-            get { return UseSpatialColumns; }
-            set { UseSpatialColumns = value; ActionCallbacks.Add(b => b.SynchronizeIgnoreInsert = value); }
+            get { return SynchronizeIgnoreInsertValue; }
+            set { SynchronizeIgnoreInsertValue = value; ActionCallbacks.Add(b => b.SynchronizeIgnoreInsert = value); }
         }
         public bool SynchronizeIgnoreUpdate
         {
-            get { return UseGeometryColumns; }
-            set { UseGeometryColumns = value; ActionCallbacks.Add(b => b.SynchronizeIgnoreUpdate = value); }
+            get { return SynchronizeIgnoreUpdateValue; }
+            set { SynchronizeIgnoreUpdateValue = value; ActionCallbacks.Add(b => b.SynchronizeIgnoreUpdate = value); }
         }
         public bool SynchronizeKeepidentity
         {
-            get { return UseBinaryColumns; }
-            set { UseBinaryColumns = value; ActionCallbacks.Add(b => b.SynchronizeKeepidentity = value); }
+            get { return SynchronizeKeepidentityValue; }
+            set { SynchronizeKeepidentityValue = value; ActionCallbacks.Add(b => b.SynchronizeKeepidentity = value); }
         }
 
         /// <summary>
@@ -108,8 +108,8 @@ namespace GarbeNia
         /// </summary>
         public bool SynchronizeOnlyDelete
         {
-            get { return UseJsonColumns; }
-            set { UseJsonColumns = value; ActionCallbacks.Add(b => b.SynchronizeOnlyDelete = value); }
+            get { return SynchronizeOnlyDeleteValue; }
+            set { SynchronizeOnlyDeleteValue = value; ActionCallbacks.Add(b => b.SynchronizeOnlyDelete = value); }
         }
         /// <summary>
         ///   Specifies if the sql bulk operation use the table hint <b>TABLOCK</b> with the temporary table.
@@ -117,10 +117,10 @@ namespace GarbeNia
         /// </summary>
         public bool TemporaryTableUseTableLock
         {
-            get { return EnableStatistics; }
+            get { return TemporaryTableUseTableLockValue; }
             // This flag and UseTableLock have separate members and callbacks, so setting one never
             // changes the other.
-            set { EnableStatistics = value; ActionCallbacks.Add(b => b.TemporaryTableUseTableLock = value); }
+            set { TemporaryTableUseTableLockValue = value; ActionCallbacks.Add(b => b.TemporaryTableUseTableLock = value); }
         }
         /// <summary>
         ///   Specifies if the sql bulk operation use the table hint <b>TABLOCK</b>.
@@ -128,13 +128,13 @@ namespace GarbeNia
         /// </summary>
         public bool UseTableLock
         {
-            get { return IsQuoted; }
-            set { IsQuoted = value; ActionCallbacks.Add(b => b.UseTableLock = value); }
+            get { return UseTableLockValue; }
+            set { UseTableLockValue = value; ActionCallbacks.Add(b => b.UseTableLock = value); }
         }
         public bool UseTempDbForColumnEncrypted
         {
-            get { return UseUpsert; }
-            set { UseUpsert = value; ActionCallbacks.Add(b => b.UseTempDbForColumnEncrypted = value); }
+            get { return UseTempDbForColumnEncryptedValue; }
+            set { UseTempDbForColumnEncryptedValue = value; ActionCallbacks.Add(b => b.UseTempDbForColumnEncrypted = value); }
         }
 
         #endregion
@@ -145,10 +145,10 @@ namespace GarbeNia
         /// </summary>
         public int? SqlBulkCopyOptions
         {
-            get { return CommandTimeoutSeconds; }
+            get { return SqlBulkCopyOptionsValue; }
             // Null is stored and queued like any other value, so assigning null adds a callback
             // that sets null on the operation.
-            set { CommandTimeoutSeconds = value; ActionCallbacks.Add(b => b.SqlBulkCopyOptions = value); }
+            set { SqlBulkCopyOptionsValue = value; ActionCallbacks.Add(b => b.SqlBulkCopyOptions = value); }
         }
         #endregion
 
@@ -159,10 +159,10 @@ namespace GarbeNia
         /// </summary>
         public int TemporaryTableBatchByTable
         {
-            get { return MaxRetryCount; }
+            get { return TemporaryTableBatchByTableValue; }
             // Any int is accepted here, including zero and negative values. No range check is made
             // before the value is queued.
-            set { MaxRetryCount = value; ActionCallbacks.Add(b => b.TemporaryTableBatchByTable = value); }
+            set { TemporaryTableBatchByTableValue = value; ActionCallbacks.Add(b => b.TemporaryTableBatchByTable = value); }
         }
         /// <summary>
         ///   Specifies the batch insert size used when the bulk data is inserted into the temporary table.
@@ -174,10 +174,10 @@ namespace GarbeNia
         /// </summary>
         public int TemporaryTableInsertBatchSize
         {
-            get { return RetryDelayMs; }
+            get { return TemporaryTableInsertBatchSizeValue; }
             // Per the summary, zero or less turns off batch insert. The value is queued unchanged
             // either way.
-            set { RetryDelayMs = value; ActionCallbacks.Add(b => b.TemporaryTableInsertBatchSize = value); }
+            set { TemporaryTableInsertBatchSizeValue = value; ActionCallbacks.Add(b => b.TemporaryTableInsertBatchSize = value); }
         }
         /// <summary>
         ///   Specifies if the sql bulk operation will use <see cref="SqlBulkCopy"/> or <see cref="SqlCommand"/> with insert when the temporary table is use for the sql bulk operation.
@@ -199,19 +199,19 @@ namespace GarbeNia
         /// </summary>
         public string TableHintSql
         {
-            get { return QuoteCharacter; }
+            get { return TableHintSqlValue; }
             // The hint text is stored and queued as given, without validation. Null or empty
             // strings are passed through unchanged.
-            set { QuoteCharacter = value; ActionCallbacks.Add(b => b.TableHintSql = value); }
+            set { TableHintSqlValue = value; ActionCallbacks.Add(b => b.TableHintSql = value); }
         }
         /// <summary>
         ///   Specifies sql appended to the temporary table when it is created.
         /// </summary>
         public string TemporaryTableAppendSql
         {
-            get { return SqlTemplate; }
+            get { return TemporaryTableAppendSqlValue; }
             // The appended SQL is queued exactly as assigned.
-            set { SqlTemplate = value; ActionCallbacks.Add(b => b.TemporaryTableAppendSql = value); }
+            set { TemporaryTableAppendSqlValue = value; ActionCallbacks.Add(b => b.TemporaryTableAppendSql = value); }
         }
 
         /// <summary>
@@ -220,10 +220,10 @@ namespace GarbeNia
         /// </summary>
         public string QueryHint
         {
-            get { return SqlStatementText; }
+            get { return QueryHintValue; }
             // Like the other string options, every assignment queues its own callback, even when
             // the text repeats the previous value.
-            set { SqlStatementText = value; ActionCallbacks.Add(b => b.QueryHint = value); }
+            set { QueryHintValue = value; ActionCallbacks.Add(b => b.QueryHint = value); }
         }
         #endregion
     }

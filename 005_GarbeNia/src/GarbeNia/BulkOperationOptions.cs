@@ -31,7 +31,7 @@ namespace GarbeNia
         internal Func<string, object, object> AutoMapValueFactoryValue;
         internal Action<string, ColumnMapping> AutoMapColumnBuilderValue;
         internal int BatchDelayIntervalValue;
-        internal int ParallelBatchCount;
+        internal int BatchSizeValue;
         internal int BatchTimeoutSeconds;
         internal bool AllowPartialBatches;
         internal bool SkipValidation;
@@ -41,28 +41,28 @@ namespace GarbeNia
         internal List<BasicColumnMapping> BasicColumnMappings;
         internal IEnumerable<ColumnMappingBase> SourceItems;
         internal IEnumerable<object> SourceObjects;
-        internal bool EnableSoftDelete;
-        internal bool TrackChanges;
+        internal bool OnSynchronizeUpdateUseCoalesceValue;
+        internal bool OnSynchronizeUpdateUseCoalesceDestinationValue;
         internal bool MatchUnderscoresEnabled;
         internal Func<string, string> ColumnNameConverter;
-        internal bool IgnoreCase;
+        internal bool UseSmartMatchNamesValue;
         internal List<string> ColumnInputs;
         internal List<string> ColumnInputOutputs;
         internal List<string> ColumnOutputs;
         internal List<string> ColumnPrimaryKeys;
         internal List<string> ColumnDeleteKeySubset;
         internal List<string> IgnoreMergeInsert;
-        internal List<string> IdentityColumns;
-        internal List<string> ComputedColumns;
+        internal List<string> IgnoreOnMergeUpdateNamesStore;
+        internal List<string> IgnoreOnSynchronizeInsertNamesStore;
         internal List<string> IgnoreSynchronizeUpdate;
         internal List<string> IgnoreInsert;
-        internal List<string> ForeignKeyColumns;
-        internal List<string> IndexColumns;
-        internal List<string> IncludedColumns;
-        internal List<string> ExcludedColumns;
-        internal List<string> SortColumns;
+        internal List<string> IgnoreOnUpdateNamesStore;
+        internal List<string> MergeMatchedAndConditionNamesStore;
+        internal List<string> MergeMatchedAndOneNotConditionNamesStore;
+        internal List<string> UpdateMatchedAndConditionNamesStore;
+        internal List<string> UpdateMatchedAndOneNotConditionNamesStore;
         internal List<string> DeleteMatchedAndCondition;
-        internal List<string> CastColumnNames;
+        internal List<string> IgnoreColumnOutputNamesStore;
         internal List<string> ConvertedColumnNames;
         internal bool IsBulkInsert;
         internal bool AddRowIndexEnabled;
@@ -78,7 +78,7 @@ namespace GarbeNia
         internal object DataSourceValue;
         internal bool DebugEnabled;
         internal bool KeepNulls;
-        internal bool CheckConstraints;
+        internal bool DisableDotCheckForEscapeTableNameValue;
         internal string DestinationTable;
         internal string DestinationSchema;
         internal bool LogSqlStatements;
@@ -97,15 +97,15 @@ namespace GarbeNia
         internal bool ReportProgress;
         internal bool TrackErrors;
         internal bool CollectStatistics;
-        internal bool EnableParallelism;
-        internal Action<BulkOperation> BeforeOperationCallback;
-        internal bool IsPreviewMode;
+        internal bool IncludeGraphValue;
+        internal Action<BulkOperation> IncludeGraphOperationBuilderValue;
+        internal bool UseLegacyBatchOperationValue;
         private Dictionary<string, string> ColumnMapStore;
         internal bool UseDefaultValues;
-        internal bool EmptyStringsAsNull;
+        internal bool DisableColumnPrimaryKeyAutoInputValue;
         internal ErrorModeType ErrorMode2;
         internal List<BulkOperationError> ErrorList;
-        internal string LanguageName;
+        internal string ColumnSynchronizeDeleteKeySubsetFormulaValue;
         internal object DefaultValue;
         internal object NullSubstitute;
         internal bool UseNullSubstitute;
@@ -115,34 +115,34 @@ namespace GarbeNia
         internal Action<string> LogWriter;
         internal Action<string> LogCallback;
         internal StringBuilder LogBuffer;
-        internal bool IsLogging;
+        internal bool UseLogDumpValue;
         internal Stopwatch SqlExecutionTimer;
-        internal Action<object, StringBuilder> DumpWriter;
-        internal bool DumpEnabled;
-        internal bool IncludeStackTrace;
-        internal bool IncludeSql;
-        internal bool IncludeParameters;
-        internal bool IncludeTimings;
-        internal bool IncludeRowCounts;
-        internal string LogPrefix;
-        internal string LogSuffix;
-        internal string LogSeparator;
-        internal string LogFormat;
-        internal string LogTemplate;
-        internal string LogMessageText;
-        private bool IsLogFlushed;
-        internal int LogBufferSize;
-        internal int LogFlushInterval;
-        internal bool IsVerbose;
+        internal Action<object, StringBuilder> AddLogExecutingValue;
+        internal bool UseStopwatchForSqlExecutingTimeValue;
+        internal bool IgnoreOnMergeUpdateValue;
+        internal bool IgnoreOnMergeInsertValue;
+        internal bool TestExecuteAsyncValue;
+        internal bool MySqlDisableLockingValue;
+        internal bool UseOracleGlobalSequenceIndexTableValue;
+        internal string OracleInsertTableHintSqlValue;
+        internal string OracleUpdateTableHintSqlValue;
+        internal string OracleDeleteTableHintSqlValue;
+        internal string OracleSelectInsertIfNotExistsTableHintSqlValue;
+        internal string OracleMergeInsertTableHintSqlValue;
+        internal string OracleMergeUpdateTableHintSqlValue;
+        private bool ForceSelectOutputValue;
+        internal int ParallelMinBatchValue;
+        internal int ParallelMinRecordValue;
+        internal bool UseParallelValue;
         internal bool DisablePostgreSqlSpecializedCastValue;
-        internal bool IsDebugMode;
+        internal bool UsePostgreSqlInsertOnConflictDoNothingValue;
         internal bool UsePostgreSqlTimeZoneValue;
-        internal bool UseEventLog;
-        internal bool UseFileLog;
-        internal TimeSpan ExecutionTimeout;
-        internal bool UseAsyncExecution;
-        internal bool IsCancelable;
-        internal bool IsPaused;
+        internal bool UsePostgreSqlGetInformationSchema2Value;
+        internal bool UsePostgreSqlUnprepareValue;
+        internal TimeSpan PostgreSqlBinaryImportTimeoutValue;
+        internal bool UsePostgreSqlInsertOverridingSystemValueFlag;
+        internal bool UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue;
+        internal bool UsePostgreSqlInsertOverridingUserValueFlag;
         private bool IsDrained;
         internal bool AllowDuplicateKeysValue;
         internal bool AllowUpdatePrimaryKeysValue;
@@ -153,37 +153,37 @@ namespace GarbeNia
         internal ResolutionType ResolutionMode;
         internal bool? ForceTriggerResolutionValue;
         internal bool DisableInformationSchemaCacheValue;
-        internal bool IsCaseFolded;
-        internal bool? ForceInsertNulls;
-        internal bool UseMergeStatement;
-        internal bool UseUpsert;
-        internal bool UseIdentityOutput;
-        internal bool UseRowVersion;
-        internal bool UseBinaryColumns;
-        internal bool UseXmlColumns;
-        internal bool UseJsonColumns;
-        internal bool UseGeometryColumns;
-        internal bool UseSpatialColumns;
-        internal bool UseTableVariable;
-        internal bool UseTemporaryTables;
-        internal bool UseSequences;
-        internal bool UseSchemaCache;
-        internal bool UseMetadataCache;
-        internal string SqlTemplate;
-        internal string SqlStatementText;
-        internal int? CommandTimeoutSeconds;
+        internal bool UseRowsAffectedValue;
+        internal bool? AutoTruncateValue;
+        internal bool HasColumnEncryptedValue;
+        internal bool UseTempDbForColumnEncryptedValue;
+        internal bool InsertKeepIdentityValue;
+        internal bool MergeKeepIdentityValue;
+        internal bool SynchronizeKeepidentityValue;
+        internal bool IsReadOnlyValue;
+        internal bool SynchronizeOnlyDeleteValue;
+        internal bool SynchronizeIgnoreUpdateValue;
+        internal bool SynchronizeIgnoreInsertValue;
+        internal bool IsCheckConstraintOnInsertDisabledValue;
+        internal bool ForceOutputFromUnmodifiedRowValue;
+        internal bool DisableSqlBulkCopyDirectValue;
+        internal bool ValidateNoDuplicateKeyValue;
+        internal bool DisableTemporaryTableClusteredIndexValue;
+        internal string TemporaryTableAppendSqlValue;
+        internal string QueryHintValue;
+        internal int? SqlBulkCopyOptionsValue;
         internal bool? ReturnRowCount;
-        internal int MaxRetryCount;
-        internal int RetryDelayMs;
+        internal int TemporaryTableBatchByTableValue;
+        internal int TemporaryTableInsertBatchSizeValue;
         internal int TemporaryTableMinRecordValue;
-        internal string ObjectNameText;
-        internal string QuoteCharacter;
-        internal bool IsQuoted;
+        internal string TemporaryTableSchemaNameValue;
+        internal string TableHintSqlValue;
+        internal bool UseTableLockValue;
         internal bool PermanentTableFlag;
         internal bool SameTableNameFlag;
-        internal string StatementPrefix;
+        internal string TemporaryTableNameValue;
         internal bool PersistTempTable;
-        internal bool IsReadOnlyMode;
+        internal bool TemporaryTableIsMemoryValue;
         internal bool CreateTempTableFlag;
         internal bool CreateAndDropFlag;
         internal InternalTransactionType InternalTransactionKind;
@@ -191,21 +191,21 @@ namespace GarbeNia
         internal IsolationLevel? IsolationLevelValue;
         internal int RetryAttempts;
         internal TimeSpan RetryDelay;
-        internal bool IsTransactionOwned;
+        internal bool UnsafeModeValue;
         internal bool IsTransactionRequired;
-        internal bool IsNestedTransaction;
-        internal bool IsSavepointEnabled;
+        internal bool ValidateAllSourceMappedValue;
+        internal bool ValidateAllDestinationMappedValue;
 
         /// <summary>Gets or sets a value indicating whether to disable the automatic transaction.</summary>
         /// <value>true if disable automatic transaction, false if not.</value>
         public bool UseInternalTransaction
         {
-            // The getter reads EnableDefaultBehavior rather than a field of its own, so this
+            // The getter reads UseInternalTransactionValue rather than a field of its own, so this
             // property and that one report the same stored flag.
-            get { return EnableDefaultBehavior; }
+            get { return UseInternalTransactionValue; }
             set
             {
-                EnableDefaultBehavior = value;
+                UseInternalTransactionValue = value;
                 // Like every public setter here, this appends a new callback on each assignment
                 // and never removes an earlier one. Setting the property three times queues three
                 // actions, each holding the value from its own assignment.
@@ -272,7 +272,7 @@ namespace GarbeNia
         {
             // This is true when any one of the three flags is set. Turning auditing on is enough
             // to require validation, even if the other two flags are off.
-            get { return AuditEnabled || IsCaseFolded || ForceRowsAffectedValidation; }
+            get { return AuditEnabled || UseRowsAffectedValue || ForceRowsAffectedValidation; }
         }
 
         /// <summary>Gets or sets the Entity Framework audit entries.</summary>
