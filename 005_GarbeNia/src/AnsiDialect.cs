@@ -108,13 +108,13 @@ internal class AnsiDialect : SubsetBulkOperation
         }
 
         // ColumnsByName throws on an exact duplicate name. Names that differ only by case go into
-        // Keywords, and the ignore-case map keeps the first one seen.
+        // CaseDuplicateNames, and the ignore-case map keeps the first one seen.
         foreach (var item in table.Columns)
         {
             table.ColumnsByName.Add(item.Name, item);
             if (table.ColumnsByNameIgnoreCase.ContainsKey(item.Name))
             {
-                table.Keywords.Add(item.Name);
+                table.CaseDuplicateNames.Add(item.Name);
             }
             else
             {

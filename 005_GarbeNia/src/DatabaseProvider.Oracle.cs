@@ -152,11 +152,11 @@ internal class OracleBulkProvider : SubsetBulkOperation
                 // Keep track off all columns
                 table.ColumnsByName.Add(column.Name, column);
                 // Two columns whose names differ only by case both stay in ColumnsByName. The
-                // later one is recorded in Keywords and does not replace the first in
+                // later one is recorded in CaseDuplicateNames and does not replace the first in
                 // ColumnsByNameIgnoreCase.
                 if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    table.Keywords.Add(column.Name);
+                    table.CaseDuplicateNames.Add(column.Name);
                 }
                 else
                 {

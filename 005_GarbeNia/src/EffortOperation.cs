@@ -74,7 +74,7 @@ internal class EffortOperation : SubsetBulkOperation
             // ColumnsByName.Add.
             if (resultTable.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
             {
-                resultTable.Keywords.Add(column.Name);
+                resultTable.CaseDuplicateNames.Add(column.Name);
             }
             else
             {

@@ -80,13 +80,13 @@ internal class InformationSchemaBuilder : ContextBase
             table.IdentityColumn = table.PrimaryKeys[0];
         }
 
-        // Names that differ only by case go into Keywords; the ignore-case lookup keeps the first.
+        // Names that differ only by case go into CaseDuplicateNames; the ignore-case lookup keeps the first.
         foreach (var column in table.Columns)
         {
             table.ColumnsByName.Add(column.Name, column);
             if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
             {
-                table.Keywords.Add(column.Name);
+                table.CaseDuplicateNames.Add(column.Name);
             }
             else
             {

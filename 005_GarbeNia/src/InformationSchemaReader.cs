@@ -90,10 +90,10 @@ internal class InformationSchemaReader : OracleBulkProvider
 			foreach (Column column in tc.Columns) {
 				tc.ColumnsByName.Add(column.Name, column);
 
-				// A name matching an earlier column case-insensitively is kept only in Keywords;
+				// A name matching an earlier column case-insensitively is kept only in CaseDuplicateNames;
 				// the first column keeps the case-insensitive slot.
 				if (tc.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) {
-					tc.Keywords.Add(column.Name);
+					tc.CaseDuplicateNames.Add(column.Name);
 				} else {
 					tc.ColumnsByNameIgnoreCase.Add(column.Name, column);
 				}

@@ -249,14 +249,14 @@ AND table_name = @TableName
             }
         }
 
-        // An exact duplicate name throws. A name differing only by case is recorded in Keywords,
+        // An exact duplicate name throws. A name differing only by case is recorded in CaseDuplicateNames,
         // and the first spelling stays in the ignore-case map.
         foreach (var item in table.Columns)
         {
             table.ColumnsByName.Add(item.Name, item);
             if (table.ColumnsByNameIgnoreCase.ContainsKey(item.Name))
             {
-                table.Keywords.Add(item.Name);
+                table.CaseDuplicateNames.Add(item.Name);
             }
             else
             {

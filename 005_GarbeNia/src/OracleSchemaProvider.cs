@@ -76,11 +76,11 @@ internal class OracleSchemaProvider : SubsetBulkOperation
             foreach (var columns in table.Columns)
             {
                 table.ColumnsByName.Add(columns.Name, columns);
-                // Names differing only by case go to Keywords rather than the case-insensitive
+                // Names differing only by case go to CaseDuplicateNames rather than the case-insensitive
                 // map, so the first such column wins there; ColumnsByName.Add throws on an exact
                 // duplicate name.
                 if (table.ColumnsByNameIgnoreCase.ContainsKey(columns.Name))
-                    table.Keywords.Add(columns.Name);
+                    table.CaseDuplicateNames.Add(columns.Name);
                 else
                     table.ColumnsByNameIgnoreCase.Add(columns.Name, columns);
             }

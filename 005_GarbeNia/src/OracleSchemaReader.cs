@@ -134,12 +134,12 @@ internal class OracleSchemaReader : OracleSchemaProvider
             foreach (Column column in t.Value.Columns)
             {
                 // Add throws on a duplicate exact column name; names differing only in case go to
-                // Keywords instead of the case-insensitive map.
+                // CaseDuplicateNames instead of the case-insensitive map.
                 t.Value.ColumnsByName.Add(column.Name, column);
 
                 if (t.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    t.Value.Keywords.Add(column.Name);
+                    t.Value.CaseDuplicateNames.Add(column.Name);
                 }
                 else
                 {

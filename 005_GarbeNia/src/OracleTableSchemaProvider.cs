@@ -112,10 +112,10 @@ internal class OracleTableSchemaProvider : OracleSchemaProvider
                 tableAux.ColumnsByName.Add(columnFromOracle.Name, columnFromOracle);
                 // ColumnsByName is case sensitive but ColumnsByNameIgnoreCase is not, so two
                 // columns differing only by case keep the first in the ignore-case map and record
-                // the name in Keywords.
+                // the name in CaseDuplicateNames.
                 if (tableAux.ColumnsByNameIgnoreCase.ContainsKey(columnFromOracle.Name))
                 {
-                    tableAux.Keywords.Add(columnFromOracle.Name);
+                    tableAux.CaseDuplicateNames.Add(columnFromOracle.Name);
                 }
                 else
                 {

@@ -182,11 +182,11 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
             {
                 presult.ColumnsByName.Add(column.Name, column);
 
-                // A name already present in the case-insensitive map is recorded in Keywords. The
+                // A name already present in the case-insensitive map is recorded in CaseDuplicateNames. The
                 // first column keeps the case-insensitive slot. ColumnsByName is case-sensitive,
                 // so an exact duplicate throws there first.
                 if (presult.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) {
-                    presult.Keywords.Add(column.Name);
+                    presult.CaseDuplicateNames.Add(column.Name);
                 } else {
                     presult.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }

@@ -50,10 +50,10 @@ internal class SchemaTableLoader : PostgreSqlDialect
                 // on the same Table would throw on a duplicate key.
                 dt.Value.ColumnsByName.Add(lc.Name, lc);
                 // Names that collide case-insensitively with a column already added are recorded
-                // in Keywords, and only the first such column stays in ColumnsByNameIgnoreCase.
+                // in CaseDuplicateNames, and only the first such column stays in ColumnsByNameIgnoreCase.
                 if (dt.Value.ColumnsByNameIgnoreCase.ContainsKey(lc.Name))
                 {
-                    dt.Value.Keywords.Add(lc.Name);
+                    dt.Value.CaseDuplicateNames.Add(lc.Name);
                 }
                 else
                 {

@@ -287,10 +287,10 @@ internal class SqlServerMetadataProvider : SubsetBulkOperation {
             foreach (var column in table.Columns) {
                 table.ColumnsByName.Add(column.Name, column);
 
-                // Column names that differ only by case are recorded in Keywords, and only the
+                // Column names that differ only by case are recorded in CaseDuplicateNames, and only the
                 // first one stays reachable through the case-insensitive lookup.
                 if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) {
-                    table.Keywords.Add(column.Name);
+                    table.CaseDuplicateNames.Add(column.Name);
                 } else {
                     table.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }

@@ -34,7 +34,7 @@ namespace GarbeNia
                     columnName = ColumnMap[memberName];
                 }
                 else if (TryGetColumnAttributeName(member, out columnName) == false ||
-                         TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                         TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                 {
                     // The attribute name is dropped if it cannot be resolved, so the member path
                     // (for example "Address") is tried as the column name instead.
@@ -43,7 +43,7 @@ namespace GarbeNia
 
                 try
                 {
-                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                     // FindColumn throws when no column matches; that exception is what sends a
                     // complex-typed member into the nested branch below.
                     var entry = new
@@ -101,13 +101,13 @@ namespace GarbeNia
                                     nestedColumnName = ColumnMap[nestedMemberName];
                                 }
                                 else if (TryGetColumnAttributeName(property, out nestedColumnName) == false ||
-                                         TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                                         TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                                 {
                                     // Falls back to the dotted path; a nested property with no
                                     // matching column is skipped silently rather than failing the
                                     // whole member.
                                     nestedColumnName = accessor.ToString() + "." + property.Name;
-                                    if (TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                                    if (TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                                     {
                                         continue;
                                     }
@@ -120,7 +120,7 @@ namespace GarbeNia
                                                 new ColumnMapping2
                                                 {
                                                     Accessor = Context.Iterator.ForPath(nestedMemberName),
-                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
+                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false),
                                                     Direction = ColumnMappingDirectionType.Input
                                                 }
                                         };
@@ -173,14 +173,14 @@ namespace GarbeNia
                     columnName = ColumnMap[memberName];
                 }
                 else if (TryGetColumnAttributeName(member, out columnName) == false ||
-                         TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                         TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                 {
                     columnName = memberName;
                 }
 
                 try
                 {
-                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                     var entry = new
                                  {
                                      column7 =
@@ -222,10 +222,10 @@ namespace GarbeNia
                                     nestedColumnName = ColumnMap[nestedMemberName];
                                 }
                                 else if (TryGetColumnAttributeName(property, out nestedColumnName) == false ||
-                                         TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                                         TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                                 {
                                     nestedColumnName = accessor.ToString() + "." + property.Name;
-                                    if (TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                                    if (TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                                     {
                                         continue;
                                     }
@@ -238,7 +238,7 @@ namespace GarbeNia
                                                 new ColumnMapping2
                                                 {
                                                     Accessor = Context.Iterator.ForPath(nestedMemberName),
-                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
+                                                    DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false),
                                                     Direction = ColumnMappingDirectionType.Output
                                                 }
                                         };

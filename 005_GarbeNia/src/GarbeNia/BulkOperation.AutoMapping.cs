@@ -109,7 +109,7 @@ namespace GarbeNia
                     foreach (var sourceColumn in sourceColumnList)
                     {
                         if (!destinationRecords.ContainsKey(sourceColumn)) continue;
-                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                         var information = new ColumnMapping2
                         {
                             Accessor = Context.Iterator.IndexedPath(sourceColumn),
@@ -289,7 +289,7 @@ namespace GarbeNia
                     foreach (var sourceColumn in sourceColumnList)
                     {
                         if (!destinationRecords.ContainsKey(sourceColumn)) continue;
-                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                        var columnInformation = FindColumn(sourceColumn, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                         var information = new ColumnMapping2
                         {
                             Accessor = Context.Iterator.ForPath(sourceColumn),

@@ -46,7 +46,7 @@ namespace GarbeNia
                         {
                             columnName = ColumnMap[path];
                         }
-                        else if (!TryGetColumnAttributeName(memberInfo, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                        else if (!TryGetColumnAttributeName(memberInfo, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                         {
                             columnName = path;
                         }
@@ -57,7 +57,7 @@ namespace GarbeNia
                         try
                         {
                             var matcher = new ColumnSetMatcher();
-                            var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                            var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
 
                             matcher.column10 = new ColumnMapping2
                             {
@@ -118,13 +118,13 @@ namespace GarbeNia
                                     {
                                         nestedColumnName = ColumnMap[nestedPath];
                                     }
-                                    else if (!TryGetColumnAttributeName(memberInfo, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                    else if (!TryGetColumnAttributeName(memberInfo, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                     {
                                         nestedColumnName = keyed.key.ToString() + "." + property.Name;
 
                                         // A child with no matching column is skipped silently,
                                         // even when ContinueOnError is false.
-                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                         {
                                             continue;
                                         }
@@ -133,7 +133,7 @@ namespace GarbeNia
                                     altMatcher.column11 = new ColumnMapping2
                                     {
                                         Accessor = Context.Iterator.ForPath(nestedPath),
-                                        DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
+                                        DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false),
                                         Direction = ColumnMappingDirectionType.None
                                     };
                                     altMatcher.column11.DestinationName = altMatcher.column11.DestinationColumn.Name;

@@ -119,11 +119,11 @@ namespace GarbeNia
                         entry = new MemberAccessor(matchingKey);
                         name = ColumnMap[matchingKey];
                     }
-                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                         name = mapColumName;
 
                     var valueEntry = Context.Iterator.AsAccessor(entry);
-                    c = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    c = FindColumn(name, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
 
                     columnFound = false;
                     // loop on existing mapping
@@ -194,11 +194,11 @@ namespace GarbeNia
                     // configured name, then the attribute, then the member path are tried.
                     if (ColumnMap != null && ColumnMap.ContainsKey(mapColumName))
                         name = ColumnMap[mapColumName];
-                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false) == false)
+                    else if (TryGetColumnAttributeName(propertyInfo, out name) == false || TryResolveColumn(name, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false) == false)
                         name = mapColumName;
 
                     var valueEntry = Context.Iterator.AsAccessor(entry);
-                    var c = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    var c = FindColumn(name, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
 
                     var columnFound = false;
                     // loop on existing mapping
@@ -376,11 +376,11 @@ namespace GarbeNia
         /// This turns every lookup failure, including ambiguity, into false, so callers can fall
         /// back to another name instead of aborting.
         /// </summary>
-        private bool TryResolveColumn(string name, bool useSmartMatchNames, bool recurseParent, bool returnNullIfMissing)
+        private bool TryResolveColumn(string name, bool caseSensitive, bool fallBackToIgnoreCase, bool returnNullIfMissing)
         {
             try
             {
-                return FindColumn(name, useSmartMatchNames, recurseParent, returnNullIfMissing) != null;
+                return FindColumn(name, caseSensitive, fallBackToIgnoreCase, returnNullIfMissing) != null;
             }
             catch
             {
@@ -388,64 +388,64 @@ namespace GarbeNia
             }
         }
 
-        private Column FindColumn(string name, bool useSmartMatchNames, bool recurseParent, bool returnNullIfMissing)
+        private Column FindColumn(string name, bool caseSensitive, bool fallBackToIgnoreCase, bool returnNullIfMissing)
         {
             // The normalized name follows the instance-wide UseSmartMatchNames setting, not the
-            // useSmartMatchNames argument. With it on, "Address.Zip_Code" becomes
+            // caseSensitive argument. With it on, "Address.Zip_Code" becomes
             // "AddressZipCode"; with it off, the dots become underscores, giving
             // "Address_Zip_Code".
             string smartMatchName = UseSmartMatchNames ? name.Replace(".", "").Replace("_", "").Replace(" ", "") : name.Replace(".", "_");
 
 
-            Dictionary<string, Column> prefixMatchColumns;
-            Dictionary<string, Column> smartMatchColumns;
-            HashSet<string> duplicationList;
+            Dictionary<string, Column> columnsByName;
+            Dictionary<string, Column> columnsByNameIgnoreCase;
+            HashSet<string> caseDuplicateNames;
 
-            prefixMatchColumns = Context.Table.GetColumns(this);
-            smartMatchColumns = Context.Table.GetColumnsIgnoreCase(this);
-            duplicationList = Context.Table.GetNames(this);
+            columnsByName = Context.Table.GetColumns(this);
+            columnsByNameIgnoreCase = Context.Table.GetColumnsIgnoreCase(this);
+            caseDuplicateNames = Context.Table.GetNames(this);
 
 
             // The argument only picks the lookup order. Exact and normalized prefix matches come
-            // first, then, only when recurseParent is set, the smart-match table. Without
-            // recurseParent, a miss always throws, whatever returnNullIfMissing says.
-            if (useSmartMatchNames)
+            // first, then, only when fallBackToIgnoreCase is set, the smart-match table. Without
+            // fallBackToIgnoreCase, a miss always throws, whatever returnNullIfMissing says.
+            if (caseSensitive)
             {
-                if (prefixMatchColumns.ContainsKey(name))
-                    return prefixMatchColumns[name];
-                if (prefixMatchColumns.ContainsKey(smartMatchName))
-                    return prefixMatchColumns[smartMatchName];
+                if (columnsByName.ContainsKey(name))
+                    return columnsByName[name];
+                if (columnsByName.ContainsKey(smartMatchName))
+                    return columnsByName[smartMatchName];
 
-                if (recurseParent)
+                if (fallBackToIgnoreCase)
                 {
                     // A normalized name that several columns share counts as missing, so no column
                     // is picked arbitrarily. The message is the same one used for a truly missing
                     // column.
-                    if (duplicationList.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
-                    if (!smartMatchColumns.ContainsKey(name)) throw new Exception(BuildMissingColumnMessage(name));
+                    if (caseDuplicateNames.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
+                    if (!columnsByNameIgnoreCase.ContainsKey(name)) throw new Exception(BuildMissingColumnMessage(name));
 
-                    return smartMatchColumns[name];
+                    return columnsByNameIgnoreCase[name];
                 }
 
                 throw new Exception(BuildMissingColumnMessage(name));
             }
 
 
-            if (smartMatchColumns.ContainsKey(name))
+            if (columnsByNameIgnoreCase.ContainsKey(name))
             {
                 // Even an exact hit in the smart-match table is rejected when its normalized form
                 // is ambiguous.
-                if (duplicationList.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
+                if (caseDuplicateNames.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
 
-                return smartMatchColumns[name];
+                return columnsByNameIgnoreCase[name];
             }
 
-            if (UseSmartMatchNames && smartMatchColumns.ContainsKey(smartMatchName))
+            if (UseSmartMatchNames && columnsByNameIgnoreCase.ContainsKey(smartMatchName))
             {
 
-                if (duplicationList.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
+                if (caseDuplicateNames.Contains(smartMatchName)) throw new Exception(BuildMissingColumnMessage(name));
 
-                return smartMatchColumns[smartMatchName];
+                return columnsByNameIgnoreCase[smartMatchName];
             }
 
             // This is the only path that returns null. Every other miss or ambiguity throws, so
@@ -528,7 +528,7 @@ namespace GarbeNia
                                 {
                                     try
                                     {
-                                        item.DestinationColumn = FindColumn(name, item.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                                        item.DestinationColumn = FindColumn(name, item.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                                         item.DestinationName = item.DestinationColumn.Name;
                                         item.DestinationEscapedName = item.DestinationColumn.EscapedName;
                                         item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
@@ -544,7 +544,7 @@ namespace GarbeNia
                     }
 
                     var itemExpressionPropertyName = (object)item.Mapping.sourceExpression == (object)item.Mapping.destinationExpression ? item.Accessor.ToString() : MemberPathExtensions.ToMemberPath(item.Mapping.destinationExpression).ToString();
-                    item.DestinationColumn = FindColumn(itemExpressionPropertyName, item.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    item.DestinationColumn = FindColumn(itemExpressionPropertyName, item.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                     item.DestinationName = item.DestinationColumn.Name;
                     item.DestinationEscapedName = item.DestinationColumn.EscapedName;
                     item.StagingName = String.IsNullOrEmpty((item.Mapping.DestinationAlias)) ? item.DestinationEscapedName : item.Mapping.DestinationAlias;
@@ -570,7 +570,7 @@ namespace GarbeNia
                 foreach (var item in Context.DestinationNameMappings)
                 {
 
-                    item.DestinationColumn = FindColumn(item.Mapping.DestinationName, item.IsDestinationCaseSensitive, CaseSensitiveMatching, item.IsOptional);
+                    item.DestinationColumn = FindColumn(item.Mapping.DestinationName, item.IsDestinationCaseSensitive, IgnoreCaseFallback, item.IsOptional);
                     // A null column can only come back when RecurseFindForeignKey allowed a null
                     // result. Such entries are collected and dropped after the loop, because
                     // removing them during the foreach would invalidate the enumerator.

@@ -47,12 +47,12 @@ namespace GarbeNia
                     {
                         columnName = ColumnMap[memberPath];
                     }
-                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                     {
                         columnName = memberPath;
                     }
                 }
-                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                 {
                     columnName = memberPath;
                 }
@@ -66,7 +66,7 @@ namespace GarbeNia
                         column2 = new ColumnMapping2
                         {
                             Accessor = Context.Iterator.AsAccessor(accessor),
-                            DestinationColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
+                            DestinationColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false),
                             Direction =
                                     ColumnMappingDirectionType.
                                         Input
@@ -130,19 +130,19 @@ namespace GarbeNia
                                         {
                                             nestedColumnName = ColumnMap[nestedPath];
                                         }
-                                        else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                         {
                                             nestedColumnName = accessor + "." + property.Name;
-                                            if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                            if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                             {
                                                 continue;
                                             }
                                         }
                                     }
-                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                     {
                                         nestedColumnName = accessor + "." + property.Name;
-                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                         {
                                             continue;
                                         }
@@ -154,7 +154,7 @@ namespace GarbeNia
                                         {
                                             Accessor = Context.Iterator.
                                                      ForPath(nestedPath),
-                                            DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
+                                            DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false),
                                             Direction =
                                                                                 ColumnMappingDirectionType.Input
                                         }
@@ -218,7 +218,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                     mapping = new ColumnMapping2
                     {
                         Accessor = Context.Iterator.ForPath(name),
@@ -269,19 +269,19 @@ namespace GarbeNia
                     {
                         columnName = ColumnMap[memberPath];
                     }
-                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                    else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                     {
                         columnName = memberPath;
                     }
                 }
-                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                else if (!TryGetColumnAttributeName(member, out columnName) || !TryResolveColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                 {
                     columnName = memberPath;
                 }
 
                 try
                 {
-                    var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    var column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                     var mapping = new ColumnMapping2
                     {
                         Accessor = Context.Iterator.AsAccessor(accessor),
@@ -326,19 +326,19 @@ namespace GarbeNia
                                         {
                                             nestedColumnName = ColumnMap[nestedPath];
                                         }
-                                        else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                         {
                                             nestedColumnName = accessor + "." + property.Name;
-                                            if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                            if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                             {
                                                 continue;
                                             }
                                         }
                                     }
-                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                    else if (!TryGetColumnAttributeName(property, out nestedColumnName) || !TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                     {
                                         nestedColumnName = accessor + "." + property.Name;
-                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false))
+                                        if (!TryResolveColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false))
                                         {
                                             continue;
                                         }
@@ -347,7 +347,7 @@ namespace GarbeNia
                                     var nestedMapping = new ColumnMapping2
                                     {
                                         Accessor = Context.Iterator.ForPath(nestedPath),
-                                        DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false),
+                                        DestinationColumn = FindColumn(nestedColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false),
                                         Direction =
                                                                                 ColumnMappingDirectionType.Output
                                     };
@@ -399,7 +399,7 @@ namespace GarbeNia
                     // When ContinueOnError is set, a failed lookup leaves column holding the
                     // previous iteration's value. It is not used after the catch, because control
                     // continues straight to the next name.
-                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
 
                     var matcher = new ColumnSchemaMatcher
                     {
@@ -460,7 +460,7 @@ namespace GarbeNia
 
                 try
                 {
-                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    column = FindColumn(columnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
 
                     var matcher = new ColumnOrderMatcher
                     {

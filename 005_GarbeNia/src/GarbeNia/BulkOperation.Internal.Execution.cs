@@ -325,7 +325,7 @@ namespace GarbeNia
                         // unmapped, even if a custom mapping exists for it.
                         if (destinationColumns.ContainsKey(columnSource))
                         {
-                            var column = this.FindColumn(columnSource, this.Context.IsDestinationCaseSensitive, this.CaseSensitiveMatching, false);
+                            var column = this.FindColumn(columnSource, this.Context.IsDestinationCaseSensitive, this.IgnoreCaseFallback, false);
 
                             // A name that matches a destination column must still appear as a
                             // SourceName in CustomColumnMappings, using the name FindColumn

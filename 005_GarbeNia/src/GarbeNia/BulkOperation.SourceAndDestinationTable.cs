@@ -443,7 +443,7 @@ namespace GarbeNia
 
                     // Throws when no destination column matches; the catch below decides whether
                     // that stops the mapping.
-                    var column = FindColumn(destinationColumnName, Context.IsDestinationCaseSensitive, CaseSensitiveMatching, false);
+                    var column = FindColumn(destinationColumnName, Context.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
 
                     // Map the column.
                     matcher.column2 = new ColumnMapping2

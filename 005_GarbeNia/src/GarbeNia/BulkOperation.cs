@@ -43,7 +43,7 @@ namespace GarbeNia
         internal HashSet<string> nameMatchDictionary;
 
         /// <summary>Falls back to a case-insensitive column lookup when no exact match exists.</summary>
-        internal bool CaseSensitiveMatching;
+        internal bool IgnoreCaseFallback;
 
         internal List<BasicColumnMapping> BasicColumnMappings;
         internal IEnumerable<ColumnMappingBase> AdvancedColumnMappings;

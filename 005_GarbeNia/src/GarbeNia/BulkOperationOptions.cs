@@ -37,7 +37,7 @@ namespace GarbeNia
         internal bool SkipValidation;
         internal List<BulkOperationContext> OperationContexts;
         internal CaseSensitiveType CaseSensitivity;
-        internal bool CaseSensitiveMatching;
+        internal bool IgnoreCaseFallback;
         internal List<BasicColumnMapping> BasicColumnMappings;
         internal IEnumerable<ColumnMappingBase> SourceItems;
         internal IEnumerable<object> SourceObjects;

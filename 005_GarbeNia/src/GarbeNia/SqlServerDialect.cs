@@ -126,11 +126,11 @@ namespace GarbeNia
                 // Add throws if two columns share the exact same name.
                 result.ColumnsByName.Add(column.Name, column);
 
-                // Names that differ only by case go to Keywords, and the case-insensitive map
+                // Names that differ only by case go to CaseDuplicateNames, and the case-insensitive map
                 // keeps the first column seen.
                 if (result.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    result.Keywords.Add(column.Name);
+                    result.CaseDuplicateNames.Add(column.Name);
                 }
                 else
                 {

@@ -20,7 +20,7 @@ namespace GarbeNia.Internal.InformationSchema
         internal Dictionary<string, Internal.InformationSchema.Column> MatchedColumns;
         internal Dictionary<string, Internal.InformationSchema.Column> MatchedColumnsIgnoreCase;
         internal HashSet<string> MatchedNames;
-        internal HashSet<string> Keywords = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        internal HashSet<string> CaseDuplicateNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         internal object SyncRoot = new object();
 
@@ -123,7 +123,7 @@ namespace GarbeNia.Internal.InformationSchema
         {
             if (!bulk.UsesNameMatching)
             {
-                return this.Keywords;
+                return this.CaseDuplicateNames;
             }
 
             return GetMatchedNames(bulk);
@@ -162,7 +162,7 @@ namespace GarbeNia.Internal.InformationSchema
                     {
                         if (this.MatchedColumns == null)
                         {
-                            var lookups = BuildLookups(this.ColumnsByName, this.ColumnsByNameIgnoreCase, this.Keywords, null);
+                            var lookups = BuildLookups(this.ColumnsByName, this.ColumnsByNameIgnoreCase, this.CaseDuplicateNames, null);
 
                             this.MatchedColumns = lookups.ExactColumns;
                             this.MatchedColumnsIgnoreCase = lookups.IgnoreCaseColumns;
@@ -178,7 +178,7 @@ namespace GarbeNia.Internal.InformationSchema
                 // operation, and no lock is taken.
                 if (bulk.nameMatchPropertyDictionary == null)
                 {
-                    var lookups = BuildLookups(this.ColumnsByName, this.ColumnsByNameIgnoreCase, this.Keywords, bulk.MatchNameFactory);
+                    var lookups = BuildLookups(this.ColumnsByName, this.ColumnsByNameIgnoreCase, this.CaseDuplicateNames, bulk.MatchNameFactory);
 
                     bulk.nameMatchPropertyDictionary = lookups.ExactColumns;
                     bulk.nameMatchUpperPropertyDictionary = lookups.IgnoreCaseColumns;
@@ -337,8 +337,8 @@ namespace GarbeNia.Internal.InformationSchema
                 table.PrimaryKeyInfo = new SchemaFilter() { ColumnNames = new List<string>(this.PrimaryKeyInfo.ColumnNames), IsTemporary = this.PrimaryKeyInfo.IsTemporary, IsUnique = this.PrimaryKeyInfo.IsUnique, SchemaName = this.PrimaryKeyInfo.SchemaName };
             }
 
-            foreach (var keyword in this.Keywords)
-                table.Keywords.Add(keyword);
+            foreach (var keyword in this.CaseDuplicateNames)
+                table.CaseDuplicateNames.Add(keyword);
 
             table.Name = Name;
 
