@@ -523,7 +523,7 @@ namespace GarbeNia
         /// </summary>
         internal bool IsStopwatchRequired()
         {
-            return ColumnNameCallback != null || UseLogDump || Log != null || UseStopwatchForSqlExecutingTime;
+            return AttachedLog != null || UseLogDump || Log != null || UseStopwatchForSqlExecutingTime;
         }
     }
 #pragma warning restore 1591

@@ -55,8 +55,8 @@ namespace GarbeNia
 
             // Both callbacks receive the same finished text as the buffer. Each one is invoked
             // even when LogSqlEnabled is false.
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -83,8 +83,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -132,8 +132,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -159,8 +159,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -190,8 +190,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -216,8 +216,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -249,8 +249,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(result);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(result);
+            if (this.AttachedLog != null)
+                this.AttachedLog(result);
 
             if (this.Log != null)
                 this.Log(result);
@@ -289,8 +289,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(result);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(result);
+            if (this.AttachedLog != null)
+                this.AttachedLog(result);
 
             if (this.Log != null)
                 this.Log(result);
@@ -337,8 +337,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);
@@ -368,8 +368,8 @@ namespace GarbeNia
             if (this.UseLogDump)
                 this.LogDump.Append(log);
 
-            if (this.ColumnNameCallback != null)
-                this.ColumnNameCallback(log);
+            if (this.AttachedLog != null)
+                this.AttachedLog(log);
 
             if (this.Log != null)
                 this.Log(log);

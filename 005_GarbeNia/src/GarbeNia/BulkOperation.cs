@@ -50,7 +50,7 @@ namespace GarbeNia
         internal IEnumerable<object> ObjectColumnMappings;
 
         /// <summary>Receives the same log text as Log, for a logger attached by the host.</summary>
-        internal Action<string> ColumnNameCallback;
+        internal Action<string> AttachedLog;
 
         /// <summary>Set by the framework layers that run on this engine; the plain operation leaves them off.</summary>
         internal bool AllowNestedMapping;

@@ -40,11 +40,11 @@ namespace GarbeNia
         /// <summary>
         /// Unlike the public options above, this setter queues no callback in ActionCallbacks, so
         /// changing RetainState only updates the stored value and nothing is applied to the running
-        /// operation. It reads and writes IsDrained directly, so RetainState and IsDrained always
+        /// operation. It reads and writes RetainStateValue directly, so RetainState and RetainStateValue always
         /// hold the same value, and setting either one changes the other. It is internal, so only
         /// code in this assembly can set it.
         /// </summary>
-        internal bool RetainState { get { return IsDrained; } set { IsDrained = value; } }
+        internal bool RetainState { get { return RetainStateValue; } set { RetainStateValue = value; } }
 
         ///<summary>Gets or sets a value indicating whether to allow duplicate keys</summary>
         public bool AllowDuplicateKeys { get { return AllowDuplicateKeysValue; } set { var binder = new AllowDuplicateKeysBinder(); binder.AllowDuplicateKeys2 = value; AllowDuplicateKeysValue = binder.AllowDuplicateKeys2; ActionCallbacks.Add(binder.ApplyAllowDuplicateKeys); } }

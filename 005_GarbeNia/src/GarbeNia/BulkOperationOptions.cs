@@ -143,7 +143,7 @@ namespace GarbeNia
         internal bool UsePostgreSqlInsertOverridingSystemValueFlag;
         internal bool UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue;
         internal bool UsePostgreSqlInsertOverridingUserValueFlag;
-        private bool IsDrained;
+        private bool RetainStateValue;
         internal bool AllowDuplicateKeysValue;
         internal bool AllowUpdatePrimaryKeysValue;
         internal bool InsertIfNotExistsValue;

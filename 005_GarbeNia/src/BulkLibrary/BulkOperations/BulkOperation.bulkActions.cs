@@ -63,9 +63,9 @@ namespace GarbeNia
                 LogDump.Append(text);
             }
 
-            if (ColumnNameCallback != null)
+            if (AttachedLog != null)
             {
-                ColumnNameCallback(text);
+                AttachedLog(text);
             }
 
             if (Log != null)
@@ -99,9 +99,9 @@ namespace GarbeNia
                 LogDump.Append(text);
             }
 
-            if (ColumnNameCallback != null)
+            if (AttachedLog != null)
             {
-                ColumnNameCallback(text);
+                AttachedLog(text);
             }
 
             if (Log != null)
