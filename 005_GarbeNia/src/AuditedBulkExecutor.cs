@@ -124,11 +124,11 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             for (int i = context.RowCount; i <= context.BatchOffset; i++)
             {
-                context.TargetKeyOrdinals.MoveNext();
+                context.BatchIterator.MoveNext();
 
                 foreach (var column in bulkOperation.Context.PrimaryKeyMappings)
                 {
-                    values[column.IndexOrdinal.Value] = context.TargetKeyOrdinals.GetValue(column.Accessor);
+                    values[column.IndexOrdinal.Value] = context.BatchIterator.GetValue(column.Accessor);
                 }
 
                 if (ResultSetAccessor.Seek(dataReader, 1, values))
@@ -186,14 +186,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             for (int i = context.RowCount; i <= context.BatchOffset; i++)
             {
-                context.TargetKeyOrdinals.MoveNext();
+                context.BatchIterator.MoveNext();
 
                 var dataRecord = ResultSetAccessor.CreateRecord(dataReader);
 
                 foreach (var column in bulkOperation.Context.InsertColumns)
                 {
                     var ordinal = column.DestinationColumn.Ordinal;
-                    SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
+                    SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.BatchIterator.GetValue(column.Accessor));
                 }
 
                 // Mode 2 is used whenever values must be read back after the insert, either for
@@ -229,14 +229,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                         entry.Values.Add(new AuditEntryItem() { ColumnName = column.DestinationName, NewValue = dataReader.GetValue(column.DestinationColumn.Ordinal) });
                 }
 
-                // Output columns write database values back into context.KeyOrdinals, the source,
+                // Output columns write database values back into context.Iterator, the source,
                 // at each column's SourceIndex.
                 if (bulkOperation.Context.OutputMappings.Count > 0)
                 {
                     foreach (var column in bulkOperation.Context.OutputMappings)
                     {
                         var value = dataReader.GetValue(column.DestinationColumn.Ordinal);
-                        context.KeyOrdinals.SetValue(column.Accessor, value);
+                        context.Iterator.SetValue(column.Accessor, value);
                     }
                 }
             }
@@ -265,11 +265,11 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             for (int i = context.RowCount; i <= context.BatchOffset; i++)
             {
-                context.TargetKeyOrdinals.MoveNext();
+                context.BatchIterator.MoveNext();
 
                 foreach (var column in bulkOperation.Context.PrimaryKeyMappings)
                 {
-                    values[column.IndexOrdinal.Value] = context.TargetKeyOrdinals.GetValue(column.Accessor);
+                    values[column.IndexOrdinal.Value] = context.BatchIterator.GetValue(column.Accessor);
                 }
 
                 if (ResultSetAccessor.Seek(dataReader, 1, values))
@@ -309,7 +309,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     foreach (var column in updateColumns)
                     {
                         var ordinal = column.DestinationColumn.Ordinal;
-                        ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
+                        ResultSetAccessor.SetValue(dataReader, ordinal, context.BatchIterator.GetValue(column.Accessor));
                     }
 
                     ResultSetAccessor.Update(dataReader);
@@ -329,7 +329,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     {
                         foreach (var column in bulkOperation.Context.OutputMappings)
                         {
-                            context.KeyOrdinals.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
+                            context.Iterator.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
                         }
                     }
                 }
@@ -348,7 +348,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     foreach (var column in insertColumns)
                     {
                         var ordinal = column.DestinationColumn.Ordinal;
-                        SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
+                        SqlCeRecordSetter.SetRecordValue(dataRecord, ordinal, context.BatchIterator.GetValue(column.Accessor));
                     }
 
                     if (bulkOperation.IsValidationRequired || bulkOperation.Context.OutputMappings.Count > 0)
@@ -384,7 +384,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     {
                         foreach (var column in bulkOperation.Context.OutputMappings)
                         {
-                            context.KeyOrdinals.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
+                            context.Iterator.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
                         }
                     }
                 }
@@ -412,11 +412,11 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
         {
             for (int i = context.RowCount; i <= context.BatchOffset; i++)
             {
-                context.TargetKeyOrdinals.MoveNext();
+                context.BatchIterator.MoveNext();
 
                 foreach (var column in bulkOperation.Context.PrimaryKeyMappings)
                 {
-                    values[column.IndexOrdinal.Value] = context.TargetKeyOrdinals.GetValue(column.Accessor);
+                    values[column.IndexOrdinal.Value] = context.BatchIterator.GetValue(column.Accessor);
                 }
 
                 if (ResultSetAccessor.Seek(dataReader, 1, values))
@@ -453,14 +453,14 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                         // value instead of overwriting it with null.
                         if (column.Mapping != null && column.Mapping.FormulaType == ColumnMappingFormulaType.UpdateIfNotNull)
                         {
-                            var value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+                            var value = context.BatchIterator.GetValue(column.Accessor);
 
                             if (value != DBNull.Value && value != null)
-                                ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
+                                ResultSetAccessor.SetValue(dataReader, ordinal, context.BatchIterator.GetValue(column.Accessor));
                         }
                         else
                         {
-                            ResultSetAccessor.SetValue(dataReader, ordinal, context.TargetKeyOrdinals.GetValue(column.Accessor));
+                            ResultSetAccessor.SetValue(dataReader, ordinal, context.BatchIterator.GetValue(column.Accessor));
                         }
                     }
 
@@ -481,7 +481,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
                     {
                         foreach (var column in bulkOperation.Context.OutputMappings)
                         {
-                            context.KeyOrdinals.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
+                            context.Iterator.SetValue(column.Accessor, dataReader.GetValue(column.DestinationColumn.Ordinal));
                         }
                     }
                 }
@@ -541,7 +541,7 @@ internal class AuditedBulkExecutor : BulkOperationProcessor
             foreach (var column in bulkOperation.Context.OutputMappings)
             {
                 var value = row[column.DestinationName + "_zzzinserted"];
-                context.KeyOrdinals.SetValue(index, column.Accessor, value);
+                context.Iterator.SetValue(index, column.Accessor, value);
             }
         }
     }

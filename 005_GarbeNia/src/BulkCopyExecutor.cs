@@ -14,7 +14,7 @@ internal class BulkCopyExecutor : OracleBulkProvider3
     public override void ApplyBulkCopy(BulkOperationContext context)
     {
         // Uses the context's own connection and active transaction.
-        this.ApplyBulkCopy(context, context.ProviderOptions.Connection, context.ActiveTransaction);
+        this.ApplyBulkCopy(context, context.ConnectionScope.Connection, context.ActiveTransaction);
     }
 
     public override void ApplyBulkCopy(BulkOperationContext context, DbConnection connection, DbTransaction transaction)
@@ -22,7 +22,7 @@ internal class BulkCopyExecutor : OracleBulkProvider3
         BulkOperation bulkOperation = context.BulkOperation;
         if (connection == null)
         {
-            connection = context.ProviderOptions.Connection;
+            connection = context.ConnectionScope.Connection;
         }
 
         // The transaction argument is not passed to the loader; rows are streamed from a reader
@@ -31,7 +31,7 @@ internal class BulkCopyExecutor : OracleBulkProvider3
             connection,
             bulkOperation.Context.DestinationTableName,
             bulkOperation.Context.StagingColumns.ToArray(),
-            context.KeyOrdinals.ToDataReader(bulkOperation.Context.StagingColumns.Select(x => x.Accessor), context.BulkOperation.CancellationToken));
+            context.Iterator.ToDataReader(bulkOperation.Context.StagingColumns.Select(x => x.Accessor), context.BulkOperation.CancellationToken));
     }
 
     public override DataTable ExecuteQuery(DbCommand command, BulkOperation bulkOperation, int retryCount = 0)
@@ -101,7 +101,7 @@ internal class BulkCopyExecutor : OracleBulkProvider3
 
     public override void ExecuteBulkDelete(BulkOperationContext context)
     {
-        this.ExecuteBulkDelete(context, context.ProviderOptions.Connection, context.ActiveTransaction, 0);
+        this.ExecuteBulkDelete(context, context.ConnectionScope.Connection, context.ActiveTransaction, 0);
     }
 
     public override bool ExecuteBulkDelete(BulkOperationContext context, DbConnection connection, DbTransaction transaction, int retryCount = 0)
@@ -114,10 +114,10 @@ internal class BulkCopyExecutor : OracleBulkProvider3
 
         if (connection == null)
         {
-            connection = context.ProviderOptions.Connection;
+            connection = context.ConnectionScope.Connection;
         }
 
-        IDataReader reader = context.KeyOrdinals.ToDataReader(columnMappings.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
+        IDataReader reader = context.Iterator.ToDataReader(columnMappings.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
         // Loads rows into context.TableName rather than the destination table, and always returns
         // true.
         BulkCopyBinder.WriteDevartLoader(connection, context.TableName, columnMappings.ToArray(), reader);

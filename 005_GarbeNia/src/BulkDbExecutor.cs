@@ -9,7 +9,7 @@ internal class BulkDbExecutor : SqlServerBulkProvider
     {
         // Wrapped connections and transactions are unwrapped so the bulk copy runs against the
         // provider's own objects; a null transaction stays null.
-        var connection = ConnectionFactory.UnwrapWrappedConnection(context.ProviderOptions.Connection);
+        var connection = ConnectionFactory.UnwrapWrappedConnection(context.ConnectionScope.Connection);
         var transaction = context.ActiveTransaction == null ? null : TransactionUnwrapper.GetWrappedTransaction(context.ActiveTransaction);
 
         BulkCopyToServer(context, connection, transaction);
@@ -98,7 +98,7 @@ internal class BulkDbExecutor : SqlServerBulkProvider
     /// </summary>
     public override void ExecuteBulkCopyOnce(BulkOperationContext context)
     {
-        var connection = ConnectionFactory.UnwrapWrappedConnection(context.ProviderOptions.Connection);
+        var connection = ConnectionFactory.UnwrapWrappedConnection(context.ConnectionScope.Connection);
         var transaction = context.ActiveTransaction == null ? null : TransactionUnwrapper.GetWrappedTransaction(context.ActiveTransaction);
 
         TryBulkCopy(context, connection, transaction, 0);

@@ -8,13 +8,13 @@ using GarbeNia;
 
 internal class BulkOperationContext
 {
-    public AccessorIteratorBase KeyOrdinals;
-    public BatchKind ColumnMappings;
+    public AccessorIteratorBase Iterator;
+    public BatchKind Kind;
     public List<BulkOperationContext> ChildContexts;
     public int BatchSize;
     public BulkOperation BulkOperation;
-    public DisposableConnection ProviderOptions;
-    public AccessorIteratorBase TargetKeyOrdinals;
+    public DisposableConnection ConnectionScope;
+    public AccessorIteratorBase BatchIterator;
     public int BatchOffset;
     public int RowCount;
     /// <summary>

@@ -22,7 +22,7 @@ class BulkOperationExecutor2: PostgreSqlBulkWriter
 
  public override void ExecuteBulkCopyDirect(BulkOperationContext context)
  {
-  BulkInsert(context, context.ProviderOptions.Connection, context.ActiveTransaction);
+  BulkInsert(context, context.ConnectionScope.Connection, context.ActiveTransaction);
  }
 
  public void BulkInsert(BulkOperationContext context, DbConnection i_DbConnection, DbTransaction i_DbTransaction)
@@ -34,19 +34,19 @@ class BulkOperationExecutor2: PostgreSqlBulkWriter
   
   #region implementation
   
-        if (i_DbConnection == null) { i_DbConnection = context.ProviderOptions.Connection; }
+        if (i_DbConnection == null) { i_DbConnection = context.ConnectionScope.Connection; }
 
         string strTableName = bo.Context.DestinationTableName;
         
         var arrColumns = bo.Context.StagingColumns.ToArray();
-        BulkCopyBinder.WritePgSqlLoader(i_DbConnection, strTableName, arrColumns, context.KeyOrdinals
+        BulkCopyBinder.WritePgSqlLoader(i_DbConnection, strTableName, arrColumns, context.Iterator
           .ToDataReader(bo.Context.StagingColumns.Select(x => x.Accessor), context.BulkOperation.CancellationToken), true);
   
   #endregion
  }
  public override void ExecuteTemporaryInsert(BulkOperationContext context)
  {
-     BulkMerge(context, context.ProviderOptions.Connection, context.ActiveTransaction, 0);
+     BulkMerge(context, context.ConnectionScope.Connection, context.ActiveTransaction, 0);
  }
  public bool BulkMerge(BulkOperationContext context, DbConnection i_ConnectionOptional, DbTransaction i_TransactionOptional, int i_CommandTimeout = 0)
  {
@@ -58,11 +58,11 @@ class BulkOperationExecutor2: PostgreSqlBulkWriter
   #region implementation
   
        var colsToCopy = (bo.Action == GarbeNia.BulkOperationActionType.Delete) ? bo.Context.DeleteKeyMappings : bo.Context.StagingColumns;
-       if (i_ConnectionOptional == null) { i_ConnectionOptional = context.ProviderOptions.Connection; }
+       if (i_ConnectionOptional == null) { i_ConnectionOptional = context.ConnectionScope.Connection; }
 
        // The reader yields values through each column's Accessor in the order of colsToCopy, which
        // must match the column array passed to the loader.
-       var reader = context.KeyOrdinals.ToDataReader(colsToCopy.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
+       var reader = context.Iterator.ToDataReader(colsToCopy.Select(x => x.Accessor), context.BulkOperation.CancellationToken);
        // The table name is lower-cased here, while BulkInsert passes bo.Context.TableName
        // unchanged; the last argument is false here and true there.
        BulkCopyBinder.WritePgSqlLoader(i_ConnectionOptional

@@ -109,7 +109,7 @@ internal class BulkOperationExecutor3 : BulkOperationProcessor
                     continue;
 
                 var value = command.Parameters[parameterName].Value;
-                context.KeyOrdinals.SetValue(context.RowCount, column.Accessor, value == DBNull.Value ? null : value);
+                context.Iterator.SetValue(context.RowCount, column.Accessor, value == DBNull.Value ? null : value);
             }
         }
     }

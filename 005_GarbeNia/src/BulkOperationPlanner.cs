@@ -92,9 +92,9 @@ internal class BulkOperationPlanner
 
                 BulkOperationContext parallelContext = new BulkOperationContext()
                 {
-                    ColumnMappings = BatchKind.Parallel,
+                    Kind = BatchKind.Parallel,
                     ChildContexts = contexts,
-                    KeyOrdinals = operation.Context.Iterator,
+                    Iterator = operation.Context.Iterator,
                     BatchSize = batchSize
                 };
 
@@ -111,7 +111,7 @@ internal class BulkOperationPlanner
             {
                 BulkOperationContext groupContext = new BulkOperationContext()
                 {
-                    ColumnMappings = BatchKind.Group,
+                    Kind = BatchKind.Group,
                     ChildContexts = contexts
                 };
 
@@ -130,7 +130,7 @@ internal class BulkOperationPlanner
     {
         List<BulkOperationContext> result = new List<BulkOperationContext>();
         foreach (AccessorIteratorBase listLine in partitionList)
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
         return result;
     }
@@ -176,7 +176,7 @@ internal class BulkOperationPlanner
         foreach (AccessorIteratorBase listLine in partitionList)
         {
             string temporaryTableName = GenerateTemporaryTableName(operation);
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine, TableName = temporaryTableName });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine, TableName = temporaryTableName });
         }
 
         return result;
@@ -197,19 +197,19 @@ internal class BulkOperationPlanner
             // Creation is skipped only when the caller names an existing table and does not ask
             // for it to be created.
             if (operation.TemporaryTableCreate || string.IsNullOrWhiteSpace(operation.TemporaryTableName))
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, Iterator = listLine });
 
             if (operation.ValidateNoDuplicateKey)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
             // When TemporaryTablePersist is set, the table stays after the action. Its name is
             // available through TemporaryTableNameProvisional.
             if (!operation.TemporaryTablePersist)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
         }
 
         return result;
@@ -325,7 +325,7 @@ internal class BulkOperationPlanner
     {
         List<BulkOperationContext> result = new List<BulkOperationContext>();
         foreach (AccessorIteratorBase listLine in partitionList)
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.BulkCopy, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.BulkCopy, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
         return result;
     }
@@ -340,7 +340,7 @@ internal class BulkOperationPlanner
         foreach (AccessorIteratorBase listLine in partitionList)
         {
             string temporaryTableName = GenerateTemporaryTableName(operation);
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine, TableName = temporaryTableName });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine, TableName = temporaryTableName });
         }
 
         return result;
@@ -371,22 +371,22 @@ internal class BulkOperationPlanner
                     }
                 }
 
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
             }
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, Iterator = listLine });
 
             // In internal-feature mode only create and copy are planned. Validation, the action
             // and the drop are left to the caller that reads ToCopyTableName.
             if (!operation.InternalOptions.SkipInsertForInternalFeatures)
             {
                 if (operation.ValidateNoDuplicateKey)
-                    result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
+                    result.Add(new BulkOperationContext() { Kind = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
 
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
                 if (!operation.TemporaryTablePersist)
-                    result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                    result.Add(new BulkOperationContext() { Kind = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
             }
         }
 
@@ -430,7 +430,7 @@ internal class BulkOperationPlanner
         foreach (AccessorIteratorBase listLine in partitionList)
         {
             string temporaryTableName = GenerateTemporaryTableName(operation);
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine, TableName = temporaryTableName });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine, TableName = temporaryTableName });
         }
 
         return result;
@@ -448,17 +448,17 @@ internal class BulkOperationPlanner
             string temporaryTableName = GenerateTemporaryTableName(operation);
 
             if (operation.TemporaryTableCreate || string.IsNullOrWhiteSpace(operation.TemporaryTableName))
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, Iterator = listLine });
 
             if (operation.ValidateNoDuplicateKey)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
             if (!operation.TemporaryTablePersist)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
         }
 
         return result;
@@ -541,24 +541,24 @@ internal class BulkOperationPlanner
                 operation.Provider == ProviderType.SQLiteMicrosoft ||
                 operation.Provider == ProviderType.SQLiteDevArt)
             {
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine, TableName = temporaryTableName });
                 continue;
             }
 
             // This is the same staging sequence as the other actions: create, copy, validate, act,
             // then drop unless the table persists.
             if (operation.TemporaryTableCreate || string.IsNullOrWhiteSpace(operation.TemporaryTableName))
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, Iterator = listLine });
 
             if (operation.ValidateNoDuplicateKey)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
             if (!operation.TemporaryTablePersist)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
         }
 
         return result;
@@ -695,7 +695,7 @@ internal class BulkOperationPlanner
     {
         List<BulkOperationContext> result = new List<BulkOperationContext>();
         foreach (AccessorIteratorBase listLine in partitionList)
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
         return result;
     }
@@ -741,7 +741,7 @@ internal class BulkOperationPlanner
         foreach (AccessorIteratorBase listLine in partitionList)
         {
             string temporaryTableName = GenerateTemporaryTableName(operation);
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine, TableName = temporaryTableName });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.DirectStatement, BulkOperation = operation, BatchSize = operation.Context.BatchSize, Iterator = listLine, TableName = temporaryTableName });
         }
 
         return result;
@@ -759,17 +759,17 @@ internal class BulkOperationPlanner
             string temporaryTableName = GenerateTemporaryTableName(operation);
 
             if (operation.TemporaryTableCreate || string.IsNullOrWhiteSpace(operation.TemporaryTableName))
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.CreateTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.BulkCopyToTemporaryTable, BulkOperation = operation, TableName = temporaryTableName, Iterator = listLine });
 
             if (operation.ValidateNoDuplicateKey)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.ValidateDuplicateKey, BulkOperation = operation, TableName = temporaryTableName });
 
-            result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, KeyOrdinals = listLine });
+            result.Add(new BulkOperationContext() { Kind = BatchKind.Action, BulkOperation = operation, TableName = temporaryTableName, BatchSize = operation.Context.BatchSize, Iterator = listLine });
 
             if (!operation.TemporaryTablePersist)
-                result.Add(new BulkOperationContext() { ColumnMappings = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
+                result.Add(new BulkOperationContext() { Kind = BatchKind.DropTemporaryTable, BulkOperation = operation, TableName = temporaryTableName });
         }
 
         return result;

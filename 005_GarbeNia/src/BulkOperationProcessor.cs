@@ -40,7 +40,7 @@ internal class BulkOperationProcessor
     public void ExecuteCommands(DbConnection connection, DbTransaction transaction, List<BulkOperationContext> items)
     {
         var commands = new List<DbCommand>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.CreateTemporaryTable))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.CreateTemporaryTable))
         {
             var command = connection.CreateCommand();
             item.BulkOperation.ProviderOperationInstance.Dialect.PrepareInsertCommand(item, command);
@@ -50,33 +50,33 @@ internal class BulkOperationProcessor
         ExecuteCommandList(connection, transaction, items[0], commands);
 
         var rowItems = new List<BulkOperationContext>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.BulkCopyToTemporaryTable))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.BulkCopyToTemporaryTable))
         {
             item.ActiveTransaction = transaction;
             item.BulkOperation.Connection = connection;
-            item.ProviderOptions = new RetryingConnectionInitializer(item.BulkOperation);
+            item.ConnectionScope = new RetryingConnectionInitializer(item.BulkOperation);
             rowItems.Add(item);
         }
         rowItems.ForEach(x => x.BulkOperation.ProviderOperationInstance.Dialect.Execute(new List<BulkOperationContext> { x }));
 
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Parallel))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.Parallel))
         {
             if (item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteParallel(items))
                 return;
         }
 
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.Group))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.Group))
         {
             if (item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteBatched(items))
                 return;
         }
 
         var defaultItems = new List<BulkOperationContext>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.BulkCopy))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.BulkCopy))
         {
             item.ActiveTransaction = transaction;
             item.BulkOperation.Connection = connection;
-            item.ProviderOptions = new RetryingConnectionInitializer(item.BulkOperation);
+            item.ConnectionScope = new RetryingConnectionInitializer(item.BulkOperation);
             defaultItems.Add(item);
         }
         defaultItems.ForEach(ExecuteAndNotify);
@@ -85,7 +85,7 @@ internal class BulkOperationProcessor
     public void ExecuteGroupedCommands(DbConnection connection, DbTransaction transaction, List<BulkOperationContext> items)
     {
         var commands = new List<DbCommand>();
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.DropTemporaryTable))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.DropTemporaryTable))
         {
             var command = connection.CreateCommand();
             command = PrepareUpdateCommand(item, command);
@@ -99,17 +99,17 @@ internal class BulkOperationProcessor
     {
         var commands = new List<BatchCommand>();
 
-        foreach (var item in items.Where(x => x.ColumnMappings == BatchKind.DirectStatement || x.ColumnMappings == BatchKind.Action))
+        foreach (var item in items.Where(x => x.Kind == BatchKind.DirectStatement || x.Kind == BatchKind.Action))
         {
             var offset = 0;
             var hasMore = true;
             while (hasMore)
             {
-                item.TargetKeyOrdinals = item.KeyOrdinals;
+                item.BatchIterator = item.Iterator;
                 var firstRow = offset;
                 // lastRow is inclusive, so a batch covers firstRow..lastRow. For offset 2000,
                 // BatchSize 1000 and 2500 keys this gives 2000..2499.
-                var lastRow = Math.Min(offset + item.BatchSize, item.TargetKeyOrdinals.Count) - 1;
+                var lastRow = Math.Min(offset + item.BatchSize, item.BatchIterator.Count) - 1;
                 // The dialect reads the batch window from RowCount (first row) and BatchOffset
                 // (last row) while it builds the command, so both must be set before
                 // PrepareBatchCommand.
@@ -124,7 +124,7 @@ internal class BulkOperationProcessor
                 // keys and BatchSize 1000 the counts are 1000, 1000 and 500, since lastRow is
                 // clamped to Count - 1.
                 offset += item.BatchSize;
-                hasMore = offset < item.KeyOrdinals.Count;
+                hasMore = offset < item.Iterator.Count;
             }
         }
 
@@ -421,7 +421,7 @@ internal class BulkOperationProcessor
 
     public bool TryExecuteParallel(List<BulkOperationContext> items)
     {
-        if (items[0].ColumnMappings == BatchKind.Parallel)
+        if (items[0].Kind == BatchKind.Parallel)
         {
             Parallel.ForEach(items, ExecuteChildContexts);
             return true;
@@ -433,40 +433,40 @@ internal class BulkOperationProcessor
     public bool TryExecuteBatched(List<BulkOperationContext> items)
     {
         var first = items[0];
-        if (first.ColumnMappings != BatchKind.Group)
+        if (first.Kind != BatchKind.Group)
             return false;
 
         // A Count of -1 marks a source of unknown length that is read forward. It is drained in
         // BatchSize chunks until a chunk ends short of a full batch.
-        if (first.KeyOrdinals.Count == -1)
+        if (first.Iterator.Count == -1)
         {
             AccessorIteratorBase batch;
             do
             {
-                batch = first.KeyOrdinals.Take(first.BatchSize);
+                batch = first.Iterator.Take(first.BatchSize);
                 if (batch != null)
                 {
-                    first.ChildContexts.ForEach(x => x.KeyOrdinals = batch);
+                    first.ChildContexts.ForEach(x => x.Iterator = batch);
                     Execute(first.ChildContexts);
                 }
             } while (batch.Position >= first.BatchSize - 1);
         }
-        else if (first.KeyOrdinals.Count > first.BatchSize)
+        else if (first.Iterator.Count > first.BatchSize)
         {
             // With a known length larger than BatchSize, Take advances Position. The loop stops
             // once Position reaches the last index, Count - 1.
-            while (first.KeyOrdinals.Position < first.KeyOrdinals.Count - 1)
+            while (first.Iterator.Position < first.Iterator.Count - 1)
             {
-                var chunk = first.KeyOrdinals.Take(first.BatchSize);
-                first.ChildContexts.ForEach(x => x.KeyOrdinals = chunk);
+                var chunk = first.Iterator.Take(first.BatchSize);
+                first.ChildContexts.ForEach(x => x.Iterator = chunk);
                 Execute(first.ChildContexts);
             }
         }
         else
         {
             // With BatchSize rows or fewer, a single Take covers every row.
-            var tail = first.KeyOrdinals.Take(first.BatchSize);
-            first.ChildContexts.ForEach(x => x.KeyOrdinals = tail);
+            var tail = first.Iterator.Take(first.BatchSize);
+            first.ChildContexts.ForEach(x => x.Iterator = tail);
             Execute(first.ChildContexts);
         }
 
@@ -588,11 +588,11 @@ internal class BulkOperationProcessor
                 {
                     var cancellationToken = item.BulkOperation.CancellationToken;
                     cancellationToken.ThrowIfCancellationRequested();
-                    item.ProviderOptions = scope;
+                    item.ConnectionScope = scope;
                     item.ActiveTransaction = transaction;
                     var actionType = item.BulkOperation.Action;
 
-                    if ((item.ColumnMappings == BatchKind.DirectStatement || item.ColumnMappings == BatchKind.Action)
+                    if ((item.Kind == BatchKind.DirectStatement || item.Kind == BatchKind.Action)
                         && actionType != BulkOperationActionType.DeleteFromQuery
                         && actionType != BulkOperationActionType.UpdateFromQuery)
                     {
@@ -624,8 +624,8 @@ internal class BulkOperationProcessor
                             command.Transaction = item.ActiveTransaction;
                             OnBeforeExecute(item);
 
-                            if (item.ColumnMappings == BatchKind.Action)
-                                totalCount = item.KeyOrdinals.Count > 0 ? item.KeyOrdinals.Count : item.KeyOrdinals.Position + 1;
+                            if (item.Kind == BatchKind.Action)
+                                totalCount = item.Iterator.Count > 0 ? item.Iterator.Count : item.Iterator.Position + 1;
 
                             while (hasMore)
                             {
@@ -647,10 +647,10 @@ internal class BulkOperationProcessor
                                     // A streamed reader (Count -1) is paged BatchSize rows at a
                                     // time. An empty page ends the loop, and readerOffset records
                                     // the absolute index where the page starts.
-                                    if (item.ColumnMappings == BatchKind.DirectStatement && item.KeyOrdinals.Count == -1)
+                                    if (item.Kind == BatchKind.DirectStatement && item.Iterator.Count == -1)
                                     {
                                         readerOffset = offset;
-                                        page = ((DataReaderWrapper)item.KeyOrdinals).ToDataRowList(item.BatchSize);
+                                        page = ((DataReaderWrapper)item.Iterator).ToDataRowList(item.BatchSize);
                                         if (page.Count == 0)
                                             break;
                                     }
@@ -658,14 +658,14 @@ internal class BulkOperationProcessor
                                     if (offset != 0 && item.BulkOperation.BatchDelayInterval > 0)
                                         DelayBetweenBatches(item, item.BulkOperation);
 
-                                    item.TargetKeyOrdinals = page ?? item.KeyOrdinals;
+                                    item.BatchIterator = page ?? item.Iterator;
                                     var firstRow = offset;
                                     // For readers the end index is clamped to the rows the current
                                     // page holds, readerOffset + page count. For example,
                                     // readerOffset 2000 with a page of 300 and BatchSize 1000
                                     // gives lastRow 2299.
-                                    var lastRow = item.ColumnMappings == BatchKind.DirectStatement
-                                        ? Math.Min(offset + item.BatchSize, readerOffset + item.TargetKeyOrdinals.Count) - 1
+                                    var lastRow = item.Kind == BatchKind.DirectStatement
+                                        ? Math.Min(offset + item.BatchSize, readerOffset + item.BatchIterator.Count) - 1
                                         : Math.Min(offset + item.BatchSize, totalCount) - 1;
                                     item.RowCount = firstRow;
                                     item.BatchOffset = lastRow;
@@ -758,8 +758,8 @@ internal class BulkOperationProcessor
                                     // For command items with a reader page, hasMore stays true
                                     // after each page, and the loop ends only when a page comes
                                     // back empty.
-                                    hasMore = item.ColumnMappings == BatchKind.DirectStatement
-                                        ? offset < item.KeyOrdinals.Count || page != null
+                                    hasMore = item.Kind == BatchKind.DirectStatement
+                                        ? offset < item.Iterator.Count || page != null
                                         : offset < totalCount;
 
                                     // After the single-row retries move past the failed batch, the
@@ -806,8 +806,8 @@ internal class BulkOperationProcessor
                                         if (item.BulkOperation.Errors == null)
                                             item.BulkOperation.Errors = new List<BulkOperationError>();
 
-                                        if (item.KeyOrdinals is AccessorIterator)
-                                            item.BulkOperation.Errors.Add(new BulkOperationError { Exception = batchException, Record = item.KeyOrdinals.GetItemAt(offset) });
+                                        if (item.Iterator is AccessorIterator)
+                                            item.BulkOperation.Errors.Add(new BulkOperationError { Exception = batchException, Record = item.Iterator.GetItemAt(offset) });
                                     }
 
                                     // The failed batch or row is skipped by moving the offset on
@@ -820,8 +820,8 @@ internal class BulkOperationProcessor
                                         ownsTransaction = false;
                                     }
 
-                                    hasMore = item.ColumnMappings == BatchKind.DirectStatement
-                                        ? offset < item.KeyOrdinals.Count || page != null
+                                    hasMore = item.Kind == BatchKind.DirectStatement
+                                        ? offset < item.Iterator.Count || page != null
                                         : offset < totalCount;
 
                                     if (retrying && offset > retryUntil)
@@ -838,31 +838,31 @@ internal class BulkOperationProcessor
                         if (actionType == BulkOperationActionType.Synchronize)
                             OnSynchronized(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.DirectStatement && actionType == BulkOperationActionType.DeleteFromQuery)
+                    else if (item.Kind == BatchKind.DirectStatement && actionType == BulkOperationActionType.DeleteFromQuery)
                     {
                         OnDeleteFromQuery(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.DirectStatement && actionType == BulkOperationActionType.UpdateFromQuery)
+                    else if (item.Kind == BatchKind.DirectStatement && actionType == BulkOperationActionType.UpdateFromQuery)
                     {
                         OnUpdateFromQuery(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.BulkCopy)
+                    else if (item.Kind == BatchKind.BulkCopy)
                     {
                         OnItemDefault(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.CreateTemporaryTable)
+                    else if (item.Kind == BatchKind.CreateTemporaryTable)
                     {
                         OnPassThrough(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.BulkCopyToTemporaryTable)
+                    else if (item.Kind == BatchKind.BulkCopyToTemporaryTable)
                     {
                         OnRowItem(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.DropTemporaryTable)
+                    else if (item.Kind == BatchKind.DropTemporaryTable)
                     {
                         OnSelectItem(item);
                     }
-                    else if (item.ColumnMappings == BatchKind.ValidateDuplicateKey)
+                    else if (item.Kind == BatchKind.ValidateDuplicateKey)
                     {
                         OnItemSkipped(item);
                     }
@@ -996,7 +996,7 @@ internal class BulkOperationProcessor
                     if (first.BulkOperation.InsertIfNotExists && CoreExtensions.GetMySqlErrorNumber(dbException) == 1062)
                         throw new Exception("Oops! Duplicate keys have been found in the DataSource. The option `InsertIfNotExists` will insert data that doesn't exist in the database but doesn't check for a duplicate key within the list of entities to insert provided. You can use the option `AllowDuplicateKeys = true` to use only the latest entity for each unique key. See the inner exception for details.", ex);
 
-                    if (first.ColumnMappings == BatchKind.BulkCopy && CoreExtensions.GetMySqlErrorNumber(dbException) == 3948)
+                    if (first.Kind == BatchKind.BulkCopy && CoreExtensions.GetMySqlErrorNumber(dbException) == 3948)
                         throw new Exception("Oops! Loading local data is disabled. To use MySqlBulkCopy, you must enable this feature on the MySQL server (for example, add local_infile=ON to your MySQL my.ini file and restart the server). See the inner exception for details.", ex);
                 }
                 else if (dbException != null && CoreExtensions.IsPostgresException(dbException))
@@ -1071,7 +1071,7 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings != BatchKind.CreateTemporaryTable)
+            if (item.Kind != BatchKind.CreateTemporaryTable)
                 continue;
 
             var command = connection.CreateCommand();
@@ -1088,16 +1088,16 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings != BatchKind.DirectStatement)
+            if (item.Kind != BatchKind.DirectStatement)
                 continue;
 
             var offset = 0;
             var hasMore = true;
             while (hasMore)
             {
-                item.TargetKeyOrdinals = item.KeyOrdinals;
+                item.BatchIterator = item.Iterator;
                 var firstRow = offset;
-                var lastRow = Math.Min(offset + item.BatchSize, item.TargetKeyOrdinals.Count) - 1;
+                var lastRow = Math.Min(offset + item.BatchSize, item.BatchIterator.Count) - 1;
                 item.RowCount = firstRow;
                 item.BatchOffset = lastRow;
 
@@ -1106,7 +1106,7 @@ internal class BulkOperationProcessor
 
                 commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, callback));
                 offset += item.BatchSize;
-                hasMore = offset < item.KeyOrdinals.Count;
+                hasMore = offset < item.Iterator.Count;
             }
         }
 
@@ -1119,33 +1119,33 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings == BatchKind.Parallel && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteParallel(items))
+            if (item.Kind == BatchKind.Parallel && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteParallel(items))
                 return;
 
-            if (item.ColumnMappings == BatchKind.Group && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteBatched(items))
+            if (item.Kind == BatchKind.Group && item.BulkOperation.ProviderOperationInstance.Dialect.TryExecuteBatched(items))
                 return;
 
-            if (item.ColumnMappings == BatchKind.BulkCopyToTemporaryTable)
+            if (item.Kind == BatchKind.BulkCopyToTemporaryTable)
             {
                 item.ActiveTransaction = transaction;
                 item.BulkOperation.Connection = connection;
-                item.ProviderOptions = new RetryingConnectionInitializer(item.BulkOperation);
+                item.ConnectionScope = new RetryingConnectionInitializer(item.BulkOperation);
                 pending.Add(item);
             }
 
-            if (item.ColumnMappings == BatchKind.BulkCopy)
+            if (item.Kind == BatchKind.BulkCopy)
             {
                 item.ActiveTransaction = transaction;
                 item.BulkOperation.Connection = connection;
-                item.ProviderOptions = new RetryingConnectionInitializer(item.BulkOperation);
+                item.ConnectionScope = new RetryingConnectionInitializer(item.BulkOperation);
                 pending.Add(item);
             }
 
-            if (item.ColumnMappings == BatchKind.Action)
+            if (item.Kind == BatchKind.Action)
             {
                 item.ActiveTransaction = transaction;
                 item.BulkOperation.Connection = connection;
-                item.ProviderOptions = new RetryingConnectionInitializer(item.BulkOperation);
+                item.ConnectionScope = new RetryingConnectionInitializer(item.BulkOperation);
                 pending.Add(item);
             }
         }
@@ -1157,7 +1157,7 @@ internal class BulkOperationProcessor
                 x.BulkOperation.ProviderOperationInstance.Dialect.Execute(new List<BulkOperationContext> { x });
                 // Only bulk-copy and staging-table items trigger the completion notification here,
                 // once their dialect finishes executing.
-                if (x.ColumnMappings == BatchKind.BulkCopy || x.ColumnMappings == BatchKind.Action)
+                if (x.Kind == BatchKind.BulkCopy || x.Kind == BatchKind.Action)
                     NotifyOperationComplete(x.BulkOperation);
             });
         }
@@ -1169,7 +1169,7 @@ internal class BulkOperationProcessor
 
         foreach (var item in items)
         {
-            if (item.ColumnMappings != BatchKind.DropTemporaryTable)
+            if (item.Kind != BatchKind.DropTemporaryTable)
                 continue;
 
             var command = connection.CreateCommand();
@@ -1208,7 +1208,7 @@ internal class BulkOperationProcessor
             // A null staging table skips the check. Otherwise fewer returned rows than the batch
             // window (BatchOffset - RowCount + 1) means some rows changed or went missing.
             if (item.StagingTable != null && item.StagingTable.Rows.Count < expectedRows)
-                throw new DbBulkOperationConcurrencyException(item.StagingTable, item.TargetKeyOrdinals, item.RowCount, item.BatchOffset);
+                throw new DbBulkOperationConcurrencyException(item.StagingTable, item.BatchIterator, item.RowCount, item.BatchOffset);
             item.StagingTable = null;
         }
     }
@@ -1219,7 +1219,7 @@ internal class BulkOperationProcessor
         {
             var expectedRows = item.BatchOffset - item.RowCount + 1;
             if (table.Rows.Count < expectedRows)
-                throw new DbBulkOperationConcurrencyException(table, item.TargetKeyOrdinals, item.RowCount, item.BatchOffset);
+                throw new DbBulkOperationConcurrencyException(table, item.BatchIterator, item.RowCount, item.BatchOffset);
             item.StagingTable = null;
         }
     }

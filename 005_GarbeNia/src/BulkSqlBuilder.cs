@@ -731,15 +731,15 @@ internal class BulkSqlBuilder
 			{
 				var dataRow = dataTable.NewRow();
 				dataTable.Rows.Add(dataRow);
-				// TargetKeyOrdinals is advanced once per row, before any column is read. This
+				// BatchIterator is advanced once per row, before any column is read. This
 				// keeps the enumerator in step with the row index used in the parameter names.
-				context.TargetKeyOrdinals.MoveNext();
+				context.BatchIterator.MoveNext();
 
 				for (var j = 0; j < columns.Count; j++)
 				{
 					var column = columns[j];
 					var commandParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (!context.BulkOperation.CommandParameterAddRowIndex ? (i - context.RowCount).ToString() : i.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
-					var propertyValue = context.TargetKeyOrdinals.GetValue(column.Accessor);
+					var propertyValue = context.BatchIterator.GetValue(column.Accessor);
 					// A null property value is sent as DBNull.Value, because a parameter with a
 					// null Value is not treated as SQL NULL.
 					dbCommand.Parameters[commandParameterName].Value = propertyValue ?? DBNull.Value;
@@ -758,7 +758,7 @@ internal class BulkSqlBuilder
 
 					foreach (var item in context.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings)
 					{
-						var propertyValue = context.TargetKeyOrdinals.GetValue(item.Accessor);
+						var propertyValue = context.BatchIterator.GetValue(item.Accessor);
 						// Soft-delete values go into a column of the CustomState table whose name
 						// is SubsetPrefix followed by the column name.
 						softDeleteRow[SubsetBulkOperation.SubsetPrefix + item.DestinationName] = propertyValue;
@@ -773,12 +773,12 @@ internal class BulkSqlBuilder
 		// match the parameters created there.
 		for (var i = context.RowCount; i <= context.BatchOffset; i++)
 		{
-			context.TargetKeyOrdinals.MoveNext();
+			context.BatchIterator.MoveNext();
 			for (var j = 0; j < columns.Count; j++)
 			{
 				var column = columns[j];
 				var commandParameterName = "@" + context.BulkOperation.CommandParameterPrefix + (!context.BulkOperation.CommandParameterAddRowIndex ? (i - context.RowCount).ToString() : i.ToString()) + "_" + j + context.BulkOperation.CommandParameterSuffix;
-				var propertyValue = context.TargetKeyOrdinals.GetValue(column.Accessor);
+				var propertyValue = context.BatchIterator.GetValue(column.Accessor);
 				dbCommand.Parameters[commandParameterName].Value = propertyValue ?? DBNull.Value;
 			}
 		}

@@ -600,7 +600,7 @@ internal class BulkSqlBuilder2
             // row RowCount and hold at least BatchOffset - RowCount + 1 rows. The Assign methods
             // must run after the matching Prepare method, because they look up parameters by name
             // and never create them.
-            i.TargetKeyOrdinals.MoveNext();
+            i.BatchIterator.MoveNext();
 
             for (int j = 0; j < primaryKeys.Count; j++)
             {
@@ -610,7 +610,7 @@ internal class BulkSqlBuilder2
 
                 // A null source value is sent as DBNull.Value, because a parameter whose Value is
                 // null is treated by ADO.NET as having no value at all.
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             // The index is named by the position within the batch but carries the absolute row
@@ -631,7 +631,7 @@ internal class BulkSqlBuilder2
 
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            i.TargetKeyOrdinals.MoveNext();
+            i.BatchIterator.MoveNext();
 
             for (int j = 0; j < inserts.Count; j++)
             {
@@ -639,7 +639,7 @@ internal class BulkSqlBuilder2
 
                 var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             dbCommand.Parameters["@ZZZ_Index_" + (n - i.RowCount)].Value = n;
@@ -654,7 +654,7 @@ internal class BulkSqlBuilder2
 
                     var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                    dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
                 }
             }
         }
@@ -691,7 +691,7 @@ internal class BulkSqlBuilder2
                 // reading the values fails partway.
                 resultTable.Rows.Add(row);
 
-                i.TargetKeyOrdinals.MoveNext();
+                i.BatchIterator.MoveNext();
 
                 for (int j = 0; j < inserts.Count; j++)
                 {
@@ -699,7 +699,7 @@ internal class BulkSqlBuilder2
 
                     var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                    dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
                 }
 
                 for (int j = 0; j < updates.Count; j++)
@@ -708,7 +708,7 @@ internal class BulkSqlBuilder2
 
                     var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                    dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
                 }
 
                 for (int j = 0; j < primaryKeys.Count; j++)
@@ -717,7 +717,7 @@ internal class BulkSqlBuilder2
 
                     var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                    var value = i.TargetKeyOrdinals.GetValue(column.Accessor);
+                    var value = i.BatchIterator.GetValue(column.Accessor);
                     dbCommand.Parameters[name].Value = value ?? DBNull.Value;
 
                     // The condition always holds, since the column comes from the primary-key list
@@ -734,7 +734,7 @@ internal class BulkSqlBuilder2
 
                     foreach (var column in i.BulkOperation.Context.SynchronizeDeleteKeySubsetMappings)
                     {
-                        var value = i.TargetKeyOrdinals.GetValue(column.Accessor);
+                        var value = i.BatchIterator.GetValue(column.Accessor);
                         // Subset columns are stored under SubsetPrefix plus the column name, so
                         // the subset table must already have columns with those names.
                         subsetRow[SubsetBulkOperation.SubsetPrefix + column.DestinationName] = value;
@@ -751,7 +751,7 @@ internal class BulkSqlBuilder2
         // result or subset tracking.
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            i.TargetKeyOrdinals.MoveNext();
+            i.BatchIterator.MoveNext();
 
             for (int j = 0; j < inserts.Count; j++)
             {
@@ -759,7 +759,7 @@ internal class BulkSqlBuilder2
 
                 var name = "@i_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             for (int j = 0; j < updates.Count; j++)
@@ -768,7 +768,7 @@ internal class BulkSqlBuilder2
 
                 var name = "@u_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             for (int j = 0; j < primaryKeys.Count; j++)
@@ -777,7 +777,7 @@ internal class BulkSqlBuilder2
 
                 var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             dbCommand.Parameters["@ZZZ_Index_" + (n - i.RowCount)].Value = n;
@@ -795,7 +795,7 @@ internal class BulkSqlBuilder2
 
         for (int n = i.RowCount; n <= i.BatchOffset; n++)
         {
-            i.TargetKeyOrdinals.MoveNext();
+            i.BatchIterator.MoveNext();
 
             for (int j = 0; !operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete && j < updates.Count; j++)
             {
@@ -803,7 +803,7 @@ internal class BulkSqlBuilder2
 
                 var name = "@" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             for (int j = 0; j < primaryKeys.Count; j++)
@@ -812,7 +812,7 @@ internal class BulkSqlBuilder2
 
                 var name = "@pk_" + i.BulkOperation.CommandParameterPrefix + (!i.BulkOperation.CommandParameterAddRowIndex ? ((n - i.RowCount) + "_") : (n + "_")) + j + i.BulkOperation.CommandParameterSuffix;
 
-                dbCommand.Parameters[name].Value = i.TargetKeyOrdinals.GetValue(column.Accessor) ?? DBNull.Value;
+                dbCommand.Parameters[name].Value = i.BatchIterator.GetValue(column.Accessor) ?? DBNull.Value;
             }
 
             dbCommand.Parameters["@ZZZ_Index_" + (n - i.RowCount)].Value = n;

@@ -649,14 +649,14 @@ internal class BulkSqlBuilder3
       var columns = GetInsertColumns(bulk);
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        // Each row reads its values through TargetKeyOrdinals. FillValues is called once per row,
+        // Each row reads its values through BatchIterator. FillValues is called once per row,
         // before the row's columns are read by source ordinal.
-        context.TargetKeyOrdinals.MoveNext();
+        context.BatchIterator.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
           string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-          object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+          object value = context.BatchIterator.GetValue(column.Accessor);
           // A null value is sent as DBNull.Value, because the parameter needs a database null.
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
@@ -668,13 +668,13 @@ internal class BulkSqlBuilder3
     {
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        context.TargetKeyOrdinals.MoveNext();
+        context.BatchIterator.MoveNext();
         var columns = bulk.Context.PrimaryKeyMappings;
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
           string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-          object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+          object value = context.BatchIterator.GetValue(column.Accessor);
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
       }
@@ -686,7 +686,7 @@ internal class BulkSqlBuilder3
       var columns = bulk.Context.UpdateColumns;
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        context.TargetKeyOrdinals.MoveNext();
+        context.BatchIterator.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
@@ -695,7 +695,7 @@ internal class BulkSqlBuilder3
           if (column.SourceName != "ZZZ_Index")
           {
             string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-            object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+            object value = context.BatchIterator.GetValue(column.Accessor);
             command.Parameters[parameterName].Value = value ?? DBNull.Value;
           }
         }
@@ -717,12 +717,12 @@ internal class BulkSqlBuilder3
         {
           DataRow row = table.NewRow();
           table.Rows.Add(row);
-          context.TargetKeyOrdinals.MoveNext();
+          context.BatchIterator.MoveNext();
           for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
           {
             ColumnMapping2 column = columns[columnIndex];
             string parameterName = GetParameterName(context, "@", rowIndex, columnIndex);
-            object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+            object value = context.BatchIterator.GetValue(column.Accessor);
             command.Parameters[parameterName].Value = value ?? DBNull.Value;
             if (bulk.Context.PrimaryKeyMappings.Contains(column))
             {
@@ -735,12 +735,12 @@ internal class BulkSqlBuilder3
 
       for (int rowIndex = context.RowCount; rowIndex <= context.BatchOffset; rowIndex++)
       {
-        context.TargetKeyOrdinals.MoveNext();
+        context.BatchIterator.MoveNext();
         for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
         {
           ColumnMapping2 column = columns[columnIndex];
           string parameterName = GetParameterName(context, "@", rowIndex, bulk.Context.UpdateColumns.IndexOf(column));
-          object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+          object value = context.BatchIterator.GetValue(column.Accessor);
           command.Parameters[parameterName].Value = value ?? DBNull.Value;
         }
       }

@@ -385,7 +385,7 @@ internal class BulkSqlGenerator {
 
     public string ApplyStagingSource(BulkOperationContext context, System.Data.Common.DbCommand command, string sql)
     {
-        sql = context.ColumnMappings == BatchKind.DirectStatement ? BuildStagingUnionSource(context, command, sql) : BuildStagingIndexSource(context, command, sql);
+        sql = context.Kind == BatchKind.DirectStatement ? BuildStagingUnionSource(context, command, sql) : BuildStagingIndexSource(context, command, sql);
         return sql;
     }
 
@@ -658,7 +658,7 @@ internal class BulkSqlGenerator {
     }
 
     public void ExecuteBulkOperation(BulkOperationContext context, System.Data.Common.DbCommand command) {
-        if (context.ColumnMappings == BatchKind.DirectStatement) {
+        if (context.Kind == BatchKind.DirectStatement) {
             BindStagingParameters(context, command);
         }
         else {
@@ -674,11 +674,11 @@ internal class BulkSqlGenerator {
         SqlServerMetadataProvider.TryMarkGeographyColumns(operation, mappings);
 
         for (int row = context.RowCount; row <= context.BatchOffset; row++) {
-            context.TargetKeyOrdinals.MoveNext();
+            context.BatchIterator.MoveNext();
             for (int index = 0; index < mappings.Count; index++) {
                 var mapping = mappings[index];
                 var parameterName = "@" + operation.CommandParameterPrefix + (operation.CommandParameterAddRowIndex ? row.ToString() + "_" : (row - context.RowCount).ToString() + "_") + index + operation.CommandParameterSuffix;
-                object value = context.TargetKeyOrdinals.GetValue(mapping.Accessor);
+                object value = context.BatchIterator.GetValue(mapping.Accessor);
                 if (value != null)
                 {
                     // NetTopologySuite geometry values are sent as raw varbinary. The UDT type

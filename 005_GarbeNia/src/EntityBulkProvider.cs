@@ -74,7 +74,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		
 		foreach (var column in BulkOperation.Context.PrimaryKeyMappings)
 		{
-			object primaryKeyValue = action.TargetKeyOrdinals.GetValue(column.Accessor);
+			object primaryKeyValue = action.BatchIterator.GetValue(column.Accessor);
 			
 			var parameterEntity = Expression.Parameter(genericType, "x");
 			var property = Expression.PropertyOrField(parameterEntity, column.DestinationName);
@@ -185,11 +185,11 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		}
 		
 		// The range is inclusive: it runs from RowCount to BatchOffset, and each pass moves
-		// TargetKeyOrdinals one row forward. Changing the bounds or the MoveNext order puts rows
+		// BatchIterator one row forward. Changing the bounds or the MoveNext order puts rows
 		// out of step with their keys.
 		for (int counter = ContextForEntity.RowCount; counter <= ContextForEntity.BatchOffset; counter++)
 		{
-			ContextForEntity.TargetKeyOrdinals.MoveNext();
+			ContextForEntity.BatchIterator.MoveNext();
 			
 			dynamic effortEntity = GetAllByPrimaryKeys(ContextForEntity, tableDB, entityType, transaction);
 			// A key with no matching stored row is skipped without a count or an audit entry.
@@ -257,7 +257,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		
 		for (int counter = ContextForEntity.RowCount; counter <= ContextForEntity.BatchOffset; counter++)
 		{
-			ContextForEntity.TargetKeyOrdinals.MoveNext();
+			ContextForEntity.BatchIterator.MoveNext();
 			
 			object[] arrayValues = new object[tableInformation.Columns.Count];
 			
@@ -270,7 +270,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 				
 				if (infoEntityColumn != null)
 				{
-					object value = ContextForEntity.TargetKeyOrdinals.GetValue(infoEntityColumn.Accessor);
+					object value = ContextForEntity.BatchIterator.GetValue(infoEntityColumn.Accessor);
 					value = ConvertValue(ContextForEntity, value, column.ClrType);
 					if (value != null)
 					{
@@ -362,7 +362,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 				{
 					PropertyInfo valueProperty = result.GetType().GetProperty(column.DestinationName);
 					object value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(result, null), column.DestinationColumn.ClrType);
-					ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
+					ContextForEntity.Iterator.SetValue(column.Accessor, value);
 				}
 			}
 		}
@@ -400,7 +400,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		
 		for (int counter = ContextForEntity.RowCount; counter <= ContextForEntity.BatchOffset; counter++)
 		{
-			ContextForEntity.TargetKeyOrdinals.MoveNext();
+			ContextForEntity.BatchIterator.MoveNext();
 			
 			// Merge: matching rows are updated in place, and when no row has the key a new one is
 			// inserted instead.
@@ -437,7 +437,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					// the values the row was found by.
 					foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 					{
-						object value = ContextForEntity.TargetKeyOrdinals.GetValue(column.Accessor);
+						object value = ContextForEntity.BatchIterator.GetValue(column.Accessor);
 						value = ConvertValue(ContextForEntity, value, column.DestinationColumn.ClrType);
 						if (value != null)
 						{
@@ -476,7 +476,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 						{
 							dynamic valueProperty = element.GetType().GetProperty(column.DestinationName);
 							dynamic value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(element, null), column.DestinationColumn.ClrType);
-							ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
+							ContextForEntity.Iterator.SetValue(column.Accessor, value);
 						}
 					}
 				}
@@ -494,7 +494,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					
 					if (infoEntityColumn != null)
 					{
-						object value = ContextForEntity.TargetKeyOrdinals.GetValue(infoEntityColumn.Accessor);
+						object value = ContextForEntity.BatchIterator.GetValue(infoEntityColumn.Accessor);
 						value = ConvertValue(ContextForEntity, value, column.ClrType);
 						if (value != null)
 						{
@@ -578,7 +578,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 					{
 						PropertyInfo valueProperty = result.GetType().GetProperty(column.DestinationName);
 						object value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(result, null), column.DestinationColumn.ClrType);
-						ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
+						ContextForEntity.Iterator.SetValue(column.Accessor, value);
 					}
 				}
 			}
@@ -612,7 +612,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 		
 		for (int counter = ContextForEntity.RowCount; counter <= ContextForEntity.BatchOffset; counter++)
 		{
-			ContextForEntity.TargetKeyOrdinals.MoveNext();
+			ContextForEntity.BatchIterator.MoveNext();
 			
 			dynamic effortEntity = GetAllByPrimaryKeys(ContextForEntity, tableDB, entityType, transaction);
 
@@ -645,7 +645,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 
 					foreach (ColumnMapping2 column in bulkOperation.Context.UpdateColumns)
 					{
-						object value = ContextForEntity.TargetKeyOrdinals.GetValue(column.Accessor);
+						object value = ContextForEntity.BatchIterator.GetValue(column.Accessor);
 						value = ConvertValue(ContextForEntity, value, column.DestinationColumn.ClrType);
 						if (value != null)
 						{
@@ -680,7 +680,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 						{
 							dynamic valueProperty = element.GetType().GetProperty(column.DestinationName);
 							dynamic value = ConvertValueReverse(ContextForEntity, valueProperty.GetValue(element, null), column.DestinationColumn.ClrType);
-							ContextForEntity.KeyOrdinals.SetValue(column.Accessor, value);
+							ContextForEntity.Iterator.SetValue(column.Accessor, value);
 						}
 					}
 				}
@@ -736,7 +736,7 @@ internal class EntityBulkProvider : BulkOperationProcessor
 			foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
 			{
 				object inserted = rowOutput[column.DestinationName + "_zzzinserted"];
-				ContextForEntity.KeyOrdinals.SetValue(index, column.Accessor, inserted);
+				ContextForEntity.Iterator.SetValue(index, column.Accessor, inserted);
 			}
 		}
 	}

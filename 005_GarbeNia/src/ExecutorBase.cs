@@ -62,7 +62,7 @@ internal class ExecutorBase : BulkOperationProcessor
                  .Replace("@(Model.DestinationTable)", bulkOperation.Context.DestinationTableName)
                  .Replace("@(Model.DestinationTableFilterFormula)", filter);
 
-        DbCommand dbCommand = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand dbCommand = context.ConnectionScope.Connection.CreateCommand();
         dbCommand.CommandTimeout = bulkOperation.Context.BatchTimeout;
         dbCommand.Transaction = context.ActiveTransaction;
         dbCommand.CommandText = sql;
@@ -239,7 +239,7 @@ internal class ExecutorBase : BulkOperationProcessor
             bulkUpdate.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete = true;
             bulkUpdate.SynchronizeSoftDeleteFormula = bulkOperation.SynchronizeSoftDeleteFormula;
             bulkUpdate.DataSource = rowsToRemove;
-            bulkUpdate.Connection = context.ProviderOptions.Connection;
+            bulkUpdate.Connection = context.ConnectionScope.Connection;
             bulkUpdate.Transaction = context.ActiveTransaction;
             bulkUpdate.BatchSize = bulkOperation.BatchSize;
             bulkUpdate.DestinationTableName = bulkOperation.Context.DestinationTableName;
@@ -263,7 +263,7 @@ internal class ExecutorBase : BulkOperationProcessor
 
         BulkOperation bulkDelete = new BulkOperation();
         bulkDelete.DataSource = rowsToRemove;
-        bulkDelete.Connection = context.ProviderOptions.Connection;
+        bulkDelete.Connection = context.ConnectionScope.Connection;
         // The nested operation reuses the caller's connection and active transaction, so the
         // cleanup commits or rolls back together with the main synchronization.
         bulkDelete.Transaction = context.ActiveTransaction;
@@ -606,7 +606,7 @@ internal class ExecutorBase : BulkOperationProcessor
             foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
             {
                 object value = dr[column.DestinationName + "_zzzinserted"];
-                bulkOperationContext.KeyOrdinals.SetValue(rowIndex, column.Accessor, value);
+                bulkOperationContext.Iterator.SetValue(rowIndex, column.Accessor, value);
             }
         }
     }

@@ -19,7 +19,7 @@ internal class MySqlBulkCopyWriter : MySqlBulkOperationProvider2
 
     public virtual void WriteTo(BulkOperationContext context)
     {
-        ExecuteBulkCopy(context, context.ProviderOptions.Connection, context.ActiveTransaction);
+        ExecuteBulkCopy(context, context.ConnectionScope.Connection, context.ActiveTransaction);
     }
 
     public void ExecuteBulkCopy(BulkOperationContext context, DbConnection connection, DbTransaction transaction)
@@ -30,7 +30,7 @@ internal class MySqlBulkCopyWriter : MySqlBulkOperationProvider2
         // A null connection falls back to the provider options connection, so callers may pass
         // null to mean the context's own connection.
         if (connection is null)
-            connection = context.ProviderOptions.Connection;
+            connection = context.ConnectionScope.Connection;
 
         // The bulk copy object is reached through dynamic binding, so its members are only
         // resolved at run time against whatever type the binder returns.
@@ -59,7 +59,7 @@ internal class MySqlBulkCopyWriter : MySqlBulkOperationProvider2
         // Reader columns come from the same mapping list, so column i of the reader lines up with
         // mapping i.
         var list = columnMappingList.Select(x => x.Accessor);
-        reader = context.KeyOrdinals.ToDataReader(list, context.BulkOperation.CancellationToken);
+        reader = context.Iterator.ToDataReader(list, context.BulkOperation.CancellationToken);
 
         try
         {

@@ -363,7 +363,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					foreach (ColumnMapping2 column in operation.Context.OutputMappings)
 					{
 						object value = row[column.DestinationName + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(rowIndex, column.Accessor, value);
+						context.Iterator.SetValue(rowIndex, column.Accessor, value);
 					}
 				}
 			}
@@ -385,7 +385,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					foreach (ColumnMapping2 column in context.BulkOperation.Context.OutputMappings)
 					{
 						object value = row[column.DestinationName + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(index, column.Accessor, value);
+						context.Iterator.SetValue(index, column.Accessor, value);
 					}
 				}
 
@@ -421,7 +421,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					foreach (ColumnMapping2 column in operation.Context.OutputMappings)
 					{
 						object value = row[column.DestinationName + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(index, column.Accessor, value);
+						context.Iterator.SetValue(index, column.Accessor, value);
 					}
 				}
 				else if (row["$action"].ToString() == "UPDATE")
@@ -435,7 +435,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 					foreach (ColumnMapping2 column in operation.Context.OutputMappings)
 					{
 						object value = row[column.DestinationName + "_zzzinserted"];
-						context.KeyOrdinals.SetValue(index, column.Accessor, value);
+						context.Iterator.SetValue(index, column.Accessor, value);
 					}
 				}
 			}
@@ -731,7 +731,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			.Replace("@(Model.DestinationTable)", operation.Context.DestinationTableName)
 			.Replace("@(Model.DestinationTableFilterFormula)", filterFormula);
 
-		DbCommand command = context.ProviderOptions.Connection.CreateCommand();
+		DbCommand command = context.ConnectionScope.Connection.CreateCommand();
 		command.CommandTimeout = operation.Context.BatchTimeout;
 		command.Transaction = context.ActiveTransaction;
 		command.CommandText = sqlCommandText;
@@ -878,7 +878,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 			// The child operation shares this connection and transaction, so its changes commit or
 			// roll back with the batch.
 			bulkUpdate.DataSource = dataRows;
-			bulkUpdate.Connection = context.ProviderOptions.Connection;
+			bulkUpdate.Connection = context.ConnectionScope.Connection;
 			bulkUpdate.Transaction = context.ActiveTransaction;
 			bulkUpdate.BatchSize = operation.BatchSize;
 			bulkUpdate.DestinationTableName = operation.Context.DestinationTableName;
@@ -925,7 +925,7 @@ internal class MySqlBulkOperationProvider2 : BulkOperationProcessor
 		// The child delete shares this connection, transaction and batch size, so its rows commit
 		// or roll back with the batch.
 		bulkDelete.DataSource = dataRows;
-		bulkDelete.Connection = context.ProviderOptions.Connection;
+		bulkDelete.Connection = context.ConnectionScope.Connection;
 		bulkDelete.Transaction = context.ActiveTransaction;
 		bulkDelete.BatchSize = operation.BatchSize;
 		bulkDelete.DestinationTableName = operation.Context.DestinationTableName;

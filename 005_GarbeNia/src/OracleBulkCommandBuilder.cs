@@ -355,11 +355,11 @@ internal class OracleBulkCommandBuilder
             // Each pass advances the reader exactly one row, so the reader must be positioned just
             // before RowCount when this method is entered; every column value for a row is taken
             // after the same Read call.
-            context.TargetKeyOrdinals.MoveNext();
+            context.BatchIterator.MoveNext();
 
             foreach (var mc in columns)
             {
-                var value = context.TargetKeyOrdinals.GetValue(mc.Accessor);
+                var value = context.BatchIterator.GetValue(mc.Accessor);
                 if (value == DBNull.Value)
                 {
                     dictionaryColumnsValues[mc].Add(null);

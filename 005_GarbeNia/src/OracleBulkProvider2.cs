@@ -86,7 +86,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
             foreach (ColumnMapping2 columnInfo in bulkOperation.Context.OutputMappings)
             {
                 object value = dataRow[columnInfo.DestinationName + "_zzzinserted"];
-                context.KeyOrdinals.SetValue(index, columnInfo.Accessor, value);
+                context.Iterator.SetValue(index, columnInfo.Accessor, value);
             }
         }
     }
@@ -108,7 +108,7 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
 
                 if (input == null)
                 {
-                    context.KeyOrdinals.SetValue(index, columnMapping.Accessor, DBNull.Value);
+                    context.Iterator.SetValue(index, columnMapping.Accessor, DBNull.Value);
                 }
                 else
                 {
@@ -161,18 +161,18 @@ internal class OracleBulkProvider2 : BulkOperationProcessor
                             }
                         }
 
-                        context.KeyOrdinals.SetValue(index, columnMapping.Accessor, input);
+                        context.Iterator.SetValue(index, columnMapping.Accessor, input);
                     }
                     else
                     {
                         if (Convert.ToBoolean(isNullProperty.GetValue(input, null)))
                         {
-                            context.KeyOrdinals.SetValue(index, columnMapping.Accessor, DBNull.Value);
+                            context.Iterator.SetValue(index, columnMapping.Accessor, DBNull.Value);
                         }
                         else
                         {
                             var value = valueProperty.GetValue(input, null);
-                            context.KeyOrdinals.SetValue(index, columnMapping.Accessor, value);
+                            context.Iterator.SetValue(index, columnMapping.Accessor, value);
                         }
                     }
                 }

@@ -333,7 +333,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     public virtual void ApplyBulkCopy(BulkOperationContext context)
     {
-        ApplyBulkCopy(context, context.ProviderOptions.Connection, context.ActiveTransaction);
+        ApplyBulkCopy(context, context.ConnectionScope.Connection, context.ActiveTransaction);
     }
 
     public virtual void ApplyBulkCopy(BulkOperationContext context, DbConnection destinationConnection, DbTransaction transaction)
@@ -343,14 +343,14 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         // If no connection has been provided then use the current one
         if (destinationConnection == null)
         {
-            destinationConnection = context.ProviderOptions.Connection;
+            destinationConnection = context.ConnectionScope.Connection;
         }
 
         BulkCopyBinder.WriteOracleBulkCopy(
             destinationConnection,
             bulkOp.Context.DestinationTableName,
             bulkOp.Context.StagingColumns.ToArray(),
-            context.KeyOrdinals,
+            context.Iterator,
             context);
     }
 
@@ -423,7 +423,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     public virtual void ExecuteBulkDelete(BulkOperationContext context)
     {
-        ExecuteBulkDelete(context, context.ProviderOptions.Connection, context.ActiveTransaction, 0);
+        ExecuteBulkDelete(context, context.ConnectionScope.Connection, context.ActiveTransaction, 0);
     }
 
     /// <summary>
@@ -440,10 +440,10 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
         // If no connection has been provided then use the current one
         if (destinationConnection == null)
         {
-            destinationConnection = context.ProviderOptions.Connection;
+            destinationConnection = context.ConnectionScope.Connection;
         }
 
-        BulkCopyBinder.WriteOracleBulkCopy(destinationConnection, context.TableName, columnInfos.ToArray(), context.KeyOrdinals, context);
+        BulkCopyBinder.WriteOracleBulkCopy(destinationConnection, context.TableName, columnInfos.ToArray(), context.Iterator, context);
 
         return true;
     }
@@ -463,7 +463,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
             foreach (ColumnMapping2 column in bulkOperation.Context.OutputMappings)
             {
                 object value = row[column.DestinationName + "_zzzinserted"];
-                context.KeyOrdinals.SetValue(index, column.Accessor, value);
+                context.Iterator.SetValue(index, column.Accessor, value);
             }
         }
     }
@@ -800,7 +800,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     public override DbCommand PrepareInsertCommand(BulkOperationContext context)
     {
-        DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
         cmd.Transaction = context.ActiveTransaction;
         cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         return PrepareInsertCommand(context, cmd);
@@ -829,7 +829,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
     public override DbCommand PrepareUpdateCommand(BulkOperationContext context)
     {
-        DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
         cmd.Transaction = context.ActiveTransaction;
         cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         return PrepareUpdateCommand(context, cmd);
@@ -925,7 +925,7 @@ internal class OracleBulkProvider3 : BulkOperationProcessor
 
         IQueryable query = bulkOperation.GetQueryable(dynamicQuery);
 
-        DbCommand parameterCommand = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand parameterCommand = context.ConnectionScope.Connection.CreateCommand();
         parameterCommand.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
         parameterCommand.Transaction = context.BulkOperation.Transaction;
 

@@ -15,7 +15,7 @@ internal class CommandRunner : SqlServerBulkProvider
     {
         // The bulk copy needs the provider's own connection, so any wrapper around the connection
         // is removed before it is used.
-        var conn = ConnectionFactory.UnwrapInnerConnection(context.ProviderOptions.Connection);
+        var conn = ConnectionFactory.UnwrapInnerConnection(context.ConnectionScope.Connection);
 
         // With no active transaction the bulk copy gets a null transaction; otherwise it must use
         // the inner transaction that matches the unwrapped connection.
@@ -114,7 +114,7 @@ internal class CommandRunner : SqlServerBulkProvider
     /// <param name="context">The context of the bulk operation</param>
     public override void ExecuteBulkCopyOnce(BulkOperationContext context)
     {
-        var conn = ConnectionFactory.UnwrapInnerConnection(context.ProviderOptions.Connection);
+        var conn = ConnectionFactory.UnwrapInnerConnection(context.ConnectionScope.Connection);
 
         DbTransaction tran = context.ActiveTransaction != null ? TransactionUnwrapper.UnwrapInnerTransaction(context.ActiveTransaction) : null;
 

@@ -805,7 +805,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
     {
         // Small batches put the rows inline as parameters combined with UNION ALL. Others read a
         // ZZZ_Index range from the temporary table.
-        sql = context.ColumnMappings == BatchKind.DirectStatement ? ApplyStagingTableFromParameters(context, command, sql) : ApplyStagingTableFromTemporaryTable(context, command, sql);
+        sql = context.Kind == BatchKind.DirectStatement ? ApplyStagingTableFromParameters(context, command, sql) : ApplyStagingTableFromTemporaryTable(context, command, sql);
         return sql;
     }
 
@@ -1041,7 +1041,7 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
 
     public void SetParameterValues(BulkOperationContext context, DbCommand command)
     {
-        if (context.ColumnMappings == BatchKind.DirectStatement)
+        if (context.Kind == BatchKind.DirectStatement)
         {
             SetRowParameterValues(context, command);
             return;
@@ -1063,13 +1063,13 @@ WHERE ZZZ_SELECT.ZZZ_Row_Number = 1
             // The reader advances one record per staging row. The rows must be read in the same
             // order, and over the same RowCount..BatchOffset range, as the parameters created in
             // ApplyStagingTableFromParameters, or values land in the wrong parameters.
-            context.TargetKeyOrdinals.MoveNext();
+            context.BatchIterator.MoveNext();
 
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 ColumnMapping2 column = columns[columnIndex];
                 string parameterName = GetParameterName(context, rowIndex, columnIndex);
-                object value = context.TargetKeyOrdinals.GetValue(column.Accessor);
+                object value = context.BatchIterator.GetValue(column.Accessor);
 
                 if (value != null && isConnectionKindTwo && value.GetType().IsEnum)
                 {

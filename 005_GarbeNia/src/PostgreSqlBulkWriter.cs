@@ -228,7 +228,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public virtual void ExecuteBulkCopyDirect(BulkOperationContext context)
     {
-        ExecuteBinaryImport(context, context.ProviderOptions.Connection, context.ActiveTransaction);
+        ExecuteBinaryImport(context, context.ConnectionScope.Connection, context.ActiveTransaction);
     }
 
     public void ExecuteBinaryImport(BulkOperationContext context, DbConnection dbConnection, DbTransaction transaction)
@@ -294,7 +294,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
         {
         // Reader fields are read in the same order as columns, because columns[i] is looked up by
         // the reader ordinal.
-        var dataReader = context.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), bulkOperation.CancellationToken);
+        var dataReader = context.Iterator.ToDataReader(columns.Select(x => x.Accessor), bulkOperation.CancellationToken);
         // This caches, per reader field, the last CLR type seen and the type code that was
         // resolved for it. Later values of the same type skip resolution. A change of type
         // resolves again.
@@ -520,7 +520,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public virtual void ExecuteTemporaryInsert(BulkOperationContext context)
     {
-        InsertIntoTemporaryTable(context, context.ProviderOptions.Connection, context.ActiveTransaction, 0);
+        InsertIntoTemporaryTable(context, context.ConnectionScope.Connection, context.ActiveTransaction, 0);
     }
 
     public bool InsertIntoTemporaryTable(BulkOperationContext context, DbConnection dbConnection, DbTransaction transaction, int index = 0)
@@ -581,7 +581,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
         using (npgsqlBinaryImporter)
         {
-        var dataReader = context.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), bulkOperation.CancellationToken);
+        var dataReader = context.Iterator.ToDataReader(columns.Select(x => x.Accessor), bulkOperation.CancellationToken);
         var fieldType = new Tuple<Type, int>[dataReader.FieldCount];
         for (int i = 0; i < dataReader.FieldCount; i++)
         {
@@ -726,7 +726,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
             {
                 var replacedValue = dataRow[item.Item1];
 
-                context.KeyOrdinals.SetValue(i, item.Item2, replacedValue);
+                context.Iterator.SetValue(i, item.Item2, replacedValue);
             }
         }
     }
@@ -1048,7 +1048,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     {
         // This command runs under ExternalTransaction and not ActiveTransaction. The finally block
         // disposes it even when execution or audit throws.
-        DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
         try
         {
             cmd.Transaction = context.BulkOperation.Transaction;
@@ -1096,7 +1096,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     /// </summary>
     public override DbCommand PrepareInsertCommand(BulkOperationContext context)
     {
-        DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
 
         cmd.Transaction = context.ActiveTransaction;
         cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;
@@ -1107,7 +1107,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
     public string BuildCommandText(BulkOperationContext context)
     {
         // The command is used only to build text and is never executed or disposed here.
-        DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
 
         Helper.AddCreateUniqueIndexTemporaryTable(context, cmd);
 
@@ -1156,7 +1156,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
 
     public override DbCommand PrepareUpdateCommand(BulkOperationContext context)
     {
-        DbCommand cmd = context.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = context.ConnectionScope.Connection.CreateCommand();
 
         cmd.Transaction = context.ActiveTransaction;
         cmd.CommandTimeout = context.BulkOperation.Context.BatchTimeout;

@@ -16,7 +16,7 @@ internal class SqlCommandRunner : SqlServerBulkProvider
     {
         // The whole chain of wrappers is removed, so the bulk copy gets the innermost provider
         // connection.
-        var conn = ConnectionFactory.UnwrapConnectionChain(context.ProviderOptions.Connection);
+        var conn = ConnectionFactory.UnwrapConnectionChain(context.ConnectionScope.Connection);
 
         // The transaction must be unwrapped the same way as the connection so that both belong to
         // the same inner connection.
@@ -126,7 +126,7 @@ internal class SqlCommandRunner : SqlServerBulkProvider
     /// <param name="context">The context of the bulk operation</param>
     public override void ExecuteBulkCopyOnce(BulkOperationContext context)
     {
-        var conn = ConnectionFactory.UnwrapConnectionChain(context.ProviderOptions.Connection);
+        var conn = ConnectionFactory.UnwrapConnectionChain(context.ConnectionScope.Connection);
 
         DbTransaction tran = context.ActiveTransaction != null ? TransactionUnwrapper.UnwrapTransactionChain(context.ActiveTransaction) : null;
 

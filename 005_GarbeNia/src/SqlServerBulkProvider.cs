@@ -75,7 +75,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
     /// <returns>A command</returns>
     public override DbCommand PrepareCommand(BulkOperationContext ctx)
     {
-        DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = ctx.ConnectionScope.Connection.CreateCommand();
         cmd.Transaction = ctx.ActiveTransaction;
         cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
         return PrepareCommand(ctx, cmd);
@@ -199,7 +199,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
     /// <param name="ctx">The context with all properties need to execute the bulk operations</param>
     public virtual void ExecuteBulkInsert(BulkOperationContext ctx)
     {
-        BulkCopyToServer(ctx, ctx.ProviderOptions.Connection, ctx.ActiveTransaction);
+        BulkCopyToServer(ctx, ctx.ConnectionScope.Connection, ctx.ActiveTransaction);
     }
 
     /// <summary>
@@ -213,7 +213,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         BulkOperation operation = ctx.BulkOperation;
         if (connection == null)
         {
-            connection = ctx.ProviderOptions.Connection;
+            connection = ctx.ConnectionScope.Connection;
         }
 
         // An explicit option value wins; otherwise triggers always fire, constraints are checked
@@ -263,11 +263,11 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             IDataReader reader = null;
             if (hasGeography)
             {
-                reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationToken);
+                reader = ctx.Iterator.ToDataReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationToken);
             }
             else
             {
-                reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationToken);
+                reader = ctx.Iterator.ToDataReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationToken);
             }
 
             bulkCopy.WriteToServer(reader);
@@ -469,7 +469,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public virtual void ExecuteBulkCopyOnce(BulkOperationContext ctx)
     {
-        TryBulkCopy(ctx, ctx.ProviderOptions.Connection, ctx.ActiveTransaction, 0);
+        TryBulkCopy(ctx, ctx.ConnectionScope.Connection, ctx.ActiveTransaction, 0);
     }
 
     /// <summary>
@@ -491,7 +491,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
         if (connection == null)
         {
-            connection = ctx.ProviderOptions.Connection;
+            connection = ctx.ConnectionScope.Connection;
         }
 
         try
@@ -534,11 +534,11 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
                 IDataReader reader = null;
                 if (hasGeography)
                 {
-                    reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationToken);
+                    reader = ctx.Iterator.ToDataReader(columns.Select(x => x.Accessor), hasGeography, ctx.BulkOperation.CancellationToken);
                 }
                 else
                 {
-                    reader = ctx.KeyOrdinals.ToDataReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationToken);
+                    reader = ctx.Iterator.ToDataReader(columns.Select(x => x.Accessor), ctx.BulkOperation.CancellationToken);
                 }
 
                 bulkCopy.WriteToServer(reader);
@@ -581,7 +581,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             foreach (ColumnMapping2 column in operation.Context.OutputMappings)
             {
                 object value = row[column.DestinationName + "_zzzinserted"];
-                ctx.KeyOrdinals.SetValue(index, column.Accessor, value);
+                ctx.Iterator.SetValue(index, column.Accessor, value);
             }
         }
     }
@@ -818,7 +818,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         // in a separate command.
         if (ctx.BulkOperation.UseAudit && ctx.BulkOperation.Context.IsOutputKeyResolved)
         {
-            using (DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand())
+            using (DbCommand cmd = ctx.ConnectionScope.Connection.CreateCommand())
             {
                 cmd.Transaction = ctx.BulkOperation.Transaction;
                 cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
@@ -834,7 +834,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
             }
         }
 
-        using (DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand())
+        using (DbCommand cmd = ctx.ConnectionScope.Connection.CreateCommand())
         {
             cmd.Transaction = ctx.BulkOperation.Transaction;
             cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
@@ -880,7 +880,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override DbCommand PrepareInsertCommand(BulkOperationContext ctx)
     {
-        DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = ctx.ConnectionScope.Connection.CreateCommand();
         cmd.Transaction = ctx.ActiveTransaction;
         cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
         return PrepareInsertCommand(ctx, cmd);
@@ -910,7 +910,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
 
     public override DbCommand PrepareUpdateCommand(BulkOperationContext ctx)
     {
-        DbCommand cmd = ctx.ProviderOptions.Connection.CreateCommand();
+        DbCommand cmd = ctx.ConnectionScope.Connection.CreateCommand();
         cmd.Transaction = ctx.ActiveTransaction;
         cmd.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
         return PrepareUpdateCommand(ctx, cmd);
@@ -995,7 +995,7 @@ internal class SqlServerBulkProvider : BulkOperationProcessor
         ExecutionResult result = sqlGenerator.CreateXmlMappingSource(ctx);
         IQueryable query = operation.GetQueryable(result);
 
-        DbCommand parameterCommand = ctx.ProviderOptions.Connection.CreateCommand();
+        DbCommand parameterCommand = ctx.ConnectionScope.Connection.CreateCommand();
         parameterCommand.CommandTimeout = ctx.BulkOperation.Context.BatchTimeout;
         // This command only creates parameters; it is not run.
         parameterCommand.Transaction = ctx.BulkOperation.Transaction;
