@@ -5,7 +5,7 @@ using GarbeNia.Internal.InformationSchema;
 
 internal class BulkOperationContext2 : ContextBase
 {
-    internal override BulkOperationProcessor Dialect { get { return _baseCommand; } }
+    internal override BulkOperationProcessor Dialect { get { return _executor; } }
 
     internal override Table GetInformationTable() => InformationSchemaBuilder.GetTable(true, Operation);
 
@@ -24,10 +24,10 @@ internal class BulkOperationContext2 : ContextBase
         }
     }
 
-    internal override List<BulkOperationContext> GetSubsetItems() => _dbConnectionProcessor.Execute(Operation);
-    internal override void SetSubsetItems(List<BulkOperationContext> entities) => _baseCommand.Execute(entities);
+    internal override List<BulkOperationContext> GetSubsetItems() => _planner.Execute(Operation);
+    internal override void SetSubsetItems(List<BulkOperationContext> entities) => _executor.Execute(entities);
 
-    private readonly DbCommandExecutor _baseCommand = new DbCommandExecutor();
-    private readonly BulkOperationRunner _dbConnectionProcessor = new BulkOperationRunner();
+    private readonly DbCommandExecutor _executor = new DbCommandExecutor();
+    private readonly BulkOperationRunner _planner = new BulkOperationRunner();
 
 }

@@ -5,7 +5,7 @@ internal class BulkServiceContainer : SqlServerMetadataProvider
     /// </summary>
     public BulkServiceContainer()
     {
-        ResultWriterInstance = new BulkDbExecutor();
-        QueryExecutorInstance = new DefaultBulkContext();
+        ExecutorInstance = new BulkDbExecutor();
+        PlannerInstance = new DefaultBulkContext();
     }
 }

@@ -21,7 +21,7 @@ internal class StoreContainer : OracleSchemaReader
         // The writer and the reader are set here, so the container never depends on defaults from
         // its base class.
         Writer = new PrimaryStoreProvider();
-        Reader = new SecondaryStoreProvider();
+        Planner = new SecondaryStoreProvider();
     }
 }
 
@@ -145,7 +145,7 @@ internal class ValueContainer : OracleSchemaProvider
         // The writer builds the Oracle bulk commands and the reader is the empty ValueSource
         // subclass.
         Writer = new ValueProvider();
-        Reader = new ValueSource();
+        Planner = new ValueSource();
     }
 }
 
@@ -167,6 +167,6 @@ internal class TableContainer : OracleTableSchemaProvider
     {
         // The writer binds Oracle parameters and the reader is the empty TableSource subclass.
         Writer = new TableProvider();
-        Reader = new TableSource();
+        Planner = new TableSource();
     }
 }

@@ -136,8 +136,8 @@ internal class CommandRunnerProvider : SqlServerMetadataProvider
     /// </summary>
     public CommandRunnerProvider()
     {
-        ResultWriterInstance = new CommandRunner();
-        QueryExecutorInstance = new KeyMapper();
+        ExecutorInstance = new CommandRunner();
+        PlannerInstance = new KeyMapper();
     }
 }
 

@@ -276,7 +276,7 @@ internal class OracleSchemaProvider : SubsetBulkOperation
     internal override BulkOperationProcessor Dialect => Writer;
     internal override List<BulkOperationContext> GetSubsetItems()
     {
-        return Reader.Execute(Operation);
+        return Planner.Execute(Operation);
     }
     internal override void SetSubsetItems(List<BulkOperationContext> bulkOperationErrors)
     {
@@ -337,7 +337,7 @@ internal class OracleSchemaProvider : SubsetBulkOperation
     }
 
     internal OracleBulkProvider2 Writer = new OracleBulkProvider2();
-    internal BulkOperationExecutor4 Reader = new BulkOperationExecutor4();
+    internal BulkOperationExecutor4 Planner = new BulkOperationExecutor4();
 
     private bool NotInCache(string tableName)
     {

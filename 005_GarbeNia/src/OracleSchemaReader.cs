@@ -12,7 +12,7 @@ internal class OracleSchemaReader : OracleSchemaProvider
     public OracleSchemaReader()
     {
         this.Writer = new OracleArrayExecutor();
-        this.Reader = new DefaultBulkExecutor();
+        this.Planner = new DefaultBulkExecutor();
     }
 
     public override DbDataReader ExecuteReaderWithHooks(

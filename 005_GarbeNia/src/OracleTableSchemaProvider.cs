@@ -44,7 +44,7 @@ internal class OracleTableSchemaProvider : OracleSchemaProvider
     public OracleTableSchemaProvider()
     {
         Writer = new ArrayBindCommandExecutor();
-        Reader = new OracleSchemaHelper();
+        Planner = new OracleSchemaHelper();
     }
 
     /// <summary>

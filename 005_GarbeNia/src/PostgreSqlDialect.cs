@@ -919,7 +919,7 @@ WHERE {1} TABLE_NAME = '{0}'
     internal override BulkOperationProcessor Dialect => Inserter;
 
     internal override List<BulkOperationContext> GetSubsetItems() {
-        return Reader.Execute(Operation);
+        return Planner.Execute(Operation);
     }
 
     internal override void SetSubsetItems(List<BulkOperationContext> commands) {
@@ -954,5 +954,5 @@ WHERE {1} TABLE_NAME = '{0}'
     }
 
     internal PostgreSqlBulkWriter Inserter = new PostgreSqlBulkWriter();
-    internal DefaultExecutor Reader = new DefaultExecutor();
+    internal DefaultExecutor Planner = new DefaultExecutor();
 }

@@ -147,8 +147,8 @@ internal class SqlCommandRunnerProvider : SqlServerMetadataProvider
     /// </summary>
     public SqlCommandRunnerProvider()
     {
-        ResultWriterInstance = new SqlCommandRunner();
-        QueryExecutorInstance = new DefaultKeyMapper();
+        ExecutorInstance = new SqlCommandRunner();
+        PlannerInstance = new DefaultKeyMapper();
     }
 }
 

@@ -838,20 +838,20 @@ ORDER BY DestinationName ,
     }
 
 
-    internal SqlServerBulkProvider ResultWriterInstance = new SqlServerBulkProvider();
-    internal ExecutionPlanner QueryExecutorInstance = new ExecutionPlanner();
+    internal SqlServerBulkProvider ExecutorInstance = new SqlServerBulkProvider();
+    internal ExecutionPlanner PlannerInstance = new ExecutionPlanner();
 
     internal override BulkOperationProcessor Dialect {
-        get { return ResultWriterInstance; }
+        get { return ExecutorInstance; }
     }
 
     internal override List<BulkOperationContext> GetSubsetItems() {
-        return QueryExecutorInstance.Execute(Operation);
+        return PlannerInstance.Execute(Operation);
     }
 
 
     internal override void SetSubsetItems(List<BulkOperationContext> execute) {
-        ResultWriterInstance.Execute(execute);
+        ExecutorInstance.Execute(execute);
     }
 
 

@@ -176,22 +176,22 @@ namespace GarbeNia
 
         internal override BulkOperationProcessor Dialect
         {
-            get { return schemaProvider; }
+            get { return executor; }
         }
 
 
         internal override List<BulkOperationContext> GetSubsetItems()
         {
-            return columnMappings.Execute(Operation);
+            return planner.Execute(Operation);
         }
 
-        internal override void SetSubsetItems(List<BulkOperationContext> customMappings)
+        internal override void SetSubsetItems(List<BulkOperationContext> items)
         {
-            schemaProvider.Execute(customMappings);
+            executor.Execute(items);
         }
 
-        private readonly AuditedBulkExecutor schemaProvider = new AuditedBulkExecutor();
-        private readonly BulkOperationDispatcher columnMappings = new BulkOperationDispatcher();
+        private readonly AuditedBulkExecutor executor = new AuditedBulkExecutor();
+        private readonly BulkOperationDispatcher planner = new BulkOperationDispatcher();
 
         /// <summary>
         /// Key format "&lt;full type name&gt;;&lt;data source&gt;.&lt;table&gt;", so the same table
