@@ -7,6 +7,6 @@ internal class EmptyAccessor : MemberAccessor
 {
     public EmptyAccessor() : base(new MemberInfo[0])
     {
-        IsFixed = true;
+        IsPositionValue = true;
     }
 }

@@ -14,7 +14,7 @@ internal class MemberAccessor : IAccessor
     internal Type PathType;
     internal string PathText;
     internal Type[] TypeArguments;
-    internal bool IsFixed;
+    internal bool IsPositionValue;
     internal Dictionary<Type, string> TypeKeys = new Dictionary<Type, string>();
     internal LambdaExpression Lambda;
     internal MemberInfo[] Members;
@@ -29,8 +29,8 @@ internal class MemberAccessor : IAccessor
     internal Func<IEnumerable<object>, object> ParameterGetter;
     internal Action<object> ValueSetter;
     internal Action<object, IEnumerable<object>> ParameterSetter;
-    private bool isEnabled;
-    private int priority;
+    private bool isStringDataType;
+    private int truncateLength;
     private bool isGeography;
 
     #region ctor
@@ -70,14 +70,14 @@ internal class MemberAccessor : IAccessor
     #region Properties
     public bool IsStringDataType
     {
-        get { return isEnabled; }
-        set { isEnabled = value; }
+        get { return isStringDataType; }
+        set { isStringDataType = value; }
     }
 
     public int TruncateLength
     {
-        get { return priority; }
-        set { priority = value; }
+        get { return truncateLength; }
+        set { truncateLength = value; }
     }
 
     public bool IsGeography
@@ -88,7 +88,7 @@ internal class MemberAccessor : IAccessor
 
     public bool IsPosition
     {
-        get { return IsFixed; }
+        get { return IsPositionValue; }
     }
     #endregion
 
