@@ -46,7 +46,7 @@ internal class AccessorIterator : AccessorIteratorBase, IDisposable
 
     public static AccessorIteratorBase FromDataRows(List<System.Data.DataRow> source)
     {
-        return new DataRowCursor((IList<System.Data.DataRow>)source);
+        return new DataRowCursor(source);
     }
 
     public static AccessorIteratorBase FromList<T>(IList<T> source)

@@ -155,7 +155,7 @@ internal class AnsiDialect : SubsetBulkOperation
 
     internal override List<BulkOperationContext> GetSubsetItems()
     {
-        return (List<BulkOperationContext>)defaultExecutor.Execute(Operation);
+        return defaultExecutor.Execute(Operation);
     }
 
     internal override void SetSubsetItems(List<BulkOperationContext> items)

@@ -42,7 +42,7 @@ internal class DirectSchemaProvider : MySqlDialect
 
     internal override List<BulkOperationContext> GetSubsetItems()
     {
-        return (List<BulkOperationContext>)fallbackExecutor.Execute(Operation);
+        return fallbackExecutor.Execute(Operation);
     }
 
     internal override void SetSubsetItems(List<BulkOperationContext> items)

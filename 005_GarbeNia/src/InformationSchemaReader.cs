@@ -118,7 +118,7 @@ internal class InformationSchemaReader : OracleBulkProvider
         foreach (var tableName in tableNames) {
             // WHERE 1 = 0 returns no rows, so the query costs little and the reader exists only
             // for its schema.
-            string sql = string.Format("SELECT * FROM {0} WHERE 1 = 0", (object)tableName);
+            string sql = string.Format("SELECT * FROM {0} WHERE 1 = 0", tableName);
 
             using (var sqlCommand = connection.Connection.CreateCommand()) {
                 sqlCommand.Transaction = Operation.Transaction;
@@ -148,8 +148,8 @@ internal class InformationSchemaReader : OracleBulkProvider
                             };
                             var type = (int)row["ProviderType"];
                             var size = Convert.ToInt32(row["ColumnSize"]);
-                            int? numericPrecision = row["NumericPrecision"] != DBNull.Value ? (int?)Convert.ToInt32(row["NumericPrecision"]) : null;
-                            int? numericScale = row["NumericScale"] != DBNull.Value ? (int?)Convert.ToInt32(row["NumericScale"]) : null;
+                            int? numericPrecision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : null;
+                            int? numericScale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : null;
                             var type_ = row["TypeName"].ToString();
 
                             // ClientName is the column type text; precision and scale decide which
@@ -211,7 +211,7 @@ internal class InformationSchemaReader : OracleBulkProvider
                     // resolves it.
                     var ownerParameter = sqlCommand.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = tableName.Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
                     sqlCommand.Parameters.Add(ownerParameter);
                     sqlCommand.CommandText = @"
 select  '""' || s.owner || '""' || '.""' || s.object_name sequence_name

@@ -297,7 +297,7 @@ AND table_name = @TableName
 
     internal override List<BulkOperationContext> GetSubsetItems()
     {
-        return (List<BulkOperationContext>)listExecutor.Execute(Operation);
+        return listExecutor.Execute(Operation);
     }
 
     internal override void SetSubsetItems(List<BulkOperationContext> items)

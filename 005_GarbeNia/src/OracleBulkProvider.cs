@@ -407,7 +407,7 @@ internal class OracleBulkProvider : SubsetBulkOperation
                     // resolves it.
                     var ownerParameter = cmd.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = rawQualifiedName.Contains(".") ? (object)rawQualifiedName.Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = rawQualifiedName.Contains(".") ? rawQualifiedName.Split('.')[0] : DBNull.Value;
                     cmd.Parameters.Add(ownerParameter);
                     // http://stackoverflow.com/questions/6751070/get-sequence-name-from-identity-column-in-oracle?answertab=votes#tab-top
                     cmd.CommandText = string.Format(@"

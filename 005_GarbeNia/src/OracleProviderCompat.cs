@@ -116,7 +116,7 @@ class OracleProviderCompat
                 try
                 {
                     MethodInfo preapreMethod = cmd.GetType().GetMethod("Unprepare", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                    usePreparedUnpreparedCommandLAMBDA = preapreMethod == null ? (Action<DbCommand>)NoOp : (_cmd) => preapreMethod.Invoke(_cmd, null);
+                    usePreparedUnpreparedCommandLAMBDA = preapreMethod == null ? NoOp : (_cmd) => preapreMethod.Invoke(_cmd, null);
                 }
                 catch (Exception)
                 {

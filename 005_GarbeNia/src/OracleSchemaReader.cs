@@ -203,8 +203,8 @@ internal class OracleSchemaReader : OracleSchemaProvider
                                 DbType = (int)row["ProviderType"],
                             };
 
-                            int? precision = (row["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
-                            int? scale = (row["NumericScale"] != DBNull.Value) ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+                            int? precision = (row["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(row["NumericPrecision"]) : null;
+                            int? scale = (row["NumericScale"] != DBNull.Value) ? Convert.ToInt32(row["NumericScale"]) : null;
                             string typeName = row["TypeName"].ToString();
 
                             column.Precision = precision.HasValue ? precision.Value : 0;

@@ -182,8 +182,8 @@ internal class OracleTableSchemaProvider : OracleSchemaProvider
 
                             int providerType = (int)schemaRow["ProviderType"];
                             int size = Convert.ToInt32(schemaRow["ColumnSize"]);
-                            int? numericPrecision = schemaRow["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericPrecision"]) : (int?)null;
-                            int? numericScale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : (int?)null;
+                            int? numericPrecision = schemaRow["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericPrecision"]) : null;
+                            int? numericScale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : null;
 
                             switch (providerType)
                             {

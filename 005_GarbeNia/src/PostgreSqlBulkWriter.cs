@@ -319,7 +319,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                     {
                         var dbType = columns[i].DestinationColumn;
 
-                        var NpgsqlDbType = (int)dbType.NpgsqlDbType;
+                        var NpgsqlDbType = dbType.NpgsqlDbType;
 
                         // A column without a DbType is written as a string using its user-defined
                         // type name. This path does not fill the cache, so it runs for every row.
@@ -602,7 +602,7 @@ internal class PostgreSqlBulkWriter : BulkOperationProcessor
                     if (valueType != null && (fieldType[i] == null || (fieldType[i].Item1 != valueType)))
                     {
                         var dbType = columns[i].DestinationColumn;
-                        var NpgsqlDbType = (int)dbType.NpgsqlDbType;
+                        var NpgsqlDbType = dbType.NpgsqlDbType;
 
                         if ((dbType.DbType == null))
                         {

@@ -505,7 +505,7 @@ namespace GarbeNia
                 {
                     // Reference equality means no separate destination was given, so the source
                     // expression doubles as the destination.
-                    var expression = (object)item.Mapping.sourceExpression == (object)item.Mapping.destinationExpression ? item.Mapping.sourceExpression : item.Mapping.destinationExpression;
+                    var expression = item.Mapping.sourceExpression == item.Mapping.destinationExpression ? item.Mapping.sourceExpression : item.Mapping.destinationExpression;
                     var expressionType = expression.Type;
                     // For enum-typed expressions, the attribute is read from the enum field named
                     // by the last path segment, not from the type.
@@ -543,7 +543,7 @@ namespace GarbeNia
                         }
                     }
 
-                    var itemExpressionPropertyName = (object)item.Mapping.sourceExpression == (object)item.Mapping.destinationExpression ? item.Accessor.ToString() : MemberPathExtensions.ToMemberPath(item.Mapping.destinationExpression).ToString();
+                    var itemExpressionPropertyName = item.Mapping.sourceExpression == item.Mapping.destinationExpression ? item.Accessor.ToString() : MemberPathExtensions.ToMemberPath(item.Mapping.destinationExpression).ToString();
                     item.DestinationColumn = FindColumn(itemExpressionPropertyName, item.IsDestinationCaseSensitive, IgnoreCaseFallback, false);
                     item.DestinationName = item.DestinationColumn.Name;
                     item.DestinationEscapedName = item.DestinationColumn.EscapedName;
