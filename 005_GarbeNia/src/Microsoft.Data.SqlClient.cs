@@ -18,7 +18,7 @@ internal class StoreContainer : OracleSchemaReader
 {
     public StoreContainer()
     {
-        // The writer and the reader are set here, so the container never depends on defaults from
+        // The writer and the planner are set here, so the container never depends on defaults from
         // its base class.
         Writer = new PrimaryStoreProvider();
         Planner = new SecondaryStoreProvider();
@@ -142,7 +142,7 @@ internal class ValueContainer : OracleSchemaProvider
 {
     public ValueContainer()
     {
-        // The writer builds the Oracle bulk commands and the reader is the empty ValueSource
+        // The writer builds the Oracle bulk commands and the planner is the empty ValueSource
         // subclass.
         Writer = new ValueProvider();
         Planner = new ValueSource();
@@ -165,7 +165,7 @@ internal class TableContainer : OracleTableSchemaProvider
 {
     public TableContainer()
     {
-        // The writer binds Oracle parameters and the reader is the empty TableSource subclass.
+        // The writer binds Oracle parameters and the planner is the empty TableSource subclass.
         Writer = new TableProvider();
         Planner = new TableSource();
     }
