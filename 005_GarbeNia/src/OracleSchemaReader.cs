@@ -12,7 +12,7 @@ internal class OracleSchemaReader : OracleSchemaProvider
     public OracleSchemaReader()
     {
         this.Writer = new OracleArrayExecutor();
-        this.Reader = new DefaultBulkExecutor();
+        this.Planner = new DefaultBulkExecutor();
     }
 
     public override DbDataReader ExecuteReaderWithHooks(
@@ -134,12 +134,12 @@ internal class OracleSchemaReader : OracleSchemaProvider
             foreach (Column column in t.Value.Columns)
             {
                 // Add throws on a duplicate exact column name; names differing only in case go to
-                // Keywords instead of the case-insensitive map.
+                // CaseDuplicateNames instead of the case-insensitive map.
                 t.Value.ColumnsByName.Add(column.Name, column);
 
                 if (t.Value.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    t.Value.Keywords.Add(column.Name);
+                    t.Value.CaseDuplicateNames.Add(column.Name);
                 }
                 else
                 {
@@ -203,8 +203,8 @@ internal class OracleSchemaReader : OracleSchemaProvider
                                 DbType = (int)row["ProviderType"],
                             };
 
-                            int? precision = (row["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
-                            int? scale = (row["NumericScale"] != DBNull.Value) ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+                            int? precision = (row["NumericPrecision"] != DBNull.Value) ? Convert.ToInt32(row["NumericPrecision"]) : null;
+                            int? scale = (row["NumericScale"] != DBNull.Value) ? Convert.ToInt32(row["NumericScale"]) : null;
                             string typeName = row["TypeName"].ToString();
 
                             column.Precision = precision.HasValue ? precision.Value : 0;

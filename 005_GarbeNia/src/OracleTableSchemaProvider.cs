@@ -44,7 +44,7 @@ internal class OracleTableSchemaProvider : OracleSchemaProvider
     public OracleTableSchemaProvider()
     {
         Writer = new ArrayBindCommandExecutor();
-        Reader = new OracleSchemaHelper();
+        Planner = new OracleSchemaHelper();
     }
 
     /// <summary>
@@ -112,10 +112,10 @@ internal class OracleTableSchemaProvider : OracleSchemaProvider
                 tableAux.ColumnsByName.Add(columnFromOracle.Name, columnFromOracle);
                 // ColumnsByName is case sensitive but ColumnsByNameIgnoreCase is not, so two
                 // columns differing only by case keep the first in the ignore-case map and record
-                // the name in Keywords.
+                // the name in CaseDuplicateNames.
                 if (tableAux.ColumnsByNameIgnoreCase.ContainsKey(columnFromOracle.Name))
                 {
-                    tableAux.Keywords.Add(columnFromOracle.Name);
+                    tableAux.CaseDuplicateNames.Add(columnFromOracle.Name);
                 }
                 else
                 {
@@ -182,8 +182,8 @@ internal class OracleTableSchemaProvider : OracleSchemaProvider
 
                             int providerType = (int)schemaRow["ProviderType"];
                             int size = Convert.ToInt32(schemaRow["ColumnSize"]);
-                            int? numericPrecision = schemaRow["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericPrecision"]) : (int?)null;
-                            int? numericScale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : (int?)null;
+                            int? numericPrecision = schemaRow["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericPrecision"]) : null;
+                            int? numericScale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : null;
 
                             switch (providerType)
                             {

@@ -182,11 +182,11 @@ internal class PostgreSqlDialect : SubsetBulkOperation {
             {
                 presult.ColumnsByName.Add(column.Name, column);
 
-                // A name already present in the case-insensitive map is recorded in Keywords. The
+                // A name already present in the case-insensitive map is recorded in CaseDuplicateNames. The
                 // first column keeps the case-insensitive slot. ColumnsByName is case-sensitive,
                 // so an exact duplicate throws there first.
                 if (presult.ColumnsByNameIgnoreCase.ContainsKey(column.Name)) {
-                    presult.Keywords.Add(column.Name);
+                    presult.CaseDuplicateNames.Add(column.Name);
                 } else {
                     presult.ColumnsByNameIgnoreCase.Add(column.Name, column);
                 }
@@ -919,7 +919,7 @@ WHERE {1} TABLE_NAME = '{0}'
     internal override BulkOperationProcessor Dialect => Inserter;
 
     internal override List<BulkOperationContext> GetSubsetItems() {
-        return Reader.Execute(Operation);
+        return Planner.Execute(Operation);
     }
 
     internal override void SetSubsetItems(List<BulkOperationContext> commands) {
@@ -954,5 +954,5 @@ WHERE {1} TABLE_NAME = '{0}'
     }
 
     internal PostgreSqlBulkWriter Inserter = new PostgreSqlBulkWriter();
-    internal DefaultExecutor Reader = new DefaultExecutor();
+    internal DefaultExecutor Planner = new DefaultExecutor();
 }

@@ -43,14 +43,14 @@ namespace GarbeNia
         internal HashSet<string> nameMatchDictionary;
 
         /// <summary>Falls back to a case-insensitive column lookup when no exact match exists.</summary>
-        internal bool CaseSensitiveMatching;
+        internal bool IgnoreCaseFallback;
 
         internal List<BasicColumnMapping> BasicColumnMappings;
         internal IEnumerable<ColumnMappingBase> AdvancedColumnMappings;
         internal IEnumerable<object> ObjectColumnMappings;
 
         /// <summary>Receives the same log text as Log, for a logger attached by the host.</summary>
-        internal Action<string> ColumnNameCallback;
+        internal Action<string> AttachedLog;
 
         /// <summary>Set by the framework layers that run on this engine; the plain operation leaves them off.</summary>
         internal bool AllowNestedMapping;

@@ -152,11 +152,11 @@ internal class OracleBulkProvider : SubsetBulkOperation
                 // Keep track off all columns
                 table.ColumnsByName.Add(column.Name, column);
                 // Two columns whose names differ only by case both stay in ColumnsByName. The
-                // later one is recorded in Keywords and does not replace the first in
+                // later one is recorded in CaseDuplicateNames and does not replace the first in
                 // ColumnsByNameIgnoreCase.
                 if (table.ColumnsByNameIgnoreCase.ContainsKey(column.Name))
                 {
-                    table.Keywords.Add(column.Name);
+                    table.CaseDuplicateNames.Add(column.Name);
                 }
                 else
                 {
@@ -407,7 +407,7 @@ internal class OracleBulkProvider : SubsetBulkOperation
                     // resolves it.
                     var ownerParameter = cmd.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = rawQualifiedName.Contains(".") ? (object)rawQualifiedName.Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = rawQualifiedName.Contains(".") ? rawQualifiedName.Split('.')[0] : DBNull.Value;
                     cmd.Parameters.Add(ownerParameter);
                     // http://stackoverflow.com/questions/6751070/get-sequence-name-from-identity-column-in-oracle?answertab=votes#tab-top
                     cmd.CommandText = string.Format(@"
