@@ -14,39 +14,39 @@ namespace Z.Expressions
         #region AliasXXX
 
         /// <summary>Gets or sets.</summary>
-        public ConcurrentDictionary<string, ConcurrentDictionary<MemberInfo, byte>> AliasMembers { get => pp; set => pp = value; }
+        public ConcurrentDictionary<string, ConcurrentDictionary<MemberInfo, byte>> AliasMembers { get => aliasMembers; set => aliasMembers = value; }
 
         /// <summary>Gets or sets.</summary>
-        public ConcurrentDictionary<string, Tuple<Type, string, bool, List<ZedParameterInfo>>> InternalAddMethods { get => pq; set => pq = value; }
+        public ConcurrentDictionary<string, Tuple<Type, string, bool, List<ZedParameterInfo>>> InternalAddMethods { get => internalAddMethods; set => internalAddMethods = value; }
 
         /// <summary>Gets or sets.</summary>
-        public ConcurrentDictionary<string, Type> AliasTypes { get => pr; set => pr = value; }
+        public ConcurrentDictionary<string, Type> AliasTypes { get => aliasTypes; set => aliasTypes = value; }
 
-        public ConcurrentDictionary<Assembly, Assembly> AutoAddMissingTypeAssemblies { get => ps; set => ps = value; }
+        public ConcurrentDictionary<Assembly, Assembly> AutoAddMissingTypeAssemblies { get => autoAddMissingTypeAssemblies; set => autoAddMissingTypeAssemblies = value; }
 
         #endregion
 
         /// <summary>Gets or sets.</summary>
-        public List<Type> UsedTypes { get => pt; set => pt = value; }
+        public List<Type> UsedTypes { get => usedTypes; set => usedTypes = value; }
 
         /// <summary>Gets or sets.</summary>
-        public List<Type> MissingTypes { get => pu; set => pu = value; }
+        public List<Type> MissingTypes { get => missingTypes; set => missingTypes = value; }
 
         /// <summary>Gets or sets.</summary>
-        public Expression LastCompiledExpression { get => pv; set => pv = value; }
+        public Expression LastCompiledExpression { get => lastCompiledExpression; set => lastCompiledExpression = value; }
 
         /// <summary>Gets or sets.</summary>
-        public List<ParameterExpression> LastCompiledParameterExpressions { get => pw; set => pw = value; }
+        public List<ParameterExpression> LastCompiledParameterExpressions { get => lastCompiledParameterExpressions; set => lastCompiledParameterExpressions = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool DisableConstantFolding { get => px; set => px = value; }
+        public bool DisableConstantFolding { get => disableConstantFolding; set => disableConstantFolding = value; }
 
         /// <summary>
         /// <para>Gets or sets.</para>
         /// </summary>
-        public BindingFlags BindingFlags { get => py; set => py = value; }
+        public BindingFlags BindingFlags { get => bindingFlags; set => bindingFlags = value; }
 
-        public int? MaxLoopIteration { get => pz; set => pz = value; }
+        public int? MaxLoopIteration { get => maxLoopIteration; set => maxLoopIteration = value; }
 
         /// <summary>Gets or sets.</summary>
         public bool IsCaseSensitive
@@ -73,74 +73,74 @@ namespace Z.Expressions
         }
 
         /// <summary>Gets or sets.</summary>
-        public Func<LambdaExpression, Delegate> CustomCompile { get => qa; set => qa = value; }
+        public Func<LambdaExpression, Delegate> CustomCompile { get => customCompile; set => customCompile = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool ForceIncludeInstanceMethodFromParameter { get => qb; set => qb = value; }
+        public bool ForceIncludeInstanceMethodFromParameter { get => forceIncludeInstanceMethodFromParameter; set => forceIncludeInstanceMethodFromParameter = value; }
 
         /// <summary>Gets or sets.</summary>
-        public string CacheKeyPrefix { get => qc; set => qc = value; }
+        public string CacheKeyPrefix { get => cacheKeyPrefix; set => cacheKeyPrefix = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool UseCache { get => qd; set => qd = value; }
+        public bool UseCache { get => useCache; set => useCache = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool UseCaretForExponent { get => qe; set => qe = value; }
+        public bool UseCaretForExponent { get => useCaretForExponent; set => useCaretForExponent = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool RetryAndThrowMissingTypes { get => qf; set => qf = value; }
+        public bool RetryAndThrowMissingTypes { get => retryAndThrowMissingTypes; set => retryAndThrowMissingTypes = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool UseSmartTypeResolution { get => qg; set => qg = value; }
+        public bool UseSmartTypeResolution { get => useSmartTypeResolution; set => useSmartTypeResolution = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool AutoAddMissingTypes { get => qh; set => qh = value; }
+        public bool AutoAddMissingTypes { get => autoAddMissingTypes; set => autoAddMissingTypes = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool SafeMode { get => qi; set => qi = value; }
+        public bool SafeMode { get => safeMode; set => safeMode = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool DisableAutoReplaceDictionaryKey { get => qj; set => qj = value; }
+        public bool DisableAutoReplaceDictionaryKey { get => disableAutoReplaceDictionaryKey; set => disableAutoReplaceDictionaryKey = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool UseTypeBeforeDynamic { get => qk; set => qk = value; }
+        public bool UseTypeBeforeDynamic { get => useTypeBeforeDynamic; set => useTypeBeforeDynamic = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool DisableDynamicResolution { get => ql; set => ql = value; }
+        public bool DisableDynamicResolution { get => disableDynamicResolution; set => disableDynamicResolution = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool DisableMethodActionFuncCreation { get => qm; set => qm = value; }
+        public bool DisableMethodActionFuncCreation { get => disableMethodActionFuncCreation; set => disableMethodActionFuncCreation = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool ForceObjectAsDynamic { get => qn; set => qn = value; }
+        public bool ForceObjectAsDynamic { get => forceObjectAsDynamic; set => forceObjectAsDynamic = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool AllowAddSubtractOperatorToCollection { get => qo; set => qo = value; }
+        public bool AllowAddSubtractOperatorToCollection { get => allowAddSubtractOperatorToCollection; set => allowAddSubtractOperatorToCollection = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool ForceCharAsString { get => qp; set => qp = value; }
+        public bool ForceCharAsString { get => forceCharAsString; set => forceCharAsString = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool UseNonGenericAnonymousType { get => qq; set => qq = value; }
+        public bool UseNonGenericAnonymousType { get => useNonGenericAnonymousType; set => useNonGenericAnonymousType = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool UseEqualsAssignmentAsEqualsOperator { get => qr; set => qr = value; }
+        public bool UseEqualsAssignmentAsEqualsOperator { get => useEqualsAssignmentAsEqualsOperator; set => useEqualsAssignmentAsEqualsOperator = value; }
 
         /// <summary>Gets or sets.</summary>
         public Func<Microsoft.Extensions.Caching.Memory.MemoryCacheEntryOptions> MemoryCacheEntryOptionsFactory { get => cacheOptionsFactory; set => cacheOptionsFactory = value; }
 
         /// <summary>Gets or sets.</summary>
-        public Func<object, string, object> DynamicGetMemberMissingValueFactory { get => qt; set => qt = value; }
+        public Func<object, string, object> DynamicGetMemberMissingValueFactory { get => dynamicGetMemberMissingValueFactory; set => dynamicGetMemberMissingValueFactory = value; }
 
         /// <summary>Gets or sets.</summary>
-        public Action<VariableFactoryArgument> VariableFactory { get => qu; set => qu = value; }
+        public Action<VariableFactoryArgument> VariableFactory { get => variableFactory; set => variableFactory = value; }
 
-        public DefaultNumberType DefaultNumberType { get => qv; set => qv = value; }
+        public DefaultNumberType DefaultNumberType { get => defaultNumberType; set => defaultNumberType = value; }
 
-        internal string CustomCacheKey { get => qw; set => qw = value; }
+        internal string CustomCacheKey { get => customCacheKey; set => customCacheKey = value; }
 
         /// <summary>Gets or sets.</summary>
-        public bool DisableAutoRegisterEntityFramework { get => qx; set => qx = value; }
+        public bool DisableAutoRegisterEntityFramework { get => disableAutoRegisterEntityFramework; set => disableAutoRegisterEntityFramework = value; }
 
         #region IDisposable
 
