@@ -17,9 +17,9 @@ using Z.Expressions.Compiler.Shared;
 
 internal static partial class ConstantFolder
 {
-    internal static Expression BuildConstant(ExpressionScope r, SyntaxNode me, ConstantExpression left)
+    internal static Expression FoldConstantUnary(ExpressionScope scope, SyntaxNode node, ConstantExpression left)
     {
-        ErrorMessages.RequireNonNullExpression(left, me);
+        ErrorMessages.RequireNonNullExpression(left, node);
 
         Expression result;
         TypeCode typeCode = TypeHelper.GetTypeCode(left.Type);
@@ -29,7 +29,7 @@ internal static partial class ConstantFolder
             switch (typeCode)
             {
                 case TypeCode.Boolean:
-                    result = FoldLogicalNot(r, me, (bool)left.Value);
+                    result = FoldLogicalNot(scope, node, (bool)left.Value);
                     break;
                 case TypeCode.SByte:
                 case TypeCode.Byte:
@@ -38,35 +38,35 @@ internal static partial class ConstantFolder
                     // C# promotes these operand types to int before a unary operator, so the fold
                     // works on an int and returns an int: negating a byte 200 gives -200, not a
                     // wrapped byte.
-                    result = FoldIntUnary(r, me, Convert.ToInt32(left.Value));
+                    result = FoldIntUnary(scope, node, Convert.ToInt32(left.Value));
                     break;
                 case TypeCode.Int32:
-                    result = FoldIntUnary(r, me, (int)left.Value);
+                    result = FoldIntUnary(scope, node, (int)left.Value);
                     break;
                 case TypeCode.UInt32:
-                    result = FoldUIntUnary(r, me, (uint)left.Value);
+                    result = FoldUIntUnary(scope, node, (uint)left.Value);
                     break;
                 case TypeCode.Int64:
-                    result = FoldInt64Unary(r, me, (long)left.Value);
+                    result = FoldInt64Unary(scope, node, (long)left.Value);
                     break;
                 case TypeCode.UInt64:
-                    result = BuildUlongUnary(r, me, (ulong)left.Value);
+                    result = BuildUlongUnary(scope, node, (ulong)left.Value);
                     break;
                 case TypeCode.Single:
-                    result = BuildFloatUnary(r, me, (float)left.Value);
+                    result = BuildFloatUnary(scope, node, (float)left.Value);
                     break;
                 case TypeCode.Double:
-                    result = FoldDoubleUnary(r, me, (double)left.Value);
+                    result = FoldDoubleUnary(scope, node, (double)left.Value);
                     break;
                 case TypeCode.Decimal:
-                    result = FoldDecimalUnary(r, me, (decimal)left.Value);
+                    result = FoldDecimalUnary(scope, node, (decimal)left.Value);
                     break;
                 case TypeCode.String:
-                    result = FoldStringOperand(r, me, (string)left.Value);
+                    result = FoldStringOperand(scope, node, (string)left.Value);
                     break;
 
                 case TypeCode.Char:
-                    result = FoldCharUnary(r, me, (char)left.Value);
+                    result = FoldCharUnary(scope, node, (char)left.Value);
                     break;
 
                 default:
@@ -78,7 +78,7 @@ internal static partial class ConstantFolder
         {
             // Checked folding throws here for cases such as negating int.MinValue; the error is
             // rethrown with the position in the source text.
-            var overflowInner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", me);
+            var overflowInner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
             throw new OverflowException("The operation overflows at compile time in checked mode", overflowInner);
         }
 
@@ -86,18 +86,18 @@ internal static partial class ConstantFolder
         // outside the switch.
         if (result is null)
         {
-            var inner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", me);
-            throw new EvalException(ErrorMessages.CreateTypeError("Operator '{0}' cannot be applied to operand of type '{1}'", me.Token.ToString(), left.Type, me), inner);
+            var inner = ErrorMessages.CreateErrorWithContext("The error occurred for expression \"{0}\" at position {1} near \"{2}\".", node);
+            throw new EvalException(ErrorMessages.CreateTypeError("Operator '{0}' cannot be applied to operand of type '{1}'", node.Token.ToString(), left.Type, node), inner);
         }
 
         return result;
     }
 
-    internal static Expression BuildIncrementOperation(ExpressionScope r, SyntaxNode me, Expression exp, Func<Expression, Expression> what)
+    internal static Expression BuildIncrementOperation(ExpressionScope scope, SyntaxNode node, Expression exp, Func<Expression, Expression> operation)
     {
         Expression result = null;
 
-        ErrorMessages.RequireNonNullExpression(exp, me);
+        ErrorMessages.RequireNonNullExpression(exp, node);
 
         // A Convert wrapper cannot be assigned to, so the write goes to its operand, and the new
         // value is converted back to the operand's type.
@@ -112,7 +112,7 @@ internal static partial class ConstantFolder
             exp = Expression.Convert(exp, typeof(int));
         }
 
-        if (what == Expression.PostIncrementAssign)
+        if (operation == Expression.PostIncrementAssign)
         {
             result = Expression.Increment(exp);
 
@@ -123,7 +123,7 @@ internal static partial class ConstantFolder
 
             // target and exp are the same node unless exp was unwrapped, so this conversion only
             // changes the type in the unwrapped case.
-            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+            result = BuildAssign(scope, node, target, Expression.Convert(result, target.Type));
 
             // the value before the increment is returned
             ParameterExpression previousValue = Expression.Variable(exp.Type);
@@ -131,7 +131,7 @@ internal static partial class ConstantFolder
             // a variable and returned after the store.
             result = Expression.Block(new[] { previousValue }, Expression.Assign(previousValue, exp), result, previousValue);
         }
-        else if (what == Expression.PostDecrementAssign)
+        else if (operation == Expression.PostDecrementAssign)
         {
             result = Expression.Decrement(exp);
 
@@ -140,13 +140,13 @@ internal static partial class ConstantFolder
                 result = Expression.Convert(result, originalType);
             }
 
-            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+            result = BuildAssign(scope, node, target, Expression.Convert(result, target.Type));
 
             // the value before the decrement is returned
             ParameterExpression previousValue = Expression.Variable(exp.Type);
             result = Expression.Block(new[] { previousValue }, Expression.Assign(previousValue, exp), result, previousValue);
         }
-        else if (what == Expression.PreIncrementAssign)
+        else if (operation == Expression.PreIncrementAssign)
         {
             result = Expression.Increment(exp);
 
@@ -155,12 +155,12 @@ internal static partial class ConstantFolder
                 result = Expression.Convert(result, originalType);
             }
 
-            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+            result = BuildAssign(scope, node, target, Expression.Convert(result, target.Type));
             // Rereading exp after the assignment gives the updated value, which is what a prefix
             // operator returns.
             result = Expression.Block(result, exp);
         }
-        else if (what == Expression.PreDecrementAssign)
+        else if (operation == Expression.PreDecrementAssign)
         {
             result = Expression.Decrement(exp);
 
@@ -169,12 +169,12 @@ internal static partial class ConstantFolder
                 result = Expression.Convert(result, originalType);
             }
 
-            result = BuildAssign(r, me, target, Expression.Convert(result, target.Type));
+            result = BuildAssign(scope, node, target, Expression.Convert(result, target.Type));
             result = Expression.Block(result, exp);
         }
         else
         {
-            throw ErrorMessages.CreateError("Oops! A general error has occurred.Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", me);
+            throw ErrorMessages.CreateError("Oops! A general error has occurred.Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node);
         }
 
         return result;
@@ -184,7 +184,7 @@ internal static partial class ConstantFolder
     /// Create an assign expression
     /// <para>Example: a = b </para>
     /// </summary>
-    internal static Expression BuildAssign(ExpressionScope r, SyntaxNode me, Expression left, UnaryExpression right)
+    internal static Expression BuildAssign(ExpressionScope scope, SyntaxNode node, Expression left, UnaryExpression right)
     {
         Expression result = null;
 
@@ -196,13 +196,13 @@ internal static partial class ConstantFolder
         }
         catch
         {
-            result = BuildMemberAssignment(r, me, left, right);
+            result = BuildMemberAssignment(scope, node, left, right);
         }
 
         return result;
     }
 
-    internal static Expression BuildOperand(ExpressionScope r, SyntaxNode me, Expression exp, Func<Expression, Expression> what)
+    internal static Expression BuildOperand(ExpressionScope scope, SyntaxNode node, Expression exp, Func<Expression, Expression> operation)
     {
         Expression result = null;
 
@@ -210,10 +210,10 @@ internal static partial class ConstantFolder
         // handling.
         if (exp.IsDynamicCandidate())
         {
-            result = BuildUnaryOperation(r, me, exp);
+            result = BuildUnaryOperation(scope, node, exp);
 
             // with a dynamic not (x!) we must be sure that we have the right type. Unless its dynamic call.test(null)
-            if (exp.Type == typeof(object) && me.Kind == SyntaxKind.LogicalNotExpression)
+            if (exp.Type == typeof(object) && node.Kind == SyntaxKind.LogicalNotExpression)
             {
                 // The late-bound call yields object, so a logical not is converted to bool for the
                 // result to have the type callers expect.
@@ -222,27 +222,27 @@ internal static partial class ConstantFolder
         }
         else if (exp is ConstantExpression constant)
         {
-            result = BuildConstant(r, me, constant);
+            result = FoldConstantUnary(scope, node, constant);
         }
         else
         {
-            ErrorMessages.RequireNonNullExpression(exp, me);
+            ErrorMessages.RequireNonNullExpression(exp, node);
             if (TypeHelper.GetTypeCode(exp.Type) == TypeCode.Object)
             {
                 // with a dynamic not (x!) we must be sure that we have the right type. Unless its dynamic call.test(null)
-                if (exp.Type == typeof(object) && me.Kind == SyntaxKind.LogicalNotExpression)
+                if (exp.Type == typeof(object) && node.Kind == SyntaxKind.LogicalNotExpression)
                 {
                     // For an object-typed operand, ! unboxes to bool at run time before the
                     // operator is applied.
                     UnaryExpression unaryExpression = Expression.Convert(exp, typeof(bool));
-                    result = what(unaryExpression);
+                    result = operation(unaryExpression);
                 }
                 else
                 {
-                    result = BuildUnaryOperatorCall(r, me, exp);
+                    result = BuildUnaryOperatorCall(scope, node, exp);
 
                     // A postfix form on a variable stores the new value and yields the one from before.
-                    if (exp is ParameterExpression && result != null && (what == Expression.PostIncrementAssign || what == Expression.PostDecrementAssign))
+                    if (exp is ParameterExpression && result != null && (operation == Expression.PostIncrementAssign || operation == Expression.PostDecrementAssign))
                     {
                         var before = Expression.Variable(exp.Type);
                         result = Expression.Block(new[] { before }, Expression.Assign(before, exp), Expression.Assign(exp, result), before);
@@ -255,31 +255,31 @@ internal static partial class ConstantFolder
                 // reaches the inner operand and not the Convert node.
                 if (exp.NodeType == ExpressionType.Convert || exp.NodeType == ExpressionType.ConvertChecked)
                 {
-                    if (what == Expression.PostIncrementAssign
-                        || what == Expression.PostDecrementAssign
-                        || what == Expression.PreIncrementAssign
-                        || what == Expression.PreDecrementAssign)
+                    if (operation == Expression.PostIncrementAssign
+                        || operation == Expression.PostDecrementAssign
+                        || operation == Expression.PreIncrementAssign
+                        || operation == Expression.PreDecrementAssign)
                     {
-                        result = BuildIncrementOperation(r, me, exp, what);
+                        result = BuildIncrementOperation(scope, node, exp, operation);
                         return result;
                     }
                 }
 
-                if (what == Expression.PostIncrementAssign
-                    || what == Expression.PostDecrementAssign
-                    || what == Expression.PreIncrementAssign
-                    || what == Expression.PreDecrementAssign)
+                if (operation == Expression.PostIncrementAssign
+                    || operation == Expression.PostDecrementAssign
+                    || operation == Expression.PreIncrementAssign
+                    || operation == Expression.PreDecrementAssign)
                 {
                     if (exp.Type == typeof(sbyte) || exp.Type == typeof(byte) || exp.Type == typeof(short) || exp.Type == typeof(ushort))
                     {
-                        result = BuildIncrementOperation(r, me, exp, what);
+                        result = BuildIncrementOperation(scope, node, exp, operation);
                     }
                     else
                     {
-                        result = what(exp);
+                        result = operation(exp);
                     }
                 }
-                else if (what == Expression.Negate)
+                else if (operation == Expression.Negate)
                 {
                     // Negation is not defined on char in expression trees; C# promotes it to int,
                     // so -'a' yields -97.
@@ -288,20 +288,20 @@ internal static partial class ConstantFolder
                         exp = Expression.Convert(exp, typeof(int));
                     }
 
-                    result = what(exp);
+                    result = operation(exp);
                 }
-                else if (what == Expression.NegateChecked)
+                else if (operation == Expression.NegateChecked)
                 {
                     if (exp.Type != null && exp.Type == typeof(char))
                     {
                         exp = Expression.Convert(exp, typeof(int));
                     }
 
-                    result = what(exp);
+                    result = operation(exp);
                 }
                 else
                 {
-                    result = what(exp);
+                    result = operation(exp);
                 }
             }
         }
