@@ -153,37 +153,37 @@ internal static partial class ConstantFolder
     /// Both operands are known constants, so `&amp;` and `|` fold the same as `&amp;&amp;` and
     /// `||`: nothing is left to short-circuit. Unsupported kinds return null.
     /// </summary>
-    internal static Expression FoldBooleanBinary(ExpressionScope scope, SyntaxNode syntax, bool aE, bool bE)
+    internal static Expression FoldBooleanBinary(ExpressionScope scope, SyntaxNode syntax, bool left, bool right)
     {
         Expression expression;
         switch (syntax.Kind)
         {
             case SyntaxKind.LogicalAndExpression:
-                expression = Expression.Constant(aE && bE);
+                expression = Expression.Constant(left && right);
                 break;
 
             case SyntaxKind.LogicalOrExpression:
-                expression = Expression.Constant(aE || bE);
+                expression = Expression.Constant(left || right);
                 break;
 
             case SyntaxKind.BitwiseAndExpression:
-                expression = Expression.Constant(aE && bE);
+                expression = Expression.Constant(left && right);
                 break;
 
             case SyntaxKind.BitwiseOrExpression:
-                expression = Expression.Constant(aE || bE);
+                expression = Expression.Constant(left || right);
                 break;
 
             case SyntaxKind.ExclusiveOrExpression:
-                expression = Expression.Constant(aE != bE);
+                expression = Expression.Constant(left != right);
                 break;
 
             case SyntaxKind.EqualsExpression:
-                expression = Expression.Constant(aE == bE);
+                expression = Expression.Constant(left == right);
                 break;
 
             case SyntaxKind.NotEqualsExpression:
-                expression = Expression.Constant(aE != bE);
+                expression = Expression.Constant(left != right);
                 break;
 
             default:
@@ -194,7 +194,7 @@ internal static partial class ConstantFolder
         return expression;
     }
 
-    internal static Expression FoldMixedBinary(ExpressionScope scope, SyntaxNode syntax, bool aE, int bE)
+    internal static Expression FoldMixedBinary(ExpressionScope scope, SyntaxNode syntax, bool left, int right)
     {
         return null;
     }
@@ -202,58 +202,58 @@ internal static partial class ConstantFolder
     /// <summary>
     /// Only `!` is folded. Any other kind returns null.
     /// </summary>
-    internal static Expression FoldLogicalNot(ExpressionScope scope, SyntaxNode syntax, bool aE)
+    internal static Expression FoldLogicalNot(ExpressionScope scope, SyntaxNode syntax, bool operand)
     {
-        return syntax.Kind == SyntaxKind.LogicalNotExpression ? Expression.Constant(!aE) : null;
+        return syntax.Kind == SyntaxKind.LogicalNotExpression ? Expression.Constant(!operand) : null;
     }
 
     /// <summary>
     /// C# promotes char operands to int, so arithmetic and bitwise results are int constants. For
     /// example, 'a' + 'b' gives 195, not a char.
     /// </summary>
-    internal static Expression FoldCharBinary(ExpressionScope scope, SyntaxNode syntax, char aE, char bE)
+    internal static Expression FoldCharBinary(ExpressionScope scope, SyntaxNode syntax, char left, char right)
     {
         Expression expression;
         switch (syntax.Kind)
         {
             case SyntaxKind.AddExpression:
-                expression = Expression.Constant(aE + bE);
+                expression = Expression.Constant(left + right);
                 break;
 
             case SyntaxKind.BitwiseAndExpression:
-                expression = Expression.Constant((int)aE & (int)bE);
+                expression = Expression.Constant((int)left & (int)right);
                 break;
 
             case SyntaxKind.BitwiseOrExpression:
-                expression = Expression.Constant((int)aE | (int)bE);
+                expression = Expression.Constant((int)left | (int)right);
                 break;
 
             case SyntaxKind.ExclusiveOrExpression:
-                expression = Expression.Constant((int)aE ^ (int)bE);
+                expression = Expression.Constant((int)left ^ (int)right);
                 break;
 
             case SyntaxKind.EqualsExpression:
-                expression = Expression.Constant(aE == bE);
+                expression = Expression.Constant(left == right);
                 break;
 
             case SyntaxKind.NotEqualsExpression:
-                expression = Expression.Constant(aE != bE);
+                expression = Expression.Constant(left != right);
                 break;
 
             case SyntaxKind.LessThanExpression:
-                expression = Expression.Constant(aE < bE);
+                expression = Expression.Constant(left < right);
                 break;
 
             case SyntaxKind.GreaterThanExpression:
-                expression = Expression.Constant(aE > bE);
+                expression = Expression.Constant(left > right);
                 break;
 
             case SyntaxKind.LessThanOrEqualExpression:
-                expression = Expression.Constant(aE <= bE);
+                expression = Expression.Constant(left <= right);
                 break;
 
             case SyntaxKind.GreaterThanOrEqualExpression:
-                expression = Expression.Constant(aE >= bE);
+                expression = Expression.Constant(left >= right);
                 break;
 
             default:
@@ -267,17 +267,17 @@ internal static partial class ConstantFolder
     /// <summary>
     /// The shift result is an int, as in C#. For example, 'A' &lt;&lt; 1 gives 130.
     /// </summary>
-    internal static Expression FoldCharShift(ExpressionScope scope, SyntaxNode syntax, char aE, int bE)
+    internal static Expression FoldCharShift(ExpressionScope scope, SyntaxNode syntax, char left, int count)
     {
         Expression expression;
         switch (syntax.Kind)
         {
             case SyntaxKind.LeftShiftExpression:
-                expression = Expression.Constant(aE << bE);
+                expression = Expression.Constant(left << count);
                 break;
 
             case SyntaxKind.RightShiftExpression:
-                expression = Expression.Constant(aE >> bE);
+                expression = Expression.Constant(left >> count);
                 break;
 
             default:
@@ -291,17 +291,17 @@ internal static partial class ConstantFolder
     /// <summary>
     /// Unary minus and plus both yield int. For example, -'A' gives -65.
     /// </summary>
-    internal static Expression FoldCharUnary(ExpressionScope scope, SyntaxNode syntax, char aE)
+    internal static Expression FoldCharUnary(ExpressionScope scope, SyntaxNode syntax, char operand)
     {
         Expression expression;
         switch (syntax.Kind)
         {
             case SyntaxKind.UnaryMinusExpression:
-                expression = Expression.Constant(-aE);
+                expression = Expression.Constant(-operand);
                 break;
 
             case SyntaxKind.UnaryPlusExpression:
-                expression = Expression.Constant((int)aE);
+                expression = Expression.Constant((int)operand);
                 break;
 
             default:
@@ -316,93 +316,93 @@ internal static partial class ConstantFolder
     /// The operators are lifted. If either operand is null, arithmetic gives a null int? and
     /// comparisons give false, except that == and != compare nulls as values.
     /// </summary>
-    internal static Expression FoldNullableIntBinary(ExpressionScope scope, SyntaxNode syntax, int? aE, int? bE)
+    internal static Expression FoldNullableIntBinary(ExpressionScope scope, SyntaxNode syntax, int? left, int? right)
     {
         Expression expression;
         switch (syntax.Kind)
         {
             case SyntaxKind.AddExpression:
                 // With checked arithmetic on, overflow throws while folding instead of wrapping.
-                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(aE + bE) : aE + bE);
+                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(left + right) : left + right);
                 break;
 
             case SyntaxKind.SubtractExpression:
-                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(aE - bE) : aE - bE);
+                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(left - right) : left - right);
                 break;
 
             case SyntaxKind.MultiplyExpression:
-                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(aE * bE) : aE * bE);
+                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(left * right) : left * right);
                 break;
 
             case SyntaxKind.DivideExpression:
                 // Unchecked int.MinValue / -1 folds to int.MinValue, as wrapped arithmetic would
                 // give. Computing it directly throws OverflowException in .NET. Division by zero
                 // still throws while folding.
-                if (!scope.IsNotSecondaryKind && aE == int.MinValue && bE == -1)
+                if (!scope.IsNotSecondaryKind && left == int.MinValue && right == -1)
                     expression = Expression.Constant(int.MinValue);
                 else
-                    expression = Expression.Constant(aE / bE);
+                    expression = Expression.Constant(left / right);
                 break;
 
             case SyntaxKind.ModuloExpression:
                 // x % -1 is always 0. Short-cutting it avoids the OverflowException that
                 // int.MinValue % -1 throws.
-                if (bE == -1)
+                if (right == -1)
                     expression = Expression.Constant(0);
                 else
-                    expression = Expression.Constant(aE % bE);
+                    expression = Expression.Constant(left % right);
                 break;
 
             case SyntaxKind.LeftShiftExpression:
                 // As in C#, the shift count is masked to its low five bits. For example, 1 << 33
                 // gives 2.
-                expression = Expression.Constant(aE << bE);
+                expression = Expression.Constant(left << right);
                 break;
 
             case SyntaxKind.RightShiftExpression:
-                expression = Expression.Constant(aE >> bE);
+                expression = Expression.Constant(left >> right);
                 break;
 
             case SyntaxKind.BitwiseAndExpression:
-                expression = Expression.Constant(aE & bE);
+                expression = Expression.Constant(left & right);
                 break;
 
             case SyntaxKind.BitwiseOrExpression:
-                expression = Expression.Constant(aE | bE);
+                expression = Expression.Constant(left | right);
                 break;
 
             case SyntaxKind.ExclusiveOrExpression:
-                expression = Expression.Constant(aE ^ bE);
+                expression = Expression.Constant(left ^ right);
                 break;
 
             case SyntaxKind.EqualsExpression:
-                expression = Expression.Constant(aE == bE);
+                expression = Expression.Constant(left == right);
                 break;
 
             case SyntaxKind.NotEqualsExpression:
-                expression = Expression.Constant(aE != bE);
+                expression = Expression.Constant(left != right);
                 break;
 
             case SyntaxKind.LessThanExpression:
-                expression = Expression.Constant(aE < bE);
+                expression = Expression.Constant(left < right);
                 break;
 
             case SyntaxKind.GreaterThanExpression:
-                expression = Expression.Constant(aE > bE);
+                expression = Expression.Constant(left > right);
                 break;
 
             case SyntaxKind.LessThanOrEqualExpression:
-                expression = Expression.Constant(aE <= bE);
+                expression = Expression.Constant(left <= right);
                 break;
 
             case SyntaxKind.GreaterThanOrEqualExpression:
-                expression = Expression.Constant(aE >= bE);
+                expression = Expression.Constant(left >= right);
                 break;
             
             case SyntaxKind.ExponentExpression:
                 // Math.Pow yields a double constant. For example, 2 ** 10 gives 1024.0, not an
                 // int. A null operand gives an untyped null constant.
-                expression = aE is not null && bE is not null ? Expression.Constant(Math.Pow(aE.Value, bE.Value)) : Expression.Constant(null);
+                expression = left is not null && right is not null ? Expression.Constant(Math.Pow(left.Value, right.Value)) : Expression.Constant(null);
                 break;
 
             default:
