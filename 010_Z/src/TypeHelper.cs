@@ -12,7 +12,7 @@ internal static class TypeHelper
     /// Lookup for known types before falling back to enum handling; any type not listed, including
     /// nullable types, ends up as TypeCode.Object.
     /// </summary>
-    private static readonly Dictionary<Type, TypeCode> htc = new Dictionary<Type, TypeCode>()
+    private static readonly Dictionary<Type, TypeCode> typeCodes = new Dictionary<Type, TypeCode>()
     {
         { typeof(bool), TypeCode.Boolean },
         { typeof(byte), TypeCode.Byte },
@@ -134,7 +134,7 @@ internal static class TypeHelper
         if (thisType == null)
             return TypeCode.Empty;
 
-        if (htc.TryGetValue(thisType, out TypeCode code))
+        if (typeCodes.TryGetValue(thisType, out TypeCode code))
             return code;
 
         if (thisType.GetTypeInfo().IsEnum)
@@ -142,7 +142,7 @@ internal static class TypeHelper
             // An enum over int, for example, reports TypeCode.Int32.
             thisType = Enum.GetUnderlyingType(thisType);
 
-            if (htc.TryGetValue(thisType, out code))
+            if (typeCodes.TryGetValue(thisType, out code))
                 return code;
         }
 

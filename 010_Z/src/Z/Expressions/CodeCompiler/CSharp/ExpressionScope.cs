@@ -75,7 +75,7 @@ public class ExpressionScope
 
 	internal Lazy<LabelTarget> BreakLabel = default;
 
-	private Lazy<LabelTarget> cntLabel = default;
+	private Lazy<LabelTarget> continueLabel = default;
 
 	internal bool IsNotSecondaryKind => !(Kind == Level.Unchecked);
 
@@ -381,20 +381,20 @@ public class ExpressionScope
 
 	internal LabelTarget GetContinueLabel(Z.Expressions.CodeAnalysis.SyntaxNode node = null)
 	{
-		if (cntLabel == null)
+		if (continueLabel == null)
 		{
 			throw node is not null
 				? ErrorMessages.CreateErrorWithContext("Unexpected unresolved jump for keyword or operator \"{0}\" at position {1} near \"{2}\".", node)
 				: new Exception("Unexpected unresolved jump");
 		}
 
-		return cntLabel.Value;
+		return continueLabel.Value;
 	}
 
 	/// <summary>
-	/// cntLabel is null when no enclosing scope created one, and this then throws.
+	/// continueLabel is null when no enclosing scope created one, and this then throws.
 	/// </summary>
-	internal bool IsContinueLabelCreated() => cntLabel.IsValueCreated;
+	internal bool IsContinueLabelCreated() => continueLabel.IsValueCreated;
 
 	internal bool IsBreakLabelCreated() => BreakLabel.IsValueCreated;
 
@@ -404,7 +404,7 @@ public class ExpressionScope
 		// Break and continue labels are Lazy, so a target is created only if a jump uses it.
 		// Otherwise the parent's targets are shared.
 		scope.BreakLabel = createBreakLabel ? new(() => Expression.Label()) : this.BreakLabel;
-		scope.cntLabel = createContinueLabel ? new(() => Expression.Label()) : this.cntLabel;
+		scope.continueLabel = createContinueLabel ? new(() => Expression.Label()) : this.continueLabel;
 
 		scope.RootScope = this.RootScope;
 		scope.ParentScope = this;
