@@ -323,22 +323,22 @@ internal static partial class ConstantFolder
         {
             case SyntaxKind.AddExpression:
                 // With checked arithmetic on, overflow throws while folding instead of wrapping.
-                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(left + right) : left + right);
+                expression = Expression.Constant(scope.IsNotUnchecked ? checked(left + right) : left + right);
                 break;
 
             case SyntaxKind.SubtractExpression:
-                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(left - right) : left - right);
+                expression = Expression.Constant(scope.IsNotUnchecked ? checked(left - right) : left - right);
                 break;
 
             case SyntaxKind.MultiplyExpression:
-                expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(left * right) : left * right);
+                expression = Expression.Constant(scope.IsNotUnchecked ? checked(left * right) : left * right);
                 break;
 
             case SyntaxKind.DivideExpression:
                 // Unchecked int.MinValue / -1 folds to int.MinValue, as wrapped arithmetic would
                 // give. Computing it directly throws OverflowException in .NET. Division by zero
                 // still throws while folding.
-                if (!scope.IsNotSecondaryKind && left == int.MinValue && right == -1)
+                if (!scope.IsNotUnchecked && left == int.MinValue && right == -1)
                     expression = Expression.Constant(int.MinValue);
                 else
                     expression = Expression.Constant(left / right);

@@ -1066,7 +1066,7 @@ internal static partial class ConstantFolder
                   throw ErrorMessages.CreateError("Oops! something is not yet supported." + "Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node2.Left!);
                } else
                {
-                  result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.AddAssignChecked : Expression.AddAssign);
+                  result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.AddAssignChecked : Expression.AddAssign);
                }
 
                break;
@@ -1114,7 +1114,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.MultiplyAssignmentExpression:
             {
-               result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.MultiplyAssignChecked : Expression.MultiplyAssign);
+               result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.MultiplyAssignChecked : Expression.MultiplyAssign);
                break;
             }
 
@@ -1137,7 +1137,7 @@ internal static partial class ConstantFolder
             }
          case SyntaxKind.SubtractAssignmentExpression:
             {
-               result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.SubtractAssignChecked : Expression.SubtractAssign);
+               result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.SubtractAssignChecked : Expression.SubtractAssign);
 
                break;
             }
@@ -1374,7 +1374,7 @@ internal static partial class ConstantFolder
                   result = Expression.Call(ConvertMethod, left2, right);
                } else
                {
-                  result = BuildBinaryExpression(scope, node2, left2, right, scope.IsPrimaryKind ? Expression.AddChecked : Expression.Add);
+                  result = BuildBinaryExpression(scope, node2, left2, right, scope.IsChecked ? Expression.AddChecked : Expression.Add);
                }
 
                break;
@@ -1391,7 +1391,7 @@ internal static partial class ConstantFolder
                   result = BuildCollectionAddRemove(expr29, expr30, node2, true);
                } else
                {
-                  result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.SubtractChecked : Expression.Subtract);
+                  result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.SubtractChecked : Expression.Subtract);
                }
 
                break;
@@ -1399,7 +1399,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.MultiplyExpression:
             {
-               result = BuildNodeExpression(scope, node2, scope.IsPrimaryKind ? Expression.MultiplyChecked : Expression.Multiply);
+               result = BuildNodeExpression(scope, node2, scope.IsChecked ? Expression.MultiplyChecked : Expression.Multiply);
                break;
             }
 
@@ -1477,7 +1477,7 @@ internal static partial class ConstantFolder
 
          case SyntaxKind.UnaryMinusExpression:
             {
-               result = BuildOperand(scope, node2, valueExpression, scope.IsPrimaryKind ? Expression.NegateChecked : Expression.Negate);
+               result = BuildOperand(scope, node2, valueExpression, scope.IsChecked ? Expression.NegateChecked : Expression.Negate);
 
                break;
             }

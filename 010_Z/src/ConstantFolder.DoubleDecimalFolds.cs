@@ -29,13 +29,13 @@ internal static partial class ConstantFolder
                 // sum therefore becomes an object-typed null constant, not a double? one, and a
                 // non-null sum becomes a plain double constant.
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left + right : right + left);
+                    scope.IsNotUnchecked ? left + right : right + left);
                 break;
             }
             case SyntaxKind.SubtractExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left - right : left - right);
+                    scope.IsNotUnchecked ? left - right : left - right);
                 break;
             }
             case SyntaxKind.MultiplyExpression:
@@ -43,7 +43,7 @@ internal static partial class ConstantFolder
                 // IEEE multiplication is commutative, so swapping the operands under IsLeftToRight
                 // leaves the value unchanged. The same holds for addition above.
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left * right : right * left);
+                    scope.IsNotUnchecked ? left * right : right * left);
                 break;
             }
             case SyntaxKind.DivideExpression:
@@ -130,19 +130,19 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left + right : right + left);
+                    scope.IsNotUnchecked ? left + right : right + left);
                 break;
             }
             case SyntaxKind.SubtractExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left - right : left - right);
+                    scope.IsNotUnchecked ? left - right : left - right);
                 break;
             }
             case SyntaxKind.MultiplyExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left * right : right * left);
+                    scope.IsNotUnchecked ? left * right : right * left);
                 break;
             }
             case SyntaxKind.DivideExpression:
@@ -265,19 +265,19 @@ internal static partial class ConstantFolder
                 // Decimal arithmetic is checked. Results beyond about ±7.9e28 throw
                 // OverflowException while the expression is being built, not when it is evaluated.
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left + right : right + left);
+                    scope.IsNotUnchecked ? left + right : right + left);
                 break;
             }
             case SyntaxKind.SubtractExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left - right : left - right);
+                    scope.IsNotUnchecked ? left - right : left - right);
                 break;
             }
             case SyntaxKind.MultiplyExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left * right : right * left);
+                    scope.IsNotUnchecked ? left * right : right * left);
                 break;
             }
             case SyntaxKind.DivideExpression:
@@ -357,19 +357,19 @@ internal static partial class ConstantFolder
             case SyntaxKind.AddExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left + right : right + left);
+                    scope.IsNotUnchecked ? left + right : right + left);
                 break;
             }
             case SyntaxKind.SubtractExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left - right : left - right);
+                    scope.IsNotUnchecked ? left - right : left - right);
                 break;
             }
             case SyntaxKind.MultiplyExpression:
             {
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left * right : right * left);
+                    scope.IsNotUnchecked ? left * right : right * left);
                 break;
             }
             case SyntaxKind.DivideExpression:
@@ -482,7 +482,7 @@ internal static partial class ConstantFolder
                 // object-typed null when either side is missing. The subtraction ignores Kind, so
                 // a UTC value minus a local value is taken at face value.
                 result = Expression.Constant(
-                    scope.IsNotSecondaryKind ? left - right : left - right);
+                    scope.IsNotUnchecked ? left - right : left - right);
                 break;
             }
             case SyntaxKind.EqualsExpression:

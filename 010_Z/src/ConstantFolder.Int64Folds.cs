@@ -24,13 +24,13 @@ internal static partial class ConstantFolder
                 // Arithmetic on nullable operands returns null if either side is null. Otherwise
                 // it wraps in unchecked scope and throws OverflowException in checked scope:
                 // long.MaxValue + 1 gives long.MinValue unchecked.
-                result = Expression.Constant(!scope.IsNotSecondaryKind ? (left is null || right is null ? (long?)null : left.GetValueOrDefault() + right.GetValueOrDefault()) : left is null || right is null ? (long?)null : checked(left.GetValueOrDefault() + right.GetValueOrDefault()));
+                result = Expression.Constant(!scope.IsNotUnchecked ? (left is null || right is null ? (long?)null : left.GetValueOrDefault() + right.GetValueOrDefault()) : left is null || right is null ? (long?)null : checked(left.GetValueOrDefault() + right.GetValueOrDefault()));
                 break;
             case SyntaxKind.SubtractExpression:
-                result = Expression.Constant(!scope.IsNotSecondaryKind ? (left is null || right is null ? (long?)null : left.GetValueOrDefault() - right.GetValueOrDefault()) : left is null || right is null ? (long?)null : checked(left.GetValueOrDefault() - right.GetValueOrDefault()));
+                result = Expression.Constant(!scope.IsNotUnchecked ? (left is null || right is null ? (long?)null : left.GetValueOrDefault() - right.GetValueOrDefault()) : left is null || right is null ? (long?)null : checked(left.GetValueOrDefault() - right.GetValueOrDefault()));
                 break;
             case SyntaxKind.MultiplyExpression:
-                result = Expression.Constant(!scope.IsNotSecondaryKind ? (left is null || right is null ? (long?)null : left.GetValueOrDefault() * right.GetValueOrDefault()) : left is null || right is null ? (long?)null : checked(left.GetValueOrDefault() * right.GetValueOrDefault()));
+                result = Expression.Constant(!scope.IsNotUnchecked ? (left is null || right is null ? (long?)null : left.GetValueOrDefault() * right.GetValueOrDefault()) : left is null || right is null ? (long?)null : checked(left.GetValueOrDefault() * right.GetValueOrDefault()));
                 break;
             case SyntaxKind.ModuloExpression:
                 // right == -1 short-circuits to 0L before evaluating %, because long.MinValue % -1
@@ -46,7 +46,7 @@ internal static partial class ConstantFolder
                 // result); in checked scope the division runs and throws OverflowException. A null
                 // left reads as 0 here, so it never matches MinValue and falls through to the null
                 // result.
-                result = !scope.IsNotSecondaryKind && left.GetValueOrDefault() == long.MinValue && right == -1L
+                result = !scope.IsNotUnchecked && left.GetValueOrDefault() == long.MinValue && right == -1L
                     ? Expression.Constant(long.MinValue)
                     : Expression.Constant(left is null || right is null ? (long?)null : left.GetValueOrDefault() / right.GetValueOrDefault());
                 break;
@@ -100,7 +100,7 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// Folds a binary operator over two long constants. Overflow follows scope.IsNotSecondaryKind only for
+    /// Folds a binary operator over two long constants. Overflow follows scope.IsNotUnchecked only for
     /// +, - and *; division and modulo handle the -1 edge themselves.
     /// </summary>
     internal static Expression FoldInt64Binary(ExpressionScope scope, SyntaxNode node, long left, long right)
@@ -109,20 +109,20 @@ internal static partial class ConstantFolder
         switch (node.Kind)
         {
             case SyntaxKind.AddExpression:
-                result = Expression.Constant(scope.IsNotSecondaryKind ? checked(left + right) : left + right);
+                result = Expression.Constant(scope.IsNotUnchecked ? checked(left + right) : left + right);
                 break;
             case SyntaxKind.SubtractExpression:
-                result = Expression.Constant(scope.IsNotSecondaryKind ? checked(left - right) : left - right);
+                result = Expression.Constant(scope.IsNotUnchecked ? checked(left - right) : left - right);
                 break;
             case SyntaxKind.MultiplyExpression:
-                result = Expression.Constant(scope.IsNotSecondaryKind ? checked(left * right) : left * right);
+                result = Expression.Constant(scope.IsNotUnchecked ? checked(left * right) : left * right);
                 break;
             case SyntaxKind.DivideExpression:
                 // Unchecked C# semantics wrap long.MinValue / -1 back to long.MinValue, but the
                 // runtime division instruction throws instead, so that one pair is folded by hand.
                 // In checked scope it is left to throw. A zero divisor still throws
                 // DivideByZeroException in both scopes.
-                result = !scope.IsNotSecondaryKind && left == long.MinValue && right == -1L ? Expression.Constant(long.MinValue) : Expression.Constant(left / right);
+                result = !scope.IsNotUnchecked && left == long.MinValue && right == -1L ? Expression.Constant(long.MinValue) : Expression.Constant(left / right);
                 break;
             case SyntaxKind.ModuloExpression:
                 // long.MinValue % -1 throws OverflowException at runtime, so any divisor of -1
@@ -206,7 +206,7 @@ internal static partial class ConstantFolder
             case SyntaxKind.UnaryMinusExpression:
                 // Checked negation is written as 0 - operand so that -long.MinValue raises
                 // OverflowException; unchecked, -long.MinValue wraps to long.MinValue.
-                result = Expression.Constant(scope.IsNotSecondaryKind ? checked(0L - operand) : -operand);
+                result = Expression.Constant(scope.IsNotUnchecked ? checked(0L - operand) : -operand);
                 break;
             case SyntaxKind.UnaryPlusExpression:
                 result = Expression.Constant(operand);
@@ -232,15 +232,15 @@ internal static partial class ConstantFolder
         switch (node.Kind)
         {
             case SyntaxKind.AddExpression:
-                result = Expression.Constant(!scope.IsNotSecondaryKind ? (left is null || right is null ? (ulong?)null : left.GetValueOrDefault() + right.GetValueOrDefault()) : left is null || right is null ? (ulong?)null : checked(left.GetValueOrDefault() + right.GetValueOrDefault()));
+                result = Expression.Constant(!scope.IsNotUnchecked ? (left is null || right is null ? (ulong?)null : left.GetValueOrDefault() + right.GetValueOrDefault()) : left is null || right is null ? (ulong?)null : checked(left.GetValueOrDefault() + right.GetValueOrDefault()));
                 break;
             case SyntaxKind.SubtractExpression:
                 // Unsigned subtraction below zero wraps when unchecked (0 - 1 gives
                 // ulong.MaxValue) and throws when checked.
-                result = Expression.Constant(!scope.IsNotSecondaryKind ? (left is null || right is null ? (ulong?)null : left.GetValueOrDefault() - right.GetValueOrDefault()) : left is null || right is null ? (ulong?)null : checked(left.GetValueOrDefault() - right.GetValueOrDefault()));
+                result = Expression.Constant(!scope.IsNotUnchecked ? (left is null || right is null ? (ulong?)null : left.GetValueOrDefault() - right.GetValueOrDefault()) : left is null || right is null ? (ulong?)null : checked(left.GetValueOrDefault() - right.GetValueOrDefault()));
                 break;
             case SyntaxKind.MultiplyExpression:
-                result = Expression.Constant(!scope.IsNotSecondaryKind ? (left is null || right is null ? (ulong?)null : left.GetValueOrDefault() * right.GetValueOrDefault()) : left is null || right is null ? (ulong?)null : checked(left.GetValueOrDefault() * right.GetValueOrDefault()));
+                result = Expression.Constant(!scope.IsNotUnchecked ? (left is null || right is null ? (ulong?)null : left.GetValueOrDefault() * right.GetValueOrDefault()) : left is null || right is null ? (ulong?)null : checked(left.GetValueOrDefault() * right.GetValueOrDefault()));
                 break;
             case SyntaxKind.ModuloExpression:
                 // Unsigned division and modulo cannot overflow, so there is no -1 special case,

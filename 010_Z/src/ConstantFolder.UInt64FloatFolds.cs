@@ -14,16 +14,16 @@ internal static partial class ConstantFolder
     switch (kind)
     {
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
-      // When scope.IsNotSecondaryKind is set, overflow throws OverflowException during folding instead of
+      // When scope.IsNotUnchecked is set, overflow throws OverflowException during folding instead of
       // wrapping; for example, ulong.MaxValue + 1 throws rather than giving 0.
-      expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x + y) : x + y);
+      expression = Expression.Constant(scope.IsNotUnchecked ? checked(x + y) : x + y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
       // Under the unchecked path, 0 - 1 wraps to ulong.MaxValue.
-      expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x - y) : x - y);
+      expression = Expression.Constant(scope.IsNotUnchecked ? checked(x - y) : x - y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant(scope.IsNotSecondaryKind ? checked(x * y) : x * y);
+      expression = Expression.Constant(scope.IsNotUnchecked ? checked(x * y) : x * y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
       // Integer division by a zero y throws DivideByZeroException while folding; it is not
@@ -145,13 +145,13 @@ internal static partial class ConstantFolder
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
       // The cast to object matters: with a non-null result, the constant's type is float rather
       // than float?. With a null result, the constant has type object.
-      expression = Expression.Constant((object) (scope.IsNotSecondaryKind ? x + y : x + y));
+      expression = Expression.Constant((object) (scope.IsNotUnchecked ? x + y : x + y));
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
-      expression = Expression.Constant((object) (scope.IsNotSecondaryKind ? x - y : x - y));
+      expression = Expression.Constant((object) (scope.IsNotUnchecked ? x - y : x - y));
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant((object) (scope.IsNotSecondaryKind ? x * y : x * y));
+      expression = Expression.Constant((object) (scope.IsNotUnchecked ? x * y : x * y));
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
       expression = Expression.Constant((object) (x / y));
@@ -204,13 +204,13 @@ internal static partial class ConstantFolder
     case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression:
       // Float arithmetic never throws on overflow; it gives infinity, so both branches are the
       // same.
-      expression = Expression.Constant(scope.IsNotSecondaryKind ? x + y : x + y);
+      expression = Expression.Constant(scope.IsNotUnchecked ? x + y : x + y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression:
-      expression = Expression.Constant(scope.IsNotSecondaryKind ? x - y : x - y);
+      expression = Expression.Constant(scope.IsNotUnchecked ? x - y : x - y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression:
-      expression = Expression.Constant(scope.IsNotSecondaryKind ? x * y : x * y);
+      expression = Expression.Constant(scope.IsNotUnchecked ? x * y : x * y);
       break;
     case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression:
       // Division by zero gives infinity or NaN rather than an exception, e.g. 1f / 0f is positive

@@ -3,19 +3,19 @@ internal static partial class ConstantFolder
     /// <summary>
     /// Folds a binary operator whose operands are both constant ints into a constant expression.
     /// Returns null when the operator is not folded. Checked arithmetic follows
-    /// scope.IsCheckedBuild.
+    /// scope.IsNotUnchecked.
     /// </summary>
     internal static System.Linq.Expressions.Expression FoldIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, int left1, int right1)
     {
         switch (instance.Kind)
         {
-            case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(left1 + right1) : left1 + right1);
-            case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(left1 - right1) : left1 - right1);
-            case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(left1 * right1) : left1 * right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 + right1) : left1 + right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 - right1) : left1 - right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 * right1) : left1 * right1);
             // In C#, int.MinValue / -1 throws OverflowException even in unchecked code. Unchecked
             // builds return the wrapped result int.MinValue instead. Checked builds let the
             // division throw. A zero divisor always throws DivideByZeroException.
-            case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression: return !scope.IsNotSecondaryKind && left1 == int.MinValue && right1 == -1 ? System.Linq.Expressions.Expression.Constant(int.MinValue) : System.Linq.Expressions.Expression.Constant(left1 / right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression: return !scope.IsNotUnchecked && left1 == int.MinValue && right1 == -1 ? System.Linq.Expressions.Expression.Constant(int.MinValue) : System.Linq.Expressions.Expression.Constant(left1 / right1);
 
             // Any value % -1 is 0, but int.MinValue % -1 throws at run time, so -1 is answered
             // directly for every left operand.
@@ -58,7 +58,7 @@ internal static partial class ConstantFolder
         {
             // In a checked build, negating int.MinValue throws OverflowException. Unchecked,
             // -int.MinValue stays int.MinValue.
-            case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(0 - number) : -number);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(0 - number) : -number);
             case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryPlusExpression: return System.Linq.Expressions.Expression.Constant(number);
             case Z.Expressions.CodeAnalysis.SyntaxKind.BitwiseNotExpression: return System.Linq.Expressions.Expression.Constant(~number);
         }
@@ -76,9 +76,9 @@ internal static partial class ConstantFolder
         {
             // Expression.Constant types the node by the boxed value. A non-null result becomes a
             // uint constant, and a null result becomes an object constant.
-            case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? (left1.HasValue & right1.HasValue ? checked(left1 + right1) : null) : (left1.HasValue & right1.HasValue ? left1 + right1 : null));
-            case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? (left1.HasValue & right1.HasValue ? checked(left1 - right1) : null) : (left1.HasValue & right1.HasValue ? left1 - right1 : null));
-            case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? (left1.HasValue & right1.HasValue ? checked(left1 * right1) : null) : (left1.HasValue & right1.HasValue ? left1 * right1 : null));
+            case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? (left1.HasValue & right1.HasValue ? checked(left1 + right1) : null) : (left1.HasValue & right1.HasValue ? left1 + right1 : null));
+            case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? (left1.HasValue & right1.HasValue ? checked(left1 - right1) : null) : (left1.HasValue & right1.HasValue ? left1 - right1 : null));
+            case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? (left1.HasValue & right1.HasValue ? checked(left1 * right1) : null) : (left1.HasValue & right1.HasValue ? left1 * right1 : null));
             // Division or modulo by a zero right operand that has a value throws
             // DivideByZeroException. Unlike the int path, there is no checked-build branch here.
             case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression: return System.Linq.Expressions.Expression.Constant(left1.HasValue & right1.HasValue ? left1 / right1 : null);
@@ -117,9 +117,9 @@ internal static partial class ConstantFolder
         {
             // Unchecked subtraction wraps, so 0u - 1u folds to uint.MaxValue. In a checked build
             // it throws OverflowException.
-            case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(left1 + right1) : left1 + right1);
-            case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(left1 - right1) : left1 - right1);
-            case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(left1 * right1) : left1 * right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 + right1) : left1 + right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 - right1) : left1 - right1);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.MultiplyExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 * right1) : left1 * right1);
             // A zero divisor throws DivideByZeroException during folding.
             case Z.Expressions.CodeAnalysis.SyntaxKind.DivideExpression: return System.Linq.Expressions.Expression.Constant(left1 / right1);
             case Z.Expressions.CodeAnalysis.SyntaxKind.ModuloExpression: return System.Linq.Expressions.Expression.Constant(left1 % right1);
@@ -170,7 +170,7 @@ internal static partial class ConstantFolder
             // int.MinValue as C# does. Every other uint negation is widened to long, so -5u folds
             // to long -5. In a checked build the subtraction cannot overflow, because it is done
             // in long.
-            case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression: return number == 2147483648 && instance.Container.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && instance.Container.Body.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None ? System.Linq.Expressions.Expression.Constant(int.MinValue) : System.Linq.Expressions.Expression.Constant(scope.IsNotSecondaryKind ? checked(0 - (long)number) : -(long)number);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression: return number == 2147483648 && instance.Container.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && instance.Container.Body.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None ? System.Linq.Expressions.Expression.Constant(int.MinValue) : System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(0 - (long)number) : -(long)number);
             case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryPlusExpression: return System.Linq.Expressions.Expression.Constant(number);
             // ~0u folds to uint.MaxValue.
             case Z.Expressions.CodeAnalysis.SyntaxKind.BitwiseNotExpression: return System.Linq.Expressions.Expression.Constant(~number);

@@ -77,9 +77,9 @@ public class ExpressionScope
 
 	private Lazy<LabelTarget> continueLabel = default;
 
-	internal bool IsNotSecondaryKind => !(Kind == Level.Unchecked);
+	internal bool IsNotUnchecked => !(Kind == Level.Unchecked);
 
-	internal bool IsPrimaryKind => Kind == Level.Checked;
+	internal bool IsChecked => Kind == Level.Checked;
 
 	public ConcurrentDictionary<string, Tuple<System.Type, string, bool, List<Z.Expressions.Compiler.Shared.ZedParameterInfo>>>? TemporaryMethodTest { get; set; }
 
