@@ -5,9 +5,9 @@ internal static partial class ConstantFolder
     /// Returns null when the operator is not folded. Checked arithmetic follows
     /// scope.IsNotUnchecked.
     /// </summary>
-    internal static System.Linq.Expressions.Expression FoldIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, int left1, int right1)
+    internal static System.Linq.Expressions.Expression FoldIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, int left1, int right1)
     {
-        switch (instance.Kind)
+        switch (node.Kind)
         {
             case Z.Expressions.CodeAnalysis.SyntaxKind.AddExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 + right1) : left1 + right1);
             case Z.Expressions.CodeAnalysis.SyntaxKind.SubtractExpression: return System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(left1 - right1) : left1 - right1);
@@ -52,9 +52,9 @@ internal static partial class ConstantFolder
     /// <summary>
     /// Folds a unary operator on a constant int. Returns null for any other operator kind.
     /// </summary>
-    internal static System.Linq.Expressions.Expression FoldIntUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, int number)
+    internal static System.Linq.Expressions.Expression FoldIntUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, int number)
     {
-        switch (instance.Kind)
+        switch (node.Kind)
         {
             // In a checked build, negating int.MinValue throws OverflowException. Unchecked,
             // -int.MinValue stays int.MinValue.
@@ -70,9 +70,9 @@ internal static partial class ConstantFolder
     /// Folds binary operators on constant uint? operands with lifted semantics. Arithmetic and
     /// bitwise results are null when either side is null.
     /// </summary>
-    internal static System.Linq.Expressions.Expression FoldNullableUIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, uint? left1, uint? right1)
+    internal static System.Linq.Expressions.Expression FoldNullableUIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, uint? left1, uint? right1)
     {
-        switch (instance.Kind)
+        switch (node.Kind)
         {
             // Expression.Constant types the node by the boxed value. A non-null result becomes a
             // uint constant, and a null result becomes an object constant.
@@ -111,9 +111,9 @@ internal static partial class ConstantFolder
     /// Unsigned counterpart of FoldIntBinary. Shifts are handled separately because their count is
     /// an int.
     /// </summary>
-    internal static System.Linq.Expressions.Expression FoldUIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, uint left1, uint right1)
+    internal static System.Linq.Expressions.Expression FoldUIntBinary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, uint left1, uint right1)
     {
-        switch (instance.Kind)
+        switch (node.Kind)
         {
             // Unchecked subtraction wraps, so 0u - 1u folds to uint.MaxValue. In a checked build
             // it throws OverflowException.
@@ -145,9 +145,9 @@ internal static partial class ConstantFolder
     /// <summary>
     /// Folds uint shifts. The count is int, matching the C# shift operator signature.
     /// </summary>
-    internal static System.Linq.Expressions.Expression FoldUIntShift(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, uint number, int shift)
+    internal static System.Linq.Expressions.Expression FoldUIntShift(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, uint number, int shift)
     {
-        switch (instance.Kind)
+        switch (node.Kind)
         {
             // The count is masked to five bits as for int, so 1u << 32 folds to 1u.
             case Z.Expressions.CodeAnalysis.SyntaxKind.LeftShiftExpression: return System.Linq.Expressions.Expression.Constant(number << shift);
@@ -162,15 +162,15 @@ internal static partial class ConstantFolder
     /// Folds unary operators on a constant uint. Negation changes the result type as described
     /// below.
     /// </summary>
-    internal static System.Linq.Expressions.Expression FoldUIntUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode instance, uint number)
+    internal static System.Linq.Expressions.Expression FoldUIntUnary(Z.Expressions.CodeCompiler.CSharp.ExpressionScope scope, Z.Expressions.CodeAnalysis.SyntaxNode node, uint number)
     {
-        switch (instance.Kind)
+        switch (node.Kind)
         {
             // An unsuffixed 2147483648 literal is typed as uint, so -2147483648 must still fold to
             // int.MinValue as C# does. Every other uint negation is widened to long, so -5u folds
             // to long -5. In a checked build the subtraction cannot overflow, because it is done
             // in long.
-            case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression: return number == 2147483648 && instance.Container.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && instance.Container.Body.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None ? System.Linq.Expressions.Expression.Constant(int.MinValue) : System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(0 - (long)number) : -(long)number);
+            case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryMinusExpression: return number == 2147483648 && node.Container.Body.Kind == Z.Expressions.CodeAnalysis.SyntaxKind.Number && node.Container.Body.Token.SuffixKind == Z.Expressions.CodeAnalysis.SyntaxKind.None ? System.Linq.Expressions.Expression.Constant(int.MinValue) : System.Linq.Expressions.Expression.Constant(scope.IsNotUnchecked ? checked(0 - (long)number) : -(long)number);
             case Z.Expressions.CodeAnalysis.SyntaxKind.UnaryPlusExpression: return System.Linq.Expressions.Expression.Constant(number);
             // ~0u folds to uint.MaxValue.
             case Z.Expressions.CodeAnalysis.SyntaxKind.BitwiseNotExpression: return System.Linq.Expressions.Expression.Constant(~number);
