@@ -221,15 +221,15 @@ internal static partial class ConstantFolder
                 break;
 
             case SyntaxKind.BitwiseAndExpression:
-                expression = Expression.Constant((int)left & (int)right);
+                expression = Expression.Constant(left & right);
                 break;
 
             case SyntaxKind.BitwiseOrExpression:
-                expression = Expression.Constant((int)left | (int)right);
+                expression = Expression.Constant(left | right);
                 break;
 
             case SyntaxKind.ExclusiveOrExpression:
-                expression = Expression.Constant((int)left ^ (int)right);
+                expression = Expression.Constant(left ^ right);
                 break;
 
             case SyntaxKind.EqualsExpression:

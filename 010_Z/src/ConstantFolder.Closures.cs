@@ -14,7 +14,7 @@ internal static partial class ConstantFolder
       // is exactly one parameter.
       int flag; if (method.Name == "Cast") flag = 0; else flag = 1;
       
-      return flag == 0 && global::System.Linq.Enumerable.Count<global::System.Reflection.ParameterInfo>((global::System.Collections.Generic.IEnumerable<global::System.Reflection.ParameterInfo>)method.GetParameters()) == 1;
+      return flag == 0 && global::System.Linq.Enumerable.Count<global::System.Reflection.ParameterInfo>(method.GetParameters()) == 1;
     }
 
     internal bool IsConstantNode(global::System.Linq.Expressions.Expression expression)
@@ -84,7 +84,7 @@ internal static partial class ConstantFolder
               CachedPredicate = predicate;
             }
             
-            return global::System.Linq.Enumerable.Any<global::Z.Expressions.CodeAnalysis.SyntaxNode>((System.Collections.Generic.IEnumerable<global::Z.Expressions.CodeAnalysis.SyntaxNode>)statements, predicate);
+            return global::System.Linq.Enumerable.Any<global::Z.Expressions.CodeAnalysis.SyntaxNode>(statements, predicate);
           }
         }
       }
@@ -555,7 +555,7 @@ internal static partial class ConstantFolder
       // AddRange never throws here. The single parameter must accept ElementType:
       // AddRange(IEnumerable<int>) matches an ElementType of List<int>, and a null ElementType
       // never matches.
-      return flag == 0 && global::System.Linq.Enumerable.Count<global::System.Reflection.ParameterInfo>((global::System.Collections.Generic.IEnumerable<global::System.Reflection.ParameterInfo>)method.GetParameters()) == 1 && method.GetParameters()[0].ParameterType.IsAssignableFrom(ElementType);
+      return flag == 0 && global::System.Linq.Enumerable.Count<global::System.Reflection.ParameterInfo>(method.GetParameters()) == 1 && method.GetParameters()[0].ParameterType.IsAssignableFrom(ElementType);
     }
   }
 
@@ -574,7 +574,7 @@ internal static partial class ConstantFolder
     /// </summary>
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 
@@ -623,7 +623,7 @@ internal static partial class ConstantFolder
 
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 
@@ -637,7 +637,7 @@ internal static partial class ConstantFolder
 
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 
@@ -651,7 +651,7 @@ internal static partial class ConstantFolder
 
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 
@@ -665,7 +665,7 @@ internal static partial class ConstantFolder
 
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 
@@ -679,7 +679,7 @@ internal static partial class ConstantFolder
 
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 
@@ -711,7 +711,7 @@ internal static partial class ConstantFolder
 
     internal void AddArgument(object argument)
     {
-      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, (string)null));
+      Arguments.Add(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfo.Create(global::Microsoft.CSharp.RuntimeBinder.CSharpArgumentInfoFlags.None, null));
     }
   }
 

@@ -44,7 +44,7 @@ internal static partial class ConstantFolder
             return checked(left += right);
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.AddChecked)
+        if (factory == Expression.AddChecked)
         {
             return checked(left + right);
         }
@@ -82,102 +82,102 @@ internal static partial class ConstantFolder
             return left == right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.ExclusiveOr)
+        if (factory == Expression.ExclusiveOr)
         {
             return left ^ right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.ExclusiveOrAssign)
+        if (factory == Expression.ExclusiveOrAssign)
         {
             return left ^= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.GreaterThan)
+        if (factory == Expression.GreaterThan)
         {
             return left > right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.GreaterThanOrEqual)
+        if (factory == Expression.GreaterThanOrEqual)
         {
             return left >= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.LessThan)
+        if (factory == Expression.LessThan)
         {
             return left < right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.LessThanOrEqual)
+        if (factory == Expression.LessThanOrEqual)
         {
             return left <= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.Modulo)
+        if (factory == Expression.Modulo)
         {
             return left % right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.ModuloAssign)
+        if (factory == Expression.ModuloAssign)
         {
             return left %= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.Multiply)
+        if (factory == Expression.Multiply)
         {
             return left * right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.MultiplyAssign)
+        if (factory == Expression.MultiplyAssign)
         {
             return left *= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.MultiplyAssignChecked)
+        if (factory == Expression.MultiplyAssignChecked)
         {
             return checked(left *= right);
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.MultiplyChecked)
+        if (factory == Expression.MultiplyChecked)
         {
             return checked(left * right);
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.NotEqual)
+        if (factory == Expression.NotEqual)
         {
             return left != right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.Or)
+        if (factory == Expression.Or)
         {
             return left | right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.OrAssign)
+        if (factory == Expression.OrAssign)
         {
             return left |= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.OrElse)
+        if (factory == Expression.OrElse)
         {
             return left || right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.Subtract)
+        if (factory == Expression.Subtract)
         {
             return left - right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.SubtractAssign)
+        if (factory == Expression.SubtractAssign)
         {
             return left -= right;
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.SubtractAssignChecked)
+        if (factory == Expression.SubtractAssignChecked)
         {
             return checked(left -= right);
         }
 
-        if (factory == (Func<Expression, Expression, Expression>)Expression.SubtractChecked)
+        if (factory == Expression.SubtractChecked)
         {
             return checked(left - right);
         }

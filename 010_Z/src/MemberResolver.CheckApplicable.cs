@@ -501,7 +501,7 @@ internal partial class MemberResolver
         /// </summary>
         internal IEnumerable<MethodInfo> CastToMethods(ICollection<MemberInfo> members)
         {
-            return ((IEnumerable)members).Cast<MethodInfo>();
+            return members.Cast<MethodInfo>();
         }
 
         internal ICollection<MemberInfo> SelectMemberKeysAlt(KeyValuePair<string, ConcurrentDictionary<MemberInfo, byte>> pair)
@@ -511,7 +511,7 @@ internal partial class MemberResolver
 
         internal IEnumerable<MethodInfo> CastToMethodsAlt(ICollection<MemberInfo> members)
         {
-            return ((IEnumerable)members).Cast<MethodInfo>();
+            return members.Cast<MethodInfo>();
         }
 
         internal ICollection<MethodInfo> SelectMethodKeys(KeyValuePair<string, ConcurrentDictionary<MethodInfo, byte>> pair)

@@ -180,7 +180,7 @@ public class ExpressionScope
 	{
 		if (isMain)
 		{
-			if (ParentScope != null && (object)ParentScope == (object)this.TopScope)
+			if (ParentScope != null && ParentScope == this.TopScope)
 			{
 				if ((ParentScope.LocalVariables.Count > 0))
 				{
@@ -263,7 +263,7 @@ public class ExpressionScope
 			}
 
 #pragma warning disable S1121
-			scope = (object)scope == (object)this.RootScope ? null : scope.ParentScope;
+			scope = scope == this.RootScope ? null : scope.ParentScope;
 #pragma warning restore S1121
 		}
 
@@ -304,7 +304,7 @@ public class ExpressionScope
 						throw ErrorMessages.CreateError(string.Format("The label '{0}' shadows another label by the same name in a contained scope", name), node);
 					}
 
-					scope = (object)scope == (object) this.RootScope ? null : scope.ParentScope;
+					scope = scope == this.RootScope ? null : scope.ParentScope;
 				}
 
 				this.ScopeLabels.Add(name, label);
@@ -444,7 +444,7 @@ public class ExpressionScope
 	/// </summary>
 	internal bool TryResolveType(string alias, out System.Type? type)
 	{
-		if ((object)this.TopScope != (object)this)
+		if (this.TopScope != this)
 		{
 			return this.TopScope.TryResolveType(alias, out type);
 		}
