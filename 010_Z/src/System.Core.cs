@@ -166,8 +166,7 @@ internal static partial class ConstantFolder
                             var memberAssignment = Expression.Bind(memberInfo, right);
                             memberBindings.Add(memberAssignment);
                         }
-                        var memberInit = Expression.MemberInit(newExpr, memberBindings);
-                        return memberInit;
+                        return Expression.MemberInit(newExpr, memberBindings);
                     }
 
                     // A single "X = value" initializer without a comma comes as a BinaryContainer.
@@ -196,8 +195,7 @@ internal static partial class ConstantFolder
                                 memberBindings.Add(memberAssignment);
                             }
 
-                            var memberInit = Expression.MemberInit(newExpr, memberBindings);
-                            return memberInit;
+                            return Expression.MemberInit(newExpr, memberBindings);
                         }
 
                     // Dictionary initializer "{ { k, v }, ... }": every entry, or at least one
@@ -248,8 +246,7 @@ internal static partial class ConstantFolder
                             initializers.Add(Expression.ElementInit(addMethod, args));
                         }
 
-                        var listInit = Expression.ListInit(newExpr, initializers);
-                        return listInit;
+                        return Expression.ListInit(newExpr, initializers);
                     }
 
                     {
@@ -306,8 +303,7 @@ internal static partial class ConstantFolder
                                     nList.Add(node7);
                             }
 
-                            var a5 = Expression.ListInit(newExpr, nList);
-                            return a5;
+                            return Expression.ListInit(newExpr, nList);
                         }
 
                         // Plain collection initializer. Each top-level initializer child becomes
@@ -336,8 +332,7 @@ internal static partial class ConstantFolder
                                 arguments2.Add(node8);
                         }
 
-                        var listInit2 = Expression.ListInit(newExpr, arguments2);
-                        return listInit2;
+                        return Expression.ListInit(newExpr, arguments2);
                     }
                 }
             }
@@ -355,8 +350,7 @@ internal static partial class ConstantFolder
                         // Value-type arguments are boxed and restored by DynamicConstructor.
                         args6 = args6.Select(x => (Expression)Expression.Convert(x, typeof(object))).ToList();
                         var arrayInit = Expression.NewArrayInit(typeof(object), args6);
-                        var call = Expression.Call(methodInfo5, arrayInit);
-                        return call;
+                        return Expression.Call(methodInfo5, arrayInit);
                     }
             }
 
@@ -576,8 +570,7 @@ internal static partial class ConstantFolder
                         memberBindings.Add(memberAssignment);
                     }
 
-                    var memberInit = Expression.MemberInit(newExpr, memberBindings);
-                    return memberInit;
+                    return Expression.MemberInit(newExpr, memberBindings);
                 }
             }
 

@@ -5,8 +5,7 @@ internal static class TypeExtensions
 {
     public static bool IsReferenceOrNullable(this Type type)
     {
-        var result = !type.IsValueType || Nullable.GetUnderlyingType(type) != null;
-        return result;
+        return !type.IsValueType || Nullable.GetUnderlyingType(type) != null;
     }
 
     public static object GetDefaultInstance(this Type type)

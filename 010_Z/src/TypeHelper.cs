@@ -101,8 +101,7 @@ internal static class TypeHelper
 
         // Only operators declared on convertToType are searched, not those declared on thisType.
         var methods = convertToType.GetMethods(BindingFlags.Static | BindingFlags.Public);
-        var useImplicitConversions = methods.Any(m => m.Name == "op_Implicit" && m.ReturnType == thisType);
-        return useImplicitConversions;
+        return methods.Any(m => m.Name == "op_Implicit" && m.ReturnType == thisType);
     }
 
     public static bool IsEnumType(this Type thisType)
