@@ -1329,7 +1329,7 @@ internal static class ExpressionParser
 
                 parser.MoveNext();
                 name += parser.CurrentToken.Value;
-                var to = parser.CurrentToken.position;
+                var to = parser.CurrentToken.endPosition;
 
                 parser.MoveNext();
                 node = new SyntaxNode(new TokenInfo(SyntaxKind.ParameterExpression, name, text, from, to));

@@ -63,7 +63,7 @@ internal class SourceTokenizer { // Lexer
       tokens.AddRange(infos);
       // ReadTokenParts may swap in the full token (whole string or comment), so the scan resumes
       // after its end, btg; reading tokenInfo before that call would rescan the string's contents.
-      position = tokenInfo.position + 1;
+      position = tokenInfo.endPosition + 1;
     }
 
     return tokens;

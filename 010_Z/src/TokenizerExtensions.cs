@@ -745,7 +745,7 @@ internal static class TokenizerExtensions
         var sb = new StringBuilder(tokenInfo.Value);
         var i = 0;
         var start = tokenInfo.startPosition;
-        var end = tokenInfo.position;
+        var end = tokenInfo.endPosition;
         var isFormat = false;
 
         while (i < sb.Length)
@@ -820,7 +820,7 @@ internal static class TokenizerExtensions
                             if (sl == null || sl.Kind != SyntaxKind.CloseBraceToken)
                                 throw new Exception("The interpolation must end with the same number of closing braces as the number of '$' characters that the raw string literal started with.");
 
-                            i = sl.position + 1;
+                            i = sl.endPosition + 1;
                         }
 
                         fixedString.Append("{");
@@ -885,7 +885,7 @@ internal static class TokenizerExtensions
                         sl1.AddRange(sl6);
                     }
 
-                    i = sl.position + 1;
+                    i = sl.endPosition + 1;
                 }
             }
             else if (until > 1 && c == '{')

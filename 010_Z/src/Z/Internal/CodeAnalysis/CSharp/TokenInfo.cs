@@ -4,9 +4,9 @@ namespace Z.Expressions.CodeAnalysis.CSharp
 {
     public class TokenInfo
     {
-        internal TokenInfo(SyntaxKind kind, string value, StringBuilder parserText, int startPosition, int position)
+        internal TokenInfo(SyntaxKind kind, string value, StringBuilder parserText, int startPosition, int endPosition)
         {
-            this.position = position;
+            this.endPosition = endPosition;
 
             Kind = kind;
 
@@ -32,7 +32,7 @@ namespace Z.Expressions.CodeAnalysis.CSharp
         /// <summary>
         /// The index of the token's last character in ParserText (inclusive).
         /// </summary>
-        internal int position;
+        internal int endPosition;
 
         /// <summary>
         /// The "0x" of a hexadecimal literal.
