@@ -15,16 +15,16 @@ internal static partial class ConstantFolder
     /// Builds an Add or Remove call on a collection, converting the item or source collection to
     /// the collection's element type and throwing when no conversion exists.
     /// </summary>
-    internal static Expression BuildCollectionAddRemove(Expression _base, Expression expression, SyntaxNode node, bool isRemove = false)
+    internal static Expression BuildCollectionAddRemove(Expression collection, Expression expression, SyntaxNode node, bool isRemove = false)
     {
-        if (_base.Type.GetInterfaces().Count(p => p.Name == "ICollection`1") > 1)
+        if (collection.Type.GetInterfaces().Count(p => p.Name == "ICollection`1") > 1)
         {
             throw ErrorMessages.CreateError("Oops! The left expression must inherit from the `ICollection<>` interface in the method `AddRemoveICollection`", node.Left);
         }
 
         // Single throws if the left type implements no ICollection<T>; more than one is rejected
         // just above.
-        var t1 = _base.Type.GetInterfaces().Single(p => p.Name == "ICollection`1");
+        var t1 = collection.Type.GetInterfaces().Single(p => p.Name == "ICollection`1");
         var elementType = t1.GetGenericArguments()[0];
         MethodInfo method;
 
@@ -53,7 +53,7 @@ internal static partial class ConstantFolder
             else
             {
                 var exTypeRemove = typeof(ICollection<>).MakeGenericType(t2);
-                var methods = _base.Type.GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(p => p.Name == "Add" && p.GetParameters().Length == 1 && exTypeRemove.IsAssignableFrom(p.GetParameters()[0].ParameterType)).ToList();
+                var methods = collection.Type.GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(p => p.Name == "Add" && p.GetParameters().Length == 1 && exTypeRemove.IsAssignableFrom(p.GetParameters()[0].ParameterType)).ToList();
                 if (methods.Count > 0)
                 {
                     method = methods.First();
@@ -69,10 +69,10 @@ internal static partial class ConstantFolder
             // methods are static and take the left side as their first argument.
             if (isStaticCall == false)
             {
-                return Expression.Call(_base, method, expression);
+                return Expression.Call(collection, method, expression);
             }
 
-            return Expression.Call(method, _base, expression);
+            return Expression.Call(method, collection, expression);
         }
 
         var exConstant = expression as ConstantExpression;
@@ -118,7 +118,7 @@ internal static partial class ConstantFolder
             method = t1.GetMethod("Add", BindingFlags.Instance | BindingFlags.Public)!;
         }
 
-        return Expression.Call(_base, method, expression);
+        return Expression.Call(collection, method, expression);
     }
 
     internal static Expression BuildNodeExpression(ExpressionScope scope, SyntaxNode expression, Func<Expression, Expression, Expression> func)
