@@ -6,15 +6,15 @@ using Z.Expressions;
 
 internal class EntityFrameworkRegistrar
 {
-    internal static bool IsEfCoreQuery(IQueryable q, EvalContext c)
+    internal static bool IsEfCoreQuery(IQueryable query, EvalContext context)
     {
         bool isDbContext;
         // Detection is by namespace prefix of the query's runtime type, so any queryable whose
         // type lives under Microsoft.EntityFrameworkCore counts, and wrappers from other
         // namespaces do not.
-        if (q.GetType().FullName is { })
+        if (query.GetType().FullName is { })
         {
-            isDbContext = q.GetType().FullName!.StartsWith("Microsoft.EntityFrameworkCore");
+            isDbContext = query.GetType().FullName!.StartsWith("Microsoft.EntityFrameworkCore");
         }
         else
         {
@@ -27,7 +27,7 @@ internal class EntityFrameworkRegistrar
         {
             if (!EvalManager.DefaultContext.DisableAutoRegisterEntityFramework)
             {
-                var assemblyName = q.GetType().Assembly;
+                var assemblyName = query.GetType().Assembly;
                 // The first EF Core assembly seen wins; its full name, version included, becomes
                 // the process-wide key on the shared default context, even though registration
                 // goes into the context passed in.
@@ -41,7 +41,7 @@ internal class EntityFrameworkRegistrar
                         EvalManager.DefaultContext.CustomCacheKey = assemblyName.FullName!;
 
                         // try to register Entity Framework Core by default
-                        c.RegisterEntityFrameworkCoreAssembly(q);
+                        context.RegisterEntityFrameworkCoreAssembly(query);
                     }
                     catch
                     {
@@ -65,29 +65,29 @@ internal class EntityFrameworkRegistrar
     /// providers whose assembly name matches one of the three cases; any other provider gets only
     /// the core set.
     /// </summary>
-    internal static void RegisterEfCoreProvider(IQueryable q, EvalContext c)
+    internal static void RegisterEfCoreProvider(IQueryable query, EvalContext context)
     {
-        var assembly = q.GetType().Assembly;
+        var assembly = query.GetType().Assembly;
 
-        RegisterEfCoreFunctions(c, assembly);
+        RegisterEfCoreFunctions(context, assembly);
 
-        if (!IsInMemoryProvider(q, assembly))
+        if (!IsInMemoryProvider(query, assembly))
         {
             // The provider assembly is found through the IDatabaseCreator service, which the
             // provider supplies, so its assembly names the provider even though the query type
             // itself comes from the core assembly.
-            var closestAssembly = ResolveDatabaseCreatorAssembly(GetStateManager(q, assembly), assembly);
+            var closestAssembly = ResolveDatabaseCreatorAssembly(GetStateManager(query, assembly), assembly);
             var openProvider = closestAssembly.GetName().Name;
             switch (openProvider)
             {
                 case "Microsoft.EntityFrameworkCore.SqlServer":
-                    RegisterSqlServerExtensions(c, closestAssembly);
+                    RegisterSqlServerExtensions(context, closestAssembly);
                     break;
                 case "Npgsql.EntityFrameworkCore.PostgreSQL":
-                    RegisterNpgsqlExtensions(c, closestAssembly);
+                    RegisterNpgsqlExtensions(context, closestAssembly);
                     break;
                 case "Pomelo.EntityFrameworkCore.MySql":
-                    RegisterMySqlExtensions(c, closestAssembly);
+                    RegisterMySqlExtensions(context, closestAssembly);
                     break;
             }
         }
@@ -97,11 +97,11 @@ internal class EntityFrameworkRegistrar
     /// This reads private fields of EF Core internals by name; if a field is renamed, the
     /// null-forgiving dereference throws instead of returning false.
     /// </summary>
-    internal static bool IsInMemoryProvider(IQueryable q, Assembly assembly)
+    internal static bool IsInMemoryProvider(IQueryable query, Assembly assembly)
     {
         var entityQueryProvider = assembly.GetType("Microsoft.EntityFrameworkCore.Query.Internal.EntityQueryProvider");
         var queryCompiler = entityQueryProvider!.GetField("_queryCompiler", BindingFlags.NonPublic | BindingFlags.Instance)!.
-            GetValue(q.Provider);
+            GetValue(query.Provider);
 
         var queryContextFactory = queryCompiler!.GetType().GetField("_queryContextFactory", BindingFlags.NonPublic | BindingFlags.Instance)!.
             GetValue(queryCompiler)!;
@@ -124,7 +124,7 @@ internal class EntityFrameworkRegistrar
     /// Despite the name, this returns the DbContext held by the state manager, not the state
     /// manager itself.
     /// </summary>
-    internal static object GetStateManager(IQueryable q, Assembly assembly)
+    internal static object GetStateManager(IQueryable query, Assembly assembly)
     {
         object stateManager = null;
 
@@ -134,7 +134,7 @@ internal class EntityFrameworkRegistrar
         var queryContextFactoryType = assembly.GetType("Microsoft.EntityFrameworkCore.Query.QueryContextFactory");
 
         var queryCompiler = entityQueryProvider!.GetField("_queryCompiler", BindingFlags.NonPublic | BindingFlags.Instance)!.
-            GetValue(q.Provider);
+            GetValue(query.Provider);
 
         object queryContextFactory = queryCompiler!.GetType().GetField("_queryContextFactory", BindingFlags.NonPublic | BindingFlags.Instance)!.
             GetValue(queryCompiler)!;
@@ -217,67 +217,67 @@ internal class EntityFrameworkRegistrar
         return creator!.GetType().Assembly;
     }
 
-    internal static void RegisterEfCoreFunctions(EvalContext c, Assembly assembly)
+    internal static void RegisterEfCoreFunctions(EvalContext context, Assembly assembly)
     {
         Type injected = assembly.GetType("Microsoft.EntityFrameworkCore.EF")!;
-        c.RegisterType(injected);
+        context.RegisterType(injected);
 
         var dbFunctionType = assembly.GetType("Microsoft.EntityFrameworkCore.DbFunctions")!;
-        c.RegisterStaticMethod(dbFunctionType);
+        context.RegisterStaticMethod(dbFunctionType);
 
         var dbFunctionExtensionsType = assembly.GetType("Microsoft.EntityFrameworkCore.DbFunctionsExtensions")!;
-        c.RegisterExtensionMethod(dbFunctionExtensionsType);
+        context.RegisterExtensionMethod(dbFunctionExtensionsType);
 
         var entityFrameworkQueryableExtensions = assembly.GetType("Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions")!;
-        c.RegisterExtensionMethod(entityFrameworkQueryableExtensions);
+        context.RegisterExtensionMethod(entityFrameworkQueryableExtensions);
     }
 
-    internal static void RegisterSqlServerExtensions(EvalContext c, Assembly closestAssembly)
+    internal static void RegisterSqlServerExtensions(EvalContext context, Assembly closestAssembly)
     {
         // SingleOrDefault throws if the assembly exports two types with this full name; a missing
         // type simply registers nothing.
         var sqlServerDbFunctionsExtensionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.SqlServerDbFunctionsExtensions"));
         if (sqlServerDbFunctionsExtensionsType != null)
         {
-            c.RegisterExtensionMethod(sqlServerDbFunctionsExtensionsType);
+            context.RegisterExtensionMethod(sqlServerDbFunctionsExtensionsType);
         }
     }
 
-    internal static void RegisterMySqlExtensions(EvalContext c, Assembly closestAssembly)
+    internal static void RegisterMySqlExtensions(EvalContext context, Assembly closestAssembly)
     {
         var mySqlDbFunctionsExtensionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.MySqlDbFunctionsExtensions"));
         if (mySqlDbFunctionsExtensionsType != null)
         {
-            c.RegisterExtensionMethod(mySqlDbFunctionsExtensionsType);
+            context.RegisterExtensionMethod(mySqlDbFunctionsExtensionsType);
         }
     }
 
-    internal static void RegisterNpgsqlExtensions(EvalContext c, Assembly closestAssembly)
+    internal static void RegisterNpgsqlExtensions(EvalContext context, Assembly closestAssembly)
     {
         // Npgsql exposes general and full-text-search functions as separate types; each is
         // registered only if it is present.
         var testType1 = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlDbFunctionsExtensions"));
         if (testType1 != null)
         {
-            c.RegisterExtensionMethod(testType1);
+            context.RegisterExtensionMethod(testType1);
         }
 
         var testType2 = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlFullTextSearchDbFunctionsExtensions"));
         if (testType2 != null)
         {
-            c.RegisterExtensionMethod(testType2);
+            context.RegisterExtensionMethod(testType2);
         }
     }
 
-    internal static bool IsEf6Query(IQueryable q, EvalContext c)
+    internal static bool IsEf6Query(IQueryable query, EvalContext context)
     {
         bool isDbContext;
-        if (q.GetType().FullName is { })
+        if (query.GetType().FullName is { })
         {
             // EF6 detection uses the System.Data.Entity prefix, the EF6 counterpart of the EF Core
             // check above, and shares the same cache key, so EF6 and EF Core queries in one
             // process conflict here.
-            isDbContext = q.GetType().FullName!.StartsWith("System.Data.Entity");
+            isDbContext = query.GetType().FullName!.StartsWith("System.Data.Entity");
         }
         else
         {
@@ -290,7 +290,7 @@ internal class EntityFrameworkRegistrar
         {
             if (!EvalManager.DefaultContext.DisableAutoRegisterEntityFramework)
             {
-                var assemblyName = q.GetType().Assembly;
+                var assemblyName = query.GetType().Assembly;
                 if (String.IsNullOrEmpty(EvalManager.DefaultContext.CustomCacheKey))
                 {
                     try
@@ -298,7 +298,7 @@ internal class EntityFrameworkRegistrar
                         EvalManager.DefaultContext.CustomCacheKey = assemblyName.FullName!;
 
                         // try to register Entity Framework by default
-                        c.RegisterEntityFrameworkAssembly(q);
+                        context.RegisterEntityFrameworkAssembly(query);
                     }
                     catch
                     {
@@ -314,13 +314,13 @@ internal class EntityFrameworkRegistrar
         return isDbContext;
     }
 
-    internal static void RegisterEf6Provider(IQueryable q, EvalContext c)
+    internal static void RegisterEf6Provider(IQueryable query, EvalContext context)
     {
-        Assembly assembly = q.GetType().Assembly;
+        Assembly assembly = query.GetType().Assembly;
 
-        RegisterEf6QueryableExtensions(c, assembly);
+        RegisterEf6QueryableExtensions(context, assembly);
 
-        object sqlContext = GetDbContext(q, assembly);
+        object sqlContext = GetDbContext(query, assembly);
 
         DbCommand command = CreateDbCommand(sqlContext);
 
@@ -339,7 +339,7 @@ internal class EntityFrameworkRegistrar
 
         if (!(isMySql || isSQLCE || isOracle || isNpgSql || isHanaDB || isEffort))
         {
-            RegisterProviderTypes(c, closestAssembly);
+            RegisterProviderTypes(context, closestAssembly);
         }
     }
 
@@ -350,9 +350,9 @@ internal class EntityFrameworkRegistrar
         return (DbCommand)command;
     }
 
-    internal static object GetDbContext(IQueryable q, Assembly assembly)
+    internal static object GetDbContext(IQueryable query, Assembly assembly)
     {
-        object internalQuery = GetInnerObjectQuery(q, assembly);
+        object internalQuery = GetInnerObjectQuery(query, assembly);
         return internalQuery.GetType().BaseType!.GetProperty("Context")!.GetValue(internalQuery, null);
     }
 
@@ -361,47 +361,47 @@ internal class EntityFrameworkRegistrar
     /// property used by GetDbContext. Wrappers are followed through an InternalQuery property, an
     /// "inner" field matched case-insensitively, or an InnerQuery property.
     /// </summary>
-    internal static object GetInnerObjectQuery(IQueryable q, Assembly dataEntityAssembly)
+    internal static object GetInnerObjectQuery(IQueryable query, Assembly dataEntityAssembly)
     {
         Type objectQueryType = dataEntityAssembly.GetType("System.Data.Entity.Core.Objects.ObjectQuery");
-        if (q.GetType() == objectQueryType)
+        if (query.GetType() == objectQueryType)
         {
-            return q;
+            return query;
         }
 
         Type dbQueryType = dataEntityAssembly.GetType("System.Data.Entity.Infrastructure.DbQuery");
 
-        IQueryable queryable = q;
+        IQueryable queryable = query;
 
-        if (q.GetType() != dbQueryType)
+        if (query.GetType() != dbQueryType)
         {
-            var internalQueryProperty = q.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
+            var internalQueryProperty = query.GetType().GetProperty("InternalQuery", BindingFlags.NonPublic | BindingFlags.Instance);
             if (internalQueryProperty != null)
             {
-                var internalQueryValue = internalQueryProperty.GetValue(q, null);
+                var internalQueryValue = internalQueryProperty.GetValue(query, null);
 
                 return internalQueryValue.GetType().GetProperty("ObjectQuery", BindingFlags.Public | BindingFlags.Instance).GetValue(internalQueryValue, null);
             }
             else
             {
-                var internalQueryField = q.GetType().GetField("inner"
+                var internalQueryField = query.GetType().GetField("inner"
                     , BindingFlags.IgnoreCase | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 if (internalQueryField != null)
                 {
-                    var ret = internalQueryField.GetValue(q) as IQueryable;
-                    // The q != ret check stops a wrapper that returns itself from recursing
+                    var ret = internalQueryField.GetValue(query) as IQueryable;
+                    // The query != ret check stops a wrapper that returns itself from recursing
                     // forever; deeper cycles are not guarded against.
-                    if (ret != null && q != ret)
+                    if (ret != null && query != ret)
                     {
                         return GetInnerObjectQuery(ret, dataEntityAssembly);
                     }
                 }
 
-                var innerQueryProperty = q.GetType().GetProperty("InnerQuery", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                var innerQueryProperty = query.GetType().GetProperty("InnerQuery", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
                 if (innerQueryProperty != null)
                 {
-                    var ret = innerQueryProperty.GetValue(q, null) as IQueryable;
-                    if (ret != null && q != ret)
+                    var ret = innerQueryProperty.GetValue(query, null) as IQueryable;
+                    if (ret != null && query != ret)
                     {
                         return GetInnerObjectQuery(ret, dataEntityAssembly);
                     }
@@ -434,18 +434,18 @@ internal class EntityFrameworkRegistrar
         return (Assembly)providerManifest.GetType().Assembly;
     }
 
-    internal static void RegisterEf6QueryableExtensions(EvalContext c, Assembly assembly)
+    internal static void RegisterEf6QueryableExtensions(EvalContext context, Assembly assembly)
     {
         var qeType = assembly.GetType("System.Data.Entity.QueryableExtensions")!;
-        c.RegisterType(qeType);
+        context.RegisterType(qeType);
     }
 
-    internal static void RegisterProviderTypes(EvalContext c, Assembly closestAssembly)
+    internal static void RegisterProviderTypes(EvalContext context, Assembly closestAssembly)
     {
         var sqlFunctionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("System.Data.Entity.SqlServer.SqlFunctions"));
         if (sqlFunctionsType != null)
         {
-            c.RegisterType(sqlFunctionsType);
+            context.RegisterType(sqlFunctionsType);
         }
     }
 }
