@@ -129,7 +129,7 @@ internal class EntityFrameworkRegistrar
         object stateManager = null;
 
         Type entityQueryProvider = assembly.GetType("Microsoft.EntityFrameworkCore.Query.Internal.EntityQueryProvider");
-        Type dType = assembly.GetType("Microsoft.EntityFrameworkCore.ChangeTracking.Internal.IStateManager");
+        Type stateManagerType = assembly.GetType("Microsoft.EntityFrameworkCore.ChangeTracking.Internal.IStateManager");
         var queryContextDependencyType = assembly.GetType("Microsoft.EntityFrameworkCore.Query.QueryContextDependencies");
         var queryContextFactoryType = assembly.GetType("Microsoft.EntityFrameworkCore.Query.QueryContextFactory");
 
@@ -157,7 +157,7 @@ internal class EntityFrameworkRegistrar
             var value = queryContextDependencyType!.GetProperty("StateManager", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.
                 GetValue(dependencyValue, new object[0]);
 
-            if (dType.IsAssignableFrom(value.GetType()))
+            if (stateManagerType.IsAssignableFrom(value.GetType()))
             {
                 stateManager = value;
             }
@@ -176,7 +176,7 @@ internal class EntityFrameworkRegistrar
             var value = queryContextDependencyType!.GetProperty("StateManager", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.
                 GetValue(v, new object[0]);
 
-            if (dType.IsAssignableFrom(value.GetType()))
+            if (stateManagerType.IsAssignableFrom(value.GetType()))
             {
                 stateManager = value;
             }
@@ -190,7 +190,7 @@ internal class EntityFrameworkRegistrar
             var v = queryContextFactoryType!.GetProperty("StateManager", BindingFlags.NonPublic | BindingFlags.Instance)!.
                 GetValue(queryContextFactory, new object[0]);
 
-            if (dType.IsAssignableFrom(v.GetType()))
+            if (stateManagerType.IsAssignableFrom(v.GetType()))
             {
                 stateManager = v;
             }
@@ -219,8 +219,8 @@ internal class EntityFrameworkRegistrar
 
     internal static void RegisterEfCoreFunctions(EvalContext context, Assembly assembly)
     {
-        Type injected = assembly.GetType("Microsoft.EntityFrameworkCore.EF")!;
-        context.RegisterType(injected);
+        Type efType = assembly.GetType("Microsoft.EntityFrameworkCore.EF")!;
+        context.RegisterType(efType);
 
         var dbFunctionType = assembly.GetType("Microsoft.EntityFrameworkCore.DbFunctions")!;
         context.RegisterStaticMethod(dbFunctionType);
@@ -256,16 +256,16 @@ internal class EntityFrameworkRegistrar
     {
         // Npgsql exposes general and full-text-search functions as separate types; each is
         // registered only if it is present.
-        var testType1 = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlDbFunctionsExtensions"));
-        if (testType1 != null)
+        var npgsqlDbFunctionsExtensionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlDbFunctionsExtensions"));
+        if (npgsqlDbFunctionsExtensionsType != null)
         {
-            context.RegisterExtensionMethod(testType1);
+            context.RegisterExtensionMethod(npgsqlDbFunctionsExtensionsType);
         }
 
-        var testType2 = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlFullTextSearchDbFunctionsExtensions"));
-        if (testType2 != null)
+        var npgsqlFullTextSearchExtensionsType = closestAssembly.GetExportedTypes().SingleOrDefault(a => a.FullName.Equals("Microsoft.EntityFrameworkCore.NpgsqlFullTextSearchDbFunctionsExtensions"));
+        if (npgsqlFullTextSearchExtensionsType != null)
         {
-            context.RegisterExtensionMethod(testType2);
+            context.RegisterExtensionMethod(npgsqlFullTextSearchExtensionsType);
         }
     }
 
@@ -436,8 +436,8 @@ internal class EntityFrameworkRegistrar
 
     internal static void RegisterEf6QueryableExtensions(EvalContext context, Assembly assembly)
     {
-        var qeType = assembly.GetType("System.Data.Entity.QueryableExtensions")!;
-        context.RegisterType(qeType);
+        var queryableExtensionsType = assembly.GetType("System.Data.Entity.QueryableExtensions")!;
+        context.RegisterType(queryableExtensionsType);
     }
 
     internal static void RegisterProviderTypes(EvalContext context, Assembly closestAssembly)
