@@ -158,19 +158,19 @@ internal static partial class ConstantFolder
             constantMethodInfos.AddRange(scope.TopScope.AliasExtensionMethods
                 .Where(_ => _.Key.Equals(name, stringComparison)).Select(_ => _.Value.Keys).SelectMany(_ => _).ToList());
 
-            var isUs = false;
+            var isUserStatic = false;
             // For a private-access match the resolved MethodInfo is not passed on; the placeholder
             // string "1" is passed instead.
             object us = "1";
             if (overloadResolution != null)
             {
-                isUs = !overloadResolution.HasDynamicArguments && overloadResolution.IsExtensionMethod;
+                isUserStatic = !overloadResolution.HasDynamicArguments && overloadResolution.IsExtensionMethod;
                 us = overloadResolution.HasDynamicArguments ? us : overloadResolution.Method;
             }
 
             return Expression.Call(dynamicMethodInfo,
                 instance,
-                Expression.Constant(isUs), // isUserStatic
+                Expression.Constant(isUserStatic),
                 Expression.Constant(us),
                 Expression.Constant(name, name.GetType()),
                 paramsInExpression,

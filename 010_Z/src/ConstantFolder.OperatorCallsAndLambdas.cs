@@ -218,9 +218,9 @@ internal static partial class ConstantFolder
 
         // These three scope values are changed while the body is built and are put back in the
         // finally block, so a failure cannot leave the outer scope in lambda mode.
-        var previousAvk = scope.HasPendingTypedLabel;
-        var previousAvj = scope.HasPendingLabel;
-        var previousAvi = scope.LabelType;
+        var previousHasPendingTypedLabel = scope.HasPendingTypedLabel;
+        var previousHasPendingLabel = scope.HasPendingLabel;
+        var previousLabelType = scope.LabelType;
 
         try
         {
@@ -338,9 +338,9 @@ internal static partial class ConstantFolder
         }
         finally
         {
-            scope.HasPendingTypedLabel = previousAvk;
-            scope.HasPendingLabel = previousAvj;
-            scope.LabelType = previousAvi;
+            scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
+            scope.HasPendingLabel = previousHasPendingLabel;
+            scope.LabelType = previousLabelType;
         }
     }
 
