@@ -30,7 +30,7 @@ internal class ArgumentBuilder
         /// </summary>
         public List<Expression> BuildArguments()
         {
-            List<Expression> gg = ExpressionHelpers.BuildArguments(this);
+            List<Expression> arguments = ExpressionHelpers.BuildArguments(this);
             switch (ArgCount)
             {
                 case 3:
@@ -38,11 +38,11 @@ internal class ArgumentBuilder
                     {
                         // Insert at 0 shifts every built argument one slot right, so the list
                         // holds ArgCount-based arguments plus the instance in front.
-                        gg.Insert(0, this.Instance);
-                        return gg;
+                        arguments.Insert(0, this.Instance);
+                        return arguments;
                     }
                 default:
-                    return gg;
+                    return arguments;
             }
         }
         internal System.Collections.Generic.Dictionary<System.Int32, System.Int32> IndexMap = new System.Collections.Generic.Dictionary<System.Int32, System.Int32>();

@@ -345,22 +345,22 @@ internal static partial class ConstantFolder
     }
 
     /// <summary>
-    /// Builds a lambda whose parameter types come from tAgr, leaving Expression.Lambda to infer the
+    /// Builds a lambda whose parameter types come from parameterTypes, leaving Expression.Lambda to infer the
     /// delegate type from the parameters and body.
     /// </summary>
-    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter buildFnObject, SyntaxNode exNode, List<Type> tAgr) {
-        var oldIsLambdaArgument = scope.HasPendingTypedLabel;
-        var oldIsMemberAccess = scope.HasPendingLabel;
-        Type oldCurrentType = scope.LabelType;
+    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter buildFnObject, SyntaxNode exNode, List<Type> parameterTypes) {
+        var previousHasPendingTypedLabel = scope.HasPendingTypedLabel;
+        var previousHasPendingLabel = scope.HasPendingLabel;
+        Type previousLabelType = scope.LabelType;
 
         try {
             var newScope = scope.CreateNestedScope();
 
             var parameterExpression = new List<ParameterExpression>();
 
-            if (tAgr.Count > 0) {
-                for (int i = 0; i < tAgr.Count; ++i) {
-                    Type p = tAgr[i];
+            if (parameterTypes.Count > 0) {
+                for (int i = 0; i < parameterTypes.Count; ++i) {
+                    Type p = parameterTypes[i];
                     string name = "";
                     if (exNode.Left != null && exNode.Left.Arguments != null) {
                         if (exNode.Left.Arguments.Nodes.Count == 1 && exNode.Left.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer) {
@@ -422,9 +422,9 @@ internal static partial class ConstantFolder
             return toDelegate;
         }
         finally {
-            scope.HasPendingTypedLabel = oldIsLambdaArgument;
-            scope.HasPendingLabel = oldIsMemberAccess;
-            scope.LabelType = oldCurrentType;
+            scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
+            scope.HasPendingLabel = previousHasPendingLabel;
+            scope.LabelType = previousLabelType;
         }
     }
 
