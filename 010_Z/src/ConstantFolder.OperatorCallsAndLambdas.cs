@@ -175,9 +175,7 @@ internal static partial class ConstantFolder
                 // The ExpressionType is passed as a constant so the chosen unary operation is
                 // decided when the tree is built, while the operand value is only known at run
                 // time.
-                var dynamicCall = Expression.Call(typeof(ConstantFolder).GetMethod(@"DynamicUnary", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic), new List<Expression>() { operand, Expression.Constant(expressionType.Value) });
-
-                return dynamicCall;
+                return Expression.Call(typeof(ConstantFolder).GetMethod(@"DynamicUnary", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic), new List<Expression>() { operand, Expression.Constant(expressionType.Value) });
             }
         }
 
@@ -332,9 +330,7 @@ internal static partial class ConstantFolder
                     body = Expression.Convert(body, returnType);
             }
 
-            var lambda = Expression.Lambda(delegateType, body, parameters);
-
-            return lambda;
+            return Expression.Lambda(delegateType, body, parameters);
         }
         finally
         {
@@ -417,9 +413,7 @@ internal static partial class ConstantFolder
                 }
             }
 
-            var toDelegate = Expression.Lambda(bodyExpression, parameterExpression);
-
-            return toDelegate;
+            return Expression.Lambda(bodyExpression, parameterExpression);
         }
         finally {
             scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
@@ -470,9 +464,7 @@ internal static partial class ConstantFolder
 
             BuildExpression(lambdaScope, node.Right, null, true);
 
-            var lambda = Expression.Lambda(lambdaScope.CreateBody(false, null), parameters);
-
-            return lambda;
+            return Expression.Lambda(lambdaScope.CreateBody(false, null), parameters);
         }
         catch (Exception)
         {
