@@ -210,14 +210,14 @@ internal static partial class ConstantFolder
                         {
                             if (leftExpression.Type == typeof(DateTime))
                             {
-                                rightExpression = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ConvertToDateTimeX, new List<Expression>()
+                                rightExpression = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ConvertToDateTimeMethod, new List<Expression>()
                                     {
                                         rightExpression, Expression.Constant(CultureInfo.InvariantCulture)
                                     });
                             }
                             else if (rightExpression.Type == typeof(DateTime))
                             {
-                                leftExpression = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ConvertToDateTimeX, new List<Expression>()
+                                leftExpression = Expression.Call(Z.Expressions.CodeCompiler.CSharp.Helper.InternalPublicMethod.ConvertToDateTimeMethod, new List<Expression>()
                                     {
                                         leftExpression, Expression.Constant(CultureInfo.InvariantCulture)
                                     });

@@ -1060,7 +1060,7 @@ internal static partial class ConstantFolder
                   }
 
                   ErrorMessages.RequireNonNullExpression(expr21, node2.Right!);
-                  result = Expression.AddAssign(expr20, expr21, ConvertMethod);
+                  result = Expression.AddAssign(expr20, expr21, ConcatMethod);
                } else if (expr20.Type.Name == "RuntimeEventInfo")
                {
                   throw ErrorMessages.CreateError("Oops! something is not yet supported." + "Contact our support team for more information or if you believe it's an error on our part: info@vendor.example", node2.Left!);
@@ -1371,7 +1371,7 @@ internal static partial class ConstantFolder
                      right = Expression.Call(InternalPublicMethod.ToStringSafeMethod, Expression.Convert(right!, typeof(object)));
                   }
 
-                  result = Expression.Call(ConvertMethod, left2, right);
+                  result = Expression.Call(ConcatMethod, left2, right);
                } else
                {
                   result = BuildBinaryExpression(scope, node2, left2, right, scope.IsChecked ? Expression.AddChecked : Expression.Add);

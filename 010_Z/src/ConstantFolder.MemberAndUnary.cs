@@ -28,7 +28,7 @@ internal static partial class ConstantFolder
         // Two threads can miss the cache together and each build a site; TryAdd keeps the first
         // one, and the other thread still uses its own site for this call, so the result stays the
         // same.
-        if (!CallSiteCache2.TryGetValue(key, out callSite))
+        if (!UnarySiteCache.TryGetValue(key, out callSite))
         {
             var argumentInfos = new List<CSharpArgumentInfo>()
             {
@@ -36,7 +36,7 @@ internal static partial class ConstantFolder
             };
 
             callSite = CallSite<Func<CallSite, object, object>>.Create(Microsoft.CSharp.RuntimeBinder.Binder.UnaryOperation(CSharpBinderFlags.None, expressionType, obj.GetType(), argumentInfos));
-            CallSiteCache2.TryAdd(key, callSite);
+            UnarySiteCache.TryAdd(key, callSite);
         }
 
         // Throws NullReferenceException when obj is null, since GetType runs before any binding.

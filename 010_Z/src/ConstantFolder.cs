@@ -9,10 +9,10 @@ using Z.Expressions.Compiler.Shared;
 internal static partial class ConstantFolder
 {
     internal static readonly System.Reflection.MethodInfo CompareMethod = typeof(Convert).GetMethod("ToString", new Type[] { typeof(double), typeof(IFormatProvider) });
-    internal static readonly System.Reflection.MethodInfo ConvertMethod = typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) });
+    internal static readonly System.Reflection.MethodInfo ConcatMethod = typeof(string).GetMethod("Concat", new Type[] { typeof(string), typeof(string) });
     /// <summary>
     /// These call-site caches use case-insensitive keys, while the delegate, invoke and
-    /// CallSiteCache2 caches below compare keys exactly.
+    /// UnarySiteCache caches below compare keys exactly.
     /// </summary>
     internal static ConcurrentDictionary<string, CallSite> BinarySiteCache = new ConcurrentDictionary<string, CallSite>(StringComparer.OrdinalIgnoreCase);
     internal static ConcurrentDictionary<string, CallSite> CallSiteCache = new ConcurrentDictionary<string, CallSite>(StringComparer.OrdinalIgnoreCase);
@@ -21,7 +21,7 @@ internal static partial class ConstantFolder
     internal static ConcurrentDictionary<string, CallSite> IndexSiteCache = new ConcurrentDictionary<string, CallSite>(StringComparer.OrdinalIgnoreCase);
     internal static ConcurrentDictionary<string, Delegate> DelegateCache = new ConcurrentDictionary<string, Delegate>();
     internal static ConcurrentDictionary<string, CallSite> InvokeSiteCache = new ConcurrentDictionary<string, CallSite>();
-    internal static ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>> CallSiteCache2 = new ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>>();
+    internal static ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>> UnarySiteCache = new ConcurrentDictionary<string, CallSite<Func<CallSite, object, object>>>();
     internal static Expression EvaluateBinary(ExpressionScope scope, SyntaxNode node, ConstantExpression left, ConstantExpression right)
     {
         Expression result = null;

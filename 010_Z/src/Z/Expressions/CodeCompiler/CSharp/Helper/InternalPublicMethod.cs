@@ -12,7 +12,7 @@ namespace Z.Expressions.CodeCompiler.CSharp.Helper
         internal static readonly MethodInfo ToListMethod = typeof(Enumerable).GetMethod(nameof(Enumerable.ToList));
 
         /// <summary>Convert.ToDateTime(string, IFormatProvider): a string compared with a DateTime.</summary>
-        internal static readonly MethodInfo ConvertToDateTimeX = typeof(System.Convert).GetMethod(nameof(System.Convert.ToDateTime), new[] { typeof(string), typeof(System.IFormatProvider) });
+        internal static readonly MethodInfo ConvertToDateTimeMethod = typeof(System.Convert).GetMethod(nameof(System.Convert.ToDateTime), new[] { typeof(string), typeof(System.IFormatProvider) });
 
         internal static readonly MethodInfo ToStringSafeMethod = typeof(InternalPublicMethod).GetMethod(nameof(ToStringSafe), BindingFlags.Static | BindingFlags.NonPublic);
 
