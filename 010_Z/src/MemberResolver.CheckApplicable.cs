@@ -458,9 +458,9 @@ internal partial class MemberResolver
         public static Func<Type, ApplicableMemberGenericArgument> CreateGenericArgument;
         public static Func<ParameterInfo, Type> ParameterTypeSelector;
         public static Func<ApplicableMemberParameter, Type> ParameterTypeOf;
-        public static Func<ApplicableMemberGenericArgument, bool> IsGenericArgumentResolved;
-        public static Func<ApplicableMemberParameter, bool> IsParameterResolved;
-        public static Func<ApplicableMemberGenericArgument, bool> IsGenericArgumentBound;
+        public static Func<ApplicableMemberGenericArgument, bool> IsGenericArgumentUnresolved;
+        public static Func<ApplicableMemberParameter, bool> IsParameterLambda;
+        public static Func<ApplicableMemberGenericArgument, bool> IsGenericArgumentUnbound;
         public static Func<ApplicableMemberGenericArgument, Type> GenericArgumentType;
         public static Func<ParameterExpressionInfo, bool> ParameterInfoFilterAlt;
         public static Func<ParameterExpressionInfo, Expression> ParameterInfoToExpression;

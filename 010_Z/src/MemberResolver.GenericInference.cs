@@ -128,11 +128,11 @@ internal partial class MemberResolver
             return false;
         }
 
-        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isUnresolved = DelegateCache.IsGenericArgumentResolved;
+        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isUnresolved = DelegateCache.IsGenericArgumentUnresolved;
         if (isUnresolved == null)
         {
             isUnresolved = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(DelegateCache.Instance.IsUnresolved);
-            DelegateCache.IsGenericArgumentResolved = isUnresolved;
+            DelegateCache.IsGenericArgumentUnresolved = isUnresolved;
         }
 
         // Lambda arguments cannot be typed until their parameter types are known, so they are used
@@ -140,11 +140,11 @@ internal partial class MemberResolver
         if (System.Linq.Enumerable.Any(genericArguments, isUnresolved))
         {
             System.Collections.Generic.List<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter> lambdaCandidates = member.Parameters;
-            System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool> isLambda = DelegateCache.IsParameterResolved;
+            System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool> isLambda = DelegateCache.IsParameterLambda;
             if (isLambda == null)
             {
                 isLambda = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberParameter, bool>(DelegateCache.Instance.IsLambdaParameter);
-                DelegateCache.IsParameterResolved = isLambda;
+                DelegateCache.IsParameterLambda = isLambda;
             }
 
             if (System.Linq.Enumerable.Any(lambdaCandidates, isLambda))
@@ -157,11 +157,11 @@ internal partial class MemberResolver
             }
         }
 
-        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isMissing = DelegateCache.IsGenericArgumentBound;
+        System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool> isMissing = DelegateCache.IsGenericArgumentUnbound;
         if (isMissing == null)
         {
             isMissing = new System.Func<Z.Expressions.CodeCompiler.CSharp.OverloadResolution.ApplicableMemberGenericArgument, bool>(DelegateCache.Instance.IsUnresolved);
-            DelegateCache.IsGenericArgumentBound = isMissing;
+            DelegateCache.IsGenericArgumentUnbound = isMissing;
         }
 
         // Any generic argument still unbound after both passes means the method cannot be closed,
