@@ -12,7 +12,7 @@ internal static class TypeHelper
     /// Lookup for known types before falling back to enum handling; any type not listed, including
     /// nullable types, ends up as TypeCode.Object.
     /// </summary>
-    private static readonly Dictionary<Type, TypeCode> htc = new Dictionary<Type, TypeCode>()
+    private static readonly Dictionary<Type, TypeCode> typeCodes = new Dictionary<Type, TypeCode>()
     {
         { typeof(bool), TypeCode.Boolean },
         { typeof(byte), TypeCode.Byte },
@@ -101,8 +101,7 @@ internal static class TypeHelper
 
         // Only operators declared on convertToType are searched, not those declared on thisType.
         var methods = convertToType.GetMethods(BindingFlags.Static | BindingFlags.Public);
-        var useImplicitConversions = methods.Any(m => m.Name == "op_Implicit" && m.ReturnType == thisType);
-        return useImplicitConversions;
+        return methods.Any(m => m.Name == "op_Implicit" && m.ReturnType == thisType);
     }
 
     public static bool IsEnumType(this Type thisType)
@@ -134,7 +133,7 @@ internal static class TypeHelper
         if (thisType == null)
             return TypeCode.Empty;
 
-        if (htc.TryGetValue(thisType, out TypeCode code))
+        if (typeCodes.TryGetValue(thisType, out TypeCode code))
             return code;
 
         if (thisType.GetTypeInfo().IsEnum)
@@ -142,7 +141,7 @@ internal static class TypeHelper
             // An enum over int, for example, reports TypeCode.Int32.
             thisType = Enum.GetUnderlyingType(thisType);
 
-            if (htc.TryGetValue(thisType, out code))
+            if (typeCodes.TryGetValue(thisType, out code))
                 return code;
         }
 

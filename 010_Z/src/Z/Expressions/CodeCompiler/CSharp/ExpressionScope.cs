@@ -75,11 +75,11 @@ public class ExpressionScope
 
 	internal Lazy<LabelTarget> BreakLabel = default;
 
-	private Lazy<LabelTarget> cntLabel = default;
+	private Lazy<LabelTarget> continueLabel = default;
 
-	internal bool IsNotSecondaryKind => !(Kind == Level.Unchecked);
+	internal bool IsNotUnchecked => !(Kind == Level.Unchecked);
 
-	internal bool IsPrimaryKind => Kind == Level.Checked;
+	internal bool IsChecked => Kind == Level.Checked;
 
 	public ConcurrentDictionary<string, Tuple<System.Type, string, bool, List<Z.Expressions.Compiler.Shared.ZedParameterInfo>>>? TemporaryMethodTest { get; set; }
 
@@ -180,7 +180,7 @@ public class ExpressionScope
 	{
 		if (isMain)
 		{
-			if (ParentScope != null && (object)ParentScope == (object)this.TopScope)
+			if (ParentScope != null && ParentScope == this.TopScope)
 			{
 				if ((ParentScope.LocalVariables.Count > 0))
 				{
@@ -263,7 +263,7 @@ public class ExpressionScope
 			}
 
 #pragma warning disable S1121
-			scope = (object)scope == (object)this.RootScope ? null : scope.ParentScope;
+			scope = scope == this.RootScope ? null : scope.ParentScope;
 #pragma warning restore S1121
 		}
 
@@ -304,7 +304,7 @@ public class ExpressionScope
 						throw ErrorMessages.CreateError(string.Format("The label '{0}' shadows another label by the same name in a contained scope", name), node);
 					}
 
-					scope = (object)scope == (object) this.RootScope ? null : scope.ParentScope;
+					scope = scope == this.RootScope ? null : scope.ParentScope;
 				}
 
 				this.ScopeLabels.Add(name, label);
@@ -381,20 +381,20 @@ public class ExpressionScope
 
 	internal LabelTarget GetContinueLabel(Z.Expressions.CodeAnalysis.SyntaxNode node = null)
 	{
-		if (cntLabel == null)
+		if (continueLabel == null)
 		{
 			throw node is not null
 				? ErrorMessages.CreateErrorWithContext("Unexpected unresolved jump for keyword or operator \"{0}\" at position {1} near \"{2}\".", node)
 				: new Exception("Unexpected unresolved jump");
 		}
 
-		return cntLabel.Value;
+		return continueLabel.Value;
 	}
 
 	/// <summary>
-	/// cntLabel is null when no enclosing scope created one, and this then throws.
+	/// continueLabel is null when no enclosing scope created one, and this then throws.
 	/// </summary>
-	internal bool IsContinueLabelCreated() => cntLabel.IsValueCreated;
+	internal bool IsContinueLabelCreated() => continueLabel.IsValueCreated;
 
 	internal bool IsBreakLabelCreated() => BreakLabel.IsValueCreated;
 
@@ -404,7 +404,7 @@ public class ExpressionScope
 		// Break and continue labels are Lazy, so a target is created only if a jump uses it.
 		// Otherwise the parent's targets are shared.
 		scope.BreakLabel = createBreakLabel ? new(() => Expression.Label()) : this.BreakLabel;
-		scope.cntLabel = createContinueLabel ? new(() => Expression.Label()) : this.cntLabel;
+		scope.continueLabel = createContinueLabel ? new(() => Expression.Label()) : this.continueLabel;
 
 		scope.RootScope = this.RootScope;
 		scope.ParentScope = this;
@@ -444,7 +444,7 @@ public class ExpressionScope
 	/// </summary>
 	internal bool TryResolveType(string alias, out System.Type? type)
 	{
-		if ((object)this.TopScope != (object)this)
+		if (this.TopScope != this)
 		{
 			return this.TopScope.TryResolveType(alias, out type);
 		}

@@ -175,9 +175,7 @@ internal static partial class ConstantFolder
                 // The ExpressionType is passed as a constant so the chosen unary operation is
                 // decided when the tree is built, while the operand value is only known at run
                 // time.
-                var dynamicCall = Expression.Call(typeof(ConstantFolder).GetMethod(@"DynamicUnary", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic), new List<Expression>() { operand, Expression.Constant(expressionType.Value) });
-
-                return dynamicCall;
+                return Expression.Call(typeof(ConstantFolder).GetMethod(@"DynamicUnary", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic), new List<Expression>() { operand, Expression.Constant(expressionType.Value) });
             }
         }
 
@@ -218,9 +216,9 @@ internal static partial class ConstantFolder
 
         // These three scope values are changed while the body is built and are put back in the
         // finally block, so a failure cannot leave the outer scope in lambda mode.
-        var previousAvk = scope.HasPendingTypedLabel;
-        var previousAvj = scope.HasPendingLabel;
-        var previousAvi = scope.LabelType;
+        var previousHasPendingTypedLabel = scope.HasPendingTypedLabel;
+        var previousHasPendingLabel = scope.HasPendingLabel;
+        var previousLabelType = scope.LabelType;
 
         try
         {
@@ -332,35 +330,33 @@ internal static partial class ConstantFolder
                     body = Expression.Convert(body, returnType);
             }
 
-            var lambda = Expression.Lambda(delegateType, body, parameters);
-
-            return lambda;
+            return Expression.Lambda(delegateType, body, parameters);
         }
         finally
         {
-            scope.HasPendingTypedLabel = previousAvk;
-            scope.HasPendingLabel = previousAvj;
-            scope.LabelType = previousAvi;
+            scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
+            scope.HasPendingLabel = previousHasPendingLabel;
+            scope.LabelType = previousLabelType;
         }
     }
 
     /// <summary>
-    /// Builds a lambda whose parameter types come from tAgr, leaving Expression.Lambda to infer the
+    /// Builds a lambda whose parameter types come from parameterTypes, leaving Expression.Lambda to infer the
     /// delegate type from the parameters and body.
     /// </summary>
-    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter buildFnObject, SyntaxNode exNode, List<Type> tAgr) {
-        var oldIsLambdaArgument = scope.HasPendingTypedLabel;
-        var oldIsMemberAccess = scope.HasPendingLabel;
-        Type oldCurrentType = scope.LabelType;
+    internal static Expression CSharpToLambdaCSharpBinder(ExpressionScope scope, ApplicableMemberParameter buildFnObject, SyntaxNode exNode, List<Type> parameterTypes) {
+        var previousHasPendingTypedLabel = scope.HasPendingTypedLabel;
+        var previousHasPendingLabel = scope.HasPendingLabel;
+        Type previousLabelType = scope.LabelType;
 
         try {
             var newScope = scope.CreateNestedScope();
 
             var parameterExpression = new List<ParameterExpression>();
 
-            if (tAgr.Count > 0) {
-                for (int i = 0; i < tAgr.Count; ++i) {
-                    Type p = tAgr[i];
+            if (parameterTypes.Count > 0) {
+                for (int i = 0; i < parameterTypes.Count; ++i) {
+                    Type p = parameterTypes[i];
                     string name = "";
                     if (exNode.Left != null && exNode.Left.Arguments != null) {
                         if (exNode.Left.Arguments.Nodes.Count == 1 && exNode.Left.Arguments.Nodes[0].Kind == SyntaxKind.CommaContainer) {
@@ -417,14 +413,12 @@ internal static partial class ConstantFolder
                 }
             }
 
-            var toDelegate = Expression.Lambda(bodyExpression, parameterExpression);
-
-            return toDelegate;
+            return Expression.Lambda(bodyExpression, parameterExpression);
         }
         finally {
-            scope.HasPendingTypedLabel = oldIsLambdaArgument;
-            scope.HasPendingLabel = oldIsMemberAccess;
-            scope.LabelType = oldCurrentType;
+            scope.HasPendingTypedLabel = previousHasPendingTypedLabel;
+            scope.HasPendingLabel = previousHasPendingLabel;
+            scope.LabelType = previousLabelType;
         }
     }
 
@@ -470,9 +464,7 @@ internal static partial class ConstantFolder
 
             BuildExpression(lambdaScope, node.Right, null, true);
 
-            var lambda = Expression.Lambda(lambdaScope.CreateBody(false, null), parameters);
-
-            return lambda;
+            return Expression.Lambda(lambdaScope.CreateBody(false, null), parameters);
         }
         catch (Exception)
         {
