@@ -3,7 +3,7 @@ using System.Data.Entity;
 using GarbeNia;
 
 /// <summary>
-/// The jobs begun behind the licence check (PLAN.md "Licence checks"): an operation whose bulk
+/// The jobs begun behind the licence check, which no key passes here: an operation whose bulk
 /// actions run BulkOperation.Execute's preparation and run without the check between them, handed to
 /// the same DbContext layer the public entries use.
 /// </summary>

@@ -6,7 +6,7 @@ using Z.EntityFramework.Extensions;
 using Xunit;
 
 /// <summary>
-/// No key is valid and the trial counts as over (PLAN.md "Licence checks"), so the public jobs of a
+/// No key is valid and the trial counts as over, so the public jobs of a
 /// DbContext and an ObjectContext refuse with the product's message before writing anything.
 /// </summary>
 public class LicenceTests
