@@ -654,12 +654,12 @@ OUTPUT
 
         bool result = false;
 
-        // Otherwise a DeleteExpression forces key matching when the key condition does not mention
+        // Otherwise a ColumnPrimaryKeyLambda forces key matching when the key condition does not mention
         // the identity column name, matched case-insensitively.
         if (operation.Context.TargetTable.IdentityColumn != null
             && operation.Context.TargetTable.IdentityColumn.IsPrimaryKey
             && !string.IsNullOrEmpty(keyCondition)
-            && operation.DeleteExpression != null
+            && operation.ColumnPrimaryKeyLambda != null
             && keyCondition.IndexOf(operation.Context.TargetTable.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1)
         {
             result = true;

@@ -347,8 +347,8 @@ namespace GarbeNia
             // Each expression property stores its value in a base member with a different name,
             // and the getter casts it back. A value of another type placed in that base member
             // makes the getter throw InvalidCastException.
-            get { return (Expression<Func<TEntity, object>>)base.ColumnInputExpression3; }
-            set { base.ColumnInputExpression3 = value; }
+            get { return (Expression<Func<TEntity, object>>)base.ColumnInputLambda; }
+            set { base.ColumnInputLambda = value; }
         }
 
         /// <summary>
@@ -357,8 +357,8 @@ namespace GarbeNia
         /// <value>The column input output expression.</value>
         public Expression<Func<TEntity, object>> ColumnInputOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ColumnInputOutputExpression2; }
-            set { base.ColumnInputOutputExpression2 = value; }
+            get { return (Expression<Func<TEntity, object>>)base.ColumnInputOutputLambda; }
+            set { base.ColumnInputOutputLambda = value; }
         }
 
         /// <summary>
@@ -367,8 +367,8 @@ namespace GarbeNia
         /// <value>The column output expression.</value>
         public Expression<Func<TEntity, object>> ColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ColumnOutputExpression2; }
-            set { base.ColumnOutputExpression2 = value; }
+            get { return (Expression<Func<TEntity, object>>)base.ColumnOutputLambda; }
+            set { base.ColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -399,9 +399,9 @@ namespace GarbeNia
         /// <value>The primary key expression.</value>
         public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression
         {
-            // Stored in the base member DeleteExpression.
-            get { return (Expression<Func<TEntity, object>>)base.DeleteExpression; }
-            set { base.DeleteExpression = value; }
+            // Stored in the base member ColumnPrimaryKeyLambda.
+            get { return (Expression<Func<TEntity, object>>)base.ColumnPrimaryKeyLambda; }
+            set { base.ColumnPrimaryKeyLambda = value; }
         }
 
         /// <summary>
@@ -410,8 +410,8 @@ namespace GarbeNia
         /// <value>The synchronize delete key subset expression.</value>
         public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.DefaultValueExpression; }
-            set { base.DefaultValueExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.ColumnSynchronizeDeleteKeySubsetLambda; }
+            set { base.ColumnSynchronizeDeleteKeySubsetLambda = value; }
         }
 
         /// <summary>
@@ -420,8 +420,8 @@ namespace GarbeNia
         /// <value>The ignore on insert expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.GroupSelector; }
-            set { base.GroupSelector = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnInsertLambda; }
+            set { base.IgnoreOnInsertLambda = value; }
         }
 
         /// <summary>
@@ -430,8 +430,8 @@ namespace GarbeNia
         /// <value>The ignore column output expression.</value>
         public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ExcludedColumnsExpression; }
-            set { base.ExcludedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreColumnOutputLambda; }
+            set { base.IgnoreColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -440,8 +440,8 @@ namespace GarbeNia
         /// <value>The ignore on update expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.NullableColumnsExpression; }
-            set { base.NullableColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnUpdateLambda; }
+            set { base.IgnoreOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -450,8 +450,8 @@ namespace GarbeNia
         /// <value>The ignore on merge insert expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ComputedColumnsExpression; }
-            set { base.ComputedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnMergeInsertLambda; }
+            set { base.IgnoreOnMergeInsertLambda = value; }
         }
 
         /// <summary>
@@ -460,8 +460,8 @@ namespace GarbeNia
         /// <value>The ignore on merge update expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.IdentityKeyExpression; }
-            set { base.IdentityKeyExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnMergeUpdateLambda; }
+            set { base.IgnoreOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -470,8 +470,8 @@ namespace GarbeNia
         /// <value>The ignore on synchronize insert expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.PredicateFilter; }
-            set { base.PredicateFilter = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnSynchronizeInsertLambda; }
+            set { base.IgnoreOnSynchronizeInsertLambda = value; }
         }
 
         /// <summary>
@@ -480,8 +480,8 @@ namespace GarbeNia
         /// <value>The ignore on synchronize update expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.OrderSelector; }
-            set { base.OrderSelector = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnSynchronizeUpdateLambda; }
+            set { base.IgnoreOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -490,8 +490,8 @@ namespace GarbeNia
         /// <value>The merge matched and condition expression.</value>
         public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ComparisonSelector; }
-            set { base.ComparisonSelector = value; }
+            get { return (Expression<Func<TEntity, object>>)base.MergeMatchedAndConditionLambda; }
+            set { base.MergeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -500,8 +500,8 @@ namespace GarbeNia
         /// <value>The merge matched and not condition expression.</value>
         public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.CustomComparer; }
-            set { base.CustomComparer = value; }
+            get { return (Expression<Func<TEntity, object>>)base.MergeMatchedAndOneNotConditionLambda; }
+            set { base.MergeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -510,8 +510,8 @@ namespace GarbeNia
         /// <value>The update matched and condition expression.</value>
         public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ComputedValueExpression; }
-            set { base.ComputedValueExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.UpdateMatchedAndConditionLambda; }
+            set { base.UpdateMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -520,8 +520,8 @@ namespace GarbeNia
         /// <value>The update matched and not condition expression.</value>
         public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.CollationColumnsExpression; }
-            set { base.CollationColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.UpdateMatchedAndOneNotConditionLambda; }
+            set { base.UpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -530,8 +530,8 @@ namespace GarbeNia
         /// <value>The delete matched and condition expression.</value>
         public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.NotMatchedCondition; }
-            set { base.NotMatchedCondition = value; }
+            get { return (Expression<Func<TEntity, object>>)base.DeleteMatchedAndConditionLambda; }
+            set { base.DeleteMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -540,8 +540,8 @@ namespace GarbeNia
         /// <value>The delete matched and not condition expression.</value>
         public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.DeleteCondition; }
-            set { base.DeleteCondition = value; }
+            get { return (Expression<Func<TEntity, object>>)base.DeleteMatchedAndOneNotConditionLambda; }
+            set { base.DeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -550,8 +550,8 @@ namespace GarbeNia
         /// <value>The synchronize matched and condition expression.</value>
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.PrecisionColumnsExpression; }
-            set { base.PrecisionColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.SynchronizeMatchedAndConditionLambda; }
+            set { base.SynchronizeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -560,8 +560,8 @@ namespace GarbeNia
         /// <value>The synchronize matched and not condition expression.</value>
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.InsertCondition; }
-            set { base.InsertCondition = value; }
+            get { return (Expression<Func<TEntity, object>>)base.SynchronizeMatchedAndOneNotConditionLambda; }
+            set { base.SynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -570,8 +570,8 @@ namespace GarbeNia
         /// <value>The ignore on merge matched and condition expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ClusteredColumnsExpression; }
-            set { base.ClusteredColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnMergeMatchedAndConditionLambda; }
+            set { base.IgnoreOnMergeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -580,8 +580,8 @@ namespace GarbeNia
         /// <value>The ignore on merge matched and not condition expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.IndexColumnsExpression; }
-            set { base.IndexColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnMergeMatchedAndOneNotConditionLambda; }
+            set { base.IgnoreOnMergeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -590,8 +590,8 @@ namespace GarbeNia
         /// <value>The ignore on delete matched and condition expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.KeyFilter; }
-            set { base.KeyFilter = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnDeleteMatchedAndConditionLambda; }
+            set { base.IgnoreOnDeleteMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -600,8 +600,8 @@ namespace GarbeNia
         /// <value>The ignore on delete matched and condition NOT expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.FilterColumnsExpression; }
-            set { base.FilterColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
+            set { base.IgnoreOnDeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -630,8 +630,8 @@ namespace GarbeNia
         /// <value>The ignore on synchronize matched and condition expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.CheckColumnsExpression; }
-            set { base.CheckColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnSynchronizeMatchedAndConditionLambda; }
+            set { base.IgnoreOnSynchronizeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -640,8 +640,8 @@ namespace GarbeNia
         /// <value>The ignore on synchronize matched and condition NOT expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ReferenceColumnsExpression; }
-            set { base.ReferenceColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
+            set { base.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -650,8 +650,8 @@ namespace GarbeNia
         /// <value>The coalesce on merge update expression.</value>
         public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ExcludedTargetExpression; }
-            set { base.ExcludedTargetExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.CoalesceOnMergeUpdateLambda; }
+            set { base.CoalesceOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -660,8 +660,8 @@ namespace GarbeNia
         /// <value>The coalesce destination on merge update expression.</value>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ExcludedSourceExpression; }
-            set { base.ExcludedSourceExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.CoalesceDestinationOnMergeUpdateLambda; }
+            set { base.CoalesceDestinationOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -670,8 +670,8 @@ namespace GarbeNia
         /// <value>The coalesce on synchronize update expression.</value>
         public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.IgnoredColumnsExpression; }
-            set { base.IgnoredColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.CoalesceOnSynchronizeUpdateLambda; }
+            set { base.CoalesceOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -680,8 +680,8 @@ namespace GarbeNia
         /// <value>The coalesce destination on synchronize update expression.</value>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.KeyColumnsExpression; }
-            set { base.KeyColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.CoalesceDestinationOnSynchronizeUpdateLambda; }
+            set { base.CoalesceDestinationOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -690,8 +690,8 @@ namespace GarbeNia
         /// <value>The coalesce on update expression.</value>
         public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.AutoGeneratedColumnsExpression; }
-            set { base.AutoGeneratedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.CoalesceOnUpdateLambda; }
+            set { base.CoalesceOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -700,8 +700,8 @@ namespace GarbeNia
         /// <value>The coalesce destination on update expression.</value>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ColumnSetter; }
-            set { base.ColumnSetter = value; }
+            get { return (Expression<Func<TEntity, object>>)base.CoalesceDestinationOnUpdateLambda; }
+            set { base.CoalesceDestinationOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -710,8 +710,8 @@ namespace GarbeNia
         /// <value>The merge update input expression.</value>
         public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.MergeUpdateColumnsExpression; }
-            set { base.MergeUpdateColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.OnMergeUpdateInputLambda; }
+            set { base.OnMergeUpdateInputLambda = value; }
         }
 
         /// <summary>
@@ -720,8 +720,8 @@ namespace GarbeNia
         /// <value>The merge insert input expression.</value>
         public Expression<Func<TEntity, object>> OnMergeInsertInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.MergeInsertColumnsExpression; }
-            set { base.MergeInsertColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)base.OnMergeInsertInputLambda; }
+            set { base.OnMergeInsertInputLambda = value; }
         }
 
         /// <summary>
@@ -730,8 +730,8 @@ namespace GarbeNia
         /// <value>The synchronize update input expression.</value>
         public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.EntityMapper; }
-            set { base.EntityMapper = value; }
+            get { return (Expression<Func<TEntity, object>>)base.OnSynchronizeUpdateInputLambda; }
+            set { base.OnSynchronizeUpdateInputLambda = value; }
         }
 
         /// <summary>
@@ -740,8 +740,8 @@ namespace GarbeNia
         /// <value>The synchronize insert input expression.</value>
         public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.EntityFilter; }
-            set { base.EntityFilter = value; }
+            get { return (Expression<Func<TEntity, object>>)base.OnSynchronizeInsertInputLambda; }
+            set { base.OnSynchronizeInsertInputLambda = value; }
         }
 
         /// <summary>
@@ -750,8 +750,8 @@ namespace GarbeNia
         /// <value>The column staging table formula expression.</value>
         public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression
         {
-            get { return (Expression<Func<TEntity, object>>)base.ColumnInputExpression2; }
-            set { base.ColumnInputExpression2 = value; }
+            get { return (Expression<Func<TEntity, object>>)base.ColumnStagingTableFormulaLambda; }
+            set { base.ColumnStagingTableFormulaLambda = value; }
         }
 
         #endregion

@@ -669,11 +669,11 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputExpression
         {
-            // Shares ColumnInputExpression3 with ColumnInputExpression, which reads this value
+            // Shares ColumnInputLambda with ColumnInputExpression, which reads this value
             // through a cast. A lambda of any other delegate type stored here makes
             // ColumnInputExpression throw when read, although this property still returns it.
-            get { return ColumnInputExpression3; }
-            set { ColumnInputExpression3 = value; }
+            get { return ColumnInputLambda; }
+            set { ColumnInputLambda = value; }
         }
 
         /// <summary>
@@ -681,10 +681,10 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputOutputExpression
         {
-            // Shares ColumnInputOutputExpression2 with ColumnInputOutputExpression, with the same
+            // Shares ColumnInputOutputLambda with ColumnInputOutputExpression, with the same
             // cast rule as LambdaInputExpression.
-            get { return ColumnInputOutputExpression2; }
-            set { ColumnInputOutputExpression2 = value; }
+            get { return ColumnInputOutputLambda; }
+            set { ColumnInputOutputLambda = value; }
         }
 
         /// <summary>
@@ -692,10 +692,10 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOutputExpression
         {
-            // Shares ColumnOutputExpression2 with ColumnOutputExpression, with the same cast rule
+            // Shares ColumnOutputLambda with ColumnOutputExpression, with the same cast rule
             // as LambdaInputExpression.
-            get { return ColumnOutputExpression2; }
-            set { ColumnOutputExpression2 = value; }
+            get { return ColumnOutputLambda; }
+            set { ColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -703,9 +703,9 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaPrimaryKeyExpression
         {
-            // Shares DeleteExpression with ColumnPrimaryKeyExpression.
-            get { return DeleteExpression; }
-            set { DeleteExpression = value; }
+            // Shares ColumnPrimaryKeyLambda with ColumnPrimaryKeyExpression.
+            get { return ColumnPrimaryKeyLambda; }
+            set { ColumnPrimaryKeyLambda = value; }
         }
 
         /// <summary>
@@ -713,9 +713,9 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
         {
-            // Shares DefaultValueExpression with ColumnSynchronizeDeleteKeySubsetExpression.
-            get { return DefaultValueExpression; }
-            set { DefaultValueExpression = value; }
+            // Shares ColumnSynchronizeDeleteKeySubsetLambda with ColumnSynchronizeDeleteKeySubsetExpression.
+            get { return ColumnSynchronizeDeleteKeySubsetLambda; }
+            set { ColumnSynchronizeDeleteKeySubsetLambda = value; }
         }
 
         /// <summary>
@@ -723,8 +723,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreColumnOutputExpression
         {
-            get { return ExcludedColumnsExpression; }
-            set { ExcludedColumnsExpression = value; }
+            get { return IgnoreColumnOutputLambda; }
+            set { IgnoreColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -732,8 +732,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnInsertExpression
         {
-            get { return GroupSelector; }
-            set { GroupSelector = value; }
+            get { return IgnoreOnInsertLambda; }
+            set { IgnoreOnInsertLambda = value; }
         }
 
         /// <summary>
@@ -741,8 +741,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnUpdateExpression
         {
-            get { return NullableColumnsExpression; }
-            set { NullableColumnsExpression = value; }
+            get { return IgnoreOnUpdateLambda; }
+            set { IgnoreOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -750,8 +750,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeInsertExpression
         {
-            get { return ComputedColumnsExpression; }
-            set { ComputedColumnsExpression = value; }
+            get { return IgnoreOnMergeInsertLambda; }
+            set { IgnoreOnMergeInsertLambda = value; }
         }
 
         /// <summary>
@@ -759,8 +759,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeUpdateExpression
         {
-            get { return IdentityKeyExpression; }
-            set { IdentityKeyExpression = value; }
+            get { return IgnoreOnMergeUpdateLambda; }
+            set { IgnoreOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -768,8 +768,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
         {
-            get { return PredicateFilter; }
-            set { PredicateFilter = value; }
+            get { return IgnoreOnSynchronizeInsertLambda; }
+            set { IgnoreOnSynchronizeInsertLambda = value; }
         }
 
         /// <summary>
@@ -777,8 +777,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
         {
-            get { return OrderSelector; }
-            set { OrderSelector = value; }
+            get { return IgnoreOnSynchronizeUpdateLambda; }
+            set { IgnoreOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -786,8 +786,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndConditionExpression
         {
-            get { return ComparisonSelector; }
-            set { ComparisonSelector = value; }
+            get { return MergeMatchedAndConditionLambda; }
+            set { MergeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -795,8 +795,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
         {
-            get { return CustomComparer; }
-            set { CustomComparer = value; }
+            get { return MergeMatchedAndOneNotConditionLambda; }
+            set { MergeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -804,8 +804,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
-            get { return ComputedValueExpression; }
-            set { ComputedValueExpression = value; }
+            get { return UpdateMatchedAndConditionLambda; }
+            set { UpdateMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -813,8 +813,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
         {
-            get { return CollationColumnsExpression; }
-            set { CollationColumnsExpression = value; }
+            get { return UpdateMatchedAndOneNotConditionLambda; }
+            set { UpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -822,8 +822,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaDeleteMatchedAndConditionExpression
         {
-            get { return NotMatchedCondition; }
-            set { NotMatchedCondition = value; }
+            get { return DeleteMatchedAndConditionLambda; }
+            set { DeleteMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -831,8 +831,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
         {
-            get { return DeleteCondition; }
-            set { DeleteCondition = value; }
+            get { return DeleteMatchedAndOneNotConditionLambda; }
+            set { DeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -840,8 +840,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
         {
-            get { return PrecisionColumnsExpression; }
-            set { PrecisionColumnsExpression = value; }
+            get { return SynchronizeMatchedAndConditionLambda; }
+            set { SynchronizeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -849,8 +849,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return InsertCondition; }
-            set { InsertCondition = value; }
+            get { return SynchronizeMatchedAndOneNotConditionLambda; }
+            set { SynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -858,8 +858,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return ClusteredColumnsExpression; }
-            set { ClusteredColumnsExpression = value; }
+            get { return IgnoreOnMergeMatchedAndConditionLambda; }
+            set { IgnoreOnMergeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -867,8 +867,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return IndexColumnsExpression; }
-            set { IndexColumnsExpression = value; }
+            get { return IgnoreOnMergeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -876,8 +876,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return KeyFilter; }
-            set { KeyFilter = value; }
+            get { return IgnoreOnDeleteMatchedAndConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -885,8 +885,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return FilterColumnsExpression; }
-            set { FilterColumnsExpression = value; }
+            get { return IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -894,8 +894,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return CheckColumnsExpression; }
-            set { CheckColumnsExpression = value; }
+            get { return IgnoreOnSynchronizeMatchedAndConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -903,8 +903,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return ReferenceColumnsExpression; }
-            set { ReferenceColumnsExpression = value; }
+            get { return IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
 
@@ -913,8 +913,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnMergeUpdateExpression
         {
-            get { return ExcludedTargetExpression; }
-            set { ExcludedTargetExpression = value; }
+            get { return CoalesceOnMergeUpdateLambda; }
+            set { CoalesceOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -922,8 +922,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression
         {
-            get { return ExcludedSourceExpression; }
-            set { ExcludedSourceExpression = value; }
+            get { return CoalesceDestinationOnMergeUpdateLambda; }
+            set { CoalesceDestinationOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -931,8 +931,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression
         {
-            get { return IgnoredColumnsExpression; }
-            set { IgnoredColumnsExpression = value; }
+            get { return CoalesceOnSynchronizeUpdateLambda; }
+            set { CoalesceOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -940,8 +940,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression
         {
-            get { return KeyColumnsExpression; }
-            set { KeyColumnsExpression = value; }
+            get { return CoalesceDestinationOnSynchronizeUpdateLambda; }
+            set { CoalesceDestinationOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -949,8 +949,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnUpdateExpression
         {
-            get { return AutoGeneratedColumnsExpression; }
-            set { AutoGeneratedColumnsExpression = value; }
+            get { return CoalesceOnUpdateLambda; }
+            set { CoalesceOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -958,8 +958,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression
         {
-            get { return ColumnSetter; }
-            set { ColumnSetter = value; }
+            get { return CoalesceDestinationOnUpdateLambda; }
+            set { CoalesceDestinationOnUpdateLambda = value; }
         }
 
 
@@ -968,8 +968,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnMergeUpdateInputExpression
         {
-            get { return MergeUpdateColumnsExpression; }
-            set { MergeUpdateColumnsExpression = value; }
+            get { return OnMergeUpdateInputLambda; }
+            set { OnMergeUpdateInputLambda = value; }
         }
 
         /// <summary>
@@ -977,8 +977,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnMergeInsertInputExpression
         {
-            get { return MergeInsertColumnsExpression; }
-            set { MergeInsertColumnsExpression = value; }
+            get { return OnMergeInsertInputLambda; }
+            set { OnMergeInsertInputLambda = value; }
         }
 
         /// <summary>
@@ -986,10 +986,10 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaColumnStagingTableFormulaExpression
         {
-            // Kept in ColumnInputExpression2, a different member from the ColumnInputExpression3
+            // Kept in ColumnStagingTableFormulaLambda, a different member from the ColumnInputLambda
             // used by LambdaInputExpression, so the two lambdas are independent.
-            get { return ColumnInputExpression2; }
-            set { ColumnInputExpression2 = value; }
+            get { return ColumnStagingTableFormulaLambda; }
+            set { ColumnStagingTableFormulaLambda = value; }
         }
 
 
@@ -998,8 +998,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnSynchronizeUpdateInputExpression
         {
-            get { return EntityMapper; }
-            set { EntityMapper = value; }
+            get { return OnSynchronizeUpdateInputLambda; }
+            set { OnSynchronizeUpdateInputLambda = value; }
         }
 
         /// <summary>
@@ -1007,8 +1007,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnSynchronizeInsertInputExpression
         {
-            get { return EntityFilter; }
-            set { EntityFilter = value; }
+            get { return OnSynchronizeInsertInputLambda; }
+            set { OnSynchronizeInsertInputLambda = value; }
         }
 
 
@@ -1520,7 +1520,7 @@ namespace GarbeNia
         public Expression<Func<object, object>> ColumnStagingTableFormulaExpression
         {
             // Typed view of LambdaColumnStagingTableFormulaExpression, stored in
-            // ColumnInputExpression2, with the same cast rule as ColumnInputExpression.
+            // ColumnStagingTableFormulaLambda, with the same cast rule as ColumnInputExpression.
             get { return (Expression<Func<object, object>>)LambdaColumnStagingTableFormulaExpression; }
             set { LambdaColumnStagingTableFormulaExpression = value; }
         }

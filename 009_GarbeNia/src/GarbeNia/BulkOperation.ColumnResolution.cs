@@ -464,7 +464,7 @@ namespace GarbeNia
             }
         }
 
-        private bool HasFilterExpression() => ExcludedColumnsExpression != null;
+        private bool HasFilterExpression() => IgnoreColumnOutputLambda != null;
 
     }
 }

@@ -9,40 +9,39 @@ namespace GarbeNia
     {
         #region Lamba expression
         /// <summary>
-        /// Each expression names entity members and is read by exactly one method below. The field
-        /// name does not describe that use: PredicateFilter marks columns as indexed, and KeyFilter
-        /// trims Context.Parameters.
+        /// Each expression names entity members and is read by exactly one method below; each field
+        /// holds the option of the same name (the storage behind its Lambda…Expression property).
         /// </summary>
-        internal LambdaExpression PredicateFilter;
-        internal LambdaExpression OrderSelector;
-        internal LambdaExpression NullableColumnsExpression;
-        internal LambdaExpression CustomComparer;
-        internal LambdaExpression ComputedValueExpression;
-        internal LambdaExpression CollationColumnsExpression;
-        internal LambdaExpression NotMatchedCondition;
-        internal LambdaExpression DeleteCondition;
-        internal LambdaExpression PrecisionColumnsExpression;
-        internal LambdaExpression InsertCondition;
-        internal LambdaExpression ClusteredColumnsExpression;
-        internal LambdaExpression IndexColumnsExpression;
-        internal LambdaExpression KeyFilter;
-        internal LambdaExpression FilterColumnsExpression;
+        internal LambdaExpression IgnoreOnSynchronizeInsertLambda;
+        internal LambdaExpression IgnoreOnSynchronizeUpdateLambda;
+        internal LambdaExpression IgnoreOnUpdateLambda;
+        internal LambdaExpression MergeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression UpdateMatchedAndConditionLambda;
+        internal LambdaExpression UpdateMatchedAndOneNotConditionLambda;
+        internal LambdaExpression DeleteMatchedAndConditionLambda;
+        internal LambdaExpression DeleteMatchedAndOneNotConditionLambda;
+        internal LambdaExpression SynchronizeMatchedAndConditionLambda;
+        internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression IgnoreOnMergeMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
         internal LambdaExpression ConstraintColumnsExpression;
         internal LambdaExpression DefaultColumnsExpression;
-        internal LambdaExpression CheckColumnsExpression;
-        internal LambdaExpression ReferenceColumnsExpression;
-        internal LambdaExpression ExcludedTargetExpression;
-        internal LambdaExpression ExcludedSourceExpression;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression CoalesceOnMergeUpdateLambda;
+        internal LambdaExpression CoalesceDestinationOnMergeUpdateLambda;
         #endregion
 
         /// <summary>
         /// Rebuilds Context.Parameters as the chunks passing IsNotOutputForUpdate, minus every
-        /// chunk a KeyFilter member matches. Clearing first keeps a repeated call from appending a
+        /// chunk a IgnoreOnDeleteMatchedAndConditionLambda member matches. Clearing first keeps a repeated call from appending a
         /// second copy.
         /// </summary>
         private void ResetSetA()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(KeyFilter);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnDeleteMatchedAndConditionLambda);
             Context.Parameters.Clear();
             Context.Parameters.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -59,12 +58,12 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Commands, using IsNotOutputForInsert and
-        /// FilterColumnsExpression. AddToSetL appends to this list, so it must run after this or
+        /// IgnoreOnDeleteMatchedAndOneNotConditionLambda. AddToSetL appends to this list, so it must run after this or
         /// its additions are cleared.
         /// </summary>
         private void ResetSetB()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(FilterColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnDeleteMatchedAndOneNotConditionLambda);
             Context.Commands.Clear();
             Context.Commands.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -124,7 +123,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkSetE()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(NullableColumnsExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateLambda))
             {
                 var filter = new KeyTestFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -135,11 +134,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by PredicateFilter as indexed.
+        /// Marks chunks matched by IgnoreOnSynchronizeInsertLambda as indexed.
         /// </summary>
         private void MarkSetH()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(PredicateFilter))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeInsertLambda))
             {
                 var filter = new KeyGateFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -150,11 +149,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by OrderSelector as foreign keys.
+        /// Marks chunks matched by IgnoreOnSynchronizeUpdateLambda as foreign keys.
         /// </summary>
         private void MarkSetI()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(OrderSelector))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeUpdateLambda))
             {
                 var filter = new KeyHitFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -165,11 +164,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by ExcludedSourceExpression as natural keys.
+        /// Marks chunks matched by CoalesceDestinationOnMergeUpdateLambda as natural keys.
         /// </summary>
         private void MarkSetT()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ExcludedSourceExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CoalesceDestinationOnMergeUpdateLambda))
             {
                 var filter = new KeyResolverFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -180,11 +179,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by ExcludedTargetExpression as version columns.
+        /// Marks chunks matched by CoalesceOnMergeUpdateLambda as version columns.
         /// </summary>
         private void MarkSetF()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ExcludedTargetExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CoalesceOnMergeUpdateLambda))
             {
                 var filter = new KeySelectorFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -196,11 +195,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Projections, using IsNotOutputForDelete and
-        /// ClusteredColumnsExpression. No method below appends to this list.
+        /// IgnoreOnMergeMatchedAndConditionLambda. No method below appends to this list.
         /// </summary>
         private void ResetSetG()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ClusteredColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnMergeMatchedAndConditionLambda);
             Context.Projections.Clear();
             Context.Projections.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -216,11 +215,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Joins, using IsNotOutputForUpdateMatch and
-        /// IndexColumnsExpression. AddToSetQ must run afterwards.
+        /// IgnoreOnMergeMatchedAndOneNotConditionLambda. AddToSetQ must run afterwards.
         /// </summary>
         private void ResetSetO()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IndexColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnMergeMatchedAndOneNotConditionLambda);
             Context.Joins.Clear();
             Context.Joins.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -236,11 +235,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Results, using IsNotOutputForInsertMatch and
-        /// CheckColumnsExpression. AddToSetN must run afterwards.
+        /// IgnoreOnSynchronizeMatchedAndConditionLambda. AddToSetN must run afterwards.
         /// </summary>
         private void ResetSetR()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(CheckColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeMatchedAndConditionLambda);
             Context.Results.Clear();
             Context.Results.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -261,7 +260,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetJ()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(NotMatchedCondition))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteMatchedAndConditionLambda))
             {
                 var filter = new KeyRangeFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -276,7 +275,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetK()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ComputedValueExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(UpdateMatchedAndConditionLambda))
             {
                 var filter = new KeyLocatorFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -291,7 +290,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetL()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteCondition))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyTrackerFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -306,7 +305,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetM()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CollationColumnsExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(UpdateMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyWatchFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -321,7 +320,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetN()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(PrecisionColumnsExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(SynchronizeMatchedAndConditionLambda))
             {
                 var filter = new KeySieveFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -333,11 +332,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Errors, using IsNotOutputForMergeMatch and
-        /// ReferenceColumnsExpression. AddToSetP must run afterwards.
+        /// IgnoreOnSynchronizeMatchedAndOneNotConditionLambda. AddToSetP must run afterwards.
         /// </summary>
         private void ResetSetS()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ReferenceColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeMatchedAndOneNotConditionLambda);
             Context.Errors.Clear();
             Context.Errors.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -356,7 +355,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetP()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(InsertCondition))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(SynchronizeMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyHashFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -371,7 +370,7 @@ namespace GarbeNia
         /// </summary>
         private void AddToSetQ()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CustomComparer))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(MergeMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyProjectionFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))

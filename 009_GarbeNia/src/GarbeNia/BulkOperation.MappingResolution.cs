@@ -12,7 +12,7 @@ namespace GarbeNia
     {
         private void AddInsertColumns()
         {
-            foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(ComparisonSelector))
+            foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(MergeMatchedAndConditionLambda))
             {
                 var filter = new InsertColumnFilter { ExpectedKey = item };
                 foreach (BulkColumnInfo item2 in Context.Chunks.Where(filter.MatchesKey))
@@ -24,7 +24,7 @@ namespace GarbeNia
 
         private void MarkUpdateColumns()
         {
-            foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(ComputedColumnsExpression))
+            foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(IgnoreOnMergeInsertLambda))
             {
                 var filter = new KeyAnchorFilter { ExpectedKey = item };
                 foreach (BulkColumnInfo item2 in Context.Chunks.Where(filter.MatchesKey))
@@ -36,7 +36,7 @@ namespace GarbeNia
 
         private void MarkIdentityColumns2()
         {
-            foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(IdentityKeyExpression))
+            foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(IgnoreOnMergeUpdateLambda))
             {
                 var filter = new IdentityColumnFilter { ExpectedKey = item };
                 foreach (BulkColumnInfo item2 in Context.Chunks.Where(filter.MatchesKey))
@@ -54,7 +54,7 @@ namespace GarbeNia
             Exception exception = null;
             try
             {
-                IEnumerable<MemberAccessor> enumerable = LambdaMemberExtensions.GetAccessors(ColumnInputOutputExpression2);
+                IEnumerable<MemberAccessor> enumerable = LambdaMemberExtensions.GetAccessors(ColumnInputOutputLambda);
                 flag = AddInputMappings2(enumerable);
             }
             catch (Exception ex)
@@ -72,7 +72,7 @@ namespace GarbeNia
             Exception exception2 = null;
             try
             {
-                IEnumerable<MemberAccessor> enumerable2 = LambdaMemberExtensions.GetAccessors(ColumnInputOutputExpression2);
+                IEnumerable<MemberAccessor> enumerable2 = LambdaMemberExtensions.GetAccessors(ColumnInputOutputLambda);
                 flag2 = AddOutputMappings2(enumerable2);
             }
             catch (Exception ex)
@@ -93,7 +93,7 @@ namespace GarbeNia
             Exception exception = null;
             try
             {
-                IEnumerable<MemberAccessor> enumerable = LambdaMemberExtensions.GetAccessors(ColumnInputExpression3);
+                IEnumerable<MemberAccessor> enumerable = LambdaMemberExtensions.GetAccessors(ColumnInputLambda);
                 flag = AddNestedInputMappings(enumerable);
             }
             catch (Exception ex)
@@ -114,7 +114,7 @@ namespace GarbeNia
             Exception exception = null;
             try
             {
-                IEnumerable<MemberAccessor> enumerable = LambdaMemberExtensions.GetAccessors(ColumnOutputExpression2);
+                IEnumerable<MemberAccessor> enumerable = LambdaMemberExtensions.GetAccessors(ColumnOutputLambda);
                 flag = AddNestedOutputMappings(enumerable);
             }
             catch (Exception ex)
@@ -135,7 +135,7 @@ namespace GarbeNia
             Exception exception = null;
             try
             {
-                foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(DeleteExpression))
+                foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(ColumnPrimaryKeyLambda))
                 {
                     var lookup = new PrimaryKeyLookup();
                     MemberAccessor current = item;
@@ -233,7 +233,7 @@ namespace GarbeNia
                 // This follows the same steps as ResolvePrimaryKeys, but it has no prefix match on
                 // the mapping keys and records the column in the notices list instead of marking
                 // it computed.
-                foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(DefaultValueExpression))
+                foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(ColumnSynchronizeDeleteKeySubsetLambda))
                 {
                     MemberAccessor current = item;
                     string key = current.ToString();

@@ -357,7 +357,7 @@ namespace GarbeNia
             {
                 if (ActionType == BulkOperationActionType.Insert && IsSplit == false)
                 {
-                    if (DeleteExpression != null || (ColumnPrimaryKeyNames != null && ColumnPrimaryKeyNames.Count > 0))
+                    if (ColumnPrimaryKeyLambda != null || (ColumnPrimaryKeyNames != null && ColumnPrimaryKeyNames.Count > 0))
                     {
                         LogMessage("WARNING: Specifying a custom primary key with `BulkInsert` is only useful when used with the `InsertIfNotExists` options.");
                     }
