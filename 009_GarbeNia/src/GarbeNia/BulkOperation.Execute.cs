@@ -276,7 +276,7 @@ namespace GarbeNia
                     SetRowsAffectedValidation();
                 }
 
-                if (HasPrimaryKeyInputExpression())
+                if (HasColumnInputLambda())
                 {
                     ResolveColumnInput();
                 }
@@ -285,7 +285,7 @@ namespace GarbeNia
                     ResolveColumnInputNames();
                 }
 
-                if (HasMergeMatchExpression())
+                if (HasColumnInputOutputLambda())
                 {
                     ResolveColumnInputOutput();
                 }
@@ -294,7 +294,7 @@ namespace GarbeNia
                     ResolveColumnInputOutputNames();
                 }
 
-                if (HasSourceKeyExpression())
+                if (HasColumnOutputLambda())
                 {
                     ResolveColumnOutput();
                 }
@@ -303,7 +303,7 @@ namespace GarbeNia
                     ResolveColumnOutputNames();
                 }
 
-                if (HasTargetKeyExpression())
+                if (HasColumnPrimaryKeyLambda())
                 {
                     ResolvePrimaryKeys();
                 }
@@ -312,7 +312,7 @@ namespace GarbeNia
                     ResolveColumnPrimaryKeyNames();
                 }
 
-                if (HasDefaultValueExpression())
+                if (HasColumnSynchronizeDeleteKeySubsetLambda())
                 {
                     ResolveSynchronizeDeleteKeys();
                 }
@@ -346,7 +346,7 @@ namespace GarbeNia
                 }
 
                 // Column options
-                if (HasUniqueColumnsExpression())
+                if (HasMergeMatchedAndConditionLambda())
                 {
                     AddInsertColumns();
                 }
@@ -355,7 +355,7 @@ namespace GarbeNia
                     CollectMergeMatchedMappings();
                 }
 
-                if (HasForeignKeyColumnsExpression())
+                if (HasMergeMatchedAndOneNotConditionLambda())
                 {
                     AddToSetQ();
                 }
@@ -364,7 +364,7 @@ namespace GarbeNia
                     CollectMergeMatchedOneNotMappings();
                 }
 
-                if (HasComputedValueExpression())
+                if (HasUpdateMatchedAndConditionLambda())
                 {
                     AddToSetK();
                 }
@@ -373,7 +373,7 @@ namespace GarbeNia
                     CollectUpdateMatchedMappings();
                 }
 
-                if (HasCollationColumnsExpression())
+                if (HasUpdateMatchedAndOneNotConditionLambda())
                 {
                     AddToSetM();
                 }
@@ -382,7 +382,7 @@ namespace GarbeNia
                     CollectUpdateMatchedOneNotMappings();
                 }
 
-                if (HasSequenceColumnsExpression())
+                if (HasDeleteMatchedAndConditionLambda())
                 {
                     AddToSetJ();
                 }
@@ -391,7 +391,7 @@ namespace GarbeNia
                     CollectDeleteMatchedAndCondition();
                 }
 
-                if (HasLengthColumnsExpression())
+                if (HasDeleteMatchedAndOneNotConditionLambda())
                 {
                     AddToSetL();
                 }
@@ -400,7 +400,7 @@ namespace GarbeNia
                     CollectDeleteMatchedAndOneNotCondition();
                 }
 
-                if (HasPrecisionColumnsExpression())
+                if (HasSynchronizeMatchedAndConditionLambda())
                 {
                     AddToSetN();
                 }
@@ -409,7 +409,7 @@ namespace GarbeNia
                     CollectSynchronizeMatchedMappings();
                 }
 
-                if (HasScaleColumnsExpression())
+                if (HasSynchronizeMatchedAndOneNotConditionLambda())
                 {
                     AddToSetP();
                 }
@@ -418,7 +418,7 @@ namespace GarbeNia
                     CollectSynchronizeMatchedOneNotMappings();
                 }
 
-                if (HasOutputColumnsExpression())
+                if (HasIgnoreOnInsertLambda())
                 {
                     MarkOutputColumns();
                 }
@@ -427,7 +427,7 @@ namespace GarbeNia
                     MarkIgnoreOnInsert();
                 }
 
-                if (HasNullableColumnsExpression())
+                if (HasIgnoreOnUpdateLambda())
                 {
                     MarkSetE();
                 }
@@ -436,7 +436,7 @@ namespace GarbeNia
                     MarkUpdateIgnored();
                 }
 
-                if (HasComputedColumnsExpression())
+                if (HasIgnoreOnMergeInsertLambda())
                 {
                     MarkUpdateColumns();
                 }
@@ -445,7 +445,7 @@ namespace GarbeNia
                     MarkIgnoreOnMergeInsert();
                 }
 
-                if (HasReadOnlyColumnsExpression())
+                if (HasIgnoreOnMergeUpdateLambda())
                 {
                     MarkIdentityColumns2();
                 }
@@ -454,7 +454,7 @@ namespace GarbeNia
                     MarkIgnoreOnMergeUpdate();
                 }
 
-                if (HasVersionColumnsExpression())
+                if (HasIgnoreOnSynchronizeInsertLambda())
                 {
                     MarkSetH();
                 }
@@ -463,7 +463,7 @@ namespace GarbeNia
                     MarkSynchronizeInsertIgnored();
                 }
 
-                if (HasTimestampColumnsExpression())
+                if (HasIgnoreOnSynchronizeUpdateLambda())
                 {
                     MarkSetI();
                 }
@@ -472,7 +472,7 @@ namespace GarbeNia
                     MarkSynchronizeUpdateIgnored();
                 }
 
-                if (HasExcludedTargetExpression())
+                if (HasCoalesceOnMergeUpdateLambda())
                 {
                     MarkSetF();
                 }
@@ -481,7 +481,7 @@ namespace GarbeNia
                     MarkCoalesceOnMergeUpdate();
                 }
 
-                if (HasExcludedSourceExpression())
+                if (HasCoalesceDestinationOnMergeUpdateLambda())
                 {
                     MarkSetT();
                 }
@@ -490,7 +490,7 @@ namespace GarbeNia
                     MarkCoalesceDestinationOnMergeUpdate();
                 }
 
-                if (HasIgnoredColumnsExpression())
+                if (HasCoalesceOnSynchronizeUpdateLambda())
                 {
                     MarkIgnoredColumns();
                 }
@@ -499,7 +499,7 @@ namespace GarbeNia
                     MarkCoalesceOnSynchronizeUpdate();
                 }
 
-                if (HasKeyColumnsExpression())
+                if (HasCoalesceDestinationOnSynchronizeUpdateLambda())
                 {
                     MarkKeyColumns();
                 }
@@ -508,7 +508,7 @@ namespace GarbeNia
                     MarkCoalesceDestinationOnSynchronizeUpdate();
                 }
 
-                if (HasAutoGeneratedColumnsExpression())
+                if (HasCoalesceOnUpdateLambda())
                 {
                     MarkAutoGeneratedColumns();
                 }
@@ -517,7 +517,7 @@ namespace GarbeNia
                     MarkCoalesceOnUpdate();
                 }
 
-                if (HasIdentityColumnsExpression())
+                if (HasCoalesceDestinationOnUpdateLambda())
                 {
                     MarkIdentityColumns();
                 }
@@ -526,7 +526,7 @@ namespace GarbeNia
                     MarkCoalesceDestinationOnUpdate();
                 }
 
-                if (HasSortColumnsExpression())
+                if (HasIgnoreOnDeleteMatchedAndConditionLambda())
                 {
                     ResetSetA();
                 }
@@ -535,7 +535,7 @@ namespace GarbeNia
                     ResetIgnoreOnDeleteMatchedAndCondition();
                 }
 
-                if (HasFilterColumnsExpression())
+                if (HasIgnoreOnDeleteMatchedAndOneNotConditionLambda())
                 {
                     ResetSetB();
                 }
@@ -544,7 +544,7 @@ namespace GarbeNia
                     ResetIgnoreOnDeleteMatchedAndOneNotCondition();
                 }
 
-                if (HasClusteredColumnsExpression())
+                if (HasIgnoreOnMergeMatchedAndConditionLambda())
                 {
                     ResetSetG();
                 }
@@ -553,7 +553,7 @@ namespace GarbeNia
                     ResetIgnoreOnMergeMatchedAndCondition();
                 }
 
-                if (HasIndexColumnsExpression())
+                if (HasIgnoreOnMergeMatchedAndOneNotConditionLambda())
                 {
                     ResetSetO();
                 }
@@ -580,7 +580,7 @@ namespace GarbeNia
                     RebuildUpdateMatchedOneNotIgnoreList();
                 }
 
-                if (HasCheckColumnsExpression())
+                if (HasIgnoreOnSynchronizeMatchedAndConditionLambda())
                 {
                     ResetSetR();
                 }
@@ -589,7 +589,7 @@ namespace GarbeNia
                     RebuildSynchronizeMatchedIgnoreList();
                 }
 
-                if (HasReferenceColumnsExpression())
+                if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionLambda())
                 {
                     ResetSetS();
                 }
@@ -598,7 +598,7 @@ namespace GarbeNia
                     RebuildSynchronizeMatchedOneNotIgnoreList();
                 }
 
-                if (HasColumnInputExpression())
+                if (HasColumnStagingTableFormulaLambda())
                 {
                     ResolveColumnInputs();
                 }
@@ -618,7 +618,7 @@ namespace GarbeNia
                     RemoveIgnoreColumnOutput();
                 }
 
-                if (HasMergeUpdateColumnsExpression())
+                if (HasOnMergeUpdateInputLambda())
                 {
                     ApplyMergeUpdateColumns();
                 }
@@ -627,7 +627,7 @@ namespace GarbeNia
                     ApplyOnMergeUpdateInputs();
                 }
 
-                if (HasMergeInsertColumnsExpression())
+                if (HasOnMergeInsertInputLambda())
                 {
                     ApplyMergeInsertColumns();
                 }
@@ -636,7 +636,7 @@ namespace GarbeNia
                     ApplyOnMergeInsertInputs();
                 }
 
-                if (HasSynchronizeInsertColumnsExpression())
+                if (HasOnSynchronizeInsertInputLambda())
                 {
                     ApplySynchronizeInsertColumns();
                 }
@@ -645,7 +645,7 @@ namespace GarbeNia
                     ApplyOnSynchronizeInsertInputs();
                 }
 
-                if (HasSynchronizeUpdateColumnsExpression())
+                if (HasOnSynchronizeUpdateInputLambda())
                 {
                     ApplySynchronizeUpdateColumns();
                 }

@@ -151,12 +151,12 @@ namespace GarbeNia
                 }
             }
 
-            if (HasPrimaryKeyInputExpression())
+            if (HasColumnInputLambda())
             {
                 ResolveColumnInput();
             }
 
-            if (HasTargetKeyExpression())
+            if (HasColumnPrimaryKeyLambda())
             {
                 ResolvePrimaryKeys();
             }
