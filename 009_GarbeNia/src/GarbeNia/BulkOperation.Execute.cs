@@ -348,7 +348,7 @@ namespace GarbeNia
                 // Column options
                 if (HasMergeMatchedAndConditionLambda())
                 {
-                    AddInsertColumns();
+                    ApplyMergeMatchedAndConditionLambda();
                 }
                 if (HasMergeMatchedAndConditionNames())
                 {
@@ -357,7 +357,7 @@ namespace GarbeNia
 
                 if (HasMergeMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetQ();
+                    ApplyMergeMatchedAndOneNotConditionLambda();
                 }
                 if (HasMergeMatchedAndOneNotConditionNames())
                 {
@@ -366,7 +366,7 @@ namespace GarbeNia
 
                 if (HasUpdateMatchedAndConditionLambda())
                 {
-                    AddToSetK();
+                    ApplyUpdateMatchedAndConditionLambda();
                 }
                 if (HasUpdateMatchedAndConditionNames())
                 {
@@ -375,7 +375,7 @@ namespace GarbeNia
 
                 if (HasUpdateMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetM();
+                    ApplyUpdateMatchedAndOneNotConditionLambda();
                 }
                 if (HasUpdateMatchedAndOneNotConditionNames())
                 {
@@ -384,7 +384,7 @@ namespace GarbeNia
 
                 if (HasDeleteMatchedAndConditionLambda())
                 {
-                    AddToSetJ();
+                    ApplyDeleteMatchedAndConditionLambda();
                 }
                 if (HasDeleteMatchedAndConditionNames())
                 {
@@ -393,7 +393,7 @@ namespace GarbeNia
 
                 if (HasDeleteMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetL();
+                    ApplyDeleteMatchedAndOneNotConditionLambda();
                 }
                 if (HasDeleteMatchedAndOneNotConditionNames())
                 {
@@ -402,7 +402,7 @@ namespace GarbeNia
 
                 if (HasSynchronizeMatchedAndConditionLambda())
                 {
-                    AddToSetN();
+                    ApplySynchronizeMatchedAndConditionLambda();
                 }
                 if (HasSynchronizeMatchedAndConditionNames())
                 {
@@ -411,7 +411,7 @@ namespace GarbeNia
 
                 if (HasSynchronizeMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetP();
+                    ApplySynchronizeMatchedAndOneNotConditionLambda();
                 }
                 if (HasSynchronizeMatchedAndOneNotConditionNames())
                 {
@@ -420,7 +420,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnInsertLambda())
                 {
-                    MarkOutputColumns();
+                    ApplyIgnoreOnInsertLambda();
                 }
                 if (HasIgnoreOnInsertNames())
                 {
@@ -429,7 +429,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnUpdateLambda())
                 {
-                    MarkSetE();
+                    ApplyIgnoreOnUpdateLambda();
                 }
                 if (HasIgnoreOnUpdateNames())
                 {
@@ -438,7 +438,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnMergeInsertLambda())
                 {
-                    MarkUpdateColumns();
+                    ApplyIgnoreOnMergeInsertLambda();
                 }
                 if (HasIgnoreOnMergeInsertNames())
                 {
@@ -447,7 +447,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnMergeUpdateLambda())
                 {
-                    MarkIdentityColumns2();
+                    ApplyIgnoreOnMergeUpdateLambda();
                 }
                 if (HasIgnoreOnMergeUpdateNames())
                 {
@@ -456,7 +456,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnSynchronizeInsertLambda())
                 {
-                    MarkSetH();
+                    ApplyIgnoreOnSynchronizeInsertLambda();
                 }
                 if (HasIgnoreOnSynchronizeInsertNames())
                 {
@@ -465,7 +465,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnSynchronizeUpdateLambda())
                 {
-                    MarkSetI();
+                    ApplyIgnoreOnSynchronizeUpdateLambda();
                 }
                 if (HasIgnoreOnSynchronizeUpdateNames())
                 {
@@ -474,7 +474,7 @@ namespace GarbeNia
 
                 if (HasCoalesceOnMergeUpdateLambda())
                 {
-                    MarkSetF();
+                    ApplyCoalesceOnMergeUpdateLambda();
                 }
                 if (HasCoalesceOnMergeUpdateNames())
                 {
@@ -483,7 +483,7 @@ namespace GarbeNia
 
                 if (HasCoalesceDestinationOnMergeUpdateLambda())
                 {
-                    MarkSetT();
+                    ApplyCoalesceDestinationOnMergeUpdateLambda();
                 }
                 if (HasCoalesceDestinationOnMergeUpdateNames())
                 {
@@ -492,7 +492,7 @@ namespace GarbeNia
 
                 if (HasCoalesceOnSynchronizeUpdateLambda())
                 {
-                    MarkIgnoredColumns();
+                    ApplyCoalesceOnSynchronizeUpdateLambda();
                 }
                 if (HasCoalesceOnSynchronizeUpdateNames())
                 {
@@ -501,7 +501,7 @@ namespace GarbeNia
 
                 if (HasCoalesceDestinationOnSynchronizeUpdateLambda())
                 {
-                    MarkKeyColumns();
+                    ApplyCoalesceDestinationOnSynchronizeUpdateLambda();
                 }
                 if (HasCoalesceDestinationNames())
                 {
@@ -510,7 +510,7 @@ namespace GarbeNia
 
                 if (HasCoalesceOnUpdateLambda())
                 {
-                    MarkAutoGeneratedColumns();
+                    ApplyCoalesceOnUpdateLambda();
                 }
                 if (HasCoalesceOnUpdateNames())
                 {
@@ -519,7 +519,7 @@ namespace GarbeNia
 
                 if (HasCoalesceDestinationOnUpdateLambda())
                 {
-                    MarkIdentityColumns();
+                    ApplyCoalesceDestinationOnUpdateLambda();
                 }
                 if (HasCoalesceDestinationOnUpdateNames())
                 {
@@ -528,7 +528,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnDeleteMatchedAndConditionLambda())
                 {
-                    ResetSetA();
+                    ApplyIgnoreOnDeleteMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnDeleteMatchedAndConditionNames())
                 {
@@ -537,7 +537,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnDeleteMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetB();
+                    ApplyIgnoreOnDeleteMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnDeleteMatchedAndOneNotConditionNames())
                 {
@@ -546,7 +546,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnMergeMatchedAndConditionLambda())
                 {
-                    ResetSetG();
+                    ApplyIgnoreOnMergeMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnMergeMatchedAndConditionNames())
                 {
@@ -555,7 +555,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnMergeMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetO();
+                    ApplyIgnoreOnMergeMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnMergeMatchedAndOneNotConditionNames())
                 {
@@ -582,7 +582,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnSynchronizeMatchedAndConditionLambda())
                 {
-                    ResetSetR();
+                    ApplyIgnoreOnSynchronizeMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnSynchronizeMatchedAndConditionNames())
                 {
@@ -591,7 +591,7 @@ namespace GarbeNia
 
                 if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetS();
+                    ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionNames())
                 {
@@ -600,7 +600,7 @@ namespace GarbeNia
 
                 if (HasColumnStagingTableFormulaLambda())
                 {
-                    ResolveColumnInputs();
+                    ApplyColumnStagingTableFormulaLambda();
                 }
                 if (HasColumnStagingTableFormulaNames())
                 {

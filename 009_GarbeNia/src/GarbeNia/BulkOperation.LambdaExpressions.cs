@@ -39,7 +39,7 @@ namespace GarbeNia
         /// chunk a IgnoreOnDeleteMatchedAndConditionLambda member matches. Clearing first keeps a repeated call from appending a
         /// second copy.
         /// </summary>
-        private void ResetSetA()
+        private void ApplyIgnoreOnDeleteMatchedAndConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnDeleteMatchedAndConditionLambda);
             Context.Parameters.Clear();
@@ -58,10 +58,10 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Commands, using IsNotOutputForInsert and
-        /// IgnoreOnDeleteMatchedAndOneNotConditionLambda. AddToSetL appends to this list, so it must run after this or
+        /// IgnoreOnDeleteMatchedAndOneNotConditionLambda. ApplyDeleteMatchedAndOneNotConditionLambda appends to this list, so it must run after this or
         /// its additions are cleared.
         /// </summary>
-        private void ResetSetB()
+        private void ApplyIgnoreOnDeleteMatchedAndOneNotConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnDeleteMatchedAndOneNotConditionLambda);
             Context.Commands.Clear();
@@ -79,7 +79,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Groupings, using IsNotOutputForMerge and
-        /// ConstraintColumnsExpression. AddToSetK must run afterwards.
+        /// ConstraintColumnsExpression. ApplyUpdateMatchedAndConditionLambda must run afterwards.
         /// </summary>
         private void ResetSetC()
         {
@@ -99,7 +99,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Orderings, using IsNotOutputForSynchronize and
-        /// DefaultColumnsExpression. AddToSetM must run afterwards.
+        /// DefaultColumnsExpression. ApplyUpdateMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
         private void ResetSetD()
         {
@@ -119,9 +119,9 @@ namespace GarbeNia
 
         /// <summary>
         /// Only sets SkipOnDelete and never clears it, so a chunk marked by an earlier call stays
-        /// marked. The other Mark methods behave the same way.
+        /// marked. The other methods here that set a flag behave the same way.
         /// </summary>
-        private void MarkSetE()
+        private void ApplyIgnoreOnUpdateLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateLambda))
             {
@@ -136,7 +136,7 @@ namespace GarbeNia
         /// <summary>
         /// Marks chunks matched by IgnoreOnSynchronizeInsertLambda as indexed.
         /// </summary>
-        private void MarkSetH()
+        private void ApplyIgnoreOnSynchronizeInsertLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeInsertLambda))
             {
@@ -151,7 +151,7 @@ namespace GarbeNia
         /// <summary>
         /// Marks chunks matched by IgnoreOnSynchronizeUpdateLambda as foreign keys.
         /// </summary>
-        private void MarkSetI()
+        private void ApplyIgnoreOnSynchronizeUpdateLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeUpdateLambda))
             {
@@ -166,7 +166,7 @@ namespace GarbeNia
         /// <summary>
         /// Marks chunks matched by CoalesceDestinationOnMergeUpdateLambda as natural keys.
         /// </summary>
-        private void MarkSetT()
+        private void ApplyCoalesceDestinationOnMergeUpdateLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(CoalesceDestinationOnMergeUpdateLambda))
             {
@@ -181,7 +181,7 @@ namespace GarbeNia
         /// <summary>
         /// Marks chunks matched by CoalesceOnMergeUpdateLambda as version columns.
         /// </summary>
-        private void MarkSetF()
+        private void ApplyCoalesceOnMergeUpdateLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(CoalesceOnMergeUpdateLambda))
             {
@@ -197,7 +197,7 @@ namespace GarbeNia
         /// Same rebuild for Context.Projections, using IsNotOutputForDelete and
         /// IgnoreOnMergeMatchedAndConditionLambda. No method below appends to this list.
         /// </summary>
-        private void ResetSetG()
+        private void ApplyIgnoreOnMergeMatchedAndConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnMergeMatchedAndConditionLambda);
             Context.Projections.Clear();
@@ -215,9 +215,9 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Joins, using IsNotOutputForUpdateMatch and
-        /// IgnoreOnMergeMatchedAndOneNotConditionLambda. AddToSetQ must run afterwards.
+        /// IgnoreOnMergeMatchedAndOneNotConditionLambda. ApplyMergeMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetO()
+        private void ApplyIgnoreOnMergeMatchedAndOneNotConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnMergeMatchedAndOneNotConditionLambda);
             Context.Joins.Clear();
@@ -235,9 +235,9 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Results, using IsNotOutputForInsertMatch and
-        /// IgnoreOnSynchronizeMatchedAndConditionLambda. AddToSetN must run afterwards.
+        /// IgnoreOnSynchronizeMatchedAndConditionLambda. ApplySynchronizeMatchedAndConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetR()
+        private void ApplyIgnoreOnSynchronizeMatchedAndConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeMatchedAndConditionLambda);
             Context.Results.Clear();
@@ -255,10 +255,10 @@ namespace GarbeNia
 
         /// <summary>
         /// Appends to Context.Parameters without clearing it and without checking what is already
-        /// there, so it has to follow ResetSetA. A chunk that the reset kept, or that two accessors
+        /// there, so it has to follow ApplyIgnoreOnDeleteMatchedAndConditionLambda. A chunk that the reset kept, or that two accessors
         /// match, is added again.
         /// </summary>
-        private void AddToSetJ()
+        private void ApplyDeleteMatchedAndConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteMatchedAndConditionLambda))
             {
@@ -273,7 +273,7 @@ namespace GarbeNia
         /// <summary>
         /// Appends to Context.Groupings the same way; it follows ResetSetC.
         /// </summary>
-        private void AddToSetK()
+        private void ApplyUpdateMatchedAndConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(UpdateMatchedAndConditionLambda))
             {
@@ -286,9 +286,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Commands the same way; it follows ResetSetB.
+        /// Appends to Context.Commands the same way; it follows ApplyIgnoreOnDeleteMatchedAndOneNotConditionLambda.
         /// </summary>
-        private void AddToSetL()
+        private void ApplyDeleteMatchedAndOneNotConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteMatchedAndOneNotConditionLambda))
             {
@@ -303,7 +303,7 @@ namespace GarbeNia
         /// <summary>
         /// Appends to Context.Orderings the same way; it follows ResetSetD.
         /// </summary>
-        private void AddToSetM()
+        private void ApplyUpdateMatchedAndOneNotConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(UpdateMatchedAndOneNotConditionLambda))
             {
@@ -316,9 +316,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Results the same way; it follows ResetSetR.
+        /// Appends to Context.Results the same way; it follows ApplyIgnoreOnSynchronizeMatchedAndConditionLambda.
         /// </summary>
-        private void AddToSetN()
+        private void ApplySynchronizeMatchedAndConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(SynchronizeMatchedAndConditionLambda))
             {
@@ -332,9 +332,9 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Errors, using IsNotOutputForMergeMatch and
-        /// IgnoreOnSynchronizeMatchedAndOneNotConditionLambda. AddToSetP must run afterwards.
+        /// IgnoreOnSynchronizeMatchedAndOneNotConditionLambda. ApplySynchronizeMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetS()
+        private void ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionLambda()
         {
             IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeMatchedAndOneNotConditionLambda);
             Context.Errors.Clear();
@@ -351,9 +351,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Errors the same way; it follows ResetSetS.
+        /// Appends to Context.Errors the same way; it follows ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionLambda.
         /// </summary>
-        private void AddToSetP()
+        private void ApplySynchronizeMatchedAndOneNotConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(SynchronizeMatchedAndOneNotConditionLambda))
             {
@@ -366,9 +366,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Joins the same way; it follows ResetSetO.
+        /// Appends to Context.Joins the same way; it follows ApplyIgnoreOnMergeMatchedAndOneNotConditionLambda.
         /// </summary>
-        private void AddToSetQ()
+        private void ApplyMergeMatchedAndOneNotConditionLambda()
         {
             foreach (var accessor in LambdaMemberExtensions.GetAccessors(MergeMatchedAndOneNotConditionLambda))
             {

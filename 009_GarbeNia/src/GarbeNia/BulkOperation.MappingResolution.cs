@@ -10,7 +10,7 @@ namespace GarbeNia
 {
     public partial class BulkOperation : IDisposable
     {
-        private void AddInsertColumns()
+        private void ApplyMergeMatchedAndConditionLambda()
         {
             foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(MergeMatchedAndConditionLambda))
             {
@@ -22,7 +22,7 @@ namespace GarbeNia
             }
         }
 
-        private void MarkUpdateColumns()
+        private void ApplyIgnoreOnMergeInsertLambda()
         {
             foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(IgnoreOnMergeInsertLambda))
             {
@@ -34,7 +34,7 @@ namespace GarbeNia
             }
         }
 
-        private void MarkIdentityColumns2()
+        private void ApplyIgnoreOnMergeUpdateLambda()
         {
             foreach (MemberAccessor item in LambdaMemberExtensions.GetAccessors(IgnoreOnMergeUpdateLambda))
             {
