@@ -187,8 +187,8 @@ namespace GarbeNia
             // Like every name list below, this keeps no storage of its own and reads and writes
             // the member named in its body. Code using that member directly sees the same list,
             // and a null assignment is stored as null.
-            get { return IgnoredColumns; }
-            set { IgnoredColumns = value; }
+            get { return ColumnInputNameList; }
+            set { ColumnInputNameList = value; }
         }
 
         /// <summary>
@@ -199,9 +199,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnInputOutputNames
         {
-            // Backed by IncludedColumns.
-            get { return IncludedColumns; }
-            set { IncludedColumns = value; }
+            // Backed by ColumnInputOutputNameList.
+            get { return ColumnInputOutputNameList; }
+            set { ColumnInputOutputNameList = value; }
         }
 
         /// <summary>
@@ -212,9 +212,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnOutputNames
         {
-            // Backed by KeyColumns.
-            get { return KeyColumns; }
-            set { KeyColumns = value; }
+            // Backed by ColumnOutputNameList.
+            get { return ColumnOutputNameList; }
+            set { ColumnOutputNameList = value; }
         }
 
         /// <summary>
@@ -225,9 +225,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnPrimaryKeyNames
         {
-            // Backed by UpdateColumns.
-            get { return UpdateColumns; }
-            set { UpdateColumns = value; }
+            // Backed by ColumnPrimaryKeyNameList.
+            get { return ColumnPrimaryKeyNameList; }
+            set { ColumnPrimaryKeyNameList = value; }
         }
 
         /// <summary>
@@ -239,9 +239,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnSynchronizeDeleteKeySubsetNames
         {
-            // Backed by InsertColumns.
-            get { return InsertColumns; }
-            set { InsertColumns = value; }
+            // Backed by ColumnSynchronizeDeleteKeySubsetNameList.
+            get { return ColumnSynchronizeDeleteKeySubsetNameList; }
+            set { ColumnSynchronizeDeleteKeySubsetNameList = value; }
         }
 
         /// <summary>
@@ -252,9 +252,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeInsertNames
         {
-            // Backed by PrimaryKeys.
-            get { return PrimaryKeys; }
-            set { PrimaryKeys = value; }
+            // Backed by IgnoreOnMergeInsertNameList.
+            get { return IgnoreOnMergeInsertNameList; }
+            set { IgnoreOnMergeInsertNameList = value; }
         }
 
         /// <summary>
@@ -265,9 +265,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeUpdateNames
         {
-            // Backed by IdentityColumns.
-            get { return IdentityColumns; }
-            set { IdentityColumns = value; }
+            // Backed by IgnoreOnMergeUpdateNameList.
+            get { return IgnoreOnMergeUpdateNameList; }
+            set { IgnoreOnMergeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -278,9 +278,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeInsertNames
         {
-            // Backed by ComputedColumns.
-            get { return ComputedColumns; }
-            set { ComputedColumns = value; }
+            // Backed by IgnoreOnSynchronizeInsertNameList.
+            get { return IgnoreOnSynchronizeInsertNameList; }
+            set { IgnoreOnSynchronizeInsertNameList = value; }
         }
 
         /// <summary>
@@ -291,9 +291,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeUpdateNames
         {
-            // Backed by RowVersionColumns.
-            get { return RowVersionColumns; }
-            set { RowVersionColumns = value; }
+            // Backed by IgnoreOnSynchronizeUpdateNameList.
+            get { return IgnoreOnSynchronizeUpdateNameList; }
+            set { IgnoreOnSynchronizeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -304,9 +304,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnInsertNames
         {
-            // Backed by NullableColumns.
-            get { return NullableColumns; }
-            set { NullableColumns = value; }
+            // Backed by IgnoreOnInsertNameList.
+            get { return IgnoreOnInsertNameList; }
+            set { IgnoreOnInsertNameList = value; }
         }
 
         /// <summary>
@@ -317,9 +317,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnUpdateNames
         {
-            // Backed by DefaultColumns.
-            get { return DefaultColumns; }
-            set { DefaultColumns = value; }
+            // Backed by IgnoreOnUpdateNameList.
+            get { return IgnoreOnUpdateNameList; }
+            set { IgnoreOnUpdateNameList = value; }
         }
 
         /// <summary>
@@ -330,10 +330,10 @@ namespace GarbeNia
         /// </value>
         public List<string> MergeMatchedAndConditionNames
         {
-            // Backed by UniqueColumns. Each matched-condition list below has its own backing
+            // Backed by MergeMatchedAndConditionNameList. Each matched-condition list below has its own backing
             // member, so a name in one list does not carry over to another operation.
-            get { return UniqueColumns; }
-            set { UniqueColumns = value; }
+            get { return MergeMatchedAndConditionNameList; }
+            set { MergeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -344,8 +344,8 @@ namespace GarbeNia
         /// </value>
         public List<string> MergeMatchedAndOneNotConditionNames
         {
-            get { return IndexColumns; }
-            set { IndexColumns = value; }
+            get { return MergeMatchedAndOneNotConditionNameList; }
+            set { MergeMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -356,8 +356,8 @@ namespace GarbeNia
         /// </value>
         public List<string> UpdateMatchedAndConditionNames
         {
-            get { return ForeignKeys; }
-            set { ForeignKeys = value; }
+            get { return UpdateMatchedAndConditionNameList; }
+            set { UpdateMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -368,8 +368,8 @@ namespace GarbeNia
         /// </value>
         public List<string> UpdateMatchedAndOneNotConditionNames
         {
-            get { return ReferenceColumns; }
-            set { ReferenceColumns = value; }
+            get { return UpdateMatchedAndOneNotConditionNameList; }
+            set { UpdateMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -380,8 +380,8 @@ namespace GarbeNia
         /// </value>
         public List<string> DeleteMatchedAndConditionNames
         {
-            get { return SourceColumns; }
-            set { SourceColumns = value; }
+            get { return DeleteMatchedAndConditionNameList; }
+            set { DeleteMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -392,8 +392,8 @@ namespace GarbeNia
         /// </value>
         public List<string> DeleteMatchedAndOneNotConditionNames
         {
-            get { return TargetColumns; }
-            set { TargetColumns = value; }
+            get { return DeleteMatchedAndOneNotConditionNameList; }
+            set { DeleteMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -404,8 +404,8 @@ namespace GarbeNia
         /// </value>
         public List<string> SynchronizeMatchedAndConditionNames
         {
-            get { return MatchColumns; }
-            set { MatchColumns = value; }
+            get { return SynchronizeMatchedAndConditionNameList; }
+            set { SynchronizeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -416,8 +416,8 @@ namespace GarbeNia
         /// </value>
         public List<string> SynchronizeMatchedAndOneNotConditionNames
         {
-            get { return CompareColumns; }
-            set { CompareColumns = value; }
+            get { return SynchronizeMatchedAndOneNotConditionNameList; }
+            set { SynchronizeMatchedAndOneNotConditionNameList = value; }
         }
 
 
@@ -429,8 +429,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeMatchedAndConditionNames
         {
-            get { return UpdateKeys; }
-            set { UpdateKeys = value; }
+            get { return IgnoreOnMergeMatchedAndConditionNameList; }
+            set { IgnoreOnMergeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -441,8 +441,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames
         {
-            get { return DeleteKeys; }
-            set { DeleteKeys = value; }
+            get { return IgnoreOnMergeMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -453,8 +453,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnDeleteMatchedAndConditionNames
         {
-            get { return SelectColumns; }
-            set { SelectColumns = value; }
+            get { return IgnoreOnDeleteMatchedAndConditionNameList; }
+            set { IgnoreOnDeleteMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -465,8 +465,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames
         {
-            get { return WhereClauses; }
-            set { WhereClauses = value; }
+            get { return IgnoreOnDeleteMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -477,8 +477,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnUpdateMatchedAndConditionNames
         {
-            get { return OrderColumns; }
-            set { OrderColumns = value; }
+            get { return IgnoreOnUpdateMatchedAndConditionNameList; }
+            set { IgnoreOnUpdateMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -489,8 +489,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames
         {
-            get { return GroupColumns; }
-            set { GroupColumns = value; }
+            get { return IgnoreOnUpdateMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -501,8 +501,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeMatchedAndConditionNames
         {
-            get { return HavingClauses; }
-            set { HavingClauses = value; }
+            get { return IgnoreOnSynchronizeMatchedAndConditionNameList; }
+            set { IgnoreOnSynchronizeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -513,9 +513,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames
         {
-            // Backed by IgnoreOnUpdate.
-            get { return IgnoreOnUpdate; }
-            set { IgnoreOnUpdate = value; }
+            // Backed by IgnoreOnSynchronizeMatchedAndOneNotConditionNameList.
+            get { return IgnoreOnSynchronizeMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionNameList = value; }
         }
 
 
@@ -528,9 +528,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceOnMergeUpdateNames
         {
-            // Backed by IgnoreOnInsert.
-            get { return IgnoreOnInsert; }
-            set { IgnoreOnInsert = value; }
+            // Backed by CoalesceOnMergeUpdateNameList.
+            get { return CoalesceOnMergeUpdateNameList; }
+            set { CoalesceOnMergeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -541,9 +541,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceDestinationOnMergeUpdateNames
         {
-            // Backed by ExcludeFromMerge.
-            get { return ExcludeFromMerge; }
-            set { ExcludeFromMerge = value; }
+            // Backed by CoalesceDestinationOnMergeUpdateNameList.
+            get { return CoalesceDestinationOnMergeUpdateNameList; }
+            set { CoalesceDestinationOnMergeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -554,9 +554,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceOnSynchronizeUpdateNames
         {
-            // Backed by ExcludeFromDelete.
-            get { return ExcludeFromDelete; }
-            set { ExcludeFromDelete = value; }
+            // Backed by CoalesceOnSynchronizeUpdateNameList.
+            get { return CoalesceOnSynchronizeUpdateNameList; }
+            set { CoalesceOnSynchronizeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -567,8 +567,8 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceDestinationOnSynchronizeUpdateNames
         {
-            get { return ExtraSourceColumns; }
-            set { ExtraSourceColumns = value; }
+            get { return CoalesceDestinationOnSynchronizeUpdateNameList; }
+            set { CoalesceDestinationOnSynchronizeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -579,9 +579,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceOnUpdateNames
         {
-            // Backed by OutputColumns.
-            get { return OutputColumns; }
-            set { OutputColumns = value; }
+            // Backed by CoalesceOnUpdateNameList.
+            get { return CoalesceOnUpdateNameList; }
+            set { CoalesceOnUpdateNameList = value; }
         }
 
         /// <summary>
@@ -592,8 +592,8 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceDestinationOnUpdateNames
         {
-            get { return PreScripts; }
-            set { PreScripts = value; }
+            get { return CoalesceDestinationOnUpdateNameList; }
+            set { CoalesceDestinationOnUpdateNameList = value; }
         }
 
 
@@ -603,9 +603,9 @@ namespace GarbeNia
         /// <value>Values of the column on merge update input.</value>
         public List<string> OnMergeUpdateInputNames
         {
-            // Backed by PostScripts.
-            get { return PostScripts; }
-            set { PostScripts = value; }
+            // Backed by OnMergeUpdateInputNameList.
+            get { return OnMergeUpdateInputNameList; }
+            set { OnMergeUpdateInputNameList = value; }
         }
 
         /// <summary>
@@ -614,8 +614,8 @@ namespace GarbeNia
         /// <value>Values of the column on merge insert input.</value>
         public List<string> OnMergeInsertInputNames
         {
-            get { return ScriptLines; }
-            set { ScriptLines = value; }
+            get { return OnMergeInsertInputNameList; }
+            set { OnMergeInsertInputNameList = value; }
         }
 
         /// <summary>
@@ -624,8 +624,8 @@ namespace GarbeNia
         /// <value>Values of the column on synchronize update input.</value>
         public List<string> OnSynchronizeUpdateInputNames
         {
-            get { return CustomSql; }
-            set { CustomSql = value; }
+            get { return OnSynchronizeUpdateInputNameList; }
+            set { OnSynchronizeUpdateInputNameList = value; }
         }
 
         /// <summary>
@@ -634,8 +634,8 @@ namespace GarbeNia
         /// <value>Values of the column on synchronize insert input.</value>
         public List<string> OnSynchronizeInsertInputNames
         {
-            get { return BeforeStatements; }
-            set { BeforeStatements = value; }
+            get { return OnSynchronizeInsertInputNameList; }
+            set { OnSynchronizeInsertInputNameList = value; }
         }
 
         /// <summary>
@@ -646,8 +646,8 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnStagingTableFormulaNames
         {
-            get { return AfterStatements; }
-            set { AfterStatements = value; }
+            get { return ColumnStagingTableFormulaNameList; }
+            set { ColumnStagingTableFormulaNameList = value; }
         }
 
 
@@ -659,9 +659,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreColumnOutputNames
         {
-            // Backed by ErrorMessages.
-            get { return ErrorMessages; }
-            set { ErrorMessages = value; }
+            // Backed by IgnoreColumnOutputNameList.
+            get { return IgnoreColumnOutputNameList; }
+            set { IgnoreColumnOutputNameList = value; }
         }
 
         /// <summary>
