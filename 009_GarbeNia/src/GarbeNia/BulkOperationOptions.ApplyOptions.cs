@@ -10,11 +10,11 @@ namespace GarbeNia
         private List<System.Action<BulkOperation>> ConfigurationActions = new List<System.Action<BulkOperation>>();
         internal List<ColumnMapping> ColumnMappings4 = new List<ColumnMapping>();
 
-        internal bool AutoMapColumns = true;
-        internal int BatchSize3 = 25;
+        internal bool UseInternalTransactionSetting = true;
+        internal int CombineMaxCommandSetting = 25;
         internal int CommandTimeout2 = 11;
 
-        internal bool EnableStatistics = true;
+        internal bool AutoMapOutputDirectionSetting = true;
         internal bool UseInternalTransaction2 = true;
         internal bool UseBulkCopy = true;
         internal int ParallelBatchTaskCount = 1;
@@ -26,13 +26,13 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateAllSourceMapped 
         {
-            get { return IsNestedTransaction; }
+            get { return ValidateAllSourceMappedSetting; }
             set {
                 // Each assignment queues an action, so the value is replayed onto every operation
                 // these options configure. Repeated sets keep piling up entries, and the last one
                 // queued wins on replay.
                 PostOperationActions.Add(x => x.ValidateAllSourceMapped = value);
-                IsNestedTransaction = value; 
+                ValidateAllSourceMappedSetting = value; 
             }
         }
 
@@ -41,11 +41,11 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateAllDestinationMapped
         {
-            get { return HasExternalTransaction; }
+            get { return ValidateAllDestinationMappedSetting; }
             set {
                 // Queued like ValidateAllSourceMapped, so the value is reapplied on every run.
                 PostOperationActions.Add(x => x.ValidateAllDestinationMapped = value);
-                HasExternalTransaction = value;
+                ValidateAllDestinationMappedSetting = value;
             }
         }
 

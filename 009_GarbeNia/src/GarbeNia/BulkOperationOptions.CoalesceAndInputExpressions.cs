@@ -59,17 +59,17 @@ namespace GarbeNia
 		/// Backing field for IgnoreOnSynchronizeMatchedAndConditionExpression. The same type rule
 		/// as the other expression fields applies.
 		/// </summary>
-		internal System.Linq.Expressions.LambdaExpression BuildLambda;
+		internal System.Linq.Expressions.LambdaExpression IgnoreOnSynchronizeMatchedAndConditionLambda;
 		/// <summary>
 		/// Gets or sets an expression that specifiec the do not synchronize columns when rows are matched and the condition is true.
 		/// </summary>
 		/// <value>The expression for the on synchronize do not synchronize column.</value>
 		public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
 		{
-			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.BuildLambda; }
+			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.IgnoreOnSynchronizeMatchedAndConditionLambda; }
 			set
 			{
-				this.BuildLambda = value;
+				this.IgnoreOnSynchronizeMatchedAndConditionLambda = value;
 				this.PostOperationActions.Add(o => o.IgnoreOnSynchronizeMatchedAndConditionExpression = value);
 			}
 		}
@@ -78,17 +78,17 @@ namespace GarbeNia
 		/// Backing field for IgnoreOnSynchronizeMatchedAndOneNotConditionExpression. The same type
 		/// rule as the other expression fields applies.
 		/// </summary>
-		internal System.Linq.Expressions.LambdaExpression CopyLambda;
+		internal System.Linq.Expressions.LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
 		/// <summary>
 		/// Gets or sets an expression that specifiec the do not synchronize columns when rows are matched and one of the condition is true.
 		/// </summary>
 		/// <value>The expression for the on synchronize do not synchronize column.</value>
 		public System.Linq.Expressions.Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
 		{
-			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.CopyLambda; }
+			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
 			set
 			{
-				this.CopyLambda = value;
+				this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value;
 				this.PostOperationActions.Add(o => o.IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
 			}
 		}
@@ -186,16 +186,16 @@ namespace GarbeNia
 		/// Backing field for OnMergeUpdateInputExpression. Writing it directly skips the queued
 		/// action.
 		/// </summary>
-		internal System.Linq.Expressions.LambdaExpression DecodeLambda;
+		internal System.Linq.Expressions.LambdaExpression OnMergeUpdateInputLambda;
 		/// <summary>
 		/// Gets or sets the expression of the on merge that set table input output and allow customizing data.
 		/// </summary>
 		public System.Linq.Expressions.Expression<Func<object, object>> OnMergeUpdateInputExpression
 		{
-			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.DecodeLambda; }
+			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.OnMergeUpdateInputLambda; }
 			set
 			{
-				this.DecodeLambda = value;
+				this.OnMergeUpdateInputLambda = value;
 				this.PostOperationActions.Add(o => o.OnMergeUpdateInputExpression = value);
 			}
 		}
@@ -219,16 +219,16 @@ namespace GarbeNia
 		/// Backing field for OnSynchronizeUpdateInputExpression. The same cast rule as the other
 		/// expression fields applies.
 		/// </summary>
-		internal System.Linq.Expressions.LambdaExpression GuardLambda;
+		internal System.Linq.Expressions.LambdaExpression OnSynchronizeUpdateInputLambda;
 		/// <summary>
 		/// Gets or sets the expression of the on synchronize that set table input output and allow customizing data.
 		/// </summary>
 		public System.Linq.Expressions.Expression<Func<object, object>> OnSynchronizeUpdateInputExpression
 		{
-			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.GuardLambda; }
+			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.OnSynchronizeUpdateInputLambda; }
 			set
 			{
-				this.GuardLambda = value;
+				this.OnSynchronizeUpdateInputLambda = value;
 				this.PostOperationActions.Add(o => o.OnSynchronizeUpdateInputExpression = value);
 			}
 		}
@@ -237,16 +237,16 @@ namespace GarbeNia
 		/// Backing field for OnSynchronizeInsertInputExpression. The same cast rule as the other
 		/// expression fields applies.
 		/// </summary>
-		internal System.Linq.Expressions.LambdaExpression CacheLambda;
+		internal System.Linq.Expressions.LambdaExpression OnSynchronizeInsertInputLambda;
 		/// <summary>
 		/// Gets or sets the expression of the on synchronize that set table input output and allow customizing data.
 		/// </summary>
 		public System.Linq.Expressions.Expression<Func<object, object>> OnSynchronizeInsertInputExpression
 		{
-			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.CacheLambda; }
+			get { return (System.Linq.Expressions.Expression<Func<object, object>>)this.OnSynchronizeInsertInputLambda; }
 			set
 			{
-				this.CacheLambda = value;
+				this.OnSynchronizeInsertInputLambda = value;
 				this.PostOperationActions.Add(o => o.OnSynchronizeInsertInputExpression = value);
 			}
 		}
@@ -291,19 +291,19 @@ namespace GarbeNia
         /// Backing field for OnMergeUpdateUseCoalesce, whatever its name suggests. Setting the
         /// field directly skips the queue.
         /// </summary>
-        internal bool IsDryRun;
+        internal bool OnMergeUpdateUseCoalesceSetting;
         /// <summary>
         /// Gets or sets if coalesce is used on update when merge.
         /// </summary>
         /// <value><c>true</c> if [on merge update use coalesce]; otherwise, <c>false</c>.</value>
         public bool OnMergeUpdateUseCoalesce
         {
-            get { return this.IsDryRun; }
+            get { return this.OnMergeUpdateUseCoalesceSetting; }
             set
             {
                 // Even setting the same value again queues another action. Setting true then false
                 // queues two, and false is applied last.
-                this.IsDryRun = value;
+                this.OnMergeUpdateUseCoalesceSetting = value;
                 this.PostOperationActions.Add(o => o.OnMergeUpdateUseCoalesce = value);
             }
         }
@@ -313,17 +313,17 @@ namespace GarbeNia
         /// Backing field for OnMergeUpdateUseCoalesceDestination. The source flag and this
         /// destination flag are stored and queued separately.
         /// </summary>
-        internal bool IncludeNulls;
+        internal bool OnMergeUpdateUseCoalesceDestinationSetting;
         /// <summary>
         /// Gets or sets if coalesce is used on destination update when merge.
         /// </summary>
         /// <value><c>true</c> if [on merge update use coalesce]; otherwise, <c>false</c>.</value>
         public bool OnMergeUpdateUseCoalesceDestination
         {
-            get { return this.IncludeNulls; }
+            get { return this.OnMergeUpdateUseCoalesceDestinationSetting; }
             set
             {
-                this.IncludeNulls = value;
+                this.OnMergeUpdateUseCoalesceDestinationSetting = value;
                 this.PostOperationActions.Add(o => o.OnMergeUpdateUseCoalesceDestination = value);
             }
         }
@@ -370,17 +370,17 @@ namespace GarbeNia
         /// <summary>
         /// Backing field for OnSynchronizeUpdateUseCoalesce. Direct writes skip the queued action.
         /// </summary>
-        internal bool ForceUpdate;
+        internal bool OnSynchronizeUpdateUseCoalesceSetting;
         /// <summary>
         /// Gets or sets if coalesce is used on update when synchronize.
         /// </summary>
         /// <value><c>true</c> if [on synchronize update use coalesce]; otherwise, <c>false</c>.</value>
         public bool OnSynchronizeUpdateUseCoalesce
         {
-            get { return this.ForceUpdate; }
+            get { return this.OnSynchronizeUpdateUseCoalesceSetting; }
             set
             {
-                this.ForceUpdate = value;
+                this.OnSynchronizeUpdateUseCoalesceSetting = value;
                 this.PostOperationActions.Add(o => o.OnSynchronizeUpdateUseCoalesce = value);
             }
         }

@@ -53,12 +53,12 @@ namespace GarbeNia
 		/// <summary>
 		/// Specifies the columns to exclude from the UPDATE.
 		/// </summary>
-		public Expression<Func<object, object>> IgnoreOnUpdateExpression { get { return (Expression<Func<object, object>>)FilterLambda; }
+		public Expression<Func<object, object>> IgnoreOnUpdateExpression { get { return (Expression<Func<object, object>>)IgnoreOnUpdateLambda; }
 			set
 			{
-				// The backing field is FilterLambda, and the getter reads the same field, so
-				// reading this property returns whatever was last stored in FilterLambda.
-				FilterLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.IgnoreOnUpdateExpression = value; })); }
+				// The backing field is IgnoreOnUpdateLambda, and the getter reads the same field, so
+				// reading this property returns whatever was last stored in IgnoreOnUpdateLambda.
+				IgnoreOnUpdateLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.IgnoreOnUpdateExpression = value; })); }
 		}
 		/// <summary>
 		/// Specifies the columns to exclude from the MERGE INSERT.
@@ -79,12 +79,12 @@ namespace GarbeNia
 		/// <summary>
 		/// Specifies the columns to exclude from the SYNC INSERT.
 		/// </summary>
-		public Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpression { get { return (Expression<Func<object, object>>)GroupLambda; }
+		public Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpression { get { return (Expression<Func<object, object>>)IgnoreOnSynchronizeInsertLambda; }
 			set
 			{
-				// The backing field is GroupLambda. The getter and setter both use it, so the two
+				// The backing field is IgnoreOnSynchronizeInsertLambda. The getter and setter both use it, so the two
 				// stay consistent with each other.
-				GroupLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.IgnoreOnSynchronizeInsertExpression = value; })); }
+				IgnoreOnSynchronizeInsertLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.IgnoreOnSynchronizeInsertExpression = value; })); }
 		}
 		/// <summary>
 		/// Specifies the columns to exclude from the SYNC UPDATE.
@@ -107,32 +107,32 @@ namespace GarbeNia
 		/// <summary>
 		/// Specifies if one of the extra condition is false, apply an UPDATE.
 		/// </summary>
-		public Expression<Func<object, object>> MergeMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)KeyMatchLambda; }
+		public Expression<Func<object, object>> MergeMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)MergeMatchedAndOneNotConditionLambda; }
 			set
 			{
-				// KeyMatchLambda backs this property. Per the summary, a single false extra
+				// MergeMatchedAndOneNotConditionLambda backs this property. Per the summary, a single false extra
 				// condition is enough to apply the UPDATE.
-				KeyMatchLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.MergeMatchedAndOneNotConditionExpression = value; })); }
+				MergeMatchedAndOneNotConditionLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.MergeMatchedAndOneNotConditionExpression = value; })); }
 		}
 		/// <summary>
 		/// Specifies the line by line extra condition to UPDATE.
 		/// </summary>
-		public Expression<Func<object, object>> UpdateMatchedAndConditionExpression { get { return (Expression<Func<object, object>>)ColumnLambda; }
+		public Expression<Func<object, object>> UpdateMatchedAndConditionExpression { get { return (Expression<Func<object, object>>)UpdateMatchedAndConditionLambda; }
 			set
 			{
-				// ColumnLambda backs this property. It is queued separately from the merge
+				// UpdateMatchedAndConditionLambda backs this property. It is queued separately from the merge
 				// variant, so setting one does not set the other.
-				ColumnLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.UpdateMatchedAndConditionExpression = value; })); }
+				UpdateMatchedAndConditionLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.UpdateMatchedAndConditionExpression = value; })); }
 		}
 		/// <summary>
 		/// Specifies if one of the extra condition is false, apply an UPDATE.
 		/// </summary>
-		public Expression<Func<object, object>> UpdateMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)TypeLambda; }
+		public Expression<Func<object, object>> UpdateMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)UpdateMatchedAndOneNotConditionLambda; }
 			set
 			{
-				// TypeLambda backs this property. It is the "one not" counterpart of the UPDATE
+				// UpdateMatchedAndOneNotConditionLambda backs this property. It is the "one not" counterpart of the UPDATE
 				// condition above.
-				TypeLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.UpdateMatchedAndOneNotConditionExpression = value; })); }
+				UpdateMatchedAndOneNotConditionLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.UpdateMatchedAndOneNotConditionExpression = value; })); }
 		}
 		/// <summary>
 		/// Specifies the line by line extra condition to DELETE.
@@ -145,19 +145,19 @@ namespace GarbeNia
 		/// <summary>
 		/// Specifies if one of the extra condition is false, apply an DELETE.
 		/// </summary>
-		public Expression<Func<object, object>> DeleteMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)CompareLambda; }
+		public Expression<Func<object, object>> DeleteMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)DeleteMatchedAndOneNotConditionLambda; }
 			set
 			{
-				// CompareLambda backs this property. Per the summary, a single false extra
+				// DeleteMatchedAndOneNotConditionLambda backs this property. Per the summary, a single false extra
 				// condition leads to the DELETE.
-				CompareLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.DeleteMatchedAndOneNotConditionExpression = value; })); }
+				DeleteMatchedAndOneNotConditionLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.DeleteMatchedAndOneNotConditionExpression = value; })); }
 		}
-		public Expression<Func<object, object>> SynchronizeMatchedAndConditionExpression { get { return (Expression<Func<object, object>>)HashLambda; }
+		public Expression<Func<object, object>> SynchronizeMatchedAndConditionExpression { get { return (Expression<Func<object, object>>)SynchronizeMatchedAndConditionLambda; }
 			set
 			{
-				// HashLambda backs this property. Like the others, the value reaches the running
+				// SynchronizeMatchedAndConditionLambda backs this property. Like the others, the value reaches the running
 				// operation only through the queued action.
-				HashLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.SynchronizeMatchedAndConditionExpression = value; })); }
+				SynchronizeMatchedAndConditionLambda = value; PostOperationActions.Add(new Action<BulkOperation>(delegate (BulkOperation fd) { fd.SynchronizeMatchedAndConditionExpression = value; })); }
 		}
 		public Expression<Func<object, object>> SynchronizeMatchedAndOneNotConditionExpression { get { return (Expression<Func<object, object>>)SynchronizeMatchedAndOneNotConditionLambda; }
 			set

@@ -9,7 +9,7 @@ namespace GarbeNia
         /// Backing value for BatchTimeout, whatever the name says. It is read and written only
         /// through BatchTimeout here.
         /// </summary>
-        internal int MaxRetries;
+        internal int BatchTimeoutSetting;
         internal bool SkipIdentityColumns = false;
         internal CaseSensitiveType CaseSensitiveSetting;
         internal LambdaExpression ColumnInputOutputLambda;
@@ -23,20 +23,20 @@ namespace GarbeNia
         /// Serves LambdaIgnoreOnSynchronizeInsertExpression, not grouping; it is read and written
         /// only there.
         /// </summary>
-        internal LambdaExpression GroupLambda;
+        internal LambdaExpression IgnoreOnSynchronizeInsertLambda;
         internal LambdaExpression IgnoreOnSynchronizeUpdateLambda;
         internal LambdaExpression IgnoreOnInsertLambda;
         /// <summary>
         /// Serves LambdaIgnoreOnUpdateExpression; it is read and written only there.
         /// </summary>
-        internal LambdaExpression FilterLambda;
+        internal LambdaExpression IgnoreOnUpdateLambda;
         internal LambdaExpression MergeMatchedAndConditionLambda;
-        internal LambdaExpression KeyMatchLambda;
-        internal LambdaExpression ColumnLambda;
-        internal LambdaExpression TypeLambda;
+        internal LambdaExpression MergeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression UpdateMatchedAndConditionLambda;
+        internal LambdaExpression UpdateMatchedAndOneNotConditionLambda;
         internal LambdaExpression DeleteMatchedAndConditionLambda;
-        internal LambdaExpression CompareLambda;
-        internal LambdaExpression HashLambda;
+        internal LambdaExpression DeleteMatchedAndOneNotConditionLambda;
+        internal LambdaExpression SynchronizeMatchedAndConditionLambda;
 
         /// <summary>
         /// Until set, the getter returns zero, the field default, and nothing is queued for this
@@ -44,28 +44,28 @@ namespace GarbeNia
         /// </summary>
         public int CombineMaxCommand
         {
-            get { return this.BatchSize3; }
+            get { return this.CombineMaxCommandSetting; }
             set
             {
                 // Each setter both stores the value and queues an action that replays it onto the
                 // target operation later. Setting a property twice queues two actions, and they
                 // run in the order added, so the last value wins only if that order is kept.
                 this.PostOperationActions.Add(x => x.CombineMaxCommand = value);
-                this.BatchSize3 = value;
+                this.CombineMaxCommandSetting = value;
             }
         }
         public int BatchTimeout
         {
-            get { return this.MaxRetries; }
+            get { return this.BatchTimeoutSetting; }
             set
             {
-                // This reads MaxRetries before the assignment below, so the flag reflects whether
+                // This reads BatchTimeoutSetting before the assignment below, so the flag reflects whether
                 // the previous timeout was zero, not the new value. Setting 30 then 60 leaves the
                 // flag false, and setting it the first time leaves it true because the field
                 // starts at zero. Moving this line after the assignment would change that result.
-                this.SkipIdentityColumns = (MaxRetries == 0);
+                this.SkipIdentityColumns = (BatchTimeoutSetting == 0);
                 this.PostOperationActions.Add(x => x.BatchTimeout = value);
-                this.MaxRetries = value;
+                this.BatchTimeoutSetting = value;
             }
         }
         /// <summary>
@@ -151,19 +151,19 @@ namespace GarbeNia
         }
         /// <summary>
         /// The backing field names below do not match their properties.
-        /// LambdaIgnoreOnUpdateExpression uses FilterLambda,
-        /// LambdaIgnoreOnSynchronizeInsertExpression uses GroupLambda, the MatchedAndOneNot and
-        /// UpdateMatched pairs use KeyMatchLambda, ColumnLambda and TypeLambda, and
-        /// LambdaSynchronizeMatchedAndConditionExpression uses HashLambda. Any field that is
+        /// LambdaIgnoreOnUpdateExpression uses IgnoreOnUpdateLambda,
+        /// LambdaIgnoreOnSynchronizeInsertExpression uses IgnoreOnSynchronizeInsertLambda, the MatchedAndOneNot and
+        /// UpdateMatched pairs use MergeMatchedAndOneNotConditionLambda, UpdateMatchedAndConditionLambda and UpdateMatchedAndOneNotConditionLambda, and
+        /// LambdaSynchronizeMatchedAndConditionExpression uses SynchronizeMatchedAndConditionLambda. Any field that is
         /// renamed or reused has to keep these pairings.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnUpdateExpression
         {
-            get { return this.FilterLambda; }
+            get { return this.IgnoreOnUpdateLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaIgnoreOnUpdateExpression = value);
-                this.FilterLambda = value;
+                this.IgnoreOnUpdateLambda = value;
             }
         }
         public LambdaExpression LambdaIgnoreOnMergeInsertExpression
@@ -186,11 +186,11 @@ namespace GarbeNia
         }
         public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
         {
-            get { return this.GroupLambda; }
+            get { return this.IgnoreOnSynchronizeInsertLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeInsertExpression = value);
-                this.GroupLambda = value;
+                this.IgnoreOnSynchronizeInsertLambda = value;
             }
         }
         public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
@@ -213,29 +213,29 @@ namespace GarbeNia
         }
         public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
         {
-            get { return this.KeyMatchLambda; }
+            get { return this.MergeMatchedAndOneNotConditionLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaMergeMatchedAndOneNotConditionExpression = value);
-                this.KeyMatchLambda = value;
+                this.MergeMatchedAndOneNotConditionLambda = value;
             }
         }
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
-            get { return this.ColumnLambda; }
+            get { return this.UpdateMatchedAndConditionLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndConditionExpression = value);
-                this.ColumnLambda = value;
+                this.UpdateMatchedAndConditionLambda = value;
             }
         }
         public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
         {
-            get { return this.TypeLambda; }
+            get { return this.UpdateMatchedAndOneNotConditionLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaUpdateMatchedAndOneNotConditionExpression = value);
-                this.TypeLambda = value;
+                this.UpdateMatchedAndOneNotConditionLambda = value;
             }
         }
         public LambdaExpression LambdaDeleteMatchedAndConditionExpression
@@ -249,20 +249,20 @@ namespace GarbeNia
         }
         public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
         {
-            get { return this.CompareLambda; }
+            get { return this.DeleteMatchedAndOneNotConditionLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaDeleteMatchedAndOneNotConditionExpression = value);
-                this.CompareLambda = value;
+                this.DeleteMatchedAndOneNotConditionLambda = value;
             }
         }
         public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
         {
-            get { return this.HashLambda; }
+            get { return this.SynchronizeMatchedAndConditionLambda; }
             set
             {
                 this.PostOperationActions.Add(x => x.LambdaSynchronizeMatchedAndConditionExpression = value);
-                this.HashLambda = value;
+                this.SynchronizeMatchedAndConditionLambda = value;
             }
         }
     }

@@ -13,7 +13,7 @@ namespace GarbeNia
         /// <summary>
         /// Backing store for OnSynchronizeUpdateUseCoalesceDestination.
         /// </summary>
-        internal bool EnableBulkCopy;
+        internal bool OnSynchronizeUpdateUseCoalesceDestinationSetting;
 
         /// <summary>
         /// Gets or sets when we need to inject COALESCE on source.
@@ -23,11 +23,11 @@ namespace GarbeNia
         /// </example>
         public bool OnSynchronizeUpdateUseCoalesceDestination
         {
-            get { return EnableBulkCopy; }
+            get { return OnSynchronizeUpdateUseCoalesceDestinationSetting; }
             // Each setter both stores the value and appends an action to PostOperationActions that
             // assigns the same value to the operation's property when the operation runs. Setting
             // a property twice queues two actions, and the last one applied wins.
-            set { EnableBulkCopy = value; PostOperationActions.Add(x => { x.OnSynchronizeUpdateUseCoalesceDestination = value; }); }
+            set { OnSynchronizeUpdateUseCoalesceDestinationSetting = value; PostOperationActions.Add(x => { x.OnSynchronizeUpdateUseCoalesceDestination = value; }); }
         }
 
         /// <summary>
@@ -44,15 +44,15 @@ namespace GarbeNia
         /// <summary>
         /// Backing store for MatchNamesWithUnderscores.
         /// </summary>
-        internal bool KeepNulls;
+        internal bool MatchNamesWithUnderscoresSetting;
 
         /// <summary>
         /// Gets or sets if we need to Match Column Name in Destination with Underscores.
         /// </summary>
         public bool MatchNamesWithUnderscores
         {
-            get { return KeepNulls; }
-            set { KeepNulls = value; PostOperationActions.Add(x => { x.MatchNamesWithUnderscores = value; }); }
+            get { return MatchNamesWithUnderscoresSetting; }
+            set { MatchNamesWithUnderscoresSetting = value; PostOperationActions.Add(x => { x.MatchNamesWithUnderscores = value; }); }
         }
 
         /// <summary>
@@ -74,15 +74,15 @@ namespace GarbeNia
         /// <summary>
         /// Backing store for UseSmartMatchNames.
         /// </summary>
-        internal bool IgnoreCase;
+        internal bool UseSmartMatchNamesSetting;
 
         /// <summary>
         /// Gets or sets if smart match names are used or not.
         /// </summary>
         public bool UseSmartMatchNames
         {
-            get { return IgnoreCase; }
-            set { IgnoreCase = value; PostOperationActions.Add(x => { x.UseSmartMatchNames = value; }); }
+            get { return UseSmartMatchNamesSetting; }
+            set { UseSmartMatchNamesSetting = value; PostOperationActions.Add(x => { x.UseSmartMatchNames = value; }); }
         }
 
         /// <summary>
@@ -99,202 +99,202 @@ namespace GarbeNia
         /// Backing store for ColumnInputNames. Every list property below pairs with its own field
         /// in the same way.
         /// </summary>
-        internal List<string> IncludedColumns;
+        internal List<string> ColumnInputList;
 
         /// <summary>
         /// Gets or sets the column input Names.
         /// </summary>
         public List<string> ColumnInputNames
         {
-            get { return IncludedColumns; }
+            get { return ColumnInputList; }
             // The list is captured by reference, so items added to or removed from it after this
             // assignment are also seen when the queued action applies it. Assigning a new list
             // queues a new action, and earlier queued actions still run first.
-            set { IncludedColumns = value; PostOperationActions.Add(x => { x.ColumnInputNames = value; }); }
+            set { ColumnInputList = value; PostOperationActions.Add(x => { x.ColumnInputNames = value; }); }
         }
 
-        internal List<string> ExcludedColumns;
+        internal List<string> ColumnInputOutputList;
 
         /// <summary>
         /// Gets or sets the column input-output names.
         /// </summary>
         public List<string> ColumnInputOutputNames
         {
-            get { return ExcludedColumns; }
+            get { return ColumnInputOutputList; }
             // The same store-and-queue rule as the other list setters applies. Assigning null
             // queues a null assignment to the operation as well.
-            set { ExcludedColumns = value; PostOperationActions.Add(x => { x.ColumnInputOutputNames = value; }); }
+            set { ColumnInputOutputList = value; PostOperationActions.Add(x => { x.ColumnInputOutputNames = value; }); }
         }
 
-        internal List<string> PrimaryKeys;
+        internal List<string> ColumnOutputList;
 
         /// <summary>
         /// Gets or sets the column output names.
         /// </summary>
         public List<string> ColumnOutputNames
         {
-            get { return PrimaryKeys; }
-            set { PrimaryKeys = value; PostOperationActions.Add(x => { x.ColumnOutputNames = value; }); }
+            get { return ColumnOutputList; }
+            set { ColumnOutputList = value; PostOperationActions.Add(x => { x.ColumnOutputNames = value; }); }
         }
 
-        internal List<string> IdentityColumns;
+        internal List<string> ColumnPrimaryKeyList;
 
         /// <summary>
         /// Gets or sets the primary key column names.
         /// </summary>
         public List<string> ColumnPrimaryKeyNames
         {
-            get { return IdentityColumns; }
-            set { IdentityColumns = value; PostOperationActions.Add(x => { x.ColumnPrimaryKeyNames = value; }); }
+            get { return ColumnPrimaryKeyList; }
+            set { ColumnPrimaryKeyList = value; PostOperationActions.Add(x => { x.ColumnPrimaryKeyNames = value; }); }
         }
 
-        internal List<string> ComputedColumns;
+        internal List<string> ColumnSynchronizeDeleteKeySubsetList;
 
         /// <summary>
         /// Gets or sets the column subset names for SynchronizeDelete.
         /// </summary>
         public List<string> ColumnSynchronizeDeleteKeySubsetNames
         {
-            get { return ComputedColumns; }
+            get { return ColumnSynchronizeDeleteKeySubsetList; }
             // This list applies only to SynchronizeDelete. It is forwarded unchanged, so any use
             // of an empty list, compared with null, is decided by the operation.
-            set { ComputedColumns = value; PostOperationActions.Add(x => { x.ColumnSynchronizeDeleteKeySubsetNames = value; }); }
+            set { ColumnSynchronizeDeleteKeySubsetList = value; PostOperationActions.Add(x => { x.ColumnSynchronizeDeleteKeySubsetNames = value; }); }
         }
 
-        internal List<string> TimestampColumns;
+        internal List<string> IgnoreOnMergeInsertList;
 
         /// <summary>
         /// Gets or sets the ignore column names on MergeInsert.
         /// </summary>
         public List<string> IgnoreOnMergeInsertNames
         {
-            get { return TimestampColumns; }
+            get { return IgnoreOnMergeInsertList; }
             // Ignore lists are kept per operation kind, so setting the MergeInsert list has no
             // effect on the BulkInsert or SynchronizeInsert lists.
-            set { TimestampColumns = value; PostOperationActions.Add(x => { x.IgnoreOnMergeInsertNames = value; }); }
+            set { IgnoreOnMergeInsertList = value; PostOperationActions.Add(x => { x.IgnoreOnMergeInsertNames = value; }); }
         }
 
-        internal List<string> OutputColumns;
+        internal List<string> IgnoreOnMergeUpdateList;
 
         /// <summary>
         /// Gets or sets the ignore column names on MergeUpdate.
         /// </summary>
         public List<string> IgnoreOnMergeUpdateNames
         {
-            get { return OutputColumns; }
-            set { OutputColumns = value; PostOperationActions.Add(x => { x.IgnoreOnMergeUpdateNames = value; }); }
+            get { return IgnoreOnMergeUpdateList; }
+            set { IgnoreOnMergeUpdateList = value; PostOperationActions.Add(x => { x.IgnoreOnMergeUpdateNames = value; }); }
         }
 
-        internal List<string> MatchColumns;
+        internal List<string> IgnoreOnSynchronizeInsertList;
 
         /// <summary>
         /// Gets or sets the ignore column names on SynchronizeInsert.
         /// </summary>
         public List<string> IgnoreOnSynchronizeInsertNames
         {
-            get { return MatchColumns; }
-            set { MatchColumns = value; PostOperationActions.Add(x => { x.IgnoreOnSynchronizeInsertNames = value; }); }
+            get { return IgnoreOnSynchronizeInsertList; }
+            set { IgnoreOnSynchronizeInsertList = value; PostOperationActions.Add(x => { x.IgnoreOnSynchronizeInsertNames = value; }); }
         }
 
-        internal List<string> UpdateColumns;
+        internal List<string> IgnoreOnSynchronizeUpdateList;
 
         /// <summary>
         /// Gets or sets the ignore column names on SynchronizeUpdate.
         /// </summary>
         public List<string> IgnoreOnSynchronizeUpdateNames
         {
-            get { return UpdateColumns; }
-            set { UpdateColumns = value; PostOperationActions.Add(x => { x.IgnoreOnSynchronizeUpdateNames = value; }); }
+            get { return IgnoreOnSynchronizeUpdateList; }
+            set { IgnoreOnSynchronizeUpdateList = value; PostOperationActions.Add(x => { x.IgnoreOnSynchronizeUpdateNames = value; }); }
         }
 
-        internal List<string> InsertColumns;
+        internal List<string> IgnoreOnInsertList;
 
         /// <summary>
         /// Gets or sets the ignore column names on BulkInsert.
         /// </summary>
         public List<string> IgnoreOnInsertNames
         {
-            get { return InsertColumns; }
-            set { InsertColumns = value; PostOperationActions.Add(x => { x.IgnoreOnInsertNames = value; }); }
+            get { return IgnoreOnInsertList; }
+            set { IgnoreOnInsertList = value; PostOperationActions.Add(x => { x.IgnoreOnInsertNames = value; }); }
         }
 
-        internal List<string> DeleteColumns;
+        internal List<string> IgnoreOnUpdateList;
 
         /// <summary>
         /// Gets or sets the ignore column names on BulkUpdate.
         /// </summary>
         public List<string> IgnoreOnUpdateNames
         {
-            get { return DeleteColumns; }
-            set { DeleteColumns = value; PostOperationActions.Add(x => { x.IgnoreOnUpdateNames = value; }); }
+            get { return IgnoreOnUpdateList; }
+            set { IgnoreOnUpdateList = value; PostOperationActions.Add(x => { x.IgnoreOnUpdateNames = value; }); }
         }
 
-        internal List<string> KeyColumns;
+        internal List<string> MergeMatchedAndConditionList;
 
         /// <summary>
         /// Gets or sets the custom condition column names on MergeUpdateWhen.
         /// </summary>
         public List<string> MergeMatchedAndConditionNames
         {
-            get { return KeyColumns; }
+            get { return MergeMatchedAndConditionList; }
             // The "AndCondition" and "AndOneNotCondition" lists for the same operation are stored
             // and queued separately. Setting one never changes the other.
-            set { KeyColumns = value; PostOperationActions.Add(x => { x.MergeMatchedAndConditionNames = value; }); }
+            set { MergeMatchedAndConditionList = value; PostOperationActions.Add(x => { x.MergeMatchedAndConditionNames = value; }); }
         }
 
-        internal List<string> ReadOnlyColumns;
+        internal List<string> MergeMatchedAndOneNotConditionList;
 
         /// <summary>
         /// Gets or sets the custom condition column names on MergeUpdateWhen.
         /// </summary>
         public List<string> MergeMatchedAndOneNotConditionNames
         {
-            get { return ReadOnlyColumns; }
-            set { ReadOnlyColumns = value; PostOperationActions.Add(x => { x.MergeMatchedAndOneNotConditionNames = value; }); }
+            get { return MergeMatchedAndOneNotConditionList; }
+            set { MergeMatchedAndOneNotConditionList = value; PostOperationActions.Add(x => { x.MergeMatchedAndOneNotConditionNames = value; }); }
         }
 
-        internal List<string> ReferenceColumns;
+        internal List<string> UpdateMatchedAndConditionList;
 
         /// <summary>
         /// Gets or sets the custom condition column names on BulkUpdateWhen.
         /// </summary>
         public List<string> UpdateMatchedAndConditionNames
         {
-            get { return ReferenceColumns; }
-            set { ReferenceColumns = value; PostOperationActions.Add(x => { x.UpdateMatchedAndConditionNames = value; }); }
+            get { return UpdateMatchedAndConditionList; }
+            set { UpdateMatchedAndConditionList = value; PostOperationActions.Add(x => { x.UpdateMatchedAndConditionNames = value; }); }
         }
 
-        internal List<string> SchemaNames;
+        internal List<string> UpdateMatchedAndOneNotConditionList;
 
         /// <summary>
         /// Gets or sets the custom condition column names on BulkUpdateWhen.
         /// </summary>
         public List<string> UpdateMatchedAndOneNotConditionNames
         {
-            get { return SchemaNames; }
-            set { SchemaNames = value; PostOperationActions.Add(x => { x.UpdateMatchedAndOneNotConditionNames = value; }); }
+            get { return UpdateMatchedAndOneNotConditionList; }
+            set { UpdateMatchedAndOneNotConditionList = value; PostOperationActions.Add(x => { x.UpdateMatchedAndOneNotConditionNames = value; }); }
         }
 
-        internal List<string> TableNames;
+        internal List<string> DeleteMatchedAndConditionList;
 
         /// <summary>
         /// Gets or sets the custom condition column names on BulkDeleteWhen.
         /// </summary>
         public List<string> DeleteMatchedAndConditionNames
         {
-            get { return TableNames; }
-            set { TableNames = value; PostOperationActions.Add(x => { x.DeleteMatchedAndConditionNames = value; }); }
+            get { return DeleteMatchedAndConditionList; }
+            set { DeleteMatchedAndConditionList = value; PostOperationActions.Add(x => { x.DeleteMatchedAndConditionNames = value; }); }
         }
 
-        internal List<string> IgnoredTables;
+        internal List<string> DeleteMatchedAndOneNotConditionList;
 
         /// <summary>
         /// Gets or sets the custom condition column names on BulkDeleteWhen.
         /// </summary>
         public List<string> DeleteMatchedAndOneNotConditionNames
         {
-            get { return IgnoredTables; }
-            set { IgnoredTables = value; PostOperationActions.Add(x => { x.DeleteMatchedAndOneNotConditionNames = value; }); }
+            get { return DeleteMatchedAndOneNotConditionList; }
+            set { DeleteMatchedAndOneNotConditionList = value; PostOperationActions.Add(x => { x.DeleteMatchedAndOneNotConditionNames = value; }); }
         }
     }
 }

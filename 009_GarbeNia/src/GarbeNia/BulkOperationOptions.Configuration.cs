@@ -186,13 +186,13 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// This getter and setter use FilterLambda, a member whose name differs from the property. Any
-// other code that writes FilterLambda also changes what this getter returns.
-return (Expression<Func<TEntity, object>>)FilterLambda;
+// This getter and setter use the base member IgnoreOnUpdateLambda. Any
+// other code that writes IgnoreOnUpdateLambda also changes what this getter returns.
+return (Expression<Func<TEntity, object>>)IgnoreOnUpdateLambda;
 }
 set
 {
-FilterLambda = value;
+IgnoreOnUpdateLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -233,13 +233,13 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by GroupLambda. A read through this property returns whatever was last stored in that
+// Backed by IgnoreOnSynchronizeInsertLambda. A read through this property returns whatever was last stored in that
 // member, whichever path stored it.
-return (Expression<Func<TEntity, object>>)GroupLambda;
+return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeInsertLambda;
 }
 set
 {
-GroupLambda = value;
+IgnoreOnSynchronizeInsertLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -280,13 +280,13 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by KeyMatchLambda. The queued action still targets
+// Backed by MergeMatchedAndOneNotConditionLambda. The queued action still targets
 // MergeMatchedAndOneNotConditionExpression on the operation.
-return (Expression<Func<TEntity, object>>)KeyMatchLambda;
+return (Expression<Func<TEntity, object>>)MergeMatchedAndOneNotConditionLambda;
 }
 set
 {
-KeyMatchLambda = value;
+MergeMatchedAndOneNotConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -297,12 +297,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by ColumnLambda rather than a member named after this property.
-return (Expression<Func<TEntity, object>>)ColumnLambda;
+// Backed by UpdateMatchedAndConditionLambda.
+return (Expression<Func<TEntity, object>>)UpdateMatchedAndConditionLambda;
 }
 set
 {
-ColumnLambda = value;
+UpdateMatchedAndConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -313,12 +313,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by TypeLambda.
-return (Expression<Func<TEntity, object>>)TypeLambda;
+// Backed by UpdateMatchedAndOneNotConditionLambda.
+return (Expression<Func<TEntity, object>>)UpdateMatchedAndOneNotConditionLambda;
 }
 set
 {
-TypeLambda = value;
+UpdateMatchedAndOneNotConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -344,12 +344,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by CompareLambda.
-return (Expression<Func<TEntity, object>>)CompareLambda;
+// Backed by DeleteMatchedAndOneNotConditionLambda.
+return (Expression<Func<TEntity, object>>)DeleteMatchedAndOneNotConditionLambda;
 }
 set
 {
-CompareLambda = value;
+DeleteMatchedAndOneNotConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -360,12 +360,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by HashLambda.
-return (Expression<Func<TEntity, object>>)HashLambda;
+// Backed by SynchronizeMatchedAndConditionLambda.
+return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndConditionLambda;
 }
 set
 {
-HashLambda = value;
+SynchronizeMatchedAndConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -484,12 +484,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by BuildLambda.
-return (Expression<Func<TEntity, object>>)BuildLambda;
+// Backed by IgnoreOnSynchronizeMatchedAndConditionLambda.
+return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndConditionLambda;
 }
 set
 {
-BuildLambda = value;
+IgnoreOnSynchronizeMatchedAndConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -500,12 +500,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by CopyLambda.
-return (Expression<Func<TEntity, object>>)CopyLambda;
+// Backed by IgnoreOnSynchronizeMatchedAndOneNotConditionLambda.
+return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
 }
 set
 {
-CopyLambda = value;
+IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -606,12 +606,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by DecodeLambda.
-return (Expression<Func<TEntity, object>>)DecodeLambda;
+// Backed by OnMergeUpdateInputLambda.
+return (Expression<Func<TEntity, object>>)OnMergeUpdateInputLambda;
 }
 set
 {
-DecodeLambda = value;
+OnMergeUpdateInputLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -637,12 +637,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by GuardLambda.
-return (Expression<Func<TEntity, object>>)GuardLambda;
+// Backed by OnSynchronizeUpdateInputLambda.
+return (Expression<Func<TEntity, object>>)OnSynchronizeUpdateInputLambda;
 }
 set
 {
-GuardLambda = value;
+OnSynchronizeUpdateInputLambda = value;
 
 PostOperationActions.Add(i =>
 {
@@ -653,12 +653,12 @@ PostOperationActions.Add(i =>
 {
 get
 {
-// Backed by CacheLambda.
-return (Expression<Func<TEntity, object>>)CacheLambda;
+// Backed by OnSynchronizeInsertInputLambda.
+return (Expression<Func<TEntity, object>>)OnSynchronizeInsertInputLambda;
 }
 set
 {
-CacheLambda = value;
+OnSynchronizeInsertInputLambda = value;
 
 PostOperationActions.Add(i =>
 {

@@ -34,10 +34,10 @@ namespace GarbeNia
         {
             // The getter reads the backing field, not the queued actions, so it reports the last
             // value set even before any queued action has been applied.
-            get { return PreserveOrder; }
+            get { return CommandParameterAddRowIndexSetting; }
             set
             {
-                PreserveOrder = value;
+                CommandParameterAddRowIndexSetting = value;
                 // The lambda captures this call's value, so later changes to the backing field do
                 // not alter what this action applies.
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.CommandParameterAddRowIndex = value));
@@ -50,10 +50,10 @@ namespace GarbeNia
         /// </summary>
         public string CommandParameterPrefix
         {
-            get { return ConnectionName3; }
+            get { return CommandParameterPrefixSetting; }
             set
             {
-                ConnectionName3 = value;
+                CommandParameterPrefixSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.CommandParameterPrefix = value));
             }
         }
@@ -64,10 +64,10 @@ namespace GarbeNia
         /// </summary>
         public string CommandParameterSuffix
         {
-            get { return ConnectionString2; }
+            get { return CommandParameterSuffixSetting; }
             set
             {
-                ConnectionString2 = value;
+                CommandParameterSuffixSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.CommandParameterSuffix = value));
             }
         }
@@ -81,10 +81,10 @@ namespace GarbeNia
         /// </summary>
         public bool UseCompile
         {
-            get { return OwnsConnection; }
+            get { return UseCompileSetting; }
             set
             {
-                OwnsConnection = value;
+                UseCompileSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.UseCompile = value));
             }
         }
@@ -118,10 +118,10 @@ namespace GarbeNia
         /// </summary>
         public string ConnectionName
         {
-            get { return SchemaName; }
+            get { return ConnectionNameSetting; }
             set
             {
-                SchemaName = value;
+                ConnectionNameSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.ConnectionName = value));
             }
         }
@@ -131,10 +131,10 @@ namespace GarbeNia
         /// </summary>
         public string ConnectionString
         {
-            get { return TargetTableName; }
+            get { return ConnectionStringSetting; }
             set
             {
-                TargetTableName = value;
+                ConnectionStringSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.ConnectionString = value));
             }
         }
@@ -193,10 +193,10 @@ namespace GarbeNia
             // The value is stored as object with no type check here. Whether it is a DataTable,
             // DbDataReader, IDataReader or IEnumerable only matters once the operation consumes
             // it.
-            get { return ContextHandle; }
+            get { return DataSourceSetting; }
             set
             {
-                ContextHandle = value;
+                DataSourceSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.DataSource = value));
             }
         }
@@ -227,10 +227,10 @@ namespace GarbeNia
         /// </summary>
         public bool DisableDotCheckForEscapeTableName
         {
-            get { return DeferredCommit; }
+            get { return DisableDotCheckForEscapeTableNameSetting; }
             set
             {
-                DeferredCommit = value;
+                DisableDotCheckForEscapeTableNameSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.DisableDotCheckForEscapeTableName = value));
             }
         }
@@ -245,12 +245,12 @@ namespace GarbeNia
         /// </summary>
         public string DestinationTableName
         {
-            get { return StagingTableName; }
+            get { return DestinationTableNameSetting; }
             set
             {
                 // The name is passed through as given. DisableDotCheckForEscapeTableName decides
                 // whether the operation splits a dotted name into schema and table.
-                StagingTableName = value;
+                DestinationTableNameSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.DestinationTableName = value));
             }
         }
@@ -260,10 +260,10 @@ namespace GarbeNia
         /// </summary>
         public string DestinationSchemaName
         {
-            get { return TempTableName; }
+            get { return DestinationSchemaNameSetting; }
             set
             {
-                TempTableName = value;
+                DestinationSchemaNameSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.DestinationSchemaName = value));
             }
         }
@@ -277,10 +277,10 @@ namespace GarbeNia
         /// </summary>
         public bool IncludeGraph
         {
-            get { return AllowIdentityInsert; }
+            get { return IncludeGraphSetting; }
             set
             {
-                AllowIdentityInsert = value;
+                IncludeGraphSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.IncludeGraph = value));
             }
         }
@@ -290,10 +290,10 @@ namespace GarbeNia
         /// </summary>
         public Action<BulkOperation> IncludeGraphOperationBuilder
         {
-            get { return BeforeOperation; }
+            get { return IncludeGraphOperationBuilderSetting; }
             set
             {
-                BeforeOperation = value;
+                IncludeGraphOperationBuilderSetting = value;
                 // The builder is stored as a delegate reference and is not invoked here. It only
                 // runs when the operation calls it.
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.IncludeGraphOperationBuilder = value));
@@ -309,10 +309,10 @@ namespace GarbeNia
         /// </summary>
         public bool AutoMapOutputDirection
         {
-            get { return EnableStatistics; }
+            get { return AutoMapOutputDirectionSetting; }
             set
             {
-                EnableStatistics = value;
+                AutoMapOutputDirectionSetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.AutoMapOutputDirection = value));
             }
         }

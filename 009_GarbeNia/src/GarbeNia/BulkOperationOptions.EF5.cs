@@ -41,10 +41,10 @@ namespace GarbeNia
         {
             // Null is accepted. The getter returns null and the queued action copies null onto the
             // operation.
-            get { return ProcedureNames; }
+            get { return SynchronizeMatchedAndOneNotConditionList; }
             set
             {
-                ProcedureNames = value;
+                SynchronizeMatchedAndOneNotConditionList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -60,10 +60,10 @@ namespace GarbeNia
         {
             // The getter returns the same field the setter assigns, so a value read here is always
             // the last one written through this property.
-            get { return FunctionNames; }
+            get { return IgnoreOnMergeMatchedAndConditionList; }
             set
             {
-                FunctionNames = value;
+                IgnoreOnMergeMatchedAndConditionList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -117,10 +117,10 @@ namespace GarbeNia
             // The stored field is also the source the getter reads, so other code that writes this
             // field will change what the getter returns. It will not change what was already
             // queued for the operation.
-            get { return ConstraintNames; }
+            get { return IgnoreOnDeleteMatchedAndOneNotConditionList; }
             set
             {
-                ConstraintNames = value;
+                IgnoreOnDeleteMatchedAndOneNotConditionList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -170,10 +170,10 @@ namespace GarbeNia
         {
             // Assigning this property queues an action even if the new value equals the current
             // one. Repeated assignments grow the action list.
-            get { return DefaultValues; }
+            get { return IgnoreOnSynchronizeMatchedAndConditionList; }
             set
             {
-                DefaultValues = value;
+                IgnoreOnSynchronizeMatchedAndConditionList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -189,10 +189,10 @@ namespace GarbeNia
         {
             // As with the other properties, this keeps the AndAlso and OrElse ignore lists
             // separate. Setting one never affects the other.
-            get { return CheckConditions; }
+            get { return IgnoreOnSynchronizeMatchedAndOneNotConditionList; }
             set
             {
-                CheckConditions = value;
+                IgnoreOnSynchronizeMatchedAndOneNotConditionList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -295,10 +295,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> OnMergeUpdateInputNames
         {
-            get { return IntersectTables; }
+            get { return OnMergeUpdateInputList; }
             set
             {
-                IntersectTables = value;
+                OnMergeUpdateInputList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -331,10 +331,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> OnSynchronizeUpdateInputNames
         {
-            get { return LabelNames; }
+            get { return OnSynchronizeUpdateInputList; }
             set
             {
-                LabelNames = value;
+                OnSynchronizeUpdateInputList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {
@@ -381,10 +381,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> IgnoreColumnOutputNames
         {
-            get { return HintNames; }
+            get { return IgnoreColumnOutputList; }
             set
             {
-                HintNames = value;
+                IgnoreColumnOutputList = value;
                 PostOperationActions.Add(
                     bulkOperation =>
                     {

@@ -44,15 +44,15 @@ namespace GarbeNia {
         }
 
         /// <summary>
-        /// The getter and setter use ExplicitCommit as storage. Reading ForceUpdateUnmodifiedValues
-        /// returns whatever ExplicitCommit holds. A null value is stored and replayed as null.
+        /// The getter and setter use ForceUpdateUnmodifiedValuesSetting as storage. Reading ForceUpdateUnmodifiedValues
+        /// returns whatever ForceUpdateUnmodifiedValuesSetting holds. A null value is stored and replayed as null.
         /// </summary>
         public System.Nullable<bool> ForceUpdateUnmodifiedValues {
             get {
-                return ExplicitCommit;
+                return ForceUpdateUnmodifiedValuesSetting;
             }
             set {
-                ExplicitCommit =
+                ForceUpdateUnmodifiedValuesSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.ForceUpdateUnmodifiedValues =
@@ -63,15 +63,15 @@ namespace GarbeNia {
         }
 
         /// <summary>
-        /// The value is stored in CommandTimeout and read back from it. Assigning CommandTimeout
+        /// The value is stored in StreamSizeSetting and read back from it. Assigning StreamSizeSetting
         /// elsewhere therefore changes what this getter returns.
         /// </summary>
         public int StreamSize {
             get {
-                return CommandTimeout;
+                return StreamSizeSetting;
             }
             set {
-                CommandTimeout =
+                StreamSizeSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.StreamSize =
@@ -152,10 +152,10 @@ namespace GarbeNia {
         /// </summary>
         public Action<BulkOperation> BulkOperationExecuted {
             get {
-                return AfterOperation;
+                return BulkOperationExecutedSetting;
             }
             set {
-                AfterOperation =
+                BulkOperationExecutedSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.BulkOperationExecuted =
@@ -224,15 +224,15 @@ namespace GarbeNia {
         }
 
         /// <summary>
-        /// The formula is kept in the member named DatabaseName. Its getter returns whatever that
+        /// The formula is kept in the member named InsertNotMatchedAndFormulaSetting. Its getter returns whatever that
         /// member holds, whichever way it was set.
         /// </summary>
         public string InsertNotMatchedAndFormula {
             get {
-                return DatabaseName;
+                return InsertNotMatchedAndFormulaSetting;
             }
             set {
-                DatabaseName =
+                InsertNotMatchedAndFormulaSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.InsertNotMatchedAndFormula =
@@ -258,14 +258,14 @@ namespace GarbeNia {
         }
         
         /// <summary>
-        /// The formula is kept in the member named ServerName and read back from it.
+        /// The formula is kept in the member named SynchronizeNotMatchedAndFormulaSetting and read back from it.
         /// </summary>
         public string SynchronizeNotMatchedAndFormula {
             get {
-                return ServerName;
+                return SynchronizeNotMatchedAndFormulaSetting;
             }
             set {
-                ServerName =
+                SynchronizeNotMatchedAndFormulaSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.SynchronizeNotMatchedAndFormula =
@@ -291,14 +291,14 @@ namespace GarbeNia {
         }
 
         /// <summary>
-        /// The formula is kept in the member named LocaleName and read back from it.
+        /// The formula is kept in the member named MergeStagingTableFilterFormulaSetting and read back from it.
         /// </summary>
         public string MergeStagingTableFilterFormula {
             get {
-                return LocaleName;
+                return MergeStagingTableFilterFormulaSetting;
             }
             set {
-                LocaleName =
+                MergeStagingTableFilterFormulaSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.MergeStagingTableFilterFormula =
@@ -309,14 +309,14 @@ namespace GarbeNia {
         }
 
         /// <summary>
-        /// The formula is kept in the member named EncodingName and read back from it.
+        /// The formula is kept in the member named InsertStagingTableFilterFormulaSetting and read back from it.
         /// </summary>
         public string InsertStagingTableFilterFormula {
             get {
-                return EncodingName;
+                return InsertStagingTableFilterFormulaSetting;
             }
             set {
-                EncodingName =
+                InsertStagingTableFilterFormulaSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.InsertStagingTableFilterFormula =
@@ -327,14 +327,14 @@ namespace GarbeNia {
         }
 
         /// <summary>
-        /// The formula is kept in the member named FileGroupName and read back from it.
+        /// The formula is kept in the member named UpdateStagingTableFilterFormulaSetting and read back from it.
         /// </summary>
         public string UpdateStagingTableFilterFormula {
             get {
-                return FileGroupName;
+                return UpdateStagingTableFilterFormulaSetting;
             }
             set {
-                FileGroupName =
+                UpdateStagingTableFilterFormulaSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.UpdateStagingTableFilterFormula =
@@ -360,14 +360,14 @@ namespace GarbeNia {
         }
         
         /// <summary>
-        /// The formula is kept in the member named SchemaPrefix and read back from it.
+        /// The formula is kept in the member named SynchronizeDeleteDestinationTableFilterFormulaSetting and read back from it.
         /// </summary>
         public string SynchronizeDeleteDestinationTableFilterFormula {
             get {
-                return SchemaPrefix;
+                return SynchronizeDeleteDestinationTableFilterFormulaSetting;
             }
             set {
-                SchemaPrefix =
+                SynchronizeDeleteDestinationTableFilterFormulaSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.SynchronizeDeleteDestinationTableFilterFormula =

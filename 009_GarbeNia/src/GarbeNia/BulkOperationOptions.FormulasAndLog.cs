@@ -14,9 +14,9 @@ namespace GarbeNia {
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string SynchronizeMatchedAndFormula {
-            get { return PasswordValue; }
+            get { return SynchronizeMatchedAndFormulaSetting; }
             set {
-                PasswordValue = value;
+                SynchronizeMatchedAndFormulaSetting = value;
                 // Each assignment queues a replay of this setter on another options instance, so
                 // the value reaches the running operation as well as this object. The lambda
                 // captures the value assigned here, so later changes do not alter it. Setting the
@@ -29,11 +29,10 @@ namespace GarbeNia {
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string UpdateMatchedAndFormula {
-            get { return ApplicationName; }
+            get { return UpdateMatchedAndFormulaSetting; }
             set {
-                // Same store-and-queue pattern as above. The backing field name does not follow
-                // the property name, so the getter reads only what this setter wrote.
-                ApplicationName = value; PostOperationActions.Add(x => x.UpdateMatchedAndFormula = value);
+                // Same store-and-queue pattern as above; the getter reads only what this setter wrote.
+                UpdateMatchedAndFormulaSetting = value; PostOperationActions.Add(x => x.UpdateMatchedAndFormula = value);
             }
         }
 
@@ -49,48 +48,48 @@ namespace GarbeNia {
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string UpdatePrimaryKeyAndFormula {
-            get { return PortNumber; }
-            set { PortNumber = value; PostOperationActions.Add(x => x.UpdatePrimaryKeyAndFormula = value); }
+            get { return UpdatePrimaryKeyAndFormulaSetting; }
+            set { UpdatePrimaryKeyAndFormulaSetting = value; PostOperationActions.Add(x => x.UpdatePrimaryKeyAndFormula = value); }
         }
 
         /// <summary>
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string MergePrimaryKeyAndFormula {
-            get { return DataSourceName; }
-            set { DataSourceName = value; PostOperationActions.Add(x => x.MergePrimaryKeyAndFormula = value); }
+            get { return MergePrimaryKeyAndFormulaSetting; }
+            set { MergePrimaryKeyAndFormulaSetting = value; PostOperationActions.Add(x => x.MergePrimaryKeyAndFormula = value); }
         }
 
         /// <summary>
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string InsertPrimaryKeyAndFormula {
-            get { return InitialCatalog; }
-            set { InitialCatalog = value; PostOperationActions.Add(x => x.InsertPrimaryKeyAndFormula = value); }
+            get { return InsertPrimaryKeyAndFormulaSetting; }
+            set { InsertPrimaryKeyAndFormulaSetting = value; PostOperationActions.Add(x => x.InsertPrimaryKeyAndFormula = value); }
         }
 
         /// <summary>
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string DeletePrimaryKeyAndFormula {
-            get { return CollationName; }
-            set { CollationName = value; PostOperationActions.Add(x => x.DeletePrimaryKeyAndFormula = value); }
+            get { return DeletePrimaryKeyAndFormulaSetting; }
+            set { DeletePrimaryKeyAndFormulaSetting = value; PostOperationActions.Add(x => x.DeletePrimaryKeyAndFormula = value); }
         }
 
         /// <summary>
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string SynchronizePrimaryKeyAndFormulaDelete {
-            get { return CultureName; }
-            set { CultureName = value; PostOperationActions.Add(x => x.SynchronizePrimaryKeyAndFormulaDelete = value); }
+            get { return SynchronizePrimaryKeyAndFormulaDeleteSetting; }
+            set { SynchronizePrimaryKeyAndFormulaDeleteSetting = value; PostOperationActions.Add(x => x.SynchronizePrimaryKeyAndFormulaDelete = value); }
         }
 
         /// <summary>
         /// A formula which could be either a boolean expression or a SQL query
         /// </summary>
         public string SynchronizePrimaryKeyAndFormulaMerge {
-            get { return DateFormat; }
-            set { DateFormat = value; PostOperationActions.Add(x => x.SynchronizePrimaryKeyAndFormulaMerge = value); }
+            get { return SynchronizePrimaryKeyAndFormulaMergeSetting; }
+            set { SynchronizePrimaryKeyAndFormulaMergeSetting = value; PostOperationActions.Add(x => x.SynchronizePrimaryKeyAndFormulaMerge = value); }
         }
 
         /// <summary>
@@ -121,12 +120,12 @@ namespace GarbeNia {
         /// StopwatchForSqlExecutingTime will be passed Start() and Stop() during SQL Executing process
         /// </summary>
         public bool UseStopwatchForSqlExecutingTime {
-            get { return IsFirstPass; }
+            get { return UseStopwatchForSqlExecutingTimeSetting; }
             set { 
                 // This flag and the stopwatch below are separate settings, and each is queued on
                 // its own. Setting only one of them leaves the other at whatever value it already
                 // holds.
-                IsFirstPass = value; 
+                UseStopwatchForSqlExecutingTimeSetting = value; 
                 PostOperationActions.Add(x => x.UseStopwatchForSqlExecutingTime = value); 
             }
         }
@@ -174,11 +173,11 @@ namespace GarbeNia {
         /// Activate the internal SQL Log
         /// </summary>
         public bool UseLogDump {
-            get { return DumpOnError; }
+            get { return UseLogDumpSetting; }
             set {
                 // This enables the dump and LogDump supplies its buffer. The two are set and
                 // queued independently.
-                DumpOnError = value;
+                UseLogDumpSetting = value;
                 PostOperationActions.Add(x => x.UseLogDump = value); 
             }
         }
@@ -213,11 +212,10 @@ namespace GarbeNia {
         /// Do not insert entities when executing a merge
         /// </summary>
         public bool IgnoreOnMergeInsert {
-            get { return HasErrors; }
+            get { return IgnoreOnMergeInsertSetting; }
             set {
-                // The stored field name differs from the property name. Read the value through
-                // this property rather than through the field.
-                HasErrors = value;
+                // Read the value through this property rather than through the field.
+                IgnoreOnMergeInsertSetting = value;
                 PostOperationActions.Add(x => x.IgnoreOnMergeInsert = value); 
             }
         }
@@ -227,9 +225,9 @@ namespace GarbeNia {
         /// here.
         /// </summary>
         public bool TestExecuteAsync {
-            get { return HasWarnings; }
+            get { return TestExecuteAsyncSetting; }
             set {                
-                HasWarnings = value;
+                TestExecuteAsyncSetting = value;
                 PostOperationActions.Add(x => x.TestExecuteAsync = value); 
             }
         }

@@ -21,16 +21,16 @@ namespace GarbeNia
         bool forceSelectFlag;
         internal int ParallelMinBatchSize;
         internal int ParallelMinRecordCount;
-        internal bool UseHints;
-        internal bool AllowNulls;
+        internal bool UseParallelSetting;
+        internal bool DisablePostgreSqlSpecializedCastForIdentitySetting;
         internal bool InsertOnConflictNothing;
-        internal bool IsCached;
-        internal bool IsCompiled;
-        internal bool IsFrozen;
+        internal bool UsePostgreSqlTimeZoneSetting;
+        internal bool UsePostgreSqlGetInformationSchema2Setting;
+        internal bool UsePostgreSqlUnprepareSetting;
         internal TimeSpan PostgreSqlBinaryTimeout;
-        internal bool IsAsync;
-        internal bool IsCancellable;
-        internal bool IsAwaited;
+        internal bool UsePostgreSqlInsertOverridingSystemValueSetting;
+        internal bool UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting;
+        internal bool UsePostgreSqlInsertOverridingUserValueSetting;
         /// <summary>
         /// This field backs RetainState, the only setting here whose setter queues no action.
         /// </summary>
@@ -204,17 +204,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field UseHints, and the operation receives it as UseParallel.
+        /// The value is kept in the field UseParallelSetting, and the operation receives it as UseParallel.
         /// </summary>
         public bool UseParallel
         {
             get
             {
-                return UseHints;
+                return UseParallelSetting;
             }
             set
             {
-                UseHints = value;
+                UseParallelSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -225,18 +225,18 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field IsAsync, so reading IsAsync returns this PostgreSQL
+        /// The value is kept in the field UsePostgreSqlInsertOverridingSystemValueSetting, so reading UsePostgreSqlInsertOverridingSystemValueSetting returns this PostgreSQL
         /// setting.
         /// </summary>
         public bool UsePostgreSqlInsertOverridingSystemValue
         {
             get
             {
-                return IsAsync;
+                return UsePostgreSqlInsertOverridingSystemValueSetting;
             }
             set
             {
-                IsAsync = value;
+                UsePostgreSqlInsertOverridingSystemValueSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -247,17 +247,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field IsCancellable.
+        /// The value is kept in the field UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting.
         /// </summary>
         public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate
         {
             get
             {
-                return IsCancellable;
+                return UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting;
             }
             set
             {
-                IsCancellable = value;
+                UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -269,18 +269,18 @@ namespace GarbeNia
 
 
         /// <summary>
-        /// The value is kept in the field IsAwaited. Both overriding flags are stored and forwarded
+        /// The value is kept in the field UsePostgreSqlInsertOverridingUserValueSetting. Both overriding flags are stored and forwarded
         /// independently of each other, and nothing here stops both from being true.
         /// </summary>
         public bool UsePostgreSqlInsertOverridingUserValue
         {
             get
             {
-                return IsAwaited;
+                return UsePostgreSqlInsertOverridingUserValueSetting;
             }
             set
             {
-                IsAwaited = value;
+                UsePostgreSqlInsertOverridingUserValueSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -331,17 +331,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field IsCached.
+        /// The value is kept in the field UsePostgreSqlTimeZoneSetting.
         /// </summary>
         public bool UsePostgreSqlTimeZone
         {
             get
             {
-                return IsCached;
+                return UsePostgreSqlTimeZoneSetting;
             }
             set
             {
-                IsCached = value;
+                UsePostgreSqlTimeZoneSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -353,17 +353,17 @@ namespace GarbeNia
 
 
         /// <summary>
-        /// The value is kept in the field AllowNulls.
+        /// The value is kept in the field DisablePostgreSqlSpecializedCastForIdentitySetting.
         /// </summary>
         public bool DisablePostgreSqlSpecializedCastForIdentity
         {
             get
             {
-                return AllowNulls;
+                return DisablePostgreSqlSpecializedCastForIdentitySetting;
             }
             set
             {
-                AllowNulls = value;
+                DisablePostgreSqlSpecializedCastForIdentitySetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -374,17 +374,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field IsCompiled.
+        /// The value is kept in the field UsePostgreSqlGetInformationSchema2Setting.
         /// </summary>
         public bool UsePostgreSqlGetInformationSchema2
         {
             get
             {
-                return IsCompiled;
+                return UsePostgreSqlGetInformationSchema2Setting;
             }
             set
             {
-                IsCompiled = value;
+                UsePostgreSqlGetInformationSchema2Setting = value;
                 PostOperationActions.Add(
                     operation =>
                     {
@@ -395,17 +395,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field IsFrozen.
+        /// The value is kept in the field UsePostgreSqlUnprepareSetting.
         /// </summary>
         public bool UsePostgreSqlUnprepare
         {
             get
             {
-                return IsFrozen;
+                return UsePostgreSqlUnprepareSetting;
             }
             set
             {
-                IsFrozen = value;
+                UsePostgreSqlUnprepareSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {

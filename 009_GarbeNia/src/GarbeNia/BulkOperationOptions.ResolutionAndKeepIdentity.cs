@@ -58,12 +58,12 @@ namespace GarbeNia {
 
 		public bool DisableInformationSchemaCache {
 			get {
-				return IsMapped;
+				return DisableInformationSchemaCacheSetting;
 			}
 			set {
 				DisableInformationSchemaCacheState state = new DisableInformationSchemaCacheState();
 				state.DisableInformationSchemaCacheValue = value;
-				IsMapped = state.DisableInformationSchemaCacheValue;
+				DisableInformationSchemaCacheSetting = state.DisableInformationSchemaCacheValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableInformationSchemaCache));
 			}
 		}
@@ -111,54 +111,54 @@ namespace GarbeNia {
 
 		public bool ValidateNoDuplicateKey {
 			get {
-				return UseNoLock;
+				return ValidateNoDuplicateKeySetting;
 			}
 			set {
 				ValidateNoDuplicateKeyState state = new ValidateNoDuplicateKeyState();
 				state.ValidateNoDuplicateKeyValue = value;
-				UseNoLock = state.ValidateNoDuplicateKeyValue;
+				ValidateNoDuplicateKeySetting = state.ValidateNoDuplicateKeyValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyValidateNoDuplicateKey));
 			}
 		}
 
 		public bool DisableTemporaryTableClusteredIndex {
 			get {
-				return UseSnapshot;
+				return DisableTemporaryTableClusteredIndexSetting;
 			}
 			set {
 				DisableTemporaryTableClusteredIndexState state = new DisableTemporaryTableClusteredIndexState();
 				state.DisableTemporaryTableClusteredIndexValue = value;
-				UseSnapshot = state.DisableTemporaryTableClusteredIndexValue;
+				DisableTemporaryTableClusteredIndexSetting = state.DisableTemporaryTableClusteredIndexValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableTemporaryTableClusteredIndex));
 			}
 		}
 
 		public string TemporaryTableAppendSql {
 			get {
-				return SourceSchema;
+				return TemporaryTableAppendSqlSetting;
 			}
 			set {
-				SourceSchema = value;
+				TemporaryTableAppendSqlSetting = value;
 				PostOperationActions.Add(x => x.TemporaryTableAppendSql = value);
 			}
 		}
 
 		public bool DisableSqlBulkCopyDirect {
 			get {
-				return UseXlock;
+				return DisableSqlBulkCopyDirectSetting;
 			}
 			set {
-				UseXlock = value;
+				DisableSqlBulkCopyDirectSetting = value;
 				PostOperationActions.Add(x => x.DisableSqlBulkCopyDirect = value);
 			}
 		}
 
 		public bool ForceOutputFromUnmodifiedRow {
 			get {
-				return UseTablock;
+				return ForceOutputFromUnmodifiedRowSetting;
 			}
 			set {
-				UseTablock = value;
+				ForceOutputFromUnmodifiedRowSetting = value;
 				PostOperationActions.Add(x => x.ForceOutputFromUnmodifiedRow = value);
 			}
 		}
@@ -169,30 +169,30 @@ namespace GarbeNia {
 		/// </summary>
 		public bool? AutoTruncate {
 			get {
-				return UseDefaultSchema;
+				return AutoTruncateSetting;
 			}
 			set {
-				UseDefaultSchema = value;
+				AutoTruncateSetting = value;
 				PostOperationActions.Add(x => x.AutoTruncate = value);
 			}
 		}
 
 		public bool IsReadOnly {
 			get {
-				return RebuildIndexes;
+				return IsReadOnlySetting;
 			}
 			set {
-				RebuildIndexes = value;
+				IsReadOnlySetting = value;
 				PostOperationActions.Add(x => x.IsReadOnly = value);
 			}
 		}
 
 		public bool IsCheckConstraintOnInsertDisabled {
 			get {
-				return UsePageLock;
+				return IsCheckConstraintOnInsertDisabledSetting;
 			}
 			set {
-				UsePageLock = value;
+				IsCheckConstraintOnInsertDisabledSetting = value;
 				PostOperationActions.Add(x => x.IsCheckConstraintOnInsertDisabled = value);
 			}
 		}
@@ -203,10 +203,10 @@ namespace GarbeNia {
 		/// </summary>
 		public int? SqlBulkCopyOptions {
 			get {
-				return MaxDegreeOfParallelism;
+				return SqlBulkCopyOptionsSetting;
 			}
 			set {
-				MaxDegreeOfParallelism = value;
+				SqlBulkCopyOptionsSetting = value;
 				PostOperationActions.Add(x => x.SqlBulkCopyOptions = value);
 			}
 		}
@@ -228,50 +228,50 @@ namespace GarbeNia {
 
 		public bool SynchronizeKeepidentity {
 			get {
-				return DisableIndexes;
+				return SynchronizeKeepidentitySetting;
 			}
 			set {
-				DisableIndexes = value;
+				SynchronizeKeepidentitySetting = value;
 				PostOperationActions.Add(x => x.SynchronizeKeepidentity = value);
 			}
 		}
 
 		public bool InsertKeepIdentity {
 			get {
-				return TruncateFirst;
+				return InsertKeepIdentitySetting;
 			}
 			set {
-				TruncateFirst = value;
+				InsertKeepIdentitySetting = value;
 				PostOperationActions.Add(x => x.InsertKeepIdentity = value);
 			}
 		}
 
 		public bool HasColumnEncrypted {
 			get {
-				return SkipValidation;
+				return HasColumnEncryptedSetting;
 			}
 			set {
-				SkipValidation = value;
+				HasColumnEncryptedSetting = value;
 				PostOperationActions.Add(x => x.HasColumnEncrypted = value);
 			}
 		}
 
 		public bool UseTempDbForColumnEncrypted {
 			get {
-				return EnforceNotNull;
+				return UseTempDbForColumnEncryptedSetting;
 			}
 			set {
-				EnforceNotNull = value;
+				UseTempDbForColumnEncryptedSetting = value;
 				PostOperationActions.Add(x => x.UseTempDbForColumnEncrypted = value);
 			}
 		}
 
 		public bool SynchronizeOnlyDelete {
 			get {
-				return UpdateStatistics;
+				return SynchronizeOnlyDeleteSetting;
 			}
 			set {
-				UpdateStatistics = value;
+				SynchronizeOnlyDeleteSetting = value;
 				PostOperationActions.Add(x => x.SynchronizeOnlyDelete = value);
 			}
 		}

@@ -102,45 +102,45 @@ namespace GarbeNia
         internal IEnumerable<ColumnMappingBase> SourceRecords;
         internal IEnumerable<object> ObjectSequence;
         internal List<string> SynchronizeMatchedAndConditionList;
-        internal List<string> ProcedureNames;
-        internal List<string> FunctionNames;
+        internal List<string> SynchronizeMatchedAndOneNotConditionList;
+        internal List<string> IgnoreOnMergeMatchedAndConditionList;
         internal List<string> IgnoreOnMergeMatchedAndOneNotConditionList;
         internal List<string> IgnoreOnDeleteMatchedAndConditionList;
-        internal List<string> ConstraintNames;
+        internal List<string> IgnoreOnDeleteMatchedAndOneNotConditionList;
         internal List<string> IgnoreOnUpdateMatchedAndConditionList;
         internal List<string> IgnoreOnUpdateMatchedAndOneNotConditionList;
-        internal List<string> DefaultValues;
-        internal List<string> CheckConditions;
+        internal List<string> IgnoreOnSynchronizeMatchedAndConditionList;
+        internal List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionList;
         internal List<string> CoalesceOnMergeUpdateList;
         internal List<string> CoalesceDestinationOnMergeUpdateList;
         internal List<string> CoalesceOnSynchronizeUpdateList;
         internal List<string> CoalesceDestinationOnSynchronizeUpdateList;
         internal List<string> CoalesceOnUpdateList;
         internal List<string> CoalesceDestinationOnUpdateList;
-        internal List<string> IntersectTables;
+        internal List<string> OnMergeUpdateInputList;
         internal List<string> OnMergeInsertInputList;
-        internal List<string> LabelNames;
+        internal List<string> OnSynchronizeUpdateInputList;
         internal List<string> OnSynchronizeInsertInputList;
         internal List<string> ColumnStagingTableFormulaList;
-        internal List<string> HintNames;
+        internal List<string> IgnoreColumnOutputList;
         internal List<string> OptionNames;
         internal bool UseTransactionScope;
-        internal bool PreserveOrder;
-        internal string ConnectionName3;
-        internal string ConnectionString2;
+        internal bool CommandParameterAddRowIndexSetting;
+        internal string CommandParameterPrefixSetting;
+        internal string CommandParameterSuffixSetting;
         internal bool CloseConnection;
-        internal bool OwnsConnection;
+        internal bool UseCompileSetting;
         internal DbConnection ActiveConnection;
         internal Func<DbConnection> ConnectionFactory3;
-        internal string SchemaName;
-        internal string TargetTableName;
+        internal string ConnectionNameSetting;
+        internal string ConnectionStringSetting;
         internal CustomProvider CustomProviderInstance;
-        internal object ContextHandle;
+        internal object DataSourceSetting;
         internal bool RowLocking;
         internal bool BulkInsertMode;
-        internal bool DeferredCommit;
-        internal string StagingTableName;
-        internal string TempTableName;
+        internal bool DisableDotCheckForEscapeTableNameSetting;
+        internal string DestinationTableNameSetting;
+        internal string DestinationSchemaNameSetting;
         internal bool AllowDuplicates;
         internal bool LogSql;
         internal bool TraceEnabled;
@@ -157,8 +157,8 @@ namespace GarbeNia
         internal bool SkipDeletes;
         internal bool SkipUpdates;
         internal bool IncludeJunctionTableValue;
-        internal bool AllowIdentityInsert;
-        internal Action<BulkOperation> BeforeOperation;
+        internal bool IncludeGraphSetting;
+        internal Action<BulkOperation> IncludeGraphOperationBuilderSetting;
         private Dictionary<string, string> columnAliases;
         internal bool IsBatchMode;
         internal Action<Z.EntityFramework.Extensions.BatchDelete> OnBatchDelete;
@@ -171,8 +171,8 @@ namespace GarbeNia
 
         internal object ContextOverride;
         internal bool DisableStoredProcedureValue;
-        internal bool? ExplicitCommit;
-        internal int CommandTimeout;
+        internal bool? ForceUpdateUnmodifiedValuesSetting;
+        internal int StreamSizeSetting;
         internal Type EntityType2;
         internal bool SkipPropagationValue;
 
@@ -186,30 +186,30 @@ namespace GarbeNia
         /// </summary>
         internal List<BulkOperationError> ErrorList;
 
-        internal Action<BulkOperation> AfterOperation;
+        internal Action<BulkOperation> BulkOperationExecutedSetting;
         internal Action<BulkOperation> BulkOperationExecutingValue;
         internal Action<BulkOperation> DeleteFromQueryExecutedValue;
         internal bool ForceRowsAffectedValue;
         private bool isLogging;
-        internal string DatabaseName;
+        internal string InsertNotMatchedAndFormulaSetting;
         internal string MergeNotMatchedAndValue;
-        internal string ServerName;
+        internal string SynchronizeNotMatchedAndFormulaSetting;
         internal string MergeMatchedAndValue;
-        internal string PasswordValue;
-        internal string ApplicationName;
+        internal string SynchronizeMatchedAndFormulaSetting;
+        internal string UpdateMatchedAndFormulaSetting;
         internal string DeleteMatchedAndFormulaText;
-        internal string PortNumber;
-        internal string DataSourceName;
-        internal string InitialCatalog;
-        internal string CollationName;
-        internal string CultureName;
-        internal string DateFormat;
+        internal string UpdatePrimaryKeyAndFormulaSetting;
+        internal string MergePrimaryKeyAndFormulaSetting;
+        internal string InsertPrimaryKeyAndFormulaSetting;
+        internal string DeletePrimaryKeyAndFormulaSetting;
+        internal string SynchronizePrimaryKeyAndFormulaDeleteSetting;
+        internal string SynchronizePrimaryKeyAndFormulaMergeSetting;
         internal string ColumnSynchronizeDeleteKeySubsetFormulaText;
-        internal string LocaleName;
-        internal string EncodingName;
-        internal string FileGroupName;
+        internal string MergeStagingTableFilterFormulaSetting;
+        internal string InsertStagingTableFilterFormulaSetting;
+        internal string UpdateStagingTableFilterFormulaSetting;
         internal string DeleteStagingFilterValue;
-        internal string SchemaPrefix;
+        internal string SynchronizeDeleteDestinationTableFilterFormulaSetting;
         internal string SynchronizeSoftDeleteValue;
         internal object PayloadObject;
         internal object MetadataObject;
@@ -225,7 +225,7 @@ namespace GarbeNia
         internal Action<string> LogAction;
 
         internal StringBuilder LogBuffer;
-        internal bool DumpOnError;
+        internal bool UseLogDumpSetting;
 
         /// <summary>
         /// Represents the stopwatch used to log executing time.
@@ -233,10 +233,10 @@ namespace GarbeNia
         internal Stopwatch SqlTimer;
 
         internal Action<object, StringBuilder> AddLogExecutingAction;
-        internal bool IsFirstPass;
+        internal bool UseStopwatchForSqlExecutingTimeSetting;
         internal bool IgnoreOnMergeUpdateFlag;
-        internal bool HasErrors;
-        internal bool HasWarnings;
+        internal bool IgnoreOnMergeInsertSetting;
+        internal bool TestExecuteAsyncSetting;
         internal bool UseOracleGlobalSequenceIndexTableFlag;
         internal string OracleInsertTableHintText;
         internal string OracleSelectInsertIfNotExistsTableHintText;
@@ -249,26 +249,26 @@ namespace GarbeNia
         internal Assembly ProviderAssembly2;
         internal ResolutionType ResolutionStrategy;
         internal bool? ForceSchemaRefresh;
-        internal bool IsMapped;
+        internal bool DisableInformationSchemaCacheSetting;
         internal bool RowsAffectedEnforced;
-        internal bool? UseDefaultSchema;
-        internal bool SkipValidation;
-        internal bool EnforceNotNull;
-        internal bool TruncateFirst;
+        internal bool? AutoTruncateSetting;
+        internal bool HasColumnEncryptedSetting;
+        internal bool UseTempDbForColumnEncryptedSetting;
+        internal bool InsertKeepIdentitySetting;
         internal bool SkipTriggers;
-        internal bool DisableIndexes;
-        internal bool RebuildIndexes;
-        internal bool UpdateStatistics;
+        internal bool SynchronizeKeepidentitySetting;
+        internal bool IsReadOnlySetting;
+        internal bool SynchronizeOnlyDeleteSetting;
         internal bool UseHoldLock;
         internal bool UseRowLock;
-        internal bool UsePageLock;
-        internal bool UseTablock;
-        internal bool UseXlock;
-        internal bool UseNoLock;
-        internal bool UseSnapshot;
-        internal string SourceSchema;
+        internal bool IsCheckConstraintOnInsertDisabledSetting;
+        internal bool ForceOutputFromUnmodifiedRowSetting;
+        internal bool DisableSqlBulkCopyDirectSetting;
+        internal bool ValidateNoDuplicateKeySetting;
+        internal bool DisableTemporaryTableClusteredIndexSetting;
+        internal string TemporaryTableAppendSqlSetting;
         internal string TargetSchema;
-        internal int? MaxDegreeOfParallelism;
+        internal int? SqlBulkCopyOptionsSetting;
         internal bool? ParallelEnabled;
         internal int MinBatchSize;
         internal int MaxBatchSize;
@@ -302,18 +302,18 @@ namespace GarbeNia
         internal TimeSpan TransactionDelay;
         internal bool CommitOnSuccess;
         internal bool RollbackOnError;
-        internal bool IsNestedTransaction;
-        internal bool HasExternalTransaction;
+        internal bool ValidateAllSourceMappedSetting;
+        internal bool ValidateAllDestinationMappedSetting;
 
         /// <summary>
         /// Gets or sets if an internal transaction must be used by the operation.
         /// </summary>
         public bool UseInternalTransaction
         {
-            get { return this.AutoMapColumns; }
+            get { return this.UseInternalTransactionSetting; }
             set
             {
-                this.AutoMapColumns = value;
+                this.UseInternalTransactionSetting = value;
                 // The local field is updated at once so the getter reflects the value. Copying it
                 // onto a BulkOperation is deferred to the queued action, which runs only when the
                 // actions list is applied.
@@ -363,7 +363,7 @@ namespace GarbeNia
         /// </summary>
         public void Dispose()
         {
-            this.ContextHandle = null;
+            this.DataSourceSetting = null;
         }
 
         /// <summary>

@@ -76,24 +76,23 @@ namespace GarbeNia
 
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression 
         { 
-            // This getter reads BuildLambda, so the synchronize-matched ignore condition is stored
-            // in a field whose name differs from the property; a rename must keep the pairing.
-            get { return BuildLambda; }
+            // This getter reads IgnoreOnSynchronizeMatchedAndConditionLambda, where the synchronize-matched ignore condition is stored.
+            get { return IgnoreOnSynchronizeMatchedAndConditionLambda; }
             set 
             {
-                BuildLambda = value;
+                IgnoreOnSynchronizeMatchedAndConditionLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndConditionExpression = value);
             }
         }
 
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression 
         { 
-            // The synchronize-matched one-not ignore condition lives in CopyLambda; reading or
-            // writing CopyLambda directly bypasses the queued apply step.
-            get { return CopyLambda; }
+            // The synchronize-matched one-not ignore condition lives in IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; reading or
+            // writing IgnoreOnSynchronizeMatchedAndOneNotConditionLambda directly bypasses the queued apply step.
+            get { return IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
             set 
             {
-                CopyLambda = value;
+                IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value;
                 PostOperationActions.Add(x => x.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -172,12 +171,11 @@ namespace GarbeNia
 
         public LambdaExpression LambdaOnMergeUpdateInputExpression 
         { 
-            // The merge-update input expression is stored in DecodeLambda, not in a field named
-            // after the property.
-            get { return DecodeLambda; }
+            // The merge-update input expression is stored in OnMergeUpdateInputLambda.
+            get { return OnMergeUpdateInputLambda; }
             set 
             {
-                DecodeLambda = value;
+                OnMergeUpdateInputLambda = value;
                 PostOperationActions.Add(x => x.LambdaOnMergeUpdateInputExpression = value);
             }
         }
@@ -208,22 +206,22 @@ namespace GarbeNia
 
         public LambdaExpression LambdaOnSynchronizeUpdateInputExpression 
         { 
-            // The synchronize-update input expression is stored in GuardLambda.
-            get { return GuardLambda; }
+            // The synchronize-update input expression is stored in OnSynchronizeUpdateInputLambda.
+            get { return OnSynchronizeUpdateInputLambda; }
             set 
             {
-                GuardLambda = value;
+                OnSynchronizeUpdateInputLambda = value;
                 PostOperationActions.Add(x => x.LambdaOnSynchronizeUpdateInputExpression = value);
             }
         }
 
         public LambdaExpression LambdaOnSynchronizeInsertInputExpression 
         { 
-            // The synchronize-insert input expression is stored in CacheLambda.
-            get { return CacheLambda; }
+            // The synchronize-insert input expression is stored in OnSynchronizeInsertInputLambda.
+            get { return OnSynchronizeInsertInputLambda; }
             set 
             {
-                CacheLambda = value;
+                OnSynchronizeInsertInputLambda = value;
                 PostOperationActions.Add(x => x.LambdaOnSynchronizeInsertInputExpression = value);
             }
         }
