@@ -534,11 +534,11 @@ internal class BulkCommandBuilder
             {
                 var column = columns[j];
                 // Parameter names must match SetValueParameters character for character, because
-                // that method looks parameters up by name. With ForceLowerCase the absolute row
+                // that method looks parameters up by name. With CommandParameterAddRowIndexSetting the absolute row
                 // index is used, otherwise the offset from EndIndex. Row 12 with EndIndex 10 gives
-                // "2_" plus the column position, or "12_" when ForceLowerCase is set.
-                var parameterName = string.Concat("@", batch.Operation.ConnectionName2,
-                    (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex).ToString() + "_",
+                // "2_" plus the column position, or "12_" when CommandParameterAddRowIndexSetting is set.
+                var parameterName = string.Concat("@", batch.Operation.CommandParameterPrefixSetting,
+                    (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex).ToString() + "_",
                     j, batch.Operation.CommandParameterSuffix);
 
                 fields.Add(parameterName + " AS " + column.SourceName);
@@ -620,9 +620,9 @@ internal class BulkCommandBuilder
     public string BuildIndexRangeQuery(BulkBatch batch, DbCommand command, string sql)
     {
         // These names must match SetIndexRangeParameters and SetRowLimitParameters, which look the
-        // parameters up by name. The EndIndex prefix is added only with ForceLowerCase.
-        var sqlTemporaryTableIndex_Start = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
-        var sqlTemporaryTableIndex_End = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
+        // parameters up by name. The EndIndex prefix is added only with CommandParameterAddRowIndexSetting.
+        var sqlTemporaryTableIndex_Start = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
+        var sqlTemporaryTableIndex_End = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
         var stagingTable = IndexRangeSelectTemplate;
         if (batch.Operation.IsPooled && batch.Operation.Context.Warnings.Count > 0)
@@ -931,8 +931,8 @@ internal class BulkCommandBuilder
                 // This must build exactly the name BuildStagingValuesQuery registered for the same
                 // row and column. A mismatch makes the indexer lookups below fail to find the
                 // parameter.
-                var parameterName = string.Concat("@", batch.Operation.ConnectionName2,
-                    (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex).ToString() + "_",
+                var parameterName = string.Concat("@", batch.Operation.CommandParameterPrefixSetting,
+                    (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex).ToString() + "_",
                     j, batch.Operation.CommandParameterSuffix);
 
                 var value = batch.ColumnMappings.GetValue(column.Converter);
@@ -997,8 +997,8 @@ internal class BulkCommandBuilder
 
     public void SetIndexRangeParameters(BulkBatch batch, DbCommand command)
     {
-        var sqlTemporaryTableIndex_Start = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
-        var sqlTemporaryTableIndex_End = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
+        var sqlTemporaryTableIndex_Start = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
+        var sqlTemporaryTableIndex_End = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
         // EndIndex is the lower bound and StartIndex the upper bound, which matches ZZZ_Index >=
         // start AND <= end in IndexRangeSelectTemplate.
@@ -1008,8 +1008,8 @@ internal class BulkCommandBuilder
 
     public void SetRowLimitParameters(BulkBatch batch, DbCommand command)
     {
-        var sqlTemporaryTableIndex_Start = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
-        var sqlTemporaryTableIndex_End = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
+        var sqlTemporaryTableIndex_Start = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
+        var sqlTemporaryTableIndex_End = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
         // The range 0..int.MaxValue selects every row in the temporary table, provided that
         // ZZZ_Index is never negative.

@@ -154,15 +154,15 @@ internal class BulkMappingState
         List<ColumnMapping> columnMappingTemp = null;
         // The swap applies only when PostConfiguration's runtime type is something other than
         // exactly Action<BulkOperation<T>>. A plain action of that type sees and can change the
-        // real ColumnMappings3.
+        // real ColumnMappingsSetting.
         bool skipColumnMapping = bulkOperation.PostConfiguration != null && bulkOperation.PostConfiguration.GetType() != typeof(Action<BulkOperation<T>>);
         if (skipColumnMapping)
         {
             // The current mappings are saved so the callback works on a copy of the internal
             // mappings. The saved list is put back afterwards.
-            columnMappingTemp = bulkOperation.ColumnMappings3;
+            columnMappingTemp = bulkOperation.ColumnMappingsSetting;
             // Cast throws if an element of _internalColumnMapping is not a ColumnMapping.
-            bulkOperation.ColumnMappings3 = bulkOperation._internalColumnMapping.Cast<ColumnMapping>().ToList();
+            bulkOperation.ColumnMappingsSetting = bulkOperation._internalColumnMapping.Cast<ColumnMapping>().ToList();
         }
 
         if (bulkOperation.PostConfiguration != null)
@@ -173,7 +173,7 @@ internal class BulkMappingState
         if (skipColumnMapping)
         {
             // If the callback throws, this line never runs, and the temporary list stays assigned.
-            bulkOperation.ColumnMappings3 = columnMappingTemp;
+            bulkOperation.ColumnMappingsSetting = columnMappingTemp;
         }
     }
 }

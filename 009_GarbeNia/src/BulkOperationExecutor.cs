@@ -416,15 +416,15 @@ internal class BulkOperationExecutor
 
 	public void NotifyOperationCallbacks(BulkOperation operation)
 	{
-		// While audit is disabled, the bag is copied into AuditEntries2. Append mode adds to an
+		// While audit is on, the bag is copied into AuditEntryList. Append mode adds to an
 		// existing list; otherwise the list is replaced.
-		if (operation.AuditDisabled && (!operation.AuditAppendMode || operation.AuditEntries2 == null))
+		if (operation.AuditEnabled && (!operation.AuditAppendMode || operation.AuditEntryList == null))
 		{
-			operation.AuditEntries2 = operation.AuditBag.ToList();
+			operation.AuditEntryList = operation.AuditBag.ToList();
 		}
-		else if (operation.AuditDisabled && operation.AuditEntries2 != null && operation.AuditAppendMode)
+		else if (operation.AuditEnabled && operation.AuditEntryList != null && operation.AuditAppendMode)
 		{
-			operation.AuditEntries2.AddRange(operation.AuditBag.ToList());
+			operation.AuditEntryList.AddRange(operation.AuditBag.ToList());
 		}
 
 		if (operation.AfterExecute != null)
@@ -963,10 +963,10 @@ internal class BulkOperationExecutor
 
 									// The cached command text is reused only when the batch is
 									// full-sized and unchanged. The first batch, a retry,
-									// ForceLowerCase, or a shorter final batch (for example 350
+									// CommandParameterAddRowIndexSetting, or a shorter final batch (for example 350
 									// rows with BatchSize 1000) clears it so the Before* hook
 									// rebuilds it.
-									var rebuildCommand = isRetrying || i == 0 || action.Operation.ForceLowerCase || endIndex - startIndex + 1 != action.BatchSize;
+									var rebuildCommand = isRetrying || i == 0 || action.Operation.CommandParameterAddRowIndexSetting || endIndex - startIndex + 1 != action.BatchSize;
 
 									if (rebuildCommand)
 									{

@@ -112,7 +112,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Deleted, 1);
 
                         AuditEntry audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Delete, Values = new List<AuditEntryItem>() };
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(audit);
                         }
@@ -173,7 +173,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
                     bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 
                     AuditEntry audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
-                    if (bulkOperation.AuditDisabled)
+                    if (bulkOperation.AuditEnabled)
                     {
                         bulkOperation.AuditBag.Add(audit);
                     }
@@ -236,7 +236,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
                         audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(audit);
                         }
@@ -319,7 +319,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 
                         AuditEntry insertAudit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Insert, Values = new List<AuditEntryItem>() };
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(insertAudit);
                         }
@@ -381,7 +381,7 @@ internal class BulkOperationExecutor2 : BulkOperationExecutor
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
                         audit = new AuditEntry { TableName = bulkOperation.Context.MappedName, Date = DateTime.Now, Action = AuditActionType.Update, Values = new List<AuditEntryItem>() };
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(audit);
                         }

@@ -144,7 +144,7 @@ internal class SqlServerBulkProvider : BulkOperationExecutor
                 }
             }
 
-            if (operation.AuditDisabled)
+            if (operation.AuditEnabled)
                 operation.AuditBag.Add(entry);
         }
     }

@@ -324,7 +324,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					});
 				}
 			}
-			if (operation.AuditDisabled)
+			if (operation.AuditEnabled)
 			{
 				operation.AuditBag.Add(entry);
 			}
@@ -449,7 +449,7 @@ internal class BulkOperationProvider : BulkOperationExecutor
 					});
 				}
 			}
-			if (operation.AuditDisabled)
+			if (operation.AuditEnabled)
 			{
 				operation.AuditBag.Add(entry);
 			}

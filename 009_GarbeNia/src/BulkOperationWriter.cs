@@ -237,7 +237,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
                             Values = new List<AuditEntryItem>()
                         };
 
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                             bulkOperation.AuditBag.Add(auditEntry);
 
                         foreach (BulkColumnInfo column in bulkOperation.Context.PrimaryKeys)
@@ -355,7 +355,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
                 };
                 bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 
-                if (bulkOperation.AuditDisabled)
+                if (bulkOperation.AuditEnabled)
                     bulkOperation.AuditBag.Add(auditEntry);
 
                 foreach (BulkColumnInfo column in bulkOperation.Context.PrimaryKeys)
@@ -424,7 +424,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
                         };
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                             bulkOperation.AuditBag.Add(auditEntry);
 
                         foreach (BulkColumnInfo column in bulkOperation.Context.PrimaryKeys)
@@ -553,7 +553,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
                     };
                     bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Inserted, 1);
 
-                    if (bulkOperation.AuditDisabled)
+                    if (bulkOperation.AuditEnabled)
                         bulkOperation.AuditBag.Add(auditEntry);
 
                     foreach (BulkColumnInfo column in bulkOperation.Context.PrimaryKeys)
@@ -617,7 +617,7 @@ internal class BulkOperationWriter : BulkOperationExecutor
                         };
                         bulkOperation.AddRowsAffected(BulkOperation.RowOperationKind.Updated, 1);
 
-                        if (bulkOperation.AuditDisabled)
+                        if (bulkOperation.AuditEnabled)
                             bulkOperation.AuditBag.Add(auditEntry);
 
                         foreach (BulkColumnInfo column in bulkOperation.Context.PrimaryKeys)

@@ -1035,20 +1035,20 @@ internal class BulkSqlGenerator
     private static string GetRowParameterName(BulkBatch batch, int rowIndex, int columnIndex)
     {
         var operation = batch.Operation;
-        // With ForceLowerCase the absolute row index goes into the name. Otherwise the index is
+        // With CommandParameterAddRowIndexSetting the absolute row index goes into the name. Otherwise the index is
         // relative to batch.EndIndex, so row 10 of a batch starting at 10 gives "z_" +
-        // ConnectionName2 + "0_" + column + suffix. BuildValuesCommandText and
+        // CommandParameterPrefixSetting + "0_" + column + suffix. BuildValuesCommandText and
         // SetRowParameterValues both call this, so they always agree on the names.
-        string rowPart = operation.ForceLowerCase ? rowIndex + "_" : (rowIndex - batch.EndIndex) + "_";
-        return "z_" + operation.ConnectionName2 + rowPart + columnIndex + operation.CommandParameterSuffix;
+        string rowPart = operation.CommandParameterAddRowIndexSetting ? rowIndex + "_" : (rowIndex - batch.EndIndex) + "_";
+        return "z_" + operation.CommandParameterPrefixSetting + rowPart + columnIndex + operation.CommandParameterSuffix;
     }
 
     private static string GetIndexParameterName(BulkBatch batch, string name)
     {
         var operation = batch.Operation;
-        // The batch's EndIndex is part of the name only when ForceLowerCase is set. Otherwise
+        // The batch's EndIndex is part of the name only when CommandParameterAddRowIndexSetting is set. Otherwise
         // every batch on the connection uses the same start and end names.
-        return operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + name + operation.CommandParameterSuffix;
+        return operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + name + operation.CommandParameterSuffix;
     }
 
     private static string GetColumnTypePrefix(BulkColumnInfo column)

@@ -178,11 +178,11 @@ internal class BulkStatementBuilder
             {
                 BulkColumnInfo column = keys[k];
                 // The name must match, character for character, the one built in
-                // AssignDeleteParameterValues. With ForceLowerCase the row number is the absolute
+                // AssignDeleteParameterValues. With CommandParameterAddRowIndexSetting the row number is the absolute
                 // index; otherwise it is relative to EndIndex. For example, with EndIndex 100, row
-                // 102, key 1, ConnectionName2 "p" and an empty suffix, the name is "@pk_p2_1", or
-                // "@pk_p102_1" with ForceLowerCase.
-                string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                // 102, key 1, CommandParameterPrefixSetting "p" and an empty suffix, the name is "@pk_p2_1", or
+                // "@pk_p102_1" with CommandParameterAddRowIndexSetting.
+                string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -222,7 +222,7 @@ internal class BulkStatementBuilder
             DbParameter indexParameter = command.CreateParameter();
             indexParameter.DbType = DbType.Int32;
             // ZZZ_Index parameters are always named by the relative row number, whatever
-            // ForceLowerCase says. Their value is the absolute index, set in the Assign methods,
+            // CommandParameterAddRowIndexSetting says. Their value is the absolute index, set in the Assign methods,
             // so output rows can be mapped back to source rows.
             indexParameter.ParameterName = "@ZZZ_Index_" + (index - batch.EndIndex);
             command.Parameters.Add(indexParameter);
@@ -306,7 +306,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < columns.Count; k++)
             {
                 BulkColumnInfo column = columns[k];
-                string parameterName = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -332,7 +332,7 @@ internal class BulkStatementBuilder
                 for (int k = 0; k < keys.Count; k++)
                 {
                     BulkColumnInfo column = keys[k];
-                    string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                    string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                     DbParameter parameter = command.CreateParameter();
                     parameter.ParameterName = parameterName;
@@ -460,7 +460,7 @@ internal class BulkStatementBuilder
                 // The i_, u_ and pk_ prefixes keep the insert, update and key parameters of the
                 // same row and position apart. Without them, "@p0_0" would be created twice in one
                 // command.
-                string parameterName = "@i_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@i_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -482,7 +482,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < updateColumns.Count; k++)
             {
                 BulkColumnInfo column = updateColumns[k];
-                string parameterName = "@u_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@u_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -517,7 +517,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < keys.Count; k++)
             {
                 BulkColumnInfo column = keys[k];
-                string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -626,7 +626,7 @@ internal class BulkStatementBuilder
                 for (int k = 0; k < list.Count; k++)
                 {
                     BulkColumnInfo column = list[k];
-                    string parameterName = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                    string parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                     DbParameter parameter = command.CreateParameter();
                     parameter.ParameterName = parameterName;
@@ -666,7 +666,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < keys.Count; k++)
             {
                 BulkColumnInfo column = keys[k];
-                string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
 
                 DbParameter parameter = command.CreateParameter();
                 parameter.ParameterName = parameterName;
@@ -724,7 +724,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < keys.Count; k++)
             {
                 BulkColumnInfo column = keys[k];
-                string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 // ADO.NET sends a null Value as a missing value rather than SQL NULL, so a null is
                 // converted to DBNull.Value.
@@ -750,7 +750,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < columns.Count; k++)
             {
                 BulkColumnInfo column = columns[k];
-                string parameterName = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -764,7 +764,7 @@ internal class BulkStatementBuilder
                 for (int k = 0; k < keys.Count; k++)
                 {
                     BulkColumnInfo column = keys[k];
-                    string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                    string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                     object value = batch.ColumnMappings.GetValue(column.Converter);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
                 }
@@ -805,7 +805,7 @@ internal class BulkStatementBuilder
                 for (int k = 0; k < insertColumns.Count; k++)
                 {
                     BulkColumnInfo column = insertColumns[k];
-                    string parameterName = "@i_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                    string parameterName = "@i_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                     object value = batch.ColumnMappings.GetValue(column.Converter);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
                 }
@@ -813,7 +813,7 @@ internal class BulkStatementBuilder
                 for (int k = 0; k < updateColumns.Count; k++)
                 {
                     BulkColumnInfo column = updateColumns[k];
-                    string parameterName = "@u_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                    string parameterName = "@u_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                     object value = batch.ColumnMappings.GetValue(column.Converter);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
                 }
@@ -821,7 +821,7 @@ internal class BulkStatementBuilder
                 for (int k = 0; k < keys.Count; k++)
                 {
                     BulkColumnInfo column = keys[k];
-                    string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                    string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                     object value = batch.ColumnMappings.GetValue(column.Converter);
                     command.Parameters[parameterName].Value = value ?? DBNull.Value;
 
@@ -859,7 +859,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < insertColumns.Count; k++)
             {
                 BulkColumnInfo column = insertColumns[k];
-                string parameterName = "@i_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@i_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -867,7 +867,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < updateColumns.Count; k++)
             {
                 BulkColumnInfo column = updateColumns[k];
-                string parameterName = "@u_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@u_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -875,7 +875,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < keys.Count; k++)
             {
                 BulkColumnInfo column = keys[k];
-                string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -901,7 +901,7 @@ internal class BulkStatementBuilder
             for (int k = 0; !batch.Operation.InternalOptions.IsBulkUpdateFromSynchronizeSoftDelete && k < columns.Count; k++)
             {
                 BulkColumnInfo column = columns[k];
-                string parameterName = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }
@@ -909,7 +909,7 @@ internal class BulkStatementBuilder
             for (int k = 0; k < keys.Count; k++)
             {
                 BulkColumnInfo column = keys[k];
-                string parameterName = "@pk_" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
+                string parameterName = "@pk_" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? index : index - batch.EndIndex) + "_" + k + batch.Operation.CommandParameterSuffix;
                 object value = batch.ColumnMappings.GetValue(column.Converter);
                 command.Parameters[parameterName].Value = value ?? DBNull.Value;
             }

@@ -454,7 +454,7 @@ internal class BulkSynchronizer : BulkOperationExecutor
 						entry.Values.Add(new AuditEntryItem { ColumnName = column.DefaultExpression, NewValue = newValue });
 					}
 
-					if (operation.AuditDisabled)
+					if (operation.AuditEnabled)
 					{
 						operation.AuditBag.Add(entry);
 					}
@@ -482,7 +482,7 @@ internal class BulkSynchronizer : BulkOperationExecutor
 						entry.Values.Add(new AuditEntryItem { ColumnName = column.DefaultExpression, OldValue = oldValue, NewValue = newValue });
 					}
 
-					if (operation.AuditDisabled)
+					if (operation.AuditEnabled)
 					{
 						operation.AuditBag.Add(entry);
 					}
@@ -531,7 +531,7 @@ internal class BulkSynchronizer : BulkOperationExecutor
 						}
 					}
 
-					if (operation.AuditDisabled)
+					if (operation.AuditEnabled)
 					{
 						operation.AuditBag.Add(entry);
 					}
@@ -556,7 +556,7 @@ internal class BulkSynchronizer : BulkOperationExecutor
 						entry.Values.Add(new AuditEntryItem { ColumnName = column.DefaultExpression, OldValue = oldValue });
 					}
 
-					if (operation.AuditDisabled)
+					if (operation.AuditEnabled)
 					{
 						operation.AuditBag.Add(entry);
 					}

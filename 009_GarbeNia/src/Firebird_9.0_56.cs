@@ -97,7 +97,7 @@ internal class BulkSqlBuilder
 
 			if (column.DefaultExpression != "ZZZ_Index")
 			{
-				var parameterName = "@" + batch.Operation.ConnectionName2 + "0_" + parameterIndex + batch.Operation.CommandParameterSuffix;
+				var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + "0_" + parameterIndex + batch.Operation.CommandParameterSuffix;
 				conditions.Add("DestinationTable." + column.Collation + " = " + parameterName);
 			}
 		}
@@ -111,7 +111,7 @@ internal class BulkSqlBuilder
 	}
 
 	/// <summary>
-	/// Every value uses row 0, so this text covers one entity per command. Without ForceLowerCase
+	/// Every value uses row 0, so this text covers one entity per command. Without CommandParameterAddRowIndexSetting
 	/// the row part becomes 0 - EndIndex, for example -5 when EndIndex is 5.
 	/// </summary>
 	public string BuildMergeValues(BulkBatch batch)
@@ -123,8 +123,8 @@ internal class BulkSqlBuilder
 		for (var index = 0; index < columns.Count; index++)
 		{
 			// position is never advanced, so every column refers to the same single row.
-			var parameterName = "@" + batch.Operation.ConnectionName2 +
-								(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+			var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+								(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 								batch.Operation.Context.Overrides.IndexOf(columns[index]) + batch.Operation.CommandParameterSuffix;
 			values.Add(parameterName);
 		}
@@ -193,8 +193,8 @@ internal class BulkSqlBuilder
 					var column = columns[index];
 					if (column.DefaultExpression != "ZZZ_Index")
 					{
-						var parameterName = "@" + batch.Operation.ConnectionName2 +
-											(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+						var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+											(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 											index + batch.Operation.CommandParameterSuffix;
 						keyConditions.Add("DestinationTable." + column.Collation + " = " + parameterName);
 					}
@@ -217,8 +217,8 @@ internal class BulkSqlBuilder
 			var column = keyColumns[index];
 			if (column.DefaultExpression != "ZZZ_Index")
 			{
-				var parameterName = "@PK_" + batch.Operation.ConnectionName2 +
-									(batch.Operation.ForceLowerCase ? keyPosition : keyPosition - batch.EndIndex) + "_" +
+				var parameterName = "@PK_" + batch.Operation.CommandParameterPrefixSetting +
+									(batch.Operation.CommandParameterAddRowIndexSetting ? keyPosition : keyPosition - batch.EndIndex) + "_" +
 									index + batch.Operation.CommandParameterSuffix;
 				conditions.Add("DestinationTable." + column.Collation + " = " + parameterName);
 			}
@@ -239,8 +239,8 @@ internal class BulkSqlBuilder
 		var position = 0;
 		for (var index = 0; index < columns.Count; index++)
 		{
-			var parameterName = "@" + batch.Operation.ConnectionName2 +
-								(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+			var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+								(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 								index + batch.Operation.CommandParameterSuffix;
 			values.Add(parameterName);
 		}
@@ -406,11 +406,11 @@ internal class BulkSqlBuilder
 
 				// The parameter name is this builder's contract with BindParameterValues, which
 				// looks each parameter up by the same name. Both must use the same prefix, row
-				// number and column index. Without ForceLowerCase the row number is relative to
-				// the batch, so with EndIndex 10 row 12 becomes "@" + ConnectionName2 + "2_" +
+				// number and column index. Without CommandParameterAddRowIndexSetting the row number is relative to
+				// the batch, so with EndIndex 10 row 12 becomes "@" + CommandParameterPrefixSetting + "2_" +
 				// index.
-				var parameterName = "@" + batch.Operation.ConnectionName2 +
-									(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+				var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+									(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 									index + batch.Operation.CommandParameterSuffix;
 
 				var columnType = (int)column.SchemaColumn.DbType;
@@ -585,8 +585,8 @@ internal class BulkSqlBuilder
 				for (var index = 0; index < columns.Count; index++)
 				{
 					var column = columns[index];
-					var parameterName = "@" + batch.Operation.ConnectionName2 +
-										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+					var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+										(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 										index + batch.Operation.CommandParameterSuffix;
 					var value = batch.ColumnMappings.GetValue(column.Converter);
 					// A null value is sent as DBNull, because ADO.NET does not send a parameter
@@ -607,8 +607,8 @@ internal class BulkSqlBuilder
 				for (var index = 0; index < columns.Count; index++)
 				{
 					var column = columns[index];
-					var parameterName = "@" + batch.Operation.ConnectionName2 +
-										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+					var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+										(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 										index + batch.Operation.CommandParameterSuffix;
 					var value = batch.ColumnMappings.GetValue(column.Converter);
 					command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -632,8 +632,8 @@ internal class BulkSqlBuilder
 						continue;
 					}
 
-					var parameterName = "@" + batch.Operation.ConnectionName2 +
-										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+					var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+										(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 										index + batch.Operation.CommandParameterSuffix;
 					var value = batch.ColumnMappings.GetValue(column.Converter);
 					command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -667,8 +667,8 @@ internal class BulkSqlBuilder
 					for (var index = 0; index < columns.Count; index++)
 					{
 						var column = columns[index];
-						var parameterName = "@" + batch.Operation.ConnectionName2 +
-											(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+						var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+											(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 											index + batch.Operation.CommandParameterSuffix;
 						var value = batch.ColumnMappings.GetValue(column.Converter);
 						command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -691,8 +691,8 @@ internal class BulkSqlBuilder
 				for (var index = 0; index < columns.Count; index++)
 				{
 					var column = columns[index];
-					var parameterName = "@" + batch.Operation.ConnectionName2 +
-										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+					var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+										(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 										bulkOperation.Context.Overrides.IndexOf(column) + batch.Operation.CommandParameterSuffix;
 					var value = batch.ColumnMappings.GetValue(column.Converter);
 					command.Parameters[parameterName].Value = value ?? DBNull.Value;
@@ -703,16 +703,16 @@ internal class BulkSqlBuilder
 
 	/// <summary>
 	/// The range parameters are set to 0 and int.MaxValue, so the range covers every index. Their
-	/// names include EndIndex only when ForceLowerCase is set, which must match how the parameters
+	/// names include EndIndex only when CommandParameterAddRowIndexSetting is set, which must match how the parameters
 	/// were named when they were created.
 	/// </summary>
 	public void BindIndexRangeParameters(BulkBatch batch, DbCommand command)
 	{
-		var indexStart = "@" + batch.Operation.ConnectionName2 +
-						 (batch.Operation.ForceLowerCase ? batch.EndIndex + "_" : "") +
+		var indexStart = "@" + batch.Operation.CommandParameterPrefixSetting +
+						 (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex + "_" : "") +
 						 "IndexStart" + batch.Operation.CommandParameterSuffix;
-		var indexEnd = "@" + batch.Operation.ConnectionName2 +
-					   (batch.Operation.ForceLowerCase ? batch.EndIndex + "_" : "") +
+		var indexEnd = "@" + batch.Operation.CommandParameterPrefixSetting +
+					   (batch.Operation.CommandParameterAddRowIndexSetting ? batch.EndIndex + "_" : "") +
 					   "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
 		command.Parameters[indexStart].Value = 0;
@@ -835,8 +835,8 @@ internal class BulkSqlBuilder
 
 				if (column.DefaultExpression != "ZZZ_Index")
 				{
-					var parameterName = "@" + batch.Operation.ConnectionName2 +
-										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+					var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+										(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 										parameterIndex + batch.Operation.CommandParameterSuffix;
 					conditions.Add("DestinationTable." + column.Collation + " = " + parameterName);
 				}
@@ -958,8 +958,8 @@ internal class BulkSqlBuilder
 				if (column.DefaultExpression != "ZZZ_Index")
 				{
 					var parameterIndex = batch.Operation.Context.Overrides.IndexOf(column);
-					var parameterName = "@" + batch.Operation.ConnectionName2 +
-										(batch.Operation.ForceLowerCase ? position : position - batch.EndIndex) + "_" +
+					var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting +
+										(batch.Operation.CommandParameterAddRowIndexSetting ? position : position - batch.EndIndex) + "_" +
 										parameterIndex + batch.Operation.CommandParameterSuffix;
 					assignments.Add("DestinationTable." + column.Collation + " = " + parameterName);
 				}

@@ -184,7 +184,7 @@ internal class MySqlBulkProvider : BulkOperationExecutor
 				}
 			}
 
-			if (bulk.AuditDisabled) {
+			if (bulk.AuditEnabled) {
 				bulk.AuditBag.Add(entry);
 			}
 		}

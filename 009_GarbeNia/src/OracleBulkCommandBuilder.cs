@@ -167,9 +167,9 @@ internal class OracleBulkCommandBuilder
         if (string.IsNullOrEmpty(InsertSql))
         {
             BulkOperation operation = batch.Operation;
-            // A RETURNING clause is added when output columns exist or AuditDisabled is set. With
-            // AuditDisabled set and no output columns, BuildReturningClause throws.
-            bool hasReturning = operation.AuditDisabled || operation.Context.Filters.Count > 0;
+            // A RETURNING clause is added when output columns exist or AuditEnabled is set. With
+            // AuditEnabled set and no output columns, BuildReturningClause throws.
+            bool hasReturning = operation.AuditEnabled || operation.Context.Filters.Count > 0;
             string sql;
 
             if (operation.Context.ChildTables.Count > 0)
@@ -216,7 +216,7 @@ internal class OracleBulkCommandBuilder
 
         if (string.IsNullOrEmpty(UpdateSql))
         {
-            bool hasReturning = batch.Operation.AuditDisabled || batch.Operation.Context.Filters.Count > 0;
+            bool hasReturning = batch.Operation.AuditEnabled || batch.Operation.Context.Filters.Count > 0;
             // Both choices carry a RETURNING clause, because the update always reports the
             // IsUpdated flag.
             string sql = hasReturning ? UpdateReturningInsertReturningCommandTemplate : UpdateReturningInsertCommandTemplate;
@@ -259,7 +259,7 @@ internal class OracleBulkCommandBuilder
         if (string.IsNullOrEmpty(UpdateOnlySql))
         {
             BulkOperation operation = batch.Operation;
-            bool hasReturning = operation.AuditDisabled || operation.Context.Filters.Count > 0;
+            bool hasReturning = operation.AuditEnabled || operation.Context.Filters.Count > 0;
             string sql = hasReturning ? UpdateReturningCommandTemplate : UpdateCommandTemplate;
             sql = sql.Replace("@(Model.PrimaryKeyStagingJoin)", BuildPrimaryKeyStagingJoin(batch))
                 .Replace("@(Model.UpdateSetNameAndParameter)", BuildUpdateSetClause(batch))
@@ -405,7 +405,7 @@ internal class OracleBulkCommandBuilder
     {
         List<BulkColumnInfo> outputColumns = batch.Operation.Context.Filters;
         // Audit without any output column cannot produce a RETURNING target.
-        if (outputColumns.Count == 0 && batch.Operation.AuditDisabled && !includeIsUpdated)
+        if (outputColumns.Count == 0 && batch.Operation.AuditEnabled && !includeIsUpdated)
         {
             throw new Exception("Oops! The UseAudit feature is not supported for Oracle yet.");
         }

@@ -325,9 +325,9 @@ internal class OracleBulkProvider : BulkOperationExecutor
             return;
         }
 
-        // Output values are copied back when audit is disabled or output columns exist;
+        // Output values are copied back when audit is on or output columns exist;
         // ApplyOutputIfNeeded checks again that output columns exist.
-        bool detectIdentityOutputValue = c.Operation.AuditDisabled == true || c.Operation.Context.Filters.Count > 0;
+        bool detectIdentityOutputValue = c.Operation.AuditEnabled == true || c.Operation.Context.Filters.Count > 0;
 
         var rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 
@@ -475,7 +475,7 @@ ON COMMIT PRESERVE DEFINITION";
     {
         // The condition is read before execution, because the merge path changes the bind count
         // and parameters in between.
-        bool detectIdentityOutputValue = c.Operation.AuditDisabled == true || c.Operation.Context.Filters.Count > 0;
+        bool detectIdentityOutputValue = c.Operation.AuditEnabled == true || c.Operation.Context.Filters.Count > 0;
 
         int rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 
@@ -729,7 +729,7 @@ ON COMMIT PRESERVE DEFINITION";
     /// <param name="cmd">Sql command to execute.</param>
     public override void FinishUpdateCommand(BulkBatch c, DbCommand cmd)
     {
-        bool detectIdentityOutputValue = c.Operation.AuditDisabled == true || c.Operation.Context.Filters.Count > 0;
+        bool detectIdentityOutputValue = c.Operation.AuditEnabled == true || c.Operation.Context.Filters.Count > 0;
 
         var rowAffected = ExecuteBulkCommand(cmd, c.Operation);
 

@@ -449,11 +449,11 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
 
     public override void FinishDeleteCommand(BulkBatch batch, DbCommand command)
     {
-        if (batch.Operation.AuditDisabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
+        if (batch.Operation.AuditEnabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable dt = null;
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 // The command text is saved so the same command can first run the audit query and
                 // then be restored to run the real statement.
@@ -470,7 +470,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
             // the change.
             ExecuteCommand(command, batch.Operation);
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 AddDeleteAudit(batch.Operation, dt);
             }
@@ -566,11 +566,11 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
     {
         // Output parameters are read only after ExecuteCommand, because their values exist only
         // once the statement has run.
-        if (batch.Operation.AuditDisabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
+        if (batch.Operation.AuditEnabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             ExecuteCommand(command, batch.Operation);
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 AddInsertAudit(batch.Operation, command);
             }
@@ -605,11 +605,11 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
             return;
         }
 
-        if (batch.Operation.AuditDisabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
+        if (batch.Operation.AuditEnabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable dt = null;
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 var cmdBuildTable = command.CommandText;
 
@@ -622,7 +622,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
 
             ExecuteCommand(command, batch.Operation);
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 AddUpdateAudit(batch.Operation, command, dt);
             }
@@ -740,11 +740,11 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
 
     public override void FinishUpdateCommand(BulkBatch batch, DbCommand command)
     {
-        if (batch.Operation.AuditDisabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
+        if (batch.Operation.AuditEnabled || (batch.Operation.Context.Filters.Count > 0 && batch.Operation.ActionType != BulkOperationActionType.Delete))
         {
             DataTable dt = null;
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 var cmdBuildTable = command.CommandText;
 
@@ -757,7 +757,7 @@ internal class SqlServerBulkProvider3 : BulkOperationExecutor
 
             ExecuteCommand(command, batch.Operation);
 
-            if (batch.Operation.AuditDisabled)
+            if (batch.Operation.AuditEnabled)
             {
                 AddUpdateAudit(batch.Operation, command, dt);
             }

@@ -451,7 +451,7 @@ partial class SqlStatementBuilder
 
     /// <summary>
     /// Parameter names must match the ones created in BuildInlineStagingSource for the same index
-    /// and column; the names are indexed by absolute row when ForceLowerCase is set, otherwise by
+    /// and column; the names are indexed by absolute row when CommandParameterAddRowIndexSetting is set, otherwise by
     /// row offset within the batch.
     /// </summary>
     public void BindRowParameters(BulkBatch batch, DbCommand command)
@@ -473,7 +473,7 @@ partial class SqlStatementBuilder
             for (var i2 = 0; i2 < listColumns.Count; i2++)
             {
                 var column = listColumns[i2];
-                var parameterName = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? i1.ToString() : (i1 - batch.EndIndex).ToString()) + "_" + i2 + batch.Operation.CommandParameterSuffix;
+                var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? i1.ToString() : (i1 - batch.EndIndex).ToString()) + "_" + i2 + batch.Operation.CommandParameterSuffix;
                 var value = batch.ColumnMappings.GetValue(column.Converter);
 
                 if (value != null && convertEnumToUnderlying)
@@ -564,8 +564,8 @@ partial class SqlStatementBuilder
 
         // Must yield the same names as BuildIndexRangeSource; the range is inclusive, with
         // EndIndex as the start and StartIndex as the end.
-        var parameterStart1 = "@" + operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
-        var parameterEnd1 = "@" + operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
+        var parameterStart1 = "@" + operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
+        var parameterEnd1 = "@" + operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
 
         command.Parameters[parameterStart1].Value = batch.EndIndex;
         command.Parameters[parameterEnd1].Value = batch.StartIndex;
@@ -575,8 +575,8 @@ partial class SqlStatementBuilder
     {
         var operation = batch.Operation;
 
-        var parameterStart1 = "@" + operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
-        var parameterEnd1 = "@" + operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
+        var parameterStart1 = "@" + operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
+        var parameterEnd1 = "@" + operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
 
         // Binds 0 to int.MaxValue, which selects every staged row regardless of the batch.
         command.Parameters[parameterStart1].Value = 0;
@@ -679,7 +679,7 @@ partial class SqlStatementBuilder
             for (var i2 = 0; i2 < listColumns.Count; i2++)
             {
                 var column = listColumns[i2];
-                var columnValue = "@" + batch.Operation.ConnectionName2 + (batch.Operation.ForceLowerCase ? i1.ToString() : (i1 - batch.EndIndex).ToString()) + "_" + i2 + batch.Operation.CommandParameterSuffix;
+                var columnValue = "@" + batch.Operation.CommandParameterPrefixSetting + (batch.Operation.CommandParameterAddRowIndexSetting ? i1.ToString() : (i1 - batch.EndIndex).ToString()) + "_" + i2 + batch.Operation.CommandParameterSuffix;
                 var temp1 = "";
                 var temp2 = "";
 
@@ -748,8 +748,8 @@ partial class SqlStatementBuilder
     public string BuildIndexRangeSource(BulkBatch batch, DbCommand command, string commandText)
     {
         var operation = batch.Operation;
-        var parameterStart = "@" + operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
-        var parameterEnd = "@" + operation.ConnectionName2 + (operation.ForceLowerCase ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
+        var parameterStart = "@" + operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + operation.CommandParameterSuffix;
+        var parameterEnd = "@" + operation.CommandParameterPrefixSetting + (operation.CommandParameterAddRowIndexSetting ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + operation.CommandParameterSuffix;
 
         var select = SelectIndexRangeTemplate;
 

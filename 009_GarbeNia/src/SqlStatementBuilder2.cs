@@ -970,10 +970,10 @@ OUTPUT
                 var column = columns[x];
 
                 // Parameter names must match exactly the names that BindBulkParameters computes
-                // later. Without ForceLowerCase the row part is relative to the batch: row 12 of a
-                // batch starting at 10 becomes "2_". With ForceLowerCase it is the absolute row
+                // later. Without CommandParameterAddRowIndexSetting the row part is relative to the batch: row 12 of a
+                // batch starting at 10 becomes "2_". With CommandParameterAddRowIndexSetting it is the absolute row
                 // number, "12_". The column position x follows, then the suffix.
-                var parameterName = "@" + batch.Operation.ConnectionName2 + ((!batch.Operation.ForceLowerCase) ? (row - batch.EndIndex).ToString() + "_" : row.ToString() + "_") + x + batch.Operation.CommandParameterSuffix;
+                var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + ((!batch.Operation.CommandParameterAddRowIndexSetting) ? (row - batch.EndIndex).ToString() + "_" : row.ToString() + "_") + x + batch.Operation.CommandParameterSuffix;
 
                 // When DbType compares equal to zero and a precision is set, the parameter is
                 // wrapped in a CAST to DECIMAL(precision, scale). This keeps the staging column
@@ -1115,7 +1115,7 @@ OUTPUT
                 {
                     var column = columns[x];
 
-                    var parameterName = "@" + batch.Operation.ConnectionName2 + ((!batch.Operation.ForceLowerCase) ? (row - batch.EndIndex).ToString() + "_" : row.ToString() + "_") + x + batch.Operation.CommandParameterSuffix;
+                    var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + ((!batch.Operation.CommandParameterAddRowIndexSetting) ? (row - batch.EndIndex).ToString() + "_" : row.ToString() + "_") + x + batch.Operation.CommandParameterSuffix;
 
                     object value = batch.ColumnMappings.GetValue(column.Converter);
 
@@ -1157,7 +1157,7 @@ OUTPUT
             {
                 var column = columns[x];
 
-                var parameterName = "@" + batch.Operation.ConnectionName2 + ((!batch.Operation.ForceLowerCase) ? (row - batch.EndIndex).ToString() + "_" : row.ToString() + "_") + x + batch.Operation.CommandParameterSuffix;
+                var parameterName = "@" + batch.Operation.CommandParameterPrefixSetting + ((!batch.Operation.CommandParameterAddRowIndexSetting) ? (row - batch.EndIndex).ToString() + "_" : row.ToString() + "_") + x + batch.Operation.CommandParameterSuffix;
 
                 object value = batch.ColumnMappings.GetValue(column.Converter);
 
@@ -1168,10 +1168,10 @@ OUTPUT
 
     public void BindIndexRange(BulkBatch batch, DbCommand command)
     {
-        // The index range is opened to its full span, from 0 to int.MaxValue. With ForceLowerCase,
+        // The index range is opened to its full span, from 0 to int.MaxValue. With CommandParameterAddRowIndexSetting,
         // the name carries EndIndex as its row prefix.
-        var startIndexParameterName = "@" + batch.Operation.ConnectionName2 + ((batch.Operation.ForceLowerCase) ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
-        var endIndexParameterName = "@" + batch.Operation.ConnectionName2 + ((batch.Operation.ForceLowerCase) ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
+        var startIndexParameterName = "@" + batch.Operation.CommandParameterPrefixSetting + ((batch.Operation.CommandParameterAddRowIndexSetting) ? batch.EndIndex.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
+        var endIndexParameterName = "@" + batch.Operation.CommandParameterPrefixSetting + ((batch.Operation.CommandParameterAddRowIndexSetting) ? batch.EndIndex.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
 
         command.Parameters[startIndexParameterName].Value = 0;
         command.Parameters[endIndexParameterName].Value = int.MaxValue;

@@ -780,17 +780,17 @@ namespace GarbeNia
             EnsureNoColumnOptionsForIncludeGraph();
 
             // The target may reuse type information when the source either asked for it or has
-            // already initialized. IsInitialized is then reset so the target runs its own
+            // already initialized. IncludeGraphSetting is then reset so the target runs its own
             // initialization for its own entity type.
-            bulkOperation.UseTypeCache = this.UseTypeCache || this.IsInitialized;
-            bulkOperation.IsInitialized = false;
+            bulkOperation.UseTypeCache = this.UseTypeCache || this.IncludeGraphSetting;
+            bulkOperation.IncludeGraphSetting = false;
             bulkOperation.IsReadCommitted = this.IsReadCommitted;
             bulkOperation.AutoResolveNames = this.AutoResolveNames;
             bulkOperation.IsPooled = this.IsPooled;
             bulkOperation.IsBatched = this.IsBatched;
-            bulkOperation.AuditEntries2 = this.AuditEntries2;
+            bulkOperation.AuditEntryList = this.AuditEntryList;
             bulkOperation.AuditAppendMode = this.AuditAppendMode;
-            bulkOperation.AuditMode2 = this.AuditMode2;
+            bulkOperation.AuditModeSetting = this.AuditModeSetting;
             bulkOperation.AutoMap2 = this.AutoMap2;
             bulkOperation.IsFinalized = this.IsFinalized;
             bulkOperation.UseNullCheck = this.UseNullCheck;
@@ -802,9 +802,9 @@ namespace GarbeNia
             bulkOperation.IsDeferred2 = this.IsDeferred2;
             bulkOperation.KeepSourceOrder = this.KeepSourceOrder;
             bulkOperation.CaseSensitivity = this.CaseSensitivity;
-            bulkOperation.ForceLowerCase = this.ForceLowerCase;
-            bulkOperation.ConnectionName2 = this.ConnectionName2;
-            bulkOperation.ProviderName = this.ProviderName;
+            bulkOperation.CommandParameterAddRowIndexSetting = this.CommandParameterAddRowIndexSetting;
+            bulkOperation.CommandParameterPrefixSetting = this.CommandParameterPrefixSetting;
+            bulkOperation.CommandParameterSuffixSetting = this.CommandParameterSuffixSetting;
             // The target uses the same connection and transaction values as this operation. The
             // copy therefore takes part in the same transaction as the source.
             bulkOperation.Connection2 = this.Connection2;
@@ -814,7 +814,7 @@ namespace GarbeNia
             bulkOperation.Provider3 = this.Provider3;
             // The target is given the same data source value as this operation.
             bulkOperation.RawDataSource = this.RawDataSource;
-            bulkOperation.IsAsync = this.IsAsync;
+            bulkOperation.Debug1Setting = this.Debug1Setting;
             bulkOperation.defaultResolution = this.defaultResolution;
             bulkOperation.ErrorMode = this.ErrorMode;
             bulkOperation.Errors = this.Errors;
@@ -830,12 +830,12 @@ namespace GarbeNia
             bulkOperation.DebugWriter = this.DebugWriter;
             bulkOperation.Log = this.Log;
             bulkOperation.IsDeferred = this.IsDeferred;
-            bulkOperation.UseOutput = this.UseOutput;
-            bulkOperation.UseMerge = this.UseMerge;
-            bulkOperation.UseIdentityInsert = this.UseIdentityInsert;
-            bulkOperation.UseBulkCopyOptions = this.UseBulkCopyOptions;
-            bulkOperation.UseUpsert = this.UseUpsert;
-            bulkOperation.UseDeleteMissing = this.UseDeleteMissing;
+            bulkOperation.OnMergeUpdateUseCoalesceSetting = this.OnMergeUpdateUseCoalesceSetting;
+            bulkOperation.OnMergeUpdateUseCoalesceDestinationSetting = this.OnMergeUpdateUseCoalesceDestinationSetting;
+            bulkOperation.OnSynchronizeUpdateUseCoalesceSetting = this.OnSynchronizeUpdateUseCoalesceSetting;
+            bulkOperation.OnSynchronizeUpdateUseCoalesceDestinationSetting = this.OnSynchronizeUpdateUseCoalesceDestinationSetting;
+            bulkOperation.OnUpdateUseCoalesceSetting = this.OnUpdateUseCoalesceSetting;
+            bulkOperation.OnUpdateUseCoalesceDestinationSetting = this.OnUpdateUseCoalesceDestinationSetting;
             bulkOperation.ParallelBatchTaskValue = this.ParallelBatchTaskValue;
             bulkOperation.ParallelMinBatchValue = this.ParallelMinBatchValue;
             bulkOperation.ParallelMinRecordValue = this.ParallelMinRecordValue;
@@ -854,7 +854,7 @@ namespace GarbeNia
             bulkOperation.IsExporting = this.IsExporting;
             bulkOperation.Transaction = this.Transaction;
             bulkOperation.IsSnapshot = this.IsSnapshot;
-            bulkOperation.AuditDisabled = this.AuditDisabled;
+            bulkOperation.AuditEnabled = this.AuditEnabled;
             bulkOperation.AuditAppendMode = this.AuditAppendMode;
             bulkOperation.IsLocked = this.IsLocked;
             bulkOperation.IsReadOnly = this.IsReadOnly;
@@ -862,10 +862,10 @@ namespace GarbeNia
             if (bulkOperation.AuditAppendMode)
             {
                 // Applied only when append mode, already copied above, is true.
-                bulkOperation.AuditEntries2 = this.AuditEntries2;
+                bulkOperation.AuditEntryList = this.AuditEntryList;
             }
 
-            bulkOperation.IsExecuted = this.IsExecuted;
+            bulkOperation.UseCompileSetting = this.UseCompileSetting;
             bulkOperation.CaptureSql = this.CaptureSql;
             bulkOperation.IsDryRun = this.IsDryRun;
             bulkOperation.IsDone = this.IsDone;
@@ -874,23 +874,23 @@ namespace GarbeNia
             bulkOperation.IsSerializable = this.IsSerializable;
             bulkOperation.SqlFromClause = this.SqlFromClause;
             bulkOperation.IsUnioned = this.IsUnioned;
-            bulkOperation.UseRowLock = this.UseRowLock;
+            bulkOperation.MatchNamesWithUnderscoresSetting = this.MatchNamesWithUnderscoresSetting;
             bulkOperation.SourceTableColumns = this.SourceTableColumns;
             bulkOperation.TargetTableColumns = this.TargetTableColumns;
             bulkOperation.ExcludedNames = this.ExcludedNames;
-            bulkOperation.NameTransform = this.NameTransform;
-            bulkOperation.ForceUpperCase = this.ForceUpperCase;
-            bulkOperation.IsXml = this.IsXml;
+            bulkOperation.MatchNameFactorySetting = this.MatchNameFactorySetting;
+            bulkOperation.UseSmartMatchNamesSetting = this.UseSmartMatchNamesSetting;
+            bulkOperation.TemporaryTableCreateSetting = this.TemporaryTableCreateSetting;
             bulkOperation.UseCompression = this.UseCompression;
             bulkOperation._StreamSize = this._StreamSize;
-            bulkOperation.ForceIdentity = this.ForceIdentity;
-            bulkOperation.UseColumnCache = this.UseColumnCache;
-            bulkOperation.IsTypeResolved = this.IsTypeResolved;
-            bulkOperation.IsDefaultTransaction = this.IsDefaultTransaction;
+            bulkOperation.ForceUpdateUnmodifiedValuesSetting = this.ForceUpdateUnmodifiedValuesSetting;
+            bulkOperation.IncludeJunctionTableSetting = this.IncludeJunctionTableSetting;
+            bulkOperation.SkipPropagationAndAcceptChangesSetting = this.SkipPropagationAndAcceptChangesSetting;
+            bulkOperation.AllowConcurrencySetting = this.AllowConcurrencySetting;
             bulkOperation._isLinqToSql = this._isLinqToSql;
             bulkOperation.IsolationLevel = this.IsolationLevel;
             bulkOperation.ContextFactory = this.ContextFactory;
-            bulkOperation.KeepIdentity = this.KeepIdentity;
+            bulkOperation.TestExecuteAsyncSetting = this.TestExecuteAsyncSetting;
             bulkOperation.IsSqlServer = this.IsSqlServer;
             bulkOperation.IsOrdered = this.IsOrdered;
             bulkOperation.IsJoined = this.IsJoined;
@@ -902,17 +902,17 @@ namespace GarbeNia
             bulkOperation.IsTimed = this.IsTimed;
             bulkOperation.ExecutionTimer = this.ExecutionTimer;
             bulkOperation.IsMerged = this.IsMerged;
-            bulkOperation.IsNestedTransaction = this.IsNestedTransaction;
-            bulkOperation.UseTempTable = this.UseTempTable;
+            bulkOperation.DisableDotCheckForEscapeTableNameSetting = this.DisableDotCheckForEscapeTableNameSetting;
+            bulkOperation.UsePostgreSqlGetInformationSchema2Setting = this.UsePostgreSqlGetInformationSchema2Setting;
             bulkOperation.Timeout = this.Timeout;
-            bulkOperation.IsSqlBulkCopy = this.IsSqlBulkCopy;
-            bulkOperation.ValidateData = this.ValidateData;
+            bulkOperation.UsePostgreSqlInsertOverridingSystemValueSetting = this.UsePostgreSqlInsertOverridingSystemValueSetting;
+            bulkOperation.UsePostgreSqlInsertOverridingUserValueSetting = this.UsePostgreSqlInsertOverridingUserValueSetting;
             bulkOperation.IsSealed = this.IsSealed;
             bulkOperation.ImportPath = this.ImportPath;
             bulkOperation.LastParameters = this.LastParameters;
             bulkOperation.IncludeGraph = this.IncludeGraph;
             bulkOperation.UsePostgreSqlInsertOnConflictDoNothing = this.UsePostgreSqlInsertOnConflictDoNothing;
-            bulkOperation.EnableLogging = this.EnableLogging;
+            bulkOperation.UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting = this.UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting;
             // Per-operation hooks are cleared rather than carried over, so they do not fire a
             // second time on the copy. Completed is copied, so completion notification still
             // reaches the copy.
@@ -920,7 +920,7 @@ namespace GarbeNia
             bulkOperation.AfterExecute = null;
             bulkOperation.BeforeBulkCopy = null;
             bulkOperation.Completed = this.Completed;
-            bulkOperation.ReturnIdentity = this.ReturnIdentity;
+            bulkOperation.UsePostgreSqlUnprepareSetting = this.UsePostgreSqlUnprepareSetting;
         }
 
         internal void EnsureNoColumnOptionsForIncludeGraph()

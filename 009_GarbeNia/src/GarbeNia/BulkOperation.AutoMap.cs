@@ -30,9 +30,9 @@ namespace GarbeNia
         /// </value>
         public string AutoMapKeyName
         {
-            // The key column name is kept as a single string in MatchColumnNames.
-            get { return MatchColumnNames; }
-            set { MatchColumnNames = value; }
+            // The key column name is kept as a single string in AutoMapKeyNameSetting.
+            get { return AutoMapKeyNameSetting; }
+            set { AutoMapKeyNameSetting = value; }
         }
 
         /// <summary>
@@ -43,9 +43,9 @@ namespace GarbeNia
         /// </value>
         public string AutoMapIdentityName
         {
-            // The identity column name is kept as a single string in OutputColumnNames.
-            get { return OutputColumnNames; }
-            set { OutputColumnNames = value; }
+            // The identity column name is kept as a single string in AutoMapIdentityNameSetting.
+            get { return AutoMapIdentityNameSetting; }
+            set { AutoMapIdentityNameSetting = value; }
         }
 
         /// <summary>
@@ -84,10 +84,10 @@ namespace GarbeNia
         /// </value>
         public Func<string, object, object> AutoMapValueFactory
         {
-            // Kept in ValueConverter, so code that calls ValueConverter runs the delegate assigned
+            // Kept in AutoMapValueFactorySetting, so code that calls AutoMapValueFactorySetting runs the delegate assigned
             // here.
-            get { return ValueConverter; }
-            set { ValueConverter = value; }
+            get { return AutoMapValueFactorySetting; }
+            set { AutoMapValueFactorySetting = value; }
         }
 
         /// <summary>
@@ -98,10 +98,10 @@ namespace GarbeNia
         /// </value>
         public Action<string, ColumnMapping> AutoMapColumnBuilder
         {
-            // Kept in ColumnMapper, so code that calls ColumnMapper runs the delegate assigned
+            // Kept in AutoMapColumnBuilderSetting, so code that calls AutoMapColumnBuilderSetting runs the delegate assigned
             // here.
-            get { return ColumnMapper; }
-            set { ColumnMapper = value; }
+            get { return AutoMapColumnBuilderSetting; }
+            set { AutoMapColumnBuilderSetting = value; }
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace GarbeNia
         /// </summary>
         public int BatchSize
         {
-            // Backed by BatchSize2, which is a different member from the batchSize used by
+            // Backed by BatchSize2, which is a different member from the CombineMaxCommandSetting used by
             // CombineMaxCommand. The two limits are set independently.
             get { return BatchSize2; }
             set { BatchSize2 = value; }
@@ -137,10 +137,10 @@ namespace GarbeNia
         /// </value>
         public int CombineMaxCommand
         {
-            // Stored in batchSize, not BatchSize2, so changing BatchSize leaves this value
+            // Stored in CombineMaxCommandSetting, not BatchSize2, so changing BatchSize leaves this value
             // untouched and the reverse also holds.
-            get { return batchSize; }
-            set { batchSize = value; }
+            get { return CombineMaxCommandSetting; }
+            set { CombineMaxCommandSetting = value; }
         }
 
         /// <summary>
@@ -1533,10 +1533,10 @@ namespace GarbeNia
         /// </value>
         public List<ColumnMapping> ColumnMappings
         {
-            // Kept in ColumnMappings3. A null assignment is stored as null rather than replaced
+            // Kept in ColumnMappingsSetting. A null assignment is stored as null rather than replaced
             // with an empty list.
-            get { return ColumnMappings3; }
-            set { ColumnMappings3 = value; }
+            get { return ColumnMappingsSetting; }
+            set { ColumnMappingsSetting = value; }
         }
 
         /// <summary>
@@ -1547,9 +1547,9 @@ namespace GarbeNia
         /// </value>
         public bool OnMergeUpdateUseCoalesce
         {
-            // Shares storage with UseOutput.
-            get { return UseOutput; }
-            set { UseOutput = value; }
+            // Kept in OnMergeUpdateUseCoalesceSetting.
+            get { return OnMergeUpdateUseCoalesceSetting; }
+            set { OnMergeUpdateUseCoalesceSetting = value; }
         }
 
         /// <summary>
@@ -1560,9 +1560,9 @@ namespace GarbeNia
         /// </value>
         public bool OnMergeUpdateUseCoalesceDestination
         {
-            // Shares storage with UseMerge.
-            get { return UseMerge; }
-            set { UseMerge = value; }
+            // Kept in OnMergeUpdateUseCoalesceDestinationSetting.
+            get { return OnMergeUpdateUseCoalesceDestinationSetting; }
+            set { OnMergeUpdateUseCoalesceDestinationSetting = value; }
         }
 
         /// <summary>
@@ -1573,9 +1573,9 @@ namespace GarbeNia
         /// </value>
         public bool OnUpdateUseCoalesce
         {
-            // Shares storage with UseUpsert.
-            get { return UseUpsert; }
-            set { UseUpsert = value; }
+            // Kept in OnUpdateUseCoalesceSetting.
+            get { return OnUpdateUseCoalesceSetting; }
+            set { OnUpdateUseCoalesceSetting = value; }
         }
 
         /// <summary>
@@ -1586,9 +1586,9 @@ namespace GarbeNia
         /// </value>
         public bool OnUpdateUseCoalesceDestination
         {
-            // Shares storage with UseDeleteMissing.
-            get { return UseDeleteMissing; }
-            set { UseDeleteMissing = value; }
+            // Kept in OnUpdateUseCoalesceDestinationSetting.
+            get { return OnUpdateUseCoalesceDestinationSetting; }
+            set { OnUpdateUseCoalesceDestinationSetting = value; }
         }
 
         /// <summary>
@@ -1599,9 +1599,9 @@ namespace GarbeNia
         /// </value>
         public bool OnSynchronizeUpdateUseCoalesce
         {
-            // Shares storage with UseIdentityInsert.
-            get { return UseIdentityInsert; }
-            set { UseIdentityInsert = value; }
+            // Kept in OnSynchronizeUpdateUseCoalesceSetting.
+            get { return OnSynchronizeUpdateUseCoalesceSetting; }
+            set { OnSynchronizeUpdateUseCoalesceSetting = value; }
         }
 
         /// <summary>
@@ -1612,9 +1612,9 @@ namespace GarbeNia
         /// </value>
         public bool OnSynchronizeUpdateUseCoalesceDestination
         {
-            // Shares storage with UseBulkCopyOptions.
-            get { return UseBulkCopyOptions; }
-            set { UseBulkCopyOptions = value; }
+            // Kept in OnSynchronizeUpdateUseCoalesceDestinationSetting.
+            get { return OnSynchronizeUpdateUseCoalesceDestinationSetting; }
+            set { OnSynchronizeUpdateUseCoalesceDestinationSetting = value; }
         }
 
         /// <summary>
@@ -1635,9 +1635,9 @@ namespace GarbeNia
         /// </value>
         public bool MatchNamesWithUnderscores
         {
-            // Kept in UseRowLock. Turning this on also makes HasMatchNameRule true.
-            get { return UseRowLock; }
-            set { UseRowLock = value; }
+            // Kept in MatchNamesWithUnderscoresSetting. Turning this on also makes HasMatchNameRule true.
+            get { return MatchNamesWithUnderscoresSetting; }
+            set { MatchNamesWithUnderscoresSetting = value; }
         }
 
         /// <summary>
@@ -1648,10 +1648,10 @@ namespace GarbeNia
         /// </value>
         public Func<string, string> MatchNameFactory
         {
-            // Kept in NameTransform. Any non-null factory makes HasMatchNameRule true, even if the
+            // Kept in MatchNameFactorySetting. Any non-null factory makes HasMatchNameRule true, even if the
             // other two flags are off.
-            get { return NameTransform; }
-            set { NameTransform = value; }
+            get { return MatchNameFactorySetting; }
+            set { MatchNameFactorySetting = value; }
         }
 
         /// <summary>
@@ -1666,9 +1666,9 @@ namespace GarbeNia
         /// </value>
         public bool UseSmartMatchNames
         {
-            // Kept in ForceUpperCase. Turning this on also makes HasMatchNameRule true.
-            get { return ForceUpperCase; }
-            set { ForceUpperCase = value; }
+            // Kept in UseSmartMatchNamesSetting. Turning this on also makes HasMatchNameRule true.
+            get { return UseSmartMatchNamesSetting; }
+            set { UseSmartMatchNamesSetting = value; }
         }
 
         /// <summary>
@@ -1693,9 +1693,9 @@ namespace GarbeNia
         /// </value>
         public bool CommandParameterAddRowIndex
         {
-            // Kept in ForceLowerCase.
-            get { return ForceLowerCase; }
-            set { ForceLowerCase = value; }
+            // Kept in CommandParameterAddRowIndexSetting.
+            get { return CommandParameterAddRowIndexSetting; }
+            set { CommandParameterAddRowIndexSetting = value; }
         }
 
         /// <summary>
@@ -1706,10 +1706,10 @@ namespace GarbeNia
         /// </value>
         public string CommandParameterPrefix
         {
-            // Kept in ConnectionName2, which is separate from the Collation member that holds
+            // Kept in CommandParameterPrefixSetting, which is separate from the Collation member that holds
             // ConnectionName.
-            get { return ConnectionName2; }
-            set { ConnectionName2 = value; }
+            get { return CommandParameterPrefixSetting; }
+            set { CommandParameterPrefixSetting = value; }
         }
 
         /// <summary>
@@ -1720,9 +1720,9 @@ namespace GarbeNia
         /// </value>
         public string CommandParameterSuffix
         {
-            // Kept in ProviderName.
-            get { return ProviderName; }
-            set { ProviderName = value; }
+            // Kept in CommandParameterSuffixSetting.
+            get { return CommandParameterSuffixSetting; }
+            set { CommandParameterSuffixSetting = value; }
         }
 
         /// <summary>
@@ -1733,9 +1733,9 @@ namespace GarbeNia
         /// </value>
         public bool UseCompile
         {
-            // Kept in IsExecuted.
-            get { return IsExecuted; }
-            set { IsExecuted = value; }
+            // Kept in UseCompileSetting.
+            get { return UseCompileSetting; }
+            set { UseCompileSetting = value; }
         }
 
         /// <summary>
@@ -1808,9 +1808,9 @@ namespace GarbeNia
         /// </summary>
         public bool Debug1
         {
-            // Kept in IsAsync.
-            get { return IsAsync; }
-            set { IsAsync = value; }
+            // Kept in Debug1Setting.
+            get { return Debug1Setting; }
+            set { Debug1Setting = value; }
         }
 
         /// <summary>
@@ -1859,9 +1859,9 @@ namespace GarbeNia
         /// </value>
         public bool DisableDotCheckForEscapeTableName
         {
-            // Kept in IsNestedTransaction.
-            get { return IsNestedTransaction; }
-            set { IsNestedTransaction = value; }
+            // Kept in DisableDotCheckForEscapeTableNameSetting.
+            get { return DisableDotCheckForEscapeTableNameSetting; }
+            set { DisableDotCheckForEscapeTableNameSetting = value; }
         }
 
         /// <summary>
@@ -1869,9 +1869,9 @@ namespace GarbeNia
         /// </summary>
         public bool InternalIsEntityFrameworkPlus
         {
-            // Kept in isMapped.
-            get { return isMapped; }
-            set { isMapped = value; }
+            // Kept in InternalIsEntityFrameworkPlusSetting.
+            get { return InternalIsEntityFrameworkPlusSetting; }
+            set { InternalIsEntityFrameworkPlusSetting = value; }
         }
 
         /// <summary>
@@ -1879,9 +1879,9 @@ namespace GarbeNia
         /// </summary>
         public bool IncludeGraph
         {
-            // Kept in IsInitialized.
-            get { return IsInitialized; }
-            set { IsInitialized = value; }
+            // Kept in IncludeGraphSetting.
+            get { return IncludeGraphSetting; }
+            set { IncludeGraphSetting = value; }
         }
 
         /// <summary>
@@ -1889,10 +1889,10 @@ namespace GarbeNia
         /// </summary>
         public Action<BulkOperation> IncludeGraphOperationBuilder
         {
-            // Kept in BeforeExecute, so code that calls BeforeExecute runs the delegate assigned
+            // Kept in IncludeGraphOperationBuilderSetting, so code that calls IncludeGraphOperationBuilderSetting runs the delegate assigned
             // here.
-            get { return BeforeExecute; }
-            set { BeforeExecute = value; }
+            get { return IncludeGraphOperationBuilderSetting; }
+            set { IncludeGraphOperationBuilderSetting = value; }
         }
 
         /// <summary>
@@ -1913,12 +1913,12 @@ namespace GarbeNia
         /// </value>
         public bool AutoMapOutputDirection
         {
-            // Reads only isDefaultEnabled. The IsFinalized side effect of the setter is not
+            // Reads only AutoMapOutputDirectionSetting. The IsFinalized side effect of the setter is not
             // visible here.
-            get { return isDefaultEnabled; }
+            get { return AutoMapOutputDirectionSetting; }
             // Every assignment, including false, sets IsFinalized to true, and nothing here sets
             // it back. Assigning false is therefore not the same as never assigning.
-            set { isDefaultEnabled = value;  IsFinalized = true; }
+            set { AutoMapOutputDirectionSetting = value;  IsFinalized = true; }
         }
 
         /// <summary>
@@ -1990,9 +1990,9 @@ namespace GarbeNia
         /// </value>
         public bool DisableStoredProcedure
         {
-            // Kept in IsDefaultTransaction.
-            get { return IsDefaultTransaction; }
-            set { IsDefaultTransaction = value; }
+            // Kept in AllowConcurrencySetting.
+            get { return AllowConcurrencySetting; }
+            set { AllowConcurrencySetting = value; }
         }
 
         /// <summary>
@@ -2003,9 +2003,9 @@ namespace GarbeNia
         /// </value>
         public bool IncludeJunctionTable
         {
-            // Kept in UseColumnCache.
-            get { return UseColumnCache; }
-            set { UseColumnCache = value; }
+            // Kept in IncludeJunctionTableSetting.
+            get { return IncludeJunctionTableSetting; }
+            set { IncludeJunctionTableSetting = value; }
         }
 
         /// <summary>
@@ -2018,8 +2018,8 @@ namespace GarbeNia
         {
             // Nullable with three states. Null is stored and returned as null and stays distinct
             // from false.
-            get { return ForceIdentity; }
-            set { ForceIdentity = value; }
+            get { return ForceUpdateUnmodifiedValuesSetting; }
+            set { ForceUpdateUnmodifiedValuesSetting = value; }
         }
 
         /// <summary>
@@ -2043,9 +2043,9 @@ namespace GarbeNia
         /// </value>
         public bool SkipPropagationAndAcceptChanges
         {
-            // Kept in IsTypeResolved.
-            get { return IsTypeResolved; }
-            set { IsTypeResolved = value; }
+            // Kept in SkipPropagationAndAcceptChangesSetting.
+            get { return SkipPropagationAndAcceptChangesSetting; }
+            set { SkipPropagationAndAcceptChangesSetting = value; }
         }
     }
 }

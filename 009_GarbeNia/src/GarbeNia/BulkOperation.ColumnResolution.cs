@@ -72,9 +72,9 @@ namespace GarbeNia
         {
             List<string> result = new List<string>();
 
-            if (!string.IsNullOrEmpty(OutputColumnNames))
+            if (!string.IsNullOrEmpty(AutoMapIdentityNameSetting))
             {
-                result = OutputColumnNames.Split(new [] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                result = AutoMapIdentityNameSetting.Split(new [] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
             else if (KeyPredicate != null)
             {
@@ -131,9 +131,9 @@ namespace GarbeNia
         {
             List<string> result = new List<string>();
 
-            if (!string.IsNullOrEmpty(MatchColumnNames))
+            if (!string.IsNullOrEmpty(AutoMapKeyNameSetting))
             {
-                result = MatchColumnNames.Split(new [] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                result = AutoMapKeyNameSetting.Split(new [] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
             else if (IdentityPredicate != null)
             {
@@ -318,15 +318,15 @@ namespace GarbeNia
 
                         BulkColumnInfo columnInfo = new BulkColumnInfo { Converter = Context.Options.CreateAccessor(columnName), SchemaColumn = column, DefaultExpression = column.Name, Collation = column.EscapedName, SourceName = column.EscapedName, TargetName = column.clrTypeName, IsAutoMapped = true };
 
-                        if (ValueConverter != null)
+                        if (AutoMapValueFactorySetting != null)
                         {
-                            columnInfo.Converter = new DelegateAccessor(columnName, ValueConverter, columnInfo.Converter);
+                            columnInfo.Converter = new DelegateAccessor(columnName, AutoMapValueFactorySetting, columnInfo.Converter);
                             Context.Inclusions.Add(columnInfo);
                         }
 
                         if (keysPropertyNamesToMatch.Count > 0)
                         {
-                            if (keysPropertyNamesToMatch.Contains(columnName) || (!string.IsNullOrEmpty(MatchColumnNames) && (keysPropertyNamesToMatch.Contains(column.Name) || MatchColumnNames == column.Name)))
+                            if (keysPropertyNamesToMatch.Contains(columnName) || (!string.IsNullOrEmpty(AutoMapKeyNameSetting) && (keysPropertyNamesToMatch.Contains(column.Name) || AutoMapKeyNameSetting == column.Name)))
                             {
                                 columnInfo.IsComputed = true;
                             }
@@ -334,7 +334,7 @@ namespace GarbeNia
 
                         if (outputColumnNames.Count > 0)
                         {
-                            if (outputColumnNames.Contains(columnName) || (!string.IsNullOrEmpty(OutputColumnNames) && (outputColumnNames.Contains(column.Name) || OutputColumnNames == column.Name)))
+                            if (outputColumnNames.Contains(columnName) || (!string.IsNullOrEmpty(AutoMapIdentityNameSetting) && (outputColumnNames.Contains(column.Name) || AutoMapIdentityNameSetting == column.Name)))
                             {
                                 columnInfo.IsIgnored = true;
                             }

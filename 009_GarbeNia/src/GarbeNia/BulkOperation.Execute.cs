@@ -34,8 +34,8 @@ namespace GarbeNia
                 }
 
                 // IsCompiled is set only at the end of a full preparation pass, and only when
-                // IsExecuted is already true.
-                if (IsExecuted)
+                // UseCompileSetting is already true.
+                if (UseCompileSetting)
                 {
                     IsCompiled = true;
                 }
@@ -886,13 +886,13 @@ namespace GarbeNia
             RestoreReadOnlyColumns();
 
             // Audit
-            if (AuditDisabled && (!AuditAppendMode || AuditEntries2 == null))
+            if (AuditEnabled && (!AuditAppendMode || AuditEntryList == null))
             {
-                AuditEntries2 = AuditBag.ToList();
+                AuditEntryList = AuditBag.ToList();
             }
-            else if (AuditDisabled && AuditEntries2 != null && AuditAppendMode)
+            else if (AuditEnabled && AuditEntryList != null && AuditAppendMode)
             {
-                AuditEntries2.AddRange(AuditBag.ToList());
+                AuditEntryList.AddRange(AuditBag.ToList());
             }
 
             // AfterExecute is raised before Completed. Both run only when execution reaches this

@@ -678,7 +678,7 @@ namespace GarbeNia
 
             try
             {
-                Context.ColumnMappings.AddRange(ColumnMappings3.Select(x => x));
+                Context.ColumnMappings.AddRange(ColumnMappingsSetting.Select(x => x));
                 if (ObjectMappings != null)
                     Context.ColumnMappings.AddRange(ObjectMappings.Cast<ColumnMapping>());
                 if (BasicMappings != null)

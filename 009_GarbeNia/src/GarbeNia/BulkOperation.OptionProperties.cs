@@ -24,7 +24,7 @@ namespace GarbeNia
         public BulkOperation()
         {
             // The global builder runs on every new instance, after field initializers have run. It
-            // therefore sees defaults such as batchSize and TemporaryTableMinRecord and can
+            // therefore sees defaults such as CombineMaxCommandSetting and TemporaryTableMinRecord and can
             // replace them. An exception thrown by the builder makes construction fail.
             if (BulkOperationManager.BulkOperationBuilder != null)
                 BulkOperationManager.BulkOperationBuilder(this);
@@ -270,8 +270,8 @@ namespace GarbeNia
         /// Initial batch size for each instance. The global builder runs after this and may change
         /// it.
         /// </summary>
-        internal int batchSize = 25;
-        internal bool isDefaultEnabled = true;
+        internal int CombineMaxCommandSetting = 25;
+        internal bool AutoMapOutputDirectionSetting = true;
         internal bool isDefaultEnabledAlt = true;
         /// <summary>
         /// No default value resolution is applied unless the builder or caller sets one.
@@ -446,7 +446,7 @@ namespace GarbeNia
         /// <summary>
         /// Starts as an empty list rather than null, so mappings can be added without a null check.
         /// </summary>
-        internal List<ColumnMapping> ColumnMappings3 = new List<ColumnMapping>();
+        internal List<ColumnMapping> ColumnMappingsSetting = new List<ColumnMapping>();
 
         /// <summary>Gets or sets a value indicating whether permanent table should be use.</summary>
         public bool UsePermanentTable { get { return IsImporting; } set { IsImporting = value; } }
@@ -480,12 +480,12 @@ namespace GarbeNia
         }
 
         /// <summary>Gets or sets a value indicating whether the temporary table has to be create or not.</summary>
-        public bool TemporaryTableCreate { get { return IsXml; } set { IsXml = value; } }
+        public bool TemporaryTableCreate { get { return TemporaryTableCreateSetting; } set { TemporaryTableCreateSetting = value; } }
 
 
         /// <summary>Gets or sets a value indicating whether TemporaryTable should create and dropped at the end of bulk operation.</summary>
         /// <value>Setting it sets both the creation and the drop of the temporary table.</value>
-        public bool TemporaryTableCreateAndDrop { get { return IsXml && UseCompression; } set { IsXml = value; UseCompression = value; } }
+        public bool TemporaryTableCreateAndDrop { get { return TemporaryTableCreateSetting && UseCompression; } set { TemporaryTableCreateSetting = value; UseCompression = value; } }
 
         /// <summary>Gets or sets a value indicating whether drop table while done.</summary>
         public bool TemporaryTablePersist { get { return IsCsv; } set { IsCsv = value; } }

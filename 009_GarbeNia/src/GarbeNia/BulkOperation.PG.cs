@@ -38,10 +38,9 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate
         {
-            // The value is kept in EnableLogging, and any write to either name is seen through the
-            // other.
-            get { return EnableLogging; }
-            set { EnableLogging = value; }
+            // The value is kept in UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting.
+            get { return UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting; }
+            set { UsePostgreOnMergeSqlInsertOnConflictDoUpdateSetting = value; }
         }
 
         /// <summary>
@@ -49,9 +48,9 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlTimeZone
         {
-            // Shares storage with CalculateStats, so the two names cannot hold different values.
-            get { return CalculateStats; }
-            set { CalculateStats = value; }
+            // Kept in UsePostgreSqlTimeZoneSetting.
+            get { return UsePostgreSqlTimeZoneSetting; }
+            set { UsePostgreSqlTimeZoneSetting = value; }
         }
 
         /// <summary>
@@ -59,9 +58,9 @@ namespace GarbeNia
         /// </summary>
         public bool DisablePostgreSqlSpecializedCastForIdentity
         {
-            // Shares storage with SkipTriggers, so the two names cannot hold different values.
-            get { return SkipTriggers; }
-            set { SkipTriggers = value; }
+            // Kept in DisablePostgreSqlSpecializedCastForIdentitySetting.
+            get { return DisablePostgreSqlSpecializedCastForIdentitySetting; }
+            set { DisablePostgreSqlSpecializedCastForIdentitySetting = value; }
         }
 
         /// <summary>
@@ -69,9 +68,9 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlGetInformationSchema2
         {
-            // Shares storage with UseTempTable, so the two names cannot hold different values.
-            get { return UseTempTable; }
-            set { UseTempTable = value; }
+            // Kept in UsePostgreSqlGetInformationSchema2Setting.
+            get { return UsePostgreSqlGetInformationSchema2Setting; }
+            set { UsePostgreSqlGetInformationSchema2Setting = value; }
         }
 
         /// <summary>
@@ -79,9 +78,9 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlUnprepare
         {
-            // Shares storage with ReturnIdentity, so the two names cannot hold different values.
-            get { return ReturnIdentity; }
-            set { ReturnIdentity = value; }
+            // Kept in UsePostgreSqlUnprepareSetting.
+            get { return UsePostgreSqlUnprepareSetting; }
+            set { UsePostgreSqlUnprepareSetting = value; }
         }
 
         internal bool UseTransactionScope

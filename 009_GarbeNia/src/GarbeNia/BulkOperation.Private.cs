@@ -226,10 +226,10 @@ namespace GarbeNia
 
         private void BuildDeletedColumns()
         {
-            // When audit is disabled and the mode is IncludeAll, every target table column is
+            // When audit is on and the mode is IncludeAll, every target table column is
             // audited except those in ComputedColumns, which hold mappings whose audit mode is
             // Exclude. The early return skips the per-mapping path below.
-            if (this.AuditDisabled && this.AuditMode2 == AuditModeType.IncludeAll)
+            if (this.AuditEnabled && this.AuditModeSetting == AuditModeType.IncludeAll)
             {
                 foreach (var i in this.Context.TargetTable.Columns)
                 {
@@ -254,7 +254,7 @@ namespace GarbeNia
 
         private void BuildInsertedColumns()
         {
-            if (this.AuditDisabled && this.AuditMode2 == AuditModeType.IncludeAll)
+            if (this.AuditEnabled && this.AuditModeSetting == AuditModeType.IncludeAll)
             {
                 foreach (var i in this.Context.TargetTable.Columns)
                 {
@@ -270,7 +270,7 @@ namespace GarbeNia
             // Audited and output columns are merged and then reduced to distinct names, so a
             // column that is both audited and output gets a single "_zzzinserted" entry. The first
             // mapping found supplies its schema column.
-            if (this.AuditDisabled)
+            if (this.AuditEnabled)
             {
                 var matchedOutputColumnPropertyList = this.Context.ForeignKeys.Union(this.Context.Filters).Distinct().ToList();
                 foreach (var m in matchedOutputColumnPropertyList.Select(x => x.SchemaColumn.Name).Distinct().ToList())

@@ -222,13 +222,13 @@ namespace GarbeNia
             // When audit is off and not appending, or there is no list yet, the entries are copied
             // into a new list. When appending to an existing list, the new entries are added after
             // the ones already there.
-            if (AuditDisabled && (!AuditAppendMode || AuditEntries2 == null))
+            if (AuditEnabled && (!AuditAppendMode || AuditEntryList == null))
             {
-                AuditEntries2 = AuditBag.ToList();
+                AuditEntryList = AuditBag.ToList();
             }
-            else if (AuditDisabled && AuditEntries2 != null && AuditAppendMode)
+            else if (AuditEnabled && AuditEntryList != null && AuditAppendMode)
             {
-                AuditEntries2.AddRange(AuditBag.ToList());
+                AuditEntryList.AddRange(AuditBag.ToList());
             }
 
             if (AfterExecute != null)

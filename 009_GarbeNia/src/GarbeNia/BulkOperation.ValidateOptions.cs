@@ -448,10 +448,10 @@ namespace GarbeNia
         {
             get
             {
-                // Returns ForceRowsAffectedValidation only when AuditDisabled and IsLocked are
+                // Returns ForceRowsAffectedValidation only when AuditEnabled and IsLocked are
                 // both false; otherwise it is always true. Setting UseAudit to true therefore
                 // forces this to true.
-                if (AuditDisabled == false && IsLocked == false)
+                if (AuditEnabled == false && IsLocked == false)
                     return ForceRowsAffectedValidation;
 
                 return true;
@@ -460,34 +460,34 @@ namespace GarbeNia
 
         public List<AuditEntry> AuditEntries
         {
-            get { return AuditEntries2; }
+            get { return AuditEntryList; }
             set
             {
                 // Assigning any list, including null, switches on AuditAppendMode, and that mode
                 // is not switched off here.
                 AuditAppendMode = true;
-                AuditEntries2 = value;
+                AuditEntryList = value;
             }
         }
 
         public AuditModeType AuditMode
         {
-            get { return AuditMode2; }
-            set { AuditMode2 = value; }
+            get { return AuditModeSetting; }
+            set { AuditModeSetting = value; }
         }
 
         public bool UseAudit
         {
-            // This reads and writes AuditDisabled directly, and RequiresRowsAffected depends on
+            // This reads and writes AuditEnabled directly, and RequiresRowsAffected depends on
             // that field.
-            get { return AuditDisabled; }
-            set { AuditDisabled = value; }
+            get { return AuditEnabled; }
+            set { AuditEnabled = value; }
         }
 
         public bool TestExecuteAsync
         {
-            get { return KeepIdentity; }
-            set { KeepIdentity = value; }
+            get { return TestExecuteAsyncSetting; }
+            set { TestExecuteAsyncSetting = value; }
         }
 
         internal bool SkipAudit
@@ -499,8 +499,8 @@ namespace GarbeNia
         public bool ForceRowsAffectedValidation
         {
             // This backs the fallback value that RequiresRowsAffected returns.
-            get { return CheckConstraints; }
-            set { CheckConstraints = value; }
+            get { return ForceRowsAffectedValidationSetting; }
+            set { ForceRowsAffectedValidationSetting = value; }
         }
 
         public InternalOptions InternalOptions
@@ -513,14 +513,14 @@ namespace GarbeNia
         {
             // This is checked in ValidateOptions against UsePostgreSqlInsertOverridingUserValue;
             // both cannot be true at once.
-            get { return IsSqlBulkCopy; }
-            set { IsSqlBulkCopy = value; }
+            get { return UsePostgreSqlInsertOverridingSystemValueSetting; }
+            set { UsePostgreSqlInsertOverridingSystemValueSetting = value; }
         }
 
         public bool UsePostgreSqlInsertOverridingUserValue
         {
-            get { return ValidateData; }
-            set { ValidateData = value; }
+            get { return UsePostgreSqlInsertOverridingUserValueSetting; }
+            set { UsePostgreSqlInsertOverridingUserValueSetting = value; }
         }
     }
 }
