@@ -429,7 +429,7 @@ namespace GarbeNia
                     // "ItemCode", the accessor is for "Code" and the column is "ItemCode".
                     var accessor = Context.Options.CreateAccessor(columnName);
                     var typeColumn = FindColumn(sourceColumnName, Context.UseIdentity, CaseSensitiveLookup, false);
-                    var InternalIsEntityFrameworkPlusSetting = false;
+                    var isMapped = false;
 
                     foreach (var existing in Context.ParentTables)
                     {
@@ -438,7 +438,7 @@ namespace GarbeNia
                         // second mapping is created for the same column.
                         if (ReferenceEquals(existing.SchemaColumn, typeColumn) && existing.Converter.ToString() == accessor.ToString())
                         {
-                            InternalIsEntityFrameworkPlusSetting = true;
+                            isMapped = true;
                             // IsComputed doubles as an "already listed" flag, so a key named twice
                             // is added to Warnings once.
                             if (!existing.IsComputed)
@@ -451,7 +451,7 @@ namespace GarbeNia
                         }
                     }
 
-                    if (!InternalIsEntityFrameworkPlusSetting)
+                    if (!isMapped)
                     {
                         var mapping = new BulkColumnInfo { Converter = accessor, SchemaColumn = typeColumn, Direction = ColumnMappingDirectionType.None };
                         // DefaultExpression is the text that the name-based Mark, Rebuild and
