@@ -361,30 +361,30 @@ internal partial class EdmxModelLoader
             holder.Entity = entityType;
             holder.Entity.Properties.ForEach(new Action<Property>(holder.SetParentEntity));
             List<Property> properties = holder.Entity.Properties;
-            Func<Property, bool> scalarFilter = DelegateCache.PropertyFilter03;
+            Func<Property, bool> scalarFilter = DelegateCache.IsScalarTypeUnqualifiedDelegate;
 
             if (scalarFilter == null)
             {
-                DelegateCache.PropertyFilter03 = scalarFilter = new Func<Property, bool>(DelegateCache.Instance.IsScalarTypeUnqualified);
+                DelegateCache.IsScalarTypeUnqualifiedDelegate = scalarFilter = new Func<Property, bool>(DelegateCache.Instance.IsScalarTypeUnqualified);
             }
 
             // ToList makes a copy before resolving, so the list iterated is not the Properties
             // list the filter reads.
             List<Property> scalarProperties = properties.Where(scalarFilter).ToList();
-            Action<Property> resolveType = DelegateCache.PropertyAction01;
+            Action<Property> resolveType = DelegateCache.ResolvePropertyTypeDelegate;
 
             if (resolveType == null)
             {
-                DelegateCache.PropertyAction01 = resolveType = new Action<Property>(DelegateCache.Instance.ResolvePropertyType);
+                DelegateCache.ResolvePropertyTypeDelegate = resolveType = new Action<Property>(DelegateCache.Instance.ResolvePropertyType);
             }
 
             scalarProperties.ForEach(resolveType);
             List<Property> allProperties = holder.Entity.Properties;
-            Func<Property, bool> qualifiedFilter = DelegateCache.PropertyFilter04;
+            Func<Property, bool> qualifiedFilter = DelegateCache.IsQualifiedTypeDelegate;
 
             if (qualifiedFilter == null)
             {
-                DelegateCache.PropertyFilter04 = qualifiedFilter = new Func<Property, bool>(DelegateCache.Instance.IsQualifiedType);
+                DelegateCache.IsQualifiedTypeDelegate = qualifiedFilter = new Func<Property, bool>(DelegateCache.Instance.IsQualifiedType);
             }
 
             // The second pass reads the full Properties list again, so which properties it picks
@@ -461,20 +461,20 @@ internal partial class EdmxModelLoader
             binder.EntityType = entityType;
             binder.EntityType.Properties.ForEach(new Action<Property>(binder.BindProperty));
             List<Property> computedProperties = binder.EntityType.Properties;
-            Action<Property> markComputed = DelegateCache.PropertyAction02;
+            Action<Property> markComputed = DelegateCache.MarkComputedDelegate;
 
             if (markComputed == null)
             {
-                DelegateCache.PropertyAction02 = markComputed = new Action<Property>(DelegateCache.Instance.MarkComputed);
+                DelegateCache.MarkComputedDelegate = markComputed = new Action<Property>(DelegateCache.Instance.MarkComputed);
             }
 
             computedProperties.ForEach(markComputed);
             List<Property> concurrencyProperties = binder.EntityType.Properties;
-            Action<Property> markConcurrency = DelegateCache.PropertyAction03;
+            Action<Property> markConcurrency = DelegateCache.MarkConcurrencyDelegate;
 
             if (markConcurrency == null)
             {
-                DelegateCache.PropertyAction03 = markConcurrency = new Action<Property>(DelegateCache.Instance.MarkConcurrency);
+                DelegateCache.MarkConcurrencyDelegate = markConcurrency = new Action<Property>(DelegateCache.Instance.MarkConcurrency);
             }
 
             concurrencyProperties.ForEach(markConcurrency);
@@ -488,41 +488,41 @@ internal partial class EdmxModelLoader
                 // already tied to their properties.
                 binder.EntityType.Key.PropertyRefs.ForEach(new Action<PropertyRefElement>(binder.BindPropertyRef));
                 List<PropertyRefElement> propertyRefs = binder.EntityType.Key.PropertyRefs;
-                Action<PropertyRefElement> markPrimaryKey = DelegateCache.PropertyRefAction01;
+                Action<PropertyRefElement> markPrimaryKey = DelegateCache.MarkPrimaryKeyDelegate;
 
                 if (markPrimaryKey == null)
                 {
-                    DelegateCache.PropertyRefAction01 = markPrimaryKey = new Action<PropertyRefElement>(DelegateCache.Instance.MarkPrimaryKey);
+                    DelegateCache.MarkPrimaryKeyDelegate = markPrimaryKey = new Action<PropertyRefElement>(DelegateCache.Instance.MarkPrimaryKey);
                 }
 
                 propertyRefs.ForEach(markPrimaryKey);
             }
 
             List<Property> properties = binder.EntityType.Properties;
-            Func<Property, bool> unqualifiedFilter = DelegateCache.PropertyFilter05;
+            Func<Property, bool> unqualifiedFilter = DelegateCache.IsUnqualifiedTypeDelegate;
 
             if (unqualifiedFilter == null)
             {
-                DelegateCache.PropertyFilter05 = unqualifiedFilter = new Func<Property, bool>(DelegateCache.Instance.IsUnqualifiedType);
+                DelegateCache.IsUnqualifiedTypeDelegate = unqualifiedFilter = new Func<Property, bool>(DelegateCache.Instance.IsUnqualifiedType);
             }
 
             List<Property> unqualifiedProperties = properties.Where(unqualifiedFilter).ToList();
-            Action<Property> resolveType = DelegateCache.PropertyAction04;
+            Action<Property> resolveType = DelegateCache.ResolvePropertyType2Delegate;
 
             if (resolveType == null)
             {
-                DelegateCache.PropertyAction04 = resolveType = new Action<Property>(DelegateCache.Instance.ResolvePropertyType2);
+                DelegateCache.ResolvePropertyType2Delegate = resolveType = new Action<Property>(DelegateCache.Instance.ResolvePropertyType2);
             }
 
             // Unqualified names are resolved directly by ResolveType; qualified names are left to the
             // model lookup below.
             unqualifiedProperties.ForEach(resolveType);
             List<Property> allProperties = binder.EntityType.Properties;
-            Func<Property, bool> qualifiedFilter = DelegateCache.PropertyFilter06;
+            Func<Property, bool> qualifiedFilter = DelegateCache.HasQualifiedTypeNameDelegate;
 
             if (qualifiedFilter == null)
             {
-                DelegateCache.PropertyFilter06 = qualifiedFilter = new Func<Property, bool>(DelegateCache.Instance.HasQualifiedTypeName);
+                DelegateCache.HasQualifiedTypeNameDelegate = qualifiedFilter = new Func<Property, bool>(DelegateCache.Instance.HasQualifiedTypeName);
             }
 
             List<Property> qualifiedProperties = allProperties.Where(qualifiedFilter).ToList();
