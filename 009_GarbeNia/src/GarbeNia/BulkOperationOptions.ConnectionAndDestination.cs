@@ -210,10 +210,10 @@ namespace GarbeNia
         /// </summary>
         public bool Debug1
         {
-            get { return RowLocking; }
+            get { return Debug1Setting; }
             set
             {
-                RowLocking = value;
+                Debug1Setting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.Debug1 = value));
             }
         }

@@ -212,16 +212,15 @@ namespace GarbeNia {
 		}
 
 		/// <summary>Backing value for MergeKeepIdentity.</summary>
-		internal bool fix;
+		internal bool MergeKeepIdentitySetting;
 
 		public bool MergeKeepIdentity {
 			get {
-				// The value is kept in the field named fix, and the getter returns that field as
-				// is.
-				return fix;
+				// The getter returns MergeKeepIdentitySetting as is.
+				return MergeKeepIdentitySetting;
 			}
 			set {
-				fix = value;
+				MergeKeepIdentitySetting = value;
 				PostOperationActions.Add(x => x.MergeKeepIdentity = value);
 			}
 		}

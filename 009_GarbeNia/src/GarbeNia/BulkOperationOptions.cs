@@ -136,7 +136,7 @@ namespace GarbeNia
         internal string ConnectionStringSetting;
         internal CustomProvider CustomProviderInstance;
         internal object DataSourceSetting;
-        internal bool RowLocking;
+        internal bool Debug1Setting;
         internal bool BulkInsertMode;
         internal bool DisableDotCheckForEscapeTableNameSetting;
         internal string DestinationTableNameSetting;
