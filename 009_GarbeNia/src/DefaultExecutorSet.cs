@@ -5,7 +5,7 @@ internal class DefaultExecutorSet : BacktickDialect
 {
     public DefaultExecutorSet()
     {
-        typeMapper = new DefaultCommandExecutor();
-        queryExecutor = new DefaultCommandLogger();
+        Writer = new DefaultCommandExecutor();
+        Reader = new DefaultCommandLogger();
     }
 }

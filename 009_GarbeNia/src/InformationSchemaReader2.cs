@@ -625,7 +625,7 @@ WHERE {1} TABLE_NAME = '{0}'
     /// </summary>
     internal override BulkOperationExecutor Context
     {
-        get { return aggregator; }
+        get { return sink; }
     }
 
     /// <summary>
@@ -634,7 +634,7 @@ WHERE {1} TABLE_NAME = '{0}'
     /// <returns>The <see cref="List{BulkBatch}"/></returns>
     internal override List<BulkBatch> GetColumns()
     {
-        return retrieveSchemaMessageClient.Execute(Operation);
+        return source.Execute(Operation);
     }
 
     /// <summary>
@@ -643,12 +643,12 @@ WHERE {1} TABLE_NAME = '{0}'
     /// <param name="results">The results<see cref="List{BulkBatch}"/></param>
     internal override void SetColumns(List<BulkBatch> results)
     {
-        aggregator.Execute(results);
+        sink.Execute(results);
     }
 
-    private readonly PostgresBulkProvider aggregator = new PostgresBulkProvider();
+    private readonly PostgresBulkProvider sink = new PostgresBulkProvider();
 
-    private readonly GuidTableBulkExecutor retrieveSchemaMessageClient = new GuidTableBulkExecutor();
+    private readonly GuidTableBulkExecutor source = new GuidTableBulkExecutor();
 
     /// <summary>
     /// The GetInformationSchemaCache

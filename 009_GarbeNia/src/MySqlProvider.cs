@@ -92,8 +92,8 @@ internal class BacktickDialect : BulkSubsetOperationBase
 
     #endregion
 
-    internal MySqlBulkProvider typeMapper = new MySqlBulkProvider();
-    internal SchemaFetcher queryExecutor = new SchemaFetcher();
+    internal MySqlBulkProvider Writer = new MySqlBulkProvider();
+    internal SchemaFetcher Reader = new SchemaFetcher();
 
     internal override string QuoteName(string i)
     {
@@ -310,17 +310,17 @@ AND table_name = '{0}'
 
     internal override BulkOperationExecutor Context
     {
-        get { return typeMapper; }
+        get { return Writer; }
     }
 
     internal override List<BulkBatch> GetColumns()
     {
-        return queryExecutor.Execute(Operation);
+        return Reader.Execute(Operation);
     }
 
     internal override void SetColumns(List<BulkBatch> batches)
     {
-        typeMapper.Execute(batches);
+        Writer.Execute(batches);
     }
 
     internal override string BuildQualifiedName(string schemaName, string tableName)

@@ -12,8 +12,8 @@ using Z.EntityFramework.Extensions;
 // ReSharper disable once CheckNamespace
 internal class SqlServerMetadata : BulkSubsetOperationBase
 {
-    private readonly BulkOperationExecutor2 _bulkOperationGetColumnListSql = new BulkOperationExecutor2();
-    private readonly BasicOperationRunner _bulkOperationGetDestinationIndexes = new BasicOperationRunner();
+    private readonly BulkOperationExecutor2 _writer = new BulkOperationExecutor2();
+    private readonly BasicOperationRunner _reader = new BasicOperationRunner();
 
 
     /// <summary>
@@ -169,18 +169,18 @@ internal class SqlServerMetadata : BulkSubsetOperationBase
     {
         get
         {
-            return _bulkOperationGetColumnListSql;
+            return _writer;
         }
     }
 
     internal override List<BulkBatch> GetColumns()
     {
-        return _bulkOperationGetDestinationIndexes.Execute(Operation);
+        return _reader.Execute(Operation);
     }
 
     internal override void SetColumns(List<BulkBatch> i)
     {
-        _bulkOperationGetColumnListSql.Execute(i);
+        _writer.Execute(i);
     }
 
     internal override string GetSchemaName()
