@@ -44,15 +44,15 @@ namespace Z.EntityFramework.Extensions
     /// <summary>A bulk operation over the entities of a context.</summary>
     public class EntityBulkOperation<T> : BulkOperation<T>, IDisposable where T : class
     {
-        internal int BatchSize5;
+        internal int DataTableBatchSizeSetting;
         internal DbContext Context2;
         internal bool OwnsConnection;
 
         /// <summary>Gets or sets the batch size of the data table.</summary>
         public int DataTableBatchSize
         {
-            get { return BatchSize5; }
-            set { BatchSize5 = value; }
+            get { return DataTableBatchSizeSetting; }
+            set { DataTableBatchSizeSetting = value; }
         }
 
         internal EntityBulkOperation(DbContext context)
