@@ -5,10 +5,10 @@ namespace GarbeNia
 {
     public partial class BulkOperationOptions : IDisposable
     {
-        internal DefaultValueResolutionType DefaultValueResolution2 = DefaultValueResolutionType.None;
+        internal DefaultValueResolutionType DefaultValueResolutionSetting = DefaultValueResolutionType.None;
 
         private List<System.Action<BulkOperation>> ConfigurationActions = new List<System.Action<BulkOperation>>();
-        internal List<ColumnMapping> ColumnMappings4 = new List<ColumnMapping>();
+        internal List<ColumnMapping> ColumnMappingsSetting = new List<ColumnMapping>();
 
         internal bool UseInternalTransactionSetting = true;
         internal int CombineMaxCommandSetting = 25;

@@ -275,13 +275,13 @@ namespace GarbeNia
         /// <value>The column mappings.</value>
         public List<ColumnMapping> ColumnMappings
         {
-            get { return this.ColumnMappings4; }
+            get { return this.ColumnMappingsSetting; }
             set
             {
                 // Only assigning a new list queues an action; adding to or removing from the
                 // current list does not. The action captures the list reference, not a copy, so
                 // items changed after the set are the ones seen when the action runs.
-                this.ColumnMappings4 = value;
+                this.ColumnMappingsSetting = value;
                 this.PostOperationActions.Add(o => o.ColumnMappings = value);
             }
         }

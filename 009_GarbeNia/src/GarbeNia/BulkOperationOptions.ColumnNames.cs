@@ -35,10 +35,10 @@ namespace GarbeNia
         /// </summary>
         public DefaultValueResolutionType DefaultValueResolution
         {
-            get { return DefaultValueResolution2; }
+            get { return DefaultValueResolutionSetting; }
             // The value is captured when this setter runs, so the queued action replays exactly
             // what was assigned here, including null or the enum's default.
-            set { DefaultValueResolution2 = value; PostOperationActions.Add(x => { x.DefaultValueResolution = value; }); }
+            set { DefaultValueResolutionSetting = value; PostOperationActions.Add(x => { x.DefaultValueResolution = value; }); }
         }
 
         /// <summary>

@@ -146,10 +146,10 @@ namespace GarbeNia
         /// </summary>
         public Func<DbConnection> ConnectionFactory
         {
-            get { return ConnectionFactory3; }
+            get { return ConnectionFactorySetting; }
             set
             {
-                ConnectionFactory3 = value;
+                ConnectionFactorySetting = value;
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.ConnectionFactory = value));
             }
         }
@@ -364,10 +364,10 @@ namespace GarbeNia
         /// </summary>
         public Func<DbContext, DbContext> ContextFactory
         {
-            get { return ContextFactory2; }
+            get { return ContextFactorySetting; }
             set
             {
-                ContextFactory2 = value;
+                ContextFactorySetting = value;
                 // The factory receives a DbContext and returns one. It is not invoked here, only
                 // passed on to the operation.
                 PostOperationActions.Add(new Action<BulkOperation>(x => x.ContextFactory = value));

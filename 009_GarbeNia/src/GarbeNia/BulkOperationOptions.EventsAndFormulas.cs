@@ -83,10 +83,10 @@ namespace GarbeNia {
 
         public System.Type EntityType {
             get {
-                return EntityType2;
+                return EntityTypeSetting;
             }
             set {
-                EntityType2 =
+                EntityTypeSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.EntityType =
@@ -113,10 +113,10 @@ namespace GarbeNia {
 
         public ErrorModeType ErrorMode {
             get {
-                return ErrorMode2;
+                return ErrorModeSetting;
             }
             set {
-                ErrorMode2 =
+                ErrorModeSetting =
                     value;
                 PostOperationActions.Add(
                         options => options.ErrorMode =

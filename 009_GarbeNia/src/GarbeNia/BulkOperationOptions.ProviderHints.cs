@@ -35,7 +35,7 @@ namespace GarbeNia
         /// This field backs RetainState, the only setting here whose setter queues no action.
         /// </summary>
         bool isPooled;
-        internal bool AllowDuplicates2;
+        internal bool AllowDuplicateKeysSetting;
         internal bool AllowPrimaryKeyUpdate;
         internal bool InsertNotExists;
         internal bool DisablePrimaryKeyCheck;
@@ -432,17 +432,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// The value is kept in the field AllowDuplicates2.
+        /// The value is kept in the field AllowDuplicateKeysSetting.
         /// </summary>
         public bool AllowDuplicateKeys
         {
             get
             {
-                return AllowDuplicates2;
+                return AllowDuplicateKeysSetting;
             }
             set
             {
-                AllowDuplicates2 = value;
+                AllowDuplicateKeysSetting = value;
                 PostOperationActions.Add(
                     operation =>
                     {

@@ -9,7 +9,7 @@ namespace GarbeNia {
 		/// </summary>
 		public System.Reflection.Assembly ProviderAssembly {
 			get {
-				return ProviderAssembly2;
+				return ProviderAssemblySetting;
 			}
 			// Each assignment appends another action to PostOperationActions, and nothing here
 			// removes earlier ones. Assigning twice queues two actions, which run in the order
@@ -19,7 +19,7 @@ namespace GarbeNia {
 				// keeps the value from its own assignment, not whatever the property holds later.
 				ProviderAssemblyState state = new ProviderAssemblyState();
 				state.ProviderAssemblyValue = value;
-				ProviderAssembly2 = state.ProviderAssemblyValue;
+				ProviderAssemblySetting = state.ProviderAssemblyValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyProviderAssembly));
 			}
 		}

@@ -131,7 +131,7 @@ namespace GarbeNia
         internal bool CloseConnection;
         internal bool UseCompileSetting;
         internal DbConnection ActiveConnection;
-        internal Func<DbConnection> ConnectionFactory3;
+        internal Func<DbConnection> ConnectionFactorySetting;
         internal string ConnectionNameSetting;
         internal string ConnectionStringSetting;
         internal CustomProvider CustomProviderInstance;
@@ -167,19 +167,19 @@ namespace GarbeNia
         /// <summary>
         /// Gets or sets the factory for the DbContext.
         /// </summary>
-        internal Func<System.Data.Entity.DbContext, System.Data.Entity.DbContext> ContextFactory2;
+        internal Func<System.Data.Entity.DbContext, System.Data.Entity.DbContext> ContextFactorySetting;
 
         internal object ContextOverride;
         internal bool DisableStoredProcedureValue;
         internal bool? ForceUpdateUnmodifiedValuesSetting;
         internal int StreamSizeSetting;
-        internal Type EntityType2;
+        internal Type EntityTypeSetting;
         internal bool SkipPropagationValue;
 
         /// <summary>
         /// Represents an error mode configuration to allow complete transaction when there is error.
         /// </summary>
-        internal ErrorModeType ErrorMode2;
+        internal ErrorModeType ErrorModeSetting;
 
         /// <summary>
         /// Represents the List of rows errors when the ErrorMode=Continue.
@@ -246,7 +246,7 @@ namespace GarbeNia
         /// </summary>
         internal ProviderType ProviderKind;
 
-        internal Assembly ProviderAssembly2;
+        internal Assembly ProviderAssemblySetting;
         internal ResolutionType ResolutionStrategy;
         internal bool? ForceSchemaRefresh;
         internal bool DisableInformationSchemaCacheSetting;
