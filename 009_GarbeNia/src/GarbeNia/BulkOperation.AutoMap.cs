@@ -30,9 +30,9 @@ namespace GarbeNia
         /// </value>
         public string AutoMapKeyName
         {
-            // The key column name is kept as a single string in MatchColumnNames.
-            get { return MatchColumnNames; }
-            set { MatchColumnNames = value; }
+            // The key column name is kept as a single string in AutoMapKeyNameSetting.
+            get { return AutoMapKeyNameSetting; }
+            set { AutoMapKeyNameSetting = value; }
         }
 
         /// <summary>
@@ -43,9 +43,9 @@ namespace GarbeNia
         /// </value>
         public string AutoMapIdentityName
         {
-            // The identity column name is kept as a single string in OutputColumnNames.
-            get { return OutputColumnNames; }
-            set { OutputColumnNames = value; }
+            // The identity column name is kept as a single string in AutoMapIdentityNameSetting.
+            get { return AutoMapIdentityNameSetting; }
+            set { AutoMapIdentityNameSetting = value; }
         }
 
         /// <summary>
@@ -84,10 +84,10 @@ namespace GarbeNia
         /// </value>
         public Func<string, object, object> AutoMapValueFactory
         {
-            // Kept in ValueConverter, so code that calls ValueConverter runs the delegate assigned
+            // Kept in AutoMapValueFactorySetting, so code that calls AutoMapValueFactorySetting runs the delegate assigned
             // here.
-            get { return ValueConverter; }
-            set { ValueConverter = value; }
+            get { return AutoMapValueFactorySetting; }
+            set { AutoMapValueFactorySetting = value; }
         }
 
         /// <summary>
@@ -98,10 +98,10 @@ namespace GarbeNia
         /// </value>
         public Action<string, ColumnMapping> AutoMapColumnBuilder
         {
-            // Kept in ColumnMapper, so code that calls ColumnMapper runs the delegate assigned
+            // Kept in AutoMapColumnBuilderSetting, so code that calls AutoMapColumnBuilderSetting runs the delegate assigned
             // here.
-            get { return ColumnMapper; }
-            set { ColumnMapper = value; }
+            get { return AutoMapColumnBuilderSetting; }
+            set { AutoMapColumnBuilderSetting = value; }
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace GarbeNia
         /// </summary>
         public int BatchSize
         {
-            // Backed by BatchSize2, which is a different member from the batchSize used by
+            // Backed by BatchSize2, which is a different member from the CombineMaxCommandSetting used by
             // CombineMaxCommand. The two limits are set independently.
             get { return BatchSize2; }
             set { BatchSize2 = value; }
@@ -137,10 +137,10 @@ namespace GarbeNia
         /// </value>
         public int CombineMaxCommand
         {
-            // Stored in batchSize, not BatchSize2, so changing BatchSize leaves this value
+            // Stored in CombineMaxCommandSetting, not BatchSize2, so changing BatchSize leaves this value
             // untouched and the reverse also holds.
-            get { return batchSize; }
-            set { batchSize = value; }
+            get { return CombineMaxCommandSetting; }
+            set { CombineMaxCommandSetting = value; }
         }
 
         /// <summary>
@@ -187,8 +187,8 @@ namespace GarbeNia
             // Like every name list below, this keeps no storage of its own and reads and writes
             // the member named in its body. Code using that member directly sees the same list,
             // and a null assignment is stored as null.
-            get { return IgnoredColumns; }
-            set { IgnoredColumns = value; }
+            get { return ColumnInputNameList; }
+            set { ColumnInputNameList = value; }
         }
 
         /// <summary>
@@ -199,9 +199,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnInputOutputNames
         {
-            // Backed by IncludedColumns.
-            get { return IncludedColumns; }
-            set { IncludedColumns = value; }
+            // Backed by ColumnInputOutputNameList.
+            get { return ColumnInputOutputNameList; }
+            set { ColumnInputOutputNameList = value; }
         }
 
         /// <summary>
@@ -212,9 +212,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnOutputNames
         {
-            // Backed by KeyColumns.
-            get { return KeyColumns; }
-            set { KeyColumns = value; }
+            // Backed by ColumnOutputNameList.
+            get { return ColumnOutputNameList; }
+            set { ColumnOutputNameList = value; }
         }
 
         /// <summary>
@@ -225,9 +225,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnPrimaryKeyNames
         {
-            // Backed by UpdateColumns.
-            get { return UpdateColumns; }
-            set { UpdateColumns = value; }
+            // Backed by ColumnPrimaryKeyNameList.
+            get { return ColumnPrimaryKeyNameList; }
+            set { ColumnPrimaryKeyNameList = value; }
         }
 
         /// <summary>
@@ -239,9 +239,9 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnSynchronizeDeleteKeySubsetNames
         {
-            // Backed by InsertColumns.
-            get { return InsertColumns; }
-            set { InsertColumns = value; }
+            // Backed by ColumnSynchronizeDeleteKeySubsetNameList.
+            get { return ColumnSynchronizeDeleteKeySubsetNameList; }
+            set { ColumnSynchronizeDeleteKeySubsetNameList = value; }
         }
 
         /// <summary>
@@ -252,9 +252,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeInsertNames
         {
-            // Backed by PrimaryKeys.
-            get { return PrimaryKeys; }
-            set { PrimaryKeys = value; }
+            // Backed by IgnoreOnMergeInsertNameList.
+            get { return IgnoreOnMergeInsertNameList; }
+            set { IgnoreOnMergeInsertNameList = value; }
         }
 
         /// <summary>
@@ -265,9 +265,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeUpdateNames
         {
-            // Backed by IdentityColumns.
-            get { return IdentityColumns; }
-            set { IdentityColumns = value; }
+            // Backed by IgnoreOnMergeUpdateNameList.
+            get { return IgnoreOnMergeUpdateNameList; }
+            set { IgnoreOnMergeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -278,9 +278,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeInsertNames
         {
-            // Backed by ComputedColumns.
-            get { return ComputedColumns; }
-            set { ComputedColumns = value; }
+            // Backed by IgnoreOnSynchronizeInsertNameList.
+            get { return IgnoreOnSynchronizeInsertNameList; }
+            set { IgnoreOnSynchronizeInsertNameList = value; }
         }
 
         /// <summary>
@@ -291,9 +291,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeUpdateNames
         {
-            // Backed by RowVersionColumns.
-            get { return RowVersionColumns; }
-            set { RowVersionColumns = value; }
+            // Backed by IgnoreOnSynchronizeUpdateNameList.
+            get { return IgnoreOnSynchronizeUpdateNameList; }
+            set { IgnoreOnSynchronizeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -304,9 +304,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnInsertNames
         {
-            // Backed by NullableColumns.
-            get { return NullableColumns; }
-            set { NullableColumns = value; }
+            // Backed by IgnoreOnInsertNameList.
+            get { return IgnoreOnInsertNameList; }
+            set { IgnoreOnInsertNameList = value; }
         }
 
         /// <summary>
@@ -317,9 +317,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnUpdateNames
         {
-            // Backed by DefaultColumns.
-            get { return DefaultColumns; }
-            set { DefaultColumns = value; }
+            // Backed by IgnoreOnUpdateNameList.
+            get { return IgnoreOnUpdateNameList; }
+            set { IgnoreOnUpdateNameList = value; }
         }
 
         /// <summary>
@@ -330,10 +330,10 @@ namespace GarbeNia
         /// </value>
         public List<string> MergeMatchedAndConditionNames
         {
-            // Backed by UniqueColumns. Each matched-condition list below has its own backing
+            // Backed by MergeMatchedAndConditionNameList. Each matched-condition list below has its own backing
             // member, so a name in one list does not carry over to another operation.
-            get { return UniqueColumns; }
-            set { UniqueColumns = value; }
+            get { return MergeMatchedAndConditionNameList; }
+            set { MergeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -344,8 +344,8 @@ namespace GarbeNia
         /// </value>
         public List<string> MergeMatchedAndOneNotConditionNames
         {
-            get { return IndexColumns; }
-            set { IndexColumns = value; }
+            get { return MergeMatchedAndOneNotConditionNameList; }
+            set { MergeMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -356,8 +356,8 @@ namespace GarbeNia
         /// </value>
         public List<string> UpdateMatchedAndConditionNames
         {
-            get { return ForeignKeys; }
-            set { ForeignKeys = value; }
+            get { return UpdateMatchedAndConditionNameList; }
+            set { UpdateMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -368,8 +368,8 @@ namespace GarbeNia
         /// </value>
         public List<string> UpdateMatchedAndOneNotConditionNames
         {
-            get { return ReferenceColumns; }
-            set { ReferenceColumns = value; }
+            get { return UpdateMatchedAndOneNotConditionNameList; }
+            set { UpdateMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -380,8 +380,8 @@ namespace GarbeNia
         /// </value>
         public List<string> DeleteMatchedAndConditionNames
         {
-            get { return SourceColumns; }
-            set { SourceColumns = value; }
+            get { return DeleteMatchedAndConditionNameList; }
+            set { DeleteMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -392,8 +392,8 @@ namespace GarbeNia
         /// </value>
         public List<string> DeleteMatchedAndOneNotConditionNames
         {
-            get { return TargetColumns; }
-            set { TargetColumns = value; }
+            get { return DeleteMatchedAndOneNotConditionNameList; }
+            set { DeleteMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -404,8 +404,8 @@ namespace GarbeNia
         /// </value>
         public List<string> SynchronizeMatchedAndConditionNames
         {
-            get { return MatchColumns; }
-            set { MatchColumns = value; }
+            get { return SynchronizeMatchedAndConditionNameList; }
+            set { SynchronizeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -416,8 +416,8 @@ namespace GarbeNia
         /// </value>
         public List<string> SynchronizeMatchedAndOneNotConditionNames
         {
-            get { return CompareColumns; }
-            set { CompareColumns = value; }
+            get { return SynchronizeMatchedAndOneNotConditionNameList; }
+            set { SynchronizeMatchedAndOneNotConditionNameList = value; }
         }
 
 
@@ -429,8 +429,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeMatchedAndConditionNames
         {
-            get { return UpdateKeys; }
-            set { UpdateKeys = value; }
+            get { return IgnoreOnMergeMatchedAndConditionNameList; }
+            set { IgnoreOnMergeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -441,8 +441,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames
         {
-            get { return DeleteKeys; }
-            set { DeleteKeys = value; }
+            get { return IgnoreOnMergeMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -453,8 +453,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnDeleteMatchedAndConditionNames
         {
-            get { return SelectColumns; }
-            set { SelectColumns = value; }
+            get { return IgnoreOnDeleteMatchedAndConditionNameList; }
+            set { IgnoreOnDeleteMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -465,8 +465,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnDeleteMatchedAndOneNotConditionNames
         {
-            get { return WhereClauses; }
-            set { WhereClauses = value; }
+            get { return IgnoreOnDeleteMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -477,8 +477,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnUpdateMatchedAndConditionNames
         {
-            get { return OrderColumns; }
-            set { OrderColumns = value; }
+            get { return IgnoreOnUpdateMatchedAndConditionNameList; }
+            set { IgnoreOnUpdateMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -489,8 +489,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames
         {
-            get { return GroupColumns; }
-            set { GroupColumns = value; }
+            get { return IgnoreOnUpdateMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionNameList = value; }
         }
 
         /// <summary>
@@ -501,8 +501,8 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeMatchedAndConditionNames
         {
-            get { return HavingClauses; }
-            set { HavingClauses = value; }
+            get { return IgnoreOnSynchronizeMatchedAndConditionNameList; }
+            set { IgnoreOnSynchronizeMatchedAndConditionNameList = value; }
         }
 
         /// <summary>
@@ -513,9 +513,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames
         {
-            // Backed by IgnoreOnUpdate.
-            get { return IgnoreOnUpdate; }
-            set { IgnoreOnUpdate = value; }
+            // Backed by IgnoreOnSynchronizeMatchedAndOneNotConditionNameList.
+            get { return IgnoreOnSynchronizeMatchedAndOneNotConditionNameList; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionNameList = value; }
         }
 
 
@@ -528,9 +528,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceOnMergeUpdateNames
         {
-            // Backed by IgnoreOnInsert.
-            get { return IgnoreOnInsert; }
-            set { IgnoreOnInsert = value; }
+            // Backed by CoalesceOnMergeUpdateNameList.
+            get { return CoalesceOnMergeUpdateNameList; }
+            set { CoalesceOnMergeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -541,9 +541,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceDestinationOnMergeUpdateNames
         {
-            // Backed by ExcludeFromMerge.
-            get { return ExcludeFromMerge; }
-            set { ExcludeFromMerge = value; }
+            // Backed by CoalesceDestinationOnMergeUpdateNameList.
+            get { return CoalesceDestinationOnMergeUpdateNameList; }
+            set { CoalesceDestinationOnMergeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -554,9 +554,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceOnSynchronizeUpdateNames
         {
-            // Backed by ExcludeFromDelete.
-            get { return ExcludeFromDelete; }
-            set { ExcludeFromDelete = value; }
+            // Backed by CoalesceOnSynchronizeUpdateNameList.
+            get { return CoalesceOnSynchronizeUpdateNameList; }
+            set { CoalesceOnSynchronizeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -567,8 +567,8 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceDestinationOnSynchronizeUpdateNames
         {
-            get { return ExtraSourceColumns; }
-            set { ExtraSourceColumns = value; }
+            get { return CoalesceDestinationOnSynchronizeUpdateNameList; }
+            set { CoalesceDestinationOnSynchronizeUpdateNameList = value; }
         }
 
         /// <summary>
@@ -579,9 +579,9 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceOnUpdateNames
         {
-            // Backed by OutputColumns.
-            get { return OutputColumns; }
-            set { OutputColumns = value; }
+            // Backed by CoalesceOnUpdateNameList.
+            get { return CoalesceOnUpdateNameList; }
+            set { CoalesceOnUpdateNameList = value; }
         }
 
         /// <summary>
@@ -592,8 +592,8 @@ namespace GarbeNia
         /// </value>
         public List<string> CoalesceDestinationOnUpdateNames
         {
-            get { return PreScripts; }
-            set { PreScripts = value; }
+            get { return CoalesceDestinationOnUpdateNameList; }
+            set { CoalesceDestinationOnUpdateNameList = value; }
         }
 
 
@@ -603,9 +603,9 @@ namespace GarbeNia
         /// <value>Values of the column on merge update input.</value>
         public List<string> OnMergeUpdateInputNames
         {
-            // Backed by PostScripts.
-            get { return PostScripts; }
-            set { PostScripts = value; }
+            // Backed by OnMergeUpdateInputNameList.
+            get { return OnMergeUpdateInputNameList; }
+            set { OnMergeUpdateInputNameList = value; }
         }
 
         /// <summary>
@@ -614,8 +614,8 @@ namespace GarbeNia
         /// <value>Values of the column on merge insert input.</value>
         public List<string> OnMergeInsertInputNames
         {
-            get { return ScriptLines; }
-            set { ScriptLines = value; }
+            get { return OnMergeInsertInputNameList; }
+            set { OnMergeInsertInputNameList = value; }
         }
 
         /// <summary>
@@ -624,8 +624,8 @@ namespace GarbeNia
         /// <value>Values of the column on synchronize update input.</value>
         public List<string> OnSynchronizeUpdateInputNames
         {
-            get { return CustomSql; }
-            set { CustomSql = value; }
+            get { return OnSynchronizeUpdateInputNameList; }
+            set { OnSynchronizeUpdateInputNameList = value; }
         }
 
         /// <summary>
@@ -634,8 +634,8 @@ namespace GarbeNia
         /// <value>Values of the column on synchronize insert input.</value>
         public List<string> OnSynchronizeInsertInputNames
         {
-            get { return BeforeStatements; }
-            set { BeforeStatements = value; }
+            get { return OnSynchronizeInsertInputNameList; }
+            set { OnSynchronizeInsertInputNameList = value; }
         }
 
         /// <summary>
@@ -646,8 +646,8 @@ namespace GarbeNia
         /// </value>
         public List<string> ColumnStagingTableFormulaNames
         {
-            get { return AfterStatements; }
-            set { AfterStatements = value; }
+            get { return ColumnStagingTableFormulaNameList; }
+            set { ColumnStagingTableFormulaNameList = value; }
         }
 
 
@@ -659,9 +659,9 @@ namespace GarbeNia
         /// </value>
         public List<string> IgnoreColumnOutputNames
         {
-            // Backed by ErrorMessages.
-            get { return ErrorMessages; }
-            set { ErrorMessages = value; }
+            // Backed by IgnoreColumnOutputNameList.
+            get { return IgnoreColumnOutputNameList; }
+            set { IgnoreColumnOutputNameList = value; }
         }
 
         /// <summary>
@@ -669,11 +669,11 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputExpression
         {
-            // Shares ColumnInputExpression3 with ColumnInputExpression, which reads this value
+            // Shares ColumnInputLambda with ColumnInputExpression, which reads this value
             // through a cast. A lambda of any other delegate type stored here makes
             // ColumnInputExpression throw when read, although this property still returns it.
-            get { return ColumnInputExpression3; }
-            set { ColumnInputExpression3 = value; }
+            get { return ColumnInputLambda; }
+            set { ColumnInputLambda = value; }
         }
 
         /// <summary>
@@ -681,10 +681,10 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputOutputExpression
         {
-            // Shares ColumnInputOutputExpression2 with ColumnInputOutputExpression, with the same
+            // Shares ColumnInputOutputLambda with ColumnInputOutputExpression, with the same
             // cast rule as LambdaInputExpression.
-            get { return ColumnInputOutputExpression2; }
-            set { ColumnInputOutputExpression2 = value; }
+            get { return ColumnInputOutputLambda; }
+            set { ColumnInputOutputLambda = value; }
         }
 
         /// <summary>
@@ -692,10 +692,10 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOutputExpression
         {
-            // Shares ColumnOutputExpression2 with ColumnOutputExpression, with the same cast rule
+            // Shares ColumnOutputLambda with ColumnOutputExpression, with the same cast rule
             // as LambdaInputExpression.
-            get { return ColumnOutputExpression2; }
-            set { ColumnOutputExpression2 = value; }
+            get { return ColumnOutputLambda; }
+            set { ColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -703,9 +703,9 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaPrimaryKeyExpression
         {
-            // Shares DeleteExpression with ColumnPrimaryKeyExpression.
-            get { return DeleteExpression; }
-            set { DeleteExpression = value; }
+            // Shares ColumnPrimaryKeyLambda with ColumnPrimaryKeyExpression.
+            get { return ColumnPrimaryKeyLambda; }
+            set { ColumnPrimaryKeyLambda = value; }
         }
 
         /// <summary>
@@ -713,9 +713,9 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
         {
-            // Shares DefaultValueExpression with ColumnSynchronizeDeleteKeySubsetExpression.
-            get { return DefaultValueExpression; }
-            set { DefaultValueExpression = value; }
+            // Shares ColumnSynchronizeDeleteKeySubsetLambda with ColumnSynchronizeDeleteKeySubsetExpression.
+            get { return ColumnSynchronizeDeleteKeySubsetLambda; }
+            set { ColumnSynchronizeDeleteKeySubsetLambda = value; }
         }
 
         /// <summary>
@@ -723,8 +723,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreColumnOutputExpression
         {
-            get { return ExcludedColumnsExpression; }
-            set { ExcludedColumnsExpression = value; }
+            get { return IgnoreColumnOutputLambda; }
+            set { IgnoreColumnOutputLambda = value; }
         }
 
         /// <summary>
@@ -732,8 +732,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnInsertExpression
         {
-            get { return GroupSelector; }
-            set { GroupSelector = value; }
+            get { return IgnoreOnInsertLambda; }
+            set { IgnoreOnInsertLambda = value; }
         }
 
         /// <summary>
@@ -741,8 +741,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnUpdateExpression
         {
-            get { return NullableColumnsExpression; }
-            set { NullableColumnsExpression = value; }
+            get { return IgnoreOnUpdateLambda; }
+            set { IgnoreOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -750,8 +750,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeInsertExpression
         {
-            get { return ComputedColumnsExpression; }
-            set { ComputedColumnsExpression = value; }
+            get { return IgnoreOnMergeInsertLambda; }
+            set { IgnoreOnMergeInsertLambda = value; }
         }
 
         /// <summary>
@@ -759,8 +759,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeUpdateExpression
         {
-            get { return IdentityKeyExpression; }
-            set { IdentityKeyExpression = value; }
+            get { return IgnoreOnMergeUpdateLambda; }
+            set { IgnoreOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -768,8 +768,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
         {
-            get { return PredicateFilter; }
-            set { PredicateFilter = value; }
+            get { return IgnoreOnSynchronizeInsertLambda; }
+            set { IgnoreOnSynchronizeInsertLambda = value; }
         }
 
         /// <summary>
@@ -777,8 +777,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
         {
-            get { return OrderSelector; }
-            set { OrderSelector = value; }
+            get { return IgnoreOnSynchronizeUpdateLambda; }
+            set { IgnoreOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -786,8 +786,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndConditionExpression
         {
-            get { return ComparisonSelector; }
-            set { ComparisonSelector = value; }
+            get { return MergeMatchedAndConditionLambda; }
+            set { MergeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -795,8 +795,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
         {
-            get { return CustomComparer; }
-            set { CustomComparer = value; }
+            get { return MergeMatchedAndOneNotConditionLambda; }
+            set { MergeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -804,8 +804,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
-            get { return ComputedValueExpression; }
-            set { ComputedValueExpression = value; }
+            get { return UpdateMatchedAndConditionLambda; }
+            set { UpdateMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -813,8 +813,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
         {
-            get { return CollationColumnsExpression; }
-            set { CollationColumnsExpression = value; }
+            get { return UpdateMatchedAndOneNotConditionLambda; }
+            set { UpdateMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -822,8 +822,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaDeleteMatchedAndConditionExpression
         {
-            get { return NotMatchedCondition; }
-            set { NotMatchedCondition = value; }
+            get { return DeleteMatchedAndConditionLambda; }
+            set { DeleteMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -831,8 +831,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
         {
-            get { return DeleteCondition; }
-            set { DeleteCondition = value; }
+            get { return DeleteMatchedAndOneNotConditionLambda; }
+            set { DeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -840,8 +840,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
         {
-            get { return PrecisionColumnsExpression; }
-            set { PrecisionColumnsExpression = value; }
+            get { return SynchronizeMatchedAndConditionLambda; }
+            set { SynchronizeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -849,8 +849,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return InsertCondition; }
-            set { InsertCondition = value; }
+            get { return SynchronizeMatchedAndOneNotConditionLambda; }
+            set { SynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -858,8 +858,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return ClusteredColumnsExpression; }
-            set { ClusteredColumnsExpression = value; }
+            get { return IgnoreOnMergeMatchedAndConditionLambda; }
+            set { IgnoreOnMergeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -867,8 +867,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return IndexColumnsExpression; }
-            set { IndexColumnsExpression = value; }
+            get { return IgnoreOnMergeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -876,8 +876,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return KeyFilter; }
-            set { KeyFilter = value; }
+            get { return IgnoreOnDeleteMatchedAndConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -885,8 +885,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return FilterColumnsExpression; }
-            set { FilterColumnsExpression = value; }
+            get { return IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionLambda = value; }
         }
 
         /// <summary>
@@ -894,8 +894,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return CheckColumnsExpression; }
-            set { CheckColumnsExpression = value; }
+            get { return IgnoreOnSynchronizeMatchedAndConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndConditionLambda = value; }
         }
 
         /// <summary>
@@ -903,8 +903,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return ReferenceColumnsExpression; }
-            set { ReferenceColumnsExpression = value; }
+            get { return IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value; }
         }
 
 
@@ -913,8 +913,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnMergeUpdateExpression
         {
-            get { return ExcludedTargetExpression; }
-            set { ExcludedTargetExpression = value; }
+            get { return CoalesceOnMergeUpdateLambda; }
+            set { CoalesceOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -922,8 +922,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression
         {
-            get { return ExcludedSourceExpression; }
-            set { ExcludedSourceExpression = value; }
+            get { return CoalesceDestinationOnMergeUpdateLambda; }
+            set { CoalesceDestinationOnMergeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -931,8 +931,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression
         {
-            get { return IgnoredColumnsExpression; }
-            set { IgnoredColumnsExpression = value; }
+            get { return CoalesceOnSynchronizeUpdateLambda; }
+            set { CoalesceOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -940,8 +940,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression
         {
-            get { return KeyColumnsExpression; }
-            set { KeyColumnsExpression = value; }
+            get { return CoalesceDestinationOnSynchronizeUpdateLambda; }
+            set { CoalesceDestinationOnSynchronizeUpdateLambda = value; }
         }
 
         /// <summary>
@@ -949,8 +949,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceOnUpdateExpression
         {
-            get { return AutoGeneratedColumnsExpression; }
-            set { AutoGeneratedColumnsExpression = value; }
+            get { return CoalesceOnUpdateLambda; }
+            set { CoalesceOnUpdateLambda = value; }
         }
 
         /// <summary>
@@ -958,8 +958,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression
         {
-            get { return ColumnSetter; }
-            set { ColumnSetter = value; }
+            get { return CoalesceDestinationOnUpdateLambda; }
+            set { CoalesceDestinationOnUpdateLambda = value; }
         }
 
 
@@ -968,8 +968,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnMergeUpdateInputExpression
         {
-            get { return MergeUpdateColumnsExpression; }
-            set { MergeUpdateColumnsExpression = value; }
+            get { return OnMergeUpdateInputLambda; }
+            set { OnMergeUpdateInputLambda = value; }
         }
 
         /// <summary>
@@ -977,8 +977,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnMergeInsertInputExpression
         {
-            get { return MergeInsertColumnsExpression; }
-            set { MergeInsertColumnsExpression = value; }
+            get { return OnMergeInsertInputLambda; }
+            set { OnMergeInsertInputLambda = value; }
         }
 
         /// <summary>
@@ -986,10 +986,10 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaColumnStagingTableFormulaExpression
         {
-            // Kept in ColumnInputExpression2, a different member from the ColumnInputExpression3
+            // Kept in ColumnStagingTableFormulaLambda, a different member from the ColumnInputLambda
             // used by LambdaInputExpression, so the two lambdas are independent.
-            get { return ColumnInputExpression2; }
-            set { ColumnInputExpression2 = value; }
+            get { return ColumnStagingTableFormulaLambda; }
+            set { ColumnStagingTableFormulaLambda = value; }
         }
 
 
@@ -998,8 +998,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnSynchronizeUpdateInputExpression
         {
-            get { return EntityMapper; }
-            set { EntityMapper = value; }
+            get { return OnSynchronizeUpdateInputLambda; }
+            set { OnSynchronizeUpdateInputLambda = value; }
         }
 
         /// <summary>
@@ -1007,8 +1007,8 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnSynchronizeInsertInputExpression
         {
-            get { return EntityFilter; }
-            set { EntityFilter = value; }
+            get { return OnSynchronizeInsertInputLambda; }
+            set { OnSynchronizeInsertInputLambda = value; }
         }
 
 
@@ -1520,7 +1520,7 @@ namespace GarbeNia
         public Expression<Func<object, object>> ColumnStagingTableFormulaExpression
         {
             // Typed view of LambdaColumnStagingTableFormulaExpression, stored in
-            // ColumnInputExpression2, with the same cast rule as ColumnInputExpression.
+            // ColumnStagingTableFormulaLambda, with the same cast rule as ColumnInputExpression.
             get { return (Expression<Func<object, object>>)LambdaColumnStagingTableFormulaExpression; }
             set { LambdaColumnStagingTableFormulaExpression = value; }
         }
@@ -1533,10 +1533,10 @@ namespace GarbeNia
         /// </value>
         public List<ColumnMapping> ColumnMappings
         {
-            // Kept in ColumnMappings3. A null assignment is stored as null rather than replaced
+            // Kept in ColumnMappingsSetting. A null assignment is stored as null rather than replaced
             // with an empty list.
-            get { return ColumnMappings3; }
-            set { ColumnMappings3 = value; }
+            get { return ColumnMappingsSetting; }
+            set { ColumnMappingsSetting = value; }
         }
 
         /// <summary>
@@ -1547,9 +1547,9 @@ namespace GarbeNia
         /// </value>
         public bool OnMergeUpdateUseCoalesce
         {
-            // Shares storage with UseOutput.
-            get { return UseOutput; }
-            set { UseOutput = value; }
+            // Kept in OnMergeUpdateUseCoalesceSetting.
+            get { return OnMergeUpdateUseCoalesceSetting; }
+            set { OnMergeUpdateUseCoalesceSetting = value; }
         }
 
         /// <summary>
@@ -1560,9 +1560,9 @@ namespace GarbeNia
         /// </value>
         public bool OnMergeUpdateUseCoalesceDestination
         {
-            // Shares storage with UseMerge.
-            get { return UseMerge; }
-            set { UseMerge = value; }
+            // Kept in OnMergeUpdateUseCoalesceDestinationSetting.
+            get { return OnMergeUpdateUseCoalesceDestinationSetting; }
+            set { OnMergeUpdateUseCoalesceDestinationSetting = value; }
         }
 
         /// <summary>
@@ -1573,9 +1573,9 @@ namespace GarbeNia
         /// </value>
         public bool OnUpdateUseCoalesce
         {
-            // Shares storage with UseUpsert.
-            get { return UseUpsert; }
-            set { UseUpsert = value; }
+            // Kept in OnUpdateUseCoalesceSetting.
+            get { return OnUpdateUseCoalesceSetting; }
+            set { OnUpdateUseCoalesceSetting = value; }
         }
 
         /// <summary>
@@ -1586,9 +1586,9 @@ namespace GarbeNia
         /// </value>
         public bool OnUpdateUseCoalesceDestination
         {
-            // Shares storage with UseDeleteMissing.
-            get { return UseDeleteMissing; }
-            set { UseDeleteMissing = value; }
+            // Kept in OnUpdateUseCoalesceDestinationSetting.
+            get { return OnUpdateUseCoalesceDestinationSetting; }
+            set { OnUpdateUseCoalesceDestinationSetting = value; }
         }
 
         /// <summary>
@@ -1599,9 +1599,9 @@ namespace GarbeNia
         /// </value>
         public bool OnSynchronizeUpdateUseCoalesce
         {
-            // Shares storage with UseIdentityInsert.
-            get { return UseIdentityInsert; }
-            set { UseIdentityInsert = value; }
+            // Kept in OnSynchronizeUpdateUseCoalesceSetting.
+            get { return OnSynchronizeUpdateUseCoalesceSetting; }
+            set { OnSynchronizeUpdateUseCoalesceSetting = value; }
         }
 
         /// <summary>
@@ -1612,9 +1612,9 @@ namespace GarbeNia
         /// </value>
         public bool OnSynchronizeUpdateUseCoalesceDestination
         {
-            // Shares storage with UseBulkCopyOptions.
-            get { return UseBulkCopyOptions; }
-            set { UseBulkCopyOptions = value; }
+            // Kept in OnSynchronizeUpdateUseCoalesceDestinationSetting.
+            get { return OnSynchronizeUpdateUseCoalesceDestinationSetting; }
+            set { OnSynchronizeUpdateUseCoalesceDestinationSetting = value; }
         }
 
         /// <summary>
@@ -1635,9 +1635,9 @@ namespace GarbeNia
         /// </value>
         public bool MatchNamesWithUnderscores
         {
-            // Kept in UseRowLock. Turning this on also makes HasMatchNameRule true.
-            get { return UseRowLock; }
-            set { UseRowLock = value; }
+            // Kept in MatchNamesWithUnderscoresSetting. Turning this on also makes HasMatchNameRule true.
+            get { return MatchNamesWithUnderscoresSetting; }
+            set { MatchNamesWithUnderscoresSetting = value; }
         }
 
         /// <summary>
@@ -1648,10 +1648,10 @@ namespace GarbeNia
         /// </value>
         public Func<string, string> MatchNameFactory
         {
-            // Kept in NameTransform. Any non-null factory makes HasMatchNameRule true, even if the
+            // Kept in MatchNameFactorySetting. Any non-null factory makes HasMatchNameRule true, even if the
             // other two flags are off.
-            get { return NameTransform; }
-            set { NameTransform = value; }
+            get { return MatchNameFactorySetting; }
+            set { MatchNameFactorySetting = value; }
         }
 
         /// <summary>
@@ -1666,9 +1666,9 @@ namespace GarbeNia
         /// </value>
         public bool UseSmartMatchNames
         {
-            // Kept in ForceUpperCase. Turning this on also makes HasMatchNameRule true.
-            get { return ForceUpperCase; }
-            set { ForceUpperCase = value; }
+            // Kept in UseSmartMatchNamesSetting. Turning this on also makes HasMatchNameRule true.
+            get { return UseSmartMatchNamesSetting; }
+            set { UseSmartMatchNamesSetting = value; }
         }
 
         /// <summary>
@@ -1693,9 +1693,9 @@ namespace GarbeNia
         /// </value>
         public bool CommandParameterAddRowIndex
         {
-            // Kept in ForceLowerCase.
-            get { return ForceLowerCase; }
-            set { ForceLowerCase = value; }
+            // Kept in CommandParameterAddRowIndexSetting.
+            get { return CommandParameterAddRowIndexSetting; }
+            set { CommandParameterAddRowIndexSetting = value; }
         }
 
         /// <summary>
@@ -1706,10 +1706,10 @@ namespace GarbeNia
         /// </value>
         public string CommandParameterPrefix
         {
-            // Kept in ConnectionName2, which is separate from the Collation member that holds
+            // Kept in CommandParameterPrefixSetting, which is separate from the Collation member that holds
             // ConnectionName.
-            get { return ConnectionName2; }
-            set { ConnectionName2 = value; }
+            get { return CommandParameterPrefixSetting; }
+            set { CommandParameterPrefixSetting = value; }
         }
 
         /// <summary>
@@ -1720,9 +1720,9 @@ namespace GarbeNia
         /// </value>
         public string CommandParameterSuffix
         {
-            // Kept in ProviderName.
-            get { return ProviderName; }
-            set { ProviderName = value; }
+            // Kept in CommandParameterSuffixSetting.
+            get { return CommandParameterSuffixSetting; }
+            set { CommandParameterSuffixSetting = value; }
         }
 
         /// <summary>
@@ -1733,9 +1733,9 @@ namespace GarbeNia
         /// </value>
         public bool UseCompile
         {
-            // Kept in IsExecuted.
-            get { return IsExecuted; }
-            set { IsExecuted = value; }
+            // Kept in UseCompileSetting.
+            get { return UseCompileSetting; }
+            set { UseCompileSetting = value; }
         }
 
         /// <summary>
@@ -1808,9 +1808,9 @@ namespace GarbeNia
         /// </summary>
         public bool Debug1
         {
-            // Kept in IsAsync.
-            get { return IsAsync; }
-            set { IsAsync = value; }
+            // Kept in Debug1Setting.
+            get { return Debug1Setting; }
+            set { Debug1Setting = value; }
         }
 
         /// <summary>
@@ -1859,9 +1859,9 @@ namespace GarbeNia
         /// </value>
         public bool DisableDotCheckForEscapeTableName
         {
-            // Kept in IsNestedTransaction.
-            get { return IsNestedTransaction; }
-            set { IsNestedTransaction = value; }
+            // Kept in DisableDotCheckForEscapeTableNameSetting.
+            get { return DisableDotCheckForEscapeTableNameSetting; }
+            set { DisableDotCheckForEscapeTableNameSetting = value; }
         }
 
         /// <summary>
@@ -1869,9 +1869,9 @@ namespace GarbeNia
         /// </summary>
         public bool InternalIsEntityFrameworkPlus
         {
-            // Kept in isMapped.
-            get { return isMapped; }
-            set { isMapped = value; }
+            // Kept in InternalIsEntityFrameworkPlusSetting.
+            get { return InternalIsEntityFrameworkPlusSetting; }
+            set { InternalIsEntityFrameworkPlusSetting = value; }
         }
 
         /// <summary>
@@ -1879,9 +1879,9 @@ namespace GarbeNia
         /// </summary>
         public bool IncludeGraph
         {
-            // Kept in IsInitialized.
-            get { return IsInitialized; }
-            set { IsInitialized = value; }
+            // Kept in IncludeGraphSetting.
+            get { return IncludeGraphSetting; }
+            set { IncludeGraphSetting = value; }
         }
 
         /// <summary>
@@ -1889,10 +1889,10 @@ namespace GarbeNia
         /// </summary>
         public Action<BulkOperation> IncludeGraphOperationBuilder
         {
-            // Kept in BeforeExecute, so code that calls BeforeExecute runs the delegate assigned
+            // Kept in IncludeGraphOperationBuilderSetting, so code that calls IncludeGraphOperationBuilderSetting runs the delegate assigned
             // here.
-            get { return BeforeExecute; }
-            set { BeforeExecute = value; }
+            get { return IncludeGraphOperationBuilderSetting; }
+            set { IncludeGraphOperationBuilderSetting = value; }
         }
 
         /// <summary>
@@ -1913,12 +1913,12 @@ namespace GarbeNia
         /// </value>
         public bool AutoMapOutputDirection
         {
-            // Reads only isDefaultEnabled. The IsFinalized side effect of the setter is not
+            // Reads only AutoMapOutputDirectionSetting. The IsFinalized side effect of the setter is not
             // visible here.
-            get { return isDefaultEnabled; }
+            get { return AutoMapOutputDirectionSetting; }
             // Every assignment, including false, sets IsFinalized to true, and nothing here sets
             // it back. Assigning false is therefore not the same as never assigning.
-            set { isDefaultEnabled = value;  IsFinalized = true; }
+            set { AutoMapOutputDirectionSetting = value;  IsFinalized = true; }
         }
 
         /// <summary>
@@ -1990,9 +1990,9 @@ namespace GarbeNia
         /// </value>
         public bool DisableStoredProcedure
         {
-            // Kept in IsDefaultTransaction.
-            get { return IsDefaultTransaction; }
-            set { IsDefaultTransaction = value; }
+            // Kept in AllowConcurrencySetting.
+            get { return AllowConcurrencySetting; }
+            set { AllowConcurrencySetting = value; }
         }
 
         /// <summary>
@@ -2003,9 +2003,9 @@ namespace GarbeNia
         /// </value>
         public bool IncludeJunctionTable
         {
-            // Kept in UseColumnCache.
-            get { return UseColumnCache; }
-            set { UseColumnCache = value; }
+            // Kept in IncludeJunctionTableSetting.
+            get { return IncludeJunctionTableSetting; }
+            set { IncludeJunctionTableSetting = value; }
         }
 
         /// <summary>
@@ -2018,8 +2018,8 @@ namespace GarbeNia
         {
             // Nullable with three states. Null is stored and returned as null and stays distinct
             // from false.
-            get { return ForceIdentity; }
-            set { ForceIdentity = value; }
+            get { return ForceUpdateUnmodifiedValuesSetting; }
+            set { ForceUpdateUnmodifiedValuesSetting = value; }
         }
 
         /// <summary>
@@ -2043,9 +2043,9 @@ namespace GarbeNia
         /// </value>
         public bool SkipPropagationAndAcceptChanges
         {
-            // Kept in IsTypeResolved.
-            get { return IsTypeResolved; }
-            set { IsTypeResolved = value; }
+            // Kept in SkipPropagationAndAcceptChangesSetting.
+            get { return SkipPropagationAndAcceptChangesSetting; }
+            set { SkipPropagationAndAcceptChangesSetting = value; }
         }
     }
 }

@@ -9,7 +9,7 @@ namespace GarbeNia {
 		/// </summary>
 		public System.Reflection.Assembly ProviderAssembly {
 			get {
-				return ProviderAssembly2;
+				return ProviderAssemblySetting;
 			}
 			// Each assignment appends another action to PostOperationActions, and nothing here
 			// removes earlier ones. Assigning twice queues two actions, which run in the order
@@ -19,7 +19,7 @@ namespace GarbeNia {
 				// keeps the value from its own assignment, not whatever the property holds later.
 				ProviderAssemblyState state = new ProviderAssemblyState();
 				state.ProviderAssemblyValue = value;
-				ProviderAssembly2 = state.ProviderAssemblyValue;
+				ProviderAssemblySetting = state.ProviderAssemblyValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyProviderAssembly));
 			}
 		}
@@ -58,12 +58,12 @@ namespace GarbeNia {
 
 		public bool DisableInformationSchemaCache {
 			get {
-				return IsMapped;
+				return DisableInformationSchemaCacheSetting;
 			}
 			set {
 				DisableInformationSchemaCacheState state = new DisableInformationSchemaCacheState();
 				state.DisableInformationSchemaCacheValue = value;
-				IsMapped = state.DisableInformationSchemaCacheValue;
+				DisableInformationSchemaCacheSetting = state.DisableInformationSchemaCacheValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableInformationSchemaCache));
 			}
 		}
@@ -111,54 +111,54 @@ namespace GarbeNia {
 
 		public bool ValidateNoDuplicateKey {
 			get {
-				return UseNoLock;
+				return ValidateNoDuplicateKeySetting;
 			}
 			set {
 				ValidateNoDuplicateKeyState state = new ValidateNoDuplicateKeyState();
 				state.ValidateNoDuplicateKeyValue = value;
-				UseNoLock = state.ValidateNoDuplicateKeyValue;
+				ValidateNoDuplicateKeySetting = state.ValidateNoDuplicateKeyValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyValidateNoDuplicateKey));
 			}
 		}
 
 		public bool DisableTemporaryTableClusteredIndex {
 			get {
-				return UseSnapshot;
+				return DisableTemporaryTableClusteredIndexSetting;
 			}
 			set {
 				DisableTemporaryTableClusteredIndexState state = new DisableTemporaryTableClusteredIndexState();
 				state.DisableTemporaryTableClusteredIndexValue = value;
-				UseSnapshot = state.DisableTemporaryTableClusteredIndexValue;
+				DisableTemporaryTableClusteredIndexSetting = state.DisableTemporaryTableClusteredIndexValue;
 				PostOperationActions.Add(new Action<BulkOperation>(state.ApplyDisableTemporaryTableClusteredIndex));
 			}
 		}
 
 		public string TemporaryTableAppendSql {
 			get {
-				return SourceSchema;
+				return TemporaryTableAppendSqlSetting;
 			}
 			set {
-				SourceSchema = value;
+				TemporaryTableAppendSqlSetting = value;
 				PostOperationActions.Add(x => x.TemporaryTableAppendSql = value);
 			}
 		}
 
 		public bool DisableSqlBulkCopyDirect {
 			get {
-				return UseXlock;
+				return DisableSqlBulkCopyDirectSetting;
 			}
 			set {
-				UseXlock = value;
+				DisableSqlBulkCopyDirectSetting = value;
 				PostOperationActions.Add(x => x.DisableSqlBulkCopyDirect = value);
 			}
 		}
 
 		public bool ForceOutputFromUnmodifiedRow {
 			get {
-				return UseTablock;
+				return ForceOutputFromUnmodifiedRowSetting;
 			}
 			set {
-				UseTablock = value;
+				ForceOutputFromUnmodifiedRowSetting = value;
 				PostOperationActions.Add(x => x.ForceOutputFromUnmodifiedRow = value);
 			}
 		}
@@ -169,30 +169,30 @@ namespace GarbeNia {
 		/// </summary>
 		public bool? AutoTruncate {
 			get {
-				return UseDefaultSchema;
+				return AutoTruncateSetting;
 			}
 			set {
-				UseDefaultSchema = value;
+				AutoTruncateSetting = value;
 				PostOperationActions.Add(x => x.AutoTruncate = value);
 			}
 		}
 
 		public bool IsReadOnly {
 			get {
-				return RebuildIndexes;
+				return IsReadOnlySetting;
 			}
 			set {
-				RebuildIndexes = value;
+				IsReadOnlySetting = value;
 				PostOperationActions.Add(x => x.IsReadOnly = value);
 			}
 		}
 
 		public bool IsCheckConstraintOnInsertDisabled {
 			get {
-				return UsePageLock;
+				return IsCheckConstraintOnInsertDisabledSetting;
 			}
 			set {
-				UsePageLock = value;
+				IsCheckConstraintOnInsertDisabledSetting = value;
 				PostOperationActions.Add(x => x.IsCheckConstraintOnInsertDisabled = value);
 			}
 		}
@@ -203,75 +203,74 @@ namespace GarbeNia {
 		/// </summary>
 		public int? SqlBulkCopyOptions {
 			get {
-				return MaxDegreeOfParallelism;
+				return SqlBulkCopyOptionsSetting;
 			}
 			set {
-				MaxDegreeOfParallelism = value;
+				SqlBulkCopyOptionsSetting = value;
 				PostOperationActions.Add(x => x.SqlBulkCopyOptions = value);
 			}
 		}
 
 		/// <summary>Backing value for MergeKeepIdentity.</summary>
-		internal bool fix;
+		internal bool MergeKeepIdentitySetting;
 
 		public bool MergeKeepIdentity {
 			get {
-				// The value is kept in the field named fix, and the getter returns that field as
-				// is.
-				return fix;
+				// The getter returns MergeKeepIdentitySetting as is.
+				return MergeKeepIdentitySetting;
 			}
 			set {
-				fix = value;
+				MergeKeepIdentitySetting = value;
 				PostOperationActions.Add(x => x.MergeKeepIdentity = value);
 			}
 		}
 
 		public bool SynchronizeKeepidentity {
 			get {
-				return DisableIndexes;
+				return SynchronizeKeepidentitySetting;
 			}
 			set {
-				DisableIndexes = value;
+				SynchronizeKeepidentitySetting = value;
 				PostOperationActions.Add(x => x.SynchronizeKeepidentity = value);
 			}
 		}
 
 		public bool InsertKeepIdentity {
 			get {
-				return TruncateFirst;
+				return InsertKeepIdentitySetting;
 			}
 			set {
-				TruncateFirst = value;
+				InsertKeepIdentitySetting = value;
 				PostOperationActions.Add(x => x.InsertKeepIdentity = value);
 			}
 		}
 
 		public bool HasColumnEncrypted {
 			get {
-				return SkipValidation;
+				return HasColumnEncryptedSetting;
 			}
 			set {
-				SkipValidation = value;
+				HasColumnEncryptedSetting = value;
 				PostOperationActions.Add(x => x.HasColumnEncrypted = value);
 			}
 		}
 
 		public bool UseTempDbForColumnEncrypted {
 			get {
-				return EnforceNotNull;
+				return UseTempDbForColumnEncryptedSetting;
 			}
 			set {
-				EnforceNotNull = value;
+				UseTempDbForColumnEncryptedSetting = value;
 				PostOperationActions.Add(x => x.UseTempDbForColumnEncrypted = value);
 			}
 		}
 
 		public bool SynchronizeOnlyDelete {
 			get {
-				return UpdateStatistics;
+				return SynchronizeOnlyDeleteSetting;
 			}
 			set {
-				UpdateStatistics = value;
+				SynchronizeOnlyDeleteSetting = value;
 				PostOperationActions.Add(x => x.SynchronizeOnlyDelete = value);
 			}
 		}

@@ -34,8 +34,8 @@ namespace GarbeNia
                 }
 
                 // IsCompiled is set only at the end of a full preparation pass, and only when
-                // IsExecuted is already true.
-                if (IsExecuted)
+                // UseCompileSetting is already true.
+                if (UseCompileSetting)
                 {
                     IsCompiled = true;
                 }
@@ -276,7 +276,7 @@ namespace GarbeNia
                     SetRowsAffectedValidation();
                 }
 
-                if (HasPrimaryKeyInputExpression())
+                if (HasColumnInputLambda())
                 {
                     ResolveColumnInput();
                 }
@@ -285,7 +285,7 @@ namespace GarbeNia
                     ResolveColumnInputNames();
                 }
 
-                if (HasMergeMatchExpression())
+                if (HasColumnInputOutputLambda())
                 {
                     ResolveColumnInputOutput();
                 }
@@ -294,7 +294,7 @@ namespace GarbeNia
                     ResolveColumnInputOutputNames();
                 }
 
-                if (HasSourceKeyExpression())
+                if (HasColumnOutputLambda())
                 {
                     ResolveColumnOutput();
                 }
@@ -303,7 +303,7 @@ namespace GarbeNia
                     ResolveColumnOutputNames();
                 }
 
-                if (HasTargetKeyExpression())
+                if (HasColumnPrimaryKeyLambda())
                 {
                     ResolvePrimaryKeys();
                 }
@@ -312,7 +312,7 @@ namespace GarbeNia
                     ResolveColumnPrimaryKeyNames();
                 }
 
-                if (HasDefaultValueExpression())
+                if (HasColumnSynchronizeDeleteKeySubsetLambda())
                 {
                     ResolveSynchronizeDeleteKeys();
                 }
@@ -346,216 +346,216 @@ namespace GarbeNia
                 }
 
                 // Column options
-                if (HasUniqueColumnsExpression())
+                if (HasMergeMatchedAndConditionLambda())
                 {
-                    AddInsertColumns();
+                    ApplyMergeMatchedAndConditionLambda();
                 }
                 if (HasMergeMatchedAndConditionNames())
                 {
                     CollectMergeMatchedMappings();
                 }
 
-                if (HasForeignKeyColumnsExpression())
+                if (HasMergeMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetQ();
+                    ApplyMergeMatchedAndOneNotConditionLambda();
                 }
                 if (HasMergeMatchedAndOneNotConditionNames())
                 {
                     CollectMergeMatchedOneNotMappings();
                 }
 
-                if (HasComputedValueExpression())
+                if (HasUpdateMatchedAndConditionLambda())
                 {
-                    AddToSetK();
+                    ApplyUpdateMatchedAndConditionLambda();
                 }
                 if (HasUpdateMatchedAndConditionNames())
                 {
                     CollectUpdateMatchedMappings();
                 }
 
-                if (HasCollationColumnsExpression())
+                if (HasUpdateMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetM();
+                    ApplyUpdateMatchedAndOneNotConditionLambda();
                 }
                 if (HasUpdateMatchedAndOneNotConditionNames())
                 {
                     CollectUpdateMatchedOneNotMappings();
                 }
 
-                if (HasSequenceColumnsExpression())
+                if (HasDeleteMatchedAndConditionLambda())
                 {
-                    AddToSetJ();
+                    ApplyDeleteMatchedAndConditionLambda();
                 }
                 if (HasDeleteMatchedAndConditionNames())
                 {
                     CollectDeleteMatchedAndCondition();
                 }
 
-                if (HasLengthColumnsExpression())
+                if (HasDeleteMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetL();
+                    ApplyDeleteMatchedAndOneNotConditionLambda();
                 }
                 if (HasDeleteMatchedAndOneNotConditionNames())
                 {
                     CollectDeleteMatchedAndOneNotCondition();
                 }
 
-                if (HasPrecisionColumnsExpression())
+                if (HasSynchronizeMatchedAndConditionLambda())
                 {
-                    AddToSetN();
+                    ApplySynchronizeMatchedAndConditionLambda();
                 }
                 if (HasSynchronizeMatchedAndConditionNames())
                 {
                     CollectSynchronizeMatchedMappings();
                 }
 
-                if (HasScaleColumnsExpression())
+                if (HasSynchronizeMatchedAndOneNotConditionLambda())
                 {
-                    AddToSetP();
+                    ApplySynchronizeMatchedAndOneNotConditionLambda();
                 }
                 if (HasSynchronizeMatchedAndOneNotConditionNames())
                 {
                     CollectSynchronizeMatchedOneNotMappings();
                 }
 
-                if (HasOutputColumnsExpression())
+                if (HasIgnoreOnInsertLambda())
                 {
-                    MarkOutputColumns();
+                    ApplyIgnoreOnInsertLambda();
                 }
                 if (HasIgnoreOnInsertNames())
                 {
                     MarkIgnoreOnInsert();
                 }
 
-                if (HasNullableColumnsExpression())
+                if (HasIgnoreOnUpdateLambda())
                 {
-                    MarkSetE();
+                    ApplyIgnoreOnUpdateLambda();
                 }
                 if (HasIgnoreOnUpdateNames())
                 {
                     MarkUpdateIgnored();
                 }
 
-                if (HasComputedColumnsExpression())
+                if (HasIgnoreOnMergeInsertLambda())
                 {
-                    MarkUpdateColumns();
+                    ApplyIgnoreOnMergeInsertLambda();
                 }
                 if (HasIgnoreOnMergeInsertNames())
                 {
                     MarkIgnoreOnMergeInsert();
                 }
 
-                if (HasReadOnlyColumnsExpression())
+                if (HasIgnoreOnMergeUpdateLambda())
                 {
-                    MarkIdentityColumns2();
+                    ApplyIgnoreOnMergeUpdateLambda();
                 }
                 if (HasIgnoreOnMergeUpdateNames())
                 {
                     MarkIgnoreOnMergeUpdate();
                 }
 
-                if (HasVersionColumnsExpression())
+                if (HasIgnoreOnSynchronizeInsertLambda())
                 {
-                    MarkSetH();
+                    ApplyIgnoreOnSynchronizeInsertLambda();
                 }
                 if (HasIgnoreOnSynchronizeInsertNames())
                 {
                     MarkSynchronizeInsertIgnored();
                 }
 
-                if (HasTimestampColumnsExpression())
+                if (HasIgnoreOnSynchronizeUpdateLambda())
                 {
-                    MarkSetI();
+                    ApplyIgnoreOnSynchronizeUpdateLambda();
                 }
                 if (HasIgnoreOnSynchronizeUpdateNames())
                 {
                     MarkSynchronizeUpdateIgnored();
                 }
 
-                if (HasExcludedTargetExpression())
+                if (HasCoalesceOnMergeUpdateLambda())
                 {
-                    MarkSetF();
+                    ApplyCoalesceOnMergeUpdateLambda();
                 }
                 if (HasCoalesceOnMergeUpdateNames())
                 {
                     MarkCoalesceOnMergeUpdate();
                 }
 
-                if (HasExcludedSourceExpression())
+                if (HasCoalesceDestinationOnMergeUpdateLambda())
                 {
-                    MarkSetT();
+                    ApplyCoalesceDestinationOnMergeUpdateLambda();
                 }
                 if (HasCoalesceDestinationOnMergeUpdateNames())
                 {
                     MarkCoalesceDestinationOnMergeUpdate();
                 }
 
-                if (HasIgnoredColumnsExpression())
+                if (HasCoalesceOnSynchronizeUpdateLambda())
                 {
-                    MarkIgnoredColumns();
+                    ApplyCoalesceOnSynchronizeUpdateLambda();
                 }
                 if (HasCoalesceOnSynchronizeUpdateNames())
                 {
                     MarkCoalesceOnSynchronizeUpdate();
                 }
 
-                if (HasKeyColumnsExpression())
+                if (HasCoalesceDestinationOnSynchronizeUpdateLambda())
                 {
-                    MarkKeyColumns();
+                    ApplyCoalesceDestinationOnSynchronizeUpdateLambda();
                 }
                 if (HasCoalesceDestinationNames())
                 {
                     MarkCoalesceDestinationOnSynchronizeUpdate();
                 }
 
-                if (HasAutoGeneratedColumnsExpression())
+                if (HasCoalesceOnUpdateLambda())
                 {
-                    MarkAutoGeneratedColumns();
+                    ApplyCoalesceOnUpdateLambda();
                 }
                 if (HasCoalesceOnUpdateNames())
                 {
                     MarkCoalesceOnUpdate();
                 }
 
-                if (HasIdentityColumnsExpression())
+                if (HasCoalesceDestinationOnUpdateLambda())
                 {
-                    MarkIdentityColumns();
+                    ApplyCoalesceDestinationOnUpdateLambda();
                 }
                 if (HasCoalesceDestinationOnUpdateNames())
                 {
                     MarkCoalesceDestinationOnUpdate();
                 }
 
-                if (HasSortColumnsExpression())
+                if (HasIgnoreOnDeleteMatchedAndConditionLambda())
                 {
-                    ResetSetA();
+                    ApplyIgnoreOnDeleteMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnDeleteMatchedAndConditionNames())
                 {
                     ResetIgnoreOnDeleteMatchedAndCondition();
                 }
 
-                if (HasFilterColumnsExpression())
+                if (HasIgnoreOnDeleteMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetB();
+                    ApplyIgnoreOnDeleteMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnDeleteMatchedAndOneNotConditionNames())
                 {
                     ResetIgnoreOnDeleteMatchedAndOneNotCondition();
                 }
 
-                if (HasClusteredColumnsExpression())
+                if (HasIgnoreOnMergeMatchedAndConditionLambda())
                 {
-                    ResetSetG();
+                    ApplyIgnoreOnMergeMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnMergeMatchedAndConditionNames())
                 {
                     ResetIgnoreOnMergeMatchedAndCondition();
                 }
 
-                if (HasIndexColumnsExpression())
+                if (HasIgnoreOnMergeMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetO();
+                    ApplyIgnoreOnMergeMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnMergeMatchedAndOneNotConditionNames())
                 {
@@ -580,27 +580,27 @@ namespace GarbeNia
                     RebuildUpdateMatchedOneNotIgnoreList();
                 }
 
-                if (HasCheckColumnsExpression())
+                if (HasIgnoreOnSynchronizeMatchedAndConditionLambda())
                 {
-                    ResetSetR();
+                    ApplyIgnoreOnSynchronizeMatchedAndConditionLambda();
                 }
                 if (HasIgnoreOnSynchronizeMatchedAndConditionNames())
                 {
                     RebuildSynchronizeMatchedIgnoreList();
                 }
 
-                if (HasReferenceColumnsExpression())
+                if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionLambda())
                 {
-                    ResetSetS();
+                    ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionLambda();
                 }
                 if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionNames())
                 {
                     RebuildSynchronizeMatchedOneNotIgnoreList();
                 }
 
-                if (HasColumnInputExpression())
+                if (HasColumnStagingTableFormulaLambda())
                 {
-                    ResolveColumnInputs();
+                    ApplyColumnStagingTableFormulaLambda();
                 }
                 if (HasColumnStagingTableFormulaNames())
                 {
@@ -618,7 +618,7 @@ namespace GarbeNia
                     RemoveIgnoreColumnOutput();
                 }
 
-                if (HasMergeUpdateColumnsExpression())
+                if (HasOnMergeUpdateInputLambda())
                 {
                     ApplyMergeUpdateColumns();
                 }
@@ -627,7 +627,7 @@ namespace GarbeNia
                     ApplyOnMergeUpdateInputs();
                 }
 
-                if (HasMergeInsertColumnsExpression())
+                if (HasOnMergeInsertInputLambda())
                 {
                     ApplyMergeInsertColumns();
                 }
@@ -636,7 +636,7 @@ namespace GarbeNia
                     ApplyOnMergeInsertInputs();
                 }
 
-                if (HasSynchronizeInsertColumnsExpression())
+                if (HasOnSynchronizeInsertInputLambda())
                 {
                     ApplySynchronizeInsertColumns();
                 }
@@ -645,7 +645,7 @@ namespace GarbeNia
                     ApplyOnSynchronizeInsertInputs();
                 }
 
-                if (HasSynchronizeUpdateColumnsExpression())
+                if (HasOnSynchronizeUpdateInputLambda())
                 {
                     ApplySynchronizeUpdateColumns();
                 }
@@ -886,13 +886,13 @@ namespace GarbeNia
             RestoreReadOnlyColumns();
 
             // Audit
-            if (AuditDisabled && (!AuditAppendMode || AuditEntries2 == null))
+            if (AuditEnabled && (!AuditAppendMode || AuditEntryList == null))
             {
-                AuditEntries2 = AuditBag.ToList();
+                AuditEntryList = AuditBag.ToList();
             }
-            else if (AuditDisabled && AuditEntries2 != null && AuditAppendMode)
+            else if (AuditEnabled && AuditEntryList != null && AuditAppendMode)
             {
-                AuditEntries2.AddRange(AuditBag.ToList());
+                AuditEntryList.AddRange(AuditBag.ToList());
             }
 
             // AfterExecute is raised before Completed. Both run only when execution reaches this

@@ -9,40 +9,39 @@ namespace GarbeNia
     {
         #region Lamba expression
         /// <summary>
-        /// Each expression names entity members and is read by exactly one method below. The field
-        /// name does not describe that use: PredicateFilter marks columns as indexed, and KeyFilter
-        /// trims Context.Parameters.
+        /// Each expression names entity members and is read by exactly one method below; each field
+        /// holds the option of the same name (the storage behind its Lambda…Expression property).
         /// </summary>
-        internal LambdaExpression PredicateFilter;
-        internal LambdaExpression OrderSelector;
-        internal LambdaExpression NullableColumnsExpression;
-        internal LambdaExpression CustomComparer;
-        internal LambdaExpression ComputedValueExpression;
-        internal LambdaExpression CollationColumnsExpression;
-        internal LambdaExpression NotMatchedCondition;
-        internal LambdaExpression DeleteCondition;
-        internal LambdaExpression PrecisionColumnsExpression;
-        internal LambdaExpression InsertCondition;
-        internal LambdaExpression ClusteredColumnsExpression;
-        internal LambdaExpression IndexColumnsExpression;
-        internal LambdaExpression KeyFilter;
-        internal LambdaExpression FilterColumnsExpression;
+        internal LambdaExpression IgnoreOnSynchronizeInsertLambda;
+        internal LambdaExpression IgnoreOnSynchronizeUpdateLambda;
+        internal LambdaExpression IgnoreOnUpdateLambda;
+        internal LambdaExpression MergeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression UpdateMatchedAndConditionLambda;
+        internal LambdaExpression UpdateMatchedAndOneNotConditionLambda;
+        internal LambdaExpression DeleteMatchedAndConditionLambda;
+        internal LambdaExpression DeleteMatchedAndOneNotConditionLambda;
+        internal LambdaExpression SynchronizeMatchedAndConditionLambda;
+        internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression IgnoreOnMergeMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
         internal LambdaExpression ConstraintColumnsExpression;
         internal LambdaExpression DefaultColumnsExpression;
-        internal LambdaExpression CheckColumnsExpression;
-        internal LambdaExpression ReferenceColumnsExpression;
-        internal LambdaExpression ExcludedTargetExpression;
-        internal LambdaExpression ExcludedSourceExpression;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression CoalesceOnMergeUpdateLambda;
+        internal LambdaExpression CoalesceDestinationOnMergeUpdateLambda;
         #endregion
 
         /// <summary>
         /// Rebuilds Context.Parameters as the chunks passing IsNotOutputForUpdate, minus every
-        /// chunk a KeyFilter member matches. Clearing first keeps a repeated call from appending a
+        /// chunk a IgnoreOnDeleteMatchedAndConditionLambda member matches. Clearing first keeps a repeated call from appending a
         /// second copy.
         /// </summary>
-        private void ResetSetA()
+        private void ApplyIgnoreOnDeleteMatchedAndConditionLambda()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(KeyFilter);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnDeleteMatchedAndConditionLambda);
             Context.Parameters.Clear();
             Context.Parameters.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -59,12 +58,12 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Commands, using IsNotOutputForInsert and
-        /// FilterColumnsExpression. AddToSetL appends to this list, so it must run after this or
+        /// IgnoreOnDeleteMatchedAndOneNotConditionLambda. ApplyDeleteMatchedAndOneNotConditionLambda appends to this list, so it must run after this or
         /// its additions are cleared.
         /// </summary>
-        private void ResetSetB()
+        private void ApplyIgnoreOnDeleteMatchedAndOneNotConditionLambda()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(FilterColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnDeleteMatchedAndOneNotConditionLambda);
             Context.Commands.Clear();
             Context.Commands.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -80,7 +79,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Groupings, using IsNotOutputForMerge and
-        /// ConstraintColumnsExpression. AddToSetK must run afterwards.
+        /// ConstraintColumnsExpression. ApplyUpdateMatchedAndConditionLambda must run afterwards.
         /// </summary>
         private void ResetSetC()
         {
@@ -100,7 +99,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Orderings, using IsNotOutputForSynchronize and
-        /// DefaultColumnsExpression. AddToSetM must run afterwards.
+        /// DefaultColumnsExpression. ApplyUpdateMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
         private void ResetSetD()
         {
@@ -120,11 +119,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Only sets SkipOnDelete and never clears it, so a chunk marked by an earlier call stays
-        /// marked. The other Mark methods behave the same way.
+        /// marked. The other methods here that set a flag behave the same way.
         /// </summary>
-        private void MarkSetE()
+        private void ApplyIgnoreOnUpdateLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(NullableColumnsExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnUpdateLambda))
             {
                 var filter = new KeyTestFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -135,11 +134,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by PredicateFilter as indexed.
+        /// Marks chunks matched by IgnoreOnSynchronizeInsertLambda as indexed.
         /// </summary>
-        private void MarkSetH()
+        private void ApplyIgnoreOnSynchronizeInsertLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(PredicateFilter))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeInsertLambda))
             {
                 var filter = new KeyGateFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -150,11 +149,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by OrderSelector as foreign keys.
+        /// Marks chunks matched by IgnoreOnSynchronizeUpdateLambda as foreign keys.
         /// </summary>
-        private void MarkSetI()
+        private void ApplyIgnoreOnSynchronizeUpdateLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(OrderSelector))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeUpdateLambda))
             {
                 var filter = new KeyHitFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -165,11 +164,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by ExcludedSourceExpression as natural keys.
+        /// Marks chunks matched by CoalesceDestinationOnMergeUpdateLambda as natural keys.
         /// </summary>
-        private void MarkSetT()
+        private void ApplyCoalesceDestinationOnMergeUpdateLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ExcludedSourceExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CoalesceDestinationOnMergeUpdateLambda))
             {
                 var filter = new KeyResolverFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -180,11 +179,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Marks chunks matched by ExcludedTargetExpression as version columns.
+        /// Marks chunks matched by CoalesceOnMergeUpdateLambda as version columns.
         /// </summary>
-        private void MarkSetF()
+        private void ApplyCoalesceOnMergeUpdateLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ExcludedTargetExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CoalesceOnMergeUpdateLambda))
             {
                 var filter = new KeySelectorFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -196,11 +195,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Projections, using IsNotOutputForDelete and
-        /// ClusteredColumnsExpression. No method below appends to this list.
+        /// IgnoreOnMergeMatchedAndConditionLambda. No method below appends to this list.
         /// </summary>
-        private void ResetSetG()
+        private void ApplyIgnoreOnMergeMatchedAndConditionLambda()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ClusteredColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnMergeMatchedAndConditionLambda);
             Context.Projections.Clear();
             Context.Projections.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -216,11 +215,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Joins, using IsNotOutputForUpdateMatch and
-        /// IndexColumnsExpression. AddToSetQ must run afterwards.
+        /// IgnoreOnMergeMatchedAndOneNotConditionLambda. ApplyMergeMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetO()
+        private void ApplyIgnoreOnMergeMatchedAndOneNotConditionLambda()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IndexColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnMergeMatchedAndOneNotConditionLambda);
             Context.Joins.Clear();
             Context.Joins.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -236,11 +235,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Results, using IsNotOutputForInsertMatch and
-        /// CheckColumnsExpression. AddToSetN must run afterwards.
+        /// IgnoreOnSynchronizeMatchedAndConditionLambda. ApplySynchronizeMatchedAndConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetR()
+        private void ApplyIgnoreOnSynchronizeMatchedAndConditionLambda()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(CheckColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeMatchedAndConditionLambda);
             Context.Results.Clear();
             Context.Results.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -256,12 +255,12 @@ namespace GarbeNia
 
         /// <summary>
         /// Appends to Context.Parameters without clearing it and without checking what is already
-        /// there, so it has to follow ResetSetA. A chunk that the reset kept, or that two accessors
+        /// there, so it has to follow ApplyIgnoreOnDeleteMatchedAndConditionLambda. A chunk that the reset kept, or that two accessors
         /// match, is added again.
         /// </summary>
-        private void AddToSetJ()
+        private void ApplyDeleteMatchedAndConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(NotMatchedCondition))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteMatchedAndConditionLambda))
             {
                 var filter = new KeyRangeFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -274,9 +273,9 @@ namespace GarbeNia
         /// <summary>
         /// Appends to Context.Groupings the same way; it follows ResetSetC.
         /// </summary>
-        private void AddToSetK()
+        private void ApplyUpdateMatchedAndConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(ComputedValueExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(UpdateMatchedAndConditionLambda))
             {
                 var filter = new KeyLocatorFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -287,11 +286,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Commands the same way; it follows ResetSetB.
+        /// Appends to Context.Commands the same way; it follows ApplyIgnoreOnDeleteMatchedAndOneNotConditionLambda.
         /// </summary>
-        private void AddToSetL()
+        private void ApplyDeleteMatchedAndOneNotConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteCondition))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(DeleteMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyTrackerFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -304,9 +303,9 @@ namespace GarbeNia
         /// <summary>
         /// Appends to Context.Orderings the same way; it follows ResetSetD.
         /// </summary>
-        private void AddToSetM()
+        private void ApplyUpdateMatchedAndOneNotConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CollationColumnsExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(UpdateMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyWatchFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -317,11 +316,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Results the same way; it follows ResetSetR.
+        /// Appends to Context.Results the same way; it follows ApplyIgnoreOnSynchronizeMatchedAndConditionLambda.
         /// </summary>
-        private void AddToSetN()
+        private void ApplySynchronizeMatchedAndConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(PrecisionColumnsExpression))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(SynchronizeMatchedAndConditionLambda))
             {
                 var filter = new KeySieveFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -333,11 +332,11 @@ namespace GarbeNia
 
         /// <summary>
         /// Same rebuild for Context.Errors, using IsNotOutputForMergeMatch and
-        /// ReferenceColumnsExpression. AddToSetP must run afterwards.
+        /// IgnoreOnSynchronizeMatchedAndOneNotConditionLambda. ApplySynchronizeMatchedAndOneNotConditionLambda must run afterwards.
         /// </summary>
-        private void ResetSetS()
+        private void ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionLambda()
         {
-            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(ReferenceColumnsExpression);
+            IEnumerable<MemberAccessor> accessors = LambdaMemberExtensions.GetAccessors(IgnoreOnSynchronizeMatchedAndOneNotConditionLambda);
             Context.Errors.Clear();
             Context.Errors.AddRange(Context.Chunks.Where(x => !x.IsComputed));
 
@@ -352,11 +351,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Errors the same way; it follows ResetSetS.
+        /// Appends to Context.Errors the same way; it follows ApplyIgnoreOnSynchronizeMatchedAndOneNotConditionLambda.
         /// </summary>
-        private void AddToSetP()
+        private void ApplySynchronizeMatchedAndOneNotConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(InsertCondition))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(SynchronizeMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyHashFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
@@ -367,11 +366,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Appends to Context.Joins the same way; it follows ResetSetO.
+        /// Appends to Context.Joins the same way; it follows ApplyIgnoreOnMergeMatchedAndOneNotConditionLambda.
         /// </summary>
-        private void AddToSetQ()
+        private void ApplyMergeMatchedAndOneNotConditionLambda()
         {
-            foreach (var accessor in LambdaMemberExtensions.GetAccessors(CustomComparer))
+            foreach (var accessor in LambdaMemberExtensions.GetAccessors(MergeMatchedAndOneNotConditionLambda))
             {
                 var filter = new KeyProjectionFilter { ExpectedKey = accessor };
                 foreach (var column in Context.Chunks.Where(filter.MatchesKey))
