@@ -10,13 +10,13 @@ namespace GarbeNia
     {
         /// <summary>
         /// Rebuilds IrgColumns from scratch. It starts from every column in AllColumns without
-        /// IsIptFlagged, then drops any column named by PruneIrgSource. Example: AllColumns {Id,
-        /// Name, Price}, Id flagged, PruneIrgSource selects Price, result {Name}. FlagIptMatches
+        /// IsIptFlagged, then drops any column named by IgnoreOnDeleteMatchedAndConditionExpressionValue. Example: AllColumns {Id,
+        /// Name, Price}, Id flagged, IgnoreOnDeleteMatchedAndConditionExpressionValue selects Price, result {Name}. FlagIptMatches
         /// must run first, since it sets the flag read here.
         /// </summary>
         private void RebuildIrgAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrgSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnDeleteMatchedAndConditionExpressionValue);
             // Clearing first discards anything AppendIrgMatches added earlier, so appends must run
             // after this rebuild.
             Context.IrgColumns.Clear();
@@ -35,11 +35,11 @@ namespace GarbeNia
         }
         /// <summary>
         /// Same rebuild for IrhColumns, filtered on IsIpwFlagged, which FlagIpwMatches sets from
-        /// DeleteExpression.
+        /// IgnoreOnSynchronizeInsertExpressionValue.
         /// </summary>
         private void RebuildIrhAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrhSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue);
             Context.IrhColumns.Clear();
 
             Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeInsert));
@@ -53,12 +53,12 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same rebuild for IreColumns, filtered on IsIpxFlagged (set from InsertExpression) and
-        /// pruned by IdentityExpression.
+        /// Same rebuild for IreColumns, filtered on IsIpxFlagged (set from IgnoreOnSynchronizeUpdateExpressionValue) and
+        /// pruned by IgnoreOnUpdateMatchedAndConditionExpressionValue.
         /// </summary>
         private void RebuildIreAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(IdentityExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnUpdateMatchedAndConditionExpressionValue);
             Context.IreColumns.Clear();
 
             Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeUpdate));
@@ -72,12 +72,12 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same rebuild for IrfColumns, filtered on IsIqcFlagged (set from NullExpression) and
-        /// pruned by PruneIrfSource.
+        /// Same rebuild for IrfColumns, filtered on IsIqcFlagged (set from CoalesceDestinationOnMergeUpdateExpressionValue) and
+        /// pruned by IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue.
         /// </summary>
         private void RebuildIrfAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrfSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue);
             Context.IrfColumns.Clear();
 
             Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.CoalesceDestinationOnMergeUpdate));
@@ -92,12 +92,12 @@ namespace GarbeNia
         }
         /// <summary>
         /// Sets IsIptFlagged on each column whose property name matches a member of
-        /// ColumnSelectExpression. Flags are only ever set to true here, so repeated calls add to
+        /// IgnoreOnUpdateExpressionValue. Flags are only ever set to true here, so repeated calls add to
         /// earlier flags and never clear them.
         /// </summary>
         private void FlagIptMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(ColumnSelectExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnUpdateExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -108,7 +108,7 @@ namespace GarbeNia
         }
         private void FlagIpwMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(DeleteExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeInsertExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -119,7 +119,7 @@ namespace GarbeNia
         }
         private void FlagIpxMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(InsertExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeUpdateExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -130,7 +130,7 @@ namespace GarbeNia
         }
         private void FlagIqcMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(NullExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(CoalesceDestinationOnMergeUpdateExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -140,12 +140,12 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Sets IsIqbFlagged from DefaultExpression by property name, in the same way as
+        /// Sets IsIqbFlagged from CoalesceOnMergeUpdateExpressionValue by property name, in the same way as
         /// FlagIptMatches.
         /// </summary>
         private void FlagIqbMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(DefaultExpression);
+            var properties = ExpressionExtensions2.ToMemberPaths(CoalesceOnMergeUpdateExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -155,11 +155,11 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same rebuild for IrcColumns, filtered on IsIprFlagged and pruned by PruneIrcSource.
+        /// Same rebuild for IrcColumns, filtered on IsIprFlagged and pruned by IgnoreOnMergeMatchedAndConditionExpressionValue.
         /// </summary>
         private void RebuildIrcAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrcSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeMatchedAndConditionExpressionValue);
             Context.IrcColumns.Clear();
 
             Context.IrcColumns.AddRange(Context.AllColumns.Where(column => !column.IsIprFlagged));
@@ -173,11 +173,11 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same rebuild for IrdColumns, filtered on IsIpuFlagged and pruned by PruneIrdSource.
+        /// Same rebuild for IrdColumns, filtered on IsIpuFlagged and pruned by IgnoreOnMergeMatchedAndOneNotConditionExpressionValue.
         /// </summary>
         private void RebuildIrdAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(PruneIrdSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeMatchedAndOneNotConditionExpressionValue);
             Context.IrdColumns.Clear();
 
             Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeInsert));
@@ -191,11 +191,11 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same rebuild for IriColumns, filtered on IsIqaFlagged and pruned by PruneIriSource.
+        /// Same rebuild for IriColumns, filtered on IsIqaFlagged and pruned by IgnoreOnSynchronizeMatchedAndConditionExpressionValue.
         /// </summary>
         private void RebuildIriAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(PruneIriSource);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeMatchedAndConditionExpressionValue);
             Context.IriColumns.Clear();
 
             Context.IriColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqaFlagged));
@@ -209,13 +209,13 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Adds every column named by AppendIrgSelector and ignores both the IsIptFlagged filter
+        /// Adds every column named by DeleteMatchedAndConditionExpressionValue and ignores both the IsIptFlagged filter
         /// and the prune step, so it can bring back a pruned column. There is no duplicate check: a
         /// column already in IrgColumns is added again.
         /// </summary>
         private void AppendIrgMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrgSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(DeleteMatchedAndConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -304,7 +304,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIreMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(AppendIreSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(UpdateMatchedAndConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -315,7 +315,7 @@ namespace GarbeNia
         }
         private void AppendIrhMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrhSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(DeleteMatchedAndOneNotConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -326,7 +326,7 @@ namespace GarbeNia
         }
         private void AppendIrfMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrfSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(UpdateMatchedAndOneNotConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -337,7 +337,7 @@ namespace GarbeNia
         }
         private void AppendIriMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(AppendIriSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(SynchronizeMatchedAndConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
@@ -348,11 +348,11 @@ namespace GarbeNia
         }
         /// <summary>
         /// Same rebuild for IrjColumns, filtered on IsIpvFlagged and pruned by
-        /// OutputColumnExpression2.
+        /// IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue.
         /// </summary>
         private void RebuildIrjAndPrune()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(OutputColumnExpression2);
+            var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue);
             Context.IrjColumns.Clear();
 
             Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeUpdate));
@@ -371,7 +371,7 @@ namespace GarbeNia
         /// </summary>
         private void AppendIrjMatches()
         {
-            var properties = ExpressionExtensions2.ToMemberPaths(AppendIrjSelector);
+            var properties = ExpressionExtensions2.ToMemberPaths(SynchronizeMatchedAndOneNotConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))

@@ -14,7 +14,7 @@ namespace GarbeNia
     {
         private void CollectInsertColumns()
         {
-            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(CountExpression))
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(MergeMatchedAndOneNotConditionExpressionValue))
             {
                 InsertClosure closure = new InsertClosure();
                 closure.Path = item;
@@ -30,7 +30,7 @@ namespace GarbeNia
 
         private void CollectOutputColumns()
         {
-            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(OrderExpression))
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(MergeMatchedAndConditionExpressionValue))
             {
                 OutputClosure closure = new OutputClosure();
                 closure.Path = item;
@@ -44,7 +44,7 @@ namespace GarbeNia
 
         private void MarkUpdateColumns2()
         {
-            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(MatchedExpression))
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeInsertExpressionValue))
             {
                 UpdateClosure closure = new UpdateClosure();
                 closure.Path = item;
@@ -59,7 +59,7 @@ namespace GarbeNia
 
         private void MarkSetColumns()
         {
-            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(NotMatchedExpression))
+            foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeUpdateExpressionValue))
             {
                 SetClosure closure = new SetClosure();
                 closure.Path = item;
@@ -82,7 +82,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputOutputExpression2);
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputOutputExpressionValue);
                 success = AddInputMappings(columns);
             }
             catch (Exception exception)
@@ -102,7 +102,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputOutputExpression2);
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputOutputExpressionValue);
                 outputSuccess = AddOutputMappings(columns);
             }
             catch (Exception exception)
@@ -123,7 +123,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputExpression3);
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnInputExpressionValue);
                 success = MapInputMembers(columns);
             }
             catch (Exception exception)
@@ -144,7 +144,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnOutputExpression2);
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnOutputExpressionValue);
                 success = MapOutputMembers(columns);
             }
             catch (Exception exception)
@@ -173,7 +173,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(KeyOutputExpression);
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnPrimaryKeyExpressionValue);
                 foreach (PropertyAccessor item in columns)
                 {
                     NameLookupState lookup = new NameLookupState();
@@ -285,7 +285,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(RowFilterExpression);
+                IEnumerable<PropertyAccessor> columns = ExpressionExtensions2.ToMemberPaths(ColumnSynchronizeDeleteKeySubsetExpressionValue);
                 foreach (PropertyAccessor item in columns)
                 {
                     string itemName = item.ToString();

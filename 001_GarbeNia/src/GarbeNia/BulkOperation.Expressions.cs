@@ -11,45 +11,45 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         internal bool CaseSensitive2;
-        internal LambdaExpression ColumnInputExpression3;
-        internal LambdaExpression ColumnInputOutputExpression2;
-        internal LambdaExpression ColumnOutputExpression2;
-        internal LambdaExpression KeyOutputExpression;
-        internal LambdaExpression RowFilterExpression;
-        internal LambdaExpression KeyExpression;
-        internal LambdaExpression MatchedExpression;
-        internal LambdaExpression NotMatchedExpression;
-        internal LambdaExpression DeleteExpression;
-        internal LambdaExpression InsertExpression;
-        internal LambdaExpression ColumnBindExpression;
-        internal LambdaExpression ColumnSelectExpression;
-        internal LambdaExpression OrderExpression;
-        internal LambdaExpression CountExpression;
-        internal LambdaExpression AppendIreSelector;
-        internal LambdaExpression AppendIrfSelector;
-        internal LambdaExpression AppendIrgSelector;
-        internal LambdaExpression AppendIrhSelector;
-        internal LambdaExpression AppendIriSelector;
-        internal LambdaExpression AppendIrjSelector;
-        internal LambdaExpression PruneIrcSource;
-        internal LambdaExpression PruneIrdSource;
-        internal LambdaExpression PruneIrgSource;
-        internal LambdaExpression PruneIrhSource;
-        internal LambdaExpression IdentityExpression;
-        internal LambdaExpression PruneIrfSource;
-        internal LambdaExpression PruneIriSource;
-        internal LambdaExpression OutputColumnExpression2;
-        internal LambdaExpression DefaultExpression;
-        internal LambdaExpression NullExpression;
-        internal LambdaExpression UpdateColumnExpression;
-        internal LambdaExpression UpdateKeyExpression;
-        internal LambdaExpression InsertColumnExpression;
-        internal LambdaExpression MatchColumnExpression;
+        internal LambdaExpression ColumnInputExpressionValue;
+        internal LambdaExpression ColumnInputOutputExpressionValue;
+        internal LambdaExpression ColumnOutputExpressionValue;
+        internal LambdaExpression ColumnPrimaryKeyExpressionValue;
+        internal LambdaExpression ColumnSynchronizeDeleteKeySubsetExpressionValue;
+        internal LambdaExpression IgnoreColumnOutputExpressionValue;
+        internal LambdaExpression IgnoreOnMergeInsertExpressionValue;
+        internal LambdaExpression IgnoreOnMergeUpdateExpressionValue;
+        internal LambdaExpression IgnoreOnSynchronizeInsertExpressionValue;
+        internal LambdaExpression IgnoreOnSynchronizeUpdateExpressionValue;
+        internal LambdaExpression IgnoreOnInsertExpressionValue;
+        internal LambdaExpression IgnoreOnUpdateExpressionValue;
+        internal LambdaExpression MergeMatchedAndConditionExpressionValue;
+        internal LambdaExpression MergeMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression UpdateMatchedAndConditionExpressionValue;
+        internal LambdaExpression UpdateMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression DeleteMatchedAndConditionExpressionValue;
+        internal LambdaExpression DeleteMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression SynchronizeMatchedAndConditionExpressionValue;
+        internal LambdaExpression SynchronizeMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression IgnoreOnMergeMatchedAndConditionExpressionValue;
+        internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionExpressionValue;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndConditionExpressionValue;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionExpressionValue;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
+        internal LambdaExpression CoalesceOnMergeUpdateExpressionValue;
+        internal LambdaExpression CoalesceDestinationOnMergeUpdateExpressionValue;
+        internal LambdaExpression CoalesceOnSynchronizeUpdateExpressionValue;
+        internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpressionValue;
+        internal LambdaExpression CoalesceOnUpdateExpressionValue;
+        internal LambdaExpression CoalesceDestinationOnUpdateExpressionValue;
         internal LambdaExpression MergeUpdateExpression;
         internal LambdaExpression MergeInsertExpression;
         internal LambdaExpression SynchronizeUpdateExpression;
         internal LambdaExpression SynchronizeInsertExpression;
-        internal LambdaExpression ColumnInputExpression2;
+        internal LambdaExpression ColumnStagingTableFormulaExpressionValue;
         internal bool IgnoreErrors;
         internal bool ThrowOnError;
         internal MappingContext Context;
@@ -84,7 +84,7 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object,object>> OnSynchronizeInsertInputExpression { get { return SynchronizeInsertExpression as Expression<Func<object,object>>; } set { SynchronizeInsertExpression = value; } }
         /// <summary>
-        /// Resolves each member path of ColumnInputExpression2 to a SQL column and appends the
+        /// Resolves each member path of ColumnStagingTableFormulaExpressionValue to a SQL column and appends the
         /// descriptors to ColumnInputListSort in expression order. Any failure is wrapped in one
         /// generic exception whose inner exception holds the cause.
         /// </summary>
@@ -96,7 +96,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (var column in ExpressionExtensions2.ToMemberPaths(ColumnInputExpression2))
+                foreach (var column in ExpressionExtensions2.ToMemberPaths(ColumnStagingTableFormulaExpressionValue))
                 {
                     // A path that already has descriptors is not resolved again. Its existing
                     // descriptors are appended to the sort list once more, so the sort order
@@ -239,52 +239,52 @@ namespace GarbeNia
         /// Each predicate is true only when the field it reads is non-null. Check that field, not
         /// the predicate name, to see which option a predicate covers.
         /// </summary>
-        bool HasColumnInputExpression() => ColumnInputExpression2 != null;
-        bool HasUpdateKeyExpression() => UpdateKeyExpression != null;
-        bool HasMatchColumnExpression() => MatchColumnExpression != null;
-        bool HasUpdateColumnExpression() => UpdateColumnExpression != null;
-        bool HasInsertColumnExpression() => InsertColumnExpression != null;
-        bool HasColumnBindExpression() => ColumnBindExpression != null;
-        bool HasIdentityExpression() => DefaultExpression != null;
-        bool HasTimestampExpression() => NullExpression != null;
-        bool HasKeyDeleteExpression() => PruneIrgSource != null;
-        bool HasKeyInsertExpression() => PruneIrhSource != null;
+        bool HasColumnInputExpression() => ColumnStagingTableFormulaExpressionValue != null;
+        bool HasUpdateKeyExpression() => CoalesceDestinationOnSynchronizeUpdateExpressionValue != null;
+        bool HasMatchColumnExpression() => CoalesceDestinationOnUpdateExpressionValue != null;
+        bool HasUpdateColumnExpression() => CoalesceOnSynchronizeUpdateExpressionValue != null;
+        bool HasInsertColumnExpression() => CoalesceOnUpdateExpressionValue != null;
+        bool HasColumnBindExpression() => IgnoreOnInsertExpressionValue != null;
+        bool HasIdentityExpression() => CoalesceOnMergeUpdateExpressionValue != null;
+        bool HasTimestampExpression() => CoalesceDestinationOnMergeUpdateExpressionValue != null;
+        bool HasKeyDeleteExpression() => IgnoreOnDeleteMatchedAndConditionExpressionValue != null;
+        bool HasKeyInsertExpression() => IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue != null;
         bool HasMergeInsertExpression() => MergeInsertExpression != null;
         bool HasSynchronizeUpdateExpression() => SynchronizeUpdateExpression != null;
         bool HasSynchronizeInsertExpression() => SynchronizeInsertExpression != null;
         bool HasMergeUpdateExpression() => MergeUpdateExpression != null;
-        bool HasKeyMatchExpression() => IdentityExpression != null;
-        bool HasVersionExpression() => PruneIrfSource != null;
-        bool HasColumnSelectExpression() => ColumnSelectExpression != null;
-        bool HasDeleteExpression() => DeleteExpression != null;
-        bool HasInsertExpression() => InsertExpression != null;
-        bool HasMatchedExpression() => ColumnInputOutputExpression2 != null;
-        bool HasSortExpression() => PruneIrcSource != null;
-        bool HasTargetExpression() => PruneIrdSource != null;
-        bool HasOutputColumnExpression() => PruneIriSource != null;
-        bool HasProjectExpression() => AppendIrgSelector != null;
-        bool HasSkipExpression() => AppendIreSelector != null;
-        bool HasHavingExpression() => AppendIrhSelector != null;
-        bool HasTakeExpression() => AppendIrfSelector != null;
-        bool HasJoinExpression() => AppendIriSelector != null;
-        bool HasDefaultExpression() => OutputColumnExpression2 != null;
-        bool HasCountExpression() => AppendIrjSelector != null;
-        bool HasOrderExpression() => CountExpression != null;
-        bool HasResultExpression() => OrderExpression != null;
-        bool HasSourceExpression() => MatchedExpression != null;
-        bool HasNotMatchedExpression() => NotMatchedExpression != null;
-        bool HasKeyMatchLambda() => ColumnInputExpression3 != null;
-        bool HasGroupExpression() => ColumnOutputExpression2 != null;
-        internal bool HasKeyOutputExpression() => KeyOutputExpression != null;
-        bool HasRowFilterExpression() => RowFilterExpression != null;
+        bool HasKeyMatchExpression() => IgnoreOnUpdateMatchedAndConditionExpressionValue != null;
+        bool HasVersionExpression() => IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue != null;
+        bool HasColumnSelectExpression() => IgnoreOnUpdateExpressionValue != null;
+        bool HasDeleteExpression() => IgnoreOnSynchronizeInsertExpressionValue != null;
+        bool HasInsertExpression() => IgnoreOnSynchronizeUpdateExpressionValue != null;
+        bool HasMatchedExpression() => ColumnInputOutputExpressionValue != null;
+        bool HasSortExpression() => IgnoreOnMergeMatchedAndConditionExpressionValue != null;
+        bool HasTargetExpression() => IgnoreOnMergeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasOutputColumnExpression() => IgnoreOnSynchronizeMatchedAndConditionExpressionValue != null;
+        bool HasProjectExpression() => DeleteMatchedAndConditionExpressionValue != null;
+        bool HasSkipExpression() => UpdateMatchedAndConditionExpressionValue != null;
+        bool HasHavingExpression() => DeleteMatchedAndOneNotConditionExpressionValue != null;
+        bool HasTakeExpression() => UpdateMatchedAndOneNotConditionExpressionValue != null;
+        bool HasJoinExpression() => SynchronizeMatchedAndConditionExpressionValue != null;
+        bool HasDefaultExpression() => IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasCountExpression() => SynchronizeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasOrderExpression() => MergeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasResultExpression() => MergeMatchedAndConditionExpressionValue != null;
+        bool HasSourceExpression() => IgnoreOnMergeInsertExpressionValue != null;
+        bool HasNotMatchedExpression() => IgnoreOnMergeUpdateExpressionValue != null;
+        bool HasKeyMatchLambda() => ColumnInputExpressionValue != null;
+        bool HasGroupExpression() => ColumnOutputExpressionValue != null;
+        internal bool HasKeyOutputExpression() => ColumnPrimaryKeyExpressionValue != null;
+        bool HasRowFilterExpression() => ColumnSynchronizeDeleteKeySubsetExpressionValue != null;
         /// <summary>
         /// Flags as update keys the input columns whose property path text equals a path in
-        /// UpdateKeyExpression. Paths with no descriptor are ignored silently. This must run after
+        /// CoalesceDestinationOnSynchronizeUpdateExpressionValue. Paths with no descriptor are ignored silently. This must run after
         /// ColumnInputList is filled.
         /// </summary>
         void MarkUpdateKeyColumns()
         {
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(UpdateKeyExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceDestinationOnSynchronizeUpdateExpressionValue))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -300,7 +300,7 @@ namespace GarbeNia
         /// </summary>
         void MarkMatchedColumns()
         {
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(MatchColumnExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceDestinationOnUpdateExpressionValue))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -311,11 +311,11 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same pattern, flagging update columns from UpdateColumnExpression.
+        /// Same pattern, flagging update columns from CoalesceOnSynchronizeUpdateExpressionValue.
         /// </summary>
         void MarkUpdateColumns()
         {
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(UpdateColumnExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceOnSynchronizeUpdateExpressionValue))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -326,11 +326,11 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same pattern, flagging insert columns from InsertColumnExpression.
+        /// Same pattern, flagging insert columns from CoalesceOnUpdateExpressionValue.
         /// </summary>
         void MarkInsertColumns()
         {
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(InsertColumnExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceOnUpdateExpressionValue))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -341,12 +341,12 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Drops the descriptors named by KeyExpression from SelectedColumnList only.
+        /// Drops the descriptors named by IgnoreColumnOutputExpressionValue from SelectedColumnList only.
         /// ColumnInputList keeps them, so the flags set by the other passes still apply.
         /// </summary>
         void RemoveExcludedColumns()
         {
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(KeyExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(IgnoreColumnOutputExpressionValue))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
@@ -356,11 +356,11 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same pattern, flagging column binds from ColumnBindExpression.
+        /// Same pattern, flagging column binds from IgnoreOnInsertExpressionValue.
         /// </summary>
         void MarkColumnBinds()
         {
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(ColumnBindExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(IgnoreOnInsertExpressionValue))
             {
                 //Try to get column
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))

@@ -42,28 +42,28 @@ namespace GarbeNia
         public Action<BulkOperation> BulkOperationExecuted { get; set; }
         public Action<BulkOperation> BulkOperationExecuting { get; set; }
         public CaseSensitiveType CaseSensitive { get; set; }
-        public LambdaExpression CoalesceDestinationOnMergeUpdateExpression { get { return NullExpression; } set { NullExpression = value; } }
-        public LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpression { get { return UpdateKeyExpression; } set { UpdateKeyExpression = value; } }
-        public LambdaExpression CoalesceDestinationOnUpdateExpression { get { return MatchColumnExpression; } set { MatchColumnExpression = value; } }
-        public LambdaExpression CoalesceOnMergeUpdateExpression { get { return DefaultExpression; } set { DefaultExpression = value; } }
-        public LambdaExpression CoalesceOnSynchronizeUpdateExpression { get { return UpdateColumnExpression; } set { UpdateColumnExpression = value; } }
-        public LambdaExpression CoalesceOnUpdateExpression { get { return InsertColumnExpression; } set { InsertColumnExpression = value; } }
+        public LambdaExpression CoalesceDestinationOnMergeUpdateExpression { get { return CoalesceDestinationOnMergeUpdateExpressionValue; } set { CoalesceDestinationOnMergeUpdateExpressionValue = value; } }
+        public LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpression { get { return CoalesceDestinationOnSynchronizeUpdateExpressionValue; } set { CoalesceDestinationOnSynchronizeUpdateExpressionValue = value; } }
+        public LambdaExpression CoalesceDestinationOnUpdateExpression { get { return CoalesceDestinationOnUpdateExpressionValue; } set { CoalesceDestinationOnUpdateExpressionValue = value; } }
+        public LambdaExpression CoalesceOnMergeUpdateExpression { get { return CoalesceOnMergeUpdateExpressionValue; } set { CoalesceOnMergeUpdateExpressionValue = value; } }
+        public LambdaExpression CoalesceOnSynchronizeUpdateExpression { get { return CoalesceOnSynchronizeUpdateExpressionValue; } set { CoalesceOnSynchronizeUpdateExpressionValue = value; } }
+        public LambdaExpression CoalesceOnUpdateExpression { get { return CoalesceOnUpdateExpressionValue; } set { CoalesceOnUpdateExpressionValue = value; } }
         public LambdaExpression ColumnAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } }
         public List<string> ColumnAddOrUpdateInputNames { get; set; }
         public LambdaExpression ColumnAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
         public List<string> ColumnAddOrUpdateInputOutputNames { get; set; }
         public LambdaExpression ColumnAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
         public List<string> ColumnAddOrUpdateOutputNames { get; set; }
-        public LambdaExpression ColumnInputExpression { get { return ColumnInputExpression3; } set { ColumnInputExpression3 = value; } }
+        public LambdaExpression ColumnInputExpression { get { return ColumnInputExpressionValue; } set { ColumnInputExpressionValue = value; } }
         public List<string> ColumnInputNames { get; set; }
-        public LambdaExpression ColumnInputOutputExpression { get { return ColumnInputOutputExpression2; } set { ColumnInputOutputExpression2 = value; } }
+        public LambdaExpression ColumnInputOutputExpression { get { return ColumnInputOutputExpressionValue; } set { ColumnInputOutputExpressionValue = value; } }
         public List<string> ColumnInputOutputNames { get; set; }
-        public LambdaExpression ColumnOutputExpression { get { return ColumnOutputExpression2; } set { ColumnOutputExpression2 = value; } }
+        public LambdaExpression ColumnOutputExpression { get { return ColumnOutputExpressionValue; } set { ColumnOutputExpressionValue = value; } }
         public List<string> ColumnOutputNames { get; set; }
-        public LambdaExpression ColumnPrimaryKeyExpression { get { return KeyOutputExpression; } set { KeyOutputExpression = value; } }
+        public LambdaExpression ColumnPrimaryKeyExpression { get { return ColumnPrimaryKeyExpressionValue; } set { ColumnPrimaryKeyExpressionValue = value; } }
         public List<string> ColumnPrimaryKeyNames { get; set; }
-        public LambdaExpression ColumnStagingTableFormulaExpression { get { return ColumnInputExpression2; } set { ColumnInputExpression2 = value; } }
-        public LambdaExpression ColumnSynchronizeDeleteKeySubsetExpression { get { return RowFilterExpression; } set { RowFilterExpression = value; } }
+        public LambdaExpression ColumnStagingTableFormulaExpression { get { return ColumnStagingTableFormulaExpressionValue; } set { ColumnStagingTableFormulaExpressionValue = value; } }
+        public LambdaExpression ColumnSynchronizeDeleteKeySubsetExpression { get { return ColumnSynchronizeDeleteKeySubsetExpressionValue; } set { ColumnSynchronizeDeleteKeySubsetExpressionValue = value; } }
         public string ColumnSynchronizeDeleteKeySubsetFormula { get; set; }
         public List<string> ColumnSynchronizeDeleteKeySubsetNames { get; set; }
         public int CombineMaxCommand { get; set; } = 25;
@@ -78,8 +78,8 @@ namespace GarbeNia
         public object DataSource { get; set; }
         public bool Debug1 { get; set; }
         public Action<BulkOperation> DeleteFromQueryExecuted { get; set; }
-        public LambdaExpression DeleteMatchedAndConditionExpression { get { return AppendIrgSelector; } set { AppendIrgSelector = value; } }
-        public LambdaExpression DeleteMatchedAndOneNotConditionExpression { get { return AppendIrhSelector; } set { AppendIrhSelector = value; } }
+        public LambdaExpression DeleteMatchedAndConditionExpression { get { return DeleteMatchedAndConditionExpressionValue; } set { DeleteMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression DeleteMatchedAndOneNotConditionExpression { get { return DeleteMatchedAndOneNotConditionExpressionValue; } set { DeleteMatchedAndOneNotConditionExpressionValue = value; } }
         public string DestinationSchemaName { get; set; }
         public string DestinationTableName { get; set; }
         public IEqualityComparer<object> DictionaryEqualityComparer { get; set; }
@@ -101,32 +101,32 @@ namespace GarbeNia
         public bool ForceSelectOutput { get; set; }
         public bool ForceTriggerResolution { get; set; }
         public bool HasColumnEncrypted { get; set; }
-        public LambdaExpression IgnoreColumnOutputExpression { get { return KeyExpression; } set { KeyExpression = value; } }
-        public LambdaExpression IgnoreOnDeleteMatchedAndConditionExpression { get { return PruneIrgSource; } set { PruneIrgSource = value; } }
-        public LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return PruneIrhSource; } set { PruneIrhSource = value; } }
-        public LambdaExpression IgnoreOnInsertExpression { get { return ColumnBindExpression; } set { ColumnBindExpression = value; } }
+        public LambdaExpression IgnoreColumnOutputExpression { get { return IgnoreColumnOutputExpressionValue; } set { IgnoreColumnOutputExpressionValue = value; } }
+        public LambdaExpression IgnoreOnDeleteMatchedAndConditionExpression { get { return IgnoreOnDeleteMatchedAndConditionExpressionValue; } set { IgnoreOnDeleteMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value; } }
+        public LambdaExpression IgnoreOnInsertExpression { get { return IgnoreOnInsertExpressionValue; } set { IgnoreOnInsertExpressionValue = value; } }
         public bool IgnoreOnMergeInsert { get; set; }
-        public LambdaExpression IgnoreOnMergeInsertExpression { get { return MatchedExpression; } set { MatchedExpression = value; } }
+        public LambdaExpression IgnoreOnMergeInsertExpression { get { return IgnoreOnMergeInsertExpressionValue; } set { IgnoreOnMergeInsertExpressionValue = value; } }
         public List<string> IgnoreOnMergeInsertNames { get; set; }
-        public LambdaExpression IgnoreOnMergeMatchedAndConditionExpression { get { return PruneIrcSource; } set { PruneIrcSource = value; } }
+        public LambdaExpression IgnoreOnMergeMatchedAndConditionExpression { get { return IgnoreOnMergeMatchedAndConditionExpressionValue; } set { IgnoreOnMergeMatchedAndConditionExpressionValue = value; } }
         public List<string> IgnoreOnMergeMatchedAndConditionNames { get; set; }
-        public LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionExpression { get { return PruneIrdSource; } set { PruneIrdSource = value; } }
+        public LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionExpression { get { return IgnoreOnMergeMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value; } }
         public List<string> IgnoreOnMergeMatchedAndOneNotConditionNames { get; set; }
         public bool IgnoreOnMergeUpdate { get; set; }
-        public LambdaExpression IgnoreOnMergeUpdateExpression { get { return NotMatchedExpression; } set { NotMatchedExpression = value; } }
+        public LambdaExpression IgnoreOnMergeUpdateExpression { get { return IgnoreOnMergeUpdateExpressionValue; } set { IgnoreOnMergeUpdateExpressionValue = value; } }
         public List<string> IgnoreOnMergeUpdateNames { get; set; }
-        public LambdaExpression IgnoreOnSynchronizeInsertExpression { get { return DeleteExpression; } set { DeleteExpression = value; } }
+        public LambdaExpression IgnoreOnSynchronizeInsertExpression { get { return IgnoreOnSynchronizeInsertExpressionValue; } set { IgnoreOnSynchronizeInsertExpressionValue = value; } }
         public List<string> IgnoreOnSynchronizeInsertNames { get; set; }
-        public LambdaExpression IgnoreOnSynchronizeMatchedAndConditionExpression { get { return PruneIriSource; } set { PruneIriSource = value; } }
+        public LambdaExpression IgnoreOnSynchronizeMatchedAndConditionExpression { get { return IgnoreOnSynchronizeMatchedAndConditionExpressionValue; } set { IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value; } }
         public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get; set; }
-        public LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return OutputColumnExpression2; } set { OutputColumnExpression2 = value; } }
+        public LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value; } }
         public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get; set; }
-        public LambdaExpression IgnoreOnSynchronizeUpdateExpression { get { return InsertExpression; } set { InsertExpression = value; } }
+        public LambdaExpression IgnoreOnSynchronizeUpdateExpression { get { return IgnoreOnSynchronizeUpdateExpressionValue; } set { IgnoreOnSynchronizeUpdateExpressionValue = value; } }
         public List<string> IgnoreOnSynchronizeUpdateNames { get; set; }
-        public LambdaExpression IgnoreOnUpdateExpression { get { return ColumnSelectExpression; } set { ColumnSelectExpression = value; } }
-        public LambdaExpression IgnoreOnUpdateMatchedAndConditionExpression { get { return IdentityExpression; } set { IdentityExpression = value; } }
+        public LambdaExpression IgnoreOnUpdateExpression { get { return IgnoreOnUpdateExpressionValue; } set { IgnoreOnUpdateExpressionValue = value; } }
+        public LambdaExpression IgnoreOnUpdateMatchedAndConditionExpression { get { return IgnoreOnUpdateMatchedAndConditionExpressionValue; } set { IgnoreOnUpdateMatchedAndConditionExpressionValue = value; } }
         public List<string> IgnoreOnUpdateMatchedAndConditionNames { get; set; }
-        public LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionExpression { get { return PruneIrfSource; } set { PruneIrfSource = value; } }
+        public LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionExpression { get { return IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value; } }
         public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get; set; }
         public List<string> IgnoreOnUpdateNames { get; set; }
         public DbContext InMemoryContext { get; set; }
@@ -145,52 +145,52 @@ namespace GarbeNia
         public LambdaExpression LambdaAddOrUpdateInputExpression { get { return ColumnAddOrUpdateInputNameExpression; } set { ColumnAddOrUpdateInputNameExpression = value; } }
         public LambdaExpression LambdaAddOrUpdateInputOutputExpression { get { return ColumnAddOrUpdateInputOutputNameExpression; } set { ColumnAddOrUpdateInputOutputNameExpression = value; } }
         public LambdaExpression LambdaAddOrUpdateOutputExpression { get { return ColumnAddOrUpdateOutputNameExpression; } set { ColumnAddOrUpdateOutputNameExpression = value; } }
-        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get { return NullExpression; } set { NullExpression = value; } }
-        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get { return UpdateKeyExpression; } set { UpdateKeyExpression = value; } }
-        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get { return MatchColumnExpression; } set { MatchColumnExpression = value; } }
-        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression { get { return DefaultExpression; } set { DefaultExpression = value; } }
-        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression { get { return UpdateColumnExpression; } set { UpdateColumnExpression = value; } }
-        public LambdaExpression LambdaCoalesceOnUpdateExpression { get { return InsertColumnExpression; } set { InsertColumnExpression = value; } }
-        public LambdaExpression LambdaColumnStagingTableFormulaExpression { get { return ColumnInputExpression2; } set { ColumnInputExpression2 = value; } }
-        public LambdaExpression LambdaDeleteMatchedAndConditionExpression { get { return AppendIrgSelector; } set { AppendIrgSelector = value; } }
-        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression { get { return AppendIrhSelector; } set { AppendIrhSelector = value; } }
-        public LambdaExpression LambdaIgnoreColumnOutputExpression { get { return KeyExpression; } set { KeyExpression = value; } }
-        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression { get { return PruneIrgSource; } set { PruneIrgSource = value; } }
-        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return PruneIrhSource; } set { PruneIrhSource = value; } }
-        public LambdaExpression LambdaIgnoreOnInsertExpression { get { return ColumnBindExpression; } set { ColumnBindExpression = value; } }
-        public LambdaExpression LambdaIgnoreOnMergeInsertExpression { get { return MatchedExpression; } set { MatchedExpression = value; } }
-        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression { get { return PruneIrcSource; } set { PruneIrcSource = value; } }
-        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression { get { return PruneIrdSource; } set { PruneIrdSource = value; } }
-        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression { get { return NotMatchedExpression; } set { NotMatchedExpression = value; } }
-        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression { get { return DeleteExpression; } set { DeleteExpression = value; } }
-        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression { get { return PruneIriSource; } set { PruneIriSource = value; } }
-        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return OutputColumnExpression2; } set { OutputColumnExpression2 = value; } }
-        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression { get { return InsertExpression; } set { InsertExpression = value; } }
-        public LambdaExpression LambdaIgnoreOnUpdateExpression { get { return ColumnSelectExpression; } set { ColumnSelectExpression = value; } }
-        public LambdaExpression LambdaInputExpression { get { return ColumnInputExpression3; } set { ColumnInputExpression3 = value; } }
-        public LambdaExpression LambdaInputOutputExpression { get { return ColumnInputOutputExpression2; } set { ColumnInputOutputExpression2 = value; } }
-        public LambdaExpression LambdaMergeMatchedAndConditionExpression { get { return OrderExpression; } set { OrderExpression = value; } }
-        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get { return CountExpression; } set { CountExpression = value; } }
+        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get { return CoalesceDestinationOnMergeUpdateExpressionValue; } set { CoalesceDestinationOnMergeUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get { return CoalesceDestinationOnSynchronizeUpdateExpressionValue; } set { CoalesceDestinationOnSynchronizeUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get { return CoalesceDestinationOnUpdateExpressionValue; } set { CoalesceDestinationOnUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression { get { return CoalesceOnMergeUpdateExpressionValue; } set { CoalesceOnMergeUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression { get { return CoalesceOnSynchronizeUpdateExpressionValue; } set { CoalesceOnSynchronizeUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaCoalesceOnUpdateExpression { get { return CoalesceOnUpdateExpressionValue; } set { CoalesceOnUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaColumnStagingTableFormulaExpression { get { return ColumnStagingTableFormulaExpressionValue; } set { ColumnStagingTableFormulaExpressionValue = value; } }
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression { get { return DeleteMatchedAndConditionExpressionValue; } set { DeleteMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression { get { return DeleteMatchedAndOneNotConditionExpressionValue; } set { DeleteMatchedAndOneNotConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreColumnOutputExpression { get { return IgnoreColumnOutputExpressionValue; } set { IgnoreColumnOutputExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression { get { return IgnoreOnDeleteMatchedAndConditionExpressionValue; } set { IgnoreOnDeleteMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnInsertExpression { get { return IgnoreOnInsertExpressionValue; } set { IgnoreOnInsertExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeInsertExpression { get { return IgnoreOnMergeInsertExpressionValue; } set { IgnoreOnMergeInsertExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression { get { return IgnoreOnMergeMatchedAndConditionExpressionValue; } set { IgnoreOnMergeMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression { get { return IgnoreOnMergeMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression { get { return IgnoreOnMergeUpdateExpressionValue; } set { IgnoreOnMergeUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression { get { return IgnoreOnSynchronizeInsertExpressionValue; } set { IgnoreOnSynchronizeInsertExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression { get { return IgnoreOnSynchronizeMatchedAndConditionExpressionValue; } set { IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression { get { return IgnoreOnSynchronizeUpdateExpressionValue; } set { IgnoreOnSynchronizeUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaIgnoreOnUpdateExpression { get { return IgnoreOnUpdateExpressionValue; } set { IgnoreOnUpdateExpressionValue = value; } }
+        public LambdaExpression LambdaInputExpression { get { return ColumnInputExpressionValue; } set { ColumnInputExpressionValue = value; } }
+        public LambdaExpression LambdaInputOutputExpression { get { return ColumnInputOutputExpressionValue; } set { ColumnInputOutputExpressionValue = value; } }
+        public LambdaExpression LambdaMergeMatchedAndConditionExpression { get { return MergeMatchedAndConditionExpressionValue; } set { MergeMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get { return MergeMatchedAndOneNotConditionExpressionValue; } set { MergeMatchedAndOneNotConditionExpressionValue = value; } }
         public LambdaExpression LambdaOnMergeInsertInputExpression { get { return MergeInsertExpression; } set { MergeInsertExpression = value; } }
         public LambdaExpression LambdaOnMergeUpdateInputExpression { get { return MergeUpdateExpression; } set { MergeUpdateExpression = value; } }
         public LambdaExpression LambdaOnSynchronizeInsertInputExpression { get { return SynchronizeInsertExpression; } set { SynchronizeInsertExpression = value; } }
         public LambdaExpression LambdaOnSynchronizeUpdateInputExpression { get { return SynchronizeUpdateExpression; } set { SynchronizeUpdateExpression = value; } }
-        public LambdaExpression LambdaOutputExpression { get { return ColumnOutputExpression2; } set { ColumnOutputExpression2 = value; } }
-        public LambdaExpression LambdaPrimaryKeyExpression { get { return KeyOutputExpression; } set { KeyOutputExpression = value; } }
-        public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression { get { return RowFilterExpression; } set { RowFilterExpression = value; } }
-        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression { get { return AppendIriSelector; } set { AppendIriSelector = value; } }
-        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression { get { return AppendIrjSelector; } set { AppendIrjSelector = value; } }
-        public LambdaExpression LambdaUpdateMatchedAndConditionExpression { get { return AppendIreSelector; } set { AppendIreSelector = value; } }
-        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression { get { return AppendIrfSelector; } set { AppendIrfSelector = value; } }
+        public LambdaExpression LambdaOutputExpression { get { return ColumnOutputExpressionValue; } set { ColumnOutputExpressionValue = value; } }
+        public LambdaExpression LambdaPrimaryKeyExpression { get { return ColumnPrimaryKeyExpressionValue; } set { ColumnPrimaryKeyExpressionValue = value; } }
+        public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression { get { return ColumnSynchronizeDeleteKeySubsetExpressionValue; } set { ColumnSynchronizeDeleteKeySubsetExpressionValue = value; } }
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression { get { return SynchronizeMatchedAndConditionExpressionValue; } set { SynchronizeMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression { get { return SynchronizeMatchedAndOneNotConditionExpressionValue; } set { SynchronizeMatchedAndOneNotConditionExpressionValue = value; } }
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression { get { return UpdateMatchedAndConditionExpressionValue; } set { UpdateMatchedAndConditionExpressionValue = value; } }
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression { get { return UpdateMatchedAndOneNotConditionExpressionValue; } set { UpdateMatchedAndOneNotConditionExpressionValue = value; } }
         public bool LegacyIncludeGraph { get; set; }
         public bool LoadLazyNavigations { get; set; }
         public Action<string> Log { get; set; }
         public StringBuilder LogDump { get; set; }
         public bool MergeKeepIdentity { get; set; }
-        public LambdaExpression MergeMatchedAndConditionExpression { get { return OrderExpression; } set { OrderExpression = value; } }
+        public LambdaExpression MergeMatchedAndConditionExpression { get { return MergeMatchedAndConditionExpressionValue; } set { MergeMatchedAndConditionExpressionValue = value; } }
         public List<string> MergeMatchedAndConditionNames { get; set; }
         public string MergeMatchedAndFormula { get; set; }
-        public LambdaExpression MergeMatchedAndOneNotConditionExpression { get { return CountExpression; } set { CountExpression = value; } }
+        public LambdaExpression MergeMatchedAndOneNotConditionExpression { get { return MergeMatchedAndOneNotConditionExpressionValue; } set { MergeMatchedAndOneNotConditionExpressionValue = value; } }
         public List<string> MergeMatchedAndOneNotConditionNames { get; set; }
         public string MergeNotMatchedAndFormula { get; set; }
         public string MergePrimaryKeyAndFormula { get; set; }
@@ -217,7 +217,7 @@ namespace GarbeNia
         public ProviderType Provider { get; set; }
         public Assembly ProviderAssembly { get; set; }
         public string QueryFilterPrimaryKeyAndFormula { get; set; }
-        public LambdaExpression QueryFilterPrimaryKeyExpression { get { return PredicateExpression; } set { PredicateExpression = value; } }
+        public LambdaExpression QueryFilterPrimaryKeyExpression { get { return QueryFilterPrimaryKeyExpressionValue; } set { QueryFilterPrimaryKeyExpressionValue = value; } }
         public string QueryHint { get; set; }
         public ResolutionType Resolution { get; set; }
         public ResultInfo ResultInfo { get; set; } = new ResultInfo();
@@ -230,10 +230,10 @@ namespace GarbeNia
         public bool SynchronizeIgnoreInsert { get; set; }
         public bool SynchronizeIgnoreUpdate { get; set; }
         public bool SynchronizeKeepidentity { get; set; }
-        public LambdaExpression SynchronizeMatchedAndConditionExpression { get { return AppendIriSelector; } set { AppendIriSelector = value; } }
+        public LambdaExpression SynchronizeMatchedAndConditionExpression { get { return SynchronizeMatchedAndConditionExpressionValue; } set { SynchronizeMatchedAndConditionExpressionValue = value; } }
         public List<string> SynchronizeMatchedAndConditionNames { get; set; }
         public string SynchronizeMatchedAndFormula { get; set; }
-        public LambdaExpression SynchronizeMatchedAndOneNotConditionExpression { get { return AppendIrjSelector; } set { AppendIrjSelector = value; } }
+        public LambdaExpression SynchronizeMatchedAndOneNotConditionExpression { get { return SynchronizeMatchedAndOneNotConditionExpressionValue; } set { SynchronizeMatchedAndOneNotConditionExpressionValue = value; } }
         public List<string> SynchronizeMatchedAndOneNotConditionNames { get; set; }
         public string SynchronizeNotMatchedAndFormula { get; set; }
         public bool SynchronizeOnlyDelete { get; set; }
@@ -255,10 +255,10 @@ namespace GarbeNia
         public bool TemporaryTableUseTableLock { get; set; } = true;
         public bool TestExecuteAsync { get; set; }
         public DbTransaction Transaction { get; set; }
-        public LambdaExpression UpdateMatchedAndConditionExpression { get { return AppendIreSelector; } set { AppendIreSelector = value; } }
+        public LambdaExpression UpdateMatchedAndConditionExpression { get { return UpdateMatchedAndConditionExpressionValue; } set { UpdateMatchedAndConditionExpressionValue = value; } }
         public List<string> UpdateMatchedAndConditionNames { get; set; }
         public string UpdateMatchedAndFormula { get; set; }
-        public LambdaExpression UpdateMatchedAndOneNotConditionExpression { get { return AppendIrfSelector; } set { AppendIrfSelector = value; } }
+        public LambdaExpression UpdateMatchedAndOneNotConditionExpression { get { return UpdateMatchedAndOneNotConditionExpressionValue; } set { UpdateMatchedAndOneNotConditionExpressionValue = value; } }
         public List<string> UpdateMatchedAndOneNotConditionNames { get; set; }
         public string UpdatePrimaryKeyAndFormula { get; set; }
         public string UpdateStagingTableFilterFormula { get; set; }
@@ -385,8 +385,8 @@ namespace GarbeNia
 
         internal LambdaExpression OutputColumnExpression;
 
-        internal LambdaExpression PredicateExpression;
-        internal LambdaExpression LambdaQueryFilterPrimaryKeyExpression { get { return PredicateExpression; } set { PredicateExpression = value; } }
+        internal LambdaExpression QueryFilterPrimaryKeyExpressionValue;
+        internal LambdaExpression LambdaQueryFilterPrimaryKeyExpression { get { return QueryFilterPrimaryKeyExpressionValue; } set { QueryFilterPrimaryKeyExpressionValue = value; } }
 
         internal bool AlwaysBuildCommand;
 

@@ -81,17 +81,17 @@ namespace GarbeNia
         /// <summary>
         /// Input
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnInputExpression { get { return (Expression<Func<TEntity, object>>)ColumnInputExpression3; } set { ColumnInputExpression3 = value; } }
+        public Expression<Func<TEntity, object>> ColumnInputExpression { get { return (Expression<Func<TEntity, object>>)ColumnInputExpressionValue; } set { ColumnInputExpressionValue = value; } }
 
         /// <summary>
         /// Input and output
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnInputOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnInputOutputExpression2; } set { ColumnInputOutputExpression2 = value; } }
+        public Expression<Func<TEntity, object>> ColumnInputOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnInputOutputExpressionValue; } set { ColumnInputOutputExpressionValue = value; } }
 
         /// <summary>
         /// Output
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnOutputExpression2; } set { ColumnOutputExpression2 = value; } }
+        public Expression<Func<TEntity, object>> ColumnOutputExpression { get { return (Expression<Func<TEntity, object>>)ColumnOutputExpressionValue; } set { ColumnOutputExpressionValue = value; } }
 
         /// <summary>
         /// Input used for AddOrUpdate (Create or Update)
@@ -111,7 +111,7 @@ namespace GarbeNia
         /// <summary>
         /// Primary key used for the query filter.
         /// </summary>
-        public Expression<Func<TEntity, object>> QueryFilterPrimaryKeyExpression { get { return (Expression<Func<TEntity, object>>)PredicateExpression; } set { PredicateExpression = value; } }
+        public Expression<Func<TEntity, object>> QueryFilterPrimaryKeyExpression { get { return (Expression<Func<TEntity, object>>)QueryFilterPrimaryKeyExpressionValue; } set { QueryFilterPrimaryKeyExpressionValue = value; } }
 
         /// <summary>
         /// Key used by the auto mapping.
@@ -126,12 +126,12 @@ namespace GarbeNia
         /// <summary>
         /// Primary key used for specific operation on SQL Server (OUTPUT DELETED for example)
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression { get { return (Expression<Func<TEntity, object>>)KeyOutputExpression; } set { KeyOutputExpression = value; } }
+        public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression { get { return (Expression<Func<TEntity, object>>)ColumnPrimaryKeyExpressionValue; } set { ColumnPrimaryKeyExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to define the keys involved in the delete synchronization.
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression { get { return (Expression<Func<TEntity, object>>)RowFilterExpression; } set { RowFilterExpression = value; } }
+        public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression { get { return (Expression<Func<TEntity, object>>)ColumnSynchronizeDeleteKeySubsetExpressionValue; } set { ColumnSynchronizeDeleteKeySubsetExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored on insert.
@@ -141,12 +141,12 @@ namespace GarbeNia
         /// bulk.IgnoreOnInsertExpression = x => new { x.ID };
         /// await bulk.BulkInsertAsync(movieList);
         /// </example>
-        public Expression<Func<TEntity, object>> IgnoreOnInsertExpression { get { return (Expression<Func<TEntity, object>>)ColumnBindExpression; } set { ColumnBindExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnInsertExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnInsertExpressionValue; } set { IgnoreOnInsertExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored when retrieve the output value after insert.
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression { get { return (Expression<Func<TEntity, object>>)KeyExpression; } set { KeyExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression { get { return (Expression<Func<TEntity, object>>)IgnoreColumnOutputExpressionValue; } set { IgnoreColumnOutputExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored on update.
@@ -156,7 +156,7 @@ namespace GarbeNia
         /// bulk.IgnoreOnUpdateExpression = x => new { x.ID };
         /// await bulk.BulkUpdateAsync(movieList);
         /// </example>
-        public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression { get { return (Expression<Func<TEntity, object>>)ColumnSelectExpression; } set { ColumnSelectExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateExpressionValue; } set { IgnoreOnUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored on merge insert.
@@ -166,7 +166,7 @@ namespace GarbeNia
         /// bulk.IgnoreOnMergeInsertExpression = x => new { x.ID };
         /// await bulk.BulkMergeAsync(movieList);
         /// </example>
-        public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression { get { return (Expression<Func<TEntity, object>>)MatchedExpression; } set { MatchedExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeInsertExpressionValue; } set { IgnoreOnMergeInsertExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored on merge update.
@@ -176,7 +176,7 @@ namespace GarbeNia
         /// bulk.IgnoreOnMergeUpdateExpression = x => new { x.ID };
         /// await bulk.BulkMergeAsync(movieList);
         /// </example>
-        public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression { get { return (Expression<Func<TEntity, object>>)NotMatchedExpression; } set { NotMatchedExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeUpdateExpressionValue; } set { IgnoreOnMergeUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored on insert when synchronize.
@@ -186,7 +186,7 @@ namespace GarbeNia
         /// await bulk.BulkSynchronizeAsync(movieList);
         /// </example>
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression { get { return (Expression<Func<TEntity, object>>)DeleteExpression; } set { DeleteExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeInsertExpressionValue; } set { IgnoreOnSynchronizeInsertExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to specify the columns that are to be ignored on update when synchronize.
@@ -196,115 +196,115 @@ namespace GarbeNia
         /// await bulk.BulkSynchronizeAsync(movieList);
         /// </example>
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression { get { return (Expression<Func<TEntity, object>>)InsertExpression; } set { InsertExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeUpdateExpressionValue; } set { IgnoreOnSynchronizeUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And condition for merge matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)OrderExpression; } set { OrderExpression = value; } }
+        public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)MergeMatchedAndConditionExpressionValue; } set { MergeMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition for merge matched
         /// </summary>
-        public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)CountExpression; } set { CountExpression = value; } }
+        public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)MergeMatchedAndOneNotConditionExpressionValue; } set { MergeMatchedAndOneNotConditionExpressionValue = value; } }
         /// <summary>
         /// Get or set a And condition for update matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)AppendIreSelector; } set { AppendIreSelector = value; } }
+        public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndConditionExpressionValue; } set { UpdateMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition for update matched
         /// </summary>
-        public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)AppendIrfSelector; } set { AppendIrfSelector = value; } }
+        public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndOneNotConditionExpressionValue; } set { UpdateMatchedAndOneNotConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And condition for delete matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)AppendIrgSelector; } set { AppendIrgSelector = value; } }
+        public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndConditionExpressionValue; } set { DeleteMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition for delete matched
         /// </summary>
-        public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)AppendIrhSelector; } set { AppendIrhSelector = value; } }
+        public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndOneNotConditionExpressionValue; } set { DeleteMatchedAndOneNotConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And condition for synchronize matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)AppendIriSelector; } set { AppendIriSelector = value; } }
+        public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndConditionExpressionValue; } set { SynchronizeMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition for synchronize matched
         /// </summary>
-        public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)AppendIrjSelector; } set { AppendIrjSelector = value; } }
+        public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndOneNotConditionExpressionValue; } set { SynchronizeMatchedAndOneNotConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And condition ignored on merge matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)PruneIrcSource; } set { PruneIrcSource = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndConditionExpressionValue; } set { IgnoreOnMergeMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition ignored on merge matched
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)PruneIrdSource; } set { PruneIrdSource = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value; } }
         /// <summary>
         /// Get or set a And condition ignored on delete matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)PruneIrgSource; } set { PruneIrgSource = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndConditionExpressionValue; } set { IgnoreOnDeleteMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition ignored on delete matched
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)PruneIrhSource; } set { PruneIrhSource = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And condition ignored on update matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)IdentityExpression; } set { IdentityExpression = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndConditionExpressionValue; } set { IgnoreOnUpdateMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition ignored on update matched
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)PruneIrfSource; } set { PruneIrfSource = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And condition ignored on synchronize matched.
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)PruneIriSource; } set { PruneIriSource = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndConditionExpressionValue; } set { IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set a And Not condition ignored on synchronize matched
         /// </summary>
-        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)OutputColumnExpression2; } set { OutputColumnExpression2 = value; } }
+        public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to to define COALESCE value for merge update.
         /// </summary>
-        public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression { get { return (Expression<Func<TEntity, object>>)DefaultExpression; } set { DefaultExpression = value; } }
+        public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression { get { return (Expression<Func<TEntity, object>>)CoalesceOnMergeUpdateExpressionValue; } set { CoalesceOnMergeUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to to define COALESCE destination for merge update.
         /// </summary>
-        public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression { get { return (Expression<Func<TEntity, object>>)NullExpression; } set { NullExpression = value; } }
+        public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression { get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnMergeUpdateExpressionValue; } set { CoalesceDestinationOnMergeUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to to define COALESCE value for synchronize update.
         /// </summary>
-        public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression { get { return (Expression<Func<TEntity, object>>)UpdateColumnExpression; } set { UpdateColumnExpression = value; } }
+        public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression { get { return (Expression<Func<TEntity, object>>)CoalesceOnSynchronizeUpdateExpressionValue; } set { CoalesceOnSynchronizeUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to to define COALESCE destination for synchronize update.
         /// </summary>
-        public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression { get { return (Expression<Func<TEntity, object>>)UpdateKeyExpression; } set { UpdateKeyExpression = value; } }
+        public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression { get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnSynchronizeUpdateExpressionValue; } set { CoalesceDestinationOnSynchronizeUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to to define COALESCE value for update.
         /// </summary>
-        public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression { get { return (Expression<Func<TEntity, object>>)InsertColumnExpression; } set { InsertColumnExpression = value; } }
+        public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression { get { return (Expression<Func<TEntity, object>>)CoalesceOnUpdateExpressionValue; } set { CoalesceOnUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to to define COALESCE destination for update.
         /// </summary>
-        public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression { get { return (Expression<Func<TEntity, object>>)MatchColumnExpression; } set { MatchColumnExpression = value; } }
+        public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression { get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnUpdateExpressionValue; } set { CoalesceDestinationOnUpdateExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to defines the columns to input on merge update.
@@ -349,7 +349,7 @@ namespace GarbeNia
         /// <summary>
         /// Get or set an expression to define the formula columns of the staging table.
         /// </summary>
-        public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression { get { return (Expression<Func<TEntity, object>>)ColumnInputExpression2; } set { ColumnInputExpression2 = value; } }
+        public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression { get { return (Expression<Func<TEntity, object>>)ColumnStagingTableFormulaExpressionValue; } set { ColumnStagingTableFormulaExpressionValue = value; } }
 
         /// <summary>
         /// Property used to add post configuration.

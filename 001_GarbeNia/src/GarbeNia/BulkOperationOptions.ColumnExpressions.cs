@@ -388,7 +388,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.ColumnOutputExpression2 = ColumnOutputExpressionValue;
+                operation.ColumnOutputExpressionValue = ColumnOutputExpressionValue;
             }
         }
 
@@ -428,7 +428,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.PredicateExpression = QueryFilterPrimaryKeyExpressionValue;
+                operation.QueryFilterPrimaryKeyExpressionValue = QueryFilterPrimaryKeyExpressionValue;
             }
         }
 
@@ -438,7 +438,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.KeyOutputExpression = ColumnPrimaryKeyExpressionValue;
+                operation.ColumnPrimaryKeyExpressionValue = ColumnPrimaryKeyExpressionValue;
             }
         }
 
@@ -448,7 +448,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.RowFilterExpression = ColumnSynchronizeDeleteKeySubsetExpressionValue;
+                operation.ColumnSynchronizeDeleteKeySubsetExpressionValue = ColumnSynchronizeDeleteKeySubsetExpressionValue;
             }
         }
 
@@ -458,7 +458,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.KeyExpression = IgnoreColumnOutputExpressionValue;
+                operation.IgnoreColumnOutputExpressionValue = IgnoreColumnOutputExpressionValue;
             }
         }
 
@@ -468,7 +468,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.ColumnBindExpression = IgnoreOnInsertExpressionValue;
+                operation.IgnoreOnInsertExpressionValue = IgnoreOnInsertExpressionValue;
             }
         }
 
@@ -478,7 +478,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.ColumnSelectExpression = IgnoreOnUpdateExpressionValue;
+                operation.IgnoreOnUpdateExpressionValue = IgnoreOnUpdateExpressionValue;
             }
         }
 
@@ -488,7 +488,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.MatchedExpression = IgnoreOnMergeInsertExpressionValue;
+                operation.IgnoreOnMergeInsertExpressionValue = IgnoreOnMergeInsertExpressionValue;
             }
         }
 
@@ -498,7 +498,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.NotMatchedExpression = IgnoreOnMergeUpdateExpressionValue;
+                operation.IgnoreOnMergeUpdateExpressionValue = IgnoreOnMergeUpdateExpressionValue;
             }
         }
 
@@ -508,7 +508,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.DeleteExpression = IgnoreOnSynchronizeInsertExpressionValue;
+                operation.IgnoreOnSynchronizeInsertExpressionValue = IgnoreOnSynchronizeInsertExpressionValue;
             }
         }
 
@@ -518,7 +518,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.InsertExpression = IgnoreOnSynchronizeUpdateExpressionValue;
+                operation.IgnoreOnSynchronizeUpdateExpressionValue = IgnoreOnSynchronizeUpdateExpressionValue;
             }
         }
 
@@ -528,7 +528,7 @@ namespace GarbeNia
 
             internal void Apply(BulkOperation operation)
             {
-                operation.OrderExpression = MergeMatchedAndConditionExpressionValue;
+                operation.MergeMatchedAndConditionExpressionValue = MergeMatchedAndConditionExpressionValue;
             }
         }
     }

@@ -551,7 +551,7 @@ namespace GarbeNia
         /// <returns>true if a key expression is set, false if not.</returns>
         private bool HasKeyExpression()
         {
-            return KeyExpression != null;
+            return IgnoreColumnOutputExpressionValue != null;
         }
 
         /// <summary>Query if the first column list has items.</summary>
@@ -580,7 +580,7 @@ namespace GarbeNia
         /// <returns>true if a predicate expression is set, false if not.</returns>
         internal bool HasPredicateExpression()
         {
-            return PredicateExpression != null;
+            return QueryFilterPrimaryKeyExpressionValue != null;
         }
         #endregion
     }
