@@ -270,7 +270,7 @@ internal static partial class QueryExtensions
                 bulkOperation.QueryFilterPrimaryKeyNames,
                 null, QueryFilterMode.None);
         }
-        else if (bulkOperation.HasPredicateExpression())
+        else if (bulkOperation.HasQueryFilterPrimaryKeyExpression())
         {
             var columnNames = ExpressionTextHelper.GetMemberNames(bulkOperation.QueryFilterPrimaryKeyExpression).ToList();
 
@@ -308,7 +308,7 @@ internal static partial class QueryExtensions
                 bulkOperation.ColumnPrimaryKeyNames,
                 null, QueryFilterMode.None);
         }
-        else if (bulkOperation.HasKeyOutputExpression())
+        else if (bulkOperation.HasColumnPrimaryKeyExpression())
         {
             var columnNames = ExpressionTextHelper.GetMemberNames(bulkOperation.ColumnPrimaryKeyExpression).ToList();
 

@@ -239,44 +239,44 @@ namespace GarbeNia
         /// Each predicate is true only when the field it reads is non-null. Check that field, not
         /// the predicate name, to see which option a predicate covers.
         /// </summary>
-        bool HasColumnInputExpression() => ColumnStagingTableFormulaExpressionValue != null;
-        bool HasUpdateKeyExpression() => CoalesceDestinationOnSynchronizeUpdateExpressionValue != null;
-        bool HasMatchColumnExpression() => CoalesceDestinationOnUpdateExpressionValue != null;
-        bool HasUpdateColumnExpression() => CoalesceOnSynchronizeUpdateExpressionValue != null;
-        bool HasInsertColumnExpression() => CoalesceOnUpdateExpressionValue != null;
-        bool HasColumnBindExpression() => IgnoreOnInsertExpressionValue != null;
-        bool HasIdentityExpression() => CoalesceOnMergeUpdateExpressionValue != null;
-        bool HasTimestampExpression() => CoalesceDestinationOnMergeUpdateExpressionValue != null;
-        bool HasKeyDeleteExpression() => IgnoreOnDeleteMatchedAndConditionExpressionValue != null;
-        bool HasKeyInsertExpression() => IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue != null;
+        bool HasColumnStagingTableFormulaExpression() => ColumnStagingTableFormulaExpressionValue != null;
+        bool HasCoalesceDestinationOnSynchronizeUpdateExpression() => CoalesceDestinationOnSynchronizeUpdateExpressionValue != null;
+        bool HasCoalesceDestinationOnUpdateExpression() => CoalesceDestinationOnUpdateExpressionValue != null;
+        bool HasCoalesceOnSynchronizeUpdateExpression() => CoalesceOnSynchronizeUpdateExpressionValue != null;
+        bool HasCoalesceOnUpdateExpression() => CoalesceOnUpdateExpressionValue != null;
+        bool HasIgnoreOnInsertExpression() => IgnoreOnInsertExpressionValue != null;
+        bool HasCoalesceOnMergeUpdateExpression() => CoalesceOnMergeUpdateExpressionValue != null;
+        bool HasCoalesceDestinationOnMergeUpdateExpression() => CoalesceDestinationOnMergeUpdateExpressionValue != null;
+        bool HasIgnoreOnDeleteMatchedAndConditionExpression() => IgnoreOnDeleteMatchedAndConditionExpressionValue != null;
+        bool HasIgnoreOnDeleteMatchedAndOneNotConditionExpression() => IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue != null;
         bool HasMergeInsertExpression() => MergeInsertExpression != null;
         bool HasSynchronizeUpdateExpression() => SynchronizeUpdateExpression != null;
         bool HasSynchronizeInsertExpression() => SynchronizeInsertExpression != null;
         bool HasMergeUpdateExpression() => MergeUpdateExpression != null;
-        bool HasKeyMatchExpression() => IgnoreOnUpdateMatchedAndConditionExpressionValue != null;
-        bool HasVersionExpression() => IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue != null;
-        bool HasColumnSelectExpression() => IgnoreOnUpdateExpressionValue != null;
-        bool HasDeleteExpression() => IgnoreOnSynchronizeInsertExpressionValue != null;
-        bool HasInsertExpression() => IgnoreOnSynchronizeUpdateExpressionValue != null;
-        bool HasMatchedExpression() => ColumnInputOutputExpressionValue != null;
-        bool HasSortExpression() => IgnoreOnMergeMatchedAndConditionExpressionValue != null;
-        bool HasTargetExpression() => IgnoreOnMergeMatchedAndOneNotConditionExpressionValue != null;
-        bool HasOutputColumnExpression() => IgnoreOnSynchronizeMatchedAndConditionExpressionValue != null;
-        bool HasProjectExpression() => DeleteMatchedAndConditionExpressionValue != null;
-        bool HasSkipExpression() => UpdateMatchedAndConditionExpressionValue != null;
-        bool HasHavingExpression() => DeleteMatchedAndOneNotConditionExpressionValue != null;
-        bool HasTakeExpression() => UpdateMatchedAndOneNotConditionExpressionValue != null;
-        bool HasJoinExpression() => SynchronizeMatchedAndConditionExpressionValue != null;
-        bool HasDefaultExpression() => IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue != null;
-        bool HasCountExpression() => SynchronizeMatchedAndOneNotConditionExpressionValue != null;
-        bool HasOrderExpression() => MergeMatchedAndOneNotConditionExpressionValue != null;
-        bool HasResultExpression() => MergeMatchedAndConditionExpressionValue != null;
-        bool HasSourceExpression() => IgnoreOnMergeInsertExpressionValue != null;
-        bool HasNotMatchedExpression() => IgnoreOnMergeUpdateExpressionValue != null;
-        bool HasKeyMatchLambda() => ColumnInputExpressionValue != null;
-        bool HasGroupExpression() => ColumnOutputExpressionValue != null;
-        internal bool HasKeyOutputExpression() => ColumnPrimaryKeyExpressionValue != null;
-        bool HasRowFilterExpression() => ColumnSynchronizeDeleteKeySubsetExpressionValue != null;
+        bool HasIgnoreOnUpdateMatchedAndConditionExpression() => IgnoreOnUpdateMatchedAndConditionExpressionValue != null;
+        bool HasIgnoreOnUpdateMatchedAndOneNotConditionExpression() => IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue != null;
+        bool HasIgnoreOnUpdateExpression() => IgnoreOnUpdateExpressionValue != null;
+        bool HasIgnoreOnSynchronizeInsertExpression() => IgnoreOnSynchronizeInsertExpressionValue != null;
+        bool HasIgnoreOnSynchronizeUpdateExpression() => IgnoreOnSynchronizeUpdateExpressionValue != null;
+        bool HasColumnInputOutputExpression() => ColumnInputOutputExpressionValue != null;
+        bool HasIgnoreOnMergeMatchedAndConditionExpression() => IgnoreOnMergeMatchedAndConditionExpressionValue != null;
+        bool HasIgnoreOnMergeMatchedAndOneNotConditionExpression() => IgnoreOnMergeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasIgnoreOnSynchronizeMatchedAndConditionExpression() => IgnoreOnSynchronizeMatchedAndConditionExpressionValue != null;
+        bool HasDeleteMatchedAndConditionExpression() => DeleteMatchedAndConditionExpressionValue != null;
+        bool HasUpdateMatchedAndConditionExpression() => UpdateMatchedAndConditionExpressionValue != null;
+        bool HasDeleteMatchedAndOneNotConditionExpression() => DeleteMatchedAndOneNotConditionExpressionValue != null;
+        bool HasUpdateMatchedAndOneNotConditionExpression() => UpdateMatchedAndOneNotConditionExpressionValue != null;
+        bool HasSynchronizeMatchedAndConditionExpression() => SynchronizeMatchedAndConditionExpressionValue != null;
+        bool HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression() => IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasSynchronizeMatchedAndOneNotConditionExpression() => SynchronizeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasMergeMatchedAndOneNotConditionExpression() => MergeMatchedAndOneNotConditionExpressionValue != null;
+        bool HasMergeMatchedAndConditionExpression() => MergeMatchedAndConditionExpressionValue != null;
+        bool HasIgnoreOnMergeInsertExpression() => IgnoreOnMergeInsertExpressionValue != null;
+        bool HasIgnoreOnMergeUpdateExpression() => IgnoreOnMergeUpdateExpressionValue != null;
+        bool HasColumnInputExpression() => ColumnInputExpressionValue != null;
+        bool HasColumnOutputExpression() => ColumnOutputExpressionValue != null;
+        internal bool HasColumnPrimaryKeyExpression() => ColumnPrimaryKeyExpressionValue != null;
+        bool HasColumnSynchronizeDeleteKeySubsetExpression() => ColumnSynchronizeDeleteKeySubsetExpressionValue != null;
         /// <summary>
         /// Flags as update keys the input columns whose property path text equals a path in
         /// CoalesceDestinationOnSynchronizeUpdateExpressionValue. Paths with no descriptor are ignored silently. This must run after

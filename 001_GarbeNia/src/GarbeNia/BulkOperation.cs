@@ -515,22 +515,22 @@ namespace GarbeNia
         /// <summary>The input, output and key columns are also chosen by expression or by name.</summary>
         private bool HasColumnFilters()
         {
-            return HasKeyMatchLambda() || HasMatchedExpression() || HasGroupExpression()
+            return HasColumnInputExpression() || HasColumnInputOutputExpression() || HasColumnOutputExpression()
                 || HasColumnInputNames() || HasColumnInputOutputNames() || HasColumnOutputNames()
-                || HasKeyOutputExpression() || HasPrimaryKeyNames()
-                || HasRowFilterExpression() || HasColumnSynchronizeDeleteKeySubsetNames()
-                || HasColumnInputExpression() || HasColumnStagingTableFormulaNames();
+                || HasColumnPrimaryKeyExpression() || HasPrimaryKeyNames()
+                || HasColumnSynchronizeDeleteKeySubsetExpression() || HasColumnSynchronizeDeleteKeySubsetNames()
+                || HasColumnStagingTableFormulaExpression() || HasColumnStagingTableFormulaNames();
         }
 
         private void ApplyColumnFilters()
         {
-            if (HasKeyMatchLambda())
+            if (HasColumnInputExpression())
                 ResolveColumnInput();
 
-            if (HasMatchedExpression())
+            if (HasColumnInputOutputExpression())
                 ResolveColumnInputOutput();
 
-            if (HasGroupExpression())
+            if (HasColumnOutputExpression())
                 ResolveColumnOutput();
 
             if (HasColumnInputNames())
@@ -542,19 +542,19 @@ namespace GarbeNia
             if (HasColumnOutputNames())
                 ValidateOutput();
 
-            if (HasKeyOutputExpression())
+            if (HasColumnPrimaryKeyExpression())
                 ResolvePrimaryKey();
 
             if (HasPrimaryKeyNames())
                 ResolvePrimaryKeyColumns();
 
-            if (HasRowFilterExpression())
+            if (HasColumnSynchronizeDeleteKeySubsetExpression())
                 ResolveSynchronizeDeleteKey();
 
             if (HasColumnSynchronizeDeleteKeySubsetNames())
                 ResolveSynchronizeDeleteKeySubsetColumns();
 
-            if (HasColumnInputExpression())
+            if (HasColumnStagingTableFormulaExpression())
                 ResolveColumnInputs();
 
             if (HasColumnStagingTableFormulaNames())
@@ -564,13 +564,13 @@ namespace GarbeNia
         /// <summary>Some column is ignored, coalesced or compared by an action's own option.</summary>
         private bool HasColumnOptions()
         {
-            return HasColumnSelectExpression() || HasDeleteExpression() || HasInsertExpression() || HasTimestampExpression() || HasIdentityExpression()
-                || HasSourceExpression() || HasNotMatchedExpression() || HasColumnBindExpression() || HasKeyExpression()
-                || HasUpdateKeyExpression() || HasMatchColumnExpression() || HasUpdateColumnExpression() || HasInsertColumnExpression()
+            return HasIgnoreOnUpdateExpression() || HasIgnoreOnSynchronizeInsertExpression() || HasIgnoreOnSynchronizeUpdateExpression() || HasCoalesceDestinationOnMergeUpdateExpression() || HasCoalesceOnMergeUpdateExpression()
+                || HasIgnoreOnMergeInsertExpression() || HasIgnoreOnMergeUpdateExpression() || HasIgnoreOnInsertExpression() || HasIgnoreColumnOutputExpression()
+                || HasCoalesceDestinationOnSynchronizeUpdateExpression() || HasCoalesceDestinationOnUpdateExpression() || HasCoalesceOnSynchronizeUpdateExpression() || HasCoalesceOnUpdateExpression()
                 || HasMergeInsertExpression() || HasMergeUpdateExpression() || HasSynchronizeInsertExpression() || HasSynchronizeUpdateExpression()
-                || HasOrderExpression() || HasResultExpression()
-                || HasKeyDeleteExpression() || HasKeyInsertExpression() || HasKeyMatchExpression() || HasVersionExpression() || HasSortExpression() || HasTargetExpression() || HasOutputColumnExpression() || HasDefaultExpression()
-                || HasProjectExpression() || HasSkipExpression() || HasHavingExpression() || HasTakeExpression() || HasJoinExpression() || HasCountExpression()
+                || HasMergeMatchedAndOneNotConditionExpression() || HasMergeMatchedAndConditionExpression()
+                || HasIgnoreOnDeleteMatchedAndConditionExpression() || HasIgnoreOnDeleteMatchedAndOneNotConditionExpression() || HasIgnoreOnUpdateMatchedAndConditionExpression() || HasIgnoreOnUpdateMatchedAndOneNotConditionExpression() || HasIgnoreOnMergeMatchedAndConditionExpression() || HasIgnoreOnMergeMatchedAndOneNotConditionExpression() || HasIgnoreOnSynchronizeMatchedAndConditionExpression() || HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()
+                || HasDeleteMatchedAndConditionExpression() || HasUpdateMatchedAndConditionExpression() || HasDeleteMatchedAndOneNotConditionExpression() || HasUpdateMatchedAndOneNotConditionExpression() || HasSynchronizeMatchedAndConditionExpression() || HasSynchronizeMatchedAndOneNotConditionExpression()
                 || HasIgnoreOnInsertNames() || HasIgnoreOnUpdateNames() || HasIgnoreOnMergeInsertNames() || HasIgnoreOnMergeUpdateNames() || HasIgnoreOnSynchronizeInsertNames() || HasIgnoreOnSynchronizeUpdateNames() || HasIgnoreColumnOutputNames()
                 || HasCoalesceOnUpdateNames() || HasCoalesceOnMergeUpdateNames() || HasCoalesceOnSynchronizeUpdateNames() || HasCoalesceDestinationOnUpdateNames() || HasCoalesceDestinationOnMergeUpdateNames() || HasCoalesceDestinationOnSynchronizeUpdateNames()
                 || HasOnMergeInsertInputNames() || HasOnMergeUpdateInputNames() || HasOnSynchronizeInsertInputNames() || HasOnSynchronizeUpdateInputNames()
@@ -582,39 +582,39 @@ namespace GarbeNia
         private void ApplyColumnOptions()
         {
             // Options given by expression: the flags first, since the condition lists read them.
-            if (HasColumnSelectExpression()) FlagIptMatches();
-            if (HasDeleteExpression()) FlagIpwMatches();
-            if (HasInsertExpression()) FlagIpxMatches();
-            if (HasTimestampExpression()) FlagIqcMatches();
-            if (HasIdentityExpression()) FlagIqbMatches();
-            if (HasSourceExpression()) MarkUpdateColumns2();
-            if (HasNotMatchedExpression()) MarkSetColumns();
-            if (HasColumnBindExpression()) MarkColumnBinds();
-            if (HasKeyExpression()) RemoveExcludedColumns();
-            if (HasUpdateKeyExpression()) MarkUpdateKeyColumns();
-            if (HasMatchColumnExpression()) MarkMatchedColumns();
-            if (HasUpdateColumnExpression()) MarkUpdateColumns();
-            if (HasInsertColumnExpression()) MarkInsertColumns();
+            if (HasIgnoreOnUpdateExpression()) FlagIptMatches();
+            if (HasIgnoreOnSynchronizeInsertExpression()) FlagIpwMatches();
+            if (HasIgnoreOnSynchronizeUpdateExpression()) FlagIpxMatches();
+            if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagIqcMatches();
+            if (HasCoalesceOnMergeUpdateExpression()) FlagIqbMatches();
+            if (HasIgnoreOnMergeInsertExpression()) MarkUpdateColumns2();
+            if (HasIgnoreOnMergeUpdateExpression()) MarkSetColumns();
+            if (HasIgnoreOnInsertExpression()) MarkColumnBinds();
+            if (HasIgnoreColumnOutputExpression()) RemoveExcludedColumns();
+            if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) MarkUpdateKeyColumns();
+            if (HasCoalesceDestinationOnUpdateExpression()) MarkMatchedColumns();
+            if (HasCoalesceOnSynchronizeUpdateExpression()) MarkUpdateColumns();
+            if (HasCoalesceOnUpdateExpression()) MarkInsertColumns();
             if (HasMergeInsertExpression()) ResolveMergeInsertColumns();
             if (HasMergeUpdateExpression()) ResolveMergeUpdateColumns();
             if (HasSynchronizeInsertExpression()) ResolveSynchronizeInsertColumns();
             if (HasSynchronizeUpdateExpression()) ResolveSynchronizeUpdateColumns();
-            if (HasOrderExpression()) CollectOutputColumns();
-            if (HasResultExpression()) CollectInsertColumns();
-            if (HasSortExpression()) RebuildIrcAndPrune();
-            if (HasTargetExpression()) RebuildIrdAndPrune();
-            if (HasKeyMatchExpression()) RebuildIreAndPrune();
-            if (HasVersionExpression()) RebuildIrfAndPrune();
-            if (HasKeyDeleteExpression()) RebuildIrgAndPrune();
-            if (HasKeyInsertExpression()) RebuildIrhAndPrune();
-            if (HasOutputColumnExpression()) RebuildIriAndPrune();
-            if (HasDefaultExpression()) RebuildIrjAndPrune();
-            if (HasSkipExpression()) AppendIreMatches();
-            if (HasTakeExpression()) AppendIrfMatches();
-            if (HasProjectExpression()) AppendIrgMatches();
-            if (HasHavingExpression()) AppendIrhMatches();
-            if (HasJoinExpression()) AppendIriMatches();
-            if (HasCountExpression()) AppendIrjMatches();
+            if (HasMergeMatchedAndOneNotConditionExpression()) CollectOutputColumns();
+            if (HasMergeMatchedAndConditionExpression()) CollectInsertColumns();
+            if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildIrcAndPrune();
+            if (HasIgnoreOnMergeMatchedAndOneNotConditionExpression()) RebuildIrdAndPrune();
+            if (HasIgnoreOnUpdateMatchedAndConditionExpression()) RebuildIreAndPrune();
+            if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildIrfAndPrune();
+            if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildIrgAndPrune();
+            if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildIrhAndPrune();
+            if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildIriAndPrune();
+            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildIrjAndPrune();
+            if (HasUpdateMatchedAndConditionExpression()) AppendIreMatches();
+            if (HasUpdateMatchedAndOneNotConditionExpression()) AppendIrfMatches();
+            if (HasDeleteMatchedAndConditionExpression()) AppendIrgMatches();
+            if (HasDeleteMatchedAndOneNotConditionExpression()) AppendIrhMatches();
+            if (HasSynchronizeMatchedAndConditionExpression()) AppendIriMatches();
+            if (HasSynchronizeMatchedAndOneNotConditionExpression()) AppendIrjMatches();
 
             // The same options given by name.
             if (HasIgnoreOnInsertNames()) FlagIgnoreOnInsert();

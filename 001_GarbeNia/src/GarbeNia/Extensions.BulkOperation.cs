@@ -549,7 +549,7 @@ namespace GarbeNia
 
         /// <summary>Query if this object has a key expression.</summary>
         /// <returns>true if a key expression is set, false if not.</returns>
-        private bool HasKeyExpression()
+        private bool HasIgnoreColumnOutputExpression()
         {
             return IgnoreColumnOutputExpressionValue != null;
         }
@@ -578,7 +578,7 @@ namespace GarbeNia
 
         /// <summary>Query if this object has a predicate expression.</summary>
         /// <returns>true if a predicate expression is set, false if not.</returns>
-        internal bool HasPredicateExpression()
+        internal bool HasQueryFilterPrimaryKeyExpression()
         {
             return QueryFilterPrimaryKeyExpressionValue != null;
         }
