@@ -603,28 +603,28 @@ internal class BulkCommandBuilder3
 
         if (bo.ActionType == BulkOperationActionType.Update)
         {
-            if (bo.Context.IreColumns.Count > 0)
+            if (bo.Context.UpdateMatchedAndColumnsByExpression.Count > 0)
             {
-                sql = sql + " AND " + string.Join(" AND ", bo.Context.IreColumns.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
+                sql = sql + " AND " + string.Join(" AND ", bo.Context.UpdateMatchedAndColumnsByExpression.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
             }
 
-            if (bo.Context.IrfColumns.Count > 0)
+            if (bo.Context.UpdateMatchedOrColumnsByExpression.Count > 0)
             {
                 // These conditions are combined with OR inside parentheses, so a row qualifies
                 // when at least one of the listed columns differs.
-                sql = sql + " AND (" + string.Join(" OR ", bo.Context.IrfColumns.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
+                sql = sql + " AND (" + string.Join(" OR ", bo.Context.UpdateMatchedOrColumnsByExpression.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
             }
         }
         else if (bo.ActionType == BulkOperationActionType.Delete)
         {
-            if (bo.Context.IrgColumns.Count > 0)
+            if (bo.Context.DeleteMatchedAndColumnsByExpression.Count > 0)
             {
-                sql = sql + " AND " + string.Join(" AND ", bo.Context.IrgColumns.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
+                sql = sql + " AND " + string.Join(" AND ", bo.Context.DeleteMatchedAndColumnsByExpression.Select(col => SqlFilterBuilder.BuildEqualityClause(col)));
             }
 
-            if (bo.Context.IrhColumns.Count > 0)
+            if (bo.Context.DeleteMatchedOrColumnsByExpression.Count > 0)
             {
-                sql = sql + " AND (" + string.Join(" OR ", bo.Context.IrhColumns.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
+                sql = sql + " AND (" + string.Join(" OR ", bo.Context.DeleteMatchedOrColumnsByExpression.Select(col => SqlFilterBuilder.BuildInequalityClause(col))) + ")";
             }
 
             if (string.IsNullOrEmpty(bo.DeleteMatchedAndFormula) == false)

@@ -884,8 +884,8 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             {
                 // When a filter or extra condition can leave staging rows out of the output, the
                 // rows' indexes cannot be worked out by counting alone.
-                var hasTempTable = (setOp.ActionType == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(setOp.MergeMatchedAndFormula) || setOp.Context.IrdColumns.Count > 0 || setOp.Context.IrcColumns.Count > 0))
-                                   || (setOp.ActionType == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(setOp.SynchronizeMatchedAndFormula) || setOp.Context.IrjColumns.Count > 0 || setOp.Context.IriColumns.Count > 0))
+                var hasTempTable = (setOp.ActionType == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(setOp.MergeMatchedAndFormula) || setOp.Context.MergeMatchedOrColumnsByExpression.Count > 0 || setOp.Context.MergeMatchedAndColumnsByExpression.Count > 0))
+                                   || (setOp.ActionType == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(setOp.SynchronizeMatchedAndFormula) || setOp.Context.SynchronizeMatchedOrColumnsByExpression.Count > 0 || setOp.Context.SynchronizeMatchedAndColumnsByExpression.Count > 0))
                                    || inSelectionFilter;
 
                 var output = ds.Tables[0];

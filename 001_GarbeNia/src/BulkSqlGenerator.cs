@@ -422,13 +422,13 @@ internal class BulkSqlGenerator
             // raw formula; other action types add nothing.
             if (operation.ActionType == BulkOperationActionType.Update)
             {
-                if (operation.Context.IrfColumns.Count > 0)
+                if (operation.Context.UpdateMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.UpdateMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IreColumns.Count > 0)
+                if (operation.Context.UpdateMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.UpdateMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
@@ -437,13 +437,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
             {
-                if (operation.Context.IrdColumns.Count > 0)
+                if (operation.Context.MergeMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.MergeMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrcColumns.Count > 0)
+                if (operation.Context.MergeMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.MergeMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
@@ -452,13 +452,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
             {
-                if (operation.Context.IrhColumns.Count > 0)
+                if (operation.Context.DeleteMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.DeleteMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrgColumns.Count > 0)
+                if (operation.Context.DeleteMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.DeleteMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
@@ -480,13 +480,13 @@ internal class BulkSqlGenerator
 
             if (operation.ActionType == BulkOperationActionType.Update)
             {
-                if (operation.Context.IrfColumns.Count > 0)
+                if (operation.Context.UpdateMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.UpdateMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IreColumns.Count > 0)
+                if (operation.Context.UpdateMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.UpdateMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
@@ -495,13 +495,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
             {
-                if (operation.Context.IrdColumns.Count > 0)
+                if (operation.Context.MergeMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.MergeMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrcColumns.Count > 0)
+                if (operation.Context.MergeMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.MergeMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
@@ -510,13 +510,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
             {
-                if (operation.Context.IrhColumns.Count > 0)
+                if (operation.Context.DeleteMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.DeleteMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrgColumns.Count > 0)
+                if (operation.Context.DeleteMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.DeleteMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {

@@ -71,9 +71,9 @@ internal class ColumnMapping2
     /// <summary>The column was bound to a source member by the user.</summary>
     internal bool IsColumnBind;
 
-    internal bool IsIprFlagged;
+    internal bool ExcludeFromMergeMatchedAnd;
 
-    internal bool IsIqaFlagged;
+    internal bool ExcludeFromSynchronizeMatchedAnd;
 
     /// <summary>A destination column that cannot be found is left out instead of failing.</summary>
     internal bool IgnoreMappingErrors;

@@ -9,19 +9,19 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
     {
         /// <summary>
-        /// Rebuilds IrgColumns from scratch. It starts from every column in AllColumns without
-        /// IsIptFlagged, then drops any column named by IgnoreOnDeleteMatchedAndConditionExpressionValue. Example: AllColumns {Id,
-        /// Name, Price}, Id flagged, IgnoreOnDeleteMatchedAndConditionExpressionValue selects Price, result {Name}. FlagIptMatches
+        /// Rebuilds DeleteMatchedAndColumnsByExpression from scratch. It starts from every column in AllColumns without
+        /// IgnoreOnUpdate, then drops any column named by IgnoreOnDeleteMatchedAndConditionExpressionValue. Example: AllColumns {Id,
+        /// Name, Price}, Id flagged, IgnoreOnDeleteMatchedAndConditionExpressionValue selects Price, result {Name}. FlagIgnoreOnUpdateColumns
         /// must run first, since it sets the flag read here.
         /// </summary>
-        private void RebuildIrgAndPrune()
+        private void RebuildDeleteMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnDeleteMatchedAndConditionExpressionValue);
-            // Clearing first discards anything AppendIrgMatches added earlier, so appends must run
+            // Clearing first discards anything AppendDeleteMatchedAndColumnsByExpression added earlier, so appends must run
             // after this rebuild.
-            Context.IrgColumns.Clear();
+            Context.DeleteMatchedAndColumnsByExpression.Clear();
 
-            Context.IrgColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnUpdate));
+            Context.DeleteMatchedAndColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnUpdate));
 
             foreach (var memberPath in properties)
             {
@@ -29,73 +29,73 @@ namespace GarbeNia
                 // in AllColumns that has that name.
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrgColumns.Remove(property);
+                    Context.DeleteMatchedAndColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Same rebuild for IrhColumns, filtered on IsIpwFlagged, which FlagIpwMatches sets from
+        /// Same rebuild for DeleteMatchedOrColumnsByExpression, filtered on IgnoreOnSynchronizeInsert, which FlagIgnoreOnSynchronizeInsertColumns sets from
         /// IgnoreOnSynchronizeInsertExpressionValue.
         /// </summary>
-        private void RebuildIrhAndPrune()
+        private void RebuildDeleteMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue);
-            Context.IrhColumns.Clear();
+            Context.DeleteMatchedOrColumnsByExpression.Clear();
 
-            Context.IrhColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeInsert));
+            Context.DeleteMatchedOrColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeInsert));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrhColumns.Remove(property);
+                    Context.DeleteMatchedOrColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Same rebuild for IreColumns, filtered on IsIpxFlagged (set from IgnoreOnSynchronizeUpdateExpressionValue) and
+        /// Same rebuild for UpdateMatchedAndColumnsByExpression, filtered on IgnoreOnSynchronizeUpdate (set from IgnoreOnSynchronizeUpdateExpressionValue) and
         /// pruned by IgnoreOnUpdateMatchedAndConditionExpressionValue.
         /// </summary>
-        private void RebuildIreAndPrune()
+        private void RebuildUpdateMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnUpdateMatchedAndConditionExpressionValue);
-            Context.IreColumns.Clear();
+            Context.UpdateMatchedAndColumnsByExpression.Clear();
 
-            Context.IreColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeUpdate));
+            Context.UpdateMatchedAndColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnSynchronizeUpdate));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IreColumns.Remove(property);
+                    Context.UpdateMatchedAndColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Same rebuild for IrfColumns, filtered on IsIqcFlagged (set from CoalesceDestinationOnMergeUpdateExpressionValue) and
+        /// Same rebuild for UpdateMatchedOrColumnsByExpression, filtered on CoalesceDestinationOnMergeUpdate (set from CoalesceDestinationOnMergeUpdateExpressionValue) and
         /// pruned by IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue.
         /// </summary>
-        private void RebuildIrfAndPrune()
+        private void RebuildUpdateMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue);
-            Context.IrfColumns.Clear();
+            Context.UpdateMatchedOrColumnsByExpression.Clear();
 
-            Context.IrfColumns.AddRange(Context.AllColumns.Where(column => !column.CoalesceDestinationOnMergeUpdate));
+            Context.UpdateMatchedOrColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.CoalesceDestinationOnMergeUpdate));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrfColumns.Remove(property);
+                    Context.UpdateMatchedOrColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Sets IsIptFlagged on each column whose property name matches a member of
+        /// Sets IgnoreOnUpdate on each column whose property name matches a member of
         /// IgnoreOnUpdateExpressionValue. Flags are only ever set to true here, so repeated calls add to
         /// earlier flags and never clear them.
         /// </summary>
-        private void FlagIptMatches()
+        private void FlagIgnoreOnUpdateColumns()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnUpdateExpressionValue);
             foreach (var memberPath in properties)
@@ -106,7 +106,7 @@ namespace GarbeNia
                 }
             }
         }
-        private void FlagIpwMatches()
+        private void FlagIgnoreOnSynchronizeInsertColumns()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeInsertExpressionValue);
             foreach (var memberPath in properties)
@@ -117,7 +117,7 @@ namespace GarbeNia
                 }
             }
         }
-        private void FlagIpxMatches()
+        private void FlagIgnoreOnSynchronizeUpdateColumns()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeUpdateExpressionValue);
             foreach (var memberPath in properties)
@@ -128,7 +128,7 @@ namespace GarbeNia
                 }
             }
         }
-        private void FlagIqcMatches()
+        private void FlagCoalesceDestinationOnMergeUpdateColumns()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(CoalesceDestinationOnMergeUpdateExpressionValue);
             foreach (var memberPath in properties)
@@ -140,10 +140,10 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Sets IsIqbFlagged from CoalesceOnMergeUpdateExpressionValue by property name, in the same way as
-        /// FlagIptMatches.
+        /// Sets CoalesceOnMergeUpdate from CoalesceOnMergeUpdateExpressionValue by property name, in the same way as
+        /// FlagIgnoreOnUpdateColumns.
         /// </summary>
-        private void FlagIqbMatches()
+        private void FlagCoalesceOnMergeUpdateColumns()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(CoalesceOnMergeUpdateExpressionValue);
             foreach (var memberPath in properties)
@@ -155,72 +155,72 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same rebuild for IrcColumns, filtered on IsIprFlagged and pruned by IgnoreOnMergeMatchedAndConditionExpressionValue.
+        /// Same rebuild for MergeMatchedAndColumnsByExpression, filtered on ExcludeFromMergeMatchedAnd and pruned by IgnoreOnMergeMatchedAndConditionExpressionValue.
         /// </summary>
-        private void RebuildIrcAndPrune()
+        private void RebuildMergeMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeMatchedAndConditionExpressionValue);
-            Context.IrcColumns.Clear();
+            Context.MergeMatchedAndColumnsByExpression.Clear();
 
-            Context.IrcColumns.AddRange(Context.AllColumns.Where(column => !column.IsIprFlagged));
+            Context.MergeMatchedAndColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.ExcludeFromMergeMatchedAnd));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrcColumns.Remove(property);
+                    Context.MergeMatchedAndColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Same rebuild for IrdColumns, filtered on IsIpuFlagged and pruned by IgnoreOnMergeMatchedAndOneNotConditionExpressionValue.
+        /// Same rebuild for MergeMatchedOrColumnsByExpression, filtered on IgnoreOnMergeInsert and pruned by IgnoreOnMergeMatchedAndOneNotConditionExpressionValue.
         /// </summary>
-        private void RebuildIrdAndPrune()
+        private void RebuildMergeMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeMatchedAndOneNotConditionExpressionValue);
-            Context.IrdColumns.Clear();
+            Context.MergeMatchedOrColumnsByExpression.Clear();
 
-            Context.IrdColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeInsert));
+            Context.MergeMatchedOrColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeInsert));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrdColumns.Remove(property);
+                    Context.MergeMatchedOrColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Same rebuild for IriColumns, filtered on IsIqaFlagged and pruned by IgnoreOnSynchronizeMatchedAndConditionExpressionValue.
+        /// Same rebuild for SynchronizeMatchedAndColumnsByExpression, filtered on ExcludeFromSynchronizeMatchedAnd and pruned by IgnoreOnSynchronizeMatchedAndConditionExpressionValue.
         /// </summary>
-        private void RebuildIriAndPrune()
+        private void RebuildSynchronizeMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeMatchedAndConditionExpressionValue);
-            Context.IriColumns.Clear();
+            Context.SynchronizeMatchedAndColumnsByExpression.Clear();
 
-            Context.IriColumns.AddRange(Context.AllColumns.Where(column => !column.IsIqaFlagged));
+            Context.SynchronizeMatchedAndColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.ExcludeFromSynchronizeMatchedAnd));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IriColumns.Remove(property);
+                    Context.SynchronizeMatchedAndColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Adds every column named by DeleteMatchedAndConditionExpressionValue and ignores both the IsIptFlagged filter
+        /// Adds every column named by DeleteMatchedAndConditionExpressionValue and ignores both the IgnoreOnUpdate filter
         /// and the prune step, so it can bring back a pruned column. There is no duplicate check: a
-        /// column already in IrgColumns is added again.
+        /// column already in DeleteMatchedAndColumnsByExpression is added again.
         /// </summary>
-        private void AppendIrgMatches()
+        private void AppendDeleteMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(DeleteMatchedAndConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrgColumns.Add(property);
+                    Context.DeleteMatchedAndColumnsByExpression.Add(property);
                 }
             }
         }
@@ -299,84 +299,84 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Like AppendIrgMatches, but for IreColumns. It must run after RebuildIreAndPrune, and it
+        /// Like AppendDeleteMatchedAndColumnsByExpression, but for UpdateMatchedAndColumnsByExpression. It must run after RebuildUpdateMatchedAndColumnsByExpression, and it
         /// can add a column twice.
         /// </summary>
-        private void AppendIreMatches()
+        private void AppendUpdateMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(UpdateMatchedAndConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IreColumns.Add(property);
+                    Context.UpdateMatchedAndColumnsByExpression.Add(property);
                 }
             }
         }
-        private void AppendIrhMatches()
+        private void AppendDeleteMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(DeleteMatchedAndOneNotConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrhColumns.Add(property);
+                    Context.DeleteMatchedOrColumnsByExpression.Add(property);
                 }
             }
         }
-        private void AppendIrfMatches()
+        private void AppendUpdateMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(UpdateMatchedAndOneNotConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrfColumns.Add(property);
+                    Context.UpdateMatchedOrColumnsByExpression.Add(property);
                 }
             }
         }
-        private void AppendIriMatches()
+        private void AppendSynchronizeMatchedAndColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(SynchronizeMatchedAndConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IriColumns.Add(property);
+                    Context.SynchronizeMatchedAndColumnsByExpression.Add(property);
                 }
             }
         }
         /// <summary>
-        /// Same rebuild for IrjColumns, filtered on IsIpvFlagged and pruned by
+        /// Same rebuild for SynchronizeMatchedOrColumnsByExpression, filtered on IgnoreOnMergeUpdate and pruned by
         /// IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue.
         /// </summary>
-        private void RebuildIrjAndPrune()
+        private void RebuildSynchronizeMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue);
-            Context.IrjColumns.Clear();
+            Context.SynchronizeMatchedOrColumnsByExpression.Clear();
 
-            Context.IrjColumns.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeUpdate));
+            Context.SynchronizeMatchedOrColumnsByExpression.AddRange(Context.AllColumns.Where(column => !column.IgnoreOnMergeUpdate));
 
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrjColumns.Remove(property);
+                    Context.SynchronizeMatchedOrColumnsByExpression.Remove(property);
                 }
             }
         }
         /// <summary>
-        /// Like AppendIrgMatches, but for IrjColumns. It must run after RebuildIrjAndPrune, or the
+        /// Like AppendDeleteMatchedAndColumnsByExpression, but for SynchronizeMatchedOrColumnsByExpression. It must run after RebuildSynchronizeMatchedOrColumnsByExpression, or the
         /// Clear there discards these additions.
         /// </summary>
-        private void AppendIrjMatches()
+        private void AppendSynchronizeMatchedOrColumnsByExpression()
         {
             var properties = ExpressionExtensions2.ToMemberPaths(SynchronizeMatchedAndOneNotConditionExpressionValue);
             foreach (var memberPath in properties)
             {
                 foreach (var property in Context.AllColumns.Where(x => x.PropertyInfo.Name == memberPath.Name))
                 {
-                    Context.IrjColumns.Add(property);
+                    Context.SynchronizeMatchedOrColumnsByExpression.Add(property);
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace GarbeNia
     public partial class BulkOperation : IDisposable
 
     {
-        private void CollectInsertColumns()
+        private void CollectMergeMatchedOrColumns()
         {
             foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(MergeMatchedAndOneNotConditionExpressionValue))
             {
@@ -28,7 +28,7 @@ namespace GarbeNia
             }
         }
 
-        private void CollectOutputColumns()
+        private void CollectMergeMatchedAndColumns()
         {
             foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(MergeMatchedAndConditionExpressionValue))
             {
@@ -42,7 +42,7 @@ namespace GarbeNia
             }
         }
 
-        private void MarkUpdateColumns2()
+        private void FlagIgnoreOnMergeInsertColumns()
         {
             foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeInsertExpressionValue))
             {
@@ -57,7 +57,7 @@ namespace GarbeNia
             }
         }
 
-        private void MarkSetColumns()
+        private void FlagIgnoreOnMergeUpdateColumns()
         {
             foreach (PropertyAccessor item in ExpressionExtensions2.ToMemberPaths(IgnoreOnMergeUpdateExpressionValue))
             {

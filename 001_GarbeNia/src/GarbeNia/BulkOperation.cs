@@ -582,13 +582,13 @@ namespace GarbeNia
         private void ApplyColumnOptions()
         {
             // Options given by expression: the flags first, since the condition lists read them.
-            if (HasIgnoreOnUpdateExpression()) FlagIptMatches();
-            if (HasIgnoreOnSynchronizeInsertExpression()) FlagIpwMatches();
-            if (HasIgnoreOnSynchronizeUpdateExpression()) FlagIpxMatches();
-            if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagIqcMatches();
-            if (HasCoalesceOnMergeUpdateExpression()) FlagIqbMatches();
-            if (HasIgnoreOnMergeInsertExpression()) MarkUpdateColumns2();
-            if (HasIgnoreOnMergeUpdateExpression()) MarkSetColumns();
+            if (HasIgnoreOnUpdateExpression()) FlagIgnoreOnUpdateColumns();
+            if (HasIgnoreOnSynchronizeInsertExpression()) FlagIgnoreOnSynchronizeInsertColumns();
+            if (HasIgnoreOnSynchronizeUpdateExpression()) FlagIgnoreOnSynchronizeUpdateColumns();
+            if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagCoalesceDestinationOnMergeUpdateColumns();
+            if (HasCoalesceOnMergeUpdateExpression()) FlagCoalesceOnMergeUpdateColumns();
+            if (HasIgnoreOnMergeInsertExpression()) FlagIgnoreOnMergeInsertColumns();
+            if (HasIgnoreOnMergeUpdateExpression()) FlagIgnoreOnMergeUpdateColumns();
             if (HasIgnoreOnInsertExpression()) MarkColumnBinds();
             if (HasIgnoreColumnOutputExpression()) RemoveExcludedColumns();
             if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) MarkUpdateKeyColumns();
@@ -599,22 +599,22 @@ namespace GarbeNia
             if (HasMergeUpdateExpression()) ResolveMergeUpdateColumns();
             if (HasSynchronizeInsertExpression()) ResolveSynchronizeInsertColumns();
             if (HasSynchronizeUpdateExpression()) ResolveSynchronizeUpdateColumns();
-            if (HasMergeMatchedAndOneNotConditionExpression()) CollectOutputColumns();
-            if (HasMergeMatchedAndConditionExpression()) CollectInsertColumns();
-            if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildIrcAndPrune();
-            if (HasIgnoreOnMergeMatchedAndOneNotConditionExpression()) RebuildIrdAndPrune();
-            if (HasIgnoreOnUpdateMatchedAndConditionExpression()) RebuildIreAndPrune();
-            if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildIrfAndPrune();
-            if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildIrgAndPrune();
-            if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildIrhAndPrune();
-            if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildIriAndPrune();
-            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildIrjAndPrune();
-            if (HasUpdateMatchedAndConditionExpression()) AppendIreMatches();
-            if (HasUpdateMatchedAndOneNotConditionExpression()) AppendIrfMatches();
-            if (HasDeleteMatchedAndConditionExpression()) AppendIrgMatches();
-            if (HasDeleteMatchedAndOneNotConditionExpression()) AppendIrhMatches();
-            if (HasSynchronizeMatchedAndConditionExpression()) AppendIriMatches();
-            if (HasSynchronizeMatchedAndOneNotConditionExpression()) AppendIrjMatches();
+            if (HasMergeMatchedAndOneNotConditionExpression()) CollectMergeMatchedAndColumns();
+            if (HasMergeMatchedAndConditionExpression()) CollectMergeMatchedOrColumns();
+            if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildMergeMatchedAndColumnsByExpression();
+            if (HasIgnoreOnMergeMatchedAndOneNotConditionExpression()) RebuildMergeMatchedOrColumnsByExpression();
+            if (HasIgnoreOnUpdateMatchedAndConditionExpression()) RebuildUpdateMatchedAndColumnsByExpression();
+            if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildUpdateMatchedOrColumnsByExpression();
+            if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildDeleteMatchedAndColumnsByExpression();
+            if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildDeleteMatchedOrColumnsByExpression();
+            if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildSynchronizeMatchedAndColumnsByExpression();
+            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildSynchronizeMatchedOrColumnsByExpression();
+            if (HasUpdateMatchedAndConditionExpression()) AppendUpdateMatchedAndColumnsByExpression();
+            if (HasUpdateMatchedAndOneNotConditionExpression()) AppendUpdateMatchedOrColumnsByExpression();
+            if (HasDeleteMatchedAndConditionExpression()) AppendDeleteMatchedAndColumnsByExpression();
+            if (HasDeleteMatchedAndOneNotConditionExpression()) AppendDeleteMatchedOrColumnsByExpression();
+            if (HasSynchronizeMatchedAndConditionExpression()) AppendSynchronizeMatchedAndColumnsByExpression();
+            if (HasSynchronizeMatchedAndOneNotConditionExpression()) AppendSynchronizeMatchedOrColumnsByExpression();
 
             // The same options given by name.
             if (HasIgnoreOnInsertNames()) FlagIgnoreOnInsert();

@@ -278,21 +278,21 @@ namespace GarbeNia
 
         internal List<ColumnMapping2> DeleteMatchedAndOneNotConditionAllProperties = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IrcColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> MergeMatchedAndColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IrdColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> MergeMatchedOrColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IreColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> UpdateMatchedAndColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IrfColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> UpdateMatchedOrColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IrgColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> DeleteMatchedAndColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IrhColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> DeleteMatchedOrColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IriColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> SynchronizeMatchedAndColumnsByExpression = new List<ColumnMapping2>();
 
-        internal List<ColumnMapping2> IrjColumns = new List<ColumnMapping2>();
+        internal List<ColumnMapping2> SynchronizeMatchedOrColumnsByExpression = new List<ColumnMapping2>();
 
         internal bool IsDestinationCaseSensitive => !IsDestinationCaseInsensitive;
 
