@@ -85,7 +85,7 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaAddOrUpdateInputExpression
         {
-            get { return ExpressionSlot01; }
+            get { return ColumnAddOrUpdateInputExpressionValue; }
             set
             {
                 // Expression properties map onto numbered slots that are not in declaration order.
@@ -93,7 +93,7 @@ namespace GarbeNia
                 Callbacks.Add(self => self.LambdaAddOrUpdateInputExpression = value);
                 // A null expression is stored and also queued, so replaying the callbacks can
                 // clear a value set earlier on the target.
-                ExpressionSlot01 = value;
+                ColumnAddOrUpdateInputExpressionValue = value;
             }
         }
 
@@ -104,7 +104,7 @@ namespace GarbeNia
         {
             get
             {
-                return ExpressionSlot02;
+                return ColumnAddOrUpdateInputOutputExpressionValue;
             }
             set
             {
@@ -112,7 +112,7 @@ namespace GarbeNia
                 // further callback on the target's own list, so replayed settings can be replayed
                 // again from there.
                 Callbacks.Add(self => self.LambdaAddOrUpdateInputOutputExpression = value);
-                ExpressionSlot02 = value;
+                ColumnAddOrUpdateInputOutputExpressionValue = value;
             }
         }
 
@@ -123,11 +123,11 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaAddOrUpdateOutputExpression
         {
-            get { return ExpressionSlot03; }
+            get { return ColumnAddOrUpdateOutputExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaAddOrUpdateOutputExpression = value);
-                ExpressionSlot03 = value;
+                ColumnAddOrUpdateOutputExpressionValue = value;
             }
         }
 
@@ -136,66 +136,66 @@ namespace GarbeNia
         {
             // Input, input-output and output mappings each keep their own slot, 05, 06 and 07, so
             // setting one never overwrites another.
-            get { return ExpressionSlot05; }
+            get { return ColumnInputExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaInputExpression = value);
-                ExpressionSlot05 = value;
+                ColumnInputExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to mapped between tables or views.</summary>
         public LambdaExpression LambdaInputOutputExpression
         {
-            get { return ExpressionSlot06; }
+            get { return ColumnInputOutputExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaInputOutputExpression = value);
-                ExpressionSlot06 = value;
+                ColumnInputOutputExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to mapped between tables or views.</summary>
         public LambdaExpression LambdaOutputExpression
         {
-            get { return ExpressionSlot07; }
+            get { return ColumnOutputExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaOutputExpression = value);
-                ExpressionSlot07 = value;
+                ColumnOutputExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the primary key columns.</summary>
         public LambdaExpression LambdaPrimaryKeyExpression
         {
-            get { return ExpressionSlot08; }
+            get { return ColumnPrimaryKeyExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaPrimaryKeyExpression = value);
-                ExpressionSlot08 = value;
+                ColumnPrimaryKeyExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the primary key columns used to subset the target data when synchronizing the source rows.</summary>
         public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
         {
-            get { return ExpressionSlot09; }
+            get { return ColumnSynchronizeDeleteKeySubsetExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaSynchronizeDeleteKeySubsetExpression = value);
-                ExpressionSlot09 = value;
+                ColumnSynchronizeDeleteKeySubsetExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to ignore for output columns.</summary>
         public LambdaExpression LambdaIgnoreColumnOutputExpression
         {
-            get { return ExpressionSlot10; }
+            get { return IgnoreColumnOutputExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreColumnOutputExpression = value);
-                ExpressionSlot10 = value;
+                IgnoreColumnOutputExpressionValue = value;
             }
         }
 
@@ -204,66 +204,66 @@ namespace GarbeNia
         {
             // The insert and update ignore expressions use slots 15 and 16. The merge and
             // synchronize ignore expressions use slots 11 to 14.
-            get { return ExpressionSlot15; }
+            get { return IgnoreOnInsertExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreOnInsertExpression = value);
-                ExpressionSlot15 = value;
+                IgnoreOnInsertExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to ignore on update.</summary>
         public LambdaExpression LambdaIgnoreOnUpdateExpression
         {
-            get { return ExpressionSlot16; }
+            get { return IgnoreOnUpdateExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreOnUpdateExpression = value);
-                ExpressionSlot16 = value;
+                IgnoreOnUpdateExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to ignore on merge insert.</summary>
         public LambdaExpression LambdaIgnoreOnMergeInsertExpression
         {
-            get { return ExpressionSlot11; }
+            get { return IgnoreOnMergeInsertExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreOnMergeInsertExpression = value);
-                ExpressionSlot11 = value;
+                IgnoreOnMergeInsertExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to ignore on merge update.</summary>
         public LambdaExpression LambdaIgnoreOnMergeUpdateExpression
         {
-            get { return ExpressionSlot12; }
+            get { return IgnoreOnMergeUpdateExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreOnMergeUpdateExpression = value);
-                ExpressionSlot12 = value;
+                IgnoreOnMergeUpdateExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to ignore on synchronize insert.</summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
         {
-            get { return ExpressionSlot13; }
+            get { return IgnoreOnSynchronizeInsertExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreOnSynchronizeInsertExpression = value);
-                ExpressionSlot13 = value;
+                IgnoreOnSynchronizeInsertExpressionValue = value;
             }
         }
 
         /// <summary>Gets or sets the columns to ignore on synchronize update.</summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
         {
-            get { return ExpressionSlot14; }
+            get { return IgnoreOnSynchronizeUpdateExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaIgnoreOnSynchronizeUpdateExpression = value);
-                ExpressionSlot14 = value;
+                IgnoreOnSynchronizeUpdateExpressionValue = value;
             }
         }
 
@@ -271,11 +271,11 @@ namespace GarbeNia
         public LambdaExpression LambdaMergeMatchedAndConditionExpression
         {
             // Slot 17 is the highest slot used by any property in this file.
-            get { return ExpressionSlot17; }
+            get { return MergeMatchedAndConditionExpressionValue; }
             set
             {
                 Callbacks.Add(self => self.LambdaMergeMatchedAndConditionExpression = value);
-                ExpressionSlot17 = value;
+                MergeMatchedAndConditionExpressionValue = value;
             }
         }
     }

@@ -21,10 +21,10 @@ namespace GarbeNia
         {
             // The backing slot is typed loosely, so this cast fails at runtime if something other
             // than an Expression<Func<object, object>> was stored in it.
-            get => (Expression<Func<object, object>>)ExpressionSlot38;
+            get => (Expression<Func<object, object>>)CoalesceDestinationOnUpdateExpressionValue;
             set
             {
-                ExpressionSlot38 = value;
+                CoalesceDestinationOnUpdateExpressionValue = value;
                 // The lambda captures the value passed to this call, so each assignment queues its
                 // own step; setting the property twice queues two steps, and the later one wins
                 // when they run in order.
@@ -32,7 +32,7 @@ namespace GarbeNia
                               {
                                   // The callback argument is ignored; the step writes back to this
                                   // same instance rather than to the object it is handed.
-                                  ExpressionSlot38 = value;
+                                  CoalesceDestinationOnUpdateExpressionValue = value;
                               }
                 );
             }
@@ -78,13 +78,13 @@ namespace GarbeNia
         /// </summary>
         public bool OnMergeUpdateUseCoalesce
         {
-            get => OptionFlag01;
+            get => OnMergeUpdateUseCoalesceValue;
             set
             {
-                OptionFlag01 = value;
+                OnMergeUpdateUseCoalesceValue = value;
                 Callbacks.Add(d =>
                                   {
-                                      OptionFlag01 = value;
+                                      OnMergeUpdateUseCoalesceValue = value;
                                   }
                 );
             }
@@ -92,13 +92,13 @@ namespace GarbeNia
 
         public bool OnMergeUpdateUseCoalesceDestination
         {
-            get => OptionFlag02;
+            get => OnMergeUpdateUseCoalesceDestinationValue;
             set
             {
-                OptionFlag02 = value;
+                OnMergeUpdateUseCoalesceDestinationValue = value;
                 Callbacks.Add(d =>
                                   {
-                                      OptionFlag02 = value;
+                                      OnMergeUpdateUseCoalesceDestinationValue = value;
                                   }
                 );
             }
@@ -106,13 +106,13 @@ namespace GarbeNia
 
         public bool OnUpdateUseCoalesce
         {
-            get => OptionFlag03;
+            get => OnUpdateUseCoalesceValue;
             set
             {
-                OptionFlag03 = value;
+                OnUpdateUseCoalesceValue = value;
                 Callbacks.Add(d =>
                                   {
-                                      OptionFlag03 = value;
+                                      OnUpdateUseCoalesceValue = value;
                                   }
                 );
             }
@@ -120,13 +120,13 @@ namespace GarbeNia
 
         public bool OnUpdateUseCoalesceDestination
         {
-            get => OptionFlag04;
+            get => OnUpdateUseCoalesceDestinationValue;
             set
             {
-                OptionFlag04 = value;
+                OnUpdateUseCoalesceDestinationValue = value;
                 Callbacks.Add(d =>
                                   {
-                                      OptionFlag04 = value;
+                                      OnUpdateUseCoalesceDestinationValue = value;
                                   }
                 );
             }
@@ -134,13 +134,13 @@ namespace GarbeNia
 
         public bool OnSynchronizeUpdateUseCoalesce
         {
-            get => OptionFlag05;
+            get => OnSynchronizeUpdateUseCoalesceValue;
             set
             {
-                OptionFlag05 = value;
+                OnSynchronizeUpdateUseCoalesceValue = value;
                 Callbacks.Add(d =>
                                   {
-                                      OptionFlag05 = value;
+                                      OnSynchronizeUpdateUseCoalesceValue = value;
                                   }
                 );
             }
@@ -148,13 +148,13 @@ namespace GarbeNia
 
         public bool OnSynchronizeUpdateUseCoalesceDestination
         {
-            get => OptionFlag06;
+            get => OnSynchronizeUpdateUseCoalesceDestinationValue;
             set
             {
-                OptionFlag06 = value;
+                OnSynchronizeUpdateUseCoalesceDestinationValue = value;
                 Callbacks.Add(d =>
                                   {
-                                      OptionFlag06 = value;
+                                      OnSynchronizeUpdateUseCoalesceDestinationValue = value;
                                   }
                 );
             }
@@ -176,13 +176,13 @@ namespace GarbeNia
 
         public bool MatchNamesWithUnderscores
         {
-            get => OptionFlag07;
+            get => MatchNamesWithUnderscoresValue;
             set
             {
-                OptionFlag07 = value;
+                MatchNamesWithUnderscoresValue = value;
                 Callbacks.Add(d =>
                                {
-                                   OptionFlag07 = value;
+                                   MatchNamesWithUnderscoresValue = value;
                                }
                 );
             }
@@ -208,14 +208,14 @@ namespace GarbeNia
 
         public bool UseSmartMatchNames
         {
-            get => OptionFlag08;
+            get => UseSmartMatchNamesValue;
 
             set
             {
-                OptionFlag08 = value;
+                UseSmartMatchNamesValue = value;
                 Callbacks.Add(d =>
                                {
-                                   OptionFlag08 = value;
+                                   UseSmartMatchNamesValue = value;
                                }
                 );
             }
@@ -233,13 +233,13 @@ namespace GarbeNia
         /// </summary>
         public List<string> ColumnInputNames
         {
-            get => NameList01;
+            get => ColumnInputNamesValue;
             set
             {
-                NameList01 = value;
+                ColumnInputNamesValue = value;
                 Callbacks.Add(d =>
                                {
-                                   NameList01 = value;
+                                   ColumnInputNamesValue = value;
                                }
                 );
             }
@@ -247,13 +247,13 @@ namespace GarbeNia
 
         public List<string> ColumnInputOutputNames
         {
-            get => NameList02;
+            get => ColumnInputOutputNamesValue;
             set
             {
-                NameList02 = value;
+                ColumnInputOutputNamesValue = value;
                 Callbacks.Add(d =>
                                {
-                                   NameList02 = value;
+                                   ColumnInputOutputNamesValue = value;
                                }
                 );
             }
@@ -261,13 +261,13 @@ namespace GarbeNia
 
         public List<string> ColumnOutputNames
         {
-            get => NameList03;
+            get => ColumnOutputNamesValue;
             set
             {
-                NameList03 = value;
+                ColumnOutputNamesValue = value;
                 Callbacks.Add(d =>
                                {
-                                   NameList03 = value;
+                                   ColumnOutputNamesValue = value;
                                }
                 );
             }
@@ -275,13 +275,13 @@ namespace GarbeNia
 
         public List<string> ColumnAddOrUpdateInputNames
         {
-            get => NameList04;
+            get => ColumnAddOrUpdateInputNamesValue;
             set
             {
-                NameList04 = value;
+                ColumnAddOrUpdateInputNamesValue = value;
                 Callbacks.Add(d =>
                                {
-                                   NameList04 = value;
+                                   ColumnAddOrUpdateInputNamesValue = value;
                                }
                 );
             }
@@ -294,13 +294,13 @@ namespace GarbeNia
         {
             // Like the other expression settings, this getter casts a loosely typed slot, so the
             // stored value must be an Expression<Func<object, object>> for the read to succeed.
-            get => (Expression<Func<object, object>>)ExpressionSlot39;
+            get => (Expression<Func<object, object>>)OnMergeUpdateInputExpressionValue;
             set
             {
-                ExpressionSlot39 = value;
+                OnMergeUpdateInputExpressionValue = value;
                 Callbacks.Add(d =>
                 {
-                    ExpressionSlot39 = value;
+                    OnMergeUpdateInputExpressionValue = value;
                 }
                 );
             }
@@ -310,13 +310,13 @@ namespace GarbeNia
         //Advanced
         public Expression<Func<object, object>> OnMergeInsertInputExpression
         {
-            get => (Expression<Func<object, object>>)ExpressionSlot40;
+            get => (Expression<Func<object, object>>)OnMergeInsertInputExpressionValue;
             set
             {
-                ExpressionSlot40 = value;
+                OnMergeInsertInputExpressionValue = value;
                 Callbacks.Add(d =>
                 {
-                    ExpressionSlot40 = value;
+                    OnMergeInsertInputExpressionValue = value;
                 }
                 );
             }
@@ -326,13 +326,13 @@ namespace GarbeNia
         //Advanced
         public Expression<Func<object, object>> OnSynchronizeUpdateInputExpression
         {
-            get => (Expression<Func<object, object>>)ExpressionSlot41;
+            get => (Expression<Func<object, object>>)OnSynchronizeUpdateInputExpressionValue;
             set
             {
-                ExpressionSlot41 = value;
+                OnSynchronizeUpdateInputExpressionValue = value;
                 Callbacks.Add(d =>
                 {
-                    ExpressionSlot41 = value;
+                    OnSynchronizeUpdateInputExpressionValue = value;
                 }
                 );
             }
@@ -342,13 +342,13 @@ namespace GarbeNia
         //Advanced
         public Expression<Func<object, object>> OnSynchronizeInsertInputExpression
         {
-            get => (Expression<Func<object, object>>)ExpressionSlot42;
+            get => (Expression<Func<object, object>>)OnSynchronizeInsertInputExpressionValue;
             set
             {
-                ExpressionSlot42 = value;
+                OnSynchronizeInsertInputExpressionValue = value;
                 Callbacks.Add(d =>
                 {
-                    ExpressionSlot42 = value;
+                    OnSynchronizeInsertInputExpressionValue = value;
                 }
                 );
             }

@@ -40,14 +40,14 @@ namespace GarbeNia
         {
             // The getter reads the slot directly and does not touch Callbacks, so reading never
             // queues work. Only the setter below changes what the operation will receive.
-            get { return ExpressionSlot41; }
+            get { return OnSynchronizeUpdateInputExpressionValue; }
             set
             {
                 // This follows the same pattern as the formula expression above: a fresh holder
                 // per assignment, the value read back from the holder, then one callback queued.
                 var setter = new LambdaOnSynchronizeUpdateInputExpressionSetter();
                 setter.LambdaOnSynchronizeUpdateInputExpressionValue = value;
-                ExpressionSlot41 = setter.LambdaOnSynchronizeUpdateInputExpressionValue;
+                OnSynchronizeUpdateInputExpressionValue = setter.LambdaOnSynchronizeUpdateInputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
@@ -58,12 +58,12 @@ namespace GarbeNia
         {
             // This slot sits next to the SynchronizeUpdate slot but is independent of it. Setting
             // one does not clear or overwrite the other.
-            get { return ExpressionSlot42; }
+            get { return OnSynchronizeInsertInputExpressionValue; }
             set
             {
                 var setter = new LambdaOnSynchronizeInsertInputExpressionSetter();
                 setter.LambdaOnSynchronizeInsertInputExpressionValue = value;
-                ExpressionSlot42 = setter.LambdaOnSynchronizeInsertInputExpressionValue;
+                OnSynchronizeInsertInputExpressionValue = setter.LambdaOnSynchronizeInsertInputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
@@ -75,7 +75,7 @@ namespace GarbeNia
             // The slot is typed more loosely than this property, so this cast throws
             // InvalidCastException if the slot was filled with an expression of another delegate
             // type. A null slot casts to null without error.
-            get { return (Expression<Func<object, object>>)ExpressionSlot05; }
+            get { return (Expression<Func<object, object>>)ColumnInputExpressionValue; }
             set
             {
                 // Nothing here rejects a null value. Null is stored and a callback is still queued
@@ -86,7 +86,7 @@ namespace GarbeNia
                 // The slot numbers do not follow property order. ColumnInputExpression uses slot
                 // 05, while ColumnAddOrUpdateInputExpression uses slot 01, so check the slot name,
                 // not its position, when adding or moving a property.
-                ExpressionSlot05 = context.ColumnInputExpressionValue;
+                ColumnInputExpressionValue = context.ColumnInputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -95,7 +95,7 @@ namespace GarbeNia
         /// <value>The column input output expression.</value>
         public Expression<Func<object, object>> ColumnInputOutputExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot06; }
+            get { return (Expression<Func<object, object>>)ColumnInputOutputExpressionValue; }
             set
             {
                 // The pattern is the same as ColumnInputExpression, but the value goes to its own
@@ -103,7 +103,7 @@ namespace GarbeNia
                 // without overwriting each other.
                 var context = new ColumnInputOutputContext();
                 context.ColumnInputOutputExpressionValue = value;
-                ExpressionSlot06 = context.ColumnInputOutputExpressionValue;
+                ColumnInputOutputExpressionValue = context.ColumnInputOutputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -112,12 +112,12 @@ namespace GarbeNia
         /// <value>The column output expression.</value>
         public Expression<Func<object, object>> ColumnOutputExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot07; }
+            get { return (Expression<Func<object, object>>)ColumnOutputExpressionValue; }
             set
             {
                 var context = new ColumnOutputContext();
                 context.ColumnOutputExpressionValue = value;
-                ExpressionSlot07 = context.ColumnOutputExpressionValue;
+                ColumnOutputExpressionValue = context.ColumnOutputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -126,14 +126,14 @@ namespace GarbeNia
         /// <value>The column "add or update" input expression.</value>
         public Expression<Func<object, object>> ColumnAddOrUpdateInputExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot01; }
+            get { return (Expression<Func<object, object>>)ColumnAddOrUpdateInputExpressionValue; }
             set
             {
                 // The add-or-update column expressions use slots 01 to 03, apart from the plain
                 // column slots 05 to 07, so setting one family leaves the other unchanged.
                 var context = new ColumnAddOrUpdateInputContext();
                 context.ColumnAddOrUpdateInputExpressionValue = value;
-                ExpressionSlot01 = context.ColumnAddOrUpdateInputExpressionValue;
+                ColumnAddOrUpdateInputExpressionValue = context.ColumnAddOrUpdateInputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -142,12 +142,12 @@ namespace GarbeNia
         /// <value>The column "add or update" input output expression.</value>
         public Expression<Func<object, object>> ColumnAddOrUpdateInputOutputExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot02; }
+            get { return (Expression<Func<object, object>>)ColumnAddOrUpdateInputOutputExpressionValue; }
             set
             {
                 var context = new ColumnAddOrUpdateInputOutputContext();
                 context.ColumnAddOrUpdateInputOutputExpressionValue = value;
-                ExpressionSlot02 = context.ColumnAddOrUpdateInputOutputExpressionValue;
+                ColumnAddOrUpdateInputOutputExpressionValue = context.ColumnAddOrUpdateInputOutputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -156,12 +156,12 @@ namespace GarbeNia
         /// <value>The column "add or update" output expression.</value>
         public Expression<Func<object, object>> ColumnAddOrUpdateOutputExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot03; }
+            get { return (Expression<Func<object, object>>)ColumnAddOrUpdateOutputExpressionValue; }
             set
             {
                 var context = new ColumnAddOrUpdateOutputContext();
                 context.ColumnAddOrUpdateOutputExpressionValue = value;
-                ExpressionSlot03 = context.ColumnAddOrUpdateOutputExpressionValue;
+                ColumnAddOrUpdateOutputExpressionValue = context.ColumnAddOrUpdateOutputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -170,14 +170,14 @@ namespace GarbeNia
         /// <value>The query filter primary key expression.</value>
         public Expression<Func<object, object>> QueryFilterPrimaryKeyExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot04; }
+            get { return (Expression<Func<object, object>>)QueryFilterPrimaryKeyExpressionValue; }
             set
             {
                 // The primary key filter uses slot 04, between the add-or-update slots and the
                 // column slots; only this property reads and writes it here.
                 var context = new QueryFilterPrimaryKeyContext();
                 context.QueryFilterPrimaryKeyExpressionValue = value;
-                ExpressionSlot04 = context.QueryFilterPrimaryKeyExpressionValue;
+                QueryFilterPrimaryKeyExpressionValue = context.QueryFilterPrimaryKeyExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -186,14 +186,14 @@ namespace GarbeNia
         /// <value>The column primary key expression.</value>
         public Expression<Func<object, object>> ColumnPrimaryKeyExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot08; }
+            get { return (Expression<Func<object, object>>)ColumnPrimaryKeyExpressionValue; }
             set
             {
                 // The column primary key uses slot 08, separate from the query filter primary key
                 // in slot 04, so the two may hold different expressions.
                 var context = new ColumnPrimaryKeyContext();
                 context.ColumnPrimaryKeyExpressionValue = value;
-                ExpressionSlot08 = context.ColumnPrimaryKeyExpressionValue;
+                ColumnPrimaryKeyExpressionValue = context.ColumnPrimaryKeyExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -202,12 +202,12 @@ namespace GarbeNia
         /// <value>The column synchronize delete key subset expression.</value>
         public Expression<Func<object, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot09; }
+            get { return (Expression<Func<object, object>>)ColumnSynchronizeDeleteKeySubsetExpressionValue; }
             set
             {
                 var context = new ColumnSynchronizeDeleteKeySubsetContext();
                 context.ColumnSynchronizeDeleteKeySubsetExpressionValue = value;
-                ExpressionSlot09 = context.ColumnSynchronizeDeleteKeySubsetExpressionValue;
+                ColumnSynchronizeDeleteKeySubsetExpressionValue = context.ColumnSynchronizeDeleteKeySubsetExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -216,12 +216,12 @@ namespace GarbeNia
         /// <value>The ignore column output expression.</value>
         public Expression<Func<object, object>> IgnoreColumnOutputExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot10; }
+            get { return (Expression<Func<object, object>>)IgnoreColumnOutputExpressionValue; }
             set
             {
                 var context = new IgnoreColumnOutputContext();
                 context.IgnoreColumnOutputExpressionValue = value;
-                ExpressionSlot10 = context.IgnoreColumnOutputExpressionValue;
+                IgnoreColumnOutputExpressionValue = context.IgnoreColumnOutputExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -230,7 +230,7 @@ namespace GarbeNia
         /// <value>The ignore on insert expression.</value>
         public Expression<Func<object, object>> IgnoreOnInsertExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot15; }
+            get { return (Expression<Func<object, object>>)IgnoreOnInsertExpressionValue; }
             set
             {
                 // The ignore-on-insert and ignore-on-update expressions use slots 15 and 16,
@@ -238,7 +238,7 @@ namespace GarbeNia
                 // appear first in this file.
                 var context = new IgnoreOnInsertContext();
                 context.IgnoreOnInsertExpressionValue = value;
-                ExpressionSlot15 = context.IgnoreOnInsertExpressionValue;
+                IgnoreOnInsertExpressionValue = context.IgnoreOnInsertExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -247,12 +247,12 @@ namespace GarbeNia
         /// <value>The ignore on update expression.</value>
         public Expression<Func<object, object>> IgnoreOnUpdateExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot16; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateExpressionValue; }
             set
             {
                 var context = new IgnoreOnUpdateContext();
                 context.IgnoreOnUpdateExpressionValue = value;
-                ExpressionSlot16 = context.IgnoreOnUpdateExpressionValue;
+                IgnoreOnUpdateExpressionValue = context.IgnoreOnUpdateExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -261,12 +261,12 @@ namespace GarbeNia
         /// <value>The ignore on merge insert expression.</value>
         public Expression<Func<object, object>> IgnoreOnMergeInsertExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot11; }
+            get { return (Expression<Func<object, object>>)IgnoreOnMergeInsertExpressionValue; }
             set
             {
                 var context = new IgnoreOnMergeInsertContext();
                 context.IgnoreOnMergeInsertExpressionValue = value;
-                ExpressionSlot11 = context.IgnoreOnMergeInsertExpressionValue;
+                IgnoreOnMergeInsertExpressionValue = context.IgnoreOnMergeInsertExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -275,12 +275,12 @@ namespace GarbeNia
         /// <value>The ignore on merge update expression.</value>
         public Expression<Func<object, object>> IgnoreOnMergeUpdateExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot12; }
+            get { return (Expression<Func<object, object>>)IgnoreOnMergeUpdateExpressionValue; }
             set
             {
                 var context = new IgnoreOnMergeUpdateContext();
                 context.IgnoreOnMergeUpdateExpressionValue = value;
-                ExpressionSlot12 = context.IgnoreOnMergeUpdateExpressionValue;
+                IgnoreOnMergeUpdateExpressionValue = context.IgnoreOnMergeUpdateExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -289,12 +289,12 @@ namespace GarbeNia
         /// <value>The ignore on synchronize insert expression.</value>
         public Expression<Func<object, object>> IgnoreOnSynchronizeInsertExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot13; }
+            get { return (Expression<Func<object, object>>)IgnoreOnSynchronizeInsertExpressionValue; }
             set
             {
                 var context = new IgnoreOnSynchronizeInsertContext();
                 context.IgnoreOnSynchronizeInsertExpressionValue = value;
-                ExpressionSlot13 = context.IgnoreOnSynchronizeInsertExpressionValue;
+                IgnoreOnSynchronizeInsertExpressionValue = context.IgnoreOnSynchronizeInsertExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -303,12 +303,12 @@ namespace GarbeNia
         /// <value>The ignore on synchronize update expression.</value>
         public Expression<Func<object, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot14; }
+            get { return (Expression<Func<object, object>>)IgnoreOnSynchronizeUpdateExpressionValue; }
             set
             {
                 var context = new IgnoreOnSynchronizeUpdateContext();
                 context.IgnoreOnSynchronizeUpdateExpressionValue = value;
-                ExpressionSlot14 = context.IgnoreOnSynchronizeUpdateExpressionValue;
+                IgnoreOnSynchronizeUpdateExpressionValue = context.IgnoreOnSynchronizeUpdateExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }
@@ -317,7 +317,7 @@ namespace GarbeNia
         /// <value>The merge matched and condition expression.</value>
         public Expression<Func<object, object>> MergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<object, object>>)ExpressionSlot17; }
+            get { return (Expression<Func<object, object>>)MergeMatchedAndConditionExpressionValue; }
             set
             {
                 // The merge matched condition uses slot 17, the highest numbered slot in this
@@ -325,7 +325,7 @@ namespace GarbeNia
                 // replacing the previous one.
                 var context = new MergeMatchedAndConditionContext();
                 context.MergeMatchedAndConditionExpressionValue = value;
-                ExpressionSlot17 = context.MergeMatchedAndConditionExpressionValue;
+                MergeMatchedAndConditionExpressionValue = context.MergeMatchedAndConditionExpressionValue;
                 Callbacks.Add(new Action<BulkOperation>(context.Apply));
             }
         }

@@ -17,7 +17,7 @@ namespace GarbeNia
 				// This returns the list held by the options object, which is not necessarily what
 				// the bulk operation holds. Adding items through this getter does not queue a
 				// callback.
-				return NameList05;
+				return ColumnAddOrUpdateInputOutputNamesValue;
 			}
 			// Assigning null is not rejected. It queues a callback that passes null on to the bulk
 			// operation.
@@ -36,7 +36,7 @@ namespace GarbeNia
 				// The value is stored only after the callback is queued. The getter reads this
 				// field, so it reports what was assigned even before any bulk operation has
 				// received it.
-				NameList05 = value;
+				ColumnAddOrUpdateInputOutputNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -46,7 +46,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList06;
+				return ColumnAddOrUpdateOutputNamesValue;
 			}
 			set
 			{
@@ -56,7 +56,7 @@ namespace GarbeNia
 				{
 					bulk.ColumnAddOrUpdateOutputNames = value;
 				});
-				NameList06 = value;
+				ColumnAddOrUpdateOutputNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -66,7 +66,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList07;
+				return QueryFilterPrimaryKeyNamesValue;
 			}
 			set
 			{
@@ -74,7 +74,7 @@ namespace GarbeNia
 				{
 					bulk.QueryFilterPrimaryKeyNames = value;
 				});
-				NameList07 = value;
+				QueryFilterPrimaryKeyNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -84,7 +84,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList08;
+				return ColumnPrimaryKeyNamesValue;
 			}
 			set
 			{
@@ -92,7 +92,7 @@ namespace GarbeNia
 				{
 					bulk.ColumnPrimaryKeyNames = value;
 				});
-				NameList08 = value;
+				ColumnPrimaryKeyNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -102,7 +102,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList09;
+				return ColumnSynchronizeDeleteKeySubsetNamesValue;
 			}
 			set
 			{
@@ -113,7 +113,7 @@ namespace GarbeNia
 				{
 					bulk.ColumnSynchronizeDeleteKeySubsetNames = value;
 				});
-				NameList09 = value;
+				ColumnSynchronizeDeleteKeySubsetNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -123,7 +123,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList10;
+				return IgnoreOnMergeInsertNamesValue;
 			}
 			set
 			{
@@ -133,7 +133,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnMergeInsertNames = value;
 				});
-				NameList10 = value;
+				IgnoreOnMergeInsertNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -143,7 +143,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList11;
+				return IgnoreOnMergeUpdateNamesValue;
 			}
 			set
 			{
@@ -151,7 +151,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnMergeUpdateNames = value;
 				});
-				NameList11 = value;
+				IgnoreOnMergeUpdateNamesValue = value;
 			}
 		}
 
@@ -162,7 +162,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList12;
+				return IgnoreOnSynchronizeInsertNamesValue;
 			}
 			set
 			{
@@ -170,7 +170,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnSynchronizeInsertNames = value;
 				});
-				NameList12 = value;
+				IgnoreOnSynchronizeInsertNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -180,7 +180,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList13;
+				return IgnoreOnSynchronizeUpdateNamesValue;
 			}
 			set
 			{
@@ -188,7 +188,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnSynchronizeUpdateNames = value;
 				});
-				NameList13 = value;
+				IgnoreOnSynchronizeUpdateNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -198,7 +198,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList14;
+				return IgnoreOnInsertNamesValue;
 			}
 			set
 			{
@@ -206,7 +206,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnInsertNames = value;
 				});
-				NameList14 = value;
+				IgnoreOnInsertNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -216,7 +216,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList15;
+				return IgnoreOnUpdateNamesValue;
 			}
 			set
 			{
@@ -224,7 +224,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnUpdateNames = value;
 				});
-				NameList15 = value;
+				IgnoreOnUpdateNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -234,7 +234,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList16;
+				return MergeMatchedAndConditionNamesValue;
 			}
 			set
 			{
@@ -244,7 +244,7 @@ namespace GarbeNia
 				{
 					bulk.MergeMatchedAndConditionNames = value;
 				});
-				NameList16 = value;
+				MergeMatchedAndConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -254,7 +254,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList17;
+				return MergeMatchedAndOneNotConditionNamesValue;
 			}
 			set
 			{
@@ -262,7 +262,7 @@ namespace GarbeNia
 				{
 					bulk.MergeMatchedAndOneNotConditionNames = value;
 				});
-				NameList17 = value;
+				MergeMatchedAndOneNotConditionNamesValue = value;
 			}
 		}
 
@@ -273,7 +273,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList18;
+				return UpdateMatchedAndConditionNamesValue;
 			}
 			set
 			{
@@ -281,7 +281,7 @@ namespace GarbeNia
 				{
 					bulk.UpdateMatchedAndConditionNames = value;
 				});
-				NameList18 = value;
+				UpdateMatchedAndConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -291,7 +291,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList19;
+				return UpdateMatchedAndOneNotConditionNamesValue;
 			}
 			set
 			{
@@ -299,7 +299,7 @@ namespace GarbeNia
 				{
 					bulk.UpdateMatchedAndOneNotConditionNames = value;
 				});
-				NameList19 = value;
+				UpdateMatchedAndOneNotConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -309,7 +309,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList20;
+				return DeleteMatchedAndConditionNamesValue;
 			}
 			set
 			{
@@ -317,7 +317,7 @@ namespace GarbeNia
 				{
 					bulk.DeleteMatchedAndConditionNames = value;
 				});
-				NameList20 = value;
+				DeleteMatchedAndConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -327,7 +327,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList21;
+				return DeleteMatchedAndOneNotConditionNamesValue;
 			}
 			set
 			{
@@ -335,7 +335,7 @@ namespace GarbeNia
 				{
 					bulk.DeleteMatchedAndOneNotConditionNames = value;
 				});
-				NameList21 = value;
+				DeleteMatchedAndOneNotConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -345,7 +345,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList22;
+				return SynchronizeMatchedAndConditionNamesValue;
 			}
 			set
 			{
@@ -353,7 +353,7 @@ namespace GarbeNia
 				{
 					bulk.SynchronizeMatchedAndConditionNames = value;
 				});
-				NameList22 = value;
+				SynchronizeMatchedAndConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -363,7 +363,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList23;
+				return SynchronizeMatchedAndOneNotConditionNamesValue;
 			}
 			set
 			{
@@ -371,7 +371,7 @@ namespace GarbeNia
 				{
 					bulk.SynchronizeMatchedAndOneNotConditionNames = value;
 				});
-				NameList23 = value;
+				SynchronizeMatchedAndOneNotConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -381,7 +381,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList24;
+				return IgnoreOnMergeMatchedAndConditionNamesValue;
 			}
 			set
 			{
@@ -389,7 +389,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnMergeMatchedAndConditionNames = value;
 				});
-				NameList24 = value;
+				IgnoreOnMergeMatchedAndConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -399,7 +399,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList25;
+				return IgnoreOnMergeMatchedAndOneNotConditionNamesValue;
 			}
 			set
 			{
@@ -407,7 +407,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnMergeMatchedAndOneNotConditionNames = value;
 				});
-				NameList25 = value;
+				IgnoreOnMergeMatchedAndOneNotConditionNamesValue = value;
 			}
 		}
 		/// <summary>
@@ -417,7 +417,7 @@ namespace GarbeNia
 		{
 			get
 			{
-				return NameList26;
+				return IgnoreOnDeleteMatchedAndConditionNamesValue;
 			}
 			set
 			{
@@ -427,7 +427,7 @@ namespace GarbeNia
 				{
 					bulk.IgnoreOnDeleteMatchedAndConditionNames = value;
 				});
-				NameList26 = value;
+				IgnoreOnDeleteMatchedAndConditionNamesValue = value;
 			}
 		}
 	}

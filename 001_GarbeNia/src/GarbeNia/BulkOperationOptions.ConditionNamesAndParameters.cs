@@ -19,7 +19,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get { return NameList28; } set { IgnoreOnUpdateMatchedAndConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndConditionNames2 = value; NameList28 = binder.IgnoreOnUpdateMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndConditionNames); } }
+        public List<string> IgnoreOnUpdateMatchedAndConditionNames { get { return IgnoreOnUpdateMatchedAndConditionNamesValue; } set { IgnoreOnUpdateMatchedAndConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndConditionNames2 = value; IgnoreOnUpdateMatchedAndConditionNamesValue = binder.IgnoreOnUpdateMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-update "matched and one not" condition.
@@ -27,7 +27,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get { return NameList29; } set { IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2 = value; NameList29 = binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndOneNotConditionNames); } }
+        public List<string> IgnoreOnUpdateMatchedAndOneNotConditionNames { get { return IgnoreOnUpdateMatchedAndOneNotConditionNamesValue; } set { IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnUpdateMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2 = value; IgnoreOnUpdateMatchedAndOneNotConditionNamesValue = binder.IgnoreOnUpdateMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnUpdateMatchedAndOneNotConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-synchronize "matched and" condition.
@@ -35,7 +35,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get { return NameList30; } set { IgnoreOnSynchronizeMatchedAndConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndConditionNames2 = value; NameList30 = binder.IgnoreOnSynchronizeMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndConditionNames); } }
+        public List<string> IgnoreOnSynchronizeMatchedAndConditionNames { get { return IgnoreOnSynchronizeMatchedAndConditionNamesValue; } set { IgnoreOnSynchronizeMatchedAndConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndConditionNames2 = value; IgnoreOnSynchronizeMatchedAndConditionNamesValue = binder.IgnoreOnSynchronizeMatchedAndConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names used by the ignore-on-synchronize "matched and one not" condition.
@@ -43,7 +43,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get { return NameList31; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2 = value; NameList31 = binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames); } }
+        public List<string> IgnoreOnSynchronizeMatchedAndOneNotConditionNames { get { return IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue; } set { IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder binder = new IgnoreOnSynchronizeMatchedAndOneNotConditionNamesBinder(); binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2 = value; IgnoreOnSynchronizeMatchedAndOneNotConditionNamesValue = binder.IgnoreOnSynchronizeMatchedAndOneNotConditionNames2; Callbacks.Add(binder.AssignIgnoreOnSynchronizeMatchedAndOneNotConditionNames); } }
 
         /// <summary>
         /// Gets or sets a list of column names to coalesce on merge update.
@@ -99,7 +99,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnMergeUpdateInputNames { get { return NameList38; } set { OnMergeUpdateInputNamesBinder binder = new OnMergeUpdateInputNamesBinder(); binder.OnMergeUpdateInputNames2 = value; NameList38 = binder.OnMergeUpdateInputNames2; Callbacks.Add(binder.AssignOnMergeUpdateInputNames); } }
+        public List<string> OnMergeUpdateInputNames { get { return OnMergeUpdateInputNamesValue; } set { OnMergeUpdateInputNamesBinder binder = new OnMergeUpdateInputNamesBinder(); binder.OnMergeUpdateInputNames2 = value; OnMergeUpdateInputNamesValue = binder.OnMergeUpdateInputNames2; Callbacks.Add(binder.AssignOnMergeUpdateInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when merge not matched by target input.
@@ -107,7 +107,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnMergeInsertInputNames { get { return NameList39; } set { OnMergeInsertInputNamesBinder binder = new OnMergeInsertInputNamesBinder(); binder.OnMergeInsertInputNames2 = value; NameList39 = binder.OnMergeInsertInputNames2; Callbacks.Add(binder.AssignOnMergeInsertInputNames); } }
+        public List<string> OnMergeInsertInputNames { get { return OnMergeInsertInputNamesValue; } set { OnMergeInsertInputNamesBinder binder = new OnMergeInsertInputNamesBinder(); binder.OnMergeInsertInputNames2 = value; OnMergeInsertInputNamesValue = binder.OnMergeInsertInputNames2; Callbacks.Add(binder.AssignOnMergeInsertInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when update matched.
@@ -115,7 +115,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnSynchronizeUpdateInputNames { get { return NameList40; } set { OnSynchronizeUpdateInputNamesBinder binder = new OnSynchronizeUpdateInputNamesBinder(); binder.OnSynchronizeUpdateInputNames2 = value; NameList40 = binder.OnSynchronizeUpdateInputNames2; Callbacks.Add(binder.AssignOnSynchronizeUpdateInputNames); } }
+        public List<string> OnSynchronizeUpdateInputNames { get { return OnSynchronizeUpdateInputNamesValue; } set { OnSynchronizeUpdateInputNamesBinder binder = new OnSynchronizeUpdateInputNamesBinder(); binder.OnSynchronizeUpdateInputNames2 = value; OnSynchronizeUpdateInputNamesValue = binder.OnSynchronizeUpdateInputNames2; Callbacks.Add(binder.AssignOnSynchronizeUpdateInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names to use when insert not matched by target.
@@ -123,7 +123,7 @@ namespace GarbeNia
         /// <value>
         /// A list of the column names instead.
         /// </value>
-        public List<string> OnSynchronizeInsertInputNames { get { return NameList41; } set { OnSynchronizeInsertInputNamesBinder binder = new OnSynchronizeInsertInputNamesBinder(); binder.OnSynchronizeInsertInputNames2 = value; NameList41 = binder.OnSynchronizeInsertInputNames2; Callbacks.Add(binder.AssignOnSynchronizeInsertInputNames); } }
+        public List<string> OnSynchronizeInsertInputNames { get { return OnSynchronizeInsertInputNamesValue; } set { OnSynchronizeInsertInputNamesBinder binder = new OnSynchronizeInsertInputNamesBinder(); binder.OnSynchronizeInsertInputNames2 = value; OnSynchronizeInsertInputNamesValue = binder.OnSynchronizeInsertInputNames2; Callbacks.Add(binder.AssignOnSynchronizeInsertInputNames); } }
 
         /// <summary>
         /// Gets or sets a list of the column names that use a staging table formula.
@@ -171,7 +171,7 @@ namespace GarbeNia
         /// <value>
         /// <c>true</c> if compile; otherwise, <c>false</c>.
         /// </value>
-        public bool UseCompile { get { return OptionFlag12; } set { UseCompileBinder binder = new UseCompileBinder(); binder.UseCompile2 = value; OptionFlag12 = binder.UseCompile2; Callbacks.Add(binder.AssignUseCompile); } }
+        public bool UseCompile { get { return UseCompileValue; } set { UseCompileBinder binder = new UseCompileBinder(); binder.UseCompile2 = value; UseCompileValue = binder.UseCompile2; Callbacks.Add(binder.AssignUseCompile); } }
 
         // Each capture class below holds one option value and copies it onto the BulkOperation
         // when the callback it was added as runs.

@@ -13,13 +13,13 @@ namespace GarbeNia
         /// </summary>
         public bool EnableConcurrencyForBulkOperation
         {
-            get => OptionFlag13 && !IsReadOnly;
+            get => EnableConcurrencyForBulkOperationValue && !IsReadOnly;
             // Each assignment appends another callback rather than replacing one, so setting a
             // property twice queues both values; they are replayed in order and the last one wins
             // on the operation.
             set
             {
-                OptionFlag13 = value;
+                EnableConcurrencyForBulkOperationValue = value;
                 Callbacks.Add(bulk => bulk.EnableConcurrencyForBulkOperation = value);
             }
         }
@@ -40,20 +40,20 @@ namespace GarbeNia
 
         public string ConnectionName
         {
-            get => SettingText03;
+            get => ConnectionNameValue;
             set
             {
-                SettingText03 = value;
+                ConnectionNameValue = value;
                 Callbacks.Add(bulk => bulk.ConnectionName = value);
             }
         }
 
         public string ConnectionString
         {
-            get => SettingText04;
+            get => ConnectionStringValue;
             set
             {
-                SettingText04 = value;
+                ConnectionStringValue = value;
                 Callbacks.Add(bulk => bulk.ConnectionString = value);
             }
         }
@@ -97,70 +97,70 @@ namespace GarbeNia
 
         public bool Debug1
         {
-            get => OptionFlag14;
+            get => Debug1Value;
             set
             {
-                OptionFlag14 = value;
+                Debug1Value = value;
                 Callbacks.Add(bulk => bulk.Debug1 = value);
             }
         }
 
         public string DestinationTableName
         {
-            get => SettingText05;
+            get => DestinationTableNameValue;
             set
             {
-                SettingText05 = value;
+                DestinationTableNameValue = value;
                 Callbacks.Add(bulk => bulk.DestinationTableName = value);
             }
         }
 
         public string DestinationSchemaName
         {
-            get => SettingText06;
+            get => DestinationSchemaNameValue;
             set
             {
-                SettingText06 = value;
+                DestinationSchemaNameValue = value;
                 Callbacks.Add(bulk => bulk.DestinationSchemaName = value);
             }
         }
 
         public bool DisableDotCheckForEscapeTableName
         {
-            get => OptionFlag16;
+            get => DisableDotCheckForEscapeTableNameValue;
             set
             {
-                OptionFlag16 = value;
+                DisableDotCheckForEscapeTableNameValue = value;
                 Callbacks.Add(bulk => bulk.DisableDotCheckForEscapeTableName = value);
             }
         }
 
         public bool LoadLazyNavigations
         {
-            get => OptionFlag34;
+            get => LoadLazyNavigationsValue;
             set
             {
-                OptionFlag34 = value;
+                LoadLazyNavigationsValue = value;
                 Callbacks.Add(bulk => bulk.LoadLazyNavigations = value);
             }
         }
 
         public bool UseLegacyBatchOperation
         {
-            get => OptionFlag35;
+            get => UseLegacyBatchOperationValue;
             set
             {
-                OptionFlag35 = value;
+                UseLegacyBatchOperationValue = value;
                 Callbacks.Add(bulk => bulk.UseLegacyBatchOperation = value);
             }
         }
 
         public bool IncludeGraph
         {
-            get => OptionFlag33;
+            get => IncludeGraphValue;
             set
             {
-                OptionFlag33 = value;
+                IncludeGraphValue = value;
                 Callbacks.Add(bulk => bulk.IncludeGraph = value);
             }
         }
@@ -177,10 +177,10 @@ namespace GarbeNia
 
         public bool LegacyIncludeGraph
         {
-            get => OptionFlag36;
+            get => LegacyIncludeGraphValue;
             set
             {
-                OptionFlag36 = value;
+                LegacyIncludeGraphValue = value;
                 Callbacks.Add(bulk => bulk.LegacyIncludeGraph = value);
             }
         }
@@ -239,20 +239,20 @@ namespace GarbeNia
 
         public bool DisableColumnPrimaryKeyAutoInput
         {
-            get => OptionFlag38;
+            get => DisableColumnPrimaryKeyAutoInputValue;
             set
             {
-                OptionFlag38 = value;
+                DisableColumnPrimaryKeyAutoInputValue = value;
                 Callbacks.Add(bulk => bulk.DisableColumnPrimaryKeyAutoInput = value);
             }
         }
 
         public bool DisableGetShadowValueFromTracking
         {
-            get => OptionFlag39;
+            get => DisableGetShadowValueFromTrackingValue;
             set
             {
-                OptionFlag39 = value;
+                DisableGetShadowValueFromTrackingValue = value;
                 Callbacks.Add(bulk => bulk.DisableGetShadowValueFromTracking = value);
             }
         }

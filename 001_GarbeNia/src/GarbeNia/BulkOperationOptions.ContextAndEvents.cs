@@ -20,12 +20,12 @@ namespace GarbeNia
         /// <value><c>true</c> if you want to set column value of a foreign key by navigation property; otherwise, <c>false</c>.</value>
         public bool InternalDisableSetUsedValueForForeignKey
         {
-            get => OptionFlag40;
+            get => InternalDisableSetUsedValueForForeignKeyValue;
             set
             {
                 var binder = new InternalDisableSetUsedValueForForeignKeyBinder();
                 binder.InternalDisableSetUsedValueForForeignKey2 = value;
-                OptionFlag40 = binder.InternalDisableSetUsedValueForForeignKey2;
+                InternalDisableSetUsedValueForForeignKeyValue = binder.InternalDisableSetUsedValueForForeignKey2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInternalDisableSetUsedValueForForeignKey));
             }
         }
@@ -52,12 +52,12 @@ namespace GarbeNia
         /// <value><c>true</c> if disable value generated; otherwise, <c>false</c>.</value>
         public bool DisableValueGenerated
         {
-            get => OptionFlag41;
+            get => DisableValueGeneratedValue;
             set
             {
                 var binder = new DisableValueGeneratedBinder();
                 binder.DisableValueGenerated2 = value;
-                OptionFlag41 = binder.DisableValueGenerated2;
+                DisableValueGeneratedValue = binder.DisableValueGenerated2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignDisableValueGenerated));
             }
         }
@@ -117,12 +117,12 @@ namespace GarbeNia
         /// <value><c>true</c> if this instance is designed for use with an in memory database otherwise, <c>false</c>.</value>
         public bool IsEFCoreInMemory
         {
-            get => OptionFlag42;
+            get => IsEFCoreInMemoryValue;
             set
             {
                 var binder = new InMemoryFlagState();
                 binder.IsEFCoreInMemory2 = value;
-                OptionFlag42 = binder.IsEFCoreInMemory2;
+                IsEFCoreInMemoryValue = binder.IsEFCoreInMemory2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignIsEFCoreInMemory));
             }
         }
@@ -233,12 +233,12 @@ namespace GarbeNia
         /// <value><c>true</c> if use stream enumeration; otherwise, <c>false</c>.</value>
         public bool UseStream
         {
-            get => OptionFlag43;
+            get => UseStreamValue;
             set
             {
                 var binder = new UseStreamBinder();
                 binder.UseStream2 = value;
-                OptionFlag43 = binder.UseStream2;
+                UseStreamValue = binder.UseStream2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignUseStream));
             }
         }
@@ -337,10 +337,10 @@ namespace GarbeNia
             {
                 var binder = new ForceRowsAffectedValidationBinder();
                 binder.ForceRowsAffectedValidation2 = value;
-                OptionFlag44 = binder.ForceRowsAffectedValidation2;
+                ForceRowsAffectedValidationValue = binder.ForceRowsAffectedValidation2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignForceRowsAffectedValidation));
             }
-            get => OptionFlag44;
+            get => ForceRowsAffectedValidationValue;
         }
 
         /// <summary>
@@ -353,10 +353,10 @@ namespace GarbeNia
             {
                 var binder = new MergeFilterFormulaState();
                 binder.MergeStagingTableFilterFormula2 = value;
-                SettingText22 = binder.MergeStagingTableFilterFormula2;
+                MergeStagingTableFilterFormulaValue = binder.MergeStagingTableFilterFormula2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignMergeStagingTableFilterFormula));
             }
-            get => SettingText22;
+            get => MergeStagingTableFilterFormulaValue;
         }
 
         /// <summary>
@@ -369,10 +369,10 @@ namespace GarbeNia
             {
                 var binder = new InsertFilterFormulaState();
                 binder.InsertStagingTableFilterFormula2 = value;
-                SettingText23 = binder.InsertStagingTableFilterFormula2;
+                InsertStagingTableFilterFormulaValue = binder.InsertStagingTableFilterFormula2;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignInsertStagingTableFilterFormula));
             }
-            get => SettingText23;
+            get => InsertStagingTableFilterFormulaValue;
         }
 
         // Each capture class below holds one option value and copies it onto the BulkOperation

@@ -17,7 +17,7 @@ namespace GarbeNia {
             // back as null, but a value of any other type in the slot makes the getter throw. Each
             // property keeps its own slot, so two properties sharing one would overwrite each
             // other's expression.
-            get { return (Expression<Func<object, object>>)ExpressionSlot18; }
+            get { return (Expression<Func<object, object>>)MergeMatchedAndOneNotConditionExpressionValue; }
             set {
                 // The recorded lambda captures this value by reference, so a replay assigns the
                 // same expression instance to the target options object. Every assignment, null
@@ -26,7 +26,7 @@ namespace GarbeNia {
                 Callbacks.Add(bo => bo.MergeMatchedAndOneNotConditionExpression = value);
                 // A replay on the target goes through this same setter, so the target records its
                 // own entry and fills its own slot, independent of this object.
-                ExpressionSlot18 = value;
+                MergeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 
@@ -44,12 +44,12 @@ namespace GarbeNia {
         public Expression<Func<object, object>> UpdateMatchedAndConditionExpression {
             // This follows the same rule as the merge condition: the cast only succeeds for this
             // exact expression type.
-            get { return (Expression<Func<object, object>>)ExpressionSlot19; }
+            get { return (Expression<Func<object, object>>)UpdateMatchedAndConditionExpressionValue; }
             set {
                 // The update conditions are recorded in the same order they are assigned, so a
                 // later assignment is replayed after an earlier one.
                 Callbacks.Add(bo => bo.UpdateMatchedAndConditionExpression = value);
-                ExpressionSlot19 = value;
+                UpdateMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -61,10 +61,10 @@ namespace GarbeNia {
         /// The update optional and one not condition expression.
         /// </value>
         public Expression<Func<object, object>> UpdateMatchedAndOneNotConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot20; }
+            get { return (Expression<Func<object, object>>)UpdateMatchedAndOneNotConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.UpdateMatchedAndOneNotConditionExpression = value);
-                ExpressionSlot20 = value;
+                UpdateMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 
@@ -120,10 +120,10 @@ namespace GarbeNia {
         public Expression<Func<object, object>> SynchronizeMatchedAndConditionExpression {
             // The synchronize conditions have their own slots, separate from the merge, update and
             // delete conditions, so setting one never changes the others.
-            get { return (Expression<Func<object, object>>)ExpressionSlot23; }
+            get { return (Expression<Func<object, object>>)SynchronizeMatchedAndConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.SynchronizeMatchedAndConditionExpression = value);
-                ExpressionSlot23 = value;
+                SynchronizeMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -135,10 +135,10 @@ namespace GarbeNia {
         /// The synchronize optional and one not condition expression.
         /// </value>
         public Expression<Func<object, object>> SynchronizeMatchedAndOneNotConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot24; }
+            get { return (Expression<Func<object, object>>)SynchronizeMatchedAndOneNotConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.SynchronizeMatchedAndOneNotConditionExpression = value);
-                ExpressionSlot24 = value;
+                SynchronizeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 
@@ -157,12 +157,12 @@ namespace GarbeNia {
             // Each ignore condition is stored and replayed separately from the condition for the
             // same operation. Setting an ignore expression leaves the matching merge, update,
             // delete or synchronize condition untouched, and the reverse holds too.
-            get { return (Expression<Func<object, object>>)ExpressionSlot25; }
+            get { return (Expression<Func<object, object>>)IgnoreOnMergeMatchedAndConditionExpressionValue; }
             set {
                 // The replay targets the ignore property and not the merge condition, so both can
                 // be set on the same options object and both reach the running operation.
                 Callbacks.Add(bo => bo.IgnoreOnMergeMatchedAndConditionExpression = value);
-                ExpressionSlot25 = value;
+                IgnoreOnMergeMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -174,10 +174,10 @@ namespace GarbeNia {
         /// The ignore on merge optional and one not condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot26; }
+            get { return (Expression<Func<object, object>>)IgnoreOnMergeMatchedAndOneNotConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnMergeMatchedAndOneNotConditionExpression = value);
-                ExpressionSlot26 = value;
+                IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 
@@ -189,10 +189,10 @@ namespace GarbeNia {
         /// The ignore on delete optional and condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot27; }
+            get { return (Expression<Func<object, object>>)IgnoreOnDeleteMatchedAndConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnDeleteMatchedAndConditionExpression = value);
-                ExpressionSlot27 = value;
+                IgnoreOnDeleteMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -204,10 +204,10 @@ namespace GarbeNia {
         /// The ignore on delete optional and one not condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot28; }
+            get { return (Expression<Func<object, object>>)IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
-                ExpressionSlot28 = value;
+                IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 
@@ -219,10 +219,10 @@ namespace GarbeNia {
         /// The ignore on update optional and condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot29; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnUpdateMatchedAndConditionExpression = value);
-                ExpressionSlot29 = value;
+                IgnoreOnUpdateMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -234,10 +234,10 @@ namespace GarbeNia {
         /// The ignore on update optional and one not condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot30; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnUpdateMatchedAndOneNotConditionExpression = value);
-                ExpressionSlot30 = value;
+                IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 
@@ -249,10 +249,10 @@ namespace GarbeNia {
         /// The ignore on synchronize optional and condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot31; }
+            get { return (Expression<Func<object, object>>)IgnoreOnSynchronizeMatchedAndConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnSynchronizeMatchedAndConditionExpression = value);
-                ExpressionSlot31 = value;
+                IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -264,10 +264,10 @@ namespace GarbeNia {
         /// The ignore on synchronize optional and one not condition expression.
         /// </value>
         public Expression<Func<object, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression {
-            get { return (Expression<Func<object, object>>)ExpressionSlot32; }
+            get { return (Expression<Func<object, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue; }
             set {
                 Callbacks.Add(bo => bo.IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
-                ExpressionSlot32 = value;
+                IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 

@@ -12,7 +12,7 @@ namespace GarbeNia
         {
             // Returns the stored value, not the operation's value. The two differ until the
             // recorded steps are applied.
-            get { return this.SettingText24; }
+            get { return this.UpdateStagingTableFilterFormulaValue; }
             set
             {
                 // The callback captures this local, so each recorded step replays the value given
@@ -25,7 +25,7 @@ namespace GarbeNia
                 Callbacks.Add(bulk => bulk.UpdateStagingTableFilterFormula = tempValue);
                 // The backing field is written after the step is queued, so the getter reflects
                 // only the latest assignment. It does not show what the queued steps will apply.
-                this.SettingText24 = tempValue;
+                this.UpdateStagingTableFilterFormulaValue = tempValue;
             }
         }
 
@@ -50,14 +50,14 @@ namespace GarbeNia
         /// </summary>
         public string SynchronizeDeleteDestinationTableFilterFormula
         {
-            get { return this.SettingText26; }
+            get { return this.SynchronizeDeleteDestinationTableFilterFormulaValue; }
             set
             {
                 var tempValue = value;
                 // Applies only to the destination rows that a synchronize considers for deletion.
                 // It is kept apart from the formula used for soft delete.
                 Callbacks.Add(bulk => bulk.SynchronizeDeleteDestinationTableFilterFormula = tempValue);
-                this.SettingText26 = tempValue;
+                this.SynchronizeDeleteDestinationTableFilterFormulaValue = tempValue;
             }
         }
 
@@ -67,14 +67,14 @@ namespace GarbeNia
         /// <value>The synchronize soft delete formula.</value>
         public string SynchronizeSoftDeleteFormula
         {
-            get { return this.SettingText27; }
+            get { return this.SynchronizeSoftDeleteFormulaValue; }
             set
             {
                 var tempValue = value;
                 // The step sets the formula on the operation. The getter keeps returning the text
                 // last assigned here, even after the steps have run.
                 Callbacks.Add(bulk => bulk.SynchronizeSoftDeleteFormula = tempValue);
-                this.SettingText27 = tempValue;
+                this.SynchronizeSoftDeleteFormulaValue = tempValue;
             }
         }
 
@@ -151,14 +151,14 @@ namespace GarbeNia
         /// <value>The insert condition.</value>
         public string SynchronizeNotMatchedAndFormula
         {
-            get { return this.SettingText09; }
+            get { return this.SynchronizeNotMatchedAndFormulaValue; }
             set
             {
                 var tempValue = value;
                 // This is the synchronize counterpart of the not-matched formula. It is kept in
                 // its own field and is replayed as its own step.
                 Callbacks.Add(bulk => bulk.SynchronizeNotMatchedAndFormula = tempValue);
-                this.SettingText09 = tempValue;
+                this.SynchronizeNotMatchedAndFormulaValue = tempValue;
             }
         }
 
@@ -207,14 +207,14 @@ namespace GarbeNia
         /// <value>The synchronize condition.</value>
         public string SynchronizeMatchedAndFormula
         {
-            get { return SettingText11; }
+            get { return SynchronizeMatchedAndFormulaValue; }
             set
             {
                 var tempValue = value;
                 // Applies to matched rows during a synchronize. It is replayed on the operation as
                 // a separate step.
                 Callbacks.Add(bulk => bulk.SynchronizeMatchedAndFormula = tempValue);
-                this.SettingText11 = tempValue;
+                this.SynchronizeMatchedAndFormulaValue = tempValue;
             }
         }
 
@@ -235,14 +235,14 @@ namespace GarbeNia
         /// <value>The update condition.</value>
         public string UpdateMatchedAndFormula
         {
-            get { return this.SettingText12; }
+            get { return this.UpdateMatchedAndFormulaValue; }
             set
             {
                 var tempValue = value;
                 // Applies to matched rows during an update. The value is taken verbatim and is not
                 // validated.
                 Callbacks.Add(bulk => bulk.UpdateMatchedAndFormula = tempValue);
-                this.SettingText12 = tempValue;
+                this.UpdateMatchedAndFormulaValue = tempValue;
             }
         }
 
@@ -286,14 +286,14 @@ namespace GarbeNia
         /// <value>The column index.</value>
         public string UpdatePrimaryKeyAndFormula
         {
-            get { return this.SettingText14; }
+            get { return this.UpdatePrimaryKeyAndFormulaValue; }
             set
             {
                 var tempValue = value;
                 // The key formula text, for example "input.ID == destination.ID", is passed
                 // unchanged to the operation.
                 Callbacks.Add(bulk => bulk.UpdatePrimaryKeyAndFormula = tempValue);
-                this.SettingText14 = tempValue;
+                this.UpdatePrimaryKeyAndFormulaValue = tempValue;
             }
         }
 
@@ -382,14 +382,14 @@ namespace GarbeNia
         /// <value>The column index.</value>
         public string SynchronizePrimaryKeyAndFormulaDelete
         {
-            get { return this.SettingText18; }
+            get { return this.SynchronizePrimaryKeyAndFormulaDeleteValue; }
             set
             {
                 var tempValue = value;
                 // Used for the delete part of a synchronize. It is kept separate from the merge
                 // part set below.
                 Callbacks.Add(bulk => bulk.SynchronizePrimaryKeyAndFormulaDelete = tempValue);
-                this.SettingText18 = tempValue;
+                this.SynchronizePrimaryKeyAndFormulaDeleteValue = tempValue;
             }
         }
 
@@ -406,14 +406,14 @@ namespace GarbeNia
         /// <value>The column index.</value>
         public string SynchronizePrimaryKeyAndFormulaMerge
         {
-            get { return this.SettingText19; }
+            get { return this.SynchronizePrimaryKeyAndFormulaMergeValue; }
             set
             {
                 var tempValue = value;
                 // Used for the merge part of a synchronize. It is kept separate from the delete
                 // part set above.
                 Callbacks.Add(bulk => bulk.SynchronizePrimaryKeyAndFormulaMerge = tempValue);
-                this.SettingText19 = tempValue;
+                this.SynchronizePrimaryKeyAndFormulaMergeValue = tempValue;
             }
         }
 
@@ -461,13 +461,13 @@ namespace GarbeNia
         {
             // Returns the flag from the latest assignment. Before any assignment, it holds the
             // backing field's default value.
-            get { return this.OptionFlag46; }
+            get { return this.UseStopwatchForSqlExecutingTimeValue; }
             set { 
                 var tempValue = value;
                 // Recorded as a step like the text settings. Turning the flag off after turning it
                 // on queues a second step, and the later false wins when the steps are replayed.
                 Callbacks.Add(bulk => bulk.UseStopwatchForSqlExecutingTime = tempValue);
-                this.OptionFlag46 = tempValue;
+                this.UseStopwatchForSqlExecutingTimeValue = tempValue;
             }
         }
 

@@ -6,13 +6,13 @@ namespace GarbeNia
     public partial class BulkOperationOptions : IDisposable
     {
         /// <summary>
-        /// The getter reads ExpressionSlot18, which holds only the most recent assignment.
+        /// The getter reads MergeMatchedAndOneNotConditionExpressionValue, which holds only the most recent assignment.
         /// Callbacks may still hold earlier values, so the getter is not a full record of what will
         /// be applied.
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
         {
-            get { return this.ExpressionSlot18; }
+            get { return this.MergeMatchedAndOneNotConditionExpressionValue; }
             // A null assignment still creates a setter and appends a callback. Clearing the
             // property therefore adds a callback that applies null, rather than removing callbacks
             // that were registered earlier.
@@ -26,7 +26,7 @@ namespace GarbeNia
                 // The backing slot is filled from the setter's property, not from value, so the
                 // getter returns whatever the setter stores. If the setter ever changed the value
                 // on assignment, the getter and the callback would still agree with each other.
-                this.ExpressionSlot18 = setter.LambdaMergeMatchedAndOneNotConditionExpressionValue;
+                this.MergeMatchedAndOneNotConditionExpressionValue = setter.LambdaMergeMatchedAndOneNotConditionExpressionValue;
                 // The callback is appended and never replaces an earlier one, so assigning this
                 // property twice leaves two callbacks in Callbacks. Each holds its own setter
                 // object with its own value, and both run against the BulkOperation in list order.
@@ -38,28 +38,28 @@ namespace GarbeNia
 
         /// <summary>
         /// This property follows the same pattern as the one above: store the value, then append
-        /// one callback per assignment, backed by ExpressionSlot19.
+        /// one callback per assignment, backed by UpdateMatchedAndConditionExpressionValue.
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
-            get { return this.ExpressionSlot19; }
+            get { return this.UpdateMatchedAndConditionExpressionValue; }
             set
             {
                 var setter = new LambdaUpdateMatchedAndConditionExpressionSetter();
                 setter.LambdaUpdateMatchedAndConditionExpressionValue = value;
-                this.ExpressionSlot19 = setter.LambdaUpdateMatchedAndConditionExpressionValue;
+                this.UpdateMatchedAndConditionExpressionValue = setter.LambdaUpdateMatchedAndConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
 
         public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
         {
-            get { return this.ExpressionSlot20; }
+            get { return this.UpdateMatchedAndOneNotConditionExpressionValue; }
             set
             {
                 var setter = new LambdaUpdateMatchedAndOneNotConditionExpressionSetter();
                 setter.LambdaUpdateMatchedAndOneNotConditionExpressionValue = value;
-                this.ExpressionSlot20 = setter.LambdaUpdateMatchedAndOneNotConditionExpressionValue;
+                this.UpdateMatchedAndOneNotConditionExpressionValue = setter.LambdaUpdateMatchedAndOneNotConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
@@ -103,24 +103,24 @@ namespace GarbeNia
 
         public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
         {
-            get { return this.ExpressionSlot23; }
+            get { return this.SynchronizeMatchedAndConditionExpressionValue; }
             set
             {
                 var setter = new LambdaSynchronizeMatchedAndConditionExpressionSetter();
                 setter.LambdaSynchronizeMatchedAndConditionExpressionValue = value;
-                this.ExpressionSlot23 = setter.LambdaSynchronizeMatchedAndConditionExpressionValue;
+                this.SynchronizeMatchedAndConditionExpressionValue = setter.LambdaSynchronizeMatchedAndConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
 
         public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return this.ExpressionSlot24; }
+            get { return this.SynchronizeMatchedAndOneNotConditionExpressionValue; }
             set
             {
                 var setter = new LambdaSynchronizeMatchedAndOneNotConditionExpressionSetter();
                 setter.LambdaSynchronizeMatchedAndOneNotConditionExpressionValue = value;
-                this.ExpressionSlot24 = setter.LambdaSynchronizeMatchedAndOneNotConditionExpressionValue;
+                this.SynchronizeMatchedAndOneNotConditionExpressionValue = setter.LambdaSynchronizeMatchedAndOneNotConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
@@ -132,72 +132,72 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return this.ExpressionSlot25; }
+            get { return this.IgnoreOnMergeMatchedAndConditionExpressionValue; }
             set
             {
                 var state = new IgnoreOnMergeMatchedState();
                 state.LambdaIgnoreOnMergeMatchedAndConditionExpressionValue = value;
-                this.ExpressionSlot25 = state.LambdaIgnoreOnMergeMatchedAndConditionExpressionValue;
+                this.IgnoreOnMergeMatchedAndConditionExpressionValue = state.LambdaIgnoreOnMergeMatchedAndConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
 
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return this.ExpressionSlot26; }
+            get { return this.IgnoreOnMergeMatchedAndOneNotConditionExpressionValue; }
             set
             {
                 var state = new IgnoreOnMergeMatchedOneNotState();
                 state.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value;
-                this.ExpressionSlot26 = state.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
+                this.IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = state.LambdaIgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
 
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return this.ExpressionSlot27; }
+            get { return this.IgnoreOnDeleteMatchedAndConditionExpressionValue; }
             set
             {
                 var state = new IgnoreOnDeleteMatchedState();
                 state.LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue = value;
-                this.ExpressionSlot27 = state.LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue;
+                this.IgnoreOnDeleteMatchedAndConditionExpressionValue = state.LambdaIgnoreOnDeleteMatchedAndConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
 
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return this.ExpressionSlot28; }
+            get { return this.IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue; }
             set
             {
                 var state = new IgnoreOnDeleteMatchedOneNotState();
                 state.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value;
-                this.ExpressionSlot28 = state.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
+                this.IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = state.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
 
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return this.ExpressionSlot31; }
+            get { return this.IgnoreOnSynchronizeMatchedAndConditionExpressionValue; }
             set
             {
                 var state = new IgnoreOnSynchronizeMatchedState();
                 state.LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue = value;
-                this.ExpressionSlot31 = state.LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue;
+                this.IgnoreOnSynchronizeMatchedAndConditionExpressionValue = state.LambdaIgnoreOnSynchronizeMatchedAndConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
 
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return this.ExpressionSlot32; }
+            get { return this.IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue; }
             set
             {
                 var state = new IgnoreOnSynchronizeMatchedOneNotState();
                 state.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value;
-                this.ExpressionSlot32 = state.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
+                this.IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = state.LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
@@ -268,17 +268,17 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// This property is backed by ExpressionSlot38, unlike its sibling coalesce properties,
+        /// This property is backed by CoalesceDestinationOnUpdateExpressionValue, unlike its sibling coalesce properties,
         /// which use named fields. The behaviour is otherwise the same.
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression
         {
-            get { return this.ExpressionSlot38; }
+            get { return this.CoalesceDestinationOnUpdateExpressionValue; }
             set
             {
                 var state = new CoalesceDestinationOnUpdateState();
                 state.LambdaCoalesceDestinationOnUpdateExpressionValue = value;
-                this.ExpressionSlot38 = state.LambdaCoalesceDestinationOnUpdateExpressionValue;
+                this.CoalesceDestinationOnUpdateExpressionValue = state.LambdaCoalesceDestinationOnUpdateExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(state.Apply));
             }
         }
@@ -289,28 +289,28 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOnMergeUpdateInputExpression
         {
-            get { return this.ExpressionSlot39; }
+            get { return this.OnMergeUpdateInputExpressionValue; }
             set
             {
                 var setter = new LambdaOnMergeUpdateInputExpressionSetter();
                 setter.LambdaOnMergeUpdateInputExpressionValue = value;
-                this.ExpressionSlot39 = setter.LambdaOnMergeUpdateInputExpressionValue;
+                this.OnMergeUpdateInputExpressionValue = setter.LambdaOnMergeUpdateInputExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }
 
         /// <summary>
         /// This property has the same append-on-every-assignment rule as the rest. Its value is
-        /// read back from the setter before being stored in ExpressionSlot40.
+        /// read back from the setter before being stored in OnMergeInsertInputExpressionValue.
         /// </summary>
         public LambdaExpression LambdaOnMergeInsertInputExpression
         {
-            get { return this.ExpressionSlot40; }
+            get { return this.OnMergeInsertInputExpressionValue; }
             set
             {
                 var setter = new LambdaOnMergeInsertInputExpressionSetter();
                 setter.LambdaOnMergeInsertInputExpressionValue = value;
-                this.ExpressionSlot40 = setter.LambdaOnMergeInsertInputExpressionValue;
+                this.OnMergeInsertInputExpressionValue = setter.LambdaOnMergeInsertInputExpressionValue;
                 this.Callbacks.Add(new Action<BulkOperation>(setter.Apply));
             }
         }

@@ -136,10 +136,10 @@ namespace GarbeNia
         public bool TestExecuteAsync {
             // Like the other flags, reading this gives the last value assigned, or the field's
             // default if the setter was never called.
-            get { return OptionFlag49; }
+            get { return TestExecuteAsyncValue; }
             set
             {
-                OptionFlag49 = value;
+                TestExecuteAsyncValue = value;
                 Callbacks.Add(x => ((BulkOperation)x).TestExecuteAsync = value);
             }
         }
@@ -322,10 +322,10 @@ namespace GarbeNia
         /// <value><c>true</c> if [use parallel]; otherwise, <c>false</c>.</value>
         public bool UseParallel
         {
-            get { return OptionFlag52; }
+            get { return UseParallelValue; }
             set
             {
-                OptionFlag52 = value;
+                UseParallelValue = value;
                 // The cast in each callback needs the callback's argument to be a BulkOperation.
                 // Any other object makes the callback throw an InvalidCastException when it runs,
                 // not when this property is set.
@@ -339,10 +339,10 @@ namespace GarbeNia
         /// <value>The PostgreSQL insert overriding system value.</value>
         public bool UsePostgreSqlInsertOverridingSystemValue
         {
-            get { return OptionFlag58; }
+            get { return UsePostgreSqlInsertOverridingSystemValueValue; }
             set
             {
-                OptionFlag58 = value;
+                UsePostgreSqlInsertOverridingSystemValueValue = value;
                 // Only the flag is forwarded here. This setter does not check which columns are
                 // marked as generated always.
                 Callbacks.Add(x => ((BulkOperation)x).UsePostgreSqlInsertOverridingSystemValue = value);

@@ -44,12 +44,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlInsertOverridingUserValue
         {
-            get => OptionFlag60;
+            get => UsePostgreSqlInsertOverridingUserValueValue;
             set
             {
                 var state = new OverridingUserValueState();
                 state.PostgreSqlOverridingUserValue = value;
-                OptionFlag60 = state.PostgreSqlOverridingUserValue;
+                UsePostgreSqlInsertOverridingUserValueValue = state.PostgreSqlOverridingUserValue;
                 Callbacks.Add(state.ApplyPostgreSqlOverridingUserValue);
             }
         }
@@ -102,12 +102,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlTimeZone
         {
-            get => OptionFlag55;
+            get => UsePostgreSqlTimeZoneValue;
             set
             {
                 var state = new PostgreSqlTimeZoneCapture();
                 state.PostgreSqlTimeZone = value;
-                OptionFlag55 = state.PostgreSqlTimeZone;
+                UsePostgreSqlTimeZoneValue = state.PostgreSqlTimeZone;
                 Callbacks.Add(state.ApplyPostgreSqlTimeZone);
             }
         }
@@ -156,12 +156,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlUnprepare
         {
-            get => OptionFlag57;
+            get => UsePostgreSqlUnprepareValue;
             set
             {
                 var state = new PostgreSqlUnprepareCapture();
                 state.PostgreSqlUnprepare = value;
-                OptionFlag57 = state.PostgreSqlUnprepare;
+                UsePostgreSqlUnprepareValue = state.PostgreSqlUnprepare;
                 Callbacks.Add(state.ApplyPostgreSqlUnprepare);
             }
         }
@@ -192,12 +192,12 @@ namespace GarbeNia
         /// </summary>
         public bool AllowUpdatePrimaryKeys
         {
-            get => OptionFlag63;
+            get => AllowUpdatePrimaryKeysValue;
             set
             {
                 var state = new AllowUpdatePrimaryKeysCapture();
                 state.AllowUpdatePrimaryKeys2 = value;
-                OptionFlag63 = state.AllowUpdatePrimaryKeys2;
+                AllowUpdatePrimaryKeysValue = state.AllowUpdatePrimaryKeys2;
                 Callbacks.Add(state.ApplyAllowUpdatePrimaryKeys);
             }
         }
@@ -224,12 +224,12 @@ namespace GarbeNia
         /// </summary>
         public bool DisablePrimaryKeyNullCheck
         {
-            get => OptionFlag65;
+            get => DisablePrimaryKeyNullCheckValue;
             set
             {
                 var state = new PrimaryKeyNullCheckCapture();
                 state.DisablePrimaryKeyNullCheck2 = value;
-                OptionFlag65 = state.DisablePrimaryKeyNullCheck2;
+                DisablePrimaryKeyNullCheckValue = state.DisablePrimaryKeyNullCheck2;
                 Callbacks.Add(state.ApplyDisablePrimaryKeyNullCheck);
             }
         }
@@ -356,12 +356,12 @@ namespace GarbeNia
         /// </summary>
         public bool UseRowsAffected
         {
-            get => OptionFlag67;
+            get => UseRowsAffectedValue;
             set
             {
                 var state = new UseRowsAffectedCapture();
                 state.UseRowsAffected2 = value;
-                OptionFlag67 = state.UseRowsAffected2;
+                UseRowsAffectedValue = state.UseRowsAffected2;
                 Callbacks.Add(state.ApplyUseRowsAffected);
             }
         }

@@ -17,19 +17,19 @@ namespace GarbeNia
         /// Each assignment queues a new callback and never removes earlier ones. Setting this twice
         /// queues two appliers, run in the order added, so the last assignment is applied last.
         /// </summary>
-        public string TemporaryTableAppendSql { get { return SettingText34; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSql2 = value; SettingText34 = capture.TemporaryTableAppendSql2; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
+        public string TemporaryTableAppendSql { get { return TemporaryTableAppendSqlValue; } set { var capture = new TemporaryTableAppendSqlCapture(); capture.TemporaryTableAppendSql2 = value; TemporaryTableAppendSqlValue = capture.TemporaryTableAppendSql2; Callbacks.Add(capture.ApplyTemporaryTableAppendSql); } }
 
         /// <summary>
         /// The setter stores the value and queues an applier holding its own copy. Changing the
         /// property again queues another applier and leaves the first one queued.
         /// </summary>
-        public bool DisableSqlBulkCopyDirect { get { return OptionFlag79; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirect2 = value; OptionFlag79 = state.DisableSqlBulkCopyDirect2; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
+        public bool DisableSqlBulkCopyDirect { get { return DisableSqlBulkCopyDirectValue; } set { var state = new DisableSqlBulkCopyDirectState(); state.DisableSqlBulkCopyDirect2 = value; DisableSqlBulkCopyDirectValue = state.DisableSqlBulkCopyDirect2; Callbacks.Add(state.ApplyDisableSqlBulkCopyDirect); } }
 
         /// <summary>
         /// Like every setter here, assigning false still queues a callback, so resetting to the
         /// default is recorded as a step too.
         /// </summary>
-        public bool ForceOutputFromUnmodifiedRow { get { return OptionFlag78; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRow2 = value; OptionFlag78 = state.ForceOutputFromUnmodifiedRow2; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
+        public bool ForceOutputFromUnmodifiedRow { get { return ForceOutputFromUnmodifiedRowValue; } set { var state = new ForceOutputUnmodifiedState(); state.ForceOutputFromUnmodifiedRow2 = value; ForceOutputFromUnmodifiedRowValue = state.ForceOutputFromUnmodifiedRow2; Callbacks.Add(state.ApplyForceOutputFromUnmodifiedRow); } }
 
         /// <summary>
         /// Add the AutoTruncate
@@ -39,12 +39,12 @@ namespace GarbeNia
         /// <summary>
         /// Set the IsReadOnly property.
         /// </summary>
-        public bool IsReadOnly { get { return OptionFlag73; } set { var setter = new IsReadOnlySetter(); setter.IsReadOnlyValue = value; OptionFlag73 = setter.IsReadOnlyValue; Callbacks.Add(setter.Apply); } }
+        public bool IsReadOnly { get { return IsReadOnlyValue; } set { var setter = new IsReadOnlySetter(); setter.IsReadOnlyValue = value; IsReadOnlyValue = setter.IsReadOnlyValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Allow the bypass of the check constraint on insert.
         /// </summary>
-        public bool IsCheckConstraintOnInsertDisabled { get { return OptionFlag77; } set { var state = new CheckConstraintOnInsertState(); state.IsCheckConstraintOnInsertDisabledValue = value; OptionFlag77 = state.IsCheckConstraintOnInsertDisabledValue; Callbacks.Add(state.Apply); } }
+        public bool IsCheckConstraintOnInsertDisabled { get { return IsCheckConstraintOnInsertDisabledValue; } set { var state = new CheckConstraintOnInsertState(); state.IsCheckConstraintOnInsertDisabledValue = value; IsCheckConstraintOnInsertDisabledValue = state.IsCheckConstraintOnInsertDisabledValue; Callbacks.Add(state.Apply); } }
 
         /// <summary>
         /// Add the SqlBulkCopyOptions for the insert
@@ -54,47 +54,47 @@ namespace GarbeNia
         /// <summary>
         /// Control the KeepIdentity flag for the Merge.
         /// </summary>
-        public bool MergeKeepIdentity { get { return OptionFlag71; } set { var setter = new MergeKeepIdentitySetter(); setter.MergeKeepIdentityValue = value; OptionFlag71 = setter.MergeKeepIdentityValue; Callbacks.Add(setter.Apply); } }
+        public bool MergeKeepIdentity { get { return MergeKeepIdentityValue; } set { var setter = new MergeKeepIdentitySetter(); setter.MergeKeepIdentityValue = value; MergeKeepIdentityValue = setter.MergeKeepIdentityValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Control the KeepIdentity flag for the Synchronize.
         /// </summary>
-        public bool SynchronizeKeepidentity { get { return OptionFlag72; } set { var setter = new SynchronizeKeepIdentitySetter(); setter.SynchronizeKeepIdentityValue = value; OptionFlag72 = setter.SynchronizeKeepIdentityValue; Callbacks.Add(setter.Apply); } }
+        public bool SynchronizeKeepidentity { get { return SynchronizeKeepidentityValue; } set { var setter = new SynchronizeKeepIdentitySetter(); setter.SynchronizeKeepIdentityValue = value; SynchronizeKeepidentityValue = setter.SynchronizeKeepIdentityValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Control the KeepIdentity flag for the Insert.
         /// </summary>
-        public bool InsertKeepIdentity { get { return OptionFlag70; } set { var setter = new InsertKeepIdentitySetter(); setter.InsertKeepIdentityValue = value; OptionFlag70 = setter.InsertKeepIdentityValue; Callbacks.Add(setter.Apply); } }
+        public bool InsertKeepIdentity { get { return InsertKeepIdentityValue; } set { var setter = new InsertKeepIdentitySetter(); setter.InsertKeepIdentityValue = value; InsertKeepIdentityValue = setter.InsertKeepIdentityValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Control if the Encrypted Column are handled by the bulk operation.
         /// </summary>
-        public bool HasColumnEncrypted { get { return OptionFlag68; } set { var setter = new HasColumnEncryptedSetter(); setter.HasColumnEncryptedValue = value; OptionFlag68 = setter.HasColumnEncryptedValue; Callbacks.Add(setter.Apply); } }
+        public bool HasColumnEncrypted { get { return HasColumnEncryptedValue; } set { var setter = new HasColumnEncryptedSetter(); setter.HasColumnEncryptedValue = value; HasColumnEncryptedValue = setter.HasColumnEncryptedValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Control if a temporary table is used when processing Encrypted Column.
         /// </summary>
-        public bool UseTempDbForColumnEncrypted { get { return OptionFlag69; } set { var setter = new UseTempDbForColumnEncryptedSetter(); setter.UseTempDbForColumnEncryptedValue = value; OptionFlag69 = setter.UseTempDbForColumnEncryptedValue; Callbacks.Add(setter.Apply); } }
+        public bool UseTempDbForColumnEncrypted { get { return UseTempDbForColumnEncryptedValue; } set { var setter = new UseTempDbForColumnEncryptedSetter(); setter.UseTempDbForColumnEncryptedValue = value; UseTempDbForColumnEncryptedValue = setter.UseTempDbForColumnEncryptedValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Only perform the delete part of the synchronize method.
         /// </summary>
-        public bool SynchronizeOnlyDelete { get { return OptionFlag74; } set { var setter = new SynchronizeOnlyDeleteSetter(); setter.SynchronizeOnlyDeleteValue = value; OptionFlag74 = setter.SynchronizeOnlyDeleteValue; Callbacks.Add(setter.Apply); } }
+        public bool SynchronizeOnlyDelete { get { return SynchronizeOnlyDeleteValue; } set { var setter = new SynchronizeOnlyDeleteSetter(); setter.SynchronizeOnlyDeleteValue = value; SynchronizeOnlyDeleteValue = setter.SynchronizeOnlyDeleteValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Pass over the update part of the synchronize methods.
         /// </summary>
-        public bool SynchronizeIgnoreUpdate { get { return OptionFlag75; } set { var setter = new SynchronizeIgnoreUpdateSetter(); setter.SynchronizeIgnoreUpdateValue = value; OptionFlag75 = setter.SynchronizeIgnoreUpdateValue; Callbacks.Add(setter.Apply); } }
+        public bool SynchronizeIgnoreUpdate { get { return SynchronizeIgnoreUpdateValue; } set { var setter = new SynchronizeIgnoreUpdateSetter(); setter.SynchronizeIgnoreUpdateValue = value; SynchronizeIgnoreUpdateValue = setter.SynchronizeIgnoreUpdateValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Pass over the insert part of the synchronize methods.
         /// </summary>
-        public bool SynchronizeIgnoreInsert { get { return OptionFlag76; } set { var setter = new SynchronizeIgnoreInsertSetter(); setter.SynchronizeIgnoreInsertValue = value; OptionFlag76 = setter.SynchronizeIgnoreInsertValue; Callbacks.Add(setter.Apply); } }
+        public bool SynchronizeIgnoreInsert { get { return SynchronizeIgnoreInsertValue; } set { var setter = new SynchronizeIgnoreInsertSetter(); setter.SynchronizeIgnoreInsertValue = value; SynchronizeIgnoreInsertValue = setter.SynchronizeIgnoreInsertValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Allow to specify a query hint for the internal bulk operation query.
         /// </summary>
-        public string QueryHint { get { return SettingText35; } set { var setter = new QueryHintSetter(); setter.QueryHintValue = value; SettingText35 = setter.QueryHintValue; Callbacks.Add(setter.Apply); } }
+        public string QueryHint { get { return QueryHintValue; } set { var setter = new QueryHintSetter(); setter.QueryHintValue = value; QueryHintValue = setter.QueryHintValue; Callbacks.Add(setter.Apply); } }
         #endregion
 
         #region TemporaryTable
@@ -125,12 +125,12 @@ namespace GarbeNia
         /// Kept apart from TemporaryTableUseTableLock; each flag has its own field and its own
         /// queued step.
         /// </summary>
-        public bool UseTableLock { get { return OptionFlag82; } set { var setter = new UseTableLockSetter(); setter.UseTableLockValue = value; OptionFlag82 = setter.UseTableLockValue; Callbacks.Add(setter.Apply); } }
+        public bool UseTableLock { get { return UseTableLockValue; } set { var setter = new UseTableLockSetter(); setter.UseTableLockValue = value; UseTableLockValue = setter.UseTableLockValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Null or empty text is stored and queued as given; no validation is made here.
         /// </summary>
-        public string TableHintSql { get { return SettingText37; } set { var setter = new TableHintSqlSetter(); setter.TableHintSqlValue = value; SettingText37 = setter.TableHintSqlValue; Callbacks.Add(setter.Apply); } }
+        public string TableHintSql { get { return TableHintSqlValue; } set { var setter = new TableHintSqlSetter(); setter.TableHintSqlValue = value; TableHintSqlValue = setter.TableHintSqlValue; Callbacks.Add(setter.Apply); } }
         #endregion
 
         #endregion

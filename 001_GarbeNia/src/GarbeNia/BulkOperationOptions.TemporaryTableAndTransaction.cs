@@ -37,14 +37,14 @@ namespace GarbeNia
         /// </summary>
         public bool UsePermanentTable
         {
-            get { return OptionFlag83; }
+            get { return UsePermanentTableValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.UsePermanentTable = value;
                 });
-                OptionFlag83 = value;
+                UsePermanentTableValue = value;
             }
         }
 
@@ -53,14 +53,14 @@ namespace GarbeNia
         /// </summary>
         public bool TemporaryTableUseSameName
         {
-            get { return OptionFlag84; }
+            get { return TemporaryTableUseSameNameValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.TemporaryTableUseSameName = value;
                 });
-                OptionFlag84 = value;
+                TemporaryTableUseSameNameValue = value;
             }
         }
 
@@ -69,14 +69,14 @@ namespace GarbeNia
         /// </summary>
         public string TemporaryTableName
         {
-            get { return SettingText38; }
+            get { return TemporaryTableNameValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.TemporaryTableName = value;
                 });
-                SettingText38 = value;
+                TemporaryTableNameValue = value;
             }
         }
 
@@ -85,14 +85,14 @@ namespace GarbeNia
         /// </summary>
         public bool TemporaryTableCreate
         {
-            get { return OptionFlag87; }
+            get { return TemporaryTableCreateValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.TemporaryTableCreate = value;
                 });
-                OptionFlag87 = value;
+                TemporaryTableCreateValue = value;
             }
         }
 
@@ -101,14 +101,14 @@ namespace GarbeNia
         /// </summary>
         public bool TemporaryTableCreateAndDrop
         {
-            get { return OptionFlag88; }
+            get { return TemporaryTableCreateAndDropValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.TemporaryTableCreateAndDrop = value;
                 });
-                OptionFlag88 = value;
+                TemporaryTableCreateAndDropValue = value;
             }
         }
 
@@ -117,14 +117,14 @@ namespace GarbeNia
         /// </summary>
         public bool TemporaryTablePersist
         {
-            get { return OptionFlag85; }
+            get { return TemporaryTablePersistValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.TemporaryTablePersist = value;
                 });
-                OptionFlag85 = value;
+                TemporaryTablePersistValue = value;
             }
         }
 
@@ -133,14 +133,14 @@ namespace GarbeNia
         /// </summary>
         public bool TemporaryTableIsMemory
         {
-            get { return OptionFlag86; }
+            get { return TemporaryTableIsMemoryValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.TemporaryTableIsMemory = value;
                 });
-                OptionFlag86 = value;
+                TemporaryTableIsMemoryValue = value;
             }
         }
 
@@ -220,14 +220,14 @@ namespace GarbeNia
         /// </summary>
         public bool UnsafeMode
         {
-            get { return OptionFlag89; }
+            get { return UnsafeModeValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.UnsafeMode = value;
                 });
-                OptionFlag89 = value;
+                UnsafeModeValue = value;
             }
         }
 
@@ -236,14 +236,14 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateAllSourceMapped
         {
-            get { return OptionFlag91; }
+            get { return ValidateAllSourceMappedValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.ValidateAllSourceMapped = value;
                 });
-                OptionFlag91 = value;
+                ValidateAllSourceMappedValue = value;
             }
         }
 
@@ -252,14 +252,14 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateAllDestinationMapped
         {
-            get { return OptionFlag92; }
+            get { return ValidateAllDestinationMappedValue; }
             set
             {
                 Callbacks.Add(operation =>
                 {
                     operation.ValidateAllDestinationMapped = value;
                 });
-                OptionFlag92 = value;
+                ValidateAllDestinationMappedValue = value;
             }
         }
 

@@ -97,13 +97,13 @@ namespace GarbeNia
             // The typed getter sits over an untyped inherited slot. The cast succeeds only while
             // the slot holds null or an Expression<Func<TEntity, object>>. Anything else stored in
             // the slot from elsewhere makes the getter throw.
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot05;
+            get => (Expression<Func<TEntity, object>>?)ColumnInputExpressionValue;
             set
             {
                 // Every expression property below repeats this two-step pattern: store into the
                 // shared slot, then queue a callback. Keep both steps together when editing, or
                 // the getter and the applied operation will disagree.
-                ExpressionSlot05 = value;
+                ColumnInputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnInputExpression = value);
             }
         }
@@ -113,10 +113,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? ColumnInputOutputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot06;
+            get => (Expression<Func<TEntity, object>>?)ColumnInputOutputExpressionValue;
             set
             {
-                ExpressionSlot06 = value;
+                ColumnInputOutputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnInputOutputExpression = value);
             }
         }
@@ -126,10 +126,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? ColumnOutputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot07;
+            get => (Expression<Func<TEntity, object>>?)ColumnOutputExpressionValue;
             set
             {
-                ExpressionSlot07 = value;
+                ColumnOutputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnOutputExpression = value);
             }
         }
@@ -142,10 +142,10 @@ namespace GarbeNia
             // The AddOrUpdate properties map to slots 01, 03 and 02 in that order, so the slot
             // number does not follow declaration order. Check the slot, not the position, when
             // adding a property, so that two properties never share one slot.
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot01;
+            get => (Expression<Func<TEntity, object>>?)ColumnAddOrUpdateInputExpressionValue;
             set
             {
-                ExpressionSlot01 = value;
+                ColumnAddOrUpdateInputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnAddOrUpdateInputExpression = value);
             }
         }
@@ -155,10 +155,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? ColumnAddOrUpdateOutputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot03;
+            get => (Expression<Func<TEntity, object>>?)ColumnAddOrUpdateOutputExpressionValue;
             set
             {
-                ExpressionSlot03 = value;
+                ColumnAddOrUpdateOutputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnAddOrUpdateOutputExpression = value);
             }
         }
@@ -168,10 +168,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? ColumnAddOrUpdateInputOutputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot02;
+            get => (Expression<Func<TEntity, object>>?)ColumnAddOrUpdateInputOutputExpressionValue;
             set
             {
-                ExpressionSlot02 = value;
+                ColumnAddOrUpdateInputOutputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnAddOrUpdateInputOutputExpression = value);
             }
         }
@@ -184,10 +184,10 @@ namespace GarbeNia
             // This property owns slot 04. Reusing the slot for another property would make the two
             // getters read each other's value, while their callbacks still set different operation
             // members.
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot04;
+            get => (Expression<Func<TEntity, object>>?)QueryFilterPrimaryKeyExpressionValue;
             set
             {
-                ExpressionSlot04 = value;
+                QueryFilterPrimaryKeyExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).QueryFilterPrimaryKeyExpression = value);
             }
         }
@@ -225,10 +225,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? ColumnPrimaryKeyExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot08;
+            get => (Expression<Func<TEntity, object>>?)ColumnPrimaryKeyExpressionValue;
             set
             {
-                ExpressionSlot08 = value;
+                ColumnPrimaryKeyExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnPrimaryKeyExpression = value);
             }
         }
@@ -238,10 +238,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? ColumnSynchronizeDeleteKeySubsetExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot09;
+            get => (Expression<Func<TEntity, object>>?)ColumnSynchronizeDeleteKeySubsetExpressionValue;
             set
             {
-                ExpressionSlot09 = value;
+                ColumnSynchronizeDeleteKeySubsetExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).ColumnSynchronizeDeleteKeySubsetExpression = value);
             }
         }
@@ -253,10 +253,10 @@ namespace GarbeNia
         {
             // The ignore expressions use slots 15, 10, 16, 11, 12, 13 and 14 in declaration order,
             // so the numbering is not sequential here either.
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot15;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnInsertExpressionValue;
             set
             {
-                ExpressionSlot15 = value;
+                IgnoreOnInsertExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnInsertExpression = value);
             }
         }
@@ -266,10 +266,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreColumnOutputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot10;
+            get => (Expression<Func<TEntity, object>>?)IgnoreColumnOutputExpressionValue;
             set
             {
-                ExpressionSlot10 = value;
+                IgnoreColumnOutputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreColumnOutputExpression = value);
             }
         }
@@ -279,10 +279,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot16;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnUpdateExpressionValue;
             set
             {
-                ExpressionSlot16 = value;
+                IgnoreOnUpdateExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnUpdateExpression = value);
             }
         }
@@ -292,10 +292,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnMergeInsertExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot11;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnMergeInsertExpressionValue;
             set
             {
-                ExpressionSlot11 = value;
+                IgnoreOnMergeInsertExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnMergeInsertExpression = value);
             }
         }
@@ -305,10 +305,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnMergeUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot12;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnMergeUpdateExpressionValue;
             set
             {
-                ExpressionSlot12 = value;
+                IgnoreOnMergeUpdateExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnMergeUpdateExpression = value);
             }
         }
@@ -318,10 +318,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnSynchronizeInsertExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot13;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnSynchronizeInsertExpressionValue;
             set
             {
-                ExpressionSlot13 = value;
+                IgnoreOnSynchronizeInsertExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnSynchronizeInsertExpression = value);
             }
         }
@@ -331,10 +331,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnSynchronizeUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot14;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnSynchronizeUpdateExpressionValue;
             set
             {
-                ExpressionSlot14 = value;
+                IgnoreOnSynchronizeUpdateExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnSynchronizeUpdateExpression = value);
             }
         }
@@ -344,13 +344,13 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? MergeMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot17;
+            get => (Expression<Func<TEntity, object>>?)MergeMatchedAndConditionExpressionValue;
             set
             {
                 // Each condition property comes in a pair: the plain form and a OneNot form. The
                 // members of a pair use separate slots and separate callbacks, so setting one
                 // never clears or replaces the other.
-                ExpressionSlot17 = value;
+                MergeMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).MergeMatchedAndConditionExpression = value);
             }
         }
@@ -361,10 +361,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? MergeMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot18;
+            get => (Expression<Func<TEntity, object>>?)MergeMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot18 = value;
+                MergeMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).MergeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -374,10 +374,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? UpdateMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot19;
+            get => (Expression<Func<TEntity, object>>?)UpdateMatchedAndConditionExpressionValue;
             set
             {
-                ExpressionSlot19 = value;
+                UpdateMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).UpdateMatchedAndConditionExpression = value);
             }
         }
@@ -387,10 +387,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? UpdateMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot20;
+            get => (Expression<Func<TEntity, object>>?)UpdateMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot20 = value;
+                UpdateMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).UpdateMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -429,10 +429,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? SynchronizeMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot23;
+            get => (Expression<Func<TEntity, object>>?)SynchronizeMatchedAndConditionExpressionValue;
             set
             {
-                ExpressionSlot23 = value;
+                SynchronizeMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).SynchronizeMatchedAndConditionExpression = value);
             }
         }
@@ -442,10 +442,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? SynchronizeMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot24;
+            get => (Expression<Func<TEntity, object>>?)SynchronizeMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot24 = value;
+                SynchronizeMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).SynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -456,10 +456,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnMergeMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot25;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnMergeMatchedAndConditionExpressionValue;
             set
             {
-                ExpressionSlot25 = value;
+                IgnoreOnMergeMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnMergeMatchedAndConditionExpression = value);
             }
         }
@@ -470,10 +470,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot26;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot26 = value;
+                IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnMergeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -483,10 +483,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnDeleteMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot27;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnDeleteMatchedAndConditionExpressionValue;
             set
             {
-                ExpressionSlot27 = value;
+                IgnoreOnDeleteMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnDeleteMatchedAndConditionExpression = value);
             }
         }
@@ -496,10 +496,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot28;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot28 = value;
+                IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -509,10 +509,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot29;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnUpdateMatchedAndConditionExpressionValue;
             set
             {
-                ExpressionSlot29 = value;
+                IgnoreOnUpdateMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnUpdateMatchedAndConditionExpression = value);
             }
         }
@@ -522,10 +522,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot30;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot30 = value;
+                IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnUpdateMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -536,10 +536,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot31;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnSynchronizeMatchedAndConditionExpressionValue;
             set
             {
-                ExpressionSlot31 = value;
+                IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnSynchronizeMatchedAndConditionExpression = value);
             }
         }
@@ -549,10 +549,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot32;
+            get => (Expression<Func<TEntity, object>>?)IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
             set
             {
-                ExpressionSlot32 = value;
+                IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).IgnoreOnSynchronizeMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -631,10 +631,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? CoalesceDestinationOnUpdateExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot38;
+            get => (Expression<Func<TEntity, object>>?)CoalesceDestinationOnUpdateExpressionValue;
             set
             {
-                ExpressionSlot38 = value;
+                CoalesceDestinationOnUpdateExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).CoalesceDestinationOnUpdateExpression = value);
             }
         }
@@ -644,10 +644,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? OnMergeUpdateInputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot39;
+            get => (Expression<Func<TEntity, object>>?)OnMergeUpdateInputExpressionValue;
             set
             {
-                ExpressionSlot39 = value;
+                OnMergeUpdateInputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).OnMergeUpdateInputExpression = value);
             }
         }
@@ -657,10 +657,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? OnMergeInsertInputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot40;
+            get => (Expression<Func<TEntity, object>>?)OnMergeInsertInputExpressionValue;
             set
             {
-                ExpressionSlot40 = value;
+                OnMergeInsertInputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).OnMergeInsertInputExpression = value);
             }
         }
@@ -670,10 +670,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? OnSynchronizeUpdateInputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot41;
+            get => (Expression<Func<TEntity, object>>?)OnSynchronizeUpdateInputExpressionValue;
             set
             {
-                ExpressionSlot41 = value;
+                OnSynchronizeUpdateInputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).OnSynchronizeUpdateInputExpression = value);
             }
         }
@@ -683,10 +683,10 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>>? OnSynchronizeInsertInputExpression
         {
-            get => (Expression<Func<TEntity, object>>?)ExpressionSlot42;
+            get => (Expression<Func<TEntity, object>>?)OnSynchronizeInsertInputExpressionValue;
             set
             {
-                ExpressionSlot42 = value;
+                OnSynchronizeInsertInputExpressionValue = value;
                 Callbacks.Add(x => ((BulkOperation<TEntity>)x).OnSynchronizeInsertInputExpression = value);
             }
         }
