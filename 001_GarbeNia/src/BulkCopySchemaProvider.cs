@@ -50,7 +50,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
         return column.Column != null && column.Column.DbType != null && column.Column.DbType.ToString() == "Unknown";
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get { return this._bulkInsert; }
     }
@@ -58,7 +58,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
     /// <summary>
     /// Returns the batches planned by the local infile check.
     /// </summary>
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return this._upsertMerge.Execute(Operation);
     }
@@ -66,7 +66,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
     /// <summary>
     /// Runs the given batches through the bulk copy writer.
     /// </summary>
-    internal override void SetColumns(List<BulkBatch> list)
+    internal override void RunBatches(List<BulkBatch> list)
     {
         this._bulkInsert.Execute(list);
     }

@@ -203,7 +203,7 @@ internal class BulkExecutor4
 		foreach (var action in actions.Where(x => x.Options == ColumnKind.CreateTemporaryTable))
 		{
 			command = connection.CreateCommand();
-			action.Operation.Mapper.Metadata.PrepareOutputCommand(action, command);
+			action.Operation.Mapper.BatchExecutor.PrepareOutputCommand(action, command);
 			commands.Add(command);
 		}
 
@@ -224,13 +224,13 @@ internal class BulkExecutor4
 			mergeActions.Add(action);
 		}
 
-		mergeActions.ForEach(x => x.Operation.Mapper.Metadata.Execute(new List<BulkBatch> { x }));
+		mergeActions.ForEach(x => x.Operation.Mapper.BatchExecutor.Execute(new List<BulkBatch> { x }));
 
 		foreach (var action in actions.Where(x => x.Options == ColumnKind.Group))
 		{
 			// TryExecuteParallel checks only actions[0]. A match here dispatches the whole list,
 			// and nothing after this loop runs.
-			if (action.Operation.Mapper.Metadata.TryExecuteParallel(actions))
+			if (action.Operation.Mapper.BatchExecutor.TryExecuteParallel(actions))
 			{
 				return;
 			}
@@ -238,7 +238,7 @@ internal class BulkExecutor4
 
 		foreach (var action in actions.Where(x => x.Options == ColumnKind.Chunk))
 		{
-			if (action.Operation.Mapper.Metadata.TryExecuteBatched(actions))
+			if (action.Operation.Mapper.BatchExecutor.TryExecuteBatched(actions))
 			{
 				return;
 			}
@@ -257,7 +257,7 @@ internal class BulkExecutor4
 
 		bulkCopyActions.ForEach(x =>
 		{
-			x.Operation.Mapper.Metadata.Execute(new List<BulkBatch> { x });
+			x.Operation.Mapper.BatchExecutor.Execute(new List<BulkBatch> { x });
 			RaiseCompletionEvents(x.Operation);
 		});
 	}
@@ -1321,7 +1321,7 @@ internal class BulkExecutor4
 			}
 
 			command = connection.CreateCommand();
-			action.Operation.Mapper.Metadata.PrepareOutputCommand(action, command);
+			action.Operation.Mapper.BatchExecutor.PrepareOutputCommand(action, command);
 
 			commands.Add(new Tuple<DbCommand, Action<DataTable>>(command, null));
 		}
@@ -1381,7 +1381,7 @@ internal class BulkExecutor4
 		{
 			if (action.Options == ColumnKind.Group)
 			{
-				if (action.Operation.Mapper.Metadata.TryExecuteParallel(actions))
+				if (action.Operation.Mapper.BatchExecutor.TryExecuteParallel(actions))
 				{
 					return;
 				}
@@ -1389,7 +1389,7 @@ internal class BulkExecutor4
 
 			if (action.Options == ColumnKind.Chunk)
 			{
-				if (action.Operation.Mapper.Metadata.TryExecuteBatched(actions))
+				if (action.Operation.Mapper.BatchExecutor.TryExecuteBatched(actions))
 				{
 					return;
 				}
@@ -1424,7 +1424,7 @@ internal class BulkExecutor4
 		{
 			bulkOperations.ForEach(x =>
 			{
-				x.Operation.Mapper.Metadata.Execute(new List<BulkBatch> { x });
+				x.Operation.Mapper.BatchExecutor.Execute(new List<BulkBatch> { x });
 
 				// Only bulk copy and Rows batches raise completion events here. For merge batches,
 				// the events are left to whatever runs them.
@@ -1466,45 +1466,45 @@ internal class BulkExecutor4
 
 		if (action.Operation.ActionType == BulkOperationActionType.Insert)
 		{
-			action.Operation.Mapper.Metadata.ApplyInsertCommand(action, command);
-			action.Operation.Mapper.Metadata.ApplyInsertOptions(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyInsertCommand(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyInsertOptions(action, command);
 
 			if (action.Operation.UseAudit ||
 				action.Operation.Context.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Metadata.OnInsertTableLoaded(action, dt);
+					action.Operation.Mapper.BatchExecutor.OnInsertTableLoaded(action, dt);
 					RaiseCompletionEvents(action.Operation);
 				};
 			}
 		}
 		else if (action.Operation.ActionType == BulkOperationActionType.Merge)
 		{
-			action.Operation.Mapper.Metadata.ApplyMergeCommand(action, command);
-			action.Operation.Mapper.Metadata.ApplyMergeOptions(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyMergeCommand(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyMergeOptions(action, command);
 
 			if (action.Operation.UseAudit ||
 				action.Operation.Context.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Metadata.OnMergeTableLoaded(action, dt);
+					action.Operation.Mapper.BatchExecutor.OnMergeTableLoaded(action, dt);
 					RaiseCompletionEvents(action.Operation);
 				};
 			}
 		}
 		else if (action.Operation.ActionType == BulkOperationActionType.Update)
 		{
-			action.Operation.Mapper.Metadata.ApplyUpdateCommand(action, command);
-			action.Operation.Mapper.Metadata.ApplyUpdateOptions(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyUpdateCommand(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyUpdateOptions(action, command);
 
 			if (action.Operation.UseAudit ||
 				action.Operation.Context.OutputColumns.Count > 0 && action.Operation.ActionType != BulkOperationActionType.Delete)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Metadata.OnUpdateTableLoaded(action, dt);
+					action.Operation.Mapper.BatchExecutor.OnUpdateTableLoaded(action, dt);
 
 					if (action.Operation.Context.CheckConcurrency)
 					{
@@ -1526,14 +1526,14 @@ internal class BulkExecutor4
 		}
 		else if (action.Operation.ActionType == BulkOperationActionType.Delete)
 		{
-			action.Operation.Mapper.Metadata.ApplyDeleteCommand(action, command);
-			action.Operation.Mapper.Metadata.ApplyDeleteOptions(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyDeleteCommand(action, command);
+			action.Operation.Mapper.BatchExecutor.ApplyDeleteOptions(action, command);
 
 			if (action.Operation.UseAudit || action.Operation.Context.CheckConcurrency)
 			{
 				callback = dt =>
 				{
-					action.Operation.Mapper.Metadata.OnDeleteTableLoaded(action, dt);
+					action.Operation.Mapper.BatchExecutor.OnDeleteTableLoaded(action, dt);
 
 					if (action.Operation.Context.CheckConcurrency)
 					{

@@ -14,15 +14,15 @@ internal abstract class BulkOperationBase
     internal static string SubsetPrefix = "ZZZSUBSET_";
     internal BulkOperation Operation;
 
-    internal abstract BulkExecutor4 Metadata { get; }
+    internal abstract BulkExecutor4 BatchExecutor { get; }
 
     internal abstract Table GetTable();
 
     internal abstract string GetName();
 
-    internal abstract List<BulkBatch> GetColumns();
+    internal abstract List<BulkBatch> PlanBatches();
 
-    internal abstract void SetColumns(List<BulkBatch> columns);
+    internal abstract void RunBatches(List<BulkBatch> columns);
 
     internal abstract string QuoteIdentifier(string inputSql);
 

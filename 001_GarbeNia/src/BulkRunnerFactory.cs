@@ -3,7 +3,7 @@
 /// </summary>
 internal class BulkRunnerFactory : RetryPolicy {
 	public BulkRunnerFactory() {
-		gtn = new BulkCommandRunner();
-		gto = new BulkRunnerOptions();
+		Executor = new BulkCommandRunner();
+		Planner = new BulkRunnerOptions();
 	}
 }

@@ -44,17 +44,17 @@ internal class ConnectionDialect : MySqlDialect
         }
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get { return defaultBulkWriter; }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return bulkRunner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> batches)
+    internal override void RunBatches(List<BulkBatch> batches)
     {
         defaultBulkWriter.Execute(batches);
     }

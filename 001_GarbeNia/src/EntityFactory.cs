@@ -3,7 +3,7 @@
 /// </summary>
 internal class EntityFactory : RetryPolicy {
 	public EntityFactory() {
-		gtn = new EntityBatchExecutor();
-		gto = new EntityExecutorOptions();
+		Executor = new EntityBatchExecutor();
+		Planner = new EntityExecutorOptions();
 	}
 }

@@ -195,7 +195,7 @@ internal class InMemoryDialect : BulkOperationBase
     /// Gets the execute provider.
     /// </summary>
     /// <value> The type of the provider.</value>
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get
         {
@@ -209,14 +209,14 @@ internal class InMemoryDialect : BulkOperationBase
     /// <returns>
     /// Returns the batches to execute.
     /// </returns>
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return BatchDeleteProvider.Execute(Operation);
     }
 
     /// <summary>Executes with the right-provider the specified batches.</summary>
     /// <param name="bulkOperations">The batches.</param>
-    internal override void SetColumns(List<BulkBatch> bulkOperations)
+    internal override void RunBatches(List<BulkBatch> bulkOperations)
     {
         ExecuteProviderMemory.Execute(bulkOperations);
     }

@@ -327,7 +327,7 @@ AND table_name = @tableName
 
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get
         {
@@ -335,12 +335,12 @@ AND table_name = @tableName
         }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return ReadExecutor.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> storePropertyList)
+    internal override void RunBatches(List<BulkBatch> storePropertyList)
     {
         WriteExecutor.Execute(storePropertyList);
     }

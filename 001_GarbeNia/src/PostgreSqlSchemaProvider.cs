@@ -842,14 +842,14 @@ WHERE {0} TABLE_NAME = @TableName
         Operation.InternalBatchSize = Math.Min(Operation.InternalBatchSize, maxRows);
     }
 
-    internal override BulkExecutor4 Metadata { get { return BatchWriter; } }
+    internal override BulkExecutor4 BatchExecutor { get { return BatchWriter; } }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return Reader.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> batches)
+    internal override void RunBatches(List<BulkBatch> batches)
     {
         BatchWriter.Execute(batches);
     }

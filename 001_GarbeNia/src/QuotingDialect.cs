@@ -154,17 +154,17 @@ internal class QuotingDialect : BulkOperationBase
     {
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get { return bulkOperationAuditor; }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return bulkExecutor2.Execute(this.Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> batches)
+    internal override void RunBatches(List<BulkBatch> batches)
     {
         bulkOperationAuditor.Execute(batches);
     }

@@ -9,25 +9,25 @@ using GarbeNia.Internal.InformationSchema;
 
 /// <summary>
 /// The SQL Server dialect: its schema reader (cached by server, database and table), its quoting,
-/// the executor that runs the batches (gtn) and the planner that makes them (gto). It also holds
+/// the executor that runs the batches (Executor) and the planner that makes them (Planner). It also holds
 /// the retry of transient errors shared by the SQL Server executors.
 /// </summary>
 internal class RetryPolicy : BulkOperationBase
 {
-    internal SqlBulkOperationExecutor gtn = new SqlBulkOperationExecutor();
+    internal SqlBulkOperationExecutor Executor = new SqlBulkOperationExecutor();
 
-    internal TempTableSelector gto = new TempTableSelector();
+    internal TempTableSelector Planner = new TempTableSelector();
 
-    internal override BulkExecutor4 Metadata => gtn;
+    internal override BulkExecutor4 BatchExecutor => Executor;
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
-        return gto.Execute(Operation);
+        return Planner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> columns)
+    internal override void RunBatches(List<BulkBatch> columns)
     {
-        gtn.Execute(columns);
+        Executor.Execute(columns);
     }
 
     internal override string GetName()

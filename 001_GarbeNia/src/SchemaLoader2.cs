@@ -489,14 +489,14 @@ order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
         return table.Contains(".") ? table.Split('.')[1] : table;
     }
 
-    internal override BulkExecutor4 Metadata => Executor;
+    internal override BulkExecutor4 BatchExecutor => Executor;
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return Builder.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> columnsResult)
+    internal override void RunBatches(List<BulkBatch> columnsResult)
     {
         Executor.Execute(columnsResult);
     }

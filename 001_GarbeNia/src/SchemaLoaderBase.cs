@@ -14,14 +14,14 @@ internal abstract class SchemaLoaderBase : BulkOperationBase
 
     internal BulkExecutor3 Planner;
 
-    internal override BulkExecutor4 Metadata => Executor;
+    internal override BulkExecutor4 BatchExecutor => Executor;
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return Planner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> columns)
+    internal override void RunBatches(List<BulkBatch> columns)
     {
         Executor.Execute(columns);
     }

@@ -29,18 +29,18 @@ internal class SchemaTableProvider : BulkSchemaProvider
         }
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         // Returns the same executor instance for the life of this provider.
         get { return commandExecutor; }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return operationRunner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> batches)
+    internal override void RunBatches(List<BulkBatch> batches)
     {
         commandExecutor.Execute(batches);
     }

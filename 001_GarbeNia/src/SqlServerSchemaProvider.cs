@@ -42,7 +42,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkOperationDelegateFactory
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get { return _commandHandler; }
     }
@@ -51,7 +51,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkOperationGetAllMatchingEntities
 
-    internal override System.Collections.Generic.List<BulkBatch> GetColumns()
+    internal override System.Collections.Generic.List<BulkBatch> PlanBatches()
     {
         return _resultCollector.Execute(Operation);
     }
@@ -60,7 +60,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkOperationHandleMatchedEntities
 
-    internal override void SetColumns(System.Collections.Generic.List<BulkBatch> i)
+    internal override void RunBatches(System.Collections.Generic.List<BulkBatch> i)
     {
         _commandHandler.Execute(i);
     }

@@ -224,7 +224,7 @@ internal class BulkSchemaProvider : BulkOperationBase
         Operation.BatchSize = Math.Min(Operation.BatchSize, paramLimit);
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get
         {
@@ -232,12 +232,12 @@ internal class BulkSchemaProvider : BulkOperationBase
         }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return this.Executor.Execute(this.Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> list)
+    internal override void RunBatches(List<BulkBatch> list)
     {
         this.BulkWriter.Execute(list);
     }

@@ -122,14 +122,14 @@ internal class TableInfoReader : BulkOperationBase
     {
     }
 
-    internal override BulkExecutor4 Metadata => bulkOperationProvider;
+    internal override BulkExecutor4 BatchExecutor => bulkOperationProvider;
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return bulkOperationRunner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> commandToTableDefined)
+    internal override void RunBatches(List<BulkBatch> commandToTableDefined)
     {
         bulkOperationProvider.Execute(commandToTableDefined);
     }

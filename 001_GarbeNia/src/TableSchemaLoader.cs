@@ -519,15 +519,15 @@ internal class TableSchemaLoader : PostgreSqlSchemaProvider
         return GetTables(false, new string[] { Operation.Context.TableName });
     }
 
-    internal override BulkExecutor4 Metadata => bulkExecutor;
+    internal override BulkExecutor4 BatchExecutor => bulkExecutor;
     readonly BulkOperationExecutor2 bulkExecutor = new BulkOperationExecutor2();
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return guidTableOperation.Execute(Operation);
     }
 
     readonly GuidTableBulkOperation guidTableOperation = new GuidTableBulkOperation();
-    internal override void SetColumns(List<BulkBatch> batches)
+    internal override void RunBatches(List<BulkBatch> batches)
     {
         bulkExecutor.Execute(batches);
     }

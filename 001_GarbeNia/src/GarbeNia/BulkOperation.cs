@@ -222,8 +222,8 @@ namespace GarbeNia
         {
             BulkOperationExecuting?.Invoke(this);
 
-            var columns = Mapper.GetColumns();
-            Mapper.SetColumns(columns);
+            var columns = Mapper.PlanBatches();
+            Mapper.RunBatches(columns);
 
             // Without list retention, or with no list yet, the audit list is replaced by a
             // snapshot of the bag. With retention and an existing list, entries are appended
