@@ -209,19 +209,19 @@ internal partial class BulkCommandBuilder2
     }
 
     /// <summary>
-    /// Rebuilt on every call into the shared SpareText07 field, which BuildValueListWhenSet also
+    /// Rebuilt on every call into the shared UpdateColumnList field, which BuildValueListWhenSet also
     /// writes. "1" stands in for an empty list so that the SELECT still has an expression.
     /// </summary>
     public string BuildValueList(BulkBatch info)
     {
-        this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.EscapedName));
+        this.UpdateColumnList = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.EscapedName));
 
-        if (string.IsNullOrEmpty(this.SpareText07))
+        if (string.IsNullOrEmpty(this.UpdateColumnList))
         {
-            this.SpareText07 = "1";
+            this.UpdateColumnList = "1";
         }
 
-        return this.SpareText07;
+        return this.UpdateColumnList;
     }
 
     /// <summary>
@@ -231,19 +231,19 @@ internal partial class BulkCommandBuilder2
     {
         if (info.Operation.Context.UseAllColumns)
         {
-            this.SpareText07 = "1";
+            this.UpdateColumnList = "1";
         }
         else
         {
-            this.SpareText07 = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.EscapedName));
+            this.UpdateColumnList = string.Join(", ", info.Operation.Context.UpdateColumns.Select(x => x.EscapedName));
         }
 
-        if (string.IsNullOrEmpty(this.SpareText07))
+        if (string.IsNullOrEmpty(this.UpdateColumnList))
         {
-            this.SpareText07 = "1";
+            this.UpdateColumnList = "1";
         }
 
-        return this.SpareText07;
+        return this.UpdateColumnList;
     }
 
     /// <summary>
@@ -280,9 +280,9 @@ internal partial class BulkCommandBuilder2
 
     public string BuildDeleteSql(BulkBatch info)
     {
-        if (!string.IsNullOrEmpty(this.DeleteSql2))
+        if (!string.IsNullOrEmpty(this.DeleteOutputCommandText))
         {
-            return this.DeleteSql2;
+            return this.DeleteOutputCommandText;
         }
 
         // Destination-side values are read through alias B, which is the joined destination row.
@@ -319,11 +319,11 @@ internal partial class BulkCommandBuilder2
         // The match condition is written with DestinationTable and StagingTable as aliases; this
         // statement uses B and A, so every occurrence is renamed. Any column or property name
         // containing either word is renamed too.
-        this.DeleteSql2 = template
+        this.DeleteOutputCommandText = template
             .Replace("@(IsLock)", lockHint)
             .Replace("@(Model.ConcurrencyCondition)", this.BuildMatchCondition(info).Replace("DestinationTable", "B").Replace("StagingTable", "A"));
 
-        return this.DeleteSql2;
+        return this.DeleteOutputCommandText;
     }
 
     public string BuildInsertOutputSql(BulkBatch info)

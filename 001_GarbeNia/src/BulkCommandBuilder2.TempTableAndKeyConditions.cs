@@ -33,20 +33,20 @@ internal partial class BulkCommandBuilder2
             // ZZZ_Index
             columns.Add(bulk.Operation.Context.InformationSchemaTable.IsSqlAzure ? "ZZZ_Index INT NOT NULL" : "ZZZ_Index INT NULL");
 
-            // No deleted columns are added when iqk is null, even if the flag is set.
+            // No deleted columns are added when OutputDeletedColumns is null, even if the flag is set.
             if (includeDeletedColumns)
             {
                 if (bulk.Operation.Context.OutputDeletedColumns != null)
                 {
-                    // When iqh is set, a single ZZZ_Deleted marker is used even if iqk lists
-                    // columns. An empty iqk also falls back to that marker.
-                    if (bulk.Operation.Context.iqh)
+                    // When UseDeletedMarker is set, a single ZZZ_Deleted marker is used even if OutputDeletedColumns lists
+                    // columns. An empty OutputDeletedColumns also falls back to that marker.
+                    if (bulk.Operation.Context.UseDeletedMarker)
                     {
                         columns.Add("ZZZ_Deleted INT NULL");
                     }
                     else if (bulk.Operation.Context.OutputDeletedColumns.Count > 0)
                     {
-                        columns.AddRange(bulk.Operation.Context.OutputDeletedColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grq));
+                        columns.AddRange(bulk.Operation.Context.OutputDeletedColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.DeletedColumnDeclaration));
                     }
                     else
                     {
@@ -59,15 +59,15 @@ internal partial class BulkCommandBuilder2
             {
                 if (bulk.Operation.Context.OutputInsertedColumns != null)
                 {
-                    // When iqh is set, the inserted columns come from iqi rather than from
+                    // When UseDeletedMarker is set, the inserted columns come from StagingInsertedColumns rather than from
                     // OutputInsertedColumns.
-                    if (bulk.Operation.Context.iqh)
+                    if (bulk.Operation.Context.UseDeletedMarker)
                     {
-                        columns.AddRange(bulk.Operation.Context.iqi.Select<Column, string>(DelegateCache.SelectorFactory.grr));
+                        columns.AddRange(bulk.Operation.Context.StagingInsertedColumns.Select<Column, string>(DelegateCache.SelectorFactory.InsertedSchemaColumnDeclaration));
                     }
                     else if (bulk.Operation.Context.OutputInsertedColumns.Count > 0)
                     {
-                        columns.AddRange(bulk.Operation.Context.OutputInsertedColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grs));
+                        columns.AddRange(bulk.Operation.Context.OutputInsertedColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.InsertedColumnDeclaration));
                     }
                     else
                     {
@@ -120,7 +120,7 @@ internal partial class BulkCommandBuilder2
                 }
                 else
                 {
-                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grt));
+                    this.InsertPrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.InsertKeyEquality));
                 }
 
                 // The user formula is wrapped in parentheses so an OR inside it cannot escape the
@@ -136,24 +136,24 @@ internal partial class BulkCommandBuilder2
         }
         else if (bulk.Operation.ActionType == BulkOperationActionType.Update)
         {
-            if (string.IsNullOrEmpty(this.SpareText19))
+            if (string.IsNullOrEmpty(this.UpdatePrimaryKeyCondition))
             {
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.SpareText19 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
+                    this.UpdatePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
-                    this.SpareText19 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gru));
+                    this.UpdatePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.UpdateKeyEquality));
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.UpdatePrimaryKeyAndFormula))
                 {
-                    this.SpareText19 += " AND ( " + bulk.Operation.UpdatePrimaryKeyAndFormula + " )";
+                    this.UpdatePrimaryKeyCondition += " AND ( " + bulk.Operation.UpdatePrimaryKeyAndFormula + " )";
                 }
             }
 
-            return this.SpareText19;
+            return this.UpdatePrimaryKeyCondition;
         }
         else if (bulk.Operation.ActionType == BulkOperationActionType.Delete)
         {
@@ -165,7 +165,7 @@ internal partial class BulkCommandBuilder2
                 }
                 else
                 {
-                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grv));
+                    this.DeletePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.DeleteKeyEquality));
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.DeletePrimaryKeyAndFormula))
@@ -186,7 +186,7 @@ internal partial class BulkCommandBuilder2
                 }
                 else
                 {
-                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grw));
+                    this.MergePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.MergeKeyEquality));
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.MergePrimaryKeyAndFormula))
@@ -200,19 +200,19 @@ internal partial class BulkCommandBuilder2
         else if (bulk.Operation.ActionType == BulkOperationActionType.Synchronize)
         {
             // Synchronize has no user AND-formula, unlike the other actions.
-            if (string.IsNullOrEmpty(this.SpareText20))
+            if (string.IsNullOrEmpty(this.SynchronizePrimaryKeyCondition))
             {
                 if (!bulk.Operation.DisablePrimaryKeyNullCheck && bulk.Operation.Context.PrimaryKeyColumns.Count > 1)
                 {
-                    this.SpareText20 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
+                    this.SynchronizePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(nullSafeKey));
                 }
                 else
                 {
-                    this.SpareText20 = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grx));
+                    this.SynchronizePrimaryKeyCondition = string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.SynchronizeKeyEquality));
                 }
             }
 
-            return this.SpareText20;
+            return this.SynchronizePrimaryKeyCondition;
         }
 
         // Any action other than Insert, Update, Delete, Merge or Synchronize throws.
@@ -284,7 +284,7 @@ internal partial class BulkCommandBuilder2
             }
             else
             {
-                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.Context.SubsetColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gry));
+                this.SourceKeyCondition = string.Join(" AND ", bulk.Operation.Context.SubsetColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.SubsetKeyEquality));
             }
         }
 
@@ -300,22 +300,22 @@ internal partial class BulkCommandBuilder2
                 // Explicit delete columns in irv take precedence. iru is used only when irv is
                 // empty.
                 List<ColumnMapping2> deleteColumns = bulk.Operation.Context.DeleteKeyColumns.Count > 0 ? bulk.Operation.Context.DeleteKeyColumns : bulk.Operation.Context.DeleteColumns;
-                this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.grz));
+                this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.DeleteColumnName));
             }
 
             return this.DeleteColumnList;
         }
 
-        if (string.IsNullOrEmpty(this.InsertColumnList2))
+        if (string.IsNullOrEmpty(this.InsertStagingColumnList))
         {
-            this.InsertColumnList2 = string.Join(", ", bulk.Operation.Context.InputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsa));
+            this.InsertStagingColumnList = string.Join(", ", bulk.Operation.Context.InputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.InsertColumnName));
         }
 
-        return this.InsertColumnList2;
+        return this.InsertStagingColumnList;
     }
 
     /// <summary>
-    /// Shares the DeleteColumnList and InsertColumnList2 cache fields with BuildColumnList.
+    /// Shares the DeleteColumnList and InsertStagingColumnList cache fields with BuildColumnList.
     /// Whichever method runs first on an instance fixes the text both return, even though their
     /// selectors differ.
     /// </summary>
@@ -326,18 +326,18 @@ internal partial class BulkCommandBuilder2
             if (string.IsNullOrEmpty(this.DeleteColumnList))
             {
                 List<ColumnMapping2> deleteColumns = bulk.Operation.Context.DeleteKeyColumns.Count > 0 ? bulk.Operation.Context.DeleteKeyColumns : bulk.Operation.Context.DeleteColumns;
-                this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsb));
+                this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.DeleteColumnNameForCopy));
             }
 
             return this.DeleteColumnList;
         }
 
-        if (string.IsNullOrEmpty(this.InsertColumnList2))
+        if (string.IsNullOrEmpty(this.InsertStagingColumnList))
         {
-            this.InsertColumnList2 = string.Join(", ", bulk.Operation.Context.InputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsc));
+            this.InsertStagingColumnList = string.Join(", ", bulk.Operation.Context.InputColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.InsertColumnNameForCopy));
         }
 
-        return this.InsertColumnList2;
+        return this.InsertStagingColumnList;
     }
 
     public string BuildNotMatchedCondition(BulkBatch bulk)
@@ -364,7 +364,7 @@ internal partial class BulkCommandBuilder2
                         // existing WHERE clause. It keeps the first row per ZZZ_Row_Number, plus
                         // later rows that satisfy the key comparison.
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsd)));
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.InsertKeyIsNull)));
                         sb.AppendLine("))");
                         this.InsertNotMatchedFilter = sb.ToString();
                     }
@@ -398,7 +398,7 @@ internal partial class BulkCommandBuilder2
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gse)));
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.MergeKeyIsNull)));
                         sb.AppendLine("))");
                         this.MergeNotMatchedFilter = sb.ToString();
                     }
@@ -419,7 +419,7 @@ internal partial class BulkCommandBuilder2
 
         if (bulk.Operation.ActionType == BulkOperationActionType.Synchronize)
         {
-            if (this.SpareText15 == null)
+            if (this.SynchronizeNotMatchedFilter == null)
             {
                 if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)
                 {
@@ -430,23 +430,23 @@ internal partial class BulkCommandBuilder2
                     {
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine(" AND (ZZZ_Row_Number = 1 OR (");
-                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.gsf)));
+                        sb.AppendLine(string.Join(" AND ", bulk.Operation.Context.PrimaryKeyColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.SynchronizeKeyIsNull)));
                         sb.AppendLine("))");
-                        this.SpareText15 = sb.ToString();
+                        this.SynchronizeNotMatchedFilter = sb.ToString();
                     }
                 }
 
                 if (!string.IsNullOrEmpty(bulk.Operation.SynchronizeNotMatchedAndFormula))
                 {
-                    this.SpareText15 = this.SpareText15 + " AND ( " + bulk.Operation.SynchronizeNotMatchedAndFormula + " ) ";
+                    this.SynchronizeNotMatchedFilter = this.SynchronizeNotMatchedFilter + " AND ( " + bulk.Operation.SynchronizeNotMatchedAndFormula + " ) ";
                 }
                 else
                 {
-                    this.SpareText15 = this.SpareText15 ?? "";
+                    this.SynchronizeNotMatchedFilter = this.SynchronizeNotMatchedFilter ?? "";
                 }
             }
 
-            return this.SpareText15;
+            return this.SynchronizeNotMatchedFilter;
         }
 
         // Update and Delete have no not-matched filter and throw here, like unknown actions.

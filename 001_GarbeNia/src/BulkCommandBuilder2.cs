@@ -183,7 +183,7 @@ internal partial class BulkCommandBuilder2
 
     public string KeyColumnList;
 
-    public string SpareText07;
+    public string UpdateColumnList;
 
     public string MatchColumnList;
 
@@ -193,13 +193,13 @@ internal partial class BulkCommandBuilder2
 
     public string InsertOutputSql;
 
-    public string DeleteSql2;
+    public string DeleteOutputCommandText;
 
     public string InsertNotMatchedFilter;
 
     public string MergeNotMatchedFilter;
 
-    public string SpareText15;
+    public string SynchronizeNotMatchedFilter;
 
     public string InsertPrimaryKeyCondition;
 
@@ -207,15 +207,15 @@ internal partial class BulkCommandBuilder2
 
     public string MergePrimaryKeyCondition;
 
-    public string SpareText19;
+    public string UpdatePrimaryKeyCondition;
 
-    public string SpareText20;
+    public string SynchronizePrimaryKeyCondition;
 
     public string SourceKeyCondition;
 
     public string DeleteColumnList;
 
-    public string InsertColumnList2;
+    public string InsertStagingColumnList;
 
     public string ComputedColumnList;
 

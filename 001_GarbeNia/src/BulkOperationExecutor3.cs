@@ -831,9 +831,9 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void ApplySynchronizeCommand(BulkBatch batch, DbCommand cmd)
     {
         var setOp = batch.Operation;
-        // With muk, results that are needed go through the multi-table merge reader instead of a
+        // With SynchronizeUsesMergeResult, results that are needed go through the multi-table merge reader instead of a
         // single table.
-        if (setOp.muk)
+        if (setOp.SynchronizeUsesMergeResult)
         {
             if (setOp.ForceOutput || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
             {

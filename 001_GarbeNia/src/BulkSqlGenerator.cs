@@ -562,10 +562,10 @@ internal class BulkSqlGenerator
         {
             if (!String.IsNullOrEmpty(primaryKeyJoin))
             {
-                // Otherwise identity output is used only when dti is set and the key join does not
+                // Otherwise identity output is used only when OutputIdentityColumn is set and the key join does not
                 // already mention the identity column name, compared case-insensitively by
                 // substring.
-                if ((bulkOperation.dti != null) && (primaryKeyJoin.IndexOf(bulkOperation.Context.InformationSchemaTable.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1))
+                if ((bulkOperation.OutputIdentityColumn != null) && (primaryKeyJoin.IndexOf(bulkOperation.Context.InformationSchemaTable.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1))
                 {
                     shouldUseIdentityOutput = true;
                 }
@@ -817,7 +817,7 @@ internal class BulkSqlGenerator
         }
 
         // Records on the operation whether unchanged rows are left out of the output.
-        operation.dqg = noUpdate && !operation.ForceOutputFromUnmodifiedRow;
+        operation.ExcludeUnmodifiedRowsFromOutput = noUpdate && !operation.ForceOutputFromUnmodifiedRow;
 
         // Identity present but not covered by key output: insert rows are read back by identity
         // range under a WRITE lock.

@@ -21,37 +21,37 @@ internal sealed class DelegateCache
 
     internal sealed class Selectors
     {
-        internal string grq(ColumnMapping2 column) => column.StagingName + " " + column.Column.SqlType + " NULL";
+        internal string DeletedColumnDeclaration(ColumnMapping2 column) => column.StagingName + " " + column.Column.SqlType + " NULL";
 
-        internal string grr(Column column) => "[" + column.Name + "] " + column.SqlType + " NULL";
+        internal string InsertedSchemaColumnDeclaration(Column column) => "[" + column.Name + "] " + column.SqlType + " NULL";
 
-        internal string grs(ColumnMapping2 column) => column.StagingName + " " + column.Column.SqlType + " NULL";
+        internal string InsertedColumnDeclaration(ColumnMapping2 column) => column.StagingName + " " + column.Column.SqlType + " NULL";
 
-        internal string grt(ColumnMapping2 column) => KeyEquality(column);
+        internal string InsertKeyEquality(ColumnMapping2 column) => KeyEquality(column);
 
-        internal string gru(ColumnMapping2 column) => KeyEquality(column);
+        internal string UpdateKeyEquality(ColumnMapping2 column) => KeyEquality(column);
 
-        internal string grv(ColumnMapping2 column) => KeyEquality(column);
+        internal string DeleteKeyEquality(ColumnMapping2 column) => KeyEquality(column);
 
-        internal string grw(ColumnMapping2 column) => KeyEquality(column);
+        internal string MergeKeyEquality(ColumnMapping2 column) => KeyEquality(column);
 
-        internal string grx(ColumnMapping2 column) => KeyEquality(column);
+        internal string SynchronizeKeyEquality(ColumnMapping2 column) => KeyEquality(column);
 
-        internal string gry(ColumnMapping2 column) => KeyEquality(column);
+        internal string SubsetKeyEquality(ColumnMapping2 column) => KeyEquality(column);
 
-        internal string grz(ColumnMapping2 column) => column.StagingName;
+        internal string DeleteColumnName(ColumnMapping2 column) => column.StagingName;
 
-        internal string gsa(ColumnMapping2 column) => column.StagingName;
+        internal string InsertColumnName(ColumnMapping2 column) => column.StagingName;
 
-        internal string gsb(ColumnMapping2 column) => column.StagingName;
+        internal string DeleteColumnNameForCopy(ColumnMapping2 column) => column.StagingName;
 
-        internal string gsc(ColumnMapping2 column) => column.StagingName;
+        internal string InsertColumnNameForCopy(ColumnMapping2 column) => column.StagingName;
 
-        internal string gsd(ColumnMapping2 column) => KeyIsNull(column);
+        internal string InsertKeyIsNull(ColumnMapping2 column) => KeyIsNull(column);
 
-        internal string gse(ColumnMapping2 column) => KeyIsNull(column);
+        internal string MergeKeyIsNull(ColumnMapping2 column) => KeyIsNull(column);
 
-        internal string gsf(ColumnMapping2 column) => KeyIsNull(column);
+        internal string SynchronizeKeyIsNull(ColumnMapping2 column) => KeyIsNull(column);
 
         /// <summary>The text a placeholder replaces, longest first.</summary>
         internal int GetValueLength(KeyValuePair<string, string> pair) => pair.Key.Length;

@@ -448,13 +448,13 @@ namespace GarbeNia
         internal bool DisableTemporaryTableIndex;
 
         /// <summary>Unchanged rows are left out of the output.</summary>
-        internal bool dqg;
+        internal bool ExcludeUnmodifiedRowsFromOutput;
 
         /// <summary>The operation runs for BulkSaveChanges.</summary>
         internal bool IsBulkSaveChanges;
 
         /// <summary>The identity column to read inserted rows back by, when keys are not read back.</summary>
-        internal Column dti;
+        internal Column OutputIdentityColumn;
 
         internal bool dwi;
 
@@ -538,7 +538,7 @@ namespace GarbeNia
 
         internal int MaxCommandsPerSet;
 
-        internal bool muk;
+        internal bool SynchronizeUsesMergeResult;
 
         internal BulkOptimizedAnalysis OptimizedAnalysis;
 

@@ -184,10 +184,10 @@ namespace GarbeNia
         internal List<ColumnMapping2> ConcurrencyColumns = new List<ColumnMapping2>();
 
         /// <summary>The staging table keeps one ZZZ_Deleted marker instead of the deleted values (SQL Server).</summary>
-        internal bool iqh;
+        internal bool UseDeletedMarker;
 
         /// <summary>Extra columns the staging table declares for the inserted values (SQL Server).</summary>
-        internal List<Column> iqi = new List<Column>();
+        internal List<Column> StagingInsertedColumns = new List<Column>();
 
         /// <summary>Every column takes part in the action, not only the mapped ones (SQL Server).</summary>
         internal bool UseAllColumns;
