@@ -232,17 +232,17 @@ internal static partial class BulkOperationExtensions2
 							context.Value = ((InternalEntryBase)CurrentEntry)[((IPropertyBase)context.Property2.InnerProperty)!];
 							break;
 						}
-						(object, PropertyZInfo) keyValue = context.Property2.lsy(context.Entity);
+						(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
 						object key = null;
 						if (keyValue.Item1 != null)
 						{
-							if (!keyValue.Item2.ltu(keyValue.Item1))
+							if (!keyValue.Item2.IsValueUnset(keyValue.Item1))
 							{
 								key = keyValue.Item2.GetClrValue(keyValue.Item1);
 							}
 							else if (!Batch.Operation.DisableValueGenerated)
 							{
-								if (keyValue.Item2.lss)
+								if (keyValue.Item2.IsValueGenerated)
 								{
 									IEntityType entityType2 = Batch.FindEntityType2(keyValue.Item1.GetType());
 									if (entityType2 == null)
@@ -262,7 +262,7 @@ internal static partial class BulkOperationExtensions2
 									}
 								}
 							}
-							// If no key was found, a required key falls back to ltt, using the
+							// If no key was found, a required key falls back to GetDefaultValue, using the
 							// runtime entity type when it is known and ncj otherwise.
 							if (key == null)
 							{
@@ -277,7 +277,7 @@ internal static partial class BulkOperationExtensions2
 										entityTypeRelational = keyValue.Item2.DeclaringEntityType;
 									}
 									var entityTypeRelational2 = entityTypeRelational;
-									key = keyValue.Item2.ltt(entityTypeRelational2);
+									key = keyValue.Item2.GetDefaultValue(entityTypeRelational2);
 								}
 							}
 						}
@@ -286,17 +286,17 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.NavigationValue:
 					{
-						if (!context.Property2.ltu(context.Entity))
+						if (!context.Property2.IsValueUnset(context.Entity))
 						{
 							context.Value = context.Property2.GetClrValue(context.Entity);
 							context.ShouldUpdate = true;
 						}
 						else
 						{
-							(object, PropertyZInfo) keyValue = context.Property2.lsy(context.Entity);
+							(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
 							if (keyValue.Item1 != null)
 							{
-								if (!keyValue.Item2.ltu(keyValue.Item1))
+								if (!keyValue.Item2.IsValueUnset(keyValue.Item1))
 								{
 									context.Value = keyValue.Item2.GetClrValue(keyValue.Item1);
 								}
@@ -331,7 +331,7 @@ internal static partial class BulkOperationExtensions2
 						object navigationValue = null;
 						if (!context.Property2.IsShadowProperty)
 						{
-							navigationValue = context.Property2.lsz(context.Entity);
+							navigationValue = context.Property2.GetPrincipalEntity(context.Entity);
 						}
 						if (navigationValue == null)
 						{
@@ -339,14 +339,14 @@ internal static partial class BulkOperationExtensions2
 						}
 						if (!Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
 						{
-							if (!context.Property2.ltu(navigationValue))
+							if (!context.Property2.IsValueUnset(navigationValue))
 							{
 								context.Value = context.Property2.GetClrValue(navigationValue);
 								break;
 							}
 						}
-						(object, PropertyZInfo) keyValue = context.Property2.lsy(context.Entity);
-						if (keyValue.Item1 != null && !keyValue.Item2.ltu(keyValue.Item1))
+						(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
+						if (keyValue.Item1 != null && !keyValue.Item2.IsValueUnset(keyValue.Item1))
 						{
 							context.Value = keyValue.Item2.GetClrValue(keyValue.Item1);
 						}
@@ -373,7 +373,7 @@ internal static partial class BulkOperationExtensions2
 									"ERROR_39: Oops! the error occured in the bulk operations." + ExceptionMessage.PleaseReportTheIssue39()
 								);
 							}
-							context.Value = context.Property2.ltt(Batch.EntityZInfo);
+							context.Value = context.Property2.GetDefaultValue(Batch.EntityZInfo);
 							break;
 						}
 						if (Batch.Operation.InternalDisableSetUsedValueForForeignKey)
@@ -393,21 +393,21 @@ internal static partial class BulkOperationExtensions2
 							{
 								break;
 							}
-							context.Property2.lud(navigationValue, context.Value, name);
+							context.Property2.SetPrincipalKey(navigationValue, context.Value, name);
 						}
 						else
 						{
-							context.Property2.lud(navigationValue, context.Value, name);
+							context.Property2.SetPrincipalKey(navigationValue, context.Value, name);
 						}
 						break;
 					}
 				case ColumnKind2.Shadow:
 					{
-						// lxj holds one value map per property, keyed by entity. An entity missing
+						// PrincipalEntities holds one value map per property, keyed by entity. An entity missing
 						// from its map yields null.
-						if (Batch.Operation.SavingSelector.lxj[context.Property2].ContainsKey(context.Entity))
+						if (Batch.Operation.SavingSelector.PrincipalEntities[context.Property2].ContainsKey(context.Entity))
 						{
-							context.Value = context.Property2.nci.GetClrValue(Batch.Operation.SavingSelector.lxj[context.Property2][context.Entity]);
+							context.Value = context.Property2.PrincipalKeyProperty.GetClrValue(Batch.Operation.SavingSelector.PrincipalEntities[context.Property2][context.Entity]);
 							break;
 						}
 						context.Value = null;
@@ -415,9 +415,9 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.ShadowValue:
 					{
-						if (Batch.Operation.SavingSelector.lxj[context.Property2].ContainsKey(context.Entity))
+						if (Batch.Operation.SavingSelector.PrincipalEntities[context.Property2].ContainsKey(context.Entity))
 						{
-							context.Value = context.Property2.nci.GetClrValue(Batch.Operation.SavingSelector.lxj[context.Property2][context.Entity]);
+							context.Value = context.Property2.PrincipalKeyProperty.GetClrValue(Batch.Operation.SavingSelector.PrincipalEntities[context.Property2][context.Entity]);
 							if (Batch.Operation.InternalDisableSetUsedValueForForeignKey)
 							{
 								context.ShouldUpdate = true;
@@ -436,7 +436,7 @@ internal static partial class BulkOperationExtensions2
 							}
 							break;
 						}
-						if (!context.Property2.ltu(context.Entity))
+						if (!context.Property2.IsValueUnset(context.Entity))
 						{
 							context.Value = context.Property2.GetClrValue(context.Entity);
 							context.ShouldUpdate = true;
@@ -485,10 +485,10 @@ internal static partial class BulkOperationExtensions2
 						}
 						else
 						{
-							// The generator is used only for properties without a set value (ltu).
+							// The generator is used only for properties without a set value (IsValueUnset).
 							// A value the entity already holds is kept and not written back.
 							ValueGenerator valueGenerator = GetOrCreateGenerator(Batch.EntityType, context.Property2);
-							if (context.Property2.ltu(context.Entity))
+							if (context.Property2.IsValueUnset(context.Entity))
 							{
 								object value = valueGenerator.Next(
 									CurrentEntityEntry
@@ -505,7 +505,7 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.ShadowDate:
 					{
-						context.Value = context.Property2.ltt(Batch.EntityZInfo);
+						context.Value = context.Property2.GetDefaultValue(Batch.EntityZInfo);
 						break;
 					}
 				case ColumnKind2.AppliedClrValue:
@@ -610,10 +610,10 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.OwnedFullProperty:
 					{
-						EntityTypeZInfo owned = context.Property2.lth.ToZInfo();
+						EntityTypeZInfo owned = context.Property2.OwnedEntityType.ToZInfo();
 						// First throws if no navigation on the principal type matches this
 						// property.
-						NavigationZInfo currentProperty = context.Property2.lti.PrincipalEntityType.ToZInfo().Navigations.Value.Where(context.MatchesProperty).First();
+						NavigationZInfo currentProperty = context.Property2.Ownership.PrincipalEntityType.ToZInfo().Navigations.Value.Where(context.MatchesProperty).First();
 						// nbo chooses whether nbm or nbl supplies the owned data, and with it the
 						// last argument passed to ToJsonNode. A null node gives a null column
 						// value.
@@ -786,10 +786,10 @@ internal static partial class BulkOperationExtensions2
 				&& (resolver.Flags & ColumnFlags.SkipConversion) != ColumnFlags.SkipConversion
 			)
 			{
-				// For properties flagged ncf or ncg, the value is set only if ValidateOwnedPath
+				// For properties flagged IsOnOwnedType or IsNestedOwned, the value is set only if ValidateOwnedPath
 				// accepts the path. That check can rewrite the name and target inside keyed.
 				if (
-					(!resolver.Property.ncf && !resolver.Property.ncg)
+					(!resolver.Property.IsOnOwnedType && !resolver.Property.IsNestedOwned)
 					|| Batch.ValidateOwnedPath(ref keyed)
 				)
 				{
@@ -843,7 +843,7 @@ internal static partial class BulkOperationExtensions2
 
 		/// <summary>
 		/// Leaves an existing value unchanged. A null value marks the column as not to be written
-		/// back, and a required property gets its fallback value from ltt.
+		/// back, and a required property gets its fallback value from GetDefaultValue.
 		/// </summary>
 		internal void AssignDefaultValue()
 		{
@@ -856,7 +856,7 @@ internal static partial class BulkOperationExtensions2
 				Property2.IsRequierdSmallCheck
 			)
 			{
-				Value = Property2.ltt(Owner.Batch.EntityZInfo);
+				Value = Property2.GetDefaultValue(Owner.Batch.EntityZInfo);
 			}
 		}
 	}

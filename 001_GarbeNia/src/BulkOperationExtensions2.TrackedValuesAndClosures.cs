@@ -21,7 +21,7 @@ internal static partial class BulkOperationExtensions2
         /// <summary>
         /// Reads a shadow value for the entity from the tracked entry, marking the owner for a
         /// pending change when no explicit value exists. A non-nullable property never comes back
-        /// null: a default from Property2.ltt is used instead.
+        /// null: a default from Property2.GetDefaultValue is used instead.
         /// </summary>
         internal object ResolveShadowValue(object entity)
         {
@@ -72,7 +72,7 @@ internal static partial class BulkOperationExtensions2
 
             if (value == null && !Property2.IsNullable)
             {
-                value = Property2.ltt(Owner.Batch.EntityZInfo);
+                value = Property2.GetDefaultValue(Owner.Batch.EntityZInfo);
             }
 
             return value;
@@ -88,10 +88,10 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.SavingSelector.lxj[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.PrincipalEntities[Property2].ContainsKey(Entity))
             {
                 var closure = new KeyLookupClosure<T>();
-                closure.KeyValue = operation.SavingSelector.lxj[Property2][Entity];
+                closure.KeyValue = operation.SavingSelector.PrincipalEntities[Property2][Entity];
                 SavingSelector selector = operation.SavingSelector;
                 closure.Property3 = null;
 
@@ -107,7 +107,7 @@ internal static partial class BulkOperationExtensions2
                         continue;
                     }
 
-                    var selectors = selector.lxp[Property2.nci];
+                    var selectors = selector.PrincipalSelectors[Property2.PrincipalKeyProperty];
                     // If no child selector holds the current key, the chain stops early and the
                     // value is read with the property already reached.
                     if (!selectors.Any(closure.FirstPredicate ??= new Func<SavingSelector, bool>(closure.ContainsFirstKey)))
@@ -117,7 +117,7 @@ internal static partial class BulkOperationExtensions2
 
                     // First takes the earliest matching selector when several hold the same key.
                     selector = selectors.Where(closure.SecondPredicate ??= new Func<SavingSelector, bool>(closure.ContainsSecondKey)).First();
-                    closure.KeyValue = selector.lxj[closure.Property3][closure.KeyValue];
+                    closure.KeyValue = selector.PrincipalEntities[closure.Property3][closure.KeyValue];
                 }
 
                 Value = closure.Property3.GetClrValue(closure.KeyValue);
@@ -128,12 +128,12 @@ internal static partial class BulkOperationExtensions2
         }
 
         /// <summary>
-        /// Reads the CLR value unless Property2.ltu says the entity needs a default, in which case
+        /// Reads the CLR value unless Property2.IsValueUnset says the entity needs a default, in which case
         /// the default is assigned instead.
         /// </summary>
         internal void ApplyClrValue()
         {
-            if (!Property2.ltu(Entity))
+            if (!Property2.IsValueUnset(Entity))
             {
                 Value = Property2.GetClrValue(Entity);
                 return;
@@ -151,13 +151,13 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.SavingSelector.lxj[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.PrincipalEntities[Property2].ContainsKey(Entity))
             {
-                var key = operation.SavingSelector.lxj[Property2][Entity];
+                var key = operation.SavingSelector.PrincipalEntities[Property2][Entity];
                 // The hash must be built the same way as when the value was stored: the key's
                 // hash, or the operation comparer's hash when one is set, combined with the hash
-                // of Property2.nci.
-                var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? key.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(key), Property2.nci.GetHashCode());
+                // of Property2.PrincipalKeyProperty.
+                var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? key.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(key), Property2.PrincipalKeyProperty.GetHashCode());
 
                 if (!operation.SavingSelector.SelectorSet.ExtraValues.TryGetValue(hash, out Value))
                 {
@@ -185,10 +185,10 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.SavingSelector.lxj[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.PrincipalEntities[Property2].ContainsKey(Entity))
             {
                 var closure = new PathLookupClosure<T>();
-                closure.KeyValue = operation.SavingSelector.lxj[Property2][Entity];
+                closure.KeyValue = operation.SavingSelector.PrincipalEntities[Property2][Entity];
                 SavingSelector selector = operation.SavingSelector;
                 closure.Property4 = null;
 
@@ -200,18 +200,18 @@ internal static partial class BulkOperationExtensions2
                         continue;
                     }
 
-                    var selectors = selector.lxp[Property2.nci];
+                    var selectors = selector.PrincipalSelectors[Property2.PrincipalKeyProperty];
                     if (!selectors.Any(closure.FirstPredicate ??= new Func<SavingSelector, bool>(closure.ContainsFirstPathKey)))
                     {
                         break;
                     }
 
                     selector = selectors.Where(closure.SecondPredicate ??= new Func<SavingSelector, bool>(closure.ContainsSecondPathKey)).First();
-                    closure.KeyValue = selector.lxj[closure.Property4][closure.KeyValue];
+                    closure.KeyValue = selector.PrincipalEntities[closure.Property4][closure.KeyValue];
                 }
 
                 // This hash combines the final key with the last property reached in the path, not
-                // with Property2.nci as HasTrackedValue does.
+                // with Property2.PrincipalKeyProperty as HasTrackedValue does.
                 var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? closure.KeyValue.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(closure.KeyValue), closure.Property4.GetHashCode());
 
                 if (!operation.SavingSelector.SelectorSet.ExtraValues.TryGetValue(hash, out Value))
@@ -232,7 +232,7 @@ internal static partial class BulkOperationExtensions2
 
         internal bool MatchesProperty(NavigationZInfo navigation)
         {
-            return ReferenceEquals(navigation.InnerNavigation.ForeignKey, Property2.lti);
+            return ReferenceEquals(navigation.InnerNavigation.ForeignKey, Property2.Ownership);
         }
     }
 
@@ -249,12 +249,12 @@ internal static partial class BulkOperationExtensions2
 
         internal bool ContainsFirstKey(SavingSelector selector)
         {
-            return selector.lxj[Property3].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property3].ContainsKey(KeyValue);
         }
 
         internal bool ContainsSecondKey(SavingSelector selector)
         {
-            return selector.lxj[Property3].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property3].ContainsKey(KeyValue);
         }
     }
 
@@ -267,12 +267,12 @@ internal static partial class BulkOperationExtensions2
 
         internal bool ContainsFirstPathKey(SavingSelector selector)
         {
-            return selector.lxj[Property4].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property4].ContainsKey(KeyValue);
         }
 
         internal bool ContainsSecondPathKey(SavingSelector selector)
         {
-            return selector.lxj[Property4].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property4].ContainsKey(KeyValue);
         }
     }
 
@@ -393,7 +393,7 @@ internal static partial class BulkOperationExtensions2
         internal bool IsNotExcluded(ref ColumnHolder<T> holder)
         {
             // Exclusion is applied only when SkipExclusion is true; otherwise every holder passes.
-            return !SkipExclusion || !Operation.SavingSelector.lwy.Contains(holder.Column);
+            return !SkipExclusion || !Operation.SavingSelector.ExcludedProperties.Contains(holder.Column);
         }
 
         internal bool IsNonKeyMatch(IProperty property)

@@ -55,7 +55,7 @@ internal static class BulkOperationFactory
     /// <summary>
     /// Walks the graph from the entities through every navigation that is not an ownership (owned
     /// types are saved as columns of their owner). Each dependent reached from its principal's
-    /// collection or reference remembers that principal, by foreign key, in the selector's lxj.
+    /// collection or reference remembers that principal, by foreign key, in the selector's PrincipalEntities.
     /// </summary>
     private static SavingSelectorSet CreateGraph(DbContext context, List<object> entities, BulkOperationActionType actionType, bool isOutput)
     {
@@ -105,7 +105,7 @@ internal static class BulkOperationFactory
                         if (dependentType != null)
                         {
                             var key = navigation.ForeignKey.Properties[0].ToZInfo();
-                            var principals = GetSelector(dependentType).lxj;
+                            var principals = GetSelector(dependentType).PrincipalEntities;
                             if (!principals.TryGetValue(key, out var byEntity))
                             {
                                 byEntity = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -183,7 +183,7 @@ internal static class BulkOperationFactory
     {
         foreach (var foreignKey in selector.EntityType.GetForeignKeys().Where(x => !x.IsOwnership))
         {
-            selector.lxj.TryGetValue(foreignKey.Properties[0].ToZInfo(), out var byEntity);
+            selector.PrincipalEntities.TryGetValue(foreignKey.Properties[0].ToZInfo(), out var byEntity);
 
             foreach (var entity in selector.Entities)
             {

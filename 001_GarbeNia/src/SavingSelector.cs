@@ -35,10 +35,10 @@ internal class SavingSelector
     internal Dictionary<string, List<SavingSelector>> ChildSelectors = new Dictionary<string, List<SavingSelector>>();
 
     /// <summary>The groups that saved the principals of each principal key property.</summary>
-    internal Dictionary<PropertyZInfo, List<SavingSelector>> lxp = new Dictionary<PropertyZInfo, List<SavingSelector>>();
+    internal Dictionary<PropertyZInfo, List<SavingSelector>> PrincipalSelectors = new Dictionary<PropertyZInfo, List<SavingSelector>>();
 
     /// <summary>For each foreign key property, the principal entity of each entity of the group.</summary>
-    internal Dictionary<PropertyZInfo, Dictionary<object, object>> lxj = new Dictionary<PropertyZInfo, Dictionary<object, object>>();
+    internal Dictionary<PropertyZInfo, Dictionary<object, object>> PrincipalEntities = new Dictionary<PropertyZInfo, Dictionary<object, object>>();
 
     /// <summary>The properties whose value is checked against the database before a row is changed.</summary>
     internal Dictionary<PropertyZInfo, bool> ConcurrencyProperties = new Dictionary<PropertyZInfo, bool>();
@@ -47,7 +47,7 @@ internal class SavingSelector
     internal List<string> InsertableProperties = new List<string>();
 
     /// <summary>Properties the group leaves out of the merge it builds.</summary>
-    internal List<PropertyZInfo> lwy = new List<PropertyZInfo>();
+    internal List<PropertyZInfo> ExcludedProperties = new List<PropertyZInfo>();
 
     internal List<PropertyZInfo> includes = new List<PropertyZInfo>();
 

@@ -229,27 +229,27 @@ namespace Z.EntityFramework.Extensions
         }
 
         /// <summary>The value is unset: null, or the CLR default (the key sentinel EF Core also uses).</summary>
-        internal bool ltu(object entity)
+        internal bool IsValueUnset(object entity)
         {
             var value = GetClrValue(entity);
             return value == null || value.Equals(InnerProperty.Sentinel) || (ClrType.IsValueType && value.Equals(Activator.CreateInstance(ClrType)));
         }
 
         /// <summary>A value to use when none is set and null is not allowed: the CLR default.</summary>
-        internal object ltt(EntityTypeZInfo entityType)
+        internal object GetDefaultValue(EntityTypeZInfo entityType)
         {
             return ClrType.IsValueType ? Activator.CreateInstance(ClrType) : ClrType == typeof(string) ? "" : null;
         }
 
         /// <summary>The principal this foreign key references, read through the navigation, and the principal's key property.</summary>
-        internal (object, PropertyZInfo) lsy(object entity)
+        internal (object, PropertyZInfo) GetPrincipalEntityAndKey(object entity)
         {
-            var principal = lsz(entity);
-            return (principal, nci);
+            var principal = GetPrincipalEntity(entity);
+            return (principal, PrincipalKeyProperty);
         }
 
         /// <summary>The principal entity the navigation of this foreign key points to.</summary>
-        internal object lsz(object entity)
+        internal object GetPrincipalEntity(object entity)
         {
             var navigation = ForeignKey?.DependentToPrincipal;
 
@@ -263,9 +263,9 @@ namespace Z.EntityFramework.Extensions
         }
 
         /// <summary>Sets the principal key this foreign key references on the principal entity.</summary>
-        internal void lud(object principal, object value, string name)
+        internal void SetPrincipalKey(object principal, object value, string name)
         {
-            var principalProperty = nci;
+            var principalProperty = PrincipalKeyProperty;
 
             if (principalProperty != this)
             {
@@ -274,20 +274,20 @@ namespace Z.EntityFramework.Extensions
         }
 
         /// <summary>The principal key property this foreign key property references; the property itself otherwise.</summary>
-        internal PropertyZInfo nci => ForeignKey == null ? this : ForeignKey.PrincipalKey.Properties[ForeignKey.Properties.ToList().IndexOf(InnerProperty)].ToZInfo();
+        internal PropertyZInfo PrincipalKeyProperty => ForeignKey == null ? this : ForeignKey.PrincipalKey.Properties[ForeignKey.Properties.ToList().IndexOf(InnerProperty)].ToZInfo();
 
         /// <summary>The database generates the principal key.</summary>
-        internal bool lss => InnerProperty.ValueGenerated != ValueGenerated.Never;
+        internal bool IsValueGenerated => InnerProperty.ValueGenerated != ValueGenerated.Never;
 
         /// <summary>The owned type the property belongs to, and its ownership.</summary>
-        internal IEntityType lth => (IEntityType)InnerProperty.DeclaringType;
+        internal IEntityType OwnedEntityType => (IEntityType)InnerProperty.DeclaringType;
 
-        internal IForeignKey lti => lth.FindOwnership();
+        internal IForeignKey Ownership => OwnedEntityType.FindOwnership();
 
         /// <summary>The property is declared on an owned type, one level or more below the entity.</summary>
-        internal bool ncf => OwnershipPath.Count > 0;
+        internal bool IsOnOwnedType => OwnershipPath.Count > 0;
 
-        internal bool ncg => OwnershipPath.Count > 1;
+        internal bool IsNestedOwned => OwnershipPath.Count > 1;
 
         /// <summary>
         /// The value is generated on the client when the entity has none, by a generator that makes
