@@ -18,7 +18,7 @@ internal partial class BulkCommandBuilder2
         if (string.IsNullOrEmpty(this.CreateTableSql))
         {
             // Three variants. The IsSqlAzure branch adds a clustered primary key on ZZZ_Index. The
-            // jbp branch declares a table variable, where the extra leading @ makes the
+            // UseTableVariable branch declares a table variable, where the extra leading @ makes the
             // substituted name a variable name. Otherwise a plain table is created.
             string sql = (bulk.Operation.Context.InformationSchemaTable.IsSqlAzure) ? "CREATE TABLE @(Model.TemporaryTableName) ( @(Model.TemporaryTableColumnCreate) CONSTRAINT [PK_@(Model.TemporaryTableNamePK)] PRIMARY KEY CLUSTERED ( ZZZ_Index ASC) );" :
                          (bulk.Operation.Context.InformationSchemaTable.UseTableVariable) ? "DECLARE @@(Model.TemporaryTableName) TABLE ( @(Model.TemporaryTableColumnCreate) );" :
@@ -90,7 +90,7 @@ internal partial class BulkCommandBuilder2
         // DROP
         if (string.IsNullOrEmpty(this.CleanupSql))
         {
-            // A table variable cannot be dropped, so in the jbp case its rows are deleted instead.
+            // A table variable cannot be dropped, so in the UseTableVariable case its rows are deleted instead.
             string sql = (bulk.Operation.Context.InformationSchemaTable.UseTableVariable) ? "DELETE FROM @@(Model.TemporaryTableName);" : "DROP TABLE @(Model.TemporaryTableName);";
             this.CleanupSql = sql;
         }
@@ -220,7 +220,7 @@ internal partial class BulkCommandBuilder2
     }
 
     /// <summary>
-    /// Insert has no per-property formula branch, so for Insert this always falls back to isx.
+    /// Insert has no per-property formula branch, so for Insert this always falls back to ColumnNameFormatter.FormatAndCondition.
     /// </summary>
     public string GetPrimaryKeyFormula(BulkBatch bulk, ColumnMapping2 property)
     {
@@ -255,7 +255,7 @@ internal partial class BulkCommandBuilder2
         else
         {
             // A per-action formula replaces the default comparison and is compared against the
-            // destination column named by ipi.
+            // destination column named by EscapedName.
             syntax = $"DestinationTable.{property.EscapedName} = {jsonIdentifierKeyFormula}";
         }
 
@@ -273,7 +273,7 @@ internal partial class BulkCommandBuilder2
 
         if (string.IsNullOrEmpty(this.SourceKeyCondition))
         {
-            // A non-empty dyv replaces the generated condition entirely.
+            // A non-empty ColumnSynchronizeDeleteKeySubsetFormula replaces the generated condition entirely.
             if (!string.IsNullOrEmpty(bulk.Operation.ColumnSynchronizeDeleteKeySubsetFormula))
             {
                 this.SourceKeyCondition = bulk.Operation.ColumnSynchronizeDeleteKeySubsetFormula;
@@ -297,7 +297,7 @@ internal partial class BulkCommandBuilder2
         {
             if (string.IsNullOrEmpty(this.DeleteColumnList))
             {
-                // Explicit delete columns in irv take precedence. iru is used only when irv is
+                // Explicit delete columns in DeleteKeyColumns take precedence. DeleteColumns is used only when DeleteKeyColumns is
                 // empty.
                 List<ColumnMapping2> deleteColumns = bulk.Operation.Context.DeleteKeyColumns.Count > 0 ? bulk.Operation.Context.DeleteKeyColumns : bulk.Operation.Context.DeleteColumns;
                 this.DeleteColumnList = string.Join(", ", deleteColumns.Select<ColumnMapping2, string>(DelegateCache.SelectorFactory.DeleteColumnName));
@@ -348,7 +348,7 @@ internal partial class BulkCommandBuilder2
             // extra filter.
             if (this.InsertNotMatchedFilter == null)
             {
-                // The row-number filter is emitted only when eac is set, there is at least one key
+                // The row-number filter is emitted only when EnableRowNumber is set, there is at least one key
                 // column, and every key column satisfies the closure predicate. Otherwise only the
                 // user formula, if any, is used.
                 if (bulk.Operation.EnableRowNumber && bulk.Operation.Context.PrimaryKeyColumns.Count > 0)

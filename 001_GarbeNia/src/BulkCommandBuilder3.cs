@@ -447,7 +447,7 @@ internal class BulkCommandBuilder3
             PropertyInfo arrayBindSize = CoreExtensions.GetPropertyCore(p.GetType(), "ArrayBindSize");
             if (arrayBindSize != null)
             {
-                // iqj is the row count from ExecuteArrayBinding, so the input binding must run
+                // ArrayBindCount is the row count from ExecuteArrayBinding, so the input binding must run
                 // before this method.
                 p.Size = c.Operation.Context.ArrayBindCount;
                 int[] arrayBindSizes = Enumerable.Range(0, c.Operation.Context.ArrayBindCount).Select(x => c.Operation.Context.OutputColumns[index].Column.Size).ToArray();

@@ -555,7 +555,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     /// <summary>
     /// Same binary COPY as the direct copy, but into the batch's staging table, with staging column
-    /// names. Deletes send only the key-like list irv, or iru when irv is empty. Unlike the direct
+    /// names. Deletes send only the key-like list DeleteKeyColumns, or DeleteColumns when DeleteKeyColumns is empty. Unlike the direct
     /// copy, jsonb columns get the jsonb type code.
     /// </summary>
     public bool PerformTemporaryTableInsert(BulkBatch batch, DbConnection connection, DbTransaction transaction, int fromIndex = 0)
@@ -766,7 +766,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void OnDeleteTableLoaded(BulkBatch batch, DataTable dt)
     {
-        // With isj set, the result is kept on the batch for later use.
+        // With KeepResultTable set, the result is kept on the batch for later use.
         if (batch.Operation.Context.KeepResultTable)
         {
             batch.BatchTable = dt;

@@ -96,7 +96,7 @@ internal static partial class BulkOperationExtensions2
 				}
 			}
 			// On the first call of a batch, LastIndex is the last usable row. It is the smaller of
-			// eci.iqn and the row count, minus one; with eci.iqn at 100 and 40 rows, it is 39.
+			// Context.BatchSize and the row count, minus one; with Context.BatchSize at 100 and 40 rows, it is 39.
 			if (
 				Position == -1
 				&& Batch.IsInitialized
@@ -263,7 +263,7 @@ internal static partial class BulkOperationExtensions2
 								}
 							}
 							// If no key was found, a required key falls back to GetDefaultValue, using the
-							// runtime entity type when it is known and ncj otherwise.
+							// runtime entity type when it is known and DeclaringEntityType otherwise.
 							if (key == null)
 							{
 								if (
@@ -355,7 +355,7 @@ internal static partial class BulkOperationExtensions2
 							context.AssignDefaultValue();
 						}
 						// A null value stays null for nullable columns and when there is no
-						// related object. Otherwise it gets a fallback value, unless lxz is set,
+						// related object. Otherwise it gets a fallback value, unless ShouldOverwrite is set,
 						// in which case this is treated as an error.
 						if (context.Value == null)
 						{
@@ -380,7 +380,7 @@ internal static partial class BulkOperationExtensions2
 						{
 							break;
 						}
-						// When lxz is set, the value is pushed onto the navigation object only if
+						// When ShouldOverwrite is set, the value is pushed onto the navigation object only if
 						// it differs from what that object already holds. Matching values are left
 						// alone.
 						if (Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
@@ -614,7 +614,7 @@ internal static partial class BulkOperationExtensions2
 						// First throws if no navigation on the principal type matches this
 						// property.
 						NavigationZInfo currentProperty = context.Property2.Ownership.PrincipalEntityType.ToZInfo().Navigations.Value.Where(context.MatchesProperty).First();
-						// nbo chooses whether nbm or nbl supplies the owned data, and with it the
+						// IsCollection chooses whether GetTargetEntities or GetTargetEntity supplies the owned data, and with it the
 						// last argument passed to ToJsonNode. A null node gives a null column
 						// value.
 						if (currentProperty.IsCollection)

@@ -619,7 +619,7 @@ internal static partial class BulkOperationExtensions2
 
         /// <summary>
         /// The callback runs first, and then the merge and update flags are written, so these flags
-        /// win over anything the callback set on mug or muh.
+        /// win over anything the callback set on IncludeGraphMerge or IncludeGraphUpdate.
         /// </summary>
         internal void ApplyFlags(BulkOperation<T> operation)
         {

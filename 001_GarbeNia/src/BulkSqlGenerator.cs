@@ -385,7 +385,7 @@ internal class BulkSqlGenerator
     }
 
     /// <summary>
-    /// true returns the condition that starts with the iry column checks; false returns the variant
+    /// true returns the condition that starts with the MergeMatchedAndColumns column checks; false returns the variant
     /// without them. Both are cached on first use.
     /// </summary>
     public string BuildMatchedCondition(BulkBatch batch, bool useFirstCondition)
@@ -410,7 +410,7 @@ internal class BulkSqlGenerator
         {
             BulkOperation operation = batch.Operation;
 
-            // Empty when iry has no entries; the wrapper is then skipped so no stray " AND (  ) "
+            // Empty when MergeMatchedAndColumns has no entries; the wrapper is then skipped so no stray " AND (  ) "
             // appears.
             MatchedAndColumnCondition = string.Join(" AND ", operation.Context.MergeMatchedAndColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t)));
             if (!string.IsNullOrEmpty(MatchedAndColumnCondition))
@@ -469,7 +469,7 @@ internal class BulkSqlGenerator
     }
 
     /// <summary>
-    /// Same as above minus the iry prefix; left empty when nothing applies, which makes the
+    /// Same as above minus the MergeMatchedAndColumns prefix; left empty when nothing applies, which makes the
     /// placeholder vanish.
     /// </summary>
     public void AppendMatchedAnd2ColumnConditions(BulkBatch batch)
@@ -632,7 +632,7 @@ internal class BulkSqlGenerator
         string sql = null;
 
         // A transaction is assumed when one is passed explicitly, an ambient System.Transactions
-        // scope exists, mug is set, or the EF context has a current transaction.
+        // scope exists, IncludeGraphMerge is set, or the EF context has a current transaction.
         bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
         if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.CurrentTransaction != null)
@@ -918,7 +918,7 @@ internal class BulkSqlGenerator
         // Staging parameters are added after all text placeholders, as in the other commands.
         sql = ApplyStagingTable(batch, command, sql);
 
-        // The identity name is read from isk.jba, which is non-null on this path by the branch
+        // The identity name is read from InformationSchemaTable.IdentityColumn, which is non-null on this path by the branch
         // that set the flag.
         if (replaceIdentityOutput)
         {
@@ -947,7 +947,7 @@ internal class BulkSqlGenerator
     public string BindStagingTableParameters(BulkBatch batch, DbCommand command, string sql)
     {
         BulkOperation operation = batch.Operation;
-        // Delete uses irv when it has entries and otherwise iru; every other action uses irt.
+        // Delete uses DeleteKeyColumns when it has entries and otherwise DeleteColumns; every other action uses TemporaryTableColumns.
         // BindRowParameters picks columns by the same rule so indexes line up.
         List<ColumnMapping2> columns = (batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.TemporaryTableColumns;
 
@@ -963,7 +963,7 @@ internal class BulkSqlGenerator
             {
                 ColumnMapping2 columnMapping = columns[index];
 
-                // The row part is relative to the batch start unless dvj is set, in which case the
+                // The row part is relative to the batch start unless UseAbsoluteParameterIndex is set, in which case the
                 // absolute row number is used; for row 12 of a batch starting at 10 that is "2_"
                 // or "12_". BindRowParameters builds the same name and must stay in step.
                 string rowPart = (!batch.Operation.UseAbsoluteParameterIndex ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
@@ -1086,7 +1086,7 @@ internal class BulkSqlGenerator
             subsetTable = (DataTable)batch.Marker;
         }
 
-        // Synchronize also records each row's key values into the cached key table and, when irl
+        // Synchronize also records each row's key values into the cached key table and, when SubsetColumns
         // has entries, subset values into the Marker table.
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
@@ -1150,7 +1150,7 @@ internal class BulkSqlGenerator
 
     public void AppendIndexRangeParameters(BulkBatch batch, DbCommand command)
     {
-        // The row number is included only when dvj is set, mirroring the row part of the staging
+        // The row number is included only when UseAbsoluteParameterIndex is set, mirroring the row part of the staging
         // names.
         string indexStartName = "@" + batch.Operation.CommandParameterPrefix + (batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
         string indexEndName = "@" + batch.Operation.CommandParameterPrefix + (batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
@@ -1170,7 +1170,7 @@ internal class BulkSqlGenerator
     #region Build
 
     /// <summary>
-    /// Only with eae set; the returned text starts on a new line and still holds the table name
+    /// Only with InsertIfNotExists set; the returned text starts on a new line and still holds the table name
     /// placeholder for the caller to replace.
     /// </summary>
     public string BuildInsertNotExistsCondition(BulkBatch batch)
@@ -1212,7 +1212,7 @@ internal class BulkSqlGenerator
             BulkOperation operation = batch.Operation;
             List<ColumnMapping2> columns;
 
-            // These option combinations insert from iqz; all others from iqy.
+            // These option combinations insert from AllColumns; all others from InputColumns.
             // BuildInsertStagingNames must choose the same list so names and values line up.
             if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity))
             {
@@ -1244,7 +1244,7 @@ internal class BulkSqlGenerator
                 columns = operation.Context.InputColumns;
             }
 
-            // A column with a gvs expression inserts that expression instead of its staging value.
+            // A column with a FormulaInsert expression inserts that expression instead of its staging value.
             InsertStagingNames = string.Join(", ", columns.Where(i => ShouldInsertColumn(operation, i)).Select(t => (t.Mapping != null && !string.IsNullOrEmpty(t.Mapping.FormulaInsert)) ? t.Mapping.FormulaInsert : t.StagingName));
         }
         return InsertStagingNames;

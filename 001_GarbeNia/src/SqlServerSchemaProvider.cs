@@ -173,7 +173,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
             // Adding a name already present throws, so duplicate column names must not reach this
             // dictionary.
             table.ColumnsByName.Add(column.Name, column);
-            // A name already in jbc is recorded in jbi instead of replacing the first column.
+            // A name already in ColumnsByNameInsensitive is recorded in DuplicateInsensitiveColumnNames instead of replacing the first column.
             if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
                 table.DuplicateInsensitiveColumnNames.Add(column.Name);

@@ -78,8 +78,8 @@ internal class TableInfoReader : BulkOperationBase
         foreach (Column column1 in table.Columns)
         {
             table.ColumnsByName.Add(column1.Name, column1);
-            // The first column with a given name is kept in jbc; every later one with that name is
-            // listed in jbi. jbb.Add throws on the duplicate, though.
+            // The first column with a given name is kept in ColumnsByNameInsensitive; every later one with that name is
+            // listed in DuplicateInsensitiveColumnNames. ColumnsByName.Add throws on the duplicate, though.
             if (table.ColumnsByNameInsensitive.ContainsKey(column1.Name))
                 table.DuplicateInsensitiveColumnNames.Add(column1.Name);
             else

@@ -19,7 +19,7 @@ internal class TempTableSelector
             SkipTemporaryTable = true
         };
 
-        // Default naming is used on Azure SQL, when ebp is set, or when eap is set without
+        // Default naming is used on Azure SQL, when UsePermanentTable is set, or when HasColumnEncrypted is set without
         // UseTempDbForColumnEncrypted; otherwise temporary tables go to TempDb.
         field.NameGenerationType = bulkOperation.Context.InformationSchemaTable.IsSqlAzure || bulkOperation.UsePermanentTable || (bulkOperation.HasColumnEncrypted && !bulkOperation.UseTempDbForColumnEncrypted) ? TemporaryTableNameGenerationType.Guid : TemporaryTableNameGenerationType.HashGuid;
 
