@@ -25,10 +25,9 @@ internal static class BulkOperationExtensions
         Action<BulkOperation<T>> userAction = retrieveInfo;
         retrieveInfo = new Action<BulkOperation<T>>(delegate (BulkOperation<T> info)
         {
-            Action<BulkOperation<T>> action2 = userAction;
-            if (action2 != null)
+            if (userAction != null)
             {
-                action2(info);
+                userAction(info);
             }
 
             info.CancellationToken = cancellationToken;
@@ -57,10 +56,9 @@ internal static class BulkOperationExtensions
         Action<BulkOperation<T>> userAction = retrieveInfo;
         retrieveInfo = new Action<BulkOperation<T>>(delegate (BulkOperation<T> info)
         {
-            Action<BulkOperation<T>> action2 = userAction;
-            if (action2 != null)
+            if (userAction != null)
             {
-                action2(info);
+                userAction(info);
             }
 
             info.CancellationToken = cancellationToken;
@@ -82,10 +80,9 @@ internal static class BulkOperationExtensions
         Action<BulkOperation> userAction = retrieveInfo;
         retrieveInfo = new Action<BulkOperation>(delegate (BulkOperation info)
         {
-            Action<BulkOperation> action2 = userAction;
-            if (action2 != null)
+            if (userAction != null)
             {
-                action2(info);
+                userAction(info);
             }
 
             info.CancellationToken = cancellationToken;

@@ -276,8 +276,7 @@ internal static partial class BulkOperationExtensions2
 									{
 										entityTypeRelational = keyValue.Item2.DeclaringEntityType;
 									}
-									var entityTypeRelational2 = entityTypeRelational;
-									key = keyValue.Item2.GetDefaultValue(entityTypeRelational2);
+									key = keyValue.Item2.GetDefaultValue(entityTypeRelational);
 								}
 							}
 						}

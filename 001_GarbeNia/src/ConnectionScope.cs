@@ -37,8 +37,7 @@ internal class ConnectionScope : IDisposable
     }
     catch (Exception ex1) when (ex1.Message == "Cannot access a disposed object.\r\nObject name: 'Transaction'.")
     {
-      Exception innerException = ex1;
-      throw new InvalidOperationException("The transaction associated with the current connection has completed but has not been disposed.  The transaction must be disposed before the connection can be used to execute SQL statements.", innerException);
+      throw new InvalidOperationException("The transaction associated with the current connection has completed but has not been disposed.  The transaction must be disposed before the connection can be used to execute SQL statements.", ex1);
     }
   }
 
@@ -59,8 +58,7 @@ internal class ConnectionScope : IDisposable
     }
     catch (Exception ex1) when (ex1.Message == "Cannot access a disposed object.\r\nObject name: 'Transaction'.")
     {
-      Exception innerException = ex1;
-      throw new InvalidOperationException("The transaction associated with the current connection has completed but has not been disposed.  The transaction must be disposed before the connection can be used to execute SQL statements.", innerException);
+      throw new InvalidOperationException("The transaction associated with the current connection has completed but has not been disposed.  The transaction must be disposed before the connection can be used to execute SQL statements.", ex1);
     }
   }
 
