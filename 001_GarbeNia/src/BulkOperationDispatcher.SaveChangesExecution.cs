@@ -47,7 +47,7 @@ internal static partial class BulkOperationDispatcher
                     var resultSetMappingList = ResultSetMappingsAccessor((ReaderModificationCommandBatch)item);
                     if (resultSetMappingList.Any(DelegateCache.Instance.HasOutputFlag))
                     {
-                        throw new Exception("Oops! A command has been found with the following unsupported flag `ResultSetMapping.ResultSetWithRowsAffectedOnly`.".ToString() + GarbeNia.ExceptionMessage.PleaseReportTheIssue29());
+                        throw new Exception("Oops! A command has been found with the following unsupported flag `ResultSetMapping.ResultSetWithRowsAffectedOnly`." + GarbeNia.ExceptionMessage.PleaseReportTheIssue29());
                     }
                 }
             }
