@@ -77,8 +77,8 @@ internal static partial class BulkOperationDispatcher
                 // no current, enlisted or ambient transaction. SkipInternalTransaction also turns
                 // it off.
                 bool useInternalTransaction = context.Database.AutoTransactionBehavior != AutoTransactionBehavior.Never
-                    && (object)connectionContext == null
-                    && (object)context.Database.CurrentTransaction == null
+                    && connectionContext == null
+                    && context.Database.CurrentTransaction == null
                     && System.Transactions.TransactionsDatabaseFacadeExtensions.GetEnlistedTransaction(context.Database) == null
                     && System.Transactions.Transaction.Current == null
                     && !skipInternalTransaction;
@@ -107,7 +107,7 @@ internal static partial class BulkOperationDispatcher
                     if (!connectionScope.connectionOpened)
                     {
                         IDbContextTransaction currentTransaction = context.Database.CurrentTransaction;
-                        bool supportsSavepoints = (object)currentTransaction != null && currentTransaction.SupportsSavepoints;
+                        bool supportsSavepoints = currentTransaction != null && currentTransaction.SupportsSavepoints;
                         if (supportsSavepoints && context.Database.AutoSavepointsEnabled)
                         {
                             // The savepoint lets a failure undo just this save while the caller's
@@ -125,7 +125,7 @@ internal static partial class BulkOperationDispatcher
                         // Rollback to the savepoint is tried only if the connection and
                         // transaction survived the failure; any error from it is swallowed so the
                         // original exception is the one rethrown.
-                        if (savepointCreated && connectionScope.connection.State == ConnectionState.Open && (object)context.Database.CurrentTransaction != null)
+                        if (savepointCreated && connectionScope.connection.State == ConnectionState.Open && context.Database.CurrentTransaction != null)
                         {
                             try
                             {
@@ -141,7 +141,7 @@ internal static partial class BulkOperationDispatcher
                     {
                         // The savepoint is released on success and on failure alike, so it never
                         // stays on the caller's transaction.
-                        if (savepointCreated && connectionScope.connection.State == ConnectionState.Open && (object)context.Database.CurrentTransaction != null)
+                        if (savepointCreated && connectionScope.connection.State == ConnectionState.Open && context.Database.CurrentTransaction != null)
                         {
                             try
                             {
@@ -309,7 +309,7 @@ internal static partial class BulkOperationDispatcher
     public static bool ConsumeCommandBatch(ReaderModificationCommandBatch batch, IReadOnlyModificationCommand command)
     {
         // Once raw SQL has been built, the batch is complete and cannot take more commands.
-        if ((object)RawSqlCommandFactory.Invoke(batch) != null)
+        if (RawSqlCommandFactory.Invoke(batch) != null)
         {
             throw new InvalidOperationException(RelationalStrings.ModificationCommandBatchAlreadyComplete);
         }
@@ -370,7 +370,7 @@ internal static partial class BulkOperationDispatcher
 
         internal bool IsKindSeven(BulkBatch column)
         {
-            return column.Options == (ColumnKind)7;
+            return column.Options == ColumnKind.CreateTemporaryTable;
         }
 
         internal string GetColumnName(BulkBatch column)
@@ -380,37 +380,37 @@ internal static partial class BulkOperationDispatcher
 
         internal bool IsKindNineOrEight(BulkBatch column)
         {
-            return column.Options == (ColumnKind)9 || column.Options == (ColumnKind)8;
+            return column.Options == ColumnKind.Group || column.Options == ColumnKind.Chunk;
         }
 
         internal bool IsKindFourOrSeven(BulkBatch column)
         {
-            return column.Options == (ColumnKind)4 || column.Options == (ColumnKind)7;
+            return column.Options == ColumnKind.CopyToTemporaryTable || column.Options == ColumnKind.CreateTemporaryTable;
         }
 
         internal bool IsNotKindFourSevenOrSix(BulkBatch column)
         {
-            return column.Options != (ColumnKind)4 && column.Options != (ColumnKind)7 && column.Options != (ColumnKind)6;
+            return column.Options != ColumnKind.CopyToTemporaryTable && column.Options != ColumnKind.CreateTemporaryTable && column.Options != ColumnKind.DropTemporaryTable;
         }
 
         internal bool IsKindFourSevenOrZero(BulkBatch column)
         {
-            return column.Options == (ColumnKind)4 || column.Options == (ColumnKind)7 || column.Options == (ColumnKind)0;
+            return column.Options == ColumnKind.CopyToTemporaryTable || column.Options == ColumnKind.CreateTemporaryTable || column.Options == ColumnKind.BulkCopy;
         }
 
         internal bool IsKindOneOrThree(BulkBatch column)
         {
-            return column.Options == (ColumnKind)1 || column.Options == (ColumnKind)3;
+            return column.Options == ColumnKind.Direct || column.Options == ColumnKind.FromTemporaryTable;
         }
 
         internal bool IsKindSix(BulkBatch column)
         {
-            return column.Options == (ColumnKind)6;
+            return column.Options == ColumnKind.DropTemporaryTable;
         }
 
         internal bool IsKindSixUpdate(BulkBatch column)
         {
-            return column.Options == (ColumnKind)6;
+            return column.Options == ColumnKind.DropTemporaryTable;
         }
 
         internal bool IsReadColumn(IColumnModification column)
@@ -420,7 +420,7 @@ internal static partial class BulkOperationDispatcher
 
         internal TypeMaterializationInfo CreateMaterializationInfo(IColumnModification column)
         {
-            return new TypeMaterializationInfo(((IReadOnlyPropertyBase)column.Property).ClrType, column.Property, column.TypeMapping, column.IsNullable);
+            return new TypeMaterializationInfo(column.Property.ClrType, column.Property, column.TypeMapping, column.IsNullable);
         }
 
         internal void AcceptEntryChanges(InternalEntityEntry entry)

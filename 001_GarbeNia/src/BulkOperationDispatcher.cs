@@ -133,7 +133,7 @@ internal static partial class BulkOperationDispatcher
 
             if (optionsInstance.IncludeGraphOperationBuilder is not null)
             {
-                var entityClrType = ((IReadOnlyTypeBase)entityType).ClrType;
+                var entityClrType = entityType.ClrType;
                 // When the mapped CLR type differs from T, such as a derived type, the insert is
                 // re-dispatched through a generic method closed over the real CLR type, because
                 // the generic argument cannot be chosen at compile time.
@@ -325,7 +325,7 @@ internal static partial class BulkOperationDispatcher
             if (descriptor.Threshold == 1 && descriptor.SelectorGroups[0].Count() == 1)
             {
                 if (!(supportMySqlReturning && includeGraphOperationBuilder) ||
-                    ((IReadOnlyTypeBase)descriptor.SelectorGroups[0].Single().EntityType).ClrType == typeof(T))
+                    descriptor.SelectorGroups[0].Single().EntityType.ClrType == typeof(T))
                 {
                     var savingSelector = descriptor.SelectorGroups[0].Single();
                     var results = BulkMerge(@this, savingSelector.EntityType, savingSelector.Entities, options: options, savingSelector: savingSelector, forceSpecificTypeMapping: false);
@@ -403,7 +403,7 @@ internal static partial class BulkOperationDispatcher
 
             if (optionsInstance.IncludeGraphOperationBuilder is not null)
             {
-                var entityClrType = ((IReadOnlyTypeBase)entityType).ClrType;
+                var entityClrType = entityType.ClrType;
                 if (entityClrType != typeof(T))
                 {
                     bulkOperations = null;
@@ -601,7 +601,7 @@ internal static partial class BulkOperationDispatcher
         if (descriptor.Threshold == 1 && descriptor.SelectorGroups[0].Count() == 1)
         {
             if (!(isIncludeGraph && includeGraphOperationBuilder) ||
-                ((IReadOnlyTypeBase)descriptor.SelectorGroups[0].Single().EntityType).ClrType == typeof(T))
+                descriptor.SelectorGroups[0].Single().EntityType.ClrType == typeof(T))
             {
                 var savingSelector = descriptor.SelectorGroups[0].Single();
                 var results = BulkInsert(@this, savingSelector.EntityType, savingSelector.Entities, options, savingSelector, false, isOptimized);

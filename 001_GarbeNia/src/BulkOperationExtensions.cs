@@ -174,7 +174,7 @@ internal static class BulkOperationExtensions
             DbParameter newDbParameter;
             // A missing value under a name starting "__ef_filter" means the query carries a global
             // query filter, which this path rejects with its own message.
-            if (!((Dictionary<string, object>)queryContext.Parameters).TryGetValue(item.InvariantName, out atValue))
+            if (!queryContext.Parameters.TryGetValue(item.InvariantName, out atValue))
             {
                 if (!item.InvariantName.StartsWith("__ef_filter"))
                 {
@@ -187,7 +187,7 @@ internal static class BulkOperationExtensions
             parameterNameWithoutPrefix = item.GetParameterName();
             newDbParameter = command.CreateParameter();
             QueryExtensions.ConfigureParameter(newDbParameter, item, atValue, parameterNameWithoutPrefix, context, doNotUseTempNames, removeOrderIndicator);
-            if (converter != (MethodInfo)null)
+            if (converter != null)
             {
                 try
                 {
@@ -226,7 +226,7 @@ internal static class BulkOperationExtensions
                 }
             }
 
-            command.Parameters.Add((object)newDbParameter);
+            command.Parameters.Add(newDbParameter);
         }
     }
 

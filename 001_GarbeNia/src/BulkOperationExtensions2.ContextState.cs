@@ -219,7 +219,7 @@ internal static partial class BulkOperationExtensions2
 							}
 							break;
 						}
-						context.Value = ((InternalEntryBase)CurrentEntry)[((IPropertyBase)context.Property2.InnerProperty)!];
+						context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
 						break;
 					}
 				case ColumnKind2.KeyValue:
@@ -229,7 +229,7 @@ internal static partial class BulkOperationExtensions2
 						// the entry, so it matches what the entry holds.
 						if (IsFirst)
 						{
-							context.Value = ((InternalEntryBase)CurrentEntry)[((IPropertyBase)context.Property2.InnerProperty)!];
+							context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
 							break;
 						}
 						(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
@@ -321,7 +321,7 @@ internal static partial class BulkOperationExtensions2
 						{
 							if (context.Property2.IsShadowProperty)
 							{
-								context.Value = ((InternalEntryBase)CurrentEntry)[((IPropertyBase)context.Property2.InnerProperty)!];
+								context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
 								break;
 							}
 						}
@@ -480,7 +480,7 @@ internal static partial class BulkOperationExtensions2
 					{
 						if (IsFirst)
 						{
-							context.Value = ((InternalEntryBase)CurrentEntry)[((IPropertyBase)context.Property2.InnerProperty)!];
+							context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
 						}
 						else
 						{

@@ -144,7 +144,7 @@ internal static partial class BulkOperationExtensions2
 		bool parentPropertyFound = false;
 		foreach (var property in properties)
 		{
-			EntityTypeZInfo parentEntityTypeZInfo = property.TargetEntry?.GetInfrastructure()?.EntityType is { } e ? PublicExtensions.ToZInfo((IEntityType)e) : null;
+			EntityTypeZInfo parentEntityTypeZInfo = property.TargetEntry?.GetInfrastructure()?.EntityType is { } e ? PublicExtensions.ToZInfo(e) : null;
 
 			if (property.TargetEntry is not null)
 			{

@@ -50,7 +50,7 @@ internal static partial class BulkOperationExtensions2
       if (EFCoreConfig.IsUpdateEntryList)
       {
         ParameterExpression parameterExpression = Expression.Parameter(typeof (IPropertyBase));
-        BulkOperationExtensions2.PropertyFilter = Expression.Lambda<Func<IPropertyBase, bool>>((Expression) Expression.Call(typeof (PropertyBaseExtensions).GetMethod("IsShadowProperty", BindingFlags.Static | BindingFlags.Public), (Expression) parameterExpression), new ParameterExpression[1]
+        BulkOperationExtensions2.PropertyFilter = Expression.Lambda<Func<IPropertyBase, bool>>(Expression.Call(typeof (PropertyBaseExtensions).GetMethod("IsShadowProperty", BindingFlags.Static | BindingFlags.Public), parameterExpression), new ParameterExpression[1]
         {
           parameterExpression
         }).Compile();
@@ -58,7 +58,7 @@ internal static partial class BulkOperationExtensions2
       else
       {
         ParameterExpression parameterExpression = Expression.Parameter(typeof (IProperty));
-        BulkOperationExtensions2.PropertyFilter = Expression.Lambda<Func<IProperty, bool>>((Expression) Expression.Property((Expression) parameterExpression, typeof (IProperty).GetProperty("IsShadowProperty", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)), new ParameterExpression[1]
+        BulkOperationExtensions2.PropertyFilter = Expression.Lambda<Func<IProperty, bool>>(Expression.Property(parameterExpression, typeof (IProperty).GetProperty("IsShadowProperty", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)), new ParameterExpression[1]
         {
           parameterExpression
         }).Compile();
@@ -72,7 +72,7 @@ internal static partial class BulkOperationExtensions2
     // Same table-sharing rule as NavigationPath, applied to a property path.
     if (@this.GetOwningEntityType().ToZInfo().IsOwned)
     {
-      if (@this.GetOwningEntityType().GetFullTableName(false) == ((IEnumerable<IForeignKey>) @this.GetOwningEntityType().GetForeignKeys()).First<IForeignKey>().PrincipalToDependent.DeclaringEntityType.GetFullTableName(false))
+      if (@this.GetOwningEntityType().GetFullTableName(false) == @this.GetOwningEntityType().GetForeignKeys().First<IForeignKey>().PrincipalToDependent.DeclaringEntityType.GetFullTableName(false))
         return @this.GetOwningEntityType().GetForeignKeys().First<IForeignKey>().PrincipalToDependent.NavigationPath() + "." + @this.GetPropertyPath(false);
     }
     return @this.GetPropertyPath(false);
@@ -93,17 +93,17 @@ internal static partial class BulkOperationExtensions2
 
   public static IUpdateEntry ResolveOwnedEntry(this IReadOnlyList<IUpdateEntry> @this)
   {
-    IUpdateEntry updateEntry1 = @this.FirstOrDefault<IUpdateEntry>(entry => !((IEntityType)entry.EntityType).IsOwned());
+    IUpdateEntry updateEntry1 = @this.FirstOrDefault<IUpdateEntry>(entry => !entry.EntityType.IsOwned());
     if (updateEntry1 != null)
       return updateEntry1;
     // No unowned entry exists, so start from the first entry and climb the owner chain until an
     // unowned entry or a row in another table is reached. This requires a non-empty list.
     InternalEntityEntry internalEntityEntry1 = (InternalEntityEntry) @this[0];
-    InternalEntityEntry internalEntityEntry2 = (InternalEntityEntry) null;
-    IForeignKey foreignKey1 = (IForeignKey) null;
-    while (internalEntityEntry1 != null && ((IEntityType) internalEntityEntry1.EntityType).ToZInfo().IsOwned)
+    InternalEntityEntry internalEntityEntry2 = null;
+    IForeignKey foreignKey1 = null;
+    while (internalEntityEntry1 != null && internalEntityEntry1.EntityType.ToZInfo().IsOwned)
     {
-      IEnumerable<IForeignKey> foreignKeys = ((IEntityType) internalEntityEntry1.EntityType).GetForeignKeys();
+      IEnumerable<IForeignKey> foreignKeys = internalEntityEntry1.EntityType.GetForeignKeys();
       foreignKey1 = foreignKeys.First<IForeignKey>();
       // The first foreign key may not lead to a tracked principal. When the type has several keys,
       // retry with the ownership key.
@@ -119,19 +119,19 @@ internal static partial class BulkOperationExtensions2
       }
       // Stop at the last entry that shares its table with its owner. Owned types mapped to the
       // same table keep climbing, so the result is the topmost entry stored in that row's table.
-      if (internalEntityEntry2 != null && internalEntityEntry2.EntityType != null && (foreignKey1.DeclaringEntityType != null && foreignKey1.DeclaringEntityType.GetFullTableName(false) != ((IEntityType) internalEntityEntry2.EntityType).GetFullTableName(false)))
+      if (internalEntityEntry2 != null && internalEntityEntry2.EntityType != null && (foreignKey1.DeclaringEntityType != null && foreignKey1.DeclaringEntityType.GetFullTableName(false) != internalEntityEntry2.EntityType.GetFullTableName(false)))
         break;
       internalEntityEntry1 = internalEntityEntry2;
     }
     // Null here means a principal lookup found no tracked owner partway up the chain.
     if (internalEntityEntry1 == null)
       throw new Exception("Oops! We didn't success to resolved owned entity");
-    return (IUpdateEntry) internalEntityEntry1;
+    return internalEntityEntry1;
   }
 
   public static IReadOnlyList<ColumnModification> GetColumnModifications(this ModificationCommand @this)
   {
-    return Enumerable.ToList<ColumnModification>(Enumerable.Cast<ColumnModification>((IEnumerable) @this.ColumnModifications));
+    return Enumerable.ToList<ColumnModification>(Enumerable.Cast<ColumnModification>(@this.ColumnModifications));
   }
 
   public static IUpdateEntry FindEntryForProperty(
@@ -143,7 +143,7 @@ internal static partial class BulkOperationExtensions2
     BulkOperationExtensions2.PropertyOwnerTracker tracker = new BulkOperationExtensions2.PropertyOwnerTracker();
     tracker.Property5 = s;
     // Exactly one entry of the command must carry the property. Zero or several matches throw.
-    List<IUpdateEntry> list = Enumerable.ToList<IUpdateEntry>(Enumerable.Where<IUpdateEntry>((IEnumerable<IUpdateEntry>) @this.Entries, new Func<IUpdateEntry, bool>(tracker.HasProperty)));
+    List<IUpdateEntry> list = Enumerable.ToList<IUpdateEntry>(Enumerable.Where<IUpdateEntry>(@this.Entries, new Func<IUpdateEntry, bool>(tracker.HasProperty)));
     if (list.Count == 0)
       throw new Exception("Oops! No entity found for this property '" + tracker.Property5.GetPropertyPath(false) + "'.");
     if (list.Count > 1)
@@ -162,7 +162,7 @@ internal static partial class BulkOperationExtensions2
     CoreTypeMapping typeMapping = s.GetTypeMapping();
     if (typeMapping == null)
       throw new Exception("The 'GetTypeMapping()' method returned null for the method 'GetNetTopologySuiteValue'." + ExceptionMessage.PleaseReportTheIssue23());
-    Type type = ((object) typeMapping).GetType();
+    Type type = typeMapping.GetType();
     bool isSqlServer = type.FullName.StartsWith("Microsoft.EntityFrameworkCore.SqlServer.Storage.Internal.SqlServerGeo");
     bool isNpgsql = type.FullName.StartsWith("Npgsql.EntityFrameworkCore.PostgreSQL.Storage.Internal.NpgsqlGeometry");
     bool isPomelo = type.FullName.StartsWith("Pomelo.EntityFrameworkCore.MySql.Storage.Internal.MySqlGeometryTypeMapping");
@@ -171,7 +171,7 @@ internal static partial class BulkOperationExtensions2
       throw new Exception("Could not find SqlServerGeometryTypeMapping for property '" + s.GetPropertyPath(false) + ".");
     // SpatialConverter is read from the mapping's base type, including non-public members. It is
     // called dynamically, so a missing member fails only at run time.
-    dynamic converter = type.BaseType.GetProperty("SpatialConverter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue((object) typeMapping);
+    dynamic converter = type.BaseType.GetProperty("SpatialConverter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(typeMapping);
     // Only the SQL Server converter result is unwrapped through Value. Other providers return the
     // converted value directly.
     if (!isSqlServer)

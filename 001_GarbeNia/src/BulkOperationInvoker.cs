@@ -289,7 +289,7 @@ internal class BulkOperationInvoker
                 break;
         }
 
-        return (Task)task;
+        return task;
     }
 
     /// <summary>

@@ -19,7 +19,7 @@ internal class BulkOperationProvider : BulkExecutor4
 
     public static object ConvertValue(BulkBatch batch, object value, System.Type type) {
         var connection = batch.Operation.Connection;
-        var container = connection.GetType().GetField("container", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue((object)connection);
+        var container = connection.GetType().GetField("container", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(connection);
         var converter = container.GetType().GetField("converter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).GetValue(container);
         // Unlike the reverse direction, this call assumes ConvertClrObject exists. A missing
         // method throws instead of passing the value through.

@@ -388,7 +388,7 @@ internal class ChangeTrackingCommandHandler : BulkExecutor4
                             // Both DBNull and a CLR null leave the stored value unchanged for
                             // UpdateIfNotNull columns. Only a non-null source value overwrites the
                             // column.
-                            if (value != (object)System.DBNull.Value && value != null)
+                            if (value != System.DBNull.Value && value != null)
                             {
                                 DataReaderHelper.SetValue(reader, ordinal, batch.Destination.GetValue(column.Binding));
                             }

@@ -112,7 +112,7 @@ public static partial class DbContextExtensions
 
     {
         // The cast makes the call bind to the Action overload.
-        BulkUpdate<T>(@this, entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        BulkUpdate<T>(@this, entities, options.CreateCoreCallback());
     }
 
     /// <summary>

@@ -151,7 +151,7 @@ public static partial class DbContextExtensions
     {
         // The cast makes the converted callback bind to the Action overload. No cancellation is
         // possible.
-        return @this.BulkUpdateAsync<T>(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        return @this.BulkUpdateAsync<T>(entities, options.CreateCoreCallback(), CancellationToken.None);
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public static partial class DbContextExtensions
         where T : class
     {
         // This matches the overload above but keeps the caller's token.
-        return @this.BulkUpdateAsync<T>(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return @this.BulkUpdateAsync<T>(entities, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>

@@ -82,7 +82,7 @@ public static partial class DbContextExtensions
         BulkOperationOptions<T> options) where T : class
     {
         // The cast makes the converted callback bind to the Action overload.
-        @this.SingleDelete<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleDelete<T>(entity, options.CreateCoreCallback());
     }
 
     /// <summary>

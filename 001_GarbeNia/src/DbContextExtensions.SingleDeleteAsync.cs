@@ -147,7 +147,7 @@ public static partial class DbContextExtensions
     {
         // The cast makes CreateCoreCallback's result bind to the Action overload. There is no
         // cancellation.
-        return @this.SingleDeleteAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        return @this.SingleDeleteAsync<T>(entity, options.CreateCoreCallback(), CancellationToken.None);
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public static partial class DbContextExtensions
         object entity, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class
     {
         // This is the same conversion as above, with the caller's token kept.
-        return @this.SingleDeleteAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return @this.SingleDeleteAsync<T>(entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>

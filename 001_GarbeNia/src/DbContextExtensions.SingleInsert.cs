@@ -81,7 +81,7 @@ public static partial class DbContextExtensions
         BulkOperationOptions<T> options) where T : class
     {
         // The cast makes the converted callback bind to the Action overload.
-        @this.SingleInsert<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleInsert<T>(entity, options.CreateCoreCallback());
     }
 
     /// <summary>

@@ -144,7 +144,7 @@ public static partial class DbContextExtensions
         object entity, BulkOperationOptions<T> options) where T : class
     {
         // The cast binds the converted callback to the Action overload. There is no cancellation.
-        return @this.SingleMergeAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        return @this.SingleMergeAsync<T>(entity, options.CreateCoreCallback(), CancellationToken.None);
     }
 
     /// <summary>
@@ -159,6 +159,6 @@ public static partial class DbContextExtensions
         object entity, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class
     {
         // This is the same conversion as above, keeping the caller's token.
-        return @this.SingleMergeAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return @this.SingleMergeAsync<T>(entity, options.CreateCoreCallback(), cancellationToken);
     }
 }

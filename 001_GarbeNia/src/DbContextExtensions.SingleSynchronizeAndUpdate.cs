@@ -160,7 +160,7 @@ public static partial class DbContextExtensions
         // overload above, where wrapping happens. Generic options never pass through
         // EnsureNonGenericOptions; that check appears only on the non-generic BulkOperationOptions
         // overloads.
-        @this.SingleSynchronize<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleSynchronize<T>(entity, options.CreateCoreCallback());
     }
 
     /// <summary>Synchronize the entity to the data source.</summary>
@@ -353,7 +353,7 @@ public static partial class DbContextExtensions
     {
         // CreateCoreCallback is evaluated when this method is called, before any asynchronous work
         // starts.
-        return @this.SingleSynchronizeAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        return @this.SingleSynchronizeAsync<T>(entity, options.CreateCoreCallback(), CancellationToken.None);
     }
 
     /// <summary>Synchronize the entity to the data source.</summary>
@@ -370,7 +370,7 @@ public static partial class DbContextExtensions
         CancellationToken cancellationToken)
         where T : class
     {
-        return @this.SingleSynchronizeAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return @this.SingleSynchronizeAsync<T>(entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Synchronize the entity to the data source.</summary>
@@ -504,7 +504,7 @@ public static partial class DbContextExtensions
         where T : class
     {
         // The cast routes to the Action overload, where WrapGenericBulkAction is applied.
-        @this.SingleUpdate<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleUpdate<T>(entity, options.CreateCoreCallback());
     }
 
 
@@ -681,7 +681,7 @@ public static partial class DbContextExtensions
     public static Task SingleUpdateAsync<T>(this DbContext @this, object entity, BulkOperationOptions<T> options)
         where T : class
     {
-        return @this.SingleUpdateAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        return @this.SingleUpdateAsync<T>(entity, options.CreateCoreCallback(), CancellationToken.None);
     }
 
     /// <summary>Update the entity to the data source.</summary>
@@ -698,7 +698,7 @@ public static partial class DbContextExtensions
         CancellationToken cancellationToken)
         where T : class
     {
-        return @this.SingleUpdateAsync<T>(entity, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return @this.SingleUpdateAsync<T>(entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Update the entity to the data source.</summary>
@@ -816,7 +816,7 @@ public static partial class DbContextExtensions
         where T : class
     {
         // Options become a callback, so the Action overload makes the stream decision.
-        @this.BulkDelete(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.BulkDelete(entities, options.CreateCoreCallback());
     }
 
     /// <summary>Delete bulk entity from the data source.</summary>
@@ -915,7 +915,7 @@ public static partial class DbContextExtensions
         BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class
     {
         // The options are converted here, before the state object is built in the Action overload.
-        return @this.BulkDeleteAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return @this.BulkDeleteAsync(entities, options.CreateCoreCallback(), cancellationToken);
     }
 
 
@@ -1000,7 +1000,7 @@ public static partial class DbContextExtensions
         BulkInsertOptimized<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options)
         where T : class
     {
-        return @this.BulkInsertOptimized(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        return @this.BulkInsertOptimized(entities, options.CreateCoreCallback());
     }
 
 
@@ -1068,7 +1068,7 @@ public static partial class DbContextExtensions
     public static void BulkInsert<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options)
         where T : class
     {
-        @this.BulkInsert(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.BulkInsert(entities, options.CreateCoreCallback());
     }
 
 

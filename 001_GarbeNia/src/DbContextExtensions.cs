@@ -301,7 +301,7 @@ public static partial class DbContextExtensions {
         {
             // EnsureNonGenericOptions is called only by the Type-based overloads. Generic options
             // go straight to CreateCoreCallback.
-            return BulkDeleteAsync<T>(@this, entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+            return BulkDeleteAsync<T>(@this, entities, options.CreateCoreCallback(), CancellationToken.None);
         }
 
         /// <summary>
@@ -316,7 +316,7 @@ public static partial class DbContextExtensions {
             BulkOperationOptions<T> options, CancellationToken cancellationToken)
             where T : class
         {
-            return BulkDeleteAsync<T>(@this, entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+            return BulkDeleteAsync<T>(@this, entities, options.CreateCoreCallback(), cancellationToken);
         }
 
         /// <summary>
@@ -849,7 +849,7 @@ public static partial class DbContextExtensions {
             BulkOperationOptions<T> options)
             where T : class
         {
-            return BulkInsertOptimizedAsync<T>(@this, entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+            return BulkInsertOptimizedAsync<T>(@this, entities, options.CreateCoreCallback(), CancellationToken.None);
         }
 
         /// <summary>
@@ -868,7 +868,7 @@ public static partial class DbContextExtensions {
             BulkOperationOptions<T> options, CancellationToken cancellationToken)
             where T : class
         {
-            return BulkInsertOptimizedAsync<T>(@this, entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+            return BulkInsertOptimizedAsync<T>(@this, entities, options.CreateCoreCallback(), cancellationToken);
         }
 
         #endregion

@@ -62,7 +62,7 @@ public static class DbSetExtensions
     {
         // The cast gives the options callback the static type of the Action overload, so both
         // option forms reach the same DbContextExtensions method.
-        return DbContextExtensions.BulkInsertOptimized(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkInsertOptimized(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk insert with optimized analysis.</summary>
@@ -94,13 +94,13 @@ public static class DbSetExtensions
     {
         // This call is not awaited. GetDbContext and CreateCoreCallback run when the method is
         // called, so their exceptions are raised there and not through the task.
-        return DbContextExtensions.BulkInsertOptimizedAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkInsertOptimizedAsync(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk insert with optimized analysis.</summary>
     public static System.Threading.Tasks.Task<Z.EntityFramework.Extensions.BulkOptimizedAnalysis> BulkInsertOptimizedAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return DbContextExtensions.BulkInsertOptimizedAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return DbContextExtensions.BulkInsertOptimizedAsync(@this.GetDbContext(), entities, options.CreateCoreCallback(), cancellationToken);
     }
     #endregion
 
@@ -131,7 +131,7 @@ public static class DbSetExtensions
         // CreateCoreCallback turns the options object into a delegate. The cast fixes its static
         // type, so the call binds to the same Action-taking DbContextExtensions overload that the
         // delegate overload above uses.
-        DbContextExtensions.BulkDelete(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        DbContextExtensions.BulkDelete(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk deletes entities.</summary>
@@ -187,7 +187,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkDeleteAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return DbContextExtensions.BulkDeleteAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkDeleteAsync(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk deletes entities.</summary>
@@ -198,7 +198,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkDeleteAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return DbContextExtensions.BulkDeleteAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return DbContextExtensions.BulkDeleteAsync(@this.GetDbContext(), entities, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Bulk inserts entities.</summary>
@@ -224,7 +224,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void BulkInsert<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        DbContextExtensions.BulkInsert(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        DbContextExtensions.BulkInsert(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk inserts entities.</summary>
@@ -274,7 +274,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkInsertAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return DbContextExtensions.BulkInsertAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkInsertAsync(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk inserts entities.</summary>
@@ -285,7 +285,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkInsertAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return DbContextExtensions.BulkInsertAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return DbContextExtensions.BulkInsertAsync(@this.GetDbContext(), entities, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Bulk merges entities.</summary>
@@ -311,7 +311,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void BulkMerge<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        DbContextExtensions.BulkMerge(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        DbContextExtensions.BulkMerge(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk merges entities.</summary>
@@ -361,7 +361,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkMergeAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return DbContextExtensions.BulkMergeAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkMergeAsync(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk merges entities.</summary>
@@ -372,7 +372,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkMergeAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return DbContextExtensions.BulkMergeAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return DbContextExtensions.BulkMergeAsync(@this.GetDbContext(), entities, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Bulk synchronizes entities.</summary>
@@ -398,7 +398,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void BulkSynchronize<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        DbContextExtensions.BulkSynchronize(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        DbContextExtensions.BulkSynchronize(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk synchronizes entities.</summary>
@@ -448,7 +448,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkSynchronizeAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return DbContextExtensions.BulkSynchronizeAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkSynchronizeAsync(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk synchronizes entities.</summary>
@@ -459,7 +459,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkSynchronizeAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return DbContextExtensions.BulkSynchronizeAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return DbContextExtensions.BulkSynchronizeAsync(@this.GetDbContext(), entities, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Bulk updates entities.</summary>
@@ -485,7 +485,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void BulkUpdate<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        DbContextExtensions.BulkUpdate(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        DbContextExtensions.BulkUpdate(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk updates entities.</summary>
@@ -535,7 +535,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkUpdateAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return DbContextExtensions.BulkUpdateAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        return DbContextExtensions.BulkUpdateAsync(@this.GetDbContext(), entities, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously bulk updates entities.</summary>
@@ -546,7 +546,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task BulkUpdateAsync<T>(this DbSet<T> @this, System.Collections.Generic.IEnumerable<T> entities, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return DbContextExtensions.BulkUpdateAsync(@this.GetDbContext(), entities, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return DbContextExtensions.BulkUpdateAsync(@this.GetDbContext(), entities, options.CreateCoreCallback(), cancellationToken);
     }
     #endregion
 
@@ -588,7 +588,7 @@ public static class DbSetExtensions
     {
         // The options object is converted and routed through the Action overload, so the
         // WrapGenericBulkAction step applies to this path as well.
-        @this.SingleDelete(entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleDelete(entity, options.CreateCoreCallback());
     }
 
     /// <summary>Inserts a single entity.</summary>
@@ -618,7 +618,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void SingleInsert<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        @this.SingleInsert(entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleInsert(entity, options.CreateCoreCallback());
     }
 
     /// <summary>Merges a single entity.</summary>
@@ -647,7 +647,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void SingleMerge<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        @this.SingleMerge(entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleMerge(entity, options.CreateCoreCallback());
     }
 
     /// <summary>Synchronizes a single entity.</summary>
@@ -676,7 +676,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void SingleSynchronize<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        @this.SingleSynchronize(entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleSynchronize(entity, options.CreateCoreCallback());
     }
 
     /// <summary>Updates a single entity.</summary>
@@ -705,7 +705,7 @@ public static class DbSetExtensions
     /// <param name="options">The bulk operation options.</param>
     public static void SingleUpdate<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        @this.SingleUpdate(entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback());
+        @this.SingleUpdate(entity, options.CreateCoreCallback());
     }
 
     /// <summary>Asynchronously deletes a single entity.</summary>
@@ -763,7 +763,7 @@ public static class DbSetExtensions
     public static System.Threading.Tasks.Task SingleDeleteAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
         // The options object is converted here, then wrapped by the Action overload it calls.
-        return SingleDeleteAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), System.Threading.CancellationToken.None);
+        return SingleDeleteAsync<T>(@this, entity, options.CreateCoreCallback(), System.Threading.CancellationToken.None);
     }
 
     /// <summary>Asynchronously deletes a single entity.</summary>
@@ -774,7 +774,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleDeleteAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return SingleDeleteAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return SingleDeleteAsync<T>(@this, entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Asynchronously inserts a single entity.</summary>
@@ -829,7 +829,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleInsertAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return SingleInsertAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), System.Threading.CancellationToken.None);
+        return SingleInsertAsync<T>(@this, entity, options.CreateCoreCallback(), System.Threading.CancellationToken.None);
     }
 
     /// <summary>Asynchronously inserts a single entity.</summary>
@@ -840,7 +840,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleInsertAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return SingleInsertAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return SingleInsertAsync<T>(@this, entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Asynchronously merges a single entity.</summary>
@@ -893,7 +893,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleMergeAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return SingleMergeAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), System.Threading.CancellationToken.None);
+        return SingleMergeAsync<T>(@this, entity, options.CreateCoreCallback(), System.Threading.CancellationToken.None);
     }
 
     /// <summary>Asynchronously merges a single entity.</summary>
@@ -904,7 +904,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleMergeAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return SingleMergeAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return SingleMergeAsync<T>(@this, entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Asynchronously synchronizes a single entity.</summary>
@@ -957,7 +957,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleSynchronizeAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return SingleSynchronizeAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), System.Threading.CancellationToken.None);
+        return SingleSynchronizeAsync<T>(@this, entity, options.CreateCoreCallback(), System.Threading.CancellationToken.None);
     }
 
     /// <summary>Asynchronously synchronizes a single entity.</summary>
@@ -968,7 +968,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleSynchronizeAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return SingleSynchronizeAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return SingleSynchronizeAsync<T>(@this, entity, options.CreateCoreCallback(), cancellationToken);
     }
 
     /// <summary>Asynchronously updates a single entity.</summary>
@@ -1021,7 +1021,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleUpdateAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options) where T : class
     {
-        return SingleUpdateAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), System.Threading.CancellationToken.None);
+        return SingleUpdateAsync<T>(@this, entity, options.CreateCoreCallback(), System.Threading.CancellationToken.None);
     }
 
     /// <summary>Asynchronously updates a single entity.</summary>
@@ -1032,7 +1032,7 @@ public static class DbSetExtensions
     /// <returns>A task that represents the asynchronous operation.</returns>
     public static System.Threading.Tasks.Task SingleUpdateAsync<T>(this DbSet<T> @this, T entity, GarbeNia.BulkOperationOptions<T> options, System.Threading.CancellationToken cancellationToken) where T : class
     {
-        return SingleUpdateAsync<T>(@this, entity, (System.Action<GarbeNia.BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        return SingleUpdateAsync<T>(@this, entity, options.CreateCoreCallback(), cancellationToken);
     }
     #endregion
 

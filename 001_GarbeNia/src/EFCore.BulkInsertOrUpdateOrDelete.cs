@@ -75,8 +75,8 @@ internal static partial class BulkOperationDispatcher
         bool legacyIncludeGraph = false;
         bool useModificationCommands = false;
 
-        List<Microsoft.EntityFrameworkCore.Update.ModificationCommand> modificationCommands = (List<Microsoft.EntityFrameworkCore.Update.ModificationCommand>)null;
-        IEqualityComparer<object> dictionaryEqualityComparer = (IEqualityComparer<object>)null;
+        List<Microsoft.EntityFrameworkCore.Update.ModificationCommand> modificationCommands = null;
+        IEqualityComparer<object> dictionaryEqualityComparer = null;
         bool userOptionsIsBulkSaveChanges = false;
         bool fallbackToClassicBulkInsert = false;
         bool isTPT = false;
@@ -180,7 +180,7 @@ internal static partial class BulkOperationDispatcher
                 if (shouldFallbackToClassicBulkInsert)
                 {
                     SavingSelector entityInfoSavingSelector = info.SelectorGroups[0].Single();
-                    List<BulkOperation> results = BulkUpdate<T>(@this, entityInfoSavingSelector.EntityType, (IEnumerable<object>)entityInfoSavingSelector.Entities, options, entityInfoSavingSelector, false);
+                    List<BulkOperation> results = BulkUpdate<T>(@this, entityInfoSavingSelector.EntityType, entityInfoSavingSelector.Entities, options, entityInfoSavingSelector, false);
 
                     if (results != null)
                     {

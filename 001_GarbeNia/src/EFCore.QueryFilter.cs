@@ -144,7 +144,7 @@ internal class BulkFilterQuery<T> : IDisposable where T : class
 		// A projection to a non-entity type yields no entity type, and that case is rejected
 		// below.
 		entity = BulkOperationExtensions2.GetEntityTypeForQuery<T>(dbContext.Model, SourceQuery);
-		if ((object)entity == null)
+		if (entity == null)
 		{
 			throw new Exception("Oops! No entity type has been found. You cannot select an anonymous type (or anything that's not an entity type) when using the 'WhereBulkContainsFilterList' or 'WhereBulkNotContainsFilterList' features.");
 		}

@@ -175,8 +175,8 @@ internal class InformationSchemaReader : SchemaLoaderBase
 							column.DbType = (int)row["ProviderType"];
 
 							// Null precision or scale is stored as 0.
-							int? numericPrecision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
-							int? numericScale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+							int? numericPrecision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : null;
+							int? numericScale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : null;
 							var columnTypeName = row["TypeName"].ToString();
 							column.Precision = numericPrecision.HasValue ? numericPrecision.Value : 0;
 							column.Scale = numericScale.HasValue ? numericScale.Value : 0;

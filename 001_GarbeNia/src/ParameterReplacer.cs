@@ -15,8 +15,8 @@ internal class ParameterReplacer : ExpressionVisitor
   {
     // Matches by reference, so only this exact parameter instance is swapped; another parameter
     // with the same name and type stays as it is.
-    if ((object)node != (object)this._searchEx)
-      return (Expression) node;
-    return (Expression) this._replaceEx;
+    if (node != this._searchEx)
+      return node;
+    return this._replaceEx;
   }
 }

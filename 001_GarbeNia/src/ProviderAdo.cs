@@ -217,8 +217,8 @@ internal class SchemaLoader : SchemaLoaderBase
                             // counts as nullable.
                             column.IsNullable = row["AllowDBNull"].ToString() != "False";
 
-                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
-                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : null;
+                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : null;
 
                             // Provider type codes not listed here leave the column type name
                             // unset.

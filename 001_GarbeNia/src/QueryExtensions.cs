@@ -686,7 +686,7 @@ internal static partial class QueryExtensions
     public static void ConfigureParameter(this DbParameter @this, IRelationalParameter parameter, object? paramValue, string paramName, DbContext? context, bool isOracle, bool isPostgreSql)
     {
         @this.ParameterName = paramName;
-        var value = paramValue ?? (object)DBNull.Value;
+        var value = paramValue ?? DBNull.Value;
 
         if (parameter is TypeMappedRelationalParameter typedParameter)
         {
@@ -734,7 +734,7 @@ internal static partial class QueryExtensions
                         if (dbType == DbType.Guid)
                         {
                             @this.DbType = DbType.Binary;
-                            value = paramValue == null ? (object)DBNull.Value : ((Guid)paramValue).ToByteArray();
+                            value = paramValue == null ? DBNull.Value : ((Guid)paramValue).ToByteArray();
                         }
                         else
                         {

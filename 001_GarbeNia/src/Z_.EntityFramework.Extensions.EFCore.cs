@@ -352,7 +352,7 @@ internal class SchemaTableReader : SchemaLoader2
                     {
                         var ownerParameter = command.CreateParameter();
                         ownerParameter.ParameterName = "owner";
-                        ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : System.DBNull.Value;
+                        ownerParameter.Value = tableName.Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : System.DBNull.Value;
                         command.Parameters.Add(ownerParameter);
 
                         // Single quotes in the table and column names are doubled so they stay

@@ -289,7 +289,7 @@ namespace GarbeNia
             if (array.Length == 1)
             {
                 PropertyInfo property = array[0].GetType().GetProperty("TypeName");
-                if (property != (PropertyInfo)null)
+                if (property != null)
                 {
                     object value = property.GetValue(array[0], null);
                     if (value != null && !string.IsNullOrEmpty(value.ToString()))
@@ -315,7 +315,7 @@ namespace GarbeNia
             if (array.Length == 1)
             {
                 PropertyInfo property = array[0].GetType().GetProperty("Value");
-                if (property != (PropertyInfo)null)
+                if (property != null)
                 {
                     object value = property.GetValue(array[0], null);
                     if (value != null)
@@ -338,7 +338,7 @@ namespace GarbeNia
             if (array.Length == 1)
             {
                 PropertyInfo property = array[0].GetType().GetProperty("Length");
-                if (property != (PropertyInfo)null)
+                if (property != null)
                 {
                     object value = property.GetValue(array[0], null);
                     if (value != null && !string.IsNullOrEmpty(value.ToString()))
@@ -362,7 +362,7 @@ namespace GarbeNia
             if (array.Length == 1)
             {
                 PropertyInfo property = array[0].GetType().GetProperty("MaximumLength");
-                if (property != (PropertyInfo)null)
+                if (property != null)
                 {
                     object value = property.GetValue(array[0], null);
                     if (value != null && !string.IsNullOrEmpty(value.ToString()))
@@ -391,7 +391,7 @@ namespace GarbeNia
             if (array.Length == 1)
             {
                 PropertyInfo property = array[0].GetType().GetProperty("Name");
-                if (property != (PropertyInfo)null)
+                if (property != null)
                 {
                     object value = property.GetValue(array[0], null);
                     if (value != null && !string.IsNullOrEmpty(value.ToString()))
@@ -401,7 +401,7 @@ namespace GarbeNia
                     }
                 }
                 PropertyInfo property2 = array[0].GetType().GetProperty("Schema");
-                if (property2 != (PropertyInfo)null)
+                if (property2 != null)
                 {
                     object value2 = property2.GetValue(array[0], null);
                     if (value2 != null && !string.IsNullOrEmpty(value2.ToString()))

@@ -24,7 +24,7 @@ namespace GarbeNia
                 // Each assignment appends another callback and never replaces an earlier one.
                 // Setting this twice queues two callbacks, both holding their own captured value,
                 // so the list grows with every set.
-                Callbacks.Add(x => ((BulkOperation)x).LogDump = value);
+                Callbacks.Add(x => x.LogDump = value);
             }
         }              
 
@@ -38,7 +38,7 @@ namespace GarbeNia
             set
             {
                 LogDumpEnabled = value;
-                Callbacks.Add(x => ((BulkOperation)x).UseLogDump = value);
+                Callbacks.Add(x => x.UseLogDump = value);
             }
         }
 
@@ -94,7 +94,7 @@ namespace GarbeNia
                 MergeUpdateIgnored = value;
                 // The lambda captures this call's value, not the field. A later set queues a new
                 // callback instead of changing this one.
-                Callbacks.Add(x => ((BulkOperation)x).IgnoreOnMergeUpdate = value);
+                Callbacks.Add(x => x.IgnoreOnMergeUpdate = value);
             }
         }
 
@@ -111,7 +111,7 @@ namespace GarbeNia
             set
             {
                 MergeInsertIgnored = value;
-                Callbacks.Add(x => ((BulkOperation)x).IgnoreOnMergeInsert = value);
+                Callbacks.Add(x => x.IgnoreOnMergeInsert = value);
             }
         }
 
@@ -125,7 +125,7 @@ namespace GarbeNia
             {
                 EqualityComparer = value;
                 // A null comparer is stored and forwarded as is, with no substitution here.
-                Callbacks.Add(x => ((BulkOperation)x).DictionaryEqualityComparer = value);
+                Callbacks.Add(x => x.DictionaryEqualityComparer = value);
             }
         }
 
@@ -140,7 +140,7 @@ namespace GarbeNia
             set
             {
                 TestExecuteAsyncValue = value;
-                Callbacks.Add(x => ((BulkOperation)x).TestExecuteAsync = value);
+                Callbacks.Add(x => x.TestExecuteAsync = value);
             }
         }
 
@@ -152,7 +152,7 @@ namespace GarbeNia
             set
             {
                 MySqlLockingDisabled = value;
-                Callbacks.Add(x => ((BulkOperation)x).MySqlDisableLocking = value);
+                Callbacks.Add(x => x.MySqlDisableLocking = value);
             }
         }
 
@@ -166,7 +166,7 @@ namespace GarbeNia
             set
             {
                 GlobalSequenceIndexEnabled = value;
-                Callbacks.Add(x => ((BulkOperation)x).UseOracleGlobalSequenceIndexTable = value);
+                Callbacks.Add(x => x.UseOracleGlobalSequenceIndexTable = value);
             }
         }
 
@@ -182,7 +182,7 @@ namespace GarbeNia
                 OracleInsertHintSql = value;
                 // The hint text is copied onto the operation verbatim. Null or empty strings are
                 // forwarded without a check.
-                Callbacks.Add(x => ((BulkOperation)x).OracleInsertTableHintSql = value);
+                Callbacks.Add(x => x.OracleInsertTableHintSql = value);
             }
         }
 
@@ -196,7 +196,7 @@ namespace GarbeNia
             set
             {
                 OracleSelectInsertHintSql = value;
-                Callbacks.Add(x => ((BulkOperation)x).OracleSelectInsertIfNotExistsTableHintSql = value);
+                Callbacks.Add(x => x.OracleSelectInsertIfNotExistsTableHintSql = value);
             }
         }
 
@@ -210,7 +210,7 @@ namespace GarbeNia
             set
             {
                 OracleUpdateHintSql = value;
-                Callbacks.Add(x => ((BulkOperation)x).OracleUpdateTableHintSql = value);
+                Callbacks.Add(x => x.OracleUpdateTableHintSql = value);
             }
         }
 
@@ -224,7 +224,7 @@ namespace GarbeNia
             set
             {
                 OracleDeleteHintSql = value;
-                Callbacks.Add(x => ((BulkOperation)x).OracleDeleteTableHintSql = value);
+                Callbacks.Add(x => x.OracleDeleteTableHintSql = value);
             }
         }
 
@@ -238,7 +238,7 @@ namespace GarbeNia
             set
             {
                 OracleMergeInsertHintSql = value;
-                Callbacks.Add(x => ((BulkOperation)x).OracleMergeInsertTableHintSql = value);
+                Callbacks.Add(x => x.OracleMergeInsertTableHintSql = value);
             }
         }
 
@@ -252,7 +252,7 @@ namespace GarbeNia
             set
             {
                 OracleMergeUpdateHintSql = value;
-                Callbacks.Add(x => ((BulkOperation)x).OracleMergeUpdateTableHintSql = value);
+                Callbacks.Add(x => x.OracleMergeUpdateTableHintSql = value);
             }
         }
 
@@ -266,7 +266,7 @@ namespace GarbeNia
             set
             {
                 errorFlagTwo = value;
-                Callbacks.Add(x => ((BulkOperation)x).ForceSelectOutput = value);
+                Callbacks.Add(x => x.ForceSelectOutput = value);
             }
         }
 
@@ -282,7 +282,7 @@ namespace GarbeNia
                 BatchByTaskCount = value;
                 // No range check is done here, so zero or negative counts reach the operation
                 // unchanged.
-                Callbacks.Add(x => ((BulkOperation)x).ParallelBatchByTask = value);
+                Callbacks.Add(x => x.ParallelBatchByTask = value);
             }
         }
 
@@ -298,7 +298,7 @@ namespace GarbeNia
                 CounterA = value;
                 // No check is made here against ParallelBatchByTask or ParallelMinRecord. Each
                 // parallel setting is forwarded on its own.
-                Callbacks.Add(x => ((BulkOperation)x).ParallelMinBatch = value);
+                Callbacks.Add(x => x.ParallelMinBatch = value);
             }
         }
 
@@ -312,7 +312,7 @@ namespace GarbeNia
             set
             {
                 CounterB = value;
-                Callbacks.Add(x => ((BulkOperation)x).ParallelMinRecord = value);
+                Callbacks.Add(x => x.ParallelMinRecord = value);
             }
         }
 
@@ -329,7 +329,7 @@ namespace GarbeNia
                 // The cast in each callback needs the callback's argument to be a BulkOperation.
                 // Any other object makes the callback throw an InvalidCastException when it runs,
                 // not when this property is set.
-                Callbacks.Add(x => ((BulkOperation)x).UseParallel = value);
+                Callbacks.Add(x => x.UseParallel = value);
             }
         }
 
@@ -345,7 +345,7 @@ namespace GarbeNia
                 UsePostgreSqlInsertOverridingSystemValueValue = value;
                 // Only the flag is forwarded here. This setter does not check which columns are
                 // marked as generated always.
-                Callbacks.Add(x => ((BulkOperation)x).UsePostgreSqlInsertOverridingSystemValue = value);
+                Callbacks.Add(x => x.UsePostgreSqlInsertOverridingSystemValue = value);
             }
         }
     }

@@ -95,7 +95,7 @@ namespace Z.EntityFramework.Extensions
                 var target = Expression.Lambda(Expression.MakeMemberAccess(parameter, binding.Member), parameter);
                 var valueBody = assignment.Expression.Type == memberType ? assignment.Expression : Expression.Convert(assignment.Expression, memberType);
                 var value = Expression.Lambda(valueBody, parameter);
-                assignments.Add(binding.Member.Name, Tuple.Create((LambdaExpression)target, (LambdaExpression)value));
+                assignments.Add(binding.Member.Name, Tuple.Create(target, value));
             }
         }
     }

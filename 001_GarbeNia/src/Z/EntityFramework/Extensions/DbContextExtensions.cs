@@ -25,10 +25,10 @@ public static partial class DbContextExtensions
     /// NullReferenceException instead of falling back to the defaults.
     /// </summary>
     public static Task<BulkOptimizedAnalysis> BulkInsertOptimizedAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkInsertOptimizedAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        @this.BulkInsertOptimizedAsync(entities, options.CreateCoreCallback(), CancellationToken.None);
 
     public static Task<BulkOptimizedAnalysis> BulkInsertOptimizedAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class =>
-        @this.BulkInsertOptimizedAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        @this.BulkInsertOptimizedAsync(entities, options.CreateCoreCallback(), cancellationToken);
 
     public static Task BulkInsertAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkInsertAsync(entities, (Action<BulkOperation<T>>?)null, CancellationToken.None);
@@ -50,10 +50,10 @@ public static partial class DbContextExtensions
     /// CreateCoreCallback first.
     /// </summary>
     public static Task BulkInsertAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkInsertAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        @this.BulkInsertAsync(entities, options.CreateCoreCallback(), CancellationToken.None);
 
     public static Task BulkInsertAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class =>
-        @this.BulkInsertAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        @this.BulkInsertAsync(entities, options.CreateCoreCallback(), cancellationToken);
 
     public static void BulkMerge<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkMerge(entities, (Action<BulkOperation<T>>?)null);
@@ -89,7 +89,7 @@ public static partial class DbContextExtensions
     }
 
     public static void BulkMerge<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkMerge(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.BulkMerge(entities, options.CreateCoreCallback());
 
     public static Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkMergeAsync(entities, (Action<BulkOperation<T>>?)null, CancellationToken.None);
@@ -107,10 +107,10 @@ public static partial class DbContextExtensions
     }
 
     public static Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkMergeAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        @this.BulkMergeAsync(entities, options.CreateCoreCallback(), CancellationToken.None);
 
     public static Task BulkMergeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class =>
-        @this.BulkMergeAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        @this.BulkMergeAsync(entities, options.CreateCoreCallback(), cancellationToken);
 
     public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkSynchronize(entities, (Action<BulkOperation<T>>?)null);
@@ -125,7 +125,7 @@ public static partial class DbContextExtensions
     }
 
     public static void BulkSynchronize<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkSynchronize(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.BulkSynchronize(entities, options.CreateCoreCallback());
 
     public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkSynchronizeAsync(entities, (Action<BulkOperation<T>>?)null, CancellationToken.None);
@@ -143,10 +143,10 @@ public static partial class DbContextExtensions
     }
 
     public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkSynchronizeAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        @this.BulkSynchronizeAsync(entities, options.CreateCoreCallback(), CancellationToken.None);
 
     public static Task BulkSynchronizeAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class =>
-        @this.BulkSynchronizeAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        @this.BulkSynchronizeAsync(entities, options.CreateCoreCallback(), cancellationToken);
 
     public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkUpdate(entities, (Action<BulkOperation<T>>?)null);
@@ -179,7 +179,7 @@ public static partial class DbContextExtensions
     }
 
     public static void BulkUpdate<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkUpdate(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback());
+        @this.BulkUpdate(entities, options.CreateCoreCallback());
 
     public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities) where T : class =>
         @this.BulkUpdateAsync(entities, (Action<BulkOperation<T>>?)null, CancellationToken.None);
@@ -197,10 +197,10 @@ public static partial class DbContextExtensions
     }
 
     public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options) where T : class =>
-        @this.BulkUpdateAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), CancellationToken.None);
+        @this.BulkUpdateAsync(entities, options.CreateCoreCallback(), CancellationToken.None);
 
     public static Task BulkUpdateAsync<T>(this DbContext @this, IEnumerable<T> entities, BulkOperationOptions<T> options, CancellationToken cancellationToken) where T : class =>
-        @this.BulkUpdateAsync(entities, (Action<BulkOperation<T>>)options.CreateCoreCallback(), cancellationToken);
+        @this.BulkUpdateAsync(entities, options.CreateCoreCallback(), cancellationToken);
     
     #region BulkSaveChanges
 
@@ -209,7 +209,7 @@ public static partial class DbContextExtensions
     /// each group of changes that share a table, a state and a column shape.
     /// </summary>
     public static void BulkSaveChanges(this DbContext @this) =>
-        @this.BulkSaveChanges((Action<BulkOperation>?)null);
+        @this.BulkSaveChanges(null);
 
     public static void BulkSaveChanges(this DbContext @this, Action<BulkOperation>? options)
     {

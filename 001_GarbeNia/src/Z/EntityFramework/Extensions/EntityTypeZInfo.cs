@@ -171,7 +171,7 @@ namespace Z.EntityFramework.Extensions
         public EntityTypeZInfo GetEntityTypeInfoFromModificationCommandForTpt(ModificationCommand command)
         {
             var entry = command.Entries.FirstOrDefault();
-            return entry == null ? this : ((IEntityType)entry.EntityType).ToZInfo();
+            return entry == null ? this : entry.EntityType.ToZInfo();
         }
     }
 }

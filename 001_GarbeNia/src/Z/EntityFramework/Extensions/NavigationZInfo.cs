@@ -139,9 +139,9 @@ namespace Z.EntityFramework.Extensions
             IsDirectSelfHierarchy = IsNavigation && PrincipalEntityType == DependentEntityType;
 
             // Uses the CLR property when there is one, otherwise the backing field.
-            if (((IReadOnlyPropertyBase)GetterNavigation).PropertyInfo != null)
+            if (GetterNavigation.PropertyInfo != null)
             {
-                Func<object, object> getValue = ((IReadOnlyPropertyBase)GetterNavigation).PropertyInfo.GetValue;
+                Func<object, object> getValue = GetterNavigation.PropertyInfo.GetValue;
 
                 // Exactly one of GetTargetEntity and GetTargetEntities is set; the other stays
                 // null.
@@ -157,7 +157,7 @@ namespace Z.EntityFramework.Extensions
             }
             else
             {
-                Func<object, object> getValue = ((IReadOnlyPropertyBase)GetterNavigation).FieldInfo.GetValue;
+                Func<object, object> getValue = GetterNavigation.FieldInfo.GetValue;
 
                 if (!IsCollection)
                 {

@@ -226,7 +226,7 @@ public static class ExecuteDeleteBatchExtensions
             // "value"
             var right = ExpressionBuilder.ConvertConstant(left, item.Value);
 
-            ((UpdateSettersBuilder)builder).SetProperty(leftExpression, right);
+            builder.SetProperty(leftExpression, right);
         }
 
         // Setters are added in the dictionary's enumeration order; an empty dictionary adds none
@@ -280,7 +280,7 @@ public static class ExecuteDeleteBatchExtensions
                 var right = ExpressionBuilder.ConvertToType(left, selector);
 
                 // builder.SetProperty(x => x.Age, x => x.Age);
-                ((UpdateSettersBuilder)builder).SetProperty(leftExpression, right);
+                builder.SetProperty(leftExpression, right);
             }
             else
             {
@@ -296,7 +296,7 @@ public static class ExecuteDeleteBatchExtensions
                 var exactRight = ExpressionBuilder.CreateConvertedLambda(exactBuilderParameter, left, replaceVisitorSelector);
 
                 // builder.SetProperty(x => x.Age, x => x.Age + 2);
-                ((UpdateSettersBuilder)builder).SetProperty(leftExpression, exactRight);
+                builder.SetProperty(leftExpression, exactRight);
             }
         }
 

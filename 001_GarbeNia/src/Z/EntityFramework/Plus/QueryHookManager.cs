@@ -108,7 +108,7 @@ public static class QueryHookManager
         {
             var internalValue = (Microsoft.EntityFrameworkCore.Diagnostics.Internal.RelationalCommandDiagnosticsLogger)value;
 
-            var field = ((object)internalValue).GetType().GetField("_suppressCommandExecuteExpiration", BindingFlags.Instance | BindingFlags.NonPublic);
+            var field = internalValue.GetType().GetField("_suppressCommandExecuteExpiration", BindingFlags.Instance | BindingFlags.NonPublic);
 
             if (!SuppressExpiration.HasValue)
             {

@@ -259,7 +259,7 @@ internal class WhereBulkContainsBuilder<T> : WhereBulkContainsBuilder where T : 
                 throw new Exception("Oops! The following property names '" + string.Join(",", missing) + "' has not been found in the entity type '" + entityType.DisplayName() + "'.");
             }
 
-            properties = names.Select(x => (IProperty)entityType.FindProperty(x)).ToList();
+            properties = names.Select(x => entityType.FindProperty(x)).ToList();
         }
 
         var entityInfo = entityType.ToZInfo();
