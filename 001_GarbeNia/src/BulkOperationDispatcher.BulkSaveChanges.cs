@@ -368,7 +368,7 @@ internal static partial class BulkOperationDispatcher
             return mapping.HasFlag(ResultSetMapping.HasResultRow | ResultSetMapping.NotLastInResultSet);
         }
 
-        internal bool IsKindSeven(BulkBatch column)
+        internal bool IsCreateTemporaryTable(BulkBatch column)
         {
             return column.Options == ColumnKind.CreateTemporaryTable;
         }
@@ -378,37 +378,37 @@ internal static partial class BulkOperationDispatcher
             return column.TableName;
         }
 
-        internal bool IsKindNineOrEight(BulkBatch column)
+        internal bool IsGroupOrChunk(BulkBatch column)
         {
             return column.Options == ColumnKind.Group || column.Options == ColumnKind.Chunk;
         }
 
-        internal bool IsKindFourOrSeven(BulkBatch column)
+        internal bool IsCopyOrCreateTemporaryTable(BulkBatch column)
         {
             return column.Options == ColumnKind.CopyToTemporaryTable || column.Options == ColumnKind.CreateTemporaryTable;
         }
 
-        internal bool IsNotKindFourSevenOrSix(BulkBatch column)
+        internal bool IsNotTemporaryTableStep(BulkBatch column)
         {
             return column.Options != ColumnKind.CopyToTemporaryTable && column.Options != ColumnKind.CreateTemporaryTable && column.Options != ColumnKind.DropTemporaryTable;
         }
 
-        internal bool IsKindFourSevenOrZero(BulkBatch column)
+        internal bool IsCopyCreateTemporaryTableOrBulkCopy(BulkBatch column)
         {
             return column.Options == ColumnKind.CopyToTemporaryTable || column.Options == ColumnKind.CreateTemporaryTable || column.Options == ColumnKind.BulkCopy;
         }
 
-        internal bool IsKindOneOrThree(BulkBatch column)
+        internal bool IsDirectOrFromTemporaryTable(BulkBatch column)
         {
             return column.Options == ColumnKind.Direct || column.Options == ColumnKind.FromTemporaryTable;
         }
 
-        internal bool IsKindSix(BulkBatch column)
+        internal bool IsDropTemporaryTable(BulkBatch column)
         {
             return column.Options == ColumnKind.DropTemporaryTable;
         }
 
-        internal bool IsKindSixUpdate(BulkBatch column)
+        internal bool IsDropTemporaryTableToRun(BulkBatch column)
         {
             return column.Options == ColumnKind.DropTemporaryTable;
         }

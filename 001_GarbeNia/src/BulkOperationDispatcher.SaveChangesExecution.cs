@@ -126,8 +126,8 @@ internal static partial class BulkOperationDispatcher
                     // split off below.
                     var tableId = saveContext.Entries.Count;
                     BulkSaveEntries(@this, tableCommands, saveContext.Entries, saveContext.Commands, customActionAfter);
-                    var columnInfosToCompare = saveContext.Entries.Where(DelegateCache.Instance.IsKindSeven).ToList();
-                    // If the kind-seven entries gathered so far name the same column more than
+                    var columnInfosToCompare = saveContext.Entries.Where(DelegateCache.Instance.IsCreateTemporaryTable).ToList();
+                    // If the create-temporary-table entries gathered so far name the same column more than
                     // once, this table's entries are cut off, passed to
                     // MergeBulkOperationCommandList with the full list, the rest is flushed with
                     // ClearState(false), and they are then added back on their own.
@@ -209,12 +209,12 @@ internal static partial class BulkOperationDispatcher
 
                 // Kinds nine and eight cannot be combined, and they are rejected before any SQL is
                 // run.
-                if (batches.Any(DelegateCache.Instance.IsKindNineOrEight))
+                if (batches.Any(DelegateCache.Instance.IsGroupOrChunk))
                 {
                     throw new Exception("Oops! `Parallel` and `TemporaryTableLimit` is not supported with BulkSaveChanges Combine");
                 }
 
-                foreach (var batch in batches.Where(DelegateCache.Instance.IsKindFourOrSeven))
+                foreach (var batch in batches.Where(DelegateCache.Instance.IsCopyOrCreateTemporaryTable))
                 {
                     batchGroups[0].Add(batch);
                 }
@@ -228,10 +228,10 @@ internal static partial class BulkOperationDispatcher
                     batchGroups.Add(new List<BulkBatch>());
                 }
 
-                foreach (var batch in batches.Where(DelegateCache.Instance.IsNotKindFourSevenOrSix))
+                foreach (var batch in batches.Where(DelegateCache.Instance.IsNotTemporaryTableStep))
                 {
                     // A new group starts when a batch with no Options follows one that has
-                    // Options, so a group never has optioned batches before plain ones. Kind six
+                    // Options, so a group never has optioned batches before plain ones. DropTemporaryTable
                     // is left out here.
                     if (batchGroups[groupIndex].Count != 0 && batch.Options == 0 && batchGroups[groupIndex].Last().Options != 0)
                     {
@@ -246,22 +246,22 @@ internal static partial class BulkOperationDispatcher
                 {
                     // A group can run both paths. The sequential pass always runs before the
                     // batched one, on the same connection and transaction.
-                    if (batchGroup.Any(DelegateCache.Instance.IsKindFourSevenOrZero))
+                    if (batchGroup.Any(DelegateCache.Instance.IsCopyCreateTemporaryTableOrBulkCopy))
                     {
                         executor.ExecuteSequential(bulkOperationInfo.Connection, bulkOperationInfo.Transaction, batchGroup);
                     }
 
-                    if (batchGroup.Any(DelegateCache.Instance.IsKindOneOrThree))
+                    if (batchGroup.Any(DelegateCache.Instance.IsDirectOrFromTemporaryTable))
                     {
                         executor.ExecuteBatches(bulkOperationInfo.Connection, bulkOperationInfo.Transaction, batchGroup);
                     }
                 }
 
-                // Kind six batches run after every group, and only those matching IsKindSixUpdate
+                // DropTemporaryTable batches run after every group, and only those matching IsDropTemporaryTableToRun
                 // are passed on.
-                if (batches.Any(DelegateCache.Instance.IsKindSix))
+                if (batches.Any(DelegateCache.Instance.IsDropTemporaryTable))
                 {
-                    executor.ExecuteDirect(bulkOperationInfo.Connection, bulkOperationInfo.Transaction, batches.Where(DelegateCache.Instance.IsKindSixUpdate).ToList());
+                    executor.ExecuteDirect(bulkOperationInfo.Connection, bulkOperationInfo.Transaction, batches.Where(DelegateCache.Instance.IsDropTemporaryTableToRun).ToList());
                 }
             }
 

@@ -57,22 +57,22 @@ internal static partial class BulkOperationExtensions2
 
 		// Only the first matching kind in this chain is recorded. A kind-one resolver is ignored
 		// when a kind-ten or kind-two resolver is present.
-		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindTenOrTwo))
+		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsOwnedEntryOrUpdateValues))
 		{
 			bulkContext.HasOwnedNavigation = true;
 		}
-		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindOne))
+		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsEntryValue))
 		{
 			bulkContext.IsResolved = true;
 		}
-		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindThreeOrSix))
+		else if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKeyValueOrIfHeaderInsert))
 		{
 			hasKindThreeOrSix = true;
 		}
 
 		// This check is separate from the chain above, so it can be true together with any of
 		// those flags.
-		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsKindTwentyOrTwentyOne))
+		if (bulkContext.Operation.PropertyResolvers.Any(KeyValueKindFilters<T>.Instance.IsReadFromTrackedEntries))
 		{
 			bulkContext.IsInitialized = true;
 		}
@@ -424,14 +424,14 @@ internal static partial class BulkOperationExtensions2
 		public static readonly KeyValueKindFilters<T> Instance = new KeyValueKindFilters<T>();
 
 		/// <summary>Values read from an entry whose owned navigations are loaded.</summary>
-		internal bool IsKindTenOrTwo(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.OwnedEntryValue || item.Value.Result == ColumnKind2.UpdateValues;
+		internal bool IsOwnedEntryOrUpdateValues(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.OwnedEntryValue || item.Value.Result == ColumnKind2.UpdateValues;
 
-		internal bool IsKindOne(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.EntryValue;
+		internal bool IsEntryValue(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.EntryValue;
 
-		internal bool IsKindThreeOrSix(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.KeyValue || item.Value.Result == ColumnKind2.IfHeaderInsert;
+		internal bool IsKeyValueOrIfHeaderInsert(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.KeyValue || item.Value.Result == ColumnKind2.IfHeaderInsert;
 
 		/// <summary>Values read from the entries the original context tracks.</summary>
-		internal bool IsKindTwentyOrTwentyOne(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.ShadowResolved || item.Value.Result == ColumnKind2.PathValueIfKey || item.Value.Result == ColumnKind2.TrackedValueIfKey;
+		internal bool IsReadFromTrackedEntries(KeyValuePair<string, BulkPropertyResolver> item) => item.Value.Result == ColumnKind2.ShadowResolved || item.Value.Result == ColumnKind2.PathValueIfKey || item.Value.Result == ColumnKind2.TrackedValueIfKey;
 	}
 
 	/// <summary>The selectors over the entity types of a modification command.</summary>
