@@ -200,7 +200,7 @@ namespace GarbeNia
                         path = new PropertyAccessor(key);
                         columnName = ColumnNameMappings[key];
                     }
-                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                     {
                         columnName = lookup.Name;
                     }
@@ -208,7 +208,7 @@ namespace GarbeNia
                     global::ColumnBinding binding = Context.DataSource.CreateBinding(path);
                     // FindColumn is called with returnNullIfNotFound false, so it throws on a miss
                     // and tableColumn is never null below.
-                    tableColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    tableColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     find = false;
                     foreach (ColumnMapping2 column in Context.AllColumns)
@@ -298,13 +298,13 @@ namespace GarbeNia
                     {
                         columnName = ColumnNameMappings[itemName];
                     }
-                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                    else if (!TryGetAttributeName(property, out columnName) || !TryFindColumn(columnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                     {
                         columnName = itemName;
                     }
 
                     global::ColumnBinding binding = Context.DataSource.CreateBinding(item);
-                    tableColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    tableColumn = FindColumn(columnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     find = false;
                     foreach (ColumnMapping2 column in Context.AllColumns)

@@ -10,7 +10,7 @@ namespace GarbeNia
 
     public partial class BulkOperation : IDisposable
     {
-        internal bool CaseSensitive2;
+        internal bool FallbackToCaseInsensitive;
         internal LambdaExpression ColumnInputExpressionValue;
         internal LambdaExpression ColumnInputOutputExpressionValue;
         internal LambdaExpression ColumnOutputExpressionValue;
@@ -121,7 +121,7 @@ namespace GarbeNia
                         // attribute name and the path itself.
                         sqlColumnInput = ColumnNameMappings[mappingPath];
                     }
-                    else if (!TryGetAttributeName(propMemberInfo, out sqlColumnInput) || !TryFindColumn(sqlColumnInput, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                    else if (!TryGetAttributeName(propMemberInfo, out sqlColumnInput) || !TryFindColumn(sqlColumnInput, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                     {
                         // Falls back to the path text when there is no attribute name or the
                         // attribute name matches no column.
@@ -132,7 +132,7 @@ namespace GarbeNia
                     {
                         // Any exception from the lookup, or from reading SqlColumn below, goes to
                         // the catch, which may expand the member instead of failing.
-                        sqlColumn = FindColumn(sqlColumnInput, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                        sqlColumn = FindColumn(sqlColumnInput, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                         var columnMapping = new ColumnMapping2()
                         {
@@ -177,19 +177,19 @@ namespace GarbeNia
                                     // level.
                                     subProperty2 = ColumnNameMappings[subMappingKey];
                                 }
-                                else if (!TryGetAttributeName(propMemberInfo, out subProperty2) || !TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                                else if (!TryGetAttributeName(propMemberInfo, out subProperty2) || !TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                                 {
                                     subProperty2 = column.ToString() + "." + subProperty.Name;
                                     // A sub-property with no matching column is skipped silently
                                     // rather than failing the whole resolve.
-                                    if (!TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                                    if (!TryFindColumn(subProperty2, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                                         continue;
                                 }
 
                                 var sqlColumn2 = new ColumnMapping2()
                                 {
                                     PropertyInfo = Context.DataSource.GetMemberExpression(subMappingKey),
-                                    Column = FindColumn(subProperty2, Context.IsDestinationCaseSensitive, CaseSensitive2, false),
+                                    Column = FindColumn(subProperty2, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false),
                                     Direction = ColumnMappingDirectionType.None,
                                 };
                                 sqlColumn2.Name = sqlColumn2.Column.Name;

@@ -35,7 +35,7 @@ namespace GarbeNia
                 else
                 {
                     // Value was not in mapping dictionary, try to map from property name
-                    if (!(TryGetAttributeName(memberInfo, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
+                    if (!(TryGetAttributeName(memberInfo, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false)))
                     {
                         name = path;
                     }
@@ -45,7 +45,7 @@ namespace GarbeNia
                 {
                     // GetColumn can throw when no column matches. The catch below then tries to
                     // expand the member as a nested complex type.
-                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     var columnMapping = new ColumnMapping2()
                     {
@@ -101,14 +101,14 @@ namespace GarbeNia
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
                                     if (!(TryGetAttributeName(memberInfo, out childName) &&
-                                        TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
+                                        TryFindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;
 
                                         // A child property with no matching column is skipped
                                         // silently, so a complex type may map only some of its
                                         // properties.
-                                        if (!TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                                        if (!TryFindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                                         {
                                             continue;
                                         }
@@ -121,7 +121,7 @@ namespace GarbeNia
                                 var columnMapping = new ColumnMapping2()
                                 {
                                     Binding = Context.DataSource.CreateBinding(key),
-                                    Column = FindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false),
+                                    Column = FindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false),
                                     Direction = ColumnMappingDirectionType.Input,
                                 };
 
@@ -175,7 +175,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     columnMappingOutput = new ColumnMapping2()
                     {
@@ -227,7 +227,7 @@ namespace GarbeNia
                 else
                 {
                     // Value was not in mapping dictionary, try to map from property name
-                    if (!(TryGetAttributeName(memberInformation, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
+                    if (!(TryGetAttributeName(memberInformation, out name) && TryFindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false)))
                     {
                         name = item.ToString();
                     }
@@ -235,7 +235,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     columnMappingOutput = new ColumnMapping2()
                     {
@@ -281,13 +281,13 @@ namespace GarbeNia
                                 {
                                     // Value was not in mapping dictionary, try to map from property name
                                     if (!(TryGetAttributeName(memberInformation, out childName) &&
-                                        TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false)))
+                                        TryFindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false)))
                                     {
                                         childName = item.ToString() + "." + property.Name;
 
                                         // Child properties without a matching column are skipped
                                         // instead of failing the whole member.
-                                        if (!TryFindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false))
+                                        if (!TryFindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false))
                                         {
                                             continue;
                                         }
@@ -299,7 +299,7 @@ namespace GarbeNia
                                 columnMappingOutput = new ColumnMapping2()
                                 {
                                     Binding = Context.DataSource.CreateBinding(key),
-                                    Column = FindColumn(childName, Context.IsDestinationCaseSensitive, CaseSensitive2, false),
+                                    Column = FindColumn(childName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false),
                                     Direction = ColumnMappingDirectionType.Output,
                                 };
 
@@ -344,7 +344,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     ColumnMapping2 columnMapping = new ColumnMapping2()
                     {
@@ -398,7 +398,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(name, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     ColumnMapping2 columnMapping = new ColumnMapping2()
                     {

@@ -33,14 +33,14 @@ namespace GarbeNia
                 {
                     destinationColumn = ColumnNameMappings[key];
                 }
-                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
+                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                 {
                     destinationColumn = key;
                 }
 
                 try
                 {
-                    Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
                     ColumnMapping2 item = new ColumnMapping2
                     {
                         Name = Context.DataSource.GetSourceName(info),
@@ -92,16 +92,16 @@ namespace GarbeNia
                                 {
                                     valueKey = ColumnNameMappings[keyName];
                                 }
-                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
+                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                                 {
                                     valueKey = info + "." + propertyInfo.Name;
-                                    if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
+                                    if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                                     {
                                         continue;
                                     }
                                 }
 
-                                Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                                Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
                                 ColumnMapping2 item = new ColumnMapping2
                                 {
                                     Name = Context.DataSource.GetSourceName(keyName),
@@ -154,14 +154,14 @@ namespace GarbeNia
                 {
                     destinationColumn = ColumnNameMappings[key];
                 }
-                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
+                else if (TryGetAttributeName(lastMember, out destinationColumn) == false || TryFindColumn(destinationColumn, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                 {
                     destinationColumn = key;
                 }
 
                 try
                 {
-                    Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    Column destinationInformationSchemaColumn = FindColumn(destinationColumn, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
                     ColumnMapping2 item = new ColumnMapping2
                     {
                         Name = Context.DataSource.GetSourceName(info),
@@ -207,16 +207,16 @@ namespace GarbeNia
                                 {
                                     valueKey = ColumnNameMappings[keyName];
                                 }
-                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
+                                else if (TryGetAttributeName(lastMember, out valueKey) == false || TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                                 {
                                     valueKey = info + "." + propertyInfo.Name;
-                                    if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false) == false)
+                                    if (TryFindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false) == false)
                                     {
                                         continue;
                                     }
                                 }
 
-                                Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                                Column destinationInformationSchemaColumn = FindColumn(valueKey, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
                                 ColumnMapping2 item = new ColumnMapping2
                                 {
                                     Name = Context.DataSource.GetSourceName(keyName),

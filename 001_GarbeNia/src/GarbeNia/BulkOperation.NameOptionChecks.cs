@@ -366,7 +366,7 @@ public partial class BulkOperation : IDisposable
                     columnName = ColumnNameMappings[columnName];
 
                 ColumnBinding binding = Context.DataSource.CreateBinding(name);
-                Column column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                Column column = FindColumn(columnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
                 bool found = false;
 
                 foreach (ColumnMapping2 mapping in Context.AllColumns)
@@ -444,7 +444,7 @@ public partial class BulkOperation : IDisposable
                     columnName = ColumnNameMappings[columnName];
 
                 ColumnBinding binding = Context.DataSource.CreateBinding(name);
-                Column column = FindColumn(columnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                Column column = FindColumn(columnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
                 bool found = false;
 
                 foreach (ColumnMapping2 mapping in Context.AllColumns)

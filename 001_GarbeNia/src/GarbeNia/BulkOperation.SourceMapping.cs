@@ -78,7 +78,7 @@ namespace GarbeNia
                                     // not swallowed.
                                     try
                                     {
-                                        info.Column = FindColumn(name, info.CaseSensitiveDestination, CaseSensitive2, false);
+                                        info.Column = FindColumn(name, info.CaseSensitiveDestination, FallbackToCaseInsensitive, false);
 
                                         info.Name = info.Column.Name;
                                         info.EscapedName = info.Column.EscapedName;
@@ -103,7 +103,7 @@ namespace GarbeNia
                     // resolved provider expression, so ProviderSourceExpression must already be
                     // set here; a null value throws, and the outer handler wraps it.
                     var memberName = ReferenceEquals(info.Mapping.SourceExpression, info.Mapping.DestinationExpression) ? info.Binding.ToString() : ExpressionExtensions2.ToMemberPath(info.Mapping.DestinationExpression).ToString();
-                    info.Column = FindColumn(memberName, info.CaseSensitiveDestination, CaseSensitive2, false);
+                    info.Column = FindColumn(memberName, info.CaseSensitiveDestination, FallbackToCaseInsensitive, false);
                     info.Name = info.Column.Name;
                     info.EscapedName = info.Column.EscapedName;
                     info.StagingName = string.IsNullOrEmpty(info.Mapping.DestinationAlias) ? info.EscapedName : info.Mapping.DestinationAlias;
@@ -138,7 +138,7 @@ namespace GarbeNia
                 {
                     // A null result is tolerated only for entries flagged to ignore mapping
                     // errors; any other null throws on the next dereference and is wrapped.
-                    info.Column = FindColumn(info.Mapping.DestinationName, info.CaseSensitiveDestination, CaseSensitive2, info.IgnoreMappingErrors);
+                    info.Column = FindColumn(info.Mapping.DestinationName, info.CaseSensitiveDestination, FallbackToCaseInsensitive, info.IgnoreMappingErrors);
 
                     if (info.Column == null && info.IgnoreMappingErrors)
                     {

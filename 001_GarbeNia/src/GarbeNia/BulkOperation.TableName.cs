@@ -417,7 +417,7 @@ namespace GarbeNia
 
                 try
                 {
-                    var column = FindColumn(value, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                    var column = FindColumn(value, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                     var columnMapping = new ColumnMapping2 { Binding = Context.DataSource.CreateBinding(mapping), Column = column, Direction = ColumnMappingDirectionType.Input };
                     columnMapping.Name = columnMapping.Column.Name;

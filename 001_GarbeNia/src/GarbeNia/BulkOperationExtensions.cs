@@ -155,7 +155,7 @@ namespace GarbeNia
 
                         try
                         {
-                            Column columnInformation = FindColumn(defaultColumnName, Context.IsDestinationCaseSensitive, CaseSensitive2, false);
+                            Column columnInformation = FindColumn(defaultColumnName, Context.IsDestinationCaseSensitive, FallbackToCaseInsensitive, false);
 
                             var columnInput = new ColumnMapping2
                             {

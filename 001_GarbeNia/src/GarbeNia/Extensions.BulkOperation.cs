@@ -127,7 +127,7 @@ namespace GarbeNia
                         // Source columns that have no destination column are skipped silently.
                         if (columnsInfo.ContainsKey(columnName))
                         {
-                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
+                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, FallbackToCaseInsensitive, false);
 
                             columnOrigin = new ColumnMapping2
                             {
@@ -360,7 +360,7 @@ namespace GarbeNia
                     {
                         if (columnsInfo.ContainsKey(columnName))
                         {
-                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
+                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, FallbackToCaseInsensitive, false);
                             ColumnMapping2 columnOrigin = new ColumnMapping2
                             {
                                 Binding = Context.DataSource.CreateBinding(columnName),
