@@ -170,13 +170,13 @@ internal static partial class BulkOperationExtensions2
 			context.ShouldUpdate = false;
 			context.HasValue = true;
 			context.Config = Batch.Operation.PropertyResolvers[name];
-			context.Property2 = context.Config.Property;
+			context.Property = context.Config.Property;
 			ColumnKind2 kind = context.Config.Result;
 			switch (kind)
 			{
 				case ColumnKind2.ClrValue:
 					{
-						context.Value = context.Property2.GetClrValue(context.Entity);
+						context.Value = context.Property.GetClrValue(context.Entity);
 						break;
 					}
 				case ColumnKind2.EntryValue:
@@ -219,7 +219,7 @@ internal static partial class BulkOperationExtensions2
 							}
 							break;
 						}
-						context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
+						context.Value = ((InternalEntryBase)CurrentEntry)[context.Property.InnerProperty!];
 						break;
 					}
 				case ColumnKind2.KeyValue:
@@ -229,10 +229,10 @@ internal static partial class BulkOperationExtensions2
 						// the entry, so it matches what the entry holds.
 						if (IsFirst)
 						{
-							context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
+							context.Value = ((InternalEntryBase)CurrentEntry)[context.Property.InnerProperty!];
 							break;
 						}
-						(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
+						(object, PropertyZInfo) keyValue = context.Property.GetPrincipalEntityAndKey(context.Entity);
 						object key = null;
 						if (keyValue.Item1 != null)
 						{
@@ -267,7 +267,7 @@ internal static partial class BulkOperationExtensions2
 							if (key == null)
 							{
 								if (
-									context.Property2.IsRequierdSmallCheck
+									context.Property.IsRequierdSmallCheck
 								)
 								{
 									IEntityType innerEntityType = Batch.FindEntityType2(keyValue.Item1.GetType());
@@ -285,14 +285,14 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.NavigationValue:
 					{
-						if (!context.Property2.IsValueUnset(context.Entity))
+						if (!context.Property.IsValueUnset(context.Entity))
 						{
-							context.Value = context.Property2.GetClrValue(context.Entity);
+							context.Value = context.Property.GetClrValue(context.Entity);
 							context.ShouldUpdate = true;
 						}
 						else
 						{
-							(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
+							(object, PropertyZInfo) keyValue = context.Property.GetPrincipalEntityAndKey(context.Entity);
 							if (keyValue.Item1 != null)
 							{
 								if (!keyValue.Item2.IsValueUnset(keyValue.Item1))
@@ -319,18 +319,18 @@ internal static partial class BulkOperationExtensions2
 					{
 						if (IsFirst)
 						{
-							if (context.Property2.IsShadowProperty)
+							if (context.Property.IsShadowProperty)
 							{
-								context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
+								context.Value = ((InternalEntryBase)CurrentEntry)[context.Property.InnerProperty!];
 								break;
 							}
 						}
 						// A shadow property has no CLR navigation to read. It therefore ends with
 						// a null value, unless the entry supplied it above.
 						object navigationValue = null;
-						if (!context.Property2.IsShadowProperty)
+						if (!context.Property.IsShadowProperty)
 						{
-							navigationValue = context.Property2.GetPrincipalEntity(context.Entity);
+							navigationValue = context.Property.GetPrincipalEntity(context.Entity);
 						}
 						if (navigationValue == null)
 						{
@@ -338,13 +338,13 @@ internal static partial class BulkOperationExtensions2
 						}
 						if (!Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
 						{
-							if (!context.Property2.IsValueUnset(navigationValue))
+							if (!context.Property.IsValueUnset(navigationValue))
 							{
-								context.Value = context.Property2.GetClrValue(navigationValue);
+								context.Value = context.Property.GetClrValue(navigationValue);
 								break;
 							}
 						}
-						(object, PropertyZInfo) keyValue = context.Property2.GetPrincipalEntityAndKey(context.Entity);
+						(object, PropertyZInfo) keyValue = context.Property.GetPrincipalEntityAndKey(context.Entity);
 						if (keyValue.Item1 != null && !keyValue.Item2.IsValueUnset(keyValue.Item1))
 						{
 							context.Value = keyValue.Item2.GetClrValue(keyValue.Item1);
@@ -358,7 +358,7 @@ internal static partial class BulkOperationExtensions2
 						// in which case this is treated as an error.
 						if (context.Value == null)
 						{
-							if (context.Property2.IsNullable)
+							if (context.Property.IsNullable)
 							{
 								break;
 							}
@@ -372,7 +372,7 @@ internal static partial class BulkOperationExtensions2
 									"ERROR_39: Oops! the error occured in the bulk operations." + ExceptionMessage.PleaseReportTheIssue39()
 								);
 							}
-							context.Value = context.Property2.GetDefaultValue(Batch.EntityZInfo);
+							context.Value = context.Property.GetDefaultValue(Batch.EntityZInfo);
 							break;
 						}
 						if (Batch.Operation.InternalDisableSetUsedValueForForeignKey)
@@ -384,7 +384,7 @@ internal static partial class BulkOperationExtensions2
 						// alone.
 						if (Batch.Operation.SavingSelector.SelectorSet.ShouldOverwrite)
 						{
-							var foreignKeyValue = context.Property2.GetClrValue(navigationValue);
+							var foreignKeyValue = context.Property.GetClrValue(navigationValue);
 							if (
 								foreignKeyValue != null
 								&& foreignKeyValue.Equals(context.Value)
@@ -392,11 +392,11 @@ internal static partial class BulkOperationExtensions2
 							{
 								break;
 							}
-							context.Property2.SetPrincipalKey(navigationValue, context.Value, name);
+							context.Property.SetPrincipalKey(navigationValue, context.Value, name);
 						}
 						else
 						{
-							context.Property2.SetPrincipalKey(navigationValue, context.Value, name);
+							context.Property.SetPrincipalKey(navigationValue, context.Value, name);
 						}
 						break;
 					}
@@ -404,9 +404,9 @@ internal static partial class BulkOperationExtensions2
 					{
 						// PrincipalEntities holds one value map per property, keyed by entity. An entity missing
 						// from its map yields null.
-						if (Batch.Operation.SavingSelector.PrincipalEntities[context.Property2].ContainsKey(context.Entity))
+						if (Batch.Operation.SavingSelector.PrincipalEntities[context.Property].ContainsKey(context.Entity))
 						{
-							context.Value = context.Property2.PrincipalKeyProperty.GetClrValue(Batch.Operation.SavingSelector.PrincipalEntities[context.Property2][context.Entity]);
+							context.Value = context.Property.PrincipalKeyProperty.GetClrValue(Batch.Operation.SavingSelector.PrincipalEntities[context.Property][context.Entity]);
 							break;
 						}
 						context.Value = null;
@@ -414,9 +414,9 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.ShadowValue:
 					{
-						if (Batch.Operation.SavingSelector.PrincipalEntities[context.Property2].ContainsKey(context.Entity))
+						if (Batch.Operation.SavingSelector.PrincipalEntities[context.Property].ContainsKey(context.Entity))
 						{
-							context.Value = context.Property2.PrincipalKeyProperty.GetClrValue(Batch.Operation.SavingSelector.PrincipalEntities[context.Property2][context.Entity]);
+							context.Value = context.Property.PrincipalKeyProperty.GetClrValue(Batch.Operation.SavingSelector.PrincipalEntities[context.Property][context.Entity]);
 							if (Batch.Operation.InternalDisableSetUsedValueForForeignKey)
 							{
 								context.ShouldUpdate = true;
@@ -424,7 +424,7 @@ internal static partial class BulkOperationExtensions2
 							}
 							// Write-back is skipped when the entity already holds the same value
 							// as the shadow source.
-							var v = context.Property2.GetClrValue(context.Entity);
+							var v = context.Property.GetClrValue(context.Entity);
 							if (
 								context.Value != null
 								&& v != null
@@ -435,9 +435,9 @@ internal static partial class BulkOperationExtensions2
 							}
 							break;
 						}
-						if (!context.Property2.IsValueUnset(context.Entity))
+						if (!context.Property.IsValueUnset(context.Entity))
 						{
-							context.Value = context.Property2.GetClrValue(context.Entity);
+							context.Value = context.Property.GetClrValue(context.Entity);
 							context.ShouldUpdate = true;
 							break;
 						}
@@ -465,7 +465,7 @@ internal static partial class BulkOperationExtensions2
 							context.ShouldUpdate = true;
 							break;
 						}
-						var v = context.Property2.GetClrValue(context.Entity);
+						var v = context.Property.GetClrValue(context.Entity);
 						if (
 							context.Value != null
 							&& v != null
@@ -480,14 +480,14 @@ internal static partial class BulkOperationExtensions2
 					{
 						if (IsFirst)
 						{
-							context.Value = ((InternalEntryBase)CurrentEntry)[context.Property2.InnerProperty!];
+							context.Value = ((InternalEntryBase)CurrentEntry)[context.Property.InnerProperty!];
 						}
 						else
 						{
 							// The generator is used only for properties without a set value (IsValueUnset).
 							// A value the entity already holds is kept and not written back.
-							ValueGenerator valueGenerator = GetOrCreateGenerator(Batch.EntityType, context.Property2);
-							if (context.Property2.IsValueUnset(context.Entity))
+							ValueGenerator valueGenerator = GetOrCreateGenerator(Batch.EntityType, context.Property);
+							if (context.Property.IsValueUnset(context.Entity))
 							{
 								object value = valueGenerator.Next(
 									CurrentEntityEntry
@@ -496,7 +496,7 @@ internal static partial class BulkOperationExtensions2
 							}
 							else
 							{
-								context.Value = context.Property2.GetClrValue(context.Entity);
+								context.Value = context.Property.GetClrValue(context.Entity);
 								context.ShouldUpdate = true;
 							}
 						}
@@ -504,7 +504,7 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.ShadowDate:
 					{
-						context.Value = context.Property2.GetDefaultValue(Batch.EntityZInfo);
+						context.Value = context.Property.GetDefaultValue(Batch.EntityZInfo);
 						break;
 					}
 				case ColumnKind2.AppliedClrValue:
@@ -530,7 +530,7 @@ internal static partial class BulkOperationExtensions2
 						{
 							break;
 						}
-						if (!context.Property2.IsKey)
+						if (!context.Property.IsKey)
 						{
 							break;
 						}
@@ -550,7 +550,7 @@ internal static partial class BulkOperationExtensions2
 							context.ShouldUpdate = true;
 							break;
 						}
-						var v = context.Property2.GetClrValue(context.Entity);
+						var v = context.Property.GetClrValue(context.Entity);
 						if (
 							context.Value != null
 							&& v != null
@@ -567,7 +567,7 @@ internal static partial class BulkOperationExtensions2
 						{
 							break;
 						}
-						if (!context.Property2.IsKey)
+						if (!context.Property.IsKey)
 						{
 							break;
 						}
@@ -587,7 +587,7 @@ internal static partial class BulkOperationExtensions2
 							context.ShouldUpdate = true;
 							break;
 						}
-						var v = context.Property2.GetClrValue(context.Entity);
+						var v = context.Property.GetClrValue(context.Entity);
 						if (
 							context.Value != null
 							&& v != null
@@ -609,10 +609,10 @@ internal static partial class BulkOperationExtensions2
 					}
 				case ColumnKind2.OwnedFullProperty:
 					{
-						EntityTypeZInfo owned = context.Property2.OwnedEntityType.ToZInfo();
+						EntityTypeZInfo owned = context.Property.OwnedEntityType.ToZInfo();
 						// First throws if no navigation on the principal type matches this
 						// property.
-						NavigationZInfo currentProperty = context.Property2.Ownership.PrincipalEntityType.ToZInfo().Navigations.Value.Where(context.MatchesProperty).First();
+						NavigationZInfo currentProperty = context.Property.Ownership.PrincipalEntityType.ToZInfo().Navigations.Value.Where(context.MatchesProperty).First();
 						// IsCollection chooses whether GetTargetEntities or GetTargetEntity supplies the owned data, and with it the
 						// last argument passed to ToJsonNode. A null node gives a null column
 						// value.
@@ -645,7 +645,7 @@ internal static partial class BulkOperationExtensions2
 			{
 				if (!context.ShouldUpdate)
 				{
-					if (!context.Property2.IsShadowProperty)
+					if (!context.Property.IsShadowProperty)
 					{
 						if (
 							!Batch.Operation.UseExternalEntityType
@@ -691,7 +691,7 @@ internal static partial class BulkOperationExtensions2
 				Batch.Operation.SavingSelector.SelectorSet.ExtraValues.Add(
 					HashCodeCombiner.Combine2(
 						keyHashCode,
-						context.Property2.GetHashCode()
+						context.Property.GetHashCode()
 					),
 					context.Value
 				);
@@ -702,7 +702,7 @@ internal static partial class BulkOperationExtensions2
 			{
 				if ((context.Config.Flags & ColumnFlags.SkipConversion) != ColumnFlags.SkipConversion)
 				{
-					context.Value = context.Property2.ConvertValueToProvider(
+					context.Value = context.Property.ConvertValueToProvider(
 						Batch.Context,
 						Batch.Operation,
 						context.Value
@@ -831,7 +831,7 @@ internal static partial class BulkOperationExtensions2
 	{
 		public object Value;
 		public bool ShouldUpdate;
-		public PropertyZInfo Property2;
+		public PropertyZInfo Property;
 		public object Entity;
 		public BulkPropertyResolver Config;
 		public bool HasValue;
@@ -852,10 +852,10 @@ internal static partial class BulkOperationExtensions2
 			}
 			ShouldUpdate = true;
 			if (
-				Property2.IsRequierdSmallCheck
+				Property.IsRequierdSmallCheck
 			)
 			{
-				Value = Property2.GetDefaultValue(Owner.Batch.EntityZInfo);
+				Value = Property.GetDefaultValue(Owner.Batch.EntityZInfo);
 			}
 		}
 	}

@@ -141,13 +141,13 @@ internal static partial class BulkOperationExtensions2
     IEntityType u)
   {
     BulkOperationExtensions2.PropertyOwnerTracker tracker = new BulkOperationExtensions2.PropertyOwnerTracker();
-    tracker.Property5 = s;
+    tracker.Property = s;
     // Exactly one entry of the command must carry the property. Zero or several matches throw.
     List<IUpdateEntry> list = Enumerable.ToList<IUpdateEntry>(Enumerable.Where<IUpdateEntry>(@this.Entries, new Func<IUpdateEntry, bool>(tracker.HasProperty)));
     if (list.Count == 0)
-      throw new Exception("Oops! No entity found for this property '" + tracker.Property5.GetPropertyPath(false) + "'.");
+      throw new Exception("Oops! No entity found for this property '" + tracker.Property.GetPropertyPath(false) + "'.");
     if (list.Count > 1)
-      throw new Exception($"Oops! Multiples entities ({list.Count} founds) has been found for the property '{tracker.Property5.GetPropertyPath(false)}'.");
+      throw new Exception($"Oops! Multiples entities ({list.Count} founds) has been found for the property '{tracker.Property.GetPropertyPath(false)}'.");
     return list[0];
   }
 

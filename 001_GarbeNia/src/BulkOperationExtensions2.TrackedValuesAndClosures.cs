@@ -21,7 +21,7 @@ internal static partial class BulkOperationExtensions2
         /// <summary>
         /// Reads a shadow value for the entity from the tracked entry, marking the owner for a
         /// pending change when no explicit value exists. A non-nullable property never comes back
-        /// null: a default from Property2.GetDefaultValue is used instead.
+        /// null: a default from Property.GetDefaultValue is used instead.
         /// </summary>
         internal object ResolveShadowValue(object entity)
         {
@@ -40,7 +40,7 @@ internal static partial class BulkOperationExtensions2
                         Owner.ExistingEntry = Owner.Batch.StateTracker.TryGetEntry(entity, true);
                     }
 
-                    var property = Property2.InnerProperty;
+                    var property = Property.InnerProperty;
                     // A tracked value is taken when it is explicit and not temporary, or when the
                     // property has no store-generated value on add. Otherwise a store-generated
                     // key would be read before the database assigns it.
@@ -70,9 +70,9 @@ internal static partial class BulkOperationExtensions2
                 }
             }
 
-            if (value == null && !Property2.IsNullable)
+            if (value == null && !Property.IsNullable)
             {
-                value = Property2.GetDefaultValue(Owner.Batch.EntityZInfo);
+                value = Property.GetDefaultValue(Owner.Batch.EntityZInfo);
             }
 
             return value;
@@ -81,33 +81,33 @@ internal static partial class BulkOperationExtensions2
         /// <summary>
         /// Follows the key chain through earlier saved selectors up to Config.CurrentIndex and
         /// reads the value from the last property reached. Returns false when the entity has no
-        /// saved key for Property2.
+        /// saved key for Property.
         /// </summary>
         internal bool TryLoadSelectedValue()
         {
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.SavingSelector.PrincipalEntities[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.PrincipalEntities[Property].ContainsKey(Entity))
             {
                 var closure = new KeyLookupClosure<T>();
-                closure.KeyValue = operation.SavingSelector.PrincipalEntities[Property2][Entity];
+                closure.KeyValue = operation.SavingSelector.PrincipalEntities[Property][Entity];
                 SavingSelector selector = operation.SavingSelector;
-                closure.Property3 = null;
+                closure.Property = null;
 
-                // The loop runs through CurrentIndex inclusive so Property3 ends as the property
+                // The loop runs through CurrentIndex inclusive so Property ends as the property
                 // at that index, but the lookup at that index is skipped. For example, with
                 // CurrentIndex 2, keys are followed through indexes 0 and 1, and the value is read
                 // with the property at index 2.
                 for (var index = 0; index <= Config.CurrentIndex; index++)
                 {
-                    closure.Property3 = Property2.Properties.ElementAt(index);
+                    closure.Property = Property.Properties.ElementAt(index);
                     if (index == Config.CurrentIndex)
                     {
                         continue;
                     }
 
-                    var selectors = selector.PrincipalSelectors[Property2.PrincipalKeyProperty];
+                    var selectors = selector.PrincipalSelectors[Property.PrincipalKeyProperty];
                     // If no child selector holds the current key, the chain stops early and the
                     // value is read with the property already reached.
                     if (!selectors.Any(closure.FirstPredicate ??= new Func<SavingSelector, bool>(closure.ContainsFirstKey)))
@@ -117,10 +117,10 @@ internal static partial class BulkOperationExtensions2
 
                     // First takes the earliest matching selector when several hold the same key.
                     selector = selectors.Where(closure.SecondPredicate ??= new Func<SavingSelector, bool>(closure.ContainsSecondKey)).First();
-                    closure.KeyValue = selector.PrincipalEntities[closure.Property3][closure.KeyValue];
+                    closure.KeyValue = selector.PrincipalEntities[closure.Property][closure.KeyValue];
                 }
 
-                Value = closure.Property3.GetClrValue(closure.KeyValue);
+                Value = closure.Property.GetClrValue(closure.KeyValue);
                 found = true;
             }
 
@@ -128,14 +128,14 @@ internal static partial class BulkOperationExtensions2
         }
 
         /// <summary>
-        /// Reads the CLR value unless Property2.IsValueUnset says the entity needs a default, in which case
+        /// Reads the CLR value unless Property.IsValueUnset says the entity needs a default, in which case
         /// the default is assigned instead.
         /// </summary>
         internal void ApplyClrValue()
         {
-            if (!Property2.IsValueUnset(Entity))
+            if (!Property.IsValueUnset(Entity))
             {
-                Value = Property2.GetClrValue(Entity);
+                Value = Property.GetClrValue(Entity);
                 return;
             }
 
@@ -151,13 +151,13 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.SavingSelector.PrincipalEntities[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.PrincipalEntities[Property].ContainsKey(Entity))
             {
-                var key = operation.SavingSelector.PrincipalEntities[Property2][Entity];
+                var key = operation.SavingSelector.PrincipalEntities[Property][Entity];
                 // The hash must be built the same way as when the value was stored: the key's
                 // hash, or the operation comparer's hash when one is set, combined with the hash
-                // of Property2.PrincipalKeyProperty.
-                var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? key.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(key), Property2.PrincipalKeyProperty.GetHashCode());
+                // of Property.PrincipalKeyProperty.
+                var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? key.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(key), Property.PrincipalKeyProperty.GetHashCode());
 
                 if (!operation.SavingSelector.SelectorSet.ExtraValues.TryGetValue(hash, out Value))
                 {
@@ -185,34 +185,34 @@ internal static partial class BulkOperationExtensions2
             var found = false;
             var operation = Owner.Batch.Operation;
 
-            if (operation.SavingSelector.PrincipalEntities[Property2].ContainsKey(Entity))
+            if (operation.SavingSelector.PrincipalEntities[Property].ContainsKey(Entity))
             {
                 var closure = new PathLookupClosure<T>();
-                closure.KeyValue = operation.SavingSelector.PrincipalEntities[Property2][Entity];
+                closure.KeyValue = operation.SavingSelector.PrincipalEntities[Property][Entity];
                 SavingSelector selector = operation.SavingSelector;
-                closure.Property4 = null;
+                closure.Property = null;
 
                 for (var index = 0; index <= Config.CurrentIndex; index++)
                 {
-                    closure.Property4 = Property2.Properties.ElementAt(index);
+                    closure.Property = Property.Properties.ElementAt(index);
                     if (index == Config.CurrentIndex)
                     {
                         continue;
                     }
 
-                    var selectors = selector.PrincipalSelectors[Property2.PrincipalKeyProperty];
+                    var selectors = selector.PrincipalSelectors[Property.PrincipalKeyProperty];
                     if (!selectors.Any(closure.FirstPredicate ??= new Func<SavingSelector, bool>(closure.ContainsFirstPathKey)))
                     {
                         break;
                     }
 
                     selector = selectors.Where(closure.SecondPredicate ??= new Func<SavingSelector, bool>(closure.ContainsSecondPathKey)).First();
-                    closure.KeyValue = selector.PrincipalEntities[closure.Property4][closure.KeyValue];
+                    closure.KeyValue = selector.PrincipalEntities[closure.Property][closure.KeyValue];
                 }
 
                 // This hash combines the final key with the last property reached in the path, not
-                // with Property2.PrincipalKeyProperty as HasTrackedValue does.
-                var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? closure.KeyValue.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(closure.KeyValue), closure.Property4.GetHashCode());
+                // with Property.PrincipalKeyProperty as HasTrackedValue does.
+                var hash = HashCodeCombiner.Combine2(operation.DictionaryEqualityComparer == null ? closure.KeyValue.GetHashCode() : operation.DictionaryEqualityComparer.GetHashCode(closure.KeyValue), closure.Property.GetHashCode());
 
                 if (!operation.SavingSelector.SelectorSet.ExtraValues.TryGetValue(hash, out Value))
                 {
@@ -232,47 +232,47 @@ internal static partial class BulkOperationExtensions2
 
         internal bool MatchesProperty(NavigationZInfo navigation)
         {
-            return ReferenceEquals(navigation.InnerNavigation.ForeignKey, Property2.Ownership);
+            return ReferenceEquals(navigation.InnerNavigation.ForeignKey, Property.Ownership);
         }
     }
 
     /// <summary>
-    /// Captured state for the selector predicates in TryLoadSelectedValue. Property3 and KeyValue
+    /// Captured state for the selector predicates in TryLoadSelectedValue. Property and KeyValue
     /// are updated on each step, so the cached delegates always see the current values.
     /// </summary>
     private sealed class KeyLookupClosure<T> where T : class
     {
-        public PropertyZInfo Property3;
+        public PropertyZInfo Property;
         public object KeyValue;
         public Func<SavingSelector, bool> FirstPredicate;
         public Func<SavingSelector, bool> SecondPredicate;
 
         internal bool ContainsFirstKey(SavingSelector selector)
         {
-            return selector.PrincipalEntities[Property3].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property].ContainsKey(KeyValue);
         }
 
         internal bool ContainsSecondKey(SavingSelector selector)
         {
-            return selector.PrincipalEntities[Property3].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property].ContainsKey(KeyValue);
         }
     }
 
     private sealed class PathLookupClosure<T> where T : class
     {
-        public PropertyZInfo Property4;
+        public PropertyZInfo Property;
         public object KeyValue;
         public Func<SavingSelector, bool> FirstPredicate;
         public Func<SavingSelector, bool> SecondPredicate;
 
         internal bool ContainsFirstPathKey(SavingSelector selector)
         {
-            return selector.PrincipalEntities[Property4].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property].ContainsKey(KeyValue);
         }
 
         internal bool ContainsSecondPathKey(SavingSelector selector)
         {
-            return selector.PrincipalEntities[Property4].ContainsKey(KeyValue);
+            return selector.PrincipalEntities[Property].ContainsKey(KeyValue);
         }
     }
 
@@ -521,13 +521,13 @@ internal static partial class BulkOperationExtensions2
 
     private sealed class PropertyOwnerTracker
     {
-        public IProperty Property5;
+        public IProperty Property;
 
         internal bool HasProperty(IUpdateEntry entry)
         {
-            // Checks whether the entry's entity type declares Property5, which limits matching to
+            // Checks whether the entry's entity type declares Property, which limits matching to
             // entries of types that own the property.
-            return PublicExtensions.ToZInfo(entry.EntityType).PropertiesHashSet.Contains(Property5);
+            return PublicExtensions.ToZInfo(entry.EntityType).PropertiesHashSet.Contains(Property);
         }
     }
 
