@@ -58,18 +58,18 @@ internal class ColumnMapping2
 
     internal bool IsPrimaryKey;
 
-    internal bool IsUpdateColumn;
+    internal bool CoalesceOnSynchronizeUpdateByExpression;
 
-    internal bool IsInsertColumn;
+    internal bool CoalesceOnUpdateByExpression;
 
-    /// <summary>The column is one the destination row is matched on.</summary>
-    internal bool IsMatchColumn;
+    /// <summary>Set on the columns CoalesceDestinationOnUpdateExpression names.</summary>
+    internal bool CoalesceDestinationOnUpdateByExpression;
 
-    /// <summary>The column is a key of an update.</summary>
-    internal bool IsUpdateKey;
+    /// <summary>Set on the columns CoalesceDestinationOnSynchronizeUpdateExpression names.</summary>
+    internal bool CoalesceDestinationOnSynchronizeUpdateByExpression;
 
-    /// <summary>The column was bound to a source member by the user.</summary>
-    internal bool IsColumnBind;
+    /// <summary>Set on the columns IgnoreOnInsertExpression names.</summary>
+    internal bool IgnoreOnInsertByExpression;
 
     internal bool ExcludeFromMergeMatchedAnd;
 

@@ -278,11 +278,11 @@ namespace GarbeNia
         internal bool HasColumnPrimaryKeyExpression() => ColumnPrimaryKeyExpressionValue != null;
         bool HasColumnSynchronizeDeleteKeySubsetExpression() => ColumnSynchronizeDeleteKeySubsetExpressionValue != null;
         /// <summary>
-        /// Flags as update keys the input columns whose property path text equals a path in
+        /// Flags the input columns whose property path text equals a path in
         /// CoalesceDestinationOnSynchronizeUpdateExpressionValue. Paths with no descriptor are ignored silently. This must run after
         /// ColumnInputList is filled.
         /// </summary>
-        void MarkUpdateKeyColumns()
+        void FlagCoalesceDestinationOnSynchronizeUpdateColumns()
         {
             foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceDestinationOnSynchronizeUpdateExpressionValue))
             {
@@ -290,15 +290,15 @@ namespace GarbeNia
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
-                    column.IsUpdateKey = true;
+                    column.CoalesceDestinationOnSynchronizeUpdateByExpression = true;
                 }
             }
         }
         /// <summary>
-        /// Same pattern as the update keys, for match columns. Unknown paths are ignored and flags
+        /// Same pattern, for CoalesceDestinationOnUpdateExpressionValue. Unknown paths are ignored and flags
         /// are only ever set, never cleared.
         /// </summary>
-        void MarkMatchedColumns()
+        void FlagCoalesceDestinationOnUpdateColumns()
         {
             foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceDestinationOnUpdateExpressionValue))
             {
@@ -306,14 +306,14 @@ namespace GarbeNia
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
-                    column.IsMatchColumn = true;
+                    column.CoalesceDestinationOnUpdateByExpression = true;
                 }
             }
         }
         /// <summary>
-        /// Same pattern, flagging update columns from CoalesceOnSynchronizeUpdateExpressionValue.
+        /// Same pattern, flagging the columns named by CoalesceOnSynchronizeUpdateExpressionValue.
         /// </summary>
-        void MarkUpdateColumns()
+        void FlagCoalesceOnSynchronizeUpdateColumns()
         {
             foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceOnSynchronizeUpdateExpressionValue))
             {
@@ -321,14 +321,14 @@ namespace GarbeNia
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
-                    column.IsUpdateColumn = true;
+                    column.CoalesceOnSynchronizeUpdateByExpression = true;
                 }
             }
         }
         /// <summary>
-        /// Same pattern, flagging insert columns from CoalesceOnUpdateExpressionValue.
+        /// Same pattern, flagging the columns named by CoalesceOnUpdateExpressionValue.
         /// </summary>
-        void MarkInsertColumns()
+        void FlagCoalesceOnUpdateColumns()
         {
             foreach (var columnName in ExpressionExtensions2.ToMemberPaths(CoalesceOnUpdateExpressionValue))
             {
@@ -336,7 +336,7 @@ namespace GarbeNia
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
-                    column.IsInsertColumn = true;
+                    column.CoalesceOnUpdateByExpression = true;
                 }
             }
         }
@@ -356,9 +356,9 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Same pattern, flagging column binds from IgnoreOnInsertExpressionValue.
+        /// Same pattern, flagging the columns named by IgnoreOnInsertExpressionValue.
         /// </summary>
-        void MarkColumnBinds()
+        void FlagIgnoreOnInsertColumns()
         {
             foreach (var columnName in ExpressionExtensions2.ToMemberPaths(IgnoreOnInsertExpressionValue))
             {
@@ -366,7 +366,7 @@ namespace GarbeNia
                 foreach (var column in Context.InputColumns.Where(x => x.PropertyInfo != null && x.PropertyInfo.ToString() == columnName.ToString()))
                 {
                     //Set property flag
-                    column.IsColumnBind = true;
+                    column.IgnoreOnInsertByExpression = true;
                 }
             }
         }

@@ -589,12 +589,12 @@ namespace GarbeNia
             if (HasCoalesceOnMergeUpdateExpression()) FlagCoalesceOnMergeUpdateColumns();
             if (HasIgnoreOnMergeInsertExpression()) FlagIgnoreOnMergeInsertColumns();
             if (HasIgnoreOnMergeUpdateExpression()) FlagIgnoreOnMergeUpdateColumns();
-            if (HasIgnoreOnInsertExpression()) MarkColumnBinds();
+            if (HasIgnoreOnInsertExpression()) FlagIgnoreOnInsertColumns();
             if (HasIgnoreColumnOutputExpression()) RemoveExcludedColumns();
-            if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) MarkUpdateKeyColumns();
-            if (HasCoalesceDestinationOnUpdateExpression()) MarkMatchedColumns();
-            if (HasCoalesceOnSynchronizeUpdateExpression()) MarkUpdateColumns();
-            if (HasCoalesceOnUpdateExpression()) MarkInsertColumns();
+            if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) FlagCoalesceDestinationOnSynchronizeUpdateColumns();
+            if (HasCoalesceDestinationOnUpdateExpression()) FlagCoalesceDestinationOnUpdateColumns();
+            if (HasCoalesceOnSynchronizeUpdateExpression()) FlagCoalesceOnSynchronizeUpdateColumns();
+            if (HasCoalesceOnUpdateExpression()) FlagCoalesceOnUpdateColumns();
             if (HasMergeInsertExpression()) ResolveMergeInsertColumns();
             if (HasMergeUpdateExpression()) ResolveMergeUpdateColumns();
             if (HasSynchronizeInsertExpression()) ResolveSynchronizeInsertColumns();
