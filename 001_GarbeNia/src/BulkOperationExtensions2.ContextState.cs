@@ -139,7 +139,7 @@ internal static partial class BulkOperationExtensions2
 						Batch.EntityZInfo.IsTPT
 					)
 					{
-						CurrentEntry = Batch.StateManagerCache.GetOrCreateEntry(CurrentEntity, Batch.FindEntityType2(CurrentEntity.GetType()));
+						CurrentEntry = Batch.StateManagerCache.GetOrCreateEntry(CurrentEntity, Batch.FindEntityType(CurrentEntity.GetType()));
 					}
 					else
 					{
@@ -157,7 +157,7 @@ internal static partial class BulkOperationExtensions2
 						Batch.EntityZInfo.IsTPT
 					)
 					{
-						CurrentEntry = Batch.StateManagerCache.GetOrCreateEntry(CurrentEntity, Batch.FindEntityType2(CurrentEntity.GetType()));
+						CurrentEntry = Batch.StateManagerCache.GetOrCreateEntry(CurrentEntity, Batch.FindEntityType(CurrentEntity.GetType()));
 					}
 					else
 					{
@@ -244,7 +244,7 @@ internal static partial class BulkOperationExtensions2
 							{
 								if (keyValue.Item2.IsValueGenerated)
 								{
-									IEntityType entityType2 = Batch.FindEntityType2(keyValue.Item1.GetType());
+									IEntityType entityType2 = Batch.FindEntityType(keyValue.Item1.GetType());
 									if (entityType2 == null)
 									{
 										entityType2 = keyValue.Item2.DeclaringEntityType.InnerEntityType;
@@ -270,7 +270,7 @@ internal static partial class BulkOperationExtensions2
 									context.Property.IsRequierdSmallCheck
 								)
 								{
-									IEntityType innerEntityType = Batch.FindEntityType2(keyValue.Item1.GetType());
+									IEntityType innerEntityType = Batch.FindEntityType(keyValue.Item1.GetType());
 									EntityTypeZInfo entityTypeRelational = innerEntityType == null ? null : innerEntityType.ToZInfo();
 									if (entityTypeRelational == null)
 									{

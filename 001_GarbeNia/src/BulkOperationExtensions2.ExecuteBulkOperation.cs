@@ -127,7 +127,7 @@ internal static partial class BulkOperationExtensions2
 		contextState.CachedIndex = -1;
 		contextState.CachedItem = null;
 		contextState.Batch.PropertyReader.ValueSetter = contextState.WritePropertyValue;
-		contextState.Batch.PropertyReader.ValueGetter = contextState.Batch.GetValue2;
+		contextState.Batch.PropertyReader.ValueGetter = contextState.Batch.GetEntity;
 		contextState.Batch.Operation.DataSource = contextState.Batch.PropertyReader;
 	}
 
@@ -375,13 +375,13 @@ internal static partial class BulkOperationExtensions2
 		public EntityDataReader PropertyReader;
 
 		/// <summary>The entity type of a runtime type, for an entity of a derived type.</summary>
-		internal IEntityType FindEntityType2(Type clrType)
+		internal IEntityType FindEntityType(Type clrType)
 		{
 			return Context.Model.FindEntityType(clrType);
 		}
 
 		/// <summary>The entity of a row.</summary>
-		internal object GetValue2(int index)
+		internal object GetEntity(int index)
 		{
 			return Values[index];
 		}
@@ -442,7 +442,7 @@ internal static partial class BulkOperationExtensions2
 		internal IEntityType GetEntityType(IUpdateEntry entry) => entry.EntityType;
 
 		/// <summary>The type holds an owned type mapped to a JSON column.</summary>
-		internal bool IsKnhEnabled(IEntityType entityType) => entityType.IsMappedToJson() || entityType.GetNavigations().Any(x => x.TargetEntityType.IsMappedToJson());
+		internal bool HasJsonMapping(IEntityType entityType) => entityType.IsMappedToJson() || entityType.GetNavigations().Any(x => x.TargetEntityType.IsMappedToJson());
 
 		internal EntityTypeZInfo ToZInfo(IEntityType entityType) => entityType.ToZInfo();
 	}

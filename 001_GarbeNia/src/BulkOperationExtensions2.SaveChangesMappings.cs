@@ -26,7 +26,7 @@ internal static partial class BulkOperationExtensions2 {
         var hasJsonMapping = command.Entries
             .Select(EntityTypeSelectors<T>.Instance.GetEntityType)
             .Distinct()
-            .Where(EntityTypeSelectors<T>.Instance.IsKnhEnabled)
+            .Where(EntityTypeSelectors<T>.Instance.HasJsonMapping)
             .Select(EntityTypeSelectors<T>.Instance.ToZInfo)
             .ToList()
             .Any();

@@ -20,7 +20,7 @@ namespace GarbeNia
         /// System.Data.SqlClient and then through Microsoft.Data.SqlClient. The first probe that
         /// opens sets Provider to SqlServer; if neither opens, it throws.
         /// </summary>
-        internal void ResolveProvider2()
+        internal void ProbeSqlServerProvider()
         {
             bool i = false;
             // ConnectionStringValue wins over Context.ConnectionString whenever it is non-empty.

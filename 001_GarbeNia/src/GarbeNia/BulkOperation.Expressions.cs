@@ -88,7 +88,7 @@ namespace GarbeNia
         /// descriptors to ColumnInputListSort in expression order. Any failure is wrapped in one
         /// generic exception whose inner exception holds the cause.
         /// </summary>
-        void ResolveColumnInputs()
+        void ResolveStagingTableFormulaColumns()
         {
             Column sqlColumn = null;
             bool isOk = false;

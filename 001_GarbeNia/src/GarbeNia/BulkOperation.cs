@@ -115,7 +115,7 @@ namespace GarbeNia
             if (!HasProvider())
             {
                 if (HasConnectionStringValue())
-                    ResolveProvider2();
+                    ProbeSqlServerProvider();
                 else
                     ResolveProvider();
             }
@@ -555,10 +555,10 @@ namespace GarbeNia
                 ResolveSynchronizeDeleteKeySubsetColumns();
 
             if (HasColumnStagingTableFormulaExpression())
-                ResolveColumnInputs();
+                ResolveStagingTableFormulaColumns();
 
             if (HasColumnStagingTableFormulaNames())
-                ResolveColumnInputs2();
+                ResolveStagingTableFormulaColumnNames();
         }
 
         /// <summary>Some column is ignored, coalesced or compared by an action's own option.</summary>
@@ -797,7 +797,7 @@ namespace GarbeNia
             if (!HasProvider())
             {
                 if (HasConnectionStringValue())
-                    ResolveProvider2();
+                    ProbeSqlServerProvider();
                 else
                     ResolveProvider();
             }

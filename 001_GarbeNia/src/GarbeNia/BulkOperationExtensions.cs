@@ -134,7 +134,7 @@ namespace GarbeNia
         /// are reused. Unknown names are looked up in the schema and registered in both AllColumns
         /// and InputColumns.
         /// </summary>
-        private void ResolveColumnInputs2()
+        private void ResolveStagingTableFormulaColumnNames()
         {
             try
             {
@@ -510,7 +510,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Reads UpdateColumns, the delete-condition lists and InputColumns, so it must run after
-        /// CollectUpdateColumns, both delete-condition collectors and ResolveColumnInputs2.
+        /// CollectUpdateColumns, both delete-condition collectors and ResolveStagingTableFormulaColumnNames.
         /// </summary>
         private void ResolveDeleteColumns()
         {
