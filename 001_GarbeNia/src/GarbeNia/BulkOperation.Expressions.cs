@@ -45,10 +45,10 @@ namespace GarbeNia
         internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateExpressionValue;
         internal LambdaExpression CoalesceOnUpdateExpressionValue;
         internal LambdaExpression CoalesceDestinationOnUpdateExpressionValue;
-        internal LambdaExpression MergeUpdateExpression;
-        internal LambdaExpression MergeInsertExpression;
-        internal LambdaExpression SynchronizeUpdateExpression;
-        internal LambdaExpression SynchronizeInsertExpression;
+        internal LambdaExpression OnMergeUpdateInputExpressionValue;
+        internal LambdaExpression OnMergeInsertInputExpressionValue;
+        internal LambdaExpression OnSynchronizeUpdateInputExpressionValue;
+        internal LambdaExpression OnSynchronizeInsertInputExpressionValue;
         internal LambdaExpression ColumnStagingTableFormulaExpressionValue;
         internal bool IgnoreErrors;
         internal bool ThrowOnError;
@@ -59,7 +59,7 @@ namespace GarbeNia
         /// <value>
         /// The update input expression.
         /// </value>
-        public Expression<Func<object,object>> OnMergeUpdateInputExpression { get { return MergeUpdateExpression as Expression<Func<object,object>>; } set { MergeUpdateExpression = value; } }
+        public Expression<Func<object,object>> OnMergeUpdateInputExpression { get { return OnMergeUpdateInputExpressionValue as Expression<Func<object,object>>; } set { OnMergeUpdateInputExpressionValue = value; } }
 
         /// <summary>
         /// Gets or sets the inset input expression.
@@ -67,14 +67,14 @@ namespace GarbeNia
         /// <value>
         /// The inset input expression.
         /// </value>
-        public Expression<Func<object,object>> OnMergeInsertInputExpression { get { return MergeInsertExpression as Expression<Func<object,object>>; } set { MergeInsertExpression = value; } }
+        public Expression<Func<object,object>> OnMergeInsertInputExpression { get { return OnMergeInsertInputExpressionValue as Expression<Func<object,object>>; } set { OnMergeInsertInputExpressionValue = value; } }
         /// <summary>
         /// Gets or sets the update input expression.
         /// </summary>
         /// <value>
         /// The update input expression.
         /// </value>
-        public Expression<Func<object,object>> OnSynchronizeUpdateInputExpression { get { return SynchronizeUpdateExpression as Expression<Func<object,object>>; } set { SynchronizeUpdateExpression = value; } }
+        public Expression<Func<object,object>> OnSynchronizeUpdateInputExpression { get { return OnSynchronizeUpdateInputExpressionValue as Expression<Func<object,object>>; } set { OnSynchronizeUpdateInputExpressionValue = value; } }
 
         /// <summary>
         /// Gets or sets the inset input expression.
@@ -82,7 +82,7 @@ namespace GarbeNia
         /// <value>
         /// The inset input expression.
         /// </value>
-        public Expression<Func<object,object>> OnSynchronizeInsertInputExpression { get { return SynchronizeInsertExpression as Expression<Func<object,object>>; } set { SynchronizeInsertExpression = value; } }
+        public Expression<Func<object,object>> OnSynchronizeInsertInputExpression { get { return OnSynchronizeInsertInputExpressionValue as Expression<Func<object,object>>; } set { OnSynchronizeInsertInputExpressionValue = value; } }
         /// <summary>
         /// Resolves each member path of ColumnStagingTableFormulaExpressionValue to a SQL column and appends the
         /// descriptors to ColumnInputListSort in expression order. Any failure is wrapped in one
@@ -249,10 +249,10 @@ namespace GarbeNia
         bool HasCoalesceDestinationOnMergeUpdateExpression() => CoalesceDestinationOnMergeUpdateExpressionValue != null;
         bool HasIgnoreOnDeleteMatchedAndConditionExpression() => IgnoreOnDeleteMatchedAndConditionExpressionValue != null;
         bool HasIgnoreOnDeleteMatchedAndOneNotConditionExpression() => IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue != null;
-        bool HasMergeInsertExpression() => MergeInsertExpression != null;
-        bool HasSynchronizeUpdateExpression() => SynchronizeUpdateExpression != null;
-        bool HasSynchronizeInsertExpression() => SynchronizeInsertExpression != null;
-        bool HasMergeUpdateExpression() => MergeUpdateExpression != null;
+        bool HasOnMergeInsertInputExpression() => OnMergeInsertInputExpressionValue != null;
+        bool HasOnSynchronizeUpdateInputExpression() => OnSynchronizeUpdateInputExpressionValue != null;
+        bool HasOnSynchronizeInsertInputExpression() => OnSynchronizeInsertInputExpressionValue != null;
+        bool HasOnMergeUpdateInputExpression() => OnMergeUpdateInputExpressionValue != null;
         bool HasIgnoreOnUpdateMatchedAndConditionExpression() => IgnoreOnUpdateMatchedAndConditionExpressionValue != null;
         bool HasIgnoreOnUpdateMatchedAndOneNotConditionExpression() => IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue != null;
         bool HasIgnoreOnUpdateExpression() => IgnoreOnUpdateExpressionValue != null;
@@ -371,7 +371,7 @@ namespace GarbeNia
             }
         }
         /// <summary>
-        /// Treats MergeInsertExpression as a whitelist. Every input column it does not name gets
+        /// Treats OnMergeInsertInputExpressionValue as a whitelist. Every input column it does not name gets
         /// IgnoreOnMergeInsertInput. Example: with inputs A, B and C and an expression selecting B,
         /// both A and C are flagged. If the expression names no paths, every column is flagged.
         /// </summary>
@@ -379,7 +379,7 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(MergeInsertExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(OnMergeInsertInputExpressionValue))
             {
                 // Every descriptor in ColumnInputList needs a non-null PropertyInfo here, because
                 // this filter calls ToString on it without a check.
@@ -419,7 +419,7 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(SynchronizeUpdateExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(OnSynchronizeUpdateInputExpressionValue))
             {
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 // Matches on last member only, as in the merge insert.
@@ -452,7 +452,7 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(SynchronizeInsertExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(OnSynchronizeInsertInputExpressionValue))
             {
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 var givenColumn = GetInsertableColumns().FirstOrDefault(c => c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));
@@ -484,7 +484,7 @@ namespace GarbeNia
         {
             var columns = new List<ColumnMapping2>();
 
-            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(MergeUpdateExpression))
+            foreach (var columnName in ExpressionExtensions2.ToMemberPaths(OnMergeUpdateInputExpressionValue))
             {
                 var listGivenColumns = Context.InputColumns.Where(c => c.PropertyInfo.ToString() == columnName.ToString()).ToList();
                 var givenColumn = GetUpdatableColumns().FirstOrDefault(c => c.PropertyInfo.Members.ElementAt(c.PropertyInfo.Members.Length - 1) == columnName.Members.ElementAt(columnName.Members.Length - 1));

@@ -30,9 +30,9 @@ namespace GarbeNia
         public AuditModeType AuditMode { get; set; }
         public AutoMapType AutoMap { get; set; }
         public Action<string, ColumnMapping> AutoMapColumnBuilder { get; set; }
-        public LambdaExpression AutoMapIdentityExpression { get { return OutputColumnExpression; } set { OutputColumnExpression = value; } }
+        public LambdaExpression AutoMapIdentityExpression { get { return AutoMapIdentityExpressionValue; } set { AutoMapIdentityExpressionValue = value; } }
         public string AutoMapIdentityName { get; set; }
-        public LambdaExpression AutoMapKeyExpression { get { return InputColumnExpression; } set { InputColumnExpression = value; } }
+        public LambdaExpression AutoMapKeyExpression { get { return AutoMapKeyExpressionValue; } set { AutoMapKeyExpressionValue = value; } }
         public string AutoMapKeyName { get; set; }
         public bool AutoMapOutputDirection { get; set; } = true;
         public Func<string, object, object> AutoMapValueFactory { get; set; }
@@ -171,10 +171,10 @@ namespace GarbeNia
         public LambdaExpression LambdaInputOutputExpression { get { return ColumnInputOutputExpressionValue; } set { ColumnInputOutputExpressionValue = value; } }
         public LambdaExpression LambdaMergeMatchedAndConditionExpression { get { return MergeMatchedAndConditionExpressionValue; } set { MergeMatchedAndConditionExpressionValue = value; } }
         public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get { return MergeMatchedAndOneNotConditionExpressionValue; } set { MergeMatchedAndOneNotConditionExpressionValue = value; } }
-        public LambdaExpression LambdaOnMergeInsertInputExpression { get { return MergeInsertExpression; } set { MergeInsertExpression = value; } }
-        public LambdaExpression LambdaOnMergeUpdateInputExpression { get { return MergeUpdateExpression; } set { MergeUpdateExpression = value; } }
-        public LambdaExpression LambdaOnSynchronizeInsertInputExpression { get { return SynchronizeInsertExpression; } set { SynchronizeInsertExpression = value; } }
-        public LambdaExpression LambdaOnSynchronizeUpdateInputExpression { get { return SynchronizeUpdateExpression; } set { SynchronizeUpdateExpression = value; } }
+        public LambdaExpression LambdaOnMergeInsertInputExpression { get { return OnMergeInsertInputExpressionValue; } set { OnMergeInsertInputExpressionValue = value; } }
+        public LambdaExpression LambdaOnMergeUpdateInputExpression { get { return OnMergeUpdateInputExpressionValue; } set { OnMergeUpdateInputExpressionValue = value; } }
+        public LambdaExpression LambdaOnSynchronizeInsertInputExpression { get { return OnSynchronizeInsertInputExpressionValue; } set { OnSynchronizeInsertInputExpressionValue = value; } }
+        public LambdaExpression LambdaOnSynchronizeUpdateInputExpression { get { return OnSynchronizeUpdateInputExpressionValue; } set { OnSynchronizeUpdateInputExpressionValue = value; } }
         public LambdaExpression LambdaOutputExpression { get { return ColumnOutputExpressionValue; } set { ColumnOutputExpressionValue = value; } }
         public LambdaExpression LambdaPrimaryKeyExpression { get { return ColumnPrimaryKeyExpressionValue; } set { ColumnPrimaryKeyExpressionValue = value; } }
         public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression { get { return ColumnSynchronizeDeleteKeySubsetExpressionValue; } set { ColumnSynchronizeDeleteKeySubsetExpressionValue = value; } }
@@ -381,9 +381,9 @@ namespace GarbeNia
 
         internal LambdaExpression ColumnAddOrUpdateOutputNameExpression;
 
-        internal LambdaExpression InputColumnExpression;
+        internal LambdaExpression AutoMapKeyExpressionValue;
 
-        internal LambdaExpression OutputColumnExpression;
+        internal LambdaExpression AutoMapIdentityExpressionValue;
 
         internal LambdaExpression QueryFilterPrimaryKeyExpressionValue;
         internal LambdaExpression LambdaQueryFilterPrimaryKeyExpression { get { return QueryFilterPrimaryKeyExpressionValue; } set { QueryFilterPrimaryKeyExpressionValue = value; } }

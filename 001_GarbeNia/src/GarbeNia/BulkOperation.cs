@@ -567,7 +567,7 @@ namespace GarbeNia
             return HasIgnoreOnUpdateExpression() || HasIgnoreOnSynchronizeInsertExpression() || HasIgnoreOnSynchronizeUpdateExpression() || HasCoalesceDestinationOnMergeUpdateExpression() || HasCoalesceOnMergeUpdateExpression()
                 || HasIgnoreOnMergeInsertExpression() || HasIgnoreOnMergeUpdateExpression() || HasIgnoreOnInsertExpression() || HasIgnoreColumnOutputExpression()
                 || HasCoalesceDestinationOnSynchronizeUpdateExpression() || HasCoalesceDestinationOnUpdateExpression() || HasCoalesceOnSynchronizeUpdateExpression() || HasCoalesceOnUpdateExpression()
-                || HasMergeInsertExpression() || HasMergeUpdateExpression() || HasSynchronizeInsertExpression() || HasSynchronizeUpdateExpression()
+                || HasOnMergeInsertInputExpression() || HasOnMergeUpdateInputExpression() || HasOnSynchronizeInsertInputExpression() || HasOnSynchronizeUpdateInputExpression()
                 || HasMergeMatchedAndOneNotConditionExpression() || HasMergeMatchedAndConditionExpression()
                 || HasIgnoreOnDeleteMatchedAndConditionExpression() || HasIgnoreOnDeleteMatchedAndOneNotConditionExpression() || HasIgnoreOnUpdateMatchedAndConditionExpression() || HasIgnoreOnUpdateMatchedAndOneNotConditionExpression() || HasIgnoreOnMergeMatchedAndConditionExpression() || HasIgnoreOnMergeMatchedAndOneNotConditionExpression() || HasIgnoreOnSynchronizeMatchedAndConditionExpression() || HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()
                 || HasDeleteMatchedAndConditionExpression() || HasUpdateMatchedAndConditionExpression() || HasDeleteMatchedAndOneNotConditionExpression() || HasUpdateMatchedAndOneNotConditionExpression() || HasSynchronizeMatchedAndConditionExpression() || HasSynchronizeMatchedAndOneNotConditionExpression()
@@ -595,10 +595,10 @@ namespace GarbeNia
             if (HasCoalesceDestinationOnUpdateExpression()) FlagCoalesceDestinationOnUpdateColumns();
             if (HasCoalesceOnSynchronizeUpdateExpression()) FlagCoalesceOnSynchronizeUpdateColumns();
             if (HasCoalesceOnUpdateExpression()) FlagCoalesceOnUpdateColumns();
-            if (HasMergeInsertExpression()) ResolveMergeInsertColumns();
-            if (HasMergeUpdateExpression()) ResolveMergeUpdateColumns();
-            if (HasSynchronizeInsertExpression()) ResolveSynchronizeInsertColumns();
-            if (HasSynchronizeUpdateExpression()) ResolveSynchronizeUpdateColumns();
+            if (HasOnMergeInsertInputExpression()) ResolveMergeInsertColumns();
+            if (HasOnMergeUpdateInputExpression()) ResolveMergeUpdateColumns();
+            if (HasOnSynchronizeInsertInputExpression()) ResolveSynchronizeInsertColumns();
+            if (HasOnSynchronizeUpdateInputExpression()) ResolveSynchronizeUpdateColumns();
             if (HasMergeMatchedAndOneNotConditionExpression()) CollectMergeMatchedAndColumns();
             if (HasMergeMatchedAndConditionExpression()) CollectMergeMatchedOrColumns();
             if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildMergeMatchedAndColumnsByExpression();

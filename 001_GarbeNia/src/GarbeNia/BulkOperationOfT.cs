@@ -116,12 +116,12 @@ namespace GarbeNia
         /// <summary>
         /// Key used by the auto mapping.
         /// </summary>
-        public Expression<Func<TEntity, object>> AutoMapKeyExpression { get { return (Expression<Func<TEntity, object>>)InputColumnExpression; } set { InputColumnExpression = value; } }
+        public Expression<Func<TEntity, object>> AutoMapKeyExpression { get { return (Expression<Func<TEntity, object>>)AutoMapKeyExpressionValue; } set { AutoMapKeyExpressionValue = value; } }
 
         /// <summary>
         /// Identity used by the auto mapping.
         /// </summary>
-        public Expression<Func<TEntity, object>> AutoMapIdentityExpression { get { return (Expression<Func<TEntity, object>>)OutputColumnExpression; } set { OutputColumnExpression = value; } }
+        public Expression<Func<TEntity, object>> AutoMapIdentityExpression { get { return (Expression<Func<TEntity, object>>)AutoMapIdentityExpressionValue; } set { AutoMapIdentityExpressionValue = value; } }
 
         /// <summary>
         /// Primary key used for specific operation on SQL Server (OUTPUT DELETED for example)
@@ -314,7 +314,7 @@ namespace GarbeNia
         /// await bulk.BulkMergeAsync(movieList);
         /// </example>
         /// </summary>
-        public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression { get { return (Expression<Func<TEntity, object>>)MergeUpdateExpression; } set { MergeUpdateExpression = value; } }
+        public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression { get { return (Expression<Func<TEntity, object>>)OnMergeUpdateInputExpressionValue; } set { OnMergeUpdateInputExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to defines the columns to input on merge insert if a row is not matched.
@@ -324,7 +324,7 @@ namespace GarbeNia
         /// await bulk.BulkMergeAsync(movieList);
         /// </example>
         /// </summary>
-        public Expression<Func<TEntity, object>> OnMergeInsertInputExpression { get { return (Expression<Func<TEntity, object>>)MergeInsertExpression; } set { MergeInsertExpression = value; } }
+        public Expression<Func<TEntity, object>> OnMergeInsertInputExpression { get { return (Expression<Func<TEntity, object>>)OnMergeInsertInputExpressionValue; } set { OnMergeInsertInputExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to defines the columns to input on synchronize update.
@@ -334,7 +334,7 @@ namespace GarbeNia
         /// await bulk.BulkSynchronizeAsync(movieList);
         /// </example>
         /// </summary>
-        public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression { get { return (Expression<Func<TEntity, object>>)SynchronizeUpdateExpression; } set { SynchronizeUpdateExpression = value; } }
+        public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression { get { return (Expression<Func<TEntity, object>>)OnSynchronizeUpdateInputExpressionValue; } set { OnSynchronizeUpdateInputExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to defines the columns to input on synchronize insert if a row is not matched.
@@ -344,7 +344,7 @@ namespace GarbeNia
         /// await bulk.BulkSynchronizeAsync(movieList);
         /// </example>
         /// </summary>
-        public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression { get { return (Expression<Func<TEntity, object>>)SynchronizeInsertExpression; } set { SynchronizeInsertExpression = value; } }
+        public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression { get { return (Expression<Func<TEntity, object>>)OnSynchronizeInsertInputExpressionValue; } set { OnSynchronizeInsertInputExpressionValue = value; } }
 
         /// <summary>
         /// Get or set an expression to define the formula columns of the staging table.

@@ -90,12 +90,12 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(OutputColumnNames))
             {
                 // Names are separated by ";" and empty entries are dropped, so "A;;B;" gives ["A",
-                // "B"]. An explicit name list takes precedence over OutputColumnExpression.
+                // "B"]. An explicit name list takes precedence over AutoMapIdentityExpressionValue.
                 columnNames = OutputColumnNames.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
-            else if (OutputColumnExpression != null)
+            else if (AutoMapIdentityExpressionValue != null)
             {
-                columnNames = ExpressionExtensions2.ToMemberPaths(OutputColumnExpression).Select(AssemblyFilters.AssemblyPredicates.SelectOutputName).ToList();
+                columnNames = ExpressionExtensions2.ToMemberPaths(AutoMapIdentityExpressionValue).Select(AssemblyFilters.AssemblyPredicates.SelectOutputName).ToList();
             }
 
             return columnNames;
@@ -168,12 +168,12 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(InputColumnNames))
             {
                 // The same ";" splitting rules as for output names apply. An explicit name list
-                // takes precedence over InputColumnExpression.
+                // takes precedence over AutoMapKeyExpressionValue.
                 columnNames = InputColumnNames.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
-            else if (InputColumnExpression != null)
+            else if (AutoMapKeyExpressionValue != null)
             {
-                columnNames = ExpressionExtensions2.ToMemberPaths(InputColumnExpression).Select(AssemblyFilters.AssemblyPredicates.SelectInputName).ToList();
+                columnNames = ExpressionExtensions2.ToMemberPaths(AutoMapKeyExpressionValue).Select(AssemblyFilters.AssemblyPredicates.SelectInputName).ToList();
             }
 
             return columnNames;
