@@ -24,7 +24,7 @@ internal static partial class BulkOperationExtensions2
 
     #region BulkOperation
 
-    internal static void ResolveInputOutputColumns2<T>(this BulkOperation<T> @this)
+    internal static void ResolveInputOutputExpressionColumns<T>(this BulkOperation<T> @this)
         where T : class
     {
         var success = false;
@@ -76,7 +76,7 @@ internal static partial class BulkOperationExtensions2
             throw new Exception("An error occured while resolving ColumnAddOrUpdateInputOutput expression or name (EFE). See the inner exception for details.", error);
     }
 
-    internal static void ResolveOutputColumns2<T>(this BulkOperation<T> @this)
+    internal static void ResolveOutputColumns<T>(this BulkOperation<T> @this)
         where T : class
     {
         var success = false;
@@ -130,11 +130,11 @@ internal static partial class BulkOperationExtensions2
     internal static void ResolveInputOutputColumns<T>(this BulkOperation<T> @this) where T : class
         => ResolveColumnsByName(@this, @this.ColumnAddOrUpdateInputOutputNames, ColumnMappingDirectionType.InputOutput, "ColumnAddOrUpdateInputOutput");
 
-    internal static void ResolveOutputColumns<T>(this BulkOperation<T> @this) where T : class
+    internal static void ResolveOutputExpressionColumns<T>(this BulkOperation<T> @this) where T : class
         => ResolveColumnsByExpression(@this, @this.ColumnAddOrUpdateOutputExpression, ColumnMappingDirectionType.Output, "ColumnAddOrUpdateOutput");
 
     /// <summary>
-    /// Same rules as ResolveInputOutputColumns2, for any direction: a member with no mapping is
+    /// Same rules as ResolveInputOutputExpressionColumns, for any direction: a member with no mapping is
     /// added as an extra column, a member with one mapping gets the direction, and a member with
     /// several mappings is an error.
     /// </summary>
@@ -213,16 +213,16 @@ internal static partial class BulkOperationExtensions2
             ResolveInputColumns(@this);
 
         if (@this.ColumnAddOrUpdateInputOutputExpression != null)
-            ResolveInputOutputColumns2(@this);
+            ResolveInputOutputExpressionColumns(@this);
 
         if (@this.ColumnAddOrUpdateInputOutputNames != null && @this.ColumnAddOrUpdateInputOutputNames.Count > 0)
             ResolveInputOutputColumns(@this);
 
         if (@this.ColumnAddOrUpdateOutputExpression != null)
-            ResolveOutputColumns(@this);
+            ResolveOutputExpressionColumns(@this);
 
         if (@this.ColumnAddOrUpdateOutputNames != null && @this.ColumnAddOrUpdateOutputNames.Count > 0)
-            ResolveOutputColumns2(@this);
+            ResolveOutputColumns(@this);
     }
 
     #endregion BulkOperation
