@@ -16,7 +16,7 @@ internal class BulkCopySchemaProvider : MySqlDialect
     /// Example key: "Ns.BulkCopySchemaProvider;host.db.orders", built from type, data source,
     /// database and table.
     /// </summary>
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         using (var connectionInitializer = new ConnectionInitializer(Operation))
         {

@@ -18,7 +18,7 @@ internal abstract class BulkOperationBase
 
     internal abstract Table GetTable();
 
-    internal abstract string GetName();
+    internal abstract string GetSchemaCacheKey();
 
     internal abstract List<BulkBatch> PlanBatches();
 

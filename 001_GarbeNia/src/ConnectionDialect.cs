@@ -34,7 +34,7 @@ internal class ConnectionDialect : MySqlDialect
     /// Gets the concurrency token from metadata.
     /// </summary>
     /// <returns>System.String.</returns>
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         using (var connection = new ConnectionInitializer02(this.Operation))
         {

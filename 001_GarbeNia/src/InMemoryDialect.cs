@@ -223,7 +223,7 @@ internal class InMemoryDialect : BulkOperationBase
 
     /// <summary>Gets the connection string with information like database name, server, etc..</summary>
     /// <returns>The connection string.</returns>
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         // The key joins the dialect type, the connection string and the table name, for example
         // "Type;conn.dbo.Orders".

@@ -298,7 +298,7 @@ AND table_name = @tableName
         command.Parameters.Add(parameter);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         using (var context = new ConnectionInitializer03(Operation))
         {

@@ -854,7 +854,7 @@ WHERE {0} TABLE_NAME = @TableName
         BatchWriter.Execute(batches);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildQualifiedTableName(Operation.Context.TableName);
     }

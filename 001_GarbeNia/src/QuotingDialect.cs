@@ -135,7 +135,7 @@ internal class QuotingDialect : BulkOperationBase
     /// Gets the concurrency token from metadata.
     /// </summary>
     /// <returns>System.String.</returns>
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         if (this.Operation.Context.TableName == "\"TableWithIdentityPK_AllColumnTypes\"")
         {

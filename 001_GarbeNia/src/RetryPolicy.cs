@@ -30,7 +30,7 @@ internal class RetryPolicy : BulkOperationBase
         Executor.Execute(columns);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildCacheKey(Operation.Context.TableName);
     }

@@ -501,7 +501,7 @@ order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
         Executor.Execute(columnsResult);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildCacheKey(Operation.Context.TableName);
     }

@@ -26,7 +26,7 @@ internal abstract class SchemaLoaderBase : BulkOperationBase
         Executor.Execute(columns);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildCacheKey(Operation.Context.TableName);
     }

@@ -15,7 +15,7 @@ internal class SchemaTableProvider : BulkSchemaProvider
         return base.GetTable();
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         // The setup is disposed as soon as the name is built, so the connection is only held to
         // read its data source and database.

@@ -22,7 +22,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkCopy
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         string sqlCopyTable;
 

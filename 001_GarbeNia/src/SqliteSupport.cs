@@ -246,7 +246,7 @@ internal class BulkSchemaProvider : BulkOperationBase
     /// Gets a cache key for the table.
     /// </summary>
     /// <returns>The cache key.</returns>
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return this.BuildQualifiedTableName(Operation.Context.TableName);
     }

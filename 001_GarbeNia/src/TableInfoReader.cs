@@ -134,7 +134,7 @@ internal class TableInfoReader : BulkOperationBase
         bulkOperationProvider.Execute(commandToTableDefined);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         using (var conn = new ConnectionInitializer10(Operation))
         {

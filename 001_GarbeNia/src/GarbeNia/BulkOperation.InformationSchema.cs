@@ -179,7 +179,7 @@ namespace GarbeNia
             Exception ex = null;
             try
             {
-                Context.InformationSchemaTableKey = Mapper.GetName();
+                Context.InformationSchemaTableKey = Mapper.GetSchemaCacheKey();
                 hasSuccessful = true;
             }
             catch (Exception e)

@@ -439,7 +439,7 @@ namespace GarbeNia
                         {
                             Context.IsPreCacheRequest = true;
 
-                            Context.PreSettingFullIndex = Mapper.GetName();
+                            Context.PreSettingFullIndex = Mapper.GetSchemaCacheKey();
 
                             success = true;
                         }
