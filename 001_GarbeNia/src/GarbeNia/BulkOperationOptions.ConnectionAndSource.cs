@@ -60,10 +60,10 @@ namespace GarbeNia
 
         public Func<DbConnection> ConnectionFactory
         {
-            get => ConnectionFactory2;
+            get => ConnectionFactoryValue;
             set
             {
-                ConnectionFactory2 = value;
+                ConnectionFactoryValue = value;
                 Callbacks.Add(bulk => bulk.ConnectionFactory = value);
             }
         }

@@ -165,12 +165,12 @@ namespace GarbeNia
         /// <value>The delegate used to create a temporary context when required.</value>
         public Func<DbContext, DbContext> ContextFactory
         {
-            get => ContextFactory2;
+            get => ContextFactoryValue;
             set
             {
                 var binder = new ContextFactoryBinder();
                 binder.ContextFactory3 = value;
-                ContextFactory2 = binder.ContextFactory3;
+                ContextFactoryValue = binder.ContextFactory3;
                 Callbacks.Add(new Action<BulkOperation>(binder.AssignContextFactory));
             }
         }

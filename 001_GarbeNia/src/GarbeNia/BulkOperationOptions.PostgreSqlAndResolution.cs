@@ -254,13 +254,13 @@ namespace GarbeNia
         /// </summary>
         public Assembly ProviderAssembly
         {
-            get => ProviderAssembly2;
+            get => ProviderAssemblyValue;
             set
             {
                 var state = new ProviderAssemblyCapture();
                 // A null assembly is accepted and queued like any other value.
                 state.ProviderAssembly3 = value;
-                ProviderAssembly2 = state.ProviderAssembly3;
+                ProviderAssemblyValue = state.ProviderAssembly3;
                 Callbacks.Add(state.ApplyProviderAssembly);
             }
         }
@@ -288,14 +288,14 @@ namespace GarbeNia
             // When no per-call value has been set, the getter falls back to
             // BulkOperationManager.ForceTriggerResolution, so changing the global setting still
             // affects instances that never assigned this property.
-            get => NullableFlag01 ?? BulkOperationManager.ForceTriggerResolution;
+            get => ForceTriggerResolutionValue ?? BulkOperationManager.ForceTriggerResolution;
             set
             {
                 var state = new ForceTriggerResolutionCapture();
                 state.ForceTriggerResolution2 = value;
                 // Once assigned, even with false, the nullable field is no longer null and the
                 // global setting stops applying to this instance.
-                NullableFlag01 = state.ForceTriggerResolution2;
+                ForceTriggerResolutionValue = state.ForceTriggerResolution2;
                 Callbacks.Add(state.ApplyForceTriggerResolution);
             }
         }

@@ -34,7 +34,7 @@ namespace GarbeNia
         /// <summary>
         /// Add the AutoTruncate
         /// </summary>
-        public bool? AutoTruncate { get { return NullableFlag02; } set { var setter = new AutoTruncateSetter(); setter.AutoTruncateValue = value; NullableFlag02 = setter.AutoTruncateValue; Callbacks.Add(setter.Apply); } }
+        public bool? AutoTruncate { get { return AutoTruncateValue; } set { var setter = new AutoTruncateSetter(); setter.AutoTruncateValue = value; AutoTruncateValue = setter.AutoTruncateValue; Callbacks.Add(setter.Apply); } }
 
         /// <summary>
         /// Set the IsReadOnly property.

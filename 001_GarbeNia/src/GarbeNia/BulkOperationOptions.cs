@@ -162,7 +162,7 @@ namespace GarbeNia
         internal bool UseCompileValue;
         internal bool EnableConcurrencyForBulkOperationValue;
         internal DbConnection _connection;
-        internal Func<DbConnection> ConnectionFactory2;
+        internal Func<DbConnection> ConnectionFactoryValue;
         internal string ConnectionNameValue;
         internal string ConnectionStringValue;
         internal CustomProvider CustomProviderValue;
@@ -212,7 +212,7 @@ namespace GarbeNia
         private SavingSelector SavingSelectorValue;
         internal List<ModificationCommand> InsertCommands;
         internal List<ModificationCommand> UpdateCommands;
-        internal Func<DbContext, DbContext> ContextFactory2;
+        internal Func<DbContext, DbContext> ContextFactoryValue;
         internal object SyncRoot;
         internal bool UseStreamValue;
         internal ErrorModeType ErrorModeValue;
@@ -283,12 +283,12 @@ namespace GarbeNia
         internal bool InsertIfNotExistsFlag;
         internal bool DisablePrimaryKeyNullCheckValue;
         internal ProviderType ProviderKind;
-        internal Assembly ProviderAssembly2;
+        internal Assembly ProviderAssemblyValue;
         internal ResolutionType ResolutionKind;
-        internal bool? NullableFlag01;
+        internal bool? ForceTriggerResolutionValue;
         internal bool InformationSchemaCacheFlag;
         internal bool UseRowsAffectedValue;
-        internal bool? NullableFlag02;
+        internal bool? AutoTruncateValue;
         internal bool HasColumnEncryptedValue;
         internal bool UseTempDbForColumnEncryptedValue;
         internal bool InsertKeepIdentityValue;
