@@ -555,7 +555,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     /// <summary>
     /// Same binary COPY as the direct copy, but into the batch's staging table, with staging column
-    /// names. Deletes send only the key-like list irv, or iru when irv is empty. Unlike the direct
+    /// names. Deletes send only the key-like list DeleteKeyColumns, or DeleteColumns when DeleteKeyColumns is empty. Unlike the direct
     /// copy, jsonb columns get the jsonb type code.
     /// </summary>
     public bool PerformTemporaryTableInsert(BulkBatch batch, DbConnection connection, DbTransaction transaction, int fromIndex = 0)
@@ -766,7 +766,7 @@ internal class BulkOperationExecutor3 : BulkExecutor4
 
     public override void OnDeleteTableLoaded(BulkBatch batch, DataTable dt)
     {
-        // With isj set, the result is kept on the batch for later use.
+        // With KeepResultTable set, the result is kept on the batch for later use.
         if (batch.Operation.Context.KeepResultTable)
         {
             batch.BatchTable = dt;
@@ -831,9 +831,9 @@ internal class BulkOperationExecutor3 : BulkExecutor4
     public override void ApplySynchronizeCommand(BulkBatch batch, DbCommand cmd)
     {
         var setOp = batch.Operation;
-        // With muk, results that are needed go through the multi-table merge reader instead of a
+        // With SynchronizeUsesMergeResult, results that are needed go through the multi-table merge reader instead of a
         // single table.
-        if (setOp.muk)
+        if (setOp.SynchronizeUsesMergeResult)
         {
             if (setOp.ForceOutput || setOp.Context.OutputColumns.Count > 0 && setOp.ActionType != BulkOperationActionType.Delete)
             {
@@ -884,8 +884,8 @@ internal class BulkOperationExecutor3 : BulkExecutor4
             {
                 // When a filter or extra condition can leave staging rows out of the output, the
                 // rows' indexes cannot be worked out by counting alone.
-                var hasTempTable = (setOp.ActionType == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(setOp.MergeMatchedAndFormula) || setOp.Context.IrdColumns.Count > 0 || setOp.Context.IrcColumns.Count > 0))
-                                   || (setOp.ActionType == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(setOp.SynchronizeMatchedAndFormula) || setOp.Context.IrjColumns.Count > 0 || setOp.Context.IriColumns.Count > 0))
+                var hasTempTable = (setOp.ActionType == BulkOperationActionType.Merge && (!string.IsNullOrEmpty(setOp.MergeMatchedAndFormula) || setOp.Context.MergeMatchedOrColumnsByExpression.Count > 0 || setOp.Context.MergeMatchedAndColumnsByExpression.Count > 0))
+                                   || (setOp.ActionType == BulkOperationActionType.Synchronize && (!string.IsNullOrEmpty(setOp.SynchronizeMatchedAndFormula) || setOp.Context.SynchronizeMatchedOrColumnsByExpression.Count > 0 || setOp.Context.SynchronizeMatchedAndColumnsByExpression.Count > 0))
                                    || inSelectionFilter;
 
                 var output = ds.Tables[0];

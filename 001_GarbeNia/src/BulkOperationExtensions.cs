@@ -25,10 +25,9 @@ internal static class BulkOperationExtensions
         Action<BulkOperation<T>> userAction = retrieveInfo;
         retrieveInfo = new Action<BulkOperation<T>>(delegate (BulkOperation<T> info)
         {
-            Action<BulkOperation<T>> action2 = userAction;
-            if (action2 != null)
+            if (userAction != null)
             {
-                action2(info);
+                userAction(info);
             }
 
             info.CancellationToken = cancellationToken;
@@ -57,10 +56,9 @@ internal static class BulkOperationExtensions
         Action<BulkOperation<T>> userAction = retrieveInfo;
         retrieveInfo = new Action<BulkOperation<T>>(delegate (BulkOperation<T> info)
         {
-            Action<BulkOperation<T>> action2 = userAction;
-            if (action2 != null)
+            if (userAction != null)
             {
-                action2(info);
+                userAction(info);
             }
 
             info.CancellationToken = cancellationToken;
@@ -82,10 +80,9 @@ internal static class BulkOperationExtensions
         Action<BulkOperation> userAction = retrieveInfo;
         retrieveInfo = new Action<BulkOperation>(delegate (BulkOperation info)
         {
-            Action<BulkOperation> action2 = userAction;
-            if (action2 != null)
+            if (userAction != null)
             {
-                action2(info);
+                userAction(info);
             }
 
             info.CancellationToken = cancellationToken;
@@ -177,7 +174,7 @@ internal static class BulkOperationExtensions
             DbParameter newDbParameter;
             // A missing value under a name starting "__ef_filter" means the query carries a global
             // query filter, which this path rejects with its own message.
-            if (!((Dictionary<string, object>)queryContext.Parameters).TryGetValue(item.InvariantName, out atValue))
+            if (!queryContext.Parameters.TryGetValue(item.InvariantName, out atValue))
             {
                 if (!item.InvariantName.StartsWith("__ef_filter"))
                 {
@@ -190,7 +187,7 @@ internal static class BulkOperationExtensions
             parameterNameWithoutPrefix = item.GetParameterName();
             newDbParameter = command.CreateParameter();
             QueryExtensions.ConfigureParameter(newDbParameter, item, atValue, parameterNameWithoutPrefix, context, doNotUseTempNames, removeOrderIndicator);
-            if (converter != (MethodInfo)null)
+            if (converter != null)
             {
                 try
                 {
@@ -229,7 +226,7 @@ internal static class BulkOperationExtensions
                 }
             }
 
-            command.Parameters.Add((object)newDbParameter);
+            command.Parameters.Add(newDbParameter);
         }
     }
 

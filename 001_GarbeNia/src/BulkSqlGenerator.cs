@@ -385,7 +385,7 @@ internal class BulkSqlGenerator
     }
 
     /// <summary>
-    /// true returns the condition that starts with the iry column checks; false returns the variant
+    /// true returns the condition that starts with the MergeMatchedAndColumns column checks; false returns the variant
     /// without them. Both are cached on first use.
     /// </summary>
     public string BuildMatchedCondition(BulkBatch batch, bool useFirstCondition)
@@ -410,7 +410,7 @@ internal class BulkSqlGenerator
         {
             BulkOperation operation = batch.Operation;
 
-            // Empty when iry has no entries; the wrapper is then skipped so no stray " AND (  ) "
+            // Empty when MergeMatchedAndColumns has no entries; the wrapper is then skipped so no stray " AND (  ) "
             // appears.
             MatchedAndColumnCondition = string.Join(" AND ", operation.Context.MergeMatchedAndColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t)));
             if (!string.IsNullOrEmpty(MatchedAndColumnCondition))
@@ -422,13 +422,13 @@ internal class BulkSqlGenerator
             // raw formula; other action types add nothing.
             if (operation.ActionType == BulkOperationActionType.Update)
             {
-                if (operation.Context.IrfColumns.Count > 0)
+                if (operation.Context.UpdateMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.UpdateMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IreColumns.Count > 0)
+                if (operation.Context.UpdateMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.UpdateMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
@@ -437,13 +437,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
             {
-                if (operation.Context.IrdColumns.Count > 0)
+                if (operation.Context.MergeMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.MergeMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrcColumns.Count > 0)
+                if (operation.Context.MergeMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.MergeMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
@@ -452,13 +452,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
             {
-                if (operation.Context.IrhColumns.Count > 0)
+                if (operation.Context.DeleteMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" OR ", operation.Context.DeleteMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrgColumns.Count > 0)
+                if (operation.Context.DeleteMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAndColumnCondition = MatchedAndColumnCondition + " AND (" + string.Join(" AND ", operation.Context.DeleteMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
@@ -469,7 +469,7 @@ internal class BulkSqlGenerator
     }
 
     /// <summary>
-    /// Same as above minus the iry prefix; left empty when nothing applies, which makes the
+    /// Same as above minus the MergeMatchedAndColumns prefix; left empty when nothing applies, which makes the
     /// placeholder vanish.
     /// </summary>
     public void AppendMatchedAnd2ColumnConditions(BulkBatch batch)
@@ -480,13 +480,13 @@ internal class BulkSqlGenerator
 
             if (operation.ActionType == BulkOperationActionType.Update)
             {
-                if (operation.Context.IrfColumns.Count > 0)
+                if (operation.Context.UpdateMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrfColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.UpdateMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IreColumns.Count > 0)
+                if (operation.Context.UpdateMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IreColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.UpdateMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.UpdateMatchedAndFormula))
                 {
@@ -495,13 +495,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Merge)
             {
-                if (operation.Context.IrdColumns.Count > 0)
+                if (operation.Context.MergeMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrdColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.MergeMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrcColumns.Count > 0)
+                if (operation.Context.MergeMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrcColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.MergeMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.MergeMatchedAndFormula))
                 {
@@ -510,13 +510,13 @@ internal class BulkSqlGenerator
             }
             else if (operation.ActionType == BulkOperationActionType.Delete)
             {
-                if (operation.Context.IrhColumns.Count > 0)
+                if (operation.Context.DeleteMatchedOrColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.IrhColumns.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" OR ", operation.Context.DeleteMatchedOrColumnsByExpression.Select(t => ColumnNameFormatter.FormatOrCondition(t))) + ")";
                 }
-                if (operation.Context.IrgColumns.Count > 0)
+                if (operation.Context.DeleteMatchedAndColumnsByExpression.Count > 0)
                 {
-                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.IrgColumns.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
+                    MatchedAnd2ColumnCondition = MatchedAnd2ColumnCondition + " AND (" + string.Join(" AND ", operation.Context.DeleteMatchedAndColumnsByExpression.Select(t => ColumnNameFormatter.FormatAndCondition(t))) + ")";
                 }
                 if (!string.IsNullOrEmpty(operation.DeleteMatchedAndFormula))
                 {
@@ -562,10 +562,10 @@ internal class BulkSqlGenerator
         {
             if (!String.IsNullOrEmpty(primaryKeyJoin))
             {
-                // Otherwise identity output is used only when dti is set and the key join does not
+                // Otherwise identity output is used only when OutputIdentityColumn is set and the key join does not
                 // already mention the identity column name, compared case-insensitively by
                 // substring.
-                if ((bulkOperation.dti != null) && (primaryKeyJoin.IndexOf(bulkOperation.Context.InformationSchemaTable.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1))
+                if ((bulkOperation.OutputIdentityColumn != null) && (primaryKeyJoin.IndexOf(bulkOperation.Context.InformationSchemaTable.IdentityColumn.Name, StringComparison.OrdinalIgnoreCase) == -1))
                 {
                     shouldUseIdentityOutput = true;
                 }
@@ -632,7 +632,7 @@ internal class BulkSqlGenerator
         string sql = null;
 
         // A transaction is assumed when one is passed explicitly, an ambient System.Transactions
-        // scope exists, mug is set, or the EF context has a current transaction.
+        // scope exists, IncludeGraphMerge is set, or the EF context has a current transaction.
         bool useTransaction = operation.Transaction != null || System.Transactions.Transaction.Current != null || batch.Operation.IncludeGraphMerge;
 
         if (!useTransaction && operation.OriginalContext != null && operation.OriginalContext.Database.CurrentTransaction != null)
@@ -817,7 +817,7 @@ internal class BulkSqlGenerator
         }
 
         // Records on the operation whether unchanged rows are left out of the output.
-        operation.dqg = noUpdate && !operation.ForceOutputFromUnmodifiedRow;
+        operation.ExcludeUnmodifiedRowsFromOutput = noUpdate && !operation.ForceOutputFromUnmodifiedRow;
 
         // Identity present but not covered by key output: insert rows are read back by identity
         // range under a WRITE lock.
@@ -918,7 +918,7 @@ internal class BulkSqlGenerator
         // Staging parameters are added after all text placeholders, as in the other commands.
         sql = ApplyStagingTable(batch, command, sql);
 
-        // The identity name is read from isk.jba, which is non-null on this path by the branch
+        // The identity name is read from InformationSchemaTable.IdentityColumn, which is non-null on this path by the branch
         // that set the flag.
         if (replaceIdentityOutput)
         {
@@ -947,7 +947,7 @@ internal class BulkSqlGenerator
     public string BindStagingTableParameters(BulkBatch batch, DbCommand command, string sql)
     {
         BulkOperation operation = batch.Operation;
-        // Delete uses irv when it has entries and otherwise iru; every other action uses irt.
+        // Delete uses DeleteKeyColumns when it has entries and otherwise DeleteColumns; every other action uses TemporaryTableColumns.
         // BindRowParameters picks columns by the same rule so indexes line up.
         List<ColumnMapping2> columns = (batch.Operation.ActionType == BulkOperationActionType.Delete) ? (operation.Context.DeleteKeyColumns.Count > 0 ? operation.Context.DeleteKeyColumns : operation.Context.DeleteColumns) : operation.Context.TemporaryTableColumns;
 
@@ -963,7 +963,7 @@ internal class BulkSqlGenerator
             {
                 ColumnMapping2 columnMapping = columns[index];
 
-                // The row part is relative to the batch start unless dvj is set, in which case the
+                // The row part is relative to the batch start unless UseAbsoluteParameterIndex is set, in which case the
                 // absolute row number is used; for row 12 of a batch starting at 10 that is "2_"
                 // or "12_". BindRowParameters builds the same name and must stay in step.
                 string rowPart = (!batch.Operation.UseAbsoluteParameterIndex ? (i - batch.RowCount).ToString() : i.ToString()) + "_";
@@ -1086,7 +1086,7 @@ internal class BulkSqlGenerator
             subsetTable = (DataTable)batch.Marker;
         }
 
-        // Synchronize also records each row's key values into the cached key table and, when irl
+        // Synchronize also records each row's key values into the cached key table and, when SubsetColumns
         // has entries, subset values into the Marker table.
         if (operation.ActionType == BulkOperationActionType.Synchronize)
         {
@@ -1150,7 +1150,7 @@ internal class BulkSqlGenerator
 
     public void AppendIndexRangeParameters(BulkBatch batch, DbCommand command)
     {
-        // The row number is included only when dvj is set, mirroring the row part of the staging
+        // The row number is included only when UseAbsoluteParameterIndex is set, mirroring the row part of the staging
         // names.
         string indexStartName = "@" + batch.Operation.CommandParameterPrefix + (batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "") + "IndexStart" + batch.Operation.CommandParameterSuffix;
         string indexEndName = "@" + batch.Operation.CommandParameterPrefix + (batch.Operation.UseAbsoluteParameterIndex ? batch.RowCount.ToString() + "_" : "") + "IndexEnd" + batch.Operation.CommandParameterSuffix;
@@ -1170,7 +1170,7 @@ internal class BulkSqlGenerator
     #region Build
 
     /// <summary>
-    /// Only with eae set; the returned text starts on a new line and still holds the table name
+    /// Only with InsertIfNotExists set; the returned text starts on a new line and still holds the table name
     /// placeholder for the caller to replace.
     /// </summary>
     public string BuildInsertNotExistsCondition(BulkBatch batch)
@@ -1212,7 +1212,7 @@ internal class BulkSqlGenerator
             BulkOperation operation = batch.Operation;
             List<ColumnMapping2> columns;
 
-            // These option combinations insert from iqz; all others from iqy.
+            // These option combinations insert from AllColumns; all others from InputColumns.
             // BuildInsertStagingNames must choose the same list so names and values line up.
             if ((operation.ActionType == BulkOperationActionType.Merge && operation.MergeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Synchronize && operation.SynchronizeKeepIdentity) || (operation.ActionType == BulkOperationActionType.Insert && operation.InsertKeepIdentity))
             {
@@ -1244,7 +1244,7 @@ internal class BulkSqlGenerator
                 columns = operation.Context.InputColumns;
             }
 
-            // A column with a gvs expression inserts that expression instead of its staging value.
+            // A column with a FormulaInsert expression inserts that expression instead of its staging value.
             InsertStagingNames = string.Join(", ", columns.Where(i => ShouldInsertColumn(operation, i)).Select(t => (t.Mapping != null && !string.IsNullOrEmpty(t.Mapping.FormulaInsert)) ? t.Mapping.FormulaInsert : t.StagingName));
         }
         return InsertStagingNames;

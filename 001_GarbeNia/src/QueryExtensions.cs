@@ -270,7 +270,7 @@ internal static partial class QueryExtensions
                 bulkOperation.QueryFilterPrimaryKeyNames,
                 null, QueryFilterMode.None);
         }
-        else if (bulkOperation.HasPredicateExpression())
+        else if (bulkOperation.HasQueryFilterPrimaryKeyExpression())
         {
             var columnNames = ExpressionTextHelper.GetMemberNames(bulkOperation.QueryFilterPrimaryKeyExpression).ToList();
 
@@ -308,7 +308,7 @@ internal static partial class QueryExtensions
                 bulkOperation.ColumnPrimaryKeyNames,
                 null, QueryFilterMode.None);
         }
-        else if (bulkOperation.HasKeyOutputExpression())
+        else if (bulkOperation.HasColumnPrimaryKeyExpression())
         {
             var columnNames = ExpressionTextHelper.GetMemberNames(bulkOperation.ColumnPrimaryKeyExpression).ToList();
 
@@ -686,7 +686,7 @@ internal static partial class QueryExtensions
     public static void ConfigureParameter(this DbParameter @this, IRelationalParameter parameter, object? paramValue, string paramName, DbContext? context, bool isOracle, bool isPostgreSql)
     {
         @this.ParameterName = paramName;
-        var value = paramValue ?? (object)DBNull.Value;
+        var value = paramValue ?? DBNull.Value;
 
         if (parameter is TypeMappedRelationalParameter typedParameter)
         {
@@ -734,7 +734,7 @@ internal static partial class QueryExtensions
                         if (dbType == DbType.Guid)
                         {
                             @this.DbType = DbType.Binary;
-                            value = paramValue == null ? (object)DBNull.Value : ((Guid)paramValue).ToByteArray();
+                            value = paramValue == null ? DBNull.Value : ((Guid)paramValue).ToByteArray();
                         }
                         else
                         {

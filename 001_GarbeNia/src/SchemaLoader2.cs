@@ -415,7 +415,7 @@ order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
 
                     DbParameter ownerParameter = command.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = tableName.Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
                     command.Parameters.Add(ownerParameter);
 
                     DbParameter columnNameParameter = command.CreateParameter();
@@ -489,19 +489,19 @@ order by decode(o.owner, SYS_CONTEXT('USERENV', 'CURRENT_SCHEMA'), 0, 1)
         return table.Contains(".") ? table.Split('.')[1] : table;
     }
 
-    internal override BulkExecutor4 Metadata => Executor;
+    internal override BulkExecutor4 BatchExecutor => Executor;
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return Builder.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> columnsResult)
+    internal override void RunBatches(List<BulkBatch> columnsResult)
     {
         Executor.Execute(columnsResult);
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return BuildCacheKey(Operation.Context.TableName);
     }

@@ -15,7 +15,7 @@ internal class SchemaTableProvider : BulkSchemaProvider
         return base.GetTable();
     }
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         // The setup is disposed as soon as the name is built, so the connection is only held to
         // read its data source and database.
@@ -29,18 +29,18 @@ internal class SchemaTableProvider : BulkSchemaProvider
         }
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         // Returns the same executor instance for the life of this provider.
         get { return commandExecutor; }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return operationRunner.Execute(Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> batches)
+    internal override void RunBatches(List<BulkBatch> batches)
     {
         commandExecutor.Execute(batches);
     }

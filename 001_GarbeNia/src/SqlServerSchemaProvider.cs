@@ -22,7 +22,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkCopy
 
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         string sqlCopyTable;
 
@@ -42,7 +42,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkOperationDelegateFactory
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get { return _commandHandler; }
     }
@@ -51,7 +51,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkOperationGetAllMatchingEntities
 
-    internal override System.Collections.Generic.List<BulkBatch> GetColumns()
+    internal override System.Collections.Generic.List<BulkBatch> PlanBatches()
     {
         return _resultCollector.Execute(Operation);
     }
@@ -60,7 +60,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
 
     #region BulkOperationHandleMatchedEntities
 
-    internal override void SetColumns(System.Collections.Generic.List<BulkBatch> i)
+    internal override void RunBatches(System.Collections.Generic.List<BulkBatch> i)
     {
         _commandHandler.Execute(i);
     }
@@ -173,7 +173,7 @@ internal class SqlServerSchemaProvider : BulkOperationBase
             // Adding a name already present throws, so duplicate column names must not reach this
             // dictionary.
             table.ColumnsByName.Add(column.Name, column);
-            // A name already in jbc is recorded in jbi instead of replacing the first column.
+            // A name already in ColumnsByNameInsensitive is recorded in DuplicateInsensitiveColumnNames instead of replacing the first column.
             if (table.ColumnsByNameInsensitive.ContainsKey(column.Name))
             {
                 table.DuplicateInsensitiveColumnNames.Add(column.Name);

@@ -224,7 +224,7 @@ internal class BulkSchemaProvider : BulkOperationBase
         Operation.BatchSize = Math.Min(Operation.BatchSize, paramLimit);
     }
 
-    internal override BulkExecutor4 Metadata
+    internal override BulkExecutor4 BatchExecutor
     {
         get
         {
@@ -232,12 +232,12 @@ internal class BulkSchemaProvider : BulkOperationBase
         }
     }
 
-    internal override List<BulkBatch> GetColumns()
+    internal override List<BulkBatch> PlanBatches()
     {
         return this.Executor.Execute(this.Operation);
     }
 
-    internal override void SetColumns(List<BulkBatch> list)
+    internal override void RunBatches(List<BulkBatch> list)
     {
         this.BulkWriter.Execute(list);
     }
@@ -246,7 +246,7 @@ internal class BulkSchemaProvider : BulkOperationBase
     /// Gets a cache key for the table.
     /// </summary>
     /// <returns>The cache key.</returns>
-    internal override string GetName()
+    internal override string GetSchemaCacheKey()
     {
         return this.BuildQualifiedTableName(Operation.Context.TableName);
     }

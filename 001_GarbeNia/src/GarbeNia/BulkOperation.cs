@@ -115,7 +115,7 @@ namespace GarbeNia
             if (!HasProvider())
             {
                 if (HasConnectionStringValue())
-                    ResolveProvider2();
+                    ProbeSqlServerProvider();
                 else
                     ResolveProvider();
             }
@@ -222,8 +222,8 @@ namespace GarbeNia
         {
             BulkOperationExecuting?.Invoke(this);
 
-            var columns = Mapper.GetColumns();
-            Mapper.SetColumns(columns);
+            var columns = Mapper.PlanBatches();
+            Mapper.RunBatches(columns);
 
             // Without list retention, or with no list yet, the audit list is replaced by a
             // snapshot of the bag. With retention and an existing list, entries are appended
@@ -515,22 +515,22 @@ namespace GarbeNia
         /// <summary>The input, output and key columns are also chosen by expression or by name.</summary>
         private bool HasColumnFilters()
         {
-            return HasKeyMatchLambda() || HasMatchedExpression() || HasGroupExpression()
+            return HasColumnInputExpression() || HasColumnInputOutputExpression() || HasColumnOutputExpression()
                 || HasColumnInputNames() || HasColumnInputOutputNames() || HasColumnOutputNames()
-                || HasKeyOutputExpression() || HasPrimaryKeyNames()
-                || HasRowFilterExpression() || HasColumnSynchronizeDeleteKeySubsetNames()
-                || HasColumnInputExpression() || HasColumnStagingTableFormulaNames();
+                || HasColumnPrimaryKeyExpression() || HasPrimaryKeyNames()
+                || HasColumnSynchronizeDeleteKeySubsetExpression() || HasColumnSynchronizeDeleteKeySubsetNames()
+                || HasColumnStagingTableFormulaExpression() || HasColumnStagingTableFormulaNames();
         }
 
         private void ApplyColumnFilters()
         {
-            if (HasKeyMatchLambda())
+            if (HasColumnInputExpression())
                 ResolveColumnInput();
 
-            if (HasMatchedExpression())
+            if (HasColumnInputOutputExpression())
                 ResolveColumnInputOutput();
 
-            if (HasGroupExpression())
+            if (HasColumnOutputExpression())
                 ResolveColumnOutput();
 
             if (HasColumnInputNames())
@@ -542,35 +542,35 @@ namespace GarbeNia
             if (HasColumnOutputNames())
                 ValidateOutput();
 
-            if (HasKeyOutputExpression())
+            if (HasColumnPrimaryKeyExpression())
                 ResolvePrimaryKey();
 
             if (HasPrimaryKeyNames())
                 ResolvePrimaryKeyColumns();
 
-            if (HasRowFilterExpression())
+            if (HasColumnSynchronizeDeleteKeySubsetExpression())
                 ResolveSynchronizeDeleteKey();
 
             if (HasColumnSynchronizeDeleteKeySubsetNames())
                 ResolveSynchronizeDeleteKeySubsetColumns();
 
-            if (HasColumnInputExpression())
-                ResolveColumnInputs();
+            if (HasColumnStagingTableFormulaExpression())
+                ResolveStagingTableFormulaColumns();
 
             if (HasColumnStagingTableFormulaNames())
-                ResolveColumnInputs2();
+                ResolveStagingTableFormulaColumnNames();
         }
 
         /// <summary>Some column is ignored, coalesced or compared by an action's own option.</summary>
         private bool HasColumnOptions()
         {
-            return HasColumnSelectExpression() || HasDeleteExpression() || HasInsertExpression() || HasTimestampExpression() || HasIdentityExpression()
-                || HasSourceExpression() || HasNotMatchedExpression() || HasColumnBindExpression() || HasKeyExpression()
-                || HasUpdateKeyExpression() || HasMatchColumnExpression() || HasUpdateColumnExpression() || HasInsertColumnExpression()
-                || HasMergeInsertExpression() || HasMergeUpdateExpression() || HasSynchronizeInsertExpression() || HasSynchronizeUpdateExpression()
-                || HasOrderExpression() || HasResultExpression()
-                || HasKeyDeleteExpression() || HasKeyInsertExpression() || HasKeyMatchExpression() || HasVersionExpression() || HasSortExpression() || HasTargetExpression() || HasOutputColumnExpression() || HasDefaultExpression()
-                || HasProjectExpression() || HasSkipExpression() || HasHavingExpression() || HasTakeExpression() || HasJoinExpression() || HasCountExpression()
+            return HasIgnoreOnUpdateExpression() || HasIgnoreOnSynchronizeInsertExpression() || HasIgnoreOnSynchronizeUpdateExpression() || HasCoalesceDestinationOnMergeUpdateExpression() || HasCoalesceOnMergeUpdateExpression()
+                || HasIgnoreOnMergeInsertExpression() || HasIgnoreOnMergeUpdateExpression() || HasIgnoreOnInsertExpression() || HasIgnoreColumnOutputExpression()
+                || HasCoalesceDestinationOnSynchronizeUpdateExpression() || HasCoalesceDestinationOnUpdateExpression() || HasCoalesceOnSynchronizeUpdateExpression() || HasCoalesceOnUpdateExpression()
+                || HasOnMergeInsertInputExpression() || HasOnMergeUpdateInputExpression() || HasOnSynchronizeInsertInputExpression() || HasOnSynchronizeUpdateInputExpression()
+                || HasMergeMatchedAndOneNotConditionExpression() || HasMergeMatchedAndConditionExpression()
+                || HasIgnoreOnDeleteMatchedAndConditionExpression() || HasIgnoreOnDeleteMatchedAndOneNotConditionExpression() || HasIgnoreOnUpdateMatchedAndConditionExpression() || HasIgnoreOnUpdateMatchedAndOneNotConditionExpression() || HasIgnoreOnMergeMatchedAndConditionExpression() || HasIgnoreOnMergeMatchedAndOneNotConditionExpression() || HasIgnoreOnSynchronizeMatchedAndConditionExpression() || HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()
+                || HasDeleteMatchedAndConditionExpression() || HasUpdateMatchedAndConditionExpression() || HasDeleteMatchedAndOneNotConditionExpression() || HasUpdateMatchedAndOneNotConditionExpression() || HasSynchronizeMatchedAndConditionExpression() || HasSynchronizeMatchedAndOneNotConditionExpression()
                 || HasIgnoreOnInsertNames() || HasIgnoreOnUpdateNames() || HasIgnoreOnMergeInsertNames() || HasIgnoreOnMergeUpdateNames() || HasIgnoreOnSynchronizeInsertNames() || HasIgnoreOnSynchronizeUpdateNames() || HasIgnoreColumnOutputNames()
                 || HasCoalesceOnUpdateNames() || HasCoalesceOnMergeUpdateNames() || HasCoalesceOnSynchronizeUpdateNames() || HasCoalesceDestinationOnUpdateNames() || HasCoalesceDestinationOnMergeUpdateNames() || HasCoalesceDestinationOnSynchronizeUpdateNames()
                 || HasOnMergeInsertInputNames() || HasOnMergeUpdateInputNames() || HasOnSynchronizeInsertInputNames() || HasOnSynchronizeUpdateInputNames()
@@ -582,39 +582,39 @@ namespace GarbeNia
         private void ApplyColumnOptions()
         {
             // Options given by expression: the flags first, since the condition lists read them.
-            if (HasColumnSelectExpression()) FlagIptMatches();
-            if (HasDeleteExpression()) FlagIpwMatches();
-            if (HasInsertExpression()) FlagIpxMatches();
-            if (HasTimestampExpression()) FlagIqcMatches();
-            if (HasIdentityExpression()) FlagIqbMatches();
-            if (HasSourceExpression()) MarkUpdateColumns2();
-            if (HasNotMatchedExpression()) MarkSetColumns();
-            if (HasColumnBindExpression()) MarkColumnBinds();
-            if (HasKeyExpression()) RemoveExcludedColumns();
-            if (HasUpdateKeyExpression()) MarkUpdateKeyColumns();
-            if (HasMatchColumnExpression()) MarkMatchedColumns();
-            if (HasUpdateColumnExpression()) MarkUpdateColumns();
-            if (HasInsertColumnExpression()) MarkInsertColumns();
-            if (HasMergeInsertExpression()) ResolveMergeInsertColumns();
-            if (HasMergeUpdateExpression()) ResolveMergeUpdateColumns();
-            if (HasSynchronizeInsertExpression()) ResolveSynchronizeInsertColumns();
-            if (HasSynchronizeUpdateExpression()) ResolveSynchronizeUpdateColumns();
-            if (HasOrderExpression()) CollectOutputColumns();
-            if (HasResultExpression()) CollectInsertColumns();
-            if (HasSortExpression()) RebuildIrcAndPrune();
-            if (HasTargetExpression()) RebuildIrdAndPrune();
-            if (HasKeyMatchExpression()) RebuildIreAndPrune();
-            if (HasVersionExpression()) RebuildIrfAndPrune();
-            if (HasKeyDeleteExpression()) RebuildIrgAndPrune();
-            if (HasKeyInsertExpression()) RebuildIrhAndPrune();
-            if (HasOutputColumnExpression()) RebuildIriAndPrune();
-            if (HasDefaultExpression()) RebuildIrjAndPrune();
-            if (HasSkipExpression()) AppendIreMatches();
-            if (HasTakeExpression()) AppendIrfMatches();
-            if (HasProjectExpression()) AppendIrgMatches();
-            if (HasHavingExpression()) AppendIrhMatches();
-            if (HasJoinExpression()) AppendIriMatches();
-            if (HasCountExpression()) AppendIrjMatches();
+            if (HasIgnoreOnUpdateExpression()) FlagIgnoreOnUpdateColumns();
+            if (HasIgnoreOnSynchronizeInsertExpression()) FlagIgnoreOnSynchronizeInsertColumns();
+            if (HasIgnoreOnSynchronizeUpdateExpression()) FlagIgnoreOnSynchronizeUpdateColumns();
+            if (HasCoalesceDestinationOnMergeUpdateExpression()) FlagCoalesceDestinationOnMergeUpdateColumns();
+            if (HasCoalesceOnMergeUpdateExpression()) FlagCoalesceOnMergeUpdateColumns();
+            if (HasIgnoreOnMergeInsertExpression()) FlagIgnoreOnMergeInsertColumns();
+            if (HasIgnoreOnMergeUpdateExpression()) FlagIgnoreOnMergeUpdateColumns();
+            if (HasIgnoreOnInsertExpression()) FlagIgnoreOnInsertColumns();
+            if (HasIgnoreColumnOutputExpression()) RemoveExcludedColumns();
+            if (HasCoalesceDestinationOnSynchronizeUpdateExpression()) FlagCoalesceDestinationOnSynchronizeUpdateColumns();
+            if (HasCoalesceDestinationOnUpdateExpression()) FlagCoalesceDestinationOnUpdateColumns();
+            if (HasCoalesceOnSynchronizeUpdateExpression()) FlagCoalesceOnSynchronizeUpdateColumns();
+            if (HasCoalesceOnUpdateExpression()) FlagCoalesceOnUpdateColumns();
+            if (HasOnMergeInsertInputExpression()) ResolveMergeInsertColumns();
+            if (HasOnMergeUpdateInputExpression()) ResolveMergeUpdateColumns();
+            if (HasOnSynchronizeInsertInputExpression()) ResolveSynchronizeInsertColumns();
+            if (HasOnSynchronizeUpdateInputExpression()) ResolveSynchronizeUpdateColumns();
+            if (HasMergeMatchedAndOneNotConditionExpression()) CollectMergeMatchedAndColumns();
+            if (HasMergeMatchedAndConditionExpression()) CollectMergeMatchedOrColumns();
+            if (HasIgnoreOnMergeMatchedAndConditionExpression()) RebuildMergeMatchedAndColumnsByExpression();
+            if (HasIgnoreOnMergeMatchedAndOneNotConditionExpression()) RebuildMergeMatchedOrColumnsByExpression();
+            if (HasIgnoreOnUpdateMatchedAndConditionExpression()) RebuildUpdateMatchedAndColumnsByExpression();
+            if (HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()) RebuildUpdateMatchedOrColumnsByExpression();
+            if (HasIgnoreOnDeleteMatchedAndConditionExpression()) RebuildDeleteMatchedAndColumnsByExpression();
+            if (HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()) RebuildDeleteMatchedOrColumnsByExpression();
+            if (HasIgnoreOnSynchronizeMatchedAndConditionExpression()) RebuildSynchronizeMatchedAndColumnsByExpression();
+            if (HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()) RebuildSynchronizeMatchedOrColumnsByExpression();
+            if (HasUpdateMatchedAndConditionExpression()) AppendUpdateMatchedAndColumnsByExpression();
+            if (HasUpdateMatchedAndOneNotConditionExpression()) AppendUpdateMatchedOrColumnsByExpression();
+            if (HasDeleteMatchedAndConditionExpression()) AppendDeleteMatchedAndColumnsByExpression();
+            if (HasDeleteMatchedAndOneNotConditionExpression()) AppendDeleteMatchedOrColumnsByExpression();
+            if (HasSynchronizeMatchedAndConditionExpression()) AppendSynchronizeMatchedAndColumnsByExpression();
+            if (HasSynchronizeMatchedAndOneNotConditionExpression()) AppendSynchronizeMatchedOrColumnsByExpression();
 
             // The same options given by name.
             if (HasIgnoreOnInsertNames()) FlagIgnoreOnInsert();
@@ -797,7 +797,7 @@ namespace GarbeNia
             if (!HasProvider())
             {
                 if (HasConnectionStringValue())
-                    ResolveProvider2();
+                    ProbeSqlServerProvider();
                 else
                     ResolveProvider();
             }

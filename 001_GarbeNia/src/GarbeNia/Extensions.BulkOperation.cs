@@ -90,12 +90,12 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(OutputColumnNames))
             {
                 // Names are separated by ";" and empty entries are dropped, so "A;;B;" gives ["A",
-                // "B"]. An explicit name list takes precedence over OutputColumnExpression.
+                // "B"]. An explicit name list takes precedence over AutoMapIdentityExpressionValue.
                 columnNames = OutputColumnNames.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
-            else if (OutputColumnExpression != null)
+            else if (AutoMapIdentityExpressionValue != null)
             {
-                columnNames = ExpressionExtensions2.ToMemberPaths(OutputColumnExpression).Select(AssemblyFilters.AssemblyPredicates.SelectOutputName).ToList();
+                columnNames = ExpressionExtensions2.ToMemberPaths(AutoMapIdentityExpressionValue).Select(AssemblyFilters.AssemblyPredicates.SelectOutputName).ToList();
             }
 
             return columnNames;
@@ -127,7 +127,7 @@ namespace GarbeNia
                         // Source columns that have no destination column are skipped silently.
                         if (columnsInfo.ContainsKey(columnName))
                         {
-                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
+                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, FallbackToCaseInsensitive, false);
 
                             columnOrigin = new ColumnMapping2
                             {
@@ -168,12 +168,12 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(InputColumnNames))
             {
                 // The same ";" splitting rules as for output names apply. An explicit name list
-                // takes precedence over InputColumnExpression.
+                // takes precedence over AutoMapKeyExpressionValue.
                 columnNames = InputColumnNames.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries).ToList();
             }
-            else if (InputColumnExpression != null)
+            else if (AutoMapKeyExpressionValue != null)
             {
-                columnNames = ExpressionExtensions2.ToMemberPaths(InputColumnExpression).Select(AssemblyFilters.AssemblyPredicates.SelectInputName).ToList();
+                columnNames = ExpressionExtensions2.ToMemberPaths(AutoMapKeyExpressionValue).Select(AssemblyFilters.AssemblyPredicates.SelectInputName).ToList();
             }
 
             return columnNames;
@@ -360,7 +360,7 @@ namespace GarbeNia
                     {
                         if (columnsInfo.ContainsKey(columnName))
                         {
-                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, CaseSensitive2, false);
+                            Column column = FindColumn(columnName, Context.IsSourceCaseSensitive, FallbackToCaseInsensitive, false);
                             ColumnMapping2 columnOrigin = new ColumnMapping2
                             {
                                 Binding = Context.DataSource.CreateBinding(columnName),
@@ -549,9 +549,9 @@ namespace GarbeNia
 
         /// <summary>Query if this object has a key expression.</summary>
         /// <returns>true if a key expression is set, false if not.</returns>
-        private bool HasKeyExpression()
+        private bool HasIgnoreColumnOutputExpression()
         {
-            return KeyExpression != null;
+            return IgnoreColumnOutputExpressionValue != null;
         }
 
         /// <summary>Query if the first column list has items.</summary>
@@ -578,9 +578,9 @@ namespace GarbeNia
 
         /// <summary>Query if this object has a predicate expression.</summary>
         /// <returns>true if a predicate expression is set, false if not.</returns>
-        internal bool HasPredicateExpression()
+        internal bool HasQueryFilterPrimaryKeyExpression()
         {
-            return PredicateExpression != null;
+            return QueryFilterPrimaryKeyExpressionValue != null;
         }
         #endregion
     }
