@@ -445,11 +445,11 @@ internal class BulkCommandExecutor : BulkExecutor
 
         // The audit branch runs when auditing is requested or when there are default columns to
         // read back on a non-delete action; otherwise the command simply runs once.
-        if (operation.SkipAudit || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+        if (operation.IsAuditEnabled || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
         {
             DataTable dataTable = null;
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 // The audit query reuses the same command object, so the original text is saved
                 // and restored before the real statement runs.
@@ -465,7 +465,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
             ExecuteNonQueryLogged(command, operation);
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 CreateDeleteAudit(operation, dataTable);
             }
@@ -490,11 +490,11 @@ internal class BulkCommandExecutor : BulkExecutor
     {
         var operation = context.Operation;
 
-        if (operation.SkipAudit || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+        if (operation.IsAuditEnabled || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
         {
             ExecuteNonQueryLogged(command, operation);
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 CreateInsertAudit(operation, command);
             }
@@ -531,11 +531,11 @@ internal class BulkCommandExecutor : BulkExecutor
             return;
         }
 
-        if (operation.SkipAudit || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+        if (operation.IsAuditEnabled || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
         {
             DataTable dataTable = null;
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 var beforeCommandText = command.CommandText;
 
@@ -547,7 +547,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
             ExecuteNonQueryLogged(command, operation);
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 CreateUpdateAudit(operation, command, dataTable);
             }
@@ -664,11 +664,11 @@ internal class BulkCommandExecutor : BulkExecutor
     {
         var operation = context.Operation;
 
-        if (operation.SkipAudit || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
+        if (operation.IsAuditEnabled || operation.Context.DefaultColumns.Count > 0 && operation.ActionType != BulkOperationActionType.Delete)
         {
             DataTable dataTable = null;
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 var beforeCommandText = command.CommandText;
 
@@ -680,7 +680,7 @@ internal class BulkCommandExecutor : BulkExecutor
 
             ExecuteNonQueryLogged(command, operation);
 
-            if (operation.SkipAudit)
+            if (operation.IsAuditEnabled)
             {
                 CreateUpdateAudit(operation, command, dataTable);
             }

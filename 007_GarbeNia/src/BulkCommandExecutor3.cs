@@ -148,7 +148,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 							Values = new List<AuditEntryItem>()
 						};
 
-						if (bulkOperation.SkipAudit)
+						if (bulkOperation.IsAuditEnabled)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}
@@ -216,7 +216,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 						Values = new List<AuditEntryItem>()
 					};
 
-					if (bulkOperation.SkipAudit)
+					if (bulkOperation.IsAuditEnabled)
 					{
 						bulkOperation.AuditBag.Add(auditEntry);
 					}
@@ -293,7 +293,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 							Values = new List<AuditEntryItem>()
 						};
 
-						if (bulkOperation.SkipAudit)
+						if (bulkOperation.IsAuditEnabled)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}
@@ -385,7 +385,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 							Values = new List<AuditEntryItem>()
 						};
 
-						if (bulkOperation.SkipAudit)
+						if (bulkOperation.IsAuditEnabled)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}
@@ -454,7 +454,7 @@ internal class BulkCommandExecutor3 : BulkExecutor
 							Values = new List<AuditEntryItem>()
 						};
 
-						if (bulkOperation.SkipAudit)
+						if (bulkOperation.IsAuditEnabled)
 						{
 							bulkOperation.AuditBag.Add(auditEntry);
 						}

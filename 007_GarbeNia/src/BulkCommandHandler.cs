@@ -262,7 +262,7 @@ internal class BulkCommandHandler : BulkExecutor
                         entry.Date = System.DateTime.Now;
                         entry.Action = GarbeNia.AuditActionType.Delete;
                         entry.Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>();
-                        if (bulkOperation.SkipAudit)
+                        if (bulkOperation.IsAuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(entry);
                         }
@@ -414,7 +414,7 @@ internal class BulkCommandHandler : BulkExecutor
                 entry.Date = System.DateTime.Now;
                 entry.Action = GarbeNia.AuditActionType.Insert;
                 entry.Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>();
-                if (bulkOperation.SkipAudit)
+                if (bulkOperation.IsAuditEnabled)
                 {
                     bulkOperation.AuditBag.Add(entry);
                 }
@@ -539,7 +539,7 @@ internal class BulkCommandHandler : BulkExecutor
                         entry.Date = System.DateTime.Now;
                         entry.Action = GarbeNia.AuditActionType.Update;
                         entry.Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>();
-                        if (bulkOperation.SkipAudit)
+                        if (bulkOperation.IsAuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(entry);
                         }
@@ -687,7 +687,7 @@ internal class BulkCommandHandler : BulkExecutor
                     entry.Date = System.DateTime.Now;
                     entry.Action = GarbeNia.AuditActionType.Insert;
                     entry.Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>();
-                    if (bulkOperation.SkipAudit)
+                    if (bulkOperation.IsAuditEnabled)
                     {
                         bulkOperation.AuditBag.Add(entry);
                     }
@@ -766,7 +766,7 @@ internal class BulkCommandHandler : BulkExecutor
                         entry.Date = System.DateTime.Now;
                         entry.Action = GarbeNia.AuditActionType.Update;
                         entry.Values = new System.Collections.Generic.List<GarbeNia.AuditEntryItem>();
-                        if (bulkOperation.SkipAudit)
+                        if (bulkOperation.IsAuditEnabled)
                         {
                             bulkOperation.AuditBag.Add(entry);
                         }

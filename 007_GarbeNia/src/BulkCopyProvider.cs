@@ -164,7 +164,7 @@ internal class BulkCopyProvider : BulkExecutor
 				}
 			}
 
-			if (operation.SkipAudit)
+			if (operation.IsAuditEnabled)
 			{
 				operation.AuditBag.Add(entry);
 			}

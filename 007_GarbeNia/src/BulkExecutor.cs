@@ -460,17 +460,17 @@ internal class BulkExecutor
     }
 
     /// <summary>
-    /// With SkipAudit set, the audit bag is copied into AuditEntries2. It replaces the list unless
+    /// With IsAuditEnabled set, the audit bag is copied into AuditEntries2. It replaces the list unless
     /// KeepAuditEntries is set and a list already exists, in which case it is appended. The
     /// Executed handler runs before the PostExecute handler.
     /// </summary>
     public void FinalizeOperation(BulkOperation operation)
     {
-        if (operation.SkipAudit && (!operation.KeepAuditEntries || operation.AuditEntries2 == null))
+        if (operation.IsAuditEnabled && (!operation.KeepAuditEntries || operation.AuditEntries2 == null))
         {
             operation.AuditEntries2 = operation.AuditBag.ToList();
         }
-        else if (operation.SkipAudit && operation.AuditEntries2 != null && operation.KeepAuditEntries)
+        else if (operation.IsAuditEnabled && operation.AuditEntries2 != null && operation.KeepAuditEntries)
         {
             operation.AuditEntries2.AddRange(operation.AuditBag.ToList());
         }

@@ -108,7 +108,7 @@ internal partial class BulkSqlBuilder2
 
 			// When only key columns are used, the list is limited to the primary key columns
 			// instead of every mapped insert column.
-			if (!context.Operation.SkipAudit)
+			if (!context.Operation.IsAuditEnabled)
 			{
 				ColumnList = string.Join(", ", internalContext.ConvertedColumns.Select(ColumnSqlFormatters.Instance.InsertedColumnName));
 			}
@@ -174,7 +174,7 @@ internal partial class BulkSqlBuilder2
 				// placeholder.
 				if (internalContext.OutputColumns != null)
 				{
-					if (!context.Operation.SkipAudit)
+					if (!context.Operation.IsAuditEnabled)
 					{
 						// In key-only mode, deleted values get a single placeholder column instead
 						// of the mapped columns.
@@ -197,7 +197,7 @@ internal partial class BulkSqlBuilder2
 			{
 				if (internalContext.InputColumns != null)
 				{
-					if (!context.Operation.SkipAudit)
+					if (!context.Operation.IsAuditEnabled)
 					{
 						columnSql.AddRange(internalContext.ConvertedColumns.Select(ColumnSqlFormatters.Instance.EscapedColumnDefinition));
 					}

@@ -137,7 +137,7 @@ class BulkSqlProvider : BulkExecutor
                     audit.Values.Add(new GarbeNia.AuditEntryItem{ColumnName = column.CollationName, OldValue = value});
                 }
             }
-            if (bulkOperation.SkipAudit)
+            if (bulkOperation.IsAuditEnabled)
             {
                 bulkOperation.AuditBag.Add(audit);
             }

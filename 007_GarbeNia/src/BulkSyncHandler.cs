@@ -354,8 +354,8 @@ internal class BulkSyncHandler : BulkExecutor
                         audit.Values.Add(new GarbeNia.AuditEntryItem { ColumnName = columnMap.CollationName, NewValue = value });
                     }
 
-                    // Entries reach AuditBag only when SkipAudit is true.
-                    if (operation.SkipAudit)
+                    // Entries reach AuditBag only when IsAuditEnabled is true.
+                    if (operation.IsAuditEnabled)
                     {
                         operation.AuditBag.Add(audit);
                     }
@@ -396,7 +396,7 @@ internal class BulkSyncHandler : BulkExecutor
                         audit.Values.Add(new GarbeNia.AuditEntryItem { ColumnName = columnMap.CollationName, OldValue = oldValue, NewValue = newValue });
                     }
 
-                    if (operation.SkipAudit)
+                    if (operation.IsAuditEnabled)
                     {
                         operation.AuditBag.Add(audit);
                     }
@@ -458,7 +458,7 @@ internal class BulkSyncHandler : BulkExecutor
                         }
                     }
 
-                    if (operation.SkipAudit)
+                    if (operation.IsAuditEnabled)
                     {
                         operation.AuditBag.Add(audit);
                     }
@@ -493,7 +493,7 @@ internal class BulkSyncHandler : BulkExecutor
                         audit.Values.Add(new GarbeNia.AuditEntryItem { ColumnName = columnMap.CollationName, OldValue = oldValue });
                     }
 
-                    if (operation.SkipAudit)
+                    if (operation.IsAuditEnabled)
                     {
                         operation.AuditBag.Add(audit);
                     }

@@ -235,9 +235,9 @@ internal class OracleBulkProvider : BulkExecutor
             return;
         }
 
-        // Output parameters are read when generated columns exist or SkipAudit is set. The read
+        // Output parameters are read when generated columns exist or IsAuditEnabled is set. The read
         // itself still requires at least one generated column.
-        bool mustUpdate = context.Operation.SkipAudit || context.Operation.Context.DefaultColumns.Count > 0;
+        bool mustUpdate = context.Operation.IsAuditEnabled || context.Operation.Context.DefaultColumns.Count > 0;
 
         int number = ExecuteBulkCommand(command, context.Operation, 0);
 
@@ -356,7 +356,7 @@ ON COMMIT PRESERVE DEFINITION";
 
     public override void FinishMergeCommand(BulkContext context, DbCommand command)
     {
-        bool mustUpdate = context.Operation.SkipAudit || context.Operation.Context.DefaultColumns.Count > 0;
+        bool mustUpdate = context.Operation.IsAuditEnabled || context.Operation.Context.DefaultColumns.Count > 0;
 
         int rowAffected;
 
@@ -573,7 +573,7 @@ ON COMMIT PRESERVE DEFINITION";
 
     public override void FinishUpdateCommand(BulkContext context, DbCommand command)
     {
-        bool mustUpdate = context.Operation.SkipAudit || context.Operation.Context.DefaultColumns.Count > 0;
+        bool mustUpdate = context.Operation.IsAuditEnabled || context.Operation.Context.DefaultColumns.Count > 0;
 
         var rowAffected = ExecuteBulkCommand(command, context.Operation, 0);
 

@@ -191,8 +191,8 @@ internal class OracleBulkSynchronizer : BulkExecutor
                 }
             }
 
-            // Entries are collected only when SkipAudit is true.
-            if (bulkOperation.SkipAudit)
+            // Entries are collected only when IsAuditEnabled is true.
+            if (bulkOperation.IsAuditEnabled)
             {
                 bulkOperation.AuditBag.Add(auditEntry);
             }
@@ -287,7 +287,7 @@ internal class OracleBulkSynchronizer : BulkExecutor
                 }
             }
 
-            if (bulkOperation.SkipAudit)
+            if (bulkOperation.IsAuditEnabled)
             {
                 bulkOperation.AuditBag.Add(auditEntry);
             }

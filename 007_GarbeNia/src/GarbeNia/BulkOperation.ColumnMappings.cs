@@ -237,7 +237,7 @@ public partial class BulkOperation : IDisposable
         // through FormulaColumns gets a deleted-value output column. Otherwise only the
         // audit-included mappings in PrimaryKeys are used. The "_zzzdeleted" suffix keeps these
         // names apart from the real column names.
-        if (SkipAudit && auditMode == AuditModeType.IncludeAll)
+        if (IsAuditEnabled && auditMode == AuditModeType.IncludeAll)
             foreach (var destinationColumn in Context.SchemaTable.Columns)
             {
                 if (Context.FormulaColumns.Exists(x => x.SchemaColumn == destinationColumn))
@@ -272,7 +272,7 @@ public partial class BulkOperation : IDisposable
 
     private void BuildInsertedColumnMappings()
     {
-        if (SkipAudit && auditMode == AuditModeType.IncludeAll)
+        if (IsAuditEnabled && auditMode == AuditModeType.IncludeAll)
             foreach (var destinationColumn in Context.SchemaTable.Columns)
             {
                 if (Context.FormulaColumns.Exists(x => x.SchemaColumn == destinationColumn))
@@ -288,7 +288,7 @@ public partial class BulkOperation : IDisposable
                     IsTimestamp = destinationColumn.IsPrimaryKey
                 });
             }
-        else if (SkipAudit)
+        else if (IsAuditEnabled)
         {
             // Add the input column to lookup
             var colList = Context.PrimaryKeys.Union(Context.DefaultColumns).Distinct().ToList();

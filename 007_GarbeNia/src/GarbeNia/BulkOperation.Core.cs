@@ -69,7 +69,7 @@ namespace GarbeNia
         internal AuditModeType auditMode;
 
         /// <summary>The storage of UseAudit.</summary>
-        internal bool SkipAudit;
+        internal bool IsAuditEnabled;
         internal List<AuditEntry> AuditEntries2;
         internal ConcurrentBag<AuditEntry> AuditBag = new ConcurrentBag<AuditEntry>();
         internal bool KeepAuditEntries;

@@ -623,11 +623,11 @@ namespace GarbeNia
         {
             get
             {
-                // True when SkipAudit, UseRowsAffectedOutput or ForceRowsAffectedValidation is
-                // set. UseAudit reads and writes SkipAudit, so turning on UseAudit alone makes
+                // True when IsAuditEnabled, UseRowsAffectedOutput or ForceRowsAffectedValidation is
+                // set. UseAudit reads and writes IsAuditEnabled, so turning on UseAudit alone makes
                 // this true. ValidateBulkCopyOptions and the SynchronizeSoftDeleteFormula check
                 // depend on this value.
-                return SkipAudit || UseRowsAffected || ForceRowsAffectedValidation;
+                return IsAuditEnabled || UseRowsAffected || ForceRowsAffectedValidation;
             }
         }
 
@@ -657,9 +657,9 @@ namespace GarbeNia
 
         public bool UseAudit
         {
-            // UseAudit is another name for SkipAudit: both read and write the same flag.
-            get { return SkipAudit; }
-            set { SkipAudit = value; }
+            // UseAudit is another name for IsAuditEnabled: both read and write the same flag.
+            get { return IsAuditEnabled; }
+            set { IsAuditEnabled = value; }
         }
 
         public bool TestExecuteAsync { get; set; }

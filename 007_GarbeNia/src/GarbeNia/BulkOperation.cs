@@ -280,7 +280,7 @@ namespace GarbeNia
 				LockDestinationColumns();
 			}
 
-			if (SkipAudit)
+			if (IsAuditEnabled)
 			{
 				// A fresh list replaces the audit entries unless KeepAuditEntries is set and a
 				// list already exists; only then are new entries appended.
