@@ -42,12 +42,12 @@ internal class StringConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             System.Data.Common.DbConnection innerConnection = ConnectionUnwrapper2.CreateConnection(bulkOperation);
             // The connection string is set on the inner connection before it is wrapped, because
             // the wrapped object is what gets opened.
-            innerConnection.ConnectionString = bulkOperation.Context.SchemaName;
+            innerConnection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection = ConnectionUnwrapper2.UnwrapConnection(innerConnection);
             // Connections built from stored settings are always new, so they are always opened and
             // owned here.
@@ -73,10 +73,10 @@ internal class ReusedConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -99,10 +99,10 @@ internal class PooledConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -125,10 +125,10 @@ internal class ProviderConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -151,10 +151,10 @@ internal class ManagedConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -177,10 +177,10 @@ internal class DefaultConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -203,10 +203,10 @@ internal class FutureConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -229,10 +229,10 @@ internal class ScalarConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -282,10 +282,10 @@ internal class TimedConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             Connection.Open();
             ConnectionOpened = true;
         }
@@ -353,12 +353,12 @@ internal class RetryingConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(bulkOperation.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(bulkOperation.Context.ConnectionString))
         {
             // The connection string is set before the loop, so every retry reopens the same
             // configured connection rather than building a new one.
             Connection = ConnectionUnwrapper2.CreateConnection(bulkOperation);
-            Connection.ConnectionString = bulkOperation.Context.SchemaName;
+            Connection.ConnectionString = bulkOperation.Context.ConnectionString;
             int attempted = 0;
             while (attempted <= bulkOperation.RetryCount)
             {

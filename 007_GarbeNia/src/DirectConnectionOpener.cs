@@ -3,7 +3,7 @@ using GarbeNia;
 internal class DirectConnectionOpener : ConnectionHolder
 {
     /// <summary>
-    /// Precedence is Connection, then ConnectionFactory, then the SchemaName string. A given
+    /// Precedence is Connection, then ConnectionFactory, then the ConnectionString string. A given
     /// Connection is used as is and never marked opened here.
     /// </summary>
     public DirectConnectionOpener(BulkOperation i)
@@ -24,11 +24,11 @@ internal class DirectConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(i.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(i.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
 
-            Connection.ConnectionString = i.Context.SchemaName;
+            Connection.ConnectionString = i.Context.ConnectionString;
             Connection.Open();
 
             ConnectionOpened = true;

@@ -3,7 +3,7 @@ using GarbeNia;
 internal class FactoryConnectionOpener : ConnectionHolder
 {
     /// <summary>
-    /// Same order as the other opener: given connection, then factory, then SchemaName as
+    /// Same order as the other opener: given connection, then factory, then ConnectionString as
     /// connection string.
     /// </summary>
     public FactoryConnectionOpener(GarbeNia.BulkOperation i)
@@ -24,11 +24,11 @@ internal class FactoryConnectionOpener : ConnectionHolder
                 ConnectionOpened = true;
             }
         }
-        else if (!string.IsNullOrEmpty(i.Context.SchemaName))
+        else if (!string.IsNullOrEmpty(i.Context.ConnectionString))
         {
             Connection = ConnectionUnwrapper2.CreateConnection();
 
-            Connection.ConnectionString = i.Context.SchemaName;
+            Connection.ConnectionString = i.Context.ConnectionString;
             Connection.Open();
 
             ConnectionOpened = true;

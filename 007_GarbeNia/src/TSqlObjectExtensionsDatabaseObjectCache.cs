@@ -58,7 +58,7 @@ internal class BulkOperationState
     internal int BatchSize;
     internal int TimeoutSeconds;
     internal List<DataColumn> DataColumns;
-    internal string SchemaName;
+    internal string ConnectionString;
     internal bool IsTempTable;
     internal bool IsEscaped;
     internal bool IsPrefixed;
@@ -175,7 +175,7 @@ internal class BulkOperationState
             var assembly = operation.ProviderAssembly ?? CoreExtensions.GetAssemblyCore(operation.Connection.GetType());
             AssemblyResolver.LoadProviderAssembly(operation, assembly);
         }
-        else if (!operation.Context.IsProviderResolved && operation.Context.IsNameQuoted && !string.IsNullOrEmpty(operation.Context.SchemaName))
+        else if (!operation.Context.IsProviderResolved && operation.Context.IsNameQuoted && !string.IsNullOrEmpty(operation.Context.ConnectionString))
         {
             operation.ResolveSqlServerProvider();
         }

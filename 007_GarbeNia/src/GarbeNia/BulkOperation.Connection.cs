@@ -141,9 +141,9 @@ namespace GarbeNia
 
         private bool HasConnectionString()
         {
-            // SchemaName holds the connection string once LoadConnectionString has run, so this
+            // Context.ConnectionString holds the connection string once LoadConnectionString has run, so this
             // reports whether that value is present.
-            return !String.IsNullOrEmpty(this.Context.SchemaName);
+            return !String.IsNullOrEmpty(this.Context.ConnectionString);
         }
 
         private bool HasInitializedState()
@@ -175,9 +175,9 @@ namespace GarbeNia
 
         private void LoadConnectionString()
         {
-            // Stores the configured connection string in SchemaName, which HasConnectionString
+            // Stores the configured connection string in Context.ConnectionString, which HasConnectionString
             // reads.
-            this.Context.SchemaName = ConfigurationManager.ConnectionStrings[this.ConnectionName2].ConnectionString;
+            this.Context.ConnectionString = ConfigurationManager.ConnectionStrings[this.ConnectionName2].ConnectionString;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace GarbeNia
         internal Func<DbConnection> ConnectionFactory2;
 
         /// <summary>The storage of ConnectionString.</summary>
-        internal string SchemaName;
+        internal string ConnectionStringValue;
 
         /// <summary>The storage of DestinationTableName.</summary>
         internal string TableName;

@@ -1775,13 +1775,13 @@ namespace GarbeNia
         {
             get
             {
-                // The connection string is kept in SchemaName. Code that reads or writes
-                // SchemaName sees and changes this same value.
-                return SchemaName;
+                // The connection string is kept in ConnectionStringValue. Code that reads or writes
+                // ConnectionStringValue sees and changes this same value.
+                return ConnectionStringValue;
             }
             set
             {
-                SchemaName = value;
+                ConnectionStringValue = value;
             }
         }
 

@@ -27,9 +27,9 @@ namespace GarbeNia
         {
             bool success = false;
 
-            // SchemaName holds the connection string here; when it is empty the one stored on
+            // ConnectionStringValue holds the connection string here; when it is empty the one stored on
             // Context is probed instead.
-            string connectionString = string.IsNullOrEmpty(SchemaName) ? Context.SchemaName : SchemaName;
+            string connectionString = string.IsNullOrEmpty(ConnectionStringValue) ? Context.ConnectionString : ConnectionStringValue;
             // Marked resolved before probing, so resolution is not attempted again even when both
             // probes fail and this throws.
             Context.IsProviderResolved = true;
@@ -173,12 +173,12 @@ namespace GarbeNia
         /// </summary>
         private void EnsureDynamicConnectionSource()
         {
-            if (string.IsNullOrEmpty(SchemaName) && string.IsNullOrEmpty(ConnectionName2) && ConnectionFactory2 == null)
+            if (string.IsNullOrEmpty(ConnectionStringValue) && string.IsNullOrEmpty(ConnectionName2) && ConnectionFactory2 == null)
                 throw new Exception("The Connection must be created dynamically. You must set a valid _connectionString, ConnectionName or ConnectionFactory");
         }
 
         /// <summary>
-        /// Throws when more than one of Connection2, SchemaName, ConnectionName2 and
+        /// Throws when more than one of Connection2, ConnectionStringValue, ConnectionName2 and
         /// ConnectionFactory2 is set. Each later source is checked only while no conflict has been
         /// found. For example, Connection2 plus ConnectionName2 fails at the name check, and the
         /// factory is never looked at.
@@ -188,7 +188,7 @@ namespace GarbeNia
             bool isExclusive = true;
             bool hasConnection = Connection2 != null;
 
-            if (!string.IsNullOrEmpty(SchemaName))
+            if (!string.IsNullOrEmpty(ConnectionStringValue))
             {
                 isExclusive = !hasConnection;
                 hasConnection = true;
@@ -226,7 +226,7 @@ namespace GarbeNia
         /// </summary>
         private void EnsureConnectionSpecified()
         {
-            if(Connection2 == null && string.IsNullOrEmpty(SchemaName) && string.IsNullOrEmpty(ConnectionName2) && ConnectionFactory2 == null)
+            if(Connection2 == null && string.IsNullOrEmpty(ConnectionStringValue) && string.IsNullOrEmpty(ConnectionName2) && ConnectionFactory2 == null)
                 throw new Exception("The Connection cannot be null. You must specify a valid Connection, _connectionString, ConnectionName or ConnectionFactory.");
         }
 

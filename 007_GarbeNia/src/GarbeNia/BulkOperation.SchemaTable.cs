@@ -558,7 +558,7 @@ namespace GarbeNia
             var previous = Context;
             Context = new BulkOperationState
             {
-                SchemaName = SchemaName,
+                ConnectionString = ConnectionStringValue,
                 TargetName = TableName
             };
 
