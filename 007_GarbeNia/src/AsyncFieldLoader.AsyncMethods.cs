@@ -21,7 +21,7 @@ internal partial class AsyncFieldLoader
                 {
                     rowCount++;
 
-                    dynamic entry = getEdmTypeValue((EdmType)getStructuralType2(getNodeValue(ItemType)));
+                    dynamic entry = getEdmTypeValue((EdmType)getStructuralType2(getUpdateCommandCurrentValues(ItemType)));
 
                     // Read all columns of the current row
                     for (var i = 0; i < reader.FieldCount; i++)
@@ -30,11 +30,11 @@ internal partial class AsyncFieldLoader
                         var column = entry[name];
                         object value = null;
 
-                        var isValid = isTypeUsageValid(column.TypeUsage);
+                        var isValid = isSpatialType(column.TypeUsage);
 
                         if (isValid && !reader.IsDBNull(i))
                         {
-                            value = await readRowAsync(getMetadataWorkspace(Context.Owner.bulkTarget), reader, column.TypeUsage, i, Context.CancelToken).ConfigureAwait(false);
+                            value = await getSpatialValueAsync(getMetadataWorkspace(Context.Owner.bulkTarget), reader, column.TypeUsage, i, Context.CancelToken).ConfigureAwait(false);
                         }
                         else
                         {
@@ -44,14 +44,14 @@ internal partial class AsyncFieldLoader
                         }
 
                         var index = entry.IndexOf(column);
-                        var item = getIndexedValue(getNodeValue(ItemType), index);
-                        assignThreeValues(Context.Source, item, value);
+                        var item = getMemberValue(getUpdateCommandCurrentValues(ItemType), index);
+                        addGeneratedValue(Context.Source, item, value);
 
                         var key = getIndexValue(item);
 
                         // Only keys that differ from the default count are recorded, so columns
                         // without a usable key still update the item but are not collected.
-                        if (getDefaultCount() != key)
+                        if (getNullIdentifier() != key)
                         {
                             Context.Values.Add(key, value);
                         }
@@ -59,7 +59,7 @@ internal partial class AsyncFieldLoader
                 }
 
                 // Records 0 when the command returned no row, and 1 otherwise.
-                setRowCount(Context.Owner.bulkTarget, rowCount, Source);
+                validateRowsAffected(Context.Owner.bulkTarget, rowCount, Source);
             }
             else
             {
@@ -74,7 +74,7 @@ internal partial class AsyncFieldLoader
                 {
                     // The first column of the single returned row must be an integer row count.
                     var rowCount = reader.GetInt32(0);
-                    setRowCount(Context.Owner.bulkTarget, rowCount, Source);
+                    validateRowsAffected(Context.Owner.bulkTarget, rowCount, Source);
                 }
                 else
                 {

@@ -80,10 +80,10 @@ internal partial class AsyncFieldLoader
 
             if (stateManager != null)
             {
-                object objectContextInternal = getObjectContext((IObjectContextAdapter)objectContext);
+                object objectContextInternal = getEntityAdapter((IObjectContextAdapter)objectContext);
                 connectEntityConnection(objectContextInternal, dbContext.Database.GetEntityConnection());
-                flagSetter(objectContextInternal, false);
-                bulkTarget = bulkTargetFactory(objectContextInternal);
+                setAcceptChangesDuringUpdate(objectContextInternal, false);
+                bulkTarget = createUpdateTranslator(objectContextInternal);
             }
 
             var type = dbContext.GetType();
@@ -137,7 +137,7 @@ internal partial class AsyncFieldLoader
             List<List<object>> groupedCommands = SortInBatches();
             dynamic currentItem = null;
             stateHolder.Values = new Dictionary<int, object>();
-            stateHolder.Source = commandFactory();
+            stateHolder.Source = createGeneratedValueList();
             bool hasPendingWork = false;
             transaction = null;
 
@@ -185,7 +185,7 @@ internal partial class AsyncFieldLoader
                     {
                         currentItem = commands[0];
                         var rowCount = await executeAsync(currentItem, stateHolder.Values, stateHolder.Source, cancellationToken).ConfigureAwait(false);
-                        setRowCount(bulkTarget, rowCount, currentItem);
+                        validateRowsAffected(bulkTarget, rowCount, currentItem);
                         continue;
                     }
 
@@ -223,13 +223,13 @@ internal partial class AsyncFieldLoader
                                 // procedure.
                                 if (dbCommand.CommandType != CommandType.StoredProcedure)
                                 {
-                                    var entityConnection = getConnection(getModificationState(helpers.ItemType));
+                                    var entityConnection = getConnection(getTranslator(helpers.ItemType));
                                     //Make sure connection is set for the dbCommand
                                     dbCommand.Transaction = getEntityTransaction(entityConnection) == null ? null : getDbTransaction(getEntityTransaction(entityConnection));
                                     dbCommand.Connection = entityConnection.StoreConnection;
 
                                     //Make sure the timeout is also set
-                                    var baseConnectionCommandTimeout = getTimeout(getModificationState(helpers.ItemType));
+                                    var baseConnectionCommandTimeout = getTimeout(getTranslator(helpers.ItemType));
                                     // Only the first command of a batch sets the batch timeout.
                                     // Later commands change their own timeout but not the batch's.
                                     if (baseConnectionCommandTimeout != null)
@@ -271,8 +271,8 @@ internal partial class AsyncFieldLoader
                                         pendingCommands = null;
                                     }
 
-                                    long rows = getRowCount(helpers.Source, helpers.Context.Values, helpers.Context.Source);
-                                    setRowCount(bulkTarget, rows, helpers.Source);
+                                    long rows = executeUpdateCommand(helpers.Source, helpers.Context.Values, helpers.Context.Source);
+                                    validateRowsAffected(bulkTarget, rows, helpers.Source);
                                 }
                             }
                         }
@@ -285,7 +285,7 @@ internal partial class AsyncFieldLoader
                             }
 
                             long rows = await executeAsync(helpers.Source, helpers.Context.Values, helpers.Context.Source, helpers.Context.CancelToken).ConfigureAwait(false);
-                            setRowCount(bulkTarget, rows, helpers.Source);
+                            validateRowsAffected(bulkTarget, rows, helpers.Source);
                         }
                     }
 
@@ -315,7 +315,7 @@ internal partial class AsyncFieldLoader
                 // ObjectContext.SaveChanges.
                 if (saveOptions != SaveOptions.None)
                 {
-                    refreshContext(objectContext);
+                    acceptAllChanges(objectContext);
                 }
 
                 if (EntityFrameworkManager.PostBatchSaveChanges != null)
@@ -343,7 +343,7 @@ internal partial class AsyncFieldLoader
                 {
                     // currentItem is the last command started, so the reported entries point at
                     // the statement that failed.
-                    throw new UpdateException("An error occurred while updating the entries. See the inner exception for details.", ex, ((IEnumerable<object>)JoinWithSource(bulkTarget, currentItem)).Cast<ObjectStateEntry>().Distinct());
+                    throw new UpdateException("An error occurred while updating the entries. See the inner exception for details.", ex, ((IEnumerable<object>)DetermineStateEntriesFromSource(bulkTarget, currentItem)).Cast<ObjectStateEntry>().Distinct());
                 }
 
                 throw;

@@ -21,7 +21,7 @@ internal partial class AsyncFieldLoader
                // back and 0 otherwise.
                recordAffected++;
 
-               dynamic properties = AsyncFieldLoader.getEdmTypeValue((EdmType)AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getNodeValue(ItemType)));
+               dynamic properties = AsyncFieldLoader.getEdmTypeValue((EdmType)AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getUpdateCommandCurrentValues(ItemType)));
 
                // read each result column
                for (var c = 0; c < i.FieldCount; c++)
@@ -32,27 +32,27 @@ internal partial class AsyncFieldLoader
 
                   // Conversion runs only for a valid type usage and a non-null column; otherwise
                   // the raw reader value, including DBNull, is stored as is.
-                  if (AsyncFieldLoader.isTypeUsageValid(column.TypeUsage) && !i.IsDBNull(c))
-                     value = AsyncFieldLoader.readRow(AsyncFieldLoader.getMetadataWorkspace(Context.Owner.bulkTarget), i, column.TypeUsage, c);
+                  if (AsyncFieldLoader.isSpatialType(column.TypeUsage) && !i.IsDBNull(c))
+                     value = AsyncFieldLoader.getSpatialValue(AsyncFieldLoader.getMetadataWorkspace(Context.Owner.bulkTarget), i, column.TypeUsage, c);
                   else
                      value = i.GetValue(c);
 
                   dynamic position = properties.IndexOf(column);
-                  dynamic indexedValue = AsyncFieldLoader.getIndexedValue(AsyncFieldLoader.getNodeValue(ItemType), position);
+                  dynamic indexedValue = AsyncFieldLoader.getMemberValue(AsyncFieldLoader.getUpdateCommandCurrentValues(ItemType), position);
 
-                  AsyncFieldLoader.assignThreeValues(Context.Results, indexedValue, value);
+                  AsyncFieldLoader.addGeneratedValue(Context.Results, indexedValue, value);
 
                   dynamic index = AsyncFieldLoader.getIndexValue(indexedValue);
 
                   // Values whose index equals the default count are assigned to the entity but not
                   // stored by key.
-                  if (AsyncFieldLoader.getDefaultCount() != index)
+                  if (AsyncFieldLoader.getNullIdentifier() != index)
                      Context.ResultsByKey.Add(index, value);
                }
             }
 
             // Runs even when no row was read, recording a count of 0.
-            AsyncFieldLoader.setRowCount(Context.Owner.bulkTarget, (long)recordAffected, Key);
+            AsyncFieldLoader.validateRowsAffected(Context.Owner.bulkTarget, (long)recordAffected, Key);
          }
          else
          {
@@ -63,7 +63,7 @@ internal partial class AsyncFieldLoader
                {
                   // The first column of the first row holds the affected-row count.
                   var recordAffected = i.GetInt32(0);
-                  AsyncFieldLoader.setRowCount(Context.Owner.bulkTarget, (long)recordAffected, Key);
+                  AsyncFieldLoader.validateRowsAffected(Context.Owner.bulkTarget, (long)recordAffected, Key);
                   return;
                }
 

@@ -59,12 +59,12 @@ internal partial class AsyncFieldLoader
             else
             {
                 // Get information about the command
-                var commandType = getByteValue(currentCommand);
+                var commandType = getOperator(currentCommand);
                 var entitySet = getEntitySet(currentCommand);
                 var dbCommandTree = getModificationTree(currentCommand);
-                var setClauses = getSetClauses(currentCommand);
+                var setClauses = getInputIdentifiers(currentCommand);
                 // Deletes (type 1) use the record; updates and inserts use the entity.
-                var entity = commandType == 1 ? getRecord(currentCommand) : getEntity(currentCommand);
+                var entity = commandType == 1 ? getOriginalValues(currentCommand) : getCurrentValues(currentCommand);
                 // The store table name is preferred, and the set name is the fallback.
                 var objectTableName = string.IsNullOrEmpty(entitySet.Table) ? entitySet.Name : entitySet.Table;
 
@@ -171,13 +171,13 @@ internal partial class AsyncFieldLoader
         // commands covering all columns.
         ProcessModifiedEntries();
 
-        prepareSource(bulkTarget);
-        finalizeOperation(bulkTarget);
-        beginBatch(bulkTarget);
-        disposeState(bulkTarget);
+        pullModifiedEntries(bulkTarget);
+        pullUnchangedEntries(bulkTarget);
+        validateConstraints(bulkTarget);
+        validateGraphAcyclic(bulkTarget);
 
-        var entries = enumerateEntries(bulkTarget);
-        var rows = enumerateRows(bulkTarget);
+        var entries = produceDynamicCommands(bulkTarget);
+        var rows = produceFunctionCommands(bulkTarget);
         var orderer = combineEnumerables(bulkTarget, entries, rows);
 
         var sorted = (Tuple<bool, List<List<List<BulkCommand>>>, System.Collections.IEnumerable>) tryTopologicalSortMethod.Invoke(this, new object[] { orderer });

@@ -42,9 +42,9 @@ internal partial class AsyncFieldLoader
         {
             var type = TypeResolver.GetTypeFromName(column.TypeName, column.PrimitiveType);
 
-            // Columns rejected by ignoredPropertyFilter are still added to the table, but later
+            // Columns rejected by isKeyMember are still added to the table, but later
             // become match-only columns instead of ordinary mapped ones.
-            if (!ignoredPropertyFilter(column))
+            if (!isKeyMember(column))
             {
                 columnNamesReadOnly.Add(column.Name);
             }

@@ -111,7 +111,7 @@ internal partial class AsyncFieldLoader
 			{
 				var row = table.Rows[rowIndex];
 				var command = commands[rowIndex];
-				var entity = getIdentity(command.Command, outputColumn.Value);
+				var entity = getUnmodifiedMemberValue(command.Command, outputColumn.Value);
 				var value = row[outputColumn.Key];
 				if (hasConvertedColumns && value != System.DBNull.Value)
 				{
@@ -131,7 +131,7 @@ internal partial class AsyncFieldLoader
 						}
 					}
 				}
-				var item = addItemFunc(entity, value);
+				var item = createGeneratedValuePair(entity, value);
 				((System.Collections.IList)entities).Add(item);
 				var index = getIndexFunc(entity);
 				if (index != -1) generatedValues.Add(index, value);

@@ -54,7 +54,7 @@ internal partial class AsyncFieldLoader
         {
             var type = TypeResolver.GetTypeFromName(key.TypeName, key.PrimitiveType);
 
-            if (!ignoredPropertyFilter(key))
+            if (!isKeyMember(key))
             {
                 // Stores the key's position in PredicateColumns. The output pass uses it to find
                 // the matching parameter, and the mapping pass uses it to tell key columns from
@@ -358,7 +358,7 @@ internal partial class AsyncFieldLoader
                 var dr = dt.Rows[i];
                 var item = cmdgroup[i];
 
-                var subvalue = getIdentity(item.Command, propertiesMembersIndex.Value);
+                var subvalue = getUnmodifiedMemberValue(item.Command, propertiesMembersIndex.Value);
                 // The column is looked up by its prefixed name, the same key stored in
                 // propertiesIndexes.
                 var value = dr[dr.Table.Columns[propertiesMembersIndex.Key]];
@@ -389,7 +389,7 @@ internal partial class AsyncFieldLoader
                 }
 
                 // Set Property - Value
-                var otherDr = addItemFunc(subvalue, value);
+                var otherDr = createGeneratedValuePair(subvalue, value);
 
                 (results as IList).Add(otherDr);
 
@@ -415,7 +415,7 @@ internal partial class AsyncFieldLoader
             {
                 var dr = dt.Rows[i];
                 var item = cmdgroup[i];
-                var subvalue = getIdentity(item.Command, propertiesMembersOrdinal.Value);
+                var subvalue = getUnmodifiedMemberValue(item.Command, propertiesMembersOrdinal.Value);
                 var value = dr[propertiesMembersOrdinal.Key];
 
                 if (propertiesMembersTypes.Count > 0)
@@ -442,7 +442,7 @@ internal partial class AsyncFieldLoader
                 }
 
                 // Set Property - Value
-                var otherDr = addItemFunc(subvalue, value);
+                var otherDr = createGeneratedValuePair(subvalue, value);
 
                 (results as IList).Add(otherDr);
 

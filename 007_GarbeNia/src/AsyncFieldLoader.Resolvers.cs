@@ -114,7 +114,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
+                    object item = AsyncFieldLoader.getUnmodifiedMemberValue.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     // Conversion applies only to non-null values whose column has a recorded type.
@@ -140,7 +140,7 @@ internal partial class AsyncFieldLoader
                         }
                     }
 
-                    object result = AsyncFieldLoader.addItemFunc.Invoke(item, value);
+                    object result = AsyncFieldLoader.createGeneratedValuePair.Invoke(item, value);
                     ((IList)Results).Add(result);
 
                     int index = AsyncFieldLoader.getIndexFunc.Invoke(item);
@@ -193,7 +193,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
+                    object item = AsyncFieldLoader.getUnmodifiedMemberValue.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     if (SkipConversion && value != DBNull.Value)
@@ -216,7 +216,7 @@ internal partial class AsyncFieldLoader
                         }
                     }
 
-                    object result = AsyncFieldLoader.addItemFunc.Invoke(item, value);
+                    object result = AsyncFieldLoader.createGeneratedValuePair.Invoke(item, value);
                     ((IList)Results).Add(result);
 
                     int index = AsyncFieldLoader.getIndexFunc.Invoke(item);
@@ -235,7 +235,7 @@ internal partial class AsyncFieldLoader
                 {
                     DataRow row = Table.Rows[rowIndex];
                     BulkCommand command = Commands[rowIndex];
-                    object item = AsyncFieldLoader.getIdentity.Invoke(command.Command, column.Value);
+                    object item = AsyncFieldLoader.getUnmodifiedMemberValue.Invoke(command.Command, column.Value);
                     object value = row[column.Key];
 
                     if (SkipConversion && value != DBNull.Value)
@@ -258,7 +258,7 @@ internal partial class AsyncFieldLoader
                         }
                     }
 
-                    object result = AsyncFieldLoader.addItemFunc.Invoke(item, value);
+                    object result = AsyncFieldLoader.createGeneratedValuePair.Invoke(item, value);
                     ((IList)Results).Add(result);
 
                     // As in the computed pass, an index that pass already recorded keeps its

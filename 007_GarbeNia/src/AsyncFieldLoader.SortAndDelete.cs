@@ -39,13 +39,13 @@ internal partial class AsyncFieldLoader
 	/// </summary>
 	public List<List<object>> SortInBatches()
 	{
-		prepareSource(bulkTarget);
-		finalizeOperation(bulkTarget);
-		beginBatch(bulkTarget);
-		disposeState(bulkTarget);
+		pullModifiedEntries(bulkTarget);
+		pullUnchangedEntries(bulkTarget);
+		validateConstraints(bulkTarget);
+		validateGraphAcyclic(bulkTarget);
 
-		IEnumerable<object> entries = enumerateEntries(bulkTarget);
-		IEnumerable<object> rows = enumerateRows(bulkTarget);
+		IEnumerable<object> entries = produceDynamicCommands(bulkTarget);
+		IEnumerable<object> rows = produceFunctionCommands(bulkTarget);
 		object orderer = combineEnumerables(bulkTarget, entries, rows);
 
 		var tupleResult = (Tuple<bool, List<List<object>>, IEnumerable>)sortMethod.Invoke(this, new object[] { orderer });
@@ -202,7 +202,7 @@ internal partial class AsyncFieldLoader
 		foreach (EdmProperty property in firstCommand.WhereClauses.Select(propertyResolver.ResolveProperty))
 		{
 			Type propertyType = TypeResolver.GetTypeFromName(property.TypeName, property.PrimitiveType);
-			if (!ignoredPropertyFilter(property))
+			if (!isKeyMember(property))
 			{
 				allZ_UpdateGeneratedColumns.Add(property.Name);
 			}

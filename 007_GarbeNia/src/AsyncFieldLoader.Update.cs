@@ -66,7 +66,7 @@ internal partial class AsyncFieldLoader
 
             // Only properties that pass the filter get an ordinal. Later, that ordinal is what
             // makes the column a concurrency column rather than a primary key.
-            if (!ignoredPropertyFilter.Invoke(item))
+            if (!isKeyMember.Invoke(item))
             {
                 state.ColumnOrdinals.Add(prefix + item.Name, state.Source.Properties.IndexOf(item));
             }

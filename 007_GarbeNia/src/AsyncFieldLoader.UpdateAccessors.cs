@@ -70,7 +70,7 @@ internal partial class AsyncFieldLoader
             // The translator and command arrive as object and are cast inside the lambda; passing
             // an instance of another type throws InvalidCastException at call time, not at compile
             // time.
-            setRowCount = Expression.Lambda<Action<object, long, object>>(
+            validateRowsAffected = Expression.Lambda<Action<object, long, object>>(
                 Expression.Call(Expression.Convert(translatorParameter, updateTranslatorType), method, rowsAffectedParameter, Expression.Convert(commandParameter, updateCommandType)),
                 translatorParameter, rowsAffectedParameter, commandParameter).Compile();
         }
@@ -85,7 +85,7 @@ internal partial class AsyncFieldLoader
             var method = updateCommandType.GetMethod("Execute", instanceFlags);
             // The second object argument must be the list built from resultListType; the lambda
             // casts it, so a plain List<object> fails at call time.
-            getRowCount = Expression.Lambda<Func<object, Dictionary<int, object>, object, long>>(
+            executeUpdateCommand = Expression.Lambda<Func<object, Dictionary<int, object>, object, long>>(
                 Expression.Call(Expression.Convert(commandParameter, updateCommandType), method, identifierValuesParameter, Expression.Convert(generatedValuesParameter, resultListType)),
                 commandParameter, identifierValuesParameter, generatedValuesParameter).Compile();
         }
@@ -106,7 +106,7 @@ internal partial class AsyncFieldLoader
         {
             var commandParameter = Expression.Parameter(typeof(object));
             var property = updateCommandType.GetProperty("Translator", instanceFlags);
-            getModificationState = Expression.Lambda<Func<object, object>>(
+            getTranslator = Expression.Lambda<Func<object, object>>(
                 Expression.Property(Expression.Convert(commandParameter, updateCommandType), property),
                 commandParameter).Compile();
         }
@@ -144,7 +144,7 @@ internal partial class AsyncFieldLoader
         {
             var commandParameter = Expression.Parameter(typeof(object));
             var property = updateCommandType.GetProperty("CurrentValues", instanceFlags);
-            getNodeValue = Expression.Lambda<Func<object, object>>(
+            getUpdateCommandCurrentValues = Expression.Lambda<Func<object, object>>(
                 Expression.Property(Expression.Convert(commandParameter, updateCommandType), property),
                 commandParameter).Compile();
         }
@@ -217,7 +217,7 @@ internal partial class AsyncFieldLoader
         {
             var typeUsageParameter = Expression.Parameter(typeof(TypeUsage));
             var method = edmHelperType.GetMethod("IsSpatialType", staticFlags, null, new[] { typeof(TypeUsage) }, null);
-            isTypeUsageValid = Expression.Lambda<Func<TypeUsage, bool>>(
+            isSpatialType = Expression.Lambda<Func<TypeUsage, bool>>(
                 Expression.Call(method, typeUsageParameter),
                 typeUsageParameter).Compile();
         }
@@ -232,7 +232,7 @@ internal partial class AsyncFieldLoader
             // match its single overload exactly, including the parameter order workspace, reader,
             // type usage, ordinal.
             var method = spatialHelpersType.GetMethod("GetSpatialValue", staticFlags);
-            readRow = Expression.Lambda<Func<MetadataWorkspace, DbDataReader, TypeUsage, int, object>>(
+            getSpatialValue = Expression.Lambda<Func<MetadataWorkspace, DbDataReader, TypeUsage, int, object>>(
                 Expression.Call(method, workspaceParameter, readerParameter, typeUsageParameter, ordinalParameter),
                 workspaceParameter, readerParameter, typeUsageParameter, ordinalParameter).Compile();
         }
@@ -247,7 +247,7 @@ internal partial class AsyncFieldLoader
             var method = spatialHelpersType.GetMethod("GetSpatialValueAsync", staticFlags);
             // Same lookup as the synchronous reader with a trailing CancellationToken; the token
             // is passed through unchanged.
-            readRowAsync = Expression.Lambda<Func<MetadataWorkspace, DbDataReader, TypeUsage, int, CancellationToken, Task<object>>>(
+            getSpatialValueAsync = Expression.Lambda<Func<MetadataWorkspace, DbDataReader, TypeUsage, int, CancellationToken, Task<object>>>(
                 Expression.Call(method, workspaceParameter, readerParameter, typeUsageParameter, ordinalParameter, cancellationTokenParameter),
                 workspaceParameter, readerParameter, typeUsageParameter, ordinalParameter, cancellationTokenParameter).Compile();
         }
@@ -268,7 +268,7 @@ internal partial class AsyncFieldLoader
             // Only the int overload is bound; the ordinal is the member position within the
             // result's structural type.
             var method = propagatorResultType.GetMethod("GetMemberValue", instanceFlags, null, new[] { typeof(int) }, null);
-            getIndexedValue = Expression.Lambda<Func<object, int, object>>(
+            getMemberValue = Expression.Lambda<Func<object, int, object>>(
                 Expression.Call(Expression.Convert(resultParameter, propagatorResultType), method, ordinalParameter),
                 resultParameter, ordinalParameter).Compile();
         }
@@ -284,7 +284,7 @@ internal partial class AsyncFieldLoader
             var newPair = Expression.New(resultPairType.GetConstructors()[0], Expression.Convert(resultParameter, propagatorResultType), entityParameter);
             // Each call appends one pair to the list; the list is not cleared, so the caller
             // controls reuse between commands.
-            assignThreeValues = Expression.Lambda<Action<object, object, object>>(
+            addGeneratedValue = Expression.Lambda<Action<object, object, object>>(
                 Expression.Call(Expression.Convert(listParameter, resultListType), addMethod, newPair),
                 listParameter, resultParameter, entityParameter).Compile();
         }
@@ -303,7 +303,7 @@ internal partial class AsyncFieldLoader
             var field = propagatorResultType.GetField("NullIdentifier", staticFlags);
             // The static field is read on every call instead of being captured once, so the
             // delegate always returns the current value of NullIdentifier.
-            getDefaultCount = Expression.Lambda<Func<int>>(
+            getNullIdentifier = Expression.Lambda<Func<int>>(
                 Expression.Field(null, field)).Compile();
         }
 
@@ -344,7 +344,7 @@ internal partial class AsyncFieldLoader
             var translatorParameter = Expression.Parameter(typeof(object));
             var method = updateTranslatorType.GetMethod("AcceptChanges", instanceFlags);
             // Returns the count from the translator's AcceptChanges; it runs per translator, while
-            // refreshContext below accepts every change in the whole context.
+            // acceptAllChanges below accepts every change in the whole context.
             GetAffectedCount = Expression.Lambda<Func<object, int>>(
                 Expression.Call(Expression.Convert(translatorParameter, updateTranslatorType), method),
                 translatorParameter).Compile();
@@ -357,7 +357,7 @@ internal partial class AsyncFieldLoader
             var method = updateTranslatorType.GetMethod("DetermineStateEntriesFromSource", instanceFlags);
             // Both arguments are cast inside the lambda; the result stays object because the
             // state-entry collection type is not referenced here.
-            JoinWithSource = Expression.Lambda<Func<object, object, object>>(
+            DetermineStateEntriesFromSource = Expression.Lambda<Func<object, object, object>>(
                 Expression.Call(Expression.Convert(translatorParameter, updateTranslatorType), method, Expression.Convert(commandParameter, updateCommandType)),
                 translatorParameter, commandParameter).Compile();
         }
@@ -368,7 +368,7 @@ internal partial class AsyncFieldLoader
             var method = typeof(ObjectContext).GetMethod("AcceptAllChanges", instanceFlags);
             // AcceptAllChanges is public, but compiling it keeps every save step behind a delegate
             // of the same form.
-            refreshContext = Expression.Lambda<Action<ObjectContext>>(
+            acceptAllChanges = Expression.Lambda<Action<ObjectContext>>(
                 Expression.Call(contextParameter, method),
                 contextParameter).Compile();
         }

@@ -73,7 +73,7 @@ internal partial class AsyncFieldLoader
             stateManagerContext).Compile();
 
         var adapterContext = Expression.Parameter(typeof(IObjectContextAdapter));
-        getObjectContext = Expression.Lambda<Func<IObjectContextAdapter, object>>(
+        getEntityAdapter = Expression.Lambda<Func<IObjectContextAdapter, object>>(
             Expression.Field(Expression.Convert(adapterContext, objectContextType), objectContextType.GetField("_adapter", instanceFlags)),
             adapterContext).Compile();
 
@@ -81,7 +81,7 @@ internal partial class AsyncFieldLoader
         var connectAdapter = Expression.Parameter(typeof(object));
         var connectConnection = Expression.Parameter(typeof(EntityConnection));
         // The adapter must carry the connection before commands run; this assigns it directly on
-        // the adapter object read through getObjectContext.
+        // the adapter object read through getEntityAdapter.
         connectEntityConnection = Expression.Lambda<Action<object, EntityConnection>>(
             Expression.Assign(Expression.Property(Expression.Convert(connectAdapter, entityAdapterInterface), entityAdapterInterface.GetProperty("Connection")), connectConnection),
             connectAdapter, connectConnection).Compile();
@@ -89,7 +89,7 @@ internal partial class AsyncFieldLoader
         var translatorAdapter = Expression.Parameter(typeof(object));
         // Creates a fresh translator per call from an adapter instance; the argument must be the
         // concrete adapter type.
-        bulkTargetFactory = Expression.Lambda<Func<object, object>>(
+        createUpdateTranslator = Expression.Lambda<Func<object, object>>(
             Expression.New(updateTranslatorType.GetConstructor(new[] { entityAdapterType }), Expression.Convert(translatorAdapter, entityAdapterType)),
             translatorAdapter).Compile();
 
@@ -100,8 +100,8 @@ internal partial class AsyncFieldLoader
             detectStateManager).Compile();
 
         var entryParameter = Expression.Parameter(typeof(object));
-        // Despite its name, this returns the entry's modified-field record, not the entity.
-        getEntityObject = Expression.Lambda<Func<object, object>>(
+        // This returns the entry's modified-field record, not the entity.
+        getModifiedFields = Expression.Lambda<Func<object, object>>(
             Expression.Field(Expression.Convert(entryParameter, entityEntryType), entityEntryType.GetField("_modifiedFields", instanceFlags)),
             entryParameter).Compile();
 
@@ -114,7 +114,7 @@ internal partial class AsyncFieldLoader
         var operatorCommand = Expression.Parameter(typeof(object));
         // The command operator is an enum; it is narrowed to byte so callers can compare it
         // without the internal enum type.
-        getByteValue = Expression.Lambda<Func<object, byte>>(
+        getOperator = Expression.Lambda<Func<object, byte>>(
             Expression.Convert(Expression.Property(Expression.Convert(operatorCommand, dynamicCommandType), dynamicCommandType.GetProperty("Operator", instanceFlags)), typeof(byte)),
             operatorCommand).Compile();
 
@@ -122,19 +122,19 @@ internal partial class AsyncFieldLoader
         var identifierValues = Expression.Parameter(typeof(Dictionary<int, object>));
         var generatedValues = Expression.Parameter(typeof(object));
         var executeMethod = cachedType.GetMethod("Execute", instanceFlags, null, new[] { typeof(Dictionary<int, object>), resultListType }, null);
-        // The generated-values argument must be a list made by commandFactory; Execute fills it
+        // The generated-values argument must be a list made by createGeneratedValueList; Execute fills it
         // with the server-generated results for later back-propagation.
-        collectRows = Expression.Lambda<Action<object, Dictionary<int, object>, object>>(
+        executeFunctionCommand = Expression.Lambda<Action<object, Dictionary<int, object>, object>>(
             Expression.Call(Expression.Convert(functionCommand, cachedType), executeMethod, identifierValues, Expression.Convert(generatedValues, resultListType)),
             functionCommand, identifierValues, generatedValues).Compile();
 
         var currentValuesCommand = Expression.Parameter(typeof(object));
-        getEntity = Expression.Lambda<Func<object, object>>(
+        getCurrentValues = Expression.Lambda<Func<object, object>>(
             Expression.Property(Expression.Convert(currentValuesCommand, dynamicCommandType), dynamicCommandType.GetProperty("CurrentValues", instanceFlags)),
             currentValuesCommand).Compile();
 
         var originalValuesCommand = Expression.Parameter(typeof(object));
-        getRecord = Expression.Lambda<Func<object, object>>(
+        getOriginalValues = Expression.Lambda<Func<object, object>>(
             Expression.Property(Expression.Convert(originalValuesCommand, dynamicCommandType), dynamicCommandType.GetProperty("OriginalValues", instanceFlags)),
             originalValuesCommand).Compile();
 
@@ -147,7 +147,7 @@ internal partial class AsyncFieldLoader
         var structuralType = Expression.Parameter(typeof(StructuralType));
         var membersMethod = typeHelpersType.GetMethod("GetAllStructuralMembers", staticFlags, null, new[] { typeof(StructuralType) }, null);
         // Returns the members as object because the collection type is internal; callers index it
-        // by the ordinals used with getIdentity.
+        // by the ordinals used with getUnmodifiedMemberValue.
         getMembers = Expression.Lambda<Func<StructuralType, object>>(
             Expression.Call(null, membersMethod, structuralType),
             structuralType).Compile();
@@ -158,9 +158,9 @@ internal partial class AsyncFieldLoader
             treeCommand).Compile();
 
         var edmProperty = Expression.Parameter(typeof(EdmProperty));
-        // Despite its name, this yields true for key members, which callers can use to keep keys
+        // This yields true for key members, which callers can use to keep keys
         // out of set clauses.
-        ignoredPropertyFilter = Expression.Lambda<Func<EdmProperty, bool>>(
+        isKeyMember = Expression.Lambda<Func<EdmProperty, bool>>(
             Expression.Property(edmProperty, typeof(EdmProperty).GetProperty("IsKeyMember", instanceFlags)),
             edmProperty).Compile();
 
@@ -169,19 +169,19 @@ internal partial class AsyncFieldLoader
         var pairConstructor = resultPairType.GetConstructor(new[] { propagatorResultType, typeof(object) });
         // Builds one pair for the generated-values list; the key must be a PropagatorResult and
         // the value is the value read back from the server.
-        addItemFunc = Expression.Lambda<Func<object, object, object>>(
+        createGeneratedValuePair = Expression.Lambda<Func<object, object, object>>(
             Expression.Convert(Expression.New(pairConstructor, Expression.Convert(pairKey, propagatorResultType), pairValue), typeof(object)),
             pairKey, pairValue).Compile();
 
         var unmodifiedValue = Expression.Parameter(typeof(object));
         var memberOrdinal = Expression.Parameter(typeof(int));
         var memberValueMethod = unmodifiedValueType.GetMethod("GetMemberValue", instanceFlags, null, new[] { typeof(int) }, null);
-        getIdentity = Expression.Lambda<Func<object, int, object>>(
+        getUnmodifiedMemberValue = Expression.Lambda<Func<object, int, object>>(
             Expression.Call(Expression.Convert(unmodifiedValue, unmodifiedValueType), memberValueMethod, memberOrdinal),
             unmodifiedValue, memberOrdinal).Compile();
 
         // Creates an empty list of the exact type Execute and BackPropagateServerGen expect.
-        commandFactory = Expression.Lambda<Func<object>>(
+        createGeneratedValueList = Expression.Lambda<Func<object>>(
             Expression.New(resultListType.GetConstructor(Type.EmptyTypes)),
             Array.Empty<ParameterExpression>()).Compile();
 
@@ -196,12 +196,12 @@ internal partial class AsyncFieldLoader
         var backPropagateMethod = updateTranslatorType.GetMethod("BackPropagateServerGen", instanceFlags, null, new[] { resultListType }, null);
         // Writes server-generated values back into tracked entities; pass the list that Execute
         // filled.
-        assignValues = Expression.Lambda<Action<object, object>>(
+        backPropagateServerGen = Expression.Lambda<Action<object, object>>(
             Expression.Call(Expression.Convert(backPropagateTranslator, updateTranslatorType), backPropagateMethod, Expression.Convert(backPropagateValues, resultListType)),
             backPropagateTranslator, backPropagateValues).Compile();
 
         var acceptTranslator = Expression.Parameter(typeof(object));
-        processObject = Expression.Lambda<Action<object>>(
+        acceptChanges = Expression.Lambda<Action<object>>(
             Expression.Call(Expression.Convert(acceptTranslator, updateTranslatorType), updateTranslatorType.GetMethod("AcceptChanges", instanceFlags, null, Type.EmptyTypes, null)),
             acceptTranslator).Compile();
 
@@ -209,7 +209,7 @@ internal partial class AsyncFieldLoader
         var inputCommand = Expression.Parameter(typeof(object));
         // The input identifiers map identifier ordinals to the set clauses that carry them, so
         // generated keys from earlier commands can be substituted into later ones.
-        getSetClauses = Expression.Lambda<Func<object, List<KeyValuePair<int, DbSetClause>>>>(
+        getInputIdentifiers = Expression.Lambda<Func<object, List<KeyValuePair<int, DbSetClause>>>>(
             Expression.Field(Expression.Convert(inputCommand, dynamicCommandType), dynamicCommandType.GetField("_inputIdentifiers", instanceFlags)),
             inputCommand).Compile();
 
@@ -235,46 +235,46 @@ internal partial class AsyncFieldLoader
         var flagValue = Expression.Parameter(typeof(bool));
         // Setting this flag controls whether the adapter accepts state changes itself after the
         // update; callers can turn it off to accept changes in their own order through
-        // processObject.
-        flagSetter = Expression.Lambda<Action<object, bool>>(
+        // acceptChanges.
+        setAcceptChangesDuringUpdate = Expression.Lambda<Action<object, bool>>(
             Expression.Assign(Expression.Property(Expression.Convert(flagAdapter, entityAdapterType), entityAdapterType.GetProperty("AcceptChangesDuringUpdate", instanceFlags)), flagValue),
             flagAdapter, flagValue).Compile();
 
         var modifiedTranslator = Expression.Parameter(typeof(object));
         // Modified entries must be pulled before unchanged ones, since the unchanged pass works on
         // the entities that the modified ones relate to.
-        prepareSource = Expression.Lambda<Action<object>>(
+        pullModifiedEntries = Expression.Lambda<Action<object>>(
             Expression.Call(Expression.Convert(modifiedTranslator, updateTranslatorType), updateTranslatorType.GetMethod("PullModifiedEntriesFromStateManager", instanceFlags, null, Type.EmptyTypes, null)),
             modifiedTranslator).Compile();
 
         var unchangedTranslator = Expression.Parameter(typeof(object));
-        finalizeOperation = Expression.Lambda<Action<object>>(
+        pullUnchangedEntries = Expression.Lambda<Action<object>>(
             Expression.Call(Expression.Convert(unchangedTranslator, updateTranslatorType), updateTranslatorType.GetMethod("PullUnchangedEntriesFromStateManager", instanceFlags, null, Type.EmptyTypes, null)),
             unchangedTranslator).Compile();
 
         var validatorTranslator = Expression.Parameter(typeof(object));
         var constraintValidator = Expression.Field(Expression.Convert(validatorTranslator, updateTranslatorType), updateTranslatorType.GetField("_constraintValidator", instanceFlags));
-        // Named beginBatch, but it runs relationship constraint validation; it has to follow both
+        // It runs relationship constraint validation; it has to follow both
         // pulls so all related entries are loaded.
-        beginBatch = Expression.Lambda<Action<object>>(
+        validateConstraints = Expression.Lambda<Action<object>>(
             Expression.Call(constraintValidator, constraintValidatorType.GetMethod("ValidateConstraints", instanceFlags, null, Type.EmptyTypes, null)),
             validatorTranslator).Compile();
 
         var keyManagerTranslator = Expression.Parameter(typeof(object));
         var keyManager = Expression.Property(Expression.Convert(keyManagerTranslator, updateTranslatorType), updateTranslatorType.GetProperty("KeyManager", instanceFlags));
-        // Named disposeState, but it checks that the referential integrity graph has no cycle and
+        // It checks that the referential integrity graph has no cycle and
         // throws when one exists.
-        disposeState = Expression.Lambda<Action<object>>(
+        validateGraphAcyclic = Expression.Lambda<Action<object>>(
             Expression.Call(keyManager, keyManagerType.GetMethod("ValidateReferentialIntegrityGraphAcyclic", instanceFlags, null, Type.EmptyTypes, null)),
             keyManagerTranslator).Compile();
 
         var dynamicTranslator = Expression.Parameter(typeof(object));
-        enumerateEntries = Expression.Lambda<Func<object, IEnumerable<object>>>(
+        produceDynamicCommands = Expression.Lambda<Func<object, IEnumerable<object>>>(
             Expression.Call(Expression.Convert(dynamicTranslator, updateTranslatorType), updateTranslatorType.GetMethod("ProduceDynamicCommands", instanceFlags, null, Type.EmptyTypes, null)),
             dynamicTranslator).Compile();
 
         var functionTranslator = Expression.Parameter(typeof(object));
-        enumerateRows = Expression.Lambda<Func<object, IEnumerable<object>>>(
+        produceFunctionCommands = Expression.Lambda<Func<object, IEnumerable<object>>>(
             Expression.Call(Expression.Convert(functionTranslator, updateTranslatorType), updateTranslatorType.GetMethod("ProduceFunctionCommands", instanceFlags, null, Type.EmptyTypes, null)),
             functionTranslator).Compile();
 

@@ -36,37 +36,37 @@ internal partial class AsyncFieldLoader
     private static bool initialized;
     private static bool delegatesBound;
     private static System.Func<System.Data.Entity.Infrastructure.IObjectContextAdapter, System.Data.Entity.Core.Objects.ObjectStateManager> getStateManager;
-    private static System.Func<System.Data.Entity.Infrastructure.IObjectContextAdapter, object> getObjectContext;
-    private static System.Func<object, object> bulkTargetFactory;
+    private static System.Func<System.Data.Entity.Infrastructure.IObjectContextAdapter, object> getEntityAdapter;
+    private static System.Func<object, object> createUpdateTranslator;
     private static System.Func<System.Data.Entity.Core.Metadata.Edm.StructuralType, object> getMembers;
     private static System.Func<object, System.Data.Entity.Core.Metadata.Edm.StructuralType> getStructuralType;
     private static System.Action<object, System.Data.Entity.Core.EntityClient.EntityConnection> connectEntityConnection;
     private static System.Action<System.Data.Entity.Core.Objects.ObjectStateManager> changeDetector;
-    private static System.Func<object, object> getEntityObject;
+    private static System.Func<object, object> getModifiedFields;
     private static System.Func<object, System.Data.Entity.Core.Metadata.Edm.EntitySet> getEntitySet;
-    private static System.Func<object, byte> getByteValue;
-    private static System.Func<object, object> getEntity;
-    private static System.Func<object, object> getRecord;
+    private static System.Func<object, byte> getOperator;
+    private static System.Func<object, object> getCurrentValues;
+    private static System.Func<object, object> getOriginalValues;
     private static System.Func<object, System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree> getModificationTree;
-    private static System.Func<System.Data.Entity.Core.Metadata.Edm.EdmProperty, bool> ignoredPropertyFilter;
-    private static System.Func<object, object, object> addItemFunc;
-    private static System.Func<object, int, object> getIdentity;
-    private static System.Func<object> commandFactory;
+    private static System.Func<System.Data.Entity.Core.Metadata.Edm.EdmProperty, bool> isKeyMember;
+    private static System.Func<object, object, object> createGeneratedValuePair;
+    private static System.Func<object, int, object> getUnmodifiedMemberValue;
+    private static System.Func<object> createGeneratedValueList;
     private static System.Func<object, int> getIndexFunc;
-    private static System.Action<object, object> assignValues;
-    private static System.Action<object> processObject;
-    private static System.Func<object, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, System.Data.Entity.Core.Common.CommandTrees.DbSetClause>>> getSetClauses;
+    private static System.Action<object, object> backPropagateServerGen;
+    private static System.Action<object> acceptChanges;
+    private static System.Func<object, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, System.Data.Entity.Core.Common.CommandTrees.DbSetClause>>> getInputIdentifiers;
     private static System.Func<System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree, System.Collections.Generic.Dictionary<System.Data.Entity.Core.Common.CommandTrees.DbSetClause, System.Data.Entity.Core.Common.CommandTrees.DbSetClause>, System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree> cloneTreeWithClauses;
     private static System.Func<System.Data.Entity.Core.Common.CommandTrees.DbExpression, System.Data.Entity.Core.Common.CommandTrees.DbExpression, System.Data.Entity.Core.Common.CommandTrees.DbSetClause> createSetClause;
-    private static System.Action<object, bool> flagSetter;
+    private static System.Action<object, bool> setAcceptChangesDuringUpdate;
     private static System.Type cachedType;
-    private static System.Action<object, System.Collections.Generic.Dictionary<int, object>, object> collectRows;
-    private static System.Action<object> prepareSource;
-    private static System.Action<object> finalizeOperation;
-    private static System.Action<object> beginBatch;
-    private static System.Action<object> disposeState;
-    private static System.Func<object, System.Collections.Generic.IEnumerable<object>> enumerateEntries;
-    private static System.Func<object, System.Collections.Generic.IEnumerable<object>> enumerateRows;
+    private static System.Action<object, System.Collections.Generic.Dictionary<int, object>, object> executeFunctionCommand;
+    private static System.Action<object> pullModifiedEntries;
+    private static System.Action<object> pullUnchangedEntries;
+    private static System.Action<object> validateConstraints;
+    private static System.Action<object> validateGraphAcyclic;
+    private static System.Func<object, System.Collections.Generic.IEnumerable<object>> produceDynamicCommands;
+    private static System.Func<object, System.Collections.Generic.IEnumerable<object>> produceFunctionCommands;
     private static System.Func<object, System.Collections.IEnumerable, System.Collections.IEnumerable, object> combineEnumerables;
     private static System.Func<object, object> getVertexSet;
     private static System.Func<object, object> getEdgeMap;
@@ -75,35 +75,35 @@ internal partial class AsyncFieldLoader
     private static System.Func<object, System.Collections.IEnumerable, System.Exception> buildException;
     private static System.Reflection.MethodInfo sortMethod;
     internal static System.Func<System.Data.Common.DbCommand, System.Data.Entity.Infrastructure.Interception.DbInterceptionContext, System.Data.Entity.Infrastructure.Interception.DbDispatchers, System.Data.Common.DbCommand> InterceptCommand;
-    private static System.Action<object, long, object> setRowCount;
-    private static System.Func<object, System.Collections.Generic.Dictionary<int, object>, object, long> getRowCount;
+    private static System.Action<object, long, object> validateRowsAffected;
+    private static System.Func<object, System.Collections.Generic.Dictionary<int, object>, object, long> executeUpdateCommand;
     private static System.Func<object, System.Collections.Generic.Dictionary<int, object>, System.Data.Common.DbCommand> createCommand;
-    private static System.Func<object, object> getModificationState;
+    private static System.Func<object, object> getTranslator;
     private static System.Func<object, System.Data.Entity.Core.EntityClient.EntityConnection> getConnection;
     private static System.Func<object, System.Nullable<int>> getTimeout;
     private static System.Func<object, System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree> getCommandTree;
-    private static System.Func<object, object> getNodeValue;
+    private static System.Func<object, object> getUpdateCommandCurrentValues;
     private static System.Func<System.Data.Entity.Core.EntityClient.EntityConnection, System.Data.Entity.Core.EntityClient.EntityTransaction> getEntityTransaction;
     private static System.Func<System.Data.Entity.Core.EntityClient.EntityTransaction, System.Data.Common.DbTransaction> getDbTransaction;
     private static System.Func<System.Data.Entity.Core.Common.CommandTrees.DbModificationCommandTree, bool> hasRowCountClause;
     private static System.Func<object, System.Data.Common.DbCommand> getBaseCommand;
     private static System.Func<object, System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace> getMetadataWorkspace;
     private static System.Func<System.Data.Entity.Core.Metadata.Edm.EdmType, object> getEdmTypeValue;
-    private static System.Func<System.Data.Entity.Core.Metadata.Edm.TypeUsage, bool> isTypeUsageValid;
-    private static System.Func<System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace, System.Data.Common.DbDataReader, System.Data.Entity.Core.Metadata.Edm.TypeUsage, int, object> readRow;
-    private static System.Func<System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace, System.Data.Common.DbDataReader, System.Data.Entity.Core.Metadata.Edm.TypeUsage, int, System.Threading.CancellationToken, System.Threading.Tasks.Task<object>> readRowAsync;
+    private static System.Func<System.Data.Entity.Core.Metadata.Edm.TypeUsage, bool> isSpatialType;
+    private static System.Func<System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace, System.Data.Common.DbDataReader, System.Data.Entity.Core.Metadata.Edm.TypeUsage, int, object> getSpatialValue;
+    private static System.Func<System.Data.Entity.Core.Metadata.Edm.MetadataWorkspace, System.Data.Common.DbDataReader, System.Data.Entity.Core.Metadata.Edm.TypeUsage, int, System.Threading.CancellationToken, System.Threading.Tasks.Task<object>> getSpatialValueAsync;
     private static System.Func<object, System.Data.Entity.Core.Metadata.Edm.StructuralType> getStructuralType2;
-    private static System.Func<object, int, object> getIndexedValue;
-    private static System.Action<object, object, object> assignThreeValues;
+    private static System.Func<object, int, object> getMemberValue;
+    private static System.Action<object, object, object> addGeneratedValue;
     private static System.Func<object, int> getIndexValue;
-    private static System.Func<int> getDefaultCount;
+    private static System.Func<int> getNullIdentifier;
     internal static System.Func<object, System.Data.Entity.Infrastructure.Interception.DbInterceptionContext> InterceptionContextOf;
     internal static System.Func<object, System.Data.Entity.Infrastructure.Interception.DbDispatchers> DbDispatchersOf;
     internal static System.Action<object, object> FlushRows;
     internal static System.Func<object, int> GetAffectedCount;
-    internal static System.Func<object, object, object> JoinWithSource;
+    internal static System.Func<object, object, object> DetermineStateEntriesFromSource;
     private static System.Func<object, System.Collections.Generic.Dictionary<int, object>, object, System.Threading.CancellationToken, System.Threading.Tasks.Task<long>> executeAsync;
-    private static System.Action<System.Data.Entity.Core.Objects.ObjectContext> refreshContext;
+    private static System.Action<System.Data.Entity.Core.Objects.ObjectContext> acceptAllChanges;
 
     private Z.EntityFramework.Extensions.Shared.BatchSaveChanges.BatchSaveChangesOptions BatchOptions
     {
@@ -195,11 +195,11 @@ internal partial class AsyncFieldLoader
                 return 0;
             }
 
-            var contextState = getObjectContext(objectContext);
+            var contextState = getEntityAdapter(objectContext);
             connectEntityConnection(contextState, Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(dbContext.Database));
             // The flag is cleared on the context state before the bulk target is built from it.
-            flagSetter(contextState, false);
-            bulkTarget = bulkTargetFactory(contextState);
+            setAcceptChangesDuringUpdate(contextState, false);
+            bulkTarget = createUpdateTranslator(contextState);
 
             var type = dbContext.GetType();
 
@@ -241,7 +241,7 @@ internal partial class AsyncFieldLoader
             var commands = SortInBatches();
 
             batchState.ResultsByKey = new Dictionary<int, object>();
-            batchState.Results = commandFactory();
+            batchState.Results = createGeneratedValueList();
 
             // When this method opens the connection it also owns its transaction: it enlists in an
             // ambient System.Transactions transaction if one exists, or otherwise starts its own,
@@ -283,8 +283,8 @@ internal partial class AsyncFieldLoader
                     if (cmds.Count == 1)
                     {
                         lastCommand = cmds[0];
-                        var rowsAffectedSingle = getRowCount(lastCommand, batchState.ResultsByKey, batchState.Results);
-                        setRowCount(bulkTarget, rowsAffectedSingle, lastCommand);
+                        var rowsAffectedSingle = executeUpdateCommand(lastCommand, batchState.ResultsByKey, batchState.Results);
+                        validateRowsAffected(bulkTarget, rowsAffectedSingle, lastCommand);
                         continue;
                     }
 
@@ -320,20 +320,20 @@ internal partial class AsyncFieldLoader
                             {
                                 if (command.CommandType != CommandType.StoredProcedure)
                                 {
-                                    var entityConnection = getConnection(getModificationState(pair.ItemType));
+                                    var entityConnection = getConnection(getTranslator(pair.ItemType));
                                     command.Transaction = getEntityTransaction(entityConnection) == null ? null : getDbTransaction(getEntityTransaction(entityConnection));
                                     command.Connection = entityConnection.StoreConnection;
 
-                                    var commandTimeout = getTimeout(getModificationState(pair.ItemType));
+                                    var commandTimeout = getTimeout(getTranslator(pair.ItemType));
                                     if (commandTimeout.HasValue)
                                     {
-                                        command.CommandTimeout = getTimeout(getModificationState(pair.ItemType)).Value;
+                                        command.CommandTimeout = getTimeout(getTranslator(pair.ItemType)).Value;
                                         // Only the command that creates the set decides the set's
                                         // timeout, connection and transaction; later commands in
                                         // the same set do not change them.
                                         if (isNewPolyCommand)
                                         {
-                                            cmdSet.CommandTimeout = getTimeout(getModificationState(pair.ItemType)).Value;
+                                            cmdSet.CommandTimeout = getTimeout(getTranslator(pair.ItemType)).Value;
                                         }
                                     }
                                     if (isNewPolyCommand)
@@ -364,8 +364,8 @@ internal partial class AsyncFieldLoader
                                         cmdSet = null;
                                     }
 
-                                    var rowsAffectedStored = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
-                                    setRowCount(bulkTarget, rowsAffectedStored, pair.Key);
+                                    var rowsAffectedStored = executeUpdateCommand(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
+                                    validateRowsAffected(bulkTarget, rowsAffectedStored, pair.Key);
                                 }
 
                                 continue;
@@ -378,8 +378,8 @@ internal partial class AsyncFieldLoader
                             cmdSet.Execute();
                             cmdSet = null;
                         }
-                        var rowsAffected = getRowCount(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
-                        setRowCount(bulkTarget, rowsAffected, pair.Key);
+                        var rowsAffected = executeUpdateCommand(pair.Key, pair.Context.ResultsByKey, pair.Context.Results);
+                        validateRowsAffected(bulkTarget, rowsAffected, pair.Key);
                     }
                     // The last open set of a batch has to be executed here, because the loop only
                     // flushes it when a non-batchable command follows.
@@ -403,7 +403,7 @@ internal partial class AsyncFieldLoader
                 // Added, Modified or Deleted states after the save.
                 if (this.saveOptions != SaveOptions.None)
                 {
-                    refreshContext(this.objectContext);
+                    acceptAllChanges(this.objectContext);
                 }
 
                 return rowAffectedCount;
@@ -430,7 +430,7 @@ internal partial class AsyncFieldLoader
                 {
                     // Distinct stops the same state entry from being listed twice when several
                     // commands touch it.
-                    throw new System.Data.Entity.Core.UpdateException("An error occurred while updating the entries. See the inner exception for details.", ex, ((IEnumerable<object>)JoinWithSource(bulkTarget, lastCommand)).Cast<System.Data.Entity.Core.Objects.ObjectStateEntry>().Distinct());
+                    throw new System.Data.Entity.Core.UpdateException("An error occurred while updating the entries. See the inner exception for details.", ex, ((IEnumerable<object>)DetermineStateEntriesFromSource(bulkTarget, lastCommand)).Cast<System.Data.Entity.Core.Objects.ObjectStateEntry>().Distinct());
                 }
 
                 throw;
