@@ -21,7 +21,7 @@ internal partial class AsyncFieldLoader
                 {
                     rowCount++;
 
-                    dynamic entry = getEdmTypeValue((EdmType)getStructuralType2(getUpdateCommandCurrentValues(ItemType)));
+                    dynamic entry = getEdmTypeValue(getStructuralType2(getUpdateCommandCurrentValues(ItemType)));
 
                     // Read all columns of the current row
                     for (var i = 0; i < reader.FieldCount; i++)

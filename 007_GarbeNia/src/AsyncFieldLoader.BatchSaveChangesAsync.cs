@@ -64,7 +64,7 @@ internal partial class AsyncFieldLoader
                 throw new Exception(BulkFeatureFlags.GetProviderErrorMessage(ProviderType.SqlServer, true, false, false));
             }
 
-            stateManager = getStateManager((IObjectContextAdapter)objectContext);
+            stateManager = getStateManager(objectContext);
 
             // Without a state manager there is nothing to track. The callback still runs and 0 is
             // returned.
@@ -80,7 +80,7 @@ internal partial class AsyncFieldLoader
 
             if (stateManager != null)
             {
-                object objectContextInternal = getEntityAdapter((IObjectContextAdapter)objectContext);
+                object objectContextInternal = getEntityAdapter(objectContext);
                 connectEntityConnection(objectContextInternal, dbContext.Database.GetEntityConnection());
                 setAcceptChangesDuringUpdate(objectContextInternal, false);
                 bulkTarget = createUpdateTranslator(objectContextInternal);

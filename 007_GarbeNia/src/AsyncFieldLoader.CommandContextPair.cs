@@ -21,7 +21,7 @@ internal partial class AsyncFieldLoader
                // back and 0 otherwise.
                recordAffected++;
 
-               dynamic properties = AsyncFieldLoader.getEdmTypeValue((EdmType)AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getUpdateCommandCurrentValues(ItemType)));
+               dynamic properties = AsyncFieldLoader.getEdmTypeValue(AsyncFieldLoader.getStructuralType2(AsyncFieldLoader.getUpdateCommandCurrentValues(ItemType)));
 
                // read each result column
                for (var c = 0; c < i.FieldCount; c++)
@@ -52,7 +52,7 @@ internal partial class AsyncFieldLoader
             }
 
             // Runs even when no row was read, recording a count of 0.
-            AsyncFieldLoader.validateRowsAffected(Context.Owner.bulkTarget, (long)recordAffected, Key);
+            AsyncFieldLoader.validateRowsAffected(Context.Owner.bulkTarget, recordAffected, Key);
          }
          else
          {
@@ -63,7 +63,7 @@ internal partial class AsyncFieldLoader
                {
                   // The first column of the first row holds the affected-row count.
                   var recordAffected = i.GetInt32(0);
-                  AsyncFieldLoader.validateRowsAffected(Context.Owner.bulkTarget, (long)recordAffected, Key);
+                  AsyncFieldLoader.validateRowsAffected(Context.Owner.bulkTarget, recordAffected, Key);
                   return;
                }
 

@@ -236,7 +236,7 @@ internal partial class AsyncFieldLoader
                                 int num1 = remainingEdgesPerVertex[num] - 1;
                                 remainingEdgesPerVertex[num] = num1;
                                 if(num1 == 0)
-                                    obj.Add(commandToEntityMap[(object)num]);
+                                    obj.Add(commandToEntityMap[num]);
                             }
 
                             // Removing the processed origin means its edges are never decremented
@@ -244,7 +244,7 @@ internal partial class AsyncFieldLoader
                             destinationVerticesPerOriginVertex.Remove(index);
                         }
 
-                        var objectToAdd = commandToEntityMap[(object) index];
+                        var objectToAdd = commandToEntityMap[index];
 
                         list.Add(objectToAdd);
                         // commands tracks which commands have not been emitted yet.
@@ -252,7 +252,7 @@ internal partial class AsyncFieldLoader
                         // A batch is cut when the next ready command has a different CommandType,
                         // so each batch holds one command type. The rest of the queue stays for
                         // the next outer loop pass.
-                        if (queue.Count > 0 && objectToAdd.CommandType != commandToEntityMap[(object) queue.Min].CommandType)
+                        if (queue.Count > 0 && objectToAdd.CommandType != commandToEntityMap[queue.Min].CommandType)
                             break;
                     }
 
@@ -262,7 +262,7 @@ internal partial class AsyncFieldLoader
                     if (EntityFrameworkManager.PreserveTopologicalSortOrder)
                     {
                         string str = "";
-                        List<BulkCommand> efDbCommandList = (List<BulkCommand>) null;
+                        List<BulkCommand> efDbCommandList = null;
                         List<List<BulkCommand>> efDbCommandListList = new List<List<BulkCommand>>();
 
                         foreach (var command in list)
@@ -276,7 +276,7 @@ internal partial class AsyncFieldLoader
 
                             efDbCommandList.Add(command);
                         }
-                        result.Add(new List<List<BulkCommand>>((IEnumerable<List<BulkCommand>>) efDbCommandListList));
+                        result.Add(new List<List<BulkCommand>>(efDbCommandListList));
                     }
                     else
                     {
@@ -339,7 +339,7 @@ internal partial class AsyncFieldLoader
                 // Emitted commands are removed from commands, so anything left was never reached,
                 // meaning a cycle. The caller throws with those leftovers when Item1 is false.
                 if (commands.Count == 0)
-                    return new Tuple<bool, List<List<List<BulkCommand>>>, System.Collections.IEnumerable>(true, ObjectExtensions.ToListOptimized(result, 0), (System.Collections.IEnumerable)System.Linq.Enumerable.Empty<TVertex>());
+                    return new Tuple<bool, List<List<List<BulkCommand>>>, System.Collections.IEnumerable>(true, ObjectExtensions.ToListOptimized(result, 0), System.Linq.Enumerable.Empty<TVertex>());
                 bool flag1 = false;
                 var first = ObjectExtensions.ToListOptimized(result, 0);
                 var efDbCommands = commands;

@@ -123,7 +123,7 @@ internal partial class AsyncFieldLoader
 						}
 						else if (convertedType == Z.EntityFramework.Extensions.EntityFrameworkManager.HierarchyIdType.Value)
 						{
-							value = Z.EntityFramework.Extensions.EntityFrameworkManager.ParseHierarchyId.Value.Invoke((object)value.ToString());
+							value = Z.EntityFramework.Extensions.EntityFrameworkManager.ParseHierarchyId.Value.Invoke(value.ToString());
 						}
 						else
 						{

@@ -593,8 +593,8 @@ internal class BulkCommandExecutor : BulkExecutor
 
     public override void OnSynchronizeCompleted(BulkContext context)
     {
-        var sourceKeyTable = (DataTable)context.SourceKeyTable;
-        var destinationKeyTable = (DataTable)context.DestinationKeyTable;
+        var sourceKeyTable = context.SourceKeyTable;
+        var destinationKeyTable = context.DestinationKeyTable;
         var rowsToDelete = new Dictionary<string, DataRow>();
 
         foreach (DataRow row in destinationKeyTable.Rows)

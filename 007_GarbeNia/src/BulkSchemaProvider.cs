@@ -241,8 +241,8 @@ internal class BulkSchemaProvider : SubsetOperationBase
                             size = Convert.ToInt32(schemaRow["ColumnSize"]);
                             dbTypeEnumValue = (int)schemaRow["ProviderType"];
 
-                            int? numericPrecision = schemaRow["NumericPrecision"] == DBNull.Value ? (int?)null : Convert.ToInt32(schemaRow["NumericPrecision"]);
-                            int? numericScale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : (int?)null;
+                            int? numericPrecision = schemaRow["NumericPrecision"] == DBNull.Value ? null : Convert.ToInt32(schemaRow["NumericPrecision"]);
+                            int? numericScale = schemaRow["NumericScale"] != DBNull.Value ? Convert.ToInt32(schemaRow["NumericScale"]) : null;
 
                             // Provider types not listed leave SqlType unset.
                             switch (dbTypeEnumValue)
@@ -342,7 +342,7 @@ internal class BulkSchemaProvider : SubsetOperationBase
                     // resolves it.
                     var ownerParameter = cmd.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = tableName.Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
                     cmd.Parameters.Add(ownerParameter);
 
                     // Both names are embedded as literals with single quotes doubled; the owner

@@ -812,7 +812,7 @@ internal class BulkSqlBuilder
         DataTable sqlBulkDataTable = null;
         if (hasSqlDataTable)
         {
-            sqlBulkDataTable = (DataTable)context.SqlBulkDataTable;
+            sqlBulkDataTable = context.SqlBulkDataTable;
         }
 
         string parameterName;
@@ -822,7 +822,7 @@ internal class BulkSqlBuilder
         if (bulkOperation.ActionType == BulkOperationActionType.Synchronize)
         {
             // Copy Data into Parameters
-            DataTable listObjectDataTable = (DataTable)context.SourceKeyTable;
+            DataTable listObjectDataTable = context.SourceKeyTable;
             for (int i = context.CurrentIndex; i <= context.MaxIndex; i++)
             {
                 // The row is added before it is filled, and it is added even when no key is

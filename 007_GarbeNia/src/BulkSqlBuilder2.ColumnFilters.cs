@@ -106,7 +106,7 @@ partial class BulkSqlBuilder2
 		{
 			// Columns are matched by reference to the same schema column object, so two states
 			// built from equal but separate schema objects do not match.
-			return Mappings.Exists(j => (object)j.SchemaColumn == (object)i.SchemaColumn);
+			return Mappings.Exists(j => j.SchemaColumn == i.SchemaColumn);
 		}
 	}
 
@@ -116,7 +116,7 @@ partial class BulkSqlBuilder2
 
 		internal bool ContainsColumn(ColumnMappingState i)
 		{
-			return Columns.Exists(j => (object)j.SchemaColumn == (object)i.SchemaColumn);
+			return Columns.Exists(j => j.SchemaColumn == i.SchemaColumn);
 		}
 	}
 
@@ -126,7 +126,7 @@ partial class BulkSqlBuilder2
 
 		internal bool ContainsCandidate(ColumnMappingState i)
 		{
-			return Candidates.Exists(j => (object)j.SchemaColumn == (object)i.SchemaColumn);
+			return Candidates.Exists(j => j.SchemaColumn == i.SchemaColumn);
 		}
 	}
 

@@ -142,7 +142,7 @@ internal partial class BulkSqlBuilder2
                                         dbCommand.Parameters[parameterName].Size = size;
                                     } else
                                     {
-                                        if (obj == null || obj == (object)DBNull.Value)
+                                        if (obj == null || obj == DBNull.Value)
                                         {
                                             dbCommand.Parameters[parameterName].Size = size;
                                         } else

@@ -649,7 +649,7 @@ internal class BulkSqlBuilder4
         // is not advanced on later calls.
         if (context.ParameterValues != null)
         {
-            var parameterValues = (Dictionary<string, object>)context.ParameterValues;
+            var parameterValues = context.ParameterValues;
 
             if (parameterValues.Count == 0)
             {

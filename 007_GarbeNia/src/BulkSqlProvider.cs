@@ -551,15 +551,15 @@ class BulkSqlProvider : BulkExecutor
 
     public override void OnSynchronizeCompleted(BulkContext bulkContext)
     {
-        var sourceKeysTable = (DataTable)bulkContext.SourceKeyTable;
-        var destinationKeysTable = (DataTable)bulkContext.DestinationKeyTable;
+        var sourceKeysTable = bulkContext.SourceKeyTable;
+        var destinationKeysTable = bulkContext.DestinationKeyTable;
         DataTable matchedValuesTable = null;
         var hasMatchedColumns = bulkContext.Operation.Context.MatchedColumns.Count > 0;
 
         if (hasMatchedColumns)
         {
             // Grab the property columns too
-            matchedValuesTable = (DataTable)bulkContext.SqlBulkDataTable;
+            matchedValuesTable = bulkContext.SqlBulkDataTable;
         }
 
         Dictionary<string, DataRow> rowsToDelete = new Dictionary<string, DataRow>();

@@ -81,15 +81,15 @@ internal class BulkSyncHandler : BulkExecutor
     /// </summary>
     public override void OnSynchronizeCompleted(BulkContext context)
     {
-        System.Data.DataTable sourceDataTable = (System.Data.DataTable)context.SourceKeyTable;
-        System.Data.DataTable destinationDataTable = (System.Data.DataTable)context.DestinationKeyTable;
+        System.Data.DataTable sourceDataTable = context.SourceKeyTable;
+        System.Data.DataTable destinationDataTable = context.DestinationKeyTable;
         System.Data.DataTable updateInsertDestinationDataTable = null;
 
         {
             bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
             if (isUpdateInsert)
             {
-                updateInsertDestinationDataTable = (System.Data.DataTable)context.SqlBulkDataTable;
+                updateInsertDestinationDataTable = context.SqlBulkDataTable;
             }
         }
 

@@ -137,7 +137,7 @@ public static partial class DbContextExtensions
     public static void BulkDelete<T>(this DbContext context, IEnumerable<T> entities)
         where T : class
     {
-        context.BulkDelete(entities, (Action<EntityBulkOperation<T>>)null);
+        context.BulkDelete(entities, null);
     }
 
     /// <summary>Bulk deletes all entities contained in the collection with additional configuration parameters.</summary>
@@ -174,7 +174,7 @@ public static partial class DbContextExtensions
     public static void BulkInsert<T>(this DbContext context, IEnumerable<T> entities)
         where T : class
     {
-        context.BulkInsert(entities, (Action<EntityBulkOperation<T>>)null);
+        context.BulkInsert(entities, null);
     }
 
     /// <summary>Bulk inserts all entities contained in the collection with additional configuration parameters.</summary>
@@ -211,7 +211,7 @@ public static partial class DbContextExtensions
     public static void BulkMerge<T>(this DbContext context, IEnumerable<T> entities)
         where T : class
     {
-        context.BulkMerge(entities, (Action<EntityBulkOperation<T>>)null);
+        context.BulkMerge(entities, null);
     }
 
     /// <summary>Bulk merges all entities contained in the collection with additional configuration parameters.</summary>
@@ -248,7 +248,7 @@ public static partial class DbContextExtensions
     public static void BulkSynchronize<T>(this DbContext context, IEnumerable<T> entities)
         where T : class
     {
-        context.BulkSynchronize(entities, (Action<EntityBulkOperation<T>>)null);
+        context.BulkSynchronize(entities, null);
     }
 
     /// <summary>Bulk synchronizes all entities contained in the collection with additional configuration parameters.</summary>
@@ -285,7 +285,7 @@ public static partial class DbContextExtensions
     public static void BulkUpdate<T>(this DbContext context, IEnumerable<T> entities)
         where T : class
     {
-        context.BulkUpdate(entities, (Action<EntityBulkOperation<T>>)null);
+        context.BulkUpdate(entities, null);
     }
 
     /// <summary>Bulk updates all entities contained in the collection with additional configuration parameters.</summary>

@@ -79,7 +79,7 @@ public static partial class DbContextExtensions
     /// <summary>Updates in the database all the rows the query selects with the values of the object, by property name.</summary>
     public static int UpdateFromQuery<T>(this IQueryable<T> query, ExpandoObject values, Action<BulkOperation> options = null) where T : class
     {
-        return CreateBatchUpdate(options).Execute(query, (IDictionary<string, object>)values);
+        return CreateBatchUpdate(options).Execute(query, values);
     }
 
     public static int UpdateFromQuery<T>(this IQueryable<T> query, IDictionary<string, object> values, Action<BulkOperation> options = null) where T : class

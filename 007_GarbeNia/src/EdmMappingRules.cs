@@ -112,7 +112,7 @@ internal partial class EdmMappingRules
 
                 // Compared by reference: the two ends match only when they reach the very same
                 // root type object.
-                if ((object)entityType1 == (object)entityType2)
+                if (entityType1 == entityType2)
                     relationShipEndMembers.Add(parentRelationship);
             }
 

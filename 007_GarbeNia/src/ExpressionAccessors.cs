@@ -269,7 +269,7 @@ internal static class ExpressionAccessors
 
         // When TResult is object, the call result is boxed, and a void call yields null.
         if (typeof(TResult) == typeof(object))
-            return Expression.Lambda<Func<object, object[], TResult>>(pExpression.Type == typeof(void) ? (Expression)Expression.Block(pExpression, Expression.Constant(null)) : Expression.Convert(pExpression, typeof(object)), pExpressionObject, pExpressionParameters).Compile();
+            return Expression.Lambda<Func<object, object[], TResult>>(pExpression.Type == typeof(void) ? Expression.Block(pExpression, Expression.Constant(null)) : Expression.Convert(pExpression, typeof(object)), pExpressionObject, pExpressionParameters).Compile();
         else
             return Expression.Lambda<Func<object, object[], TResult>>(Expression.Convert(pExpression, typeof(TResult)), pExpressionObject, pExpressionParameters).Compile();
     }

@@ -24,15 +24,15 @@ internal static class ExpressionExtensions
 		{
 			throw new global::System.Exception("Invalid expression.");
 		}
-		if (!((object)memberExpression.Expression == (object)parameter))
+		if (!(memberExpression.Expression == parameter))
 		{
 			throw new global::System.Exception("Invalid expression.");
 		}
 		global::System.Reflection.PropertyInfo property = memberExpression.Member as global::System.Reflection.PropertyInfo;
 		global::System.Reflection.FieldInfo field = memberExpression.Member as global::System.Reflection.FieldInfo;
-		if (!(property != (global::System.Reflection.PropertyInfo)null))
+		if (!(property != null))
 		{
-			if (!(field != (global::System.Reflection.FieldInfo)null))
+			if (!(field != null))
 			{
 				throw new global::System.Exception("Invalid expression.");
 			}
@@ -62,17 +62,17 @@ internal static class ExpressionExtensions
 			}
 			global::System.Reflection.PropertyInfo property = memberExpression.Member as global::System.Reflection.PropertyInfo;
 			global::System.Reflection.FieldInfo field = memberExpression.Member as global::System.Reflection.FieldInfo;
-			if (property != (global::System.Reflection.PropertyInfo)null)
+			if (property != null)
 			{
-				members.Add((global::System.Reflection.MemberInfo)property);
+				members.Add(property);
 			}
-			if (field != (global::System.Reflection.FieldInfo)null)
+			if (field != null)
 			{
-				members.Add((global::System.Reflection.MemberInfo)field);
+				members.Add(field);
 			}
 			@this = memberExpression.Expression;
 		}
-		while ((object)memberExpression.Expression != (object)parameter);
+		while (memberExpression.Expression != parameter);
 		members.Reverse();
 		return new MemberPath(members.AsReadOnly());
 	}

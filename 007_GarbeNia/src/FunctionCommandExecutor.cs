@@ -40,7 +40,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
                 ))
                 throw new Exception("Function are only supported for SQL Server at this moment.");
 
-            var Conn = @this.Connection as DbConnection;
+            var Conn = @this.Connection;
 
             myDBmodel = DbContextExtensions.GetModel(context);
             SchemaEntityType myEntity = myDBmodel.ConceptualModel.EntityTypes.Find(x => x.Name == entityType.Name);
@@ -68,7 +68,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
             {
                 var currentRow = dataTable.Rows[i];
 
-                using var cmd = Conn.CreateCommand() as DbCommand;
+                using var cmd = Conn.CreateCommand();
                 cmd.CommandType = System.Data.CommandType.StoredProcedure;
                 cmd.CommandText = functionConfig.StoreFunctionName;
 
@@ -139,7 +139,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
                 ))
                 throw new Exception("Function are only supported for SQL Server at this moment.");
 
-            var Conn = @this.Connection as DbConnection;
+            var Conn = @this.Connection;
 
             var myDBmodel = DbContextExtensions.GetModel(context);
             mySchemaEntity = myDBmodel.ConceptualModel.EntityTypes.Find(x => x.Name == entityType.Name);
@@ -290,7 +290,7 @@ using Z.EntityFramework.Extensions.Core.SchemaObjectModel;
                 ))
                 throw new Exception("Function are only supported for SQL Server at this moment.");
 
-            var Conn = @this.Connection as DbConnection;
+            var Conn = @this.Connection;
 
             var myDBmodel = DbContextExtensions.GetModel(context);
             mySchemaEntity = myDBmodel.ConceptualModel.EntityTypes.Find(x => x.Name == entityType.Name);

@@ -259,8 +259,8 @@ internal class InformationSchemaProvider : OracleSchemaReader
 
                             // Precision and scale may be DBNull for non-numeric columns; they are
                             // stored as 0 then.
-                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
-                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : null;
+                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : null;
 
                             var databaseTypeToTypeProp = row["TypeName"].ToString();  
                             column.Precision = precision ?? 0;

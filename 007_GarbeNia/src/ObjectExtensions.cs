@@ -35,7 +35,7 @@ internal static class ObjectExtensions
 						return (T0)converter.ConvertFrom(@this);
 					}
 				}
-				if (@this == (object)global::System.DBNull.Value)
+				if (@this == global::System.DBNull.Value)
 				{
 					return (T0)(object)null;
 				}
@@ -71,7 +71,7 @@ internal static class ObjectExtensions
 						return converter.ConvertFrom(@this);
 					}
 				}
-				if (@this == (object)global::System.DBNull.Value)
+				if (@this == global::System.DBNull.Value)
 				{
 					return null;
 				}
@@ -103,7 +103,7 @@ internal static class ObjectExtensions
 				// 21000, leaving room to grow without a resize.
 				if (size > exactSizeLimit)
 				{
-					size = roundTo * (int)global::System.Math.Ceiling((double)size / (double)roundTo);
+					size = roundTo * (int)global::System.Math.Ceiling((double)size / roundTo);
 				}
 			}
 			// Presizing applies only from 1000 items; smaller or unknown counts fall back to

@@ -11,6 +11,6 @@ internal static class StringExtensions
 		global::System.Xml.Serialization.XmlSerializer serializer = new global::System.Xml.Serialization.XmlSerializer(typeof(T0));
 		global::System.IO.StringReader reader = new global::System.IO.StringReader(@this);
 		global::System.Xml.XmlReaderSettings settings = new global::System.Xml.XmlReaderSettings { DtdProcessing = global::System.Xml.DtdProcessing.Prohibit, XmlResolver = null };
-		return (T0)serializer.Deserialize(global::System.Xml.XmlReader.Create((global::System.IO.TextReader)reader, settings));
+		return (T0)serializer.Deserialize(global::System.Xml.XmlReader.Create(reader, settings));
 	}
 }

@@ -250,7 +250,7 @@ class TableSchemaLoader : BulkSchemaProvider
                     // resolves it.
                     var ownerParameter = cmd.CreateParameter();
                     ownerParameter.ParameterName = "owner";
-                    ownerParameter.Value = tableName.Contains(".") ? (object)tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
+                    ownerParameter.Value = tableName.Contains(".") ? tableName.Replace("\"", "").Split('.')[0] : DBNull.Value;
                     cmd.Parameters.Add(ownerParameter);
 
                     cmd.CommandText = string.Format(@"

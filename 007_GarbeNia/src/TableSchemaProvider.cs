@@ -160,8 +160,8 @@ class TableSchemaProvider : OracleSchemaReader
                                 DbType = (int)row["ProviderType"],
                                 IsNullable = row["AllowDBNull"].ToString() != "False",
                             };
-                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : (int?)null;
-                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : (int?)null;
+                            int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : null;
+                            int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : null;
 
                             // Provider types not listed here leave naa unset.
                             switch (providerType)

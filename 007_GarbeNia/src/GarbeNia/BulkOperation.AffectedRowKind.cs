@@ -29,7 +29,7 @@ public partial class BulkOperation : IDisposable
         {
             // Casting both sides to object forces a reference comparison, bypassing any overloaded
             // equality; only the same Column instance counts as excluded.
-            return (object)i.SchemaColumn != (object)Column;
+            return i.SchemaColumn != Column;
         }
     }
 

@@ -697,10 +697,10 @@ namespace GarbeNia
                     Context.ColumnMappingList.AddRange(ObjectMappings.Cast<ColumnMapping>());
 
                 if (BasicColumnMappings != null)
-                    Context.ColumnMappingList.AddRange(BasicColumnMappings.Select(x => (ColumnMapping)x));
+                    Context.ColumnMappingList.AddRange(BasicColumnMappings.Select(x => x));
 
                 if (ColumnSourceEntries != null)
-                    Context.ColumnMappingList.AddRange(ColumnSourceEntries.Select(x => (ColumnMapping)x));
+                    Context.ColumnMappingList.AddRange(ColumnSourceEntries.Select(x => x));
 
                 isSuccess = true;
             }
