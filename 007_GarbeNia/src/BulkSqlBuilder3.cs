@@ -787,12 +787,10 @@ internal class BulkSqlBuilder3
 
         if (context.Operation.ActionType == BulkOperationActionType.Insert)
         {
-            var result = string.Join(", ", context.Operation.Context.InputColumns.Select(i => i.DbTypeName));
-            return result;
+            return string.Join(", ", context.Operation.Context.InputColumns.Select(i => i.DbTypeName));
         }
 
-        var result2 = string.Join(", ", context.Operation.Context.InputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
-        return result2;
+        return string.Join(", ", context.Operation.Context.InputColumns.Select(i => "DestinationTable." + i.DbTypeName + " AS " + i.ColumnName));
     }
 
     /// <summary>

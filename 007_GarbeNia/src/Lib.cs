@@ -32,8 +32,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
             }
             // retryAttempt is passed on so a failure while merging can resume the retry count
             // instead of starting again at zero.
-            var result = MergeResultTables(dataSet, command, operation, retryAttempt);
-            return result;
+            return MergeResultTables(dataSet, command, operation, retryAttempt);
         }
         catch (DbException ex)
         {
@@ -241,8 +240,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
                     if (wrappedAdapter != null) wrappedAdapter.Dispose();
                 }
             }
-            var result = MergeResultTables(dataSet, command, operation, retryAttempt);
-            return result;
+            return MergeResultTables(dataSet, command, operation, retryAttempt);
         }
         catch (DbException ex)
         {

@@ -134,8 +134,7 @@ internal static class ModelResourceExtensions
                 {
                     using (var reader = new StreamReader(resourceStream))
                     {
-                        var result = reader.ReadToEnd();
-                        return result;
+                        return reader.ReadToEnd();
                     }
                 }
             }
@@ -159,8 +158,7 @@ internal static class ModelResourceExtensions
                     {
                         using (var reader = new StreamReader(resourceStream))
                         {
-                            var result = reader.ReadToEnd();
-                            return result;
+                            return reader.ReadToEnd();
                         }
                     }
                 }
@@ -283,8 +281,7 @@ internal static class ModelResourceExtensions
                 {
                     using (var reader = new StreamReader(resourceStream))
                     {
-                        var result = reader.ReadToEnd();
-                        return result;
+                        return reader.ReadToEnd();
                     }
                 }
             }
@@ -306,8 +303,7 @@ internal static class ModelResourceExtensions
                     {
                         using (var reader = new StreamReader(resourceStream))
                         {
-                            var result = reader.ReadToEnd();
-                            return result;
+                            return reader.ReadToEnd();
                         }
                     }
                 }
@@ -532,8 +528,7 @@ internal static class ModelResourceExtensions
                 {
                     using (var reader = new StreamReader(resourceStream))
                     {
-                        var result = reader.ReadToEnd();
-                        return result;
+                        return reader.ReadToEnd();
                     }
                 }
             }
@@ -555,8 +550,7 @@ internal static class ModelResourceExtensions
                     {
                         using (var reader = new StreamReader(resourceStream))
                         {
-                            var result = reader.ReadToEnd();
-                            return result;
+                            return reader.ReadToEnd();
                         }
                     }
                 }
