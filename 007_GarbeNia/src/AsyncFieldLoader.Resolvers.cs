@@ -53,7 +53,7 @@ internal partial class AsyncFieldLoader
 
         /// <summary>
         /// Expects a DbSetClause whose Property is a DbPropertyExpression. Other clause shapes
-        /// throw InvalidCastException, and an unknown name throws from the ebf lookup.
+        /// throw InvalidCastException, and an unknown name throws from the PropertiesByName lookup.
         /// </summary>
         internal EdmProperty ResolveClauseProperty(DbModificationClause clause)
         {
@@ -118,7 +118,7 @@ internal partial class AsyncFieldLoader
                     object value = row[column.Key];
 
                     // Conversion applies only to non-null values whose column has a recorded type.
-                    // Any recorded type other than DbGeometry and ejf.Value is parsed as
+                    // Any recorded type other than DbGeometry and HierarchyIdType.Value is parsed as
                     // DbGeography, so ColumnTypes must list only spatial columns.
                     if (SkipConversion && value != DBNull.Value)
                     {
@@ -182,7 +182,7 @@ internal partial class AsyncFieldLoader
         {
             foreach (KeyValuePair<string, int> column in ColumnOrdinals)
             {
-                // ebe is indexed by the same ordinal as ColumnOrdinals. Only computed columns are
+                // Source.Properties is indexed by the same ordinal as ColumnOrdinals. Only computed columns are
                 // copied in this pass, and key columns follow in the second loop.
                 if (!Source.Properties[column.Value].IsStoreGeneratedComputed)
                 {
@@ -304,7 +304,7 @@ internal partial class AsyncFieldLoader
         internal void Execute32(GarbeNia.BulkOperation operation)
         {
             // Connection and Transaction are cleared first so that a non-null Connection at the
-            // check below can only come from bgf, the global builder or the per-call callback. The
+            // check below can only come from ApplyBulkOperationOptions, the global builder or the per-call callback. The
             // callback runs last, so its settings win.
             operation.Connection = null;
             operation.Transaction = null;
@@ -415,7 +415,7 @@ internal partial class AsyncFieldLoader
                     if (currentTransaction != null)
                     {
                         // An enlistment failure of any kind is swallowed, and the code falls back
-                        // to cfz, the same call used when there is no ambient transaction.
+                        // to DatabaseExtensions.BeginTransaction, the same call used when there is no ambient transaction.
                         try
                         {
                             operation.Connection.EnlistTransaction(currentTransaction);

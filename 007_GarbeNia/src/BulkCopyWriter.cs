@@ -41,7 +41,7 @@ internal class BulkCopyWriter : BulkSqlProvider
         dynamic mySqlBulkCopy = ProviderBulkCopyHelper.CreateMySqlBulkCopy(bulkOperation, s, @as);
         mySqlBulkCopy.BulkCopyTimeout = bulkOperation.Context.TimeoutSeconds;
         mySqlBulkCopy.DestinationTableName = bulkOperation.Context.TargetName;
-        // The igo flag chooses which of the two column lists drives both the column mapping and
+        // The InsertKeepIdentity flag chooses which of the two column lists drives both the column mapping and
         // the reader. The two must come from the same list so that mapping index n matches reader
         // column n.
         var mapping = i.Operation.InsertKeepIdentity ? bulkOperation.Context.ExpressionColumns : bulkOperation.Context.SkippedColumns;

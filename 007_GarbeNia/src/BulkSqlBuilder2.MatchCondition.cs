@@ -39,7 +39,7 @@ internal partial class BulkSqlBuilder2
             if (i.Operation.UseRowNumberCondition && i.Operation.Context.ConvertedColumns.Count > 0)
             {
                 // Inside the Insert branch the ActionType test is always false, so the choice
-                // rests on igo alone: ExpressionColumns when igo is set, SkippedColumns otherwise.
+                // rests on InsertKeepIdentity alone: ExpressionColumns when InsertKeepIdentity is set, SkippedColumns otherwise.
                 var statement1 = (i.Operation.ActionType != BulkOperationActionType.Insert || !i.Operation.InsertKeepIdentity) ? i.Operation.Context.SkippedColumns : i.Operation.Context.ExpressionColumns;
                 // The filter is added only when every converted column has a DbTypeName match in
                 // the chosen list. ConvertedColumns is non-empty here, so All cannot pass on an
@@ -73,7 +73,7 @@ internal partial class BulkSqlBuilder2
 
             if (i.Operation.UseRowNumberCondition && i.Operation.Context.ConvertedColumns.Count > 0)
             {
-                // Same rule as Insert, but gated by igp.
+                // Same rule as Insert, but gated by MergeKeepIdentity.
                 var statement1 = (i.Operation.ActionType != BulkOperationActionType.Merge || !i.Operation.MergeKeepIdentity) ? i.Operation.Context.SkippedColumns : i.Operation.Context.ExpressionColumns;
                 if (i.Operation.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
                 {
@@ -101,7 +101,7 @@ internal partial class BulkSqlBuilder2
 
             if (i.Operation.UseRowNumberCondition && i.Operation.Context.ConvertedColumns.Count > 0)
             {
-                // Same rule as Insert, but gated by igq.
+                // Same rule as Insert, but gated by SynchronizeKeepIdentity.
                 var statement1 = (i.Operation.ActionType != BulkOperationActionType.Synchronize || !i.Operation.SynchronizeKeepIdentity) ? i.Operation.Context.SkippedColumns : i.Operation.Context.ExpressionColumns;
                 if (i.Operation.Context.ConvertedColumns.All(i => statement1.Any(j => j.DbTypeName.Equals(i.DbTypeName))))
                 {

@@ -168,7 +168,7 @@ internal partial class BulkSqlBuilder2
             string by = @as.Replace("@(Model.TemporaryTableName)", i.TemporaryTableName);
             string @do = "@(Model.PrimaryKeysName)";
             string dr = ",";
-            // An empty mrk list leaves GROUP BY with nothing after it, so at least one key column
+            // An empty ConvertedColumns list leaves GROUP BY with nothing after it, so at least one key column
             // is required for the count query to be valid.
             System.Collections.Generic.List<ColumnMappingState> ds = i.Operation.Context.ConvertedColumns;
             System.Func<ColumnMappingState, string> @if = ColumnSqlFormatters.ColumnFormatterCache01;
@@ -185,19 +185,19 @@ internal partial class BulkSqlBuilder2
     }
     public void BuildBulkMergeCommand(BulkContext i, DbCommand s)
     {
-        // The template is built only on the first call and reused after that. Changes to igr, iga,
-        // ihc or the delete filter formula after the first build are not picked up. Only the
+        // The template is built only on the first call and reused after that. Changes to UseSelectOnly, UseRowNumberCondition,
+        // QueryHint or the delete filter formula after the first build are not picked up. Only the
         // replacements on the last line run on every call.
         if (string.IsNullOrEmpty(PendingCommandSql))
         {
             {
                 BulkOperation @as = i.Operation;
                 // by means the affected rows must be returned, either for row-count validation or
-                // because msi is set.
+                // because Context.IsTransactional is set.
                 bool by = @as.RequiresRowsAffectedValidation || @as.Context.IsTransactional;
                 if (@as.UseSelectOnly)
                 {
-                    // The igr path only reads rows back and never deletes. Without a reason to
+                    // The UseSelectOnly path only reads rows back and never deletes. Without a reason to
                     // return rows it would produce nothing useful, so it fails instead.
                     if (!by)
                     {
@@ -211,7 +211,7 @@ internal partial class BulkSqlBuilder2
                 }
                 else
                 {
-                    // The OUTPUT form is used only when rows must be returned. Otherwise msj.nbd
+                    // The OUTPUT form is used only when rows must be returned. Otherwise Context.SchemaTable.UseMergeStatement
                     // chooses between a MERGE and a DELETE with an INNER JOIN; neither of these
                     // returns rows.
                     string dr = (by == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
@@ -242,7 +242,7 @@ FROM @(Model.DestinationTableName) AS DestinationTable @(IsTablock)
 INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJoin) @(Model.RowNumberCondition) @(Model.ConcurrencyCondition)
 @(Model.QueryHint)
 ;");
-                    // With iga set, only the staging row whose ZZZ_Row_Number is 1 acts for each
+                    // With UseRowNumberCondition set, only the staging row whose ZZZ_Row_Number is 1 acts for each
                     // key, so the staging source must carry that column. In the DELETE template
                     // the text joins the ON clause; in the MERGE templates it follows WHEN
                     // MATCHED. The trailing space keeps it apart from the concurrency condition
@@ -256,7 +256,7 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                         oeh = @"";
                     }
                     dr = obj.Replace(oef, oeh);
-                    // Output columns are filled in here only when row-count validation or msi is
+                    // Output columns are filled in here only when row-count validation or Context.IsTransactional is
                     // requested.
                     if (by)
                     {
@@ -267,7 +267,7 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                 }
             }
             // Every staging reference is wrapped in a filtered SELECT, so only staging rows that
-            // pass the formula drive the statement. This covers the igr read-back as well.
+            // pass the formula drive the statement. This covers the UseSelectOnly read-back as well.
             // string.Replace does not rescan its result, so each wrapper keeps one inner
             // @(Model.StagingTable) placeholder instead of nesting endlessly.
             if (!string.IsNullOrEmpty(i.Operation.DeleteStagingTableFilterFormula))
@@ -280,7 +280,7 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
         // the text it returns. An explicit TableHintSql overrides UseTableLock for both hint
         // slots. Otherwise the HOLDLOCK slot (MERGE and SELECT targets) and the TABLOCK slot
         // (DELETE, UPDATE and INSERT targets) get their hint only when UseTableLock is set. The PK
-        // name drops dots, so an mfb of "a.b" gives the output table "a.bz" and the PK name "abz".
+        // name drops dots, so a TemporaryTableName of "a.b" gives the output table "a.bz" and the PK name "abz".
         s.CommandText = FormatCommandText(i, s, PendingCommandSql).Replace("@(Model.DestinationTableName)", i.Operation.Context.TargetName).Replace("@(Model.OutputTableName)", i.TemporaryTableName + "z").Replace("@(Model.OutputTableNamePK)", i.TemporaryTableName.Replace(".", "") + "z").Replace("@(IsLock)", string.IsNullOrEmpty(i.Operation.TableHintSql) ? (i.Operation.UseTableLock ? "WITH (HOLDLOCK)" : "") : i.Operation.TableHintSql).Replace("@(IsTablock)", string.IsNullOrEmpty(i.Operation.TableHintSql) ? (i.Operation.UseTableLock ? "WITH (TABLOCK)" : "") : i.Operation.TableHintSql);
     }
 }

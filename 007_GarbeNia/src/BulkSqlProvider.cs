@@ -196,7 +196,7 @@ class BulkSqlProvider : BulkExecutor
         {
             var indexTable  = new System.Data.DataTable();
             // For transactional runs, the ZZZ_Index values of the first table, followed by those
-            // of the INSERT rows, are kept in mey.
+            // of the INSERT rows, are kept in OutputTable.
             if (bulkContext.Operation.Context.IsTransactional)
             {
                 indexTable.Columns.Add(new System.Data.DataColumn("ZZZ_Index"));
@@ -211,9 +211,9 @@ class BulkSqlProvider : BulkExecutor
             }
 
             var remainingIndexes = new HashSet<int>();
-            // Every position from mev to meu, both ends included, starts out as "not yet matched".
+            // Every position from CurrentIndex to MaxIndex, both ends included, starts out as "not yet matched".
             // UPDATE rows remove their own ZZZ_Index below, so what remains are the positions the
-            // INSERT rows must fill. For example, mev = 10 and meu = 14 give {10, 11, 12, 13, 14};
+            // INSERT rows must fill. For example, CurrentIndex = 10 and MaxIndex = 14 give {10, 11, 12, 13, 14};
             // if UPDATE rows carry 11 and 13, then {10, 12, 14} remain.
             for (int position = bulkContext.CurrentIndex; position <= bulkContext.MaxIndex; position++)
             {
@@ -275,7 +275,7 @@ class BulkSqlProvider : BulkExecutor
             if (bulkContext.Operation.Context.IsTransactional)
             {
                 bulkContext.OutputTable = resultTable;
-                // For an Update that returned two tables, mey is given the first table instead of
+                // For an Update that returned two tables, OutputTable is given the first table instead of
                 // the result table.
                 if (dataSet.Tables.Count == 2 && bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Update)
                 {
@@ -289,7 +289,7 @@ class BulkSqlProvider : BulkExecutor
                 {
                     var bulkOperation = bulkContext.Operation;
                     // Outside the Merge branch, an INSERT row's entity is found from its position
-                    // in the result table, offset by mev. For example, mev = 100 and rowIndex = 3
+                    // in the result table, offset by CurrentIndex. For example, CurrentIndex = 100 and rowIndex = 3
                     // give entity 103. Reordering or filtering resultTable before this loop would
                     // write values into the wrong entities.
                     int index = bulkContext.CurrentIndex + rowIndex;
@@ -397,7 +397,7 @@ class BulkSqlProvider : BulkExecutor
 
     public override void FinishMergeCommand(BulkContext bulkContext, System.Data.Common.DbCommand command)
     {
-        // A Synchronize with meu at -1 or below has no rows in this batch, so nothing is run.
+        // A Synchronize with MaxIndex at -1 or below has no rows in this batch, so nothing is run.
         if (bulkContext.Operation.ActionType == GarbeNia.BulkOperationActionType.Synchronize && bulkContext.MaxIndex <= -1) return;
 
         if (bulkContext.Operation.RequiresRowsAffectedValidation || (bulkContext.Operation.Context.DefaultColumns.Count > 0 && bulkContext.Operation.ActionType != GarbeNia.BulkOperationActionType.Delete))
@@ -435,7 +435,7 @@ class BulkSqlProvider : BulkExecutor
                 }
 
 
-                // When hxq is set, UPDATE rows are dropped from the action table once resolved, so
+                // When IgnoreOnMergeUpdate is set, UPDATE rows are dropped from the action table once resolved, so
                 // only INSERT rows flow on. Rows are first collected and then removed, because
                 // removing rows while indexing through them would skip entries.
                 if (bulkContext.Operation.IgnoreOnMergeUpdate)

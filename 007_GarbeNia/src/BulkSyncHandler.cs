@@ -12,7 +12,7 @@ internal class BulkSyncHandler : BulkExecutor
 {
     /// <summary>
     /// Builds the empty source key table and the destination snapshot. The column order of
-    /// sourceDataTable must follow mrk in the same order as the SELECT list below, because keys are
+    /// sourceDataTable must follow ConvertedColumns in the same order as the SELECT list below, because keys are
     /// later compared column by column as joined strings.
     /// </summary>
     public override void OnActionStarting(BulkContext context)
@@ -26,7 +26,7 @@ internal class BulkSyncHandler : BulkExecutor
                 sourceDataTable.Columns.Add(columnMap.DbTypeName);
             }
 
-            // When mrl has entries, a second table is prepared, and the snapshot also selects
+            // When MatchedColumns has entries, a second table is prepared, and the snapshot also selects
             // those columns under SubsetPrefix aliases. That lets them be told apart from key
             // columns by name later on.
             bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
@@ -47,7 +47,7 @@ internal class BulkSyncHandler : BulkExecutor
             // the DestinationTable alias.
             string countCommandText = "SELECT DISTINCT @(Model.PrimaryKeys) FROM @(Model.DestinationTable) DestinationTable @(Model.DestinationTableFilterFormula)";
             string primaryKeysRaw = string.Join(", ", context.Operation.Context.ConvertedColumns.Select(x => x.DbTypeName));
-            // Example: keys A, B and one mrl column C with collation name c give "A, B, C AS " +
+            // Example: keys A, B and one MatchedColumns column C with collation name c give "A, B, C AS " +
             // SubsetPrefix + "c".
             string primaryKeys = primaryKeysRaw +
                 (isUpdateInsert ? ", " + string.Join(", ", context.Operation.Context.MatchedColumns.Select(x => x.DbTypeName + " AS " + SubsetOperationBase.SubsetPrefix + x.CollationName)) : "");
@@ -62,7 +62,7 @@ internal class BulkSyncHandler : BulkExecutor
                 .Replace("@(Model.DestinationTable)", context.Operation.Context.TargetName)
                 .Replace("@(Model.DestinationTableFilterFormula)", destinationTableFilterFormula);
 
-            // The command shares the bulk transaction in mfc, so the snapshot sees uncommitted
+            // The command shares the bulk transaction in context.Transaction, so the snapshot sees uncommitted
             // changes made earlier in the same transaction.
             var cmd = context.ConnectionHandle.Connection.CreateCommand();
             cmd.CommandTimeout = context.Operation.Context.TimeoutSeconds;
@@ -76,7 +76,7 @@ internal class BulkSyncHandler : BulkExecutor
 
     /// <summary>
     /// Works out which destination rows to delete. It takes every snapshot key, removes those that
-    /// also occur in the source, keeps back rows protected by the mrl check, and then deletes or
+    /// also occur in the source, keeps back rows protected by the MatchedColumns check, and then deletes or
     /// soft-deletes what is left.
     /// </summary>
     public override void OnSynchronizeCompleted(BulkContext context)
@@ -112,7 +112,7 @@ internal class BulkSyncHandler : BulkExecutor
                         if (isUpdateInsert)
                         {
                             // SubsetPrefix columns are not part of the key and are left out, so
-                            // the key string matches the source table, which has only mrk columns.
+                            // the key string matches the source table, which has only ConvertedColumns columns.
                             if (context.Operation.Context.MatchedColumns.Select(x => SubsetOperationBase.SubsetPrefix + x.CollationName).Contains(dc.ColumnName, System.StringComparer.OrdinalIgnoreCase))
                             {
                                 continue;
@@ -160,8 +160,8 @@ internal class BulkSyncHandler : BulkExecutor
 
         {
             bool isUpdateInsert = context.Operation.Context.MatchedColumns.Count > 0;
-            // With mrl columns present, deletion is limited further. Destination rows are grouped
-            // by their subset values, and any group whose subset key is not in the mff table is
+            // With MatchedColumns columns present, deletion is limited further. Destination rows are grouped
+            // by their subset values, and any group whose subset key is not in the SqlBulkDataTable table is
             // taken out of rowsToDelete.
             if (isUpdateInsert)
             {
@@ -201,7 +201,7 @@ internal class BulkSyncHandler : BulkExecutor
                         }
                     }
 
-                    // The columns of mff are the SubsetPrefix names in mrl order. The joined
+                    // The columns of SqlBulkDataTable are the SubsetPrefix names in MatchedColumns order. The joined
                     // values line up with the destination grouping key only because both follow
                     // that order.
                     if (updateInsertDestinationDataTable.Rows.Count > 0)
@@ -671,11 +671,11 @@ internal class BulkSyncHandler : BulkExecutor
         foreach (System.Data.DataRow dr in autoSyncRows)
         {
             // "ZZZ_Index" must come back in the output and must convert to Int32. It addresses the
-            // entity inside meo.
+            // entity inside CurrentData.
             int index = System.Convert.ToInt32(dr["ZZZ_Index"]);
             foreach (var columnMap in bulk.Context.DefaultColumns)
             {
-                // Each mrb column is read as CollationName + "_zzzinserted". The output must
+                // Each DefaultColumns column is read as CollationName + "_zzzinserted". The output must
                 // project the columns under that suffix.
                 object value = dr[columnMap.CollationName + "_zzzinserted"];
                 context.CurrentData.SetValue(index, columnMap.Reference, value);
@@ -700,7 +700,7 @@ internal class BulkSyncHandler : BulkExecutor
     }
 
     /// <summary>
-    /// The command's result sets are read only when audit validation is on, or when mrb is
+    /// The command's result sets are read only when audit validation is on, or when DefaultColumns is
     /// non-empty and the action is not Delete. Otherwise the command runs as a plain non-query.
     /// </summary>
     public override void FinishDeleteCommand(

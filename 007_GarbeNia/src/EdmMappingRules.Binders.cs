@@ -13,7 +13,7 @@ internal partial class EdmMappingRules
             var matcher = new EdmMappingRules.NavigationRoleMatcher();
             matcher.navigation = i;
             // The relationship name is resolved the same way as other type names before it is used
-            // as a key in nyx.
+            // as a key in AssociationsDictionary.
             var relationshipName = TypeResolver.GetLastPart(matcher.navigation.Relationship, ".");
             var relationship = ModelSchema.AssociationsDictionary[relationshipName];
             // Single throws unless exactly one end carries the role, so a missing or duplicated
@@ -44,7 +44,7 @@ internal partial class EdmMappingRules
 
         internal void BindPropertyRef(Z.EntityFramework.Extensions.Core.SchemaObjectModel.PropertyRefElement i)
         {
-            // The referenced name must exist in nzd, otherwise the indexer throws.
+            // The referenced name must exist in PropertiesByName, otherwise the indexer throws.
             i.Property = entityType.PropertiesByName[i.Name];
         }
     }

@@ -35,8 +35,8 @@ using GarbeNia.Internal;
             foreach (KeyValuePair<string, GarbeNia.Internal.InformationSchema.Table> keyValuePair in dictionary)
             {
                 GarbeNia.Internal.InformationSchema.Table value = keyValuePair.Value;
-                // The first column with a given name goes into nal, and every later column with
-                // the same name is recorded in naq.
+                // The first column with a given name goes into ColumnsByNameInsensitive, and every later column with
+                // the same name is recorded in DuplicateNames.
                 foreach (GarbeNia.Internal.InformationSchema.Column column in value.Columns)
                 {
                     value.ColumnsByName.Add(column.Name, column);
@@ -255,7 +255,7 @@ using GarbeNia.Internal;
                                         {
                                             GarbeNia.Internal.InformationSchema.Column identityColumn = table.Columns.Where((GarbeNia.Internal.InformationSchema.Column m) => m.Name == identityReader.GetString(0)).FirstOrDefault<GarbeNia.Internal.InformationSchema.Column>();
                                             int isIdentity = identityReader.GetInt32(1);
-                                            // A later match replaces an earlier one in naj, so the
+                                            // A later match replaces an earlier one in IdentityColumn, so the
                                             // table keeps only the last identity column reported.
                                             if (identityColumn != null && isIdentity == 1)
                                             {

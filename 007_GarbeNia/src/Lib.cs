@@ -195,7 +195,7 @@ internal class ReaderContext : TableSchemaProvider
     }
 }
 /// <summary>
-/// Same flow as BulkOperationExecutor2 but uses the npw and nwt unwrappers for the connection and
+/// Same flow as BulkOperationExecutor2 but uses the ConnectionUnwrapper2 and TransactionHelper unwrappers for the connection and
 /// transaction.
 /// </summary>
 internal class TypedBulkOperationExecutor : BulkCopyProvider
@@ -293,7 +293,7 @@ internal class OracleExecutorFactory : SqlBulkProvider
 internal static class OracleConnectionUnwrapper
 {
     /// <summary>
-    /// Uses the npw unwrapper, matching TypedBulkOperationExecutor rather than ConnectionUnwrapper.
+    /// Uses the ConnectionUnwrapper2 unwrapper, matching TypedBulkOperationExecutor rather than ConnectionUnwrapper.
     /// </summary>
     public static DbConnection UnwrapConnection(DbConnection connection)
     {

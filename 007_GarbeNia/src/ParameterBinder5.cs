@@ -1,5 +1,5 @@
 /// <summary>
-/// Hook whose jvr binds parameters through the provider-specific PostgreSQL type setter.
+/// Hook whose ValueSetter binds parameters through the provider-specific PostgreSQL type setter.
 /// </summary>
 internal class ParameterBinder5 : CommandHooks {
     public ParameterBinder5() {

@@ -97,8 +97,8 @@ class TableSchemaProvider : OracleSchemaReader
                 // Add throws on a duplicate name, so this map assumes the reader returns each
                 // column name once per table.
                 table.ColumnsByName.Add(column.Name, column);
-                // nak keeps every column by name; a repeated name is recorded once in naq and only
-                // its first column stays in nal.
+                // ColumnsByName keeps every column by name; a repeated name is recorded once in DuplicateNames and only
+                // its first column stays in ColumnsByNameInsensitive.
                 if ((table.ColumnsByNameInsensitive.ContainsKey(column.Name)))
                 {
                     table.DuplicateNames.Add(column.Name);
@@ -163,7 +163,7 @@ class TableSchemaProvider : OracleSchemaReader
                             int? precision = row["NumericPrecision"] != DBNull.Value ? Convert.ToInt32(row["NumericPrecision"]) : null;
                             int? scale = row["NumericScale"] != DBNull.Value ? Convert.ToInt32(row["NumericScale"]) : null;
 
-                            // Provider types not listed here leave naa unset.
+                            // Provider types not listed here leave TypeDefinition unset.
                             switch (providerType)
                             {
                                 case 101:

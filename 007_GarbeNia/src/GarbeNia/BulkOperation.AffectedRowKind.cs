@@ -58,7 +58,7 @@ public partial class BulkOperation : IDisposable
 
         internal bool Matches(ColumnMappingState i)
         {
-            // The null check must stay before reading Mapping.oat, so an entry without Mapping
+            // The null check must stay before reading Mapping.IsAutoMapped, so an entry without Mapping
             // fails the match instead of throwing.
             return i.Reference.ToString() == Reference.Reference.ToString()
                 && i.SchemaColumn.Name == Reference.SchemaColumn.Name

@@ -410,15 +410,15 @@ namespace GarbeNia {
 
         /// <summary>
         /// Finds the mapping states that correspond to a template mapping, meaning same reference
-        /// and same schema column, and that have oat set on their Mapping.
+        /// and same schema column, and that have IsAutoMapped set on their Mapping.
         /// </summary>
         private sealed class ColumnTemplateFilter {
             public ColumnMappingState Template;
 
             internal bool MatchesTemplate(ColumnMappingState i) {
                 // Matches only when the Reference text and the schema column name both equal the
-                // template's, and the mapping exists with oat set. The null check comes before
-                // oat, so a state without a Mapping is rejected instead of throwing. The other
+                // template's, and the mapping exists with IsAutoMapped set. The null check comes before
+                // IsAutoMapped, so a state without a Mapping is rejected instead of throwing. The other
                 // ColumnTemplateFilter classes and ColumnMappingBuilder use this same test.
                 return i.Reference.ToString() == Template.Reference.ToString()
                     && i.SchemaColumn.Name == Template.SchemaColumn.Name

@@ -22,7 +22,7 @@ namespace GarbeNia
 		}
 
 		/// <summary>
-		/// Starts from every sized column whose schema column has lxn set, then takes out the named
+		/// Starts from every sized column that is not a primary key, then takes out the named
 		/// ones. Names that match nothing leave the list unchanged.
 		/// </summary>
 		private void ResolveIgnoreOnSynchronizeMatchedAndCondition()

@@ -34,7 +34,7 @@ namespace GarbeNia
                         var member = sourceState.Target.Members.Last();
                         string columnName = null;
 
-                        // An explicit entry in oak for the full path wins over name lookup.
+                        // An explicit entry in ColumnNameOverrides for the full path wins over name lookup.
                         // Otherwise the member's own column name is used only if it exists in the
                         // table, else the dotted path itself (for example "Address.City") is tried
                         // as the column name.
@@ -107,7 +107,7 @@ namespace GarbeNia
                                     // parent "Address" and property "City" give "Address.City".
                                     var nestedPath = sourceState.Target.ToString() + "." + property.Name;
 
-                                    // Same precedence as for the parent: an oak entry for the
+                                    // Same precedence as for the parent: a ColumnNameOverrides entry for the
                                     // child path comes first.
                                     if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(nestedPath))
                                     {
