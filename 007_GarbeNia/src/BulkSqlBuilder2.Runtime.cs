@@ -164,23 +164,23 @@ internal partial class BulkSqlBuilder2
             // whatever CommandText already holds. The last SELECT returns countGroupBy and count;
             // with 10 staging rows of which two repeat a key already present, that gives 8 and 10,
             // and any difference means duplicate keys.
-            string @as = CountDistinctKeysSql;
-            string by = @as.Replace("@(Model.TemporaryTableName)", i.TemporaryTableName);
-            string @do = "@(Model.PrimaryKeysName)";
-            string dr = ",";
+            string countSql = CountDistinctKeysSql;
+            string tableSql = countSql.Replace("@(Model.TemporaryTableName)", i.TemporaryTableName);
+            string keysPlaceholder = "@(Model.PrimaryKeysName)";
+            string separator = ",";
             // An empty ConvertedColumns list leaves GROUP BY with nothing after it, so at least one key column
             // is required for the count query to be valid.
-            System.Collections.Generic.List<ColumnMappingState> ds = i.Operation.Context.ConvertedColumns;
-            System.Func<ColumnMappingState, string> @if = ColumnSqlFormatters.ColumnFormatterCache01;
+            System.Collections.Generic.List<ColumnMappingState> keyColumns = i.Operation.Context.ConvertedColumns;
+            System.Func<ColumnMappingState, string> formatter = ColumnSqlFormatters.ColumnFormatterCache01;
             // The delegate is created once and kept in a static cache. Two threads may both create
             // it, but both wrap the same method and format the same way.
-            if (@if == null)
+            if (formatter == null)
             {
-                @if = new System.Func<ColumnMappingState, string>(ColumnSqlFormatters.Instance.StagingColumnName);
-                ColumnSqlFormatters.ColumnFormatterCache01 = @if;
+                formatter = new System.Func<ColumnMappingState, string>(ColumnSqlFormatters.Instance.StagingColumnName);
+                ColumnSqlFormatters.ColumnFormatterCache01 = formatter;
             }
-            @as = by.Replace(@do, string.Join(dr, ds.Select(@if)));
-            s.CommandText += @as;
+            countSql = tableSql.Replace(keysPlaceholder, string.Join(separator, keyColumns.Select(formatter)));
+            s.CommandText += countSql;
         }
     }
     public void BuildBulkMergeCommand(BulkContext i, DbCommand s)
@@ -191,15 +191,15 @@ internal partial class BulkSqlBuilder2
         if (string.IsNullOrEmpty(PendingCommandSql))
         {
             {
-                BulkOperation @as = i.Operation;
-                // by means the affected rows must be returned, either for row-count validation or
+                BulkOperation operation = i.Operation;
+                // returnRows means the affected rows must be returned, either for row-count validation or
                 // because Context.IsTransactional is set.
-                bool by = @as.RequiresRowsAffectedValidation || @as.Context.IsTransactional;
-                if (@as.UseSelectOnly)
+                bool returnRows = operation.RequiresRowsAffectedValidation || operation.Context.IsTransactional;
+                if (operation.UseSelectOnly)
                 {
                     // The UseSelectOnly path only reads rows back and never deletes. Without a reason to
                     // return rows it would produce nothing useful, so it fails instead.
-                    if (!by)
+                    if (!returnRows)
                     {
                         throw new System.Exception(GarbeNia.ExceptionMessage.GeneralException);
                     }
@@ -214,7 +214,7 @@ internal partial class BulkSqlBuilder2
                     // The OUTPUT form is used only when rows must be returned. Otherwise Context.SchemaTable.UseMergeStatement
                     // chooses between a MERGE and a DELETE with an INNER JOIN; neither of these
                     // returns rows.
-                    string dr = (by == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
+                    string sql = (returnRows == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
 (
 @(Model.StagingTable)
@@ -228,7 +228,7 @@ OUTPUT
     @(Model.OutputDeleted)
 @(Model.OutputTable)
 @(Model.QueryHint)
-;" : ((@as.Context.SchemaTable.UseMergeStatement == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
+;" : ((operation.Context.SchemaTable.UseMergeStatement == true) ? @"MERGE INTO @(Model.DestinationTableName) @(IsLock) AS DestinationTable
 USING
 (
 @(Model.StagingTable)
@@ -247,23 +247,23 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
                     // the text joins the ON clause; in the MERGE templates it follows WHEN
                     // MATCHED. The trailing space keeps it apart from the concurrency condition
                     // that follows.
-                    string obj = dr.Replace(@"@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(i)).Replace(@"@(Model.ConcurrencyCondition)", BuildJoinCondition(i)).Replace(@"@(Model.RowNumberCondition)", @as.UseRowNumberCondition ? "AND ZZZ_Row_Number = 1 " : "");
-                    string oef = "@(Model.QueryHint)";
-                    string oeh = @as.QueryHint;
+                    string commandSql = sql.Replace(@"@(Model.PrimaryKeyStagingJoin)", GetPrimaryKeyJoin(i)).Replace(@"@(Model.ConcurrencyCondition)", BuildJoinCondition(i)).Replace(@"@(Model.RowNumberCondition)", operation.UseRowNumberCondition ? "AND ZZZ_Row_Number = 1 " : "");
+                    string hintPlaceholder = "@(Model.QueryHint)";
+                    string queryHint = operation.QueryHint;
                     // A null hint becomes empty so the placeholder text never reaches the server.
-                    if (oeh == null)
+                    if (queryHint == null)
                     {
-                        oeh = @"";
+                        queryHint = @"";
                     }
-                    dr = obj.Replace(oef, oeh);
+                    sql = commandSql.Replace(hintPlaceholder, queryHint);
                     // Output columns are filled in here only when row-count validation or Context.IsTransactional is
                     // requested.
-                    if (by)
+                    if (returnRows)
                     {
-                        dr = dr.Replace(@"@(Model.OutputDeleted)", BuildOutputSelect(i));
-                        dr = ApplyOutputClause(i, dr, true, false, false);
+                        sql = sql.Replace(@"@(Model.OutputDeleted)", BuildOutputSelect(i));
+                        sql = ApplyOutputClause(i, sql, true, false, false);
                     }
-                    PendingCommandSql = dr;
+                    PendingCommandSql = sql;
                 }
             }
             // Every staging reference is wrapped in a filtered SELECT, so only staging rows that
@@ -272,8 +272,8 @@ INNER JOIN (@(Model.StagingTable)) AS StagingTable ON @(Model.PrimaryKeyStagingJ
             // @(Model.StagingTable) placeholder instead of nesting endlessly.
             if (!string.IsNullOrEmpty(i.Operation.DeleteStagingTableFilterFormula))
             {
-                string ds = "SELECT * FROM  (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", i.Operation.DeleteStagingTableFilterFormula);
-                PendingCommandSql = PendingCommandSql.Replace("@(Model.StagingTable)", ds);
+                string filterSql = "SELECT * FROM  (\r\n@(Model.StagingTable)\r\n) AS StagingTable\r\nWHERE @(Model.FormulaWhereFilter)".Replace("@(Model.FormulaWhereFilter)", i.Operation.DeleteStagingTableFilterFormula);
+                PendingCommandSql = PendingCommandSql.Replace("@(Model.StagingTable)", filterSql);
             }
         }
         // These replacements run after FormatCommandText, so they also reach any placeholders in
