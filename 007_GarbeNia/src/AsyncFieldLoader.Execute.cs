@@ -58,12 +58,12 @@ internal partial class AsyncFieldLoader
     stateManager = getStateManager(objectContext);
     if ((stateManager != null))
     {
-      var by = getEntityAdapter(objectContext);
+      var entityAdapter = getEntityAdapter(objectContext);
       connectEntityConnection(
-          by,
+          entityAdapter,
           Z.EntityFramework.Extensions.DatabaseExtensions.GetEntityConnection(dbContext.Database));
-      setAcceptChangesDuringUpdate(by, false);
-      bulkTarget = createUpdateTranslator(by);
+      setAcceptChangesDuringUpdate(entityAdapter, false);
+      bulkTarget = createUpdateTranslator(entityAdapter);
     }
 
     if ((stateManager == null))
@@ -71,21 +71,21 @@ internal partial class AsyncFieldLoader
       return;
     }
 
-    var s = dbContext.GetType();
+    var contextType = dbContext.GetType();
     // Walks up from the concrete context type to DbContext itself, because the private field read
     // below is declared there and GetField with NonPublic does not return private fields of base
     // types.
-    while (s.FullName != "System.Data.Entity.DbContext")
+    while (contextType.FullName != "System.Data.Entity.DbContext")
     {
-      s = s.BaseType;
+      contextType = contextType.BaseType;
     }
 
-    var @as = s.GetField(
+    var internalContextField = contextType.GetField(
         "_internalContext",
         BindingFlags.Instance | BindingFlags.NonPublic);
     // Kept so that a concurrency failure can be rethrown through the context's own
     // WrapUpdateException, giving callers the same exception type as a normal SaveChanges.
-    internalContext = @as.GetValue(dbContext);
+    internalContext = internalContextField.GetValue(dbContext);
 
     // With automatic detection on, changes are detected here once so the state query below sees
     // every pending edit.
@@ -607,9 +607,9 @@ internal partial class AsyncFieldLoader
       object target,
       Dictionary<int, object> identityKeys)
   {
-    using (var by = new BulkOperation(dbContext.Database.Connection))
+    using (var operation = new BulkOperation(dbContext.Database.Connection))
     {
-      configureOperation(by);
+      configureOperation(operation);
       foreach (var command in commands)
       {
         executeFunctionCommand(command.Command, identityKeys, target);
@@ -634,13 +634,13 @@ internal partial class AsyncFieldLoader
     // check stops two threads compiling it together.
     if ((!initialized))
     {
-      var s = metadataLock;
-      var by = false;
+      var lockObject = metadataLock;
+      var lockTaken = false;
       try
       {
         // Monitor.Enter with a ref flag lets the finally block release only a lock that was
         // actually taken.
-        Monitor.Enter(s, ref by);
+        Monitor.Enter(lockObject, ref lockTaken);
         if ((!initialized))
         {
           CompileUpdatePipeline();
@@ -649,9 +649,9 @@ internal partial class AsyncFieldLoader
       }
       finally
       {
-        if (by)
+        if (lockTaken)
         {
-          Monitor.Exit(s);
+          Monitor.Exit(lockObject);
         }
       }
     }
@@ -659,11 +659,11 @@ internal partial class AsyncFieldLoader
     // Accessors have their own lock and flag so they can be bound apart from the pipeline.
     if ((!delegatesBound))
     {
-      var @as = providerLock;
-      var by = false;
+      var lockObject = providerLock;
+      var lockTaken = false;
       try
       {
-        Monitor.Enter(@as, ref by);
+        Monitor.Enter(lockObject, ref lockTaken);
         if ((!delegatesBound))
         {
           CompileUpdateAccessors();
@@ -672,9 +672,9 @@ internal partial class AsyncFieldLoader
       }
       finally
       {
-        if (by)
+        if (lockTaken)
         {
-          Monitor.Exit(@as);
+          Monitor.Exit(lockObject);
         }
       }
     }
