@@ -77,8 +77,8 @@ namespace GarbeNia
             if (!string.IsNullOrEmpty(UpdateColumnNames))
                 updateNames =
                     UpdateColumnNames.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).ToList();
-            else if (UpdateColumnSelector != null)
-                updateNames = LambdaExpressionExtensions.GetMemberPaths(UpdateColumnSelector)
+            else if (AutoMapIdentityExpressionValue != null)
+                updateNames = LambdaExpressionExtensions.GetMemberPaths(AutoMapIdentityExpressionValue)
                     .Select(ColumnMatchCache.AttributePredicates.GetUpdateColumnName).ToList();
 
             return updateNames;
@@ -134,12 +134,12 @@ namespace GarbeNia
         {
             var keyNames = new List<string>();
             // The same rule applies to keys: "Id;;Code;" gives Id and Code, and the string wins
-            // over KeyColumnSelector.
+            // over AutoMapKeyExpressionValue.
             if (!string.IsNullOrEmpty(KeyColumnNames))
                 keyNames =
                     KeyColumnNames.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).ToList();
-            else if (KeyColumnSelector != null)
-                keyNames = LambdaExpressionExtensions.GetMemberPaths(KeyColumnSelector)
+            else if (AutoMapKeyExpressionValue != null)
+                keyNames = LambdaExpressionExtensions.GetMemberPaths(AutoMapKeyExpressionValue)
                     .Select(ColumnMatchCache.AttributePredicates.GetKeyColumnName).ToList();
 
             return keyNames;
@@ -467,7 +467,7 @@ namespace GarbeNia
         #region Helpers
         private bool HasMatchExpression()
         {
-            return MatchExpression != null;
+            return IgnoreColumnOutputExpressionValue != null;
         }
         #endregion
 

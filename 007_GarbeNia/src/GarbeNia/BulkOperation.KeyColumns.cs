@@ -20,7 +20,7 @@ namespace GarbeNia
         /// </summary>
         private void AddMatchingColumns()
         {
-            var itemList = LambdaExpressionExtensions.GetMemberPaths(ConcurrencyColumnsExpression);
+            var itemList = LambdaExpressionExtensions.GetMemberPaths(MergeMatchedAndConditionExpressionValue);
 
             foreach (var item in itemList)
             {
@@ -40,7 +40,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkUpdateColumns()
         {
-            var itemList = LambdaExpressionExtensions.GetMemberPaths(IgnoredColumnsExpression);
+            var itemList = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeInsertExpressionValue);
 
             foreach (var item in itemList)
             {
@@ -59,7 +59,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkOutputColumns()
         {
-            var itemList = LambdaExpressionExtensions.GetMemberPaths(ReadOnlyColumnsExpression);
+            var itemList = LambdaExpressionExtensions.GetMemberPaths(IgnoreOnMergeUpdateExpressionValue);
 
             foreach (var item in itemList)
             {
@@ -80,12 +80,12 @@ namespace GarbeNia
 
             IEnumerable<MemberAccessor> itemList;
 
-            // Both phases read KeyColumnExpression. Each phase fails unless its mapping step
+            // Both phases read InputOutputExpressionValue. Each phase fails unless its mapping step
             // returns true, and the step's exception, if any, is attached as the inner exception.
             // A false return with no exception produces a null inner exception.
             try
             {
-                itemList = LambdaExpressionExtensions.GetMemberPaths(KeyColumnExpression);
+                itemList = LambdaExpressionExtensions.GetMemberPaths(InputOutputExpressionValue);
                 isAdded = MapInputColumns(itemList);
             }
             catch (Exception ex)
@@ -104,7 +104,7 @@ namespace GarbeNia
 
             try
             {
-                IEnumerable<MemberAccessor> itemList2 = LambdaExpressionExtensions.GetMemberPaths(KeyColumnExpression);
+                IEnumerable<MemberAccessor> itemList2 = LambdaExpressionExtensions.GetMemberPaths(InputOutputExpressionValue);
                 isRemoved = MapOutputColumns(itemList2);
             }
             catch (Exception ex)
@@ -125,7 +125,7 @@ namespace GarbeNia
 
             try
             {
-                var itemList = LambdaExpressionExtensions.GetMemberPaths(ColumnSelectorExpression);
+                var itemList = LambdaExpressionExtensions.GetMemberPaths(InputExpressionValue);
                 isAdded = AddInputMappings(itemList);
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace GarbeNia
 
             try
             {
-                var itemList = LambdaExpressionExtensions.GetMemberPaths(DeleteMatchExpression);
+                var itemList = LambdaExpressionExtensions.GetMemberPaths(ColumnOutputExpressionValue);
                 isOk = AddOutputMappings(itemList);
             }
             catch (Exception ex)
@@ -172,7 +172,7 @@ namespace GarbeNia
 
             try
             {
-                var itemList = LambdaExpressionExtensions.GetMemberPaths(ExtraColumnExpression);
+                var itemList = LambdaExpressionExtensions.GetMemberPaths(ColumnPrimaryKeyExpressionValue);
 
                 foreach (var item in itemList)
                 {
@@ -280,7 +280,7 @@ namespace GarbeNia
 
             try
             {
-                var itemList = LambdaExpressionExtensions.GetMemberPaths(PrimaryKeyExpression);
+                var itemList = LambdaExpressionExtensions.GetMemberPaths(ColumnSynchronizeDeleteKeySubsetExpressionValue);
 
                 foreach (var path in itemList)
                 {

@@ -128,14 +128,14 @@ namespace GarbeNia
         {
             get
             {
-                // KeyColumnSelector is cast on every read. A null passes through, but any value
+                // AutoMapKeyExpressionValue is cast on every read. A null passes through, but any value
                 // that is not exactly Expression<Func<object, object>> makes this getter throw
                 // InvalidCastException.
-                return (Expression<Func<object, object>>)KeyColumnSelector;
+                return (Expression<Func<object, object>>)AutoMapKeyExpressionValue;
             }
             set
             {
-                KeyColumnSelector = value;
+                AutoMapKeyExpressionValue = value;
             }
         }
 
@@ -147,13 +147,13 @@ namespace GarbeNia
         {
             get
             {
-                // UpdateColumnSelector is cast on every read. A null passes through, and any other
+                // AutoMapIdentityExpressionValue is cast on every read. A null passes through, and any other
                 // expression type makes this getter throw InvalidCastException.
-                return (Expression<Func<object, object>>)UpdateColumnSelector;
+                return (Expression<Func<object, object>>)AutoMapIdentityExpressionValue;
             }
             set
             {
-                UpdateColumnSelector = value;
+                AutoMapIdentityExpressionValue = value;
             }
         }
 
@@ -473,16 +473,16 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputExpression
         {
-            // Shares storage with ColumnSelectorExpression. The setter accepts any
+            // Shares storage with InputExpressionValue. The setter accepts any
             // LambdaExpression, including typed ones that the ColumnInputExpression alias cannot
             // cast.
             get
             {
-                return ColumnSelectorExpression;
+                return InputExpressionValue;
             }
             set
             {
-                ColumnSelectorExpression = value;
+                InputExpressionValue = value;
             }
         }
 
@@ -491,15 +491,15 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaInputOutputExpression
         {
-            // Shares storage with KeyColumnExpression, so writing either changes the
+            // Shares storage with InputOutputExpressionValue, so writing either changes the
             // ColumnInputOutputExpression alias too.
             get
             {
-                return KeyColumnExpression;
+                return InputOutputExpressionValue;
             }
             set
             {
-                KeyColumnExpression = value;
+                InputOutputExpressionValue = value;
             }
         }
 
@@ -508,15 +508,15 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaOutputExpression
         {
-            // Shares storage with DeleteMatchExpression, so writing either changes the
+            // Shares storage with ColumnOutputExpressionValue, so writing either changes the
             // ColumnOutputExpression alias too.
             get
             {
-                return DeleteMatchExpression;
+                return ColumnOutputExpressionValue;
             }
             set
             {
-                DeleteMatchExpression = value;
+                ColumnOutputExpressionValue = value;
             }
         }
 
@@ -525,15 +525,15 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaPrimaryKeyExpression
         {
-            // Shares storage with ExtraColumnExpression, so writing either changes the
+            // Shares storage with ColumnPrimaryKeyExpressionValue, so writing either changes the
             // ColumnPrimaryKeyExpression alias too.
             get
             {
-                return ExtraColumnExpression;
+                return ColumnPrimaryKeyExpressionValue;
             }
             set
             {
-                ExtraColumnExpression = value;
+                ColumnPrimaryKeyExpressionValue = value;
             }
         }
 
@@ -542,356 +542,356 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaSynchronizeDeleteKeySubsetExpression
         {
-            // Shares storage with PrimaryKeyExpression, so writing either changes the
+            // Shares storage with ColumnSynchronizeDeleteKeySubsetExpressionValue, so writing either changes the
             // ColumnSynchronizeDeleteKeySubsetExpression alias too.
             get
             {
-                return PrimaryKeyExpression;
+                return ColumnSynchronizeDeleteKeySubsetExpressionValue;
             }
             set
             {
-                PrimaryKeyExpression = value;
+                ColumnSynchronizeDeleteKeySubsetExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in MatchExpression. Writing either member changes IgnoreColumnOutputExpression
+        /// Stored in IgnoreColumnOutputExpressionValue. Writing either member changes IgnoreColumnOutputExpression
         /// too.
         /// </summary>
         public LambdaExpression LambdaIgnoreColumnOutputExpression
         {
             get
             {
-                return MatchExpression;
+                return IgnoreColumnOutputExpressionValue;
             }
             set
             {
-                MatchExpression = value;
+                IgnoreColumnOutputExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in IdentityColumnsExpression. Writing either member changes
+        /// Stored in IgnoreOnInsertExpressionValue. Writing either member changes
         /// IgnoreOnInsertExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnInsertExpression
         {
             get
             {
-                return IdentityColumnsExpression;
+                return IgnoreOnInsertExpressionValue;
             }
             set
             {
-                IdentityColumnsExpression = value;
+                IgnoreOnInsertExpressionValue = value;
             }
         }
         public LambdaExpression LambdaIgnoreOnUpdateExpression
         {
             get
             {
-                return AutoGeneratedExpression;
+                return IgnoreOnUpdateExpressionValue;
             }
             set
             {
-                AutoGeneratedExpression = value;
+                IgnoreOnUpdateExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in IgnoredColumnsExpression. Writing either member changes
+        /// Stored in IgnoreOnMergeInsertExpressionValue. Writing either member changes
         /// IgnoreOnMergeInsertExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeInsertExpression
         {
             get
             {
-                return IgnoredColumnsExpression;
+                return IgnoreOnMergeInsertExpressionValue;
             }
             set
             {
-                IgnoredColumnsExpression = value;
+                IgnoreOnMergeInsertExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in ReadOnlyColumnsExpression. Writing either member changes
+        /// Stored in IgnoreOnMergeUpdateExpressionValue. Writing either member changes
         /// IgnoreOnMergeUpdateExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeUpdateExpression
         {
             get
             {
-                return ReadOnlyColumnsExpression;
+                return IgnoreOnMergeUpdateExpressionValue;
             }
             set
             {
-                ReadOnlyColumnsExpression = value;
+                IgnoreOnMergeUpdateExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in ComputedColumnsExpression. Writing either member changes
+        /// Stored in IgnoreOnSynchronizeInsertExpressionValue. Writing either member changes
         /// IgnoreOnSynchronizeInsertExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression
         {
             get
             {
-                return ComputedColumnsExpression;
+                return IgnoreOnSynchronizeInsertExpressionValue;
             }
             set
             {
-                ComputedColumnsExpression = value;
+                IgnoreOnSynchronizeInsertExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in TimestampColumnsExpression. Writing either member changes
+        /// Stored in IgnoreOnSynchronizeUpdateExpressionValue. Writing either member changes
         /// IgnoreOnSynchronizeUpdateExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression
         {
             get
             {
-                return TimestampColumnsExpression;
+                return IgnoreOnSynchronizeUpdateExpressionValue;
             }
             set
             {
-                TimestampColumnsExpression = value;
+                IgnoreOnSynchronizeUpdateExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in ConcurrencyColumnsExpression. Writing either member changes
+        /// Stored in MergeMatchedAndConditionExpressionValue. Writing either member changes
         /// MergeMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndConditionExpression
         {
             get
             {
-                return ConcurrencyColumnsExpression;
+                return MergeMatchedAndConditionExpressionValue;
             }
             set
             {
-                ConcurrencyColumnsExpression = value;
+                MergeMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in DefaultValueExpression. Writing either member changes
+        /// Stored in MergeMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// MergeMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression
         {
             get
             {
-                return DefaultValueExpression;
+                return MergeMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                DefaultValueExpression = value;
+                MergeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in UniqueColumnsExpression. Writing either member changes
+        /// Stored in UpdateMatchedAndConditionExpressionValue. Writing either member changes
         /// UpdateMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
             get
             {
-                return UniqueColumnsExpression;
+                return UpdateMatchedAndConditionExpressionValue;
             }
             set
             {
-                UniqueColumnsExpression = value;
+                UpdateMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in NullableColumnsExpression. Writing either member changes
+        /// Stored in UpdateMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// UpdateMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression
         {
             get
             {
-                return NullableColumnsExpression;
+                return UpdateMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                NullableColumnsExpression = value;
+                UpdateMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in KeyFilterExpression. Writing either member changes
+        /// Stored in DeleteMatchedAndConditionExpressionValue. Writing either member changes
         /// DeleteMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaDeleteMatchedAndConditionExpression
         {
             get
             {
-                return KeyFilterExpression;
+                return DeleteMatchedAndConditionExpressionValue;
             }
             set
             {
-                KeyFilterExpression = value;
+                DeleteMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in ExcludedColumnsExpression. Writing either member changes
+        /// Stored in DeleteMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// DeleteMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression
         {
             get
             {
-                return ExcludedColumnsExpression;
+                return DeleteMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                ExcludedColumnsExpression = value;
+                DeleteMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in SkippedColumnsExpression. Writing either member changes
+        /// Stored in SynchronizeMatchedAndConditionExpressionValue. Writing either member changes
         /// SynchronizeMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression
         {
             get
             {
-                return SkippedColumnsExpression;
+                return SynchronizeMatchedAndConditionExpressionValue;
             }
             set
             {
-                SkippedColumnsExpression = value;
+                SynchronizeMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in CheckColumnsExpression. Writing either member changes
+        /// Stored in SynchronizeMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// SynchronizeMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression
         {
             get
             {
-                return CheckColumnsExpression;
+                return SynchronizeMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                CheckColumnsExpression = value;
+                SynchronizeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in SyncSourceExpression. Writing either member changes
+        /// Stored in IgnoreOnMergeMatchedAndConditionExpressionValue. Writing either member changes
         /// IgnoreOnMergeMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression
         {
             get
             {
-                return SyncSourceExpression;
+                return IgnoreOnMergeMatchedAndConditionExpressionValue;
             }
             set
             {
-                SyncSourceExpression = value;
+                IgnoreOnMergeMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in SyncTargetExpression. Writing either member changes
+        /// Stored in IgnoreOnMergeMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// IgnoreOnMergeMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression
         {
             get
             {
-                return SyncTargetExpression;
+                return IgnoreOnMergeMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                SyncTargetExpression = value;
+                IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in SyncKeyExpression. Writing either member changes
+        /// Stored in IgnoreOnDeleteMatchedAndConditionExpressionValue. Writing either member changes
         /// IgnoreOnDeleteMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression
         {
             get
             {
-                return SyncKeyExpression;
+                return IgnoreOnDeleteMatchedAndConditionExpressionValue;
             }
             set
             {
-                SyncKeyExpression = value;
+                IgnoreOnDeleteMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in SyncMatchExpression. Writing either member changes
+        /// Stored in IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// IgnoreOnDeleteMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
             get
             {
-                return SyncMatchExpression;
+                return IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                SyncMatchExpression = value;
+                IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in RowVersionExpression. Writing either member changes
+        /// Stored in IgnoreOnSynchronizeMatchedAndConditionExpressionValue. Writing either member changes
         /// IgnoreOnSynchronizeMatchedAndConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression
         {
             get
             {
-                return RowVersionExpression;
+                return IgnoreOnSynchronizeMatchedAndConditionExpressionValue;
             }
             set
             {
-                RowVersionExpression = value;
+                IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in FlagColumnsExpression. Writing either member changes
+        /// Stored in IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue. Writing either member changes
         /// IgnoreOnSynchronizeMatchedAndOneNotConditionExpression too.
         /// </summary>
         public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
             get
             {
-                return FlagColumnsExpression;
+                return IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                FlagColumnsExpression = value;
+                IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in GeneratedColumnsExpression. Writing either member changes
+        /// Stored in CoalesceOnMergeUpdateExpressionValue. Writing either member changes
         /// CoalesceOnMergeUpdateExpression too.
         /// </summary>
         public LambdaExpression LambdaCoalesceOnMergeUpdateExpression
         {
             get
             {
-                return GeneratedColumnsExpression;
+                return CoalesceOnMergeUpdateExpressionValue;
             }
             set
             {
-                GeneratedColumnsExpression = value;
+                CoalesceOnMergeUpdateExpressionValue = value;
             }
         }
         /// <summary>
-        /// Stored in PartitionColumnsExpression. Writing either member changes
+        /// Stored in CoalesceDestinationOnMergeUpdateExpressionValue. Writing either member changes
         /// CoalesceDestinationOnMergeUpdateExpression too.
         /// </summary>
         public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression
         {
             get
             {
-                return PartitionColumnsExpression;
+                return CoalesceDestinationOnMergeUpdateExpressionValue;
             }
             set
             {
-                PartitionColumnsExpression = value;
+                CoalesceDestinationOnMergeUpdateExpressionValue = value;
             }
         }
         /// <summary>
@@ -906,18 +906,18 @@ namespace GarbeNia
         public LambdaExpression LambdaOnMergeUpdateInputExpression { get; set; }
         public LambdaExpression LambdaOnMergeInsertInputExpression { get; set; }
         /// <summary>
-        /// Stored in ColumnInputExpression2. ColumnStagingTableFormulaNames points callers here
+        /// Stored in ColumnStagingTableFormulaExpressionValue. ColumnStagingTableFormulaNames points callers here
         /// instead.
         /// </summary>
         public LambdaExpression LambdaColumnStagingTableFormulaExpression
         {
             get
             {
-                return ColumnInputExpression2;
+                return ColumnStagingTableFormulaExpressionValue;
             }
             set
             {
-                ColumnInputExpression2 = value;
+                ColumnStagingTableFormulaExpressionValue = value;
             }
         }
         /// <summary>
@@ -1345,14 +1345,14 @@ namespace GarbeNia
         {
             get
             {
-                // This alias reads MergeKeyExpression directly rather than going through a Lambda
-                // property. Any code that writes MergeKeyExpression changes what is returned here,
+                // This alias reads IgnoreOnUpdateMatchedAndConditionExpressionValue directly rather than going through a Lambda
+                // property. Any code that writes IgnoreOnUpdateMatchedAndConditionExpressionValue changes what is returned here,
                 // and the cast throws unless that value is Func<object, object> or null.
-                return (Expression<Func<object, object>>)MergeKeyExpression;
+                return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionExpressionValue;
             }
             set
             {
-                MergeKeyExpression = value;
+                IgnoreOnUpdateMatchedAndConditionExpressionValue = value;
             }
         }
 
@@ -1363,14 +1363,14 @@ namespace GarbeNia
         {
             get
             {
-                // This alias reads MergeMatchExpression directly. Any writer of that member
+                // This alias reads IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue directly. Any writer of that member
                 // changes this value, and the cast throws unless it is Func<object, object> or
                 // null.
-                return (Expression<Func<object, object>>)MergeMatchExpression;
+                return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue;
             }
             set
             {
-                MergeMatchExpression = value;
+                IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value;
             }
         }
 

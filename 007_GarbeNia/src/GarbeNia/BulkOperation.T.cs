@@ -251,8 +251,8 @@ namespace GarbeNia
             // class, and the slot's name need not match the property's. The getter casts, so a
             // null slot comes back as null. A value of another expression type stored in the slot
             // through the base class makes the getter throw InvalidCastException.
-            get { return (Expression<Func<TEntity, object>>)ColumnSelectorExpression; }
-            set { ColumnSelectorExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)InputExpressionValue; }
+            set { InputExpressionValue = value; }
         }
 
         /// <summary>
@@ -263,11 +263,11 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> ColumnInputOutputExpression
         {
-            // Setting KeyColumnExpression through the base class changes this property too,
+            // Setting InputOutputExpressionValue through the base class changes this property too,
             // because they are the same storage. HasColumnSpecification and ValidateColumnOptions
             // read it through this property.
-            get { return (Expression<Func<TEntity, object>>)KeyColumnExpression; }
-            set { KeyColumnExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)InputOutputExpressionValue; }
+            set { InputOutputExpressionValue = value; }
         }
 
         /// <summary>
@@ -278,8 +278,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> ColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DeleteMatchExpression; }
-            set { DeleteMatchExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnOutputExpressionValue; }
+            set { ColumnOutputExpressionValue = value; }
         }
 
         /// <summary>
@@ -290,8 +290,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> AutoMapKeyExpression
         {
-            get { return (Expression<Func<TEntity, object>>)KeyColumnSelector; }
-            set { KeyColumnSelector = value; }
+            get { return (Expression<Func<TEntity, object>>)AutoMapKeyExpressionValue; }
+            set { AutoMapKeyExpressionValue = value; }
         }
 
         /// <summary>
@@ -302,8 +302,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> AutoMapIdentityExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UpdateColumnSelector; }
-            set { UpdateColumnSelector = value; }
+            get { return (Expression<Func<TEntity, object>>)AutoMapIdentityExpressionValue; }
+            set { AutoMapIdentityExpressionValue = value; }
         }
 
         /// <summary>
@@ -314,8 +314,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ExtraColumnExpression; }
-            set { ExtraColumnExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnPrimaryKeyExpressionValue; }
+            set { ColumnPrimaryKeyExpressionValue = value; }
         }
 
         /// <summary>
@@ -326,8 +326,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> ColumnSynchronizeDeleteKeySubsetExpression
         {
-            get { return (Expression<Func<TEntity, object>>)PrimaryKeyExpression; }
-            set { PrimaryKeyExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnSynchronizeDeleteKeySubsetExpressionValue; }
+            set { ColumnSynchronizeDeleteKeySubsetExpressionValue = value; }
         }
 
         /// <summary>
@@ -338,8 +338,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IdentityColumnsExpression; }
-            set { IdentityColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnInsertExpressionValue; }
+            set { IgnoreOnInsertExpressionValue = value; }
         }
 
         /// <summary>
@@ -350,8 +350,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)MatchExpression; }
-            set { MatchExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreColumnOutputExpressionValue; }
+            set { IgnoreColumnOutputExpressionValue = value; }
         }
 
         /// <summary>
@@ -362,8 +362,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)AutoGeneratedExpression; }
-            set { AutoGeneratedExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateExpressionValue; }
+            set { IgnoreOnUpdateExpressionValue = value; }
         }
 
         /// <summary>
@@ -374,8 +374,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IgnoredColumnsExpression; }
-            set { IgnoredColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeInsertExpressionValue; }
+            set { IgnoreOnMergeInsertExpressionValue = value; }
         }
 
         /// <summary>
@@ -386,8 +386,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ReadOnlyColumnsExpression; }
-            set { ReadOnlyColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeUpdateExpressionValue; }
+            set { IgnoreOnMergeUpdateExpressionValue = value; }
         }
 
         /// <summary>
@@ -398,8 +398,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ComputedColumnsExpression; }
-            set { ComputedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeInsertExpressionValue; }
+            set { IgnoreOnSynchronizeInsertExpressionValue = value; }
         }
 
         /// <summary>
@@ -410,8 +410,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)TimestampColumnsExpression; }
-            set { TimestampColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeUpdateExpressionValue; }
+            set { IgnoreOnSynchronizeUpdateExpressionValue = value; }
         }
 
         /// <summary>
@@ -422,8 +422,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ConcurrencyColumnsExpression; }
-            set { ConcurrencyColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)MergeMatchedAndConditionExpressionValue; }
+            set { MergeMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -434,8 +434,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DefaultValueExpression; }
-            set { DefaultValueExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)MergeMatchedAndOneNotConditionExpressionValue; }
+            set { MergeMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -446,8 +446,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UniqueColumnsExpression; }
-            set { UniqueColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndConditionExpressionValue; }
+            set { UpdateMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -458,8 +458,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)NullableColumnsExpression; }
-            set { NullableColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndOneNotConditionExpressionValue; }
+            set { UpdateMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -470,8 +470,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)KeyFilterExpression; }
-            set { KeyFilterExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndConditionExpressionValue; }
+            set { DeleteMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -482,8 +482,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ExcludedColumnsExpression; }
-            set { ExcludedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndOneNotConditionExpressionValue; }
+            set { DeleteMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -494,8 +494,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SkippedColumnsExpression; }
-            set { SkippedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndConditionExpressionValue; }
+            set { SynchronizeMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -506,8 +506,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CheckColumnsExpression; }
-            set { CheckColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndOneNotConditionExpressionValue; }
+            set { SynchronizeMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -518,8 +518,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SyncSourceExpression; }
-            set { SyncSourceExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndConditionExpressionValue; }
+            set { IgnoreOnMergeMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -530,8 +530,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SyncTargetExpression; }
-            set { SyncTargetExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndOneNotConditionExpressionValue; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -542,8 +542,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SyncKeyExpression; }
-            set { SyncKeyExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndConditionExpressionValue; }
+            set { IgnoreOnDeleteMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -554,8 +554,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SyncMatchExpression; }
-            set { SyncMatchExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -566,8 +566,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)MergeKeyExpression; }
-            set { MergeKeyExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndConditionExpressionValue; }
+            set { IgnoreOnUpdateMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -578,8 +578,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)MergeMatchExpression; }
-            set { MergeMatchExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -590,8 +590,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)RowVersionExpression; }
-            set { RowVersionExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndConditionExpressionValue; }
+            set { IgnoreOnSynchronizeMatchedAndConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -602,8 +602,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)FlagColumnsExpression; }
-            set { FlagColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue = value; }
         }
 
         /// <summary>
@@ -614,8 +614,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)GeneratedColumnsExpression; }
-            set { GeneratedColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnMergeUpdateExpressionValue; }
+            set { CoalesceOnMergeUpdateExpressionValue = value; }
         }
 
         /// <summary>
@@ -626,8 +626,8 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)PartitionColumnsExpression; }
-            set { PartitionColumnsExpression = value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnMergeUpdateExpressionValue; }
+            set { CoalesceDestinationOnMergeUpdateExpressionValue = value; }
         }
 
         /// <summary>
@@ -734,10 +734,10 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression
         {
-            // Stored in ColumnInputExpression2, a different slot from the one behind
+            // Stored in ColumnStagingTableFormulaExpressionValue, a different slot from the one behind
             // ColumnInputExpression, so the two selections are kept independently.
-            get { return (Expression<Func<TEntity, object>>)ColumnInputExpression2; }
-            set { ColumnInputExpression2 = value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnStagingTableFormulaExpressionValue; }
+            set { ColumnStagingTableFormulaExpressionValue = value; }
         }
 
         /// <summary>

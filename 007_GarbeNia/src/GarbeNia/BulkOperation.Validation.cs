@@ -504,7 +504,7 @@ namespace GarbeNia
             {
                 if (this.ActionType == BulkOperationActionType.Insert
                     && IsCustomInsert == false
-                    && (ExtraColumnExpression != null || (this.ColumnPrimaryKeyNames != null && this.ColumnPrimaryKeyNames.Count > 0))
+                    && (ColumnPrimaryKeyExpressionValue != null || (this.ColumnPrimaryKeyNames != null && this.ColumnPrimaryKeyNames.Count > 0))
                 )
                 {
                     Log("WARNING: Specifying a custom primary key with `BulkInsert` is only useful when used with the `InsertIfNotExists` options.");
