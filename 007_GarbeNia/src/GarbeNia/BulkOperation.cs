@@ -157,23 +157,23 @@ namespace GarbeNia
 
 			// Column options given by expression, then by name: input, input-output, output,
 			// primary key and synchronize delete key subset.
-			if (HasColumnSelector())
+			if (HasInputExpression())
 				ValidateInputExpression();
 			if (HasColumnInput2())
 				ValidateColumnInput();
-			if (HasKeyExpression())
+			if (HasInputOutputExpression())
 				ValidateInputOutputExpressions();
 			if (HasColumnInputOutput())
 				ValidateColumnInputOutput();
-			if (HasExtraColumns())
+			if (HasColumnOutputExpression())
 				ValidateOutputExpression();
 			if (HasColumnOutput())
 				ValidateColumnOutput();
-			if (HasKeyColumnExpression())
+			if (HasColumnPrimaryKeyExpression())
 				ResolvePrimaryKeys();
 			if (HasColumnPrimaryKeys())
 				ResolvePrimaryKeyMappings();
-			if (HasDeleteMatchExpression())
+			if (HasColumnSynchronizeDeleteKeySubsetExpression())
 				ResolveSynchronizeDeleteKeys();
 			if (HasColumnSynchronizeDeleteKeySubset())
 				ResolveColumnMappings2();
