@@ -107,7 +107,7 @@ internal partial class AsyncFieldLoader
     // that this call opened.
     executor.ConnectionOpened = false;
     executor.ScopeTransaction = null;
-    configureOperation = new Action<BulkOperation>(executor.Execute32);
+    configureOperation = new Action<BulkOperation>(executor.ConfigureOperation);
 
     try
     {

@@ -301,7 +301,7 @@ internal partial class AsyncFieldLoader
         public bool ConnectionOpened;
         public DbContextTransaction ScopeTransaction;
 
-        internal void Execute32(GarbeNia.BulkOperation operation)
+        internal void ConfigureOperation(GarbeNia.BulkOperation operation)
         {
             // Connection and Transaction are cleared first so that a non-null Connection at the
             // check below can only come from ApplyBulkOperationOptions, the global builder or the per-call callback. The

@@ -171,13 +171,13 @@ internal partial class BulkSqlBuilder2
             // An empty ConvertedColumns list leaves GROUP BY with nothing after it, so at least one key column
             // is required for the count query to be valid.
             System.Collections.Generic.List<ColumnMappingState> keyColumns = i.Operation.Context.ConvertedColumns;
-            System.Func<ColumnMappingState, string> formatter = ColumnSqlFormatters.ColumnFormatterCache01;
+            System.Func<ColumnMappingState, string> formatter = ColumnSqlFormatters.StagingColumnNameFormatter;
             // The delegate is created once and kept in a static cache. Two threads may both create
             // it, but both wrap the same method and format the same way.
             if (formatter == null)
             {
                 formatter = new System.Func<ColumnMappingState, string>(ColumnSqlFormatters.Instance.StagingColumnName);
-                ColumnSqlFormatters.ColumnFormatterCache01 = formatter;
+                ColumnSqlFormatters.StagingColumnNameFormatter = formatter;
             }
             countSql = tableSql.Replace(keysPlaceholder, string.Join(separator, keyColumns.Select(formatter)));
             s.CommandText += countSql;

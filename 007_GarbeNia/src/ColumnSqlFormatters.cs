@@ -10,7 +10,7 @@ internal sealed class ColumnSqlFormatters
     internal static readonly ColumnSqlFormatters Instance = new ColumnSqlFormatters();
 
     /// <summary>Kept by the duplicate-key count query once it has made the delegate.</summary>
-    internal static Func<ColumnMappingState, string> ColumnFormatterCache01;
+    internal static Func<ColumnMappingState, string> StagingColumnNameFormatter;
 
     private static string NullSafeEqual(string left, string right)
     {

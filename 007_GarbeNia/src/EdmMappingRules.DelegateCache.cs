@@ -205,7 +205,7 @@ internal partial class EdmMappingRules
 			i.Property.IsPrimaryKey = true;
 		}
 
-		internal bool IsUnqualifiedTypeName2(Property i)
+		internal bool IsUnqualifiedTypeName(Property i)
 		{
 			return !i.TypeName.Contains(".");
 		}
@@ -215,7 +215,7 @@ internal partial class EdmMappingRules
 			i.Type = TypeResolver.GetTypeFromName(i.TypeName, null);
 		}
 
-		internal bool IsQualifiedTypeName2(Property i)
+		internal bool IsQualifiedTypeName(Property i)
 		{
 			return i.TypeName.Contains(".");
 		}
@@ -469,8 +469,8 @@ internal partial class EdmMappingRules
 			assigner.ParentEntityType.Properties.ForEach(assigner.SetParentEntity);
 			// Names without a dot are taken as primitive type names and resolved directly. Names
 			// with a dot go through the schema's complex and enum lookups in the next step.
-			assigner.ParentEntityType.Properties.Where(DelegateCache.UnqualifiedTypeFilter ?? (DelegateCache.UnqualifiedTypeFilter = DelegateCache.SharedInstance.IsUnqualifiedTypeName2)).ToList().ForEach(DelegateCache.ResolveTypeAction ?? (DelegateCache.ResolveTypeAction = DelegateCache.SharedInstance.ResolvePropertyType));
-			assigner.ParentEntityType.Properties.Where(DelegateCache.QualifiedTypeFilter ?? (DelegateCache.QualifiedTypeFilter = DelegateCache.SharedInstance.IsQualifiedTypeName2)).ToList().ForEach(this.ComplexPropertyAction ?? (this.ComplexPropertyAction = this.ResolveColumnType));
+			assigner.ParentEntityType.Properties.Where(DelegateCache.UnqualifiedTypeFilter ?? (DelegateCache.UnqualifiedTypeFilter = DelegateCache.SharedInstance.IsUnqualifiedTypeName)).ToList().ForEach(DelegateCache.ResolveTypeAction ?? (DelegateCache.ResolveTypeAction = DelegateCache.SharedInstance.ResolvePropertyType));
+			assigner.ParentEntityType.Properties.Where(DelegateCache.QualifiedTypeFilter ?? (DelegateCache.QualifiedTypeFilter = DelegateCache.SharedInstance.IsQualifiedTypeName)).ToList().ForEach(this.ComplexPropertyAction ?? (this.ComplexPropertyAction = this.ResolveColumnType));
 		}
 
 		internal void ResolveColumnType(Property prop)
@@ -541,11 +541,11 @@ internal partial class EdmMappingRules
 				et.Key.PropertyRefs.ForEach(linker.BindPropertyRef);
 				et.Key.PropertyRefs.ForEach(DelegateCache.PrimaryKeyAction ?? (DelegateCache.PrimaryKeyAction = DelegateCache.SharedInstance.MarkPrimaryKeyProperty));
 			}
-			et.Properties.Where(DelegateCache.UnqualifiedTypeFilter2 ?? (DelegateCache.UnqualifiedTypeFilter2 = DelegateCache.SharedInstance.IsUnqualifiedTypeName2)).ToList().ForEach(DelegateCache.PropertyTypeAction ?? (DelegateCache.PropertyTypeAction = DelegateCache.SharedInstance.ResolvePropertyType));
+			et.Properties.Where(DelegateCache.UnqualifiedTypeFilter2 ?? (DelegateCache.UnqualifiedTypeFilter2 = DelegateCache.SharedInstance.IsUnqualifiedTypeName)).ToList().ForEach(DelegateCache.PropertyTypeAction ?? (DelegateCache.PropertyTypeAction = DelegateCache.SharedInstance.ResolvePropertyType));
 			// Filtering on Contains(".") splits properties into two disjoint groups, so each
 			// property is resolved exactly once. A TypeName of null would throw here and in the
 			// line above.
-			et.Properties.Where(DelegateCache.QualifiedTypeFilter2 ?? (DelegateCache.QualifiedTypeFilter2 = DelegateCache.SharedInstance.IsQualifiedTypeName2)).ToList().ForEach(this.PropertyAction ?? (this.PropertyAction = this.ResolveFieldType));
+			et.Properties.Where(DelegateCache.QualifiedTypeFilter2 ?? (DelegateCache.QualifiedTypeFilter2 = DelegateCache.SharedInstance.IsQualifiedTypeName)).ToList().ForEach(this.PropertyAction ?? (this.PropertyAction = this.ResolveFieldType));
 			et.NavigationProperties.ForEach(this.NavigationPropertyAction ?? (this.NavigationPropertyAction = this.BindNavigation));
 			if (!string.IsNullOrEmpty(et.BaseTypeName))
 			{

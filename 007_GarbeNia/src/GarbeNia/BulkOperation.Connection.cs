@@ -18,7 +18,7 @@ namespace GarbeNia
         /// a failure stay in the context, because nothing is rolled back when the wrapped exception
         /// is thrown.
         /// </summary>
-        private void ResolveColumnMappings2()
+        private void ResolveSynchronizeDeleteKeySubsetMappings()
         {
             // This flag is set only after the loop finishes, so any exception from any iteration
             // reaches the rethrow below.

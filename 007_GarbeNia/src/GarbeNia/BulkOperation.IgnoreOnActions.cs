@@ -329,7 +329,7 @@ namespace GarbeNia
 			return ((this.IgnoreOnUpdateMatchedAndOneNotConditionNames != null) && (this.IgnoreOnUpdateMatchedAndOneNotConditionNames.Count > 0));
 		}
 
-		private bool HasColumnInput2()
+		private bool HasColumnInputNames()
 		{
 			return ((this.ColumnInputNames != null) && (this.ColumnInputNames.Count > 0));
 		}

@@ -368,7 +368,7 @@ namespace GarbeNia
             return (Context.UniqueColumns.Count > 0);
         }
 
-        private bool HasKeyColumns2()
+        private bool HasIndexedColumns()
         {
             return (Context.IndexedColumns.Count > 0);
         }

@@ -406,7 +406,7 @@ namespace GarbeNia
         /// Succeeds only when every schema primary key has a matching sized column. If any key is
         /// missing, nothing is marked or added. A table with no primary keys also returns false.
         /// </summary>
-        private bool ResolvePrimaryKeys2()
+        private bool ResolveSchemaPrimaryKeys()
         {
             bool result = false;
 

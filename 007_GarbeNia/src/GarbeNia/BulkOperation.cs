@@ -143,7 +143,7 @@ namespace GarbeNia
 				if (HasInputColumns())
 					ResolveMappingsByAttributes();
 
-				if (HasKeyColumns2())
+				if (HasIndexedColumns())
 				{
 					ValidateDestinationOrdinals();
 					ResolveMappingByOrdinal();
@@ -159,7 +159,7 @@ namespace GarbeNia
 			// primary key and synchronize delete key subset.
 			if (HasInputExpression())
 				ValidateInputExpression();
-			if (HasColumnInput2())
+			if (HasColumnInputNames())
 				ValidateColumnInput();
 			if (HasInputOutputExpression())
 				ValidateInputOutputExpressions();
@@ -176,7 +176,7 @@ namespace GarbeNia
 			if (HasColumnSynchronizeDeleteKeySubsetExpression())
 				ResolveSynchronizeDeleteKeys();
 			if (HasColumnSynchronizeDeleteKeySubset())
-				ResolveColumnMappings2();
+				ResolveSynchronizeDeleteKeySubsetMappings();
 
 			ValidateSourceNameMappings();
 			ValidateDestinationColumns();
@@ -200,8 +200,8 @@ namespace GarbeNia
 			{
 				if (!HasPrimaryKeyMappings())
 				{
-					// Column matching is only tried when ResolvePrimaryKeys2 finds no keys.
-					if (!ResolvePrimaryKeys2())
+					// Column matching is only tried when ResolveSchemaPrimaryKeys finds no keys.
+					if (!ResolveSchemaPrimaryKeys())
 						ResolveMatchingColumns();
 				}
 
