@@ -12,10 +12,10 @@ namespace GarbeNia
         /// <value>The lambda on synchronize insert input expression.</value>
         public LambdaExpression LambdaOnSynchronizeInsertInputExpression
         {
-            // The getter returns whatever the setter last stored in LoggingIdentityExpression. The
+            // The getter returns whatever the setter last stored in OnSynchronizeInsertInputLambda. The
             // queued actions are separate from this, so reading the property tells you nothing
             // about how many actions are waiting.
-            get { return LoggingIdentityExpression; }
+            get { return OnSynchronizeInsertInputLambda; }
             set
             {
                 // A new capture object is made on every set. Each queued action therefore keeps
@@ -29,7 +29,7 @@ namespace GarbeNia
                 PostOperationActions.Add(capture.ApplyLambdaOnSynchronizeInsertInputExpression);
                 // The field is written after the action is queued. If Add throws, the getter keeps
                 // returning the previous value.
-                LoggingIdentityExpression = value;
+                OnSynchronizeInsertInputLambda = value;
             }
         }
 
@@ -122,16 +122,16 @@ namespace GarbeNia
         /// <value>The ignore column output.</value>
         public Expression<Func<object, object>> IgnoreColumnOutputExpression
         {
-            // The getter returns what the setter stored in DeleteIdentityExpression. Keep the
+            // The getter returns what the setter stored in IgnoreColumnOutputLambda. Keep the
             // getter and setter on the same field, or a read after a write returns a different
             // value.
-            get { return (Expression<Func<object, object>>)DeleteIdentityExpression; }
+            get { return (Expression<Func<object, object>>)IgnoreColumnOutputLambda; }
             set
             {
                 var capture = new IgnoreColumnOutputExpressionCapture();
                 capture.IgnoreColumnOutputExpression3 = value;
                 PostOperationActions.Add(capture.ApplyIgnoreColumnOutputExpression);
-                DeleteIdentityExpression = value;
+                IgnoreColumnOutputLambda = value;
             }
         }
 
@@ -256,10 +256,10 @@ namespace GarbeNia
         /// <value>The update matched and odd predicate expression.</value>
         public Expression<Func<object, object>> UpdateMatchedAndConditionExpression
         {
-            // The getter returns what the setter stored in ColumnSelectorExpression. Keep the
+            // The getter returns what the setter stored in UpdateMatchedAndConditionLambda. Keep the
             // getter and setter on the same field, or a read after a write returns a different
             // value.
-            get { return (Expression<Func<object, object>>)ColumnSelectorExpression; }
+            get { return (Expression<Func<object, object>>)UpdateMatchedAndConditionLambda; }
             set
             {
                 // The update condition is queued like all the others. Its value is fixed at the
@@ -267,7 +267,7 @@ namespace GarbeNia
                 var capture = new UpdateMatchedAndConditionExpressionCapture();
                 capture.UpdateMatchedAndConditionExpression3 = value;
                 PostOperationActions.Add(capture.ApplyUpdateMatchedAndConditionExpression);
-                ColumnSelectorExpression = value;
+                UpdateMatchedAndConditionLambda = value;
             }
         }
 

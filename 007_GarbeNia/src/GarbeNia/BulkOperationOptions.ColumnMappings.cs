@@ -14,13 +14,13 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<object, object>> OnSynchronizeInsertInputExpression
         {
-            // The value lives in LoggingIdentityExpression, so anything reading that field sees
+            // The value lives in OnSynchronizeInsertInputLambda, so anything reading that field sees
             // this setting. The cast returns null for null and throws if the field holds another
             // type.
-            get { return (Expression<Func<object, object>>)LoggingIdentityExpression; }
+            get { return (Expression<Func<object, object>>)OnSynchronizeInsertInputLambda; }
             set
             {
-                LoggingIdentityExpression = value;
+                OnSynchronizeInsertInputLambda = value;
                 // Each assignment adds another entry, so setting this twice queues both and they
                 // replay in the order they were set. The lambda captures this value, not the
                 // property.
@@ -35,14 +35,14 @@ namespace GarbeNia
         {
             get
             {
-                // The value is read back from ColumnStagingFormulaExpression through a cast, so
+                // The value is read back from ColumnStagingTableFormulaLambda through a cast, so
                 // null comes back as null and any other type stored there throws.
                 return
-                    (Expression<Func<object, object>>)ColumnStagingFormulaExpression;
+                    (Expression<Func<object, object>>)ColumnStagingTableFormulaLambda;
             }
             set
             {
-                ColumnStagingFormulaExpression = value;
+                ColumnStagingTableFormulaLambda = value;
                 PostOperationActions.Add(x => x.ColumnStagingTableFormulaExpression = value);
             }
         }

@@ -23,7 +23,7 @@ namespace GarbeNia
             // The cast is a reference conversion, so it throws InvalidCastException if the shared
             // backing member holds an object of another type. A null backing value casts to null
             // without error.
-            get { return (Expression<Func<object, object>>)FilterKeyExpression; }
+            get { return (Expression<Func<object, object>>)SynchronizeMatchedAndConditionLambda; }
             set
             {
                 // Each assignment creates a new capture object, so every set queues its own action
@@ -31,10 +31,10 @@ namespace GarbeNia
                 // actions, and both run in the order they were added.
                 var state = new PendingExpressionCapture();
                 state.PendingExpression = value;
-                // The getter reads FilterKeyExpression, not a field with this property's name, so
-                // anything else that writes FilterKeyExpression also changes what this property
+                // The getter reads SynchronizeMatchedAndConditionLambda, not a field with this property's name, so
+                // anything else that writes SynchronizeMatchedAndConditionLambda also changes what this property
                 // returns.
-                FilterKeyExpression = state.PendingExpression;
+                SynchronizeMatchedAndConditionLambda = state.PendingExpression;
                 // The expression is stored right away for the getter, but it reaches the running
                 // operation only when PostOperationActions runs state.Apply. Reading the property
                 // before that point does not show that the operation has received it.
@@ -51,16 +51,16 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
-            // This getter reads FilterIdentityExpression. Any other code that assigns
-            // FilterIdentityExpression also changes the value seen here.
-            get { return (Expression<Func<object, object>>)FilterIdentityExpression; }
+            // This getter reads SynchronizeMatchedAndOneNotConditionLambda. Any other code that assigns
+            // SynchronizeMatchedAndOneNotConditionLambda also changes the value seen here.
+            get { return (Expression<Func<object, object>>)SynchronizeMatchedAndOneNotConditionLambda; }
             set
             {
                 // Assigning null still queues an Apply action, so null is passed along to the
                 // operation in the same way as a real expression.
                 var state = new SynchronizeMatchedAndOneNotConditionState();
                 state.PendingExpression = value;
-                FilterIdentityExpression = state.PendingExpression;
+                SynchronizeMatchedAndOneNotConditionLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -116,14 +116,14 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
-            // Ignore-on-delete is read from GroupKeyExpression. Changing GroupKeyExpression
+            // Ignore-on-delete is read from IgnoreOnDeleteMatchedAndConditionLambda. Changing IgnoreOnDeleteMatchedAndConditionLambda
             // elsewhere changes this property too.
-            get { return (Expression<Func<object, object>>)GroupKeyExpression; }
+            get { return (Expression<Func<object, object>>)IgnoreOnDeleteMatchedAndConditionLambda; }
             set
             {
                 var state = new IgnoreOnDeleteMatchedAndConditionState();
                 state.PendingExpression = value;
-                GroupKeyExpression = state.PendingExpression;
+                IgnoreOnDeleteMatchedAndConditionLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -137,14 +137,14 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            // This getter reads GroupIdentityExpression, a member that is shared by name with
+            // This getter reads IgnoreOnDeleteMatchedAndOneNotConditionLambda, a member that is shared by name with
             // other uses.
-            get { return (Expression<Func<object, object>>)GroupIdentityExpression; }
+            get { return (Expression<Func<object, object>>)IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
             set
             {
                 var state = new IgnoreOnDeleteMatchedAndOneNotConditionState();
                 state.PendingExpression = value;
-                GroupIdentityExpression = state.PendingExpression;
+                IgnoreOnDeleteMatchedAndOneNotConditionLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -157,14 +157,14 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            // Ignore-on-update is read from ConditionKeyExpression, so both names refer to the
+            // Ignore-on-update is read from IgnoreOnUpdateMatchedAndConditionLambda, so both names refer to the
             // same value.
-            get { return (Expression<Func<object, object>>)ConditionKeyExpression; }
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; }
             set
             {
                 var state = new IgnoreOnUpdateMatchedAndConditionState();
                 state.PendingExpression = value;
-                ConditionKeyExpression = state.PendingExpression;
+                IgnoreOnUpdateMatchedAndConditionLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -178,13 +178,13 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            // This getter reads ConditionIdentityExpression, so its value is tied to that member.
-            get { return (Expression<Func<object, object>>)ConditionIdentityExpression; }
+            // This getter reads IgnoreOnUpdateMatchedAndOneNotConditionLambda, so its value is tied to that member.
+            get { return (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
             set
             {
                 var state = new IgnoreOnUpdateMatchedAndOneNotConditionState();
                 state.PendingExpression = value;
-                ConditionIdentityExpression = state.PendingExpression;
+                IgnoreOnUpdateMatchedAndOneNotConditionLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -352,14 +352,14 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> OnMergeUpdateInputExpression
         {
-            // This getter reads ErrorKeyExpression. Code that writes ErrorKeyExpression directly
+            // This getter reads OnMergeUpdateInputLambda. Code that writes OnMergeUpdateInputLambda directly
             // replaces this expression but queues no Apply action.
-            get { return (Expression<Func<object, object>>)ErrorKeyExpression; }
+            get { return (Expression<Func<object, object>>)OnMergeUpdateInputLambda; }
             set
             {
                 var state = new OnMergeUpdateInputState();
                 state.PendingExpression = value;
-                ErrorKeyExpression = state.PendingExpression;
+                OnMergeUpdateInputLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -372,16 +372,16 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> OnMergeInsertInputExpression
         {
-            // This getter reads ErrorIdentityExpression. A direct write to that member skips the
+            // This getter reads OnMergeInsertInputLambda. A direct write to that member skips the
             // post-operation queue.
-            get { return (Expression<Func<object, object>>)ErrorIdentityExpression; }
+            get { return (Expression<Func<object, object>>)OnMergeInsertInputLambda; }
             set
             {
-                // The merge-insert input expression is stored in ErrorIdentityExpression, while
-                // the merge-update input expression uses ErrorKeyExpression.
+                // The merge-insert input expression is stored in OnMergeInsertInputLambda, while
+                // the merge-update input expression uses OnMergeUpdateInputLambda.
                 var state = new OnMergeInsertInputState();
                 state.PendingExpression = value;
-                ErrorIdentityExpression = state.PendingExpression;
+                OnMergeInsertInputLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }
@@ -394,14 +394,14 @@ namespace GarbeNia
         /// </value>
         public Expression<Func<object, object>> OnSynchronizeUpdateInputExpression
         {
-            // This getter reads LoggingKeyExpression. A direct write to that member does not queue
+            // This getter reads OnSynchronizeUpdateInputLambda. A direct write to that member does not queue
             // an Apply action.
-            get { return (Expression<Func<object, object>>)LoggingKeyExpression; }
+            get { return (Expression<Func<object, object>>)OnSynchronizeUpdateInputLambda; }
             set
             {
                 var state = new OnSynchronizeUpdateInputState();
                 state.PendingExpression = value;
-                LoggingKeyExpression = state.PendingExpression;
+                OnSynchronizeUpdateInputLambda = state.PendingExpression;
                 PostOperationActions.Add(state.Apply);
             }
         }

@@ -100,14 +100,13 @@ namespace GarbeNia
 
         /// <summary>
         /// Unlike the public options, this property records no replay action, so a value set here
-        /// stays on this options object and is not pushed onto the running operation. It shares its
-        /// backing field with isEntityTypeResolved, so writing either one changes what the other
-        /// reads.
+        /// stays on this options object and is not pushed onto the running operation. Its backing
+        /// field is rowsAffectedCheckDisabled.
         /// </summary>
         internal bool RowsAffectedCheckDisabled
         {
-            get { return isEntityTypeResolved; }
-            set { isEntityTypeResolved = value; }
+            get { return rowsAffectedCheckDisabled; }
+            set { rowsAffectedCheckDisabled = value; }
         }
 
         /// <summary>

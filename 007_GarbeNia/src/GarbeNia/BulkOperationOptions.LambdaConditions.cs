@@ -67,7 +67,7 @@ namespace GarbeNia
                 // The getter reads a backing member whose name differs from the property, so any
                 // other code writing that member changes what this property reports without
                 // queuing an action.
-                return FilterKeyExpression;
+                return SynchronizeMatchedAndConditionLambda;
             }
             set
             {
@@ -75,7 +75,7 @@ namespace GarbeNia
                 // given in this call.
                 var closure = new LambdaSynchronizeMatchedAndConditionExpressionCapture();
                 closure.LambdaSynchronizeMatchedAndConditionExpression2 = value;
-                FilterKeyExpression = closure.LambdaSynchronizeMatchedAndConditionExpression2;
+                SynchronizeMatchedAndConditionLambda = closure.LambdaSynchronizeMatchedAndConditionExpression2;
                 // The action is queued and not run here, so the expression only takes effect when
                 // the operation runs the queued actions.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaSynchronizeMatchedAndConditionExpression));
@@ -92,13 +92,13 @@ namespace GarbeNia
             {
                 // Backed by a member whose name differs from the property; a write to that member
                 // elsewhere bypasses the queued action.
-                return FilterIdentityExpression;
+                return SynchronizeMatchedAndOneNotConditionLambda;
             }
             set
             {
                 var closure = new LambdaSynchronizeMatchedAndOneNotConditionExpressionCapture();
                 closure.LambdaSynchronizeMatchedAndOneNotConditionExpression2 = value;
-                FilterIdentityExpression = closure.LambdaSynchronizeMatchedAndOneNotConditionExpression2;
+                SynchronizeMatchedAndOneNotConditionLambda = closure.LambdaSynchronizeMatchedAndOneNotConditionExpression2;
                 // Assigning null still queues an action, which is then handed null when it runs.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaSynchronizeMatchedAndOneNotConditionExpression));
             }
@@ -157,13 +157,13 @@ namespace GarbeNia
             {
                 // The backing member's name differs from the property, so it can be changed
                 // elsewhere without queuing an action.
-                return GroupKeyExpression;
+                return IgnoreOnDeleteMatchedAndConditionLambda;
             }
             set
             {
                 var closure = new IgnoreOnDeleteMatchedAndConditionBinding();
                 closure.LambdaIgnoreOnDeleteMatchedAndConditionExpression2 = value;
-                GroupKeyExpression = closure.LambdaIgnoreOnDeleteMatchedAndConditionExpression2;
+                IgnoreOnDeleteMatchedAndConditionLambda = closure.LambdaIgnoreOnDeleteMatchedAndConditionExpression2;
                 // Queued for the operation's run; the closure keeps the value passed in this call.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaIgnoreOnDeleteMatchedAndConditionExpression));
             }
@@ -179,13 +179,13 @@ namespace GarbeNia
             {
                 // Backed by a member whose name differs from the property, so external writes to
                 // it skip the queued action.
-                return GroupIdentityExpression;
+                return IgnoreOnDeleteMatchedAndOneNotConditionLambda;
             }
             set
             {
                 var closure = new IgnoreOnDeleteMatchedAndOneNotConditionBinding();
                 closure.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression2 = value;
-                GroupIdentityExpression = closure.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression2;
+                IgnoreOnDeleteMatchedAndOneNotConditionLambda = closure.LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression2;
                 // Each set appends another action; previous actions are not removed.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression));
             }
@@ -365,13 +365,13 @@ namespace GarbeNia
             {
                 // The backing member's name differs from the property; it can be written elsewhere
                 // without an action being queued.
-                return ErrorKeyExpression;
+                return OnMergeUpdateInputLambda;
             }
             set
             {
                 var closure = new LambdaOnMergeUpdateInputExpressionCapture();
                 closure.LambdaOnMergeUpdateInputExpression2 = value;
-                ErrorKeyExpression = closure.LambdaOnMergeUpdateInputExpression2;
+                OnMergeUpdateInputLambda = closure.LambdaOnMergeUpdateInputExpression2;
                 // Appends rather than replaces; assigning twice applies both expressions in order.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaOnMergeUpdateInputExpression));
             }
@@ -387,13 +387,13 @@ namespace GarbeNia
             {
                 // Backed by a member whose name differs from the property, so direct writes to it
                 // bypass the queued action.
-                return ErrorIdentityExpression;
+                return OnMergeInsertInputLambda;
             }
             set
             {
                 var closure = new LambdaOnMergeInsertInputExpressionCapture();
                 closure.LambdaOnMergeInsertInputExpression2 = value;
-                ErrorIdentityExpression = closure.LambdaOnMergeInsertInputExpression2;
+                OnMergeInsertInputLambda = closure.LambdaOnMergeInsertInputExpression2;
                 // The queued action keeps this call's expression even if the property is assigned
                 // again.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaOnMergeInsertInputExpression));
@@ -408,7 +408,7 @@ namespace GarbeNia
         {
             get
             {
-                return ColumnStagingFormulaExpression;
+                return ColumnStagingTableFormulaLambda;
             }
             set
             {
@@ -416,7 +416,7 @@ namespace GarbeNia
                 closure.LambdaColumnStagingTableFormulaExpression2 = value;
                 // The getter returns this stored value, but the operation uses every queued
                 // action, not just the latest.
-                ColumnStagingFormulaExpression = closure.LambdaColumnStagingTableFormulaExpression2;
+                ColumnStagingTableFormulaLambda = closure.LambdaColumnStagingTableFormulaExpression2;
                 // Assigning null still queues an action, which receives null when it runs.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaColumnStagingTableFormulaExpression));
             }
@@ -432,13 +432,13 @@ namespace GarbeNia
             {
                 // The backing member's name differs from the property; writes to it elsewhere skip
                 // the queued action.
-                return LoggingKeyExpression;
+                return OnSynchronizeUpdateInputLambda;
             }
             set
             {
                 var closure = new LambdaOnSynchronizeUpdateInputExpressionCapture();
                 closure.LambdaOnSynchronizeUpdateInputExpression2 = value;
-                LoggingKeyExpression = closure.LambdaOnSynchronizeUpdateInputExpression2;
+                OnSynchronizeUpdateInputLambda = closure.LambdaOnSynchronizeUpdateInputExpression2;
                 // Each set adds another action that runs against the operation in assignment
                 // order.
                 PostOperationActions.Add(new Action<BulkOperation>(closure.ApplyLambdaOnSynchronizeUpdateInputExpression));

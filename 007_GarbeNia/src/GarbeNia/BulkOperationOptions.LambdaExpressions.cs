@@ -227,16 +227,16 @@ namespace GarbeNia
         /// </summary>
         public LambdaExpression LambdaIgnoreColumnOutputExpression
         {
-            // This property reads DeleteIdentityExpression, which is the same field its setter
+            // This property reads IgnoreColumnOutputLambda, which is the same field its setter
             // writes.
-            get { return DeleteIdentityExpression; }
+            get { return IgnoreColumnOutputLambda; }
             set
             {
                 var capture = new LambdaIgnoreColumnOutputExpressionCapture();
                 capture.LambdaIgnoreColumnOutputExpression2 = value;
-                // The ignore-on-output expression is stored in DeleteIdentityExpression. Any other
+                // The ignore-on-output expression is stored in IgnoreColumnOutputLambda. Any other
                 // writer of that field changes what this getter returns.
-                DeleteIdentityExpression = capture.LambdaIgnoreColumnOutputExpression2;
+                IgnoreColumnOutputLambda = capture.LambdaIgnoreColumnOutputExpression2;
                 PostOperationActions.Add(capture.ApplyLambdaIgnoreColumnOutputExpression);
             }
         }
@@ -401,16 +401,16 @@ namespace GarbeNia
         /// </example>
         public LambdaExpression LambdaUpdateMatchedAndConditionExpression
         {
-            // This property reads ColumnSelectorExpression, which is the same field its setter
+            // This property reads UpdateMatchedAndConditionLambda, which is the same field its setter
             // writes.
-            get { return ColumnSelectorExpression; }
+            get { return UpdateMatchedAndConditionLambda; }
             set
             {
                 var capture = new LambdaUpdateMatchedAndConditionExpressionCapture();
                 capture.LambdaUpdateMatchedAndConditionExpression2 = value;
-                // The UPDATE condition is stored in ColumnSelectorExpression. Any other writer of
+                // The UPDATE condition is stored in UpdateMatchedAndConditionLambda. Any other writer of
                 // that field changes what this getter returns.
-                ColumnSelectorExpression = capture.LambdaUpdateMatchedAndConditionExpression2;
+                UpdateMatchedAndConditionLambda = capture.LambdaUpdateMatchedAndConditionExpression2;
                 PostOperationActions.Add(capture.ApplyLambdaUpdateMatchedAndConditionExpression);
             }
         }
@@ -429,7 +429,7 @@ namespace GarbeNia
             {
                 var capture = new LambdaUpdateMatchedAndOneNotConditionExpressionCapture();
                 capture.LambdaUpdateMatchedAndOneNotConditionExpression2 = value;
-                // The UPDATE and-not condition is stored apart from ColumnSelectorExpression, so
+                // The UPDATE and-not condition is stored apart from UpdateMatchedAndConditionLambda, so
                 // it does not replace the positive UPDATE condition.
                 UpdateMatchedAndOneNotConditionLambda = capture.LambdaUpdateMatchedAndOneNotConditionExpression2;
                 PostOperationActions.Add(capture.ApplyLambdaUpdateMatchedAndOneNotConditionExpression);

@@ -167,12 +167,12 @@ namespace GarbeNia
         {
             // The getter returns whatever was last written to this base field. Any other member
             // that writes the same field changes what this property reports.
-            get { return (Expression<Func<TEntity, object>>)this.DeleteIdentityExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.IgnoreColumnOutputLambda; }
             set
             {
                 // The value goes into a base field under another name. Keep the getter and setter
                 // on the same field, or reading back after a set stops matching.
-                this.DeleteIdentityExpression = value;
+                this.IgnoreColumnOutputLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).IgnoreColumnOutputExpression = value);
             }
         }
@@ -281,10 +281,10 @@ namespace GarbeNia
         {
             // Reads a base field named differently from the property. Whatever that field holds is
             // what this returns.
-            get { return (Expression<Func<TEntity, object>>)this.ColumnSelectorExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.UpdateMatchedAndConditionLambda; }
             set
             {
-                this.ColumnSelectorExpression = value;
+                this.UpdateMatchedAndConditionLambda = value;
                 // The stored field and the operation property differ in name, but both receive the
                 // same value in this setter.
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).UpdateMatchedAndConditionExpression = value);
@@ -337,10 +337,10 @@ namespace GarbeNia
         {
             // The getter reads a base field under another name. Writes to that field from
             // elsewhere show up here.
-            get { return (Expression<Func<TEntity, object>>)this.FilterKeyExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.SynchronizeMatchedAndConditionLambda; }
             set
             {
-                this.FilterKeyExpression = value;
+                this.SynchronizeMatchedAndConditionLambda = value;
                 // Stored and queued in the same call, so the stored value and the queued one
                 // always match for this assignment.
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).SynchronizeMatchedAndConditionExpression = value);
@@ -351,10 +351,10 @@ namespace GarbeNia
         /// <value>The synchronize matched and one not condition lambda expression.</value>
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)this.FilterIdentityExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.SynchronizeMatchedAndOneNotConditionLambda; }
             set
             {
-                this.FilterIdentityExpression = value;
+                this.SynchronizeMatchedAndOneNotConditionLambda = value;
                 // Same pairing of base field and queued action as the condition above.
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).SynchronizeMatchedAndOneNotConditionExpression = value);
             }
@@ -390,12 +390,12 @@ namespace GarbeNia
         /// <value>The ignore on delete matched and condition lambda expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)this.GroupKeyExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.IgnoreOnDeleteMatchedAndConditionLambda; }
             set
             {
                 // Backed by a base field with an unrelated name. Keep this setter and its getter
                 // on the same field.
-                this.GroupKeyExpression = value;
+                this.IgnoreOnDeleteMatchedAndConditionLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).IgnoreOnDeleteMatchedAndConditionExpression = value);
             }
         }
@@ -404,10 +404,10 @@ namespace GarbeNia
         /// <value>The ignore on delete matched and one not condition lambda expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)this.GroupIdentityExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
             set
             {
-                this.GroupIdentityExpression = value;
+                this.IgnoreOnDeleteMatchedAndOneNotConditionLambda = value;
                 // Same shared-field rule as the delete matched ignore condition above.
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).IgnoreOnDeleteMatchedAndOneNotConditionExpression = value);
             }
@@ -417,12 +417,12 @@ namespace GarbeNia
         /// <value>The ignore on update matched and condition lambda expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)this.ConditionKeyExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.IgnoreOnUpdateMatchedAndConditionLambda; }
             set
             {
                 // The getter and setter both use the same base field; the operation gets the value
                 // through the queued action.
-                this.ConditionKeyExpression = value;
+                this.IgnoreOnUpdateMatchedAndConditionLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).IgnoreOnUpdateMatchedAndConditionExpression = value);
             }
         }
@@ -431,11 +431,11 @@ namespace GarbeNia
         /// <value>The ignore on update matched and one not condition lambda expression.</value>
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)this.ConditionIdentityExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
             set
             {
                 // Same storage and queuing pattern as the update matched ignore condition.
-                this.ConditionIdentityExpression = value;
+                this.IgnoreOnUpdateMatchedAndOneNotConditionLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).IgnoreOnUpdateMatchedAndOneNotConditionExpression = value);
             }
         }
@@ -555,10 +555,10 @@ namespace GarbeNia
         {
             // The getter reads a base field under another name; anything else writing that field
             // changes this value.
-            get { return (Expression<Func<TEntity, object>>)this.ErrorKeyExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.OnMergeUpdateInputLambda; }
             set
             {
-                this.ErrorKeyExpression = value;
+                this.OnMergeUpdateInputLambda = value;
                 // Stored and queued together, so the getter and the operation see the same
                 // expression for this set.
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).OnMergeUpdateInputExpression = value);
@@ -570,10 +570,10 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> OnMergeInsertInputExpression
         {
             // Same shared-field pattern as the merge update input above.
-            get { return (Expression<Func<TEntity, object>>)this.ErrorIdentityExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.OnMergeInsertInputLambda; }
             set
             {
-                this.ErrorIdentityExpression = value;
+                this.OnMergeInsertInputLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).OnMergeInsertInputExpression = value);
             }
         }
@@ -583,10 +583,10 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> OnSynchronizeUpdateInputExpression
         {
             // The getter reads a base field under another name; keep the setter on the same field.
-            get { return (Expression<Func<TEntity, object>>)this.LoggingKeyExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.OnSynchronizeUpdateInputLambda; }
             set
             {
-                this.LoggingKeyExpression = value;
+                this.OnSynchronizeUpdateInputLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).OnSynchronizeUpdateInputExpression = value);
             }
         }
@@ -596,10 +596,10 @@ namespace GarbeNia
         public Expression<Func<TEntity, object>> OnSynchronizeInsertInputExpression
         {
             // Same pattern as the synchronize update input above.
-            get { return (Expression<Func<TEntity, object>>)this.LoggingIdentityExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.OnSynchronizeInsertInputLambda; }
             set
             {
-                this.LoggingIdentityExpression = value;
+                this.OnSynchronizeInsertInputLambda = value;
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).OnSynchronizeInsertInputExpression = value);
             }
         }
@@ -610,10 +610,10 @@ namespace GarbeNia
         {
             // The cast throws InvalidCastException if the base field holds something other than
             // this expression type.
-            get { return (Expression<Func<TEntity, object>>)this.ColumnStagingFormulaExpression; }
+            get { return (Expression<Func<TEntity, object>>)this.ColumnStagingTableFormulaLambda; }
             set
             {
-                this.ColumnStagingFormulaExpression = value;
+                this.ColumnStagingTableFormulaLambda = value;
                 // Queued per set; the formula reaches the operation only when the queue is
                 // replayed.
                 this.PostOperationActions.Add(i => ((BulkOperation<TEntity>)i).ColumnStagingTableFormulaExpression = value);

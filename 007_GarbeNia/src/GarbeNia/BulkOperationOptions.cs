@@ -44,7 +44,7 @@ namespace GarbeNia
         internal LambdaExpression ColumnOutputLambda;
         internal LambdaExpression ColumnPrimaryKeyLambda;
         internal LambdaExpression ColumnSynchronizeDeleteKeySubsetLambda;
-        internal LambdaExpression DeleteIdentityExpression;
+        internal LambdaExpression IgnoreColumnOutputLambda;
         internal LambdaExpression IgnoreOnMergeInsertLambda;
         internal LambdaExpression IgnoreOnMergeUpdateLambda;
         internal LambdaExpression IgnoreOnSynchronizeInsertLambda;
@@ -53,18 +53,18 @@ namespace GarbeNia
         internal LambdaExpression IgnoreOnUpdateLambda;
         internal LambdaExpression MergeMatchedAndConditionLambda;
         internal LambdaExpression MergeMatchedAndOneNotConditionLambda;
-        internal LambdaExpression ColumnSelectorExpression;
+        internal LambdaExpression UpdateMatchedAndConditionLambda;
         internal LambdaExpression UpdateMatchedAndOneNotConditionLambda;
         internal LambdaExpression DeleteMatchedAndConditionLambda;
         internal LambdaExpression DeleteMatchedAndOneNotConditionLambda;
-        internal LambdaExpression FilterKeyExpression;
-        internal LambdaExpression FilterIdentityExpression;
+        internal LambdaExpression SynchronizeMatchedAndConditionLambda;
+        internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnMergeMatchedAndConditionValue;
         internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionValue;
-        internal LambdaExpression GroupKeyExpression;
-        internal LambdaExpression GroupIdentityExpression;
-        internal LambdaExpression ConditionKeyExpression;
-        internal LambdaExpression ConditionIdentityExpression;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndConditionLambda;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionValue;
         internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionValue;
         internal LambdaExpression CoalesceOnMergeUpdateValue;
@@ -73,11 +73,11 @@ namespace GarbeNia
         internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateValue;
         internal LambdaExpression CoalesceOnUpdateValue;
         internal LambdaExpression CoalesceDestinationOnUpdateValue;
-        internal LambdaExpression ErrorKeyExpression;
-        internal LambdaExpression ErrorIdentityExpression;
-        internal LambdaExpression LoggingKeyExpression;
-        internal LambdaExpression LoggingIdentityExpression;
-        internal LambdaExpression ColumnStagingFormulaExpression;
+        internal LambdaExpression OnMergeUpdateInputLambda;
+        internal LambdaExpression OnMergeInsertInputLambda;
+        internal LambdaExpression OnSynchronizeUpdateInputLambda;
+        internal LambdaExpression OnSynchronizeInsertInputLambda;
+        internal LambdaExpression ColumnStagingTableFormulaLambda;
 
         internal List<ColumnMapping> BasicColumnMappings;
         internal IEnumerable<ColumnSource> ColumnSources;
@@ -196,7 +196,7 @@ namespace GarbeNia
         internal Action<BulkOperation> BeforeDeleteAction;
 
         internal bool ForceRowsAffectedValidationValue;
-        private bool isEntityTypeResolved;
+        private bool rowsAffectedCheckDisabled;
 
         internal string InsertNotMatchedAndFormulaValue;
         internal string MergeNotMatchedAndFormulaValue;
