@@ -36,24 +36,24 @@ namespace GarbeNia
         /// These are the starting values an options object has before a caller changes anything.
         /// They are not pushed onto the operation through the queued actions.
         /// </summary>
-        internal bool IsOperationEnabled = true;
-        internal int DefaultBatchSize = 25;
+        internal bool UseInternalTransactionValue = true;
+        internal int CombineMaxCommandValue = 25;
         internal DefaultValueResolutionType DefaultValueResolution2 = DefaultValueResolutionType.None;
         /// <summary>
         /// A new list is created for each options instance, so mappings are never shared between
         /// instances.
         /// </summary>
         internal System.Collections.Generic.List<ColumnMapping> ColumnMappingList = new List<ColumnMapping>();
-        internal bool EnableColumnCheck = true;
+        internal bool AutoMapOutputDirectionValue = true;
         internal bool EnableTransactionScope = true;
-        internal int Concurrency = 1;
+        internal int ParallelBatchByTaskValue = 1;
         /// <summary>
         /// Each options instance gets its own result object from the start, so callers can read it
         /// without a null check.
         /// </summary>
         internal GarbeNia.ResultInfo Result = new ResultInfo();
-        internal int MaxRetries = 11;
-        internal bool IsTracking = true;
+        internal int TemporaryTableMinRecordValue = 11;
+        internal bool TemporaryTableUseTableLockValue = true;
         /// <summary>
         /// This list is separate from PostOperationActions, and ApplyOptions does not replay it.
         /// </summary>

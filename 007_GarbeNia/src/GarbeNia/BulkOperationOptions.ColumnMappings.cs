@@ -67,10 +67,10 @@ namespace GarbeNia
         /// </summary>
         public bool OnMergeUpdateUseCoalesce
         {
-            get { return IsMatchOnKey; }
+            get { return OnMergeUpdateUseCoalesceValue; }
             set
             {
-                IsMatchOnKey = value;
+                OnMergeUpdateUseCoalesceValue = value;
                 PostOperationActions.Add(x => x.OnMergeUpdateUseCoalesce = value);
             }
         }
@@ -82,10 +82,10 @@ namespace GarbeNia
         {
             // This setting is stored in IsMatchOnIdentity, so code reading that field gets this
             // value, and writing the field changes this property.
-            get { return IsMatchOnIdentity; }
+            get { return OnMergeUpdateUseCoalesceDestinationValue; }
             set
             {
-                IsMatchOnIdentity = value;
+                OnMergeUpdateUseCoalesceDestinationValue = value;
                 PostOperationActions.Add(x => x.OnMergeUpdateUseCoalesceDestination = value);
             }
         }
@@ -95,10 +95,10 @@ namespace GarbeNia
         /// </summary>
         public bool OnUpdateUseCoalesce
         {
-            get { return IsInsertOnly; }
+            get { return OnUpdateUseCoalesceValue; }
             set
             {
-                IsInsertOnly = value;
+                OnUpdateUseCoalesceValue = value;
                 PostOperationActions.Add(x => x.OnUpdateUseCoalesce = value);
             }
         }
@@ -110,10 +110,10 @@ namespace GarbeNia
         {
             // This setting is stored in IsUpdateOnly, so that field and this property always hold
             // the same value.
-            get { return IsUpdateOnly; }
+            get { return OnUpdateUseCoalesceDestinationValue; }
             set
             {
-                IsUpdateOnly = value;
+                OnUpdateUseCoalesceDestinationValue = value;
                 PostOperationActions.Add(x => x.OnUpdateUseCoalesceDestination = value);
             }
         }
@@ -125,10 +125,10 @@ namespace GarbeNia
         {
             // This setting is stored in IsDeleteEnabled, so that field and this property always
             // hold the same value.
-            get { return IsDeleteEnabled; }
+            get { return OnSynchronizeUpdateUseCoalesceValue; }
             set
             {
-                IsDeleteEnabled = value;
+                OnSynchronizeUpdateUseCoalesceValue = value;
                 PostOperationActions.Add(x => x.OnSynchronizeUpdateUseCoalesce = value);
             }
         }
@@ -140,10 +140,10 @@ namespace GarbeNia
         {
             // This setting is stored in IsMergeEnabled, so that field and this property always
             // hold the same value.
-            get { return IsMergeEnabled; }
+            get { return OnSynchronizeUpdateUseCoalesceDestinationValue; }
             set
             {
-                IsMergeEnabled = value;
+                OnSynchronizeUpdateUseCoalesceDestinationValue = value;
                 PostOperationActions.Add(x => x.OnSynchronizeUpdateUseCoalesceDestination = value);
             }
         }
@@ -167,10 +167,10 @@ namespace GarbeNia
         public bool MatchNamesWithUnderscores
         {
             // This setting is stored in IsPreservingOrder, which MatchNamesEnabled also reads.
-            get { return IsPreservingOrder; }
+            get { return MatchNamesWithUnderscoresValue; }
             set
             {
-                IsPreservingOrder = value;
+                MatchNamesWithUnderscoresValue = value;
                 PostOperationActions.Add(x => x.MatchNamesWithUnderscores = value);
             }
         }
@@ -181,10 +181,10 @@ namespace GarbeNia
         public Func<string, string> MatchNameFactory
         {
             // A null factory is stored and replayed as is.
-            get { return ColumnNameTransform; }
+            get { return MatchNameFactoryValue; }
             set
             {
-                ColumnNameTransform = value;
+                MatchNameFactoryValue = value;
                 PostOperationActions.Add(x => x.MatchNameFactory = value);
             }
         }
@@ -196,10 +196,10 @@ namespace GarbeNia
         {
             // This setting is stored in IsNameNormalized, so that field and this property always
             // hold the same value.
-            get { return IsNameNormalized; }
+            get { return UseSmartMatchNamesValue; }
             set
             {
-                IsNameNormalized = value;
+                UseSmartMatchNamesValue = value;
                 PostOperationActions.Add(x => x.UseSmartMatchNames = value);
             }
         }
@@ -209,17 +209,17 @@ namespace GarbeNia
         /// MatchNamesWithUnderscores = true and UseSmartMatchNames = false still gives true.
         /// MatchNameFactory alone does not turn it on.
         /// </summary>
-        internal bool MatchNamesEnabled => IsPreservingOrder || UseSmartMatchNames;
+        internal bool MatchNamesEnabled => MatchNamesWithUnderscoresValue || UseSmartMatchNames;
 
         /// <summary>
         /// Gets or sets the column names use for action type Input only.
         /// </summary>
         public List<string> ColumnInputNames
         {
-            get { return ColumnInputNameList; }
+            get { return ColumnInputNamesValue; }
             set
             {
-                ColumnInputNameList = value;
+                ColumnInputNamesValue = value;
                 // As with the other list settings, the replay assigns this same list instance
                 // rather than a copy.
                 PostOperationActions.Add(x => x.ColumnInputNames = value);
@@ -231,10 +231,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> ColumnInputOutputNames
         {
-            get { return ColumnInputOutputNameList; }
+            get { return ColumnInputOutputNamesValue; }
             set
             {
-                ColumnInputOutputNameList = value;
+                ColumnInputOutputNamesValue = value;
                 PostOperationActions.Add(x => x.ColumnInputOutputNames = value);
             }
         }
@@ -244,10 +244,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> ColumnOutputNames
         {
-            get { return ColumnOutputNameList; }
+            get { return ColumnOutputNamesValue; }
             set
             {
-                ColumnOutputNameList = value;
+                ColumnOutputNamesValue = value;
                 PostOperationActions.Add(x => x.ColumnOutputNames = value);
             }
         }
@@ -257,10 +257,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> ColumnPrimaryKeyNames
         {
-            get { return ColumnPrimaryKeyNameList; }
+            get { return ColumnPrimaryKeyNamesValue; }
             set
             {
-                ColumnPrimaryKeyNameList = value;
+                ColumnPrimaryKeyNamesValue = value;
                 PostOperationActions.Add(x => x.ColumnPrimaryKeyNames = value);
             }
         }
@@ -270,10 +270,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> ColumnSynchronizeDeleteKeySubsetNames
         {
-            get { return ColumnSynchronizeDeleteKeySubsetNameList; }
+            get { return ColumnSynchronizeDeleteKeySubsetNamesValue; }
             set
             {
-                ColumnSynchronizeDeleteKeySubsetNameList = value;
+                ColumnSynchronizeDeleteKeySubsetNamesValue = value;
                 // The replay receives this same list, so changes made to it after the assignment
                 // also reach the later operation.
                 PostOperationActions.Add(x => x.ColumnSynchronizeDeleteKeySubsetNames = value);
@@ -285,10 +285,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> IgnoreOnMergeInsertNames
         {
-            get { return IgnoreOnMergeInsertNameList; }
+            get { return IgnoreOnMergeInsertNamesValue; }
             set
             {
-                IgnoreOnMergeInsertNameList = value;
+                IgnoreOnMergeInsertNamesValue = value;
                 PostOperationActions.Add(x => x.IgnoreOnMergeInsertNames = value);
             }
         }
@@ -298,10 +298,10 @@ namespace GarbeNia
         /// </summary>
         public List<string> IgnoreOnMergeUpdateNames
         {
-            get { return IgnoreOnMergeUpdateNameList; }
+            get { return IgnoreOnMergeUpdateNamesValue; }
             set
             {
-                IgnoreOnMergeUpdateNameList = value;
+                IgnoreOnMergeUpdateNamesValue = value;
                 PostOperationActions.Add(x => x.IgnoreOnMergeUpdateNames = value);
             }
         }

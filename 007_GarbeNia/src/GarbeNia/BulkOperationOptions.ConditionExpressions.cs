@@ -31,7 +31,7 @@ namespace GarbeNia
                 // actions, and both run in the order they were added.
                 var state = new PendingExpressionCapture();
                 state.PendingExpression = value;
-                // The getter reads SynchronizeMatchedAndConditionLambda, not a field with this property's name, so
+                // The getter reads SynchronizeMatchedAndConditionLambda, so
                 // anything else that writes SynchronizeMatchedAndConditionLambda also changes what this property
                 // returns.
                 SynchronizeMatchedAndConditionLambda = state.PendingExpression;

@@ -33,13 +33,13 @@ namespace GarbeNia
         /// <value>The data source.</value>
         public object DataSource
         {
-            // The getter returns UserState, the same member the setter writes, so the value read
+            // The getter returns DataSourceValue, the same member the setter writes, so the value read
             // back is whatever was last assigned there.
-            get { return this.UserState; }
+            get { return this.DataSourceValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.DataSource = value);
-                this.UserState = value;
+                this.DataSourceValue = value;
             }
         }
 
@@ -51,11 +51,11 @@ namespace GarbeNia
         {
             // The property is named Debug1 while the action sets operation.Debug; renaming either
             // one leaves the other unchanged.
-            get { return this.IsDisposed; }
+            get { return this.Debug1Value; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.Debug = value);
-                this.IsDisposed = value;
+                this.Debug1Value = value;
             }
         }
 
@@ -65,11 +65,11 @@ namespace GarbeNia
         /// <value>The destination table name.</value>
         public string DestinationTableName
         {
-            get { return this.BulkCopyTableName; }
+            get { return this.DestinationTableNameValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.DestinationTableName = value);
-                this.BulkCopyTableName = value;
+                this.DestinationTableNameValue = value;
             }
         }
 
@@ -79,11 +79,11 @@ namespace GarbeNia
         /// <value>The name of the destination schema.</value>
         public string DestinationSchemaName
         {
-            get { return this.BulkCopySchemaName; }
+            get { return this.DestinationSchemaNameValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.DestinationSchemaName = value);
-                this.BulkCopySchemaName = value;
+                this.DestinationSchemaNameValue = value;
             }
         }
 
@@ -95,11 +95,11 @@ namespace GarbeNia
         /// </value>
         public bool DisableDotCheckForEscapeTableName
         {
-            get { return this.IsBulkCopyEnabled; }
+            get { return this.DisableDotCheckForEscapeTableNameValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.DisableDotCheckForEscapeTableName = value);
-                this.IsBulkCopyEnabled = value;
+                this.DisableDotCheckForEscapeTableNameValue = value;
             }
         }
 
@@ -109,11 +109,11 @@ namespace GarbeNia
         /// <value>The legacy boolean value.</value>
         public bool UseLegacyBatchOperation
         {
-            get { return this.IsAfterOperationEnabled; }
+            get { return this.UseLegacyBatchOperationValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.UseLegacyBatchOperation = value);
-                this.IsAfterOperationEnabled = value;
+                this.UseLegacyBatchOperationValue = value;
             }
         }
 
@@ -123,11 +123,11 @@ namespace GarbeNia
         /// <value><c>true</c> if include graph; otherwise, <c>false</c>.</value>
         public bool IncludeGraph
         {
-            get { return this.IsVerboseMode; }
+            get { return this.IncludeGraphValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.IncludeGraph = value);
-                this.IsVerboseMode = value;
+                this.IncludeGraphValue = value;
             }
         }
 
@@ -137,11 +137,11 @@ namespace GarbeNia
         /// </summary>
         public Action<BulkOperation> IncludeGraphOperationBuilder
         {
-            get { return this.BeforeOperationAction; }
+            get { return this.IncludeGraphOperationBuilderValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.IncludeGraphOperationBuilder = value);
-                this.BeforeOperationAction = value;
+                this.IncludeGraphOperationBuilderValue = value;
             }
         }
 
@@ -161,11 +161,11 @@ namespace GarbeNia
         /// <value><c>true</c> if automatic map output direction; otherwise, <c>false</c>.</value>
         public bool AutoMapOutputDirection
         {
-            get { return this.EnableColumnCheck; }
+            get { return this.AutoMapOutputDirectionValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.AutoMapOutputDirection = value);
-                this.EnableColumnCheck = value;
+                this.AutoMapOutputDirectionValue = value;
             }
         }
 
@@ -175,11 +175,11 @@ namespace GarbeNia
         /// <value>The batch delete.</value>
         public Action<BatchDelete> BatchDeleteBuilder
         {
-            get { return this.BatchDeleteAction; }
+            get { return this.BatchDeleteBuilderValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.BatchDeleteBuilder = value);
-                this.BatchDeleteAction = value;
+                this.BatchDeleteBuilderValue = value;
             }
         }
 
@@ -189,11 +189,11 @@ namespace GarbeNia
         /// <value>The batch update.</value>
         public Action<BatchUpdate> BatchUpdateBuilder
         {
-            get { return this.BatchUpdateAction; }
+            get { return this.BatchUpdateBuilderValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.BatchUpdateBuilder = value);
-                this.BatchUpdateAction = value;
+                this.BatchUpdateBuilderValue = value;
             }
         }
 
@@ -219,13 +219,13 @@ namespace GarbeNia
         /// <value>The post configuration.</value>
         public Action<BulkOperation> PostConfiguration
         {
-            // The cast assumes ContextState holds an Action<BulkOperation> or null; any other
+            // The cast assumes PostConfigurationValue holds an Action<BulkOperation> or null; any other
             // object stored there makes this getter throw InvalidCastException.
-            get { return (Action<BulkOperation>)this.ContextState; }
+            get { return (Action<BulkOperation>)this.PostConfigurationValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.PostConfiguration = value);
-                this.ContextState = value;
+                this.PostConfigurationValue = value;
             }
         }
 
@@ -254,21 +254,21 @@ namespace GarbeNia
         /// <value><c>true</c> if disable stored procedure; otherwise, <c>false</c>.</value>
         public bool DisableStoredProcedure
         {
-            get { return this.IsContextOwned; }
+            get { return this.DisableStoredProcedureValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.DisableStoredProcedure = value);
-                this.IsContextOwned = value;
+                this.DisableStoredProcedureValue = value;
             }
         }
 
         public bool IncludeJunctionTable
         {
-            get { return this.IsStrictMode; }
+            get { return this.IncludeJunctionTableValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.IncludeJunctionTable = value);
-                this.IsStrictMode = value;
+                this.IncludeJunctionTableValue = value;
             }
         }
 
@@ -280,11 +280,11 @@ namespace GarbeNia
         {
             // Null is a value of its own, distinct from false, and it is both stored and replayed
             // as null.
-            get { return this.IsSaveChangesEnabled; }
+            get { return this.ForceUpdateUnmodifiedValuesValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.ForceUpdateUnmodifiedValues = value);
-                this.IsSaveChangesEnabled = value;
+                this.ForceUpdateUnmodifiedValuesValue = value;
             }
         }
 
@@ -310,11 +310,11 @@ namespace GarbeNia
         /// <value><c>true</c> if skip propagation and accept changes; otherwise, <c>false</c>.</value>
         public bool SkipPropagationAndAcceptChanges
         {
-            get { return this.IsErrorCollected; }
+            get { return this.SkipPropagationAndAcceptChangesValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.SkipPropagationAndAcceptChanges = value);
-                this.IsErrorCollected = value;
+                this.SkipPropagationAndAcceptChangesValue = value;
             }
         }
 
@@ -324,13 +324,13 @@ namespace GarbeNia
         /// <value>The size of the stream.</value>
         public int StreamSize
         {
-            // The getter and setter share CommandTimeout as their backing member, so reading
+            // The getter and setter share StreamSizeValue as their backing member, so reading
             // either one returns the value last written through the other.
-            get { return this.CommandTimeout; }
+            get { return this.StreamSizeValue; }
             set
             {
                 this.PostOperationActions.Add(operation => operation.StreamSize = value);
-                this.CommandTimeout = value;
+                this.StreamSizeValue = value;
             }
         }
     }

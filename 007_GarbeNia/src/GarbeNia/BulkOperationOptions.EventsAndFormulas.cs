@@ -39,12 +39,12 @@ namespace GarbeNia
         /// <value>Returns the latest errors found during the Bulk Operation call.</value>
         public List<BulkOperationError> Errors
         {
-            get { return ErrorList; }
+            get { return ErrorsValue; }
             set
             {
                 // The list reference itself is stored and replayed, not a copy, so the options
                 // object and the replay target end up holding the same list instance.
-                ErrorList = value;
+                ErrorsValue = value;
                 // Assigning null is recorded and replayed as null as well.
                 PostOperationActions.Add(x => x.Errors = value);
             }
@@ -56,12 +56,12 @@ namespace GarbeNia
         /// <value>The action called after executing the BulkOperation but before the SaveChanges.</value>
         public Action<BulkOperation> BulkOperationExecuting
         {
-            get { return BeforeUpdateAction; }
+            get { return BulkOperationExecutingValue; }
             set
             {
                 // The callback is stored under the field named BeforeUpdateAction. The replay
                 // assigns the same delegate instance to the target, and null clears it there.
-                BeforeUpdateAction = value;
+                BulkOperationExecutingValue = value;
                 PostOperationActions.Add(x => x.BulkOperationExecuting = value);
             }
         }
@@ -72,12 +72,12 @@ namespace GarbeNia
         /// <value>The action called after saving changes in the context.</value>
         public Action<BulkOperation> BulkOperationExecuted
         {
-            get { return BeforeInsertAction; }
+            get { return BulkOperationExecutedValue; }
             set
             {
                 // The callback is stored under the field named BeforeInsertAction, so that field
                 // holds the executed callback.
-                BeforeInsertAction = value;
+                BulkOperationExecutedValue = value;
                 PostOperationActions.Add(x => x.BulkOperationExecuted = value);
             }
         }
@@ -88,12 +88,12 @@ namespace GarbeNia
         /// <value>The action called after saving changes in the context.</value>
         public Action<BulkOperation> DeleteFromQueryExecuted
         {
-            get { return BeforeDeleteAction; }
+            get { return DeleteFromQueryExecutedValue; }
             set
             {
                 // The callback is stored under the field named BeforeDeleteAction, so that field
                 // holds the delete-from-query callback.
-                BeforeDeleteAction = value;
+                DeleteFromQueryExecutedValue = value;
                 PostOperationActions.Add(x => x.DeleteFromQueryExecuted = value);
             }
         }
@@ -153,10 +153,10 @@ namespace GarbeNia
             // The formula is stored in the field named DeleteStatementText, so any code reading
             // that field gets this insert filter formula, and anything writing it replaces the
             // formula.
-            get { return DeleteStatementText; }
+            get { return InsertStagingTableFilterFormulaValue; }
             set
             {
-                DeleteStatementText = value;
+                InsertStagingTableFilterFormulaValue = value;
                 PostOperationActions.Add(x => x.InsertStagingTableFilterFormula = value);
             }
         }
@@ -170,10 +170,10 @@ namespace GarbeNia
         {
             // Backed by SelectStatementText; anything that reads or writes that field sees or
             // changes this update filter formula.
-            get { return SelectStatementText; }
+            get { return UpdateStagingTableFilterFormulaValue; }
             set
             {
-                SelectStatementText = value;
+                UpdateStagingTableFilterFormulaValue = value;
                 PostOperationActions.Add(x => x.UpdateStagingTableFilterFormula = value);
             }
         }
@@ -187,10 +187,10 @@ namespace GarbeNia
         {
             // Backed by CreateTableStatementText; anything that reads or writes that field sees or
             // changes this delete filter formula.
-            get { return CreateTableStatementText; }
+            get { return DeleteStagingTableFilterFormulaValue; }
             set
             {
-                CreateTableStatementText = value;
+                DeleteStagingTableFilterFormulaValue = value;
                 PostOperationActions.Add(x => x.DeleteStagingTableFilterFormula = value);
             }
         }
@@ -204,10 +204,10 @@ namespace GarbeNia
         {
             // Backed by DropTableStatementText; anything that reads or writes that field sees or
             // changes this synchronize delete filter formula.
-            get { return DropTableStatementText; }
+            get { return SynchronizeDeleteDestinationTableFilterFormulaValue; }
             set
             {
-                DropTableStatementText = value;
+                SynchronizeDeleteDestinationTableFilterFormulaValue = value;
                 PostOperationActions.Add(x => x.SynchronizeDeleteDestinationTableFilterFormula = value);
             }
         }
@@ -289,10 +289,10 @@ namespace GarbeNia
         {
             // Backed by IdentityColumnName, so that field holds this MERGE matched formula rather
             // than a separate value.
-            get { return IdentityColumnName; }
+            get { return MergeMatchedAndFormulaValue; }
             set
             {
-                IdentityColumnName = value;
+                MergeMatchedAndFormulaValue = value;
                 PostOperationActions.Add(x => x.MergeMatchedAndFormula = value);
             }
         }
@@ -306,10 +306,10 @@ namespace GarbeNia
         {
             // Backed by KeyColumnName, so that field holds this SYNCHRONIZE matched formula rather
             // than a separate value.
-            get { return KeyColumnName; }
+            get { return SynchronizeMatchedAndFormulaValue; }
             set
             {
-                KeyColumnName = value;
+                SynchronizeMatchedAndFormulaValue = value;
                 PostOperationActions.Add(x => x.SynchronizeMatchedAndFormula = value);
             }
         }
@@ -340,10 +340,10 @@ namespace GarbeNia
         {
             // Backed by CreatedDateColumnName, so that field holds this DELETE matched formula
             // rather than a separate value.
-            get { return CreatedDateColumnName; }
+            get { return DeleteMatchedAndFormulaValue; }
             set
             {
-                CreatedDateColumnName = value;
+                DeleteMatchedAndFormulaValue = value;
                 PostOperationActions.Add(x => x.DeleteMatchedAndFormula = value);
             }
         }
@@ -374,10 +374,10 @@ namespace GarbeNia
         {
             // Backed by DeletedFlagColumnName, so that field holds this MERGE primary key formula
             // rather than a separate value.
-            get { return DeletedFlagColumnName; }
+            get { return MergePrimaryKeyAndFormulaValue; }
             set
             {
-                DeletedFlagColumnName = value;
+                MergePrimaryKeyAndFormulaValue = value;
                 PostOperationActions.Add(x => x.MergePrimaryKeyAndFormula = value);
             }
         }

@@ -25,16 +25,16 @@ namespace GarbeNia
         {
             get
             {
-                // The getter reads RowHashColumnName, not a member named after this property.
-                // Anything else that writes RowHashColumnName changes what this returns without
+                // The getter reads InsertPrimaryKeyAndFormulaValue.
+                // Anything else that writes InsertPrimaryKeyAndFormulaValue changes what this returns without
                 // queuing a matching action.
-                return this.RowHashColumnName;
+                return this.InsertPrimaryKeyAndFormulaValue;
             }
 
             // Null is stored and queued like any other value. There is no check here.
             set
             {
-                this.RowHashColumnName = value;
+                this.InsertPrimaryKeyAndFormulaValue = value;
                 
                 // Every set appends another action rather than replacing one, so setting this
                 // twice queues two assignments; if they run in list order, the last value wins.
@@ -53,14 +53,14 @@ namespace GarbeNia
         {
             get
             {
-                return this.SourceAliasName;
+                return this.DeletePrimaryKeyAndFormulaValue;
             }
 
             set
             {
-                // This is stored in SourceAliasName, so this property and any direct use of that
+                // This is stored in DeletePrimaryKeyAndFormulaValue, so this property and any direct use of that
                 // member share one value.
-                this.SourceAliasName = value;
+                this.DeletePrimaryKeyAndFormulaValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.DeletePrimaryKeyAndFormula = value);
             }
@@ -77,14 +77,14 @@ namespace GarbeNia
         {
             get
             {
-                return this.TargetAliasName;
+                return this.SynchronizePrimaryKeyAndFormulaDeleteValue;
             }
 
             set
             {
-                // This is stored in TargetAliasName. A formula with placeholders {0} to {2} lives
+                // This is stored in SynchronizePrimaryKeyAndFormulaDeleteValue. A formula with placeholders {0} to {2} lives
                 // in that member while this option is set.
-                this.TargetAliasName = value;
+                this.SynchronizePrimaryKeyAndFormulaDeleteValue = value;
                 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.SynchronizePrimaryKeyAndFormulaDelete = value);
             }
@@ -101,14 +101,14 @@ namespace GarbeNia
         {
             get
             {
-                return this.MergeStatementText;
+                return this.SynchronizePrimaryKeyAndFormulaMergeValue;
             }
 
             set
             {
-                // This is stored in MergeStatementText. Setting MergeStatementText elsewhere after
+                // This is stored in SynchronizePrimaryKeyAndFormulaMergeValue. Setting SynchronizePrimaryKeyAndFormulaMergeValue elsewhere after
                 // this would make the getter disagree with the value already queued.
-                this.MergeStatementText = value;
+                this.SynchronizePrimaryKeyAndFormulaMergeValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.SynchronizePrimaryKeyAndFormulaMerge = value);
             }
@@ -124,13 +124,13 @@ namespace GarbeNia
         {
             get
             {
-                return this.InsertStatementText;
+                return this.ColumnSynchronizeDeleteKeySubsetFormulaValue;
             }
 
             set
             {
-                // This is stored in InsertStatementText, and that member changes with this option.
-                this.InsertStatementText = value;
+                // This is stored in ColumnSynchronizeDeleteKeySubsetFormulaValue, and that member changes with this option.
+                this.ColumnSynchronizeDeleteKeySubsetFormulaValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.ColumnSynchronizeDeleteKeySubsetFormula = value);
             }
@@ -145,14 +145,14 @@ namespace GarbeNia
         {
             get
             {
-                return this.IsLogValueEnabled;
+                return this.UseStopwatchForSqlExecutingTimeValue;
             }
 
             set
             {
-                // This bool shares IsLogValueEnabled, so toggling that member directly shows up
+                // This bool shares UseStopwatchForSqlExecutingTimeValue, so toggling that member directly shows up
                 // here but queues nothing.
-                this.IsLogValueEnabled = value; 
+                this.UseStopwatchForSqlExecutingTimeValue = value; 
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.UseStopwatchForSqlExecutingTime = value);
             }
@@ -166,7 +166,7 @@ namespace GarbeNia
         {
             get
             {
-                return this.SqlExecutingStopwatch;
+                return this.StopwatchForSqlExecutingTimeValue;
             }
 
             set
@@ -174,7 +174,7 @@ namespace GarbeNia
                 // The same Stopwatch reference is stored and queued. Any timing recorded through
                 // the bulk operation goes into this instance, and the caller can read it
                 // afterwards.
-                this.SqlExecutingStopwatch = value;
+                this.StopwatchForSqlExecutingTimeValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.StopwatchForSqlExecutingTime = value);
             }
@@ -226,14 +226,14 @@ namespace GarbeNia
         {
             get
             {
-                return this.IsLogDumpEnabled;
+                return this.UseLogDumpValue;
             }
 
             set
             {
                 // This only flags whether LogDump is used. Turning it on with LogDump left null
                 // queues no builder.
-                this.IsLogDumpEnabled = value;
+                this.UseLogDumpValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.UseLogDump = value);
             }
@@ -244,11 +244,11 @@ namespace GarbeNia
         /// </summary>
         public Action<object, StringBuilder> AddLogExecuting
         {
-            get { return this.LogValueAction; }
+            get { return this.AddLogExecutingValue; }
             set
             {
                 // The delegate is queued as given, and a null value is queued as well.
-                this.LogValueAction = value;
+                this.AddLogExecutingValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.AddLogExecuting = value);
             }
@@ -262,14 +262,14 @@ namespace GarbeNia
         {
             get
             {
-                return this.IsLogTimingEnabled;
+                return this.IgnoreOnMergeUpdateValue;
             }
 
             set
             {
-                // This is kept in IsLogTimingEnabled, so the merge-update ignore flag and that
+                // This is kept in IgnoreOnMergeUpdateValue, so the merge-update ignore flag and that
                 // member are the same storage.
-                this.IsLogTimingEnabled = value;
+                this.IgnoreOnMergeUpdateValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.IgnoreOnMergeUpdate = value);
             }
@@ -283,13 +283,13 @@ namespace GarbeNia
         {
             get
             {
-                return this.IsLogCountEnabled;
+                return this.IgnoreOnMergeInsertValue;
             }
 
             set
             {
-                // This is kept in IsLogCountEnabled, and it shares storage with that member.
-                this.IsLogCountEnabled = value;
+                // This is kept in IgnoreOnMergeInsertValue, and it shares storage with that member.
+                this.IgnoreOnMergeInsertValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.IgnoreOnMergeInsert = value);
             }
@@ -303,49 +303,49 @@ namespace GarbeNia
         {
             get
             {
-                return this.IsLogErrorEnabled;
+                return this.TestExecuteAsyncValue;
             }
 
             set
             {
-                // This is kept in IsLogErrorEnabled, and it shares storage with that member.
-                this.IsLogErrorEnabled = value;
+                // This is kept in TestExecuteAsyncValue, and it shares storage with that member.
+                this.TestExecuteAsyncValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.TestExecuteAsync = value);
             }
         }
 
         /// <summary>
-        /// This is stored in IsLogWarningEnabled and queued for the bulk operation like the other
+        /// This is stored in UseOracleGlobalSequenceIndexTableValue and queued for the bulk operation like the other
         /// options.
         /// </summary>
         public bool UseOracleGlobalSequenceIndexTable
         {
-            get { return this.IsLogWarningEnabled; }
+            get { return this.UseOracleGlobalSequenceIndexTableValue; }
             set
             {
-                this.IsLogWarningEnabled = value;
+                this.UseOracleGlobalSequenceIndexTableValue = value;
 
                 this.PostOperationActions.Add(bulkOperation=>bulkOperation.UseOracleGlobalSequenceIndexTable = value);
             }
         }
 
         /// <summary>
-        /// Each Oracle hint property keeps its text in a separate Log-named member: LogPrefix,
-        /// LogTimestampFormat, LogSuffix, LogFormat, LogSeparator and LogLevelName. Two hints
+        /// Each Oracle hint property keeps its text in a separate member: OracleInsertTableHintSqlValue,
+        /// OracleSelectInsertIfNotExistsTableHintSqlValue, OracleUpdateTableHintSqlValue, OracleDeleteTableHintSqlValue, OracleMergeInsertTableHintSqlValue and OracleMergeUpdateTableHintSqlValue. Two hints
         /// therefore never overwrite each other, but each one does overwrite its paired member.
         /// </summary>
         public string OracleInsertTableHintSql
         {
             get
             {
-                return this.LogPrefix;
+                return this.OracleInsertTableHintSqlValue;
             }
             set
             {
                 // The hint text is stored and queued exactly as given, with no trimming or
                 // validation.
-                this.LogPrefix = value;
+                this.OracleInsertTableHintSqlValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.OracleInsertTableHintSql = value);
             }
@@ -355,12 +355,12 @@ namespace GarbeNia
         {
             get
             {
-                return this.LogTimestampFormat;
+                return this.OracleSelectInsertIfNotExistsTableHintSqlValue;
             }
             set
             {
-                // This is stored in LogTimestampFormat.
-                this.LogTimestampFormat = value;
+                // This is stored in OracleSelectInsertIfNotExistsTableHintSqlValue.
+                this.OracleSelectInsertIfNotExistsTableHintSqlValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.OracleSelectInsertIfNotExistsTableHintSql = value);
             }
@@ -370,12 +370,12 @@ namespace GarbeNia
         {
             get
             {
-                return this.LogSuffix;
+                return this.OracleUpdateTableHintSqlValue;
             }
             set
             {
-                // This is stored in LogSuffix.
-                this.LogSuffix = value;
+                // This is stored in OracleUpdateTableHintSqlValue.
+                this.OracleUpdateTableHintSqlValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.OracleUpdateTableHintSql = value);
             }
@@ -385,12 +385,12 @@ namespace GarbeNia
         {
             get
             {
-                return this.LogFormat;
+                return this.OracleDeleteTableHintSqlValue;
             }
             set
             {
-                // This is stored in LogFormat.
-                this.LogFormat = value;
+                // This is stored in OracleDeleteTableHintSqlValue.
+                this.OracleDeleteTableHintSqlValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.OracleDeleteTableHintSql = value);
             }
@@ -400,12 +400,12 @@ namespace GarbeNia
         {
             get
             {
-                return this.LogSeparator;
+                return this.OracleMergeInsertTableHintSqlValue;
             }
             set
             {
-                // This is stored in LogSeparator.
-                this.LogSeparator = value;
+                // This is stored in OracleMergeInsertTableHintSqlValue.
+                this.OracleMergeInsertTableHintSqlValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.OracleMergeInsertTableHintSql = value);
             }
@@ -415,12 +415,12 @@ namespace GarbeNia
         {
             get
             {
-                return this.LogLevelName;
+                return this.OracleMergeUpdateTableHintSqlValue;
             }
             set
             {
-                // This is stored in LogLevelName.
-                this.LogLevelName = value;
+                // This is stored in OracleMergeUpdateTableHintSqlValue.
+                this.OracleMergeUpdateTableHintSqlValue = value;
 
                 this.PostOperationActions.Add(bulkOperation => bulkOperation.OracleMergeUpdateTableHintSql = value);
             }

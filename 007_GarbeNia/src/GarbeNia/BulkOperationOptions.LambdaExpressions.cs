@@ -39,7 +39,7 @@ namespace GarbeNia
         public int CombineMaxCommand
         {
             // This returns DefaultBatchSize, which is the same field the setter below writes.
-            get { return DefaultBatchSize; }
+            get { return CombineMaxCommandValue; }
             set
             {
                 var holder = new CombineMaxCommandHolder();
@@ -47,7 +47,7 @@ namespace GarbeNia
                 // The combine limit is stored in DefaultBatchSize, not in BatchSize3.
                 // CombineMaxCommand and BatchSize are therefore read from separate fields and
                 // never overwrite each other.
-                DefaultBatchSize = holder.CombineMaxCommand;
+                CombineMaxCommandValue = holder.CombineMaxCommand;
                 PostOperationActions.Add(holder.ApplyCombineMaxCommand);
             }
         }
@@ -81,14 +81,14 @@ namespace GarbeNia
         /// </summary>
         public CaseSensitiveType CaseSensitive
         {
-            get { return CaseSensitivity; }
+            get { return CaseSensitiveValue; }
             set
             {
                 var holder = new CaseSensitiveHolder();
                 holder.CaseSensitive = value;
                 // The setter accepts any CaseSensitiveType value without a range check, and it
                 // queues one action per assignment.
-                CaseSensitivity = holder.CaseSensitive;
+                CaseSensitiveValue = holder.CaseSensitive;
                 PostOperationActions.Add(holder.ApplyCaseSensitive);
             }
         }

@@ -32,12 +32,12 @@ namespace GarbeNia
         /// </summary>
         public int ParallelBatchByTask
         {
-            get { return Concurrency; }
+            get { return ParallelBatchByTaskValue; }
             set
             {
                 // The getter reads Concurrency, so this property and anything else reading
                 // Concurrency share one stored value.
-                Concurrency = value;
+                ParallelBatchByTaskValue = value;
                 this.PostOperationActions.Add(b => b.ParallelBatchByTask = value);
             }
         }
@@ -51,12 +51,12 @@ namespace GarbeNia
         /// </summary>
         public int ParallelMinBatch
         {
-            get { return BatchCount; }
+            get { return ParallelMinBatchValue; }
             set
             {
                 // The getter reads BatchCount. By the remarks above, a count of 2500 against
                 // ParallelMinBatch = 2000 still runs on one thread.
-                BatchCount = value;
+                ParallelMinBatchValue = value;
                 this.PostOperationActions.Add(b => b.ParallelMinBatch = value);
             }
         }
@@ -72,12 +72,12 @@ namespace GarbeNia
         /// </summary>
         public int ParallelMinRecord
         {
-            get { return MaxDegreeOfParallelism; }
+            get { return ParallelMinRecordValue; }
             set
             {
                 // This is stored in MaxDegreeOfParallelism. By the remarks above, when it is below
                 // ParallelMinBatch, this value is the one used.
-                MaxDegreeOfParallelism = value;
+                ParallelMinRecordValue = value;
                 this.PostOperationActions.Add(b => b.ParallelMinRecord = value);
             }
         }
@@ -87,12 +87,12 @@ namespace GarbeNia
         /// </summary>
         public bool UseParallel
         {
-            get { return IsProgressReported; }
+            get { return UseParallelValue; }
             set
             {
                 // This flag is stored in IsProgressReported. Reading UseParallel returns whatever
                 // that field currently holds.
-                IsProgressReported = value;
+                UseParallelValue = value;
                 this.PostOperationActions.Add(b => b.UseParallel = value);
             }
         }
@@ -102,12 +102,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlInsertOverridingSystemValue
         {
-            get { return IsRetriable; }
+            get { return UsePostgreSqlInsertOverridingSystemValueValue; }
             set
             {
                 // This is stored in IsRetriable. The remarks above say the option needs PostgreSQL
                 // 10.0 or later.
-                IsRetriable = value;
+                UsePostgreSqlInsertOverridingSystemValueValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlInsertOverridingSystemValue = value);
             }
         }
@@ -117,11 +117,11 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreOnMergeSqlInsertOnConflictDoUpdate
         {
-            get { return IsTransientFaultHandled; }
+            get { return UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue; }
             set
             {
                 // This is stored in IsTransientFaultHandled.
-                IsTransientFaultHandled = value;
+                UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreOnMergeSqlInsertOnConflictDoUpdate = value);
             }
         }
@@ -131,12 +131,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlInsertOverridingUserValue
         {
-            get { return IsDeadlockRetried; }
+            get { return UsePostgreSqlInsertOverridingUserValueValue; }
             set
             {
                 // This is stored in IsDeadlockRetried. The remarks above say the option needs
                 // PostgreSQL 10.0 or later.
-                IsDeadlockRetried = value;
+                UsePostgreSqlInsertOverridingUserValueValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlInsertOverridingUserValue = value);
             }
         }
@@ -146,12 +146,12 @@ namespace GarbeNia
         /// </summary>
         public TimeSpan PostgreSqlBinaryImportTimeout
         {
-            get { return OperationTimeout; }
+            get { return PostgreSqlBinaryImportTimeoutValue; }
             set
             {
                 // The TimeSpan is stored and passed on unchanged, so TimeSpan.Zero reaches the
                 // bulk job as zero. The remarks above say zero means no timeout.
-                OperationTimeout = value;
+                PostgreSqlBinaryImportTimeoutValue = value;
                 this.PostOperationActions.Add(b => b.PostgreSqlBinaryImportTimeout = value);
             }
         }
@@ -161,12 +161,12 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlInsertOnConflictDoNothing
         {
-            get { return IsAffectedRowsChecked; }
+            get { return UsePostgreSqlInsertOnConflictDoNothingValue; }
             set
             {
                 // This is stored in IsAffectedRowsChecked. The remarks above say the option needs
                 // PostgreSQL 9.5 or later.
-                IsAffectedRowsChecked = value;
+                UsePostgreSqlInsertOnConflictDoNothingValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlInsertOnConflictDoNothing = value);
             }
         }
@@ -177,11 +177,11 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlTimeZone
         {
-            get { return IsIdentityReturned; }
+            get { return UsePostgreSqlTimeZoneValue; }
             set
             {
                 // This is stored in IsIdentityReturned.
-                IsIdentityReturned = value;
+                UsePostgreSqlTimeZoneValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlTimeZone = value);
             }
         }
@@ -204,11 +204,11 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlGetInformationSchema2
         {
-            get { return IsOutputEnabled; }
+            get { return UsePostgreSqlGetInformationSchema2Value; }
             set
             {
                 // This is stored in IsOutputEnabled.
-                IsOutputEnabled = value;
+                UsePostgreSqlGetInformationSchema2Value = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlGetInformationSchema2 = value);
             }
         }
@@ -218,11 +218,11 @@ namespace GarbeNia
         /// </summary>
         public bool UsePostgreSqlUnprepare
         {
-            get { return IsCancellable; }
+            get { return UsePostgreSqlUnprepareValue; }
             set
             {
                 // This is stored in IsCancellable.
-                IsCancellable = value;
+                UsePostgreSqlUnprepareValue = value;
                 this.PostOperationActions.Add(b => b.UsePostgreSqlUnprepare = value);
             }
         }

@@ -51,14 +51,14 @@ namespace GarbeNia
         /// </summary>
         public bool DisableInformationSchemaCache
         {
-            get { return IsCaseFolded; }
+            get { return DisableInformationSchemaCacheValue; }
             set
             {
                 var setter = new DisableInformationSchemaCacheSetter();
                 setter.DisableInformationSchemaCache = value;
                 // Per the property comment, true bypasses the cache for the information schema
                 // scripts, so each operation queries the schema again.
-                IsCaseFolded = setter.DisableInformationSchemaCache;
+                DisableInformationSchemaCacheValue = setter.DisableInformationSchemaCache;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyDisableInformationSchemaCache));
             }
         }
@@ -107,14 +107,14 @@ namespace GarbeNia
         /// </summary>
         public bool UseRowsAffected
         {
-            get { return IsForcedValidation; }
+            get { return UseRowsAffectedValue; }
             set
             {
                 var setter = new UseRowsAffectedSetter();
                 setter.UseRowsAffected = value;
                 // Per the property comment, this reads the affected-row count from the stored
                 // procedure return parameter and is needed only under EF6.
-                IsForcedValidation = setter.UseRowsAffected;
+                UseRowsAffectedValue = setter.UseRowsAffected;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyUseRowsAffected));
             }
         }
@@ -124,13 +124,13 @@ namespace GarbeNia
         /// </summary>
         public bool ValidateNoDuplicateKey
         {
-            get { return IsNameChecked; }
+            get { return ValidateNoDuplicateKeyValue; }
             set
             {
                 var setter = new ValidateNoDuplicateKeySetter();
                 setter.ValidateNoDuplicateKey = value;
                 // Per the property comment, duplicate keys are validated only during BulkInsert.
-                IsNameChecked = setter.ValidateNoDuplicateKey;
+                ValidateNoDuplicateKeyValue = setter.ValidateNoDuplicateKey;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyValidateNoDuplicateKey));
             }
         }
@@ -140,13 +140,13 @@ namespace GarbeNia
         /// </summary>
         public bool DisableTemporaryTableClusteredIndex
         {
-            get { return IsMappingChecked; }
+            get { return DisableTemporaryTableClusteredIndexValue; }
             set
             {
                 var setter = new DisableTemporaryTableClusteredIndexSetter();
                 setter.DisableTemporaryTableClusteredIndex = value;
                 // Per the property comment, true skips the clustered index on the temporary table.
-                IsMappingChecked = setter.DisableTemporaryTableClusteredIndex;
+                DisableTemporaryTableClusteredIndexValue = setter.DisableTemporaryTableClusteredIndex;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyDisableTemporaryTableClusteredIndex));
             }
         }
@@ -157,14 +157,14 @@ namespace GarbeNia
         public string TemporaryTableAppendSql
         {
             // This returns the text last assigned, or null if nothing was set.
-            get { return DefaultSchema; }
+            get { return TemporaryTableAppendSqlValue; }
             set
             {
                 var setter = new TemporaryTableAppendSqlSetter();
                 setter.TemporaryTableAppendSql = value;
                 // The text is stored as given and queued for the temporary table creation. A null
                 // or empty string is passed on the same way.
-                DefaultSchema = setter.TemporaryTableAppendSql;
+                TemporaryTableAppendSqlValue = setter.TemporaryTableAppendSql;
                 PostOperationActions.Add(new Action<BulkOperation>(setter.ApplyTemporaryTableAppendSql));
             }
         }
@@ -174,14 +174,14 @@ namespace GarbeNia
         /// </summary>
         public bool DisableSqlBulkCopyDirect
         {
-            get { return IsTypeChecked; }
+            get { return DisableSqlBulkCopyDirectValue; }
             set
             {
                 // The Capture types follow the same pattern as the Setter types above: copy the
                 // value, store it in the field, then queue an action that applies it.
                 var capture = new DisableSqlBulkCopyDirectCapture();
                 capture.DisableSqlBulkCopyDirect2 = value;
-                IsTypeChecked = capture.DisableSqlBulkCopyDirect2;
+                DisableSqlBulkCopyDirectValue = capture.DisableSqlBulkCopyDirect2;
                 // Per the property comment, true disables the strategy based on
                 // WriteToServer(DataTable).
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyDisableSqlBulkCopyDirect));
@@ -194,12 +194,12 @@ namespace GarbeNia
         /// </summary>
         public bool ForceOutputFromUnmodifiedRow
         {
-            get { return IsColumnChecked; }
+            get { return ForceOutputFromUnmodifiedRowValue; }
             set
             {
                 var capture = new ForceOutputFromUnmodifiedRowCapture();
                 capture.ForceOutputFromUnmodifiedRow2 = value;
-                IsColumnChecked = capture.ForceOutputFromUnmodifiedRow2;
+                ForceOutputFromUnmodifiedRowValue = capture.ForceOutputFromUnmodifiedRow2;
                 // Per the property comment, enabling this switches from MERGE output to OUTPUT so
                 // unmodified rows are returned as well.
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyForceOutputFromUnmodifiedRow));
@@ -218,14 +218,14 @@ namespace GarbeNia
             // Null is a third state, not false. The property comment says BulkInsert then picks
             // the strategy itself, while BulkMerge treats it as false. Do not collapse this field
             // to bool.
-            get { return IsNullableFlagSet; }
+            get { return AutoTruncateValue; }
             set
             {
                 var capture = new AutoTruncateCapture();
                 capture.AutoTruncate2 = value;
                 // The nullable value is stored as given, so assigning null after true restores the
                 // automatic behavior for later reads.
-                IsNullableFlagSet = capture.AutoTruncate2;
+                AutoTruncateValue = capture.AutoTruncate2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyAutoTruncate));
             }
         }
@@ -236,13 +236,13 @@ namespace GarbeNia
         /// </summary>
         public bool IsReadOnly
         {
-            get { return IsIdentityFetched; }
+            get { return IsReadOnlyValue; }
             set
             {
                 var capture = new IsReadOnlyCapture();
                 capture.IsReadOnly2 = value;
                 // Per the property comment, this sets the ReadOnly flag used with SqlBulkCopy.
-                IsIdentityFetched = capture.IsReadOnly2;
+                IsReadOnlyValue = capture.IsReadOnly2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyIsReadOnly));
             }
         }
@@ -253,12 +253,12 @@ namespace GarbeNia
         /// </summary>
         public bool IsCheckConstraintOnInsertDisabled
         {
-            get { return IsTableChecked; }
+            get { return IsCheckConstraintOnInsertDisabledValue; }
             set
             {
                 var capture = new IsCheckConstraintOnInsertDisabledCapture();
                 capture.IsCheckConstraintOnInsertDisabled2 = value;
-                IsTableChecked = capture.IsCheckConstraintOnInsertDisabled2;
+                IsCheckConstraintOnInsertDisabledValue = capture.IsCheckConstraintOnInsertDisabled2;
                 // The property comment warns that inserts fail while this is enabled, so leave it
                 // false unless that behavior is wanted.
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyIsCheckConstraintOnInsertDisabled));
@@ -279,13 +279,13 @@ namespace GarbeNia
             // The value is a bit mask of the flags listed in the property comment. For example,
             // KeepIdentity (1) plus TableLock (4) gives 5. Null leaves the provider's own defaults
             // in place, while 0 asks for Default explicitly.
-            get { return BatchLimit; }
+            get { return SqlBulkCopyOptionsValue; }
             set
             {
                 var capture = new SqlBulkCopyOptionsCapture();
                 capture.SqlBulkCopyOptions2 = value;
                 // The mask is stored as given; no check limits it to the listed flag values.
-                BatchLimit = capture.SqlBulkCopyOptions2;
+                SqlBulkCopyOptionsValue = capture.SqlBulkCopyOptions2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplySqlBulkCopyOptions));
             }
         }
@@ -297,12 +297,12 @@ namespace GarbeNia
         /// </summary>
         public bool MergeKeepIdentity
         {
-            get { return IsBulkMergeEnabled; }
+            get { return MergeKeepIdentityValue; }
             set
             {
                 var capture = new MergeKeepIdentityCapture();
                 capture.MergeKeepIdentity2 = value;
-                IsBulkMergeEnabled = capture.MergeKeepIdentity2;
+                MergeKeepIdentityValue = capture.MergeKeepIdentity2;
                 // The property comment says BulkMerge will also turn on IncludeGraph when this is
                 // true, which widens the operation beyond the root entities.
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyMergeKeepIdentity));
@@ -314,14 +314,14 @@ namespace GarbeNia
         /// </summary>
         public bool SynchronizeKeepidentity
         {
-            get { return IsBulkSyncEnabled; }
+            get { return SynchronizeKeepidentityValue; }
             set
             {
                 var capture = new SynchronizeKeepIdentityCapture();
                 capture.SynchronizeKeepIdentity = value;
                 // This capture type names its field without the trailing 2 used by the others.
                 // Keep that name when editing.
-                IsBulkSyncEnabled = capture.SynchronizeKeepIdentity;
+                SynchronizeKeepidentityValue = capture.SynchronizeKeepIdentity;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplySynchronizeKeepIdentity));
             }
         }
@@ -332,14 +332,14 @@ namespace GarbeNia
         /// </summary>
         public bool InsertKeepIdentity
         {
-            get { return IsBulkDeleteEnabled; }
+            get { return InsertKeepIdentityValue; }
             set
             {
                 var capture = new InsertKeepIdentityCapture();
                 capture.InsertKeepIdentity2 = value;
                 // Per the property comment, this keeps identity values supplied by the entities on
                 // insert and applies to SQL Server only.
-                IsBulkDeleteEnabled = capture.InsertKeepIdentity2;
+                InsertKeepIdentityValue = capture.InsertKeepIdentity2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyInsertKeepIdentity));
             }
         }
@@ -349,14 +349,14 @@ namespace GarbeNia
         /// </summary>
         public bool HasColumnEncrypted
         {
-            get { return IsBulkInsertEnabled; }
+            get { return HasColumnEncryptedValue; }
             set
             {
                 var capture = new HasColumnEncryptedCapture();
                 capture.HasColumnEncrypted2 = value;
                 // Per the property comment, this marks that the target has encrypted columns so
                 // the client handles masked data.
-                IsBulkInsertEnabled = capture.HasColumnEncrypted2;
+                HasColumnEncryptedValue = capture.HasColumnEncrypted2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyHasColumnEncrypted));
             }
         }
@@ -368,14 +368,14 @@ namespace GarbeNia
         /// </summary>
         public bool UseTempDbForColumnEncrypted
         {
-            get { return IsBulkUpdateEnabled; }
+            get { return UseTempDbForColumnEncryptedValue; }
             set
             {
                 var capture = new UseTempDbForColumnEncryptedCapture();
                 capture.UseTempDbForColumnEncrypted2 = value;
                 // Per the property comment, this places the temporary table in the temporary
                 // database, which some BulkInsert cases with encrypted columns require.
-                IsBulkUpdateEnabled = capture.UseTempDbForColumnEncrypted2;
+                UseTempDbForColumnEncryptedValue = capture.UseTempDbForColumnEncrypted2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplyUseTempDbForColumnEncrypted));
             }
         }
@@ -386,14 +386,14 @@ namespace GarbeNia
         /// </summary>
         public bool SynchronizeOnlyDelete
         {
-            get { return IsKeyFetched; }
+            get { return SynchronizeOnlyDeleteValue; }
             set
             {
                 var capture = new SynchronizeOnlyDeleteCapture();
                 capture.SynchronizeOnlyDelete2 = value;
                 // Per the property comment, true limits BulkSynchronize to its delete step. Insert
                 // and update are skipped.
-                IsKeyFetched = capture.SynchronizeOnlyDelete2;
+                SynchronizeOnlyDeleteValue = capture.SynchronizeOnlyDelete2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplySynchronizeOnlyDelete));
             }
         }
@@ -404,14 +404,14 @@ namespace GarbeNia
         /// </summary>
         public bool SynchronizeIgnoreUpdate
         {
-            get { return IsRowVersionFetched; }
+            get { return SynchronizeIgnoreUpdateValue; }
             set
             {
                 var capture = new SynchronizeIgnoreUpdateCapture();
                 capture.SynchronizeIgnoreUpdate2 = value;
                 // Per the property comment, true skips only the update step of BulkSynchronize.
                 // Insert and delete still run.
-                IsRowVersionFetched = capture.SynchronizeIgnoreUpdate2;
+                SynchronizeIgnoreUpdateValue = capture.SynchronizeIgnoreUpdate2;
                 PostOperationActions.Add(new Action<BulkOperation>(capture.ApplySynchronizeIgnoreUpdate));
             }
         }

@@ -626,10 +626,10 @@ namespace GarbeNia
         {
             // The action is kept in a base field typed loosely enough to need this cast. A value
             // of another delegate type there makes the getter throw InvalidCastException.
-            get { return (Action<BulkOperation<TEntity>>)this.ContextState; }
+            get { return (Action<BulkOperation<TEntity>>)this.PostConfigurationValue; }
             set
             {
-                this.ContextState = value;
+                this.PostConfigurationValue = value;
                 // This copies the delegate onto the operation; it does not invoke it. Because each
                 // set queues one more action, the last value set is the one the operation keeps
                 // after replay.

@@ -14,7 +14,7 @@ namespace GarbeNia
         /// </value>
         public bool SynchronizeIgnoreInsert
         {
-            get { return this.IsSchemaChecked; }
+            get { return this.SynchronizeIgnoreInsertValue; }
             set
             {
                 // The value is copied into a local before the delegate is built, so the queued
@@ -31,7 +31,7 @@ namespace GarbeNia
                 // The action is queued before the value is stored. If adding to the queue throws,
                 // the getter keeps returning the previous value, so the stored value and the queue
                 // stay in step.
-                this.IsSchemaChecked = value;
+                this.SynchronizeIgnoreInsertValue = value;
             }
         }
 
@@ -45,7 +45,7 @@ namespace GarbeNia
         {
             // The getter returns only the value stored on these options. It reflects nothing that
             // an operation did with the queued value.
-            get { return this.DefaultTable; }
+            get { return this.QueryHintValue; }
             set
             {
                 // Null and empty strings are queued as they are, with no check, and passed to the
@@ -55,7 +55,7 @@ namespace GarbeNia
                 {
                     operation.QueryHint = captured;
                 });
-                this.DefaultTable = value;
+                this.QueryHintValue = value;
             }
         }
 
@@ -67,7 +67,7 @@ namespace GarbeNia
         /// </value>
         public int TemporaryTableBatchByTable
         {
-            get { return this.MinBatchSize; }
+            get { return this.TemporaryTableBatchByTableValue; }
             set
             {
                 // Values of zero or below are stored and queued without being rejected. The
@@ -77,7 +77,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableBatchByTable = captured;
                 });
-                this.MinBatchSize = value;
+                this.TemporaryTableBatchByTableValue = value;
             }
         }
 
@@ -89,7 +89,7 @@ namespace GarbeNia
         /// </value>
         public int TemporaryTableInsertBatchSize
         {
-            get { return this.MaxBatchSize; }
+            get { return this.TemporaryTableInsertBatchSizeValue; }
             set
             {
                 // This value is not range-checked here. Zero or negative sizes reach the operation
@@ -99,7 +99,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableInsertBatchSize = captured;
                 });
-                this.MaxBatchSize = value;
+                this.TemporaryTableInsertBatchSizeValue = value;
             }
         }
 
@@ -111,7 +111,7 @@ namespace GarbeNia
         /// </value>
         public int TemporaryTableMinRecord
         {
-            get { return this.MaxRetries; }
+            get { return this.TemporaryTableMinRecordValue; }
             set
             {
                 // Negative numbers are accepted. Any limit on the minimum record count is applied
@@ -121,7 +121,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableMinRecord = captured;
                 });
-                this.MaxRetries = value;
+                this.TemporaryTableMinRecordValue = value;
             }
         }
 
@@ -133,7 +133,7 @@ namespace GarbeNia
         /// </value>
         public bool TemporaryTableUseTableLock
         {
-            get { return this.IsTracking; }
+            get { return this.TemporaryTableUseTableLockValue; }
             set
             {
                 bool captured = value;
@@ -141,7 +141,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableUseTableLock = captured;
                 });
-                this.IsTracking = value;
+                this.TemporaryTableUseTableLockValue = value;
             }
         }
 
@@ -153,7 +153,7 @@ namespace GarbeNia
         /// </value>
         public bool UseTableLock
         {
-            get { return this.IsParameterNamed; }
+            get { return this.UseTableLockValue; }
             set
             {
                 bool captured = value;
@@ -161,7 +161,7 @@ namespace GarbeNia
                 {
                     operation.UseTableLock = captured;
                 });
-                this.IsParameterNamed = value;
+                this.UseTableLockValue = value;
             }
         }
 
@@ -173,7 +173,7 @@ namespace GarbeNia
         /// </value>
         public string TableHintSql
         {
-            get { return this.ParameterPrefix; }
+            get { return this.TableHintSqlValue; }
             set
             {
                 // This text is queued exactly as written and is not validated or escaped here. It
@@ -183,7 +183,7 @@ namespace GarbeNia
                 {
                     operation.TableHintSql = captured;
                 });
-                this.ParameterPrefix = value;
+                this.TableHintSqlValue = value;
             }
         }
 
@@ -195,7 +195,7 @@ namespace GarbeNia
         /// </value>
         public string TemporaryTableSchemaName
         {
-            get { return this.QuoteCharacter; }
+            get { return this.TemporaryTableSchemaNameValue; }
             set
             {
                 // A null schema name is queued as null, which leaves the choice of schema to the
@@ -205,7 +205,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableSchemaName = captured;
                 });
-                this.QuoteCharacter = value;
+                this.TemporaryTableSchemaNameValue = value;
             }
         }
 
@@ -217,7 +217,7 @@ namespace GarbeNia
         /// </value>
         public bool UsePermanentTable
         {
-            get { return this.IsSqlLoggingEnabled; }
+            get { return this.UsePermanentTableValue; }
             set
             {
                 bool captured = value;
@@ -225,7 +225,7 @@ namespace GarbeNia
                 {
                     operation.UsePermanentTable = captured;
                 });
-                this.IsSqlLoggingEnabled = value;
+                this.UsePermanentTableValue = value;
             }
         }
 
@@ -237,7 +237,7 @@ namespace GarbeNia
         /// </value>
         public bool TemporaryTableUseSameName
         {
-            get { return this.IsTransactionRequired; }
+            get { return this.TemporaryTableUseSameNameValue; }
             set
             {
                 bool captured = value;
@@ -245,7 +245,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableUseSameName = captured;
                 });
-                this.IsTransactionRequired = value;
+                this.TemporaryTableUseSameNameValue = value;
             }
         }
 
@@ -257,7 +257,7 @@ namespace GarbeNia
         /// </value>
         public string TemporaryTableName
         {
-            get { return this.IsolationText; }
+            get { return this.TemporaryTableNameValue; }
             set
             {
                 // The summary says an empty name leads to a random name being generated. That
@@ -268,7 +268,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableName = captured;
                 });
-                this.IsolationText = value;
+                this.TemporaryTableNameValue = value;
             }
         }
 
@@ -280,7 +280,7 @@ namespace GarbeNia
         /// </value>
         public bool TemporaryTableCreate
         {
-            get { return this.IsCommitOnSuccess; }
+            get { return this.TemporaryTableCreateValue; }
             set
             {
                 bool captured = value;
@@ -288,7 +288,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableCreate = captured;
                 });
-                this.IsCommitOnSuccess = value;
+                this.TemporaryTableCreateValue = value;
             }
         }
 
@@ -300,7 +300,7 @@ namespace GarbeNia
         /// </value>
         public bool TemporaryTableCreateAndDrop
         {
-            get { return this.IsTransactionShared; }
+            get { return this.TemporaryTableCreateAndDropValue; }
             set
             {
                 bool captured = value;
@@ -310,7 +310,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableCreateAndDrop = captured;
                 });
-                this.IsTransactionShared = value;
+                this.TemporaryTableCreateAndDropValue = value;
             }
         }
 
@@ -322,7 +322,7 @@ namespace GarbeNia
         /// </value>
         public bool TemporaryTablePersist
         {
-            get { return this.IsSavepointUsed; }
+            get { return this.TemporaryTablePersistValue; }
             set
             {
                 bool captured = value;
@@ -330,7 +330,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTablePersist = captured;
                 });
-                this.IsSavepointUsed = value;
+                this.TemporaryTablePersistValue = value;
             }
         }
 
@@ -342,7 +342,7 @@ namespace GarbeNia
         /// </value>
         public bool TemporaryTableIsMemory
         {
-            get { return this.IsRollbackOnError; }
+            get { return this.TemporaryTableIsMemoryValue; }
             set
             {
                 bool captured = value;
@@ -350,7 +350,7 @@ namespace GarbeNia
                 {
                     operation.TemporaryTableIsMemory = captured;
                 });
-                this.IsRollbackOnError = value;
+                this.TemporaryTableIsMemoryValue = value;
             }
         }
 
@@ -431,7 +431,7 @@ namespace GarbeNia
         /// </value>
         public int RetryCount
         {
-            get { return this.TransactionTimeoutSeconds; }
+            get { return this.RetryCountValue; }
             set
             {
                 // Zero or negative retry counts are passed on unchanged. How they are read is left
@@ -441,7 +441,7 @@ namespace GarbeNia
                 {
                     operation.RetryCount = captured;
                 });
-                this.TransactionTimeoutSeconds = value;
+                this.RetryCountValue = value;
             }
         }
 
@@ -453,7 +453,7 @@ namespace GarbeNia
         /// </value>
         public TimeSpan RetryInterval
         {
-            get { return this.TransactionTimeout; }
+            get { return this.RetryIntervalValue; }
             set
             {
                 // The TimeSpan is copied by value, so later changes to the caller's variable
@@ -464,7 +464,7 @@ namespace GarbeNia
                 {
                     operation.RetryInterval = captured;
                 });
-                this.TransactionTimeout = value;
+                this.RetryIntervalValue = value;
             }
         }
     }

@@ -14,7 +14,7 @@ namespace GarbeNia
     {
         #region Fields
 
-        internal List<AuditEntry> AuditEntryStore;
+        internal List<AuditEntry> AuditEntriesValue;
         internal AuditModeType AuditModeValue;
         internal bool IsAuditEnabled;
         internal bool AuditEntriesAssigned;
@@ -36,7 +36,7 @@ namespace GarbeNia
 
         internal List<BulkContext> ColumnFilters;
 
-        internal CaseSensitiveType CaseSensitivity;
+        internal CaseSensitiveType CaseSensitiveValue;
         internal bool IsCaseSensitiveMatching;
 
         internal LambdaExpression ColumnInputLambda;
@@ -83,24 +83,24 @@ namespace GarbeNia
         internal IEnumerable<ColumnSource> ColumnSources;
         internal IEnumerable<object> SourceObjects;
 
-        internal bool IsMatchOnKey;
-        internal bool IsMatchOnIdentity;
-        internal bool IsInsertOnly;
-        internal bool IsUpdateOnly;
-        internal bool IsDeleteEnabled;
-        internal bool IsMergeEnabled;
-        internal bool IsPreservingOrder;
+        internal bool OnMergeUpdateUseCoalesceValue;
+        internal bool OnMergeUpdateUseCoalesceDestinationValue;
+        internal bool OnUpdateUseCoalesceValue;
+        internal bool OnUpdateUseCoalesceDestinationValue;
+        internal bool OnSynchronizeUpdateUseCoalesceValue;
+        internal bool OnSynchronizeUpdateUseCoalesceDestinationValue;
+        internal bool MatchNamesWithUnderscoresValue;
 
-        internal Func<string, string> ColumnNameTransform;
-        internal bool IsNameNormalized;
+        internal Func<string, string> MatchNameFactoryValue;
+        internal bool UseSmartMatchNamesValue;
 
-        internal List<string> ColumnInputNameList;
-        internal List<string> ColumnInputOutputNameList;
-        internal List<string> ColumnOutputNameList;
-        internal List<string> ColumnPrimaryKeyNameList;
-        internal List<string> ColumnSynchronizeDeleteKeySubsetNameList;
-        internal List<string> IgnoreOnMergeInsertNameList;
-        internal List<string> IgnoreOnMergeUpdateNameList;
+        internal List<string> ColumnInputNamesValue;
+        internal List<string> ColumnInputOutputNamesValue;
+        internal List<string> ColumnOutputNamesValue;
+        internal List<string> ColumnPrimaryKeyNamesValue;
+        internal List<string> ColumnSynchronizeDeleteKeySubsetNamesValue;
+        internal List<string> IgnoreOnMergeInsertNamesValue;
+        internal List<string> IgnoreOnMergeUpdateNamesValue;
         internal List<string> InsertColumnNames;
         internal List<string> DeleteColumnNames;
         internal List<string> MatchColumnNames;
@@ -148,13 +148,13 @@ namespace GarbeNia
         internal string ConnectionStringValue;
 
         internal CustomProvider CustomProviderSettings;
-        internal object UserState;
+        internal object DataSourceValue;
 
-        internal bool IsDisposed;
+        internal bool Debug1Value;
         internal bool IsBatchingEnabled;
-        internal bool IsBulkCopyEnabled;
-        internal string BulkCopyTableName;
-        internal string BulkCopySchemaName;
+        internal bool DisableDotCheckForEscapeTableNameValue;
+        internal string DestinationTableNameValue;
+        internal string DestinationSchemaNameValue;
         internal bool IsTruncateEnabled;
         internal bool IsDropTempEnabled;
         internal bool IsIndexCreationEnabled;
@@ -170,30 +170,30 @@ namespace GarbeNia
         internal bool IsTracingEnabled;
         internal bool IsMetricsEnabled;
         internal bool IsValidationEnabled;
-        internal bool IsStrictMode;
-        internal bool IsVerboseMode;
+        internal bool IncludeJunctionTableValue;
+        internal bool IncludeGraphValue;
 
-        internal Action<BulkOperation> BeforeOperationAction;
-        internal bool IsAfterOperationEnabled;
+        internal Action<BulkOperation> IncludeGraphOperationBuilderValue;
+        internal bool UseLegacyBatchOperationValue;
         private Dictionary<string, string> ParameterMap;
         internal bool IsParameterBindingEnabled;
 
-        internal Action<Z.EntityFramework.Extensions.BatchDelete> BatchDeleteAction;
-        internal Action<Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateAction;
+        internal Action<Z.EntityFramework.Extensions.BatchDelete> BatchDeleteBuilderValue;
+        internal Action<Z.EntityFramework.Extensions.BatchUpdate> BatchUpdateBuilderValue;
         internal Func<System.Data.Entity.DbContext, System.Data.Entity.DbContext> ContextFactory2;
-        internal object ContextState;
-        internal bool IsContextOwned;
-        internal bool? IsSaveChangesEnabled;
-        internal int CommandTimeout;
+        internal object PostConfigurationValue;
+        internal bool DisableStoredProcedureValue;
+        internal bool? ForceUpdateUnmodifiedValuesValue;
+        internal int StreamSizeValue;
         internal Type EntityType2;
 
-        internal bool IsErrorCollected;
+        internal bool SkipPropagationAndAcceptChangesValue;
         internal ErrorModeType ErrorMode2;
-        internal List<BulkOperationError> ErrorList;
+        internal List<BulkOperationError> ErrorsValue;
 
-        internal Action<BulkOperation> BeforeInsertAction;
-        internal Action<BulkOperation> BeforeUpdateAction;
-        internal Action<BulkOperation> BeforeDeleteAction;
+        internal Action<BulkOperation> BulkOperationExecutedValue;
+        internal Action<BulkOperation> BulkOperationExecutingValue;
+        internal Action<BulkOperation> DeleteFromQueryExecutedValue;
 
         internal bool ForceRowsAffectedValidationValue;
         private bool rowsAffectedCheckDisabled;
@@ -201,22 +201,22 @@ namespace GarbeNia
         internal string InsertNotMatchedAndFormulaValue;
         internal string MergeNotMatchedAndFormulaValue;
         internal string SynchronizeNotMatchedAndFormulaValue;
-        internal string IdentityColumnName;
-        internal string KeyColumnName;
+        internal string MergeMatchedAndFormulaValue;
+        internal string SynchronizeMatchedAndFormulaValue;
         internal string UpdateMatchedAndFormulaValue;
-        internal string CreatedDateColumnName;
+        internal string DeleteMatchedAndFormulaValue;
         internal string UpdatePrimaryKeyAndFormulaValue;
-        internal string DeletedFlagColumnName;
-        internal string RowHashColumnName;
-        internal string SourceAliasName;
-        internal string TargetAliasName;
-        internal string MergeStatementText;
-        internal string InsertStatementText;
+        internal string MergePrimaryKeyAndFormulaValue;
+        internal string InsertPrimaryKeyAndFormulaValue;
+        internal string DeletePrimaryKeyAndFormulaValue;
+        internal string SynchronizePrimaryKeyAndFormulaDeleteValue;
+        internal string SynchronizePrimaryKeyAndFormulaMergeValue;
+        internal string ColumnSynchronizeDeleteKeySubsetFormulaValue;
         internal string MergeStagingTableFilterFormulaValue;
-        internal string DeleteStatementText;
-        internal string SelectStatementText;
-        internal string CreateTableStatementText;
-        internal string DropTableStatementText;
+        internal string InsertStagingTableFilterFormulaValue;
+        internal string UpdateStagingTableFilterFormulaValue;
+        internal string DeleteStagingTableFilterFormulaValue;
+        internal string SynchronizeDeleteDestinationTableFilterFormulaValue;
         internal string SynchronizeSoftDeleteFormulaValue;
 
         internal Type ElementType;
@@ -224,35 +224,35 @@ namespace GarbeNia
         internal Action<string> LogAction;
         internal Action<string> LogMessageAction;
         internal StringBuilder LogDumpBuilder;
-        internal bool IsLogDumpEnabled;
-        internal Stopwatch SqlExecutingStopwatch;
-        internal Action<object, StringBuilder> LogValueAction;
-        internal bool IsLogValueEnabled;
-        internal bool IsLogTimingEnabled;
-        internal bool IsLogCountEnabled;
-        internal bool IsLogErrorEnabled;
-        internal bool IsLogWarningEnabled;
-        internal string LogPrefix;
-        internal string LogSuffix;
-        internal string LogFormat;
-        internal string LogTimestampFormat;
-        internal string LogSeparator;
-        internal string LogLevelName;
+        internal bool UseLogDumpValue;
+        internal Stopwatch StopwatchForSqlExecutingTimeValue;
+        internal Action<object, StringBuilder> AddLogExecutingValue;
+        internal bool UseStopwatchForSqlExecutingTimeValue;
+        internal bool IgnoreOnMergeUpdateValue;
+        internal bool IgnoreOnMergeInsertValue;
+        internal bool TestExecuteAsyncValue;
+        internal bool UseOracleGlobalSequenceIndexTableValue;
+        internal string OracleInsertTableHintSqlValue;
+        internal string OracleUpdateTableHintSqlValue;
+        internal string OracleDeleteTableHintSqlValue;
+        internal string OracleSelectInsertIfNotExistsTableHintSqlValue;
+        internal string OracleMergeInsertTableHintSqlValue;
+        internal string OracleMergeUpdateTableHintSqlValue;
 
         private bool forceSelectOutputFlag;
 
-        internal int BatchCount;
-        internal int MaxDegreeOfParallelism;
-        internal bool IsProgressReported;
+        internal int ParallelMinBatchValue;
+        internal int ParallelMinRecordValue;
+        internal bool UseParallelValue;
         internal bool DisablePostgreSqlSpecializedCastValue;
-        internal bool IsAffectedRowsChecked;
-        internal bool IsIdentityReturned;
-        internal bool IsOutputEnabled;
-        internal bool IsCancellable;
-        internal TimeSpan OperationTimeout;
-        internal bool IsRetriable;
-        internal bool IsTransientFaultHandled;
-        internal bool IsDeadlockRetried;
+        internal bool UsePostgreSqlInsertOnConflictDoNothingValue;
+        internal bool UsePostgreSqlTimeZoneValue;
+        internal bool UsePostgreSqlGetInformationSchema2Value;
+        internal bool UsePostgreSqlUnprepareValue;
+        internal TimeSpan PostgreSqlBinaryImportTimeoutValue;
+        internal bool UsePostgreSqlInsertOverridingSystemValueValue;
+        internal bool UsePostgreOnMergeSqlInsertOnConflictDoUpdateValue;
+        internal bool UsePostgreSqlInsertOverridingUserValueValue;
         private bool isTimeoutSet;
 
         internal bool AllowDuplicateKeysValue;
@@ -264,47 +264,47 @@ namespace GarbeNia
         internal System.Reflection.Assembly ProviderAssembly2;
         internal ResolutionType ResolutionMode;
         internal bool? IsAutoCommitEnabled;
-        internal bool IsCaseFolded;
-        internal bool IsForcedValidation;
-        internal bool? IsNullableFlagSet;
+        internal bool DisableInformationSchemaCacheValue;
+        internal bool UseRowsAffectedValue;
+        internal bool? AutoTruncateValue;
 
-        internal bool IsBulkInsertEnabled;
-        internal bool IsBulkUpdateEnabled;
-        internal bool IsBulkDeleteEnabled;
-        internal bool IsBulkMergeEnabled;
-        internal bool IsBulkSyncEnabled;
-        internal bool IsIdentityFetched;
-        internal bool IsKeyFetched;
-        internal bool IsRowVersionFetched;
-        internal bool IsSchemaChecked;
-        internal bool IsTableChecked;
-        internal bool IsColumnChecked;
-        internal bool IsTypeChecked;
-        internal bool IsNameChecked;
-        internal bool IsMappingChecked;
+        internal bool HasColumnEncryptedValue;
+        internal bool UseTempDbForColumnEncryptedValue;
+        internal bool InsertKeepIdentityValue;
+        internal bool MergeKeepIdentityValue;
+        internal bool SynchronizeKeepidentityValue;
+        internal bool IsReadOnlyValue;
+        internal bool SynchronizeOnlyDeleteValue;
+        internal bool SynchronizeIgnoreUpdateValue;
+        internal bool SynchronizeIgnoreInsertValue;
+        internal bool IsCheckConstraintOnInsertDisabledValue;
+        internal bool ForceOutputFromUnmodifiedRowValue;
+        internal bool DisableSqlBulkCopyDirectValue;
+        internal bool ValidateNoDuplicateKeyValue;
+        internal bool DisableTemporaryTableClusteredIndexValue;
 
-        internal string DefaultSchema;
-        internal string DefaultTable;
-        internal int? BatchLimit;
+        internal string TemporaryTableAppendSqlValue;
+        internal string QueryHintValue;
+        internal int? SqlBulkCopyOptionsValue;
         internal bool? IsNotifyEnabled;
-        internal int MinBatchSize;
-        internal int MaxBatchSize;
-        internal string QuoteCharacter;
-        internal string ParameterPrefix;
-        internal bool IsParameterNamed;
-        internal bool IsSqlLoggingEnabled;
+        internal int TemporaryTableBatchByTableValue;
+        internal int TemporaryTableInsertBatchSizeValue;
+        internal string TemporaryTableSchemaNameValue;
+        internal string TableHintSqlValue;
+        internal bool UseTableLockValue;
+        internal bool UsePermanentTableValue;
 
-        internal bool IsTransactionRequired;
-        internal string IsolationText;
-        internal bool IsSavepointUsed;
-        internal bool IsRollbackOnError;
-        internal bool IsCommitOnSuccess;
-        internal bool IsTransactionShared;
+        internal bool TemporaryTableUseSameNameValue;
+        internal string TemporaryTableNameValue;
+        internal bool TemporaryTablePersistValue;
+        internal bool TemporaryTableIsMemoryValue;
+        internal bool TemporaryTableCreateValue;
+        internal bool TemporaryTableCreateAndDropValue;
         internal InternalTransactionType InternalTransactionMode;
         internal DbTransaction Transaction2;
         internal System.Data.IsolationLevel? IsolationLevel;
-        internal int TransactionTimeoutSeconds;
-        internal TimeSpan TransactionTimeout;
+        internal int RetryCountValue;
+        internal TimeSpan RetryIntervalValue;
         internal bool IsTransactionScopeUsed;
         internal bool IsAmbientTransactionUsed;
         internal bool IsDistributedTransaction;
@@ -320,10 +320,10 @@ namespace GarbeNia
         /// </value>
         public bool UseInternalTransaction
         {
-            get { return IsOperationEnabled; }
+            get { return UseInternalTransactionValue; }
             set
             {
-                IsOperationEnabled = value;
+                UseInternalTransactionValue = value;
 
                 // The value is recorded as a replay step as well as stored, so options built later
                 // from this instance receive it too. Each assignment adds another step, and
@@ -370,9 +370,9 @@ namespace GarbeNia
         /// <inheritdoc />
         public void Dispose()
         {
-            // Only UserState is released here. Connections, transactions, lists and delegates stay
+            // Only DataSourceValue is released here. Connections, transactions, lists and delegates stay
             // referenced, and the instance can still be read after Dispose.
-            UserState = null;
+            DataSourceValue = null;
         }
 
         /// <summary>
@@ -382,26 +382,26 @@ namespace GarbeNia
         /// </summary>
         internal void CopyFromOperation(BulkOperation context)
         {
-            AuditEntryStore = context.AuditEntries;
+            AuditEntriesValue = context.AuditEntries;
             AuditModeValue = context.AuditMode;
             Provider2 = context.Provider;
             // Result is set directly here, so the result info stays in step with the operation it
             // came from.
             Result = context.ResultInfo;
             LogDumpBuilder = context.LogDump;
-            ErrorList = context.Errors;
+            ErrorsValue = context.Errors;
             LogMessageAction = context.Log;
             // The operation's transaction is taken as is. This may be null when the operation ran
             // without one.
             Transaction2 = context.Transaction;
-            SqlExecutingStopwatch = context.StopwatchForSqlExecutingTime;
+            StopwatchForSqlExecutingTimeValue = context.StopwatchForSqlExecutingTime;
         }
 
         /// <summary>
         /// Row-count validation turns on when any one of auditing, forced validation or
         /// ForceRowsAffectedValidation is set. Auditing alone is enough to require it.
         /// </summary>
-        internal bool ShouldValidateRowsAffected => IsAuditEnabled || IsForcedValidation || ForceRowsAffectedValidation;
+        internal bool ShouldValidateRowsAffected => IsAuditEnabled || UseRowsAffectedValue || ForceRowsAffectedValidation;
 
         #endregion
 
@@ -416,7 +416,7 @@ namespace GarbeNia
         {
             // This holds whatever list was assigned last, or the list copied back by
             // CopyFromOperation after an operation.
-            get { return AuditEntryStore; }
+            get { return AuditEntriesValue; }
             set
             {
                 // The replay step records the same list instance, not a copy. Operations that
@@ -429,7 +429,7 @@ namespace GarbeNia
                 // The value is stored after the step is recorded. The flag below is set only by
                 // this setter, so it tells an assigned list apart from one copied back from an
                 // operation.
-                AuditEntryStore = value;
+                AuditEntriesValue = value;
                 // CopyFromOperation never clears this flag. Once a list has been assigned, the
                 // flag stays true for the life of the instance.
                 AuditEntriesAssigned = true;
