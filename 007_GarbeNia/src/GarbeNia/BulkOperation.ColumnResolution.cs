@@ -74,9 +74,9 @@ namespace GarbeNia
             var updateNames = new List<string>();
             // The string list takes precedence over the selector. Splitting removes empty entries,
             // so "A;;B;" yields A and B. If neither is set, the result is an empty list.
-            if (!string.IsNullOrEmpty(UpdateColumnNames))
+            if (!string.IsNullOrEmpty(AutoMapIdentityNameValue))
                 updateNames =
-                    UpdateColumnNames.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    AutoMapIdentityNameValue.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).ToList();
             else if (AutoMapIdentityExpressionValue != null)
                 updateNames = LambdaExpressionExtensions.GetMemberPaths(AutoMapIdentityExpressionValue)
                     .Select(ColumnMatchCache.AttributePredicates.GetUpdateColumnName).ToList();
@@ -135,9 +135,9 @@ namespace GarbeNia
             var keyNames = new List<string>();
             // The same rule applies to keys: "Id;;Code;" gives Id and Code, and the string wins
             // over AutoMapKeyExpressionValue.
-            if (!string.IsNullOrEmpty(KeyColumnNames))
+            if (!string.IsNullOrEmpty(AutoMapKeyNameValue))
                 keyNames =
-                    KeyColumnNames.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    AutoMapKeyNameValue.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).ToList();
             else if (AutoMapKeyExpressionValue != null)
                 keyNames = LambdaExpressionExtensions.GetMemberPaths(AutoMapKeyExpressionValue)
                     .Select(ColumnMatchCache.AttributePredicates.GetKeyColumnName).ToList();
@@ -312,15 +312,15 @@ namespace GarbeNia
                         // SOURCE - Key
                         if (keyNames.Count > 0)
                             if (keyNames.Contains(sourceName) ||
-                                (!string.IsNullOrEmpty(KeyColumnNames) &&
-                                 (keyNames.Contains(column.Name) || (KeyColumnNames == column.Name))))
+                                (!string.IsNullOrEmpty(AutoMapKeyNameValue) &&
+                                 (keyNames.Contains(column.Name) || (AutoMapKeyNameValue == column.Name))))
                                 mappingState.IsPrimaryKey = true;
 
                         // SOURCE - Update
                         if (updateNames.Count > 0)
                             if (updateNames.Contains(sourceName) ||
-                                (!string.IsNullOrEmpty(UpdateColumnNames) &&
-                                 (updateNames.Contains(column.Name) || (UpdateColumnNames == column.Name))))
+                                (!string.IsNullOrEmpty(AutoMapIdentityNameValue) &&
+                                 (updateNames.Contains(column.Name) || (AutoMapIdentityNameValue == column.Name))))
                                 mappingState.IsComputed = true;
 
                         if (mappingState.IsPrimaryKey)

@@ -213,9 +213,9 @@ namespace GarbeNia
         public string OracleSelectInsertIfNotExistsTableHintSql { get; set; }
         public string OracleUpdateTableHintSql { get; set; }
 
-        /// <summary>Column names (comma separated) of the update, read by UpdateColumnNames' callers.</summary>
-        internal string UpdateColumnNames;
-        internal string KeyColumnNames;
+        /// <summary>The storage of AutoMapIdentityName.</summary>
+        internal string AutoMapIdentityNameValue;
+        internal string AutoMapKeyNameValue;
 
         #endregion
 

@@ -88,15 +88,15 @@ namespace GarbeNia
         /// </summary>
         public string AutoMapKeyName
         {
-            // Shares storage with KeyColumnNames. The pattern list is kept exactly as given and is
+            // Shares storage with AutoMapKeyNameValue. The pattern list is kept exactly as given and is
             // not split or checked here, so a malformed list is stored without error.
             get
             {
-                return KeyColumnNames;
+                return AutoMapKeyNameValue;
             }
             set
             {
-                KeyColumnNames = value;
+                AutoMapKeyNameValue = value;
             }
         }
 
@@ -107,15 +107,15 @@ namespace GarbeNia
         /// </summary>
         public string AutoMapIdentityName
         {
-            // Shares storage with UpdateColumnNames. The pattern list is kept exactly as given and
+            // Shares storage with AutoMapIdentityNameValue. The pattern list is kept exactly as given and
             // is not split or checked here.
             get
             {
-                return UpdateColumnNames;
+                return AutoMapIdentityNameValue;
             }
             set
             {
-                UpdateColumnNames = value;
+                AutoMapIdentityNameValue = value;
             }
         }
 
