@@ -16,10 +16,10 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
     /// </summary>
     internal override BulkExecutor TargetContext
     {
-        get { return FbtHasTrigger; }
+        get { return BulkWriter; }
     }
 
-    readonly BulkCommandExecutor3 FbtHasTrigger = new BulkCommandExecutor3();
+    readonly BulkCommandExecutor3 BulkWriter = new BulkCommandExecutor3();
 
     /// <summary>
     /// Method to return table columns using <see cref="BulkOperationExecutor4"/>.
@@ -28,7 +28,7 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
     internal override List<BulkContext> GetSubsetColumns()
     {
         // Columns are read through a run with parallelism and the resolution check off.
-        return FbtTableColumns.Execute(CurrentOperation);
+        return BulkReader.Execute(CurrentOperation);
     }
 
     /// <summary>
@@ -37,10 +37,10 @@ internal class SqlServerMetadataProvider : SubsetOperationBase
     /// <param name="tableColumns">The table columns to set.</param>
     internal override void SetSubsetColumns(List<BulkContext> tableColumns)
     {
-        FbtHasTrigger.Execute(tableColumns);
+        BulkWriter.Execute(tableColumns);
     }
 
-    readonly BulkOperationExecutor4 FbtTableColumns = new BulkOperationExecutor4();
+    readonly BulkOperationExecutor4 BulkReader = new BulkOperationExecutor4();
 
     /// <summary>
     /// Method placeholder.
