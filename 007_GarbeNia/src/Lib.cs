@@ -32,8 +32,7 @@ internal class BulkOperationExecutor2 : BulkCopyProvider
             }
             // retryAttempt is passed on so a failure while merging can resume the retry count
             // instead of starting again at zero.
-            var result = MergeResultTables(dataSet, command, operation, retryAttempt);
-            return result;
+            return MergeResultTables(dataSet, command, operation, retryAttempt);
         }
         catch (DbException ex)
         {
@@ -196,7 +195,7 @@ internal class ReaderContext : TableSchemaProvider
     }
 }
 /// <summary>
-/// Same flow as BulkOperationExecutor2 but uses the npw and nwt unwrappers for the connection and
+/// Same flow as BulkOperationExecutor2 but uses the ConnectionUnwrapper2 and TransactionHelper unwrappers for the connection and
 /// transaction.
 /// </summary>
 internal class TypedBulkOperationExecutor : BulkCopyProvider
@@ -241,8 +240,7 @@ internal class TypedBulkOperationExecutor : BulkCopyProvider
                     if (wrappedAdapter != null) wrappedAdapter.Dispose();
                 }
             }
-            var result = MergeResultTables(dataSet, command, operation, retryAttempt);
-            return result;
+            return MergeResultTables(dataSet, command, operation, retryAttempt);
         }
         catch (DbException ex)
         {
@@ -295,7 +293,7 @@ internal class OracleExecutorFactory : SqlBulkProvider
 internal static class OracleConnectionUnwrapper
 {
     /// <summary>
-    /// Uses the npw unwrapper, matching TypedBulkOperationExecutor rather than ConnectionUnwrapper.
+    /// Uses the ConnectionUnwrapper2 unwrapper, matching TypedBulkOperationExecutor rather than ConnectionUnwrapper.
     /// </summary>
     public static DbConnection UnwrapConnection(DbConnection connection)
     {

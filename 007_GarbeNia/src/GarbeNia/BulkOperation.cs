@@ -143,7 +143,7 @@ namespace GarbeNia
 				if (HasInputColumns())
 					ResolveMappingsByAttributes();
 
-				if (HasKeyColumns2())
+				if (HasIndexedColumns())
 				{
 					ValidateDestinationOrdinals();
 					ResolveMappingByOrdinal();
@@ -157,26 +157,26 @@ namespace GarbeNia
 
 			// Column options given by expression, then by name: input, input-output, output,
 			// primary key and synchronize delete key subset.
-			if (HasColumnSelector())
+			if (HasInputExpression())
 				ValidateInputExpression();
-			if (HasColumnInput2())
+			if (HasColumnInputNames())
 				ValidateColumnInput();
-			if (HasKeyExpression())
+			if (HasInputOutputExpression())
 				ValidateInputOutputExpressions();
 			if (HasColumnInputOutput())
 				ValidateColumnInputOutput();
-			if (HasExtraColumns())
+			if (HasColumnOutputExpression())
 				ValidateOutputExpression();
 			if (HasColumnOutput())
 				ValidateColumnOutput();
-			if (HasKeyColumnExpression())
+			if (HasColumnPrimaryKeyExpression())
 				ResolvePrimaryKeys();
 			if (HasColumnPrimaryKeys())
 				ResolvePrimaryKeyMappings();
-			if (HasDeleteMatchExpression())
+			if (HasColumnSynchronizeDeleteKeySubsetExpression())
 				ResolveSynchronizeDeleteKeys();
 			if (HasColumnSynchronizeDeleteKeySubset())
-				ResolveColumnMappings2();
+				ResolveSynchronizeDeleteKeySubsetMappings();
 
 			ValidateSourceNameMappings();
 			ValidateDestinationColumns();
@@ -200,8 +200,8 @@ namespace GarbeNia
 			{
 				if (!HasPrimaryKeyMappings())
 				{
-					// Column matching is only tried when ResolvePrimaryKeys2 finds no keys.
-					if (!ResolvePrimaryKeys2())
+					// Column matching is only tried when ResolveSchemaPrimaryKeys finds no keys.
+					if (!ResolveSchemaPrimaryKeys())
 						ResolveMatchingColumns();
 				}
 
@@ -280,7 +280,7 @@ namespace GarbeNia
 				LockDestinationColumns();
 			}
 
-			if (SkipAudit)
+			if (IsAuditEnabled)
 			{
 				// A fresh list replaces the audit entries unless KeepAuditEntries is set and a
 				// list already exists; only then are new entries appended.

@@ -23,7 +23,7 @@ namespace GarbeNia
             System.Exception exceptionInner = null;
             try
             {
-                foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ColumnInputExpression2))
+                foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(ColumnStagingTableFormulaExpressionValue))
                 {
                     var sourceState = new ColumnSourceState();
                     sourceState.Target = memberPath;
@@ -34,7 +34,7 @@ namespace GarbeNia
                         var member = sourceState.Target.Members.Last();
                         string columnName = null;
 
-                        // An explicit entry in oak for the full path wins over name lookup.
+                        // An explicit entry in ColumnNameOverrides for the full path wins over name lookup.
                         // Otherwise the member's own column name is used only if it exists in the
                         // table, else the dotted path itself (for example "Address.City") is tried
                         // as the column name.
@@ -107,7 +107,7 @@ namespace GarbeNia
                                     // parent "Address" and property "City" give "Address.City".
                                     var nestedPath = sourceState.Target.ToString() + "." + property.Name;
 
-                                    // Same precedence as for the parent: an oak entry for the
+                                    // Same precedence as for the parent: a ColumnNameOverrides entry for the
                                     // child path comes first.
                                     if (ColumnNameOverrides != null && ColumnNameOverrides.ContainsKey(nestedPath))
                                     {
@@ -182,273 +182,273 @@ namespace GarbeNia
             }
         }
 
-        // HasColumnInput
-        private bool HasColumnInput()
+        // HasColumnStagingTableFormulaExpression
+        private bool HasColumnStagingTableFormulaExpression()
         {
             // Each Has* method only tests whether its expression or field was set; null means the
             // option is off.
-            return ColumnInputExpression2 != null;
+            return ColumnStagingTableFormulaExpressionValue != null;
         }
 
 
-        // HasKeyColumns
-        private bool HasKeyColumns()
+        // HasCoalesceDestinationOnSynchronizeUpdateExpression
+        private bool HasCoalesceDestinationOnSynchronizeUpdateExpression()
         {
             return LambdaCoalesceDestinationOnSynchronizeUpdateExpression != null;
         }
 
 
-        // HasSyncKey
-        private bool HasSyncKey()
+        // HasCoalesceDestinationOnUpdateExpression
+        private bool HasCoalesceDestinationOnUpdateExpression()
         {
             return LambdaCoalesceDestinationOnUpdateExpression != null;
         }
 
 
-        // HasMergeKey
-        private bool HasMergeKey()
+        // HasCoalesceOnSynchronizeUpdateExpression
+        private bool HasCoalesceOnSynchronizeUpdateExpression()
         {
             return LambdaCoalesceOnSynchronizeUpdateExpression != null;
         }
 
 
-        // HasSyncUpdateKey
-        private bool HasSyncUpdateKey()
+        // HasCoalesceOnUpdateExpression
+        private bool HasCoalesceOnUpdateExpression()
         {
             return LambdaCoalesceOnUpdateExpression != null;
         }
 
 
-        // HasIdentityColumns
-        private bool HasIdentityColumns()
+        // HasIgnoreOnInsertExpression
+        private bool HasIgnoreOnInsertExpression()
         {
-            return IdentityColumnsExpression != null;
+            return IgnoreOnInsertExpressionValue != null;
         }
 
 
-        // HasMergeInsertInput
-        private bool HasMergeInsertInput()
+        // HasCoalesceOnMergeUpdateExpression
+        private bool HasCoalesceOnMergeUpdateExpression()
         {
-            return GeneratedColumnsExpression != null;
+            return CoalesceOnMergeUpdateExpressionValue != null;
         }
 
 
-        // HasSyncInsertInput
-        private bool HasSyncInsertInput()
+        // HasCoalesceDestinationOnMergeUpdateExpression
+        private bool HasCoalesceDestinationOnMergeUpdateExpression()
         {
-            return PartitionColumnsExpression != null;
+            return CoalesceDestinationOnMergeUpdateExpressionValue != null;
         }
 
 
-        // HasSyncKeyColumns
-        private bool HasSyncKeyColumns()
+        // HasIgnoreOnDeleteMatchedAndConditionExpression
+        private bool HasIgnoreOnDeleteMatchedAndConditionExpression()
         {
-            return SyncKeyExpression != null;
+            return IgnoreOnDeleteMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasSyncMatchColumns
-        private bool HasSyncMatchColumns()
+        // HasIgnoreOnDeleteMatchedAndOneNotConditionExpression
+        private bool HasIgnoreOnDeleteMatchedAndOneNotConditionExpression()
         {
-            return SyncMatchExpression != null;
+            return IgnoreOnDeleteMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasMergeMatchColumns
-        private bool HasMergeMatchColumns()
+        // HasOnMergeInsertInputExpression
+        private bool HasOnMergeInsertInputExpression()
         {
             return LambdaOnMergeInsertInputExpression != null;
         }
 
 
-        // HasMergeUpdateKey
-        private bool HasMergeUpdateKey()
+        // HasOnSynchronizeUpdateInputExpression
+        private bool HasOnSynchronizeUpdateInputExpression()
         {
             return LambdaOnSynchronizeUpdateInputExpression != null;
         }
 
 
-        // HasRowVersionColumns
-        private bool HasRowVersionColumns()
+        // HasOnSynchronizeInsertInputExpression
+        private bool HasOnSynchronizeInsertInputExpression()
         {
             return LambdaOnSynchronizeInsertInputExpression != null;
         }
 
 
-        // HasSyncInputColumns
-        private bool HasSyncInputColumns()
+        // HasOnMergeUpdateInputExpression
+        private bool HasOnMergeUpdateInputExpression()
         {
             return LambdaOnMergeUpdateInputExpression != null;
         }
 
 
-        // HasMergeKeyColumns
-        private bool HasMergeKeyColumns()
+        // HasIgnoreOnUpdateMatchedAndConditionExpression
+        private bool HasIgnoreOnUpdateMatchedAndConditionExpression()
         {
-            return MergeKeyExpression != null;
+            return IgnoreOnUpdateMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasMergeMatchInput
-        private bool HasMergeMatchInput()
+        // HasIgnoreOnUpdateMatchedAndOneNotConditionExpression
+        private bool HasIgnoreOnUpdateMatchedAndOneNotConditionExpression()
         {
-            return MergeMatchExpression != null;
+            return IgnoreOnUpdateMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasAutoGeneratedColumns
-        private bool HasAutoGeneratedColumns()
+        // HasIgnoreOnUpdateExpression
+        private bool HasIgnoreOnUpdateExpression()
         {
-            return AutoGeneratedExpression != null;
+            return IgnoreOnUpdateExpressionValue != null;
         }
 
 
-        // HasDefaultValueColumns
-        private bool HasDefaultValueColumns()
+        // HasIgnoreOnSynchronizeInsertExpression
+        private bool HasIgnoreOnSynchronizeInsertExpression()
         {
-            return ComputedColumnsExpression != null;
+            return IgnoreOnSynchronizeInsertExpressionValue != null;
         }
 
 
-        // HasUniqueColumns
-        private bool HasUniqueColumns()
+        // HasIgnoreOnSynchronizeUpdateExpression
+        private bool HasIgnoreOnSynchronizeUpdateExpression()
         {
-            return TimestampColumnsExpression != null;
+            return IgnoreOnSynchronizeUpdateExpressionValue != null;
         }
 
 
-        // HasKeyExpression
-        private bool HasKeyExpression()
+        // HasInputOutputExpression
+        private bool HasInputOutputExpression()
         {
-            return KeyColumnExpression != null;
+            return InputOutputExpressionValue != null;
         }
 
 
-        // HasSyncSourceColumns
-        private bool HasSyncSourceColumns()
+        // HasIgnoreOnMergeMatchedAndConditionExpression
+        private bool HasIgnoreOnMergeMatchedAndConditionExpression()
         {
-            return SyncSourceExpression != null;
+            return IgnoreOnMergeMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasSyncTargetColumns
-        private bool HasSyncTargetColumns()
+        // HasIgnoreOnMergeMatchedAndOneNotConditionExpression
+        private bool HasIgnoreOnMergeMatchedAndOneNotConditionExpression()
         {
-            return SyncTargetExpression != null;
+            return IgnoreOnMergeMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasRowVersionExpression
-        private bool HasRowVersionExpression()
+        // HasIgnoreOnSynchronizeMatchedAndConditionExpression
+        private bool HasIgnoreOnSynchronizeMatchedAndConditionExpression()
         {
-            return RowVersionExpression != null;
+            return IgnoreOnSynchronizeMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasConcurrencyColumns
-        private bool HasConcurrencyColumns()
+        // HasDeleteMatchedAndConditionExpression
+        private bool HasDeleteMatchedAndConditionExpression()
         {
-            return KeyFilterExpression != null;
+            return DeleteMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasReadOnlyColumns
-        private bool HasReadOnlyColumns()
+        // HasUpdateMatchedAndConditionExpression
+        private bool HasUpdateMatchedAndConditionExpression()
         {
-            return UniqueColumnsExpression != null;
+            return UpdateMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasExcludedColumns
-        private bool HasExcludedColumns()
+        // HasDeleteMatchedAndOneNotConditionExpression
+        private bool HasDeleteMatchedAndOneNotConditionExpression()
         {
-            return ExcludedColumnsExpression != null;
+            return DeleteMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasIgnoredColumns
-        private bool HasIgnoredColumns()
+        // HasUpdateMatchedAndOneNotConditionExpression
+        private bool HasUpdateMatchedAndOneNotConditionExpression()
         {
-            return NullableColumnsExpression != null;
+            return UpdateMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasSkippedColumns
-        private bool HasSkippedColumns()
+        // HasSynchronizeMatchedAndConditionExpression
+        private bool HasSynchronizeMatchedAndConditionExpression()
         {
-            return SkippedColumnsExpression != null;
+            return SynchronizeMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasFlagColumns
-        private bool HasFlagColumns()
+        // HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression
+        private bool HasIgnoreOnSynchronizeMatchedAndOneNotConditionExpression()
         {
-            return FlagColumnsExpression != null;
+            return IgnoreOnSynchronizeMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasCheckColumns
-        private bool HasCheckColumns()
+        // HasSynchronizeMatchedAndOneNotConditionExpression
+        private bool HasSynchronizeMatchedAndOneNotConditionExpression()
         {
-            return CheckColumnsExpression != null;
+            return SynchronizeMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasComputedColumns
-        private bool HasComputedColumns()
+        // HasMergeMatchedAndOneNotConditionExpression
+        private bool HasMergeMatchedAndOneNotConditionExpression()
         {
-            return DefaultValueExpression != null;
+            return MergeMatchedAndOneNotConditionExpressionValue != null;
         }
 
 
-        // HasPrimaryKeyColumns
-        private bool HasPrimaryKeyColumns()
+        // HasMergeMatchedAndConditionExpression
+        private bool HasMergeMatchedAndConditionExpression()
         {
-            return ConcurrencyColumnsExpression != null;
+            return MergeMatchedAndConditionExpressionValue != null;
         }
 
 
-        // HasDeleteMatchColumns
-        private bool HasDeleteMatchColumns()
+        // HasIgnoreOnMergeInsertExpression
+        private bool HasIgnoreOnMergeInsertExpression()
         {
-            return IgnoredColumnsExpression != null;
+            return IgnoreOnMergeInsertExpressionValue != null;
         }
 
 
-        // HasNullableColumns
-        private bool HasNullableColumns()
+        // HasIgnoreOnMergeUpdateExpression
+        private bool HasIgnoreOnMergeUpdateExpression()
         {
-            return ReadOnlyColumnsExpression != null;
+            return IgnoreOnMergeUpdateExpressionValue != null;
         }
 
 
-        // HasColumnSelector
-        private bool HasColumnSelector()
+        // HasInputExpression
+        private bool HasInputExpression()
         {
-            return ColumnSelectorExpression != null;
+            return InputExpressionValue != null;
         }
 
 
-        // HasExtraColumns
-        private bool HasExtraColumns()
+        // HasColumnOutputExpression
+        private bool HasColumnOutputExpression()
         {
-            return DeleteMatchExpression != null;
+            return ColumnOutputExpressionValue != null;
         }
 
 
-        // HasKeyColumnExpression
-        internal bool HasKeyColumnExpression()
+        // HasColumnPrimaryKeyExpression
+        internal bool HasColumnPrimaryKeyExpression()
         {
             // Unlike the other Has* checks, this one is internal and can be called from outside
             // this class.
-            return ExtraColumnExpression != null;
+            return ColumnPrimaryKeyExpressionValue != null;
         }
 
 
-        // HasDeleteMatchExpression
-        private bool HasDeleteMatchExpression()
+        // HasColumnSynchronizeDeleteKeySubsetExpression
+        private bool HasColumnSynchronizeDeleteKeySubsetExpression()
         {
-            return PrimaryKeyExpression != null;
+            return ColumnSynchronizeDeleteKeySubsetExpressionValue != null;
         }
 
 
@@ -526,7 +526,7 @@ namespace GarbeNia
         {
             // Matching is done against SizedColumns, but removal is from DefaultColumns only, so
             // matched mappings stay in SizedColumns and in every other list.
-            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(MatchExpression))
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IgnoreColumnOutputExpressionValue))
             {
                 var closure = new KeyPredicateE();
                 closure.Key = memberPath;
@@ -544,9 +544,9 @@ namespace GarbeNia
         // FlagIdentityColumns
         private void FlagIdentityColumns()
         {
-            // Sets IsIndexed on every mapping matching a path in IdentityColumnsExpression. A path
+            // Sets IsIndexed on every mapping matching a path in IgnoreOnInsertExpressionValue. A path
             // that matches nothing is ignored rather than reported.
-            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IdentityColumnsExpression))
+            foreach (var memberPath in LambdaExpressionExtensions.GetMemberPaths(IgnoreOnInsertExpressionValue))
             {
                 var closure = new KeyPredicateF();
                 closure.Key = memberPath;
