@@ -29,6 +29,6 @@ internal static class AssemblyLoader
     internal static void SetSqlClientAssembly(BulkOperation bulkOperation, Assembly assembly)
     {
         SqlClientAssembly = assembly;
-        bulkOperation.context.hfw = assembly.GetName().Name == "Microsoft.Data.SqlClient";
+        bulkOperation.context.UseMicrosoftDataSqlClient = assembly.GetName().Name == "Microsoft.Data.SqlClient";
     }
 }

@@ -12,8 +12,8 @@ internal static class ConnectionBuilder
         if (bulkOperation.Connection != null)
             return (DbConnection)Activator.CreateInstance(bulkOperation.Connection.GetType());
 
-        var clientName = bulkOperation.context.hfw ? "Microsoft.Data.SqlClient" : "System.Data.SqlClient";
-        var assembly = bulkOperation.context.hfw ? Assembly.Load(clientName) : AssemblyResolver.GetSqlClientAssembly(bulkOperation);
+        var clientName = bulkOperation.context.UseMicrosoftDataSqlClient ? "Microsoft.Data.SqlClient" : "System.Data.SqlClient";
+        var assembly = bulkOperation.context.UseMicrosoftDataSqlClient ? Assembly.Load(clientName) : AssemblyResolver.GetSqlClientAssembly(bulkOperation);
 
         return (DbConnection)Activator.CreateInstance(assembly.GetType(clientName + ".SqlConnection"));
     }

@@ -26,7 +26,7 @@ public partial class BulkOperation : IDisposable
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
-                context.hek.Add(mapping);
+                context.MergeMatchedAndConditionExpressionColumns.Add(mapping);
             }
         }
     }
@@ -258,7 +258,7 @@ public partial class BulkOperation : IDisposable
 
     /// <summary>
     /// Same resolution as ResolvePrimaryKeys except that there is no suffix match against jqm keys.
-    /// Duplicates are detected through membership in het instead of a flag.
+    /// Duplicates are detected through membership in SynchronizeDeleteKeyExpressionColumns instead of a flag.
     /// </summary>
     private void ResolveSynchronizeDeleteKey()
     {
@@ -299,9 +299,9 @@ public partial class BulkOperation : IDisposable
                         isMappingAlreadyDefined = true;
 
                         // Column can only be used once, first mapping win
-                        if (context.het.Contains(fmn)) break;
+                        if (context.SynchronizeDeleteKeyExpressionColumns.Contains(fmn)) break;
 
-                        context.het.Add(fmn);
+                        context.SynchronizeDeleteKeyExpressionColumns.Add(fmn);
                         break;
                     }
                 }
@@ -328,7 +328,7 @@ public partial class BulkOperation : IDisposable
                         context.InputMappings.Add(csp);
                     }
 
-                    context.het.Add(csp);
+                    context.SynchronizeDeleteKeyExpressionColumns.Add(csp);
                 }
             }
 

@@ -7,42 +7,42 @@ namespace GarbeNia
     public partial class BulkOperation
     {
         /// <summary>
-        /// Rebuilds heo from scratch as the filtered hff columns minus every column
+        /// Rebuilds DeleteMatchedAndConditionExpressionColumns from scratch as the filtered hff columns minus every column
         /// ForeignKeyExpression selects. Example: hff holds A, B and C, all passing the filter, and
-        /// the expression selects B, so heo ends as A, C. A second call gives the same list, and it
+        /// the expression selects B, so DeleteMatchedAndConditionExpressionColumns ends as A, C. A second call gives the same list, and it
         /// drops anything AppendToHeo added earlier.
         /// </summary>
         private void ReplaceHeoAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ForeignKeyExpression);
             // Clearing before AddRange keeps a repeat call from listing each column twice.
-            this.context.heo.Clear();
-            this.context.heo.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.DeleteMatchedAndConditionExpressionColumns.Clear();
+            this.context.DeleteMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
                 var scope = new KeyFilterScope11();
                 scope.Member = col;
 
-                // Matches are looked up in hff, not heo, so removing from heo inside this loop
+                // Matches are looked up in hff, not DeleteMatchedAndConditionExpressionColumns, so removing from DeleteMatchedAndConditionExpressionColumns inside this loop
                 // leaves the enumerated sequence untouched. A matched column the filter left out
-                // is not in heo, so removing it changes nothing.
+                // is not in DeleteMatchedAndConditionExpressionColumns, so removing it changes nothing.
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.heo.Remove(remove);
+                    this.context.DeleteMatchedAndConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for hep with UniqueExpression; AppendToHep must run
+        /// Same rebuild as ReplaceHeoAndRemove for DeleteMatchedAndOneNotConditionExpressionColumns with UniqueExpression; AppendToHep must run
         /// after it.
         /// </summary>
         private void ReplaceHepAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.UniqueExpression);
-            this.context.hep.Clear();
-            this.context.hep.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.DeleteMatchedAndOneNotConditionExpressionColumns.Clear();
+            this.context.DeleteMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -51,20 +51,20 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hep.Remove(remove);
+                    this.context.DeleteMatchedAndOneNotConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for hem with ComputedExpression; AppendToHem must
+        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndConditionExpressionColumns with ComputedExpression; AppendToHem must
         /// run after it.
         /// </summary>
         private void ReplaceHemAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ComputedExpression);
-            this.context.hem.Clear();
-            this.context.hem.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.UpdateMatchedAndConditionExpressionColumns.Clear();
+            this.context.UpdateMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -73,20 +73,20 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hem.Remove(remove);
+                    this.context.UpdateMatchedAndConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for hen with DefaultValueExpression; AppendToHen
+        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndOneNotConditionExpressionColumns with DefaultValueExpression; AppendToHen
         /// must run after it.
         /// </summary>
         private void ReplaceHenAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.DefaultValueExpression);
-            this.context.hen.Clear();
-            this.context.hen.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.UpdateMatchedAndOneNotConditionExpressionColumns.Clear();
+            this.context.UpdateMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -95,7 +95,7 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hen.Remove(remove);
+                    this.context.UpdateMatchedAndOneNotConditionExpressionColumns.Remove(remove);
                 }
             }
         }
@@ -189,13 +189,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for hek with ParentExpression.
+        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndConditionExpressionColumns with ParentExpression.
         /// </summary>
         private void ReplaceHekAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ParentExpression);
-            this.context.hek.Clear();
-            this.context.hek.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.MergeMatchedAndConditionExpressionColumns.Clear();
+            this.context.MergeMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -204,20 +204,20 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hek.Remove(remove);
+                    this.context.MergeMatchedAndConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for hel with ChildExpression; AppendToHel must run
+        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndOneNotConditionExpressionColumns with ChildExpression; AppendToHel must run
         /// after it.
         /// </summary>
         private void ReplaceHelAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.ChildExpression);
-            this.context.hel.Clear();
-            this.context.hel.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.MergeMatchedAndOneNotConditionExpressionColumns.Clear();
+            this.context.MergeMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -226,20 +226,20 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hel.Remove(remove);
+                    this.context.MergeMatchedAndOneNotConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for heq with NullableExpression; AppendToHeq must
+        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndConditionExpressionColumns with NullableExpression; AppendToHeq must
         /// run after it.
         /// </summary>
         private void ReplaceHeqAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.NullableExpression);
-            this.context.heq.Clear();
-            this.context.heq.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.SynchronizeMatchedAndConditionExpressionColumns.Clear();
+            this.context.SynchronizeMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -248,13 +248,13 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.heq.Remove(remove);
+                    this.context.SynchronizeMatchedAndConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Adds the columns TenantExpression selects to heo without clearing it. Nothing here
+        /// Adds the columns TenantExpression selects to DeleteMatchedAndConditionExpressionColumns without clearing it. Nothing here
         /// checks whether a column is already present. Run it after ReplaceHeoAndRemove, whose
         /// Clear would discard these additions.
         /// </summary>
@@ -267,13 +267,13 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.heo.Add(add);
+                    this.context.DeleteMatchedAndConditionExpressionColumns.Add(add);
                 }
             }
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding UpdatedExpression's columns to hem after
+        /// Same as AppendToHeo, adding UpdatedExpression's columns to UpdateMatchedAndConditionExpressionColumns after
         /// ReplaceHemAndRemove.
         /// </summary>
         private void AppendToHem()
@@ -285,13 +285,13 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hem.Add(add);
+                    this.context.UpdateMatchedAndConditionExpressionColumns.Add(add);
                 }
             }
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding SoftDeleteExpression's columns to hep after
+        /// Same as AppendToHeo, adding SoftDeleteExpression's columns to DeleteMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHepAndRemove.
         /// </summary>
         private void AppendToHep()
@@ -303,13 +303,13 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hep.Add(add);
+                    this.context.DeleteMatchedAndOneNotConditionExpressionColumns.Add(add);
                 }
             }
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding VersionExpression's columns to hen after
+        /// Same as AppendToHeo, adding VersionExpression's columns to UpdateMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHenAndRemove.
         /// </summary>
         private void AppendToHen()
@@ -321,13 +321,13 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hen.Add(add);
+                    this.context.UpdateMatchedAndOneNotConditionExpressionColumns.Add(add);
                 }
             }
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding AuditExpression's columns to heq after ReplaceHeqAndRemove.
+        /// Same as AppendToHeo, adding AuditExpression's columns to SynchronizeMatchedAndConditionExpressionColumns after ReplaceHeqAndRemove.
         /// </summary>
         private void AppendToHeq()
         {
@@ -338,20 +338,20 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.heq.Add(add);
+                    this.context.SynchronizeMatchedAndConditionExpressionColumns.Add(add);
                 }
             }
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for her with SequenceExpression; AppendToHer must
+        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndOneNotConditionExpressionColumns with SequenceExpression; AppendToHer must
         /// run after it.
         /// </summary>
         private void ReplaceHerAndRemove()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.SequenceExpression);
-            this.context.her.Clear();
-            this.context.her.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
+            this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.Clear();
+            this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
             foreach (var col in columns)
             {
@@ -360,13 +360,13 @@ namespace GarbeNia
 
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.her.Remove(remove);
+                    this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.Remove(remove);
                 }
             }
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding RowVersionExpression's columns to her after
+        /// Same as AppendToHeo, adding RowVersionExpression's columns to SynchronizeMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHerAndRemove.
         /// </summary>
         private void AppendToHer()
@@ -378,13 +378,13 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.her.Add(add);
+                    this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.Add(add);
                 }
             }
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding CreatedExpression's columns to hel after
+        /// Same as AppendToHeo, adding CreatedExpression's columns to MergeMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHelAndRemove.
         /// </summary>
         private void AppendToHel()
@@ -396,7 +396,7 @@ namespace GarbeNia
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    this.context.hel.Add(add);
+                    this.context.MergeMatchedAndOneNotConditionExpressionColumns.Add(add);
                 }
             }
         }

@@ -18,10 +18,10 @@ public partial class BulkOperation : IDisposable
     internal void ResolveSqlServerProvider()
     {
         var provider = false;
-        // SchemaName takes priority as the connection string; context.hfi is used only when it is
+        // DestinationSchemaName takes priority as the connection string; context.SchemaName is used only when it is
         // null or empty.
         var connectionString = string.IsNullOrEmpty(DestinationSchemaName) ? context.SchemaName : DestinationSchemaName;
-        context.hfx = true;
+        context.SqlServerProviderProbed = true;
 
         try
         {
@@ -58,7 +58,7 @@ public partial class BulkOperation : IDisposable
             {
                 // Set before the probe so the factory builds a Microsoft.Data.SqlClient
                 // connection; it is reset in the catch so a failed probe leaves it false.
-                context.hfw = true;
+                context.UseMicrosoftDataSqlClient = true;
 
                 var signType = AssemblyResolver.GetSqlClientAssembly(this).GetType("Microsoft.Data.SqlClient.SqlConnectionStringBuilder");
                 var connectionStringBuilder = signType!.GetConstructor(new Type[] { typeof(string) })!.Invoke(new object[] { connectionString });
@@ -78,7 +78,7 @@ public partial class BulkOperation : IDisposable
             }
             catch (Exception)
             {
-                context.hfw = false;
+                context.UseMicrosoftDataSqlClient = false;
             }
         }
 
@@ -102,7 +102,7 @@ public partial class BulkOperation : IDisposable
 
         if (providerName is "microsoft.data.sqlclient")
         {
-            context.hfw = true;
+            context.UseMicrosoftDataSqlClient = true;
             Provider = ProviderType.SqlServer;
             return;
         }

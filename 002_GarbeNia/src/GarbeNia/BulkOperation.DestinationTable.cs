@@ -84,7 +84,7 @@ namespace GarbeNia
             {
                 if (DataSource is DataTable)
                 {
-                    context.hfh = new List<System.Data.DataColumn>();
+                    context.UnlockedReadOnlyColumns = new List<System.Data.DataColumn>();
                     table = (System.Data.DataTable)DataSource;
                     using (IEnumerator<ColumnMapping2> enumerator = context.OutputMappings.GetEnumerator())
                         while (enumerator.MoveNext())
@@ -95,20 +95,20 @@ namespace GarbeNia
                                 // The source name takes priority over the ordinal when both are
                                 // present.
                                 System.Data.DataColumn column = (mapping.ColumnMapping.SourceName != null) ? table.Columns[mapping.ColumnMapping.SourceName] : table.Columns[mapping.ColumnMapping.SourceOrdinal];
-                                // Only columns that were read-only are recorded in context.hfh, so
+                                // Only columns that were read-only are recorded in context.UnlockedReadOnlyColumns, so
                                 // LockReadOnlyColumns restores exactly those and leaves writable
                                 // columns writable.
                                 if (column.ReadOnly)
                                 {
                                     column.ReadOnly = false;
-                                    context.hfh.Add(column);
+                                    context.UnlockedReadOnlyColumns.Add(column);
                                 }
                             }
                         }
                 }
                 else if (DataSource is IEnumerable<DataRow>)
                 {
-                    context.hfh = new List<System.Data.DataColumn>();
+                    context.UnlockedReadOnlyColumns = new List<System.Data.DataColumn>();
                     // The table is taken from the first row, which assumes all rows belong to one
                     // table. First throws on an empty sequence.
                     table = ((IEnumerable<System.Data.DataRow>)DataSource).First().Table;
@@ -122,7 +122,7 @@ namespace GarbeNia
                                 if (column.ReadOnly)
                                 {
                                     column.ReadOnly = false;
-                                    context.hfh.Add(column);
+                                    context.UnlockedReadOnlyColumns.Add(column);
                                 }
                             }
                         }
@@ -136,9 +136,9 @@ namespace GarbeNia
         /// </summary>
         private void LockReadOnlyColumns()
         {
-            if (context.hfh != null)
+            if (context.UnlockedReadOnlyColumns != null)
             {
-                using (List<DataColumn>.Enumerator enumerator = context.hfh.GetEnumerator())
+                using (List<DataColumn>.Enumerator enumerator = context.UnlockedReadOnlyColumns.GetEnumerator())
                     while (enumerator.MoveNext())
                     {
                         enumerator.Current.ReadOnly = true;
@@ -315,10 +315,10 @@ namespace GarbeNia
 
         private void ResolveEscapedTableName()
         {
-            context.hfn = NameEscaper.EscapeTableName(context.DestinationTableName, true);
-            // hfl records whether escaping changed the name, comparing the original with the
+            context.EscapedDestinationTableName = NameEscaper.EscapeTableName(context.DestinationTableName, true);
+            // IsDestinationTableNameEscaped records whether escaping changed the name, comparing the original with the
             // escaped value using ordinal string equality.
-            context.hfl = context.DestinationTableName.Equals(context.hfn) == false;
+            context.IsDestinationTableNameEscaped = context.DestinationTableName.Equals(context.EscapedDestinationTableName) == false;
         }
 
         private void ConvertBitColumns()

@@ -333,11 +333,11 @@ public partial class BulkOperation
             }
         }
 
-        foreach (var columnMapping in context.het)
+        foreach (var columnMapping in context.SynchronizeDeleteKeyExpressionColumns)
         {
             if (!context.StagingColumns.Contains(columnMapping))
             {
-                // het entries are also skipped when any column with the same hcp.Name is already
+                // SynchronizeDeleteKeyExpressionColumns entries are also skipped when any column with the same hcp.Name is already
                 // present, so a second mapping of one column is dropped.
                 if (!context.StagingColumns.Any(p => p.DestinationColumn.Name == columnMapping.DestinationColumn.Name))
                 {
@@ -355,13 +355,13 @@ public partial class BulkOperation
 
     private void BuildColumnSelection()
     {
-        if (context.heo.Count > 0 || context.hep.Count > 0 || context.FormulaMappings.Count > 0)
+        if (context.DeleteMatchedAndConditionExpressionColumns.Count > 0 || context.DeleteMatchedAndOneNotConditionExpressionColumns.Count > 0 || context.FormulaMappings.Count > 0)
         {
             // hfd starts as a copy of hfc at call time, so columns added to hfc afterwards do not
             // appear in hfd.
             context.DeleteKeyColumns = new List<ColumnMapping2>(context.PrimaryKeyColumns);
 
-            foreach (var columnMapping in context.heo)
+            foreach (var columnMapping in context.DeleteMatchedAndConditionExpressionColumns)
             {
                 if (!context.DeleteKeyColumns.Contains(columnMapping))
                 {
@@ -369,7 +369,7 @@ public partial class BulkOperation
                 }
             }
 
-            foreach (var columnMapping in context.hep)
+            foreach (var columnMapping in context.DeleteMatchedAndOneNotConditionExpressionColumns)
             {
                 if (!context.DeleteKeyColumns.Contains(columnMapping))
                 {
@@ -491,7 +491,7 @@ public partial class BulkOperation
             isNullResolution = ColumnMappings!.Any(p => p.DefaultValueResolution == DefaultValueResolutionType.Null);
         }
 
-        context.hfz = isNullResolution;
+        context.UseNullDefaultValueResolution = isNullResolution;
     }
 
     private void CollectIdentityInsertColumns()
