@@ -25,13 +25,13 @@ internal static class AsyncActionSetRunner
         {
             // The bulk options builder is replaced only on the first run of an action set, so
             // later runs reuse the result instead of reprocessing it.
-            if (!actionSet.juh)
+            if (!actionSet.IsBulkOptionsBuilderWrapped)
             {
                 // The original builder is read before the null-connection check, so a failure
                 // there leaves the action set unchanged.
                 actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(builder);
 
-                actionSet.juh = true;
+                actionSet.IsBulkOptionsBuilderWrapped = true;
             }
 
             // The factory runs on a thread-pool thread and the awaiting code does not resume on
@@ -56,11 +56,11 @@ internal static class AsyncActionSetRunner
 
         try
         {
-            if (!actionSet.juh)
+            if (!actionSet.IsBulkOptionsBuilderWrapped)
             {
                 actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(builder);
 
-                actionSet.juh = true;
+                actionSet.IsBulkOptionsBuilderWrapped = true;
             }
 
             return await Task.Run(actionSetFactory).ConfigureAwait(false);
@@ -83,11 +83,11 @@ internal static class AsyncActionSetRunner
 
         try
         {
-            if (!actionSet.juh)
+            if (!actionSet.IsBulkOptionsBuilderWrapped)
             {
                 actionSet.BulkOptionsBuilder = BulkOptionsHelper.ForSingleItem(builder);
 
-                actionSet.juh = true;
+                actionSet.IsBulkOptionsBuilderWrapped = true;
             }
 
             return await Task.Run(actionSetFactory).ConfigureAwait(false);

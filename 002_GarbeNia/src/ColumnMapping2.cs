@@ -48,8 +48,8 @@ internal class ColumnMapping2
     public bool HasMaxLength;
     public bool CaseSensitiveSource;
     public bool CaseSensitiveDestination;
-    public bool hde;
-    public bool hdf;
+    public bool IgnoreOnSynchronizeInsertFromExpression;
+    public bool IgnoreOnSynchronizeUpdateFromExpression;
 
     public bool IgnoreOnInsert;
     public bool IgnoreOnUpdate;

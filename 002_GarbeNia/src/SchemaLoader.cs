@@ -12,28 +12,28 @@ using GarbeNia.Internal.InformationSchema;
 internal class SchemaLoader : BulkTableProvider
 {
     /// <summary>
-    /// The result is computed once and stored in cto. Later calls return the stored value even if
+    /// The result is computed once and stored in HasUdtColumns. Later calls return the stored value even if
     /// mappings change.
     /// </summary>
     internal static bool MarkGeographyColumns(BulkOperation operation, List<ColumnMapping2> mappings)
     {
-        if (!operation.cto.HasValue)
+        if (!operation.HasUdtColumns.HasValue)
         {
             if (mappings.Any((ColumnMapping2 f) => f.DestinationColumn != null && ((SqlDbType)f.DestinationColumn.DbType == SqlDbType.Udt)))
             {
                 foreach (ColumnPair<Column, Accessor> pair in mappings.Where((ColumnMapping2 f) => f.DestinationColumn != null && ((SqlDbType)f.DestinationColumn.DbType == SqlDbType.Udt)).Select((ColumnMapping2 f) => new ColumnPair<Column, Accessor>(f.DestinationColumn, f.Accessor)))
                 {
-                    if (pair.jpq.hnw)
-                        pair.jpr.IsGeography = true;
+                    if (pair.Column.hnw)
+                        pair.Accessor.IsGeography = true;
                 }
 
-                operation.cto = true;
+                operation.HasUdtColumns = true;
             }
             else
-                operation.cto = false;
+                operation.HasUdtColumns = false;
         }
 
-        return operation.cto.Value;
+        return operation.HasUdtColumns.Value;
     }
 
     public DbDataReader ExecuteReaderWithRetry(DbCommand command, CommandBehavior behavior, BulkOperation operation, int attempt = 0)

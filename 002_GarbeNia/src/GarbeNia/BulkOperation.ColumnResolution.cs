@@ -487,7 +487,7 @@ public partial class BulkOperation : IDisposable
 
         var dicColumnsNotPK = context.DestinationTable.GetMatchingColumnsDictionary(this);
         var dicColumnsPK = context.DestinationTable.GetFilteredColumnInformation(this);
-        var hashColumnsPK = context.DestinationTable.hpg(this);
+        var hashColumnsPK = context.DestinationTable.GetDuplicateColumnNames(this);
 
         if (hasPrimaryKey)
         {

@@ -120,7 +120,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting hde for columns InputExpression selects.
+        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeInsertFromExpression for columns InputExpression selects.
         /// </summary>
         private void MarkEditedFlagRows()
         {
@@ -131,13 +131,13 @@ namespace GarbeNia
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    dbColumn.hde = true;
+                    dbColumn.IgnoreOnSynchronizeInsertFromExpression = true;
                 }
             }
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting hdf for columns FilterExpression selects.
+        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeUpdateFromExpression for columns FilterExpression selects.
         /// </summary>
         private void MarkArchivedFlagRows()
         {
@@ -148,7 +148,7 @@ namespace GarbeNia
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
                 {
-                    dbColumn.hdf = true;
+                    dbColumn.IgnoreOnSynchronizeUpdateFromExpression = true;
                 }
             }
         }

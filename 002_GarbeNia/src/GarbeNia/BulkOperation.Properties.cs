@@ -1229,7 +1229,7 @@ namespace GarbeNia
         internal DbConnection Connection;
         internal bool cpu;
         internal LambdaExpression CreatedExpression;
-        internal bool? cto;
+        internal bool? HasUdtColumns;
         internal string CurrentTemporaryTableName;
         internal LambdaExpression CustomFilter;
         internal LambdaExpression DefaultExpression;

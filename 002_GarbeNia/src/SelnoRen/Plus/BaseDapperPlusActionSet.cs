@@ -27,7 +27,7 @@ public class BaseDapperPlusActionSet
     public CancellationToken CancellationToken { get; set; }
 
     /// <summary>Set once the single-item options builder has wrapped BulkOptionsBuilder.</summary>
-    internal bool juh;
+    internal bool IsBulkOptionsBuilderWrapped;
 
     internal BaseDapperPlusActionSet(DapperPlusContext context, IDbConnection connection, IDbTransaction transaction)
     {
@@ -41,7 +41,7 @@ public class BaseDapperPlusActionSet
     {
         BulkOptionsBuilder = actionSet.BulkOptionsBuilder;
         CancellationToken = actionSet.CancellationToken;
-        juh = actionSet.juh;
+        IsBulkOptionsBuilderWrapped = actionSet.IsBulkOptionsBuilderWrapped;
     }
 
     /// <summary>

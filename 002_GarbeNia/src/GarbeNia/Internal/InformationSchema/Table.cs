@@ -65,7 +65,7 @@ namespace GarbeNia.Internal.InformationSchema
             return ColumnsByNameIgnoreCase;
         }
 
-        internal HashSet<string> hpg(BulkOperation bulkOperation)
+        internal HashSet<string> GetDuplicateColumnNames(BulkOperation bulkOperation)
         {
             return DuplicateColumnNames;
         }
