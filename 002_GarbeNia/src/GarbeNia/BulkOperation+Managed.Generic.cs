@@ -81,14 +81,14 @@ namespace GarbeNia
         /// </summary>
         public Expression<Func<TEntity, object>> ColumnInputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnInputExpression3; }
-            set { ColumnInputExpression3 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnInputLambda; }
+            set { ColumnInputLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> ColumnInputOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnInputOutputExpression2; }
-            set { ColumnInputOutputExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnInputOutputLambda; }
+            set { ColumnInputOutputLambda = (LambdaExpression)value; }
         }
 
         /// <summary>
@@ -96,8 +96,8 @@ namespace GarbeNia
         /// </summary>
         public new Expression<Func<TEntity, object>> ColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnOutputExpression2; }
-            set { ColumnOutputExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnOutputLambda; }
+            set { ColumnOutputLambda = (LambdaExpression)value; }
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace GarbeNia
 
         /// <summary>
         /// Stored in PrimaryKeyExpression. CoalesceDestinationOnSynchronizeUpdateExpression uses
-        /// the separate PrimaryKeyExpression2, so setting one never changes the other.
+        /// the separate CoalesceDestinationOnSynchronizeUpdateLambda, so setting one never changes the other.
         /// </summary>
         public Expression<Func<TEntity, object>> ColumnPrimaryKeyExpression
         {
@@ -134,176 +134,176 @@ namespace GarbeNia
 
         public Expression<Func<TEntity, object>> IgnoreOnInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ReadOnlyExpression; }
-            set { ReadOnlyExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnInsertLambda; }
+            set { IgnoreOnInsertLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreColumnOutputExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CustomFilter; }
-            set { CustomFilter = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreColumnOutputLambda; }
+            set { IgnoreColumnOutputLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DefaultExpression; }
-            set { DefaultExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateLambda; }
+            set { IgnoreOnUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)OutputExpression; }
-            set { OutputExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeInsertLambda; }
+            set { IgnoreOnMergeInsertLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DeleteMatchExpression; }
-            set { DeleteMatchExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeUpdateLambda; }
+            set { IgnoreOnMergeUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeInsertExpression
         {
-            get { return (Expression<Func<TEntity, object>>)InputExpression; }
-            set { InputExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeInsertLambda; }
+            set { IgnoreOnSynchronizeInsertLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)FilterExpression; }
-            set { FilterExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeUpdateLambda; }
+            set { IgnoreOnSynchronizeUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> MergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IncludeExpression; }
-            set { IncludeExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)MergeMatchedAndConditionLambda; }
+            set { MergeMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> MergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CreatedExpression; }
-            set { CreatedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)MergeMatchedAndOneNotConditionLambda; }
+            set { MergeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> UpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UpdatedExpression; }
-            set { UpdatedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndConditionLambda; }
+            set { UpdateMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> UpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)VersionExpression; }
-            set { VersionExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)UpdateMatchedAndOneNotConditionLambda; }
+            set { UpdateMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> DeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)TenantExpression; }
-            set { TenantExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndConditionLambda; }
+            set { DeleteMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> DeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SoftDeleteExpression; }
-            set { SoftDeleteExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)DeleteMatchedAndOneNotConditionLambda; }
+            set { DeleteMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)AuditExpression; }
-            set { AuditExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndConditionLambda; }
+            set { SynchronizeMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> SynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)RowVersionExpression; }
-            set { RowVersionExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)SynchronizeMatchedAndOneNotConditionLambda; }
+            set { SynchronizeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ParentExpression; }
-            set { ParentExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndConditionLambda; }
+            set { IgnoreOnMergeMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnMergeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ChildExpression; }
-            set { ChildExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnMergeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnMergeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ForeignKeyExpression; }
-            set { ForeignKeyExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnDeleteMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)UniqueExpression; }
-            set { UniqueExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnDeleteMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnDeleteMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedExpression; }
-            set { IgnoreOnUpdateMatchedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)DefaultValueExpression; }
-            set { DefaultValueExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)NullableExpression; }
-            set { NullableExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> IgnoreOnSynchronizeMatchedAndOneNotConditionExpression
         {
-            get { return (Expression<Func<TEntity, object>>)SequenceExpression; }
-            set { SequenceExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; }
+            set { IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)GeneratedExpression; }
-            set { GeneratedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnMergeUpdateLambda; }
+            set { CoalesceOnMergeUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnMergeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)CheckExpression; }
-            set { CheckExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnMergeUpdateLambda; }
+            set { CoalesceDestinationOnMergeUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ComputedExpression; }
-            set { ComputedExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnSynchronizeUpdateLambda; }
+            set { CoalesceOnSynchronizeUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnSynchronizeUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)PrimaryKeyExpression2; }
-            set { PrimaryKeyExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnSynchronizeUpdateLambda; }
+            set { CoalesceDestinationOnSynchronizeUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IgnoredExpression; }
-            set { IgnoredExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceOnUpdateLambda; }
+            set { CoalesceOnUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> CoalesceDestinationOnUpdateExpression
         {
-            get { return (Expression<Func<TEntity, object>>)IdentityExpression; }
-            set { IdentityExpression = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)CoalesceDestinationOnUpdateLambda; }
+            set { CoalesceDestinationOnUpdateLambda = (LambdaExpression)value; }
         }
 
         public Expression<Func<TEntity, object>> OnMergeUpdateInputExpression
@@ -331,13 +331,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Stored in ColumnInputExpression2, which is separate from ColumnInputExpression3 behind
+        /// Stored in ColumnStagingTableFormulaLambda, which is separate from ColumnInputLambda behind
         /// ColumnInputExpression, so both can be set at once.
         /// </summary>
         public Expression<Func<TEntity, object>> ColumnStagingTableFormulaExpression
         {
-            get { return (Expression<Func<TEntity, object>>)ColumnInputExpression2; }
-            set { ColumnInputExpression2 = (LambdaExpression)value; }
+            get { return (Expression<Func<TEntity, object>>)ColumnStagingTableFormulaLambda; }
+            set { ColumnStagingTableFormulaLambda = (LambdaExpression)value; }
         }
 
         #endregion Public Properties

@@ -434,6 +434,6 @@ public partial class BulkOperation : IDisposable
 
     private bool HasCustomFilter()
     {
-        return CustomFilter != null;
+        return IgnoreColumnOutputLambda != null;
     }
 }

@@ -12,7 +12,7 @@ namespace GarbeNia
         #region ResolveColumnInputs
 
         /// <summary>
-        /// Turns each member of ColumnInputExpression2 into column mappings in context.ColumnMappings and
+        /// Turns each member of ColumnStagingTableFormulaLambda into column mappings in context.ColumnMappings and
         /// context.ColumnMappings, and expands nested class properties when needed.
         /// </summary>
         private void ResolveColumnInputs()
@@ -22,7 +22,7 @@ namespace GarbeNia
 
             try
             {
-                foreach (var item in ExpressionMemberExtensions.GetMembers(this.ColumnInputExpression2))
+                foreach (var item in ExpressionMemberExtensions.GetMembers(this.ColumnStagingTableFormulaLambda))
                 {
                     var itemName = item.ToString();
                     // A member that already has mappings reuses them, so repeated resolution does
@@ -181,52 +181,52 @@ namespace GarbeNia
 
         private bool HasColumnInputExpression()
         {
-            return this.ColumnInputExpression2 != null;
+            return this.ColumnStagingTableFormulaLambda != null;
         }
 
         private bool HasPrimaryKeyExpression()
         {
-            return this.PrimaryKeyExpression2 != null;
+            return this.CoalesceDestinationOnSynchronizeUpdateLambda != null;
         }
 
         private bool HasIdentityExpression()
         {
-            return this.IdentityExpression != null;
+            return this.CoalesceDestinationOnUpdateLambda != null;
         }
 
         private bool HasComputedExpression()
         {
-            return this.ComputedExpression != null;
+            return this.CoalesceOnSynchronizeUpdateLambda != null;
         }
 
         private bool HasIgnoredExpression()
         {
-            return this.IgnoredExpression != null;
+            return this.CoalesceOnUpdateLambda != null;
         }
 
         private bool HasReadOnlyExpression()
         {
-            return this.ReadOnlyExpression != null;
+            return this.IgnoreOnInsertLambda != null;
         }
 
         private bool HasGeneratedExpression()
         {
-            return this.GeneratedExpression != null;
+            return this.CoalesceOnMergeUpdateLambda != null;
         }
 
         private bool HasCheckExpression()
         {
-            return this.CheckExpression != null;
+            return this.CoalesceDestinationOnMergeUpdateLambda != null;
         }
 
         private bool HasForeignKeyExpression()
         {
-            return this.ForeignKeyExpression != null;
+            return this.IgnoreOnDeleteMatchedAndConditionLambda != null;
         }
 
         private bool HasUniqueExpression()
         {
-            return this.UniqueExpression != null;
+            return this.IgnoreOnDeleteMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasMergeInsertInput()
@@ -256,107 +256,107 @@ namespace GarbeNia
 
         private bool HasDefaultValueExpression()
         {
-            return this.DefaultValueExpression != null;
+            return this.IgnoreOnUpdateMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasDefaultExpression()
         {
-            return this.DefaultExpression != null;
+            return this.IgnoreOnUpdateLambda != null;
         }
 
         private bool HasValueExpression()
         {
-            return this.InputExpression != null;
+            return this.IgnoreOnSynchronizeInsertLambda != null;
         }
 
         private bool HasInputExpression()
         {
-            return this.FilterExpression != null;
+            return this.IgnoreOnSynchronizeUpdateLambda != null;
         }
 
         private bool HasDeleteExpression()
         {
-            return this.ColumnInputOutputExpression2 != null;
+            return this.ColumnInputOutputLambda != null;
         }
 
         private bool HasParentExpression()
         {
-            return this.ParentExpression != null;
+            return this.IgnoreOnMergeMatchedAndConditionLambda != null;
         }
 
         private bool HasChildExpression()
         {
-            return this.ChildExpression != null;
+            return this.IgnoreOnMergeMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasNullableExpression()
         {
-            return this.NullableExpression != null;
+            return this.IgnoreOnSynchronizeMatchedAndConditionLambda != null;
         }
 
         private bool HasTenantExpression()
         {
-            return this.TenantExpression != null;
+            return this.DeleteMatchedAndConditionLambda != null;
         }
 
         private bool HasUpdatedExpression()
         {
-            return this.UpdatedExpression != null;
+            return this.UpdateMatchedAndConditionLambda != null;
         }
 
         private bool HasSoftDeleteExpression()
         {
-            return this.SoftDeleteExpression != null;
+            return this.DeleteMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasVersionExpression()
         {
-            return this.VersionExpression != null;
+            return this.UpdateMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasAuditExpression()
         {
-            return this.AuditExpression != null;
+            return this.SynchronizeMatchedAndConditionLambda != null;
         }
 
         private bool HasSequenceExpression()
         {
-            return this.SequenceExpression != null;
+            return this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasRowVersionExpression()
         {
-            return this.RowVersionExpression != null;
+            return this.SynchronizeMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasCreatedExpression()
         {
-            return this.CreatedExpression != null;
+            return this.MergeMatchedAndOneNotConditionLambda != null;
         }
 
         private bool HasTimestampExpression()
         {
-            return this.IncludeExpression != null;
+            return this.MergeMatchedAndConditionLambda != null;
         }
 
         private bool HasExcludeExpression()
         {
-            return this.OutputExpression != null;
+            return this.IgnoreOnMergeInsertLambda != null;
         }
 
         private bool HasFilterExpression()
         {
-            return this.DeleteMatchExpression != null;
+            return this.IgnoreOnMergeUpdateLambda != null;
         }
 
         private bool HasMatchExpression()
         {
-            return this.ColumnInputExpression3 != null;
+            return this.ColumnInputLambda != null;
         }
 
         private bool HasCorrelateExpression()
         {
-            return this.ColumnOutputExpression2 != null;
+            return this.ColumnOutputLambda != null;
         }
 
         internal bool HasSourceKeyExpression()
@@ -375,7 +375,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkPrimaryKeyColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.PrimaryKeyExpression2))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnSynchronizeUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -390,7 +390,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkIdentityColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IdentityExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -405,7 +405,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkComputedColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.ComputedExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceOnSynchronizeUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -419,7 +419,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkIgnoredColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoredExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CoalesceOnUpdateLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -434,7 +434,7 @@ namespace GarbeNia
         /// </summary>
         private void RemoveExcludedColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.CustomFilter))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoreColumnOutputLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {
@@ -449,7 +449,7 @@ namespace GarbeNia
         /// </summary>
         private void MarkReadOnlyColumns()
         {
-            foreach (var item in ExpressionMemberExtensions.GetMembers(this.ReadOnlyExpression))
+            foreach (var item in ExpressionMemberExtensions.GetMembers(this.IgnoreOnInsertLambda))
             {
                 foreach (var mapping in this.context.ColumnMappings.Where(column => column.Accessor.ToString() == item.ToString()))
                 {

@@ -22,7 +22,7 @@ public partial class BulkOperation : IDisposable
     /// </summary>
     private void AddIncludedColumns()
     {
-        foreach (var member in ExpressionMemberExtensions.GetMembers(IncludeExpression))
+        foreach (var member in ExpressionMemberExtensions.GetMembers(MergeMatchedAndConditionLambda))
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
@@ -33,7 +33,7 @@ public partial class BulkOperation : IDisposable
 
     private void MarkUpdateColumns()
     {
-        foreach (var member in ExpressionMemberExtensions.GetMembers(OutputExpression))
+        foreach (var member in ExpressionMemberExtensions.GetMembers(IgnoreOnMergeInsertLambda))
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
@@ -44,7 +44,7 @@ public partial class BulkOperation : IDisposable
 
     private void MarkDeleteColumns()
     {
-        foreach (var member in ExpressionMemberExtensions.GetMembers(DeleteMatchExpression))
+        foreach (var member in ExpressionMemberExtensions.GetMembers(IgnoreOnMergeUpdateLambda))
         {
             foreach (var mapping in context.ColumnMappings.Where(x => x.Accessor.ToString() == member.ToString()))
             {
@@ -66,7 +66,7 @@ public partial class BulkOperation : IDisposable
         // is null when the call just returned false.
         try
         {
-            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputExpression2);
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputLambda);
             success = AddInsertMappings(members);
         }
         catch (Exception e)
@@ -84,7 +84,7 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputExpression2);
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputOutputLambda);
             outputSuccess = AddOutputMappings(members);
         }
         catch (Exception e)
@@ -105,7 +105,7 @@ public partial class BulkOperation : IDisposable
 
         try
         {
-            var members = ExpressionMemberExtensions.GetMembers(ColumnInputExpression3);
+            var members = ExpressionMemberExtensions.GetMembers(ColumnInputLambda);
             success = AddInputPathMappings(members);
         }
         catch (Exception e)

@@ -8,13 +8,13 @@ namespace GarbeNia
     {
         /// <summary>
         /// Rebuilds DeleteMatchedAndConditionExpressionColumns from scratch as the filtered hff columns minus every column
-        /// ForeignKeyExpression selects. Example: hff holds A, B and C, all passing the filter, and
+        /// IgnoreOnDeleteMatchedAndConditionLambda selects. Example: hff holds A, B and C, all passing the filter, and
         /// the expression selects B, so DeleteMatchedAndConditionExpressionColumns ends as A, C. A second call gives the same list, and it
         /// drops anything AppendToHeo added earlier.
         /// </summary>
         private void ReplaceHeoAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.ForeignKeyExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnDeleteMatchedAndConditionLambda);
             // Clearing before AddRange keeps a repeat call from listing each column twice.
             this.context.DeleteMatchedAndConditionExpressionColumns.Clear();
             this.context.DeleteMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
@@ -35,12 +35,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for DeleteMatchedAndOneNotConditionExpressionColumns with UniqueExpression; AppendToHep must run
+        /// Same rebuild as ReplaceHeoAndRemove for DeleteMatchedAndOneNotConditionExpressionColumns with IgnoreOnDeleteMatchedAndOneNotConditionLambda; AppendToHep must run
         /// after it.
         /// </summary>
         private void ReplaceHepAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.UniqueExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnDeleteMatchedAndOneNotConditionLambda);
             this.context.DeleteMatchedAndOneNotConditionExpressionColumns.Clear();
             this.context.DeleteMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -57,12 +57,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndConditionExpressionColumns with ComputedExpression; AppendToHem must
+        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndConditionExpressionColumns with CoalesceOnSynchronizeUpdateLambda; AppendToHem must
         /// run after it.
         /// </summary>
         private void ReplaceHemAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.ComputedExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.CoalesceOnSynchronizeUpdateLambda);
             this.context.UpdateMatchedAndConditionExpressionColumns.Clear();
             this.context.UpdateMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -79,12 +79,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndOneNotConditionExpressionColumns with DefaultValueExpression; AppendToHen
+        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndOneNotConditionExpressionColumns with IgnoreOnUpdateMatchedAndOneNotConditionLambda; AppendToHen
         /// must run after it.
         /// </summary>
         private void ReplaceHenAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.DefaultValueExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnUpdateMatchedAndOneNotConditionLambda);
             this.context.UpdateMatchedAndOneNotConditionExpressionColumns.Clear();
             this.context.UpdateMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -101,13 +101,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Sets IgnoreOnUpdate on each hff column that DefaultExpression selects. Flags are only
+        /// Sets IgnoreOnUpdate on each hff column that IgnoreOnUpdateLambda selects. Flags are only
         /// ever set to true here, so one set by an earlier call stays set, and an expression
         /// selecting nothing marks nothing.
         /// </summary>
         private void MarkPrimaryFlagRows()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.DefaultExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnUpdateLambda))
             {
                 var scope = new KeyFilterScope15();
                 scope.Member = col;
@@ -120,11 +120,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeInsertFromExpression for columns InputExpression selects.
+        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeInsertFromExpression for columns IgnoreOnSynchronizeInsertLambda selects.
         /// </summary>
         private void MarkEditedFlagRows()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.InputExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeInsertLambda))
             {
                 var scope = new EditedFlagScope();
                 scope.Member = col;
@@ -137,11 +137,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeUpdateFromExpression for columns FilterExpression selects.
+        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeUpdateFromExpression for columns IgnoreOnSynchronizeUpdateLambda selects.
         /// </summary>
         private void MarkArchivedFlagRows()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.FilterExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeUpdateLambda))
             {
                 var scope = new ArchivedFlagScope();
                 scope.Member = col;
@@ -154,11 +154,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting hdk for columns CheckExpression selects.
+        /// Same marking as MarkPrimaryFlagRows, setting hdk for columns CoalesceDestinationOnMergeUpdateLambda selects.
         /// </summary>
         private void MarkLockedFlagRows()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.CheckExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnMergeUpdateLambda))
             {
                 var scope = new KeyFilterScope18();
                 scope.Member = col;
@@ -171,12 +171,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting hdj for columns GeneratedExpression
+        /// Same marking as MarkPrimaryFlagRows, setting hdj for columns CoalesceOnMergeUpdateLambda
         /// selects.
         /// </summary>
         private void MarkStaleFlagRows()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.GeneratedExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.CoalesceOnMergeUpdateLambda))
             {
                 var scope = new KeyFilterScope19();
                 scope.Member = col;
@@ -189,11 +189,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndConditionExpressionColumns with ParentExpression.
+        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndConditionExpressionColumns with IgnoreOnMergeMatchedAndConditionLambda.
         /// </summary>
         private void ReplaceHekAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.ParentExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnMergeMatchedAndConditionLambda);
             this.context.MergeMatchedAndConditionExpressionColumns.Clear();
             this.context.MergeMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -210,12 +210,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndOneNotConditionExpressionColumns with ChildExpression; AppendToHel must run
+        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndOneNotConditionExpressionColumns with IgnoreOnMergeMatchedAndOneNotConditionLambda; AppendToHel must run
         /// after it.
         /// </summary>
         private void ReplaceHelAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.ChildExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnMergeMatchedAndOneNotConditionLambda);
             this.context.MergeMatchedAndOneNotConditionExpressionColumns.Clear();
             this.context.MergeMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -232,12 +232,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndConditionExpressionColumns with NullableExpression; AppendToHeq must
+        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndConditionExpressionColumns with IgnoreOnSynchronizeMatchedAndConditionLambda; AppendToHeq must
         /// run after it.
         /// </summary>
         private void ReplaceHeqAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.NullableExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeMatchedAndConditionLambda);
             this.context.SynchronizeMatchedAndConditionExpressionColumns.Clear();
             this.context.SynchronizeMatchedAndConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -254,13 +254,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Adds the columns TenantExpression selects to DeleteMatchedAndConditionExpressionColumns without clearing it. Nothing here
+        /// Adds the columns DeleteMatchedAndConditionLambda selects to DeleteMatchedAndConditionExpressionColumns without clearing it. Nothing here
         /// checks whether a column is already present. Run it after ReplaceHeoAndRemove, whose
         /// Clear would discard these additions.
         /// </summary>
         private void AppendToHeo()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.TenantExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.DeleteMatchedAndConditionLambda))
             {
                 var scope = new AppendHeoScope();
                 scope.Member = col;
@@ -273,12 +273,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding UpdatedExpression's columns to UpdateMatchedAndConditionExpressionColumns after
+        /// Same as AppendToHeo, adding UpdateMatchedAndConditionLambda's columns to UpdateMatchedAndConditionExpressionColumns after
         /// ReplaceHemAndRemove.
         /// </summary>
         private void AppendToHem()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.UpdatedExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.UpdateMatchedAndConditionLambda))
             {
                 var scope = new AppendHemScope();
                 scope.Member = col;
@@ -291,12 +291,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding SoftDeleteExpression's columns to DeleteMatchedAndOneNotConditionExpressionColumns after
+        /// Same as AppendToHeo, adding DeleteMatchedAndOneNotConditionLambda's columns to DeleteMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHepAndRemove.
         /// </summary>
         private void AppendToHep()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.SoftDeleteExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.DeleteMatchedAndOneNotConditionLambda))
             {
                 var scope = new AppendHepScope();
                 scope.Member = col;
@@ -309,12 +309,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding VersionExpression's columns to UpdateMatchedAndOneNotConditionExpressionColumns after
+        /// Same as AppendToHeo, adding UpdateMatchedAndOneNotConditionLambda's columns to UpdateMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHenAndRemove.
         /// </summary>
         private void AppendToHen()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.VersionExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.UpdateMatchedAndOneNotConditionLambda))
             {
                 var scope = new AppendHenScope();
                 scope.Member = col;
@@ -327,11 +327,11 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding AuditExpression's columns to SynchronizeMatchedAndConditionExpressionColumns after ReplaceHeqAndRemove.
+        /// Same as AppendToHeo, adding SynchronizeMatchedAndConditionLambda's columns to SynchronizeMatchedAndConditionExpressionColumns after ReplaceHeqAndRemove.
         /// </summary>
         private void AppendToHeq()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.AuditExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.SynchronizeMatchedAndConditionLambda))
             {
                 var scope = new AppendHeqScope();
                 scope.Member = col;
@@ -344,12 +344,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndOneNotConditionExpressionColumns with SequenceExpression; AppendToHer must
+        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndOneNotConditionExpressionColumns with IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; AppendToHer must
         /// run after it.
         /// </summary>
         private void ReplaceHerAndRemove()
         {
-            var columns = ExpressionMemberExtensions.GetMembers(this.SequenceExpression);
+            var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda);
             this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.Clear();
             this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.AddRange(this.context.ColumnMappings.Where(AttributeFilters2.Instance.IsNotOutputDirection));
 
@@ -366,12 +366,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding RowVersionExpression's columns to SynchronizeMatchedAndOneNotConditionExpressionColumns after
+        /// Same as AppendToHeo, adding SynchronizeMatchedAndOneNotConditionLambda's columns to SynchronizeMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHerAndRemove.
         /// </summary>
         private void AppendToHer()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.RowVersionExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.SynchronizeMatchedAndOneNotConditionLambda))
             {
                 var scope = new AppendHerScope();
                 scope.Member = col;
@@ -384,12 +384,12 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding CreatedExpression's columns to MergeMatchedAndOneNotConditionExpressionColumns after
+        /// Same as AppendToHeo, adding MergeMatchedAndOneNotConditionLambda's columns to MergeMatchedAndOneNotConditionExpressionColumns after
         /// ReplaceHelAndRemove.
         /// </summary>
         private void AppendToHel()
         {
-            foreach (var col in ExpressionMemberExtensions.GetMembers(this.CreatedExpression))
+            foreach (var col in ExpressionMemberExtensions.GetMembers(this.MergeMatchedAndOneNotConditionLambda))
             {
                 var scope = new AppendHelScope();
                 scope.Member = col;

@@ -839,7 +839,7 @@ namespace GarbeNia
         /// <value>
         /// The expression input.
         /// </value>
-        public LambdaExpression LambdaInputExpression { get => ColumnInputExpression3; set => ColumnInputExpression3 = value; }
+        public LambdaExpression LambdaInputExpression { get => ColumnInputLambda; set => ColumnInputLambda = value; }
 
         /// <summary>
         /// Gets or sets the expression for merge.
@@ -847,7 +847,7 @@ namespace GarbeNia
         /// <value>
         /// The expression for merge.
         /// </value>
-        public LambdaExpression LambdaInputOutputExpression { get => ColumnInputOutputExpression2; set => ColumnInputOutputExpression2 = value; }
+        public LambdaExpression LambdaInputOutputExpression { get => ColumnInputOutputLambda; set => ColumnInputOutputLambda = value; }
 
         /// <summary>
         /// Gets or sets the expression output used while executing the bulk operation.
@@ -855,7 +855,7 @@ namespace GarbeNia
         /// <value>
         /// The expression output.
         /// </value>
-        public LambdaExpression LambdaOutputExpression { get => ColumnOutputExpression2; set => ColumnOutputExpression2 = value; }
+        public LambdaExpression LambdaOutputExpression { get => ColumnOutputLambda; set => ColumnOutputLambda = value; }
 
         /// <summary>
         /// Gets or sets the expression for the primary key.
@@ -879,7 +879,7 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from the output while using while outputting identity or the full mapping when using `BulkInsert`, `BulkMerge` or `BulkSynchronize`.
         /// </value>
-        public LambdaExpression LambdaIgnoreColumnOutputExpression { get => CustomFilter; set => CustomFilter = value; }
+        public LambdaExpression LambdaIgnoreColumnOutputExpression { get => IgnoreColumnOutputLambda; set => IgnoreColumnOutputLambda = value; }
 
         /// <summary>
         /// Gets or sets expression to use to exclude from changes when executing `BulkInsert`.
@@ -887,7 +887,7 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from changes when executing `BulkInsert`.
         /// </value>
-        public LambdaExpression LambdaIgnoreOnInsertExpression { get => ReadOnlyExpression; set => ReadOnlyExpression = value; }
+        public LambdaExpression LambdaIgnoreOnInsertExpression { get => IgnoreOnInsertLambda; set => IgnoreOnInsertLambda = value; }
 
         /// <summary>
         /// Gets or sets expression to use to exclude from changes when executing `BulkUpdate`.
@@ -895,7 +895,7 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from changes when executing `BulkUpdate`.
         /// </value>
-        public LambdaExpression LambdaIgnoreOnUpdateExpression { get => DefaultExpression; set => DefaultExpression = value; }
+        public LambdaExpression LambdaIgnoreOnUpdateExpression { get => IgnoreOnUpdateLambda; set => IgnoreOnUpdateLambda = value; }
 
         /// <summary>
         /// Gets or sets expression to use to exclude from changes when executing `BulkMerge` and performing an `Insert`.
@@ -903,7 +903,7 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from changes when executing `BulkMerge` and performing an `Insert`.
         /// </value>
-        public LambdaExpression LambdaIgnoreOnMergeInsertExpression { get => OutputExpression; set => OutputExpression = value; }
+        public LambdaExpression LambdaIgnoreOnMergeInsertExpression { get => IgnoreOnMergeInsertLambda; set => IgnoreOnMergeInsertLambda = value; }
 
         /// <summary>
         /// Gets or sets expression to use to exclude from changes when executing `BulkMerge` and performing an `Update`.
@@ -911,7 +911,7 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from changes when executing `BulkMerge` and performing an `Update`.
         /// </value>
-        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression { get => DeleteMatchExpression; set => DeleteMatchExpression = value; }
+        public LambdaExpression LambdaIgnoreOnMergeUpdateExpression { get => IgnoreOnMergeUpdateLambda; set => IgnoreOnMergeUpdateLambda = value; }
 
         /// <summary>
         /// Gets or sets expression to use to exclude from changes when executing `BulkSynchronize` and performing an `Insert`.
@@ -919,7 +919,7 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from changes when executing `BulkSynchronize` and performing an `Insert`.
         /// </value>
-        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression { get => InputExpression; set => InputExpression = value; }
+        public LambdaExpression LambdaIgnoreOnSynchronizeInsertExpression { get => IgnoreOnSynchronizeInsertLambda; set => IgnoreOnSynchronizeInsertLambda = value; }
 
         /// <summary>
         /// Gets or sets expression to use to exclude from changes when executing `BulkSynchronize` and performing an `Update`.
@@ -927,107 +927,107 @@ namespace GarbeNia
         /// <value>
         /// The lambda expression indicate the columns to exclude from changes when executing `BulkSynchronize` and performing an `Update`.
         /// </value>
-        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression { get => FilterExpression; set => FilterExpression = value; }
+        public LambdaExpression LambdaIgnoreOnSynchronizeUpdateExpression { get => IgnoreOnSynchronizeUpdateLambda; set => IgnoreOnSynchronizeUpdateLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK MERGE --------------------------
         /// </summary>
-        public LambdaExpression LambdaMergeMatchedAndConditionExpression { get => IncludeExpression; set => IncludeExpression = value; }
+        public LambdaExpression LambdaMergeMatchedAndConditionExpression { get => MergeMatchedAndConditionLambda; set => MergeMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK MERGE ...
         /// </summary>
-        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get => CreatedExpression; set => CreatedExpression = value; }
+        public LambdaExpression LambdaMergeMatchedAndOneNotConditionExpression { get => MergeMatchedAndOneNotConditionLambda; set => MergeMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK UPDATE --------------------------
         /// </summary>
-        public LambdaExpression LambdaUpdateMatchedAndConditionExpression { get => UpdatedExpression; set => UpdatedExpression = value; }
+        public LambdaExpression LambdaUpdateMatchedAndConditionExpression { get => UpdateMatchedAndConditionLambda; set => UpdateMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK UPDATE ...
         /// </summary>
-        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression { get => VersionExpression; set => VersionExpression = value; }
+        public LambdaExpression LambdaUpdateMatchedAndOneNotConditionExpression { get => UpdateMatchedAndOneNotConditionLambda; set => UpdateMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK DELETE --------------------------
         /// </summary>
-        public LambdaExpression LambdaDeleteMatchedAndConditionExpression { get => TenantExpression; set => TenantExpression = value; }
+        public LambdaExpression LambdaDeleteMatchedAndConditionExpression { get => DeleteMatchedAndConditionLambda; set => DeleteMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK DELETE ...
         /// </summary>
-        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression { get => SoftDeleteExpression; set => SoftDeleteExpression = value; }
+        public LambdaExpression LambdaDeleteMatchedAndOneNotConditionExpression { get => DeleteMatchedAndOneNotConditionLambda; set => DeleteMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK SYNCHRONIZE --------------------------
         /// </summary>
-        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression { get => AuditExpression; set => AuditExpression = value; }
+        public LambdaExpression LambdaSynchronizeMatchedAndConditionExpression { get => SynchronizeMatchedAndConditionLambda; set => SynchronizeMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK SYNCHRONIZE ...
         /// </summary>
-        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression { get => RowVersionExpression; set => RowVersionExpression = value; }
+        public LambdaExpression LambdaSynchronizeMatchedAndOneNotConditionExpression { get => SynchronizeMatchedAndOneNotConditionLambda; set => SynchronizeMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK MERGE --------------------------
         /// </summary>
-        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression { get => ParentExpression; set => ParentExpression = value; }
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndConditionExpression { get => IgnoreOnMergeMatchedAndConditionLambda; set => IgnoreOnMergeMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK MERGE ...
         /// </summary>
-        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression { get => ChildExpression; set => ChildExpression = value; }
+        public LambdaExpression LambdaIgnoreOnMergeMatchedAndOneNotConditionExpression { get => IgnoreOnMergeMatchedAndOneNotConditionLambda; set => IgnoreOnMergeMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK DELETE --------------------------
         /// </summary>
-        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression { get => ForeignKeyExpression; set => ForeignKeyExpression = value; }
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndConditionExpression { get => IgnoreOnDeleteMatchedAndConditionLambda; set => IgnoreOnDeleteMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK DELETE ...
         /// </summary>
-        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression { get => UniqueExpression; set => UniqueExpression = value; }
+        public LambdaExpression LambdaIgnoreOnDeleteMatchedAndOneNotConditionExpression { get => IgnoreOnDeleteMatchedAndOneNotConditionLambda; set => IgnoreOnDeleteMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ----------------------- BULK SYNCHRONIZE --------------------------
         /// </summary>
-        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression { get => NullableExpression; set => NullableExpression = value; }
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndConditionExpression { get => IgnoreOnSynchronizeMatchedAndConditionLambda; set => IgnoreOnSynchronizeMatchedAndConditionLambda = value; }
 
         /// <summary>
         /// ... BULK SYNCHRONIZE ...
         /// </summary>
-        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get => SequenceExpression; set => SequenceExpression = value; }
+        public LambdaExpression LambdaIgnoreOnSynchronizeMatchedAndOneNotConditionExpression { get => IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; set => IgnoreOnSynchronizeMatchedAndOneNotConditionLambda = value; }
 
         /// <summary>
         /// ------------------------- BULK MERGE ---------------------------------
         /// </summary>
-        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression { get => GeneratedExpression; set => GeneratedExpression = value; }
+        public LambdaExpression LambdaCoalesceOnMergeUpdateExpression { get => CoalesceOnMergeUpdateLambda; set => CoalesceOnMergeUpdateLambda = value; }
 
         /// <summary>
         /// ... BULK MERGE ...
         /// </summary>
-        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get => CheckExpression; set => CheckExpression = value; }
+        public LambdaExpression LambdaCoalesceDestinationOnMergeUpdateExpression { get => CoalesceDestinationOnMergeUpdateLambda; set => CoalesceDestinationOnMergeUpdateLambda = value; }
 
         /// <summary>
         /// ------------------------- BULK SYNCHRONIZE ---------------------------------
         /// </summary>
-        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression { get => ComputedExpression; set => ComputedExpression = value; }
+        public LambdaExpression LambdaCoalesceOnSynchronizeUpdateExpression { get => CoalesceOnSynchronizeUpdateLambda; set => CoalesceOnSynchronizeUpdateLambda = value; }
 
         /// <summary>
         /// ... BULK SYNCHRONIZE ...
         /// </summary>
-        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get => PrimaryKeyExpression2; set => PrimaryKeyExpression2 = value; }
+        public LambdaExpression LambdaCoalesceDestinationOnSynchronizeUpdateExpression { get => CoalesceDestinationOnSynchronizeUpdateLambda; set => CoalesceDestinationOnSynchronizeUpdateLambda = value; }
 
         /// <summary>
         /// ------------- ... BULK UPDATE ... --------------------
         /// </summary>
-        public LambdaExpression LambdaCoalesceOnUpdateExpression { get => IgnoredExpression; set => IgnoredExpression = value; }
+        public LambdaExpression LambdaCoalesceOnUpdateExpression { get => CoalesceOnUpdateLambda; set => CoalesceOnUpdateLambda = value; }
 
         /// <summary>
         /// ... BULK UPDATE ...
         /// </summary>
-        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get => IdentityExpression; set => IdentityExpression = value; }
+        public LambdaExpression LambdaCoalesceDestinationOnUpdateExpression { get => CoalesceDestinationOnUpdateLambda; set => CoalesceDestinationOnUpdateLambda = value; }
 
         /// <summary>
         /// --------------- ... BULK MERGE ... ------------------
@@ -1042,7 +1042,7 @@ namespace GarbeNia
         /// <summary>
         /// --------------- ... BULK STAGING ... ------------------
         /// </summary>
-        public LambdaExpression LambdaColumnStagingTableFormulaExpression { get => ColumnInputExpression2; set => ColumnInputExpression2 = value; }
+        public LambdaExpression LambdaColumnStagingTableFormulaExpression { get => ColumnStagingTableFormulaLambda; set => ColumnStagingTableFormulaLambda = value; }
 
         /// <summary>
         /// --------------- ... BULK SYNCHRONIZE ... ------------------
@@ -1060,7 +1060,7 @@ namespace GarbeNia
         /// <value>
         /// The expression input.
         /// </value>
-        public Expression<Func<object, object>> ColumnInputExpression { get => (Expression<Func<object, object>>)ColumnInputExpression3; set => ColumnInputExpression3 = value; }
+        public Expression<Func<object, object>> ColumnInputExpression { get => (Expression<Func<object, object>>)ColumnInputLambda; set => ColumnInputLambda = value; }
 
         /// <summary>
         /// Gets or sets the expression for merge.
@@ -1068,7 +1068,7 @@ namespace GarbeNia
         /// <value>
         /// The expression for merge.
         /// </value>
-        public Expression<Func<object, object>> ColumnInputOutputExpression { get => (Expression<Func<object, object>>)ColumnInputOutputExpression2; set => ColumnInputOutputExpression2 = value; }
+        public Expression<Func<object, object>> ColumnInputOutputExpression { get => (Expression<Func<object, object>>)ColumnInputOutputLambda; set => ColumnInputOutputLambda = value; }
 
         /// <summary>
         /// Gets or sets the expression output used while executing the bulk operation.
@@ -1076,7 +1076,7 @@ namespace GarbeNia
         /// <value>
         /// The expression output.
         /// </value>
-        public Expression<Func<object, object>> ColumnOutputExpression { get => (Expression<Func<object, object>>)ColumnOutputExpression2; set => ColumnOutputExpression2 = value; }
+        public Expression<Func<object, object>> ColumnOutputExpression { get => (Expression<Func<object, object>>)ColumnOutputLambda; set => ColumnOutputLambda = value; }
 
         /// <summary>
         /// Gets or sets the column primary key expression.
@@ -1209,7 +1209,7 @@ namespace GarbeNia
         internal bool ApplyRowNumber;
         internal System.Collections.Concurrent.ConcurrentBag<AuditEntry> AuditBag = new System.Collections.Concurrent.ConcurrentBag<AuditEntry>();
         internal List<AuditEntry> AuditEntries2;
-        internal LambdaExpression AuditExpression;
+        internal LambdaExpression SynchronizeMatchedAndConditionLambda;
         internal AuditModeType auditMode;
         internal List<ColumnMapping> basicMappings;
         internal BulkTableProvider BulkWriter;
@@ -1219,42 +1219,42 @@ namespace GarbeNia
         internal LambdaExpression ByNameSelector;
         internal System.Threading.CancellationToken cancellationToken;
         internal CaseSensitiveType CaseSensitivity;
-        internal LambdaExpression CheckExpression;
-        internal LambdaExpression ChildExpression;
+        internal LambdaExpression CoalesceDestinationOnMergeUpdateLambda;
+        internal LambdaExpression IgnoreOnMergeMatchedAndOneNotConditionLambda;
         internal LambdaExpression cnt;
-        internal LambdaExpression ColumnInputExpression2;
-        internal LambdaExpression ColumnInputExpression3;
-        internal LambdaExpression ColumnInputOutputExpression2;
-        internal LambdaExpression ComputedExpression;
+        internal LambdaExpression ColumnStagingTableFormulaLambda;
+        internal LambdaExpression ColumnInputLambda;
+        internal LambdaExpression ColumnInputOutputLambda;
+        internal LambdaExpression CoalesceOnSynchronizeUpdateLambda;
         internal DbConnection Connection;
         internal bool cpu;
-        internal LambdaExpression CreatedExpression;
+        internal LambdaExpression MergeMatchedAndOneNotConditionLambda;
         internal bool? HasUdtColumns;
         internal string CurrentTemporaryTableName;
-        internal LambdaExpression CustomFilter;
-        internal LambdaExpression DefaultExpression;
-        internal LambdaExpression DefaultValueExpression;
+        internal LambdaExpression IgnoreColumnOutputLambda;
+        internal LambdaExpression IgnoreOnUpdateLambda;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndOneNotConditionLambda;
         internal string DeleteMatchedAndFilterFormula;
-        internal LambdaExpression DeleteMatchExpression;
+        internal LambdaExpression IgnoreOnMergeUpdateLambda;
         internal Dictionary<string, string> DestinationToSourceColumnsMapping;
         internal List<ColumnMapping> directMappings;
         internal bool DropTemporaryTable;
         internal bool escapeTableName;
-        internal LambdaExpression FilterExpression;
+        internal LambdaExpression IgnoreOnSynchronizeUpdateLambda;
         internal bool ForceOutputFromExistingRow;
-        internal LambdaExpression ForeignKeyExpression;
-        internal LambdaExpression GeneratedExpression;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndConditionLambda;
+        internal LambdaExpression CoalesceOnMergeUpdateLambda;
         internal bool HasDuplicateColumnAlias;
         internal bool HasEncryptedColumns;
         internal bool HasNoActionSelect;
         internal bool hasSkipNull;
-        internal LambdaExpression IdentityExpression;
-        internal LambdaExpression IgnoredExpression;
-        internal LambdaExpression IgnoreOnUpdateMatchedExpression;
+        internal LambdaExpression CoalesceDestinationOnUpdateLambda;
+        internal LambdaExpression CoalesceOnUpdateLambda;
+        internal LambdaExpression IgnoreOnUpdateMatchedAndConditionLambda;
         internal bool IgnoreSqlBulkCopyOptions;
-        internal LambdaExpression IncludeExpression;
+        internal LambdaExpression MergeMatchedAndConditionLambda;
         internal Func<string, object, object> IndexerValueGetter;
-        internal LambdaExpression InputExpression;
+        internal LambdaExpression IgnoreOnSynchronizeInsertLambda;
         internal bool InsertIfNotExistsEnabled;
         internal bool InsertOverride;
         internal bool InsertPrimaryKeyOnExistingIdentityColumn;
@@ -1282,29 +1282,29 @@ namespace GarbeNia
         internal LambdaExpression MergeUpdateInput;
         internal bool MergeUseCustomKeys;
         internal bool NoTimeout;
-        internal LambdaExpression NullableExpression;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndConditionLambda;
         internal string OracleDeleteTableHint;
         internal string OracleInsertTableHint;
         internal string OracleMergeInsertTableHint;
         internal string OracleMergeUpdateTableHint;
         internal string OracleUpdateTableHint;
-        internal LambdaExpression OutputExpression;
-        internal LambdaExpression ColumnOutputExpression2;
+        internal LambdaExpression IgnoreOnMergeInsertLambda;
+        internal LambdaExpression ColumnOutputLambda;
         internal bool OutputInsertedOnly;
         internal int ParallelBatchPerTask = 1;
         internal int ParallelBatchThreshold;
-        internal LambdaExpression ParentExpression;
+        internal LambdaExpression IgnoreOnMergeMatchedAndConditionLambda;
         internal bool PartitionStagingByPrimaryKey;
         internal LambdaExpression PrimaryKeyExpression;
-        internal LambdaExpression PrimaryKeyExpression2;
+        internal LambdaExpression CoalesceDestinationOnSynchronizeUpdateLambda;
         internal Dictionary<string, string> PropertyToColumnNames;
-        internal LambdaExpression ReadOnlyExpression;
+        internal LambdaExpression IgnoreOnInsertLambda;
         internal bool RemoveDuplicateKeys;
         internal bool RequireReadOnly;
-        internal LambdaExpression RowVersionExpression;
-        internal LambdaExpression SequenceExpression;
+        internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
+        internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
         internal bool SkipAuditing;
-        internal LambdaExpression SoftDeleteExpression;
+        internal LambdaExpression DeleteMatchedAndOneNotConditionLambda;
         internal int? SqlBulkCopyOptionsValue;
         internal LambdaExpression SynchronizeDeleteKeyExpression;
         internal string SynchronizeDeleteKeySubsetFormula;
@@ -1316,10 +1316,10 @@ namespace GarbeNia
         internal LambdaExpression SynchronizeUpdateInput;
         internal bool SynchronizeUseCustomKeys;
         internal bool SyncInsertOverride;
-        internal LambdaExpression TenantExpression;
+        internal LambdaExpression DeleteMatchedAndConditionLambda;
         internal bool TrackChanges;
-        internal LambdaExpression UniqueExpression;
-        internal LambdaExpression UpdatedExpression;
+        internal LambdaExpression IgnoreOnDeleteMatchedAndOneNotConditionLambda;
+        internal LambdaExpression UpdateMatchedAndConditionLambda;
         internal string UpdateJoinFormula;
         internal string UpdateMatchedAndFilterFormula;
         internal bool UseAbsoluteParameterIndex;
@@ -1332,7 +1332,7 @@ namespace GarbeNia
         internal bool UseSelectOnly;
         internal bool UseSqlServerSynchronize;
         internal bool UseTemporaryTableFixedName;
-        internal LambdaExpression VersionExpression;
+        internal LambdaExpression UpdateMatchedAndOneNotConditionLambda;
 
         #endregion
     }

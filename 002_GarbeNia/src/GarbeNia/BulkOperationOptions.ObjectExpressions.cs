@@ -16,7 +16,7 @@ namespace GarbeNia
 
         /// <summary>Gets or sets the ignore on update matched and condition expression.</summary>
         /// <value>The ignore on update matched and condition expression.</value>
-        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; set { IgnoreOnUpdateMatchedAndConditionLambda = value; BulkOperationActions.Add(x => x.IgnoreOnUpdateMatchedExpression = value); } }
+        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndConditionLambda; set { IgnoreOnUpdateMatchedAndConditionLambda = value; BulkOperationActions.Add(x => x.IgnoreOnUpdateMatchedAndConditionLambda = value); } }
 
         /// <summary>Gets or sets the on merge update use coalesce expression.</summary>
         /// <value>The on merge update use coalesce expression.</value>
@@ -24,7 +24,7 @@ namespace GarbeNia
 
         /// <summary>Gets or sets the ignore on update matched and one not condition expression.</summary>
         /// <value>The ignore on update matched and one not condition expression.</value>
-        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; BulkOperationActions.Add(x => x.DefaultValueExpression = value); } }
+        public Expression<Func<object, object>> IgnoreOnUpdateMatchedAndOneNotConditionExpression { get => (Expression<Func<object, object>>)IgnoreOnUpdateMatchedAndOneNotConditionLambda; set { IgnoreOnUpdateMatchedAndOneNotConditionLambda = value; BulkOperationActions.Add(x => x.IgnoreOnUpdateMatchedAndOneNotConditionLambda = value); } }
 
         /// <summary>Gets or sets the ignore on synchronize matched and condition expression.</summary>
         /// <value>The ignore on synchronize matched and condition expression.</value>
