@@ -179,52 +179,52 @@ namespace GarbeNia
 
         #endregion
 
-        private bool HasColumnInputExpression()
+        private bool HasColumnStagingTableFormulaLambda()
         {
             return this.ColumnStagingTableFormulaLambda != null;
         }
 
-        private bool HasPrimaryKeyExpression()
+        private bool HasCoalesceDestinationOnSynchronizeUpdateLambda()
         {
             return this.CoalesceDestinationOnSynchronizeUpdateLambda != null;
         }
 
-        private bool HasIdentityExpression()
+        private bool HasCoalesceDestinationOnUpdateLambda()
         {
             return this.CoalesceDestinationOnUpdateLambda != null;
         }
 
-        private bool HasComputedExpression()
+        private bool HasCoalesceOnSynchronizeUpdateLambda()
         {
             return this.CoalesceOnSynchronizeUpdateLambda != null;
         }
 
-        private bool HasIgnoredExpression()
+        private bool HasCoalesceOnUpdateLambda()
         {
             return this.CoalesceOnUpdateLambda != null;
         }
 
-        private bool HasReadOnlyExpression()
+        private bool HasIgnoreOnInsertLambda()
         {
             return this.IgnoreOnInsertLambda != null;
         }
 
-        private bool HasGeneratedExpression()
+        private bool HasCoalesceOnMergeUpdateLambda()
         {
             return this.CoalesceOnMergeUpdateLambda != null;
         }
 
-        private bool HasCheckExpression()
+        private bool HasCoalesceDestinationOnMergeUpdateLambda()
         {
             return this.CoalesceDestinationOnMergeUpdateLambda != null;
         }
 
-        private bool HasForeignKeyExpression()
+        private bool HasIgnoreOnDeleteMatchedAndConditionLambda()
         {
             return this.IgnoreOnDeleteMatchedAndConditionLambda != null;
         }
 
-        private bool HasUniqueExpression()
+        private bool HasIgnoreOnDeleteMatchedAndOneNotConditionLambda()
         {
             return this.IgnoreOnDeleteMatchedAndOneNotConditionLambda != null;
         }
@@ -254,117 +254,117 @@ namespace GarbeNia
             return this.cnt != null;
         }
 
-        private bool HasDefaultValueExpression()
+        private bool HasIgnoreOnUpdateMatchedAndOneNotConditionLambda()
         {
             return this.IgnoreOnUpdateMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasDefaultExpression()
+        private bool HasIgnoreOnUpdateLambda()
         {
             return this.IgnoreOnUpdateLambda != null;
         }
 
-        private bool HasValueExpression()
+        private bool HasIgnoreOnSynchronizeInsertLambda()
         {
             return this.IgnoreOnSynchronizeInsertLambda != null;
         }
 
-        private bool HasInputExpression()
+        private bool HasIgnoreOnSynchronizeUpdateLambda()
         {
             return this.IgnoreOnSynchronizeUpdateLambda != null;
         }
 
-        private bool HasDeleteExpression()
+        private bool HasColumnInputOutputLambda()
         {
             return this.ColumnInputOutputLambda != null;
         }
 
-        private bool HasParentExpression()
+        private bool HasIgnoreOnMergeMatchedAndConditionLambda()
         {
             return this.IgnoreOnMergeMatchedAndConditionLambda != null;
         }
 
-        private bool HasChildExpression()
+        private bool HasIgnoreOnMergeMatchedAndOneNotConditionLambda()
         {
             return this.IgnoreOnMergeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasNullableExpression()
+        private bool HasIgnoreOnSynchronizeMatchedAndConditionLambda()
         {
             return this.IgnoreOnSynchronizeMatchedAndConditionLambda != null;
         }
 
-        private bool HasTenantExpression()
+        private bool HasDeleteMatchedAndConditionLambda()
         {
             return this.DeleteMatchedAndConditionLambda != null;
         }
 
-        private bool HasUpdatedExpression()
+        private bool HasUpdateMatchedAndConditionLambda()
         {
             return this.UpdateMatchedAndConditionLambda != null;
         }
 
-        private bool HasSoftDeleteExpression()
+        private bool HasDeleteMatchedAndOneNotConditionLambda()
         {
             return this.DeleteMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasVersionExpression()
+        private bool HasUpdateMatchedAndOneNotConditionLambda()
         {
             return this.UpdateMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasAuditExpression()
+        private bool HasSynchronizeMatchedAndConditionLambda()
         {
             return this.SynchronizeMatchedAndConditionLambda != null;
         }
 
-        private bool HasSequenceExpression()
+        private bool HasIgnoreOnSynchronizeMatchedAndOneNotConditionLambda()
         {
             return this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasRowVersionExpression()
+        private bool HasSynchronizeMatchedAndOneNotConditionLambda()
         {
             return this.SynchronizeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasCreatedExpression()
+        private bool HasMergeMatchedAndOneNotConditionLambda()
         {
             return this.MergeMatchedAndOneNotConditionLambda != null;
         }
 
-        private bool HasTimestampExpression()
+        private bool HasMergeMatchedAndConditionLambda()
         {
             return this.MergeMatchedAndConditionLambda != null;
         }
 
-        private bool HasExcludeExpression()
+        private bool HasIgnoreOnMergeInsertLambda()
         {
             return this.IgnoreOnMergeInsertLambda != null;
         }
 
-        private bool HasFilterExpression()
+        private bool HasIgnoreOnMergeUpdateLambda()
         {
             return this.IgnoreOnMergeUpdateLambda != null;
         }
 
-        private bool HasMatchExpression()
+        private bool HasColumnInputLambda()
         {
             return this.ColumnInputLambda != null;
         }
 
-        private bool HasCorrelateExpression()
+        private bool HasColumnOutputLambda()
         {
             return this.ColumnOutputLambda != null;
         }
 
-        internal bool HasSourceKeyExpression()
+        internal bool HasPrimaryKeyExpression()
         {
             return this.PrimaryKeyExpression != null;
         }
 
-        private bool HasTargetKeyExpression()
+        private bool HasSynchronizeDeleteKeyExpression()
         {
             return this.SynchronizeDeleteKeyExpression != null;
         }

@@ -31,7 +31,7 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private void MarkUpdateColumns()
+    private void MarkIgnoreOnMergeInsertByExpression()
     {
         foreach (var member in ExpressionMemberExtensions.GetMembers(IgnoreOnMergeInsertLambda))
         {
@@ -42,7 +42,7 @@ public partial class BulkOperation : IDisposable
         }
     }
 
-    private void MarkDeleteColumns()
+    private void MarkIgnoreOnMergeUpdateByExpression()
     {
         foreach (var member in ExpressionMemberExtensions.GetMembers(IgnoreOnMergeUpdateLambda))
         {

@@ -105,7 +105,7 @@ namespace GarbeNia
         /// ever set to true here, so one set by an earlier call stays set, and an expression
         /// selecting nothing marks nothing.
         /// </summary>
-        private void MarkPrimaryFlagRows()
+        private void MarkIgnoreOnUpdateByExpression()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnUpdateLambda))
             {
@@ -120,7 +120,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeInsertFromExpression for columns IgnoreOnSynchronizeInsertLambda selects.
+        /// Same marking as MarkIgnoreOnUpdateByExpression, setting IgnoreOnSynchronizeInsertFromExpression for columns IgnoreOnSynchronizeInsertLambda selects.
         /// </summary>
         private void MarkEditedFlagRows()
         {
@@ -137,7 +137,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting IgnoreOnSynchronizeUpdateFromExpression for columns IgnoreOnSynchronizeUpdateLambda selects.
+        /// Same marking as MarkIgnoreOnUpdateByExpression, setting IgnoreOnSynchronizeUpdateFromExpression for columns IgnoreOnSynchronizeUpdateLambda selects.
         /// </summary>
         private void MarkArchivedFlagRows()
         {
@@ -154,7 +154,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting hdk for columns CoalesceDestinationOnMergeUpdateLambda selects.
+        /// Same marking as MarkIgnoreOnUpdateByExpression, setting hdk for columns CoalesceDestinationOnMergeUpdateLambda selects.
         /// </summary>
         private void MarkLockedFlagRows()
         {
@@ -171,7 +171,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkPrimaryFlagRows, setting hdj for columns CoalesceOnMergeUpdateLambda
+        /// Same marking as MarkIgnoreOnUpdateByExpression, setting hdj for columns CoalesceOnMergeUpdateLambda
         /// selects.
         /// </summary>
         private void MarkStaleFlagRows()

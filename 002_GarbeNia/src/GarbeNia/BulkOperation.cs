@@ -172,10 +172,10 @@ public partial class BulkOperation : IDisposable
                 ResolveMappingsByName();
         }
 
-        if (HasMatchExpression())
+        if (HasColumnInputLambda())
             ResolveColumnInput();
 
-        if (HasSourceKeyExpression())
+        if (HasPrimaryKeyExpression())
             ResolvePrimaryKeys();
 
         ValidateSourceNames();
@@ -194,14 +194,14 @@ public partial class BulkOperation : IDisposable
 
         // The ignore options flag the resolved mappings an action leaves out, by expression and
         // by name.
-        if (HasDefaultExpression())
-            MarkPrimaryFlagRows();
+        if (HasIgnoreOnUpdateLambda())
+            MarkIgnoreOnUpdateByExpression();
 
-        if (HasExcludeExpression())
-            MarkUpdateColumns();
+        if (HasIgnoreOnMergeInsertLambda())
+            MarkIgnoreOnMergeInsertByExpression();
 
-        if (HasFilterExpression())
-            MarkDeleteColumns();
+        if (HasIgnoreOnMergeUpdateLambda())
+            MarkIgnoreOnMergeUpdateByExpression();
 
         if (HasIgnoreOnUpdate())
             MarkIgnoredUpdate();
