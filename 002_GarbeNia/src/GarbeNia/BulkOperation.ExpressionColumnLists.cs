@@ -7,12 +7,12 @@ namespace GarbeNia
     public partial class BulkOperation
     {
         /// <summary>
-        /// Rebuilds DeleteMatchedAndConditionExpressionColumns from scratch as the filtered hff columns minus every column
-        /// IgnoreOnDeleteMatchedAndConditionLambda selects. Example: hff holds A, B and C, all passing the filter, and
+        /// Rebuilds DeleteMatchedAndConditionExpressionColumns from scratch as the filtered ColumnMappings columns minus every column
+        /// IgnoreOnDeleteMatchedAndConditionLambda selects. Example: ColumnMappings holds A, B and C, all passing the filter, and
         /// the expression selects B, so DeleteMatchedAndConditionExpressionColumns ends as A, C. A second call gives the same list, and it
-        /// drops anything AppendToHeo added earlier.
+        /// drops anything AppendDeleteMatchedAndConditionExpressionColumns added earlier.
         /// </summary>
-        private void ReplaceHeoAndRemove()
+        private void RebuildDeleteMatchedAndConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnDeleteMatchedAndConditionLambda);
             // Clearing before AddRange keeps a repeat call from listing each column twice.
@@ -24,7 +24,7 @@ namespace GarbeNia
                 var scope = new KeyFilterScope11();
                 scope.Member = col;
 
-                // Matches are looked up in hff, not DeleteMatchedAndConditionExpressionColumns, so removing from DeleteMatchedAndConditionExpressionColumns inside this loop
+                // Matches are looked up in ColumnMappings, not DeleteMatchedAndConditionExpressionColumns, so removing from DeleteMatchedAndConditionExpressionColumns inside this loop
                 // leaves the enumerated sequence untouched. A matched column the filter left out
                 // is not in DeleteMatchedAndConditionExpressionColumns, so removing it changes nothing.
                 foreach (var remove in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -35,10 +35,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for DeleteMatchedAndOneNotConditionExpressionColumns with IgnoreOnDeleteMatchedAndOneNotConditionLambda; AppendToHep must run
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for DeleteMatchedAndOneNotConditionExpressionColumns with IgnoreOnDeleteMatchedAndOneNotConditionLambda; AppendDeleteMatchedAndOneNotConditionExpressionColumns must run
         /// after it.
         /// </summary>
-        private void ReplaceHepAndRemove()
+        private void RebuildDeleteMatchedAndOneNotConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnDeleteMatchedAndOneNotConditionLambda);
             this.context.DeleteMatchedAndOneNotConditionExpressionColumns.Clear();
@@ -57,10 +57,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndConditionExpressionColumns with CoalesceOnSynchronizeUpdateLambda; AppendToHem must
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for UpdateMatchedAndConditionExpressionColumns with CoalesceOnSynchronizeUpdateLambda; AppendUpdateMatchedAndConditionExpressionColumns must
         /// run after it.
         /// </summary>
-        private void ReplaceHemAndRemove()
+        private void RebuildUpdateMatchedAndConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.CoalesceOnSynchronizeUpdateLambda);
             this.context.UpdateMatchedAndConditionExpressionColumns.Clear();
@@ -79,10 +79,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for UpdateMatchedAndOneNotConditionExpressionColumns with IgnoreOnUpdateMatchedAndOneNotConditionLambda; AppendToHen
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for UpdateMatchedAndOneNotConditionExpressionColumns with IgnoreOnUpdateMatchedAndOneNotConditionLambda; AppendUpdateMatchedAndOneNotConditionExpressionColumns
         /// must run after it.
         /// </summary>
-        private void ReplaceHenAndRemove()
+        private void RebuildUpdateMatchedAndOneNotConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnUpdateMatchedAndOneNotConditionLambda);
             this.context.UpdateMatchedAndOneNotConditionExpressionColumns.Clear();
@@ -101,7 +101,7 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Sets IgnoreOnUpdate on each hff column that IgnoreOnUpdateLambda selects. Flags are only
+        /// Sets IgnoreOnUpdate on each ColumnMappings column that IgnoreOnUpdateLambda selects. Flags are only
         /// ever set to true here, so one set by an earlier call stays set, and an expression
         /// selecting nothing marks nothing.
         /// </summary>
@@ -122,11 +122,11 @@ namespace GarbeNia
         /// <summary>
         /// Same marking as MarkIgnoreOnUpdateByExpression, setting IgnoreOnSynchronizeInsertFromExpression for columns IgnoreOnSynchronizeInsertLambda selects.
         /// </summary>
-        private void MarkEditedFlagRows()
+        private void MarkIgnoreOnSynchronizeInsertByExpression()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeInsertLambda))
             {
-                var scope = new EditedFlagScope();
+                var scope = new IgnoreOnSynchronizeInsertScope();
                 scope.Member = col;
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -139,11 +139,11 @@ namespace GarbeNia
         /// <summary>
         /// Same marking as MarkIgnoreOnUpdateByExpression, setting IgnoreOnSynchronizeUpdateFromExpression for columns IgnoreOnSynchronizeUpdateLambda selects.
         /// </summary>
-        private void MarkArchivedFlagRows()
+        private void MarkIgnoreOnSynchronizeUpdateByExpression()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeUpdateLambda))
             {
-                var scope = new ArchivedFlagScope();
+                var scope = new IgnoreOnSynchronizeUpdateScope();
                 scope.Member = col;
 
                 foreach (var dbColumn in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -154,9 +154,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkIgnoreOnUpdateByExpression, setting hdk for columns CoalesceDestinationOnMergeUpdateLambda selects.
+        /// Same marking as MarkIgnoreOnUpdateByExpression, setting IgnoreOnUpdate for columns CoalesceDestinationOnMergeUpdateLambda selects.
         /// </summary>
-        private void MarkLockedFlagRows()
+        private void MarkIgnoreOnUpdateByCoalesceDestinationOnMergeUpdate()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.CoalesceDestinationOnMergeUpdateLambda))
             {
@@ -171,10 +171,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same marking as MarkIgnoreOnUpdateByExpression, setting hdj for columns CoalesceOnMergeUpdateLambda
+        /// Same marking as MarkIgnoreOnUpdateByExpression, setting IgnoreOnInsert for columns CoalesceOnMergeUpdateLambda
         /// selects.
         /// </summary>
-        private void MarkStaleFlagRows()
+        private void MarkIgnoreOnInsertByCoalesceOnMergeUpdate()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.CoalesceOnMergeUpdateLambda))
             {
@@ -189,9 +189,9 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndConditionExpressionColumns with IgnoreOnMergeMatchedAndConditionLambda.
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for MergeMatchedAndConditionExpressionColumns with IgnoreOnMergeMatchedAndConditionLambda.
         /// </summary>
-        private void ReplaceHekAndRemove()
+        private void RebuildMergeMatchedAndConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnMergeMatchedAndConditionLambda);
             this.context.MergeMatchedAndConditionExpressionColumns.Clear();
@@ -210,10 +210,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for MergeMatchedAndOneNotConditionExpressionColumns with IgnoreOnMergeMatchedAndOneNotConditionLambda; AppendToHel must run
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for MergeMatchedAndOneNotConditionExpressionColumns with IgnoreOnMergeMatchedAndOneNotConditionLambda; AppendMergeMatchedAndOneNotConditionExpressionColumns must run
         /// after it.
         /// </summary>
-        private void ReplaceHelAndRemove()
+        private void RebuildMergeMatchedAndOneNotConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnMergeMatchedAndOneNotConditionLambda);
             this.context.MergeMatchedAndOneNotConditionExpressionColumns.Clear();
@@ -232,10 +232,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndConditionExpressionColumns with IgnoreOnSynchronizeMatchedAndConditionLambda; AppendToHeq must
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for SynchronizeMatchedAndConditionExpressionColumns with IgnoreOnSynchronizeMatchedAndConditionLambda; AppendSynchronizeMatchedAndConditionExpressionColumns must
         /// run after it.
         /// </summary>
-        private void ReplaceHeqAndRemove()
+        private void RebuildSynchronizeMatchedAndConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeMatchedAndConditionLambda);
             this.context.SynchronizeMatchedAndConditionExpressionColumns.Clear();
@@ -255,14 +255,14 @@ namespace GarbeNia
 
         /// <summary>
         /// Adds the columns DeleteMatchedAndConditionLambda selects to DeleteMatchedAndConditionExpressionColumns without clearing it. Nothing here
-        /// checks whether a column is already present. Run it after ReplaceHeoAndRemove, whose
+        /// checks whether a column is already present. Run it after RebuildDeleteMatchedAndConditionExpressionColumns, whose
         /// Clear would discard these additions.
         /// </summary>
-        private void AppendToHeo()
+        private void AppendDeleteMatchedAndConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.DeleteMatchedAndConditionLambda))
             {
-                var scope = new AppendHeoScope();
+                var scope = new AppendDeleteMatchedAndConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -273,14 +273,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding UpdateMatchedAndConditionLambda's columns to UpdateMatchedAndConditionExpressionColumns after
-        /// ReplaceHemAndRemove.
+        /// Same as AppendDeleteMatchedAndConditionExpressionColumns, adding UpdateMatchedAndConditionLambda's columns to UpdateMatchedAndConditionExpressionColumns after
+        /// RebuildUpdateMatchedAndConditionExpressionColumns.
         /// </summary>
-        private void AppendToHem()
+        private void AppendUpdateMatchedAndConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.UpdateMatchedAndConditionLambda))
             {
-                var scope = new AppendHemScope();
+                var scope = new AppendUpdateMatchedAndConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -291,14 +291,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding DeleteMatchedAndOneNotConditionLambda's columns to DeleteMatchedAndOneNotConditionExpressionColumns after
-        /// ReplaceHepAndRemove.
+        /// Same as AppendDeleteMatchedAndConditionExpressionColumns, adding DeleteMatchedAndOneNotConditionLambda's columns to DeleteMatchedAndOneNotConditionExpressionColumns after
+        /// RebuildDeleteMatchedAndOneNotConditionExpressionColumns.
         /// </summary>
-        private void AppendToHep()
+        private void AppendDeleteMatchedAndOneNotConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.DeleteMatchedAndOneNotConditionLambda))
             {
-                var scope = new AppendHepScope();
+                var scope = new AppendDeleteMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -309,14 +309,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding UpdateMatchedAndOneNotConditionLambda's columns to UpdateMatchedAndOneNotConditionExpressionColumns after
-        /// ReplaceHenAndRemove.
+        /// Same as AppendDeleteMatchedAndConditionExpressionColumns, adding UpdateMatchedAndOneNotConditionLambda's columns to UpdateMatchedAndOneNotConditionExpressionColumns after
+        /// RebuildUpdateMatchedAndOneNotConditionExpressionColumns.
         /// </summary>
-        private void AppendToHen()
+        private void AppendUpdateMatchedAndOneNotConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.UpdateMatchedAndOneNotConditionLambda))
             {
-                var scope = new AppendHenScope();
+                var scope = new AppendUpdateMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -327,13 +327,13 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding SynchronizeMatchedAndConditionLambda's columns to SynchronizeMatchedAndConditionExpressionColumns after ReplaceHeqAndRemove.
+        /// Same as AppendDeleteMatchedAndConditionExpressionColumns, adding SynchronizeMatchedAndConditionLambda's columns to SynchronizeMatchedAndConditionExpressionColumns after RebuildSynchronizeMatchedAndConditionExpressionColumns.
         /// </summary>
-        private void AppendToHeq()
+        private void AppendSynchronizeMatchedAndConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.SynchronizeMatchedAndConditionLambda))
             {
-                var scope = new AppendHeqScope();
+                var scope = new AppendSynchronizeMatchedAndConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -344,10 +344,10 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same rebuild as ReplaceHeoAndRemove for SynchronizeMatchedAndOneNotConditionExpressionColumns with IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; AppendToHer must
+        /// Same rebuild as RebuildDeleteMatchedAndConditionExpressionColumns for SynchronizeMatchedAndOneNotConditionExpressionColumns with IgnoreOnSynchronizeMatchedAndOneNotConditionLambda; AppendSynchronizeMatchedAndOneNotConditionExpressionColumns must
         /// run after it.
         /// </summary>
-        private void ReplaceHerAndRemove()
+        private void RebuildSynchronizeMatchedAndOneNotConditionExpressionColumns()
         {
             var columns = ExpressionMemberExtensions.GetMembers(this.IgnoreOnSynchronizeMatchedAndOneNotConditionLambda);
             this.context.SynchronizeMatchedAndOneNotConditionExpressionColumns.Clear();
@@ -366,14 +366,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding SynchronizeMatchedAndOneNotConditionLambda's columns to SynchronizeMatchedAndOneNotConditionExpressionColumns after
-        /// ReplaceHerAndRemove.
+        /// Same as AppendDeleteMatchedAndConditionExpressionColumns, adding SynchronizeMatchedAndOneNotConditionLambda's columns to SynchronizeMatchedAndOneNotConditionExpressionColumns after
+        /// RebuildSynchronizeMatchedAndOneNotConditionExpressionColumns.
         /// </summary>
-        private void AppendToHer()
+        private void AppendSynchronizeMatchedAndOneNotConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.SynchronizeMatchedAndOneNotConditionLambda))
             {
-                var scope = new AppendHerScope();
+                var scope = new AppendSynchronizeMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -384,14 +384,14 @@ namespace GarbeNia
         }
 
         /// <summary>
-        /// Same as AppendToHeo, adding MergeMatchedAndOneNotConditionLambda's columns to MergeMatchedAndOneNotConditionExpressionColumns after
-        /// ReplaceHelAndRemove.
+        /// Same as AppendDeleteMatchedAndConditionExpressionColumns, adding MergeMatchedAndOneNotConditionLambda's columns to MergeMatchedAndOneNotConditionExpressionColumns after
+        /// RebuildMergeMatchedAndOneNotConditionExpressionColumns.
         /// </summary>
-        private void AppendToHel()
+        private void AppendMergeMatchedAndOneNotConditionExpressionColumns()
         {
             foreach (var col in ExpressionMemberExtensions.GetMembers(this.MergeMatchedAndOneNotConditionLambda))
             {
-                var scope = new AppendHelScope();
+                var scope = new AppendMergeMatchedAndOneNotConditionScope();
                 scope.Member = col;
 
                 foreach (var add in this.context.ColumnMappings.Where(scope.IsMatch))
@@ -412,15 +412,15 @@ namespace GarbeNia
             internal bool IsMatch(ColumnMapping2 mapping) => mapping.Accessor.ToString() == Member.ToString();
         }
 
-        private sealed class AppendHelScope : MemberScope { }
-        private sealed class AppendHemScope : MemberScope { }
-        private sealed class AppendHenScope : MemberScope { }
-        private sealed class AppendHeoScope : MemberScope { }
-        private sealed class AppendHepScope : MemberScope { }
-        private sealed class AppendHeqScope : MemberScope { }
-        private sealed class AppendHerScope : MemberScope { }
-        private sealed class ArchivedFlagScope : MemberScope { }
-        private sealed class EditedFlagScope : MemberScope { }
+        private sealed class AppendMergeMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class AppendUpdateMatchedAndConditionScope : MemberScope { }
+        private sealed class AppendUpdateMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class AppendDeleteMatchedAndConditionScope : MemberScope { }
+        private sealed class AppendDeleteMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class AppendSynchronizeMatchedAndConditionScope : MemberScope { }
+        private sealed class AppendSynchronizeMatchedAndOneNotConditionScope : MemberScope { }
+        private sealed class IgnoreOnSynchronizeUpdateScope : MemberScope { }
+        private sealed class IgnoreOnSynchronizeInsertScope : MemberScope { }
         private sealed class KeyFilterScope11 : MemberScope { }
         private sealed class KeyFilterScope12 : MemberScope { }
         private sealed class KeyFilterScope13 : MemberScope { }
