@@ -29,7 +29,7 @@ namespace GarbeNia
         private bool _insertOnConflictDoUpdate;
         private bool _usePostgreSqlTimeZone;
         private bool _disableSpecializedCastForIdentity;
-        private bool _usePostgreSqlIgnoreLazyLoadingDetection;
+        private bool _usePostgreSqlGetInformationSchema2;
         private bool _usePostgreSqlUnprepare;
         private bool _useCustomPrimaryKeyName;
         private Action<string, ColumnMapping> _autoMapColumnBuilder;
@@ -327,7 +327,7 @@ namespace GarbeNia
         /// flags. The soft-delete rule in ValidateOptions depends on it.
         /// </summary>
         internal bool RequiresRowsAffectedValidation =>
-            SkipAuditing || _requiresOutputValidation || ForceRowsAffectedValidation;
+            AuditEnabled || _requiresOutputValidation || ForceRowsAffectedValidation;
 
         /// <summary>
         /// Gets or sets the collection to perform audit.
@@ -357,7 +357,7 @@ namespace GarbeNia
         /// Gets or sets if the class will perform audit.
         /// </summary>
         /// <value><c>true</c> if audit is used; otherwise, <c>false</c>.</value>
-        public bool UseAudit { get => SkipAuditing; set => SkipAuditing = value; }
+        public bool UseAudit { get => AuditEnabled; set => AuditEnabled = value; }
 
         /// <summary>
         /// Gets or sets if the class will use async method.
@@ -449,7 +449,7 @@ namespace GarbeNia
         /// <value>
         ///   <c>true</c> if use postgre SQL get schema2; otherwise, <c>false</c>.
         /// </value>
-        public bool UsePostgreSqlGetInformationSchema2 { get => _usePostgreSqlIgnoreLazyLoadingDetection; set => _usePostgreSqlIgnoreLazyLoadingDetection = value; }
+        public bool UsePostgreSqlGetInformationSchema2 { get => _usePostgreSqlGetInformationSchema2; set => _usePostgreSqlGetInformationSchema2 = value; }
 
         /// <summary>
         /// Gets or sets if the PostgreSql unprepare is used.
@@ -1303,7 +1303,7 @@ namespace GarbeNia
         internal bool RequireReadOnly;
         internal LambdaExpression SynchronizeMatchedAndOneNotConditionLambda;
         internal LambdaExpression IgnoreOnSynchronizeMatchedAndOneNotConditionLambda;
-        internal bool SkipAuditing;
+        internal bool AuditEnabled;
         internal LambdaExpression DeleteMatchedAndOneNotConditionLambda;
         internal int? SqlBulkCopyOptionsValue;
         internal LambdaExpression SynchronizeDeleteKeyExpression;

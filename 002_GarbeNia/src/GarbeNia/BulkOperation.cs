@@ -259,7 +259,7 @@ public partial class BulkOperation : IDisposable
         var columns = BulkWriter.GetColumns();
         BulkWriter.SetColumns(columns);
 
-        if (SkipAuditing)
+        if (AuditEnabled)
         {
             // The list is replaced unless KeepAuditLog is set and a list already exists, in which
             // case entries are appended.

@@ -225,9 +225,9 @@ public partial class BulkOperation
 
     private void BuildDeleteColumns()
     {
-        // Under SkipAuditing with Include mode, every table column is taken except those named in
+        // Under AuditEnabled with Include mode, every table column is taken except those named in
         // hdx, matched by name. Otherwise only the hdy mappings are used.
-        if (SkipAuditing && auditMode == AuditModeType.Include)
+        if (AuditEnabled && auditMode == AuditModeType.Include)
         {
             foreach (var columnMapping in context.DestinationTable.Columns)
             {
@@ -264,7 +264,7 @@ public partial class BulkOperation
 
     private void BuildInsertColumns()
     {
-        if (SkipAuditing && auditMode == AuditModeType.Include)
+        if (AuditEnabled && auditMode == AuditModeType.Include)
         {
             foreach (var columnMapping in context.DestinationTable.Columns)
             {
@@ -282,7 +282,7 @@ public partial class BulkOperation
                 }
             }
         }
-        else if (SkipAuditing)
+        else if (AuditEnabled)
         {
             // Union returns distinct references, but two mappings can still share one hcr. The
             // second pass keeps one entry per name, and its hcp comes from the first mapping with
